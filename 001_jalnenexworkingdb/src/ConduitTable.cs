@@ -1,0 +1,42 @@
+using System;
+
+namespace jalnenex.workingdb;
+
+/// <summary>
+/// Row shape for a conduit size record. Every column but the key is nullable, so code reading Size,
+/// InnerDiameterIn or DynTotalArea must handle null rather than assume a value is present.
+/// </summary>
+public class ConduitTable
+{
+    /// <summary> 
+    /// key 
+    /// [guid] [uniqueidentifier] NOT NULL 
+    /// </summary> 
+    public System.Guid ConduitId { get; set; }
+
+    /// <summary> 
+    /// [nvarchar](50) NULL] 
+    /// </summary> 
+    public string? Size { get; set; } = default!;
+
+    /// <summary> 
+    /// [decimal](18, 4) NULL] 
+    /// </summary> 
+    public decimal? InnerDiameterIn { get; set; } = default!;
+
+    /// <summary> 
+    /// [nvarchar](50) NULL] 
+    /// </summary> 
+    public string? Name { get; set; } = default!;
+
+    /// <summary> 
+    /// [nvarchar](250) NULL] 
+    /// </summary> 
+    public string? Description { get; set; } = default!;
+
+    /// <summary> 
+    /// [float] NULL] 
+    /// </summary> 
+    public double? DynTotalArea { get; set; } = default!;
+
+}

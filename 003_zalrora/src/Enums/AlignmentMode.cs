@@ -1,0 +1,16 @@
+using System.ComponentModel;
+using jalnenex.master.Extensions;
+
+namespace zalrora.Enums;
+
+/// <summary>
+/// Description texts are the labels shown for each value.
+/// </summary>
+[TypeConverter(typeof(EnumDescriptionTypeConverter))]
+public enum AlignmentMode
+{
+    [Description("Center")]
+    Center = 0,
+    [Description("Origin")]
+    Origin = 1,
+}

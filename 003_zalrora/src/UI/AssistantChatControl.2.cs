@@ -1,0 +1,596 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using AlriMex.Assistant.Contract;
+using SytaRa.Assistant.History;
+using Serilog;
+
+using A = zalrora.Strings.lm;
+
+namespace zalrora.UI
+{
+    public partial class AssistantChatControl : UserControl
+    {
+        public event EventHandler? ConversationRestarted;
+
+        private void RunOnUi(Action action)
+        {
+            // Runs inline on the UI thread; from any other thread it blocks until the dispatcher
+            // has run the action.
+            if (Dispatcher.CheckAccess())
+                action();
+            else
+                Dispatcher.Invoke(action);
+        }
+
+        private void OnPanelKeyDown(object sender, KeyEventArgs e)
+        {
+            // While the drop-down is open, Escape is left to close it and is not marked handled.
+            if (e.Key != Key.Escape || bjs.IsDropDownOpen)
+                return;
+            e.Handled = true;
+            hoc();
+        }
+
+        private bool IsReopenedForQuestion()
+        {
+            return AssistantReopenLogic.ReopenedForQuestion(bhw, bgt);
+        }
+
+        private string ServerIdForQuestion()
+        {
+            return AssistantReopenLogic.ServerIdForQuestion(bhw, bgq, bgr, bgs);
+        }
+
+        /// <summary>
+        /// The text id wins only while bhw is still the palette id it was paired with; once bhw is
+        /// re-issued, the Guid string is reported instead.
+        /// </summary>
+        public string CurrentConversationId =>
+            bgq != null && bhw == bgr ? bgq : bhw.ToString("D");
+
+        public bool CanOpenConversations => bhh.History != null;
+
+        private void OpenConversation(string spanId, Conversation opened)
+        {
+            // A summary with a blank id falls back to the span id, so the note, log and render
+            // state always carry a non-empty name.
+            string shownId = string.IsNullOrWhiteSpace(((ConversationSummary)opened).Id)
+                ? spanId
+                : ((ConversationSummary)opened).Id;
+            /// Newest first off the server; the transcript is old to new.
+            IReadOnlyList<TurnRecord> chronological = AssistantHistoryRailLogic.TurnsInOrder(opened);
+            var sw = Stopwatch.StartNew();
+            bhp++;
+            bkq();
+            // This runs before any id changes, so CurrentConversationId is still the outgoing
+            // conversation and its unreported preview lines are filed under that id.
+            EndPreviews(CurrentConversationId);
+            bhk?.ResetConversation();
+            bhj.Clear();
+            bhi.Stop();
+            hoc();
+            bir.Children.Clear();
+            // Pager state is cleared before the new transcript is stored, so a stale earlier-turns
+            // button from the previous conversation is dropped along with it.
+            ClearReopenState();
+            UnifiedLogViewer.Hkx();
+            // A null History counts as writable: readOnly is true only when a source exists and
+            // says it cannot write.
+            bool readOnly = bhh.History?.CanWrite == false;
+            AssistantReopenLogic.Plan plan = AssistantReopenLogic.For(
+                shownId,
+                readOnly,
+                Guid.NewGuid);
+            int turns = chronological.Count;
+            string note = $"Reopen of '{shownId}' ({turns} turns) converted into a new " +
+                  $"conversation." +
+                  (plan.Banner is null
+                      ? " Transcript shown, continuity will not be remembered " +
+                        "(no non-volatile history source and no server to restore " +
+                        "the thread)."
+                      : " Transcript shown, but continuing on as a new one: the model has not seen it.");
+            UnifiedLogViewer.Vr(note, fromAgent: false);
+
+            // The plan fields are copied in this order so CurrentConversationId, which compares
+            // bhw with bgr, resolves to the text id only after both are set together below.
+            bhw = plan.PaletteId;
+            // Lines filed for the reopened conversation are taken under the text id when the plan
+            // has one, else under the new palette id, and carried into the fresh card set.
+            bhb.Carry(bhc.Take(plan.TextId ?? plan.PaletteId.ToString("D")));
+            bgs = plan.KeepsOwnId;
+            // bgt is set only when the server holds the history; otherwise it is cleared so a
+            // question is not treated as reopened.
+            bgt = plan.ServerHoldsHistory ? plan.PaletteId : null;
+            if (plan.TextId is not null)
+            {
+                bgq = plan.TextId;
+                bgr = plan.PaletteId;
+            }
+            else
+            {
+                // Without a text id, bgr is left as it was, but CurrentConversationId falls back
+                // to the palette id because bgq is null.
+                bgq = null;
+            }
+            string? banner = plan.Banner;
+            Log.Information("Assistant reopened conversation {SpanId} as {ServerId}: {Mode}", shownId, plan.ServerId,
+                banner is null ? "loaded server-side" : "restarted");
+
+            /// The turn counter continues after the loaded ones, so a question
+            /// asked now cannot collide with a reopened tool_call_id.
+            bhx = AssistantHistoryRailLogic.NextTurnIndex(opened);
+
+            IAssistantFeedback? feedback = bhk as IAssistantFeedback;
+            bool feedbackAvailable = false;
+            // A throwing probe is logged and counts as unavailable, so the reopen still renders,
+            // just without rating controls.
+            try { feedbackAvailable = bhh.FeedbackAvailable?.Invoke() ?? false; }
+            catch (Exception ex) { Log.Warning(ex, "Feedback availability probe failed"); }
+
+            bgu = chronological;
+            bgw = shownId;
+            // A null here makes every rendered turn skip the rating control.
+            bgx = feedbackAvailable ? feedback : null;
+            // The page cursor starts at zero so RenderNextReopenPage treats the next render as the
+            // first page and leaves scrolling to ScrollToEnd below.
+            bgv = 0;
+            RenderNextReopenPage();
+            bip.Text = banner ?? string.Empty;
+            bio.Visibility = banner is null ? Visibility.Collapsed : Visibility.Visible;
+            bid.Text = A.s4406;
+            biq.ScrollToEnd();
+            Log.Information("Assistant reopen {SpanId}: page 1/{Total}, holding {Held} rendered from cache",
+                shownId, chronological.Count, bhx + 1);
+            Log.Information("Assistant reopen {SpanId} transcript ready in {Elapsed} ms: {Held}/{Total} turns rendered",
+                bgv, chronological.Count, sw.ElapsedMilliseconds);
+        }
+
+        private void ClearReopenState()
+        {
+            // bgy is dropped along with the rest, so the earlier-turns button is recreated on
+            // demand.
+            bgu = null;
+            bgv = 0;
+            bgw = null;
+            bgx = null;
+            bgy = null;
+        }
+
+        /// <summary>Renders the next unrestored page of the shown conversation above the
+        /// turns already on screen. The earlier-turns button goes once the whole
+        /// conversation is on screen, and later pages keep what you were reading where
+        /// it was.</summary>
+        private void RenderNextReopenPage()
+        {
+            IReadOnlyList<TurnRecord>? opened = bgu;
+            if (opened is null)
+                return;
+            // A page holds at most 20 turns; count 0 means every turn is already on screen and
+            // nothing changes.
+            var (first, count) = AssistantHistoryRailLogic.ReopenPage(opened.Count, bgv, 20);
+            if (count == 0)
+                return;
+            bool firstPage = bgv == 0;
+            // Extent and offset are read before rendering so the offset can be shifted by the
+            // height the page adds. Example: extent 1000, offset 300, new extent 1600 gives offset
+            // 900.
+            double heightBefore = biq.ExtentHeight;
+            double offsetBefore = biq.VerticalOffset;
+            var sw = Stopwatch.StartNew();
+            // Focus is sampled before the button is removed, because removing it from the panel
+            // takes keyboard focus away.
+            bool holdsFocus = bgy is not null && bgy.IsKeyboardFocusWithin;
+            /// The button sits at the top of the panel; it is re-added after the page so
+            /// it stays on top.
+            if (bgy is not null)
+                bir.Children.Remove(bgy);
+            // bhy is set only for the duration of the page and reset in finally, so a turn that
+            // throws does not leave it set for live turns.
+            bhy = 0;
+            try
+            {
+                for (int held = first; held < first + count; held++)
+                    RenderLoadedTurn(opened[held], bgw, bgx);
+            }
+            finally
+            {
+                bhy = null;
+            }
+            // The cursor advances only after all the page's turns were rendered.
+            bgv += count;
+            if (first > 0)
+            {
+                bgy ??= CreateShowEarlierButton();
+                bgy.Content = AssistantHistoryRailLogic.ShowEarlierLabel(first);
+                bir.Children.Insert(0, bgy);
+                if (holdsFocus)
+                    bgy.Focus();
+            }
+            else
+            {
+                // With everything shown the button is not re-added; focus it held moves to the
+                // question box so it is not lost.
+                bgy = null;
+                if (holdsFocus)
+                    bjf.Focus();
+            }
+            // The first page skips the offset shift because the caller scrolls to the end after
+            // it.
+            if (!firstPage)
+            {
+                /// First render lands at the bottom (ScrollToEnd). Later renders keep the
+                /// visible content where it was by shifting the offset by the delta.
+                biq.UpdateLayout();
+                biq.ScrollToVerticalOffset(offsetBefore + biq.ExtentHeight - heightBefore);
+                Log.Information("Assistant reopen {SpanId}: page {Shown}/{Total} ({Held} held) rendered in {Elapsed} ms",
+                    count, bgv, opened.Count, sw.ElapsedMilliseconds);
+            }
+        }
+
+        private Button CreateShowEarlierButton()
+        {
+            var button = new Button
+            {
+                Margin = new Thickness(0, 0, 0, 10),
+                Padding = new Thickness(10, 4, 10, 4),
+                HorizontalAlignment = HorizontalAlignment.Center,
+                Cursor = Cursors.Hand,
+            };
+            /// The label is the count of what is missing, which reads as a status
+            /// rather than a control; the name gives the screen reader the action.
+            AutomationProperties.SetName(button, A.s4404);
+            button.Click += bkp;
+            return button;
+        }
+
+        /// <summary>Moves this panel to a new conversation id when the conversation it
+        /// shows was deleted. False when it shows another conversation.</summary>
+        public bool ContinueAsNewConversation(string goneId)
+        {
+            /// The turns stay — they are in the controls — but the conversation they
+            /// hung under is gone, so nothing has to keep answering for it.
+            if (hnr() || !AssistantHistoryRailLogic.SameConversation(CurrentConversationId, goneId))
+                return false;
+            string spanId = CurrentConversationId;
+            bhw = Guid.NewGuid();
+            // The turn counter restarts with the new id.
+            bhx = 0;
+            HideReopenBanner();
+            bka(A.s4403, false);
+            UnifiedLogViewer.Vr($"Conversation '{spanId}' was deleted — new questions start " +
+                $"conversation '{bhw.ToString("D")}", fromAgent: false);
+
+            Log.Information("Assistant conversation {SpanId} re-ids after the save under it was deleted " +
+                "(now {NewId})", spanId, bhw);
+            return true;
+        }
+
+        private void RestartConversation(Guid id, string question, List<(string Name, AssistantAttachment Body)> restoredAttachments)
+        {
+            // Only a restart of the conversation currently shown re-issues the id; otherwise bhw
+            // is kept and only the status and question are restored.
+            if (bhw == id)
+            {
+                bhw = Guid.NewGuid();
+                bhx = 0;
+                HideReopenBanner();
+            }
+            bka(A.s4401, false);
+            /// The question goes back into the box it left, and the attachments along
+            /// with it.
+            if (AssistantHistoryRailLogic.RestoresQuestion(bjf.Text, question))
+            {
+                bjf.Text = question;
+                bjf.CaretIndex = bjf.Text.Length;
+                // Attachments come back only if none are pending, so restored ones never mix with
+                // or duplicate what the user has attached since.
+                if (bht.Count == 0 && restoredAttachments.Count > 0)
+                {
+                    bht.AddRange(restoredAttachments);
+                    bkr();
+                }
+            }
+            bid.Text = A.s4403;
+            UnifiedLogViewer.Vr($"Conversation '{id.ToString("D")}' restarted as " +
+                $"'{bhw.ToString("D")}", fromAgent: false);
+
+            Log.Information("Assistant conversation {OldId} restarted as {NewId}", id, bhw);
+            // Raised last, after the new id, status and restored question are in place.
+            ConversationRestarted?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// Puts one loaded turn on screen the way a live one goes: the question, the
+        /// trace its tools left, the answer, its outcome note and — when the engine can
+        /// take them (<paramref name="feedback"/> is not null) — the rating control,
+        /// pointed at the server's turn.
+        /// </summary>
+        private void RenderLoadedTurn(TurnRecord turn, string? conversation, IAssistantFeedback? feedback)
+        {
+            bkc(AssistantHistoryRailLogic.QuestionText(turn));
+
+            if (turn.Tools is not null)
+                foreach (var call in turn.Tools)
+                {
+                    if (call is null || string.IsNullOrWhiteSpace(call.Name))
+                        continue;
+                    hnz(call.Name).boj(call.Failed);
+                }
+
+            // Loaded calls are passed with writes off, so the stub depends only on whether write
+            // previews are available now.
+            bool writePreviewAvailable = bhh.WritePreviewEnabled?.Invoke() ?? false;
+            IEnumerable<(string Name, bool WriteEnabled)>? calls = turn.Tools?
+                .Where(call => call is not null && !string.IsNullOrWhiteSpace(call.Name))
+                .Select(call => (call.Name, false));
+
+            if (PreviewCardSet.ShowsStub(writePreviewAvailable, calls))
+                AddPreviewStub();
+
+            if (!string.IsNullOrWhiteSpace(turn.Answer))
+            {
+                gg answer = hnk();
+                answer.bnc(AssistantAnswerPartsLogic.DisplayText(turn.Answer, turn.Parts));
+                answer.bnc(true);
+                while (answer.bne()) { }
+                answer.bnc(hnn(), false);
+            }
+
+            /// The same one-line status a live turn left — remembered with the turn,
+            /// so a reopened transcript shows why it cost what it cost (or did not
+            /// answer at all, for the error outcomes).
+            string? note = AssistantHistoryRailLogic.OutcomeNote(turn.Outcome);
+            if (note is not null)
+                bka(note, AssistantHistoryRailLogic.OutcomeIsError(turn.Outcome));
+
+            if (!string.IsNullOrWhiteSpace(turn.Answer))
+            {
+                // Rating needs both a feedback engine and a turn that OffersRating accepts for
+                // this conversation; otherwise no feedback or turn id is passed.
+                bool offered = feedback is not null && AssistantHistoryRailLogic.OffersRating(turn, conversation);
+                bka(offered ? feedback : null, offered ? turn.TurnId : null,
+                    turn.Seq, turn.Answer!);
+            }
+        }
+
+        /// <summary>Hides the reopen banner and forgets the reopened conversation's id.</summary>
+        private void HideReopenBanner()
+        {
+            bio.Visibility = Visibility.Collapsed;
+            bip.Text = string.Empty;
+            bgq = null;
+            bgt = null;
+        }
+
+        private void SubscribeBusyChanged()
+        {
+            BusyChanged += bkb;
+        }
+
+        private void OnPreviewOffered(PreviewOffer offer)
+        {
+            /// A preview offer becomes a card the moment the engine announces it.
+            var card = new PreviewCard(offer);
+            // Offer returns the cards the new one replaces; they are expired after the new card is
+            // registered with the set.
+            IReadOnlyList<PreviewCard> superseded = bhb.Offer(card);
+            card.eyz(PreviewCardState.Pending);
+
+            /// The older cards the new one supersedes expire.
+            foreach (PreviewCard stale in superseded)
+                ExpirePreviewCard(stale, A.s4407);
+
+            hg control = BuildPreviewCard(card);
+            // The control is registered before the first refresh so RefreshPreviewCards also
+            // reaches this card.
+            bhd[card.Id] = control;
+            bka(control.bul, false);
+            RefreshPreviewCard(control);
+
+            Log.Information(
+                "Preview {Id} accepted for review (tool {Tool}, {Summary}, drawing {Drawing})",
+                offer.Id, offer.Tool, offer.Summary, offer.DrawingName);
+            UnifiedLogViewer.Vr($"Preview card '{offer.Tool} — {offer.Summary}' added.",
+                fromAgent: false);
+        }
+
+        /// <summary>Builds the preview card control; what it shows is the card's
+        /// business (PreviewCard, PreviewCardSet); this is the WPF that turns it into a
+        /// control.</summary>
+        private hg BuildPreviewCard(PreviewCard card)
+        {
+            var control = new hg { buk = card };
+            Brush reference = hnm();
+
+            var icon = new System.Windows.Shapes.Path
+            {
+                Data = Geometry.Parse(A.s4397),
+                Fill = reference,
+                Width = 14,
+                Height = 14,
+                Stretch = Stretch.Uniform,
+                Margin = new Thickness(0, 2, 6, 0),
+                VerticalAlignment = VerticalAlignment.Top
+            };
+            control.bum = new TextBlock
+            {
+                FontSize = 12,
+                Foreground = reference,
+                TextWrapping = TextWrapping.Wrap,
+                VerticalAlignment = VerticalAlignment.Top
+            };
+            var headerRow = new Grid();
+            headerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            headerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            Grid.SetColumn(icon, 0);
+            Grid.SetColumn(control.bum, 1);
+            headerRow.Children.Add(icon);
+            headerRow.Children.Add(control.bum);
+
+            var summaryBlock = new TextBlock
+            {
+                Text = card.Summary
+                    + (string.IsNullOrWhiteSpace(card.DrawingName)
+                        ? string.Empty
+                        : A.s4439 + card.DrawingName),
+                FontSize = 13,
+                TextWrapping = TextWrapping.Wrap,
+                Foreground = hoa(A.s4440),
+                Margin = new Thickness(0, 8, 0, 0)
+            };
+            control.bun = new TextBlock
+            {
+                FontSize = 12,
+                Foreground = reference,
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(0, 4, 0, 0),
+                Visibility = Visibility.Collapsed
+            };
+            control.bup = new Button
+            {
+                Content = A.s4441,
+                Style = TryFindResource("LiteButtonBorderStyle") as Style
+                    ?? TryFindResource("LightButtonBoxStyle") as Style,
+                Height = 28,
+                FontSize = 13,
+                Padding = new Thickness(10, 0, 10, 0),
+                Margin = new Thickness(0, 0, 8, 0)
+            };
+            control.buq = new Button
+            {
+                Content = A.s4442,
+                Style = TryFindResource("LightButtonSectionStyle") as Style,
+                Height = 28,
+                FontSize = 13,
+                Foreground = hoa(A.s4440),
+                Padding = new Thickness(10, 0, 10, 0)
+            };
+            // The apply task is discarded; the click handler does not wait for it.
+            control.bup.Click += (_, _) => _ = hog(card);
+            control.buq.Click += (_, _) => DiscardPreviewCard(card);
+            control.buo = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Margin = new Thickness(0, 8, 0, 0)
+            };
+            control.buo.Children.Add(control.bup);
+            control.buo.Children.Add(control.buq);
+
+            var stack = new StackPanel();
+            stack.Children.Add(headerRow);
+            stack.Children.Add(summaryBlock);
+            stack.Children.Add(control.bun);
+            stack.Children.Add(control.buo);
+
+            control.bul = new Border
+            {
+                Background = TryFindResource(hnl() ? "DarkBackgroundBindingKey" : "LightBackgroundBindingKey") as Brush
+                    ?? hoa(A.s4398),
+                BorderBrush = TryFindResource(hnl() ? "DarkIconsBorderBindingKey" : "LightIconsBorderBindingKey") as Brush
+                    ?? hoa(A.s4399),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(8),
+                Padding = new Thickness(12, 10, 12, 10),
+                Margin = new Thickness(0, 4, 0, 10),
+                Child = stack
+            };
+            return control;
+        }
+
+        private void RefreshPreviewCard(hg control)
+        {
+            PreviewCard card = control.buk;
+            control.bum.Text = PreviewCardSet.Header(card);
+            string? detail = PreviewCardSet.Detail(card);
+            control.bun.Text = detail ?? string.Empty;
+            control.bun.Visibility = detail is null ? Visibility.Collapsed : Visibility.Visible;
+            control.buo.Visibility = PreviewCardSet.ShowsButtons(card) ? Visibility.Visible : Visibility.Collapsed;
+            // Apply is also disabled while any card is applying, so at most one apply runs at a
+            // time from these buttons.
+            control.bup.IsEnabled = PreviewCardSet.CanApply(card, hnr(), bhb.AnyApplying);
+            control.buq.IsEnabled = PreviewCardSet.CanDiscard(card);
+            /// Discarded and expired cards sit greyed out; the still-live ones read full
+            /// strength.
+            control.bul.Opacity = card.State is PreviewCardState.Discarded or PreviewCardState.Expired ? 0.7 : 1.0;
+        }
+
+        private void RefreshPreviewCards()
+        {
+            foreach (hg control in bhd.Values)
+                RefreshPreviewCard(control);
+        }
+
+        /// <summary>
+        /// Shows an expired card as such and tells the host to drop its preview.
+        /// </summary>
+        private void ExpirePreviewCard(PreviewCard card, string cause)
+        {
+            // A card without a control is still reported to the host; only the refresh is skipped.
+            if (bhd.TryGetValue(card.Id, out hg? control))
+                RefreshPreviewCard(control);
+            // A failing host callback is logged and does not stop the expiry from being logged and
+            // shown.
+            try { bhh.DiscardPreview?.Invoke(card.Id); }
+            catch (Exception ex) { Log.Warning(ex, "DiscardPreview failed for {Id}"); }
+            Log.Information("Preview {Id} expired ({Expiry}: {Cause})", card.Id, card.Expiry, cause);
+            UnifiedLogViewer.Vr("Preview '" + card.Tool + "' expired: " + PreviewCardSet.ExpiredText(card.Expiry),
+                fromAgent: false);
+        }
+
+        /// <summary>The host DISCARD_PREVIEW request: cad-mcp drops the preview.</summary>
+        private void DiscardPreviewCard(PreviewCard card)
+        {
+            // Discard returning false, such as a second click or a card no longer discardable,
+            // sends nothing and logs nothing.
+            if (!card.Discard())
+                return;
+            try { bhh.DiscardPreview?.Invoke(card.Id); }
+            catch (Exception ex) { Log.Warning(ex, "DiscardPreview failed for {Id}"); }
+            Log.Information("Preview {Id} discarded — host DISCARD_PREVIEW sent", card.Id);
+            UnifiedLogViewer.Vr("Preview '" + card.Tool + "' discarded.",
+                fromAgent: false);
+            // Every card is refreshed, not only this one, because button states can depend on the
+            // whole set.
+            RefreshPreviewCards();
+        }
+
+        // ── preview memory & conversation-end guard ────────────────────────
+
+        /// <summary>Ends the previews of the conversation that is going: remembers their
+        /// unreported lines for it, expires them, and lets the host forget them.</summary>
+        private void EndPreviews(string conversationId)
+        {
+            // Unreported lines are remembered before ExpireAll and Clear empty the set.
+            bhc.Remember(conversationId, bhb.UnreportedLines());
+            foreach (PreviewCard card in bhb.ExpireAll(PreviewExpiry.ConversationEnded))
+                Log.Information("Preview {Id} expired ({Expiry})", card.Id, card.Expiry);
+            bhb.Clear();
+            // Controls are dropped together with the cards so later refreshes never reach cards
+            // from the conversation that ended.
+            bhd.Clear();
+            // The host is told to forget last, and a failure there only logs; local state is
+            // already cleared.
+            try { bhh.ForgetPreviews?.Invoke(); }
+            catch (Exception ex) { Log.Warning(ex, "ForgetPreviews failed"); }
+        }
+
+        private void AddPreviewStub()
+        {
+            bka(new TextBlock
+            {
+                Text = PreviewCardSet.StubText,
+                TextWrapping = TextWrapping.Wrap,
+                FontSize = 12,
+                Margin = new Thickness(2, 0, 0, 8),
+                Foreground = hnm()
+            }, false);
+        }
+    }
+}

@@ -1,0 +1,38 @@
+using zalrora.Settings.Core.Profiles;
+using SytaRa;
+using SytaRa.Interfaces;
+using SytaRa.Message;
+using SytaRa.Services;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using zalrora.Views.Menu;
+using DragMode = SytaRa.Interfaces.DragMode;
+using zalroraSHELL = zalrora.ШЛЮЗ;
+
+
+namespace zalrora.ViewModels
+
+{
+    /// <summary>
+    /// View model whose command requests the preset navigation profiles.
+    /// </summary>
+    public class PANav
+    {
+        public PANav()
+        {
+            ClickCommand = new RelayCommand((s) =>
+            {
+                // Builds the preset list on every click, but the result is not kept.
+                NavigationProfiles.GetProfiles();
+            });
+
+        }
+        /// <summary>
+        /// Set only in the constructor, so it is never null after construction.
+        /// </summary>
+        public RelayCommand? ClickCommand { get;  }
+    }
+}

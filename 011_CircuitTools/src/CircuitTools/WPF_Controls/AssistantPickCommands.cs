@@ -1,0 +1,22 @@
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Runtime;
+using CircuitTools.command;
+using CircuitTools.UI.ViewModels.MainFormViewModels;
+using AlriMex.Assistant.Contract;
+
+namespace CircuitTools.WPF_Controls
+{
+public static class AssistantPickCommands
+{
+/// <summary>
+/// NoHistory keeps this command from becoming the repeat-last command in the CAD editor.
+/// </summary>
+[CommandMethod("atassistant_pick", CommandFlags.NoHistory)]
+public static void AtAssistantPick()
+{
+// All pick logic lives in CommandHost; this entry only exposes it as a CAD command.
+CommandHost.HandlePickCircuitCommandPublic();
+}
+}
+}

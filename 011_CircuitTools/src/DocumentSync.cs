@@ -1,0 +1,225 @@
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.ApplicationServices.Core;
+using Autodesk.AutoCAD.Runtime;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Microsoft.Extensions.DependencyInjection;
+using Serilog;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+internal static partial class DocumentSync
+{
+    private static volatile string activeDocumentKey;
+    private static volatile bool releaseRequested;
+    private static bool eventsRegistered;
+    private static string lastDocumentKey;
+    private static bool startupChecked;
+    private static readonly PolicyHost.SingleFlightGate gate = new PolicyHost.SingleFlightGate();
+    private static readonly PolicyHost.KeyRegistry lockedKeys = new PolicyHost.KeyRegistry();
+    private static readonly TimeSpan lockTimeout = System.TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan retryDelay = System.TimeSpan.FromMilliseconds(400);
+    private static readonly PolicyHost.TimedGroupStore groupStore = new PolicyHost.TimedGroupStore();
+    private static readonly PolicyHost.ThrottleState refreshThrottle = new PolicyHost.ThrottleState(TimeSpan.FromSeconds(1));
+    private static readonly TimeSpan commandTimeout = System.TimeSpan.FromSeconds(5);
+
+    private static async Task EnsurePolicyAsync()
+    {
+        try
+        {
+            await PolicyHost.fqq(abjz, nmz);
+        }
+        catch (PolicyHost.PolicyViolationException ex)
+        {
+            Serilog.Log.Warning(StringLookup.LookupString(735103658), ex.Message);
+            throw;
+        }
+    }
+
+    private static async Task<T> InvokeWhenReadyAsync<T>(Func<T> function)
+    {
+        await abjy();
+        return function();
+    }
+
+    private static async Task<T> RunWhenReadyAsync<T>(Func<Task<T>> function)
+    {
+        await abjy();
+        return await function();
+    }
+
+    private static async Task<bool> RunInCommandContextAsync(DocumentCollection documents, Document document, string documentKey)
+    {
+        var context = new DocumentCommandContext
+        {
+            Documents = documents,
+            Document = document,
+            DocumentKey = documentKey,
+            IsCompleted = false
+        };
+        bool completed = await PolicyHost.fqq(context.ExecuteAsync(), commandTimeout, new Action(context.abkk));
+        if (!completed)
+        {
+            Serilog.Log.Warning(StringLookup.LookupString(735104761), context.DocumentKey, commandTimeout.TotalSeconds);
+        }
+        return completed;
+    }
+
+    private static async Task<bool> IsActiveDocumentAsync(Document document)
+    {
+        await abjy();
+        return PolicyHost.fqq(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument, document);
+    }
+
+    private static async void RefreshDocumentLocks()
+    {
+        try
+        {
+            // Nothing is locked, so abke is called and the rest of the refresh (gate, throttle,
+            // document scan) is skipped.
+            if (lockedKeys.fre() == 0)
+            {
+                abke();
+                return;
+            }
+            // Leave locks alone while gate.ful() reports work in flight, so a running lock attempt
+            // is not raced by this release pass.
+            if (gate.ful() > 0) { return; }
+            // Throttled to one pass per second; the finally block below calls fvj() again only
+            // once a pass has got past this check.
+            if (!refreshThrottle.fvj(DateTime.UtcNow)) { return; }
+            try
+            {
+                DocumentCollection documents = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
+                var openKeys = new List<string>();
+                foreach (Document document in documents)
+                {
+                    openKeys.Add(abkg(document));
+                }
+                // Keys of drawings that are no longer open are dropped from lockedKeys here,
+                // before the active drawing is considered.
+                foreach (string removedKey in lockedKeys.fre(openKeys))
+                {
+                    Serilog.Log.Information(StringLookup.LookupString(735104944), removedKey);
+                }
+                // Dropping closed drawings may have emptied the registry, which ends the pass the
+                // same way as the first check.
+                if (lockedKeys.fre() == 0)
+                {
+                    abke();
+                    return;
+                }
+                Document activeDocument = documents.MdiActiveDocument;
+                string activeKey = activeDocument == null ? null : abkg(activeDocument);
+                // Only a locked active drawing can have its lock released; with no active drawing
+                // or an unlocked one, the pass stops.
+                if (activeKey == null || !lockedKeys.frf(activeKey)) { return; }
+                // A nonzero abkf() means the active drawing still needs its lock, so it is kept.
+                if (abkf() != 0) { return; }
+                // ConfigureAwait(true) returns to the captured context, so lockedKeys and the log
+                // call resume where the pass started.
+                if (await nmy(activeKey, StringLookup.LookupString(735104781)).ConfigureAwait(true))
+                {
+                    // The key leaves lockedKeys only when nmy reports true; if nmy returns false,
+                    // the key stays and a later pass tries again.
+                    lockedKeys.aaek(activeKey);
+                    Serilog.Log.Information(StringLookup.LookupString(735104796), activeDocument.Name);
+                    if (lockedKeys.fre() == 0)
+                    {
+                        abke();
+                    }
+                }
+            }
+            finally
+            {
+                refreshThrottle.fvj();
+            }
+        }
+        catch (System.Exception ex)
+        {
+            Serilog.Log.Warning(ex, StringLookup.LookupString(735104699));
+        }
+    }
+
+    private sealed class DocumentCheckContext
+    {
+        public string DocumentName;
+
+        internal async Task<bool> CheckDocumentAsync()
+        {
+            try
+            {
+                DocumentCollection documents = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
+                Document document = documents.MdiActiveDocument;
+                if (document == null) { return false; }
+                string activeName = document.Name;
+                string documentKey = abkg(document);
+                int sessionCount = abkc();
+                // The session count is read before the switch, so each log line reports the count
+                // the decision was made with.
+                switch (PolicyHost.fqq(sessionCount, lockedKeys, documentKey))
+                {
+                    case PolicyHost.LockResult.AlreadyHeld:
+                        Serilog.Log.Information(StringLookup.LookupString(735103459), DocumentName, activeName, sessionCount);
+                        return false;
+                    case PolicyHost.LockResult.LimitReached:
+                        Serilog.Log.Warning(StringLookup.LookupString(735103235), DocumentName, activeName, sessionCount);
+                        return false;
+                    case PolicyHost.LockResult.Stale:
+                        Serilog.Log.Warning(StringLookup.LookupString(735103129), activeName, DocumentName);
+                        // A stale lock must be released through nmy before the key is dropped; if
+                        // the release fails, the check is abandoned.
+                        if (!await nmy(documentKey, StringLookup.LookupString(735103039)))
+                        {
+                            return false;
+                        }
+                        lockedKeys.aaek(documentKey);
+                        break;
+                }
+                // Entering the command context is bounded by commandTimeout (5 s); a timeout
+                // counts as failure and nothing is recorded.
+                if (!await RunInCommandContextAsync(documents, document, StringLookup.LookupString(735102987)))
+                {
+                    return false;
+                }
+                // The count is read again because it may have changed while the command ran; the
+                // value from the start is not reused.
+                int currentCount = abkc();
+                if (!PolicyHost.SessionValidator.fvy(currentCount))
+                {
+                    Serilog.Log.Warning(StringLookup.LookupString(735102977), DocumentName, activeName, currentCount);
+                    return false;
+                }
+                // activeDocumentKey is set and releaseRequested cleared only after every check has
+                // passed, so a failed attempt leaves both unchanged.
+                activeDocumentKey = documentKey;
+                releaseRequested = false;
+                abkb();
+                Serilog.Log.ForContext(StringLookup.LookupString(735403065), StringLookup.LookupString(735103873), false)
+                    .Information(StringLookup.LookupString(735103888), DocumentName, activeName, currentCount);
+                return true;
+            }
+            catch (System.Exception ex)
+            {
+                Serilog.Log.Warning(ex, StringLookup.LookupString(735103801), DocumentName);
+                return false;
+            }
+        }
+    }
+
+    private sealed partial class DocumentCommandContext
+    {
+        public DocumentCollection Documents;
+        public bool IsCompleted;
+        public Document Document;
+        public string DocumentKey;
+
+        internal async Task ExecuteAsync()
+        {
+            // nog runs through ExecuteInCommandContextAsync on this document collection with null
+            // as its data argument.
+            await Documents.ExecuteInCommandContextAsync(nog, null);
+        }
+    }
+}

@@ -1,0 +1,75 @@
+using System;
+using Autodesk.AutoCAD.Geometry;
+
+internal sealed class GeometryHelpers2
+{
+    /// <summary>
+    /// Unit direction between two points; stays zero when the points coincide.
+    /// </summary>
+    public sealed class Direction
+    {
+        public double DirectionX;
+        public double DirectionY;
+        public double DirectionZ;
+
+        public Direction()
+        {
+            DirectionX = DirectionY = DirectionZ = 0d;
+        }
+
+        public Direction(Point2d from, Point2d to)
+        {
+            double dx = to.X - from.X;
+            double dy = to.Y - from.Y;
+            double length = Math.Sqrt(dx * dx + dy * dy);
+            // Segments of 0.001 or shorter leave the direction at zero instead of dividing by a
+            // tiny length; from (0,0) to (3,4) gives (0.6, 0.8).
+            if (length > 0.001)
+            {
+                DirectionX = dx / length;
+                DirectionY = dy / length;
+            }
+        }
+
+        public Direction(Point3d from, Point3d to)
+        {
+            double dx = to.X - from.X;
+            double dy = to.Y - from.Y;
+            double dz = to.Z - from.Z;
+            // Same as the 2D case, but Z also counts toward the length, so (0,0,0) to (0,0,2)
+            // gives (0, 0, 1).
+            double length = Math.Sqrt(dx * dx + dy * dy + dz * dz);
+            if (length > 0.001)
+            {
+                DirectionX = dx / length;
+                DirectionY = dy / length;
+                DirectionZ = dz / length;
+            }
+        }
+    }
+
+    public sealed class BoundsData
+    {
+        public double Size;
+        public Point3d Min;
+        public Point3d Max;
+        public Point3d Anchor;
+        public Point3d Corner;
+        public double Extent;
+
+        public BoundsData()
+        {
+            Min = Max = Anchor = Corner = Point3d.Origin;
+            Size = Extent = 0d;
+        }
+
+        /// <summary>
+        /// A single point gives zero-size bounds, with every corner at that point.
+        /// </summary>
+        public BoundsData(Point3d point)
+        {
+            Min = Max = Anchor = Corner = point;
+            Size = Extent = 0d;
+        }
+    }
+}

@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using Autodesk.AutoCAD.DatabaseServices;
+using zaldaNia.Layout.Graph;
+
+internal sealed class LayoutCache
+{
+    /// <summary>
+    /// Shared state: these static fields are common to every instance and are not guarded for
+    /// concurrent access.
+    /// </summary>
+    internal static Guid CurrentId;
+
+    /// <summary>
+    /// Holds layout graphs keyed by id. Callers are expected to add and remove entries themselves.
+    /// </summary>
+    internal static Dictionary<Guid, LayoutGraph> LayoutGraphs = new Dictionary<Guid, LayoutGraph>();
+
+    private static List<Guid> _trackedIds = new List<Guid>();
+
+    private static List<ObjectId> _trackedObjectIds = new List<ObjectId>();
+
+    public LayoutCache()
+    {
+    }
+
+    internal sealed class NumericSettings
+    {
+        private Guid _id;
+        private string _name;
+        private decimal _firstValue;
+        private decimal _secondValue;
+        private decimal _thirdValue;
+        private decimal _fourthValue;
+        private decimal _fifthValue;
+        private decimal _sixthValue;
+        private decimal _seventhValue;
+        private decimal _eighthValue;
+        private string _text;
+        /// <summary>
+        /// Nullable so that an unset value can be told apart from an explicit false.
+        /// </summary>
+        private bool? _isMissing;
+        private bool? _secondFlag;
+        private bool? _thirdFlag;
+        private ObjectId _objectId;
+
+        public NumericSettings()
+        {
+        }
+
+        public bool? IsMissing
+        {
+            get { return _isMissing; }
+            set { _isMissing = value; }
+        }
+    }
+
+    internal sealed class BlockInfo
+    {
+        private ObjectId _objectId;
+
+        public BlockInfo()
+        {
+        }
+
+        public Guid Id { get; set; }
+
+        public string Label { get; set; }
+
+        public string BlockName { get; set; }
+    }
+
+    internal sealed class SourceInfo
+    {
+        private Guid _id;
+        private string _name;
+
+        public SourceInfo()
+        {
+        }
+    }
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// It has no members, so two instances are equal only when identical.
+/// </summary>
+internal sealed class ProjectScopes
+{
+}

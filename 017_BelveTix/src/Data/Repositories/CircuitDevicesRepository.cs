@@ -1,0 +1,49 @@
+using jalnenex.workingdb;
+using BelveTix.Data.Interfaces;
+using Microsoft.EntityFrameworkCore;
+using System.Linq;
+using System.Threading;
+
+namespace BelveTix.Data.Repositories
+{
+    /// <summary>
+    /// Repository implementation for CircuitDevice data access operations
+    /// </summary>
+    public class CircuitDevicesRepository : ICircuitDevicesRepository
+    {
+        /// <summary>
+        /// Gets unique entity GUIDs from the CircuitDevices collection in the database.
+        /// Returns one entry for each distinct combination of entity GUID and line type.
+        /// </summary>
+        /// <param name="db">Database context to query</param>
+        /// <param name="cancellationToken">Cancellation token for async operation</param>
+        /// <returns>List of unique entity GUIDs with their line types</returns>
+        public System.Collections.Generic.List<CircuitDeviceEntityInfo> GetUniqueCircuitDeviceEntities(WorkingDbModel db, CancellationToken cancellationToken = default)
+        {
+            // Checked first so a cancelled caller never triggers the database read.
+            cancellationToken.ThrowIfCancellationRequested();
+
+            // The whole CircuitDevices table is loaded into memory here, so the grouping below
+            // runs on the client rather than being translated to SQL. Cancellation is only
+            // observed before and after this load, not during it.
+            System.Collections.Generic.List<CircuitDevice> entities = db.CircuitDevices.ToList();
+
+            cancellationToken.ThrowIfCancellationRequested();
+
+            // Now perform client-side deduplication
+            System.Collections.Generic.List<CircuitDeviceEntityInfo> result = entities
+                .GroupBy(ed => new { EntityGuid = ed.EntityGuid!.Value, ed.LineType })
+                .Select(g => g.First())
+                .Select(de => new CircuitDeviceEntityInfo
+                {
+                    EntityGuid = de.EntityGuid!.Value,
+                    LineType = de.LineType
+                })
+                .ToList();
+
+            // An empty table gives an empty list. A row with a null EntityGuid throws
+            // InvalidOperationException from .Value during grouping.
+            return result;
+        }
+    }
+}

@@ -1,0 +1,239 @@
+using System.Diagnostics;
+using jalnenex.Data;
+using jalnenex.SQL;
+using jalnenex.workingdb;
+using AlriMex.EntityCache.Core;
+using BelveTix.AutocadDrawing.Interfaces;
+using BelveTix.Data.Interfaces;
+using BelveTix.Data.Utils;
+using BelveTix.Reports.Circuit.Models;
+using BelveTix.Reports.Circuit.Models.LumpSum;
+using BelveTix.Reports.Interfaces;
+using BelveTix.Reports.Models;
+using BelveTix.Reports.OutOfProcess;
+using Microsoft.EntityFrameworkCore;
+
+namespace BelveTix.Reports.Circuit;
+public class LumpSumReport : CircuitReportBase, ILumpSumReport
+{
+    private readonly IVoltageDropReportRepository _repository;
+
+    private readonly IDrawingFingerprintService _fingerprint;
+
+    private readonly IReportWriterClient _writerClient;
+
+    public LumpSumReport(IVoltageDropReportRepository repository, IDrawingFingerprintService fingerprint, IReportWriterClient writer)
+    {
+        _repository = repository;
+        _fingerprint = fingerprint;
+        _writerClient = writer;
+    }
+
+    /// <summary>
+    /// Creates the report's <see cref="T:FireCAD.EntityCache.Core.ProjectCache" /> and
+    /// pre-loads the circuits with their device tables and devices, the assembly
+    /// configurations with their sub-part device tables, and all
+    /// <see cref="T:jalnenex.workingdb.CircuitLimit" /> rows.
+    /// </summary>
+    public static ProjectCache LoadEntities(WorkingDbModel db)
+    {
+        ((DbContext)db).ChangeTracker.AutoDetectChangesEnabled = false;
+        DatabaseTimeoutConfig.SetContextTimeout((DbContext)(object)db, TimeoutType.Long);
+        ProjectCache result = ReportCacheHelper.GetOrCreateReportCache(db);
+        // Loading these ahead lets later per-circuit lookups read tracked entities instead of
+        // querying for each circuit.
+        EntityFrameworkQueryableExtensions.Load<jalnenex.workingdb.Circuit>(EntityFrameworkQueryableExtensions.Include<jalnenex.workingdb.Circuit, IList<CircuitDevice>>(EntityFrameworkQueryableExtensions.ThenInclude<jalnenex.workingdb.Circuit, EntitiesTable, DeviceTable>(EntityFrameworkQueryableExtensions.Include<jalnenex.workingdb.Circuit, EntitiesTable>((IQueryable<jalnenex.workingdb.Circuit>)db.Circuits, (jalnenex.workingdb.Circuit c) => c.EntitiesTable), (EntitiesTable e) => e.DeviceTable), (jalnenex.workingdb.Circuit c) => c.CircuitDevices));
+        EntityFrameworkQueryableExtensions.Load<AssemblyConfiguration>(EntityFrameworkQueryableExtensions.Include<AssemblyConfiguration, DeviceTable>((IQueryable<AssemblyConfiguration>)db.AssemblyConfigurations, (AssemblyConfiguration ac) => ac.DeviceTable_SubPartDeviceId));
+        EntityFrameworkQueryableExtensions.Load<CircuitLimit>((IQueryable<CircuitLimit>)db.CircuitLimits);
+        return result;
+    }
+
+    public List<ReportWorksheet> GenerateLumpSumReports(WorkingDbModel db, LumpSumQueryOptions queryOptions, LumpSumFormattingOptions formattingOptions, IProgress<ReportProgress>? progress = null, CancellationToken cancellationToken = default(CancellationToken))
+    {
+        Stopwatch stopwatch = Stopwatch.StartNew();
+        List<ReportWorksheet> list = new List<ReportWorksheet>();
+        IProgress<ReportProgress> progress2 = progress;
+        double percentComplete = 5.0;
+        int? num = null;
+        int? num2 = null;
+        ReportProgress(progress2, percentComplete, "Loading project data...", num, num2, (TimeSpan?)null);
+        ProjectCache cache = LoadEntities(db);
+        IProgress<ReportProgress> progress3 = progress;
+        double percentComplete2 = 10.0;
+        int? num3 = null;
+        int? num4 = null;
+        ReportProgress(progress3, percentComplete2, "Finding circuits...", num3, num4, (TimeSpan?)null);
+        List<CircuitSource> voltageDropSources = _repository.GetVoltageDropSources(db, cache, queryOptions.SelectedCircuitIds, cancellationToken);
+        // One selected source can expand into several circuits, so the count below is taken after
+        // expansion, not from the selection.
+        List<CircuitReportData> list2 = voltageDropSources.SelectMany<CircuitSource, CircuitReportData>((CircuitSource cs) => CircuitSourceExpander.ExpandCircuitSource(db, cs, queryOptions.SelectCircuitsWithoutPanel)).ToList();
+        int count = list2.Count;
+        // With nothing to report, the writer is never called and an empty list is returned, even
+        // when saving to a file was requested.
+        if (count == 0)
+        {
+            IProgress<ReportProgress> progress4 = progress;
+            double percentComplete3 = 100.0;
+            num3 = null;
+            num4 = null;
+            ReportProgress(progress4, percentComplete3, "No circuits found for Lump Sum", num3, num4, (TimeSpan?)null);
+            return list;
+        }
+
+        IProgress<ReportProgress> progress5 = progress;
+        double percentComplete4 = 10.0;
+        int? num5 = null;
+        int? num6 = count;
+        ReportProgress(progress5, percentComplete4, $"Generating {count} Lump Sum report{((count > 1) ? "s" : string.Empty)}...", num5, num6, (TimeSpan?)null);
+        LumpSumRenderPayload lumpSumRenderPayload = new LumpSumRenderPayload();
+        int num7 = 0;
+        while (num7 < list2.Count)
+        {
+            // Cancellation is checked once per circuit, so an abort loses at most the circuit in
+            // progress.
+            cancellationToken.ThrowIfCancellationRequested();
+            CircuitReportData circuitReportData = list2[num7];
+            // The loop spans 10% to 80% of progress; each circuit gets an equal share of the 70
+            // points, reported at the start of its work.
+            double num8 = 70.0 / (double)count;
+            double num9 = 10.0 + (double)num7 * num8;
+            // Counts the current circuit as completed before its work is done, so the estimate
+            // starts on the first item and never gets a zero count.
+            TimeSpan? estimatedTimeRemaining = CalculateETA(stopwatch.Elapsed, num7 + 1, count);
+            int? num10 = num7 + 1;
+            num3 = count;
+            ReportProgress(progress, num9, "Processing " + circuitReportData.SourceName + "...", num10, num3, estimatedTimeRemaining);
+            LumpSumRow lumpSumData = GetLumpSumDataCore(db, circuitReportData, queryOptions, cancellationToken);
+            // The fingerprint is taken before formatting, so shortened descriptions do not change
+            // it.
+            int fingerprint = _fingerprint.CalculateLumpSumFingerprint(lumpSumData, queryOptions);
+            ApplyOptionsToData(lumpSumData, formattingOptions);
+            lumpSumRenderPayload.Items.Add(new LumpSumRenderItem
+            {
+                Data = lumpSumData,
+                QueryOptions = queryOptions,
+                Options = formattingOptions
+            });
+            list.Add(new ReportWorksheet
+            {
+                TableWidthUnits = (int)formattingOptions.OverallReportWidthUnits,
+                SetDataformat = formattingOptions.SetPrecision,
+                Type = ReportType.LumpSum,
+                GeneratedAt = DateTime.UtcNow,
+                DrawingId = (circuitReportData.DrawingId ?? Guid.Empty),
+                EntityHandle = circuitReportData.EntityHandle,
+                CircuitId = circuitReportData.CircuitId,
+                WorksheetHashCode = fingerprint,
+                PanelName = circuitReportData.PanelName,
+                NodeName = circuitReportData.NodeName,
+                CircuitName = circuitReportData.CircuitName,
+                Options = queryOptions
+            });
+            num7++;
+        }
+
+        IProgress<ReportProgress> progress6 = progress;
+        double percentComplete5 = 80.0;
+        num5 = null;
+        num6 = count;
+        ReportProgress(progress6, percentComplete5, $"Writing {count} Lump Sum report{((count > 1) ? "s" : string.Empty)}...", num5, num6, (TimeSpan?)null);
+        // Checked only after all circuits are gathered, so a missing path fails late, after the
+        // data work is done.
+        if (formattingOptions.SaveToFile && string.IsNullOrWhiteSpace(formattingOptions.OutputPath))
+        {
+            throw new InvalidOperationException("Lump-sum report has SaveToFile=true but no OutputPath was provided.");
+        }
+
+        // The payload items and the worksheet list are built in the same order, one entry per
+        // circuit.
+        ReportWriterDispatch.Render(_writerClient, AlriMex.ReportContract.Protocol.ReportRenderKind.LumpSum, lumpSumRenderPayload, formattingOptions.SaveToFile ? formattingOptions.OutputPath : null, ReportWriterDispatch.MultiSheetSaveOptions, list, cancellationToken);
+        IProgress<ReportProgress> progress7 = progress;
+        double percentComplete6 = 100.0;
+        num3 = null;
+        num4 = null;
+        ReportProgress(progress7, percentComplete6, "Lump Sum report generation complete", num3, num4, (TimeSpan?)null);
+        return list;
+    }
+
+    /// <summary>
+    /// Fetches and formats one circuit in a single step, checking cancellation before any query.
+    /// </summary>
+    private LumpSumRow ApplyOptionsToData(WorkingDbModel db, CircuitReportData circuit, LumpSumQueryOptions queryOptions, LumpSumFormattingOptions formattingOptions, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        LumpSumRow lumpSumRow = GetLumpSumDataCore(db, circuit, queryOptions, cancellationToken);
+        ApplyOptionsToData(lumpSumRow, formattingOptions);
+        return lumpSumRow;
+    }
+
+    /// <summary>
+    /// Changes the device descriptions in place; when short descriptions are off the data is left
+    /// as it is.
+    /// </summary>
+    private void ApplyOptionsToData(LumpSumRow data, LumpSumFormattingOptions options)
+    {
+        if (!options.UseShortDescription)
+        {
+            return;
+        }
+
+        foreach (LumpSumDevice device in data.Devices)
+        {
+            device.Description = StringUtils.ShortenDescription(device.Description);
+        }
+    }
+
+    /// <summary>
+    /// Core data-gathering logic (no formatting, no XLS).
+    /// </summary>
+    public LumpSumRow GetLumpSumDataCore(WorkingDbModel db, CircuitReportData circuit, LumpSumQueryOptions queryOptions, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        LumpSumRow result = new LumpSumRow
+        {
+            Circuit = circuit
+        };
+        // With child circuits on, the list must begin with this circuit's own id, since the first
+        // entry is skipped below as the parent.
+        List<Guid> list = (result.AllCircuitIds = (queryOptions.IncludeChildCircuits ? _repository.GetAllCircuitIdsRecursive(db, circuit.CircuitId, cancellationToken) : new List<Guid> { circuit.CircuitId }));
+        cancellationToken.ThrowIfCancellationRequested();
+        // Device totals are gathered across all ids at once, so a part number used by both parent
+        // and child appears as one row.
+        List<LumpSumDevice> aggregatedDeviceData = _repository.GetAggregatedDeviceData(db, list, queryOptions, cancellationToken);
+        // Child marking is needed only when at least one child circuit exists besides the parent.
+        if (queryOptions.IncludeChildCircuits && list.Count > 1)
+        {
+            List<Guid> idsInList = list.Skip(1).ToList();
+            HashSet<string> childCircuitPartNumbers = new HashSet<string>();
+            foreach (Guid item in idsInList)
+            {
+                // Blank part numbers and those starting with SUBPART, compared without regard to
+                // case, are left out of the child set.
+                List<string> list2 = (from d in DataHelper.GetCircuitDeviceDataSql(db, item)
+                    where !string.IsNullOrWhiteSpace(d.DevicePartNumber) && !d.DevicePartNumber.StartsWith("SUBPART", StringComparison.OrdinalIgnoreCase)
+                    select d.DevicePartNumber).Distinct().ToList();
+                foreach (string item2 in list2)
+                {
+                    childCircuitPartNumbers.Add(item2);
+                    result.ChildCircuitPartNumbers.Add(item2);
+                }
+            }
+
+            foreach (LumpSumDevice item3 in aggregatedDeviceData)
+            {
+                // Matching is by part number alone, so a row is flagged as from a child circuit
+                // even when the parent also uses that part.
+                item3.IsFromChildCircuit = childCircuitPartNumbers.Contains(item3.PartNo);
+            }
+        }
+
+        result.Devices = aggregatedDeviceData;
+        cancellationToken.ThrowIfCancellationRequested();
+        // Calculations, card summary and cable are always taken from this circuit alone, never
+        // from its children.
+        result.Calculations = _repository.GetCircuitCalculationData(db, circuit.CircuitId, cancellationToken);
+        result.CardSummary = _repository.GetCardSummary(db, circuit.CircuitId, circuit.AssemblyConfigurationId, cancellationToken);
+        result.Cable = _repository.GetCableInfo(db, circuit.CableId, cancellationToken);
+        return result;
+    }
+}

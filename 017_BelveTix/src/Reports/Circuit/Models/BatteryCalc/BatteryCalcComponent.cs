@@ -1,0 +1,15 @@
+namespace BelveTix.Reports.Circuit.Models.BatteryCalc
+{
+    /// <summary>
+    /// One line of the panel's own equipment with per-unit standby and alarm currents.
+    /// </summary>
+    public class BatteryCalcComponent
+    {
+        public string PartNo { get; set; } = string.Empty;
+        public string Description { get; set; } = string.Empty;
+        public int Quantity { get; set; }
+        public decimal StandbyCurrent { get; set; }
+        public decimal AlarmCurrent { get; set; }
+        public bool IsAssemblyPart { get; set; }
+    }
+}

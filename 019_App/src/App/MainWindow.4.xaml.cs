@@ -1,0 +1,690 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using Microsoft.Win32;
+using jalnenex;
+using jalnenex.serverdb.Data;
+using jalnenex.serverdb.Models;
+using jalnenex.master;
+using Telerik.Windows.Data;
+using jalnenex.master.Classes;
+using Telerik.Windows.Controls;
+
+namespace App;
+
+public sealed partial class MainWindow : Window
+  {
+    private void ExportDevicesClick(object sender, RoutedEventArgs e) {
+        if (this.GetDataContext() == null) {
+            return;
+        }
+        SaveFileDialog saveFileDialog = new SaveFileDialog();
+        saveFileDialog.DefaultExt = ResourceLookup.bd(-2065907094);
+        saveFileDialog.Filter = ResourceLookup.bd(-2065907074);
+        saveFileDialog.FileName = ResourceLookup.bd(-2065907114);
+        if (saveFileDialog.ShowDialog().GetValueOrDefault()) {
+            try {
+                // Pending edits are saved first because the export reads through its own server
+                // connection, not through this context, and unsaved rows would be missing from the
+                // file.
+                this.TrySaveChanges();
+                PreviousServer currentServer = ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer;
+                ExcelHelper.ExportProjectDevices(ServerDataHelper.CreateServerDbSqlClientConnectionString(true, currentServer), saveFileDialog.FileName);
+            } catch (Exception ex) {
+                MessageBox.Show(ResourceLookup.bd(-2065904209) + ex, ResourceLookup.bd(-2065904245), MessageBoxButton.OK);
+                return;
+            }
+            // Opening the file is tried separately so that an export which succeeded is not
+            // reported as a failure when no program is associated with the file type.
+            try {
+                Process.Start(new ProcessStartInfo(saveFileDialog.FileName) { UseShellExecute = true });
+            } catch (Exception ex) {
+                MessageBox.Show(ex.Message);
+            }
+        }
+    }
+
+    private void ImportDevicesClick(object sender, RoutedEventArgs e) {
+        if (this.GetDataContext() == null) {
+            return;
+        }
+        OpenFileDialog openFileDialog = new OpenFileDialog();
+        openFileDialog.ValidateNames = false;
+        openFileDialog.Filter = ResourceLookup.bd(-2065907074);
+        openFileDialog.Title = ResourceLookup.bd(-2065904155);
+        if (openFileDialog.ShowDialog().GetValueOrDefault()) {
+            try {
+                // The context is passed by ref, so the import may change which context this window
+                // holds; the save afterwards targets that context.
+                int num = ExcelHelper.ImportProjectDevices(openFileDialog.FileName, ref this.dataContext);
+                this.TrySaveChanges();
+                MessageBox.Show(num.ToString() + ResourceLookup.bd(-2065904136), ResourceLookup.bd(-2065904342));
+            } catch (Exception ex) {
+                MessageBox.Show(ex.ToString(), ResourceLookup.bd(-2065904342));
+            }
+        }
+    }
+
+    private void CloseClick(object sender, RoutedEventArgs e) {
+        
+        MessageBoxResult mbResult = this.ConfirmClose();
+        // Any answer other than Cancel raises the connection-changed event with false.
+        if (mbResult != MessageBoxResult.Cancel)
+        {
+            this.RaiseConnectionChanged(false);
+        }
+    }
+
+
+    private void ReloadClick(object sender, RoutedEventArgs e) {
+        this.LoadServerConnection();
+    }
+
+    private void SaveClick(object sender, RoutedEventArgs e) {
+        this.TrySaveChanges();
+    }
+
+    private void AddAssemblyPartsClick(object sender, RoutedEventArgs e) {
+      // Pending grid edits are committed first so the device list given to the selection window
+      // reflects them.
+      this.CommitAllEdits();
+      RadWindow partSelectionWindow = RadWindowHelper.CreatePartSelectionWindow(this.GetDataContext().DeviceTables.Local.ToObservableCollection<DeviceTable>(), true);
+      partSelectionWindow.ShowDialog();
+      if (!partSelectionWindow.DialogResult.GetValueOrDefault())
+        return;
+      PartSelectionControl content = partSelectionWindow.Content as PartSelectionControl;
+      if (content == null)
+        return;
+      CollectionViewSource resource1 = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900326));
+      CollectionViewSource resource2 = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900493));
+      // Parts attach to whichever device is current in the device view; with none current the
+      // dialog result is dropped.
+      DeviceTable currentItem = resource1.View.CurrentItem as DeviceTable;
+      if (currentItem == null)
+        return;
+      List<AssemblyPartsTable> assemblyPartsTableList = new List<AssemblyPartsTable>();
+      foreach (DeviceTable selectedDeviceTable in content.SelectedDeviceTables)
+      {
+        // Each selected part is added SelectedQty times as separate rows with their own ids, so a
+        // quantity of 3 gives three rows per part. A quantity of 0 or less adds nothing.
+        for (int index = 0; index < content.SelectedQty; ++index)
+        {
+          AssemblyPartsTable assemblyPartsTable = new AssemblyPartsTable();
+          assemblyPartsTable.AssemblyPartsTableId = Guid.NewGuid();
+          assemblyPartsTable.AssemblyDeviceId = currentItem.DeviceId;
+          assemblyPartsTable.SubPartDeviceId = selectedDeviceTable.DeviceId;
+          assemblyPartsTableList.Add(assemblyPartsTable);
+        }
+      }
+      if (assemblyPartsTableList.Any<AssemblyPartsTable>())
+      {
+        this.GetDataContext().AssemblyPartsTables.AddRange((IEnumerable<AssemblyPartsTable>) assemblyPartsTableList);
+        foreach (AssemblyPartsTable assemblyPartsTable in assemblyPartsTableList)
+          this.DeviceGrid.SelectedItems.Add((object) assemblyPartsTable);
+        this.DeviceGrid.ScrollIntoView((object) assemblyPartsTableList.First<AssemblyPartsTable>());
+      }
+      // Both views are refreshed so their filters, which depend on the current device, take in the
+      // new rows.
+      resource1.View.Refresh();
+      resource2.View.Refresh();
+    }
+
+    private void RemoveAssemblyPartsClick(object sender, RoutedEventArgs e) {
+        if (this.GetDataContext() == null) {
+            return;
+        }
+        List<AssemblyPartsTable> selectedAssemblyPartTables = new List<AssemblyPartsTable>();
+        foreach (object selectedItem in (Collection<object>)this.GridView20.SelectedItems)
+        {
+            AssemblyPartsTable assemblyPartsTable = selectedItem as AssemblyPartsTable;
+            if (assemblyPartsTable != null)
+            {
+                selectedAssemblyPartTables.Add(assemblyPartsTable);
+            }
+        }
+        if (!selectedAssemblyPartTables.Any<AssemblyPartsTable>() || MessageBox.Show(ResourceLookup.bd(-2065904382), ResourceLookup.bd(-2065904319), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            return;
+        // Removal is saved at once, unlike the adding of parts, which is left pending.
+        this.GetDataContext().AssemblyPartsTables.RemoveRange((IEnumerable<AssemblyPartsTable>) selectedAssemblyPartTables);
+        this.TrySaveChanges();
+    }
+
+    private void ExportAndOpenFirstReportClick(object sender, RoutedEventArgs e) {
+        if (this.GetDataContext() == null) {
+            return;
+        }
+        SaveFileDialog saveFileDialog = new SaveFileDialog();
+        saveFileDialog.DefaultExt = ResourceLookup.bd(-2065907094);
+        saveFileDialog.Filter = ResourceLookup.bd(-2065907074);
+        saveFileDialog.FileName = ResourceLookup.bd(-2065904470);
+        if (saveFileDialog.ShowDialog().GetValueOrDefault()) {
+            try {
+                // The file opened is the one picked in the dialog, and nothing is written to it
+                // first.
+                Process.Start(new ProcessStartInfo(saveFileDialog.FileName) { UseShellExecute = true });
+            } catch (Exception ex) {
+                MessageBox.Show(ex.Message);
+            }
+        }
+    }
+
+    private void ExportAndOpenSecondReportClick(object sender, RoutedEventArgs e) {
+        if (this.GetDataContext() == null) {
+            return;
+        }
+        SaveFileDialog saveFileDialog = new SaveFileDialog();
+        saveFileDialog.DefaultExt = ResourceLookup.bd(-2065907094);
+        saveFileDialog.Filter = ResourceLookup.bd(-2065907074);
+        saveFileDialog.FileName = ResourceLookup.bd(-2065904496);
+        if (saveFileDialog.ShowDialog().GetValueOrDefault()) {
+            try {
+                Process.Start(new ProcessStartInfo(saveFileDialog.FileName) { UseShellExecute = true });
+            } catch (Exception ex) {
+                MessageBox.Show(ex.Message);
+            }
+        }
+    }
+
+    private void ExportAndOpenThirdReportClick(object sender, RoutedEventArgs e) {
+        if (this.GetDataContext() == null) {
+            return;
+        }
+        SaveFileDialog saveFileDialog = new SaveFileDialog();
+        saveFileDialog.DefaultExt = ResourceLookup.bd(-2065907094);
+        saveFileDialog.Filter = ResourceLookup.bd(-2065907074);
+        saveFileDialog.FileName = ResourceLookup.bd(-2065904391);
+        if (saveFileDialog.ShowDialog().GetValueOrDefault()) {
+            try {
+                Process.Start(new ProcessStartInfo(saveFileDialog.FileName) { UseShellExecute = true });
+            } catch (Exception ex) {
+                MessageBox.Show(ex.Message);
+            }
+        }
+    }
+
+    private void ExportAndOpenFourthReportClick(object sender, RoutedEventArgs e) {
+        if (this.GetDataContext() == null) {
+            return;
+        }
+        SaveFileDialog saveFileDialog = new SaveFileDialog();
+        saveFileDialog.DefaultExt = ResourceLookup.bd(-2065907094);
+        saveFileDialog.Filter = ResourceLookup.bd(-2065907074);
+        saveFileDialog.FileName = ResourceLookup.bd(-2065904586);
+        if (saveFileDialog.ShowDialog().GetValueOrDefault()) {
+            try {
+                Process.Start(new ProcessStartInfo(saveFileDialog.FileName) { UseShellExecute = true });
+            } catch (Exception ex) {
+                MessageBox.Show(ex.Message);
+            }
+        }
+    }
+
+    private void MergeServerDataClick(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            PreviousServer currentServer = ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer;
+            // Merging is offered only when the current server is not the local one, because the
+            // merge copies the current server into the local database; the name comparison ignores
+            // case.
+            if (!string.Equals(currentServer.ServerName, ConnectionWindowSettings.LocalServerName, StringComparison.CurrentCultureIgnoreCase))
+            {
+                if (MessageBox.Show(ResourceLookup.bd(-2065904540) + currentServer.ServerName + ResourceLookup.bd(-2065904548),
+                    ResourceLookup.bd(-2065903809), MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) == MessageBoxResult.Yes)
+                {
+                    ServerDataHelper.BulkMergeAndCopyServer(ServerDataHelper.CreateServerDbSqlClientConnectionString(true, currentServer), ServerDataHelper.CreateLocalFirecadDbSqlClientConnectionString(true));
+                }
+            }
+            else
+            {
+                MessageBox.Show(ResourceLookup.bd(-2065903850), ResourceLookup.bd(-2065903809), MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+        }
+        catch (Exception exception)
+        {
+            MessageBox.Show(exception.Message);
+        }
+    }
+
+    private void ValidateLocalServerClick(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            PreviousServer currentServer = ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer;
+            // The connection-changed event is raised only when validation does not throw.
+            ServerDataHelper.ValidateLocalServerDatabase(true, currentServer, false);
+            this.RaiseConnectionChanged(true);
+        }
+        catch (Exception exception)
+        {
+            MessageBox.Show(ResourceLookup.bd(-2065903978) + exception.Message, ResourceLookup.bd(-2065904119), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+        }
+    }
+
+    private void DuplicateTemplateClick(object sender, RoutedEventArgs e) {
+        this.CommitAllEdits();
+        if (this.GetDataContext() == null) {
+            return;
+        }
+        List<Template> templateList = new List<Template>();
+        foreach (object selectedItem in (Collection<object>)this.GridView1.SelectedItems)
+        {
+            Template template1 = selectedItem as Template;
+            Template template2 = new Template();
+            template2.TemplateId = Guid.NewGuid();
+            // Each copy gets fresh ids for the template and for every child row; file bytes and
+            // names are carried over as they are.
+            template2.IsSelected = template1.IsSelected;
+            template2.TemplateName = template1.TemplateName + ResourceLookup.bd(-2065901863);
+            foreach (TemplateDevice templateDevice1 in template1.TemplateDevices)
+            {
+                TemplateDevice templateDevice2 = new TemplateDevice();
+                templateDevice2.TemplateDeviceId = Guid.NewGuid();
+                templateDevice2.DeviceId = templateDevice1.DeviceId;
+                // Children keep the source template's TemplateId while being added to the copy's
+                // collection.
+                templateDevice2.TemplateId = templateDevice1.TemplateId;
+                template2.TemplateDevices.Add(templateDevice2);
+            }
+            foreach (TemplateFile templateFile1 in template1.TemplateFiles)
+            {
+                TemplateFile templateFile2 = new TemplateFile();
+                templateFile2.FileBytes = templateFile1.FileBytes;
+                templateFile2.FileExtension = templateFile1.FileExtension;
+                templateFile2.FileName = templateFile1.FileName;
+                templateFile2.SubDirectoryName = templateFile1.SubDirectoryName;
+                templateFile2.TemplateFileId = Guid.NewGuid();
+                templateFile2.TemplateId = templateFile1.TemplateId;
+                template2.TemplateFiles.Add(templateFile2);
+            }
+            templateList.Add(template2);
+        }
+
+        // An empty selection adds and saves nothing.
+        if (templateList.Any<Template>()) {
+            this.GetDataContext().Templates.AddRange((IEnumerable<Template>) templateList);
+            this.TrySaveChanges();
+        }
+    }
+
+    private void AddSystemClick(object sender, RoutedEventArgs e) {
+        if (this.GetDataContext() == null) {
+            return;
+        }
+        // System ids are single-bit flags combined into each device's SystemCompatibilityId mask,
+        // so the next id doubles the highest one. Example: existing ids 1, 2 and 4 give 8.
+        // long.MaxValue is left out because it is a reserved entry that is neither doubled nor
+        // removable. With no other system the first id is 1.
+        long systemId = (long) 1;
+        // Doubling keeps ids distinct only while each one is a single bit; once the highest id
+        // reaches 2^62 the product overflows into the sign bit and later ones repeat zero.
+        if (this.GetDataContext().SystemsTables.Local.Any<SystemsTable>((Func<SystemsTable, bool>) (x => x.SystemId != long.MaxValue)))
+            systemId = this.GetDataContext().SystemsTables.Local.Where<SystemsTable>((Func<SystemsTable, bool>) (x => x.SystemId != long.MaxValue)).Max<SystemsTable>((Func<SystemsTable, long>) (x => x.SystemId)) * 2L;
+        SystemsTable systemsTable1 = new SystemsTable();
+        systemsTable1.SystemId = systemId;
+        systemsTable1.SystemName = ResourceLookup.bd(-2065904099);
+        SystemsTable systemsTable2 = systemsTable1;
+        this.GetDataContext().SystemsTables.Add(systemsTable2);
+        this.GridView21.SelectedItem = (object) systemsTable2;
+        this.GridView21.ScrollIntoView((object) systemsTable2);
+    }
+
+    private void RemoveSystemClick(object sender, RoutedEventArgs e) {
+        if (this.GetDataContext() == null) {
+            return;
+        }
+        // Despite the name, this list holds the systems chosen for removal.
+        List<SystemsTable> assemblyPartsTableList = new List<SystemsTable>();
+        List<DeviceTable> deviceTableList = new List<DeviceTable>();
+        foreach (object selectedItem in (Collection<object>)this.GridView21.SelectedItems)
+        {
+            SystemsTable systemsTable = selectedItem as SystemsTable;
+            // The long.MaxValue system is never removed, and devices keep its bits.
+            if (systemsTable != null && systemsTable.SystemId != long.MaxValue)
+            {
+                assemblyPartsTableList.Add(systemsTable);
+                // This scan runs over the DeviceTables set itself rather than Local, so it queries
+                // the database once per selected system.
+                foreach (DeviceTable deviceTable in (IEnumerable<DeviceTable>)this.GetDataContext().DeviceTables)
+                {
+                    long? compatibilityId = deviceTable.SystemCompatibilityId;
+                    long systemId = systemsTable.SystemId;
+                    if ((compatibilityId.GetValueOrDefault() & systemId) != 0L && !deviceTableList.Contains(deviceTable))
+                        deviceTableList.Add(deviceTable);
+                }
+            }
+        }
+        if (assemblyPartsTableList.Any<SystemsTable>() && MessageBox.Show(ResourceLookup.bd(-2065904022), ResourceLookup.bd(-2065905234), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+        {
+            // System rows are removed before their bits are cleared from the devices, and both
+            // changes are saved together by the single TrySaveChanges below.
+            this.GetDataContext().SystemsTables.RemoveRange((IEnumerable<SystemsTable>) assemblyPartsTableList);
+            foreach (SystemsTable systemsTable in assemblyPartsTableList)
+            {
+                foreach (DeviceTable deviceTable in deviceTableList)
+                {
+                    long? compatibilityId1 = deviceTable.SystemCompatibilityId;
+                    if ((compatibilityId1.GetValueOrDefault() & systemsTable.SystemId) != 0L)
+                    {
+                        DeviceTable deviceTable1 = deviceTable;
+                        long? compatibilityId2 = deviceTable.SystemCompatibilityId;
+                        long systemId = systemsTable.SystemId;
+                        // XOR clears the system's bit only because the AND test above proved it
+                        // was set; applied to an unset bit it would set it instead.
+                        long? nullable1 = compatibilityId2.HasValue ? new long?(compatibilityId2.GetValueOrDefault() ^ systemId) : new long?();
+                        deviceTable1.SystemCompatibilityId = nullable1;
+                        long? nullable2 = deviceTable.SystemCompatibilityId;
+                        long num = 0;
+                        // A mask left at zero is stored as null, so "no systems" has one form and
+                        // the HasValue checks elsewhere treat it the same way.
+                        if (nullable2.GetValueOrDefault() == num & nullable2.HasValue)
+                        {
+                            DeviceTable deviceTable2 = deviceTable;
+                            long? nullable3 = null;
+                            long? nullable4 = nullable3;
+                            deviceTable2.SystemCompatibilityId = nullable4;
+                        }
+                    }
+                }
+            }
+            this.TrySaveChanges();
+        }
+    }
+
+    private void ImportAndSaveClick(object sender, RoutedEventArgs e)
+    {
+        if (this.GetDataContext() == null)
+            return;
+        OpenFileDialog openFileDialog = new OpenFileDialog();
+        openFileDialog.ValidateNames = false;
+        openFileDialog.Filter = ResourceLookup.bd(-2065907074);
+        openFileDialog.Title = ResourceLookup.bd(-2065904155);
+        if (!openFileDialog.ShowDialog().GetValueOrDefault())
+            return;
+        // Only pending changes are saved here; the chosen file is not read.
+        try
+        {
+            this.TrySaveChanges();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.ToString(), ResourceLookup.bd(-2065905280));
+        }
+    }
+
+    private void AssignSystemToDevicesClick(object sender, RoutedEventArgs e) {
+        this.CommitAllEdits();
+        if (this.GetDataContext() == null) {
+            return;
+        }
+        RadWindow selectionWindow = RadWindowHelper.CreatePartSelectionWindow(this.GetDataContext().DeviceTables.Local.ToObservableCollection<DeviceTable>(), false);
+        selectionWindow.ShowDialog();
+        if (selectionWindow.DialogResult.GetValueOrDefault()) {
+            PartSelectionControl selectionControl = selectionWindow.Content as PartSelectionControl;
+            if (selectionControl != null) {
+                CollectionViewSource resource = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900523));
+                CollectionViewSource collectionViewSource = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900435));
+                SystemsTable systemsTable = resource.View.CurrentItem as SystemsTable;
+                if (systemsTable != null) {
+                    List<DeviceTable> deviceTableList = new List<DeviceTable>();
+                    foreach (DeviceTable selectedDeviceTable in selectionControl.SelectedDeviceTables) {
+                        long? compatibilityId = selectedDeviceTable.SystemCompatibilityId;
+                        // Devices already carrying this system's bit are skipped, so only newly
+                        // assigned devices get selected in the grid below.
+                        if (compatibilityId.HasValue) {
+                            compatibilityId = selectedDeviceTable.SystemCompatibilityId;
+                            long systemId = systemsTable.SystemId;
+                            if ((compatibilityId.GetValueOrDefault() & systemId) != 0L)
+                                continue;
+                        }
+                        DeviceTable deviceTable2 = selectedDeviceTable;
+                        compatibilityId = selectedDeviceTable.SystemCompatibilityId;
+                        // OR adds the system's bit and leaves the device's other system bits in
+                        // place; a null mask is read as 0, so a device with no systems ends up
+                        // with just this bit.
+                        long? nullable = new long?(compatibilityId.GetValueOrDefault() | systemsTable.SystemId);
+                        deviceTable2.SystemCompatibilityId = nullable;
+                        deviceTableList.Add(selectedDeviceTable);
+                    }
+                    // Changes are left pending here and are not saved; a later save or close
+                    // writes them.
+                    if (deviceTableList.Any<DeviceTable>()) {
+  
+                        foreach (DeviceTable deviceTable3 in deviceTableList)
+                            this.GridView22.SelectedItems.Add((object) deviceTable3);
+                        this.GridView22.ScrollIntoView((object) deviceTableList.First<DeviceTable>());
+                    }
+                }
+                collectionViewSource.View.Refresh();
+            }
+        }
+    }
+
+    private void UnassignSystemFromDevicesClick(object sender, RoutedEventArgs e) {
+        if (this.GetDataContext() == null) {
+            return;
+        }
+        List<DeviceTable> deviceTableList = new List<DeviceTable>();
+        CollectionViewSource resource = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900523));
+        CollectionViewSource collectionViewSource = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900435));
+        SystemsTable systemsTable = resource.View.CurrentItem as SystemsTable;
+        if (systemsTable != null) {
+            foreach (object selectedItem in (Collection<object>)this.GridView22.SelectedItems) {
+                DeviceTable deviceTable2 = selectedItem as DeviceTable;
+                if (deviceTable2 != null)
+                    deviceTableList.Add(deviceTable2);
+            }
+            if (deviceTableList.Any<DeviceTable>() && MessageBox.Show(ResourceLookup.bd(-2065905179), ResourceLookup.bd(-2065905394), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes) {
+                foreach (DeviceTable deviceTable3 in deviceTableList) {
+                    long? compatibilityId1 = deviceTable3.SystemCompatibilityId;
+                    long systemId = systemsTable.SystemId;
+                    // Only devices that carry the bit are changed, so XOR below always clears it
+                    // and never sets it.
+                    if ((compatibilityId1.GetValueOrDefault() & systemId) != 0L) {
+                        DeviceTable deviceTable4 = deviceTable3;
+                        long? compatibilityId2 = deviceTable3.SystemCompatibilityId;
+                        long num = systemsTable.SystemId;
+                        long? nullable1 = compatibilityId2.HasValue ? new long?(compatibilityId2.GetValueOrDefault() ^ num) : new long?();
+                        deviceTable4.SystemCompatibilityId = nullable1;
+                        long? nullable2 = deviceTable3.SystemCompatibilityId;
+                        long num3 = 0;
+                        if (nullable2.GetValueOrDefault() == num3 & nullable2.HasValue) {
+                            DeviceTable deviceTable5 = deviceTable3;
+                            long? nullable3 = null;
+                            long? nullable4 = nullable3;
+                            deviceTable5.SystemCompatibilityId = nullable4;
+                        }
+                    }
+                }
+                // Unlike RemoveSystemClick, nothing is saved here; the cleared bits stay pending
+                // in the context.
+                collectionViewSource.View.Refresh();
+            }
+        }
+    }
+
+    private void SelectionChanged(object sender, SelectionChangeEventArgs e)
+    {
+    }
+
+    private void FilterDeviceItems(object sender, FilterEventArgs e)
+    {
+    }
+
+    private void FilterPartDevices(object sender, FilterEventArgs e)
+    {
+        try
+        {
+            DeviceTable deviceTable = e.Item as DeviceTable;
+            int num1;
+            if (deviceTable == null)
+            {
+                num1 = 0;
+            }
+            else
+            {
+                int? partTypeId = deviceTable.PartTypeId;
+                int num2 = 1;
+                // Only devices whose PartTypeId is exactly 1 are shown; a null part type is
+                // rejected.
+                num1 = partTypeId.GetValueOrDefault() == num2 & partTypeId.HasValue ? 1 : 0;
+            }
+            if (num1 != 0)
+            {
+                e.Accepted = true;
+                return;
+            }
+        }
+        catch (Exception ex)
+        {
+        }
+        // Anything not matched, including a lookup that throws, is filtered out rather than shown.
+        e.Accepted = false;
+    }
+
+    private void FilterAssemblyParts(object sender, FilterEventArgs e) {
+        try {
+            CollectionViewSource resource = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900326));
+            if (resource.View != null) {
+                // Only parts that belong to the current device are shown; with no current device
+                // the list is empty.
+                if (resource.View.CurrentItem is DeviceTable deviceTable && e.Item is AssemblyPartsTable assemblyPartsTable && deviceTable.DeviceId == assemblyPartsTable.AssemblyDeviceId) {
+                    e.Accepted = true;
+                    return;
+                }
+            }
+        } catch (Exception ex) {
+        }
+        e.Accepted = false;
+    }
+
+
+    private void FilterCircuitLimitTemplates(object sender, FilterEventArgs e)
+    {
+        try
+        {
+            CollectionViewSource resource = (CollectionViewSource)this.FindResource((object)ResourceLookup.bd(-2065900361));
+            if (resource.View != null)
+            {
+                if (resource.View.CurrentItem is CircuitTemplate currentItem && e.Item is CircuitLimitTemplate circuitLimitTemplate && currentItem.CircuitTemplateId == circuitLimitTemplate.CircuitTemplateId)
+                {
+                    e.Accepted = true;
+                    return;
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+        }
+        e.Accepted = false;
+    }
+
+    private void FilterCircuitTemplateDevices(object sender, FilterEventArgs e)
+    {
+        try
+        {
+            CollectionViewSource resource = (CollectionViewSource)this.FindResource((object)ResourceLookup.bd(-2065900393));
+            if (resource.View != null)
+            {
+                if (resource.View.CurrentItem is CircuitTemplateGroup currentItem && e.Item is CircuitTemplateDevice circuitTemplateDevice && currentItem.CircuitTemplateGroupId == circuitTemplateDevice.CircuitTemplateGroupId)
+                {
+                    e.Accepted = true;
+                    return;
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+        }
+        e.Accepted = false;
+    }
+
+    private void FilterCircuitTemplates(object sender, FilterEventArgs e)
+    {
+        try
+        {
+            CollectionViewSource resource = (CollectionViewSource)this.FindResource((object)ResourceLookup.bd(-2065900393));
+            if (resource.View != null)
+            {
+                if (resource.View.CurrentItem is CircuitTemplateGroup currentItem && e.Item is CircuitTemplate circuitTemplate && currentItem.CircuitTemplateGroupId == circuitTemplate.CircuitTemplateGroupId)
+                {
+                    e.Accepted = true;
+                    return;
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+        }
+        e.Accepted = false;
+    }
+
+    private void FilterDeviceTypeTemplateDevices(object sender, FilterEventArgs e)
+    {
+        try
+        {
+            CollectionViewSource resource = (CollectionViewSource)this.FindResource((object)ResourceLookup.bd(-2065900190));
+            if (resource.View != null)
+            {
+                if (resource.View.CurrentItem is DeviceTypeTemplateGroup currentItem && e.Item is DeviceTypeTemplateDevice typeTemplateDevice && typeTemplateDevice.DeviceTypeTemplateGroupId == currentItem.DeviceTypeTemplateGroupId)
+                {
+                    e.Accepted = true;
+                    return;
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+        }
+        e.Accepted = false;
+    }
+
+    private void FilterDeviceTypeTemplates(object sender, FilterEventArgs e)
+    {
+        try
+        {
+            CollectionViewSource resource = (CollectionViewSource)this.FindResource((object)ResourceLookup.bd(-2065900190));
+            if (resource.View != null)
+            {
+                if (resource.View.CurrentItem is DeviceTypeTemplateGroup currentItem && e.Item is DeviceTypeTemplate deviceTypeTemplate)
+                {
+                    Guid? typeTemplateGroupId = deviceTypeTemplate.DeviceTypeTemplateGroupId;
+                    Guid deviceTypeTemplateGroupId = currentItem.DeviceTypeTemplateGroupId;
+                    // Templates with no group id never match a group.
+                    int num = typeTemplateGroupId.HasValue ? (typeTemplateGroupId.GetValueOrDefault() == deviceTypeTemplateGroupId ? 1 : 0) : 0;
+                    if (num != 0)
+                    {
+                        e.Accepted = true;
+                        return;
+                    }
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+        }
+        e.Accepted = false;
+    }
+
+    private void FilterTemplateDevices(object sender, FilterEventArgs e) {
+        try {
+            TemplateDevice templateDevice = e.Item as TemplateDevice;
+            Guid? id1 = (((this.FindResource((object) ResourceLookup.bd(-2065902852)) as CollectionViewSource)?.View?.CurrentItem as Template)?.TemplateId);
+            Guid? id2 = (templateDevice == null ? new Guid?() : new Guid?(templateDevice.TemplateId));
+            // Two missing ids count as a match, so with no current template the filter accepts
+            // items that are not TemplateDevice.
+            if (id1.HasValue == id2.HasValue && (!id1.HasValue || id1.GetValueOrDefault() == id2.GetValueOrDefault())) {
+                e.Accepted = true;
+            } else {
+                e.Accepted = false;
+            }
+        } catch (Exception ex) {
+            e.Accepted = false;
+        }
+    }
+}

@@ -1,0 +1,4 @@
+internal interface IInitializable
+{
+    void Initialize();
+}

@@ -1,0 +1,38 @@
+namespace OBNOTO
+{
+	internal class QgDL : GgS4
+	{
+		internal sealed class cymr : QgUc
+		{
+			public void zNDZ(cgjK context, ggvt state)
+			{
+				// Nothing to prepare when the check on the graph returns true.
+				if (rXAg.jXAr(state.YgUY()))
+				{
+					return;
+				}
+				foreach (zaldaNia.Layout.Graph.Node node in state.YgUY().Nodes)
+				{
+					ggvt.JyAo nodeState = state.Egvf(node);
+					// Only group nodes that actually have children are flagged.
+					if (state.YgUY().IsGroupNode(node) && state.YgUY().GetChildren(node).Count > 0)
+					{
+						nodeState.YyAF(true);
+					}
+					zaldaNia.Layout.Graph.Node parent = state.YgUY().GetParent(node);
+					if (parent != null)
+					{
+						nodeState.WyAh(state.Egvf(parent));
+					}
+				}
+			}
+		}
+
+		public override void WNiG(FgTX layouter)
+		{
+			// The base call runs the duplicate check before the preparation step is registered.
+			base.WNiG(layouter);
+			layouter.agTU(new cymr());
+		}
+	}
+}

@@ -1,0 +1,129 @@
+using System;
+
+namespace OBNOTO
+{
+	internal class cgjK
+	{
+		private readonly DateTime startTime;
+
+		private ggvt state;
+
+		private readonly FgTX layouter;
+
+		private int round;
+
+		private double factor;
+
+		private INT defaultSource = null;
+
+		private INT graphSizeSource = null;
+
+		private readonly HRQ random;
+
+		protected cgjK()
+		{
+		}
+
+		internal virtual FgTX XNiS()
+		{
+			return layouter;
+		}
+
+		public virtual DateTime pNDs()
+		{
+			return startTime;
+		}
+
+		public virtual double kND6()
+		{
+			return factor;
+		}
+
+		internal virtual void tNDB(double value)
+		{
+			factor = value;
+		}
+
+		public virtual ggvt aNDC()
+		{
+			return state;
+		}
+
+		internal virtual void XND4(ggvt value)
+		{
+			state = value;
+		}
+
+		public virtual int RNDz()
+		{
+			return round;
+		}
+
+		internal virtual void vNjd(int value)
+		{
+			round = value;
+		}
+
+		public virtual HRQ VNjW()
+		{
+			return random;
+		}
+
+		public virtual TimeSpan XNj2()
+		{
+			return tYZ.YY6(startTime);
+		}
+
+		public virtual double XNjg()
+		{
+			return layouter.vgvy();
+		}
+
+		public virtual double sNj7()
+		{
+			return layouter.ogv7();
+		}
+
+		internal virtual INT rNjX()
+		{
+			return defaultSource;
+		}
+
+		internal virtual INT VNj5()
+		{
+			return graphSizeSource;
+		}
+
+		internal virtual void FNjy()
+		{
+			defaultSource = null;
+			// Must be called at most once: a second call dereferences the null source.
+			graphSizeSource.Dispose();
+			graphSizeSource = null;
+		}
+
+		internal cgjK(ggvt state, FgTX layouter)
+			: this(state, layouter, true, true)
+		{
+		}
+
+		internal cgjK(ggvt state, FgTX layouter, bool deterministic, bool randomizeByLayoutGraphSize)
+		{
+			this.state = state;
+			this.layouter = layouter;
+			startTime = tYZ.wYB();
+			if (deterministic)
+			{
+				// The fixed seed makes runs repeatable.
+				random = new HRQ(1337L);
+			}
+			else
+			{
+				random = new HRQ();
+			}
+			defaultSource = g1X.Q1L.LNo7();
+			// When not randomized by graph size, both sources are the same object.
+			graphSizeSource = (randomizeByLayoutGraphSize ? g1X.P15().LNo7() : defaultSource);
+		}
+	}
+}

@@ -1,0 +1,178 @@
+using System;
+using zaldaNia.Geometry;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Utils;
+
+namespace W3
+{
+	/// <summary> Reserves space for edge insets and minimum group node sizes.
+	/// </summary>
+	internal class A2Cp : H2HI
+	{
+		private static readonly InsetsD ZeroInsets = new InsetsD(0.0, 0.0, 0.0, 0.0);
+		
+		public override void vNiU()
+		{
+			// The first and second insets of an edge are used as two separate distances, both
+			// given in grid units.
+			IMapper<Edge, InsetsD?> firstInsetsMap = h2K8.Context.GetItemData<InsetsD?>(s2z9.f2zq);
+			IMapper<Edge, InsetsD?> secondInsetsMap = h2K8.Context.GetItemData<InsetsD?>(s2z9.U2zk);
+			if ((firstInsetsMap != null || secondInsetsMap != null)) {
+				foreach (Edge edge in h2K8.Edges) {
+					if ((e2Kx.R2f1(edge))) {
+						continue;
+					}
+					InsetsD? first;
+					if (firstInsetsMap == null) {
+						first = null;
+					} else {
+						first = firstInsetsMap[edge];
+					}
+					InsetsD firstInsets = first != null ? first.Value : InsetsD.Empty;
+					InsetsD? second;
+					if (secondInsetsMap == null) {
+						second = null;
+					} else {
+						second = secondInsetsMap[edge];
+					}
+					InsetsD secondInsets = second != null ? second.Value : InsetsD.Empty;
+					y2qw direction = e2Kx.d2ft(edge);
+					double firstDistance = 0.0;
+					double secondDistance = 0.0;
+					if (y2qw.H2qC.N2qb(direction)) {
+						firstDistance = firstInsets.Left;
+						secondDistance = secondInsets.Left;
+					} else if (y2qw.R2q4.N2qb(direction)) {
+						firstDistance = firstInsets.Top;
+						secondDistance = secondInsets.Top;
+					} else if (y2qw.K2qz.N2qb(direction)) {
+						firstDistance = secondInsets.Right;
+						secondDistance = firstInsets.Right;
+					} else if (y2qw.y2kd.N2qb(direction)) {
+						firstDistance = secondInsets.Bottom;
+						secondDistance = firstInsets.Bottom;
+					}
+					// Rounds up to whole grid cells, for example an inset of 25 with a grid of 10
+					// gives 3.
+					firstDistance = Math.Ceiling(firstDistance / O2KG);
+					secondDistance = Math.Ceiling(secondDistance / O2KG);
+					e2Kx.g2ff(edge, (int) secondDistance);
+					// The same values go to the edge returned by V2fW, so both keep the same
+					// inset.
+					e2Kx.g2ff(e2Kx.V2fW(edge), (int) secondDistance);
+					e2Kx.P2f6(edge, (int) firstDistance);
+					e2Kx.P2f6(e2Kx.V2fW(edge), (int) firstDistance);
+				}
+			}
+			IMapper<Node, SizeD?> minimumSizes = h2K8.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
+			IMapper<Edge, Node> groupNodes = h2K8.Context.GetItemData<Node>(s2z9.V2zh);
+			// Boundary edges are collected for each group node; groups with no boundary edges get
+			// no size constraint.
+			if ((minimumSizes != null && groupNodes != null)) {
+				YList<Node> groups = new YList<Node>();
+				IMapper<Node, YList<Edge>> boundaryEdges = h2K8.CreateNodeDataMap<YList<Edge>>();
+				foreach (Edge edge in h2K8.Edges) {
+					Node group = groupNodes[edge];
+					if ((e2Kx.R2f1(edge) || group == null)) {
+						continue;
+					}
+					YList<Edge> edges = boundaryEdges[group];
+					if ((edges != null)) {
+						edges.Add(edge);
+					} else {
+						edges = new YList<Edge>(edge);
+						boundaryEdges[group] = edges;
+						groups.Add(group);
+					}
+				}
+				IMapper<Node, InsetsD?> paddings = h2K8.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
+				foreach (Node group in groups) {
+					YList<Edge> edges = boundaryEdges[group];
+					SizeD? minimumSize = minimumSizes[group];
+					if ((minimumSize.HasValue)) {
+						Boundary boundary = FindBoundary(edges);
+						InsetsD padding = GetPadding(group, paddings);
+						int width = GetInnerWidth(minimumSize.Value, padding);
+						// Padding is taken away from the minimum size first; nothing is reserved
+						// when no width is left.
+						if ((width > 0)) {
+							e2Kx.R2f4(new o2ky(boundary.TopLeft, boundary.BottomRight, width, 1, y2qw.R2q4));
+						}
+						int height = GetInnerHeight(minimumSize.Value, padding);
+						if ((height > 0)) {
+							e2Kx.R2f4(new o2ky(boundary.TopLeft, boundary.BottomRight, height, 1, y2qw.K2qz));
+						}
+					}
+				}
+				h2K8.DisposeDataMap<YList<Edge>>(boundaryEdges);
+			}
+			base.vNiU();
+		}
+		
+		/// <summary>
+		/// For example, a width of 95, a grid of 10 and paddings of 12 and 0 give 10 - 2 - 0 = 8.
+		/// </summary>
+		private int GetInnerWidth(SizeD size, InsetsD padding)
+		{
+			int width = (int) Math.Ceiling(size.Width / O2KG);
+			int left = (int) Math.Ceiling(padding.Left / O2KG);
+			int right = (int) Math.Ceiling(padding.Right / O2KG);
+			return width - left - right;
+		}
+		
+		private int GetInnerHeight(SizeD size, InsetsD padding)
+		{
+			int height = (int) Math.Ceiling(size.Height / O2KG);
+			int top = (int) Math.Ceiling(padding.Top / O2KG);
+			int bottom = (int) Math.Ceiling(padding.Bottom / O2KG);
+			return height - top - bottom;
+		}
+		
+		private static InsetsD GetPadding(Node node, IMapper<Node, InsetsD?> paddings)
+		{
+			InsetsD? padding = paddings?[node];
+			if ((padding == null)) {
+				return ZeroInsets;
+			}
+			return padding.Value;
+		}
+		
+		/// <summary>
+		/// A corner is recognized by the directions of its out-edges, joined as a string in either
+		/// order; a corner that is not found stays null.
+		/// </summary>
+		private Boundary FindBoundary(YList<Edge> edges)
+		{
+			Boundary boundary = new Boundary();
+			foreach (Edge edge in edges) {
+				Node corner = edge.Source;
+				string directions = string.Empty;
+				foreach (Edge outEdge in corner.OutEdges) {
+					y2qw direction = e2Kx.d2ft(outEdge);
+					directions += direction;
+				}
+				if ((directions.Equals(">_") || directions.Equals("_>"))) {
+					boundary.TopLeft = corner;
+				} else if ((directions.Equals("<_") || directions.Equals("_<"))) {
+					boundary.TopRight = corner;
+				} else if ((directions.Equals(">^") || directions.Equals("^>"))) {
+					boundary.BottomLeft = corner;
+				} else if ((directions.Equals("<^") || directions.Equals("^<"))) {
+					boundary.BottomRight = corner;
+				}
+			}
+			return boundary;
+		}
+		
+		#region Nested type: Boundary
+		internal sealed class Boundary
+		{
+			internal Node TopLeft;
+			internal Node TopRight;
+			internal Node BottomRight;
+			internal Node BottomLeft;
+		}
+		#endregion
+	}
+}

@@ -1,0 +1,418 @@
+namespace W3
+{
+  using System;
+  using System.Runtime.CompilerServices;
+  using zaldaNia.Layout.Grid;
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Layout.Hierarchical;
+  using zaldaNia.Layout;
+  using zaldaNia.Utils;
+
+  internal sealed class l7ZT : HierarchicalLayoutNodeContext
+  {
+    internal l7ZT(bool isSource, Edge edge, Node node, LayoutGrid.Column column)
+         : base(null, column)
+    {
+      // The proxy stands at the source or target end of the given edge, depending on isSource.
+      Type = isSource ? HierarchicalLayoutNodeType.SourceBackLoopProxy : HierarchicalLayoutNodeType.TargetBackLoopProxy;
+      AssociatedEdge = edge;
+      AssociatedNode = node;
+    }
+
+    /// <summary>
+    /// A back-loop proxy holds at most one same-layer edge. A second call throws.
+    /// </summary>
+    internal ListCell<Edge> K7Zv(Edge edge)
+    {
+      if (FirstSameLayerEdgeCell == null)
+      {
+        FirstSameLayerEdgeCell = new YList<Edge>().AddLast(edge);
+        SameLayerEdgeCount = 1;
+        return FirstSameLayerEdgeCell;
+      }
+      throw new NotSupportedException();
+    }
+  }
+
+  internal class I7ZU : HierarchicalLayoutNodeContext
+  {
+    internal readonly Edge[] k7Zn;
+    internal readonly double n7ZH;
+    internal readonly double r7ZK;
+
+    /// <summary>
+    /// The first argument is stored in r7ZK and the second in n7ZH.
+    /// </summary>
+    internal I7ZU(double first, double second, Edge[] edges, LayoutGrid.Column column) : base(null, column)
+    {
+      Type = HierarchicalLayoutNodeType.DistanceNode;
+      IncrementalHint = IncrementalNodeHint.None;
+      k7Zn = edges;
+      n7ZH = second;
+      r7ZK = first;
+    }
+  }
+
+  internal sealed class S7Zb : i7Z0
+  {
+    internal S7Zb(LayoutGrid.Column column, Node groupNode, HierarchicalLayoutLayer layer, HierarchicalLayoutNodeType type, InsetsD insets)
+        : base(null, column)
+    {
+      s78V(CreateInsets(insets, type));
+      AssociatedNode = GroupNode = groupNode;
+      Type = type;
+      h78t(layer);
+    }
+
+    private static InsetsD? CreateInsets(InsetsD insets, HierarchicalLayoutNodeType type)
+    {
+      // A group begin keeps only the left inset and a group end keeps only the right one. Any
+      // other type gets no insets.
+      if (type == HierarchicalLayoutNodeType.GroupBegin)
+      {
+        return new InsetsD(insets.Left, 0, 0, 0);
+      }
+      if (type == HierarchicalLayoutNodeType.GroupEnd)
+      {
+        return new InsetsD(0, 0, insets.Right, 0);
+      }
+      return null;
+    }
+  }
+
+  internal sealed class Q7Z9 : i7Z0
+  {
+    private BorderLine[] borderLines;
+
+    internal Q7Z9([CanBeNull] HierarchicalLayoutNodeDescriptor descriptor, LayoutGrid.Column column, IncrementalNodeHint hint, InsetsD? insets) : base(descriptor, column)
+    {
+      IncrementalHint = hint;
+      s78V(insets);
+      Type = HierarchicalLayoutNodeType.Regular;
+    }
+
+    /// <summary>
+    /// Border lines are created lazily for each side, 0 to 3, from the layout size passed on first
+    /// use. Later calls return the cached line even if that layout has changed.
+    /// </summary>
+    internal BorderLine v7Zc(int side, NodeLayout layout)
+    {
+      if (borderLines == null)
+      {
+        borderLines = new BorderLine[4];
+      }
+      if(borderLines[side] == null)
+      {
+        switch (side) {
+          case 0:
+            borderLines[side] = new BorderLine(0d, layout.Width, 0d);
+            break;
+          case 1:
+            borderLines[side] = new BorderLine(0d, layout.Height, layout.Width);
+            break;
+          case 2:
+            borderLines[side] = new BorderLine(0d, layout.Width, layout.Height);
+            break;
+          case 3:
+            borderLines[side] = new BorderLine(0d, layout.Height, 0d);
+            break;
+        }
+      }
+      return borderLines[side];
+    }
+
+    internal BorderLine J7Zt(int side)
+    {
+      // This returns null if v7Zc has never been called, or if the requested side was never
+      // created.
+      return borderLines?[side];
+    }
+
+  }
+
+  internal sealed class e7Zk : i7Z0
+  {
+    private a7H5 associatedData;
+
+    public a7H5 Q7Zh()
+    {
+      return associatedData;
+    }
+
+    public void f7ZV(a7H5 value)
+    {
+      associatedData = value;
+    }
+
+    internal e7Zk(Edge edge, LayoutGrid.Column column) : base(null, column)
+    {
+      AssociatedEdge = edge;
+      Type = HierarchicalLayoutNodeType.RecursiveEdgeBend;
+    }
+  }
+
+  internal sealed class n7Zf : i7Z0
+  {
+    internal n7Zf(Edge edge, LayoutGrid.Column column) : base(null, column)
+    {
+      U7ZB = new YList<Edge>();
+      AssociatedEdge = edge;
+      Type = HierarchicalLayoutNodeType.SameLayerCenterNode;
+    }
+  }
+
+  internal abstract class i7Z0 : HierarchicalLayoutNodeContext
+  {
+    internal YList<Edge> U7ZB;
+
+    internal i7Z0(HierarchicalLayoutNodeDescriptor nld, LayoutGrid.Column column) : base(nld, column)
+    {
+    }
+
+    /// <summary>
+    /// The count is incremented here. The first-cell reference is refreshed on every add, so it
+    /// always points at the list's head.
+    /// </summary>
+    internal ListCell<Edge> M7ZI(Edge edge)
+    {
+      if (U7ZB == null)
+      {
+        U7ZB = new YList<Edge>();
+      }
+      SameLayerEdgeCount++;
+      ListCell<Edge> cell = U7ZB.AddLast(edge);
+      FirstSameLayerEdgeCell = U7ZB.FirstCell;
+      return cell;
+    }
+
+    /// <summary>
+    /// After a removal, the count and head are re-synced from the list. An empty list is dropped to
+    /// null, and M7ZI recreates it later.
+    /// </summary>
+    internal void R7ZZ(ListCell<Edge> cell)
+    {
+      if (U7ZB != null)
+      {
+        U7ZB.RemoveCell(cell);
+        SameLayerEdgeCount = U7ZB.tRP;
+        FirstSameLayerEdgeCell = U7ZB.FirstCell;
+        if (U7ZB.tRP == 0)
+        {
+          U7ZB = null;
+        }
+      }
+    }
+
+    /// <summary>
+    /// The result is a same-layer center node whose type has been changed to a proxy for an edge at
+    /// the group node.
+    /// </summary>
+    internal static i7Z0 b7Z6(LayoutGrid.Column column, Node groupNode, HierarchicalLayoutLayer layer, Edge edge)
+    {
+      n7Zf proxy = new n7Zf(edge, column) { Type = HierarchicalLayoutNodeType.ProxyForEdgeAtGroup, AssociatedNode = groupNode, GroupNode = groupNode };
+      proxy.h78t(layer);
+      return proxy;
+    }
+  }
+
+  internal class E7ZC : HierarchicalLayoutEdgeContext
+  {
+    private readonly bool isRecursive;
+    private readonly bool originalReversed;
+
+    public override bool UpperSameLayerEdge
+    {
+      get
+      {
+        // Source port constraints take priority. The target is consulted only when the source
+        // decides nothing. The stored fallback applies only when neither end decides.
+        LayoutPortCandidate sourceCandidate = SelectedSourcePortCandidate;
+        LayoutPortCandidate targetCandidate = SelectedTargetPortCandidate;
+        if (sourceCandidate != null)
+        {
+          if (sourceCandidate.Sjk())
+          {
+            return true;
+          }
+          if (sourceCandidate.njF())
+          {
+            return false;
+          }
+        }
+        if (targetCandidate != null)
+        {
+          if (targetCandidate.Sjk())
+          {
+            return true;
+          }
+          if (targetCandidate.njF())
+          {
+            return false;
+          }
+        }
+        return FallbackUpperSameLayerEdge;
+      }
+    }
+
+    private E7ZC(Edge edge, HierarchicalLayoutEdgeContext context, bool recursive = false)
+        : base(edge, null)
+    {
+      // The reversal state at construction is kept separately, because ANj4 consults it later when
+      // the direction changes.
+      originalReversed = context.Reversed;
+      isRecursive = recursive;
+      Type = HierarchicalLayoutEdgeType.Regular;
+      base.Reversed = context.Reversed;
+      EdgeDescriptor = context.EdgeDescriptor;
+      FallbackUpperSameLayerEdge = context.FallbackUpperSameLayerEdge;
+      Thickness = context.Thickness;
+      CrossingCost = context.CrossingCost;
+      CriticalEdgePriority = context.CriticalEdgePriority;
+    }
+
+    public static E7ZC H7Z4(Edge edge, HierarchicalLayoutEdgeContext context)
+    {
+      return new E7ZC(edge, context, false);
+    }
+
+    /// <summary>
+    /// This copies only the source-side port data. The target side stays at its defaults.
+    /// </summary>
+    public static E7ZC U7Zz(Edge edge, HierarchicalLayoutEdgeContext context)
+    {
+      E7ZC result = new E7ZC(edge, context, false)
+      {
+        SelectedSourcePortCandidate = context.SelectedSourcePortCandidate,
+        SourcePortCandidates = context.SourcePortCandidates,
+        SourcePortAlignment = context.SourcePortAlignment
+      };
+      result.z7xC(context.Y7xB());
+      result.SourcePortGroup = context.SourcePortGroup;
+      result.SourceGroup = context.SourceGroup;
+      return result;
+    }
+
+    /// <summary>
+    /// This copies only the target-side port data.
+    /// </summary>
+    public static E7ZC S7sd(Edge edge, HierarchicalLayoutEdgeContext context)
+    {
+      E7ZC result = new E7ZC(edge, context, false)
+      {
+        SelectedTargetPortCandidate = context.SelectedTargetPortCandidate,
+        TargetPortCandidates = context.TargetPortCandidates,
+        TargetPortAlignment = context.TargetPortAlignment
+      };
+      result.E78d(context.h7xz());
+      result.TargetPortGroup = context.TargetPortGroup;
+      result.TargetGroup = context.TargetGroup;
+      return result;
+    }
+
+    public static E7ZC v7sW(Edge edge, HierarchicalLayoutEdgeContext context)
+    {
+      E7ZC result = new E7ZC(edge, context, true)
+      {
+        SelectedSourcePortCandidate = context.SelectedSourcePortCandidate,
+        SourcePortCandidates = context.SourcePortCandidates,
+        SourcePortAlignment = context.SourcePortAlignment
+      };
+      result.z7xC(context.Y7xB());
+      result.SourcePortGroup = context.SourcePortGroup;
+      result.SourceGroup = context.SourceGroup;
+      return result;
+    }
+
+    public static E7ZC V7s2(Edge edge, HierarchicalLayoutEdgeContext context)
+    {
+      E7ZC result = new E7ZC(edge, context, true)
+      {
+        SelectedTargetPortCandidate = context.SelectedTargetPortCandidate,
+        TargetPortCandidates = context.TargetPortCandidates,
+        TargetPortAlignment = context.TargetPortAlignment
+      };
+      result.E78d(context.h7xz());
+      result.TargetPortGroup = context.TargetPortGroup;
+      result.TargetGroup = context.TargetGroup;
+      return result;
+    }
+
+    /// <summary>
+    /// The context's target data becomes the new source, and the reversal flag is inverted to match
+    /// the swapped direction.
+    /// </summary>
+    public static E7ZC T7sg(Edge edge, HierarchicalLayoutEdgeContext context)
+    {
+      E7ZC result = new E7ZC(edge, context, false)
+      {
+        SelectedSourcePortCandidate = context.SelectedTargetPortCandidate,
+        SourcePortCandidates = context.TargetPortCandidates,
+        SourcePortAlignment = context.TargetPortAlignment
+      };
+      result.z7xC(context.h7xz());
+      result.SourcePortGroup = context.TargetPortGroup;
+      result.SourceGroup = context.TargetGroup;
+      result.g7xs(!context.Reversed);
+      return result;
+    }
+
+    /// <summary>
+    /// The context's source data becomes the new target, and the flag is inverted as well.
+    /// </summary>
+    public static E7ZC r7s7(Edge edge, HierarchicalLayoutEdgeContext context)
+    {
+      E7ZC result = new E7ZC(edge, context, false)
+      {
+        SelectedTargetPortCandidate = context.SelectedSourcePortCandidate,
+        TargetPortCandidates = context.SourcePortCandidates,
+        TargetPortAlignment = context.SourcePortAlignment
+      };
+      result.E78d(context.Y7xB());
+      result.TargetPortGroup = context.SourcePortGroup;
+      result.TargetGroup = context.SourceGroup;
+      result.g7xs(!context.Reversed);
+      return result;
+    }
+
+    [SpecialName]
+    internal override void ANj4(bool reversed)
+    {
+      // Only recursive contexts may change direction. Setting the same direction again does
+      // nothing.
+      if (!isRecursive)
+      {
+        throw new InvalidOperationException("Reversing dummy edge context is only supported for recursive edges");
+      }
+      if (Reversed == reversed)
+      {
+        return;
+      }
+      // Port data is swapped only when the context was not reversed at construction. The flag
+      // itself is always updated.
+      if (!originalReversed)
+      {
+        LayoutPortCandidate sourceCandidate = SelectedSourcePortCandidate;
+        EdgePortCandidates candidates = SourcePortCandidates;
+        var alignment = SourcePortAlignment;
+        int sourceValue = Y7xB();
+        var portGroup = SourcePortGroup;
+        var group = SourceGroup;
+        SelectedSourcePortCandidate = SelectedTargetPortCandidate;
+        SourcePortCandidates = TargetPortCandidates;
+        SourcePortAlignment = TargetPortAlignment;
+        z7xC(h7xz());
+        SourcePortGroup = TargetPortGroup;
+        SourceGroup = TargetGroup;
+        SelectedTargetPortCandidate = sourceCandidate;
+        TargetPortCandidates = candidates;
+        TargetPortAlignment = alignment;
+        E78d(sourceValue);
+        TargetPortGroup = portGroup;
+        TargetGroup = group;
+      }
+      base.Reversed = reversed;
+    }
+  }
+}

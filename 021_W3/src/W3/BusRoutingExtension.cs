@@ -1,0 +1,930 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using zaldaNia.Geometry;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Router;
+using zaldaNia.Utils;
+
+namespace W3
+{
+  sealed class BusRoutingExtension : PathSearchExtension
+  {
+    private VWAC busStructure;
+    private List<PartitionCell> busSourceCells;
+    private Myk<PartitionCell, Node> cellToBusNode;
+
+    protected internal override void Initialize(PathSearchConfiguration configuration)
+    {
+      base.Initialize(configuration);
+      busStructure = configuration.LW9S().xWwg();
+      if (busStructure != null)
+      {
+        gWS3 partition = configuration.lW9D();
+        busSourceCells = new List<PartitionCell>();
+        cellToBusNode = new Myk<PartitionCell, Node>();
+        System.Collections.Generic.HashSet<PartitionCell> visitedCells = new System.Collections.Generic.HashSet<PartitionCell>();
+        foreach (EWE4 busNode in busStructure.dWEE())
+        {
+          if (busNode.dWEz())
+          {
+            foreach (PartitionCell cell in partition.JWSu(busNode.iW37()))
+            {
+              // A cell covered by several bus nodes is kept once and mapped to the first bus node
+              // that reached it.
+              if (visitedCells.Add(cell))
+              {
+                busSourceCells.Add(cell);
+                cellToBusNode[cell] = busNode.iW37();
+              }
+            }
+          }
+        }
+      }
+    }
+
+    protected internal override void InitializeCurrentPathRequest()
+    {
+      if (busStructure != null)
+      {
+        Context.iW9b();
+        RoutingObstacle target = Context.CurrentRequest.Target;
+        foreach (PartitionCell cell in busSourceCells)
+        {
+          if (!ContainsObstacle(cell, target))
+          {
+            Context.AddSourceCell(cell);
+          }
+        }
+        // If every bus cell holds the target obstacle, all of them are used anyway so the search
+        // still has a start.
+        if (Context.SourceCellCount() == 0)
+        {
+          foreach (PartitionCell cell in busSourceCells)
+          {
+            Context.AddSourceCell(cell);
+          }
+        }
+      }
+    }
+
+    protected internal override void AppendStartEntrances(IList<CellEntrance> entrances)
+    {
+      if (busStructure == null)
+      {
+        return;
+      }
+      for (int i = 0, count = Context.SourceCellCount(); i < count; i++)
+      {
+        PartitionCell sourceCell = Context.GetSourceCell(i);
+        CellEntrance sourceEntrance = new CellEntrance(sourceCell);
+        IList<PartitionCell> neighbors = Configuration.Partition.GetNeighbors(sourceCell);
+        for (int j = 0; j < neighbors.Count; j++)
+        {
+          PartitionCell neighbor = neighbors[j];
+          if (!Context.IsSourceCell(neighbor))
+          {
+            OrthogonalInterval commonInterval = vWar.LWa4(sourceCell, neighbor);
+            // Only shared borders of length 1 get an entrance; its interval collapses to the
+            // border's midpoint, e.g. a border from 10 to 11 gives center 10.5.
+            if (System.Math.Abs(commonInterval.Range.Size - 1) < 0.000001)
+            {
+              double center = commonInterval.Minimum + commonInterval.Range.Size * 0.5;
+              OrthogonalInterval enterInterval = new OrthogonalInterval(center, center, commonInterval.Location, commonInterval.Vertical);
+              CellEntrance entrance = new CellEntrance(neighbor);
+              entrance.PreviousEntrance = sourceEntrance;
+              entrance.EnterInterval = enterInterval;
+              entrance.EnterDirection = vWar.kW9d(sourceEntrance, neighbor);
+              entrances.Add(entrance);
+            }
+          }
+        }
+      }
+    }
+
+    protected internal override double CalculateStartEntranceCost(CellEntrance entrance)
+    {
+      if (busStructure == null)
+      {
+        return 0;
+      }
+      // Entrances built in AppendStartEntrances have a zero-length interval, so this test matches
+      // other start entrances, not those.
+      if (System.Math.Abs(entrance.EnterInterval.Range.Size - 1) < 0.000001)
+      {
+        return Context.CurrentEdgeDescriptor.EdgeRouterCosts.BendCost*2;
+      }
+      return 0;
+    }
+
+    private bool ContainsObstacle(PartitionCell cell, RoutingObstacle obstacle)
+    {
+      return Configuration.Partition.GetObstacles(cell).Contains(obstacle);
+    }
+
+    protected internal override void FinalizeCurrentEdge()
+    {
+      if (busStructure != null)
+      {
+        LayoutGraph graph = Configuration.Graph;
+        // The first entrance of the found path tells which bus node the route really starts from;
+        // the edge is then re-attached to that node.
+        PartitionCell firstCell = Context.MW9I().AWac(Context.CurrentEdge).GetEntrance(0).Cell;
+        Node busNode = cellToBusNode[firstCell];
+        Edge edge = Context.CurrentEdge;
+        if (busNode != null && !Object.ReferenceEquals(edge.Source, busNode))
+        {
+          graph.ChangeEdge(edge, busNode, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
+        }
+      }
+    }
+
+    protected internal override void CleanUp()
+    {
+      busStructure = null;
+      busSourceCells = null;
+      cellToBusNode = null;
+    }
+
+    static internal IList<BusDescriptor> CollectBusDescriptors(LayoutGraph graph, System.Collections.Generic.IDictionary<BusDescriptor, YList<Edge>> busEdges)
+    {
+      System.Collections.Generic.List<BusDescriptor> result = new System.Collections.Generic.List<BusDescriptor>();
+      IMapper<Edge, BusDescriptor> descriptors = graph.Context.GetItemData<BusDescriptor>(EdgeRouter.BusDescriptorDataKey);
+      if (descriptors == null)
+      {
+        return result;
+      }
+      foreach (Edge edge in graph.Edges)
+      {
+        BusDescriptor descriptor = descriptors[edge];
+        if (descriptor != null)
+        {
+          if (!busEdges.ContainsKey(descriptor))
+          {
+            busEdges[descriptor] = new YList<Edge>();
+          }
+          YList<Edge> edges = busEdges[descriptor];
+          edges.Add(edge);
+          PointD[] busPoints = descriptor.BusPoints;
+          bool hasBusPoints = busPoints != null && busPoints.Length > 0;
+          // A descriptor is listed once: without bus points it needs a second edge to form a bus,
+          // with bus points the first edge suffices. Counting exactly 2 or 1 keeps later edges
+          // from adding it again.
+          if ((edges.Count == 2 && !hasBusPoints) || (edges.Count == 1 & hasBusPoints))
+          {
+            result.Add(descriptor);
+          }
+        }
+      }
+      return result;
+    }
+
+    static internal System.Collections.Generic.List<VWAC> CreateBuses(LayoutGraph graph, yWje data)
+    {
+      Myk<BusDescriptor, YList<Edge>> busEdges = new Myk<BusDescriptor, YList<Edge>>();
+      IList<BusDescriptor> descriptors = CollectBusDescriptors(graph, busEdges);
+      System.Collections.Generic.List<VWAC> buses = new System.Collections.Generic.List<VWAC>(descriptors.Count);
+      foreach (BusDescriptor descriptor in descriptors)
+      {
+        YList<Edge> edges = busEdges[descriptor];
+        if (HasEdgeToRoute(edges, data))
+        {
+          VWAC bus;
+          if (descriptor.BusPoints != null)
+          {
+            data.bWjP(descriptor);
+          }
+          else if (HasFixedEdge(edges, data))
+          {
+            System.Collections.Generic.ISet<Edge> disconnected = FindDisconnectedEdges(graph, edges, data);
+            // Disconnected fixed edges are removed through the cursor so the list stays valid
+            // while iterating.
+            if (!Y7L.K7e(disconnected))
+            {
+              ICursor<Edge> cursor = edges.tR3();
+              while (cursor.Ok)
+              {
+                Edge edge = cursor.Current;
+                if (disconnected.Contains(edge))
+                {
+                  edges.QRE(cursor);
+                }
+                cursor.Next();
+              }
+            }
+          }
+          bus = new VWAC(edges, descriptor);
+          buses.Add(bus);
+        }
+      }
+      // Buses with more edges come first.
+      buses.Sort(CreateEdgeCountComparer());
+      return buses;
+    }
+
+    private static IComparer<VWAC> CreateEdgeCountComparer()
+    {
+      return H7n.G7H<VWAC>((bus1, bus2) =>
+          {
+            return H7n.N79(bus2.TWAz().Count, bus1.TWAz().Count);
+          });
+    }
+
+    private static System.Collections.Generic.ISet<Edge> FindDisconnectedEdges(LayoutGraph graph, YList<Edge> edges, yWje data)
+    {
+      YList<IPlaneObject> segments = new YList<IPlaneObject>();
+      LayoutGraph structureGraph = LayoutGraph.CreateStructureGraph();
+      IMapper<Node, Edge> nodeToEdge = structureGraph.CreateNodeDataMap<Edge>();
+      System.Collections.Generic.HashSet<Edge> result = new System.Collections.Generic.HashSet<Edge>();
+      foreach (Edge edge in edges)
+      {
+        if (data == null || !data.jWwE(edge))
+        {
+          PointD[] path;
+          // Edges that cannot give a path are reported as disconnected right away.
+          if (hWph.fWp6(edge, 0.000001))
+          {
+            path = rXAg.JXAN(edge);
+          }
+          else if (EdgeRouter.gWPT(edge, graph))
+          {
+            path = hWph.TWpV(edge, AW3H.DW3I, null, null);
+          }
+          else
+          {
+            result.Add(edge);
+            continue;
+          }
+          Node edgeNode = structureGraph.CreateNode();
+          nodeToEdge[edgeNode] = edge;
+          for (int i = 1; i < path.Length; i++)
+          {
+            LineSegment segment = new LineSegment(path[i - 1], path[i]);
+            segments.Add(new SegmentOwner(segment, edgeNode));
+          }
+        }
+      }
+      // Each crossing of segments from two different edges links their nodes in the structure
+      // graph, so connected components are groups of touching edges.
+      UXaO.eXao(segments, new IntersectionHandler(structureGraph));
+      YList<Node>[] components;
+      components = bXbk.IXbh(structureGraph, null);
+      // Keeping the largest component: all other edges are reported as disconnected from the bus.
+      if (components.Length <= 1)
+      {
+        return result;
+      }
+      int largestIndex = 0;
+      for (int i = 1; i < components.Length; i++)
+      {
+        if (components[i].Count > components[largestIndex].Count)
+        {
+          largestIndex = i;
+        }
+      }
+      for (int i = 0; i < components.Length; i++)
+      {
+        if (i != largestIndex)
+        {
+          foreach (Node node in components[i])
+          {
+            result.Add(nodeToEdge[node]);
+          }
+        }
+      }
+      return result;
+    }
+
+    private static bool HasFixedEdge(YList<Edge> edges, yWje data)
+    {
+      foreach (Edge edge in edges)
+      {
+        if (!data.jWwE(edge))
+        {
+          return true;
+        }
+      }
+      return false;
+    }
+
+    private static bool HasEdgeToRoute(YList<Edge> edges, yWje data)
+    {
+      foreach (Edge edge in edges)
+      {
+        if (data.jWwE(edge))
+        {
+          return true;
+        }
+      }
+      return false;
+    }
+
+    private static void SplitFixedEdge(Edge edge, LayoutGraph graph, VWAC bus, yWje data, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges)
+    {
+      // A fixed edge whose port already lies inside a bus node is left whole.
+      if (IsInsideBusNode(bus, edge.SourcePortLocation) || IsInsideBusNode(bus, edge.TargetPortLocation))
+      {
+        return;
+      }
+      YList<PointD> sourcePath = new YList<PointD>();
+      sourcePath.AddFirst(edge.SourcePortLocation);
+      Intersection sourceIntersection = null;
+      // The path is walked from the source until the first bus node is hit; points are prepended,
+      // so sourcePath ends up ordered from the hit point back to the source port.
+      foreach (LineSegment segment in rXAg.sXAY(edge))
+      {
+        sourceIntersection = FindClosestIntersection(bus, segment);
+        if (sourceIntersection == null)
+        {
+          sourcePath.AddFirst(segment.SecondEndPoint);
+        }
+        else
+        {
+          sourcePath.AddFirst(sourceIntersection.Point);
+          break;
+        }
+      }
+      if (sourceIntersection == null)
+      {
+        return;
+      }
+      Edge sourceEdge = data.KWjU(sourceIntersection.Node, edge.Source);
+      rXAg.TXAy(sourceEdge, sourcePath);
+      data.sWwd(sourceEdge);
+      data.EWw3(sourceEdge, false);
+      originalEdges[sourceEdge] = new YList<Edge>(edge);
+      GroupKey sourceKey = new GroupKey(edge, data, bus.lWEU(), true);
+      groupEdges[sourceKey] = sourceEdge;
+      bus.eWEW(edge, sourceEdge, true);
+      YList<PointD> targetPath = new YList<PointD>();
+      targetPath.AddFirst(edge.TargetPortLocation);
+      Intersection targetIntersection = null;
+      // Reversing the path lets the same first-hit search run from the target side.
+      foreach (LineSegment segment in rXAg.eXAM(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Reverse(rXAg.JXAN(edge))))) {
+        targetIntersection = FindClosestIntersection(bus, segment);
+        if (targetIntersection == null) {
+          targetPath.AddFirst(segment.SecondEndPoint);
+        } else {
+          targetPath.AddFirst(targetIntersection.Point);
+          break;
+        }
+      }
+      // The original edge is removed only when both ends were cut off; with only a source hit the
+      // source piece exists while the edge stays in the graph.
+      if (targetIntersection != null)
+      {
+        Edge targetEdge = data.KWjU(targetIntersection.Node, edge.Target);
+        rXAg.TXAy(targetEdge, targetPath);
+        data.sWwd(targetEdge);
+        data.EWw3(targetEdge, false);
+        originalEdges[targetEdge] = new YList<Edge>(edge);
+        GroupKey targetKey = new GroupKey(edge, data, bus.lWEU(), false);
+        groupEdges[targetKey] = targetEdge;
+        bus.eWEW(edge, targetEdge, false);
+        graph.Remove(edge);
+      }
+    }
+
+    private static bool IsInsideBusNode(VWAC bus, PointD point)
+    {
+      foreach (EWE4 busNode in bus.dWEE())
+      {
+        if (SSU.xD3(busNode.iW37().Layout.Bounds, point))
+        {
+          return true;
+        }
+      }
+      return false;
+    }
+
+    private static Intersection FindClosestIntersection(VWAC bus, LineSegment segment)
+    {
+      Intersection closest = null;
+      PointD start = segment.FirstEndPoint;
+      foreach (EWE4 busNode in bus.dWEE())
+      {
+        PointD? intersectionPoint = zaldaNia.Geometry.OrientedRectangleExtensions.IntersectionPoint(new zaldaNia.Geometry.OrientedRectangle(busNode.iW37().Layout.Bounds), segment.FirstEndPoint, segment.SecondEndPoint, 0.000001);
+        if (intersectionPoint != null)
+        {
+          double distance = zaldaNia.Geometry.PointD.Distance(start, intersectionPoint.Value);
+          if (closest == null || closest.Distance > distance)
+          {
+            closest = new Intersection(busNode.iW37(), intersectionPoint.Value, distance);
+          }
+        }
+      }
+      return closest;
+    }
+
+    static internal bool PrepareBusRouting(LayoutGraph graph, yWje data, EdgeRouter router, VWAC bus, double gridSpacing, YList<YList<LineSegment>> previousBackbones)
+    {
+      YList<LineSegment> backbone = CalculateBackbone(graph, bus, router, data, gridSpacing);
+      // An identical backbone to one already tried means another round would repeat the same
+      // result, so the caller is told to stop.
+      if (ContainsSameSegments(previousBackbones, backbone))
+      {
+        return false;
+      }
+      previousBackbones.Add(backbone);
+      bus.hWE7(graph, backbone, data);
+      System.Collections.Generic.IDictionary<GroupKey, Edge> groupEdges = new Myk<GroupKey, Edge>();
+      IMapper<Edge, YList<Edge>> originalEdges = VAY.TAP<Edge, YList<Edge>>();
+      // All connector edges of routed bus edges hang off this first bus node; later code only
+      // looks at its edges.
+      Node firstBusNode = Y7L.k7u(bus.dWEE()).Next().iW37();
+      // Fixed edges are split before routed edges are connected so that their pieces are already
+      // registered in groupEdges and can be reused by ConnectToBusNode.
+      foreach (Edge fixedEdge in GetFixedEdges(bus, data, graph))
+      {
+        SplitFixedEdge(fixedEdge, graph, bus, data, groupEdges, originalEdges);
+      }
+      foreach (Edge edge in bus.TWAz())
+      {
+        if (data.jWwE(edge))
+        {
+          ConnectToBusNode(data, bus, groupEdges, originalEdges, firstBusNode, edge, true);
+          ConnectToBusNode(data, bus, groupEdges, originalEdges, firstBusNode, edge, false);
+          graph.Remove(edge);
+        }
+      }
+      foreach (Edge busEdge in firstBusNode.Edges)
+      {
+        YList<Edge> represented = originalEdges[busEdge];
+        if (represented != null && represented.Count != 0)
+        {
+          EdgeRouterEdgeDescriptor descriptor = data.GWjc(represented.First).CreateCopy();
+          descriptor.IntermediateRoutingPoints = null;
+          descriptor.DirectGroupContentEdgeRouting = false;
+          double minimumLastSegmentLength = 0;
+          foreach (Edge original in represented)
+          {
+            EdgeRouterEdgeDescriptor originalDescriptor = data.GWjc(original);
+            // When the connector reaches the original edge's source, the bus end is where that
+            // edge's first segment was, so its first-segment minimum becomes the connector's
+            // last-segment minimum.
+            if (Object.ReferenceEquals(busEdge.Target, original.Source))
+            {
+              minimumLastSegmentLength = System.Math.Max(minimumLastSegmentLength, originalDescriptor.MinimumFirstSegmentLength);
+            }
+            else
+            {
+              minimumLastSegmentLength = System.Math.Max(minimumLastSegmentLength, originalDescriptor.MinimumLastSegmentLength);
+            }
+          }
+          descriptor.MinimumLastSegmentLength = minimumLastSegmentLength;
+          // The connector starts inside the bus structure, so it gets only a small fixed first
+          // segment and no corner distance.
+          descriptor.MinimumFirstSegmentLength = 3;
+          descriptor.MinimumNodeCornerDistance = 0;
+          data.AWjq(busEdge, descriptor);
+          CopyPortCandidates(represented.First, busEdge, data);
+        }
+      }
+      return true;
+    }
+
+    private static bool ContainsSameSegments(YList<YList<LineSegment>> segmentLists, YList<LineSegment> segments)
+    {
+      foreach (YList<LineSegment> other in segmentLists)
+      {
+        if (other.Count == segments.Count)
+        {
+          bool same = true;
+          ICursor<LineSegment> otherCursor = other.GetCursor();
+          ICursor<LineSegment> cursor = segments.GetCursor();
+          while (cursor.Ok)
+          {
+            LineSegment otherSegment = otherCursor.Current;
+            LineSegment segment = cursor.Current;
+            if (otherSegment.FirstEndPoint != segment.FirstEndPoint ||
+              otherSegment.SecondEndPoint != segment.SecondEndPoint)
+            {
+              same = false;
+              break;
+            }
+            cursor.Next();
+            otherCursor.Next();
+          }
+          if (same)
+          {
+            return true;
+          }
+        }
+      }
+      return false;
+    }
+
+    private static void ConnectToBusNode(yWje data, VWAC bus, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges, Node busNode, Edge edge, bool atSource)
+    {
+      GroupKey key = new GroupKey(edge, data, bus.lWEU(), atSource);
+      // Edges with the same end node and group id share one connector edge; the connector always
+      // points from the bus node toward the end node, hence the offset goes on its target port.
+      Edge busEdge = groupEdges[key];
+      if (busEdge == null)
+      {
+        Node endNode = atSource ? edge.Source : edge.Target;
+        busEdge = data.KWjU(busNode, endNode);
+        PointD portOffset = atSource ? edge.SourcePortOffset : edge.TargetPortOffset;
+        busEdge.TargetPortOffset = portOffset;
+        data.sWwd(busEdge);
+        data.EWw3(busEdge, true);
+        groupEdges[key] = busEdge;
+        originalEdges[busEdge] = new YList<Edge>();
+      }
+      bus.eWEW(edge, busEdge, atSource);
+      originalEdges[busEdge].Add(edge);
+    }
+
+    private static void CopyPortCandidates(Edge original, Edge busEdge, yWje data)
+    {
+      bool atSource = Object.ReferenceEquals(busEdge.Target, original.Source);
+      System.Collections.Generic.IEnumerable<LayoutPortCandidate> candidates = data.lWjk(original, atSource);
+      if (candidates != null)
+      {
+        data.TWjf(busEdge, candidates, false);
+      }
+    }
+
+    private static YList<LineSegment> CalculateBackbone(LayoutGraph graph, VWAC bus, EdgeRouter router, yWje data, double gridSpacing)
+    {
+      YList<LineSegment> backbone;
+      if (bus.kWEX())
+      {
+        backbone = new YList<LineSegment>();
+        foreach (LineSegment segment in rXAg.eXAM(bus.GWA4()))
+        {
+          backbone.Add(segment);
+        }
+      }
+      else
+      {
+        LayoutGraphHider hider = new LayoutGraphHider(graph);
+        // The bus's own edges are hidden so they do not act as obstacles for their backbone.
+        hider.HideEdges(bus.TWAz());
+        // Bus nodes are grown on every side by the largest of the node-to-edge distance and the
+        // edges' minimum first and last segment lengths, so the backbone keeps that space; e.g.
+        // distance 5 and minimum segment 10 grows a 40x20 node to 60x40 around the same center.
+        IMapper<Node, SizeD> originalSizes = EnlargeNodes(graph, bus, data, router.MinimumNodeToEdgeDistance);
+        double minimumBackboneSegmentLength = bus.lWEU().MinimumBackboneSegmentLength;
+        xWNz backboneCalculator = new xWNz(router, minimumBackboneSegmentLength, bus.eWEJ(), gridSpacing);
+        YList<Edge> fixedEdges = GetFixedEdges(bus, data, graph);
+        if (fixedEdges.Count == 0)
+        {
+          Edge firstEdge = bus.TWAz().First;
+          EdgeRouterEdgeDescriptor descriptor= data.GWjc(firstEdge);
+          backbone = backboneCalculator.aWL7(graph, bus, descriptor.EdgeRouterCosts, originalSizes);
+        }
+        else
+        {
+          backbone = CalculateBackboneFromEdges(graph, fixedEdges, backboneCalculator);
+        }
+        // Sizes are restored before unhiding so the graph is back in its prior state.
+        RestoreNodeSizes(graph, bus, originalSizes);
+        hider.UnhideAll();
+      }
+      // Every later step needs at least one backbone segment, so an empty result is an error.
+      if (backbone == null || backbone.Count == 0)
+      {
+        throw new InvalidOperationException("No backbone/bus segments!");
+      }
+      return backbone;
+    }
+
+    private static YList<Edge> GetFixedEdges(VWAC bus, yWje data, LayoutGraph graph)
+    {
+      YList<Edge> result = new YList<Edge>();
+      foreach (Edge edge in bus.TWAz())
+      {
+        if (!data.jWwE(edge)
+          && EdgeRouter.gWPT(edge, graph))
+        {
+          result.Add(edge);
+        }
+      }
+      return result;
+    }
+
+    private static YList<LineSegment> CalculateBackboneFromEdges(LayoutGraph graph, YList<Edge> edges, xWNz backboneCalculator)
+    {
+      System.Collections.Generic.IList<PointD[]> paths = new System.Collections.Generic.List<PointD[]>();
+      foreach (Edge edge in edges)
+      {
+        if (hWph.fWp6(edge, 0.000001))
+        {
+          RectD sourceBounds = GetEnlargedBounds(edge.Source);
+          RectD targetBounds = GetEnlargedBounds(edge.Target);
+          PointD[] clippedPath = MDz.Wju(rXAg.JXAN(edge), sourceBounds, targetBounds);
+          paths.Add(clippedPath);
+        }
+        else if (EdgeRouter.gWPT(edge, graph))
+        {
+          PointD[] path = hWph.TWpV(edge, AW3H.DW3I, null, null);
+          RectD sourceBounds = GetEnlargedBounds(edge.Source);
+          RectD targetBounds = GetEnlargedBounds(edge.Target);
+          PointD[] clippedPath = MDz.Wju(path, sourceBounds, targetBounds);
+          paths.Add(clippedPath);
+        }
+      }
+      IList<LineSegment>[] segments = AW3H.DW3f(paths, 0);
+      return backboneCalculator.vWL1(segments);
+    }
+
+    private static RectD GetEnlargedBounds(Node node)
+    {
+      RectD bounds = node.Layout.Bounds;
+      // One unit of slack on each side lets clipping catch paths that end exactly on the node
+      // border.
+      return new RectD(bounds.X - 1, bounds.Y - 1, bounds.Width + 2, bounds.Height + 2);
+    }
+
+    private static void RestoreNodeSizes(LayoutGraph graph, VWAC bus, IMapper<Node, SizeD> originalSizes)
+    {
+      if (originalSizes != null)
+      {
+        foreach (Node node in bus.EWEd())
+        {
+          SizeD size = originalSizes[node];
+          PointD center = node.Layout.Center;
+          // Resizing moves the box, so the center is set again afterwards.
+          node.Layout.yX1m(size.Width, size.Height);
+          node.Layout.VX1L(center.X, center.Y);
+        }
+        graph.DisposeDataMap(originalSizes);
+      }
+    }
+
+    private static IMapper<Node, SizeD> EnlargeNodes(LayoutGraph graph, VWAC bus, yWje data, double minimumDistance)
+    {
+      double enlargement = minimumDistance;
+      IMapper<Node, SizeD> originalSizes = graph.CreateNodeDataMap<SizeD>();
+      foreach (Edge edge in bus.TWAz())
+      {
+        EdgeRouterEdgeDescriptor descriptor = data.GWjc(edge);
+        enlargement = System.Math.Max(enlargement, descriptor.MinimumFirstSegmentLength);
+        enlargement = System.Math.Max(enlargement, descriptor.MinimumLastSegmentLength);
+      }
+      if (enlargement > 0)
+      {
+        foreach (Node node in bus.EWEd())
+        {
+          SizeD size = new SizeD(node.Layout.Width, node.Layout.Height);
+          PointD center = node.Layout.Center;
+          originalSizes[node] = size;
+          node.Layout.yX1m(size.Width + enlargement*2, size.Height + enlargement*2);
+          node.Layout.VX1L(center.X, center.Y);
+        }
+        return originalSizes;
+      }
+      // Null means nothing was enlarged; RestoreNodeSizes then does nothing.
+      return null;
+    }
+
+    internal static void ApplyBusRoutes(LayoutGraph graph, VWAC bus, yWje data)
+    {
+      YList<Edge> busEdges = bus.TWAz();
+      bus.AWEu(data);
+      YList<Edge> additionalEdges = new YList<Edge>();
+      IMapper<Edge, YList<Node>> edgePaths = graph.CreateEdgeDataMap<YList<Node>>();
+      IMapper<Node, Edge> nodeToEdge = VAY.TAP<Node, Edge>();
+      foreach (Edge edge in busEdges)
+      {
+        if (data.jWwE(edge))
+        {
+          YList<Node> path = bus.tWE3(edge, additionalEdges, nodeToEdge);
+          edgePaths[edge] = path;
+        }
+      }
+      // Each insertion list ends with an anchor node; its other nodes are spliced into the anchor
+      // edge's path right after the anchor, keeping their order.
+      System.Collections.Generic.IList<YList<Node>> insertions = bus.gWEO(additionalEdges, nodeToEdge);
+      if (insertions != null)
+      {
+        foreach (YList<Node> insertion in insertions)
+        {
+          Node anchor = insertion.Pop();
+          Edge anchorEdge = nodeToEdge[anchor];
+          YList<Node> path = edgePaths[anchorEdge];
+          for (ListCell<Node> cell = path.FirstCell; cell != null; cell = cell.nmQ()) {
+            if (Object.ReferenceEquals(cell.Info, anchor)) {
+              foreach (Node node in insertion) {
+                cell = path.InsertAfter(node, cell);
+              }
+              break;
+            }
+          }
+        }
+      }
+      foreach (Edge edge in busEdges)
+      {
+        if (data.jWwE(edge))
+        {
+          YList<Node> path = edgePaths[edge];
+          Edge sourceEdge = bus.SWE2(edge, true);
+          CombinePaths(edge, sourceEdge, bus.SWE2(edge, false), bus.lWE1(path));
+        }
+        // Edges removed while preparing the bus are put back before the helper structure is torn
+        // down.
+        if (!graph.Contains(edge))
+        {
+          graph.Reinsert(edge);
+        }
+      }
+      bus.aWEl(graph);
+      bus.UWEg();
+      RemoveStraightBends(graph, busEdges);
+      graph.DisposeDataMap(edgePaths);
+    }
+
+    private static void RemoveStraightBends(LayoutGraph graph, YList<Edge> edges)
+    {
+      LayoutGraphHider hider = new LayoutGraphHider(graph);
+      hider.HideEdges(graph.Edges);
+      hider.jXAV(edges);
+      foreach (Edge edge in edges)
+      {
+        // A self-loop with exactly two bends is hidden so its bends, which may be collinear with
+        // the ports, are not removed and the loop does not collapse.
+        if (edge.SelfLoop && edge.Bends.Count == 2)
+        {
+          hider.Hide(edge);
+        }
+      }
+      new zaldaNia.Layout.RemoveCollinearBendsStage() { RemoveStraightOnly = true }.ApplyLayout(graph);
+      hider.UnhideAll();
+    }
+
+    private static void CombinePaths(Edge edge, Edge sourceEdge, Edge targetEdge, YList<PointD> busPath)
+    {
+      YList<PointD> points = new YList<PointD>();
+      YList<PointD> sourcePoints = rXAg.rXA5(sourceEdge);
+      if (!Object.ReferenceEquals(sourceEdge.Source, edge.Source))
+      {
+        sourcePoints.Reverse();
+      }
+      // The last source point and first target point are dropped because the bus path already
+      // starts and ends at those points.
+      sourcePoints.PopLast();
+      points.AddAll(sourcePoints);
+      points.AddAll(busPath);
+      YList<PointD> targetPoints = rXAg.rXA5(targetEdge);
+      if (!Object.ReferenceEquals(targetEdge.Target, edge.Target))
+      {
+        targetPoints.Reverse();
+      }
+      targetPoints.Pop();
+      points.AddAll(targetPoints);
+      // A self-loop with only three points gets its middle point doubled, giving two bends.
+      if (edge.SelfLoop && points.Count == 3)
+      {
+        ListCell<PointD> middleCell = points.GetCell(1);
+        PointD middle = middleCell.Info;
+        points.InsertAfter(middle, middleCell);
+      }
+      rXAg.TXAy(edge, points);
+    }
+
+    static readonly object DefaultEdgeGroupId = "DEFAULT_EDGE_GROUP_ID";
+    private class SegmentOwner : IPlaneObject
+    {
+      readonly LineSegment segment;
+      readonly Node node;
+
+      internal SegmentOwner(LineSegment segment, Node node)
+      {
+        this.segment = segment;
+        this.node = node;
+      }
+
+      public LineSegment Segment
+      {
+        get
+        {
+          return segment;
+        }
+      }
+
+      public Node Node
+      {
+        get
+        {
+          return node;
+        }
+      }
+
+      public RectD Bounds
+      {
+        get
+        {
+          return Segment.Bounds;
+        }
+      }
+    }
+    class GroupKey
+    {
+      readonly Node node;
+      readonly object groupId;
+
+      internal GroupKey(Edge edge, yWje data, BusDescriptor descriptor, bool atSource)
+      {
+        this.node = atSource ? edge.Source : edge.Target;
+        object id = data.wWjh(edge, atSource);
+        if (id != null)
+        {
+          this.groupId = id;
+          return;
+        }
+        // With automatic grouping, all ungrouped ends at the same node share one connector.
+        if (descriptor.AutomaticEdgeGrouping)
+        {
+          this.groupId = BusRoutingExtension.DefaultEdgeGroupId;
+          return;
+        }
+        this.groupId = UuO.Xuo(edge, atSource);
+      }
+
+      public override bool Equals(object obj)
+      {
+        if (Object.ReferenceEquals(this, obj))
+        {
+          return true;
+        }
+        if (obj == null || this.GetType() != obj.GetType())
+        {
+          return false;
+        }
+        GroupKey other = (GroupKey)obj;
+        if (!node.Equals(other.node))
+        {
+          return false;
+        }
+        // groupId is never null here: each constructor branch assigns a value.
+        if (!groupId.Equals(other.groupId))
+        {
+          return false;
+        }
+        return true;
+      }
+
+      public override int GetHashCode()
+      {
+        return HashCode.Combine(node, groupId);
+      }
+    }
+    private sealed class IntersectionHandler : UXaO.iNAo
+    {
+      private readonly LayoutGraph graph;
+
+      public IntersectionHandler(LayoutGraph graph)
+      {
+        this.graph = graph;
+      }
+
+      public void tNJY(object first, object second)
+      {
+        SegmentOwner firstOwner = (SegmentOwner)first;
+        SegmentOwner secondOwner = (SegmentOwner)second;
+        if (!Object.ReferenceEquals(firstOwner.Node, secondOwner.Node))
+        {
+          graph.CreateEdge(firstOwner.Node, secondOwner.Node);
+        }
+      }
+    }
+    private sealed class Intersection
+    {
+      readonly double distance;
+      readonly Node node;
+      readonly PointD point;
+      internal Intersection(Node node, PointD point, double distance)
+      {
+        this.node = node;
+        this.point = point;
+        this.distance = distance;
+      }
+
+      public double Distance
+      {
+        get
+        {
+          return distance;
+        }
+      }
+
+      public Node Node
+      {
+        get
+        {
+          return node;
+        }
+      }
+
+      public PointD Point
+      {
+        get
+        {
+          return point;
+        }
+      }
+    }
+  }
+}

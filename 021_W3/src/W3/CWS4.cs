@@ -1,0 +1,13 @@
+namespace W3
+{
+    using zaldaNia.Layout.Router;
+
+    /// <summary>
+    /// Results are reported through the context, together with the KWGH value passed in.
+    /// </summary>
+    internal interface CWS4
+    {
+        void MNiE(CellEntrance entrance, 
+                  PathSearchContext context, KWGH paths);
+    }
+}

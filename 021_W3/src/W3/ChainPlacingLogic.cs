@@ -1,0 +1,129 @@
+using System;
+using zaldaNia.Annotations;
+using zaldaNia.Geometry;
+using zaldaNia.Layout;
+using zaldaNia.Utils;
+namespace W3 {
+	
+	/// <summary>
+	/// Row/column placing logic that arranges the children of a local root as a chain.
+	/// </summary>
+	internal class ChainPlacingLogic : R9S {
+		private zaldaNia.Layout.Graph.Node currentRoot;
+
+		private Utc layout;
+
+		/// <summary>
+		/// Calculates the subtree shape using the adequate layout type.
+		/// </summary>
+		/// <param name="localRoot">The local root.</param>
+		/// <param name="nodeShape">The shape of the node at the local root position.</param>
+		/// <param name="combinedSubtreeShape">A shape that represents all the space that is occupied by the children.</param>
+		/// <param name="childrenSubtreeShapes">The list of subtree shapes of the children.</param>
+		/// <param name="commonLayout">The common subtree layout object.</param>
+		public override void oNof(zaldaNia.Layout.Graph.Node localRoot, kku nodeShape, kku combinedSubtreeShape, kku[] childrenSubtreeShapes, Utc commonLayout) {
+			currentRoot = localRoot;
+			layout = commonLayout;
+			// The children are copied into an array because they are indexed by position below,
+			// and childNodes[0] serves as the sample child.
+			var children = LinkedItemEnumerableExtensions.ToArray<zaldaNia.Layout.Graph.Node>(localRoot.nX3k);
+			CalculateChainLayouts(children, nodeShape, combinedSubtreeShape, childrenSubtreeShapes);
+			commonLayout.yqM(true);
+		}
+
+		/// <summary>
+		/// Calculates the chain structures possible from a given child node count
+		/// and children shape.
+		/// </summary>
+		/// <param name="childNodes">The list of child nodes.</param>
+		/// <param name="realChild">The real size of a child.</param>
+		/// <param name="resultChildShape">The shape of the rectangle to write the result into.</param>
+		/// <param name="childrenShape">The subtree shapes of the children.</param>
+		private void CalculateChainLayouts([NotNull] zaldaNia.Layout.Graph.Node[] childNodes, kku realChild, kku resultChildShape, [NotNull] kku[] childrenShape) {
+			var childrenWidths = new kku[childNodes.Length];
+			var childrenHeights = new kku[childNodes.Length];
+			layout.XtI(childNodes, childrenHeights, childrenWidths);
+			// this is the real w/h of the children extents...
+			var layoutSize = layout.Mq7(currentRoot);
+			// The casts to int drop the fractional part of the layout size.
+			int halfW = (int)layoutSize.Width;
+			int halfH = (int)layoutSize.Height;
+			var childW = childrenWidths[0];
+			var childH = childrenHeights[0];
+			// The loop begins at the larger of the root width and the last entry of the first
+			// child's width profile.
+			int offset = Math.Max(halfW, childW.dke(childW.pkM() - 1));
+			// Entries equal to int.MaxValue are treated as unbounded and skipped, and if every
+			// entry is unbounded the result is 0.
+			int min = FirstFiniteValue(childW);
+			// The upper bound is inclusive of max(halfW, min), so at least one candidate width is
+			// tried whenever offset does not exceed it.
+			int max = Math.Max(halfW, min) + 1;
+			for (int i = offset; i < max; i++) {
+				int height = halfH;
+				int width = halfW;
+				int spacing = layout.yts(childNodes[0], i, childH);
+				height += spacing;
+				// The width grows only while the height is still within the limit, since
+				// candidates past it are dropped anyway.
+				if (height < layout.utB()) {
+					width = Math.Max(width, childW.dke(spacing));
+				}
+				// A candidate is stored only if it fits both limits and its width does not go past
+				// the tried width i.
+				if (height < layout.utB() && width < layout.It6() && width <= i) {
+					nNo0(height, width, resultChildShape, realChild, childrenShape);
+				}
+			}
+		}
+
+		/// <summary>
+		/// In spite of the max, this returns the first finite entry of the profile, because the
+		/// loop stops at the first finite value it finds.
+		/// </summary>
+		private static int FirstFiniteValue([NotNull] kku shape) {
+			int w = 0;
+			for (int i = 0; i < shape.pkM(); i++) {
+				if (shape.dke(i) != int.MaxValue) {
+					w = Math.Max(w, shape.dke(i));
+					break;
+				}
+			}
+			return w;
+		}
+
+		/// <summary>
+		/// Corrects the stored child locations in each row.
+		/// </summary>
+		/// <param name="localRoot">The local root.</param>
+		/// <param name="originalNodeShape">The original node shape of the local root.</param>
+		/// <param name="commonLayout">The common subtree layout.</param>
+		public override void YNoI(zaldaNia.Layout.Graph.Node localRoot, SizeD originalNodeShape, Utc commonLayout) {
+			var childrenShapes = commonLayout.Oq2(localRoot);
+			var resultShape = commonLayout.Gqd(localRoot);
+			var layoutSize = commonLayout.Mq7(localRoot.GX3D);
+			// The node's own size is the lower bound, so the reported width never falls below the
+			// original node shape.
+			int halfW = (int)Math.Max(originalNodeShape.Width, layoutSize.Width);
+			int offset = childrenShapes[C9T].dke(halfW);
+			if (offset == 3) {
+				var locations = commonLayout.eqA(halfW, localRoot);
+				foreach (var child in localRoot.nX3k) {
+					commonLayout.Bqx(child, locations[child]);
+				}
+			}
+			// The stored offset is cast straight to a logic type, so the values in the C9T profile
+			// must be valid UtO members.
+			commonLayout.hq1(localRoot, (UtO)offset);
+			commonLayout.yqu(localRoot, new SizeD(halfW, resultShape.dke(halfW)));
+		}
+
+		/// <summary>
+		/// Returns the placing logic type.
+		/// </summary>
+		/// <returns>The RowCol logic type <see cref="UtO.Chain" />.</returns>
+		public override UtO yNoZ() {
+			return UtO.Chain;
+		}
+	}
+}

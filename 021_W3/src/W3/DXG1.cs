@@ -1,0 +1,14 @@
+namespace W3
+{
+    using System.Collections.Generic;
+    using zaldaNia.Layout.Graph;
+
+    /// <summary>
+    /// Both the graph argument and the returned node sequence are annotated as not null.
+    /// </summary>
+    internal interface DXG1
+    {        
+        [zaldaNia.Annotations.NotNull]
+        IEnumerable<Node> SNwV([zaldaNia.Annotations.NotNull] LayoutGraph graph);
+    }
+}

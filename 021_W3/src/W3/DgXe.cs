@@ -1,0 +1,179 @@
+using System;
+using System.Collections.Generic;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Utils;
+
+namespace W3
+{
+    /// <summary>
+    /// Decomposes each connector edge into a path of edges that follows the tree
+    /// structure from the source node up to the common ancestor and down to the target node.
+    /// </summary>
+    internal sealed class DgXe
+    {
+        private readonly tggX owner;
+        private readonly zaldaNia.Layout.Graph.LayoutGraph layoutGraph;
+        private readonly pgdW treeManager;
+
+        public DgXe(tggX parent)
+        {
+            owner = parent;
+            layoutGraph = owner.Lg7P();
+            treeManager = owner.Rg7x();
+        }
+
+        public static YList<Edge> UgXM(tggX parent)
+        {
+            DgXe prepareLocal = new DgXe(parent);
+            return prepareLocal.RgXx();
+        }
+
+        /// <summary>
+        /// Collects every edge that egX8 turned into a tree path. Mg7E and Cg7Y bracket the pass;
+        /// the edge array is read up front because egX8 adds and removes edges.
+        /// </summary>
+        public YList<Edge> RgXx()
+        {
+            YList<Edge> specEdges = new YList<Edge>();
+            owner.Mg7E();
+            Edge[] edges = layoutGraph.cXLe();
+            for (int i = 0; i < edges.Length; i++)
+            {
+                if (egX8(edges[i]) != null)
+                {
+                    specEdges.Add(edges[i]);
+                }
+            }
+
+            owner.Cg7Y();
+            return specEdges;
+        }
+
+        public YList<Edge> egX8(Edge edge)
+        {
+            // Edges already removed by an earlier call are skipped, so the two directions of one
+            // edge are handled only once.
+            if (!layoutGraph.Contains(edge))
+            {
+                return null;
+            }
+
+            // Always works on the primary direction of the edge.
+            if (owner.Wggy(edge))
+            {
+                edge = owner.Bggm(edge);
+            }
+            z2uB graph = owner.Rg7R().B2PE();
+
+            // retrieve a source to target tree path
+            Edge backEdge = owner.Bggm(edge);
+            YList<Edge> edgePath = null;
+            fgdu algoAddedSrcNode, algoAddedTgtNode;
+            algoAddedSrcNode = treeManager.tgdL(edge.Source);
+            algoAddedTgtNode = treeManager.tgdL(edge.Target);
+            // An edge whose end nodes share one tree node needs no decomposition and gives null.
+            if (Rgdw.AgdT(algoAddedSrcNode, algoAddedTgtNode))
+            {
+                return null;
+            }
+
+            YList<fgdu> algoTargetToRoot = new YList<fgdu>();
+            edgePath = new YList<Edge>();
+            owner.mggY(edge, edgePath);
+            // Raises the target side to the source's depth, pushing the skipped tree nodes so the
+            // downward half can be rebuilt in reverse. For example, depths 2 and 5 push the three
+            // target-side nodes at depths 5, 4 and 3.
+            while (algoAddedTgtNode.aND3() > algoAddedSrcNode.aND3())
+            {
+                algoTargetToRoot.Push(algoAddedTgtNode);
+                algoAddedTgtNode = (fgdu)algoAddedTgtNode.JNDm();
+            }
+
+            Edge
+            prevEdge = null;
+            Edge
+            prevBackEdge = null;
+
+            // compute path by subtree structure
+            fgdu algoAddedNodeTemp;
+            // Climbs both sides one level at a time until they meet at the common ancestor, adding
+            // an upward segment from the source side at each step.
+            while (!Rgdw.AgdT(algoAddedSrcNode, algoAddedTgtNode))
+            {
+                algoAddedNodeTemp = (fgdu)algoAddedSrcNode.JNDm();
+
+                Edge
+                currentEdge = layoutGraph.CreateEdge(algoAddedSrcNode.ggdR(), algoAddedNodeTemp.ggdR(), null,
+                    RelativePosition.After, null, RelativePosition.After);
+                owner.Pggr(currentEdge);
+                ListCell<Edge>
+                pos = edgePath.AddLast(currentEdge);
+                owner.FggP(currentEdge, pos);
+                owner.Aggl(currentEdge, edge);
+
+                if (prevEdge != null)
+                {
+                    owner.uggx(prevEdge, currentEdge);
+                }
+
+                if (algoAddedSrcNode.aND3() == algoAddedTgtNode.aND3())
+                {
+                    algoTargetToRoot.Push(algoAddedTgtNode);
+                    algoAddedTgtNode = (fgdu)algoAddedTgtNode.JNDm();
+                }
+
+                prevEdge = currentEdge;
+                algoAddedSrcNode = algoAddedNodeTemp;
+            }
+
+            // The common ancestor is pushed last, so the first pop creates a segment from it to
+            // itself. prevBackEdge is still null at that point, so the first downward segment is
+            // linked to the last upward one.
+            algoTargetToRoot.Push(algoAddedTgtNode);
+
+            // now run back down the path to the target
+            while (algoTargetToRoot.tRP != 0)
+            {
+                algoAddedTgtNode = algoTargetToRoot.Pop();
+
+                Edge
+                currentEdge = layoutGraph.CreateEdge(algoAddedSrcNode.ggdR(), algoAddedTgtNode.ggdR(), null,
+                    RelativePosition.After, null, RelativePosition.After);
+                owner.Pggr(currentEdge);
+                ListCell<Edge>
+                pos = edgePath.AddLast(currentEdge);
+                owner.FggP(currentEdge, pos);
+                owner.Aggl(currentEdge, edge);
+
+                owner.uggx(currentEdge, prevBackEdge);
+
+                if (prevEdge != null && prevBackEdge == null)
+                {
+                    owner.uggx(prevEdge, currentEdge);
+                }
+
+                prevBackEdge = currentEdge;
+                prevEdge = currentEdge;
+                algoAddedSrcNode = algoAddedTgtNode;
+            }
+
+            // connect the path with the edge
+            // connect first changed edge with source
+            owner.lggC(edge.Source, edge, edgePath.First);
+            owner.lggC(edge.Target, backEdge, owner.Bggm(edgePath.Last));
+
+            // notify the graph about the replaced edge
+            if (graph != null)
+            {
+                graph.N2RW(edge, edgePath);
+            }
+
+            // clean up
+            layoutGraph.Remove(edge);
+            layoutGraph.Remove(backEdge);
+
+            return edgePath;
+        }
+    }
+}

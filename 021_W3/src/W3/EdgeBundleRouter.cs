@@ -1,0 +1,823 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using zaldaNia.Geometry;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Utils;
+
+namespace W3
+{
+    internal class QX83 : CXxh
+    {
+        private readonly double radius;
+        private PointD center;
+        private IMapper<Node, PointD> positions;
+        private Node rootNode;
+        private readonly YList<Node> sourceNodes;
+        private readonly IMapper<Node, int> clusterIds;
+
+        public QX83(double radius, IEnumerable<Node> nodes, IMapper<Node, int> clusterIds)
+        {
+            this.radius = radius;
+            sourceNodes = new YList<Node>(nodes);
+            this.clusterIds = clusterIds;
+        }
+
+        public override void ApplyLayout([zaldaNia.Annotations.NotNull] LayoutGraph graph)
+        {
+            YX8A = graph.Context.GetData<EdgeBundling>(XX8E);
+            if (YX8A == null)
+            {
+                throw new InvalidOperationException("No DataProvider holding EdgeBundling instance registered");
+            }
+            nX8L = graph.CreateNodeDataMap<kNdT>();
+            oX8m = graph;
+            center = dX8y(graph.AXLM()).Value;
+            positions = VAY.TAP<Node, PointD>();
+            int nodeCount = graph.Nodes.Count;
+            RXxf();
+            YList<Node> leafNodes = CreateLeafNodes(sourceNodes, clusterIds);
+            IDictionary<object, W3e<Node>> clusters = new L1B<object, W3e<Node>>();
+            foreach (Node leaf in leafNodes)
+            {
+                object clusterId = mXxZ(leaf).rNdp();
+                if (clusters[clusterId] == null)
+                {
+                    clusters[clusterId] = new W3e<Node>();
+                }
+                clusters[clusterId].K3x(leaf);
+            }
+            double[] averageDistances = ComputeAverageDistances(clusters);
+            double[] offsets = ComputeOffsets(averageDistances, clusters.Count);
+            rootNode = graph.CreateNode();
+            nX8L[rootNode] = new kNdT(0);
+            positions[rootNode] = new PointD(center.X, center.Y);
+            foreach (Node leaf in leafNodes)
+            {
+                Node original = mXxZ(leaf).gNdh();
+                double x = original.Layout.CenterX;
+                double y = original.Layout.CenterY;
+                positions[leaf] = new PointD(x, y);
+            }
+            // The hierarchy is built three times over the same leaves, with direction 0, 1 and 2.
+            // The loop below pairs entry i of each list, so all three calls must create their
+            // helper nodes in the same order and count.
+            YList<Node> outNodes = BuildHierarchy(clusters, leafNodes, offsets, 0, rootNode, nodeCount);
+            YList<Node> inNodes = BuildHierarchy(clusters, leafNodes, offsets, 1, rootNode, nodeCount);
+            YList<Node> neutralNodes = BuildHierarchy(clusters, leafNodes, offsets, 2, rootNode, nodeCount);
+            for (int i = 0; i < outNodes.Count; i++)
+            {
+                Node outNode = outNodes[i];
+                Node inNode = inNodes[i];
+                Node neutralNode = neutralNodes[i];
+                kNdT inData = mXxZ(inNode);
+                kNdT outData = mXxZ(outNode);
+                outData.vNdU(inNode);
+                inData.vNdU(outNode);
+                outData.pNdn(neutralNode);
+                inData.pNdn(neutralNode);
+            }
+            kNdT rootData = mXxZ(rootNode);
+            rootData.vNdU(rootNode);
+            rootData.pNdn(rootNode);
+            ApplyDummyPositions();
+            BXxC(graph, CollectEdges());
+            RemoveDummyNodes();
+            vXx6(graph, graph.Edges, 4d);
+            graph.DisposeDataMap<kNdT>(nX8L);
+        }
+
+        private YList<Edge> CollectEdges()
+        {
+            YList<Edge> edges = new YList<Edge>();
+            foreach (Edge edge in oX8m.Edges)
+            {
+                if (!uXxV(edge))
+                {
+                    edges.Add(edge);
+                }
+            }
+            return edges;
+        }
+
+        private void RemoveDummyNodes()
+        {
+            foreach (Node node in oX8m.Nodes)
+            {
+                if (QXxp(node))
+                {
+                    oX8m.Remove(node);
+                }
+            }
+        }
+
+        private void ApplyDummyPositions()
+        {
+            foreach (Node node in oX8m.Nodes)
+            {
+                if (QXxp(node))
+                {
+                    PointD position = positions[node];
+                    node.Layout.VX1L(position.X, position.Y);
+                }
+            }
+        }
+
+        private YList<Node> BuildHierarchy(IDictionary<object, W3e<Node>> clusters, YList<Node> leafNodes, double[] offsets, sbyte direction, Node root, int nodeCount)
+        {
+            YList<Node> allNodes = new YList<Node>();
+            int clusterCount = clusters.Keys.Count;
+            double[] angles = new double[clusterCount];
+            for (int index = 0; index < angles.Length; index++)
+            {
+                int clusterSize = clusters[index].S3H();
+                // Each cluster's angular share is proportional to its size relative to the node
+                // count of the whole input graph. For example, 10 of 40 nodes gives π/2.
+                angles[index] = 2d * Math.PI * clusterSize / nodeCount;
+            }
+            YList<Node> levelNodes = new YList<Node>();
+            IMapper<Node, int> clusterOf = VAY.TAP<Node, int>();
+            foreach (Node leaf in leafNodes)
+            {
+                int clusterId = mXxZ(leaf).rNdp();
+                clusterOf[leaf] = clusterId;
+            }
+            for (int index = 0; index < clusterCount; index++)
+            {
+                W3e<Node> cluster = clusters[index];
+                cluster.C3T((node1, node2) =>
+                {
+                    if (clusterOf[node1] < clusterOf[node2])
+                    {
+                        return -1;
+                    }
+                    if (clusterOf[node1] == clusterOf[node2])
+                    {
+                        return 0;
+                    }
+                    return 1;
+                });
+                double angle = angles[index];
+                // This is the widest arc, in radians, that one group node may span. For example, a
+                // cluster covering 2π·30/60 ≈ 3.14 rad is split into ceil(3.14/1.2566) = 3 groups.
+                double maxAngle = 1.2566370614359172;
+                int size = cluster.S3H();
+                // A single-node cluster always gets exactly one group, whatever its arc.
+                int groupCount = size != 1 ? (int)Math.Ceiling(angle / maxAngle) : 1;
+                // With size 7 and groupCount 3, groupSize is 7/3 = 2 by integer division, so the
+                // loop below makes groups of 2, 2, 2 and 1. That gives more groups than
+                // groupCount, and the last group is partial.
+                int groupSize = size < groupCount ? size : size / groupCount;
+                for (int start = 0; start < size;)
+                {
+                    Node groupNode = oX8m.CreateNode();
+                    levelNodes.Add(groupNode);
+                    allNodes.Add(groupNode);
+                    kNdT data = new kNdT(0);
+                    nX8L[groupNode] = data;
+                    Node first = null;
+                    Node last = null;
+                    int end = Math.Min(start + groupSize, size);
+                    for (int k = start; k < end; k++)
+                    {
+                        Node member = cluster.G39(k);
+                        Connect(groupNode, member, direction);
+                        last = member;
+                        if (first == null)
+                        {
+                            first = member;
+                        }
+                    }
+                    // A group with one member has no end node, so PlaceNode places the group node
+                    // along that member's own radius instead of between two members.
+                    if (end - start > 1)
+                    {
+                        // Clusters with larger average spread get larger offsets, so their group
+                        // nodes sit further inward from the radius.
+                        PlaceNode(groupNode, first, last, radius - offsets[index], direction);
+                    }
+                    else
+                    {
+                        PlaceNode(groupNode, first, null, radius - offsets[index], direction);
+                    }
+                    start += groupSize;
+                }
+            }
+            // The two inner rings sit at radius/2 and radius/6 from the center. Only nodes that
+            // are still unattached in the current direction get a new parent at each level.
+            YList<Node> innerLevel = CreateLevel(levelNodes, radius - 1.5 * radius / 3d, direction, allNodes);
+            foreach (Node node in CreateLevel(innerLevel, radius - 2.5 * radius / 3d, direction, allNodes))
+            {
+                // Every node of the innermost level hangs directly below the shared root, so each
+                // direction's tree has a single top.
+                Connect(root, node, direction);
+            }
+            return allNodes;
+        }
+
+        private void PlaceNode(Node node, Node clusterStartNode, Node clusterEndNode, double distance, sbyte direction)
+        {
+            // Out helpers are turned -3 and in helpers +3 (in the unit HX85 expects) against the
+            // neutral ones. This keeps the bundles of the three directions from lying on top of
+            // each other.
+            double angleOffset;
+            if (direction == 0)
+                angleOffset = -3d;
+            else if (direction == 1)
+                angleOffset = 3d;
+            else
+                angleOffset = 0d;
+            PointD start = positions[clusterStartNode];
+            FXwh startVector = new FXwh(start.X, start.Y, center.X, center.Y);
+            if (clusterEndNode != null)
+            {
+                FXwh endVector;
+                PointD end = positions[clusterEndNode];
+                endVector = new FXwh(end.X, end.Y, center.X, center.Y);
+                FXwh vector = HX85(startVector, endVector, angleOffset);
+                vector.BXwZ(distance);
+                positions[node] = new PointD(center.X + vector.oXJ2(), center.Y + vector.TXJX());
+            }
+            else
+            {
+                // Here there is only one reference node, so the vector through that node and the
+                // center is rescaled to the given distance.
+                startVector.mXwV();
+                startVector.BXwZ(distance);
+                positions[node] = new PointD(center.X + startVector.oXJ2(), center.Y + startVector.TXJX());
+            }
+        }
+
+        private YList<Node> CreateLevel(YList<Node> nodes, double distance, sbyte direction, YList<Node> allNodes)
+        {
+            YList<Node> levelNodes = new YList<Node>();
+            int index = 0;
+            for (ListCell<Node> cell = nodes.FirstCell; cell != null; cell = cell.nmQ(), index++)
+            {
+                Node node = cell.Info;
+                // A node gets a parent at this level only while it has no link yet in the current
+                // direction. Directions 0 and 2 both create edges out of the child, so both check
+                // OutDegree, while direction 1 creates the edge into the child and checks
+                // InDegree.
+                if (direction == 0 && node.OutDegree < 1 || (direction == 1 && node.InDegree < 1) || (direction == 2 && node.OutDegree < 1))
+                {
+                    Node parent = oX8m.CreateNode();
+                    allNodes.Add(parent);
+                    levelNodes.Add(parent);
+                    kNdT data = new kNdT(0);
+                    Connect(parent, node, direction);
+                    nX8L[parent] = data;
+                    Node next;
+                    // Every node except the last is also joined to its list neighbour, so each new
+                    // parent sits between two adjacent nodes of the level below.
+                    if (index != nodes.Count - 1)
+                    {
+                        next = nodes[index + 1];
+                    }
+                    else
+                    {
+                        Node first = nodes[0];
+                        int outDegree = first.OutDegree;
+                        // This branch is reached only when index equals nodes.Count - 1, so the
+                        // first clause is always false. The node is wrapped to the first one only
+                        // in direction 2.
+                        if (index != nodes.Count - 1 && (direction == 0 && outDegree < 1 || (direction == 1 && first.InDegree < 1)) || (direction == 2 && outDegree < 1))
+                        {
+                            next = first;
+                        }
+                        else
+                        {
+                            next = null;
+                        }
+                    }
+                    if (next != null)
+                    {
+                        Connect(parent, next, direction);
+                    }
+                    PlaceNode(parent, node, next, distance, direction);
+                }
+            }
+            return levelNodes;
+        }
+
+        /// <summary>
+        /// Each direction stores the parent in its own slot of the child's data, and sets the edge
+        /// orientation to match: child→parent for out and neutral, parent→child for in.
+        /// </summary>
+        private void Connect(Node parent, Node child, sbyte direction)
+        {
+            kNdT childData = mXxZ(child);
+            if (direction == 0)
+            {
+                childData.jNdt(parent);
+                oX8m.CreateEdge(child, parent, null, RelativePosition.After, null, RelativePosition.After);
+            }
+            else if (direction == 1)
+            {
+                childData.FNd9(parent);
+                oX8m.CreateEdge(parent, child, null, RelativePosition.After, null, RelativePosition.After);
+            }
+            else
+            {
+                childData.GNdb(parent);
+                oX8m.CreateEdge(child, parent, null, RelativePosition.After, null, RelativePosition.After);
+            }
+        }
+
+        protected override PointD[] VNiP(Edge edge, double strength, bool directed)
+        {
+            // Edge ends are the leaf copies, so the original nodes are looked up before searching
+            // the helper trees.
+            Node source = mXxZ(edge.Source).gNdh();
+            Node target = mXxZ(edge.Target).gNdh();
+            sbyte direction = directed ? (sbyte)0 : (sbyte)2;
+            Node commonAncestor = xXxF(source, target, direction);
+            YList<Node> path = NXxI(source, commonAncestor, direction == 0 ? (sbyte)0 : (sbyte)2);
+            // For directed edges the target climbs the in-tree up to the partner of the common
+            // ancestor, unless the ancestor is the root or the target itself. This way the route
+            // crosses from the out side to the in side only at the top.
+            YList<Node> targetPath = NXxI(target, direction == 0 && commonAncestor != rootNode && commonAncestor != target ? mXxZ(commonAncestor).oNdv() : commonAncestor, direction == 0 ? (sbyte)1 : (sbyte)2);
+            var sourcePathNodes = new HashSet<Node>(path);
+            var targetPathNodes = targetPath.ToArray();
+            // The target branch is appended from the top down. A node is skipped when it, or its
+            // in-partner, already lies on the source branch, so the turning point shows up only
+            // once.
+            for (int i = targetPathNodes.Length - 1; i >= 0; i--)
+            {
+                if (!sourcePathNodes.Contains(targetPathNodes[i]) && !sourcePathNodes.Contains(mXxZ(targetPathNodes[i]).oNdv()))
+                {
+                    path.Add(targetPathNodes[i]);
+                }
+            }
+            // The root sits at the circle center, so dropping it keeps routes from bending through
+            // the middle.
+            if (sourcePathNodes.Contains(rootNode))
+            {
+                path.Remove(rootNode);
+            }
+            var points = new List<PointD>();
+            for (var i = 0; i < path.Count; i++)
+            {
+                var node = path[i];
+                points.Add(node.Layout.Center);
+            }
+            return bX8X(points, strength);
+        }
+
+        private YList<Node> CreateLeafNodes(YList<Node> nodes, IMapper<Node, int> clusterMapper)
+        {
+            YList<Node> leafNodes = new YList<Node>();
+            foreach (Node node in nodes)
+            {
+                Node leaf = oX8m.CreateNode();
+                kNdT data = new kNdT(0);
+                // The leaf records its cluster id and its original node, and the original gets the
+                // leaf back. VNiP and ApplyLayout depend on this two-way link.
+                data.uNdF(clusterMapper[node]);
+                data.QNdV(node);
+                data.vNdU(node);
+                nX8L[leaf] = data;
+                mXxZ(node).QNdV(leaf);
+                leafNodes.Add(leaf);
+            }
+            return leafNodes;
+        }
+
+        private double[] ComputeOffsets(double[] averageDistances, int clusterCount)
+        {
+            var offsets = new double[clusterCount];
+            // This starts below any real distance, so the first average always replaces it.
+            double maxDistance = int.MinValue;
+            for (var i = 0; i < averageDistances.Length; i++)
+            {
+                maxDistance = Math.Max(maxDistance, averageDistances[i]);
+            }
+            for (var i = 0; i < averageDistances.Length; i++)
+            {
+                var distance = averageDistances[i];
+                // Single-node clusters have average 0 and get the full radius/4 offset. Others get
+                // a share of it: an average equal to the maximum gives radius/4, and half the
+                // maximum gives radius/8.
+                if (distance != 0)
+                {
+                    offsets[i] = radius / 4d * distance / maxDistance;
+                }
+                else
+                {
+                    offsets[i] = radius / 4d;
+                }
+            }
+            return offsets;
+        }
+
+        private double[] ComputeAverageDistances(IDictionary<object, W3e<Node>> clusters)
+        {
+            var averages = new double[clusters.Keys.Count];
+            // Cluster keys are used directly as array indices, so the ids must run from 0 to
+            // count-1.
+            foreach (int clusterId in clusters.Keys)
+            {
+                var cluster = clusters[clusterId];
+                double sum = 0;
+                int size = cluster.S3H();
+                for (int i = 0; i < size; i++)
+                {
+                    var first = cluster.G39(i);
+                    for (int k = i + 1; k < size; k++)
+                    {
+                        var second = cluster.G39(k);
+                        sum += first.Layout.Center.DistanceTo(second.Layout.Center);
+                    }
+                }
+                if (size > 1)
+                {
+                    // Divides by the number of unordered pairs, for example 4 nodes give 6 pairs.
+                    averages[clusterId] = sum / (size * (size - 1) / 2);
+                }
+                else
+                {
+                    averages[clusterId] = 0;
+                }
+            }
+            return averages;
+        }
+    }
+
+    internal class NX8j : CXxh
+    {
+        private Node rootNode;
+        private HashSet<Edge> reversedEdges;
+        private YList<Node> dummyNodes;
+        private readonly LayoutGraph originalGraph;
+        private readonly fXGZ graphCopier;
+        private readonly IMapper<Edge, bool> excludedEdges;
+
+        internal NX8j(fXGZ copier, IMapper<Edge, bool> excluded)
+        {
+            originalGraph = copier.iXQx();
+            graphCopier = copier;
+            excludedEdges = excluded;
+        }
+
+        private static HashSet<Edge> CollectReversedEdges(LayoutGraph graph)
+        {
+            var edges = new HashSet<Edge>();
+            var reversed = graph.Context.GetItemData<bool>(KX8b);
+            if (reversed == null)
+            {
+                return edges;
+            }
+            foreach (var edge in graph.Edges)
+            {
+                if (reversed[edge])
+                {
+                    edges.Add(edge);
+                }
+            }
+            return edges;
+        }
+
+        private YList<Edge> CollectBundledEdges(LayoutGraph graph)
+        {
+            var defaultDescriptor = YX8A.DefaultBundleDescriptor;
+            var descriptors = graph.Context.GetItemData<EdgeBundleDescriptor>(EdgeBundling.EdgeBundleDescriptorDataKey);
+            var edges = new YList<Edge>();
+            foreach (var edge in graph.Edges)
+            {
+                if (GetBundleDescriptor(edge, descriptors, defaultDescriptor).Bundled)
+                {
+                    if (excludedEdges == null || !excludedEdges[edge])
+                    {
+                        edges.Add(edge);
+                    }
+                }
+            }
+            return edges;
+        }
+
+        private EdgeBundleDescriptor GetBundleDescriptor(Edge edge, IMapper<Edge, EdgeBundleDescriptor> descriptors, EdgeBundleDescriptor defaultDescriptor)
+        {
+            if (descriptors == null)
+            {
+                return defaultDescriptor;
+            }
+            var descriptor = descriptors[edge];
+            if (descriptor != null)
+            {
+                return descriptor;
+            }
+            return defaultDescriptor;
+        }
+
+        /// <summary>
+        /// The threshold is the distance from the bend to a point on the node's boundary circle,
+        /// turned 45° away from the bend direction. An end point closer than that counts as already
+        /// near the bend.
+        /// </summary>
+        private static bool IsNearBend(PointD endPoint, PointD nodeCenter, PointD bend, double nodeRadius)
+        {
+            var vector = new FXwh(bend, nodeCenter);
+            var rotated = vector.kXwp(Math.PI / 4d);
+            rotated.mXwV();
+            rotated.BXwZ(nodeRadius);
+            var threshold = bend.DistanceTo(nodeCenter.X + rotated.oXJ2(), nodeCenter.Y + rotated.TXJX());
+            return endPoint.DistanceTo(bend) < threshold;
+        }
+
+        public override void ApplyLayout([zaldaNia.Annotations.NotNull] LayoutGraph graph)
+        {
+            YX8A = originalGraph.Context.GetData<EdgeBundling>(CXxh.XX8E);
+            if (YX8A == null)
+            {
+                throw new InvalidOperationException("No DataProvider holding EdgeBundling instance registered");
+            }
+            YList<Edge> bundledEdges = CollectBundledEdges(originalGraph);
+            // With no bundled edges the graph is left untouched, and no data map is created.
+            if (bundledEdges.tRP != 0)
+            {
+                oX8m = graph;
+                nX8L = oX8m.CreateNodeDataMap<CXxh.kNdT>();
+                reversedEdges = CollectReversedEdges(oX8m);
+                RXxf();
+                // The order matters here. Parents must be known before dummy nodes are created,
+                // because the root is chosen by a null parent, and dummies must exist before they
+                // are connected.
+                AssignParents();
+                CreateDummyNodes();
+                ConnectDummyNodes();
+                BXxC(originalGraph, bundledEdges);
+                RemoveDummyNodes();
+                vXx6(originalGraph, bundledEdges, 4d);
+                oX8m.DisposeDataMap<CXxh.kNdT>(nX8L);
+            }
+        }
+
+        private void RemoveDummyNodes()
+        {
+            for (var i = 0; i < dummyNodes.Count; i++)
+            {
+                oX8m.Remove(dummyNodes[i]);
+            }
+        }
+
+        protected override PointD[] VNiP(Edge edge, double strength, bool directed)
+        {
+            Node source = edge.Source;
+            Node target = edge.Target;
+            Node sourceNode = mXxZ(graphCopier.vXQR(source)).gNdh();
+            Node targetNode = mXxZ(graphCopier.vXQR(target)).gNdh();
+            sbyte direction = directed ? (sbyte)0 : (sbyte)2;
+            // A reversed edge runs against the tree, so a directed edge is routed through the
+            // in-tree instead, and an undirected edge keeps using the neutral tree.
+            if (reversedEdges.Contains(edge))
+            {
+                direction = direction == 0 ? (sbyte)1 : (sbyte)2;
+            }
+            if (direction == 0)
+            {
+                targetNode = mXxZ(targetNode).oNdv();
+            }
+            else if (direction == 1)
+            {
+                sourceNode = mXxZ(sourceNode).oNdv();
+            }
+            else
+            {
+                targetNode = mXxZ(targetNode).vNdH();
+                sourceNode = mXxZ(sourceNode).vNdH();
+            }
+            Node commonAncestor = xXxF(sourceNode, targetNode, direction);
+            YList<Node> path = NXxI(sourceNode, commonAncestor, direction == 0 ? (sbyte)0 : (sbyte)2);
+            YList<Node> targetPath = NXxI(targetNode, direction == 0 && commonAncestor != rootNode ? mXxZ(commonAncestor).oNdv() : commonAncestor, direction == 0 ? (sbyte)1 : (sbyte)2);
+            HashSet<Node> sourcePathNodes = new HashSet<Node>(path);
+            Node[] targetPathNodes = targetPath.ToArray();
+            for (int i = targetPathNodes.Length - 1; i >= 0; i--)
+            {
+                Node node = targetPathNodes[i];
+                kNdT data = mXxZ(node);
+                if (!sourcePathNodes.Contains(data.oNdv()))
+                {
+                    path.Add(node);
+                }
+            }
+            List<PointD> points = new List<PointD>();
+            var sourceCenter = source.Layout.Center;
+            points.Add(sourceCenter);
+            for (var i = 0; i < path.Count; i++)
+            {
+                var node = path[i];
+                Node original = mXxZ(node).gNdh();
+                var width = original.Layout.Width;
+                var height = original.Layout.Height;
+                var nodeRadius = Math.Max(width, height) / 2d;
+                PointD bend;
+                var center = node.Layout.Center;
+                // At the two ends of the path, a bend toward the neighbour is added only when the
+                // gap is more than 50. The helper center itself is added only when the real end
+                // node is not already near that bend.
+                if (i == 0 || i == path.Count - 1)
+                {
+                    Node neighbor, endNode;
+                    if (i == 0)
+                    {
+                        neighbor = path[i + 1];
+                        endNode = source;
+                    }
+                    else
+                    {
+                        neighbor = path[i - 1];
+                        endNode = target;
+                    }
+                    Node neighborOriginal = mXxZ(neighbor).gNdh();
+                    var neighborWidth = neighborOriginal.Layout.Width;
+                    var neighborHeight = neighborOriginal.Layout.Height;
+                    var neighborRadius = Math.Max(neighborWidth, neighborHeight) / 2d;
+                    var gap = node.Layout.Center.DistanceTo(neighbor.Layout.Center) - nodeRadius - neighborRadius;
+                    // The bend sits a quarter of the gap from the node, but always at least just
+                    // outside its radius (1.01×).
+                    var bendDistance = gap / 4d > nodeRadius ? gap / 4d : 1.01 * nodeRadius;
+                    bend = BX8N(node, neighbor, width, height, bendDistance);
+                    if (!IsNearBend(endNode.Layout.Center, node.Layout.Center, bend, nodeRadius))
+                    {
+                        if (i == 0)
+                        {
+                            points.Add(center);
+                            if (gap > 50)
+                            {
+                                points.Add(bend);
+                            }
+                        }
+                        else
+                        {
+                            if (gap > 50)
+                            {
+                                points.Add(bend);
+                            }
+                            points.Add(center);
+                        }
+                    }
+                    else if (gap > 50)
+                    {
+                        points.Add(bend);
+                    }
+                }
+                else
+                {
+                    Node previous = path[i - 1];
+                    Node next = path[i + 1];
+                    PointD previousCenter = previous.Layout.Center;
+                    PointD nodeCenter = node.Layout.Center;
+                    PointD nextCenter = next.Layout.Center;
+                    var toPrevious = new FXwh(previousCenter, nodeCenter);
+                    var toNext = new FXwh(nextCenter, nodeCenter);
+                    FXwh baseVector;
+                    double angle;
+                    // The angle is measured from whichever vector gives at most π, so the bisector
+                    // points into the smaller angle between the two neighbours.
+                    if (FXwh.yXJd(toPrevious, toNext) <= Math.PI)
+                    {
+                        angle = FXwh.yXJd(toPrevious, toNext);
+                        baseVector = toPrevious;
+                    }
+                    else
+                    {
+                        angle = FXwh.yXJd(toNext, toPrevious);
+                        baseVector = toNext;
+                    }
+                    var bisector = baseVector.kXwp(angle / 2d);
+                    bisector.mXwV();
+                    // Inner points are pushed 1.3 radii along the bisector, so the curve goes
+                    // around the node instead of through its center.
+                    bisector.BXwZ(1.3 * nodeRadius);
+                    points.Add(new PointD(nodeCenter.X + bisector.oXJ2(), nodeCenter.Y + bisector.TXJX()));
+                }
+                if (i != path.Count - 1)
+                {
+                    var next = path[i + 1];
+                    var nextCenter = next.Layout.Center;
+                    var middle = new PointD((center.X + nextCenter.X) / 2d, (center.Y + nextCenter.Y) / 2d);
+                    var nextOriginal = mXxZ(next).gNdh();
+                    var nextWidth = nextOriginal.Layout.Width;
+                    var nextHeight = nextOriginal.Layout.Height;
+                    var nextRadius = Math.Max(nextWidth, nextHeight) / 2d;
+                    // If the midpoint would fall inside either node, the midpoint of the free gap
+                    // between the two outlines is used instead.
+                    if (middle.DistanceTo(center) <= nodeRadius || middle.DistanceTo(center) <= nextRadius)
+                    {
+                        var gap = center.DistanceTo(nextCenter) - nodeRadius - nextRadius;
+                        bend = BX8N(node, next, width, height, nodeRadius + gap * 0.5);
+                        points.Add(bend);
+                    }
+                    else
+                    {
+                        points.Add(middle);
+                    }
+                }
+            }
+            points.Add(edge.Target.Layout.Center);
+            return bX8X(points, strength);
+        }
+
+        private void CreateDummyNodes()
+        {
+            dummyNodes = new YList<Node>();
+            // Each real tree node gets out, in and neutral copies offset by 10 on the diagonal.
+            // The parentless node gets a single root that plays all three roles.
+            foreach (var node in oX8m.HXLR())
+            {
+                var x = node.Layout.CenterX;
+                var y = node.Layout.CenterY;
+                var data = mXxZ(node);
+                if (data.JNdq() != null)
+                {
+                    var outNode = oX8m.CreateNode();
+                    var inNode = oX8m.CreateNode();
+                    var neutralNode = oX8m.CreateNode();
+                    dummyNodes.Add(outNode);
+                    dummyNodes.Add(inNode);
+                    dummyNodes.Add(neutralNode);
+                    var outData = new kNdT(0);
+                    outData.vNdU(inNode);
+                    outData.pNdn(neutralNode);
+                    outData.QNdV(node);
+                    data.QNdV(outNode);
+                    var inData = new kNdT(0);
+                    inData.vNdU(outNode);
+                    inData.pNdn(neutralNode);
+                    inData.QNdV(node);
+                    var neutralData = new kNdT(0);
+                    neutralData.vNdU(neutralNode);
+                    neutralData.pNdn(neutralNode);
+                    neutralData.QNdV(node);
+                    zXxs(outNode, outData);
+                    zXxs(inNode, inData);
+                    zXxs(neutralNode, neutralData);
+                    var offset = 10d;
+                    neutralNode.Layout.VX1L(x, y);
+                    outNode.Layout.VX1L(x - offset, y - offset);
+                    inNode.Layout.VX1L(x + offset, y + offset);
+                }
+                else
+                {
+                    rootNode = oX8m.CreateNode();
+                    dummyNodes.Add(rootNode);
+                    var rootData = new kNdT(0);
+                    rootData.vNdU(rootNode);
+                    rootData.pNdn(rootNode);
+                    rootData.QNdV(node);
+                    data.QNdV(rootNode);
+                    zXxs(rootNode, rootData);
+                    rootNode.Layout.VX1L(x, y);
+                }
+            }
+        }
+
+        private void AssignParents()
+        {
+            rootNode = KXF5.HXFM(oX8m);
+            foreach (var edge in oX8m.Edges)
+            {
+                Node parent = edge.Source;
+                Node child = edge.Target;
+                mXxZ(child).BNdk(parent);
+            }
+            // The root's parent is cleared explicitly, in case any edge pointed into it.
+            mXxZ(rootNode).BNdk(null);
+        }
+
+        private void ConnectDummyNodes()
+        {
+            foreach (var node in oX8m.Nodes)
+            {
+                if (!QXxp(node))
+                {
+                    kNdT data = mXxZ(node);
+                    Node parent = data.JNdq();
+                    if (parent != null)
+                    {
+                        var parentDummy = mXxZ(parent).gNdh();
+                        var parentData = mXxZ(parentDummy);
+                        Node parentIn = parentData.oNdv();
+                        Node parentNeutral = parentData.vNdH();
+                        var dummy = data.gNdh();
+                        var dummyData = mXxZ(dummy);
+                        Node dummyIn = dummyData.oNdv();
+                        Node dummyNeutral = dummyData.vNdH();
+                        dummyData.jNdt(parentDummy);
+                        mXxZ(dummyIn).FNd9(parentIn);
+                        mXxZ(dummyNeutral).GNdb(parentNeutral);
+                        // The out edge goes child→parent, the in edge parent→child, and the
+                        // neutral edge child→parent. These match the orientations that Connect
+                        // uses in the circular router.
+                        oX8m.CreateEdge(dummy, parentDummy, null, RelativePosition.After, null, RelativePosition.After);
+                        oX8m.CreateEdge(parentIn, dummyIn, null, RelativePosition.After, null, RelativePosition.After);
+                        oX8m.CreateEdge(dummyNeutral, parentNeutral, null, RelativePosition.After, null, RelativePosition.After);
+                    }
+                }
+            }
+        }
+
+        internal static readonly EdgeDataKey<bool> KX8b = zaldaNia.Layout.Tree.RadialTreeLayout.DfO;
+    }
+}

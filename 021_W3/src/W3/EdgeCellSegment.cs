@@ -1,0 +1,28 @@
+using zaldaNia.Layout;
+using zaldaNia.Layout.Router;
+
+namespace W3
+{
+	/// <summary>
+	/// A segment of an edge path inside one partition cell. Along with the base data, it keeps the
+	/// cell it belongs to.
+	/// </summary>
+	internal sealed class EdgeCellSegment : HWfr
+	{
+		internal bool Marked;
+		private readonly PartitionCell cell;
+
+		/// <summary>
+		/// Create a new instance.
+		/// </summary>
+		public EdgeCellSegment(object owner, int orig, Direction dir, Interval range, Interval startEntranceRange, Interval entranceRange, PartitionCell cell) : base(owner, orig, dir, range, startEntranceRange, entranceRange)
+		{
+			this.cell = cell;
+		}
+
+		public PartitionCell GetCell()
+		{
+			return cell;
+		}
+	}
+}

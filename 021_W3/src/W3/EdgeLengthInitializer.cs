@@ -1,0 +1,42 @@
+using zaldaNia.Utils;
+
+namespace W3;
+
+/// <summary>
+/// Gives each edge with length 0 or 50 the layout's default length, or its own preferred length if
+/// that is positive. Other lengths are left as they are.
+/// </summary>
+internal sealed class EdgeLengthInitializer : QgUc
+{
+    private readonly FgTX layout;
+
+    internal EdgeLengthInitializer(FgTX layout)
+    {
+        this.layout = layout;
+    }
+
+    public void zNDZ(cgjK context, ggvt state)
+    {
+        IMapper<zaldaNia.Layout.Graph.Edge, double?> preferredLengths = state.YgUY().Context.GetItemData<double?>(FgTX.EgvO);
+        foreach (zaldaNia.Layout.Graph.Edge edge in state.YgUY().Edges)
+        {
+            ggvt.iyAu edgeState = state.dgvZ(edge);
+            if (!(edgeState.vyAR() == 0.0) && !(edgeState.vyAR() == 50.0))
+            {
+                continue;
+            }
+            double length = layout.ogv7();
+            // With no preferred-length data registered, every such edge gets the default.
+            double? preferred = preferredLengths?[edge];
+            if (preferred.HasValue)
+            {
+                double value = preferred.GetValueOrDefault();
+                if (value > 0.0)
+                {
+                    length = value;
+                }
+            }
+            edgeState.JyAe(length);
+        }
+    }
+}

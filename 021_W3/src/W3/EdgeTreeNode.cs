@@ -1,0 +1,61 @@
+#pragma warning disable
+
+using zaldaNia.Algorithms;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Radial;
+
+namespace W3
+{
+    internal sealed class EdgeTreeNode : RadialTreeNode
+    {
+        private readonly Edge edge;
+        private double angle;
+
+        /// <summary>
+        /// Note that the argument order is index then depth, while the base constructor takes depth
+        /// then index.
+        /// </summary>
+        internal EdgeTreeNode(int index, int depth, Edge e) : base(depth, index)
+        {
+            edge = e;
+        }
+
+        internal Edge GetEdge()
+        {
+            return edge;
+        }
+
+        internal double GetAngle()
+        {
+            return angle;
+        }
+
+        /// <summary>
+        /// Places the edge's angle between the parent's center and the first descendant with a
+        /// non-empty sector. The position is interpolated in proportion to the layout values.
+        /// </summary>
+        public void CalculateAngle(TWZQ[] nodeLayout)
+        {
+            double wedgeMin = nodeLayout[Index].XWZS();
+            double aMin = Parent.GetCenterAngle();
+            double firstChildAng = nodeLayout[Parent.Index].XWZS();
+            RadialTreeNode firstChild = this;
+            do
+            {
+                // Moves down through siblings or children until a node with a non-zero sector is
+                // found. This fails if neither list exists.
+                firstChild = firstChild.Siblings != null ? firstChild.Siblings.First : firstChild.Children.First;
+            } while (firstChild.SectorSize == 0);
+
+            double aMax = firstChild.GetCenterAngle();
+            double lastChildAng = nodeLayout[firstChild.Index].XWZS();
+            bool a1v2 = zaldaNia.Layout.Radial.RadialLayout.X5c3.t5cl(aMin, aMax);
+            double a1v = zaldaNia.Layout.Radial.RadialLayout.X5c3.K5cY(aMin, aMax, a1v2);
+            // Divides by zero when both layout values are equal.
+            double et = (wedgeMin - firstChildAng) / (lastChildAng - firstChildAng);
+            angle = zaldaNia.Layout.Radial.RadialLayout.X5c3.m5cM(aMin + et * a1v);
+
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace W3
+{
+    internal interface F2B5
+    {
+        /// <summary>
+        /// The owner-changed object is passed with both the old and the new J267 location.
+        /// </summary>
+        void vNiU(t2fd ownerChangedObject, J267 oldLocation, J267 newLocation);
+    }
+}

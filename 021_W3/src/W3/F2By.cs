@@ -1,0 +1,10 @@
+namespace W3
+{
+				/// <summary>
+				/// The signature matches F2B5.vNiU but the method has a different name.
+				/// </summary>
+				internal interface F2By
+    {
+        void kNDd(t2fd ownerChangedObject, J267 oldLocation, J267 newLocation);
+    }
+}

@@ -1,0 +1,311 @@
+using System;
+using zaldaNia.Geometry;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Utils;
+namespace W3
+{
+	/// <summary>
+	/// Compacts an orthogonal layout by solving each axis separately on segment graphs. With random
+	/// restarts on, it keeps the cheapest of up to six candidates.
+	/// </summary>
+	internal sealed  class F2sm
+	{
+		private t2fd layoutData;
+		private F2By preprocessor;
+		private F2B5 solver;
+		private readonly O1E timer;
+		private DateTime startTime;
+		private LayoutAbortController abortController;
+		private bool randomRestarts;
+		private bool secondaryOption;
+		private int constructionTime;
+		private int preprocessingTime;
+		private int solvingTime;
+		private int improvementTime;
+		private long maximumDuration = long.MaxValue;
+		private int improvementMode = 3;
+
+		public F2sm()
+		{
+			timer = new O1E();
+		}
+
+		public long C2sl()
+		{
+			return maximumDuration;
+		}
+
+		public void A2su(long value)
+		{
+			maximumDuration = value;
+		}
+
+		public void T2se(t2fd value)
+		{
+			layoutData = value;
+		}
+
+		public void a2sx(F2B5 value)
+		{
+			solver = value;
+		}
+
+		public void j2sP(F2By value)
+		{
+			preprocessor = value;
+		}
+
+		public int y2sr()
+		{
+			return improvementMode;
+		}
+
+		public void y2sG(int value)
+		{
+			improvementMode = value;
+		}
+
+		public bool H2si()
+		{
+			return randomRestarts;
+		}
+
+		public void q2sS(bool value)
+		{
+			randomRestarts = value;
+		}
+
+		public bool q2sj()
+		{
+			return secondaryOption;
+		}
+
+		public void j2sJ(bool value)
+		{
+			secondaryOption = value;
+		}
+
+		/// <summary>
+		/// Writes the cheapest candidate's coordinates into locations. All phase timings are reset,
+		/// so they cover this call only.
+		/// </summary>
+		public void n2sA(IMapper<Node,PointD> locations)
+		{
+			startTime = tYZ.wYB();
+			// The graph's abort controller is read once and is consulted before every optional
+			// phase.
+			abortController = layoutData.H20e().Context.LayoutAbortController;
+			timer.F11();
+			SetConstructionTime(0);
+			SetPreprocessingTime(0);
+			SetSolvingTime(0);
+			SetImprovementTime(0);
+			LayoutCandidate best = ComputeCandidate(null);
+			if (H2si() && CanContinue(layoutData.H20e()))
+			{
+				// A fixed seed makes the restarts give the same result on every run for the same
+				// input.
+				HRQ random = new HRQ(83L);
+				// The five extra candidates are computed even if time runs out partway, because
+				// each one falls back to the cheap solver.
+				for (int i = 0; i < 5; i++)
+				{
+					LayoutCandidate candidate = ComputeCandidate(random);
+					// Strict comparison, so on a tie the earlier candidate is kept and the
+					// deterministic first pass wins.
+					if (best.Cost() > candidate.Cost())
+					{
+						best = candidate;
+					}
+				}
+			}
+			foreach (Node node in layoutData.H20e().Nodes)
+			{
+				locations[node] = best.GetLocation(node);
+			}
+		}
+
+		/// <summary>
+		/// Graphs with fewer than 20 edges ignore the time limit; only an abort request stops them.
+		/// </summary>
+		private bool CanContinue(LayoutGraph graph)
+		{
+			if (abortController.Check())
+			{
+				return false;
+			}
+			// long.MaxValue means no limit, so elapsed time is never measured.
+			if (graph.Edges.Count < 20 || C2sl() == long.MaxValue)
+			{
+				return true;
+			}
+			return C2sl() > tYZ.RYs(startTime);
+		}
+
+		private LayoutCandidate ComputeCandidate(HRQ random)
+		{
+			// Each candidate rebuilds segments from layoutData. Any coordinates are read before
+			// r26y releases the segments.
+			J267 horizontal = new J267(0, layoutData);
+			J267 vertical = new J267(1, layoutData);
+			SetConstructionTime(t2sv() + (int)timer.f1l());
+			timer.F11();
+			if (preprocessor != null)
+			{
+				// Only this preprocessor type is given the random source, so only it varies
+				// between restarts.
+				if (random != null && preprocessor is b2K4)
+				{
+					(preprocessor as b2K4).J2bE(random);
+				}
+				preprocessor.kNDd(layoutData, horizontal, vertical);
+				SetPreprocessingTime(g2sH() + (int)timer.f1l());
+				timer.F11();
+			}
+			// When the budget is exhausted, z2Ck replaces the configured solver so that
+			// coordinates still get assigned.
+			if (CanContinue(layoutData.H20e()))
+			{
+				solver.vNiU(layoutData, horizontal, vertical);
+			}
+			else
+			{
+				new z2Ck().vNiU(layoutData, horizontal, vertical);
+			}
+			SetSolvingTime(P2s9() + (int)timer.f1l());
+			timer.F11();
+			// Mode 3 turns improvement off.
+			if (y2sr() != 3 && CanContinue(layoutData.H20e()))
+			{
+				c2B3 improver = new c2B3();
+				if (C2sl() == long.MaxValue)
+				{
+					improver.b2Bo(long.MaxValue);
+				}
+				else
+				{
+					// The improver gets only the time left from the overall budget, not a fresh
+					// one.
+					long remaining = C2sl() - tYZ.RYs(startTime);
+					improver.b2Bo(remaining);
+				}
+				improver.e2B8(y2sr());
+				improver.vNiU(layoutData, horizontal, vertical);
+				SetImprovementTime(S2sq() + (int)timer.f1l());
+			}
+			// The candidate copies coordinates first, because r26y drops the node-to-segment map
+			// it reads from.
+			LayoutCandidate candidate = new LayoutCandidate(horizontal, vertical, layoutData.H20e());
+			vertical.r26y();
+			horizontal.r26y();
+			return candidate;
+		}
+
+		public static void m2s1(J267 segments, string name)
+		{
+		}
+
+		public int t2sv()
+		{
+			return constructionTime;
+		}
+
+		private void SetConstructionTime(int value)
+		{
+			constructionTime = value;
+		}
+
+		public int g2sH()
+		{
+			return preprocessingTime;
+		}
+
+		private void SetPreprocessingTime(int value)
+		{
+			preprocessingTime = value;
+		}
+
+		public int P2s9()
+		{
+			return solvingTime;
+		}
+
+		private void SetSolvingTime(int value)
+		{
+			solvingTime = value;
+		}
+
+		public int S2sq()
+		{
+			return improvementTime;
+		}
+
+		private void SetImprovementTime(int value)
+		{
+			improvementTime = value;
+		}
+
+		/// <summary>
+		/// One finished layout, scored by 2 × bounding-box area + sum of squared edge lengths. For
+		/// example, a 10×5 box with two edges of length 3 and 4 costs 100 + 25 = 125.
+		/// </summary>
+		private sealed class LayoutCandidate
+		{
+			private readonly IMapper<Node, PointD> locations;
+			private double squaredEdgeLengths;
+			private double area;
+
+			internal LayoutCandidate(J267 horizontal, J267 vertical, LayoutGraph graph)
+			{
+				locations = VAY.TAP<Node, PointD>();
+				foreach (Node node in graph.Nodes)
+				{
+					int y = vertical.W26N(node).a2CE();
+					int x = horizontal.W26N(node).a2CE();
+					locations[node] = new PointD(x, y);
+				}
+				ComputeSquaredEdgeLengths(graph);
+				ComputeArea(graph);
+			}
+
+			private void ComputeArea(LayoutGraph graph)
+			{
+				// Starting at the extremes means an empty graph gives a negative-infinity product,
+				// not zero.
+				double minX = double.MaxValue;
+				double minY = double.MaxValue;
+				double maxX = double.MinValue;
+				double maxY = double.MinValue;
+				foreach (Node node in graph.Nodes)
+				{
+					PointD location = locations[node];
+					minX = Math.Min(minX, location.X);
+					maxX = Math.Max(maxX, location.X);
+					minY = Math.Min(minY, location.Y);
+					maxY = Math.Max(maxY, location.Y);
+				}
+				area = (maxX - minX) * (maxY - minY);
+			}
+
+			private void ComputeSquaredEdgeLengths(LayoutGraph graph)
+			{
+				foreach (Edge edge in graph.Edges)
+				{
+					double length = PointD.Distance(locations[edge.Source], locations[edge.Target]);
+					squaredEdgeLengths += length * length;
+				}
+			}
+
+			public double Cost()
+			{
+				return 2d * area + squaredEdgeLengths;
+			}
+
+			public PointD GetLocation(Node node)
+			{
+				return locations[node];
+			}
+		}
+	}
+}

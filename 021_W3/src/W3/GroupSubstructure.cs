@@ -1,0 +1,67 @@
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Organic;
+using zaldaNia.Utils;
+
+namespace W3
+{
+    internal class GroupSubstructure : Bgih
+    {
+        private readonly OrganicLayout layout;
+
+        public GroupSubstructure(YList<Node> nodes, LayoutGraph graph, OrganicLayout layout) : base(nodes, graph)
+        {
+            this.layout = layout;
+        }
+
+        internal override egSl kNDH()
+        {
+            GroupSubstructureLayout result = new GroupSubstructureLayout(this.CreateCoreLayout(), this.layout.GroupBoundsCalculator);
+            // Passes the node-type data from the context; this may be null, and then no types are
+            // registered.
+            result.SetNodeTypes(base.Vgis.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey));
+            return result;
+        }
+
+        private egSl CreateCoreLayout()
+        {
+            switch (this.layout.GroupSubstructureStyle)
+            {
+                case GroupSubstructureStyle.Circle:
+                {
+                    agrs circle = new agrs();
+                    circle.igrC(this.layout.DefaultMinimumNodeDistance);
+                    circle.vgSQ(egSl.bgSu(this));
+                    return circle;
+                }
+                case GroupSubstructureStyle.Disk:
+                {
+                    tgoC disk = new tgoC();
+                    disk.Ygoz(this.layout.DefaultMinimumNodeDistance);
+                    disk.vgSQ(egSl.bgSu(this));
+                    // The disk and organic disk styles differ only in this flag.
+                    disk.PgG2(false);
+                    return disk;
+                }
+                case GroupSubstructureStyle.OrganicDisk:
+                {
+                    tgoC organicDisk = new tgoC();
+                    organicDisk.Ygoz(this.layout.DefaultMinimumNodeDistance);
+                    organicDisk.vgSQ(egSl.bgSu(this));
+                    organicDisk.PgG2(true);
+                    return organicDisk;
+                }
+                // Any unrecognised style falls back to the compact disk.
+                case GroupSubstructureStyle.CompactDisk:
+                default:
+                {
+                    ngor compactDisk = new ngor();
+                    compactDisk.ggoo(this.layout.DefaultMinimumNodeDistance);
+                    compactDisk.fgoT(true);
+                    compactDisk.vgoD(true);
+                    return compactDisk;
+                }
+            }
+        }
+    }
+}

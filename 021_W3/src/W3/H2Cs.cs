@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using zaldaNia.Layout.Grouping;
+
+namespace W3
+{
+  /// <summary>
+  /// Edge router that orders the edges by their penalties. Edges at group nodes
+  /// get the highest penalty.
+  /// </summary>
+  internal class H2Cs : u2Ut
+  {
+    private tggX routingGrid = null;
+    private pgdW groupHierarchy = null;
+
+    /// <summary>
+    /// Sets the grid.
+    /// </summary>
+    public void g2CB(tggX grid)
+    {
+      routingGrid = grid;
+    }
+
+    /// <summary>
+    /// Sets the group nodes.
+    /// </summary>
+    public void T2Cz(pgdW groupNodes)
+    {
+      groupHierarchy = groupNodes;
+    }
+
+    /// <summary>
+    /// Implementation method of the template method pattern.
+    /// </summary>
+    public override void PNic()
+    {
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgePenaltyMap = K2aO.H20e().CreateEdgeDataMap<int>();
+      P28S pf = (P28S)K2aO.e20x();
+      int maxPenalty = 0;
+      foreach (zaldaNia.Layout.Graph.Edge edge in K2aO.H20e().Edges)
+      {
+        int penalty = pf.h28j(edge);
+        maxPenalty = System.Math.Max(maxPenalty, penalty);
+        edgePenaltyMap[edge] = penalty;
+      }
+
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> groupAncestorsMap = VAY.NAx<bool>();
+      foreach (zaldaNia.Layout.Graph.Edge edge in GroupAncestorEdges)
+      {
+        // The replaced edge gets a penalty above every computed one, so group edges rank highest
+        // whatever penalties the factory returns; e.g. with a max of 120 each gets 50120.
+        edgePenaltyMap[K2aO.V2fW(edge)] = 50000 + maxPenalty;
+        groupAncestorsMap[edge] = true;
+      }
+
+      v2Uf(edgePenaltyMap);
+      // The ancestor flags are only registered while the base routing runs and are removed right
+      // after, so they never leak into later stages.
+      f2aP.Context.AddItemData(I2Hi.T2Hn, groupAncestorsMap);
+      base.PNic();
+      f2aP.Context.Remove(I2Hi.T2Hn);
+      // The penalty map was created on the graph here, so it is disposed here after routing.
+      K2aO.H20e().DisposeDataMap(edgePenaltyMap);
+    }
+
+    private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> GroupAncestorEdges
+    {
+      get
+      {
+        // The collector is rebuilt on every read, so each access walks the whole hierarchy again.
+        var col = new GroupEdgeCollector(this);
+
+        bgWN.qgWm(col, groupHierarchy);
+
+        return col.Edges;
+      }
+    }
+
+    #region Nested Types
+
+    private sealed class GroupEdgeCollector : ygdr
+    {
+      internal readonly zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> Edges;
+
+      private readonly H2Cs parent;
+
+
+      public void jNDY(jgdO node)
+      {
+        // Parts that report either of these flags have no group node whose grid edges should be
+        // collected.
+        if (node.ONDL())
+          return;
+
+        if (node.nNDE())
+          return;
+
+        zaldaNia.Layout.Graph.Node groupNode = ((fgdu)node).ggdR();
+
+        // Only edges the grid reports for the group node are collected, so their count depends on
+        // the grid set by g2CB before routing.
+        foreach (zaldaNia.Layout.Graph.Edge edge in parent.routingGrid.Bg7m(groupNode))
+        {
+          Edges.Add(edge);
+        }
+      }
+
+      public GroupEdgeCollector(H2Cs parent)
+      {
+        this.parent = parent;
+        Edges = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
+      }
+    }
+
+    #endregion
+  }
+}

@@ -1,0 +1,232 @@
+namespace W3
+{
+	using System;
+	using zaldaNia.Layout.Graph;
+	using zaldaNia.Utils;
+
+	/// <summary>
+	/// Computes the planar embedding: inserts edges, optionally improves the result within the
+	/// remaining time budget, then picks the face with the most edges as the outer face.
+	/// </summary>
+	internal class H2RY : g2x0, k2hL
+	{
+		private P28S planarInformation;
+
+		private DateTime startTime;
+
+		/// <summary>
+		/// long.MaxValue means no timeout; c2R1 then keeps choosing the configured strategy
+		/// regardless of elapsed time.
+		/// </summary>
+		private long timeout = long.MaxValue;
+
+		private LayoutAbortController abortController;
+
+		private bool secondPassEnabled;
+
+		private bool wrapInserter;
+
+		private bool additionalStepEnabled;
+
+		private int secondPassParameter = -1;
+
+		private int inserterParameter = 30;
+
+		private bool inserterFlag;
+
+		public void eNin(P28S value)
+		{
+			planarInformation = value;
+		}
+
+		/// <summary>
+		/// The timeout.
+		/// </summary>
+		public long z2Ru()
+		{
+			return timeout;
+		}
+
+		public void RNi6(long value)
+		{
+			timeout = value;
+		}
+
+		public bool k2RR()
+		{
+			return secondPassEnabled;
+		}
+
+		public void r2RM(bool value)
+		{
+			secondPassEnabled = value;
+		}
+
+		public bool H2R8()
+		{
+			return wrapInserter;
+		}
+
+		public void r2RP(bool value)
+		{
+			wrapInserter = value;
+		}
+
+		public bool f2Rr()
+		{
+			return additionalStepEnabled;
+		}
+
+		public void y2Ro(bool value)
+		{
+			additionalStepEnabled = value;
+		}
+
+		public int c2RQ()
+		{
+			return secondPassParameter;
+		}
+
+		public void L2Ri(int value)
+		{
+			secondPassParameter = value;
+		}
+
+		public bool e2RD()
+		{
+			return inserterFlag;
+		}
+
+		public void l2Rj(bool value)
+		{
+			inserterFlag = value;
+		}
+
+		public int n2RJ()
+		{
+			return inserterParameter;
+		}
+
+		public void B2RT(int value)
+		{
+			inserterParameter = value;
+		}
+
+		/// <summary>
+		/// Requires eNin to have been called first; the abort controller is checked before
+		/// insertion, before optimization and before face selection.
+		/// </summary>
+		public void oNiB()
+		{
+			startTime = tYZ.wYB();
+			if (planarInformation == null)
+			{
+				throw new Exception("Forgot to set PlanarInformation!");
+			}
+			abortController = planarInformation.e2OD().Context.LayoutAbortController;
+			abortController.bXNF();
+			Y2PJ helper = new Y2PJ(planarInformation);
+			helper.X2PT();
+			YList<Edge> originalEdges = LinkedItemEnumerableExtensions.Ymm<Edge>(planarInformation.e2OD().Edges);
+			J2xB graphHelper = new J2xB();
+			graphHelper.g2xC(planarInformation.e2OD());
+			K2xI inserter = null;
+			// Once aborted or over time, a plain default-configured inserter is used instead of
+			// the configured strategy.
+			if (!c2R1(planarInformation.e2OD()))
+			{
+				inserter = new W2PS(new v2Mg());
+			}
+			else if (H2R8())
+			{
+				inserter = new D2uh(u2Rl(K2Ot.t2Oq));
+			}
+			else
+			{
+				inserter = u2Rl(K2Ot.t2Oq);
+			}
+			inserter.cNit(planarInformation);
+			if (f2Rr())
+			{
+				new d2i8().oNiB(planarInformation);
+			}
+			abortController.bXNF();
+			x2eb optimizer = new x2eb(planarInformation);
+			YList<Edge> remainingEdges = inserter.vNiq();
+			helper.q2Pv();
+			graphHelper.a2x4(planarInformation, remainingEdges);
+			graphHelper.r2xz();
+			// Computed once, so the second pass reuses the same budget instead of what remains
+			// after the first.
+			long remainingTime = z2Ru() - tYZ.RYs(startTime);
+			optimizer.P2ea(remainingEdges);
+			optimizer.b2eh(remainingTime);
+			if (k2RR() && c2R1(planarInformation.e2OD()))
+			{
+				optimizer.q2ec(c2RQ(), originalEdges);
+				optimizer.b2eh(remainingTime);
+			}
+			abortController.bXNF();
+			I2ef largestFace = null;
+			// Ties keep the earlier face, because only a strictly larger edge count replaces it.
+			foreach (I2ef face in planarInformation.J2OL())
+			{
+				if (largestFace == null)
+				{
+					largestFace = face;
+				}
+				else if (largestFace.A2eI().Count < face.A2eI().Count)
+				{
+					largestFace = face;
+				}
+			}
+			planarInformation.W2OJ(largestFace);
+			planarInformation.T2O3();
+		}
+
+		/// <summary>
+		/// Graphs with fewer than 20 edges always get the full treatment unless aborted; larger
+		/// graphs only while time remains.
+		/// </summary>
+		private bool c2R1(LayoutGraph graph)
+		{
+			if (abortController.Check())
+			{
+				return false;
+			}
+			if (graph.Edges.Count < 20 || z2Ru() == long.MaxValue)
+			{
+				return true;
+			}
+			return z2Ru() > tYZ.RYs(startTime);
+		}
+
+		/// <summary>
+		/// Releases the planar information that was set through eNin.
+		/// </summary>
+		public void Dispose()
+		{
+			planarInformation.P2Pd();
+			planarInformation.Dispose();
+		}
+
+		protected K2xI u2Rl(K2Ot type)
+		{
+			switch (type)
+			{
+			case K2Ot.t2Oq:
+			{
+				v2Mg settings = new v2Mg();
+				settings.d2MA(e2RD());
+				settings.k2MY(n2RJ());
+				return new W2PS(settings);
+			}
+			case K2Ot.UNUSED_e2FP:
+				return new O2RV();
+			default:
+				// Any other type yields null, which oNiB would then dereference.
+				return null;
+			}
+		}
+	}
+}

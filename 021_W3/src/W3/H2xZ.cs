@@ -1,0 +1,78 @@
+namespace W3
+{
+    using System.Collections.Generic;
+    using zaldaNia.Geometry;
+
+    internal interface H2xZ
+    {
+        /// <summary>
+        /// These two methods both map a point to a double.
+        /// </summary>
+        double pNS7([zaldaNia.Annotations.NotNull] j2MV p);
+
+        double UNSX([zaldaNia.Annotations.NotNull] j2MV p);
+
+        [zaldaNia.Annotations.NotNull]
+        PointD vNSl([zaldaNia.Annotations.NotNull] j2MV p);
+
+        [zaldaNia.Annotations.NotNull]
+        j2MV vNSE(double x, double y);
+
+        [zaldaNia.Annotations.NotNull]
+        j2MV vNSE([zaldaNia.Annotations.NotNull] PointD p);
+
+        /// <summary>
+        /// Three separate comparers are exposed for points; pick the one the caller's ordering
+        /// needs.
+        /// </summary>
+        [zaldaNia.Annotations.NotNull]
+        IComparer<j2MV> XNSy { get; }
+
+        [zaldaNia.Annotations.NotNull]
+        IComparer<j2MV> WNSN { get; }
+
+        [zaldaNia.Annotations.NotNull]
+        IComparer<j2MV> mNSL { get; }
+
+        /// <summary>
+        /// This overload takes three points and returns an int.
+        /// </summary>
+        int gNSm([zaldaNia.Annotations.NotNull] j2MV p,
+                 [zaldaNia.Annotations.NotNull] j2MV q,
+                 [zaldaNia.Annotations.NotNull] j2MV r);
+
+        /// <summary>
+        /// This overload compares a segment with a point.
+        /// </summary>
+        int gNSm([zaldaNia.Annotations.NotNull] S2xr s,
+                 [zaldaNia.Annotations.NotNull] j2MV p);
+
+        bool FNS3([zaldaNia.Annotations.NotNull] j2MV p,
+                  [zaldaNia.Annotations.NotNull] j2MV q,
+                  [zaldaNia.Annotations.NotNull] j2MV r);
+
+        bool MNSY([zaldaNia.Annotations.NotNull] j2MV p,
+                  [zaldaNia.Annotations.NotNull] j2MV q,
+                  [zaldaNia.Annotations.NotNull] j2MV r);
+
+        bool xNS1([zaldaNia.Annotations.NotNull] j2MV p,
+                  [zaldaNia.Annotations.NotNull] j2MV q,
+                  [zaldaNia.Annotations.NotNull] j2MV r);
+
+        /// <summary>
+        /// Creates an S2xr from a start point and an end point.
+        /// </summary>
+        [zaldaNia.Annotations.NotNull]
+        S2xr CNSA([zaldaNia.Annotations.NotNull] j2MV sp,
+                  [zaldaNia.Annotations.NotNull] j2MV tp);
+
+        [zaldaNia.Annotations.NotNull]
+        IComparer<S2xr> wNS5 { get; }
+
+        /// <summary>
+        /// Tests a single point against an array of points.
+        /// </summary>
+        bool YNSg([zaldaNia.Annotations.NotNull] j2MV[] points,
+                  [zaldaNia.Annotations.NotNull] j2MV point);
+    }
+}

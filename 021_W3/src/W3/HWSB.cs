@@ -1,0 +1,12 @@
+namespace W3
+{
+    internal interface HWSB
+    {
+        /// <summary>
+        /// The first method takes a listener and the second takes one to undo it; both are
+        /// annotated as not null.
+        /// </summary>
+        void ENGD([zaldaNia.Annotations.NotNull] jWS6 listener);
+        void hNGj([zaldaNia.Annotations.NotNull] jWS6 listener);
+    }
+}

@@ -1,0 +1,34 @@
+using zaldaNia.Layout;
+
+namespace W3;
+
+/// <summary>
+/// Adds a helper to the layout and a stage that runs it on the layout state.
+/// </summary>
+internal sealed class HelperStageConfigurator : GgS4
+{
+    public override void WNiG(FgTX layout)
+    {
+        base.WNiG(layout);
+        EgDW(layout, typeof(QgDL));
+        layout.zgTz.Prepend(new ygUw());
+        cgJC helper = new cgJC(layout);
+        layout.agTU(helper);
+        layout.DgTw(new HelperInvoker(helper));
+    }
+
+    private sealed class HelperInvoker : QgUc
+    {
+        private readonly cgJC helper;
+
+        public HelperInvoker(cgJC helper)
+        {
+            this.helper = helper;
+        }
+
+        public void zNDZ(cgjK context, ggvt state)
+        {
+            helper.vgJz(state);
+        }
+    }
+}

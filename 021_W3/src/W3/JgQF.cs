@@ -1,0 +1,64 @@
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Organic;
+using zaldaNia.Utils;
+
+namespace W3
+{
+    //Handles substructures in form of a star
+    internal class JgQF : Bgih
+    {
+        private readonly OrganicLayout layout;
+
+        internal JgQF(YList<Node> subNodes, LayoutGraph graph, OrganicLayout layout)
+            : base(subNodes, graph)
+        {
+            this.layout = layout;
+            // The nested radial style is the only one that sets this flag; every other star style
+            // leaves it false.
+            fgiC = layout.StarSubstructureStyle ==
+                StarSubstructureStyle.RadialNested;
+        }
+
+        private egSl CreateLayoutStage(OrganicLayout layout)
+        {
+            var stage = new IndexedStarStage();
+            stage.JgQb(agS5.VgSL(layout));
+            stage.pgQc(agS5.hgS3(layout, Vgis, mgiZ, true));
+            stage.vgSQ(egSl.bgSu(this));
+            return stage;
+        }
+
+        internal override egSl kNDH()
+        {
+            return CreateLayoutStage(layout);
+        }
+
+        private class IndexedStarStage : jgQS
+        {
+            internal override void uNDt(Bgih subNodes,
+                LayoutGraph parentGraph,
+                LayoutGraph subGraph)
+            {
+                // The index data is removed after the base step so the parent graph does not keep
+                // a key that only the sub graph needed.
+                base.uNDt(subNodes, parentGraph, subGraph);
+                if (parentGraph.Context.GetItemData(jgQS.SgQq) != null)
+                {
+                    parentGraph.Context.Remove(jgQS.SgQq);
+                }
+            }
+
+            internal override void vNDc(Bgih subNodes, LayoutGraph subGraph)
+            {
+                var subIndices = agS5.egSY(subNodes);
+                if (subIndices != null)
+                {
+                    // With no indices the key is never added, and the star stage then treats all
+                    // nodes as a single segment.
+                    subGraph.Context.AddItemData(jgQS.SgQq, subIndices);
+                }
+                base.vNDc(subNodes, subGraph);
+            }
+        }
+    }
+}

@@ -1,0 +1,91 @@
+using zaldaNia.Layout.Graph;
+using zaldaNia.Utils;
+namespace W3
+{
+	/// <summary>
+	/// Connects each segment to the cross-axis segments that hold its first and last nodes.
+	/// </summary>
+	internal class K269
+	{
+		protected t2fd t26f;
+		protected J267 b260;
+		protected J267 O26I;
+		protected LayoutGraph w26Z;
+		protected IMapper<Node, B2Ba> G26s;
+
+		public K269(J267 first, J267 second)
+		{
+			b260 = first;
+			O26I = second;
+			LinkSegments();
+		}
+
+		public void E26h(t2fd value)
+		{
+			t26f = value;
+		}
+
+		public YList<B2Ba[]> d26p()
+		{
+			YList<B2Ba[]> result = new YList<B2Ba[]>();
+			foreach (Edge edge in w26Z.Edges)
+			{
+				B2Ba[] pair = new B2Ba[2];
+				pair[0] = S26c(edge.Source);
+				pair[1] = S26c(edge.Target);
+				result.Add(pair);
+			}
+			return result;
+		}
+
+		protected B2Ba S26c(Node node)
+		{
+			return G26s[node];
+		}
+
+		private void LinkSegments()
+		{
+			LinkSegmentEnds(b260, O26I);
+			LinkSegmentEnds(O26I, b260);
+		}
+
+		private void LinkSegmentEnds(J267 segments, J267 crossSegments)
+		{
+			foreach (B2Ba segment in segments.c26O())
+			{
+				// A segment is assumed to contain at least one node, because the cursor's current
+				// node is read right away.
+				ICursor<Node> cursor = segment.I2CL().tR3();
+				Node first = cursor.Current;
+				cursor.ToLast();
+				Node last = cursor.Current;
+				segment.c2Bq(crossSegments.W26N(first), crossSegments.W26N(last));
+			}
+		}
+
+		/// <summary>
+		/// The sum of edge lengths along both axes is measured as target minus source. Edges
+		/// pointing in the opposite chain directions are not counted.
+		/// </summary>
+		public static int p26k(t2fd data, J267 horizontal, J267 vertical)
+		{
+			int total = 0;
+			foreach (Edge edge in data.H20e().Edges)
+			{
+				if (data.d2ft(edge).N2qb(y2qw.R2q4))
+				{
+					B2Ba source = horizontal.W26N(edge.Source);
+					B2Ba target = horizontal.W26N(edge.Target);
+					total += target.a2CE() - source.a2CE();
+				}
+				if (data.d2ft(edge).N2qb(y2qw.K2qz))
+				{
+					B2Ba source = vertical.W26N(edge.Source);
+					B2Ba target = vertical.W26N(edge.Target);
+					total += target.a2CE() - source.a2CE();
+				}
+			}
+			return total;
+		}
+	}
+}

@@ -1,0 +1,15 @@
+namespace W3
+{
+    using zaldaNia.Layout.Graph;
+    using zaldaNia.Utils;
+
+    internal interface K2xI
+    {
+        /// <summary>
+        /// The setter takes a P28S value and the getter returns an edge list.
+        /// </summary>
+        void cNit(P28S value);
+        [System.Runtime.CompilerServices.SpecialName]
+        YList<Edge> vNiq();
+    }
+}

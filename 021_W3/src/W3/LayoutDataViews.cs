@@ -1,0 +1,248 @@
+using System.Collections.Generic;
+using RgLJ;
+using zaldaNia.Annotations;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Utils;
+
+namespace W3
+{
+  /// <summary>
+  /// Refers to the constraint set that a node's constraints belong to.
+  /// </summary>
+  internal sealed class ConstraintNode
+  {
+    /// <summary>
+    /// Each node holds a reference to the set it belongs to, which lets related constraints be
+    /// reached from any one node.
+    /// </summary>
+    [NotNull]
+    private readonly AgRi<ConstraintNode> constraints;
+
+    public ConstraintNode([NotNull] AgRi<ConstraintNode> constraints)
+    {
+      this.constraints = constraints;
+    }
+
+    /// <summary>
+    /// Exposes the constraint set that contains this node.
+    /// </summary>
+    [NotNull]
+    internal AgRi<ConstraintNode> Constraints
+    {
+      get
+      {
+        return constraints;
+      }
+    }
+  }
+
+  /// <summary>
+  /// Optional data structures supplementing the main data structures.
+  /// Data structures defined here are used only in setups where the corresponding
+  /// constraints are explicitly set.
+  /// </summary>
+  internal class OptionalData : hX1n
+  {
+    private OrderData orderData;
+    private SeparationData separationData;
+
+    public override bool IsEmpty()
+    {
+      // The data is empty only if the base data is empty and each optional structure is either
+      // absent or empty.
+      return base.IsEmpty()
+          && (orderData == null || orderData.IsEmpty())
+          && (separationData == null || separationData.IsEmpty());
+    }
+
+    /// <summary>
+    /// Sets a partial order on the set of given nodes.
+    /// </summary>
+    /// <param name="orderedDomain">The set of ordered nodes.</param>
+    /// <param name="similarityClass">The key under which the nodes are registered.</param>
+    internal void AddOrder(
+        [NotNull] IEnumerable<Node> orderedDomain, [NotNull] Tg80 similarityClass)
+    {
+      // Created on first use, so setups without order constraints never allocate it.
+      if (orderData == null)
+      {
+        orderData = new OrderData(this);
+      }
+      // Adding under a key that is already present replaces its nodes; see OrderData.Add.
+      orderData.Add(orderedDomain, similarityClass);
+    }
+
+    /// <summary>
+    /// Creates a separation constraint between the given nodes.
+    /// </summary>
+    internal void AddSeparation([NotNull] Node firstSet, [NotNull] Node secondSet, double minimumDistance)
+    {
+      if (separationData == null)
+      {
+        separationData = new SeparationData();
+      }
+      separationData.Add(firstSet, secondSet, minimumDistance);
+    }
+
+    [CanBeNull]
+    internal IMapper<Node, Tg80> GetOrderMapper()
+    {
+      // Null tells callers that no order was ever set, which is different from an empty mapper.
+      if (orderData == null)
+      {
+        return null;
+      }
+      return orderData.CreateMapper();
+    }
+
+    [NotNull]
+    internal W3e<yy2M> GetSeparations([NotNull] LayoutGraph graph)
+    {
+      if (separationData == null)
+      {
+        // A fresh empty list is returned so callers never have to check for null.
+        return new W3e<yy2M>();
+      }
+      return separationData.CreateSeparations();
+    }
+
+    private sealed class OrderData
+    {
+      [NotNull]
+      private readonly Dictionary<Tg80, IEnumerable<Node>> nodesByKey;
+
+      [NotNull]
+      private readonly W3e<Tg80> keys;
+
+      [NotNull]
+      private readonly OptionalData owner;
+
+      internal bool IsEmpty()
+      {
+        return keys.q3k();
+      }
+
+      internal OrderData([NotNull] OptionalData owner)
+      {
+        this.owner = owner;
+        keys = new W3e<Tg80>();
+        nodesByKey =
+            new Dictionary<Tg80, IEnumerable<Node>>
+            ();
+      }
+
+      internal void Add(IEnumerable<Node> nodes, Tg80 key)
+      {
+        // The dictionary entry is overwritten, but the key is appended again, so a repeated key is
+        // visited twice in CreateMapper. Both visits write the same value.
+        nodesByKey[key] = nodes;
+        keys.K3x(key);
+      }
+
+      [NotNull]
+      internal IMapper<Node, Tg80> CreateMapper()
+      {
+        // These calls are paired around the loop that reads the owner's orientation.
+        owner.bX1K();
+        var mapper = VAY.MAe<Tg80>();
+        for (var i = 0; i < keys.S3H(); i++)
+        {
+          var key = keys.G39(i);
+          var nodes = nodesByKey[key];
+
+          var value = key;
+          var orientation = owner.yXlX.Orientation;
+          // For horizontal orientations the key is transposed so its ratio matches the rotated
+          // axes.
+          if (orientation == LayoutOrientation.LeftToRight || orientation == LayoutOrientation.RightToLeft)
+          {
+            value = Transpose(key);
+          }
+
+          // A node listed under several keys keeps the value from the last key processed.
+          foreach (var node in nodes)
+          {
+            mapper[node] = value;
+          }
+        }
+        owner.UX14();
+        return mapper;
+      }
+
+      private Tg80 Transpose(Tg80 key)
+      {
+        // Only keys of this kind carry a ratio; all others are returned unchanged.
+        if (!(key is Tg80.yyNX))
+        {
+          return key;
+        }
+        var kind = key.Rg8I();
+        switch (kind)
+        {
+          case bg8V.Kg8F:
+            var first = (Tg80.YyN3) key;
+            // The ratio is inverted for the swapped axes, for example 2 becomes 0.5. A ratio of 0
+            // would give infinity.
+            return Tg80.xg8Z(first.AyN1(), 1.0d / first.cyNN());
+          case bg8V.Wg8f:
+            var second = (Tg80.WyNA) key;
+            // Inverted in the same way as the case above.
+            return Tg80.Tg8s(1.0d / second.cyNN());
+          default:
+            return key;
+        }
+      }
+    }
+
+    private sealed class SeparationData
+    {
+      [NotNull]
+      internal readonly List<SeparationEntry> entries;
+
+      internal bool IsEmpty()
+      {
+        return vu.yR(entries);
+      }
+
+      internal void Add(Node first, Node second, double distance)
+      {
+        entries.Add(new SeparationEntry(first, second, distance));
+      }
+
+      [NotNull]
+      internal W3e<yy2M> CreateSeparations()
+      {
+        var result = new W3e<yy2M>();
+        // Entries keep the order in which they were added.
+        for (var i = 0; i < entries.Count; i++)
+        {
+          var entry = entries[i];
+          result.K3x(new yy2M(entry.First, entry.Second, entry.Distance));
+        }
+        return result;
+      }
+
+      public SeparationData()
+      {
+        entries = new List<SeparationEntry>();
+      }
+    }
+
+    private sealed class SeparationEntry
+    {
+      [NotNull]
+      internal readonly Node First;
+      [NotNull]
+      internal readonly Node Second;
+      internal readonly double Distance;
+
+      internal SeparationEntry([NotNull] Node first, [NotNull] Node second, double distance)
+      {
+        First = first;
+        Second = second;
+        Distance = distance;
+      }
+    }
+  }
+}

@@ -1,0 +1,64 @@
+using System;
+using System.Runtime.CompilerServices;
+
+namespace W3;
+
+/// <summary>
+/// Pushes a node further along its last movement, scaled by its heat, its fixedness and the factor,
+/// which defaults to 100.
+/// </summary>
+internal sealed class MomentumForce
+{
+    private double factor;
+
+    internal MomentumForce()
+        : this(100.0)
+    {
+    }
+
+    internal MomentumForce(double factor)
+    {
+        SetFactor(factor);
+    }
+
+    [SpecialName]
+    public double GetFactor()
+    {
+        return factor;
+    }
+
+    [SpecialName]
+    public void SetFactor(double value)
+    {
+        factor = value;
+    }
+
+    public void Apply(ggvt.JyAo node, cgjK context, rgKi force)
+    {
+        // Zero heat, a fully fixed node or no movement all leave the node untouched.
+        if (node.WyEY() == 0.0)
+        {
+            return;
+        }
+        if (node.SyEx() == 1.0)
+        {
+            return;
+        }
+        double magnitude = Math.Sqrt(node.WyEY());
+        if (magnitude == 0.0)
+        {
+            return;
+        }
+        rgKi movement = node.oyEu();
+        if (movement.Zero)
+        {
+            return;
+        }
+        force.TgKU(movement.OgKH(), movement.EgKa(), movement.BgKt());
+        force.RgKv();
+        // For example, heat 0.25 and fixedness 0 give a magnitude of 0.5, so the push is 0.5 × 100
+        // = 50 along the unit movement.
+        force.egKT((1.0 - node.SyEx()) * magnitude * GetFactor());
+        node.QyAb(force);
+    }
+}

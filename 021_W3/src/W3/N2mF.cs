@@ -1,0 +1,33 @@
+using zaldaNia.Layout;
+using zaldaNia.Utils;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Labeling;
+using zaldaNia.Layout.Router;
+using zaldaNia.Layout.Organic;
+
+namespace W3
+{
+	/// <summary>
+	/// Routes the configured graph with straight lines and needs no setup, so WNiG does nothing.
+	/// </summary>
+	internal sealed class N2mF : s27M
+	{
+		private readonly StraightLineEdgeRouter router;
+
+		internal N2mF()
+		{
+			router = new StraightLineEdgeRouter(null);
+		}
+		public void WNiG(EWzB mergedConfig)
+		{
+		}
+		public void RouteEdges(EWzB configuration)
+		{
+			router.ApplyLayout(configuration.P2dl());
+		}
+		public ILayoutAlgorithm XNiS()
+		{
+			return router;
+		}
+	}
+}

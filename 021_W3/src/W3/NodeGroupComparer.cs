@@ -1,0 +1,59 @@
+using System.Collections.Generic;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Utils;
+
+namespace W3
+{
+    internal class NodeGroupComparer : Kgop<Node>
+    {
+        private readonly IMapper<Node, int> groupIndices;
+
+        internal NodeGroupComparer(Bgih substructure)
+        {
+            this.groupIndices = CreateGroupIndices(substructure);
+        }
+
+        /// <summary>
+        /// Returns null when there are no groups; Compare then defers to the next comparer in the
+        /// chain.
+        /// </summary>
+        internal static IMapper<Node, int> CreateGroupIndices(Bgih substructure)
+        {
+            if (Y7L.E7o<NodeGroup>(substructure.agi6))
+            {
+                return null;
+            }
+            // Sorts the groups in place by size, largest first, so nodes of the largest group get
+            // index 1 and sort first.
+            SortBySizeDescending(substructure.agi6);
+            IMapper<Node, int> indices = VAY.MAe<int>();
+            int index = 1;
+            foreach (NodeGroup group in substructure.agi6)
+            {
+                foreach (Node node in group.GetNodes())
+                {
+                    indices[node] = index;
+                }
+                index++;
+            }
+            return indices;
+        }
+
+        private static void SortBySizeDescending(IList<NodeGroup> groups)
+        {
+            cgB.P7W<NodeGroup>(groups, (first, second) => -H7n.N79(first.GetNodeCount(), second.GetNodeCount()));
+        }
+
+        public override int Compare(Node first, Node second)
+        {
+            // Ties, including nodes that share a group, fall through to the next comparer if there
+            // is one.
+            int result = (this.groupIndices == null) ? 0 : H7n.N79(this.groupIndices[first], this.groupIndices[second]);
+            if (result == 0 && base.bgof() != null)
+            {
+                return base.bgof().Compare(first, second);
+            }
+            return result;
+        }
+    }
+}

@@ -1,0 +1,55 @@
+namespace W3
+{
+	using zaldaNia.Layout.Graph;
+	using zaldaNia.Utils;
+
+	internal class O2RV : MXHq, K2xI
+	{
+		private LayoutGraph graph;
+
+		private readonly YList<Edge> removedEdges;
+
+		public void cNit(P28S planarInformation)
+		{
+			graph = planarInformation.e2OD();
+			Start(graph);
+			// Edges are added from last to first.
+			ICursor<Edge> cursor = graph.Edges.GetCursor();
+			cursor.ToLast();
+			while (cursor.Ok)
+			{
+				planarInformation.h2O5(cursor.Current);
+				cursor.Previous();
+			}
+			planarInformation.I2OY();
+			planarInformation.W2OJ(planarInformation.S2OA(graph.Edges.First));
+		}
+
+		/// <summary>
+		/// Contains the edges to insert at the end of the current computation.
+		/// </summary>
+		public YList<Edge> vNiq()
+		{
+			return removedEdges;
+		}
+
+		/// <summary>
+		/// Edges that are not accepted are remembered for later insertion and removed from the
+		/// graph.
+		/// </summary>
+		protected override void hNiC(Edge edge, Node node, bool flag)
+		{
+			if (!flag)
+			{
+				vNiq().Add(edge);
+				node.Graph.Remove(edge);
+			}
+		}
+
+		public O2RV()
+		{
+			removedEdges = new YList<Edge>();
+			graph = null;
+		}
+	}
+}

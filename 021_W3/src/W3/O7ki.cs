@@ -1,0 +1,3432 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using zaldaNia.Geometry;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Grid;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Hierarchical;
+using zaldaNia.Layout.Router;
+using zaldaNia.Utils;
+using RoutingStyle = zaldaNia.Layout.Router.RoutingStyle;
+
+#nullable enable
+
+namespace W3
+{
+    internal class O7ki : LayoutStageBase
+    {
+        /// <summary>
+        /// Shared slack for coordinate comparisons, so that rounding does not make touching borders
+        /// count as crossing.
+        /// </summary>
+        private const double Tolerance = 0.0001;
+        private IMapper<Node, a7q4>? proxyNodeData;
+        private IMapper<Node, NodePortCandidates>? nodePortCandidates;
+        internal HierarchicalLayout d7hF;
+        private LayoutGraphGrouping? grouping;
+        private Xuh<Node, EQJ[]>? labelOffsets;
+        private Xuh<Node, LayoutGrid.CellDescriptor>? cellDescriptors;
+        internal Xuh<Edge, EdgePortCandidates>? U7hZ;
+        internal Xuh<Edge, EdgePortCandidates>? H7hs;
+        private Xuh<Edge, object?>? sourceEdgeGroupIds;
+        private Xuh<Edge, object?>? targetEdgeGroupIds;
+        private Xuh<Edge, object?>? sourcePortGroupIds;
+        private Xuh<Edge, object?>? targetPortGroupIds;
+        private Xuh<Edge, HierarchicalLayoutEdgeDescriptor?>? edgeDescriptors;
+        private I35<Node, int>? givenLayerIndices;
+        private IMapper<Node, int?>? layerIndices;
+        private IMapper<Node, int[]>? layerSpans;
+        private List<jytJ>? connectingEdges;
+        private i34<jytJ, Direction>? edgeDirections;
+        private IMapper<Node, j7qN?>? subcomponentOfNode;
+        internal static NodeDataKey<int[]> s7hc = bXdP.aX2J;
+        internal static NodeDataKey<a7q4> B7ht = bXdP.RX2v;
+        /// <summary>
+        /// Sentinel for "no group parent". It is compared only by reference and is never a node.
+        /// </summary>
+        private static readonly object RootMarker = new object();
+        /// <summary>
+        /// Shared "no fixed cell" value. It is also compared by reference to tell whether a proxy
+        /// needs a cell.
+        /// </summary>
+        private static readonly LayoutGrid.CellDescriptor EmptyCell = new LayoutGrid.CellDescriptor(YList<LayoutGrid.Row>.EmptyList, YList<LayoutGrid.Column>.EmptyList, new LayoutGrid(0, 0, 0, 0, 0, 0));
+        internal static readonly ValueDataKey<Jyqe[]?> I7Vy = bXdP.CX2T;
+        internal static readonly NodeDataKey<Node?> u7VN = bXdP.iX2U;
+        private Jyqe[]? integrationInfos;
+
+        public O7ki() : base(null)
+        {
+        }
+
+        protected override void ApplyLayoutImpl(LayoutGraph graph)
+        {
+            IMapper<Node, SubcomponentDescriptor?> subcomponentDescriptors = graph.Context.GetItemData(HierarchicalLayout.SubcomponentDescriptorDataKey);
+            IMapper<Node, HierarchicalLayoutNodeDescriptor?> nodeDescriptors = graph.Context.GetItemData(HierarchicalLayout.NodeDescriptorDataKey);
+            this.subcomponentOfNode = graph.CreateNodeDataMap<j7qN?>();
+            j7qN[]? subcomponents = this.CreateSubcomponents(graph, subcomponentDescriptors);
+            if (subcomponents != null)
+            {
+                ReplaceEdgeData(graph);
+                this.edgeDirections = new i34<jytJ, Direction>();
+                if (d7hF.NodeLabelPlacement != NodeLabelPlacement.Consider)
+                {
+                    this.labelOffsets = graph.Context.bXmP(IQZ.TiT, true)!;
+                }
+
+                CollectConnectingEdges(graph);
+                LayoutGraphSequenceConstraints sequenceConstraints = LayoutGraphSequenceConstraints.CreateReadonlyView(graph);
+                this.FindAnchors(graph, subcomponents, sequenceConstraints);
+                i34<Node, j7qN[]> componentsByAnchor = new i34<Node, j7qN[]>(subcomponents.Length);
+                LayoutGraphHider hider = new LayoutGraphHider(graph);
+                for (int i = 0; i < subcomponents.Length; i++)
+                {
+                    j7qN subcomponent = subcomponents[i];
+                    Node? anchor = subcomponent.T7qe();
+                    if (anchor != null)
+                    {
+                        ShowSubcomponentWithAnchor(hider, subcomponent);
+                        ApplySubcomponentLayout(graph, subcomponent);
+                        if (CanIntegrate(graph, subcomponent, componentsByAnchor))
+                        {
+                            if (!componentsByAnchor.VY7(anchor))
+                            {
+                                // Each anchor maps to a two-slot array: the first accepted
+                                // component, then the second. CanIntegrate has already refused a
+                                // third component and a same-side pair.
+                                componentsByAnchor[anchor] = new[] { subcomponent, null };
+                            }
+                            else
+                            {
+                                componentsByAnchor[anchor][1] = subcomponent;
+                            }
+
+                            if (!subcomponent.h7qU())
+                            {
+                                // A component placed after its anchor conflicts with a Before
+                                // constraint from a component node to the anchor. One placed
+                                // before conflicts with the reverse constraint. Either case drops
+                                // the anchor and the component is laid out as a separate proxy.
+                                bool? placedAfter = this.IsPlacedAfterAnchor(subcomponent);
+                                if (placedAfter != null && !sequenceConstraints.IsEmpty && sequenceConstraints.HasConstraints(anchor))
+                                {
+                                    if (placedAfter.Value && subcomponent.J7qL().Any(node => sequenceConstraints.g7GW(node, anchor).Any(constraint => constraint.Type == OrderingConstraintType.Before)) ||
+                                        !placedAfter.Value && subcomponent.J7qL().Any(node => sequenceConstraints.g7GW(anchor, node).Any(constraint => constraint.Type == OrderingConstraintType.Before)))
+                                    {
+                                        this.DiscardAnchor(graph, subcomponent, i);
+                                    }
+                                }
+                            }
+
+                            // DiscardAnchor above may have cleared the anchor, so this is checked
+                            // again before N7qS runs.
+                            if (subcomponent.T7qe() != null)
+                            {
+                                subcomponent.N7qS(graph);
+                            }
+                        }
+                        else
+                        {
+                            this.DiscardAnchor(graph, subcomponent, i);
+                        }
+
+                        // Every anchored component is laid out with only itself and its anchor
+                        // visible. The hider must be reset before the next component is shown.
+                        hider.UnhideAll();
+                    }
+                }
+                
+                // A writable copy is made only to add component constraints. When there are no
+                // constraints it is restored at once, so the graph's data is not left replaced
+                // during the core run.
+                LayoutGraphSequenceConstraints? writableConstraints = LayoutGraphSequenceConstraints.CreateWritableCopy(graph);
+                if (!writableConstraints.IsEmpty)
+                {
+                    AddSequenceConstraints(subcomponents, writableConstraints);
+                }
+                else
+                {
+                    writableConstraints.Restore();
+                    writableConstraints = null;
+                }
+
+                // Layers must be known before integration, because IsBlocked and the integrator
+                // read layerIndices. Connecting edges are split only afterwards, so the layering
+                // run sees the original edges redirected to proxies.
+                this.AssignLayers(graph, subcomponents);
+
+                IntegrateSubcomponents(graph, subcomponents, componentsByAnchor);
+
+                this.SplitConnectingEdges(graph);
+
+                // Components that lost or never had an anchor get their own layout now. The
+                // connecting-edge dummies are shown too, so the outer edges can be routed to the
+                // component's border before the proxy takes its place.
+                for (int i = 0; i < subcomponents.Length; i++)
+                {
+                    j7qN component = subcomponents[i];
+                    if (component.T7qe() == null)
+                    {
+                        YList<Node> nodes = component.J7qL();
+                        hider.ShowOnly(nodes);
+                        ApplySubcomponentLayout(graph, component);
+                        YList<Node>? outDummies = component.q7qr();
+                        if (outDummies != null && outDummies.Count != 0)
+                        {
+                            hider.bXAp(outDummies, true);
+                        }
+
+                        YList<Node>? inDummies = component.T7qo();
+                        if (inDummies != null && inDummies.Count != 0)
+                        {
+                            hider.bXAp(inDummies, true);
+                        }
+
+                        // RouteOuterEdges installs and then removes its own router descriptor map
+                        // under this key. An earlier map is therefore saved here and registered
+                        // again afterwards.
+                        IMapper<Edge, EdgeRouterEdgeDescriptor?>
+                            routerDescriptors = graph.Context.GetItemData(EdgeRouter.EdgeDescriptorDataKey);
+                        RouteOuterEdges(graph, component);
+                        if (routerDescriptors != null)
+                        {
+                            graph.Context.AddItemData(EdgeRouter.EdgeDescriptorDataKey, routerDescriptors);
+                        }
+
+                        // The layer alignment is read from the proxy node l7qE, or from the
+                        // default descriptor when the proxy has none.
+                        double layerAlignment = GetLayerAlignment(component.l7qE(), nodeDescriptors);
+                        component.x7qQ(graph, d7hF.LayoutOrientation, layerAlignment);
+                        if (labelOffsets != null)
+                        {
+                            StoreLabelOffsets(component.l7qE());
+                        }
+
+                        hider.UnhideAll();
+                        component.R7qD(graph);
+                    }
+                }
+
+                // All component nodes and their dummies are hidden, so the core run below lays out
+                // the rest of the graph together with the proxies.
+                for (int i = 0; i < subcomponents.Length; i++)
+                {
+                    j7qN component = subcomponents[i];
+                    hider.HideNodes(component.J7qL());
+                    YList<Node>? outDummies = component.q7qr();
+                    if (outDummies != null && outDummies.Count != 0)
+                    {
+                        hider.HideNodes(outDummies);
+                    }
+
+                    YList<Node>? inDummies = component.T7qo();
+                    if (inDummies != null && inDummies.Count != 0)
+                    {
+                        hider.HideNodes(inDummies);
+                    }
+                }
+
+                RestoreConnectingEdges(graph);
+                GivenLayersAssigner layerAssigner = new GivenLayersAssigner();
+                IMapper<Node, int>? oldLayerIndices = graph.Context.GetItemData(GivenLayersAssigner.LayerIndexDataKey);
+                // The core layout is forced to use the layers already computed in AssignLayers.
+                // The earlier layer-index data is put back afterwards, or the key is removed if
+                // there was none.
+                graph.Context.AddItemData(GivenLayersAssigner.LayerIndexDataKey, new DataGetter<Node, int>(GetLayerIndex), null);
+                bool fromSketch = d7hF.FromSketchMode;
+                GroupLayeringPolicy groupLayeringPolicy = d7hF.GroupLayeringPolicy;
+                ILayerAssigner? oldAssigner = null;
+                // Group layering is switched off for this run and restored below. Otherwise group
+                // handling could move the proxies away from the layers given above.
+                d7hF.GroupLayeringPolicy = GroupLayeringPolicy.IgnoreGroups;
+                if (fromSketch)
+                {
+                    oldAssigner = d7hF.Core.FixedElementsLayerAssigner;
+                    // In sketch mode, the fixed-elements assigner is replaced and the layer-hint
+                    // property is set to true. Both are reset right after the core run; the
+                    // from-scratch assigner is swapped in the other mode.
+                    d7hF.Core.SetAlgorithmProperty("HierarchicLayouter.replaceLayerHints", true);
+                    d7hF.Core.FixedElementsLayerAssigner = layerAssigner;
+                }
+                else
+                {
+                    oldAssigner = d7hF.Core.FromScratchLayerAssigner;
+                    d7hF.Core.FromScratchLayerAssigner = layerAssigner;
+                }
+
+                // Layer constraints are hidden during this run because the layers are already
+                // given. The token must be restored before the layout is handed back.
+                RestoreToken layerConstraintsToken = graph.Context.HideItemData(HierarchicalLayout.w7em);
+                using (graph.Context.PushLayer())
+                {
+                    this.ywy(graph);
+                }
+
+                layerConstraintsToken.Restore();
+                d7hF.GroupLayeringPolicy = groupLayeringPolicy;
+                if (fromSketch)
+                {
+                    d7hF.Core.SetAlgorithmProperty("HierarchicLayouter.replaceLayerHints", false);
+                    d7hF.Core.FixedElementsLayerAssigner = oldAssigner;
+                }
+                else
+                {
+                    d7hF.Core.FromScratchLayerAssigner = oldAssigner;
+                }
+
+                if (oldLayerIndices != null)
+                {
+                    graph.Context.AddItemData(GivenLayersAssigner.LayerIndexDataKey, oldLayerIndices);
+                }
+                else
+                {
+                    graph.Context.Remove(GivenLayersAssigner.LayerIndexDataKey);
+                }
+
+                writableConstraints?.Restore();
+                // Label layouts of connecting edges are saved before the edges are restored and
+                // reapplied after routing. Reconnecting the edges may otherwise lose the label
+                // positions from the core run.
+                i34<EdgeLabel, IOrientedRectangle?> labelLayouts = new i34<EdgeLabel, IOrientedRectangle?>();
+                SaveLabelsAndRestoreEdges(graph, labelLayouts);
+                hider.UnhideAll();
+                for (int i = 0; i < subcomponents.Length; i++)
+                {
+                    j7qN component = subcomponents[i];
+                    // These three calls run only after UnhideAll, when all component nodes are
+                    // back in the graph.
+                    component.U7qj(graph);
+                    component.Q7qw(graph);
+                    component.r7qH(graph);
+                }
+
+                // Connecting edges are rebuilt from their routed pieces only after the components
+                // have been moved into place.
+                this.RouteConnectingEdges(graph);
+                RestoreLabelLayouts(labelLayouts);
+                Cleanup(graph, subcomponents);
+            }
+            else
+            {
+                // With no subcomponent descriptors, or none in use, this stage just runs the
+                // wrapped layout.
+                this.ywy(graph);
+            }
+            
+            // The map is created before the check above, so it is released on both paths.
+            graph.DisposeDataMap(this.subcomponentOfNode);
+        }
+
+        /// <summary>
+        /// Maps the side chosen in CanIntegrate to whether the component comes after the anchor in
+        /// the layer order. For example, Left with LeftToRight gives true, and Left with
+        /// TopToBottom gives false. Any other side value throws.
+        /// </summary>
+        private bool? IsPlacedAfterAnchor(j7qN subcomponent)
+        {
+            LayoutOrientation orientation = d7hF.LayoutOrientation;
+            if (subcomponent.k7qx() == PortSides.Left)
+            {
+                return orientation != LayoutOrientation.TopToBottom;
+            }
+
+            if (subcomponent.k7qx() == PortSides.Right)
+            {
+                return orientation == LayoutOrientation.TopToBottom;
+            }
+
+            if (subcomponent.k7qx() == PortSides.Top)
+            {
+                return orientation == LayoutOrientation.LeftToRight;
+            }
+
+            if (subcomponent.k7qx() == PortSides.Bottom)
+            {
+                return orientation != LayoutOrientation.LeftToRight;
+            }
+
+            throw new InvalidOperationException("Unexpected component side: " + subcomponent.k7qx());
+        }
+
+        private void ShowSubcomponentWithAnchor(LayoutGraphHider hider, j7qN subcomponent)
+        {
+            YList<Node> nodes = subcomponent.J7qL();
+            hider.ShowOnly(nodes);
+            Node anchor = subcomponent.T7qe()!;
+            hider.Unhide(anchor);
+            foreach (Edge edge in anchor.OutEdges)
+            {
+                if (edge.SelfLoop)
+                {
+                    hider.Hide(edge);
+                }
+            }
+        }
+
+        /// <summary>
+        /// An edge spans a layer when the layer lies strictly between its end layers. For example,
+        /// ends in layers 2 and 5 span 3 and 4, but not 2 or 5. A node with a layer span uses its
+        /// span, widening the range; a missing layer index counts as 0.
+        /// </summary>
+        private bool SpansLayer(Edge edge, int layer)
+        {
+            Node source = edge.Source;
+            Node target = edge.Target;
+            int[]? sourceSpan = this.layerSpans![source];
+            int[]? targetSpan = this.layerSpans[target];
+            bool hasSourceSpan = sourceSpan != null;
+            bool hasTargetSpan = targetSpan != null;
+            int 
+                minLayer, 
+                maxLayer;
+            if (hasSourceSpan && hasTargetSpan)
+            {
+                minLayer = Math.Min(sourceSpan![0], targetSpan![0]);
+                maxLayer = Math.Max(sourceSpan[1], targetSpan[1]);
+            }
+            else if (hasSourceSpan)
+            {
+                minLayer = Math.Min(sourceSpan![0], this.layerIndices![target].GetValueOrDefault());
+                maxLayer = Math.Max(sourceSpan[1], this.layerIndices[target].GetValueOrDefault());
+            }
+            else if (hasTargetSpan)
+            {
+                minLayer = Math.Min(this.layerIndices![source].GetValueOrDefault(), targetSpan![0]);
+                maxLayer = Math.Max(this.layerIndices[source].GetValueOrDefault(), targetSpan[1]);
+            }
+            else
+            {
+                minLayer = Math.Min(this.layerIndices![source].GetValueOrDefault(), this.layerIndices[target].GetValueOrDefault());
+                maxLayer = Math.Max(this.layerIndices[source].GetValueOrDefault(), this.layerIndices[target].GetValueOrDefault());
+            }
+
+            return minLayer < layer && maxLayer > layer;
+        }
+
+        /// <summary>
+        /// Tests whether an anchored component, laid out together with its anchor, can be attached
+        /// on one side of the anchor. On success the chosen side is stored with f7q8. For
+        /// top-to-bottom and bottom-to-top layouts the test runs on X, otherwise on Y.
+        /// </summary>
+        private bool CanIntegrate(LayoutGraph graph, j7qN subcomponent, i34<Node, j7qN[]?> componentsByAnchor)
+        {
+            if (subcomponent.h7qU())
+            {
+                return true;
+            }
+
+            Node anchor = subcomponent.T7qe()!;
+            bool horizontal = d7hF.LayoutOrientation == LayoutOrientation.TopToBottom ||
+                              d7hF.LayoutOrientation == LayoutOrientation.BottomToTop;
+            double anchorMin, anchorMax;
+            NodeLayout anchorLayout = anchor.Layout;
+            if (horizontal)
+            {
+                anchorMin = anchorLayout.X;
+                anchorMax = anchorLayout.X + anchorLayout.Width;
+            }
+            else
+            {
+                anchorMin = anchorLayout.Y;
+                anchorMax = anchorLayout.Y + anchorLayout.Height;
+            }
+
+            bool before;
+            // The graph must show only this component and its anchor at this point;
+            // ShowSubcomponentWithAnchor ensures that. The first non-anchor node decides the side.
+            // All other nodes, every edge point and every edge label must then stay on that same
+            // side within Tolerance.
+            ICursor<Node> cursor = graph.AXLM();
+            Node first = cursor.Current;
+            if (first == anchor)
+            {
+                cursor.Next();
+                first = cursor.Current;
+            }
+
+            double[] firstExtent = this.GetExtent(first, horizontal);
+            double limit;
+            // If the first node's extent overlaps the anchor's extent on the test axis, it is on
+            // neither side and integration is refused.
+            if (firstExtent[1] <= anchorMin)
+            {
+                before = true;
+                subcomponent.f7q8(horizontal ? PortSides.Left : PortSides.Top);
+                limit = anchorMin;
+            }
+            else if (firstExtent[0] >= anchorMax)
+            {
+                before = false;
+                subcomponent.f7q8(horizontal ? PortSides.Right : PortSides.Bottom);
+                limit = anchorMax;
+            }
+            else
+            {
+                return false;
+            }
+
+            // An anchor takes at most two components, and they must be on opposite sides. A third
+            // one, or a second one on an occupied side, is refused.
+            j7qN[]? existing = componentsByAnchor[anchor];
+            if (existing != null)
+            {
+                if (existing[0] != null && existing[1] != null)
+                {
+                    return false;
+                }
+
+                if (existing[0]!.k7qx() == subcomponent.k7qx())
+                {
+                    return false;
+                }
+            }
+
+            cursor.Next();
+            while (cursor.Ok)
+            {
+                Node node = cursor.Current;
+                if (node != anchor)
+                {
+                    double[] extent = this.GetExtent(node, horizontal);
+                    double value = before ? extent[1] : extent[0];
+                    if (before)
+                    {
+                        // Tolerance absorbs rounding. For example, with the limit at 100, a node
+                        // ending at 100.00005 is still accepted before the anchor, while one
+                        // ending at 100.001 is not.
+                        if (value - Tolerance > limit)
+                        {
+                            return false;
+                        }
+                    }
+                    else
+                    {
+                        if (value + Tolerance < limit)
+                        {
+                            return false;
+                        }
+                    }
+                }
+
+                cursor.Next();
+            }
+
+            foreach (Edge edge in graph.Edges)
+            {
+                // The extreme starts at the opposite infinity. An edge without points or labels
+                // therefore never fails the limit test.
+                double extreme = before ? double.MinValue : double.MaxValue;
+                PointD[] points = edge.tXXq();
+                // An edge leaving or entering the anchor on any side other than the component's
+                // side would cross the attached component, so integration is refused.
+                if (edge.Source == anchor && this.HasPortOnOtherSide(edge, anchorLayout, points, subcomponent.k7qx(), true))
+                {
+                    return false;
+                }
+
+                if (edge.Target == anchor && this.HasPortOnOtherSide(edge, anchorLayout, points, subcomponent.k7qx(), false))
+                {
+                    return false;
+                }
+
+                foreach (PointD point in points)
+                {
+                    double coordinate = horizontal ? point.X : point.Y;
+                    if (before)
+                    {
+                        extreme = Math.Max(extreme, coordinate);
+                    }
+                    else
+                    {
+                        extreme = Math.Min(extreme, coordinate);
+                    }
+                }
+
+                foreach (EdgeLabel label in edge.Labels)
+                {
+                    RectD bounds = label.Layout.GetBounds();
+                    double labelMin = horizontal ? bounds.X : bounds.Y;
+                    double labelMax = labelMin + (horizontal ? bounds.Width : bounds.Height);
+                    if (before)
+                    {
+                        extreme = Math.Max(extreme, labelMax);
+                    }
+                    else
+                    {
+                        extreme = Math.Min(extreme, labelMin);
+                    }
+                }
+
+                if (before)
+                {
+                    if (!(extreme - Tolerance > limit))
+                    {
+                        continue;
+                    }
+
+                    return false;
+                }
+
+                if (!(extreme + Tolerance < limit))
+                {
+                    continue;
+                }
+
+                return false;
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Reports a port, or a route end point, lying on a side of the anchor other than "side".
+        /// The current side is skipped: Right skips the right-edge test, Left the left-edge test,
+        /// and so on.
+        /// </summary>
+        private bool HasPortOnOtherSide(Edge edge, NodeLayout layout, PointD[] points, PortSides side, bool atSource)
+        {
+            PointD port = atSource ? edge.SourcePortLocation : edge.TargetPortLocation;
+            PointD end = atSource ? points[0] : points[points.Length - 1];
+            if (side != PortSides.Right)
+            {
+                if (O7ki.D7kv(port, layout) || O7ki.D7kv(end, layout))
+                {
+                    return true;
+                }
+            }
+
+            if (side != PortSides.Left)
+            {
+                if (O7ki.S7kU(port, layout) || O7ki.S7kU(end, layout))
+                {
+                    return true;
+                }
+            }
+
+            if (side != PortSides.Bottom)
+            {
+                if (O7ki.E7kH(port, layout) || O7ki.E7kH(end, layout))
+                {
+                    return true;
+                }
+            }
+
+            if (side != PortSides.Top)
+            {
+                if (O7ki.p7kn(port, layout) || O7ki.p7kn(end, layout))
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// True when the point lies on the right border of the node: within Tolerance of X + Width,
+        /// with Y inside the node height (borders included). The three methods below test the left,
+        /// top and bottom borders in the same way.
+        /// </summary>
+        public static bool D7kv(PointD a, NodeLayout b)
+        {
+            return a.Y >= b.Y && a.Y <= b.Y + b.Height &&
+                   Math.Abs(a.X - (b.X + b.Width)) < Tolerance;
+        }
+
+        public static bool S7kU(PointD a, NodeLayout b)
+        {
+            return a.Y >= b.Y && a.Y <= b.Y + b.Height && Math.Abs(a.X - b.X) < Tolerance;
+        }
+
+        public static bool p7kn(PointD a, NodeLayout b)
+        {
+            return a.X >= b.X && a.X <= b.X + b.Width && Math.Abs(a.Y - b.Y) < Tolerance;
+        }
+
+        public static bool E7kH(PointD a, NodeLayout b)
+        {
+            return a.X >= b.X && a.X <= b.X + b.Width &&
+                   Math.Abs(a.Y - (b.Y + b.Height)) < Tolerance;
+        }
+
+        /// <summary>
+        /// Returns [min, max] of the node along X (when horizontal) or Y, widened by all node
+        /// labels. A label sticking out 5 units to the left of a node at X=10 gives min 5.
+        /// </summary>
+        private double[] GetExtent(Node node, bool horizontal)
+        {
+            double[] extent = new double[2];
+            if (horizontal)
+            {
+                extent[0] = node.Layout.X;
+                extent[1] = extent[0] + node.Layout.Width;
+            }
+            else
+            {
+                extent[0] = node.Layout.Y;
+                extent[1] = extent[0] + node.Layout.Height;
+            }
+
+            foreach (NodeLabel label in node.Labels)
+            {
+                RectD bounds = label.Layout.GetBounds();
+                double labelMin = horizontal ? bounds.X : bounds.Y;
+                double labelMax = labelMin + (horizontal ? bounds.Width : bounds.Height);
+                extent[0] = Math.Min(labelMin, extent[0]);
+                extent[1] = Math.Max(labelMax, extent[1]);
+            }
+
+            return extent;
+        }
+
+        private double GetLayerAlignment(Node node, IMapper<Node, HierarchicalLayoutNodeDescriptor?>? nodeDescriptors)
+        {
+            HierarchicalLayoutNodeDescriptor? descriptor = nodeDescriptors == null ? null : nodeDescriptors[node];
+            if (descriptor != null)
+            {
+                return descriptor.LayerAlignment;
+            }
+
+            return d7hF.DefaultNodeDescriptor.LayerAlignment;
+        }
+
+        /// <summary>
+        /// Computes the layer of every node before integration. Connecting edges are redirected to
+        /// the proxies, component members are hidden, and a copy of the graph is laid out with
+        /// layering only. Each member then takes its proxy's layer. The edges are changed back at
+        /// the end, so later steps see the original endpoints.
+        /// </summary>
+        private void AssignLayers(LayoutGraph graph, j7qN[] subcomponents)
+        {
+            for (int i = 0; i < this.connectingEdges!.Count; i++)
+            {
+                jytJ connection = this.connectingEdges[i];
+                Node source = connection.tytU();
+                Node target = connection.gytH();
+                j7qN? sourceComponent = connection.Wyt9();
+                if (sourceComponent != null)
+                {
+                    source = sourceComponent.l7qE()!;
+                }
+
+                j7qN? targetComponent = connection.tytq();
+                if (targetComponent != null)
+                {
+                    target = targetComponent.l7qE()!;
+                }
+
+                graph.ChangeEdge(connection.Jytb(), source, target);
+            }
+
+            IMapper<Node, IncrementalNodeHint>? hints = graph.Context.GetItemData(HierarchicalLayout.IncrementalNodeHintsDataKey);
+            I35<Node, IncrementalNodeHint>? proxyHints = null;
+            // In sketch mode the proxy gets the incremental hint of the component's first node.
+            // The replaced hint data is restored after layering.
+            if (d7hF.FromSketchMode && hints != null)
+            {
+                proxyHints = graph.Context.bXmP(HierarchicalLayout.IncrementalNodeHintsDataKey, true)!;
+                foreach (j7qN subcomponent in subcomponents)
+                {
+                    IncrementalNodeHint hint = hints[subcomponent.J7qL().First];
+                    proxyHints[subcomponent.l7qE()!] = hint;
+                }
+            }
+
+            IMapper<Node, m7wo>? layerConstraintData = graph.Context.GetItemData(HierarchicalLayout.w7em);
+            LayoutGraphLayerConstraints? layerConstraints = null;
+            if (layerConstraintData != null)
+            {
+                layerConstraints = LayoutGraphLayerConstraints.CreateWritableCopy(graph);
+                foreach (j7qN subcomponent in subcomponents)
+                {
+                    foreach (Node node in subcomponent.J7qL())
+                    {
+                        Node proxy = subcomponent.l7qE()!;
+                        if (proxy != null)
+                        {
+                            // Every component node is tied to its proxy in a writable copy of the
+                            // layer constraints, so constraints on members act on the proxy. The
+                            // copy is restored after the run.
+                            layerConstraints.m7Gl(node, proxy);
+                        }
+                    }
+                }
+            }
+
+            LayoutGraphHider hider = new LayoutGraphHider(graph);
+            for (int i = 0; i < subcomponents.Length; i++)
+            {
+                hider.HideNodes(subcomponents[i].J7qL());
+            }
+
+            // StopAfterLayering is forced on and then restored. The sequence-index result is
+            // hidden, so this run does not write sequencing results into the caller's data.
+            bool stopAfterLayering = d7hF.Core.StopAfterLayering;
+            d7hF.Core.StopAfterLayering = true;
+            RestoreToken sequenceIndexToken = graph.Context.HideItemData(HierarchicalLayout.SequenceIndexResultDataKey);
+            using (graph.Context.PushLayer())
+            {
+                this.layerIndices = VAY.MAe<int?>();
+                graph.Context.AddItemData(HierarchicalLayout.LayerIndexResultDataKey, this.layerIndices);
+                this.layerSpans = VAY.MAe<int[]>();
+                graph.Context.AddItemData(s7hc, this.layerSpans);
+                // The layout runs on a copy, so the real graph keeps its coordinates. The index
+                // maps are registered in a pushed layer and stay readable afterwards.
+                CoreLayout.ApplyLayout(LayoutGraph.CreateCopy(graph));
+                for (int i = 0; i < subcomponents.Length; i++)
+                {
+                    j7qN subcomponent = subcomponents[i];
+                    int? layer = this.layerIndices[subcomponent.l7qE()!];
+                    foreach (Node node in subcomponent.J7qL())
+                    {
+                        this.layerIndices[node] = layer;
+                    }
+                }
+            }
+
+            sequenceIndexToken.Restore();
+            layerConstraints?.Restore();
+            d7hF.Core.StopAfterLayering = stopAfterLayering;
+            hider.UnhideAll();
+            if (proxyHints != null)
+            {
+                proxyHints.Restore();
+            }
+
+            for (int i = 0; i < this.connectingEdges.Count; i++)
+            {
+                jytJ connection = this.connectingEdges[i];
+                graph.ChangeEdge(connection.Jytb(), connection.tytU(), connection.gytH());
+            }
+        }
+
+        /// <summary>
+        /// Adds sequence constraints that tie each component node either to its anchor (when
+        /// anchored) or to its proxy. Components for which L7qK is true are skipped.
+        /// </summary>
+        private static void AddSequenceConstraints(j7qN[] subcomponents, LayoutGraphSequenceConstraints constraints)
+        {
+            if (!constraints.IsEmpty)
+            {
+                foreach (j7qN subcomponent in subcomponents.Where(subcomponent => !subcomponent.L7qK()))
+                {
+                    if (subcomponent.T7qe() != null)
+                    {
+                        foreach (Node node in subcomponent.J7qL())
+                        {
+                            constraints.m7Gl(node, subcomponent.T7qe()!);
+                        }
+                    }
+                    else
+                    {
+                        foreach (Node node in subcomponent.J7qL())
+                        {
+                            constraints.m7Gl(node, subcomponent.l7qE()!);
+                        }
+                    }
+                }
+            }
+        }
+
+        private void ReplaceEdgeData(LayoutGraph graph)
+        {
+            this.U7hZ = graph.Context.PXmr(EdgePortCandidates.SourcePortCandidatesDataKey, true);
+            this.H7hs = graph.Context.PXmr(EdgePortCandidates.TargetPortCandidatesDataKey, true);
+            this.nodePortCandidates = graph.Context.GetItemData(NodePortCandidates.NodePortCandidatesDataKey);
+            this.sourceEdgeGroupIds = graph.Context.PXmr(LayoutKeys.SourceEdgeGroupIdDataKey, false);
+            this.targetEdgeGroupIds = graph.Context.PXmr(LayoutKeys.TargetEdgeGroupIdDataKey, false);
+            this.sourcePortGroupIds = graph.Context.PXmr(LayoutKeys.SourcePortGroupIdDataKey, false);
+            this.targetPortGroupIds = graph.Context.PXmr(LayoutKeys.TargetPortGroupIdDataKey, false);
+            this.edgeDescriptors = graph.Context.PXmr(HierarchicalLayout.EdgeDescriptorDataKey, true);
+        }
+
+        /// <summary>
+        /// Removes all temporary nodes and restores every data map replaced during this stage. A
+        /// proxy is removed only if it is still in the graph, because IntegrateSubcomponents
+        /// already removes the proxies of anchored components.
+        /// </summary>
+        private void Cleanup(LayoutGraph graph, j7qN[] subcomponents)
+        {
+            for (int i = 0; i < subcomponents.Length; i++)
+            {
+                j7qN subcomponent = subcomponents[i];
+                YList<Node>? outDummies = subcomponent.q7qr();
+                if (outDummies != null)
+                {
+                    while (outDummies.Count != 0)
+                    {
+                        graph.Remove(outDummies.Pop());
+                    }
+                }
+
+                YList<Node>? inDummies = subcomponent.T7qo();
+                if (inDummies != null)
+                {
+                    while (inDummies.Count != 0)
+                    {
+                        graph.Remove(inDummies.Pop());
+                    }
+                }
+
+                if (graph.Contains(subcomponent.l7qE()!))
+                {
+                    graph.Remove(subcomponent.l7qE()!);
+                }
+            }
+
+            graph.Context.Remove(I7Vy);
+            if (labelOffsets != null)
+            {
+                labelOffsets.Restore();
+                labelOffsets = null;
+            }
+
+            // These three maps are always replaced in ReplaceEdgeData, so they are restored
+            // without a null check. The group-id maps may be absent.
+            U7hZ!.Restore();
+            H7hs!.Restore();
+            edgeDescriptors!.Restore();
+            if (sourceEdgeGroupIds != null)
+            {
+                sourceEdgeGroupIds.Restore();
+            }
+
+            if (targetEdgeGroupIds != null)
+            {
+                targetEdgeGroupIds.Restore();
+            }
+
+            if (sourcePortGroupIds != null)
+            {
+                sourcePortGroupIds.Restore();
+            }
+
+            if (targetPortGroupIds != null)
+            {
+                targetPortGroupIds.Restore();
+            }
+
+            if (grouping != null)
+            {
+                grouping.Restore();
+                grouping = null;
+            }
+
+            if (cellDescriptors != null)
+            {
+                cellDescriptors.Restore();
+                cellDescriptors = null;
+            }
+
+            if (proxyNodeData != null)
+            {
+                graph.Context.Remove(B7ht);
+                this.proxyNodeData = null;
+            }
+
+            if (givenLayerIndices != null)
+            {
+                givenLayerIndices.Restore();
+                givenLayerIndices = null;
+            }
+
+            if (this.layerIndices != null)
+            {
+                graph.DisposeDataMap(this.layerIndices);
+                graph.DisposeDataMap(this.layerSpans!);
+            }
+
+            this.edgeDirections = null;
+            this.integrationInfos = null;
+            this.connectingEdges = null;
+        }
+
+        /// <summary>
+        /// Puts each outer edge back on the route of its middle piece and keeps the port location
+        /// reached at the component border. The border port is then fixed as a candidate offset, so
+        /// the later core run keeps it.
+        /// </summary>
+        private void RestoreConnectingEdges(LayoutGraph graph)
+        {
+            bool hasSourceGroups = sourceEdgeGroupIds != null || sourcePortGroupIds != null;
+            bool hasTargetGroups = targetEdgeGroupIds != null || targetPortGroupIds != null;
+            for (int i = 0; i < this.connectingEdges!.Count; i++)
+            {
+                jytJ connection = this.connectingEdges[i];
+                Edge? innerEdge = connection.jytz();
+                if (innerEdge != null && graph.Contains(innerEdge))
+                {
+                    PointD sourcePort = innerEdge.SourcePortLocation;
+                    PointD targetPort = innerEdge.TargetPortLocation;
+                    connection.XytT(graph, innerEdge);
+                    Edge edge = connection.Jytb();
+                    if (connection.Wyt9() != null)
+                    {
+                        edge.SourcePortLocation = sourcePort;
+                        this.U7hZ![edge] = new EdgePortCandidates(connection.GytF!.hja(edge.SourcePortOffset));
+                        if (hasSourceGroups)
+                        {
+                            object? edgeGroupId = this.sourceEdgeGroupIds?[edge];
+                            if (edgeGroupId != null)
+                            {
+                                // The source node's hash code is appended to the group id. Edges
+                                // from different component nodes with equal ids therefore no
+                                // longer share a group. For example, id "g" from a node with hash
+                                // 42 becomes "g42".
+                                this.sourceEdgeGroupIds![edge] = edgeGroupId.ToString() + connection.tytU().GetHashCode();
+                            }
+
+                            object? portGroupId = this.sourcePortGroupIds?[edge];
+                            if (portGroupId != null)
+                            {
+                                this.sourcePortGroupIds![edge] = portGroupId.ToString() + connection.tytU().GetHashCode();
+                            }
+                        }
+                    }
+
+                    if (connection.tytq() != null)
+                    {
+                        edge.TargetPortLocation = targetPort;
+                        this.H7hs![edge] = new EdgePortCandidates(connection.KytI!.hja(edge.TargetPortOffset));
+                        if (hasTargetGroups)
+                        {
+                            object? edgeGroupId = this.targetEdgeGroupIds?[edge];
+                            if (edgeGroupId != null)
+                            {
+                                this.targetEdgeGroupIds![edge] = edgeGroupId.ToString() + connection.gytH().GetHashCode();
+                            }
+
+                            object? portGroupId = this.targetPortGroupIds?[edge];
+                            if (portGroupId != null)
+                            {
+                                this.targetPortGroupIds![edge] = portGroupId.ToString() + connection.gytH().GetHashCode();
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Saves label layouts and then undoes XytT, so each edge gets its original endpoints
+        /// again.
+        /// </summary>
+        private void SaveLabelsAndRestoreEdges(LayoutGraph graph, i34<EdgeLabel, IOrientedRectangle?> labelLayouts)
+        {
+            for (int i = 0; i < this.connectingEdges!.Count; i++)
+            {
+                jytJ connection = this.connectingEdges[i];
+                foreach (EdgeLabel label in connection.Jytb().Labels)
+                {
+                    labelLayouts[label] = label.Layout;
+                }
+
+                connection.Tytv(graph);
+            }
+        }
+
+        /// <summary>
+        /// Rebuilds each connecting edge from its split pieces. The source port comes from the
+        /// first piece and the target port from the last, and the bends of all pieces are appended
+        /// in order. nXXc is called before the bends are appended; the appended bends follow it in
+        /// sequence.
+        /// </summary>
+        private void RouteConnectingEdges(LayoutGraph graph)
+        {
+            for (int i = 0; i < this.connectingEdges!.Count; i++)
+            {
+                jytJ connection = this.connectingEdges[i];
+                Edge edge = connection.Jytb();
+                Node? sourceDummy = connection.byt6;
+                Node? targetDummy = connection.uyt4;
+                // With two dummies, the path runs source → source dummy → target dummy → target.
+                // The middle edge is the out-edge of both the source dummy and the in-edge of the
+                // target dummy path, so it is appended once.
+                if (sourceDummy != null && targetDummy != null)
+                {
+                    edge.SourcePortLocation = sourceDummy.YX3r.SourcePortLocation;
+                    edge.nXXc();
+                    O7ki.AppendBends(edge, sourceDummy.YX3r);
+                    O7ki.AppendBends(edge, sourceDummy.aX3P);
+                    O7ki.AppendBends(edge, targetDummy.aX3P);
+                    edge.TargetPortLocation = targetDummy.aX3P.TargetPortLocation;
+                }
+                else if (sourceDummy != null || targetDummy != null)
+                {
+                    Node dummy = (sourceDummy ?? targetDummy)!;
+                    Edge inEdge = dummy.YX3r;
+                    Edge outEdge = dummy.aX3P;
+                    edge.SourcePortLocation = inEdge.SourcePortLocation;
+                    edge.nXXc();
+                    O7ki.AppendBends(edge, inEdge);
+                    O7ki.AppendBends(edge, outEdge);
+                    edge.TargetPortLocation = outEdge.TargetPortLocation;
+                }
+
+                graph.Reinsert(edge);
+            }
+        }
+
+        private static void AppendBends(Edge target, Edge source)
+        {
+            foreach (Bend bend in source.Bends)
+            {
+                target.FXXb(bend.X, bend.Y);
+            }
+        }
+
+        private void RestoreLabelLayouts(i34<EdgeLabel, IOrientedRectangle?> labelLayouts)
+        {
+            for (int i = 0; i < this.connectingEdges!.Count; i++)
+            {
+                foreach (EdgeLabel label in this.connectingEdges[i].Jytb().Labels)
+                {
+                    IOrientedRectangle? layout = labelLayouts[label];
+                    if (layout != null)
+                    {
+                        label.Layout = layout;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Routes the edges that leave a separately laid out component to four connector nodes
+        /// framing it. Only edges touching a connector are routed. The dummies are then put back at
+        /// the routed ports, and the connectors and the temporary maps are removed.
+        /// </summary>
+        private void RouteOuterEdges(LayoutGraph graph, j7qN subcomponent)
+        {
+            YList<Node>? outDummies = subcomponent.q7qr();
+            YList<Node>? inDummies = subcomponent.T7qo();
+            if (outDummies != null || inDummies != null)
+            {
+                IMapper<Node, Edge> dummyEdges = graph.CreateNodeDataMap<Edge>();
+                IMapper<Edge, EdgeRouterEdgeDescriptor?> routerDescriptors = graph.CreateEdgeDataMap<EdgeRouterEdgeDescriptor?>();
+                graph.Context.AddItemData(EdgeRouter.EdgeDescriptorDataKey, routerDescriptors);
+                SideConnector?[] connectors = this.CreateConnectors(graph, subcomponent, dummyEdges);
+                List<YList<Edge>?>? mergedEdges = this.MergeGroupedEdges(graph, connectors);
+                EdgeRouter router = new EdgeRouter();
+                EdgeRouterEdgeDescriptor defaultDescriptor = router.DefaultEdgeDescriptor;
+                // Segment minimums are zero by default. Per-edge minimums are set only at the end
+                // away from the component, in ConfigureEdgeDescriptors.
+                defaultDescriptor.MinimumFirstSegmentLength = 0;
+                defaultDescriptor.MinimumLastSegmentLength = 0;
+                router.MinimumNodeToEdgeDistance = d7hF.NodeToEdgeDistance;
+                router.NodeLabelPlacement =
+                    (EdgeRouterNodeLabelPlacement) (d7hF.NodeLabelPlacement == NodeLabelPlacement.Consider ? 2 : 0);
+                router.EdgeLabelPlacement =
+                    (EdgeRouterEdgeLabelPlacement) (d7hF.EdgeLabelPlacement == EdgeLabelPlacement.Integrated ? 1 : 0);
+                IMapper<Node, bool> connectorNodes = graph.CreateNodeDataMap<bool>();
+                int[] styleCounts = new int[4];
+                for (int i = 0; i < connectors.Length; i++)
+                {
+                    if (connectors[i] != null)
+                    {
+                        connectorNodes[connectors[i]!.Node] = true;
+                        this.ConfigureEdgeDescriptors(connectors[i]!, defaultDescriptor, routerDescriptors, styleCounts);
+                    }
+                }
+
+                // The most common routing style among the connections wins. The count slot is the
+                // style cast to int. Ties go to the style tested first: the slot tested here, then
+                // slot 3, then the Octilinear fallback.
+                if (styleCounts[0] >= styleCounts[3] && styleCounts[0] >= styleCounts[2] && styleCounts[0] >= styleCounts[1])
+                {
+                    defaultDescriptor.RoutingStyle = RoutingStyle.Orthogonal;
+                }
+                else if (styleCounts[3] >= styleCounts[2] && styleCounts[3] >= styleCounts[1])
+                {
+                    defaultDescriptor.RoutingStyle = RoutingStyle.Curved;
+                }
+                else
+                {
+                    defaultDescriptor.RoutingStyle = RoutingStyle.Octilinear;
+                }
+
+                RouteEdges(graph, router, connectorNodes);
+                // The ports are aligned to a common border after routing. Relaxing the segment
+                // lengths must see these final ports.
+                this.AlignConnectorPorts(subcomponent, connectors);
+                for (int i = 0; i < connectors.Length; i++)
+                {
+                    if (connectors[i] != null)
+                    {
+                        RelaxSegmentLengths(connectors[i]!);
+                    }
+                }
+
+                // Grouped edges are restored before the dummies are reconnected. Each edge must be
+                // back in the graph before ReconnectDummyNodes moves its end.
+                RestoreGroupedEdges(graph, mergedEdges);
+                ReconnectDummyNodes(graph, dummyEdges, outDummies, true);
+                ReconnectDummyNodes(graph, dummyEdges, inDummies, false);
+                for (int i = 0; i < connectors.Length; i++)
+                {
+                    if (connectors[i] != null)
+                    {
+                        graph.Remove(connectors[i]!.Node);
+                    }
+                }
+
+                graph.DisposeDataMap(connectorNodes);
+                graph.DisposeDataMap(dummyEdges);
+                graph.Context.Remove(EdgeRouter.EdgeDescriptorDataKey);
+                graph.DisposeDataMap(routerDescriptors);
+            }
+        }
+
+        /// <summary>
+        /// Computes a box around the component, the far ports and the bends of all routed edges,
+        /// and the near ports along the connector side. The box is widened by at least the layer
+        /// distance on the flow side. Every connector port is then moved onto the box border of its
+        /// side. For example, with a component bottom at 100, routes reaching 110 and a layer
+        /// distance of 20, maxY becomes 120 in a top-to-bottom layout.
+        /// </summary>
+        private void AlignConnectorPorts(j7qN subcomponent, SideConnector?[] connectors)
+        {
+            double minX = double.MaxValue;
+            double maxX = double.MinValue;
+            double minY = double.MaxValue;
+            double maxY = double.MinValue;
+            for (int i = 0; i < connectors.Length; i++)
+            {
+                SideConnector connector = connectors[i]!;
+                Node node = connector.Node;
+                foreach (Edge edge in node.Edges)
+                {
+                    PointD farPort = edge.Source == node ? edge.TargetPortLocation : edge.SourcePortLocation;
+                    foreach (PointD point in (new[] { farPort }).Concat(edge.Bends.Select(bend => bend.Location)))
+                    {
+                        minX = Math.Min(minX, point.X);
+                        maxX = Math.Max(maxX, point.X);
+                        minY = Math.Min(minY, point.Y);
+                        maxY = Math.Max(maxY, point.Y);
+                    }
+
+                    PointD
+                        nearPort = edge.Source == node ? edge.SourcePortLocation : edge.TargetPortLocation;
+                    if (Direction.Up.Equals(connector.Side) || Direction.Down.Equals(connector.Side))
+                    {
+                        minX = Math.Min(minX, nearPort.X);
+                        maxX = Math.Max(maxX, nearPort.X);
+                    }
+                    else
+                    {
+                        minY = Math.Min(minY, nearPort.Y);
+                        maxY = Math.Max(maxY, nearPort.Y);
+                    }
+                }
+            }
+
+            RectD
+                bounds = subcomponent.l7q3();
+            minX = Math.Min(minX, bounds.X);
+            maxX = Math.Max(maxX, bounds.X + bounds.Width);
+            minY = Math.Min(minY, bounds.Y);
+            maxY = Math.Max(maxY, bounds.Y + bounds.Height);
+            double
+                layerDistance = d7hF.MinimumLayerDistance;
+            switch (d7hF.LayoutOrientation)
+            {
+                case LayoutOrientation.RightToLeft:
+                    if (bounds.X - minX < layerDistance)
+                    {
+                        minX = bounds.X - layerDistance;
+                    }
+
+                    break;
+                case LayoutOrientation.LeftToRight:
+                    if (maxX - (bounds.X + bounds.Width) < layerDistance)
+                    {
+                        maxX = bounds.X + bounds.Width + layerDistance;
+                    }
+
+                    break;
+                case LayoutOrientation.BottomToTop:
+                    if (bounds.Y - minY < layerDistance)
+                    {
+                        minY = bounds.Y - layerDistance;
+                    }
+
+                    break;
+                default:
+                    if (maxY - (bounds.Y + bounds.Height) < layerDistance)
+                    {
+                        maxY = bounds.Y + bounds.Height + layerDistance;
+                    }
+
+                    break;
+            }
+
+            for (int i = 0; i < connectors.Length; i++)
+            {
+                SideConnector connector = connectors[i]!;
+                Node node = connector.Node;
+                foreach (Edge edge in node.Edges)
+                {
+                    bool atSource = edge.Source == node;
+                    PointD port = atSource ? edge.SourcePortLocation : edge.TargetPortLocation;
+                    if (Direction.Up.Equals(connector.Side))
+                    {
+                        if (atSource)
+                        {
+                            edge.SourcePortLocation = new PointD(port.X, minY);
+                        }
+                        else
+                        {
+                            edge.TargetPortLocation = new PointD(port.X, minY);
+                        }
+                    }
+                    else if (Direction.Down.Equals(connector.Side))
+                    {
+                        if (atSource)
+                        {
+                            edge.SourcePortLocation = new PointD(port.X, maxY);
+                        }
+                        else
+                        {
+                            edge.TargetPortLocation = new PointD(port.X, maxY);
+                        }
+                    }
+                    else if (Direction.Left.Equals(connector.Side))
+                    {
+                        if (atSource)
+                        {
+                            edge.SourcePortLocation = new PointD(minX, port.Y);
+                        }
+                        else
+                        {
+                            edge.TargetPortLocation = new PointD(minX, port.Y);
+                        }
+                    }
+                    else if (atSource)
+                    {
+                        edge.SourcePortLocation = new PointD(maxX, port.Y);
+                    }
+                    else
+                    {
+                        edge.TargetPortLocation = new PointD(maxX, port.Y);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Edges at a connector that share the outside node and a group id are routed once. One is
+        /// kept and the rest are removed from the graph. The kept edge is put back at the front of
+        /// the list, which RestoreGroupedEdges relies on when it pops it. Groups of one are left
+        /// alone. It returns null when no group-id data exists.
+        /// </summary>
+        private List<YList<Edge>?>? MergeGroupedEdges(LayoutGraph graph, SideConnector?[] connectors)
+        {
+            if (sourceEdgeGroupIds == null && targetEdgeGroupIds == null && sourcePortGroupIds == null && targetPortGroupIds == null)
+            {
+                return null;
+            }
+
+            List<YList<Edge>?> merged = new List<YList<Edge>?>();
+            for (int i = 0; i < connectors.Length; i++)
+            {
+                SideConnector connector = connectors[i]!;
+                if (!vu.yR(connector.GetConnections()))
+                {
+                    Myk<O7ki.GroupKey, YList<Edge>?> groups = new Myk<O7ki.GroupKey, YList<Edge>?>();
+                    List<O7ki.GroupKey> keys = new List<O7ki.GroupKey>();
+                    foreach (O7ki.ConnectorEdge connection in connector.GetConnections())
+                    {
+                        Node opposite = connection.GetRoutedEdge().Opposite(connector.Node);
+                        object? groupId;
+                        if (connection.GetRoutedEdge().Source == connector.Node)
+                        {
+                            groupId = this.GetGroupId(connection.GetOriginalEdge(), false);
+                        }
+                        else
+                        {
+                            groupId = this.GetGroupId(connection.GetOriginalEdge(), true);
+                        }
+
+                        if (groupId != null)
+                        {
+                            O7ki.GroupKey key = new O7ki.GroupKey(opposite, groupId);
+                            if (!groups.ContainsKey(key))
+                            {
+                                groups[key] = new YList<Edge>();
+                                keys.Add(key);
+                            }
+
+                            groups[key]!.Add(connection.RoutedEdge);
+                        }
+                    }
+
+                    if (!groups.RyI())
+                    {
+                        foreach (O7ki.GroupKey key in keys)
+                        {
+                            YList<Edge>? group = groups[key];
+                            if (group!.Count >= 2)
+                            {
+                                Edge representative = group.Pop();
+                                foreach (Edge edge in group)
+                                {
+                                    graph.Remove(edge);
+                                }
+
+                                group.AddFirst(representative);
+                                merged.Add(group);
+                            }
+                        }
+                    }
+                }
+            }
+
+            return merged;
+        }
+
+        /// <summary>
+        /// Reinserts the merged edges and gives each the path of the kept edge. An edge running the
+        /// opposite way gets the reversed path, built once per group.
+        /// </summary>
+        private void RestoreGroupedEdges(LayoutGraph graph, List<YList<Edge>?>? mergedEdges)
+        {
+            if (mergedEdges != null && !vu.yR(mergedEdges))
+            {
+                for (int i = 0; i < mergedEdges.Count; i++)
+                {
+                    YList<Edge> group = mergedEdges[i]!;
+                    Edge representative = group.Pop();
+                    YList<PointD> path = rXAg.rXA5(representative);
+                    YList<PointD>? reversedPath = null;
+                    foreach (Edge edge in group)
+                    {
+                        graph.Reinsert(edge);
+                        if (representative.Source == edge.Source)
+                        {
+                            rXAg.TXAy(edge, path);
+                        }
+                        else
+                        {
+                            if (reversedPath == null)
+                            {
+                                reversedPath = new YList<PointD>(path);
+                                reversedPath.Reverse();
+                            }
+
+                            rXAg.TXAy(edge, reversedPath);
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The edge group id takes precedence over the port group id. It returns null when neither
+        /// is set.
+        /// </summary>
+        private object? GetGroupId(Edge edge, bool atSource)
+        {
+            Xuh<Edge, object?>? edgeGroupIds = atSource ? this.sourceEdgeGroupIds : this.targetEdgeGroupIds;
+            if (edgeGroupIds != null)
+            {
+                object? edgeGroupId = edgeGroupIds[edge];
+                if (edgeGroupId != null)
+                {
+                    return edgeGroupId;
+                }
+            }
+
+            Xuh<Edge, object?>? portGroupIds = atSource ? this.sourcePortGroupIds : this.targetPortGroupIds;
+            if (portGroupIds != null)
+            {
+                object? portGroupId = portGroupIds[edge];
+                if (portGroupId != null)
+                {
+                    return portGroupId;
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Stores each label position relative to the node center. For example, a node at (10,20)
+        /// of size 40×20 has center (30,30), so the label is shifted by (-30,-30).
+        /// </summary>
+        private void StoreLabelOffsets(Node node)
+        {
+            NodeLayout layout = node.Layout;
+            NodeLabel[] labels = node.Labels.ToArray();
+            EQJ[] offsets = new EQJ[labels.Length];
+            for (int i = 0; i < labels.Length; i++)
+            {
+                IOrientedRectangle labelLayout = labels[i].Layout;
+                offsets[i] = new EQJ(SSU.tDX(labelLayout, -(layout.X + layout.Width * 0.5), -(layout.Y + layout.Height * 0.5)),
+                    labels[i], null);
+            }
+
+            this.labelOffsets![node] = offsets;
+        }
+
+        /// <summary>
+        /// Each connection gets a copy of the default router descriptor. The minimum segment length
+        /// from the hierarchical descriptor applies only at one end: the last segment when the
+        /// original source node has no graph, the first segment otherwise.
+        /// </summary>
+        private void ConfigureEdgeDescriptors(SideConnector connector, EdgeRouterEdgeDescriptor defaultDescriptor, IMapper<Edge, EdgeRouterEdgeDescriptor?> routerDescriptors, int[] styleCounts)
+        {
+            foreach (O7ki.ConnectorEdge connection in connector.GetConnections())
+            {
+                Edge original = connection.GetOriginalEdge();
+                EdgeRouterEdgeDescriptor descriptor = (EdgeRouterEdgeDescriptor) defaultDescriptor.CreateCopy();
+                HierarchicalLayoutEdgeDescriptor hierarchicalDescriptor = this.GetEdgeDescriptor(original);
+                zaldaNia.Layout.Hierarchical.RoutingStyle style = hierarchicalDescriptor.RoutingStyleDescriptor.DefaultRoutingStyle;
+                styleCounts[(int) style]++;
+                if (original.Source.Graph == null)
+                {
+                    descriptor.MinimumLastSegmentLength = hierarchicalDescriptor.MinimumLastSegmentLength;
+                }
+                else
+                {
+                    descriptor.MinimumFirstSegmentLength = hierarchicalDescriptor.MinimumFirstSegmentLength;
+                }
+
+                routerDescriptors[connection.GetRoutedEdge()] = descriptor;
+            }
+        }
+
+        /// <summary>
+        /// When the routed segment already meets the minimum length, the hierarchical descriptor of
+        /// the original edge is replaced by a copy with that minimum set to 0. The later core run
+        /// then does not add the length a second time. The shared descriptor is never changed.
+        /// </summary>
+        private void RelaxSegmentLengths(SideConnector connector)
+        {
+            foreach (O7ki.ConnectorEdge connection in connector.GetConnections())
+            {
+                Edge original = connection.GetOriginalEdge();
+                Edge routed = connection.GetRoutedEdge();
+                ILinkedItemEnumerable<Bend> bends = routed.Bends;
+                HierarchicalLayoutEdgeDescriptor
+                    descriptor = this.GetEdgeDescriptor(original);
+                if (original.Source.Graph == null)
+                {
+                    PointD
+                        port = routed.TargetPortLocation;
+                    PointD
+                        previous = bends.Count > 0 ? bends.Last!.Location : routed.SourcePortLocation;
+                    if (port.DistanceTo(previous) > descriptor.MinimumLastSegmentLength)
+                    {
+                        HierarchicalLayoutEdgeDescriptor
+                            relaxed = (HierarchicalLayoutEdgeDescriptor) descriptor.CreateCopy();
+                        relaxed.MinimumLastSegmentLength = 0;
+                        this.edgeDescriptors![original] = relaxed;
+                    }
+                }
+                else
+                {
+                    PointD
+                        port = routed.SourcePortLocation;
+                    PointD
+                        next = bends.Count > 0 ? bends.First!.Location : routed.TargetPortLocation;
+                    if (port.DistanceTo(next) > descriptor.MinimumFirstSegmentLength)
+                    {
+                        HierarchicalLayoutEdgeDescriptor
+                            relaxed = (HierarchicalLayoutEdgeDescriptor) descriptor.CreateCopy();
+                        relaxed.MinimumFirstSegmentLength = 0;
+                        this.edgeDescriptors![original] = relaxed;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Puts each dummy back and moves it to the routed port. The port is read before ChangeEdge
+        /// and written back afterwards, so the routed end stays where the router put it.
+        /// </summary>
+        private static void ReconnectDummyNodes(LayoutGraph graph, IMapper<Node, Edge>? dummyEdges, YList<Node>? dummies, bool asTarget)
+        {
+            if (dummyEdges != null && dummies != null && dummies.Count != 0)
+            {
+                foreach (Node dummy in dummies)
+                {
+                    graph.Reinsert(dummy);
+                    Edge edge = dummyEdges[dummy];
+                    if (asTarget)
+                    {
+                        PointD port = edge.TargetPortLocation;
+                        dummy.Layout.VX1L(port.X, port.Y);
+                        graph.ChangeEdge(edge, edge.Source, dummy);
+                        edge.TargetPortLocation = port;
+                    }
+                    else
+                    {
+                        PointD port = edge.SourcePortLocation;
+                        dummy.Layout.VX1L(port.X, port.Y);
+                        graph.ChangeEdge(edge, dummy, edge.Target);
+                        edge.SourcePortLocation = port;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Only edges with a connector at one end are routed; all other edges keep their routes.
+        /// </summary>
+        private static void RouteEdges(LayoutGraph graph, EdgeRouter router, IMapper<Node, bool> connectorNodes)
+        {
+            using (graph.Context.PushLayer())
+            {
+                graph.Context.AddItemData(LayoutKeys.RouteEdgesDataKey,
+                    Mappers.FromDelegate<Edge, bool>(edge => connectorNodes[edge.Source] || connectorNodes[edge.Target], null));
+                router.ApplyLayout(graph);
+            }
+        }
+
+        /// <summary>
+        /// Builds four connector nodes, at indices 0 Up, 1 Right, 2 Down, 3 Left. This order must
+        /// match the int values of Direction, because connectors are looked up by (int)Direction
+        /// here and in PlaceConnectors. Each connection's dummy edge is moved onto the connector
+        /// for its direction, and the dummy is removed. Nothing is created when the component has
+        /// no connections.
+        /// </summary>
+        private SideConnector?[] CreateConnectors(LayoutGraph graph, j7qN subcomponent, IMapper<Node, Edge> dummyEdges)
+        {
+            List<jytJ>? outgoing = subcomponent.u7qu();
+            List<jytJ>? incoming = subcomponent.J7qR();
+            List<jytJ> connections = new List<jytJ>();
+            if (outgoing != null)
+            {
+                vu.jO(connections, outgoing);
+            }
+
+            if (incoming != null)
+            {
+                vu.jO(connections, incoming);
+            }
+
+            SideConnector?[] connectors = new SideConnector[4];
+            if (!vu.yR(connections))
+            {
+                connectors[0] = new SideConnector(graph.CreateNode()!, Direction.Up);
+                connectors[1] = new SideConnector(graph.CreateNode()!, Direction.Right);
+                connectors[2] = new SideConnector(graph.CreateNode()!, Direction.Down);
+                connectors[3] = new SideConnector(graph.CreateNode()!, Direction.Left);
+                Myk<O7ki.GroupKey, List<jytJ>?> groups = new Myk<O7ki.GroupKey, List<jytJ>?>();
+                List<List<jytJ>?> groupLists = new List<List<jytJ>?>();
+                foreach (jytJ connection in connections)
+                {
+                    O7ki.GroupKey? key;
+                    if (connection.Wyt9() == subcomponent)
+                    {
+                        object? sourceGroupId = this.GetGroupId(connection.Jytb(), true);
+                        key = sourceGroupId != null ? new O7ki.GroupKey(connection.tytU(), sourceGroupId) : null;
+                    }
+                    else
+                    {
+                        object? targetGroupId = this.GetGroupId(connection.Jytb(), false);
+                        key = targetGroupId != null ? new O7ki.GroupKey(connection.gytH(), targetGroupId) : null;
+                    }
+
+                    if (key != null)
+                    {
+                        if (!groups.ContainsKey(key))
+                        {
+                            groups[key] = new List<jytJ>();
+                            groupLists.Add(groups[key]);
+                        }
+
+                        groups[key]!.Add(connection);
+                    }
+                }
+
+                i34<jytJ, O7ki.PortInfo?>? sharedInfos = null;
+                if (!vu.yR(groupLists))
+                {
+                    sharedInfos = new i34<jytJ, O7ki.PortInfo?>();
+                    foreach (List<jytJ>? group in groupLists)
+                    {
+                        // Connections in one group must share a side. The side with most votes
+                        // wins. A vote is the flow direction when the edge goes to a later layer
+                        // and the reverse when it goes to an earlier one. Same-layer edges vote by
+                        // their stored direction (mirrored for incoming edges), or else by KPz.BOW
+                        // of the flow.
+                        if (group!.Count >= 2)
+                        {
+                            int[] counts = new int[4];
+                            int flow = (int) this.GetFlowDirection();
+                            int reverse = (int) this.GetReverseFlowDirection();
+                            foreach (jytJ connection in group)
+                            {
+                                bool isOutgoing = connection.Wyt9() == subcomponent;
+                                int
+                                    sourceLayer = this.GetSourceLayer(connection);
+                                int
+                                    targetLayer = this.GetTargetLayer(connection);
+                                if (sourceLayer == targetLayer)
+                                {
+                                    if (this.edgeDirections!.VY7(connection))
+                                    {
+                                        Direction direction = this.edgeDirections[connection];
+                                        if (isOutgoing)
+                                        {
+                                            counts[(int) direction]++;
+                                        }
+                                        else
+                                        {
+                                            counts[(int) KPz.MO2(direction)]++;
+                                        }
+                                    }
+                                    else
+                                    {
+                                        counts[(int) KPz.BOW(this.GetFlowDirection())]++;
+                                    }
+                                }
+                                else if (isOutgoing)
+                                {
+                                    counts[sourceLayer < targetLayer ? flow : reverse]++;
+                                }
+                                else
+                                {
+                                    counts[sourceLayer > targetLayer ? flow : reverse]++;
+                                }
+                            }
+
+                            O7ki.PortInfo shared = new O7ki.PortInfo(null, null, this.GetPreferredDirection(counts));
+                            foreach (jytJ connection in group)
+                            {
+                                bool isOutgoing = connection.Wyt9() == subcomponent;
+                                O7ki.PortInfo? info = this.GetPortInfo(connection.Jytb(), isOutgoing);
+                                if (info != null)
+                                {
+                                    // The group takes the port candidate of the first member whose
+                                    // candidate is not on any side, or for which fjt holds.
+                                    // Otherwise the shared info has no candidate.
+                                    if (!info.Candidate!.IsOnAnySide(null) ||
+                                        info.Candidate.fjt())
+                                    {
+                                        shared.Candidate = info.Candidate;
+                                        shared.OriginalCandidate = info.OriginalCandidate;
+                                        break;
+                                    }
+                                }
+                            }
+
+                            foreach (jytJ connection in group)
+                            {
+                                sharedInfos[connection] = shared;
+                            }
+                        }
+                    }
+                }
+
+                foreach (jytJ connection in connections)
+                {
+                    bool isOutgoing = connection.Wyt9() == subcomponent;
+                    Node dummy = isOutgoing ? connection.byt6! : connection.uyt4!;
+                    O7ki.PortInfo? info = null;
+                    Direction?
+                        direction;
+                    Edge
+                        dummyEdge;
+                    if (sharedInfos != null && sharedInfos.VY7(connection))
+                    {
+                        info = sharedInfos[connection];
+                        direction = info!.PreferredDirection;
+                    }
+                    else
+                    {
+                        info = this.GetPortInfo(connection.Jytb(), isOutgoing);
+                        int
+                            sourceLayer = this.GetSourceLayer(connection);
+                        int
+                            targetLayer = this.GetTargetLayer(connection);
+                        if (sourceLayer == targetLayer)
+                        {
+                            direction = this.GetDirectionForSameLayer(connection, isOutgoing, info);
+                        }
+                        else if (isOutgoing)
+                        {
+                            direction = sourceLayer < targetLayer ? this.GetFlowDirection() : this.GetReverseFlowDirection();
+                        }
+                        else
+                        {
+                            direction = sourceLayer > targetLayer ? this.GetFlowDirection() : this.GetReverseFlowDirection();
+                        }
+                    }
+
+                    SideConnector
+                        connector = connectors[(int) direction.Value]!;
+                    if (isOutgoing)
+                    {
+                        dummyEdge = dummy.YX3r;
+                        graph.ChangeEdge(dummyEdge, dummyEdge.Source, connector.Node);
+                    }
+                    else
+                    {
+                        dummyEdge = dummy.aX3P;
+                        graph.ChangeEdge(dummyEdge, connector.Node, dummyEdge.Target);
+                    }
+
+                    dummyEdges[dummy] = dummyEdge;
+                    this.SetConnectorPortCandidates(connection, isOutgoing, dummyEdge, info, connector);
+                    connector.AddConnection(connection.Jytb(), dummyEdge);
+                    graph.Remove(dummy);
+                }
+
+                this.PlaceConnectors(subcomponent, connectors);
+            }
+            
+            return connectors;
+        }
+
+        /// <summary>
+        /// The flow direction is the starting best, so a tie with it keeps the flow direction.
+        /// Among the others the first strictly larger count wins. For example, counts [2,2,0,0]
+        /// with flow Down give Up.
+        /// </summary>
+        private Direction GetPreferredDirection(int[] counts)
+        {
+            int
+                flow = (int) this.GetFlowDirection(),
+                maxCount = counts[flow],
+                best = flow;
+            for (int i = 0; i < counts.Length; i++)
+            {
+                if (counts[i] > maxCount)
+                {
+                    maxCount = counts[i];
+                    best = i;
+                }
+            }
+
+            if (best == 0)
+            {
+                return Direction.Up;
+            }
+
+            if (best == 1)
+            {
+                return Direction.Right;
+            }
+
+            if (best == 2)
+            {
+                return Direction.Down;
+            }
+
+            return Direction.Left;
+        }
+
+        /// <summary>
+        /// For an edge whose other end is also in a component, the first side picked is stored. The
+        /// other component then reads it mirrored with KPz.MO2, so both ends agree. Otherwise a
+        /// port candidate on one of the two allowed sides is used, and the default is KPz.BOW of
+        /// the flow.
+        /// </summary>
+        private Direction GetDirectionForSameLayer(jytJ connection, bool isOutgoing, O7ki.PortInfo? info)
+        {
+            Direction
+                alternative = KPz.lOd(this.GetFlowDirection()),
+                preferred = KPz.BOW(this.GetFlowDirection());
+            if ((isOutgoing ? connection.tytq() : connection.Wyt9()) != null)
+            {
+                if (this.edgeDirections!.VY7(connection))
+                {
+                    Direction stored = this.edgeDirections[connection];
+                    if (isOutgoing)
+                    {
+                        return stored;
+                    }
+
+                    return KPz.MO2(stored);
+                }
+
+                this.edgeDirections[connection] = preferred;
+                if (isOutgoing)
+                {
+                    return preferred;
+                }
+
+                return alternative;
+            }
+
+            if (info != null)
+            {
+                Direction sideDirection = SideToDirection(info.Candidate!.Side);
+                if (sideDirection.Equals(alternative) || sideDirection.Equals(preferred))
+                {
+                    return sideDirection;
+                }
+            }
+
+            return preferred;
+        }
+
+        private Direction GetFlowDirection()
+        {
+            switch (d7hF.LayoutOrientation)
+            {
+                case LayoutOrientation.RightToLeft:
+                    return Direction.Left;
+                case LayoutOrientation.LeftToRight:
+                    return Direction.Right;
+                case LayoutOrientation.BottomToTop:
+                    return Direction.Up;
+                default:
+                    return Direction.Down;
+            }
+        }
+
+        private Direction GetReverseFlowDirection()
+        {
+            switch (d7hF.LayoutOrientation)
+            {
+                case LayoutOrientation.RightToLeft:
+                    return Direction.Right;
+                case LayoutOrientation.LeftToRight:
+                    return Direction.Left;
+                case LayoutOrientation.BottomToTop:
+                    return Direction.Down;
+                default:
+                    return Direction.Up;
+            }
+        }
+
+        private int GetSourceLayer(jytJ connection)
+        {
+            if (connection.Wyt9() != null)
+            {
+                return this.layerIndices![connection.Wyt9()!.l7qE()!].GetValueOrDefault();
+            }
+
+            return this.layerIndices![connection.tytU()].GetValueOrDefault();
+        }
+
+        private int GetTargetLayer(jytJ connection)
+        {
+            if (connection.tytq() != null)
+            {
+                return this.layerIndices![connection.tytq()!.l7qE()!].GetValueOrDefault();
+            }
+
+            return this.layerIndices![connection.gytH()].GetValueOrDefault();
+        }
+
+        /// <summary>
+        /// Returns the first candidate that lies on any side or on a given side, taken through gjK
+        /// with that side. It returns null when the edge has no candidates or none match.
+        /// </summary>
+        private O7ki.PortInfo? GetPortInfo(Edge edge, bool atSource)
+        {
+            EdgePortCandidates? candidates = this.x7hm(edge, atSource);
+            if (candidates == null)
+            {
+                return null;
+            }
+
+            Direction direction = O7ki.ToDirection(d7hF.LayoutOrientation);
+            foreach (LayoutPortCandidate candidate in candidates.IoN)
+            {
+                if (candidate.IsOnAnySide(direction))
+                {
+                    return new O7ki.PortInfo(candidate.gjK(PortSides.Any), candidate, null);
+                }
+
+                if (candidate.IsOnSide(PortSides.Top, direction))
+                {
+                    return new O7ki.PortInfo(candidate.gjK(PortSides.Top), candidate, null);
+                }
+
+                if (candidate.IsOnSide(PortSides.Bottom, direction))
+                {
+                    return new O7ki.PortInfo(candidate.gjK(PortSides.Bottom), candidate, null);
+                }
+
+                if (candidate.IsOnSide(PortSides.Left, direction))
+                {
+                    return new O7ki.PortInfo(candidate.gjK(PortSides.Left), candidate, null);
+                }
+
+                if (candidate.IsOnSide(PortSides.Right, direction))
+                {
+                    return new O7ki.PortInfo(candidate.gjK(PortSides.Right), candidate, null);
+                }
+            }
+
+            return null;
+        }
+
+        private static Direction ToDirection(LayoutOrientation orientation)
+        {
+            switch (orientation)
+            {
+                case LayoutOrientation.TopToBottom:
+                    return Direction.Down;
+                case LayoutOrientation.LeftToRight:
+                    return Direction.Right;
+                case LayoutOrientation.BottomToTop:
+                    return Direction.Up;
+                case LayoutOrientation.RightToLeft:
+                    return Direction.Left;
+                default:
+                    throw new ArgumentException(string.Format("Invalid layout orientation: {0}", orientation));
+            }
+        }
+
+        internal Direction w7hL()
+        {
+            switch (d7hF.LayoutOrientation)
+            {
+                case LayoutOrientation.TopToBottom:
+                    return Direction.Down;
+                case LayoutOrientation.LeftToRight:
+                    return Direction.Right;
+                case LayoutOrientation.BottomToTop:
+                    return Direction.Up;
+                case LayoutOrientation.RightToLeft:
+                    return Direction.Left;
+                default:
+                    throw new InvalidOperationException("The layout orientation is invalid:");
+            }
+        }
+
+        internal EdgePortCandidates? x7hm(Edge edge, bool atSource)
+        {
+            Xuh<Edge, EdgePortCandidates>? candidates = atSource ? this.U7hZ : this.H7hs;
+            if (candidates != null)
+            {
+                return candidates[edge];
+            }
+
+            return null;
+        }
+
+        internal NodePortCandidates? B7hA(Node node)
+        {
+            return this.nodePortCandidates?[node];
+        }
+
+        /// <summary>
+        /// The connector end gets a free candidate on the connector's side, and the far end a free
+        /// candidate on the opposite side. A fixed original candidate carries its offset, or the
+        /// original port location, over to the dummy edge.
+        /// </summary>
+        private void SetConnectorPortCandidates(jytJ connection, bool isOutgoing, Edge dummyEdge, O7ki.PortInfo? info, SideConnector connector)
+        {
+            LayoutPortCandidate candidate, oppositeCandidate;
+            if (Direction.Up.Equals(connector.Side))
+            {
+                candidate = LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1);
+                oppositeCandidate = LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1);
+            }
+            else if (Direction.Right.Equals(connector.Side))
+            {
+                candidate = LayoutPortCandidate.CreateFree(PortSides.Right, 0.0, 1);
+                oppositeCandidate = LayoutPortCandidate.CreateFree(PortSides.Left, 0.0, 1);
+            }
+            else if (Direction.Down.Equals(connector.Side))
+            {
+                candidate = LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1);
+                oppositeCandidate = LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1);
+            }
+            else
+            {
+                candidate = LayoutPortCandidate.CreateFree(PortSides.Left, 0.0, 1);
+                oppositeCandidate = LayoutPortCandidate.CreateFree(PortSides.Right, 0.0, 1);
+            }
+
+            if (isOutgoing)
+            {
+                connection.GytF = candidate;
+            }
+            else
+            {
+                connection.KytI = candidate;
+            }
+
+            Xuh<Edge, EdgePortCandidates>? portCandidates = isOutgoing ? this.U7hZ : this.H7hs;
+            if (info != null && info.Candidate != null)
+            {
+                if (info.Candidate.fjt())
+                {
+                    if (info.OriginalCandidate != null)
+                    {
+                        PointD offset = info.OriginalCandidate.Offset;
+                        if (isOutgoing)
+                        {
+                            dummyEdge.SourcePortOffset = offset;
+                        }
+                        else
+                        {
+                            dummyEdge.TargetPortOffset = offset;
+                        }
+                    }
+                    else if (isOutgoing)
+                    {
+                        dummyEdge.SourcePortLocation = connection.Jytb().SourcePortLocation;
+                    }
+                    else
+                    {
+                        dummyEdge.TargetPortLocation = connection.Jytb().TargetPortLocation;
+                    }
+                }
+
+                portCandidates![dummyEdge] = new EdgePortCandidates(info.Candidate);
+            }
+
+            if (isOutgoing)
+            {
+                this.H7hs![dummyEdge] = new EdgePortCandidates(oppositeCandidate);
+            }
+            else
+            {
+                this.U7hZ![dummyEdge] = new EdgePortCandidates(oppositeCandidate);
+            }
+        }
+
+        /// <summary>
+        /// Stores the component bounds and frames them with four 1-unit thick connector nodes. The
+        /// margin is 60, and on the flow side it is at least the minimum layer distance. For
+        /// example, bounds 0..100 in Y with a layer distance of 80 in a top-to-bottom layout give a
+        /// frame from -60 to 180.
+        /// </summary>
+        private void PlaceConnectors(j7qN subcomponent, SideConnector?[] connectors)
+        {
+            SideConnector
+                up = connectors[(int) Direction.Up]!,
+                down = connectors[(int) Direction.Down]!,
+                left = connectors[(int) Direction.Left]!,
+                right = connectors[(int) Direction.Right]!;
+            double
+                minX = double.MaxValue,
+                maxX = double.MinValue,
+                minY = double.MaxValue,
+                maxY = double.MinValue;
+            foreach (Node node in subcomponent.J7qL())
+            {
+                NodeLayout layout = node.Layout;
+                minX = Math.Min(layout.X, minX);
+                maxX = Math.Max(layout.X + layout.Width, maxX);
+                minY = Math.Min(layout.Y, minY);
+                maxY = Math.Max(layout.Y + layout.Height, maxY);
+            }
+
+            subcomponent.H7qY(new RectD(minX, minY, maxX - minX, maxY - minY));
+            switch (d7hF.LayoutOrientation)
+            {
+                case LayoutOrientation.RightToLeft:
+                    minX -= Math.Max(60, d7hF.MinimumLayerDistance);
+                    maxX += 60;
+                    minY -= 60;
+                    maxY += 60;
+                    break;
+                case LayoutOrientation.LeftToRight:
+                    minX -= 60;
+                    maxX += Math.Max(60, d7hF.MinimumLayerDistance);
+                    minY -= 60;
+                    maxY += 60;
+                    break;
+                case LayoutOrientation.BottomToTop:
+                    minX -= 60;
+                    maxX += 60;
+                    minY -= Math.Max(60, d7hF.MinimumLayerDistance);
+                    maxY += 60;
+                    break;
+                default:
+                    minX -= 60;
+                    maxX += 60;
+                    minY -= 60;
+                    maxY += Math.Max(60, d7hF.MinimumLayerDistance);
+                    break;
+            }
+
+            double width = maxX - minX, height = maxY - minY;
+            up.Node.Layout.yX1m(width, 1);
+            down.Node.Layout.yX1m(width, 1);
+            left.Node.Layout.yX1m(1, height);
+            right.Node.Layout.yX1m(1, height);
+            up.Node.Layout.qX1N(minX, minY);
+            down.Node.Layout.qX1N(minX, maxY);
+            left.Node.Layout.qX1N(minX, minY);
+            right.Node.Layout.qX1N(maxX, minY);
+        }
+
+        private HierarchicalLayoutEdgeDescriptor GetEdgeDescriptor(Edge edge)
+        {
+            return this.edgeDescriptors![edge] ?? d7hF.DefaultEdgeDescriptor;
+        }
+
+        private static Direction SideToDirection(PortSides side)
+        {
+            switch (side)
+            {
+                case PortSides.Right:
+                    return Direction.Right;
+                case PortSides.Left:
+                    return Direction.Left;
+                case PortSides.Top:
+                    return Direction.Up;
+                default:
+                    return Direction.Down;
+            }
+        }
+
+        /// <summary>
+        /// Runs the component's own layout algorithm. During the run, subcomponent descriptors, the
+        /// three constraint keys and grid cells are hidden, and the anchor is passed in via q7k2.
+        /// All of them are restored afterwards. A component without an algorithm keeps its
+        /// positions.
+        /// </summary>
+        private void ApplySubcomponentLayout(LayoutGraph graph, j7qN subcomponent)
+        {
+            ILayoutAlgorithm? algorithm = subcomponent.n7q9.LayoutAlgorithm;
+            if (algorithm == null)
+            {
+                return;
+            }
+
+            RestoreToken descriptorToken = graph.Context.HideItemData(HierarchicalLayout.SubcomponentDescriptorDataKey);
+            subcomponent.n7q9.q7k2(subcomponent.T7qe());
+            RestoreToken firstConstraintToken = graph.Context.HideItemData(HierarchicalLayout.w7em);
+            RestoreToken secondConstraintToken = graph.Context.HideItemData(HierarchicalLayout.w7eN);
+            RestoreToken thirdConstraintToken = graph.Context.HideItemData(HierarchicalLayout.K7eL);
+            IDisposable? cellToken = null;
+            if (cellDescriptors != null)
+            {
+                cellToken = graph.Context.HideItemData(LayoutGrid.LayoutGridCellDescriptorDataKey);
+            }
+
+            using (graph.Context.PushLayer())
+            {
+                algorithm.ApplyLayout(graph);
+            }
+
+            descriptorToken.Restore();
+            subcomponent.n7q9.q7k2(null);
+            if (cellToken != null)
+            {
+                cellToken.Dispose();
+            }
+
+            firstConstraintToken.Restore();
+            secondConstraintToken.Restore();
+            thirdConstraintToken.Restore();
+        }
+
+        internal j7qN? q7hu(Node node)
+        {
+            return this.subcomponentOfNode![node];
+        }
+
+        /// <summary>
+        /// Groups nodes by descriptor in first-seen order and creates one component per descriptor.
+        /// It throws when members are in different non-dynamic grid cells, or at different grouping
+        /// levels. It also throws when a group node and its child are in different components, or
+        /// when a group node's descendants are not all in the group node's component. The proxy
+        /// takes over the group parent, grid cell and given layer from the members.
+        /// </summary>
+        private j7qN[]? CreateSubcomponents(LayoutGraph graph, IMapper<Node, SubcomponentDescriptor?>? subcomponentDescriptors)
+        {
+            if (subcomponentDescriptors == null)
+            {
+                return null;
+            }
+
+            Myk<SubcomponentDescriptor, YList<Node>?> nodesByDescriptor = new Myk<SubcomponentDescriptor, YList<Node>?>();
+            List<SubcomponentDescriptor> descriptors = new List<SubcomponentDescriptor>();
+            foreach (Node node in graph.Nodes)
+            {
+                SubcomponentDescriptor? descriptor = subcomponentDescriptors[node];
+                if (descriptor != null)
+                {
+                    if (!nodesByDescriptor.ContainsKey(descriptor))
+                    {
+                        nodesByDescriptor[descriptor] = new YList<Node>();
+                        descriptors.Add(descriptor);
+                    }
+
+                    nodesByDescriptor[descriptor]!.Add(node);
+                }
+            }
+
+            if (vu.yR(descriptors))
+            {
+                return null;
+            }
+
+            bool fromSketch = d7hF.FromSketchMode;
+            YList<Node>? groupNodes = null;
+            if (rXAg.DXAO(graph))
+            {
+                this.grouping = LayoutGraphGrouping.CopyGrouping(graph);
+                groupNodes = new YList<Node>();
+            }
+
+            if (rXAg.oXAo(graph) != null)
+            {
+                this.cellDescriptors = graph.Context.bXmP(LayoutGrid.LayoutGridCellDescriptorDataKey, false);
+            }
+
+            if (graph.Context.GetItemData(HierarchicalLayout.w7em) != null ||
+                graph.Context.GetItemData(HierarchicalLayout.w7eN) != null ||
+                graph.Context.GetItemData(HierarchicalLayout.K7eL) != null ||
+                graph.Context.GetItemData(HierarchicalLayout.LayerIndexResultDataKey) != null ||
+                graph.Context.GetItemData(HierarchicalLayout.SequenceIndexResultDataKey) != null)
+            {
+                this.proxyNodeData = VAY.MAe<a7q4>();
+                graph.Context.AddItemData(B7ht, this.proxyNodeData);
+            }
+
+            this.givenLayerIndices = graph.Context.bXmP(GivenLayersAssigner.LayerIndexDataKey, false);
+            j7qN[] subcomponents = new j7qN[descriptors.Count];
+            for (int i = 0; i < descriptors.Count; i++)
+            {
+                SubcomponentDescriptor descriptor = descriptors[i];
+                YList<Node>? nodes = nodesByDescriptor[descriptor];
+                j7qN subcomponent = new j7qN(descriptor, graph, nodes, fromSketch);
+                subcomponents[i] = subcomponent;
+                LayoutGrid.CellDescriptor cell = EmptyCell;
+                LayoutGrid.CellDescriptor? firstCell = this.cellDescriptors?[nodes.First!];
+                if (firstCell != null && !firstCell.IsDynamic)
+                {
+                    cell = firstCell;
+                }
+
+                object? level = null;
+                foreach (Node node in nodes)
+                {
+                    this.subcomponentOfNode![node] = subcomponent;
+                    LayoutGrid.CellDescriptor nodeCell = EmptyCell;
+                    LayoutGrid.CellDescriptor? cellOfNode = this.cellDescriptors?[node];
+                    if (cellOfNode != null && !cellOfNode.IsDynamic)
+                    {
+                        nodeCell = cellOfNode;
+                    }
+
+                    // Dynamic cells and missing cells both count as EmptyCell, so a mix of them is
+                    // allowed.
+                    if (!cell.Equals(nodeCell))
+                    {
+                        throw new ArgumentException(
+                            "Nodes in subcomponent need to be in the same layout grid cell");
+                    }
+
+                    if (grouping != null)
+                    {
+                        if (grouping.IsGroupNode(node))
+                        {
+                            groupNodes!.Add(node);
+                        }
+
+                        Node?
+                            parent = grouping.GetParent(node);
+                        // Only nodes whose parent is outside every component decide the level.
+                        // RootMarker stands for "no parent" and is compared by reference.
+                        if (parent == null || subcomponentDescriptors[parent] == null)
+                        {
+                            object
+                                nodeLevel = parent ?? RootMarker;
+                            if (level == null)
+                            {
+                                level = nodeLevel;
+                            }
+                            else if (level != nodeLevel)
+                            {
+                                throw new ArgumentException(
+                                    "Nodes in subcomponent must all belong to the same group hierarchy level");
+                            }
+                        }
+                        else if (!descriptor.Equals(subcomponentDescriptors[parent]))
+                        {
+                            throw new ArgumentException(
+                                "Group node must not be in different subcomponent than child node");
+                        }
+                    }
+                }
+
+                if (level != null && level != RootMarker && grouping != null)
+                {
+                    grouping.SetParent(subcomponent.l7qE()!, (Node) level);
+                }
+
+                // This is a reference comparison with the shared EmptyCell instance, which marks
+                // "no fixed cell".
+                if (cell != EmptyCell && cellDescriptors != null)
+                {
+                    cellDescriptors[subcomponent.l7qE()!] = cell;
+                }
+
+                if (givenLayerIndices != null)
+                {
+                    // The given layer of the first node is copied to the proxy.
+                    int layerIndex = givenLayerIndices[nodes.First!];
+                    givenLayerIndices[subcomponent.l7qE()!] = layerIndex;
+                }
+
+                if (proxyNodeData != null)
+                {
+                    proxyNodeData[subcomponent.l7qE()!] = new a7q4(nodes);
+                }
+            }
+
+            if (groupNodes != null && groupNodes.Count != 0)
+            {
+                foreach (Node groupNode in groupNodes)
+                {
+                    SubcomponentDescriptor groupDescriptor = subcomponentDescriptors[groupNode]!;
+                    foreach (Node descendant in grouping!.GetDescendants(groupNode))
+                    {
+                        if (!groupDescriptor.Equals(subcomponentDescriptors[descendant]))
+                        {
+                            throw new
+                                ArgumentException("Group is part of a subcomponent but not all descendants are in " +
+                                                  "the same subcomponent");
+                        }
+                    }
+                }
+            }
+
+            return subcomponents;
+        }
+
+        private void CollectConnectingEdges(LayoutGraph graph)
+        {
+            this.connectingEdges = new List<jytJ>();
+            foreach (Edge edge in graph.Edges)
+            {
+                j7qN? sourceComponent = this.q7hu(edge.Source);
+                j7qN? targetComponent = this.q7hu(edge.Target);
+                if (sourceComponent != targetComponent)
+                {
+                    this.connectingEdges.Add(new jytJ(edge, sourceComponent, targetComponent));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Replaces each connecting edge with pieces through 1×1 dummy nodes. A dummy is placed at
+        /// each component end. The piece stored by Iyqd is the middle edge, or the edge at the
+        /// non-component end. The original edge is removed here and reinserted by XytT.
+        /// </summary>
+        private void SplitConnectingEdges(LayoutGraph graph)
+        {
+            for (int i = 0; i < this.connectingEdges!.Count; i++)
+            {
+                jytJ connection = this.connectingEdges[i];
+                Edge edge = connection.Jytb();
+                j7qN? sourceComponent = connection.Wyt9();
+                j7qN? targetComponent = connection.tytq();
+                if (sourceComponent != null && targetComponent != null)
+                {
+                    Node sourceDummy = graph.CreateNode();
+                    Node targetDummy = graph.CreateNode();
+                    sourceDummy.Layout.yX1m(1, 1);
+                    targetDummy.Layout.yX1m(1, 1);
+                    connection.byt6 = sourceDummy;
+                    connection.uyt4 = targetDummy;
+                    sourceComponent.f7q1(connection);
+                    targetComponent.L7ql(connection);
+                    graph.CreateEdge(edge.Source, sourceDummy);
+                    Edge innerEdge = graph.CreateEdge(sourceDummy, targetDummy);
+                    connection.Iyqd(innerEdge);
+                    graph.CreateEdge(targetDummy, edge.Target);
+                }
+                else
+                {
+                    Node dummy = graph.XXLA(1, 1);
+                    if (sourceComponent != null)
+                    {
+                        connection.byt6 = dummy;
+                        graph.CreateEdge(edge.Source, dummy);
+                        Edge innerEdge = graph.CreateEdge(dummy, edge.Target);
+                        connection.Iyqd(innerEdge);
+                        sourceComponent.f7q1(connection);
+                    }
+                    else if (targetComponent != null)
+                    {
+                        connection.uyt4 = dummy;
+                        Edge innerEdge = graph.CreateEdge(edge.Source, dummy);
+                        connection.Iyqd(innerEdge);
+                        graph.CreateEdge(dummy, edge.Target);
+                        targetComponent.L7ql(connection);
+                    }
+                }
+
+                graph.Remove(edge);
+            }
+        }
+
+        /// <summary>
+        /// Picks at most one anchor per subcomponent. The anchor must be the one outside node at
+        /// the far end of every connecting edge of the subcomponent. A second, different outside
+        /// node rejects the component. A repeated connection to the same node is collected in
+        /// anchorConnections. Rejection is final: a rejected component is skipped for all later
+        /// connections.
+        /// </summary>
+        private void FindAnchors(LayoutGraph graph, j7qN[] subcomponents, LayoutGraphSequenceConstraints constraints)
+        {
+            i34<j7qN, Node>
+                anchors = new i34<j7qN, Node>();
+            FYu<j7qN>
+                rejected = new FYu<j7qN>();
+            i34<j7qN, List<jytJ>> anchorConnections = new i34<j7qN, List<jytJ>>();
+            foreach (jytJ connection in this.connectingEdges!)
+            {
+                Node
+                    source = connection.tytU(),
+                    target = connection.gytH();
+                j7qN? sourceComponent = connection.Wyt9(),
+                    targetComponent = connection.tytq();
+                // Each connection is checked from both ends. An edge between two subcomponents is
+                // tested for each of them, and PreventsAnchoring rejects it, because the far node
+                // is itself inside a subcomponent.
+                if (sourceComponent != null && !rejected.JYr(sourceComponent) && !sourceComponent.y7qT())
+                {
+                    if (this.PreventsAnchoring(sourceComponent, target, source, connection, constraints))
+                    {
+                        rejected.hYP(sourceComponent);
+                    }
+                    else
+                    {
+                        Node? existingAnchor = anchors[sourceComponent];
+                        if (existingAnchor == null)
+                        {
+                            anchors[sourceComponent] = target;
+                            List<jytJ> list = new List<jytJ>();
+                            list.Add(connection);
+                            anchorConnections[sourceComponent] = list;
+                        }
+                        else if (target != existingAnchor)
+                        {
+                            rejected.hYP(sourceComponent);
+                        }
+                        else
+                        {
+                            anchorConnections[sourceComponent].Add(connection);
+                        }
+                    }
+                }
+
+                if (targetComponent != null && !rejected.JYr(targetComponent) && !targetComponent.y7qT())
+                {
+                    if (this.PreventsAnchoring(targetComponent, source, target, connection, constraints))
+                    {
+                        rejected.hYP(targetComponent);
+                    }
+                    else
+                    {
+                        Node? existingAnchor = anchors[targetComponent];
+                        if (existingAnchor == null)
+                        {
+                            anchors[targetComponent] = source;
+                            List<jytJ> list = new List<jytJ>();
+                            list.Add(connection);
+                            anchorConnections[targetComponent] = list;
+                        }
+                        else if (source != existingAnchor)
+                        {
+                            rejected.hYP(targetComponent);
+                        }
+                        else
+                        {
+                            anchorConnections[targetComponent].Add(connection);
+                        }
+                    }
+                }
+            }
+
+            IMapper<Node, LayoutGrid.CellDescriptor>? cells = graph.Context.GetItemData(LayoutGrid.LayoutGridCellDescriptorDataKey);
+            // With a layout grid, an anchored component must share the anchor's cell. The cell of
+            // the component's first node stands for all of its nodes, because CreateSubcomponents
+            // already demands one cell per component.
+            if (anchors.fY5() > 0 && cells != null)
+            {
+                for (int i = 0; i < subcomponents.Length; i++)
+                {
+                    j7qN subcomponent = subcomponents[i];
+                    Node anchor = anchors[subcomponent];
+                    if (!rejected.JYr(subcomponent) && anchor != null && !subcomponent.h7qU())
+                    {
+                        LayoutGrid.CellDescriptor?
+                            anchorCell = cells[anchor];
+                        LayoutGrid.CellDescriptor
+                            componentCell = cells[subcomponent.J7qL().First!];
+                        if (!AreEqual(anchorCell, componentCell))
+                        {
+                            rejected.hYP(subcomponent);
+                        }
+                    }
+                }
+            }
+
+            bool fromSketch = d7hF.FromSketchMode;
+            // This uses a non-short-circuit &. The count is read even when not in sketch mode; the
+            // result equals &&.
+            if (anchors.fY5() > 0 & fromSketch)
+            {
+                IMapper<Node, IncrementalNodeHint>?
+                    hints = graph.Context.GetItemData(HierarchicalLayout.IncrementalNodeHintsDataKey);
+                foreach (j7qN subcomponent in subcomponents)
+                {
+                    Node?
+                        anchor = anchors[subcomponent];
+                    if (!rejected.JYr(subcomponent) && anchor != null && !subcomponent.h7qU() && this.IsOutsideAnchorRange(subcomponent, anchor, hints))
+                    {
+                        rejected.hYP(subcomponent);
+                    }
+                }
+            }
+
+            // The loop ends at once when no anchor was found at all. In that case integrationInfos
+            // stays null and IntegrateSubcomponents does nothing.
+            for (int i = 0; i < subcomponents.Length && anchors.fY5() > 0; i++)
+            {
+                j7qN
+                    subcomponent = subcomponents[i];
+                if (!rejected.JYr(subcomponent))
+                {
+                    Node?
+                        anchor = anchors[subcomponent];
+                    // This is also called with a null anchor for components that were never
+                    // anchored but not rejected either. In that case no integration info is
+                    // created.
+                    subcomponent.o7qM(anchor);
+                    List<jytJ> connectionsToAnchor = new List<jytJ>();
+                    if (anchor != null)
+                    {
+                        subcomponent.N7qZ = anchor.Layout.TopLeft;
+                        List<jytJ> collected = anchorConnections[subcomponent];
+                        for (int j = 0; j < collected.Count; j++)
+                        {
+                            connectionsToAnchor.Add(collected[j]);
+                        }
+
+                        subcomponent.i7qO(connectionsToAnchor);
+                        if (this.integrationInfos == null)
+                        {
+                            // integrationInfos is indexed in parallel with subcomponents. Slot i
+                            // belongs to subcomponents[i] and is set to null again by
+                            // DiscardAnchor.
+                            this.integrationInfos = new Jyqe[subcomponents.Length];
+                            graph.Context.AddData(I7Vy, this.integrationInfos);
+                        }
+
+                        this.integrationInfos[i] = new Jyqe();
+                        this.integrationInfos[i].fyqx = anchor;
+                        this.integrationInfos[i].oyq8 = subcomponent.l7qE();
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Decides whether the outside node "anchor" may not serve as the anchor of this
+        /// subcomponent. It returns true when the anchor already belongs to a subcomponent, or when
+        /// the layer-constraint data puts the two nodes in a Before relation in either direction.
+        /// It also returns true when the anchor is constrained AtTail or AtHead and the node is
+        /// not, when the sequence constraints conflict, when the grouping parents differ, or when
+        /// the connection shares an edge or port group with edges from outside this subcomponent.
+        /// </summary>
+        private bool PreventsAnchoring(j7qN subcomponent, Node anchor, Node node, jytJ connection, LayoutGraphSequenceConstraints constraints)
+        {
+            if (this.subcomponentOfNode![anchor] != null)
+            {
+                return true;
+            }
+
+            IMapper<Node, m7wo>? layerConstraintData = connection.Jytb().Graph.Context.GetItemData(HierarchicalLayout.w7em);
+            j7qN?
+                ownComponent;
+            if (layerConstraintData != null)
+            {
+                m7wo? anchorData = layerConstraintData[anchor];
+                m7wo? nodeData = layerConstraintData[node];
+                if (anchorData != null && nodeData != null)
+                {
+                    if (anchorData.H7wi() || nodeData.H7wi())
+                    {
+                        if (anchorData.G7wG()!.g7Em(anchorData, nodeData).Any(constraint => constraint.Type == OrderingConstraintType.Before) ||
+                            nodeData.G7wG()!.g7Em(nodeData, anchorData).Any(constraint => constraint.Type == OrderingConstraintType.Before))
+                        {
+                            return true;
+                        }
+
+                        if (anchorData.Y7ww.Any(constraint => constraint.Type == OrderingConstraintType.AtTail) &&
+                            !nodeData.Y7ww.Any(constraint => constraint.Type == OrderingConstraintType.AtTail) ||
+                            anchorData.Y7ww.Any(constraint => constraint.Type == OrderingConstraintType.AtHead) &&
+                            !nodeData.Y7ww.Any(constraint => constraint.Type == OrderingConstraintType.AtHead))
+                        {
+                            return true;
+                        }
+                    }
+                }
+            }
+
+            if (!constraints.IsEmpty && this.HasConflictingConstraints(constraints, subcomponent, anchor, node))
+            {
+                return true;
+            }
+
+            if (this.HasDifferentParents(node, anchor))
+            {
+                return true;
+            }
+
+            ownComponent = this.q7hu(node);
+            return !ownComponent!.h7qU() && this.SharesGroupWithOtherComponent(this.subcomponentOfNode, ownComponent, connection);
+        }
+
+        /// <summary>
+        /// The constraint types of the anchor and of all component nodes are OR-ed into bit sets.
+        /// Two non-empty sets that differ count as a conflict. For example, an anchor with only one
+        /// type bit and a component with that bit plus another give different sets, so anchoring is
+        /// refused. A Before constraint in both directions between anchor and node is also a
+        /// conflict.
+        /// </summary>
+        private bool HasConflictingConstraints(LayoutGraphSequenceConstraints constraints, j7qN subcomponent, Node anchor, Node node)
+        {
+            sbyte anchorTypes = 0;
+            foreach (OrderingConstraint constraint in constraints.j7G7(anchor))
+            {
+                anchorTypes |= (sbyte) constraint.Type;
+            }
+
+            sbyte
+                componentTypes = 0;
+            foreach (Node componentNode in subcomponent.J7qL())
+            {
+                foreach (OrderingConstraint constraint in constraints.j7G7(componentNode))
+                {
+                    componentTypes |= (sbyte) constraint.Type;
+                }
+            }
+
+            if (componentTypes != 0 && anchorTypes != 0 && anchorTypes != componentTypes)
+            {
+                return true;
+            }
+
+            bool anchorFirst = constraints.g7GW(anchor, node).Any(constraint => constraint.Type == OrderingConstraintType.Before),
+                nodeFirst = constraints.g7GW(node, anchor).Any(constraint => constraint.Type == OrderingConstraintType.Before);
+            // This uses a non-short-circuit &. Both lookups always run; the result equals && here.
+            if (anchorFirst & nodeFirst)
+            {
+                return true;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// In sketch mode, an anchor is refused when the component's nodes do not overlap the
+        /// anchor across the flow direction. A component holding a node hinted LayerIncrementally
+        /// is always accepted. An anchor with that hint is always refused.
+        /// </summary>
+        private bool IsOutsideAnchorRange(j7qN subcomponent, Node anchor, IMapper<Node, IncrementalNodeHint>? hints)
+        {
+            YList<Node> nodes = subcomponent.J7qL();
+            if (hints != null)
+            {
+                if (HasLayerIncrementalNode(subcomponent, hints))
+                {
+                    return false;
+                }
+
+                if (hints[anchor] == IncrementalNodeHint.LayerIncrementally)
+                {
+                    return true;
+                }
+            }
+
+            NodeLayout anchorLayout = anchor.Layout;
+            RectD bounds = MDz.Qjy(nodes.ToArray());
+            return !this.Overlaps(anchorLayout, bounds);
+        }
+
+        /// <summary>
+        /// The overlap is measured on the flow axis: Y for top-to-bottom and bottom-to-top, X
+        /// otherwise. The interval test is closed at both ends, so touching bounds count as
+        /// overlapping.
+        /// </summary>
+        private bool Overlaps(NodeLayout layout, RectD bounds)
+        {
+            bool vertical = d7hF.LayoutOrientation == LayoutOrientation.TopToBottom ||
+                            d7hF.LayoutOrientation == LayoutOrientation.BottomToTop;
+            double layoutMin = vertical ? layout.Y : layout.X, layoutMax = vertical ? layout.Y + layout.Height : layout.X + layout.Width, boundsMin = vertical ? bounds.Y : bounds.X,
+                boundsMax = vertical ? SSU.TSV(bounds) : SSU.ySh(bounds);
+            return IntervalsOverlap(layoutMin, layoutMax, boundsMin, boundsMax);
+        }
+
+        /// <summary>
+        /// Closed interval test. For example, [0,10] and [10,20] overlap because 10 &lt;= 10.
+        /// </summary>
+        private static bool IntervalsOverlap(double firstMin, double firstMax, double secondMin, double secondMax)
+        {
+            return secondMin <= firstMax && secondMax >= firstMin;
+        }
+
+        /// <summary>
+        /// Runs only in sketch mode, when the component has no incremental node and a side was set.
+        /// It returns true when the integrated position cannot keep the sketch. That is the case
+        /// when the component lies on the wrong side of the anchor, or when a fixed node of the
+        /// anchor layer lies between them. It is also the case when a fixed edge crossing the
+        /// anchor layer passes through the gap between component and anchor.
+        /// </summary>
+        private bool IsBlocked(LayoutGraph graph, j7qN subcomponent, IMapper<Node, IncrementalNodeHint>? hints,
+            IMapper<Edge, IncrementalEdgeHint>? edgeHints)
+        {
+            if (!d7hF.FromSketchMode || HasIncrementalNode(subcomponent, hints))
+            {
+                return false;
+            }
+
+            if (subcomponent.h7qU())
+            {
+                return false;
+            }
+
+            bool horizontal = d7hF.LayoutOrientation == LayoutOrientation.TopToBottom ||
+                              d7hF.LayoutOrientation == LayoutOrientation.BottomToTop;
+            RectD bounds = subcomponent.D7qs;
+            Node anchor = subcomponent.T7qe()!;
+            int? anchorLayer = this.layerIndices![anchor];
+            double layerMin = double.MaxValue;
+            double layerMax = double.MinValue;
+            bool expectedBefore, actualBefore;
+            // The expected side comes from the port side chosen in CanIntegrate. The actual side
+            // comes from the component bounds' center compared with the anchor center. The mapping
+            // flips with orientation in the same way as in IsPlacedAfterAnchor.
+            if (d7hF.LayoutOrientation == LayoutOrientation.TopToBottom)
+            {
+                expectedBefore = subcomponent.k7qx() == PortSides.Left;
+                actualBefore = SSU.lSp(bounds) < anchor.Layout.CenterX;
+            }
+            else if (d7hF.LayoutOrientation == LayoutOrientation.BottomToTop)
+            {
+                expectedBefore = subcomponent.k7qx() == PortSides.Right;
+                actualBefore = SSU.lSp(bounds) > anchor.Layout.CenterX;
+            }
+            else if (d7hF.LayoutOrientation == LayoutOrientation.LeftToRight)
+            {
+                expectedBefore = subcomponent.k7qx() == PortSides.Bottom;
+                actualBefore = SSU.tSF(bounds) > anchor.Layout.CenterY;
+            }
+            else
+            {
+                expectedBefore = subcomponent.k7qx() == PortSides.Top;
+                actualBefore = SSU.tSF(bounds) < anchor.Layout.CenterY;
+            }
+
+            if (expectedBefore != actualBefore)
+            {
+                return true;
+            }
+
+            double gapStart, gapEnd;
+            if (horizontal)
+            {
+                bool onLeft = subcomponent.k7qx() == PortSides.Left;
+                gapStart = onLeft ? bounds.X : anchor.Layout.X + anchor.Layout.Width;
+                gapEnd = onLeft ? anchor.Layout.X : SSU.ySh(bounds);
+            }
+            else
+            {
+                bool onTop = subcomponent.k7qx() == PortSides.Top;
+                gapStart = onTop ? bounds.Y : anchor.Layout.Y + anchor.Layout.Height;
+                gapEnd = onTop ? anchor.Layout.Y : SSU.TSV(bounds);
+            }
+
+            double layerCenter;
+            // Only non-group, non-incremental nodes outside this component and other than its
+            // proxy are compared. Layer equality needs both the values and their presence to
+            // match, so two missing layers also count as equal.
+            foreach (Node node in graph.Nodes)
+            {
+                if (this.subcomponentOfNode![node] != subcomponent && node != subcomponent.l7qE() && !IsIncremental(node, hints) &&
+                    (this.grouping == null || !this.grouping.IsGroupNode(node)))
+                {
+                    int? nodeLayer = this.layerIndices![node], expectedLayer = anchorLayer;
+                    if (nodeLayer.GetValueOrDefault() == expectedLayer.GetValueOrDefault() & (nodeLayer != null) == (expectedLayer != null))
+                    {
+                        NodeLayout layout = node.Layout;
+                        layerMin = Math.Min(layerMin, horizontal ? layout.Y : layout.X);
+                        layerMax = Math.Max(layerMax, horizontal ? layout.Y + layout.Height : layout.X + layout.Width);
+                        if (node != anchor)
+                        {
+                            bool nodeBefore = this.IsBefore(horizontal, anchor, node);
+                            if (expectedBefore == nodeBefore)
+                            {
+                                if (expectedBefore && this.IsBeforeBounds(horizontal, bounds, node))
+                                {
+                                    return true;
+                                }
+
+                                if (!expectedBefore && !this.IsBeforeBounds(horizontal, bounds, node))
+                                {
+                                    return true;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+
+            // At least the anchor itself has the anchor's layer. An empty range therefore means
+            // the layer data is inconsistent.
+            if (layerMin == double.MaxValue)
+            {
+                throw new InvalidOperationException("Found no node on the integrated component's layer");
+            }
+
+            // This is the center of the anchor layer's extent across the layer. An edge segment
+            // counts only if it crosses this center line and overlaps the gap interval along the
+            // layer.
+            layerCenter = (layerMin + layerMax) * 0.5;
+            foreach (Edge edge in graph.Edges)
+            {
+                if (this.subcomponentOfNode![edge.Source] != subcomponent && this.subcomponentOfNode[edge.Target] != subcomponent && !IsSequencedIncrementally(edge, edgeHints) &&
+                    !IsIncremental(edge.Source, hints) && !IsIncremental(edge.Target, hints))
+                {
+                    int? anchorLayerIndex = this.layerIndices![anchor];
+                    if (this.SpansLayer(edge, anchorLayerIndex.GetValueOrDefault()))
+                    {
+                        foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
+                        {
+                            double minX = Math.Min(segment.FirstEndPoint.X, segment.SecondEndPoint.X);
+                            double maxX = Math.Max(segment.FirstEndPoint.X, segment.SecondEndPoint.X);
+                            double minY = Math.Min(segment.FirstEndPoint.Y, segment.SecondEndPoint.Y);
+                            double maxY = Math.Max(segment.FirstEndPoint.Y, segment.SecondEndPoint.Y);
+                            if ((horizontal ? minY : minX) <= layerCenter)
+                            {
+                                if ((horizontal ? maxY : maxX) >= layerCenter)
+                                {
+                                    if (IntervalsOverlap(gapStart, gapEnd, horizontal ? minX : minY, horizontal ? maxX : maxY))
+                                    {
+                                        return true;
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+
+            return false;
+        }
+
+        private static bool HasIncrementalNode(j7qN subcomponent, IMapper<Node, IncrementalNodeHint>? hints)
+        {
+            if (hints == null)
+            {
+                return false;
+            }
+
+            foreach (Node node in subcomponent.J7qL())
+            {
+                if (O7ki.IsIncremental(node, hints))
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        private static bool IsIncremental(Node node, IMapper<Node, IncrementalNodeHint>? hints)
+        {
+            if (hints == null)
+            {
+                return false;
+            }
+
+            IncrementalNodeHint hint = hints[node];
+            return hint == IncrementalNodeHint.LayerIncrementally || hint == IncrementalNodeHint.SequenceIncrementally;
+        }
+
+        private static bool IsSequencedIncrementally(Edge edge, IMapper<Edge, IncrementalEdgeHint>? edgeHints)
+        {
+            if (edgeHints == null)
+            {
+                return false;
+            }
+
+            return edgeHints[edge] == IncrementalEdgeHint.SequenceIncrementally;
+        }
+
+        private static bool HasLayerIncrementalNode(j7qN subcomponent, IMapper<Node, IncrementalNodeHint>? hints)
+        {
+            return hints != null && subcomponent.J7qL().
+                Any(node => hints[node] == IncrementalNodeHint.LayerIncrementally);
+        }
+
+        private bool IsBeforeBounds(bool horizontal, RectD bounds, Node node)
+        {
+            double nodeCenter = horizontal ? node.Layout.CenterX : node.Layout.CenterY, boundsCenter = horizontal ? SSU.lSp(bounds) : SSU.tSF(bounds);
+            return this.Precedes(nodeCenter, boundsCenter);
+        }
+
+        private bool IsBefore(bool horizontal, Node reference, Node node)
+        {
+            double referenceCenter = horizontal ? reference.Layout.CenterX : reference.Layout.CenterY, nodeCenter = horizontal ? node.Layout.CenterX : node.Layout.CenterY;
+            return this.Precedes(referenceCenter, nodeCenter);
+        }
+
+        /// <summary>
+        /// "Precedes" depends on orientation. For top-to-bottom and right-to-left, a smaller
+        /// coordinate comes first. For bottom-to-top and left-to-right, a larger one does.
+        /// </summary>
+        private bool Precedes(double reference, double value)
+        {
+            if (d7hF.LayoutOrientation == LayoutOrientation.TopToBottom)
+            {
+                return value < reference;
+            }
+
+            if (d7hF.LayoutOrientation == LayoutOrientation.BottomToTop)
+            {
+                return value > reference;
+            }
+
+            if (d7hF.LayoutOrientation == LayoutOrientation.LeftToRight)
+            {
+                return value > reference;
+            }
+
+            return value < reference;
+        }
+
+        /// <summary>
+        /// True when the group id of the connection's outside end is also used by an edge at the
+        /// same outside node whose other end is not in this subcomponent. Anchoring would split
+        /// such a group, so it is refused.
+        /// </summary>
+        private bool SharesGroupWithOtherComponent(IMapper<Node, j7qN?> componentOfNode, j7qN subcomponent, jytJ connection)
+        {
+            Edge edge = connection.Jytb();
+            bool fromComponent = componentOfNode[edge.Source] == subcomponent;
+            Node outside = fromComponent ? edge.Target : edge.Source;
+            object? groupId = fromComponent ? GetGroupId(edge, false) : GetGroupId(edge, true);
+            if (groupId == null)
+            {
+                return false;
+            }
+
+            foreach (Edge inEdge in outside.InEdges)
+            {
+                Node source = inEdge.Source;
+                if (componentOfNode[source] != subcomponent && groupId.Equals(GetGroupId(inEdge, false)))
+                {
+                    return true;
+                }
+            }
+
+            foreach (Edge outEdge in outside.OutEdges)
+            {
+                Node target = outEdge.Target;
+                if (componentOfNode[target] != subcomponent && groupId.Equals(GetGroupId(outEdge, true)))
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Drops anchors that IsBlocked finds unusable, then lets the integrator place one or two
+        /// components per anchor. An anchor's entry is removed once it is handled, so an anchor
+        /// listed twice is processed once. Anchored components are then attached, their connections
+        /// to the anchor leave the connecting-edge list, and their proxies are removed.
+        /// </summary>
+        private void IntegrateSubcomponents(LayoutGraph graph, j7qN[] subcomponents, i34<Node, j7qN[]?> componentsByAnchor)
+        {
+            if (this.integrationInfos == null)
+            {
+                return;
+            }
+
+            IMapper<Node, IncrementalNodeHint>? hints = graph.Context.GetItemData(HierarchicalLayout.IncrementalNodeHintsDataKey);
+            IMapper<Edge, IncrementalEdgeHint>? edgeHints =
+                graph.Context.GetItemData(HierarchicalLayout.IncrementalEdgeHintsDataKey);
+            IMapper<Node, Node?>? anchorOfFirstNode = graph.Context.GetItemData(u7VN);
+            int count = subcomponents.Length;
+            YList<Node> anchors = new YList<Node>();
+            for (int i = 0; i < count; i++)
+            {
+                j7qN
+                    subcomponent = subcomponents[i];
+                Node
+                    anchor = subcomponent.T7qe()!;
+                if (anchor != null)
+                {
+                    if (IsBlocked(graph, subcomponent, hints, edgeHints))
+                    {
+                        DiscardAnchor(graph, subcomponent, i);
+                    }
+                    else
+                    {
+                        anchors.Add(anchor);
+                    }
+                }
+            }
+
+            d7k1 integrator = new d7k1(graph, this);
+            foreach (Node anchor in anchors)
+            {
+                j7qN?[]? components = componentsByAnchor[anchor];
+                if (components != null)
+                {
+                    j7qN? first = null, second = null;
+                    // A slot counts only if it is still anchored to this anchor and h7qU is false.
+                    // When only the second slot is valid it is passed as the first.
+                    bool firstValid = components[0] != null && components[0]!.T7qe() == anchor && !components[0]!.h7qU();
+                    bool
+                        secondValid = components[1] != null && components[1]!.T7qe() == anchor && !components[1]!.h7qU();
+                    if (firstValid)
+                    {
+                        first = components[0];
+                        second = secondValid ? components[1] : null;
+                    }
+                    else if (secondValid)
+                    {
+                        first = components[1];
+                    }
+
+                    if (first != null)
+                    {
+                        integrator.n7ku(anchor, first, second, this.layerIndices!);
+                    }
+
+                    componentsByAnchor.zY2(anchor);
+                }
+            }
+
+            LayoutGraphHider
+                hider = new LayoutGraphHider(graph);
+            for (int i = 0; i < count; i++)
+            {
+                j7qN subcomponent = subcomponents[i];
+                if (subcomponent.T7qe() != null)
+                {
+                    List<jytJ>
+                        anchorConnections = subcomponent.w7qP();
+                    for (int j = 0; j < anchorConnections.Count; j++)
+                    {
+                        this.connectingEdges!.Remove(anchorConnections[j]);
+                    }
+
+                    ShowSubcomponentWithAnchor(hider, subcomponent);
+                    subcomponent.U7qi(graph);
+                    if (labelOffsets != null)
+                    {
+                        StoreLabelOffsets(subcomponent.T7qe()!);
+                    }
+
+                    hider.UnhideAll();
+                    graph.Remove(subcomponent.l7qE()!);
+                }
+
+                if (anchorOfFirstNode != null)
+                {
+                    anchorOfFirstNode[subcomponent.J7qL().First!] = subcomponent.T7qe()!;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Finds the integration slot whose proxy belongs to this component and drops its anchor.
+        /// It does nothing when no slot matches.
+        /// </summary>
+        internal void U7hH(LayoutGraph graph, j7qN subcomponent)
+        {
+            for (int i = 0; i < this.integrationInfos!.Length; i++)
+            {
+                if (this.integrationInfos[i] != null && this.integrationInfos[i]!.oyq8 == subcomponent.l7qE())
+                {
+                    this.DiscardAnchor(graph, subcomponent, i);
+                    return;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Undoes an anchor assignment and clears slot "index" of integrationInfos. The index must
+        /// be the component's position in the subcomponent array.
+        /// </summary>
+        private void DiscardAnchor(LayoutGraph graph, j7qN subcomponent, int index)
+        {
+            subcomponent.g7qG(graph);
+            subcomponent.o7qM(null);
+            subcomponent.i7qO(null);
+            this.integrationInfos![index] = null;
+        }
+
+        /// <summary>
+        /// A group node can never be an anchor. Otherwise both nodes must have the same parent,
+        /// where two null parents are equal.
+        /// </summary>
+        private bool HasDifferentParents(Node node, Node anchor)
+        {
+            if (this.grouping == null)
+            {
+                return false;
+            }
+
+            if (this.grouping.IsGroupNode(anchor))
+            {
+                return true;
+            }
+
+            Node?
+                nodeParent = this.grouping.GetParent(node),
+                anchorParent = this.grouping.GetParent(anchor);
+            if (!AreEqual(nodeParent, anchorParent))
+            {
+                return true;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Null-safe equality. Two nulls are equal; otherwise Equals of the first value decides.
+        /// </summary>
+        private static bool AreEqual(object? first, object? second)
+        {
+            return first == second || first != null && first.Equals(second);
+        }
+
+        private int GetLayerIndex(Node node)
+        {
+            return this.layerIndices![node].GetValueOrDefault();
+        }
+
+        internal sealed class Jyqe
+        {
+            public Node fyqx;
+            public Node oyq8;
+        }
+        
+        /// <summary>
+        /// Key for grouping edges by outside node and group id. Equality and hash code both use the
+        /// pair, so it works as a dictionary key.
+        /// </summary>
+        private class GroupKey
+        {
+            private readonly Node node;
+            private readonly object groupId;
+
+            public GroupKey(Node node, object groupId)
+            {
+                this.node = node;
+                this.groupId = groupId;
+            }
+
+            public override bool Equals(object? obj)
+            {
+                if (this == obj)
+                {
+                    return true;
+                }
+
+                if (obj == null || this.GetType() != obj.GetType())
+                {
+                    return false;
+                }
+
+                O7ki.GroupKey other = (O7ki.GroupKey) obj;
+                if (this.node != null
+                    ? !this.node.Equals(other.node)
+                    : other.node != null)
+                {
+                    return false;
+                }
+
+                if (this.groupId != null
+                    ? !this.groupId.Equals(other.groupId)
+                    : other.groupId != null)
+                {
+                    return false;
+                }
+
+                return true;
+            }
+
+            public override int GetHashCode()
+            {
+                return HashCode.Combine(this.node, this.groupId);
+            }
+        }
+
+        private sealed class SideConnector
+        {
+            internal readonly Node Node;
+            internal readonly Direction Side;
+            private readonly List<O7ki.ConnectorEdge> connections;
+
+            internal SideConnector(Node node, Direction side)
+            {
+                this.Node = node;
+                this.Side = side;
+                this.connections = new List<O7ki.ConnectorEdge>();
+            }
+
+            internal void AddConnection(Edge originalEdge, Edge routedEdge)
+            {
+                this.connections.Add(new O7ki.ConnectorEdge(originalEdge, routedEdge));
+            }
+
+            internal List<O7ki.ConnectorEdge> GetConnections()
+            {
+                return this.connections;
+            }
+        }
+
+        private sealed class ConnectorEdge
+        {
+            private readonly Edge originalEdge;
+            internal readonly Edge RoutedEdge;
+
+            internal ConnectorEdge(Edge originalEdge, Edge routedEdge)
+            {
+                this.originalEdge = originalEdge;
+                this.RoutedEdge = routedEdge;
+            }
+
+            internal Edge GetOriginalEdge()
+            {
+                return this.originalEdge;
+            }
+
+            internal Edge GetRoutedEdge()
+            {
+                return this.RoutedEdge;
+            }
+        }
+
+        /// <summary>
+        /// One connecting edge with its original endpoints and the components at each end (null
+        /// outside any component). It keeps the dummies and the middle edge created when the edge
+        /// was split.
+        /// </summary>
+        internal sealed class jytJ
+        {
+            private Edge? replacedEdge;
+            private readonly Node source;
+            private readonly Node target;
+            private readonly Edge edge;
+            private j7qN? sourceComponent;
+            private j7qN? targetComponent;
+
+            internal jytJ(Edge edge, j7qN? sourceComponent, j7qN? targetComponent)
+            {
+                source = edge.Source;
+                target = edge.Target;
+                this.edge = edge;
+                qytc(sourceComponent);
+                Gytk(targetComponent);
+            }
+
+            internal Node tytU()
+            {
+                return source;
+            }
+
+            internal Node gytH()
+            {
+                return target;
+            }
+
+            internal Edge Jytb()
+            {
+                return edge;
+            }
+
+            internal j7qN? Wyt9()
+            {
+                return sourceComponent;
+            }
+
+            internal void qytc(j7qN? component)
+            {
+                sourceComponent = component;
+            }
+
+            internal j7qN? tytq()
+            {
+                return targetComponent;
+            }
+
+            internal void Gytk(j7qN? component)
+            {
+                targetComponent = component;
+            }
+
+            internal LayoutPortCandidate?
+                GytF { get; set; }
+
+            internal LayoutPortCandidate?
+                KytI { get; set; }
+
+            internal Node?
+                byt6 { get; set; }
+
+            internal Node?
+                uyt4 { get; set; }
+
+            internal Edge?
+                jytz()
+            {
+                return innerEdge;
+            }
+
+            internal void Iyqd(Edge edge)
+            {
+                innerEdge = edge;
+            }
+
+            /// <summary>
+            /// Moves the original edge onto the replacement's endpoints and removes the
+            /// replacement. Tytv undoes this and copies the edge's current path back onto the
+            /// replacement first.
+            /// </summary>
+            internal void XytT(LayoutGraph graph, Edge replacement)
+            {
+                replacedEdge = replacement;
+                graph.ChangeEdge(Jytb(), replacement.Source, replacement.Target);
+                graph.Reinsert(Jytb());
+                graph.Remove(replacement);
+            }
+
+            internal void Tytv(LayoutGraph graph)
+            {
+                if (replacedEdge != null)
+                {
+                    graph.Reinsert(replacedEdge);
+                    rXAg.TXAy(replacedEdge, rXAg.rXA5(Jytb()));
+                    graph.ChangeEdge(Jytb(), this.tytU(), this.gytH());
+                    graph.Remove(Jytb());
+                    replacedEdge = null;
+                }
+            }
+
+            private Edge? innerEdge;
+        }
+
+        private sealed class PortInfo
+        {
+            internal LayoutPortCandidate?
+                Candidate,
+                OriginalCandidate;
+
+            internal readonly Direction? PreferredDirection;
+
+            internal PortInfo(LayoutPortCandidate? candidate, LayoutPortCandidate? originalCandidate, Direction? preferredDirection)
+            {
+                this.Candidate = candidate;
+                this.OriginalCandidate = originalCandidate;
+                this.PreferredDirection = preferredDirection;
+            }
+        }
+    }
+}

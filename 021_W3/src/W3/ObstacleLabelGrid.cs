@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using zaldaNia.Geometry;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Utils;
+
+namespace W3
+{
+    internal sealed partial class ObstacleLabelGrid
+    {
+        /// <summary>
+        /// Edge length in layout units of each square grid cell; both the grid extent and the
+        /// caption heights derive from it.
+        /// </summary>
+        private const double CellSize = 30.0;
+
+        /// <summary>
+        /// Returns one placeholder caption per grid row that holds anything, spanning from the
+        /// first to the last covered cell of that row and clipped to the area. Rows with nothing in
+        /// them yield no caption.
+        /// </summary>
+        public List<NodeLabel> CreateObstacleLabels(LayoutGraph graph, Node node, RectD area)
+        {
+            PointD origin = new PointD(area.X, area.Y);
+            // Partial cells are rounded up so the grid always covers the whole area, e.g. a width
+            // of 100 gives 4 columns spanning 120 units.
+            int columnCount = (int)Math.Ceiling(area.Width / CellSize);
+            int rowCount = (int)Math.Ceiling(area.Height / CellSize);
+            YList<IPlaneObject> planeObjects = new YList<IPlaneObject>();
+            // Obstacles and cells share one list so a single intersection sweep finds every
+            // cell–obstacle overlap; the handler ignores pairs of two cells or two obstacles.
+            planeObjects.Splice(this.CollectObstacles(graph));
+            for (int column = 0; column < columnCount; column++)
+            {
+                for (int row = 0; row < rowCount; row++)
+                {
+                    NyvC cell = new NyvC(column, row, new RectD(origin.X + (double)column * CellSize, origin.Y + (double)row * CellSize, CellSize, CellSize));
+                    planeObjects.Add(cell);
+                }
+            }
+            bool[][] occupied = Sh.yWq<bool>(columnCount, rowCount);
+            // The handler only writes into occupied, indexed [column][row]; the layout of the
+            // array must match GetOccupiedSpan.
+            UXaO.eXao<IPlaneObject>(planeObjects, new CellIntersectionHandler(occupied));
+            double rowY = origin.Y;
+            List<NodeLabel> labels = new List<NodeLabel>();
+            for (int row = 0; row < rowCount; row++)
+            {
+                double[] span = GetOccupiedSpan(occupied, row, origin);
+                // Both sentinels still in place means no column in this row was occupied, so no
+                // caption is made.
+                if (span[0] != double.MaxValue && span[1] != double.MinValue)
+                {
+                    RectD rowBounds = new RectD(span[0], rowY, span[1] - span[0], CellSize);
+                    rowBounds = SSU.FDe(rowBounds, area);
+                    // Either dimension being positive is enough to keep the clipped rectangle.
+                    if (rowBounds.Width > 0.0 || rowBounds.Height > 0.0)
+                    {
+                        labels.Add(node.rX3E(new OrientedRectangle(rowBounds)));
+                    }
+                }
+                rowY += CellSize;
+            }
+            return labels;
+        }
+
+        /// <summary>
+        /// Returns {minX, maxX} of the occupied cells in one row, or {double.MaxValue,
+        /// double.MinValue} when none is occupied. Occupied columns in between are not checked, so
+        /// gaps inside the span are included.
+        /// </summary>
+        private static double[] GetOccupiedSpan(bool[][] occupied, int row, PointD origin)
+        {
+            double minX = double.MaxValue;
+            double maxX = double.MinValue;
+            for (int column = 0; column < occupied.Length; column++)
+            {
+                if (occupied[column][row])
+                {
+                    // Columns are scanned left to right, so the first hit fixes the left edge and
+                    // every later hit pushes the right edge to that cell's far side.
+                    if (minX == double.MaxValue)
+                    {
+                        minX = origin.X + (double)column * CellSize;
+                    }
+                    maxX = origin.X + (double)(column + 1) * CellSize;
+                }
+            }
+            return new double[]
+            {
+                minX,
+                maxX
+            };
+        }
+
+        private YList<IPlaneObject> CollectObstacles(LayoutGraph graph)
+        {
+            YList<IPlaneObject> obstacles = new YList<IPlaneObject>();
+            foreach (Node node in graph.Nodes)
+            {
+                obstacles.Add(new zyvk(node, Kwt.ywh(graph, node)));
+                foreach (NodeLabel nodeLabel in node.Labels)
+                {
+                    RectD bounds = nodeLabel.Layout.GetBounds();
+                    // Captions with zero width or height are skipped and never mark cells.
+                    if (bounds.Height > 0.0 && bounds.Width > 0.0)
+                    {
+                        obstacles.Add(new cyvs(bounds, node));
+                    }
+                }
+            }
+            foreach (Edge edge in graph.Edges)
+            {
+                foreach (LineSegment segment in rXAg.sXAY(edge))
+                {
+                    obstacles.Add(new cyvp(edge, segment));
+                }
+                foreach (EdgeLabel edgeLabel in edge.Labels)
+                {
+                    RectD labelBounds = edgeLabel.Layout.GetBounds();
+                    if (labelBounds.Height > 0.0 && labelBounds.Width > 0.0)
+                    {
+                        obstacles.Add(new cyvs(labelBounds, edge));
+                    }
+                }
+            }
+            return obstacles;
+        }
+
+        private sealed class CellIntersectionHandler : UXaO.iNAo
+        {
+            private readonly bool[][] occupied;
+
+            public CellIntersectionHandler(bool[][] occupied)
+            {
+                this.occupied = occupied;
+            }
+
+            public void tNJY(object first, object second)
+            {
+                GridPlaneObject firstObject = (GridPlaneObject)first;
+                GridPlaneObject secondObject = (GridPlaneObject)second;
+                bool firstIsCell = firstObject.GetKind() == z7o5.G7om;
+                bool secondIsCell = secondObject.GetKind() == z7o5.G7om;
+                // Only cell–obstacle pairs count; a pair of two cells or two obstacles changes
+                // nothing.
+                if (firstIsCell != secondIsCell)
+                {
+                    NyvC cell = (NyvC)(firstIsCell ? firstObject : secondObject);
+                    GridPlaneObject obstacle = firstIsCell ? secondObject : firstObject;
+                    // Line segments are tested against the cell rectangle exactly, since a
+                    // diagonal segment's box can touch cells the line never crosses; every other
+                    // obstacle kind marks the cell as soon as it is reported.
+                    if (obstacle.GetKind() == z7o5.l7oL)
+                    {
+                        if (((cyvp)obstacle).PyvF().Intersects(cell.Bounds))
+                        {
+                            this.occupied[cell.Gyv4][cell.Myvz] = true;
+                            return;
+                        }
+                    }
+                    else
+                    {
+                        this.occupied[cell.Gyv4][cell.Myvz] = true;
+                    }
+                }
+            }
+        }
+
+        private abstract class GridPlaneObject : IPlaneObject
+        {
+            private readonly z7o5 kind;
+
+            internal GridPlaneObject(z7o5 kind)
+            {
+                this.kind = kind;
+            }
+
+            public z7o5 GetKind()
+            {
+                return this.kind;
+            }
+
+            public abstract object KNJL { get; }
+
+            public abstract RectD Bounds { get; }
+        }
+    }
+}

@@ -1,0 +1,48 @@
+using zaldaNia.Geometry;
+using zaldaNia.Layout.Graph;
+
+namespace W3
+{
+    internal class OrthogonalOctilinearLayout : egSl
+    {
+        private readonly Sau coreLayout;
+        private bool orthogonal;
+
+        internal OrthogonalOctilinearLayout()
+        {
+            this.coreLayout = new Sau();
+        }
+
+        public bool IsOrthogonal()
+        {
+            return this.orthogonal;
+        }
+
+        public void SetOrthogonal(bool orthogonal)
+        {
+            this.orthogonal = orthogonal;
+        }
+
+        /// <summary>
+        /// The core layout may move the whole drawing; the nodes are shifted back so the corner of
+        /// the bounding box stays where it was.
+        /// </summary>
+        protected internal override void jNDn(LayoutGraph graph)
+        {
+            PointD before = GetReferencePoint(graph);
+            this.coreLayout.gaj(this.IsOrthogonal() ? J9O.ORTHOGONAL : J9O.OCTILINEAR);
+            this.coreLayout.ApplyLayout(graph);
+            PointD after = GetReferencePoint(graph);
+            if (before.X != after.X || before.Y != after.Y)
+            {
+                MDz.fj5(graph, graph.Nodes, before.X - after.X, before.Y - after.Y);
+            }
+        }
+
+        private static PointD GetReferencePoint(LayoutGraph graph)
+        {
+            RectD bounds = MDz.Qjy(graph.Nodes);
+            return new PointD(SSU.lSp(bounds), SSU.tSF(bounds));
+        }
+    }
+}

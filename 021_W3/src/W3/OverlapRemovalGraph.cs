@@ -1,0 +1,147 @@
+using System.Collections.Generic;
+
+namespace W3 {
+	/// <summary>
+	/// Cost model for overlap removal. One builder per node is indexed by Node.Index, and pairwise
+	/// constraints are pooled and reused between passes.
+	/// </summary>
+	internal sealed class OverlapRemovalGraph {
+		private readonly gglc[] nodeBuilders;
+		private readonly List<ogAK> edgeConstraints;
+		private int edgeConstraintCount;
+		private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
+		private readonly List<gglc> movableNodeBuilders;
+		private readonly zaldaNia.Utils.YList<gglc> allNodeBuilders;
+		internal OverlapRemovalGraph(zaldaNia.Layout.Graph.LayoutGraph layoutGraph, double minimumNodeDistance, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> eliminatedNodes) {
+			graph = layoutGraph;
+			edgeConstraintCount = 0;
+			// Presized for roughly four constraints per node to limit list growth.
+			edgeConstraints = new List<ogAK>(layoutGraph.Nodes.Count * 4);
+			nodeBuilders = new gglc[layoutGraph.Nodes.Count];
+			movableNodeBuilders = new List<gglc>(layoutGraph.Nodes.Count);
+			allNodeBuilders = new zaldaNia.Utils.YList<gglc>();
+			var fixedNodes = layoutGraph.Context.GetItemData<bool>(zaldaNia.Layout.RemoveOverlapsStage.FixedNodeDataKey);
+			var mindistProvider = layoutGraph.Context.GetItemData<double>(zaldaNia.Layout.RemoveOverlapsStage.MinimumDistanceDataKey);
+			foreach (zaldaNia.Layout.Graph.Node node in layoutGraph.Nodes) {
+				// A missing fixed-node or eliminated-node mapping means no node is fixed or
+				// eliminated.
+				var isFixed = fixedNodes != null && fixedNodes[node];
+				var isEliminated = eliminatedNodes != null && eliminatedNodes[node];
+				var nodeBuilder = new gglc(node, isFixed, node.Layout.Bounds, mindistProvider != null ? mindistProvider[node] : minimumNodeDistance, isEliminated);
+				if (!isFixed) {
+					GetMovableNodeBuilders().Add(nodeBuilder);
+				}
+				// Stored by Node.Index, so node indices must be dense in 0..Count-1.
+				nodeBuilders[node.Index] = nodeBuilder;
+				GetAllNodeBuilders().Add(nodeBuilder);
+			}
+		}
+
+		public zaldaNia.Layout.Graph.LayoutGraph GetGraph() {
+			return graph;
+		}
+
+		public zaldaNia.Geometry.PointD GetPosition(zaldaNia.Layout.Graph.Node node) {
+			return GetNodeBuilder(node).uguY();
+		}
+
+		public gglc GetNodeBuilder(zaldaNia.Layout.Graph.Node node) {
+			return GetNodeBuilder(node.Index);
+		}
+
+		public gglc GetNodeBuilder(int index) {
+			return nodeBuilders[index];
+		}
+
+		public gglc[] GetNodeBuilders() {
+			var builders = new gglc[nodeBuilders.Length];
+			System.Array.Copy(nodeBuilders, 0, builders, 0, nodeBuilders.Length);
+			return builders;
+		}
+
+		public double CalculateCost() {
+			double summedUpCost = 0;
+			for (int i = 0; i < nodeBuilders.Length; i++) {
+				// Resets per-node state before the pass, so each builder's total reflects only
+				// this call.
+				nodeBuilders[i].rglk();
+			}
+			// Iterates only up to edgeConstraintCount, not the list's Count; entries beyond that
+			// are pooled leftovers from earlier passes.
+			for (int i = 0; i < edgeConstraintCount; i++) {
+				ogAK edgeConstraint = edgeConstraints[i];
+
+				gglc b1 = edgeConstraint.DgA6();
+				gglc b2 = edgeConstraint.CgA4();
+				
+				// A pair adds cost only when at least one side fails pguP. The same cost is
+				// charged to both nodes but counted once in the sum.
+				if (!b1.pguP() || !b2.pguP()) {
+					double cost = edgeConstraint.SgAq();
+					b1.Nglq(cost);
+					b2.Nglq(cost);
+					summedUpCost += cost;
+				}
+			}
+			return summedUpCost;
+		}
+
+		public ogAK GetEdgeConstraint(int index) {
+			return edgeConstraints[index];
+		}
+
+		public int GetNodeCount() {
+			return nodeBuilders.Length;
+		}
+
+		public int GetEdgeConstraintCount() {
+			return edgeConstraintCount;
+		}
+
+		public List<gglc> GetMovableNodeBuilders() {
+			return movableNodeBuilders;
+		}
+
+		public zaldaNia.Utils.YList<gglc> GetAllNodeBuilders() {
+			return allNodeBuilders;
+		}
+
+		public ogAK CreateEdgeConstraint(gglc A, gglc B) {
+			ogAK edgeConstraint;
+			// Reuses a pooled constraint where one exists, rebinding its endpoints, to avoid
+			// allocation across repeated passes.
+			if (edgeConstraintCount < edgeConstraints.Count) {
+				edgeConstraint = edgeConstraints[edgeConstraintCount];
+				edgeConstraint.LgAb(A);
+				edgeConstraint.ugAa(B);
+			} else {
+				edgeConstraint = new ogAK(A, B);
+				edgeConstraints.Add(edgeConstraint);
+			}
+			edgeConstraintCount++;
+
+			A.dglp(edgeConstraint);
+			B.dglp(edgeConstraint);
+
+			return edgeConstraint;
+		}
+
+		public void ApplyPositions() {
+			// Only movable builders are written back; fixed nodes keep their original layout.
+			for (int i = 0; i < GetMovableNodeBuilders().Count; i++) {
+				gglc nodeBuilder = GetMovableNodeBuilders()[i];
+				nodeBuilder.Fgud().Layout.VX1L(nodeBuilder.pguM(),nodeBuilder.Ygul());
+			}
+		}
+
+		public void ClearEdgeConstraints() {
+			// Constraint objects are kept for reuse; only the count is reset, along with each
+			// node's references.
+			edgeConstraintCount = 0;
+			for (int i = 0; i < nodeBuilders.Length; i++) {
+				nodeBuilders[i].rglF();
+			}
+		}
+	}
+	
+}

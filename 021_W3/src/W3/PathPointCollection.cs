@@ -1,0 +1,150 @@
+using System.Collections;
+using System.Collections.Generic;
+using zaldaNia.Annotations;
+using zaldaNia.Utils;
+
+#nullable enable
+namespace W3
+{
+    /// <summary>
+    /// Collection that contains all the points of the path of an edge
+    /// (including source and target point).
+    /// </summary>
+    /// <seealso cref="ILinkedItemEnumerable{T}" />
+    internal sealed class PathPointCollection :
+        ILinkedItemEnumerable<zaldaNia.Layout.Graph.EdgePathPoint>,
+        IReadOnlyList<zaldaNia.Layout.Graph.EdgePathPoint>,
+        NN5<zaldaNia.Layout.Graph.EdgePathPoint>
+    {
+        private readonly zaldaNia.Layout.Graph.Edge edge;
+
+        /// <summary>
+        /// Creates a new instance
+        /// </summary>
+        /// <param name="edge">The associated edge.</param>
+        public PathPointCollection(zaldaNia.Layout.Graph.Edge edge)
+        {
+            this.edge = edge;
+        }
+
+        /// <inheritdoc />
+        public zaldaNia.Layout.Graph.EdgePathPoint? this[int index]
+        {
+            get
+            {
+                // An index out of range returns null instead of throwing.
+                if (index < 0 || index >= Count)
+                {
+                    return null;
+                }
+
+                // retrieve list of real bends
+                var bends = edge.oX5X.iX5A;
+                if (index == 0)
+                {
+                    return First;
+                }
+                else if (index == bends.gXEE + 1)
+                {
+                    return Last;
+                }
+                else
+                {
+                    // Path index 1 is the first bend, so the bend list is read at index - 1.
+                    return new zaldaNia.Layout.Graph.EdgePathPoint(edge, bends[index - 1]);
+                }
+            }
+        }
+
+        /// <inheritdoc />
+        public ICursor<zaldaNia.Layout.Graph.EdgePathPoint> GetCursor()
+        {
+            return new qmO<zaldaNia.Layout.Graph.EdgePathPoint>(this);
+        }
+
+        /// <inheritdoc />
+        public IEnumerator<zaldaNia.Layout.Graph.EdgePathPoint> GetEnumerator()
+        {
+            return new cml<zaldaNia.Layout.Graph.EdgePathPoint>(this);
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        /// <summary>
+        /// Count is the two end points plus the bend points, and equals gXEE + 2.
+        /// </summary>
+        public int Count => edge.oX5X.iX5A.gXEE + 2;
+
+        /// <inheritdoc />
+        [NotNull]
+        public zaldaNia.Layout.Graph.EdgePathPoint First => new zaldaNia.Layout.Graph.EdgePathPoint(edge, true);
+
+        /// <inheritdoc />
+        [NotNull]
+        public zaldaNia.Layout.Graph.EdgePathPoint Last => new zaldaNia.Layout.Graph.EdgePathPoint(edge, false);
+
+
+        public bool Contains(zaldaNia.Layout.Graph.EdgePathPoint? a)
+        {
+            // Only the owner is checked, so any point of this edge counts as contained. A null
+            // argument returns false.
+            return ReferenceEquals(a?.Owner, edge);
+        }
+
+        public zaldaNia.Layout.Graph.EdgePathPoint? GetNext(zaldaNia.Layout.Graph.EdgePathPoint a)
+        {
+            if (a.IsLast)
+            {
+                return null;
+            }
+
+            if (a.IsFirst)
+            {
+                // With no JXEm, the source's successor is the target point.
+                if (edge.oX5X.iX5A.JXEm == null)
+                {
+                    return Last;
+                }
+
+                return new zaldaNia.Layout.Graph.EdgePathPoint(edge, edge.oX5X.iX5A.JXEm);
+            }
+
+            // A bend with no following bend is followed by the target point.
+            if (a.bend.TXA6 is zaldaNia.Layout.Graph.Bend next)
+            {
+                return new zaldaNia.Layout.Graph.EdgePathPoint(edge, next);
+            }
+
+            return Last;
+        }
+
+        public zaldaNia.Layout.Graph.EdgePathPoint? GetPrevious(zaldaNia.Layout.Graph.EdgePathPoint a)
+        {
+            if (a.IsFirst)
+            {
+                return null;
+            }
+
+            if (a.IsLast)
+            {
+                // With no yXEA, the target's predecessor is the source point.
+                if (edge.oX5X.iX5A.yXEA == null)
+                {
+                    return First;
+                }
+
+                return new zaldaNia.Layout.Graph.EdgePathPoint(edge, edge.oX5X.iX5A.yXEA);
+            }
+
+            if (a.bend.cXAB is zaldaNia.Layout.Graph.Bend previous)
+            {
+                return new zaldaNia.Layout.Graph.EdgePathPoint(edge, previous);
+            }
+
+            return First;
+        }
+    }
+}

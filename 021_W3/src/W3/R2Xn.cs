@@ -1,0 +1,31 @@
+using System.Runtime.CompilerServices;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Hierarchical;
+namespace W3
+{
+    /// <summary>
+    /// Placeholder that leaves the layout data unchanged.
+    /// </summary>
+    internal sealed class EmptyLayoutConfigurator : o27e
+    {
+        public void WNiG(WWzV data)
+        {
+        }
+    }
+    /// <summary>
+    /// Routes nothing, and XNiS gives callers no algorithm.
+    /// </summary>
+    internal sealed class EmptyEdgeRouter : s27M
+    {
+        public void WNiG(EWzB data)
+        {
+        }
+        public void RouteEdges(EWzB data)
+        {
+        }
+        public ILayoutAlgorithm XNiS()
+        {
+            return null;
+        }
+    }
+}

@@ -1,0 +1,272 @@
+using System.Collections.Generic;
+using zaldaNia.Geometry;
+using zaldaNia.Utils;
+
+namespace W3 {
+    internal class RTH : pwF {
+        public RTH() {
+        }
+
+        /// <summary>
+        /// Only-ports mode applies only to a tentative run without a grouping.
+        /// </summary>
+        protected override void vNoP(zaldaNia.Layout.Graph.LayoutGraph graph) {
+            LayoutNodes(graph, IJV, tTd && HJt == null);
+            if (gJp != null) {
+                JJ5();
+            }
+        }
+
+        void LayoutNodes(zaldaNia.Layout.Graph.LayoutGraph graph, bool isTentative, bool onlyPorts) {
+            if (HJt == null) {
+                LayoutChildren(null, null, graph.Nodes, isTentative, onlyPorts);
+                return;
+            }
+
+            // Groups are laid out first, then the accumulated group shifts are pushed down to
+            // their descendants in a separate top-down pass.
+            LayoutChildren(HJt, HJt.Root, HJt.GetChildren(HJt.Root), isTentative, onlyPorts);
+            ApplyGroupOffsets(HJt.Root, HJt.GetChildren(HJt.Root));
+        }
+
+        /// <summary>
+        /// Inner groups are placed before their parent, so each group's final size is known when
+        /// the enclosing level is laid out.
+        /// </summary>
+        void LayoutChildren(zaldaNia.Layout.Graph.LayoutGraphGrouping grouping, zaldaNia.Layout.Graph.Node virtualRoot, IReadOnlyList<zaldaNia.Layout.Graph.Node> children, bool isTentative, bool onlyPorts) {
+            // step 0: postorder recursion into groups
+            if (grouping != null) {
+                foreach (zaldaNia.Layout.Graph.Node child in children) {
+                    if (grouping.HasChildren(child)) {
+                        // Nested groups are always placed as non-tentative; only the top level
+                        // uses the caller's isTentative.
+                        LayoutChildren(grouping, child, grouping.GetChildren(child), false, onlyPorts);
+                    }
+                }
+            }
+
+            var graph = new W3e<TXuR>();
+            VirtualRootNode rootNode = null;
+
+            if (virtualRoot != null) {
+                // The group itself becomes a node of this level's graph and each child is linked
+                // to it, so the children are laid out inside the group's bounds.
+                rootNode = new VirtualRootNode(xJ9, virtualRoot);
+                graph.K3x(rootNode);
+            }
+
+            W3e<t5Xb> childNodes = new W3e<t5Xb>(children.Count);
+            foreach (var child in children) {
+                // A child with no parent in the grouping, or any child when there is no grouping,
+                // gets -1.
+                int parentId = grouping != null && grouping.GetParent(child) != null ? grouping.GetParent(child).Index : -1;
+                var node = EJn(xJ9, child, parentId);
+                graph.K3x(node);
+                childNodes.K3x(node);
+                if (rootNode != null) {
+                    node.hXum(rootNode);
+                }
+            }
+
+            PlaceNodes(childNodes, graph, isTentative, onlyPorts);
+        }
+
+        void PlaceNodes(W3e<t5Xb> sourceNodes, W3e<TXuR> graph, bool isTentative, bool onlyPorts) {
+            // When only ports are handled, or the policy is not SnapXY, one pass with the
+            // configured policy is enough.
+            if (onlyPorts || xTW != zaldaNia.Layout.AlignmentPolicy.SnapXY) {
+                var portAssignment = AlignNodes(sourceNodes, xTW);
+
+                var graphManager = CreateGraphManager(graph, xTW, isTentative, portAssignment.QX4e, portAssignment.eX4M, onlyPorts);
+
+                if (wJc.Check()) {
+                    return;
+                }
+
+                graphManager.rXuo(null);
+                FJ7(portAssignment, portAssignment);
+            } else {
+                // SnapXY runs separate Y and X passes, each on its own copy of the graph and with
+                // its own alignment, and both results go to FJ7 at the end.
+                var snapYAssignment = AlignNodes(sourceNodes, zaldaNia.Layout.AlignmentPolicy.SnapY);
+
+                VXuM snapYManager = CreateGraphManager(
+                        new W3e<TXuR>(graph),
+                        zaldaNia.Layout.AlignmentPolicy.SnapY,
+                        isTentative,
+                        snapYAssignment.QX4e,
+                        snapYAssignment.eX4M,
+                        false);
+
+                // Stops before solving if wJc.Check() is true, which also leaves the X pass unrun.
+                if (wJc.Check()) {
+                    return;
+                }
+
+                snapYManager.rXuo(null);
+
+                var snapXAssignment = AlignNodes(sourceNodes, zaldaNia.Layout.AlignmentPolicy.SnapX);
+
+                VXuM snapXManager = CreateGraphManager(
+                        new W3e<TXuR>(graph),
+                        zaldaNia.Layout.AlignmentPolicy.SnapX,
+                        isTentative,
+                        snapXAssignment.QX4e,
+                        snapXAssignment.eX4M,
+                        false);
+
+                if (wJc.Check()) {
+                    return;
+                }
+
+                snapXManager.rXuo(null);
+
+                FJ7(snapYAssignment, snapXAssignment);
+            }
+        }
+
+        /// <summary>
+        /// Calls HJt.HasChildren, so this is only valid when a grouping exists.
+        /// </summary>
+        W3e<GMH.hX4S> GetChildlessNodes(W3e<GMH.hX4S> nodeInfos) {
+            // collect all nodes with no children
+            W3e<GMH.hX4S> childless = new W3e<GMH.hX4S>();
+            for (int i = 0; i < nodeInfos.S3H(); i++) {
+                GMH.hX4S nodeInfo = nodeInfos.G39(i);
+                t5Xb node = (t5Xb)nodeInfo.KNJL();
+                if (!HJt.HasChildren(node.lXlZ())) {
+                    childless.K3x(nodeInfo);
+                }
+            }
+
+            return childless;
+        }
+
+        GMH.eX4R AlignNodes(W3e<t5Xb> sourceNodeInfos, zaldaNia.Layout.AlignmentPolicy policy) {
+            W3e<GMH.hX4S> nodeInfos = uJy(sourceNodeInfos);
+            // Only childless nodes are snapped; group nodes keep their coordinates, while vw6
+            // still receives every node.
+            bTv.YTU(GetChildlessNodes(nodeInfos), policy);
+            return vw6(policy, nodeInfos);
+        }
+
+        VXuM CreateGraphManager(W3e<TXuR> graph, zaldaNia.Layout.AlignmentPolicy orientation, bool isTentative, W3e<GMH.cX4E> layers, W3e<GMH.cX4E> otherLayers,
+            bool onlyPorts) {
+            // Port-direction hints and the extra constraints from QJm are added only for tentative
+            // runs that have cell descriptors in sJF.
+            if (isTentative && sJF != null) {
+                W3e<f5XU> suggestedPortDir = rJN(gJp.x7zk().Count, gJp.a7zh().Count, orientation);
+                y3p.u30<TXuR, f5XU>(graph, suggestedPortDir);
+            }
+
+            var graphManager = new VXuM(graph, wJc);
+            graphManager.CXRw(true);
+
+            if (isTentative && sJF != null) {
+                QJm(graphManager, otherLayers, layers, orientation, onlyPorts);
+            }
+
+            kJM(graphManager, otherLayers, layers);
+            oJ8(graphManager, otherLayers, layers);
+
+            // zJL gets the orientation and runs in normal mode; lJe replaces it when only ports
+            // are handled.
+            if (!onlyPorts) {
+                zJL(graphManager, otherLayers, layers, orientation);
+            } else {
+                lJe(graphManager, otherLayers, layers);
+            }
+
+            return graphManager;
+        }
+
+        protected override void jNoo(VXuM graphManager, zaldaNia.Layout.ConstraintOrientation orientation, GMH.hX4S nodeInfo, TXuR node) {
+            W3e<TXuR> sourceNodes = new W3e<TXuR>();
+            sourceNodes.K3x(node);
+            W3e<TXuR> targets = new W3e<TXuR>();
+            W3e<GMH.hX4S> edgeInfos = nodeInfo.qX4a;
+            for (int i = 0; i < edgeInfos.S3H(); i++) {
+                // Each entry in qX4a is added as a target node of the constraint, with the given
+                // node as the only source.
+                XXu5 edge = (XXu5)edgeInfos.G39(i).KNJL();
+                targets.K3x(edge);
+            }
+
+            graphManager.kXuZ<TXuR, TXuR>(sourceNodes, targets, orientation, xJC);
+        }
+
+        void ApplyGroupOffsets(zaldaNia.Layout.Graph.Node virtualRoot, ILinkedItemEnumerable<zaldaNia.Layout.Graph.Node> children) {
+            // The root carries no offset of its own; a group's shift moves each direct child's
+            // center and is added to that child's own shift, so a grandchild ends up shifted by
+            // the sum along its path.
+            if (virtualRoot != HJt.Root) {
+                double dx = BJh[virtualRoot.Index];
+                double dy = tJk[virtualRoot.Index];
+                foreach (var childNode in children) {
+                    var center = childNode.Layout.Center;
+                    childNode.Layout.VX1L(center.X + dx, center.Y + dy);
+                    BJh[childNode.Index] += dx;
+                    tJk[childNode.Index] += dy;
+                }
+            }
+
+            foreach (var child in children) {
+                if (HJt.IsGroupNode(child)) {
+                    ApplyGroupOffsets(child, HJt.GetChildren(child));
+                }
+            }
+        }
+
+        protected override zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor INor(GMH.cX4E nodeLayer) {
+            for (int i = 0; i < nodeLayer.hX43.S3H(); i++) {
+                GMH.hX4S nodeInfo = (GMH.hX4S)nodeLayer.hX43.G39(i);
+                var n = ((t5Xb)nodeInfo.KNJL()).lXlZ();
+                // sJF may be null, and then no layer has a cell.
+                var cellDesc = sJF?[n];
+                // The first fixed (non-dynamic) cell descriptor among the layer's nodes decides
+                // the cell; dynamic ones are skipped.
+                if (cellDesc != null && !cellDesc.IsDynamic) {
+                    return cellDesc;
+                }
+            }
+
+            return null;
+        }
+
+        protected override bool UNoO(GMH.cX4E nodeLayer) {
+            return true;
+        }
+
+        class VirtualRootNode : HXlV {
+            RectD bounds;
+
+            internal VirtualRootNode(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node root) : base(graph, root, true) {
+                bounds = root.Layout.Bounds;
+            }
+
+            public override RectD CNwD() {
+                return bounds;
+            }
+
+            public override bool PNwR() {
+                return true;
+            }
+
+            public override bool ONwe() {
+                return false;
+            }
+
+            /// <summary>
+            /// Keeps the stored bounds and the group node's layout in step: the size is set first,
+            /// then the center, computed as the middle of the new rectangle.
+            /// </summary>
+            public override void CNwj(RectD a) {
+                bounds = a;
+                double centerX = a.X + a.Width / 2.0;
+                double centerY = a.Y + a.Height / 2.0;
+                lXlZ().Layout.yX1m(a.Width, a.Height);
+                lXlZ().Layout.VX1L(centerX, centerY);
+            }
+        }
+    }
+}

@@ -1,0 +1,43 @@
+using zaldaNia.Utils;
+
+namespace W3;
+
+/// <summary>
+/// One ring of the layout: its index, radius, ring offset and nodes in circular order.
+/// </summary>
+internal sealed class RadialCircle
+{
+  private readonly int index;
+  private double radius;
+  private double ringOffset;
+  private readonly YList<iWsU> nodes;
+
+  internal RadialCircle(int index)
+  {
+    this.index = index;
+    this.nodes = new YList<iWsU>();
+  }
+
+  internal int GetIndex() => this.index;
+
+  internal double GetRadius() => this.radius;
+
+  internal void SetRadius(double radius) => this.radius = radius;
+
+  internal double GetRingOffset() => this.ringOffset;
+
+  internal void SetRingOffset(double ringOffset) => this.ringOffset = ringOffset;
+
+  internal ListCell<iWsU> GetFirstCell() => this.nodes.FirstCell;
+
+  internal ListCell<iWsU> GetLastCell() => this.nodes.LastCell;
+
+  /// <summary>
+  /// Wraps from the last node back to the first, so the ring has no end.
+  /// </summary>
+  internal ListCell<iWsU> GetCyclicSuccessor(ListCell<iWsU> cell) => cell.nmQ() ?? this.nodes.FirstCell;
+
+  internal ListCell<iWsU> GetCyclicPredecessor(ListCell<iWsU> cell) => cell.nmi() ?? this.nodes.LastCell;
+
+  internal void Add(iWsU node) => this.nodes.Add(node);
+}

@@ -1,0 +1,1943 @@
+using System;
+using System.Collections.Generic;
+using zaldaNia.Analysis;
+using zaldaNia.Geometry;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Grid;
+using zaldaNia.Layout.Grouping;
+using zaldaNia.Utils;
+
+namespace W3
+{
+    internal class RgLJ : aXlL
+    {
+        private readonly IMapper<Node, SizeD?> nodeSizes;
+
+        // bounds around the nodes, used to compute the margins of the node shapes
+        private readonly IMapper<Node, RectD?> nodeBounds;
+
+        private readonly W3e<DguK> groupBoxes;
+
+        private readonly i34<Node, DguK> groupBoxByOwner;
+
+        private int iterationCount;
+
+        private readonly W3e<IyWp> nodeShapes;
+
+        internal LgxW AgmI;
+
+        private bool hasSequenceConstraints;
+
+        private int orderingIterations;
+
+        private int spacingIterations;
+
+        private bool phaseCompleted;
+
+        private tgLG phase;
+
+        private cgxQ gridHandler;
+
+        private readonly Eg8J progressHistory;
+
+        private bool hasSeveralComponents;
+
+        private uyW4 simulation;
+
+        private bool clusterNodes;
+
+        private bool straightenChains;
+
+        private IMapper<Edge, double> preferredEdgeLengths;
+
+        private readonly W3e<CXlN> alignmentConstraints;
+        private readonly W3e<Vg8C> shapeConstraints;
+
+        private IList<YList<Node>> chains;
+        private readonly Vg8C.CyNk shapeContext;
+
+        private DgN6 constraintProvider;
+        private W3e<yy2M> nodePairs;
+
+        private readonly rXxS solverQueue;
+
+        private bool allowOverlaps;
+
+        internal void QgLT(IMapper<Edge, double> lengths) {
+            preferredEdgeLengths = lengths;
+        }
+
+        internal void WgLv(bool enabled) {
+          clusterNodes = enabled;
+        }
+
+        internal void SgLU(bool enabled) {
+          straightenChains = enabled;
+        }
+
+        public void Agma(DgN6 provider) {
+            constraintProvider = provider;
+        }
+
+        public bool Tgmc() {
+            return allowOverlaps;
+        }
+
+        public void Bgmt(bool allow) {
+            allowOverlaps = allow;
+        }
+
+        private double spacingFactor = 1;
+
+        internal RgLJ(LayoutGraph graph, IMapper<Node, PointD> positions, IMapper<Node, SizeD?> sizes, IMapper<Node, RectD?> bounds, IMapper<Node, bool> fixedNodes) : base(graph, positions, fixedNodes) {
+            groupBoxes = new W3e<DguK>();
+            groupBoxByOwner = new i34<Node, DguK>();
+            nodeShapes = new W3e<IyWp>();
+            progressHistory = new Eg8J(15);
+            alignmentConstraints = new W3e<CXlN>();
+            shapeConstraints = new W3e<Vg8C>();
+            chains = new List<YList<Node>>();
+            shapeContext = new ShapeContext(this);
+            nodePairs = new W3e<yy2M>();
+            solverQueue = new rXxS(graph.Nodes.Count * 2);
+            nodeSizes = sizes;
+            nodeBounds = bounds;
+        }
+
+        internal void fgLn(kgGu layoutData) {
+            gXlm(constraintProvider.sgNB());
+            LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(wXln);
+            IMapper<Node, Tg80> shapes = constraintProvider.sgNB().fgRO();
+            CreateShapeConstraints(layoutData, grouping, shapes);
+            CollectNodePairs();
+            if (straightenChains) {
+                object rootKey = new object();
+                IMapper<Node, object> chainKeys = Mappers.FromDelegate<Node, object>(
+                    node => grouping.IsGroupNode(node) || layoutData.bgGo(node) || shapes?[node] != null ? null : (grouping.GetParent(node) ?? rootKey),
+                    null);
+                chains = ExtendChains(grouping, FindChains(wXln, chainKeys, 1));
+            }
+        }
+
+        // returns the other neighbor of a node of degree two
+        private Node GetOtherNeighbor(Node neighbor, Node node) {
+            ICursor<Edge> edges = node.SXEZ();
+            if (edges.Current.Opposite(node) == neighbor) {
+                edges.Next();
+            }
+            return edges.Current.Opposite(node);
+        }
+
+        // groups the nodes into chains of degree two nodes that share the same key,
+        // the chains follow the path through the nodes
+        private W3e<YList<Node>> FindChains(LayoutGraph graph, IMapper<Node, object> chainKeys, int minLength) {
+            W3e<YList<Node>> result = new W3e<YList<Node>>();
+            IMapper<Node, bool> visited = VAY.MAe<bool>();
+            foreach (Node node in graph.Nodes) {
+                if (!visited[node] && chainKeys[node] != null) {
+                    visited[node] = true;
+                    if (node.Degree == 2) {
+                        YList<Node> chain = new YList<Node>();
+                        chain.Add(node);
+                        ICursor<Edge> edges = node.SXEZ();
+                        {
+                            Node current = edges.Current.Opposite(node);
+                            Node next;
+                            // The next node is read before the current one is appended, because
+                            // GetOtherNeighbor needs the old chain end.
+                            for (; current.Degree == 2 && !visited[current] && chainKeys[current] != null && chainKeys[current] == chainKeys[chain.Last]; current = next) {
+                                next = GetOtherNeighbor(chain.Last, current);
+                                chain.AddLast(current);
+                                visited[current] = true;
+                            }
+                        }
+                        edges.Next();
+                        {
+                            Node current = edges.Current.Opposite(node);
+                            Node next;
+                            for (; current.Degree == 2 && !visited[current] && chainKeys[current] != null && chainKeys[current] == chainKeys[chain.First]; current = next) {
+                                next = GetOtherNeighbor(chain.First, current);
+                                chain.AddFirst(current);
+                                visited[current] = true;
+                            }
+                        }
+                        if (chain.Count >= minLength) {
+                            result.K3x(chain);
+                        }
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// A chain is kept only if both end extensions differ and the result has at least 3 nodes.
+        /// When both extensions are the same node, the chain would close into a loop, so it is
+        /// dropped entirely.
+        /// </summary>
+        private static IList<YList<Node>> ExtendChains(LayoutGraphGrouping grouping, W3e<YList<Node>> candidates) {
+            List<YList<Node>> result = new List<YList<Node>>();
+            for (int i = 0; i < candidates.S3H(); i++) {
+                YList<Node> chain = candidates.G39(i);
+                // if possible, build a longer tip for all chains
+                Node before = FindChainExtension(grouping, chain, true);
+                Node after = FindChainExtension(grouping, chain, false);
+                // check whether we found the same node for both ends
+                if ((before == null) || (!before.Equals(after))) {
+                    if (before != null) {
+                        chain.AddFirst(before);
+                    }
+                    if (after != null) {
+                        chain.Add(after);
+                    }
+                    if (chain.Count >= 3) {
+                        result.Add(chain);
+                    }
+                }
+            }
+            return result;
+        }
+
+        // finds the neighbor at one end of a chain that lies in the same group as the chain.
+        // if there is no such neighbor, null is returned.
+        private static Node FindChainExtension(LayoutGraphGrouping grouping, YList<Node> chain, bool atStart) {
+            Node first = chain.First;
+            Node last = chain.Last;
+            // A single node has degree two here, so its first and second neighbors are the two
+            // possible extensions.
+            if (chain.Count == 1) {
+                ICursor<Node> neighbors = first.vXEB();
+                if (!atStart) {
+                    neighbors.Next();
+                }
+                if (!IsValidExtension(grouping, first, last, neighbors.Current)) {
+                    return null;
+                }
+                return neighbors.Current;
+            }
+            Node end, inner;
+            if (atStart) {
+                end = first;
+                inner = chain.FirstCell.nmQ().Info;
+            } else {
+                end = last;
+                inner = chain.LastCell.nmi().Info;
+            }
+            foreach (Edge edge in end.Edges) {
+                Node neighbor = edge.Opposite(end);
+                // The neighbor that is not the inner chain node is the next node outside the
+                // chain. Only the first such edge is looked at.
+                if (neighbor != inner) {
+                    return IsValidExtension(grouping, first, last, neighbor) ? neighbor : null;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The candidate must not already be an end of the chain and must share the parent group of
+        /// the first node.
+        /// </summary>
+        private static bool IsValidExtension(LayoutGraphGrouping grouping, Node first, Node last, Node candidate) {
+            return candidate != first && candidate != last && grouping.GetParent(candidate) == grouping.GetParent(first);
+        }
+
+        // checks whether the nodes have no own shape, are not excluded and share the same parent group
+        private bool IsClusterable(YList<Node> nodes, IMapper<Node, Tg80> shapes, LayoutGraphGrouping grouping, kgGu layoutData) {
+            Node parent = null;
+            bool hasParent = false;
+            foreach (Node node in nodes) {
+                if (shapes != null && shapes[node] != null) {
+                    return false;
+                }
+                if (layoutData.bgGo(node)) {
+                    return false;
+                }
+                Node nodeParent = grouping.GetParent(node);
+                if (!hasParent) {
+                    parent = nodeParent;
+                    hasParent = true;
+                } else if (nodeParent != parent) {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Nodes sharing the same Tg80 object are put into one constraint. Clustering constraints
+        /// are added after the explicit shapes, and only for clusters in which no node has a shape,
+        /// none is excluded and all share one parent.
+        /// </summary>
+        private void CreateShapeConstraints(kgGu layoutData, LayoutGraphGrouping grouping, IMapper<Node, Tg80> shapes) {
+            if (shapes != null) {
+                i34<Tg80, Vg8C> constraintByShape = new i34<Tg80, Vg8C>();
+                foreach (Node node in wXln.Nodes) {
+                    Tg80 shape = shapes[node];
+                    if (shape != null) {
+                        Vg8C constraint = constraintByShape[shape];
+                        if (constraint == null) {
+                            constraint = CreateShapeConstraint(shape);
+                            constraintByShape[shape] = constraint;
+                        }
+                        constraint.lg84(node);
+                    }
+                }
+                var values = constraintByShape.AY1.VX6j();
+                try {
+                    while (values.MoveNext()) {
+                        shapeConstraints.K3x(values.Current);
+                    }
+                } finally {
+                    values.Dispose();
+                }
+            }
+
+            if (clusterNodes) {
+                W3e<YList<Node>> clusters = FindClusters();
+                W3e<YList<Node>> accepted = new W3e<YList<Node>>();
+                // remove those groups that don't seem to be clustered well enough
+                for (int i = 0; i < clusters.S3H(); i++) {
+                    YList<Node> cluster = clusters.G39(i);
+                    if (IsClusterable(cluster, shapes, grouping, layoutData)) {
+                        accepted.K3x(cluster);
+                    }
+                }
+                for (int i = 0; i < accepted.S3H(); i++) {
+                    YList<Node> cluster = accepted.G39(i);
+                    Vg8C constraint = CreateShapeConstraint(Tg80.xg8Z(true, 1));
+                    foreach (Node node in cluster) {
+                        constraint.lg84(node);
+                    }
+                    shapeConstraints.K3x(constraint);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Substructures are taken when they have edges leaving them or when they cover the whole
+        /// graph. Cycles are added only when there is more than one, and only when they are pure
+        /// degree-two rings with at least 5 nodes.
+        /// </summary>
+        private W3e<YList<Node>> FindClusters() {
+            IList<Substructure> substructures = FXpU.zXpb(wXln, 5, null, null);
+            W3e<YList<Node>> clusters = new W3e<YList<Node>>();
+            for (int i = 0; i < substructures.Count; i++) {
+                Substructure substructure = substructures[i];
+                if (substructure.InterEdges.Count > 0 || substructure.Nodes.Count == wXln.Nodes.Count) {
+                    clusters.K3x(substructure.Nodes);
+                }
+            }
+            YList<Node>[] cycles = bXbk.IXbh(wXln, null);
+            if (cycles.Length > 1) {
+                for (int i = 0; i < cycles.Length; i++) {
+                    YList<Node> cycle = cycles[i];
+                    YList<Node> cycleNodes = GetCycleNodes(cycle);
+                    if (cycleNodes != null && cycleNodes.Count >= 5) {
+                        clusters.K3x(cycleNodes);
+                    }
+                }
+            }
+            return clusters;
+        }
+
+        // if all nodes of the cycle have degree two, this method returns the nodes of the cycle.
+        // otherwise null is returned
+        private YList<Node> GetCycleNodes(YList<Node> cycle) {
+            if (cycle.First.Degree != 2) {
+                return null;
+            }
+            YList<Node> result = new YList<Node>();
+            Node current = cycle.First;
+            // The loop starts with a null edge so that it runs at least once, and it stops when it
+            // gets back to the first node.
+            for (Edge edge = null; current != cycle.First || edge == null; edge = GetOtherEdge(current, edge), current = edge.Opposite(current)) {
+                if (current.Degree != 2) {
+                    return null;
+                }
+                result.Add(current);
+            }
+            return result;
+        }
+
+        // returns the first edge that is incident to the node and not the same as the given edge
+        private Edge GetOtherEdge(Node node, Edge edge) {
+            // On the first step no edge is excluded, so the first incident edge is returned.
+            foreach (Edge incident in node.Edges) {
+                if (edge == null || incident != edge) {
+                    return incident;
+                }
+            }
+            throw new InvalidOperationException("Node is not degree two");
+        }
+
+        private void CollectNodePairs() {
+            W3e<yy2M> pairs = constraintProvider.sgNB().OgRr(wXln);
+            if (preferredEdgeLengths != null) {
+                foreach (Edge edge in wXln.Edges) {
+                    double length = preferredEdgeLengths[edge];
+                    if (length > 0) {
+                        pairs.K3x(new yy2M(edge.Source, edge.Target, length));
+                    }
+                }
+            }
+            // sort by node indices and larger distances first, so that of duplicate pairs the largest distance is kept
+            pairs.C3T((first, second) => {
+                    int bySource = H7n.N79(first.sy28.Index, second.sy28.Index);
+                    if (bySource != 0) {
+                        return bySource;
+                    }
+                    int byTarget = H7n.N79(first.Ty2P.Index, second.Ty2P.Index);
+                    return byTarget != 0 ? byTarget : H7n.q7c(second.Ny2O, first.Ny2O);
+                }
+            );
+            yy2M previous = null;
+            for (int i = 0; i < pairs.S3H(); i++) {
+                yy2M pair = pairs.G39(i);
+                // Hy2x compares only the two nodes and ignores the distance, so later entries of
+                // the same pair are skipped. A null previous never matches, so the first pair is
+                // always kept.
+                if (!pair.Hy2x(previous)) {
+                    previous = pair;
+                    nodePairs.K3x(previous);
+                }
+            }
+        }
+
+        // only keep those node pairs where at least one node is marked as structural
+        private W3e<yy2M> FilterStructuralPairs(W3e<yy2M> pairs) {
+            W3e<yy2M> result = new W3e<yy2M>();
+            for (int i = 0; i < pairs.S3H(); i++) {
+                yy2M pair = pairs.G39(i);
+                if (IsStructuralPair(pair.sy28, pair.Ty2P)) {
+                    result.K3x(pair);
+                }
+            }
+            return result;
+        }
+
+        private bool IsStructuralPair(Node first, Node second) {
+            Ag5D.LydL[] infos = simulation.mNTW();
+            Ag5D.LydL firstInfo = infos[first.Index];
+            Ag5D.LydL secondInfo = infos[second.Index];
+            return firstInfo.eydn.dgLx || secondInfo.eydn.dgLx;
+        }
+
+        /// <summary>
+        /// Only the three shape kinds tested here are supported. Any other kind throws.
+        /// </summary>
+        private Vg8C CreateShapeConstraint(Tg80 shape) {
+            if (shape.Rg8I() == bg8V.Kg8F || shape.Rg8I() == bg8V.lg8M) {
+                return new YgEQ((Tg80.yyNX) shape, shapeContext);
+            }
+            if (shape.Rg8I() == bg8V.Wg8f) {
+                return new Xg8G((Tg80.yyNX) shape, shapeContext);
+            }
+            throw new Exception("This given type of shape is not supported");
+        }
+
+        /// <summary>
+        /// Entering spacing raises temperatures so that nodes can move again, resets resettable
+        /// shape constraints, and keeps only node pairs with at least one structural node. The
+        /// filtering is permanent for the rest of the run.
+        /// </summary>
+        private void EnterSpacingPhase() {
+            RaiseTemperatures(simulation.mNTW());
+            ResetShapeConstraints();
+            nodePairs = FilterStructuralPairs(nodePairs);
+        }
+
+        /// <summary>
+        /// The phases run in this order: initialization, then fgLi, then AgLS when sequence
+        /// constraints exist, then EgLD, then mgLj, and finally FgLw after Finish. Each transition
+        /// clears the progress history so that the stall test in DgmM starts fresh.
+        /// </summary>
+        private void UpdatePhase() {
+            // The first call only runs Initialize while the phase is None. From the second call
+            // on, the fgLi phase begins.
+            if (phase == tgLG.None && iterationCount > 0) {
+                phase = tgLG.fgLi;
+                progressHistory.Sg8H();
+                phaseCompleted = false;
+                return;
+            }
+            if (phaseCompleted) {
+                if (phase == tgLG.fgLi) {
+                    if (hasSequenceConstraints) {
+                        phase = tgLG.AgLS;
+                        RaiseTemperatures(simulation.mNTW());
+                    } else {
+                        phase = tgLG.EgLD;
+                        EnterSpacingPhase();
+                    }
+                } else if (phase == tgLG.AgLS) {
+                    phase = tgLG.EgLD;
+                    EnterSpacingPhase();
+                } else if (phase == tgLG.EgLD && spacingIterations > 30) {
+                    phase = tgLG.mgLj;
+                }
+                progressHistory.Sg8H();
+                phaseCompleted = false;
+            } else if (phase == tgLG.AgLS && orderingIterations > 30 && orderingIterations > 300) {
+                phase = tgLG.EgLD;
+                EnterSpacingPhase();
+                progressHistory.Sg8H();
+            } else if (phase == tgLG.EgLD && spacingIterations > 30 && spacingIterations > 60) {
+                phase = tgLG.mgLj;
+                progressHistory.Sg8H();
+            }
+        }
+
+        private void ResetShapeConstraints() {
+            for (int i = 0; i < shapeConstraints.S3H(); i++) {
+                Vg8C constraint = shapeConstraints.G39(i);
+                if (constraint is Vg8C.kyNH resettable) {
+                    resettable.DyN9();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The progress value is recorded and the phase is updated before any work. The spacing
+        /// factor is therefore always computed for the phase that is about to run.
+        /// </summary>
+        public override void dNr6() {
+            progressHistory.Vg8v(simulation.aNTX());
+            UpdatePhase();
+            UpdateSpacingFactor();
+            if (phase == tgLG.None) {
+                Initialize();
+            } else if (phase == tgLG.fgLi) {
+                RunIteration();
+            } else if (phase == tgLG.AgLS) {
+                RunIteration();
+                orderingIterations++;
+            } else if (phase == tgLG.EgLD) {
+                RunIteration();
+                spacingIterations++;
+            } else if (phase == tgLG.mgLj) {
+                Finish();
+                phase = tgLG.FgLw;
+            }
+            iterationCount++;
+            // The simulation is updated after every step, including Initialize and Finish.
+            simulation.oNT5(true);
+            CheckConvergence();
+        }
+
+        /// <summary>
+        /// Convergence is checked only in the fgLi phase and only after 200 iterations. The phase
+        /// counts as done when at least 97% of the nodes are stable.
+        /// </summary>
+        private void CheckConvergence() {
+            if (phase == tgLG.fgLi && iterationCount > 200 && GetStableFraction() >= 0.97) {
+                MarkPhaseCompleted();
+            }
+        }
+
+        internal void TgL6() {
+            phase = tgLG.mgLj;
+        }
+
+        private void Initialize() {
+            Ag5D.LydL[] infos = simulation.mNTW();
+            W3e<TXuR> shapes = new W3e<TXuR>();
+            for (int i = 0; i < infos.Length; i++) {
+                Ag5D.LydL info = infos[i];
+                bool movable = !info.RydS;
+                IyWp shape = new IyWp(this, wXln, info, info.mydY, movable);
+                shapes.K3x(shape);
+                nodeShapes.K3x(shape);
+            }
+
+            for (int i = 0; i < groupBoxes.S3H(); i++) {
+                DguK box = groupBoxes.G39(i);
+                shapes.K3x(box.PguF());
+                shapes.K3x(box.uguf());
+                if (box.sgu6 != null) {
+                    shapes.K3x(box.sgu6);
+                }
+            }
+            xXlE(shapes);
+            if (gridHandler != null) {
+                gridHandler.Pgxw(nodeShapes);
+                gridHandler.Ggl3(new GridCellFilter(wXln));
+                nXli(new GridCellFilter(wXln));
+            }
+            RunIteration();
+        }
+
+        /// <summary>
+        /// The steps run in order: group boxes are prepared from the current positions, positions
+        /// are recorded, extra constraints apply only in the spacing phase, the main solver runs,
+        /// then boxes, positions and temperatures are updated. Recording before and after each
+        /// solve gives FyW0 its three-point history.
+        /// </summary>
+        private void RunIteration() {
+            Ag5D.LydL[] infos = simulation.mNTW();
+            PrepareGroupBoxes();
+            RecordPositions(false, infos);
+            if (phase == tgLG.EgLD) {
+                ApplyAdditionalConstraints();
+            }
+            VXuM solver = pXl3();
+            solver.rXuo(solverQueue);
+            UpdateGroupBoxes(infos, solver.LXux());
+            RecordPositions(true, infos);
+            UpdateTemperatures();
+            if (gridHandler != null) {
+                gridHandler.rg16(false);
+            }
+        }
+
+        /// <summary>
+        /// JXlv is set before the final solve so that CNDe and Kgm3 allow group nodes to grow
+        /// around their content in this pass. Group bounds are adjusted after the solve, starting
+        /// at the children of the root.
+        /// </summary>
+        private void Finish() {
+            Ag5D.LydL[] infos = simulation.mNTW();
+            phase = tgLG.mgLj;
+            ShrinkGroupNodes(infos);
+            JXlv = true;
+            ApplyAdditionalConstraints();
+            pXl3().rXuo(solverQueue);
+            UpdateTemperatures();
+            LayoutGraphGrouping grouping = simulation.rNTd();
+            if (grouping != null) {
+                foreach (Node node in grouping.GetChildren(grouping.Root)) {
+                    AdjustGroupBounds(grouping, node, infos);
+                }
+            }
+            if (gridHandler != null) {
+                gridHandler.Rgxi();
+            }
+        }
+
+        private void ApplyAdditionalConstraints() {
+            if (!HasAdditionalConstraints()) {
+                return;
+            }
+            for (int i = 0; i < qXlJ.S3H(); i++) {
+                qXlJ.G39(i).rNwr();
+            }
+            VXuM solver = new VXuM(wXln.Context.LayoutAbortController).QXuP<XXu5>(qXlJ);
+            if (gridHandler != null) {
+                solver.vXRT(new GridCellFilter(wXln));
+            }
+            solver.CXRw(phase == tgLG.mgLj);
+            for (int i = 0; i < alignmentConstraints.S3H(); i++) {
+                alignmentConstraints.G39(i).ENDR(solver);
+            }
+            bool needsReducedNodeSizes = Tgmc() || spacingFactor == 0;
+            solver.LXRa(needsReducedNodeSizes);
+            solver.sXRK(spacingFactor);
+            for (int i = 0; i < chains.Count; i++) {
+                ApplyChainConstraint(solver, chains[i]);
+            }
+            for (int i = 0; i < shapeConstraints.S3H(); i++) {
+                shapeConstraints.G39(i).ng8z(solver);
+            }
+            ApplyNodePairConstraints(solver);
+            solver.rXuo(solverQueue);
+        }
+
+        private bool HasAdditionalConstraints() {
+            return !alignmentConstraints.q3k() || !Y7L.E7o(chains) || !shapeConstraints.q3k() || !nodePairs.q3k();
+        }
+
+        // minimum distance constraints between node pairs
+        private void ApplyNodePairConstraints(VXuM solver) {
+            // With a spacing factor of 0 every scaled distance would be 0, so no constraints are
+            // added then.
+            if (nodePairs.q3k() || spacingFactor == 0) {
+                return;
+            }
+            for (int i = 0; i < nodePairs.S3H(); i++) {
+                yy2M pair = nodePairs.G39(i);
+                double minDistance = pair.Ny2O;
+                // scale the requested distance with the current spacing factor
+                minDistance *= spacingFactor;
+                minDistance *= 1.01;
+                Node first = pair.sy28;
+                Node second = pair.Ty2P;
+                Ag5D.LydL firstInfo = ggmg(first);
+                Ag5D.LydL secondInfo = ggmg(second);
+                PointD firstMin = new PointD(firstInfo.AydM - firstInfo.RydP * 0.5, firstInfo.bydx - firstInfo.VydO * 0.5);
+                PointD firstMax = new PointD(firstInfo.AydM + firstInfo.RydP * 0.5, firstInfo.bydx + firstInfo.VydO * 0.5);
+                PointD secondMin = new PointD(secondInfo.AydM - secondInfo.RydP * 0.5, secondInfo.bydx - secondInfo.VydO * 0.5);
+                PointD secondMax = new PointD(secondInfo.AydM + secondInfo.RydP * 0.5, secondInfo.bydx + secondInfo.VydO * 0.5);
+                double currentDistance = GetRectangleDistance(firstMin, firstMax, secondMin, secondMax);
+                FXwh vector = new FXwh(new PointD(secondInfo.AydM, secondInfo.bydx), new PointD(firstInfo.AydM, firstInfo.bydx));
+                double centerDistance = vector.WXws();
+                vector.mXwV();
+                // The center-to-center distance is set so that the gap between the rectangles
+                // becomes the minimum distance. The term (centerDistance - currentDistance) is the
+                // part of the center distance taken up by the two boxes. Example: centers 100
+                // apart with a gap of 60 means the boxes use 40, so a minimum of 80 asks for
+                // centers 120 apart.
+                vector.BXwZ(minDistance + (centerDistance - currentDistance));
+                double dx = vector.oXJ2();
+                double dy = vector.TXJX();
+                // The split into x and y parts gives one separation constraint per axis, and its
+                // direction follows the sign of the component. A component of zero still yields a
+                // constraint with distance 0.
+                Node sourceX = dx > 0 ? first : second;
+                Node targetX = dx > 0 ? second : first;
+                solver.zXR2(cXlM(sourceX), cXlM(targetX), ConstraintOrientation.Horizontal, Math.Abs(dx));
+                Node sourceY = dy > 0 ? first : second;
+                Node targetY = dy > 0 ? second : first;
+                solver.zXR2(cXlM(sourceY), cXlM(targetY), ConstraintOrientation.Vertical, Math.Abs(dy));
+            }
+        }
+
+        // distance between two rectangles, negative if they overlap
+        private static double GetRectangleDistance(PointD firstMin, PointD firstMax, PointD secondMin, PointD secondMax) {
+            double distanceX = 0;
+            bool overlapX = false;
+            if (firstMax.X < secondMin.X) {
+                distanceX += Math.Abs(secondMin.X - firstMax.X);
+            } else if (firstMin.X > secondMax.X) {
+                distanceX += Math.Abs(secondMax.X - firstMin.X);
+            } else {
+                overlapX = true;
+                double firstCenter = firstMin.X + (firstMax.X - firstMin.X) * 0.5;
+                double secondCenter = secondMin.X + (secondMax.X - secondMin.X) * 0.5;
+                // The sign is negative while the ranges overlap, so on an axis that overlaps only
+                // one of the two axes, the value is dropped later by the Math.Max clamp.
+                distanceX = firstCenter >= secondCenter ? firstMin.X - secondMax.X : secondMin.X - firstMax.X;
+            }
+            double distanceY = 0;
+            bool overlapY = false;
+            if (firstMax.Y < secondMin.Y) {
+                distanceY += Math.Abs(secondMin.Y - firstMax.Y);
+            } else if (firstMin.Y > secondMax.Y) {
+                distanceY += Math.Abs(secondMax.Y - firstMin.Y);
+            } else {
+                overlapY = true;
+                double firstCenter = firstMin.Y + (firstMax.Y - firstMin.Y) * 0.5;
+                double secondCenter = secondMin.Y + (secondMax.Y - secondMin.Y) * 0.5;
+                distanceY = firstCenter >= secondCenter ? firstMin.Y - secondMax.Y : secondMin.Y - firstMax.Y;
+            }
+            if (overlapX & overlapY) {
+                return -Math.Sqrt(distanceX * distanceX + distanceY * distanceY);
+            }
+            distanceX = Math.Max(0.0, distanceX);
+            distanceY = Math.Max(0.0, distanceY);
+            return Math.Sqrt(distanceX * distanceX + distanceY * distanceY);
+        }
+
+        internal Ag5D.LydL ggmg(Node node) {
+            return simulation.mNTW()[node.Index];
+        }
+
+        // keeps the inner nodes of a nearly straight chain on the line between its end nodes
+        private void ApplyChainConstraint(VXuM solver, YList<Node> chain) {
+            Ag5D.LydL start = ggmg(chain.First);
+            Ag5D.LydL end = ggmg(chain.Last);
+            // The initial value is Double.MinValue so that any real deviation replaces it. A chain
+            // without inner nodes keeps this value and passes the 20% test.
+            double maxDeviation = Double.MinValue;
+            double chainLength = PointD.Distance(start.AydM, start.bydx, end.AydM, end.bydx);
+            double totalSize = 0;
+            W3e<PointD> projections = new W3e<PointD>();
+            YList<Node> followers = new YList<Node>();
+            PointD startPoint = new PointD(start.AydM, start.bydx);
+            PointD endPoint = new PointD(end.AydM, end.bydx);
+            foreach (Node node in chain) {
+                if (node != chain.First && node != chain.Last) {
+                    Ag5D.LydL info = ggmg(node);
+                    PointD projection = new PointD(info.AydM, info.bydx).GetProjectionOnSegment(startPoint, endPoint);
+                    projections.K3x(projection);
+                    if ((projection.X == start.AydM && projection.Y == start.bydx) || (projection.X == end.AydM && projection.Y == end.bydx)) {
+                        return;
+                    }
+                    double deviation = projection.DistanceTo(info.AydM, info.bydx);
+                    totalSize += GetDiagonal(node);
+                    maxDeviation = Math.Max(maxDeviation, deviation);
+                    followers.Add(node);
+                }
+            }
+            if (maxDeviation > 0.2 * chainLength || totalSize > chainLength) {
+                return;
+            }
+            // The last node is added with its own position as offset, so every follower keeps its
+            // offset from the first node. Example: start (0,0) and a projection (30,40) give
+            // offsets 30 and 40.
+            followers.Add(chain.Last);
+            projections.K3x(endPoint);
+            double[] offsetsX = new double[followers.Count];
+            double[] offsetsY = new double[followers.Count];
+            for (int i = 0; i < projections.S3H(); i++) {
+                PointD projection = projections.G39(i);
+                offsetsX[i] = projection.X - start.AydM;
+                offsetsY[i] = projection.Y - start.bydx;
+            }
+            solver.aXuF<TXuR>(cXlM(chain.First), eXle(followers), offsetsX, offsetsY);
+        }
+
+        private double GetDiagonal(Node node) {
+            XXu5 shape = cXlM(node);
+            RectD bounds = shape.CNwD();
+            double width = shape.qNwG() + bounds.Width + shape.HNwo();
+            double height = shape.FNwi() + bounds.Height + shape.ENwQ();
+            return Math.Sqrt(width * width + height * height);
+        }
+
+        private void MarkPhaseCompleted() {
+            phaseCompleted = true;
+        }
+
+        /// <summary>
+        /// Box shapes get the parent shape of the box's first node, so that they are nested like
+        /// the contents.
+        /// </summary>
+        protected override void WNDu(LayoutGraphGrouping grouping, LayoutGraph graph) {
+            base.WNDu(grouping, graph);
+            for (int i = 0; i < groupBoxes.S3H(); i++) {
+                DguK box = groupBoxes.G39(i);
+                if (box.AguB.tRP != 0) {
+                    Node firstNode = box.AguB.First;
+                    IyWp parentShape = (IyWp) cXlM(firstNode).cNwn();
+                    if (parentShape != null) {
+                        box.uguf().hXum(parentShape);
+                        box.PguF().hXum(parentShape);
+                        if (box.sgu6 != null) {
+                            box.sgu6.hXum(parentShape);
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// A box with FgRy set is released once wguk reports success. Its owner shape is then
+        /// marked as no longer fixed in size. The owner's simulation size is always synced to the
+        /// box plus padding.
+        /// </summary>
+        private void UpdateGroupBoxes(Ag5D.LydL[] infos, bool solverResult) {
+            for (int i = 0; i < groupBoxes.S3H(); i++) {
+                DguK box = groupBoxes.G39(i);
+                if (box.FgRy && box.wguk(spacingFactor, solverResult, infos)) {
+                    box.FgRy = false;
+                    if (box.rguc() != null) {
+                        IyWp ownerShape = (IyWp) cXlM(box.rguc());
+                        ownerShape.KNwb(false);
+                        ownerShape.xXuy(false);
+                    }
+                }
+                IyWp shape = (IyWp) box.PguF().cNwn();
+                if (shape != null) {
+                    InsetsD padding = shape.zNwM();
+                    Ag5D.LydL info = shape.vyWs;
+                    info.RydP = box.ugu4 + padding.Left + padding.Right;
+                    info.VydO = box.fguz + padding.Top + padding.Bottom;
+                    info.AydM = box.jgR7 - padding.Left + info.RydP / 2;
+                    info.bydx = box.XgRX - padding.Top + info.VydO / 2;
+                }
+            }
+        }
+
+        private void ShrinkGroupNodes(Ag5D.LydL[] infos) {
+            for (int i = 0; i < infos.Length; i++) {
+                Ag5D.LydL info = infos[i];
+                Node node = info.mydY;
+                HXlV shape = (HXlV) cXlM(node);
+                if (shape.xXlz() && !shape.MNwa() && !shape.pNwK()) {
+                    FitToContent(shape, info);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The shape is fitted exactly around its content plus padding, ignoring its previous size.
+        /// </summary>
+        private void FitToContent(HXlV shape, Ag5D.LydL info) {
+            RectD content = SNDM(shape.tNwv());
+            InsetsD padding = shape.zNwM();
+            double left = content.X - padding.Left;
+            double top = content.Y - padding.Top;
+            info.RydP = content.Width + padding.Right + padding.Left;
+            info.VydO = content.Height + padding.Bottom + padding.Top;
+            info.AydM = left + info.RydP / 2;
+            info.bydx = top + info.VydO / 2;
+        }
+
+        private void RecordPositions(bool notify, Ag5D.LydL[] infos) {
+            for (int i = 0; i < nodeShapes.S3H(); i++) {
+                if (nodeShapes.G39(i) is IyWp shape) {
+                    shape.NyWf();
+                    if (notify) {
+                        Ag5D.LydL info = infos[shape.lXlZ().Index];
+                        if (info.eydn.dgLx) {
+                            info.eydn.LgLR.LyWv(info);
+                        }
+                    }
+                }
+            }
+        }
+
+        private void UpdateTemperatures() {
+            for (int i = 0; i < nodeShapes.S3H(); i++) {
+                nodeShapes.G39(i)?.FyW0();
+            }
+        }
+
+        /// <summary>
+        /// Constraints of types 5 and 11 are ignored before the ordering phase. Constraints of type
+        /// 9 are never applied here.
+        /// </summary>
+        protected override void ENDR(VXuM solver, CXlN constraint) {
+            // layer constraints are ignored during the first phases
+            if (phase < tgLG.AgLS && IsLayerConstraint(constraint)) {
+                return;
+            }
+            if (constraint.eNwL() != 9) {constraint.ENDR(solver);}
+        }
+
+        /// <summary>
+        /// The spacing factor ramps from 0 to 1 during the first 30 spacing iterations. Example: at
+        /// iteration 15 it is 0.5. Before the spacing phase it is 0, so minimum distances and node
+        /// sizes are not yet enforced in full.
+        /// </summary>
+        private void UpdateSpacingFactor() {
+            if (phase == tgLG.None) {
+                spacingFactor = 0;
+            } else if (phase == tgLG.fgLi) {
+                spacingFactor = 0;
+            } else if (phase == tgLG.EgLD) {
+              if (spacingIterations <= 30) {
+                spacingFactor = spacingIterations / 30.0;
+              } else {
+                spacingFactor = 1.0;
+              }
+            } else if (phase == tgLG.mgLj) {
+                spacingFactor = 1;
+            }
+        }
+
+        protected override void CNDe(VXuM solver) {
+            base.CNDe(solver);
+            solver.LXRa((Tgmc() || spacingFactor == 0));
+            solver.sXRK(spacingFactor);
+            solver.rXRq(new SizeAdjuster(this));
+            solver.CXRw(JXlv && phase == tgLG.mgLj);
+        }
+
+        /// <summary>
+        /// A group node that allows growth is enlarged only once JXlv is set. It grows when the
+        /// content exceeds the inner size by more than 0.001, and then it is not shrunk again.
+        /// </summary>
+        internal SizeD Kgm3(TXuR shape, double width, double height, RectD? contentBounds) {
+            if (shape.MNwa() && JXlv && contentBounds.HasValue) {
+                IyWp nodeShape = (IyWp) shape;
+                InsetsD padding = shape.zNwM();
+                double innerWidth = width - padding.Left - padding.Right;
+                double innerHeight = height - padding.Top - padding.Bottom;
+                if (contentBounds.Value.Width > innerWidth + 0.001 || contentBounds.Value.Height > innerHeight + 0.001) {
+                    nodeShape.KNwb(false);
+                    nodeShape.xXuy(false);
+                    innerWidth = Math.Max(innerWidth, contentBounds.Value.Width);
+                    innerHeight = Math.Max(innerHeight, contentBounds.Value.Height);
+                    return new SizeD(innerWidth + padding.Right + padding.Left, innerHeight + padding.Top + padding.Bottom);
+                }
+            }
+            return new SizeD(width, height);
+        }
+
+        // fraction of the nodes whose distance to the barycenter hardly changes anymore
+        private double GetStableFraction() {
+            Ag5D.LydL[] infos = simulation.mNTW();
+            for (int i = 0; i < infos.Length; i++) {
+                Ag5D.LydL info = infos[i];
+                Ag5D.nydW barycenter = simulation.QNJz();
+                double count = simulation.pNT2().Length;
+                double dx = info.AydM - barycenter.Vyd7 / count;
+                double dy = info.bydx - barycenter.KydX / count;
+                double distance = Math.Sqrt(dx * dx + dy * dy);
+                // The history is created lazily, so the first call records a change against the
+                // default of zgLO.
+                if (info.eydn.mgLr == null) {
+                    info.eydn.mgLr = new Eg8J(10);
+                }
+                double change = distance - info.eydn.zgLO;
+                info.eydn.mgLr.Vg8v(change);
+                info.eydn.zgLO = distance;
+            }
+            int stableCount = 0;
+            for (int i = 0; i < infos.Length; i++) {
+                if (Math.Abs(infos[i].eydn.mgLr.rg8n()) <= 10) {
+                    stableCount++;
+                }
+            }
+            return (double)stableCount / infos.Length;
+        }
+
+        private bool IsLayerConstraint(CXlN constraint) {
+            int type = constraint.eNwL();
+            return type == 5 || type == 11;
+        }
+
+        /// <summary>
+        /// This measures the current simulated positions with the SyWZ size plus margins. SNDM
+        /// measures the solver bounds instead. Shapes for which MNw8 is set are skipped in both.
+        /// </summary>
+        internal RectD fgml(W3e<TXuR> shapes) {
+            double minX = Double.MaxValue;
+            double maxX = Double.MinValue;
+            double minY = Double.MaxValue;
+            double maxY = Double.MinValue;
+            for (int i = 0; i < shapes.S3H(); i++) {
+                if (shapes.G39(i) is IyWp shape) {
+                    Ag5D.LydL info = shape.vyWs;
+                    if (shape.MNw8()) {
+                        continue;
+                    }
+                    minX = Math.Min(info.AydM - shape.SyWZ.Width / 2 - shape.qNwG(), minX);
+                    maxX = Math.Max(info.AydM + shape.SyWZ.Width / 2 + shape.HNwo(), maxX);
+                    minY = Math.Min(info.bydx - shape.SyWZ.Height / 2 - shape.FNwi(), minY);
+                    maxY = Math.Max(info.bydx + shape.SyWZ.Height / 2 + shape.ENwQ(), maxY);
+                }
+            }
+            double width = maxX - minX;
+            double height = maxY - minY;
+            return new RectD(minX, minY, width, height);
+        }
+
+        protected override RectD SNDM(W3e<TXuR> shapes) {
+            double minX = Double.MaxValue;
+            double maxX = Double.MinValue;
+            double minY = Double.MaxValue;
+            double maxY = Double.MinValue;
+            for (int i = 0; i < shapes.S3H(); i++) {
+                if (shapes.G39(i) is IyWp shape) {
+                    if (shape.MNw8()) {
+                        continue;
+                    }
+                    RectD bounds = shape.CNwD();
+                    minX = Math.Min(bounds.X - shape.qNwG(), minX);
+                    maxX = Math.Max(bounds.X + bounds.Width + shape.HNwo(), maxX);
+                    minY = Math.Min(bounds.Y - shape.FNwi(), minY);
+                    maxY = Math.Max(bounds.Y + bounds.Height + shape.ENwQ(), maxY);
+                }
+            }
+            double width = maxX - minX;
+            double height = maxY - minY;
+            return new RectD(minX, minY, width, height);
+        }
+
+        private RectD GetContentBounds(YList<Node> nodes) {
+            return fgml(eXle(nodes));
+        }
+
+        public override void xNDx(YList<Node> nodes, ConstraintOrientation orientation) {
+            alignmentConstraints.K3x(new AlignmentConstraint(this, nodes, orientation));
+        }
+
+        public override void xNDx(YList<Node> nodes, ConstraintOrientation orientation, double distance) {
+            alignmentConstraints.K3x(new AlignmentWithDistanceConstraint(this, nodes, orientation, distance));
+        }
+
+        /// <summary>
+        /// A sequence of a single node has nothing to order and is ignored.
+        /// </summary>
+        public override void IND8(YList<Node> nodes, ConstraintOrientation orientation) {
+            if (nodes.Count <= 1) {
+                return;
+            }
+            RXlD.K3x(new SequenceConstraint(this, nodes, orientation));
+            hasSequenceConstraints = true;
+        }
+
+        public void ugmR(Node owner, YList<Node> nodes, double x, double y, double width, double height) {
+            if (nodes.tRP == 0) {
+                return;
+            }
+            // Boxes with an owner are also indexed by owner, which lets AdjustGroupBounds find
+            // them. Empty node lists create no box.
+            DguK box = new DguK(owner, wXln, nodes, x, y, width, height, true);
+            box.dgub(x, y, width, height);
+            groupBoxes.K3x(box);
+            groupBoxByOwner[owner] = box;
+            RXlD.K3x(new GroupBoxConstraint(this, box));
+        }
+
+        public override void lNDP(YList<Node> nodes, double x, double y, double width, double height) {
+            ugmR(null, nodes, x, y, width, height);
+        }
+
+        public override void lNDP(YList<Node> nodes, double width, double height) {
+            if (nodes.tRP == 0) {
+                return;
+            }
+            DguK box = new DguK(wXln, nodes, width, height);
+            groupBoxes.K3x(box);
+            RXlD.K3x(new BoxConstraint(this, box));
+        }
+
+        public override void GNDO() {
+        }
+
+        /// <summary>
+        /// The recursion handles inner groups first, so a parent measures the already resized
+        /// children.
+        /// </summary>
+        private void AdjustGroupBounds(LayoutGraphGrouping grouping, Node group, Ag5D.LydL[] infos) {
+            ILinkedItemEnumerable<Node> children = grouping.GetChildren(group);
+            if (children == null || children.Count == 0) {
+                return;
+            }
+            foreach (Node child in children) {
+                if (grouping.IsGroupNode(child)) {
+                    AdjustGroupBounds(grouping, child, infos);
+                }
+            }
+            // inner groups may have been resized
+            DguK box = groupBoxByOwner[group];
+            // A group without its own box is resized only when its node is flagged by dgLx. A
+            // group with a box is resized only after the box has dropped its FgRy flag.
+            if (box == null && infos[group.Index].eydn.dgLx || box != null && !box.FgRy) {
+                RectD content = GetContentBounds(children.Ymm());
+                IyWp shape = (IyWp) cXlM(group);
+                SizeD minimumSize = shape.TNwx();
+                InsetsD padding = shape.zNwM();
+                Ag5D.LydL info = infos[group.Index];
+                // prefer original padding insets
+                double width = Math.Max(content.Width + padding.Left + padding.Right, minimumSize.Width);
+                double height = Math.Max(content.Height + padding.Bottom + padding.Top, minimumSize.Height);
+                double left = content.X - padding.Left;
+                double right = content.X + content.Width + padding.Right;
+                double top = content.Y - padding.Top;
+                double bottom = content.Y + content.Height + padding.Bottom;
+                double currentLeft = info.AydM - info.RydP * 0.5;
+                double currentRight = info.AydM + info.RydP * 0.5;
+                double currentTop = info.bydx - info.VydO * 0.5;
+                double currentBottom = info.bydx + info.VydO * 0.5;
+                double extraWidth = info.RydP - width;
+                double extraHeight = info.VydO - height;
+                double spaceLeft = left - currentLeft;
+                double spaceRight = currentRight - right;
+                double spaceTop = top - currentTop;
+                double spaceBottom = currentBottom - bottom;
+                double offsetX;
+                double offsetY;
+                // The extra size is split between the two sides. The side with less free space
+                // moves by at most half the surplus, and the other side takes the rest. Example:
+                // current width 200, needed 160, spaceLeft 10, spaceRight 30. The offset is
+                // min(10, 20) = 10, so the new left is 10 to the right of the old one.
+                if (spaceLeft < spaceRight) {
+                    offsetX = Math.Min(spaceLeft, extraWidth * 0.5);
+                } else {
+                    double rightOffset = Math.Min(spaceRight, extraWidth * 0.5);
+                    offsetX = extraWidth - rightOffset;
+                }
+                left = currentLeft + offsetX;
+                if (spaceTop < spaceBottom) {
+                    offsetY = Math.Min(spaceTop, extraHeight * 0.5);
+                } else {
+                    double bottomOffset = Math.Min(spaceBottom, extraHeight * 0.5);
+                    offsetY = extraHeight - bottomOffset;
+                }
+                top = currentTop + offsetY;
+                MutableRectangle bounds = new MutableRectangle(left, top, width, height);
+                // When the box has a third shape, the result is merged with that shape's bounds
+                // grown by the padding, and the merge is written back into bounds.
+                if (box != null && box.sgu6 != null) {
+                    IRectangle boxBounds = new MutableRectangle(box.sgu6.dy7N.X - padding.Left, box.sgu6.dy7N.Y - padding.Top, box.sgu6.dy7N.Width + padding.Left + padding.Right, box.sgu6.dy7N.Height + padding.Top + padding.Bottom);
+                    SSU.mDu(bounds, boxBounds, bounds);
+                }
+                shape.SyWZ = new SizeD(bounds.Width, bounds.Height);
+                info.RydP = bounds.Width;
+                info.VydO = bounds.Height;
+                info.AydM = bounds.X + info.RydP * 0.5;
+                info.bydx = bounds.Y + info.VydO * 0.5;
+            }
+        }
+
+        /// <summary>
+        /// Completion is signalled when the progress value falls below the threshold, when the
+        /// iteration limit is reached, or when the filled progress history shows a value below 20.
+        /// The return value is true only after Finish has run and set FgLw.
+        /// </summary>
+        public bool DgmM(double threshold, long iteration, long maxIterations) {
+            if (simulation.aNTX() <= threshold || iteration >= maxIterations) {
+                MarkPhaseCompleted();
+            }
+            if (progressHistory.Ug8T() && progressHistory.fg8U() < 20) {
+                MarkPhaseCompleted();
+            }
+            return phase == tgLG.FgLw;
+        }
+
+        public void Ngmx(uyW4 model) {
+            simulation = model;
+            InitializeGrid();
+            PrepareGroups();
+        }
+
+        // invoked on each node force calculation
+        internal void qgm8(Ag5D.LydL info, Ag5D.nydW force) {
+            if (AgmI != null) {
+                ApplyGridForces(info, force);
+            }
+        }
+
+        /// <summary>
+        /// A grid is created only when grid data exists and at least one node has a non-dynamic
+        /// cell.
+        /// </summary>
+        private void InitializeGrid() {
+            if (rXAg.oXAo(wXln) == null) {
+                return;
+            }
+            if (!HasFixedGridCells()) {
+                return;
+            }
+            AgmI = LgxW.jgx2(wXln);
+        }
+
+        private bool HasFixedGridCells() {
+            IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = wXln.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
+            if (cellDescriptors == null) {
+                return false;
+            }
+            foreach (Node node in wXln.Nodes) {
+                if (cellDescriptors[node] != null && !cellDescriptors[node].IsDynamic) {
+                    return true;
+                }
+            }
+            return false;
+        }
+        
+        private void PrepareGroups() {
+            CreateGroupBoxes();
+        }
+
+        /// <summary>
+        /// Each group box starts as the group node's layout rectangle shrunk by its padding.
+        /// </summary>
+        private void CreateGroupBoxes() {
+            LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(wXln);
+            foreach (Node node in wXln.Nodes) {
+                if (grouping.IsGroupNode(node) && simulation.JNTy(node)) {
+                    InsetsD padding = GetGroupPadding(node);
+                    double width = node.Layout.Width;
+                    double height = node.Layout.Height;
+                    double x = node.Layout.CenterX - width / 2;
+                    double y = node.Layout.CenterY - height / 2;
+                    YList<Node> children = grouping.GetChildren(node).Ymm();
+                    ugmR(node, children, x + padding.Left, y + padding.Top, width - padding.Left - padding.Right, height - padding.Bottom - padding.Top);
+                }
+            }
+        }
+
+        internal void SgmG() {
+            if (AgmI != null) {
+                MarkGridEdges();
+            }
+            SyncGroupBoxes();
+        }
+
+        private void SyncGroupBoxes() {
+            Ag5D.LydL[] infos = simulation.mNTW();
+            for (int i = 0; i < groupBoxes.S3H(); i++) {
+                DguK box = groupBoxes.G39(i);
+                box.Dgua(infos);
+                if (!box.VgR5) {
+                    box.ugu9(infos);
+                } else {
+                    box.kgut(infos, simulation.QNJz());
+                }
+            }
+        }
+
+        private void PrepareGroupBoxes() {
+            Ag5D.LydL[] infos = simulation.mNTW();
+            for (int i = 0; i < groupBoxes.S3H(); i++) {
+                DguK box = groupBoxes.G39(i);
+                if (!box.VgR5) {
+                    box.SguI(infos, simulation.QNJz());
+                }
+            }
+        }
+
+        private void MarkGridEdges() {
+            agRw[] edgeTypes = simulation.INTg();
+            Ag5D.LydL[] infos = simulation.mNTW();
+            foreach (Edge edge in wXln.Edges) {
+                AgLu sourceData = infos[edge.Source.Index].eydn;
+                AgLu targetData = infos[edge.Target.Index].eydn;
+                // Edges whose end nodes lie in different rows or columns are given the vgRn type.
+                if (sourceData.FgLe != targetData.FgLe || sourceData.zgLM != targetData.zgLM) {
+                    edgeTypes[edge.Index] = agRw.vgRn;
+                }
+            }
+            AssignGridCells(infos);
+        }
+
+        private void AssignGridCells(Ag5D.LydL[] infos) {
+            gridHandler = new cgxQ(simulation, this);
+            gridHandler.vg1C();
+            IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = wXln.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
+            foreach (Node node in wXln.Nodes) {
+                if (infos[node.Index].RydS) {
+                    continue;
+                }
+                LayoutGrid.CellDescriptor descriptor = cellDescriptors?[node];
+                if (descriptor is { IsDynamic: false }) {
+                    Ag5D.LydL info = infos[node.Index];
+                    LayoutGraphGrouping grouping = simulation.rNTd();
+                    // Only nodes with a fixed cell at the top level are registered with the grid
+                    // handler. Fixed nodes are skipped.
+                    if (grouping == null || grouping.GetParent(info.mydY) == grouping.Root) {
+                        ((LgxW.Uyyh) gridHandler.Qg1s(info.eydn.FgLe, info.eydn.zgLM)).cyyV(info);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// A node assigned to a cell is pushed away from each cell border it comes closer to than
+        /// padding plus half its size. The push is the difference of the squared distances.
+        /// Example: padding 5, half width 10 and 12 to the left border give 225 - 144 = 81. Nodes
+        /// that are not assigned to a cell in both directions are instead pushed by the
+        /// neighbouring row and column contents.
+        /// </summary>
+        private void ApplyGridForces(Ag5D.LydL info, Ag5D.nydW force) {
+            int column = info.eydn.zgLM;
+            int row = info.eydn.FgLe;
+            if (!info.RydS && column != -1 && row != -1) {
+                Ag5D.LydL leftBorder = AgmI.TgxA(column);
+                Ag5D.LydL rightBorder = AgmI.TgxA(column + 1);
+                Ag5D.LydL topBorder = AgmI.LgxE(row);
+                Ag5D.LydL bottomBorder = AgmI.LgxE(row + 1);
+                LayoutGrid.Row rowInfo = AgmI.egxo[row];
+                LayoutGrid.Column columnInfo = AgmI.sgxG[column];
+                double left = leftBorder.AydM;
+                double right = rightBorder.AydM;
+                double top = topBorder.bydx;
+                double bottom = bottomBorder.bydx;
+                double toLeft = info.AydM - left;
+                double toTop = info.bydx - top;
+                double toRight = right - info.AydM;
+                double toBottom = bottom - info.bydx;
+                double halfWidth = info.RydP / 2;
+                double halfHeight = info.VydO / 2;
+                if (toLeft < columnInfo.LeftPadding + halfWidth) {
+                    double limit = (columnInfo.LeftPadding + halfWidth) * (columnInfo.LeftPadding + halfWidth);
+                    force.Vyd7 += Math.Abs(limit - toLeft * toLeft);
+                }
+                if (toRight < columnInfo.RightPadding + halfWidth) {
+                    double limit = (columnInfo.RightPadding + halfWidth) * (columnInfo.RightPadding + halfWidth);
+                    force.Vyd7 -= Math.Abs(limit - toRight * toRight);
+                }
+                if (toTop < rowInfo.TopPadding + halfHeight) {
+                    double limit = (rowInfo.TopPadding + halfHeight) * (rowInfo.TopPadding + halfHeight);
+                    force.KydX += Math.Abs(limit - toTop * toTop);
+                }
+                if (toBottom < rowInfo.BottomPadding + halfHeight) {
+                    double limit = (rowInfo.BottomPadding + halfHeight) * (rowInfo.BottomPadding + halfHeight);
+                    force.KydX -= Math.Abs(limit - toBottom * toBottom);
+                }
+                return;
+            }
+            if (row != -1) {
+                for (int j = 0; j < AgmI.YgxP; j++) {
+                    if (row < AgmI.VgxO) {
+                        ApplyRowForces(info, AgmI.Dgxx[row][j], force, true);
+                    }
+                    if (row > 0) {
+                        ApplyRowForces(info, AgmI.Dgxx[row - 1][j], force, false);
+                    }
+                }
+            }
+            if (column == -1) {
+                return;
+            }
+            for (int i = 0; i < AgmI.VgxO; i++) {
+                if (column < AgmI.YgxP) {
+                    ApplyColumnForces(info, AgmI.Dgxx[i][column], force, true);
+                }
+                if (column > 0) {
+                    ApplyColumnForces(info, AgmI.Dgxx[i][column - 1], force, false);
+                }
+            }
+        }
+
+        private void ApplyRowForces(Ag5D.LydL info, W3e<Ag5D.LydL> others, Ag5D.nydW force, bool below) {
+            double border = AgmI.LgxE(info.eydn.FgLe).bydx;
+            for (int i = 0; i < others.S3H(); i++) {
+                Ag5D.LydL other = others.G39(i);
+                double halfHeight = other.VydO / 2;
+                double distance = below ? other.bydx - border : border - other.bydx;
+                double padding = below ? AgmI.egxo[other.eydn.FgLe].TopPadding : AgmI.egxo[other.eydn.FgLe].BottomPadding;
+                if (distance < halfHeight + padding) {
+                    force.KydX -= Math.Abs(distance * distance) * (below ? 1 : -1);
+                }
+            }
+        }
+
+        private void ApplyColumnForces(Ag5D.LydL info, W3e<Ag5D.LydL> others, Ag5D.nydW force, bool right) {
+            double border = AgmI.TgxA(info.eydn.zgLM).AydM;
+            for (int i = 0; i < others.S3H(); i++) {
+                Ag5D.LydL other = others.G39(i);
+                double halfWidth = other.RydP / 2;
+                double distance = right ? other.AydM - border : border - other.AydM;
+                double padding = right ? AgmI.sgxG[other.eydn.zgLM].LeftPadding : AgmI.sgxG[other.eydn.zgLM].RightPadding;
+                if (distance < halfWidth + padding) {
+                    force.Vyd7 -= Math.Abs(distance * distance) * (right ? 1 : -1);
+                }
+            }
+        }
+
+        internal void FgmT() {
+            Ag5D.LydL[] infos = simulation.mNTW();
+            if (AgmI != null) {
+                AgmI.agxX(infos, simulation.zNT7(), simulation.rNTd());
+            }
+            AssignComponents(infos);
+        }
+
+        private void AssignComponents(Ag5D.LydL[] infos) {
+            IMapper<Node, int> componentIds = VAY.MAe<int>();
+            // The component ids are stored only when there is more than one component. Otherwise
+            // RgmH returns true at once.
+            if (bXbk.IXbh(wXln, componentIds).Length > 1) {
+                hasSeveralComponents = true;
+                foreach (Node node in wXln.Nodes) {
+                    infos[node.Index].eydn.lgLo = componentIds[node];
+                }
+            }
+        }
+
+        internal void TgmU() {
+            if (AgmI != null) {
+                AgmI.JgxY();
+            }
+        }
+
+        internal bool Hgmn(Node node) {
+            return AgmI != null && AgmI.BgxM.JYr(node);
+        }
+
+        // prevents interactions between distant nodes of disconnected subgraphs
+        internal bool RgmH(Ag5D.LydL first, Ag5D.LydL second) {
+            if (!hasSeveralComponents) {
+                return true;
+            }
+            int firstComponent = first.eydn.lgLo;
+            int secondComponent = second.eydn.lgLo;
+            return firstComponent == secondComponent || (!(Math.Abs(first.AydM - second.AydM) > (first.RydP + second.RydP) / 1.5) && !(Math.Abs(first.bydx - second.bydx) > (first.VydO + second.VydO) / 1.5));
+        }
+
+        /// <summary>
+        /// The temperature is only ever raised, to at least a quarter of ngL8. The change is
+        /// published through Jydv and LydU for one simulation update and then cleared, so it is not
+        /// counted again.
+        /// </summary>
+        private void RaiseTemperatures(Ag5D.LydL[] infos) {
+            for (int i = 0; i < infos.Length; i++) {
+                Ag5D.LydL info = infos[i];
+                double temperature = Math.Max(info.eydn.ngL8 * 0.25, info.Hyde);
+                double change = temperature - info.Hyde;
+                info.Jydv = change;
+                info.LydU = change * change;
+                info.Hyde = temperature;
+            }
+            simulation.oNT5(false);
+            for (int i = 0; i < infos.Length; i++) {
+                infos[i].Jydv = 0.0;
+                infos[i].LydU = 0.0;
+            }
+        }
+
+        /// <summary>
+        /// When no padding is given, the default padding of GroupBoundsCalculator is used.
+        /// </summary>
+        private InsetsD GetGroupPadding(Node group) {
+            IMapper<Node, InsetsD?> paddings = wXln.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
+            GroupBoundsCalculator calculator = new GroupBoundsCalculator();
+            InsetsD? padding = paddings?[group];
+            if (!padding.HasValue) {
+                InsetsD defaultPadding = calculator.DefaultPadding;
+                return new InsetsD(defaultPadding.Left, defaultPadding.Top, defaultPadding.Right, defaultPadding.Bottom);
+            }
+            return padding.Value;
+        }
+        private class AlignmentWithDistanceConstraint : CXlN {
+            private readonly YList<Node> nodes;
+            private readonly ConstraintOrientation orientation;
+            private readonly double distance;
+            private readonly RgLJ algorithm;
+            public AlignmentWithDistanceConstraint(RgLJ owner, YList<Node> constrainedNodes, ConstraintOrientation direction, double spacing) {
+                algorithm = owner;
+                nodes = constrainedNodes;
+                orientation = direction;
+                distance = spacing;
+            }
+            public void ENDR(VXuM solver) {
+                solver.yXRY(algorithm.eXle(nodes), orientation, distance);
+            }
+            public int eNwL() {
+                return 11;
+            }
+        }
+        internal class IyWp : HXlV {
+            private readonly SizeD originalSize;
+            internal SizeD SyWZ;
+            internal Ag5D.LydL vyWs;
+            private readonly YList<PointD> recentPositions;
+            private readonly RgLJ algorithm;
+            private double lastDirection = double.NaN;
+            internal IyWp(RgLJ owner, LayoutGraph graph, Ag5D.LydL info, Node node, bool movable) : base(graph, node, movable) {
+                algorithm = owner;
+                vyWs = info;
+                recentPositions = new YList<PointD>();
+                SizeD? size = algorithm.nodeSizes[node];
+                originalSize = size.HasValue ? size.GetValueOrDefault() : new SizeD(0, 0);
+                SyWZ = new SizeD(originalSize.Width, originalSize.Height);
+                MXu7 = ComputeMargins(node);
+            }
+
+            // margins between the node and its bounds
+            private InsetsD ComputeMargins(Node node) {
+                if (algorithm.nodeBounds == null || !algorithm.nodeBounds[node].HasValue) {
+                    return new InsetsD(0, 0, 0, 0);
+                }
+                RectD bounds = algorithm.nodeBounds[node].Value;
+                PointD center = algorithm.gXlU[node];
+                double top = center.Y - originalSize.Height / 2 - bounds.Y;
+                double left = center.X - originalSize.Width / 2 - bounds.X;
+                double bottom = bounds.Y + bounds.Height - (center.Y + originalSize.Height / 2);
+                double right = bounds.X + bounds.Width - (center.X + originalSize.Width / 2);
+                return new InsetsD(left, top, right, bottom);
+            }
+
+            public override bool PNwR() {
+                return vyWs.eydn.dgLx;
+            }
+
+            public override bool ONwe() {
+                return vyWs.gydm();
+            }
+
+            /// <summary>
+            /// The bounds are cached in TXu2. An empty group, or one that allows growth, uses its
+            /// original size. Otherwise the node is at least as large as its content plus padding.
+            /// It keeps its center when pNwK is set, and otherwise starts at the content's top-left
+            /// corner.
+            /// </summary>
+            public override RectD CNwD() {
+                if (TXu2 == null) {
+                    if (!xXlz() || MNwa()) {
+                        TXu2 = new RectD(vyWs.AydM - originalSize.Width / 2, vyWs.bydx - originalSize.Height / 2, originalSize.Width, originalSize.Height);
+                    } else {
+                        RectD content = algorithm.fgml(tNwv());
+                        InsetsD padding = zNwM();
+                        double width = Math.Max(vyWs.RydP, content.Width + padding.Left + padding.Right);
+                        double height = Math.Max(vyWs.VydO, content.Height + padding.Top + padding.Bottom);
+                        if (pNwK()) {
+                            TXu2 = new RectD(vyWs.AydM - width / 2, vyWs.bydx - height / 2, width, height);
+                        } else {
+                            TXu2 = new RectD(content.X - padding.Left, content.Y - padding.Top, width, height);
+                        }
+                    }
+                }
+                return TXu2.Value;
+            }
+
+            /// <summary>
+            /// The stored movement is reset first, so shapes that are not moved report zero
+            /// movement. Coordinates and sizes pass through IXlx with 10000.
+            /// </summary>
+            public override void CNwj(RectD bounds) {
+                Ag5D.nydW movement = vyWs.eydn.ggLP;
+                movement.Vyd7 = 0;
+                movement.KydX = 0;
+                if (!xXlz() || MNwa()) {
+                    double centerX = bounds.X + bounds.Width / 2;
+                    double centerY = bounds.Y + bounds.Height / 2;
+                    if (!pNwK() && !MNwa()) {
+                        movement.Vyd7 = centerX - vyWs.AydM;
+                        movement.KydX = centerY - vyWs.bydx;
+                        vyWs.AydM = aXlL.IXlx(centerX, 10000.0);
+                        vyWs.bydx = aXlL.IXlx(centerY, 10000.0);
+                    }
+                } else {
+                    double width = aXlL.IXlx(bounds.Width, 10000.0);
+                    double height = aXlL.IXlx(bounds.Height, 10000.0);
+                    if (!MNwa()) {
+                        SyWZ = new SizeD(width, height);
+                        vyWs.RydP = width;
+                        vyWs.VydO = height;
+                    }
+                    if (!pNwK()) {
+                        double centerX = bounds.X + width / 2;
+                        double centerY = bounds.Y + height / 2;
+                        movement.Vyd7 = centerX - vyWs.AydM;
+                        movement.KydX = centerY - vyWs.bydx;
+                        vyWs.AydM = aXlL.IXlx(centerX, 10000.0);
+                        vyWs.bydx = aXlL.IXlx(centerY, 10000.0);
+                    }
+                }
+            }
+
+            /// <summary>
+            /// Only the last three positions are kept, which is exactly what FyW0 needs.
+            /// </summary>
+            internal void NyWf() {
+                recentPositions.Add(new PointD(vyWs.AydM, vyWs.bydx));
+                if (recentPositions.Count > 3) {
+                    recentPositions.Pop();
+                }
+            }
+
+            // adapts the temperature to the direction changes of the last movements
+            internal void FyW0() {
+                double minTemperature = 0.1;
+                if (vyWs.eydn.dgLx) {
+                  vyWs.Jydv = 0.0;
+                  vyWs.LydU = 0.0;
+                }
+                if (recentPositions.Count != 3) {
+                    return;
+                }
+                PointD first = recentPositions[0];
+                PointD second = recentPositions[1];
+                PointD third = recentPositions[2];
+                double dx1 = second.X - first.X;
+                double dy1 = second.Y - first.Y;
+                double dx2 = third.X - second.X;
+                double dy2 = third.Y - second.Y;
+                double norm = aXlL.IXlx(Math.Sqrt((dx1 * dx1 + dy1 * dy1) * (dx2 * dx2 + dy2 * dy2)), 1000.0);
+                double direction = (dx1 * dx2 + dy1 * dy2) / norm;
+                // A norm of zero means the node stood still, so no adjustment is made. The
+                // direction is still stored.
+                if (!Double.IsNaN(lastDirection) && norm > 0) {
+                    double temperature = vyWs.Hyde;
+                    if (direction * lastDirection > 0) {
+                        temperature += 0.4 * direction;
+                    } else {
+                        temperature += 0.2 * direction;
+                    }
+                    temperature = Math.Max(minTemperature, Math.Min(temperature, vyWs.Hyde));
+                    vyWs.Jydv += temperature - vyWs.Hyde;
+                    vyWs.LydU += (temperature - vyWs.Hyde) * (temperature - vyWs.Hyde);
+                    vyWs.Hyde = temperature;
+                }
+                lastDirection = direction;
+            }
+        }
+        private class GroupBoxConstraint : CXlN {
+            private readonly DguK box;
+            private readonly RgLJ algorithm;
+            internal GroupBoxConstraint(RgLJ owner, DguK groupBox) {
+                algorithm = owner;
+                box = groupBox;
+            }
+            public void ENDR(VXuM solver) {
+                W3e<DguK.Qy7L> starts = new W3e<DguK.Qy7L>();
+                W3e<DguK.Qy7L> ends = new W3e<DguK.Qy7L>();
+                starts.K3x(box.PguF());
+                ends.K3x(box.uguf());
+                W3e<TXuR> contents = algorithm.eXle(box.AguB);
+                solver.kXuZ<DguK.Qy7L, TXuR>(starts, contents, ConstraintOrientation.Horizontal, 0);
+                solver.kXuZ<TXuR, DguK.Qy7L>(contents, ends, ConstraintOrientation.Horizontal, 0);
+                solver.kXuZ<DguK.Qy7L, TXuR>(starts, contents, ConstraintOrientation.Vertical, 0);
+                solver.kXuZ<TXuR, DguK.Qy7L>(contents, ends, ConstraintOrientation.Vertical, 0);
+                if (box.sgu6 != null) {
+                    solver.cXRL(box.PguF(), box.uguf(), box.sgu6);
+                }
+                if (box.FgRy) {
+                    solver.fXu0(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
+                    solver.fXu0(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
+                } else {
+                    solver.kXuZ<DguK.Qy7L, DguK.Qy7L>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
+                    solver.kXuZ<DguK.Qy7L, DguK.Qy7L>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
+                }
+            }
+            public int eNwL() {
+                return 10;
+            }
+        }
+        private class BoxConstraint : CXlN {
+            private readonly DguK box;
+            private readonly RgLJ algorithm;
+            internal BoxConstraint(RgLJ owner, DguK groupBox) {
+                algorithm = owner;
+                box = groupBox;
+            }
+            public void ENDR(VXuM solver) {
+                W3e<DguK.Qy7L> starts = new W3e<DguK.Qy7L>();
+                W3e<DguK.Qy7L> ends = new W3e<DguK.Qy7L>();
+                starts.K3x(box.PguF());
+                ends.K3x(box.uguf());
+                W3e<TXuR> contents = algorithm.eXle(box.AguB);
+                solver.kXuZ<DguK.Qy7L, TXuR>(starts, contents, ConstraintOrientation.Horizontal, 0);
+                solver.kXuZ<TXuR, DguK.Qy7L>(contents, ends, ConstraintOrientation.Horizontal, 0);
+                solver.kXuZ<DguK.Qy7L, TXuR>(starts, contents, ConstraintOrientation.Vertical, 0);
+                solver.kXuZ<TXuR, DguK.Qy7L>(contents, ends, ConstraintOrientation.Vertical, 0);
+                if (box.FgRy) {
+                    solver.fXu0(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
+                    solver.fXu0(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
+                } else {
+                    solver.kXuZ<DguK.Qy7L, DguK.Qy7L>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
+                    solver.kXuZ<DguK.Qy7L, DguK.Qy7L>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
+                }
+            }
+            public int eNwL() {
+                return 1;
+            }
+        }
+        private class SequenceConstraint : CXlN {
+            private readonly YList<Node> nodes;
+            private readonly double[] distances;
+            private readonly ConstraintOrientation orientation;
+            private bool prepared;
+            private readonly RgLJ algorithm;
+            internal SequenceConstraint(RgLJ owner, YList<Node> sequence, ConstraintOrientation direction) {
+                algorithm = owner;
+                nodes = sequence;
+                distances = new double[sequence.Count - 1];
+                orientation = direction;
+            }
+            /// <summary>
+            /// The sequence order is applied in every phase. During ordering, the nodes are also
+            /// sorted once by position, and their distances are computed from that order.
+            /// </summary>
+            public void ENDR(VXuM solver) {
+                solver.jXRg(algorithm.eXle(nodes), orientation);
+
+                // during the ordering phase the nodes are also kept apart by their current distances
+                if (algorithm.phase == tgLG.AgLS) {
+                    if (!prepared) {
+                        SortByPosition();
+                        ComputeDistances();
+                        prepared = true;
+                    }
+                    ApplyDistances(solver);
+                }
+            }
+
+            private void SortByPosition() {
+                Ag5D.LydL[] infos = algorithm.simulation.mNTW();
+                nodes.Sort((first, second) => {
+                    Ag5D.LydL firstInfo = infos[first.Index];
+                    Ag5D.LydL secondInfo = infos[second.Index];
+                    double firstCoordinate = orientation == ConstraintOrientation.Horizontal ? firstInfo.AydM : firstInfo.bydx;
+                    double secondCoordinate = orientation == ConstraintOrientation.Horizontal ? secondInfo.AydM : secondInfo.bydx;
+                    return H7n.q7c(firstCoordinate, secondCoordinate);
+                });
+            }
+
+            // computes the desired distance between consecutive nodes from the node sizes
+            private void ComputeDistances() {
+                Ag5D.LydL[] infos = algorithm.simulation.mNTW();
+                Node previous = null;
+                int index = -1;
+                foreach (Node node in nodes) {
+                    if (previous != null) {
+                        Ag5D.LydL previousInfo = infos[previous.Index];
+                        IyWp previousShape = (IyWp) algorithm.cXlM(previous);
+                        double previousMargin = orientation == ConstraintOrientation.Horizontal ? previousShape.HNwo() : previousShape.ENwQ();
+                        double previousExtent = (orientation == ConstraintOrientation.Horizontal ? previousInfo.RydP * 0.5 : previousInfo.VydO * 0.5) + previousMargin;
+                        Ag5D.LydL info = infos[node.Index];
+                        IyWp shape = (IyWp) algorithm.cXlM(node);
+                        double margin = orientation == ConstraintOrientation.Horizontal ? shape.qNwG() : shape.FNwi();
+                        double halfSize = orientation == ConstraintOrientation.Horizontal ? info.RydP * 0.5 : info.VydO * 0.5;
+                        double extent = margin + halfSize;
+                        distances[index] = previousExtent + extent
+                                  + (orientation == ConstraintOrientation.Horizontal ? algorithm.PXl8() : algorithm.JXlr());
+                    }
+                    previous = node;
+                    index++;
+                }
+            }
+
+            private void ApplyDistances(VXuM solver) {
+                Node previous = null;
+                int index = -1;
+                double maxInitApplyPosition = 30;
+                // The distances ramp in over the first 30 ordering iterations. Example: on the
+                // first iteration the factor is 1/30.
+                double factor = Math.Min(1, (algorithm.orderingIterations + 1.0) / maxInitApplyPosition);
+                foreach (Node node in nodes) {
+                    if (previous != null) {
+                        W3e<XXu5> sources = new W3e<XXu5>();
+                        sources.K3x(algorithm.cXlM(previous));
+                        W3e<XXu5> targets = new W3e<XXu5>();
+                        targets.K3x(algorithm.cXlM(node));
+                        solver.hXuz(sources, targets, orientation, factor * distances[index], DP5.gPm, true);
+                    }
+                    previous = node;
+                    index++;
+                }
+            }
+            public int eNwL() {
+                return 3;
+            }
+        }
+        private class SizeAdjuster : VXuM.MyzQ {
+            private readonly RgLJ algorithm;
+            public SizeD PNTN(TXuR shape, double width, double height, RectD? contentBounds) {
+                return algorithm.Kgm3(shape, width, height, contentBounds);
+            }
+            internal SizeAdjuster(RgLJ owner) {
+                algorithm = owner;
+            }
+        }
+        private class AlignmentConstraint : CXlN {
+            private readonly YList<Node> nodes;
+            private readonly ConstraintOrientation orientation;
+            private readonly RgLJ algorithm;
+            internal AlignmentConstraint(RgLJ owner, YList<Node> constrainedNodes, ConstraintOrientation direction) {
+                algorithm = owner;
+                nodes = constrainedNodes;
+                orientation = direction;
+            }
+            public void ENDR(VXuM solver) {
+                solver.sXR3(algorithm.eXle(nodes), orientation);
+            }
+            public int eNwL() {
+                return 11;
+            }
+        }
+
+        // node pair with a minimum distance, used to find duplicate pairs
+        internal sealed class yy2M {
+            // the node with the smaller index
+            internal readonly Node sy28;
+
+            // the node with the larger index
+            internal readonly Node Ty2P;
+
+            // minimum distance for the node pair
+            internal readonly double Ny2O;
+
+            internal yy2M(Node first, Node second, double distance) {
+                // The nodes are stored ordered by index, so (a,b) and (b,a) become equal pairs and
+                // sort together.
+                sy28 = (first.Index < second.Index) ? first : second;
+                Ty2P = (first.Index < second.Index) ? second : first;
+                Ny2O = distance;
+            }
+
+            public bool Hy2x(object other) {
+                if (ReferenceEquals(this, other)) {
+                    return true;
+                }
+                if (other == null || GetType() != other.GetType()) {
+                    return false;
+                }
+                yy2M pair = (yy2M)other;
+                if ((sy28 != null) ? !sy28.Equals(pair.sy28) : (pair.sy28 != null)) {
+                    return false;
+                }
+                if ((Ty2P != null) ? !Ty2P.Equals(pair.Ty2P) : (pair.Ty2P != null)) {
+                    return false;
+                }
+                return true;
+            }
+        }
+        private class GridCellFilter : VXuM.yyBq {
+            private readonly IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors;
+            internal GridCellFilter(LayoutGraph graph) {
+                cellDescriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
+            }
+
+            private bool IsIgnored(NP3 type) {
+                return type == NP3.h3z || type == NP3.k3M;
+            }
+
+            /// <summary>
+            /// Without cell data, and for the two ignored types, every constraint is allowed.
+            /// </summary>
+            public bool ENTL(NP3 type, TXuR first, TXuR second) {
+                return cellDescriptors == null || IsIgnored(type) || InSameCell(first, second);
+            }
+
+            public bool ENTL(NP3 type, W3e<TXuR> first, W3e<TXuR> second) {
+                if (first.q3k() || cellDescriptors == null || IsIgnored(type)) {
+                    return true;
+                }
+                TXuR reference = first.G39(0);
+                return AllInSameCell(reference, first) && AllInSameCell(reference, second);
+            }
+
+            public bool ENTL(NP3 type, W3e<TXuR> shapes) {
+                if (shapes.S3H() == 0 || cellDescriptors == null || IsIgnored(type)) {
+                    return true;
+                }
+                TXuR reference = shapes.G39(0);
+                return AllInSameCell(reference, shapes);
+            }
+
+            public bool ENTL(NP3 type, TXuR[] shapes) {
+                if (shapes.Length == 0 || cellDescriptors == null || IsIgnored(type)) {
+                    return true;
+                }
+                TXuR reference = shapes[0];
+                for (int i = 1; i < shapes.Length; i++) {
+                    if (!InSameCell(reference, shapes[i])) {
+                        return false;
+                    }
+                }
+                return true;
+            }
+
+            public bool ENTL(NP3 type, TXuR reference, W3e<TXuR> shapes) {
+                return cellDescriptors == null || IsIgnored(type) || AllInSameCell(reference, shapes);
+            }
+
+            private bool AllInSameCell(TXuR reference, W3e<TXuR> shapes) {
+                for (int i = 0; i < shapes.S3H(); i++) {
+                    TXuR shape = shapes.G39(i);
+                    if (!ReferenceEquals(shape, reference) && !InSameCell(reference, shape)) {
+                        return false;
+                    }
+                }
+                return true;
+            }
+
+            /// <summary>
+            /// Shapes without a node and nodes without a cell count as sharing a cell, so they are
+            /// never filtered.
+            /// </summary>
+            private bool InSameCell(TXuR first, TXuR second) {
+                object firstNode = first.JNww();
+                object secondNode = second.JNww();
+                if (firstNode == null || secondNode == null) {
+                    return true;
+                }
+                LayoutGrid.CellDescriptor firstCell = cellDescriptors[(Node) firstNode];
+                LayoutGrid.CellDescriptor secondCell = cellDescriptors[(Node) secondNode];
+                return firstCell == null || secondCell == null || firstCell.Equals(secondCell);
+            }
+        }
+        private class ShapeContext : Vg8C.CyNk {
+            private readonly RgLJ algorithm;
+            public TXuR HNTm(Node node) {
+                return algorithm.cXlM(node);
+            }
+            public Ag5D.LydL mNTW(Node node) {
+                return algorithm.ggmg(node);
+            }
+            internal ShapeContext(RgLJ owner) {
+                algorithm = owner;
+            }
+        }
+
+        internal interface uyW4 {
+            Ag5D.nydW QNJz();
+            LayoutGraphGrouping rNTd();
+            Ag5D.LydL[] mNTW();
+            void oNT5(bool updateAll);
+            Ag5D.LydL[] pNT2();
+            agRw[] INTg();
+            HRQ zNT7();
+            bool JNTy(Node node);
+            double aNTX();
+        }
+    }
+}

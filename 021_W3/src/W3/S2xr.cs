@@ -1,0 +1,191 @@
+using System.Collections.Generic;
+using zaldaNia.Annotations;
+
+namespace W3
+{
+    /// <summary>
+    /// Line segment with exact arithmetic; lower and upper hold the ends sorted by XNSy for range
+    /// tests.
+    /// </summary>
+    internal class S2xr
+    {
+        [NotNull]
+        private readonly H2xZ kernel;
+
+        [NotNull]
+        private readonly j2MV lower;
+
+        [NotNull]
+        private readonly j2MV upper;
+
+        private readonly j2MV source;
+
+        private readonly j2MV target;
+
+        private readonly r2xV deltaFirst;
+
+        private readonly r2xV deltaSecond;
+
+        public S2xr([NotNull] j2MV _source, [NotNull] j2MV _target, [NotNull] H2xZ kernel)
+        {
+            source = _source;
+            target = _target;
+            // Differences of the two coordinates, each taken as a cross-multiplied fraction of the
+            // end points.
+            deltaFirst = L2xw.b2MF.NNif(t2xD.f2MZ).sNiF(t2xD.b2MF.NNif(L2xw.f2MZ));
+            deltaSecond = L2xw.y2M0.NNif(t2xD.f2MZ).sNiF(t2xD.y2M0.NNif(L2xw.f2MZ));
+            this.kernel = kernel;
+            if (this.kernel.XNSy.Compare(t2xD, L2xw) < 0) {
+                lower = t2xD;
+                upper = L2xw;
+            } else {
+                lower = L2xw;
+                upper = t2xD;
+            }
+        }
+
+        [NotNull]
+        public j2MV t2xD => source;
+
+        [NotNull]
+        public j2MV L2xw => target;
+
+        [NotNull]
+        public r2xV F2xT => deltaFirst;
+
+        [NotNull]
+        public r2xV z2xU => deltaSecond;
+
+        public bool L2xn()
+        {
+            // Both differences zero means source and target are the same point.
+            return F2xT.MNi0() == 0 && z2xU.MNi0() == 0;
+        }
+
+        public bool b2xo([NotNull] j2MV point)
+        {
+            if (L2xn()) {
+                return t2xD.Equals(point);
+            }
+            j2MV start = t2xD;
+            j2MV end = L2xw;
+            // A point lies on the segment only if it is collinear with both ends and inside their
+            // XNSy range.
+            if (kernel.gNSm(start, end, point) != 0) {
+                return false;
+            }
+            IComparer<j2MV> comparer = kernel.XNSy;
+            return comparer.Compare(lower, point) <= 0 && comparer.Compare(point, upper) <= 0;
+        }
+
+        /// <summary>
+        /// Tests for intersection only; I2xQ returns the point.
+        /// </summary>
+        public bool s2xG([NotNull] S2xr other)
+        {
+            if (L2xn()) {
+                return other.b2xo(t2xD);
+            }
+            if (other.L2xn()) {
+                return b2xo(other.t2xD);
+            }
+            int otherSourceSide = kernel.gNSm(this, other.t2xD);
+            int otherTargetSide = kernel.gNSm(this, other.L2xw);
+            int sourceSide = kernel.gNSm(other, t2xD);
+            int targetSide = kernel.gNSm(other, L2xw);
+            // Collinear segments touch only if one holds an end of the other.
+            if (otherSourceSide == 0 && otherTargetSide == 0) {
+                return other.b2xo(t2xD) || other.b2xo(L2xw) || b2xo(other.t2xD) || b2xo(other.L2xw);
+            }
+            // Otherwise each segment must have the ends of the other on different sides.
+            return otherSourceSide != otherTargetSide && sourceSide != targetSide;
+        }
+
+        [CanBeNull]
+        public j2MV I2xQ([NotNull] S2xr other)
+        {
+            j2MV otherSource = other.t2xD;
+            j2MV otherTarget = other.L2xw;
+            if (L2xn()) {
+                if (!other.b2xo(t2xD)) {
+                    return null;
+                }
+                return t2xD;
+            }
+            if (other.L2xn()) {
+                if (!b2xo(otherSource)) {
+                    return null;
+                }
+                return otherSource;
+            }
+            int otherSourceSide = kernel.gNSm(this, other.t2xD);
+            int otherTargetSide = kernel.gNSm(this, other.L2xw);
+            int sourceSide = kernel.gNSm(other, t2xD);
+            int targetSide = kernel.gNSm(other, L2xw);
+            // For overlapping collinear segments the first shared end found is returned, not the
+            // whole overlap.
+            if (otherSourceSide == 0 && otherTargetSide == 0) {
+                if (other.b2xo(t2xD)) {
+                    return t2xD;
+                }
+                if (other.b2xo(L2xw)) {
+                    return L2xw;
+                }
+                if (b2xo(otherSource)) {
+                    return otherSource;
+                }
+                if (b2xo(otherTarget)) {
+                    return otherTarget;
+                }
+                return null;
+            }
+            if (otherSourceSide == otherTargetSide || sourceSide == targetSide) {
+                return null;
+            }
+            return O2xi(other);
+        }
+
+        [CanBeNull]
+        public j2MV O2xi([NotNull] S2xr other)
+        {
+            j2MV otherSource = other.t2xD;
+            j2MV otherTarget = other.L2xw;
+            // Zero denominator means parallel lines and yields null.
+            r2xV denominator = z2xU.NNif(other.F2xT).sNiF(other.z2xU.NNif(F2xT));
+            if (denominator.MNi0() == 0) {
+                return null;
+            }
+            r2xV cross = L2xw.b2MF.NNif(t2xD.y2M0).sNiF(t2xD.b2MF.NNif(L2xw.y2M0));
+            r2xV otherCross = otherTarget.b2MF.NNif(otherSource.y2M0).sNiF(otherSource.b2MF.NNif(otherTarget.y2M0));
+            r2xV first = otherCross.NNif(F2xT).sNiF(cross.NNif(other.F2xT));
+            r2xV second = otherCross.NNif(z2xU).sNiF(cross.NNif(other.z2xU));
+            // Result is built in homogeneous form, with the shared denominator as third component.
+            return new j2MV(first, second, denominator);
+        }
+
+        /// <summary>
+        /// Direction matters: a segment and its reversal are not equal.
+        /// </summary>
+        public override bool Equals(object o)
+        {
+            if (o == this) {
+                return true;
+            }
+            if (!(o is S2xr)) {
+                return false;
+            }
+            S2xr other = (S2xr)o;
+            return other.t2xD.Equals(t2xD) && other.L2xw.Equals(L2xw);
+        }
+
+        public override int GetHashCode()
+        {
+            return System.HashCode.Combine(t2xD, L2xw);
+        }
+
+        public override string ToString()
+        {
+            return "[S: " + t2xD + " - T:" + L2xw + "]";
+        }
+    }
+}

@@ -1,0 +1,134 @@
+namespace W3
+{
+    using zaldaNia.Layout.Router;
+    using zaldaNia.Layout;
+    using zaldaNia.Utils;
+    using System.Collections.Generic;
+
+    /// <summary>A bundle of <see cref="T:W3.EdgeSegmentCell">segment cells</see> which builds up ordering constraints.
+    /// </summary>
+    internal sealed class SegmentBundle
+    {
+        /// <summary>
+        /// The hash is fixed once the representative is created. It is 0 until then.
+        /// </summary>
+        private int hashCode;
+        private Interval interval;
+        private readonly IList<EdgeSegmentCell> members;
+        private EdgeSegmentCell representative;
+
+        /// <summary>Initializes a new bundle with the specified interval and members.</summary>
+        public SegmentBundle(Interval interval, IList<EdgeSegmentCell> members)
+        {
+            this.SetInterval(interval);
+            this.members = members;
+        }
+
+        /// <summary>Gets the interval of this bundle.</summary>
+        [global::System.Runtime.CompilerServices.SpecialName]
+        public Interval GetInterval()
+        {
+            return this.interval;
+        }
+
+        [global::System.Runtime.CompilerServices.SpecialName]
+        private void SetInterval(Interval interval)
+        {
+            this.interval = interval;
+        }
+
+        internal void UpdateInterval(Interval interval)
+        {
+            this.SetInterval(interval);
+        }
+
+        /// <summary>Gets the members of this bundle.</summary>
+        [global::System.Runtime.CompilerServices.SpecialName]
+        public IList<EdgeSegmentCell> GetMembers()
+        {
+            return this.members;
+        }
+
+        [global::System.Runtime.CompilerServices.SpecialName]
+        public EdgeSegmentCell GetRepresentative()
+        {
+            return this.representative;
+        }
+
+        [global::System.Runtime.CompilerServices.SpecialName]
+        private void SetRepresentative(EdgeSegmentCell value)
+        {
+            this.representative = value;
+        }
+
+        /// <summary>
+        /// Requires at least one member. The representative takes its segment index and direction
+        /// from the first member, and takes the union of all member intervals.
+        /// </summary>
+        internal void CreateRepresentative()
+        {
+            EdgeSegmentCell first = this.GetMembers()[0];
+            int segmentIndex = first.yWfZ();
+            Direction direction = first.lNix();
+            aW5H alignment = first.MWf9();
+            bool sameAlignment = true;
+            double intervalMin = double.MaxValue;
+            double intervalMax = double.MinValue;
+            double crossMin = double.MaxValue;
+            double crossMax = double.MinValue;
+            bool blocked = false;
+            IEnumerator<EdgeSegmentCell> enumerator = this.GetMembers().GetEnumerator();
+            try
+            {
+                while (enumerator.MoveNext())
+                {
+                    EdgeSegmentCell member = enumerator.Current;
+                    // One blocked member blocks the whole bundle.
+                    blocked |= member.blocked;
+                    Interval memberInterval = member.dWfJ();
+                    sameAlignment &= alignment == member.MWf9();
+                    // Members without an interval are skipped. If no member has one, or the union
+                    // is empty, the representative gets a null interval.
+                    if (memberInterval != null && intervalMin > memberInterval.Minimum)
+                    {
+                        intervalMin = memberInterval.Minimum;
+                    }
+                    if (memberInterval != null && intervalMax < memberInterval.Maximum)
+                    {
+                        intervalMax = memberInterval.Maximum;
+                    }
+                    Interval crossInterval = member.KWfU();
+                    if (crossMin > crossInterval.Minimum)
+                    {
+                        crossMin = crossInterval.Minimum;
+                    }
+                    if (crossMax < crossInterval.Maximum)
+                    {
+                        crossMax = crossInterval.Maximum;
+                    }
+                }
+            }
+            finally
+            {
+                if (enumerator != null)
+                {
+                    enumerator.Dispose();
+                }
+            }
+            this.SetRepresentative(new EdgeSegmentCell(null, segmentIndex, direction, this.GetInterval(), intervalMin < intervalMax ? new Interval(intervalMin, intervalMax) : null, new Interval(crossMin, crossMax), YList<tW1R>.EmptyList));
+            this.GetRepresentative().mNiM(this);
+            this.GetRepresentative().blocked = blocked;
+            // The alignment is copied only when every member agrees on it.
+            if (sameAlignment)
+            {
+                this.GetRepresentative().YWfc(alignment);
+            }
+            this.hashCode = base.GetHashCode();
+        }
+
+        public override int GetHashCode()
+        {
+            return this.hashCode;
+        }
+    }
+}

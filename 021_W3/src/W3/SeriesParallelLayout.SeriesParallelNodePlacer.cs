@@ -1,0 +1,372 @@
+using System;
+using System.Collections.Generic;
+using zaldaNia.Geometry;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.SeriesParallel;
+using zaldaNia.Utils;
+namespace W3
+{
+	/// <summary>
+	/// Places edge labels next to a single node and adds the node's bounds and label bounds to the
+	/// given shape for spacing.
+	/// </summary>
+	internal sealed class SeriesParallelNodePlacer
+	{
+		private readonly Node node;
+		private readonly LayoutGraph graph;
+		private readonly IMapper<Node, SeriesParallelLayout.E5MW> dummyInfos;
+		private readonly IMapper<Edge, SeriesParallelLayout.G5MX> edgeInfos;
+		internal SeriesParallelNodePlacer(Node node, LayoutGraph graph, IMapper<Node, SeriesParallelLayout.E5MW> dummyInfos, IMapper<Edge, SeriesParallelLayout.G5MX> edgeInfos)
+		{
+			this.node = node;
+			this.graph = graph;
+			this.dummyInfos = dummyInfos;
+			this.edgeInfos = edgeInfos;
+		}
+		internal void PlaceEdgeLabels(UWXT shape, FWgj context, IList<UWXT.e5Mc> incomingInfos, IList<UWXT.e5Mc> outgoingInfos)
+		{
+			IMapper<Edge, EQJ[]> labelData = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+			// A node without label data or without edges leaves the shape unchanged.
+			if (labelData == null || node.Degree == 0)
+			{
+				return;
+			}
+			if (IsDummy())
+			{
+				// A node that has dummy info places the labels of the edge it stands for, centred
+				// on the node.
+				PlaceDummyLabels(shape, labelData, context);
+				return;
+			}
+			if (node.InDegree > 0)
+			{
+				PlaceLabelsAtNode(shape, labelData, incomingInfos, outgoingInfos, context, atTarget: true);
+			}
+			if (node.OutDegree > 0)
+			{
+				PlaceLabelsAtNode(shape, labelData, incomingInfos, outgoingInfos, context, atTarget: false);
+			}
+		}
+		private bool IsDummy()
+		{
+			return dummyInfos[node] != null;
+		}
+		private void PlaceDummyLabels(UWXT shape, IMapper<Edge, EQJ[]> labelData, FWgj context)
+		{
+			Edge edge = dummyInfos[node].a5M2();
+			IDictionary<EQJ, PointD> anchors = new Myk<EQJ, PointD>();
+			IList<EQJ> labels = new List<EQJ>();
+			EQJ[] edgeLabels = labelData[edge];
+			if (edgeLabels != null)
+			{
+				for (int i = 0; i < edgeLabels.Length; i++)
+				{
+					EQJ label = edgeLabels[i];
+					OrientedRectangle box = label.DQa;
+					context.aWgs().bOI(graph, label, Direction.Down);
+					// Only labels with a non-empty box that pass the placement test are placed.
+					// Empty boxes would add nothing useful to the bounds.
+					if (label.pQF.FrJ() && box.Width > 0.0 && box.Height > 0.0)
+					{
+						labels.Add(label);
+						anchors[label] = node.Layout.Center;
+					}
+				}
+			}
+			if (!Y7L.E7o<EQJ>(labels))
+			{
+				ArrangeLabels(shape, labels, anchors, WWXD.qWXw, context);
+			}
+		}
+		private void PlaceLabelsAtNode(UWXT shape, IMapper<Edge, EQJ[]> labelData, IList<UWXT.e5Mc> incomingInfos, IList<UWXT.e5Mc> outgoingInfos, FWgj context, bool atTarget)
+		{
+			IDictionary<EQJ, PointD> anchors = new Myk<EQJ, PointD>();
+			IList<EQJ> labels = new List<EQJ>();
+			IList<UWXT.e5Mc> edgeInfoList = ((!atTarget) ? outgoingInfos : incomingInfos);
+			double degree = ((!atTarget) ? node.OutDegree : node.InDegree);
+			// When the node passes the context check and has more than one edge on this side, each
+			// label anchors at the edge's bend and not its port. The anchor is pushed at least the
+			// minimum segment length beyond the node's left or right border, on the side the bend
+			// lies.
+			if (context.PWg9(node) && edgeInfoList != null && degree > 1.0)
+			{
+				IMapper<Node, SeriesParallelLayout.E5MW> dummies = context.kWgf();
+				foreach (UWXT.e5Mc current in edgeInfoList)
+				{
+					Edge edge = current.G5Mt();
+					Node opposite = (atTarget ? edge.Source : edge.Target);
+					if (dummies[opposite] != null)
+					{
+						// If an edge leads to a dummy node, the labels come from the edge that
+						// dummy stands for.
+						edge = dummies[opposite].a5M2();
+					}
+					EQJ[] edgeLabels = labelData[edge];
+					if (edgeLabels == null)
+					{
+						continue;
+					}
+					for (int i = 0; i < edgeLabels.Length; i++)
+					{
+						EQJ label = edgeLabels[i];
+						OrientedRectangle box = label.DQa;
+						context.aWgs().bOI(graph, label, Direction.Down);
+						EdgeLabelPreferredPlacement preferredPlacement = label.pQF;
+						if (!ShouldPlaceLabel(box, preferredPlacement, edge, atTarget))
+						{
+							continue;
+						}
+						labels.Add(label);
+						PointD portLocation = GetPortLocation(edge, atTarget);
+						PointD bendLocation = current.n5Ms();
+						SeriesParallelLayoutEdgeDescriptor descriptor = context.aWgH(edge);
+						double minSegmentLength = (atTarget ? descriptor.MinimumLastSegmentLength : descriptor.MinimumFirstSegmentLength);
+						NodeLayout layout = node.Layout;
+						if (portLocation.X > bendLocation.X)
+						{
+							anchors[label] = new PointD(Math.Min(layout.X - minSegmentLength, bendLocation.X), bendLocation.Y);
+						}
+						else if (portLocation.X < bendLocation.X)
+						{
+							anchors[label] = new PointD(Math.Max(layout.X + layout.Width + minSegmentLength, bendLocation.X), bendLocation.Y);
+						}
+						else
+						{
+							anchors[label] = bendLocation;
+						}
+					}
+				}
+			}
+			else
+			{
+				foreach (Edge edge in GetEdges(atTarget))
+				{
+					EQJ[] edgeLabels = labelData[edge];
+					if (edgeLabels == null)
+					{
+						continue;
+					}
+					for (int i = 0; i < edgeLabels.Length; i++)
+					{
+						EQJ label = edgeLabels[i];
+						OrientedRectangle box = label.DQa;
+						context.aWgs().bOI(graph, label, Direction.Down);
+						EdgeLabelPreferredPlacement preferredPlacement = label.pQF;
+						if (ShouldPlaceLabel(box, preferredPlacement, edge, atTarget))
+						{
+							labels.Add(label);
+							anchors[label] = GetPortLocation(edge, atTarget);
+						}
+					}
+				}
+			}
+			if (!Y7L.E7o<EQJ>(labels))
+			{
+				ArrangeLabels(shape, labels, anchors, atTarget ? WWXD.Above : WWXD.Below, context);
+			}
+		}
+		private bool ShouldPlaceLabel(OrientedRectangle box, EdgeLabelPreferredPlacement preferredPlacement, Edge edge, bool atTarget)
+		{
+			if (box.Width > 0.0 && box.Height > 0.0)
+			{
+				if (atTarget)
+				{
+					return preferredPlacement.YrH();
+				}
+				SeriesParallelLayout.G5MX edgeInfo = edgeInfos[edge];
+				// Labels at the source end are accepted by the first placement test. They are also
+				// accepted by the second test, unless the edge info's flag is set.
+				return preferredPlacement.Jro() || ((edgeInfo == null || !edgeInfo.m5My()) && preferredPlacement.FrJ());
+			}
+			return false;
+		}
+		private ILinkedItemEnumerable<Edge> GetEdges(bool incoming)
+		{
+			if (!incoming)
+			{
+				return node.OutEdges;
+			}
+			return node.InEdges;
+		}
+		private PointD GetPortLocation(Edge edge, bool atTarget)
+		{
+			if (!atTarget)
+			{
+				return edge.SourcePortLocation;
+			}
+			return edge.TargetPortLocation;
+		}
+		private void ArrangeLabels(UWXT shape, IList<EQJ> labels, IDictionary<EQJ, PointD> anchors, WWXD placement, FWgj context)
+		{
+			NodeLayout layout = node.Layout;
+			Direction nodeOrientation = Direction.Down;
+			// Labels are ordered by preferred placement, so labels with the same placement along
+			// the edge end up next to each other.
+			cgB.P7W<EQJ>(labels, (EQJ o1, EQJ o2) =>
+			{
+				EdgeLabelPreferredPlacement first = o1.pQF;
+				EdgeLabelPreferredPlacement second = o2.pQF;
+				int value;
+				int value2;
+				if (first.PlacementAlongEdge == second.PlacementAlongEdge)
+				{
+					value = (first.Vrb() ? (-1) : (!first.ur9() ? 1 : 0));
+					value2 = (second.Vrb() ? (-1) : (!second.ur9() ? 1 : 0));
+				}
+				else
+				{
+					value = (first.YrH() ? 1 : (first.FrJ() ? 0 : (-1)));
+					value2 = (second.YrH() ? 1 : (second.FrJ() ? 0 : (-1)));
+				}
+				return H7n.N79(value, value2);
+			});
+			// The border acts as a running outline that labels are stacked against. Labels grow
+			// downward from one shape edge, or upward from the other, and each label is shifted to
+			// clear the outline by the spacing.
+			bool growsTowardsMax = placement == WWXD.fWXj || placement == WWXD.qWXw;
+			double minY = double.MaxValue;
+			double maxY = double.MinValue;
+			BorderLine border;
+			if (growsTowardsMax)
+			{
+				border = new BorderLine(double.MinValue, double.MaxValue, shape.YWXZ());
+				minY = shape.YWXZ();
+			}
+			else
+			{
+				border = new BorderLine(double.MinValue, double.MaxValue, shape.bWXF());
+				maxY = shape.bWXF();
+			}
+			double spacing = context.sWgB();
+			EdgeLabelPreferredPlacement previousPlacement = null;
+			foreach (EQJ label in labels)
+			{
+				PointD anchor = anchors[label];
+				double x = anchor.X;
+				EdgeLabelPreferredPlacement preferredPlacement = label.pQF;
+				// When the placement along the edge changes, the border collapses to a single flat
+				// line at its current extent. This keeps the next group from nesting into gaps
+				// left by the previous one.
+				if (previousPlacement != null && previousPlacement.PlacementAlongEdge != preferredPlacement.PlacementAlongEdge)
+				{
+					if (growsTowardsMax)
+					{
+						border.SetValue(double.MinValue, double.MaxValue, border.MaxValue);
+					}
+					else
+					{
+						border.SetValue(double.MinValue, double.MaxValue, border.MinValue);
+					}
+				}
+				double distance = Math.Max(0.0, preferredPlacement.DistanceToEdge);
+				AoL side = GetLabelSide(label, nodeOrientation);
+				double width = label.Width;
+				if (side == AoL.Do3)
+				{
+					label.mQv(x - width - distance, label.iQk());
+				}
+				else if (side == AoL.uoE)
+				{
+					label.mQv(x + distance, label.iQk());
+				}
+				else
+				{
+					label.mQv(x - width * 0.5, label.iQk());
+				}
+				OrientedRectangle box = label.DQa;
+				double shift;
+				BorderLine labelBorder;
+				if (growsTowardsMax)
+				{
+					labelBorder = egpb.igpa(box);
+					shift = -border.GetDistanceTo(labelBorder) + spacing;
+				}
+				else
+				{
+					labelBorder = egpb.Egpq(box);
+					shift = labelBorder.GetDistanceTo(border) - spacing;
+				}
+				label.mQv(label.VQt(), label.iQk() + shift);
+				if (growsTowardsMax)
+				{
+					border.MergeWithMax(egpb.Egpq(box));
+					maxY = border.MaxValue;
+				}
+				else
+				{
+					border.MergeWithMin(egpb.igpa(box));
+					minY = border.MinValue;
+				}
+				previousPlacement = preferredPlacement;
+			}
+			// In the centred placement the whole stack is moved so that its vertical middle
+			// matches the node centre. Example: labels spanning y 10..30 with a centre of 50 move
+			// by 30.
+			double offset = ((placement != WWXD.qWXw) ? 0.0 : (layout.CenterY - (maxY + minY) * 0.5));
+			foreach (EQJ label in labels)
+			{
+				label.mQv(label.VQt(), label.iQk() + offset);
+				shape.yWXH(label.DQa);
+				// Labels go into the shape in absolute coordinates. Afterwards their position is
+				// stored relative to the node's top-left corner.
+				label.mQv(label.VQt() - layout.X, label.iQk() - layout.Y);
+			}
+		}
+		private AoL GetLabelSide(EQJ label, Direction direction)
+		{
+			EdgeLabelPreferredPlacement placement = label.pQF;
+			if (placement.Vrb())
+			{
+				return AoL.EoY;
+			}
+			bool horizontal = direction == Direction.Left || direction == Direction.Right;
+			bool vertical = direction == Direction.Up || direction == Direction.Down;
+			if ((placement.urk() && direction == Direction.Up && placement.ur9()) || (placement.urk() && direction == Direction.Down && placement.Ort()) || (((placement.qrV() & vertical) && placement.ur9()) || ((placement.wrF() & vertical) && placement.ur9())))
+			{
+				return AoL.Do3;
+			}
+			if ((placement.urk() && direction == Direction.Up && placement.Ort()) || (placement.urk() && direction == Direction.Down && placement.ur9()) || (((placement.qrV() & vertical) && placement.Ort()) || ((placement.wrF() & vertical) && placement.Ort())))
+			{
+				return AoL.uoE;
+			}
+			if ((placement.urk() && direction == Direction.Left && placement.Ort()) || (placement.urk() && direction == Direction.Right && placement.ur9()) || (((placement.qrV() & horizontal) && placement.ur9()) || ((placement.wrF() & horizontal) && placement.Ort())))
+			{
+				return AoL.Tom;
+			}
+			if ((placement.urk() && direction == Direction.Left && placement.ur9()) || (placement.urk() && direction == Direction.Right && placement.Ort()) || (((placement.qrV() & horizontal) && placement.Ort()) || ((placement.wrF() & horizontal) && placement.ur9())))
+			{
+				return AoL.YoA;
+			}
+			return AoL.EoY;
+		}
+		internal void AddNodeLabelBounds(UWXT shape)
+		{
+			NodeLayout layout = node.Layout;
+			IMapper<Node, EQJ[]> nodeLabelData = graph.Context.GetItemData<EQJ[]>(IQZ.TiT);
+			if (nodeLabelData == null)
+			{
+				return;
+			}
+			EQJ[] nodeLabels = nodeLabelData[node];
+			if (nodeLabels == null)
+			{
+				return;
+			}
+			// Node label boxes are stored relative to the node centre, so the centre is added to
+			// get absolute bounds.
+			double centerX = layout.X + layout.Width / 2.0;
+			double centerY = layout.Y + layout.Height / 2.0;
+			for (int i = 0; i < nodeLabels.Length; i++)
+			{
+				RectD bounds = nodeLabels[i].DQa.Bounds;
+				shape.NWXn(bounds.X + centerX, bounds.Y + centerY, bounds.Width, bounds.Height);
+			}
+		}
+		internal void AddNodeBounds(UWXT shape)
+		{
+			InsetsD insets = Kwt.Iwk(graph, node);
+			shape.hWXU(node.Layout.Bounds.GetEnlarged(insets));
+		}
+	}
+}

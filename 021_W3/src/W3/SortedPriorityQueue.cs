@@ -1,0 +1,176 @@
+using System;
+using zaldaNia.Layout.Graph;
+using Math = System.Math;
+
+namespace W3
+{
+    /**
+  * An extended priority queue data structure used as the priority queue
+  * for algorithms requiring some priority queue data structure that can be used
+  * in place of multiple queues.<br>
+  * The priorities of items may be modified easily.
+  */
+    internal sealed class SortedPriorityQueue
+    {
+        /// <summary>
+        /// cells and stamps are indexed by Node.Index. A node counts as contained only while its
+        /// stamp equals the current stamp.
+        /// </summary>
+        private OXn<Node> queue;
+        private OXn<Node>.CXI2[] cells;
+        private int[] stamps;
+        private int stamp = 1;
+
+        public SortedPriorityQueue(int capacity = 1)
+        {
+            queue = new OXn<Node>(capacity);
+
+            cells = new OXn<Node>.CXI2[capacity];
+            stamps = new int[capacity];
+        }
+
+        /// <summary>
+        /// Reuses the arrays when they are large enough. Otherwise grows to at least double the
+        /// size and starts over with stamp 1.
+        /// </summary>
+        public void Initialize(int size)
+        {
+            if (cells.Length >= size)
+            {
+                Clear();
+            }
+            else
+            {
+                int newSize = Math.Max((int)(2 * cells.Length), size);
+                queue = new OXn<Node>(newSize);
+
+                cells = new OXn<Node>.CXI2[newSize];
+                stamps = new int[newSize];
+                stamp = 1;
+            }
+        }
+
+        /// <summary>
+        /// Adding a node that is already present overwrites its cell slot. Behaviour beyond that
+        /// depends on OXn.
+        /// </summary>
+        public void Add(Node node, double priority)
+        {
+            OXn<Node>.CXI2 cell = queue.RXK(priority, node);
+            if (node.Index < cells.Length)
+            {
+                cells[node.Index] = cell;
+                stamps[node.Index] = stamp;
+            }
+            else
+            {
+                // Grows to at least double, and always far enough to cover node.Index.
+                int newSize = Math.Max((int)(2 * cells.Length), node.Index + 1);
+                var newCells = new OXn<Node>.CXI2[newSize];
+
+                Array.Copy(cells, 0, newCells, 0, cells.Length);
+                cells = newCells;
+
+                var newStamps = new int[newSize];
+                Array.Copy(stamps, 0, newStamps, 0, stamps.Length);
+                stamps = newStamps;
+
+                cells[node.Index] = cell;
+                stamps[node.Index] = stamp;
+            }
+        }
+
+        /// <summary>
+        /// The node must be in the queue. Otherwise the cell is null or out of range and OXn
+        /// receives it as is.
+        /// </summary>
+        public void DecreasePriority(Node node, double priority)
+        {
+            OXn<Node>.CXI2 cell = cells[node.Index];
+            queue.LXk(cell, priority);
+        }
+
+        public void IncreasePriority(Node node, double priority)
+        {
+            OXn<Node>.CXI2 cell = cells[node.Index];
+            queue.IXh(cell, priority);
+        }
+
+        public void ChangePriority(Node node, double priority)
+        {
+            queue.PXV(cells[node.Index], priority);
+        }
+
+        public Node RemoveFirst()
+        {
+            OXn<Node>.CXI2 cell = queue.uXp();
+            Node node = cell.rXIN;
+            if (cell.rXIN == null)
+            {
+                queue.PXV(cell, 1.0);
+            }
+
+            queue.qXq(cell);
+            // Setting the stamp to stamp - 1 marks the node absent without clearing the arrays.
+            cells[node.Index] = null;
+            stamps[node.Index] = stamp - 1;
+
+            return node;
+        }
+
+        public Node GetFirst() => queue.uXp().rXIN;
+
+        public double GetFirstPriority() => queue.uXp().RXIy;
+
+        /// <summary>
+        /// Indexes past the arrays' end mean the node was never added.
+        /// </summary>
+        public bool Contains(Node node) => node.Index < cells.Length && stamps[node.Index] == stamp;
+
+        /**
+    * Returns whether the priority queue is empty.
+    * @return <code>true</code> if this set contains no elements; <br/>
+    *              <code>false</code> otherwise.
+    */
+        public bool Empty => queue.Empty;
+
+        /**
+     * Returns the number of elements in the queue.
+     * @return the number of elements in this queue.
+     */
+        public int Size() => queue.hX0();
+
+        /**
+     * Returns the priority of the given node in this queue.
+     * @return the priority of the given node.
+     * @param node the item the priority to retrieve.
+     */
+        public double GetPriority(Node node)
+        {
+            OXn<Node>.CXI2 cell = cells[node.Index];
+            return cell.RXIy;
+        }
+
+        /**
+    * Removes the given node from the queue.
+    * @param node the node to be removed from the queue.
+    */
+        public void Remove(Node node)
+        {
+            queue.qXq(cells[node.Index]);
+            cells[node.Index] = null;
+            stamps[node.Index] = stamp - 1;
+        }
+
+        /**
+     * Removes all of the items from this queue. The queue will be empty after this method returns.
+     */
+        public void Clear()
+        {
+            // Bumping the stamp invalidates every entry in O(1). Old cells stay in the array but
+            // no longer count.
+            ++stamp;
+            queue.QX9();
+        }
+    }
+}

@@ -1,0 +1,265 @@
+using System.Collections.Generic;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Organic;
+using zaldaNia.Utils;
+
+namespace W3
+{
+    /// <summary>
+    /// Owns the substructure handlers for one layout run: Prepare changes the graph and its
+    /// context, and Restore must be called afterwards to undo those changes in reverse.
+    /// </summary>
+    internal sealed class SubstructureHandler
+    {
+        private readonly List<JgO6> handlers;
+        private readonly YList<Edge> reversedEdges;
+        private IMapper<Node, Bgih> nodeToSubstructure;
+        private LayoutGraphGrouping grouping;
+
+        public SubstructureHandler(OrganicLayout layout)
+        {
+            this.handlers = this.CreateHandlers(layout);
+            this.reversedEdges = new YList<Edge>();
+        }
+
+        /// <summary>
+        /// A handler is created only for each substructure kind whose style or scope is not the
+        /// default value, so an all-default layout gets no handlers and every other method returns
+        /// early.
+        /// </summary>
+        private List<JgO6> CreateHandlers(OrganicLayout layout)
+        {
+            List<JgO6> result = new List<JgO6>();
+            // One node-to-substructure map is shared by all handlers, so a node claimed by an
+            // earlier handler is visible to the later ones.
+            this.nodeToSubstructure = VAY.TAP<Node, Bgih>();
+            if (layout.GroupSubstructureScope != default)
+            {
+                result.Add(new BgrD(layout, this.nodeToSubstructure));
+            }
+            if (layout.CycleSubstructureStyle != default)
+            {
+                result.Add(new MgoB(layout, this.nodeToSubstructure));
+            }
+            if (layout.TreeSubstructureStyle != default)
+            {
+                result.Add(new agST(layout, this.nodeToSubstructure));
+            }
+            if (layout.StarSubstructureStyle != default)
+            {
+                result.Add(new egiS(layout, this.nodeToSubstructure));
+            }
+            if (layout.ChainSubstructureStyle != default)
+            {
+                result.Add(new Fgra(layout, this.nodeToSubstructure));
+            }
+            if (layout.ParallelSubstructureStyle != default)
+            {
+                result.Add(new hgQP(layout, this.nodeToSubstructure));
+            }
+            return result;
+        }
+
+        internal List<JgO6> GetHandlers()
+        {
+            return this.handlers;
+        }
+
+        /// <summary>
+        /// True when the handler list is not empty.
+        /// </summary>
+        public bool HasHandlers()
+        {
+            return !vu.yR<JgO6>(this.handlers);
+        }
+
+        public void Prepare(LayoutGraph graph)
+        {
+            if (!HasHandlers())
+            {
+                return;
+            }
+            // The pushed layer keeps every context change made below apart, and Restore pops it so
+            // those changes are dropped together.
+            graph.Context.PushLayer(null);
+            graph.Context.bXmP<object>(LayoutKeys.NodeTypeDataKey, false);
+            lgP9 data = graph.Context.GetData<lgP9>(lgP9.IgOi);
+            // Resets the path of every edge in this branch; otherwise only edges with at least one
+            // affected end node get a reset path.
+            if (data.WgOl())
+            {
+                foreach (Edge edge in graph.Edges)
+                {
+                    edge.ResetPath(true);
+                }
+            }
+            else
+            {
+                foreach (Edge edge in graph.Edges)
+                {
+                    if (IsAffected(data, edge.Source) || IsAffected(data, edge.Target))
+                    {
+                        edge.ResetPath(true);
+                    }
+                }
+            }
+            // Copies the grouping only when the graph has one, and Restore later restores that
+            // copy.
+            if (rXAg.DXAO(graph))
+            {
+                grouping = LayoutGraphGrouping.CopyGrouping(graph);
+            }
+            IMapper<Edge, double?> directedness = graph.Context.GetItemData<double?>(LayoutKeys.EdgeDirectednessDataKey);
+            if (directedness != null)
+            {
+                IMapper<Edge, bool> reversed = VAY.TAP<Edge, bool>();
+                foreach (Edge edge in graph.Edges)
+                {
+                    // Edges with negative directedness are turned around so that every remaining
+                    // directed edge points forwards; each one is recorded so Restore can turn it
+                    // back.
+                    if (directedness[edge] < 0)
+                    {
+                        graph.ReverseEdge(edge);
+                        reversedEdges.Add(edge);
+                        reversed[edge] = true;
+                    }
+                }
+                // After the reversal, directedness is reported as 0 for undirected edges and 1 for
+                // all others, so no negative value is left for the handlers.
+                graph.Context.kXmN<double?>(LayoutKeys.EdgeDirectednessDataKey, new DataGetter<Edge, double?>(edge => directedness[edge].GetValueOrDefault() == 0 ? 0 : 1));
+                if (reversedEdges.Count != 0)
+                {
+                    IMapper<Edge, object> sourceGroupIds = graph.Context.GetItemData<object>(OrganicLayout.SubstructureSourceGroupIdDataKey);
+                    IMapper<Edge, object> targetGroupIds = graph.Context.GetItemData<object>(OrganicLayout.SubstructureTargetGroupIdDataKey);
+                    // For reversed edges the source and target group ids are swapped, so each id
+                    // stays with the same end node after the edge is turned around.
+                    if (sourceGroupIds != null || targetGroupIds != null)
+                    {
+                        graph.Context.kXmN<object>(OrganicLayout.SubstructureSourceGroupIdDataKey, new DataGetter<Edge, object>(edge =>
+                        {
+                            if (!reversed[edge])
+                            {
+                                return sourceGroupIds?[edge];
+                            }
+                            return targetGroupIds?[edge];
+                        }));
+                        graph.Context.kXmN<object>(OrganicLayout.SubstructureTargetGroupIdDataKey, new DataGetter<Edge, object>(edge =>
+                        {
+                            if (!reversed[edge])
+                            {
+                                return targetGroupIds?[edge];
+                            }
+                            return sourceGroupIds?[edge];
+                        }));
+                    }
+                }
+            }
+            // Handlers prepare in creation order, while processing and finishing run in reverse
+            // order.
+            foreach (JgO6 handler in this.handlers)
+            {
+                handler.OgOB(graph);
+            }
+        }
+
+        /// <summary>
+        /// A node is affected only when both checks on the data hold for it.
+        /// </summary>
+        private static bool IsAffected(lgP9 data, Node node)
+        {
+            return data.AgON(node) && data.ygO5(node);
+        }
+
+        public bool ContainsIginSubstructure()
+        {
+            for (int i = 0; i < this.handlers.Count; i++)
+            {
+                IList<Bgih> substructures = this.handlers[i].MgrE;
+                for (int j = 0; j < substructures.Count; j++)
+                {
+                    if (substructures[j] is igin)
+                    {
+                        return true;
+                    }
+                }
+            }
+            return false;
+        }
+
+        public void ProcessSubstructures()
+        {
+            if (!HasHandlers())
+            {
+                return;
+            }
+            for (int i = this.handlers.Count - 1; i >= 0; i--)
+            {
+                this.handlers[i].dgr2();
+            }
+        }
+
+        public void ProcessMarkedNodes(IMapper<Node, bool> marks)
+        {
+            if (!HasHandlers())
+            {
+                return;
+            }
+            for (int i = this.handlers.Count - 1; i >= 0; i--)
+            {
+                this.handlers[i].OgrX(marks);
+            }
+        }
+
+        public void FinishSubstructures()
+        {
+            if (!HasHandlers())
+            {
+                return;
+            }
+            for (int i = this.handlers.Count - 1; i >= 0; i--)
+            {
+                this.handlers[i].Egrg();
+            }
+        }
+
+        public bool IsInSubstructure(Node node)
+        {
+            // False once Restore has cleared the map, and false for nodes that no handler claimed.
+            return nodeToSubstructure != null && nodeToSubstructure[node] != null;
+        }
+
+        public void Restore(LayoutGraph graph)
+        {
+            if (!HasHandlers())
+            {
+                return;
+            }
+            // Every handler runs this step before any handler is restored; the restore loop then
+            // goes in reverse order, so the last change made is undone first.
+            for (int i = 0; i < handlers.Count; i++)
+            {
+                handlers[i].lgr7();
+            }
+            for (int i = this.handlers.Count - 1; i >= 0; i--)
+            {
+                this.handlers[i].Restore();
+            }
+            if (grouping != null)
+            {
+                grouping.Restore();
+                grouping = null;
+            }
+            // The layer is popped before the edges are turned back; this drops the replaced
+            // directedness and group-id data along with the layer.
+            graph.Context.PopLayer();
+            foreach (Edge edge in reversedEdges)
+            {
+                graph.ReverseEdge(edge);
+            }
+            reversedEdges.Clear();
+            nodeToSubstructure = null;
+        }
+    }
+}

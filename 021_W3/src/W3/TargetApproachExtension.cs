@@ -1,0 +1,168 @@
+namespace W3;
+
+using System;
+using zaldaNia.Annotations;
+using zaldaNia.Geometry;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Router;
+
+/// <summary>
+/// Path search extension for the orthogonal edge router that restricts crossing bends near the target
+/// if the bounds of source and target overlap.
+/// </summary>
+sealed class TargetApproachExtension : PathSearchExtension, CWS4
+{
+    /// <summary>
+    /// Only set for a request whose source and target bounds overlap; every other check in this
+    /// class is skipped when it is false.
+    /// </summary>
+    private bool enabled;
+    private Interval targetRangeX;
+    private Interval targetRangeY;
+
+    protected internal override void CleanUp()
+    {
+      base.CleanUp();
+      targetRangeX = null;
+      targetRangeY = null;
+    }
+
+    protected internal override void InitializeCurrentPathRequest()
+    {
+      PathSearchRequest request = Context.CurrentRequest;
+      // Target ranges are refreshed only when enabled, and CleanUp clears them, so they are read
+      // only while enabled is true.
+      enabled = !IsExcludedRequest(request) && BoundsOverlap(request);
+      if (enabled)
+      {
+        RectD bounds = Context.CombinedTargetCell.Bounds;
+        targetRangeX = new Interval(bounds.X, bounds.X + bounds.Width);
+        targetRangeY = new Interval(bounds.Y, bounds.Y + bounds.Height);
+      }
+      // Registered for every request, enabled or not, and removed on both cancel and finalize, so
+      // no registration outlives its request.
+      Context.MW9I().GWaw(this);
+    }
+
+    protected internal override void CancelCurrentPathRequest()
+    {
+      base.CancelCurrentPathRequest();
+      Context.MW9I().KWaJ(this);
+    }
+
+    protected internal override void FinalizePath(PathSearchResult path)
+    {
+      base.FinalizePath(path);
+      Context.MW9I().KWaJ(this);
+    }
+
+    /// <summary>
+    /// Tests if a lane can be expanded.
+    /// </summary>
+    internal bool IsLaneExpandable([NotNull] CellEntrance candidate)
+    {
+      // Once a previous entrance is marked, later lanes are not expanded again.
+      bool noEntrance = candidate.PreviousEntrance is null || !candidate.PreviousEntrance.CWYf();
+      return enabled && noEntrance && IsTargetCell(candidate.Cell) && IsEnterLocationAllowed(candidate) && IsEnterIntervalCovered(candidate);
+    }
+
+    private bool IsEnterLocationAllowed(CellEntrance candidate)
+    {
+      Direction d = candidate.EnterDirection!.Value;
+      // For the axis picked by YOg the entrance position is checked on the X range, otherwise on
+      // the Y range.
+      Interval restrictingInterval = KPz.YOg(d) ? targetRangeX : targetRangeY;
+      if (d == Direction.Right || d == Direction.Down)
+      {
+        // Moving right or down, the entrance may not lie past the far side of the target; moving
+        // left or up, not before its near side.
+        return candidate.EnterInterval.Location <= restrictingInterval.Maximum;
+      }
+
+      return candidate.EnterInterval.Location >= restrictingInterval.Minimum;
+    }
+
+    private bool IsEnterIntervalCovered(CellEntrance candidate)
+    {
+      // The entered interval must lie inside the target range across the direction of travel,
+      // within 1e-6.
+      Interval restrictingInterval = KPz.YOg(candidate.EnterDirection!.Value) ? targetRangeY : targetRangeX;
+      return candidate.EnterInterval.Range.CoveredBy(restrictingInterval);
+    }
+
+    public void MNiE(CellEntrance dstEntrance, PathSearchContext context, KWGH semaphoreStatus)
+    {
+      if (!enabled)
+      {
+        // When disabled, every entrance is marked, so IsValidTargetEntrance does not restrict it.
+        dstEntrance.CWY0(true);
+        return;
+      }
+      if (semaphoreStatus == KWGH.eWGb || semaphoreStatus == KWGH.XWGa)
+      {
+        var prev = dstEntrance.PreviousEntrance;
+        if (prev != null && prev.CWYf())
+        {
+          dstEntrance.CWY0(true);
+          return;
+        }
+        CellEntrance entrance = dstEntrance;
+        if (!IsTargetCell(entrance.Cell))
+        {
+          // Entrances outside the target cell stay unrestricted; inside it, marking is left to the
+          // checks above.
+          dstEntrance.CWY0(true);
+        }
+      }
+    }
+
+    protected internal override bool IsValidTargetEntrance(CellEntrance candidateEntrance)
+    {
+      bool validTarget = candidateEntrance.PreviousEdgeCellInfo != null;
+      // When enabled, only marked entrances reach the target; every entrance also needs a lane
+      // that leads into it.
+      return (!enabled || candidateEntrance.CWYf()) && validTarget;
+    }
+
+    private bool BoundsOverlap(PathSearchRequest request)
+    {
+      if (request.Source == request.Target)
+      {
+        // self loop edges need special handling and should not be treated as special cases
+        return false;
+      }
+
+      RectD sourceBounds = Context.CombinedSourceCell.Bounds;
+      RectD targetBounds = Context.CombinedTargetCell.Bounds;
+
+      // The 1e-06 tolerance makes bounds that only touch count as overlapping.
+      return sourceBounds.X + sourceBounds.Width > targetBounds.X - 1e-06 && sourceBounds.Y + sourceBounds.Height > targetBounds.Y - 1e-06 && sourceBounds.X < targetBounds.X + targetBounds.Width + 1e-06 && sourceBounds.Y < targetBounds.Y + targetBounds.Height + 1e-06;
+    }
+    
+    private bool IsExcludedRequest(PathSearchRequest request)
+    {
+      if (request.Source == request.Target)
+      {
+        // self loop edges need special handling and should not be treated as special cases
+        return false;
+      }
+
+      // Self loops are never excluded, but BoundsOverlap returns false for them, so they are never
+      // enabled.
+      return request.wWcH();
+    }
+
+    private bool IsTargetCell(PartitionCell c)
+    {
+      PathSearchRequest prq = Context.CurrentRequest;
+      if (prq.yWcT())
+      {
+        // For these requests the target counts as reached in any cell that intersects the target
+        // node.
+        Node node = (Node)prq.Target.Data;
+        return c.GetIntersectingNodes().Contains(node);
+      }
+      return Context.IsTargetCell(c);
+    }
+}

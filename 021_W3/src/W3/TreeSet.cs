@@ -1,0 +1,136 @@
+using System.Collections;
+using System.Collections.Generic;
+
+namespace W3
+{
+
+	internal class TreeSet<T> : rNj<T>, IEnumerable<T> where T : class
+	{
+
+		protected L1B<T, object> map;
+
+		public TreeSet()
+		{
+			map = new L1B<T, object>();
+		}
+
+		/// <summary>
+		/// Uses the default ordering of the map, not any comparator that the source collection may
+		/// have.
+		/// </summary>
+		public TreeSet(IEnumerable<T> coll) : this()
+		{
+			foreach (T item in coll)
+			{
+				Add(item);
+			}
+		}
+
+		/// <summary>
+		/// Keeps the comparator of the source set, so the copy sorts its items the same way.
+		/// </summary>
+		public TreeSet(TreeSet<T> s) : this(s.Comparator())
+		{
+			foreach (T item in s)
+			{
+				Add(item);
+			}
+		}
+
+		public TreeSet(IComparer<T> comp)
+		{
+			map = new L1B<T, object>(comp);
+		}
+
+		public bool Add(T item)
+		{
+			//if the map already held an entry for the item, the add operation
+			//in fact replaced an entry already existing in the set
+			//so in this case return false, that no new item was added
+			return (map.ll9(item, Present) != Present);
+		}
+
+		public bool RemoveIf(System.Predicate<T> match)
+		{
+			return map.ilF(match);
+		}
+
+		public void AddAll(IEnumerable<T> coll)
+		{
+			foreach (T indexedRec in coll)
+			{
+				Add(indexedRec);
+			}
+		}
+
+		public void Clear()
+		{
+			map.Clear();
+		}
+
+		public bool Contains(T item)
+		{
+			return map.ContainsKey(item);
+		}
+
+		public IComparer<T> Comparator()
+		{
+			return map.NlH();
+		}
+
+		public T First()
+		{
+			return map.QlK();
+		}
+
+		public T Last()
+		{
+			return map.hla();
+		}
+
+		public bool IsEmpty()
+		{
+			return (map.Count == 0);
+		}
+
+		public aNN<T> GetKeys()
+		{
+			return map.NlI();
+		}
+
+		public bool Remove(T item)
+		{
+			// True only when an entry was actually removed, because the stored value is always
+			// Present.
+			return (map.Klq(item) == Present);
+		}
+
+		public int Count
+		{
+			//returns the number of item in the set
+			get { return map.Count; }
+		}
+
+		public TreeSet<T> Copy()
+		{
+			return new TreeSet<T>(this);
+		}
+
+		public IEnumerator<T> GetEnumerator()
+		{
+			return map.Keys.GetEnumerator();
+		}
+
+		IEnumerator IEnumerable.GetEnumerator()
+		{
+			return GetEnumerator();
+		}
+
+		/// <summary>
+		/// One shared sentinel object serves as the value for every key; its identity is what Add
+		/// and Remove compare against.
+		/// </summary>
+		private static readonly object Present = new object();
+	}
+
+}

@@ -1,0 +1,3169 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using zaldaNia.Geometry;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Grid;
+using zaldaNia.Utils;
+
+namespace W3
+{
+    internal sealed class VXuM
+    {
+        private readonly RootNode root;
+        private double spacingX;
+        private double spacingY;
+        private readonly W3e<NodeInfo> nodeInfos;
+        private readonly i34<TXuR, NodeInfo> nodeInfoMap;
+        private GridConstraint gridConstraint;
+        private LEF random;
+        private MyzQ groupSizeAdjuster;
+        private HyBt overlapFilter;
+        private readonly zaldaNia.Layout.Graph.LayoutAbortController abortController;
+        private yyBq constraintFilter;
+        private NyBk childArranger;
+
+        internal void nXRS(HyBt filter)
+        {
+            overlapFilter = filter;
+        }
+
+        internal bool LXux()
+        {
+            return allowOverlaps;
+        }
+
+        internal void CXRw(bool value)
+        {
+            adjustGroupBounds = value;
+        }
+
+        public void vXRT(yyBq filter)
+        {
+            constraintFilter = filter;
+        }
+
+        internal NyBk LXRU()
+        {
+            return childArranger;
+        }
+
+        internal void YXRn(NyBk arranger)
+        {
+            childArranger = arranger;
+        }
+
+        /// <summary>
+        /// The distance factor is clamped to 0..1, so scaled distances never grow beyond their full
+        /// value.
+        /// </summary>
+        internal void sXRK(double value)
+        {
+            distanceFactor = Math.Min(Math.Max(value, 0d), 1d);
+        }
+
+        internal void xXu8(double x, double y)
+        {
+            spacingX = x;
+            spacingY = y;
+        }
+
+        internal void LXRa(bool value)
+        {
+            allowOverlaps = value;
+        }
+
+        internal VXuM(W3e<TXuR> nodes) : this(nodes, null) {}
+        internal VXuM() : this((zaldaNia.Layout.Graph.LayoutAbortController)null) {}
+
+        internal VXuM(W3e<TXuR> nodes, zaldaNia.Layout.Graph.LayoutAbortController layoutAbortController) : this(layoutAbortController)
+        {
+            QXuP(nodes);
+        }
+
+        private bool allowOverlaps = true;
+        private double distanceFactor = 1d;
+        private bool adjustGroupBounds = true;
+
+        internal VXuM(zaldaNia.Layout.Graph.LayoutAbortController layoutAbortController)
+        {
+            root = new RootNode();
+            nodeInfos = new W3e<NodeInfo>();
+            nodeInfoMap = new i34<TXuR, NodeInfo>();
+            overlapFilter = null;
+            abortController = layoutAbortController;
+        }
+
+        internal VXuM QXuP<TNode>(W3e<TNode> nodes) where TNode : TXuR
+        {
+            for (int i = 0; i < nodes.S3H(); i++)
+            {
+                YXur((TXuR)nodes.G39(i));
+            }
+
+            return this;
+        }
+
+        internal void YXur(TXuR node)
+        {
+            AddNode(node);
+        }
+
+        internal void rXuo(rXxS variableBlockManager = null)
+        {
+            // A fixed seed makes the random axis choice in tXuK reproducible from run to run.
+            random = new LEF(32342L);
+
+            for (int i = 0; i < nodeInfos.S3H(); i++)
+            {
+                nodeInfos.G39(i).Initialize(root);
+            }
+
+            if (!allowOverlaps)
+            {
+                AddGroupOverlapConstraints();
+            }
+
+            LayoutGroup(root, variableBlockManager);
+            ApplyLayout(root);
+
+            if (gridConstraint != null)
+            {
+                ApplyGridLayout();
+            }
+        }
+
+        private void AddGroupOverlapConstraints()
+        {
+            W3e<TXuR[]> overlappingGroups = FindOverlappingGroups();
+
+            for (int i = 0; i < overlappingGroups.S3H(); i++)
+            {
+                var pair = overlappingGroups.G39(i);
+                var firstGroup = pair[0];
+                var secondGroup = pair[1];
+                var extremeNodes = new TXuR[4];
+                var extremeValues = new double[4];
+                extremeValues[0] = double.MaxValue;
+                extremeValues[1] = double.MaxValue;
+                extremeValues[2] = double.MinValue;
+                extremeValues[3] = double.MinValue;
+                // The extreme values are shared across both calls, so the four extremes are taken
+                // over the fixed nodes of both groups together.
+                var firstFreeNodes = SplitFixedNodes(firstGroup.tNwv(), extremeNodes, extremeValues);
+                var secondFreeNodes = SplitFixedNodes(secondGroup.tNwv(), extremeNodes, extremeValues);
+
+                // If the leftmost and rightmost fixed nodes belong to different groups, the groups
+                // are kept apart horizontally. Otherwise a vertical split is tried. When the same
+                // group holds both extremes on both axes, no constraint is added.
+                if (!ReferenceEquals(extremeNodes[0].cNwn(), extremeNodes[2].cNwn()))
+                {
+                    var leftFreeNodes = ReferenceEquals(extremeNodes[0].cNwn(), firstGroup) ? firstFreeNodes : secondFreeNodes;
+                    var rightFreeNodes = ReferenceEquals(extremeNodes[0].cNwn(), firstGroup) ? secondFreeNodes : firstFreeNodes;
+                    var leftmost = new W3e<TXuR>();
+                    leftmost.K3x(extremeNodes[0]);
+                    var rightmost = new W3e<TXuR>();
+                    rightmost.K3x(extremeNodes[2]);
+                    this.bXuB(leftFreeNodes, leftmost, ConstraintOrientation.Horizontal, 0d, DP5.OPE);
+                    this.bXuB(rightmost, rightFreeNodes, ConstraintOrientation.Horizontal, 0d, DP5.OPE);
+                }
+                else if (!ReferenceEquals(extremeNodes[1].cNwn(), extremeNodes[3].cNwn()))
+                {
+                    var topFreeNodes = ReferenceEquals(extremeNodes[1].cNwn(), firstGroup) ? firstFreeNodes : secondFreeNodes;
+                    var bottomFreeNodes = ReferenceEquals(extremeNodes[1].cNwn(), firstGroup) ? secondFreeNodes : firstFreeNodes;
+                    var topmost = new W3e<TXuR>();
+                    topmost.K3x(extremeNodes[1]);
+                    var bottommost = new W3e<TXuR>();
+                    bottommost.K3x(extremeNodes[3]);
+                    this.bXuB(topFreeNodes, topmost, ConstraintOrientation.Vertical, 0d, DP5.OPE);
+                    this.bXuB(bottommost, bottomFreeNodes, ConstraintOrientation.Vertical, 0d, DP5.OPE);
+                }
+            }
+        }
+
+        private W3e<TXuR[]> FindOverlappingGroups()
+        {
+            var boxes = new YList<IPlaneObject>();
+            MarkGroupOverlaps(root);
+
+            for (int i = 0; i < nodeInfos.S3H(); i++)
+            {
+                var info = nodeInfos.G39(i);
+
+                // Only groups that have fixed children get a content box for the overlap search.
+                if (info.children.S3H() > 0 && info.hasFixedChildren)
+                {
+                    boxes.Add(GroupContentBox.CreateForGroup(info, spacingX, spacingY, distanceFactor));
+                }
+            }
+
+            var collector = new OverlapCollector(overlapFilter);
+            UXaO.eXao(boxes, collector);
+
+            return collector.GetPairs();
+        }
+
+        private void MarkGroupOverlaps(TXuR group)
+        {
+            var groupInfo = GetInfo(group);
+            var children = group.tNwv();
+
+            for (int i = 0; i < children.S3H(); i++)
+            {
+                var child = children.G39(i);
+                MarkGroupOverlaps(child);
+
+                if (!ReferenceEquals(group, root))
+                {
+                    var childInfo = GetInfo(child);
+
+                    // A group is marked when any descendant has overlapping content or may not
+                    // overlap. The root itself is never marked.
+                    if (childInfo.hasOverlappingContent || !childInfo.overlapAllowed)
+                    {
+                        groupInfo.hasOverlappingContent = true;
+                    }
+                }
+            }
+        }
+
+        private W3e<TXuR> SplitFixedNodes(W3e<TXuR> nodes, TXuR[] extremeNodes, double[] extremeValues)
+        {
+            var freeNodes = new W3e<TXuR>();
+            for (int i = 0; i < nodes.S3H(); i++)
+            {
+                var node = nodes.G39(i);
+
+                if (node.pNwK())
+                {
+                    var bounds = node.CNwD();
+                    var left = bounds.X;
+                    var right = bounds.X + bounds.Width;
+                    var top = bounds.Y;
+                    var bottom = bounds.Y + bounds.Height;
+
+                    if (left < extremeValues[0])
+                    {
+                        extremeValues[0] = left;
+                        extremeNodes[0] = node;
+                    }
+
+                    if (top < extremeValues[1])
+                    {
+                        extremeValues[1] = top;
+                        extremeNodes[1] = node;
+                    }
+
+                    if (right > extremeValues[2])
+                    {
+                        extremeValues[2] = right;
+                        extremeNodes[2] = node;
+                    }
+
+                    if (bottom > extremeValues[3])
+                    {
+                        extremeValues[3] = bottom;
+                        extremeNodes[3] = node;
+                    }
+                }
+                else
+                {
+                    freeNodes.K3x(node);
+                }
+            }
+
+            return freeNodes;
+        }
+
+        private void LayoutGroup(TXuR group, rXxS variableBlockManager = null)
+        {
+            var children = group.tNwv();
+
+            // Children are laid out before their group, so group sizes are known when the parent's
+            // constraints are built. Once the abort controller fires, no further groups are
+            // solved.
+            if (children.S3H() > 0 && (abortController == null || !abortController.Check()))
+            {
+                for (int i = 0; i < children.S3H(); i++)
+                {
+                    var child = children.G39(i);
+                    LayoutGroup(child, variableBlockManager);
+                }
+
+                // Child centers are written to the nodes before the arranger runs and read back
+                // after it. This way the arranger sees and changes the current solved positions.
+                if (LXRU() != null)
+                {
+                    for (int i = 0; i < children.S3H(); i++)
+                    {
+                        var child = children.G39(i);
+                        var info = GetInfo(child);
+                        child.CNwj(new RectD(info.centerX - info.width / 2.0, info.centerY - info.height / 2.0, info.width, info.height));
+                    }
+
+                    LXRU().dNr6(children);
+
+                    for (int i = 0; i < children.S3H(); i++)
+                    {
+                        var child = children.G39(i);
+                        var info = GetInfo(child);
+                        var bounds = child.CNwD();
+                        info.centerX = bounds.X + bounds.Width / 2.0;
+                        info.centerY = bounds.Y + bounds.Height / 2.0;
+                    }
+                }
+
+                var fixedPositionConstraint = CreateFixedPositionConstraint(group);
+                var constraints = new W3e<qXeW>();
+                AddGridConstraints(constraints, children, group);
+                var groupConstraints = CollectConstraints(children, group);
+
+                for (int i = 0; i < groupConstraints.S3H(); i++)
+                {
+                    constraints.w3P(groupConstraints.G39(i).ENDR());
+                }
+
+                var fixedPositionConstraints = fixedPositionConstraint.ENDR();
+                constraints.w3P(fixedPositionConstraints);
+                var variables = CollectVariables(constraints, children);
+                SortByPriority(constraints);
+                var solver = new oXeH(variables, constraints, abortController, 5, variableBlockManager);
+                solver.sXep(new SolverCallback(this, children, solver, groupConstraints));
+                solver.KXeK();
+                // Fixed-position constraints tie each fixed child to the heavy originX/originY
+                // variables. The solver may still move the origin a little, so the whole result is
+                // shifted back by the origin's solved value. Example: if originX ends at 3 and a
+                // fixed node's x at 103, the node's center becomes 100, its requested position.
+                // With no fixed children the offset is 0.
+                var offsetX = !fixedPositionConstraints.q3k() ? -fixedPositionConstraint.originX.RXMc() : 0.0;
+                var offsetY = !fixedPositionConstraints.q3k() ? -fixedPositionConstraint.originY.RXMc() : 0.0;
+
+                for (int i = 0; i < children.S3H(); i++)
+                {
+                    var child = children.G39(i);
+                    var info = GetInfo(child);
+                    info.centerX = info.xVariable.RXMc() + offsetX;
+                    info.centerY = info.yVariable.RXMc() + offsetY;
+                }
+
+                if (!ReferenceEquals(group, root) && adjustGroupBounds)
+                {
+                    ResizeGroup(group, children);
+                }
+            }
+            else if (children.S3H() > 0 && !ReferenceEquals(group, root) && adjustGroupBounds)
+            {
+                ResizeGroup(group, children);
+            }
+
+            if (!ReferenceEquals(group, root))
+            {
+                UpdateGroupBounds(group, children);
+            }
+        }
+
+        private FixedPositionConstraint CreateFixedPositionConstraint(TXuR group)
+        {
+            var fixedNodes = new W3e<TXuR>();
+            var children = group.tNwv();
+            var groupInfo = GetInfo(group);
+
+            for (int i = 0; i < children.S3H(); i++)
+            {
+                var child = children.G39(i);
+                var childInfo = GetInfo(child);
+
+                if (!child.MNw8() && childInfo.isFixed)
+                {
+                    if (groupInfo != null)
+                    {
+                        groupInfo.isFixed = true;
+                        groupInfo.hasFixedChildren = true;
+                    }
+
+                    fixedNodes.K3x(child);
+                }
+            }
+
+            return new FixedPositionConstraint(this, fixedNodes);
+        }
+
+        private void AddGridConstraints(W3e<qXeW> constraints, W3e<TXuR> nodes, TXuR group)
+        {
+            if (!ReferenceEquals(group, root) || gridConstraint == null)
+            {
+                return;
+            }
+
+            for (int i = 0; i < nodes.S3H(); i++)
+            {
+                var node = nodes.G39(i);
+                CheckCellAssignment(node, gridConstraint.cellMapper);
+            }
+
+            gridConstraint.nodes = nodes;
+            constraints.w3P(gridConstraint.ENDR());
+        }
+
+        private void CheckCellAssignment(TXuR node, IMapper<TXuR, LayoutGrid.CellDescriptor> cellMapper)
+        {
+            if (node.tNwv().S3H() <= 0)
+            {
+                return;
+            }
+
+            var cellDescriptor = cellMapper[node];
+
+            // A group node may occupy at most one cell. A null or empty cell list is accepted.
+            if (cellDescriptor != null && !Y7L.P7O<LayoutGrid.Cell>(cellDescriptor.Cells) && Enumerable.Count<LayoutGrid.Cell>(cellDescriptor.Cells) > 1)
+            {
+                throw new ArgumentException("A group node may not span multiple cells.");
+            }
+
+            if (node.cNwn() == null)
+            {
+                return;
+            }
+
+            var otherCellDescriptor = cellMapper[node];
+
+            if (ReferenceEquals(otherCellDescriptor, cellDescriptor))
+            {
+                return;
+            }
+
+            if (otherCellDescriptor.Equals(cellDescriptor))
+            {
+                return;
+            }
+
+            throw new ArgumentException("Nodes must be assigned to the same cell as their enclosing group nodes.");
+        }
+
+        private W3e<yyze> CollectConstraints(W3e<TXuR> nodes, TXuR group)
+        {
+            var seen = new FYu<yyze>();
+            var result = new W3e<yyze>();
+
+            for (int i = 0; i < nodes.S3H(); i++)
+            {
+                var node = nodes.G39(i);
+                var nodeConstraints = GetInfo(node).constraints;
+
+                for (int j = 0; j < nodeConstraints.S3H(); j++)
+                {
+                    var constraint = nodeConstraints.G39(j);
+
+                    // Each constraint is taken once even when several children share it. For
+                    // groups where DNw9 is true, only relative-position constraints are kept.
+                    if (!seen.JYr(constraint) && (!group.DNw9() || constraint is RelativePositionConstraint))
+                    {
+                        seen.hYP(constraint);
+                        result.K3x(constraint);
+                    }
+                }
+            }
+
+            return result;
+        }
+
+        private W3e<lXMi> CollectVariables(W3e<qXeW> constraints, W3e<TXuR> nodes)
+        {
+            var seen = new HashSet<lXMi>();
+            var variables = new W3e<lXMi>();
+
+            for (int i = 0; i < constraints.S3H(); i++)
+            {
+                var constraint = constraints.G39(i);
+
+                if (seen.Add(constraint.XXex()))
+                {
+                    variables.K3x(constraint.XXex());
+                }
+
+                if (seen.Add(constraint.oXeP()))
+                {
+                    variables.K3x(constraint.oXeP());
+                }
+            }
+
+            for (int j = 0; j < nodes.S3H(); j++)
+            {
+                var node = nodes.G39(j);
+                var info = GetInfo(node);
+
+                if (seen.Add(info.xVariable))
+                {
+                    variables.K3x(info.xVariable);
+                }
+
+                if (seen.Add(info.yVariable))
+                {
+                    variables.K3x(info.yVariable);
+                }
+            }
+
+            return variables;
+        }
+
+        private void SortByPriority(W3e<qXeW> constraints)
+        {
+            var fixedPositions = new W3e<qXeW>();
+            var bounds = new W3e<qXeW>();
+            var others = new W3e<qXeW>();
+            var overlaps = new W3e<qXeW>();
+            var separations = new W3e<qXeW>();
+
+            for (int i = 0; i < constraints.S3H(); i++)
+            {
+                var constraint = constraints.G39(i);
+
+                switch (constraint.OXeA())
+                {
+                    case DP5.PPN:
+                        fixedPositions.K3x(constraint);
+
+                        continue;
+
+                    case DP5.uPL:
+                        bounds.K3x(constraint);
+
+                        continue;
+
+                    case DP5.JPA:
+                        overlaps.K3x(constraint);
+
+                        continue;
+
+                    case DP5.OPE:
+                        separations.K3x(constraint);
+
+                        continue;
+                }
+
+                others.K3x(constraint);
+            }
+
+            // The list is cleared and refilled in place, because the caller passes this same list
+            // object on to the solver.
+            constraints.k3i();
+            constraints.w3P(fixedPositions);
+            constraints.w3P(bounds);
+            constraints.w3P(others);
+            constraints.w3P(overlaps);
+            constraints.w3P(separations);
+        }
+
+        internal W3e<TXuR[]> SXuH(W3e<TXuR> nodes)
+        {
+            var boxes = new YList<IPlaneObject>();
+
+            for (int i = 0; i < nodes.S3H(); i++)
+            {
+                var node = nodes.G39(i);
+                var info = GetInfo(node);
+
+                if (info.checkOverlaps)
+                {
+                    // Each box is grown by half the spacing on every side. Two boxes then touch
+                    // exactly when their nodes are closer than the full spacing. Example: spacingX
+                    // 10 adds 5 per side.
+                    boxes.Add(NodeBox.Create(info, spacingX / 2.0, spacingY / 2.0, distanceFactor));
+                }
+            }
+
+            var collector = new OverlapCollector(overlapFilter);
+            UXaO.eXao(boxes, collector);
+
+            return collector.GetPairs();
+        }
+
+        internal W3e<qXeW> tXuK(W3e<TXuR[]> pairs)
+        {
+            var constraints = new W3e<qXeW>();
+
+            for (int i = 0; i < pairs.S3H(); i++)
+            {
+                var firstNode = pairs.G39(i)[0];
+                var secondNode = pairs.G39(i)[1];
+                var first = nodeInfoMap[firstNode];
+                var second = nodeInfoMap[secondNode];
+                var firstTop = first.yVariable.RXMc() - first.TopExtent();
+                var firstBottom = first.yVariable.RXMc() + first.BottomExtent();
+                var firstLeft = first.xVariable.RXMc() - first.LeftExtent();
+                var firstRight = first.xVariable.RXMc() + first.RightExtent();
+                var secondTop = second.yVariable.RXMc() - second.TopExtent();
+                var secondBottom = second.yVariable.RXMc() + second.BottomExtent();
+                var secondLeft = second.xVariable.RXMc() - second.LeftExtent();
+                var secondRight = second.xVariable.RXMc() + second.RightExtent();
+                var secondAboveOverlap = secondBottom - firstTop;
+                var firstAboveOverlap = firstBottom - secondTop;
+                var secondLeftOverlap = secondRight - firstLeft;
+                var firstLeftOverlap = firstRight - secondLeft;
+                // The gap is the sum of the two facing extents, chosen by which side each node
+                // lies on. Example: first on the left with right extent 20 and second with left
+                // extent 15 gives gapX = 35. Spacing is added to it and the sum is scaled by
+                // distanceFactor.
+                var gapX = firstLeftOverlap < secondLeftOverlap ? first.RightExtent() + second.LeftExtent() : first.LeftExtent() + second.RightExtent();
+                var gapY = firstAboveOverlap < secondAboveOverlap ? first.BottomExtent() + second.TopExtent() : first.TopExtent() + second.BottomExtent();
+                var flagCount = 0;
+                // Nodes are pushed apart along the axis with the smaller overlap, so the smaller
+                // move is tried first. Example: an x overlap of 5 and a y overlap of 30 give a
+                // horizontal separation.
+                var horizontal = Math.Min(firstLeftOverlap, secondLeftOverlap) < Math.Min(firstAboveOverlap, secondAboveOverlap);
+
+                if (distanceFactor < 1d)
+                {
+                    if (horizontal)
+                    {
+                        flagCount += first.horizontalOverlapStart ? 1 : 0;
+                        flagCount += first.horizontalOverlapEnd ? 1 : 0;
+                        flagCount += second.horizontalOverlapStart ? 1 : 0;
+                        flagCount += second.horizontalOverlapEnd ? 1 : 0;
+                    }
+                    else
+                    {
+                        flagCount += first.verticalOverlapStart ? 1 : 0;
+                        flagCount += first.verticalOverlapEnd ? 1 : 0;
+                        flagCount += second.verticalOverlapStart ? 1 : 0;
+                        flagCount += second.verticalOverlapEnd ? 1 : 0;
+                    }
+
+                    // When more than two overlap flags are set on the chosen axis, the nodes are
+                    // squeezed from several sides. The axis is then picked at random. The
+                    // generator is seeded with a constant in rXuo, so repeated runs give the same
+                    // choice.
+                    if (flagCount > 2)
+                    {
+                        horizontal = random.NEs();
+                    }
+                }
+
+                AddNonOverlapConstraint(constraints, first, second, firstAboveOverlap < secondAboveOverlap, firstLeftOverlap < secondLeftOverlap, horizontal, (gapX + spacingX) * distanceFactor, (gapY + spacingY) * distanceFactor);
+            }
+
+            return constraints;
+        }
+
+        private void AddNonOverlapConstraint(W3e<qXeW> constraints, NodeInfo first, NodeInfo second, bool firstAbove, bool firstLeft, bool horizontal, double distanceX, double distanceY)
+        {
+            var firstVariable = horizontal ? first.xVariable : first.yVariable;
+            var secondVariable = horizontal ? second.xVariable : second.yVariable;
+            var firstBefore = horizontal
+                               ? firstLeft
+                               : firstAbove;
+            var source = firstBefore ? firstVariable : secondVariable;
+            var target = firstBefore ? secondVariable : firstVariable;
+            var pending = new PendingSeparation(source, horizontal
+                                           ? distanceX
+                                           : distanceY, target, NP3.cPY);
+
+            // If a separation of this type already exists between the two variables on the chosen
+            // axis, adding a second one would only duplicate it. The pair is then separated on the
+            // other axis instead, and that attempt may also add nothing.
+            if (!TryAddConstraint(first, second, pending, constraints, horizontal))
+            {
+                var otherFirstVariable = !horizontal ? first.xVariable : first.yVariable;
+                var otherSecondVariable = !horizontal ? second.xVariable : second.yVariable;
+                var otherFirstBefore = !horizontal
+                                   ? firstLeft
+                                   : firstAbove;
+
+                var otherSource = otherFirstBefore ? otherFirstVariable : otherSecondVariable;
+                var otherTarget = otherFirstBefore ? otherSecondVariable : otherFirstVariable;
+                var otherPending = new PendingSeparation(otherSource, !horizontal
+                                                ? distanceX
+                                                : distanceY, otherTarget, NP3.cPY);
+
+                TryAddConstraint(first, second, otherPending, constraints, !horizontal);
+            }
+        }
+
+        private bool TryAddConstraint(NodeInfo first, NodeInfo second, PendingSeparation pending, W3e<qXeW> constraints, bool horizontal)
+        {
+            var firstVariable = horizontal ? first.xVariable : first.yVariable;
+            var secondVariable = horizontal ? second.xVariable : second.yVariable;
+            var outgoing = firstVariable.KXMq();
+
+            for (int i = 0; i < outgoing.S3H(); i++)
+            {
+                var existing = outgoing.G39(i);
+
+                // Both directions are checked. An existing edge first→second or second→first of
+                // type cPY counts as already separating the pair.
+                if (existing.UXeY() == NP3.cPY && ReferenceEquals(existing.XXex(), secondVariable))
+                {
+                    return false;
+                }
+            }
+
+            var incoming = firstVariable.IXMh();
+
+            for (int j = 0; j < incoming.S3H(); j++)
+            {
+                var existing = incoming.G39(j);
+
+                if (existing.UXeY() == NP3.cPY && ReferenceEquals(existing.oXeP(), secondVariable))
+                {
+                    return false;
+                }
+            }
+
+            constraints.K3x(pending.Create());
+
+            return true;
+        }
+
+        private void UpdateGroupBounds(TXuR group, W3e<TXuR> children)
+        {
+            var info = GetInfo(group);
+
+            if (children.q3k())
+            {
+                info.boundsWidth = info.width;
+                info.boundsHeight = info.height;
+                info.boundsCenterX = info.centerX;
+                info.boundsCenterY = info.centerY;
+            }
+            else
+            {
+                // Value is read without a check because the children list is not empty on this
+                // branch.
+                var contentBounds = GetGroupBounds(children).Value;
+                var bounds = ExpandByInsets(group.zNwM(), contentBounds);
+                info.boundsWidth = bounds.Width;
+                info.boundsHeight = bounds.Height;
+                info.boundsCenterX = bounds.X + bounds.Width / 2.0;
+                info.boundsCenterY = bounds.Y + bounds.Height / 2.0;
+            }
+        }
+
+        private void ResizeGroup(TXuR group, W3e<TXuR> children)
+        {
+            var info = GetInfo(group);
+            var contentBounds = GetBounds(children);
+            var minimumSize = group.TNwx();
+
+            if (!info.hasFixedChildren && !group.MNwa())
+            {
+                var bounds = ExpandByInsets(group.zNwM(), contentBounds.Value);
+                info.width = Math.Max(bounds.Width, minimumSize.Width);
+                info.height = Math.Max(bounds.Height, minimumSize.Height);
+            }
+            else if (!group.MNwa())
+            {
+                var insets = group.zNwM();
+                var width = info.width;
+                var height = info.height;
+                var centerX = info.centerX;
+                var centerY = info.centerY;
+
+                for (int i = 0; i < children.S3H(); i++)
+                {
+                    var child = children.G39(i);
+
+                    if (!child.MNw8())
+                    {
+                        var childInfo = GetInfo(child);
+                        var left = childInfo.centerX - childInfo.LeftExtent();
+                        var right = childInfo.centerX + childInfo.RightExtent();
+                        var top = childInfo.centerY - childInfo.TopExtent();
+                        var bottom = childInfo.centerY + childInfo.BottomExtent();
+                        // A group with fixed children keeps its center, so it grows symmetrically
+                        // to cover the farthest child side plus the inset. Example: center 100
+                        // with a child edge at 160 and right inset 10 gives a width of at least
+                        // (60 + 10) × 2 = 140.
+                        width = Math.Max(width, Math.Max(Math.Abs(left - centerX) + insets.Left, Math.Abs(right - centerX) + insets.Right) * 2.0);
+                        height = Math.Max(height, Math.Max(Math.Abs(bottom - centerY) + insets.Bottom, Math.Abs(top - centerY) + insets.Top) * 2.0);
+                    }
+                }
+
+                info.width = Math.Max(width, minimumSize.Width);
+                info.height = Math.Max(height, minimumSize.Height);
+            }
+
+            if (groupSizeAdjuster != null)
+            {
+                var size = groupSizeAdjuster.PNTN(group, info.width, info.height, GetBounds(children, true));
+                info.width = size.Width;
+                info.height = size.Height;
+            }
+        }
+
+        private void ApplyLayout(TXuR group)
+        {
+            var children = group.tNwv();
+
+            if (!ReferenceEquals(group, root))
+            {
+                var info = GetInfo(group);
+                var bounds = new RectD(info.centerX - info.width / 2.0, info.centerY - info.height / 2.0, info.width, info.height);
+                var innerBounds = ShrinkByInsets(group.zNwM(), bounds);
+
+                // A group without children always receives its bounds, even when group bounds are
+                // not adjusted.
+                if (adjustGroupBounds || info.children.q3k())
+                {
+                    group.CNwj(bounds);
+                }
+
+                if (!info.hasFixedChildren && adjustGroupBounds && !group.MNwa() && !children.q3k())
+                {
+                    var contentBounds = GetBounds(children).Value;
+                    var contentCenterX = contentBounds.X + contentBounds.Width / 2.0;
+                    var contentCenterY = contentBounds.Y + contentBounds.Height / 2.0;
+                    var innerCenterX = innerBounds.X + innerBounds.Width / 2.0;
+                    var innerCenterY = innerBounds.Y + innerBounds.Height / 2.0;
+                    var offset = new FXwh(innerCenterX - contentCenterX, innerCenterY - contentCenterY);
+
+                    // Children are shifted so their content is centered in the group's inner area.
+                    // No shift is made when the offset is exactly zero.
+                    if (offset.oXJ2() != 0d || offset.TXJX() != 0d)
+                    {
+                        for (int i = 0; i < children.S3H(); i++)
+                        {
+                            var child = children.G39(i);
+                            var childInfo = GetInfo(child);
+                            childInfo.centerX += offset.oXJ2();
+                            childInfo.centerY += offset.TXJX();
+                        }
+                    }
+                }
+            }
+
+            for (int j = 0; j < children.S3H(); j++)
+            {
+                var child = children.G39(j);
+                ApplyLayout(child);
+            }
+        }
+
+        private void ApplyGridLayout()
+        {
+            var grid = gridConstraint.grid;
+            var rows = grid.x7zk();
+            var columns = grid.a7zh();
+            var rowVariables = gridConstraint.rowVariables;
+            var columnVariables = gridConstraint.columnVariables;
+
+            if (rowVariables != null)
+            {
+                foreach (var row in rows)
+                {
+                    // Row i spans from delimiter i to delimiter i+1, so its height is the
+                    // difference between the two.
+                    var top = rowVariables[row.Index].RXMc();
+                    var bottom = rowVariables[row.Index + 1].RXMc();
+                    row.Position = top;
+                    row.Height = bottom - top;
+                }
+            }
+
+            if (columnVariables == null)
+            {
+                return;
+            }
+
+            foreach (var column in columns)
+            {
+                var left = columnVariables[column.Index].RXMc();
+                var right = columnVariables[column.Index + 1].RXMc();
+                column.Position = left;
+                column.Width = right - left;
+            }
+        }
+
+        private RectD? GetBounds(W3e<TXuR> nodes)
+        {
+            return GetBounds(nodes, true);
+        }
+
+        private RectD? GetBounds(W3e<TXuR> nodes, bool includeFixedNodes)
+        {
+            double minX = double.MaxValue;
+            double maxX = double.MinValue;
+            double minY = double.MaxValue;
+            double maxY = double.MinValue;
+            bool found = false;
+
+            for (int i = 0; i < nodes.S3H(); i++)
+            {
+                var node = nodes.G39(i);
+                var info = GetInfo(node);
+
+                if (node.MNw8() || (!includeFixedNodes && info.isFixed))
+                {
+                    continue;
+                }
+
+                minX = Math.Min(info.centerX - info.LeftExtent(), minX);
+                maxX = Math.Max(info.centerX + info.RightExtent(), maxX);
+                minY = Math.Min(info.centerY - info.TopExtent(), minY);
+                maxY = Math.Max(info.centerY + info.BottomExtent(), maxY);
+                found = true;
+            }
+
+            if (!found)
+            {
+                return null;
+            }
+
+            var width = maxX - minX;
+            var height = maxY - minY;
+
+            return new RectD(minX, minY, width, height);
+        }
+
+        private RectD? GetGroupBounds(W3e<TXuR> nodes)
+        {
+            double minX = double.MaxValue;
+            double maxX = double.MinValue;
+            double minY = double.MaxValue;
+            double maxY = double.MinValue;
+            bool found = false;
+
+            for (int i = 0; i < nodes.S3H(); i++)
+            {
+                var node = nodes.G39(i);
+                var info = GetInfo(node);
+
+                if (node.MNw8())
+                {
+                    continue;
+                }
+
+                minX = Math.Min(info.boundsCenterX - info.boundsWidth * 0.5, minX);
+                maxX = Math.Max(info.boundsCenterX + info.boundsWidth * 0.5, maxX);
+                minY = Math.Min(info.boundsCenterY - info.boundsHeight * 0.5, minY);
+                maxY = Math.Max(info.boundsCenterY + info.boundsHeight * 0.5, maxY);
+                found = true;
+            }
+
+            if (!found)
+            {
+                return null;
+            }
+
+            var width = maxX - minX;
+            var height = maxY - minY;
+
+            return new RectD(minX, minY, width, height);
+        }
+
+        internal void pXup(TXuR node, TXuR otherNode, double distance, ConstraintOrientation orientation)
+        {
+            CheckAxis(orientation);
+
+            if (IsUnknown(node) || IsUnknown(otherNode))
+            {
+                return;
+            }
+
+            var constraint = new InclusionConstraint(this, node, otherNode, orientation, distance);
+            RegisterPair(constraint, node, otherNode);
+        }
+
+        internal void aXuF<TNode>(TXuR reference, W3e<TNode> nodes, double[] offsetsX, double[] offsetsY) where TNode : TXuR
+        {
+            this.fXu0(reference, nodes, offsetsX, ConstraintOrientation.Horizontal);
+            this.fXu0(reference, nodes, offsetsY, ConstraintOrientation.Vertical);
+        }
+
+        internal void fXu0<TNode>(TXuR reference, W3e<TNode> nodes, double[] offsets, ConstraintOrientation orientation) where TNode : TXuR
+        {
+            CheckAxis(orientation);
+            var knownNodes = FilterKnown(nodes);
+
+            for (var info = GetInfo(reference); info == null && !knownNodes.q3k(); info = GetInfo(reference))
+            {
+                reference = y3p.N3F(knownNodes);
+            }
+
+            if (!IsUnknown(reference) && !IsEmpty(knownNodes))
+            {
+                var constraint = new RelativePositionConstraint(this, reference, knownNodes, offsets, orientation);
+                RegisterWithReference(constraint, reference, knownNodes);
+            }
+        }
+
+        internal void kXuZ<TFirst, TSecond>(W3e<TFirst> firstNodes, W3e<TSecond> secondNodes, ConstraintOrientation orientation, double distance) where TFirst : TXuR where TSecond : TXuR
+        {
+            this.bXuB(firstNodes, secondNodes, orientation, distance, DP5.gPm);
+        }
+
+        internal void bXuB<TFirst, TSecond>(W3e<TFirst> firstNodes, W3e<TSecond> secondNodes, ConstraintOrientation orientation, double distance, DP5 priority) where TFirst : TXuR where TSecond : TXuR
+        {
+            this.hXuz(firstNodes, secondNodes, orientation, distance, priority, false);
+        }
+
+        internal void hXuz<TFirst, TSecond>(W3e<TFirst> firstNodes, W3e<TSecond> secondNodes, ConstraintOrientation orientation, double distance, DP5 priority, bool absoluteDistance) where TFirst : TXuR where TSecond : TXuR
+        {
+            CheckAxis(orientation);
+
+            // Negative distances are rejected before any registration takes place.
+            if (distance < 0d)
+            {
+                throw new ArgumentException("Negative distances for separation constraints are not supported");
+            }
+
+            var knownFirst = FilterKnown(firstNodes);
+            var knownSecond = FilterKnown(secondNodes);
+
+            if (IsEmpty(knownFirst) || IsEmpty(knownSecond))
+            {
+                return;
+            }
+
+            var constraint = new SeparationConstraint(this, knownFirst, orientation, knownSecond, distance, priority, absoluteDistance);
+            RegisterGroups(constraint, knownFirst, knownSecond);
+        }
+
+        public void zXR2(TXuR source, TXuR target, ConstraintOrientation orientation, double distance)
+        {
+            CheckAxis(orientation);
+
+            if (distance < 0d)
+            {
+                throw new ArgumentException("Negative distances for separation constraints are not supported");
+            }
+
+            if (IsUnknown(source) || IsUnknown(target))
+            {
+                return;
+            }
+
+            var constraint = new HierarchicalSeparationConstraint(this, source, orientation, target, distance);
+            RegisterHierarchical(constraint);
+        }
+
+        internal void jXRg(W3e<TXuR> nodes, ConstraintOrientation orientation)
+        {
+            CheckAxis(orientation);
+            nodes = this.FilterKnown(nodes);
+
+            if (IsEmpty(nodes))
+            {
+                return;
+            }
+
+            var constraint = new AlignmentConstraint(this, nodes, orientation);
+            RegisterGroup(constraint, nodes);
+        }
+
+        internal void NXR7(W3e<TXuR> nodes, ConstraintOrientation orientation, double range)
+        {
+            CheckAxis(orientation);
+            nodes = this.FilterKnown(nodes);
+
+            if (IsEmpty(nodes))
+            {
+                return;
+            }
+
+            var constraint = new AlignmentConstraint(this, nodes, orientation, range);
+            RegisterGroup(constraint, nodes);
+        }
+
+        internal void JXRX(W3e<TXuR> nodes, ConstraintOrientation orientation)
+        {
+            nodes = this.FilterKnown(nodes);
+            CheckAxis(orientation);
+
+            if (IsEmpty(nodes))
+            {
+                return;
+            }
+
+            var constraint = new SequenceConstraint(this, nodes, orientation);
+            RegisterGroup(constraint, nodes);
+        }
+
+        internal void yXR5(W3e<TXuR> nodes, double positionY, double positionX, double sizeY, double sizeX)
+        {
+            nodes = this.FilterKnown(nodes);
+
+            if (IsEmpty(nodes))
+            {
+                return;
+            }
+
+            var verticalConstraint = new BandConstraint(this, nodes, ConstraintOrientation.Vertical, positionY, sizeY, DP5.gPm);
+            var horizontalConstraint = new BandConstraint(this, nodes, ConstraintOrientation.Horizontal, positionX, sizeX, DP5.gPm);
+            RegisterGroup(verticalConstraint, nodes);
+            RegisterGroup(horizontalConstraint, nodes);
+        }
+
+        internal void EXRy(W3e<TXuR> nodes, double sizeY, double sizeX)
+        {
+            hXRN(nodes, sizeY, sizeX, DP5.PPN);
+        }
+
+        internal void hXRN(W3e<TXuR> nodes, double sizeY, double sizeX, DP5 priority)
+        {
+            nodes = this.FilterKnown(nodes);
+
+            if (IsEmpty(nodes))
+            {
+                return;
+            }
+
+            var verticalConstraint = new BandConstraint(this, nodes, ConstraintOrientation.Vertical, sizeY, priority);
+            var horizontalConstraint = new BandConstraint(this, nodes, ConstraintOrientation.Horizontal, sizeX, priority);
+            RegisterGroup(verticalConstraint, nodes);
+            RegisterGroup(horizontalConstraint, nodes);
+        }
+
+        internal void cXRL(TXuR first, TXuR second, TXuR middle)
+        {
+            if (IsUnknown(first) || IsUnknown(second) || IsUnknown(middle))
+            {
+                return;
+            }
+
+            var constraint = new BetweenConstraint(this, first, second, middle, false);
+            RegisterNodes(constraint, new[] { first, second, middle });
+        }
+
+        internal void iXRm(TXuR first, TXuR second, TXuR middle)
+        {
+            if (IsUnknown(first) || IsUnknown(second) || IsUnknown(middle))
+            {
+                return;
+            }
+
+            var constraint = new BetweenConstraint(this, first, second, middle, true);
+            RegisterNodes(constraint, new[] { first, second, middle });
+        }
+
+        internal void gXRA(LayoutGrid grid, IMapper<TXuR, LayoutGrid.CellDescriptor> cellMapper)
+        {
+            gridConstraint = new GridConstraint(this, grid, cellMapper);
+        }
+
+        internal void sXRE(W3e<TXuR> rowDelimiters, W3e<TXuR> columnDelimiters, LayoutGrid grid, IMapper<TXuR, LayoutGrid.CellDescriptor> cellMapper)
+        {
+            if (IsEmpty(rowDelimiters) || IsEmpty(columnDelimiters))
+            {
+                return;
+            }
+
+            // The user-supplied delimiter nodes must match the grid: one more delimiter than rows
+            // or columns. If either list is empty, no grid constraint is set.
+            if (rowDelimiters.S3H() != grid.x7zk().Count + 1)
+            {
+                throw new ArgumentException("The number of row delimiters must be equal to the number of rows in the grid + 1");
+            }
+
+            if (columnDelimiters.S3H() != grid.a7zh().Count + 1)
+            {
+                throw new ArgumentException("The number of column delimiters must be equal to the number of columns in the grid + 1");
+            }
+
+            gridConstraint = new GridConstraint(this, rowDelimiters, columnDelimiters, grid, cellMapper);
+        }
+
+        internal void sXR3(W3e<TXuR> nodes, ConstraintOrientation orientation)
+        {
+            nodes = this.FilterKnown(nodes);
+
+            if (IsEmpty(nodes))
+            {
+                return;
+            }
+
+            var constraint = new DistributionConstraint(this, nodes, orientation);
+            RegisterGroup(constraint, nodes);
+        }
+
+        internal void yXRY(W3e<TXuR> nodes, ConstraintOrientation orientation, double minimumGap)
+        {
+            nodes = this.FilterKnown(nodes);
+
+            if (IsEmpty(nodes))
+            {
+                return;
+            }
+
+            var constraint = new DistributionConstraint(this, nodes, orientation, minimumGap);
+            RegisterGroup(constraint, nodes);
+        }
+
+        internal void CXRc(W3e<TXuR> nodes)
+        {
+            nodes = this.FilterKnown(nodes);
+
+            for (int i = 0; i < nodeInfos.S3H(); i++)
+            {
+                // All nodes are first reset to allow overlaps, so a later call replaces the
+                // earlier selection. An empty selection turns overlap removal off.
+                nodeInfos.G39(i).overlapAllowed = true;
+            }
+
+            if (nodes.S3H() == 0)
+            {
+                allowOverlaps = true;
+                return;
+            }
+
+            allowOverlaps = false;
+
+            for (int j = 0; j < nodes.S3H(); j++)
+            {
+                var info = GetInfo(nodes.G39(j));
+                info.overlapAllowed = false;
+            }
+        }
+
+        private void AddNode(TXuR node)
+        {
+            var info = new NodeInfo(node);
+            nodeInfos.K3x(info);
+            nodeInfoMap[node] = info;
+        }
+
+        private NodeInfo GetInfo(TXuR node)
+        {
+            return nodeInfoMap[node];
+        }
+
+        private W3e<TXuR> FilterKnown<TNode>(W3e<TNode> nodes) where TNode : TXuR
+        {
+            var result = new W3e<TXuR>();
+
+            for (int i = 0; i < nodes.S3H(); i++)
+            {
+                var node = (TXuR)nodes.G39(i);
+
+                if (!IsUnknown(node))
+                {
+                    result.K3x(node);
+                }
+            }
+
+            return result;
+        }
+
+        private bool IsUnknown(TXuR node)
+        {
+            // A node counts as unknown when it is null or was never added. Constraints naming it
+            // are silently ignored.
+            return node == null || GetInfo(node) == null;
+        }
+
+        internal void rXRq(MyzQ adjuster)
+        {
+            groupSizeAdjuster = adjuster;
+        }
+
+        private bool IsEmpty(W3e<TXuR> nodes)
+        {
+            return nodes == null || nodes.S3H() == 0;
+        }
+
+        private void RegisterGroup(yyze constraint, W3e<TXuR> nodes)
+        {
+            if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), nodes))
+            {
+                return;
+            }
+
+            // The constraint's parent is taken from the first node. Lyzx then accepts the nodes
+            // only if all of them share that parent; otherwise nothing is registered.
+            constraint.gyzP(nodes.G39(0));
+
+            if (!constraint.Lyzx(nodes))
+            {
+                return;
+            }
+
+            constraint.Byzr(nodes);
+        }
+
+        private void RegisterNodes(yyze constraint, TXuR[] nodes)
+        {
+            if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), nodes))
+            {
+                return;
+            }
+
+            constraint.gyzP(nodes[0]);
+
+            for (int i = 0; i < nodes.Length; i++)
+            {
+                if (!constraint.ayz8(nodes[i]))
+                {
+                    return;
+                }
+            }
+
+            for (int i = 0; i < nodes.Length; i++)
+            {
+                constraint.PyzO(nodes[i]);
+            }
+        }
+
+        private void RegisterWithReference(yyze constraint, TXuR reference, W3e<TXuR> nodes)
+        {
+            if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), reference, nodes))
+            {
+                return;
+            }
+
+            constraint.gyzP(reference);
+
+            if (!constraint.Lyzx(nodes))
+            {
+                return;
+            }
+
+            constraint.Byzr(nodes);
+            constraint.PyzO(reference);
+        }
+
+        private void RegisterPair(yyze constraint, TXuR first, TXuR second)
+        {
+            if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), first, second))
+            {
+                return;
+            }
+
+            constraint.gyzP(first);
+
+            if (!constraint.ayz8(second))
+            {
+                return;
+            }
+
+            constraint.PyzO(first);
+            constraint.PyzO(second);
+        }
+
+        private void RegisterGroups(yyze constraint, W3e<TXuR> firstNodes, W3e<TXuR> secondNodes)
+        {
+            if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), firstNodes, secondNodes))
+            {
+                return;
+            }
+
+            constraint.gyzP(firstNodes.G39(0));
+
+            if (!constraint.Lyzx(firstNodes) || !constraint.Lyzx(secondNodes))
+            {
+                return;
+            }
+
+            constraint.Byzr(firstNodes);
+            constraint.Byzr(secondNodes);
+        }
+
+        private void RegisterHierarchical(HierarchicalSeparationConstraint constraint)
+        {
+            if (!constraint.ResolveAncestors())
+            {
+                return;
+            }
+
+            constraint.PyzO(constraint.sourceAncestor);
+            constraint.PyzO(constraint.targetAncestor);
+        }
+
+        private void CheckAxis(ConstraintOrientation orientation)
+        {
+            if (orientation == ConstraintOrientation.Horizontal || orientation == ConstraintOrientation.Vertical)
+            {
+                return;
+            }
+
+            throw new ArgumentException("Unsupported axis specified");
+        }
+
+        private RectD ExpandByInsets(InsetsD insets, RectD bounds)
+        {
+            return new RectD(bounds.X - insets.Left, bounds.Y - insets.Top, bounds.Width + insets.Left + insets.Right, bounds.Height + insets.Top + insets.Bottom);
+        }
+
+        private RectD ShrinkByInsets(InsetsD? insets, RectD bounds)
+        {
+            if (!insets.HasValue)
+            {
+                return bounds;
+            }
+
+            var value = insets.Value;
+
+            return new RectD(bounds.X + value.Left, bounds.Y + value.Top, bounds.Width - (value.Left + value.Right), bounds.Height - (value.Top + value.Bottom));
+        }
+
+        private sealed class NodeInfo
+        {
+            internal bool isFixed;
+            internal bool hasFixedChildren;
+            internal bool hasOverlappingContent;
+            internal readonly TXuR node;
+            internal readonly W3e<yyze> constraints;
+            internal lXMi xVariable;
+            internal lXMi yVariable;
+            internal bool horizontalOverlapStart;
+            internal bool horizontalOverlapEnd;
+            internal bool verticalOverlapStart;
+            internal bool verticalOverlapEnd;
+            internal double centerX;
+            internal double centerY;
+            internal double width;
+            internal double height;
+            internal double weight;
+            internal double boundsWidth;
+            internal double boundsHeight;
+            internal double boundsCenterX;
+            internal double boundsCenterY;
+            internal W3e<TXuR> children;
+            internal TXuR parent;
+            internal bool overlapAllowed = true;
+            internal readonly bool checkOverlaps = true;
+
+            internal NodeInfo(TXuR node)
+            {
+                constraints = new W3e<yyze>();
+                this.node = node;
+
+                // Negative weights are rejected when the info is created, before any variable uses
+                // them.
+                if (this.node.bNwT() < 0d)
+                {
+                    throw new ArgumentException("The weight needs to be non-negative.");
+                }
+
+                checkOverlaps = node.wNwP();
+            }
+
+            public void Initialize(RootNode root)
+            {
+                if (node.cNwn() == null)
+                {
+                    root.AddChild(node);
+                }
+
+                children = node.tNwv();
+                var bounds = node.CNwD();
+                centerX = bounds.X + bounds.Width / 2d;
+                centerY = bounds.Y + bounds.Height / 2d;
+                weight = node.bNwT();
+                width = bounds.Width;
+                height = bounds.Height;
+                boundsWidth = bounds.Width;
+                boundsHeight = bounds.Height;
+                parent = node.cNwn();
+                xVariable = new lXMi(weight, centerX);
+                yVariable = new lXMi(weight, centerY);
+                isFixed = node.pNwK();
+            }
+
+            public double RightExtent()
+            {
+                return width / 2d + node.HNwo();
+            }
+
+            internal double LeftExtent()
+            {
+                return width / 2d + node.qNwG();
+            }
+
+            internal double BottomExtent()
+            {
+                return height / 2d + node.ENwQ();
+            }
+
+            internal double TopExtent()
+            {
+                return height / 2d + node.FNwi();
+            }
+        }
+
+        private class RelativePositionConstraint : yyze
+        {
+            private readonly double[] offsets;
+            private readonly TXuR reference;
+            private readonly ConstraintOrientation orientation;
+            private readonly W3e<TXuR> nodes;
+            private readonly VXuM owner;
+
+            internal RelativePositionConstraint(VXuM owner, TXuR reference, W3e<TXuR> nodes, double[] offsets, ConstraintOrientation orientation) : base(owner)
+            {
+                this.owner = owner;
+                this.offsets = offsets;
+                this.reference = reference;
+                this.orientation = orientation;
+                this.nodes = nodes;
+            }
+
+            public override W3e<qXeW> ENDR()
+            {
+                if (orientation == ConstraintOrientation.Horizontal)
+                {
+                    return CreateConstraints(nodes, ConstraintOrientation.Horizontal);
+                }
+
+                if (orientation == ConstraintOrientation.Vertical)
+                {
+                    return CreateConstraints(nodes, ConstraintOrientation.Vertical);
+                }
+
+                throw new ArgumentException("The type is not correctly defined");
+            }
+
+            private W3e<qXeW> CreateConstraints(W3e<TXuR> targets, ConstraintOrientation axis)
+            {
+                var result = new W3e<qXeW>();
+                var referenceInfo = owner.GetInfo(reference);
+
+                for (int i = 0; i < targets.S3H(); i++)
+                {
+                    var target = targets.G39(i);
+                    var targetInfo = owner.GetInfo(target);
+                    var horizontal = axis == ConstraintOrientation.Horizontal;
+                    var referenceVariable = axis == ConstraintOrientation.Horizontal ? referenceInfo.xVariable : referenceInfo.yVariable;
+                    var targetVariable = horizontal ? targetInfo.xVariable : targetInfo.yVariable;
+                    var offset = offsets[i];
+
+                    // A negative offset is expressed by swapping reference and target and negating
+                    // the gap, so the gap handed to KXe7 is never negative. Offsets are read by
+                    // index, so offsets must hold at least as many entries as targets.
+                    if (offset >= 0d)
+                    {
+                        result.K3x(qXeW.KXe7(referenceVariable, offset, targetVariable, true));
+                    }
+                    else
+                    {
+                        result.K3x(qXeW.KXe7(targetVariable, -offset, referenceVariable, true));
+                    }
+                }
+
+                return result;
+            }
+
+            public override void mNTa() {}
+
+            internal override NP3 JNT9()
+            {
+                return NP3.vPG;
+            }
+        }
+
+        private class DistributionConstraint : yyze
+        {
+            internal readonly W3e<TXuR> nodes;
+            internal readonly ConstraintOrientation orientation;
+            internal readonly double minimumGap;
+            private readonly VXuM owner;
+
+            /// <summary>
+            /// A minimum gap of -1 means "none given". ENDR then falls back to the average current
+            /// gap.
+            /// </summary>
+            internal DistributionConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation) : this(owner, nodes, orientation, -1d) {}
+
+            internal DistributionConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation, double minimumGap) : base(owner)
+            {
+                this.owner = owner;
+                this.nodes = nodes;
+                this.orientation = orientation;
+                this.minimumGap = minimumGap;
+            }
+
+            public override W3e<qXeW> ENDR()
+            {
+                var result = new W3e<qXeW>();
+                // The nodes are sorted in place by their trailing edge, so the stored list itself
+                // is reordered before neighbouring pairs are chained.
+                nodes.C3T(new Comparison<TXuR>(CompareByEnd));
+                var gap = Math.Max(GetMaximumInsetSum(), minimumGap);
+
+                // The count check guards GetAverageGap against dividing by zero when only one node
+                // is in the list.
+                if (minimumGap < 0d && nodes.S3H() > 1)
+                {
+                    gap = Math.Max(GetAverageGap(), gap);
+                }
+
+                for (int i = 1; i < nodes.S3H(); i++)
+                {
+                    var previous = nodes.G39(i - 1);
+                    var previousInfo = owner.GetInfo(previous);
+                    var previousVariable = orientation == ConstraintOrientation.Horizontal ? previousInfo.xVariable : previousInfo.yVariable;
+                    var current = nodes.G39(i);
+                    var currentInfo = owner.GetInfo(current);
+                    var currentVariable = orientation == ConstraintOrientation.Horizontal ? currentInfo.xVariable : currentInfo.yVariable;
+                    var distance = gap;
+
+                    if (orientation == ConstraintOrientation.Horizontal)
+                    {
+                        distance += previousInfo.width / 2d;
+                        distance += currentInfo.width / 2d;
+                    }
+                    else
+                    {
+                        distance += previousInfo.height / 2d;
+                        distance += currentInfo.height / 2d;
+                    }
+
+                    // Gap plus the two half sizes is the center-to-center distance. Example: gap
+                    // 10 between widths 40 and 60 gives 10 + 20 + 30 = 60, and 30 at a factor of
+                    // 0.5.
+                    distance *= owner.distanceFactor;
+
+                    // Only at a distance factor of exactly 1 are the zero-weight helper
+                    // constraints added. With a smaller factor only the separation below remains.
+                    if (owner.distanceFactor == 1d)
+                    {
+                        var helper = new lXMi(0d, 0d);
+                        result.K3x(qXeW.KXe7(previousVariable, distance, helper, true));
+                        result.K3x(qXeW.kXeg(currentVariable, 0d, helper));
+                    }
+
+                    var separation = qXeW.kXeg(previousVariable, distance, currentVariable);
+                    separation.cXeE(DP5.OPE);
+                    result.K3x(separation);
+                }
+
+                var alignment = new AlignmentConstraint(owner, nodes, orientation);
+                result.w3P(alignment.ENDR());
+
+                return result;
+            }
+
+            private double GetMaximumInsetSum()
+            {
+                var maximum = 0d;
+
+                for (int i = 1; i < nodes.S3H(); i++)
+                {
+                    var previous = nodes.G39(i - 1);
+                    var current = nodes.G39(i);
+
+                    if (orientation == ConstraintOrientation.Horizontal)
+                    {
+                        maximum = Math.Max(previous.HNwo() + current.qNwG(), maximum);
+                    }
+                    else
+                    {
+                        maximum = Math.Max(previous.FNwi() + current.ENwQ(), maximum);
+                    }
+                }
+
+                return maximum;
+            }
+
+            private double GetAverageGap()
+            {
+                var totalSize = 0d;
+                var minimum = double.MaxValue;
+                var maximum = double.MinValue;
+
+                for (int i = 0; i < nodes.S3H(); i++)
+                {
+                    var bounds = nodes.G39(i).CNwD();
+                    var size = 0d;
+
+                    if (orientation == ConstraintOrientation.Horizontal)
+                    {
+                        size = bounds.Width;
+                    }
+                    else
+                    {
+                        size = bounds.Height;
+                    }
+
+                    totalSize += size;
+                    minimum = Math.Min(orientation == ConstraintOrientation.Horizontal ? bounds.X : bounds.Y, minimum);
+                    maximum = Math.Max(orientation == ConstraintOrientation.Horizontal ? bounds.X + size : bounds.Y + size, maximum);
+                }
+
+                // The free space along the axis is averaged over the n-1 gaps and clamped at 0
+                // when the nodes overlap. Example: widths 10, 20 and 30 spanning 0..100 give (100
+                // - 0 - 60) / 2 = 20.
+                return Math.Max((maximum - minimum - totalSize) / (nodes.S3H() - 1), 0d);
+            }
+
+            public override void mNTa() {}
+
+            internal override NP3 JNT9()
+            {
+                return NP3.gPo;
+            }
+
+            private int CompareByEnd(TXuR first, TXuR second)
+            {
+                var firstInfo = owner.GetInfo(first);
+                var secondInfo = owner.GetInfo(second);
+                var firstEnd = orientation == ConstraintOrientation.Horizontal ? firstInfo.centerX + firstInfo.width / 2d : firstInfo.centerY + firstInfo.height / 2d;
+                var secondEnd = orientation == ConstraintOrientation.Horizontal ? secondInfo.centerX + secondInfo.width / 2d : secondInfo.centerY + secondInfo.height / 2d;
+
+                return H7n.q7c(firstEnd, secondEnd);
+            }
+        }
+
+        private class BetweenConstraint : yyze
+        {
+            internal readonly TXuR first;
+            internal readonly TXuR second;
+            internal readonly TXuR middle;
+            internal readonly bool strict;
+            private readonly VXuM owner;
+
+            internal BetweenConstraint(VXuM owner, TXuR first, TXuR second, TXuR middle, bool strict) : base(owner)
+            {
+                this.owner = owner;
+                this.first = first;
+                this.second = second;
+                this.middle = middle;
+                this.strict = strict;
+            }
+
+            public override W3e<qXeW> ENDR()
+            {
+                var firstInfo = owner.GetInfo(first);
+                var secondInfo = owner.GetInfo(second);
+                var middleInfo = owner.GetInfo(middle);
+                var result = new W3e<qXeW>();
+                // The middle node's center must lie at least half its size beyond the first node
+                // and before the second node, on both axes.
+                result.K3x(qXeW.KXe7(firstInfo.xVariable, middleInfo.width / 2d, middleInfo.xVariable, strict));
+                result.K3x(qXeW.KXe7(firstInfo.yVariable, middleInfo.height / 2d, middleInfo.yVariable, strict));
+                result.K3x(qXeW.KXe7(middleInfo.xVariable, middleInfo.width / 2d, secondInfo.xVariable, strict));
+                result.K3x(qXeW.KXe7(middleInfo.yVariable, middleInfo.height / 2d, secondInfo.yVariable, strict));
+
+                return result;
+            }
+
+            public override void mNTa() {}
+
+            internal override NP3 JNT9()
+            {
+                return NP3.cPO;
+            }
+        }
+
+        private class SeparationConstraint : yyze
+        {
+            internal readonly W3e<TXuR> firstNodes;
+            internal readonly W3e<TXuR> secondNodes;
+            internal readonly ConstraintOrientation orientation;
+            internal readonly DP5 priority;
+            internal readonly bool absoluteDistance;
+            private readonly double distance;
+            private readonly VXuM owner;
+
+            internal SeparationConstraint(VXuM owner, W3e<TXuR> firstNodes, ConstraintOrientation orientation, W3e<TXuR> secondNodes, double distance, DP5 priority, bool absoluteDistance) : base(owner)
+            {
+                this.owner = owner;
+                this.orientation = orientation;
+                this.firstNodes = firstNodes;
+                this.secondNodes = secondNodes;
+                this.distance = distance;
+                this.priority = priority;
+                this.absoluteDistance = absoluteDistance;
+            }
+
+            public override W3e<qXeW> ENDR()
+            {
+                var result = new W3e<qXeW>();
+
+                if (firstNodes.S3H() == 1 || secondNodes.S3H() == 1)
+                {
+                    var singleFirst = firstNodes.S3H() == 1;
+                    var single = singleFirst ? firstNodes.G39(0) : secondNodes.G39(0);
+                    var singleInfo = owner.GetInfo(single);
+                    var singleVariable = orientation == ConstraintOrientation.Horizontal ? singleInfo.xVariable : singleInfo.yVariable;
+                    var singleExtent = GetExtent(singleInfo, singleFirst);
+                    var others = singleFirst ? secondNodes : firstNodes;
+
+                    for (int i = 0; i < others.S3H(); i++)
+                    {
+                        var other = others.G39(i);
+                        result.K3x(CreateSingleConstraint(singleVariable, singleExtent, other, singleFirst));
+                    }
+                }
+                else
+                {
+                    var midline = new lXMi(0d, 0d);
+
+                    for (int j = 0; j < firstNodes.S3H(); j++)
+                    {
+                        var node = firstNodes.G39(j);
+                        result.K3x(CreateMidlineConstraint(midline, node, true));
+                    }
+
+                    for (int k = 0; k < secondNodes.S3H(); k++)
+                    {
+                        var node = secondNodes.G39(k);
+                        result.K3x(CreateMidlineConstraint(midline, node, false));
+                    }
+                }
+
+                return result;
+            }
+
+            private qXeW CreateSingleConstraint(lXMi singleVariable, double singleExtent, TXuR other, bool singleFirst)
+            {
+                var otherInfo = owner.GetInfo(other);
+                // With an absolute distance, the value is used as the center gap as given.
+                // Otherwise both facing extents are added to it.
+                var gap = absoluteDistance ? distance : singleExtent + distance + GetExtent(otherInfo, !singleFirst);
+                var otherVariable = orientation == ConstraintOrientation.Horizontal ? otherInfo.xVariable : otherInfo.yVariable;
+                var source = singleFirst
+                                   ? singleVariable
+                                   : otherVariable;
+
+                var target = singleFirst ? otherVariable : singleVariable;
+                var constraint = qXeW.kXeg(source, gap, target);
+                constraint.cXeE(priority);
+
+                return constraint;
+            }
+
+            private qXeW CreateMidlineConstraint(lXMi midline, TXuR node, bool before)
+            {
+                var info = owner.GetInfo(node);
+                // Each side keeps half the distance plus its own extent from the shared midline,
+                // so the two sets end up at least the full distance apart.
+                var gap = absoluteDistance ? distance / 2d : GetExtent(info, before) + distance / 2d;
+                var variable = orientation == ConstraintOrientation.Horizontal ? info.xVariable : info.yVariable;
+                var source = before
+                                   ? variable
+                                   : midline;
+
+                var target = before ? midline : variable;
+                var constraint = qXeW.kXeg(source, gap, target);
+                constraint.cXeE(priority);
+
+                return constraint;
+            }
+
+            private double GetExtent(NodeInfo info, bool trailing)
+            {
+                double result;
+
+                if (trailing)
+                {
+                    if (orientation == ConstraintOrientation.Horizontal)
+                    {
+                        result = info.RightExtent();
+                    }
+                    else
+                    {
+                        result = info.BottomExtent();
+                    }
+                }
+                else
+                {
+                    if (orientation == ConstraintOrientation.Horizontal)
+                    {
+                        result = info.LeftExtent();
+                    }
+                    else
+                    {
+                        result = info.TopExtent();
+                    }
+                }
+
+                return result;
+            }
+
+            public override void mNTa() {}
+
+            internal override NP3 JNT9()
+            {
+                return NP3.dPP;
+            }
+        }
+
+        private class HierarchicalSeparationConstraint : yyze
+        {
+            internal readonly TXuR source;
+            internal readonly TXuR target;
+            internal TXuR sourceAncestor;
+            internal TXuR targetAncestor;
+            internal readonly ConstraintOrientation orientation;
+            private readonly double distance;
+            private readonly VXuM owner;
+
+            internal HierarchicalSeparationConstraint(VXuM owner, TXuR source, ConstraintOrientation orientation, TXuR target, double distance) : base(owner)
+            {
+                this.owner = owner;
+                this.orientation = orientation;
+                this.source = source;
+                this.target = target;
+                this.distance = distance;
+            }
+
+            public override W3e<qXeW> ENDR()
+            {
+                var result = new W3e<qXeW>();
+                var horizontal = orientation == ConstraintOrientation.Horizontal;
+                double sourceOffset;
+                double targetOffset;
+
+                if (ReferenceEquals(sourceAncestor, source))
+                {
+                    sourceOffset = 0d;
+                }
+                else
+                {
+                    var ancestorCenter = GetContentCenter(sourceAncestor, horizontal);
+                    var sourceInfo = owner.GetInfo(source);
+                    sourceOffset = (horizontal ? sourceInfo.centerX : sourceInfo.centerY) - ancestorCenter;
+                }
+
+                if (ReferenceEquals(targetAncestor, target))
+                {
+                    targetOffset = 0d;
+                }
+                else
+                {
+                    var ancestorCenter = GetContentCenter(targetAncestor, horizontal);
+                    var targetInfo = owner.GetInfo(target);
+                    targetOffset = ancestorCenter - (horizontal ? targetInfo.centerX : targetInfo.centerY);
+                }
+
+                var sourceVariable = horizontal ? owner.GetInfo(sourceAncestor).xVariable : owner.GetInfo(sourceAncestor).yVariable;
+                var targetVariable = horizontal ? owner.GetInfo(targetAncestor).xVariable : owner.GetInfo(targetAncestor).yVariable;
+                // The gap between the two sibling ancestors is adjusted so the distance holds
+                // between the original nodes. Example: the source 15 right of its ancestor's
+                // content center and the target 5 left of its own give 15 + distance + 5.
+                result.K3x(qXeW.kXeg(sourceVariable, sourceOffset + distance + targetOffset, targetVariable));
+
+                return result;
+            }
+
+            private double GetContentCenter(TXuR group, bool horizontal)
+            {
+                var minimum = double.MaxValue;
+                var maximum = double.MinValue;
+                var children = group.tNwv();
+
+                for (int i = 0; i < children.S3H(); i++)
+                {
+                    var info = owner.GetInfo(children.G39(i));
+                    minimum = Math.Min(minimum, horizontal ? info.boundsCenterX - info.boundsWidth * 0.5 : info.boundsCenterY - info.boundsHeight * 0.5);
+                    maximum = Math.Max(maximum, horizontal ? info.boundsCenterX + info.boundsWidth * 0.5 : info.boundsCenterY + info.boundsHeight * 0.5);
+                }
+
+                // Midpoint of the children's outer bounds along the axis. The result is only
+                // defined when the group has children.
+                return minimum + (maximum - minimum) * 0.5;
+            }
+
+            /// <summary>
+            /// This finds, for source and target, the ancestors that are siblings under their
+            /// deepest common parent, so the separation can be applied at that level. It returns
+            /// false when one node is an ancestor of the other, because then no sibling pair
+            /// exists.
+            /// </summary>
+            public bool ResolveAncestors()
+            {
+                // If the two nodes are the same or already siblings, they are their own ancestors
+                // and no offset is needed.
+                if (ReferenceEquals(source, target) || ReferenceEquals(source.cNwn(), target.cNwn()))
+                {
+                    sourceAncestor = source;
+                    targetAncestor = target;
+
+                    return true;
+                }
+
+                var sourceAncestors = new W3e<TXuR>();
+                var ancestorSet = new HashSet<TXuR>();
+
+                if (source.cNwn() == null)
+                {
+                    sourceAncestor = source;
+                }
+                else
+                {
+                    var ancestor = source;
+
+                    while (ancestor.cNwn() != null)
+                    {
+                        ancestor = ancestor.cNwn();
+
+                        if (ReferenceEquals(ancestor, target))
+                        {
+                            return false;
+                        }
+
+                        ancestorSet.Add(ancestor);
+                        sourceAncestors.K3x(ancestor);
+                    }
+                }
+
+                // The null entry stands for the level above the topmost ancestor. Because of it, a
+                // common parent of null, meaning both chains end at top level, is still found in
+                // the loop below.
+                sourceAncestors.K3x(null);
+                var current = target;
+
+                for (; current.cNwn() != null; )
+                {
+                    var parent = current.cNwn();
+
+                    if (ReferenceEquals(parent, source))
+                    {
+                        return false;
+                    }
+
+                    // The climb stops at the first ancestor of the target that is also an ancestor
+                    // of the source. current is then the target-side child of the common ancestor.
+                    if (ancestorSet.Contains(parent))
+                    {
+                        break;
+                    }
+
+                    current = parent;
+                }
+
+                targetAncestor = current;
+                var commonAncestor = targetAncestor.cNwn();
+
+                for (int i = 0; i < sourceAncestors.S3H(); i++)
+                {
+                    if (!ReferenceEquals(sourceAncestors.G39(i), commonAncestor))
+                    {
+                        continue;
+                    }
+
+                    // The source-side sibling is the entry just before the common ancestor in the
+                    // chain. Index 0 means the source itself is a direct child of it.
+                    sourceAncestor = i == 0 ? source : sourceAncestors.G39(i - 1);
+                }
+
+                return true;
+            }
+
+            public override void mNTa() {}
+
+            internal override NP3 JNT9()
+            {
+                return NP3.SP8;
+            }
+        }
+
+        private class AlignmentConstraint : yyze
+        {
+            internal readonly W3e<TXuR> nodes;
+            internal readonly ConstraintOrientation orientation;
+            internal readonly double range;
+            private readonly VXuM owner;
+
+            internal AlignmentConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation, double range) : this(owner, nodes, orientation)
+            {
+                this.range = range;
+            }
+
+            internal AlignmentConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation) : base(owner)
+            {
+                this.owner = owner;
+                this.orientation = orientation;
+                this.nodes = nodes;
+                range = double.NaN;
+            }
+
+            public override W3e<qXeW> ENDR()
+            {
+                // NaN marks "no range given", which means exact alignment. Any number, including
+                // 0, selects the range form.
+                if (double.IsNaN(range))
+                {
+                    return CreateExactAlignment();
+                }
+
+                return CreateRangeAlignment();
+            }
+
+            private W3e<qXeW> CreateExactAlignment()
+            {
+                var result = new W3e<qXeW>();
+
+                if (nodes.q3k())
+                {
+                    return result;
+                }
+
+                var first = nodes.G39(0);
+
+                // Every node is aligned against the first one, so n nodes yield n-1 constraints.
+                // An empty list yields none.
+                for (int i = 1; i < nodes.S3H(); i++)
+                {
+                    var node = nodes.G39(i);
+                    result.K3x(Align(first, node));
+                }
+
+                return result;
+            }
+
+            private W3e<qXeW> CreateRangeAlignment()
+            {
+                var result = new W3e<qXeW>();
+
+                if (nodes.q3k())
+                {
+                    return result;
+                }
+
+                var lower = new lXMi(0d, 0d);
+                var upper = new lXMi(0d, 0d);
+                var first = nodes.G39(0);
+
+                // A horizontal alignment puts nodes on one row, so it works on y; a vertical
+                // alignment works on x.
+                var firstVariable = orientation == ConstraintOrientation.Horizontal ? owner.GetInfo(first).yVariable : owner.GetInfo(first).xVariable;
+
+                // The window borders lie half the range on each side of the first node. The other
+                // nodes are kept between the two borders. Example: range 40 with the first node at
+                // y = 100 gives lower ≤ 80 and upper ≥ 120.
+                result.K3x(qXeW.KXe7(lower, range / 2d, firstVariable, true));
+                result.K3x(qXeW.KXe7(firstVariable, range / 2d, upper, true));
+
+                for (int i = 1; i < nodes.S3H(); i++)
+                {
+                    var node = nodes.G39(i);
+                    result.K3x(Bound(node, true, lower, upper));
+                    result.K3x(Bound(node, false, lower, upper));
+                }
+
+                return result;
+            }
+
+            private qXeW Align(TXuR first, TXuR second)
+            {
+                var firstVariable = orientation == ConstraintOrientation.Horizontal ? owner.GetInfo(first).yVariable : owner.GetInfo(first).xVariable;
+                var secondVariable = orientation == ConstraintOrientation.Horizontal ? owner.GetInfo(second).yVariable : owner.GetInfo(second).xVariable;
+
+                return qXeW.KXe7(firstVariable, 0d, secondVariable, true);
+            }
+
+            private qXeW Bound(TXuR node, bool lowerBound, lXMi lower, lXMi upper)
+            {
+                var variable = orientation == ConstraintOrientation.Horizontal ? owner.GetInfo(node).yVariable : owner.GetInfo(node).xVariable;
+
+                if (lowerBound)
+                {
+                    var constraint = qXeW.kXeg(lower, 0d, variable);
+                    constraint.cXeE(DP5.uPL);
+
+                    return constraint;
+                }
+                else
+                {
+                    var constraint = qXeW.kXeg(variable, 0d, upper);
+                    constraint.cXeE(DP5.uPL);
+
+                    return constraint;
+                }
+            }
+
+            public override void mNTa() {}
+
+            internal override NP3 JNT9()
+            {
+                return NP3.OPx;
+            }
+        }
+
+        private class BandConstraint : yyze
+        {
+            internal readonly W3e<TXuR> nodes;
+            internal readonly ConstraintOrientation orientation;
+            internal readonly double size;
+            internal readonly bool fixedPosition;
+            internal readonly double position;
+            private readonly VXuM owner;
+            private readonly DP5 priority = DP5.gPm;
+
+            internal BandConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation, double size, bool fixedPosition, double position, DP5 priority) : base(owner)
+            {
+                this.owner = owner;
+                this.nodes = nodes;
+                this.orientation = orientation;
+                this.size = size;
+                this.fixedPosition = fixedPosition;
+                this.position = position;
+                this.priority = priority;
+            }
+
+            internal BandConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation, double size, DP5 priority) : this(owner, nodes, orientation, size, false, 0d, priority) {}
+
+            internal BandConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation, double position, double size, DP5 priority) : this(owner, nodes, orientation, size, true, position, priority) {}
+
+            public override W3e<qXeW> ENDR()
+            {
+                var result = new W3e<qXeW>();
+                // With a fixed position both band borders get weight 1000000, so the band stays at
+                // the requested position. Without one the weight is 0 and the band floats freely.
+                var start = new lXMi(fixedPosition ? 1000000d : 0d, position);
+                var end = new lXMi(fixedPosition ? 1000000d : 0d, position);
+                // Together with the border constraints, the node bounds lie within start..end, and
+                // the band spans size from start to end.
+                result.K3x(qXeW.KXe7(start, size, end, true));
+
+                for (int i = 0; i < nodes.S3H(); i++)
+                {
+                    var node = nodes.G39(i);
+                    var info = owner.GetInfo(node);
+                    // A horizontal band is a horizontal strip, so it limits the y coordinates. Its
+                    // leading and trailing sides use the top and bottom extents.
+                    var variable = orientation == ConstraintOrientation.Horizontal ? info.yVariable : info.xVariable;
+                    var leadingExtent = orientation == ConstraintOrientation.Horizontal ? info.TopExtent() : info.LeftExtent();
+                    var leading = qXeW.kXeg(start, leadingExtent, variable);
+                    leading.cXeE(priority);
+                    result.K3x(leading);
+                    var trailingExtent = orientation == ConstraintOrientation.Horizontal ? info.BottomExtent() : info.RightExtent();
+                    var trailing = qXeW.kXeg(variable, trailingExtent, end);
+                    trailing.cXeE(priority);
+                    result.K3x(trailing);
+                }
+
+                return result;
+            }
+
+            public override void mNTa() {}
+
+            internal override NP3 JNT9()
+            {
+                return NP3.APM;
+            }
+        }
+
+        private class SequenceConstraint : yyze
+        {
+            internal readonly W3e<TXuR> nodes;
+            internal readonly ConstraintOrientation orientation;
+            private readonly VXuM owner;
+
+            internal SequenceConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation) : base(owner)
+            {
+                this.owner = owner;
+                Byzr(nodes);
+                gyzP(nodes.G39(0));
+                Lyzx(nodes);
+                this.nodes = nodes;
+                this.orientation = orientation;
+            }
+
+            public override W3e<qXeW> ENDR()
+            {
+                var result = new W3e<qXeW>();
+
+                for (int i = 0; i < nodes.S3H() - 1; i++)
+                {
+                    var node = nodes.G39(i);
+                    var next = nodes.G39(i + 1);
+                    result.K3x(CreateOrder(node, next));
+                }
+
+                return result;
+            }
+
+            private qXeW CreateOrder(TXuR first, TXuR second)
+            {
+                var firstInfo = owner.GetInfo(first);
+                var firstVariable = orientation == ConstraintOrientation.Horizontal ? firstInfo.xVariable : firstInfo.yVariable;
+                var secondInfo = owner.GetInfo(second);
+                var secondVariable = orientation == ConstraintOrientation.Horizontal ? secondInfo.xVariable : secondInfo.yVariable;
+                var firstExtent = orientation == ConstraintOrientation.Horizontal ? firstInfo.RightExtent() : firstInfo.BottomExtent();
+                var secondExtent = orientation == ConstraintOrientation.Horizontal ? secondInfo.LeftExtent() : secondInfo.TopExtent();
+                // Consecutive nodes are ordered with their facing extents as the minimum center
+                // distance. Example: right extent 20 and left extent 15 give 35.
+                var distance = firstExtent + secondExtent;
+
+                return qXeW.kXeg(firstVariable, distance, secondVariable);
+            }
+
+            public override void mNTa() {}
+
+            internal override NP3 JNT9()
+            {
+                return NP3.gPe;
+            }
+        }
+
+        private class FixedPositionConstraint : yyze
+        {
+            internal readonly W3e<TXuR> nodes;
+            internal readonly lXMi originX;
+            internal readonly lXMi originY;
+            private readonly VXuM owner;
+
+            internal FixedPositionConstraint(VXuM owner, W3e<TXuR> nodes) : base(owner)
+            {
+                this.owner = owner;
+                this.nodes = nodes;
+                // A weight of 1000000 makes the origin far stiffer than any node variable, so
+                // moving it costs the solver much more than moving nodes. The origin stays close
+                // to 0, and fixed children keep their absolute coordinates relative to it.
+                originX = new lXMi(1000000d, 0d);
+                originY = new lXMi(1000000d, 0d);
+            }
+
+            public override W3e<qXeW> ENDR()
+            {
+                var result = new W3e<qXeW>();
+
+                for (int i = 0; i < nodes.S3H(); i++)
+                {
+                    var node = nodes.G39(i);
+                    var info = owner.GetInfo(node);
+
+                    // The gap passed to KXe7 is kept non-negative by swapping the operand order
+                    // for negative coordinates. Example: centerX = -40 gives x + 40 = origin,
+                    // while centerX = 40 gives origin + 40 = x.
+                    var horizontal = info.centerX < 0d
+                                   ? qXeW.KXe7(info.xVariable, -info.centerX, originX, true)
+                                   : qXeW.KXe7(originX, info.centerX, info.xVariable, true);
+
+                    var vertical = info.centerY < 0d
+                                ? qXeW.KXe7(info.yVariable, -info.centerY, originY, true)
+                                : qXeW.KXe7(originY, info.centerY, info.yVariable, true);
+
+                    horizontal.cXeE(DP5.PPN);
+                    vertical.cXeE(DP5.PPN);
+                    result.K3x(horizontal);
+                    result.K3x(vertical);
+                }
+
+                return result;
+            }
+
+            public override void mNTa() {}
+
+            internal override NP3 JNT9()
+            {
+                return NP3.IPR;
+            }
+        }
+
+        private class GridConstraint : yyze
+        {
+            internal W3e<TXuR> nodes;
+            internal readonly LayoutGrid grid;
+            internal readonly IMapper<TXuR, LayoutGrid.CellDescriptor> cellMapper;
+            internal readonly W3e<TXuR> rowDelimiters;
+            internal readonly W3e<TXuR> columnDelimiters;
+            internal lXMi[] rowVariables;
+            internal lXMi[] columnVariables;
+            internal lXMi rowCenter;
+            internal lXMi columnCenter;
+            internal readonly bool createsDelimiters;
+            private W3e<qXeW> constraints;
+            private readonly VXuM owner;
+
+            internal GridConstraint(VXuM owner, W3e<TXuR> rowDelimiters, W3e<TXuR> columnDelimiters, LayoutGrid grid, IMapper<TXuR, LayoutGrid.CellDescriptor> cellMapper) : base(owner)
+            {
+                this.owner = owner;
+                this.rowDelimiters = rowDelimiters;
+                this.columnDelimiters = columnDelimiters;
+                this.grid = grid;
+                this.cellMapper = cellMapper;
+            }
+
+            internal GridConstraint(VXuM owner, LayoutGrid grid, IMapper<TXuR, LayoutGrid.CellDescriptor> cellMapper) : base(owner)
+            {
+                this.owner = owner;
+                this.grid = grid;
+                this.cellMapper = cellMapper;
+                createsDelimiters = true;
+            }
+
+            public override W3e<qXeW> ENDR()
+            {
+                SetConstraints(new W3e<qXeW>());
+
+                if (createsDelimiters)
+                {
+                    var rowCount = grid.x7zk().Count;
+                    var columnCount = grid.a7zh().Count;
+
+                    SetConstraints(new W3e<qXeW>());
+                    // There is one delimiter more than rows. Delimiter i is the top of row i, and
+                    // delimiter i+1 is its bottom.
+                    rowVariables = new lXMi[rowCount + 1];
+                    columnVariables = new lXMi[columnCount + 1];
+                    rowCenter = new lXMi(0d, 0d);
+                    columnCenter = new lXMi(0d, 0d);
+
+                    var totalHeight = AddRowConstraints(grid);
+                    var totalWidth = AddColumnConstraints(grid);
+
+                    AddNodeConstraints(nodes, cellMapper);
+
+                    var halfHeight = totalHeight / 2d;
+                    CenterRows(halfHeight);
+                    var halfWidth = totalWidth / 2d;
+                    CenterColumns(halfWidth);
+
+                    return GetConstraints();
+                }
+
+                rowVariables = new lXMi[rowDelimiters.S3H()];
+
+                for (int j = 0; j < rowDelimiters.S3H(); j++)
+                {
+                    rowVariables[j] = owner.GetInfo(rowDelimiters.G39(j)).yVariable;
+                }
+
+                columnVariables = new lXMi[columnDelimiters.S3H()];
+
+                for (int k = 0; k < columnDelimiters.S3H(); k++)
+                {
+                    columnVariables[k] = owner.GetInfo(columnDelimiters.G39(k)).xVariable;
+                }
+
+                AddRowConstraints(grid);
+                AddColumnConstraints(grid);
+                AddNodeConstraints(nodes, cellMapper);
+
+                return GetConstraints();
+            }
+
+            private double AddRowConstraints(LayoutGrid layoutGrid)
+            {
+                var rows = layoutGrid.x7zk();
+
+                if (createsDelimiters)
+                {
+                    // Only the first delimiter is given weight 1 here. All inner delimiters get
+                    // weight 0, and CenterRows gives the last one weight 1 as well.
+                    rowVariables[0] = new lXMi(1d, 0d);
+                }
+
+                double total = 0d;
+
+                foreach (var row in rows)
+                {
+                    var index = row.Index;
+                    var bottomPadding = row.BottomPadding;
+                    var topPadding = row.TopPadding;
+                    // A row is never shorter than its two paddings together. Example: minimum 20
+                    // with paddings 8 + 16 gives 24.
+                    var height = Math.Max(row.MinimumHeight, bottomPadding + topPadding);
+                    total += height;
+
+                    if (createsDelimiters)
+                    {
+                        rowVariables[index + 1] = new lXMi(0d, 0d);
+                    }
+
+                    var constraint = qXeW.kXeg(rowVariables[index], height, rowVariables[index + 1]);
+                    constraint.cXeE(DP5.uPL);
+                    GetConstraints().K3x(constraint);
+                }
+
+                return total;
+            }
+
+            private double AddColumnConstraints(LayoutGrid layoutGrid)
+            {
+                var columns = layoutGrid.a7zh();
+
+                if (createsDelimiters)
+                {
+                    columnVariables[0] = new lXMi(1d, 0d);
+                }
+
+                double total = 0d;
+
+                foreach (var column in columns)
+                {
+                    var index = column.Index;
+                    var leftPadding = column.LeftPadding;
+                    var rightPadding = column.RightPadding;
+                    var width = Math.Max(column.MinimumWidth, leftPadding + rightPadding);
+                    total += width;
+
+                    if (createsDelimiters)
+                    {
+                        columnVariables[index + 1] = new lXMi(0d, 0d);
+                    }
+
+                    var constraint = qXeW.kXeg(columnVariables[index], width, columnVariables[index + 1]);
+                    constraint.cXeE(DP5.uPL);
+                    GetConstraints().K3x(constraint);
+                }
+
+                return total;
+            }
+
+            private LayoutGrid.Column[] GetColumnRange(LayoutGrid.CellDescriptor descriptor)
+            {
+                int minimumIndex = int.MaxValue;
+                int maximumIndex = int.MinValue;
+                LayoutGrid.Column firstColumn = null;
+                LayoutGrid.Column lastColumn = null;
+
+                foreach (var cell in descriptor.Cells)
+                {
+                    var column = cell.Column;
+                    int index = column.Index;
+
+                    // This tracks the lowest and highest column index among the descriptor's
+                    // cells. Both entries stay null when the descriptor has no cells.
+                    if (minimumIndex > index)
+                    {
+                        minimumIndex = index;
+                        firstColumn = column;
+                    }
+
+                    if (maximumIndex >= index)
+                    {
+                        continue;
+                    }
+
+                    maximumIndex = index;
+                    lastColumn = column;
+                }
+
+                return new[]
+                       {
+                               firstColumn,
+                               lastColumn
+                       };
+            }
+
+            private LayoutGrid.Row[] GetRowRange(LayoutGrid.CellDescriptor descriptor)
+            {
+                int minimumIndex = int.MaxValue;
+                int maximumIndex = int.MinValue;
+                LayoutGrid.Row firstRow = null;
+                LayoutGrid.Row lastRow = null;
+
+                foreach (var cell in descriptor.Cells)
+                {
+                    var row = cell.Row;
+                    int index = row.Index;
+
+                    if (minimumIndex > index)
+                    {
+                        minimumIndex = index;
+                        firstRow = row;
+                    }
+
+                    if (maximumIndex >= index)
+                    {
+                        continue;
+                    }
+
+                    maximumIndex = index;
+                    lastRow = row;
+                }
+
+                return new[]
+                       {
+                               firstRow,
+                               lastRow
+                       };
+            }
+
+            private void AddNodeConstraints(W3e<TXuR> gridNodes, IMapper<TXuR, LayoutGrid.CellDescriptor> mapper)
+            {
+                for (int i = 0; i < gridNodes.S3H(); i++)
+                {
+                    var node = gridNodes.G39(i);
+
+                    // Only nodes without a parent are tied to grid cells here. Nested nodes follow
+                    // their group, and CheckCellAssignment requires them to share its cell.
+                    if (!ReferenceEquals(node.cNwn(), null))
+                    {
+                        continue;
+                    }
+
+                    var info = owner.nodeInfoMap[node];
+                    var descriptor = mapper[node];
+
+                    if (descriptor == null)
+                    {
+                        continue;
+                    }
+
+                    var rowRange = GetRowRange(descriptor);
+                    var firstRow = rowRange[0];
+                    var lastRow = rowRange[1];
+                    // A node spanning several rows is bounded above by the top of its first row
+                    // and below by the bottom delimiter of its last row. The row paddings are
+                    // added to the node's own extents.
+                    var top = rowVariables[firstRow.Index];
+                    var bottom = rowVariables[lastRow.Index + 1];
+                    GetConstraints().K3x(qXeW.kXeg(top, firstRow.TopPadding + info.TopExtent(), info.yVariable));
+                    GetConstraints().K3x(qXeW.kXeg(info.yVariable, lastRow.BottomPadding + info.BottomExtent(), bottom));
+                    var columnRange = GetColumnRange(descriptor);
+                    var firstColumn = columnRange[0];
+                    var lastColumn = columnRange[1];
+                    var left = columnVariables[firstColumn.Index];
+                    var right = columnVariables[lastColumn.Index + 1];
+                    GetConstraints().K3x(qXeW.kXeg(left, firstColumn.LeftPadding + info.LeftExtent(), info.xVariable));
+                    GetConstraints().K3x(qXeW.kXeg(info.xVariable, lastColumn.RightPadding + info.RightExtent(), right));
+                }
+            }
+
+            private void CenterRows(double halfHeight)
+            {
+                rowCenter.qXMH(halfHeight);
+                // Both outer delimiters and the center start at half the total height. The
+                // constraints below then force half the height on each side of the center.
+                rowVariables[0].qXMH(halfHeight);
+                rowVariables[rowVariables.Length - 1].qXMH(halfHeight);
+                rowVariables[rowVariables.Length - 1].dXMa(1d);
+                var upper = qXeW.kXeg(rowVariables[0], halfHeight, rowCenter);
+                upper.cXeE(DP5.uPL);
+                var lower = qXeW.kXeg(rowCenter, halfHeight, rowVariables[rowVariables.Length - 1]);
+                lower.cXeE(DP5.uPL);
+                GetConstraints().K3x(upper);
+                GetConstraints().K3x(lower);
+            }
+
+            private void CenterColumns(double halfWidth)
+            {
+                columnCenter.qXMH(halfWidth);
+                columnVariables[0].qXMH(halfWidth);
+                columnVariables[columnVariables.Length - 1].qXMH(halfWidth);
+                columnVariables[columnVariables.Length - 1].dXMa(1d);
+                var leftHalf = qXeW.kXeg(columnVariables[0], halfWidth, columnCenter);
+                leftHalf.cXeE(DP5.uPL);
+                var rightHalf = qXeW.kXeg(columnCenter, halfWidth, columnVariables[columnVariables.Length - 1]);
+                rightHalf.cXeE(DP5.uPL);
+                GetConstraints().K3x(leftHalf);
+                GetConstraints().K3x(rightHalf);
+            }
+
+            internal W3e<qXeW> GetConstraints()
+            {
+                return constraints;
+            }
+
+            internal void SetConstraints(W3e<qXeW> value)
+            {
+                constraints = value;
+            }
+
+            public override void mNTa()
+            {
+                if (!createsDelimiters)
+                {
+                    return;
+                }
+
+                // Between solver rounds the center and both outer delimiters are reset to the
+                // midpoint of the current outer values. This recentring applies only to delimiters
+                // this constraint created itself.
+                var rowMiddle = (rowVariables[0].RXMc() + rowVariables[rowVariables.Length - 1].RXMc()) / 2d;
+                rowCenter.qXMH(rowMiddle);
+                rowVariables[0].qXMH(rowMiddle);
+                rowVariables[rowVariables.Length - 1].qXMH(rowMiddle);
+                var columnMiddle = (columnVariables[0].RXMc() + columnVariables[columnVariables.Length - 1].RXMc()) / 2d;
+                columnCenter.qXMH(columnMiddle);
+                columnVariables[0].qXMH(columnMiddle);
+                columnVariables[columnVariables.Length - 1].qXMH(columnMiddle);
+            }
+
+            internal override NP3 JNT9()
+            {
+                return NP3.EPl;
+            }
+        }
+
+        private class InclusionConstraint : yyze
+        {
+            private readonly TXuR node;
+            private readonly TXuR otherNode;
+            private readonly ConstraintOrientation orientation;
+            private readonly double distance;
+            private readonly VXuM owner;
+
+            public InclusionConstraint(VXuM owner, TXuR node, TXuR otherNode, ConstraintOrientation orientation, double distance) : base(owner)
+            {
+                this.owner = owner;
+                this.node = node;
+                this.otherNode = otherNode;
+                this.orientation = orientation;
+                this.distance = distance;
+            }
+
+            public override W3e<qXeW> ENDR()
+            {
+                return CreateConstraints();
+            }
+
+            public override void mNTa() {}
+
+            internal override NP3 JNT9()
+            {
+                return NP3.cPY;
+            }
+
+            private W3e<qXeW> CreateConstraints()
+            {
+                var result = new W3e<qXeW>(4);
+                var start = new lXMi(0d, 0d);
+                var end = new lXMi(0d, 0d);
+                var nodeInfo = owner.GetInfo(node);
+                var nodeVariable = orientation == ConstraintOrientation.Horizontal ? nodeInfo.xVariable : nodeInfo.yVariable;
+                var otherInfo = owner.GetInfo(otherNode);
+                var otherVariable = orientation == ConstraintOrientation.Horizontal ? otherInfo.xVariable : otherInfo.yVariable;
+
+                // The other node is kept between start and end, and the node itself lies at least
+                // its extent plus the other's extent plus the distance from both. Together these
+                // place the other node inside the node's span.
+                var leadingDistance = (orientation == ConstraintOrientation.Horizontal
+                               ? nodeInfo.LeftExtent() + otherInfo.RightExtent()
+                               : nodeInfo.TopExtent()
+                               + otherInfo.BottomExtent()) + distance;
+
+                result.K3x(qXeW.KXe7(start, leadingDistance, nodeVariable, true));
+
+                var trailingDistance = (orientation == ConstraintOrientation.Horizontal
+                                ? nodeInfo.RightExtent() + otherInfo.LeftExtent()
+                                : nodeInfo.BottomExtent()
+                                + otherInfo.TopExtent()) + distance;
+
+                result.K3x(qXeW.KXe7(nodeVariable, trailingDistance, end, true));
+                result.K3x(qXeW.kXeg(start, 0d, otherVariable));
+                result.K3x(qXeW.kXeg(otherVariable, 0d, end));
+
+                return result;
+            }
+        }
+
+        private sealed class PendingSeparation
+        {
+            private readonly lXMi source;
+            private readonly lXMi target;
+            private readonly double distance;
+            private readonly NP3 type;
+
+            internal PendingSeparation(lXMi source, double distance, lXMi target, NP3 type)
+            {
+                this.source = source;
+                this.distance = distance;
+                this.target = target;
+                this.type = type;
+            }
+
+            public qXeW Create()
+            {
+                var constraint = qXeW.uXe2(source, distance, target, type);
+                constraint.cXeE(DP5.JPA);
+
+                return constraint;
+            }
+        }
+
+        private sealed class OverlapCollector : UXaO.iNAo
+        {
+            private readonly HyBt filter;
+            private readonly W3e<TXuR[]> pairs;
+
+            internal OverlapCollector(HyBt filter)
+            {
+                pairs = new W3e<TXuR[]>();
+                this.filter = filter;
+            }
+
+            public void tNJY(object a, object b)
+            {
+                var firstBox = (NodeBox)a;
+                var secondBox = (NodeBox)b;
+
+                if (firstBox == null || secondBox == null)
+                {
+                    return;
+                }
+
+                // A pair is reported only if at least one box requires separation.
+                if (!firstBox.RequiresSeparation() && !secondBox.RequiresSeparation())
+                {
+                    return;
+                }
+
+                var firstBounds = firstBox.Bounds;
+                var secondBounds = secondBox.Bounds;
+                var firstLeft = firstBounds.X;
+                var firstRight = firstLeft + firstBounds.Width;
+                var secondLeft = secondBounds.X;
+                var secondRight = secondLeft + secondBounds.Width;
+                var overlapX = Math.Min(firstRight - secondLeft, secondRight - firstLeft);
+                var firstTop = firstBounds.Y;
+                var firstBottom = firstTop + firstBounds.Height;
+                var secondTop = secondBounds.Y;
+                var secondBottom = secondTop + secondBounds.Height;
+                var overlapY = Math.Min(firstBottom - secondTop, secondBottom - firstTop);
+
+                // Pairs whose overlap on either axis is at most 0.001 are treated as not
+                // overlapping. This keeps rounding noise from creating constraints.
+                if (!(Math.Min(overlapX, overlapY) > 0.001))
+                {
+                    return;
+                }
+
+                var firstNode = firstBox.Info.node;
+                var secondNode = secondBox.Info.node;
+
+                if (filter != null && !filter.GNTb(firstNode, secondNode))
+                {
+                    return;
+                }
+
+                GetPairs().K3x(new[]
+                           {
+                                   firstNode,
+                                   secondNode
+                           });
+
+                // These flags record from which sides each box is overlapped. tXuK counts them to
+                // detect nodes squeezed from several directions.
+                if (firstRight > secondLeft + 0.001)
+                {
+                    firstBox.Info.horizontalOverlapStart = true;
+                }
+
+                if (secondRight > firstRight + 0.001)
+                {
+                    firstBox.Info.horizontalOverlapEnd = true;
+                }
+
+                if (secondLeft > firstLeft + 0.001)
+                {
+                    secondBox.Info.horizontalOverlapStart = true;
+                }
+
+                if (firstRight > secondRight + 0.001)
+                {
+                    secondBox.Info.horizontalOverlapEnd = true;
+                }
+
+                if (firstBottom > secondTop + 0.001)
+                {
+                    firstBox.Info.verticalOverlapStart = true;
+                }
+
+                if (secondBottom > firstBottom + 0.001)
+                {
+                    firstBox.Info.verticalOverlapEnd = true;
+                }
+
+                if (secondTop > firstTop + 0.001)
+                {
+                    secondBox.Info.verticalOverlapStart = true;
+                }
+
+                if (firstBottom > secondBottom + 0.001)
+                {
+                    secondBox.Info.verticalOverlapEnd = true;
+                }
+            }
+
+            public W3e<TXuR[]> GetPairs()
+            {
+                return pairs;
+            }
+        }
+
+        private class NodeBox : IPlaneObject
+        {
+            internal readonly NodeInfo Info;
+            internal readonly RectD bounds;
+
+            protected NodeBox(NodeInfo info, RectD bounds)
+            {
+                Info = info;
+                this.bounds = bounds;
+            }
+
+            internal static NodeBox Create(NodeInfo info, double marginX, double marginY, double factor)
+            {
+                var boxBounds = ComputeBounds(info, marginX, marginY, factor);
+                return new NodeBox(info, boxBounds);
+            }
+
+            public RectD Bounds
+            {
+                get { return bounds; }
+            }
+
+            internal static RectD ComputeBounds(NodeInfo info, double marginX, double marginY, double factor)
+            {
+                var width = (info.LeftExtent() + info.RightExtent()) * factor;
+                var height = (info.TopExtent() + info.BottomExtent()) * factor;
+
+                // The margin and the node extents are both scaled by the factor around the node's
+                // current solved center, so a factor below 1 shrinks the area that must stay free.
+                return new RectD(info.xVariable.RXMc() - (info.LeftExtent() + marginX) * factor, info.yVariable.RXMc() - (info.TopExtent() + marginY) * factor, width + marginX * 2d * factor, height + marginY * 2d * factor);
+            }
+
+            public virtual bool RequiresSeparation()
+            {
+                return !Info.overlapAllowed;
+            }
+        }
+
+        private sealed class GroupContentBox : NodeBox
+        {
+            internal static GroupContentBox CreateForGroup(NodeInfo info, double marginX, double marginY, double factor)
+            {
+                var boxBounds = ComputeContentBounds(info, marginX, marginY, factor);
+                return new GroupContentBox(info, boxBounds);
+            }
+
+            internal static RectD ComputeContentBounds(NodeInfo info, double marginX, double marginY, double factor)
+            {
+                var children = info.node.tNwv();
+                var first = children.G39(0);
+                var bounds = first.CNwD();
+                var left = bounds.X - first.qNwG();
+                var right = bounds.X + bounds.Width + first.HNwo();
+                var top = bounds.Y - first.FNwi();
+                var bottom = bounds.Y + bounds.Height + first.ENwQ();
+
+                for (int i = 1; i < children.S3H(); i++)
+                {
+                    bounds = children.G39(i).CNwD();
+                    // The insets of the first child are used for the bounds of every child.
+                    left = Math.Min(left, bounds.X - first.qNwG());
+                    top = Math.Min(top, bounds.Y - first.FNwi());
+                    right = Math.Max(right, bounds.X + bounds.Width + first.HNwo());
+                    bottom = Math.Max(bottom, bounds.Y + bounds.Height + first.ENwQ());
+                }
+
+                return new RectD(left, top, right - left, bottom - top);
+            }
+
+            public override bool RequiresSeparation()
+            {
+                return Info.hasOverlappingContent;
+            }
+
+            public GroupContentBox(NodeInfo info, RectD bounds) : base(info, bounds) {}
+        }
+
+        internal abstract class yyze
+        {
+            internal TXuR jyzo;
+            private readonly VXuM owner;
+            public abstract W3e<qXeW> ENDR();
+            public abstract void mNTa();
+            internal abstract NP3 JNT9();
+
+            internal bool Lyzx(W3e<TXuR> nodes)
+            {
+                for (int i = 0; i < nodes.S3H(); i++)
+                {
+                    var node = nodes.G39(i);
+
+                    if (!ayz8(node))
+                    {
+                        return false;
+                    }
+                }
+
+                return true;
+            }
+
+            internal bool ayz8(TXuR node)
+            {
+                if (!ReferenceEquals(node.cNwn(), jyzo))
+                {
+                    return false;
+                }
+
+                return true;
+            }
+
+            public void gyzP(TXuR node)
+            {
+                jyzo = node.cNwn();
+            }
+
+            internal void PyzO(TXuR node)
+            {
+                owner.GetInfo(node).constraints.K3x(this);
+            }
+
+            internal void Byzr(W3e<TXuR> nodes)
+            {
+                for (int i = 0; i < nodes.S3H(); i++)
+                {
+                    PyzO(nodes.G39(i));
+                }
+            }
+
+            internal yyze(VXuM owner)
+            {
+                this.owner = owner;
+            }
+        }
+
+        private sealed class RootNode : TXuR
+        {
+            private readonly W3e<TXuR> children;
+
+            public void AddChild(TXuR child)
+            {
+                children.K3x(child);
+            }
+
+            public RectD CNwD()
+            {
+                // The root reports a very large size whose doubled value, as used in X + Width,
+                // stays finite.
+                return new RectD(0d, 0d, 8.988465674311579E+307, 8.988465674311579E+307);
+            }
+
+            public InsetsD zNwM()
+            {
+                return new InsetsD(0d, 0d, 0d, 0d);
+            }
+
+            public SizeD TNwx()
+            {
+                return SizeD.Zero;
+            }
+
+            public bool pNwK()
+            {
+                return false;
+            }
+
+            public bool MNwa()
+            {
+                return false;
+            }
+
+            public bool DNw9()
+            {
+                return false;
+            }
+
+            public object JNww()
+            {
+                return null;
+            }
+
+            public void CNwj(RectD bounds) {}
+            
+            public double bNwT()
+            {
+                return 0d;
+            }
+
+            public TXuR cNwn()
+            {
+                return null;
+            }
+
+            public W3e<TXuR> tNwv()
+            {
+                return children;
+            }
+
+            public int ANwO()
+            {
+                return -1;
+            }
+
+            public double HNwo()
+            {
+                return 0d;
+            }
+
+            public double qNwG()
+            {
+                return 0d;
+            }
+
+            public double ENwQ()
+            {
+                return 0d;
+            }
+
+            public double FNwi()
+            {
+                return 0d;
+            }
+
+            public bool wNwP()
+            {
+                return false;
+            }
+
+            public bool MNw8()
+            {
+                // The root returns true here, so it is skipped wherever nodes with MNw8 set are
+                // filtered out.
+                return true;
+            }
+
+            public RootNode()
+            {
+                children = new W3e<TXuR>();
+            }
+        }
+
+        private sealed class SolverCallback : oXeH.oyza
+        {
+            private readonly W3e<TXuR> nodes;
+            private readonly oXeH solver;
+            private readonly W3e<yyze> constraints;
+            private readonly VXuM owner;
+
+            internal SolverCallback(VXuM owner, W3e<TXuR> nodes, oXeH solver, W3e<yyze> constraints)
+            {
+                this.owner = owner;
+                this.nodes = nodes;
+                this.solver = solver;
+                this.constraints = constraints;
+            }
+
+            /// <summary>
+            /// Overlap constraints are recomputed from the current positions in each solver round,
+            /// because every round moves the nodes.
+            /// </summary>
+            public void SNTt()
+            {
+                if (!owner.allowOverlaps)
+                {
+                    var pairs = owner.SXuH(nodes);
+                    solver.BXeq(owner.tXuK(pairs));
+                }
+
+                for (int i = 0; i < constraints.S3H(); i++)
+                {
+                    constraints.G39(i).mNTa();
+                }
+
+                solver.qXe9();
+            }
+        }
+
+        internal interface HyBt
+        {
+            bool GNTb(TXuR first, TXuR second);
+        }
+
+        internal interface MyzQ
+        {
+            SizeD PNTN(TXuR group, double width, double height, RectD? contentBounds);
+        }
+
+        internal interface NyBk
+        {
+            void dNr6(W3e<TXuR> nodes);
+        }
+
+        internal interface yyBq
+        {
+            bool ENTL(NP3 type, TXuR first, TXuR second);
+            bool ENTL(NP3 type, W3e<TXuR> firstNodes, W3e<TXuR> secondNodes);
+            bool ENTL(NP3 type, TXuR[] nodes);
+            bool ENTL(NP3 type, W3e<TXuR> nodes);
+            bool ENTL(NP3 type, TXuR reference, W3e<TXuR> nodes);
+        }
+    }
+}

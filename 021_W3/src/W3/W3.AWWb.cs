@@ -1,0 +1,226 @@
+using System;
+using System.Collections.Generic;
+using zaldaNia.Geometry;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.SeriesParallel;
+
+namespace W3;
+
+/// <summary>
+/// Routes edge bends near the target node. Vertical offsets are handed out per edge, so the call
+/// order decides which edge gets which channel.
+/// </summary>
+internal sealed class AWWb : PWWK
+{
+	private readonly IList<UWXT.e5Mc> ports;
+
+	private readonly UWXT targetBounds;
+
+	private readonly FWgj direction;
+
+	internal double leftOffset;
+
+	internal double rightOffset;
+
+	public AWWb(IList<UWXT.e5Mc> ports, UWXT targetBounds, FWgj direction)
+	{
+		this.ports = ports;
+		this.targetBounds = targetBounds;
+		this.direction = direction;
+		if (direction.KW78())
+		{
+			// With rounded corners, two radii are subtracted so the stacked channels leave room
+			// for both arcs of a bend.
+			leftOffset = Tzf.eWdX(ports, direction.vWgp(), horizontalLeft: false, direction, targetBounds) - 2.0 * direction.cW7R();
+			rightOffset = 0.0;
+		}
+		else
+		{
+			leftOffset = Tzf.eWdX(ports, direction.vWgp(), horizontalLeft: false, direction, targetBounds);
+			rightOffset = 0.0;
+		}
+	}
+
+	public double lNGy(PointD sourcePoint, PointD targetPoint, Edge edge)
+	{
+		if (direction.PWg9(edge.Target))
+		{
+			return targetPoint.Y;
+		}
+		double spacing = direction.cW77();
+		double minimumDistance = direction.YW72();
+		// The radius is capped at half the horizontal gap, so two opposite arcs can never overlap.
+		// For example, a gap of 6 with a radius of 10 gives 3.
+		double radius = Math.Min(direction.cW7R(), Math.Abs(sourcePoint.X - targetPoint.X) * 0.5);
+		double portDistance = Tzf.pWdg(ports, direction);
+		// The channel sits above the target top by the larger of the port distance and the minimum
+		// distance, and by one radius more when corners are rounded.
+		double y = targetBounds.bWXF() - Math.Max(portDistance, minimumDistance) - (direction.KW78() ? radius : 0.0);
+		if (direction.GWga(edge.Target))
+		{
+			double targetX = targetPoint.X;
+			double sourceX = sourcePoint.X;
+			// Edges arriving from the left and from the right take separate offset counters.
+			// Vertical edges (equal X) take neither and do not use up spacing.
+			if (targetX > sourceX)
+			{
+				y -= rightOffset;
+				// Each call moves the next edge's channel, so calling again for the same edge
+				// gives a different Y.
+				rightOffset += spacing;
+			}
+			else if (targetX < sourceX)
+			{
+				y -= leftOffset;
+				leftOffset -= spacing;
+			}
+		}
+		return y;
+	}
+
+	public IList<UWXT.e5Mc> xNGN()
+	{
+		return ports;
+	}
+
+	public Node uNGL(Edge edge)
+	{
+		return edge.Target;
+	}
+
+	public PointD cNGm(LayoutGraph graph, UWXT.e5Mc port)
+	{
+		return port.n5Ms();
+	}
+
+	public PointD uNGA(LayoutGraph graph, UWXT.e5Mc port)
+	{
+		return port.G5Mt().TargetPortLocation;
+	}
+
+	public IList<PointD> iNGE(double sourceX, double targetX, double y)
+	{
+		List<PointD> list = new List<PointD>();
+		if (direction.KW78())
+		{
+			UWXT.D5MG range = targetBounds.zW5x();
+			double distance = Math.Abs(sourceX - ((!(sourceX < targetX)) ? range.j5Mi() : range.E5MQ()));
+			double clearance = Math.Max(Tzf.pWdg(ports, direction), direction.YW72());
+			// The radius shrinks so the arc fits between the source X and the near side of the
+			// target range, less the clearance when the clearance fits.
+			double radius = Math.Min(direction.cW7R(), distance - ((clearance < distance) ? clearance : 0.0));
+			list.Add(new PointD(sourceX, y - radius));
+			list.Add(new PointD((sourceX < targetX) ? (sourceX + radius) : (sourceX - radius), y));
+		}
+		else
+		{
+			list.Add(new PointD(sourceX, y));
+		}
+		return list;
+	}
+
+	public IList<PointD> vNG3(double sourceX, double targetX, double y, SeriesParallelLayoutEdgeDescriptor descriptor)
+	{
+		List<PointD> list = new List<PointD>();
+		UWXT.D5MG range = targetBounds.zW5x();
+		double center = range.O5Mw();
+		if (direction.fW7Y() == Placement.Implicit)
+		{
+			double minimumLastSegmentLength = descriptor.MinimumLastSegmentLength;
+			// The detour goes around the right side when the source lies right of center,
+			// otherwise around the left side, offset by the minimum last segment length.
+			PointD lastPoint = ((sourceX > targetX && sourceX > center) || (sourceX < targetX && sourceX > center)) ? new PointD(range.j5Mi() + minimumLastSegmentLength, y) : new PointD(range.E5MQ() - minimumLastSegmentLength, y);
+			list.Add(new PointD(sourceX, targetBounds.bWXF() - direction.YW72()));
+			list.Add(new PointD(lastPoint.X, targetBounds.bWXF() - direction.YW72()));
+			list.Add(lastPoint);
+			return list;
+		}
+		double radius = direction.cW7R();
+		double top = targetBounds.bWXF() - direction.YW72();
+		if ((sourceX > targetX && sourceX > center) || (sourceX < targetX && sourceX > center))
+		{
+			double bendX = range.j5Mi() + descriptor.MinimumLastSegmentLength;
+			list.Add(new PointD(sourceX, top - 2.0 * radius));
+			// A full rounded jog needs more than two radii of horizontal room. Otherwise a single
+			// diagonal point replaces the three arc points.
+			if (Math.Abs(sourceX - bendX - radius) > radius * 2.0)
+			{
+				list.Add(new PointD(sourceX + radius, top - radius));
+				list.Add(new PointD(bendX, top - radius));
+				list.Add(new PointD(bendX + radius, top));
+			}
+			else
+			{
+				list.Add(new PointD(bendX + radius, top - 2.0 * radius + Math.Abs(sourceX - bendX - radius)));
+			}
+			list.Add(new PointD(bendX + radius, y - radius));
+			list.Add(new PointD(bendX, y));
+		}
+		else
+		{
+			double bendX = range.E5MQ() - descriptor.MinimumLastSegmentLength;
+			list.Add(new PointD(sourceX, top - 2.0 * radius));
+			if (Math.Abs(sourceX - bendX + radius) > radius * 2.0)
+			{
+				list.Add(new PointD(sourceX - radius, top - radius));
+				list.Add(new PointD(bendX, top - radius));
+				list.Add(new PointD(bendX - radius, top));
+			}
+			else
+			{
+				list.Add(new PointD(bendX - radius, top - 2.0 * radius + Math.Abs(sourceX - bendX + radius)));
+			}
+			list.Add(new PointD(bendX - radius, y - radius));
+			list.Add(new PointD(bendX, y));
+		}
+		return list;
+	}
+
+	public bool VNG1(double sourceX, double targetX, SeriesParallelLayoutEdgeDescriptor descriptor)
+	{
+		double minimumSegmentLength = descriptor.MinimumLastSegmentLength;
+		double radius = (direction.KW78() ? direction.cW7R() : 0.0);
+		UWXT.D5MG range = targetBounds.zW5x();
+		double rangeStart = range.E5MQ();
+		double rangeEnd = range.j5Mi();
+		// Sources within 0.01 of the target X count as a straight vertical run and never need a
+		// detour.
+		if (Math.Abs(sourceX - targetX) > 0.01)
+		{
+			// A source strictly inside the target range always needs a detour.
+			if (rangeStart < sourceX && rangeEnd > sourceX)
+			{
+				return true;
+			}
+			// A detour is also needed when the source is closer to the near edge of the range than
+			// the minimum segment plus radius.
+			return Math.Abs(sourceX - ((targetX > sourceX) ? rangeStart : rangeEnd)) < minimumSegmentLength + radius;
+		}
+		return false;
+	}
+
+	public IList<PointD> tNGl(Edge edge, double sourceX, double targetX)
+	{
+		List<PointD> list = new List<PointD>();
+		double portDistance = Tzf.LWd7(ports, horizontalLeft: false, direction);
+		double minimumLastSegmentLength = direction.aWgH(edge).MinimumLastSegmentLength;
+		// Near-vertical edges get no extra points, so the result is empty.
+		if (Math.Abs(targetX - sourceX) > 0.01)
+		{
+			double top = targetBounds.bWXF();
+			if (direction.PWg9(edge.Target))
+			{
+				list.Add(new PointD(sourceX, top - Math.Max(portDistance, minimumLastSegmentLength)));
+			}
+			else
+			{
+				// The two points step down so that the port stub and the last segment each keep
+				// their minimum length.
+				list.Add(new PointD(sourceX, top - portDistance - minimumLastSegmentLength));
+				list.Add(new PointD(targetX, top - minimumLastSegmentLength));
+			}
+		}
+		return list;
+	}
+}

@@ -1,0 +1,163 @@
+using System;
+using zaldaNia.Geometry;
+using W3;
+using System.Text;
+using zaldaNia.Layout.Router;
+
+namespace W3{
+    /// <summary>
+    /// Groups parallel segments of one orientation; width and length intervals grow to cover every
+    /// added or merged segment, and maxSegmentWeight only ever increases.
+    /// </summary>
+    internal sealed class Channel{
+        private bool visited;
+        private readonly W3e<sWfX> segments = null!;
+        private readonly Myk<sWfX, double> segmentOffsets = null!;
+        private readonly W3e<aWFJ> entries = null!;
+        internal double maxSegmentWeight;
+        private Interval? widthInterval;
+        private Interval? lengthInterval;
+        private readonly bool vertical;
+
+        public Channel(sWfX segment){
+            maxSegmentWeight = segment.SWfm();
+            segments = new W3e<sWfX>();
+            segmentOffsets = new Myk<sWfX, double>();
+            // Must be read before AddSegment runs, because AddSegment compares the new segment's
+            // orientation against IsVertical().
+            vertical = segment.zWf0();
+            AddSegment(segment);
+            // Created after AddSegment, which touches only segments and the intervals, so the
+            // constructor never reads entries before this line.
+            entries = new W3e<aWFJ>();
+        }
+
+        public void AddSegment(sWfX segment){
+            if (segment.zWf0() != IsVertical()){
+                throw new ArgumentException("segment is not " + (IsVertical()
+                    ? "vertical!"
+                    : "horizontal!"));
+            }
+
+            segments.K3x(segment);
+            maxSegmentWeight = Math.Max(maxSegmentWeight, segment.SWfm());
+            // Width and length intervals are always set together, so a null width interval means
+            // no segment has been added yet and the first segment seeds both.
+            if (GetWidthInterval() != null){
+                SetWidthInterval(Interval.CalculateUnion(GetWidthInterval()!, segment.uWfK()));
+                SetLengthInterval(Interval.CalculateUnion(GetLengthInterval()!, segment.KWfU()));
+            } else{
+                SetWidthInterval(segment.uWfK());
+                SetLengthInterval(segment.KWfU());
+            }
+        }
+
+        public Interval? GetWidthInterval(){
+            return widthInterval;
+        }
+
+        private void SetWidthInterval(Interval? interval){
+            widthInterval = interval;
+        }
+
+        public Interval? GetLengthInterval(){
+            return lengthInterval;
+        }
+
+        private void SetLengthInterval(Interval? interval){
+            lengthInterval = interval;
+        }
+
+        public int SegmentCount(){
+            return segments.S3H();
+        }
+
+        public bool IsVertical(){
+            return vertical;
+        }
+
+        internal W3e<sWfX> GetSegments(){
+            return segments;
+        }
+
+        public sWfX GetSegment(int index){
+            return segments.G39(index);
+        }
+
+        public int EntryCount(){
+            return entries.S3H();
+        }
+
+        public void AddEntry(aWFJ entry){
+            entries.K3x(entry);
+        }
+
+        public aWFJ GetEntry(int index){
+            return entries.G39(index);
+        }
+
+        internal bool IsVisited(){
+            return visited;
+        }
+
+        internal void SetVisited(bool value){
+            visited = value;
+        }
+
+        /// <summary>
+        /// The indexer is expected to fail for a segment with no offset set yet.
+        /// </summary>
+        public double GetSegmentOffset(sWfX segment){
+            return segmentOffsets[segment];
+        }
+
+        public void SetSegmentOffset(sWfX segment, double offset){
+            segmentOffsets[segment] = offset;
+        }
+
+        /// <summary>
+        /// Vertical channels use width for x and length for y; horizontal channels swap them. Both
+        /// intervals must be non-null, which holds once the constructor has run.
+        /// </summary>
+        public RectD GetBounds(){
+            return Interval.CalculateSpanningRectangle(IsVertical()
+                ? GetWidthInterval()!
+                : GetLengthInterval()!, IsVertical()
+                ? GetLengthInterval()!
+                : GetWidthInterval()!);
+        }
+
+        /// <summary>
+        /// Combines segments, weight and extents only. Entries, offsets and the visited flag of
+        /// other are not carried over.
+        /// </summary>
+        internal void Merge(Channel other){
+            // Merging a channel into itself would append its segments a second time.
+            if (other == this){
+                return;
+            }
+
+            if (IsVertical() != other.IsVertical()){
+                throw new InvalidOperationException("cannot splice channels!");
+            }
+
+            segments.w3P(other.segments);
+            maxSegmentWeight = Math.Max(maxSegmentWeight, other.maxSegmentWeight);
+            SetWidthInterval(Interval.CalculateUnion(GetWidthInterval()!, other.GetWidthInterval()!));
+            SetLengthInterval(Interval.CalculateUnion(GetLengthInterval()!, other.GetLengthInterval()!));
+        }
+
+        public override string ToString(){
+            var stringBuilder = new StringBuilder();
+            for (var i = 0; i < segments.S3H(); i++){
+                var value = segments.G39(i);
+                stringBuilder.Append('\n');
+                stringBuilder.Append('\t');
+                stringBuilder.Append(value);
+            }
+
+            return "Channel{isVertical=" + IsVertical() + ", width=" + GetWidthInterval() + ", length=" + GetLengthInterval() + ", segments=" +
+                   stringBuilder + "}";
+        }
+    }
+}

@@ -1,0 +1,194 @@
+using zaldaNia.Geometry;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Tree;
+using zaldaNia.Utils;
+
+namespace W3 {
+  internal class AssistantPlacerStrategy : R9S {
+    private Node dummyNode;
+
+    private Node localRoot;
+
+    private Utc context;
+
+    private IMapper<Node, bool> assistantMap;
+
+    /// <summary>
+    /// Moves every non-assistant child under a new 1×1 dummy node linked to the root, so the
+    /// regular children are sized as one subtree beside the assistants. Returns false with no map,
+    /// leaving the graph as it was.
+    /// </summary>
+    private bool RedirectNonAssistantChildren(ILinkedItemEnumerable<Node> children) {
+      YList<Edge> edges = new YList<Edge>();
+      if (assistantMap == null) {
+        return false;
+      }
+
+      foreach (Node child in children) {
+        if (!assistantMap[child]) {
+          edges.Add(localRoot.cXEz(child));
+        }
+      }
+
+      Edge[] edgeArray = edges.ToArray();
+      dummyNode = context.Lq5().XXLA(1, 1);
+      for (int i = 0; i < edgeArray.Length; i++) {
+        context.Lq5().ChangeEdge(edgeArray[i], dummyNode, edgeArray[i].Target, null, RelativePosition.After, null, RelativePosition.After);
+      }
+
+      context.Lq5().CreateEdge(localRoot, dummyNode, null, RelativePosition.After, null, RelativePosition.After);
+      return true;
+    }
+
+    public override void oNof(Node root, kku first, kku second, kku[] additional, Utc layoutContext) {
+      context = layoutContext;
+      localRoot = root;
+      assistantMap = layoutContext.Lq5().Context.GetItemData<bool>(AssistantSubtreePlacer.AssistantNodeDataKey);
+      // Children are collected after redirection, so the list holds the assistants and the dummy
+      // node.
+      if (RedirectNonAssistantChildren(root.nX3k)) {
+        Node[] children = new Node[root.OutDegree];
+        int count = 0;
+        foreach (Node child in root.nX3k) {
+          children[count] = child;
+          count++;
+        }
+
+        AddCandidates(children, first, second, additional);
+        // Runs only when the redirect ran, so the dummy edges are always undone within this call.
+        RestoreChildren();
+      }
+    }
+
+    private void AddCandidates(Node[] children, kku first, kku second, kku[] additional) {
+      int start = FindMinimumDummyChildWidth();
+      SizeD rootSize = context.Mq7(localRoot);
+      // Candidate heights start at the dummy subtree's smallest width-table entry. Each candidate
+      // stacks the assistants above the dummy subtree and keeps it only when both sizes stay
+      // within the table bounds.
+      for (int i = start; i < context.It6(); i++) {
+        int height = LookupDummyChildHeight(i);
+        if (height <= context.utB()) {
+          // A zero height stands for an absent dummy child, so the root's own height is used
+          // instead.
+          if (height == 0) {
+            height = (int)rootSize.Height;
+          }
+
+          int width = LookupDummyChildWidth(height);
+          if (width >= context.utB()) {
+            continue;
+          }
+
+          for (int j = 0; j < children.Length; j++) {
+            Node node = children[j];
+            if (node != dummyNode) {
+              kku table = context.EtC(node);
+              height += context.yts(node, i, null);
+              if (height < context.It6()) {
+                width = (int)System.Math.Max(width, table.dke(height) + rootSize.Width);
+              }
+            }
+          }
+
+          if (height < context.It6() && width < context.utB()) {
+            nNo0(height, width, second, first, additional);
+          }
+        }
+      }
+    }
+
+    public override void YNoI(Node node, SizeD size, Utc layoutContext) {
+      kku heightTable = layoutContext.Gqd(node);
+      kku widthTable = layoutContext.EtC(node);
+      int sizeWidth = (int)size.Width;
+      int height = heightTable.dke(sizeWidth);
+      int width = widthTable.dke(height);
+      // Placement 3 additionally gives every child the value the context maps to it for this
+      // width.
+      int placement = layoutContext.Oq2(node)[C9T].dke(width);
+      layoutContext.hq1(node, (UtO)placement);
+      layoutContext.yqu(node, new SizeD(width, height));
+      if (placement == 3) {
+        IMapper<Node, int> childMap = layoutContext.eqA(width, node);
+        foreach (Node child in node.nX3k) {
+          layoutContext.Bqx(child, childMap[child]);
+        }
+      }
+    }
+
+    public override UtO yNoZ() {
+      return UtO.Assistant;
+    }
+
+    private int LookupDummyChildHeight(int index) {
+      int height = 0;
+      if (dummyNode.pXE4().Ok) {
+        Node child = dummyNode.TX3G;
+        height = context.Gqd(child).dke(index);
+      }
+
+      // int.MaxValue is turned into the context's upper limit, so callers compare against that
+      // limit instead of overflowing.
+      if (height == int.MaxValue) {
+        return context.utB();
+      }
+
+      return height;
+    }
+
+    /// <summary>
+    /// Returns the regular children to the root, then deletes the linking edge and the dummy node,
+    /// in that order.
+    /// </summary>
+    private void RestoreChildren() {
+      if (dummyNode == null) {
+        return;
+      }
+
+      foreach (Edge edge in dummyNode.OutEdges) {
+        context.Lq5().ChangeEdge(edge, localRoot, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
+      }
+
+      Edge dummyEdge = localRoot.VX3d(dummyNode);
+      context.Lq5().Remove(dummyEdge);
+      context.Lq5().Remove(dummyNode);
+    }
+
+    /// <summary>
+    /// With no dummy child this returns 0, so the candidate loop starts at 0.
+    /// </summary>
+    private int FindMinimumDummyChildWidth() {
+      int minimum = int.MaxValue;
+      if (dummyNode.pXE4().Ok) {
+        Node child = dummyNode.TX3G;
+        kku table = context.EtC(child);
+        for (int i = 0; i < table.pkM(); i++) {
+          minimum = System.Math.Min(minimum, table.dke(i));
+        }
+
+        return minimum;
+      }
+
+      return 0;
+    }
+
+    private int LookupDummyChildWidth(int height) {
+      if (dummyNode.pXE4().Ok) {
+        Node child = dummyNode.TX3G;
+        return context.EtC(child).dke(height);
+      }
+
+      return 0;
+    }
+
+    public void SetLocalRoot(Node value) {
+      localRoot = value;
+    }
+
+    public void SetAssistantMap(IMapper<Node, bool> value) {
+      assistantMap = value;
+    }
+  }
+}

@@ -1,0 +1,140 @@
+using zaldaNia.Geometry;
+using zaldaNia.Layout;
+
+namespace W3
+{
+    /// <summary>
+    /// Aspect-ratio settings for the container that a group of nodes is laid out in.
+    /// </summary>
+    internal abstract class Containment
+    {
+        private readonly bg8V mode = bg8V.Kg8F;
+
+        internal Containment(bg8V containmentMode)
+        {
+            mode = containmentMode;
+        }
+
+        internal bg8V GetMode()
+        {
+            return mode;
+        }
+
+        /// <summary>
+        ///     Creates an unconstrained containment.
+        /// </summary>
+        /// <param name="fixOutputRatio">
+        ///     whether to fix the aspect ratio of the nodes to the specified
+        ///     <paramref name="ratio" />
+        /// </param>
+        /// <param name="ratio">the aspect ratio</param>
+        /// <returns>The containment.</returns>
+        [zaldaNia.Annotations.NotNull]
+        internal static Containment CreateUnconstrained(bool fixOutputRatio, double ratio)
+        {
+            if (ratio < 0.0)
+            {
+                throw new System.ArgumentException("Aspect ratio must be non-negative");
+            }
+
+            UnconstrainedContainment compoundMode = new UnconstrainedContainment(bg8V.Kg8F, ratio);
+            compoundMode.SetFixOutputRatio(fixOutputRatio);
+            return compoundMode;
+        }
+
+        /// <summary>
+        ///     Creates a containment for circular nodelayouts.
+        /// </summary>
+        /// <param name="ratio">aspect ratio of the bounding shapes</param>
+        /// <returns>The containment.</returns>
+        [zaldaNia.Annotations.NotNull]
+        internal static Containment CreateCircular(double ratio)
+        {
+            if (ratio < 0.0)
+            {
+                throw new System.ArgumentException("Aspect ratio must be non-negative");
+            }
+
+            return new CircularContainment(bg8V.Wg8f, ratio);
+        }
+
+        internal class RatioContainment: Containment
+        {
+            private readonly double ratio;
+
+            private readonly Rg5L orientation;
+
+            /// <summary>
+            /// A ratio between 0 and 1 is stored inverted, so the stored ratio is at least 1 and
+            /// the orientation records the direction. For example, 0.5 is stored as 2. A ratio of 0
+            /// stays 0.
+            /// </summary>
+            internal RatioContainment(bg8V compoundMode, double ratio) : base(compoundMode)
+            {
+                orientation = DetermineOrientation(ratio);
+                if (orientation == Rg5L.Rg5E)
+                {
+                    ratio = 1.0 / ratio;
+                }
+
+                this.ratio = ratio;
+            }
+
+            private Rg5L DetermineOrientation(double ratio)
+            {
+                if (ratio >= 1.0)
+                {
+                    return Rg5L.Tg5A;
+                }
+
+                if (ratio > 0.0)
+                {
+                    return Rg5L.Rg5E;
+                }
+
+                return Rg5L.Mg5m;
+            }
+
+            internal Rg5L GetOrientation()
+            {
+                return orientation;
+            }
+
+            internal double GetRatio()
+            {
+                return ratio;
+            }
+        }
+
+        internal sealed class CircularContainment : RatioContainment
+        {
+            internal CircularContainment(bg8V compoundMode, double ratio) : base(compoundMode, ratio)
+            {
+            }
+
+            internal bool IsCircular()
+            {
+                return true;
+            }
+        }
+
+        internal sealed class UnconstrainedContainment : RatioContainment
+        {
+            private bool fixOutputRatio = true;
+
+            internal UnconstrainedContainment(bg8V compoundMode, double ratio) : base(compoundMode, ratio)
+            {
+            }
+
+            internal void SetFixOutputRatio(bool value)
+            {
+                fixOutputRatio = value;
+            }
+
+            internal bool IsFixOutputRatio()
+            {
+                return fixOutputRatio;
+            }
+        }
+    }
+}

@@ -1,0 +1,85 @@
+using System.Collections.Generic;
+using zaldaNia.Annotations;
+using zaldaNia.Geometry;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Hierarchical;
+
+namespace W3 {
+    /// <summary>
+    /// Base for spreading ports along one node side. Fixed candidates split the side into
+    /// sub-intervals, and each run of dynamic candidates between them is handed to AllocateBatch.
+    /// </summary>
+    abstract class PortAllocatorBase : O7Ob {
+
+        [NotNull]
+        protected readonly HierarchicalLayoutContext LayoutContext;
+
+        [NotNull]
+        protected readonly H7ao SelfLoopSupport;
+        
+        protected abstract void AllocateBatch([NotNull] Node node, [NotNull] O7DV side, [NotNull] List<X7TI> batch, [NotNull] S7tG interval, bool p4);
+
+        protected PortAllocatorBase([NotNull] HierarchicalLayoutContext layoutContext, [NotNull] H7ao selfLoopSupport) {
+            LayoutContext = layoutContext;
+            SelfLoopSupport = selfLoopSupport;
+        }
+        
+        public virtual void AssignPorts([NotNull] o7v1 portDistribution, [NotNull] S7tG interval) {
+            DistributePorts(portDistribution, interval);
+        }
+        
+        protected void DistributePorts([NotNull] o7v1 portDistribution, [NotNull] S7tG interval, bool reserveWidth = true) {
+            List<X7TI> batch = new List<X7TI>();
+            double start = interval.Start;
+            bool startFixed = interval.r7tT();
+            foreach (var candidate in portDistribution.m7vO) {
+                // A fixed candidate closes the current batch at its position, minus half its width
+                // when width is reserved.
+                if (candidate.E7vL()) { // Do I have a fixed port (-candidate)?
+                    var halfWidth = reserveWidth ? candidate.X7vX() / 2 : 0;
+                    if (batch.Count > 0) {
+                        double end = System.Math.Min(candidate.a7vy().Value - halfWidth, interval.End);
+                        // If the reserved half width would end the interval before its start, the
+                        // end falls back to the fixed position clamped to the interval. This keeps
+                        // the interval non-negative.
+                        if (end < start) {
+                            end = System.Math.Max(System.Math.Min(candidate.a7vy().Value, interval.End), start);
+                        }
+                        
+                        var subInterval = new S7tG(start, end, startFixed, true);
+                        AllocateBatch(portDistribution.A7vR, portDistribution.t7vM, batch, subInterval, portDistribution.I7vx());
+                        batch.Clear();
+                    }
+                    // The next batch begins after the fixed port. For example, a port at 40 with
+                    // width 10 starts it at 45, clamped to the side's end.
+                    start = System.Math.Max(candidate.a7vy().Value + halfWidth, start);
+                    if (start > interval.End) {
+                        start = System.Math.Min(System.Math.Max(candidate.a7vy().Value, start), interval.End);
+                    }
+                    // Every interval after a fixed port has a fixed start.
+                    startFixed = true;
+                } else { // I'm just a dynamic port candidate
+                    batch.Add(candidate);
+                }
+            }
+            if (batch.Count > 0) {
+                // The last batch keeps the outer interval's end and its end-fixed flag.
+                var lastInterval = new S7tG(start, interval.End, startFixed, interval.H7tH());
+                AllocateBatch(portDistribution.A7vR, portDistribution.t7vM, batch, lastInterval, portDistribution.I7vx());
+            }
+        }
+        
+        protected void ApplyPortOffset([NotNull] Node node, [NotNull] O7DV nodeSide, bool flag, [NotNull] Edge edge, double position) {
+            var offset = nodeSide.x7DZ(position, flag);
+            // Self-loop ports are recorded through the self-loop support and not on the edge.
+            if (SelfLoopSupport.m791(edge)) {
+                SelfLoopSupport.Y79Y(node, nodeSide.r7jL(), offset);
+            } else if (edge.Source == node) {
+                edge.SourcePortOffset = offset;
+            } else {
+                edge.TargetPortOffset = offset;
+            }
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using zaldaNia.Layout.Graph;
+
+namespace W3;
+
+/// <summary>
+/// Base provider that returns the bounds from the direction object unchanged, with no padding.
+/// </summary>
+internal sealed class zWWh : oWWk
+{
+	public UWXT HNG5(Node node, FWgj direction)
+	{
+		return direction.XWgT(node);
+	}
+}

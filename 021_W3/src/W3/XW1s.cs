@@ -1,0 +1,1162 @@
+namespace W3
+{
+    using System.Collections.Generic;
+    using System;
+    using zaldaNia.Layout;
+    using zaldaNia.Layout.Graph;
+    using zaldaNia.Layout.Router;
+    using zaldaNia.Utils;
+
+    /// <summary>
+    /// Improves an initial routing by reassigning the edge and segment bends in a channel or bundle of segments.
+    /// </summary>
+    internal class XW1s
+    {
+        private readonly Myk<sWfX, EW1P> channelToSlotMap;
+
+        private LayoutAbortController iterationAbortChecker;
+
+        public XW1s()
+        {
+            channelToSlotMap = new Myk<sWfX, EW1P>();
+        }
+
+        /// <summary>
+        /// Sets the path search configuration for this stage.
+        /// </summary>
+        /// <param name="config">The path search configuration to use.</param>
+        public void SetConfiguration(PathSearchConfiguration config)
+        {
+            this.Configuration = config;
+        }
+
+        /// <summary>
+        /// Performance optimization that clears known structures.
+        /// </summary>
+        /// <remarks>
+        /// After this method is called, no edges can be routed.
+        /// </remarks>
+        public void Cleanup()
+        {
+            channelToSlotMap.Clear();
+            this.Configuration = null;
+        }
+
+        /// <summary>
+        /// Gets the configuration, primarily for Configuration property in subclasses.
+        /// </summary>
+        /// <value>
+        /// The configuration.
+        /// </value>
+        protected PathSearchConfiguration Configuration { get; private set; }
+
+        /// <summary>
+        /// Gets the layout graph which needs to be routed.
+        /// </summary>
+        /// <value>
+        /// The graph.
+        /// </value>
+        private LayoutGraph Graph => Configuration.Graph;
+
+        /// <summary>
+        /// Performs a routing.
+        /// </summary>
+        /// <param name="edges">The edges.</param>
+        /// <param name="channels">The channels and segments.</param>
+        public virtual void DoRouting(YList<Edge> edges, SWtm channels)
+        {
+            // set up the graph
+            LayoutGraph graph = Graph;
+            // early exit if there are no edges
+            if (graph.Edges.Count == 0)
+            {
+                return;
+            }
+            YList<EW1P> slots = null;
+            var resetEdgeBends = false;
+            iterationAbortChecker = graph.Context.LayoutAbortController;
+            // At most two passes: the second runs only when the first split segments, so the bends
+            // are recomputed on the changed channel structure.
+            for (var count = 0; count < 2; count++)
+            {
+                // The slot map is rebuilt on every pass because slots are created from scratch;
+                // stale entries would point GetExtent at slots of the previous pass.
+                channelToSlotMap.Clear();
+                // step 1: make sure each segment has a minimum distance from its neighbouring
+                // segments and channel boundaries
+                AssignMinimumOffsets(channels);
+                // step 2: group segments from each channel into a bundle depending on how much they overlap
+                slots = CreateSlots(channels);
+                // step 3: recompute all bends: assign new offset values to each segment
+                // Caution:
+                //   We use the *modified* channel structure implicitly when navigating along edge paths.
+                //   This is OK as no segment is swapped between channels.
+                //   Otherwise, it should be checked to avoid inconsistent channel structures.
+                //   The relative order within a channel is not important for the segment bend computation itself.
+                ComputeSegmentBends(slots, channels);
+                // stop if the layout was aborted or the time is used up
+                if (iterationAbortChecker.Check() || Configuration.RemainingTime == TimeSpan.Zero)
+                {
+                    // Slot references on the segments are cleared before leaving, yet the slot
+                    // list itself is kept for ApplySlotBends below.
+                    ClearReferences(slots);
+                    break;
+                }
+                // split overlapping segments and compute the bends once more if anything changed
+                if (!resetEdgeBends)
+                {
+                    resetEdgeBends = ResolveOverlappingSegments(slots, channels);
+
+                    // Nothing was split, so the bends of this pass are final and a second pass
+                    // would only repeat the same work.
+                    if (!resetEdgeBends)
+                    {
+                        ClearReferences(slots);
+                        break;
+                    }
+                }
+                ClearReferences(slots);
+            }
+            // Uses the slots of the last completed pass; slots is never null here because the
+            // graph has at least one edge and the loop body runs at least once.
+            ApplySlotBends(slots);
+
+            // step 4: reassign the bends to all edges
+            foreach (Edge edge in edges)
+            {
+                YWxq edgeRouterEdge = channels.WWtA(edge);
+                rXAg.TXAy(edge, edgeRouterEdge.YW8m());
+            }
+            // Passes whether segments were split in this call, so the channel structure can
+            // account for the inserted segments.
+            channels.WWte(resetEdgeBends);
+        }
+
+        /// <summary>
+        /// Resets the per-segment slot reference of every segment in every slot so no segment keeps
+        /// pointing at a slot of an earlier pass.
+        /// </summary>
+        private void ClearReferences(YList<EW1P> slots)
+        {
+            for (ListCell<EW1P> es = slots.FirstCell; es != null; es = es.nmQ())
+            {
+                W3e<sWfX> segments = es.Info.WW1o();
+                for (var s = 0; s < segments.S3H(); s++)
+                {
+                    sWfX edgeRouterSegment = segments.G39(s);
+                    edgeRouterSegment.RWfy(null);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Splits overlapping neighbouring segments in all slots.
+        /// </summary>
+        /// <returns><c>true</c> if at least one segment was split.</returns>
+        private bool ResolveOverlappingSegments(YList<EW1P> slots, SWtm channels)
+        {
+            var changed = false;
+            for (ListCell<EW1P> cell = slots.FirstCell; cell != null; cell = cell.nmQ())
+            {
+                EW1P slot = cell.Info;
+                changed |= ResolveOverlappingSegments(slot, channels);
+            }
+            return changed;
+        }
+
+        /// Checks that the segments before and after the given segment do not point in opposite directions.
+        private static bool IsNotTurningBack(sWfX segment, YWxq edgeRouterEdge)
+        {
+            // A missing edge structure counts as not turning back, so the check passes and only
+            // the later extent test can reject the segment.
+            sWfX previous = edgeRouterEdge == null ? null : edgeRouterEdge.TW8X(segment);
+            sWfX next = edgeRouterEdge == null ? null : edgeRouterEdge.aW87(segment);
+            if (previous != null && next != null)
+            {
+                // Previous and next pointing in opposite directions form a U-turn; splitting such
+                // a segment is not attempted.
+                if (previous.lNix().Equals(KPz.MO2(next.lNix())))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// Checks whether the segment may be moved, i.e. it is neither fixed nor part of a merged segment.
+        private static bool IsMovable(sWfX segment)
+        {
+            // A segment is movable only if all three tests fail: the yWfD flag, the mWf8 flag and
+            // a non-null OWf5 each block moving.
+            return !segment.yWfD() && !segment.mWf8 && segment.OWf5() == null;
+        }
+
+        /// Splits neighbouring segments of one slot that lie on the same coordinate and overlap.
+        private bool ResolveOverlappingSegments(EW1P slot, SWtm channels)
+        {
+            var changed = false;
+            W3e<sWfX> segments = slot.WW1o();
+            sWfX previous = null;
+            for (var s = 0; s < segments.S3H(); s++)
+            {
+                sWfX current = segments.G39(s);
+                // Only adjacent pairs in slot order are compared; previous always advances, so
+                // each segment is tested against its direct predecessor only.
+                if (previous != null && previous.hWfE() != null && current.hWfE() != null
+                    && (IsMovable(previous) || IsMovable(current))
+                    && AreInDifferentGroups(previous, current) && HaveSameCoordinate(previous, current, slot))
+                {
+                    YWxq previousEdge = GetEdgeRouterEdge(previous, channels);
+                    YWxq currentEdge = GetEdgeRouterEdge(current, channels);
+                    if (IsNotTurningBack(previous, previousEdge) && IsNotTurningBack(current, currentEdge))
+                    {
+                        Interval previousExtent = GetExtent(previous, previousEdge);
+                        Interval currentExtent = GetExtent(current, currentEdge);
+                        // The 1e-06 tolerance lets extents that merely touch within rounding error
+                        // count as intersecting.
+                        if (previousExtent != null && currentExtent != null && previousExtent.Intersects(currentExtent, 1e-06))
+                        {
+                            Interval overlap = Interval.CalculateIntersection(previousExtent, currentExtent);
+                            // If one extent lies completely inside the other, no free part exists
+                            // on either side to move into, so the pair is left alone.
+                            if (overlap.Size < previousExtent.Size && overlap.Size < currentExtent.Size)
+                            {
+                                // On equal minima current counts as first; first is the segment
+                                // whose extent starts lower, second the one that ends higher.
+                                bool previousFirst = previousExtent.Minimum < currentExtent.Minimum;
+                                sWfX first = previousFirst ? previous : current;
+                                sWfX second = previousFirst ? current : previous;
+                                Interval firstFree = GetFreeIntervalBefore(overlap, first);
+                                Interval secondFree = GetFreeIntervalAfter(overlap, second);
+                                // The first segment escapes below the overlap, which is towards
+                                // its predecessor only when it points backward (left or up).
+                                bool firstTowardsPredecessor = !IsForward(first);
+                                bool firstMovable = CanMove(first, firstFree, firstTowardsPredecessor, channels);
+                                bool secondTowardsPredecessor = IsForward(second);
+                                bool secondMovable = CanMove(second, secondFree, secondTowardsPredecessor, channels);
+                                // Non-short-circuit operators; both CanMove results are already
+                                // computed, so this only combines them.
+                                if (firstMovable | secondMovable)
+                                {
+                                    bool moveFirst = firstMovable;
+                                    if (firstMovable & secondMovable)
+                                    {
+                                        // When both can move, the one with the larger free
+                                        // interval is moved; ties favour the first segment.
+                                        moveFirst = firstFree.Size >= secondFree.Size;
+                                    }
+                                    sWfX moved = moveFirst ? first : second;
+                                    bool movedForward = IsForward(moved);
+                                    // moveFirst XOR previousFirst is true exactly when the moved
+                                    // segment is current, so its own edge structure is chosen.
+                                    YWxq movedEdge = moveFirst ^ previousFirst ? currentEdge : previousEdge;
+                                    int neighborIndex = (moveFirst ? firstTowardsPredecessor : secondTowardsPredecessor)
+                                        ? moved.yWfZ() - 1
+                                        : moved.yWfZ() + 1;
+                                    Interval freeInterval = moveFirst ? firstFree : secondFree;
+                                    sWfX neighbor = movedEdge.QW8g(neighborIndex);
+                                    bool neighborForward = IsForward(neighbor);
+                                    // keepIndex decides whether the shifted segment takes the
+                                    // moved segment's index or goes two positions after it; it
+                                    // depends on which side is moved and the moved direction.
+                                    bool keepIndex = moveFirst ^ movedForward;
+                                    bool atMinimum = keepIndex ^ neighborForward;
+                                    // Sets changed even though the split itself reports no result;
+                                    // one split per adjacent pair is enough to request a second
+                                    // pass.
+                                    SplitSegment(moved, neighbor, atMinimum, keepIndex, freeInterval, overlap, channels);
+                                    changed = true;
+                                }
+                            }
+                        }
+                    }
+                }
+                previous = current;
+            }
+            return changed;
+        }
+
+        /// Gets the free part of the segment's range behind the given overlap.
+        private static Interval GetFreeIntervalAfter(Interval overlap, sWfX segment)
+        {
+            Interval result = null;
+            // Without a bend range the free part reaches from the overlap end to the end of the
+            // coordinate range.
+            if (segment.dWfJ() == null)
+            {
+                result = new Interval(overlap.Maximum, segment.KWfU().Maximum);
+            }
+            else if (overlap.Maximum < segment.dWfJ().Minimum)
+            {
+                result = Interval.CalculateBridge(segment.dWfJ(), overlap);
+            }
+            return result;
+        }
+
+        /// Gets the free part of the segment's range before the given overlap.
+        private static Interval GetFreeIntervalBefore(Interval overlap, sWfX segment)
+        {
+            Interval result = null;
+            if (segment.dWfJ() == null)
+            {
+                result = new Interval(segment.KWfU().Minimum, overlap.Minimum);
+            }
+            else if (segment.dWfJ().Maximum < overlap.Minimum)
+            {
+                result = Interval.CalculateBridge(segment.dWfJ(), overlap);
+            }
+            return result;
+        }
+
+        /// Checks whether both segments are placed on (nearly) the same coordinate in the slot.
+        private static bool HaveSameCoordinate(sWfX one, sWfX two, EW1P slot)
+        {
+            // Coordinates closer than one unit count as the same position in the slot.
+            return System.Math.Abs(slot.cW1w(one) - slot.cW1w(two)) < 1;
+        }
+
+        /// Checks whether the segments do not belong to the same group.
+        private static bool AreInDifferentGroups(sWfX one, sWfX two)
+        {
+            // Ungrouped segments always count as different; grouped segments only if the groups
+            // are different objects.
+            return one.FNi8() == null || !ReferenceEquals(one.FNi8(), two.FNi8());
+        }
+
+        /// Splits the moved segment by inserting a connecting segment and a shifted segment into its edge (or the edges of its group).
+        private void SplitSegment(sWfX moved, sWfX neighbor, bool atMinimum, bool keepIndex, Interval freeInterval, Interval overlap, SWtm channels)
+        {
+            int movedIndex = moved.yWfZ();
+            int neighborIndex = neighbor.yWfZ();
+            // The group is taken from whichever of the two segments comes earlier in the edge
+            // path.
+            aWFJ group = movedIndex < neighborIndex ? moved.FNi8() : neighbor.FNi8();
+            sWfX connector, shifted;
+            Interval range;
+            double movedCoordinate, neighborCoordinate;
+            if (group == null)
+            {
+                // Single edge: insert one connector and one shifted segment and collapse the bend
+                // ranges of moved and neighbour to a single point.
+                YWxq edgeRouterEdge = channels.WWtA(moved.hWfE());
+                connector = CreateConnectorSegment(moved, neighbor, atMinimum, freeInterval);
+                shifted = CreateShiftedSegment(moved, neighbor, keepIndex, freeInterval, overlap);
+                range = moved.dWfJ();
+                if (range != null)
+                {
+                    // Pins the moved segment to the range end facing away from the inserted
+                    // segments so the connector can attach there.
+                    movedCoordinate = keepIndex ^ IsForward(moved) ? range.Minimum : range.Maximum;
+                    moved.bWfi(new Interval(movedCoordinate, movedCoordinate));
+                }
+                range = neighbor.dWfJ();
+                if (range != null)
+                {
+                    neighborCoordinate = atMinimum ? range.Maximum : range.Minimum;
+                    neighbor.bWfi(new Interval(neighborCoordinate, neighborCoordinate));
+                }
+                // Inserted after building both new segments, because their indices derive from the
+                // moved segment's index before insertion.
+                edgeRouterEdge.OW83(connector, shifted);
+                return;
+            }
+            // Grouped case: each member edge is split the same way at the same indices so the
+            // group stays parallel.
+            IList<sWfX> connectors = new List<sWfX>(group.KWFK().Count);
+            aWFJ connectorGroup = new aWFJ(freeInterval, connectors);
+            List<sWfX> shiftedSegments = new List<sWfX>(group.KWFK().Count);
+            aWFJ shiftedGroup = new aWFJ(null, shiftedSegments);
+            // minimum and maximum collect the union of all shifted ranges; they stay at the
+            // sentinels if no member has both segments.
+            double minimum = double.MaxValue;
+            double maximum = double.MinValue;
+            foreach (sWfX member in group.KWFK())
+            {
+                Edge edge = member.hWfE();
+                YWxq edgeRouterEdge = channels.WWtA(edge);
+                sWfX movedMember = edgeRouterEdge.QW8g(movedIndex);
+                sWfX neighborMember = edgeRouterEdge.QW8g(neighborIndex);
+                // Members whose path is too short to hold both indices are skipped and not split.
+                if (movedMember != null && neighborMember != null)
+                {
+                    sWfX memberConnector = CreateConnectorSegment(movedMember, neighborMember, atMinimum, freeInterval);
+                    memberConnector.mNiM(connectorGroup);
+                    connectors.Add(memberConnector);
+                    sWfX memberShifted = CreateShiftedSegment(movedMember, neighborMember, keepIndex, freeInterval, overlap);
+                    shiftedSegments.Add(memberShifted);
+                    minimum = System.Math.Min(minimum, memberShifted.uWfK().Minimum);
+                    maximum = System.Math.Max(maximum, memberShifted.uWfK().Maximum);
+                    Interval memberRange = movedMember.dWfJ();
+                    if (memberRange != null)
+                    {
+                        double coordinate = keepIndex ^ IsForward(movedMember) ? memberRange.Minimum : memberRange.Maximum;
+                        movedMember.bWfi(new Interval(coordinate, coordinate));
+                    }
+                    memberRange = neighborMember.dWfJ();
+                    if (memberRange != null)
+                    {
+                        double coordinate = atMinimum ? memberRange.Maximum : memberRange.Minimum;
+                        neighborMember.bWfi(new Interval(coordinate, coordinate));
+                    }
+                    edgeRouterEdge.OW83(memberConnector, memberShifted);
+                }
+            }
+            connectorGroup.wWFv();
+            // The shifted group gets the union range collected above; it was created with a null
+            // range because that union is only known now.
+            shiftedGroup.HWFT(new Interval(minimum, maximum));
+            for (var i = 0; i < shiftedSegments.Count; i++)
+            {
+                shiftedSegments[i].mNiM(shiftedGroup);
+            }
+            shiftedGroup.wWFv();
+        }
+
+        /// Creates the segment that continues the moved segment behind the inserted connector.
+        private sWfX CreateShiftedSegment(sWfX moved, sWfX neighbor, bool keepIndex, Interval freeInterval, Interval overlap)
+        {
+            // Coordinate range shrinks one unit on each side inside the neighbour's, so the
+            // shifted segment keeps off the neighbour's bounds.
+            Interval coordinateRange = new Interval(neighbor.KWfU().Minimum + 1, neighbor.KWfU().Maximum - 1);
+            // Index moved.yWfZ() + 2 places it behind the connector at moved.yWfZ() + 1.
+            int index = keepIndex ? moved.yWfZ() : moved.yWfZ() + 2;
+            return new sWfX(moved.hWfE(), index, moved.lNix(), coordinateRange, overlap,
+                Interval.CalculateUnion(freeInterval, overlap), (IList<tW1R>) null);
+        }
+
+        /// Creates the segment that connects the moved segment with the shifted segment.
+        private sWfX CreateConnectorSegment(sWfX moved, sWfX neighbor, bool atMinimum, Interval freeInterval)
+        {
+            // The connector sits on the neighbour's minimum or maximum coordinate, fixed to a
+            // single point.
+            Interval position = atMinimum
+                ? new Interval(neighbor.KWfU().Minimum, neighbor.KWfU().Minimum)
+                : new Interval(neighbor.KWfU().Maximum, neighbor.KWfU().Maximum);
+            return new sWfX(moved.hWfE(), moved.yWfZ() + 1, neighbor.lNix(), freeInterval, position, neighbor.KWfU(), (IList<tW1R>) null);
+        }
+
+        /// Checks whether the segment (and all segments of its group) can be moved into the free interval.
+        private bool CanMove(sWfX segment, Interval freeInterval, bool towardsPredecessor, SWtm channels)
+        {
+            // No free interval means there is nowhere to move; immovable segments are rejected
+            // before any group test.
+            if (freeInterval == null || !IsMovable(segment))
+            {
+                return false;
+            }
+            if (segment.FNi8() == null)
+            {
+                return true;
+            }
+            Direction? direction = null;
+            // For a group, every member must have a neighbour at the same index pointing the same
+            // way, else the split would diverge between members.
+            int neighborIndex = towardsPredecessor ? segment.yWfZ() - 1 : segment.yWfZ() + 1;
+            // The first segment of a path has no predecessor to bend into.
+            if (neighborIndex < 0)
+            {
+                return false;
+            }
+            foreach (sWfX member in segment.FNi8().KWFK())
+            {
+                YWxq edgeRouterEdge = channels.WWtA(member.hWfE());
+                if (edgeRouterEdge.gW85() <= neighborIndex)
+                {
+                    return false;
+                }
+                Direction memberDirection = edgeRouterEdge.QW8g(neighborIndex).lNix();
+                if (!direction.HasValue)
+                {
+                    direction = memberDirection;
+                }
+                else if (direction.Value != memberDirection)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// Gets the edge structure the segment belongs to; for a group segment the one of its first member.
+        private YWxq GetEdgeRouterEdge(sWfX segment, SWtm channels)
+        {
+            // Merged group segments have no edge of their own; the first member's edge structure
+            // stands in for the whole group.
+            if (segment.hWfE() == null)
+            {
+                sWfX member = segment.FNi8().KWFK()[0];
+                return GetEdgeRouterEdge(member, channels);
+            }
+            return channels.WWtA(segment.hWfE());
+        }
+
+        /// Checks whether the segment points to the right or downwards.
+        private bool IsForward(sWfX segment)
+        {
+            return segment.lNix() == Direction.Right || segment.lNix() == Direction.Down;
+        }
+
+        /// Computes the extent of the segment between the coordinates of its preceding and following segments.
+        private Interval GetExtent(sWfX segment, YWxq edgeRouterEdge)
+        {
+            int index = segment.yWfZ();
+            double start, end;
+            // At the path ends the extent reaches the end of the coordinate range in the direction
+            // of travel.
+            if (index == 0)
+            {
+                if (IsForward(segment))
+                {
+                    start = segment.KWfU().Minimum;
+                }
+                else
+                {
+                    start = segment.KWfU().Maximum;
+                }
+            }
+            else
+            {
+                sWfX previous = edgeRouterEdge.QW8g(index - 1);
+                // Neighbours absorbed into a merged or group segment are looked up by their lead,
+                // because only leads are mapped to slots.
+                if (previous.OWf5() != null)
+                {
+                    previous = previous.OWf5().KWFa();
+                }
+                else if (previous.FNi8() != null)
+                {
+                    previous = previous.FNi8().KWFa();
+                }
+                EW1P previousSlot = channelToSlotMap[previous];
+                // A neighbour without a slot gives no extent, and the caller then skips the pair.
+                if (previousSlot == null)
+                {
+                    return null;
+                }
+                // Occupied slots keep the segment's own stored coordinate; others use the offset
+                // the slot assigned.
+                start = previousSlot.nW1D() ? previous.PWfk() : previousSlot.cW1w(previous);
+            }
+            if (index == edgeRouterEdge.gW85() - 1)
+            {
+                if (IsForward(segment))
+                {
+                    end = segment.KWfU().Maximum;
+                }
+                else
+                {
+                    end = segment.KWfU().Minimum;
+                }
+            }
+            else
+            {
+                sWfX next = edgeRouterEdge.QW8g(index + 1);
+                if (next.OWf5() != null)
+                {
+                    next = next.OWf5().KWFa();
+                }
+                else if (next.FNi8() != null)
+                {
+                    next = next.FNi8().KWFa();
+                }
+                EW1P nextSlot = channelToSlotMap[next];
+                if (nextSlot == null)
+                {
+                    return null;
+                }
+                end = nextSlot.nW1D() ? next.PWfk() : nextSlot.cW1w(next);
+            }
+            return new Interval(start, end);
+        }
+
+        ///<summary>
+        ///  Computes the offset assignments to all segments that will be used
+        ///  during the actual bundle assignments.
+        ///</summary>
+        private void AssignMinimumOffsets(SWtm rawChannels)
+        {
+            foreach (Edge e in Graph.Edges)
+            {
+                YWxq channel = rawChannels.WWtA(e);
+                if (channel != null)
+                {
+                    for (var i = 0; i < channel.gW85(); i++)
+                    {
+                        sWfX es = channel.QW8g(i);
+                        EdgeRouterEdgeDescriptor edgeDescriptor = Configuration.EdgeRouter.GetEdgeDescriptor(es.hWfE());
+                        // Each segment starts with its edge's minimum distance;
+                        // MakePrimarySegments later raises group leads to the largest member
+                        // value.
+                        es.DWfA(edgeDescriptor.MinimumEdgeDistance);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Creates the comparator that orders the segments of a slot.
+        /// </summary>
+        protected Comparison<sWfX> CreateSegmentComparator(YList<EW1P> slots, SWtm channels, PathSearchConfiguration config)
+        {
+            return new qWIc(slots, channels, config).Compare;
+        }
+
+        private static bool AreClose(sWfX one, sWfX two)
+        {
+            // Close means the coordinate ranges touch and the segment ranges are nearer than the
+            // larger of the two minimum distances.
+            return one.KWfU().Intersects(two.KWfU(), 0) && one.uWfK().DistanceTo(two.uWfK()) < System.Math.Max(one.SWfm(), two.SWfm());
+        }
+
+        private static bool IsCloseToSlot(EW1P slot, sWfX es)
+        {
+            W3e<sWfX> edgeRouterSegments = slot.WW1o();
+            for (var i = 0; i < edgeRouterSegments.S3H(); i++)
+            {
+                sWfX segment = edgeRouterSegments.G39(i);
+                if (AreClose(es, segment))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Groups all segments of the one channel into bundles/slots.
+        /// </summary>
+        private YList<EW1P> CreateSlot(IList<sWfX> rawChannel)
+        {
+            // Sorting by range start lets the sweep below retire slots that end before the current
+            // segment begins.
+            cgB.P7W<sWfX>(rawChannel, SegmentRangeComparator);
+            // slots that cannot overlap with any further segment
+            YList<EW1P> preSlots = new YList<EW1P>();
+            // those are the bundles
+            YList<EW1P> processedSlots = new YList<EW1P>();
+            // e is the curent segment to approach the slot for
+            foreach (sWfX e in rawChannel)
+            {
+                Interval segmentRange = e.uWfK();
+                Interval coordinateRange = e.KWfU();
+                // slot, matchedSlot, sci are pointer to bundles/slots
+                EW1P slot = null;
+                ListCell<EW1P> matchedSlot = null;
+                ListCell<EW1P> sci = processedSlots.FirstCell;
+                while (sci != null)
+                {
+                    EW1P cmp = sci.Info;
+                    double edgeminXMaxSO = System.Math.Max(cmp.WW1f, e.SWfm());
+                    // Slots are kept ordered by coordinate range minimum, so every later slot also
+                    // starts behind this segment's range.
+                    if (cmp.kW1H().Minimum > coordinateRange.Maximum)
+                    {
+                        // there all Slots in partitionSlots *after* s cannot ever overlap with e because segments of them end even later
+                        break;
+                    }
+                    // this slot cannot ever overlap with any further segment known so far
+                    if (cmp.oW1v().Maximum + edgeminXMaxSO < segmentRange.Minimum)
+                    {
+                        ListCell<EW1P> cmp2 = sci;
+                        // sci is the cursor and stays there
+                        sci = sci.nmQ();
+                        preSlots.Add(processedSlots.RemoveCell(cmp2));
+                    }
+                    //bundle check
+                    // is this a bundle if e is added to it?
+                    // the end coordinates of segment e and and some segment of cmp->slot overlap
+                    else if (cmp.kW1H().Intersects(coordinateRange, 0) && IsCloseToSlot(cmp, e))
+                    {
+                        // A segment matching several slots merges them all into one new slot
+                        // placed at the first match's position.
+                        if (matchedSlot == null)
+                        {
+                            matchedSlot = sci;
+                            sci = sci.nmQ();
+                        }
+                        else
+                        {
+                            // we have to get scj as well scj gets removed
+                            ListCell<EW1P> scj = sci.nmQ();
+                            EW1P del;
+                            // if this is the second match, instantiate the slot that collects all matching slots
+                            if (slot == null)
+                            {
+                                slot = new EW1P(e);
+                                // also, this new s gets placed at location of first matching bundle!
+                                EW1P temp = matchedSlot.Info;
+                                matchedSlot.Info = slot;
+                                slot.vW1T(temp);
+                            }
+                            del = processedSlots.RemoveCell(sci);
+                            slot.vW1T(del);
+                            // scj was read before removal because the removed cell's successor
+                            // link is no longer usable.
+                            sci = scj;
+                        }
+                    }
+                    else
+                    {
+                        sci = sci.nmQ();
+                    }
+                }
+
+                // No match: a new slot is inserted at the cursor, keeping the list ordered by
+                // coordinate range minimum.
+                if (matchedSlot == null)
+                {
+                    // need a new bundle and cannot merge
+                    EW1P newSlot = new EW1P(e);
+                    // sci is the cursor of the current bundle
+                    if (sci == null)
+                    {
+                        processedSlots.Add(newSlot);
+                    }
+                    else
+                    {
+                        processedSlots.InsertBefore(newSlot, sci);
+                    }
+                }
+                else if (slot == null)
+                {
+                    // adding to existing bundle
+                    matchedSlot.Info.gW1O(e);
+                }
+            }
+
+            // Retired and remaining slots are joined; the map and occupied flag are then set for
+            // all of them.
+            preSlots.Splice(processedSlots);
+            foreach (EW1P s in preSlots)
+            {
+                var occupied = true;
+                W3e<sWfX> segments = s.WW1o();
+                for (var i = 0; i < segments.S3H(); ++i)
+                {
+                    sWfX segment = segments.G39(i);
+                    channelToSlotMap[segment] = s;
+                    if (!segment.yWfD())
+                    {
+                        // A slot is occupied only if every segment in it has the yWfD flag;
+                        // occupied slots are skipped by bend computation.
+                        occupied = false;
+                    }
+                }
+                s.bW1j(occupied);
+            }
+            return preSlots;
+        }
+
+        /// <summary>
+        /// Creates all slots.
+        /// </summary>
+        /// <param name="channels">The channels structure.</param>
+        /// <returns>The horizontal slots followed by the vertical slots.</returns>
+        private YList<EW1P> CreateSlots(SWtm channels)
+        {
+            List<sWfX> horizontalSorting = new List<sWfX>();
+            List<sWfX> verticalSorting = new List<sWfX>();
+            foreach (Edge e in Graph.Edges)
+            {
+                YWxq channel = channels.WWtA(e);
+                if (channel != null)
+                {
+                    for (var i = 0; i < channel.gW85(); i++)
+                    {
+                        sWfX es = channel.QW8g(i);
+                        if (es.zWf0())
+                        {
+                            verticalSorting.Add(es);
+                        }
+                        else
+                        {
+                            horizontalSorting.Add(es);
+                        }
+                    }
+                }
+            }
+
+            YList<EW1P> resultH = CreateSlot(horizontalSorting);
+            YList<EW1P> resultV = CreateSlot(verticalSorting);
+            // Horizontal slots come first, vertical slots follow in the same list.
+            resultH.Splice(resultV);
+            return resultH;
+        }
+
+        /// <summary>
+        /// Computes the segment bends of all slots that are not occupied.
+        /// </summary>
+        private void ComputeSegmentBends(YList<EW1P> slots, SWtm channels)
+        {
+            Comparison<sWfX> comparator = null;
+            // The comparator is built only with time left; otherwise every slot goes to the
+            // fallback and it stays null.
+            if (!iterationAbortChecker.Check() && Configuration.RemainingTime > TimeSpan.Zero)
+            {
+                comparator = CreateSegmentComparator(slots, channels, Configuration);
+            }
+            vWiJ fallback = null;
+            for (ListCell<EW1P> cell = slots.FirstCell; cell != null; cell = cell.nmQ())
+            {
+                EW1P slot = cell.Info;
+                if (!slot.nW1D())
+                {
+                    // Under one second remaining, slots of more than 30 segments use the fallback
+                    // too, avoiding the full sort on large slots.
+                    if (iterationAbortChecker.Check() || Configuration.RemainingTime == TimeSpan.Zero
+                        || Configuration.RemainingTime.TotalMilliseconds < 1000 && slot.KW1r() > 30)
+                    {
+                        if (fallback == null)
+                        {
+                            fallback = new vWiJ(channels, Configuration.EdgeRouter.rWOQ);
+                        }
+                        fallback.JWiH(slot);
+                    }
+                    else
+                    {
+                        ComputeSegmentBends(slot, comparator);
+                    }
+                }
+            }
+        }
+
+        /// Performs the bend computation.
+        private void ComputeSegmentBends(EW1P slot, Comparison<sWfX> comparator1)
+        {
+            var segments = slot.WW1o();
+            SortSegments(segments, comparator1);
+            MakePrimarySegments(slot);
+            // Post-processing and normalisation need more than 100 ms left; index propagation
+            // always runs.
+            if (!iterationAbortChecker.Check())
+            {
+                if (Configuration.RemainingTime.TotalMilliseconds > 100)
+                {
+                    PostProcessChannel(slot);
+                }
+            }
+            PropagateIndices(slot);
+            if (!iterationAbortChecker.Check())
+            {
+                if (Configuration.RemainingTime.TotalMilliseconds > 100)
+                {
+                    NormalizeChannel(slot);
+                }
+            }
+        }
+
+        /// Sorts the segments according to their coordinate.
+        protected void SortSegments(W3e<sWfX> segments, Comparison<sWfX> comparator)
+        {
+            var sortedList = new YList<sWfX>();
+            using (List<sWfX>.Enumerator enumerator = segments.L3U())
+            {
+                while (enumerator.MoveNext())
+                {
+                    sWfX edgeRouterSegment = enumerator.Current;
+                    ListCell<sWfX> successor = null;
+                    // Insertion sort scanning backwards from the end; equal elements keep input
+                    // order, so the sort is stable.
+                    for (ListCell<sWfX> pred = sortedList.LastCell; pred != null; pred = pred.nmi())
+                    {
+                        var c = comparator.Invoke(edgeRouterSegment, pred.Info);
+                        if (c > 0)
+                        {
+                            break;
+                        }
+                        if (c < 0)
+                        {
+                            successor = pred;
+                        }
+                    }
+
+                    if (successor != null)
+                    {
+                        sortedList.InsertBefore(edgeRouterSegment, successor);
+                    }
+                    else
+                    {
+                        sortedList.AddLast(edgeRouterSegment);
+                    }
+                }
+            }
+            segments.k3i();
+            for (ListCell<sWfX> c = sortedList.FirstCell; c != null; c = c.Next)
+            {
+                segments.K3x(c.Imj);
+            }
+        }
+
+        /// <summary>
+        /// Redistributes and propagates the bends of all slots.
+        /// </summary>
+        private void ApplySlotBends(YList<EW1P> slots)
+        {
+            foreach (EW1P slot in slots)
+            {
+                RedistributeBends(slot);
+                PropagateBends(slot);
+            }
+        }
+
+        /// <summary>
+        /// Merges groups and overlapping fixed segments of the slot into single primary segments.
+        /// </summary>
+        private void MakePrimarySegments(EW1P slot)
+        {
+            W3e<sWfX> segments = slot.WW1o();
+            List<aWFJ> groups = new List<aWFJ>();
+            Myk<aWFJ, aWFJ> groupMap = new Myk<aWFJ, aWFJ>();
+            sWfX lastFixed = null;
+            List<sWfX> fixedSegments = new List<sWfX>();
+            for (var s = 0; s < segments.S3H(); s++)
+            {
+                sWfX segment = segments.G39(s);
+                aWFJ group = segment.FNi8();
+                if (group != null && !groupMap.ContainsKey(group))
+                {
+                    groupMap[group] = group;
+                    groups.Add(group);
+                }
+                if (segment.SWfp())
+                {
+                    // Fixed segments with coordinates at least 1e-06 apart start a new run; runs
+                    // on the same coordinate are grouped together.
+                    if (lastFixed != null && System.Math.Abs(segment.PWfk() - lastFixed.PWfk()) >= 1e-06)
+                    {
+                        GroupFixedSegments(fixedSegments, groups, groupMap);
+                        fixedSegments.Clear();
+                    }
+                    fixedSegments.Add(segment);
+                    lastFixed = segment;
+                }
+            }
+            GroupFixedSegments(fixedSegments, groups, groupMap);
+            fixedSegments.Clear();
+            foreach (aWFJ group in groups)
+            {
+                double distance = group.KWFa().SWfm();
+                foreach (sWfX member in group.KWFK())
+                {
+                    distance = System.Math.Max(distance, member.SWfm());
+                }
+                group.KWFa().DWfA(distance);
+            }
+            for (var g = 0; g < groups.Count; g++)
+            {
+                aWFJ group = groups[g];
+                var index = 0;
+                IList<sWfX> members = group.KWFK();
+                sWfX lead;
+                foreach (sWfX member in members)
+                {
+                    // Negative lookups count as zero; the lead takes the average position of its
+                    // members, e.g. positions 2 and 6 give 4.
+                    index += System.Math.Max(0, segments.p3G(member));
+                }
+                index /= members.Count;
+                lead = group.KWFa();
+                channelToSlotMap[lead] = slot;
+                // The lead is inserted before the members are removed, so the averaged index
+                // refers to the list with members present.
+                segments.v3w(index, lead);
+                foreach (sWfX member in members)
+                {
+                    segments.z3r(member);
+                }
+                slot.NW1i(group);
+            }
+        }
+
+        /// Groups fixed segments on the same coordinate whose ranges overlap.
+        private static void GroupFixedSegments(List<sWfX> fixedSegments, List<aWFJ> groups, Myk<aWFJ, aWFJ> groupMap)
+        {
+            if (fixedSegments.Count > 1)
+            {
+                // Taken before sorting, so the merged group range is that of the first fixed
+                // segment in input order.
+                Interval range = fixedSegments[0].uWfK();
+                cgB.P7W<sWfX>(fixedSegments, SegmentLowerBoundComparator);
+                List<sWfX> overlapping = new List<sWfX>();
+                double minimum = double.MaxValue;
+                double maximum = double.MinValue;
+                foreach (sWfX segment in fixedSegments)
+                {
+                    if (segment.dWfJ() != null)
+                    {
+                        // A bend range starting more than 1e-06 past the current maximum starts a
+                        // new overlapping run.
+                        if (segment.dWfJ().Minimum - maximum > 1e-06)
+                        {
+                            if (overlapping.Count > 1)
+                            {
+                                MergeIntoGroup(overlapping, groups, groupMap, range);
+                            }
+                            overlapping.Clear();
+                            overlapping.Add(segment);
+                            minimum = segment.dWfJ().Minimum;
+                            maximum = segment.dWfJ().Maximum;
+                        }
+                        else
+                        {
+                            overlapping.Add(segment);
+                            minimum = System.Math.Min(minimum, segment.dWfJ().Minimum);
+                            maximum = System.Math.Max(maximum, segment.dWfJ().Maximum);
+                        }
+                    }
+                    else if (segment.KWfU().Minimum - maximum > 1e-06)
+                    {
+                        if (overlapping.Count > 1)
+                        {
+                            MergeIntoGroup(overlapping, groups, groupMap, range);
+                        }
+                        overlapping.Clear();
+                        minimum = double.MaxValue;
+                        maximum = double.MinValue;
+                    }
+                    else if (segment.KWfU().Minimum - minimum > 1e-06 && maximum - segment.KWfU().Maximum > 1e-06)
+                    {
+                        overlapping.Add(segment);
+                    }
+                }
+                if (overlapping.Count > 1)
+                {
+                    MergeIntoGroup(overlapping, groups, groupMap, range);
+                }
+            }
+        }
+
+        /// Merges the segments and the groups they belong to into one new group.
+        private static void MergeIntoGroup(IList<sWfX> segments, IList<aWFJ> groups, Myk<aWFJ, aWFJ> groupMap, Interval range)
+        {
+            aWFJ merged = new aWFJ(range, new YList<sWfX>());
+            groupMap[merged] = merged;
+            groups.Add(merged);
+            foreach (sWfX segment in segments)
+            {
+                aWFJ group = segment.FNi8();
+                if (group != null)
+                {
+                    // A group is absorbed only while it still maps to itself, so a group already
+                    // merged is not moved twice.
+                    if (ReferenceEquals(group, groupMap[group]))
+                    {
+                        groupMap[group] = merged;
+                        groups.Remove(group);
+                        foreach (sWfX member in group.KWFK())
+                        {
+                            member.RWfy(merged);
+                            merged.KWFK().Add(member);
+                        }
+                    }
+                }
+                else
+                {
+                    merged.KWFK().Add(segment);
+                    segment.RWfy(merged);
+                }
+            }
+            // An empty merge is withdrawn and its map entry nulled so it is not treated as a live
+            // group.
+            if (Y7L.E7o<sWfX>(merged.KWFK()))
+            {
+                groups.Remove(merged);
+                groupMap[merged] = null;
+                return;
+            }
+            merged.wWFv();
+            sWfX lead = merged.KWFa();
+            // The lead of a merged group is placed at the centre of its segment range.
+            lead.hWfh(lead.uWfK().Center);
+        }
+
+        /// <summary>
+        /// Post-processes the segment positions of the slot.
+        /// </summary>
+        protected void PostProcessChannel(EW1P slot)
+        {
+            new eW05(slot, Configuration).LW0y();
+        }
+
+        /// <summary>
+        /// Propagates the computed indices of the slot's segments.
+        /// </summary>
+        protected void PropagateIndices(EW1P slot)
+        {
+            new eW05(slot, Configuration).zW0l();
+        }
+
+        /// <summary>
+        /// Normalizes the segment positions of the slot.
+        /// </summary>
+        protected void NormalizeChannel(EW1P slot)
+        {
+            eW05.vW0Q(slot, Configuration);
+        }
+
+        /// <summary>
+        /// Redistributes the bends by applying the slot's offset to the bends.
+        /// </summary>
+        /// <param name="slot">The slot.</param>
+        private void RedistributeBends(EW1P slot)
+        {
+            W3e<sWfX> segments = slot.WW1o();
+            for (var s = 0; s < segments.S3H(); s++)
+            {
+                sWfX segment = segments.G39(s);
+                // Fixed segments keep their coordinate; only the others take the slot's offset.
+                if (!segment.SWfp())
+                {
+                    double coordinate = slot.cW1w(segment);
+                    segment.hWfh(coordinate);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Propagates the bend coordinates of each group lead to the group's members.
+        /// </summary>
+        /// <param name="slot">The slot.</param>
+        private void PropagateBends(EW1P slot)
+        {
+            W3e<sWfX> segments = slot.WW1o();
+            for (int j = 0, groupCount = slot.eW1Q(); j < groupCount; j++)
+            {
+                aWFJ edgeRouterSegmentGroup = slot.NW1S(j);
+                sWfX lead = edgeRouterSegmentGroup.KWFa();
+                var index = segments.p3G(lead);
+                if (index > -1)
+                {
+                    // The lead is replaced in place by its members, each taking the lead's
+                    // coordinate unless fixed.
+                    segments.d3O(index);
+                    foreach (sWfX segment in edgeRouterSegmentGroup.KWFK())
+                    {
+                        if (!segment.SWfp())
+                        {
+                            segment.hWfh(lead.PWfk());
+                        }
+                        segments.v3w(index++, segment);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Orders segments by the start of their range.
+        /// </summary>
+        private static readonly Comparison<sWfX> SegmentRangeComparator =
+          (o1, o2) => H7n.q7c(o1.uWfK().Minimum, o2.uWfK().Minimum);
+
+        /// <summary>
+        /// Orders segments by the lower bound of their bend position.
+        /// </summary>
+        private static readonly Comparison<sWfX> SegmentLowerBoundComparator = (o1, o2) =>
+        {
+            // Segments without a bend range sort by the maximum of their coordinate range.
+            double first = o1.dWfJ() != null ? o1.dWfJ().Minimum : o1.KWfU().Maximum;
+            double second = o2.dWfJ() != null ? o2.dWfJ().Minimum : o2.KWfU().Maximum;
+            return H7n.q7c(first, second);
+        };
+    }
+}

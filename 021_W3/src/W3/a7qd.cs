@@ -1,0 +1,98 @@
+using System.Collections.Generic;
+using zaldaNia.Annotations;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Hierarchical;
+
+namespace W3
+{
+  /// <summary>
+  /// Helper for assigning proper ports to edges at their outgoing source node for cases in which a regular source siding exists.
+  /// </summary>
+  internal class a7qd : H7vU
+  {
+    public a7qd([NotNull] Node node, [NotNull] O7DV nodeSide, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] m7qW spcSupport) : base(node, nodeSide, layoutContext, spcSupport)
+    {
+    }
+
+    /// <summary>
+    /// Returns a suggested ordering of the given <see cref="IList{T}">ordered list</see> edges that exit the facing node 
+    /// <see cref="H7vU.e7v9">side</see> in relation to the given <see cref="S7tG">port availability</see>.
+    /// </summary>
+    /// <param name="edges">the ordered array of the edges</param>
+    /// <param name="interval">the available port positions for the edges</param>
+    /// <returns>List of edge with their relational port distributions</returns>
+    [NotNull]
+    protected override o7v1 uNwd([NotNull] IList<Edge> edges, [NotNull] S7tG interval)
+    {
+      var result = new o7v1(e7v9, S7vc, false);
+      var edgesFacingNext = new List<Edge>();
+      var edgesFacingPrev = new List<Edge>();
+      var firstPortPosition = interval.Start;
+      foreach (var edge in edges)
+      {
+        // Each edge is checked at the end that lies on this node, so the same rules work for both
+        // edge directions.
+        var nodeForEdgeEndIsSource = (edge.Source == e7v9);
+        //When the connection is restricted to a port candidate on the node side take its position also into account for the relative ports
+        if (b7vq.U7q2(edge, j7vt, nodeForEdgeEndIsSource))
+        {
+          var outerEdgeEndSideCoordinate = S7vc.k7DB(edge, e7v9, false);
+          // Edges with a fixed port before the interval are placed right away, in input order.
+          if (outerEdgeEndSideCoordinate < firstPortPosition)
+          {
+            result.O7vl(X7TI.e7TZ(edge, j7vt, outerEdgeEndSideCoordinate));
+          } else if (outerEdgeEndSideCoordinate > interval.End)
+          {
+            //edges beyond the interval are appended at the end
+            edgesFacingPrev.Add(edge);
+          }
+          else
+          {
+            //add the previous edge deque
+            if (edgesFacingNext.Count > 0)
+            {
+              result.O7vl(X7TI.S7TB(edgesFacingNext, j7vt));
+              edgesFacingNext = new List<Edge>();
+            }
+            result.O7vl(X7TI.e7TZ(edge, j7vt, outerEdgeEndSideCoordinate));
+          }
+        } else
+        {
+          // Edges without a selected port candidate are collected and placed as one group.
+          edgesFacingNext.Add(edge);
+        }
+      }
+      //add the last edges ordering deque
+      if (edgesFacingNext.Count > 0)
+      {
+        result.O7vl(X7TI.S7TB(edgesFacingNext, j7vt));
+      }
+
+      //append the edges positioned beyond the interval
+      foreach (var edge in edgesFacingPrev)
+      {
+        var ownSideCoordinate = S7vc.k7DB(edge, e7v9, false);
+        result.O7vl(X7TI.e7TZ(edge, j7vt, ownSideCoordinate));
+      }
+
+      return result;
+    }
+
+    /// <summary>
+    /// Calculates an alternative <see cref="o7v1">port assignment</see> to the given <see cref="IList{T}">ordered list</see> edges that leave the face node <see cref="H7vU.e7v9">side</see> 
+    /// in relation to the given <see cref="S7tG">port availability</see>.
+    /// As delivered ports have not to be exactly the same ports as the given old ports,
+    /// this can be used to search for a better crossing configuration.
+    /// </summary>
+    /// <param name="edges">the ordered array of the edges</param>
+    /// <param name="interval">the available port positions for the edges</param>
+    /// <param name="oldPortDistribution">the previous port to edge assignment</param>
+    /// <returns>List of edges with updated port coordinates</returns>
+    [NotNull]
+    protected override o7v1 aNwW([NotNull] IList<Edge> edges, [NotNull] S7tG interval, [NotNull] o7v1 oldPortDistribution)
+    {
+      // The old distribution is ignored, so this always gives the same result as uNwd.
+      return uNwd(edges, interval);
+    }
+  }
+}

@@ -1,0 +1,93 @@
+using Lf4;
+
+namespace W3
+{
+    internal sealed class gpy
+    {
+        private readonly B5lp provider;
+
+        private readonly zaldaNia.Layout.Graph.NodeLayout layout;
+
+        private readonly double height;
+
+        private readonly double width;
+
+        private readonly double x;
+
+        private readonly double y;
+
+        /// <summary>
+        /// Size and position are mapped through the provider first, which can flip an axis and give
+        /// a negative extent.
+        /// </summary>
+        internal gpy(B5lp provider, zaldaNia.Layout.Graph.NodeLayout layout)
+        {
+            this.provider = provider;
+            this.layout = layout;
+            A5um size = A5um.i5uM(layout.Width, layout.Height).C5u3(provider);
+            width = size.I5uE(0);
+            height = size.I5uE(1);
+            A5um position = A5um.i5uM(layout.X, layout.Y).C5u3(provider);
+            x = position.I5uE(0);
+            y = position.I5uE(1);
+            // A negative width means the box runs to the left of x, so x moves to the smaller edge
+            // and the width becomes positive. Example: x 10 and width -4 give x 6 and width 4.
+            if (this.Width < 0) {
+                x = this.BpY() + this.Width;
+                width = -this.Width;
+            }
+
+            if (this.Height < 0) {
+                y = this.Rpu() + this.Height;
+                height = -this.Height;
+            }
+        }
+
+        internal B5lp rpN()
+        {
+            return provider;
+        }
+
+        internal zaldaNia.Layout.Graph.NodeLayout QpL()
+        {
+            return layout;
+        }
+
+        /// <summary>
+        /// Returns the coordinate of the box side for one of four directions; any other value
+        /// throws.
+        /// </summary>
+        public double mpA(A5um d)
+        {
+            if (d.Equals(A5um.o5u8)) {
+                return this.Rpu();
+            } else if (d.Equals(A5um.C5uO)) {
+                return this.Rpu() + this.Height;
+            } else if (d.Equals(A5um.r5ur)) {
+                return this.BpY();
+            } else if (d.Equals(A5um.z5uP)) {
+                return this.BpY() + this.Width;
+            } else {
+                throw new System.ArgumentException("Invalid direction " + d);
+            }
+        }
+
+        public double Height => height;
+
+        public double Width => width;
+
+        public double BpY() => x;
+
+        public double Rpu() => y;
+
+        public double Xpe() => this.BpY();
+
+        public double tpO() => this.Rpu();
+
+        public double Vpo() => this.BpY() + this.Width;
+
+        public double epQ() => this.Rpu() + this.Height;
+
+        public double npS() => this.BpY() + (this.Width / 2);
+    }
+}

@@ -1,0 +1,130 @@
+using System.Collections.Generic;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Utils;
+
+namespace W3
+{
+    /// <summary>
+    /// Sorts the adjacency lists of the tree nodes according to their
+    /// pre-iteration lists while visiting the tree.
+    /// </summary>
+    internal sealed class qgXo
+    {
+        private readonly tggX owner;
+        private readonly pgdW treeManager;
+
+        public qgXo(tggX parent)
+        {
+            owner = parent;
+            treeManager = owner.Rg7x();
+        }
+
+        public static void OgXG(tggX parent)
+        {
+            qgXo obj = new qgXo(parent);
+            obj.LgXQ();
+        }
+
+
+        public void LgXQ()
+        {
+            owner.Mg7E();
+            bgWN.LgWY(new TreeNodeVisitor(this), treeManager);
+        }
+
+        /// <summary>
+        /// Rebuilds the out-edge order of a node by walking the neighbor cycle from the first
+        /// pre-iteration edge. Edges ending at the node are flipped to their reverse, and outgoing
+        /// edges are prepended, so the result is in reverse walk order.
+        /// </summary>
+        public void fgXi(Node node)
+        {
+            YList<Edge> preiterationList = owner.Ugg4(node);
+            YList<Edge> adders = new YList<Edge>();
+            Edge currentEdge = preiterationList.First;
+            Edge backMapper = owner.Dggo(currentEdge);
+            adders.AddFirst(currentEdge);
+            // The walk ends only when it gets back to the start edge, so the neighbor sequence
+            // must form a cycle through it.
+            while (currentEdge != backMapper)
+            {
+                if (backMapper.Target == node)
+                {
+                    backMapper = owner.Bggm(backMapper);
+                }
+                else
+                {
+                    if (backMapper.Source == node)
+                    {
+                        adders.AddFirst(backMapper);
+                    }
+
+                    backMapper = owner.Dggo(backMapper);
+                }
+            }
+
+            owner.Jggz(node, adders);
+        }
+
+        public void sgXS(Node node1)
+        {
+            YList<Edge> preits = owner.Ugg4(node1);
+            YList<Edge> outs = owner.MggI(node1);
+            YList<Edge> correctOuts = new YList<Edge>();
+            // Out edges linked to the pre-iteration edges are moved to the front, in reverse
+            // order, and the other out edges follow in their old order.
+            foreach (Edge pres in preits)
+            {
+                Edge outEdge = owner.wgg8(pres);
+                if (node1 == outEdge.Target)
+                {
+                    outEdge = owner.Bggm(outEdge);
+                } // get reverse...
+
+                correctOuts.AddFirst(outEdge);
+                outs.Remove(outEdge);
+            }
+
+            correctOuts.AddAll((IEnumerable<Edge>)outs);
+            owner.cggZ(node1, correctOuts);
+        }
+
+        private sealed class TreeNodeVisitor : ygdr
+        {
+            private readonly qgXo sorter;
+
+            public void jNDY(jgdO node)
+            {
+                fgdu
+                treeNode = (fgdu)node;
+                Node
+                node2 = treeNode.ggdR();
+                // The node for which ONDL is true is skipped entirely and is never passed to tg71.
+                if (treeNode.ONDL())
+                {
+                    return;
+                }
+
+                YList<Edge>
+                Ts = sorter.owner.Ugg4(node2);
+                // Leaves and nodes without pre-iteration edges are only passed to tg71, without
+                // sorting.
+                if (treeNode.nNDE() || Ts.Count == 0)
+                {
+                    sorter.owner.tg71(node2);
+                    return;
+                }
+
+                sorter.fgXi(node2);
+                sorter.sgXS(node2);
+                sorter.owner.tg71(node2);
+            }
+
+            internal TreeNodeVisitor(qgXo sorter)
+            {
+                this.sorter = sorter;
+            }
+        }
+    }
+}

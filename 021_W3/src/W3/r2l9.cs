@@ -1,0 +1,132 @@
+using zaldaNia;
+using zaldaNia.Geometry;
+using zaldaNia.Utils;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+namespace W3
+{
+    internal sealed class r2l9 : E2hN
+    {
+        public int g2lz;
+        private short bundlingMode;
+        private int depth = 3;
+        private short boundaryMode;
+        private t2fd lwg;
+        private LayoutGraph g;
+        private bool dm;
+        public r2l9()
+        {
+        }
+        public void eNiT(t2fd lwg)
+        {
+            this.lwg = lwg;
+            this.g = lwg.H20e();
+        }
+        public void ENiv(int dd)
+        {
+            g2lz = dd;
+        }
+        public void e2lc(short v)
+        {
+            boundaryMode = v;
+        }
+        public void o2lq(short h)
+        {
+            bundlingMode = h;
+        }
+        public int c2lh()
+        {
+            return depth;
+        }
+        public void b2lV(int eg)
+        {
+            depth = eg;
+        }
+        public bool a2lF()
+        {
+            return dm;
+        }
+        public void t2lf(bool value)
+        {
+            dm = value;
+        }
+        /// <summary>
+        /// Resets every edge through P2fh and i2fF, adds two constraints per boundary sequence when
+        /// boundaryMode is 1, runs the selected strategy, then scales the result by g2lz.
+        /// </summary>
+        public void vNiU()
+        {
+            foreach (Edge e in g.cXLe())
+            {
+                if (!lwg.R2f1(e)) { lwg.E20W(e); }
+            }
+            foreach (Edge dp in lwg.H20e().Edges)
+            {
+                lwg.P2fh(dp, 1);
+                lwg.i2fF(dp, 1d);
+            }
+            IMapper<I2ef, bool> indexToBoundary = g.Context.GetData<IMapper<I2ef, bool>>(s2VQ.H2Vi);
+            if (boundaryMode == 1)
+            {
+                foreach (I2ef seq in lwg.V2fg())
+                {
+                    if (indexToBoundary[seq])
+                    {
+                        // Slots are filled by M2qc on edges where o2fD is 1; a slot nobody writes
+                        // stays null and is passed on to o2ky as is.
+                        Node[] nodes = new Node[4];
+                        foreach (Edge e in seq.A2eI())
+                        {
+                            if (lwg.o2fD(e) == 1)
+                            {
+                                nodes[lwg.d2ft(e).M2qc()] = e.Source;
+                            }
+                        }
+                        o2ky co = new o2ky(nodes[1], nodes[0], 2, 1, y2qw.R2q4);
+                        lwg.R2f4(co);
+                        o2ky wl = new o2ky(nodes[2], nodes[1], 2, 1, y2qw.K2qz);
+                        lwg.R2f4(wl);
+                    }
+                }
+            }
+            F2sm dg = new F2sm();
+            dg.y2sG(depth);
+            // A bundlingMode other than 0, 1 or 2 sets no strategy on dg.
+            switch (bundlingMode)
+            {
+                case 0:
+                    dg.a2sx(new z2Ck());
+                    dg.j2sP(new c2Bj());
+                    break;
+                case 1:
+                    dg.a2sx(new I2B7());
+                    dg.j2sP(new c2Bj());
+                    break;
+                case 2:
+                    dg.a2sx(new l2Ca());
+                    dg.j2sP(new c2Bj());
+                    break;
+            }
+            IMapper<Node, PointD> resultingnodeCenters = g.CreateNodeDataMap<PointD>();
+
+            dg.T2se(lwg);
+            dg.j2sJ(a2lF());
+            dg.n2sA(resultingnodeCenters);
+            // Both axes use the same factor g2lz, so a center at (2, 3) with g2lz 5 becomes (10,
+            // 15).
+            int elasticity = g2lz;
+            int vsigny = g2lz;
+            foreach (Node pr in g.Nodes)
+            {
+                PointD point = resultingnodeCenters[pr];
+                PointD pointD = new PointD(point.X * elasticity, point.Y * vsigny);
+
+                resultingnodeCenters[pr] = pointD;
+                // The scaled point is stored in the map and in the node layout, and the map is
+                // then disposed.
+                pr.Layout.VX1L(pointD.X, pointD.Y);
+            }
+            g.DisposeDataMap(resultingnodeCenters);
+        }
+    }
+}

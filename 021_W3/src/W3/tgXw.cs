@@ -1,0 +1,77 @@
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Utils;
+
+namespace W3
+{
+    /// <summary>
+    /// Orders the nodes of a tree subtree by subtree. Leaves are appended in the
+    /// order they are reached; the children of each inner tree node are ordered by
+    /// the base ordering on the temporarily reduced graph.
+    /// </summary>
+    internal class tgXw : a2rg
+    {
+        private readonly LayoutGraph ggXJ;
+        private readonly pgdW ygXT;
+
+        public tgXw(LayoutGraph aGraph, pgdW aTree)
+        {
+            ggXJ = aGraph;
+            ygXT = aTree;
+        }
+
+
+        public override void VNSM(YList<Node> nodes)
+        {
+            ig2u structure =
+                new ig2u(ggXJ, ygXT);
+            structure.Xg2r();
+            structure.fg2M();
+
+            YList<jgdO> stack = new YList<jgdO>();
+            YList<Node> tmp = new YList<Node>();
+            LayoutGraphHider aHider = new LayoutGraphHider(ggXJ);
+
+            structure.Mg2P();
+            // Depth-first: children are pushed from last to first, so they are popped in the order
+            // the base ordering gives them.
+            stack.Push(ygXT.ONDL());
+            while (stack.tRP != 0)
+            {
+                fgdu treeObj = (fgdu)stack.Pop();
+                if (treeObj.nNDE())
+                {
+                    nodes.AddLast(treeObj.ggdR());
+                }
+                else
+                {
+                    structure.Jg28(treeObj);
+                    // The reduced graph for this tree node is ordered with the hider active; the
+                    // hidden edges are brought back before the structure is restored, so each step
+                    // sees a consistent graph.
+                    aHider.zXAt();
+                    tmp.Clear();
+
+                    // sort the lists
+                    DNSe(ggXJ);
+                    base.VNSM(tmp);
+                    ICursor<Node> tmpCursor = tmp.tR3();
+                    tmpCursor.ToLast();
+                    while (tmpCursor.Ok)
+                    {
+                        stack.Push(ygXT.tgdL(tmpCursor.Current));
+                        tmpCursor.Previous();
+                    }
+
+                    aHider.jXAV(aHider.HiddenEdges);
+                    structure.ig2x(treeObj);
+                }
+            }
+
+            // finish execution
+            structure.Hg2O();
+            structure.qg2G();
+            structure.sg2e();
+        }
+    }
+}

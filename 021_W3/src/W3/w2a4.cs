@@ -1,0 +1,1525 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace W3
+{
+/// <summary>
+/// Turns the orthogonal representation s29D into a constraint network x29J. b292 builds the
+/// network; E29R maps the compacted grid coordinates back onto the graph f29S. E29R disposes the
+/// data maps that b292 created, so each instance handles a single run.
+/// </summary>
+internal class w2a4
+{
+
+	private bool alignCentralEdge = false;
+	private static readonly int defaultMinimumLength;
+	protected zaldaNia.Layout.Graph.LayoutGraph f29S;
+	protected t2fd s29D;
+	protected G2HK v29j;
+	protected zaldaNia.Layout.Graph.LayoutGraph N29w;
+	protected B2nZ x29J;
+	protected zaldaNia.Utils.YList<I2ef> R29v;
+	protected int g29U;
+	private readonly y2pb groupingData;
+	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, w2a4.A56R> S29H;
+	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> C29K;
+	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> S29b;
+	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> p29a;
+	protected bool i29T = true;
+	private bool fixCoincidentNodes = false;
+
+	internal bool i2az()
+	{
+		return alignCentralEdge;
+	}
+
+	internal void H29d(bool enabled)
+	{
+		alignCentralEdge = enabled;
+	}
+
+	/// <summary>
+	/// gridDistance must be at least 1, and nodeModel must be one of the values B29W accepts. Both
+	/// cases throw ArgumentException otherwise.
+	/// </summary>
+	public w2a4(t2fd representation, short nodeModel, int gridDistance, y2pb grouping)
+	{
+		f29S = representation.H20e();
+		s29D = representation;
+		g29U = gridDistance;
+		groupingData = grouping;
+
+		if (g29U < 1)
+		{
+			throw new System.ArgumentException("Invalid grid distance !");
+		}
+
+		v29j = B29W(nodeModel);
+		if (v29j == null)
+		{
+			throw new System.ArgumentException("Invalid node model !");
+		}
+		// i29T selects the model's mode. When it is set, E29R resizes nodes from their corners;
+		// when it is clear, ports are snapped onto the node borders.
+		i29T = v29j.yNSt();
+	}
+
+	/// <summary>
+	/// Maps a model code from 0 to 4 to a node model. Any other code returns null, which the
+	/// constructor rejects.
+	/// </summary>
+	protected G2HK B29W(short modelType)
+	{
+		switch (modelType)
+		{
+			case 3:
+				return new P2ny();
+			case 2:
+				return new z2Uw(g29U);
+			case 1:
+				return new b2KI(g29U, groupingData);
+			case 4:
+				return new E29c();
+			case 0:
+				return new Q29q(g29U, groupingData);
+			default:
+				return null;
+		}
+	}
+
+	public bool u29x()
+	{
+		return fixCoincidentNodes;
+	}
+
+	public void a298(bool enabled)
+	{
+		fixCoincidentNodes = enabled;
+	}
+
+	public B2nZ D29O()
+	{
+		return x29J;
+	}
+
+	public zaldaNia.Utils.YList<I2ef> Y29o()
+	{
+		return R29v;
+	}
+
+	/// <summary>
+	/// Builds the network. The order matters: corner nodes, then port nodes, then copied
+	/// constraints, then per-side edges, then faces and turns, then size constraints, then port
+	/// constraints.
+	/// </summary>
+	public void b292()
+	{
+		v29j.eNiT(s29D);
+
+		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge> nodeEdges = f29S.CreateNodeDataMap<zaldaNia.Layout.Graph.Edge>();
+
+		zaldaNia.Layout.Graph.Edge firstEdge = s29D.K20P().A2eI().First;
+		double boundaryLength = 30;
+		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+
+		N29w = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
+		x29J = new B2nZ(N29w);
+
+		S29H = f29S.CreateNodeDataMap<w2a4.A56R>();
+		CreateStructureNodes();
+
+		C29K = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
+		S29b = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
+		AssignEdgeEndNodes();
+		CopyConstraints(s29D, x29J);
+
+		// Edges whose flag is set are marked in the network. The array is indexed by Edge.Index.
+		bool[] flags = s29D.r203();
+		foreach (zaldaNia.Layout.Graph.Node current in f29S.Nodes)
+		{
+			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = null;
+			zaldaNia.Layout.Graph.Node node = current;
+			zaldaNia.Layout.Graph.Node[] corners = new zaldaNia.Layout.Graph.Node[4];
+			w2a4.A56R structure = S29H[node];
+			corners[0] = structure.bNJ6();
+			corners[1] = structure.PNJ4();
+			corners[2] = structure.zNJC();
+			corners[3] = structure.eNJB();
+
+			zaldaNia.Layout.Graph.Edge startEdge = z29y(node);
+			if (startEdge != null)
+			{
+				cursor = node.QXE6(startEdge);
+			}
+			zaldaNia.Layout.Graph.Edge edge = startEdge;
+			// Walks the four sides in order. For each side it chains border edges corner -> port
+			// -> port -> next corner, consuming the edges that R2fc assigns to that side while the
+			// cursor advances around the node.
+			for (int side = 0; side < 4; side++)
+			{
+				bool more = startEdge != null;
+				zaldaNia.Layout.Graph.Node previous = corners[side];
+				int minLength = defaultMinimumLength;
+				while (more)
+				{
+					if (s29D.R2fc(edge) == side)
+					{
+						zaldaNia.Layout.Graph.Node sourceNode = C29K[edge];
+						zaldaNia.Layout.Graph.Node targetNode = S29b[edge];
+						// Each border edge on the node is recorded so that a face bounded by its
+						// sides can be found later. A null result, where the port node is the same
+						// as the previous node, is stored too.
+						zaldaNia.Layout.Graph.Edge border = CreateBorderEdges(previous, sourceNode, side, boundaryLength, minLength);
+						nodeEdges[node] = border;
+						previous = C29K[edge];
+						zaldaNia.Layout.Graph.Edge structureEdge = N29w.CreateEdge(sourceNode, targetNode, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+						if (flags[edge.Index])
+						{
+							x29J.b2n6(structureEdge);
+						}
+						x29J.D2fw(structureEdge, s29D.Q2fj(edge));
+						x29J.i2fF(structureEdge, 1.0);
+						if (s29D.i2fk(edge))
+						{
+							// Edges with a set minimum length get at least 1; all other edges get
+							// exactly 1.
+							x29J.P2fh(structureEdge, Math.Max(s29D.q2fq(edge), 1));
+						}
+						else
+						{
+							x29J.P2fh(structureEdge, 1);
+						}
+						x29J.g2ff(structureEdge, s29D.E2fB(edge));
+						x29J.P2f6(structureEdge, s29D.c2fC(edge));
+						edgeMap[edge] = structureEdge;
+						mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
+						edge = cursor.Current;
+						if (edge == startEdge)
+						{
+							more = false;
+						}
+					}
+					else
+					{
+						more = false;
+					}
+				}
+				if (side == 3)
+				{
+					// The last side closes the ring back to the first corner.
+					CreateBorderEdges(previous, corners[0], 3, boundaryLength, defaultMinimumLength);
+				}
+				else
+				{
+					CreateBorderEdges(previous, corners[side + 1], side, boundaryLength, defaultMinimumLength);
+				}
+			}
+		}
+		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
+		{
+			// Each edge pair is linked once as reverses, from the copy whose target index is
+			// lower.
+			if (edge.Target.Index < edge.Source.Index)
+			{
+				zaldaNia.Layout.Graph.Edge reverse = s29D.V2fW(edge);
+				x29J.P2f2(edgeMap[edge], edgeMap[reverse]);
+			}
+		}
+		x29J.B2fN();
+		AssignTurns();
+		zaldaNia.Layout.Graph.Edge firstStructureEdge = edgeMap[firstEdge];
+		// The face next to the first edge's structure edge is passed to j20O.
+		x29J.j20O(x29J.f2fX(firstStructureEdge));
+		R29v = new zaldaNia.Utils.YList<I2ef>();
+
+		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		{
+			if (v29j.xNSq(node))
+			{
+				zaldaNia.Layout.Graph.Edge border = nodeEdges[node];
+				I2ef face = x29J.f2fX(border);
+				R29v.Add(face);
+			}
+		}
+		AddNodeSizeConstraints();
+		// Edges between two G2fG nodes with no set minimum length may shrink to zero.
+		foreach (zaldaNia.Layout.Graph.Edge structureEdge in N29w.Edges)
+		{
+			if (x29J.G2fG(structureEdge.Source) && x29J.G2fG(structureEdge.Target) && !x29J.i2fk(structureEdge))
+			{
+				x29J.P2fh(structureEdge, 0);
+			}
+		}
+		p29a = f29S.CreateEdgeDataMap<double>();
+
+		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
+		{
+			p29a[edge] = 0.0;
+		}
+		M29X(edgeMap);
+		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(edgeMap);
+		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(nodeEdges);
+	}
+
+	private void CopyConstraints(t2fd source, t2fd target)
+	{
+		foreach (o2ky constraint in source.J20Q())
+		{
+			target.R2f4(TransformConstraint(constraint));
+		}
+	}
+
+	/// <summary>
+	/// Maps a node-to-node constraint onto the corner nodes that face each other along its
+	/// direction. The first two cases use the opposite corners eNJB and bNJ6.
+	/// </summary>
+	private o2ky TransformConstraint(o2ky constraint)
+	{
+		zaldaNia.Layout.Graph.Node source = constraint.O2kN();
+		zaldaNia.Layout.Graph.Node target = constraint.V2km();
+		o2ky result;
+		w2a4.A56R sourceCorners = S29H[source];
+		w2a4.A56R targetCorners = S29H[target];
+		y2qw direction = constraint.v2kl();
+		if (direction == y2qw.K2qz)
+		{
+			result = new o2ky(sourceCorners.eNJB(), targetCorners.bNJ6(), constraint.Distance, constraint.y2k3(), direction);
+		}
+		else if (direction == y2qw.H2qC)
+		{
+			result = new o2ky(sourceCorners.bNJ6(), targetCorners.eNJB(), constraint.Distance, constraint.y2k3(), direction);
+		}
+		else if (direction == y2qw.R2q4)
+		{
+			result = new o2ky(sourceCorners.PNJ4(), targetCorners.bNJ6(), constraint.Distance, constraint.y2k3(), direction);
+		}
+		else
+		{
+			result = new o2ky(sourceCorners.bNJ6(), targetCorners.PNJ4(), constraint.Distance, constraint.y2k3(), direction);
+		}
+		return result;
+	}
+
+	protected void M29X(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap)
+	{
+		if (v29j.ANSf())
+		{
+			AddPortDistributionConstraints(edgeMap);
+		}
+		else
+		{
+			AddPortOrderConstraints();
+		}
+	}
+
+	/// <summary>
+	/// Nodes the model does not size (xNSq false) collapse to a single structure node. Sized nodes
+	/// get four corner nodes, all marked by W2nC.
+	/// </summary>
+	private void CreateStructureNodes()
+	{
+		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		{
+			if (!v29j.xNSq(node))
+			{
+				zaldaNia.Layout.Graph.Node structureNode = N29w.CreateNode();
+				if (s29D.J2fP(node))
+				{
+					x29J.P2fx(structureNode);
+				}
+				if (s29D.G2fG(node))
+				{
+					x29J.z2fo(structureNode);
+				}
+				if (s29D.b2fM(node))
+				{
+					x29J.P2fx(structureNode);
+				}
+				S29H[node] = new w2a4.c56S(structureNode);
+
+			}
+			else
+			{
+				w2a4.X56x corners = new w2a4.X56x();
+				zaldaNia.Layout.Graph.Node firstCorner = N29w.CreateNode();
+				x29J.W2nC(firstCorner);
+				corners.c568(firstCorner);
+				zaldaNia.Layout.Graph.Node secondCorner = N29w.CreateNode();
+				x29J.W2nC(secondCorner);
+				corners.T56r(secondCorner);
+				zaldaNia.Layout.Graph.Node thirdCorner = N29w.CreateNode();
+				x29J.W2nC(thirdCorner);
+				corners.V56O(thirdCorner);
+				zaldaNia.Layout.Graph.Node fourthCorner = N29w.CreateNode();
+				x29J.W2nC(fourthCorner);
+				corners.i56P(fourthCorner);
+				S29H[node] = corners;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Returns the edge from which the node's sides are walked, or null when there are no
+	/// out-edges. When several sides are used, it is the first edge on the lowest side after a run
+	/// of other sides, so that side is walked from its start. When exactly one side is used, it is
+	/// the first edge for which o2fD gives 4.
+	/// </summary>
+	protected zaldaNia.Layout.Graph.Edge z29y(zaldaNia.Layout.Graph.Node node)
+	{
+		short[] usedSides = new short[4];
+		int minSide = 4;
+		if (node.OutDegree == 0)
+		{
+			return null;
+		}
+		bool searching;
+		zaldaNia.Layout.Graph.Edge edge = null;
+
+		foreach (zaldaNia.Layout.Graph.Edge outEdge in node.OutEdges)
+		{
+			edge = outEdge;
+			int side = s29D.R2fc(edge);
+			usedSides[side] = 1;
+			if (side < minSide)
+			{
+				minSide = side;
+			}
+		}
+		if (usedSides[0] + usedSides[1] + usedSides[2] + usedSides[3] != 1)
+		{
+			// Skips forward past edges on minSide, then stops on the first edge that is back on
+			// minSide.
+			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(null);
+			searching = true;
+			while (searching)
+			{
+				edge = cursor.Current;
+				if (s29D.R2fc(edge) != minSide)
+				{
+					searching = false;
+				}
+				mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
+			}
+			searching = true;
+			while (searching)
+			{
+				edge = cursor.Current;
+				if (s29D.R2fc(edge) == minSide)
+				{
+					searching = false;
+				}
+				mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
+			}
+			return edge;
+		}
+		searching = true;
+		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> allEdges = node.QXE6(null);
+		while (searching)
+		{
+			edge = allEdges.Current;
+			if (s29D.o2fD(edge) == 4)
+			{
+				searching = false;
+			}
+			mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(allEdges);
+		}
+		return edge;
+	}
+
+	private zaldaNia.Layout.Graph.Edge CreateBorderEdges(zaldaNia.Layout.Graph.Node from, zaldaNia.Layout.Graph.Node to, int side, double length, int minLength)
+	{
+		// Identical end nodes need no border edges. The return is null, which callers must allow.
+		if (from.Equals(to))
+		{
+			return null;
+		}
+		y2qw forward = y2qw.q2qv(side).M2qk();
+		y2qw backward = y2qw.q2qv(side).s2qV();
+		zaldaNia.Layout.Graph.Edge forwardEdge = N29w.CreateEdge(from, to, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+		x29J.D2fw(forwardEdge, forward.ToString());
+		x29J.i2fF(forwardEdge, length);
+		x29J.P2fh(forwardEdge, minLength);
+		// The backward edge is inserted before the second edge at 'to' when one exists, so the
+		// cyclic edge order there matches the planar embedding.
+		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = to.QXE6(null);
+		zaldaNia.Layout.Graph.Edge backwardEdge;
+		if (!cursor.Ok)
+		{
+			backwardEdge = N29w.CreateEdge(to, from, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+		}
+		else
+		{
+			cursor.Next();
+			zaldaNia.Layout.Graph.Edge reference = cursor.Current;
+			backwardEdge = N29w.CreateEdge(to, from, reference, zaldaNia.Layout.RelativePosition.Before, null, zaldaNia.Layout.RelativePosition.After);
+
+		}
+		x29J.D2fw(backwardEdge, backward.ToString());
+		x29J.i2fF(backwardEdge, length);
+		x29J.P2fh(backwardEdge, minLength);
+		x29J.P2f2(forwardEdge, backwardEdge);
+		return backwardEdge;
+	}
+
+	private void AssignEdgeEndNodes()
+	{
+		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		{
+			// Port nodes are created in the same order that b292 later walks. s2fb supplies the
+			// per-side counts, and a2O8 moves to the next edge.
+			int[] sideCounts = s29D.s2fb(node);
+			zaldaNia.Layout.Graph.Edge edge = z29y(node);
+			for (int side = 0; side < 4; side++)
+			{
+				for (int index = 0; index < sideCounts[side]; index++)
+				{
+					zaldaNia.Layout.Graph.Node endNode = CreatePortNode(edge);
+					C29K[edge] = endNode;
+					edge = s29D.e20x().a2O8(edge);
+				}
+			}
+		}
+		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
+		{
+			zaldaNia.Layout.Graph.Edge reverse = s29D.V2fW(edge);
+			// An edge's target port is its reverse's source port.
+			S29b[edge] = C29K[reverse];
+			S29b[reverse] = C29K[edge];
+		}
+	}
+
+	/// <summary>
+	/// Unsized nodes share their single node across all ports. Sized nodes get a fresh port node
+	/// for each edge.
+	/// </summary>
+	private zaldaNia.Layout.Graph.Node CreatePortNode(zaldaNia.Layout.Graph.Edge edge)
+	{
+		zaldaNia.Layout.Graph.Node portNode;
+		if (!v29j.xNSq(edge.Source))
+		{
+			portNode = S29H[edge.Source].bNJ6();
+		}
+		else
+		{
+			portNode = N29w.CreateNode();
+			x29J.i2fO(portNode);
+		}
+		return portNode;
+	}
+
+	private void AddNodeSizeConstraints()
+	{
+		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		{
+			if (v29j.xNSq(node))
+			{
+				w2a4.A56R corners = S29H[node];
+				zaldaNia.Layout.Graph.Node firstCorner = corners.bNJ6();
+				zaldaNia.Layout.Graph.Node thirdCorner = corners.zNJC();
+				// A weight of 0 is used when YNSV holds for the node, and 1 otherwise.
+				int weight = !v29j.YNSV(node) ? 1 : 0;
+				o2ky firstConstraint = new o2ky(firstCorner, thirdCorner, v29j.bNSk(node), weight, y2qw.R2q4);
+				x29J.R2f4(firstConstraint);
+				o2ky secondConstraint = new o2ky(firstCorner, thirdCorner, v29j.zNSh(node), weight, y2qw.K2qz);
+				x29J.R2f4(secondConstraint);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Assigns each face edge its turn relative to the previous edge. The value is the difference
+	/// of the two direction codes passed through y2qw.q2qv.
+	/// </summary>
+	private void AssignTurns()
+	{
+		foreach (I2ef face in x29J.V2fg())
+		{
+			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = face.A2eI().GetCursor();
+			zaldaNia.Layout.Graph.Edge previous = cursor.Current;
+			cursor.Next();
+			zaldaNia.Layout.Graph.Edge start = cursor.Current;
+			do
+			{
+				zaldaNia.Layout.Graph.Edge current = cursor.Current;
+				int previousDirection = x29J.d2ft(previous).p2q0().X2qa();
+				int currentDirection = x29J.R2fc(current);
+				x29J.t2fi(current, y2qw.q2qv(currentDirection - previousDirection).X2qa());
+				previous = current;
+				mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
+			} while (cursor.Current != start);
+		}
+	}
+
+	private void AddPortOrderConstraints()
+	{
+		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		{
+			if (v29j.xNSq(node))
+			{
+				int[][] sideCounts = s29D.n2f9(node);
+				for (int side = 0; side < 4; side++)
+				{
+					y2qw direction = y2qw.q2qv(side);
+					int[] counts = sideCounts[side];
+					if ((counts[0] + counts[1] + counts[2]) != 0)
+					{
+						zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> before = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
+						zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> after = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
+
+						zaldaNia.Layout.Graph.Edge central = W29u(node, direction, before, after, counts);
+						zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> ordered = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
+						ordered.TRX(before.tR3());
+						ordered.Add(central);
+						ordered.TRX(after.tR3());
+						// Orders port nodes one unit apart along the side's axis: before, then
+						// central, then after.
+						char orientation = direction.J2q6() ? '>' : '_';
+						zaldaNia.Layout.Graph.Edge current = null;
+						foreach (zaldaNia.Layout.Graph.Edge edge in ordered)
+						{
+							zaldaNia.Layout.Graph.Edge previous = current;
+							current = edge;
+							if (previous != null)
+							{
+								zaldaNia.Layout.Graph.Node previousNode = C29K[previous];
+								zaldaNia.Layout.Graph.Node currentNode = C29K[current];
+								o2ky constraint = new o2ky(previousNode, currentNode, 1, 1, y2qw.v2qU(orientation));
+								x29J.R2f4(constraint);
+							}
+						}
+					}
+				}
+			}
+		}
+	}
+
+	private void AddPortDistributionConstraints(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap)
+	{
+		// Either map may be absent. Label placement is applied only for the Q29q model.
+		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, EQJ> nodeData = s29D.H20e().Context.GetItemData<EQJ>(W2ha.z2VE);
+		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, G2bG.B5Z6> insets = s29D.H20e().Context.GetItemData<G2bG.B5Z6>(G2bG.s2bj);
+		bool useLabelPlacement = v29j is Q29q && nodeData != null;
+		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		{
+			if (v29j.xNSq(node))
+			{
+				w2a4.A56R corners = S29H[node];
+				int[][] sideCounts = s29D.n2f9(node);
+				for (int side = 0; side < 4; side++)
+				{
+					y2qw direction = y2qw.q2qv(side);
+					int[] counts = sideCounts[side];
+					if ((counts[0] + counts[1] + counts[2]) != 0)
+					{
+						zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> before = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
+						zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> after = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
+						zaldaNia.Layout.Graph.Edge central = W29u(node, direction, before, after, counts);
+						// "after" is reversed because DistributePorts fills it from the other end
+						// of the side.
+						after.Reverse();
+						int sideLength = 0;
+						int extent = 0;
+						if (direction.J2q6())
+						{
+							extent = v29j.qNS0(node);
+							sideLength = v29j.bNSk(node);
+						}
+						if (direction.Y2qZ())
+						{
+							extent = v29j.oNSI(node);
+							sideLength = v29j.zNSh(node);
+						}
+						int scale = (int)v29j.dNSp();
+						// The corner extent converted to grid cells and rounded up. Example:
+						// extent 5 at scale 2 gives 3.
+						int scaledExtent = (int)(Math.Ceiling((extent * 1.0) / scale));
+						int lowerExtent = extent;
+						int upperExtent = extent;
+						int lowerOffset = scaledExtent;
+						int upperOffset = scaledExtent;
+						int freeSpace;
+						w2a4.SideSlots slots;
+						if (insets != null && s29D.J2fP(node))
+						{
+							G2bG.B5Z6 inset = insets[node];
+							if (inset != null)
+							{
+								double unit = (g29U * 1.0) / scale;
+								if (direction.J2q6())
+								{
+									// Insets are added in sub-grid units, where one unit is g29U /
+									// scale.
+									lowerExtent += (int) Math.Floor(inset.M5s2() / unit);
+									upperExtent += (int) Math.Floor(inset.j5s7() / unit);
+								}
+								else if (direction.Y2qZ())
+								{
+									lowerExtent += (int) Math.Floor(inset.f5Z4() / unit);
+									upperExtent += (int) Math.Floor(inset.h5sd() / unit);
+								}
+							}
+							lowerOffset = (int)(Math.Ceiling((lowerExtent * 1.0) / scale));
+							upperOffset = (int)(Math.Ceiling((upperExtent * 1.0) / scale));
+						}
+						// Free grid units beyond the two corner offsets, split evenly between the
+						// two halves of the side. Example: sideLength 10 and both offsets 2 give
+						// floor((10-2-2)*0.5) = 3. A negative result leads DistributePorts to
+						// allocate a too-short level array, so the offsets must not exceed
+						// sideLength.
+						freeSpace = (int)(Math.Floor((sideLength - lowerOffset - upperOffset) * 0.5));
+						slots = new w2a4.SideSlots(before, central, after, groupingData, s29D.e20x());
+						DistributePorts(before, corners, sideLength, freeSpace, scale, upperExtent + lowerExtent, lowerOffset, true, alignCentralEdge && central == null, slots.FirstSlots());
+						if (central != null)
+						{
+							if (useLabelPlacement && nodeData[node] != null)
+							{
+								zaldaNia.Layout.EdgeLabelPreferredPlacement placement = nodeData[node].pQF;
+								y2qw centralDirection = s29D.R2f1(central) ? direction.p2q0() : direction;
+								bool reversed = centralDirection == y2qw.H2qC || centralDirection == y2qw.R2q4;
+								int lowerDistance = freeSpace + scaledExtent;
+								int upperDistance = freeSpace + scaledExtent;
+								if (!placement.ur9() && !placement.Vrb())
+								{
+									// When neither ur9 nor Vrb holds, the central port is pushed
+									// fully to one end; ur9 alone pushes it to the other end. The
+									// end depends on whether the edge runs reversed. In all other
+									// cases it stays centred.
+									lowerDistance = reversed ? 0 : 2 * lowerDistance;
+									upperDistance = reversed ? 2 * upperDistance : 0;
+								}
+								else if (placement.ur9() && !placement.Vrb())
+								{
+									lowerDistance = reversed ? 2 * lowerDistance : 0;
+									upperDistance = reversed ? 0 : 2 * upperDistance;
+								}
+								AddPortPositionConstraints(central, corners, lowerDistance, upperDistance);
+							}
+							else
+							{
+								AddPortPositionConstraints(central, corners, freeSpace + lowerOffset, freeSpace + upperOffset);
+							}
+						}
+						DistributePorts(after, corners, sideLength, freeSpace, scale, upperExtent + lowerExtent, lowerOffset, false, alignCentralEdge && central == null, slots.SecondSlots());
+						slots.ApplyGroupDistances(node, g29U, x29J, edgeMap);
+					}
+				}
+			}
+		}
+	}
+
+	private void DistributePorts(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, w2a4.A56R corners, int sideLength, int freeSpace, int scale, int extentSum, int offset, bool forward, bool shifted, w2a4.Slot[] slots)
+	{
+		int count = slots == null || slots.Length == 0 ? edges.Count : slots.Length;
+		if (count == 0)
+		{
+			return;
+		}
+		int sign = forward ? 1 : -1;
+		// One entry per level from 0 to freeSpace. Each entry is the number of ports placed at
+		// that grid position.
+		int[] levelCounts = new int[freeSpace + 1];
+		double spacing = 1.0;
+		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor;
+		int basePosition, slotIndex;
+		if (freeSpace > 0)
+		{
+			// Ports per level, rounded up. Example: 7 ports over freeSpace 3 gives perLevel 3 and
+			// surplus 3*3-7 = 2.
+			int perLevel = (int)(Math.Ceiling((count * 1d) / freeSpace));
+			int surplus = perLevel * freeSpace - count;
+
+			// The two end levels share one level's worth of ports: ceil(3/2) = 2 and floor(3/2) =
+			// 1. The surplus is then taken from the lowest levels first.
+			levelCounts[0] = (int)Math.Ceiling(perLevel * 0.5);
+			levelCounts[freeSpace] = (int)Math.Floor(perLevel * 0.5);
+			for (int index = 1; index < freeSpace; index++)
+			{
+				levelCounts[index] = perLevel;
+			}
+			for (int index = 0; index < surplus; index++)
+			{
+				levelCounts[index]--;
+			}
+			// Sub-grid spacing between ports that share a level, in units of 1/scale of a grid
+			// cell.
+			spacing = (scale * 1.0) / perLevel;
+		}
+		else
+		{
+			// With no free levels all ports share level 0. They are spread across the whole side
+			// width; sideLength 0 gives them zero spacing.
+			levelCounts[0] = count;
+			if (sideLength == 0)
+			{
+				spacing = 0;
+			}
+			else
+			{
+				spacing = ((sideLength * scale) - extentSum) / (count * 2.0);
+			}
+		}
+		cursor = edges.tR3();
+		basePosition = offset + freeSpace;
+		slotIndex = 0;
+		for (int level = 0; level < levelCounts.Length; level++)
+		{
+			double shift = 0;
+			if (level > 0)
+			{
+				// The ports on a level are centred around its position. Example: 3 ports at
+				// spacing s start at shift -2s.
+				shift = -(int)(Math.Ceiling((levelCounts[level] - 1) / 2.0)) * spacing;
+			}
+			if (level == levelCounts.Length - 1)
+			{
+				// The last level is set here after the centring above, so it overrides that shift:
+				// its ports start a full count of spacings below the level position.
+				shift = -levelCounts[level] * spacing;
+			}
+			if (shifted)
+			{
+				shift += spacing * 0.5;
+			}
+			// Levels run from the side's midpoint outwards. The direction is set by sign, so the
+			// "before" ports and the "after" ports fill opposite halves of the side.
+			int position = basePosition - sign * (freeSpace - level);
+			for (int entry = 0; entry < levelCounts[level]; entry++)
+			{
+				// Placeholder slots use up a position but consume no edge. The cursor moves on
+				// only for real edges, so placeholders reserve room for the members of an edge
+				// group.
+				if (slots == null || !slots[slotIndex].IsPlaceholder())
+				{
+					zaldaNia.Layout.Graph.Edge edge = cursor.Current;
+					AddPortPositionConstraints(edge, corners, position, sideLength - position);
+					cursor.Next();
+					// The sub-grid shift is stored for both directions of the edge. E29R later
+					// converts it to a coordinate offset using g29U / dNSp().
+					p29a[edge] = sign * shift;
+					p29a[s29D.V2fW(edge)] = sign * shift;
+				}
+				if (slots != null)
+				{
+					// The slot position combines the level offset and the sub-grid shift in final
+					// coordinate units. ApplyGroupDistances compares these positions to derive the
+					// group spans.
+					double gridShift = sign * shift * g29U / v29j.dNSp();
+					double levelShift = -sign * (freeSpace - level) * g29U;
+					slots[slotIndex].SetPosition(levelShift + gridShift);
+				}
+				shift += spacing;
+				slotIndex++;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Ties the port node between two corners along the side, with lowerDistance and upperDistance.
+	/// Only one of the direction tests is expected to match; the last match wins.
+	/// </summary>
+	private void AddPortPositionConstraints(zaldaNia.Layout.Graph.Edge edge, w2a4.A56R corners, int lowerDistance, int upperDistance)
+	{
+		o2ky first = null;
+		o2ky second = null;
+		zaldaNia.Layout.Graph.Node portNode = C29K[edge];
+		y2qw direction = s29D.d2ft(edge);
+		if (direction.N2qb(y2qw.y2kd))
+		{
+			first = new o2ky(corners.bNJ6(), portNode, lowerDistance, 1, y2qw.K2qz);
+			second = new o2ky(portNode, corners.eNJB(), upperDistance, 1, y2qw.K2qz);
+		}
+		if (direction.N2qb(y2qw.R2q4))
+		{
+			first = new o2ky(corners.PNJ4(), portNode, lowerDistance, 1, y2qw.K2qz);
+			second = new o2ky(portNode, corners.zNJC(), upperDistance, 1, y2qw.K2qz);
+		}
+		if (direction.N2qb(y2qw.H2qC))
+		{
+			first = new o2ky(corners.bNJ6(), portNode, lowerDistance, 1, y2qw.R2q4);
+			second = new o2ky(portNode, corners.PNJ4(), upperDistance, 1, y2qw.R2q4);
+		}
+		if (direction.N2qb(y2qw.K2qz))
+		{
+			first = new o2ky(corners.eNJB(), portNode, lowerDistance, 1, y2qw.R2q4);
+			second = new o2ky(portNode, corners.zNJC(), upperDistance, 1, y2qw.R2q4);
+		}
+		x29J.R2f4(first);
+		x29J.R2f4(second);
+	}
+
+	protected zaldaNia.Layout.Graph.Edge W29u(zaldaNia.Layout.Graph.Node node, y2qw direction, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> before, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> after, int[] counts)
+	{
+		// The output lists are cleared, so callers may pass lists they have already used.
+		before.Clear();
+		after.Clear();
+		zaldaNia.Layout.Graph.Edge central = null;
+		// The scan starts at the edge returned by z29y, so the port order is the same as the one
+		// used when port nodes were created.
+		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(z29y(node));
+		int found = 0;
+		int total = counts[0] + counts[1] + counts[2];
+		if (total == 0)
+		{
+			return null;
+		}
+		zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> lower = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
+		zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> upper = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
+		while (found < total)
+		{
+			zaldaNia.Layout.Graph.Edge edge = cursor.Current;
+			if (s29D.d2ft(edge).N2qb(direction))
+			{
+				// The first counts[2] edges found on this side form the lower part. One edge is
+				// central only when counts[1] is exactly 1; all remaining edges form the upper
+				// part.
+				if (found < counts[2])
+				{
+					lower.Add(edge);
+				}
+				else if (found == counts[2] && counts[1] == 1)
+				{
+					central = edge;
+				}
+				else
+				{
+					upper.Add(edge);
+				}
+				found++;
+			}
+			mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
+		}
+		// With central-edge alignment the middle edge by position becomes central. For an even
+		// total it goes back into the upper list instead, so the side stays symmetric and has no
+		// central edge.
+		if (alignCentralEdge && central == null)
+		{
+			if (total == 1)
+			{
+				central = lower.tRP == 0 ? upper.First : lower.First;
+				lower.Clear();
+				upper.Clear();
+			}
+			else
+			{
+				zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> all = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
+				all.Splice(lower);
+				all.Splice(upper);
+				central = all[all.Count / 2];
+				zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> cell = all.FirstCell;
+				for (; cell != null && cell.Info != central; cell = cell.nmQ())
+				{
+					lower.Add(cell.Info);
+				}
+				if (total % 2 == 0)
+				{
+					upper.Add(cell.Info);
+					central = null;
+				}
+				cell = cell.nmQ();
+				for (; cell != null; cell = cell.nmQ())
+				{
+					upper.Add(cell.Info);
+				}
+			}
+		}
+		// On these two directions the cyclic order runs opposite to the side's coordinate order.
+		// Both lists are reversed and swapped so that "before" always lies towards the lower
+		// coordinate.
+		if (direction.N2qb(y2qw.y2kd) || direction.N2qb(y2qw.K2qz))
+		{
+			lower.Reverse();
+			upper.Reverse();
+			before.TRX(upper.tR3());
+			after.TRX(lower.tR3());
+		}
+		else
+		{
+			before.TRX(lower.tR3());
+			after.TRX(upper.tR3());
+		}
+		// Without alignment an edge is always chosen as central, taken from the longer half. This
+		// keeps the halves balanced when counts[1] is 0.
+		if (!alignCentralEdge && central == null)
+		{
+			if (before.Count > after.Count)
+			{
+				central = before.Last;
+				before.RemoveCell(before.LastCell);
+			}
+			else
+			{
+				central = after.First;
+				after.RemoveCell(after.FirstCell);
+			}
+		}
+		return central;
+	}
+
+	public void E29R(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Geometry.PointD> coordinates, zaldaNia.Layout.Graph.LayoutGraph graph)
+	{
+		double scaleX = g29U;
+		double scaleY = g29U;
+
+		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		{
+			w2a4.A56R corners = S29H[node];
+			zaldaNia.Geometry.PointD firstCorner = coordinates[corners.bNJ6()];
+			zaldaNia.Geometry.PointD thirdCorner = coordinates[corners.zNJC()];
+			// Corner distances in grid cells are scaled to coordinates. Nodes are centred in the
+			// box their corners span.
+			double width = (thirdCorner.X - firstCorner.X) * scaleX;
+			double height = (thirdCorner.Y - firstCorner.Y) * scaleY;
+			if (!s29D.J2fP(node))
+			{
+				// Only nodes for which J2fP is false get a size of 0 here. When i29T is set, the
+				// next step overwrites this size with the corner box plus half a grid cell.
+				node.Layout.yX1m(0.0, 0.0);
+			}
+
+			if (i29T)
+			{
+				node.Layout.yX1m(width + scaleX / 2.0, height + scaleY / 2.0);
+			}
+			double nodeWidth = node.Layout.Width;
+			double nodeHeight = node.Layout.Height;
+			double x = firstCorner.X * scaleX + (width - nodeWidth) / 2.0;
+			double y = firstCorner.Y * scaleY + (height - nodeHeight) / 2.0;
+			node.Layout.qX1N(x, y);
+		}
+
+		if (u29x())
+		{
+			FixCoincidentEdges();
+		}
+
+		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
+		{
+			zaldaNia.Layout.Graph.Node source = edge.Source;
+			zaldaNia.Layout.Graph.Node target = edge.Target;
+			double offsetX = 0.0;
+			double offsetY = 0.0;
+			if (s29D.d2ft(edge).J2q6())
+			{
+				// The sub-grid shift runs along the side: along X when J2q6 holds for the edge
+				// direction, and along Y otherwise.
+				offsetX = p29a[edge] * g29U / v29j.dNSp();
+			}
+			else
+			{
+				offsetY = p29a[edge] * g29U / v29j.dNSp();
+			}
+			zaldaNia.Geometry.PointD sourceGrid = coordinates[C29K[edge]];
+			zaldaNia.Geometry.PointD sourcePoint = new zaldaNia.Geometry.PointD(sourceGrid.X * scaleX + offsetX, sourceGrid.Y * scaleY + offsetY);
+			zaldaNia.Geometry.PointD targetGrid = coordinates[S29b[edge]];
+			zaldaNia.Geometry.PointD targetPoint = new zaldaNia.Geometry.PointD(targetGrid.X * scaleX + offsetX, targetGrid.Y * scaleY + offsetY);
+
+			if (!i29T)
+			{
+				if (s29D.d2ft(edge).N2qb(y2qw.y2kd))
+				{
+					sourcePoint = new zaldaNia.Geometry.PointD(source.Layout.X, sourcePoint.Y);
+					targetPoint = new zaldaNia.Geometry.PointD(target.Layout.X + target.Layout.Width, targetPoint.Y);
+				}
+				if (s29D.d2ft(edge).N2qb(y2qw.R2q4))
+				{
+					sourcePoint = new zaldaNia.Geometry.PointD(source.Layout.X + source.Layout.Width, sourcePoint.Y);
+					targetPoint = new zaldaNia.Geometry.PointD(target.Layout.X, targetPoint.Y);
+				}
+				if (s29D.d2ft(edge).N2qb(y2qw.H2qC))
+				{
+					sourcePoint = new zaldaNia.Geometry.PointD(sourcePoint.X, source.Layout.Y);
+					targetPoint = new zaldaNia.Geometry.PointD(targetPoint.X, target.Layout.Y + target.Layout.Height);
+				}
+				if (s29D.d2ft(edge).N2qb(y2qw.K2qz))
+				{
+					sourcePoint = new zaldaNia.Geometry.PointD(sourcePoint.X, source.Layout.Y + source.Layout.Height);
+					targetPoint = new zaldaNia.Geometry.PointD(targetPoint.X, target.Layout.Y);
+				}
+			}
+			// Nodes for which J2fP holds keep their position and get port locations. For other
+			// nodes the node itself is placed at the point through VX1L.
+			if (s29D.J2fP(source))
+			{
+				edge.SourcePortLocation = sourcePoint;
+			}
+			else
+			{
+				source.Layout.VX1L(sourcePoint.X, sourcePoint.Y);
+			}
+
+			if (s29D.J2fP(target))
+			{
+				edge.TargetPortLocation = targetPoint;
+			}
+			else
+			{
+				target.Layout.VX1L(targetPoint.X, targetPoint.Y);
+			}
+		}
+		f29S.DisposeDataMap<w2a4.A56R>(S29H);
+		f29S.DisposeDataMap<double>(p29a);
+		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Node>(C29K);
+		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Node>(S29b);
+		v29j.Dispose();
+	}
+
+	/// <summary>
+	/// Rebuilds edges whose end nodes ended up at the same location, when both ends pass w28n and
+	/// v2OG does not hold for the edge. The split edge copies direction, ports and shift from a
+	/// neighbour, and the shift is then copied along the chains on both sides.
+	/// </summary>
+	private void FixCoincidentEdges()
+	{
+		zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> coincident = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
+		P28S structure = (P28S) s29D.e20x();
+		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
+		{
+			if (!structure.v2OG(edge) && HasCoincidentEnds(edge) && structure.w28n(edge.Source) && structure.w28n(edge.Target))
+			{
+				coincident.Add(edge);
+			}
+		}
+		foreach (zaldaNia.Layout.Graph.Edge edge in coincident)
+		{
+			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = edge.Source.xXEs(null);
+			if (cursor.Current != null)
+			{
+				if (structure.v2OG(cursor.Current))
+				{
+					mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
+				}
+				zaldaNia.Layout.Graph.Edge sourceEdge = cursor.Current;
+				zaldaNia.Layout.Graph.Edge sourceReverse = structure.m2ON(sourceEdge);
+				cursor = edge.Target.QXE6(null);
+				if (cursor.Current != null)
+				{
+					if (structure.v2OG(cursor.Current))
+					{
+						mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
+					}
+					zaldaNia.Layout.Graph.Edge targetEdge = cursor.Current;
+					zaldaNia.Layout.Graph.Edge targetReverse = structure.m2ON(targetEdge);
+					if (!structure.h28H(sourceEdge.Source) || !structure.h28H(targetEdge.Target))
+					{
+						if (structure.h28H(sourceEdge.Source) || structure.h28H(targetEdge.Target))
+						{
+							if (!structure.h28H(sourceEdge.Source))
+							{
+								sourceEdge = targetEdge;
+								sourceReverse = targetReverse;
+							}
+							structure.p28f(edge.Source);
+							zaldaNia.Layout.Graph.Edge splitEdge = structure.p28f(edge.Target);
+							structure.g2P2(splitEdge);
+							zaldaNia.Layout.Graph.Edge splitReverse = structure.m2ON(splitEdge);
+							p29a[splitEdge] = p29a[sourceEdge];
+							p29a[splitReverse] = p29a[sourceEdge];
+							s29D.D2fw(splitEdge, s29D.Q2fj(sourceEdge));
+							s29D.D2fw(splitReverse, s29D.Q2fj(sourceReverse));
+							C29K[splitEdge] = C29K[sourceEdge];
+							S29b[splitEdge] = S29b[sourceEdge];
+							S29b[splitReverse] = C29K[sourceEdge];
+							C29K[splitReverse] = S29b[sourceEdge];
+							zaldaNia.Layout.Graph.Edge current = splitEdge;
+							zaldaNia.Layout.Graph.Edge chain;
+							zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> chainCursor;
+							zaldaNia.Layout.Graph.Edge candidate;
+							zaldaNia.Layout.Graph.Edge next;
+							for (; structure.d28T(current.Source); current = next)
+							{
+								chain = structure.H284(current);
+								chainCursor = current.Source.QXE6(current);
+								// The cursor moves before the loop test, so current itself is
+								// never taken as the candidate.
+								mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(chainCursor);
+								candidate = chainCursor.Current;
+								while (structure.H284(structure.m2ON(candidate)) != chain)
+								{
+									mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(chainCursor);
+									candidate = chainCursor.Current;
+								}
+								next = structure.m2ON(candidate);
+								p29a[next] = p29a[sourceEdge];
+								p29a[candidate] = p29a[sourceEdge];
+							}
+							current = splitEdge;
+							zaldaNia.Layout.Graph.Edge targetChain;
+							zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> targetCursor;
+							zaldaNia.Layout.Graph.Edge targetCandidate;
+							for (; structure.d28T(current.Target); current = targetCandidate)
+							{
+								targetChain = structure.H284(current);
+								targetCursor = current.Target.QXE6(current);
+								mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(targetCursor);
+								targetCandidate = targetCursor.Current;
+								while (structure.H284(targetCandidate) != targetChain)
+								{
+									mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(targetCursor);
+									targetCandidate = targetCursor.Current;
+								}
+								zaldaNia.Layout.Graph.Edge candidateReverse = structure.m2ON(targetCandidate);
+								p29a[targetCandidate] = p29a[sourceEdge];
+								p29a[candidateReverse] = p29a[sourceEdge];
+							}
+						}
+					}
+				}
+			}
+		}
+	}
+
+	private bool HasCoincidentEnds(zaldaNia.Layout.Graph.Edge edge)
+	{
+		return edge.Source.Layout.X == edge.Target.Layout.X && edge.Source.Layout.Y == edge.Target.Layout.Y;
+	}
+
+	private sealed class SideSlots
+	{
+		private readonly w2a4.Slot[] firstSlots;
+		private readonly w2a4.Slot[] secondSlots;
+		private readonly y2pb groupData;
+		private readonly IList<w2a4.SlotGroup> groups;
+
+		internal SideSlots(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> firstEdges, zaldaNia.Layout.Graph.Edge centralEdge, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> secondEdges, y2pb grouping, b2OX structure)
+		{
+			groupData = grouping;
+			groups = new List<w2a4.SlotGroup>();
+			zaldaNia.Layout.Graph.Edge groupedEdge = centralEdge;
+			if (groupedEdge != null && structure.v2OG(groupedEdge))
+			{
+				groupedEdge = structure.m2ON(groupedEdge);
+			}
+			bool centralGrouped = false;
+			if (groupedEdge != null && grouping != null)
+			{
+				M2VS group = grouping.e2pp(groupedEdge);
+				// A group reserves extra slots only when J2Vf() is false and C2p7() is positive.
+				// Only then is the central edge counted as grouped.
+				centralGrouped = group != null && !group.J2Vf() && group.C2p7() > 0;
+			}
+			firstSlots = CreateSlots(firstEdges, centralGrouped, structure);
+			secondSlots = CreateSlots(secondEdges, centralGrouped, structure);
+			if (centralGrouped)
+			{
+				w2a4.SlotGroup centralGroup = new w2a4.SlotGroup(grouping.e2pp(groupedEdge));
+				groups.Add(centralGroup);
+				int total = grouping.D2pV(groupedEdge);
+				// The grouped central edge's reserved slots are split between the two halves, with
+				// the larger share going to the second half. Example: a total of 5 gives 2 before
+				// and 3 after.
+				int firstCount = total / 2;
+				int secondCount = total - firstCount;
+				w2a4.Slot[] extendedFirst = new w2a4.Slot[firstSlots.Length + firstCount];
+				w2a4.Slot[] extendedSecond;
+				for (int index = 0; index < firstSlots.Length; index++)
+				{
+					extendedFirst[index] = firstSlots[index];
+				}
+				for (int index = firstSlots.Length; index < extendedFirst.Length; index++)
+				{
+					// Placeholders are added to the central group in order so that its slot
+					// positions span both halves around the real central slot.
+					w2a4.Slot placeholder = new w2a4.Slot(centralEdge, true);
+					centralGroup.Add(placeholder);
+					extendedFirst[index] = placeholder;
+				}
+				firstSlots = extendedFirst;
+				// The non-placeholder slot is the group's master. It takes no position in either
+				// array and so keeps position 0.0, which matches the central edge lying at the
+				// side's midpoint.
+				centralGroup.Add(new w2a4.Slot(centralEdge, false));
+				extendedSecond = new w2a4.Slot[secondSlots.Length + secondCount];
+				for (int index = 0; index < secondSlots.Length; index++)
+				{
+					extendedSecond[index] = secondSlots[index];
+				}
+				for (int index = secondSlots.Length; index < extendedSecond.Length; index++)
+				{
+					w2a4.Slot placeholder = new w2a4.Slot(centralEdge, true);
+					centralGroup.Add(placeholder);
+					extendedSecond[index] = placeholder;
+				}
+				secondSlots = extendedSecond;
+			}
+		}
+
+		internal w2a4.Slot[] FirstSlots()
+		{
+			return firstSlots;
+		}
+
+		internal w2a4.Slot[] SecondSlots()
+		{
+			return secondSlots;
+		}
+
+		internal void ApplyGroupDistances(zaldaNia.Layout.Graph.Node node, int gridSize, B2nZ network, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap)
+		{
+			foreach (w2a4.SlotGroup slotGroup in groups)
+			{
+				double min = double.MaxValue;
+				double max = double.MinValue;
+				double masterPosition = 0.0;
+				zaldaNia.Layout.Graph.Edge master = null;
+				M2VS group = slotGroup.GetGroup();
+				int lowerCount, upperCount;
+
+				foreach (w2a4.Slot slot in slotGroup.GetSlots())
+				{
+					if (!slot.IsPlaceholder())
+					{
+						masterPosition = slot.GetPosition();
+						master = edgeMap[slot.GetEdge()];
+					}
+					min = Math.Min(slot.GetPosition(), min);
+					max = Math.Max(slot.GetPosition(), max);
+				}
+				if (group.A2VZ() == node)
+				{
+					group.X2pN(min);
+					group.x2pA(max);
+					group.a2Vc(master);
+				}
+				else if (group.R2VB() == node)
+				{
+					group.f2pY(min);
+					group.n2pu(max);
+					group.F2Vk(master);
+				}
+				// Every group needs a real slot. Without one there is no master edge to carry the
+				// distance limits.
+				if (master == null)
+				{
+					throw new System.InvalidOperationException("No master edge representative found!");
+				}
+				// The extent of the group on each side of the master, in whole grid cells.
+				// Example: min -25 with master 0 and grid 10 gives 2.
+				lowerCount = (int)(Math.Floor(Math.Abs(min - masterPosition) / gridSize));
+				upperCount = (int)(Math.Floor(Math.Abs(max - masterPosition) / gridSize));
+				// When both ends of the group have been resolved, the tighter of the two ends'
+				// spans is applied to both structure edges and to their reverses. Otherwise only
+				// the master edge gets this end's counts.
+				if (group.u2VV() == 0 && group.R2V9() != null && group.E2Vq() != null)
+				{
+					int firstDistance = (int)(Math.Min(Math.Floor(Math.Abs(group.c2pl()) / gridSize), Math.Floor(Math.Abs(group.B2pm()) / gridSize)));
+					int secondDistance = (int)(Math.Min(Math.Floor(Math.Abs(group.Q2p3()) / gridSize), Math.Floor(Math.Abs(group.d2py()) / gridSize)));
+					network.A2f0(group.R2V9(), secondDistance);
+					network.N2fZ(group.R2V9(), firstDistance);
+					zaldaNia.Layout.Graph.Edge reverse = network.V2fW(group.R2V9());
+					network.A2f0(reverse, secondDistance);
+					network.N2fZ(reverse, firstDistance);
+					if (group.E2Vq() != reverse)
+					{
+						network.A2f0(group.E2Vq(), secondDistance);
+						network.N2fZ(group.E2Vq(), firstDistance);
+						zaldaNia.Layout.Graph.Edge otherReverse = network.V2fW(group.E2Vq());
+						network.A2f0(otherReverse, secondDistance);
+						network.N2fZ(otherReverse, firstDistance);
+					}
+				}
+				else
+				{
+					network.A2f0(master, lowerCount);
+					network.N2fZ(master, upperCount);
+					zaldaNia.Layout.Graph.Edge masterReverse = network.V2fW(master);
+					network.A2f0(masterReverse, lowerCount);
+					network.N2fZ(masterReverse, upperCount);
+				}
+			}
+		}
+
+		private w2a4.Slot[] CreateSlots(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, bool forceSlots, b2OX structure)
+		{
+			if (groupData == null)
+			{
+				return null;
+			}
+			int extraCount = 0;
+			foreach (zaldaNia.Layout.Graph.Edge edge in edges)
+			{
+				zaldaNia.Layout.Graph.Edge groupedEdge = structure.v2OG(edge) ? structure.m2ON(edge) : edge;
+				M2VS group = groupData.e2pp(groupedEdge);
+				if (group != null && !group.J2Vf())
+				{
+					extraCount += group.C2p7();
+				}
+			}
+			// Returns null when nothing is grouped, so DistributePorts falls back to plain edge
+			// counting.
+			if (extraCount == 0 && !forceSlots)
+			{
+				return null;
+			}
+			w2a4.Slot[] result = new w2a4.Slot[edges.Count + extraCount];
+			int index = 0;
+			foreach (zaldaNia.Layout.Graph.Edge edge in edges)
+			{
+				zaldaNia.Layout.Graph.Edge groupedEdge = structure.v2OG(edge) ? structure.m2ON(edge) : edge;
+				w2a4.Slot slot = new w2a4.Slot(edge, false);
+				result[index++] = slot;
+				M2VS group = groupData.e2pp(groupedEdge);
+				if (group != null && !group.J2Vf() && group.C2p7() > 0)
+				{
+					w2a4.SlotGroup slotGroup = new w2a4.SlotGroup(group);
+					slotGroup.Add(slot);
+					groups.Add(slotGroup);
+					// Each group member reserves C2p7() placeholder slots directly after its real
+					// slot.
+					for (int count = 0; count < group.C2p7(); count++)
+					{
+						w2a4.Slot placeholder = new w2a4.Slot(edge, true);
+						slotGroup.Add(placeholder);
+						result[index++] = placeholder;
+					}
+				}
+			}
+			return result;
+		}
+	}
+
+	private sealed class SlotGroup
+	{
+		private readonly IList<w2a4.Slot> slots;
+		private readonly M2VS group;
+
+		internal SlotGroup(M2VS group)
+		{
+			this.group = group;
+			slots = new List<w2a4.Slot>();
+		}
+
+		public M2VS GetGroup()
+		{
+			return group;
+		}
+
+		internal IList<w2a4.Slot> GetSlots()
+		{
+			return slots;
+		}
+
+		internal void Add(w2a4.Slot slot)
+		{
+			slots.Add(slot);
+		}
+	}
+
+	private sealed class Slot
+	{
+		private readonly zaldaNia.Layout.Graph.Edge edge;
+		private readonly bool placeholder;
+		private double position;
+
+		internal Slot(zaldaNia.Layout.Graph.Edge edge, bool placeholder)
+		{
+			this.edge = edge;
+			this.placeholder = placeholder;
+		}
+
+		public zaldaNia.Layout.Graph.Edge GetEdge()
+		{
+			return edge;
+		}
+
+		public bool IsPlaceholder()
+		{
+			return placeholder;
+		}
+
+		public double GetPosition()
+		{
+			return position;
+		}
+
+		public void SetPosition(double value)
+		{
+			position = value;
+		}
+	}
+
+	internal sealed class X56x : w2a4.A56R
+	{
+		internal zaldaNia.Layout.Graph.Node b56o;
+		internal zaldaNia.Layout.Graph.Node p56G;
+		internal zaldaNia.Layout.Graph.Node s56Q;
+		internal zaldaNia.Layout.Graph.Node O56i;
+
+		internal void c568(zaldaNia.Layout.Graph.Node node)
+		{
+			b56o = node;
+		}
+		internal void i56P(zaldaNia.Layout.Graph.Node node)
+		{
+			p56G = node;
+		}
+		internal void V56O(zaldaNia.Layout.Graph.Node node)
+		{
+			s56Q = node;
+		}
+		internal void T56r(zaldaNia.Layout.Graph.Node node)
+		{
+			O56i = node;
+		}
+
+		public zaldaNia.Layout.Graph.Node bNJ6()
+		{
+			return b56o;
+		}
+
+		public zaldaNia.Layout.Graph.Node eNJB()
+		{
+			return p56G;
+		}
+
+		public zaldaNia.Layout.Graph.Node zNJC()
+		{
+			return s56Q;
+		}
+
+		public zaldaNia.Layout.Graph.Node PNJ4()
+		{
+			return O56i;
+		}
+	}
+
+	internal sealed class c56S : w2a4.A56R
+	{
+		internal zaldaNia.Layout.Graph.Node r56D;
+
+		internal c56S(zaldaNia.Layout.Graph.Node node)
+		{
+			r56D = node;
+		}
+
+		public zaldaNia.Layout.Graph.Node bNJ6()
+		{
+			return r56D;
+		}
+
+		public zaldaNia.Layout.Graph.Node eNJB()
+		{
+			return r56D;
+		}
+
+		public zaldaNia.Layout.Graph.Node zNJC()
+		{
+			return r56D;
+		}
+
+		public zaldaNia.Layout.Graph.Node PNJ4()
+		{
+			return r56D;
+		}
+	}
+
+	internal interface A56R
+	{
+		zaldaNia.Layout.Graph.Node bNJ6();
+		zaldaNia.Layout.Graph.Node eNJB();
+		zaldaNia.Layout.Graph.Node zNJC();
+		zaldaNia.Layout.Graph.Node PNJ4();
+	}
+}
+}

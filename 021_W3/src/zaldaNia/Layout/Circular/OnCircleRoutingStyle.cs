@@ -1,0 +1,21 @@
+namespace zaldaNia.Layout.Circular
+{
+    /// <summary>
+    /// Describes styles for <see cref="T:zaldaNia.Layout.Circular.CircularPartBlock" />s routing mode <see cref="F:zaldaNia.Layout.Circular.EdgeRoutingPolicy.OnCircle" />.
+    /// </summary>
+    public enum OnCircleRoutingStyle
+    {
+        /// <summary>
+        /// Draws a straight line segment from one node border point to the other.
+        /// </summary>
+        StraightLine,
+        /// <summary>
+        /// Draws a curved line between the node borders.
+        /// </summary>
+        Curved,
+        /// <summary>
+        /// Draws a line using the <see cref="P:zaldaNia.Layout.Circular.CircularPartBlock.RoutingOnCircleStyle" /> setting.
+        /// </summary>
+        OnCircle,
+    }
+}

@@ -1,0 +1,741 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using zaldaNia.Annotations;
+using zaldaNia.Geometry;
+using zaldaNia.Utils;
+using NodeLabelEnumerable = W3.iXA4<zaldaNia.Layout.Graph.NodeLabel>;
+using NodeEnumerable = W3.iXA4<zaldaNia.Layout.Graph.Node>;
+
+#nullable enable
+namespace zaldaNia.Layout.Graph {
+  /// <summary>
+  /// This class represents the nodes of a <see cref="LayoutGraph"/>.
+  /// </summary>
+  public sealed class Node : LayoutGraphItem {
+    /// <summary>
+    /// Outgoing edges form a doubly linked list from VX3s (first) to BX36 (last), linked forward by
+    /// UXXz and backward by FX5W. fX3C counts them.
+    /// </summary>
+    internal Edge? VX3s;
+    internal Edge? BX36;
+    /// <summary>
+    /// Incoming edges form a second list from OX3Z (first) to QX3B (last), linked forward by qX5d
+    /// and backward by LX52. pX34 counts them.
+    /// </summary>
+    internal Edge? OX3Z;
+    internal Edge? QX3B;
+    internal int fX3C;
+    internal int pX34;
+    internal readonly NodeData gX3z;
+
+    /// <summary>
+    /// TXAZ takes the node count before this node is added, so the first node gets index 0. When
+    /// graph.zXLQ() is true, every such node shares the static bXYW data instead of getting its
+    /// own.
+    /// </summary>
+    internal Node(LayoutGraph graph, int infoSize) : base(graph,infoSize) { gX3z=graph.zXLQ()?NodeData.bXYW:new NodeData();TXAZ=graph.Nodes.Count;}
+
+    [CanBeNull] internal Node? qX3R=>wXAI?.GetParent(this);
+    [SpecialName] internal IEnumerable<Node> hX3e() => wXAI==null?NodeEnumerable.zXEL:wXAI.GetChildren(this);
+
+    [NotNull] public NodeLayout Layout{get=>gX3z.YXYg;internal set=>gX3z.YXYg=value;}
+
+    public int Degree=>fX3C + pX34;
+    public int InDegree=>pX34;
+    public int OutDegree=>fX3C;
+
+    [CanBeNull] internal Edge? aX3P=>VX3s;
+    [CanBeNull] internal Edge? YX3r=>OX3Z;
+    [CanBeNull] internal Node? TX3G=>VX3s?.Target;
+    [CanBeNull] internal Node? XX3i=>BX36?.Target;
+    [CanBeNull] internal Node? GX3D=>OX3Z?.Source;
+    [CanBeNull] internal Node? qX3w=>QX3B?.Source;
+    /// <summary>
+    /// Falls back to the first incoming source when there are no outgoing edges, matching the order
+    /// of Edges, which lists outgoing edges first.
+    /// </summary>
+    [CanBeNull] internal Node? jX3T=>VX3s?.Target??OX3Z?.Source;
+    /// <summary>
+    /// The last incoming source wins, with the last outgoing target as the fallback.
+    /// </summary>
+    [CanBeNull] internal Node? HX3U=>QX3B?.Source??BX36?.Target;
+    [CanBeNull] internal Edge? eX3H=>VX3s??OX3Z;
+    [CanBeNull] internal Edge? aX3b=>QX3B??BX36;
+    [CanBeNull] internal Edge? lX39=>BX36;
+    [CanBeNull] internal Edge? AX3t=>QX3B;
+
+    // cursors for all first/last adjacent edges/nodes
+    [NotNull] internal ICursor<Edge> SXEZ()=>new CursorAll(this);
+    [NotNull] internal ICursor<Edge> xXEs(Edge? startEdge=null)=>new CursorSIE(this,startEdge);
+    [NotNull] internal ICursor<Edge> QXE6(Edge? startEdge=null)=>new CursorSOE(this,startEdge);
+    [NotNull] internal ICursor<Node> vXEB()=>new CursorFA(this);
+    [NotNull] internal ICursor<Node> yXEC()=>new CursorInNodes(this);
+    [NotNull] internal ICursor<Node> pXE4()=>new CursorOutNodes(this);
+
+    // functions that find the edge connecting a specific node, if any
+    [CanBeNull]
+    internal Edge? cXEz([NotNull] Node target) {
+      // Scans whichever list is shorter: the target's incoming edges when it has fewer of them
+      // than this node has outgoing edges, otherwise this node's outgoing edges. Only edges
+      // directed from this node to the target are found.
+      if(target.pX34<fX3C) { for(Edge? edge=target.OX3Z;edge!=null;edge=edge.qX5d)if(edge.sX5g==this)return edge; }
+      else { for(Edge? edge=VX3s;edge!=null;edge=edge.UXXz)if(edge.sX57==target)return edge; }
+      return null;
+    }
+
+    // a function that finds the edge connecting this and the given node, if any
+    [CanBeNull]
+    internal Edge? VX3d([NotNull] Node opposite) => cXEz(opposite)??opposite.cXEz(this);
+
+    /// <summary>
+    /// The buffer is allocated only for more than two edges, because the sort handles two in place.
+    /// </summary>
+    public void SortInEdges([NotNull] Comparison<Edge> comparison)=>TX3m(comparison, pX34>2?new Edge[pX34]:null);
+    public void SortOutEdges([NotNull] Comparison<Edge> comparison){
+      if(fX3C<2)return;if(fX3C>2||comparison==null)OX3L(comparison,new Edge[fX3C]);else OX3L(comparison,null);
+    }
+
+    internal void CX3W(Edge edge){
+      edge.FX5W=BX36;edge.UXXz=null;if(BX36!=null)BX36.UXXz=edge;else VX3s=edge;BX36=edge;++fX3C;
+    }
+    internal void FX32(Edge edge){
+      edge.UXXz=VX3s;edge.FX5W=null;if(VX3s!=null)VX3s.FX5W=edge;else BX36=edge;VX3s=edge;++fX3C;
+    }
+
+    /// <summary>
+    /// With Before, the edge is linked directly after the reference in forward order. If the
+    /// reference is the last edge, the edge is appended. With After, it is linked directly before
+    /// the reference, and a first-edge reference prepends. A null reference always appends. The
+    /// reference must already be in this node's outgoing list.
+    /// </summary>
+    internal void BX3g(Edge edge,Edge? reference,RelativePosition position){
+      if(position==RelativePosition.Before){
+        if(reference==null)CX3W(edge);
+        else if(reference==BX36)CX3W(edge);else{
+          if(BX36==null){edge.FX5W=null;edge.UXXz=null;VX3s=BX36=edge;}
+          else{
+            Edge neighbor=reference.UXXz;reference.UXXz=edge;edge.UXXz=neighbor;neighbor.FX5W=edge;edge.FX5W=reference;
+          }
+          ++fX3C;
+        }
+      }else if(reference==null)CX3W(edge);
+        else if(reference==VX3s)FX32(edge);else{
+          if(BX36==null){edge.FX5W=null;edge.UXXz=null;VX3s=BX36=edge;}
+          else{
+            Edge neighbor=reference.FX5W;reference.FX5W=edge;edge.FX5W=neighbor;neighbor.UXXz=edge;edge.UXXz=reference;
+          }
+          ++fX3C;
+        }
+    }
+
+    internal void cX37(Edge edge){
+      edge.LX52=QX3B;edge.qX5d=null;if(QX3B!=null)QX3B.qX5d=edge;else OX3Z=edge;QX3B=edge;++pX34;
+    }
+    internal void qX3X(Edge edge){
+      edge.qX5d=OX3Z;edge.LX52=null;if(OX3Z!=null)OX3Z.LX52=edge;else QX3B=edge;OX3Z=edge;++pX34;
+    }
+
+    /// <summary>
+    /// Same placement rules as BX3g, applied to the incoming list. The reference must already be in
+    /// this node's incoming list.
+    /// </summary>
+    internal void UX35(Edge edge,Edge? reference,RelativePosition position){
+      if(position==RelativePosition.Before){
+        if(reference==null)cX37(edge);
+        else if(reference==QX3B)cX37(edge);
+        else{
+          if(QX3B==null){edge.LX52=null;edge.qX5d=null;OX3Z=QX3B=edge;}
+          else{
+            Edge neighbor=reference.qX5d;reference.qX5d=edge;edge.qX5d=neighbor;neighbor.LX52=edge;edge.LX52=reference;
+          }
+          ++pX34;
+        }
+      }else if(reference==null)cX37(edge);
+        else if(reference==OX3Z)qX3X(edge);
+        else{
+          if(QX3B==null){edge.LX52=null;edge.qX5d=null;OX3Z=QX3B=edge;}
+          else{
+            Edge neighbor=reference.LX52;reference.LX52=edge;edge.LX52=neighbor;neighbor.qX5d=edge;edge.qX5d=reference;
+          }
+          ++pX34;
+        }
+    }
+
+    /// <summary>
+    /// The edge must currently be in this node's outgoing list. An end edge has no neighbour on
+    /// that side, so the head or tail pointer moves instead. Only the neighbours are relinked, and
+    /// the removed edge keeps its own links.
+    /// </summary>
+    internal void eX3y(Edge edge){
+      if(edge!=VX3s)edge.FX5W!.UXXz=edge.UXXz;else VX3s=edge.UXXz;
+      if(edge!=BX36)edge.UXXz!.FX5W=edge.FX5W;else BX36=edge.FX5W;--fX3C;
+    }
+
+    /// <summary>
+    /// Mirror of eX3y for the incoming list. The edge must belong to it.
+    /// </summary>
+    internal void xX3N(Edge edge){
+      if(edge!=OX3Z)edge.LX52!.qX5d=edge.qX5d;else OX3Z=edge.qX5d;
+      if(edge!=QX3B)edge.qX5d!.LX52=edge.LX52;else QX3B=edge.LX52;--pX34;
+    }
+
+    /// <summary>
+    /// edgeArray must hold at least fX3C entries whenever fX3C &gt; 2. It may be null for two
+    /// edges, because that case is handled by a swap without the array. Nothing changes for fewer
+    /// than two edges.
+    /// </summary>
+    internal void OX3L([NotNull] Comparison<Edge> comparison, [CanBeNull] Edge[] edgeArray) {
+      if(fX3C < 2) return;
+      int n;
+      Edge? current,last;
+      if (fX3C == 2) {
+        if (comparison(VX3s!,BX36!) > 0) {
+          // Swaps the two edges: the old first becomes the last, the old second becomes the first,
+          // and the outer links are cleared.
+          BX36=VX3s;VX3s=BX36.UXXz;BX36.FX5W=VX3s;VX3s.UXXz=BX36;
+          BX36.UXXz=VX3s.FX5W=null;
+        }
+        return;
+      }
+      n = fX3C;
+      int i = 0;
+      // Copies the list in forward order. The sort then reorders the array, and the loop below
+      // relinks the list in that order, setting both head and tail.
+      for (current=VX3s;current!=null;current=current.UXXz) {
+        edgeArray[i] = current;
+        ++i;
+      }
+      W3.Sh.CW2(edgeArray, 0, n,comparison);
+      last=VX3s=edgeArray[0];
+      last.FX5W = null;
+      for (i = 1; i < n; ++i) {
+        current = edgeArray[i];
+        current.FX5W = last;
+        last.UXXz = current;
+        last = current;
+      }
+      BX36 = current;
+      current.UXXz = null;
+    }
+
+    /// <summary>
+    /// Incoming counterpart of OX3L, with the same array precondition of at least pX34 entries when
+    /// pX34 &gt; 2.
+    /// </summary>
+    internal void TX3m([NotNull] Comparison<Edge> comparison, [CanBeNull] Edge[] edgeArray) {
+      if(pX34 < 2) return;
+      int n;
+      Edge? current,last;
+      if (pX34 == 2) {
+        if (comparison(OX3Z!, QX3B!) > 0) {
+          QX3B = OX3Z;
+          OX3Z = QX3B.qX5d;
+          QX3B.LX52 = OX3Z;
+          OX3Z.qX5d = QX3B;
+          QX3B.qX5d = OX3Z.LX52 = null;
+        }
+        return;
+      }
+      n = pX34;
+      int i = 0;
+      for (current = OX3Z; current != null; current = current.qX5d) {
+        edgeArray[i] = current;
+        ++i;
+      }
+      W3.Sh.CW2(edgeArray, 0, n, comparison);
+      last = OX3Z = edgeArray[0];
+      last.LX52 = null;
+      for (i = 1; i < n; ++i) {
+        current = edgeArray[i];
+        current.LX52 = last;
+        last.qX5d = current;
+        last = current;
+      }
+      QX3B = current;
+      current.qX5d = null;
+    }
+
+    // enumerables for first/last adjacent edges/nodes
+    [NotNull] public ILinkedItemEnumerable<Edge> OutEdges=>new EdgesDirected(this,false);
+    [NotNull] public ILinkedItemEnumerable<Edge> InEdges=>new EdgesDirected(this,true);
+    [NotNull] public ILinkedItemEnumerable<Edge> Edges=>new EdgesAll(this);
+    [NotNull] internal ILinkedItemEnumerable<Node> nX3k=>new NodesForward(this);
+    [NotNull] internal ILinkedItemEnumerable<Node> UX3p=>new NodesBackward(this);
+    [NotNull] internal ILinkedItemEnumerable<Node> FX3f=>new NodesAll(this);
+
+    // handling of the labels
+
+    /// <summary>
+    /// This enumerable allows to iterate over all labels of
+    /// this node.
+    /// </summary>
+    [NotNull] public ILinkedItemEnumerable<NodeLabel> Labels=>gX3z.NXY7;
+    internal NodeLabel jX3A(double width, double height) {
+      // Negative widths and heights are clamped to 0.
+      NodeLabel nodeLabel = new NodeLabel(this, new W3.VXYD(null, null, null, 0, -1), new SizeD(Math.Max(0, width), Math.Max(0, height)));
+      gX3z.NXY7.VXEd(nodeLabel);
+      return nodeLabel;
+    }
+    internal NodeLabel rX3E([NotNull] IOrientedRectangle rectangle) {
+      // Sizes the label from the converted box, and positions it relative to this node's current
+      // Layout.
+      IOrientedRectangle box = rectangle.IXwg();
+      NodeLabel nodeLabel=new NodeLabel(this, W3.VXYD.vXYT(Layout, box), box.GetSize());
+      gX3z.NXY7.VXEd(nodeLabel);
+      return nodeLabel;
+    }
+    /// <summary>
+    /// The label goes just before its TXA6 neighbour only while that neighbour is still owned by
+    /// this node. Otherwise it is appended. Ownership is set afterwards in both cases.
+    /// </summary>
+    internal void UX33([NotNull] NodeLabel label){
+      NodeLabel other=(NodeLabel)label.TXA6;
+      if (other == null || other.Owner != this) gX3z.NXY7.VXEd(label);
+      else gX3z.NXY7.sXE2(label,other,RelativePosition.Before);
+      label.Owner=this;
+    }
+    internal void WX3Y(NodeLabel label){
+      // Labels owned by another node, or by none, are left alone.
+      if (label.Owner != this) return;
+      gX3z.NXY7.XXE5(label);
+      label.Owner = null;
+    }
+    internal void jX31()=>gX3z.NXY7.VXEN();
+
+    /// <summary>
+    /// Only forgets the lists and counts. The edges themselves are not unlinked.
+    /// </summary>
+    internal void gX3l(){VX3s=this.OX3Z=this.QX3B=BX36=null;fX3C=pX34=0;}
+
+    [NotNull] public override string ToString() => Graph==null?"node without a graph":"node index:"+Index;
+
+    // a function which allows to retrieve the data of this node
+    [CanBeNull]
+    public TData GetData<TData>([NotNull] NodeDataKey<TData> dataKey) {
+      // Data is resolved through the containing graph's context, so a detached node cannot answer.
+      if (wXAI == null) throw new ArgumentException("Cannot get data of a Node when it is not in a LayoutGraph.");
+      IMapper<Node, TData> m = wXAI.Context.GetItemData(dataKey)!;
+      // With no mapper registered for the key, the key's own default is returned.
+      return m == null ? dataKey.HXdR : m[this];
+    }
+
+    /// <summary>
+    /// Gets the index of this layout item.
+    /// </summary>
+    public int Index {
+      get {
+        // The graph flags stale indices and renumbers them on demand, so read Index rather than
+        // TXAZ when the graph may have changed.
+        if (wXAI.UXLU) wXAI.gXLo();
+        return TXAZ;
+      }
+    }
+    [SpecialName] internal int iX30()=>TXAZ;
+
+    /// <summary>
+    /// Gets the graph that contains this node.
+    /// </summary>
+    [CanBeNull] public LayoutGraph? Graph=>wXAI;
+
+    #region enumeration classes
+    /// <summary>
+    /// Walks outgoing edges first, then incoming ones. Next and Previous cross between the two
+    /// lists at their boundary, so the walk runs as one sequence of Degree edges.
+    /// </summary>
+    private sealed class CursorAll : ICursor<Edge> {
+      public CursorAll(Node node) { this.node=node;ToFirst();}
+      public void Next() {
+        if (!inIncoming) {
+          currentEdge=currentEdge!.UXXz;
+          if(currentEdge==null){currentEdge=node.OX3Z;inIncoming=true;}
+        }else currentEdge=currentEdge.qX5d;
+      }
+      public void Previous() {
+        if(inIncoming){
+          currentEdge=currentEdge!.LX52;
+          if(currentEdge==null){currentEdge=node.BX36;inIncoming=false;}
+        }else currentEdge=currentEdge.FX5W;
+      }
+      public void ToFirst() {
+        currentEdge=node.VX3s;
+        // Starts in the incoming list when the node has no outgoing edges.
+        if(currentEdge==null){currentEdge=node.OX3Z;inIncoming=true;}else inIncoming=false;
+      }
+      public void ToLast() {
+        currentEdge=node.QX3B;
+        // Starts at the last outgoing edge when there are no incoming edges.
+        if(currentEdge==null){currentEdge=node.BX36;inIncoming=false;}else inIncoming=true;
+      }
+      public bool Ok => currentEdge != null;
+      public Edge Current => currentEdge!;
+      public int Count=>node.Degree;
+      private bool inIncoming;
+      internal Edge? currentEdge;
+      [NotNull] private readonly Node node;
+    }
+
+    private sealed class CursorSOE : ICursor<Edge> {
+      /// <summary>
+      /// A given start edge must lie in this node's outgoing list, or Next will follow another
+      /// list.
+      /// </summary>
+      internal CursorSOE(Node node,Edge? start=null){this.node=node;currentEdge=start??node.VX3s;}
+      public bool Ok => currentEdge != null;
+      public void Next() { currentEdge=currentEdge!.UXXz; }
+      public void Previous() { currentEdge=currentEdge!.FX5W; }
+      public void ToFirst() { currentEdge=node.VX3s; }
+      public void ToLast() { currentEdge=node.BX36; }
+      public int Count => node.fX3C;
+      public Edge Current => currentEdge!;
+      internal Edge? currentEdge;
+      [NotNull]private readonly Node node;
+    }
+
+    private sealed class CursorSIE : ICursor<Edge> {
+      /// <summary>
+      /// A given start edge must lie in this node's incoming list.
+      /// </summary>
+      public CursorSIE(Node node,Edge? start=null){this.node=node;currentEdge=start??node.OX3Z;}
+      public bool Ok => currentEdge != null;
+      public void Next() { currentEdge=currentEdge!.qX5d; }
+      public void Previous() { currentEdge=currentEdge!.LX52; }
+      public void ToFirst() { currentEdge=node.OX3Z; }
+      public void ToLast() { currentEdge=node.QX3B; }
+      public int Count => node.pX34;
+      public Edge Current => currentEdge!;
+      internal Edge? currentEdge;
+      [NotNull] private readonly Node node;
+    }
+
+    private sealed class CursorFA : ICursor<Node> {
+      internal CursorFA(Node node) { edges=new CursorAll(node);this.node=node; }
+      public Node Current => edges.currentEdge!.Opposite(node);
+      public void Next() { edges.Next();}
+      public void Previous() { edges.Previous();}
+      public void ToFirst() { edges.ToFirst(); }
+      public void ToLast() { edges.ToLast();}
+      public bool Ok => edges.Ok;
+      public int Count => edges.Count;
+      [NotNull]private readonly CursorAll edges;
+      [NotNull]private readonly Node node;
+    }
+
+    private sealed class CursorInNodes : ICursor<Node> {
+      public Node Current => edges.currentEdge!.sX5g;
+      public CursorInNodes(Node node) { edges=new CursorSIE(node); }
+      public bool Ok => edges.Ok;
+      public void Next() { edges.Next(); }
+      public void Previous() { edges.Previous(); }
+      public void ToFirst() { edges.ToFirst(); }
+      public void ToLast() { edges.ToLast(); }
+      public int Count => edges.Count;
+      [NotNull] private readonly CursorSIE edges;
+    }
+
+    private sealed class CursorOutNodes : ICursor<Node> {
+      public Node Current => edges.currentEdge!.sX57;
+      public CursorOutNodes(Node node) { edges=new CursorSOE(node); }
+      public bool Ok => edges.Ok;
+      public void Next() { edges.Next(); }
+      public void Previous() { edges.Previous(); }
+      public void ToFirst() { edges.ToFirst(); }
+      public void ToLast() { edges.ToLast(); }
+      public int Count => edges.Count;
+      [NotNull] private readonly CursorSOE edges;
+    }
+
+    private sealed class NodesBackward : ILinkedItemEnumerable<Node> {
+      public NodesBackward(Node node) { this.node = node; }
+
+      public IEnumerator<Node> GetEnumerator() {
+        return new EnumeratorN(new EdgesDirected(node, true).GetEnumerator());
+      }
+
+      IEnumerator IEnumerable.GetEnumerator() {
+        return GetEnumerator();
+      }
+
+      public ICursor<Node> GetCursor() {
+        return node.yXEC();
+      }
+
+      public int Count => node.InDegree;
+
+      public Node? First => node.GX3D;
+
+      public Node? Last => node.qX3w;
+
+      public Node? this[int index] {
+        get {
+          Edge? e = node.InEdges[index];
+          return e?.Source;
+        }
+      }
+
+      [NotNull] readonly Node node;
+
+      private sealed class EnumeratorN : IEnumerator<Node> {
+        private readonly IEnumerator<Edge> edges;
+
+        public EnumeratorN(IEnumerator<Edge> edgeEnumerator) { edges = edgeEnumerator; }
+
+        public void Dispose() { edges.Dispose(); }
+
+        public bool MoveNext() { return edges.MoveNext(); }
+
+        public void Reset() { edges.Reset(); }
+
+        public Node Current => edges.Current?.sX5g!;
+
+        Object IEnumerator.Current => edges.Current?.sX5g!;
+      }
+    }
+
+    private sealed class NodesAll : ILinkedItemEnumerable<Node> {
+      public NodesAll(Node node) { this.node = node; }
+
+      public IEnumerator<Node> GetEnumerator() {
+        return new EnumeratorN(node);
+      }
+
+      IEnumerator IEnumerable.GetEnumerator() {
+        return GetEnumerator();
+      }
+
+      public ICursor<Node> GetCursor() {
+        return node.vXEB();
+      }
+
+      public int Count => node.Degree;
+
+      public Node? First => node.jX3T;
+
+      public Node? Last => node.HX3U;
+
+      public Node? this[int index] {
+        get {
+          Edge? e = node.Edges[index];
+          return e?.Opposite(node);
+        }
+      }
+
+      [NotNull] readonly Node node;
+
+      private sealed class EnumeratorN : IEnumerator<Node> {
+        public EnumeratorN(Node node) { edges=new EdgesAll(node).GetEnumerator(); this.node=node; }
+
+        public void Dispose() { edges.Dispose(); }
+
+        public bool MoveNext() { return edges.MoveNext(); }
+
+        public void Reset() { edges.Reset(); }
+
+        public Node Current => edges.Current?.Opposite(node)!;
+
+        object IEnumerator.Current => edges.Current?.Opposite(node)!;
+
+        private readonly IEnumerator<Edge> edges;
+        [NotNull]private readonly Node node;
+      }
+    }
+
+
+    private sealed class NodesForward : ILinkedItemEnumerable<Node> {
+      public NodesForward(Node node) { this.node = node; }
+
+      public IEnumerator<Node> GetEnumerator() {
+        return new EnumeratorN(new EdgesDirected(node, false).GetEnumerator());
+      }
+
+      IEnumerator IEnumerable.GetEnumerator() {
+        return GetEnumerator();
+      }
+
+      public ICursor<Node> GetCursor() {
+        return node.pXE4();
+      }
+
+      public int Count => node.OutDegree;
+
+      public Node? First => node.TX3G;
+
+      public Node? Last => node.XX3i;
+
+      public Node? this[int index] {
+        get {
+          Edge? e = node.OutEdges[index];
+          return e?.Target;
+        }
+      }
+
+      [NotNull]readonly Node node;
+
+      private sealed class EnumeratorN : IEnumerator<Node> {
+        public EnumeratorN(IEnumerator<Edge> edgeEnumerator) { edges = edgeEnumerator; }
+
+        public void Dispose() { edges.Dispose(); }
+
+        public bool MoveNext() { return edges.MoveNext(); }
+
+        public void Reset() { edges.Reset(); }
+
+        public Node Current => edges.Current?.sX57!;
+
+        Object IEnumerator.Current => edges.Current?.sX57!;
+
+        private readonly IEnumerator<Edge> edges;
+      }
+    }
+
+    private sealed class EdgesAll : ILinkedItemEnumerable<Edge> {
+      public EdgesAll(Node node) { this.node = node; }
+
+      public IEnumerator<Edge> GetEnumerator() {
+        return new EnumeratorE(node);
+      }
+
+      IEnumerator IEnumerable.GetEnumerator() {
+        return GetEnumerator();
+      }
+
+      public ICursor<Edge> GetCursor() {
+        return new CursorAll(node);
+      }
+
+      public int Count => node.Degree;
+
+      public Edge? First => node.eX3H;
+
+      public Edge? Last => node.aX3b;
+
+      public Edge? this[int i] {
+        get {
+          // Accepts negative indices counted from the end, where -1 is the last edge. For example,
+          // with Degree 5 and OutDegree 3, index -2 becomes 3, which maps to InEdges[0].
+          // Out-of-range indices return null.
+          if (i >= node.Degree || i < -node.Degree) return null;
+          if (i < 0) i += node.Degree;
+          if (i == 0) return First;
+          if (i == (node.Degree - 1)) return Last;
+          return i >= node.OutDegree ? node.InEdges[i - node.OutDegree] : node.OutEdges[i];
+        }
+      }
+
+      [NotNull] private readonly Node node;
+
+      private sealed class EnumeratorE : IEnumerator<Edge> {
+
+        public EnumeratorE(Node node) { this.node = node; }
+
+        public void Dispose() { Current = null; }
+
+        /// <summary>
+        /// The first call positions on the first outgoing edge, or on the first incoming edge if
+        /// there are none. Afterwards, leaving the end of the outgoing list switches over to the
+        /// incoming list once.
+        /// </summary>
+        public bool MoveNext() {
+          if (!started) {
+            started = true;
+            Current = node.VX3s;
+            if (Current == null) {
+              inIncoming = true;
+              Current = node.OX3Z;
+            }
+            return Current != null;
+          }
+          if (Current != null) {
+            if (inIncoming) {
+              Current = Current.qX5d;
+              return Current != null;
+            }
+            Current = Current.UXXz;
+            if (Current == null) {
+              inIncoming = true;
+              Current = node.OX3Z;
+              return Current != null;
+            }
+            return true;
+          }
+          return false;
+        }
+
+        public void Reset() {
+          Current = null;
+          started = false;
+          inIncoming = false;
+        }
+        public Edge? Current { get; private set; }
+
+        object IEnumerator.Current => Current!;
+
+        [NotNull]private readonly Node node;
+        private bool inIncoming;
+        private bool started;
+      }
+    }
+
+    private sealed class EdgesDirected : ILinkedItemEnumerable<Edge>,
+                                    IReadOnlyList<Edge>,W3.NN5<Edge> {
+      public EdgesDirected(Node node, bool incoming) { owner = node; isIncoming = incoming; }
+
+      public Edge? this[int i] {
+        get {
+          // Out-of-range indices, including negative ones, return null rather than throwing.
+          if (i >= 0 && i < Count) return LinkedItemEnumerableExtensions.mmY<Edge>(this, i);
+          return null;
+        }
+      }
+
+      public ICursor<Edge> GetCursor() {
+        if (!isIncoming)return owner.QXE6(null);
+        return owner.xXEs(null);
+      }
+
+      public int Count {
+        get { return isIncoming?owner.pX34 : owner.fX3C; }
+      }
+
+      public Edge? First => isIncoming?owner.OX3Z:owner.VX3s;
+
+      public Edge? Last => !isIncoming?owner.BX36:owner.QX3B;
+
+      public Edge? GetNext(Edge edge) {
+        if(!isIncoming)return edge?.UXXz;
+        return edge?.qX5d;
+      }
+
+      public Edge? GetPrevious(Edge edge) {
+        if(!isIncoming)return edge?.FX5W;
+        return edge?.LX52;
+      }
+
+      public IEnumerator<Edge> GetEnumerator() {
+        return new W3.cml<Edge>(this);
+      }
+
+      IEnumerator IEnumerable.GetEnumerator() {
+        return GetEnumerator();
+      }
+
+      private readonly bool isIncoming;
+      [NotNull]private readonly Node owner;
+    }
+    #endregion
+  }
+
+  internal sealed class NodeData { public NodeLayout YXYg; public NodeLabelEnumerable NXY7;
+        /// <summary>
+        /// A fresh node has a 30 by 30 box at the origin and no labels.
+        /// </summary>
+        internal NodeData() { YXYg = new NodeLayout(0,0,30,30);NXY7=new NodeLabelEnumerable(); }
+
+        /// <summary>
+        /// A single shared instance with an empty label enumerable, used by every node built while
+        /// graph.zXLQ() holds.
+        /// </summary>
+        internal static readonly NodeData bXYW = new NodeData(){YXYg = new NodeLayout(0,0,30,30),NXY7 = NodeLabelEnumerable.zXEL};
+    }
+}

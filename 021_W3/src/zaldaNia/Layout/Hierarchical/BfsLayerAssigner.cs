@@ -1,0 +1,79 @@
+using zaldaNia.Analysis;
+using zaldaNia.Annotations;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Utils;
+using YNodeList = zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>;
+
+namespace zaldaNia.Layout.Hierarchical
+{
+    /// <summary>
+    /// Assigns layers by undirected breadth-first search, then reverses edges that point to a lower
+    /// layer.
+    /// </summary>
+    public class BfsLayerAssigner : W3.d7OK, ILayerAssigner
+    {
+        [NotNull]
+        public static readonly NodeDataKey<bool> CoreNodesDataKey = W3.bXdP.pXWT;
+
+        int W3.d7OK.DNjb(LayoutGraph graph, IMapper<Node, int> layerID, YList<Edge> reversedEdges) => AssignLayerIds(graph, layerID, reversedEdges);
+
+        internal int AssignLayerIds(LayoutGraph graph, IMapper<Node, int> layerIds, YList<Edge> reversedEdges)
+        {
+            // An empty graph has zero layers, and the reversed list is left unchanged.
+            if (graph.IsEmpty)
+            {
+                return 0;
+            }
+            YNodeList[] layers = null;
+            IMapper<Node, bool> coreNodes = graph.Context.GetItemData<bool>(CoreNodesDataKey);
+            YNodeList startNodes = new YNodeList();
+            if (coreNodes != null)
+            {
+                foreach (Node node in graph.Nodes)
+                {
+                    if (coreNodes[node])
+                    {
+                        startNodes.Add(node);
+                    }
+                }
+            }
+            // With no core nodes marked, each component starts from its nodes of in-degree 0. A
+            // component without any such node, as a pure cycle, starts from its first node.
+            if (startNodes.tRP == 0)
+            {
+                var components = W3.bXbk.IXbh(graph, null);
+                foreach (YNodeList component in components)
+                {
+                    bool hasRoot = false;
+                    foreach (Node node2 in component)
+                    {
+                        if (node2.InDegree == 0)
+                        {
+                            startNodes.Add(node2);
+                            hasRoot = true;
+                        }
+                    }
+                    if (!hasRoot)
+                    {
+                        startNodes.Add(component.First);
+                    }
+                }
+            }
+            layers = W3.UXnY.OXn1(graph, startNodes, layerIds, TraversalDirection.Undirected, 0);
+            // The list holds only the reversals from this run.
+            reversedEdges.Clear();
+            foreach (Edge edge in graph.Edges)
+            {
+                // Edges between nodes of the same layer are not reversed.
+                if (layerIds[edge.Source] > layerIds[edge.Target])
+                {
+                    reversedEdges.Push(edge);
+                    W3.rXAg.sXAP(graph, edge);
+                }
+            }
+            return layers.Length;
+        }
+
+        public virtual void AssignLayers([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext) => new W3.A7w3(this).AssignLayers(graph, layoutContext);
+    }
+}

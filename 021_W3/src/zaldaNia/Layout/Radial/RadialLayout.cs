@@ -1,0 +1,2484 @@
+namespace zaldaNia.Layout.Radial
+{
+	/// <summary>
+	/// 	<para>
+	/// Implements the 'Radial' layout style.
+	/// </para>
+	/// 	<para>
+	/// This algorithm places the nodes on concentric circles around the center of the layout.
+	/// The nodes of each circle have the same distance from the origin, but their distances
+	/// to their neighbors on the circle are not necessarily the same.
+	/// Each node reserves a sector of the next circle for its children.
+	/// </para>
+	/// 	<para>
+	/// The layering can be configured to produce either <see cref="F:zaldaNia.Layout.Radial.RadialLayeringStrategy.Dendrogram">Dendrogram</see> style layouts or
+	/// <see cref="F:zaldaNia.Layout.Radial.RadialLayeringStrategy.Bfs">breadth-first</see> layouts.
+	/// </para>
+	/// 	<para>
+	/// This algorithm natively places node labels for the ray-like and horizontal
+	/// <see cref="T:zaldaNia.Layout.Radial.RadialNodeLabelPlacement">placement modes</see>.
+	/// </para>
+	/// 	<para>
+	/// Edge labels are placed by a generic edge labeling stage
+	/// (see <see cref="T:zaldaNia.Layout.Labeling.GenericLabeling">GenericLabeling</see>) which is part
+	/// of the <see cref="P:zaldaNia.Layout.Radial.RadialLayout.LayoutStages">layout stages</see>.
+	/// </para>
+	/// 	<para>
+	/// Note, that ports will always be placed by a wrapper stage.
+	/// </para>
+	/// </summary>
+	public class RadialLayout : ILayoutAlgorithm
+	{
+		/// <summary>
+		/// A data key providing the <see cref="T:System.Comparison`1">Comparison</see>
+		/// implementations used to sort the outgoing edges for each node.
+		/// </summary>
+		/// <remarks>
+		/// If not specified the outgoing edges will not be sorted.
+		/// </remarks>
+		[zaldaNia.Annotations.NotNull]
+		public static readonly zaldaNia.Layout.Graph.NodeDataKey<System.Comparison<zaldaNia.Layout.Graph.Edge>> OutEdgeComparisonDataKey=W3.bXdP.fX7r;
+		
+		/// <summary>
+		/// A data key that marks which nodes should be placed in the center.
+		/// </summary>
+		/// <remarks>
+		/// If no data is registered for this key, the center nodes are determined
+		/// by the <see cref="P:zaldaNia.Layout.Radial.RadialLayout.CenterNodesPolicy">center nodes policy</see>.
+		/// </remarks>
+		[zaldaNia.Annotations.NotNull]
+		public static readonly zaldaNia.Layout.Graph.NodeDataKey<bool> CenterNodesDataKey=W3.bXdP.PX78;
+		
+		/// <summary>
+		/// A data key that gives access to extra node placement information.
+		/// </summary>
+		/// <remarks>
+		/// If a mapper is registered under this key, it will be populated after the
+		/// layout has been applied.
+		/// It maps each node of the graph to a
+		/// <see cref="T:zaldaNia.Layout.Radial.RadialLayout.NodePlacementResult">NodePlacementResult</see>
+		/// that holds extra placement information for this node,
+		/// e.g., the index of the circle the node is on, or its offset from the circle midpoint.
+		/// </remarks>
+		[zaldaNia.Annotations.NotNull]
+		public static readonly zaldaNia.Layout.Graph.NodeDataKey<NodePlacementResult> NodePlacementResultDataKey=W3.bXdP.EX7O;
+		
+		internal static readonly zaldaNia.Layout.Graph.NodeDataKey<zaldaNia.Layout.Graph.Node> wWB7=W3.bXdP.VX7o;
+		
+		/// <summary>
+		/// 	<para>
+		/// A data key that associates a layer index with every node.
+		/// </para>
+		/// 	<para>
+		/// The nodes with the smallest index are placed in the center; the indices
+		/// are used as given layers for the layering of the graph.
+		/// </para>
+		/// </summary>
+		[zaldaNia.Annotations.NotNull]
+		public static readonly zaldaNia.Layout.Graph.NodeDataKey<int> LayerIdDataKey=W3.bXdP.nX7P;
+		
+		/// <summary>
+		/// 	<para>
+		/// The node placement result data corresponding to a node.
+		/// </para>
+		/// </summary>
+		public sealed class NodePlacementResult
+		{
+			private int circleIndex;
+			
+			private double radius;
+			
+			private zaldaNia.Geometry.PointD centerOffset;
+			
+			private double sectorStart;
+			
+			private double sectorSize;
+			
+			internal NodePlacementResult()
+			{
+			}
+			
+			/// <summary>
+			/// The index of the circle this node is placed on.
+			/// </summary>
+			public int CircleIndex { get { return circleIndex; } internal set {circleIndex = value;} }
+			
+			/// <summary>
+			/// The radius, i.e., the distance from the origin to the circle the node
+			/// is placed on.
+			/// </summary>
+			public double Radius { get { return radius; } internal set {radius = value;} }
+			
+			/// <summary>
+			/// Provides the offset of the node center from the circle midpoint.
+			/// </summary>
+			public zaldaNia.Geometry.PointD CenterOffset { get { return centerOffset; } internal set {centerOffset = value;} }
+			
+			/// <summary>
+			/// The start angle of the circle sector the node is placed in.
+			/// </summary>
+			public double SectorStart { get { return sectorStart; } internal set {sectorStart = value;} }
+			
+			/// <summary>
+			/// The size of the circle sector the node is placed in.
+			/// </summary>
+			public double SectorSize { get { return sectorSize; } internal set {sectorSize = value;} }
+		}
+
+		private sealed class LabelInfo
+		{
+			internal double MaximumWidth;
+
+			internal double TotalHeight;
+
+			internal bool Horizontal;
+		}
+
+		private double minimumNodeDistance = 10d;
+
+		/// <summary>
+		/// The minimum distance between two nodes.
+		/// </summary>
+		public double MinimumNodeDistance{get {return minimumNodeDistance; } set{if (value>=0.0) {minimumNodeDistance=value; } else {throw new System.ArgumentException("Distance may not be negative"); } } }
+
+		private double layerSpacing = 25d;
+
+		/// <summary>
+		/// 	<para>
+		/// The spacing between layers.
+		/// </para>
+		/// 	<para>
+		/// The radii of the circles are rounded up to multiples of this value.
+		/// If this value is 0.0, the radii are not rounded.
+		/// </para>
+		/// </summary>
+		public double LayerSpacing{get {return layerSpacing; } set{if (value>=0.0) {layerSpacing=value; } else {throw new System.ArgumentException("Spacing value may not be negative"); } } }
+
+		private double minimumLayerDistance = 100d;
+
+		/// <summary>
+		/// The smallest allowed distance between two consecutive circles of layers.
+		/// </summary>
+		public double MinimumLayerDistance{get {return minimumLayerDistance; } set{if (value>=0.0) {minimumLayerDistance=value; } else {throw new System.ArgumentException("Minimal layer distance may not be negative"); } } }
+
+		private double maximumChildSectorAngle = 180d;
+
+		/// <summary>
+		/// 	<para>
+		/// The maximum angle that will be used to arrange children of a node.
+		/// </para>
+		/// 	<para>
+		/// If the sum of the angles the children of a node would normally need 
+		/// exceeds this value, they will be shrunk to fit in the sector. 
+		/// </para>
+		/// 	<para>
+		/// If this value is 360 degrees there is no limitation. The default is 180 degrees.
+		/// </para>
+		/// </summary>
+		public double MaximumChildSectorAngle{get {return maximumChildSectorAngle; } set{if (value<0.0) {throw new System.ArgumentException("Child sector size may not be negative"); } else if (value>360.0) {throw new System.ArgumentException("Child sector size must be less or equal to 360 degrees"); } else {maximumChildSectorAngle=value; } } }
+
+		private readonly int sectorRefinementRounds = 2;
+
+		private readonly double arcRoutingDistance = 25d;
+
+		private double minimumBendAngle = 5d;
+
+		/// <summary>
+		/// The minimum required angle within a sequence of bends, under which
+		/// they will be removed.
+		/// </summary>
+		public double MinimumBendAngle{get {return minimumBendAngle; } set{if (value<0d) {throw new System.ArgumentException("Minimum Bend Angle must be positive"); } else if (value>90d) {throw new System.ArgumentException("Minimum Bend Angle must be less or equal to 90 degrees"); } else {minimumBendAngle=value; } } }
+		
+		private bool ArcRoutingFlag
+		{
+			get { return arcRoutingFlag; }
+		}
+
+		private double minimumEdgeDistance = 50d;
+
+		/// <summary>
+		/// 	<para>
+		/// The minimum allowed distance between consecutively routed edges
+		/// between two nodes.
+		/// </para>
+		/// 	<para>
+		/// If a child sector has a large angle such that many edges
+		/// can be routed through, this distance will be enforced and may result
+		/// in larger layout.
+		/// </para>
+		/// </summary>
+		public double MinimumEdgeDistance{get {return minimumEdgeDistance; } set{if (minimumEdgeDistance>=0.0) {minimumEdgeDistance=value; } else {throw new System.ArgumentException("Distance may not be negative"); } } }
+
+		private double nodeLabelSpacing = 2d;
+
+		/// <summary>
+		/// 	<para>
+		/// The minimum distance between a node and its node labels.
+		/// </para>
+		/// 	<para>
+		/// This option is only taken into account for the ray-like and horizontal node label placements.
+		/// </para>
+		/// </summary>
+		public double NodeLabelSpacing{get {return nodeLabelSpacing; } set{if (value>=0.0) {nodeLabelSpacing=value; } else {throw new System.ArgumentException("Node label spacing may not be negative"); } } }
+
+		/// <summary>
+		/// The minimum gap added between circles in place of label space: 4 for Dendrogram, 50
+		/// otherwise.
+		/// </summary>
+		internal virtual double dNio()
+		{
+			return LayeringStrategy==RadialLayeringStrategy.Dendrogram ? 4d : 50d;
+		}
+
+		private CenterNodesPolicy centerNodesPolicy = CenterNodesPolicy.WeightedCentrality;
+
+		/// <summary>
+		/// 	<para>
+		/// The policy for automatically detecting suitable graph nodes for the first layer.
+		/// </para>
+		/// 	<para>
+		/// The default value is <see cref="F:zaldaNia.Layout.Radial.CenterNodesPolicy.WeightedCentrality">CenterNodesPolicy.WeightedCentrality</see>.
+		/// </para>
+		/// </summary>
+		public CenterNodesPolicy CenterNodesPolicy { get { return centerNodesPolicy; } set{centerNodesPolicy=value;} }
+
+		private RadialLayeringStrategy layeringStrategy = RadialLayeringStrategy.Bfs;
+
+		/// <summary>
+		/// The algorithm used for the layering of the graph.
+		/// </summary>
+		public RadialLayeringStrategy LayeringStrategy { get { return layeringStrategy; } set{layeringStrategy=value;} }
+
+		private RoutingStyle edgeRoutingStyle = RoutingStyle.Arc;
+
+		/// <summary>
+		/// The style that is used to route edges.
+		/// </summary>
+		public RoutingStyle EdgeRoutingStyle { get { return edgeRoutingStyle; } set{edgeRoutingStyle=value;} }
+
+		private RadialNodeLabelPlacement nodeLabelPlacement = RadialNodeLabelPlacement.Consider;
+
+		/// <summary>
+		/// 	<para>
+		/// The configuration to use for placement of node labels.
+		/// </para>
+		/// </summary>
+		public RadialNodeLabelPlacement NodeLabelPlacement { get { return nodeLabelPlacement; } set{nodeLabelPlacement=value;} }
+
+		private RadialEdgeLabelPlacement edgeLabelPlacement = RadialEdgeLabelPlacement.Generic;
+
+		/// <summary>
+		/// Determines how edge labels are placed by this layout.
+		/// </summary>
+		public RadialEdgeLabelPlacement EdgeLabelPlacement { get { return edgeLabelPlacement; } set{edgeLabelPlacement=value;} }
+
+		private readonly bool arcRoutingFlag;
+
+		/// <summary>
+		/// 	<para>
+		/// Determines the distance between two child sectors.
+		/// </para>
+		/// 	<para>
+		/// This option is only used in Dendrogram layout mode.
+		/// </para>
+		/// </summary>
+		public double MinimumSectorDistance{get {return minimumSectorDistance; } set{minimumSectorDistance=value;} }
+
+		private double minimumSectorDistance;
+
+		/// <summary>
+		/// 	<para>
+		/// Determines whether routed edges receive additional control
+		/// points (bends) that allow for edge fitting.
+		/// </para>
+		/// </summary>
+		public bool CreateControlPoints{get {return createControlPoints; } set{createControlPoints=value;} }
+
+		private bool createControlPoints;
+
+		private readonly EdgeBundling edgeBundling;
+
+		/// <summary>
+		/// 	<para>
+		/// Gets the configuration that controls the bundling of edges of the input
+		/// graph.
+		/// </para>
+		/// 	<para>
+		/// Bundling is only applied if more than one edge is specified to be bundled.
+		/// </para>
+		/// </summary>
+		[zaldaNia.Annotations.NotNull]
+		public EdgeBundling EdgeBundling => edgeBundling;
+
+		private readonly zaldaNia.Layout.Hierarchical.HierarchicalLayout hierarchicalLayout;
+
+		private zaldaNia.Layout.Hierarchical.LayoutGraphLayerConstraints layerConstraints;
+
+		private zaldaNia.Layout.Hierarchical.LayoutGraphSequenceConstraints sequenceConstraints;
+
+		private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,int> previousLayerIndices;
+
+		private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> componentIds;
+
+		private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Node> bundleParents;
+
+		private bool bundlingEnabled;
+
+		private zaldaNia.Layout.Graph.Node rootNode;
+
+		private readonly W3.tWZc[] edgeRouters;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="T:zaldaNia.Layout.Radial.RadialLayout">RadialLayout</see> class.
+		/// </summary>
+		public RadialLayout()
+		{
+			edgeBundling = new EdgeBundling();
+
+			rootNode = null;
+
+			// The hierarchical layout is used only for layering and sequencing, so it ignores
+			// labels and routes polylines.
+			hierarchicalLayout = new zaldaNia.Layout.Hierarchical.HierarchicalLayout(){MinimumLayerDistance=arcRoutingDistance * 6d, EdgeLabelPlacement=zaldaNia.Layout.EdgeLabelPlacement.Ignore, NodeLabelPlacement=zaldaNia.Layout.NodeLabelPlacement.Ignore};
+
+			hierarchicalLayout.DefaultEdgeDescriptor.RoutingStyleDescriptor=new zaldaNia.Layout.Hierarchical.RoutingStyleDescriptor(zaldaNia.Layout.Hierarchical.RoutingStyle.Polyline, false);
+
+			// The index order of these routers is relied on by GetEdgeRouter.
+			edgeRouters = new W3.tWZc[]{new W3.TWBn(), new W3.RWZq(), new W3.nWZt(), new W3.YWBD(1d), new W3.YWBD(), new W3.tWBi(), new W3.SWZ9()};
+			ConfigureLayoutStages();
+		}
+
+		/// <summary>
+		/// Gets the <see cref="T:zaldaNia.Layout.Router.ParallelEdgeRouter">ParallelEdgeRouter</see> instance contained in this algorithm's <see cref="T:zaldaNia.Layout.LayoutStageStack">LayoutStageStack</see>.
+		/// </summary>
+		/// <remarks>
+		/// If there is no such stage, a new one will be added to the layout stage stack.
+		/// </remarks>
+		[zaldaNia.Annotations.NotNull]
+		public zaldaNia.Layout.Router.ParallelEdgeRouter ParallelEdgeRouter => LayoutStages.VwA<zaldaNia.Layout.Router.ParallelEdgeRouter>();
+		
+		/// <summary>
+		/// Gets the <see cref="T:zaldaNia.Layout.Router.SelfLoopRouter">SelfLoopRouter</see> instance contained in this algorithm's <see cref="T:zaldaNia.Layout.LayoutStageStack">LayoutStageStack</see>.
+		/// </summary>
+		/// <remarks>
+		/// If there is no such stage, a new one will be added to the layout stage stack.
+		/// </remarks>
+		[zaldaNia.Annotations.NotNull]
+		public zaldaNia.Layout.Router.SelfLoopRouter SelfLoopRouter => LayoutStages.VwA<zaldaNia.Layout.Router.SelfLoopRouter>();
+		
+		/// <summary>
+		/// Gets the <see cref="T:zaldaNia.Layout.ComponentLayout">ComponentLayout</see> instance contained in this algorithm's stage stack.
+		/// </summary>
+		/// <remarks>
+		/// If there is no such stage, a new one will be added to the layout stage stack.
+		/// </remarks>
+		[zaldaNia.Annotations.NotNull]
+		public ComponentLayout ComponentLayout => LayoutStages.VwA<ComponentLayout>();
+		
+		/// <summary>
+		/// Gets the <see cref="T:zaldaNia.Layout.Tree.TreeReductionStage">TreeReductionStage</see> instance contained in this algorithm's stage stack.
+		/// </summary>
+		/// <remarks>
+		/// If there is no such stage, a new one will be added to the layout stage stack.
+		/// </remarks>
+		[zaldaNia.Annotations.NotNull]
+		public zaldaNia.Layout.Tree.TreeReductionStage TreeReductionStage => LayoutStages.VwA<zaldaNia.Layout.Tree.TreeReductionStage>();
+		
+		/// <summary>
+		/// Gets the list of wrapper and core algorithms.
+		/// </summary>
+		/// <remarks>
+		/// Initially the stack contains, in this order: port placement, group hiding,
+		/// a disabled subgraph layout stage, a disabled component layout with packed circle
+		/// arrangement, generic edge labeling, self-loop routing, parallel edge routing
+		/// and a disabled tree reduction stage.
+		/// </remarks>
+		[zaldaNia.Annotations.NotNull]
+		public LayoutStageStack LayoutStages => layoutStages;
+		
+		private readonly LayoutStageStack layoutStages = new LayoutStageStack();
+
+		private void ConfigureLayoutStages()
+		{
+			LayoutStages.Append(new PortPlacementStage(null));
+			
+			LayoutStages.Append(new zaldaNia.Layout.Grouping.GroupHidingStage(null));
+			
+			LayoutStages.Append(new SubgraphLayoutStage(null)
+							{
+				Enabled=false
+			});
+			
+			
+			LayoutStages.Append(new ComponentLayout(null)
+							{
+				Enabled=false, Style=ComponentArrangementStyle.PackedCircle
+			});
+			
+			
+			LayoutStages.Append(new zaldaNia.Layout.Labeling.GenericLabeling()
+							{
+				Enabled=true, FillEmptyScope=false, StopDuration=System.TimeSpan.Zero
+			});
+			
+			
+			LayoutStages.Append(new zaldaNia.Layout.Router.SelfLoopRouter(null));
+			
+			LayoutStages.Append(new zaldaNia.Layout.Router.ParallelEdgeRouter(null));
+			
+			zaldaNia.Layout.Tree.TreeReductionStage treeReductionStage = new zaldaNia.Layout.Tree.TreeReductionStage(null)
+			{
+				Enabled=false, NonTreeEdgeRouter=new zaldaNia.Layout.Router.StraightLineEdgeRouter(null)
+			};
+			LayoutStages.Append(treeReductionStage);
+		}
+
+		/// <summary>
+		/// Lays out the specified graph.
+		/// </summary>
+		/// <remarks>
+		/// For details of this layout algorithm see <see cref="T:zaldaNia.Layout.Radial.RadialLayout">RadialLayout</see>.
+		/// </remarks>
+		public virtual void ApplyLayout([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph)
+		{
+			// The restore token undoes the label configuration that W3.Roe.sor applies to the
+			// stages, and it may be null.
+			zaldaNia.Layout.Graph.RestoreToken restoreToken=W3.Roe.sor(LayoutStages, graph, this.NodeLabelPlacement, this.EdgeLabelPlacement);
+			
+			LayoutStageStack.LinkCoreLayouts(LayoutStages.Stack, new System.Action<zaldaNia.Layout.Graph.LayoutGraph>(ApplyLayoutCore)).ApplyLayout(graph);
+			
+			if (restoreToken==null) {
+				return;
+			}
+			
+			restoreToken.Restore();
+		}
+		
+		/// <summary>
+		/// The actual layout method called in <see cref="M:zaldaNia.Layout.Radial.RadialLayout.ApplyLayout(zaldaNia.Layout.Graph.LayoutGraph)">ApplyLayout</see>
+		/// after the layout stages have prepared the graph.
+		/// </summary>
+		protected internal void ApplyLayoutCore([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph)
+		{
+			if (graph.IsEmpty) {
+				return;
+			}
+			
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,int> layerIds=graph.Context.GetItemData<int>(LayerIdDataKey);
+			
+			bool hasLayerIds=layerIds!=null;
+			
+			// Edge group ids and subcomponent descriptors are hidden so the internal hierarchical
+			// layout ignores them; they are restored at the end.
+			zaldaNia.Layout.Graph.RestoreToken sourceGroupToken=graph.Context.HideItemData<object>(LayoutKeys.SourceEdgeGroupIdDataKey);
+			
+			zaldaNia.Layout.Graph.RestoreToken targetGroupToken=graph.Context.HideItemData<object>(LayoutKeys.TargetEdgeGroupIdDataKey);
+			
+			
+			zaldaNia.Layout.Graph.RestoreToken subcomponentToken=graph.Context.HideItemData<zaldaNia.Layout.Hierarchical.SubcomponentDescriptor>(zaldaNia.Layout.Hierarchical.HierarchicalLayout.SubcomponentDescriptorDataKey);
+			
+			
+			W3.I35<zaldaNia.Layout.Graph.Edge, bool> parallelEdgesToken=null;
+			
+			EdgeBundling previousBundling=null;
+			// A fresh context layer isolates the temporary data added below; it is popped before
+			// the hidden data is restored.
+			graph.Context.PushLayer(null);
+			bundlingEnabled=CountBundledEdges(graph, this.EdgeBundling) > 1;
+			componentIds=W3.VAY.MAe<int>();
+			if (bundlingEnabled) {
+				previousBundling=graph.Context.GetData<EdgeBundling>(W3.RWZC.GWsO);
+				
+				graph.Context.AddData<EdgeBundling>(W3.RWZC.GWsO, this.EdgeBundling);
+				
+				if (ParallelEdgeRouter.Enabled) {
+					parallelEdgesToken=RestrictParallelEdgeRouting(graph);
+				}
+			}
+			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> reversedEdges=null;
+			
+			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> centerNodes=dW63(graph, layerIds);
+			if (centerNodes.tRP!=0) {
+				ConfigureLayering(graph, centerNodes, layerIds);
+				
+				reversedEdges=ReverseEdgesTowardsCenter(graph, centerNodes, hasLayerIds);
+			}
+			// Casting assumes the values of RadialLayeringStrategy match those of the hierarchical
+			// LayeringStrategy.
+			zaldaNia.Layout.Hierarchical.LayeringStrategy layering=hasLayerIds ? zaldaNia.Layout.Hierarchical.LayeringStrategy.UserDefined : (zaldaNia.Layout.Hierarchical.LayeringStrategy)LayeringStrategy;
+			
+			if (!hasLayerIds && LayeringStrategy==RadialLayeringStrategy.Dendrogram) {
+				layering=zaldaNia.Layout.Hierarchical.LayeringStrategy.UserDefined;
+				
+				AssignDendrogramLayers(graph);
+			}
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Geometry.SizeD> originalSizes=graph.CreateNodeDataMap<zaldaNia.Geometry.SizeD>();
+			
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos=W3.VAY.TAP<zaldaNia.Layout.Graph.Node, LabelInfo>();
+			
+			EnlargeNodes(graph, originalSizes, labelInfos);
+			
+			hierarchicalLayout.FromScratchLayeringStrategy=layering;
+			
+			W3.dWZk sequencer;
+			
+			// Sketch mode uses a tree layout as the initial sketch unless given layers fix the
+			// layering.
+			bool fromSketch=W3.KXF5.aXF3(graph, true);
+			if (fromSketch && !hasLayerIds) {
+				ApplyTreeLayout(graph);
+				
+				sequencer=new W3.dWZk(hierarchicalLayout.Core.FixedElementsSequencer);
+				
+				hierarchicalLayout.Core.FixedElementsSequencer=sequencer;
+				
+				hierarchicalLayout.FromSketchMode=true;
+			}  else {
+				AddSequenceConstraints(graph);
+				sequencer=new W3.dWZk(hierarchicalLayout.Core.FromScratchSequencer);
+				
+				hierarchicalLayout.Core.FromScratchSequencer=sequencer;
+				
+				hierarchicalLayout.FromSketchMode=false;
+			}
+			System.TimeSpan stopDuration=fromSketch ? System.TimeSpan.Zero : System.TimeSpan.MaxValue;
+			
+			hierarchicalLayout.CoordinateAssigner.StopDuration=stopDuration;
+			
+			hierarchicalLayout.ApplyLayout(graph);
+			
+			// The coordinates come from the sequencer's layers rather than from the hierarchical
+			// result, which only supplies layering and order.
+			AssignCoordinates(graph, sequencer.kWZI(), labelInfos);
+			
+			RestoreNodeSizes(graph, originalSizes);
+			graph.DisposeDataMap<zaldaNia.Geometry.SizeD>(originalSizes);
+			
+			PlaceNodeLabels(graph, sequencer.kWZI(), labelInfos);
+			sequencer.SWZh();
+			
+			// Edges reversed for layering are turned back in reverse order of reversal, after
+			// routing, so that their paths follow the user's direction.
+			if (reversedEdges!=null) {
+				while (reversedEdges.tRP!=0) {
+					zaldaNia.Layout.Graph.Edge edge=reversedEdges.Pop();
+					graph.ReverseEdge(edge);
+				}
+			}
+			if (layering==zaldaNia.Layout.Hierarchical.LayeringStrategy.Bfs) {
+				graph.Context.Remove<bool>(zaldaNia.Layout.Hierarchical.BfsLayerAssigner.CoreNodesDataKey);
+			}  else if (layering==zaldaNia.Layout.Hierarchical.LayeringStrategy.UserDefined) {
+				if (previousLayerIndices!=null) {
+					graph.Context.AddItemData<int>(zaldaNia.Layout.Hierarchical.GivenLayersAssigner.LayerIndexDataKey, previousLayerIndices);
+					
+					previousLayerIndices=null;
+				} else {
+					graph.Context.Remove<int>(zaldaNia.Layout.Hierarchical.GivenLayersAssigner.LayerIndexDataKey);
+				}
+			}
+			layerConstraints?.Restore();
+			
+			sequenceConstraints?.Restore();
+			if (bundlingEnabled) {
+				zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, EdgeBundleDescriptor> bundleDescriptors=graph.Context.GetItemData<EdgeBundleDescriptor>(zaldaNia.Layout.EdgeBundling.EdgeBundleDescriptorDataKey);
+				
+				zaldaNia.Layout.Graph.LayoutGraphHider hider=new zaldaNia.Layout.Graph.LayoutGraphHider(graph);
+				
+				foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
+					if (!GetBundleDescriptor(edge, bundleDescriptors).Bundled) {
+						hider.Hide(edge);
+					}
+				}
+				W3.RWZC bundler=new W3.RWZC();
+				
+				bundler.ApplyLayout(graph);
+				hider.UnhideAll();
+				graph.DisposeDataMap<zaldaNia.Layout.Graph.Node>(bundleParents);
+				graph.Context.Remove<zaldaNia.Layout.Graph.Node>(wWB7);
+			}
+			if (CreateControlPoints) {
+				AddControlPoints(graph);
+			}  else {
+				SmoothCurvedEdges(graph);
+			}
+			parallelEdgesToken?.Restore();
+
+			graph.Context.PopLayer();
+			
+			sourceGroupToken.Restore();
+			targetGroupToken.Restore();
+			
+			subcomponentToken.Restore();
+			if (bundlingEnabled) {
+				graph.Context.Remove<EdgeBundling>(W3.RWZC.GWsO);
+			}
+
+			// A bundling configuration present before this run is reinstated.
+			if (previousBundling!=null) {
+				graph.Context.AddData<EdgeBundling>(W3.RWZC.GWsO, previousBundling);
+			}
+			
+			// Puts back the sequencer that was wrapped earlier, so repeated runs do not stack
+			// wrappers.
+			if (fromSketch && !hasLayerIds) {
+				hierarchicalLayout.Core.FixedElementsSequencer=sequencer.lWZf();
+			}  else {
+				hierarchicalLayout.Core.FromScratchSequencer=sequencer.lWZf();
+			}
+		}
+
+		private void ApplyTreeLayout(zaldaNia.Layout.Graph.LayoutGraph graph)
+		{
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Comparison<zaldaNia.Layout.Graph.Edge>> comparisons=graph.Context.GetItemData<System.Comparison<zaldaNia.Layout.Graph.Edge>>(OutEdgeComparisonDataKey);
+			
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Comparison<zaldaNia.Layout.Graph.Edge>> previousComparisons=graph.Context.GetItemData<System.Comparison<zaldaNia.Layout.Graph.Edge>>(zaldaNia.Layout.Tree.TreeLayout.OutEdgeComparisonDataKey);
+			
+			
+			if (comparisons!=null) {
+				graph.Context.AddItemData<System.Comparison<zaldaNia.Layout.Graph.Edge>>(zaldaNia.Layout.Tree.TreeLayout.OutEdgeComparisonDataKey, comparisons);
+			}
+			zaldaNia.Layout.Tree.TreeLayout treeLayout=new zaldaNia.Layout.Tree.TreeLayout(){EdgeLabelPlacement=zaldaNia.Layout.EdgeLabelPlacement.Ignore, NodeLabelPlacement=zaldaNia.Layout.NodeLabelPlacement.Ignore};
+			
+			zaldaNia.Layout.Tree.LevelAlignedSubtreePlacer subtreePlacer=new zaldaNia.Layout.Tree.LevelAlignedSubtreePlacer(null);
+			subtreePlacer.DendrogramStyle=LayeringStrategy==RadialLayeringStrategy.Dendrogram;
+			treeLayout.DefaultSubtreePlacer=subtreePlacer;
+			treeLayout.ApplyLayout(graph);
+			if (comparisons!=null) {
+				if (previousComparisons!=null) {
+					graph.Context.AddItemData<System.Comparison<zaldaNia.Layout.Graph.Edge>>(zaldaNia.Layout.Tree.TreeLayout.OutEdgeComparisonDataKey, previousComparisons);
+				}  else {
+					graph.Context.Remove<System.Comparison<zaldaNia.Layout.Graph.Edge>>(zaldaNia.Layout.Tree.TreeLayout.OutEdgeComparisonDataKey);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Adds control points for curve fitting. For Polyline, two points are inserted at 33% and
+		/// 77% of each segment. For RadialPolyline, the bends are fitted and then the path is
+		/// extended to the node centres in the same way. The other non-Curved styles are fitted
+		/// with zero error.
+		/// </summary>
+		private void AddControlPoints(zaldaNia.Layout.Graph.LayoutGraph graph)
+		{
+			if (EdgeRoutingStyle==RoutingStyle.Polyline) {
+				foreach(zaldaNia.Layout.Graph.Edge edge in zaldaNia.Utils.LinkedItemEnumerableExtensions.Ymm<zaldaNia.Layout.Graph.Edge>(graph.Edges)) {
+					zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path=W3.rXAg.rXA5(edge);
+					
+					if (path.Count > 2) {
+						zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> newPath=new zaldaNia.Utils.YList<zaldaNia.Geometry.PointD>();
+						for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell=path.FirstCell; cell!=null; cell=cell.nmQ()) {
+							zaldaNia.Geometry.PointD point=cell.Info;
+							
+							newPath.Add(point);
+							if (cell.nmQ()!=null) {
+								zaldaNia.Geometry.PointD next=cell.nmQ().Info;
+								
+								newPath.Add(point.CXw3((next.X - point.X) * 0.33d,(next.Y - point.Y) * 0.33d));
+								
+								newPath.Add(point.CXw3((next.X - point.X) * 0.77d,(next.Y - point.Y) * 0.77d));
+							}
+						}
+						
+						W3.rXAg.TXAy(edge, newPath);
+					}
+				}
+			}  else if (EdgeRoutingStyle!=RoutingStyle.Curved) {
+				if (EdgeRoutingStyle==RoutingStyle.RadialPolyline) {
+					foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
+						zaldaNia.Utils.ILinkedItemEnumerable<zaldaNia.Layout.Graph.Bend> bends=edge.Bends;
+						if (bends.Count > 0) {
+							W3.rXAg.YXAm(edge, System.Linq.Enumerable.Select<zaldaNia.Layout.Graph.Bend,zaldaNia.Geometry.PointD>((System.Collections.Generic.IEnumerable<zaldaNia.Layout.Graph.Bend>)bends, bend => bend.Location));
+						}
+					}
+					new CurveFittingStage(null)
+					{
+						MaximumError=3d
+					}.ApplyLayout(graph);
+					foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
+						zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path=W3.rXAg.rXA5(edge);
+						
+						zaldaNia.Geometry.PointD last=path.Last;
+						
+						zaldaNia.Geometry.PointD first=path.First;
+						
+						zaldaNia.Geometry.PointD sourceCenter=edge.Source.Layout.Center;
+						
+						zaldaNia.Geometry.PointD targetCenter=edge.Target.Layout.Center;
+						
+						path.AddFirst(first.CXw3((sourceCenter.X - first.X) * 0.33d,(sourceCenter.Y - first.Y) * 0.33d));
+						
+						path.AddFirst(first.CXw3((sourceCenter.X - first.X) * 0.77d,(sourceCenter.Y - first.Y) * 0.77d));
+						path.AddFirst(sourceCenter);
+						
+						path.AddLast(last.CXw3((targetCenter.X - last.X) * 0.33d,(targetCenter.Y - last.Y) * 0.33d));
+						
+						path.AddLast(last.CXw3((targetCenter.X - last.X) * 0.77d,(targetCenter.Y - last.Y) * 0.77d));
+						path.AddLast(targetCenter);
+						
+						W3.rXAg.TXAy(edge, path);
+					}
+				}  else {
+					new CurveFittingStage(null)
+					{
+						MaximumError=0d
+					}.ApplyLayout(graph);
+				}
+			}
+		}
+
+		private void SmoothCurvedEdges(zaldaNia.Layout.Graph.LayoutGraph graph)
+		{
+			if (EdgeRoutingStyle==RoutingStyle.Curved) {
+				foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
+					zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path=W3.rXAg.rXA5(edge);
+					
+					if (path.Count > 2) {
+						zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> smoothedPath=W3.iHw.EK6(path);
+						
+						W3.rXAg.TXAy(edge, smoothedPath);
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Gives each node a depth in a DAG order, then mirrors it so that nodes of maximal depth
+		/// and every source (in-degree 0) land on layer 0. This places leaves of equal depth on the
+		/// same outer circle. A single resulting root becomes rootNode.
+		/// </summary>
+		private void AssignDendrogramLayers(zaldaNia.Layout.Graph.LayoutGraph graph)
+		{
+			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> order=W3.OXcQ.rXcS(graph);
+			
+			order.Reverse();
+			
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> layers=W3.VAY.MAe<int>();
+			
+			int maximumDepth=0;
+			foreach(zaldaNia.Layout.Graph.Node node in order) {
+				int depth=layers[node];
+				foreach (zaldaNia.Layout.Graph.Node successor in node.UX3p) {
+					int successorDepth=System.Math.Max(layers[successor], depth + 1);
+					
+					maximumDepth=System.Math.Max(maximumDepth, successorDepth);
+					
+					layers[successor]=successorDepth;
+				}
+			}
+			
+			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> roots=new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>();
+			foreach(zaldaNia.Layout.Graph.Node node in graph.Nodes) {
+				int layer=0;
+				if (node.InDegree > 0) {
+					layer=maximumDepth - layers[node];
+				}
+				layers[node]=layer;
+				if (layer==0) {
+					roots.Add(node);
+				}
+			}
+			if (roots.Count==1) {
+				rootNode=roots.First;
+			}
+			previousLayerIndices=graph.Context.GetItemData<int>(zaldaNia.Layout.Hierarchical.GivenLayersAssigner.LayerIndexDataKey);
+			
+			graph.Context.AddItemData<int>(zaldaNia.Layout.Hierarchical.GivenLayersAssigner.LayerIndexDataKey, layers);
+		}
+
+		private void AddSequenceConstraints(zaldaNia.Layout.Graph.LayoutGraph graph)
+		{
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Comparison<zaldaNia.Layout.Graph.Edge>> comparisons=graph.Context.GetItemData<System.Comparison<zaldaNia.Layout.Graph.Edge>>(OutEdgeComparisonDataKey);
+			if (comparisons==null) {
+				return;
+			}
+			foreach(zaldaNia.Layout.Graph.Node node in graph.Nodes) {
+				System.Comparison<zaldaNia.Layout.Graph.Edge> comparison=comparisons[node];
+				if (comparison!=null) {
+					if (sequenceConstraints==null) {
+						sequenceConstraints=zaldaNia.Layout.Hierarchical.LayoutGraphSequenceConstraints.CreateWritableCopy(graph);
+					}
+					zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> outEdges=new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
+					 foreach(zaldaNia.Layout.Graph.Edge edge in node.OutEdges)
+					 {
+						if (!edge.SelfLoop) {
+							outEdges.Add(edge);
+						}
+					 }
+					outEdges.Sort(comparison);
+					zaldaNia.Layout.Graph.Node previousTarget=null;
+					foreach(zaldaNia.Layout.Graph.Edge edge in outEdges) {
+						zaldaNia.Layout.Graph.Node target=edge.Target;
+						if (previousTarget!=null) {
+							sequenceConstraints.PlaceInOrder(previousTarget, target);
+						}
+						previousTarget=target;
+					}
+				}
+			}
+		}
+
+		private EdgeBundleDescriptor GetBundleDescriptor(zaldaNia.Layout.Graph.Edge edge, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,EdgeBundleDescriptor> bundleDescriptors)
+		{
+			if (bundleDescriptors==null || bundleDescriptors[edge]==null) {
+				return this.EdgeBundling.DefaultBundleDescriptor;
+			}
+			return bundleDescriptors[edge];
+		}
+
+		/// <summary>
+		/// Excludes bundled edges from parallel edge routing by installing a temporary
+		/// affected-edges mapping. Unbundled edges keep any previous affected flag. The token it
+		/// returns must be restored after layout.
+		/// </summary>
+		private W3.I35<zaldaNia.Layout.Graph.Edge, bool> RestrictParallelEdgeRouting(zaldaNia.Layout.Graph.LayoutGraph graph)
+		{
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,bool> affectedEdges=graph.Context.GetItemData<bool>(zaldaNia.Layout.Router.ParallelEdgeRouter.AffectedEdgesDataKey);
+			
+			bool hasAffectedEdges=affectedEdges!=null;
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,EdgeBundleDescriptor> bundleDescriptors=graph.Context.GetItemData<EdgeBundleDescriptor>(zaldaNia.Layout.EdgeBundling.EdgeBundleDescriptorDataKey);
+			
+			EdgeBundleDescriptor defaultDescriptor=this.EdgeBundling.DefaultBundleDescriptor;
+			
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,bool> unbundledEdges=W3.VAY.NAx<bool>();
+			
+			foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
+				EdgeBundleDescriptor descriptor=defaultDescriptor;
+				EdgeBundleDescriptor edgeDescriptor=bundleDescriptors != null ? bundleDescriptors[edge] : null;
+				if (edgeDescriptor!=null) {
+					descriptor=edgeDescriptor;
+				}
+				if (!descriptor.Bundled) {
+					if (hasAffectedEdges) {
+						unbundledEdges[edge]=affectedEdges[edge];
+					}  else {
+						unbundledEdges[edge]=true;
+					}
+				}
+			}
+			return graph.Context.vXmm<bool>(zaldaNia.Layout.Router.ParallelEdgeRouter.AffectedEdgesDataKey, unbundledEdges);
+		}
+
+		private bool NeedsNodeEnlargement(zaldaNia.Layout.Graph.LayoutGraph graph)
+		{
+			return ConsidersNodeLabels() || lW6t() || W3.Kwt.Twq(graph);
+		}
+
+		/// <summary>
+		/// Temporarily grows nodes to include their labels, or reserved label space, so the
+		/// hierarchical step and the radius computation keep room for them. Original sizes are
+		/// stored so RestoreNodeSizes can undo this around the same centers.
+		/// </summary>
+		private void EnlargeNodes(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,zaldaNia.Geometry.SizeD> originalSizes, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
+		{
+			if (NeedsNodeEnlargement(graph)) {
+				foreach(zaldaNia.Layout.Graph.Node node in graph.Nodes) {
+					zaldaNia.Geometry.RectD bounds=W3.Kwt.ywh(graph, node);
+					if (!lW6t() && ConsidersNodeLabels())
+					{
+						foreach (zaldaNia.Layout.Graph.NodeLabel label in node.Labels)
+						 {
+							zaldaNia.Geometry.RectD labelBounds=zaldaNia.Geometry.OrientedRectangleExtensions.GetBounds(label.Layout);
+							
+							bounds=Union(bounds, labelBounds).Value;
+						}
+					}  else if (lW6t()) {
+						bounds=ReserveLabelSpace(node, labelInfos, bounds);
+					}
+					originalSizes[node]=new zaldaNia.Geometry.SizeD(node.Layout.Width, node.Layout.Height);
+					
+					ResizeNodeAroundCenter(node, bounds);
+				}
+			}
+		}
+
+		/// <summary>
+		/// For ray-like and horizontal placement, records the label stack size. Horizontal labels
+		/// are centred on the node. Ray labels extend the reserved bounds only for inner nodes or
+		/// stacks taller than twice the node, since outer leaves point their labels into free
+		/// space.
+		/// </summary>
+		private zaldaNia.Geometry.RectD ReserveLabelSpace(zaldaNia.Layout.Graph.Node node, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos, zaldaNia.Geometry.RectD bounds)
+		{
+			bool horizontal;
+			if (this.NodeLabelPlacement==RadialNodeLabelPlacement.Horizontal) {
+				horizontal=true;
+			}  else if (this.NodeLabelPlacement==RadialNodeLabelPlacement.RayLikeLeaves) {
+				horizontal=node.OutDegree!=0;
+			}  else {
+				horizontal=node==rootNode;
+			}
+			double totalHeight=0d;
+			
+			double maximumWidth=0d;
+			zaldaNia.Layout.Graph.NodeLabel[] labels=zaldaNia.Utils.LinkedItemEnumerableExtensions.ToArray<zaldaNia.Layout.Graph.NodeLabel>(node.Labels);
+			if (labels.Length==0) {
+				return bounds;
+			}
+			for (int i=0; i < labels.Length; i++) {
+				zaldaNia.Geometry.IOrientedRectangle labelLayout=labels[i].Layout;
+				
+				totalHeight+=labelLayout.Height;
+				if (i > 0) {
+					totalHeight+=nodeLabelSpacing;
+				}
+				maximumWidth=System.Math.Max(maximumWidth, labelLayout.Width);
+			}
+			LabelInfo labelInfo=new LabelInfo();
+			
+			labelInfo.Horizontal=horizontal;
+			labelInfo.TotalHeight=totalHeight;
+			labelInfo.MaximumWidth=maximumWidth;
+			labelInfos[node]=labelInfo;
+			zaldaNia.Geometry.RectD? labelArea=null;
+			if (horizontal) {
+				labelArea=new zaldaNia.Geometry.RectD(bounds.X + bounds.Width / 2d - maximumWidth / 2d, bounds.Y + bounds.Height / 2d - totalHeight / 2d, maximumWidth, totalHeight);
+			}  else if (node.OutDegree > 0 || totalHeight > 2d * bounds.Height) {
+				labelArea=new zaldaNia.Geometry.RectD(bounds.X, bounds.Y + bounds.Height / 2d - totalHeight / 2d, bounds.Width, totalHeight);
+			}
+			if (labelArea!=null) {
+				bounds=Union(bounds, labelArea).Value;
+			}
+			return bounds;
+		}
+
+		/// <summary>
+		/// Makes the node symmetric around its unchanged center so that it covers the given bounds.
+		/// Half sizes are rounded to thousandths, then up to whole units, which absorbs
+		/// floating-point noise.
+		/// </summary>
+		private static void ResizeNodeAroundCenter(zaldaNia.Layout.Graph.Node node, zaldaNia.Geometry.RectD bounds)
+		{
+			zaldaNia.Geometry.PointD center=node.Layout.Center;
+			
+			double centerX=center.X;
+			
+			double centerY=center.Y;
+			
+			double left=bounds.X;
+			
+			double top=bounds.Y;
+			
+			double halfWidth=System.Math.Ceiling(RadialLayout.RoundToThousandths(System.Math.Max(centerX - left,left + bounds.Width - centerX)));
+			
+			double halfHeight=System.Math.Ceiling(RadialLayout.RoundToThousandths(System.Math.Max(centerY - top,top + bounds.Height - centerY)));
+			node.Layout.yX1m(2d * halfWidth,2d * halfHeight);
+			node.Layout.VX1L(center.X, center.Y);
+		}
+
+		private static double RoundToThousandths(double value)
+		{
+			return System.Math.Round(value * 1000d) / 1000d;
+		}
+
+		/// <summary>
+		/// Places labels along the ray from the origin through the node, or stacks them vertically
+		/// for horizontal mode. Stacking runs from offset +TotalHeight/2 downward with
+		/// NodeLabelSpacing between labels. A ray label moves outward past the node for leaves and
+		/// inward for nodes that have children.
+		/// </summary>
+		private void PlaceNodeLabels(zaldaNia.Layout.Graph.LayoutGraph graph, W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
+		{
+			if (!lW6t()) {
+				return;
+			}
+			W3.FXwh direction;
+			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.nmQ()) {
+					W3.iWsU item=cell.Info;
+					if (item is W3.RWBo) {
+						zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
+						
+						LabelInfo labelInfo=labelInfos[node];
+						if (labelInfo!=null) {
+							bool horizontal=IsLabelHorizontal(item, layers.Length);
+							zaldaNia.Geometry.PointD anchor=node.Layout.Center;
+							W3.FXwh ray=null;
+							direction=new W3.FXwh(0.0d,1.0d);
+							if (!horizontal) {
+								ray=new W3.FXwh(anchor.X,anchor.Y);
+								direction=W3.FXwh.UXw4(ray);
+							}
+							double offset=labelInfo.TotalHeight / 2d;
+							foreach(zaldaNia.Layout.Graph.NodeLabel label in node.Labels) {
+								zaldaNia.Geometry.OrientedRectangle labelLayout=new zaldaNia.Geometry.OrientedRectangle(label.Layout);
+								
+								W3.SSU.bDg(labelLayout, -direction.oXJ2(), -direction.TXJX());
+								if (!horizontal) {
+									ray.mXwV();
+									double distance=(xW68(graph, node) - MinimumNodeDistance) / 2d + nodeLabelSpacing + labelInfo.MaximumWidth / 2d - (labelInfo.MaximumWidth - labelLayout.Width) / 2d;
+									if (distance > 0d) {
+										ray.BXwZ(distance);
+										if (item.xWss==null || item.xWss.Count==0) {
+											anchor=W3.FXwh.RXwI((zaldaNia.Geometry.IPoint)node.Layout.Center, ray);
+										}  else {
+											W3.FXwh inwardRay=new W3.FXwh(ray);
+											
+											inwardRay.BXwZ(-1.0d);
+											
+											anchor=W3.FXwh.RXwI((zaldaNia.Geometry.IPoint)node.Layout.Center, inwardRay);
+										}
+									}
+								}
+								W3.FXwh shift=new W3.FXwh(direction);
+								
+								double shiftLength=offset - labelLayout.Height / 2d;
+								
+								if (shiftLength==0d) {
+									labelLayout.Center=anchor;
+								}  else {
+									shift.BXwZ(shiftLength);
+									
+									labelLayout.Center=W3.FXwh.RXwI((zaldaNia.Geometry.IPoint)anchor, shift);
+								}
+								offset-=labelLayout.Height;
+								
+								offset-=nodeLabelSpacing;
+								
+								label.Layout=labelLayout;
+							}
+						}
+					}
+				}
+			}
+		}
+
+		private bool IsLabelHorizontal(W3.iWsU item, int layerCount)
+		{
+			int layer=item.iWsF;
+			if (this.NodeLabelPlacement==RadialNodeLabelPlacement.Horizontal) {
+				return true;
+			}
+			if (this.NodeLabelPlacement==RadialNodeLabelPlacement.RayLike) {
+				return layer==0;
+			}
+			// In the leaf mode, only the center and nodes with children keep horizontal labels.
+			return layer==0 || layer!=layerCount && item.xWss!=null && item.xWss.Count > 0;
+		}
+
+		private void RestoreNodeSizes(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,zaldaNia.Geometry.SizeD> originalSizes)
+		{
+			if (NeedsNodeEnlargement(graph)) {
+				foreach(zaldaNia.Layout.Graph.Node node in graph.Nodes) {
+					zaldaNia.Geometry.PointD center=node.Layout.Center;
+					
+					zaldaNia.Geometry.SizeD size=originalSizes[node];
+					node.Layout.yX1m(size.Width, size.Height);
+					node.Layout.VX1L(center.X, center.Y);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Returns the bounding box of both rectangles, or whichever one is present when the other
+		/// is null.
+		/// </summary>
+		private zaldaNia.Geometry.RectD? Union(zaldaNia.Geometry.RectD? first, zaldaNia.Geometry.RectD? second)
+		{
+			if (!first.HasValue || !second.HasValue) {
+				zaldaNia.Geometry.RectD? existing=first;
+				
+				if (!existing.HasValue) {
+					return second;
+				}
+				return existing;
+			}
+			zaldaNia.Geometry.RectD firstRect=first.Value;
+			zaldaNia.Geometry.RectD secondRect=second.Value;
+			double left=System.Math.Min(firstRect.X, secondRect.X);
+			double right=System.Math.Max(firstRect.X + firstRect.Width, secondRect.X + secondRect.Width);
+			double top=System.Math.Min(firstRect.Y, secondRect.Y);
+			double bottom=System.Math.Max(firstRect.Y + firstRect.Height, secondRect.Y + secondRect.Height);
+			return new zaldaNia.Geometry.RectD(left, top, right - left, bottom - top);
+		}
+
+		/// <summary>
+		/// Determines the center nodes. Nodes with the minimum given layer id take priority, then
+		/// nodes marked with CenterNodesDataKey, then one detected center per connected component.
+		/// rootNode is set only in the single-component case.
+		/// </summary>
+		internal zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> dW63([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,int> layerIds)
+		{
+			if (layerIds!=null) {
+				return GetNodesWithMinimumLayerId(graph, layerIds);
+			}
+			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> centerNodes=new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>();
+			
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,bool> markedCenterNodes=graph.Context.GetItemData<bool>(CenterNodesDataKey);
+			
+			int componentCount=0;
+			if (markedCenterNodes!=null) {
+				foreach(zaldaNia.Layout.Graph.Node node in graph.Nodes) {
+					if (markedCenterNodes[node]) {
+						centerNodes.Add(node);
+					}
+				}
+			}
+			if (centerNodes.tRP!=0) {
+				return centerNodes;
+			}
+			componentCount=W3.bXbk.IXbh(graph, componentIds).Length;
+			if (componentCount > 1) {
+				W3.kXN1<int> componentView=new W3.kXN1<int>(graph, componentIds);
+				
+				for (int component=0; component < componentCount; component++) {
+					componentView.GXNM((object)component);
+					centerNodes.Add(FindCenterNode(graph));
+				}
+				componentView.YXNP();
+			}  else {
+				rootNode=FindCenterNode(graph);
+				centerNodes.Add(rootNode);
+			}
+			return centerNodes;
+		}
+
+		/// <summary>
+		/// Returns all nodes that share the smallest layer id; ties are kept.
+		/// </summary>
+		private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> GetNodesWithMinimumLayerId(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,int> layerIds)
+		{
+			int minimum=int.MaxValue;
+			
+			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> result=new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>();
+			foreach(zaldaNia.Layout.Graph.Node node in graph.Nodes) {
+				int layerId=layerIds[node];
+				if (layerId < minimum) {
+					result.Clear();
+					result.Add(node);
+					minimum=layerId;
+				}  else if (layerId==minimum) {
+					result.Add(node);
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Picks a center using only the edges kept by W3.GXVn.qXV9. The other edges are removed
+		/// for the computation and reinserted in finally, so the graph is restored even if center
+		/// detection throws.
+		/// </summary>
+		private zaldaNia.Layout.Graph.Node FindCenterNode(zaldaNia.Layout.Graph.LayoutGraph graph)
+		{
+			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> keptEdges=W3.GXVn.qXV9(graph);
+			
+			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> removedEdges=zaldaNia.Utils.LinkedItemEnumerableExtensions.Ymm<zaldaNia.Layout.Graph.Edge>(graph.Edges);
+			
+			removedEdges.RemoveAll(keptEdges);
+			foreach(zaldaNia.Layout.Graph.Edge edge in removedEdges) {
+				graph.Remove(edge);
+			}
+			zaldaNia.Layout.Graph.Node center;
+			try{
+				switch(this.CenterNodesPolicy){
+				case CenterNodesPolicy.Directed:
+				center=W3.KXF5.HXFM(graph);
+				break;
+				case CenterNodesPolicy.Centrality:
+				center=W3.KXF5.TXFR(graph);
+				break;
+				case CenterNodesPolicy.WeightedCentrality:
+				default:
+				center=W3.KXF5.PXFx(graph, null);
+				break;
+				}
+			}
+			finally{
+				foreach(zaldaNia.Layout.Graph.Edge edge in removedEdges) {
+					graph.Reinsert(edge);
+				}
+			}
+			return center;
+		}
+
+		/// <summary>
+		/// Passes the center choice to the hierarchical layering. Given layer ids are installed as
+		/// given layers with the previous mapping saved, Bfs marks the centers as core nodes, and
+		/// other non-Dendrogram strategies pin the centers to the top and every other node at least
+		/// one layer below.
+		/// </summary>
+		private void ConfigureLayering(zaldaNia.Layout.Graph.LayoutGraph graph, System.Collections.Generic.IList<zaldaNia.Layout.Graph.Node> centerNodes, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,int> layerIds)
+		{
+			if (layerIds!=null) {
+				previousLayerIndices=graph.Context.GetItemData<int>(zaldaNia.Layout.Hierarchical.GivenLayersAssigner.LayerIndexDataKey);
+				graph.Context.AddItemData<int>(zaldaNia.Layout.Hierarchical.GivenLayersAssigner.LayerIndexDataKey, layerIds);
+			}  else if (LayeringStrategy==RadialLayeringStrategy.Bfs) {
+				graph.Context.AddItemData<bool>(zaldaNia.Layout.Hierarchical.BfsLayerAssigner.CoreNodesDataKey, new zaldaNia.Utils.DataGetter<zaldaNia.Layout.Graph.Node,bool>(centerNodes.Contains), null);
+			}  else {
+				zaldaNia.Layout.Graph.Node firstCenter=null;
+				System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Node> centerSet=W3.cgB.y7y<zaldaNia.Layout.Graph.Node>(centerNodes.Count);
+				
+				foreach(zaldaNia.Layout.Graph.Node node in centerNodes) {
+					if (firstCenter==null) {
+						firstCenter=node;
+					}
+					centerSet.Add(node);
+				}
+				if (LayeringStrategy!=RadialLayeringStrategy.Dendrogram) {
+					layerConstraints=zaldaNia.Layout.Hierarchical.LayoutGraphLayerConstraints.CreateEmpty(graph);
+					foreach(zaldaNia.Layout.Graph.Node node in graph.Nodes) {
+						if (centerSet.Contains(node)) {
+							layerConstraints.PlaceAtTop(node, 1);
+						}  else {
+							layerConstraints.PlaceInOrder(node, firstCenter, 1, 0, 1);
+						}
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Reverses every edge that points back toward the center, measured by undirected BFS
+		/// distance, so that the layering runs outward. The returned stack is undone by
+		/// ApplyLayoutCore after layout. In Dendrogram mode, edges that are then found to lie in
+		/// cycles are reversed as well; reversing one twice cancels out, so it is dropped from the
+		/// list.
+		/// </summary>
+		private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> ReverseEdgesTowardsCenter(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> centerNodes, bool hasLayerIds)
+		{
+			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> reversedEdges=new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> distances=graph.CreateNodeDataMap<int>();
+			
+			W3.UXnY.OXn1(graph, centerNodes, distances, zaldaNia.Analysis.TraversalDirection.Undirected, 0);
+			
+			foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
+				if (distances[edge.Target] < distances[edge.Source]) {
+					reversedEdges.Push(edge);
+				}
+			}
+			foreach(zaldaNia.Layout.Graph.Edge edge in reversedEdges) {
+				W3.rXAg.sXAP(graph, edge);
+			}
+			if (!hasLayerIds && LayeringStrategy==RadialLayeringStrategy.Dendrogram) {
+				zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,bool> cycleEdges=W3.VAY.RAu<bool>(new bool[graph.Edges.Count]);
+				
+				W3.YXHS.zXHw(graph, cycleEdges);
+				System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Edge> reversedSet=new System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Edge>(reversedEdges);
+				
+				foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
+					if (cycleEdges[edge]) {
+						if (reversedSet.Add(edge)) {
+							reversedEdges.Push(edge);
+						}  else {
+							reversedEdges.Remove(edge);
+						}
+						W3.rXAg.sXAP(graph, edge);
+					}
+				}
+			}
+			graph.DisposeDataMap<int>(distances);
+			return reversedEdges;
+		}
+
+		/// <summary>
+		/// The sector refinement runs in rounds because the radii and the sector angles depend on
+		/// each other. Each round assigns sectors from the current radii and then recomputes the
+		/// radii from those sectors.
+		/// </summary>
+		private void AssignCoordinates(zaldaNia.Layout.Graph.LayoutGraph graph, W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
+		{
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems=graph.CreateNodeDataMap<W3.RWBo>();
+			
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies=graph.CreateEdgeDataMap<zaldaNia.Utils.YList<W3.iWsU>>();
+			
+			BuildSectorTree(graph, layers, nodeItems, edgeDummies);
+			AssignRadii(layers, labelInfos);
+			for (int round=0; round < sectorRefinementRounds; round++) {
+				AssignSectors(layers);
+				AssignRadii(layers, labelInfos);
+			}
+			if (LayeringStrategy==RadialLayeringStrategy.Dendrogram) {
+				SpreadDendrogramCircles(layers, labelInfos);
+			}
+			PlaceNodesAndEdges(graph, layers, nodeItems, edgeDummies);
+			graph.DisposeDataMap<zaldaNia.Utils.YList<W3.iWsU>>(edgeDummies);
+			
+			graph.DisposeDataMap<W3.RWBo>(nodeItems);
+		}
+
+		/// <summary>
+		/// Pushes Dendrogram circles outward so that consecutive circles are at least the average
+		/// spacing of the outermost radius apart. Radii only grow here, never shrink.
+		/// </summary>
+		private void SpreadDendrogramCircles(W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, LabelInfo> labelInfos)
+		{
+			// This divides by zero when there is only one layer; the resulting infinite value is
+			// only used when a previous layer exists.
+			double averageDistance=layers[layers.Length - 1].XWZS() / (layers.Length - 1);
+			
+			W3.TWZQ previousLayer=null;
+			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
+				W3.TWZQ layer=layers[layerIndex];
+				double radius=layer.XWZS();
+				if (previousLayer!=null) {
+					double labelSpace=GetLabelSpace(layers, labelInfos, layerIndex);
+					
+					double minimumDistance=System.Math.Max(MinimumLayerDistance,LayerSpacing);
+					
+					double requiredDistance=layer.dWZj() + previousLayer.dWZj() + System.Math.Max(dNio(), labelSpace);
+					
+					double distance=System.Math.Max(minimumDistance,requiredDistance);
+					
+					double previousRadius=previousLayer.XWZS();
+					
+					if (previousRadius + System.Math.Max(distance,averageDistance) > radius) {
+						layer.wWZD(RoundRadius(previousRadius + System.Math.Max(distance,averageDistance)));
+					}
+				}
+				previousLayer=layer;
+			}
+		}
+
+		/// <summary>
+		/// For bundling, assigns each node a parent on the next inner layer whose sector contains
+		/// the child's sector end. Among such candidates the nearest one in the same component is
+		/// preferred.
+		/// </summary>
+		private void AssignBundleParents(zaldaNia.Layout.Graph.LayoutGraph graph, W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems)
+		{
+			if (bundlingEnabled) {
+				System.Collections.Generic.Dictionary<int,zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>> nodesByLayer=new System.Collections.Generic.Dictionary<int,zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>>();
+
+				int minimumLayer=int.MaxValue;
+
+				int maximumLayer=int.MinValue;
+				for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
+					for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.nmQ()) {
+						W3.iWsU item=cell.Info;
+						if (item is W3.RWBo) {
+							zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
+							
+							int layer=nodeItems[node].iWsF;
+
+							minimumLayer=System.Math.Min(minimumLayer, layer);
+							maximumLayer=System.Math.Max(maximumLayer, layer);
+							zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> layerNodes;
+							if (!nodesByLayer.TryGetValue(layer, out layerNodes)) {
+								layerNodes=new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>();
+								nodesByLayer[layer]=layerNodes;
+							}
+							layerNodes.Add(node);
+						}
+					}
+				}
+				bundleParents=graph.CreateNodeDataMap<zaldaNia.Layout.Graph.Node>();
+				for (int layer=minimumLayer; layer < maximumLayer; layer++) {
+					zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> parents;
+					zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> children;
+					if (!nodesByLayer.TryGetValue(layer, out parents) || !nodesByLayer.TryGetValue(layer + 1, out children)) {
+						continue;
+					}
+					for (int parentIndex=0; parentIndex < parents.Count; parentIndex++) {
+						zaldaNia.Layout.Graph.Node parent=parents[parentIndex];
+						W3.RWBo parentItem=nodeItems[parent];
+
+						double parentAngle=parentItem.GWsn();
+
+						double parentSectorSize=parentItem.MWsq;
+						for (int childIndex=0; childIndex < children.Count; childIndex++) {
+							zaldaNia.Layout.Graph.Node child=children[childIndex];
+							W3.RWBo childItem=nodeItems[child];
+
+							double childAngle=childItem.GWsn();
+
+							double childSectorSize=childItem.MWsq;
+ 
+							zaldaNia.Layout.Graph.Node currentParent=bundleParents[child];
+
+							double currentDistance=0d;
+
+							zaldaNia.Geometry.PointD parentCenter=parent.Layout.Center;
+
+							zaldaNia.Geometry.PointD childCenter=child.Layout.Center;
+							if (currentParent!=null) {
+								currentDistance=childCenter.DistanceTo(currentParent.Layout.Center);
+							}
+
+							if (childAngle + childSectorSize <= parentAngle + parentSectorSize) {
+								if (currentParent==null || currentDistance > childCenter.DistanceTo(parentCenter) && componentIds[parent]==componentIds[child]) {
+									bundleParents[child]=parent;
+								}
+							}
+						}
+					}
+				}
+				graph.Context.AddItemData<zaldaNia.Layout.Graph.Node>(wWB7, bundleParents);
+			}
+		}
+
+		/// <summary>
+		/// Collects node and dummy items per layer and records each layer's largest half-diameter,
+		/// which AssignRadii uses for spacing. It then builds the sector tree. The order matters:
+		/// attaching to parents needs every dummy list filled, and untangling needs the finished
+		/// tree.
+		/// </summary>
+		private void BuildSectorTree(zaldaNia.Layout.Graph.LayoutGraph graph, W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies)
+		{
+			W3.iWsU root=layers[0].qWZJ().Info;
+			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
+				W3.TWZQ layer=layers[layerIndex];
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.qWZJ(); cell!=null; cell=cell.nmQ()) {
+					W3.iWsU item=cell.Info;
+					if (item is W3.RWBo) {
+						W3.RWBo nodeItem=(W3.RWBo)item;
+						nodeItem.fWsc=xW68(graph, nodeItem.OWBG());
+						nodeItems[nodeItem.OWBG()]=nodeItem;
+						layer.YWZw(System.Math.Max(layer.dWZj(), nodeItem.fWsc / 2d));
+					}  else if (item is W3.KWsD) {
+						W3.KWsD dummy=(W3.KWsD)item;
+						zaldaNia.Utils.YList<W3.iWsU> dummies=edgeDummies[dummy.gWsj()];
+						if (dummies==null) {
+							dummies=new zaldaNia.Utils.YList<W3.iWsU>();
+							edgeDummies[dummy.gWsj()]=dummies;
+						}
+						dummies.Add(dummy);
+					}
+				}
+			}
+			AttachToParents(layers, nodeItems, edgeDummies, root);
+			AttachUnassignedDummies(graph, nodeItems, edgeDummies);
+			UntangleChildren(layers);
+		}
+
+		/// <summary>
+		/// Returns the node's diagonal plus MinimumNodeDistance, which is the width the node claims
+		/// along its circle. A node with zero size counts as diameter 1. For example, 30×40 with
+		/// distance 10 gives 60.
+		/// </summary>
+		internal double xW68([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node node)
+		{
+			double width=node.Layout.Width;
+			
+			double height=node.Layout.Height;
+			
+			double diameter=1d;
+			if (width > 0.0d || height > 0.0d) {
+				diameter=System.Math.Sqrt(width * width + height * height);
+			}
+			diameter+=MinimumNodeDistance;
+			return diameter;
+		}
+
+		/// <summary>
+		/// Gives every node below the center a tree parent: the lower-layer neighbour closest to
+		/// it, or the root when there is none. If that parent lies more than one layer up, the
+		/// edge's dummies are threaded between them so each tree step spans exactly one layer.
+		/// </summary>
+		private void AttachToParents(W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies, W3.iWsU root)
+		{
+			for (int layerIndex=1; layerIndex < layers.Length; layerIndex++) {
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.nmQ()) {
+					W3.iWsU item=cell.Info;
+					if (item is W3.RWBo) {
+						W3.RWBo nodeItem=(W3.RWBo)item;
+						zaldaNia.Layout.Graph.Node node=nodeItem.OWBG();
+						
+						zaldaNia.Geometry.PointD center=node.Layout.Center;
+						W3.iWsU parent=root;
+						
+						zaldaNia.Layout.Graph.Edge parentEdge=null;
+						double bestDistance=double.MaxValue;
+						foreach(zaldaNia.Layout.Graph.Edge edge in node.Edges) {
+							zaldaNia.Layout.Graph.Node opposite=edge.Opposite(node);
+							W3.RWBo oppositeItem=nodeItems[opposite];
+							if (oppositeItem.iWsF < nodeItem.iWsF) {
+								zaldaNia.Geometry.PointD oppositeCenter=opposite.Layout.Center;
+								
+								double dx=center.X - oppositeCenter.X;
+								
+								double dy=center.Y - oppositeCenter.Y;
+								
+								double distance=dx * dx + dy * dy;
+								if (distance < bestDistance) {
+									parent=oppositeItem;
+									bestDistance=distance;
+									parentEdge=edge;
+								}
+							}
+						}
+						if (nodeItem.iWsF - parent.iWsF > 1 && parentEdge!=null) {
+							zaldaNia.Utils.YList<W3.iWsU> dummies=edgeDummies[parentEdge];
+							
+							W3.iWsU current=parent;
+							foreach(W3.iWsU dummy in dummies) {
+								current.nWsK(dummy);
+								dummy.eWsZ=current;
+								current=dummy;
+							}
+							nodeItem.eWsZ=current;
+							current.nWsK(nodeItem);
+						}  else {
+							nodeItem.eWsZ=parent;
+							parent.nWsK(nodeItem);
+						}
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Dummies of edges that were not used as tree links are attached through yWsb rather than
+		/// nWsK, chaining from the upper end to the lower end of the edge.
+		/// </summary>
+		private void AttachUnassignedDummies(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies)
+		{
+			foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
+				zaldaNia.Utils.YList<W3.iWsU> dummies=edgeDummies[edge];
+				// The first dummy's parent shows whether AttachToParents already linked this
+				// chain.
+				if (dummies!=null && ((W3.KWsD)dummies.First).eWsZ==null) {
+					W3.RWBo sourceItem=nodeItems[edge.Source];
+					W3.RWBo targetItem=nodeItems[edge.Target];
+					W3.RWBo upperItem=sourceItem.iWsF < targetItem.iWsF ? sourceItem : targetItem;
+
+					W3.RWBo lowerItem=sourceItem.iWsF < targetItem.iWsF ? targetItem : sourceItem;
+					W3.iWsU current=upperItem;
+					for (zaldaNia.Utils.ListCell<W3.iWsU> cell=dummies.FirstCell; cell!=null; cell=cell.nmQ()) {
+						W3.KWsD dummy=(W3.KWsD)cell.Info;
+						dummy.eWsZ=current;
+						current.yWsb(dummy);
+						current=dummy;
+					}
+					current.yWsb(lowerItem);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Resolves crossings between the child lists of neighbouring parents on each layer,
+		/// identified by nWs0 ranges that overlap. The overlapping children are split at the
+		/// position that best balances how many stay with each parent, with ties going to the
+		/// position nearest the midpoint. Children below the split go to previous and the rest to
+		/// current.
+		/// </summary>
+		private void UntangleChildren(W3.TWZQ[] layers)
+		{
+			layers[0].qWZJ().Info.DWs9();
+			for (int layerIndex=1; layerIndex < layers.Length; layerIndex++) {
+				W3.TWZQ layer = layers[layerIndex];
+				zaldaNia.Utils.ListCell<W3.iWsU> previousCell=null;
+				W3.iWsU previous=null;
+				int previousFirst=-1;
+				int previousLast=-1;
+				zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.qWZJ();
+				while(cell!=null) {
+					W3.iWsU current=cell.Info;
+					if (!current.CWsa()) {
+						cell=cell.nmQ();
+						continue;
+					}
+					current.DWs9();
+					zaldaNia.Utils.ListCell<W3.iWsU> nextPreviousCell=cell;
+					zaldaNia.Utils.ListCell<W3.iWsU> nextCell=cell.nmQ();
+					if (previous!=null) {
+						int currentFirst=current.xWss.First.nWs0;
+						if (previousLast > currentFirst) {
+							bool reachesBack=currentFirst < previousFirst;
+							zaldaNia.Utils.YList<W3.iWsU> overlapping=new zaldaNia.Utils.YList<W3.iWsU>();
+							int previousCount=0;
+							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=previous.xWss.LastCell; childCell!=null; childCell=childCell.nmi()) {
+								W3.iWsU child=childCell.Info;
+								if (child.nWs0 <= currentFirst) {
+									break;
+								}
+								overlapping.AddFirst(child);
+								previousCount++;
+							}
+							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=current.xWss.FirstCell; childCell!=null; childCell=childCell.nmQ()) {
+								W3.iWsU child=childCell.Info;
+								if (child.nWs0 >= previousLast) {
+									break;
+								}
+								overlapping.AddLast(child);
+							}
+							overlapping.Sort((first, second) => first.nWs0.CompareTo(second.nWs0));
+							// Integer division here truncates the midpoint before it is used as a
+							// tie-breaker.
+							double middle=(previousLast - currentFirst) / 2;
+							int splitPosition=int.MaxValue;
+							int bestImbalance=int.MaxValue;
+							double bestDistance=double.MaxValue;
+							int currentChildren=0;
+							int remainingPrevious=previousCount;
+							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=overlapping.FirstCell; childCell!=null; childCell=childCell.nmQ()) {
+								W3.iWsU child=childCell.Info;
+								if (child.eWsZ==current) {
+									int imbalance=System.Math.Abs(remainingPrevious - currentChildren);
+									
+									if (imbalance < bestImbalance || (imbalance==bestImbalance && System.Math.Abs(child.nWs0 - middle) < bestDistance)) {
+										splitPosition=child.nWs0;
+										bestImbalance=imbalance;
+										bestDistance=System.Math.Abs(child.nWs0 - middle);
+									}
+									currentChildren++;
+								}  else {
+									remainingPrevious--;
+								}
+							}
+							// If no split keeps the imbalance within the number of current
+							// children, the split is moved past all overlaps, so every overlapping
+							// child goes to previous.
+							if (bestImbalance > currentChildren) {
+								splitPosition=previousLast + 1;
+							}
+							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=overlapping.FirstCell; childCell!=null; childCell=childCell.nmQ()) {
+								W3.iWsU child=childCell.Info;
+								if (child.nWs0 < splitPosition && child.eWsZ!=previous) {
+									current.xWss.Remove(child);
+									if (current is W3.KWsD) {
+										current.yWsb(child);
+									}
+									previous.nWsK(child);
+									child.eWsZ=previous;
+								}  else if (child.nWs0 >= splitPosition && child.eWsZ!=current) {
+									previous.xWss.Remove(child);
+									if (previous is W3.KWsD) {
+										previous.yWsb(child);
+									}
+									current.nWsK(child);
+									child.eWsZ=current;
+								}
+							}
+							// A dummy that has lost all its children is detached, together with
+							// any chain of dummy ancestors that end up childless in turn.
+							if (previous is W3.KWsD && !previous.CWsa()) {
+								W3.iWsU item=previous;
+								W3.iWsU parent=previous.eWsZ;
+								do {
+									parent.xWss.Remove(item);
+									parent.yWsb(item);
+									item=parent;
+									parent=parent.eWsZ;
+								}  while (item is W3.KWsD && !item.CWsa());
+							}
+							if (current is W3.KWsD && !current.CWsa()) {
+								W3.iWsU item=current;
+								W3.iWsU parent=current.eWsZ;
+								do{
+									parent.xWss.Remove(item);
+									parent.yWsb(item);
+									item=parent;
+									parent=parent.eWsZ;
+								}  while (item is W3.KWsD && !item.CWsa());
+							}
+							previous.DWs9();
+							current.DWs9();
+							// When current's children reached back before previous's first child,
+							// scanning resumes from an earlier parent, because the move may have
+							// created a new overlap there.
+							if (reachesBack) {
+								zaldaNia.Utils.ListCell<W3.iWsU> parentCell=null;
+								for (zaldaNia.Utils.ListCell<W3.iWsU> searchCell=previousCell.nmi(); searchCell!=null; searchCell=searchCell.nmi()) {
+									if (searchCell.Info.CWsa()) {
+										parentCell=searchCell;
+										break;
+									}
+								}
+								if (parentCell!=null) {
+									nextPreviousCell=parentCell;
+									if (previous.CWsa()) {
+										nextCell=previousCell;
+									}  else {
+										nextCell=cell;
+									}
+								}  else if (!current.CWsa()) {
+									nextPreviousCell=previousCell;
+								}
+							}  else if (!current.CWsa()) {
+								nextPreviousCell=previousCell;
+							}
+						}
+					}
+					if (nextPreviousCell!=previousCell) {
+						previousCell=nextPreviousCell;
+						previous=nextPreviousCell.Info;
+						previousFirst=previous.xWss.First.nWs0;
+						previousLast=previous.xWss.Last.nWs0;
+					}
+					cell=nextCell;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Distributes angles (radians) from the center outward after accumulating required child
+		/// widths from the outermost layer inward. The root always owns the full circle 2π. The
+		/// bottom-up pass must finish before the top-down pass, because the second pass reads the
+		/// aWsk totals that the first pass fills in.
+		/// </summary>
+		private void AssignSectors(W3.TWZQ[] layers)
+		{
+			ResetSectorData(layers);
+			W3.iWsU root=layers[0].qWZJ().Info;
+			root.uWst=0.0d;
+			root.MWsq=6.283185307179586d;
+			root.oWsV=6.283185307179586d;
+			for (int layerIndex=layers.Length - 1; layerIndex > 0; layerIndex--) {
+				double radius=layers[layerIndex].XWZS();
+				double nextRadius=layerIndex < layers.Length - 1 ? layers[layerIndex + 1].XWZS() : radius;
+
+				double maximumAngle=MaximumChildSectorAngle / 180d * 3.141592653589793d;
+
+				// Reduces the child sector limit by the angle a chord of maximumAngle subtends
+				// when seen from the parent's inner radius.
+				double limitedAngle=maximumAngle - 2d * System.Math.Asin(radius / nextRadius * System.Math.Sin(maximumAngle / 2d));
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.nmQ()) {
+					W3.iWsU item=cell.Info;
+					item.hWsh=item.fWsc / radius;
+					item.oWsV=item.hWsh;
+					if (item.aWsk > 0.0d) {
+						if (UseSectorDistance() && item.CWsa()) {
+							W3.iWsU firstLeaf=DescendToRealNode(item.xWss.First);
+							W3.iWsU lastLeaf=DescendToRealNode(item.xWss.Last);
+							double extraWidth=0.0d;
+							if (item is W3.RWBo) {
+								double sectorDistance=MinimumNodeDistance + MinimumSectorDistance;
+								// Only sectors whose first or last leaf reaches the outermost
+								// layer get the extra sector distance. The leading gap is stored
+								// in DWsp and is used later as the start offset.
+								if (firstLeaf.iWsF==layers.Length - 1) {
+									item.DWsp=sectorDistance;
+									extraWidth+=sectorDistance;
+								}
+								if (lastLeaf.iWsF==layers.Length - 1) {
+									extraWidth+=sectorDistance;
+								}
+							}
+
+							item.aWsk+=extraWidth;
+
+							item.oWsV=item.aWsk / nextRadius;
+
+							double requiredAngle=item.aWsk / nextRadius;
+							item.hWsh=System.Math.Max(item.hWsh + extraWidth / nextRadius, requiredAngle);
+						}  else {
+							item.oWsV=System.Math.Max(limitedAngle, item.hWsh);
+							double requiredAngle=item.aWsk / nextRadius;
+							item.hWsh=System.Math.Max(item.hWsh, requiredAngle);
+						}
+					}
+					if (item.eWsZ!=null) {
+						// Adds this item's arc length on its own circle to the parent's required
+						// child width, which is consumed when the parent's children are laid out.
+						item.eWsZ.aWsk+=layers[layerIndex].XWZS() * item.hWsh;
+					}
+				}
+			}
+			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
+				double radius=layers[layerIndex].XWZS();
+				double nextRadius=layerIndex < layers.Length - 1 ? layers[layerIndex + 1].XWZS() : radius;
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.nmQ()) {
+					W3.iWsU parent=cell.Info;
+					if (parent.CWsa()) {
+						double requiredAngle=parent.aWsk / nextRadius;
+
+						// Centers the children within the parent's sector when the parent's
+						// allowed child angle is smaller than its sector.
+						double offset=System.Math.Max(0.0d, (parent.MWsq - parent.oWsV) / 2.0d);
+						// A scale of 1 or less means the children need at least the space
+						// available, so every child is shrunk proportionally and packed without
+						// gaps.
+						double scale=System.Math.Min(parent.MWsq, parent.oWsV) / requiredAngle;
+
+						double start=parent.uWst + offset + parent.DWsp / nextRadius;
+						if (scale <= 1) {
+							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.nmQ()) {
+								W3.iWsU child=childCell.Info;
+
+								child.uWst=start;
+
+								double size=child.hWsh * scale;
+								child.MWsq=size;
+
+								start+=size;
+							}
+						}  else {
+							// When there is surplus space, children are processed largest first.
+							// Any child that would exceed its own cap (oWsV) is capped, and the
+							// scale is recomputed for the remaining children, so a capped child's
+							// leftover space passes to the others. Max(1, remainingWidth) prevents
+							// division by zero once all width is consumed.
+							var sortedChildren = new zaldaNia.Utils.YList<object>((System.Collections.Generic.IEnumerable<object>)parent.xWss);
+
+							sortedChildren.Sort((first, second) => {
+								double difference=((W3.iWsU)first).hWsh - ((W3.iWsU)second).hWsh;
+								if (difference > 0.0d) {
+									return -1;
+								}
+								if (difference < 0.0d) {
+									return 1;
+								}
+								return 0;
+							});
+
+							double remainingAngle=parent.MWsq;
+
+							double remainingWidth=parent.aWsk;
+							for (zaldaNia.Utils.ListCell<object> childCell=sortedChildren.FirstCell; childCell!=null; childCell=childCell.nmQ()) {
+								W3.iWsU child=(W3.iWsU)childCell.Info;
+
+								remainingWidth-=child.hWsh * nextRadius;
+
+								double size=child.hWsh * scale;
+								if (size > child.oWsV) {
+									size=child.oWsV;
+									remainingAngle-=size;
+									scale=remainingAngle * nextRadius / System.Math.Max(1d, remainingWidth);
+								}  else {
+									remainingAngle-=size;
+								}
+								child.MWsq=size;
+							}
+							// In Dendrogram mode with a positive MinimumSectorDistance, non-root
+							// parents use the fixed gap DWsp in place of evenly spread slack.
+							if (UseSectorDistance() && parent.iWsF > 0) {
+								double gap=parent.DWsp;
+								double position=parent.uWst;
+								for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.nmQ()) {
+									W3.iWsU child=childCell.Info;
+									position+=gap;
+									child.uWst=position;
+									position+=child.MWsq;
+								}
+							}  else {
+								// Spreads the leftover angle evenly as a half gap before and after
+								// each child.
+								double gap=remainingAngle / (2 * parent.xWss.Count);
+								double position=parent.uWst;
+								for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.nmQ()) {
+									W3.iWsU child=childCell.Info;
+									position+=gap;
+ 
+									child.uWst=position;
+									position+=gap + child.MWsq;
+								}
+							}
+						}
+					}
+				}
+			}
+		}
+
+		private static W3.RWBo DescendToRealNode(W3.iWsU item)
+		{
+			W3.iWsU current=item;
+			while(current is W3.KWsD){
+				current=current.xWss.First;
+			}
+			return (W3.RWBo)current;
+		}
+
+		private bool UseSectorDistance()
+		{
+			return MinimumSectorDistance > 0d && LayeringStrategy==RadialLayeringStrategy.Dendrogram;
+		}
+
+		private void ResetSectorData(W3.TWZQ[] layers)
+		{
+			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.nmQ()) {
+					cell.Info.kWsH();
+				}
+			}
+		}
+
+		/// <summary>
+		/// Sets each circle's radius from the previous one, keeping at least
+		/// Max(MinimumLayerDistance, LayerSpacing) between circles plus the room needed by node
+		/// halves and labels. It then raises the next circle's radius so that every parent's
+		/// children fit their sector. The order is significant: layer i+1's preliminary radius is
+		/// written here and then read back as the starting value on the next pass.
+		/// </summary>
+		private void AssignRadii(W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
+		{
+			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
+				double radius=layers[layerIndex].XWZS();
+				if (layerIndex > 0) {
+					double labelSpace=GetLabelSpace(layers, labelInfos, layerIndex);
+					double distance=System.Math.Max(MinimumLayerDistance, LayerSpacing);
+					distance=System.Math.Max(distance,layers[layerIndex - 1].dWZj() + layers[layerIndex].dWZj() + System.Math.Max(dNio(), labelSpace));
+					radius=System.Math.Max(radius,layers[layerIndex - 1].XWZS() + distance);
+				}
+				radius=RoundRadius(radius);
+				layers[layerIndex].wWZD(radius);
+				if (layerIndex < layers.Length - 1) {
+					// The 0.0001 nudge together with rounding makes the first guess for the next
+					// radius at least one LayerSpacing step beyond this one whenever spacing is
+					// positive.
+					double nextRadius=RoundRadius(radius + 0.0001d);
+					for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.nmQ()) {
+						W3.iWsU parent=cell.Info;
+						if (parent.CWsa()) {
+							double childWidth=0d;
+							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.nmQ()) {
+								W3.iWsU child=childCell.Info;
+								childWidth+=child.fWsc;
+								if (child.MWsq > 0d) {
+									// A child whose sector already has an angle needs a radius of
+									// at least its width divided by that angle, since arc length
+									// equals radius times angle.
+									nextRadius=System.Math.Max(nextRadius, child.fWsc / child.MWsq);
+								}
+							}
+
+							double minimumRadius=ComputeMinimumRadius(radius, childWidth);
+							nextRadius=System.Math.Max(nextRadius, minimumRadius);
+							if (parent.MWsq > 0d) {
+								// All children of this parent must fit on the arc of the parent's
+								// own sector at the next radius.
+								double sectorRadius=childWidth / parent.MWsq;
+								nextRadius=System.Math.Max(nextRadius, sectorRadius);
+							}
+						}
+					}
+					layers[layerIndex + 1].wWZD(nextRadius);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Returns the extra radial room for ray-like labels between layer layerIndex-1 and
+		/// layerIndex. The outermost layer gets none because its labels point outward into free
+		/// space. Layer 1 also adds the center layer's label extent.
+		/// </summary>
+		private double GetLabelSpace(W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos, int layerIndex)
+		{
+			double labelSpace=0d;
+			if (lW6t() && layerIndex!=layers.Length - 1) {
+				labelSpace=GetMaximumLabelExtent(layers[layerIndex], labelInfos);
+				if (layerIndex==1) {
+					labelSpace+=GetMaximumLabelExtent(layers[0], labelInfos);
+				}
+			}
+			return labelSpace;
+		}
+
+		private double GetMaximumLabelExtent(W3.TWZQ layer, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
+		{
+			double maximumExtent=0d;
+			for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.qWZJ(); cell!=null; cell=cell.nmQ()) {
+				W3.iWsU item=cell.Info;
+				if (item is W3.RWBo) {
+					zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
+					LabelInfo labelInfo=labelInfos[node];
+					if (labelInfo!=null) {
+						// Horizontal labels are kept inside the enlarged node bounds, so they need
+						// no extra radial room.
+						double extent=labelInfo.Horizontal ? 0d : labelInfo.MaximumWidth + nodeLabelSpacing;
+						if (extent > maximumExtent) {
+							maximumExtent=extent;
+						}
+					}
+				}
+			}
+			return maximumExtent;
+		}
+
+		/// <summary>
+		/// Rounds a radius up to the next multiple of LayerSpacing; a spacing of 0 leaves it
+		/// unchanged.
+		/// </summary>
+		private double RoundRadius(double radius)
+		{
+			double spacing=LayerSpacing;
+			if (spacing > 0d) {
+				// The 0.0001 is subtracted before Ceiling so that a radius already on a multiple,
+				// give or take floating-point noise, is not pushed up one step. For example,
+				// spacing 25 and radius 100.000001 gives 100, not 125.
+				return System.Math.Ceiling(radius / spacing - 0.0001d) * spacing;
+			}
+			return radius;
+		}
+
+		/// <summary>
+		/// Computes the smallest radius of the next circle at which children of total width
+		/// childWidth fit into a sector of at most MaximumChildSectorAngle, seen from a parent on a
+		/// circle of parentRadius.
+		/// </summary>
+		private double ComputeMinimumRadius(double parentRadius, double childWidth)
+		{
+			double halfAngle;
+			// With no children to fit there is no radius constraint, and returning early also
+			// avoids dividing by zero in factor.
+			if (childWidth==0d) {
+				return 0d;
+			}
+			// When the parent sits at the origin or the child sector may span the whole circle,
+			// the children only need to fit on a full circle, so the radius is circumference over
+			// 2π. For example, a child width of 628 gives a radius of about 100.
+			if (parentRadius < 0.0001d || MaximumChildSectorAngle + 0.0001d > 360d) {
+				return childWidth / 6.283185307179586d;
+			}
+			halfAngle=MaximumChildSectorAngle * 3.141592653589793d / 360d;
+			double factor=System.Math.Sin(halfAngle) / childWidth;
+			double angle=childWidth / (parentRadius + childWidth / (halfAngle + System.Math.Sin(halfAngle)));
+			double previousChange=double.MaxValue;
+			// Newton iteration on the child angle; it stops once a step no longer shrinks, which
+			// guards against oscillation, or once the change drops below 0.0001 radians.
+			for (; ; ) {
+				double nextAngle=NewtonStep(parentRadius, halfAngle, factor, angle);
+				double change=System.Math.Abs(angle - nextAngle);
+				if (change >= previousChange) {
+					break;
+				}
+				if (change < 0.0001d) {
+					angle=nextAngle;
+					break;
+				}
+				angle=nextAngle;
+				previousChange=change;
+			}
+			return childWidth / angle;
+		}
+
+		private double NewtonStep(double parentRadius, double halfAngle, double factor, double angle)
+		{
+			double remainingAngle=halfAngle - angle / 2d;
+			return angle + (System.Math.Sin(remainingAngle) - parentRadius * factor * angle) / (System.Math.Cos(remainingAngle) / 2d + factor * parentRadius);
+		}
+		
+		private void PlaceNodesAndEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies)
+		{
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, NodePlacementResult> placementResults=graph.Context.GetItemData<NodePlacementResult>(NodePlacementResultDataKey);
+			
+			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.nmQ()) {
+					W3.iWsU item=cell.Info;
+					if (item is W3.RWBo) {
+						PlaceNode(layers, (W3.RWBo)item, placementResults);
+					}  else if (item is W3.KWsD && item.MWsq==0.0d) {
+						PlaceDummy(layers, cell);
+					}
+				}
+			}
+			if (bundlingEnabled) {
+				AssignBundleParents(graph, layers, nodeItems);
+			}
+			RouteEdges(graph, layers, nodeItems, edgeDummies);
+		}
+
+		/// <summary>
+		/// Places the node centre at its angle on its layer's circle. Angle 0 points along +Y and
+		/// angles increase toward +X, as J5cx computes.
+		/// </summary>
+		private void PlaceNode(W3.TWZQ[] layers, W3.RWBo nodeItem, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,NodePlacementResult> placementResults)
+		{
+			zaldaNia.Layout.Graph.Node node=nodeItem.OWBG();
+
+			double radius=layers[nodeItem.iWsF].XWZS();
+
+			double angle=nodeItem.GWsn();
+
+			zaldaNia.Geometry.PointD center=RadialLayout.X5c3.J5cx(radius, angle);
+			node.Layout.VX1L(center.X, center.Y);
+			nodeItem.FWsI=angle;
+			if (placementResults!=null) {
+				NodePlacementResult result=new NodePlacementResult(){CircleIndex=nodeItem.iWsF, Radius=radius, CenterOffset=center, SectorStart=ToSectorStartDegrees(nodeItem.uWst + nodeItem.MWsq),SectorSize=zaldaNia.Geometry.GeometryUtilities.YXDI(nodeItem.MWsq)};
+				placementResults[node]=result;
+			}
+		}
+
+		/// <summary>
+		/// Converts a sector end angle in radians into a start angle in degrees for
+		/// NodePlacementResult. It flips the direction and shifts by 90 degrees, so an input of 0
+		/// gives 90.
+		/// </summary>
+		private static double ToSectorStartDegrees(double angle)
+		{
+			return (360d - (zaldaNia.Geometry.GeometryUtilities.YXDI(angle) - 90d)) % 360d;
+		}
+
+		/// <summary>
+		/// Places a run of dummies with no sector between the nearest neighbours that do have
+		/// angle. Dummies are filled alternately from the front and the back, each getting a tiny
+		/// sector of 0.0001 centred on its chosen angle. A dummy keeps its preferred angle (kWsw)
+		/// if that lies within its share of the free range; otherwise it goes to whichever end
+		/// deviates less.
+		/// </summary>
+		private void PlaceDummy(W3.TWZQ[] layers, zaldaNia.Utils.ListCell<W3.iWsU> dummyCell)
+		{
+			W3.KWsD dummy=(W3.KWsD)dummyCell.Info;
+
+			dummy.OWsJ(layers);
+			W3.TWZQ layer=layers[dummy.iWsF];
+
+			double radius=layers[dummy.iWsF].XWZS();
+
+			zaldaNia.Utils.ListCell<W3.iWsU> predecessorCell=null;
+
+			zaldaNia.Utils.ListCell<W3.iWsU> successorCell=null;
+			int dummyCount=1;
+
+			zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.DWZU(dummyCell);
+			while(cell!=null && cell!=dummyCell){
+				W3.iWsU item=cell.Info;
+				if (item.MWsq > 0d) {
+					predecessorCell=cell;
+					break;
+				}
+				if (item is W3.KWsD) {
+					((W3.KWsD)item).OWsJ(layers);
+				}
+				dummyCount++;
+				cell=layer.DWZU(cell);
+			}
+			cell=layer.TWZv(dummyCell);
+			while(cell!=null && cell!=dummyCell){
+				W3.iWsU item=cell.Info;
+				if (item.MWsq > 0d) {
+					successorCell=cell;
+					break;
+				}
+				if (item is W3.KWsD) {
+					((W3.KWsD)item).OWsJ(layers);
+				}
+				dummyCount++;
+				cell=layer.TWZv(cell);
+			}
+			W3.iWsU predecessor=predecessorCell.Info;
+
+			W3.iWsU successor=successorCell.Info;
+
+			// Converts MinimumEdgeDistance into an angle on this circle: arc length over radius,
+			// halved.
+			double edgeSpacing=MinimumEdgeDistance / (2d * radius);
+
+			double predecessorHalf=(predecessor is W3.RWBo) ? predecessor.fWsc / (2d * radius) : edgeSpacing;
+
+			double successorHalf=(successor is W3.RWBo) ? successor.fWsc / (2d * radius) : edgeSpacing;
+			double gap;
+			// When the only angled neighbour is found in both directions, the whole circle counts
+			// as the gap.
+			if (predecessor==successor) {
+				gap=6.283185307179586d;
+			}  else {
+				gap=RadialLayout.X5c3.K5cY(predecessor.GWsn(),successor.GWsn(), true);
+			}
+			double rangeStart;
+			double rangeEnd;
+			// When the neighbours overlap in angle, all dummies collapse to one angle midway
+			// between the neighbours' edges.
+			if (gap < predecessorHalf + successorHalf) {
+				rangeStart=predecessor.GWsn() + predecessorHalf - (predecessorHalf + successorHalf - gap) / 2d;
+				rangeEnd=rangeStart;
+			}  else {
+				rangeStart=predecessor.GWsn() + predecessorHalf;
+				rangeEnd=successor.GWsn() - successorHalf;
+			}
+			double freeAngle=RadialLayout.X5c3.K5cY(rangeStart, rangeEnd, true);
+			// Compresses the spacing when the dummies cannot fit at the requested distance.
+			if (dummyCount > 1 && freeAngle < edgeSpacing * (dummyCount - 1)) {
+				edgeSpacing=freeAngle / (dummyCount - 1);
+			}
+			zaldaNia.Utils.ListCell<W3.iWsU> forwardCell=layer.TWZv(predecessorCell);
+			zaldaNia.Utils.ListCell<W3.iWsU> backwardCell=layer.DWZU(successorCell);
+			while(dummyCount > 0) {
+				W3.KWsD forwardDummy=(W3.KWsD)forwardCell.Info;
+
+				double forwardAngle=forwardDummy.kWsw();
+				if (freeAngle < 0.0d) {
+					freeAngle=0.0d;
+					rangeEnd=rangeStart;
+				}
+				if (dummyCount==1) {
+					double angle;
+					if (RadialLayout.X5c3.d5cR(rangeStart, forwardAngle, rangeEnd)) {
+						angle=forwardAngle;
+					}  else if (RadialLayout.X5c3.K5cY(rangeEnd, forwardAngle, true) < RadialLayout.X5c3.K5cY(forwardAngle, rangeStart, true)) {
+						angle=rangeEnd;
+					}  else {
+						angle=rangeStart;
+					}
+					forwardDummy.uWst=angle - 5.0E-5;
+					forwardDummy.MWsq=0.0001d;
+					return;
+				}
+				double share=System.Math.Max(0.0d, freeAngle - (dummyCount - 1) * edgeSpacing) / dummyCount;
+
+				double forwardLimit=RadialLayout.X5c3.m5cM(rangeStart + share);
+
+				double halfRange=RadialLayout.X5c3.K5cY(rangeEnd, rangeStart, true) / 2d + 1.0E-4;
+
+				double forwardLowerBound=RadialLayout.X5c3.m5cM(rangeStart - halfRange);
+				if (RadialLayout.X5c3.d5cR(forwardLowerBound, forwardAngle, forwardLimit)) {
+					double angle=RadialLayout.X5c3.d5cR(rangeStart, forwardAngle, forwardLimit) ? forwardAngle : rangeStart;
+					forwardDummy.uWst=angle - 5.0E-5;
+					forwardDummy.MWsq=0.0001d;
+
+					double nextStart=RadialLayout.X5c3.m5cM(angle + edgeSpacing);
+
+					freeAngle-=RadialLayout.X5c3.K5cY(rangeStart, nextStart, true);
+					rangeStart=nextStart;
+					dummyCount--;
+					forwardCell=layer.TWZv(forwardCell);
+				}  else {
+					double forwardDeviationToLimit=RadialLayout.X5c3.K5cY(forwardLimit, forwardAngle, true);
+
+					double forwardDeviationToStart=RadialLayout.X5c3.K5cY(forwardAngle, rangeStart, true);
+					double forwardDeviation;
+					double forwardPosition;
+					if (forwardDeviationToLimit < forwardDeviationToStart) {
+						forwardDeviation=forwardDeviationToLimit;
+						forwardPosition=forwardLimit;
+					}  else {
+						forwardDeviation=forwardDeviationToStart;
+						forwardPosition=rangeStart;
+					}
+					W3.KWsD backwardDummy=(W3.KWsD)backwardCell.Info;
+
+					double backwardAngle=backwardDummy.kWsw();
+ 
+					double backwardLimit=RadialLayout.X5c3.m5cM(rangeEnd - share);
+					if (RadialLayout.X5c3.d5cR(backwardLimit, backwardAngle, forwardLowerBound + 2.0E-4)) {
+						double angle=RadialLayout.X5c3.d5cR(backwardLimit, backwardAngle, rangeEnd) ? backwardAngle : rangeEnd;
+						backwardDummy.uWst=angle - 5.0E-5;
+						backwardDummy.MWsq=0.0001d;
+
+						double nextEnd=RadialLayout.X5c3.m5cM(angle - edgeSpacing);
+
+						freeAngle-=RadialLayout.X5c3.K5cY(nextEnd, rangeEnd, true);
+						rangeEnd=nextEnd;
+						dummyCount--;
+						backwardCell=layer.DWZU(backwardCell);
+					}  else {
+						double backwardDeviationToLimit=RadialLayout.X5c3.K5cY(backwardAngle, backwardLimit, true);
+
+						double backwardDeviationToEnd=RadialLayout.X5c3.K5cY(rangeEnd,backwardAngle, true);
+						double backwardDeviation;
+						double backwardPosition;
+						if (backwardDeviationToLimit < backwardDeviationToEnd) {
+							backwardDeviation=backwardDeviationToLimit;
+							backwardPosition=backwardLimit;
+						}  else {
+							backwardDeviation=backwardDeviationToEnd;
+							backwardPosition=rangeEnd;
+						}
+						if (forwardDeviation < backwardDeviation) {
+							forwardDummy.uWst=forwardPosition - 5.0E-5;
+							forwardDummy.MWsq=0.0001d;
+
+							double nextStart=RadialLayout.X5c3.m5cM(forwardPosition + edgeSpacing);
+
+							freeAngle-=RadialLayout.X5c3.K5cY(rangeStart, nextStart, true);
+							rangeStart=nextStart;
+							dummyCount--;
+							forwardCell=layer.TWZv(forwardCell);
+						}  else {
+							backwardDummy.uWst=backwardPosition - 5.0E-5;
+							backwardDummy.MWsq=0.0001d;
+
+							double nextEnd=RadialLayout.X5c3.m5cM(backwardPosition - edgeSpacing);
+
+							freeAngle-=RadialLayout.X5c3.K5cY(nextEnd, rangeEnd, true);
+							rangeEnd=nextEnd;
+							dummyCount--;
+							backwardCell=layer.DWZU(backwardCell);
+						}
+					}
+				}
+			}
+		}
+
+		private void RouteEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies)
+		{
+			zaldaNia.Layout.Graph.LayoutAbortController abortController=graph.Context.LayoutAbortController;
+			int checkCountdown=50;
+			foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
+				edge.ResetPath(true);
+				// Polls for abort every 51 edges rather than on every edge.
+				if (checkCountdown--==0) {
+					abortController.bXNF();
+					checkCountdown=50;
+				}
+				zaldaNia.Utils.YList<W3.iWsU> path=new zaldaNia.Utils.YList<W3.iWsU>();
+				W3.RWBo sourceItem=nodeItems[edge.Source];
+
+				W3.RWBo targetItem=nodeItems[edge.Target];
+				zaldaNia.Utils.YList<W3.iWsU> dummies=edgeDummies[edge];
+				path.Add(sourceItem);
+				if (dummies!=null) {
+					// The dummies are stored from the upper to the lower layer, so an edge
+					// pointing inward takes them in reverse order.
+					if (sourceItem.iWsF < targetItem.iWsF) {
+						path.AddAll((System.Collections.Generic.IEnumerable<W3.iWsU>)dummies);
+					}  else {
+						for (zaldaNia.Utils.ListCell<W3.iWsU> cell=dummies.LastCell; cell!=null; cell=cell.nmi()) {
+							path.Add(cell.Info);
+						}
+					}
+				}
+				path.Add(targetItem);
+
+				bool sameLayer=sourceItem.iWsF==targetItem.iWsF;
+				W3.tWZc router=GetEdgeRouter(sameLayer, EdgeRoutingStyle);
+
+				if (router is W3.dWZm) {
+					((W3.dWZm)router).SWZY(ArcRoutingFlag);
+
+					((W3.dWZm)router).iWZu(arcRoutingDistance);
+
+					((W3.dWZm)router).XWZM(minimumBendAngle);
+				}
+				System.Collections.Generic.IList<zaldaNia.Geometry.PointD> points=router.VNiP(path, layers);
+				if (!W3.Y7L.E7o<zaldaNia.Geometry.PointD>(points)) {
+					foreach(zaldaNia.Geometry.PointD point in points) {
+						edge.FXXb(point.X, point.Y, null, RelativePosition.After);
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Maps a routing style to a router in edgeRouters. RadialPolyline and Curved are shifted
+		/// down by one, and Arc picks index 4 or 3 depending on whether the edge connects different
+		/// layers. The order of edgeRouters set in the constructor must match these indices.
+		/// </summary>
+		private W3.tWZc GetEdgeRouter(bool sameLayer, RoutingStyle style)
+		{
+			if (style==RoutingStyle.RadialPolyline || style==RoutingStyle.Curved) {
+				return edgeRouters[(int)style - 1];
+			}
+			if (style!=RoutingStyle.Arc && (int)style >= 0 && (int)style <= 4) {
+				return edgeRouters[(int)style];
+			}
+			if (!sameLayer) {
+				return edgeRouters[4];
+			}
+			return edgeRouters[3];
+		}
+
+		/// <summary>
+		/// Counts the edges that will be bundled. An edge without its own descriptor uses the
+		/// default one.
+		/// </summary>
+		private static int CountBundledEdges(zaldaNia.Layout.Graph.LayoutGraph graph, EdgeBundling bundling)
+		{
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, EdgeBundleDescriptor> bundleDescriptors=graph.Context.GetItemData<EdgeBundleDescriptor>(zaldaNia.Layout.EdgeBundling.EdgeBundleDescriptorDataKey);
+			
+			if (bundleDescriptors==null) {
+				if (!bundling.DefaultBundleDescriptor.Bundled) {
+					return 0;
+				}
+				return graph.Edges.Count;
+			}
+			int count=0;
+			foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
+				EdgeBundleDescriptor descriptor=bundleDescriptors[edge];
+				if (descriptor!=null) {
+					count=descriptor.Bundled ? count + 1 : count;
+				}  else {
+					count=bundling.DefaultBundleDescriptor.Bundled ? count + 1 : count;
+				}
+			}
+			return count;
+		}
+
+		private bool ConsidersNodeLabels()
+		{
+			return this.NodeLabelPlacement==RadialNodeLabelPlacement.Consider;
+		}
+
+		internal bool lW6t()
+		{
+			RadialNodeLabelPlacement placement = this.NodeLabelPlacement;
+			
+			return placement==RadialNodeLabelPlacement.RayLike || placement==RadialNodeLabelPlacement.RayLikeLeaves || placement==RadialNodeLabelPlacement.Horizontal;
+		}
+
+		internal sealed class X5c3
+		{
+			internal double q5cP;
+			
+			internal double h5cO;
+			
+			internal X5c3(double radius, double angle)
+			{
+				q5cP=radius;
+				h5cO=angle;
+			}
+			
+			/// <summary>
+			/// Signed angular difference from 'from' to 'to', wrapped into [0, 2π) clockwise or
+			/// (-2π, 0] otherwise.
+			/// </summary>
+			internal static double K5cY(double from, double to, bool clockwise)
+			{
+				double difference=to - from;
+				if (clockwise && difference < 0.0d) {
+					difference+=6.283185307179586d;
+				}  else if (!clockwise && difference > 0.0d) {
+					difference-=6.283185307179586d;
+				}
+				return difference;
+			}
+			
+			internal bool V5c1(RadialLayout.X5c3 other)
+			{
+				return RadialLayout.X5c3.t5cl(this.h5cO, other.h5cO);
+			}
+			
+			internal static bool t5cl(double first, double second)
+			{
+				double difference=second - first;
+				return 0.0d <= difference && difference <= 3.141592653589793d || (difference < 0.0d && difference < -3.141592653589793d);
+			}
+			
+			internal static bool W5cu(RadialLayout.X5c3 start, RadialLayout.X5c3 value, RadialLayout.X5c3 end)
+			{
+				return RadialLayout.X5c3.d5cR(start.h5cO, value.h5cO, end.h5cO);
+			}
+			
+			/// <summary>
+			/// Reports whether value lies in the range from start to end, including ranges that
+			/// wrap past 2π, where end is less than start.
+			/// </summary>
+			internal static bool d5cR(double start, double value, double end)
+			{
+				return start <= value && value <= end || (end < start && (start < value || value < end));
+			}
+
+			internal static RadialLayout.X5c3 V5ce(RadialLayout.X5c3 first, RadialLayout.X5c3 second, bool clockwise)
+			{
+				double radius=(first.q5cP + second.q5cP) / 2d;
+
+				double difference=RadialLayout.X5c3.K5cY(first.h5cO, second.h5cO, clockwise);
+
+				double angle=RadialLayout.X5c3.m5cM(first.h5cO + difference / 2d);
+
+				return new RadialLayout.X5c3(radius, angle);
+			}
+			
+			/// <summary>
+			/// Normalizes a single wrap into [0, 2π); inputs more than one turn outside that range
+			/// are not fully normalized.
+			/// </summary>
+			internal static double m5cM(double angle)
+			{
+				if (angle < 0.0d) {
+					angle+=6.283185307179586d;
+				}  else if (angle >= 6.283185307179586d) {
+					angle-=6.283185307179586d;
+				}
+				return angle;
+			}
+			
+			/// <summary>
+			/// Angle 0 maps to (0, radius) on the +Y axis, and angles run toward +X.
+			/// </summary>
+			public static zaldaNia.Geometry.PointD J5cx(double radius, double angle)
+			{
+				double x=System.Math.Sin(angle) * radius;
+
+				double y=System.Math.Cos(angle) * radius;
+				return new zaldaNia.Geometry.PointD(x, y);
+			}
+
+			public static RadialLayout.X5c3 s5c8(double x, double y)
+			{
+				double angle=System.Math.Atan2(y,x);
+				double squaredLength=x * x + y * y;
+				return new RadialLayout.X5c3(squaredLength > 0.0d ? System.Math.Sqrt(squaredLength) : 0.0d, angle);
+			}
+		}
+	}
+}

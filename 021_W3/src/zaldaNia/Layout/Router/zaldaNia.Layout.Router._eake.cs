@@ -1,0 +1,272 @@
+using System.Runtime.CompilerServices;
+using System.Collections.Generic;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Router;
+using zaldaNia.Geometry;
+using W3;
+using zaldaNia.Utils;
+namespace zaldaNia.Layout.Router {
+    public class OctilinearRoutingStage : LayoutStageBase {
+        private IMapper<Edge, bool> routedEdgesOverride;
+        private IMapper<Edge, EdgeRouterEdgeDescriptor> edgeDescriptors;
+        internal Myk<Edge, oWPy> qWUL;
+        private double minimumNodeToEdgeDistance = 10d;
+        private double maximumNonOrthogonalSegmentRatio = 0.5;
+        private double preferredOctilinearSegmentLength = 50d;
+        internal System.TimeSpan OWUm = System.TimeSpan.MaxValue;
+        public OctilinearRoutingStage([zaldaNia.Annotations.CanBeNull] ILayoutAlgorithm coreLayout = null) : base(coreLayout) {
+        }
+        private static EdgeRouter CreateEdgeRouter() {
+            return new OctilinearEdgeRouter();
+        }
+        public double MinimumNodeToEdgeDistance {
+            get {
+                return minimumNodeToEdgeDistance;
+            }
+            set {
+                if (value < 0d) {
+                    throw new System.ArgumentException("The distance must not be less than 0!");
+                }
+                minimumNodeToEdgeDistance = value;
+            }
+        }
+        public double MaximumNonOrthogonalSegmentRatio {
+            get {
+                return maximumNonOrthogonalSegmentRatio;
+            }
+            set {
+                // Both bounds are inclusive, so 0 and 0.5 are accepted.
+                if (value < 0d || value > 0.5) {
+                    throw new System.ArgumentException("The ratio must be between 0 and 0.5!");
+                }
+                maximumNonOrthogonalSegmentRatio = value;
+            }
+        }
+        public double PreferredOctilinearSegmentLength {
+            get {
+                return preferredOctilinearSegmentLength;
+            }
+            set {
+                if (value < 0d) {
+                    throw new System.ArgumentException("The length must not be less than 0!");
+                }
+                preferredOctilinearSegmentLength = value;
+            }
+        }
+        internal void FWvz(IMapper<Edge, bool> edges) {
+            routedEdgesOverride = edges;
+        }
+        internal void XWUd(IMapper<Edge, EdgeRouterEdgeDescriptor> descriptors) {
+            edgeDescriptors = descriptors;
+        }
+        protected override void ApplyLayoutImpl([zaldaNia.Annotations.NotNull] LayoutGraph graph) {
+            ywy(graph);
+            YList<Edge> edgesToRoute = new YList<Edge>();
+            IMapper<Edge, bool> routedEdges = graph.CreateEdgeDataMap<bool>();
+            LayoutGraphHider hider = new LayoutGraphHider(graph);
+            IMapper<Edge, bool> scope = graph.Context.GetItemData<bool>(LayoutKeys.RouteEdgesDataKey);
+            foreach (Edge edge in graph.Edges) {
+                // Edges that fail this check are hidden for the whole run and come back only
+                // through UnhideAll at the end.
+                if (!hWph.fWp6(edge, 1e-06)) {
+                    hider.Hide(edge);
+                } else if (IsInScope(edge, scope)) {
+                    edgesToRoute.Add(edge);
+                    routedEdges[edge] = true;
+                }
+            }
+            EdgeRouter router = CreateEdgeRouter();
+            router.MinimumNodeToEdgeDistance = MinimumNodeToEdgeDistance;
+            LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
+            PathSearchConfiguration configuration = new PathSearchConfiguration(graph, grouping, router);
+            // A map set through FWvz replaces the computed scope for the descriptor map only.
+            // edgesToRoute still follows the scope.
+            IMapper<Edge, bool> selectedEdges = routedEdgesOverride ?? routedEdges;
+            EdgeRouterEdgeDescriptor defaultDescriptor = router.DefaultEdgeDescriptor;
+            yWje descriptorMap = new yWje(graph, defaultDescriptor, selectedEdges, false);
+            // With explicit descriptors, this stage's segment length and ratio are not copied to
+            // the default descriptor. Edges whose descriptor is null get the router default
+            // unchanged.
+            if (edgeDescriptors != null) {
+                foreach (Edge edge in graph.Edges) {
+                    EdgeRouterEdgeDescriptor descriptor = edgeDescriptors[edge];
+                    if (descriptor != null) {
+                        descriptorMap.AWjq(edge, descriptor);
+                    }
+                }
+            } else {
+                defaultDescriptor.PreferredOctilinearSegmentLength = PreferredOctilinearSegmentLength;
+                defaultDescriptor.MaximumOctilinearSegmentRatio = MaximumNonOrthogonalSegmentRatio;
+            }
+            router.UWOl(descriptorMap);
+            // RWSY must run before the search, and pWSR after it, on the same cached path search.
+            router.iNGF.RWSY(configuration);
+            SWtm paths = CreatePaths(graph, configuration);
+            LayoutAbortController abortController = graph.Context.LayoutAbortController;
+            abortController.bXNF();
+            new HWtG{jWth=OWUm}.aWtS(edgesToRoute, paths, configuration, qWUL);
+            router.iNGF.pWSR();
+            // Hiding unrouted edges restricts the bend removal below to the edges routed here.
+            foreach (Edge edge in graph.Edges) {
+                if (!routedEdges[edge]) {
+                    hider.Hide(edge);
+                }
+            }
+            // Bend cleanup is skipped when the abort check fires.
+            if (!abortController.Check()) {
+                RemoveCollinearBendsStage bendsStage = new RemoveCollinearBendsStage();
+                bendsStage.ApplyLayout(graph);
+            }
+            descriptorMap.LWjw();
+            graph.DisposeDataMap<bool>(routedEdges);
+            // Unhiding comes last, after the data map is disposed, so every hidden edge is
+            // restored.
+            hider.UnhideAll();
+        }
+        private static bool IsInScope(Edge edge, IMapper<Edge, bool> scopeDp) {
+            return scopeDp == null || scopeDp[edge];
+        }
+        private SWtm CreatePaths (LayoutGraph graph,PathSearchConfiguration configuration) {
+            SWtm paths = new SWtm(configuration);
+            foreach (Edge edge in graph.Edges) {
+                if (EdgeRouter.gWPT(edge, graph)) {
+                    YWxq path = new YWxq(edge, configuration);
+                    // Paths with no points are never registered, so WWtA returns null for them in
+                    // GroupSharedPoints.
+                    if (path.gW85() > 0) {
+                        paths.QWtu(edge, path);
+                    }
+                }
+            }
+            GroupSharedPoints(graph, paths);
+            return paths;
+        }
+        private void GroupSharedPoints (LayoutGraph graph,SWtm paths) {
+            System.Collections.Generic.Dictionary<PointD, sWfX> pointOwners = new System.Collections.Generic.Dictionary<PointD, sWfX>();
+            foreach (Edge edge in graph.Edges) {
+                YWxq path = paths.WWtA(edge);
+                if (path != null) {
+                    aNN<PointD> points = path.YW8m().hRY();
+                    // The first point is skipped so that the enumerator lines up with QW8g(index),
+                    // which starts at 1. The loop ends at whichever runs out first.
+                    points.Next();
+                    for (int index = 1; index < path.gW85() && points.HasNext; index++) {
+                        PointD point = points.Next();
+                        sWfX current = path.QW8g(index);
+                        // The first path seen at a point becomes its owner. The group is created
+                        // only when a second path reaches that point, and it takes the owner's
+                        // uWfK.
+                        if (pointOwners.ContainsKey(point)) {
+                            sWfX owner = pointOwners[point];
+                            aWFJ group = owner.FNi8();
+                            if (group == null) {
+                                List<sWfX> members = new System.Collections.Generic.List<sWfX>(5);
+                                members.Add(owner);
+                                members.Add(current);
+                                group = new aWFJ(owner.uWfK(), members);
+                                owner.mNiM(group);
+                                current.mNiM(group);
+                            } else {
+                                group.KWFK().Add(current);
+                                current.mNiM(group);
+                            }
+                        } else {
+                            pointOwners[point] = current;
+                        }
+                    }
+                }
+            }
+            // The dictionary above only merges exactly equal points. This second pass also joins
+            // points within 1e-6 on both axes, which sort next to each other.
+            List<PointD> z = new System.Collections.Generic.List<PointD>(pointOwners.Keys);
+            cgB.P7W<PointD>(z, (o1,o2) => {
+                var p1 = o1;
+                var p2 = o2;
+                if(p1.X < p2.X - 1e-6) return -1;
+                if(p1.X > p2.X + 1e-6) return 1;
+                if(p1.Y < p2.Y - 1e-6) return -1;
+                if(p1.Y > p2.Y + 1e-6) return 1;
+                // For points within tolerance the sum difference is at most 2e-6, so the int cast
+                // always yields 0.
+                return (int) (p1.X + p1.Y - (p2.X + p2.Y));
+            });
+            PointD? previous = null;
+            aWFJ p3 = null;
+            foreach(var pointd in z) {
+                // p3 holds the group of the current run of near-equal points. It is reset once a
+                // point falls outside the tolerance.
+                if(previous != null && System.Math.Abs(previous.Value.X - pointd.X) < 1e-6 && System.Math.Abs(previous.Value.Y - pointd.Y) < 1e-6) {
+                    if(p3 != null) {
+                        sWfX p4 = pointOwners[pointd];
+                        if(p4.FNi8() != null) {
+                            foreach(sWfX p5 in p4.FNi8().KWFK()) {
+                                p5.mNiM(p3);
+                                p3.KWFK().Add(p5);
+                            }
+                        } else {
+                            p4.mNiM(p3);
+                            p3.KWFK().Add(p4);
+                        }
+                    } else {
+                        sWfX p4 = pointOwners[previous.Value];
+                        sWfX p5 = pointOwners[pointd];
+                        if(p5.FNi8() != null) {
+                            p3 = p5.FNi8();
+                            p3.KWFK().Add(p4);
+                            p4.mNiM(p3);
+                        } else {
+                            p3 = new aWFJ(p4.uWfK(), new List<sWfX>(5));
+                            p3.KWFK().Add(p4);
+                            p3.KWFK().Add(p5);
+                            p4.mNiM(p3);
+                            p5.mNiM(p3);
+                        }
+                    }
+                } else p3 = null;
+                previous = pointd;
+            }
+        }
+        private sealed class OctilinearEdgeRouter : EdgeRouter {
+            private gWS3 pathSearch;
+            public OctilinearEdgeRouter() : base(null) {
+            }
+            internal override gWS3 GNGh(dWRh context) {
+                OctilinearPathSearch search = new OctilinearPathSearch(context);
+                search.ENGD(new fWvv());
+                search.ENGD(new NWTC());
+                return search;
+            }
+            internal override gWS3 iNGF {
+                get {
+                    // The base search is preferred. A new one with both extensions is built only
+                    // when the base has none, and it is then cached.
+                    if (pathSearch == null) {
+                        pathSearch = base.iNGF;
+                    }
+                    if (pathSearch == null) {
+                        dWRh context = new dWRh();
+                        pathSearch = GNGh(context);
+                    }
+                    return pathSearch;
+                }
+            }
+        }
+        private sealed class OctilinearPathSearch : gWS3 {
+            public OctilinearPathSearch (dWRh context) : base (context) {
+            }
+            internal override RectD nNim (LayoutGraph graph,IList<RoutingObstacle> obstacles) {
+            	var rect = new MutableRectangle((IRectangle)MDz.SjN(graph.Nodes, graph.Edges));
+                // The area is grown to cover every obstacle, so obstacles outside the graph's own
+                // bounds still lie inside the search area.
+                foreach (RoutingObstacle obstacle in obstacles) {
+                    RectD bounds = obstacle.Bounds;
+                    SSU.mDu(rect, bounds, rect);
+                }
+                // The margin is added on every side: a 200 x 100 area at (0,0) with margin 10
+                // becomes 220 x 120 at (-10,-10).
+                double margin = MWS1();
+                return new RectD(rect.X - margin, rect.Y - margin, rect.Width + 2d * margin, rect.Height + 2d * margin);
+            }
+        }
+    }
+}
