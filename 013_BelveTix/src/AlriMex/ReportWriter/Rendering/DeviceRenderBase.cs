@@ -28,7 +28,7 @@ internal abstract class DeviceRenderBase
 
     public static DeviceRenderBase ForVariant(DeviceReportVariant variant) => variant switch
     {
-        DeviceReportVariant.Legend => new DeviceLegendRenderer(),
+        DeviceReportVariant.DeviceLegend => new DeviceLegendRenderer(),
         DeviceReportVariant.BillOfMaterial => new BillOfMaterialRenderer(),
         _ => throw new NotSupportedException($"Unsupported device report variant: {variant}"),
     };

@@ -35,7 +35,7 @@ internal static class RenderDispatcher
                         CancellationToken.None));
             }
 
-            case ReportRenderKind.LumpSumDetail:
+            case ReportRenderKind.LumpSum:
             {
                 var payload = ReportJson.Deserialize<LumpSumRenderPayload>(
                     request.PayloadJson);
@@ -45,7 +45,7 @@ internal static class RenderDispatcher
                         item.Options, CancellationToken.None));
             }
 
-            case ReportRenderKind.PointToPointDetail:
+            case ReportRenderKind.PointToPoint:
             {
                 var payload = ReportJson.Deserialize<PointToPointRenderPayload>(
                     request.PayloadJson);

@@ -226,7 +226,7 @@ internal static class SheetSerializer
             XLAlignmentHorizontalValues.Left => CellHorizontalAlignment.Left,
             XLAlignmentHorizontalValues.Center => CellHorizontalAlignment.Center,
             XLAlignmentHorizontalValues.Right => CellHorizontalAlignment.Right,
-            _ => CellHorizontalAlignment.General
+            _ => CellHorizontalAlignment.Other
         };
     }
 
@@ -237,7 +237,7 @@ internal static class SheetSerializer
             XLAlignmentVerticalValues.Top => CellVerticalAlignment.Top,
             XLAlignmentVerticalValues.Center => CellVerticalAlignment.Center,
             XLAlignmentVerticalValues.Bottom => CellVerticalAlignment.Bottom,
-            _ => CellVerticalAlignment.General
+            _ => CellVerticalAlignment.Other
         };
     }
 }

@@ -1,0 +1,67 @@
+using System.Diagnostics;
+using AlriMex.ReportContract.Protocol;
+using BelveTix.Reports.Models.GenericSheet;
+using ClosedXML.Excel;
+using Xunit;
+
+namespace Program.Tests.ReportWriter;
+
+public class ReportWriterProgramTests
+{
+    private static (int exitCode, string stderr) RunWriter(params string[] args)
+    {
+        var dll = Path.Combine(AppContext.BaseDirectory, "AlriMex.ReportWriter.dll");
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardError = true, RedirectStandardOutput = true };
+        psi.ArgumentList.Add(dll);
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        psi.Environment["DOTNET_ROLL_FORWARD"] = "Major";
+        using var p = Process.Start(psi)!;
+        var err = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        return (p.ExitCode, err);
+    }
+
+    [Fact]
+    public void GenericSheetRequestIsSavedAsWorkbookHoldingTheRequestValues()
+    {
+        var dir = Directory.CreateTempSubdirectory("writer").FullName;
+        var item = new GenericSheetItem { WorksheetName = "Panels" };
+        item.Cell(1, 1, "Panel FACP-1");
+        item.NumericCell(2, 3, 42.5);
+        var request = new RenderRequest
+        {
+            Kind = ReportRenderKind.GenericSheet,
+            Mode = RenderMode.SaveToFile,
+            OutputPath = Path.Combine(dir, "out.xlsx"),
+            PayloadJson = ReportJson.Serialize(new GenericSheetRenderPayload { Items = { item } }),
+        };
+        File.WriteAllText(Path.Combine(dir, "req.json"), ReportJson.Serialize(request));
+
+        var (code, err) = RunWriter("--request", Path.Combine(dir, "req.json"), "--response", Path.Combine(dir, "resp.json"));
+
+        Assert.True(code == 0, err);
+        var response = ReportJson.Deserialize<RenderResponse>(File.ReadAllText(Path.Combine(dir, "resp.json")))!;
+        Assert.True(response.Success);
+        Assert.Equal(1, response.SheetCount);
+        using var workbook = new XLWorkbook(request.OutputPath);
+        var sheet = workbook.Worksheet("Panels");
+        Assert.Equal("Panel FACP-1", sheet.Cell(1, 1).GetString());
+        Assert.Equal(42.5, sheet.Cell(2, 3).GetDouble());
+    }
+
+    [Fact]
+    public void BadArgumentsExitTwoAndAFailedRenderExitsOneWithItsError()
+    {
+        Assert.Equal(2, RunWriter("--request", "/nonexistent/req.json", "--response", "x.json").exitCode);
+
+        var dir = Directory.CreateTempSubdirectory("writer").FullName;
+        var request = new RenderRequest { Kind = ReportRenderKind.GenericSheet, SchemaVersion = 99, PayloadJson = "{}" };
+        File.WriteAllText(Path.Combine(dir, "req.json"), ReportJson.Serialize(request));
+        var (code, _) = RunWriter("--request", Path.Combine(dir, "req.json"), "--response", Path.Combine(dir, "resp.json"));
+
+        Assert.Equal(1, code);
+        var response = ReportJson.Deserialize<RenderResponse>(File.ReadAllText(Path.Combine(dir, "resp.json")))!;
+        Assert.False(response.Success);
+        Assert.Contains("schema mismatch", response.ErrorMessage);
+    }
+}
