@@ -1,3 +1,4 @@
+using W3;
 namespace OBNOTO
 {
 	internal class QgDL : GgS4

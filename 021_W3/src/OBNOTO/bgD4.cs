@@ -1,5 +1,6 @@
 using System;
 using zaldaNia.Layout.Graph;
+using W3;
 
 namespace OBNOTO
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
+using W3;
 
 namespace OBNOTO
 {

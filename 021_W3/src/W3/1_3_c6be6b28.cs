@@ -1,3 +1,4 @@
+using OBNOTO;
 namespace W3 {
     internal sealed class GroupNodeForceHandler : QgUc {
         private readonly ForceDirectedLayoutCore algorithm;

@@ -1,5 +1,6 @@
 using zaldaNia.Layout.Grid;
 using zaldaNia.Layout.Graph;
+using W3;
 namespace W3 {
     /// <summary>
     /// Represents a pair of ints used as row range constraint.

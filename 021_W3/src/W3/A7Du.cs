@@ -6,6 +6,7 @@ using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Hierarchical;
 using zaldaNia.Layout.Orientation;
+using NotNullAttribute = zaldaNia.Annotations.NotNullAttribute;
 
 namespace W3
 {

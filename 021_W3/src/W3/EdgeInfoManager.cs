@@ -4,6 +4,7 @@ using zaldaNia.Annotations;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout;
 using zaldaNia.Utils;
+using W3;
 namespace W3
 {
   /// <summary>

@@ -163,8 +163,8 @@ namespace W3
       // the angle and side computations below would divide by a zero length.
       if (start.Equals(end))
       {
-        dx = sourceLayout.X + sourceLayout.Width * 0.5 + edgeLayout.wX5L.X - (targetLayout.X + targetLayout.Width * 0.5 + edgeLayout.DX5m.X);
-        dy = sourceLayout.Y + sourceLayout.Height * 0.5 + edgeLayout.wX5L.Y - (targetLayout.Y + targetLayout.Height * 0.5 + edgeLayout.DX5m.Y);
+        dx = sourceLayout.X + sourceLayout.Width * 0.5 + edgeLayout.sourcePortOffset.X - (targetLayout.X + targetLayout.Width * 0.5 + edgeLayout.targetPortOffset.X);
+        dy = sourceLayout.Y + sourceLayout.Height * 0.5 + edgeLayout.sourcePortOffset.Y - (targetLayout.Y + targetLayout.Height * 0.5 + edgeLayout.targetPortOffset.Y);
         if (dx == 0.0 && dy == 0.0)
         {
           end = new PointD(start.X + 0.0001, start.Y);

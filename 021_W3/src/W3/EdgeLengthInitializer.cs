@@ -1,4 +1,5 @@
 using zaldaNia.Utils;
+using OBNOTO;
 
 namespace W3;
 

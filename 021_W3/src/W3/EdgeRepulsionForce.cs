@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using zaldaNia.Geometry;
+using OBNOTO;
 
 namespace W3;
 

@@ -64,7 +64,7 @@ namespace W3
             RectD sourceBounds;
             RectD targetBounds;
             PointD[] edgePoints;
-            tX53 checkEdge = owner.oX5X.DX5y();
+            tX53 checkEdge = owner.auxData.DX5y();
             List<LabelCandidate> result = new List<LabelCandidate>();
 
             if ( IsNodeInside( sourceLayout, targetLayout ) && IsGoodIntersection( sourceLayout, owner ) )

@@ -1,6 +1,7 @@
 using System;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
+using OBNOTO;
 
 namespace W3;
 

@@ -129,7 +129,7 @@ namespace W3
                 // and its incoming edges are kept.
                 if (outCosts[index] < inCosts[index] || outCosts[index] == inCosts[index] && outDeltas[index] <= inDeltas[index])
                 {
-                    for (data::Edge edge = node.VX3s; edge != null; edge = edge.UXXz)
+                    for (data::Edge edge = node.VX3s; edge != null; edge = edge.next)
                     {
                         if (!handled[edge.Index])
                         {
@@ -159,7 +159,7 @@ namespace W3
                     }
                     // Incoming edges on this side stay unmarked. They are only flagged as handled
                     // and taken out of their sources' out cost.
-                    for (data::Edge edge = node.OX3Z; edge != null; edge = edge.qX5d)
+                    for (data::Edge edge = node.OX3Z; edge != null; edge = edge.nextLinked)
                     {
                         if (!handled[edge.Index])
                         {
@@ -187,7 +187,7 @@ namespace W3
                     continue;
                 }
                 // The in side is chosen here, so the unhandled incoming edges are the ones marked.
-                for (data::Edge edge = node.OX3Z; edge != null; edge = edge.qX5d)
+                for (data::Edge edge = node.OX3Z; edge != null; edge = edge.nextLinked)
                 {
                     if (!handled[edge.Index])
                     {
@@ -213,7 +213,7 @@ namespace W3
                         handled[edge.Index] = true;
                     }
                 }
-                for (data::Edge edge = node.VX3s; edge != null; edge = edge.UXXz)
+                for (data::Edge edge = node.VX3s; edge != null; edge = edge.next)
                 {
                     if (!handled[edge.Index])
                     {

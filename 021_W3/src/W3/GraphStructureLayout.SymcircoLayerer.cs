@@ -6,6 +6,7 @@ using zaldaNia.Layout.Circular;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Organic;
 using zaldaNia.Utils;
+using OBNOTO;
 
 namespace W3
 {

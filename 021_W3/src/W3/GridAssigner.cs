@@ -6,6 +6,7 @@ using zaldaNia.Geometry;
 using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Hierarchical;
+using W3;
 
 namespace W3
 {

@@ -4,6 +4,7 @@ using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Hierarchical;
 using zaldaNia.Utils;
+using W3;
 
 namespace W3
 {

@@ -1,4 +1,5 @@
 using zaldaNia.Layout;
+using OBNOTO;
 
 namespace W3;
 

@@ -10,6 +10,7 @@ using zaldaNia.Layout.Hierarchical;
 using zaldaNia.Layout.Router;
 using zaldaNia.Layout.SeriesParallel;
 using zaldaNia.Utils;
+using OBNOTO;
 namespace W3
 {
     internal interface IItemEvaluator

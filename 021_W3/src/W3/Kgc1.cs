@@ -213,7 +213,7 @@ namespace W3 {
 
     /// <summary>
     /// Node–edge hits count only when the edge is not attached to that node. Edge–edge hits count
-    /// only when the edges share no endpoint, judged by sX5g and sX57.
+    /// only when the edges share no endpoint, judged by source and target.
     /// </summary>
     public static int CountCrossings(zaldaNia.Layout.Graph.LayoutGraph graph) {
       System.Collections.Generic.IEnumerable<zaldaNia.Analysis.LayoutGraphAlgorithms.Intersection> intersections = KQm.qQA(graph, zaldaNia.Analysis.IntersectionItemTypes.Node | zaldaNia.Analysis.IntersectionItemTypes.Edge, null);
@@ -238,7 +238,7 @@ namespace W3 {
         zaldaNia.Layout.Graph.Edge edge = intersection.Item2 as zaldaNia.Layout.Graph.Edge;
         if (edge != null) {
           zaldaNia.Layout.Graph.Edge otherEdge = intersection.Item1 as zaldaNia.Layout.Graph.Edge;
-          if (otherEdge != null && (object)edge.sX5g != (object)otherEdge.sX5g && (object)edge.sX5g != (object)otherEdge.sX57 && (object)edge.sX57 != (object)otherEdge.sX5g && (object)edge.sX57 != (object)otherEdge.sX57) {
+          if (otherEdge != null && (object)edge.source != (object)otherEdge.source && (object)edge.source != (object)otherEdge.target && (object)edge.target != (object)otherEdge.source && (object)edge.target != (object)otherEdge.target) {
             count++;
           }
         }

@@ -4,6 +4,7 @@ using zaldaNia.Annotations;
 using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
+using W3;
 
 namespace W3
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
+using OBNOTO;
 
 namespace W3;
 

@@ -8,6 +8,7 @@ using zaldaNia.Layout.Labeling;
 using zaldaNia.Layout.Orthogonal;
 using zaldaNia.Layout.Router;
 using zaldaNia.Utils;
+using W3;
 using Edge = zaldaNia.Layout.Graph.Edge;
 using LayoutGraph = zaldaNia.Layout.Graph.LayoutGraph;
 using LayoutKeys = zaldaNia.Layout.LayoutKeys;

@@ -39,7 +39,7 @@ namespace W3
                 }
 
                 // retrieve list of real bends
-                var bends = edge.oX5X.iX5A;
+                var bends = edge.auxData.bends;
                 if (index == 0)
                 {
                     return First;
@@ -76,7 +76,7 @@ namespace W3
         /// <summary>
         /// Count is the two end points plus the bend points, and equals gXEE + 2.
         /// </summary>
-        public int Count => edge.oX5X.iX5A.gXEE + 2;
+        public int Count => edge.auxData.bends.gXEE + 2;
 
         /// <inheritdoc />
         [NotNull]
@@ -104,12 +104,12 @@ namespace W3
             if (a.IsFirst)
             {
                 // With no JXEm, the source's successor is the target point.
-                if (edge.oX5X.iX5A.JXEm == null)
+                if (edge.auxData.bends.JXEm == null)
                 {
                     return Last;
                 }
 
-                return new zaldaNia.Layout.Graph.EdgePathPoint(edge, edge.oX5X.iX5A.JXEm);
+                return new zaldaNia.Layout.Graph.EdgePathPoint(edge, edge.auxData.bends.JXEm);
             }
 
             // A bend with no following bend is followed by the target point.
@@ -131,12 +131,12 @@ namespace W3
             if (a.IsLast)
             {
                 // With no yXEA, the target's predecessor is the source point.
-                if (edge.oX5X.iX5A.yXEA == null)
+                if (edge.auxData.bends.yXEA == null)
                 {
                     return First;
                 }
 
-                return new zaldaNia.Layout.Graph.EdgePathPoint(edge, edge.oX5X.iX5A.yXEA);
+                return new zaldaNia.Layout.Graph.EdgePathPoint(edge, edge.auxData.bends.yXEA);
             }
 
             if (a.bend.cXAB is zaldaNia.Layout.Graph.Bend previous)

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
+using OBNOTO;
 
 namespace W3
 {

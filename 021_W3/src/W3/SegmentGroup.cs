@@ -1,4 +1,5 @@
 using zaldaNia.Utils;
+using W3;
 
 namespace W3
 {

@@ -51,12 +51,12 @@ namespace W3
           return true;
         }
         if (edgeMap != null) {
-          for (Edge edge = layerNode.VX3s; edge != null; edge = edge.UXXz) {
+          for (Edge edge = layerNode.VX3s; edge != null; edge = edge.next) {
             if (edgeMap[edge] != null) {
               return true;
             }
           }
-          for (Edge edge = layerNode.OX3Z; edge != null; edge = edge.qX5d) {
+          for (Edge edge = layerNode.OX3Z; edge != null; edge = edge.nextLinked) {
             if (edgeMap[edge] != null) {
               return true;
             }

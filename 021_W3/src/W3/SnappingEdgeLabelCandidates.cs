@@ -260,7 +260,7 @@ namespace W3
       // A new helper is built for every candidate so each one reflects the current property
       // values.
       return new SgV0(this.ReserveFreeSpace, this.AutoRotate, this.MirrorAtCenter, this.AngleOffset, this.Distance)
-        .tgVI(labelSize, edge.oX5X, sourceLayout, targetLayout, position);
+        .tgVI(labelSize, edge.auxData, sourceLayout, targetLayout, position);
     }
 
     /// <summary>

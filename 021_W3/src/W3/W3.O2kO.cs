@@ -555,7 +555,7 @@ namespace W3
             {
                 // Edge geometry is recorded after the reversal is undone, so it matches the edges'
                 // real direction.
-                entryData.SetEdgeLayout(e, e.oX5X.DX5y());
+                entryData.SetEdgeLayout(e, e.auxData.DX5y());
 
                 // as above, the labeling of the respective tree substructure may be changed to such an
                 // extent that conflict-free edge labeling cannot be guaranteed anymore.
@@ -1205,7 +1205,7 @@ namespace W3
                 // Bend positions include the end points as computed from the stored node layouts.
                 // For edges leaving the root, the first point is skipped on the flow axis only, so
                 // the root's port does not widen the margin on the side facing the dummy.
-                PointD[] bendPositions = MDz.Hjl(edge.oX5X.DX5y(), sourceLayout, targetLayout, 0);
+                PointD[] bendPositions = MDz.Hjl(edge.auxData.DX5y(), sourceLayout, targetLayout, 0);
                 bool skipSourceHard = false;
                 bool skipSourceRelaxed = false;
 

@@ -1,3 +1,4 @@
+using OBNOTO;
 namespace W3 {
 using System;
 using System.Collections.Generic;

@@ -357,7 +357,7 @@ internal sealed class GridCellAssigner
                 // Cost is the Manhattan distance in cells to each neighbour. For example, (row 1,
                 // column 2) to (row 3, column 5) costs 5. Self loops are skipped because they
                 // would always add 0.
-                cost += MathLib.Abs(column - columnOf[edge.sX5g]) + MathLib.Abs(row - rowOf[edge.sX5g]);
+                cost += MathLib.Abs(column - columnOf[edge.source]) + MathLib.Abs(row - rowOf[edge.source]);
             }
         }
         for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
@@ -366,7 +366,7 @@ internal sealed class GridCellAssigner
             {
                 // An edge counts at both of its endpoints, so the total cost is twice the summed
                 // edge lengths.
-                cost += MathLib.Abs(column - columnOf[edge.sX57]) + MathLib.Abs(row - rowOf[edge.sX57]);
+                cost += MathLib.Abs(column - columnOf[edge.target]) + MathLib.Abs(row - rowOf[edge.target]);
             }
         }
         return cost;

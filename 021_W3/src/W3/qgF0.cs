@@ -66,12 +66,12 @@ namespace W3
 
         public OrientedRectangle jNjQ(Edge edge, ISize size)
         {
-            VX55 e = edge.oX5X;
+            VX55 e = edge.auxData;
             PointD sourcePoint = edge.SourcePortLocation;
             PointD targetPoint;
             // Without bends, the first segment aims at the target port. Otherwise it aims at the
             // first bend.
-            if (e.iX5A.Count == 0)
+            if (e.bends.Count == 0)
             {
                 targetPoint = edge.TargetPortLocation;
             }

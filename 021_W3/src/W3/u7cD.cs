@@ -175,7 +175,7 @@ namespace W3 {
             var lastDefaultBoxIndex = 0;
             var lastDefaultBoxCost = 0.0;
             var currentDefaultBoxCost = 0.0;
-            for (var edge = node.aX3P; edge != null; edge = edge.UXXz ?? null) {
+            for (var edge = node.aX3P; edge != null; edge = edge.next ?? null) {
                 var edgeindex = edge.BXXZ();
 
                 var w = layerer.Y7cL[edge.Target.iX30()];

@@ -5,6 +5,7 @@ using zaldaNia.Analysis;
 using zaldaNia.Layout.Grid;
 using zaldaNia.Layout.Grouping;
 using zaldaNia.Utils;
+using OBNOTO;
 
 namespace W3
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
+using W3;
 
 namespace zaldaNia.Analysis
 {

@@ -8,7 +8,7 @@ namespace zaldaNia.Geometry
     /// <summary>
     /// Mutable implementation of <see cref="IPoint"/>.
     /// </summary>
-    public sealed class MutablePoint : IMutablePoint, IEquatable<MutablePoint>
+    public sealed class MutablePoint : IMutablePoint, ICloneable, IEquatable<MutablePoint>
     {
         /// <summary>
         /// Initializes a new instance.

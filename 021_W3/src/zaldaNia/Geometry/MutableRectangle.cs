@@ -6,7 +6,7 @@ namespace zaldaNia.Geometry
     /// <summary>
     /// Mutable implementation of an axis-parallel <see cref="IRectangle"/>.
     /// </summary>
-    public sealed class MutableRectangle : IMutableRectangle, IEquatable<MutableRectangle>
+    public sealed class MutableRectangle : IMutableRectangle, ICloneable, IEquatable<MutableRectangle>
     {
         /// <summary>
         /// Both parts are held by reference; the first constructor takes the caller's objects, so

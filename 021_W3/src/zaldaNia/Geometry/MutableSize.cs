@@ -6,7 +6,7 @@ namespace zaldaNia.Geometry
     /// <summary>
     /// Mutable implementation of <see cref="ISize"/>.
     /// </summary>
-    public sealed class MutableSize : IMutableSize, IEquatable<MutableSize>
+    public sealed class MutableSize : IMutableSize, ICloneable, IEquatable<MutableSize>
     {
         /// <summary>
         /// Initializes a new instance copying the values from the given instance.

@@ -7,7 +7,7 @@ namespace zaldaNia.Geometry
     /// <summary>
     /// Converts a point to and from text as two numbers, using the shared TypeConverter base.
     /// </summary>
-    internal sealed class PointDConverter : TypeConverter<PointD>
+    internal sealed class PointDConverter : W3.DoubleValuesConverter<PointD>
     {
         internal override PointD GetValueFromString(CultureInfo cultureInfo, string s)
         {

@@ -6,6 +6,7 @@ using zaldaNia.Annotations;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 using W3;
+using NotNullAttribute = zaldaNia.Annotations.NotNullAttribute;
 
 namespace zaldaNia.Layout
 {

@@ -5,6 +5,7 @@ using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 using zaldaNia.Annotations;
+using NotNullAttribute = zaldaNia.Annotations.NotNullAttribute;
 
 namespace zaldaNia.Layout
 {

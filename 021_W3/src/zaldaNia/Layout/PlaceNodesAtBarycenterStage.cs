@@ -3,6 +3,7 @@ using zaldaNia.Annotations;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
+using W3;
 
 namespace zaldaNia.Layout {
   /// <summary>

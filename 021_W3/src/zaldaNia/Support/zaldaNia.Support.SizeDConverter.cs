@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using zaldaNia.Geometry;
+using W3;
 
 namespace zaldaNia.Support
 {

@@ -6,6 +6,7 @@ using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Tree;
 using zaldaNia.Utils;
+using W3;
 
 namespace zaldaNia.Layout.Circular
 {

@@ -51,7 +51,7 @@ namespace zaldaNia.Layout.Graph
         {
             // Dereferences Owner without a null check, so reading Index on a bend without an owner
             // throws.
-            get { return Owner.oX5X.iX5A.SXEy(this); }
+            get { return Owner.auxData.bends.IndexOf(this); }
         }
 
         /// <summary>

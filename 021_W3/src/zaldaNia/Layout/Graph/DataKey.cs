@@ -50,6 +50,8 @@ namespace zaldaNia.Layout.Graph
         [CanBeNull]
         internal TValue FallbackValue { get { return fallbackValue; } }
 
+        internal DataKeyMapFactory<TValue> MapFactory => new DataKeyMapFactory<TValue>(fallbackValue);
+
         /// <summary>
         /// Decides the equality of the two keys. This default implementation delegates to <see cref="object.Equals(object)"/> if no Id has been set, else
         /// to <see cref="string.Equals(string,string)"/>.

@@ -148,7 +148,7 @@ namespace zaldaNia.Layout.Graph
             // Negative width or height is clamped to zero, so AddLabel(-4, 8) yields a 0 x 8
             // label.
             EdgeLabel label = new EdgeLabel(this, wX5t.pX50(), new SizeD(Math.Max(0, w), Math.Max(0, h)));
-            auxData.labels.VXEd(label);
+            auxData.labels.Append(label);
             return label;
         }
 
@@ -159,7 +159,7 @@ namespace zaldaNia.Layout.Graph
             // from it, so both come from the same rectangle.
             IOrientedRectangle orientedRectangle = OrientedRectangleExtensions.IXwg(rectangle);
             var label = new EdgeLabel(this, W3.wX5t.xX5k(this, orientedRectangle), OrientedRectangleExtensions.GetSize(orientedRectangle));
-            auxData.labels.VXEd(label);
+            auxData.labels.Append(label);
             return label;
         }
 
@@ -170,11 +170,11 @@ namespace zaldaNia.Layout.Graph
             EdgeLabel reference = (EdgeLabel)label.TXA6;
             if (reference == null || reference.Owner != this)
             {
-                auxData.labels.VXEd(label);
+                auxData.labels.Append(label);
             }
             else
             {
-                auxData.labels.sXE2(label, reference, RelativePosition.Before);
+                auxData.labels.Insert(label, reference, RelativePosition.Before);
             }
             // The owner is set after the list change in both branches, so the label always ends up
             // owned by this edge.
@@ -187,14 +187,14 @@ namespace zaldaNia.Layout.Graph
             // which throws.
             if (label.Owner == this)
             {
-                auxData.labels.XXE5(label);
+                auxData.labels.Remove(label);
                 label.Owner = null;
             }
         }
 
         internal void ClearLabels()
         {
-            auxData.labels.VXEN();
+            auxData.labels.Clear();
         }
 
         internal void ClearLinks()
@@ -281,11 +281,11 @@ namespace zaldaNia.Layout.Graph
             Bend bend = new Bend(x, y, this);
             if (refBend == null)
             {
-                auxData.bends.VXEd(bend);
+                auxData.bends.Append(bend);
             }
             else
             {
-                auxData.bends.sXE2(bend, refBend, pos);
+                auxData.bends.Insert(bend, refBend, pos);
             }
             return bend;
         }
@@ -301,11 +301,11 @@ namespace zaldaNia.Layout.Graph
                 {
                     throw new ArgumentOutOfRangeException("refPoint", @"Cannot insert bend before the source port.");
                 }
-                if (auxData.bends.gXEE == 0)
+                if (auxData.bends.Count == 0)
                 {
                     return AddBend(x, y);
                 }
-                return AddBend(x, y, auxData.bends.JXEm, RelativePosition.Before);
+                return AddBend(x, y, auxData.bends.First, RelativePosition.Before);
             }
             // A bend before the target port is appended, so it becomes the last bend.
             if (refPoint.IsLast)
@@ -325,7 +325,7 @@ namespace zaldaNia.Layout.Graph
             // Unlike RemoveLabel, a bend owned by another edge throws instead of being ignored.
             if (bend.Owner == this)
             {
-                auxData.bends.XXE5(bend);
+                auxData.bends.Remove(bend);
                 bend.Owner = null;
                 return;
             }
@@ -334,7 +334,7 @@ namespace zaldaNia.Layout.Graph
 
         internal void ClearBends()
         {
-            auxData.bends.VXEN();
+            auxData.bends.Clear();
         }
 
         /// <summary>

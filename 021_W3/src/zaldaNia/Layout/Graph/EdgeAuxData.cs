@@ -2,6 +2,7 @@ using W3;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Labeling;
 using zaldaNia.Utils;
+using zaldaNia.Utils.Collections;
 
 namespace zaldaNia.Layout.Graph
 {
@@ -23,25 +24,25 @@ namespace zaldaNia.Layout.Graph
         /// <summary>
         /// Edge bends.
         /// </summary>
-        internal readonly iXA4<Bend> bends;
+        internal readonly LayoutNodePairList<Bend> bends;
 
         /// <summary>
         /// Labels attached to the edge.
         /// </summary>
-        internal readonly iXA4<EdgeLabel> labels;
+        internal readonly LayoutNodePairList<EdgeLabel> labels;
 
         /// <summary>
         /// Empty data structure for allocation savings.
         /// </summary>
-        public static readonly EdgeAuxData Empty = new EdgeAuxData(iXA4<Bend>.zXEL, iXA4<EdgeLabel>.zXEL);
+        public static readonly EdgeAuxData Empty = new EdgeAuxData(LayoutNodePairList<Bend>.Empty, LayoutNodePairList<EdgeLabel>.Empty);
 
         internal EdgeAuxData()
-            : this(new iXA4<Bend>(), new iXA4<EdgeLabel>()) { }
+            : this(new LayoutNodePairList<Bend>(), new LayoutNodePairList<EdgeLabel>()) { }
 
         /// <summary>
         /// Both offsets start at the origin, meaning the ports sit on the node centers.
         /// </summary>
-        EdgeAuxData(iXA4<Bend> bends, iXA4<EdgeLabel> labels)
+        EdgeAuxData(LayoutNodePairList<Bend> bends, LayoutNodePairList<EdgeLabel> labels)
         {
             sourcePortOffset = targetPortOffset = PointD.Origin;
             this.bends = bends;

@@ -102,7 +102,7 @@ namespace zaldaNia.Layout.Graph {
         /// <summary>
         /// Gets the index of the label in its owning edge's label container.
         /// </summary>
-        public int Index => Owner.auxData.labels.SXEy(this);
+        public int Index => Owner.auxData.labels.IndexOf(this);
 
 
         [CanBeNull] Edge owner;

@@ -94,13 +94,13 @@ namespace zaldaNia.Layout.Graph
                     {
                         // End points are not stored as absolute coordinates. They are kept as
                         // offsets from a node's center, so they move along with that node.
-                        offset = owner.oX5X.wX5L;
-                        node = owner.sX5g;
+                        offset = owner.auxData.sourcePortOffset;
+                        node = owner.source;
                     }
                     else
                     {
-                        offset = owner.oX5X.DX5m;
-                        node = owner.sX57;
+                        offset = owner.auxData.targetPortOffset;
+                        node = owner.target;
                     }
 
                     return node.Layout.CenterX + offset.X;
@@ -118,11 +118,11 @@ namespace zaldaNia.Layout.Graph
                     {
                         // Only the node-relative offset is stored, and the Y part of the offset is
                         // kept as it was.
-                        owner.oX5X.wX5L = new zaldaNia.Geometry.PointD(value - owner.sX5g.Layout.CenterX, owner.oX5X.wX5L.Y);
+                        owner.auxData.sourcePortOffset = new zaldaNia.Geometry.PointD(value - owner.source.Layout.CenterX, owner.auxData.sourcePortOffset.Y);
                     }
                     else
                     {
-                        owner.oX5X.DX5m = new zaldaNia.Geometry.PointD(value - owner.sX57.Layout.CenterX, owner.oX5X.DX5m.Y);
+                        owner.auxData.targetPortOffset = new zaldaNia.Geometry.PointD(value - owner.target.Layout.CenterX, owner.auxData.targetPortOffset.Y);
                     }
                 }
             }
@@ -149,13 +149,13 @@ namespace zaldaNia.Layout.Graph
                     Node node;
                     if (IsFirst)
                     {
-                        offset = owner.oX5X.wX5L;
-                        node = owner.sX5g;
+                        offset = owner.auxData.sourcePortOffset;
+                        node = owner.source;
                     }
                     else
                     {
-                        offset = owner.oX5X.DX5m;
-                        node = owner.sX57;
+                        offset = owner.auxData.targetPortOffset;
+                        node = owner.target;
                     }
 
                     return node.Layout.CenterY + offset.Y;
@@ -171,11 +171,11 @@ namespace zaldaNia.Layout.Graph
                 {
                     if (IsFirst)
                     {
-                        owner.oX5X.wX5L = new zaldaNia.Geometry.PointD(owner.oX5X.wX5L.X, value - owner.sX5g.Layout.CenterY);
+                        owner.auxData.sourcePortOffset = new zaldaNia.Geometry.PointD(owner.auxData.sourcePortOffset.X, value - owner.source.Layout.CenterY);
                     }
                     else
                     {
-                        owner.oX5X.DX5m = new zaldaNia.Geometry.PointD(owner.oX5X.DX5m.X, value - owner.sX57.Layout.CenterY);
+                        owner.auxData.targetPortOffset = new zaldaNia.Geometry.PointD(owner.auxData.targetPortOffset.X, value - owner.target.Layout.CenterY);
                     }
                 }
             }
@@ -198,9 +198,9 @@ namespace zaldaNia.Layout.Graph
                 }
                 else
                 {
-                    // The last point's index, gXEE + 1, matches the index PathPointCollection uses
+                    // The last point's index, Count + 1, matches the index PathPointCollection uses
                     // for Last, which is Count - 1.
-                    return IsFirst ? 0 : owner.oX5X.iX5A.gXEE + 1;
+                    return IsFirst ? 0 : owner.auxData.bends.Count + 1;
                 }
             }
         }

@@ -8,6 +8,8 @@ using zaldaNia.Annotations;
 using zaldaNia.Controls;
 using zaldaNia.Geometry;
 using zaldaNia.Utils;
+using zaldaNia.Utils.Collections;
+using NotNullAttribute = zaldaNia.Annotations.NotNullAttribute;
 
 namespace zaldaNia.Layout.Graph
 {
@@ -57,12 +59,12 @@ namespace zaldaNia.Layout.Graph
   [System.Reflection.Obfuscation(StripAfterObfuscation = false, Exclude = true, ApplyToMembers = false)]
   public sealed class LayoutGraph
   {
-    private readonly LinkedItemList<Node> nodeList;
-    private readonly LinkedItemList<Edge> edgeList;
+    private readonly LayoutNodePairList<Node> nodeList;
+    private readonly LayoutNodePairList<Edge> edgeList;
     internal bool nodesChanged;
     internal bool edgesChanged;
-    private readonly DataMapManager<Node> nodeMaps;
-    private readonly DataMapManager<Edge> edgeMaps;
+    private readonly LayoutGraphMapFactory<Node> nodeMaps;
+    private readonly LayoutGraphMapFactory<Edge> edgeMaps;
     private LayoutGraphGrouping grouping;
     private readonly bool structureOnly;
     private LayoutGraphContext context;
@@ -114,10 +116,10 @@ namespace zaldaNia.Layout.Graph
       // This setting is shared through LayoutGraphContext.Licensing, not stored per graph, so each
       // new graph overwrites the result left by the previous one.
       LayoutGraphContext.Licensing.HasEnterpriseEdition = hasEnterpriseEdition;
-      nodeList = new LinkedItemList<Node>();
-      edgeList = new LinkedItemList<Edge>();
-      nodeMaps = new DataMapManager<Node>(3, 5);
-      edgeMaps = new DataMapManager<Edge>(3, 5);
+      nodeList = new LayoutNodePairList<Node>();
+      edgeList = new LayoutNodePairList<Edge>();
+      nodeMaps = new LayoutGraphMapFactory<Node>(3, 5);
+      edgeMaps = new LayoutGraphMapFactory<Edge>(3, 5);
       nodesChanged = false;
       edgesChanged = false;
       structureOnly = isStructureOnlyGraph;
@@ -164,8 +166,8 @@ namespace zaldaNia.Layout.Graph
 
       // The node is given the current number of node data maps, so it is created with room for
       // every map that already exists.
-      var result = new Node(this, this.nodeMaps.Count);
-      this.nodeList.Add(result);
+      var result = new Node(this, this.nodeMaps.Capacity);
+      this.nodeList.Append(result);
       if (layout != null) {
         result.Layout.Bounds = layout.Value;
       }
@@ -263,10 +265,10 @@ namespace zaldaNia.Layout.Graph
       }
       // The edge is given the current number of edge data maps, so existing edge maps have a slot
       // for it.
-      var newEdge = new Edge(this, this.edgeMaps.Count, source, target);
+      var newEdge = new Edge(this, this.edgeMaps.Capacity, source, target);
       // The edge goes into the graph-wide edge list first and is then linked into the source's
       // out-edges and the target's in-edges.
-      edgeList.Add(newEdge);
+      edgeList.Append(newEdge);
       Call_addToSourceAndTarget(newEdge, newEdge.Source, sourceReference, newEdge.Target, targetReference, sourceInsertion, targetInsertion);
       return newEdge;
     }
@@ -457,7 +459,7 @@ namespace zaldaNia.Layout.Graph
       // Only after all incident edges are gone is the node taken out of the node list. No edge is
       // left pointing at a detached node.
       nodeList.Remove(node);
-      node.owningGraph = null;
+      node.wXAI = null;
       // nodesChanged is set only when the removed node still has a following item.
       if (node.NextItem != null) {
         nodesChanged = true;
@@ -478,14 +480,14 @@ namespace zaldaNia.Layout.Graph
       // The node is appended, so its index is the current node count. For example, 7 nodes give
       // index 7.
       node.Index = nodeList.Count;
-      node.owningGraph = this;
+      node.wXAI = this;
       node.ResizeMaps();
       // Its data slots are enlarged when node maps were created while the node was out of the
       // graph.
-      if (node.DataSlots.Length < this.nodeMaps.Count) {
+      if (node.MapValues.Length < this.nodeMaps.Capacity) {
         this.nodeMaps.EnsureCapacity(node);
       }
-      this.nodeList.Add(node);
+      this.nodeList.Append(node);
       // The grouping model is discarded so the next access rebuilds it with the re-inserted node.
       grouping = null;
       this.nodesChanged = true;
@@ -510,7 +512,7 @@ namespace zaldaNia.Layout.Graph
         throw new ArgumentException("Target of the edge is not in this graph.", "edge");
       }
       // Data slots are enlarged for edge maps created while the edge was detached.
-      if (edge.DataSlots.Length < this.edgeMaps.Count) {
+      if (edge.MapValues.Length < this.edgeMaps.Capacity) {
         this.edgeMaps.EnsureCapacity(edge);
       }
       // NextItem still refers to the edge's old successor in the list. If that edge is in this
@@ -518,7 +520,7 @@ namespace zaldaNia.Layout.Graph
       // appended.
       if (edge.NextItem == null || ((Edge) edge.NextItem).Graph != this) {
         // no prefered insert position
-        edgeList.Add(edge);
+        edgeList.Append(edge);
       } else {
         edgeList.Insert(edge, (Edge) edge.NextItem, RelativePosition.Before);
       }
@@ -567,14 +569,14 @@ namespace zaldaNia.Layout.Graph
       // if no proper insertion position is given, just re-assign source/target
       if(sourceReference == null && targetReference == null) {
         if(oldSource != newSource) {
-          oldSource.RemoveOutEdge(edge);
+          oldSource.eX3y(edge);
           edge.Source_field = newSource;
-          newSource.AddOutEdge(edge);
+          newSource.CX3W(edge);
         }
         if(oldTarget != newTarget) {
-          oldTarget.RemoveInEdge(edge);
+          oldTarget.xX3N(edge);
           edge.Target_field = newTarget;
-          newTarget.AddInEdge(edge);
+          newTarget.cX37(edge);
         }
         return;
       } else {
@@ -667,7 +669,7 @@ namespace zaldaNia.Layout.Graph
       }
       // The edge is unlinked and appended, which moves it to the end of the edge list.
       edgeList.Remove(e);
-      edgeList.Add(e);
+      edgeList.Append(e);
       edgesChanged = true;
     }
         
@@ -690,7 +692,7 @@ namespace zaldaNia.Layout.Graph
       // Each Remove also removes the incident edges, so emptying the node list empties the edge
       // list too.
       while (this.nodeList.Count > 0) {
-        Remove(this.nodeList.Head);
+        Remove(this.nodeList.First);
       }
     }
 
@@ -701,7 +703,7 @@ namespace zaldaNia.Layout.Graph
     {
       // Membership is reference equality with the owning graph. A removed item has null there, so
       // it is never contained in any graph.
-      return ReferenceEquals(node.owningGraph, this);
+      return ReferenceEquals(node.wXAI, this);
     }
 
     /// <summary>
@@ -815,7 +817,7 @@ namespace zaldaNia.Layout.Graph
     internal ICursor<Node> Create_Node_Cursor()
     {
       // The cursor walks the live list, so the topology must not change while it is in use.
-      return new YListCursor<Node>(this.nodeList);
+      return new LayoutNodePairListCursor<Node>(this.nodeList);
     }
 
     // returns a cursor for the edges
@@ -823,7 +825,7 @@ namespace zaldaNia.Layout.Graph
     [NotNull]
     internal ICursor<Edge> Create_Edge_Cursor()
     {
-      return new YListCursor<Edge>(edgeList);
+      return new LayoutNodePairListCursor<Edge>(edgeList);
     }
 
     /// <summary>
@@ -874,17 +876,17 @@ namespace zaldaNia.Layout.Graph
       // Callers pass at least one comparison. When the out-edge comparison is null, the in-edge
       // comparison is used.
       if(inEdgeComparison != null && outEdgeComparison != null) {
-        for(var node = this.nodeList.Head; node != null; node = (Node) node.NextItem) {
-          node.Sort_InEdges(inEdgeComparison, tempBuffer);
-          node.Sort_OutEdges(outEdgeComparison, tempBuffer);
+        for(var node = this.nodeList.First; node != null; node = (Node) node.NextItem) {
+          node.TX3m(inEdgeComparison, tempBuffer);
+          node.OX3L(outEdgeComparison, tempBuffer);
         }
       } else if(outEdgeComparison == null) {
-        for(var node = this.nodeList.Head; node != null; node = (Node) node.NextItem) {
-          node.Sort_InEdges(inEdgeComparison, tempBuffer);
+        for(var node = this.nodeList.First; node != null; node = (Node) node.NextItem) {
+          node.TX3m(inEdgeComparison, tempBuffer);
         }
       } else {
-        for(var node = this.nodeList.Head; node != null; node = (Node) node.NextItem) {
-          node.Sort_OutEdges(outEdgeComparison, tempBuffer);
+        for(var node = this.nodeList.First; node != null; node = (Node) node.NextItem) {
+          node.OX3L(outEdgeComparison, tempBuffer);
         }
       }
     }
@@ -960,7 +962,7 @@ namespace zaldaNia.Layout.Graph
       if (double.IsNaN(height)) {
         throw new ArgumentException("The size must not contain a NaN value.", "height");
       }
-      return node.Call_addLabel(width, height);
+      return node.jX3A(width, height);
     }
 
     /// <summary>
@@ -978,7 +980,7 @@ namespace zaldaNia.Layout.Graph
       if (!layout.IsFinite()) {
         throw new ArgumentException("The layout must not contain a NaN or infinite value.", "layout");
       }
-      return node.Call_addLabel(layout);
+      return node.rX3E(layout);
     }
 
 
@@ -1020,7 +1022,7 @@ namespace zaldaNia.Layout.Graph
       if (double.IsNaN(height)) {
         throw new ArgumentException("The size must not contain a NaN value.", "height");
       }
-      return edge.Call_addLabel(width, height);
+      return edge.AddLabel(width, height);
     }
 
     /// <summary>
@@ -1038,7 +1040,7 @@ namespace zaldaNia.Layout.Graph
       if (!layout.IsFinite()) {
         throw new ArgumentException("The layout must not contain a NaN or infinite value.", "layout");
       }
-      return edge.Call_addLabel(layout);
+      return edge.AddLabel(layout);
     }
 
 
@@ -1063,7 +1065,7 @@ namespace zaldaNia.Layout.Graph
     {
       // The map is generated over the current node list. Nodes added later get a slot through the
       // slot count passed on creation and through EnsureCapacity on reinsertion.
-      return nodeMaps.Generate<TValue>(this.nodeList);
+      return nodeMaps.CreateMap<TValue>(this.nodeList);
     }
 
     /// <summary>
@@ -1075,7 +1077,7 @@ namespace zaldaNia.Layout.Graph
     [NotNull]
     public IMapper<Edge, TValue> CreateEdgeDataMap<TValue>()
     {
-      return edgeMaps.Generate<TValue>(edgeList);
+      return edgeMaps.CreateMap<TValue>(edgeList);
     }
         
     /// <summary>
@@ -1090,7 +1092,7 @@ namespace zaldaNia.Layout.Graph
     {
       // Returns the map to the manager so its slot can be reclaimed. Null is passed through
       // without a check here.
-      this.nodeMaps.Move<TValue>(map, this.nodeList);
+      this.nodeMaps.DisposeMap<TValue>(map, this.nodeList);
     }
 
     /// <summary>
@@ -1103,7 +1105,7 @@ namespace zaldaNia.Layout.Graph
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
     public void DisposeDataMap<TValue>([CanBeNull]IMapper<Edge, TValue> map)
     {
-      this.edgeMaps.Move<TValue>(map, edgeList);
+      this.edgeMaps.DisposeMap<TValue>(map, edgeList);
     }
 
 
@@ -1112,7 +1114,7 @@ namespace zaldaNia.Layout.Graph
     {
       get
       {
-        return this.nodeMaps.GetKeys();
+        return this.nodeMaps.GetMaps();
       }
     }
 
@@ -1121,7 +1123,7 @@ namespace zaldaNia.Layout.Graph
     {
       get
       {
-        return this.edgeMaps.GetKeys();
+        return this.edgeMaps.GetMaps();
       }
     }
 
@@ -1131,14 +1133,14 @@ namespace zaldaNia.Layout.Graph
     /// </summary>
     static void Call_addToSourceAndTarget([NotNull]Edge edge, [NotNull]Node source, [CanBeNull]Edge sourceRef, [NotNull]Node target, [CanBeNull]Edge targetRef, RelativePosition sourceInsert, RelativePosition targetInsert)
     {
-      source.AddOutEdge(edge, sourceRef, sourceInsert);
-      target.AddInEdge(edge, targetRef, targetInsert);
+      source.BX3g(edge, sourceRef, sourceInsert);
+      target.UX35(edge, targetRef, targetInsert);
     }
 
     static void Call_removeFromSourceAndTarget([NotNull]Edge edge, [NotNull]Node source, [NotNull]Node target)
     {
-      source.RemoveOutEdge(edge);
-      target.RemoveInEdge(edge);
+      source.eX3y(edge);
+      target.xX3N(edge);
     }
 
     /// <summary>

@@ -15,7 +15,7 @@ namespace zaldaNia.Layout.Graph
   /// Implementations that apply additional temporary modifications should use <see cref="PushLayer"/> in order to apply additional data providers.
   /// </para>
   /// </remarks>
-  public sealed class LayoutGraphContext
+  public sealed partial class LayoutGraphContext
   {
     /// <summary>
     /// The current top layer holding the data.

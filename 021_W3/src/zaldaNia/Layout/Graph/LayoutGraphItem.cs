@@ -9,13 +9,14 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// Returns the <see cref="LayoutGraph"/> this item belongs to or <c>null</c> if its not in any graph.
     /// </summary>
-    internal LayoutGraph OwnerGraph;
+    internal LayoutGraph wXAI;
+    internal int TXAZ;
     internal int Mark;
-    internal object[] Infos;
+    internal object[] MapValues;
 
     internal LayoutGraphItem( LayoutGraph graph, int infoSize ) {
-      OwnerGraph = graph;
-      Infos = new object[infoSize];
+      wXAI = graph;
+      MapValues = new object[infoSize];
     }
   }
 
@@ -29,8 +30,8 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// Links in the owning graph's doubly linked item list.
     /// </summary>
-    internal LayoutGraphItemBase Previous;
-    internal LayoutGraphItemBase Next;
+    internal LayoutGraphItemBase PreviousItem;
+    internal LayoutGraphItemBase NextItem;
     private object _tag;
 
     internal LayoutGraphItemBase() { }

@@ -5,8 +5,8 @@ using System.Runtime.CompilerServices;
 using zaldaNia.Annotations;
 using zaldaNia.Geometry;
 using zaldaNia.Utils;
-using NodeLabelEnumerable = W3.iXA4<zaldaNia.Layout.Graph.NodeLabel>;
-using NodeEnumerable = W3.iXA4<zaldaNia.Layout.Graph.Node>;
+using NodeLabelEnumerable = zaldaNia.Utils.Collections.LayoutNodePairList<zaldaNia.Layout.Graph.NodeLabel>;
+using NodeEnumerable = zaldaNia.Utils.Collections.LayoutNodePairList<zaldaNia.Layout.Graph.Node>;
 
 #nullable enable
 namespace zaldaNia.Layout.Graph {
@@ -16,13 +16,13 @@ namespace zaldaNia.Layout.Graph {
   public sealed class Node : LayoutGraphItem {
     /// <summary>
     /// Outgoing edges form a doubly linked list from VX3s (first) to BX36 (last), linked forward by
-    /// UXXz and backward by FX5W. fX3C counts them.
+    /// next and backward by previous. fX3C counts them.
     /// </summary>
     internal Edge? VX3s;
     internal Edge? BX36;
     /// <summary>
-    /// Incoming edges form a second list from OX3Z (first) to QX3B (last), linked forward by qX5d
-    /// and backward by LX52. pX34 counts them.
+    /// Incoming edges form a second list from OX3Z (first) to QX3B (last), linked forward by nextLinked
+    /// and backward by previousLinked. pX34 counts them.
     /// </summary>
     internal Edge? OX3Z;
     internal Edge? QX3B;
@@ -38,7 +38,7 @@ namespace zaldaNia.Layout.Graph {
     internal Node(LayoutGraph graph, int infoSize) : base(graph,infoSize) { gX3z=graph.zXLQ()?NodeData.bXYW:new NodeData();TXAZ=graph.Nodes.Count;}
 
     [CanBeNull] internal Node? qX3R=>wXAI?.GetParent(this);
-    [SpecialName] internal IEnumerable<Node> hX3e() => wXAI==null?NodeEnumerable.zXEL:wXAI.GetChildren(this);
+    [SpecialName] internal IEnumerable<Node> hX3e() => wXAI==null?NodeEnumerable.Empty:wXAI.GetChildren(this);
 
     [NotNull] public NodeLayout Layout{get=>gX3z.YXYg;internal set=>gX3z.YXYg=value;}
 
@@ -80,8 +80,8 @@ namespace zaldaNia.Layout.Graph {
       // Scans whichever list is shorter: the target's incoming edges when it has fewer of them
       // than this node has outgoing edges, otherwise this node's outgoing edges. Only edges
       // directed from this node to the target are found.
-      if(target.pX34<fX3C) { for(Edge? edge=target.OX3Z;edge!=null;edge=edge.qX5d)if(edge.sX5g==this)return edge; }
-      else { for(Edge? edge=VX3s;edge!=null;edge=edge.UXXz)if(edge.sX57==target)return edge; }
+      if(target.pX34<fX3C) { for(Edge? edge=target.OX3Z;edge!=null;edge=edge.nextLinked)if(edge.source==this)return edge; }
+      else { for(Edge? edge=VX3s;edge!=null;edge=edge.next)if(edge.target==target)return edge; }
       return null;
     }
 
@@ -98,10 +98,10 @@ namespace zaldaNia.Layout.Graph {
     }
 
     internal void CX3W(Edge edge){
-      edge.FX5W=BX36;edge.UXXz=null;if(BX36!=null)BX36.UXXz=edge;else VX3s=edge;BX36=edge;++fX3C;
+      edge.previous=BX36;edge.next=null;if(BX36!=null)BX36.next=edge;else VX3s=edge;BX36=edge;++fX3C;
     }
     internal void FX32(Edge edge){
-      edge.UXXz=VX3s;edge.FX5W=null;if(VX3s!=null)VX3s.FX5W=edge;else BX36=edge;VX3s=edge;++fX3C;
+      edge.next=VX3s;edge.previous=null;if(VX3s!=null)VX3s.previous=edge;else BX36=edge;VX3s=edge;++fX3C;
     }
 
     /// <summary>
@@ -114,27 +114,27 @@ namespace zaldaNia.Layout.Graph {
       if(position==RelativePosition.Before){
         if(reference==null)CX3W(edge);
         else if(reference==BX36)CX3W(edge);else{
-          if(BX36==null){edge.FX5W=null;edge.UXXz=null;VX3s=BX36=edge;}
+          if(BX36==null){edge.previous=null;edge.next=null;VX3s=BX36=edge;}
           else{
-            Edge neighbor=reference.UXXz;reference.UXXz=edge;edge.UXXz=neighbor;neighbor.FX5W=edge;edge.FX5W=reference;
+            Edge neighbor=reference.next;reference.next=edge;edge.next=neighbor;neighbor.previous=edge;edge.previous=reference;
           }
           ++fX3C;
         }
       }else if(reference==null)CX3W(edge);
         else if(reference==VX3s)FX32(edge);else{
-          if(BX36==null){edge.FX5W=null;edge.UXXz=null;VX3s=BX36=edge;}
+          if(BX36==null){edge.previous=null;edge.next=null;VX3s=BX36=edge;}
           else{
-            Edge neighbor=reference.FX5W;reference.FX5W=edge;edge.FX5W=neighbor;neighbor.UXXz=edge;edge.UXXz=reference;
+            Edge neighbor=reference.previous;reference.previous=edge;edge.previous=neighbor;neighbor.next=edge;edge.next=reference;
           }
           ++fX3C;
         }
     }
 
     internal void cX37(Edge edge){
-      edge.LX52=QX3B;edge.qX5d=null;if(QX3B!=null)QX3B.qX5d=edge;else OX3Z=edge;QX3B=edge;++pX34;
+      edge.previousLinked=QX3B;edge.nextLinked=null;if(QX3B!=null)QX3B.nextLinked=edge;else OX3Z=edge;QX3B=edge;++pX34;
     }
     internal void qX3X(Edge edge){
-      edge.qX5d=OX3Z;edge.LX52=null;if(OX3Z!=null)OX3Z.LX52=edge;else QX3B=edge;OX3Z=edge;++pX34;
+      edge.nextLinked=OX3Z;edge.previousLinked=null;if(OX3Z!=null)OX3Z.previousLinked=edge;else QX3B=edge;OX3Z=edge;++pX34;
     }
 
     /// <summary>
@@ -146,18 +146,18 @@ namespace zaldaNia.Layout.Graph {
         if(reference==null)cX37(edge);
         else if(reference==QX3B)cX37(edge);
         else{
-          if(QX3B==null){edge.LX52=null;edge.qX5d=null;OX3Z=QX3B=edge;}
+          if(QX3B==null){edge.previousLinked=null;edge.nextLinked=null;OX3Z=QX3B=edge;}
           else{
-            Edge neighbor=reference.qX5d;reference.qX5d=edge;edge.qX5d=neighbor;neighbor.LX52=edge;edge.LX52=reference;
+            Edge neighbor=reference.nextLinked;reference.nextLinked=edge;edge.nextLinked=neighbor;neighbor.previousLinked=edge;edge.previousLinked=reference;
           }
           ++pX34;
         }
       }else if(reference==null)cX37(edge);
         else if(reference==OX3Z)qX3X(edge);
         else{
-          if(QX3B==null){edge.LX52=null;edge.qX5d=null;OX3Z=QX3B=edge;}
+          if(QX3B==null){edge.previousLinked=null;edge.nextLinked=null;OX3Z=QX3B=edge;}
           else{
-            Edge neighbor=reference.LX52;reference.LX52=edge;edge.LX52=neighbor;neighbor.qX5d=edge;edge.qX5d=reference;
+            Edge neighbor=reference.previousLinked;reference.previousLinked=edge;edge.previousLinked=neighbor;neighbor.nextLinked=edge;edge.nextLinked=reference;
           }
           ++pX34;
         }
@@ -169,16 +169,16 @@ namespace zaldaNia.Layout.Graph {
     /// the removed edge keeps its own links.
     /// </summary>
     internal void eX3y(Edge edge){
-      if(edge!=VX3s)edge.FX5W!.UXXz=edge.UXXz;else VX3s=edge.UXXz;
-      if(edge!=BX36)edge.UXXz!.FX5W=edge.FX5W;else BX36=edge.FX5W;--fX3C;
+      if(edge!=VX3s)edge.previous!.next=edge.next;else VX3s=edge.next;
+      if(edge!=BX36)edge.next!.previous=edge.previous;else BX36=edge.previous;--fX3C;
     }
 
     /// <summary>
     /// Mirror of eX3y for the incoming list. The edge must belong to it.
     /// </summary>
     internal void xX3N(Edge edge){
-      if(edge!=OX3Z)edge.LX52!.qX5d=edge.qX5d;else OX3Z=edge.qX5d;
-      if(edge!=QX3B)edge.qX5d!.LX52=edge.LX52;else QX3B=edge.LX52;--pX34;
+      if(edge!=OX3Z)edge.previousLinked!.nextLinked=edge.nextLinked;else OX3Z=edge.nextLinked;
+      if(edge!=QX3B)edge.nextLinked!.previousLinked=edge.previousLinked;else QX3B=edge.previousLinked;--pX34;
     }
 
     /// <summary>
@@ -194,8 +194,8 @@ namespace zaldaNia.Layout.Graph {
         if (comparison(VX3s!,BX36!) > 0) {
           // Swaps the two edges: the old first becomes the last, the old second becomes the first,
           // and the outer links are cleared.
-          BX36=VX3s;VX3s=BX36.UXXz;BX36.FX5W=VX3s;VX3s.UXXz=BX36;
-          BX36.UXXz=VX3s.FX5W=null;
+          BX36=VX3s;VX3s=BX36.next;BX36.previous=VX3s;VX3s.next=BX36;
+          BX36.next=VX3s.previous=null;
         }
         return;
       }
@@ -203,21 +203,21 @@ namespace zaldaNia.Layout.Graph {
       int i = 0;
       // Copies the list in forward order. The sort then reorders the array, and the loop below
       // relinks the list in that order, setting both head and tail.
-      for (current=VX3s;current!=null;current=current.UXXz) {
+      for (current=VX3s;current!=null;current=current.next) {
         edgeArray[i] = current;
         ++i;
       }
       W3.Sh.CW2(edgeArray, 0, n,comparison);
       last=VX3s=edgeArray[0];
-      last.FX5W = null;
+      last.previous = null;
       for (i = 1; i < n; ++i) {
         current = edgeArray[i];
-        current.FX5W = last;
-        last.UXXz = current;
+        current.previous = last;
+        last.next = current;
         last = current;
       }
       BX36 = current;
-      current.UXXz = null;
+      current.next = null;
     }
 
     /// <summary>
@@ -231,30 +231,30 @@ namespace zaldaNia.Layout.Graph {
       if (pX34 == 2) {
         if (comparison(OX3Z!, QX3B!) > 0) {
           QX3B = OX3Z;
-          OX3Z = QX3B.qX5d;
-          QX3B.LX52 = OX3Z;
-          OX3Z.qX5d = QX3B;
-          QX3B.qX5d = OX3Z.LX52 = null;
+          OX3Z = QX3B.nextLinked;
+          QX3B.previousLinked = OX3Z;
+          OX3Z.nextLinked = QX3B;
+          QX3B.nextLinked = OX3Z.previousLinked = null;
         }
         return;
       }
       n = pX34;
       int i = 0;
-      for (current = OX3Z; current != null; current = current.qX5d) {
+      for (current = OX3Z; current != null; current = current.nextLinked) {
         edgeArray[i] = current;
         ++i;
       }
       W3.Sh.CW2(edgeArray, 0, n, comparison);
       last = OX3Z = edgeArray[0];
-      last.LX52 = null;
+      last.previousLinked = null;
       for (i = 1; i < n; ++i) {
         current = edgeArray[i];
-        current.LX52 = last;
-        last.qX5d = current;
+        current.previousLinked = last;
+        last.nextLinked = current;
         last = current;
       }
       QX3B = current;
-      current.qX5d = null;
+      current.nextLinked = null;
     }
 
     // enumerables for first/last adjacent edges/nodes
@@ -275,7 +275,7 @@ namespace zaldaNia.Layout.Graph {
     internal NodeLabel jX3A(double width, double height) {
       // Negative widths and heights are clamped to 0.
       NodeLabel nodeLabel = new NodeLabel(this, new W3.VXYD(null, null, null, 0, -1), new SizeD(Math.Max(0, width), Math.Max(0, height)));
-      gX3z.NXY7.VXEd(nodeLabel);
+      gX3z.NXY7.Append(nodeLabel);
       return nodeLabel;
     }
     internal NodeLabel rX3E([NotNull] IOrientedRectangle rectangle) {
@@ -283,7 +283,7 @@ namespace zaldaNia.Layout.Graph {
       // Layout.
       IOrientedRectangle box = rectangle.IXwg();
       NodeLabel nodeLabel=new NodeLabel(this, W3.VXYD.vXYT(Layout, box), box.GetSize());
-      gX3z.NXY7.VXEd(nodeLabel);
+      gX3z.NXY7.Append(nodeLabel);
       return nodeLabel;
     }
     /// <summary>
@@ -292,17 +292,17 @@ namespace zaldaNia.Layout.Graph {
     /// </summary>
     internal void UX33([NotNull] NodeLabel label){
       NodeLabel other=(NodeLabel)label.TXA6;
-      if (other == null || other.Owner != this) gX3z.NXY7.VXEd(label);
-      else gX3z.NXY7.sXE2(label,other,RelativePosition.Before);
+      if (other == null || other.Owner != this) gX3z.NXY7.Append(label);
+      else gX3z.NXY7.Insert(label,other,RelativePosition.Before);
       label.Owner=this;
     }
     internal void WX3Y(NodeLabel label){
       // Labels owned by another node, or by none, are left alone.
       if (label.Owner != this) return;
-      gX3z.NXY7.XXE5(label);
+      gX3z.NXY7.Remove(label);
       label.Owner = null;
     }
-    internal void jX31()=>gX3z.NXY7.VXEN();
+    internal void jX31()=>gX3z.NXY7.Clear();
 
     /// <summary>
     /// Only forgets the lists and counts. The edges themselves are not unlinked.
@@ -348,15 +348,15 @@ namespace zaldaNia.Layout.Graph {
       public CursorAll(Node node) { this.node=node;ToFirst();}
       public void Next() {
         if (!inIncoming) {
-          currentEdge=currentEdge!.UXXz;
+          currentEdge=currentEdge!.next;
           if(currentEdge==null){currentEdge=node.OX3Z;inIncoming=true;}
-        }else currentEdge=currentEdge.qX5d;
+        }else currentEdge=currentEdge.nextLinked;
       }
       public void Previous() {
         if(inIncoming){
-          currentEdge=currentEdge!.LX52;
+          currentEdge=currentEdge!.previousLinked;
           if(currentEdge==null){currentEdge=node.BX36;inIncoming=false;}
-        }else currentEdge=currentEdge.FX5W;
+        }else currentEdge=currentEdge.previous;
       }
       public void ToFirst() {
         currentEdge=node.VX3s;
@@ -383,8 +383,8 @@ namespace zaldaNia.Layout.Graph {
       /// </summary>
       internal CursorSOE(Node node,Edge? start=null){this.node=node;currentEdge=start??node.VX3s;}
       public bool Ok => currentEdge != null;
-      public void Next() { currentEdge=currentEdge!.UXXz; }
-      public void Previous() { currentEdge=currentEdge!.FX5W; }
+      public void Next() { currentEdge=currentEdge!.next; }
+      public void Previous() { currentEdge=currentEdge!.previous; }
       public void ToFirst() { currentEdge=node.VX3s; }
       public void ToLast() { currentEdge=node.BX36; }
       public int Count => node.fX3C;
@@ -399,8 +399,8 @@ namespace zaldaNia.Layout.Graph {
       /// </summary>
       public CursorSIE(Node node,Edge? start=null){this.node=node;currentEdge=start??node.OX3Z;}
       public bool Ok => currentEdge != null;
-      public void Next() { currentEdge=currentEdge!.qX5d; }
-      public void Previous() { currentEdge=currentEdge!.LX52; }
+      public void Next() { currentEdge=currentEdge!.nextLinked; }
+      public void Previous() { currentEdge=currentEdge!.previousLinked; }
       public void ToFirst() { currentEdge=node.OX3Z; }
       public void ToLast() { currentEdge=node.QX3B; }
       public int Count => node.pX34;
@@ -423,7 +423,7 @@ namespace zaldaNia.Layout.Graph {
     }
 
     private sealed class CursorInNodes : ICursor<Node> {
-      public Node Current => edges.currentEdge!.sX5g;
+      public Node Current => edges.currentEdge!.source;
       public CursorInNodes(Node node) { edges=new CursorSIE(node); }
       public bool Ok => edges.Ok;
       public void Next() { edges.Next(); }
@@ -435,7 +435,7 @@ namespace zaldaNia.Layout.Graph {
     }
 
     private sealed class CursorOutNodes : ICursor<Node> {
-      public Node Current => edges.currentEdge!.sX57;
+      public Node Current => edges.currentEdge!.target;
       public CursorOutNodes(Node node) { edges=new CursorSOE(node); }
       public bool Ok => edges.Ok;
       public void Next() { edges.Next(); }
@@ -487,9 +487,9 @@ namespace zaldaNia.Layout.Graph {
 
         public void Reset() { edges.Reset(); }
 
-        public Node Current => edges.Current?.sX5g!;
+        public Node Current => edges.Current?.source!;
 
-        Object IEnumerator.Current => edges.Current?.sX5g!;
+        Object IEnumerator.Current => edges.Current?.source!;
       }
     }
 
@@ -581,9 +581,9 @@ namespace zaldaNia.Layout.Graph {
 
         public void Reset() { edges.Reset(); }
 
-        public Node Current => edges.Current?.sX57!;
+        public Node Current => edges.Current?.target!;
 
-        Object IEnumerator.Current => edges.Current?.sX57!;
+        Object IEnumerator.Current => edges.Current?.target!;
 
         private readonly IEnumerator<Edge> edges;
       }
@@ -648,10 +648,10 @@ namespace zaldaNia.Layout.Graph {
           }
           if (Current != null) {
             if (inIncoming) {
-              Current = Current.qX5d;
+              Current = Current.nextLinked;
               return Current != null;
             }
-            Current = Current.UXXz;
+            Current = Current.next;
             if (Current == null) {
               inIncoming = true;
               Current = node.OX3Z;
@@ -684,7 +684,7 @@ namespace zaldaNia.Layout.Graph {
       public Edge? this[int i] {
         get {
           // Out-of-range indices, including negative ones, return null rather than throwing.
-          if (i >= 0 && i < Count) return LinkedItemEnumerableExtensions.mmY<Edge>(this, i);
+          if (i >= 0 && i < Count) return LinkedItemEnumerableExtensions.GetAt<Edge>(this, i);
           return null;
         }
       }
@@ -703,17 +703,17 @@ namespace zaldaNia.Layout.Graph {
       public Edge? Last => !isIncoming?owner.BX36:owner.QX3B;
 
       public Edge? GetNext(Edge edge) {
-        if(!isIncoming)return edge?.UXXz;
-        return edge?.qX5d;
+        if(!isIncoming)return edge?.next;
+        return edge?.nextLinked;
       }
 
       public Edge? GetPrevious(Edge edge) {
-        if(!isIncoming)return edge?.FX5W;
-        return edge?.LX52;
+        if(!isIncoming)return edge?.previous;
+        return edge?.previousLinked;
       }
 
       public IEnumerator<Edge> GetEnumerator() {
-        return new W3.cml<Edge>(this);
+        return new zaldaNia.Utils.Collections.LinkedItemEnumerator<Edge>(this);
       }
 
       IEnumerator IEnumerable.GetEnumerator() {
@@ -736,6 +736,6 @@ namespace zaldaNia.Layout.Graph {
         /// A single shared instance with an empty label enumerable, used by every node built while
         /// graph.zXLQ() holds.
         /// </summary>
-        internal static readonly NodeData bXYW = new NodeData(){YXYg = new NodeLayout(0,0,30,30),NXY7 = NodeLabelEnumerable.zXEL};
+        internal static readonly NodeData bXYW = new NodeData(){YXYg = new NodeLayout(0,0,30,30),NXY7 = NodeLabelEnumerable.Empty};
     }
 }

@@ -2,6 +2,7 @@ using zaldaNia.Analysis;
 using zaldaNia.Annotations;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
+using W3;
 using YNodeList = zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>;
 
 namespace zaldaNia.Layout.Hierarchical

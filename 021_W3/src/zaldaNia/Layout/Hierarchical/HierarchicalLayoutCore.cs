@@ -9,6 +9,7 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Grid;
 using zaldaNia.Layout.Internal;
 using zaldaNia.Utils;
+using W3;
 
 namespace zaldaNia.Layout.Hierarchical
 {

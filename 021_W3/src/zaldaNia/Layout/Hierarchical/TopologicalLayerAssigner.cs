@@ -2,6 +2,7 @@ using System;
 using zaldaNia.Annotations;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
+using W3;
 
 namespace zaldaNia.Layout.Hierarchical
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using zaldaNia.Layout;
 using zaldaNia.Layout.Router;
 using zaldaNia.Utils;
+using W3;
 
 namespace zaldaNia.Layout.Internal {
 /// <summary>

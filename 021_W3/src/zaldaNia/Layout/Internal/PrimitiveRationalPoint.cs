@@ -1,5 +1,6 @@
 using System;
 using zaldaNia.Annotations;
+using W3;
 
 namespace zaldaNia.Layout.Internal
 {

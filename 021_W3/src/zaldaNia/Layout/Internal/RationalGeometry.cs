@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using zaldaNia.Annotations;
 using zaldaNia.Geometry;
+using W3;
 
 namespace zaldaNia.Layout.Internal
 {

@@ -6,6 +6,7 @@ using zaldaNia.Geometry;
 using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
+using OBNOTO;
 
 namespace zaldaNia.Layout.Organic
 {

@@ -10,6 +10,7 @@ using zaldaNia.Layout.Hierarchical;
 using zaldaNia.Layout.Organic;
 using zaldaNia.Layout.Orthogonal;
 using zaldaNia.Utils;
+using W3;
 
 namespace zaldaNia.Layout.Partial
 {

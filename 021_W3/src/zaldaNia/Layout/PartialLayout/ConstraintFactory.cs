@@ -6,7 +6,7 @@ using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 
-namespace zaldaNia.Layout.PartialLayout
+namespace zaldaNia.Layout.Partial
 {
   /// <summary>
   /// Stores constraints as initializers and replays them onto a PartialLayout during SetupLayout.

@@ -2,6 +2,7 @@ using System;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Grid;
 using zaldaNia.Utils;
+using W3;
 
 namespace zaldaNia.Layout.Router
 {

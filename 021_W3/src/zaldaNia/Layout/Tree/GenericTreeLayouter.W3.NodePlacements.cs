@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
+using W3;
 
 namespace zaldaNia.Layout.Tree {
 internal class VerticalLeafsPlacement : SubtreePlacement {

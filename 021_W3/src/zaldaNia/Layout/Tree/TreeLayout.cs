@@ -9,6 +9,7 @@ using zaldaNia.Layout.Internal;
 using zaldaNia.Layout.Labeling;
 using zaldaNia.Layout.Router;
 using zaldaNia.Utils;
+using W3;
 
 namespace zaldaNia.Layout.Tree
 {

@@ -133,7 +133,7 @@ namespace zaldaNia.Utils.Collections
       get
       {
         // An index out of range returns default(T) instead of throwing.
-        return index < 0 || index >= this.ItemCount ? default (T) : LinkedItemEnumerableExtensions.GetAt<T>((zaldaNia.Utils.ILinkedItemEnumerable<T>) this, index);
+        return index < 0 || index >= this.ItemCount ? default (T) : LinkedItemEnumerableExtensions.GetAt<T>(this, index);
       }
     }
 

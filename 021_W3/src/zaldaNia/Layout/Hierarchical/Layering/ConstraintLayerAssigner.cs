@@ -3,6 +3,7 @@ using zaldaNia.Analysis;
 using zaldaNia.Utils;
 using zaldaNia.Layout.Graph;
 using System.Collections.Generic;
+using W3;
 
 namespace zaldaNia.Layout.Hierarchical.Layering
 {

@@ -4,6 +4,7 @@ using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Router;
 using zaldaNia.Utils;
+using W3;
 
 namespace zaldaNia.Layout.Router.Octilinear
 {

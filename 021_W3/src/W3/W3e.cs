@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+
+namespace W3
+{
+  /// <summary>
+  /// An array list with the library's internal method names next to those of <see cref="List{T}"/>.
+  /// </summary>
+  internal class W3e<T> : List<T>
+  {
+    public W3e()
+    {
+    }
+
+    public W3e(int capacity) : base(capacity)
+    {
+    }
+
+    public W3e(IEnumerable<T> items) : base(items)
+    {
+    }
+
+    /// <summary>Gets the element at the index.</summary>
+    public T G39(int index) => this[index];
+
+    /// <summary>Gets the number of elements.</summary>
+    public int S3H() => Count;
+
+    /// <summary>Appends the element.</summary>
+    public bool K3x(T item)
+    {
+      Add(item);
+      return true;
+    }
+
+    /// <summary>Whether the list is empty.</summary>
+    public bool q3k() => Count == 0;
+
+    /// <summary>Removes all elements.</summary>
+    public void k3i() => Clear();
+
+    /// <summary>An enumerator over the elements.</summary>
+    public Enumerator L3U() => GetEnumerator();
+
+    /// <summary>Removes the element.</summary>
+    public bool z3r(T item) => Remove(item);
+
+    /// <summary>Replaces the element at the index and returns the one that stood there.</summary>
+    public T v3w(int index, T item)
+    {
+      T old = this[index];
+      this[index] = item;
+      return old;
+    }
+
+    /// <summary>Appends all elements of the sequence.</summary>
+    public bool w3P(IEnumerable<T> items)
+    {
+      int count = Count;
+      AddRange(items);
+      return Count != count;
+    }
+
+    /// <summary>Sorts the elements stably with the comparison.</summary>
+    public void C3T(Comparison<T> comparison)
+    {
+      // List.Sort is not stable; ties keep their order through the original index.
+      var indexed = new List<KeyValuePair<int, T>>(Count);
+      for (int i = 0; i < Count; i++)
+      {
+        indexed.Add(new KeyValuePair<int, T>(i, this[i]));
+      }
+      indexed.Sort((a, b) =>
+      {
+        int c = comparison(a.Value, b.Value);
+        return c != 0 ? c : a.Key.CompareTo(b.Key);
+      });
+      for (int i = 0; i < Count; i++)
+      {
+        this[i] = indexed[i].Value;
+      }
+    }
+
+    /// <summary>Sorts the elements stably with the comparer.</summary>
+    public void C3T(IComparer<T> comparer) => C3T(comparer.Compare);
+  }
+}

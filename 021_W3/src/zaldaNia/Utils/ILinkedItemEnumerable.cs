@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+using zaldaNia.Annotations;
+
+namespace zaldaNia.Utils
+{
+  /// <summary>
+  /// A sequence of linked items that knows its size and ends, and gives a cursor over them.
+  /// </summary>
+  public interface ILinkedItemEnumerable<T> : IEnumerable<T>
+  {
+    /// <summary>The number of items.</summary>
+    int Count { get; }
+
+    /// <summary>The first item, or the default when the sequence is empty.</summary>
+    [CanBeNull]
+    T First { get; }
+
+    /// <summary>The last item, or the default when the sequence is empty.</summary>
+    [CanBeNull]
+    T Last { get; }
+
+    /// <summary>The item at the index.</summary>
+    T this[int index] { get; }
+
+    /// <summary>A cursor that starts at the first item.</summary>
+    [NotNull]
+    ICursor<T> GetCursor();
+  }
+}
