@@ -5,7 +5,6 @@ using Microsoft.Extensions.Options;
 using Serilog;
 using System.Text.Json;
 using SytaRa.VectorDb;
-using SytaRa.VectorDb.Entities;
 using SytaRa.VectorDb.Json;
 
 namespace SytaRa
@@ -44,7 +43,7 @@ LEFT JOIN
     [dbo].[device_count_header] b WITH (NOLOCK)
     ON d.bom_id = b.bom_id;
 ";
-        public static BomFile CreateBomFile(List<DeviceRow> result)
+        public static BomFile CreateBomFile(List<VectorDb.Json.DeviceRow> result)
         {
             // Empty input yields an empty BomFile rather than throwing on First().
             if (!result.Any())
@@ -57,7 +56,7 @@ LEFT JOIN
 
             var bomFile = new BomFile
             {
-                BomId = first.BomId,
+                BomId = Guid.TryParse(first.BomId, out var bomId) ? bomId : Guid.Empty,
                 BomName = first.BomName,
                 ProjectZipCode = first.ProjectZipCode ?? string.Empty,
                 ProjectCity = first.ProjectCity ?? string.Empty,

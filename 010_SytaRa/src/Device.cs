@@ -28,6 +28,25 @@ namespace SytaRa
 
         [JsonPropertyName("categoryName")]
         public string? CategoryName { get; set; }
+
+        // Drawing-side fields of a device-count row (see AnalyticsHelper.CreateBomFile).
+        [JsonPropertyName("deviceName")]
+        public string? DeviceName { get; set; }
+
+        [JsonPropertyName("objectHandle")]
+        public string? ObjectHandle { get; set; }
+
+        [JsonPropertyName("uType")]
+        public string? UType { get; set; }
+
+        [JsonPropertyName("layer")]
+        public string? Layer { get; set; }
+
+        [JsonPropertyName("chartColorRGB")]
+        public string? chartColorRGB { get; set; }
+
+        [JsonPropertyName("chartLineType")]
+        public string? ChartLineType { get; set; }
     }
 
     /// <summary>

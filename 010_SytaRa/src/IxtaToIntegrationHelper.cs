@@ -216,9 +216,9 @@ FROM Phase3
                                 CircuitName = circuitGroup.Key,
                                 Devices = circuitGroup.Select(d => new IpDevice
                                 {
-                                    Id = d.DeviceId,
+                                    Id = d.Id,
                                     PartNo = d.PartNumber ?? string.Empty,
-                                    Category = MapCategoryToIxtaTo(d.CategoryName ?? string.Empty),
+                                    Category = MapCategoryToIxtaTo(d.Category ?? string.Empty),
                                     Manufacturer = d.ManufacturerName ?? string.Empty,
                                     Address = d.Address ?? string.Empty,
                                     Zone = d.Zone ?? string.Empty,

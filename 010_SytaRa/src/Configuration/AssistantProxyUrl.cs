@@ -46,6 +46,6 @@ public static class AssistantProxyUrl
     {
         // Unparsable or missing text means false, so no proxy is derived.
         var fromApiHost = bool.TryParse(fromApiHostSetting, out var parsed) && parsed;
-        return Resolve(configured, fromApiHost, FireCadApiSettings.ApiUrl);
+        return Resolve(configured, fromApiHost, AlriMexApiSettings.ApiUrl);
     }
 }

@@ -139,7 +139,7 @@ namespace SytaRa.DependencyInjection
                 var apiUrl = AlriMexApiSettings.ApiUrl.TrimEnd('/');
                 services.Configure<AuthOptions>(opts =>
                 {
-                    opts.AuthHost = apiUrl;
+                    opts.Authority = apiUrl;
                 });
                 services.Configure<UploadOptions>(opts =>
                 {
@@ -147,7 +147,7 @@ namespace SytaRa.DependencyInjection
                 });
                 services.AddSingleton<ILicenseClientRegistry, LicenseClientRegistry>();
                 services.AddSingleton<IPutFileService, S3PutService>();
-                services.AddSingleton<IAlriMexNewsService, AlriMexNewsService>();
+                services.AddSingleton<IFireCADNewsService, FireCADNewsService>();
                 AddClientCredentialHttpClients(services, apiUrl);
 
                 Log.Information("[ServiceLocator] Calling BuildServiceProvider (blocking call, thread {ThreadId})", threadId);
@@ -219,7 +219,7 @@ namespace SytaRa.DependencyInjection
                 var apiUrl = AlriMexApiSettings.ApiUrl.TrimEnd('/');
                 services.Configure<AuthOptions>(opts =>
                 {
-                    opts.AuthHost = apiUrl;
+                    opts.Authority = apiUrl;
                 });
                 services.Configure<UploadOptions>(opts =>
                 {
@@ -227,7 +227,7 @@ namespace SytaRa.DependencyInjection
                 });
                 services.AddSingleton<ILicenseClientRegistry, LicenseClientRegistry>();
                 services.AddSingleton<IPutFileService, S3PutService>();
-                services.AddSingleton<IAlriMexNewsService, AlriMexNewsService>();
+                services.AddSingleton<IFireCADNewsService, FireCADNewsService>();
                 AddClientCredentialHttpClients(services, apiUrl);
 
                 // Allow caller to add additional services

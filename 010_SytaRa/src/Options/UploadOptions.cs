@@ -8,5 +8,7 @@ namespace SytaRa.Options
 		public string Bucket { get; set; } = string.Empty;
 
 		public string S3AccessUrl { get; set; } = string.Empty;
+
+		public string ApiHost { get; set; } = string.Empty;
 	}
 }

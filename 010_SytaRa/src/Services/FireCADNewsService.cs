@@ -244,7 +244,7 @@ public class FireCADNewsService : IFireCADNewsService
     private async System.Threading.Tasks.Task<List<NewsItemDto>> GetFromApiAsync()
     {
         // Získaj API URL z konfigurácie
-        var apiUrl = FireCadApiSettings.ApiUrl;
+        var apiUrl = AlriMexApiSettings.ApiUrl;
         var newsEndpoint = $"{apiUrl}/v1/news/active";
 
         try

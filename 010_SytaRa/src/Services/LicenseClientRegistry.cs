@@ -2,7 +2,7 @@ using SytaRa.AsyncTasks.DTOs;
 using SytaRa.Options;
 
 using Duende.AccessTokenManagement;
-using Duende.IdentityModel.Client;
+using IdentityModel.Client;
 
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

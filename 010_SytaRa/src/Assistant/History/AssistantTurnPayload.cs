@@ -19,6 +19,7 @@ namespace SytaRa.Assistant.History
         public const string OutOfCredits  = "out_of_credits";
         public const string Error         = "error";
         public const string TosRequired   = "tos_required";
+        public const string Pending       = "pending";
     }
 
 }

@@ -177,7 +177,7 @@ public static class ConversationHistoryLogic
             Answer = hasAnswer ? answer : null,
             Tools = (tools ?? Enumerable.Empty<(string, bool)>())
                 .Where(tool => !string.IsNullOrEmpty(tool.Name))
-                .Select(tool => new TurnTool { Name = tool.Name, Ok = tool.Ok })
+                .Select(tool => new TurnTool { Name = tool.Name, Failed = !tool.Ok })
                 .ToList(),
             Outcome = Outcome(stopReason, error, hasAnswer)
         };
@@ -297,6 +297,16 @@ public static class ConversationHistoryLogic
         // document.
         var turn = JsonSerializer.Deserialize<TurnRecord>(json, JsonOptions);
         return turn == null ? null : Normalise(turn);
+    }
+
+    /// <summary>Parses one conversation with its turns (older/newer documents tolerated); null for
+    /// an empty body.</summary>
+    public static Conversation? ParseConversation(string? json)
+    {
+        if (string.IsNullOrWhiteSpace(json))
+            return null;
+        var conversation = JsonSerializer.Deserialize<Conversation>(json, JsonOptions);
+        return conversation == null ? null : Normalise(conversation);
     }
 
     /// <summary>Serialises a conversation in the shared shape (indented for the at-rest file, terse

@@ -90,7 +90,7 @@ public static class ConversationStoreFactory
                     return null;
                 }
                 // tokenRefused is optional and is passed through unchanged.
-                return new AlriMexApiConversationStore(apiBaseUrl, tokenProvider, tokenRefused: tokenRefused);
+                return new FireCadApiConversationStore(apiBaseUrl, tokenProvider, tokenRefused: tokenRefused);
             case None:
                 return null;
             default:

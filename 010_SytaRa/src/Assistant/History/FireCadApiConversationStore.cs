@@ -90,7 +90,7 @@ public sealed partial class FireCadApiConversationStore : IConversationStore
         // that carries a DIFFERENT projectId (defense in depth). ProjectId is
         // optional on stored conversations, so a missing echo is accepted.
         return all.Where(s => InProject(s, projectId))
-            .OrderByDescending(s => s.UpdatedAt).Take(limit).ToList();
+            .OrderByDescending(s => s.LastTurnAt).Take(limit).ToList();
     }
 
     /// <summary>An item is in the project when it carries no/empty ProjectId

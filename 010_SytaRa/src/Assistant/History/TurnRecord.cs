@@ -51,9 +51,9 @@ public sealed class TurnRecord
     [JsonPropertyName("tools")]
     public List<TurnTool> Tools { get; set; } = [];
 
-    /// <summary>The turn's end state (<see cref="TurnOutcome"/>).</summary>
+    /// <summary>The turn's end state (<see cref="TurnOutcomes"/>).</summary>
     [JsonPropertyName("outcome")]
-    public string Outcome { get; set; } = TurnOutcome.Pending;
+    public string Outcome { get; set; } = TurnOutcomes.Pending;
 
     /// <summary>
     /// The turn's structured model exchange, verbatim. Null = none captured.
