@@ -31,17 +31,3 @@ public interface ISegmentLabelGenerator
 }
 #endregion
 
-/// <summary>
-/// Kind of override applied to a segment label.
-/// </summary>
-public enum SegmentLabelOverrideKind
-{
-    /// <summary>
-    /// None is the zero value, so an unset override kind means no override. Append new kinds at the
-    /// end so stored or serialized values keep their meaning.
-    /// </summary>
-    None,
-    PlainText,
-    Fill,
-    PerCircuit
-}
