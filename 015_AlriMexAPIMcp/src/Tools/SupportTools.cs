@@ -20,7 +20,7 @@ public static class SupportTools
         "article", "release_note", "rule", "answer",
     };
 
-    [McpServerTool(Name = "firecad_support_search", ReadOnly = true, Idempotent = true), Description(
+    [McpServerTool(Name = KnowledgeToolNames.SupportSearch, ReadOnly = true, Idempotent = true), Description(
         "Search FireCAD support knowledge: Help Center articles, release notes, support rules verified " +
         "against the product, and past support answers. Returns ranked hits, each with its source to " +
         "cite. Use for any 'how does FireCAD ...', 'why did FireCAD ...', 'is there a way to ...' "
@@ -107,12 +107,12 @@ public static class SupportTools
             report.AppendLine();
         }
 
-        report.AppendLine("For an article's steps, call firecad_how_to with its command or title. " +
+        report.AppendLine("For an article's steps, call alrimex_how_to with its command or title. " +
                           "Quote briefly and cite; do not reproduce the knowledge base.");
         return report.ToString();
     }
 
-    [McpServerTool(Name = "firecad_how_to", ReadOnly = true, Idempotent = true), Description(
+    [McpServerTool(Name = KnowledgeToolNames.HowTo, ReadOnly = true, Idempotent = true), Description(
         "Step-by-step for a FireCAD command or workflow from the Help Center, with the article link. "
         + "Accepts a command name (ATCONNECT, atupdate_project, 'Update Project') or a task ('connect "
         + "devices to a circuit', 'set a panel name').")]
@@ -144,7 +144,7 @@ public static class SupportTools
             if (hits.Count == 0)
             {
                 return
-                    $"No Help Center article matches \"{query}\". Try firecad_support_search, which also " +
+                    $"No Help Center article matches \"{query}\". Try alrimex_support_search, which also " +
                     "covers rules and past answers.";
             }
 
@@ -191,7 +191,7 @@ public static class SupportTools
         return report.ToString();
     }
 
-    [McpServerTool(Name = "firecad_whats_new", ReadOnly = true, Idempotent = true), Description(
+    [McpServerTool(Name = KnowledgeToolNames.WhatsNew, ReadOnly = true, Idempotent = true), Description(
         "What changed in FireCAD releases. With no arguments lists every release with its date and feature " +
         "headings. With a query ('branch numbers', 'Submittal Builder', 'address quantity') returns the " +
         "release(s) that mention it, so you can tell whether a fix or feature is in a given build. "
@@ -236,7 +236,7 @@ public static class SupportTools
             }
 
             report.AppendLine();
-            report.AppendLine("Call again with a query to read the matching section, or firecad_how_to for the " +
+            report.AppendLine("Call again with a query to read the matching section, or alrimex_how_to for the " +
                               "command an item introduced.");
             return report.ToString();
         }
@@ -266,7 +266,7 @@ public static class SupportTools
         {
             return
                 $"No release note mentions \"{query}\"" + (since_date is null ? "." : $" on or after {since_date}.") +
-                " It may predate the notes we carry, or may not have shipped; firecad_support_search over " +
+                " It may predate the notes we carry, or may not have shipped; alrimex_support_search over " +
                 "rules and answers may still know the current behavior.";
         }
 
