@@ -89,7 +89,7 @@ internal static class SinkLoggerFactory
             try
             {
                 // The formatter runs inside the try, so a throwing formatter is swallowed too.
-                _sink(logLevel, _category, formatter(state, exception), exception);
+                _sink((AssistantLogLevel)logLevel, _category, formatter(state, exception), exception);
             }
             catch (Exception)
             {

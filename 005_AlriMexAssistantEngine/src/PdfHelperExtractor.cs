@@ -96,7 +96,7 @@ internal sealed class PdfHelperExtractor
 
         // The slot is not waited for: with both slots taken the answer is Busy at once, and
         // nothing is released, since nothing was taken.
-        if (!_slots.Wait(0)) return new PdfExtractResult([], 0, PdfExtractStop.Busy);
+        if (!_slots.Wait(0)) return new PdfExtractResult([], 0, PdfExtractStop.Busy, false);
 
         Process? process = null;
         // Set on every path where no child is left running. A failed start counts, because it took
@@ -184,7 +184,7 @@ internal sealed class PdfHelperExtractor
                     return PdfExtractResult.Unreadable;
                 }
                 _log?.LogWarning("PDF text helper did not finish in {Timeout} and was killed; the file is not sent", limits.Timeout);
-                return new PdfExtractResult([], 0, PdfExtractStop.Timeout);
+                return new PdfExtractResult([], 0, PdfExtractStop.Timeout, false);
             }
 
             // The child has exited. Its output may still be in the pipe, so the reader is given what is left of the
@@ -410,7 +410,7 @@ internal sealed class PdfHelperExtractor
     private static bool StartsWithReadyLine(MemoryStream buffer)
     {
         string opening = Encoding.UTF8.GetString(buffer.GetBuffer(), 0, (int)Math.Min(buffer.Length, 64));
-        return PdfHelperProtocol.OpensWithReady(opening, readyToLeave: false);
+        return PdfHelperProtocol.OpensWithReady(opening, finished: false);
     }
 
     /// <summary>

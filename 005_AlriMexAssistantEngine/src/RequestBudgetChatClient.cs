@@ -186,7 +186,7 @@ internal sealed class RequestBudgetChatClient : DelegatingChatClient
 		if (data.MediaType.Equals("application/pdf", StringComparison.OrdinalIgnoreCase)
 			&& data.Name is { Length: > 0 } earlierName)
 			return $"[{earlierName} ({size} PDF) was attached to an earlier question and is not sent again. " +
-				$"To read it again, call {ReadAttachmentTool.ToolName} with file_name \"{earlierName}\".]";
+				$"To read it again, call {AttachmentReader.ToolName} with file_name \"{earlierName}\".]";
 		return data.MediaType.StartsWith("image/", StringComparison.OrdinalIgnoreCase)
 			? "[An image (" + size + ") attached to an earlier question is not sent again. If you need it, ask the user to attach it again.]"
 			: $"[A {data.MediaType} file ({size}) attached to an earlier question is not sent again. If you need it, ask the user to attach it again.]";
@@ -202,7 +202,7 @@ internal sealed class RequestBudgetChatClient : DelegatingChatClient
 		if (data.MediaType.Equals("application/pdf", StringComparison.OrdinalIgnoreCase)
 			&& data.Name is { Length: > 0 } name)
 			return $"[{name} ({size} PDF) was sent earlier in this conversation and is not sent again, to keep the request within its size limit. " +
-				$"To read it again, call {ReadAttachmentTool.ToolName} with file_name \"{name}\".]";
+				$"To read it again, call {AttachmentReader.ToolName} with file_name \"{name}\".]";
 		return data.MediaType.StartsWith("image/", StringComparison.OrdinalIgnoreCase)
 			? "[An image (" + size + ") shown earlier in this conversation is not sent again, to keep the request within its size limit. Take a new one if you need it.]"
 			: $"[A {data.MediaType} file ({size}) sent earlier in this conversation is not sent again, to keep the request within its size limit.]";

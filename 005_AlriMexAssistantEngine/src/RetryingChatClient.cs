@@ -180,7 +180,7 @@ internal sealed partial class RetryingChatClient : DelegatingChatClient
             if (current is OperationCanceledException)
                 return false;
             if (current is AnthropicSseException sse)
-                return sse.ErrorType is null or ErrorType.Overloaded or ErrorType.ApiError or ErrorType.GatewayTimeout;
+                return sse.ErrorType is null or ErrorType.OverloadedError or ErrorType.ApiError or ErrorType.TimeoutError;
             if (current is AnthropicApiException api)
                 return api.StatusCode is >= HttpStatusCode.InternalServerError or HttpStatusCode.RequestTimeout;
             // A dead CONNECTION is an outage too — there is nothing wrong with the message.
@@ -234,7 +234,7 @@ internal sealed partial class RetryingChatClient : DelegatingChatClient
         for (Exception? current = ex; current is not null; current = current.InnerException)
         {
             if (current is AnthropicSseException sse)
-                return sse.ErrorType is ErrorType.Overloaded ? "the AI service is overloaded" : "the AI service stopped mid-answer";
+                return sse.ErrorType is ErrorType.OverloadedError ? "the AI service is overloaded" : "the AI service stopped mid-answer";
             if (current is AnthropicApiException api)
                 return api.StatusCode == (HttpStatusCode)529 ? "the AI service is overloaded" : $"the AI service returned an error ({(int)api.StatusCode})";
             if (current is AnthropicIOException or HttpRequestException or System.IO.IOException)

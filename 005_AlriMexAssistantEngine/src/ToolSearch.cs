@@ -1,3 +1,4 @@
+using AlriMex.Assistant.Contract;
 using System.Runtime.CompilerServices;
 using Anthropic.Models.Beta.Messages;
 using Microsoft.Extensions.AI;
@@ -55,7 +56,7 @@ internal static class ToolSearch
     {
         return new BetaToolUnion(new BetaToolSearchToolBm25_20251119()
         {
-            Type = BetaToolSearchToolBm25_20251119Type.ToolSearchToolBm2520251119,
+            Type = BetaToolSearchToolBm25_20251119Type.ToolSearchToolBm25_20251119,
         }).AsAITool();
     }
 

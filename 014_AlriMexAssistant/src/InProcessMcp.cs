@@ -73,7 +73,7 @@ public sealed class InProcessMcp : IAsyncDisposable
         // Registered after LicenseGate, on which its construction may depend when resolved.
         services.AddSingleton<AlriMex.Bridge.Project.HostedCatalog>();
         // Code corpus, optional.
-        AlriMex.API.Mcp.KnowledgeServices.AddFireCadKnowledge(services, options.CorpusPath, new AlriMex.API.Mcp.KnowledgeBudget(8, 200));
+        AlriMex.API.Mcp.KnowledgeServices.AddAlriMexKnowledge(services, options.CorpusPath, new AlriMex.API.Mcp.KnowledgeBudget(8, 200));
         // Runs after the built-in registrations and before AddMcpServer, so a host registration of
         // the same service type is added later and wins single-instance resolution.
         options.ConfigureServices?.Invoke(services);
