@@ -11,6 +11,7 @@ using jalnenex.master.Enums;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.Win32;
 using UserControl = System.Windows.Controls.UserControl;
+using ConnectionType = jalnenex.master.Classes.ConnectionType;
 
 namespace jalnenex.master.Controls
 {
