@@ -107,7 +107,7 @@ namespace W3
 					try
 					{
 						// Same fast path as the node mapper, but with the edge index.
-						return values[edge.BXXZ()];
+						return values[edge.RawIndex];
 					}
 					catch (NullReferenceException)
 					{
@@ -126,7 +126,7 @@ namespace W3
 				{
 					try
 					{
-						values[edge.BXXZ()] = value;
+						values[edge.RawIndex] = value;
 					}
 					catch (NullReferenceException)
 					{

@@ -65,7 +65,7 @@ namespace W3
 				W3e<OrientedRectangle> w3e = new W3e<OrientedRectangle>();
 				foreach (RQQ<DiscreteNodeLabelPositions> rqq in list)
 				{
-					w3e.K3x(rqq.vQj);
+					w3e.K3x((OrientedRectangle) rqq.vQj);
 				}
 				// With several enabled positions the choice depends only on the center of the
 				// bounds, not on their size or orientation.

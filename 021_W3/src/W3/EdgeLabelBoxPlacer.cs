@@ -81,7 +81,7 @@ namespace W3
     }
 
     [NotNull]
-    internal OrientedRectangle GetLabelBox([NotNull] ISize labelSize, [NotNull] VX55 edgeLayout, [NotNull] NodeLayout sourceLayout, [NotNull] NodeLayout targetLayout, DiscreteEdgeLabelPositions position)
+    internal OrientedRectangle GetLabelBox([NotNull] ISize labelSize, [NotNull] EdgeAuxData edgeLayout, [NotNull] NodeLayout sourceLayout, [NotNull] NodeLayout targetLayout, DiscreteEdgeLabelPositions position)
     {
       OrientedRectangle labelBox;
       PointD[] path;
@@ -100,7 +100,7 @@ namespace W3
       // Subtracting a full turn keeps the same orientation. The box starts at the configured angle
       // even when the angle is not relative to edge flow.
       labelBox.Angle = Angle - 6.283185307179586;
-      path = MDz.Hjl(edgeLayout.DX5y(), sourceLayout, targetLayout, 0.0);
+      path = MDz.Hjl(edgeLayout.CreateSnapshot(), sourceLayout, targetLayout, 0.0);
       // With fewer than two points there is no segment to measure along. The box is put beside the
       // source node's corner instead, centered half its width to the right and half its height
       // above.
@@ -252,7 +252,7 @@ namespace W3
     /// </summary>
     private static Side GetSide(LineSegment segment)
     {
-      double num = FXwh.yXJd(segment.TXjR(), XAxis);
+      double num = FXwh.yXJd(segment.GetPointVector(), XAxis);
       Side result;
       if (num >= 0.7853981633974483 && num < 2.356194490192345)
       {
@@ -279,7 +279,7 @@ namespace W3
     /// </summary>
     private static Side GetAlternativeSide(LineSegment segment)
     {
-      double num = FXwh.yXJd(segment.TXjR(), XAxis);
+      double num = FXwh.yXJd(segment.GetPointVector(), XAxis);
       Side result;
       if (num >= 0.7853981633974483 && num < 2.356194490192345)
       {
@@ -335,7 +335,7 @@ namespace W3
       // Head and Tail sit on opposite sides of the unit direction. With flow-relative sides, Tail
       // flips it. Otherwise the flip depends on the angle from the X axis, so Head and Tail keep a
       // fixed screen side whatever the edge direction.
-      FXwh direction = FXwh.UXw4(segment.TXjR());
+      FXwh direction = FXwh.UXw4(segment.GetPointVector());
       if (SideRelativeToEdgeFlow)
       {
         if (position == DiscreteEdgeLabelPositions.Tail || position == DiscreteEdgeLabelPositions.SourceTail || position == DiscreteEdgeLabelPositions.TargetTail)
@@ -425,7 +425,7 @@ namespace W3
       OrientedRectangle candidate = new OrientedRectangle(labelBox);
       PointD first = segment.FirstEndPoint;
       PointD second = segment.SecondEndPoint;
-      double segmentAngle = FXwh.yXJd(segment.TXjR(), XAxis);
+      double segmentAngle = FXwh.yXJd(segment.GetPointVector(), XAxis);
       RectD bounds = candidate.Bounds;
       if (side == Side.Top)
       {

@@ -24,21 +24,21 @@ namespace W3
         /// <summary>
         ///   Creates an edge geometry for testing the label geometry.
         /// </summary>
-        private static Edge CreateTestEdge( tX53 edge, NodeLayout sourceLayout, NodeLayout targetLayout)
+        private static Edge CreateTestEdge( EdgePathSnapshot edge, NodeLayout sourceLayout, NodeLayout targetLayout)
         {
             LayoutGraph g = new LayoutGraph();
             Node source = g.CreateNode();
             Node target = g.CreateNode();
-            source.Layout.yX1m( sourceLayout.Width, sourceLayout.Height );
-            target.Layout.yX1m( targetLayout.Width, targetLayout.Height );
-            source.Layout.VX1L( sourceLayout.CenterX, sourceLayout.CenterY );
-            target.Layout.VX1L( targetLayout.CenterX, targetLayout.CenterY );
+            source.Layout.SetSize( sourceLayout.Width, sourceLayout.Height );
+            target.Layout.SetSize( targetLayout.Width, targetLayout.Height );
+            source.Layout.SetCenter( sourceLayout.CenterX, sourceLayout.CenterY );
+            target.Layout.SetCenter( targetLayout.CenterX, targetLayout.CenterY );
             Edge e = g.CreateEdge( source, target );
-            e.SourcePortOffset = edge.lX5Y;
-            e.TargetPortOffset = edge.bX51;
-            foreach ( PointD p in edge.BX5l )
+            e.SourcePortOffset = edge.sourcePortOffset;
+            e.TargetPortOffset = edge.targetPortOffset;
+            foreach ( PointD p in edge.bendLocations )
             {
-                e.FXXb( p.X, p.Y );
+                e.AddBend( p.X, p.Y );
             }
             return e;
         }
@@ -64,7 +64,7 @@ namespace W3
             RectD sourceBounds;
             RectD targetBounds;
             PointD[] edgePoints;
-            tX53 checkEdge = owner.auxData.DX5y();
+            EdgePathSnapshot checkEdge = owner.auxData.CreateSnapshot();
             List<LabelCandidate> result = new List<LabelCandidate>();
 
             if ( IsNodeInside( sourceLayout, targetLayout ) && IsGoodIntersection( sourceLayout, owner ) )
@@ -77,7 +77,7 @@ namespace W3
                 sourceBounds = new RectD( edgeSourceLayout.X, edgeSourceLayout.Y, edgeSourceLayout.Width, edgeSourceLayout.Height );
                 edgeTargetLayout = owner.Target.Layout;
                 targetBounds = Kwt.ywh(graph, owner.Target);
-                checkEdge.lX5Y = PointD.Origin;
+                checkEdge.sourcePortOffset = PointD.Origin;
                 edgePoints = rXAg.JXAN(owner);
             }
             else if ( IsNodeInside( targetLayout, sourceLayout ) && IsGoodIntersection( targetLayout, owner ) )
@@ -89,7 +89,7 @@ namespace W3
                 // 0.001 box centred on its port.
                 edgeTargetLayout = new NodeLayout( targetPortLocation.X - 5E-4, targetPortLocation.Y - 5E-4, 1E-3, 1E-3 );
                 targetBounds = new RectD( edgeTargetLayout.X, edgeTargetLayout.Y, edgeTargetLayout.Width, edgeTargetLayout.Height );
-                checkEdge.bX51 = PointD.Origin;
+                checkEdge.targetPortOffset = PointD.Origin;
                 edgePoints = rXAg.JXAN(owner);
             }
             else
@@ -119,7 +119,7 @@ namespace W3
                 return result;
             }
 
-            EdgeLabelPreferredPlacement preferredPlacement = label.wX5n();
+            EdgeLabelPreferredPlacement preferredPlacement = label.PreferredPlacement;
             // Caps how many positions each segment's walk may try. It is derived from the edge
             // count and the number of segments.
             int maxCounter = ComputeMaxCandidateCount( graph, edgePoints );
@@ -127,7 +127,7 @@ namespace W3
             LineSegment firstSeg = rXAg.lXA1( edgePoints, 0 );
             if ( firstSeg.Length() > 0 )
             {
-                if ( preferredPlacement.Jro() || preferredPlacement.jri() )
+                if ( preferredPlacement.AllowsSource() || preferredPlacement.AllowsSourcePort() )
                 {
                     foreach ( PositionDescriptor positionDescriptor in GetPositionDescriptors( preferredPlacement, firstSeg ) )
                     {
@@ -162,7 +162,7 @@ namespace W3
             LineSegment lastSeg = rXAg.lXA1( edgePoints, edgePoints.Length - 2 );
             if ( lastSeg.Length() > 0 )
             {
-                if ( preferredPlacement.YrH() || preferredPlacement.crv() )
+                if ( preferredPlacement.AllowsTarget() || preferredPlacement.AllowsTargetPort() )
                 {
                     foreach ( PositionDescriptor positionDescriptor in GetPositionDescriptors( preferredPlacement, lastSeg ) )
                     {
@@ -211,7 +211,7 @@ namespace W3
                             foreach ( double referencePoint in ComputeReferencePoints( ol, ls, positionDescriptor, numberOfCandidates, maxCounter ) )
                             {
                                 OrientedRectangle newLayout = new OrientedRectangle( ol );
-                                FXwh edgeDir = ls.TXjR();
+                                FXwh edgeDir = ls.GetPointVector();
                                 // The reference point is a fraction from 0 to 1, so scaling the
                                 // segment's direction by it gives the point that far along the
                                 // segment.
@@ -228,7 +228,7 @@ namespace W3
                                 // When FrJ holds, every position along the segment is kept.
                                 // Otherwise a candidate must be nearer to one of the preferred
                                 // ends than the threshold from Mgpf.qgpB.
-                                if ( preferredPlacement.FrJ() )
+                                if ( preferredPlacement.AllowsCenter() )
                                 {
                                     bFound = true;
                                 }
@@ -238,19 +238,19 @@ namespace W3
                                     // stays at MaxValue and the test below keeps only what that
                                     // threshold allows.
                                     double wgt = double.MaxValue;
-                                    if ( preferredPlacement.Jro() )
+                                    if ( preferredPlacement.AllowsSource() )
                                     {
                                         wgt = Math.Min( wgt, DistanceToRectangle( sourceBounds, newLayout ) );
                                     }
-                                    if ( preferredPlacement.YrH() )
+                                    if ( preferredPlacement.AllowsTarget() )
                                     {
                                         wgt = Math.Min( wgt, DistanceToRectangle( targetBounds, newLayout ) );
                                     }
-                                    if ( preferredPlacement.jri() )
+                                    if ( preferredPlacement.AllowsSourcePort() )
                                     {
                                         wgt = Math.Min( wgt, SSU.QS9(newLayout, firstPos) );
                                     }
-                                    if ( preferredPlacement.crv() )
+                                    if ( preferredPlacement.AllowsTargetPort() )
                                     {
                                         wgt = Math.Min( wgt, SSU.QS9(newLayout, lastPos) );
                                     }
@@ -348,12 +348,12 @@ namespace W3
             bool bSegMovingDown = edgeSegment.DeltaY > 0.001;
             bool bSegHoriz = !bSegMovingUp && !bSegMovingDown;
 
-            bool bRightOfEdge = preferredPlacement.ur9();
-            bool bLeftOfEdge = preferredPlacement.Ort();
-            bool bOnEdge = preferredPlacement.Vrb();
-            bool bRelativeToFlow = preferredPlacement.urk();
-            bool bLeftInNorth = preferredPlacement.qrV();
-            bool bRightInNorth = preferredPlacement.wrF();
+            bool bRightOfEdge = preferredPlacement.AllowsRightOfEdge();
+            bool bLeftOfEdge = preferredPlacement.AllowsLeftOfEdge();
+            bool bOnEdge = preferredPlacement.AllowsOnEdge();
+            bool bRelativeToFlow = preferredPlacement.IsRelativeToEdgeFlow();
+            bool bLeftInNorth = preferredPlacement.IsAbsoluteWithLeftAbove();
+            bool bRightInNorth = preferredPlacement.IsAbsoluteWithRightAbove();
 
             PositionDescriptor[] result = new PositionDescriptor[5];
             int idx = 0;
@@ -552,7 +552,7 @@ namespace W3
                 return 1;
             }
             double cVal;
-            if ( posDesc.Placement == hgVE.TgV1 && labelConstraint.Vrb() )
+            if ( posDesc.Placement == hgVE.TgV1 && labelConstraint.AllowsOnEdge() )
             {
                 cVal = 0;
             }
@@ -584,9 +584,9 @@ namespace W3
         private static OrientedRectangle[] CreateLabelLayouts( EdgeLabel label, EdgeLabelPreferredPlacement preferredPlacement, LineSegment edgeSegment, PositionDescriptor posDesc )
         {
             IList<OrientedRectangle> list = new List<OrientedRectangle>();
-            SizeD size = label.cX58();
+            SizeD size = label.Size;
             // determine the direction of the edge segment
-            FXwh labelDir = edgeSegment.TXjR();
+            FXwh labelDir = edgeSegment.GetPointVector();
             // A zero-length direction has no orientation, so page up is used instead.
             if (labelDir.WXws() == 0)
             {
@@ -674,7 +674,7 @@ namespace W3
             {
                 // UXw4 derives the side direction from the segment direction. egV3 negates it to
                 // go to the opposite side.
-                FXwh horzDir = FXwh.UXw4(edgeSegment.TXjR());
+                FXwh horzDir = FXwh.UXw4(edgeSegment.GetPointVector());
                 if ( posDesc.Placement == hgVE.egV3 )
                 {
                     horzDir = new FXwh( -horzDir.oXJ2(), -horzDir.TXJX() );
@@ -724,7 +724,7 @@ namespace W3
         {
             PointD labelCenter = newLayout.Center;
 
-            FXwh labelDir = edgeSegment.TXjR();
+            FXwh labelDir = edgeSegment.GetPointVector();
             labelDir.mXwV();
             labelDir.BXwZ(Math.Max(newLayout.Width, newLayout.Height));
 

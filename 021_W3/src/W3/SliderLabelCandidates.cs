@@ -181,7 +181,7 @@ namespace W3
       // Without rotation the label angle is the angle offset less 2π, the same value
       // CreateCandidates uses but negated.
       result.Angle = this.GetAngleOffset() - (global::System.Math.PI * 2.0);
-      PointD[] allBends = edge.tXXq();
+      PointD[] allBends = edge.CalculatePathPoints();
       // With fewer than two points, or two points closer than 0.0001, there is no usable segment.
       // The label is then placed at a fixed spot next to the source node or on the single point.
       if (allBends.Length < 2 || allBends.Length == 2 && PointD.Distance(allBends[0], allBends[allBends.Length - 1]) < 0.0001)
@@ -238,7 +238,7 @@ namespace W3
         targetSegment1 = new LineSegment(firstEndPoint, secondEndPoint);
       }
       if (this.IsRotatingWithSegment())
-        result.Angle = -SliderLabelCandidates.NormalizeAngle(FXwh.yXJd(targetSegment1.TXjR(), SliderLabelCandidates.UnitX) - this.GetAngleOffset());
+        result.Angle = -SliderLabelCandidates.NormalizeAngle(FXwh.yXJd(targetSegment1.GetPointVector(), SliderLabelCandidates.UnitX) - this.GetAngleOffset());
       double num5 = 0.0;
       if (this.GetSliderMode() != EdgeLabelSliderMode.Center)
         num5 = oppositeSide ? -this.Distance : this.Distance;
@@ -287,7 +287,7 @@ namespace W3
       }
       else
       {
-        FXwh direction = FXwh.UXw4(labelEdge.TXjR());
+        FXwh direction = FXwh.UXw4(labelEdge.GetPointVector());
         if (this.IsSideRelativeToEdge())
         {
           if (SliderLabelCandidates.IsBackward(distance))
@@ -412,7 +412,7 @@ namespace W3
       OrientedRectangle rectangle = new OrientedRectangle((IOrientedRectangle) space);
       PointD firstEndPoint = line.FirstEndPoint;
       PointD secondEndPoint = line.SecondEndPoint;
-      double num1 = FXwh.yXJd(line.TXjR(), SliderLabelCandidates.UnitX);
+      double num1 = FXwh.yXJd(line.GetPointVector(), SliderLabelCandidates.UnitX);
       RectD bounds = rectangle.Bounds;
       if (side == Side.Top)
       {
@@ -548,7 +548,7 @@ namespace W3
 
     private static double GetShiftDistance(LineSegment labelEdge, FXwh unitTargetVector, double distance)
     {
-      double num = FXwh.yXJd(labelEdge.TXjR(), unitTargetVector);
+      double num = FXwh.yXJd(labelEdge.GetPointVector(), unitTargetVector);
       // For a segment perpendicular to the axis, the full distance applies unchanged. Angles past
       // π/2 are mirrored, so a segment at 3π/4 behaves like one at π/4, giving distance /
       // sin(π/4), about 1.414 times the distance.
@@ -657,7 +657,7 @@ namespace W3
 
     private static Side GetSide(LineSegment line)
     {
-      double num = FXwh.yXJd(line.TXjR(), SliderLabelCandidates.UnitX);
+      double num = FXwh.yXJd(line.GetPointVector(), SliderLabelCandidates.UnitX);
       // The segment's angle to the X axis picks the node side through 90° sectors centered on the
       // axes. From π/4 up to 3π/4 gives Top, up to 5π/4 gives Left, up to 7π/4 gives Bottom, and
       // anything else gives Right.
@@ -672,7 +672,7 @@ namespace W3
     /// </summary>
     private static Side GetAlternativeSide(LineSegment labelEdge)
     {
-      double num = FXwh.yXJd(labelEdge.TXjR(), SliderLabelCandidates.UnitX);
+      double num = FXwh.yXJd(labelEdge.GetPointVector(), SliderLabelCandidates.UnitX);
       if (num >= 0.7853981633974483 && num < 2.356194490192345)
         return num <= 1.5707963267948966 ? Side.Right : Side.Left;
       if (num >= 2.356194490192345 && num < 3.9269908169872414)
@@ -688,8 +688,8 @@ namespace W3
       zaldaNia.Layout.Graph.NodeLayout layout1 = edge.Source.Layout;
       zaldaNia.Layout.Graph.NodeLayout layout2 = edge.Target.Layout;
       // Candidates are made from this augmented point list, so segment indices refer to it rather
-      // than to edge.tXXq(), which GetRectangle uses.
-      PointD[] fromPointsAugmented = MDz.Hjl(edge.auxData.DX5y(), layout1, layout2, 0.0);
+      // than to edge.CalculatePathPoints(), which GetRectangle uses.
+      PointD[] fromPointsAugmented = MDz.Hjl(edge.auxData.CreateSnapshot(), layout1, layout2, 0.0);
       if (fromPointsAugmented.Length < 2 || fromPointsAugmented.Length == 2 && PointD.Distance(fromPointsAugmented[0], fromPointsAugmented[1]) < 0.0001)
       {
         OrientedRectangle space = new OrientedRectangle(0.0, 0.0, optimalSize.Width, optimalSize.Height, 0.0, -1.0);
@@ -729,7 +729,7 @@ namespace W3
         LineSegment targetSegment = new LineSegment(firstEndPoint, secondEndPoint);
         double num4 = global::System.Math.PI * 2.0 - this.GetAngleOffset();
         if (this.IsRotatingWithSegment())
-          num4 = SliderLabelCandidates.NormalizeAngle(FXwh.yXJd(targetSegment.TXjR(), SliderLabelCandidates.UnitX) - this.GetAngleOffset());
+          num4 = SliderLabelCandidates.NormalizeAngle(FXwh.yXJd(targetSegment.GetPointVector(), SliderLabelCandidates.UnitX) - this.GetAngleOffset());
         // Segments in the second half of the path get a negative index counted from the end, so
         // with 5 points (4 segments) i = 0,1 stay 0,1 and i = 2,3 become -2,-1. GetRectangle maps
         // a negative index back as Length - 1 + index, which keeps candidates tied to the nearer
@@ -822,9 +822,9 @@ namespace W3
       // Gap left between neighbouring labels when num8 + 1 labels of this length share the span;
       // e.g. span 50, length 10, num8 5 gives (50 - 60) / 6, a small overlap.
       double distance = (num7 - (num8 + 1) * line4.Length()) / (num8 + 1);
-      FXwh step = labelEdge.TXjR();
+      FXwh step = labelEdge.GetPointVector();
       step.mXwV();
-      FXwh offset = line4.TXjR();
+      FXwh offset = line4.GetPointVector();
       offset.mXwV();
       offset.BXwZ(distance + line4.Length());
       PointD pointD4 = FXwh.RXwI(currentSpacePosSource.Anchor, offset);

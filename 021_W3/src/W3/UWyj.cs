@@ -908,7 +908,7 @@ namespace W3
             {
                 return false;
             }
-            double angle = FXwh.yXJd(line1.TXjR(), line2.TXjR());
+            double angle = FXwh.yXJd(line1.GetPointVector(), line2.GetPointVector());
             // This test accepts only near-parallel pairs: angles within ±0.01 rad of 0, π or 2π.
             // Segments at any other angle never count as too close, however near they lie.
             if ((angle < 0.01 && angle > -0.01) || (angle < 6.293185307179586 && angle > 6.2731853071795864) || (angle < 3.151592653589793 && angle > 3.1315926535897933))

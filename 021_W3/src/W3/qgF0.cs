@@ -66,7 +66,7 @@ namespace W3
 
         public OrientedRectangle jNjQ(Edge edge, ISize size)
         {
-            VX55 e = edge.auxData;
+            EdgeAuxData e = edge.auxData;
             PointD sourcePoint = edge.SourcePortLocation;
             PointD targetPoint;
             // Without bends, the first segment aims at the target port. Otherwise it aims at the

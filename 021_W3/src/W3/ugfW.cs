@@ -31,12 +31,12 @@ namespace W3
             weight = value;
         }
 
-        public OrientedRectangle kNjG(Node node, IOrientedRectangle box)
+        public OrientedRectangle FindCandidateBox(Node node, IOrientedRectangle box)
         {
             return box as OrientedRectangle ?? new OrientedRectangle(box);
         }
 
-        public OrientedRectangle jNjQ(Node node, ISize size)
+        public OrientedRectangle GetDefaultCandidateBox(Node node, ISize size)
         {
             NodeLayout nodeLayout = node.Layout;
             // The label is placed 20 units left of the node. Its top-left corner is 20 above the

@@ -86,8 +86,8 @@ namespace zaldaNia.Geometry
         {
             // A nonzero eps, including a negative one, uses the epsilon version of the test.
             if (eps != 0)
-                return RectD.ContainsPointExtEps(rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height, point.X, point.Y, eps);
-            return RectD.ContainsPoint(rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height, point.X, point.Y);
+                return RectD.Contains(rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height, point.X, point.Y, eps);
+            return RectD.Contains(rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height, point.X, point.Y);
         }
 
         /// <summary>
@@ -103,9 +103,9 @@ namespace zaldaNia.Geometry
             // Grows the outer rectangle by eps on every side. For example, x = 0, width = 10 and
             // eps = 1 give x = -1 and width = 12.
             if (eps != 0)
-                return RectD.ContainsRect(rectangle.X - eps, rectangle.Y - eps,
+                return RectD.Contains(rectangle.X - eps, rectangle.Y - eps,
                     rectangle.Width + 2.0 * eps, rectangle.Height + 2.0 * eps, other.X, other.Y, other.Width, other.Height);
-            return RectD.ContainsRect(rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height, other.X, other.Y, other.Width, other.Height);
+            return RectD.Contains(rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height, other.X, other.Y, other.Width, other.Height);
         }
 
         /// <summary>
@@ -353,12 +353,12 @@ namespace zaldaNia.Geometry
 
         internal static bool Intersects([NotNull] this IRectangle a, RectD r)
         {
-            return RectD.IntersectsRect(a.X, a.Y, a.Width, a.Height, r.X, r.Y, r.Width, r.Height);
+            return RectD.Intersects(a.X, a.Y, a.Width, a.Height, r.X, r.Y, r.Width, r.Height);
         }
 
         internal static bool IntersectsSegment([NotNull] this IRectangle a, PointD p1, PointD p2)
         {
-            return RectD.IntersectsSegment(a.X, a.Y, a.Width, a.Height, p1.X, p1.Y, p2.X, p2.Y);
+            return RectD.IntersectsLine(a.X, a.Y, a.Width, a.Height, p1.X, p1.Y, p2.X, p2.Y);
         }
 
         /// <summary>

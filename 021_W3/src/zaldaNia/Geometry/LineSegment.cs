@@ -297,7 +297,7 @@ namespace zaldaNia.Geometry
 		public static bool BoxIntersectsSegment(double boxX1, double boxY1, double boxX2, double boxY2, double sX1,
 			double sY1, double sX2, double sY2)
 		{
-			return GeometryUtilities.gXDK(boxX1, boxY1, boxX2, boxY2, sX1, sY1, sX2, sY2);
+			return GeometryUtilities.LineIntersectsRectangle(Math.Min(boxX1, boxX2), Math.Min(boxY1, boxY2), Math.Max(boxX1, boxX2), Math.Max(boxY1, boxY2), sX1, sY1, sX2, sY2);
 		}
 		#endregion
 

@@ -642,6 +642,14 @@ namespace zaldaNia.Geometry
   public static class OrientedRectangleExtensions
   {
     /// <summary>
+    /// An immutable copy of the rectangle, so later changes to the original don't move it.
+    /// </summary>
+    internal static IOrientedRectangle IXwg([NotNull] this IOrientedRectangle rectangle)
+    {
+      return OrientedRectangle.CreateImmutable(rectangle.AnchorX, rectangle.AnchorY, rectangle.Width, rectangle.Height, rectangle.UpX, rectangle.UpY);
+    }
+
+    /// <summary>
     /// Returns a vector having its x and y components set to the values of <see cref="IOrientedRectangle.UpX"/> and <see cref="IOrientedRectangle.UpY"/>.
     /// </summary>
     public static PointD GetUpVector([NotNull] this IOrientedRectangle rectangle)
@@ -906,7 +914,7 @@ namespace zaldaNia.Geometry
         var miny = ay - h - eps;
         // The eps margin is added on all four sides, so the box grows by 2*eps in each dimension,
         // and is given as min and max coordinates rather than as a size.
-        return GeometryUtilities.LineIntersectsRect(minx, miny, minx + (w + 2 * eps), miny + (h + 2 * eps), px1, py1, px2, py2);
+        return GeometryUtilities.LineIntersectsRectangle(minx, miny, minx + (w + 2 * eps), miny + (h + 2 * eps), px1, py1, px2, py2);
       }
       if (w < 0 || h < 0)
       {
@@ -920,7 +928,7 @@ namespace zaldaNia.Geometry
       var ry1 = x1 * ux + y1 * uy;
       var rx2 = x2 * -uy + y2 * ux;
       var ry2 = x2 * ux + y2 * uy;
-      return GeometryUtilities.LineIntersectsRect(-eps, -eps, -eps + (w + 2 * eps), -eps + (h + 2 * eps), rx1, ry1, rx2, ry2);
+      return GeometryUtilities.LineIntersectsRectangle(-eps, -eps, -eps + (w + 2 * eps), -eps + (h + 2 * eps), rx1, ry1, rx2, ry2);
     }
 
     /// <summary>
@@ -948,7 +956,7 @@ namespace zaldaNia.Geometry
       if (ux == 0 && uy == -1)
       {
         // quick intersection check for regular rectangle...
-        return GeometryUtilities.IntersectionPoint(new RectD(ax - eps, ay - h - eps, w + 2 * eps, h + 2 * eps), x1, y1, x2, y2);
+        return GeometryUtilities.ClipLineToRectangle(new RectD(ax - eps, ay - h - eps, w + 2 * eps, h + 2 * eps), x1, y1, x2, y2);
       }
       // degenerate rectangle...
       if (w < 0 || h < 0)
@@ -963,7 +971,7 @@ namespace zaldaNia.Geometry
       var ry2 = x2 * ux + y2 * uy;
       // use axis aligned intersection check for transformed line...
 
-      var point = GeometryUtilities.IntersectionPoint(new RectD(0 - eps, 0 - eps, w + 2 * eps, h + 2 * eps), rx1, ry1, rx2, ry2);
+      var point = GeometryUtilities.ClipLineToRectangle(new RectD(0 - eps, 0 - eps, w + 2 * eps, h + 2 * eps), rx1, ry1, rx2, ry2);
       if (point != null)
       {
         //transform back

@@ -4,4 +4,26 @@ using zaldaNia.Utils;
 
 namespace zaldaNia.Layout
 {
+  /// <summary>
+  /// The graph that layout data registers its values with: it takes data per key and maps the
+  /// layout graph's nodes and edges to the caller's items.
+  /// </summary>
+  internal interface GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel>
+  {
+    void AddData<TValue>(ValueDataKey<TValue> key, TValue value);
+
+    void AddItemData<TValueType>(NodeDataKey<TValueType> key, IMapper<TNode, TValueType> values);
+
+    void AddItemData<TValueType>(EdgeDataKey<TValueType> key, IMapper<TEdge, TValueType> values);
+
+    void AddItemData<TValueType>(NodeLabelDataKey<TValueType> key, IMapper<TNodeLabel, TValueType> values);
+
+    void AddItemData<TValueType>(EdgeLabelDataKey<TValueType> key, IMapper<TEdgeLabel, TValueType> values);
+
+    /// <summary>The caller's item for a node of the layout graph.</summary>
+    TNode Node(zaldaNia.Layout.Graph.Node node);
+
+    /// <summary>The caller's item for an edge of the layout graph.</summary>
+    TEdge Edge(zaldaNia.Layout.Graph.Edge edge);
+  }
 }

@@ -19,7 +19,7 @@ namespace zaldaNia.Layout
       /// Called once per layout run so that each concrete layout data can push its item data and
       /// settings into the given adapter graph.
       /// </summary>
-      internal abstract void RegisterData([NotNull] GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph);
+      internal abstract void Apply([NotNull] GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph);
 
     /// <summary>
     /// Adds the data in the form of a sequence of <see cref="object"/> that has subjects to be tagged.
@@ -32,7 +32,7 @@ namespace zaldaNia.Layout
       // A null collection means the caller set nothing, so no data is registered for the key; the
       // layout then sees no entry rather than an all-false one.
       if (collection != null) {
-        LoadData(layoutDataGraph, tag, collection.AsMapper());
+        LoadData(layoutDataGraph, tag, collection.CreateMapping());
       }
     }
 
@@ -47,7 +47,7 @@ namespace zaldaNia.Layout
       // A null collection registers nothing for this edge key, leaving the key absent instead of
       // mapping every edge to false.
       if (collection != null) {
-        LoadData(layoutDataGraph, tag, collection.AsMapper());
+        LoadData(layoutDataGraph, tag, collection.CreateMapping());
       }
     }
 
@@ -61,7 +61,7 @@ namespace zaldaNia.Layout
     {
       // A null collection registers nothing for this node label key.
       if (collection != null) {
-        LoadData(layoutDataGraph, tag, collection.AsMapper());
+        LoadData(layoutDataGraph, tag, collection.CreateMapping());
       }
     }
 
@@ -75,7 +75,7 @@ namespace zaldaNia.Layout
     {
       // A null collection registers nothing for this edge label key.
       if (collection != null) {
-        LoadData(layoutDataGraph, tag, collection.AsMapper());
+        LoadData(layoutDataGraph, tag, collection.CreateMapping());
       }
     }
 
@@ -91,7 +91,7 @@ namespace zaldaNia.Layout
       // A null mapping leaves the key unregistered; the mapping's own delegate is then passed on,
       // where a null delegate is skipped as well.
       if (mapping != null) {
-        LoadData(layoutDataGraph, tag, mapping.ToDelegate);
+        LoadData(layoutDataGraph, tag, mapping.CreateMapping());
       }
     }
 
@@ -106,7 +106,7 @@ namespace zaldaNia.Layout
     {
       // As with nodes, a null mapping registers nothing for the node label key.
       if (mapping != null) {
-        LoadData(layoutDataGraph, tag, mapping.ToDelegate);
+        LoadData(layoutDataGraph, tag, mapping.CreateMapping());
       }
     }
 
@@ -121,7 +121,7 @@ namespace zaldaNia.Layout
     {
       // A null mapping registers nothing for the edge key.
       if (mapping != null) {
-        LoadData(layoutDataGraph, tag, mapping.ToDelegate);
+        LoadData(layoutDataGraph, tag, mapping.CreateMapping());
       }
     }
 
@@ -136,7 +136,7 @@ namespace zaldaNia.Layout
     {
       // A null mapping registers nothing for the edge label key.
       if (mapping != null) {
-        LoadData(layoutDataGraph, tag, mapping.ToDelegate);
+        LoadData(layoutDataGraph, tag, mapping.CreateMapping());
       }
     }
 
@@ -157,7 +157,7 @@ namespace zaldaNia.Layout
         // Both the mapping and its delegate may be null; either case registers nothing rather than
         // a converter wrapped around nothing.
         if (mapping != null) {
-            IMapper<TNode, TOValue> originalMapper = mapping.ToDelegate;
+            IMapper<TNode, TOValue> originalMapper = mapping.CreateMapping();
             if (originalMapper != null) {
                 // The converter runs lazily on each lookup, not once up front, so every read
                 // re-evaluates the original mapper and the converter.
@@ -184,7 +184,7 @@ namespace zaldaNia.Layout
         // Same rules as the node variant: a null mapping or null delegate registers nothing, and
         // conversion happens on each lookup.
         if (mapping != null) {
-            IMapper<TEdge, TOValue> originalMapper = mapping.ToDelegate;
+            IMapper<TEdge, TOValue> originalMapper = mapping.CreateMapping();
             if (originalMapper != null) {
                 IMapper<TEdge, TValue> lMapper = Mappers.FromDelegate<TEdge, TValue>(key => converter(originalMapper[key]));
                 LoadData(layoutDataGraph, tag, lMapper); 
@@ -303,20 +303,20 @@ namespace zaldaNia.Layout
     internal static void LoadDataLocalToOrig<TCompared, TOriginal>([NotNull] GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> adapter, [NotNull] NodeDataKey<Comparison<TCompared>> dataKey, [CanBeNull] ItemMapping<TNode, Comparison<TOriginal>> itemMapping, [NotNull] Func<TCompared, TOriginal> toOriginalFunction)
     {
       // A missing mapping, or one with nothing set, registers nothing for the key.
-      if(itemMapping == null || !itemMapping.HasMapping ) return;
+      if(itemMapping == null || !itemMapping.IsSpecified ) return;
 
       IMapper<TNode, Comparison<TCompared>> mapper;
 
       // A plain constant with no function and no auto-registration is wrapped once and shared by
       // all nodes, instead of being built on every lookup.
-      if(!itemMapping.AutoRegisters && itemMapping.MapperFunction == null && itemMapping.HasConstant) {
+      if(!(itemMapping.IsMapperSpecified || itemMapping.Dictionary != null) && itemMapping.MapperFunction == null && itemMapping.IsConstantSpecified) {
         // A null constant means no ordering for any node, so the key is left unregistered.
         if(itemMapping.Constant == null) return;
         // fast-track for mappings that map every graph element to the same constant
         mapper = Mappers.FromConstant<TNode, Comparison<TCompared>>(CombinedComparator(toOriginalFunction, itemMapping.Constant));
         LoadData(adapter, dataKey, mapper);
       } else {
-        IMapper<TNode, Comparison<TOriginal>> originalMapper = itemMapping.ToDelegate;
+        IMapper<TNode, Comparison<TOriginal>> originalMapper = itemMapping.CreateMapping();
 
         mapper = Mappers.FromDelegate<TNode, Comparison<TCompared>>(item => {
           // A node may map to no comparison; the lambda keeps that as null instead of wrapping it.

@@ -66,7 +66,7 @@ namespace zaldaNia.Layout
     /// Registers the raw fields, not the properties, so reading a property here would not create
     /// empty data that was never requested.
     /// </summary>
-    internal override void Apply(LayoutGraphAdapter<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+    internal override void Apply(GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
       Register(layoutDataGraph, ComponentLayout.AffectedComponentsDataKey, affectedComponents);
       Register(layoutDataGraph, ComponentLayout.ComponentIdDataKey, componentIds);

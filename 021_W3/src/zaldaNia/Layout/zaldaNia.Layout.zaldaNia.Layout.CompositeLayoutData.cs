@@ -39,7 +39,7 @@ namespace zaldaNia.Layout
       set { items = value; }
     }
 
-    internal override void Apply(LayoutGraphAdapter<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+    internal override void Apply(GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
       // Reads the field, not the property, so a null Items setting applies nothing instead of
       // allocating a list.

@@ -6,11 +6,8 @@ namespace zaldaNia.Utils
   /// <summary>
   /// A sequence of linked items that knows its size and ends, and gives a cursor over them.
   /// </summary>
-  public interface ILinkedItemEnumerable<T> : IEnumerable<T>
+  public interface ILinkedItemEnumerable<T> : IReadOnlyList<T>
   {
-    /// <summary>The number of items.</summary>
-    int Count { get; }
-
     /// <summary>The first item, or the default when the sequence is empty.</summary>
     [CanBeNull]
     T First { get; }
@@ -18,9 +15,6 @@ namespace zaldaNia.Utils
     /// <summary>The last item, or the default when the sequence is empty.</summary>
     [CanBeNull]
     T Last { get; }
-
-    /// <summary>The item at the index.</summary>
-    T this[int index] { get; }
 
     /// <summary>A cursor that starts at the first item.</summary>
     [NotNull]

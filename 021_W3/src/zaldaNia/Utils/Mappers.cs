@@ -79,6 +79,19 @@ namespace zaldaNia.Utils
       return ArrayMappers.CreateNodeMapper(new int[nodeCount]);
     }
 
+    /// <summary>
+    /// A mapper that reads and writes through the given one without keeping it alive: once the
+    /// owner of the given mapper lets it go, reads give the default value and writes are dropped.
+    /// </summary>
+    [NotNull]
+    public static IMapper<K, V> MakeWeak<K, V>([NotNull] IMapper<K, V> mapper)
+    {
+      var reference = new WeakReference<IMapper<K, V>>(mapper);
+      return new DelegateMapper<K, V>(
+          key => reference.TryGetTarget(out IMapper<K, V> target) ? target[key] : default(V),
+          (key, value) => { if (reference.TryGetTarget(out IMapper<K, V> target)) target[key] = value; });
+    }
+
     private sealed class DelegateMapper<K, V> : IMapper<K, V>
     {
       private readonly DataGetter<K, V> getter;

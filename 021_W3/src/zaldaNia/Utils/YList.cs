@@ -40,6 +40,9 @@ namespace zaldaNia.Utils
 
     public int Count => count;
 
+    /// <summary>This list as a linked-item enumerable.</summary>
+    public ILinkedItemEnumerable<T> AsLinkedItemEnumerable() => this;
+
     public int Size => count;
 
     /// <summary>The number of elements (the library's internal name).</summary>
@@ -334,11 +337,11 @@ namespace zaldaNia.Utils
 
     /// <summary>The cell after the given one, wrapping from the last to the first.</summary>
     [CanBeNull]
-    public ListCell<T> CyclicSucc([NotNull] ListCell<T> cell) => cell.next ?? firstCell;
+    public ListCell<T> hR5([NotNull] ListCell<T> cell) => cell.next ?? firstCell;
 
     /// <summary>The cell before the given one, wrapping from the first to the last.</summary>
     [CanBeNull]
-    public ListCell<T> CyclicPred([NotNull] ListCell<T> cell) => cell.previous ?? lastCell;
+    public ListCell<T> uRy([NotNull] ListCell<T> cell) => cell.previous ?? lastCell;
 
     /// <summary>Moves all cells of the other list to the end of this one and leaves the other empty.</summary>
     public void Splice([NotNull] YList<T> other)

@@ -43,7 +43,7 @@ namespace zaldaNia.Layout.Graph
             this.target = target;
             // When zXLQ() is true every such edge shares the one Empty instance, so port offsets
             // and bend or label lists written through this edge land in shared state.
-            auxData = graph.zXLQ() ? EdgeAuxData.Empty : new EdgeAuxData();
+            auxData = graph.IsStructureOnlyGraph ? EdgeAuxData.Empty : new EdgeAuxData();
         }
 
         /// <summary>
@@ -167,7 +167,7 @@ namespace zaldaNia.Layout.Graph
         {
             // A reference label owned by another edge, or no reference at all, makes the label go
             // to the end of this edge's list instead of before the reference.
-            EdgeLabel reference = (EdgeLabel)label.TXA6;
+            EdgeLabel reference = (EdgeLabel)label.NextItem;
             if (reference == null || reference.Owner != this)
             {
                 auxData.labels.Append(label);
@@ -225,7 +225,7 @@ namespace zaldaNia.Layout.Graph
             // With no mapper registered for the key, the key's fallback value is returned.
             if (mapper == null)
             {
-                return dataKey.HXdR;
+                return dataKey.FallbackValue;
             }
             return mapper[this];
         }
@@ -238,9 +238,9 @@ namespace zaldaNia.Layout.Graph
             get {
                 // While rXLn is set the stored index may be stale, so pXLG runs first; RawIndex
                 // skips that step.
-                if (wXAI.rXLn)
+                if (wXAI.edgesChanged)
                 {
-                    wXAI.pXLG();
+                    wXAI.Perform_Reset_Edge_Changes();
                 }
                 return TXAZ;
             }
@@ -317,7 +317,7 @@ namespace zaldaNia.Layout.Graph
                 return AddBend(x, y);
             }
             // Any other path point is a bend and is used directly as the reference.
-            return AddBend(x, y, refPoint.rXyJ, pos);
+            return AddBend(x, y, refPoint.bend, pos);
         }
 
         internal void RemoveBend([NotNull] Bend bend)

@@ -141,7 +141,7 @@ namespace zaldaNia.Layout.Graph {
             }
             IMapper<EdgeLabel, TData> mapper = Owner.Graph.Context.GetItemData<TData>(dataKey);
             if (mapper == null) {
-                return dataKey.HXdR;
+                return dataKey.FallbackValue;
             }
             return mapper[this];
         }
@@ -224,7 +224,7 @@ namespace zaldaNia.Layout.Graph {
         /// </summary>
         internal EdgeLabelPreferredPlacement PreferredPlacement =>
             GetData(EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey)
-                 ?? EdgeLabelPreferredPlacement.oo7;
+                 ?? EdgeLabelPreferredPlacement.AnywherePlacement;
     }
 
     /// <summary>

@@ -53,6 +53,13 @@ namespace zaldaNia.Layout.Graph
 		{
 			return new LayoutAbortController { timing = false };
 		}
+
+		/// <summary>The controller that a graph context has until a caller sets another one.</summary>
+		private static readonly LayoutAbortController DefaultInstance = getTimingIrrelevantInstance();
+
+		internal static LayoutAbortController GetDefault() => DefaultInstance;
+
+		internal bool IsDefault() => ReferenceEquals(this, DefaultInstance);
 		
 		/// <summary>
 		/// Initializes a new instance of the <see cref="T:zaldaNia.Layout.Graph.LayoutAbortController"/> class.

@@ -307,7 +307,7 @@ namespace zaldaNia.Layout.Graph
       {
         // The grouping model is built lazily and rebuilt when it is null or disposed. Code that
         // sets grouping to null forces a fresh one on the next access.
-        if (grouping == null || grouping.IsDisposed()) {
+        if (grouping == null || grouping.IsOutdated) {
           grouping = new LayoutGraphGrouping(this, false);
         }
         return grouping;
@@ -378,7 +378,7 @@ namespace zaldaNia.Layout.Graph
         throw new ArgumentException("Node is not in this graph.", "node");
       }
       // A node that still has children cannot be demoted. Promoting a node is always allowed.
-      if (!isGroup && Grouping.isGroupExclusive(node, false)) {
+      if (!isGroup && Grouping.HasChildrenInternal(node, false)) {
         throw new InvalidOperationException("Cannot set the type of the node to non-group as long as it has children.");
       }
       Grouping.SetIsGroupNode(node, isGroup);
@@ -400,7 +400,7 @@ namespace zaldaNia.Layout.Graph
       var children = Grouping.GetChildren(node);
       // With no children, a shared empty enumerable is returned and no list is allocated.
       if(children.Count == 0) {
-        return LinkedItemEnumerableExtensions.Empty<Node>(children);
+        return LayoutNodePairList<Node>.Empty;
       } else {
         var yList = new YList<Node>();
         foreach (var v in children) {
@@ -430,7 +430,7 @@ namespace zaldaNia.Layout.Graph
       edgeList.Remove(edge);
       // A null owning graph is what makes Contains false for a removed edge and what Reinsert
       // checks for.
-      edge.owningGraph = null;
+      edge.wXAI = null;
       edgesChanged = true;
     }
 
@@ -448,11 +448,11 @@ namespace zaldaNia.Layout.Graph
 
       // The loop reads FirstOutEdge again on each pass because Remove unlinks the current edge. It
       // stops when the node has no out-edges left, and a self-loop is removed here as an out-edge.
-      for (var outEdges = node.FirstOutEdge; outEdges != null; outEdges = node.FirstOutEdge) {
+      for (var outEdges = node.VX3s; outEdges != null; outEdges = node.VX3s) {
         Remove(outEdges);
       }
       // In-edges are taken from the end in the same way until none remain.
-      for (var inEdges = node.LastInEdge; inEdges != null; inEdges = node.LastInEdge) {
+      for (var inEdges = node.QX3B; inEdges != null; inEdges = node.QX3B) {
         Remove(inEdges);
       }
 
@@ -479,9 +479,9 @@ namespace zaldaNia.Layout.Graph
       }
       // The node is appended, so its index is the current node count. For example, 7 nodes give
       // index 7.
-      node.Index = nodeList.Count;
+      node.TXAZ = nodeList.Count;
       node.wXAI = this;
-      node.ResizeMaps();
+      node.gX3l();
       // Its data slots are enlarged when node maps were created while the node was out of the
       // graph.
       if (node.MapValues.Length < this.nodeMaps.Capacity) {
@@ -524,8 +524,8 @@ namespace zaldaNia.Layout.Graph
       } else {
         edgeList.Insert(edge, (Edge) edge.NextItem, RelativePosition.Before);
       }
-      edge.owningGraph = this;
-      edge.UpdateAdjacents();
+      edge.wXAI = this;
+      edge.ClearLinks();
       // The edge is appended at the end of its source's out-edges and its target's in-edges, not
       // at its former places there.
       Call_addToSourceAndTarget(edge, edge.Source, null, edge.Target, null, RelativePosition.After, RelativePosition.After);
@@ -558,8 +558,8 @@ namespace zaldaNia.Layout.Graph
       }
       // if edge not contained in a graph no other action needed than assigning the new source/target
       if(edge.Graph == null) {
-        edge.Source_field = newSource;
-        edge.Target_field = newTarget;
+        edge.source = newSource;
+        edge.target = newTarget;
         return;
       }
 
@@ -570,12 +570,12 @@ namespace zaldaNia.Layout.Graph
       if(sourceReference == null && targetReference == null) {
         if(oldSource != newSource) {
           oldSource.eX3y(edge);
-          edge.Source_field = newSource;
+          edge.source = newSource;
           newSource.CX3W(edge);
         }
         if(oldTarget != newTarget) {
           oldTarget.xX3N(edge);
-          edge.Target_field = newTarget;
+          edge.target = newTarget;
           newTarget.cX37(edge);
         }
         return;
@@ -593,10 +593,10 @@ namespace zaldaNia.Layout.Graph
       // take into account the situation where the edge is passed as the reference
       // in this case we simply leave it where it is 
       if (edge == sourceReference) {
-        sourceReference = sourceInsertion == RelativePosition.Before ? sourceReference.PredecessorSource : sourceReference.SuccessorSource;
+        sourceReference = sourceInsertion == RelativePosition.Before ? sourceReference.previous : sourceReference.next;
       }
       if (edge == targetReference) {
-        targetReference = targetInsertion == RelativePosition.Before ? targetReference.PredecessorTarget : targetReference.SuccessorTarget;
+        targetReference = targetInsertion == RelativePosition.Before ? targetReference.previousLinked : targetReference.nextLinked;
       }
 
       // The edge is unlinked from its old endpoints before the new ones are set. Unlinking has to
@@ -604,9 +604,9 @@ namespace zaldaNia.Layout.Graph
       Call_removeFromSourceAndTarget(edge, oldSource, oldTarget);
       // The reference's source is the same node as newSource because of the check above, so either
       // branch gives the same node.
-      edge.Source_field = sourceReference != null ? sourceReference.Source : newSource;
-      edge.Target_field = targetReference != null ? targetReference.Target : newTarget;
-      Call_addToSourceAndTarget(edge, edge.Source_field, sourceReference, edge.Target_field, targetReference, sourceInsertion, targetInsertion);
+      edge.source = sourceReference != null ? sourceReference.Source : newSource;
+      edge.target = targetReference != null ? targetReference.Target : newTarget;
+      Call_addToSourceAndTarget(edge, edge.source, sourceReference, edge.target, targetReference, sourceInsertion, targetInsertion);
     }
 
 
@@ -711,7 +711,7 @@ namespace zaldaNia.Layout.Graph
     /// </summary>
     public bool Contains([NotNull]Edge edge)
     {
-      return ReferenceEquals(edge.owningGraph, this);
+      return ReferenceEquals(edge.wXAI, this);
     }
 
     /// <summary>
@@ -720,7 +720,7 @@ namespace zaldaNia.Layout.Graph
     public bool Contains([NotNull]NodeLabel label)
     {
       // A label with no owner yields null and is never contained.
-      return ReferenceEquals(label.Owner?.owningGraph, this);
+      return ReferenceEquals(label.Owner?.wXAI, this);
     }
 
     /// <summary>
@@ -728,7 +728,7 @@ namespace zaldaNia.Layout.Graph
     /// </summary>
     public bool Contains([NotNull]EdgeLabel label)
     {
-      return ReferenceEquals(label.Owner?.owningGraph, this);
+      return ReferenceEquals(label.Owner?.wXAI, this);
     }
 
     /// <summary>
@@ -736,7 +736,7 @@ namespace zaldaNia.Layout.Graph
     /// </summary>
     public bool Contains([NotNull]Bend bend)
     {
-      return ReferenceEquals(bend.Owner?.owningGraph, this);
+      return ReferenceEquals(bend.Owner?.wXAI, this);
     }
 
     /// Tests whether two nodes are connected by an edge.
@@ -754,7 +754,7 @@ namespace zaldaNia.Layout.Graph
       }
       // The directed form uses GetEdgeTo and the undirected form uses Call_getEdgeTo on the same
       // node1.
-      return directed ? node1.GetEdgeTo(node2) != null : node1.Call_getEdgeTo(node2) != null;
+      return directed ? node1.cXEz(node2) != null : node1.VX3d(node2) != null;
     }
 
     /// Returns all edges between two nodes.
@@ -797,7 +797,7 @@ namespace zaldaNia.Layout.Graph
     {
       // Taking a snapshot clears nodesChanged. The caller is responsible for noticing later
       // changes.
-      var result = YTypedArrayCollector.ToArray(nodeList, new Node[this.nodeList.Count]);
+      var result = LayoutNodeListExtensions.ToArray(nodeList, new Node[this.nodeList.Count]);
       nodesChanged = false;
       return result;
     }
@@ -806,7 +806,7 @@ namespace zaldaNia.Layout.Graph
     internal Edge[] Collect_All_Edges()
     {
       // As with nodes, the snapshot clears edgesChanged.
-      var result = YTypedArrayCollector.ToArray(edgeList, new Edge[edgeList.Count]);
+      var result = LayoutNodeListExtensions.ToArray(edgeList, new Edge[edgeList.Count]);
       edgesChanged = false;
       return result;
     }
@@ -835,7 +835,7 @@ namespace zaldaNia.Layout.Graph
     /// <param name="comparison">the comparer to be used for the sorting.</param>
     public void SortEdges([NotNull]Comparison<Edge> comparison)
     {
-      YTypedArrayCollector.Sort(edgeList, comparison);
+      LayoutNodeListExtensions.Sort(edgeList, comparison);
       // Sorting rebuilds the order itself, so the changed flag is cleared afterwards.
       this.edgesChanged = false;
     }
@@ -847,7 +847,7 @@ namespace zaldaNia.Layout.Graph
     /// <param name="comparison">the comparer to be used for the sorting.</param>
     public void SortNodes([NotNull] Comparison<Node> comparison)
     {
-      YTypedArrayCollector.Sort(nodeList, comparison);
+      LayoutNodeListExtensions.Sort(nodeList, comparison);
       this.nodesChanged = false;
     }
 
@@ -915,7 +915,7 @@ namespace zaldaNia.Layout.Graph
         throw new ArgumentException("The coordinate must not contain a NaN value.", "y");
       }
       
-      return edge.Call_addBend(x, y, reference, insertion);
+      return edge.AddBend(x, y, reference, insertion);
     }
 
     /// <summary>
@@ -926,7 +926,7 @@ namespace zaldaNia.Layout.Graph
     {
       // Only checks that the bend's owner belongs to some graph, then removes the bend through
       // that owner.
-      if (bend.Owner?.owningGraph == null) {
+      if (bend.Owner?.wXAI == null) {
         throw new ArgumentException("Bend is not in this graph.", "bend");
       }
       bend.Owner.RemoveBend(bend);
@@ -991,7 +991,7 @@ namespace zaldaNia.Layout.Graph
       if(!Contains(label)) {
         throw new ArgumentException("Label is not in this graph.", "label");
       }
-      label.Owner.RemoveLabel(label);
+      label.Owner.WX3Y(label);
     }
 
 
@@ -1159,12 +1159,12 @@ namespace zaldaNia.Layout.Graph
     internal void Perform_Reset_Node_Changes()
     {
       // Resetting the collector clears the flag, so repeated calls do no extra work.
-      YTypedArrayCollector.Reset(nodeList);
+      LayoutNodeListExtensions.UpdateIndices(nodeList);
       nodesChanged = false;
     }
     internal void Perform_Reset_Edge_Changes()
     {
-      YTypedArrayCollector.Reset(edgeList);
+      LayoutNodeListExtensions.UpdateIndices(edgeList);
       this.edgesChanged = false;
     }
 
@@ -1256,7 +1256,7 @@ namespace zaldaNia.Layout.Graph
     {
       // A null argument means all nodes or all edges of this graph. An empty collection means
       // none.
-      return GraphUtilities.Call_getBounds(this, nodes ?? nodeList, edges ?? edgeList, includeNodeLabels, includeEdgeLabels, includeMargins);
+      return LayoutGraphUtilities.GetBounds(this, nodes ?? nodeList, edges ?? edgeList, includeNodeLabels, includeEdgeLabels, includeMargins);
     }
   }
 }

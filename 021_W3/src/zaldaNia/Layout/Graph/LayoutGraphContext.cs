@@ -92,8 +92,8 @@ namespace zaldaNia.Layout.Graph
       TopLayer = new Layer(TopLayer);
       if (layoutData != null)
       {
-        var visitor = new AddProvidersVisitor(graph);
-        layoutData.AcceptAndRewind(visitor);
+        var visitor = new ILayoutGraphGenericAdapter(graph);
+        layoutData.Apply(visitor);
       }
       // The token pops whatever layer is on top when it runs, not necessarily the one pushed here,
       // so tokens must be restored in reverse order of pushing.

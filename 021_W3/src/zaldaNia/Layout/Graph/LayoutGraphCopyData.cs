@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using zaldaNia.Annotations;
 using zaldaNia.Geometry;
-using zaldaNia.Layout.Grid;
 using zaldaNia.Utils;
+using W3;
 
 namespace zaldaNia.Layout.Graph
 {
@@ -16,10 +16,10 @@ namespace zaldaNia.Layout.Graph
         readonly Dictionary <Edge, Edge>        _copiedEdge2edge;
         readonly Dictionary <NodeLabel, NodeLabel> _copiedNodeLabel2nodeLabel;
         readonly Dictionary <EdgeLabel, EdgeLabel> _copiedEdgeLabel2edgeLabel;
-        readonly Dictionary <NodeLabel, NodeLabelPosition> _copiedNodeLabel2nodeLabelLocation;
-        readonly Dictionary <NodeLabel , NodeLabelPosition> _originalNodeLabel2nodeLabelLocation;
-        readonly Dictionary <EdgeLabel, EdgeLabelPosition> _copiedEdgeLabel2edgeLabelLocation;
-        readonly Dictionary <EdgeLabel , EdgeLabelPosition> _originalEdgeLabel2edgeLabelLocation;
+        readonly Dictionary <NodeLabel, LabelModelParameter> _copiedNodeLabel2nodeLabelLocation;
+        readonly Dictionary <NodeLabel , LabelModelParameter> _originalNodeLabel2nodeLabelLocation;
+        readonly Dictionary <EdgeLabel, wX5t> _copiedEdgeLabel2edgeLabelLocation;
+        readonly Dictionary <EdgeLabel , wX5t> _originalEdgeLabel2edgeLabelLocation;
         readonly Dictionary <Node, Node>        _node2copiedNode;
         readonly Dictionary <Edge, Edge>        _edge2copiedEdge;
         readonly bool _partial;
@@ -39,11 +39,11 @@ namespace zaldaNia.Layout.Graph
             _copiedEdgeLabel2edgeLabel = new Dictionary <EdgeLabel, EdgeLabel>();
             _copiedNodeLabel2nodeLabel = new Dictionary <NodeLabel, NodeLabel>();
 
-            _copiedNodeLabel2nodeLabelLocation = new Dictionary <NodeLabel, NodeLabelPosition>();
-            _originalNodeLabel2nodeLabelLocation = new Dictionary <NodeLabel, NodeLabelPosition>();
+            _copiedNodeLabel2nodeLabelLocation = new Dictionary <NodeLabel, LabelModelParameter>();
+            _originalNodeLabel2nodeLabelLocation = new Dictionary <NodeLabel, LabelModelParameter>();
 
-            _copiedEdgeLabel2edgeLabelLocation = new Dictionary <EdgeLabel, EdgeLabelPosition>();
-            _originalEdgeLabel2edgeLabelLocation = new Dictionary <EdgeLabel, EdgeLabelPosition>();
+            _copiedEdgeLabel2edgeLabelLocation = new Dictionary <EdgeLabel, wX5t>();
+            _originalEdgeLabel2edgeLabelLocation = new Dictionary <EdgeLabel, wX5t>();
 
             _node2copiedNode = new Dictionary <Node,Node>();
             _edge2copiedEdge = new Dictionary <Edge, Edge>();
@@ -52,7 +52,7 @@ namespace zaldaNia.Layout.Graph
             // items resolve through their originals via these four mappers; the previous context
             // of the copy is passed as the inner fallback.
             var oldContext = _copiedGraph.Context;
-            _copiedGraph.Context = graph.Context.Wrap(oldContext, GetOriginalNode, GetOriginalEdge, GetOriginalNodeLabel, GetOriginalEdgeLabel);
+            _copiedGraph.Context = graph.Context.CloneContext(oldContext, GetOriginalNode, GetOriginalEdge, GetOriginalNodeLabel, GetOriginalEdgeLabel);
 
             // Registered before any item is copied, so the mappings are reachable from the context
             // while nodes and edges are created.
@@ -91,17 +91,17 @@ namespace zaldaNia.Layout.Graph
             copiedNode.Tag = originalNode.Tag;
             // Graphs that hold only adjacency data get no layouts, labels or bends, so only the
             // two-way item maps and tags are filled.
-            if (CopiedGraph.HasOnlyAdjacencyData()) return;
+            if (CopiedGraph.IsStructureOnlyGraph) return;
 
             copiedNode.Layout = new NodeLayout(originalNode.Layout);
             foreach (NodeLabel label in originalNode.Labels) {
                 IOrientedRectangle layout = label.Layout;
-                NodeLabel copiedNodeLabel = NodeLabelFactory.CreateLabel(copiedNode,layout, label);
+                NodeLabel copiedNodeLabel = copiedNode.rX3E(layout);
                 _copiedNodeLabel2nodeLabel[copiedNodeLabel] = label;
                 // Positions are recorded on both sides so a commit can tell by reference identity
                 // whether either label was repositioned during the layout run.
-                _originalNodeLabel2nodeLabelLocation[label] = label.GetNodeLabelPosition();
-                _copiedNodeLabel2nodeLabelLocation[copiedNodeLabel] = copiedNodeLabel.GetNodeLabelPosition();
+                _originalNodeLabel2nodeLabelLocation[label] = label.GetModelParameter();
+                _copiedNodeLabel2nodeLabelLocation[copiedNodeLabel] = copiedNodeLabel.GetModelParameter();
                 copiedNodeLabel.Tag = label.Tag;
             }
         }
@@ -122,7 +122,7 @@ namespace zaldaNia.Layout.Graph
             copiedEdge.Tag = originalEdge.Tag;
             _copiedEdge2edge[copiedEdge] = originalEdge;
             _edge2copiedEdge[originalEdge] = copiedEdge;
-            if (CopiedGraph.HasOnlyAdjacencyData()) return;
+            if (CopiedGraph.IsStructureOnlyGraph) return;
 
             copiedEdge.SourcePortOffset = originalEdge.SourcePortOffset;
             copiedEdge.TargetPortOffset = originalEdge.TargetPortOffset;
@@ -137,8 +137,8 @@ namespace zaldaNia.Layout.Graph
                 EdgeLabel copiedEdgeLabel = copiedEdge.AddLabel(edgeLabel.Layout);
                 copiedEdgeLabel.Tag = edgeLabel.Tag;
                 _copiedEdgeLabel2edgeLabel[copiedEdgeLabel] = edgeLabel;
-                _originalEdgeLabel2edgeLabelLocation[edgeLabel] = edgeLabel.GetEdgeLabelPosition();
-                _copiedEdgeLabel2edgeLabelLocation[copiedEdgeLabel] = copiedEdgeLabel.GetEdgeLabelPosition();
+                _originalEdgeLabel2edgeLabelLocation[edgeLabel] = edgeLabel.Position;
+                _copiedEdgeLabel2edgeLabelLocation[copiedEdgeLabel] = copiedEdgeLabel.Position;
             }
         }
 
@@ -224,8 +224,8 @@ namespace zaldaNia.Layout.Graph
                         // the position object recorded at copy time; unchanged labels are left
                         // untouched.
                         if (originalLabel != null &&
-                            (!ReferenceEquals(originalLabel.GetNodeLabelPosition(), _originalNodeLabel2nodeLabelLocation[originalLabel]) ||
-                             !ReferenceEquals(copiedLabel.GetNodeLabelPosition(), _copiedNodeLabel2nodeLabelLocation[copiedLabel])))
+                            (!ReferenceEquals(originalLabel.GetModelParameter(), _originalNodeLabel2nodeLabelLocation[originalLabel]) ||
+                             !ReferenceEquals(copiedLabel.GetModelParameter(), _copiedNodeLabel2nodeLabelLocation[copiedLabel])))
                         {
                             // A label without an owner is temporarily attached to the copied node
                             // so its layout or position can be set, and detached again afterwards.
@@ -237,13 +237,13 @@ namespace zaldaNia.Layout.Graph
                             // When the copy moved, or the two labels differ in absolute placement,
                             // the full layout is taken over; otherwise only the original's own
                             // recorded position is restored.
-                            if (!ReferenceEquals(copiedLabel.GetNodeLabelPosition(), _copiedNodeLabel2nodeLabelLocation[copiedLabel]) || originalLabel.AbsolutePlacement != copiedLabel.AbsolutePlacement)
+                            if (!ReferenceEquals(copiedLabel.GetModelParameter(), _copiedNodeLabel2nodeLabelLocation[copiedLabel]) || originalLabel.AbsolutePlacement != copiedLabel.AbsolutePlacement)
                             {
                                 originalLabel.Layout = copiedLabel.Layout;
                             }
                             else
                             {
-                                originalLabel.SetNodeLabelPosition(_originalNodeLabel2nodeLabelLocation[originalLabel]);
+                                originalLabel.SetModelParameter(_originalNodeLabel2nodeLabelLocation[originalLabel]);
                             }
                             if (changeOwner)
                             {
@@ -286,15 +286,15 @@ namespace zaldaNia.Layout.Graph
                         EdgeLabel originalLabel = copyData.GetOriginalEdgeLabel(copiedLabel);
                         // Same change test as for node labels: only a changed original or copied
                         // position triggers a write-back.
-                        if (originalLabel != null && (!ReferenceEquals(originalLabel.GetEdgeLabelPosition(), _originalEdgeLabel2edgeLabelLocation[originalLabel]) ||
-                            !ReferenceEquals(copiedLabel.GetEdgeLabelPosition(), _copiedEdgeLabel2edgeLabelLocation[copiedLabel])))
+                        if (originalLabel != null && (!ReferenceEquals(originalLabel.Position, _originalEdgeLabel2edgeLabelLocation[originalLabel]) ||
+                            !ReferenceEquals(copiedLabel.Position, _copiedEdgeLabel2edgeLabelLocation[copiedLabel])))
                         {
                             var changeOwner = originalLabel.Owner == null;
                             if (changeOwner)
                             {
                                 originalLabel.Owner = copiedEdge;
                             }
-                            if (!ReferenceEquals(copiedLabel.GetEdgeLabelPosition(), _copiedEdgeLabel2edgeLabelLocation[copiedLabel]) || originalLabel.AbsolutePlacement != copiedLabel.AbsolutePlacement)
+                            if (!ReferenceEquals(copiedLabel.Position, _copiedEdgeLabel2edgeLabelLocation[copiedLabel]) || originalLabel.AbsolutePlacement != copiedLabel.AbsolutePlacement)
                             {
                                 originalLabel.Layout = copiedLabel.Layout;
                             }
@@ -302,7 +302,7 @@ namespace zaldaNia.Layout.Graph
                             {
                                 // Restores the original's recorded position rather than the copy's
                                 // layout, since nothing differs in placement.
-                                originalLabel.SetOffsetWithAbsolutePosition(_originalEdgeLabel2edgeLabelLocation[originalLabel]);
+                                originalLabel.SetPosition(_originalEdgeLabel2edgeLabelLocation[originalLabel]);
                             }
                             if (changeOwner)
                             {

@@ -323,7 +323,7 @@ namespace zaldaNia.Layout.Graph
             if (mapper == null) return false;
             // When only existing context data was read, the shared hierarchy graph is taken from
             // any info so it gets cleared as well.
-            if (_graphMemberShipEdges == null && mapper.Size() > 0)
+            if (_graphMemberShipEdges == null && mapper.GetCount() > 0)
             {
                 _graphMemberShipEdges = mapper.Entries.First().Value.HierarchyGraphInOrigin;
             }
@@ -643,7 +643,7 @@ namespace zaldaNia.Layout.Graph
             }
             var dictMapper = mapper as DictionaryMapper<Node, GroupInfo>;
             // A non-dictionary mapper cannot be sized, so its presence alone counts as grouped.
-            return dictMapper == null || dictMapper.Size() > 0;
+            return dictMapper == null || dictMapper.GetCount() > 0;
         }
 
         public static bool IsFlat([NotNull] LayoutGraph graph)
@@ -755,11 +755,11 @@ namespace zaldaNia.Layout.Graph
 
                 // The single out edge is replaced only when the parent changes, so repeated calls
                 // with the same parent create no duplicate edges.
-                if (childNode.FirstOutEdge != null)
+                if (childNode.VX3s != null)
                 {
-                    if (!ReferenceEquals(childNode.FirstOutEdge.Target, parentNode))
+                    if (!ReferenceEquals(childNode.VX3s.Target, parentNode))
                     {
-                        _edges.Remove(childNode.FirstOutEdge);
+                        _edges.Remove(childNode.VX3s);
                         if (parentNode != null)
                         {
                             _edges.CreateEdge(childNode, parentNode);
@@ -783,9 +783,9 @@ namespace zaldaNia.Layout.Graph
                     throw new ArgumentException("Node not in this hierarchy graph", nameof(childNode));
                 }
 
-                if (childNode.FirstOutEdge != null)
+                if (childNode.VX3s != null)
                 {
-                    Node parentNode = childNode.FirstOutEdge.Target;
+                    Node parentNode = childNode.VX3s.Target;
                     return _infoMapper[parentNode];
                 }
                 else

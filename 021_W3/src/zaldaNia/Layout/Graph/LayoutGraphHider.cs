@@ -102,21 +102,21 @@ namespace zaldaNia.Layout.Graph {
     /// </summary>
     public void Hide( [NotNull] Node node ) {
       if (node == null) throw new ArgumentNullException("node");
-      var edge = node.FirstInEdge;
+      var edge = node.OX3Z;
       Edge edge_;
       // The next edge is read before removal because removing an edge unlinks it from the node's
       // edge list.
       while (edge != null) {
         edge_ = edge;
-        edge = edge.NextInEdge;
+        edge = edge.nextLinked;
         // Edges are recorded before the node, so the edges of a hidden node are restored after it.
         _hiddenEdges.Push(edge_);
         Graph.Remove(edge_);
       }
-      edge = node.FirstOutEdge;
+      edge = node.VX3s;
       while (edge != null) {
         edge_ = edge;
-        edge = edge.NextOutEdge;
+        edge = edge.next;
         _hiddenEdges.Push(edge_);
         Graph.Remove(edge_);
       }

@@ -23,7 +23,7 @@ namespace zaldaNia.Layout.Graph
       else
       {
         T[] array = LinkedItemEnumerableExtensions.ToArray<T>(list);
-        SortHelper.Sort<T>(array, comparison);
+        W3.Sh.CW2(array, 0, array.Length, comparison);
         // Clear resets only the head and tail; each Append then rewrites the element's links, so
         // the old links do not matter.
         list.Clear();
@@ -31,7 +31,7 @@ namespace zaldaNia.Layout.Graph
         {
           T obj = array[index];
           list.Append(obj);
-          obj.Index = index;
+          obj.TXAZ = index;
         }
       }
     }
@@ -42,7 +42,7 @@ namespace zaldaNia.Layout.Graph
       T outItem = list.OutItem;
       while ((object) outItem != null)
       {
-        outItem.Index = num++;
+        outItem.TXAZ = num++;
         outItem = (T) outItem.NextItem;
       }
     }
@@ -60,7 +60,7 @@ namespace zaldaNia.Layout.Graph
         array = new T[list.ItemCount];
       int num = 0;
       for (T outItem = list.OutItem; (object) outItem != null; outItem = (T) outItem.NextItem)
-        array[((LayoutGraphItem) outItem).Index = num++] = outItem;
+        array[((LayoutGraphItem) outItem).TXAZ = num++] = outItem;
       return array;
     }
   }

@@ -7,6 +7,7 @@ using zaldaNia.Geometry;
 using zaldaNia.Utils;
 using NodeLabelEnumerable = zaldaNia.Utils.Collections.LayoutNodePairList<zaldaNia.Layout.Graph.NodeLabel>;
 using NodeEnumerable = zaldaNia.Utils.Collections.LayoutNodePairList<zaldaNia.Layout.Graph.Node>;
+using W3;
 
 #nullable enable
 namespace zaldaNia.Layout.Graph {
@@ -32,10 +33,10 @@ namespace zaldaNia.Layout.Graph {
 
     /// <summary>
     /// TXAZ takes the node count before this node is added, so the first node gets index 0. When
-    /// graph.zXLQ() is true, every such node shares the static bXYW data instead of getting its
+    /// graph.IsStructureOnlyGraph is true, every such node shares the static bXYW data instead of getting its
     /// own.
     /// </summary>
-    internal Node(LayoutGraph graph, int infoSize) : base(graph,infoSize) { gX3z=graph.zXLQ()?NodeData.bXYW:new NodeData();TXAZ=graph.Nodes.Count;}
+    internal Node(LayoutGraph graph, int infoSize) : base(graph,infoSize) { gX3z=graph.IsStructureOnlyGraph?NodeData.bXYW:new NodeData();TXAZ=graph.Nodes.Count;}
 
     [CanBeNull] internal Node? qX3R=>wXAI?.GetParent(this);
     [SpecialName] internal IEnumerable<Node> hX3e() => wXAI==null?NodeEnumerable.Empty:wXAI.GetChildren(this);
@@ -274,7 +275,7 @@ namespace zaldaNia.Layout.Graph {
     [NotNull] public ILinkedItemEnumerable<NodeLabel> Labels=>gX3z.NXY7;
     internal NodeLabel jX3A(double width, double height) {
       // Negative widths and heights are clamped to 0.
-      NodeLabel nodeLabel = new NodeLabel(this, new W3.VXYD(null, null, null, 0, -1), new SizeD(Math.Max(0, width), Math.Max(0, height)));
+      NodeLabel nodeLabel = new NodeLabel(this, new LabelModelParameter(null, null, null, 0, -1), new SizeD(Math.Max(0, width), Math.Max(0, height)));
       gX3z.NXY7.Append(nodeLabel);
       return nodeLabel;
     }
@@ -282,7 +283,7 @@ namespace zaldaNia.Layout.Graph {
       // Sizes the label from the converted box, and positions it relative to this node's current
       // Layout.
       IOrientedRectangle box = rectangle.IXwg();
-      NodeLabel nodeLabel=new NodeLabel(this, W3.VXYD.vXYT(Layout, box), box.GetSize());
+      NodeLabel nodeLabel=new NodeLabel(this, LabelModelParameter.FindSimpleParameter(Layout, box), box.GetSize());
       gX3z.NXY7.Append(nodeLabel);
       return nodeLabel;
     }
@@ -291,7 +292,7 @@ namespace zaldaNia.Layout.Graph {
     /// this node. Otherwise it is appended. Ownership is set afterwards in both cases.
     /// </summary>
     internal void UX33([NotNull] NodeLabel label){
-      NodeLabel other=(NodeLabel)label.TXA6;
+      NodeLabel other=(NodeLabel)label.NextItem;
       if (other == null || other.Owner != this) gX3z.NXY7.Append(label);
       else gX3z.NXY7.Insert(label,other,RelativePosition.Before);
       label.Owner=this;
@@ -318,7 +319,7 @@ namespace zaldaNia.Layout.Graph {
       if (wXAI == null) throw new ArgumentException("Cannot get data of a Node when it is not in a LayoutGraph.");
       IMapper<Node, TData> m = wXAI.Context.GetItemData(dataKey)!;
       // With no mapper registered for the key, the key's own default is returned.
-      return m == null ? dataKey.HXdR : m[this];
+      return m == null ? dataKey.FallbackValue : m[this];
     }
 
     /// <summary>
@@ -328,7 +329,7 @@ namespace zaldaNia.Layout.Graph {
       get {
         // The graph flags stale indices and renumbers them on demand, so read Index rather than
         // TXAZ when the graph may have changed.
-        if (wXAI.UXLU) wXAI.gXLo();
+        if (wXAI.nodesChanged) wXAI.Perform_Reset_Node_Changes();
         return TXAZ;
       }
     }
@@ -734,7 +735,7 @@ namespace zaldaNia.Layout.Graph {
 
         /// <summary>
         /// A single shared instance with an empty label enumerable, used by every node built while
-        /// graph.zXLQ() holds.
+        /// graph.IsStructureOnlyGraph holds.
         /// </summary>
         internal static readonly NodeData bXYW = new NodeData(){YXYg = new NodeLayout(0,0,30,30),NXY7 = NodeLabelEnumerable.Empty};
     }

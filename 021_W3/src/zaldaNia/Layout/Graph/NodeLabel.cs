@@ -162,7 +162,7 @@ namespace zaldaNia.Layout.Graph
         throw new ArgumentException("Cannot get data of an NodeLabel when it has no owning Node or the owning Node is not in a LayoutGraph.");
       }
       var dataMapper = Owner.Graph.Context.GetItemData(dataKey);
-      return dataMapper != null ? dataMapper[this] : dataKey.HXdR;
+      return dataMapper != null ? dataMapper[this] : dataKey.FallbackValue;
     }
 
     /// <summary>

@@ -29,12 +29,12 @@ namespace zaldaNia.Layout.Labeling
 		[NotNull]
 		public EdgeLabelCandidates AddSliderCandidates(EdgeLabelSliderMode mode, double angle = 0.0, double distance = 5.0, bool distanceRelativeToEdge = true, bool autoRotation = true, double weight = 1.0)
 		{
-			vgCg item = new vgCg(mode);
-			item.AgC9(angle);
+			SliderLabelCandidates item = new SliderLabelCandidates(mode);
+			item.SetAngleOffset(angle);
 			item.Distance = distance;
-			item.jgCQ(distanceRelativeToEdge);
-			item.LgCv(autoRotation);
-			item.tgCw(weight);
+			item.SetSideRelativeToEdge(distanceRelativeToEdge);
+			item.SetRotatingWithSegment(autoRotation);
+			item.SetCandidateWeight(weight);
 			this.subsets.Add(item);
 			return this;
 		}

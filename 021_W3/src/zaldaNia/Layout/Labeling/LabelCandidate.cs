@@ -144,7 +144,7 @@ namespace zaldaNia.Layout.Labeling {
 
 
         internal bool HasDefaultDescriptor {
-            get { return this.LabelCandidateDescriptor is LabelCandidateDescriptor; }
+            get { return this.LabelCandidateDescriptor is Labeling.LabelCandidateDescriptor; }
         }
 
 

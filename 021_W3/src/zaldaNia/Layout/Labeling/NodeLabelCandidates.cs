@@ -5,6 +5,7 @@ using zaldaNia.Geometry;
 using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Internal;
+using W3;
 
 namespace zaldaNia.Layout.Labeling
 {
@@ -80,7 +81,7 @@ namespace zaldaNia.Layout.Labeling
 		{
 			// Weight is set on the group and not on each candidate, so all positions of this group
 			// share one cost factor.
-			subsets.Add(new DiscreteCandidates(labelPositions, distance) { Weight = weight });
+			subsets.Add(new DiscretePositionNodeLabelCandidates(labelPositions, distance) { Weight = weight });
 			return this;
 		}
 
@@ -92,7 +93,9 @@ namespace zaldaNia.Layout.Labeling
 		[NotNull]
 		public NodeLabelCandidates AddFreeCandidates(double weight = 1)
 		{
-			subsets.Add(new FreeCandidates { Weight = weight });
+			var candidates = new ugfW();
+			candidates.igf7(weight);
+			subsets.Add(candidates);
 			return this;
 		}
 

@@ -1,0 +1,87 @@
+using System;
+using zaldaNia.Geometry;
+
+namespace W3
+{
+  /// <summary>
+  /// A two-dimensional vector that can be normalized and scaled in place; made from two points it
+  /// points from the second to the first.
+  /// </summary>
+  internal sealed class FXwh
+  {
+    private double x;
+    private double y;
+
+    internal FXwh(double x, double y)
+    {
+      this.x = x;
+      this.y = y;
+    }
+
+    internal FXwh(PointD to, PointD from) : this(to.X - from.X, to.Y - from.Y)
+    {
+    }
+
+    /// <summary>The x component.</summary>
+    internal double oXJ2() => x;
+
+    /// <summary>The y component.</summary>
+    internal double TXJX() => y;
+
+    /// <summary>The length of the vector.</summary>
+    internal double WXws() => Math.Sqrt(x * x + y * y);
+
+    /// <summary>Scales the vector to length 1; a zero vector stays zero.</summary>
+    internal void mXwV()
+    {
+      double length = WXws();
+      if (length > 0)
+      {
+        x /= length;
+        y /= length;
+      }
+    }
+
+    /// <summary>Multiplies the vector by the factor.</summary>
+    internal void BXwZ(double factor)
+    {
+      x *= factor;
+      y *= factor;
+    }
+
+    /// <summary>A copy of the vector turned by the angle (radians).</summary>
+    internal FXwh kXwp(double angle)
+    {
+      double cos = Math.Cos(angle), sin = Math.Sin(angle);
+      return new FXwh(x * cos - y * sin, x * sin + y * cos);
+    }
+
+    /// <summary>The vector turned by a right angle, with length 1.</summary>
+    internal static FXwh UXw4(FXwh v)
+    {
+      var normal = new FXwh(-v.y, v.x);
+      normal.mXwV();
+      return normal;
+    }
+
+    /// <summary>The point moved by the vector.</summary>
+    internal static PointD RXwI(IPoint point, FXwh v) => new PointD(point.X + v.x, point.Y + v.y);
+
+    /// <summary>The angle in [0, 2π) by which the second vector turns to the first.</summary>
+    internal static double yXJd(FXwh v1, FXwh v2)
+    {
+      double angle = Math.Atan2(v1.y, v1.x) - Math.Atan2(v2.y, v2.x);
+      while (angle < 0)
+      {
+        angle += 2 * Math.PI;
+      }
+      while (angle >= 2 * Math.PI)
+      {
+        angle -= 2 * Math.PI;
+      }
+      return angle;
+    }
+
+    public override string ToString() => "(" + x + ", " + y + ")";
+  }
+}

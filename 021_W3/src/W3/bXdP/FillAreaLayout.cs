@@ -1,0 +1,13 @@
+// Data keys that W3/FillAreaLayout.cs takes from the library's key registry.
+using zaldaNia.Layout.Graph;
+
+namespace W3
+{
+  internal static partial class bXdP
+  {
+    /// <summary>The key behind ComponentIdDataKey.</summary>
+    internal static readonly Graph.NodeDataKey<object> iX7E = new Graph.NodeDataKey<object>("bXdP.iX7E");
+    /// <summary>The key behind FixedNodeDataKey.</summary>
+    internal static readonly Graph.NodeDataKey<bool> jX73 = new Graph.NodeDataKey<bool>("bXdP.jX73");
+  }
+}

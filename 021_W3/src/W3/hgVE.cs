@@ -1,0 +1,17 @@
+namespace W3
+{
+  /// <summary>
+  /// Where an edge label candidate lies relative to the edge segment.
+  /// </summary>
+  internal enum hgVE
+  {
+    /// <summary>On the segment, centered.</summary>
+    TgV1,
+
+    /// <summary>On the left side of the segment.</summary>
+    egV3,
+
+    /// <summary>On the right side of the segment.</summary>
+    TgVl
+  }
+}

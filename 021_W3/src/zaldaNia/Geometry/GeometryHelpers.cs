@@ -1,0 +1,156 @@
+using System;
+using W3;
+
+namespace zaldaNia.Geometry
+{
+  /// <summary>Tolerances for comparing coordinates.</summary>
+  internal static class Constants
+  {
+    /// <summary>The distance below which two coordinates count as equal.</summary>
+    internal const double Epsilon = 1e-8;
+
+    /// <summary>Whether the value is zero within <see cref="Epsilon"/>.</summary>
+    internal static bool EqualsEps(double value) => Math.Abs(value) <= Epsilon;
+  }
+
+  /// <summary>Small helpers on numbers and points.</summary>
+  internal static class GeometryHelpers
+  {
+    /// <summary>Whether the number is neither infinite nor NaN.</summary>
+    internal static bool IsFinite(this double value) => double.IsFinite(value);
+
+    /// <summary>The point with both coordinates rounded to whole numbers.</summary>
+    internal static PointD KXwl(this PointD point) => new PointD(Math.Round(point.X), Math.Round(point.Y));
+
+    /// <summary>The point moved by the given distances.</summary>
+    internal static PointD CXw3(this PointD point, double dx, double dy) => new PointD(point.X + dx, point.Y + dy);
+  }
+}
+
+namespace W3
+{
+  using zaldaNia.Geometry;
+
+  /// <summary>Oriented rectangles from anchors and up vectors.</summary>
+  internal static class SSU
+  {
+    /// <summary>The oriented rectangle with the given anchor, size and up vector.</summary>
+    internal static OrientedRectangle hD2(double anchorX, double anchorY, double width, double height, double upX, double upY)
+    {
+      return new OrientedRectangle(anchorX, anchorY, width, height, upX, upY);
+    }
+
+    /// <summary>Whether the point (px, py) lies in the rectangle (x, y, w, h), borders included.</summary>
+    internal static bool dDA(double x, double y, double w, double h, double px, double py)
+    {
+      return px >= x && py >= y && px <= x + w && py <= y + h;
+    }
+
+    /// <summary>Whether the two rectangles overlap or touch.</summary>
+    internal static bool yDY(RectD a, RectD b)
+    {
+      return a.X <= b.GetMaxX() && b.X <= a.GetMaxX() && a.Y <= b.GetMaxY() && b.Y <= a.GetMaxY();
+    }
+
+    /// <summary>The distance from the oriented rectangle to the point; 0 when the point lies in it.</summary>
+    internal static double QS9(IOrientedRectangle r, PointD p)
+    {
+      if (PDL(r, p, 0))
+      {
+        return 0;
+      }
+      PointD[] corners = RD5(r);
+      double best = double.PositiveInfinity;
+      for (int i = 0; i < 4; i++)
+      {
+        best = Math.Min(best, PointSegmentDistance(p, corners[i], corners[(i + 1) % 4]));
+      }
+      return best;
+    }
+
+    /// <summary>
+    /// A box of the given size anchored at the point whose text runs along the direction: its up
+    /// vector is the direction turned a right angle counterclockwise on the screen.
+    /// </summary>
+    internal static OrientedRectangle bDW(PointD anchor, SizeD size, FXwh direction)
+    {
+      double length = direction.WXws();
+      double dx = length > 0 ? direction.oXJ2() / length : 1, dy = length > 0 ? direction.TXJX() / length : 0;
+      return new OrientedRectangle(anchor.X, anchor.Y, size.Width, size.Height, dy, -dx);
+    }
+
+    /// <summary>The four corners: the anchor, then the corners along the up side and the far corner.</summary>
+    internal static PointD[] RD5(IOrientedRectangle r)
+    {
+      // The anchor is the lower-left corner; "up" leads to the upper-left one, and the width runs
+      // along the up vector turned clockwise.
+      double rightX = -r.UpY, rightY = r.UpX;
+      var anchor = new PointD(r.AnchorX, r.AnchorY);
+      var upperLeft = new PointD(r.AnchorX + r.UpX * r.Height, r.AnchorY + r.UpY * r.Height);
+      var upperRight = new PointD(upperLeft.X + rightX * r.Width, upperLeft.Y + rightY * r.Width);
+      var lowerRight = new PointD(r.AnchorX + rightX * r.Width, r.AnchorY + rightY * r.Width);
+      return new[] { anchor, upperLeft, upperRight, lowerRight };
+    }
+
+    /// <summary>Whether the point lies in the oriented rectangle, grown by eps on every side.</summary>
+    internal static bool PDL(IOrientedRectangle r, IPoint p, double eps)
+    {
+      // In the rectangle's own axes the point must lie within [0, width] and [0, height].
+      double rightX = -r.UpY, rightY = r.UpX;
+      double dx = p.X - r.AnchorX, dy = p.Y - r.AnchorY;
+      double along = dx * rightX + dy * rightY;
+      double up = dx * r.UpX + dy * r.UpY;
+      return along >= -eps && along <= r.Width + eps && up >= -eps && up <= r.Height + eps;
+    }
+
+    /// <summary>The distance between the rectangle and the oriented rectangle; 0 when they meet.</summary>
+    internal static double BSH(RectD rect, IOrientedRectangle r)
+    {
+      PointD[] corners = RD5(r);
+      foreach (PointD corner in corners)
+      {
+        if (rect.Contains(corner))
+        {
+          return 0;
+        }
+      }
+      var rectCorners = new[] { new PointD(rect.X, rect.Y), new PointD(rect.GetMaxX(), rect.Y), new PointD(rect.GetMaxX(), rect.GetMaxY()), new PointD(rect.X, rect.GetMaxY()) };
+      foreach (PointD corner in rectCorners)
+      {
+        if (PDL(r, corner, 0))
+        {
+          return 0;
+        }
+      }
+      double best = double.PositiveInfinity;
+      for (int i = 0; i < 4; i++)
+      {
+        PointD a1 = corners[i], a2 = corners[(i + 1) % 4];
+        for (int j = 0; j < 4; j++)
+        {
+          PointD b1 = rectCorners[j], b2 = rectCorners[(j + 1) % 4];
+          best = Math.Min(best, SegmentDistance(a1, a2, b1, b2));
+        }
+      }
+      return best;
+    }
+
+    private static double SegmentDistance(PointD a1, PointD a2, PointD b1, PointD b2)
+    {
+      if (GeometryUtilities.LinesIntersect(a1, a2, b1, b2))
+      {
+        return 0;
+      }
+      return Math.Min(Math.Min(PointSegmentDistance(a1, b1, b2), PointSegmentDistance(a2, b1, b2)),
+          Math.Min(PointSegmentDistance(b1, a1, a2), PointSegmentDistance(b2, a1, a2)));
+    }
+
+    private static double PointSegmentDistance(PointD p, PointD s1, PointD s2)
+    {
+      double dx = s2.X - s1.X, dy = s2.Y - s1.Y;
+      double lengthSquared = dx * dx + dy * dy;
+      double t = lengthSquared > 0 ? Math.Max(0, Math.Min(1, ((p.X - s1.X) * dx + (p.Y - s1.Y) * dy) / lengthSquared)) : 0;
+      return PointD.Distance(p, new PointD(s1.X + t * dx, s1.Y + t * dy));
+    }
+  }
+}
