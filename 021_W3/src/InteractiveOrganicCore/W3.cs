@@ -1,4 +1,5 @@
 using System;
+using W3;
 
 namespace InteractiveOrganicCore
 {
@@ -137,7 +138,7 @@ namespace InteractiveOrganicCore
             internal sealed class ChildAttraction : IForce
             {
                 private readonly GroupForces owner;
-                public Vector3D ComputeForce(SimulationState.NodeState a, ForceContext b, Vector3D c)
+                public Point3D ComputeForce(SimulationState.NodeState a, ForceContext b, Point3D c)
                 {
                     zaldaNia.Layout.Graph.LayoutGraphGrouping d = owner.grouping;
                     zaldaNia.Layout.Graph.Node e = a.GetNode();
@@ -145,12 +146,12 @@ namespace InteractiveOrganicCore
                     // the setup stage this force adds nothing.
                     if (d != null && d.IsGroupNode(e))
                     {
-                        Vector3D g = a.GetPosition();
+                        Point3D g = a.GetPosition();
                         SimulationState h = b.GetState();
                         double i = a.GetRadius();
                         foreach (zaldaNia.Layout.Graph.Node l in d.GetChildren(e))
                         {
-                            Vector3D s = h.GetNodeState(l).GetPosition();
+                            Point3D s = h.GetNodeState(l).GetPosition();
                             double m = s.GetX() - g.GetX();
                             double n = s.GetY() - g.GetY();
                             double o = s.GetZ() - g.GetZ();
@@ -363,14 +364,14 @@ namespace InteractiveOrganicCore
 
             internal sealed class ParentAttraction : IForce
             {
-                public Vector3D ComputeForce(SimulationState.NodeState a, ForceContext b, Vector3D c)
+                public Point3D ComputeForce(SimulationState.NodeState a, ForceContext b, Point3D c)
                 {
                     SimulationState.NodeState d = a.GetParent();
                     // Nodes with no parent or with a fixed parent get no pull.
                     if (d != null && !d.IsFixed())
                     {
-                        Vector3D e = a.GetPosition();
-                        Vector3D p = d.GetPosition();
+                        Point3D e = a.GetPosition();
+                        Point3D p = d.GetPosition();
                         double g = p.GetX() - e.GetX();
                         double h = p.GetY() - e.GetY();
                         double i = p.GetZ() - e.GetZ();
@@ -439,10 +440,10 @@ namespace InteractiveOrganicCore
                 exponent = a;
             }
 
-            public Vector3D ComputeForce(SimulationState.NodeState a, ForceContext b, Vector3D c)
+            public Point3D ComputeForce(SimulationState.NodeState a, ForceContext b, Point3D c)
             {
                 zaldaNia.Layout.Graph.Node d = a.GetNode();
-                Vector3D e = a.GetPosition();
+                Point3D e = a.GetPosition();
                 SimulationState g = b.GetState();
                 double h = a.GetRadius();
                 foreach (zaldaNia.Layout.Graph.Node k in g.GetGraph().Nodes)
@@ -452,7 +453,7 @@ namespace InteractiveOrganicCore
                         SimulationState.NodeState l = g.GetNodeState(k);
                         if (!l.IsFixed())
                         {
-                            Vector3D m;
+                            Point3D m;
                             double n;
                             double o;
                             double p;
@@ -548,10 +549,10 @@ namespace InteractiveOrganicCore
                 interGroupFactor = a;
             }
 
-            public Vector3D ComputeForce(SimulationState.NodeState a, ForceContext b, Vector3D c)
+            public Point3D ComputeForce(SimulationState.NodeState a, ForceContext b, Point3D c)
             {
                 zaldaNia.Layout.Graph.Node d = a.GetNode();
-                Vector3D e = a.GetPosition();
+                Point3D e = a.GetPosition();
                 SimulationState.NodeState g = a.GetParent();
                 // The incoming vector is cleared first, so this force must be computed before the
                 // others add to it.
@@ -588,7 +589,7 @@ namespace InteractiveOrganicCore
                                 }
                             }
                         }
-                        Vector3D w = l.GetPosition();
+                        Point3D w = l.GetPosition();
                         p = w.GetX() - e.GetX();
                         q = w.GetY() - e.GetY();
                         r = w.GetZ() - e.GetZ();

@@ -113,17 +113,17 @@ namespace W3 {
 				}
 			}
 			// The stored offset is cast straight to a logic type, so the values in the C9T profile
-			// must be valid UtO members.
-			commonLayout.hq1(localRoot, (UtO)offset);
+			// must be valid SubtreePlacement members.
+			commonLayout.hq1(localRoot, (SubtreePlacement)offset);
 			commonLayout.yqu(localRoot, new SizeD(halfW, resultShape.dke(halfW)));
 		}
 
 		/// <summary>
 		/// Returns the placing logic type.
 		/// </summary>
-		/// <returns>The RowCol logic type <see cref="UtO.Chain" />.</returns>
-		public override UtO yNoZ() {
-			return UtO.Chain;
+		/// <returns>The RowCol logic type <see cref="SubtreePlacement.Chain" />.</returns>
+		public override SubtreePlacement yNoZ() {
+			return SubtreePlacement.Chain;
 		}
 	}
 }

@@ -3,7 +3,7 @@ using zaldaNia.Layout.Graph;
 
 namespace W3
 {
-	sealed class EdgeSegment : IPlaneObject
+	sealed partial class EdgeSegment : IPlaneObject
 	{
 		private readonly Edge edge;
 

@@ -16,7 +16,7 @@ namespace W3
     /// to the <see cref="Start">start</see> and <see cref="End">end</see> point,
     /// and to miscellaneous operations on the segment.
     /// </remarks>
-    internal sealed class EdgeSegment
+    internal sealed partial class EdgeSegment
     {
         private EdgePathPoint start;
         private readonly EdgePathPoint end;

@@ -82,6 +82,6 @@ namespace W3
         /*
          * @return the layout type
          */
-        public override UtO yNoZ() { return UtO.Custom; }
+        public override SubtreePlacement yNoZ() { return SubtreePlacement.Custom; }
     }
 }

@@ -320,12 +320,12 @@ namespace W3 {
       return 0;
 		}
 
-		internal void SetUp(Node node, UtO setUpInfo) {
+		internal void SetUp(Node node, SubtreePlacement setUpInfo) {
 			//sets up{node, i)= j
 			GetCtcNData(node).setUp = setUpInfo;
 		}
 
-		internal UtO GetSetUp(Node i) {
+		internal SubtreePlacement GetSetUp(Node i) {
 			//gets the SetUp information of node
 			return GetCtcNData(i).setUp;
 		}
@@ -375,7 +375,7 @@ namespace W3 {
       internal IMapper<Node, int>[] submapping;
       internal SizeD multiI;
       internal SizeD? alternativeNodeSize;
-      internal UtO setUp;
+      internal SubtreePlacement setUp;
 			internal int distance;
     }
 

@@ -108,7 +108,7 @@ namespace W3 {
       // Placement 3 additionally gives every child the value the context maps to it for this
       // width.
       int placement = layoutContext.Oq2(node)[C9T].dke(width);
-      layoutContext.hq1(node, (UtO)placement);
+      layoutContext.hq1(node, (SubtreePlacement)placement);
       layoutContext.yqu(node, new SizeD(width, height));
       if (placement == 3) {
         IMapper<Node, int> childMap = layoutContext.eqA(width, node);
@@ -118,8 +118,8 @@ namespace W3 {
       }
     }
 
-    public override UtO yNoZ() {
-      return UtO.Assistant;
+    public override SubtreePlacement yNoZ() {
+      return SubtreePlacement.Assistant;
     }
 
     private int LookupDummyChildHeight(int index) {

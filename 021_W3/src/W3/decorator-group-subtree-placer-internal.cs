@@ -352,37 +352,37 @@ namespace W3
 		ArrangementFactory() {
 		}
 
-		internal static bool IsApplicable(Node node,UtO arrangement) {
+		internal static bool IsApplicable(Node node,SubtreePlacement arrangement) {
 			// VerticalLeafs only applies when the count returned for the node equals its
 			// out-degree; every other arrangement applies when its numeric value lies between 0
 			// and 6.
-			if (arrangement==UtO.VerticalLeafs) {
+			if (arrangement==SubtreePlacement.VerticalLeafs) {
 				return qqn.tqp(node)==node.OutDegree;
 			} else {
 				return (int)arrangement>=0 && !((int)arrangement>6);
 			}
 		}
 
-		internal static R9S Create(UtO arrangement) {
-			if (arrangement==UtO.Horizontal) {
+		internal static R9S Create(SubtreePlacement arrangement) {
+			if (arrangement==SubtreePlacement.Horizontal) {
 				return new HorizontalArrangement();
 			}
-			if (arrangement==UtO.Vertical) {
+			if (arrangement==SubtreePlacement.Vertical) {
 				return new G49();
 			}
-			if (arrangement==UtO.VerticalLeafs) {
+			if (arrangement==SubtreePlacement.VerticalLeafs) {
 				return new Q4a();
 			}
-			if (arrangement==UtO.Stacked) {
+			if (arrangement==SubtreePlacement.Stacked) {
 				return new JZB();
 			}
-			if (arrangement==UtO.Assistant) {
+			if (arrangement==SubtreePlacement.Assistant) {
 				return new ScO();
 			}
-			if (arrangement==UtO.Chain) {
+			if (arrangement==SubtreePlacement.Chain) {
 				return new Nc6();
 			}
-			if (arrangement==UtO.Custom) {
+			if (arrangement==SubtreePlacement.Custom) {
 				return new Ttr();
 			}
 			// Any arrangement value without a case throws.
@@ -440,12 +440,12 @@ namespace W3
 					model.Bqx(child,childValues[child]);
 				}
 			}
-			model.hq1(node,(UtO)arrangement);
+			model.hq1(node,(SubtreePlacement)arrangement);
 			model.yqu(node,new SizeD(width,height));
 		}
 
-		public override UtO yNoZ() {
-			return UtO.Horizontal;
+		public override SubtreePlacement yNoZ() {
+			return SubtreePlacement.Horizontal;
 		}
 		sealed class EdgeTargetComparer
 		{

@@ -99,22 +99,22 @@ namespace W3 {
         graph.Context.GetItemData(CompactSubtreePlacer.StrategyMementoDataKey);
       foreach (Node n in graph.Nodes) {
         if (!utc.IsSubtreeRoot(n) && tLayout.I6R(n) != null) {
-          UtO order = utc.GetSetUp(n);
+          SubtreePlacement order = utc.GetSetUp(n);
           CompactSubtreePlacer.s5YW mem = (strategyMementoDpKey == null)
 							? null
 							: (CompactSubtreePlacer.s5YW)strategyMementoDpKey[n];
           // Stacking is kept only when the stored memento was stacked and the new order is
           // vertical or horizontal.
-          bool stacking = (mem != null && mem.N5Y2 == UtO.Stacked &&
-                           (order == UtO.Vertical || order == UtO.Horizontal));
+          bool stacking = (mem != null && mem.N5Y2 == SubtreePlacement.Stacked &&
+                           (order == SubtreePlacement.Vertical || order == SubtreePlacement.Horizontal));
           if (strategyMementoDpKey != null) {
             strategyMementoDpKey[n] = new CompactSubtreePlacer.s5YW(stacking
-								? UtO.Stacked
+								? SubtreePlacement.Stacked
 								: order);
           }
           CompactSubtreePlacer.w53p sp = tLayout.I6R(n);
           // if order is assistant set the child subtree placer
-          if (order == UtO.Assistant) {
+          if (order == SubtreePlacement.Assistant) {
             // add assistant subtree placer
             AssistantSubtreePlacer assistant = new AssistantSubtreePlacer();
             sp.n53I(assistant);
@@ -130,7 +130,7 @@ namespace W3 {
             }
             if (null != node2) {
               CompactSubtreePlacer csp = new CompactSubtreePlacer();
-              UtO order2 = utc.GetSetUp(node2);
+              SubtreePlacement order2 = utc.GetSetUp(node2);
               ISubtreePlacer pl = csp.NtE(node2, order2, stacking);
               assistant.ChildSubtreePlacer = pl;
             }

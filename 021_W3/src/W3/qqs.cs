@@ -102,7 +102,7 @@ namespace W3
                     }
                     // A stored memento strategy is reused only if it is not Assistant and phW.jh2
                     // accepts it for this node; otherwise the default list for the count is used.
-                    if (strategy != null && (strategy.N5Y2 != UtO.Assistant && phW.jh2(node, strategy.N5Y2)))
+                    if (strategy != null && (strategy.N5Y2 != SubtreePlacement.Assistant && phW.jh2(node, strategy.N5Y2)))
                     {
                         nodeStrategies[node] = CreateMementoStrategies(strategy.N5Y2);
                         continue;
@@ -132,20 +132,20 @@ namespace W3
         /// </summary>
         /// <param name="strategy">The given strategy.</param>
         /// <returns>A list containing the given strategy and, for Stacked, Horizontal and Vertical.</returns>
-        private static IList<R9S> CreateMementoStrategies(UtO strategy)
+        private static IList<R9S> CreateMementoStrategies(SubtreePlacement strategy)
         {
             var s = phW.Ohg(strategy);
             // Every memento strategy gets q9w(true), including the Horizontal and Vertical
             // alternatives added for Stacked.
             s.q9w(true);
             IList<R9S> result = CreateList(s);
-            if (strategy == UtO.Stacked)
+            if (strategy == SubtreePlacement.Stacked)
             {
-                var horizontal = phW.Ohg(UtO.Horizontal);
+                var horizontal = phW.Ohg(SubtreePlacement.Horizontal);
                 horizontal.q9w(true);
                 result.Add(horizontal);
 
-                var vertical = phW.Ohg(UtO.Vertical);
+                var vertical = phW.Ohg(SubtreePlacement.Vertical);
                 vertical.q9w(true);
                 result.Add(vertical);
             }
@@ -163,30 +163,30 @@ namespace W3
             // 5 Vertical, Horizontal and VerticalLeafs.
             var result = new IList<R9S>[6];
             IList<R9S> assistantStrategies = new List<R9S>();
-            assistantStrategies.Add(phW.Ohg(UtO.Assistant));
+            assistantStrategies.Add(phW.Ohg(SubtreePlacement.Assistant));
             result[1] = assistantStrategies;
             IList<R9S> hVS = new List<R9S>();
-            hVS.Add(phW.Ohg(UtO.Vertical));
-            hVS.Add(phW.Ohg(UtO.Horizontal));
-            hVS.Add(phW.Ohg(UtO.Stacked));
+            hVS.Add(phW.Ohg(SubtreePlacement.Vertical));
+            hVS.Add(phW.Ohg(SubtreePlacement.Horizontal));
+            hVS.Add(phW.Ohg(SubtreePlacement.Stacked));
             result[0] = hVS;
             IList<R9S> hvs = new List<R9S>();
-            hvs.Add(phW.Ohg(UtO.Vertical));
-            hvs.Add(phW.Ohg(UtO.Horizontal));
+            hvs.Add(phW.Ohg(SubtreePlacement.Vertical));
+            hvs.Add(phW.Ohg(SubtreePlacement.Horizontal));
             result[4] = hvs;
             IList<R9S> hVSLs = new List<R9S>();
-            hVSLs.Add(phW.Ohg(UtO.Vertical));
-            hVSLs.Add(phW.Ohg(UtO.Horizontal));
-            hVSLs.Add(phW.Ohg(UtO.Stacked));
-            hVSLs.Add(phW.Ohg(UtO.VerticalLeafs));
+            hVSLs.Add(phW.Ohg(SubtreePlacement.Vertical));
+            hVSLs.Add(phW.Ohg(SubtreePlacement.Horizontal));
+            hVSLs.Add(phW.Ohg(SubtreePlacement.Stacked));
+            hVSLs.Add(phW.Ohg(SubtreePlacement.VerticalLeafs));
             result[2] = hVSLs;
             IList<R9S> hVLs = new List<R9S>();
-            hVLs.Add(phW.Ohg(UtO.Vertical));
-            hVLs.Add(phW.Ohg(UtO.Horizontal));
-            hVLs.Add(phW.Ohg(UtO.VerticalLeafs));
+            hVLs.Add(phW.Ohg(SubtreePlacement.Vertical));
+            hVLs.Add(phW.Ohg(SubtreePlacement.Horizontal));
+            hVLs.Add(phW.Ohg(SubtreePlacement.VerticalLeafs));
             result[5] = hVLs;
             IList<R9S> chainStrategies = new List<R9S>();
-            chainStrategies.Add(phW.Ohg(UtO.Chain));
+            chainStrategies.Add(phW.Ohg(SubtreePlacement.Chain));
             result[3] = chainStrategies;
             return result;
         }
@@ -207,7 +207,7 @@ namespace W3
             SizeD? subTreeSize = adapter.AqR(pNode);
 
             //Craft final child area using the predetermined reduction strategy id.
-            adapter.hq1(pNode, (UtO)maxDimension);
+            adapter.hq1(pNode, (SubtreePlacement)maxDimension);
             //If we have a stacked reduction craft the Stacked area for each child.
             if (maxDimension == 3)
             {

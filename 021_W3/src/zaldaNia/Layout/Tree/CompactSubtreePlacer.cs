@@ -1,6 +1,7 @@
 using System;
 using zaldaNia.Annotations;
 using zaldaNia.Layout.Graph;
+using W3;
 
 namespace zaldaNia.Layout.Tree
 {
@@ -170,11 +171,11 @@ namespace zaldaNia.Layout.Tree
         /// Maps an arrangement to a freshly built placer that copies the current spacing values, so
         /// later changes to this instance do not affect placers already created.
         /// </summary>
-        internal ISubtreePlacer NtE(Graph.Node node, W3.UtO arrangement, bool isSketch)
+        internal ISubtreePlacer NtE(Graph.Node node, W3.SubtreePlacement arrangement, bool isSketch)
         {
             switch (arrangement)
             {
-                case W3.UtO.Horizontal:
+                case W3.SubtreePlacement.Horizontal:
                     if (isSketch)
                     {
                         var hp = CreateMultiLayerPlacer();
@@ -193,7 +194,7 @@ namespace zaldaNia.Layout.Tree
                             0, 
                             0);
                     }
-                case W3.UtO.Vertical:
+                case W3.SubtreePlacement.Vertical:
                     if (isSketch)
                     {
                         var vp = CreateMultiLayerPlacer();
@@ -213,7 +214,7 @@ namespace zaldaNia.Layout.Tree
                         result.ph5.yhm(true);
                         return result;
                     }
-                case W3.UtO.Chain:
+                case W3.SubtreePlacement.Chain:
                     // A chain uses a single first-segment length, the larger of the two minimums,
                     // and no last segment; with 20 and 30 the first segment gets 30.
                     return 
@@ -226,7 +227,7 @@ namespace zaldaNia.Layout.Tree
                         0, 
                         0, 
                         0);
-                case W3.UtO.VerticalLeafs:
+                case W3.SubtreePlacement.VerticalLeafs:
                     return
                         new LeftRightSubtreePlacer
                         {
@@ -236,11 +237,11 @@ namespace zaldaNia.Layout.Tree
                             MinimumFirstSegmentLength = MinimumFirstSegmentLength,
                             MinimumLastSegmentLength = MinimumLastSegmentLength
                          };
-                case W3.UtO.Assistant:
+                case W3.SubtreePlacement.Assistant:
                     // Assistant nodes get no placer here, so placement and connector lookup for
                     // them yield null.
                     return null;
-                case W3.UtO.Stacked:
+                case W3.SubtreePlacement.Stacked:
                     var sp = CreateMultiLayerPlacer();
                     sp.RhB.VV2(W3.kVD.LVT);
                     return sp;
@@ -412,9 +413,9 @@ namespace zaldaNia.Layout.Tree
 
         internal sealed class s5YW
         {
-            internal readonly W3.UtO N5Y2;
+            internal readonly W3.SubtreePlacement N5Y2;
 
-            internal s5YW(W3.UtO strategy)
+            internal s5YW(W3.SubtreePlacement strategy)
             {
                 N5Y2 = strategy;
             }

@@ -4,12 +4,13 @@ using zaldaNia.Annotations;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
+using W3;
 
 namespace zaldaNia.Layout.Tree
 {
     internal sealed class MultiLayerChildPlacer : RotatableSubtreePlacerBase
     {
-        internal BusPlacement busPlacement;
+        internal BusAlignment busPlacement;
         private bool childAlignmentSet;
         private double rootSpacing;
         private double nodeToBusSpacing;
@@ -121,14 +122,14 @@ namespace zaldaNia.Layout.Tree
             return gridLayers;
         }
 
-        public BusPlacement BusPlacement
+        public BusAlignment BusAlignment
         {
             get { return busPlacement; }
             set
             {
                 // Values outside the three known placements are rejected here rather than during
                 // layout.
-                if (value != BusPlacement.Leading && value != BusPlacement.Trailing && value != BusPlacement.Center)
+                if (value != BusAlignment.Leading && value != BusAlignment.Trailing && value != BusAlignment.Center)
                 {
                     throw new ArgumentException("Unknown bus placement setting.");
                 }
@@ -197,11 +198,11 @@ namespace zaldaNia.Layout.Tree
                 {
                     Node busChild = bus[busNodes];
                     bool placeLeft;
-                    if (busPlacement == BusPlacement.Leading)
+                    if (busPlacement == BusAlignment.Leading)
                     {
                         placeLeft = false;
                     }
-                    else if (busPlacement == BusPlacement.Trailing)
+                    else if (busPlacement == BusAlignment.Trailing)
                     {
                         placeLeft = true;
                     }
@@ -363,7 +364,7 @@ namespace zaldaNia.Layout.Tree
                 }
             }
             // If bus placement should be centered, reorder nodes in busses
-            if (busPlacement == BusPlacement.Center)
+            if (busPlacement == BusAlignment.Center)
             {
                 for (int i = 0; i < busses.Count; i++)
                 {
@@ -463,7 +464,7 @@ namespace zaldaNia.Layout.Tree
                 }
                 // For Trailing the order is reversed, since every child is then placed left of the
                 // bus.
-                return (BusPlacement != BusPlacement.Trailing) ? result : -result;
+                return (BusAlignment != BusAlignment.Trailing) ? result : -result;
             };
         }
         #endregion

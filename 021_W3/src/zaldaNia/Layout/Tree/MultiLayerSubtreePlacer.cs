@@ -3,6 +3,7 @@ using zaldaNia.Annotations;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
+using W3;
 
 namespace zaldaNia.Layout.Tree {
     public sealed class MultiLayerSubtreePlacer : IFromSketchSubtreePlacer, ISubtreePlacer {
@@ -18,12 +19,12 @@ namespace zaldaNia.Layout.Tree {
             RhB = new W3.shC(rootAlignment);
             RootAlignment = rootAlignment;
         }
-        public BusPlacement BusPlacement {
+        public BusAlignment BusAlignment {
             get => RhB.SVx;
             set {
                 // Only Leading, Trailing and Center are accepted, so unnamed enum values cast from
                 // integers are rejected.
-                if (value != BusPlacement.Leading && value != BusPlacement.Trailing && value != BusPlacement.Center) {
+                if (value != BusAlignment.Leading && value != BusAlignment.Trailing && value != BusAlignment.Center) {
                     throw new ArgumentException("Unknown bus placement setting.");
                 }
                 RhB.SVx = value;
