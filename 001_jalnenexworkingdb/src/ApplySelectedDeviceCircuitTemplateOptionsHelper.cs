@@ -1,9 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using jalnenex.workingdb.context;
-using jalnenex.workingdb.circuits;
-using jalnenex.workingdb.devicetypes;
-using jalnenex.workingdb.devicetemplates;
-using jalnenex.workingdb.tmpdevicetemplates;
 
 namespace jalnenex.workingdb;
 

@@ -1,6 +1,4 @@
-using jalnenex.workingdb.Context;
 
-using static jalnenex.workingdb.Cache;
 
 namespace jalnenex.workingdb;
 

@@ -4,7 +4,7 @@ using SytaRa.DependencyInjection;
 
 namespace jalnenex.workingdb
 {
-    public static class CacheHelper
+    public static partial class CacheHelper
     {
         private static dynamic? ResolveServiceByName()
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using jalnenex.workingdb;
-using belvetix;
 
 namespace jalnenex.workingdb;
 

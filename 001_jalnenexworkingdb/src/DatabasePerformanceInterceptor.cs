@@ -1,4 +1,3 @@
-using AlriMex.Infrastructure.AppCode;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Metadata.Internal;

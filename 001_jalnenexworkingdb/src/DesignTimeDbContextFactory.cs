@@ -1,4 +1,3 @@
-using AlriMex.Infrastructure.AppCode;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Design;
 

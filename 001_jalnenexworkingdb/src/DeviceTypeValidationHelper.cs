@@ -1,4 +1,3 @@
-using Jalnenex.Muni.CmdHelpers;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
 

@@ -3,31 +3,13 @@ using System.Linq;
 
 namespace jalnenex.workingdb;
 
-public class EntitiesTable
+public partial class EntitiesTable
 {
     /// <summary>
     /// UI-only selection state that is never stored.
     /// </summary>
     [System.ComponentModel.DataAnnotations.Schema.NotMapped]
     public bool? IsChecked { get; set; }
-
-    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
-    public IOrderedEnumerable<Circuit> OrderedCircuits
-    {
-        get
-        {
-            // Reading this list has a side effect: every circuit with VoltageDrop true gets this
-            // item as its Origin.
-            foreach (var cct in Circuits.Where(l => l.VoltageDrop == true))
-                cct.Origin = this;
-
-            // Only circuits with VoltageDrop exactly false are listed, so circuits where it is
-            // null are left out. Sorting is by CircuitName.
-            return Circuits
-                    .Where(l => l.VoltageDrop == false)
-                    .OrderBy(l => l.CircuitName);
-        }
-    }
 
     [System.ComponentModel.DataAnnotations.Schema.NotMapped]
     public string PanelName

@@ -1,4 +1,3 @@
-using jalnenex.workingdb.Models;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,3 @@
-using SytaRa.Addressing;
-using SytaRa.Labels;
-using SytaRa.Limits;
-using SytaRa.Properties;
 using Microsoft.EntityFrameworkCore;
 
 namespace jalnenex.workingdb

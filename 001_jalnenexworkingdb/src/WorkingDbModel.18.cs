@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using jalnenex.common;
 using jalnenex.workingdb;
 using System;
 using System.Transactions;

@@ -109,17 +109,11 @@ public partial class WorkingDbModel : DbContext
 
 	public virtual DbSet<ProjectRevision> ProjectRevisions { get => projectRevisions; set => projectRevisions = value; }
 
-	/// <summary>
-	/// This set is backed by the field css rather than a field named after the set.
-	/// </summary>
-	public virtual DbSet<SegmentTable> SegmentTables { get => css; set => css = value; }
+	public virtual DbSet<SegmentTable> SegmentTables { get => segmentTables; set => segmentTables = value; }
 
 	public virtual DbSet<SegmentType> SegmentTypes { get => segmentTypes; set => segmentTypes = value; }
 
 	public virtual DbSet<SystemsTable> SystemsTables { get => systemsTables; set => systemsTables = value; }
 
-	/// <summary>
-	/// This set is backed by the field csv rather than a field named after the set.
-	/// </summary>
-	public virtual DbSet<TemplateDevice> TemplateDevices { get => csv; set => csv = value; }
+	public virtual DbSet<TemplateDevice> TemplateDevices { get => templateDevices; set => templateDevices = value; }
 }

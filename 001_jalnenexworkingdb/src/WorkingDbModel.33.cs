@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using Microsoft.Extensions.Configuration;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Design;
-using SytaRa.Database;
 
 
 namespace jalnenex.workingdb
@@ -34,13 +33,13 @@ namespace jalnenex.workingdb
 
             modelBuilder.Entity<AssemblyConfiguration>(entity =>
             {
-                // The link to a drawing entity uses the composite key EntityId plus GlobalId; both
+                // The link to a drawing entity uses the composite key DrawingId plus EntityHandle; both
                 // parts must be set and must match an existing entity row, since the key is
                 // required. Every link to EntitiesTable in this method uses the same pair, in the
                 // same order.
                 entity.HasOne(d => d.EntitiesTable)
                     .WithMany(p => p.AssemblyConfigurations)
-                    .HasForeignKey(d => new { d.EntityId, d.GlobalId })
+                    .HasForeignKey(d => new { d.DrawingId, d.EntityHandle })
                     .IsRequired();
             });
 
@@ -163,7 +162,7 @@ namespace jalnenex.workingdb
                 entity.HasMany(d => d.Circuits)
                     .WithOne(p => p.CircuitClass)
                     .OnDelete(DeleteBehavior.SetNull)
-                    .HasForeignKey(d => d.CircuitClassId)
+                    .HasForeignKey(d => d.ClassGuid)
                     .IsRequired(false);
             });
 
@@ -172,7 +171,7 @@ namespace jalnenex.workingdb
                 entity.HasMany(d => d.CircuitTemplates)
                     .WithOne(p => p.CircuitClass)
                     .OnDelete(DeleteBehavior.SetNull)
-                    .HasForeignKey(d => d.CircuitClassId)
+                    .HasForeignKey(d => d.ClassGuid)
                     .IsRequired(false);
             });
 
@@ -201,7 +200,7 @@ namespace jalnenex.workingdb
             {
                 entity.HasOne(d => d.DeviceType)
                     .WithMany(p => p.CircuitDevices)
-                    .HasForeignKey(d => d.DevTypeId)
+                    .HasForeignKey(d => d.DeviceTypeId)
                     .IsRequired(false);
             });
 
@@ -215,19 +214,19 @@ namespace jalnenex.workingdb
                 entity.HasOne(d => d.EntitiesTable)
                     .WithMany(p => p.CircuitDevices)
                     .OnDelete(DeleteBehavior.Cascade)
-                    .HasForeignKey(d => new { d.EntityId, d.GlobalId })
+                    .HasForeignKey(d => new { d.DrawingId, d.EntityHandle })
                     .IsRequired();
             });
 
 
             // Locked addresses and previous segments point at a circuit device through
-            // FirstDeviceId, which may be null. No delete behavior is set, so EF Core's
+            // CircuitDeviceId, which may be null. No delete behavior is set, so EF Core's
             // optional-key default decides what happens to them.
             modelBuilder.Entity<CircuitDevice>(entity =>
             {
                 entity.HasMany(d => d.LockedAddresses)
                     .WithOne(p => p.CircuitDevice)
-                    .HasForeignKey(d => d.FirstDeviceId)
+                    .HasForeignKey(d => d.CircuitDeviceId)
                     .IsRequired(false);
             });
 
@@ -235,7 +234,7 @@ namespace jalnenex.workingdb
             {
                 entity.HasMany(d => d.PreviousSegmentsTables)
                     .WithOne(p => p.CircuitDevice)
-                    .HasForeignKey(d => d.FirstDeviceId)
+                    .HasForeignKey(d => d.CircuitDeviceId)
                     .IsRequired(false);
             });
 
@@ -245,7 +244,7 @@ namespace jalnenex.workingdb
             {
                 entity.HasOne(d => d.VwCircuitDeviceData)
                     .WithOne(p => p.CircuitDevice)
-                    .HasForeignKey<VwCircuitDeviceData>(d => d.Id)
+                    .HasForeignKey<VwCircuitDeviceData>(d => d.CircuitDeviceId)
                     .IsRequired(false);
             });
 
@@ -270,7 +269,7 @@ namespace jalnenex.workingdb
             modelBuilder.Entity<CircuitLimitTemplate>(entity =>
             {
                 // Circuit limit templates are deleted with their circuit template, while deleting
-                // a limit type only clears LimitId on them.
+                // a limit type only clears TypeId on them.
                 entity.HasOne(d => d.CircuitTemplate)
                     .WithMany(p => p.CircuitLimitTemplates)
                     .OnDelete(DeleteBehavior.Cascade)
@@ -283,7 +282,7 @@ namespace jalnenex.workingdb
                 entity.HasOne(d => d.LimitType)
                     .WithMany(p => p.CircuitLimitTemplates)
                     .OnDelete(DeleteBehavior.SetNull)
-                    .HasForeignKey(d => d.LimitId)
+                    .HasForeignKey(d => d.TypeId)
                     .IsRequired(false);
             });
 
@@ -322,7 +321,7 @@ namespace jalnenex.workingdb
                 entity.HasOne(d => d.CircuitClass)
                     .WithMany(p => p.Circuits)
                     .OnDelete(DeleteBehavior.SetNull)
-                    .HasForeignKey(d => d.CircuitClassId)
+                    .HasForeignKey(d => d.ClassGuid)
                     .IsRequired(false);
             });
 
@@ -338,11 +337,11 @@ namespace jalnenex.workingdb
 
             modelBuilder.Entity<Circuit>(entity =>
             {
-                // A circuit may have no drawing entity; when it has one, both EntityId and
-                // GlobalId are set.
+                // A circuit may have no drawing entity; when it has one, both DrawingId and
+                // EntityHandle are set.
                 entity.HasOne(d => d.EntitiesTable)
                     .WithMany(p => p.Circuits)
-                    .HasForeignKey(d => new { d.EntityId, d.GlobalId })
+                    .HasForeignKey(d => new { d.DrawingId, d.EntityHandle })
                     .IsRequired(false);
             });
 
@@ -425,7 +424,7 @@ namespace jalnenex.workingdb
                 entity.HasOne(d => d.CircuitClass)
                     .WithMany(p => p.CircuitTemplates)
                     .OnDelete(DeleteBehavior.SetNull)
-                    .HasForeignKey(d => d.CircuitClassId)
+                    .HasForeignKey(d => d.ClassGuid)
                     .IsRequired(false);
             });
 
@@ -678,20 +677,20 @@ namespace jalnenex.workingdb
             {
                 entity.HasMany(d => d.CircuitDevices)
                     .WithOne(p => p.DeviceType)
-                    .HasForeignKey(d => d.DevTypeId)
+                    .HasForeignKey(d => d.DeviceTypeId)
                     .IsRequired(false );
             });
 
             modelBuilder.Entity<DeviceType>(entity =>
             {
                 // Deleting a limit type deletes the device types that use it, not just clearing
-                // their LimitId. Device types are also deleted through their device table, and
-                // their circuit devices keep a DevTypeId with no delete behavior set here, so such
+                // their TypeId. Device types are also deleted through their device table, and
+                // their circuit devices keep a DeviceTypeId with no delete behavior set here, so such
                 // a delete can fail if circuit devices still point at those device types.
                 entity.HasOne(d => d.LimitType)
                     .WithMany(p => p.DeviceTypes)
                     .OnDelete(DeleteBehavior.Cascade)
-                    .HasForeignKey(d => d.LimitId)
+                    .HasForeignKey(d => d.TypeId)
                     .IsRequired(false);
             });
 
@@ -718,7 +717,7 @@ namespace jalnenex.workingdb
             {
                 entity.HasOne(d => d.EntitiesTable)
                     .WithMany(p => p.DeviceTypes)
-                    .HasForeignKey(d => new { d.EntityId, d.GlobalId })
+                    .HasForeignKey(d => new { d.DrawingId, d.EntityHandle })
                     .IsRequired(false);
             });
 
@@ -746,7 +745,7 @@ namespace jalnenex.workingdb
                 entity.HasOne(d => d.DeviceTypeTemplateGroup)
                     .WithMany(p => p.DeviceTypeTemplateDevices)
                     .OnDelete(DeleteBehavior.Cascade)
-                    .HasForeignKey(d => d.GroupId)
+                    .HasForeignKey(d => d.DeviceTypeTemplateGroupId)
                     .IsRequired();
             });
 
@@ -764,18 +763,18 @@ namespace jalnenex.workingdb
                 entity.HasMany(d => d.DeviceTypeTemplateDevices)
                     .WithOne(p => p.DeviceTypeTemplateGroup)
                     .OnDelete(DeleteBehavior.Cascade)
-                    .HasForeignKey(d => d.GroupId)
+                    .HasForeignKey(d => d.DeviceTypeTemplateGroupId)
                     .IsRequired();
             });
 
-            // GroupId is optional on device type templates, yet when set, deleting the group
+            // DeviceTypeTemplateGroupId is optional on device type templates, yet when set, deleting the group
             // deletes the template.
             modelBuilder.Entity<DeviceTypeTemplateGroup>(entity =>
             {
                 entity.HasMany(d => d.DeviceTypeTemplates)
                     .WithOne(p => p.DeviceTypeTemplateGroup)
                     .OnDelete(DeleteBehavior.Cascade)
-                    .HasForeignKey(d => d.GroupId)
+                    .HasForeignKey(d => d.DeviceTypeTemplateGroupId)
                     .IsRequired(false);
             });
 
@@ -793,7 +792,7 @@ namespace jalnenex.workingdb
                 entity.HasOne(d => d.DeviceTypeTemplateGroup)
                     .WithMany(p => p.DeviceTypeTemplates)
                     .OnDelete(DeleteBehavior.Cascade)
-                    .HasForeignKey(d => d.GroupId)
+                    .HasForeignKey(d => d.DeviceTypeTemplateGroupId)
                     .IsRequired(false);
             });
 
@@ -804,7 +803,7 @@ namespace jalnenex.workingdb
                 entity.HasOne(d => d.LimitType)
                     .WithMany(p => p.DeviceTypeTemplates)
                     .OnDelete(DeleteBehavior.SetNull)
-                    .HasForeignKey(d => d.LimitId)
+                    .HasForeignKey(d => d.TypeId)
                     .IsRequired(false);
             });
 
@@ -842,7 +841,7 @@ namespace jalnenex.workingdb
             {
                 entity.HasMany(d => d.AssemblyConfigurations)
                     .WithOne(p => p.EntitiesTable)
-                    .HasForeignKey(d => new { d.EntityId, d.GlobalId })
+                    .HasForeignKey(d => new { d.DrawingId, d.EntityHandle })
                     .IsRequired();
             });
 
@@ -851,7 +850,7 @@ namespace jalnenex.workingdb
                 entity.HasMany(d => d.CircuitDevices)
                     .WithOne(p => p.EntitiesTable)
                     .OnDelete(DeleteBehavior.Cascade)
-                    .HasForeignKey(d => new { d.EntityId, d.GlobalId })
+                    .HasForeignKey(d => new { d.DrawingId, d.EntityHandle })
                     .IsRequired();
             });
 
@@ -860,7 +859,7 @@ namespace jalnenex.workingdb
             {
                 entity.HasMany(d => d.Circuits)
                     .WithOne(p => p.EntitiesTable)
-                    .HasForeignKey(d => new { d.EntityId, d.GlobalId })
+                    .HasForeignKey(d => new { d.DrawingId, d.EntityHandle })
                     .IsRequired(false);
             });
 
@@ -868,7 +867,7 @@ namespace jalnenex.workingdb
             {
                 entity.HasMany(d => d.DeviceTypes)
                     .WithOne(p => p.EntitiesTable)
-                    .HasForeignKey(d => new { d.EntityId, d.GlobalId })
+                    .HasForeignKey(d => new { d.DrawingId, d.EntityHandle })
                     .IsRequired(false);
             });
 
@@ -898,7 +897,7 @@ namespace jalnenex.workingdb
                 entity.HasMany(d => d.EntityPropertiesTables)
                     .WithOne(p => p.EntitiesTable)
                     .OnDelete(DeleteBehavior.Cascade)
-                    .HasForeignKey(d => new { d.EntityId, d.GlobalId })
+                    .HasForeignKey(d => new { d.DrawingId, d.EntityHandle })
                     .IsRequired();
             });
 
@@ -907,7 +906,7 @@ namespace jalnenex.workingdb
                 entity.HasOne(d => d.EntitiesTable)
                     .WithMany(p => p.EntityPropertiesTables)
                     .OnDelete(DeleteBehavior.Cascade)
-                    .HasForeignKey(d => new { d.EntityId, d.GlobalId })
+                    .HasForeignKey(d => new { d.DrawingId, d.EntityHandle })
                     .IsRequired();
             });
 
@@ -936,7 +935,7 @@ namespace jalnenex.workingdb
                 entity.HasMany(d => d.CircuitLimitTemplates)
                     .WithOne(p => p.LimitType)
                     .OnDelete(DeleteBehavior.SetNull)
-                    .HasForeignKey(d => d.LimitId)
+                    .HasForeignKey(d => d.TypeId)
                     .IsRequired(false);
             });
 
@@ -947,7 +946,7 @@ namespace jalnenex.workingdb
                 entity.HasMany(d => d.DeviceTypes)
                     .WithOne(p => p.LimitType)
                     .OnDelete(DeleteBehavior.Cascade)
-                    .HasForeignKey(d => d.LimitId)
+                    .HasForeignKey(d => d.TypeId)
                     .IsRequired(false);
             });
 
@@ -958,7 +957,7 @@ namespace jalnenex.workingdb
                 entity.HasMany(d => d.DeviceTypeTemplates)
                     .WithOne(p => p.LimitType)
                     .OnDelete(DeleteBehavior.SetNull)
-                    .HasForeignKey(d => d.LimitId)
+                    .HasForeignKey(d => d.TypeId)
                     .IsRequired(false);
             });
 
@@ -966,7 +965,7 @@ namespace jalnenex.workingdb
             {
                 entity.HasMany(d => d.LockedAddresses)
                     .WithOne(p => p.LimitType)
-                    .HasForeignKey(d => d.LimitId)
+                    .HasForeignKey(d => d.TypeId)
                     .IsRequired(false);
             });
 
@@ -977,7 +976,7 @@ namespace jalnenex.workingdb
                 entity.HasMany(d => d.SegmentTypes)
                     .WithOne(p => p.LimitType)
                     .OnDelete(DeleteBehavior.Cascade)
-                    .HasForeignKey(d => d.LimitId)
+                    .HasForeignKey(d => d.AllowedTypeId)
                     .IsRequired(false);
             });
 
@@ -985,7 +984,7 @@ namespace jalnenex.workingdb
             {
                 entity.HasOne(d => d.LimitType)
                     .WithMany(p => p.LockedAddresses)
-                    .HasForeignKey(d => d.LimitId)
+                    .HasForeignKey(d => d.TypeId)
                     .IsRequired(false);
             });
 
@@ -993,7 +992,7 @@ namespace jalnenex.workingdb
             {
                 entity.HasOne(d => d.CircuitDevice)
                     .WithMany(p => p.LockedAddresses)
-                    .HasForeignKey(d => d.FirstDeviceId)
+                    .HasForeignKey(d => d.CircuitDeviceId)
                     .IsRequired(false);
             });
 
@@ -1041,7 +1040,7 @@ namespace jalnenex.workingdb
             {
                 entity.HasOne(d => d.CircuitDevice)
                     .WithMany(p => p.PreviousSegmentsTables)
-                    .HasForeignKey(d => d.FirstDeviceId)
+                    .HasForeignKey(d => d.CircuitDeviceId)
                     .IsRequired(false);
             });
 
@@ -1112,7 +1111,7 @@ namespace jalnenex.workingdb
                 entity.HasOne(d => d.LimitType)
                     .WithMany(p => p.SegmentTypes)
                     .OnDelete(DeleteBehavior.Cascade)
-                    .HasForeignKey(d => d.LimitId)
+                    .HasForeignKey(d => d.AllowedTypeId)
                     .IsRequired(false);
             });
 

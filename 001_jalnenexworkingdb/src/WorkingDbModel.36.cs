@@ -1,7 +1,4 @@
-using jalnenex.master;
-using jalnenex.reference;
 using jalnenex.workingdb;
-using SytaRa.Instrumentation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Metadata;
@@ -10,7 +7,6 @@ using Serilog;
 using System.ComponentModel.DataAnnotations;
 using System.Data;
 using System.Data.Common;
-using static jalnenex.workingdb.JALNENEXContext;
 
 namespace jalnenex.workingdb
 {
@@ -33,7 +29,7 @@ namespace jalnenex.workingdb
 
             return await Task.Run(() =>
             {
-                return ValidationResult.Success();
+                return ValidationResult.Ok();
             });
         }
 

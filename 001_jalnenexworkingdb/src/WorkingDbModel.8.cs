@@ -1,6 +1,3 @@
-using jalnenex.CircuitModel;
-using jalnenex.common.model;
-using jalnenex.terminalblocks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Serilog;

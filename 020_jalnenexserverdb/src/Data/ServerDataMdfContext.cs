@@ -138,7 +138,7 @@ public class ServerDataMdfContext : DbContext
             // The Guid is created once, while the model is built, and every insert that omits this
             // key uses that same value. Tables set up with HasDefaultValueSql("(newid())") get a
             // new value from the server on each insert instead.
-            entity.Property(e => e.AssemblyPartId).HasDefaultValue(Guid.NewGuid());
+            entity.Property(e => e.AssemblyPartsTableId).HasDefaultValue(Guid.NewGuid());
         });
 
         modelBuilder.Entity<Cable>(entity =>
@@ -149,11 +149,14 @@ public class ServerDataMdfContext : DbContext
         modelBuilder.Entity<Category>(entity =>
         {
             // The server fills this key with newid() when the insert leaves it unset.
-            entity.Property(e => e.CategoryId).HasDefaultValueSql("(newid())");
+            entity.HasKey(e => e.CategoryGuid);
+            entity.Property(e => e.CategoryGuid).HasDefaultValueSql("(newid())");
         });
 
         modelBuilder.Entity<CircuitClass>(entity =>
         {
+            entity.HasKey(e => e.ClassGuid);
+
             // This is a many-to-many link through a shared-type join entity that has no CLR class.
             // Rows are reached only through the two navigations or Set<Dictionary<string,
             // object>>("ProjectCircuitClassMap").
@@ -177,48 +180,60 @@ public class ServerDataMdfContext : DbContext
 
         modelBuilder.Entity<CircuitLimitTemplate>(entity =>
         {
+            entity.HasKey(e => e.LimitTemplateId);
+
             // Keys marked ValueGeneratedNever must be set by the caller before saving. EF Core
             // will not create one, and the database is not expected to supply one.
-            entity.Property(e => e.Id).ValueGeneratedNever();
+            entity.Property(e => e.LimitTemplateId).ValueGeneratedNever();
         });
 
         modelBuilder.Entity<CircuitTemplate>(entity =>
         {
-            entity.Property(e => e.Id).ValueGeneratedNever();
+            entity.Property(e => e.CircuitTemplateId).ValueGeneratedNever();
         });
 
         modelBuilder.Entity<CircuitTemplateDevice>(entity =>
         {
-            entity.Property(e => e.Id).ValueGeneratedNever();
+            entity.Property(e => e.CircuitTemplateDeviceId).ValueGeneratedNever();
         });
 
         modelBuilder.Entity<CircuitTemplateGroup>(entity =>
         {
-            entity.Property(e => e.Id).ValueGeneratedNever();
+            entity.Property(e => e.CircuitTemplateGroupId).ValueGeneratedNever();
         });
 
         modelBuilder.Entity<ConduitTable>(entity =>
         {
+            entity.HasKey(e => e.ConduitId);
+
             entity.Property(e => e.ConduitId).HasDefaultValue(Guid.NewGuid());
         });
 
         modelBuilder.Entity<CustomPropertiesTable>(entity =>
         {
-            entity.Property(e => e.CustomPropertiesID).HasDefaultValue(Guid.NewGuid());
+            entity.HasKey(e => e.CustomPropertyId);
+
+            entity.Property(e => e.CustomPropertyId).HasDefaultValue(Guid.NewGuid());
         });
 
         modelBuilder.Entity<DefaultBlockDefinition>(entity =>
         {
-            entity.Property(e => e.BlockDefinitionId).HasDefaultValueSql("(newid())");
+            entity.HasKey(e => e.BlockId);
+
+            entity.Property(e => e.BlockId).HasDefaultValueSql("(newid())");
         });
 
         modelBuilder.Entity<DeviceDetail>(entity =>
         {
-            entity.Property(e => e.DeviceTypeId).HasDefaultValue(Guid.NewGuid());
+            entity.HasKey(e => e.DetailId);
+
+            entity.Property(e => e.DetailId).HasDefaultValue(Guid.NewGuid());
         });
 
         modelBuilder.Entity<DeviceTable>(entity =>
         {
+            entity.HasKey(e => e.DeviceId);
+
             // Declaring the trigger makes EF Core save this table without an OUTPUT clause, which
             // SQL Server rejects on tables that have triggers.
             entity.ToTable(tb => tb.HasTrigger("tU_DeviceTable"));
@@ -228,22 +243,24 @@ public class ServerDataMdfContext : DbContext
 
         modelBuilder.Entity<DeviceTypeTemplate>(entity =>
         {
-            entity.Property(e => e.Id).ValueGeneratedNever();
+            entity.Property(e => e.DeviceTypeTemplateId).ValueGeneratedNever();
         });
 
         modelBuilder.Entity<DeviceTypeTemplateDevice>(entity =>
         {
-            entity.Property(e => e.Id).ValueGeneratedNever();
+            entity.Property(e => e.DeviceTypeTemplateDeviceId).ValueGeneratedNever();
         });
 
         modelBuilder.Entity<DeviceTypeTemplateGroup>(entity =>
         {
-            entity.Property(e => e.Id).ValueGeneratedNever();
+            entity.Property(e => e.DeviceTypeTemplateGroupId).ValueGeneratedNever();
         });
 
         modelBuilder.Entity<LimitType>(entity =>
         {
-            entity.Property(e => e.ID).ValueGeneratedNever();
+            entity.HasKey(e => e.TypeId);
+
+            entity.Property(e => e.TypeId).ValueGeneratedNever();
         });
 
         modelBuilder.Entity<MainCircuitType>(entity =>
@@ -253,11 +270,13 @@ public class ServerDataMdfContext : DbContext
 
         modelBuilder.Entity<Manufacturer>(entity =>
         {
-            entity.Property(e => e.ManufacturerId).HasDefaultValueSql("(newid())");
+            entity.HasKey(e => e.ManufacturerGuid);
+            entity.Property(e => e.ManufacturerGuid).HasDefaultValueSql("(newid())");
         });
 
         modelBuilder.Entity<PartialDefaultBlockDefinitionsView>(entity =>
         {
+            entity.HasNoKey();
             // This entity maps to a view, so migrations do not create it and nothing writes to it
             // through this context.
             entity.ToView("PartialDefaultBlockDefinitionsView");
@@ -290,11 +309,14 @@ public class ServerDataMdfContext : DbContext
 
         modelBuilder.Entity<ProductLine>(entity =>
         {
-            entity.Property(e => e.ProductLineId).ValueGeneratedNever();
+            entity.HasKey(e => e.ProductLineGuid);
+            entity.Property(e => e.ProductLineGuid).ValueGeneratedNever();
         });
 
         modelBuilder.Entity<ProjectInfo>(entity =>
         {
+            entity.HasKey(e => e.ProjectId);
+
             entity.Property(e => e.ProjectId).ValueGeneratedNever();
 
             // With ClientSetNull, deleting a project or system does not cascade on the server. Any
@@ -321,7 +343,9 @@ public class ServerDataMdfContext : DbContext
 
         modelBuilder.Entity<SystemsTable>(entity =>
         {
-            entity.Property(e => e.SystemId).HasDefaultValue(Guid.NewGuid());
+            entity.HasKey(e => e.SystemId);
+
+            entity.Property(e => e.SystemId).ValueGeneratedNever();
         });
 
         modelBuilder.Entity<Template>(entity =>
@@ -331,12 +355,12 @@ public class ServerDataMdfContext : DbContext
 
         modelBuilder.Entity<TemplateDevice>(entity =>
         {
-            entity.Property(e => e.TempDeviceId).ValueGeneratedNever();
+            entity.Property(e => e.TemplateDeviceId).ValueGeneratedNever();
         });
 
         modelBuilder.Entity<TemplateFile>(entity =>
         {
-            entity.Property(e => e.FileId).ValueGeneratedNever();
+            entity.Property(e => e.TemplateFileId).ValueGeneratedNever();
         });
 
         modelBuilder.Entity<jalnenex.serverdb.Models.Version>(entity =>
@@ -346,8 +370,37 @@ public class ServerDataMdfContext : DbContext
 
         modelBuilder.Entity<VoltageType>(entity =>
         {
-            entity.Property(e => e.VoltageTypesID).HasDefaultValue(Guid.NewGuid());
+            entity.HasKey(e => e.VoltageTypeGuid);
+
+            entity.Property(e => e.VoltageTypeGuid).HasDefaultValue(Guid.NewGuid());
         });
+
+        // The links whose keys the navigation names do not give; the others follow the naming
+        // conventions.
+        modelBuilder.Entity<AssemblyPartsTable>(entity =>
+        {
+            entity.HasOne(d => d.AssemblyDevice).WithMany(p => p.AssemblyPartsTableAssemblyDevices).HasForeignKey(d => d.AssemblyDeviceId);
+            entity.HasOne(d => d.SubPartDevice).WithMany(p => p.AssemblyPartsTableSubPartDevices).HasForeignKey(d => d.SubPartDeviceId);
+        });
+
+        modelBuilder.Entity<DeviceTable>(entity =>
+        {
+            entity.HasOne(d => d.Block).WithMany(p => p.DeviceTableBlocks).HasForeignKey(d => d.BlockId);
+            entity.HasOne(d => d.PtpBlock).WithMany(p => p.DeviceTablePtpBlocks).HasForeignKey(d => d.PtpBlockId);
+            entity.HasOne(d => d.RiserBlock).WithMany(p => p.DeviceTableRiserBlocks).HasForeignKey(d => d.RiserBlockId);
+            entity.HasOne(d => d.Category).WithMany(p => p.DeviceTableCategories).HasForeignKey(d => d.CategoryGuid);
+            entity.HasOne(d => d.SubCategory1).WithMany(p => p.DeviceTableSubCategory1s).HasForeignKey(d => d.SubCategory1Guid);
+            entity.HasOne(d => d.SubCategory2).WithMany(p => p.DeviceTableSubCategory2s).HasForeignKey(d => d.SubCategory2Guid);
+            entity.HasOne(d => d.SubCategory3).WithMany(p => p.DeviceTableSubCategory3s).HasForeignKey(d => d.SubCategory3Guid);
+            entity.HasOne(d => d.Manufacturer).WithMany(p => p.DeviceTables).HasForeignKey(d => d.ManufacturerGuid);
+            entity.HasOne(d => d.ProductLine).WithMany(p => p.DeviceTables).HasForeignKey(d => d.ProductLineGuid);
+        });
+
+        modelBuilder.Entity<Cable>().HasOne(d => d.ManufacturerNavigation).WithMany(p => p.Cables).HasForeignKey(d => d.ManufacturerGuid);
+        modelBuilder.Entity<CircuitTemplate>().HasOne(d => d.Class).WithMany(p => p.CircuitTemplates).HasForeignKey(d => d.ClassGuid);
+        modelBuilder.Entity<CircuitLimitTemplate>().HasOne(d => d.Type).WithMany(p => p.CircuitLimitTemplates).HasForeignKey(d => d.TypeId);
+        modelBuilder.Entity<DeviceTypeTemplate>().HasOne(d => d.Type).WithMany(p => p.DeviceTypeTemplates).HasForeignKey(d => d.TypeId);
+        modelBuilder.Entity<DeviceTypeTemplate>().HasOne(d => d.VoltageType).WithMany(p => p.DeviceTypeTemplates).HasForeignKey(d => d.VoltageTypeGuid);
 
         // Runs after every other mapping, so anything set here replaces the settings made above.
         OnModelCreatingPartial(modelBuilder);

@@ -19,4 +19,9 @@ public class CircuitClass
     /// Templates that point at this class through their Class navigation.
     /// </summary>
     public virtual ICollection<CircuitTemplate> CircuitTemplates { get; set; } = new List<CircuitTemplate>();
+
+    /// <summary>
+    /// Projects linked to this class through the ProjectCircuitClassMap table.
+    /// </summary>
+    public virtual ICollection<ProjectInfo> ProjectCircuitClasses { get; set; } = new List<ProjectInfo>();
 }

@@ -70,4 +70,8 @@ public class ProjectInfo
     public string? ConstructionType { get; set; }
 
     public string? OccupancyClassification { get; set; }
+
+    public virtual ICollection<CircuitClass> CircuitClasses { get; set; } = new List<CircuitClass>();
+
+    public virtual ICollection<SystemsTable> Systems { get; set; } = new List<SystemsTable>();
 }

@@ -8,4 +8,6 @@ public class SystemsTable
 	public long SystemId { get; set; }
 
 	public string SystemName { get; set; } = null!;
+
+	public virtual ICollection<ProjectInfo> ProjectInfos { get; set; } = new List<ProjectInfo>();
 }
