@@ -60,7 +60,7 @@ public static class ApplySelectedDeviceCircuitTemplateOptionsHelper
             }
 
             // -------------------------------------------------
-            // 2. DeviceTypeTemplate lookup by TypeTypeGroup
+            // 2. DeviceTypeTemplate lookup by SelectionGroup
             // -------------------------------------------------
             // these tables do not change through this process so no transaction needed.
             var templates = dc.DeviceTypeTemplates
@@ -71,7 +71,7 @@ public static class ApplySelectedDeviceCircuitTemplateOptionsHelper
                 .AsNoTracking()
                 .ToList();
 
-            // match templates to templateGroups and return a list of template guids and TypeTypeGroup names
+            // match templates to templateGroups and return a list of template guids and SelectionGroup names
             var dttgIdToName = (
                 from dt in templates
                 join dttg in templateGroups
@@ -81,30 +81,30 @@ public static class ApplySelectedDeviceCircuitTemplateOptionsHelper
                     // ToDictionary throws on a duplicate template id, which the catch below turns
                     // into a failed result and a rollback.
                     dt.DeviceTypeTemplateId,
-                    dttg.TypeTypeGroup
+                    dttg.SelectionGroup
                 }
-            ).ToDictionary(x => x.DeviceTypeTemplateId, x => x.TypeTypeGroup);
+            ).ToDictionary(x => x.DeviceTypeTemplateId, x => x.SelectionGroup);
 
             // -------------------------------------------------
-            // 3. (strName, drawingGuid) -> device(guid) lookup
+            // 3. (selectionGroup, device) -> template lookup
             // -------------------------------------------------
             // this creates a list for non-assembly selected options
             var strNameDrawingGuidOptionLookup = selectedOptions
                 .Where(o => o.AssemblyConfigurationId == null)
                 .ToDictionary(
-                    o => (o.StrName, o.DrawingId),
-                    o => o.DeviceId
+                    o => (o.SelectionGroup, o.DeviceId),
+                    o => o.DeviceTypeTemplateId ?? Guid.Empty
                 );
 
             // -------------------------------------------------
-            // 4. (strName, assemblyConfigurationGuid) -> device(guid) lookup
+            // 4. (selectionGroup, assemblyConfigurationGuid) -> template lookup
             // -------------------------------------------------
             // this creates a list for assembly selected options
             var strNameAssemblyConfigurationGuidOptionLookup = selectedOptions
                 .Where(o => o.AssemblyConfigurationId != null)
                 .ToDictionary(
-                    o => (o.StrName, o.AssemblyConfigurationId!.Value),
-                    o => o.DeviceId
+                    o => (o.SelectionGroup, o.AssemblyConfigurationId!.Value),
+                    o => o.DeviceTypeTemplateId ?? Guid.Empty
                 );
 
             // -------------------------------------------------
@@ -122,7 +122,7 @@ public static class ApplySelectedDeviceCircuitTemplateOptionsHelper
             var templateOptionItemLookup =
                 (from itm in devices
                  where itm.IsSelected == true
-                 select (itm.DrawingGuid, itm.EntityHandle, itm.DeviceTypeTemplateId)
+                 select (itm.DrawingId, itm.EntityHandle, itm.DeviceTypeTemplateId)
                  ).ToHashSet();
 
 
@@ -161,8 +161,7 @@ public static class ApplySelectedDeviceCircuitTemplateOptionsHelper
                     device.DrawingId != null &&
                     device.EntityHandle != null)
                 {
-                    // The option lookup key is the option's StrName and DrawingId, but it is
-                    // matched here against the group name and the DeviceId.
+                    // The option lookup key is the option's selection group and device.
                     var keyDrawing = (typeTypeGroup, device.DeviceId);
 
                     // All three must hold: the item is selected in the temp items, an option
@@ -183,7 +182,7 @@ public static class ApplySelectedDeviceCircuitTemplateOptionsHelper
 
                 /*
                  * Case 2) Device is sub device of assembly configuration defined in modules table
-                 * Composite key is TypeTypeGroup + assemblyconfigurationguid for assemblys and not delt with the same as other device entities buy the drawingguid and entity handle
+                 * Composite key is SelectionGroup + assemblyconfigurationguid for assemblys and not delt with the same as other device entities buy the drawingguid and entity handle
                  */
                 if (device.AssemblyConfigurationId != null)
                 {

@@ -196,20 +196,19 @@ namespace jalnenex.workingdb
                 .Select(data => new CircuitLimit
                 {
                     // assign a new primary key
-                    CircuitLimitId = Guid.NewGuid(),
+                    LimitId = Guid.NewGuid(),
 
                     // the two keys we care about
                     CircuitId = data.CircuitId,
                     LimitTemplateId = data.Template.LimitTemplateId,
 
                     // copy over everything else:
-                    Voltage = data.Template.DefaultVoltage,
-                    Resistance = data.Template.DefaultResistance,
-                    PowerLimit = data.Template.DefaultPowerLimit,
-                    PowerLimitedStandbyLimit =
-                        data.Template.DefaultPowerLimitedStandbyLimit,
+                    TypeId = data.Template.TypeId,
+                    QuantityLimit = data.Template.QuantityLimit,
+                    QuantityThreshhold = data.Template.QuantityThreshhold,
+                    AddressStartOverride = data.Template.AddressStartOverride,
                     UnitLoadLimit =
-                        data.Template.DefaultUnitLoadLimit
+                        data.Template.UnitLoadLimit
                 })
                 .ToList();
 
@@ -221,11 +220,11 @@ namespace jalnenex.workingdb
 
             // 3) Backfill UnitLoadLimit on all CircuitLimits that don’t already have one
             var unitLoadMap = missingData
-                .Where(x => x.Template.DefaultUnitLoadLimit != null)
+                .Where(x => x.Template.UnitLoadLimit != null)
                 .GroupBy(x => (x.CircuitId, x.Template.LimitTemplateId))
                 .ToDictionary(
                     g => g.Key,
-                    g => g.First().Template.DefaultUnitLoadLimit
+                    g => g.First().Template.UnitLoadLimit
                 );
 
             if (unitLoadMap.Count > 0)
@@ -296,9 +295,8 @@ namespace jalnenex.workingdb
                 {
                     CircuitDeviceId    = Guid.NewGuid(),
                     CircuitId          = circuit.CircuitId,
-                    EntityId           = entity.EntityId,
                     DeviceId           = entity.DeviceId,
-                    DrawingId          = circuit.DrawingId,
+                    DrawingId          = circuit.DrawingId.Value,
                     EntityHandle       = circuit.EntityHandle,
                     IsOrigin           = true
                 })

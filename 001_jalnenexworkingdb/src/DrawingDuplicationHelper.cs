@@ -110,12 +110,12 @@ public static class DrawingDuplicationHelper
             .AsNoTracking()
             .Where(e => e.DrawingId == sourceDrawingId && !existingHandles.Contains(e.EntityHandle))
             .ToList()
-            .Select(e => new EntitiesTable
+            .Select(e =>
             {
-                EntityHandle = e.EntityHandle,
-                DrawingId = destDrawingId,
-                EntityType = e.EntityType,
-                obj = e.obj
+                // Every mapped column of the source row is copied; only the drawing changes.
+                var copy = (EntitiesTable)dc.Entry(e).CurrentValues.ToObject();
+                copy.DrawingId = destDrawingId;
+                return copy;
             })
             .ToList();
         if (newEntities.Any())
@@ -253,8 +253,7 @@ public static class DrawingDuplicationHelper
         {
             SegmentId = labelMap[it.SegmentId],
             DrawingId = newDrawingId,
-            EntityHandle = it.EntityHandle,
-            CableId = it.CableId
+            EntityHandle = it.EntityHandle
         }).ToList();
         if (sourceSegmentsList.Any())
         {
@@ -306,36 +305,14 @@ public static class DrawingDuplicationHelper
         // their source DeviceTypeId until UpdateDeviceDeviceTypeIds swaps it using this map.
         foreach (var deviceType in deviceTypes) deviceTypeMap[deviceType.DeviceTypeId] = Guid.NewGuid();
 
-        var newDeviceTypes = deviceTypes.Select(it => new DeviceType
+        var newDeviceTypes = deviceTypes.Select(it =>
         {
-            DeviceTypeId = deviceTypeMap[it.DeviceTypeId],
-            DrawingId = newDrawingId,
-            EntityHandle = it.EntityHandle,
-            IsVirtual = it.IsVirtual,
-            ShowLabel = it.ShowLabel,
-            IsPrintable = it.IsPrintable,
-            CountToParent = it.CountToParent,
-            LabelTemplateId = it.LabelTemplateId,
-            IsLocked = it.IsLocked,
-            IsHidden = it.IsHidden,
-            IsOnLeftSide = it.IsOnLeftSide,
-            IsOnTop = it.IsOnTop,
-            LabelLocation = it.LabelLocation,
-            LabelRotation = it.LabelRotation,
-            LabelFormat = it.LabelFormat,
-            IsParentLabelDisplayed = it.IsParentLabelDisplayed,
-            ParentLabelFormat = it.ParentLabelFormat,
-            DefaultSegmentTypeId = it.DefaultSegmentTypeId,
-            MaxLoopLoad = it.MaxLoopLoad,
-            DeviceClassGuid = it.DeviceClassGuid,
-            IsMasterDevice = it.IsMasterDevice,
-            AllowAddressEdit = it.AllowAddressEdit,
-            StartAddress = it.StartAddress,
-            EndAddress = it.EndAddress,
-            Part = it.Part,
-            Description = it.Description,
-            Electrical = it.Electrical,
-            CircuitId = it.CircuitId
+            // Every mapped column of the source row is copied under the new id and drawing; the
+            // assembly configuration is re-pointed later by UpdateDeviceDeviceTypeIds.
+            var copy = (DeviceType)dc.Entry(it).CurrentValues.ToObject();
+            copy.DeviceTypeId = deviceTypeMap[it.DeviceTypeId];
+            copy.DrawingId = newDrawingId;
+            return copy;
         }).ToList();
         if (newDeviceTypes.Any())
         {

@@ -51,7 +51,7 @@ namespace jalnenex.workingdb
 				}
 				if (ValidationBehaviorSettings.CopyDeviceConnections)
 				{
-					CircuitQueries.CopyDeviceConnectionSettings(dc, newDeviceTypes, newDeviceAssemblyConfigurationKeys, drawingId);
+					CopyDeviceConnectionsHelper.CopyConnections(dc, newDeviceTypes, newDeviceAssemblyConfigurationKeys, drawingId);
 				}
 				// This overload takes no drawing id and runs after device types exist. It is a
 				// separate step from the drawing-scoped call at the start.
@@ -224,7 +224,7 @@ namespace jalnenex.workingdb
 				{
 					AssemblyConfigurationId = Guid.NewGuid(),
 					AssemblyDeviceId = joined.Part.AssemblyDeviceId,
-					SubPartDeviceId = joined.Part.DeviceId,
+					SubPartDeviceId = joined.Part.SubPartDeviceId,
 					DrawingId = joined.Assembly.DrawingId,
 					EntityHandle = joined.Assembly.EntityHandle,
 					NodeName = joined.Part.NodeName
@@ -616,7 +616,7 @@ namespace jalnenex.workingdb
 					Device = d,
 					TemplateDevice = ctd
 				})
-				.Join(dc.CircuitTemplates, x => x.TemplateDevice.CircuitTemplateId, (CircuitTemplate ct) => ct.CircuitTemplateId, (x, ct) => new
+				.Join(dc.CircuitTemplates, x => x.TemplateDevice.CircuitTemplateGroupId, (CircuitTemplate ct) => ct.CircuitTemplateGroupId, (x, ct) => new
 				{
 					x.Device.DrawingId,
 					x.Device.EntityHandle,
@@ -646,14 +646,12 @@ namespace jalnenex.workingdb
 				.Where(joined => !existingLimitKeys.Contains((joined.CircuitId, joined.Template.LimitTemplateId)))
 				.Select(joined => new CircuitLimit
 				{
-					CircuitLimitId = Guid.NewGuid(),
-					CircuitLimitName = joined.Template.CircuitLimitName,
-					CircuitLimitDesc = joined.Template.CircuitLimitDesc,
-					CircuitLimitTemp = joined.Template.CircuitLimitTemp,
-					CircuitLimitUnit = joined.Template.CircuitLimitUnit,
-					ClassGuid = joined.Template.ClassGuid,
-					TypeGuid = joined.Template.TypeGuid,
-					SubTypeGuid = joined.Template.SubTypeGuid,
+					LimitId = Guid.NewGuid(),
+					TypeId = joined.Template.TypeId,
+					QuantityLimit = joined.Template.QuantityLimit,
+					QuantityThreshhold = joined.Template.QuantityThreshhold,
+					UnitLoadLimit = joined.Template.UnitLoadLimit,
+					AddressStartOverride = joined.Template.AddressStartOverride,
 					CircuitId = joined.CircuitId,
 					LimitTemplateId = joined.Template.LimitTemplateId
 				}).ToList();
@@ -748,7 +746,7 @@ namespace jalnenex.workingdb
 				})
 				select new SegmentTable
 				{
-					SegmentTableId = Guid.NewGuid(),
+					SegmentId = Guid.NewGuid(),
 					EntityHandle = rt.EntityHandle,
 					DrawingId = rt.DrawingId
 				}).ToList();

@@ -90,7 +90,7 @@ namespace jalnenex.workingdb
                 if (ValidationBehaviorSettings.CopyDeviceConnections)
                 {
                     // The last argument is passed as null on purpose for this call path.
-                    CircuitQueries.CopyDeviceConnections(dc, newDeviceTypeGuids, assemblyConfigurationIds, null);
+                    CopyDeviceConnectionsHelper.CopyConnections(dc, newDeviceTypeGuids, assemblyConfigurationIds, null);
                 }
 
                 sw.Restart();
@@ -270,7 +270,15 @@ namespace jalnenex.workingdb
                 .Where(v => v.DeviceId.HasValue)
                 .SelectMany(v => assemblyParts.Where(p => p.AssemblyDeviceId == v.DeviceId.Value), (v, p) => new { v, p })
                 .Where(x => !existingEntities.Contains(new { x.v.DrawingId, x.v.EntityHandle }))
-                .Select(x => new AssemblyConfiguration(x.v, x.p))
+                .Select(x => new AssemblyConfiguration
+                {
+                    AssemblyConfigurationId = Guid.NewGuid(),
+                    AssemblyDeviceId = x.p.AssemblyDeviceId,
+                    SubPartDeviceId = x.p.SubPartDeviceId,
+                    DrawingId = x.v.DrawingId,
+                    EntityHandle = x.v.EntityHandle,
+                    NodeName = x.p.NodeName
+                })
                 .ToList();
 
             // Insert new configurations
@@ -905,10 +913,14 @@ WHERE (to1.OriginalEntityHandle IS NULL OR to1.OriginalDrawingID IS NULL)
                 .Where(x => !existingLimitKeys.Contains((x.CircuitId, x.Template.LimitTemplateId)))
                 .Select(x => new CircuitLimit
                 {
+                    LimitId = Guid.NewGuid(),
                     CircuitId = x.CircuitId,
                     LimitTemplateId = x.Template.LimitTemplateId,
-                    LimitNo = x.Template.LimitNo,
-                    CircuitLimitValue = x.Template.CircuitLimitValue
+                    TypeId = x.Template.TypeId,
+                    QuantityLimit = x.Template.QuantityLimit,
+                    QuantityThreshhold = x.Template.QuantityThreshhold,
+                    UnitLoadLimit = x.Template.UnitLoadLimit,
+                    AddressStartOverride = x.Template.AddressStartOverride
                 })
                 .ToList();
 
@@ -1036,8 +1048,8 @@ WHERE (to1.OriginalEntityHandle IS NULL OR to1.OriginalDrawingID IS NULL)
 
         /// <summary>
         /// Adds a minimal segment row for each SEGMENT validation row whose key is new. Only the
-        /// key, rotation and scale are set; UpdatedExistingSegments runs next and refreshes the
-        /// existing segments from the validation rows.
+        /// key is set; UpdatedExistingSegments runs next and refreshes the existing segments from
+        /// the validation rows.
         /// </summary>
         private static void InsertedSegments(WorkingDbModel dc)
         {
@@ -1049,10 +1061,9 @@ WHERE (to1.OriginalEntityHandle IS NULL OR to1.OriginalDrawingID IS NULL)
                 .Where(v => !existingSegments.Contains(new { v.DrawingId, v.EntityHandle }))
                 .Select(v => new SegmentTable
                 {
+                    SegmentId = Guid.NewGuid(),
                     DrawingId = v.DrawingId,
-                    EntityHandle = v.EntityHandle,
-                    BlockRotation = v.BlockRotation,
-                    BlockScale = v.BlockScale
+                    EntityHandle = v.EntityHandle
                 })
                 .ToList();
 

@@ -81,15 +81,15 @@ namespace jalnenex.workingdb
                 .GroupBy(x => x.DrawingId)
                 .ToDictionary(g => g.Key, g => g.First().Path);
 
-            // Wire endpoints are passed as a delegate, so that query runs only when the analyzer
+            // Circuit devices are passed as a delegate, so that query runs only when the analyzer
             // invokes it, not up front with the other loads.
             return PhantomCircuitAnalyzer.Analyze(
                 phantomEntities,
                 circuits,
                 hosts,
-                () => dc.WireEndpoints.AsNoTracking()
+                () => dc.CircuitDevices.AsNoTracking()
                     .Select(w => new PhantomCircuitDeviceRow(
-                        w.DrawingId, w.EntityHandle, w.Label, w.Number))
+                        w.CircuitId, w.DrawingId, w.EntityHandle, w.IsOrigin))
                     .ToList(),
                 partNumbersByDevice,
                 drawingNamesById);

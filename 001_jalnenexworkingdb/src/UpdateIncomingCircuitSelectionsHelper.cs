@@ -48,12 +48,12 @@ namespace jalnenex.workingdb
                 // The set removes duplicate drawing/handle pairs, so each entity is handed to the
                 // first two phases once.
                 var entityHandleGuidPairs = tmpEntityListData
-                    .Select(t => (t.DrawingGuid, t.EntityHandle))
+                    .Select(t => (t.DrawingId, t.EntityHandle))
                     .ToHashSet();
 
                 // Both lookups are built once per run; ToDictionary throws on a duplicate Guid,
                 // which rolls back the whole transaction.
-                var limitTypeNameLookup = dc.LimitTypes.ToDictionary(lt => lt.LimitTypeGuid, lt => lt.LimitType1);
+                var limitTypeNameLookup = dc.LimitTypes.ToDictionary(lt => lt.TypeId, lt => lt.TypeName);
                 var voltageTypeNameLookup = dc.VoltageTypes.ToDictionary(vt => vt.VoltageTypeGuid, vt => vt.VoltageType1);
 
                 // Phases 1 and 2 fill TmpDeviceTemplateItems; phases 3 to 5 read that table, so
@@ -95,43 +95,47 @@ namespace jalnenex.workingdb
                     {
                         item.SelectionGroup,
                         item.DeviceId,
-                        item.Drawing,
-                        item.Entity,
+                        item.DrawingId,
+                        item.EntityHandle,
                         item.IsSelected,
-                        item.LimitTypeGuid,
-                        item.VoltageTypeGuid,
-                        item.LimitTypeGuid_Device,
-                        item.VoltageTypeGuid_Device,
-                        item.VendorManufacturerModel,
-                        item.VendorLabel,
-                        item.Location_Watts,
-                        item.Location_Amp,
-                        item.Location_Voltage,
-                        item.RegistryName,
-                        item.Version,
-                        item.Scope,
-                        item.ResourcePath
+                        item.DisplayName,
+                        item.DeviceTypeTemplateId,
+                        item.AssemblyConfigurationId,
+                        item.AssemblyDeviceId,
+                        item.TemplateName,
+                        item.SingleSelectionOnly,
+                        item.PartNo,
+                        item.DeviceTypeTemplateGroupId,
+                        item.AssemblyPartNo,
+                        item.Description,
+                        item.Candelas,
+                        item.ReqWatts,
+                        item.ReqdAlarmCurrent,
+                        item.SelectionGroupPartNo,
+                        item.AssemblyIdSelectionGroup,
+                        item.CardName
                     })
                 .Select(g => new TmpDeviceTemplateOption()
                 {
                     SelectionGroup = g.Key.SelectionGroup,
                     DeviceId = g.Key.DeviceId,
-                    Drawing = g.Key.Drawing,
-                    Entity = g.Key.Entity,
                     IsSelected = g.Key.IsSelected,
-                    LimitTypeGuid = g.Key.LimitTypeGuid,
-                    VoltageTypeGuid = g.Key.VoltageTypeGuid,
-                    LimitTypeGuid_Device = g.Key.LimitTypeGuid_Device,
-                    VoltageTypeGuid_Device = g.Key.VoltageTypeGuid_Device,
-                    VendorManufacturerModel = g.Key.VendorManufacturerModel,
-                    VendorLabel = g.Key.VendorLabel,
-                    Location_Watts = g.Key.Location_Watts,
-                    Location_Amp = g.Key.Location_Amp,
-                    Location_Voltage = g.Key.Location_Voltage,
-                    RegistryName = g.Key.RegistryName,
-                    Version = g.Key.Version,
-                    Scope = g.Key.Scope,
-                    ResourcePath = g.Key.ResourcePath
+                    DisplayName = g.Key.DisplayName,
+                    DeviceTypeTemplateId = g.Key.DeviceTypeTemplateId,
+                    AssemblyConfigurationId = g.Key.AssemblyConfigurationId,
+                    AssemblyDeviceId = g.Key.AssemblyDeviceId,
+                    TemplateName = g.Key.TemplateName,
+                    SingleSelectionOnly = g.Key.SingleSelectionOnly,
+                    PartNo = g.Key.PartNo,
+                    DeviceTypeTemplateGroupId = g.Key.DeviceTypeTemplateGroupId,
+                    AssemblyPartNo = g.Key.AssemblyPartNo,
+                    Description = g.Key.Description,
+                    Candelas = g.Key.Candelas,
+                    ReqWatts = g.Key.ReqWatts,
+                    ReqdAlarmCurrent = g.Key.ReqdAlarmCurrent,
+                    SelectionGroupPartNo = g.Key.SelectionGroupPartNo,
+                    AssemblyIdSelectionGroup = g.Key.AssemblyIdSelectionGroup,
+                    CardName = g.Key.CardName
                 })
                 .ToList();
 

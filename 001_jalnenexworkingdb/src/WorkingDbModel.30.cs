@@ -8,7 +8,7 @@ namespace jalnenex.workingdb
     public partial class WorkingDbModel : DbContext
     {
         /// <summary>
-        /// The Id2 property maps to the "Id" column, which SQL Server fills with newsequentialid()
+        /// The TemplateItemId property maps to the "Id" column, which SQL Server fills with newsequentialid()
         /// when a row is inserted, so new rows do not need to set it. Sequential GUIDs keep inserts
         /// near the end of the index instead of scattering them.
         /// </summary>
