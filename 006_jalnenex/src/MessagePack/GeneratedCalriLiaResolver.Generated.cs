@@ -18,14 +18,14 @@ namespace MessagePack
                 internal partial class Models
                 {
                     /// <summary>
-                    /// Formatter for DeviceTable as a fixed-length MessagePack array of 87
+                    /// Formatter for DeviceTable as a fixed-length MessagePack array of 89
                     /// positional fields. The field names are not written, only their order, so
                     /// writers and readers must agree on that order.
                     /// </summary>
                     internal sealed class DeviceTableFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::jalnenex.MessagePack.Models.DeviceTable>
                     {
                         /// <summary>
-                        /// Writes either nil or an 87-element array. Field values are written
+                        /// Writes either nil or an 89-element array. Field values are written
                         /// through the resolver in the options, so custom resolvers can change how
                         /// individual types are encoded, but not their positions.
                         /// </summary>
@@ -45,11 +45,11 @@ namespace MessagePack
                             // partway through with that field left out.
                             IFormatterResolver formatterResolver = options.Resolver;
                             // The array header must equal the exact number of values written
-                            // below, which is 87, one per field from index 0 to 86. If a field is
+                            // below, which is 89, one per field from index 0 to 88. If a field is
                             // added or removed without changing this count, readers get a header
                             // that doesn't match the elements that follow, and every value after
                             // the mismatch is misread.
-                            writer.WriteArrayHeader(87);
+                            writer.WriteArrayHeader(89);
                             // From here on, the order of these calls defines the wire layout, and
                             // it must match the case numbers in Deserialize. Swapping two lines of
                             // the same type, for example Model and Approvals, which are both
@@ -158,9 +158,9 @@ namespace MessagePack
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Serialize(ref writer, value.pnl_SubAddressStart, options);
                             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.pnl_Model, options);
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<bool>>().Serialize(ref writer, value.pnl_AllowCrossTypePassthrough, options);
-                            // RequiredConnectionQty is the last field at index 86. Any new field
-                            // belongs after this line, with the header count raised to match.
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Serialize(ref writer, value.RequiredConnectionQty, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Serialize(ref writer, value.UnitLoads, options);
+                            formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.ChannelRole, options);
                         }
 
                         /// <summary>
@@ -473,7 +473,13 @@ namespace MessagePack
                                     case 86:
                                         ____result.RequiredConnectionQty = formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Deserialize(ref reader, options);
                                         continue;
-                                    // Positions beyond 86 come from a writer with more fields than
+                                    case 87:
+                                        ____result.UnitLoads = formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Deserialize(ref reader, options);
+                                        continue;
+                                    case 88:
+                                        ____result.ChannelRole = formatterResolver.GetFormatterWithVerify<string>().Deserialize(ref reader, options);
+                                        continue;
+                                    // Positions beyond 88 come from a writer with more fields than
                                     // this reader knows. They are skipped rather than rejected, so
                                     // a longer array still reads. New fields should therefore be
                                     // added only at the end, because inserting one in the middle
@@ -489,7 +495,7 @@ namespace MessagePack
                             // this method with the depth still raised.
                             reader.Depth--;
                             // The returned object may be only partly filled when the array was
-                            // shorter than 87.
+                            // shorter than 89.
                             return ____result;
                         }
                     }

@@ -26,10 +26,10 @@ namespace MessagePack
 
                         /// <summary>
                         /// Reads a Circuit stored as an array in which each field's position is its
-                        /// key. Index 0 is CircuitId, index 37 is UsePowerLimitedStandbyCurrent,
+                        /// key. Index 0 is CircuitId, index 40 is WarnVoltage,
                         /// and every index in between is fixed. Reordering, inserting or removing a
                         /// case changes what stored data means, so new fields may only be appended
-                        /// after index 37.
+                        /// after index 40.
                         /// </summary>
                         public global::jalnenex.MessagePack.Models.Circuit Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
                         {
@@ -51,7 +51,7 @@ namespace MessagePack
                             var ____result = new global::jalnenex.MessagePack.Models.Circuit();
 
                             // The loop runs for as many elements as the stored array holds, not
-                            // for the 38 fields this type knows. A shorter array, such as one
+                            // for the 41 fields this type knows. A shorter array, such as one
                             // written before later fields existed, leaves the remaining properties
                             // at whatever the parameterless constructor set. A longer array
                             // reaches the default branch, which skips each extra element so the
@@ -194,6 +194,15 @@ namespace MessagePack
                                     case 37:
                                         ____result.UsePowerLimitedStandbyCurrent = formatterResolver.GetFormatterWithVerify<global::System.Nullable<bool>>().Deserialize(ref reader, options);
                                         break;
+                                    case 38:
+                                        ____result.BatteryStandbyMultiplier = formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Deserialize(ref reader, options);
+                                        break;
+                                    case 39:
+                                        ____result.BatteryAlarmMultiplier = formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Deserialize(ref reader, options);
+                                        break;
+                                    case 40:
+                                        ____result.WarnVoltage = formatterResolver.GetFormatterWithVerify<global::System.Nullable<decimal>>().Deserialize(ref reader, options);
+                                        break;
                                     // Unknown trailing indices are consumed whole, including any
                                     // nested arrays or maps, so a payload with extra fields still
                                     // reads cleanly.
@@ -292,8 +301,8 @@ namespace MessagePack
                     }
 
                     /// <summary>
-                    /// Formatter for a device placed on a circuit, stored as an 18-element array.
-                    /// Positions 0 to 17 run from DrawingId to BranchCircuitDeviceId, and Serialize
+                    /// Formatter for a device placed on a circuit, stored as a 19-element array.
+                    /// Positions 0 to 18 run from DrawingId to BranchNoLocked, and Serialize
                     /// and Deserialize must list them in the same order.
                     /// </summary>
                     internal sealed class CircuitDeviceFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::jalnenex.MessagePack.Models.CircuitDevice>
@@ -308,9 +317,9 @@ namespace MessagePack
                             }
 
                             var formatterResolver = options.Resolver;
-                            // The 18 must equal the number of values written below. A mismatch
+                            // The 19 must equal the number of values written below. A mismatch
                             // shifts every later value for the reader.
-                            writer.WriteArrayHeader(18);
+                            writer.WriteArrayHeader(19);
                             formatterResolver.GetFormatterWithVerify<global::System.Guid>().Serialize(ref writer, value.DrawingId, options);
                             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.EntityHandle, options);
                             formatterResolver.GetFormatterWithVerify<global::System.Guid>().Serialize(ref writer, value.CircuitDeviceId, options);
@@ -337,10 +346,11 @@ namespace MessagePack
                             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.Address, options);
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Serialize(ref writer, value.BranchNo, options);
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<global::System.Guid>>().Serialize(ref writer, value.BranchCircuitDeviceId, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<bool>>().Serialize(ref writer, value.BranchNoLocked, options);
                         }
 
                         /// <summary>
-                        /// Reads the 18-element device array by position. Missing trailing elements
+                        /// Reads the 19-element device array by position. Missing trailing elements
                         /// keep constructor defaults, and extra elements are skipped.
                         /// </summary>
                         public global::jalnenex.MessagePack.Models.CircuitDevice Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
@@ -422,6 +432,9 @@ namespace MessagePack
                                     case 17:
                                         ____result.BranchCircuitDeviceId = formatterResolver.GetFormatterWithVerify<global::System.Nullable<global::System.Guid>>().Deserialize(ref reader, options);
                                         break;
+                                    case 18:
+                                        ____result.BranchNoLocked = formatterResolver.GetFormatterWithVerify<global::System.Nullable<bool>>().Deserialize(ref reader, options);
+                                        break;
                                     default:
                                         reader.Skip();
                                         break;
@@ -437,9 +450,9 @@ namespace MessagePack
                     }
 
                     /// <summary>
-                    /// Formatter for per-type limits on a circuit, stored as a nine-element array.
+                    /// Formatter for per-type limits on a circuit, stored as a ten-element array.
                     /// CircuitId is at 0, TypeId at 1, LimitId at 2, then the quantity values,
-                    /// LimitTemplateId, AddressStartOverride and the two visibility and lock flags.
+                    /// LimitTemplateId, AddressStartOverride, the two visibility and lock flags and UnitLoadLimit.
                     /// </summary>
                     internal sealed class CircuitLimitFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::jalnenex.MessagePack.Models.CircuitLimit>
                     {
@@ -453,9 +466,9 @@ namespace MessagePack
                             }
 
                             var formatterResolver = options.Resolver;
-                            // The 9 must match the nine writes that follow. New fields belong
-                            // after IsLocked at index 8.
-                            writer.WriteArrayHeader(9);
+                            // The 10 must match the ten writes that follow. New fields belong
+                            // after UnitLoadLimit at index 9.
+                            writer.WriteArrayHeader(10);
                             formatterResolver.GetFormatterWithVerify<global::System.Guid>().Serialize(ref writer, value.CircuitId, options);
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<global::System.Guid>>().Serialize(ref writer, value.TypeId, options);
                             // LimitId is non-nullable and written as a plain Guid. CircuitId at
@@ -470,10 +483,11 @@ namespace MessagePack
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Serialize(ref writer, value.AddressStartOverride, options);
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<bool>>().Serialize(ref writer, value.IsHidden, options);
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<bool>>().Serialize(ref writer, value.IsLocked, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<decimal>>().Serialize(ref writer, value.UnitLoadLimit, options);
                         }
 
                         /// <summary>
-                        /// Reads the nine-element limit array by position. Missing trailing
+                        /// Reads the ten-element limit array by position. Missing trailing
                         /// elements keep constructor defaults, and extra elements are skipped.
                         /// </summary>
                         public global::jalnenex.MessagePack.Models.CircuitLimit Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
@@ -520,6 +534,9 @@ namespace MessagePack
                                     case 8:
                                         ____result.IsLocked = formatterResolver.GetFormatterWithVerify<global::System.Nullable<bool>>().Deserialize(ref reader, options);
                                         break;
+                                    case 9:
+                                        ____result.UnitLoadLimit = formatterResolver.GetFormatterWithVerify<global::System.Nullable<decimal>>().Deserialize(ref reader, options);
+                                        break;
                                     default:
                                         reader.Skip();
                                         break;
@@ -534,8 +551,8 @@ namespace MessagePack
 
                     /// <summary>
                     /// Formatter for a limit that belongs to a circuit template, stored as a
-                    /// six-element array. The elements are CircuitTemplateId, TypeId,
-                    /// LimitTemplateId, QuantityLimit, QuantityThreshhold and AddressStartOverride.
+                    /// seven-element array. The elements are CircuitTemplateId, TypeId,
+                    /// LimitTemplateId, QuantityLimit, QuantityThreshhold, AddressStartOverride and UnitLoadLimit.
                     /// </summary>
                     internal sealed class CircuitLimitTemplateFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::jalnenex.MessagePack.Models.CircuitLimitTemplate>
                     {
@@ -549,8 +566,8 @@ namespace MessagePack
                             }
 
                             var formatterResolver = options.Resolver;
-                            // The 6 must match the six writes below.
-                            writer.WriteArrayHeader(6);
+                            // The 7 must match the seven writes below.
+                            writer.WriteArrayHeader(7);
                             // CircuitTemplateId and LimitTemplateId are non-nullable Guids. Both
                             // are always written as values, never nil.
                             formatterResolver.GetFormatterWithVerify<global::System.Guid>().Serialize(ref writer, value.CircuitTemplateId, options);
@@ -559,10 +576,11 @@ namespace MessagePack
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<decimal>>().Serialize(ref writer, value.QuantityLimit, options);
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<decimal>>().Serialize(ref writer, value.QuantityThreshhold, options);
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Serialize(ref writer, value.AddressStartOverride, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<decimal>>().Serialize(ref writer, value.UnitLoadLimit, options);
                         }
 
                         /// <summary>
-                        /// Reads the six-element template limit array by position. Missing trailing
+                        /// Reads the seven-element template limit array by position. Missing trailing
                         /// elements keep defaults, and extra elements are skipped.
                         /// </summary>
                         public global::jalnenex.MessagePack.Models.CircuitLimitTemplate Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
@@ -600,6 +618,9 @@ namespace MessagePack
                                     case 5:
                                         ____result.AddressStartOverride = formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Deserialize(ref reader, options);
                                         break;
+                                    case 6:
+                                        ____result.UnitLoadLimit = formatterResolver.GetFormatterWithVerify<global::System.Nullable<decimal>>().Deserialize(ref reader, options);
+                                        break;
                                     default:
                                         reader.Skip();
                                         break;
@@ -615,11 +636,12 @@ namespace MessagePack
                     {
 
                         /// <summary>
-                        /// Writes a CircuitTemplate as a 35-element array. Indices 0 to 22 hold the
+                        /// Writes a CircuitTemplate as a 41-element array. Indices 0 to 22 hold the
                         /// same fields and types as a Circuit. From index 23 the layout is
                         /// CircuitTemplateGroupId, ClassGuid, UseSubPointAddressing,
                         /// MainCircuitTypeId, CircuitCategoryId, DefaultLayer, DefaultColorIndex,
-                        /// the four power-limited fields, and pnl_LoopTypeId last at index 34.
+                        /// the four power-limited fields, pnl_LoopTypeId at index 34, then the battery,
+                        /// warning-voltage, branch-length, channel and line-style fields to index 40.
                         /// </summary>
                         public void Serialize(ref MessagePackWriter writer, global::jalnenex.MessagePack.Models.CircuitTemplate value, global::MessagePack.MessagePackSerializerOptions options)
                         {
@@ -631,10 +653,10 @@ namespace MessagePack
                             }
 
                             var formatterResolver = options.Resolver;
-                            // The 35 must equal the count of values written below. Any change to
+                            // The 41 must equal the count of values written below. Any change to
                             // the writes needs the same change here, and the read side must use
                             // matching positions.
-                            writer.WriteArrayHeader(35);
+                            writer.WriteArrayHeader(41);
                             formatterResolver.GetFormatterWithVerify<global::System.Guid>().Serialize(ref writer, value.CircuitTemplateId, options);
                             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.CircuitName, options);
                             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.CircuitLabel, options);
@@ -675,9 +697,15 @@ namespace MessagePack
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<decimal>>().Serialize(ref writer, value.PowerLimitedCurrent, options);
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<decimal>>().Serialize(ref writer, value.PowerLimitedStandbyCurrent, options);
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<bool>>().Serialize(ref writer, value.UsePowerLimitedStandbyCurrent, options);
-                            // This is the final element, index 34. Appending further fields here
+                            // pnl_LoopTypeId is index 34. Appending further fields at the end
                             // keeps existing positions stable for stored templates.
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Serialize(ref writer, value.pnl_LoopTypeId, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Serialize(ref writer, value.BatteryStandbyMultiplier, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Serialize(ref writer, value.BatteryAlarmMultiplier, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<decimal>>().Serialize(ref writer, value.WarnVoltage, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Serialize(ref writer, value.MaxBranchLength, options);
+                            formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.ChannelCaps, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Serialize(ref writer, value.CircuitLinesStyle, options);
                         }
                     }
                 }

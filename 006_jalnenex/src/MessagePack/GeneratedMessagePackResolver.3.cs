@@ -27,7 +27,7 @@ namespace MessagePack
                     {
                         /// <summary>
                         /// Reads a template from a MessagePack array in which each field's position
-                        /// is its key. Index 0 is the template id and index 34 is pnl_LoopTypeId.
+                        /// is its key. Index 0 is the template id and index 40 is CircuitLinesStyle.
                         /// Moving a field to another index changes its meaning in data that has
                         /// already been stored.
                         /// </summary>
@@ -178,10 +178,25 @@ namespace MessagePack
                                         ____result.UsePowerLimitedStandbyCurrent = formatterResolver.GetFormatterWithVerify<global::System.Nullable<bool>>().Deserialize(ref reader, options);
                                         continue;
                                     case 34:
-                                        // Index 34 is the last known position. Any index from 35
-                                        // upward is skipped, so a newer writer can append fields
-                                        // without breaking this reader.
                                         ____result.pnl_LoopTypeId = formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Deserialize(ref reader, options);
+                                        continue;
+                                    case 35:
+                                        ____result.BatteryStandbyMultiplier = formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Deserialize(ref reader, options);
+                                        continue;
+                                    case 36:
+                                        ____result.BatteryAlarmMultiplier = formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Deserialize(ref reader, options);
+                                        continue;
+                                    case 37:
+                                        ____result.WarnVoltage = formatterResolver.GetFormatterWithVerify<global::System.Nullable<decimal>>().Deserialize(ref reader, options);
+                                        continue;
+                                    case 38:
+                                        ____result.MaxBranchLength = formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Deserialize(ref reader, options);
+                                        continue;
+                                    case 39:
+                                        ____result.ChannelCaps = formatterResolver.GetFormatterWithVerify<string>().Deserialize(ref reader, options);
+                                        continue;
+                                    case 40:
+                                        ____result.CircuitLinesStyle = formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Deserialize(ref reader, options);
                                         continue;
                                     default:
                                         // Skip consumes one whole value, including any nested

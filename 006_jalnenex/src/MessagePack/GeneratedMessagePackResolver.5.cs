@@ -704,7 +704,7 @@ namespace MessagePack {
                     }
 
                     /// <summary>
-                    /// Formatter for LimitType as a twelve-element positional array. AddressStart,
+                    /// Formatter for LimitType as a 21-element positional array. AddressStart,
                     /// AddressOdd and AddressEven are written directly as a non-nullable int and
                     /// bools, and the remaining flags are nullable.
                     /// </summary>
@@ -718,7 +718,7 @@ namespace MessagePack {
                             }
                             
                             var formatterResolver = options.Resolver;
-                            writer.WriteArrayHeader(12);
+                            writer.WriteArrayHeader(21);
                             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.TypeName, options);
                             formatterResolver.GetFormatterWithVerify<global::System.Guid>().Serialize(ref writer, value.TypeId, options);
                             // The int is written with the writer's compact integer encoding, which
@@ -734,6 +734,15 @@ namespace MessagePack {
                             formatterResolver.GetFormatterWithVerify<bool?>().Serialize(ref writer, value.PassthroughWatts, options);
                             formatterResolver.GetFormatterWithVerify<bool?>().Serialize(ref writer, value.IgnoreCompatibilityCheck, options);
                             formatterResolver.GetFormatterWithVerify<bool?>().Serialize(ref writer, value.PassthroughAddressing, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Serialize(ref writer, value.BatteryStandbyMultiplier, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Serialize(ref writer, value.BatteryAlarmMultiplier, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Serialize(ref writer, value.MaxDevicesBetweenIsolators, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Serialize(ref writer, value.MaxRepeatersInSeries, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Serialize(ref writer, value.CommsUnitLoadAmps, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Serialize(ref writer, value.CommsSourceOhms, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Serialize(ref writer, value.CommsActiveAmps, options);
+                            formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.CommsDropLimits, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Serialize(ref writer, value.DipSwitchBits, options);
                         }
 
                         /// <summary>
@@ -761,6 +770,15 @@ namespace MessagePack {
                             var __PassthroughWatts__ = default(bool?);
                             var __IgnoreCompatibilityCheck__ = default(bool?);
                             var __PassthroughAddressing__ = default(bool?);
+                            var __BatteryStandbyMultiplier__ = default(double?);
+                            var __BatteryAlarmMultiplier__ = default(double?);
+                            var __MaxDevicesBetweenIsolators__ = default(int?);
+                            var __MaxRepeatersInSeries__ = default(int?);
+                            var __CommsUnitLoadAmps__ = default(double?);
+                            var __CommsSourceOhms__ = default(double?);
+                            var __CommsActiveAmps__ = default(double?);
+                            var __CommsDropLimits__ = default(string);
+                            var __DipSwitchBits__ = default(int?);
                             
                             for (int i = 0; i < length; i++) {
                                 switch (i) {
@@ -802,6 +820,33 @@ namespace MessagePack {
                                     case 11:
                                         __PassthroughAddressing__ = formatterResolver.GetFormatterWithVerify<bool?>().Deserialize(ref reader, options);
                                         break;
+                                    case 12:
+                                        __BatteryStandbyMultiplier__ = formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Deserialize(ref reader, options);
+                                        break;
+                                    case 13:
+                                        __BatteryAlarmMultiplier__ = formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Deserialize(ref reader, options);
+                                        break;
+                                    case 14:
+                                        __MaxDevicesBetweenIsolators__ = formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Deserialize(ref reader, options);
+                                        break;
+                                    case 15:
+                                        __MaxRepeatersInSeries__ = formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Deserialize(ref reader, options);
+                                        break;
+                                    case 16:
+                                        __CommsUnitLoadAmps__ = formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Deserialize(ref reader, options);
+                                        break;
+                                    case 17:
+                                        __CommsSourceOhms__ = formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Deserialize(ref reader, options);
+                                        break;
+                                    case 18:
+                                        __CommsActiveAmps__ = formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Deserialize(ref reader, options);
+                                        break;
+                                    case 19:
+                                        __CommsDropLimits__ = formatterResolver.GetFormatterWithVerify<string>().Deserialize(ref reader, options);
+                                        break;
+                                    case 20:
+                                        __DipSwitchBits__ = formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Deserialize(ref reader, options);
+                                        break;
                                     default:
                                         reader.Skip();
                                         break;
@@ -821,6 +866,15 @@ namespace MessagePack {
                             ____result.PassthroughWatts = __PassthroughWatts__;
                             ____result.IgnoreCompatibilityCheck = __IgnoreCompatibilityCheck__;
                             ____result.PassthroughAddressing = __PassthroughAddressing__;
+                            ____result.BatteryStandbyMultiplier = __BatteryStandbyMultiplier__;
+                            ____result.BatteryAlarmMultiplier = __BatteryAlarmMultiplier__;
+                            ____result.MaxDevicesBetweenIsolators = __MaxDevicesBetweenIsolators__;
+                            ____result.MaxRepeatersInSeries = __MaxRepeatersInSeries__;
+                            ____result.CommsUnitLoadAmps = __CommsUnitLoadAmps__;
+                            ____result.CommsSourceOhms = __CommsSourceOhms__;
+                            ____result.CommsActiveAmps = __CommsActiveAmps__;
+                            ____result.CommsDropLimits = __CommsDropLimits__;
+                            ____result.DipSwitchBits = __DipSwitchBits__;
                             reader.Depth--;
                             return ____result;
                         }

@@ -615,7 +615,7 @@ namespace MessagePack
                     internal sealed partial class ProjectInfoFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::jalnenex.MessagePack.Models.ProjectInfo>
                     {
                         /// <summary>
-                        /// Writes a ProjectInfo as a 56-element positional array. Each property's
+                        /// Writes a ProjectInfo as a 62-element positional array. Each property's
                         /// index is its place in this sequence, so any reader has to use the same
                         /// order.
                         /// </summary>
@@ -624,11 +624,11 @@ namespace MessagePack
                             if (value == null) { writer.WriteNil(); return; }
 
                             var formatterResolver = options.Resolver;
-                            // The header must equal the number of values written below: 56 here,
+                            // The header must equal the number of values written below: 62 here,
                             // one per line from ProjectName through DesignNarrativeIsDraft. A
                             // reader trusts this count to know where the object ends, so a
                             // mismatch corrupts everything that follows in the stream.
-                            writer.WriteArrayHeader(56);
+                            writer.WriteArrayHeader(62);
                             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.ProjectName, options);
                             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.ProjectType, options);
                             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.ProjectAddress, options);
@@ -695,9 +695,13 @@ namespace MessagePack
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Serialize(ref writer, value.OccupancyLoad, options);
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<bool>>().Serialize(ref writer, value.EnhancedLanguage, options);
                             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.DesignNarrative, options);
-                            // This is the last of the 56 values. A new field goes after this line
-                            // and needs the header count raised.
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<bool>>().Serialize(ref writer, value.DesignNarrativeIsDraft, options);
+                            formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.IssuePhase, options);
+                            formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.AhjName, options);
+                            formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.Sprinklered, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Serialize(ref writer, value.Stories, options);
+                            formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.DeferredSubmittals, options);
+                            formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.SprinklerStandard, options);
                         }
                     }
                 }

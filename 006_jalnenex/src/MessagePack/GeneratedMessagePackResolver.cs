@@ -698,10 +698,10 @@ namespace MessagePack
                             }
 
                             var formatterResolver = options.Resolver;
-                            // The count of 38 must equal the number of values written below, from
-                            // CircuitId through UsePowerLimitedStandbyCurrent. Any added property
+                            // The count of 41 must equal the number of values written below, from
+                            // CircuitId through WarnVoltage. Any added property
                             // must be appended at the end, with this count raised to match.
-                            writer.WriteArrayHeader(38);
+                            writer.WriteArrayHeader(41);
                             formatterResolver.GetFormatterWithVerify<global::System.Guid>().Serialize(ref writer, value.CircuitId, options);
                             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.CircuitName, options);
                             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.CircuitLabel, options);
@@ -748,12 +748,15 @@ namespace MessagePack
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Serialize(ref writer, value.DefaultColorIndex, options);
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<bool>>().Serialize(ref writer, value.UsePowerLimitedCurrent, options);
                             // PowerLimitedCurrent and PowerLimitedStandbyCurrent come before
-                            // UsePowerLimitedStandbyCurrent, which is the last slot. Their flag
+                            // UsePowerLimitedStandbyCurrent at index 37. Their flag
                             // and value pairs are not adjacent in the same order, so any reader
                             // has to follow these exact positions.
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<decimal>>().Serialize(ref writer, value.PowerLimitedCurrent, options);
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<decimal>>().Serialize(ref writer, value.PowerLimitedStandbyCurrent, options);
                             formatterResolver.GetFormatterWithVerify<global::System.Nullable<bool>>().Serialize(ref writer, value.UsePowerLimitedStandbyCurrent, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Serialize(ref writer, value.BatteryStandbyMultiplier, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<double>>().Serialize(ref writer, value.BatteryAlarmMultiplier, options);
+                            formatterResolver.GetFormatterWithVerify<global::System.Nullable<decimal>>().Serialize(ref writer, value.WarnVoltage, options);
                         }
                     }
                 }

@@ -21,7 +21,7 @@ namespace MessagePack
                         /// <summary>
                         /// Reads a ProjectInfo stored as a positional array in which each field's
                         /// index is fixed. Renumbering or reordering the cases breaks every
-                        /// existing file. New fields may only be appended at index 56 or later.
+                        /// existing file. New fields may only be appended at index 62 or later.
                         /// </summary>
                         public global::jalnenex.MessagePack.Models.ProjectInfo Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
                         {
@@ -100,6 +100,12 @@ namespace MessagePack
                             var __EnhancedLanguage__ = default(bool?);
                             var __DesignNarrative__ = default(string);
                             var __DesignNarrativeIsDraft__ = default(bool?);
+                            var __IssuePhase__ = default(string);
+                            var __AhjName__ = default(string);
+                            var __Sprinklered__ = default(string);
+                            var __Stories__ = default(int?);
+                            var __DeferredSubmittals__ = default(string);
+                            var __SprinklerStandard__ = default(string);
 
                             // The loop is bounded by the array length stored in the data, not by
                             // the number of known fields. A shorter array from an older writer
@@ -289,7 +295,25 @@ namespace MessagePack
                                     case 55:
                                         __DesignNarrativeIsDraft__ = formatterResolver.GetFormatterWithVerify<bool?>().Deserialize(ref reader, options);
                                         continue;
-                                    // Indexes past 55 come from a writer that knows more fields
+                                    case 56:
+                                        __IssuePhase__ = formatterResolver.GetFormatterWithVerify<string>().Deserialize(ref reader, options);
+                                        continue;
+                                    case 57:
+                                        __AhjName__ = formatterResolver.GetFormatterWithVerify<string>().Deserialize(ref reader, options);
+                                        continue;
+                                    case 58:
+                                        __Sprinklered__ = formatterResolver.GetFormatterWithVerify<string>().Deserialize(ref reader, options);
+                                        continue;
+                                    case 59:
+                                        __Stories__ = formatterResolver.GetFormatterWithVerify<global::System.Nullable<int>>().Deserialize(ref reader, options);
+                                        continue;
+                                    case 60:
+                                        __DeferredSubmittals__ = formatterResolver.GetFormatterWithVerify<string>().Deserialize(ref reader, options);
+                                        continue;
+                                    case 61:
+                                        __SprinklerStandard__ = formatterResolver.GetFormatterWithVerify<string>().Deserialize(ref reader, options);
+                                        continue;
+                                    // Indexes past 61 come from a writer that knows more fields
                                     // than this reader does. Each extra value is skipped whole,
                                     // nested arrays or maps included, so the reader stays aligned
                                     // and the record still loads.
@@ -359,6 +383,12 @@ namespace MessagePack
                             ____result.EnhancedLanguage = __EnhancedLanguage__;
                             ____result.DesignNarrative = __DesignNarrative__;
                             ____result.DesignNarrativeIsDraft = __DesignNarrativeIsDraft__;
+                            ____result.IssuePhase = __IssuePhase__;
+                            ____result.AhjName = __AhjName__;
+                            ____result.Sprinklered = __Sprinklered__;
+                            ____result.Stories = __Stories__;
+                            ____result.DeferredSubmittals = __DeferredSubmittals__;
+                            ____result.SprinklerStandard = __SprinklerStandard__;
                             // This undoes the DepthStep taken on entry, so the depth count stays
                             // balanced for the caller's parent record. If a read throws partway
                             // through, this line is not reached.
@@ -554,7 +584,7 @@ namespace MessagePack
                     internal sealed class SegmentTableFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::jalnenex.MessagePack.Models.SegmentTable>
                     {
                         /// <summary>
-                        /// Writes a SegmentTable as a 25-element array in a fixed order. The order
+                        /// Writes a SegmentTable as a 26-element array in a fixed order. The order
                         /// of the writes below must match case numbers 0 through 24 in Deserialize.
                         /// </summary>
                         public void Serialize(ref MessagePackWriter writer, global::jalnenex.MessagePack.Models.SegmentTable value, global::MessagePack.MessagePackSerializerOptions options)
@@ -568,10 +598,10 @@ namespace MessagePack
                             }
 
                             var formatterResolver = options.Resolver;
-                            // The count of 25 must equal the number of writes that follow.
+                            // The count of 26 must equal the number of writes that follow.
                             // Appending a field means raising this count and adding case 25 to the
                             // reader.
-                            writer.WriteArrayHeader(25);
+                            writer.WriteArrayHeader(26);
                             formatterResolver.GetFormatterWithVerify<global::System.Guid>().Serialize(ref writer, value.SegmentId, options);
                             // DrawingId is a non-nullable Guid here, while DrawingId1 and
                             // DrawingId2 are nullable. A segment row always carries its own
@@ -602,6 +632,7 @@ namespace MessagePack
                             formatterResolver.GetFormatterWithVerify<bool?>().Serialize(ref writer, value.ShowLength, options);
                             formatterResolver.GetFormatterWithVerify<bool?>().Serialize(ref writer, value.IsLocked, options);
                             formatterResolver.GetFormatterWithVerify<bool?>().Serialize(ref writer, value.ShowConduitId, options);
+                            formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.LabelOverride, options);
                         }
 
                         public global::jalnenex.MessagePack.Models.SegmentTable Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
@@ -699,8 +730,11 @@ namespace MessagePack
                                     case 24:
                                         ____result.ShowConduitId = formatterResolver.GetFormatterWithVerify<bool?>().Deserialize(ref reader, options);
                                         continue;
+                                    case 25:
+                                        ____result.LabelOverride = formatterResolver.GetFormatterWithVerify<string>().Deserialize(ref reader, options);
+                                        continue;
                                     default:
-                                        // Extra trailing elements beyond index 24 are skipped.
+                                        // Extra trailing elements beyond index 25 are skipped.
                                         reader.Skip();
                                         continue;
                                 }

@@ -13,6 +13,8 @@ namespace jalnenex.Data
         Default,
         UI,
         Report,
-        Validation
+        Validation,
+        Long,
+        BulkLoad
     }
 }

@@ -10,6 +10,11 @@ namespace jalnenex.MessagePack;
 
 public static partial class MsgPackFileHandler
 {
+    /// <summary>
+    /// The project file's extension, lowercase.
+    /// </summary>
+    public const string FileExtension = ".atpx";
+
     static MsgPackFileHandler()
     {
         // Only fills the hook if nothing set it first, so an earlier assignment wins.
@@ -160,8 +165,8 @@ public static partial class MsgPackFileHandler
             ProjectCollapseGuard.Remember(filePath, ProjectShape.Of(projectFile));
             ProjectDatabaseImporter.ImportToWorkingDatabase(projectFile,
                 PathHelper.DefaultWorkingDatabaseName,
-                openedFullPath: filePath,
-                onProgressStep: () => progressDialog.PerformStep());
+                sourcePath: filePath,
+                incrementProgress: () => progressDialog.PerformStep());
             return true;
         }
         catch (Exception ex)
@@ -258,6 +263,29 @@ public static partial class MsgPackFileHandler
         {
             Log.Warning(ex, "Could not sniff project file as MessagePack: {FilePath}", filePath);
             return false;
+        }
+    }
+
+    /// <summary>
+    /// The shape of the project file as it is on disk, for <see cref="ProjectCollapseGuard"/>; an
+    /// empty file is an empty project, and content that does not read as a project gives null.
+    /// </summary>
+    private static ProjectShape? ReadProjectShapeFromDisk(string filePath)
+    {
+        var fileBytes = File.ReadAllBytes(Path.ChangeExtension(filePath, FileExtension));
+        if (fileBytes.Length == 0)
+        {
+            return ProjectShape.Of(new ProjectFile());
+        }
+
+        try
+        {
+            return ProjectShape.Of(MessagePackSerializer.Deserialize<ProjectFile>(fileBytes));
+        }
+        catch (MessagePackSerializationException ex)
+        {
+            Log.Warning(ex, "Could not read project shape from {FilePath}", filePath);
+            return null;
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO;
 
 namespace jalnenex.MessagePack;
 /// <summary>

@@ -6,7 +6,7 @@ namespace jalnenex.MessagePack;
 /// The element counts that name how much a project actually held, for
 /// <see cref="ProjectCollapseGuard"/> to weigh an overwrite against.
 /// </summary>
-/// <param name="Entities">the foreground layer's <c>EntitiesTable</c> rows</param>
+/// <param name="Entities">the <c>EntitiesTable</c> rows</param>
 /// <param name="Circuits">the circuit sheets</param>
 /// <param name="CircuitDevices">the circuit devices</param>
 public readonly record struct ProjectShape(int Entities, int Circuits, int CircuitDevices)
@@ -15,7 +15,7 @@ public readonly record struct ProjectShape(int Entities, int Circuits, int Circu
     /// Measures a materialized <see cref="ProjectFile"/>; missing tables count as empty.
     /// </summary>
     public static ProjectShape Of(ProjectFile project) => new(
-        project.EntitiesTable?.Count(static e => e.LayerIndex == 0) ?? 0,
+        project.EntitiesTable?.Count ?? 0,
         project.Circuits?.Count ?? 0,
         project.CircuitDevices?.Count ?? 0);
 

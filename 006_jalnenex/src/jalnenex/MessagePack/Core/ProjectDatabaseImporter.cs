@@ -252,11 +252,11 @@ public static class ProjectDatabaseImporter
     /// <returns>An <see cref="IList"/> containing the rows to import.</returns>
     private static IList? GetRowsByTableName(ProjectFile project, string tableName)
     {
-        // Matches on the TableName attribute, not the property name; if several properties carry
-        // the same name, the first one found wins.
+        // Matches on the TableName attribute of the list's row type, not the property name; if
+        // several properties carry the same name, the first one found wins.
         System.Reflection.PropertyInfo? propertyInfo = typeof(ProjectFile)
             .GetProperties()
-            .FirstOrDefault(prop => prop.GetCustomAttributes(typeof(TableNameAttribute), false)
+            .FirstOrDefault(prop => prop.PropertyType.GetGenericArguments().FirstOrDefault()?.GetCustomAttributes(typeof(TableNameAttribute), false)
                 .Cast<TableNameAttribute>()
                 .FirstOrDefault()?.Name == tableName);
         return propertyInfo?.GetValue(project) as IList;

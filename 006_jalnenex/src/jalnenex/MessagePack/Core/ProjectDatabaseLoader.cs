@@ -14,7 +14,7 @@ public static class ProjectDatabaseLoader
     /// Reads every mapped table into a new ProjectFile on one connection, advancing progress once
     /// per table.
     /// </summary>
-    public static ProjectFile LoadFromDatabase(string dbName, Action incrementProgress)
+    public static ProjectFile LoadFromDatabase(string dbName, Action? incrementProgress = null)
     {
         ProjectFile project = new();
 
@@ -23,41 +23,54 @@ public static class ProjectDatabaseLoader
         using SqlConnection? connection = new SqlConnection(dataSource);
         connection.Open();
 
-        // Tables load in this listed order, and each step calls progress once, giving 31 steps in
-        // all.
+        // Tables load in ProjectFile's key order, and each step calls progress once, giving one
+        // step per ProjectFile table.
         List<Action> loaders = new()
         {
-            () => project.FileHeaders = ReadTable<FileHeader>(connection),
-            () => project.Lookups = ReadTable<Lookup>(connection),
-            () => project.Project = ReadTable<Project>(connection),
-            () => project.ProjectTags = ReadTable<ProjectTag>(connection),
             () => project.ProjectInfo = ReadTable<ProjectInfo>(connection),
-            () => project.ProjectRevisions = ReadTable<ProjectRevision>(connection),
-            () => project.IssueSheets = ReadTable<IssueSheet>(connection),
-            () => project.Views = ReadTable<ViewPort>(connection),
-            () => project.ViewLines = ReadTable<ViewLine>(connection),
+            () => project.Options = ReadTable<Option>(connection),
+            () => project.NodeMap = ReadTable<NodeMap>(connection),
+            () => project.SystemsTable = ReadTable<SystemsTable>(connection),
+            () => project.Manufacturers = ReadTable<Manufacturer>(connection),
+            () => project.Categories = ReadTable<Category>(connection),
+            () => project.ProductLines = ReadTable<ProductLine>(connection),
+            () => project.DefaultBlockDefinitions = ReadTable<DefaultBlockDefinition>(connection),
+            () => project.DeviceTable = ReadTable<DeviceTable>(connection),
+            () => project.DeviceDetails = ReadTable<DeviceDetail>(connection),
+            () => project.CustomPropertiesTable = ReadTable<CustomPropertiesTable>(connection),
+            () => project.Templates = ReadTable<Template>(connection),
+            () => project.TemplateDevices = ReadTable<TemplateDevice>(connection),
+            () => project.TemplateFiles = ReadTable<TemplateFile>(connection),
+            () => project.AssemblyPartsTable = ReadTable<AssemblyPartsTable>(connection),
+            () => project.CircuitTemplateGroups = ReadTable<CircuitTemplateGroup>(connection),
+            () => project.CircuitTemplateDevices = ReadTable<CircuitTemplateDevice>(connection),
+            () => project.Cables = ReadTable<Cable>(connection),
+            () => project.ConduitTable = ReadTable<ConduitTable>(connection),
+            () => project.CircuitClasses = ReadTable<CircuitClass>(connection),
+            () => project.CircuitTemplates = ReadTable<CircuitTemplate>(connection),
+            () => project.MainCircuitTypes = ReadTable<MainCircuitType>(connection),
+            () => project.VoltageTypes = ReadTable<VoltageType>(connection),
+            () => project.DeviceTypeTemplateGroups = ReadTable<DeviceTypeTemplateGroup>(connection),
+            () => project.DeviceTypeTemplateDevices = ReadTable<DeviceTypeTemplateDevice>(connection),
+            () => project.LimitTypes = ReadTable<LimitType>(connection),
+            () => project.DeviceTypeTemplates = ReadTable<DeviceTypeTemplate>(connection),
+            () => project.CircuitLimitTemplates = ReadTable<CircuitLimitTemplate>(connection),
             () => project.Drawings = ReadTable<Drawing>(connection),
-            () => project.DrawingVariables = ReadTable<DrawingVariable>(connection),
-            () => project.Attributes = ReadTable<AttributeDef>(connection),
-            () => project.Notes = ReadTable<Note>(connection),
-            () => project.NoteBreaks = ReadTable<NoteBreak>(connection),
-            () => project.NoteRevisions = ReadTable<NoteRevision>(connection),
-            () => project.NoteCustoms = ReadTable<NoteCustom>(connection),
-            () => project.NoteBreakCustoms = ReadTable<NoteBreakCustom>(connection),
-            () => project.NoteCustomReferences = ReadTable<NoteCustomReference>(connection),
-            () => project.Links = ReadTable<Link>(connection),
-            () => project.LinkDetails = ReadTable<LinkDetail>(connection),
-            () => project.LinkDetailReferences = ReadTable<LinkDetailReference>(connection),
-            () => project.LinkDetailClashes = ReadTable<LinkDetailClash>(connection),
-            () => project.LinkAttributes = ReadTable<LinkAttribute>(connection),
-            () => project.Hatch = ReadTable<Hatch>(connection),
-            () => project.HatchRevisions = ReadTable<HatchRevision>(connection),
-            () => project.CategoryNotes = ReadTable<CategoryNote>(connection),
-            () => project.CategoryRows = ReadTable<CategoryRow>(connection),
-            () => project.CategoryColumns = ReadTable<CategoryColumn>(connection),
-            () => project.CategoryDatumTypes = ReadTable<CategoryDatumType>(connection),
-            () => project.CategoryDatumTypeValues = ReadTable<CategoryDatumTypeValue>(connection),
-            () => project.CategoryRevisions = ReadTable<CategoryRevision>(connection),
+            () => project.EntitiesTable = ReadTable<EntitiesTable>(connection),
+            () => project.EntityPropertiesTable = ReadTable<EntityPropertiesTable>(connection),
+            () => project.SegmentTable = ReadTable<SegmentTable>(connection),
+            () => project.LabelTable = ReadTable<LabelTable>(connection),
+            () => project.SegmentTypes = ReadTable<SegmentType>(connection),
+            () => project.AssemblyConfiguration = ReadTable<AssemblyConfiguration>(connection),
+            () => project.Circuits = ReadTable<Circuit>(connection),
+            () => project.CircuitLimits = ReadTable<CircuitLimit>(connection),
+            () => project.DeviceTypes = ReadTable<DeviceType>(connection),
+            () => project.CircuitDevices = ReadTable<CircuitDevice>(connection),
+            () => project.PreviousSegmentsTable = ReadTable<PreviousSegmentsTable>(connection),
+            () => project.LockedAddresses = ReadTable<LockedAddress>(connection),
+            () => project.SegmentCircuits = ReadTable<SegmentCircuits>(connection),
+            () => project.ProjectCodes = ReadTable<ProjectCode>(connection),
+            () => project.ProjectRevisions = ReadTable<ProjectRevision>(connection),
         };
 
         foreach (var load in loaders)

@@ -1,4 +1,6 @@
 using MessagePack;
+using System.Reflection;
+using jalnenex.MessagePack.Attributes;
 
 namespace jalnenex.MessagePack.Data
 {
@@ -167,6 +169,20 @@ namespace jalnenex.MessagePack.Data
             return typeof(ProjectFile).GetProperties().Count(p =>
                 p.PropertyType.IsGenericType &&
                 p.PropertyType.GetGenericTypeDefinition() == typeof(List<>));
+        }
+
+        /// <summary>
+        /// The working-database table of each ProjectFile list, from its row type's TableName
+        /// attribute, in property order.
+        /// </summary>
+        public static List<string> GetProjectFileTableNames()
+        {
+            return typeof(ProjectFile).GetProperties()
+                .Where(p => p.PropertyType.IsGenericType &&
+                    p.PropertyType.GetGenericTypeDefinition() == typeof(List<>))
+                .Select(p => p.PropertyType.GetGenericArguments()[0].GetCustomAttribute<TableNameAttribute>()?.Name)
+                .Where(name => name != null)
+                .ToList();
         }
     }
 }
