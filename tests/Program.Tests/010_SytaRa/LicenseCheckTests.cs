@@ -24,6 +24,7 @@ public class LicenseCheckTests
         Assert.Null(LicenseStatusHelper.GetLicenseDto());
         Assert.False(LicenseStatusHelper.ValidateAiReviewFeatureExpiration());
         Assert.False(LicenseStatusHelper.ValidateRequestQuoteFeature());
+        Assert.Equal(AiFeatureLicense.NotLicensedMessage, AiFeatureLicense.GetStatus(forceRefresh: true).Refusal);
 
         var registry = new LicenseClientRegistry(Options.Create(new AuthOptions { Authority = "https://localhost" }),
             new OptionsCache<ClientCredentialsClient>(), NullLogger<LicenseClientRegistry>.Instance);
