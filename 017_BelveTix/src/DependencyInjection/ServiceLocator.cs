@@ -384,6 +384,14 @@ namespace BelveTix.DependencyInjection
             return ServiceProvider.GetService<T>();
         }
 
+        /// <summary>
+        /// Like <see cref="GetService{T}"/>, but an unregistered type throws.
+        /// </summary>
+        public static T GetRequiredService<T>() where T : notnull
+        {
+            return ServiceProvider.GetRequiredService<T>();
+        }
+
 
     }
 }

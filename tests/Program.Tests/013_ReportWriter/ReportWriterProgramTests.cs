@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using AlriMex.ReportContract.Protocol;
-using BelveTix.Reports.Models.GenericSheet;
 using ClosedXML.Excel;
 using Xunit;
 
@@ -25,15 +24,13 @@ public class ReportWriterProgramTests
     public void GenericSheetRequestIsSavedAsWorkbookHoldingTheRequestValues()
     {
         var dir = Directory.CreateTempSubdirectory("writer").FullName;
-        var item = new GenericSheetItem { WorksheetName = "Panels" };
-        item.Cell(1, 1, "Panel FACP-1");
-        item.NumericCell(2, 3, 42.5);
+        // The payload is written as JSON: its model types stand in both the writer and the plug-in.
         var request = new RenderRequest
         {
             Kind = ReportRenderKind.GenericSheet,
             Mode = RenderMode.SaveToFile,
             OutputPath = Path.Combine(dir, "out.xlsx"),
-            PayloadJson = ReportJson.Serialize(new GenericSheetRenderPayload { Items = { item } }),
+            PayloadJson = """{"Items":[{"WorksheetName":"Panels","Cells":[{"Row":1,"Column":1,"Text":"Panel FACP-1"},{"Row":2,"Column":3,"Numeric":42.5}]}]}""",
         };
         File.WriteAllText(Path.Combine(dir, "req.json"), ReportJson.Serialize(request));
 

@@ -5,7 +5,7 @@ namespace BelveTix.Reports.Circuit
     /// <summary>
     /// Adds no members; all behaviour comes from CircuitReportBase and the marker interface.
     /// </summary>
-    public class BatteryCalcReport : CircuitReportBase, IBatteryCalcReport
+    public partial class BatteryCalcReport : CircuitReportBase, IBatteryCalcReport
     {
     }
 }

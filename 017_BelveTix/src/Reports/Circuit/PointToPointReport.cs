@@ -133,7 +133,7 @@ namespace BelveTix.Reports.Circuit
             // SaveToFile is set; otherwise it is null.
             ReportWriterDispatch.Render(
                 writer,
-                AlriMex.ReportContract.Protocol.ReportRenderKind.PointToPointMulti,
+                AlriMex.ReportContract.Protocol.ReportRenderKind.PointToPoint,
                 renderPayload,
                 outputPath: formattingOptions.SaveToFile ? formattingOptions.OutputPath : null,
                 multiSheetSaveOptions: ReportWriterDispatch.MultiSheetSaveOptions,

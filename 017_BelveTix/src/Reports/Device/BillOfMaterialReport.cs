@@ -91,7 +91,7 @@ namespace BelveTix.Reports.Device
 
             ReportWriterDispatch.Render(
                 _writer,
-                ReportRenderKind.Table,
+                ReportRenderKind.DeviceReport,
                 new DeviceReportRenderPayload
                 {
                     Variant = DeviceReportVariant.BillOfMaterial,

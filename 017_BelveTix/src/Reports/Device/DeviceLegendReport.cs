@@ -81,7 +81,7 @@ namespace BelveTix.Reports.Device
 
             ReportWriterDispatch.Render(
                 _writer,
-                ReportRenderKind.Table,
+                ReportRenderKind.DeviceReport,
                 new DeviceReportRenderPayload
                 {
                     Variant = DeviceReportVariant.DeviceLegend,

@@ -18,7 +18,7 @@ public static class WorkbookGridReader
         RenderResponse response = client.Render(new RenderRequest
         {
             Kind = ReportRenderKind.ReadWorkbook,
-            Mode = RenderMode.Write,
+            Mode = RenderMode.ReturnSheets,
             PayloadJson = ReportJson.Serialize(new ReadWorkbookPayload { InputPath = path }),
             CultureName = CultureInfo.CurrentCulture.Name
         }, cancellationToken);
@@ -30,7 +30,7 @@ public static class WorkbookGridReader
 
         // Sheets are sorted by their workbook number rather than the order the writer returned
         // them, so callers can index the list by sheet position.
-        return response.Sheets.OrderBy(sheet => sheet.Number).Select(sheet => new GridSheet(sheet)).ToList();
+        return response.Sheets.OrderBy(sheet => sheet.ItemIndex).Select(sheet => new GridSheet(sheet)).ToList();
     }
 
     /// <summary>One grid-derived sheet data source of a generated workbook: its first detected
@@ -46,7 +46,7 @@ public static class WorkbookGridReader
             _sheet = sheet;
             // ToDictionary throws on a duplicate (row, column) pair, so the writer must emit each
             // cell once; lookups then cost one hash probe per cell.
-            _cells = sheet.Cells.ToDictionary(cell => (cell.Row, cell.Column));
+            _cells = sheet.Cells.ToDictionary(cell => (cell.RowNumber, cell.ColumnNumber));
         }
 
         /// <summary>The sheet name.</summary>
