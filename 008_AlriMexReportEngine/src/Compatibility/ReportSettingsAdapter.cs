@@ -152,7 +152,7 @@ namespace AlriMex.ReportEngine.Compatibility
             {
                 DisplayName = "",
                 Source = ColumnSource.Cache,
-                PropertyName = nameof(DeviceLabelData.Number_Candelas),
+                PropertyName = nameof(DeviceLabelData.DynCandelaString),
                 LegacySqlName = ""
             };
 
@@ -160,7 +160,7 @@ namespace AlriMex.ReportEngine.Compatibility
             {
                 DisplayName = "",
                 Source = ColumnSource.Cache,
-                PropertyName = nameof(DeviceLabelData.NumberWatts),
+                PropertyName = nameof(DeviceLabelData.DynWattString),
                 LegacySqlName = ""
             };
 
@@ -168,7 +168,7 @@ namespace AlriMex.ReportEngine.Compatibility
             {
                 DisplayName = "",
                 Source = ColumnSource.Cache,
-                PropertyName = nameof(DeviceLabelData.Number_Decibels),
+                PropertyName = nameof(DeviceLabelData.DynDecibelString),
                 LegacySqlName = ""
             };
 
@@ -176,7 +176,7 @@ namespace AlriMex.ReportEngine.Compatibility
             {
                 DisplayName = "",
                 Source = ColumnSource.Cache,
-                PropertyName = nameof(DeviceLabelData.DevAddrLabelList),
+                PropertyName = nameof(DeviceLabelData.DynDeviceAddressLabels),
                 LegacySqlName = ""
             };
 
@@ -184,7 +184,7 @@ namespace AlriMex.ReportEngine.Compatibility
             {
                 DisplayName = "",
                 Source = ColumnSource.Cache,
-                PropertyName = nameof(DeviceLabelData.CustomProperties),
+                PropertyName = nameof(DeviceLabelData.DynCustomProperties),
                 LegacySqlName = ""
             };
 
@@ -192,7 +192,7 @@ namespace AlriMex.ReportEngine.Compatibility
             {
                 DisplayName = "",
                 Source = ColumnSource.Cache,
-                PropertyName = nameof(DeviceLabelData.EntityPropertiesSummary),
+                PropertyName = nameof(DeviceLabelData.DynEntityProperties),
                 LegacySqlName = ""
             };
 

@@ -146,12 +146,12 @@ namespace AlriMex.ReportEngine.Configuration
         private static readonly Dictionary<string, string> CachePropertyMap = new(StringComparer.OrdinalIgnoreCase)
         {
             ["IsExisting"] = nameof(DeviceLabelData.IsExisting),
-            ["Number_Candelas"] = nameof(DeviceLabelData.Number_Candelas),
-            ["NumberWatts"] = nameof(DeviceLabelData.NumberWatts),
-            ["Number_Decibels"] = nameof(DeviceLabelData.Number_Decibels),
-            ["DevAddrLabelList"] = nameof(DeviceLabelData.DevAddrLabelList),
-            ["CustomProperties"] = nameof(DeviceLabelData.CustomProperties),
-            ["EntityPropertiesSummary"] = nameof(DeviceLabelData.EntityPropertiesSummary),
+            ["Number_Candelas"] = nameof(DeviceLabelData.DynCandelaString),
+            ["NumberWatts"] = nameof(DeviceLabelData.DynWattString),
+            ["Number_Decibels"] = nameof(DeviceLabelData.DynDecibelString),
+            ["DevAddrLabelList"] = nameof(DeviceLabelData.DynDeviceAddressLabels),
+            ["CustomProperties"] = nameof(DeviceLabelData.DynCustomProperties),
+            ["EntityPropertiesSummary"] = nameof(DeviceLabelData.DynEntityProperties),
             ["MaintenanceDate"] = nameof(DeviceLabelData.MaintenanceDate),
             ["IsManufCode"] = nameof(DeviceLabelData.IsManufCode),
             ["Attr_MaintenanceDate"] = nameof(DeviceLabelData.Attr_MaintenanceDate),
@@ -189,10 +189,10 @@ namespace AlriMex.ReportEngine.Configuration
             // Check for cache prefix (fetch cache data)
             if (trimmed.StartsWith("CACHE_LIGHTLEGENDLABELS.", StringComparison.OrdinalIgnoreCase))
             {
-                var propName = trimmed[8..].Trim();
-                if (CachePropertyMap.ContainsValue(propName))
+                var propName = trimmed["CACHE_LIGHTLEGENDLABELS.".Length..].Trim();
+                if (CachePropertyMap.TryGetValue(propName, out var labelProperty))
                 {
-                    return new ColumnDefinition { Source = ColumnSource.Cache, PropertyName = propName };
+                    return new ColumnDefinition { Source = ColumnSource.Cache, PropertyName = labelProperty };
                 }
                 return new ColumnDefinition { Source = ColumnSource.Custom, PropertyName = propName };
             }

@@ -112,7 +112,7 @@ namespace AlriMex.ReportEngine.Generators
                     ? labels
                     : null,
                 DeviceLabel = deviceLabelsByKey.TryGetValue((ac.DrawingId, ac.EntityHandle), out var existingLabels)
-                    ? existingLabels.Select(label => label.DeviceLabelDescription).FirstOrDefault(label => !string.IsNullOrWhiteSpace(label))
+                    ? existingLabels.Select(label => label.DynDeviceLabel).FirstOrDefault(label => !string.IsNullOrWhiteSpace(label))
                     : null
             }).ToList();
 
@@ -144,7 +144,7 @@ namespace AlriMex.ReportEngine.Generators
                         ? labels
                         : null,
                     DeviceLabel = deviceLabelsByKey.TryGetValue((ac.DrawingId, ac.EntityHandle), out var existingLabels)
-                        ? existingLabels.Select(label => label.DeviceLabelDescription).FirstOrDefault(label => !string.IsNullOrWhiteSpace(label))
+                        ? existingLabels.Select(label => label.DynDeviceLabel).FirstOrDefault(label => !string.IsNullOrWhiteSpace(label))
                         : null
                 }).ToList();
 

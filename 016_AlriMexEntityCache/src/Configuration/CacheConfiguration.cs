@@ -87,4 +87,25 @@ public class CacheConfiguration
     /// Default: false
     /// </summary>
     public bool SkipAddressComputation { get; set; } = false;
+
+    /// <summary>Gets or sets whether device address labels are cached. Default: true</summary>
+    public bool EnableDeviceAddressCaching { get; set; } = true;
+
+    /// <summary>Gets or sets whether wirepath labels are cached. Default: true</summary>
+    public bool EnableWirePathCaching { get; set; } = true;
+
+    /// <summary>Gets or sets whether related entities are loaded eagerly. Default: true</summary>
+    public bool EnableEagerLoading { get; set; } = true;
+
+    /// <summary>Gets or sets whether saved changes invalidate the cache. Default: true</summary>
+    public bool EnableAutoCacheInvalidation { get; set; } = true;
+
+    /// <summary>Gets or sets the eager-loading batch size. Default: 0</summary>
+    public int EagerLoadingBatchSize { get; set; }
+
+    /// <summary>Gets or sets the cache expiration in minutes. Default: 0</summary>
+    public int CacheExpirationMinutes { get; set; }
+
+    /// <summary>Gets or sets the maximum cache capacity. Default: 0</summary>
+    public int MaxCacheCapacity { get; set; }
 }

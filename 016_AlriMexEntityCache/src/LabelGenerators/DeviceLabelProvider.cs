@@ -45,6 +45,13 @@ namespace AlriMex.EntityCache.LabelGenerators
         public string? DynFloor { get; set; }
         public string? DynLocation { get; set; }
         public string? DynMapNumber { get; set; }
+        public string? MaintenanceDate { get; set; }
+        public bool? IsManufCode { get; set; }
+        public string? Attr_MaintenanceDate { get; set; }
+        public string? Attr_MaintenancePerformedBy { get; set; }
+        public string? Attr_PerformedBy { get; set; }
+        public string? Attr_Tagnumber { get; set; }
+        public string? Attr_Tagnum { get; set; }
     }
 
     /// <summary>

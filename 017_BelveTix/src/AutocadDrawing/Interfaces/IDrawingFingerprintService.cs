@@ -1,5 +1,6 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using BelveTix.AutocadDrawing.Models;
+using BelveTix.Reports.Circuit.Models;
 using BelveTix.Reports.Circuit.Models.BatteryCalc;
 using BelveTix.Reports.Circuit.Models.DecibelLoss;
 using BelveTix.Reports.Circuit.Models.LumpSum;

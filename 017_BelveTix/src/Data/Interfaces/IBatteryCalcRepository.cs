@@ -36,7 +36,7 @@ namespace BelveTix.Data.Interfaces
         /// </summary>
         /// <param name="db">The database working model.</param>
         /// <param name="projectCache">The project cache for device metadata lookup.</param>
-        /// <returns>List of panel information tuples (panelGuid, panelModel, panelTagString).</returns>
-        List<(Guid PanelGuid, string PanelModel, string PanelTagString)> GetRequiredPanels(WorkingDbModel db, ProjectCache projectCache);
+        /// <returns>List of panel information tuples (drawing id, entity handle, part number).</returns>
+        List<(Guid DrawingId, string EntityHandle, string PartNo)> GetRequiredPanels(WorkingDbModel db, ProjectCache projectCache);
     }
 }

@@ -117,7 +117,7 @@ public class BatteryCalcRepository : IBatteryCalcRepository
     /// Gets required panels for battery calculation.
     /// Returns panels whose device generates a battery calculation.
     /// </summary>
-    public List<(Guid drawingId, string entityHandle, string partNo)> GetRequiredPanels(
+    public List<(Guid DrawingId, string EntityHandle, string PartNo)> GetRequiredPanels(
         WorkingDbModel db,
         ProjectCache projectCache)
     {

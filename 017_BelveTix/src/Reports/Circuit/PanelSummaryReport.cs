@@ -4,6 +4,7 @@ using AlriMex.EntityCache.Core;
 using AlriMex.ReportContract.Protocol;
 using BelveTix.AutocadDrawing.Interfaces;
 using BelveTix.Data.Interfaces;
+using BelveTix.Reports.Circuit.Models;
 using BelveTix.Reports.Circuit.Models.BatteryCalc;
 using BelveTix.Reports.Circuit.Models.PanelSummary;
 using BelveTix.Reports.Interfaces;

@@ -119,7 +119,7 @@ namespace BelveTix.Reports.Device
         /// <summary>
         /// Gathers the relevant data for a Bill of Materials.
         /// </summary>
-        public (List<DeviceReportRow> devices, List<DeviceReportRow>? componentsi, Dictionary<string, List<DeviceReportRow>> componentsByDeviceId) GetBillOfMaterialData(WorkingDbModel db, DeviceReportQueryOptions queryOptions, DeviceReportFormattingOptions formattingOptions)
+        public (List<DeviceReportRow> DeviceData, List<DeviceReportRow> AssemblyComponentData, Dictionary<string, List<DeviceReportRow>> AssemblyComponentsByGrouping) GetBillOfMaterialData(WorkingDbModel db, DeviceReportQueryOptions queryOptions, DeviceReportFormattingOptions formattingOptions)
         {
             var reportEntities = BillOfMaterialReport.LoadEntities(db);
             var (deviceData, assemblyData, assemblyDataByDeviceId) = GetReportData(db, reportEntities, queryOptions, formattingOptions);

@@ -108,7 +108,7 @@ namespace BelveTix.Reports.Device
         /// <summary>
         /// Gathers the relevant data for a Device Legend.
         /// </summary>
-        public (List<DeviceReportRow> devices, List<DeviceReportRow>? componentsi, Dictionary<string, List<DeviceReportRow>> componentsByDeviceId) GetLegendData(WorkingDbModel db, DeviceReportQueryOptions queryOptions, DeviceReportFormattingOptions formattingOptions)
+        public (List<DeviceReportRow> DeviceData, List<DeviceReportRow> AssemblyComponentData, Dictionary<string, List<DeviceReportRow>> AssemblyComponentsByGrouping) GetLegendData(WorkingDbModel db, DeviceReportQueryOptions queryOptions, DeviceReportFormattingOptions formattingOptions)
         {
             var reportEntities = DeviceLegendReport.LoadEntities(db);
             var (deviceData, assemblyData, assemblyDataByDeviceId) = GetReportData(db, reportEntities, queryOptions, formattingOptions);
