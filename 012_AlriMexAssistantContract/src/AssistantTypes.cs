@@ -51,6 +51,17 @@ public sealed class AssistantEngineOptions
     public Func<IReadOnlyList<AssistantProjectCode>?>? ProjectCodesProvider { get; set; }
     public TimeSpan? ToolTimeout { get; set; }
     public AssistantLogSink? LogSink { get; set; }
+
+    // The project and licence the bridge tools work with.
+    public string? ProjectConnectionString { get; set; }
+    public string? LicenseKey { get; set; }
+    public string? HostLicenseFeature { get; set; }
+    public string? McpServer { get; set; }
+    public string? CorpusPath { get; set; }
+
+    // The assistant service behind the knowledge, parts and feedback calls, and the session bearer.
+    public string? AssistantBaseUrl { get; set; }
+    public Func<CancellationToken, ValueTask<string?>>? CredentialProvider { get; set; }
     public AssistantLogLevel LogLevel { get; set; } = AssistantLogLevel.Information;
 }
 
