@@ -120,7 +120,7 @@ public static class ProjectMapper
         int tables = 0, rows = 0;
 
         // Clear child rows before parents: the reverse of the insert order.
-        foreach (var table in TableOrder.Reverse())
+        foreach (var table in Enumerable.Reverse(TableOrder))
             using (var del = cn.CreateCommand())
             {
                 // Every row of every listed table is removed on the connection as given. Any

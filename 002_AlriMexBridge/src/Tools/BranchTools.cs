@@ -195,7 +195,7 @@ public static class BranchTools
 
             // The circuit's CircuitDevices rows are backed up before the transaction begins, so
             // the backup holds the state from before any update.
-            var backup = session.Backup("branch-devices", "CircuitDevices", "CircuitId=@c", new SqlParameter("@c", circuitId));
+            var backup = session.Backup("branch-devices", "CircuitDevices", "CircuitId=@c", new[] { new SqlParameter("@c", circuitId) });
             // All updates commit together. If any of them throws, the transaction is disposed
             // without Commit and rolls back, and the outer catch reports the failure.
             var tx = c.BeginTransaction();

@@ -40,7 +40,7 @@ public static class ProjectTools {
             // Only instances that are still running and still have an owning process are offered.
             // Leftover instances are shown in the message below, but never attached to.
             var offered = all.Where(l => l.Running && l.ProcessName != null)
-                             .Select(l => (l, Info: ProjectSession.LiveProjectInfo(l))).ToList();
+                             .Select(l => (l, Info: ((Guid? ProjectId, string? Name, string? Path, bool Open))ProjectSession.LiveProjectInfo(l))).ToList();
             if (offered.Count == 0) {
                 var none = new StringBuilder("No FireCAD project is open right now (no running jalnenex13_<pid> LocalDB instance owned by a live process). ");
                 if (all.Count > 0)
