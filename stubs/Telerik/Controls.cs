@@ -202,6 +202,23 @@ namespace Telerik.Windows.Controls
 
         public bool IsLoadOnDemandEnabled { get; set; }
 
+        public void ExpandAll() => SetExpanded(this, true);
+
+        public void CollapseAll() => SetExpanded(this, false);
+
+        private static void SetExpanded(ItemsControl parent, bool expanded)
+        {
+            foreach (object item in parent.Items)
+            {
+                if (parent.ItemContainerGenerator.ContainerFromItem(item) is TreeViewItem container)
+                {
+                    container.IsExpanded = expanded;
+                    container.UpdateLayout();
+                    SetExpanded(container, expanded);
+                }
+            }
+        }
+
         public event EventHandler<RadRoutedEventArgs> ItemDoubleClick
         {
             add => AddHandler(ItemDoubleClickEvent, value);

@@ -47,6 +47,15 @@ namespace Telerik.Windows.Controls
 
         public string GroupRenderMode { get; set; }
 
+        /// <summary>Adds the given items to the selection.</summary>
+        public void Select(IEnumerable items)
+        {
+            foreach (object item in items.Cast<object>().ToList())
+            {
+                SelectedItems.Add(item);
+            }
+        }
+
         public Visibility RowIndicatorVisibility
         {
             get => HeadersVisibility.HasFlag(DataGridHeadersVisibility.Row) ? Visibility.Visible : Visibility.Collapsed;

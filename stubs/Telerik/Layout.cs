@@ -66,6 +66,14 @@ namespace Telerik.Windows.Controls
         public bool CanUserClose { get; set; }
 
         public bool CanFloat { get; set; }
+
+        public Visibility PaneHeaderVisibility { get; set; }
+
+        /// <summary>Takes the pane out of the group that holds it.</summary>
+        public void RemoveFromParent()
+        {
+            (Parent as ItemsControl)?.Items.Remove(this);
+        }
     }
 
     public class RadRibbonView : TabControl
