@@ -31,10 +31,10 @@ namespace jalnenex.Converters
                 {
                     // A null value selects the SQL Server authentication option, so the selector
                     // is never left blank on new data.
-                    return ConnectionType.ConnectionTypes.FirstOrDefault(ct => ct.ConnectionTypeId == ConnectionTypeEnum.SqlServerAuth);
+                    return ConnectionType.ConnectionTypes.FirstOrDefault(ct => ct.ConnectionTypeId == (int)ConnectionTypeEnum.SqlServerAuth);
                 }
                 // FirstOrDefault returns null when no option in ConnectionTypes has this id.
-                return ConnectionType.ConnectionTypes.FirstOrDefault(ct => ct.ConnectionTypeId == (ConnectionTypeEnum)value);
+                return ConnectionType.ConnectionTypes.FirstOrDefault(ct => ct.ConnectionTypeId == (int)(ConnectionTypeEnum)value);
             }
             catch
             {

@@ -45,6 +45,37 @@ namespace jalnenex.master
         public static string LocalServerName = @"(localdb)\" + LocalAvailableMdf;
 
         /// <summary>
+        /// File name, under the settings folder, that these settings are saved to and read from.
+        /// </summary>
+        public static string SettingsKeyName = "ConnectionWindowSettings.json";
+
+        /// <summary>
+        /// Name of the LocalDB instance; LocalServerName is built from it.
+        /// </summary>
+        public static string SqlLocalInstanceName => LocalAvailableMdf;
+
+        /// <summary>
+        /// The database file shipped beside the program, copied to LocalDbFilePath when no local
+        /// database file exists.
+        /// </summary>
+        public static string LocalDatabaseFilePath => LocalAvailableMdfPath();
+
+        /// <summary>
+        /// The database file copied for a new database: the one shipped beside the program.
+        /// </summary>
+        public static string GetEmptyTemplateFilePath() => LocalAvailableMdfPath();
+
+        /// <summary>
+        /// Name the local database is attached under; the same name the local server entry uses.
+        /// </summary>
+        public string LocalDatabaseName => LocalDbFileName();
+
+        /// <summary>
+        /// Folder that holds the local database file.
+        /// </summary>
+        public string LocalDataDirectory => LocalDbFileDirectoryName();
+
+        /// <summary>
         /// The name of the central default server in the previous-servers list.
         /// </summary>
         public static string CyvenoServerName = @"10.30.100.18\SQLCADGEN";

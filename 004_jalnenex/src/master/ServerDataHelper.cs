@@ -69,7 +69,7 @@ namespace jalnenex.master
         {
             get
             {
-                return _connectionWindowSettings;
+                return _connectionWindowSettings ??= Classes.SettingsHelper.DeserializeJsonFile<ConnectionWindowSettings>(ConnectionWindowSettings.SettingsKeyName) ?? new ConnectionWindowSettings();
             }
             set
             {

@@ -60,7 +60,7 @@ namespace jalnenex.master.Controls
 		/// </summary>
 		private void Window_Unloaded( object sender, RoutedEventArgs e )
 		{
-			SettingsHelper.SaveSettings(ConnectionWindowSettings.SettingsKeyName, ServerDataHelper.ConnectionWindowSettingsInstance);
+			SettingsHelper.SerializeJsonFile(ConnectionWindowSettings.SettingsKeyName, ServerDataHelper.ConnectionWindowSettingsInstance);
 		}
 
 		public bool IsBusy
