@@ -1,0 +1,79 @@
+// Stands in for the CAD host's .NET API (Autodesk.AutoCAD.DatabaseServices.Table): a grid of text
+// cells with row heights and column widths.
+using Autodesk.AutoCAD.Geometry;
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public class Cell
+    {
+        public string TextString { get; set; } = string.Empty;
+        public object Value { get => TextString; set => TextString = value?.ToString() ?? string.Empty; }
+        public double? TextHeight { get; set; }
+    }
+
+    public class Row
+    {
+        public double Height { get; set; } = 0.5;
+    }
+
+    public class Column
+    {
+        public double Width { get; set; } = 2.5;
+    }
+
+    public class RowsCollection : List<Row> { }
+    public class ColumnsCollection : List<Column> { }
+
+    public class CellRange
+    {
+        private readonly Table _table;
+        internal CellRange(Table table) { _table = table; }
+        public Cell this[int row, int column] => _table.Grid[row][column];
+    }
+
+    public class Table : BlockReference
+    {
+        internal List<List<Cell>> Grid = new();
+        public Table() : base(Point3d.Origin, ObjectId.Null) { }
+        public RowsCollection Rows { get; private set; } = new();
+        public ColumnsCollection Columns { get; private set; } = new();
+        public CellRange Cells => new(this);
+        public int NumRows => Rows.Count;
+        public int NumColumns => Columns.Count;
+        public ObjectId TableStyle { get; set; }
+        public double Width => Columns.Sum(c => c.Width);
+        public double Height => Rows.Sum(r => r.Height);
+
+        public void SetSize(int rows, int columns)
+        {
+            while (Rows.Count < rows) Rows.Add(new Row());
+            while (Rows.Count > rows) Rows.RemoveAt(Rows.Count - 1);
+            while (Columns.Count < columns) Columns.Add(new Column());
+            while (Columns.Count > columns) Columns.RemoveAt(Columns.Count - 1);
+            while (Grid.Count < rows) Grid.Add(new List<Cell>());
+            while (Grid.Count > rows) Grid.RemoveAt(Grid.Count - 1);
+            foreach (var r in Grid)
+            {
+                while (r.Count < columns) r.Add(new Cell());
+                while (r.Count > columns) r.RemoveAt(r.Count - 1);
+            }
+        }
+
+        public void SetRowHeight(double height) { foreach (var r in Rows) r.Height = height; }
+        public void SetColumnWidth(double width) { foreach (var c in Columns) c.Width = width; }
+        public void GenerateLayout() { }
+
+        /// <summary>The grid hangs down and right from its position (top-left corner).</summary>
+        internal override IEnumerable<Point3d> ExtentPoints() => Rows.Count == 0 || Columns.Count == 0
+            ? Array.Empty<Point3d>()
+            : new[] { Position, Position + new Vector3d(Width, -Height, 0) };
+
+        internal override void CloneOwned(DBObject source, IdMapping map)
+        {
+            var src = (Table)source;
+            Rows = new RowsCollection(); Rows.AddRange(src.Rows.Select(r => new Row { Height = r.Height }));
+            Columns = new ColumnsCollection(); Columns.AddRange(src.Columns.Select(c => new Column { Width = c.Width }));
+            Grid = src.Grid.Select(r => r.Select(c => new Cell { TextString = c.TextString, TextHeight = c.TextHeight }).ToList()).ToList();
+        }
+    }
+}
