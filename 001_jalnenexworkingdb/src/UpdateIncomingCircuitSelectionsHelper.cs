@@ -95,8 +95,6 @@ namespace jalnenex.workingdb
                     {
                         item.SelectionGroup,
                         item.DeviceId,
-                        item.DrawingId,
-                        item.EntityHandle,
                         item.IsSelected,
                         item.DisplayName,
                         item.DeviceTypeTemplateId,

@@ -25,8 +25,9 @@ public class ServerCatalogTests : IDisposable
 
     public void Dispose() => _connection.Dispose();
 
+    // The catalog editor's options (ServerConnectionHelper) with SQLite in place of SQL Server.
     private ServerDataMdfContext NewContext() =>
-        new(new DbContextOptionsBuilder<ServerDataMdfContext>().UseSqlite(_connection).Options);
+        new(new DbContextOptionsBuilder<ServerDataMdfContext>().UseSqlite(_connection).UseLazyLoadingProxies().Options);
 
     [Fact(Skip = SkipReason)]
     public void A_circuit_template_with_its_limits_is_saved_read_back_changed_and_deleted()
