@@ -337,6 +337,12 @@ namespace SytaRa.DependencyInjection
             return ServiceProvider.GetService<T>() as T;
         }
 
+        /// <summary>
+        /// <see cref="GetService{T}"/>, throwing when nothing is registered for T.
+        /// </summary>
+        public static T GetRequiredService<T>() where T : class =>
+            GetService<T>() ?? throw new InvalidOperationException($"No service registered for {typeof(T).Name}.");
+
         public static void RegisterInstance<T>(T instance) where T : class
         {
             lock (_runtimeSingletonLock)
