@@ -1,3 +1,4 @@
+using SytaRa.Assistant.History;
 using SytaRa.Configuration;
 using Xunit;
 
@@ -39,5 +40,24 @@ public class ApiHostSettingsTests
     {
         Assert.Equal(string.Empty, AlriMexApiSettings.ResolveApiUrl(() => throw new UnauthorizedAccessException(), () => "https://user.example"));
         Assert.Equal("https://machine.example", AlriMexApiSettings.ResolveApiUrl(() => "https://machine.example", () => throw new IOException()));
+    }
+
+    [Fact]
+    public void Assistant_environment_override_applies_only_known_names_with_a_channel_on_sign_in()
+    {
+        var staging = AssistantEnvironmentOverride.Resolve("https://id.example", "https://id.example/assistant", " STAGING ", signIn: true);
+        Assert.True(staging.Applied);
+        Assert.Equal("staging", staging.Environment);
+        Assert.Equal(staging.IdentityBaseUrl + AssistantProxyUrl.PathSuffix, staging.ProxyBaseUrl);
+        Assert.Equal(AssistantEnvironmentOverride.IdentityHostKind.Staging,
+            AssistantEnvironmentOverride.ClassifyIdentityHost(staging.IdentityBaseUrl!, "https://id.example"));
+
+        var unknown = AssistantEnvironmentOverride.Resolve("https://id.example", "https://proxy.example", "prod", signIn: false);
+        Assert.False(unknown.Applied);
+        Assert.Equal("https://id.example", unknown.IdentityBaseUrl);
+        Assert.NotNull(unknown.Warning);
+
+        Assert.False(AssistantEnvironmentOverride.Resolve(null, null, "staging", signIn: true).Applied);
+        Assert.Equal(ConversationStoreFactory.AlriMexApi, AssistantEnvironmentOverride.HistoryProvider(true, "local"));
     }
 }
