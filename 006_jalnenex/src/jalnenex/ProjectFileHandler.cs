@@ -19,7 +19,7 @@ public static class ProjectFileHandler
     static bool LoadViaProjectTransformerExe(string filePath)
     {
         // Returns null when the registry holds no launch path, and that throws below.
-        var exe = SytaRa.RegistrySettings.RegistrySettings.TryGetLaunchPath(SytaRa.RegistrySettings.RegistrySettings.ProjectFileExtTransformerExePath);
+        var exe = SytaRa.RegistrySettings.RegistrySettings.TryGetLaunchPath(SytaRa.RegistrySettings.RegistrySettings.ProjectFileExtTransformerExePath, "ProjectFileExtTransformer");
         if (exe == null)
             throw new System.IO.FileNotFoundException("ProjectFileExtTransformer launch path not found in registry.",SytaRa.RegistrySettings.RegistrySettings.ProjectFileExtTransformerExePath);
         // ServiceNotification shows the box even without an owner window or UI thread.

@@ -32,9 +32,9 @@ public static class ProjectFileCopy
             // list.
             Type elementType = list[0]!.GetType();
             List<PropertyInfo> drawingIdProperties = GetAllAttributeProperties(elementType)
-                .Where(prop => prop.Name.EndsWith("DrawingId", StringComparison.Ordinal) && prop.PropertyType == typeof(Guid)).ToList();
+                .Where(prop => prop.Name.EndsWith("DrawingId", StringComparison.Ordinal) && (prop.PropertyType == typeof(Guid) || prop.PropertyType == typeof(Guid?))).ToList();
             List<PropertyInfo> projectIdProperties = GetAllAttributeProperties(elementType)
-                .Where(prop => prop.Name == "ProjectId" && prop.PropertyType == typeof(Guid)).ToList();
+                .Where(prop => prop.Name == "ProjectId" && (prop.PropertyType == typeof(Guid) || prop.PropertyType == typeof(Guid?))).ToList();
 
             if (drawingIdProperties.Count == 0 && projectIdProperties.Count == 0)
                 continue;
