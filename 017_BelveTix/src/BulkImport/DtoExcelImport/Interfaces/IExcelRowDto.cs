@@ -1,4 +1,3 @@
-using BelveTix.BulkImport.Common.RowData;
 
 namespace BelveTix.BulkImport.DtoExcelImport.Interfaces
 {

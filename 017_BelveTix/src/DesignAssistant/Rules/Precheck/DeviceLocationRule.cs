@@ -1,5 +1,4 @@
 using SytaRa.Logging;
-using BelveTix.Cad.LeaderLine;
 using BelveTix.Data;
 using BelveTix.Data.Interfaces;
 using BelveTix.DependencyInjection;

@@ -357,7 +357,7 @@ public class DesignAssistantViewModel : INotifyPropertyChanged
             // nothing to this total.
             var totalIssues = AIAgentsWithResults
                 .Where(r => r.IsSuccess && r.Result != null)
-                .Sum(r => r.Result!.Issues.Count);
+                .Sum(r => r.Result!.FailedCount);
             return totalIssues > 0 ? $"{totalIssues} مشكلة{(totalIssues != 1 ? string.Empty : string.Empty)} إجمالاً" : "لا توجد مشاكل";
         }
     }
@@ -606,7 +606,7 @@ public class DesignAssistantViewModel : INotifyPropertyChanged
         var allResults = PrecheckCategories.SelectMany(cat => cat.ValidationResults).ToList();
         ChecksPassedCount = allResults.Sum(r => r.PassedCount);
         IssuesCount = allResults.Count(r => !r.IsSuccess);
-        TotalIssuesCount = allResults.Sum(r => r.IssueCount);
+        TotalIssuesCount = allResults.Sum(r => r.FailedCount);
     }
 
     /// <summary>

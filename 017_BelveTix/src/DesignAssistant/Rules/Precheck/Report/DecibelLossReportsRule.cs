@@ -2,7 +2,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using BelveTix.AutocadDrawing.Interfaces;
 using BelveTix.Data.Interfaces;
-using BelveTix.DesignAssistant.Interfaces;
 using BelveTix.DesignAssistant.Validation.Interfaces;
 using BelveTix.DesignAssistant.Validation.Models;
 using Microsoft.Extensions.DependencyInjection;
