@@ -3,7 +3,6 @@ namespace AlriMex.EntityCache.LabelGenerators;
 using AlriMex.EntityCache.CircuitCalculations;
 using AlriMex.EntityCache.Core;
 using AlriMex.EntityCache.Diagnostics;
-using FireCAD.Logging;
 
 #region Interfaces
 

@@ -2,7 +2,6 @@ namespace AlriMex.EntityCache.LabelGenerators;
 
 using AlriMex.EntityCache.Core;
 using AlriMex.EntityCache.Diagnostics;
-using FireCAD.Logging;
 
 #region Interfaces
 

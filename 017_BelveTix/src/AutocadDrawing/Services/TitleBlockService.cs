@@ -1,6 +1,5 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
-using FireCAD_Data.Services;
 using SytaRa.Logging;
 using BelveTix.AutocadDrawing.Helpers;
 using BelveTix.AutocadDrawing.Interfaces;

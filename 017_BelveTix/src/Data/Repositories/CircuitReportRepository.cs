@@ -1,6 +1,5 @@
 using AlriMex.EntityCache.CircuitCalculations;
 using AlriMex.EntityCache.Core;
-using FireCAD.Extensions;
 using jalnenex.SQL;
 using jalnenex.workingdb;
 using BelveTix.Data.Interfaces;

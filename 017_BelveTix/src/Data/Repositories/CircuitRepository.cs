@@ -1,8 +1,6 @@
 using jalnenex.workingdb;
-using jalnenex.workingdb.Definition;
 using AlriMex.EntityCache.CircuitCalculations;
 using BelveTix.Data.Interfaces;
-using FireCADLogger;
 using Microsoft.EntityFrameworkCore;
 using BelveTix.Reports;
 

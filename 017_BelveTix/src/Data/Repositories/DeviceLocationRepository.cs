@@ -1,6 +1,5 @@
 using jalnenex.workingdb;
 using AlriMex.EntityCache.Core;
-using SytaRa.JALNENEX.Workingdb;
 using BelveTix.Data.Interfaces;
 using BelveTix.Reports;
 using Microsoft.EntityFrameworkCore;

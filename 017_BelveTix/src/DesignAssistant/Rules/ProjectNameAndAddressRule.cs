@@ -8,7 +8,6 @@ using BelveTix.DesignAssistant.Rules.Abstractions;
 using BelveTix.DesignAssistant.Validation.Interfaces;
 using BelveTix.DesignAssistant.Validation.Models;
 using BelveTix.DependencyInjection;
-using BelveTix.DesignAssistant.Models;
 
 namespace BelveTix.DesignAssistant.Rules
 {

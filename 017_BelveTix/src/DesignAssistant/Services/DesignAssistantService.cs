@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using AlriMex.Infrastructure.Database;
 using SytaRa;
 using BelveTix.Data.Interfaces;
-using BelveTix.DesignAssistant.Services.Rules;
 using BelveTix.DesignAssistant.Validation.Interfaces;
 using BelveTix.DesignAssistant.Validation.Models;
 using BelveTix.IxtaTo.Interfaces;

@@ -5,7 +5,6 @@ using BelveTix.Data.Interfaces;
 using BelveTix.Data.Utils;
 using BelveTix.Reports.Circuit.Models;
 using BelveTix.Reports.Circuit.Models.PointToPoint;
-using BelveTix.Reports.Infrastructure;
 using BelveTix.Reports.Interfaces;
 using BelveTix.Reports.Models;
 using BelveTix.Reports.OutOfProcess;

@@ -5,6 +5,7 @@ using BelveTix.AutocadDrawing.Interfaces;
 using BelveTix.AutocadDrawing.Models;
 using BelveTix.DesignAssistant.Validation.Interfaces;
 using BelveTix.DesignAssistant.Validation.Models;
+using ValidationResult = BelveTix.DesignAssistant.Validation.Models.ValidationResult;
 using BelveTix.Reports.Models;
 using System.Text.Json;
 

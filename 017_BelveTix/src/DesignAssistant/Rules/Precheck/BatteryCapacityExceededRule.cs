@@ -12,6 +12,7 @@ using BelveTix.Data.Interfaces;
 using BelveTix.DependencyInjection;
 using BelveTix.DesignAssistant.Validation.Interfaces;
 using BelveTix.DesignAssistant.Validation.Models;
+using ValidationResult = BelveTix.DesignAssistant.Validation.Models.ValidationResult;
 using BelveTix.DynamicBlockAlignment.Launcher;
 using BelveTix.Reports;
 using BelveTix.Reports.Circuit;

@@ -4,6 +4,7 @@ using AlriMex.EntityCache.LabelGenerators;
 using BelveTix.DesignAssistant.Validation;
 using BelveTix.DesignAssistant.Validation.Interfaces;
 using BelveTix.DesignAssistant.Validation.Models;
+using ValidationResult = BelveTix.DesignAssistant.Validation.Models.ValidationResult;
 using BelveTix.Reports;
 using Microsoft.EntityFrameworkCore;
 

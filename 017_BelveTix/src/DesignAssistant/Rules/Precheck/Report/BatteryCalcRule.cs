@@ -15,6 +15,7 @@ using BelveTix.AutocadDrawing.Models;
 using BelveTix.Data.Interfaces;
 using BelveTix.DesignAssistant.Rules.Abstractions;
 using BelveTix.DesignAssistant.Validation.Models;
+using ValidationResult = BelveTix.DesignAssistant.Validation.Models.ValidationResult;
 using BelveTix.Reports;
 using BelveTix.Reports.Circuit;
 using BelveTix.Reports.Circuit.Models.BatteryCalc;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BelveTix.DesignAssistant.Validation.Models;
+using ValidationResult = BelveTix.DesignAssistant.Validation.Models.ValidationResult;
 using BelveTix.DesignAssistant.Rules.Abstractions;
 
 using BelveTix.AutocadDrawing;

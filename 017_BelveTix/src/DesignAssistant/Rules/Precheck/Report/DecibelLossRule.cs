@@ -8,6 +8,7 @@ using jalnenex.workingdb;
 using SytaRa.Logging;
 using BelveTix.DesignAssistant.Rules.Abstractions;
 using BelveTix.DesignAssistant.Validation.Models;
+using ValidationResult = BelveTix.DesignAssistant.Validation.Models.ValidationResult;
 using BelveTix.Data.Interfaces;
 using BelveTix.Reports.Models;
 using BelveTix.Reports.Circuit.Models;

@@ -5,6 +5,7 @@ using BelveTix.DesignAssistant.Rules.Abstractions;
 using BelveTix.DesignAssistant.Rules.Contracts;
 using BelveTix.DesignAssistant.Validation.Base;
 using BelveTix.DesignAssistant.Validation.Models;
+using ValidationResult = BelveTix.DesignAssistant.Validation.Models.ValidationResult;
 using BelveTix.DesignAssistant.Specs;
 using BelveTix.Data.Interfaces;
 using BelveTix.DesignAssistant;

@@ -7,6 +7,7 @@ using BelveTix.DependencyInjection;
 using BelveTix.DesignAssistant.Rules.Abstractions;
 using SytaRa.Logging;
 using BelveTix.DesignAssistant.Validation.Models;
+using ValidationResult = BelveTix.DesignAssistant.Validation.Models.ValidationResult;
 using BelveTix.Reports.Models;
 
 namespace BelveTix.DesignAssistant.Rules.Precheck.Report

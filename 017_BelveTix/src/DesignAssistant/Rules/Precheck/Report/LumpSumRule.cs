@@ -10,6 +10,7 @@ using BelveTix.AutocadDrawing.Models;
 using BelveTix.Data.Interfaces;
 using BelveTix.DesignAssistant.Rules.Abstractions;
 using BelveTix.DesignAssistant.Validation.Models;
+using ValidationResult = BelveTix.DesignAssistant.Validation.Models.ValidationResult;
 using BelveTix.Reports.Circuit.Models;
 using BelveTix.Reports.Circuit.Models.LumpSum;
 using BelveTix.Reports.Interfaces;

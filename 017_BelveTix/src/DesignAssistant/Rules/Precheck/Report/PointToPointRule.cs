@@ -10,6 +10,7 @@ using Microsoft.EntityFrameworkCore;
 using BelveTix.Data.Interfaces;
 using BelveTix.DesignAssistant.Rules.Abstractions;
 using BelveTix.DesignAssistant.Validation.Models;
+using ValidationResult = BelveTix.DesignAssistant.Validation.Models.ValidationResult;
 using BelveTix.Reports.Circuit.Models;
 using BelveTix.Reports.Circuit.Models.PointToPoint;
 using BelveTix.Reports.Models;

@@ -5,6 +5,7 @@ using SytaRa.Logging;
 using BelveTix.AutocadDrawing.Models;
 using BelveTix.DesignAssistant.Rules.Abstractions;
 using BelveTix.DesignAssistant.Validation.Models;
+using ValidationResult = BelveTix.DesignAssistant.Validation.Models.ValidationResult;
 using BelveTix.Data.Interfaces;
 using BelveTix.Reports.Circuit.Models;
 using BelveTix.Reports.Circuit.Models.PointToPoint;

@@ -6,6 +6,7 @@ using BelveTix.Data.Interfaces;
 using BelveTix.DesignAssistant.Rules.Abstractions;
 using BelveTix.DesignAssistant.Rules.Helper;
 using BelveTix.DesignAssistant.Validation.Models;
+using ValidationResult = BelveTix.DesignAssistant.Validation.Models.ValidationResult;
 using BelveTix.Reports.Circuit.Models;
 using BelveTix.Reports.Circuit.Models.SpeakerSchedule;
 using BelveTix.Reports.Models;
