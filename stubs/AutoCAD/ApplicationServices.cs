@@ -58,7 +58,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public event CommandEventHandler CommandWillStart;
         public event CommandEventHandler CommandEnded;
-        public event CommandEventHandler CommandCancelled;
         public event CommandEventHandler CommandFailed;
         public event EventHandler BeginDocumentClose;
 
@@ -161,6 +160,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
 
         public DocumentLock LockDocument() => new(_active);
+
+        /// <summary>Runs the callback as a command would run (there is no other context here).</summary>
+        public Task ExecuteInCommandContextAsync(Func<object, Task> callback, object data) => callback(data);
 
         public IEnumerator GetEnumerator() => _docs.ToList().GetEnumerator();
     }

@@ -30,6 +30,13 @@ namespace Autodesk.AutoCAD.Colors
 
         public static Color FromRgb(byte red, byte green, byte blue) => new(ColorMethod.ByColor, 0, red, green, blue);
         public static Color FromColor(System.Drawing.Color color) => FromRgb(color.R, color.G, color.B);
+
+        /// <summary>Any colour value with R, G and B bytes (the callers pass WPF colours too).</summary>
+        public static Color FromColor<T>(T color) where T : struct
+        {
+            byte Part(string name) => (byte)typeof(T).GetProperty(name).GetValue(color);
+            return FromRgb(Part("R"), Part("G"), Part("B"));
+        }
         public override string ToString() => ColorNameForDisplay;
         public override bool Equals(object obj) => obj is Color c && c.ColorMethod == ColorMethod && c.ColorIndex == ColorIndex && c.Red == Red && c.Green == Green && c.Blue == Blue;
         public override int GetHashCode() => HashCode.Combine(ColorMethod, ColorIndex, Red, Green, Blue);

@@ -377,8 +377,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public enum SegmentType { Line = 0, Arc = 1, Coincident = 2, Point = 3, Empty = 4 }
-
     /// <summary>A lightweight polyline: 2D vertices with bulges in the plane of its normal and elevation.</summary>
     public class Polyline : Curve
     {
@@ -430,7 +428,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var s = Segments()[index];
             var c = s.C.TransformBy(Ecs.Inverse());
-            return new CircularArc2d(new Point2d(c.X, c.Y), s.R, _v[index].P, _v[(index + 1) % _v.Count].P, _v[index].Bulge);
+            return new CircularArc2d(new Point2d(c.X, c.Y), s.R, s.A0, s.Sw);
         }
         public CircularArc3d GetArcSegmentAt(int index)
         {
@@ -584,34 +582,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             return new DBObjectCollection { pl };
         }
-    }
-
-    public class LineSegment2d
-    {
-        public LineSegment2d(Point2d start, Point2d end) { StartPoint = start; EndPoint = end; }
-        public Point2d StartPoint { get; }
-        public Point2d EndPoint { get; }
-        public double Length => StartPoint.GetDistanceTo(EndPoint);
-        public Vector2d Direction => (EndPoint - StartPoint).GetNormal();
-        public Point2d MidPoint => new((StartPoint.X + EndPoint.X) / 2, (StartPoint.Y + EndPoint.Y) / 2);
-    }
-
-    public class LineSegment3d : Line3d
-    {
-        public LineSegment3d(Point3d start, Point3d end) : base(start, end) { }
-        public double Length => Direction.Length;
-        public Point3d MidPoint => PointOnLine + Direction * 0.5;
-    }
-
-    public class CircularArc2d
-    {
-        internal CircularArc2d(Point2d center, double radius, Point2d start, Point2d end, double bulge)
-        { Center = center; Radius = radius; StartPoint = start; EndPoint = end; IsClockWise = bulge < 0; }
-        public Point2d Center { get; }
-        public double Radius { get; }
-        public Point2d StartPoint { get; }
-        public Point2d EndPoint { get; }
-        public bool IsClockWise { get; }
     }
 
     public class Ray : Curve

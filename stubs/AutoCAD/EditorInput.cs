@@ -168,7 +168,24 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool SelectEverythingInAperture { get; set; }
         public bool AllowSubSelections { get; set; }
         public KeywordCollection Keywords { get; } = new();
+        public event SelectionTextInputEventHandler KeywordInput;
+        internal IEnumerable<ObjectId> RaiseKeywordInput(Editor editor, string input)
+        {
+            var e = new SelectionTextInputEventArgs(input);
+            KeywordInput?.Invoke(editor, e);
+            return e.Added;
+        }
     }
+
+    public class SelectionTextInputEventArgs : EventArgs
+    {
+        internal SelectionTextInputEventArgs(string input) { Input = input; }
+        public string Input { get; }
+        internal List<ObjectId> Added { get; } = new();
+        public void AddObjects(ObjectId[] ids) => Added.AddRange(ids);
+    }
+
+    public delegate void SelectionTextInputEventHandler(object sender, SelectionTextInputEventArgs e);
 
     public class PromptResult
     {
@@ -277,7 +294,7 @@ namespace Autodesk.AutoCAD.EditorInput
         internal static string DxfName(Entity e) => e switch
         {
             Table => "ACAD_TABLE", BlockReference => "INSERT", Polyline => "LWPOLYLINE", DBText and not AttributeDefinition and not AttributeReference => "TEXT",
-            AttributeDefinition => "ATTDEF", AttributeReference => "ATTRIB", MText => "MTEXT", DBPoint => "POINT", Dimension => "DIMENSION",
+            AttributeDefinition => "ATTDEF", AttributeReference => "ATTRIB", MText => "MTEXT", DBPoint => "POINT",
             _ => e.GetType().Name.ToUpperInvariant(),
         };
 
@@ -468,10 +485,18 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptSelectionResult GetSelection(PromptSelectionOptions options, SelectionFilter filter)
         {
             var a = Next(options.MessageForAdding.Length > 0 ? options.MessageForAdding : "Select objects:");
+            // A keyword answer goes to the options' handler, then selection goes on with the next answer.
+            var added = new List<ObjectId>();
+            for (var k = options.Keywords.Match(a); a != null && k != null; k = options.Keywords.Match(a))
+            {
+                added.AddRange(options.RaiseKeywordInput(this, k.GlobalName));
+                a = Next(options.MessageForAdding);
+            }
             if (a == null) return new PromptSelectionResult(PromptStatus.Cancel, null);
             IEnumerable<Entity> ents = a.Trim().Equals("all", StringComparison.OrdinalIgnoreCase)
                 ? AllEntities()
                 : a.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(h => ByHandle(h)).Where(i => i.IsValid).Select(i => i.Slot.Object).OfType<Entity>();
+            ents = added.Where(i => i.IsValid && !i.IsErased).Select(i => i.Slot.Object).OfType<Entity>().Concat(ents).Distinct();
             if (filter != null) ents = filter.Apply(ents);
             var ids = ents.Select(e => e.ObjectId).ToArray();
             if (options.SingleOnly) ids = ids.Take(1).ToArray();
@@ -490,7 +515,7 @@ namespace Autodesk.AutoCAD.EditorInput
             Output.Write(prompt);
             if (Answers.Count == 0) { Output.WriteLine(" *Cancel*"); return null; }
             var a = Answers.Dequeue();
-            Output.WriteLine(" " + a);
+            Output.WriteLine((prompt.EndsWith(" ") ? "" : " ") + a);
             return a;
         }
 

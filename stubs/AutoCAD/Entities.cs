@@ -36,6 +36,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
         public bool IsMirroredInX { get; set; }
         public bool IsMirroredInY { get; set; }
+        public bool HasFields => false;
+
+        /// <summary>The text with its field codes; the stand-in has no fields, so this is the text.</summary>
+        public string getTextWithFieldCodes() => TextString;
 
         public AttachmentPoint Justify
         {
@@ -131,12 +135,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Invisible { get; set; }
         public bool IsConstant { get; internal set; }
         public bool LockPositionInBlock { get; set; }
-        public bool IsMTextAttribute => false;
+        public bool IsMTextAttribute { get; set; }
+        public MText MTextAttribute { get; set; }
+
+        /// <summary>Takes the text of the multiline attribute into the attribute.</summary>
+        public void UpdateMTextAttribute()
+        {
+            if (MTextAttribute != null) TextString = MTextAttribute.Contents;
+        }
 
         /// <summary>Copies the definition's text properties, placed by the block reference's transform.</summary>
         public void SetAttributeFromBlock(AttributeDefinition attDef, Matrix3d blkXform)
         {
             Tag = attDef.Tag; TextString = attDef.TextString; Invisible = attDef.Invisible; IsConstant = attDef.Constant;
+            IsMTextAttribute = attDef.IsMTextAttributeDefinition;
             LockPositionInBlock = attDef.LockPositionInBlock;
             Height = attDef.Height; Rotation = attDef.Rotation; WidthFactor = attDef.WidthFactor; Oblique = attDef.Oblique;
             HorizontalMode = attDef.HorizontalMode; VerticalMode = attDef.VerticalMode; TextStyleId = attDef.TextStyleId;
@@ -278,6 +290,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private string _contents = string.Empty;
         public string Contents { get => _contents; set => _contents = value ?? string.Empty; }
+        public string getMTextWithFieldCodes() => Contents;
         /// <summary>The contents without format codes.</summary>
         public string Text => System.Text.RegularExpressions.Regex.Replace(_contents.Replace("\\P", "\n"), @"\\[A-Za-z][^;\\]*;|[{}]", "");
         public Point3d Location { get; set; }
@@ -334,32 +347,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position { get; set; }
         internal override IEnumerable<Point3d> ExtentPoints() => new[] { Position };
         internal override void Transform(Matrix3d m) => Position = Position.TransformBy(m);
-    }
-
-    /// <summary>A dimension keeps its measured points and its text.</summary>
-    public abstract class Dimension : Entity
-    {
-        public string DimensionText { get; set; } = string.Empty;
-        public Point3d TextPosition { get; set; }
-        public double TextRotation { get; set; }
-        public ObjectId DimensionStyle { get; set; }
-        public ObjectId DimBlockId { get; set; }
-        public abstract double Measurement { get; }
-        internal abstract Point3d[] Points { get; set; }
-        internal override IEnumerable<Point3d> ExtentPoints() => Points.Append(TextPosition);
-        internal override void Transform(Matrix3d m) { Points = Points.Select(p => p.TransformBy(m)).ToArray(); TextPosition = TextPosition.TransformBy(m); }
-    }
-
-    public class AlignedDimension : Dimension
-    {
-        public AlignedDimension() { }
-        public AlignedDimension(Point3d xLine1Point, Point3d xLine2Point, Point3d dimLinePoint, string dimText, ObjectId dimStyle)
-        { XLine1Point = xLine1Point; XLine2Point = xLine2Point; DimLinePoint = dimLinePoint; DimensionText = dimText ?? string.Empty; DimensionStyle = dimStyle; }
-        public Point3d XLine1Point { get; set; }
-        public Point3d XLine2Point { get; set; }
-        public Point3d DimLinePoint { get; set; }
-        public override double Measurement => XLine1Point.DistanceTo(XLine2Point);
-        internal override Point3d[] Points { get => new[] { XLine1Point, XLine2Point, DimLinePoint }; set { XLine1Point = value[0]; XLine2Point = value[1]; DimLinePoint = value[2]; } }
     }
 
     public class Viewport : Entity
@@ -462,6 +449,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
             layout.Erase();
             if (layout.BlockTableRecordId.IsValid) layout.BlockTableRecordId.Slot.Object.Erase();
             if (_current == name) SetCurrentLayoutId(GetLayoutId("Model"));
+        }
+
+        /// <summary>Copies a layout and the entities on it under a new name.</summary>
+        public void CloneLayout(string copyLayoutName, string newLayoutName, int newTabOrder)
+        {
+            var src = (Layout)GetLayoutId(copyLayoutName).Slot.Object;
+            var id = CreateLayout(newLayoutName);
+            var layout = (Layout)id.Slot.Object;
+            layout.TabOrder = newTabOrder; layout.LimitsMin = src.LimitsMin; layout.LimitsMax = src.LimitsMax;
+            var target = (BlockTableRecord)layout.BlockTableRecordId.Slot.Object;
+            foreach (var e in ((BlockTableRecord)src.BlockTableRecordId.Slot.Object).Entities().ToList())
+                ObjectOverrule.CloneInto(e, target, null, true);
         }
 
         public void RenameLayout(string oldName, string newName)

@@ -445,4 +445,55 @@ namespace Autodesk.AutoCAD.Geometry
     public class DoubleCollection : Collection<double>
     {
     }
+
+    /// <summary>
+    /// The kind of a polyline segment. It is kept in this namespace (not beside Polyline) so that a
+    /// file importing both the drawing namespace and the project's own SegmentType still compiles.
+    /// </summary>
+    public enum SegmentType { Line = 0, Arc = 1, Coincident = 2, Point = 3, Empty = 4 }
+
+    public class Interval
+    {
+        public Interval(double lowerBound, double upperBound, double tolerance) { LowerBound = lowerBound; UpperBound = upperBound; }
+        public double LowerBound { get; }
+        public double UpperBound { get; }
+        public double Length => UpperBound - LowerBound;
+    }
+
+    public class LineSegment2d
+    {
+        public LineSegment2d(Point2d start, Point2d end) { StartPoint = start; EndPoint = end; }
+        public Point2d StartPoint { get; }
+        public Point2d EndPoint { get; }
+        public double Length => StartPoint.GetDistanceTo(EndPoint);
+        public Vector2d Direction => (EndPoint - StartPoint).GetNormal();
+        public Point2d MidPoint => EvaluatePoint(0.5);
+        public Interval GetInterval() => new(0, 1, 0);
+        public Point2d EvaluatePoint(double parameter) => StartPoint + (EndPoint - StartPoint) * parameter;
+    }
+
+    public class LineSegment3d : Line3d
+    {
+        public LineSegment3d(Point3d start, Point3d end) : base(start, end) { }
+        public double Length => Direction.Length;
+        public Point3d MidPoint => PointOnLine + Direction * 0.5;
+    }
+
+    /// <summary>A 2D arc from a start angle through a signed sweep; its parameter runs 0..|sweep|.</summary>
+    public class CircularArc2d
+    {
+        private readonly double _a0, _sweep;
+        public CircularArc2d(Point2d center, double radius, double startAngle, double sweep) { Center = center; Radius = radius; _a0 = startAngle; _sweep = sweep; }
+        public Point2d Center { get; }
+        public double Radius { get; }
+        public bool IsClockWise => _sweep < 0;
+        public Interval GetInterval() => new(0, Math.Abs(_sweep), 0);
+        public Point2d EvaluatePoint(double parameter)
+        {
+            var a = _a0 + Math.Sign(_sweep) * parameter;
+            return new Point2d(Center.X + Radius * Math.Cos(a), Center.Y + Radius * Math.Sin(a));
+        }
+        public Point2d StartPoint => EvaluatePoint(0);
+        public Point2d EndPoint => EvaluatePoint(Math.Abs(_sweep));
+    }
 }

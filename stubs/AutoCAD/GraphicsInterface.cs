@@ -62,8 +62,15 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public void PopModelTransform() { }
     }
 
+    public class WorldDrawContext
+    {
+        public bool IsPlotGeneration => false;
+        public bool IsBoundaryClipping => false;
+    }
+
     public class WorldDraw
     {
+        public WorldDrawContext Context { get; } = new();
         public WorldGeometry Geometry { get; } = new();
         public SubEntityTraits SubEntityTraits { get; } = new();
         public bool RegenAbort => false;

@@ -33,6 +33,9 @@ namespace Autodesk.AutoCAD.GraphicsSystem
     public class Manager
     {
         public static GraphicsKernel AcquireGraphicsKernel(KernelDescriptor descriptor) => new();
+        public Device CreateAutoCADOffScreenDevice(GraphicsKernel kernel) => new();
+        public Device CreateAutoCADDevice(GraphicsKernel kernel, IntPtr handle) => new();
+        public Model CreateAutoCADModel(GraphicsKernel kernel) => new();
     }
 
     public class Model : IDisposable
@@ -71,8 +74,5 @@ namespace Autodesk.AutoCAD.GraphicsSystem
 
     public class GraphicsManager : Manager
     {
-        public Device CreateAutoCADOffScreenDevice(GraphicsKernel kernel) => new();
-        public Device CreateAutoCADDevice(GraphicsKernel kernel, IntPtr handle) => new();
-        public Model CreateAutoCADModel(GraphicsKernel kernel) => new();
     }
 }
