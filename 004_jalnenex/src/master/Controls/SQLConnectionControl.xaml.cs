@@ -11,6 +11,7 @@ using jalnenex.master.Enums;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.Win32;
 using UserControl = System.Windows.Controls.UserControl;
+using ConnectionType = jalnenex.master.Classes.ConnectionType;
 
 namespace jalnenex.master.Controls
 {
@@ -59,7 +60,7 @@ namespace jalnenex.master.Controls
 		/// </summary>
 		private void Window_Unloaded( object sender, RoutedEventArgs e )
 		{
-			SettingsHelper.SaveSettings(ConnectionWindowSettings.SettingsKeyName, ServerDataHelper.ConnectionWindowSettingsInstance);
+			SettingsHelper.SerializeJsonFile(ConnectionWindowSettings.SettingsKeyName, ServerDataHelper.ConnectionWindowSettingsInstance);
 		}
 
 		public bool IsBusy
