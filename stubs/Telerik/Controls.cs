@@ -275,6 +275,9 @@ namespace Telerik.Windows.Controls
     {
         public bool IsLoadOnDemandEnabled { get; set; }
 
+        /// <summary>The node that holds this one, or null for a top-level node.</summary>
+        public RadTreeViewItem ParentItem => ItemsControl.ItemsControlFromItemContainer(this) as RadTreeViewItem;
+
         /// <summary>The data item this node shows.</summary>
         public object Item => ItemsControl.ItemsControlFromItemContainer(this)?.ItemContainerGenerator.ItemFromContainer(this);
 

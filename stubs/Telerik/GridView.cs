@@ -43,6 +43,14 @@ namespace Telerik.Windows.Controls
 
         public bool CanUserFreezeColumns { get; set; }
 
+        public bool ShowSearchPanel { get; set; }
+
+        /// <summary>Rebuilds the rows from the items source.</summary>
+        public void Rebind()
+        {
+            Items.Refresh();
+        }
+
         public bool IsFilteringAllowed { get; set; }
 
         public string GroupRenderMode { get; set; }

@@ -4,9 +4,6 @@ using jalnenex.serverdb;
 using jalnenex.serverdb.Data;
 using jalnenex.serverdb.Models;
 using ClosedXML.Excel;
-using FireCADLib.Enums;
-using FireCADLib.Models.StaticValues;
-using FireCADLib.SystemLibrary;
 using MartinCostello.SqlLocalDb;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
@@ -86,7 +83,7 @@ namespace jalnenex.master
         {
             {
                 // get reference to the control
-                using var progressDialog = new jalnenex.master.Controls.JalnenexProgressDialog();
+                using var progressDialog = new jalnenex.Dialogs.JalnenexProgressDialog();
                 progressDialog.AutoClose = false;
                 progressDialog.CancelButton = false;
                 progressDialog.Marquee = false;
@@ -286,7 +283,7 @@ namespace jalnenex.master
         {
             {
                 // get reference to the control
-                using var progressDialog = new jalnenex.master.Controls.JalnenexProgressDialog();
+                using var progressDialog = new jalnenex.Dialogs.JalnenexProgressDialog();
                 progressDialog.AutoClose = false;
                 progressDialog.CancelButton = false;
                 progressDialog.Marquee = false;
@@ -748,7 +745,9 @@ namespace jalnenex.master
             setting.UserName,
             setting.Password,
             setting.ServerName,
-            setting.DatabaseName);
+            setting.DatabaseName,
+            null,
+            false);
         }
         /// <summary>
         /// Connects to the local instance with Windows authentication.
@@ -994,7 +993,7 @@ namespace jalnenex.master
             if (setting != null)
             {
                 // get reference to the control
-                using var pD = new JalnenexProgressDialog();
+                using var pD = new jalnenex.Dialogs.JalnenexProgressDialog();
                 pD.AutoClose = false;
                 pD.CancelButton = true;
                 pD.Marquee = false;
@@ -1038,6 +1037,27 @@ namespace jalnenex.master
             }
 
             return false;
+        }
+        /// <summary>
+        /// Brings the catalog database on the saved server up to date: building the context with
+        /// options runs its pending migrations. Returns whether the login can then reach the
+        /// database; a failure is rethrown when throwOnError is set, else reported as false.
+        /// </summary>
+        internal static bool ValidateServerDatabase(PreviousServer setting, bool throwOnError)
+        {
+            try
+            {
+                var options = new DbContextOptionsBuilder<ServerDataMdfContext>()
+                    .UseSqlServer(CreateServerDbSqlClientConnectionString(true, setting)).Options;
+                using (new ServerDataMdfContext(options))
+                {
+                }
+                return TestCurrentServerConnection(setting);
+            }
+            catch (Exception) when (!throwOnError)
+            {
+                return false;
+            }
         }
         internal static Task<bool> ValidateServerDatabase(PreviousServer setting)
         {

@@ -1,7 +1,5 @@
 using Telerik.Windows.Controls;
 using Telerik.Windows;
-using amtsdb;
-using amtsdb.Class;
 using System;
 using System.CodeDom.Compiler;
 using System.ComponentModel;
@@ -717,7 +715,7 @@ namespace App
           break;
         case 202:
           TreeView = (RadTreeView)target;
-          TreeView.LoadOnDemand += new EventHandler<RadRoutedEventArgs>(this.OnSaveClickAsync);
+          TreeView.LoadOnDemand += new EventHandler<RadRoutedEventArgs>(this.treeView1_Expanded);
           break;
         default:
           this.isComponentLoaded = true;

@@ -225,7 +225,7 @@ namespace App
                         {
                             ServerName = commandLineArgs[1].Trim(ResourceLookup.bd(-2065899925).ToCharArray()),
                             DatabaseName = commandLineArgs[2].Trim(ResourceLookup.bd(-2065899925).ToCharArray()),
-                            AuthConnectionType = ConnectionTypeEnum.Windows
+                            AuthConnectionType = ConnectionTypeEnum.WindowsAuth
                         };
                         // The server is checked before it is recorded as the last one used.
                         ServerDataHelper.ConnectionWindowSettingsInstance.ValidateTempServer(prevServer);

@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
         // Any answer other than Cancel raises the connection-changed event with false.
         if (mbResult != MessageBoxResult.Cancel)
         {
-            this.RaiseConnectionChanged(false);
+            RaiseConnectionChanged(false);
         }
     }
 
@@ -93,7 +93,7 @@ public sealed partial class MainWindow : Window
       // Pending grid edits are committed first so the device list given to the selection window
       // reflects them.
       this.CommitAllEdits();
-      RadWindow partSelectionWindow = RadWindowHelper.CreatePartSelectionWindow(this.GetDataContext().DeviceTables.Local.ToObservableCollection<DeviceTable>(), true);
+      RadWindow partSelectionWindow = RadWindowHelper.CreatePartSelectionWindow(this.GetDataContext().DeviceTables.Local.ToObservableCollection(), true);
       partSelectionWindow.ShowDialog();
       if (!partSelectionWindow.DialogResult.GetValueOrDefault())
         return;
@@ -258,7 +258,7 @@ public sealed partial class MainWindow : Window
             PreviousServer currentServer = ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer;
             // The connection-changed event is raised only when validation does not throw.
             ServerDataHelper.ValidateLocalServerDatabase(true, currentServer, false);
-            this.RaiseConnectionChanged(true);
+            RaiseConnectionChanged(true);
         }
         catch (Exception exception)
         {
@@ -422,7 +422,7 @@ public sealed partial class MainWindow : Window
         if (this.GetDataContext() == null) {
             return;
         }
-        RadWindow selectionWindow = RadWindowHelper.CreatePartSelectionWindow(this.GetDataContext().DeviceTables.Local.ToObservableCollection<DeviceTable>(), false);
+        RadWindow selectionWindow = RadWindowHelper.CreatePartSelectionWindow(this.GetDataContext().DeviceTables.Local.ToObservableCollection(), false);
         selectionWindow.ShowDialog();
         if (selectionWindow.DialogResult.GetValueOrDefault()) {
             PartSelectionControl selectionControl = selectionWindow.Content as PartSelectionControl;

@@ -229,8 +229,6 @@ namespace App
 
             contentLoaded = true;
             base.StartupUri = new Uri("Application_/MainWindow.xaml", UriKind.Relative);
-            Uri resourceLocator = new Uri("/jalnenex;V0.0.0.0;component/Application_/MainWindow.xaml", UriKind.Relative);
-            LoadComponent(this, resourceLocator);
         }
 
         [STAThread]

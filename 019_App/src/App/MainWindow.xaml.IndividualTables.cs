@@ -24,7 +24,7 @@ public sealed partial class MainWindow : Window
         foreach (object obj in CableGrid.SelectedItems)
         {
             if (obj is jalnenex.serverdb.Models.Cable cable
-                && GetDataContext().CircuitTemplates.Local.All(x => x.CableGuid != cable.CableGuid))
+                && GetDataContext().CircuitTemplates.Local.All(x => x.CableId != cable.CableId))
             {
                 itemsToDelete.Add(cable);
             }
@@ -82,20 +82,20 @@ public sealed partial class MainWindow : Window
         itemsToDelete = itemsToDelete
             .Except(GetDataContext().DeviceTables.Local
                 .GroupBy(x => x.Category)
-                .Select(x => new DefaultBlockDefinition { BlockDefName = $"{x.Key},False" })).ToList();
+                .Select(x => new DefaultBlockDefinition { BlockName = $"{x.Key},False" })).ToList();
 
         itemsToDelete = itemsToDelete
             .Except(GetDataContext().DeviceTables.Local
                 .GroupBy(x => x.ProductLine)
-                .Select(x => new DefaultBlockDefinition { BlockDefName = $"{x.Key},False" })).ToList();
+                .Select(x => new DefaultBlockDefinition { BlockName = $"{x.Key},False" })).ToList();
 
         // Voltage types use the ",True" suffix, while categories and product lines use ",False".
         // Each filter runs on the list left by the one before, so the order of the three makes no
         // difference.
         itemsToDelete = itemsToDelete
             .Except(GetDataContext().DeviceTables.Local
-                .GroupBy(x => x.VoltageType)
-                .Select(x => new DefaultBlockDefinition { BlockDefName = $"{x.Key},True" })).ToList();
+                .GroupBy(x => x.VoltageTypeId)
+                .Select(x => new DefaultBlockDefinition { BlockName = $"{x.Key},True" })).ToList();
 
         if (itemsToDelete.Any()
             && MessageBox.Show(
@@ -168,8 +168,8 @@ public sealed partial class MainWindow : Window
             // A manufacturer is kept while any loaded cable or device row still points to its
             // Guid.
             if ((obj is jalnenex.serverdb.Models.Manufacturer manufacturer
-                && GetDataContext().Cables.Local.All(x => x.Manufacturer != manufacturer.ManufacturerGuid)
-                && GetDataContext().DeviceTables.Local.All(x => x.Manufacturer != manufacturer.ManufacturerGuid)))
+                && GetDataContext().Cables.Local.All(x => x.Manufacturer != manufacturer.ManufacturerName)
+                && GetDataContext().DeviceTables.Local.All(x => x.ManufacturerGuid != manufacturer.ManufacturerGuid)))
             {
                 itemsToDelete.Add(manufacturer);
             }
@@ -228,7 +228,7 @@ public sealed partial class MainWindow : Window
         foreach (object obj in GridView8.SelectedItems)
         {
             if ((obj is jalnenex.serverdb.Models.ProductLine productLine
-                && GetDataContext().DeviceTables.Local.All(x => x.ProductLine != productLine.ProductLineGuid)))
+                && GetDataContext().DeviceTables.Local.All(x => x.ProductLineGuid != productLine.ProductLineGuid)))
             {
                 itemsToDelete.Add(productLine);
             }
@@ -284,7 +284,7 @@ public sealed partial class MainWindow : Window
         foreach (object obj in CategoryGrid.SelectedItems)
         {
             if (obj is jalnenex.serverdb.Models.Category category
-                && GetDataContext().DeviceTables.Local.Any(x => x.Category == category.CategoryGuid) == false)
+                && GetDataContext().DeviceTables.Local.Any(x => x.CategoryGuid == category.CategoryGuid) == false)
             {
                 itemsToDelete.Add(category);
             }
@@ -347,7 +347,7 @@ public sealed partial class MainWindow : Window
         {
             if (obj is jalnenex.serverdb.Models.LimitType limitType
                 && GetDataContext().CircuitLimitTemplates.Local.All(x => x.TypeId != limitType.TypeId)
-                && GetDataContext().DeviceTypeTemplates.Local.All(x => x.LimitTypeId != limitType.TypeId))
+                && GetDataContext().DeviceTypeTemplates.Local.All(x => x.TypeId != limitType.TypeId))
             {
                 itemsToDelete.Add(limitType);
             }

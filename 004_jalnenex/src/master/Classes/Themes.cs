@@ -81,6 +81,13 @@ namespace jalnenex.master.Classes
             }//== set ============================================================
         }//== ThemeName ========================================================
 
+
+
+        /// <summary>
+        /// ThemeValue: the theme's name without spaces, the form ThemeManager.Theme holds
+        /// </summary>
+        public string ThemeValue => ThemeName?.Replace( " ", string.Empty );
+
     #endregion
 
     #region Event handlers
