@@ -424,7 +424,7 @@ namespace App
                 return;
             }
             List<TemplateDevice> list = null;
-            RadWindow selectionWindow = RadWindowHelper.CreatePartSelectionWindow(GetDataContext().DeviceTables.Local.ToObservableCollection(), partNumberTypeOnly: false);
+            RadWindow selectionWindow = RadWindowHelper.CreatePartSelectionWindow(GetDataContext().DeviceTables.Local.ToObservableCollection(), false);
             selectionWindow.ShowDialog();
             if (!selectionWindow.DialogResult.GetValueOrDefault())
             {

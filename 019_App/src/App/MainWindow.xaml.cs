@@ -9,6 +9,7 @@ using Telerik.Windows.Controls.GridView;
 using System.Windows.Data;
 using jalnenex.serverdb.Models;
 using jalnenex.master.Controls;
+using jalnenex.Dialogs;
 using jalnenex.master.Classes;
 using System.Linq.Expressions;
 

@@ -97,7 +97,7 @@ namespace jalnenex.master.Controls
 
 				try
 				{
-					previousServer.DatabaseList = await ServerDataHelper.GetDatabaseListAsync(previousServer);
+					previousServer.DatabaseList = await ServerDataHelper.GetRemoteServerDatabaseNamesAsync(previousServer);
 
 					// FirstOrDefault yields null when the server lists no databases.
 					previousServer.DatabaseName = (previousServer.DatabaseList.FirstOrDefault());
@@ -142,9 +142,9 @@ namespace jalnenex.master.Controls
 		{
 			// The save dialog opens in this directory, so it is created first if it does not
 			// exist.
-			if ( !Directory.Exists(ServerDataHelper.ConnectionWindowSettingsInstance.GetCustomDBDirectory()) )
+			if ( !Directory.Exists(ServerDataHelper.ConnectionWindowSettingsInstance.LocalDbFileDirectoryName()) )
 			{
-				Directory.CreateDirectory(ServerDataHelper.ConnectionWindowSettingsInstance.GetCustomDBDirectory());
+				Directory.CreateDirectory(ServerDataHelper.ConnectionWindowSettingsInstance.LocalDbFileDirectoryName());
 			}
 
 			var dialog = new SaveFileDialog()
@@ -154,7 +154,7 @@ namespace jalnenex.master.Controls
 						DefaultExt = ".mdf",
 						AddExtension = true,
 						OverwritePrompt = true,
-						InitialDirectory = ServerDataHelper.ConnectionWindowSettingsInstance.GetCustomDBDirectory(),
+						InitialDirectory = ServerDataHelper.ConnectionWindowSettingsInstance.LocalDbFileDirectoryName(),
 						FileName = "empty.mdf",
 					};
 
@@ -203,7 +203,7 @@ namespace jalnenex.master.Controls
 
 					// Default information is written only to databases that are not read-only.
 					if ( !IsReadOnly )
-						ServerDataHelper.CreateDefaultLocalDatabaseInformationAsync(newLocalServer);
+						ServerDataHelper.ValidateServerDatabase(newLocalServer);
 
 					databaseComboView.View.MoveCurrentTo(newLocalServer);
 
@@ -272,7 +272,7 @@ namespace jalnenex.master.Controls
 					IsReadOnly = ServerDataHelper.TestCurrentServerConnection(newLocalServer);
 
 					if ( !IsReadOnly )
-						ServerDataHelper.CreateDefaultLocalDatabaseInformationAsync(newLocalServer);
+						ServerDataHelper.ValidateServerDatabase(newLocalServer);
 
 
 					databaseComboView.View.MoveCurrentTo(newLocalServer);
@@ -370,13 +370,13 @@ namespace jalnenex.master.Controls
 
 			try
 			{
-				previousServer.DatabaseList = await ServerDataHelper.GetDatabaseListAsync(previousServer);
+				previousServer.DatabaseList = await ServerDataHelper.GetRemoteServerDatabaseNamesAsync(previousServer);
 
 				previousServer.DatabaseName = previousServer.DatabaseList.FirstOrDefault();
 
 				IsReadOnly = await ServerDataHelper.TestCurrentServerConnectionAsync(previousServer);
 				if ( !IsReadOnly )
-					await ServerDataHelper.CreateDefaultLocalDatabaseInformationAsync(previousServer);
+					await ServerDataHelper.ValidateServerDatabase(previousServer);
 
 				// Only new servers are added, and they are added only after a successful
 				// connection, so failed attempts never enter the recent list.
