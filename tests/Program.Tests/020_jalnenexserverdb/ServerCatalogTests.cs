@@ -12,7 +12,6 @@ public class ServerCatalogTests : IDisposable
 {
     // Until the test project pins SQLitePCLRaw.bundle_e_sqlite3 2.1.12 (Microsoft.Data.Sqlite.Core
     // resolves to 8.0.30, which needs it), opening a SQLite connection fails here.
-    private const string SkipReason = "needs SQLitePCLRaw.bundle_e_sqlite3 2.1.12 in the test project";
 
     private readonly SqliteConnection _connection = new("DataSource=:memory:");
 
@@ -29,7 +28,7 @@ public class ServerCatalogTests : IDisposable
     private ServerDataMdfContext NewContext() =>
         new(new DbContextOptionsBuilder<ServerDataMdfContext>().UseSqlite(_connection).UseLazyLoadingProxies().Options);
 
-    [Fact(Skip = SkipReason)]
+    [Fact]
     public void A_circuit_template_with_its_limits_is_saved_read_back_changed_and_deleted()
     {
         var limitType = new LimitType { TypeId = Guid.NewGuid(), TypeName = "SLC", AddressFormat = "000" };
@@ -67,7 +66,7 @@ public class ServerCatalogTests : IDisposable
         }
     }
 
-    [Fact(Skip = SkipReason)]
+    [Fact]
     public void A_project_keeps_its_circuit_classes_and_systems_through_the_map_tables()
     {
         var project = new ProjectInfo { ProjectId = Guid.NewGuid(), ProjectName = "Tower" };
