@@ -43,9 +43,26 @@ namespace Telerik.Windows.Controls
 
         public bool CanUserFreezeColumns { get; set; }
 
+        public bool ShowSearchPanel { get; set; }
+
+        /// <summary>Rebuilds the rows from the items source.</summary>
+        public void Rebind()
+        {
+            Items.Refresh();
+        }
+
         public bool IsFilteringAllowed { get; set; }
 
         public string GroupRenderMode { get; set; }
+
+        /// <summary>Adds the given items to the selection.</summary>
+        public void Select(IEnumerable items)
+        {
+            foreach (object item in items.Cast<object>().ToList())
+            {
+                SelectedItems.Add(item);
+            }
+        }
 
         public Visibility RowIndicatorVisibility
         {

@@ -5,7 +5,6 @@ using BelveTix.Data.Interfaces;
 using BelveTix.Data.Utils;
 using BelveTix.Reports.Circuit.Models;
 using BelveTix.Reports.Circuit.Models.PointToPoint;
-using BelveTix.Reports.Infrastructure;
 using BelveTix.Reports.Interfaces;
 using BelveTix.Reports.Models;
 using BelveTix.Reports.OutOfProcess;
@@ -133,7 +132,7 @@ namespace BelveTix.Reports.Circuit
             // SaveToFile is set; otherwise it is null.
             ReportWriterDispatch.Render(
                 writer,
-                AlriMex.ReportContract.Protocol.ReportRenderKind.PointToPointMulti,
+                AlriMex.ReportContract.Protocol.ReportRenderKind.PointToPoint,
                 renderPayload,
                 outputPath: formattingOptions.SaveToFile ? formattingOptions.OutputPath : null,
                 multiSheetSaveOptions: ReportWriterDispatch.MultiSheetSaveOptions,
