@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
+using zaldaNia.Utils;
 
 namespace W3
 {
@@ -14,6 +15,18 @@ namespace W3
 
     /// <summary>The greatest element.</summary>
     internal static T HM<T>(IEnumerable<T> items) => items.Max();
+
+    /// <summary>Adds all items to the collection.</summary>
+    internal static void jO<T>(ICollection<T> target, IEnumerable<T> items)
+    {
+      foreach (T item in items)
+      {
+        target.Add(item);
+      }
+    }
+
+    /// <summary>Adds all items to the end of the list.</summary>
+    internal static void jO<T>(YList<T> target, IEnumerable<T> items) => target.AddAll(items);
   }
 
   /// <summary>Queries on collections.</summary>
@@ -21,6 +34,9 @@ namespace W3
   {
     /// <summary>The least element.</summary>
     internal static T KmJ<T>(IEnumerable<T> items) => items.Min();
+
+    /// <summary>The first element, or the default when there is none.</summary>
+    internal static T lmv<T>(IEnumerable<T> items) => items.FirstOrDefault();
   }
 
   /// <summary>Array and number helpers.</summary>
@@ -28,6 +44,47 @@ namespace W3
   {
     /// <summary>Compares two numbers: negative, zero or positive.</summary>
     internal static int nWQ(double a, double b) => a.CompareTo(b);
+
+    /// <summary>An array of <paramref name="rows"/> arrays of <paramref name="columns"/> elements each.</summary>
+    internal static T[][] yWq<T>(int rows, int columns)
+    {
+      var result = new T[rows][];
+      for (int i = 0; i < rows; i++)
+      {
+        result[i] = new T[columns];
+      }
+      return result;
+    }
+
+    /// <summary>Sets every element of the array to the value.</summary>
+    internal static void RWj<T>(T[] array, T value) => Array.Fill(array, value);
+
+    /// <summary>Sets every element of the array to the value.</summary>
+    internal static void SWw<T>(T[] array, T value) => Array.Fill(array, value);
+
+    /// <summary>Sorts the list stably by the comparison.</summary>
+    internal static void dI<T>(IList<T> list, Comparison<T> comparison)
+    {
+      var items = new T[list.Count];
+      list.CopyTo(items, 0);
+      CW2(items, 0, items.Length, comparison);
+      for (int i = 0; i < items.Length; i++)
+      {
+        list[i] = items[i];
+      }
+    }
+
+    /// <summary>Sorts the list stably by the comparison.</summary>
+    internal static void dI<T>(YList<T> list, Comparison<T> comparison) => list.Sort(comparison);
+
+    /// <summary>Sorts the list stably by the comparer.</summary>
+    internal static void EV<T, TKey>(IList<T> list, IComparer<TKey> comparer) where T : TKey
+    {
+      dI(list, (a, b) => comparer.Compare(a, b));
+    }
+
+    /// <summary>Sorts the range [from, to) of the array stably by the comparer.</summary>
+    internal static void Ps<T>(T[] array, int from, int to, IComparer<T> comparer) => CW2(array, from, to, comparer.Compare);
 
     /// <summary>Sorts the range [from, to) of the array stably by the comparison.</summary>
     internal static void CW2<T>(T[] array, int from, int to, Comparison<T> comparison)
@@ -49,9 +106,44 @@ namespace W3
     }
   }
 
-  /// <summary>Computes the points of an edge's path from its stored offsets and bends, and checks label boxes.</summary>
+  /// <summary>Computes the points of an edge's path from its stored offsets and bends, checks label boxes and moves nodes.</summary>
   internal static class MDz
   {
+    /// <summary>The smallest rectangle that holds the nodes; empty for no nodes.</summary>
+    internal static RectD Qjy(IEnumerable<Node> nodes)
+    {
+      RectD bounds = RectD.Empty;
+      foreach (Node node in nodes)
+      {
+        bounds = bounds + node.Layout.Bounds;
+      }
+      return bounds;
+    }
+
+    /// <summary>
+    /// Moves the nodes by (dx, dy), and with them the bends of the edges between two moved nodes;
+    /// ports move with their nodes.
+    /// </summary>
+    internal static void fj5(LayoutGraph graph, IEnumerable<Node> nodes, double dx, double dy)
+    {
+      var moved = new HashSet<Node>(nodes);
+      foreach (Node node in moved)
+      {
+        node.Layout.X += dx;
+        node.Layout.Y += dy;
+      }
+      foreach (Edge edge in graph.Edges)
+      {
+        if (moved.Contains(edge.Source) && moved.Contains(edge.Target))
+        {
+          foreach (Bend bend in edge.Bends)
+          {
+            bend.Location = new PointD(bend.Location.X + dx, bend.Location.Y + dy);
+          }
+        }
+      }
+    }
+
     /// <summary>Whether the box cannot be a label's box: a size that is negative or not finite, or no up vector.</summary>
     internal static bool gjO(IOrientedRectangle box)
     {
@@ -125,6 +217,30 @@ namespace W3
       points.Add(edge.TargetPortLocation);
       return points.ToArray();
     }
+
+    /// <summary>The points of the edge's path as a list.</summary>
+    internal static YList<PointD> rXA5(Edge edge) => new YList<PointD>(JXAN(edge));
+
+    /// <summary>The points of the edge's path as a list, to keep as the edge's original path.</summary>
+    internal static YList<PointD> oXA7(Edge edge) => rXA5(edge);
+
+    /// <summary>Gives the edge the path: ports at the first and last point, bends at the others.</summary>
+    internal static void TXAy(Edge edge, YList<PointD> path) => YXAm(edge, path.ToArray());
+
+    /// <summary>The segments of the edge's path.</summary>
+    internal static IEnumerable<LineSegment> sXAY(Edge edge) => eXAM(JXAN(edge));
+
+    /// <summary>The number of points.</summary>
+    internal static int GXAl<T>(YList<T> points) => points.Count;
+
+    /// <summary>The number of points.</summary>
+    internal static int GXAl<T>(T[] points) => points.Length;
+
+    /// <summary>Reverses the edge in the graph.</summary>
+    internal static void sXAP(LayoutGraph graph, Edge edge) => graph.ReverseEdge(edge);
+
+    /// <summary>Whether the graph has no groups.</summary>
+    internal static bool jXAr(LayoutGraph graph) => LayoutGraphGrouping.IsFlat(graph);
 
     /// <summary>The segments between consecutive points.</summary>
     internal static IEnumerable<LineSegment> eXAM(PointD[] points)

@@ -40,6 +40,21 @@ namespace W3
       return new OrientedRectangle(anchorX, anchorY, width, height, upX, upY);
     }
 
+    /// <summary>The x coordinate of the rectangle's center.</summary>
+    internal static double lSp(IRectangle r) => r.X + r.Width / 2;
+
+    /// <summary>The y coordinate of the rectangle's center.</summary>
+    internal static double tSF(IRectangle r) => r.Y + r.Height / 2;
+
+    /// <summary>The right border of the rectangle.</summary>
+    internal static double ySh(IRectangle r) => r.X + r.Width;
+
+    /// <summary>The bottom border of the rectangle.</summary>
+    internal static double TSV(IRectangle r) => r.Y + r.Height;
+
+    /// <summary>Whether the point lies in the rectangle, borders included.</summary>
+    internal static bool xD3(IRectangle r, IPoint p) => dDA(r.X, r.Y, r.Width, r.Height, p.X, p.Y);
+
     /// <summary>Whether the point (px, py) lies in the rectangle (x, y, w, h), borders included.</summary>
     internal static bool dDA(double x, double y, double w, double h, double px, double py)
     {

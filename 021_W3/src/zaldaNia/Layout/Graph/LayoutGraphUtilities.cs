@@ -11,7 +11,7 @@ namespace zaldaNia.Layout.Graph
   {
     /// <summary>
     /// The smallest rectangle that holds the given nodes, the paths of the given edges and,
-    /// when asked, their labels. Empty when there is nothing to hold.
+    /// when asked, their labels and the nodes' margins. Empty when there is nothing to hold.
     /// </summary>
     public static RectD GetBounds([NotNull] LayoutGraph graph, [NotNull] IEnumerable<Node> nodes, [NotNull] IEnumerable<Edge> edges,
         bool includeNodeLabels = false, bool includeEdgeLabels = false, bool includeMargins = false)
@@ -20,8 +20,10 @@ namespace zaldaNia.Layout.Graph
       foreach (Node node in nodes)
       {
         RectD nodeBounds = node.Layout.Bounds;
-        // Margins are registered under LayoutKeys.NodeMarginDataKey, whose key lies in a class
-        // that this build does not hold yet; includeMargins is not applied.
+        if (includeMargins)
+        {
+          nodeBounds = W3.Kwt.ywh(graph, node);
+        }
         bounds = bounds + nodeBounds;
         if (includeNodeLabels)
         {

@@ -143,9 +143,9 @@ namespace zaldaNia.Layout.Router
 				switch (value)
 				{
 				case MonotonicPathRestrictions.None:
-				case MonotonicPathRestrictions.Left:
-				case MonotonicPathRestrictions.Right:
-				case MonotonicPathRestrictions.Any:
+				case MonotonicPathRestrictions.Horizontal:
+				case MonotonicPathRestrictions.Vertical:
+				case MonotonicPathRestrictions.Both:
 					monotonicPathRestriction = value;
 					break;
 				default:

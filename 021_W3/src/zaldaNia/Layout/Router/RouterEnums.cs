@@ -28,4 +28,14 @@ namespace zaldaNia.Layout.Router
     /// <summary>Only the segments that need it are routed.</summary>
     SegmentsAsNeeded
   }
+
+  /// <summary>The directions in which an edge's path may only advance, never turn back.</summary>
+  [System.Flags]
+  public enum MonotonicPathRestrictions
+  {
+    None = 0,
+    Horizontal = 1,
+    Vertical = 2,
+    Both = Horizontal | Vertical
+  }
 }
