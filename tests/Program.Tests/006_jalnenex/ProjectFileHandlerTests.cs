@@ -1,3 +1,6 @@
+using jalnenex;
+using Xunit;
+
 namespace MessagePackLibTests;
 
 public class ProjectFileHandlerTests
