@@ -30,7 +30,7 @@ public static class WorkbookGridReader
 
         // Sheets are sorted by their workbook number rather than the order the writer returned
         // them, so callers can index the list by sheet position.
-        return response.Sheets.OrderBy(sheet => sheet.ItemIndex).Select(sheet => new GridSheet(sheet)).ToList();
+        return response.Sheets.OrderBy(sheet => sheet.ItemIndex).Select(sheet => new GridSheet(sheet.Sheet)).ToList();
     }
 
     /// <summary>One grid-derived sheet data source of a generated workbook: its first detected
