@@ -4,7 +4,12 @@ using SytaRa.Options;
 using SytaRa.Services;
 using BelveTix.Data.Interfaces;
 using BelveTix.Data.Repositories;
+using BelveTix.DesignAssistant.Rules;
+using BelveTix.DesignAssistant.Rules.AiAgent;
+using BelveTix.DesignAssistant.Rules.Precheck;
+using BelveTix.DesignAssistant.Rules.Precheck.Report;
 using BelveTix.DesignAssistant.Services;
+using BelveTix.DesignAssistant.Validation.Interfaces;
 using BelveTix.IxtaTo;
 using BelveTix.RequestQuote.Interfaces;
 using BelveTix.RequestQuote.Services;
@@ -248,8 +253,14 @@ namespace BelveTix.DependencyInjection
                 services.AddSingleton<IQuoteApiService, QuoteApiService>();
                 services.AddSingleton<IProviderLogoService, ProviderLogoService>();
 
-                // DesignAssistant services
-                services.AddTransient<IDesignAssistantService, DesignAssistantService>();
+                // DesignAssistant services: each new service gets the precheck and agent rules.
+                services.AddTransient<IDesignAssistantService>(provider =>
+                {
+                    var service = ActivatorUtilities.CreateInstance<DesignAssistantService>(provider);
+                    service.RegisterPrecheckRules(CreatePrecheckRules());
+                    service.RegisterAgentRules(new IValidationRule[] { new ComplianceAgentRule(), new DesignAgentRule() });
+                    return service;
+                });
 
                 // Register named HttpClients
                 ServiceLocator.AddNamedHttpClients(services, apiUrl);
@@ -285,6 +296,41 @@ namespace BelveTix.DependencyInjection
                 Log.Information("[ServiceLocator.Initialize] Released write lock - Thread ID: {ThreadId}", currentThreadId);
             }
         }
+        /// <summary>
+        /// The precheck rules in the order they run: project, circuit and device, electrical, report.
+        /// Rules built here resolve their services through the locator.
+        /// </summary>
+        private static IEnumerable<IValidationRule> CreatePrecheckRules() => new IValidationRule[]
+        {
+            new ProjectNameAndAddressRule(),
+            new OwnerAndOccupantRule(),
+            new DesignerInstallerRule(),
+            new TitleBlockValidationRule(),
+            new DrawingScaleValidationRule(),
+            new ClassificationTypesRule(),
+            new DeviceLocationRule(),
+            new UnconnectedDevicesRule(),
+            new DeviceQuantityExceededRule(),
+            new RiserDiagramRule(),
+            new MaxCircuitLengthExceededRule(),
+            new CurrentLimitsExceededRule(),
+            new TotalAlarmCurrentExceededRule(),
+            new WattLimitsExceededRule(),
+            new VoltageDropExceededRule(),
+            new MaxDecibelLossExceededRule(),
+            new BatteryCapacityExceededRule(),
+            new IsolatorSpacingAndBranchLengthRule(),
+            new RepeatersInSeriesRule(),
+            new ChannelCapsRule(),
+            new CommsVoltageDropRule(),
+            new DeviceScheduleRule(),
+            new DeviceLegendRule(),
+            new BillOfMaterialRule(),
+            new BatteryCalcRule(),
+            new VoltageDropReportsRule(),
+            new DecibelLossReportsRule(),
+        };
+
         /// <summary>
         /// Each client gets its own handler with cookies turned on. All clients except "no-auth"
         /// attach tokens for the same client name, so they share one token configuration.
