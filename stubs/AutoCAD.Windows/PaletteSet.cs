@@ -7,15 +7,13 @@ namespace Autodesk.AutoCAD.Windows
     [Flags]
     public enum PaletteSetStyles
     {
-        ShowPropertiesMenu = 0x2, ShowAutoHideButton = 0x4, ShowCloseButton = 0x8, NameEditable = 0x10,
-        ShowTabForSingle = 0x40, UseSinglePaletteTabNameForTitle = 0x80, Snappable = 0x20, SingleRowDock = 0x200,
-        NotifyOnCancel = 0x400, SingleColDock = 0x800, UsePaletteNameAsTitleForSingle = 0x1000, PauseAutoRollupForChildModalDialog = 0x4000,
+        ShowPropertiesMenu = 0x2, ShowAutoHideButton = 0x4, ShowCloseButton = 0x8
     }
 
     [Flags]
     public enum DockSides { None = 0, Left = 0x1000, Right = 0x2000, Top = 0x4000, Bottom = 0x8000 }
 
-    public enum StateEventIndex { Show = 0, Hide = 1, ThemeChange = 2 }
+    public enum StateEventIndex { Show = 0, Hide = 1 }
 
     public class Palette
     {
@@ -56,7 +54,6 @@ namespace Autodesk.AutoCAD.Windows
         public DockSides Dock { get; set; } = DockSides.None;
         public System.Drawing.Size Size { get; set; } = new(300, 600);
         public System.Drawing.Size MinimumSize { get; set; }
-        public bool KeepFocus { get; set; }
         public int Count => _palettes.Count;
         public Palette this[int index] => _palettes[index];
 

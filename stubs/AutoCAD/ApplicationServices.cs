@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {
-    public enum DocumentLockMode { NotLocked = 0, Write = 2, ProtectedAutoWrite = 4, AutoWrite = 8, Read = 16, ExclusiveWrite = 32 }
+    public enum DocumentLockMode { Write = 2, Read = 16 }
 
     public class DocumentLock : IDisposable
     {
@@ -41,12 +41,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public bool IsNamedDrawing => !string.IsNullOrEmpty(Database.Filename);
         public bool IsReadOnly => false;
         public bool IsActive => Application.DocumentManager.MdiActiveDocument == this;
-        public Hashtable UserData { get; } = new();
         public TransactionManager TransactionManager => Database.TransactionManager;
         public GraphicsManager GraphicsManager { get; } = new();
         public string CommandInProgress { get; internal set; } = string.Empty;
         internal int LockCount { get; set; }
-        public DocumentLockMode LockMode() => LockCount > 0 ? DocumentLockMode.Write : DocumentLockMode.NotLocked;
 
         public DocumentLock LockDocument() => new(this);
         public DocumentLock LockDocument(DocumentLockMode lockMode, string globalCommandName, string localCommandName, bool promptIfFails) => new(this);
@@ -59,7 +57,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public event CommandEventHandler CommandWillStart;
         public event CommandEventHandler CommandEnded;
         public event CommandEventHandler CommandFailed;
-        public event EventHandler BeginDocumentClose;
 
         /// <summary>Raised by the host program around each command it runs.</summary>
         public void RaiseCommandWillStart(string name) { CommandInProgress = name; CommandWillStart?.Invoke(this, new CommandEventArgs(name)); }
@@ -67,18 +64,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             CommandInProgress = string.Empty;
             (failed ? CommandFailed : CommandEnded)?.Invoke(this, new CommandEventArgs(name));
-        }
-
-        public void CloseAndDiscard()
-        {
-            BeginDocumentClose?.Invoke(this, EventArgs.Empty);
-            Application.DocumentManager.Remove(this);
-        }
-
-        public void CloseAndSave(string fileName)
-        {
-            Database.SaveAs(fileName, DwgVersion.Current);
-            CloseAndDiscard();
         }
     }
 
@@ -98,7 +83,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         internal DocumentCollection() { }
 
         public int Count => _docs.Count;
-        public bool IsApplicationContext => false;
         public Document CurrentDocument => _active;
         public Document MdiActiveDocument
         {
@@ -147,9 +131,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public Document AppContextNewDocument(string templateFileName) => Add(templateFileName);
         public Document AppContextOpenDocument(string fileName) => Open(fileName);
-        public void AppContextCloseDocument(Document document) => Remove(document);
-
-        public Document GetDocument(Database database) => _docs.FirstOrDefault(d => d.Database == database);
 
         internal void Remove(Document doc)
         {
@@ -198,14 +179,11 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         /// <summary>A variable set before, or null.</summary>
         public static object GetSystemVariable(string name) => _sysvars.TryGetValue(name, out var v) ? v : null;
         public static void SetSystemVariable(string name, object value) => _sysvars[name] = value;
-        public static void TryGetSystemVariable(string name, out object value) => _sysvars.TryGetValue(name, out value);
 
         public static event EventHandler Idle;
-        public static event EventHandler QuitWillStart;
 
         /// <summary>Raised by the host program when it has nothing else to do.</summary>
         public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
-        public static void RaiseQuitWillStart() => QuitWillStart?.Invoke(null, EventArgs.Empty);
 
         public static void DoEvents() { }
     }

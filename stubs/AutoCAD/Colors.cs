@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.Colors
 {
-    public enum ColorMethod { ByBlock = 0xC0, ByLayer = 0xC1, ByColor = 0xC2, ByAci = 0xC3, ByPen = 0xC4, Foreground = 0xC5, None = 0xC8 }
+    public enum ColorMethod { ByBlock = 0xC0, ByLayer = 0xC1, ByColor = 0xC2, ByAci = 0xC3, Foreground = 0xC5, None = 0xC8 }
 
     public sealed class Color
     {
@@ -16,10 +16,8 @@ namespace Autodesk.AutoCAD.Colors
         public byte Blue { get; }
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
         public bool IsByColor => ColorMethod == ColorMethod.ByColor;
         public string ColorNameForDisplay => IsByLayer ? "ByLayer" : IsByBlock ? "ByBlock" : IsByColor ? $"{Red},{Green},{Blue}" : ColorIndex.ToString();
-        public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(Red, Green, Blue);
 
         public static Color FromColorIndex(ColorMethod colorMethod, short colorIndex) => colorMethod switch
         {
@@ -48,11 +46,5 @@ namespace Autodesk.AutoCAD.Colors
         public byte Alpha { get; }
         public bool IsByAlpha { get; }
         public bool IsByLayer => !IsByAlpha;
-    }
-
-    public struct EntityColor
-    {
-        public EntityColor(short colorIndex) { ColorIndex = colorIndex; }
-        public short ColorIndex { get; }
     }
 }

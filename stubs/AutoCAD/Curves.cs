@@ -16,7 +16,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         LineWeight140 = 140, LineWeight158 = 158, LineWeight200 = 200, LineWeight211 = 211,
     }
 
-    public enum Intersect { OnBothOperands = 0, ExtendThis = 1, ExtendArgument = 2, ExtendBoth = 3 }
+    public enum Intersect { ExtendThis = 1, ExtendArgument = 2, ExtendBoth = 3 }
 
     public abstract class Entity : DBObject
     {
@@ -92,20 +92,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal abstract void Transform(Matrix3d m);
 
-        public Entity GetTransformedCopy(Matrix3d transform)
-        {
-            var copy = (Entity)Clone();
-            copy.Transform(transform);
-            return copy;
-        }
-
-        /// <summary>Breaks the entity into simpler ones (polylines into lines and arcs, block references into their parts).</summary>
-        public virtual void Explode(DBObjectCollection entitySet) => throw new Runtime.Exception(ErrorStatus.NotApplicable);
-
         public void Highlight() { }
         public void Unhighlight() { }
         public void Draw() { }
-        public void RecordGraphicsModified(bool setModified) { }
 
         /// <summary>Intersection points of two curves (lines, arcs, circles, polylines, splines as polylines).</summary>
         public void IntersectWith(Entity entityPointer, Intersect intersectType, Point3dCollection points, IntPtr thisGraphicSystemMarker, IntPtr otherGraphicSystemMarker)
@@ -181,7 +170,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public virtual bool Closed { get => false; set { } }
         public bool IsPeriodic => Closed;
-        public bool IsPlanar => true;
         public virtual double StartParam => Segments().Count == 0 ? 0 : Segments()[0].ParamStart;
         public virtual double EndParam { get { var s = Segments(); return s.Count == 0 ? 0 : s[^1].ParamStart + s[^1].ParamLength; } }
         public virtual Point3d StartPoint { get => GetPointAtParameter(StartParam); set => throw new Runtime.Exception(ErrorStatus.NotApplicable); }
@@ -201,8 +189,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public Point3d GetPointAtParameter(double value) { var (s, t) = Locate(value); return s.At(t); }
-        public Vector3d GetFirstDerivative(double value) { var (s, t) = Locate(value); return s.Derivative(t); }
-        public Vector3d GetFirstDerivative(Point3d point) => GetFirstDerivative(GetParameterAtPoint(point));
 
         public double GetDistanceAtParameter(double value)
         {
@@ -224,8 +210,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             return EndParam;
         }
-
-        public Point3d GetPointAtDist(double value) => GetPointAtParameter(GetParameterAtDistance(value));
 
         private (Seg seg, double t, double dist) Nearest(Point3d p, bool extend)
         {
@@ -254,16 +238,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return GetClosestPointTo(p, extend);
         }
 
-        /// <summary>The parameter of a point on the curve; a point off the curve is an error.</summary>
-        public double GetParameterAtPoint(Point3d point)
-        {
-            var (s, t, d) = Nearest(point, false);
-            if (d > 1e-6 * Math.Max(1, TotalLength)) throw new Runtime.Exception(ErrorStatus.InvalidInput, "point is not on the curve");
-            return s.ParamStart + t * s.ParamLength;
-        }
-
-        public double GetDistAtPoint(Point3d point) => GetDistanceAtParameter(GetParameterAtPoint(point));
-
         internal override IEnumerable<Point3d> ExtentPoints()
         {
             foreach (var s in Segments())
@@ -282,18 +256,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     }
             }
         }
-
-        public virtual DBObjectCollection GetSplitCurves(DoubleCollection parameters) => throw new Runtime.Exception(ErrorStatus.NotApplicable);
-
-        public DBObjectCollection GetSplitCurves(Point3dCollection points)
-        {
-            var ps = new DoubleCollection();
-            foreach (var p in points) ps.Add(GetParameterAtPoint(p));
-            return GetSplitCurves(ps);
-        }
-
-        public virtual DBObjectCollection GetOffsetCurves(double offsetDist) => throw new Runtime.Exception(ErrorStatus.NotApplicable);
-        public virtual void ReverseCurve() => throw new Runtime.Exception(ErrorStatus.NotApplicable);
     }
 
     public class Line : Curve
@@ -310,42 +272,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Angle => new Vector2d(_end.X - _start.X, _end.Y - _start.Y).Angle;
         internal override List<Seg> Segments() => new() { Seg.Line(_start, _end, 0, Length) };
         internal override void Transform(Matrix3d m) { _start = _start.TransformBy(m); _end = _end.TransformBy(m); Normal = Normal.TransformBy(m).GetNormal(); }
-        public override void ReverseCurve() => (_start, _end) = (_end, _start);
-
-        public override DBObjectCollection GetSplitCurves(DoubleCollection parameters)
-        {
-            var cuts = parameters.Where(p => p > 1e-9 && p < Length - 1e-9).OrderBy(p => p).ToList();
-            var c = new DBObjectCollection(); var from = _start;
-            foreach (var p in cuts.Append(Length))
-            {
-                var to = GetPointAtParameter(p);
-                var l = (Line)Clone(); l._start = from; l._end = to; c.Add(l); from = to;
-            }
-            return c;
-        }
-
-        public override DBObjectCollection GetOffsetCurves(double offsetDist)
-        {
-            var off = Normal.CrossProduct(Delta).GetNormal() * offsetDist;
-            var l = (Line)Clone(); l._start += off; l._end += off;
-            return new DBObjectCollection { l };
-        }
-    }
-
-    public class Circle : Curve
-    {
-        public Circle() { }
-        public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
-        public Point3d Center { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double Radius { get; set; }
-        public double Diameter { get => 2 * Radius; set => Radius = value / 2; }
-        public double Circumference => 2 * Math.PI * Radius;
-        public override bool Closed => true;
-        public override double Area => Math.PI * Radius * Radius;
-        internal override List<Seg> Segments() =>
-            new() { Seg.Arc(Center, Radius, Normal, Vector3d.XAxis.TransformBy(Matrix3d.PlaneToWorld(Normal)), 0, 2 * Math.PI, 0, 2 * Math.PI) };
-        internal override void Transform(Matrix3d m) { Radius *= m.ScaleFactor; Center = Center.TransformBy(m); Normal = Normal.TransformBy(m).GetNormal(); }
     }
 
     public class Arc : Curve
@@ -390,26 +316,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override bool Closed { get => _closed; set => _closed = value; }
         public double Elevation { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double ConstantWidth { get => _v.Count == 0 ? 0 : _v[0].StartWidth; set { foreach (var v in _v) v.StartWidth = v.EndWidth = value; } }
         public double Thickness { get; set; }
-        public bool HasBulges => _v.Any(v => v.Bulge != 0);
-        public bool IsOnlyLines => !HasBulges;
-        public bool Plinegen { get; set; }
         public double Length => TotalLength;
         public override Matrix3d Ecs => Matrix3d.PlaneToWorld(Normal);
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) =>
             _v.Insert(index, new Vertex { P = pt, Bulge = bulge, StartWidth = startWidth, EndWidth = endWidth });
-        public void RemoveVertexAt(int index) => _v.RemoveAt(index);
-        public Point2d GetPoint2dAt(int index) => _v[index].P;
         public Point3d GetPoint3dAt(int index) => To3d(_v[index].P);
-        public void SetPointAt(int index, Point2d pt) => _v[index].P = pt;
-        public double GetBulgeAt(int index) => _v[index].Bulge;
-        public void SetBulgeAt(int index, double bulge) => _v[index].Bulge = bulge;
-        public double GetStartWidthAt(int index) => _v[index].StartWidth;
-        public double GetEndWidthAt(int index) => _v[index].EndWidth;
-        public void SetStartWidthAt(int index, double w) => _v[index].StartWidth = w;
-        public void SetEndWidthAt(int index, double w) => _v[index].EndWidth = w;
         private int SegmentCount => _v.Count < 2 ? 0 : _closed ? _v.Count : _v.Count - 1;
 
         private Point3d To3d(Point2d p) => new Point3d(p.X, p.Y, Elevation).TransformBy(Ecs);
@@ -423,20 +336,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public LineSegment2d GetLineSegment2dAt(int index) => new(_v[index].P, _v[(index + 1) % _v.Count].P);
-        public LineSegment3d GetLineSegmentAt(int index) => new(GetPoint3dAt(index), GetPoint3dAt((index + 1) % _v.Count));
         public CircularArc2d GetArcSegment2dAt(int index)
         {
             var s = Segments()[index];
             var c = s.C.TransformBy(Ecs.Inverse());
             return new CircularArc2d(new Point2d(c.X, c.Y), s.R, s.A0, s.Sw);
-        }
-        public CircularArc3d GetArcSegmentAt(int index)
-        {
-            // A clockwise arc is the same arc counter-clockwise about the flipped normal.
-            var s = Segments()[index];
-            return s.Sw >= 0
-                ? new CircularArc3d(s.C, s.N, s.X, s.R, s.A0, s.A0 + s.Sw)
-                : new CircularArc3d(s.C, -s.N, s.X, s.R, -s.A0, -s.A0 - s.Sw);
         }
 
         internal override List<Seg> Segments()
@@ -508,42 +412,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        public override void ReverseCurve()
-        {
-            var n = _v.Count; if (n < 2) return;
-            var segCount = SegmentCount;
-            var bulges = _v.Select(v => v.Bulge).ToList();
-            _v.Reverse();
-            for (int i = 0; i < n; i++)
-            {
-                // Segment i of the reversed line is segment (n-2-i) of the old one (open); closed wraps.
-                var old = _closed ? (2 * n - 2 - i) % n : n - 2 - i;
-                _v[i].Bulge = old >= 0 && old < segCount ? -bulges[old] : 0;
-            }
-        }
-
-        public override void Explode(DBObjectCollection entitySet)
-        {
-            foreach (var s in Segments())
-            {
-                Curve c = s.IsArc
-                    ? (s.Sw > 0 ? new Arc(s.C, s.N, s.R, AngleIn(s, s.At(0)), AngleIn(s, s.At(1))) : new Arc(s.C, s.N, s.R, AngleIn(s, s.At(1)), AngleIn(s, s.At(0))))
-                    : new Line(s.At(0), s.At(1));
-                c.SetPropertiesFrom(this);
-                entitySet.Add(c);
-            }
-            static double AngleIn(Seg s, Point3d p) => Vector3d.XAxis.TransformBy(Matrix3d.PlaneToWorld(s.N)).GetAngleTo(p - s.C, s.N);
-        }
-
-        public override DBObjectCollection GetSplitCurves(DoubleCollection parameters)
-        {
-            var cuts = parameters.Where(p => p > 1e-9 && p < EndParam - 1e-9).Distinct().OrderBy(p => p).ToList();
-            var result = new DBObjectCollection();
-            double from = 0;
-            foreach (var to in cuts.Append(EndParam)) { result.Add(Piece(from, to)); from = to; }
-            return result;
-        }
-
         private Polyline Piece(double from, double to)
         {
             var pl = (Polyline)Clone(); pl._v = new List<Vertex>(); pl._closed = false;
@@ -559,28 +427,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 pl._v.Add(new Vertex { P = P(stops[k]), Bulge = bulge });
             }
             return pl;
-        }
-
-        public override DBObjectCollection GetOffsetCurves(double offsetDist)
-        {
-            if (HasBulges) throw new Runtime.Exception(ErrorStatus.NotApplicable);
-            // Straight segments only: each vertex moves along its segments' offset lines (to the left for a positive distance).
-            var pl = (Polyline)Clone(); pl._v = _v.Select(v => new Vertex { P = v.P, Bulge = 0 }).ToList();
-            var n = _v.Count;
-            for (int i = 0; i < n; i++)
-            {
-                Vector2d Off(int s) { var d = (_v[(s + 1) % n].P - _v[s].P).GetNormal(); return new Vector2d(d.Y, -d.X) * offsetDist; }
-                bool hasPrev = i > 0 || _closed, hasNext = i < n - 1 || _closed;
-                var prev = hasPrev ? (i - 1 + n) % n : -1;
-                if (hasPrev && hasNext)
-                {
-                    var l1 = new Line2d(_v[prev].P + Off(prev), _v[i].P + Off(prev));
-                    var l2 = new Line2d(_v[i].P + Off(i), _v[(i + 1) % n].P + Off(i));
-                    pl._v[i].P = l1.IntersectWith(l2)?[0] ?? _v[i].P + Off(i);
-                }
-                else pl._v[i].P = _v[i].P + (hasNext ? Off(i) : Off(prev));
-            }
-            return new DBObjectCollection { pl };
         }
     }
 
@@ -605,7 +451,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     public enum SplineType { FitPoints = 0, ControlPoints = 1 }
-    public enum KnotParameterizationEnum { Chord = 0, SqrtChord = 1, Uniform = 2, Custom = 15 }
+    public enum KnotParameterizationEnum { Chord = 0, Uniform = 2, Custom = 15 }
 
     /// <summary>A spline kept as its fit or control points; its geometry is the polyline through them.</summary>
     public class Spline : Curve
@@ -621,12 +467,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override bool Closed { get => _closed; set => _closed = value; }
         public int Degree { get; set; } = 3;
         public SplineType Type { get; set; }
-        public int NumFitPoints => Type == SplineType.FitPoints ? _points.Count : 0;
-        public int NumControlPoints => _points.Count;
-        public Point3d GetFitPointAt(int index) => _points[index];
-        public Point3d GetControlPointAt(int index) => _points[index];
-        public void SetFitPointAt(int index, Point3d point) => _points[index] = point;
-        public void SetControlPointAt(int index, Point3d point) => _points[index] = point;
         internal override List<Seg> Segments()
         {
             var list = new List<Seg>(); var n = _points.Count;

@@ -40,11 +40,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId ContinuousLinetype { get; private set; }
         public Point3d Extmin => ModelExtents().MinPoint;
         public Point3d Extmax => ModelExtents().MaxPoint;
-        public int Insunits { get; set; }
-        public double Ltscale { get; set; } = 1;
         public bool TileMode { get; set; } = true;
         public DatabaseSummaryInfo SummaryInfo { get; set; } = new DatabaseSummaryInfoBuilder().ToDatabaseSummaryInfo();
-        public bool RetainOriginalThumbnailBitmap { get; set; }
         public double Dimscale { get; set; } = 1;
         public Colors.Color Cecolor { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByLayer, 256);
         public AnnotationScale Cannoscale { get; set; } = new() { Name = "1:1", PaperUnits = 1, DrawingUnits = 1 };
@@ -146,8 +143,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return any ? e : new Extents3d(new Point3d(1e20, 1e20, 1e20), new Point3d(-1e20, -1e20, -1e20));
         }
 
-        public void UpdateExt(bool bExact) { }
-
         /// <summary>The stand-in has no drawing format: reading names the drawing and starts it empty.</summary>
         public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password)
         {
@@ -158,8 +153,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void ReadDwgFile(string fileName, FileShare share, bool allowCPConversion, string password) =>
             ReadDwgFile(fileName, FileOpenMode.OpenForReadAndAllShare, allowCPConversion, password);
-
-        public void CloseInput(bool closeFile) { }
 
         /// <summary>No drawing format: saving records the name and leaves an empty marker file.</summary>
         public void SaveAs(string fileName, DwgVersion version)
@@ -200,12 +193,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation)
-        {
-            mapping.DuplicateRecordCloning = cloning;
-            DeepCloneObjects(identifiers, id, mapping, deferTranslation);
-        }
-
         /// <summary>Keeps in the collection only the ids nothing else refers to (all of them here).</summary>
         public void Purge(ObjectIdCollection ids)
         {
@@ -235,7 +222,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected override void Dispose(bool disposing) { }
     }
 
-    public enum FileOpenMode { OpenForReadAndReadShare = 1, OpenForReadAndWriteNoShare = 2, OpenForReadAndAllShare = 3, OpenTryForReadShare = 4 }
+    public enum FileOpenMode { OpenForReadAndAllShare = 3 }
 
     public delegate void DatabaseIOEventHandler(object sender, DatabaseIOEventArgs e);
 
@@ -248,7 +235,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public abstract class ObjectContext : RXObject
     {
         public string Name { get; set; } = string.Empty;
-        public long UniqueIdentifier { get; set; }
     }
 
     public class AnnotationScale : ObjectContext
@@ -279,7 +265,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal TransactionManager(Database db) { Database = db; }
         internal Database Database { get; }
         public Transaction TopTransaction => _stack.Count > 0 ? _stack.Peek() : null;
-        public int NumberOfActiveTransactions => _stack.Count;
         public Transaction StartTransaction() { var t = new Transaction(this); _stack.Push(t); return t; }
         public OpenCloseTransaction StartOpenCloseTransaction() => new OpenCloseTransaction(this);
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
@@ -288,9 +273,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             (TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions)).GetObject(id, mode, openErased, forceOpenOnLockedLayer);
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) =>
             (TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions)).AddNewlyCreatedDBObject(obj, add);
-        public void QueueForGraphicsFlush() { }
-        public void FlushGraphics() { }
-        public void EnableGraphicsFlush(bool doEnable) { }
 
         internal void End(Transaction t)
         {
@@ -372,13 +354,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var o in _opened) { o.IsWriteEnabled = false; o.IsNewObject = false; if (o.OpenedBy == this) o.OpenedBy = null; }
         }
 
-        public DBObjectCollection GetAllObjects()
-        {
-            var c = new DBObjectCollection();
-            foreach (var o in _opened) c.Add(o);
-            return c;
-        }
-
         protected override void Dispose(bool disposing) { if (!_done) Abort(); }
     }
 
@@ -439,13 +414,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId ExtensionDictionary { get; internal set; }
         public bool IsErased { get; private set; }
         public bool IsWriteEnabled { get; internal set; }
-        public bool IsReadEnabled => true;
         public bool IsNewObject { get; internal set; }
         public bool IsModified => IsWriteEnabled;
-        public override bool IsPersistent => Slot != null;
         public bool IsDisposed => false;
-        public bool IsUndoing => false;
-        public bool IsAProxy => false;
 
         internal object MemberwiseCopy() => MemberwiseClone();
         internal virtual void OnAddedToDatabase() { }
@@ -458,8 +429,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public void DowngradeOpen() => IsWriteEnabled = false;
-        public void UpgradeFromNotify() => UpgradeOpen();
-        public void DowngradeToNotify(bool wasWritable) { }
         public void Close() { IsWriteEnabled = false; }
         public void Cancel() { }
 
@@ -480,12 +449,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var dict = new DBDictionary();
             ExtensionDictionary = Database.AddOwned(dict, ObjectId);
             OpenedBy?.AddNewlyCreatedDBObject(dict, true);
-        }
-
-        public void ReleaseExtensionDictionary()
-        {
-            if (ExtensionDictionary.IsValid) ExtensionDictionary.Slot.Object.Erase();
-            ExtensionDictionary = ObjectId.Null;
         }
 
         /// <summary>All the object's XData, grouped by application; setting replaces the groups it names.</summary>
@@ -533,19 +496,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public DBObject DeepClone(DBObject owner, IdMapping idMap, bool isPrimary) => ObjectOverrule.CloneInto(this, owner, idMap, isPrimary);
 
-        public void SwapIdWith(ObjectId otherId, bool swapXdata, bool swapExtDict)
-        {
-            var other = otherId.Slot.Object;
-            (Slot.Object, other.Slot.Object) = (other, this);
-            (Slot, other.Slot) = (other.Slot, Slot);
-        }
-
-        public void HandOverTo(DBObject newObject, bool keepXData, bool keepExtDict)
-        {
-            newObject.Slot = Slot; newObject.OwnerId = OwnerId;
-            Slot.Object = newObject; Slot = null;
-        }
-
         public override string ToString() => GetType().Name;
     }
 
@@ -554,9 +504,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public virtual DBObject DeepClone(DBObject dbObject, DBObject ownerObject, IdMapping idMap, bool isPrimary) =>
             CloneInto(dbObject, ownerObject, idMap, isPrimary);
-
-        public virtual DBObject WblockClone(DBObject dbObject, RXObject ownerObject, IdMapping idMap, bool isPrimary) =>
-            CloneInto(dbObject, ownerObject as DBObject, idMap, isPrimary);
 
         public virtual void Erase(DBObject dbObject, bool erasing) => dbObject.Erase(erasing);
         public virtual void Open(DBObject dbObject, OpenMode mode) { }
@@ -591,7 +538,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public static class SymbolUtilityServices
     {
         public static ObjectId GetBlockModelSpaceId(Database db) => ((BlockTable)db.BlockTableId.Slot.Object)[BlockTableRecord.ModelSpace];
-        public static ObjectId GetBlockPaperSpaceId(Database db) => ((BlockTable)db.BlockTableId.Slot.Object)[BlockTableRecord.PaperSpace];
 
         /// <summary>Replaces characters a symbol name may not hold with underscores.</summary>
         public static string RepairSymbolName(string name, bool allowVerticalBar)
@@ -599,12 +545,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             const string bad = "<>/\\\":;?*|,=`";
             var chars = name.Select(c => bad.IndexOf(c) >= 0 && !(allowVerticalBar && c == '|') ? '_' : c).ToArray();
             return new string(chars);
-        }
-
-        public static void ValidateSymbolName(string name, bool allowVerticalBar)
-        {
-            if (string.IsNullOrEmpty(name) || RepairSymbolName(name, allowVerticalBar) != name)
-                throw new Runtime.Exception(ErrorStatus.InvalidInput, "Invalid symbol name: " + name);
         }
     }
 }

@@ -11,19 +11,14 @@ using Autodesk.AutoCAD.GraphicsInterface;
 
 namespace Autodesk.AutoCAD.EditorInput
 {
-    public enum PromptStatus { None = 5000, Modeless = 5027, Other = 5028, OK = 5100, Keyword = -5005, Cancel = -5002, Error = -5001 }
+    public enum PromptStatus { None = 5000, Other = 5028, OK = 5100, Keyword = -5005, Cancel = -5002, Error = -5001 }
     public enum SamplerStatus { OK = 0, NoChange = 1, Cancel = 2 }
-    public enum CursorType { NoSpecialCursor = -1, Crosshair = 0, RectangularCursor = 1, RubberBand = 2, NotRotated = 3, TargetBox = 4, RotatedCrosshair = 5, CrosshairNoRotate = 6, Invisible = 7, EntitySelect = 8, Parallelogram = 9, EntitySelectNoPersp = 10, PkfirstOrGrips = 11, CrosshairDashed = 12 }
+    public enum CursorType { NoSpecialCursor = -1, Crosshair = 0, Invisible = 7 }
 
     [Flags]
     public enum UserInputControls
     {
-        Accept3dCoordinates = 0x80, AcceptMouseUpAsPoint = 0x100, AcceptOtherInputString = 0x800,
-        AnyBlankTerminatesInput = 0x200, DoNotEchoCancelForCtrlC = 0x04, DoNotUpdateLastPoint = 0x08,
-        GovernedByOrthoMode = 0x01, GovernedByUCSDetect = 0x1000, InitialBlankTerminatesInput = 0x400,
-        LimitsChecked = 0x40, NoDwgLimitsChecking = 0x10, NoNegativeResponseAccepted = 0x20,
-        NoZDirectionOrtho = 0x2000, NoZeroResponseAccepted = 0x02, NullResponseAccepted = 0x40000,
-        UseBasePointElevation = 0x4000, Accept = 0,
+        Accept3dCoordinates = 0x80, GovernedByOrthoMode = 0x01, GovernedByUCSDetect = 0x1000, NoNegativeResponseAccepted = 0x20, NullResponseAccepted = 0x40000, UseBasePointElevation = 0x4000,
     }
 
     public class Keyword
@@ -86,9 +81,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowNone { get; set; }
         public bool UseBasePoint { get; set; }
         public Point3d BasePoint { get; set; }
-        public bool UseDashedLine { get; set; }
         public bool AllowArbitraryInput { get; set; }
-        public bool LimitsChecked { get; set; }
     }
 
     public class PromptAngleOptions : PromptOptions
@@ -149,7 +142,6 @@ namespace Autodesk.AutoCAD.EditorInput
         private readonly List<(Type type, bool exact)> _allowed = new();
         public PromptEntityOptions(string message) : base(message) { }
         public bool AllowNone { get; set; }
-        public bool AllowObjectOnLockedLayer { get; set; }
         public string RejectMessage { get; private set; } = string.Empty;
         public void SetRejectMessage(string message) => RejectMessage = message;
         public void AddAllowedClass(Type type, bool exactMatch) => _allowed.Add((type, exactMatch));
@@ -159,14 +151,7 @@ namespace Autodesk.AutoCAD.EditorInput
     public class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; } = string.Empty;
-        public string MessageForRemoval { get; set; } = string.Empty;
         public bool SingleOnly { get; set; }
-        public bool SinglePickInSpace { get; set; }
-        public bool AllowDuplicates { get; set; }
-        public bool RejectObjectsOnLockedLayers { get; set; }
-        public bool RejectObjectsFromNonCurrentSpace { get; set; }
-        public bool SelectEverythingInAperture { get; set; }
-        public bool AllowSubSelections { get; set; }
         public KeywordCollection Keywords { get; } = new();
         public event SelectionTextInputEventHandler KeywordInput;
         internal IEnumerable<ObjectId> RaiseKeywordInput(Editor editor, string input)
@@ -182,7 +167,6 @@ namespace Autodesk.AutoCAD.EditorInput
         internal SelectionTextInputEventArgs(string input) { Input = input; }
         public string Input { get; }
         internal List<ObjectId> Added { get; } = new();
-        public void AddObjects(ObjectId[] ids) => Added.AddRange(ids);
     }
 
     public delegate void SelectionTextInputEventHandler(object sender, SelectionTextInputEventArgs e);
@@ -227,7 +211,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public SelectionSet Value { get; }
     }
 
-    public enum SelectionMethod { NonGraphical = 0, PickPoint = 1, Crossing = 2, Window = 3, Unavailable = -1 }
+    public enum SelectionMethod { NonGraphical = 0, Window = 3, Unavailable = -1 }
 
     public class SelectedObject
     {
@@ -240,7 +224,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         private readonly List<SelectedObject> _items;
         internal SelectionSet(IEnumerable<ObjectId> ids) { _items = ids.Select(i => new SelectedObject(i, SelectionMethod.NonGraphical, IntPtr.Zero)).ToList(); }
-        public static SelectionSet FromObjectIds(ObjectId[] ids) => new(ids);
         public int Count => _items.Count;
         public SelectedObject this[int index] => _items[index];
         public ObjectId[] GetObjectIds() => _items.Select(i => i.ObjectId).ToArray();
@@ -365,13 +348,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public double DefaultValue { get; set; }
     }
 
-    public class JigPromptDistanceOptions : JigPromptOptions
-    {
-        public JigPromptDistanceOptions(string message) : base(message) { }
-        public Point3d BasePoint { get; set; }
-        public bool UseBasePoint { get; set; }
-    }
-
     /// <summary>What a jig's sampler acquires; each call takes the next answer from the editor's queue.</summary>
     public class JigPrompts
     {
@@ -396,20 +372,12 @@ namespace Autodesk.AutoCAD.EditorInput
             Last = r.Status; LastString = r.StringResult;
             return r;
         }
-
-        public PromptDoubleResult AcquireDistance(JigPromptDistanceOptions options)
-        {
-            var r = _editor.NumberAnswer(options.Message, options.Keywords, false, 0);
-            Last = r.Status; LastString = r.StringResult;
-            return r;
-        }
     }
 
     public class PointMonitorEventArgs : EventArgs
     {
         internal PointMonitorEventArgs(InputPointContext context) { Context = context; }
         public InputPointContext Context { get; }
-        public void AppendToolTipText(string text) { }
     }
 
     public class InputPointContext
@@ -417,7 +385,6 @@ namespace Autodesk.AutoCAD.EditorInput
         internal InputPointContext(Point3d point) { ComputedPoint = RawPoint = point; }
         public Point3d ComputedPoint { get; }
         public Point3d RawPoint { get; }
-        public FullSubentityPath[] GetPickedEntities() => Array.Empty<FullSubentityPath>();
     }
 
     public delegate void PointMonitorEventHandler(object sender, PointMonitorEventArgs e);
@@ -439,7 +406,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public Document Document => _document;
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
-        public bool IsQuiescent => true;
         public bool IsDragging { get; private set; }
         public event PointMonitorEventHandler PointMonitor;
 
@@ -447,8 +413,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public void WriteMessage(string message, params object[] parameter) => Output.Write(parameter == null || parameter.Length == 0 ? message : string.Format(message, parameter));
 
         public void Regen() { }
-        public void UpdateScreen() { }
-        public void UpdateTiledViewportsFromDatabase() { }
         public ViewTableRecord GetCurrentView() => (ViewTableRecord)_view.Clone();
         public void SetCurrentView(ViewTableRecord value) => _view = (ViewTableRecord)value.Clone();
 
@@ -550,7 +514,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptPointResult GetPoint(string message) => GetPoint(new PromptPointOptions(message));
         public PromptPointResult GetPoint(PromptPointOptions options) =>
             PointAnswer(options.Display, options.Keywords, options.UseBasePoint ? options.BasePoint : null, options.AllowNone);
-        public PromptPointResult GetCorner(PromptCornerOptions options) => PointAnswer(options.Display, options.Keywords, options.BasePoint, options.AllowNone);
 
         public PromptResult GetString(string message) => GetString(new PromptStringOptions(message));
         public PromptResult GetString(PromptStringOptions options)
@@ -604,8 +567,6 @@ namespace Autodesk.AutoCAD.EditorInput
             return r;
         }
 
-        public PromptDoubleResult GetDistance(string message) => GetDouble(new PromptDoubleOptions(message));
-
         public PromptDoubleResult GetAngle(string message) => GetAngle(new PromptAngleOptions(message));
         public PromptDoubleResult GetAngle(PromptAngleOptions options) =>
             NumberAnswer(options.Display, options.Keywords, options.AllowNone, options.DefaultValue, options.UseDefaultValue, isAngle: true);
@@ -656,12 +617,5 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         public void Command(params object[] parameter) => Output.WriteLine("Command: " + string.Join(" ", parameter));
-    }
-
-    public class PromptCornerOptions : PromptOptions
-    {
-        public PromptCornerOptions(string message, Point3d basePoint) : base(message) { BasePoint = basePoint; }
-        public Point3d BasePoint { get; set; }
-        public bool AllowNone { get; set; }
     }
 }

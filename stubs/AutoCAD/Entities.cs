@@ -10,8 +10,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         TopLeft = 1, TopCenter = 2, TopRight = 3, MiddleLeft = 4, MiddleCenter = 5, MiddleRight = 6,
         BottomLeft = 7, BottomCenter = 8, BottomRight = 9,
-        BaseLeft = 10, BaseCenter = 11, BaseRight = 12, BaseAlign = 13, BottomAlign = 14, MiddleAlign = 15,
-        TopAlign = 16, BaseFit = 17, BottomFit = 18, MiddleFit = 19, TopFit = 20, BaseMid = 21, BottomMid = 22, MiddleMid = 23, TopMid = 24,
+        BaseLeft = 10, BaseCenter = 11, BaseRight = 12, BaseAlign = 13, BaseFit = 17, MiddleMid = 23
     }
 
     public enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextRight = 2, TextAlign = 3, TextMid = 4, TextFit = 5 }
@@ -32,10 +31,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TextHorizontalMode HorizontalMode { get; set; }
         public TextVerticalMode VerticalMode { get; set; }
         public ObjectId TextStyleId { get; set; }
-        public string TextStyleName => TextStyleId.IsValid ? ((TextStyleTableRecord)TextStyleId.Slot.Object).Name : "Standard";
-        public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
-        public bool IsMirroredInX { get; set; }
-        public bool IsMirroredInY { get; set; }
         public bool HasFields => false;
 
         /// <summary>The text with its field codes; the stand-in has no fields, so this is the text.</summary>
@@ -77,17 +72,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        /// <summary>Places the text by its alignment point: the position follows from the estimated width.</summary>
-        public void AdjustAlignment(Database alignmentDatabase)
-        {
-            if (IsDefaultAlignment) return;
-            var w = TextWidth();
-            var dx = HorizontalMode switch { TextHorizontalMode.TextCenter or TextHorizontalMode.TextMid => -w / 2, TextHorizontalMode.TextRight => -w, _ => 0 };
-            var dy = VerticalMode switch { TextVerticalMode.TextVerticalMid => -Height / 2, TextVerticalMode.TextTop => -Height, _ => 0 };
-            if (HorizontalMode == TextHorizontalMode.TextMid) dy = -Height / 2;
-            Position = AlignmentPoint + Direction() * dx + Up() * dy;
-        }
-
         internal double TextWidth() => _text.Length * Height * 0.6 * WidthFactor;
         private Vector3d Direction() => Vector3d.XAxis.RotateBy(Rotation, Normal);
         private Vector3d Up() => Vector3d.YAxis.RotateBy(Rotation, Normal);
@@ -107,8 +91,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Normal = Normal.TransformBy(m).GetNormal();
             Rotation = Vector3d.XAxis.TransformBy(Matrix3d.PlaneToWorld(Normal)).GetAngleTo(dir, Normal);
         }
-
-        public override void Explode(DBObjectCollection entitySet) => throw new Runtime.Exception(ErrorStatus.NotApplicable);
     }
 
     public class AttributeDefinition : DBText
@@ -120,8 +102,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Prompt { get; set; } = string.Empty;
         public bool Constant { get; set; }
         public bool Invisible { get; set; }
-        public bool Verifiable { get; set; }
-        public bool Preset { get; set; }
         public bool LockPositionInBlock { get; set; }
         public bool IsMTextAttributeDefinition => false;
     }
@@ -190,8 +170,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Show { get; internal set; } = true;
         public string Description { get; internal set; } = string.Empty;
         public short PropertyTypeCode => Value switch { double => 1, int => 2, short => 3, string => 4, _ => 0 };
-        public string UnitsType => string.Empty;
-        public object[] GetAllowedValues() => Array.Empty<object>();
     }
 
     public class DynamicBlockReferencePropertyCollection : IEnumerable<DynamicBlockReferenceProperty>
@@ -216,7 +194,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Scale3d ScaleFactors { get; set; } = new Scale3d(1);
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public ObjectId BlockTableRecord { get => _block; set => _block = value; }
-        public ObjectId AnonymousBlockTableRecord => IsDynamicBlock ? _block : ObjectId.Null;
         private BlockTableRecord Record => _block.IsValid ? (BlockTableRecord)_block.Slot.Object : null;
         public string Name => Record?.Name ?? string.Empty;
         public AttributeCollection AttributeCollection => new(this) { Ids = AttributeIds };
@@ -225,8 +202,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId DynamicBlockTableRecord => Record != null && !Record.DynamicSource.IsNull ? Record.DynamicSource : _block;
         public bool IsDynamicBlock => Record != null && (Record.IsDynamicBlock || !Record.DynamicSource.IsNull);
         public DynamicBlockReferencePropertyCollection DynamicBlockReferencePropertyCollection => new(_dynProps);
-        public void ResetBlock() { foreach (var p in _dynProps) p.Value = p.Value; }
-        public void ConvertToStaticBlock() { }
 
         public Matrix3d BlockTransform =>
             Matrix3d.Displacement(Position.GetAsVector())
@@ -263,17 +238,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ScaleFactors = new Scale3d(ScaleFactors.X * s, ScaleFactors.Y * s, ScaleFactors.Z * s);
             foreach (var id in AttributeIds)
                 if (id.IsValid && id.Slot.Object is AttributeReference a) a.Transform(m);
-        }
-
-        /// <summary>Copies of the block's entities placed by the reference's transform.</summary>
-        public override void Explode(DBObjectCollection entitySet)
-        {
-            var m = BlockTransform;
-            foreach (var e in Record?.Entities() ?? Enumerable.Empty<Entity>())
-            {
-                if (e is AttributeDefinition ad && !ad.Constant) continue;
-                entitySet.Add(e.GetTransformedCopy(m));
-            }
         }
 
         internal override void CloneOwned(DBObject source, IdMapping map)
@@ -333,8 +297,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Solid() { }
         public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3) : this(pointer1, pointer2, pointer3, pointer3) { }
         public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3, Point3d pointer4) { _pts[0] = pointer1; _pts[1] = pointer2; _pts[2] = pointer3; _pts[3] = pointer4; }
-        public Point3d GetPointAt(short index) => _pts[index];
-        public void SetPointAt(short index, Point3d point) => _pts[index] = point;
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         internal override IEnumerable<Point3d> ExtentPoints() => _pts;
         internal override void Transform(Matrix3d m) { for (int i = 0; i < 4; i++) _pts[i] = _pts[i].TransformBy(m); }
@@ -358,14 +320,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double ViewHeight { get; set; } = 1;
         public Point3d ViewTarget { get; set; }
         public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
-        public double TwistAngle { get; set; }
         public double CustomScale { get => ViewHeight == 0 ? 0 : Height / ViewHeight; set { if (value != 0) ViewHeight = Height / value; } }
         public int Number { get; internal set; } = 2;
         public bool On { get; set; } = true;
         public bool Locked { get; set; }
-        public bool NonRectClipOn { get; set; }
-        public ObjectId NonRectClipEntityId { get; set; }
-        public void UpdateDisplay() { }
 
         internal override IEnumerable<Point3d> ExtentPoints() => Width == 0 && Height == 0 ? Array.Empty<Point3d>() : new[]
         {
@@ -381,7 +339,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int TabOrder { get; set; }
         public bool ModelType { get; set; }
         public ObjectId BlockTableRecordId { get; set; }
-        public bool TabSelected => LayoutManager.Current.CurrentLayout == LayoutName;
         public Point2d LimitsMin { get; set; }
         public Point2d LimitsMax { get; set; } = new Point2d(12, 9);
         public Extents3d Extents => BlockTableRecordId.IsValid
@@ -410,7 +367,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public int LayoutCount => Layouts.Count;
-        public bool LayoutExists(string name) => Layouts.Contains(name);
         public ObjectId GetLayoutId(string name) => Layouts.Contains(name) ? Layouts.GetAt(name) : ObjectId.Null;
 
         public void SetCurrentLayoutId(ObjectId layoutId)
@@ -463,16 +419,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 ObjectOverrule.CloneInto(e, target, null, true);
         }
 
-        public void RenameLayout(string oldName, string newName)
-        {
-            var id = GetLayoutId(oldName);
-            var layout = (Layout)id.Slot.Object;
-            Layouts.Remove(oldName);
-            layout.LayoutName = newName;
-            Layouts.SetAt(newName, layout);
-            if (_current == oldName) _current = newName;
-        }
-
         public event LayoutEventHandler LayoutSwitched;
     }
 
@@ -508,8 +454,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string RevisionNumber { get; }
         public string HyperlinkBase { get; }
         internal Dictionary<string, string> CustomProperties { get; }
-        public int NumCustomInfo => CustomProperties.Count;
-        public IDictionaryEnumerator GetCustomPropertyEnumerator() => ((IDictionary)CustomProperties).GetEnumerator();
     }
 
     public class DatabaseSummaryInfoBuilder
@@ -536,7 +480,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum SubentityType { Null = 0, Face = 1, Edge = 2, Vertex = 3 }
+    public enum SubentityType { Null = 0, Edge = 2, Vertex = 3 }
 
     public struct SubentityId
     {

@@ -22,8 +22,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector2d GetVectorTo(Point2d p) => p - this;
         public bool IsEqualTo(Point2d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point2d p, Tolerance t) => GetDistanceTo(p) <= t.EqualPoint;
-        public Point3d Convert3d() => new Point3d(X, Y, 0);
-        public Point3d Convert3d(Plane plane) => plane.PointOnPlane + plane.XAxis * X + plane.YAxis * Y;
         public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
         public static Point2d operator +(Point2d a, Vector2d v) => new Point2d(a.X + v.X, a.Y + v.Y);
         public static Point2d operator -(Point2d a, Vector2d v) => new Point2d(a.X - v.X, a.Y - v.Y);
@@ -68,19 +66,12 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d GetVectorTo(Point3d p) => p - this;
         public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
         public Point3d Add(Vector3d v) => this + v;
-        public Point3d Subtract(Vector3d v) => this - v;
         public Point3d MultiplyBy(double d) => new Point3d(X * d, Y * d, Z * d);
         public Point3d DivideBy(double d) => new Point3d(X / d, Y / d, Z / d);
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
         public Point3d RotateBy(double angle, Vector3d axis, Point3d center) => TransformBy(Matrix3d.Rotation(angle, axis, center));
-        public Point3d ScaleBy(double factor, Point3d center) => TransformBy(Matrix3d.Scaling(factor, center));
         public bool IsEqualTo(Point3d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point3d p, Tolerance t) => DistanceTo(p) <= t.EqualPoint;
-        public Point2d Convert2d(Plane plane)
-        {
-            var v = this - plane.PointOnPlane;
-            return new Point2d(v.DotProduct(plane.XAxis), v.DotProduct(plane.YAxis));
-        }
         public double[] ToArray() => new[] { X, Y, Z };
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
@@ -108,7 +99,6 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double LengthSqrd => X * X + Y * Y + Z * Z;
-        public bool IsZeroLength() => Length <= Tolerance.Global.EqualVector;
         public Vector3d GetNormal() { var l = Length; return l == 0 ? this : this / l; }
         public Vector3d Negate() => -this;
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
@@ -134,10 +124,7 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d TransformBy(Matrix3d m) => m.Apply(this);
         public Vector3d MultiplyBy(double d) => this * d;
         public Vector3d DivideBy(double d) => this / d;
-        public bool IsParallelTo(Vector3d v) => CrossProduct(v).Length <= Tolerance.Global.EqualVector * Math.Max(1, Length * v.Length);
-        public bool IsPerpendicularTo(Vector3d v) => Math.Abs(GetNormal().DotProduct(v.GetNormal())) <= Tolerance.Global.EqualVector;
         public bool IsEqualTo(Vector3d v) => (this - v).Length <= Tolerance.Global.EqualVector;
-        public Vector2d Convert2d() => new Vector2d(X, Y);
         public double[] ToArray() => new[] { X, Y, Z };
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
@@ -163,16 +150,6 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => FormattableString.Invariant($"({X},{Y},{Z})");
     }
 
-    public struct CoordinateSystem3d
-    {
-        public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis)
-        { Origin = origin; Xaxis = xAxis; Yaxis = yAxis; Zaxis = xAxis.CrossProduct(yAxis); }
-        public Point3d Origin { get; }
-        public Vector3d Xaxis { get; }
-        public Vector3d Yaxis { get; }
-        public Vector3d Zaxis { get; }
-    }
-
     /// <summary>A 4x4 affine matrix, row-major; points are column vectors (m * p).</summary>
     public struct Matrix3d
     {
@@ -186,8 +163,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double this[int row, int column] => M[row * 4 + column];
         public double[] ToArray() => (double[])M.Clone();
         public Vector3d Translation => new Vector3d(M[3], M[7], M[11]);
-        public CoordinateSystem3d CoordinateSystem3d =>
-            new CoordinateSystem3d(new Point3d(M[3], M[7], M[11]), new Vector3d(M[0], M[4], M[8]), new Vector3d(M[1], M[5], M[9]));
 
         internal Point3d Apply(Point3d p)
         {
@@ -239,18 +214,9 @@ namespace Autodesk.AutoCAD.Geometry
         }
 
         public static Matrix3d PlaneToWorld(Plane plane) => FromAxes(plane.PointOnPlane, plane.XAxis, plane.YAxis, plane.Normal);
-        public static Matrix3d WorldToPlane(Vector3d normal) => PlaneToWorld(normal).Inverse();
-        public static Matrix3d WorldToPlane(Plane plane) => PlaneToWorld(plane).Inverse();
-
-        public static Matrix3d AlignCoordinateSystem(Point3d fromOrigin, Vector3d fromX, Vector3d fromY, Vector3d fromZ,
-            Point3d toOrigin, Vector3d toX, Vector3d toY, Vector3d toZ) =>
-            FromAxes(toOrigin, toX, toY, toZ) * FromAxes(fromOrigin, fromX, fromY, fromZ).Inverse();
 
         private static Matrix3d FromAxes(Point3d o, Vector3d x, Vector3d y, Vector3d z) =>
             new Matrix3d(new double[] { x.X, y.X, z.X, o.X, x.Y, y.Y, z.Y, o.Y, x.Z, y.Z, z.Z, o.Z, 0, 0, 0, 1 }, false);
-
-        public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
-        public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
 
         public static Matrix3d operator *(Matrix3d a, Matrix3d b)
         {
@@ -325,7 +291,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d Normal { get; }
         internal Vector3d XAxis { get; }
         internal Vector3d YAxis { get; }
-        public CoordinateSystem3d GetCoordinateSystem() => new CoordinateSystem3d(PointOnPlane, XAxis, YAxis);
     }
 
     public abstract class Entity3d
@@ -432,10 +397,6 @@ namespace Autodesk.AutoCAD.Geometry
         public void CopyTo(Point3d[] array, int index) => base.CopyTo(array, index);
     }
 
-    public class Point2dCollection : Collection<Point2d>
-    {
-    }
-
     public class IntegerCollection : Collection<int>
     {
         public IntegerCollection() { }
@@ -467,16 +428,8 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d EndPoint { get; }
         public double Length => StartPoint.GetDistanceTo(EndPoint);
         public Vector2d Direction => (EndPoint - StartPoint).GetNormal();
-        public Point2d MidPoint => EvaluatePoint(0.5);
         public Interval GetInterval() => new(0, 1, 0);
         public Point2d EvaluatePoint(double parameter) => StartPoint + (EndPoint - StartPoint) * parameter;
-    }
-
-    public class LineSegment3d : Line3d
-    {
-        public LineSegment3d(Point3d start, Point3d end) : base(start, end) { }
-        public double Length => Direction.Length;
-        public Point3d MidPoint => PointOnLine + Direction * 0.5;
     }
 
     /// <summary>A 2D arc from a start angle through a signed sweep; its parameter runs 0..|sweep|.</summary>

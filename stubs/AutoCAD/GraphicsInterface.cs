@@ -9,7 +9,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     public abstract class Drawable : RXObject
     {
         public virtual ObjectId Id => ObjectId.Null;
-        public virtual bool IsPersistent => false;
         public virtual Extents3d? Bounds => null;
 
         /// <summary>Lets drawable overrules of the object's class draw it, then the object itself.</summary>
@@ -20,14 +19,12 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         }
     }
 
-    public enum ArcType { ArcSimple = 0, ArcSector = 1, ArcChord = 2 }
-    public enum TransientDrawingMode { DirectShortTerm = 0, Highlight = 1, DirectTopmost = 2, Main = 3, Contrast = 4 }
-    public enum VisualStyleType { kFlat = 0, kFlatWithEdges = 1, kGouraud = 2, kGouraudWithEdges = 3, k2DWireframe = 4, k3DWireframe = 5, kHidden = 6, kBasic = 7 }
+    public enum ArcType { ArcSimple = 0 }
+    public enum TransientDrawingMode { Highlight = 1, Main = 3 }
+    public enum VisualStyleType { kBasic = 7 }
 
     public class TextStyle : DisposableWrapper
     {
-        public double TextSize { get; set; } = 1;
-        public double XScale { get; set; } = 1;
         public string FileName { get; set; } = string.Empty;
         public string Font { get; set; } = string.Empty;
     }
@@ -38,7 +35,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public ObjectId Layer { get; set; }
         public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
         public Colors.Transparency Transparency { get; set; }
-        public Colors.EntityColor TrueColor { get; set; }
     }
 
     /// <summary>Receives geometry; the stand-in keeps a count of the primitives drawn.</summary>
@@ -49,7 +45,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public bool WorldLine(Point3d startPoint, Point3d endPoint) => Add();
         public bool Polyline(Point3dCollection points, Vector3d normal, IntPtr subEntityMarker) => Add();
         public bool Polygon(Point3dCollection points) => Add();
-        public bool Circle(Point3d center, double radius, Vector3d normal) => Add();
         public bool CircularArc(Point3d center, double radius, Vector3d normal, Vector3d startVector, double sweepAngle, ArcType arcType) => Add();
         public bool Text(Point3d position, Vector3d normal, Vector3d direction, double height, double width, double oblique, string message) => Add();
         public bool Text(Point3d position, Vector3d normal, Vector3d direction, string message, bool raw, TextStyle textStyle) => Add();
@@ -58,14 +53,11 @@ namespace Autodesk.AutoCAD.GraphicsInterface
             Add();
             return true;
         }
-        public void PushModelTransform(Matrix3d matrix) { }
-        public void PopModelTransform() { }
     }
 
     public class WorldDrawContext
     {
         public bool IsPlotGeneration => false;
-        public bool IsBoundaryClipping => false;
     }
 
     public class WorldDraw
@@ -73,24 +65,13 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public WorldDrawContext Context { get; } = new();
         public WorldGeometry Geometry { get; } = new();
         public SubEntityTraits SubEntityTraits { get; } = new();
-        public bool RegenAbort => false;
         public bool IsDragging { get; internal set; }
-    }
-
-    public class ViewportDraw : WorldDraw
-    {
     }
 
     /// <summary>Lets a class of objects be drawn differently; the base draws the object as it is.</summary>
     public abstract class DrawableOverrule : Overrule
     {
         public virtual bool WorldDraw(Drawable drawable, WorldDraw wd) => true;
-        public virtual void ViewportDraw(Drawable drawable, ViewportDraw vd) { }
-        public virtual int SetAttributes(Drawable drawable, DrawableTraits traits) => 0;
-    }
-
-    public class DrawableTraits
-    {
     }
 
     /// <summary>Temporary graphics shown over the drawing; the stand-in keeps the list.</summary>
@@ -100,8 +81,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public static TransientManager CurrentTransientManager { get; } = new();
         public bool AddTransient(Drawable drawable, TransientDrawingMode mode, int subDrawingMode, IntegerCollection viewportNumbers) { _items.Add(drawable); return true; }
         public bool EraseTransient(Drawable drawable, IntegerCollection viewportNumbers) => _items.Remove(drawable);
-        public void EraseTransients(TransientDrawingMode mode, int subDrawingMode, IntegerCollection viewportNumbers) => _items.Clear();
-        public void UpdateTransient(Drawable drawable, IntegerCollection viewportNumbers) { }
         internal int Count => _items.Count;
     }
 

@@ -19,7 +19,7 @@ namespace Autodesk.AutoCAD
 
 namespace Autodesk.AutoCAD.GraphicsSystem
 {
-    public enum RendererType { kDefault = 0, kSoftware = 1, kSoftwareNewViewsOnly = 2, kFullRender = 3, kSelectionRender = 4 }
+    public enum RendererType { kDefault = 0 }
 
     public class KernelDescriptor
     {
@@ -44,7 +44,7 @@ namespace Autodesk.AutoCAD.GraphicsSystem
         public void Dispose() { }
     }
 
-    public enum InvalidationHint { kInvalidateAll = 0 }
+    public enum InvalidationHint { }
 
     public class View : IDisposable
     {

@@ -93,8 +93,6 @@ namespace Autodesk.AutoCAD.Runtime
         internal Type Type { get; }
         public string Name => "AcDb" + Type.Name;
         public string DxfName => Type.Name.ToUpperInvariant();
-        public RXClass MyParent => Type.BaseType == null || Type.BaseType == typeof(object) ? null : Get(Type.BaseType);
-        public bool IsDerivedFrom(RXClass other) => other != null && other.Type.IsAssignableFrom(Type);
         internal static RXClass Get(Type type)
         {
             lock (_classes)
@@ -122,7 +120,6 @@ namespace Autodesk.AutoCAD.Runtime
     public abstract class RXObject : DisposableWrapper
     {
         public static RXClass GetClass(Type type) => RXClass.Get(type);
-        public RXClass GetRXClass() => RXClass.Get(GetType());
     }
 
     /// <summary>Registry of overrules by runtime class; the database consults it when it clones objects.</summary>
@@ -157,10 +154,7 @@ namespace Autodesk.AutoCAD.Runtime
         internal string XDataFilter { get; private set; }
         internal string ExtensionDictionaryEntryFilter { get; private set; }
         internal bool CustomFilter { get; private set; }
-
-        public void SetXDataFilter(string appName) => XDataFilter = appName;
         public void SetExtensionDictionaryEntryFilter(string entryName) => ExtensionDictionaryEntryFilter = entryName;
-        public void SetCustomFilter() => CustomFilter = true;
 
         /// <summary>Applies the filters set on this overrule; a custom filter defers to the override.</summary>
         public virtual bool IsApplicable(RXObject overruledSubject) => FilterHook?.Invoke(this, overruledSubject) ?? true;

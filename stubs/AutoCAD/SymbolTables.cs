@@ -11,8 +11,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private string _name = string.Empty;
         public string Name { get => _name; set => _name = value ?? string.Empty; }
-        public bool IsDependent => Name.Contains('|');
-        public bool IsResolved => true;
     }
 
     /// <summary>A table of named records; enumerating it yields the ids of the records not erased.</summary>
@@ -42,7 +40,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public IEnumerator GetEnumerator() => Records.Select(r => r.ObjectId).ToList().GetEnumerator();
-        public SymbolTable IncludingErased => this;
     }
 
     public class BlockTable : SymbolTable { }
@@ -62,15 +59,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class TextStyleTableRecord : SymbolTableRecord
     {
         public string FileName { get; set; } = string.Empty;
-        public double TextSize { get; set; }
-        public double XScale { get; set; } = 1;
     }
 
     public class LayerTableRecord : SymbolTableRecord
     {
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
-        public bool IsOff { get; set; }
-        public bool IsFrozen { get; set; }
         public bool IsLocked { get; set; }
         public bool IsPlottable { get; set; } = true;
         public bool IsHidden { get; set; }
@@ -101,16 +94,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Comments { get; set; } = string.Empty;
         public ObjectId LayoutId { get; internal set; }
         public bool IsLayout => Name.StartsWith("*Model_Space", StringComparison.OrdinalIgnoreCase) || Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase);
-        public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
         public bool IsFromExternalReference { get; set; }
         public bool IsFromOverlayReference => false;
-        public bool IsDependent2 => false;
-        public bool Explodable { get; set; } = true;
         public UnitsValue Units { get; set; }
-        public string PathName { get; set; } = string.Empty;
-
-        /// <summary>True when the block holds an attribute definition.</summary>
-        public bool HasAttributeDefinitions => Entities().Any(e => e is AttributeDefinition);
 
         /// <summary>True when references to this block are anonymous copies of it (set by its anonymous copies).</summary>
         public bool IsDynamicBlock { get; set; }
@@ -128,7 +114,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _entities.Where(i => i.IsValid && !i.IsErased).Select(i => (Entity)i.Slot.Object);
 
         public IEnumerator GetEnumerator() => Entities().Select(e => e.ObjectId).ToList().GetEnumerator();
-        public BlockTableRecord IncludingErased => this;
 
         public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool includeErased) =>
             new(Database.AllObjects.OfType<BlockReference>()
@@ -140,17 +125,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             new(Database.AllObjects.OfType<BlockTableRecord>().Where(b => b.DynamicSource == ObjectId && !b.IsErased).Select(b => b.ObjectId));
 
         internal ObjectId DynamicSource { get; set; }
-
-        public void AssumeOwnershipOf(ObjectIdCollection entitiesToMove)
-        {
-            foreach (ObjectId id in entitiesToMove)
-            {
-                if (id.Slot.Object is not Entity e) continue;
-                if (e.OwnerId.IsValid && e.OwnerId.Slot.Object is BlockTableRecord old) old._entities.Remove(id);
-                _entities.Add(id);
-                e.OwnerId = ObjectId;
-            }
-        }
     }
 
     public enum UnitsValue { Undefined = 0, Inches = 1, Feet = 2, Millimeters = 4, Centimeters = 5, Meters = 6 }
@@ -160,7 +134,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; }
         public string Key { get; }
         public ObjectId Value { get; }
-        public ObjectId m_value => Value;
     }
 
     /// <summary>A dictionary of named objects, keys compared without case.</summary>
@@ -172,15 +145,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _items.Where(kv => kv.Value.IsValid && !kv.Value.IsErased).Select(kv => new DBDictionaryEntry(kv.Key, kv.Value)).ToList();
 
         public int Count => Entries().Count();
-        public bool TreatElementsAsHard { get; set; }
         public bool Contains(string key) => Entries().Any(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
         public bool Contains(ObjectId id) => Entries().Any(e => e.Value == id);
 
         public ObjectId GetAt(string key) =>
             Entries().FirstOrDefault(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase))?.Value
             ?? throw new Runtime.Exception(ErrorStatus.KeyNotFound, key);
-
-        public string NameAt(ObjectId id) => Entries().FirstOrDefault(e => e.Value == id)?.Key;
 
         /// <summary>Stores the object under the key (replacing an entry of that key) and adds it to the database.</summary>
         public ObjectId SetAt(string key, DBObject value)
@@ -212,6 +182,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get => _data.Count == 0 ? null : new ResultBuffer(_data.ToArray());
             set => _data = value == null ? new List<TypedValue>() : value.AsArray().ToList();
         }
-        public bool XlateReferences { get; set; } = true;
     }
 }

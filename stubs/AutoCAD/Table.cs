@@ -38,30 +38,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public RowsCollection Rows { get; private set; } = new();
         public ColumnsCollection Columns { get; private set; } = new();
         public CellRange Cells => new(this);
-        public int NumRows => Rows.Count;
-        public int NumColumns => Columns.Count;
-        public ObjectId TableStyle { get; set; }
         public double Width => Columns.Sum(c => c.Width);
         public double Height => Rows.Sum(r => r.Height);
-
-        public void SetSize(int rows, int columns)
-        {
-            while (Rows.Count < rows) Rows.Add(new Row());
-            while (Rows.Count > rows) Rows.RemoveAt(Rows.Count - 1);
-            while (Columns.Count < columns) Columns.Add(new Column());
-            while (Columns.Count > columns) Columns.RemoveAt(Columns.Count - 1);
-            while (Grid.Count < rows) Grid.Add(new List<Cell>());
-            while (Grid.Count > rows) Grid.RemoveAt(Grid.Count - 1);
-            foreach (var r in Grid)
-            {
-                while (r.Count < columns) r.Add(new Cell());
-                while (r.Count > columns) r.RemoveAt(r.Count - 1);
-            }
-        }
-
-        public void SetRowHeight(double height) { foreach (var r in Rows) r.Height = height; }
-        public void SetColumnWidth(double width) { foreach (var c in Columns) c.Width = width; }
-        public void GenerateLayout() { }
 
         /// <summary>The grid hangs down and right from its position (top-left corner).</summary>
         internal override IEnumerable<Point3d> ExtentPoints() => Rows.Count == 0 || Columns.Count == 0
