@@ -225,7 +225,7 @@ namespace App
                         {
                             ServerName = commandLineArgs[1].Trim(ResourceLookup.bd(-2065899925).ToCharArray()),
                             DatabaseName = commandLineArgs[2].Trim(ResourceLookup.bd(-2065899925).ToCharArray()),
-                            AuthConnectionType = ConnectionTypeEnum.Windows
+                            AuthConnectionType = ConnectionTypeEnum.WindowsAuth
                         };
                         // The server is checked before it is recorded as the last one used.
                         ServerDataHelper.ConnectionWindowSettingsInstance.ValidateTempServer(prevServer);
@@ -424,7 +424,7 @@ namespace App
                 return;
             }
             List<TemplateDevice> list = null;
-            RadWindow selectionWindow = RadWindowHelper.CreatePartSelectionWindow(GetDataContext().DeviceTables.Local.ToObservableCollection(), partNumberTypeOnly: false);
+            RadWindow selectionWindow = RadWindowHelper.CreatePartSelectionWindow(GetDataContext().DeviceTables.Local.ToObservableCollection(), false);
             selectionWindow.ShowDialog();
             if (!selectionWindow.DialogResult.GetValueOrDefault())
             {
