@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-internal static class AnnotationToolCatalog
+internal static partial class AnnotationToolCatalog
 {
     /// <summary>
     /// Compact output with null properties omitted, so absent values add no bytes.

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-internal static class AreaReport
+internal static partial class AreaReport
 {
     /// <summary>
     /// Compact output; properties holding null are dropped entirely rather than written as null, so

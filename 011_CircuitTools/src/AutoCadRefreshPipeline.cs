@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Autodesk.AutoCAD.Geometry;
 using CircuitTools.WPF_Controls;
 
-internal static class CommandHost
+internal static partial class CommandHost
 {
     private static PendingRequest pendingCommand;
 

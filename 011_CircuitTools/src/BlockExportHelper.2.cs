@@ -10,7 +10,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using CircuitTools.Data;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using SytaRa.Logging;
 using BelveTix.AutocadDrawing.Helpers;
 using Microsoft.EntityFrameworkCore;

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using SytaRa.Configuration;
 using Microsoft.EntityFrameworkCore;
 using Serilog;

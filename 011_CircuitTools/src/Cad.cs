@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-internal static class GridLabelCatalog
+internal static partial class GridLabelCatalog
 {
     #region Nested Types
 

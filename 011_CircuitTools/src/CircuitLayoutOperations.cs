@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using jalnenex.Dialogs;
-using jalnenex.Graphing;
 using jalnenex.workingdb;
 using zalrora.Helpers.CircuitLines;
 using zalrora.Settings;

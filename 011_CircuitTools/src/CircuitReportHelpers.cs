@@ -1,6 +1,6 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using AlriMex.EntityCache.Core;
 using AlriMex.EntityCache.LabelGenerators;
 using Microsoft.EntityFrameworkCore;

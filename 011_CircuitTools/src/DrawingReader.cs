@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 
-internal static class DrawingReader
+internal static partial class DrawingReader
 {
     /// <summary>
     /// Ordinal case-insensitive matching, so any casing of a reserved device name is still treated

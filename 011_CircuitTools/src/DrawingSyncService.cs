@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using CircuitTools.Data;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using SytaRa.Logging;
 using SytaRa.Purge;
 using Microsoft.EntityFrameworkCore;

@@ -1,6 +1,6 @@
 using System.Text.Json;
 
-internal static class ExtraToolCatalog
+internal static partial class ExtraToolCatalog
 {
      /// <summary>
      /// Null properties are left out of the written JSON.

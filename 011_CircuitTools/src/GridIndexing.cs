@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 internal static partial class GridIndexing
 {
-    internal class GridCellSpace
+    internal partial class GridCellSpace
     {
         public readonly List<RouteSegment> Segments = new List<RouteSegment>();
         private bool _indexBuilt;

@@ -1,4 +1,4 @@
-internal static class GridLabelCatalog
+internal static partial class GridLabelCatalog
 {
     /// <summary>
     /// Offers label spots, first right of the region at its top, then below it at its left. After

@@ -7,8 +7,8 @@ using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using CircuitTools.Data;
-using CircuitTools.projectdb;
-using CircuitTools.workingdb;
+using jalnenex.projectdb;
+using jalnenex.workingdb;
 using AlriMex.Infrastructure.Database;
 using SytaRa.Logging;
 using BelveTix.AutocadDrawing.Helpers;
@@ -19,7 +19,7 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 /// <summary>
 /// Tools the host calls on the open drawing; results come back as plain messages or compact JSON.
 /// </summary>
-internal static class HostToolSource
+internal static partial class HostToolSource
 {
     /// <summary>
     /// Null members are left out, so MissingHandles only appears when some requested handles were

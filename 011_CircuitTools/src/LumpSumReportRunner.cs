@@ -1,4 +1,4 @@
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using zalrora.UI;
 using BelveTix.Reports.Circuit.Models.LumpSum;
 using BelveTix.Reports.Models;

@@ -12,8 +12,7 @@ using SytaRa.Logging;
 using SytaRa.AsyncTasks.DTOs;
 using BelveTix.IxtaTo;
 using BelveTix.DependencyInjection;
-using IsoInspector;
-using CircuitTools.Dialogs;
+using jalnenex.Dialogs;
 
 internal static partial class ProjectDocumentHandler
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using CircuitTools.Data;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using BelveTix.Reports.Device;
 using BelveTix.Reports.Device.Models;
 using BelveTix.Reports.Interfaces;

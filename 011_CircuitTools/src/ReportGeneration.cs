@@ -4,8 +4,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using CircuitTools.Data;
-using CircuitTools.Dialogs;
-using CircuitTools.workingdb;
+using jalnenex.Dialogs;
+using jalnenex.workingdb;
 using BelveTix.Reports.Models;
 using Serilog;
 
@@ -145,7 +145,7 @@ internal static partial class ReportGeneration
             {
                 // The background work gets its own context, created and disposed on that thread,
                 // rather than sharing one with the caller.
-                using var context = new WorkingDbModel(CircuitTools.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
+                using var context = new WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
                 DatabaseTimeoutConfig.SetContextTimeout(context, TimeoutType.LongRunning);
                 progress?.Report(new ReportProgress { PercentComplete = 0d, CurrentOperation = StringLookup.LookupString(735564454) });
                 onStart?.Invoke(context);

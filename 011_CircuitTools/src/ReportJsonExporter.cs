@@ -2,7 +2,7 @@ using System;
 using System.Text.Json;
 using BelveTix.Reports.Circuit.Models;
 
-internal static class ReportJsonExporter
+internal static partial class ReportJsonExporter
 {
     /// <summary>
     /// Shared options: compact single-line output, and null-valued members are dropped from the

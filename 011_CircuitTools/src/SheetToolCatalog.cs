@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 /// <summary>
 /// Shared state for the sheet tool catalog.
 /// </summary>
-internal static class SheetToolCatalog
+internal static partial class SheetToolCatalog
 {
     /// <summary>
     /// Guarded by the lock on the next line, because a Queue is not safe for concurrent access.

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 
 /// <summary>
 /// Holds the segment tables, types and circuits lists for one registry instance.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-static class ToolRegistry
+static partial class ToolRegistry
 {
     /// <summary>
     /// Compact output, and null properties are left out entirely, so readers must treat a missing

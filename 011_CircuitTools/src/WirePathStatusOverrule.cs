@@ -7,9 +7,7 @@ using Autodesk.AutoCAD.Geometry;
 using CircuitTools.Project;
 using zalrora.Settings;
 using SytaRa.Logging;
-using FireCAD_Common.Helpers;
 using BelveTix.AutocadDrawing.Helpers;
-using BelveTix.AutocadDrawing.Helpers.DrawingChangeTracking;
 using BelveTix.AutocadDrawing.Models;
 using Polyline = Autodesk.AutoCAD.DatabaseServices.Polyline;
 

@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.Geometry;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-internal static class AssistantToolRunner
+internal static partial class AssistantToolRunner
 {
     private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
     {
@@ -80,7 +80,7 @@ internal sealed class PointSequenceJig : DrawJig
     }
 }
 
-internal static class CircuitDeviceExporter
+internal static partial class CircuitDeviceExporter
 {
     private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
     {

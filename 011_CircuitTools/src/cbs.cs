@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 #nullable enable
 
-internal static class CircuitPlanning
+internal static partial class CircuitPlanning
 {
 }
 

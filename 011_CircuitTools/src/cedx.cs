@@ -1,8 +1,8 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using CircuitTools.Data;
-using CircuitTools.projectdb;
-using CircuitTools.workingdb;
+using jalnenex.projectdb;
+using jalnenex.workingdb;
 using SytaRa.Logging;
 using Microsoft.EntityFrameworkCore;
 using Serilog;

@@ -215,7 +215,7 @@ internal static class Caches
 {
 }
 
-internal static class Exporter
+internal static partial class Exporter
 {
     private static readonly JsonSerializerOptions jsonOptions = new JsonSerializerOptions
     {

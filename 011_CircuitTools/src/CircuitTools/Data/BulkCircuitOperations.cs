@@ -1,4 +1,4 @@
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using SytaRa.Circuits;
 using Microsoft.EntityFrameworkCore;
 using Serilog;

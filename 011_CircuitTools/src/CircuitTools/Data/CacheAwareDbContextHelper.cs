@@ -1,8 +1,8 @@
 using System;
 using AlriMex.EntityCache.Core;
 using SytaRa.DependencyInjection;
-using CircuitTools.workingdb;
-using CircuitTools.projectdb;
+using jalnenex.workingdb;
+using jalnenex.projectdb;
 using AlriMex.Infrastructure.Database;
 
 namespace CircuitTools.Data
@@ -18,7 +18,7 @@ namespace CircuitTools.Data
         public static CacheAwareDbContext CreateContext()
         {
             // Create the context with cache invalidation interceptor
-            var context = new CircuitTools.workingdb.WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
+            var context = new jalnenex.workingdb.WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
 
             // Register with cache invalidation service if available
             IDisposable? disposableToken = null;

@@ -2,7 +2,7 @@ using Microsoft.EntityFrameworkCore.Diagnostics;
 using AlriMex.EntityCache.Core;
 using SytaRa.DependencyInjection;
 using CircuitTools.Initialization;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 
 namespace CircuitTools.Data
 {

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CircuitTools.CoreCommands;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using AlriMex.EntityCache.Core;
 using SytaRa.DependencyInjection;
 using Microsoft.EntityFrameworkCore;

@@ -4,12 +4,12 @@ using System.Diagnostics;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using SytaRa.DependencyInjection;
 using AlriMex.EntityCache.Core;
 using AlriMex.EntityCache.LabelGenerators;
 using CircuitTools.data;
-using CircuitTools.projectdb;
+using jalnenex.projectdb;
 
 namespace CircuitTools.Data
 {
@@ -184,7 +184,7 @@ namespace CircuitTools.Data
                         // Each circuit has its own try block, so one failing query is logged and
                         // the rest still run. A failed circuit adds no labels, so every later
                         // triplet in this list is positioned differently from the cache list.
-                        var circuitDevices = CircuitTools.SQL.DataHelper.GetCircuitDeviceDataSql(workingContext, circuitGroup.Key)
+                        var circuitDevices = jalnenex.SQL.DataHelper.GetCircuitDeviceDataSql(workingContext, circuitGroup.Key)
                             .Where(d => d.CircuitId != Guid.Empty)
                             .Where(d => deviceIds.Contains(d.CircuitDeviceId))
                             .OrderBy(d => d.MasterSequence)
@@ -999,7 +999,7 @@ namespace CircuitTools.Data
                     foreach (var circuitGroup in devicesByCircuit)
                     {
                         // Query view for this circuit (measures DB view performance)
-                        var circuitDevices = CircuitTools.SQL.DataHelper.GetCircuitDeviceDataSql(
+                        var circuitDevices = jalnenex.SQL.DataHelper.GetCircuitDeviceDataSql(
                             workingContext, circuitGroup.Key)
                             .Where(d => d.CircuitId != Guid.Empty)
                             .Where(d => deviceIds.Contains(d.CircuitDeviceId))

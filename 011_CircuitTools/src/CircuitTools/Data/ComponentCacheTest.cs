@@ -5,9 +5,8 @@ using System.Diagnostics;
 using Serilog;
 using CircuitTools;
 using CircuitTools.Data;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using AlriMex.EntityCache.Core;
-using AlriMex.EntityCache.Services;
 using AlriMex.EntityCache.LabelGenerators;
 using SytaRa.DependencyInjection;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using SytaRa.Circuits;
 using Microsoft.EntityFrameworkCore;
 
@@ -23,12 +23,12 @@ namespace CircuitTools.Data
         /// first candidate whose device type was not yet offered on the same
         /// (circuit, source entity) layer is preselected in a single request.
         /// <para>
-        /// DISPLAY label = the entity's own <see cref="CircuitTools.workingdb.EntitiesTable.Label"/>,
+        /// DISPLAY label = the entity's own <see cref="jalnenex.workingdb.EntitiesTable.Label"/>,
         /// falling back to the owning device's <c>PartNo</c> and finally to the
         /// entity handle itself.
         /// </para>
         /// <para>
-        /// CIRCUIT label is <see cref="CircuitTools.workingdb.CacheHelper.BuildCircuitDisplayName"/>
+        /// CIRCUIT label is <see cref="jalnenex.workingdb.CacheHelper.BuildCircuitDisplayName"/>
         /// on the circuit's own <c>CircuitName</c>.
         /// </para>
         /// </summary>
@@ -149,7 +149,7 @@ namespace CircuitTools.Data
 
         /// <summary>
         /// The dialog's CIRCUIT line, composed by
-        /// <see cref="CircuitTools.workingdb.CacheHelper.BuildCircuitDisplayName"/>
+        /// <see cref="jalnenex.workingdb.CacheHelper.BuildCircuitDisplayName"/>
         /// from the circuit's own <c>CircuitName</c>; empty when the circuit has
         /// no name.
         /// </summary>

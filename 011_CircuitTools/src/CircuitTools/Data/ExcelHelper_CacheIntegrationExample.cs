@@ -30,7 +30,7 @@ namespace CircuitTools.data
         /// are looked up in the entities already loaded by the context.
         /// </summary>
         public List<ConnectedDeviceDto> GetConnectedDevicesWithCache(
-            CircuitTools.workingdb.WorkingDbModel dc,
+            jalnenex.workingdb.WorkingDbModel dc,
             Guid circuitId)
         {
             // Query 1: Get devices (REQUIRED - always hits DB)
@@ -94,7 +94,7 @@ namespace CircuitTools.data
         /// Builds the device rows circuit by circuit, with device labels generated per circuit.
         /// </summary>
         public List<ConnectedDeviceDto> GetConnectedDevicesWithWarmCache(
-            CircuitTools.workingdb.WorkingDbModel dc,
+            jalnenex.workingdb.WorkingDbModel dc,
             List<Guid> circuitIds)
         {
             //Does the batch per circuit so they don't get super mixed up.

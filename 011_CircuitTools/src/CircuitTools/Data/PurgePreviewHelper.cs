@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using SytaRa.Purge;
 using Microsoft.EntityFrameworkCore;
 

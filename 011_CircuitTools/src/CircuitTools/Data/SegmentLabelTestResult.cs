@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using CircuitTools;
 using CircuitTools.Data;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 
 namespace CircuitTools.Data
 {

@@ -2,9 +2,8 @@ using System;
 using Serilog;
 using CircuitTools;
 using CircuitTools.Data;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using AlriMex.EntityCache.Core;
-using AlriMex.EntityCache.Services;
 
 namespace CircuitTools.Data
 {

@@ -1,4 +1,4 @@
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using System;
 using zaldaNia.Layout.Graph;
 

@@ -1,4 +1,4 @@
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using Autodesk.AutoCAD.DatabaseServices;
 using System;
 using System.Collections.Generic;

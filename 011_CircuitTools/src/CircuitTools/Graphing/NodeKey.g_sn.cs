@@ -1,11 +1,8 @@
 using CircuitTools.Data;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using Autodesk.AutoCAD.LayerManager.Framework;
-using FireCAD.Project;
-using FireCAD.Services.Logging;
-using FireCAD.Services.Managers;
 using Microsoft.EntityFrameworkCore;
-using CircuitTools.projectdb;
+using jalnenex.projectdb;
 
 namespace CircuitTools.Graphing
 {

@@ -2,8 +2,7 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using CircuitTools.Data;
-using CircuitTools.Dialogs;
-using CircuitTools.Contracts;
+using jalnenex.Dialogs;
 using MethodDecorator.Fody.Interfaces;
 using Serilog;
 
@@ -379,7 +378,7 @@ namespace CircuitTools.Initialization
                     // The working database is opened only for invalidation and is disposed before
                     // wire fill runs. This keeps the first step's connection from staying open
                     // through the second step.
-                    using (var wdb = new CircuitTools.workingdb.WorkingDbModel(CircuitTools.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(
+                    using (var wdb = new jalnenex.workingdb.WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(
                         AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                     {
                         dialog.Line2 = "Invalidating data caches...";

@@ -11,8 +11,8 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using CircuitTools.projectdb;
-using CircuitTools.SQL;
+using jalnenex.projectdb;
+using jalnenex.SQL;
 using zalrora.UI.Events;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using DocumentLock = Autodesk.AutoCAD.ApplicationServices.DocumentLock;
@@ -86,8 +86,8 @@ namespace CircuitTools.Initialization
 
             try
             {
-                using (var ctx = new CircuitTools.workingdb.WorkingDbModel(
-                    CircuitTools.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
+                using (var ctx = new jalnenex.workingdb.WorkingDbModel(
+                    jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                 {
                     var codeInfo = new CodeInfo();
                     CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(ctx, CircuitTools.Data.TimeoutType.LargeTransaction);
@@ -127,7 +127,7 @@ namespace CircuitTools.Initialization
                         Transaction transaction = doc.TransactionManager.StartTransaction();
                         try
                         {
-                            var matchedDevices = new List<CircuitTools.workingdb.DeviceTable>();
+                            var matchedDevices = new List<jalnenex.workingdb.DeviceTable>();
                             var objectIds = new List<ObjectId>();
 
                             // StringSplitOptions.None keeps empty entries and surrounding spaces,
@@ -140,7 +140,7 @@ namespace CircuitTools.Initialization
                                 // The predicates receive the keyword in lower case.
                                 scope.Text = keyword.ToLower();
 
-                                var predicates = new Func<CircuitTools.workingdb.DeviceTable, bool>[]
+                                var predicates = new Func<jalnenex.workingdb.DeviceTable, bool>[]
                                 {
                                     scope.MatchesFirst,
                                     scope.MatchesSecond,
@@ -460,8 +460,8 @@ namespace CircuitTools.Initialization
                 progressDialog.Line1 = "Resetting TLB and Cache";
                 try
                 {
-                    using (var ctx = new CircuitTools.workingdb.WorkingDbModel(
-                        CircuitTools.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
+                    using (var ctx = new jalnenex.workingdb.WorkingDbModel(
+                        jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                     {
                         CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(ctx, CircuitTools.Data.TimeoutType.LargeTransaction); // maintenance operation
                         // The reset must succeed before labels are rebuilt, because the refresh

@@ -1,4 +1,4 @@
-using CircuitTools.Dialogs;
+using jalnenex.Dialogs;
 using CircuitTools.Logging;
 using zalrora.Helpers;
 using zalrora.UI.Events;

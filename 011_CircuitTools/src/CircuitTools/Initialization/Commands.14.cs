@@ -9,9 +9,8 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.ApplicationServices;
-using CircuitTools.Dialogs;
+using jalnenex.Dialogs;
 using CircuitTools.Project;
-using amtsdata;
 using zalrora.Settings;
 using zalrora;
 using SytaRa.Logging;
@@ -62,7 +61,7 @@ namespace CircuitTools.Initialization
         /// default colour if it does not exist yet. If the device has no usable layer name, the
         /// block goes to the drawing's current layer instead.
         /// </summary>
-        private static void EnsureDeviceLayer(Autodesk.AutoCAD.DatabaseServices.Database db, Transaction transaction, CircuitTools.workingdb.DeviceTable deviceTableEntry, Autodesk.AutoCAD.DatabaseServices.BlockReference blockReference)
+        private static void EnsureDeviceLayer(Autodesk.AutoCAD.DatabaseServices.Database db, Transaction transaction, jalnenex.workingdb.DeviceTable deviceTableEntry, Autodesk.AutoCAD.DatabaseServices.BlockReference blockReference)
         {
             Autodesk.AutoCAD.DatabaseServices.LayerTable layerTable =
                 transaction.GetObject(db.LayerTableId, OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.LayerTable;

@@ -14,7 +14,6 @@ using zalrora.UI;
 
 using SytaRa.Logging;
 
-using BelveTix.AutocadDrawing.Autocad;
 using BelveTix.AutocadDrawing.Helpers;
 
 

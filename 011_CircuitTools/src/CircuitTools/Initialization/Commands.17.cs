@@ -9,11 +9,11 @@ using Autodesk.AutoCAD.EditorInput;
 using SytaRa.Logging;
 using Microsoft.EntityFrameworkCore;
 using CircuitTools.Data;
-using CircuitTools.Dialogs;
+using jalnenex.Dialogs;
 using CircuitTools.Graphing;
 using CircuitTools.Project;
-using CircuitTools.projectdb;
-using CircuitTools.workingdb;
+using jalnenex.projectdb;
+using jalnenex.workingdb;
 using zalrora.Helpers;
 using zalrora.Runtime;
 using zalrora.Settings;
@@ -186,7 +186,7 @@ namespace CircuitTools.Initialization
                     // chosenModelIds stays null and nothing is erased.
                     if (string.Equals(kwResult.StringResult, StringLookup.LookupString(735366313), StringComparison.OrdinalIgnoreCase))
                     {
-                        using var workingDb = new WorkingDbModel(CircuitTools.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
+                        using var workingDb = new WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
                         DatabaseTimeoutConfig.SetContextTimeout(workingDb, TimeoutType.None);
 
                         // Stops without drawing when none of the cached circuits is selected.
@@ -329,7 +329,7 @@ namespace CircuitTools.Initialization
                     var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                     if (doc == null) return;
 
-                    using (var workingDb = new WorkingDbModel(CircuitTools.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
+                    using (var workingDb = new WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                     {
                         DatabaseTimeoutConfig.SetContextTimeout(workingDb, TimeoutType.None);
 
@@ -368,7 +368,7 @@ namespace CircuitTools.Initialization
                     // after drawing.
                     string metadata = null;
 
-                    using (var workingDbEx01 = new WorkingDbModel(CircuitTools.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
+                    using (var workingDbEx01 = new WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                     {
                         DatabaseTimeoutConfig.SetContextTimeout(workingDbEx01, TimeoutType.None);
 

@@ -9,11 +9,10 @@ using System.Text;
 using System.Text.Json;
 using System.Windows;
 using zalrora.Helpers;
-using amtsdata.Helpers;
 using CircuitTools.Logging;
 using CircuitTools.Project;
-using CircuitTools.projectdb;
-using CircuitTools.workingdb;
+using jalnenex.projectdb;
+using jalnenex.workingdb;
 
 namespace CircuitTools.Initialization
 {

@@ -6,14 +6,9 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.EditorInput;
-using CircuitTools.Circuit;
-using CircuitTools.Exceptions;
 using zalrora.Helpers;
 using CircuitTools.Logging;
-using CircuitTools.LocalProjectSettingsUtils;
-using CircuitTools.Models.Others;
 using CircuitTools.Project;
-using CircuitTools.Reporting;
 using zalrora.UI;
 using SytaRa.Logging;
 using BelveTix.DesignAssistant.Validation.Models;
@@ -21,8 +16,8 @@ using BelveTix.Reports.Models;
 using MsgBox = zalrora.Helpers.WindowHelper;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
-using CircuitTools.workingdb;
-using CircuitTools.projectdb;
+using jalnenex.workingdb;
+using jalnenex.projectdb;
 using CircuitTools.Data;
 
 namespace CircuitTools.Initialization
@@ -328,7 +323,7 @@ namespace CircuitTools.Initialization
                     else if (string.Equals(selectionResult.StringResult, "All", StringComparison.OrdinalIgnoreCase))
                     {
                         // No selection needed - process all segments
-                        using (var dbContext = new WorkingDbModel(CircuitTools.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
+                        using (var dbContext = new WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                         {
                             // Loading every segment table row can be slow on large projects, so
                             // the context is given the long timeout before the query runs.

@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using zalrora.UI;
 using zalrora.UI.Events;
-using CircuitTools.Dialogs;
+using jalnenex.Dialogs;
 using CircuitTools.Project;
 using CircuitTools.Logging;
 using System.Collections.Generic;
@@ -236,7 +236,7 @@ namespace CircuitTools.Initialization
                 int deletedCount = 0;
                 // The context is scoped to this block so the connection is released before the
                 // drawing is updated.
-                using (var context = new CircuitTools.workingdb.WorkingDbModel(CircuitTools.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
+                using (var context = new jalnenex.workingdb.WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                 {
                     // Configure timeouts for this operation
                     CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(context, CircuitTools.Data.TimeoutType.CircuitOperations);
@@ -249,7 +249,7 @@ namespace CircuitTools.Initialization
                     // is handed to DeleteNonVirtualPreviousSegments and deletedCount stays 0.
                     if (nonVirtual.Count == 0)
                     {
-                        CircuitTools.workingdb.DatabaseOperationsHelper.DeleteNonVirtualPreviousSegments(context);
+                        jalnenex.workingdb.DatabaseOperationsHelper.DeleteNonVirtualPreviousSegments(context);
                     }
                     else
                     {

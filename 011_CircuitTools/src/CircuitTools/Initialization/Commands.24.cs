@@ -1,15 +1,10 @@
 using CircuitTools.Data;
-using CircuitTools.Financial;
-using CircuitTools.Helpers;
 using CircuitTools.Logging;
 using CircuitTools.Project;
-using CircuitTools.projectdb;
-using CircuitTools.syscirdb;
-using CircuitTools.syswirpdb;
-using CircuitTools.workingdb;
+using jalnenex.projectdb;
+using jalnenex.workingdb;
 using zalrora.Helpers;
 using zalrora.UI.Events;
-using zalrora.UI.Extensions;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CircuitTools.Dialogs;
-using CircuitTools.projectdb;
-using CircuitTools.workingdb;
+using jalnenex.Dialogs;
+using jalnenex.projectdb;
+using jalnenex.workingdb;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -30,7 +30,7 @@ namespace CircuitTools.Initialization
             {
                 try
                 {
-                using (var progressDialog = new CircuitTools.Dialogs.JalnenexProgressDialog())
+                using (var progressDialog = new jalnenex.Dialogs.JalnenexProgressDialog())
                 {
                     progressDialog.AutoClose = false;
                     progressDialog.CancelButton = true;
@@ -43,7 +43,7 @@ namespace CircuitTools.Initialization
             var segments = new List<SegmentTable>();
             var entities = new List<EntitiesTable>();
             var devices = new List<DeviceTable>();
-            var wdb = new WorkingDbModel(CircuitTools.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
+            var wdb = new WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
             try
             {
                 wdb.ChangeTracker.AutoDetectChangesEnabled = false;
@@ -286,7 +286,7 @@ namespace CircuitTools.Initialization
 
                 }
                 
-                var wdb2 = new WorkingDbModel(CircuitTools.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
+                var wdb2 = new WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
                 try
                 {
                     wdb2.ChangeTracker.AutoDetectChangesEnabled = false;

@@ -9,9 +9,9 @@ namespace CircuitTools.Initialization
     using Autodesk.AutoCAD.Geometry;
     using Autodesk.AutoCAD.Runtime;
 
-    using CircuitTools.Dialogs;
-    using CircuitTools.workingdb;
-    using CircuitTools.projectdb;
+    using jalnenex.Dialogs;
+    using jalnenex.workingdb;
+    using jalnenex.projectdb;
     using CircuitTools.Data;
     using CircuitTools.Project;
     using AlriMex.Infrastructure.Database;

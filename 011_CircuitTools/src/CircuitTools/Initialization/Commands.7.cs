@@ -1,10 +1,10 @@
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using CircuitTools.Data;
-using CircuitTools.Dialogs;
+using jalnenex.Dialogs;
 using CircuitTools.Logging;
 using CircuitTools.Project;
-using CircuitTools.projectdb;
+using jalnenex.projectdb;
 using zalrora.Settings;
 using zalrora.UI;
 using zalrora.UI.Events;

@@ -3,7 +3,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using CircuitTools.Dialogs;
+using jalnenex.Dialogs;
 using CircuitTools.Logging;
 using CircuitTools.Project;
 using zalrora.Helpers;

@@ -316,7 +316,7 @@ public partial class Commands
                             }
                         }
 
-                        CircuitTools.Dialogs.JalnenexProgressDialog progressDialog = new CircuitTools.Dialogs.JalnenexProgressDialog();
+                        jalnenex.Dialogs.JalnenexProgressDialog progressDialog = new jalnenex.Dialogs.JalnenexProgressDialog();
                         try
                         {
                             progressDialog.Show();

@@ -10,7 +10,7 @@ using CircuitTools;
 using CircuitTools.Data;
 using CircuitTools.Logging;
 using CircuitTools.Project;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using SytaRa.Licensing;
 using SytaRa.Logging;
 using AlriMex.EntityCache.Core;

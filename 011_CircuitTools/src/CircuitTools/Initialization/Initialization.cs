@@ -1,8 +1,8 @@
 using CircuitTools.WPF_Controls;
-using CircuitTools.SQL;
-using CircuitTools.projectdb;
-using CircuitTools.workingdb;
-using CircuitTools.master.Classes;
+using jalnenex.SQL;
+using jalnenex.projectdb;
+using jalnenex.workingdb;
+using jalnenex.master.Classes;
 using Autodesk.AutoCAD.Runtime;
 using SytaRa.DependencyInjection;
 using AlriMex.EntityCache.Configuration;
@@ -659,7 +659,7 @@ namespace CircuitTools.Initialization
 		/// </summary>
 		private void InitializeUIHelpers()
 		{
-			global::CircuitTools.master.Classes.ThemeHelper.EnsureApplicationExists();
+			global::jalnenex.master.Classes.ThemeHelper.EnsureApplicationExists();
 			StyleManager.ApplicationTheme = new GreenTheme();
 		}
 

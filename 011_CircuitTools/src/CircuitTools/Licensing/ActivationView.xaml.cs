@@ -1,4 +1,3 @@
-using SytaRa.DocumentHelper;
 using SytaRa.Licensing;
 using SytaRa.Logging;
 using LicenseSpring;

@@ -8,12 +8,12 @@ using System.Threading.Tasks;
 using System.Windows;
 using Autodesk.AutoCAD.DatabaseServices;
 using CircuitTools.Data;
-using CircuitTools.Dialogs;
-using CircuitTools.MessagePack;
-using CircuitTools.MessagePack.Data;
-using CircuitTools.projectdb;
-using CircuitTools.SQL;
-using CircuitTools.workingdb;
+using jalnenex.Dialogs;
+using jalnenex.MessagePack;
+using jalnenex.MessagePack.Data;
+using jalnenex.projectdb;
+using jalnenex.SQL;
+using jalnenex.workingdb;
 using CircuitTools.WPF_Controls;
 using zalrora.Settings;
 using AlriMex;
@@ -1307,7 +1307,7 @@ namespace CircuitTools.Project
 
                 if (workingDbModel.ProjectInfos.FirstOrDefault() == null)
                 {
-                    workingDbModel.ProjectInfos.Add(new CircuitTools.workingdb.ProjectInfo()
+                    workingDbModel.ProjectInfos.Add(new jalnenex.workingdb.ProjectInfo()
                     {
                         ProjectId = System.Guid.NewGuid(),
                         ProjectCreatedDate = System.DateTime.Now,

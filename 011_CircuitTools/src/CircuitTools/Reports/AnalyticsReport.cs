@@ -1,7 +1,7 @@
 using System;
 using System.IO;
-using CircuitTools.projectdb;
-using CircuitTools.workingdb;
+using jalnenex.projectdb;
+using jalnenex.workingdb;
 using SytaRa;
 using SytaRa.AsyncTasks.Utils;
 using BelveTix.Data.Interfaces;

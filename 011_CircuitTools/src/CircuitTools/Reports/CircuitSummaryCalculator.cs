@@ -1,7 +1,4 @@
 using System;
-using CircuitTools.Data.Services;
-using CircuitTools.Data.Model;
-using CircuitTools.Data.Model.ExtendedModels;
 
 namespace CircuitTools.Reports
 {

@@ -1,8 +1,6 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
-using CircuitTools.command;
-using CircuitTools.UI.ViewModels.MainFormViewModels;
 using AlriMex.Assistant.Contract;
 
 namespace CircuitTools.WPF_Controls

@@ -5,10 +5,10 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using CircuitTools.Data;
-using CircuitTools.Dialogs;
+using jalnenex.Dialogs;
 using CircuitTools.Project;
 using CircuitTools.Commands.Resources;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using zalrora.UI;
 using zalrora.UI.Events;
 using zalrora.Helpers;
@@ -1074,7 +1074,7 @@ namespace CircuitTools.WPF_Controls
                 if (DrawingId != Guid.Empty)
                     {
                     using (WorkingDbModel workingData =
-                           new WorkingDbModel(CircuitTools.projectdb.WorkingDataHelper
+                           new WorkingDbModel(jalnenex.projectdb.WorkingDataHelper
                                .CreateWorkingConnectionOptions(
                                    AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                         {
@@ -1197,7 +1197,7 @@ namespace CircuitTools.WPF_Controls
                 }
 
             using (WorkingDbModel workingData =
-                   new WorkingDbModel(CircuitTools.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(
+                   new WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(
                        AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                 {
                 DatabaseTimeoutConfig.SetContextTimeout(workingData, TimeoutType.Query);

@@ -1,8 +1,8 @@
 using SytaRa.Logging;
 using CircuitTools.Attributes;
 using CircuitTools.Data;
-using CircuitTools.projectdb;
-using CircuitTools.workingdb;
+using jalnenex.projectdb;
+using jalnenex.workingdb;
 using zalrora.Helpers;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Generic;
@@ -37,7 +37,7 @@ namespace CircuitTools.WPF_Forms
                 }
                 else
                 {
-                    using (var OM = new CircuitTools.workingdb.WorkingDbModel(projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
+                    using (var OM = new jalnenex.workingdb.WorkingDbModel(projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                     {
                         CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(OM, CircuitTools.Data.TimeoutType.RouteOperation);
                         OM.CustomPropertiesTables.Load();
@@ -83,7 +83,7 @@ namespace CircuitTools.WPF_Forms
         {
             try
             {
-                using (var OM = new CircuitTools.workingdb.WorkingDbModel(projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
+                using (var OM = new jalnenex.workingdb.WorkingDbModel(projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                 {
                     CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(OM, CircuitTools.Data.TimeoutType.QueryExecution);
                     // Entities and devices are loaded first so the EntitiesTable and DeviceTable

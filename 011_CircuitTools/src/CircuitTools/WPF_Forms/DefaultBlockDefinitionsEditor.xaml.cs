@@ -15,7 +15,7 @@ using Microsoft.EntityFrameworkCore;
 
 using zalrora.Helpers;
 using AlriMex;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using CircuitTools.BlockView;
 
 
@@ -116,7 +116,7 @@ namespace CircuitTools.WPF_Forms
 
                 // The working database context is opened even when no drawing is active. The grid
                 // and the Save and Remove buttons depend on it.
-                db = new WorkingDbModel(CircuitTools.projectdb.WorkingDataHelper
+                db = new WorkingDbModel(jalnenex.projectdb.WorkingDataHelper
                     .CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
                 CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(db, CircuitTools.Data.TimeoutType.LongRunning);
                 db.DefaultBlockDefinitions.Load();

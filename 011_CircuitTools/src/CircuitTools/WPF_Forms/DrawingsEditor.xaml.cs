@@ -5,13 +5,13 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using zalrora.Helpers;
-using CircuitTools.workingdb;
+using jalnenex.workingdb;
 using Microsoft.EntityFrameworkCore;
 using CircuitTools.Project;
-using CircuitTools.projectdb;
+using jalnenex.projectdb;
 using zalrora.UI.Events;
 using CircuitTools.Data;
-using CircuitTools.SQL;
+using jalnenex.SQL;
 using AlriMex.Infrastructure.Database;
 
 namespace CircuitTools.WPF_Forms

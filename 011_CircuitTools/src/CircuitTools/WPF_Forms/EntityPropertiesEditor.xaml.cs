@@ -5,10 +5,9 @@ using System.Windows.Controls;
 using System.ComponentModel;
 
 using Application = System.Windows.Application;
-using CircuitTools.dwglayerdb;
 using Microsoft.EntityFrameworkCore;
-using CircuitTools.workingdb;
-using CircuitTools.SQL;
+using jalnenex.workingdb;
+using jalnenex.SQL;
 using CircuitTools;
 using System.Windows.Documents;
 using zalrora.Helpers;
@@ -111,6 +110,20 @@ namespace CircuitTools.WPF_Forms
             }
         }
 
+        private void LOADEDWINDOW_Loaded(object a, RoutedEventArgs b)
+        {
+            // Skipped in the designer, where no working database can be opened.
+            if (DesignerProperties.GetIsInDesignMode(this) || SelectedEntity == null)
+                return;
+            dbctx = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
+            dbctx.SetContextTimeout(TimeoutType.Default);
+            // The selected entity's rows fill the local cache; rows added later join the grid through it.
+            dbctx.EntityPropertiesTables
+                .Where(p => p.EntityHandle == SelectedEntity.EntityHandle && p.DrawingId == SelectedEntity.DrawingGuid)
+                .Load();
+            PropertiesGrid.ItemsSource = dbctx.EntityPropertiesTables.Local.ToObservableCollection();
+        }
+
         private void LOADEDWINDOW_Unloaded(object a, RoutedEventArgs b)
         {
             dbctx?.Dispose();
@@ -121,7 +134,7 @@ namespace CircuitTools.WPF_Forms
         {
             // SelectedEntity must be set before Add is used. The new row is tied to that entity's
             // handle and drawing, with placeholder name and value text for the user to overwrite.
-            CircuitTools.workingdb.EntityPropertiesTable newProperty = new EntityPropertiesTable
+            jalnenex.workingdb.EntityPropertiesTable newProperty = new EntityPropertiesTable
             {
                 EntityPropertyId = Guid.NewGuid(),
                 EntityHandle = this.SelectedEntity.EntityHandle,

@@ -30,7 +30,7 @@ namespace CircuitTools.WPF_Forms
     /// </summary>
     public partial class MasterBlockDefinitionsEditor : Window
     {
-        private CircuitTools.serverdb.Data.ServerDataMdfContext _serverDataMdfContext;
+        private jalnenex.serverdb.Data.ServerDataMdfContext _serverDataMdfContext;
         private bool _isConnected;
         public static readonly DependencyProperty IsReadOnlyProperty =
             DependencyProperty.Register("IsReadOnly", typeof(bool), typeof(MasterBlockDefinitionsEditor), new PropertyMetadata(false));
@@ -62,7 +62,7 @@ namespace CircuitTools.WPF_Forms
 
         internal string GetConnectionText()
         {
-            var currentServerComboBoxRecord = CircuitTools.master.ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer;
+            var currentServerComboBoxRecord = jalnenex.master.ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer;
             return GetIsConnected() && currentServerComboBoxRecord != null ? $@"Server: {currentServerComboBoxRecord.ServerName}\{currentServerComboBoxRecord.DatabaseName}" : @"No Server Selected";
         }
 
@@ -72,7 +72,7 @@ namespace CircuitTools.WPF_Forms
         {
             if (DesignerProperties.GetIsInDesignMode(this)) return;
 
-            using (var dlg = new CircuitTools.Dialogs.JalnenexProgressDialog())
+            using (var dlg = new jalnenex.Dialogs.JalnenexProgressDialog())
             {
                 try
                 {
@@ -92,10 +92,10 @@ namespace CircuitTools.WPF_Forms
                         dlg.Title = "Master Block Defs Editor";
                         dlg.ShowTimeRemaining = false;
 
-                        var x = CircuitTools.master.ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer;
+                        var x = jalnenex.master.ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer;
 
-                        _serverDataMdfContext = new CircuitTools.serverdb.Data.ServerDataMdfContext(
-                         CircuitTools.serverdb.ServerConnectionHelper.CreateServerConnectionOptions(x.ServerName, x.DatabaseName, x.AuthConnectionType == CircuitTools.master.Enums.ConnectionTypeEnum.Credentials, x.UserName, x.Password));
+                        _serverDataMdfContext = new jalnenex.serverdb.Data.ServerDataMdfContext(
+                         jalnenex.serverdb.ServerConnectionHelper.CreateServerConnectionOptions(x.ServerName, x.DatabaseName, x.AuthConnectionType == jalnenex.master.Enums.ConnectionTypeEnum.Credentials, x.UserName, x.Password));
 
                         var appliedMigrations = _serverDataMdfContext.Database.GetAppliedMigrations();
                         var pendingMigrations = _serverDataMdfContext.Database.GetPendingMigrations();
@@ -170,7 +170,7 @@ namespace CircuitTools.WPF_Forms
                 if (DesignerProperties.GetIsInDesignMode(this)) return;
 
                 this.Topmost = false;
-                new CircuitTools.master.Controls.SQLConnectionControl().ShowDialog();
+                new jalnenex.master.Controls.SQLConnectionControl().ShowDialog();
                 this.Topmost = true;
             }
             catch (Exception ex)
@@ -181,7 +181,7 @@ namespace CircuitTools.WPF_Forms
             {
                 // The test result sets IsReadOnly, which the grid binds to for editing. The
                 // connection is marked as made only if the test call does not throw.
-                IsReadOnly = await CircuitTools.master.ServerDataHelper.TestCurrentServerConnectionAsync(CircuitTools.master.ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer);
+                IsReadOnly = await jalnenex.master.ServerDataHelper.TestCurrentServerConnectionAsync(jalnenex.master.ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer);
                 SetIsConnected(true);
                 await LoadBlockDefsAsync();
             }
@@ -306,7 +306,7 @@ namespace CircuitTools.WPF_Forms
 
             if (zalrora.Helpers.WindowHelper.ShowMessageBox("Delete the selected block definitions?", "Delete Block Definitions", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
             {
-                var toDelete = new List<CircuitTools.serverdb.Models.DefaultBlockDefinition>();
+                var toDelete = new List<jalnenex.serverdb.Models.DefaultBlockDefinition>();
                 var blocksInUse = new StringBuilder();
 
                 // All device rows are loaded so that each selected definition can be checked
@@ -314,7 +314,7 @@ namespace CircuitTools.WPF_Forms
                 _serverDataMdfContext.DeviceTables.Load();
                 var devices = _serverDataMdfContext.DeviceTables.Local;
 
-                foreach (CircuitTools.serverdb.Models.DefaultBlockDefinition blockDef in definitionGrid.SelectedItems)
+                foreach (jalnenex.serverdb.Models.DefaultBlockDefinition blockDef in definitionGrid.SelectedItems)
                 {
                     // A definition that a device still names is kept and listed for the user; only
                     // unused ones are removed.
@@ -423,7 +423,7 @@ namespace CircuitTools.WPF_Forms
                     }
                     else
                     {
-                        var blockDef = new CircuitTools.serverdb.Models.DefaultBlockDefinition();
+                        var blockDef = new jalnenex.serverdb.Models.DefaultBlockDefinition();
                         blockDef.BlockId = Guid.NewGuid();
                         blockDef.BlockName = kvp.Key;
                         var blockBytes = ExportBlockBytes(kvp.Key);
@@ -531,7 +531,7 @@ namespace CircuitTools.WPF_Forms
 
                 try
                 {
-                    IsReadOnly = await CircuitTools.master.ServerDataHelper.TestCurrentServerConnectionAsync(CircuitTools.master.ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer);
+                    IsReadOnly = await jalnenex.master.ServerDataHelper.TestCurrentServerConnectionAsync(jalnenex.master.ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer);
                     SetIsConnected(true);
                     await LoadBlockDefsAsync();
                 }

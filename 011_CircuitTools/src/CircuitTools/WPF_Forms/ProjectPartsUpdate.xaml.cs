@@ -6,23 +6,22 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using CircuitTools.master;
-using CircuitTools.master.Controls;
-using CircuitTools.master.Enums;
-using CircuitTools.projectdb;
-using CircuitTools.serverdb;
-using CircuitTools.serverdb.Data;
-using CircuitTools.serverdb.Models;
-using CircuitTools.SQL;
-using CircuitTools.workingdb;
-using amtsdata;
+using jalnenex.master;
+using jalnenex.master.Controls;
+using jalnenex.master.Enums;
+using jalnenex.projectdb;
+using jalnenex.serverdb;
+using jalnenex.serverdb.Data;
+using jalnenex.serverdb.Models;
+using jalnenex.SQL;
+using jalnenex.workingdb;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.VisualBasic;
 using SytaRa.Licensing;
 using zalrora.Helpers;
 using zalrora.UI.Events;
 using CircuitTools.Data;
-using Template = CircuitTools.serverdb.Models.Template;
+using Template = jalnenex.serverdb.Models.Template;
 
 namespace CircuitTools.WPF_Forms
 {
@@ -71,7 +70,7 @@ new PropertyMetadata(default(bool)));
                         workingDbModel.Templates.Load();
                         // Templates already in the working project database start out selected;
                         // ids found only in the project are ignored.
-                        foreach (CircuitTools.workingdb.Template item in workingDbModel.Templates.ToList())
+                        foreach (jalnenex.workingdb.Template item in workingDbModel.Templates.ToList())
                         {
                             Template val = context.Templates.FirstOrDefault((Template t) => t.TemplateId == item.TemplateId);
                             if (val != null)
