@@ -25,6 +25,17 @@ namespace W3
       }
     }
 
+    /// <summary>Copies the items into the array, from its start, and returns the array.</summary>
+    internal static T[] si<T>(IEnumerable<T> items, T[] array)
+    {
+      int i = 0;
+      foreach (T item in items)
+      {
+        array[i++] = item;
+      }
+      return array;
+    }
+
     /// <summary>Adds all items to the end of the list.</summary>
     internal static void jO<T>(YList<T> target, IEnumerable<T> items) => target.AddAll(items);
   }
@@ -204,7 +215,7 @@ namespace W3
   }
 
   /// <summary>Sets and reads an edge's path.</summary>
-  internal static class rXAg
+  internal static partial class rXAg
   {
     /// <summary>The points of the edge's path: its source port, its bends and its target port.</summary>
     internal static PointD[] JXAN(Edge edge)
@@ -216,6 +227,16 @@ namespace W3
       }
       points.Add(edge.TargetPortLocation);
       return points.ToArray();
+    }
+
+    /// <summary>Adds a bend at the end of the edge's bends.</summary>
+    internal static void sXA3(Edge edge, double x, double y) => edge.AddBend(x, y);
+
+    /// <summary>The first segment of the edge's path.</summary>
+    internal static LineSegment RXAR(Edge edge)
+    {
+      PointD[] points = JXAN(edge);
+      return new LineSegment(points[0], points[1]);
     }
 
     /// <summary>The points of the edge's path as a list.</summary>

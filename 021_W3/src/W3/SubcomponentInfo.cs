@@ -257,7 +257,7 @@ namespace W3
 
             // Bounds are taken over all nodes and edges of the graph passed in, so that graph
             // should hold only this content when the method is called.
-            RectD contentBounds = MDz.rjL(toplevelGraph, toplevelGraph.Nodes, toplevelGraph.Edges, true, true, true);
+            RectD contentBounds = zaldaNia.Layout.Graph.LayoutGraphUtilities.GetBounds(toplevelGraph, toplevelGraph.Nodes, toplevelGraph.Edges, true, true, true);
             double repX, repY;
             if (orientation == LayoutOrientation.TopToBottom || orientation == LayoutOrientation.BottomToTop)
             {
@@ -327,7 +327,7 @@ namespace W3
                 // also local endpoints of the edges that are connected to the representative node
                 MoveBends(refPosDX, refPosDY);
             }
-            contentBounds = MDz.rjL(toplevelGraph, toplevelGraph.Nodes, toplevelGraph.Edges, true, true, true);
+            contentBounds = zaldaNia.Layout.Graph.LayoutGraphUtilities.GetBounds(toplevelGraph, toplevelGraph.Nodes, toplevelGraph.Edges, true, true, true);
             representativePosition = new PointD(layoutReferenceNode.Layout.X, layoutReferenceNode.Layout.Y);
         }
 

@@ -914,7 +914,7 @@ namespace W3
       {
         // The bounds are computed from all nodes and edges of the graph, not from the given
         // children.
-        RectD innerNodeBounds = MDz.rjL(graph, graph.Nodes, graph.Edges, false, false, true);
+        RectD innerNodeBounds = zaldaNia.Layout.Graph.LayoutGraphUtilities.GetBounds(graph, graph.Nodes, graph.Edges, false, false, true);
         return lWdJ.oWWd(
             graph,
             groupNode,

@@ -467,7 +467,7 @@ namespace W3
 		{
 			if (obY == null && Tb5.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.c7xX) != null)
 			{
-				RectD rectD = MDz.rjL(Tb5, Tb5.Nodes, Tb5.Edges, true, true, true);
+				RectD rectD = zaldaNia.Layout.Graph.LayoutGraphUtilities.GetBounds(Tb5, Tb5.Nodes, Tb5.Edges, true, true, true);
 				return new double[2]
 				{
 					rectD.Y,

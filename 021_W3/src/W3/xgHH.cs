@@ -745,7 +745,7 @@ namespace W3
                         graph.Remove(rowLineNodes[i]);
                     }
 
-                    var bounds = MDz.rjL(graph, graph.Nodes, graph.Edges, true, true, false);
+                    var bounds = zaldaNia.Layout.Graph.LayoutGraphUtilities.GetBounds(graph, graph.Nodes, graph.Edges, true, true, false);
                     {
                         var firstColumn = support.columns[0];
                         var end = firstColumn.Position + firstColumn.Width;

@@ -55,10 +55,46 @@ namespace W3
     /// <summary>Whether the point lies in the rectangle, borders included.</summary>
     internal static bool xD3(IRectangle r, IPoint p) => dDA(r.X, r.Y, r.Width, r.Height, p.X, p.Y);
 
+    /// <summary>Whether the point (x, y) lies in the rectangle, borders included.</summary>
+    internal static bool SDE(IRectangle r, double x, double y) => dDA(r.X, r.Y, r.Width, r.Height, x, y);
+
+    /// <summary>Whether the segment meets the oriented rectangle grown by eps on every side.</summary>
+    internal static bool ISq(IOrientedRectangle r, LineSegment segment, double eps)
+    {
+      PointD a = segment.FirstEndPoint, b = segment.SecondEndPoint;
+      if (PDL(r, a, eps) || PDL(r, b, eps))
+      {
+        return true;
+      }
+      PointD[] corners = RD5(r);
+      for (int i = 0; i < 4; i++)
+      {
+        if (GeometryUtilities.LinesIntersect(a, b, corners[i], corners[(i + 1) % 4]))
+        {
+          return true;
+        }
+      }
+      return false;
+    }
+
+    /// <summary>Gives the rectangle the up vector, keeping its center.</summary>
+    internal static void bDg(OrientedRectangle r, double upX, double upY)
+    {
+      PointD center = r.GetCenter();
+      r.SetUpVector(upX, upY);
+      r.SetCenter(center.X, center.Y);
+    }
+
     /// <summary>Whether the point (px, py) lies in the rectangle (x, y, w, h), borders included.</summary>
     internal static bool dDA(double x, double y, double w, double h, double px, double py)
     {
       return px >= x && py >= y && px <= x + w && py <= y + h;
+    }
+
+    /// <summary>Whether the two rectangles overlap with some area; touching borders do not count.</summary>
+    internal static bool yS6(RectD a, RectD b)
+    {
+      return a.X < b.GetMaxX() && b.X < a.GetMaxX() && a.Y < b.GetMaxY() && b.Y < a.GetMaxY();
     }
 
     /// <summary>Whether the two rectangles overlap or touch.</summary>

@@ -132,7 +132,7 @@ namespace zaldaNia.Layout.Grouping
                     }
                 }
 
-                bounds = MDz.rjL(graph, children, e1, considerNodeLabels, considerEdgeLabels, considerNodeMargins);
+                bounds = zaldaNia.Layout.Graph.LayoutGraphUtilities.GetBounds(graph, children, e1, considerNodeLabels, considerEdgeLabels, considerNodeMargins);
             }
 
             bounds = AddPadding(graph, groupNode, bounds);

@@ -766,7 +766,7 @@ namespace zaldaNia.Layout.Multipage
         return true;
       }
 
-      RectD rectangle = MDz.rjL(graph, graph.Nodes, graph.Edges, true, true, false);
+      RectD rectangle = zaldaNia.Layout.Graph.LayoutGraphUtilities.GetBounds(graph, graph.Nodes, graph.Edges, true, true, false);
       // The measured bounds are cached so later GetBounds calls need not measure again.
       boundsCache[graph] = rectangle;
       return rectangle.Width <= maximumPageSize.Width && rectangle.Height <= maximumPageSize.Height;
@@ -1021,7 +1021,7 @@ namespace zaldaNia.Layout.Multipage
     {
       if (!boundsCache.TryGetValue(graph, out RectD bounds))
       {
-        bounds = MDz.rjL(graph, graph.Nodes, graph.Edges, true, true, false);
+        bounds = zaldaNia.Layout.Graph.LayoutGraphUtilities.GetBounds(graph, graph.Nodes, graph.Edges, true, true, false);
         boundsCache[graph] = bounds;
       }
 
@@ -1793,7 +1793,7 @@ namespace zaldaNia.Layout.Multipage
           }
         }
       }
-      return MDz.rjL(graph, nodes.ToArray(), edges.ToArray(), true, true, false);
+      return zaldaNia.Layout.Graph.LayoutGraphUtilities.GetBounds(graph, nodes.ToArray(), edges.ToArray(), true, true, false);
     }
 
     /// <summary>

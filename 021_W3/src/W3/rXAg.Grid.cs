@@ -1,0 +1,33 @@
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Grid;
+
+namespace W3
+{
+  internal static partial class rXAg
+  {
+    /// <summary>
+    /// The layout grid of the graph: the grid of the first node that has a cell in one, or null
+    /// when no node has.
+    /// </summary>
+    internal static LayoutGrid oXAo(LayoutGraph graph)
+    {
+      var cells = graph.Context.GetItemData(LayoutGrid.LayoutGridCellDescriptorDataKey);
+      if (cells == null)
+      {
+        return null;
+      }
+      foreach (Node node in graph.Nodes)
+      {
+        LayoutGrid grid = cells[node]?.LayoutGrid;
+        if (grid != null)
+        {
+          return grid;
+        }
+      }
+      return null;
+    }
+
+    /// <summary>Whether the graph's nodes are placed in a layout grid.</summary>
+    internal static bool DXAO(LayoutGraph graph) => oXAo(graph) != null;
+  }
+}
