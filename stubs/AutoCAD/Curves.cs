@@ -412,22 +412,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        private Polyline Piece(double from, double to)
-        {
-            var pl = (Polyline)Clone(); pl._v = new List<Vertex>(); pl._closed = false;
-            var inv = Ecs.Inverse();
-            Point2d P(double prm) { var p = GetPointAtParameter(prm).TransformBy(inv); return new Point2d(p.X, p.Y); }
-            double BulgeOf(int seg, double a, double b) => _v[seg].Bulge == 0 ? 0 : Math.Tan(Math.Atan(_v[seg].Bulge) * (b - a));
-            var stops = new List<double> { from };
-            for (int i = (int)Math.Floor(from) + 1; i < to; i++) stops.Add(i);
-            stops.Add(to);
-            for (int k = 0; k < stops.Count; k++)
-            {
-                var bulge = k < stops.Count - 1 ? BulgeOf(Math.Min((int)Math.Floor(stops[k] + 1e-12), SegmentCount - 1), stops[k], stops[k + 1]) : 0;
-                pl._v.Add(new Vertex { P = P(stops[k]), Bulge = bulge });
-            }
-            return pl;
-        }
     }
 
     public class Ray : Curve

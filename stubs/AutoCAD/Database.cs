@@ -47,9 +47,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public AnnotationScale Cannoscale { get; set; } = new() { Name = "1:1", PaperUnits = 1, DrawingUnits = 1 };
         public event DatabaseIOEventHandler BeginSave;
 
-        public event ObjectEventHandler ObjectAppended;
-        public event ObjectEventHandler ObjectModified;
-        public event ObjectErasedEventHandler ObjectErased;
 
         private void BuildDefaultDrawing()
         {
@@ -93,7 +90,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             obj.OwnerId = ownerId;
             obj.IsNewObject = true;
             obj.OnAddedToDatabase();
-            ObjectAppended?.Invoke(this, new ObjectEventArgs(obj));
             return obj.ObjectId;
         }
 
@@ -105,8 +101,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _byHandle.Remove(obj.Slot.Handle.Value);
         }
 
-        internal void RaiseModified(DBObject obj) => ObjectModified?.Invoke(this, new ObjectEventArgs(obj));
-        internal void RaiseErased(DBObject obj, bool erased) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(obj, erased));
 
         internal DBObject Open(ObjectId id, OpenMode mode, bool openErased)
         {
@@ -244,20 +238,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Scale => DrawingUnits == 0 ? 0 : PaperUnits / DrawingUnits;
     }
 
-    public delegate void ObjectEventHandler(object sender, ObjectEventArgs e);
-    public delegate void ObjectErasedEventHandler(object sender, ObjectErasedEventArgs e);
-
-    public class ObjectEventArgs : EventArgs
-    {
-        public ObjectEventArgs(DBObject dbObject) { DBObject = dbObject; }
-        public DBObject DBObject { get; }
-    }
-
-    public class ObjectErasedEventArgs : ObjectEventArgs
-    {
-        public ObjectErasedEventArgs(DBObject dbObject, bool erased) : base(dbObject) { Erased = erased; }
-        public bool Erased { get; }
-    }
 
     public class TransactionManager : RXObject
     {
@@ -331,11 +311,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 parent._added.AddRange(_added);
                 foreach (var o in _opened) { parent._opened.Add(o); o.OpenedBy = parent; }
             }
-            else
-            {
-                foreach (var o in _undo.Keys) o.Database?.RaiseModified(o);
-                Close();
-            }
+            else Close();
             TransactionManager.End(this);
         }
 
@@ -439,7 +415,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (IsErased == erasing) return;
             if (Slot != null) (OpenedBy ?? Database.TransactionManager.TopTransaction)?.RecordForUndo(this);
             IsErased = erasing;
-            Database?.RaiseErased(this, erasing);
         }
 
         public void CreateExtensionDictionary()

@@ -10,13 +10,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     {
         public virtual ObjectId Id => ObjectId.Null;
         public virtual Extents3d? Bounds => null;
-
-        /// <summary>Lets drawable overrules of the object's class draw it, then the object itself.</summary>
-        internal bool DrawThrough(WorldDraw wd)
-        {
-            foreach (var rule in Overrule.For<DrawableOverrule>(this)) return rule.WorldDraw(this, wd);
-            return true;
-        }
     }
 
     public enum ArcType { ArcSimple = 0 }
@@ -81,7 +74,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public static TransientManager CurrentTransientManager { get; } = new();
         public bool AddTransient(Drawable drawable, TransientDrawingMode mode, int subDrawingMode, IntegerCollection viewportNumbers) { _items.Add(drawable); return true; }
         public bool EraseTransient(Drawable drawable, IntegerCollection viewportNumbers) => _items.Remove(drawable);
-        internal int Count => _items.Count;
     }
 
     public class VisualStyle

@@ -151,17 +151,16 @@ namespace Autodesk.AutoCAD.Runtime
                     .Select(r => (T)r.Rule).ToList();
         }
 
-        internal string XDataFilter { get; private set; }
-        internal string ExtensionDictionaryEntryFilter { get; private set; }
-        internal bool CustomFilter { get; private set; }
-        public void SetExtensionDictionaryEntryFilter(string entryName) => ExtensionDictionaryEntryFilter = entryName;
+        private string _extensionDictionaryEntryFilter;
 
-        /// <summary>Applies the filters set on this overrule; a custom filter defers to the override.</summary>
-        public virtual bool IsApplicable(RXObject overruledSubject) => FilterHook?.Invoke(this, overruledSubject) ?? true;
+        /// <summary>Applies the overrule only to objects whose extension dictionary holds the entry.</summary>
+        public void SetExtensionDictionaryEntryFilter(string entryName) => _extensionDictionaryEntryFilter = entryName;
 
-        internal bool IsApplicable(object subject) => subject is RXObject rx ? IsApplicable(rx) : true;
+        public virtual bool IsApplicable(RXObject overruledSubject) =>
+            _extensionDictionaryEntryFilter == null
+            || overruledSubject is DatabaseServices.DBObject o && o.ExtensionDictionary.IsValid && !o.ExtensionDictionary.IsErased
+               && ((DatabaseServices.DBDictionary)o.ExtensionDictionary.Slot.Object).Contains(_extensionDictionaryEntryFilter);
 
-        /// <summary>Set by the database layer: checks the XData and extension dictionary filters.</summary>
-        internal static Func<Overrule, RXObject, bool> FilterHook;
+        private bool IsApplicable(object subject) => subject is not RXObject rx || IsApplicable(rx);
     }
 }
