@@ -76,9 +76,10 @@ namespace jalnenex.master
         public string LocalDataDirectory => LocalDbFileDirectoryName();
 
         /// <summary>
-        /// The name of the central default server in the previous-servers list.
+        /// The name of the central default server in the previous-servers list. The
+        /// JALNENEX_CENTRAL_SERVER environment setting, where set, names the server instead.
         /// </summary>
-        public static string CyvenoServerName = @"10.30.100.18\SQLCADGEN";
+        public static string CyvenoServerName = Environment.GetEnvironmentVariable( "JALNENEX_CENTRAL_SERVER" ) ?? @"10.30.100.18\SQLCADGEN";
 
 
         /// <summary>
