@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.Colors
 {
-    public enum ColorMethod { ByBlock = 0xC0, ByLayer = 0xC1, ByColor = 0xC2, ByAci = 0xC3, ByPen = 0xC4, Foreground = 0xC5, None = 0xC8 }
+    public enum ColorMethod { ByBlock = 0xC0, ByLayer = 0xC1, ByColor = 0xC2, ByAci = 0xC3, Foreground = 0xC5, None = 0xC8 }
 
     public sealed class Color
     {
@@ -16,10 +16,8 @@ namespace Autodesk.AutoCAD.Colors
         public byte Blue { get; }
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
         public bool IsByColor => ColorMethod == ColorMethod.ByColor;
         public string ColorNameForDisplay => IsByLayer ? "ByLayer" : IsByBlock ? "ByBlock" : IsByColor ? $"{Red},{Green},{Blue}" : ColorIndex.ToString();
-        public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(Red, Green, Blue);
 
         public static Color FromColorIndex(ColorMethod colorMethod, short colorIndex) => colorMethod switch
         {
@@ -30,6 +28,13 @@ namespace Autodesk.AutoCAD.Colors
 
         public static Color FromRgb(byte red, byte green, byte blue) => new(ColorMethod.ByColor, 0, red, green, blue);
         public static Color FromColor(System.Drawing.Color color) => FromRgb(color.R, color.G, color.B);
+
+        /// <summary>Any colour value with R, G and B bytes (the callers pass WPF colours too).</summary>
+        public static Color FromColor<T>(T color) where T : struct
+        {
+            byte Part(string name) => (byte)typeof(T).GetProperty(name).GetValue(color);
+            return FromRgb(Part("R"), Part("G"), Part("B"));
+        }
         public override string ToString() => ColorNameForDisplay;
         public override bool Equals(object obj) => obj is Color c && c.ColorMethod == ColorMethod && c.ColorIndex == ColorIndex && c.Red == Red && c.Green == Green && c.Blue == Blue;
         public override int GetHashCode() => HashCode.Combine(ColorMethod, ColorIndex, Red, Green, Blue);
@@ -41,11 +46,5 @@ namespace Autodesk.AutoCAD.Colors
         public byte Alpha { get; }
         public bool IsByAlpha { get; }
         public bool IsByLayer => !IsByAlpha;
-    }
-
-    public struct EntityColor
-    {
-        public EntityColor(short colorIndex) { ColorIndex = colorIndex; }
-        public short ColorIndex { get; }
     }
 }

@@ -10,8 +10,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         TopLeft = 1, TopCenter = 2, TopRight = 3, MiddleLeft = 4, MiddleCenter = 5, MiddleRight = 6,
         BottomLeft = 7, BottomCenter = 8, BottomRight = 9,
-        BaseLeft = 10, BaseCenter = 11, BaseRight = 12, BaseAlign = 13, BottomAlign = 14, MiddleAlign = 15,
-        TopAlign = 16, BaseFit = 17, BottomFit = 18, MiddleFit = 19, TopFit = 20, BaseMid = 21, BottomMid = 22, MiddleMid = 23, TopMid = 24,
+        BaseLeft = 10, BaseCenter = 11, BaseRight = 12, BaseAlign = 13, BaseFit = 17, MiddleMid = 23
     }
 
     public enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextRight = 2, TextAlign = 3, TextMid = 4, TextFit = 5 }
@@ -32,10 +31,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TextHorizontalMode HorizontalMode { get; set; }
         public TextVerticalMode VerticalMode { get; set; }
         public ObjectId TextStyleId { get; set; }
-        public string TextStyleName => TextStyleId.IsValid ? ((TextStyleTableRecord)TextStyleId.Slot.Object).Name : "Standard";
-        public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
-        public bool IsMirroredInX { get; set; }
-        public bool IsMirroredInY { get; set; }
+        public bool HasFields => false;
+
+        /// <summary>The text with its field codes; the stand-in has no fields, so this is the text.</summary>
+        public string getTextWithFieldCodes() => TextString;
 
         public AttachmentPoint Justify
         {
@@ -73,17 +72,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        /// <summary>Places the text by its alignment point: the position follows from the estimated width.</summary>
-        public void AdjustAlignment(Database alignmentDatabase)
-        {
-            if (IsDefaultAlignment) return;
-            var w = TextWidth();
-            var dx = HorizontalMode switch { TextHorizontalMode.TextCenter or TextHorizontalMode.TextMid => -w / 2, TextHorizontalMode.TextRight => -w, _ => 0 };
-            var dy = VerticalMode switch { TextVerticalMode.TextVerticalMid => -Height / 2, TextVerticalMode.TextTop => -Height, _ => 0 };
-            if (HorizontalMode == TextHorizontalMode.TextMid) dy = -Height / 2;
-            Position = AlignmentPoint + Direction() * dx + Up() * dy;
-        }
-
         internal double TextWidth() => _text.Length * Height * 0.6 * WidthFactor;
         private Vector3d Direction() => Vector3d.XAxis.RotateBy(Rotation, Normal);
         private Vector3d Up() => Vector3d.YAxis.RotateBy(Rotation, Normal);
@@ -103,8 +91,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Normal = Normal.TransformBy(m).GetNormal();
             Rotation = Vector3d.XAxis.TransformBy(Matrix3d.PlaneToWorld(Normal)).GetAngleTo(dir, Normal);
         }
-
-        public override void Explode(DBObjectCollection entitySet) => throw new Runtime.Exception(ErrorStatus.NotApplicable);
     }
 
     public class AttributeDefinition : DBText
@@ -116,8 +102,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Prompt { get; set; } = string.Empty;
         public bool Constant { get; set; }
         public bool Invisible { get; set; }
-        public bool Verifiable { get; set; }
-        public bool Preset { get; set; }
         public bool LockPositionInBlock { get; set; }
         public bool IsMTextAttributeDefinition => false;
     }
@@ -131,12 +115,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Invisible { get; set; }
         public bool IsConstant { get; internal set; }
         public bool LockPositionInBlock { get; set; }
-        public bool IsMTextAttribute => false;
+        public bool IsMTextAttribute { get; set; }
+        public MText MTextAttribute { get; set; }
+
+        /// <summary>Takes the text of the multiline attribute into the attribute.</summary>
+        public void UpdateMTextAttribute()
+        {
+            if (MTextAttribute != null) TextString = MTextAttribute.Contents;
+        }
 
         /// <summary>Copies the definition's text properties, placed by the block reference's transform.</summary>
         public void SetAttributeFromBlock(AttributeDefinition attDef, Matrix3d blkXform)
         {
             Tag = attDef.Tag; TextString = attDef.TextString; Invisible = attDef.Invisible; IsConstant = attDef.Constant;
+            IsMTextAttribute = attDef.IsMTextAttributeDefinition;
             LockPositionInBlock = attDef.LockPositionInBlock;
             Height = attDef.Height; Rotation = attDef.Rotation; WidthFactor = attDef.WidthFactor; Oblique = attDef.Oblique;
             HorizontalMode = attDef.HorizontalMode; VerticalMode = attDef.VerticalMode; TextStyleId = attDef.TextStyleId;
@@ -178,8 +170,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Show { get; internal set; } = true;
         public string Description { get; internal set; } = string.Empty;
         public short PropertyTypeCode => Value switch { double => 1, int => 2, short => 3, string => 4, _ => 0 };
-        public string UnitsType => string.Empty;
-        public object[] GetAllowedValues() => Array.Empty<object>();
     }
 
     public class DynamicBlockReferencePropertyCollection : IEnumerable<DynamicBlockReferenceProperty>
@@ -204,7 +194,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Scale3d ScaleFactors { get; set; } = new Scale3d(1);
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public ObjectId BlockTableRecord { get => _block; set => _block = value; }
-        public ObjectId AnonymousBlockTableRecord => IsDynamicBlock ? _block : ObjectId.Null;
         private BlockTableRecord Record => _block.IsValid ? (BlockTableRecord)_block.Slot.Object : null;
         public string Name => Record?.Name ?? string.Empty;
         public AttributeCollection AttributeCollection => new(this) { Ids = AttributeIds };
@@ -213,8 +202,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId DynamicBlockTableRecord => Record != null && !Record.DynamicSource.IsNull ? Record.DynamicSource : _block;
         public bool IsDynamicBlock => Record != null && (Record.IsDynamicBlock || !Record.DynamicSource.IsNull);
         public DynamicBlockReferencePropertyCollection DynamicBlockReferencePropertyCollection => new(_dynProps);
-        public void ResetBlock() { foreach (var p in _dynProps) p.Value = p.Value; }
-        public void ConvertToStaticBlock() { }
 
         public Matrix3d BlockTransform =>
             Matrix3d.Displacement(Position.GetAsVector())
@@ -253,17 +240,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (id.IsValid && id.Slot.Object is AttributeReference a) a.Transform(m);
         }
 
-        /// <summary>Copies of the block's entities placed by the reference's transform.</summary>
-        public override void Explode(DBObjectCollection entitySet)
-        {
-            var m = BlockTransform;
-            foreach (var e in Record?.Entities() ?? Enumerable.Empty<Entity>())
-            {
-                if (e is AttributeDefinition ad && !ad.Constant) continue;
-                entitySet.Add(e.GetTransformedCopy(m));
-            }
-        }
-
         internal override void CloneOwned(DBObject source, IdMapping map)
         {
             var src = (BlockReference)source;
@@ -278,6 +254,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private string _contents = string.Empty;
         public string Contents { get => _contents; set => _contents = value ?? string.Empty; }
+        public string getMTextWithFieldCodes() => Contents;
         /// <summary>The contents without format codes.</summary>
         public string Text => System.Text.RegularExpressions.Regex.Replace(_contents.Replace("\\P", "\n"), @"\\[A-Za-z][^;\\]*;|[{}]", "");
         public Point3d Location { get; set; }
@@ -320,8 +297,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Solid() { }
         public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3) : this(pointer1, pointer2, pointer3, pointer3) { }
         public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3, Point3d pointer4) { _pts[0] = pointer1; _pts[1] = pointer2; _pts[2] = pointer3; _pts[3] = pointer4; }
-        public Point3d GetPointAt(short index) => _pts[index];
-        public void SetPointAt(short index, Point3d point) => _pts[index] = point;
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         internal override IEnumerable<Point3d> ExtentPoints() => _pts;
         internal override void Transform(Matrix3d m) { for (int i = 0; i < 4; i++) _pts[i] = _pts[i].TransformBy(m); }
@@ -336,32 +311,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void Transform(Matrix3d m) => Position = Position.TransformBy(m);
     }
 
-    /// <summary>A dimension keeps its measured points and its text.</summary>
-    public abstract class Dimension : Entity
-    {
-        public string DimensionText { get; set; } = string.Empty;
-        public Point3d TextPosition { get; set; }
-        public double TextRotation { get; set; }
-        public ObjectId DimensionStyle { get; set; }
-        public ObjectId DimBlockId { get; set; }
-        public abstract double Measurement { get; }
-        internal abstract Point3d[] Points { get; set; }
-        internal override IEnumerable<Point3d> ExtentPoints() => Points.Append(TextPosition);
-        internal override void Transform(Matrix3d m) { Points = Points.Select(p => p.TransformBy(m)).ToArray(); TextPosition = TextPosition.TransformBy(m); }
-    }
-
-    public class AlignedDimension : Dimension
-    {
-        public AlignedDimension() { }
-        public AlignedDimension(Point3d xLine1Point, Point3d xLine2Point, Point3d dimLinePoint, string dimText, ObjectId dimStyle)
-        { XLine1Point = xLine1Point; XLine2Point = xLine2Point; DimLinePoint = dimLinePoint; DimensionText = dimText ?? string.Empty; DimensionStyle = dimStyle; }
-        public Point3d XLine1Point { get; set; }
-        public Point3d XLine2Point { get; set; }
-        public Point3d DimLinePoint { get; set; }
-        public override double Measurement => XLine1Point.DistanceTo(XLine2Point);
-        internal override Point3d[] Points { get => new[] { XLine1Point, XLine2Point, DimLinePoint }; set { XLine1Point = value[0]; XLine2Point = value[1]; DimLinePoint = value[2]; } }
-    }
-
     public class Viewport : Entity
     {
         public Point3d CenterPoint { get; set; }
@@ -371,14 +320,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double ViewHeight { get; set; } = 1;
         public Point3d ViewTarget { get; set; }
         public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
-        public double TwistAngle { get; set; }
         public double CustomScale { get => ViewHeight == 0 ? 0 : Height / ViewHeight; set { if (value != 0) ViewHeight = Height / value; } }
         public int Number { get; internal set; } = 2;
         public bool On { get; set; } = true;
         public bool Locked { get; set; }
-        public bool NonRectClipOn { get; set; }
-        public ObjectId NonRectClipEntityId { get; set; }
-        public void UpdateDisplay() { }
 
         internal override IEnumerable<Point3d> ExtentPoints() => Width == 0 && Height == 0 ? Array.Empty<Point3d>() : new[]
         {
@@ -394,7 +339,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int TabOrder { get; set; }
         public bool ModelType { get; set; }
         public ObjectId BlockTableRecordId { get; set; }
-        public bool TabSelected => LayoutManager.Current.CurrentLayout == LayoutName;
         public Point2d LimitsMin { get; set; }
         public Point2d LimitsMax { get; set; } = new Point2d(12, 9);
         public Extents3d Extents => BlockTableRecordId.IsValid
@@ -423,7 +367,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public int LayoutCount => Layouts.Count;
-        public bool LayoutExists(string name) => Layouts.Contains(name);
         public ObjectId GetLayoutId(string name) => Layouts.Contains(name) ? Layouts.GetAt(name) : ObjectId.Null;
 
         public void SetCurrentLayoutId(ObjectId layoutId)
@@ -464,14 +407,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (_current == name) SetCurrentLayoutId(GetLayoutId("Model"));
         }
 
-        public void RenameLayout(string oldName, string newName)
+        /// <summary>Copies a layout and the entities on it under a new name.</summary>
+        public void CloneLayout(string copyLayoutName, string newLayoutName, int newTabOrder)
         {
-            var id = GetLayoutId(oldName);
+            var src = (Layout)GetLayoutId(copyLayoutName).Slot.Object;
+            var id = CreateLayout(newLayoutName);
             var layout = (Layout)id.Slot.Object;
-            Layouts.Remove(oldName);
-            layout.LayoutName = newName;
-            Layouts.SetAt(newName, layout);
-            if (_current == oldName) _current = newName;
+            layout.TabOrder = newTabOrder; layout.LimitsMin = src.LimitsMin; layout.LimitsMax = src.LimitsMax;
+            var target = (BlockTableRecord)layout.BlockTableRecordId.Slot.Object;
+            foreach (var e in ((BlockTableRecord)src.BlockTableRecordId.Slot.Object).Entities().ToList())
+                ObjectOverrule.CloneInto(e, target, null, true);
         }
 
         public event LayoutEventHandler LayoutSwitched;
@@ -509,8 +454,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string RevisionNumber { get; }
         public string HyperlinkBase { get; }
         internal Dictionary<string, string> CustomProperties { get; }
-        public int NumCustomInfo => CustomProperties.Count;
-        public IDictionaryEnumerator GetCustomPropertyEnumerator() => ((IDictionary)CustomProperties).GetEnumerator();
     }
 
     public class DatabaseSummaryInfoBuilder
@@ -537,7 +480,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum SubentityType { Null = 0, Face = 1, Edge = 2, Vertex = 3 }
+    public enum SubentityType { Null = 0, Edge = 2, Vertex = 3 }
 
     public struct SubentityId
     {

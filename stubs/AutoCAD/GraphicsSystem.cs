@@ -19,7 +19,7 @@ namespace Autodesk.AutoCAD
 
 namespace Autodesk.AutoCAD.GraphicsSystem
 {
-    public enum RendererType { kDefault = 0, kSoftware = 1, kSoftwareNewViewsOnly = 2, kFullRender = 3, kSelectionRender = 4 }
+    public enum RendererType { kDefault = 0 }
 
     public class KernelDescriptor
     {
@@ -33,6 +33,9 @@ namespace Autodesk.AutoCAD.GraphicsSystem
     public class Manager
     {
         public static GraphicsKernel AcquireGraphicsKernel(KernelDescriptor descriptor) => new();
+        public Device CreateAutoCADOffScreenDevice(GraphicsKernel kernel) => new();
+        public Device CreateAutoCADDevice(GraphicsKernel kernel, IntPtr handle) => new();
+        public Model CreateAutoCADModel(GraphicsKernel kernel) => new();
     }
 
     public class Model : IDisposable
@@ -41,7 +44,7 @@ namespace Autodesk.AutoCAD.GraphicsSystem
         public void Dispose() { }
     }
 
-    public enum InvalidationHint { kInvalidateAll = 0 }
+    public enum InvalidationHint { }
 
     public class View : IDisposable
     {
@@ -71,8 +74,5 @@ namespace Autodesk.AutoCAD.GraphicsSystem
 
     public class GraphicsManager : Manager
     {
-        public Device CreateAutoCADOffScreenDevice(GraphicsKernel kernel) => new();
-        public Device CreateAutoCADDevice(GraphicsKernel kernel, IntPtr handle) => new();
-        public Model CreateAutoCADModel(GraphicsKernel kernel) => new();
     }
 }
