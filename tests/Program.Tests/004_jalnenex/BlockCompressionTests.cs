@@ -13,9 +13,6 @@ namespace Program.Tests.Master;
 
 public class BlockCompressionTests : IDisposable
 {
-    // Opening a SQLite connection needs SQLitePCLRaw.bundle_e_sqlite3 2.1.12 in the test project.
-    private const string SkipReason = "needs SQLitePCLRaw.bundle_e_sqlite3 2.1.12 in the test project";
-
     private readonly SqliteConnection _connection = new("DataSource=:memory:");
 
     public BlockCompressionTests()
@@ -31,7 +28,7 @@ public class BlockCompressionTests : IDisposable
     private ServerDataMdfContext NewContext() =>
         new(new DbContextOptionsBuilder<ServerDataMdfContext>().UseSqlite(_connection).Options);
 
-    [Fact(Skip = SkipReason)]
+    [Fact]
     public void Uncompressed_blocks_are_deflated_and_compressed_ones_left_as_they_are()
     {
         byte[] drawing = Enumerable.Range(0, 4096).Select(i => (byte)(i % 7)).ToArray();

@@ -14,9 +14,6 @@ namespace Program.Tests.Master;
 
 public class ExcelImportTests : IDisposable
 {
-    // Opening a SQLite connection needs SQLitePCLRaw.bundle_e_sqlite3 2.1.12 in the test project.
-    private const string SkipReason = "needs SQLitePCLRaw.bundle_e_sqlite3 2.1.12 in the test project";
-
     private static readonly string[] DeviceColumns =
     {
         "partNo", "deviceId", "model", "description", "defaultLayer", "approvals", "chicago", "csfm", "fm", "ul", "ulc",
@@ -72,7 +69,7 @@ public class ExcelImportTests : IDisposable
         workbook.SaveAs(_file);
     }
 
-    [Fact(Skip = SkipReason)]
+    [Fact]
     public void Imported_rows_update_parts_by_id_add_new_ones_and_skip_blank_part_numbers()
     {
         var existing = new DeviceTable { DeviceId = Guid.NewGuid(), PartNo = "SD-1", Model = "M100" };

@@ -11,9 +11,6 @@ namespace Program.Tests.CatalogEditor;
 
 public class CatalogCopyTests : IDisposable
 {
-    // Opening a SQLite connection needs SQLitePCLRaw.bundle_e_sqlite3 2.1.12 in the test project.
-    private const string SkipReason = "needs SQLitePCLRaw.bundle_e_sqlite3 2.1.12 in the test project";
-
     private readonly SqliteConnection _connection = new("DataSource=:memory:");
 
     public CatalogCopyTests()
@@ -28,7 +25,7 @@ public class CatalogCopyTests : IDisposable
     private ServerDataMdfContext NewContext() =>
         new(new DbContextOptionsBuilder<ServerDataMdfContext>().UseSqlite(_connection).Options);
 
-    [Fact(Skip = SkipReason)]
+    [Fact]
     public void A_copied_circuit_group_takes_its_templates_limits_and_parts_under_new_keys()
     {
         var part = new DeviceTable { DeviceId = Guid.NewGuid(), PartNo = "SD-1" };
@@ -71,7 +68,7 @@ public class CatalogCopyTests : IDisposable
         Assert.Equal(2, read.CircuitLimitTemplates.Count());
     }
 
-    [Fact(Skip = SkipReason)]
+    [Fact]
     public void A_copied_part_keeps_its_columns_and_is_named_as_a_copy()
     {
         var part = new DeviceTable { DeviceId = Guid.NewGuid(), PartNo = "SD-1", Model = "M100", Description = "Smoke detector" };
