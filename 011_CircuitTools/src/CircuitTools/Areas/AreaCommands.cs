@@ -8,6 +8,8 @@ using SytaRa.Logging;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Exception = System.Exception;
 
+[assembly: Autodesk.AutoCAD.Runtime.CommandClass(typeof(CircuitTools.Areas.AreaCommands))]
+
 namespace CircuitTools.Areas;
 
 /// <summary>

@@ -6,6 +6,8 @@ using jalnenex.Dialogs;
 using MethodDecorator.Fody.Interfaces;
 using Serilog;
 
+[assembly: Autodesk.AutoCAD.Runtime.CommandClass(typeof(CircuitTools.Initialization.CacheTestCommands))]
+
 namespace CircuitTools.Initialization
 {
     /// <summary>

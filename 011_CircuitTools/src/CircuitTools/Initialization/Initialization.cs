@@ -35,6 +35,7 @@ using BelveTix.DesignAssistant.Rules.Precheck;
 using Exception = System.Exception;
 
 [assembly: CommandClass(typeof(CircuitTools.Initialization.Initialization))]
+[assembly: CommandClass(typeof(CircuitTools.Initialization.Commands))]
 namespace CircuitTools.Initialization
 {
 	/// <summary>

@@ -11,6 +11,8 @@ using CircuitTools.Logging;
 using SytaRa.Utils;
 
 
+[assembly: Autodesk.AutoCAD.Runtime.CommandClass(typeof(CircuitTools.Initialization.StrayDeviceDataCommand))]
+
 namespace CircuitTools.Initialization
 {
     public class StrayDeviceDataCommand

@@ -3,6 +3,8 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using AlriMex.Assistant.Contract;
 
+[assembly: Autodesk.AutoCAD.Runtime.CommandClass(typeof(CircuitTools.WPF_Controls.AssistantPickCommands))]
+
 namespace CircuitTools.WPF_Controls
 {
 public static class AssistantPickCommands
