@@ -1,6 +1,5 @@
 using System.Reflection.Emit;
 using System.Windows;
-using SytaRa.Interfaces;
 using zalrora.Settings.Core;
 
 namespace zalrora;

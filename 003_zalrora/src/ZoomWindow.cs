@@ -1,5 +1,4 @@
 using System.Windows;
-using SytaRa.Interfaces;
 using zalrora.Settings.Core;
 
 namespace zalrora;

@@ -1,4 +1,3 @@
-using zalrora.DataProvider;
 using System;
 
 namespace zalrora.Runtime

@@ -6,7 +6,6 @@ using AlriMex.EntityCache.LabelGenerators;
 using SytaRa.DependencyInjection;
 using System.Text.Json;
 using Telerik.Windows.Controls;
-using static jalnenex.Log.CustomLogger;
 
 namespace zalrora.Runtime
 {

@@ -1,7 +1,6 @@
 using jalnenex.workingdb;
 using jalnenex.projectdb;
 using jalnenex.Data;
-using jalnenex_master_template_shared.helper;
 using System;
 using System.ComponentModel;
 using System.Data;

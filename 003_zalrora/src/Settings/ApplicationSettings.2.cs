@@ -8,7 +8,7 @@ using Microsoft.Win32;
 namespace zalrora.Settings
 {
     [Serializable]
-    public class ApplicationSettings : INotifyPropertyChanged
+    public partial class ApplicationSettings : INotifyPropertyChanged
     {
         /// <summary>
         /// Both defaults are computed once per process from the user's Documents folder, and

@@ -1,5 +1,4 @@
 using AlriMex.Assistant.Contract;
-using SytaRa.Interfaces;
 using System.Windows;
 using Telerik.Windows.Controls.ConverterMachine.Converters;
 using MiddleAction = zalrora.Settings.Core.MiddleAction;

@@ -1,13 +1,9 @@
-using jalnenex_excel.Settings;
-using amtsdata;
-using belvetix;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
-using static jalnenex_excel.Settings.ExcelUserSettings;
 
 namespace zalrora.Settings
 {

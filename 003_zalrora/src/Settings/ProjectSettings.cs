@@ -1,12 +1,10 @@
 using zalrora.Enums;
-using belvetix;
 using AlriMex.EntityCache.Core;
 using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using static AlriMex.EntityCache.Utils.FormatMethods;
 
 namespace zalrora.Settings
 {

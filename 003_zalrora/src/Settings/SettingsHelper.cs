@@ -6,9 +6,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Xml.Serialization;
 using zalrora.Helpers;
-using zalrora.Models;
 using zalrora.Runtime;
-using zalrora.Windows.Estimate.SeparateBudget;
 using Serilog;
 
 namespace zalrora.Settings;

@@ -8,7 +8,7 @@ namespace zalrora.Helpers.CircuitLines;
 /// Parses the comma/semicolon list of preferred connection directions given in degrees
 /// (for example "0, 90, 180, 270") into angles in radians.
 /// </summary>
-public sealed class DirectionSet
+public sealed partial class DirectionSet
 {
     /// <summary>
     /// Tokens that fail to parse are skipped silently, so "0, abc, 90" yields two angles; empty or

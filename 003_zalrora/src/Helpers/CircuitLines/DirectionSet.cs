@@ -8,7 +8,7 @@ namespace zalrora.Helpers.CircuitLines;
 /// <summary>
 /// Every unit direction a committed circuit leg may occupy.
 /// </summary>
-public sealed class DirectionSet
+public sealed partial class DirectionSet
 {
     private readonly IReadOnlyList<P> _directions;
     private readonly IReadOnlyList<double> _families;
