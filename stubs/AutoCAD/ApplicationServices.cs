@@ -10,11 +10,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
 {
     public enum DocumentLockMode { Write = 2, Read = 16 }
 
+    /// <summary>A document lock; one command runs at a time here, so it guards nothing.</summary>
     public class DocumentLock : IDisposable
     {
-        private readonly Document _doc;
-        internal DocumentLock(Document doc) { _doc = doc; doc.LockCount++; }
-        public void Dispose() { if (_doc.LockCount > 0) _doc.LockCount--; }
+        internal DocumentLock(Document doc) { }
+        public void Dispose() { }
     }
 
     public class CommandEventArgs : EventArgs
@@ -43,8 +43,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public bool IsActive => Application.DocumentManager.MdiActiveDocument == this;
         public TransactionManager TransactionManager => Database.TransactionManager;
         public GraphicsManager GraphicsManager { get; } = new();
-        public string CommandInProgress { get; internal set; } = string.Empty;
-        internal int LockCount { get; set; }
 
         public DocumentLock LockDocument() => new(this);
         public DocumentLock LockDocument(DocumentLockMode lockMode, string globalCommandName, string localCommandName, bool promptIfFails) => new(this);
@@ -54,26 +52,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) => SentStrings.Enqueue(command);
 
-        public event CommandEventHandler CommandWillStart;
         public event CommandEventHandler CommandEnded;
-        public event CommandEventHandler CommandFailed;
 
-        /// <summary>Raised by the host program around each command it runs.</summary>
-        public void RaiseCommandWillStart(string name) { CommandInProgress = name; CommandWillStart?.Invoke(this, new CommandEventArgs(name)); }
-        public void RaiseCommandEnded(string name, bool failed)
-        {
-            CommandInProgress = string.Empty;
-            (failed ? CommandFailed : CommandEnded)?.Invoke(this, new CommandEventArgs(name));
-        }
+        /// <summary>Raised by the host program when a command it ran has ended.</summary>
+        public void RaiseCommandEnded(string name) => CommandEnded?.Invoke(this, new CommandEventArgs(name));
     }
-
-    public class DocumentCollectionEventArgs : EventArgs
-    {
-        public DocumentCollectionEventArgs(Document document) { Document = document; }
-        public Document Document { get; }
-    }
-
-    public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
 
     /// <summary>The open documents; the active one is MdiActiveDocument.</summary>
     public class DocumentCollection : IEnumerable
@@ -89,21 +72,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
             get => _active;
             set
             {
-                if (_active == value) return;
-                DocumentToBeDeactivated?.Invoke(this, new DocumentCollectionEventArgs(_active));
                 _active = value;
                 HostApplicationServices.WorkingDatabase = value?.Database;
-                DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(value));
-                DocumentBecameCurrent?.Invoke(this, new DocumentCollectionEventArgs(value));
             }
         }
 
-        public event DocumentCollectionEventHandler DocumentCreated;
-        public event DocumentCollectionEventHandler DocumentActivated;
-        public event DocumentCollectionEventHandler DocumentBecameCurrent;
-        public event DocumentCollectionEventHandler DocumentToBeDeactivated;
-        public event DocumentCollectionEventHandler DocumentToBeDestroyed;
-        public event DocumentCollectionEventHandler DocumentDestroyed;
 
         /// <summary>Opens a document on a new database of the given name and makes it active.</summary>
         public Document Add(string templateFileName) => Adopt(new Database(true, false), NextName());
@@ -122,7 +95,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             var doc = new Document(database, name);
             _docs.Add(doc);
-            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(doc));
             MdiActiveDocument = doc;
             return doc;
         }
@@ -134,10 +106,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         internal void Remove(Document doc)
         {
-            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(doc));
             _docs.Remove(doc);
             if (_active == doc) MdiActiveDocument = _docs.LastOrDefault();
-            DocumentDestroyed?.Invoke(this, new DocumentCollectionEventArgs(doc));
         }
 
         public DocumentLock LockDocument() => new(_active);

@@ -14,10 +14,6 @@ namespace Autodesk.AutoCAD.Colors
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-        public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByColor => ColorMethod == ColorMethod.ByColor;
-        public string ColorNameForDisplay => IsByLayer ? "ByLayer" : IsByBlock ? "ByBlock" : IsByColor ? $"{Red},{Green},{Blue}" : ColorIndex.ToString();
 
         public static Color FromColorIndex(ColorMethod colorMethod, short colorIndex) => colorMethod switch
         {
@@ -35,16 +31,17 @@ namespace Autodesk.AutoCAD.Colors
             byte Part(string name) => (byte)typeof(T).GetProperty(name).GetValue(color);
             return FromRgb(Part("R"), Part("G"), Part("B"));
         }
-        public override string ToString() => ColorNameForDisplay;
+        public override string ToString() => ColorMethod switch
+        {
+            ColorMethod.ByLayer => "ByLayer", ColorMethod.ByBlock => "ByBlock", ColorMethod.ByColor => $"{Red},{Green},{Blue}", _ => ColorIndex.ToString(),
+        };
         public override bool Equals(object obj) => obj is Color c && c.ColorMethod == ColorMethod && c.ColorIndex == ColorIndex && c.Red == Red && c.Green == Green && c.Blue == Blue;
         public override int GetHashCode() => HashCode.Combine(ColorMethod, ColorIndex, Red, Green, Blue);
     }
 
     public struct Transparency
     {
-        public Transparency(byte alpha) { Alpha = alpha; IsByAlpha = true; }
-        public byte Alpha { get; }
-        public bool IsByAlpha { get; }
-        public bool IsByLayer => !IsByAlpha;
+        private readonly byte _alpha;
+        public Transparency(byte alpha) { _alpha = alpha; }
     }
 }

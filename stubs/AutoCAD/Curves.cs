@@ -411,7 +411,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 _v[i].StartWidth *= scale; _v[i].EndWidth *= scale;
             }
         }
-
     }
 
     public class Ray : Curve

@@ -29,18 +29,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId RegAppTableId { get; private set; }
         public ObjectId TextStyleTableId { get; private set; }
         public ObjectId LinetypeTableId { get; private set; }
-        public ObjectId ViewTableId { get; private set; }
         public ObjectId NamedObjectsDictionaryId { get; private set; }
         public ObjectId LayoutDictionaryId { get; private set; }
         public ObjectId CurrentSpaceId { get; set; }
         public ObjectId Clayer { get; set; }
-        public ObjectId Textstyle { get; set; }
-        public ObjectId ByLayerLinetype { get; private set; }
-        public ObjectId ByBlockLinetype { get; private set; }
-        public ObjectId ContinuousLinetype { get; private set; }
+        internal ObjectId Textstyle { get; private set; }
         public Point3d Extmin => ModelExtents().MinPoint;
         public Point3d Extmax => ModelExtents().MaxPoint;
-        public bool TileMode { get; set; } = true;
         public DatabaseSummaryInfo SummaryInfo { get; set; } = new DatabaseSummaryInfoBuilder().ToDatabaseSummaryInfo();
         public double Dimscale { get; set; } = 1;
         public Colors.Color Cecolor { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByLayer, 256);
@@ -55,15 +50,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var ra = new RegAppTable(); RegAppTableId = AddOwned(ra, ObjectId.Null);
             var ts = new TextStyleTable(); TextStyleTableId = AddOwned(ts, ObjectId.Null);
             var lty = new LinetypeTable(); LinetypeTableId = AddOwned(lty, ObjectId.Null);
-            var vt = new ViewTable(); ViewTableId = AddOwned(vt, ObjectId.Null);
             var nod = new DBDictionary(); NamedObjectsDictionaryId = AddOwned(nod, ObjectId.Null);
 
             Clayer = lt.Add(new LayerTableRecord { Name = "0" });
             ra.Add(new RegAppTableRecord { Name = "ACAD" });
             Textstyle = ts.Add(new TextStyleTableRecord { Name = "Standard", FileName = "txt" });
-            ByBlockLinetype = lty.Add(new LinetypeTableRecord { Name = "ByBlock" });
-            ByLayerLinetype = lty.Add(new LinetypeTableRecord { Name = "ByLayer" });
-            ContinuousLinetype = lty.Add(new LinetypeTableRecord { Name = "Continuous", AsciiDescription = "Solid line" });
+            foreach (var name in new[] { "ByBlock", "ByLayer", "Continuous" }) lty.Add(new LinetypeTableRecord { Name = name });
 
             var layouts = new DBDictionary();
             LayoutDictionaryId = nod.SetAt("ACAD_LAYOUT", layouts);
@@ -88,7 +80,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _byHandle[slot.Handle.Value] = slot;
             obj.Slot = slot;
             obj.OwnerId = ownerId;
-            obj.IsNewObject = true;
             obj.OnAddedToDatabase();
             return obj.ObjectId;
         }
@@ -174,7 +165,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Copies objects (and what they own) under a new owner, recording the pairs.</summary>
         public void DeepCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, bool deferXlation)
         {
-            mapping.OriginalDatabase = this; mapping.DestinationDatabase = id.Database;
             var owner = id.Slot.Object;
             foreach (ObjectId src in identifiers)
             {
@@ -327,7 +317,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         private void Close()
         {
-            foreach (var o in _opened) { o.IsWriteEnabled = false; o.IsNewObject = false; if (o.OpenedBy == this) o.OpenedBy = null; }
+            foreach (var o in _opened) { o.IsWriteEnabled = false; if (o.OpenedBy == this) o.OpenedBy = null; }
         }
 
         protected override void Dispose(bool disposing) { if (!_done) Abort(); }
@@ -390,7 +380,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId ExtensionDictionary { get; internal set; }
         public bool IsErased { get; private set; }
         public bool IsWriteEnabled { get; internal set; }
-        public bool IsNewObject { get; internal set; }
         public bool IsModified => IsWriteEnabled;
         public bool IsDisposed => false;
 

@@ -154,19 +154,13 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool SingleOnly { get; set; }
         public KeywordCollection Keywords { get; } = new();
         public event SelectionTextInputEventHandler KeywordInput;
-        internal IEnumerable<ObjectId> RaiseKeywordInput(Editor editor, string input)
-        {
-            var e = new SelectionTextInputEventArgs(input);
-            KeywordInput?.Invoke(editor, e);
-            return e.Added;
-        }
+        internal void RaiseKeywordInput(Editor editor, string input) => KeywordInput?.Invoke(editor, new SelectionTextInputEventArgs(input));
     }
 
     public class SelectionTextInputEventArgs : EventArgs
     {
         internal SelectionTextInputEventArgs(string input) { Input = input; }
         public string Input { get; }
-        internal List<ObjectId> Added { get; } = new();
     }
 
     public delegate void SelectionTextInputEventHandler(object sender, SelectionTextInputEventArgs e);
@@ -406,7 +400,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public Document Document => _document;
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
-        public bool IsDragging { get; private set; }
         public event PointMonitorEventHandler PointMonitor;
 
         public void WriteMessage(string message) => Output.Write(message);
@@ -450,17 +443,15 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             var a = Next(options.MessageForAdding.Length > 0 ? options.MessageForAdding : "Select objects:");
             // A keyword answer goes to the options' handler, then selection goes on with the next answer.
-            var added = new List<ObjectId>();
             for (var k = options.Keywords.Match(a); a != null && k != null; k = options.Keywords.Match(a))
             {
-                added.AddRange(options.RaiseKeywordInput(this, k.GlobalName));
+                options.RaiseKeywordInput(this, k.GlobalName);
                 a = Next(options.MessageForAdding);
             }
             if (a == null) return new PromptSelectionResult(PromptStatus.Cancel, null);
             IEnumerable<Entity> ents = a.Trim().Equals("all", StringComparison.OrdinalIgnoreCase)
                 ? AllEntities()
                 : a.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(h => ByHandle(h)).Where(i => i.IsValid).Select(i => i.Slot.Object).OfType<Entity>();
-            ents = added.Where(i => i.IsValid && !i.IsErased).Select(i => i.Slot.Object).OfType<Entity>().Concat(ents).Distinct();
             if (filter != null) ents = filter.Apply(ents);
             var ids = ents.Select(e => e.ObjectId).ToArray();
             if (options.SingleOnly) ids = ids.Take(1).ToArray();
@@ -595,25 +586,16 @@ namespace Autodesk.AutoCAD.EditorInput
             return new Point3d(d[0], d[1], d.Length > 2 ? d[2] : 0);
         }
 
-        /// <summary>Runs a jig: its sampler takes answers until it reports OK or Cancel, then the jig updates or draws once.</summary>
+        /// <summary>Runs a jig for one answer (the user's click): the sampler takes it, then the jig updates or draws once.</summary>
         public PromptResult Drag(Jig jig)
         {
             var prompts = new JigPrompts(this);
-            IsDragging = true;
-            try
-            {
-                for (int round = 0; round < 100; round++)
-                {
-                    var s = jig.RunSampler(prompts);
-                    if (prompts.Last != PromptStatus.OK) return new PromptResult(prompts.Last, prompts.LastString);
-                    if (s == SamplerStatus.Cancel) return new PromptResult(PromptStatus.Cancel, null);
-                    if (jig is EntityJig ej) ej.RunUpdate();
-                    else if (jig is DrawJig dj) dj.RunWorldDraw(new WorldDraw { IsDragging = true });
-                    if (s == SamplerStatus.OK || Answers.Count == 0) return new PromptResult(PromptStatus.OK, null);
-                }
-                return new PromptResult(PromptStatus.OK, null);
-            }
-            finally { IsDragging = false; }
+            var s = jig.RunSampler(prompts);
+            if (prompts.Last != PromptStatus.OK) return new PromptResult(prompts.Last, prompts.LastString);
+            if (s == SamplerStatus.Cancel) return new PromptResult(PromptStatus.Cancel, null);
+            if (jig is EntityJig ej) ej.RunUpdate();
+            else if (jig is DrawJig dj) dj.RunWorldDraw(new WorldDraw());
+            return new PromptResult(PromptStatus.OK, null);
         }
 
         public void Command(params object[] parameter) => Output.WriteLine("Command: " + string.Join(" ", parameter));

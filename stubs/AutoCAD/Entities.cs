@@ -102,7 +102,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Prompt { get; set; } = string.Empty;
         public bool Constant { get; set; }
         public bool Invisible { get; set; }
-        public bool LockPositionInBlock { get; set; }
         public bool IsMTextAttributeDefinition => false;
     }
 
@@ -113,8 +112,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         { Position = position; TextString = text; Tag = tag; TextStyleId = style; }
         public string Tag { get; set; } = string.Empty;
         public bool Invisible { get; set; }
-        public bool IsConstant { get; internal set; }
-        public bool LockPositionInBlock { get; set; }
         public bool IsMTextAttribute { get; set; }
         public MText MTextAttribute { get; set; }
 
@@ -127,9 +124,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Copies the definition's text properties, placed by the block reference's transform.</summary>
         public void SetAttributeFromBlock(AttributeDefinition attDef, Matrix3d blkXform)
         {
-            Tag = attDef.Tag; TextString = attDef.TextString; Invisible = attDef.Invisible; IsConstant = attDef.Constant;
+            Tag = attDef.Tag; TextString = attDef.TextString; Invisible = attDef.Invisible;
             IsMTextAttribute = attDef.IsMTextAttributeDefinition;
-            LockPositionInBlock = attDef.LockPositionInBlock;
             Height = attDef.Height; Rotation = attDef.Rotation; WidthFactor = attDef.WidthFactor; Oblique = attDef.Oblique;
             HorizontalMode = attDef.HorizontalMode; VerticalMode = attDef.VerticalMode; TextStyleId = attDef.TextStyleId;
             Normal = attDef.Normal; Position = attDef.Position; AlignmentPoint = attDef.AlignmentPoint;
@@ -339,8 +335,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int TabOrder { get; set; }
         public bool ModelType { get; set; }
         public ObjectId BlockTableRecordId { get; set; }
-        public Point2d LimitsMin { get; set; }
-        public Point2d LimitsMax { get; set; } = new Point2d(12, 9);
         public Extents3d Extents => BlockTableRecordId.IsValid
             ? Extents3d.Of(((BlockTableRecord)BlockTableRecordId.Slot.Object).Entities().Where(e => e.TryGetExtents(out _)).SelectMany(e => new[] { e.GeometricExtents.MinPoint, e.GeometricExtents.MaxPoint }).DefaultIfEmpty())
             : default;
@@ -375,8 +369,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var layout = (Layout)layoutId.Slot.Object;
             _current = layout.LayoutName;
             Db.CurrentSpaceId = layout.BlockTableRecordId;
-            Db.TileMode = layout.ModelType;
-            LayoutSwitched?.Invoke(this, new LayoutEventArgs(layoutId, layout.LayoutName));
         }
 
         /// <summary>Adds a paper layout with its own paper space block.</summary>
@@ -413,22 +405,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var src = (Layout)GetLayoutId(copyLayoutName).Slot.Object;
             var id = CreateLayout(newLayoutName);
             var layout = (Layout)id.Slot.Object;
-            layout.TabOrder = newTabOrder; layout.LimitsMin = src.LimitsMin; layout.LimitsMax = src.LimitsMax;
+            layout.TabOrder = newTabOrder;
             var target = (BlockTableRecord)layout.BlockTableRecordId.Slot.Object;
             foreach (var e in ((BlockTableRecord)src.BlockTableRecordId.Slot.Object).Entities().ToList())
                 ObjectOverrule.CloneInto(e, target, null, true);
         }
-
-        public event LayoutEventHandler LayoutSwitched;
-    }
-
-    public delegate void LayoutEventHandler(object sender, LayoutEventArgs e);
-
-    public class LayoutEventArgs : EventArgs
-    {
-        public LayoutEventArgs(ObjectId id, string name) { Id = id; Name = name; }
-        public ObjectId Id { get; }
-        public string Name { get; }
     }
 
     /// <summary>The host's services object; the working database is the active document's.</summary>
@@ -441,18 +422,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal DatabaseSummaryInfo(DatabaseSummaryInfoBuilder b)
         {
-            Title = b.Title; Subject = b.Subject; Author = b.Author; Keywords = b.Keywords; Comments = b.Comments;
-            LastSavedBy = b.LastSavedBy; RevisionNumber = b.RevisionNumber; HyperlinkBase = b.HyperlinkBase;
+            Title = b.Title; Author = b.Author; Keywords = b.Keywords; Comments = b.Comments;
+            RevisionNumber = b.RevisionNumber;
             CustomProperties = b.CustomPropertyTable.Cast<DictionaryEntry>().ToDictionary(e => (string)e.Key, e => (string)e.Value);
         }
         public string Title { get; }
-        public string Subject { get; }
         public string Author { get; }
         public string Keywords { get; }
         public string Comments { get; }
-        public string LastSavedBy { get; }
         public string RevisionNumber { get; }
-        public string HyperlinkBase { get; }
         internal Dictionary<string, string> CustomProperties { get; }
     }
 
@@ -461,18 +439,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public DatabaseSummaryInfoBuilder() { }
         public DatabaseSummaryInfoBuilder(DatabaseSummaryInfo info)
         {
-            Title = info.Title; Subject = info.Subject; Author = info.Author; Keywords = info.Keywords; Comments = info.Comments;
-            LastSavedBy = info.LastSavedBy; RevisionNumber = info.RevisionNumber; HyperlinkBase = info.HyperlinkBase;
+            Title = info.Title; Author = info.Author; Keywords = info.Keywords; Comments = info.Comments;
+            RevisionNumber = info.RevisionNumber;
             foreach (var kv in info.CustomProperties) CustomPropertyTable[kv.Key] = kv.Value;
         }
         public string Title { get; set; } = string.Empty;
-        public string Subject { get; set; } = string.Empty;
         public string Author { get; set; } = string.Empty;
         public string Keywords { get; set; } = string.Empty;
         public string Comments { get; set; } = string.Empty;
-        public string LastSavedBy { get; set; } = string.Empty;
         public string RevisionNumber { get; set; } = string.Empty;
-        public string HyperlinkBase { get; set; } = string.Empty;
         public IDictionary CustomPropertyTable { get; } = new Dictionary<string, string>();
         public DatabaseSummaryInfo ToDatabaseSummaryInfo() => new(this);
     }
@@ -484,9 +459,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public struct SubentityId
     {
-        public SubentityId(SubentityType type, IntPtr index) { Type = type; IndexPtr = index; }
+        public SubentityId(SubentityType type, IntPtr index) { Type = type; }
         public SubentityType Type { get; }
-        public IntPtr IndexPtr { get; }
         public static SubentityId Null => default;
     }
 
@@ -494,8 +468,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public struct FullSubentityPath
     {
         private readonly ObjectId[] _ids;
-        public FullSubentityPath(ObjectId[] objectIds, SubentityId subentId) { _ids = objectIds ?? Array.Empty<ObjectId>(); SubentId = subentId; }
+        public FullSubentityPath(ObjectId[] objectIds, SubentityId subentId) { _ids = objectIds ?? Array.Empty<ObjectId>(); }
         public ObjectId[] GetObjectIds() => _ids ?? Array.Empty<ObjectId>();
-        public SubentityId SubentId { get; }
     }
 }

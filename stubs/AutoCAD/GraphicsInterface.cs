@@ -30,22 +30,17 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public Colors.Transparency Transparency { get; set; }
     }
 
-    /// <summary>Receives geometry; the stand-in keeps a count of the primitives drawn.</summary>
+    /// <summary>Receives geometry; with no renderer, nothing is drawn.</summary>
     public class WorldGeometry
     {
-        public int PrimitiveCount { get; private set; }
-        private bool Add() { PrimitiveCount++; return false; }
+        private static bool Add() => false;
         public bool WorldLine(Point3d startPoint, Point3d endPoint) => Add();
         public bool Polyline(Point3dCollection points, Vector3d normal, IntPtr subEntityMarker) => Add();
         public bool Polygon(Point3dCollection points) => Add();
         public bool CircularArc(Point3d center, double radius, Vector3d normal, Vector3d startVector, double sweepAngle, ArcType arcType) => Add();
         public bool Text(Point3d position, Vector3d normal, Vector3d direction, double height, double width, double oblique, string message) => Add();
         public bool Text(Point3d position, Vector3d normal, Vector3d direction, string message, bool raw, TextStyle textStyle) => Add();
-        public bool Draw(Drawable value)
-        {
-            Add();
-            return true;
-        }
+        public bool Draw(Drawable value) => true;
     }
 
     public class WorldDrawContext
@@ -58,7 +53,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public WorldDrawContext Context { get; } = new();
         public WorldGeometry Geometry { get; } = new();
         public SubEntityTraits SubEntityTraits { get; } = new();
-        public bool IsDragging { get; internal set; }
     }
 
     /// <summary>Lets a class of objects be drawn differently; the base draws the object as it is.</summary>

@@ -47,14 +47,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class RegAppTable : SymbolTable { }
     public class TextStyleTable : SymbolTable { }
     public class LinetypeTable : SymbolTable { }
-    public class ViewTable : SymbolTable { }
 
     public class RegAppTableRecord : SymbolTableRecord { }
 
-    public class LinetypeTableRecord : SymbolTableRecord
-    {
-        public string AsciiDescription { get; set; } = string.Empty;
-    }
+    public class LinetypeTableRecord : SymbolTableRecord { }
 
     public class TextStyleTableRecord : SymbolTableRecord
     {
