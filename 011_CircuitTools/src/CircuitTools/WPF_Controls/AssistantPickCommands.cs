@@ -1,9 +1,9 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
-using CircuitTools.command;
-using CircuitTools.UI.ViewModels.MainFormViewModels;
 using AlriMex.Assistant.Contract;
+
+[assembly: Autodesk.AutoCAD.Runtime.CommandClass(typeof(CircuitTools.WPF_Controls.AssistantPickCommands))]
 
 namespace CircuitTools.WPF_Controls
 {
