@@ -67,8 +67,8 @@ public interface IDrawingFingerprintService
     /// </summary>
     /// <param name="workingDb">The working database model.</param>
     /// <param name="circuitIds">List of circuit IDs to include in the calculation.</param>
-    /// <returns>A tuple containing (CombinedFingerprint, IndividualFingerprints dictionary).</returns>
-    (int CombinedFingerprint, Dictionary<Guid, int> IndividualFingerprints) CalculateDeviceScheduleFingerprintDetailed(
+    /// <returns>A tuple containing (Fingerprint, DeviceCountPerCircuit dictionary).</returns>
+    (int Fingerprint, Dictionary<Guid, int> DeviceCountPerCircuit) CalculateDeviceScheduleFingerprintDetailed(
         jalnenex.workingdb.WorkingDbModel workingDb,
         List<Guid> circuitIds);
 

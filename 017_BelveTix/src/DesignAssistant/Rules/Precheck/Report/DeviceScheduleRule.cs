@@ -52,10 +52,10 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
             return new AutocadDrawing.Models.ReportFingerprintInfo
             {
                 ReportType = "DeviceSchedule",
-                WorksheetHashCode = result.worksheetHash,
+                WorksheetHashCode = result.Fingerprint,
                 GeneratedAt = DateTime.UtcNow,
                 CircuitIds = storedFingerprint.CircuitIds,
-                DeviceCountPerCircuit = result.deviceCountPerCircuit
+                DeviceCountPerCircuit = result.DeviceCountPerCircuit
             };
         }
 
@@ -69,7 +69,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
 
             var changeDetail = BuildDeviceChangeDetail(
                 storedFingerprint.DeviceCountPerCircuit,
-                result.deviceCountPerCircuit,
+                result.DeviceCountPerCircuit,
                 workingDb);
 
             return changeDetail;
@@ -106,7 +106,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
         {
             var deviceCountPerCircuit = ReportFingerprintService
                 .CalculateDeviceScheduleFingerprintDetailed(workingDb, storedFingerprint.CircuitIds)
-                .deviceCountPerCircuit;
+                .DeviceCountPerCircuit;
 
             var totalDevices = System.Linq.Enumerable.Sum(deviceCountPerCircuit.Values);
 
