@@ -93,8 +93,6 @@ namespace Autodesk.AutoCAD.Runtime
         internal Type Type { get; }
         public string Name => "AcDb" + Type.Name;
         public string DxfName => Type.Name.ToUpperInvariant();
-        public RXClass MyParent => Type.BaseType == null || Type.BaseType == typeof(object) ? null : Get(Type.BaseType);
-        public bool IsDerivedFrom(RXClass other) => other != null && other.Type.IsAssignableFrom(Type);
         internal static RXClass Get(Type type)
         {
             lock (_classes)
@@ -122,7 +120,6 @@ namespace Autodesk.AutoCAD.Runtime
     public abstract class RXObject : DisposableWrapper
     {
         public static RXClass GetClass(Type type) => RXClass.Get(type);
-        public RXClass GetRXClass() => RXClass.Get(GetType());
     }
 
     /// <summary>Registry of overrules by runtime class; the database consults it when it clones objects.</summary>
@@ -154,20 +151,16 @@ namespace Autodesk.AutoCAD.Runtime
                     .Select(r => (T)r.Rule).ToList();
         }
 
-        internal string XDataFilter { get; private set; }
-        internal string ExtensionDictionaryEntryFilter { get; private set; }
-        internal bool CustomFilter { get; private set; }
+        private string _extensionDictionaryEntryFilter;
 
-        public void SetXDataFilter(string appName) => XDataFilter = appName;
-        public void SetExtensionDictionaryEntryFilter(string entryName) => ExtensionDictionaryEntryFilter = entryName;
-        public void SetCustomFilter() => CustomFilter = true;
+        /// <summary>Applies the overrule only to objects whose extension dictionary holds the entry.</summary>
+        public void SetExtensionDictionaryEntryFilter(string entryName) => _extensionDictionaryEntryFilter = entryName;
 
-        /// <summary>Applies the filters set on this overrule; a custom filter defers to the override.</summary>
-        public virtual bool IsApplicable(RXObject overruledSubject) => FilterHook?.Invoke(this, overruledSubject) ?? true;
+        public virtual bool IsApplicable(RXObject overruledSubject) =>
+            _extensionDictionaryEntryFilter == null
+            || overruledSubject is DatabaseServices.DBObject o && o.ExtensionDictionary.IsValid && !o.ExtensionDictionary.IsErased
+               && ((DatabaseServices.DBDictionary)o.ExtensionDictionary.Slot.Object).Contains(_extensionDictionaryEntryFilter);
 
-        internal bool IsApplicable(object subject) => subject is RXObject rx ? IsApplicable(rx) : true;
-
-        /// <summary>Set by the database layer: checks the XData and extension dictionary filters.</summary>
-        internal static Func<Overrule, RXObject, bool> FilterHook;
+        private bool IsApplicable(object subject) => subject is not RXObject rx || IsApplicable(rx);
     }
 }
