@@ -148,7 +148,14 @@ namespace Telerik.Windows.Controls
     /// <summary>A column whose cells edit through a combo box over ItemsSource.</summary>
     public class GridViewComboBoxColumn : GridViewDataColumn
     {
-        public IEnumerable ItemsSource { get; set; }
+        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(
+            "ItemsSource", typeof(IEnumerable), typeof(GridViewComboBoxColumn));
+
+        public IEnumerable ItemsSource
+        {
+            get => (IEnumerable)GetValue(ItemsSourceProperty);
+            set => SetValue(ItemsSourceProperty, value);
+        }
 
         public string DisplayMemberPath { get; set; }
 
