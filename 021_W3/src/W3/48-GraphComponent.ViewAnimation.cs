@@ -79,7 +79,7 @@ namespace W3 {
       this.Context.MW9I().cWan(this);
     }
 
-    internal override void vNGe(zaldaNia.Layout.Router.CellEntrance currentEntrance, zaldaNia.Layout.Router.PartitionCell enteredCell, zaldaNia.Layout.Router.OrthogonalInterval[] enterIntervals, zaldaNia.Layout.Router.EdgeCellInfo[] lastEdgeCellInfos, double[] costs, double[] maxAllowedCosts) {
+    internal override void CalculateAllCosts(zaldaNia.Layout.Router.CellEntrance currentEntrance, zaldaNia.Layout.Router.PartitionCell enteredCell, zaldaNia.Layout.Router.OrthogonalInterval[] enterIntervals, zaldaNia.Layout.Router.EdgeCellInfo[] lastEdgeCellInfos, double[] costs, double[] maxAllowedCosts) {
       if (!this.active)
         return;
       // The source cost applies only while every cell back to the start is a source cell, i.e. the
@@ -87,7 +87,7 @@ namespace W3 {
       this.inSourceArea = this.sourceRestricted;
       for (zaldaNia.Layout.Router.CellEntrance previousEntrance = currentEntrance; this.inSourceArea && previousEntrance != null; previousEntrance = previousEntrance.PreviousEntrance)
         this.inSourceArea = this.Context.IsSourceCell(previousEntrance.Cell);
-      base.vNGe(currentEntrance, enteredCell, enterIntervals, lastEdgeCellInfos, costs, maxAllowedCosts);
+      base.CalculateAllCosts(currentEntrance, enteredCell, enterIntervals, lastEdgeCellInfos, costs, maxAllowedCosts);
     }
 
     protected override double CalculateCosts(zaldaNia.Layout.Router.CellEntrance currentEntrance, zaldaNia.Layout.Router.PartitionCell enteredCell, zaldaNia.Layout.Router.OrthogonalInterval enterInterval, zaldaNia.Layout.Router.EdgeCellInfo lastEdgeCellInfo, double maxAllowedCosts) {

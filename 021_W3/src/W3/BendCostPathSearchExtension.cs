@@ -179,7 +179,7 @@ namespace W3
 		/// reversal counts as two bends, a turn as one. Straight passage falls back to the base
 		/// costs, and nothing is charged when bends are free or the entrance has no direction.
 		/// </summary>
-		internal override void vNGe(CellEntrance entrance, PartitionCell cell, OrthogonalInterval[] exitIntervals, EdgeCellInfo[] edgeCellInfos, double[] costs, double[] heuristicCosts)
+		internal override void CalculateAllCosts(CellEntrance entrance, PartitionCell cell, OrthogonalInterval[] exitIntervals, EdgeCellInfo[] edgeCellInfos, double[] costs, double[] heuristicCosts)
 		{
 			if (bendCost == 0.0)
 			{
@@ -193,7 +193,7 @@ namespace W3
 			Direction? exitDirection = edgeCellInfos[0].ExitDirection;
 			if (enterDirection.Value == exitDirection.GetValueOrDefault() && exitDirection != null)
 			{
-				base.vNGe(entrance, cell, exitIntervals, edgeCellInfos, costs, heuristicCosts);
+				base.CalculateAllCosts(entrance, cell, exitIntervals, edgeCellInfos, costs, heuristicCosts);
 				return;
 			}
 			double bendCount;

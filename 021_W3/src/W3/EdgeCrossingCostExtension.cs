@@ -50,13 +50,13 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       }
     }
 
-    internal override void vNGe(CellEntrance parent, PartitionCell c, OrthogonalInterval[] exitIvals, EdgeCellInfo[] removed, double[] defaultCosts, double[] finalCosts)
+    internal override void CalculateAllCosts(CellEntrance parent, PartitionCell c, OrthogonalInterval[] exitIvals, EdgeCellInfo[] removed, double[] defaultCosts, double[] finalCosts)
     {
       if (enabled)
       {
         // The base lane cost calculation runs only when enabled, so no crossings are counted for a
         // request whose costs are all zero.
-        base.vNGe(parent, c, exitIvals, removed, defaultCosts, finalCosts);
+        base.CalculateAllCosts(parent, c, exitIvals, removed, defaultCosts, finalCosts);
       }
     }
 

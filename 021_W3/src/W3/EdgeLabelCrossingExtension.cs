@@ -44,7 +44,7 @@ namespace W3
 		/// candidate segments into the target cell pay the same amount; nothing is added when the
 		/// cost is zero.
 		/// </summary>
-		internal override void vNGe(zaldaNia.Layout.Router.CellEntrance entrance, zaldaNia.Layout.Router.PartitionCell targetCell, zaldaNia.Layout.Router.OrthogonalInterval[] segmentIntervals, zaldaNia.Layout.Router.EdgeCellInfo[] segmentCells, double[] distances, double[] bends)
+		internal override void CalculateAllCosts(zaldaNia.Layout.Router.CellEntrance entrance, zaldaNia.Layout.Router.PartitionCell targetCell, zaldaNia.Layout.Router.OrthogonalInterval[] segmentIntervals, zaldaNia.Layout.Router.EdgeCellInfo[] segmentCells, double[] distances, double[] bends)
 		{
 			double value = GetEdgeLabelCrossingCost(targetCell, entrance.Cell);
 			if (value > 0)

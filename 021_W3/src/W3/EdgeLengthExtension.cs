@@ -158,7 +158,7 @@ namespace W3
 			return segment;
 		}
 
-		internal override void vNGe(zaldaNia.Layout.Router.CellEntrance entrance, zaldaNia.Layout.Router.PartitionCell targetCell, zaldaNia.Layout.Router.OrthogonalInterval[] segmentIntervals, zaldaNia.Layout.Router.EdgeCellInfo[] segmentCells, double[] distances, double[] bends)
+		internal override void CalculateAllCosts(zaldaNia.Layout.Router.CellEntrance entrance, zaldaNia.Layout.Router.PartitionCell targetCell, zaldaNia.Layout.Router.OrthogonalInterval[] segmentIntervals, zaldaNia.Layout.Router.EdgeCellInfo[] segmentCells, double[] distances, double[] bends)
 		{
 			// Start entrances without an enter direction skip both the U-turn length and the base
 			// calculation.
@@ -182,7 +182,7 @@ namespace W3
 				}
 			}
 
-			base.vNGe(entrance, targetCell, segmentIntervals, segmentCells, distances, bends);
+			base.CalculateAllCosts(entrance, targetCell, segmentIntervals, segmentCells, distances, bends);
 		}
 
 		protected override double CalculateCosts(zaldaNia.Layout.Router.CellEntrance entrance, zaldaNia.Layout.Router.PartitionCell targetCell, zaldaNia.Layout.Router.OrthogonalInterval segment, zaldaNia.Layout.Router.EdgeCellInfo targetSegmentInfo, double absoluteDistance)

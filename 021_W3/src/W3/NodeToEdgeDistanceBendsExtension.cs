@@ -27,13 +27,13 @@ namespace W3 {
         protected internal override void InitializeCurrentPathRequest() {
             base.InitializeCurrentPathRequest();
             bendsCost = Context.CurrentEdgeDescriptor.EdgeRouterCosts.BendsInNodeToEdgeDistanceCost;
-            // A cost of zero or below turns the extension off for this request, so vNGe returns
+            // A cost of zero or below turns the extension off for this request, so CalculateAllCosts returns
             // before doing any node lookup.
             enabled = bendsCost > 0;
             targetCellBounds = Context.CombinedTargetCell.Bounds;
         }
 
-        internal override void vNGe(CellEntrance entrance, PartitionCell cell, OrthogonalInterval[] exitIntervals, EdgeCellInfo[] edgeCellInfos, double[] edgeSegmentCosts, double[] costs) {
+        internal override void CalculateAllCosts(CellEntrance entrance, PartitionCell cell, OrthogonalInterval[] exitIntervals, EdgeCellInfo[] edgeCellInfos, double[] edgeSegmentCosts, double[] costs) {
             if (!enabled) {
                 return;
             }
@@ -41,7 +41,7 @@ namespace W3 {
             // base call goes on to evaluate.
             nearbyNodes = entrance.Cell.GetNodesInNodeToEdgeDistance();
             if (!Y7L.E7o<Node>(nearbyNodes)) {
-                base.vNGe(entrance, cell, exitIntervals, edgeCellInfos, edgeSegmentCosts, costs);
+                base.CalculateAllCosts(entrance, cell, exitIntervals, edgeCellInfos, edgeSegmentCosts, costs);
             }
         }
 

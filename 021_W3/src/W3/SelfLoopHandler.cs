@@ -1,3 +1,4 @@
+using zaldaNia.Layout;
 namespace W3
 {
     internal sealed class SelfLoopHandler

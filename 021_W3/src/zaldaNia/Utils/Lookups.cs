@@ -13,13 +13,13 @@ namespace zaldaNia.Utils
     /// results for any type.
     /// </summary>
     [NotNull]
-    public static readonly ILookup Empty = new cyU();
+    public static readonly ILookup Empty = new EmptyLookup();
 
     /// <summary>
     /// Gets an <see cref="IContextLookup" /> that doesn't return any lookup
     /// results for any type.
     /// </summary>
     [NotNull]
-    public static readonly IContextLookup EmptyContextLookup = new cyU();
+    public static readonly IContextLookup EmptyContextLookup = new EmptyLookup();
 	}
 }

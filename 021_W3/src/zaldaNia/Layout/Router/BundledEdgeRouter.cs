@@ -5,6 +5,7 @@ using zaldaNia.Annotations;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
+using zaldaNia.Layout;
 using ListCell = zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge>;
 using YList = zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>;
 

@@ -34,7 +34,7 @@ namespace zaldaNia.Layout.Router
 			this.reentranceCostEnabled = (this.layoutGrid != null && this.reentranceCost > 0.0);
 		}
 
-		internal override void vNGe(CellEntrance entrance, PartitionCell origin, OrthogonalInterval[] xintervals, EdgeCellInfo[] path, double[] g, double[] costs)
+		internal override void CalculateAllCosts(CellEntrance entrance, PartitionCell origin, OrthogonalInterval[] xintervals, EdgeCellInfo[] path, double[] g, double[] costs)
 		{
 			double num = 0.0;
 			// Entrances without a direction are never charged.

@@ -5,6 +5,7 @@ using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 using W3;
+using zaldaNia.Layout;
 
 namespace zaldaNia.Layout.Tree
 {

@@ -1,0 +1,13 @@
+namespace W3
+{
+    /// <summary>
+    /// The kind of a node of the series-parallel decomposition tree: xWdR a single edge between the
+    /// component's terminals (the default), YWdM a parallel composition, LWde a series composition.
+    /// </summary>
+    internal enum jWdu
+    {
+        xWdR,
+        YWdM,
+        LWde
+    }
+}
