@@ -127,6 +127,25 @@ public partial class XRecordHelper
     }
 
     /// <summary>
+    /// Reads a payload back by its format: JSON from SerializeBinaryData, or a legacy payload.
+    /// An unknown payload gives default(T).
+    /// </summary>
+    internal static T DeserializeBinaryData<T>(byte[] bytes)
+    {
+        switch (DetectPayloadFormat(bytes))
+        {
+            case XRecordPayloadFormat.Json:
+                return JsonSerializer.Deserialize<T>(bytes)!;
+            case XRecordPayloadFormat.LegacyBinaryFormatter:
+                return DeserializeLegacyBinary<T>(bytes);
+            case XRecordPayloadFormat.LegacyUnicodeBytes when typeof(T) == typeof(string):
+                return (T)(object)System.Text.Encoding.Unicode.GetString(bytes);
+            default:
+                return default!;
+        }
+    }
+
+    /// <summary>
     /// Splits into ceil(length / segmentLength) pieces. All pieces are full length except possibly
     /// the last. Example: 300 bytes at 127 gives 127, 127 and 46. An empty array gives zero
     /// segments, so the Xrecord is written with no data items.

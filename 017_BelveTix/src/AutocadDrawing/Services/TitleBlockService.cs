@@ -101,7 +101,7 @@ namespace BelveTix.AutocadDrawing.Services
             {
                 // A false result is turned into an exception so a silent write failure still
                 // reaches the caller, who can then abort the transaction.
-                var stored = XRecordHelper.AddXRecordSetting(db, trans, info, XRecordHelper.TITLE_BLOCK_KEY);
+                var stored = XRecordHelper.AddXRecordSetting(db, trans, info, XRecordEnums.TITLE_BLOCK_INFO_KEY);
                 if (!stored)
                     throw new InvalidOperationException("Failed to store title block metadata via AddXRecordSetting");
 
@@ -127,7 +127,7 @@ namespace BelveTix.AutocadDrawing.Services
             try
             {
                 var info =
-                    XRecordHelper.GetXRecordSetting<TitleBlockInfo>(db, trans, XRecordHelper.TITLE_BLOCK_KEY);
+                    XRecordHelper.GetXRecordSetting<TitleBlockInfo>(db, trans, XRecordEnums.TITLE_BLOCK_INFO_KEY);
 
                 if (info != null)
                 {

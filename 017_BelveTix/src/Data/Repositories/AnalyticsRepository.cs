@@ -11,7 +11,7 @@ namespace BelveTix.Data.Repositories
         {
 
             // Runs the raw SQL held by AnalyticsHelper and maps each row to DeviceRow.
-            var devices = db.Database.SqlQuery<DeviceRow>(AnalyticsHelper.Sql).ToList();
+            var devices = db.Database.SqlQuery<SytaRa.VectorDb.Json.DeviceRow>(AnalyticsHelper.Sql).ToList();
             // When there are no devices, an empty BomFile is returned instead of calling the
             // builder.
             if (!devices.Any())

@@ -219,6 +219,21 @@ internal static partial class LegacyXRecordDeserializer
     }
 
     /// <summary>
+    /// Creates <paramref name="type"/> and sets each writable property from the record member of
+    /// the same name; members the type lacks are skipped.
+    /// </summary>
+    private static object BindRecord(NrbfClass record, Type type)
+    {
+        object instance = Activator.CreateInstance(type, nonPublic: true)!;
+        foreach (var property in GetRecordProperties(type))
+        {
+            if (property.CanWrite && TryReadMember(record, property.Name, out var value))
+                property.SetValue(instance, Bind(value, property.PropertyType));
+        }
+        return instance;
+    }
+
+    /// <summary>
     /// Caches the properties of a record type used for binding.
     /// </summary>
     private static PropertyInfo[] GetRecordProperties(Type type) =>

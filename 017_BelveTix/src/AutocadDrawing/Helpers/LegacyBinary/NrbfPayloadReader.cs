@@ -80,7 +80,7 @@ namespace BelveTix.AutocadDrawing.Helpers.LegacyBinary
         /// the root ID given in the header. Throws when the header is missing or the root object
         /// was never defined.
         /// </summary>
-        private static object? Read(byte[] bytes)
+        internal static object? Read(byte[] bytes)
         {
             if (bytes == null || bytes.Length < 2)
                 throw new InvalidDataException("BinaryFormatter stream is too short.");

@@ -43,8 +43,8 @@ public static class ReportRefreshState
     {
         lock (_lock)
         {
-            // An unknown or null report type string falls back to PanelReport rather than failing.
-            ReportType reportType = Enum.TryParse<ReportType>(reportTypeStr, out var parsed) ? parsed : ReportType.PanelReport;
+            // An unknown or null report type string falls back to PanelSummary rather than failing.
+            ReportType reportType = Enum.TryParse<ReportType>(reportTypeStr, out var parsed) ? parsed : ReportType.PanelSummary;
 
             // Null, empty or JSON "null" input gives an empty list; malformed JSON throws
             // JsonException and leaves any earlier pending refresh in place.

@@ -20,6 +20,8 @@ public class ValidationResult
 
     public bool IsSuccess { get; private set; }
 
+    public bool IsValid => IsSuccess;
+
     public string Message { get; private set; }
 
     public Dictionary<string, object> Details { get; private set; }

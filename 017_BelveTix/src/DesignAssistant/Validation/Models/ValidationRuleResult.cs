@@ -113,6 +113,11 @@ public class ValidationRuleResult
     public bool HasCritical => Results.Any(r => r.Severity == ValidationSeverity.Critical);
 
     /// <summary>
+    /// The result that stands for the rule: its first failure, else its first result.
+    /// </summary>
+    public ValidationResult Result => Results.FirstOrDefault(r => !r.IsValid) ?? Results.FirstOrDefault() ?? ValidationResult.Pass(RuleId);
+
+    /// <summary>
     /// Create a new validation rule result (SRP: constructor responsibility).
     /// </summary>
     public static ValidationRuleResult Create(
