@@ -94,6 +94,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void Highlight() { }
         public void Unhighlight() { }
+        public void Highlight(FullSubentityPath subId, bool highlightAll) { }
+        public void Unhighlight(FullSubentityPath subId, bool highlightAll) { }
         public void Draw() { }
 
         /// <summary>Intersection points of two curves (lines, arcs, circles, polylines, splines as polylines).</summary>

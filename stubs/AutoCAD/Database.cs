@@ -15,6 +15,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Database() : this(true, false) { }
 
+        /// <summary>The drawing's identity, kept for the life of the database.</summary>
+        public string FingerprintGuid { get; set; } = Guid.NewGuid().ToString("B");
+
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
             TransactionManager = new TransactionManager(this);

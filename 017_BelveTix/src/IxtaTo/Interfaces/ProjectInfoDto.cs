@@ -65,7 +65,7 @@ public class ProjectInfoDto
             EnhancedLanguage = projectInfo.EnhancedLanguage ?? false,
             Codes = (codes ?? Enumerable.Empty<jalnenex.workingdb.ProjectCode>())
                     .Where(c => c.Category is "Document" or "Edition")
-                    .OrderBy(c => c.Idx)
+                    .OrderBy(c => c.SortOrder)
                     .Select(c => new ProjectCodeDto
                     {
                         Category = c.Category,
