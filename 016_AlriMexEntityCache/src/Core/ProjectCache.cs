@@ -1359,8 +1359,7 @@ namespace AlriMex.EntityCache.Core
 
                     // Invalidate affected devices
                     var affectedDevices = CircuitDevices.GetAll()
-                        .Where(cachedCD => cachedCD.Entity.DrawingId == customProp.DrawingId &&
-                                           cachedCD.Entity.EntityHandle == customProp.EntityHandle)
+                        .Where(cachedCD => cachedCD.Entity.DeviceId == customProp.DeviceId)
                         .ToList();
                     foreach (var cachedCD in affectedDevices)
                     {
@@ -1686,7 +1685,7 @@ namespace AlriMex.EntityCache.Core
             // Device types are collected into a set, so the device filter below costs constant
             // time per device.
             var affectedDeviceTypeIds = DeviceTypes.GetAll()
-                .Where(cached => cached.Entity.DevicePartId == device.DeviceId)
+                .Where(cached => cached.Entity.DeviceId == device.DeviceId)
                 .Select(cached => cached.Entity.DeviceTypeId)
                 .ToHashSet();
 
@@ -1695,7 +1694,7 @@ namespace AlriMex.EntityCache.Core
             if (affectedDeviceTypeIds.Count > 0)
             {
                 var affectedDevices = CircuitDevices.GetAll()
-                    .Where(cached => affectedDeviceTypeIds.Contains(cached.Entity.DeviceTypeId))
+                    .Where(cached => cached.Entity.DeviceTypeId is Guid typeId && affectedDeviceTypeIds.Contains(typeId))
                     .ToList();
                 foreach (var cachedCircuitDevice in affectedDevices)
                 {

@@ -124,11 +124,10 @@ namespace AlriMex.EntityCache.LabelGenerators
                 if (_deviceByPolylineIndex != null)
                     return _deviceByPolylineIndex;
 
-                // Grouping is by the circuit device's intermediary point rather than its own key,
-                // so several circuit devices at one vertex land in the same list; a device whose
-                // point fields are unset groups under that unset key.
+                // Grouping is by the circuit device's entity rather than its own key, so several
+                // circuit devices at one vertex land in the same list.
                 _deviceByPolylineIndex = _cache.CircuitDevices.GetAll()
-                    .GroupBy(cd => (cd.Entity.IntermediaryPointDrawingId, cd.Entity.IntermediaryPointEntityHandle))
+                    .GroupBy(cd => (cd.Entity.DrawingId, cd.Entity.EntityHandle))
                     .ToDictionary(g => g.Key, g => g.Select(cd => cd.Entity).ToList());
 
                 // Count is the number of distinct vertices, not the number of circuit devices.
@@ -422,8 +421,8 @@ namespace AlriMex.EntityCache.LabelGenerators
 
             // Cascade to all circuit devices associated with this entity
             var circuitDevices = _cache.CircuitDevices.GetAll()
-                .Where(cd => cd.Entity.IntermediaryPointDrawingId == drawingId
-                          && cd.Entity.IntermediaryPointEntityHandle == entityHandle)
+                .Where(cd => cd.Entity.DrawingId == drawingId
+                          && cd.Entity.EntityHandle == entityHandle)
                 .ToList();
 
             foreach (var circuitDevice in circuitDevices)
