@@ -58,6 +58,22 @@ public static class LabelFormattingSettings
         = WirepathLabelLineMode.Default;
 
     /// <summary>
+    /// Joins wirepath label lines when <see cref="WirepathLabelLines"/> is
+    /// <see cref="WirepathLabelLineMode.SingleLine"/>. Defaults to a space.
+    /// </summary>
+    public static string WirepathSingleLineBreak { get; set; } = " ";
+
+    /// <summary>
+    /// Text between the conduit type and its fill percentage in fill annotations. Defaults to a space.
+    /// </summary>
+    public static string AnnotationFillPrefix { get; set; } = " ";
+
+    /// <summary>
+    /// Text after the fill percentage in fill annotations. Defaults to empty.
+    /// </summary>
+    public static string AnnotationUnitSuffix { get; set; } = string.Empty;
+
+    /// <summary>
     /// Lower number = printed earlier in the limit-label column. Returns the
     /// index of the first matching pattern, or <see cref="int.MaxValue"/> for
     /// empty or unmatched type names.

@@ -47,7 +47,7 @@ namespace AlriMex.EntityCache.LabelGenerators
                 // The index is built once from all custom property rows and grouped by DeviceID.
                 // Devices with no rows have no entry, and the lookup returns empty for them.
                 _customPropsIndex = _cache.CustomProperties.GetAll()
-                    .GroupBy(cp => cp.Entity.DeviceID)
+                    .GroupBy(cp => cp.Entity.DeviceId)
                     .ToDictionary(g => g.Key, g => g.Select(cs => cs.Entity).ToList());
                     
                 return _customPropsIndex;
@@ -77,8 +77,8 @@ namespace AlriMex.EntityCache.LabelGenerators
 
                 // Filter fully visible properties, sort by sequence, extract values
                 var visibleValues = properties
-                    .Where(cp => cp.FullyVisibleAttribute)
-                    .OrderBy(cp => cp.Sequence)
+                    .Where(cp => cp.IsAttribute)
+                    .OrderBy(cp => cp.LabelOrder)
                     .ThenBy(cp => cp.Name)
                     .Select(cp => cp.Value)
                     .ToList();
@@ -124,7 +124,7 @@ namespace AlriMex.EntityCache.LabelGenerators
 
                 // Extract ALL property values (no FullyVisibleAttribute filter)
                 var allValues = properties
-                    .OrderBy(cp => cp.Sequence)
+                    .OrderBy(cp => cp.LabelOrder)
                     .ThenBy(cp => cp.Name)
                     .Select(cp => cp.Value)
                     .ToList();

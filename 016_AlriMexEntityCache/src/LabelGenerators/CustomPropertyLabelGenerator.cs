@@ -36,8 +36,8 @@ namespace AlriMex.EntityCache.LabelGenerators
                 // This scans every cached custom property on each call, without an index. Values
                 // are trimmed, blanks are dropped, and ties in Sequence keep the cache's order.
                 var customProps = _cache.CustomProperties.GetAll()
-                    .Where(cs => cs.Entity.DeviceID == deviceId)
-                    .OrderBy(cs => cs.Entity.Sequence)
+                    .Where(cs => cs.Entity.DeviceId == deviceId)
+                    .OrderBy(cs => cs.Entity.LabelOrder)
                     .Select(cs => cs.Entity.Value?.Trim())
                     .Where(value => !string.IsNullOrEmpty(value))
                     .ToList();

@@ -432,6 +432,22 @@ namespace AlriMex.EntityCache.LabelGenerators
             return str?.Trim();
         }
 
+        /// <summary>
+        /// Fills the device type's label format: [PNL], [NODE], [CKT] and [ADDR] take the panel,
+        /// node, circuit label and address text (blank when suppressed), [D] the delimiter.
+        /// </summary>
+        private static string? Clean(string? addr, int? sequenceValue, string labelType, string label, string delimiter,
+            bool suppressPanelLabel, string? panel, bool suppressNodeLabel, string? node, bool suppressAddressLabel,
+            LimitType? limitType, int? address)
+        {
+            var text = FixLabel(labelType, "[PNL]", suppressPanelLabel ? null : panel);
+            text = FixLabel(text, "[NODE]", suppressNodeLabel ? null : node);
+            text = FixLabel(text, "[CKT]", label);
+            text = FixLabel(text, "[ADDR]", suppressAddressLabel ? null : addr);
+            text = FixLabel(text, "[D]", delimiter);
+            return FixLabel(text, delimiter);
+        }
+
         private static string FixLabel(string str, string oldValue, string? newValue)
         {
             if (string.IsNullOrEmpty(str) || string.IsNullOrEmpty(oldValue))

@@ -63,7 +63,7 @@ namespace AlriMex.EntityCache.LabelGenerators
                     // The Devices cache is looked up by the group's DeviceTypeId, not its
                     // DeviceId; a miss yields a null device, which is still passed on to the table
                     // resolver.
-                    Device device = _cache.Devices.Get(group.Key.DeviceTypeId)?.Entity;
+                    DeviceTable device = _cache.Devices.Get(group.Key.DeviceTypeId)?.Entity;
                     DeviceTable config = _cache.ResolveEffectiveDeviceTableForAssemblyConfig(group.Key.DeviceId, device);
 
                     // Groups with no resolvable device table are skipped and cannot make the
@@ -124,7 +124,7 @@ namespace AlriMex.EntityCache.LabelGenerators
                     .GroupBy((CachedEntity<DeviceType> dt) => dt.Entity.EntityHandle)
                     .ToDictionary(g => g.Key, g => g.ToList());
 
-                Dictionary<string, HashSet<Guid>> circuitDevicesByEntity = _cache.CircuitDevices.GetAll()
+                Dictionary<string, HashSet<Guid?>> circuitDevicesByEntity = _cache.CircuitDevices.GetAll()
                     .Where((CachedEntity<CircuitDevice> cd) => cd.Entity.DrawingId == drawingId && cd.Entity.EntityHandle != null)
                     .GroupBy((CachedEntity<CircuitDevice> cd) => cd.Entity.EntityHandle)
                     .ToDictionary(g => g.Key, g => g.Select((CachedEntity<CircuitDevice> cd) => cd.Entity.DeviceTypeId).ToHashSet());
@@ -158,12 +158,12 @@ namespace AlriMex.EntityCache.LabelGenerators
                     item.DynHasNoAssignedDeviceTypes = false;
                     // Symbols without any circuit devices get an empty set, so every group counts
                     // zero connections.
-                    HashSet<Guid> connectedDeviceTypeIds = circuitDevicesByEntity.TryGetValue(entity.Entity.EntityHandle, out var ids) ? ids : new HashSet<Guid>();
+                    HashSet<Guid?> connectedDeviceTypeIds = circuitDevicesByEntity.TryGetValue(entity.Entity.EntityHandle, out var ids) ? ids : new HashSet<Guid?>();
 
                     bool yesResult = false;
                     foreach (var group in deviceTypes.GroupBy(dt => (dt.Entity.DeviceId, dt.Entity.DeviceTypeId)))
                     {
-                        Device deviceType = _cache.Devices.Get(group.Key.DeviceTypeId)?.Entity;
+                        DeviceTable deviceType = _cache.Devices.Get(group.Key.DeviceTypeId)?.Entity;
                         DeviceTable config = _cache.ResolveEffectiveDeviceTableForAssemblyConfig(group.Key.DeviceId, deviceType);
 
                         if (config == null) continue;

@@ -212,7 +212,7 @@ namespace AlriMex.EntityCache.LabelGenerators
 
             var dbLinks = _cache.PreviousSegments
                 .GetAll()
-                .Where(d => d.Entity.DbLinkId == segmentId)
+                .Where(d => d.Entity.SegmentId == segmentId)
                 .Select(d => d.Entity)
                 .ToList();
 
@@ -240,7 +240,9 @@ namespace AlriMex.EntityCache.LabelGenerators
             }
 
             var allLabels = wirepaths
-                .Select(id => _wirePathLabelGenerator.GeneratePathLabel(id, separator))
+                .Select(id => separator == null
+                    ? _wirePathLabelGenerator.GenerateWirePathLabelTemplate(id)
+                    : _wirePathLabelGenerator.GenerateWirePathLabelTemplate(id, separator))
                 .Where(l => !string.IsNullOrEmpty(l))
                 .ToList();
 
