@@ -1,5 +1,18 @@
 internal static partial class BlockExportHelper
 {
+    /// <summary>
+    /// A rectangle in drawing units, from its lower-left to its upper-right corner.
+    /// </summary>
+    internal readonly record struct BoundingBox(double MinX, double MinY, double MaxX, double MaxY)
+    {
+        public double GetMinX() => MinX;
+        public double GetMinY() => MinY;
+        public double GetMaxX() => MaxX;
+        public double GetMaxY() => MaxY;
+        public double GetWidth() => MaxX - MinX;
+        public double GetHeight() => MaxY - MinY;
+    }
+
     private sealed partial class Entity2
     {
         public string Name = string.Empty;

@@ -3,6 +3,14 @@ using System.Collections.Generic;
 
 internal static partial class EntityIndex
 {
+    /// <summary>How far a wire path's trace got; the overrule marks the path by it.</summary>
+    internal enum WirePathStatus
+    {
+        None,
+        TraceWithoutMaster,
+        TraceSuccess,
+    }
+
     private static object old_obj;
     private static bool is_refreshing;
     /// <summary>

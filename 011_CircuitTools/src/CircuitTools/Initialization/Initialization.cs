@@ -549,8 +549,8 @@ namespace CircuitTools.Initialization
 			string? identityBase = configuration?[StringLookup.LookupString(735350588)];
 			string? developerBase = DeveloperEnvironmentOverride.Apply(Environment.GetEnvironmentVariable(StringLookup.LookupString(735350556)), isDebug);
 			string? developerProxyBase = DeveloperEnvironmentOverride.Apply(Environment.GetEnvironmentVariable(StringLookup.LookupString(735350602)), isDebug);
-			FireCadApiSettings.ConfigureEnvironment(isDebug, ApiHostEnvironmentLogic.EnvironmentForApi(_selectedTierKey, _hasSelectedTier), developerBase, identityBase);
-			ApiHostEnvironmentLogic.Result processApi = FireCadApiSettings.ResolveForBuild();
+			AlriMexApiSettings.ConfigureEnvironment(isDebug, ApiHostEnvironmentLogic.EnvironmentForApi(_selectedTierKey, _hasSelectedTier), developerBase, identityBase);
+			ApiHostEnvironmentLogic.Result processApi = AlriMexApiSettings.ResolveForBuild();
 			string? processIdentity = null;
 			string? processProxy = null;
 			try

@@ -383,14 +383,14 @@ public partial class ProjectDevicesControl : UserControl
         var value = term.Value;
         // Global terms are never recased. Field terms are recased only when the facet list has a
         // case-insensitive match, so free text keeps what the user typed.
-        if (term.Field != DeviceSearchField.Global
+        if (term.Field != DeviceSearchField.Any
             && _facetValues.TryGetValue(term.Field, out var facet))
         {
             var match = facet.FirstOrDefault(f => string.Equals(f, value, StringComparison.OrdinalIgnoreCase));
             if (match != null) value = match;
         }
 
-        var body = term.Field == DeviceSearchField.Global
+        var body = term.Field == DeviceSearchField.Any
             ? $"\"{value}\""
             : $"{DeviceFilter.DisplayName(term.Field)}:{value}";
         // Example: a negated manufacturer term shows as "NOT <field name>:<value>", and a global
