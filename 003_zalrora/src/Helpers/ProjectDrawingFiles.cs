@@ -1,3 +1,4 @@
+using System.IO;
 namespace zalrora.Helpers;
 
 /// <summary>What a drawing is called once it lands in the project's folder. A drawing goes in named

@@ -263,12 +263,12 @@ namespace zalrora.Settings
             // Fields are assigned directly, so none of these repairs raise PropertyChanged. The
             // two main folders may be created, while the last folder and template path are only
             // checked and are cleared if unusable.
-            if (!PathValidation.IsUsableDirectory(_projectPath, createIfMissing: true))
+            if (!PathValidation.IsUsableDirectory(_projectPath, allowCreate: true))
             {
                 _projectPath = DefaultProjectPath;
             }
 
-            if (!PathValidation.IsUsableDirectory(_drawingTemplateDirectory, createIfMissing: true))
+            if (!PathValidation.IsUsableDirectory(_drawingTemplateDirectory, allowCreate: true))
             {
                 _drawingTemplateDirectory = DefaultDrawingTemplateDirectory;
             }
@@ -296,7 +296,7 @@ namespace zalrora.Settings
         {
             // This always saves the static instance, not whichever instance the method happens to
             // be called from.
-            SettingsHelper.save_relate_values_into_registry(SettingsHelper.RegistryPath, CurrentApplicationSettingsInstance);
+            SettingsHelper.SaveFileToApplicationSettingsPath("application_settings.json", CurrentApplicationSettingsInstance);
         }
 
         private void NotifyPropertyChanged(string info)

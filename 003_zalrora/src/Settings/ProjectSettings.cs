@@ -90,8 +90,8 @@ namespace zalrora.Settings
         private double? _insertScale;
 
         private bool _circuitLinesRouter = false;
-        private string _circuitLinesBoundaryLayers = DefaultBoundaryLayers;
-        private string _circuitLinesKeepOutLayers = DefaultKeepOutLayers;
+        private string _circuitLinesBoundaryLayers = zalrora.Helpers.CircuitLines.CircuitLinesDefaults.BoundaryLayers;
+        private string _circuitLinesKeepOutLayers = zalrora.Helpers.CircuitLines.CircuitLinesDefaults.KeepOutLayers;
         private string _circuitLinesObstacleLayers = string.Empty;
         private int _circuitLinesStyle = 0;
         private bool _circuitLinesKeepInSync = false;
@@ -118,8 +118,8 @@ namespace zalrora.Settings
         @"Addresses,\s(\d+)"
     };
 
-        private AddressRangeDisplayMode _addressRangeDisplay = AddressRangeDisplayMode.Outside;
-        private WirepathLabelLineMode _wirepathLabelLines = WirepathLabelLineMode.All;
+        private AddressRangeDisplayMode _addressRangeDisplay = AddressRangeDisplayMode.Range;
+        private WirepathLabelLineMode _wirepathLabelLines = WirepathLabelLineMode.Default;
 
         private bool _frameWirepathLabels = true;
 

@@ -41,9 +41,9 @@ public class SettingsHelper : INotifyPropertyChanged
             AlriMex.EntityCache.Core.LabelFormattingSettings.CircuitLabelOrderPatterns =
                 value?.CircuitLabelOrderPatterns;
             AlriMex.EntityCache.Core.LabelFormattingSettings.AddressRangeDisplay =
-                value?.AddressRangeDisplay ?? AlriMex.EntityCache.Core.AddressRangeDisplayMode.Full;
+                value?.AddressRangeDisplay ?? AlriMex.EntityCache.Core.AddressRangeDisplayMode.Range;
             AlriMex.EntityCache.Core.LabelFormattingSettings.WirepathLabelLines =
-                value?.WirepathLabelLines ?? AlriMex.EntityCache.Core.WirepathLabelLineMode.PerLegPair;
+                value?.WirepathLabelLines ?? AlriMex.EntityCache.Core.WirepathLabelLineMode.Default;
 
             // Battery Calculation (BelveTix) pulls the current project settings
             // through this provider.
@@ -137,8 +137,6 @@ public class SettingsHelper : INotifyPropertyChanged
     {
         get
         {
-            // Path.Combine adds no trailing separator, so callers below that append a file name
-            // with + get a name next to the folder rather than inside it.
             var folder = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
                 "ZALRORA", "jsonsettings");
             try
@@ -212,7 +210,7 @@ public class SettingsHelper : INotifyPropertyChanged
             var serializer = new XmlSerializer(typeof(ProjectSettings),
                 new Type[] { typeof(EstimateSettings), typeof(TreeLayoutSettings), typeof(ComponentLayoutSettings) });
 
-            var Settingsfile = ApplicationSettingsPath + "project_settings.xml";
+            var Settingsfile = Path.Combine(ApplicationSettingsPath, "project_settings.xml");
             // FileMode.Create truncates the existing defaults first, so a failure partway through
             // can leave a partial file.
             using (FileStream fs = new FileStream(Settingsfile, FileMode.Create, FileAccess.ReadWrite))
@@ -259,7 +257,7 @@ public class SettingsHelper : INotifyPropertyChanged
         {
             var serializer = new XmlSerializer(typeof(EstimateSettings));
 
-            var Settingsfile = ApplicationSettingsPath + "estimate_settings.xml";
+            var Settingsfile = Path.Combine(ApplicationSettingsPath, "estimate_settings.xml");
             using (FileStream fs = new FileStream(Settingsfile, FileMode.Create, FileAccess.ReadWrite))
             {
                 serializer.Serialize(fs, settings);
@@ -280,7 +278,7 @@ public class SettingsHelper : INotifyPropertyChanged
     {
         EstimateSettings _RetSettings = null;
 
-        var Settingsfile = ApplicationSettingsPath + "estimate_settings.xml";
+        var Settingsfile = Path.Combine(ApplicationSettingsPath, "estimate_settings.xml");
         if (File.Exists(Settingsfile))
         {
             try
@@ -394,7 +392,7 @@ public class SettingsHelper : INotifyPropertyChanged
     {
         ProjectSettings _RetSettings = null;
 
-        var Settingsfile = ApplicationSettingsPath + "project_settings.xml";
+        var Settingsfile = Path.Combine(ApplicationSettingsPath, "project_settings.xml");
         if (File.Exists(Settingsfile))
         {
             try

@@ -701,7 +701,7 @@ namespace zalrora.Settings
         public IEnumerable<CircuitRiserSettings> WrappedCircuitSettings() =>
             RiserPagingActive || RiserWrapsByRows || CircuitRiserSettings == null
                 ? Enumerable.Empty<CircuitRiserSettings>()
-                : CircuitRiserSettings.Where(c => c.ApplyLineWrapping);
+                : CircuitRiserSettings.Where(c => c.WrapCircuit);
 
         /// <summary>
         /// The ROW-WRAP set: the circuits that participate in row wrapping while row wraps apply.
@@ -709,7 +709,7 @@ namespace zalrora.Settings
         public IEnumerable<CircuitRiserSettings> RowWrappedCircuitSettings() =>
             !RiserWrapsByRows || CircuitRiserSettings == null
                 ? Enumerable.Empty<CircuitRiserSettings>()
-                : CircuitRiserSettings.Where(c => c.RowWrapParticipates);
+                : CircuitRiserSettings.Where(c => c.WrapCircuit);
 
         public double RiserPageWidth
         {

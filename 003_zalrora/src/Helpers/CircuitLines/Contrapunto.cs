@@ -18,7 +18,7 @@ public static class UserRoutedWire
     public const string DrawingStampedKey = "at_WireOriginStamped";
 
     public static AutoOrigin AutoOriginOf(bool autoStamp, string value) =>
-        !autoStamp ? AutoOrigin.Unmarked
+        !autoStamp ? AutoOrigin.None
         : string.Equals(value, ar.ys(-2141183160), StringComparison.Ordinal) ? AutoOrigin.Drawn
         : AutoOrigin.Legacy;
 
@@ -61,7 +61,7 @@ public static class UserRoutedWire
 
     public static bool IsCircuitLinesOwned(
         bool userStamp, bool circuitLinesTag, bool drawnByFireCad, bool adoptAutoDrawn)
-        => IsCircuitLinesOwned(userStamp, circuitLinesTag, drawnByFireCad ? AutoOrigin.Drawn : AutoOrigin.Unmarked, adoptAutoDrawn);
+        => IsCircuitLinesOwned(userStamp, circuitLinesTag, drawnByFireCad ? AutoOrigin.Drawn : AutoOrigin.None, adoptAutoDrawn);
 
     /// <summary>
     /// Only legacy auto wires with no tag of either kind prompt before a reroute, and only when the
