@@ -5,7 +5,7 @@ namespace zalrora.UI;
 /// <summary>
 /// Helpers that work across several circuit device trees.
 /// </summary>
-public static class CircuitDeviceTreeBuilder
+public static partial class CircuitDeviceTreeBuilder
 {
     /// <summary>
     /// Enumerates every node of the given trees, each root followed by its descendants.

@@ -11,7 +11,7 @@ namespace zalrora.UI
     /// IsOrigin=1 is the root. Rows without a resolvable parent are placed
     /// under the origin, or remain top-level when there is no origin.
     /// </summary>
-    public static class CircuitDeviceTreeBuilder
+    public static partial class CircuitDeviceTreeBuilder
     {
         /// <summary>
         /// Build tree from flat model. Returns root nodes (usually one,
