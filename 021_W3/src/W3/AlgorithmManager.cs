@@ -868,7 +868,7 @@ namespace W3 {
 
         public int Compare(Node x, Node y)
         {
-          return H7n.N79(indices[x], indices[y]);
+          return IEnumerableExtensions.Compare(indices[x], indices[y]);
         }
 
         #endregion

@@ -239,7 +239,7 @@ namespace W3
 				{
 					angle2 = 2 * System.Math.PI - angle2;
 				}
-				return H7n.q7c(angle1, angle2);
+				return IEnumerableExtensions.Compare(angle1, angle2);
 			}
 		}
 

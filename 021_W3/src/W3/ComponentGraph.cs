@@ -307,7 +307,7 @@ namespace W3
                 int count = GetComponentEdges(edge).Count;
                 weights[edge] = 1.0 / (count * count);
             }
-            System.Collections.Generic.List<Edge> selectedEdges = GXVn.zXVH(GetReducedGraph(), weights);
+            System.Collections.Generic.List<Edge> selectedEdges = SpanningTrees.MinimumSpanningTree(GetReducedGraph(), weights);
             // Sized by edge count and indexed by edge index, so it relies on the reduced edges
             // having indices in 0..Count-1.
             bool[] selected = new bool[GetReducedGraph().Edges.Count];

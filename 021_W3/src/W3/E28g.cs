@@ -201,7 +201,7 @@ namespace W3
             candidates.Sort(delegate(Node n1, Node n2) {
                 int firstOrder = order[n1.Index];
                 int secondOrder = order[n2.Index];
-                return H7n.N79(firstOrder, secondOrder);
+                return IEnumerableExtensions.Compare(firstOrder, secondOrder);
             });
             foreach (Node candidate in candidates) {
                 List<Edge> localPath = null;
@@ -283,12 +283,12 @@ namespace W3
                 cgB.P7W(lower, delegate(Edge e1, Edge e2) {
                     int firstOrder = order[e1.Opposite(node).Index];
                     int secondOrder = order[e2.Opposite(node).Index];
-                    return -H7n.N79(firstOrder, secondOrder);
+                    return -IEnumerableExtensions.Compare(firstOrder, secondOrder);
                 });
                 cgB.P7W(upper, delegate(Edge e1, Edge e2) {
                     int firstOrder = order[e1.Opposite(node).Index];
                     int secondOrder = order[e2.Opposite(node).Index];
-                    return H7n.N79(firstOrder, secondOrder);
+                    return IEnumerableExtensions.Compare(firstOrder, secondOrder);
                 });
             }
             foreach (Node current in graph.Nodes) {

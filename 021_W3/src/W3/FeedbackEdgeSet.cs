@@ -488,7 +488,7 @@ namespace W3
             internal int CompareDescending(data::Edge o1, data::Edge o2)
             {
                 // Negating both costs turns an ascending compare into a descending one.
-                return H7n.q7c(-costs[o1], -costs[o2]);
+                return IEnumerableExtensions.Compare(-costs[o1], -costs[o2]);
             }
         }
     }

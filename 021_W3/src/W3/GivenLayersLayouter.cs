@@ -1623,7 +1623,7 @@ namespace W3
                 // higher priority then cannot be blocked by a lower one.
                 sameLayerConstraints.Sort((left, right) =>
                 {
-                    return -H7n.N79(left.GetPriority(), right.GetPriority());
+                    return -IEnumerableExtensions.Compare(left.GetPriority(), right.GetPriority());
                 });
                 foreach (ConstraintEntry entry in sameLayerConstraints)
                 {

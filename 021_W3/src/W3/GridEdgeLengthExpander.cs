@@ -36,7 +36,7 @@ namespace W3
       // included when later, longer edges measure their current length.
       changedEdges.C3T(delegate(Edge o1, Edge o2)
         {
-          return H7n.N79(GetGridDistance(o1, gridMapping), GetGridDistance(o2, gridMapping));
+          return IEnumerableExtensions.Compare(GetGridDistance(o1, gridMapping), GetGridDistance(o2, gridMapping));
         });
       for (int i = 0; i < changedEdges.S3H(); i++)
       {

@@ -685,15 +685,15 @@ namespace W3
             public Comparison<Edge> InEdgeComparison;
             internal int CompareNodes(Node first, Node second)
             {
-                return H7n.N79(this.NodeOrder[first], this.NodeOrder[second]);
+                return IEnumerableExtensions.Compare(this.NodeOrder[first], this.NodeOrder[second]);
             }
             internal int CompareOutEdges(Edge first, Edge second)
             {
-                return H7n.N79(this.OutEdgeOrder[first], this.OutEdgeOrder[second]);
+                return IEnumerableExtensions.Compare(this.OutEdgeOrder[first], this.OutEdgeOrder[second]);
             }
             internal int CompareInEdges(Edge first, Edge second)
             {
-                return H7n.N79(this.InEdgeOrder[first], this.InEdgeOrder[second]);
+                return IEnumerableExtensions.Compare(this.InEdgeOrder[first], this.InEdgeOrder[second]);
             }
         }
         private sealed class ConstraintTypeMatcher

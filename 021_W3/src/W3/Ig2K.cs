@@ -99,7 +99,7 @@ namespace W3 {
         // The hulls of one super node are removed only while its edges are collected, then
         // rebuilt, so each node sees the others still hulled.
         descriptor.lgWx(owner.graph);
-        componentEdges = GXVn.qXV9(owner.graph);
+        componentEdges = SpanningTrees.SpanningTree(owner.graph);
         owner.cg2k().TRX(componentEdges.tR3());
         descriptor.PgWM(owner.graph);
       }

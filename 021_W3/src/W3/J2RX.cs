@@ -185,7 +185,7 @@ namespace W3 {
                 return GetBigValue().E2ra(num.GetBigValue());
             }
 
-            return H7n.q7c(K2Rm, num.K2Rm);
+            return IEnumerableExtensions.Compare(K2Rm, num.K2Rm);
         }
 
 

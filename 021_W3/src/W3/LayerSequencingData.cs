@@ -268,12 +268,12 @@ namespace W3
 
 		private int CompareWeights(Node c, Node d)
 		{
-			return H7n.q7c(this.NodeWeights[c.Index], this.NodeWeights[d.Index]);
+			return IEnumerableExtensions.Compare(this.NodeWeights[c.Index], this.NodeWeights[d.Index]);
 		}
 
 		private int CompareGroupWeights(Node c, Node d)
 		{
-			return H7n.q7c(this.GroupNodeWeights[c.Index], this.GroupNodeWeights[d.Index]);
+			return IEnumerableExtensions.Compare(this.GroupNodeWeights[c.Index], this.GroupNodeWeights[d.Index]);
 		}
 
 		public readonly LayoutGraph Graph;

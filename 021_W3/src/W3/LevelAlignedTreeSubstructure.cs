@@ -45,7 +45,7 @@ namespace W3
                 TreeLayoutData<Node, Edge, NodeLabel, EdgeLabel> layoutData = treeLayout.CreateLayoutData(graph);
                 layoutData.TreeRoot.Item = root;
                 // Children are ordered by edge index, which keeps their order stable.
-                layoutData.ChildOrder.OutEdgeComparisons.Constant = new Comparison<Edge>((first, second) => H7n.N79(first.Index, second.Index));
+                layoutData.ChildOrder.OutEdgeComparisons.Constant = new Comparison<Edge>((first, second) => IEnumerableExtensions.Compare(first.Index, second.Index));
                 graph.ApplyLayout(treeLayout, layoutData);
                 RestoreNodeSizes(graph, originalSizes);
                 graph.DisposeDataMap<SizeD>(originalSizes);

@@ -253,7 +253,7 @@ namespace W3
       }
 
       var mstEdges =
-        new HashSet<Edge>((IEnumerable<Edge>) GXVn.zXVH(graph,
+        new HashSet<Edge>((IEnumerable<Edge>) SpanningTrees.MinimumSpanningTree(graph,
           Mappers.FromDelegate<Edge, double>(e => maxEdgeWeight - edgeWeights[e], null)));
       // Removing the helper also removes its edges, so only original graph edges stay in mstEdges.
       graph.Remove(helper);

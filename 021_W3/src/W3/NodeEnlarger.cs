@@ -2,7 +2,6 @@ using System;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
-using zaldaNia.Layout;
 using Edge = zaldaNia.Layout.Graph.Edge;
 using SizeD = zaldaNia.Geometry.SizeD;
 

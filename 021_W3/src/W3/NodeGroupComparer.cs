@@ -41,14 +41,14 @@ namespace W3
 
         private static void SortBySizeDescending(IList<NodeGroup> groups)
         {
-            cgB.P7W<NodeGroup>(groups, (first, second) => -H7n.N79(first.GetNodeCount(), second.GetNodeCount()));
+            cgB.P7W<NodeGroup>(groups, (first, second) => -IEnumerableExtensions.Compare(first.GetNodeCount(), second.GetNodeCount()));
         }
 
         public override int Compare(Node first, Node second)
         {
             // Ties, including nodes that share a group, fall through to the next comparer if there
             // is one.
-            int result = (this.groupIndices == null) ? 0 : H7n.N79(this.groupIndices[first], this.groupIndices[second]);
+            int result = (this.groupIndices == null) ? 0 : IEnumerableExtensions.Compare(this.groupIndices[first], this.groupIndices[second]);
             if (result == 0 && base.bgof() != null)
             {
                 return base.bgof().Compare(first, second);

@@ -13,7 +13,7 @@ namespace W3
         {
             if (first == null || second == null)
             {
-                return H7n.b7t<Node>(first, second);
+                return IEnumerableExtensions.CompareNulls<Node>(first, second);
             }
             SizeD firstSize = new SizeD(first.Layout.Width, first.Layout.Height);
             SizeD secondSize = new SizeD(second.Layout.Width, second.Layout.Height);

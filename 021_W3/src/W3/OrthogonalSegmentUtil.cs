@@ -612,7 +612,7 @@ namespace W3 {
 
       void ReduceToSpanningTree() {
         EdgeCostMapper costs = CreateEdgeCosts(true);
-        List<Edge> treeEdges = GXVn.zXVH(graph, costs);
+        List<Edge> treeEdges = SpanningTrees.MinimumSpanningTree(graph, costs);
         IMapper<Edge, bool> inTree = graph.CreateEdgeDataMap<bool>();
         foreach (Edge aE in treeEdges) {
           inTree[aE] = true;

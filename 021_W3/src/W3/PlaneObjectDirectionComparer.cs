@@ -6,7 +6,7 @@ namespace W3
 			this.direction = direction;
 		}
 		public int Compare(zaldaNia.Geometry.IPlaneObject a, zaldaNia.Geometry.IPlaneObject b) {
-			return H7n.q7c(GetPosition(a), GetPosition(b));
+			return IEnumerableExtensions.Compare(GetPosition(a), GetPosition(b));
 		}
 		/// <summary>
 		/// Sort key along the direction: Right/Down use the leading edge, Left/Up negate the

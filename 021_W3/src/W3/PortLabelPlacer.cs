@@ -2158,7 +2158,7 @@ namespace W3
 					double firstRatio = this.Ratios[first];
 					// Arguments are swapped, so groups sort by descending ratio and the highest
 					// ratios are kept first.
-					return H7n.q7c(this.Ratios[second], firstRatio);
+					return IEnumerableExtensions.Compare(this.Ratios[second], firstRatio);
 				}
 			}
 		}

@@ -25,7 +25,7 @@ namespace W3
                 secondSide = GetSideOrder(secondCandidate);
                 if (firstSide != secondSide)
                 {
-                    return H7n.N79(firstSide, secondSide);
+                    return IEnumerableExtensions.Compare(firstSide, secondSide);
                 }
 
                 PointD firstLocation;
@@ -35,17 +35,17 @@ namespace W3
                 // Edges in the top/bottom group, or at different X, are ordered by source port X.
                 if (firstSide == 0 || firstLocation.X != secondLocation.X)
                 {
-                    return H7n.q7c(firstLocation.X, secondLocation.X);
+                    return IEnumerableExtensions.Compare(firstLocation.X, secondLocation.X);
                 }
 
                 // On the left side edges are ordered top to bottom by Y, on the right side bottom
                 // to top, so the ordering runs around the node.
                 if (firstSide == -1)
                 {
-                    return H7n.q7c(firstLocation.Y, secondLocation.Y);
+                    return IEnumerableExtensions.Compare(firstLocation.Y, secondLocation.Y);
                 }
 
-                return -H7n.q7c(firstLocation.Y, secondLocation.Y);
+                return -IEnumerableExtensions.Compare(firstLocation.Y, secondLocation.Y);
             }
 
             return 0;

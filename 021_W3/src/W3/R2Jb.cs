@@ -151,7 +151,7 @@ if(node==edge.Source&&!inEdgeFixed){inEdge=I2Ml.m2ON(edge);inEdgeFixed=true;}
 // null.
 edgeDirections.L2Tb(node,inEdge==null?null:I2Ml.m2ON(inEdge));edgeDirections.B2Ta(node,outEdge);
 // Out edges are sorted by their position in the built order.
-node.SortOutEdges(delegate(Edge e1,Edge e2){return H7n.N79(order.IndexOf(e1),order.IndexOf(e2));});
+node.SortOutEdges(delegate(Edge e1,Edge e2){return IEnumerableExtensions.Compare(order.IndexOf(e1),order.IndexOf(e2));});
 }
 C2Mu.DisposeDataMap<YList<Edge>>(leadingByNode);C2Mu.DisposeDataMap<YList<Edge>>(trailingByNode);}
 void ConnectConsecutiveNodes(IMapper<Node,Edge>predecessorEdges,IMapper<Node,Edge>successorEdges,YList<Node>order,int[]ranks){

@@ -61,7 +61,7 @@ namespace W3
 				}
 			}
 
-			zaldaNia.Layout.Grouping.RadialGroupLayout.T7B2(labels.ToList(),(label1,label2) => H7n.q7c(label1.Layout.Width,label2.Layout.Width));//sort w.r.t. width
+			zaldaNia.Layout.Grouping.RadialGroupLayout.T7B2(labels.ToList(),(label1,label2) => IEnumerableExtensions.Compare(label1.Layout.Width,label2.Layout.Width));//sort w.r.t. width
 			double maximumWidth = 0.0;
 			// Starting at -spacing gives n - 1 gaps for n labels. For example, heights 10 and 20
 			// with spacing 5 give 35.

@@ -15,7 +15,7 @@ namespace W3
 			Edge first = o1;
 			Edge second = o2;
 			// The comparison is negated, so edges are sorted by descending rank.
-			return -H7n.N79(Bundle.GetRank(EdgeIndex[first]), Bundle.GetRank(EdgeIndex[second]));
+			return -IEnumerableExtensions.Compare(Bundle.GetRank(EdgeIndex[first]), Bundle.GetRank(EdgeIndex[second]));
 		}
 	}
 }

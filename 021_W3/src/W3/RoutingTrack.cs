@@ -13,9 +13,9 @@ namespace W3
     /// Horizontal tracks always sort before vertical ones; within the same orientation only the
     /// priority decides.
     /// </summary>
-    static internal IComparer<RoutingTrack> PriorityComparer = H7n.G7H<RoutingTrack>((ls1, ls2) =>
+    static internal IComparer<RoutingTrack> PriorityComparer = IEnumerableExtensions.CreateComparer<RoutingTrack>((ls1, ls2) =>
       ls1.IsHorizontal() == ls2.IsHorizontal() // both either horizontal or vertical: order depends (only) on the priority
-        ? H7n.N79(ls1.GetPriority(), ls2.GetPriority())
+        ? IEnumerableExtensions.Compare(ls1.GetPriority(), ls2.GetPriority())
         : (ls1.IsHorizontal() ? -1 : 1)); // tracks that are horizontal have a higher priority than vertical ones
 
       private readonly int _priority;

@@ -1144,7 +1144,7 @@ namespace W3
 		{
 			SegmentLocationAssigner.SlackComparer comparer = new SegmentLocationAssigner.SlackComparer();
 			comparer.Slack = slack;
-			RWAL<int, sWfX> queue = new RWAL<int, sWfX>(this.channel.KW1r(), H7n.G7H<int>(new Comparison<int>(comparer.Compare)));
+			RWAL<int, sWfX> queue = new RWAL<int, sWfX>(this.channel.KW1r(), IEnumerableExtensions.CreateComparer<int>(new Comparison<int>(comparer.Compare)));
 			for (int i = 0; i < this.channel.KW1r(); i++)
 			{
 				entries[i] = queue.lWAE(i, this.channel.WW1G(i));

@@ -234,7 +234,7 @@ namespace W3
           return;
         }
         Comparison<Node> comparer = (n1, n2) => {
-                                      return H7n.N79(internalData.GetConstraintIndex(n1), internalData.GetConstraintIndex(n2));
+                                      return IEnumerableExtensions.Compare(internalData.GetConstraintIndex(n1), internalData.GetConstraintIndex(n2));
                                     };
         Node[] arr = new Node[0];
         for (int i = 0, size = coreLayers.Count; i < size; ++i) {
@@ -263,7 +263,7 @@ namespace W3
                                     graph.Context.GetItemData(HierarchicalLayout.IncrementalEdgeHintsDataKey) != null;
         ArrangeNodeOrder(permutation, oldIndices, isIncrementalContext ? graph.Context.GetItemData<bool>(HierarchicalLayoutCore.i7x7) : null, isPreinitialized);
         return (n1, n2) => {
-                 return H7n.N79(internalData.GetConstraintIndex(n1), internalData.GetConstraintIndex(n2));
+                 return IEnumerableExtensions.Compare(internalData.GetConstraintIndex(n1), internalData.GetConstraintIndex(n2));
                };
       }
       
@@ -1594,7 +1594,7 @@ namespace W3
         }
         
         internal int CompareByPositions(Node o1, Node o2) {
-          return H7n.N79(positions[o1.Index], positions[o2.Index]);
+          return IEnumerableExtensions.Compare(positions[o1.Index], positions[o2.Index]);
         }
       }
 

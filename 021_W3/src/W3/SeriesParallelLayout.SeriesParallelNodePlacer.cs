@@ -219,7 +219,7 @@ namespace W3
 					value = (first.YrH() ? 1 : (first.FrJ() ? 0 : (-1)));
 					value2 = (second.YrH() ? 1 : (second.FrJ() ? 0 : (-1)));
 				}
-				return H7n.N79(value, value2);
+				return IEnumerableExtensions.Compare(value, value2);
 			});
 			// The border acts as a running outline that labels are stacked against. Labels grow
 			// downward from one shape edge, or upward from the other, and each label is shifted to

@@ -689,7 +689,7 @@ namespace W3
 				}
 				// Equal segment orders are broken by descending index, which makes the sort total
 				// for distinct edges.
-				return H7n.N79(segStruct2.GetIndex(), segStruct1.GetIndex());
+				return IEnumerableExtensions.Compare(segStruct2.GetIndex(), segStruct1.GetIndex());
 			}
 		}
 		internal sealed class SegmentOrderComparator : IComparer<SegmentStruct>

@@ -773,7 +773,7 @@ namespace W3
 
         /// <summary>
         /// Edges with a matching contour on either end get mark 1 and weight 0, and all others get
-        /// weight 5. The edges that GXVn.zXVH returns are then back-traced, and unmarked edges on a
+        /// weight 5. The edges that SpanningTrees.MinimumSpanningTree returns are then back-traced, and unmarked edges on a
         /// path that reaches a marked edge are marked too.
         /// </summary>
         public void MarkSymmetricEdges(LayoutGraph graph, F2Tn symSinkNodeAlg, IMapper<Edge, bool> removedBendsEdgeMap, IMapper<Node, bool> dummyNodeMap, IMapper<Edge, bool> prohibitedMap)
@@ -805,7 +805,7 @@ namespace W3
                     removedBendsEdgeMap[edge] = false;
                 }
             }
-            List<Edge> sortedEdges = GXVn.zXVH(graph, weightMap);
+            List<Edge> sortedEdges = SpanningTrees.MinimumSpanningTree(graph, weightMap);
             graph.DisposeDataMap(weightMap);
             bool[] trace = new bool[graph.Edges.Count];
             foreach (Edge item in sortedEdges)

@@ -31,7 +31,7 @@ namespace W3
 		{
 			// Kruskal: edges are taken by rising cost, and an edge is kept only when its ends lie
 			// in different parts of the partition.
-			edges.Sort(new Comparison<Edge>((Edge e1, Edge e2) => H7n.q7c(costs[e1], costs[e2])));
+			edges.Sort(new Comparison<Edge>((Edge e1, Edge e2) => IEnumerableExtensions.Compare(costs[e1], costs[e2])));
 			foreach (Edge item in edges)
 			{
 				Node node = item.Source;

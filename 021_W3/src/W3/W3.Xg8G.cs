@@ -51,7 +51,7 @@ namespace W3
                 entry.aNxN = angle;
             }
 
-            Sh.dI<Vg8C.kyNH.gNxy>(entries, (Vg8C.kyNH.gNxy o1, Vg8C.kyNH.gNxy o2) => H7n.q7c(o2.aNxN, o1.aNxN));
+            Sh.dI<Vg8C.kyNH.gNxy>(entries, (Vg8C.kyNH.gNxy o1, Vg8C.kyNH.gNxy o2) => IEnumerableExtensions.Compare(o2.aNxN, o1.aNxN));
             wgP7 = new YList<Node>();
             for (int i = 0; i < entries.Length; i++)
             {

@@ -211,7 +211,7 @@ namespace W3
 
             // Sorts deepest nodes first, so a group is resized only after all groups below it have
             // been split or merged. A depth of 0 is the root.
-            nodes.Sort((o1, o2) => -H7n.N79(depths[o1], depths[o2]));
+            nodes.Sort((o1, o2) => -IEnumerableExtensions.Compare(depths[o1], depths[o2]));
 
             IMapper<zaldaNia.Layout.Graph.Node, SharedEdgeInfo> sharedEdgeInfos = structureGraph.CreateNodeDataMap<SharedEdgeInfo>();
             // Shared-edge data is built only in the full mode, in the non-geometric case, and
@@ -544,7 +544,7 @@ namespace W3
             {
                 // Puts the smallest groups first, so MergeFirstFittingPair tries smallest with
                 // largest first and then works inward.
-                siblings.Sort((o1, o2) => H7n.N79(o1.OutDegree, o2.OutDegree));
+                siblings.Sort((o1, o2) => IEnumerableExtensions.Compare(o1.OutDegree, o2.OutDegree));
             }
 
             Boolean done = false;
@@ -803,7 +803,7 @@ namespace W3
                 {
                     return 1;
                 }
-                return -H7n.N79(sharedCounts[o1], sharedCounts[o2]);
+                return -IEnumerableExtensions.Compare(sharedCounts[o1], sharedCounts[o2]);
             });
             return MergeFirstFittingPair(structureGraph, siblings, structure, handled);
         }

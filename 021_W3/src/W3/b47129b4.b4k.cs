@@ -313,12 +313,12 @@ internal sealed class GridCellAssigner
         {
             int? firstLayer = layerIndices[first];
             int? secondLayer = layerIndices[second];
-            int result = H7n.N79(firstLayer.GetValueOrDefault(), secondLayer.GetValueOrDefault());
+            int result = IEnumerableExtensions.Compare(firstLayer.GetValueOrDefault(), secondLayer.GetValueOrDefault());
             if (result == 0)
             {
                 int firstBalance = first.InDegree - first.OutDegree;
                 int secondBalance = second.InDegree - second.OutDegree;
-                return H7n.N79(firstBalance, secondBalance);
+                return IEnumerableExtensions.Compare(firstBalance, secondBalance);
             }
             return result;
         });

@@ -456,7 +456,7 @@ namespace W3
 				Node secondTarget = second.Target;
 				// The arguments are swapped, so children are ordered in descending order of the
 				// compared value.
-				return H7n.N79(Model.Qq3(secondTarget),Model.Qq3(firstTarget));
+				return IEnumerableExtensions.Compare(Model.Qq3(secondTarget),Model.Qq3(firstTarget));
 			}
 		}
 	}

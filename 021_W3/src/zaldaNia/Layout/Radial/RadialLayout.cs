@@ -1154,13 +1154,13 @@ namespace zaldaNia.Layout.Radial
 		}
 
 		/// <summary>
-		/// Picks a center using only the edges kept by W3.GXVn.qXV9. The other edges are removed
+		/// Picks a center using only the edges kept by W3.SpanningTrees.SpanningTree. The other edges are removed
 		/// for the computation and reinserted in finally, so the graph is restored even if center
 		/// detection throws.
 		/// </summary>
 		private zaldaNia.Layout.Graph.Node FindCenterNode(zaldaNia.Layout.Graph.LayoutGraph graph)
 		{
-			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> keptEdges=W3.GXVn.qXV9(graph);
+			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> keptEdges=W3.SpanningTrees.SpanningTree(graph);
 			
 			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> removedEdges=zaldaNia.Utils.LinkedItemEnumerableExtensions.Ymm<zaldaNia.Layout.Graph.Edge>(graph.Edges);
 			
