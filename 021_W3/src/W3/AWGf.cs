@@ -52,7 +52,7 @@ namespace W3
 			this.candidateIntervals = new OrthogonalInterval[3];
 			this.configuration = configuration;
 			this.partition = (gWS3) configuration.Partition;
-			this.crossingCostCache = VAY.TAP<PartitionCell, double?>();
+			this.crossingCostCache = zaldaNia.Utils.Mappers.CreateMapper<PartitionCell, double?>();
 		}
 
 		internal bool MWGZ()
@@ -131,7 +131,7 @@ namespace W3
 			this.context = context;
 			if (this.CrossingCostsChanged())
 			{
-				this.crossingCostCache = VAY.TAP<PartitionCell, double?>();
+				this.crossingCostCache = zaldaNia.Utils.Mappers.CreateMapper<PartitionCell, double?>();
 			}
 			this.costs = this.context.CurrentEdgeDescriptor.EdgeRouterCosts;
 			oWPy requests = context.RW9H(context.CurrentEdge);
@@ -194,7 +194,7 @@ namespace W3
 			this.context = context;
 			if (this.CrossingCostsChanged())
 			{
-				this.crossingCostCache = VAY.TAP<PartitionCell, double?>();
+				this.crossingCostCache = zaldaNia.Utils.Mappers.CreateMapper<PartitionCell, double?>();
 			}
 			this.costs = this.context.CurrentEdgeDescriptor.EdgeRouterCosts;
 			return this.FindPath(direction);
@@ -708,7 +708,7 @@ namespace W3
 			}
 			if (this.cellPairUsage == null)
 			{
-				this.cellPairUsage = VAY.TAP<string, double>();
+				this.cellPairUsage = zaldaNia.Utils.Mappers.CreateMapper<string, double>();
 			}
 			entrances = result.sWtX();
 			for (int i = 0; i < entrances.S3H(); i++)

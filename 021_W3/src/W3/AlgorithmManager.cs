@@ -597,7 +597,7 @@ namespace W3 {
       YList<YList<Node>> chains = new YList<YList<Node>>();
       // After the hiding, each component is a path or a cycle. Cycles have no node of degree 1 and
       // are skipped.
-      foreach (YList<Node> component in bXbk.IXbh(graph, null))
+      foreach (YList<Node> component in GraphConnectivity.FindConnectedComponents(graph, null))
       {
         if (component.Count >= minimumSize)
         {

@@ -337,9 +337,9 @@ namespace W3
         void ContractBiconnectedComponents()
         {
             IMapper<Node, bool> isArticulation = GetInputGraph().CreateNodeDataMap<bool>();
-            IMapper<Edge, int> edgeComponentIds = VAY.RAu<int>(new int[GetInputGraph().Edges.Count]);
-            int componentCount = bXbk.UXb0(GetInputGraph(), edgeComponentIds, isArticulation).Length;
-            YList<Edge>[] components = bXbk.zXbZ(GetInputGraph(), edgeComponentIds, componentCount);
+            IMapper<Edge, int> edgeComponentIds = W3.ArrayMappers.CreateEdgeMapper<int>(new int[GetInputGraph().Edges.Count]);
+            int componentCount = GraphConnectivity.FindBiconnectedComponents(GetInputGraph(), edgeComponentIds, isArticulation).Length;
+            YList<Edge>[] components = GraphConnectivity.GroupEdgesByComponent(GetInputGraph(), edgeComponentIds, componentCount);
             var articulationNodes = new Myk<Node, Node>();
             bool[] assigned = new bool[GetInputGraph().Nodes.Count];
             foreach (Node node in GetInputGraph().Nodes)

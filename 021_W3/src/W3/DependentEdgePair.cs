@@ -80,8 +80,8 @@ namespace W3
 			this.edges = edges;
 			this.returnEdge = returnEdge;
 			this.resourceFlow = resourceFlow;
-			this.useSourceEnd = VAY.TAP<Edge, bool>();
-			this.useTargetEnd = VAY.TAP<Edge, bool>();
+			this.useSourceEnd = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
+			this.useTargetEnd = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
 			// An endpoint is used only if it touches the common node and matches the subgraph; an
 			// edge that is a self-loop at that node may mark both ends.
 			foreach (Edge edge in edges)
@@ -205,7 +205,7 @@ namespace W3
 			// The mapper is created only on first write; reads before that return null.
 			if (searchResults == null)
 			{
-				this.searchResults = VAY.TAP<Edge, PathSearchResult>();
+				this.searchResults = zaldaNia.Utils.Mappers.CreateMapper<Edge, PathSearchResult>();
 			}
 
 			this.searchResults[edge] = pathInfo;

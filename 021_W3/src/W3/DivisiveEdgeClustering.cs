@@ -108,7 +108,7 @@ namespace W3
             {
                 return;
             }
-            IMapper<Edge, bool> visitedM = VAY.TAP<Edge, bool>();
+            IMapper<Edge, bool> visitedM = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
             YList<Node> yList3 = new YList<Node>();
             yList3.Add(edge.Source);
             component[edge.Source] = 1;
@@ -378,14 +378,14 @@ namespace W3
             {
                 queue = new EdgeQueue(this, graph);
             }
-            YList<Node>[] array2 = bXbk.IXbh(graph, null);
+            YList<Node>[] array2 = GraphConnectivity.FindConnectedComponents(graph, null);
             for (int i = 0; i < array2.Length; i++)
             {
                 queue.AddComponent(array2[i]);
             }
             // The unsplit connected components form the starting baseline.
             ClusteringResult result = ClusteringResult.Create(graph, queue.GetComponentIds(), queue.GetComponentCount(), qualityMeasure.SNJ2(array, queue.GetComponentIds(), queue.GetComponentCount()));
-            IMapper<Node, int> marks = VAY.QA1<int>(new int[graph.Nodes.Count]);
+            IMapper<Node, int> marks = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
             int num = 1;
             LayoutAbortController abortController = graph.Context.LayoutAbortController;
             // Each removed edge is hidden first, so the connectivity test and later betweenness
@@ -444,7 +444,7 @@ namespace W3
 
             internal static ClusteringResult Create(LayoutGraph graph, IMapper<Node, int> ids, int count, double quality)
             {
-                IMapper<Node, int> iMapper = VAY.QA1<int>(new int[graph.Nodes.Count]);
+                IMapper<Node, int> iMapper = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
                 CopyValues(graph.Nodes, ids, iMapper);
                 return new ClusteringResult(graph, iMapper, count, quality);
             }
@@ -536,7 +536,7 @@ namespace W3
                 neighborhoodEdges.Clear();
                 // A fresh distance map is needed because CollectNeighborhood treats values of 0 or
                 // below as unreached.
-                neighborhoodDistances = VAY.QA1<int>(new int[graph.Nodes.Count]);
+                neighborhoodDistances = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
                 CollectNeighborhood(edge, clustering.betweenness.GetMaxPathLength(), neighborhoodNodes, neighborhoodEdges, neighborhoodDistances);
                 clustering.betweenness.ComputeForSubset(graph, neighborhoodNodes, neighborhoodDistances, localValues);
                 SubtractValues(neighborhoodEdges, betweennessValues, localValues);
@@ -643,7 +643,7 @@ namespace W3
                 betweennessValues = graph.CreateEdgeDataMap<double>();
                 queueCells = graph.CreateEdgeDataMap<OXn<Edge>.CXI2>();
                 queue = new B5C<Edge>(graph.Edges.Count, queueCells);
-                componentIds = VAY.QA1<int>(new int[graph.Nodes.Count]);
+                componentIds = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
                 componentCount = 0;
                 components = new List<YList<Node>>();
             }

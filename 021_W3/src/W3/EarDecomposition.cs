@@ -26,11 +26,11 @@ namespace W3
 			// caller's graph is unchanged.
 			if (!zXGK())
 			{
-				addedEdges = bXbk.dXbV(graph);
+				addedEdges = GraphConnectivity.MakeConnected(graph);
 			}
 			if (!RXG9())
 			{
-				addedEdges.Splice(bXbk.nXbs(graph));
+				addedEdges.Splice(GraphConnectivity.MakeBiconnected(graph));
 			}
 			YList<Node> result = ComputeOrder();
 			while (addedEdges.tRP != 0)

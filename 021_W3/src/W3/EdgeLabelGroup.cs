@@ -20,7 +20,7 @@ namespace W3
             direction = GetDirection( @edge, edgeContext, selfLoopSource );
             labelSet = new EdgeLabelGroup.LabelSet( this, direction == zaldaNia.Layout.Direction.Up );
             arrangementCache = new EdgeLabelGroup.ArrangementCache( this, edgeContext );
-            oppositeDirection = VAY.TAP<EQJ, bool>( );
+            oppositeDirection = zaldaNia.Utils.Mappers.CreateMapper<EQJ, bool>( );
             if( label != null )
             {
                 AddLabel( label );
@@ -159,7 +159,7 @@ namespace W3
 
             public LabelArrangement( double edgeThickness )
             {
-                positions = VAY.TAP<EQJ, zaldaNia.Geometry.PointD>( );
+                positions = zaldaNia.Utils.Mappers.CreateMapper<EQJ, zaldaNia.Geometry.PointD>( );
                 this.edgeThickness = edgeThickness;
             }
 

@@ -275,7 +275,7 @@ namespace W3
                 comparison.costs = util::Mappers.FromConstant<data::Edge, double>(1.0);
             }
             layout::LayoutGraphHider layoutGraphHider = new layout::LayoutGraphHider(graph);
-            util::IMapper<data::Edge, double> remainingCosts = VAY.NAx<double>();
+            util::IMapper<data::Edge, double> remainingCosts = zaldaNia.Utils.Mappers.CreateEdgeMapper<double>();
             foreach (data::Edge edge in graph.Edges)
             {
                 remainingCosts[edge] = comparison.costs[edge];
@@ -364,8 +364,8 @@ namespace W3
         internal static util::YList<data::Edge> FindEdgesWithinNodeComponents(data::LayoutGraph graph)
         {
             util::YList<data::Edge> yList = new util::YList<data::Edge>();
-            util::IMapper<data::Node, int> componentLookup = VAY.QA1<int>(new int[graph.Nodes.Count]);
-            bXbk.AXbz(graph, componentLookup);
+            util::IMapper<data::Node, int> componentLookup = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
+            GraphConnectivity.FindStronglyConnectedComponents(graph, componentLookup);
             foreach (data::Edge edge in graph.Edges)
             {
                 if (componentLookup[edge.Source] == componentLookup[edge.Target])
@@ -378,10 +378,10 @@ namespace W3
 
         internal static util::YList<data::Edge> FindEdgesWithinEdgeComponents(data::LayoutGraph graph)
         {
-            util::IMapper<data::Edge, int> componentLookup = VAY.RAu<int>(new int[graph.Edges.Count]);
+            util::IMapper<data::Edge, int> componentLookup = W3.ArrayMappers.CreateEdgeMapper<int>(new int[graph.Edges.Count]);
             // This holds one slot per component returned by the call. Self-loops are not counted
             // in the sizes.
-            int[] componentSizes = new int[bXbk.UXb0(graph, componentLookup, null).Length];
+            int[] componentSizes = new int[GraphConnectivity.FindBiconnectedComponents(graph, componentLookup, null).Length];
             foreach (data::Edge edge in graph.Edges)
             {
                 if (!edge.SelfLoop)

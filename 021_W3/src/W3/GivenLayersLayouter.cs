@@ -68,7 +68,7 @@ namespace W3
             var newNodes = new List<Node>(64);
             if (noGivenLayers)
             {
-                newNodeMap = VAY.MAe<bool>();
+                newNodeMap = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
                 foreach (var node in graph.Nodes)
                 {
                     // With no given layers, every node not ignored is new. Ignored nodes are
@@ -109,13 +109,13 @@ namespace W3
             constraintGraph = new LayoutGraph();
             constraintGraph.Context.LayoutAbortController = graph.Context.LayoutAbortController;
             //we want to calculate a layering for this subgraph covering all nodes of the component
-            representatives = VAY.TAP<Node, Node>();
-            originalNodes = VAY.TAP<Node, YList<Node>>();
-            edgeWeights = VAY.NAx<int>();
-            minimumLengths = VAY.NAx<int>();
+            representatives = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
+            originalNodes = zaldaNia.Utils.Mappers.CreateMapper<Node, YList<Node>>();
+            edgeWeights = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
+            minimumLengths = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
             var layerNodes = new Node[layers.Count];
-            var layerPositions = VAY.MAe<s7oA>();
-            var layerEdges = VAY.NAx<bool>();
+            var layerPositions = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, s7oA>();
+            var layerEdges = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             for (var layerIndex = 0; layerIndex < layerNodes.Length; layerIndex++)
             {
                 var layerNode = constraintGraph.CreateNode();
@@ -211,7 +211,7 @@ namespace W3
                 constraintHider.HideEdges(tailNode.Edges);
             }
             var undirectedEdges = CreateDirectionEdges(graph, newNodeMap, context);
-            var helperEdges = VAY.TAP<Edge, bool>();
+            var helperEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
             // The layering should span at least the square root of the node count. Example: 20
             // nodes gives floor(sqrt(20)) = 4 layers. It is used to spread isolated nodes.
             var minimumLayerCount = (int)Math.Floor(Math.Sqrt(graph.Nodes.Count / layerCountDivisor));
@@ -220,10 +220,10 @@ namespace W3
             // the head, tail and row bounds.
             constraintHider.UnhideAll();
             //phase two: split the remaining edges
-            splitEdges = VAY.TAP<Node, Edge>();
+            splitEdges = zaldaNia.Utils.Mappers.CreateMapper<Node, Edge>();
             var splitNodes = SplitEdges(undirectedEdges, helperEdges);
-            var nodeLayers = VAY.MAe<int>();
-            var constraintLayers = VAY.MAe<int>();
+            var nodeLayers = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
+            var constraintLayers = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             // Constraint layers are computed per component, and the node layers follow the
             // representatives.
             var layerCount = AssignConstraintLayers(nodeLayers, constraintLayers, ignoredNodes);
@@ -338,7 +338,7 @@ namespace W3
                     finalSequence.MarkFinished();
                 }
             }
-            var finalLayers = VAY.MAe<int>();
+            var finalLayers = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             // The node layers are passed to the shown helper, which fills finalLayers that are
             // used as layer indices below.
             GivenLayersAssigner.d7EW(graph, nodeLayers, finalLayers);
@@ -379,7 +379,7 @@ namespace W3
             var componentIds = constraintGraph.CreateNodeDataMap<int>();
             // Each component of the constraint graph is layered on its own. The result is the
             // largest layer count over all components.
-            var componentCount = bXbk.IXbh(constraintGraph, componentIds).Length;
+            var componentCount = GraphConnectivity.FindConnectedComponents(constraintGraph, componentIds).Length;
             var componentHider = new kXN1<int>(constraintGraph, componentIds);
             var layerCount = 0;
             for (var component = 0; component < componentCount; component++)
@@ -415,7 +415,7 @@ namespace W3
             //temporarily remove the isolated nodes to determine a new minimal layering
             hider.HideNodes(isolatedNodes);
             //calculate a new minimal layering
-            IMapper<Node, int> layering = VAY.MAe<int>();
+            IMapper<Node, int> layering = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             var layerCount = CalculateMinimalLayering(layering);
             //how many layers are we lacking?
             var missingLayers = Math.Max(0, minimumLayerCount - layerCount);
@@ -424,7 +424,7 @@ namespace W3
             //where will be the first free layer?
             var offset = missingLayers / 2;
             //now assign the nodes to the respective layers
-            var placed = VAY.TAP<Node, bool>();
+            var placed = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
             foreach (var node in constraintGraph.Nodes)
             {
                 var layer = layering[node] + offset;
@@ -466,7 +466,7 @@ namespace W3
                 // as more neighbors are placed.
                 queue.Add(isolated, constraintGraph.Nodes.Count - placedNeighbors);
             }
-            var anchors = VAY.TAP<Node, Node>();
+            var anchors = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
             while (!queue.Empty)
             {
                 var isolated = queue.yNre();
@@ -655,7 +655,7 @@ namespace W3
         {
             // The early return depends only on the result of the shown helper for the constraint
             // graph.
-            if (bXbk.TXbF(constraintGraph))
+            if (GraphConnectivity.IsConnected(constraintGraph))
             {
                 return;
             }
@@ -670,7 +670,7 @@ namespace W3
                 var temporaryEdge = constraintGraph.CreateEdge(source, target, null, RelativePosition.After, null, RelativePosition.After);
                 temporaryEdges.Add(temporaryEdge);
             }
-            foreach (var component in bXbk.IXbh(constraintGraph, null))
+            foreach (var component in GraphConnectivity.FindConnectedComponents(constraintGraph, null))
             {
                 var first = component.First;
                 // Each component is linked to the head through its first node, unless that node is
@@ -760,7 +760,7 @@ namespace W3
                     }
                 }
             }
-            priorities.Marked = VAY.TAP<Edge, bool>();
+            priorities.Marked = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
             foreach (var edge in sameLayerEdges)
             {
                 priorities.Marked[edge] = true;
@@ -891,7 +891,7 @@ namespace W3
         private YList<Edge> CreateDirectionEdges(LayoutGraph graph, IMapper<Node, bool> newNodeMap, HierarchicalLayoutContext context)
         {
             var undirectedEdges = new YList<Edge>();
-            var priorities = VAY.NAx<int>();
+            var priorities = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
             var maxDirectedness = 0.0;
             //find the maximal weight
             IMapper<Edge, double?> directedness = graph.Context.GetItemData<double?>(LayoutKeys.EdgeDirectednessDataKey);
@@ -1074,7 +1074,7 @@ namespace W3
         private int AssignConstraintLayers(IMapper<Node, int> layers, IMapper<Node, int> constraintLayers, IMapper<Node, bool> ignored)
         {
             var componentIds = constraintGraph.CreateNodeDataMap<int>();
-            var componentCount = bXbk.IXbh(constraintGraph, componentIds).Length;
+            var componentCount = GraphConnectivity.FindConnectedComponents(constraintGraph, componentIds).Length;
             var componentHider = new kXN1<int>(constraintGraph, componentIds);
             var layerCount = 0;
             for (var component = 0; component < componentCount; component++)
@@ -1348,7 +1348,7 @@ namespace W3
 
             var sameLayerConstraints = new YList<ConstraintEntry>();
             var orderConstraints = new YList<ConstraintEntry>();
-            var rowIndices = VAY.TAP<Node, int>();
+            var rowIndices = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
 
             foreach (var node in graph.Nodes)
             {
@@ -1570,7 +1570,7 @@ namespace W3
             }
             if (orderConstraints.tRP != 0)
             {
-                IMapper<Edge, int> priorities = VAY.NAx<int>();
+                IMapper<Edge, int> priorities = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
                 var maxPriority = 1;
                 foreach (var entry in orderConstraints)
                 {

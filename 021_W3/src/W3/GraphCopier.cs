@@ -186,7 +186,7 @@ namespace W3 {
                 LayoutGraph result = new LayoutGraph();
                 // Registers preferred-placement storage on new graphs, so CopyEdgeLabel has a
                 // mapper to write into.
-                result.Context.AddItemData<EdgeLabelPreferredPlacement>(EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, VAY.TAP<EdgeLabel, EdgeLabelPreferredPlacement>());
+                result.Context.AddItemData<EdgeLabelPreferredPlacement>(EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, zaldaNia.Utils.Mappers.CreateMapper<EdgeLabel, EdgeLabelPreferredPlacement>());
                 return result;
             }
 

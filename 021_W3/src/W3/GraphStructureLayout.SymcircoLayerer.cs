@@ -117,9 +117,9 @@ namespace W3
         // Edges added to connect the graph exist only for the organic run and are removed right
         // after, so the caller's graph keeps its edge set.
         YList<Edge> addedEdges = new YList<Edge>();
-        if (!bXbk.TXbF(workGraph))
+        if (!GraphConnectivity.IsConnected(workGraph))
         {
-          addedEdges = bXbk.dXbV(workGraph);
+          addedEdges = GraphConnectivity.MakeConnected(workGraph);
         }
         OrganicLayout organicLayout = new OrganicLayout();
         organicLayout.CompactnessFactor = 0.3;

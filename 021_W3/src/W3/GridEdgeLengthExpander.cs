@@ -64,7 +64,7 @@ namespace W3
     /// </summary>
     private IMapper<Node, LayoutGrid.CellDescriptor> CreateGridMapping(LayoutGrid grid, IMapper<Node, LayoutGrid.CellDescriptor> sourceGridMapping)
     {
-      IMapper<Node, LayoutGrid.CellDescriptor> resultMapping = VAY.QA1<LayoutGrid.CellDescriptor>(new LayoutGrid.CellDescriptor[layoutGraph.Nodes.Count]);
+      IMapper<Node, LayoutGrid.CellDescriptor> resultMapping = W3.ArrayMappers.CreateNodeMapper<LayoutGrid.CellDescriptor>(new LayoutGrid.CellDescriptor[layoutGraph.Nodes.Count]);
       YList<LayoutGrid.Row> rows = grid.x7zk();
       YList<LayoutGrid.Column> columns = grid.a7zh();
       foreach (Node node in layoutGraph.Nodes)

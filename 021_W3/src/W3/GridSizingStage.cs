@@ -154,7 +154,7 @@ namespace W3
         // This view reflects the grouping as it was on entry. The lambda passed to ReplaceGrouping
         // keeps using it for parents after the grouping is replaced.
         LayoutGraphGrouping layoutGraphGrouping1 = LayoutGraphGrouping.CreateReadOnlyView(graph);
-        IMapper<Node, bool> mapper3 = VAY.MAe<bool>();
+        IMapper<Node, bool> mapper3 = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
         foreach (Node node in graph.Nodes)
         {
           LayoutGrid.CellDescriptor cell = mapper2?[node];
@@ -463,7 +463,7 @@ namespace W3
         // Internal grid that contains the actual nodes that should be placed w.r.t. given grid.
         LayoutGrid innerGrid = null;
 
-        IMapper<Node, LayoutGrid.CellDescriptor> mapper2 = VAY.MAe<LayoutGrid.CellDescriptor>();
+        IMapper<Node, LayoutGrid.CellDescriptor> mapper2 = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, LayoutGrid.CellDescriptor>();
 
         //     DIRECTIONS:
         // TOP_TO_BOTTOM (default)
@@ -948,7 +948,7 @@ namespace W3
 
             // Every non-group node with a fixed cell is pointed at the stitched column of its cell
             // for the core layout.
-            IMapper<Node, LayoutGrid.Column> columnBackupMap1 = VAY.MAe<LayoutGrid.Column>();
+            IMapper<Node, LayoutGrid.Column> columnBackupMap1 = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, LayoutGrid.Column>();
             foreach (Node node in b.Nodes)
             {
               LayoutGrid.CellDescriptor cell = mapper?[node];
@@ -1137,7 +1137,7 @@ namespace W3
           if (mapper != null)
           {
             LayoutGraphGrouping layoutGraphGrouping = LayoutGraphGrouping.CreateReadOnlyView(a);
-            IMapper<Node, Node> mapper2 = VAY.TAP<Node, Node>();
+            IMapper<Node, Node> mapper2 = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
             foreach (Node node in a.Nodes)
             {
               LayoutGrid.CellDescriptor cell = mapper[node];

@@ -74,7 +74,7 @@ namespace W3
         /// </summary>
         private void RegisterNodeTypes(LayoutGraph graph)
         {
-            IMapper<Node, object> types = VAY.TAP<Node, object>();
+            IMapper<Node, object> types = zaldaNia.Utils.Mappers.CreateMapper<Node, object>();
             graph.Context.AddItemData<object>(LayoutKeys.NodeTypeDataKey, types);
             foreach (Node node in graph.Nodes)
             {

@@ -319,7 +319,7 @@ namespace W3
       LayoutGraphHider layoutGraphHider = new LayoutGraphHider(graph);
       // Only the first edge of each group gets the group capacity. The other edges of the group
       // are hidden, so the plain solver treats the group as one edge.
-      IMapper<Edge, int> capacities = VAY.NAx<int>();
+      IMapper<Edge, int> capacities = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
       for (int index = 0; index < groups.Count; ++index)
       {
         a2KJ group = groups[index];
@@ -328,7 +328,7 @@ namespace W3
         for (int i = 1; i < edgeArray.Length; ++i)
           layoutGraphHider.Hide(edgeArray[i]);
       }
-      IMapper<Node, int> potentials = VAY.MAe<int>();
+      IMapper<Node, int> potentials = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
       IMapper<Node, int> supplyOverride = Mappers.FromDelegate<Node, int>(supplyProvider.GetSupply, null);
       int result = mXcx.qXcP(graph, capacities, costs, supplyOverride, flow, potentials);
       // Hidden edges are restored even though the solver has already written flow only for the

@@ -463,7 +463,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             info.i2Tq(edge, F2Tn.t2Tp(i));
         }
 
-        IMapper<Edge, int> sortKeys = VAY.TAP<Edge, int>();
+        IMapper<Edge, int> sortKeys = zaldaNia.Utils.Mappers.CreateMapper<Edge, int>();
         foreach (Node node in graph.Nodes)
         {
             foreach (Edge outEdge in node.OutEdges)

@@ -30,10 +30,10 @@ namespace W3
         /// </summary>
         public void CalculateLayers(LayoutGraph graph, LayoutGraphGrouping grouping)
         {
-            this.layerIndices = VAY.TAP<Node, int>();
+            this.layerIndices = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
             RectD graphBounds = MDz.Wjm(graph, false, false, false);
-            IMapper<Node, HierarchicalLayoutNodeContext> nodeContexts = VAY.TAP<Node, HierarchicalLayoutNodeContext>();
-            IMapper<Edge, HierarchicalLayoutEdgeContext> edgeContexts = VAY.TAP<Edge, HierarchicalLayoutEdgeContext>();
+            IMapper<Node, HierarchicalLayoutNodeContext> nodeContexts = zaldaNia.Utils.Mappers.CreateMapper<Node, HierarchicalLayoutNodeContext>();
+            IMapper<Edge, HierarchicalLayoutEdgeContext> edgeContexts = zaldaNia.Utils.Mappers.CreateMapper<Edge, HierarchicalLayoutEdgeContext>();
             YList<HierarchicalLayoutLayer> layers = new YList<HierarchicalLayoutLayer>();
             HierarchicalLayoutContext context = new HierarchicalLayoutContext(nodeContexts, edgeContexts, layers);
             foreach (Node node in graph.Nodes)

@@ -39,7 +39,7 @@ namespace W3
         private static IMapper<Edge, YList<Edge>> CollectParallelEdges(LayoutGraph graph, Node singleNode, bool directed, bool extractRepresentative)
         {
             IMapper<Node, YList<Edge>> map = graph.CreateNodeDataMap<YList<Edge>>();
-            IMapper<Edge, YList<Edge>> dataMap = VAY.TAP<Edge, YList<Edge>>();
+            IMapper<Edge, YList<Edge>> dataMap = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<Edge>>();
             bool result = false;
 
             var nodes = singleNode != null ? new YList<Node> { singleNode } : (ILinkedItemEnumerable<Node>)graph.Nodes;

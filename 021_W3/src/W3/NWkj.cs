@@ -170,11 +170,11 @@ namespace W3
 
         private void BuildComponentGraph(YList<PartitionCell> yList)
         {
-            componentEdgeCosts = VAY.NAx<double>();
-            componentNodes = VAY.TAP<object, Node>();
-            componentCells = VAY.MAe<YList<PartitionCell>>();
+            componentEdgeCosts = zaldaNia.Utils.Mappers.CreateEdgeMapper<double>();
+            componentNodes = zaldaNia.Utils.Mappers.CreateMapper<object, Node>();
+            componentCells = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, YList<PartitionCell>>();
             componentGraph = LayoutGraph.CreateStructureGraph();
-            IMapper<Node, bool> imapper = VAY.TAP<Node, bool>();
+            IMapper<Node, bool> imapper = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
             foreach (var item in yList)
             {
                 var obj2 = vWkJ(item);
@@ -455,7 +455,7 @@ namespace W3
 
             var partitionCell = PartitionCell.sWbz(targetCells);
             IMapper<CellEntrance, OXn<CellEntrance>.CXI2> otherMapper =
-                VAY.TAP<CellEntrance, OXn<CellEntrance>.CXI2>();
+                zaldaNia.Utils.Mappers.CreateMapper<CellEntrance, OXn<CellEntrance>.CXI2>();
             var priorityQueue = new B5C<CellEntrance>(100, otherMapper);
             HashSet<object> hashSet2 = null;
             // When target cells came from the crossing graph, the components of those cells are
@@ -673,10 +673,10 @@ namespace W3
                 pathFound[0] = false;
                 var path = searchContext.hW9F();
                 IMapper<PartitionCell, Node> imapper =
-                    VAY.TAP<PartitionCell, Node>();
+                    zaldaNia.Utils.Mappers.CreateMapper<PartitionCell, Node>();
                 IMapper<Node, PartitionCell> imapper2 =
-                    VAY.TAP<Node, PartitionCell>();
-                IMapper<Edge, double> imapper3 = VAY.NAx<double>();
+                    zaldaNia.Utils.Mappers.CreateMapper<Node, PartitionCell>();
+                IMapper<Edge, double> imapper3 = zaldaNia.Utils.Mappers.CreateEdgeMapper<double>();
                 var crossingGraph = LayoutGraph.CreateStructureGraph();
 
                 var crossingGraphSource =

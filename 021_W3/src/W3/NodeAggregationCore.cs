@@ -448,7 +448,7 @@ namespace W3
       // Connectivity is tested on a copy that holds only the candidates and the edges between
       // them.
       LayoutGraph tempGraph = LayoutGraph.CreateStructureGraph();
-      IMapper<Node, Node> tempNodeMap = VAY.TAP<Node, Node>();
+      IMapper<Node, Node> tempNodeMap = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
       foreach (Node candidate in aggregationCandidates)
       {
         Node tempCandidate = tempGraph.CreateNode();
@@ -469,7 +469,7 @@ namespace W3
         }
       }
 
-      return bXbk.TXbF(tempGraph);
+      return GraphConnectivity.IsConnected(tempGraph);
     }
   }
 }

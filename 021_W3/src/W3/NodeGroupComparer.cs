@@ -26,7 +26,7 @@ namespace W3
             // Sorts the groups in place by size, largest first, so nodes of the largest group get
             // index 1 and sort first.
             SortBySizeDescending(substructure.agi6);
-            IMapper<Node, int> indices = VAY.MAe<int>();
+            IMapper<Node, int> indices = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             int index = 1;
             foreach (NodeGroup group in substructure.agi6)
             {

@@ -139,7 +139,7 @@ namespace W3
                 finalCoveredCells = new Dictionary<RoutingObstacle, IList<PartitionCell>>();
                 pendingCells = new Myk<RoutingObstacle, W3e<PartitionCell>>();
             }
-            nodeToCell = VAY.TAP<Node, PartitionCell>();
+            nodeToCell = zaldaNia.Utils.Mappers.CreateMapper<Node, PartitionCell>();
             Node node = hierarchyGraph.CreateNode();
             rootCell = new PartitionCell(bounds, this);
             nodeToCell[node] = rootCell;

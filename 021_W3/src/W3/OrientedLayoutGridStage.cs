@@ -343,7 +343,7 @@ namespace W3
         {
             var layoutGrid = grid;
             if (layoutGrid != null) {
-                var parents = VAY.TAP<Node, Node>();
+                var parents = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
                 var descriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
                 foreach (var node in graph.Nodes) {
                     var descriptor = descriptors[node];
@@ -363,7 +363,7 @@ namespace W3
                     }
                 }
                 var grouping = LayoutGraphGrouping.ReplaceGrouping(graph, graph.IsGroupNode, node => parents[node]);
-                var newDescriptors = VAY.MAe<LayoutGrid.CellDescriptor>();
+                var newDescriptors = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, LayoutGrid.CellDescriptor>();
                 graph.Context.AddItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey, newDescriptors);
                 foreach (var node in graph.Nodes) {
                     newDescriptors[node] = descriptors[node];
@@ -418,7 +418,7 @@ namespace W3
             columnMapping = new Myk<IComparable, IComparable>();
             var descriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
             LayoutGrid orientedGrid = null;
-            var orientedDescriptors = VAY.MAe<LayoutGrid.CellDescriptor>();
+            var orientedDescriptors = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, LayoutGrid.CellDescriptor>();
             var mapped = false;
             // grid can be in arbitrary orientation:
             if (orientation == LayoutOrientation.TopToBottom) {

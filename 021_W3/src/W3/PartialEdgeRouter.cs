@@ -70,7 +70,7 @@ namespace W3
         verticalDescriptor.MonotonicPathRestriction = MonotonicPathRestrictions.Vertical;
         var horizontalDescriptor = verticalDescriptor.CreateCopy();
         horizontalDescriptor.MonotonicPathRestriction = MonotonicPathRestrictions.None;
-        var fixableEdgeDescriptorMap = VAY.NAx<EdgeRouterEdgeDescriptor>();
+        var fixableEdgeDescriptorMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<EdgeRouterEdgeDescriptor>();
         // A fresh descriptor map replaces the original for the duration of routing; the original
         // is put back afterwards.
         graph.Context.AddItemData(EdgeRouter.EdgeDescriptorDataKey, fixableEdgeDescriptorMap);

@@ -167,7 +167,7 @@ namespace W3
 			{
 				// The mapper is created on first use, and a later call for the same group
 				// overwrites the earlier margin.
-				this.bottomMargins = VAY.TAP<object, int?>();
+				this.bottomMargins = zaldaNia.Utils.Mappers.CreateMapper<object, int?>();
 			}
 			this.bottomMargins[group] = new int?(bottomMargin);
 		}

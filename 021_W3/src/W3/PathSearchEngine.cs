@@ -113,7 +113,7 @@ namespace W3
 		public void Initialize(PathSearchConfiguration a)
 		{
 			this.configuration = a;
-			this.edgeToResult = VAY.TAP<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Router.PathSearchResult>();
+			this.edgeToResult = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Router.PathSearchResult>();
 			this.totalExpansionCount = 0;
 			this.splitIntervals = new System.Collections.Generic.List<zaldaNia.Layout.Router.OrthogonalInterval>();
 			this.candidateIntervals = new System.Collections.Generic.List<zaldaNia.Layout.Router.OrthogonalInterval>();

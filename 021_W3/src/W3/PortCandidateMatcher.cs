@@ -67,7 +67,7 @@ namespace W3 {
       }
 
       // Receives the flow the solver puts on each edge of the structure graph.
-      var port = VAY.NAx<int>();
+      var port = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
 
       mXcx.aXcO(context.GetGraph(), context.GetSource(), context.GetSink(), context.GetCapacities(), context.GetCosts(), port, null);
 
@@ -591,8 +591,8 @@ namespace W3 {
         graph = LayoutGraph.CreateStructureGraph();
         source = GetGraph().CreateNode();
         sink = GetGraph().CreateNode();
-        capacities = VAY.NAx<int>();
-        costs = VAY.NAx<int>();
+        capacities = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
+        costs = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
         portCapacity = capacity;
       }
 

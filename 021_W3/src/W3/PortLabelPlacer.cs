@@ -114,8 +114,8 @@ namespace W3
 			U73X segmentData = U73X.K7YX(graph);
 			i7fV fragment = i7fV.V70Y(graph);
 			bool result = false;
-			this.sourceLabelGroups = VAY.NAx<g7U3>();
-			this.targetLabelGroups = VAY.NAx<g7U3>();
+			this.sourceLabelGroups = zaldaNia.Utils.Mappers.CreateEdgeMapper<g7U3>();
+			this.targetLabelGroups = zaldaNia.Utils.Mappers.CreateEdgeMapper<g7U3>();
 			foreach (Node node in graph.Nodes)
 			{
 				if (node.Degree != 0)
@@ -414,7 +414,7 @@ namespace W3
 		/// </summary>
 		private YList<Edge> MergeGroupedEdges(LayoutGraph graph, HierarchicalLayoutContext context, Node node, IMapper<Edge, Edge> outRepresentatives, IMapper<Edge, Edge> inRepresentatives)
 		{
-			IMapper<J7v6.Tyar, Edge> representatives = VAY.TAP<J7v6.Tyar, Edge>();
+			IMapper<J7v6.Tyar, Edge> representatives = zaldaNia.Utils.Mappers.CreateMapper<J7v6.Tyar, Edge>();
 			YList<Edge> mergedEdges = new YList<Edge>();
 			foreach (Edge edge in node.Edges)
 			{
@@ -514,8 +514,8 @@ namespace W3
 			YList<Edge> outEdges = new YList<Edge>(node.OutEdges);
 			YList<Edge> inEdges = new YList<Edge>(node.InEdges);
 			hider.UnhideAll();
-			IMapper<Edge, Edge> outRepresentatives = VAY.TAP<Edge, Edge>();
-			IMapper<Edge, Edge> inRepresentatives = VAY.TAP<Edge, Edge>();
+			IMapper<Edge, Edge> outRepresentatives = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
+			IMapper<Edge, Edge> inRepresentatives = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
 			YList<Edge> mergedEdges = this.MergeGroupedEdges(graph, context, node, outRepresentatives, inRepresentatives);
 			// Merging has already run before this early return, so the representative maps are
 			// still filled in for nodes that are skipped.
@@ -526,7 +526,7 @@ namespace W3
 			outEdges.Sort(outEdgeComparison);
 			inEdges.Sort(inEdgeComparison);
 			List<PortLabelPlacer.SelfLoopData> selfLoops = null;
-			this.selfLoopDataMap = VAY.TAP<Edge, PortLabelPlacer.SelfLoopData>();
+			this.selfLoopDataMap = zaldaNia.Utils.Mappers.CreateMapper<Edge, PortLabelPlacer.SelfLoopData>();
 			if (context.ItemFactory != null)
 			{
 				selfLoops = this.SplitSelfLoops(node, graph, context, this.selfLoopDataMap);
@@ -1509,8 +1509,8 @@ namespace W3
 						if (verticalEdges.Count != 1 && requiredWidth > availableWidth)
 						{
 							YList<g7U3> groups = new YList<g7U3>();
-							IMapper<g7U3, double> ratios = VAY.TAP<g7U3, double>();
-							IMapper<g7U3, double> reducibleWidths = VAY.TAP<g7U3, double>();
+							IMapper<g7U3, double> ratios = zaldaNia.Utils.Mappers.CreateMapper<g7U3, double>();
+							IMapper<g7U3, double> reducibleWidths = zaldaNia.Utils.Mappers.CreateMapper<g7U3, double>();
 							foreach (Edge edge in verticalEdges)
 							{
 								g7U3 group = PortLabelPlacer.GetLabelGroup(edge, this.context, labelGroups);
@@ -1764,8 +1764,8 @@ namespace W3
 				if (requiredHeight > height)
 				{
 					YList<g7U3> groups = new YList<g7U3>();
-					IMapper<g7U3, double> ratios = VAY.TAP<g7U3, double>();
-					IMapper<g7U3, double> reducibleHeights = VAY.TAP<g7U3, double>();
+					IMapper<g7U3, double> ratios = zaldaNia.Utils.Mappers.CreateMapper<g7U3, double>();
+					IMapper<g7U3, double> reducibleHeights = zaldaNia.Utils.Mappers.CreateMapper<g7U3, double>();
 					foreach (Edge edge in this.LeftEdges)
 					{
 						bool isSource = edge.Source == node;
@@ -1876,8 +1876,8 @@ namespace W3
 				if (requiredHeight > height)
 				{
 					YList<g7U3> groups = new YList<g7U3>();
-					IMapper<g7U3, double> ratios = VAY.TAP<g7U3, double>();
-					IMapper<g7U3, double> reducibleHeights = VAY.TAP<g7U3, double>();
+					IMapper<g7U3, double> ratios = zaldaNia.Utils.Mappers.CreateMapper<g7U3, double>();
+					IMapper<g7U3, double> reducibleHeights = zaldaNia.Utils.Mappers.CreateMapper<g7U3, double>();
 					foreach (Edge edge in this.RightEdges)
 					{
 						bool isSource = edge.Source == node;

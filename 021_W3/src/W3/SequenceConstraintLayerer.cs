@@ -117,7 +117,7 @@ namespace W3
         IMapper<Node, int> components = internalGraph.CreateNodeDataMap<int>();
         // Minimal layers are computed per connected component, each hidden from the others, so
         // that an isolated component starts at layer 0 rather than following other components.
-        int level = bXbk.IXbh(internalGraph, components).Length;
+        int level = GraphConnectivity.FindConnectedComponents(internalGraph, components).Length;
         kXN1<int> copier = new kXN1<int>(internalGraph, components);
         IMapper<Node, int> mapper = internalGraph.CreateNodeDataMap<int>();
         copier.SXN8();
@@ -596,7 +596,7 @@ namespace W3
           IReadOnlyList<HierarchicalLayoutLayer> coreLayers = g.Context.GetData(LayersKey);
           LayoutGrid.Column.JNPU[] coreColumns = new LayoutGrid.Column.JNPU[g.Nodes.Count];
           int maxColumn = -1;
-          IMapper<Edge, YList<Edge>> cycleEdges = VAY.TAP<Edge, YList<Edge>>();
+          IMapper<Edge, YList<Edge>> cycleEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<Edge>>();
           i7wT<m7wo> section = null;
           foreach (Node node in g.Nodes) {
             HierarchicalLayoutNodeContext dia = context.GetNodeContext(node);
@@ -776,7 +776,7 @@ namespace W3
           }
           
           // link the nodes of constraints that are ordered relative to each other
-          IMapper<Edge, bool> flippingEdges = VAY.TAP<Edge, bool>();
+          IMapper<Edge, bool> flippingEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
           // section holds whichever constraint was seen last; it is dereferenced here without a
           // null check.
           foreach (Tuple<m7wo, OrderingConstraint, m7wo> t in section.P7EH()) {

@@ -57,7 +57,7 @@ preferredOctilinearSegmentLength=layout.PreferredOctilinearSegmentLength;
 // The user's descriptor map is read before it is replaced, so Cleanup can put it back later. It is
 // null when the user registered none.
 originalEdgeDescriptors=graph.Context.GetItemData<SeriesParallelLayoutEdgeDescriptor>(zaldaNia.Layout.SeriesParallel.SeriesParallelLayout.EdgeDescriptorDataKey);
-edgeDescriptorOverrides=VAY.NAx<SeriesParallelLayoutEdgeDescriptor>();
+edgeDescriptorOverrides=zaldaNia.Utils.Mappers.CreateEdgeMapper<SeriesParallelLayoutEdgeDescriptor>();
 // Replaces the registered descriptor data with a getter that falls back to descriptors set during
 // the run. From here on, GetEdgeDescriptor sees both the user's values and the overrides under the
 // same key.

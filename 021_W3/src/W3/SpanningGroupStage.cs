@@ -39,7 +39,7 @@ namespace W3
         // reconfigure spanning groups:
         _spanningGroups = new YList<Node>();
         var gridCellDescriptor = _graph.Context.GetItemData(LayoutGrid.LayoutGridCellDescriptorDataKey);
-        var nodeToParentMapping = VAY.TAP<Node, Node>();
+        var nodeToParentMapping = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
         foreach (var node in _graph.Nodes)
         {
           var descriptor = gridCellDescriptor[node];

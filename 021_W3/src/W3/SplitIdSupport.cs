@@ -30,12 +30,12 @@ namespace W3
     {
       this.graph = graph;
       this.grouping = grouping;
-      sourceOffsets = VAY.TAP<SplitIdSupport.OffsetKey, PointD?>();
-      targetOffsets = VAY.TAP<SplitIdSupport.OffsetKey, PointD?>();
-      splitNodes = VAY.TAP<Node, bool>();
-      edgeParts = VAY.TAP<Edge, YList<Edge>>();
-      originalEdges = VAY.TAP<Edge, Edge>();
-      lastParts = VAY.TAP<Edge, Edge>();
+      sourceOffsets = zaldaNia.Utils.Mappers.CreateMapper<SplitIdSupport.OffsetKey, PointD?>();
+      targetOffsets = zaldaNia.Utils.Mappers.CreateMapper<SplitIdSupport.OffsetKey, PointD?>();
+      splitNodes = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
+      edgeParts = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<Edge>>();
+      originalEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
+      lastParts = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
       splitEdges = new YList<Edge>();
     }
 
@@ -416,7 +416,7 @@ namespace W3
     private IMapper<Edge, object> WrapSourceSplitIds()
     {
       SplitIdSupport.SourceSplitIdGetter getter = new SplitIdSupport.SourceSplitIdGetter();
-      getter.overrides = VAY.TAP<Edge, object>();
+      getter.overrides = zaldaNia.Utils.Mappers.CreateMapper<Edge, object>();
       getter.original = graph.Context.GetItemData<object>(RecursiveGroupLayout.SourceSplitIdDataKey);
       sourceSplitIdOverride = graph.Context.kXmN<object>(RecursiveGroupLayout.SourceSplitIdDataKey, new DataGetter<Edge, object>(getter.Get));
       return getter.overrides;
@@ -425,7 +425,7 @@ namespace W3
     private IMapper<Edge, object> WrapTargetSplitIds()
     {
       SplitIdSupport.TargetSplitIdGetter getter = new SplitIdSupport.TargetSplitIdGetter();
-      getter.overrides = VAY.TAP<Edge, object>();
+      getter.overrides = zaldaNia.Utils.Mappers.CreateMapper<Edge, object>();
       getter.original = graph.Context.GetItemData<object>(RecursiveGroupLayout.TargetSplitIdDataKey);
       targetSplitIdOverride = graph.Context.kXmN<object>(RecursiveGroupLayout.TargetSplitIdDataKey, new DataGetter<Edge, object>(getter.Get));
       return getter.overrides;

@@ -333,7 +333,7 @@ namespace W3
 
         internal void RedirectEdgesToReferenceNode(LayoutGraph toplevelGraph)
         {
-            originalEndpoints = VAY.TAP<Edge,Node>();
+            originalEndpoints = zaldaNia.Utils.Mappers.CreateMapper<Edge,Node>();
             YList<Node> newS = GetIncomingNodes();
             if (newS != null)
             {

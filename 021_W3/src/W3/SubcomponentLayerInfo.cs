@@ -48,7 +48,7 @@ namespace W3 {
                 {
                     if (groupNodes == null)
                     {
-                        groupNodes = VAY.TAP<Node, YList<Node>>();
+                        groupNodes = zaldaNia.Utils.Mappers.CreateMapper<Node, YList<Node>>();
                     }
                     groupNodes[node] = wrapper.GetNodes();
                 }
@@ -69,7 +69,7 @@ namespace W3 {
                     {
                         if (labelNodes == null)
                         {
-                            labelNodes = VAY.TAP<Node, YList<Node>>();
+                            labelNodes = zaldaNia.Utils.Mappers.CreateMapper<Node, YList<Node>>();
                         }
                         // A fresh list is built when a node is already mapped, so no stored group
                         // list is changed; the new group's nodes come first.

@@ -33,7 +33,7 @@ namespace W3
             List<JgO6> result = new List<JgO6>();
             // One node-to-substructure map is shared by all handlers, so a node claimed by an
             // earlier handler is visible to the later ones.
-            this.nodeToSubstructure = VAY.TAP<Node, Bgih>();
+            this.nodeToSubstructure = zaldaNia.Utils.Mappers.CreateMapper<Node, Bgih>();
             if (layout.GroupSubstructureScope != default)
             {
                 result.Add(new BgrD(layout, this.nodeToSubstructure));
@@ -113,7 +113,7 @@ namespace W3
             IMapper<Edge, double?> directedness = graph.Context.GetItemData<double?>(LayoutKeys.EdgeDirectednessDataKey);
             if (directedness != null)
             {
-                IMapper<Edge, bool> reversed = VAY.TAP<Edge, bool>();
+                IMapper<Edge, bool> reversed = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
                 foreach (Edge edge in graph.Edges)
                 {
                     // Edges with negative directedness are turned around so that every remaining

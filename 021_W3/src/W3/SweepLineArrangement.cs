@@ -43,7 +43,7 @@ namespace W3
 			this.graph.Clear();
 			this.pointMap = pointMap;
 			this.segmentMap = segmentMap;
-			this.segmentStructMap = VAY.NAx<SegmentStruct>();
+			this.segmentStructMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<SegmentStruct>();
 			this.mode = 0;
 			this.Sweep(kernel, segments);
 			List<Edge> edgeList = new List<Edge>(this.graph.Edges.Count);
@@ -79,7 +79,7 @@ namespace W3
 			graph.Clear();
 			this.pointMap = pointMap;
 			this.segmentMap = segmentMap;
-			this.segmentStructMap = VAY.NAx<SegmentStruct>();
+			this.segmentStructMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<SegmentStruct>();
 			this.mode = 0;
 			this.Sweep(kernel, segments);
 			foreach (Edge edge in graph.Edges)

@@ -127,7 +127,7 @@ namespace W3
             double growthFactor = jf8();
             // The radii are saved first because CalculateMaximumRadius overwrites them while
             // probing.
-            IMapper<Node, double> originalRadii = VAY.TAP<Node, Double>();
+            IMapper<Node, double> originalRadii = zaldaNia.Utils.Mappers.CreateMapper<Node, Double>();
             foreach (Node child in a.nX3k)
             {
                 originalRadii[child] = mFJ(child).t51z;

@@ -301,7 +301,7 @@ namespace W3 {
             }
 
             //test if graph is not connected
-            if (!bXbk.TXbF(graph)) {
+            if (!GraphConnectivity.IsConnected(graph)) {
                 return false;
             }
             // foundSource is false only when every node has InDegree 1, which also means a cycle.
@@ -481,7 +481,7 @@ namespace W3 {
                 [NotNull] LayoutGraph tree, [CanBeNull] IMapper<Node, int> weights = null
                ) {
             if (weights == null) {
-                weights = VAY.QA1<int>(new int[tree.Nodes.Count]);
+                weights = W3.ArrayMappers.CreateNodeMapper<int>(new int[tree.Nodes.Count]);
             }
 
             Node start = tree.Nodes.First;
@@ -702,7 +702,7 @@ namespace W3 {
             Node root = start;
 
             int numNodes = start.Graph.Nodes.Count;
-            IMapper<Node, int> subtreeSize = VAY.TAP<Node, int>();
+            IMapper<Node, int> subtreeSize = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
             //Compute subtree sizes for each node iteratively, starting from the leaves
             foreach (Node leaf in GetNodesRevDfsOrder(start)) {
                 int sum = 0;

@@ -33,7 +33,7 @@ namespace W3
         {
             // The array is sized to the node count, so the graph must not gain nodes between
             // Initialize and use.
-            nodeOffsets = VAY.QA1<double>(new double[graph.Nodes.Count]);
+            nodeOffsets = W3.ArrayMappers.CreateNodeMapper<double>(new double[graph.Nodes.Count]);
             ComputeNodeOffsets(graph, context, nodeOffsets);
         }
 

@@ -244,10 +244,10 @@ namespace W3 {
             OnBeforeLayout(component, graph);
             // The maps are recreated on every call, so lookups only ever refer to the most recent
             // copy.
-            originalToCopyNodes = VAY.TAP<Node, Node>();
-            copyToOriginalNodes = VAY.TAP<Node, Node>();
-            originalToCopyEdges = VAY.TAP<Edge, Edge>();
-            copyToOriginalEdges = VAY.TAP<Edge, Edge>();
+            originalToCopyNodes = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
+            copyToOriginalNodes = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
+            originalToCopyEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
+            copyToOriginalEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
             LayoutGraph copy = CreateCopy(component.mgiZ, graph);
 
             // Sorting happens after the copy is built, because the comparer works on original
@@ -333,14 +333,14 @@ namespace W3 {
             IMapper<Node, InsetsD?> paddings = graph.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
             IMapper<Node, InsetsD?> copyPaddings = null;
             if (paddings != null) {
-                copyPaddings = VAY.MAe<InsetsD?>();
+                copyPaddings = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, InsetsD?>();
                 copy.Context.AddItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey, copyPaddings);
             }
 
             IMapper<Node, SizeD?> minimumSizes = graph.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
             IMapper<Node, SizeD?> copyMinimumSizes = null;
             if (minimumSizes != null) {
-                copyMinimumSizes = VAY.MAe<SizeD?>();
+                copyMinimumSizes = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, SizeD?>();
                 copy.Context.AddItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey, copyMinimumSizes);
             }
 

@@ -15,7 +15,7 @@ namespace W3 {
         internal static void AssignBackLoopPorts(LayoutGraph graph, HierarchicalLayoutContext layoutContext, HierarchicalLayoutEdgeDescriptor defaultDescriptor) {
             var layers = layoutContext.Layers;
             
-            IMapper<Node, int> layerIds = VAY.TAP<Node, int>();
+            IMapper<Node, int> layerIds = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
             for (int i = 0; i < layers.Count; i++) {
                 foreach (Node node in layers[i].Nodes) {
                     layerIds[node] = i;

@@ -205,7 +205,7 @@ namespace W3
                 return;
             }
             
-            IMapper<zaldaNia.Layout.Graph.Node, Int32> depths = VAY.MAe<Int32>();
+            IMapper<zaldaNia.Layout.Graph.Node, Int32> depths = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Int32>();
             UXnY.OXn1(structureGraph, new YList<zaldaNia.Layout.Graph.Node>(structure.Root), depths, TraversalDirection.Undirected, 0);
             YList<zaldaNia.Layout.Graph.Node> nodes = LinkedItemEnumerableExtensions.Ymm<zaldaNia.Layout.Graph.Node>(structureGraph.Nodes);
 
@@ -778,7 +778,7 @@ namespace W3
 
         private Boolean MergeByAffinity(LayoutGraph structureGraph, zaldaNia.Layout.Graph.Node smallest, YList<zaldaNia.Layout.Graph.Node> siblings, IMapper<zaldaNia.Layout.Graph.Node, SharedEdgeInfo> sharedEdgeInfos, AggregationStructure structure, System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Node> handled)
         {
-            IMapper<zaldaNia.Layout.Graph.Node, Int32> sharedCounts = VAY.TAP<zaldaNia.Layout.Graph.Node, Int32>();
+            IMapper<zaldaNia.Layout.Graph.Node, Int32> sharedCounts = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Int32>();
 
             foreach (zaldaNia.Layout.Graph.Node sibling in siblings)
             {
@@ -1264,7 +1264,7 @@ namespace W3
             {
                 ClusterNode = clusterNode;
                 Neighbors = new YList<zaldaNia.Layout.Graph.Node>();
-                SharedEdgeCounts = VAY.TAP<zaldaNia.Layout.Graph.Node, int>();
+                SharedEdgeCounts = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             }
         }
     }

@@ -44,7 +44,7 @@ namespace W3
             int rowLength = (int)Math.Ceiling((double)graph.Nodes.Count / rowCount);
             double[] rowSizes = new double[rowCount];
             ICursor<Node> cursor = graph.AXLM();
-            IMapper<Node, double> sizes = VAY.QA1<double>(new double[graph.Nodes.Count]);
+            IMapper<Node, double> sizes = W3.ArrayMappers.CreateNodeMapper<double>(new double[graph.Nodes.Count]);
             for (int row = 0; row < rowCount; row++)
             {
                 double maxSize = 0.0;

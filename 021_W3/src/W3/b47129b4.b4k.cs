@@ -78,9 +78,9 @@ internal sealed class GridCellAssigner
         maximumDuration = duration;
         startTime = tYZ.wYB();
         abortController = graph.Context.LayoutAbortController;
-        rowOf = VAY.QA1<int>(new int[graph.Nodes.Count]);
-        columnOf = VAY.QA1<int>(new int[graph.Nodes.Count]);
-        nodeCost = VAY.QA1<double>(new double[graph.Nodes.Count]);
+        rowOf = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
+        columnOf = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
+        nodeCost = W3.ArrayMappers.CreateNodeMapper<double>(new double[graph.Nodes.Count]);
         // The fixed seed makes repeated runs on the same graph produce the same grid.
         var random = new HRQ(42L);
         double bestCost = double.MaxValue;

@@ -72,7 +72,7 @@ namespace W3 {
                 // because IsSplittable reads it through HasBlockingOrderConstraints.
                 SetConstraintData(graph, nc);
                 hider = new LayoutGraphHider(graph);
-                childrenByParent = VAY.TAP<Node, YList<Node>>();
+                childrenByParent = zaldaNia.Utils.Mappers.CreateMapper<Node, YList<Node>>();
                 parents = new YList<Node>();
                 var ns = new YList<Node>();
                 foreach (Node node in nc) {
@@ -132,7 +132,7 @@ namespace W3 {
             var orderingData = graph.Context.GetItemData<m7wo>(HierarchicalLayout.w7eN);
             var sequenceData = graph.Context.GetItemData<m7wo>(HierarchicalLayout.K7eL);
             if (constraintData != null || orderingData != null || sequenceData != null) {
-                orderInfos = VAY.TAP<Node, OrderInfo>();
+                orderInfos = zaldaNia.Utils.Mappers.CreateMapper<Node, OrderInfo>();
                 foreach (Node node in nc) {
                     orderInfos[node] = new OrderInfo();
                 }
@@ -1020,7 +1020,7 @@ namespace W3 {
 
             internal void MarkBend(Node bend) {
                 if (markedBends == null) {
-                    markedBends = VAY.TAP<Node, bool>();
+                    markedBends = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
                 }
                 markedBends[bend] = true;
             }

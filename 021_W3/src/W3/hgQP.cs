@@ -65,7 +65,7 @@ namespace W3
 
             //edge lengths set by the substructures; where an old preferred
             //edge length exists, it takes precedence
-            var edgeLengths = VAY.NAx<double?>();
+            var edgeLengths = zaldaNia.Utils.Mappers.CreateEdgeMapper<double?>();
             // A preferred length that is already set wins, so lengths written by the substructures
             // only fill edges that had none.
             graph.Context.AddItemData(
@@ -78,7 +78,7 @@ namespace W3
 
             //find parallel paths and create substructures
             var list = new List<Bgih>();
-            var nodeToPath = VAY.MAe<PathKey>();
+            var nodeToPath = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, PathKey>();
             var paths = FindParallelPaths(graph, nodeToPath);
             var substructureStyle = mgrm.ParallelSubstructureStyle;
             for (int i = 0; i < paths.Length; i++)

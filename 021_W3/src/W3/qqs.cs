@@ -50,7 +50,7 @@ namespace W3
             // The strategy map must be filled before leaves are initialized and before the
             // bottom-up pass, because the bottom-up pass looks up every inner node's strategies
             // here.
-            nodeStrategies = VAY.TAP<Graph.Node, IList<R9S>>();
+            nodeStrategies = zaldaNia.Utils.Mappers.CreateMapper<Graph.Node, IList<R9S>>();
             InitializeStrategies(graph, maxLeafCount);
             InitializeLeafs(graph);
             BottomUp(leafs);

@@ -71,7 +71,7 @@ namespace zaldaNia.Layout.Internal {
 			edgeDescriptors = graph.CreateEdgeDataMap<EdgeRouterEdgeDescriptor>();
 			routeProcesses = new Myk<Edge, oWPy>();
 			IMapper<Edge, EdgeRouterEdgeDescriptor> descriptorProvider = graph.Context.GetItemData(EdgeRouter.EdgeDescriptorDataKey);
-			labelPreferredPlacements = VAY.TAP<EdgeLabel, EdgeLabelPreferredPlacement>();
+			labelPreferredPlacements = zaldaNia.Utils.Mappers.CreateMapper<EdgeLabel, EdgeLabelPreferredPlacement>();
 			IMapper<EdgeLabel, EdgeLabelPreferredPlacement> labelPreferredPlacementProvider = graph.Context.GetItemData(EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey);
 
 			OrientationStage orientationStage = graph.Context.GetData(OrientationStageDataKey);

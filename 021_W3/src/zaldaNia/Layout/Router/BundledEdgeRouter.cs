@@ -216,7 +216,7 @@ namespace zaldaNia.Layout.Router {
 
         private void ApplyCurveFitting(LayoutGraph graph, IMapper<Edge, EdgeBundleDescriptor> bundles) {
             var curveFittingStage = new CurveFittingStage(null);
-            IMapper<Edge, bool> map = VAY.NAx<bool>();
+            IMapper<Edge, bool> map = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             bool flag = false;
             foreach(var edge in graph.Edges) {
                 if (GetBundleDescriptor(edge, bundles).BezierFitting) {
