@@ -36,7 +36,7 @@ namespace W3
       // included when later, longer edges measure their current length.
       changedEdges.C3T(delegate(Edge o1, Edge o2)
         {
-          return H7n.N79(GetGridDistance(o1, gridMapping), GetGridDistance(o2, gridMapping));
+          return IEnumerableExtensions.Compare(GetGridDistance(o1, gridMapping), GetGridDistance(o2, gridMapping));
         });
       for (int i = 0; i < changedEdges.S3H(); i++)
       {
@@ -64,7 +64,7 @@ namespace W3
     /// </summary>
     private IMapper<Node, LayoutGrid.CellDescriptor> CreateGridMapping(LayoutGrid grid, IMapper<Node, LayoutGrid.CellDescriptor> sourceGridMapping)
     {
-      IMapper<Node, LayoutGrid.CellDescriptor> resultMapping = VAY.QA1<LayoutGrid.CellDescriptor>(new LayoutGrid.CellDescriptor[layoutGraph.Nodes.Count]);
+      IMapper<Node, LayoutGrid.CellDescriptor> resultMapping = W3.ArrayMappers.CreateNodeMapper<LayoutGrid.CellDescriptor>(new LayoutGrid.CellDescriptor[layoutGraph.Nodes.Count]);
       YList<LayoutGrid.Row> rows = grid.x7zk();
       YList<LayoutGrid.Column> columns = grid.a7zh();
       foreach (Node node in layoutGraph.Nodes)

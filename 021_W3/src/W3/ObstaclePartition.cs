@@ -139,16 +139,16 @@ namespace W3
                 finalCoveredCells = new Dictionary<RoutingObstacle, IList<PartitionCell>>();
                 pendingCells = new Myk<RoutingObstacle, W3e<PartitionCell>>();
             }
-            nodeToCell = VAY.TAP<Node, PartitionCell>();
+            nodeToCell = zaldaNia.Utils.Mappers.CreateMapper<Node, PartitionCell>();
             Node node = hierarchyGraph.CreateNode();
             rootCell = new PartitionCell(bounds, this);
             nodeToCell[node] = rootCell;
             // The two orders are built once here. Splitting keeps them sorted, so children never
             // need to re-sort.
             List<RoutingObstacle> obstaclesByX = new List<RoutingObstacle>(obstacles);
-            cgB.P7W<RoutingObstacle>(obstaclesByX, (o1, o2) => H7n.q7c(o1.Bounds.X, o2.Bounds.X));
+            cgB.P7W<RoutingObstacle>(obstaclesByX, (o1, o2) => IEnumerableExtensions.Compare(o1.Bounds.X, o2.Bounds.X));
             List<RoutingObstacle> obstaclesByY = new List<RoutingObstacle>(obstacles);
-            cgB.P7W<RoutingObstacle>(obstaclesByY, (o1, o2) => H7n.q7c(o1.Bounds.Y, o2.Bounds.Y));
+            cgB.P7W<RoutingObstacle>(obstaclesByY, (o1, o2) => IEnumerableExtensions.Compare(o1.Bounds.Y, o2.Bounds.Y));
             rootCell.IWam = new CellData(rootCell, false, obstaclesByX, obstaclesByY);
             rootCell.IWam.Node = node;
             foreach (RoutingObstacle obstacle in obstacles)

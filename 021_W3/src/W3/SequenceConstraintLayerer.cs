@@ -117,7 +117,7 @@ namespace W3
         IMapper<Node, int> components = internalGraph.CreateNodeDataMap<int>();
         // Minimal layers are computed per connected component, each hidden from the others, so
         // that an isolated component starts at layer 0 rather than following other components.
-        int level = bXbk.IXbh(internalGraph, components).Length;
+        int level = GraphConnectivity.FindConnectedComponents(internalGraph, components).Length;
         kXN1<int> copier = new kXN1<int>(internalGraph, components);
         IMapper<Node, int> mapper = internalGraph.CreateNodeDataMap<int>();
         copier.SXN8();
@@ -234,7 +234,7 @@ namespace W3
           return;
         }
         Comparison<Node> comparer = (n1, n2) => {
-                                      return H7n.N79(internalData.GetConstraintIndex(n1), internalData.GetConstraintIndex(n2));
+                                      return IEnumerableExtensions.Compare(internalData.GetConstraintIndex(n1), internalData.GetConstraintIndex(n2));
                                     };
         Node[] arr = new Node[0];
         for (int i = 0, size = coreLayers.Count; i < size; ++i) {
@@ -263,7 +263,7 @@ namespace W3
                                     graph.Context.GetItemData(HierarchicalLayout.IncrementalEdgeHintsDataKey) != null;
         ArrangeNodeOrder(permutation, oldIndices, isIncrementalContext ? graph.Context.GetItemData<bool>(HierarchicalLayoutCore.i7x7) : null, isPreinitialized);
         return (n1, n2) => {
-                 return H7n.N79(internalData.GetConstraintIndex(n1), internalData.GetConstraintIndex(n2));
+                 return IEnumerableExtensions.Compare(internalData.GetConstraintIndex(n1), internalData.GetConstraintIndex(n2));
                };
       }
       
@@ -596,7 +596,7 @@ namespace W3
           IReadOnlyList<HierarchicalLayoutLayer> coreLayers = g.Context.GetData(LayersKey);
           LayoutGrid.Column.JNPU[] coreColumns = new LayoutGrid.Column.JNPU[g.Nodes.Count];
           int maxColumn = -1;
-          IMapper<Edge, YList<Edge>> cycleEdges = VAY.TAP<Edge, YList<Edge>>();
+          IMapper<Edge, YList<Edge>> cycleEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<Edge>>();
           i7wT<m7wo> section = null;
           foreach (Node node in g.Nodes) {
             HierarchicalLayoutNodeContext dia = context.GetNodeContext(node);
@@ -776,7 +776,7 @@ namespace W3
           }
           
           // link the nodes of constraints that are ordered relative to each other
-          IMapper<Edge, bool> flippingEdges = VAY.TAP<Edge, bool>();
+          IMapper<Edge, bool> flippingEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
           // section holds whichever constraint was seen last; it is dereferenced here without a
           // null check.
           foreach (Tuple<m7wo, OrderingConstraint, m7wo> t in section.P7EH()) {
@@ -1594,7 +1594,7 @@ namespace W3
         }
         
         internal int CompareByPositions(Node o1, Node o2) {
-          return H7n.N79(positions[o1.Index], positions[o2.Index]);
+          return IEnumerableExtensions.Compare(positions[o1.Index], positions[o2.Index]);
         }
       }
 

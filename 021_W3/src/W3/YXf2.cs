@@ -205,13 +205,13 @@ namespace W3
                 return;
             }
             
-            IMapper<zaldaNia.Layout.Graph.Node, Int32> depths = VAY.MAe<Int32>();
+            IMapper<zaldaNia.Layout.Graph.Node, Int32> depths = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Int32>();
             UXnY.OXn1(structureGraph, new YList<zaldaNia.Layout.Graph.Node>(structure.Root), depths, TraversalDirection.Undirected, 0);
             YList<zaldaNia.Layout.Graph.Node> nodes = LinkedItemEnumerableExtensions.Ymm<zaldaNia.Layout.Graph.Node>(structureGraph.Nodes);
 
             // Sorts deepest nodes first, so a group is resized only after all groups below it have
             // been split or merged. A depth of 0 is the root.
-            nodes.Sort((o1, o2) => -H7n.N79(depths[o1], depths[o2]));
+            nodes.Sort((o1, o2) => -IEnumerableExtensions.Compare(depths[o1], depths[o2]));
 
             IMapper<zaldaNia.Layout.Graph.Node, SharedEdgeInfo> sharedEdgeInfos = structureGraph.CreateNodeDataMap<SharedEdgeInfo>();
             // Shared-edge data is built only in the full mode, in the non-geometric case, and
@@ -544,7 +544,7 @@ namespace W3
             {
                 // Puts the smallest groups first, so MergeFirstFittingPair tries smallest with
                 // largest first and then works inward.
-                siblings.Sort((o1, o2) => H7n.N79(o1.OutDegree, o2.OutDegree));
+                siblings.Sort((o1, o2) => IEnumerableExtensions.Compare(o1.OutDegree, o2.OutDegree));
             }
 
             Boolean done = false;
@@ -778,7 +778,7 @@ namespace W3
 
         private Boolean MergeByAffinity(LayoutGraph structureGraph, zaldaNia.Layout.Graph.Node smallest, YList<zaldaNia.Layout.Graph.Node> siblings, IMapper<zaldaNia.Layout.Graph.Node, SharedEdgeInfo> sharedEdgeInfos, AggregationStructure structure, System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Node> handled)
         {
-            IMapper<zaldaNia.Layout.Graph.Node, Int32> sharedCounts = VAY.TAP<zaldaNia.Layout.Graph.Node, Int32>();
+            IMapper<zaldaNia.Layout.Graph.Node, Int32> sharedCounts = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Int32>();
 
             foreach (zaldaNia.Layout.Graph.Node sibling in siblings)
             {
@@ -803,7 +803,7 @@ namespace W3
                 {
                     return 1;
                 }
-                return -H7n.N79(sharedCounts[o1], sharedCounts[o2]);
+                return -IEnumerableExtensions.Compare(sharedCounts[o1], sharedCounts[o2]);
             });
             return MergeFirstFittingPair(structureGraph, siblings, structure, handled);
         }
@@ -1264,7 +1264,7 @@ namespace W3
             {
                 ClusterNode = clusterNode;
                 Neighbors = new YList<zaldaNia.Layout.Graph.Node>();
-                SharedEdgeCounts = VAY.TAP<zaldaNia.Layout.Graph.Node, int>();
+                SharedEdgeCounts = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             }
         }
     }

@@ -78,9 +78,9 @@ internal sealed class GridCellAssigner
         maximumDuration = duration;
         startTime = tYZ.wYB();
         abortController = graph.Context.LayoutAbortController;
-        rowOf = VAY.QA1<int>(new int[graph.Nodes.Count]);
-        columnOf = VAY.QA1<int>(new int[graph.Nodes.Count]);
-        nodeCost = VAY.QA1<double>(new double[graph.Nodes.Count]);
+        rowOf = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
+        columnOf = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
+        nodeCost = W3.ArrayMappers.CreateNodeMapper<double>(new double[graph.Nodes.Count]);
         // The fixed seed makes repeated runs on the same graph produce the same grid.
         var random = new HRQ(42L);
         double bestCost = double.MaxValue;
@@ -313,12 +313,12 @@ internal sealed class GridCellAssigner
         {
             int? firstLayer = layerIndices[first];
             int? secondLayer = layerIndices[second];
-            int result = H7n.N79(firstLayer.GetValueOrDefault(), secondLayer.GetValueOrDefault());
+            int result = IEnumerableExtensions.Compare(firstLayer.GetValueOrDefault(), secondLayer.GetValueOrDefault());
             if (result == 0)
             {
                 int firstBalance = first.InDegree - first.OutDegree;
                 int secondBalance = second.InDegree - second.OutDegree;
-                return H7n.N79(firstBalance, secondBalance);
+                return IEnumerableExtensions.Compare(firstBalance, secondBalance);
             }
             return result;
         });
