@@ -597,7 +597,7 @@ namespace W3 {
       YList<YList<Node>> chains = new YList<YList<Node>>();
       // After the hiding, each component is a path or a cycle. Cycles have no node of degree 1 and
       // are skipped.
-      foreach (YList<Node> component in bXbk.IXbh(graph, null))
+      foreach (YList<Node> component in GraphConnectivity.FindConnectedComponents(graph, null))
       {
         if (component.Count >= minimumSize)
         {
@@ -868,7 +868,7 @@ namespace W3 {
 
         public int Compare(Node x, Node y)
         {
-          return H7n.N79(indices[x], indices[y]);
+          return IEnumerableExtensions.Compare(indices[x], indices[y]);
         }
 
         #endregion

@@ -117,9 +117,9 @@ namespace W3
         // Edges added to connect the graph exist only for the organic run and are removed right
         // after, so the caller's graph keeps its edge set.
         YList<Edge> addedEdges = new YList<Edge>();
-        if (!bXbk.TXbF(workGraph))
+        if (!GraphConnectivity.IsConnected(workGraph))
         {
-          addedEdges = bXbk.dXbV(workGraph);
+          addedEdges = GraphConnectivity.MakeConnected(workGraph);
         }
         OrganicLayout organicLayout = new OrganicLayout();
         organicLayout.CompactnessFactor = 0.3;
@@ -483,7 +483,7 @@ namespace W3
       }
 
       // Sorting by score puts preferred nodes (-1) first, then nodes with the closest neighbours.
-      Sh.dI<Node>(nodes, (n1, n2) => H7n.N79(scores[n1], scores[n2]));
+      Sh.dI<Node>(nodes, (n1, n2) => IEnumerableExtensions.Compare(scores[n1], scores[n2]));
       int selected = 0;
       for (int i = 0; i < count; i++)
       {

@@ -253,7 +253,7 @@ namespace W3
       }
 
       var mstEdges =
-        new HashSet<Edge>((IEnumerable<Edge>) GXVn.zXVH(graph,
+        new HashSet<Edge>((IEnumerable<Edge>) SpanningTrees.MinimumSpanningTree(graph,
           Mappers.FromDelegate<Edge, double>(e => maxEdgeWeight - edgeWeights[e], null)));
       // Removing the helper also removes its edges, so only original graph edges stay in mstEdges.
       graph.Remove(helper);
@@ -448,7 +448,7 @@ namespace W3
       // Connectivity is tested on a copy that holds only the candidates and the edges between
       // them.
       LayoutGraph tempGraph = LayoutGraph.CreateStructureGraph();
-      IMapper<Node, Node> tempNodeMap = VAY.TAP<Node, Node>();
+      IMapper<Node, Node> tempNodeMap = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
       foreach (Node candidate in aggregationCandidates)
       {
         Node tempCandidate = tempGraph.CreateNode();
@@ -469,7 +469,7 @@ namespace W3
         }
       }
 
-      return bXbk.TXbF(tempGraph);
+      return GraphConnectivity.IsConnected(tempGraph);
     }
   }
 }
