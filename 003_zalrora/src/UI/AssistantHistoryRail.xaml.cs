@@ -201,7 +201,7 @@ namespace zalrora.UI
                 // ConfigureAwait(false) lets the rest of this method resume off the UI thread.
                 // Every control and field write after this point therefore goes through
                 // Dispatcher.InvokeAsync.
-                refreshed = await Task.Run(() => history.ListAsync()).ConfigureAwait(false);
+                refreshed = await Task.Run(() => history.ListAsync(CancellationToken.None)).ConfigureAwait(false);
             } catch (Exception exception) {
                 unauthorized = exception is ConversationStoreUnauthorizedException;
                 if (unauthorized)
@@ -427,7 +427,7 @@ namespace zalrora.UI
                         conversationId, ResolveOpenId());
                     bool deleted;
                     try {
-                        deleted = await Task.Run(() => history.DeleteAsync(conversationId)).ConfigureAwait(false);
+                        deleted = await Task.Run(() => history.DeleteAsync(conversationId, CancellationToken.None)).ConfigureAwait(false);
                     } catch (Exception exception) {
                         Log.Warning(exception,
                             "Assistant history delete failed for {ConversationId}.",
@@ -467,7 +467,7 @@ namespace zalrora.UI
                     bool openWasListed = AssistantHistoryRailLogic.OpenWasListed(
                         rendered, ResolveOpenId());
                     try {
-                        await Task.Run(() => history.ClearAsync()).ConfigureAwait(false);
+                        await Task.Run(() => history.ClearAsync(CancellationToken.None)).ConfigureAwait(false);
                     } catch (Exception exception) {
                         Log.Warning(exception, "Assistant history clear failed.");
                         await Dispatcher.InvokeAsync(() => ShowFailure(

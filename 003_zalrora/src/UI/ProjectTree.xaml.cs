@@ -10,7 +10,6 @@ using Telerik.Windows.Controls;
 using jalnenex.projectdb;
 using jalnenex.Validation;
 using zalrora.UI.Events;
-using zalrora.UI.Forms;
 using AlriMex.EntityCache.Core;
 using AlriMex.EntityCache.LabelGenerators;
 using SytaRa.DependencyInjection;

@@ -43,8 +43,8 @@ namespace zalrora.UI
 			AccentHighBrush = new SolidColorBrush(GreenPalette.Palette.AccentHighColor);
 			AlternativeBrush = new SolidColorBrush(GreenPalette.Palette.AlternativeColor);
 			InitializeComponent();
-			Events.EventsHelper.ControlUpdateRequiredEvent += EventsHelper_ControlUpdateRequiredEvent;
-			Events.EventsHelper.ProjectStatusChangeEvent += EventsHelper_ProjectStatusChangeEvent;
+			Events.EventsHelper.ControlUpdateRequiredEvent += () => EventsHelper_ControlUpdateRequiredEvent(null);
+			Events.EventsHelper.ProjectStatusChangeEvent += _ => EventsHelper_ProjectStatusChangeEvent();
 			// Loaded shares the routed-event handler, so the grid reloads each time the control
 			// enters the visual tree.
 			Loaded += EventsHelper_ProjectStatusChangeEvent;
