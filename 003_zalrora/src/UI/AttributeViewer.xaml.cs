@@ -12,7 +12,6 @@ using Microsoft.EntityFrameworkCore;
 using jalnenex.projectdb;
 using AlriMex.Infrastructure.Database;
 using zalrora.Helpers;
-using zalrora.ViewModels;
 
 namespace zalrora.UI
 {

@@ -10,9 +10,7 @@ using jalnenex.projectdb;
 using AlriMex.Infrastructure.Database;
 using jalnenex.Data;
 using System.ComponentModel;
-using zalrora.Template;
 using Microsoft.EntityFrameworkCore;
-using jalnenex.entitycache.Entities;
 using System.Windows.Media;
 
 namespace zalrora.UI

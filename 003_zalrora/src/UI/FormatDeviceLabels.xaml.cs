@@ -3,7 +3,6 @@ using zalrora.Helpers;
 using zalrora.Settings;
 using AlriMex.EntityCache.Core;
 using AlriMex.Infrastructure.Database;
-using Markdig;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;

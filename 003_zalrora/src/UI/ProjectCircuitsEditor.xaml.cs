@@ -3,7 +3,6 @@ using jalnenex.projectdb;
 using jalnenex.workingdb;
 using zalrora.Helpers;
 using zalrora.Settings;
-using FireCAD.Services;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
@@ -16,7 +15,6 @@ using System.Windows.Media;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
 using JalnenexWorkingDb = jalnenex.workingdb;
-using static AlriMex.Services.AutoCadHelpers;
 
 namespace zalrora.UI
 {

@@ -2,14 +2,7 @@ using jalnenex.master;
 using jalnenex.serverdb;
 using jalnenex.serverdb.Data;
 using jalnenex.serverdb.Models;
-using zalrora.Contracts;
-using zalrora.data;
 using AlriMex.Assistant.Contract;
-using AlriMex.Assistant.Contract.Adapters;
-using AlriMex.Assistant.Contract.Models;
-using AlriMex.Assistant.Services;
-using Pelsaren.FireCAD;
-using Pelsaren.FireCAD.Catalog;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.ObjectModel;
@@ -22,7 +15,7 @@ using System.Windows;
 using System.Windows.Threading;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
-using static jalnenex.master.Enums;
+using jalnenex.master.Enums;
 using Task = System.Threading.Tasks.Task;
 
 namespace zalrora.UI

@@ -2,7 +2,6 @@ using zalrora.Helpers;
 using zalrora.Settings;
 using jalnenex.master.Controls;
 using jalnenex.serverdb.Data;
-using jalnenex.masterdef;
 using jalnenex.serverdb.Models;
 using jalnenex.workingdb;
 using Microsoft.EntityFrameworkCore;

@@ -13,7 +13,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using zalrora.Helpers;
-using jalnenex.amtsbll;
 using jalnenex.workingdb;
 
 namespace zalrora.UI

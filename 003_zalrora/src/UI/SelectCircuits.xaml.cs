@@ -1302,7 +1302,7 @@ namespace zalrora.UI
 		/// with "[Child]" and IsChildOriginReference. When filter is null, only circuits with a
 		/// CircuitId are listed.
 		/// </summary>
-		private void ShowChildReferenceOrigins(Dictionary<string, ChildOriginInfo> childOrigins, ObservableItemCollection<OriginSelectionClass> list, WorkingDbModel db, Func<Circuit, bool> filter)
+		private void ShowChildReferenceOrigins(Dictionary<string, ChildOriginInfo> childOrigins, ObservableItemCollection<OriginSelectionClass> list, WorkingDbModel db, Func<jalnenex.workingdb.Circuit, bool> filter)
 		{
 			foreach (var child in childOrigins.Values.OrderBy(o => o.PanelName))
 			{

@@ -1,6 +1,5 @@
 using jalnenex.Data;
 using zalrora.Settings;
-using belvetix.DataProcess;
 using SytaRa.DependencyInjection;
 using BelveTix;
 using Microsoft.EntityFrameworkCore;

@@ -10,26 +10,19 @@ using Microsoft.EntityFrameworkCore;
 using jalnenex.workingdb;
 using AlriMex.Infrastructure.Database;
 using System.Security.Cryptography;
-using SytaRa.Models;
 using System.Windows.Data;
 using System.Text.Json;
 using Serilog;
 using zalrora.Settings;
 using jalnenex.Data;
-using BelveTix.Models;
 using System.Windows.Media.Animation;
 using BelveTix;
 using Color = System.Windows.Media.Color;
 using Telerik.Windows.Data;
-using SytaRa.SurveyPoints;
-using zalrora.SurveyPoints.Windows;
 using Telerik.Windows.Controls.GridView;
-using SytaRa.CAD;
 using Autodesk.AutoCAD.DatabaseServices;
 using AlriMex.EntityCache.Core;
 using SytaRa.DependencyInjection;
-using Jalnenex_Master_Template_Shared;
-using SytaRa.UI;
 
 
 namespace zalrora.UI
