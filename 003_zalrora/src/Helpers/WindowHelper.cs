@@ -98,6 +98,16 @@ namespace zalrora.Helpers
             }
         }
 
+        /// <summary>The CAD main window, under the names the dialogs use for it.</summary>
+        public static IntPtr AutoCadHwnd => JalnenexProgressDialogOwnerHandle();
+
+        public static IntPtr MainWindowHandle() => JalnenexProgressDialogOwnerHandle();
+
+        public static IntPtr GetAcadMainWindowHandle() => JalnenexProgressDialogOwnerHandle();
+
+        /// <summary>The owner for a new modal dialog (see GetPreferredOwnerHandle).</summary>
+        public static IntPtr GetOwnerHwnd() => GetPreferredOwnerHandle();
+
         /// <summary>
         /// True when <paramref name="windowHandle"/> is the progress dialog,
         /// which is not a valid owner for message boxes.
