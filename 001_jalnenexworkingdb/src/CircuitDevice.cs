@@ -62,6 +62,14 @@ namespace jalnenex.workingdb
 
         public bool? BranchNoLocked { get; set; }
 
+        public bool IsDeleted { get; set; }
+
+        public bool IsPassthrough { get; set; }
+
+        public Guid? PrevDeviceTypeId { get; set; }
+
+        public bool IsFact { get; set; }
+
         public virtual DeviceTable DeviceTable { get; set; }
 
         public virtual Circuit Circuit { get; set; }

@@ -58,6 +58,14 @@ namespace jalnenex.workingdb
 
         public bool? IsLocked { get; set; }
 
+        public Guid DeviceTypeId { get; set; }
+
+        public Guid? DeviceId { get; set; }
+
+        public Guid? PassThroughDeviceId { get; set; }
+
+        public bool? IsIsolatedOut { get; set; }
+
         public virtual LimitType LimitType { get; set; }
 
         public virtual Circuit Circuit { get; set; }

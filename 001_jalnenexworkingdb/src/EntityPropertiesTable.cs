@@ -20,5 +20,13 @@ public class EntityPropertiesTable
     /// Null when no label position is set.
     /// </summary>
     public int? LabelOrder { get; set; }
+
+    public int EntityPropertyValueTypeSwapi { get; set; }
+
+    public bool? IsLocationProperty { get; set; }
+
+    public bool? IsBuildingProperty { get; set; }
+
+    public bool? IsFloorProperty { get; set; }
     public virtual EntitiesTable? EntitiesTable { get; set; }
 }

@@ -26,6 +26,8 @@ public class LockedAddress
 
     public Guid? TypeId { get; set; }
 
+    public Guid? NewCircuitId { get; set; }
+
     public virtual LimitType LimitType { get; set; }
 
     public virtual CircuitDevice CircuitDevice { get; set; }

@@ -24,6 +24,7 @@ public class Option
 	private bool? _showPropertiesOnSingleLine;
 	private bool? _showQtyInWireLabel;
 	private bool? _ignoreWattsForCurrent;
+	private Guid _optionsId;
 	#endregion Instance Variables 
 
     #region Constructors (1) 
@@ -133,6 +134,12 @@ public class Option
     {
         get { return _ignoreWattsForCurrent; }
         set { _ignoreWattsForCurrent = value; }
+    }
+
+    public Guid OptionsId
+    {
+        get { return _optionsId; }
+        set { _optionsId = value; }
     }
     #endregion Properties 
 }

@@ -26,6 +26,7 @@ public class CircuitDeviceData
   public int MasterSequence { get; set; }
   public bool IsOrigin { get; set; }
   public bool IsEol { get; set; }
+  public bool IsLumpSumSource { get; set; }
   public int? BranchNo { get; set; }
   public Guid? BranchCircuitDeviceId { get; set; }
 

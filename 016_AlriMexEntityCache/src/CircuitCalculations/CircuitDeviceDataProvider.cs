@@ -719,8 +719,8 @@ public class CircuitDeviceDataProvider
 
         var props = projectCache.EntityProperties.GetAll()
             .Where(p => p.Entity.DrawingId == drawingId && p.Entity.EntityHandle == entityHandle)
-            .OrderBy(p => p.Entity.DisplayOrder)
-            .ThenBy(p => p.Entity.DisplayProperty.PropertyName)
+            .OrderBy(p => p.Entity.LabelOrder)
+            .ThenBy(p => p.Entity.EntityPropertyName)
             .Select(p => p.Entity)
             .ToList();
 
@@ -731,7 +731,7 @@ public class CircuitDeviceDataProvider
 
     private string JoinPropertyValues(IEnumerable<EntityPropertiesTable> props, bool multiLine)
     {
-        var values = props.Select(p => p.PropertyValue).Where(v => !string.IsNullOrWhiteSpace(v)).ToList();
+        var values = props.Select(p => p.EntityPropertyValue).Where(v => !string.IsNullOrWhiteSpace(v)).ToList();
         if (!values.Any())
             return string.Empty;
 
@@ -745,7 +745,7 @@ public class CircuitDeviceDataProvider
     /// </summary>
     private bool HasPreviousSegments(Guid circuitDeviceId)
     {
-        return projectCache.PreviousSegments.GetAll().Any(t => t.Entity.FromPreviousId == circuitDeviceId);
+        return projectCache.PreviousSegments.GetAll().Any(t => t.Entity.CircuitDeviceId == circuitDeviceId);
     }
 
     private bool HasNextWirepath(CircuitDevice cd)
@@ -759,7 +759,7 @@ public class CircuitDeviceDataProvider
         if (nextDevice == null)
             return false;
 
-        return projectCache.PreviousSegments.GetAll().Any(t => t.Entity.FromPreviousId == nextDevice.Entity.CircuitDeviceId);
+        return projectCache.PreviousSegments.GetAll().Any(t => t.Entity.CircuitDeviceId == nextDevice.Entity.CircuitDeviceId);
     }
 
     private decimal GetCableResistancePerUnit(Circuit circuit)

@@ -283,8 +283,8 @@ namespace AlriMex.EntityCache.CircuitCalculations
                 // originate there, only one becomes the output circuit.
                 var targetCircuit = projectCache.Circuits.GetAll()
                     .FirstOrDefault(c =>
-                        c.Entity.OriginDrawingId == cachedCircuitDevice.Entity.DrawingId &&
-                        c.Entity.OriginEntityHandle == cachedCircuitDevice.Entity.EntityHandle);
+                        c.Entity.DrawingId == cachedCircuitDevice.Entity.DrawingId &&
+                        c.Entity.EntityHandle == cachedCircuitDevice.Entity.EntityHandle);
                 // A device that originates another circuit is marked passthrough only when its
                 // table allows cross-type passthrough.
                 if (targetCircuit != null && deviceInfo.AllowsPassthrough)

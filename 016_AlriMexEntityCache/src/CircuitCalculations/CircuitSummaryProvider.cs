@@ -206,12 +206,12 @@ namespace AlriMex.EntityCache.CircuitCalculations
             summary.ConnectionCount = deviceData.Count;
             // Lump-sum source rows are excluded from every total, so ConnectionCount and the sums
             // count only the remaining devices; an empty list gives zero for all of them.
-            summary.AddressCount = deviceData.Sum(d => d.Addresses);
+            summary.AddressCount = deviceData.Sum(d => d.AddressQuantity);
             summary.TotalStandbyCurrent = deviceData.Sum(d => d.StandbyCurrent);
-            summary.TotalRequiredCurrent = deviceData.Sum(d => d.MaximumCurrent);
-            summary.TotalWatts = deviceData.Sum(d => d.Watts);
-            summary.TotalLength = deviceData.Sum(d => d.Length);
-            summary.TotalResistance = deviceData.Sum(d => d.Resistance);
+            summary.TotalRequiredCurrent = deviceData.Sum(d => d.RequiredCurrent);
+            summary.TotalWatts = deviceData.Sum(d => d.RequiredWatts);
+            summary.TotalLength = deviceData.Sum(d => d.LengthFromPrevious);
+            summary.TotalResistance = deviceData.Sum(d => d.ResistanceFromPrevious);
 
             // Calculate voltage drop
             summary.StartVoltage = deviceDataProvider.GetCircuitStartVoltageLumpSum(circuit.CircuitId);
@@ -428,7 +428,7 @@ namespace AlriMex.EntityCache.CircuitCalculations
             var parentStartVoltage = deviceDataForParent.First().StartVoltage;
             var parentTotalVoltageDrop = deviceDataForParent
                 .Where(d => !d.IsLumpSumSource)
-                .Sum(d => d.VoltageDrop);
+                .Sum(d => d.VoltageDropFromPrevious);
 
             // Calculate effective nominal voltage for this circuit
             return parentStartVoltage - parentTotalVoltageDrop;

@@ -176,7 +176,7 @@ namespace AlriMex.EntityCache.LabelGenerators
                 var passthroughCurrent = ComputePassthroughCurrent(
                     cd,
                     ComputeStandbyCurrent,
-                    lt => lt.PowToPnlStdby == true);
+                    lt => lt.PassthroughCurrent == true);
 
                 return ownCurrent + passthroughCurrent;
             }
@@ -248,7 +248,7 @@ namespace AlriMex.EntityCache.LabelGenerators
                 var passthroughCurrent = ComputePassthroughCurrent(
                     cd,
                     ComputeRequiredCurrent,
-                    lt => lt.PowToPnlAlarm == true);
+                    lt => lt.PassthroughCurrent == true);
 
                 return ownCurrent + passthroughCurrent;
             }
@@ -299,7 +299,7 @@ namespace AlriMex.EntityCache.LabelGenerators
                 var passthroughWatts = ComputePassthroughCurrent(
                     cd,
                     ComputeRequiredWatts,
-                    lt => lt.PowToPnlWatts == true);
+                    lt => lt.PassthroughWatts == true);
 
                 return ownWatts + passthroughWatts;
             }
@@ -349,7 +349,7 @@ namespace AlriMex.EntityCache.LabelGenerators
                 var passthroughLength = ComputePassthroughCurrent(
                     cd,
                     ComputeLengthFromPrevious,
-                    lt => lt.UseTotalLength == true);
+                    lt => lt.PassthroughLength == true);
 
                 return gauge + passthroughLength;
             }
@@ -462,7 +462,7 @@ namespace AlriMex.EntityCache.LabelGenerators
             var prev = ComputeTotalPrevCircuitDevice(cd);
 
             var segs = _cache.PreviousSegments.GetAll()
-                          .Where(ps => ps.Entity.CenterDevId
+                          .Where(ps => ps.Entity.CircuitDeviceId
                                        == cd.CircuitDeviceId)
                           .Select(ps => ps.Entity)
                           .ToList();
@@ -497,7 +497,7 @@ namespace AlriMex.EntityCache.LabelGenerators
             }
             else
             {
-                baseLength = segs.Sum(ps => ps.Length ?? 0m);
+                baseLength = segs.Sum(ps => _cache.Segments.Get(ps.SegmentId)?.Entity?.Length ?? 0m);
             }
 
             // Zero or negative lengths skip unit scaling and the overage, so a missing location or
@@ -558,7 +558,7 @@ namespace AlriMex.EntityCache.LabelGenerators
             var previous = circuitDevices
                            .Where(c => c.DeviceTypeId
                                        == cd.PrevDeviceTypeId)
-                           .OrderByDescending(c => c.LocY)
+                           .OrderByDescending(c => _cache.Entities.Get((c.DrawingId, c.EntityHandle))?.Entity?.LocY)
                            .FirstOrDefault();
             if (previous != null) return previous;
 
@@ -576,7 +576,7 @@ namespace AlriMex.EntityCache.LabelGenerators
             // would give a distance of 0.
             return circuitDevices
                    .Where(c => c.IsFact == false && c.IsOrigin == false)
-                   .OrderByDescending(c => c.LocY)
+                   .OrderByDescending(c => _cache.Entities.Get((c.DrawingId, c.EntityHandle))?.Entity?.LocY)
                    .FirstOrDefault();
         }
 

@@ -79,8 +79,8 @@ namespace AlriMex.EntityCache.LabelGenerators
                 var visibleValues = properties
                     .Where(cp => cp.IsAttribute)
                     .OrderBy(cp => cp.LabelOrder)
-                    .ThenBy(cp => cp.Name)
-                    .Select(cp => cp.Value)
+                    .ThenBy(cp => cp.CustomPropertyName)
+                    .Select(cp => cp.CustomPropertyValue)
                     .ToList();
 
                 // A device whose rows are all hidden gives an empty string, not a delimiter-only
@@ -125,8 +125,8 @@ namespace AlriMex.EntityCache.LabelGenerators
                 // Extract ALL property values (no FullyVisibleAttribute filter)
                 var allValues = properties
                     .OrderBy(cp => cp.LabelOrder)
-                    .ThenBy(cp => cp.Name)
-                    .Select(cp => cp.Value)
+                    .ThenBy(cp => cp.CustomPropertyName)
+                    .Select(cp => cp.CustomPropertyValue)
                     .ToList();
 
                 // This path has no visibility filter, so an empty result only means the device's

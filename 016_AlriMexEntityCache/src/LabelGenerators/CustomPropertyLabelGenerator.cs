@@ -38,7 +38,7 @@ namespace AlriMex.EntityCache.LabelGenerators
                 var customProps = _cache.CustomProperties.GetAll()
                     .Where(cs => cs.Entity.DeviceId == deviceId)
                     .OrderBy(cs => cs.Entity.LabelOrder)
-                    .Select(cs => cs.Entity.Value?.Trim())
+                    .Select(cs => cs.Entity.CustomPropertyValue?.Trim())
                     .Where(value => !string.IsNullOrEmpty(value))
                     .ToList();
 
@@ -65,7 +65,7 @@ namespace AlriMex.EntityCache.LabelGenerators
         {
             // Invalidate cache for CircuitDevice entities that have this CustomPropertyGUID
             foreach (var circuitDevice in _cache.CircuitDevices.GetAll()
-                .Where(cs => cs.Entity.CustomPropertyGUID == deviceId))
+                .Where(cs => cs.Entity.DeviceId == deviceId))
             {
                 // Invalidate both commercial and commercial tags
                 circuitDevice.InvalidateCache("GetCustomPropertyCommercial");

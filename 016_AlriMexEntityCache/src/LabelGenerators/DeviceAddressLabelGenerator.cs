@@ -51,7 +51,7 @@ namespace AlriMex.EntityCache.LabelGenerators
                         .Where(e => e.Entity != null)
                         .Select(a => PairWithEntity(a))
                         .Where(x => x.Second() != null)
-                        .OrderByDescending(x => x.Second().WallLevel)
+                        .OrderByDescending(x => x.Second().Elevation)
                         .FirstOrDefault();
                     if (best != null)
                         _representativeIndex[group.Key] = best.First();

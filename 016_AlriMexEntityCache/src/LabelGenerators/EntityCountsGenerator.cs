@@ -58,8 +58,7 @@ namespace AlriMex.EntityCache.LabelGenerators
 
                 // Build connection index: (DrawingId, LocationEntityHandle) -> List<CircuitDevice>
                 _connectionIndex = _cache.CircuitDevices.GetAll()
-                    .Where(c => c.IsConnection) // IMPORTANT: Only connections
-                    .GroupBy(c => (c.DrawingId, c.LocationEntityHandle))
+                    .GroupBy(c => (c.Entity.DrawingId, (string?)c.Entity.EntityHandle))
                     .ToDictionary(g => g.Key, g => g.Select(c => c.Entity!).ToList());
 
                 // Grouping makes every key unique, so ToDictionary cannot throw for a duplicate
@@ -84,8 +83,7 @@ namespace AlriMex.EntityCache.LabelGenerators
 
                 // Build circuit index: CircuitId -> List<CircuitDevice>
                 _circuitIndex = _cache.CircuitDevices.GetAll()
-                    .Where(c => c.IsConnection) // IMPORTANT: Only connections
-                    .GroupBy(c => c.CircuitId)
+                    .GroupBy(c => c.Entity.CircuitId)
                     .ToDictionary(g => g.Key, g => g.Select(c => c.Entity!).ToList());
 
                 return _circuitIndex;

@@ -48,8 +48,8 @@ public class EntityPropertiesGenerator
             // Handles are upper-cased with the invariant culture, and a null handle becomes the
             // empty key. Every lookup must normalize its handle the same way or it will miss.
             var properties = _cache.EntityProperties.GetAll()
-                .Select(e => e.Data)
-                .GroupBy(p => (p.GuidDrawing, (p.EntityHandle ?? string.Empty).ToUpperInvariant()))
+                .Select(e => e.Entity)
+                .GroupBy(p => (p.DrawingId, (p.EntityHandle ?? string.Empty).ToUpperInvariant()))
                 .ToDictionary(g => g.Key, g => g.ToList());
 
             _propertiesIndex = properties;
@@ -84,7 +84,7 @@ public class EntityPropertiesGenerator
                 .OrderBy(p => (int)p.EntityPropertyValueTypeSwapi)
                 .ThenBy(p => p.EntityPropertyName ?? string.Empty, StringComparer.Ordinal)
                 .ThenBy(p => p.EntityPropertyValue ?? string.Empty, StringComparer.Ordinal)
-                .ThenBy(p => p.GuidDrawing)
+                .ThenBy(p => p.DrawingId)
                 .Select(p => $"{p.EntityPropertyName}={p.EntityPropertyValue}")
                 .ToList();
 
@@ -126,7 +126,7 @@ public class EntityPropertiesGenerator
                 .OrderBy(p => (int)p.EntityPropertyValueTypeSwapi)
                 .ThenBy(p => p.EntityPropertyName ?? string.Empty, StringComparer.Ordinal)
                 .ThenBy(p => p.EntityPropertyValue ?? string.Empty, StringComparer.Ordinal)
-                .ThenBy(p => p.GuidDrawing)
+                .ThenBy(p => p.DrawingId)
                 .Select(p => $"{p.EntityPropertyName}={p.EntityPropertyValue}")
                 .ToList();
 
@@ -174,7 +174,7 @@ public class EntityPropertiesGenerator
                 .OrderBy(p => (int)p.EntityPropertyValueTypeSwapi)
                 .ThenBy(p => p.EntityPropertyName ?? string.Empty, StringComparer.Ordinal)
                 .ThenBy(p => p.EntityPropertyValue ?? string.Empty, StringComparer.Ordinal)
-                .ThenBy(p => p.GuidDrawing)
+                .ThenBy(p => p.DrawingId)
                 .Select(p => $"{p.EntityPropertyName}={p.EntityPropertyValue}")
                 .ToList();
 

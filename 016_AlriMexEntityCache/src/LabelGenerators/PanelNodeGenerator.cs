@@ -119,7 +119,7 @@ public class PanelNodeGenerator
         // with CircuitId and CircuitDeviceId as tie-breakers so the choice is deterministic.
         var ranked = devices
             .OrderByDescending(d => circuitLimitDeviceIds.Contains(d.CircuitDeviceId))
-            .ThenBy(d => d.PlacementOrder)
+            .ThenBy(d => d.MasterSequence)
             .ThenBy(d => d.CircuitId)
             .ThenBy(d => d.CircuitDeviceId);
         return ranked.First();

@@ -65,7 +65,7 @@ public class WireFillCalculator : IWireFillCalculator
         {
             // Step 1: Get all previous segments that reference this conduit
             var previousSegments = _cache.PreviousSegments.GetAll()
-                .Where(e => e.Entity.ConduitId == segment.SegmentId)
+                .Where(e => e.Entity.SegmentId == segment.SegmentId)
                 .Select(e => e.Entity)
                 .ToList();
 
