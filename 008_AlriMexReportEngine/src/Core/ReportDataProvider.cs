@@ -63,9 +63,8 @@ public class ReportDataProvider
                 Category = entity.DeviceTable?.Category_CategoryGuid,
                 ProductLine = entity.DeviceTable?.ProductLine,
                 Manufacturer = entity.DeviceTable?.Manufacturer,
-                FASymbol = entity.DeviceTable?.DefaultBlockDefinition_BlockName,
-                Level = entity.Level,
-                DeviceLabel = deviceLabelData
+                BlockDefinition = entity.DeviceTable?.DefaultBlockDefinition_BlockId,
+                LabelData = deviceLabelData
             };
         }).ToList();
 
@@ -126,7 +125,7 @@ public class ReportDataProvider
         // Labels are loaded in advance only if some column asks for a label type; otherwise the
         // dictionary stays empty and GenerateData fills labels lazily for entities that have a
         // device.
-        if (cache == null || !columns.Any(c => c.LabelType.HasValue))
+        if (cache == null || !columns.Any(c => c.Source == ColumnSource.Cache))
         {
             return deviceLabelsCache;
         }
@@ -324,7 +323,7 @@ public class ReportDataProvider
     public DataTable ApplySorting(DataTable table, IEnumerable<ColumnDefinition> columns)
     {
         var sortColumns = columns
-            .Where(c => c.SortOrder.HasValue)
+            .Where(c => c.SortOrder != int.MaxValue)
             .OrderBy(c => c.SortOrder)
             .Select(c => GetColumnName(c))
             .ToList();

@@ -114,7 +114,7 @@ namespace AlriMex.ReportEngine.Generators
 
             // Create report row contexts
             var rows = nestedConfigs.Select(asmConfig =>
-                ReportRowContext.FromAssemblyConfiguration(asmConfig, _projectCache, labelCache)
+                ReportRowContext.FromAssemblyConfig(asmConfig, asmConfig.EntitiesTable, labelCache.GetValueOrDefault((asmConfig.DrawingId, asmConfig.EntityHandle)))
             ).ToList();
 
             // Generate DataTable
@@ -141,7 +141,7 @@ namespace AlriMex.ReportEngine.Generators
             {
                 // Generate DataTable for this parent's components
                 var componentRows = group.Select(asmConfig =>
-                    ReportRowContext.FromAssemblyConfiguration(asmConfig, _projectCache, labelCache)
+                    ReportRowContext.FromAssemblyConfig(asmConfig, asmConfig.EntitiesTable, labelCache.GetValueOrDefault((asmConfig.DrawingId, asmConfig.EntityHandle)))
                 ).ToList();
                 var dataTable = GenerateDataTableFromContexts(componentRows, options);
                 // Each group key is distinct, so no entry is overwritten; parents with no

@@ -108,11 +108,8 @@ namespace AlriMex.ReportEngine.Generators
                 AssemblyConfig = ac,
                 Device = ac.DeviceTable_SubPartDeviceId,
                 Category = ac.DeviceTable_SubPartDeviceId?.Category_CategoryGuid,
-                DeviceLabels = deviceLabelsByKey.TryGetValue((ac.DrawingId, ac.EntityHandle), out var labels)
+                LabelData = deviceLabelsByKey.TryGetValue((ac.DrawingId, ac.EntityHandle), out var labels)
                     ? labels
-                    : null,
-                DeviceLabel = deviceLabelsByKey.TryGetValue((ac.DrawingId, ac.EntityHandle), out var existingLabels)
-                    ? existingLabels.Select(label => label.DynDeviceLabel).FirstOrDefault(label => !string.IsNullOrWhiteSpace(label))
                     : null
             }).ToList();
 
@@ -140,11 +137,8 @@ namespace AlriMex.ReportEngine.Generators
                     AssemblyConfig = ac,
                     Device = ac.DeviceTable_SubPartDeviceId,
                     Category = ac.DeviceTable_SubPartDeviceId?.Category_CategoryGuid,
-                    DeviceLabels = deviceLabelsByKey.TryGetValue((ac.DrawingId, ac.EntityHandle), out var labels)
+                    LabelData = deviceLabelsByKey.TryGetValue((ac.DrawingId, ac.EntityHandle), out var labels)
                         ? labels
-                        : null,
-                    DeviceLabel = deviceLabelsByKey.TryGetValue((ac.DrawingId, ac.EntityHandle), out var existingLabels)
-                        ? existingLabels.Select(label => label.DynDeviceLabel).FirstOrDefault(label => !string.IsNullOrWhiteSpace(label))
                         : null
                 }).ToList();
 
