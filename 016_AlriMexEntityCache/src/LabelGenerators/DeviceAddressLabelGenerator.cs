@@ -43,7 +43,7 @@ namespace AlriMex.EntityCache.LabelGenerators
                     return _representativeIndex;
                 _representativeIndex = new Dictionary<Guid, CircuitDevice>();
                 // Builds one representative per circuit: the device whose entity row exists and
-                // has the highest WallLevel. Circuits with no such device get no entry, so no
+                // has the highest Elevation. Circuits with no such device get no entry, so no
                 // device on them shows EOL.
                 foreach (var group in _cache.CircuitDevices.GetAll().GroupBy(e => e.Entity.CircuitId))
                 {
