@@ -81,7 +81,7 @@ namespace BelveTix.DesignAssistant.Rules
             // A key that is absent from the map counts as not passing. An empty key list gives
             // true.
             return keys
-                .All(k => map.TryGetValue(k, out var state) && state == PropertyState.Red);
+                .All(k => map.TryGetValue(k, out var state) && state.PropertyStatus == PropertyValidationState.Valid);
         }
     }
 }

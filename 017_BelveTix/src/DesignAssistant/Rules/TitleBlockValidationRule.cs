@@ -185,9 +185,7 @@ namespace BelveTix.DesignAssistant.Rules
                 // The exception is logged in full here because the result keeps only its message.
                 SytaRa.Logging.ErrorLogger.LogException(
                     ex,
-                    "TitleBlockValidationRule.ValidateAsync",
-                    SytaRa.Logging.ErrorLogger.LogFilePath,
-                    methodName: nameof(ValidateAsync));
+                    "TitleBlockValidationRule.ValidateAsync");
 
                 // Partial results collected before the exception stay in the list alongside this
                 // failure.

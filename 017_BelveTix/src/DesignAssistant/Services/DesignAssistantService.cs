@@ -234,8 +234,7 @@ namespace BelveTix.DesignAssistant.Services
                             _workingDbModel!,
                             _acadDb!,
                             transaction,
-                            cancellationToken: default,
-                            cachedPrecheckResults: null);
+                            cancellationToken: default);
 
                         var ruleResult = await rule.ValidateAsync(context);
                         // The elapsed time is recorded before the result is stored, so the timing
@@ -267,9 +266,9 @@ namespace BelveTix.DesignAssistant.Services
                         ruleTimings.Add((rule.RuleId, ruleStopwatch.ElapsedMilliseconds));
                         _logger?.Error(ex, "{RuleName} had an error: {Error}", rule.RuleId, ex.Message);
                         results.Add(ValidationRuleResult.Create(rule.RuleId, rule.RuleName, rule.Description, rule.Category,
-                            0, ValidationResult.Fail(rule.RuleId, ValidationSeverity.Critical,
+                            0, [ValidationResult.Fail(rule.RuleId, ValidationSeverity.Critical,
                                 $"Rule execution failed: {ex.Message}",
-                                new Dictionary<string, object> { ["Exception"] = ex.ToString() })));
+                                new Dictionary<string, object> { ["Exception"] = ex.ToString() })]));
                         // Counting the crash as a failure keeps ChecksRemaining accurate in the
                         // next progress report.
                         failedCount++;
@@ -290,8 +289,8 @@ namespace BelveTix.DesignAssistant.Services
                 _cachedPrecheckResults.AddRange(results);
 
                 // Calculate score
-                var totalWeight = results.Sum(r => r.Weight);
-                var weightedPass = results.Sum(r => r.IsSuccess ? r.Weight : 0);
+                var totalWeight = results.Sum(r => r.Coefficient);
+                var weightedPass = results.Sum(r => r.IsSuccess ? r.Coefficient : 0);
                 // Score is the share of rule weight held by passing rules, not the share of rules
                 // that passed, so one heavy failing rule can outweigh several light passing ones.
                 // With no rules, or only zero-weight rules, the percentage is 0 instead of a
@@ -348,7 +347,7 @@ namespace BelveTix.DesignAssistant.Services
                 {
                     TotalIssues = results.Sum(r => r.FailedCount),
                     CriticalIssues = results.Sum(r => r.CriticalCount),
-                    MajorIssues = results.Sum(r => r.MajorIssuesCount),
+                    MajorIssues = results.Sum(r => r.HighCount),
                     ChecksPassed = results.Sum(r => r.PassedCount)
                 },
                 ValidationRules = results.Select(r => new ValidationRuleData
@@ -357,9 +356,8 @@ namespace BelveTix.DesignAssistant.Services
                     RuleId = r.RuleId,
                     Description = r.Description,
                     Category = r.Category,
-                    Weight = r.Weight,
+                    Weight = r.Coefficient,
                     IsSuccess = r.IsSuccess,
-                    IsSilent = r.IsSilent,
                     FailedCount = r.FailedCount,
                     CriticalCount = r.CriticalCount,
                     HighCount = r.HighCount,
@@ -367,13 +365,10 @@ namespace BelveTix.DesignAssistant.Services
                     PassedCount = r.PassedCount,
                     Results = r.Results.Select(vr => new ValidationResultData
                     {
-                        RuleId = vr.RuleId,
-                        EntityHandle = vr.EntityHandle,
-                        IsValid = vr.IsValid,
+                        Id = vr.Id,
                         Message = vr.Message,
-                        Detail = vr.Detail,
-                        Severity = (IxtaTo.Interfaces.ValidationResultSeverity)vr.Severity,
-                        Data = vr.Data.ToDictionary(d => d.Key, d => d.Value?.ToString() ?? "")
+                        Severity = vr.Severity.ToString(),
+                        Details = vr.Details.ToDictionary(d => d.Key, d => d.Value?.ToString() ?? "")
                     }).ToList()
                 }).ToList()
             };

@@ -13,7 +13,6 @@ public class ValidationRuleData
     public RuleCategory Category { get; set; }
     public double Weight { get; set; }
     public bool IsSuccess { get; set; }
-    public bool IsSilent { get; set; }
     public int FailedCount { get; set; }
     public int CriticalCount { get; set; }
     public int HighCount { get; set; }

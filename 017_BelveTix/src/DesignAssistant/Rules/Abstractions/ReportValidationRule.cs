@@ -154,7 +154,7 @@ public abstract class ReportValidationRule : IValidationRule
 
             // Group tables by fingerprint (since there may be duplicates from multiple runs)
             var fingerprints = reportTables
-                .Select(id => this.ReportFingerprintService.ExtractFingerprintFromEntity(database, transaction, id))
+                .Select(id => this.ReportFingerprintService.GetReportFingerprint(database, transaction, id))
                 .Where(f => f != null)
                 .Select(f => f!)
                 .GroupBy(f => (f.WorksheetHashCode, f.GeneratedAt))
@@ -310,7 +310,7 @@ public abstract class ReportValidationRule : IValidationRule
             .WithDetail("StoredWorksheetHash", storedFingerprint.WorksheetHashCode.ToString())
             .WithDetail("CurrentWorksheetHash", currentFingerprint.WorksheetHashCode.ToString())
             .WithMetadata(ValidationDetailType.CanRefresh, "true")
-            .WithMetadata(ValidationDetailType.ReportFingerprint, $"{this.ReportType.ToString()}")
+            .WithMetadata(ValidationDetailType.ReportType, $"{this.ReportType.ToString()}")
             .WithMetadata(ValidationDetailType.CircuitIds, JsonSerializer.Serialize(storedFingerprint.CircuitIds))
             .WithMetadata(ValidationDetailType.QueryOptionsJson, storedFingerprint.QueryOptionsJson ?? string.Empty);
     }

@@ -102,7 +102,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
                                     $"{RuleId}.{circuit.CircuitName}",
                                     ValidationSeverity.High,
                                     message,
-                                    affectedEntityHandle: null)
+                                    details: null)
                                 .WithDetail("PanelName", circuit.PanelName ?? string.Empty)
                                 .WithDetail("CircuitName", circuit.CircuitName ?? string.Empty)
                                 .WithDetail("IsLoop", "No")
@@ -143,7 +143,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
                                     $"{RuleId}.{loop.CircuitName}",
                                     ValidationSeverity.High,
                                     message,
-                                    affectedEntityHandle: null)
+                                    details: null)
                                 .WithDetail("PanelName", loop.PanelName ?? string.Empty)
                                 .WithDetail("CircuitName", loop.CircuitName ?? string.Empty)
                                 .WithDetail("IsLoop", "Yes")
@@ -179,7 +179,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
                             $"{RuleId}.OutOfLimitSummary",
                             ValidationSeverity.High,
                             summaryMessage,
-                            affectedEntityHandle: null)
+                            details: null)
                         .WithDetail("OutOfLimitCount", totalOutOfLimit.ToString())
                         .WithDetail("RegularCircuitsCount", outOfLimitCircuits.Count.ToString())
                         .WithDetail("LoopsCount", outOfLimitLoops.Count.ToString())
@@ -208,9 +208,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
             {
                 ErrorLogger.LogException(
                     ex,
-                    component: "MaxDecibelLossExceededRule",
-                    operation: "ExecuteAsync",
-                    additionalContext: "מעגלים שחורגים משחוק מקסימלי"
+                    "MaxDecibelLossExceededRule.ExecuteAsync: מעגלים שחורגים משחוק מקסימלי"
                 );
 
                 // Any exception becomes one Critical failure under the bare RuleId. Results
@@ -220,7 +218,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
                         RuleId,
                         ValidationSeverity.Critical,
                         $"שגיאה בבדיקת דיווח שחוק: {ex.Message}",
-                        affectedEntityHandle: null)
+                        details: null)
                     .WithDetail("ExceptionType", ex.GetType().Name)
                     .WithDetail("StackTrace", ex.StackTrace));
             }

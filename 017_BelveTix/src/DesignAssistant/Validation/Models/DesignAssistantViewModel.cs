@@ -617,7 +617,7 @@ public class DesignAssistantViewModel : INotifyPropertyChanged
         IEnumerable<ValidationResult> results)
     {
         // A null status is grouped under "Unknown", so every group key is a non-null string.
-        var grouped = results.GroupBy(r => r.ComplianceStatus ?? "Unknown");
+        var grouped = results.GroupBy(r => r.Details.GetValueOrDefault("ComplianceStatus")?.ToString() ?? "Unknown");
         return grouped;
     }
 
@@ -629,7 +629,7 @@ public class DesignAssistantViewModel : INotifyPropertyChanged
         IEnumerable<ValidationResult> results)
     {
         // A null category is grouped under "Uncategorized" for the same reason.
-        var grouped = results.GroupBy(r => r.Category ?? "Uncategorized");
+        var grouped = results.GroupBy(r => r.Details.GetValueOrDefault("RecommendationCategory")?.ToString() ?? "Uncategorized");
         return grouped;
     }
 

@@ -130,7 +130,7 @@ public abstract class CompositeReportValidationRule : IValidationRule
                 {
                     var failResult = ValidationResult.Fail(
                         RuleName,
-                        ValidationSeverity.Warning,
+                        ValidationSeverity.Medium,
                         $"注意:{ReportDisplayName}存在需要确认的错误:{string.Join("、", outdatedReportNames)}({allPassed.Count}/{childResults.Length}通过)",
                         null);
                     failResult = AddDetailsFromResults(failResult, remainingFailed);

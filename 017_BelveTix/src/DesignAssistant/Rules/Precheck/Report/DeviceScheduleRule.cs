@@ -136,12 +136,11 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                 allCircuitIds.UnionWith(currentCounts.Keys);
 
                 var changes = new List<string>();
-                // Circuits without an Id are skipped because they cannot be matched to a count
-                // key; a circuit with a null name falls back to its Id text.
+                // A circuit with a null name falls back to its Id text.
                 var circuitNames = workingDb.Circuits
                     .ToList()
-                    .Where(c => c.Id.HasValue && allCircuitIds.Contains(c.Id.Value))
-                    .ToDictionary(c => c.Id.Value, c => c.CircuitName ?? c.Id.ToString());
+                    .Where(c => allCircuitIds.Contains(c.CircuitId))
+                    .ToDictionary(c => c.CircuitId, c => c.CircuitName ?? c.CircuitId.ToString());
 
                 foreach (var circuitId in allCircuitIds)
                 {
@@ -197,19 +196,18 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
         {
             try
             {
-                // Only circuits that still exist and have an Id are considered, so devices
-                // pointing at deleted circuits are ignored.
+                // Only circuits that still exist are considered, so devices pointing at deleted
+                // circuits are ignored.
                 var actualCircuits = workingDb.Circuits.ToList()
-                    .Where(c => c.Id.HasValue)
-                    .Select(c => c.Id.Value)
+                    .Select(c => c.CircuitId)
                     .ToList();
 
                 // Distinct leaves one entry per circuit that has at least one device; circuits
                 // with no devices are never flagged as missing.
                 var devicesInCircuits = workingDb.CircuitDevices
                     .ToList()
-                    .Where(cd => cd.CircuitId.HasValue && actualCircuits.Contains(cd.CircuitId.Value))
-                    .Select(cd => cd.CircuitId.Value)
+                    .Where(cd => actualCircuits.Contains(cd.CircuitId))
+                    .Select(cd => cd.CircuitId)
                     .Distinct()
                     .ToList();
 
