@@ -17,6 +17,11 @@ public class CircuitDecibelLossInfo
     public bool IsPointToPoint { get; set; }
     public decimal? StartVoltage { get; set; }
     public decimal? MinVoltage { get; set; }
+    /// <summary>
+    /// Loops are reported apart from plain circuits; the repository reads no loop flag, so this
+    /// stays false unless a caller sets it.
+    /// </summary>
+    public bool IsLoop { get; set; }
 
     /// <summary>
     ///     Calculates the percentage of maximum decibel loss used

@@ -32,17 +32,17 @@ namespace BelveTix.Data.Repositories
 
             // Now perform client-side deduplication
             System.Collections.Generic.List<CircuitDeviceEntityInfo> result = entities
-                .GroupBy(ed => new { EntityGuid = ed.EntityGuid!.Value, ed.LineType })
+                .GroupBy(ed => new { ed.DrawingId, ed.EntityHandle })
                 .Select(g => g.First())
                 .Select(de => new CircuitDeviceEntityInfo
                 {
-                    EntityGuid = de.EntityGuid!.Value,
-                    LineType = de.LineType
+                    DrawingId = de.DrawingId,
+                    EntityHandle = de.EntityHandle,
+                    DeviceId = de.DeviceId
                 })
                 .ToList();
 
-            // An empty table gives an empty list. A row with a null EntityGuid throws
-            // InvalidOperationException from .Value during grouping.
+            // An empty table gives an empty list.
             return result;
         }
     }

@@ -56,7 +56,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
             try
             {
                 // Retrieve circuit current limit data
-                var circuitsWithLimits = await Task.Run(() => _circuitLimitRepository.GetCircuitsWithCurrentLimits());
+                var circuitsWithLimits = await Task.Run(() => _circuitLimitRepository.GetCircuitsWithCurrentLimits(context.WorkingDbModel));
 
                 // With no circuits there is nothing to group or count, so a single pass result is
                 // returned early and no summary is built.
@@ -68,10 +68,10 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
                 }
 
                 // Separate validations
-                var standbyCurrentExceeded = circuitsWithLimits.Where(c => c.IsStandbyLimitExceeded).ToList();
-                var alarmCurrentExceeded = circuitsWithLimits.Where(c => c.IsAlarmLimitExceeded).ToList();
-                var standbyThresholdExceeded = circuitsWithLimits.Where(c => c.IsStandbyThresholdExceeded).ToList();
-                var alarmThresholdExceeded = circuitsWithLimits.Where(c => c.IsAlarmThresholdExceeded).ToList();
+                var standbyCurrentExceeded = circuitsWithLimits.Where(c => c.StandbyExceedsLimit).ToList();
+                var alarmCurrentExceeded = circuitsWithLimits.Where(c => c.AlarmExceedsLimit).ToList();
+                var standbyThresholdExceeded = circuitsWithLimits.Where(c => c.StandbyExceedsThreshold).ToList();
+                var alarmThresholdExceeded = circuitsWithLimits.Where(c => c.AlarmExceedsThreshold).ToList();
 
                 // Process Standby Current violations
                 if (standbyCurrentExceeded.Any())

@@ -48,7 +48,7 @@ public class DeviceLocationRule : IValidationRule
             // The repository call is synchronous, so it runs on the thread pool to avoid blocking
             // the caller; the token only stops it if cancelled before it starts.
             var allDevices = await Task.Run(
-                () => deviceLocationRepository.GetDeviceLocations(fingerprintGuid),
+                () => deviceLocationRepository.GetAddressableDevicesWithLocationInfo(context.WorkingDbModel, fingerprintGuid),
                 context.CancellationToken);
 
             // An empty table yields a pass rather than a failure, so projects without device data
@@ -87,8 +87,8 @@ public class DeviceLocationRule : IValidationRule
                         .WithMetadata("DrawingId", device.DrawingId.ToString())
                         .WithMetadata("PartNo", partNo)
                         .WithMetadata("DisplayLabel", layer)
-                        .WithMetadata("CurrentLocX", device.LocX?.ToString("F3") ?? "")
-                        .WithMetadata("CurrentLocY", device.LocY?.ToString("F3") ?? ""));
+                        .WithMetadata("CurrentLocX", device.LocX.ToString("F3"))
+                        .WithMetadata("CurrentLocY", device.LocY.ToString("F3")));
                 }
             }
         }

@@ -64,7 +64,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
             {
                 // The repository call runs on a thread-pool thread via Task.Run, so the caller
                 // awaits it instead of blocking.
-                var allLimitDevices = await Task.Run(() => _circuitLimitRepository.GetDevicesWithLimit());
+                var allLimitDevices = await Task.Run(() => _circuitLimitRepository.GetCircuitsWithDeviceQuantities(context.WorkingDbModel));
 
                 // With no limited circuits the rule passes early with a single result and builds
                 // neither the lists nor a summary.
@@ -92,11 +92,11 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
 
                 if (overLimitDevices.Any())
                 {
-                    // A null GatewaySN is grouped under the empty string, so those circuits form
+                    // A null panel name is grouped under the empty string, so those circuits form
                     // one group. Under the default string ordering that group comes before named
                     // gateways.
                     var groupedByGateway = overLimitDevices
-                        .GroupBy(device => device.GatewaySN ?? string.Empty)
+                        .GroupBy(device => device.PanelName ?? string.Empty)
                         .OrderBy(group => group.Key);
 
                     foreach (var gatewayGroup in groupedByGateway)
@@ -142,7 +142,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
                 if (overThresholdDevices.Any())
                 {
                     var groupedByGateway = overThresholdDevices
-                        .GroupBy(device => device.GatewaySN ?? string.Empty)
+                        .GroupBy(device => device.PanelName ?? string.Empty)
                         .OrderBy(group => group.Key);
 
                     foreach (var gatewayGroup in groupedByGateway)
@@ -195,9 +195,9 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
                     var overThresholdCount = overThresholdDevices.Count;
                     // Both lists are merged before Distinct, so a gateway that has both an
                     // over-limit circuit and a warning circuit counts once. Circuits with a null
-                    // GatewaySN together count as one gateway with an empty key.
+                    // panel name together count as one gateway with an empty key.
                     var affectedGateways = overLimitDevices.Concat(overThresholdDevices)
-                        .Select(device => device.GatewaySN ?? string.Empty)
+                        .Select(device => device.PanelName ?? string.Empty)
                         .Distinct()
                         .Count();
 

@@ -43,7 +43,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
             {
                 // The repository call runs on a thread-pool thread so the caller is not blocked
                 // while lengths are read.
-                var circuits = await Task.Run(() => _circuitRepository.GetCircuitLengths(context.WorkingDbModel));
+                var circuits = await Task.Run(() => _circuitRepository.GetCircuitsWithLengths(context.WorkingDbModel));
 
                 // No data is reported as a Pass rather than a failure, so a drawing without
                 // circuits does not fail this rule.
@@ -55,7 +55,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
 
                 // Whether a circuit exceeds its limit is decided by the data's own ExceedsMaximum
                 // flag, not recomputed here.
-                var exceeded = circuits.Where(b => b.ExceedsMaximum).ToList();
+                var exceeded = circuits.Where(b => b.ExceedsLimit).ToList();
 
                 if (exceeded.Any())
                 {

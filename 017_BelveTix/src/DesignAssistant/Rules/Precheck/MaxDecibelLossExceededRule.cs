@@ -51,7 +51,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
             {
                 // The repository call is synchronous, so Task.Run moves it off the calling thread
                 // and lets the rule be awaited like the others.
-                var circuits = await Task.Run(() => _circuitRepository.GetCircuitDecibelLossInfo());
+                var circuits = await Task.Run(() => _circuitRepository.GetCircuitsWithDecibelLoss(context.WorkingDbModel));
 
                 // An empty circuit list counts as a pass. The early return also keeps the summary
                 // and count logic below from running on no data.
@@ -63,8 +63,8 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
 
                 // The list is split by IsLoop so plain circuits and loops are reported and counted
                 // separately. Entries within the limit never get their own result.
-                var outOfLimitCircuits = circuits.Where(x => x.IsOutOfLimit && !x.IsLoop).ToList();
-                var outOfLimitLoops = circuits.Where(x => x.IsOutOfLimit && x.IsLoop).ToList();
+                var outOfLimitCircuits = circuits.Where(x => x.ExceedsLimit && !x.IsLoop).ToList();
+                var outOfLimitLoops = circuits.Where(x => x.ExceedsLimit && x.IsLoop).ToList();
 
                 if (outOfLimitCircuits.Any())
                 {
@@ -165,7 +165,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
                     // This counts distinct panel names across both circuits and loops, and a null
                     // name counts as one panel. For example, two loops on P1 and one circuit on P2
                     // give 2.
-                    var affectedPanels = circuits.Where(x => x.IsOutOfLimit).Select(x => x.PanelName).Distinct().Count();
+                    var affectedPanels = circuits.Where(x => x.ExceedsLimit).Select(x => x.PanelName).Distinct().Count();
 
                     // Exactly one offender gets the singular message. Otherwise the total is
                     // broken down into regular circuits and loops, for example 3 = 2 regular + 1

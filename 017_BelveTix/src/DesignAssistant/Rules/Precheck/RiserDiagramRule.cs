@@ -48,7 +48,7 @@ public class RiserDiagramRule : IValidationRule
             // A device is keyed by circuit plus device number. The same number on two circuits
             // counts as two devices. Repeated elements collapse, so the reported counts are
             // distinct pairs.
-            var drawingSet = riserElements.Select(e => new DeviceLoopPair(e.CircuitId, e.DeviceNumber)).ToHashSet();
+            var drawingSet = riserElements.Select(e => new DeviceLoopPair(e.OriginalDrawingId, e.OriginalHandle)).ToHashSet();
 
             // With nothing on the drawing side the rule stops with a Medium failure and never
             // reads the cards. Otherwise every card device would be reported as missing.
@@ -66,7 +66,7 @@ public class RiserDiagramRule : IValidationRule
             // 2) 卡片侧：统一使用WorkingDbModel获取卡片线性回路信息
             var circuitDeviceEntities = _circuitDevicesRepository.GetUniqueCircuitDeviceEntities(context.WorkingDbModel, default);
             var cardSet = circuitDeviceEntities
-                .Select(e => new DeviceLoopPair(e.CircuitId, e.DeviceNumber))
+                .Select(e => new DeviceLoopPair(e.DrawingId, e.EntityHandle))
                 .ToHashSet();
 
             // 3) 按设备编号集合对比
@@ -121,9 +121,9 @@ public class RiserDiagramRule : IValidationRule
             // Samples keep the source order and show only the device number, without the circuit.
             // For example, 8 extra pairs list the first 5 matching elements and then "another 3".
             var extraSamples = drawingElements
-                .Where(e => extra.Contains(new DeviceLoopPair(e.CircuitId, e.DeviceNumber)))
+                .Where(e => extra.Contains(new DeviceLoopPair(e.OriginalDrawingId, e.OriginalHandle)))
                 .Take(5)
-                .Select(e => e.DeviceNumber)
+                .Select(e => e.OriginalHandle)
                 .ToList();
             if (extraSamples.Any())
             {
@@ -143,9 +143,9 @@ public class RiserDiagramRule : IValidationRule
             if (lines.Any()) lines.Add(string.Empty);
             lines.Add($"缺少的线性回路设备编号数量：{missing.Count}");
             var missingSamples = cardElements
-                .Where(e => missing.Contains(new DeviceLoopPair(e.CircuitId, e.DeviceNumber)))
+                .Where(e => missing.Contains(new DeviceLoopPair(e.DrawingId, e.EntityHandle)))
                 .Take(5)
-                .Select(e => e.DeviceNumber)
+                .Select(e => e.EntityHandle)
                 .ToList();
             if (missingSamples.Any())
             {

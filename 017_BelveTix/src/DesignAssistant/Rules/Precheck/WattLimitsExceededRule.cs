@@ -42,7 +42,7 @@ public class WattLimitsExceededRule : IValidationRule
         try
         {
             // Get validation data on background thread to avoid UI blocking
-            var watts = await Task.Run(() => _circuitLimitRepository.GetCircuitWattLimitValidation());
+            var watts = await Task.Run(() => _circuitLimitRepository.GetCircuitsWithWattLimits(context.WorkingDbModel));
 
             // An empty repository result passes rather than fails, so a design without limit
             // settings never blocks validation.

@@ -1,7 +1,9 @@
 using jalnenex.workingdb;
 using Autodesk.AutoCAD.DatabaseServices;
 using SytaRa.Logging;
+using BelveTix.AutocadDrawing.Interfaces;
 using BelveTix.AutocadDrawing.Models;
+using BelveTix.DependencyInjection;
 using BelveTix.DesignAssistant.Rules.Abstractions;
 using BelveTix.DesignAssistant.Validation.Models;
 using ValidationResult = BelveTix.DesignAssistant.Validation.Models.ValidationResult;
@@ -24,6 +26,15 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
     public class SpeakerScheduleRule : ReportValidationRule
     {
         private readonly IDecibelLossReportRepository _decibelLossReportRepository;
+
+        /// <summary>
+        /// Null arguments are resolved through the service locator.
+        /// </summary>
+        public SpeakerScheduleRule(IDrawingFingerprintService reportFingerprintService = null, IDecibelLossReportRepository repository = null)
+            : base(reportFingerprintService ?? ServiceLocator.GetRequiredService<IDrawingFingerprintService>())
+        {
+            _decibelLossReportRepository = repository ?? ServiceLocator.GetRequiredService<IDecibelLossReportRepository>();
+        }
 
         /// <summary>
         /// 规则ID
@@ -215,7 +226,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
             {
                 // Any exception outside the per-circuit check adds one rule-level failure. Results
                 // gathered before the exception stay in the list.
-                var logResult = ErrorLogger.LogException(ex, $"{RuleName}执行时发生错误");
+                ErrorLogger.LogException(ex, $"{RuleName}执行时发生错误");
                 results.Add(ValidationResult.Fail(RuleName, Severity,
                     $"验证出错：执行{RuleName.ToLower()}时发生异常: {ex.Message}", null));
             }
@@ -266,7 +277,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                 }
                 catch (Exception ex)
                 {
-                    var logResult = ErrorLogger.LogException(ex, "反序列化查询选项时出错，回路: " + circuit.CircuitName);
+                    ErrorLogger.LogException(ex, "反序列化查询选项时出错，回路: " + circuit.CircuitName);
                     return ValidationResult.Fail(RuleName, ValidationSeverity.High,
                         "验证回路 " + circuit.CircuitName + " 时查询选项格式无效: " + ex.Message,
                         null)
@@ -337,7 +348,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
             {
                 // Exceptions for one circuit become a failure for that circuit only, and the
                 // remaining circuits are still checked.
-                var logResult = ErrorLogger.LogException(ex, $"验证扬声器报表时发生错误，回路ID: {circuit.CircuitId}");
+                ErrorLogger.LogException(ex, $"验证扬声器报表时发生错误，回路ID: {circuit.CircuitId}");
                 return ValidationResult.Fail(RuleName, ValidationSeverity.High,
                     $"验证回路 {circuit.CircuitName} 扬声器报表时发生异常: {ex.Message}",
                     null)
