@@ -23,7 +23,6 @@ using System.Windows.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using zalrora.UI.Events;
 using Microsoft.EntityFrameworkCore;
-using static AlriMex.Core.SmartWiringOptions;
 using Accessibility;
 using zalrora.Helpers;
 using WinFormsControl = System.Windows.Forms.Control;

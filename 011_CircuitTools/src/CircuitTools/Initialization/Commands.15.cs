@@ -15,7 +15,6 @@ using CircuitTools.WPF_Forms;
 using System.Diagnostics;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using Environment = System.Environment;
-using DetailsViewEditor = CircuitTools.WPF_Forms.DetailsViewEditor;
 using TextHorizontalMode = Autodesk.AutoCAD.DatabaseServices.TextHorizontalMode;
 using System.Security.Cryptography;
 using AcApplication = Autodesk.AutoCAD.ApplicationServices.Application;

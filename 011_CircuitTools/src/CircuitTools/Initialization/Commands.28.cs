@@ -22,7 +22,6 @@ using jalnenex.Dialogs;
 using CircuitTools.Project;
 using jalnenex.projectdb;
 using Window = System.Windows.Window;
-using Window0 = zalrora.PanelUI.Window0;
 using WorkingDb = jalnenex.workingdb;
 using SqlDbType = System.Data.SqlDbType;
 using WorkingDbModel = jalnenex.workingdb.WorkingDbModel;

@@ -26,7 +26,6 @@ using jalnenex.projectdb;
 using AlriMex.Infrastructure.Database;
 using SytaRa.Configuration;
 using SytaRa.Logging;
-using PanelProperties = BelveTix.ReportContract.PanelProperties;
 using CircuitTools.Logging;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 

@@ -12,7 +12,6 @@ using System.Windows;
 using AlriMex.Assistant.Contract;
 using System.Reflection;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
-using amtsmenu = CircuitTools.AutoCAD.Initialization.JalnenexMenu;
 using CircuitTools.Logging;
 using CircuitTools.Project;
 using jalnenex.projectdb;

@@ -1,0 +1,184 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using AlriMex.Assistant.Contract;
+using AlriMex.Assistant.Engine;
+using Autodesk.AutoCAD.ApplicationServices.Core;
+using BelveTix.DesignAssistant.Services;
+using CircuitTools.Commands.Resources;
+using CircuitTools.Project;
+using CircuitTools.WPF_Controls;
+using Microsoft.Extensions.DependencyInjection;
+using Serilog;
+using SytaRa.Assistant.History;
+using SytaRa.Configuration;
+using SytaRa.Licensing;
+using zalrora.UI;
+
+namespace CircuitTools
+{
+	/// <summary>
+	/// Hosts the design assistant: starts its engine (which starts the in-process MCP tools) with
+	/// the plug-in's host tools, keeps the conversation history of the open project, and routes
+	/// project changes and the palette title to the assistant palette.
+	/// </summary>
+	internal static class AssistantEngineHost
+	{
+		private static readonly SemaphoreSlim EngineGate = new SemaphoreSlim(1, 1);
+		private static readonly ProjectScopeCache Scopes = new ProjectScopeCache();
+		private static IAssistantEngine _engine;
+
+		/// <summary>The conversation history of the open project.</summary>
+		internal static HistoryService Turns { get; } = new HistoryService(new LocalConversationStore(), CurrentScope);
+
+		private static ProjectScope CurrentScope()
+		{
+			string path = zalrora.Runtime.Project.LocalProjectFilePath;
+			return Scopes.Get(path, p => new ProjectScope(p, Path.GetFileNameWithoutExtension(p)));
+		}
+
+		/// <summary>The hooks the chat page calls: the engine, the history and the project name.</summary>
+		internal static AssistantPaletteHooks ReadStoredFlavorPreference()
+		{
+			return new AssistantPaletteHooks
+			{
+				EngineProvider = GetEngineAsync,
+				History = Turns,
+				ProjectName = ReadStoredProjectName,
+			};
+		}
+
+		/// <summary>The open project's name, or an empty string when none is open.</summary>
+		internal static string ReadStoredProjectName()
+		{
+			return zalrora.Runtime.Project.CurrentProjectName ?? string.Empty;
+		}
+
+		/// <summary>Starts the engine once, with the plug-in's host tools and the open project.</summary>
+		private static async Task<IAssistantEngine> GetEngineAsync(CancellationToken cancellationToken)
+		{
+			await EngineGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+			try
+			{
+				if (_engine != null)
+					return _engine;
+				// Only a feature the licence has been checked for is handed on; without it the
+				// tools' own licence gate checks the key.
+				bool aiReview = LicenseStatusHelper.ValidateAiReviewFeatureExpiration();
+				var engine = new AnthropicMessageEngine();
+				await engine.StartAsync(new AssistantEngineOptions
+				{
+					AssistantBaseUrl = AssistantProxyUrl.Resolve(null, true, AlriMexApiSettings.ApiUrl),
+					CredentialProvider = AssistantIdentity.AccessTokenAsync,
+					LicenseKey = LicenseStatusHelper.GetLicenseCode(),
+					HostLicenseFeature = aiReview ? LicenseStatusHelper.AiReviewFeature : null,
+					ProjectConnectionString = ProjectConnectionString(),
+					HostTools = AssistantSheetTools.EnumerateHostTools().ToList(),
+				}, cancellationToken).ConfigureAwait(false);
+				_engine = engine;
+				return engine;
+			}
+			finally
+			{
+				EngineGate.Release();
+			}
+		}
+
+		private static string ProjectConnectionString()
+		{
+			if (zalrora.Runtime.Project.LocalProjectFilePath == null)
+				return null;
+			using var model = new jalnenex.workingdb.WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
+			return Microsoft.EntityFrameworkCore.RelationalDatabaseFacadeExtensions.GetConnectionString(model.Database);
+		}
+
+		/// <summary>The Design Assistant counts as visible only while the palette and its page are shown.</summary>
+		internal static bool DesignAssistantVisibleNow(bool paletteVisible, bool precheckVisible)
+		{
+			return paletteVisible && precheckVisible;
+		}
+
+		/// <summary>Titles the assistant palette after the drawer's page while the Design Assistant is shown.</summary>
+		internal static void ApplyPaletteTitle(bool designAssistantVisible)
+		{
+			var paletteSet = PalleteHelper.AssistantPaletteSet;
+			if (paletteSet == null)
+				return;
+			string drawerTitle = PalleteHelper.AssistantDrawer?.PaletteTitle;
+			paletteSet.Name = designAssistantVisible && !string.IsNullOrWhiteSpace(drawerTitle)
+				? drawerTitle
+				: CommandString.FireCAD_AI_Assistant;
+		}
+
+		/// <summary>Titles the assistant palette from its current state.</summary>
+		internal static void RefreshAssistantTitle()
+		{
+			var drawer = PalleteHelper.AssistantDrawer;
+			var paletteSet = PalleteHelper.AssistantPaletteSet;
+			if (drawer == null || paletteSet == null)
+				return;
+			ApplyPaletteTitle(DesignAssistantVisibleNow(paletteSet.Visible, drawer.Precheck != null && drawer.PrecheckVisible));
+		}
+
+		/// <summary>Tells the assistant that a project switch begins.</summary>
+		internal static void abnj(string projectName)
+		{
+			PalleteHelper.OnAssistantProjectLoading(projectName);
+		}
+
+		/// <summary>Ends a project switch: the assistant follows the project now open.</summary>
+		internal static void abnw()
+		{
+			RouteProjectChange();
+		}
+
+		/// <summary>Starts a new conversation on the open project and shows its name on the drawer.</summary>
+		internal static void RouteProjectChange()
+		{
+			_engine?.ResetConversation();
+			PalleteHelper.OnAssistantProjectChanged(ReadStoredProjectName());
+			RefreshAssistantTitle();
+		}
+
+		/// <summary>Registers the active drawing in the open project's working set.</summary>
+		internal static void ImportDrawingToWorkingSet()
+		{
+			var document = Application.DocumentManager.MdiActiveDocument;
+			if (document != null && ProjectHelper.LocalProjectFilePath != null)
+				ProjectHelper.RegisterDocumentDrawing(document, false);
+		}
+
+		/// <summary>Null when the design checks are loaded for a review; otherwise a message for the user.</summary>
+		internal static string TryLoadPrechecksAndDynamicDefinitesForReview()
+		{
+			try
+			{
+				using var scope = BelveTix.DependencyInjection.ServiceLocator.ServiceProvider.CreateScope();
+				var service = scope.ServiceProvider.GetRequiredService<IDesignAssistantService>();
+				return service.GetRuleCounts().TryGetValue("Precheck", out int count) && count > 0
+					? null
+					: "No design checks are available for this project.";
+			}
+			catch (Exception ex)
+			{
+				Log.Warning(ex, "Design checks could not be loaded");
+				return "The design checks could not be loaded: " + ex.Message;
+			}
+		}
+
+		/// <summary>Shows a message from the plug-in on the command line.</summary>
+		internal static void Notify(string message)
+		{
+			Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n" + message);
+		}
+
+		/// <summary>Stops the engine and its in-process tools.</summary>
+		internal static void Shutdown()
+		{
+			var engine = Interlocked.Exchange(ref _engine, null);
+			engine?.DisposeAsync().AsTask().GetAwaiter().GetResult();
+		}
+	}
+}
