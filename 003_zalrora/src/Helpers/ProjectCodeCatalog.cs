@@ -119,6 +119,10 @@ public static class ProjectCodeCatalog
         "Plymouth", "Medford", "Taunton", "Chicopee", "Weymouth", "Revere", "Peabody",
     ];
 
+    /// <summary>A project reference (water supply, reports, ...) rather than a code: left off the code lists.</summary>
+    public static bool IsExcluded(string? document) =>
+        string.Equals(Find(document)?.Category, References, StringComparison.OrdinalIgnoreCase);
+
     /// <summary>입력된 코드 이름에 해당하는 문서를 찾는다(연도 꼬리·예전 이름 포함).</summary>
     public static CodeDocument? Find(string? document)
     {
@@ -196,7 +200,7 @@ public static class ProjectCodeCatalog
         string? Single(CodeSlot slot)
         {
             var items = ordered.Select(row => new { Row = row, Document = Find(row.Document) })
-                .Where(item => item.Document is not null && item.Document.MainColumns.HasFlag(slot))
+                .Where(item => item.Document is not null && item.Document.Slot == slot)
                 .Select(item => item.Row.Display).ToList();
 
             if (items.Count == 0)
@@ -244,7 +248,7 @@ public static class ProjectCodeCatalog
         {
             result.AddRange(["NFPA 72", "NFPA 101", "NFPA 110", "NFPA 99", "FGI"]);
         }
-        else if (group == "Residential")
+        else if (group == "R")
         {
             result.Add("NFPA 101");
         }
@@ -254,7 +258,7 @@ public static class ProjectCodeCatalog
             result.Add("NYSDOH");
         }
 
-        if (group == "Assembly" || group == "Exhibition")
+        if (group == "A" || group == "Exhibition")
         {
             result.Add("OSHA 1910");
         }
@@ -342,4 +346,7 @@ public sealed class ProjectCodeRow
     public bool IsRemovedByUser { get; set; }
     public int SortOrder { get; set; }
     public string Display => string.IsNullOrWhiteSpace(Edition) ? Document : $"{Document} ({Edition})";
+
+    /// <summary>The row names a document and the user has not removed it.</summary>
+    public bool HasCode => !IsRemovedByUser && !string.IsNullOrWhiteSpace(Document);
 }

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using jalnenex.workingdb;
+using Circuit = jalnenex.workingdb.Circuit;
 using zalrora.Helpers;
 using zalrora.Runtime;
 using zalrora.UI.Events;

@@ -5,12 +5,10 @@ using System.Windows.Controls;
 
 using jalnenex.Data;
 using jalnenex.projectdb;
-using jalnenex.tablemodel.Extensions;
 using jalnenex.workingdb;
+using Circuit = jalnenex.workingdb.Circuit;
 
-using AlriMex.EntityCache.Services;
 using AlriMex.Infrastructure.Database;
-using AlriMex.Infrastructure.Services;
 
 using SytaRa.Logging;
 
@@ -192,10 +190,12 @@ public partial class ProjectCircuitsPalette : UserControl
         }
     }
 
+#if REPEAT // repeat of RefreshAllDataSourcesAndCircuitLabels in ProjectCircuitsPalette.6.xaml.cs
     private async void RefreshAllDataSourcesAndCircuitLabels()
     {
         await ExceptionService.RetryOnTimeoutAsync(async () => { RefreshAllDatasources(); });
     }
+#endif
 
     public void RefreshCircuitLinesCheckBox()
     {
@@ -276,6 +276,7 @@ public partial class ProjectCircuitsPalette : UserControl
         await ExceptionService.RetryOnTimeoutAsync(async () => { RefreshAllDatasources(); });
     }
 
+#if REPEAT // repeat of CancelAndRefreshConnectedDevices and GetAllCircuitDevicesRecursiveAsync in ProjectCircuitsPalette.5.xaml.cs
     /// <summary>
     ///     Cancels and refreshes devices connected to the current circuit.
     /// </summary>
@@ -300,6 +301,7 @@ public partial class ProjectCircuitsPalette : UserControl
 
         return results;
     }
+#endif
 
     private void ProjectHelper_ControlUpdateRequiredEvent()
     {

@@ -1,16 +1,9 @@
 using jalnenex.SQL;
 using jalnenex.workingdb;
-using jalnenex.workingdb.security;
 using zalrora.Helpers;
-using zalrora.Models;
-using zalrora.Models.ProjectBrowser;
-using zalrora.Models.DevicePalette;
 using AlriMex.EntityCache.CircuitCalculations;
 using zalrora.UI;
 using zalrora.UI.Events;
-using zalrora.UI.Events.ProjectBrowser;
-using zalrora.UI.Windows;
-using zalrora.Services;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using zalrora.Runtime;

@@ -11,21 +11,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Telerik.Windows.Controls;
-using amtsapp = zalrora.Runtime.Interface;
 
 using DBTransaction = Autodesk.AutoCAD.DatabaseServices.Transaction;
 
 using jalnenex.workingdb;
 using zalrora.Runtime;
-using zalrora.Runtime.Analytical;
-using zalrora.Runtime.CalculationLogic;
-using zalrora.Runtime.Helpers;
 using zalrora.UI.Events;
-using zalrora.UI.ProjectCircuits;
-using zalrora.UI.ProjectCircuits.CalculationLogic;
-using zalrora.UI.ProjectCircuits.NodeLogic;
-using SytaRa.Core.Logging;
-using FireEditor.app.UI.EditorLogic;
 
 namespace zalrora.UI
 {

@@ -336,13 +336,13 @@ namespace zalrora.UI
         {
             try
             {
-                var progress = new Progress<DrawingValidationHelper.ValidationProgress>(p =>
+                var progress = new Progress<jalnenex.Validation.DrawingValidationHelper.ValidationProgress>(p =>
                 {
                 });
 
                 // Validates every drawing in the current project folder. The progress callback is
                 // empty, so no progress is shown.
-                await DrawingValidationHelper.ValidateProjectFolderDrawingsAsync(progress, Project.CurrentProjectFolder);
+                await jalnenex.Validation.DrawingValidationHelper.ValidateProjectFolderDrawingsAsync(progress, Project.CurrentProjectFolder);
 
             }
             catch (Exception err)

@@ -23,6 +23,15 @@ namespace zalrora.UI
 			DrawingEntityItems = new List<ProjectTreeEntityItem>();
 		}
 
+		/// <summary>A node for the drawing row: its id, name, full path and missing flag.</summary>
+		public ProjectTreeDrawingItem(jalnenex.workingdb.Drawing drawing) : this()
+		{
+			drawingId = drawing.DrawingId;
+			drawingName = drawing.DrawingName;
+			drawingFullPath = drawing.Path;
+			isMissing = drawing.IsMissing ?? false;
+		}
+
 		public List<ProjectTreeEntityItem> DrawingEntityItems
 		{
 			get => drawingEntityItems;

@@ -103,6 +103,22 @@ namespace zalrora.UI
 			}
 		}
 
+		/// <summary>The device the entity stands for.</summary>
+		public Guid DeviceId { get; set; }
+
+		/// <summary>The block's preview image, null when the entity has no device row.</summary>
+		public byte[] BlockImage
+		{
+			get => ImageBytes;
+			set => ImageBytes = value;
+		}
+
+		/// <summary>The cached validation of this device, or null when there is none.</summary>
+		public AlriMex.EntityCache.LabelGenerators.DeviceValidationData Validation { get; set; }
+
+		/// <summary>The project cache the item was read with, or null.</summary>
+		public AlriMex.EntityCache.Core.ProjectCache ProjectCache { get; set; }
+
 		public event PropertyChangedEventHandler PropertyChanged;
 
 		protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
