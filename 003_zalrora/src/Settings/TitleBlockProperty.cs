@@ -17,6 +17,8 @@ namespace zalrora.Settings
         private bool _isIncluded;
         private string _category;
         private string _currentValue;
+        private string _position;
+        private bool _isToNextPage;
 
         /// <summary>
         /// The parameterless constructor is required by XmlSerializer. Every field starts as null
@@ -58,6 +60,20 @@ namespace zalrora.Settings
             set => SetField(ref _currentValue, value, "CurrentValue");
         }
 
+        /// <summary>The corner (or centre) of the title block the field is shown in.</summary>
+        public string Position
+        {
+            get => _position;
+            set => SetField(ref _position, value, "Position");
+        }
+
+        /// <summary>Whether the field is carried on to the next page.</summary>
+        public bool IsToNextPage
+        {
+            get => _isToNextPage;
+            set => SetField(ref _isToNextPage, value, "IsToNextPage");
+        }
+
         /// <summary>
         /// Builds the copy through the public setters on a fresh instance, so the copy has no
         /// subscribers. All members are strings or bools, so no state is shared with the original.
@@ -70,7 +86,9 @@ namespace zalrora.Settings
                 DisplayName = this.DisplayName,
                 IsIncluded = this.IsIncluded,
                 Category = this.Category,
-                CurrentValue = this.CurrentValue
+                CurrentValue = this.CurrentValue,
+                Position = this.Position,
+                IsToNextPage = this.IsToNextPage
             };
         }
 

@@ -12,12 +12,32 @@ public sealed class LockedAddressRow : INotifyPropertyChanged
     private readonly Guid _circuitId;
     private readonly jalnenex.workingdb.LockedAddress _entity;
     private PropertyChangedEventHandler? _propertyChanged;
+    private bool _isMarkedForRemoval;
 
-    public LockedAddressRow(jalnenex.workingdb.LockedAddress entity, Guid circuitId)
+    public LockedAddressRow(jalnenex.workingdb.LockedAddress entity, Guid circuitId, bool isAdded = false)
     {
         _entity = entity;
         _circuitId = circuitId;
+        IsAdded = isAdded;
     }
+
+    /// <summary>The row was added while the dialog is open and is not saved yet.</summary>
+    public bool IsAdded { get; }
+
+    /// <summary>Ticked in the grid's removal column.</summary>
+    public bool IsMarkedForRemoval
+    {
+        get => _isMarkedForRemoval;
+        set
+        {
+            if (_isMarkedForRemoval == value) return;
+            _isMarkedForRemoval = value;
+            RaisePropertyChanged(nameof(IsMarkedForRemoval));
+        }
+    }
+
+    /// <summary>An address of a reserved range (added from–to, held by no device).</summary>
+    public bool IsSearchArea => IsReserved;
 
     /// <summary>
     ///     The backing entity.

@@ -154,7 +154,7 @@ public partial class ManageAddressesDialog
                 TypeId = typeId
             };
             this.db.LockedAddresses.Add(address);
-            this.rows.Add(new LockedAddressRow(address, this.circuitId));
+            this.rows.Add(new LockedAddressRow(address, this.circuitId, isAdded: true));
         }
 
         string typeName = (this.typeComboBox.SelectedItem as LimitType)?.TypeName ?? "(okänd)";
