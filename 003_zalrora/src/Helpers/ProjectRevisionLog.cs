@@ -12,6 +12,9 @@ public static class ProjectRevisionLog
     /// end, so a longer one would be cut short.</summary>
     public const int MaxProjectNameLength = 100;
 
+    /// <summary>What a project saved as a new one (not as a revision) gets after its name by default.</summary>
+    public const string ProjectSuffix = " - Copy";
+
     /// <summary>
     /// Matches one or two letters after whitespace at the very end, so "Tower B" and "Tower ab"
     /// both lose their suffix.
