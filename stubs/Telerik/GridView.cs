@@ -24,12 +24,49 @@ namespace Telerik.Windows.Controls
     /// <summary>A data grid whose SelectionChanged hands the added and removed items.</summary>
     public class DataControl : DataGrid
     {
+        private System.Collections.ObjectModel.ObservableCollection<object> selectedItems;
+        private bool syncingSelection;
+
         public new event EventHandler<SelectionChangeEventArgs> SelectionChanged;
+
+        /// <summary>The selected rows as a typed collection, kept in step with the grid's own selection both ways.</summary>
+        public new System.Collections.ObjectModel.ObservableCollection<object> SelectedItems
+        {
+            get
+            {
+                if (selectedItems == null)
+                {
+                    selectedItems = new System.Collections.ObjectModel.ObservableCollection<object>(base.SelectedItems.Cast<object>());
+                    selectedItems.CollectionChanged += (_, _) => SyncSelection(() =>
+                    {
+                        base.SelectedItems.Clear();
+                        foreach (object item in selectedItems) base.SelectedItems.Add(item);
+                    });
+                }
+                return selectedItems;
+            }
+        }
 
         protected override void OnSelectionChanged(SelectionChangedEventArgs e)
         {
             base.OnSelectionChanged(e);
+            if (selectedItems != null)
+            {
+                SyncSelection(() =>
+                {
+                    selectedItems.Clear();
+                    foreach (object item in base.SelectedItems) selectedItems.Add(item);
+                });
+            }
             SelectionChanged?.Invoke(this, new SelectionChangeEventArgs(e.RemovedItems, e.AddedItems));
+        }
+
+        private void SyncSelection(Action sync)
+        {
+            if (syncingSelection) return;
+            syncingSelection = true;
+            try { sync(); }
+            finally { syncingSelection = false; }
         }
     }
 
