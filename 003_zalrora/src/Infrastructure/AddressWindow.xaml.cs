@@ -1,4 +1,3 @@
-using BelveTix.Services;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
