@@ -82,6 +82,12 @@ namespace Telerik.Windows.Controls
 
         public bool ShowSearchPanel { get; set; }
 
+        /// <summary>Brings the row at the index, and the column, into view.</summary>
+        public void ScrollIndexIntoView(int index, DataGridColumn column)
+        {
+            if (index >= 0 && index < Items.Count) ScrollIntoView(Items[index], column);
+        }
+
         /// <summary>Rebuilds the rows from the items source.</summary>
         public void Rebind()
         {

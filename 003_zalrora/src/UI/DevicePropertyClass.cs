@@ -57,6 +57,17 @@ namespace zalrora.UI
         /// Defaults to false; like the other fields it goes through SetField, so reassigning the
         /// current value raises no notification.
         /// </summary>
+        private string _DevicePropertyId;
+
+        /// <summary>
+        /// Gets or sets the id of the device the row's value was read from and raises a property changed notification when the value changes
+        /// </summary>
+        public string DevicePropertyId
+        {
+            get => _DevicePropertyId;
+            set => SetField(ref _DevicePropertyId, value);
+        }
+
         private bool _KeepValue = false;
 
         /// <summary>

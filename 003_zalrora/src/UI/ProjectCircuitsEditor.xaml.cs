@@ -336,7 +336,7 @@ namespace zalrora.UI
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
             // Only a null Name blocks saving. An empty string passes this check.
-            bool isExistCircuitWithEmptyName = _db.Circuits.Local.Any(d => d.Name == null);
+            bool isExistCircuitWithEmptyName = _db.Circuits.Local.Any(d => d.CircuitName == null);
             if (isExistCircuitWithEmptyName)
             {
                 // This brings column 7 of the first row into view. It does not move to the circuit
