@@ -768,7 +768,7 @@ namespace zaldaNia.Layout.Partial
             }
         }
 
-        internal override void kNoy(W3.xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+        internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
         {
             // These calls pass the backing fields, not the properties, so a collection that was
             // never accessed is passed as null rather than as an empty one.
@@ -776,7 +776,7 @@ namespace zaldaNia.Layout.Partial
             LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Uip(layoutDataGraph, FillAreaLayout.ComponentIdDataKey, componentIds);
             LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Uip(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
             // Grid data is registered only when it has been created.
-            layoutGridData?.kNoy(layoutDataGraph);
+            layoutGridData?.Apply(layoutDataGraph);
         }
 
     }

@@ -108,7 +108,7 @@ namespace W3 {
             Context.MW9I().KWaJ(this);
         }
 
-        internal override void vNGe(CellEntrance entrance, PartitionCell nextCell, OrthogonalInterval[] crossingIntervals, EdgeCellInfo[] crossCellInfos, double[] costs, double[] auxiliaryCosts) {
+        internal override void CalculateAllCosts(CellEntrance entrance, PartitionCell nextCell, OrthogonalInterval[] crossingIntervals, EdgeCellInfo[] crossCellInfos, double[] costs, double[] auxiliaryCosts) {
             if (!hasMinFirstLastSegmentLengthCost) {
                 return;
             }
@@ -116,7 +116,7 @@ namespace W3 {
             // source box and no side exclusion or uWYB flag applies; sourceSegmentBoundaries is
             // set whenever this condition can hold.
             checkFirstSegmentLength = Context.CurrentRequest.rWcJ() && (minFirstSegmentLength > 0 || !InsetsD.Empty.Equals(sourceNodeInsets)) && entrance.EnterInterval != null && !this.IsSideExcluded(true) && !entrance.uWYB() && OrthogonalInterval.qWnw(sourceSegmentBoundaries.Value, entrance.EnterInterval);
-            base.vNGe(entrance, nextCell, crossingIntervals, crossCellInfos, costs, auxiliaryCosts);
+            base.CalculateAllCosts(entrance, nextCell, crossingIntervals, crossCellInfos, costs, auxiliaryCosts);
         }
 
         protected override double CalculateCosts(CellEntrance entrance, PartitionCell cell, OrthogonalInterval interval, EdgeCellInfo info, double maxCosts) {

@@ -184,7 +184,7 @@ namespace W3
             }
         }
 
-        internal override void vNGe(CellEntrance entrance, PartitionCell exitCell, OrthogonalInterval[] enterIntervals,
+        internal override void CalculateAllCosts(CellEntrance entrance, PartitionCell exitCell, OrthogonalInterval[] enterIntervals,
                     EdgeCellInfo[] edgeCellInfos, double[] enterAndExitCosts, double[] obstacleCosts)
         {
             if (considerTargetCorners)
@@ -194,7 +194,7 @@ namespace W3
                 // inside them.
                 if (!IsCellInside(targetBounds.Value, cell) && IsCellInside(targetBounds.Value, exitCell))
                 {
-                    base.vNGe(entrance, exitCell, enterIntervals, edgeCellInfos, enterAndExitCosts, obstacleCosts);
+                    base.CalculateAllCosts(entrance, exitCell, enterIntervals, edgeCellInfos, enterAndExitCosts, obstacleCosts);
                 }
             }
         }

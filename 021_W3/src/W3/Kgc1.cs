@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System;
 using System.Linq;
 using zaldaNia.Analysis;
-using zaldaNia.Analysis.LayoutGraphAlgorithms;
+using static zaldaNia.Analysis.LayoutGraphAlgorithms;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 namespace W3 {

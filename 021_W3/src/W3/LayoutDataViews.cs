@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using RgLJ;
+using static W3.RgLJ;
 using zaldaNia.Annotations;
 using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;

@@ -932,7 +932,7 @@ namespace W3
 			{
 				Sh.SWw(this.extensionCosts, 0.0);
 				PathSearchExtension pathSearchExtension = this.GetExtensions()[i];
-				pathSearchExtension.vNGe(a, b, c, d, this.extensionCosts, h);
+				pathSearchExtension.CalculateAllCosts(a, b, c, d, this.extensionCosts, h);
 				bool flag = true;
 				for (int j = 0; j < c.Length; j++)
 				{

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using zaldaNia.Layout;
-using zaldaNia.Layout.ComponentLayout;
+using static zaldaNia.Layout.ComponentLayout;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 

@@ -127,7 +127,7 @@ namespace W3
             return false;
         }
 
-        internal override void vNGe(CellEntrance entrance, PartitionCell exitCell, OrthogonalInterval[] enterIntervals,
+        internal override void CalculateAllCosts(CellEntrance entrance, PartitionCell exitCell, OrthogonalInterval[] enterIntervals,
                     EdgeCellInfo[] edgeCellInfos, double[] enterAndExitCosts, double[] obstacleCosts)
         {
             double cost = 0;
@@ -135,7 +135,7 @@ namespace W3
             // is skipped here.
             if (hasPortSideConstraints)
             {
-                base.vNGe(entrance, exitCell, enterIntervals, edgeCellInfos, enterAndExitCosts, obstacleCosts);
+                base.CalculateAllCosts(entrance, exitCell, enterIntervals, edgeCellInfos, enterAndExitCosts, obstacleCosts);
                 return;
             }
             if (considerNodeToEdgeDistance && ViolatesNodeToEdgeDistance(entrance, exitCell, null))

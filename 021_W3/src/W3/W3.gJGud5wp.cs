@@ -1,6 +1,6 @@
 namespace W3 {
     internal class NWvs : zaldaNia.Layout.Router.PathSearchExtension {
-        internal override void vNGe(zaldaNia.Layout.Router.CellEntrance entrance, zaldaNia.Layout.Router.PartitionCell cell, zaldaNia.Layout.Router.OrthogonalInterval[] intervals, zaldaNia.Layout.Router.EdgeCellInfo[] edgeCellInfos, double[] costs, double[] otherCosts) {
+        internal override void CalculateAllCosts(zaldaNia.Layout.Router.CellEntrance entrance, zaldaNia.Layout.Router.PartitionCell cell, zaldaNia.Layout.Router.OrthogonalInterval[] intervals, zaldaNia.Layout.Router.EdgeCellInfo[] edgeCellInfos, double[] costs, double[] otherCosts) {
             double cost = GetObstacleCost(entrance, cell);
             // Costs are only touched when some obstacle actually adds cost.
             if (cost > 0d) {

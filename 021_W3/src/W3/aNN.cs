@@ -1,30 +1,15 @@
-using System.Collections.Generic;
-
 namespace W3
 {
   /// <summary>
-  /// A forward iterator that tells whether an element is left before it is taken.
+  /// A forward iterator that tells whether an element is left before it is taken
+  /// (implemented by the list, tree-map, skip-list and enumerator adapters).
   /// </summary>
-  internal sealed class aNN<T>
+  internal interface aNN<T>
   {
-    private readonly IEnumerator<T> source;
-    private bool hasNext;
-
-    public aNN(IEnumerable<T> items)
-    {
-      source = items.GetEnumerator();
-      hasNext = source.MoveNext();
-    }
-
     /// <summary>Whether another element is left.</summary>
-    public bool HasNext => hasNext;
+    bool HasNext { get; }
 
     /// <summary>Returns the next element and moves past it.</summary>
-    public T Next()
-    {
-      T current = source.Current;
-      hasNext = source.MoveNext();
-      return current;
-    }
+    T Next();
   }
 }

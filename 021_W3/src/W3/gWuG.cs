@@ -1,7 +1,7 @@
 namespace W3
 {
   using System.Collections.Generic;
-  using QU3;
+  using static W3.QU3;
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Layout.Router;

@@ -1,4 +1,4 @@
-using Lf4;
+using static W3.Lf4;
 
 namespace W3
 {

@@ -96,7 +96,7 @@ namespace W3 {
             bufferIntervalBuffers = null;
         }
 
-        internal override void vNGe(CellEntrance entrance, PartitionCell nextCell, OrthogonalInterval[] crossingIntervals, EdgeCellInfo[] crossCellInfos, double[] costs, double[] auxiliaryCosts)
+        internal override void CalculateAllCosts(CellEntrance entrance, PartitionCell nextCell, OrthogonalInterval[] crossingIntervals, EdgeCellInfo[] crossCellInfos, double[] costs, double[] auxiliaryCosts)
         {
             // Entrances without an enter direction are skipped, so their costs keep whatever
             // earlier extensions wrote.
@@ -165,7 +165,7 @@ namespace W3 {
             // CalculateCosts takes one index per call, so the counter must be reset right before
             // the base class walks the crossing intervals in order.
             currentCellCrossingIntervalIndex = 0;
-            base.vNGe(entrance, nextCell, crossingIntervals, crossCellInfos, costs, auxiliaryCosts);
+            base.CalculateAllCosts(entrance, nextCell, crossingIntervals, crossCellInfos, costs, auxiliaryCosts);
         }
 
         /// <summary>

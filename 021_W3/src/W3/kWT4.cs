@@ -89,11 +89,11 @@ namespace W3
 			}
 			return num;
 		}
-		internal override void vNGe(CellEntrance entrance, PartitionCell nextCell, OrthogonalInterval[] enterIntervals, EdgeCellInfo[] nextEdgeCellInfos, double[] costs, double[] maxCosts)
+		internal override void CalculateAllCosts(CellEntrance entrance, PartitionCell nextCell, OrthogonalInterval[] enterIntervals, EdgeCellInfo[] nextEdgeCellInfos, double[] costs, double[] maxCosts)
 		{
 			if (enabled)
 			{
-				base.vNGe(entrance, nextCell, enterIntervals, nextEdgeCellInfos, costs, maxCosts);
+				base.CalculateAllCosts(entrance, nextCell, enterIntervals, nextEdgeCellInfos, costs, maxCosts);
 			}
 		}
 		protected internal override double CalculateHeuristicCosts(CellEntrance entrance)

@@ -5,7 +5,7 @@ using zaldaNia.Analysis;
 using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
-using zaldaNia.Utils.Mappers;
+using static zaldaNia.Utils.Mappers;
 
 namespace W3
 {

@@ -57,7 +57,7 @@ namespace W3
 			}
 			return num;
 		}
-		internal override void vNGe(CellEntrance entrance, PartitionCell nextCell, OrthogonalInterval[] enterIntervals, EdgeCellInfo[] nextEdgeCellInfos, double[] costs, double[] maxCosts)
+		internal override void CalculateAllCosts(CellEntrance entrance, PartitionCell nextCell, OrthogonalInterval[] enterIntervals, EdgeCellInfo[] nextEdgeCellInfos, double[] costs, double[] maxCosts)
 		{
 			if (!enabled)
 			{

@@ -82,7 +82,7 @@ namespace W3
       return costs;
     }
 
-    internal override void vNGe(CellEntrance info1, PartitionCell cell2, OrthogonalInterval[] crossings, EdgeCellInfo[] edgeCellInfos, double[] previousCrossingCost, double[] crossingCost)
+    internal override void CalculateAllCosts(CellEntrance info1, PartitionCell cell2, OrthogonalInterval[] crossings, EdgeCellInfo[] edgeCellInfos, double[] previousCrossingCost, double[] crossingCost)
     {
       if (!enabled)
       {

@@ -19,7 +19,7 @@ namespace W3
 			nodeLabelCrossingCost = Context.CurrentEdgeDescriptor.EdgeRouterCosts.NodeLabelCrossingCost;
 			enabled = nodeLabelCrossingCost > 0.0;
 		}
-		internal override void vNGe(CellEntrance entrance, PartitionCell nextCell, OrthogonalInterval[] enterIntervals, EdgeCellInfo[] nextEdgeCellInfos, double[] costs, double[] maxCosts)
+		internal override void CalculateAllCosts(CellEntrance entrance, PartitionCell nextCell, OrthogonalInterval[] enterIntervals, EdgeCellInfo[] nextEdgeCellInfos, double[] costs, double[] maxCosts)
 		{
 			double num = CalculateLabelCrossingCost(nextCell, entrance.Cell);
 			if (num > 0.0)

@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System;
-using zaldaNia.Analysis.LayoutGraphAlgorithms;
+using static zaldaNia.Analysis.LayoutGraphAlgorithms;
 using zaldaNia.Analysis;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;

@@ -5,7 +5,7 @@ using System;
 using zaldaNia.Analysis;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout;
-using zaldaNia.Utils.Mappers;
+using static zaldaNia.Utils.Mappers;
 using zaldaNia.Utils;
 
 namespace W3

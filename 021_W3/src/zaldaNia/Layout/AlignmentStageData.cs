@@ -55,9 +55,9 @@ namespace zaldaNia.Layout {
         /// it otherwise. The margin and offset mappings are passed on from their fields even when
         /// they are still null.
         /// </summary>
-        internal override void kNoy(xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph) {
+        internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph) {
             Uip(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
-            layoutGridData?.kNoy(layoutDataGraph);
+            layoutGridData?.Apply(layoutDataGraph);
             KiB<IPoint, IPoint>(layoutDataGraph, AlignmentStage.SnapOffsetDataKey, snapOffsets, NXDj.XXDJ);
         }
     }

@@ -84,7 +84,7 @@ namespace zaldaNia.Layout
     /// passed as null. Edge candidates and port group ids use the edge registration, and node
     /// candidates use the node registration.
     /// </summary>
-    internal override void kNoy(W3.xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
       Lif<EdgePortCandidates>(layoutDataGraph, EdgePortCandidates.SourcePortCandidatesDataKey, sourceCandidates);
       Lif<EdgePortCandidates>(layoutDataGraph, EdgePortCandidates.TargetPortCandidatesDataKey, targetCandidates);

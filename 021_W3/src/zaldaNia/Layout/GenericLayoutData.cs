@@ -31,22 +31,22 @@ namespace zaldaNia.Layout
 		/// Applies this <see cref="GenericLayoutData{TNode, TEdge, TNodeLabel, TEdgeLabel}"/> to a
 		/// given <see cref="xGf{TNode,TEdge,TNodeLabel,TEdgeLabel}"/>.
 		/// </summary>
-		internal override void kNoy(xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+		internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
 		{
 			// Item collections and mappings run first, then the nested data sources, in the order
 			// they were added.
-			foreach (Action<xGf<TNode, TEdge, TNodeLabel, TEdgeLabel>> action in dataActions)
+			foreach (Action<zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel>> action in dataActions)
 			{
 				action(layoutDataGraph);
 			}
-			compositeData.kNoy(layoutDataGraph);
+			compositeData.Apply(layoutDataGraph);
 		}
 
 		/// <summary>
 		/// Deferred registrations, one per AddItemCollection or AddItemMapping call; they run
 		/// against the graph only when the data is applied.
 		/// </summary>
-		private readonly List<Action<xGf<TNode, TEdge, TNodeLabel, TEdgeLabel>>> dataActions = new List<Action<xGf<TNode, TEdge, TNodeLabel, TEdgeLabel>>>();
+		private readonly List<Action<zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel>>> dataActions = new List<Action<zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel>>>();
 
 		// data is pushed to the register, no wrapper properties here
 		[SuppressMessage("Microsoft.Usage", "CA2214:DoNotCallOverridableMethodsInConstructors")]

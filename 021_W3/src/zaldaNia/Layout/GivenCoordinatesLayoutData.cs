@@ -65,7 +65,7 @@ namespace zaldaNia.Layout
 		/// given <see cref="xGf{TNode,TEdge,TNodeLabel,TEdgeLabel}"/>.
 		/// </summary>
 		[SuppressMessage("ReSharper", "PossibleMultipleEnumeration")]
-		internal override void kNoy(xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+		internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
 		{
 			// Passes the fields, not the properties, so data that was never touched does not
 			// register empty mappings.

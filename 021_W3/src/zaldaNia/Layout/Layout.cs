@@ -137,7 +137,7 @@ namespace zaldaNia.Layout {
 		}
 
 		internal ItemMapping<TNode, Comparison<TEdge>> GetOutEdgeComparisons<TNodeLabel, TEdgeLabel>(
-			W3.xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> graph)
+			zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> graph)
 			where TNodeLabel : class
 			where TEdgeLabel : class {
 			// Sources are tried in a fixed precedence: edge comparisons, edge keys, target node

@@ -79,7 +79,7 @@ namespace zaldaNia.Layout
     /// Stores the resolved subgraph members under the stage keys, so SubgraphLayoutStage reads the
     /// same items whichever of the four collections were set.
     /// </summary>
-    internal override void ApplyTo(LayoutDataGraph<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
       // Passes the raw fields rather than the properties so that reading this data never creates
       // empty collections as a side effect.

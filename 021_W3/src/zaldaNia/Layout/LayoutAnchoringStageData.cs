@@ -94,7 +94,7 @@ namespace zaldaNia.Layout
         /// Passes the backing fields, not the properties, so mappings never read are not created
         /// here.
         /// </summary>
-        internal override void kNoy(W3.xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+        internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
         {
             Uip(layoutDataGraph, LayoutAnchoringStage.NodeAnchoringPolicyDataKey, _nodeAnchoringPolicies);
             Lif(layoutDataGraph, LayoutAnchoringStage.EdgeAnchoringPolicyDataKey, _edgeAnchoringPolicies);

@@ -13,7 +13,7 @@ namespace zaldaNia.Layout {
     where TNodeLabel : class
     where TEdgeLabel : class {
 
-    internal override void Apply(LayoutDataGraphAdapter<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph) {
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph) {
       // Sizes are turned into new SizeD values before they reach the layout, so it does not keep
       // references to the caller's size objects.
       ApplyData(layoutDataGraph, PlaceNodesAtBarycenterStage.AffectedNodesDataKey, _affectedNodes);

@@ -116,7 +116,7 @@ namespace zaldaNia.Layout
             set => targetPortAlignmentIds = value;
         }
 
-        internal override void kNoy(xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+        internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
         {
             // Passes the backing fields, not the properties, so a mapping that was never read or
             // set stays null here instead of being created empty.

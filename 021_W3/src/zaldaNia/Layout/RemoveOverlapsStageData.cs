@@ -38,7 +38,7 @@ namespace zaldaNia.Layout
             set { fixedNodes = value; }
         }
 
-        internal override void ApplyData(XFactory<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+        internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
         {
             // The fields are passed directly, so properties never read stay unregistered rather
             // than registering empty defaults.

@@ -68,19 +68,19 @@ namespace zaldaNia.Layout
             set { ports = value; }
         }
 
-        internal override void ApplyData(XFactory<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+        internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
         {
             // Unset properties add no data, so the stage sees the key as unregistered and reverses
             // every edge.
             if (scope != null)
             {
-                scope.ApplyData(layoutDataGraph);
+                scope.Apply(layoutDataGraph);
             }
             AddItemData(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGrpIds);
             AddItemData(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGrpIds);
             if (ports != null)
             {
-                ports.ApplyData(layoutDataGraph);
+                ports.Apply(layoutDataGraph);
             }
         }
     }

@@ -169,7 +169,7 @@ namespace zaldaNia.Layout
       set { this.temporaryGroups = value; }
     }
 
-    internal override void ApplyTo(LayoutDataGraph<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
       // Only installed when TemporaryGroups was read or assigned; otherwise the data key is left
       // unset.

@@ -195,7 +195,7 @@ namespace zaldaNia.Layout.Circular
     /// IDataMappings to the provider.
     /// </summary>
     /// <param name="dataHolder"> The provider where the layout data shall be written. </param>
-    internal override void ApplyTo(AbstractLayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel> dataHolder)
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> dataHolder)
     {
       ((DictionaryMapper<TNode, int?>) CircleIdsResult).Clear();
       // The result mapper is cleared just above and then registered as a result, so each run
@@ -217,7 +217,7 @@ namespace zaldaNia.Layout.Circular
       // lazily.
       if (_ports != null)
       {
-        _ports.ApplyTo(dataHolder);
+        _ports.Apply(dataHolder);
       }
     }
   }

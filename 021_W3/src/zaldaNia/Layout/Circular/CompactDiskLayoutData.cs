@@ -53,11 +53,11 @@ namespace zaldaNia.Layout.Circular
     /// Reads the backing fields rather than the properties, so mappings never touched are passed as
     /// null and ports are skipped instead of being created here.
     /// </summary>
-    internal override void kNoy(xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
       Uip<InsetsD?>(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
       Uip<object>(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypes);
-      ports?.kNoy(layoutDataGraph);
+      ports?.Apply(layoutDataGraph);
     }
 
     public CompactDiskLayoutData()

@@ -50,11 +50,11 @@ namespace zaldaNia.Layout.Grid
 			}
 		}
 
-		internal override void kNoy(W3.xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+		internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
 		{
 			// Reads the field rather than the property, so a grid description that was never
 			// touched is skipped instead of being created here just to pass on nothing.
-			layoutGridData?.kNoy(layoutDataGraph);
+			layoutGridData?.Apply(layoutDataGraph);
 			// Passes the raw field, which stays null unless the property was read or set, so an
 			// unused edge set is handed on as null.
 			uik(layoutDataGraph, GenericLayoutGridStage.SplitEdgesDataKey, splitEdges);

@@ -96,7 +96,7 @@ namespace zaldaNia.Layout.Grid
         }
 
         #endregion
-        internal override void AddToGraphCore(W3.xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+        internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
         {
             // Explicit cell descriptors take precedence; row and column indices and Grid are only
             // read when no descriptor mapping was assigned or lazily created by the getter.

@@ -137,7 +137,7 @@ namespace zaldaNia.Layout.Grouping
       set { ports = value; }
     }
 
-    internal override void DoStore(CopiedLayoutGraph<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
       // Stores read the backing fields rather than the getters, so a mapping that was never
       // accessed is passed as null and the lazy defaults are never created here.
@@ -147,7 +147,7 @@ namespace zaldaNia.Layout.Grouping
       StoreObjectMapping<EdgeBundleDescriptor>(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, edgeBundleDescriptors);
       // Ports that were never accessed or assigned are skipped by the null check, so no port data
       // is stored for them.
-      ports?.DoStore(layoutDataGraph);
+      ports?.Apply(layoutDataGraph);
       // The comparison is stored only when one is set. With no comparison, no key is written, so
       // the layout gets no child ordering from this data.
       var comparison = ChildNodeComparison;

@@ -96,7 +96,7 @@ namespace zaldaNia.Layout.Grouping
     /// Writes only the mappings that were actually used. The lazy getters create a mapping, so
     /// reading a property before layout is enough to register it.
     /// </summary>
-    internal override void kNoy(xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
       Uip(layoutDataGraph, RecursiveGroupLayout.GroupNodeLayoutDataKey, mGroupNodeLayouts);
       Uip(layoutDataGraph, LayoutKeys.NodeMarginDataKey, mNodeMargins);
@@ -105,8 +105,8 @@ namespace zaldaNia.Layout.Grouping
       Lif(layoutDataGraph, RecursiveGroupLayout.SourceSplitIdDataKey, mSourceSplitIds);
       Lif(layoutDataGraph, RecursiveGroupLayout.TargetSplitIdDataKey, mTargetSplitIds);
       // The grid and port data are passed on only if they were ever accessed or set.
-      mGridData?.kNoy(layoutDataGraph);
-      mPorts?.kNoy(layoutDataGraph);
+      mGridData?.Apply(layoutDataGraph);
+      mPorts?.Apply(layoutDataGraph);
     }
   }
 }

@@ -483,7 +483,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// NodesBeforeBus and GridComponentRootOffsets are read through their properties, so they
         /// are always registered, as empty or zero mappings if nothing was set.
         /// </summary>
-        internal override void AddDataTo(LayoutDataGraph<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+        internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
         {
             // Caller points are converted to PointD paths before the algorithm sees them.
             AddConvertedEdgeData<IEnumerable<IPoint>, IEnumerable<PointD>>(layoutDataGraph, HierarchicalLayout.AlternativeEdgePathDataKey, _alternativeEdgePaths, edgePath => edgePath.ToPointD());
@@ -510,7 +510,7 @@ namespace zaldaNia.Layout.Hierarchical
             // Port data is forwarded only if the Ports property was read or set.
             if (_ports != null)
             {
-                _ports.AddDataTo(layoutDataGraph);
+                _ports.Apply(layoutDataGraph);
             }
             // When critical edges should cross less, the crossing cost handed to the algorithm is
             // built per edge as the larger of (priority + 1) and the edge's own crossing cost. For
@@ -549,13 +549,13 @@ namespace zaldaNia.Layout.Hierarchical
             // set.
             if (_layerConstraints != null)
             {
-                _layerConstraints.AddDataTo(layoutDataGraph);
+                _layerConstraints.Apply(layoutDataGraph);
             }
 
             // Sequence constraints are forwarded under the same rule.
             if (_sequenceConstraints != null)
             {
-                _sequenceConstraints.AddDataTo(layoutDataGraph);
+                _sequenceConstraints.Apply(layoutDataGraph);
             }
             if (_incrementalNodes != null)
             {
@@ -597,7 +597,7 @@ namespace zaldaNia.Layout.Hierarchical
             // Grid data is forwarded only if the LayoutGridData property was read or set.
             if (_layoutGridData != null)
             {
-                _layoutGridData.AddDataTo(layoutDataGraph);
+                _layoutGridData.Apply(layoutDataGraph);
             }
             AddNodeCollection(layoutDataGraph, BfsLayerAssigner.CoreNodesDataKey, _bfsLayerAssignerCoreNodes);
             AddNodeData(layoutDataGraph, GivenLayersAssigner.LayerIndexDataKey, _givenLayerIndices);

@@ -245,7 +245,7 @@ where TNode : class
 		}
 	}
 
-	internal void ApplyTo<TEdge, TNodeLabel, TEdgeLabel>(xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutData) where TEdge : class where TNodeLabel : class where TEdgeLabel : class
+	internal void ApplyTo<TEdge, TNodeLabel, TEdgeLabel>(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutData) where TEdge : class where TNodeLabel : class where TEdgeLabel : class
 	{
 		// Nothing is written to the layout data only when there are no stored constraints and no
 		// comparable mapping was ever created.

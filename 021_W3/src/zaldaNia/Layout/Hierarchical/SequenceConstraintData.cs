@@ -161,7 +161,7 @@ namespace zaldaNia.Layout.Hierarchical {
       }
     }
 
-    internal void Apply<TNodeLabel, TEdgeLabel>(xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> data)
+    internal void Apply<TNodeLabel, TEdgeLabel>(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> data)
         where TNodeLabel : class where TEdgeLabel : class {
       // With no explicit constraints and no ranking, nothing is written into the layout data.
       if (constraintStore.C7Eb() && itemComparableMapping == null) {

@@ -288,7 +288,7 @@ namespace zaldaNia.Layout.Labeling
 			}
 		}
 
-		internal override void kNoy(xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+		internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
 		{
 			// The scope is registered first, so the place-labels keys are written before the other
 			// mappings.

@@ -38,7 +38,7 @@ namespace zaldaNia.Layout.Multipage {
         /// Each item serves as its own id, so the ids read back from the context are the original
         /// objects.
         /// </summary>
-        internal override void kNoy(W3.xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph) {
+        internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph) {
             iS2<object>(layoutDataGraph, MultiPageLayout.NodeIdDataKey,
                 Mappers.FromDelegate<TNode, object>(node => node));
             gS7<object>(layoutDataGraph, MultiPageLayout.EdgeIdDataKey,

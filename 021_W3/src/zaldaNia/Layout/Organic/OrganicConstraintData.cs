@@ -28,7 +28,7 @@ namespace zaldaNia.Layout.Organic
     /// <summary>
     /// Freezes all constraints.
     /// </summary>
-    internal void FreezeConstraints<TEdge, TNodeLabel, TEdgeLabel>(xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> specification)
+    internal void FreezeConstraints<TEdge, TNodeLabel, TEdgeLabel>(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> specification)
       where TEdge : class
       where TNodeLabel : class
       where TEdgeLabel : class

@@ -302,7 +302,7 @@ namespace zaldaNia.Layout.Organic
     /// Fields are passed rather than properties so that data the caller never touched stays
     /// unregistered instead of being created on demand.
     /// </summary>
-    internal override void AddToLayoutGraph(LayoutDataGraph<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
       AddEdgeMapping(layoutDataGraph, OrganicLayout.PreferredEdgeLengthDataKey, preferredEdgeLengths);
       AddEdgeMapping(layoutDataGraph, OrganicLayout.MinimumEdgeLengthDataKey, minimumEdgeLengths);
@@ -331,13 +331,13 @@ namespace zaldaNia.Layout.Organic
       AddNodeOutputMapping(layoutDataGraph, OrganicLayout.ZCoordinateResultDataKey, ZCoordinatesResult);
       
       // Each sub-data object adds its own keys, and only if it was ever created.
-      layoutGridData?.AddToLayoutGraph(layoutDataGraph);
-      constraints?.AddToLayoutGraph(layoutDataGraph);
-      scope?.AddToLayoutGraph(layoutDataGraph);
+      layoutGridData?.Apply(layoutDataGraph);
+      constraints?.Apply(layoutDataGraph);
+      scope?.Apply(layoutDataGraph);
 
       AddEdgeLabelMapping(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey,
         edgeLabelPreferredPlacements);
-      ports?.AddToLayoutGraph(layoutDataGraph);
+      ports?.Apply(layoutDataGraph);
     }
   }
 }

@@ -60,7 +60,7 @@ namespace zaldaNia.Layout.Organic
         /// <summary>
         /// Writes the scope and group-node policies into the layout data.
         /// </summary>
-        internal void Apply<TEdge, TNodeLabel, TEdgeLabel>(W3.xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutData)
+        internal void Apply<TEdge, TNodeLabel, TEdgeLabel>(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutData)
             where TEdge : class where TNodeLabel : class where TEdgeLabel : class
         {
             IMapper<TNode, bool> selectedNodes = nodes?.HNn();

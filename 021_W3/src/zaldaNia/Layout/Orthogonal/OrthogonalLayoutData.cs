@@ -230,7 +230,7 @@ namespace zaldaNia.Layout.Orthogonal
 		/// <summary>
 		/// Initializes the graph annotations based on the values in this instance.
 		/// </summary>
-		internal override void ApplyTo(ILayoutDataGraph<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph) 
+		internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph) 
 		{
 			// Each mapping is passed as its backing field, not through its property, so a property
 			// that was never read or set adds no key to the graph.
@@ -250,7 +250,7 @@ namespace zaldaNia.Layout.Orthogonal
 			// ports
 			if (portsField != null) 
 			{
-				Ports.ApplyTo(layoutDataGraph);
+				Ports.Apply(layoutDataGraph);
 			}
 		}
 	}

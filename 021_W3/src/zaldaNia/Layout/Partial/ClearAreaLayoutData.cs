@@ -142,7 +142,7 @@ namespace zaldaNia.Layout.Partial
         /// properties, so reading this data here never creates empty collections or mappings as a
         /// side effect.
         /// </summary>
-        internal override void EnsureErrorlessData([NotNull] ILayoutDataGraphAdapter<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+        internal override void Apply([NotNull] zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
         {
             // expanded node
             AddCollectionDataProvider(layoutDataGraph, ClearAreaLayout.ExpandedNodeDataKey, expandedNode);
@@ -174,12 +174,12 @@ namespace zaldaNia.Layout.Partial
 
             // The grid data and port data only register their own keys when they were accessed or
             // assigned; an untouched property leaves its field null and adds nothing.
-            if (layoutGridData != null) layoutGridData.EnsureErrorlessData(layoutDataGraph);
+            if (layoutGridData != null) layoutGridData.Apply(layoutDataGraph);
             // Edge group ids are added through the edge-specific provider, unlike the node
             // mappings above, because they are keyed by edges.
             AddEdgeMappingDataProvider(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIds);
             AddEdgeMappingDataProvider(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIds);
-            if (ports != null) ports.EnsureErrorlessData(layoutDataGraph);
+            if (ports != null) ports.Apply(layoutDataGraph);
         }
     }
 }

@@ -98,7 +98,7 @@ namespace zaldaNia.Layout.Partial
     /// Only mappings that were actually created are attached; untouched lazy properties register no
     /// data with the graph.
     /// </summary>
-    internal override void kNoy(W3.xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
       // orientation
       Oiz<double, double?>(layoutDataGraph, PartialLayout.EdgeOrientationDataKey, _orientation, orientation => (double?) orientation);
@@ -106,14 +106,14 @@ namespace zaldaNia.Layout.Partial
       Uip<object>(layoutDataGraph, PartialLayout.ComponentIdDataKey, _componentIds);
       Uip<InsetsD?>(layoutDataGraph, LayoutKeys.NodeMarginDataKey, _nodeMargins);
 
-      _layoutGridData?.kNoy(layoutDataGraph);
+      _layoutGridData?.Apply(layoutDataGraph);
 
       // scope
       _scope?.Attach(layoutDataGraph);
 
 
       // ports
-      _ports?.kNoy(layoutDataGraph);
+      _ports?.Apply(layoutDataGraph);
     }
   }
 

@@ -51,7 +51,7 @@ namespace zaldaNia.Layout.Partial
     /// Writes nothing when neither collection was set; if only one was set, the other kind of item
     /// is marked out of scope with a constant false rather than left unregistered.
     /// </summary>
-    internal void Attach<TNodeLabel,TEdgeLabel>([NotNull] W3.xGf<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph)
+    internal void Attach<TNodeLabel,TEdgeLabel>([NotNull] zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph)
       where TNodeLabel : class where TEdgeLabel : class
     {
       var nodeScope = _nodes?.HNn();

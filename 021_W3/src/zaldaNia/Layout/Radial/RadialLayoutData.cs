@@ -100,7 +100,7 @@ namespace zaldaNia.Layout.Radial
 		/// are passed through as they stand, so unset data is left for the registration helpers to
 		/// handle.
 		/// </summary>
-		internal override void kNoy(W3.xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+		internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
 		{
 			
 			// The field is used here, not the property, so reading the data never creates an empty
@@ -122,7 +122,7 @@ namespace zaldaNia.Layout.Radial
 			// an empty instance.
 			if (ports != null)
 			{
-				ports.kNoy(layoutDataGraph);
+				ports.Apply(layoutDataGraph);
 			}
 		}
 	}

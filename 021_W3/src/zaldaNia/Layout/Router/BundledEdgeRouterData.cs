@@ -39,7 +39,7 @@ namespace zaldaNia.Layout.Router
       }
     }
 
-    internal override void Bind(LayoutDataGraphAdapter<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
       // Passes the field, not the property, so an unset mapping stays null and reading here never
       // creates one. The key is optional, so edges with no descriptor are still laid out.

@@ -126,20 +126,20 @@ namespace zaldaNia.Layout.Router
       }
     }
     
-    internal override void kNoy(W3.xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
       // Scope and grid data are only applied when something has read or set them, so an unused
       // scope or grid adds no data to the graph.
       if (scope != null)
       {
-        scope.kNoy(layoutDataGraph);
+        scope.Apply(layoutDataGraph);
       }
       // Mappings are registered under their keys in a fixed order; source and target group ids go
       // last, each under its own key.
       Lif<CurveRoutingEdgeDescriptor>(layoutDataGraph, CurveRoutingStage.EdgeDescriptorDataKey, edgeDescriptors);
       if (layoutGridData != null)
       {
-        layoutGridData.kNoy(layoutDataGraph);
+        layoutGridData.Apply(layoutDataGraph);
       }
       // A node with no margin set maps to null rather than to zero insets.
       Uip<InsetsD?>(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);

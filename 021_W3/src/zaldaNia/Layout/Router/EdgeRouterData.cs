@@ -245,7 +245,7 @@ namespace zaldaNia.Layout.Router
 		/// The backing fields are passed here, not the properties. Mappings that were never read or
 		/// set stay null, and no lazy instance is created just to register data.
 		/// </summary>
-		internal override void kNoy(xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+		internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
 		{
 			Lif(layoutDataGraph, EdgeRouter.EdgeDescriptorDataKey, edgeDescriptors);
 			aiI(layoutDataGraph, EdgeRouter.NodeLabelCrossingCostFactorDataKey, nodeLabelCrossingCostFactors);
@@ -257,9 +257,9 @@ namespace zaldaNia.Layout.Router
 			// The sub-data objects are forwarded only if they were created. Null means nothing is
 			// registered for them.
 			buses?.oNC(layoutDataGraph, EdgeRouter.BusDescriptorDataKey);
-			scope?.kNoy(layoutDataGraph);
-			ports?.kNoy(layoutDataGraph);
-			layoutGridData?.kNoy(layoutDataGraph);
+			scope?.Apply(layoutDataGraph);
+			ports?.Apply(layoutDataGraph);
+			layoutGridData?.Apply(layoutDataGraph);
 			Comparison<TEdge> comparison = EdgeProcessingComparison;
 			// A null comparison registers nothing, so the router keeps its own processing order.
 			if (comparison != null)

@@ -82,7 +82,7 @@ namespace zaldaNia.Layout.Router
     /// mapping give SegmentsAsNeeded. If no source was ever set, a constant Ignore mapper is
     /// returned.
     /// </summary>
-    internal IMapper<TEdge, EdgeRouterScope> tWGE(W3.xGf<TNode,TEdge,TNodeLabel,TEdgeLabel> graph)
+    internal IMapper<TEdge, EdgeRouterScope> tWGE(zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> graph)
     {
       IMapper<TEdge, bool> edgeSet = JWGu?.HNn();
       IMapper<TNode, bool> nodeSet = xWGR?.HNn();
@@ -140,7 +140,7 @@ namespace zaldaNia.Layout.Router
       return EdgeRouterScope.Path;
     }
 
-    internal override void kNoy(W3.xGf<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph)
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph)
     {
       gS7(layoutDataGraph,EdgeRouter.ScopeDataKey,tWGE(layoutDataGraph));
     }

@@ -102,7 +102,7 @@ namespace zaldaNia.Layout.Router
     /// neither collection was ever created, every edge gets one constant unaffected value,
     /// evaluated once here.
     /// </summary>
-    internal IMapper<TEdge,TEdgeScope> xWGx(W3.xGf<TNode,TEdge,TNodeLabel,TEdgeLabel> graph)
+    internal IMapper<TEdge,TEdgeScope> xWGx(zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> graph)
     {
       IMapper<TEdge, bool> edgeSet = vWGv?.HNn();
       IMapper<TNode, bool> nodeSet = sWGn?.HNn();
@@ -124,7 +124,7 @@ namespace zaldaNia.Layout.Router
       }
     }
 
-    internal override void kNoy(W3.xGf<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph)
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph)
     {
       gS7(layoutDataGraph,QWGi(),xWGx(layoutDataGraph));
     }

@@ -46,10 +46,10 @@ public sealed class OrganicEdgeRouterData<TNode, TEdge, TNodeLabel, TEdgeLabel> 
 		}
 	}
 
-	internal override void OnLayoutDataGraphChanged(W3.xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph) {
+	internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph) {
 		// The null-conditional calls skip parts that were never read, so unused lazy members are
 		// not created just to be notified.
-		scope?.OnLayoutDataGraphChanged(layoutDataGraph);
-		ports?.OnLayoutDataGraphChanged(layoutDataGraph);
+		scope?.Apply(layoutDataGraph);
+		ports?.Apply(layoutDataGraph);
 	}
 }

@@ -54,7 +54,7 @@ namespace zaldaNia.Layout.Router
     /// Reads the backing fields rather than the properties, so a collection that was never touched
     /// is passed on as null instead of being created here.
     /// </summary>
-    internal override void kNoy(xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
       uik(layoutDataGraph, ParallelEdgeRouter.AffectedEdgesDataKey, affectedEdges);
       uik(layoutDataGraph, ParallelEdgeRouter.LeadingEdgeDataKey, leadingEdges);

@@ -61,10 +61,10 @@ namespace zaldaNia.Layout.Router
         /// Only instances that have already been created hold caches, so fields that were never
         /// accessed are skipped.
         /// </summary>
-        internal override void ResetCache(ILayoutDataGraph<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+        internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
         {
-            scopeField?.ResetCache(layoutDataGraph);
-            portsField?.ResetCache(layoutDataGraph);
+            scopeField?.Apply(layoutDataGraph);
+            portsField?.Apply(layoutDataGraph);
         }
     }
 }

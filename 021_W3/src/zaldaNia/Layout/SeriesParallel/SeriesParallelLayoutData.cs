@@ -168,7 +168,7 @@ ports=value;
         /// null and is not created here. ChildOrder is the exception: it is read through its
         /// property and is always created. Port data is forwarded only when it exists.
         /// </summary>
-        internal override void kNoy(W3.xGf<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph){
+        internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph){
 Lif<SeriesParallelLayoutEdgeDescriptor>(layoutDataGraph,zaldaNia.Layout.SeriesParallel.SeriesParallelLayout.EdgeDescriptorDataKey,edgeDescriptors);
 Uip<ISeriesParallelLayoutPortAssigner>(layoutDataGraph,zaldaNia.Layout.SeriesParallel.SeriesParallelLayout.PortAssignerDataKey,portAssigners);
 // Accessing ChildOrder creates it, so an out-edge comparison entry is always produced. The context
@@ -178,7 +178,7 @@ Lif<object>(layoutDataGraph,LayoutKeys.SourceEdgeGroupIdDataKey,sourceGroupIds);
 Lif<object>(layoutDataGraph,LayoutKeys.TargetEdgeGroupIdDataKey,targetGroupIds);
 zis<EdgeLabelPreferredPlacement>(layoutDataGraph,EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey,edgeLabelPreferredPlacements);
 if(ports!=null){
-ports.kNoy(layoutDataGraph);
+ports.Apply(layoutDataGraph);
 }
 }
     }

@@ -134,13 +134,13 @@ namespace zaldaNia.Layout.Tabular
     /// Registers the mappings with the layout graph. Mappers that were never read stay null here,
     /// and the comparison is only added when one is set.
     /// </summary>
-    internal override void AddItemsInto(LayoutDataGraph<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph)
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph)
     {
       AddMapperInto(layoutDataGraph, TabularLayout.NodeDescriptorDataKey, nodeDescriptors);
       AddMapperInto(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
       
       if (layoutGridData != null) {
-        layoutGridData.AddItemsInto(layoutDataGraph);
+        layoutGridData.Apply(layoutDataGraph);
       }
       if (FreeNodeComparison != null) {
         AddComparisonInto(layoutDataGraph,TabularLayout.sortedFreeNodesDataKey,FreeNodeComparison);

@@ -102,7 +102,7 @@ namespace zaldaNia.Layout.Tree
     /// Each field is read directly rather than through its getter, so a property that was never
     /// touched creates no object here.
     /// </summary>
-    internal override void AddData(LayoutDataGraphAdapter<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph) {
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph) {
       AddData(layoutDataGraph, RadialTreeLayout.InterleavedNodesDataKey, interleavedNodes);
       AddData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
       AddData(layoutDataGraph, RadialTreeLayout.SelectedRootDataKey, treeRoot);
@@ -117,7 +117,7 @@ namespace zaldaNia.Layout.Tree
       AddData(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, edgeBundleDescriptors);
       // Port data registers its own keys; when Ports was never read or set, nothing is added for
       // ports.
-      ports?.AddData(layoutDataGraph);
+      ports?.Apply(layoutDataGraph);
     }
   }
 }

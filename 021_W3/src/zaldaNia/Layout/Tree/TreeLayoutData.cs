@@ -316,7 +316,7 @@ namespace zaldaNia.Layout.Tree
     /// backing fields directly, so a setting whose getter was never called is passed as null
     /// instead of as an empty mapping.
     /// </summary>
-    internal override void kNoy(W3.xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+    internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Uip<ISubtreePlacer>(layoutDataGraph, TreeLayout.SubtreePlacerDataKey, mSubtreePlacers);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Uip<ITreeLayoutPortAssigner>(layoutDataGraph, TreeLayout.PortAssignerDataKey, mPortAssigners);
@@ -338,7 +338,7 @@ namespace zaldaNia.Layout.Tree
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Lif(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, mEdgeBundleDescriptors);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Uip(layoutDataGraph, TreeLayout.MultiParentDescriptorDataKey, mMultiParentDescriptors);
       // Port data is forwarded only when it was created or assigned.
-      mPortData?.kNoy(layoutDataGraph);
+      mPortData?.Apply(layoutDataGraph);
     }
   }
 }

@@ -49,7 +49,7 @@ namespace zaldaNia.Layout.Tree
 			set => _childNodeComparison = value;
 		}
 
-		internal override void DoApplyLayoutData(GraphWrapperBase<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+		internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
 		{
 			Register(layoutDataGraph, TreeMapLayout.NodeWeightDataKey, _weightMap);
 			Comparison<TNode> nodeComparator = ChildNodeComparison;

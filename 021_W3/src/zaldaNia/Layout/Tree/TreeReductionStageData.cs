@@ -82,7 +82,7 @@ namespace zaldaNia.Layout.Tree
     /// Merges this instance's information into the given data provider and hooks the corresponding
     /// data acceptors into the given data provider.
     /// </summary>
-    internal override void DoApply([NotNull] LayoutDataGraphAdapter<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph)
+    internal override void Apply([NotNull] zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph)
     {
       MergeInto(layoutDataGraph, TreeReductionStage.NonTreeEdgesDataKey, _nonTreeEdges);
       MergeInto(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, _edgeBundleDescriptors);

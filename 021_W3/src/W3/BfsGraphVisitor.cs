@@ -1,0 +1,16 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace W3
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+  using System.Collections.Generic;
+
+  public abstract partial class BfsGraphVisitor
+  {
+    protected abstract void _startNodeVisit(Node v, int depth);
+    protected abstract void _exploreEdge(Edge e, Node v, bool forward);
+  }
+}

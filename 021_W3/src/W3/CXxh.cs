@@ -1,0 +1,18 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace W3
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using System.Linq;
+
+  public abstract partial class CXxh
+  {
+    public abstract void ApplyLayout([zaldaNia.Annotations.NotNull] LayoutGraph graph);
+    protected abstract PointD[] VNiP(Edge edge, double strength, bool directed);
+  }
+}

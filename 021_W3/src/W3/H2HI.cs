@@ -1,0 +1,15 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace W3
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+  using System;
+
+  public abstract partial class H2HI
+  {
+    public abstract void vNiU();
+  }
+}

@@ -1,0 +1,16 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace W3
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+  using System.Collections.Generic;
+
+  public abstract partial class I35<T1, T2>
+  {
+    public abstract void Restore();
+    public abstract T2 this[T1 key] { get; set; }
+  }
+}

@@ -1,0 +1,21 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace W3
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+
+  internal partial class Vg8C
+  {
+    public partial class CyNk
+    {
+    }
+    public abstract partial class kyNH
+    {
+      protected abstract W3e<PointD> aNDr(PointD origin, double width, double height, sbyte dir);
+      protected virtual void HNDS(PointD originVector, double boundingCircleWidth) { }
+    }
+  }
+}

@@ -1,0 +1,21 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace W3
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using System.Runtime.CompilerServices;
+
+  public abstract partial class b2OX
+  {
+    public abstract void Dispose();
+    protected virtual b2OX.n5fD YNSR() { return default; }
+    public partial class n5fD
+    {
+    }
+  }
+}

@@ -1,0 +1,22 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace W3
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+  using zaldaNia.Layout.Grouping;
+  using System;
+  using zaldaNia.Layout.Tree;
+  using System.Collections.Generic;
+  using zaldaNia.Layout.Organic;
+  using zaldaNia.Layout.Circular;
+
+  public abstract partial class egSl
+  {
+    protected internal abstract void jNDn(LayoutGraph graph);
+    internal virtual void vNDc(Bgih substructure, LayoutGraph graph) { }
+    internal virtual void uNDt(Bgih substructure, LayoutGraph graph, LayoutGraph targetGraph) { }
+  }
+}

@@ -1,0 +1,27 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace W3
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using System.Linq;
+  using CellDescriptor = zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor;
+  using Column = zaldaNia.Layout.Grid.LayoutGrid.Column;
+  using Row = zaldaNia.Layout.Grid.LayoutGrid.Row;
+
+  internal abstract partial class pwF
+  {
+    protected virtual void vNoP(LayoutGraph a) { }
+    protected virtual void jNoo(VXuM a, ConstraintOrientation b, GMH.hX4S c, TXuR d) { }
+    protected virtual CellDescriptor INor(GMH.cX4E a) { return default; }
+    protected abstract bool UNoO(GMH.cX4E a);
+    protected virtual void CleanUp(LayoutGraph a) { }
+    public partial class t5Xb
+    {
+    }
+  }
+}

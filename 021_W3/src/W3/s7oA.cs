@@ -1,0 +1,14 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace W3
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+
+  public enum s7oA
+  {
+    K7ol, W7oY, H7o1, N7o3, q7oE
+  }
+}

@@ -1,0 +1,18 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace zaldaNia.Analysis
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+  using W3;
+  using System;
+  using System.Collections.Generic;
+  using zaldaNia.Algorithms;
+
+  public abstract partial class SubstructureFinder
+  {
+    internal abstract IList<Substructure> FindSubstructures( LayoutGraph graph );
+  }
+}

@@ -1,0 +1,13 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace zaldaNia.Geometry
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+  using W3;
+
+  public partial class Point
+  {
+  }
+}

@@ -1,0 +1,4 @@
+// Namespace that callers import; it holds no types of its own.
+namespace zaldaNia.Graph
+{
+}

@@ -1,0 +1,17 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace zaldaNia.Layout.Organic
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+  using W3;
+  using System.Collections.Generic;
+
+  public abstract partial class SubstructureTool
+  {
+    internal abstract List<Substructure> DetermineSubstructures(LayoutGraph graph);
+    protected internal abstract object GetNodeType(Node node);
+  }
+}

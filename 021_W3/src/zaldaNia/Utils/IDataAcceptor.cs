@@ -1,0 +1,13 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace zaldaNia.Utils
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using W3;
+
+  public partial interface IDataAcceptor<T1, T2, T3, T4>
+  {
+  }
+}
