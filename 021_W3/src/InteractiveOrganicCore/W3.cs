@@ -210,7 +210,7 @@ namespace InteractiveOrganicCore
                     {
                         // Walks the node order backwards so nested groups get their radius updated
                         // before the groups that contain them.
-                        for (zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node> d = owner.nodeOrder.LastCell; d != null; d = d.GetPrevious())
+                        for (zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node> d = owner.nodeOrder.LastCell; d != null; d = d.Previous)
                         {
                             zaldaNia.Layout.Graph.Node e = d.Info;
                             if (c.IsGroupNode(e) && !b.GetNodeState(e).IsFixed())
@@ -300,7 +300,7 @@ namespace InteractiveOrganicCore
                         // The base spacing is the mean of minimum distance and edge length, for
                         // example 20 and 80 give 50.
                         double i = a.GetMinimumDistance() * 0.5 + a.GetEdgeLength() * 0.5;
-                        for (zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node> k = owner.nodeOrder.LastCell; k != null; k = k.GetPrevious())
+                        for (zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node> k = owner.nodeOrder.LastCell; k != null; k = k.Previous)
                         {
                             zaldaNia.Layout.Graph.Node l = k.Info;
                             if (d.IsGroupNode(l) && !b.GetNodeState(l).IsFixed())

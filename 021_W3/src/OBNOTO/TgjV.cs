@@ -1,4 +1,5 @@
 using System;
+using W3;
 
 namespace OBNOTO
 {

@@ -305,7 +305,7 @@ namespace zaldaNia.Layout.Hierarchical
                 // front. Walking the source backwards keeps source order. For target [a,b] and
                 // source [x,y]: y gives [y,a,b], then x gives [x,y,a,b].
                 zaldaNia.Utils.YList<Node> nodes = targetLayer.Nodes;
-                for (zaldaNia.Utils.ListCell<Node> listCell = sourceLayer.Nodes.LastCell; listCell != null; listCell = listCell.Prev)
+                for (zaldaNia.Utils.ListCell<Node> listCell = sourceLayer.Nodes.LastCell; listCell != null; listCell = listCell.Previous)
                 {
                     targetLayer.Add(listCell.Info);
                     zaldaNia.Utils.ListCell<Node> listCell2 = nodes.LastCell;

@@ -115,7 +115,7 @@ namespace W3
                             if (amount > possibleCliqueSize)
                             {
                                 // check per removal one neighbor whether the resulting subgraph is complete
-                                ICursor<Node> ncursor = newly.tR3();
+                                ICursor<Node> ncursor = newly.GetCursor();
                                 while (ncursor.Ok)
                                 {
                                     Node node = ncursor.Current;

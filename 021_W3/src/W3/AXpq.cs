@@ -119,13 +119,13 @@ namespace W3
             bool isIncomingEdge = true;
             #region
 
-            for (ListCell<Node> dataHolderCell = activeNodes.FirstCell; dataHolderCell != null; dataHolderCell = dataHolderCell.nmQ())
+            for (ListCell<Node> dataHolderCell = activeNodes.FirstCell; dataHolderCell != null; dataHolderCell = dataHolderCell.Next)
             {
                 Node dataHolder = dataHolderCell.Info;
                 // The node is finished if it has no unscheduled neighbors
                 bool isFreeEdge = true;
 
-                for (Edge edge = dataHolder.YX3r; edge != null; edge = edge.PXXp)
+                for (Edge edge = dataHolder.YX3r; edge != null; edge = edge.NextLinked)
                 {
                     Node node = edge.Source;
                     if (nodeCells[node.iX30()] == null)
@@ -133,7 +133,7 @@ namespace W3
                         // if the slot of the connected node is NULL
                         isFreeEdge = false;
 
-                        int slack = ranks[dataHolder.iX30()] - ranks[node.iX30()] - minLengths[edge.BXXZ()];
+                        int slack = ranks[dataHolder.iX30()] - ranks[node.iX30()] - minLengths[edge.Index];
                         // Only edges with positive slack count; an unreached neighbour at slack 0
                         // or less is left alone in this round.
                         if (slack > 0)
@@ -159,14 +159,14 @@ namespace W3
                     }
                 }
 
-                for (Edge edge = dataHolder.aX3P; edge != null; edge = edge.tXXh)
+                for (Edge edge = dataHolder.aX3P; edge != null; edge = edge.Next)
                 {
                     Node node = edge.Target;
                     if (nodeCells[node.iX30()] == null)
                     {
                         // if the slot of the connected node is NULL
                         isFreeEdge = false;
-                        int slack = ranks[node.iX30()] - ranks[dataHolder.iX30()] - minLengths[edge.BXXZ()];
+                        int slack = ranks[node.iX30()] - ranks[dataHolder.iX30()] - minLengths[edge.Index];
                         if (slack > 0)
                         {
                             if (slack < maxEdge)
@@ -206,7 +206,7 @@ namespace W3
             int minSlack = isIncomingEdge ? -maxEdge : maxEdge;
             shiftLog.Add(minSlack);
 
-            for (ListCell<Node> dataHolderCell = activeNodes.FirstCell; dataHolderCell != null; dataHolderCell = dataHolderCell.nmQ())
+            for (ListCell<Node> dataHolderCell = activeNodes.FirstCell; dataHolderCell != null; dataHolderCell = dataHolderCell.Next)
             {
                 ranks[dataHolderCell.Info.iX30()] += minSlack;
             }
@@ -233,13 +233,13 @@ namespace W3
                 int nodeIx = node.iX30();
 
                 // for all dataHolders that are connected by leaving edges
-                for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                     Node u = edge.Target;
                     if (nodeCells[u.iX30()] == null)
                     {
                         //  if the slot of the connected dataHolder is NULL
-                        if (ranks[u.iX30()] - ranks[nodeIx] - minLengths[edge.BXXZ()] == 0)
+                        if (ranks[u.iX30()] - ranks[nodeIx] - minLengths[edge.Index] == 0)
                         {
                             // no slack on this edge->schedule dataHolder
                             queue.Rge(u);
@@ -255,13 +255,13 @@ namespace W3
                 }
 
                 // for all dataHolders that are connected by incoming edges
-                for (Edge edge = node.YX3r; edge != null; edge = edge.PXXp)
+                for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
                 {
                     Node u = edge.Source;
                     if (nodeCells[u.iX30()] == null)
                     {
                         // if the slot of the connected dataHolder is NULL
-                        if (ranks[nodeIx] - ranks[u.iX30()] - minLengths[edge.BXXZ()] == 0)
+                        if (ranks[nodeIx] - ranks[u.iX30()] - minLengths[edge.Index] == 0)
                         {
                             // no slack on this edge->schedule dataHolder
                             queue.Rge(u);

@@ -1274,7 +1274,7 @@ namespace W3
 			bool constraintsApplied = edgeTypes == null;
 			if (linfo.rydi == hgxz.ig82)
 			{
-				for (ListCell<Edge> spec = groupEdges.YXNH(linfo.mydY).FirstCell; spec != null; spec = spec.nmQ())
+				for (ListCell<Edge> spec = groupEdges.YXNH(linfo.mydY).FirstCell; spec != null; spec = spec.Next)
 				{
 					Edge edge = spec.Info;
 
@@ -1319,7 +1319,7 @@ namespace W3
 					z += zd * fact;
 				}
 
-				for (ListCell<Edge> spec = groupEdges.jXNK(linfo.mydY).FirstCell; spec != null; spec = spec.nmQ())
+				for (ListCell<Edge> spec = groupEdges.jXNK(linfo.mydY).FirstCell; spec != null; spec = spec.Next)
 				{
 					Edge edge = spec.Info;
 
@@ -1366,7 +1366,7 @@ namespace W3
 				}
 			}
 
-			for (Edge edge = linfo.mydY.YX3r; edge != null; edge = edge.PXXp)
+			for (Edge edge = linfo.mydY.YX3r; edge != null; edge = edge.NextLinked)
 			{
 				int adjidx = edge.Source.iX30();
 				LydL adjInfo = nodeInfos[adjidx];
@@ -1406,31 +1406,31 @@ namespace W3
 				}
 
 				double fact;
-				if (constraintsApplied || edgeTypes[edge.BXXZ()] == 0)
+				if (constraintsApplied || edgeTypes[edge.Index] == 0)
 				{
 					switch (attractionExponent)
 					{
 						case 0:
 							{
-								fact = springDist * edgeAttractionFactors[edge.BXXZ()];
+								fact = springDist * edgeAttractionFactors[edge.Index];
 								break;
 							}
 
 						case 1:
 							{
-								fact = springDist * springDist * edgeAttractionFactors[edge.BXXZ()];
+								fact = springDist * springDist * edgeAttractionFactors[edge.Index];
 								break;
 							}
 
 						case 2:
 							{
-								fact = springDist * springDist * springDist * edgeAttractionFactors[edge.BXXZ()];
+								fact = springDist * springDist * springDist * edgeAttractionFactors[edge.Index];
 								break;
 							}
 
 						default:
 							{
-								fact = Math.Pow(springDist, attractionExponent + 1) * edgeAttractionFactors[edge.BXXZ()];
+								fact = Math.Pow(springDist, attractionExponent + 1) * edgeAttractionFactors[edge.Index];
 								break;
 							}
 					}
@@ -1439,32 +1439,32 @@ namespace W3
 					{
 						case 0:
 							{
-								fact -= (edgeRepulsionFactors[edge.BXXZ()] / springDist);
+								fact -= (edgeRepulsionFactors[edge.Index] / springDist);
 								break;
 							}
 
 						case 1:
 							{
-								fact -= (edgeRepulsionFactors[edge.BXXZ()] / (springDist * springDist));
+								fact -= (edgeRepulsionFactors[edge.Index] / (springDist * springDist));
 								break;
 							}
 
 						case 2:
 							{
-								fact -= (edgeRepulsionFactors[edge.BXXZ()] / (springDist * springDist * springDist));
+								fact -= (edgeRepulsionFactors[edge.Index] / (springDist * springDist * springDist));
 								break;
 							}
 
 						default:
 							{
-								fact -= (edgeRepulsionFactors[edge.BXXZ()] / (Math.Pow(springDist, repulsionExponent + 1)));
+								fact -= (edgeRepulsionFactors[edge.Index] / (Math.Pow(springDist, repulsionExponent + 1)));
 								break;
 							}
 					}
 				}
 				else
 				{
-					switch (edgeTypes[edge.BXXZ()])
+					switch (edgeTypes[edge.Index])
 					{
 						case agRw.GgRv:
 							{
@@ -1485,25 +1485,25 @@ namespace W3
 								{
 									case 0:
 										{
-											fact -= (edgeRepulsionFactors[edge.BXXZ()] / springDist);
+											fact -= (edgeRepulsionFactors[edge.Index] / springDist);
 											break;
 										}
 
 									case 1:
 										{
-											fact -= (edgeRepulsionFactors[edge.BXXZ()] / (springDist * springDist));
+											fact -= (edgeRepulsionFactors[edge.Index] / (springDist * springDist));
 											break;
 										}
 
 									case 2:
 										{
-											fact -= (edgeRepulsionFactors[edge.BXXZ()] / (springDist * springDist * springDist));
+											fact -= (edgeRepulsionFactors[edge.Index] / (springDist * springDist * springDist));
 											break;
 										}
 
 									default:
 										{
-											fact -= (edgeRepulsionFactors[edge.BXXZ()] / (Math.Pow(springDist, repulsionExponent + 1)));
+											fact -= (edgeRepulsionFactors[edge.Index] / (Math.Pow(springDist, repulsionExponent + 1)));
 											break;
 										}
 								}
@@ -1532,7 +1532,7 @@ namespace W3
 				z += (zd * fact);
 			}
 
-			for (Edge edge = linfo.mydY.aX3P; edge != null; edge = edge.tXXh)
+			for (Edge edge = linfo.mydY.aX3P; edge != null; edge = edge.Next)
 			{
 				int adjidx = edge.Target.iX30();
 				LydL adjInfo = nodeInfos[adjidx];
@@ -1570,31 +1570,31 @@ namespace W3
 				}
 
 				double fact;
-				if (constraintsApplied || edgeTypes[edge.BXXZ()] == 0)
+				if (constraintsApplied || edgeTypes[edge.Index] == 0)
 				{
 					switch (attractionExponent)
 					{
 						case 0:
 							{
-								fact = springDist * edgeAttractionFactors[edge.BXXZ()];
+								fact = springDist * edgeAttractionFactors[edge.Index];
 								break;
 							}
 
 						case 1:
 							{
-								fact = springDist * springDist * edgeAttractionFactors[edge.BXXZ()];
+								fact = springDist * springDist * edgeAttractionFactors[edge.Index];
 								break;
 							}
 
 						case 2:
 							{
-								fact = springDist * springDist * springDist * edgeAttractionFactors[edge.BXXZ()];
+								fact = springDist * springDist * springDist * edgeAttractionFactors[edge.Index];
 								break;
 							}
 
 						default:
 							{
-								fact = Math.Pow(springDist, attractionExponent + 1) * edgeAttractionFactors[edge.BXXZ()];
+								fact = Math.Pow(springDist, attractionExponent + 1) * edgeAttractionFactors[edge.Index];
 								break;
 							}
 					}
@@ -1603,32 +1603,32 @@ namespace W3
 					{
 						case 0:
 							{
-								fact -= (edgeRepulsionFactors[edge.BXXZ()] / springDist);
+								fact -= (edgeRepulsionFactors[edge.Index] / springDist);
 								break;
 							}
 
 						case 1:
 							{
-								fact -= (edgeRepulsionFactors[edge.BXXZ()] / (springDist * springDist));
+								fact -= (edgeRepulsionFactors[edge.Index] / (springDist * springDist));
 								break;
 							}
 
 						case 2:
 							{
-								fact -= (edgeRepulsionFactors[edge.BXXZ()] / (springDist * springDist * springDist));
+								fact -= (edgeRepulsionFactors[edge.Index] / (springDist * springDist * springDist));
 								break;
 							}
 
 						default:
 							{
-								fact -= (edgeRepulsionFactors[edge.BXXZ()] / (Math.Pow(springDist, repulsionExponent + 1)));
+								fact -= (edgeRepulsionFactors[edge.Index] / (Math.Pow(springDist, repulsionExponent + 1)));
 								break;
 							}
 					}
 				}
 				else
 				{
-					switch (edgeTypes[edge.BXXZ()])
+					switch (edgeTypes[edge.Index])
 					{
 						case agRw.GgRv:
 							{
@@ -1638,7 +1638,7 @@ namespace W3
 						case agRw.vgRn:
 							{
 								fact = (1 / preferredEdgeLength) * dist;
-								fact -= (edgeRepulsionFactors[edge.BXXZ()] / (springDist * springDist));
+								fact -= (edgeRepulsionFactors[edge.Index] / (springDist * springDist));
 								break;
 							}
 
@@ -1649,25 +1649,25 @@ namespace W3
 								{
 									case 0:
 										{
-											fact -= (edgeRepulsionFactors[edge.BXXZ()] / springDist);
+											fact -= (edgeRepulsionFactors[edge.Index] / springDist);
 											break;
 										}
 
 									case 1:
 										{
-											fact -= (edgeRepulsionFactors[edge.BXXZ()] / (springDist * springDist));
+											fact -= (edgeRepulsionFactors[edge.Index] / (springDist * springDist));
 											break;
 										}
 
 									case 2:
 										{
-											fact -= (edgeRepulsionFactors[edge.BXXZ()] / (springDist * springDist * springDist));
+											fact -= (edgeRepulsionFactors[edge.Index] / (springDist * springDist * springDist));
 											break;
 										}
 
 									default:
 										{
-											fact -= (edgeRepulsionFactors[edge.BXXZ()] / (Math.Pow(springDist, repulsionExponent + 1)));
+											fact -= (edgeRepulsionFactors[edge.Index] / (Math.Pow(springDist, repulsionExponent + 1)));
 											break;
 										}
 								}
@@ -1868,7 +1868,7 @@ namespace W3
 			/* treat children of nodes as if they were children of the respective parent node. */
 			if (linfo.rydi == hgxz.ig82)
 			{
-				for (ListCell<Edge> spec = groupEdges.YXNH(linfo.mydY).FirstCell; spec != null; spec = spec.nmQ())
+				for (ListCell<Edge> spec = groupEdges.YXNH(linfo.mydY).FirstCell; spec != null; spec = spec.Next)
 				{
 					Edge edge = spec.Info;
 
@@ -1913,7 +1913,7 @@ namespace W3
 					z += zd * fact;
 				}
 
-				for (ListCell<Edge> spec = groupEdges.jXNK(linfo.mydY).FirstCell; spec != null; spec = spec.nmQ())
+				for (ListCell<Edge> spec = groupEdges.jXNK(linfo.mydY).FirstCell; spec != null; spec = spec.Next)
 				{
 					Edge edge = spec.Info;
 
@@ -1960,7 +1960,7 @@ namespace W3
 				}
 			}
 
-			for (Edge edge = linfo.mydY.YX3r; edge != null; edge = edge.PXXp)
+			for (Edge edge = linfo.mydY.YX3r; edge != null; edge = edge.NextLinked)
 			{
 				int edgeindex = edge.Index;
 				int adjidx = edge.Source.iX30();
@@ -2104,9 +2104,9 @@ namespace W3
 				z += zd * fact;
 			}
 
-			for (Edge edge = linfo.mydY.aX3P; edge != null; edge = edge.tXXh)
+			for (Edge edge = linfo.mydY.aX3P; edge != null; edge = edge.Next)
 			{
-				int edgeindex = edge.BXXZ();
+				int edgeindex = edge.Index;
 				int adjidx = edge.Target.iX30();
 				LydL adjInfo = nodeInfos[adjidx];
 				double xd, yd, zd;

@@ -99,7 +99,7 @@ namespace W3
 			if (this.root.OutDegree == 1)
 			{
 				Node oldRoot = this.root;
-				this.root = this.root.FirstOutEdge.Target;
+				this.root = this.root.aX3P.Target;
 				this.structureGraph.Remove(oldRoot);
 			}
 			// Depths are assigned from the root, which is depth 0. GetDepth and
@@ -166,7 +166,7 @@ namespace W3
 			{
 				return null;
 			}
-			return treeNode.FirstInEdge.Source;
+			return treeNode.YX3r.Source;
 		}
 
 		internal YList<Node> GetChildren(Node treeNode)
@@ -240,21 +240,21 @@ namespace W3
 				// FirstInEdge is its parent.
 				while (this.tree.GetDepth(node) < this.tree.GetDepth(node2))
 				{
-					node2 = node2.FirstInEdge.Source;
+					node2 = node2.YX3r.Source;
 					this.SecondAncestor = node2;
 				}
 				while (this.tree.GetDepth(node) > this.tree.GetDepth(node2))
 				{
-					node = node.FirstInEdge.Source;
+					node = node.YX3r.Source;
 					this.FirstAncestor = node;
 				}
 				// If one node is an ancestor of the other, this loop never runs, and both ancestor
 				// properties end on that shared node.
 				while (node != node2)
 				{
-					node = node.FirstInEdge.Source;
+					node = node.YX3r.Source;
 					this.FirstAncestor = node;
-					node2 = node2.FirstInEdge.Source;
+					node2 = node2.YX3r.Source;
 					this.SecondAncestor = node2;
 				}
 				this.CommonAncestor = node;

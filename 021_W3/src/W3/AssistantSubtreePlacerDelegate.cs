@@ -154,7 +154,7 @@ namespace W3 {
 			while (outEdge != null && assistants != null && assistants[outEdge.Target]) {
 				{
 					// go to next out edge if the current target is an assistant
-					outEdge = outEdge.tXXh;
+					outEdge = outEdge.Next;
 				}
 				// This check repeats the loop condition after stepping to the next edge; the loop
 				// stops either way when the target is not an assistant.
@@ -307,7 +307,7 @@ namespace W3 {
 								}
 							}
 							{
-								outEdge = outEdge.tXXh;
+								outEdge = outEdge.Next;
 							}
 						}
 						// The edges are sorted before moving because each ChangeEdge changes the
@@ -326,7 +326,7 @@ namespace W3 {
 							while (outEdge != null) {
 								{
 									// write to nextEdge because move outEdge towards the dummy "repairs" most of the outEdges list
-									var nextEdge = outEdge.tXXh;
+									var nextEdge = outEdge.Next;
 									// don't touch assistant edges
 									if (assistants == null || !assistants[outEdge.Target]) {
 										graph.ChangeEdge(outEdge, dummy, outEdge.Target, null, RelativePosition.After, null, RelativePosition.After);
@@ -369,7 +369,7 @@ namespace W3 {
 				var outEdge = dummy.aX3P;
 				while (outEdge != null) {
 					{
-						var nextEdge = outEdge.tXXh;
+						var nextEdge = outEdge.Next;
 						graph.ChangeEdge(outEdge, root, outEdge.Target, null, RelativePosition.After, null, RelativePosition.After);
 						// The dummy's centre is added as a bend, then the dummy edge's bends in
 						// reverse, so each restored edge follows root, dummy edge path, dummy

@@ -129,14 +129,14 @@ namespace W3
 			// The bend's location is appended first, then the out-edge's own source port if it
 			// differs, then its bends. This keeps the merged edge's route identical to the route
 			// through the bend.
-			inEdge.FXXb(location.X, location.Y,
+			inEdge.AddBend(location.X, location.Y,
 			               null, RelativePosition.After);
 			PointD oc = outEdge.SourcePortLocation;
 			if (oc.X != location.X || oc.Y != location.Y) {
-				inEdge.FXXb(oc.X, oc.Y, null, RelativePosition.After);
+				inEdge.AddBend(oc.X, oc.Y, null, RelativePosition.After);
 			}
 			foreach (Bend bend in outEdge.Bends) {
-				inEdge.FXXb(bend.X, bend.Y, null,
+				inEdge.AddBend(bend.X, bend.Y, null,
 				               RelativePosition.After);
 			}
 			// Copied before the edge is redirected, so the merged edge keeps the port offset at

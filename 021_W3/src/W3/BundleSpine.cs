@@ -44,7 +44,7 @@ namespace W3
             // Maps each obstacle to every candidate list cell that contains it, so choosing one
             // candidate can shrink or drop all candidates that overlap it.
             Dictionary<YWxq, IList<ListCell<Candidate>>> cellsByObstacle = new Dictionary<YWxq, IList<ListCell<Candidate>>>();
-            for (ListCell<Candidate> cell = candidates.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<Candidate> cell = candidates.FirstCell; cell != null; cell = cell.Next)
             {
                 Candidate candidate = cell.Info;
                 candidate.UpdateCost();
@@ -212,11 +212,11 @@ namespace W3
                     candidates.Add(current);
                 }
             }
-            for (ListCell<Candidate> cell = candidates.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<Candidate> cell = candidates.FirstCell; cell != null; cell = cell.Next)
             {
                 Candidate candidate = cell.Info;
                 Interval interval = candidate.interval;
-                for (ListCell<Candidate> previousCell = candidates.FirstCell; previousCell != cell; previousCell = previousCell.nmQ())
+                for (ListCell<Candidate> previousCell = candidates.FirstCell; previousCell != cell; previousCell = previousCell.Next)
                 {
                     Candidate previous = previousCell.Info;
                     Interval previousInterval = previous.interval;
@@ -231,7 +231,7 @@ namespace W3
                     {
                         Interval intersection = Interval.CalculateIntersection(interval, previousInterval);
                         bool exists = false;
-                        ListCell<Candidate> nextCell = cell.nmQ();
+                        ListCell<Candidate> nextCell = cell.Next;
                         while (nextCell != null)
                         {
                             Candidate next = nextCell.Info;
@@ -248,7 +248,7 @@ namespace W3
                                 exists = true;
                                 break;
                             }
-                            nextCell = nextCell.nmQ();
+                            nextCell = nextCell.Next;
                         }
                         if (!exists)
                         {
@@ -274,7 +274,7 @@ namespace W3
             // Both lists are walked from the back. An equal interval is merged into the first-list
             // candidate, and an enclosing first-list interval makes the second candidate absorb
             // its obstacles.
-            for (ListCell<Candidate> cell = second.LastCell; cell != null; cell = cell.nmi())
+            for (ListCell<Candidate> cell = second.LastCell; cell != null; cell = cell.Previous)
             {
                 Candidate candidate = cell.Info;
                 Interval interval = candidate.interval;
@@ -309,7 +309,7 @@ namespace W3
                             result.Add(item);
                         }
                     }
-                    otherCell = otherCell.nmi();
+                    otherCell = otherCell.Previous;
                     if (otherCell == null)
                     {
                         result.Add(candidate);
@@ -327,7 +327,7 @@ namespace W3
             // leave the result null.
             double minCost = double.MaxValue;
             ListCell<Candidate> cheapest = null;
-            for (ListCell<Candidate> cell = candidates.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<Candidate> cell = candidates.FirstCell; cell != null; cell = cell.Next)
             {
                 double cost = cell.Info.GetCost();
                 if (cost < minCost)

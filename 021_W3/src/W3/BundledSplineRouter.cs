@@ -94,7 +94,7 @@ namespace W3
 				// bends.
 				for (int j = 1; j < pts.Count - 1; j++) {
 					PointD p = pts[j];
-					currentEdge.FXXb(p.X, p.Y, null, RelativePosition.After);
+					currentEdge.AddBend(p.X, p.Y, null, RelativePosition.After);
 				}
 			}
 		}

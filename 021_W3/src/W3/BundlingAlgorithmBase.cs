@@ -315,7 +315,7 @@ namespace W3
 					for (var i = 1; i < points.Count - 1; i++)
 					{
 						var point = points[i];
-						edge.FXXb(point.X, point.Y, null, RelativePosition.After);
+						edge.AddBend(point.X, point.Y, null, RelativePosition.After);
 					}
 				}
 			}

@@ -202,7 +202,7 @@ namespace W3
             // while iterating.
             if (!Y7L.K7e(disconnected))
             {
-              ICursor<Edge> cursor = edges.tR3();
+              ICursor<Edge> cursor = edges.GetCursor();
               while (cursor.Ok)
               {
                 Edge edge = cursor.Current;
@@ -705,7 +705,7 @@ namespace W3
           Node anchor = insertion.Pop();
           Edge anchorEdge = nodeToEdge[anchor];
           YList<Node> path = edgePaths[anchorEdge];
-          for (ListCell<Node> cell = path.FirstCell; cell != null; cell = cell.nmQ()) {
+          for (ListCell<Node> cell = path.FirstCell; cell != null; cell = cell.Next) {
             if (Object.ReferenceEquals(cell.Info, anchor)) {
               foreach (Node node in insertion) {
                 cell = path.InsertAfter(node, cell);

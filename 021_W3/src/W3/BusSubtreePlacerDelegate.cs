@@ -45,7 +45,7 @@ namespace W3 {
 						var direction = s0N(point);
 						connectorMap[target] = direction;
 						cnt++;
-						e = e.tXXh;
+						e = e.Next;
 					}
 				}
 			} finally {

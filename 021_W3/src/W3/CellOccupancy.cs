@@ -268,7 +268,7 @@ namespace W3
 			// The blocked list is sorted and disjoint, so only the first block that ends after min
 			// matters. The interval fails only if that block covers all of [min, max]. Partial
 			// overlap still leaves room.
-			for (ListCell<Interval> listCell = blocked.FirstCell; listCell != null; listCell = listCell.nmQ())
+			for (ListCell<Interval> listCell = blocked.FirstCell; listCell != null; listCell = listCell.Next)
 			{
 				Interval block = listCell.Info;
 				if (block.Maximum > min)
@@ -395,7 +395,7 @@ namespace W3
 			Interval currentRange = ((current != null) ? current.Info.Range : null);
 			while (currentRange != null && (currentRange.Maximum < max || (currentRange.Maximum == max && currentRange.Minimum <= min)))
 			{
-				current = current.nmQ();
+				current = current.Next;
 				currentRange = ((current != null) ? current.Info.Range : null);
 			}
 			ListCell<SegmentEntry> result;
@@ -422,7 +422,7 @@ namespace W3
 			YList<SegmentEntry> segments = ySide ? verticalSegments : horizontalSegments;
 			if (segments != null)
 			{
-				for (ListCell<SegmentEntry> listCell = segments.FirstCell; listCell != null; listCell = listCell.nmQ())
+				for (ListCell<SegmentEntry> listCell = segments.FirstCell; listCell != null; listCell = listCell.Next)
 				{
 					SegmentEntry entry = listCell.Info;
 					if (minSide)
@@ -515,7 +515,7 @@ namespace W3
 				return;
 			}
 			AssignPositions(segments, snapped, horizontal);
-			for (ListCell<SegmentEntry> listCell = segments.FirstCell; listCell != null; listCell = listCell.nmQ())
+			for (ListCell<SegmentEntry> listCell = segments.FirstCell; listCell != null; listCell = listCell.Next)
 			{
 				SegmentEntry segment = listCell.Info;
 				// A segment is blocked only when its lowest packed position and its highest packed
@@ -538,13 +538,13 @@ namespace W3
 						}
 						if (existing.Maximum <= min)
 						{
-							current = current.nmQ();
+							current = current.Next;
 							continue;
 						}
 						min = Math.Min(min, existing.Minimum);
 						max = Math.Max(max, existing.Maximum);
 						ListCell<Interval> merged = current;
-						current = current.nmQ();
+						current = current.Next;
 						blocked.RemoveCell(merged);
 					}
 					var block = new Interval(min, max);
@@ -569,7 +569,7 @@ namespace W3
 		{
 			var ascending = new W3e<SegmentEntry>(segments.Count);
 			var descending = new W3e<SegmentEntry>(segments.Count);
-			for (ListCell<SegmentEntry> listCell = segments.FirstCell; listCell != null; listCell = listCell.nmQ())
+			for (ListCell<SegmentEntry> listCell = segments.FirstCell; listCell != null; listCell = listCell.Next)
 			{
 				ascending.K3x(listCell.Info);
 				descending.K3x(listCell.Info);
@@ -769,7 +769,7 @@ namespace W3
 				object group = segment.FNi8();
 				if (group != null)
 				{
-					for (ListCell<SegmentEntry> listCell = list.FirstCell; listCell != null; listCell = listCell.nmQ())
+					for (ListCell<SegmentEntry> listCell = list.FirstCell; listCell != null; listCell = listCell.Next)
 					{
 						SegmentEntry entry = listCell.Info;
 						if (entry.Group == group)

@@ -69,7 +69,7 @@ internal sealed class CircleCollectingSequencer : ISequencer
         RadialCircle circle = new RadialCircle(circleIndex);
         result[circleIndex] = circle;
         int position = 0;
-        for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+        for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next)
         {
           Node node = cell.Info;
           HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -108,7 +108,7 @@ internal sealed class CircleCollectingSequencer : ISequencer
   {
     IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
     int count = 0;
-    for (ListCell<Node> cell = layers[0].Nodes.FirstCell; cell != null; cell = cell.nmQ())
+    for (ListCell<Node> cell = layers[0].Nodes.FirstCell; cell != null; cell = cell.Next)
     {
       Node node = cell.Info;
       if (context.GetNodeContext(node).Type == HierarchicalLayoutNodeType.Normal)

@@ -79,7 +79,7 @@ namespace W3
 						double maxXRad = 0.0;
 						for (zaldaNia.Utils.ListCell<iWsU> descCell = nodePlacements[child.iWsF].qWZJ();
 								descCell != null;
-								descCell = descCell.nmQ())
+								descCell = descCell.Next)
 						{
 							iWsU childDesc = descCell.Info;
 							if (childDesc is SubCircleDescriptor)

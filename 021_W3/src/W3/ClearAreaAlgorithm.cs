@@ -1313,7 +1313,7 @@ namespace W3
 				return false;
 			}
 			// Obstacles nearest the center on the first direction's axis are handled first.
-			obstacles.IR1(new ObstacleComparer(center, KPz.YOg(directions[0])));
+			obstacles.Sort(new ObstacleComparer(center, KPz.YOg(directions[0])));
 			bool straightLine = clearAreaLayout.aWCD().g2mL().j2dd() == RoutingStyle.StraightLine;
 			IMapper<Node, PointD> nodeLocations = graph.CreateNodeDataMap<PointD>();
 			IMapper<Edge, YList<PointD>> edgePaths = graph.CreateEdgeDataMap<YList<PointD>>();

@@ -20,12 +20,12 @@ namespace W3
 					zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path = rXAg.rXA5(edge);
 					zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = path.FirstCell;
 					zaldaNia.Geometry.PointD start = cell.Info;
-					cell = cell.nmQ();
+					cell = cell.Next;
 					zaldaNia.Geometry.PointD end = cell.Info;
 					int index = 1;
 					int originalCount = path.Count;
 					CollinearSegment segment = new CollinearSegment(edge, index);
-					cell = cell.nmQ();
+					cell = cell.Next;
 					while (cell != null)
 					{
 						zaldaNia.Geometry.PointD next = cell.Info;
@@ -36,7 +36,7 @@ namespace W3
 							segment.Distances.Add(start.DistanceTo(end));
 							// The removed cell is the one before the current cell, which holds the
 							// bend now swallowed by the segment.
-							path.RemoveCell(cell.nmi());
+							path.RemoveCell(cell.Previous);
 							end = next;
 						}
 						else
@@ -46,7 +46,7 @@ namespace W3
 							start = end;
 							end = next;
 						}
-						cell = cell.nmQ();
+						cell = cell.Next;
 						index++;
 					}
 					// A trailing segment is only kept when it dropped at least one bend.
@@ -70,7 +70,7 @@ namespace W3
 				zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = path.FirstCell;
 				// Steps SegmentIndex cells forward; start ends on the point before the stop cell,
 				// which is the segment end.
-				for (int remaining = segment.SegmentIndex; cell != null && remaining > 0; cell = cell.nmQ(), remaining--)
+				for (int remaining = segment.SegmentIndex; cell != null && remaining > 0; cell = cell.Next, remaining--)
 				{
 					if (remaining == 1)
 					{

@@ -155,7 +155,7 @@ namespace W3
       if (disconnectedNodes != null)
       {
         // Does nothing when the context holds no list under this key.
-        disconnectedNodes.TRX(WXim().tR3());
+        disconnectedNodes.AddAll(WXim().tR3());
       }
     }
 

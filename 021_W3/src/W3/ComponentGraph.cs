@@ -462,7 +462,7 @@ namespace W3
                     // connecting edges up to 2 edges are added.
                     if (edges.Count > 1)
                     {
-                        zaldaNia.Utils.ICursor<Edge> cursor = edges.tR3();
+                        zaldaNia.Utils.ICursor<Edge> cursor = edges.GetCursor();
                         Node articulation = GetComponentNodes(reducedEdge.Target).First;
                         Node previous = cursor.Current.Opposite(articulation);
                         cursor.Next();

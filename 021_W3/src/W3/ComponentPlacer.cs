@@ -1243,7 +1243,7 @@ namespace W3
             OffsetX += dx;
             OffsetY += dy;
             IComparer<SnapCandidate> comparer = new SnapCandidateComparer(placer, gridCenterX, gridCenterY);
-            intersections.IR1(comparer);
+            intersections.Sort(comparer);
             foreach (SnapCandidate intersection in intersections)
             {
               if (comparer.Compare(intersection, candidate) >= 0)
@@ -1383,7 +1383,7 @@ namespace W3
         // The comparer has no reference point here, so it orders only by segment count and then by
         // weight.
         IComparer<SnapCandidate> comparer = new SnapCandidateComparer(placer);
-        candidates.IR1(comparer);
+        candidates.Sort(comparer);
         foreach (SnapCandidate candidate in candidates)
         {
           if (TryOffset(obstacles, candidate.X - gridCenterX, candidate.Y - gridCenterY, restrictions, useBestEffort))

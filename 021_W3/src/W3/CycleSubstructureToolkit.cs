@@ -210,7 +210,7 @@ namespace W3
             // The last edge in the list closes the loop back at the connector, where the
             // connection edge is reattached.
             Edge cutEdge = cycleEdges.Last;
-            ICursor<Edge> cursor = cycleEdges.tR3();
+            ICursor<Edge> cursor = cycleEdges.GetCursor();
             for (int j = 0; j < 4; j++)
             {
                 YList<Edge> list = new YList<Edge>();

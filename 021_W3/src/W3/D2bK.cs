@@ -259,7 +259,7 @@ internal class D2bK : M2Fz, k2hL
                 int size = 1;
                 // Layers are handled deepest first, so a child's subtree size is already stored
                 // when its parent reads it.
-                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                     if (IsTreeEdge(edge, levels))
                     {
@@ -288,12 +288,12 @@ internal class D2bK : M2Fz, k2hL
             {
                 int value = 0;
                 int descendants = 0;
-                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                     if (IsTreeEdge(edge, levels))
                     {
                         descendants += subtreeSizes[edge.Target];
-                        for (zaldaNia.Layout.Graph.Edge other = edge.tXXh; other != null; other = other.tXXh)
+                        for (zaldaNia.Layout.Graph.Edge other = edge.Next; other != null; other = other.Next)
                         {
                             if (IsTreeEdge(other, levels))
                             {

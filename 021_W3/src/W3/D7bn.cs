@@ -545,7 +545,7 @@ namespace W3 {
                                                                 CreateOctilinearPath(layout, placers, edgeInfo, loopType, candidateOffset1, candidateOffset2, support, origin) 
                                                                 : CreateOrthogonalPath(layout, placers, edgeInfo, loopType, candidateOffset1, candidateOffset2, support, origin)) {
                     var bendY = bend.Y - offsetY;
-                    edge.FXXb(bend.X - offsetX, bendY, null, zaldaNia.Layout.RelativePosition.After);
+                    edge.AddBend(bend.X - offsetX, bendY, null, zaldaNia.Layout.RelativePosition.After);
                 }
             }
 

@@ -1670,7 +1670,7 @@ namespace W3 {
         e.nXXc();
         for (int i = 0; i < path.S3H(); i++) {
           PointD cntr = path.G39(i).nXCv;
-          e.FXXb(cntr.X, cntr.Y, null, RelativePosition.After);
+          e.AddBend(cntr.X, cntr.Y, null, RelativePosition.After);
         }
       }
 
@@ -1706,7 +1706,7 @@ namespace W3 {
                         : new PointD(originalEdge.Source.Layout.CenterX, coordinates[dualNode.eXCH]);
           // Inserted before the first bend, so the boundary bend lies between the source and the
           // first cell center.
-          originalEdge.FXXb(coord.X, coord.Y, originalEdge.Bends.First, RelativePosition.Before);
+          originalEdge.AddBend(coord.X, coord.Y, originalEdge.Bends.First, RelativePosition.Before);
         } else if (targetDual == dual.Source) {
           // adjust edge target
           PointD coord = isHorizontal
@@ -1716,7 +1716,7 @@ namespace W3 {
 
           // Appended after the last bend, so the boundary bend lies between the last cell center
           // and the target.
-          originalEdge.FXXb(coord.X, coord.Y, null, RelativePosition.After);
+          originalEdge.AddBend(coord.X, coord.Y, null, RelativePosition.After);
         }
       }
     }

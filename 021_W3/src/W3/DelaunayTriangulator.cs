@@ -192,7 +192,7 @@ namespace W3 {
 
     private static Edge PreviousFaceEdge(Edge edge, IMapper<Edge, Edge> reverseEdges)
     {
-      Edge previous = edge.tXXh;
+      Edge previous = edge.Next;
       if (previous == null)
       {
         previous = edge.Source.aX3P;
@@ -205,7 +205,7 @@ namespace W3 {
       Edge reverse = reverseEdges[edge];
       // When the reverse is the last edge of its source, the walk wraps to the first edge, so the
       // edge order around each node acts as a cycle.
-      return reverse.WXXf ?? reverse.Source.lX39;
+      return reverse.Previous ?? reverse.Source.lX39;
     }
 
     private static bool IsPositiveTurn(gglc p1, gglc p2, gglc p3)

@@ -140,9 +140,9 @@ namespace W3
                     state[0] = 2;
                     return edge;
                 case 1:
-                    return currentEdge.tXXh;
+                    return currentEdge.Next;
                 case 2:
-                    layout::Edge edge2 = currentEdge.tXXh;
+                    layout::Edge edge2 = currentEdge.Next;
                     if (edge2 == null)
                     {
                         edge2 = node.YX3r;
@@ -150,7 +150,7 @@ namespace W3
                     }
                     return edge2;
                 case 3:
-                    return currentEdge.PXXp;
+                    return currentEdge.NextLinked;
                 default:
                     throw new Exception();
             }

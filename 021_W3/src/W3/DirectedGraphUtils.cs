@@ -120,7 +120,7 @@ namespace W3
 					// head of current node, by definition, in topological pos i
 					headNode = topo[i];
 					// for all nodes v with (u, v) in E do
-					for(Edge e=headNode.aX3P; e!=null; e=e.tXXh)
+					for(Edge e=headNode.aX3P; e!=null; e=e.Next)
 					{
 						// look at all adjacent nodes
 						targetNode=e.Target;
@@ -155,7 +155,7 @@ namespace W3
 									// edges from head to target are all caught.
 									if (targetNode.InDegree < headNode.OutDegree)
 									{
-										for(Edge inEdge=targetNode.YX3r; inEdge!=null; inEdge=inEdge.PXXp)
+										for(Edge inEdge=targetNode.YX3r; inEdge!=null; inEdge=inEdge.NextLinked)
 										{
 											// An edge is recorded only once even if several
 											// intermediate positions k prove it transitive.
@@ -168,7 +168,7 @@ namespace W3
 									}
 									else
 									{
-										for(Edge outEdge=headNode.aX3P; outEdge!=null; outEdge=outEdge.tXXh)
+										for(Edge outEdge=headNode.aX3P; outEdge!=null; outEdge=outEdge.Next)
 										{
 											if (ReferenceEquals(outEdge.Target, targetNode) && !(markedTransitiveEdges[outEdge.Index]))
 											{
@@ -185,7 +185,7 @@ namespace W3
 									// => remove edge (i, j)
 									if (targetNode.InDegree < headNode.OutDegree)
 									{
-										for(Edge inEdge = targetNode.YX3r; inEdge!=null; inEdge=inEdge.PXXp)
+										for(Edge inEdge = targetNode.YX3r; inEdge!=null; inEdge=inEdge.NextLinked)
 										{
 											if (ReferenceEquals(inEdge.Source, headNode))
 											{
@@ -199,7 +199,7 @@ namespace W3
 									}
 									else
 									{
-										for(Edge outEdge=headNode.aX3P; outEdge!=null; outEdge=outEdge.tXXh)
+										for(Edge outEdge=headNode.aX3P; outEdge!=null; outEdge=outEdge.Next)
 										{
 											if (ReferenceEquals(outEdge.Target, targetNode))
 											{
@@ -336,7 +336,7 @@ namespace W3
 				ListCell<Node> next;
 				for (; nCell != null; nCell = next)
 				{
-					next = nCell.nmQ();
+					next = nCell.Next;
 					u = nCell.Info;
 					// is there an edge from v to u?
 					if (v.cXEz(u) != null)
@@ -377,7 +377,7 @@ namespace W3
 			}
 			// The list is walked from last to first, so every successor's row is complete before
 			// its predecessors read it.
-			nCursor=topo.tR3();
+			nCursor=topo.GetCursor();
 			nCursor.ToLast();
 			while (nCursor.Ok)
 			{

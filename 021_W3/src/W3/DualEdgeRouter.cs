@@ -228,7 +228,7 @@ namespace W3 {
       zaldaNia.Layout.Graph.Edge primalEdge = null;
       // The path is walked backwards while each item is added at the front, so the result keeps
       // the dual path's order.
-      for (zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> cell = dualPath.LastCell; cell != null; cell = cell.nmi()) {
+      for (zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> cell = dualPath.LastCell; cell != null; cell = cell.Previous) {
         dualEdge = cell.Info;
         primalEdge = dual.n2eE(dualEdge);
         result.AddFirst(primalEdge);
@@ -266,7 +266,7 @@ namespace W3 {
       while (!done && this.CanContinue(this.graphData.GetGraph())) {
         // The list is rebuilt every round because rerouting changes how many segments each edge
         // has. Edges with a single segment have no crossings left to remove.
-        YList<Edge> candidates = new YList<Edge>(edges.tR3());
+        YList<Edge> candidates = new YList<Edge>(edges.GetCursor());
         candidates.RemoveAll(new System.Predicate<Edge>(this.HasSingleSegment));
         if (candidates.Count == 0 || maximumRounds != -1 && rounds >= maximumRounds) {
           break;
@@ -374,7 +374,7 @@ namespace W3 {
         int nodeDistance = dist[nodeIndex];
         // Only out edges are followed, so the search is always directed even if the directed
         // parameter is false.
-        for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.tXXh){
+        for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next){
           zaldaNia.Layout.Graph.Node opposite = edge.Target;
           int oppositeIndex = opposite.Index;
           int newDistance = nodeDistance + length[edge.Index];

@@ -30,7 +30,7 @@ O2Tj=value;
 void ComputeOrder(YList<Node>order){
 // Only nodes touched by a constrained edge take part in the stack phase. Other nodes wait in i2Ti.
 TNSx();S2TD=new YList<Node>();i2Ti=new List<Node>();YList<Node>sources=new YList<Node>();YList<Node>start;foreach(Node node in v2ry.Nodes){if(r2TO[node.Index]&&D2Tr[node.Index]==0){sources.Add(node);}if(!r2TO[node.Index]){i2Ti.Add(node);}}
-if(C2rN){start=ShuffleNodes(sources.tR3());}else{start=sources;}
+if(C2rN){start=ShuffleNodes(sources.GetCursor());}else{start=sources;}
 foreach(Node node in start){S2TD.Push(node);}d2TG=new bool[v2ry.Nodes.Count];o2TQ=new bool[v2ry.Nodes.Count];
 while(order.Count<v2ry.Nodes.Count){
 // A node is only placed once all its unconstrained upward out edges have been handled. Placing it

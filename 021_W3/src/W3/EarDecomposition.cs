@@ -272,7 +272,7 @@ namespace W3
 			if (order.Count < currentGraph.Nodes.Count)
 			{
 				IMapper<Node, ListCell<Node>> cells = currentGraph.CreateNodeDataMap<ListCell<Node>>();
-				for (ListCell<Node> listCell = order.FirstCell; listCell != null; listCell = listCell.nmQ())
+				for (ListCell<Node> listCell = order.FirstCell; listCell != null; listCell = listCell.Next)
 				{
 					Node node = listCell.Info;
 					cells[node] = listCell;

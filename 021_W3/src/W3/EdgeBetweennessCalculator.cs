@@ -36,14 +36,14 @@ namespace W3
             }
             foreach (Node node2 in nodes)
             {
-                for (Edge edge = node2.YX3r; edge != null; edge = edge.PXXp)
+                for (Edge edge = node2.YX3r; edge != null; edge = edge.NextLinked)
                 {
                     if (parent[edge.Source])
                     {
                         values[edge] = random.yEI();
                     }
                 }
-                for (Edge edge2 = node2.aX3P; edge2 != null; edge2 = edge2.tXXh)
+                for (Edge edge2 = node2.aX3P; edge2 != null; edge2 = edge2.Next)
                 {
                     if (parent[edge2.Target])
                     {
@@ -272,14 +272,14 @@ namespace W3
             {
                 if (IsIncluded(node))
                 {
-                    for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                    for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
                     {
                         if (IsIncluded(edge.Opposite(node)))
                         {
                             b[edge] = doubleA;
                         }
                     }
-                    for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.PXXp)
+                    for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked)
                     {
                         if (IsIncluded(edge2.Opposite(node)))
                         {

@@ -253,7 +253,7 @@ namespace W3
         {
             YList<Node> levelNodes = new YList<Node>();
             int index = 0;
-            for (ListCell<Node> cell = nodes.FirstCell; cell != null; cell = cell.nmQ(), index++)
+            for (ListCell<Node> cell = nodes.FirstCell; cell != null; cell = cell.Next, index++)
             {
                 Node node = cell.Info;
                 // A node gets a parent at this level only while it has no link yet in the current

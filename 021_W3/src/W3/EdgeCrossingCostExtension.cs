@@ -126,7 +126,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
         W3e<cWe9.T5G0> crossings = new W3e<cWe9.T5G0>(crossingLanes.Count);
         HashSet<MWf2> visitedSharedLanes = [];
         var dstRequest = Context.CurrentRequest;
-        for (ListCell<EdgeCellInfo> cell = crossingLanes.FirstCell; cell != null; cell = cell.nmQ())
+        for (ListCell<EdgeCellInfo> cell = crossingLanes.FirstCell; cell != null; cell = cell.Next)
         {
           // test crossing interval against this interval.
           EdgeCellInfo crossinglane = cell.Info;

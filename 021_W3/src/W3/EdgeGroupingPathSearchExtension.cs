@@ -481,7 +481,7 @@ namespace W3
                         YList<NWFp> pending = new YList<NWFp>();
                         pending.Add(new NWFp(edgeInfos, 0, routerSettings));
                         while (pending.tRP != 0) {
-                            YList<NWFp> next = pending.oRe(0).QWFF();
+                            YList<NWFp> next = pending.RemoveAt(0).QWFF();
                             if (next.Count > 0) {
                                 pending.Splice(next);
                             }

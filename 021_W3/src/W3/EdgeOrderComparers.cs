@@ -138,7 +138,7 @@ namespace W3 {
             for (var li = 0; li < layers.Count; li++) {
                 var layer = layers[li];
                 int pos = 0;
-                for (var current = layer.Nodes.FirstCell; current != null; current = current.nmQ()) {
+                for (var current = layer.Nodes.FirstCell; current != null; current = current.Next) {
                     Node node = current.Info;
                     int index = node.iX30();
     
@@ -157,8 +157,8 @@ namespace W3 {
                     // positive, which separates it from the unset value 0.
                     int nodeSize = node.Degree + 1;
     
-                    for (Edge adjEdge = node.aX3P; adjEdge != null; adjEdge = adjEdge.tXXh) {
-                        int index2 = adjEdge.BXXZ();
+                    for (Edge adjEdge = node.aX3P; adjEdge != null; adjEdge = adjEdge.Next) {
+                        int index2 = adjEdge.Index;
     
                         // get ports
                         LayoutPortCandidate sourcePort = context.GetEdgeContext(adjEdge).SelectedSourcePortCandidate;
@@ -212,7 +212,7 @@ namespace W3 {
                                 lastY = currentY;
                                 value += nodeSize;
                             }
-                            sourceAdjustments[e.BXXZ()] = value;
+                            sourceAdjustments[e.Index] = value;
                         }
                     }
                     if (onLayerSide.Count > 0) {
@@ -229,7 +229,7 @@ namespace W3 {
                                 lastY = currentY;
                                 value += nodeSize;
                             }
-                            sourceAdjustments[e.BXXZ()] = value;
+                            sourceAdjustments[e.Index] = value;
                         }
                     }
                     if (onTargetSide.Count > 0) {
@@ -246,7 +246,7 @@ namespace W3 {
                                 lastX = currentX;
                                 value += nodeSize;
                             }
-                            sourceAdjustments[e.BXXZ()] = value;
+                            sourceAdjustments[e.Index] = value;
                         }
                     }
     
@@ -256,8 +256,8 @@ namespace W3 {
                     onLayerSide.Clear();
     
                     // determine the sides of the ports to which the target edges should be attached
-                    for (Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.PXXp) {
-                        int index1 = inEdge.BXXZ();
+                    for (Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked) {
+                        int index1 = inEdge.Index;
     
                         // get target ports
                         LayoutPortCandidate targetPort = context.GetEdgeContext(inEdge).SelectedTargetPortCandidate;
@@ -301,7 +301,7 @@ namespace W3 {
                                 lastY = currentY;
                                 value += nodeSize;
                             }
-                            targetAdjustments[e.BXXZ()] = value;
+                            targetAdjustments[e.Index] = value;
                         }
                     }
                     // normal
@@ -317,7 +317,7 @@ namespace W3 {
                                 lastY = currentY;
                                 value += nodeSize;
                             }
-                            targetAdjustments[e.BXXZ()] = value;
+                            targetAdjustments[e.Index] = value;
                         }
                     }
                     // reverse
@@ -333,7 +333,7 @@ namespace W3 {
                                 lastX = currentX;
                                 value += nodeSize;
                             }
-                            targetAdjustments[e.BXXZ()] = value;
+                            targetAdjustments[e.Index] = value;
                         }
                     }
                     // Incremented once per node, so positions are consecutive within each layer.
@@ -472,10 +472,10 @@ namespace W3 {
                     return this.alignmentComparer.Compare(edge, edge2);
                 } else {
                     if (this.layerIndices[source.iX30()] < 0) {
-                        Edge edge3 = edge.tXXh ?? edge.WXXf;
+                        Edge edge3 = edge.Next ?? edge.Previous;
                         Node target = edge3.Target;
                         if (this.layerIndices[source2.iX30()] < 0) {
-                            Edge edge4 = edge2.tXXh ?? edge2.WXXf;
+                            Edge edge4 = edge2.Next ?? edge2.Previous;
                             Node target2 = edge4.Target;
                             var num = this.nodeComparer.Compare(edge.Target, target);
                             var num2 = this.nodeComparer.Compare(edge2.Target, target2);
@@ -516,7 +516,7 @@ namespace W3 {
                         if (this.layerIndices[source2.iX30()] < 0) {
                             // Only the second edge has an unlayered source. Here too only that
                             // edge's direction decides the result.
-                            Node a2 = edge2.tXXh == null ? edge2.WXXf.Target : edge2.tXXh.Target;
+                            Node a2 = edge2.Next == null ? edge2.Previous.Target : edge2.Next.Target;
                             return this.nodeComparer.Compare(edge2.Target, a2);
                         }
                         return this.nodeComparer.Compare(source, source2);
@@ -568,10 +568,10 @@ namespace W3 {
                 Node target = edge.Target;
                 Node target2 = edge2.Target;
                 if (this.layerIndices[target.iX30()] < 0) {
-                    Edge edge3 = edge.PXXp ?? edge.hXXI;
+                    Edge edge3 = edge.NextLinked ?? edge.PreviousLinked;
                     Node source3 = edge3.Source;
                     if (this.layerIndices[target2.iX30()] < 0) {
-                        Edge edge4 = edge2.PXXp ?? edge2.hXXI;
+                        Edge edge4 = edge2.NextLinked ?? edge2.PreviousLinked;
                         Node source4 = edge4.Source;
                         var num = this.nodeComparer.Compare(source, source3);
                         var num2 = this.nodeComparer.Compare(source2, source4);
@@ -605,7 +605,7 @@ namespace W3 {
                 }
                 else {
                     if (this.layerIndices[target2.iX30()] < 0) {
-                        Node a2 = edge2.PXXp == null ? edge2.hXXI.Source : edge2.PXXp.Source;
+                        Node a2 = edge2.NextLinked == null ? edge2.PreviousLinked.Source : edge2.NextLinked.Source;
                         return this.nodeComparer.Compare(source2, a2);
                     }
                     // Both ends have layers: the target position comes first, then the target-end
@@ -628,7 +628,7 @@ namespace W3 {
                     }
                     // The final tie-break on edge index makes the order total and repeatable
                     // between runs.
-                    return H7n.N79(edge.BXXZ(), edge2.BXXZ());
+                    return H7n.N79(edge.Index, edge2.Index);
                 }
             }
         }
@@ -667,10 +667,10 @@ namespace W3 {
                 // This comparer has no shared-node shortcut and no first side step. Its ranking
                 // begins directly with the opposite end.
                 if (this.layerIndices[target.iX30()] < 0) {
-                    Edge edge3 = edge.PXXp ?? edge.hXXI;
+                    Edge edge3 = edge.NextLinked ?? edge.PreviousLinked;
                     Node source3 = edge3.Source;
                     if (this.layerIndices[target2.iX30()] < 0) {
-                        Edge edge4 = edge2.PXXp ?? edge2.hXXI;
+                        Edge edge4 = edge2.NextLinked ?? edge2.PreviousLinked;
                         Node source4 = edge4.Source;
                         var num = this.nodeComparer.Compare(source, source3);
                         var num2 = this.nodeComparer.Compare(source2, source4);
@@ -705,7 +705,7 @@ namespace W3 {
                     }
                 } else {
                     if (this.layerIndices[target2.iX30()] < 0) {
-                        Node a2 = edge2.PXXp == null ? edge2.hXXI.Source : edge2.PXXp.Source;
+                        Node a2 = edge2.NextLinked == null ? edge2.PreviousLinked.Source : edge2.NextLinked.Source;
                         return this.nodeComparer.Compare(source2, a2);
                     }
                     var num5 = this.nodeComparer.Compare(target, target2);
@@ -761,10 +761,10 @@ namespace W3 {
                     return alignmentComparer.Compare(edge, edge2);
                 }
                 if (layerIndices[target.iX30()] < 0) {
-                    Edge edge3 = edge.PXXp ?? edge.hXXI;
+                    Edge edge3 = edge.NextLinked ?? edge.PreviousLinked;
                     Node source = edge3.Source;
                     if (layerIndices[target2.iX30()] < 0) {
-                        Edge edge4 = edge2.PXXp ?? edge2.hXXI;
+                        Edge edge4 = edge2.NextLinked ?? edge2.PreviousLinked;
                         Node source2 = edge4.Source;
                         int num = nodeComparer.Compare(edge.Source, source);
                         int num2 = nodeComparer.Compare(edge2.Source, source2);
@@ -795,7 +795,7 @@ namespace W3 {
                     return nodeComparer.Compare(source, edge.Source);
                 } else {
                     if (layerIndices[target2.iX30()] < 0) {
-                        Node a2 = edge2.PXXp == null ? edge2.hXXI.Source : edge2.PXXp.Source;
+                        Node a2 = edge2.NextLinked == null ? edge2.PreviousLinked.Source : edge2.NextLinked.Source;
                         return nodeComparer.Compare(edge2.Source, a2);
                     }
                     return nodeComparer.Compare(target, target2);
@@ -850,10 +850,10 @@ namespace W3 {
                 // Unlayered sources are replaced by the target of the neighbouring out-edge, with
                 // WXXf used when tXXh is null.
                 if (this.layerIndices[source.iX30()] < 0) {
-                    Edge edge3 = edge.tXXh ?? edge.WXXf;
+                    Edge edge3 = edge.Next ?? edge.Previous;
                     Node target3 = edge3.Target;
                     if (this.layerIndices[source2.iX30()] < 0) {
-                        Edge edge4 = edge2.tXXh ?? edge2.WXXf;
+                        Edge edge4 = edge2.Next ?? edge2.Previous;
                         Node target4 = edge4.Target;
                         var num = this.nodeComparer.Compare(target, target3);
                         var num2 = this.nodeComparer.Compare(target2, target4);
@@ -887,7 +887,7 @@ namespace W3 {
                 }
                 else {
                     if (this.layerIndices[source2.iX30()] < 0) {
-                        Node a2 = edge2.tXXh == null ? edge2.WXXf.Target : edge2.tXXh.Target;
+                        Node a2 = edge2.Next == null ? edge2.Previous.Target : edge2.Next.Target;
                         return this.nodeComparer.Compare(edge2.Target, a2);
                     }
                     var num5 = this.nodeComparer.Compare(source, source2);
@@ -907,7 +907,7 @@ namespace W3 {
                         return source7;
                     }
                     // Ties are broken by edge index, as in SourceContextComparer.
-                    return H7n.N79(edge.BXXZ(), edge2.BXXZ());
+                    return H7n.N79(edge.Index, edge2.Index);
                 }
             }
         }
@@ -946,10 +946,10 @@ namespace W3 {
                 // This mirrors SourceOrderComparer and ends in 0 when no key separates the two
                 // edges.
                 if (this.layerIndices[source.iX30()] < 0) {
-                    Edge edge3 = edge.tXXh ?? edge.WXXf;
+                    Edge edge3 = edge.Next ?? edge.Previous;
                     Node target3 = edge3.Target;
                     if (this.layerIndices[source2.iX30()] < 0) {
-                        Edge edge4 = edge2.tXXh ?? edge2.WXXf;
+                        Edge edge4 = edge2.Next ?? edge2.Previous;
                         Node target4 = edge4.Target;
                         var num = this.nodeComparer.Compare(target, target3);
                         var num2 = this.nodeComparer.Compare(target2, target4);
@@ -983,7 +983,7 @@ namespace W3 {
                 }
                 else {
                     if (this.layerIndices[source2.iX30()] < 0) {
-                        Node a2 = edge2.tXXh == null ? edge2.WXXf.Target : edge2.tXXh.Target;
+                        Node a2 = edge2.Next == null ? edge2.Previous.Target : edge2.Next.Target;
                         return this.nodeComparer.Compare(edge2.Target, a2);
                     }
                     var num5 = this.nodeComparer.Compare(source, source2);
@@ -1029,8 +1029,8 @@ namespace W3 {
                 sides = sideByEdge;
             }
             public int Compare(Edge first, Edge second) {
-                sbyte num = sides[first.BXXZ()];
-                sbyte num2 = sides[second.BXXZ()];
+                sbyte num = sides[first.Index];
+                sbyte num2 = sides[second.Index];
                 if (num == -2 || num2 == -2) {
                     return 0;
                 }
@@ -1046,8 +1046,8 @@ namespace W3 {
                 sides = sideByEdge;
             }
             public int Compare(Edge first, Edge second) {
-                sbyte num = sides[first.BXXZ()];
-                sbyte num2 = sides[second.BXXZ()];
+                sbyte num = sides[first.Index];
+                sbyte num2 = sides[second.Index];
                 if (num == -2) {
                     if (num2 == -2) {
                         return 0;
@@ -1071,8 +1071,8 @@ namespace W3 {
                 sides = sideByEdge;
             }
             public int Compare(Edge first, Edge second) {
-                sbyte num = sides[first.BXXZ()];
-                sbyte num2 = sides[second.BXXZ()];
+                sbyte num = sides[first.Index];
+                sbyte num2 = sides[second.Index];
                 if (num == -2) {
                     if (num2 == -2) {
                         return 0;
@@ -1097,8 +1097,8 @@ namespace W3 {
                 sides = sideByEdge;
             }
             public int Compare(Edge first, Edge second) {
-                sbyte num = sides[first.BXXZ()];
-                sbyte num2 = sides[second.BXXZ()];
+                sbyte num = sides[first.Index];
+                sbyte num2 = sides[second.Index];
                 if (num == -2) {
                     if (num2 == -2) {
                         return 0;
@@ -1123,8 +1123,8 @@ namespace W3 {
                 adjustments = adjustmentByEdge;
             }
             public int Compare(Edge first, Edge second) {
-                int num = adjustments[first.BXXZ()];
-                int num2 = adjustments[second.BXXZ()];
+                int num = adjustments[first.Index];
+                int num2 = adjustments[second.Index];
                 if (num <= 0 || num2 <= 0) {
                     return 0;
                 }
@@ -1140,8 +1140,8 @@ namespace W3 {
                 adjustments = adjustmentByEdge;
             }
             public int Compare(Edge first, Edge second) {
-                int num = adjustments[first.BXXZ()];
-                int num2 = adjustments[second.BXXZ()];
+                int num = adjustments[first.Index];
+                int num2 = adjustments[second.Index];
                 if (num <= 0) {
                     if (num2 <= 0) {
                         return 0;
@@ -1165,8 +1165,8 @@ namespace W3 {
                 adjustments = adjustmentByEdge;
             }
             public int Compare(Edge first, Edge second) {
-                int num = adjustments[first.BXXZ()];
-                int num2 = adjustments[second.BXXZ()];
+                int num = adjustments[first.Index];
+                int num2 = adjustments[second.Index];
                 if (num <= 0) {
                     if (num2 <= 0) {
                         return 0;
@@ -1259,9 +1259,9 @@ namespace W3 {
                 for (var li = 0; li < layers.Count; li++) {
                     var layer = layers[li];
                     var pos = 0;
-                    for (var current = layer.Nodes.FirstCell; current != null; current = current.nmQ()) {
+                    for (var current = layer.Nodes.FirstCell; current != null; current = current.Next) {
                         var node = current.Info;
-                        for (var edge = node.aX3P; edge != null; edge = edge.tXXh) {
+                        for (var edge = node.aX3P; edge != null; edge = edge.Next) {
                             var port = context.GetEdgeContext(edge).SelectedSourcePortCandidate;
                             float num;
                             PointD point3 = edge.SourcePortOffset;
@@ -1277,14 +1277,14 @@ namespace W3 {
                             } else {
                                 num = (float)(point3.X / 10000.0);
                             }
-                            this.keys[edge.BXXZ()] = pos + num;
+                            this.keys[edge.Index] = pos + num;
                         }
                         pos++;
                     }
                 }
             }
             public int Compare(Edge first, Edge second) {
-                return H7n.q7c(this.keys[first.BXXZ()], this.keys[second.BXXZ()]);
+                return H7n.q7c(this.keys[first.Index], this.keys[second.Index]);
             }
         }
     
@@ -1345,9 +1345,9 @@ namespace W3 {
                 for (var li = 0; li < layers.Count; li++) {
                     var layer = layers[li];
                     var pos = 0;
-                    for (var current = layer.Nodes.FirstCell; current != null; current = current.nmQ()) {
+                    for (var current = layer.Nodes.FirstCell; current != null; current = current.Next) {
                         var node = current.Info;
-                        for (var inEdge = node.YX3r; inEdge != null; inEdge = inEdge.PXXp) {
+                        for (var inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked) {
                             LayoutPortCandidate port = context.GetEdgeContext(inEdge).SelectedTargetPortCandidate;
                             float num;
                             PointD point3 = inEdge.TargetPortOffset;
@@ -1358,14 +1358,14 @@ namespace W3 {
                             } else {
                                 num = (float)(point3.X / 10000.0);
                             }
-                            this.keys[inEdge.BXXZ()] = pos + num;
+                            this.keys[inEdge.Index] = pos + num;
                         }
                         pos++;
                     }
                 }
             }
             public int Compare(Edge first, Edge second) {
-                return H7n.q7c(this.keys[first.BXXZ()], this.keys[second.BXXZ()]);
+                return H7n.q7c(this.keys[first.Index], this.keys[second.Index]);
             }
         }
     

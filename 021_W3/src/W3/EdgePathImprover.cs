@@ -283,7 +283,7 @@ namespace W3 {
 				PointD first = points.First;
 				PointD start = path[0];
 				if (!(PointD.Distance(start, first) < routingData.TWNB) && (checker.eWye(edge, layoutGraph, path, true) || !RWyu.OWyP(edge.Source.Layout.Bounds, first))) {
-					points.oRe(0);
+					points.RemoveAt(0);
 					points.AddFirst(start);
 				}
 			}
@@ -455,12 +455,12 @@ namespace W3 {
 				return;
 			}
 			ListCell<PointD> previous = points.FirstCell;
-			ListCell<PointD> current = previous.nmQ();
-			ListCell<PointD> next = current.nmQ();
+			ListCell<PointD> current = previous.Next;
+			ListCell<PointD> next = current.Next;
 			// Previous only advances past kept points, so each test compares against the last
 			// point that was kept.
 			while (next != null) {
-				ListCell<PointD> afterNext = next.nmQ();
+				ListCell<PointD> afterNext = next.Next;
 				if (IsRedundant(previous.Info, current.Info, next.Info)) {
 					points.RemoveCell(current);
 				} else {

@@ -75,7 +75,7 @@ internal sealed class EdgeRepulsionForce : ygUt
             // zero.
             double sourceDistance = Math.Max(Math.Sqrt(dx * dx + dy * dy + dz * dz), 0.001);
             double inverseSourceDistance = 1.0 / sourceDistance;
-            for (zaldaNia.Layout.Graph.Edge edge = other.aX3P; edge != null; edge = edge.tXXh)
+            for (zaldaNia.Layout.Graph.Edge edge = other.aX3P; edge != null; edge = edge.Next)
             {
                 // Edges that end at the node itself are skipped.
                 if (current == edge.Target)

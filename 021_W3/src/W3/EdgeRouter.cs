@@ -1143,7 +1143,7 @@ namespace W3 {
 			}
 
 			// Transform the path back into the original orientation
-			for(var pc = path.FirstCell; pc!=null; pc = pc.nmQ()) {
+			for(var pc = path.FirstCell; pc!=null; pc = pc.Next) {
 				var temp = pc.Info;
 				pc.Info = new PointD(temp.X*transfPoints[0] + temp.Y*transfPoints[1],
 					temp.X*transfPoints[2] + temp.Y*transfPoints[3]);
@@ -1577,7 +1577,7 @@ namespace W3 {
 
 		private static bool IsOnRail(YList<PointD> path, LayoutPortCandidate spc, bool first) {
 			var sourceEnd = first ? path.First : path.Last;
-			var sourceSecond = first ? path.FirstCell.nmQ().Info : path.LastCell.nmi().Info;
+			var sourceSecond = first ? path.FirstCell.Next.Info : path.LastCell.Previous.Info;
 
 			// Ends closer than 0.001 count as equal. An end segment running along its port's side
 			// means the path leaves or enters parallel to the box edge.

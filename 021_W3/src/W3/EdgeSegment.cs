@@ -77,11 +77,11 @@ namespace W3
             {
                 // When the segment starts at the source point, the new bend is inserted before the
                 // first bend. Otherwise it goes after the start bend.
-                newBend = rV.Owner.FXXb(xRelative, yRelative, rV.Owner.Bends.First, RelativePosition.Before);
+                newBend = rV.Owner.AddBend(xRelative, yRelative, rV.Owner.Bends.First, RelativePosition.Before);
             }
             else
             {
-                newBend = rV.Owner.FXXb(xRelative, yRelative, rV.bend, RelativePosition.After);
+                newBend = rV.Owner.AddBend(xRelative, yRelative, rV.bend, RelativePosition.After);
             }
 
             // After the split, this instance covers the part from the new bend to the unchanged

@@ -573,9 +573,9 @@ namespace W3
 			PointD targetCenter = edge.Target.Layout.Center;
 			PointD targetArcPoint = GetArcPoint(targetCenter, radiusOffset, !forward, targetAngle);
 			edge.nXXc();
-			edge.FXXb(sourceArcPoint.X, sourceArcPoint.Y, null, RelativePosition.After);
+			edge.AddBend(sourceArcPoint.X, sourceArcPoint.Y, null, RelativePosition.After);
 			AddArcBends(curveOffset, sourceArcPoint, targetArcPoint, edge, forward);
-			edge.FXXb(targetArcPoint.X, targetArcPoint.Y, null, RelativePosition.After);
+			edge.AddBend(targetArcPoint.X, targetArcPoint.Y, null, RelativePosition.After);
 			// Without a curve length, the edge keeps sharp corners at both arc ends.
 			if (!(curveOffset > 0.0))
 			{
@@ -594,7 +594,7 @@ namespace W3
 			while (sourceCurve.Count != 0)
 			{
 				PointD point = sourceCurve.PopLast();
-				edge.FXXb(point.X, point.Y, fiddleControlPoint, RelativePosition.After);
+				edge.AddBend(point.X, point.Y, fiddleControlPoint, RelativePosition.After);
 			}
 			edge.UXX9(edge.Bends.Last);
 			PointD lastLocation = edge.Bends.Last.Location;
@@ -602,12 +602,12 @@ namespace W3
 			targetDirection.mXwV();
 			targetDirection.BXwZ(curveOffset);
 			PointD targetCurveEnd = FXwh.RXwI(targetArcPoint, targetDirection);
-			Bend endBend = edge.FXXb(targetCurveEnd.X, targetCurveEnd.Y, null, RelativePosition.After);
+			Bend endBend = edge.AddBend(targetCurveEnd.X, targetCurveEnd.Y, null, RelativePosition.After);
 			YList<PointD> targetCurve = CreateCurvePoints(lastLocation, targetArcPoint, targetCurveEnd);
 			while (targetCurve.Count != 0)
 			{
 				PointD point2 = targetCurve.Pop();
-				edge.FXXb(point2.X, point2.Y, endBend, RelativePosition.Before);
+				edge.AddBend(point2.X, point2.Y, endBend, RelativePosition.Before);
 			}
 		}
 
@@ -649,7 +649,7 @@ namespace W3
 						continue;
 					}
 				}
-				edge.FXXb(point.X, point.Y, null, RelativePosition.After);
+				edge.AddBend(point.X, point.Y, null, RelativePosition.After);
 			}
 		}
 

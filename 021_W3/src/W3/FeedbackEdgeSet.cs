@@ -56,7 +56,7 @@ namespace W3
                 double sum = 0.0;
                 // Self-loops are skipped in both sums so they never add to a node's in or out
                 // cost. They are marked separately below.
-                for (data::Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                for (data::Edge edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                     if (edge.Target != node)
                     {
@@ -65,7 +65,7 @@ namespace W3
                 }
                 outCosts[node.Index] = sum;
                 sum = 0.0;
-                for (data::Edge edge = node.YX3r; edge != null; edge = edge.PXXp)
+                for (data::Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
                 {
                     if (edge.Source != node)
                     {
@@ -432,7 +432,7 @@ namespace W3
                         cycleFound = true;
                         Cancel();
                         int count = path.Count;
-                        util::ICursor<data::Edge> cursor = path.tR3();
+                        util::ICursor<data::Edge> cursor = path.GetCursor();
                         cursor.ToLast();
                         while (cursor.Ok)
                         {

@@ -825,7 +825,7 @@ namespace W3
                         // with AddFirst keeps the stored points in their original order at the
                         // front of the path.
                         path.Pop();
-                        for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = sourcePoints.LastCell; cell != null; cell = cell.nmi())
+                        for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = sourcePoints.LastCell; cell != null; cell = cell.Previous)
                         {
                             zaldaNia.Geometry.PointD offset = cell.Info;
                             path.AddFirst(new zaldaNia.Geometry.PointD(edge.Source.Layout.X + offset.X, edge.Source.Layout.Y + offset.Y));
@@ -836,7 +836,7 @@ namespace W3
                         // PopLast drops the current last point before the target-side points are
                         // appended.
                         path.PopLast();
-                        for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = targetPoints.LastCell; cell != null; cell = cell.nmi())
+                        for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = targetPoints.LastCell; cell != null; cell = cell.Previous)
                         {
                             zaldaNia.Geometry.PointD offset = cell.Info;
                             path.Add(new zaldaNia.Geometry.PointD(edge.Target.Layout.X + offset.X, edge.Target.Layout.Y + offset.Y));
@@ -869,9 +869,9 @@ namespace W3
             }
             zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> firstCell = points.FirstCell;
             zaldaNia.Geometry.PointD previous = firstCell.Info;
-            zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> middleCell = firstCell.nmQ();
+            zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> middleCell = firstCell.Next;
             zaldaNia.Geometry.PointD middle = middleCell.Info;
-            for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = middleCell.nmQ(); cell != null; cell = cell.nmQ())
+            for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = middleCell.Next; cell != null; cell = cell.Next)
             {
                 zaldaNia.Geometry.PointD point = cell.Info;
                 // The tolerance of 2 is passed to the collinearity test. When the middle point is

@@ -351,12 +351,12 @@ namespace W3
 				int position = 0;
 				// Out-edges are listed first, then in-edges, so incidentEdges[v] holds all Degree
 				// edges of v.
-				for (Edge edge = current5.aX3P; edge != null; edge = edge.tXXh)
+				for (Edge edge = current5.aX3P; edge != null; edge = edge.Next)
 				{
 					incidentEdges[nodeIndex][position] = edge.Index;
 					position++;
 				}
-				for (Edge edge = current5.YX3r; edge != null; edge = edge.PXXp)
+				for (Edge edge = current5.YX3r; edge != null; edge = edge.NextLinked)
 				{
 					incidentEdges[nodeIndex][position] = edge.Index;
 					position++;
@@ -651,7 +651,7 @@ namespace W3
 					// inherits that same shift through shifts[child].
 					if (current == reattachedIndex)
 					{
-						int edgeIndex = parents[reattachedIndex].BXXZ();
+						int edgeIndex = parents[reattachedIndex].Index;
 						int source = sourceArray[edgeIndex];
 						int target = targetArray[edgeIndex];
 						shift = ((source == reattachedIndex) ? (-lengths[edgeIndex] - rankArray[source] + rankArray[target]) : (lengths[edgeIndex] + rankArray[source] - rankArray[target]));

@@ -121,7 +121,7 @@ namespace W3
                 var layerNode = constraintGraph.CreateNode();
                 layerNodes[layerIndex] = layerNode;
                 var inDegreeSum = 0;
-                for (var cell = layers[layerIndex].Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                for (var cell = layers[layerIndex].Nodes.FirstCell; cell != null; cell = cell.Next)
                 {
                     var node = cell.Info;
                     inDegreeSum += node.InDegree;

@@ -81,7 +81,7 @@ namespace W3 {
       compNum![startNode] = curComponentIndex;
       while (!todo.Empty) {
         Node node = todo.hgJ();
-        for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh) {
+        for (Edge edge = node.aX3P; edge != null; edge = edge.Next) {
           Node target2 = edge.Target;
           if (compNum![target2] == -1) {
             compNum![target2] = curComponentIndex;
@@ -89,7 +89,7 @@ namespace W3 {
           }
         }
 
-        for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.PXXp) {
+        for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked) {
           Node source = edge2.Source;
           if (compNum![source] == -1) {
             compNum![source] = curComponentIndex;
@@ -228,7 +228,7 @@ namespace W3 {
           return false;
         }
 
-        for (Edge edge = node.YX3r; edge != null; edge = edge.PXXp) {
+        for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked) {
           if (!edge!.SelfLoop) {
             return false;
           }
@@ -239,7 +239,7 @@ namespace W3 {
           return false;
         }
 
-        for (Edge edge2 = node.aX3P; edge2 != null; edge2 = edge2.tXXh) {
+        for (Edge edge2 = node.aX3P; edge2 != null; edge2 = edge2.Next) {
           if (!edge2!.SelfLoop) {
             return false;
           }
@@ -279,7 +279,7 @@ namespace W3 {
           current = new YList<Node>();
           foreach (Node item2 in level) {
             if (successorLevels >= 0) {
-              for (Edge edge = item2!.aX3P; edge != null; edge = edge.tXXh) {
+              for (Edge edge = item2!.aX3P; edge != null; edge = edge.Next) {
                 Node target = edge.Target;
                 if (!visited![target]) {
                   visited![target] = true;
@@ -289,7 +289,7 @@ namespace W3 {
             }
 
             if (successorLevels <= 0) {
-              for (Edge edge2 = item2.YX3r; edge2 != null; edge2 = edge2.PXXp) {
+              for (Edge edge2 = item2.YX3r; edge2 != null; edge2 = edge2.NextLinked) {
                 Node source = edge2.Source;
                 if (!visited![source]) {
                   visited![source] = true;
@@ -390,7 +390,7 @@ namespace W3 {
               edge = (iter[index2] = node2.aX3P);
             }
             else {
-              edge = iter[index2]!.tXXh;
+              edge = iter[index2]!.Next;
               iter[index2] = edge;
             }
 

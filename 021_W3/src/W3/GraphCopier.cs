@@ -175,7 +175,7 @@ namespace W3 {
                 newEdge.TargetPortOffset = originalEdge.TargetPortOffset;
                 foreach (Bend bend in originalEdge.Bends)
                 {
-                    newEdge.FXXb(bend.X, bend.Y, null, RelativePosition.After);
+                    newEdge.AddBend(bend.X, bend.Y, null, RelativePosition.After);
                 }
                 this.CopyEdgeLabels(graph3, originalEdge, layoutGraph, newEdge);
                 return newEdge;

@@ -396,7 +396,7 @@ namespace W3
 
     private void RemoveResolvedOverlaps(YList<iylm> overlaps, double minimumNodeLayerDistance)
     {
-      for (ICursor<iylm> cursor = overlaps.tR3(); cursor.Ok; cursor.Next())
+      for (ICursor<iylm> cursor = overlaps.GetCursor(); cursor.Ok; cursor.Next())
       {
         // Pairs that still overlap are kept; resolved pairs are removed, so an empty list ends the
         // growth loop.
@@ -544,7 +544,7 @@ namespace W3
         ListCell<Node> cell2;
         for (ListCell<Node> cell = remaining.FirstCell; cell != null; cell = cell2)
         {
-          cell2 = cell.nmQ();
+          cell2 = cell.Next;
           Node node = cell.Info;
 
           YList<Node> list = new YList<Node>();

@@ -126,8 +126,8 @@ namespace W3
                     continue;
                 }
                 // Bend node
-                var ie = node.FirstInEdge; // In-Edge
-                var oe = node.FirstOutEdge; // Out-Edge
+                var ie = node.YX3r; // In-Edge
+                var oe = node.aX3P; // Out-Edge
                 var oldSize = new SizeD(node.Layout.Width, node.Layout.Height);
                 // The in-edge target port offset is taken as the bend node's port position, and
                 // the out-edge source is aligned with it.
@@ -191,8 +191,8 @@ namespace W3
 
                 // Revert
                 var po = oldPortOffset[node];
-                var ie = node.FirstInEdge;
-                var oe = node.FirstOutEdge;
+                var ie = node.YX3r;
+                var oe = node.aX3P;
                 var oldSize = oldSizes[node];
                 node.Layout.SetSize(oldSize.Width, oldSize.Height);
                 oe.SourcePortOffset = new PointD(po.X, oe.SourcePortOffset.Y);

@@ -51,13 +51,13 @@ namespace W3
                 {
                     orderRestorer.NodeOrder[node] = node.Index;
                     int position = 0;
-                    for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                    for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
                     {
                         orderRestorer.OutEdgeOrder[edge] = position;
                         position++;
                     }
                     position = 0;
-                    for (Edge edge = node.YX3r; edge != null; edge = edge.PXXp)
+                    for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
                     {
                         orderRestorer.InEdgeOrder[edge] = position;
                         position++;

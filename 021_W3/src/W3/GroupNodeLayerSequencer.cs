@@ -160,7 +160,7 @@ namespace W3
             coreSequencer.SequenceNodeLayers(graph, layoutContext);
             // Undo runs in reverse order so that replaced edges and inserted layers are reverted
             // before the group nodes they depend on are removed.
-            for (ListCell<IRestorable> cell = undoList.LastCell; cell != null; cell = cell.nmi())
+            for (ListCell<IRestorable> cell = undoList.LastCell; cell != null; cell = cell.Previous)
             {
                 cell.Info.Restore(graph, layoutContext);
             }

@@ -438,7 +438,7 @@ namespace W3
 				HierarchicalLayoutLayer layer = layers[i];
 				if (layer.Type != HierarchicalLayoutLayerType.SourceGroupNodes && layer.Type != HierarchicalLayoutLayerType.TargetGroupNodes)
 				{
-					for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+					for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next)
 					{
 						Node node = cell.Info;
 						HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -997,7 +997,7 @@ namespace W3
 				{
 					Node node = cell.Info;
 					positions[node.Index] = (float)position;
-					cell = cell.nmQ();
+					cell = cell.Next;
 					position++;
 				}
 				this.rootGroup.z71S(j, positions, this.GetNodeFilter(), context, true);
@@ -1095,7 +1095,7 @@ namespace W3
 			{
 				Node node = cell.Info;
 				positions[node.Index] = position;
-				cell = cell.nmQ();
+				cell = cell.Next;
 				position++;
 			}
 		}
@@ -1206,7 +1206,7 @@ namespace W3
 						}
 						lastEnd[groupNode] = node;
 					}
-					cell = cell.nmQ();
+					cell = cell.Next;
 				}
 			}
 		}
@@ -1252,7 +1252,7 @@ namespace W3
 					{
 						nodes.RemoveCell(cell);
 					}
-					cell = cell.nmQ();
+					cell = cell.Next;
 				}
 				layer.SetNodeOrder(nodes);
 			}
@@ -1447,7 +1447,7 @@ namespace W3
 				return;
 			}
 			BorderLine borderLine = borders.m7iF();
-			for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+			for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next)
 			{
 				Node node = cell.Info;
 				HierarchicalLayoutNodeContext nodeContext = this.context.GetNodeContext(node);
@@ -2204,7 +2204,7 @@ namespace W3
 
 		private Node FindBorderNode(Node groupNode, YList<object> groupLayer, HierarchicalLayoutContext context, HierarchicalLayoutNodeType type)
 		{
-			for (ListCell<object> cell = groupLayer.FirstCell; cell != null; cell = cell.nmQ())
+			for (ListCell<object> cell = groupLayer.FirstCell; cell != null; cell = cell.Next)
 			{
 				if (cell.Info is Node)
 				{
@@ -2360,7 +2360,7 @@ namespace W3
 			{
 				HierarchicalLayoutLayer layer = layers[i];
 				bool removed = false;
-				for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+				for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next)
 				{
 					Node node = cell.Info;
 					HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -2403,7 +2403,7 @@ namespace W3
 								}
 							}
 						}
-						for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.nmQ())
+						for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.Next)
 						{
 							Edge sameLayerEdge = edgeCell.Info;
 							bool left = this.HasLeftPort(node, sameLayerEdge, context);
@@ -2507,7 +2507,7 @@ namespace W3
 				HierarchicalLayoutLayer layer = layers[i];
 				YList<object> groupLayer = null;
 				bool removed = false;
-				for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+				for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next)
 				{
 					Node node = cell.Info;
 					HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -2546,7 +2546,7 @@ namespace W3
 					Node endNode = (Node)groupLayer.Last;
 					HierarchicalLayoutNodeContext beginContext = context.GetNodeContext(beginNode);
 					HierarchicalLayoutNodeContext endContext = context.GetNodeContext(endNode);
-					for (; edgeCell != null; edgeCell = edgeCell.nmQ())
+					for (; edgeCell != null; edgeCell = edgeCell.Next)
 					{
 						edge = edgeCell.Info;
 						Node opposite = edge.Opposite(node);
@@ -2601,7 +2601,7 @@ namespace W3
 				if (removed)
 				{
 					layer.SetNodeOrder(layer.Nodes);
-					for (ListCell<object> cell = groupLayer.FirstCell; cell != null; cell = cell.nmQ())
+					for (ListCell<object> cell = groupLayer.FirstCell; cell != null; cell = cell.Next)
 					{
 						// Nodes already removed from the graph have a null Graph and are purged
 						// from the group layer as well.
@@ -2797,7 +2797,7 @@ namespace W3
 					{
 						nodeContext.Position = position;
 					}
-					cell = cell.nmQ();
+					cell = cell.Next;
 					position++;
 				}
 			}
@@ -2812,7 +2812,7 @@ namespace W3
 			// A copy of the path is taken first because clipping can consume every point. If fewer
 			// than two points survive, the original path is restored so the edge keeps a usable
 			// route.
-			YList<PointD> copy = new YList<PointD>(path.tR3());
+			YList<PointD> copy = new YList<PointD>(path.GetCursor());
 			if (clipStart)
 			{
 				PointD? inside = null;
@@ -2946,7 +2946,7 @@ namespace W3
 					// and end node join the innermost open group. The structure is rebuilt
 					// afterwards.
 					groupStack.Add(currentGroup);
-					for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+					for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next)
 					{
 						Node node = cell.Info;
 						HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -3103,7 +3103,7 @@ namespace W3
 		{
 			minPositions[group.o7lX] = int.MaxValue;
 			maxPositions[group.o7lX] = -1;
-			for (ListCell<object> cell = group.i71j(layer).FirstCell; cell != null; cell = cell.nmQ())
+			for (ListCell<object> cell = group.i71j(layer).FirstCell; cell != null; cell = cell.Next)
 			{
 				if (cell.Info is S715)
 				{

@@ -1,4 +1,4 @@
 // Namespace that callers import; it holds no types of its own.
-namespace W3.HR6
+namespace HR6
 {
 }

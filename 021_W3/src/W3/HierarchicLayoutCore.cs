@@ -550,7 +550,7 @@ namespace W3
         // Potentials make the reduced costs non-negative, so the Dijkstra-style queue gives
         // correct distances.
         int reducedDistance = distances[currentIndex] + potentials[currentIndex];
-        for (Edge edge = current.aX3P; edge != null; edge = edge.tXXh)
+        for (Edge edge = current.aX3P; edge != null; edge = edge.Next)
         {
           int edgeIndex = edge.Index;
           if (residualCapacities[edgeIndex] >= 1 &&
@@ -574,7 +574,7 @@ namespace W3
             }
           }
         }
-        for (Edge edge = current.YX3r; edge != null; edge = edge.PXXp)
+        for (Edge edge = current.YX3r; edge != null; edge = edge.NextLinked)
         {
           int edgeIndex = edge.Index;
           // Backward moves are allowed only for single-edge groups. Undoing flow on one edge of a

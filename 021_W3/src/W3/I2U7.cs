@@ -359,7 +359,7 @@ namespace W3
 				}
 				int reducedDistance = distances[nodeIndex] + potentials[nodeIndex];
 				edge = node.aX3P;
-				for (; edge != null; edge = edge.tXXh)
+				for (; edge != null; edge = edge.Next)
 				{
 					edgeIndex = edge.Index;
 					if (forwardCapacities[edgeIndex] >= 1)
@@ -382,7 +382,7 @@ namespace W3
 					}
 				}
 				edge = node.YX3r;
-				for (; edge != null; edge = edge.PXXp)
+				for (; edge != null; edge = edge.NextLinked)
 				{
 					edgeIndex = edge.Index;
 					if (backwardCapacities[edgeIndex] >= 1)

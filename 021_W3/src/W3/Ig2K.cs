@@ -60,7 +60,7 @@ namespace W3 {
 
       // Walks backward so that originals appended at the end are not visited again. Each
       // replacement edge found is swapped for the edge it stands for.
-      ICursor<Edge> outerEdges = cg2k().tR3();
+      ICursor<Edge> outerEdges = cg2k().GetCursor();
       outerEdges.ToLast();
 
       while (outerEdges.Ok) {
@@ -100,7 +100,7 @@ namespace W3 {
         // rebuilt, so each node sees the others still hulled.
         descriptor.lgWx(owner.graph);
         componentEdges = SpanningTrees.SpanningTree(owner.graph);
-        owner.cg2k().TRX(componentEdges.tR3());
+        owner.cg2k().AddAll(componentEdges.GetCursor());
         descriptor.PgWM(owner.graph);
       }
 

@@ -215,7 +215,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         while (leafNodes.Count > 0)
         {
             Node node = leafNodes.Pop();
-            Edge edge = node.FirstEdge;
+            Edge edge = node.eX3H;
             if (edgeInfo.y2Tt(edge) == 1)
             {
                 hiddenNodes.Add(node);
@@ -342,7 +342,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         {
             Node current = enumerator.Current;
             hider.Unhide(current, setShowHidden: true);
-            Edge firstEdge = current.FirstEdge;
+            Edge firstEdge = current.eX3H;
             bool flag = firstEdge.Source == current;
             Node node = (flag ? firstEdge.Target : firstEdge.Source);
             if (flag)

@@ -55,7 +55,7 @@ namespace W3
 			{
 				// A segment is assumed to contain at least one node, because the cursor's current
 				// node is read right away.
-				ICursor<Node> cursor = segment.I2CL().tR3();
+				ICursor<Node> cursor = segment.I2CL().GetCursor();
 				Node first = cursor.Current;
 				cursor.ToLast();
 				Node last = cursor.Current;

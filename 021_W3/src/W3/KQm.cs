@@ -554,7 +554,7 @@ namespace W3
         private static void CheckSingleCandidate(IPlaneObject candidate, YList<IPlaneObject> planeObjects, IntersectionCollector collector)
         {
             RectD bounds = candidate.Bounds;
-            for (ListCell<IPlaneObject> cell = planeObjects.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<IPlaneObject> cell = planeObjects.FirstCell; cell != null; cell = cell.Next)
             {
                 IPlaneObject other = cell.Info;
                 if (other == candidate)
@@ -684,16 +684,16 @@ namespace W3
         {
             ListCell<PointD> firstCell = points.FirstCell;
             PointD previous = firstCell.Info;
-            ListCell<PointD> middleCell = firstCell.nmQ();
+            ListCell<PointD> middleCell = firstCell.Next;
             PointD middle = middleCell.Info;
 
             ListCell<PointD> nextCell;
             // Whenever the middle point is removed, previous stays where it is. A run of several
             // collinear bends therefore collapses into one segment.
-            for (ListCell<PointD> cell = middleCell.nmQ(); cell != null; cell = nextCell)
+            for (ListCell<PointD> cell = middleCell.Next; cell != null; cell = nextCell)
             {
                 PointD current = cell.Info;
-                nextCell = cell.nmQ();
+                nextCell = cell.Next;
                 if (IsCollinearBend(previous, middle, current))
                 {
                     points.RemoveCell(middleCell);

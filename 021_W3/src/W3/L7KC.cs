@@ -63,7 +63,7 @@ namespace W3 {
 		public void G7b2(LayoutGraph graph) {
 			// The next cell is read after RemoveCell. This assumes that removal leaves the cell's
 			// link intact.
-			for (ListCell<Edge> cell = E7br().FirstCell; cell != null; cell = cell.nmQ()) {
+			for (ListCell<Edge> cell = E7br().FirstCell; cell != null; cell = cell.Next) {
 				E7br().RemoveCell(cell);
 				z7bW(graph, cell.Info);
 			}
@@ -100,7 +100,7 @@ namespace W3 {
 			double valueToAppend,
 			bool aboveLayer) {
 			if (nodeContext.SameLayerEdgeCount > 0) {
-				for (ListCell<Edge> cell = nodeContext.FirstSameLayerEdgeCell; cell != null; cell = cell.nmQ()) {
+				for (ListCell<Edge> cell = nodeContext.FirstSameLayerEdgeCell; cell != null; cell = cell.Next) {
 					Edge edge = cell.Info;
 					PointD sourcePortLocation = edge.SourcePortLocation;
 					PointD targetPortLocation = edge.TargetPortLocation;
@@ -178,7 +178,7 @@ namespace W3 {
 					}
 					borderLine.MergeWithMax(CreateBorderLine(bendPoints));
 				}
-				cell = cell.nmQ();
+				cell = cell.Next;
 			}
 		}
 		/// <summary>
@@ -255,7 +255,7 @@ namespace W3 {
 						Node node = cell.Info;
 						HierarchicalLayoutNodeContext nodeContext = layoutContext.GetNodeContext(node);
 						if (nodeContext.SameLayerEdgeCount > 0) {
-							for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.nmQ()) {
+							for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.Next) {
 								Edge edge = edgeCell.Info;
 								HierarchicalLayoutEdgeContext edgeContext = layoutContext.GetEdgeContext(edge);
 								if (edgeContext.Type != HierarchicalLayoutEdgeType.DirectSameLayerEdge && labelHelper.t7LK(edge.Source) == null && labelHelper.t7LK(edge.Target) == null) {
@@ -286,17 +286,17 @@ namespace W3 {
 														// starts after it. A right-side port on the right
 														// node extends the span past that node.
 														if (edgeContext.SelectedSourcePortCandidate == null || !edgeContext.SelectedSourcePortCandidate.Xj0()) {
-															current = oppositeCell.nmQ();
+															current = oppositeCell.Next;
 														}
 														if (edgeContext.SelectedTargetPortCandidate != null && edgeContext.SelectedTargetPortCandidate.yjV()) {
-															end = end.nmQ();
+															end = end.Next;
 														}
 													} else {
 														if (edgeContext.SelectedTargetPortCandidate == null || !edgeContext.SelectedTargetPortCandidate.Xj0()) {
-															current = oppositeCell.nmQ();
+															current = oppositeCell.Next;
 														}
 														if (edgeContext.SelectedSourcePortCandidate != null && edgeContext.SelectedSourcePortCandidate.yjV()) {
-															end = end.nmQ();
+															end = end.Next;
 														}
 													}
 													int upperCount = 0;
@@ -307,7 +307,7 @@ namespace W3 {
 														lowerCount += between.OutDegree;
 														HierarchicalLayoutNodeContext betweenContext = layoutContext.GetNodeContext(between);
 														if (betweenContext.SameLayerEdgeCount > 0) {
-															for (ListCell<Edge> innerCell = betweenContext.FirstSameLayerEdgeCell; innerCell != null; innerCell = innerCell.nmQ()) {
+															for (ListCell<Edge> innerCell = betweenContext.FirstSameLayerEdgeCell; innerCell != null; innerCell = innerCell.Next) {
 																Edge innerEdge = innerCell.Info;
 																Node innerOpposite = innerEdge.Opposite(between);
 																int position = layoutContext.GetNodeContext(innerOpposite).Position;
@@ -323,7 +323,7 @@ namespace W3 {
 																}
 															}
 														}
-														current = current.nmQ();
+														current = current.Next;
 													}
 													// A tie leaves the current side unchanged. An upper
 													// edge is chosen only when upper neighbours are
@@ -342,7 +342,7 @@ namespace W3 {
 							}
 						}
 						precedingCells.Add(cell);
-						cell = cell.nmQ();
+						cell = cell.Next;
 					}
 				}
 			}
@@ -354,11 +354,11 @@ namespace W3 {
 		/// lower segment bound is minY above the layer, and the upper bound is maxY below it.
 		/// </summary>
 		public void W7bL(LayoutGraph graph, P7Qi router, HierarchicalLayoutLayer layer, bool upper, double offset, i7fV labelPolicy) {
-			for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.nmQ()) {
+			for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next) {
 				Node node = cell.Info;
 				HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
 				if (nodeContext.SameLayerEdgeCount > 0) {
-					for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.nmQ()) {
+					for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.Next) {
 						Edge edge = edgeCell.Info;
 						if (edge.Source == node && upper == this.i7bP(this.context, edge)) {
 							double minY = double.MaxValue;
@@ -604,8 +604,8 @@ namespace W3 {
 					maxX = Math.Max(maxX, segment.Rynv + Math.Max(segment.Uyna, Math.Max(lastSegmentLength, minimumLength)));
 					double x = segment.Rynv;
 					if (this.IsOrthogonal(layoutContext, edge)) {
-						edge.FXXb(x, sourceY, null, RelativePosition.After);
-						edge.FXXb(x, targetY, null, RelativePosition.After);
+						edge.AddBend(x, sourceY, null, RelativePosition.After);
+						edge.AddBend(x, targetY, null, RelativePosition.After);
 					} else {
 						if (edge.Source == first) {
 							HierarchicalLayoutEdgeContext edgeContext = layoutContext.GetEdgeContext(edge);
@@ -616,27 +616,27 @@ namespace W3 {
 								// Otherwise it uses a 45 degree corner, then a vertical run, then
 								// another 45 degree corner.
 								if (targetY - sourceY <= 2 * slopedOffset) {
-									edge.FXXb(segment.Rynv - (targetY - sourceY) * 0.5, sourceY, null, RelativePosition.After);
-									edge.FXXb(segment.Rynv + (targetY - sourceY) * 0.5, targetY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv - (targetY - sourceY) * 0.5, sourceY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv + (targetY - sourceY) * 0.5, targetY, null, RelativePosition.After);
 								} else {
-									edge.FXXb(segment.Rynv - slopedOffset, sourceY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv - slopedOffset, sourceY, null, RelativePosition.After);
 									double nearSourceY = sourceY + slopedOffset;
-									edge.FXXb(segment.Rynv, nearSourceY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv, nearSourceY, null, RelativePosition.After);
 									double nearTargetY = targetY - slopedOffset;
-									edge.FXXb(segment.Rynv, nearTargetY, null, RelativePosition.After);
-									edge.FXXb(segment.Rynv + slopedOffset, targetY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv, nearTargetY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv + slopedOffset, targetY, null, RelativePosition.After);
 								}
 							} else {
 								if (sourceY - targetY <= 2 * slopedOffset) {
-									edge.FXXb(segment.Rynv - (sourceY - targetY) * 0.5, sourceY, null, RelativePosition.After);
-									edge.FXXb(segment.Rynv + (sourceY - targetY) * 0.5, targetY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv - (sourceY - targetY) * 0.5, sourceY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv + (sourceY - targetY) * 0.5, targetY, null, RelativePosition.After);
 								} else {
-									edge.FXXb(segment.Rynv - slopedOffset, sourceY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv - slopedOffset, sourceY, null, RelativePosition.After);
 									double nearSourceY = sourceY - slopedOffset;
-									edge.FXXb(segment.Rynv, nearSourceY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv, nearSourceY, null, RelativePosition.After);
 									double nearTargetY = targetY + slopedOffset;
-									edge.FXXb(segment.Rynv, nearTargetY, null, RelativePosition.After);
-									edge.FXXb(segment.Rynv + slopedOffset, targetY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv, nearTargetY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv + slopedOffset, targetY, null, RelativePosition.After);
 								}
 							}
 						} else {
@@ -644,27 +644,27 @@ namespace W3 {
 							double slopedOffset = coordinateHelper.i7Yh(GetSlopedOffset(edgeContext));
 							if (G7QE.g7QY != segment.TynQ()) {
 								if (targetY - sourceY <= 2 * slopedOffset) {
-									edge.FXXb(segment.Rynv + (targetY - sourceY) * 0.5, sourceY, null, RelativePosition.After);
-									edge.FXXb(segment.Rynv - (targetY - sourceY) * 0.5, targetY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv + (targetY - sourceY) * 0.5, sourceY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv - (targetY - sourceY) * 0.5, targetY, null, RelativePosition.After);
 								} else {
-									edge.FXXb(segment.Rynv + slopedOffset, sourceY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv + slopedOffset, sourceY, null, RelativePosition.After);
 									double nearSourceY = sourceY + slopedOffset;
-									edge.FXXb(segment.Rynv, nearSourceY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv, nearSourceY, null, RelativePosition.After);
 									double nearTargetY = targetY - slopedOffset;
-									edge.FXXb(segment.Rynv, nearTargetY, null, RelativePosition.After);
-									edge.FXXb(segment.Rynv - slopedOffset, targetY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv, nearTargetY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv - slopedOffset, targetY, null, RelativePosition.After);
 								}
 							} else {
 								if (sourceY - targetY <= 2 * slopedOffset) {
-									edge.FXXb(segment.Rynv + (sourceY - targetY) * 0.5, sourceY, null, RelativePosition.After);
-									edge.FXXb(segment.Rynv - (sourceY - targetY) * 0.5, targetY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv + (sourceY - targetY) * 0.5, sourceY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv - (sourceY - targetY) * 0.5, targetY, null, RelativePosition.After);
 								} else {
-									edge.FXXb(segment.Rynv + slopedOffset, sourceY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv + slopedOffset, sourceY, null, RelativePosition.After);
 									double nearSourceY = sourceY - slopedOffset;
-									edge.FXXb(segment.Rynv, nearSourceY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv, nearSourceY, null, RelativePosition.After);
 									double nearTargetY = targetY + slopedOffset;
-									edge.FXXb(segment.Rynv, nearTargetY, null, RelativePosition.After);
-									edge.FXXb(segment.Rynv - slopedOffset, targetY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv, nearTargetY, null, RelativePosition.After);
+									edge.AddBend(segment.Rynv - slopedOffset, targetY, null, RelativePosition.After);
 								}
 							}
 						}
@@ -766,7 +766,7 @@ namespace W3 {
 						HierarchicalLayoutNodeType type = nodeContext.Type;
 						bool converted = false;
 						if (type == HierarchicalLayoutNodeType.Regular || type == HierarchicalLayoutNodeType.GroupBegin || type == HierarchicalLayoutNodeType.GroupEnd || type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup || type == HierarchicalLayoutNodeType.RecursiveEdgeBend) {
-							for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.nmQ()) {
+							for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.Next) {
 								Edge edge = edgeCell.Info;
 								HierarchicalLayoutEdgeContext edgeContext = layoutContext.GetEdgeContext(edge);
 								Edge representative = edgeContext.AssociatedEdge ?? edge;
@@ -806,7 +806,7 @@ namespace W3 {
 						if (type == HierarchicalLayoutNodeType.Regular | converted) {
 							lastAnchorPosition = position;
 						}
-						nodeCell = nodeCell.nmQ();
+						nodeCell = nodeCell.Next;
 						position++;
 					}
 				}
@@ -817,11 +817,11 @@ namespace W3 {
 		/// reinserted so that it can be edited, and it is removed from the graph again afterwards.
 		/// </summary>
 		public void k7b8(LayoutGraph graph, P7Qi router, HierarchicalLayoutLayer layer, bool upper, double offset) {
-			for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.nmQ()) {
+			for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next) {
 				Node node = cell.Info;
 				HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
 				if (nodeContext.SameLayerEdgeCount > 0) {
-					for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.nmQ()) {
+					for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.Next) {
 						Edge edge = edgeCell.Info;
 						if (edge.Source == node && upper == i7bP(context, edge)) {
 							graph.Reinsert(edge);
@@ -849,15 +849,15 @@ namespace W3 {
 										// the port.
 										edge.Bends.Last.Location = new PointD(sourceX, router.C7ie(edge));
 										double channelY = router.C7ie(edge);
-										edge.FXXb(lastX, channelY, null, RelativePosition.After);
+										edge.AddBend(lastX, channelY, null, RelativePosition.After);
 										double targetY = edge.TargetPortLocation.Y + offset;
-										edge.FXXb(lastX, targetY, null, RelativePosition.After);
+										edge.AddBend(lastX, targetY, null, RelativePosition.After);
 									} else {
 										double targetX = edge.TargetPortLocation.X;
 										double channelY = router.C7ie(edge);
-										edge.FXXb(sourceX, channelY, null, RelativePosition.After);
+										edge.AddBend(sourceX, channelY, null, RelativePosition.After);
 										double secondChannelY = router.C7ie(edge);
-										edge.FXXb(targetX, secondChannelY, null, RelativePosition.After);
+										edge.AddBend(targetX, secondChannelY, null, RelativePosition.After);
 									}
 								} else {
 									double sourceX = sourceAtSide ? edge.Bends.First.X : edge.SourcePortLocation.X;
@@ -884,38 +884,38 @@ namespace W3 {
 										// is used, and the vertical bend is dropped when the port
 										// already faces the direction of travel.
 										if (gap > slopedOffset) {
-											edge.FXXb(sourceOnRight ? (sourceX - slopedOffset) : (sourceX + slopedOffset), portY, null, RelativePosition.After);
+											edge.AddBend(sourceOnRight ? (sourceX - slopedOffset) : (sourceX + slopedOffset), portY, null, RelativePosition.After);
 											double bendY = downward ? (portY + slopedOffset) : (portY - slopedOffset);
-											edge.FXXb(sourceX, bendY, null, RelativePosition.After);
-											edge.FXXb(sourceX, sourceSideY, null, RelativePosition.After);
+											edge.AddBend(sourceX, bendY, null, RelativePosition.After);
+											edge.AddBend(sourceX, sourceSideY, null, RelativePosition.After);
 										} else {
-											edge.FXXb(sourceOnRight ? (sourceX - gap) : (sourceX + gap), portY, null, RelativePosition.After);
+											edge.AddBend(sourceOnRight ? (sourceX - gap) : (sourceX + gap), portY, null, RelativePosition.After);
 											if (leftToRight != sourceOnRight) {
-												edge.FXXb(sourceX, sourceSideY, null, RelativePosition.After);
+												edge.AddBend(sourceX, sourceSideY, null, RelativePosition.After);
 											}
 										}
 									} else {
-										edge.FXXb(sourceX, sourceSideY, null, RelativePosition.After);
+										edge.AddBend(sourceX, sourceSideY, null, RelativePosition.After);
 									}
-									edge.FXXb(leftToRight ? segment.mynZ : segment.Cyns, segment.Rynv, null, RelativePosition.After);
-									edge.FXXb(leftToRight ? segment.Cyns : segment.mynZ, segment.Rynv, null, RelativePosition.After);
+									edge.AddBend(leftToRight ? segment.mynZ : segment.Cyns, segment.Rynv, null, RelativePosition.After);
+									edge.AddBend(leftToRight ? segment.Cyns : segment.mynZ, segment.Rynv, null, RelativePosition.After);
 									if (targetAtSide) {
 										double portY = edge.TargetPortLocation.Y + offset;
 										bool targetOnLeft = selectedTargetPortCandidate.Xj0();
 										double gap = Math.Abs(portY - targetSideY);
 										if (gap > slopedOffset) {
-											edge.FXXb(targetX, targetSideY, null, RelativePosition.After);
+											edge.AddBend(targetX, targetSideY, null, RelativePosition.After);
 											double bendY = downward ? (portY + slopedOffset) : (portY - slopedOffset);
-											edge.FXXb(targetX, bendY, null, RelativePosition.After);
-											edge.FXXb(targetOnLeft ? (targetX + slopedOffset) : (targetX - slopedOffset), portY, null, RelativePosition.After);
+											edge.AddBend(targetX, bendY, null, RelativePosition.After);
+											edge.AddBend(targetOnLeft ? (targetX + slopedOffset) : (targetX - slopedOffset), portY, null, RelativePosition.After);
 										} else {
 											if (leftToRight != targetOnLeft) {
-												edge.FXXb(targetX, targetSideY, null, RelativePosition.After);
+												edge.AddBend(targetX, targetSideY, null, RelativePosition.After);
 											}
-											edge.FXXb(targetOnLeft ? (targetX + gap) : (targetX - gap), portY, null, RelativePosition.After);
+											edge.AddBend(targetOnLeft ? (targetX + gap) : (targetX - gap), portY, null, RelativePosition.After);
 										}
 									} else {
-										edge.FXXb(targetX, targetSideY, null, RelativePosition.After);
+										edge.AddBend(targetX, targetSideY, null, RelativePosition.After);
 									}
 								}
 								graph.Remove(edge);

@@ -146,7 +146,7 @@ namespace W3
 		/// </summary>
 		private void ReorderLayer(YList<Node> layer, int[] sequence)
 		{
-			for (ListCell<Node> listCell = layer.FirstCell; listCell != null; listCell = listCell.nmQ())
+			for (ListCell<Node> listCell = layer.FirstCell; listCell != null; listCell = listCell.Next)
 			{
 				Node node = listCell.Info;
 				// NodeBuffer is a shared scratch array; its contents are overwritten here and hold
@@ -158,7 +158,7 @@ namespace W3
 			while (firstCell != null)
 			{
 				firstCell.Info = this.NodeBuffer[num];
-				firstCell = firstCell.nmQ();
+				firstCell = firstCell.Next;
 				num++;
 			}
 		}
@@ -199,7 +199,7 @@ namespace W3
 				Node node2 = this.NodeBuffer[num];
 				firstCell.Info = node2;
 				this.SequenceIndices[node2.Index] = num;
-				firstCell = firstCell.nmQ();
+				firstCell = firstCell.Next;
 				num++;
 			}
 		}

@@ -864,7 +864,7 @@ namespace W3
 
         public zaldaNia.Utils.ICursor<T> q2q()
         {
-            return k2k().tR3();
+            return k2k().GetCursor();
         }
 
         /// <summary>
@@ -1503,7 +1503,7 @@ namespace W3
 
         public lg1(zaldaNia.Utils.YList<T> source,int capacity):this(capacity)
         {
-            for(zaldaNia.Utils.ListCell<T> cell=source.FirstCell;cell!=null;cell=cell.nmQ())
+            for(zaldaNia.Utils.ListCell<T> cell=source.FirstCell;cell!=null;cell=cell.Next)
             {
                 agx(cell.Info);
             }

@@ -111,7 +111,7 @@ namespace W3
             ListCell<Edge> listCell = null;
             // Counts edges that leave the representative's source; whichever orientation is in the
             // strict majority decides which cell is removed.
-            for (ListCell<Edge> listCell2 = yList.FirstCell; listCell2 != null; listCell2 = listCell2.nmQ())
+            for (ListCell<Edge> listCell2 = yList.FirstCell; listCell2 != null; listCell2 = listCell2.Next)
             {
                 if (listCell2.Info.Source == first.Source)
                 {
@@ -242,7 +242,7 @@ namespace W3
         private static void MarkSourceCut(zaldaNia.Layout.Graph.Node node, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> capacities, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flow, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> sourceCut)
         {
             sourceCut[node] = true;
-            for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+            for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
             {
                 // Example: capacity 5 and flow 5 leaves no residual, so the target is not reached
                 // through this edge.
@@ -251,7 +251,7 @@ namespace W3
                     MarkSourceCut(edge.Target, capacities, flow, sourceCut);
                 }
             }
-            for (zaldaNia.Layout.Graph.Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.PXXp)
+            for (zaldaNia.Layout.Graph.Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked)
             {
                 if (!sourceCut[edge2.Source] && flow[edge2] > 0)
                 {
@@ -421,7 +421,7 @@ namespace W3
                 Node v = d.BgR();
                 int nindex = v.Index;
                 b[nindex] = j++;
-                for (Edge e = v.aX3P; e != null; e = e.tXXh)
+                for (Edge e = v.aX3P; e != null; e = e.Next)
                 {
                     int index = e.Target.Index;
                     // A node is pushed only once all its predecessors are ordered, so its index is
@@ -551,7 +551,7 @@ namespace W3
                     else
                     {
                         // visited => finish
-                        Edge nextinadjlist = stackelem.tXXh;
+                        Edge nextinadjlist = stackelem.Next;
                         if (nextinadjlist == null)
                         {
                             // All out-edges of the source have been handled, so the source is
@@ -601,7 +601,7 @@ namespace W3
                     else
                     {
                         // visited => finish
-                        Edge nextinadjlist = stackelem.tXXh;
+                        Edge nextinadjlist = stackelem.Next;
                         if (nextinadjlist == null)
                         {
                             // Post-order: the source is appended only after every target of its

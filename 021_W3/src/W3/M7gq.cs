@@ -193,10 +193,10 @@ namespace W3
                 // Existing bends are removed first, so each edge ends up with exactly the bends
                 // collected in this run, in the order they were added.
                 edge.nXXc();
-                for (ListCell<MutablePoint> cell = bends.FirstCell; cell != null; cell = cell.nmQ())
+                for (ListCell<MutablePoint> cell = bends.FirstCell; cell != null; cell = cell.Next)
                 {
                     MutablePoint point = cell.Info;
-                    edge.FXXb(point.X, point.Y, null, RelativePosition.After);
+                    edge.AddBend(point.X, point.Y, null, RelativePosition.After);
                 }
             }
 
@@ -246,7 +246,7 @@ namespace W3
                 HierarchicalLayoutLayer layer = layers[layerIndex];
                 YList<Node> nodes = layer.Nodes;
                 Node previousNode = null;
-                for (ListCell<Node> cell = nodes.FirstCell; cell != null; cell = cell.nmQ())
+                for (ListCell<Node> cell = nodes.FirstCell; cell != null; cell = cell.Next)
                 {
                     Node node = cell.Info;
                     HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -287,7 +287,7 @@ namespace W3
                         leftLowerToLeft.Clear();
                         rightLowerToLeft.Clear();
                         rightLowerToRight.Clear();
-                        for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.nmQ())
+                        for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.Next)
                         {
                             Edge sameLayerEdge = edgeCell.Info;
                             Node opposite = sameLayerEdge.Opposite(node);
@@ -377,7 +377,7 @@ namespace W3
                         // becomes the insertion point for the next one, so they keep the order in
                         // which they are created.
                         ListCell<Node> insertionCell = cell;
-                        for (Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.PXXp)
+                        for (Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
                         {
                             HierarchicalLayoutEdgeContext inEdgeContext = context.GetEdgeContext(inEdge);
                             if (inEdgeContext.SelectedTargetPortCandidate != null && !inEdgeContext.SelectedTargetPortCandidate.Sjk())
@@ -395,7 +395,7 @@ namespace W3
 
                         leftOutEdges.Clear();
                         rightOutEdges.Clear();
-                        for (Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.tXXh)
+                        for (Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
                         {
                             HierarchicalLayoutEdgeContext outEdgeContext = context.GetEdgeContext(outEdge);
                             if (outEdgeContext.SelectedSourcePortCandidate != null && !outEdgeContext.SelectedSourcePortCandidate.njF())
@@ -785,7 +785,7 @@ namespace W3
             for (int i = 0; i < layers.Count; i++)
             {
                 HierarchicalLayoutLayer layer = layers[i];
-                for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next)
                 {
                     Node node = cell.Info;
                     switch (context.GetNodeContext(node).Type)
@@ -801,7 +801,7 @@ namespace W3
                                 {
                                     // The next edge is read before the call because the factory
                                     // may change this node's edge list.
-                                    next = edge.hXXI;
+                                    next = edge.PreviousLinked;
                                     HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);
                                     // A source in the same layer means a same-layer edge. Only
                                     // these edges can need a switch proxy.
@@ -818,7 +818,7 @@ namespace W3
                                 Edge next2;
                                 for (Edge edge2 = node.lX39; edge2 != null; edge2 = next2)
                                 {
-                                    next2 = edge2.WXXf;
+                                    next2 = edge2.Previous;
                                     HierarchicalLayoutEdgeContext edgeContext2 = context.GetEdgeContext(edge2);
                                     HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(edge2.Target);
                                     // Edges to other layers may need a proxy edge. A target in
@@ -1192,7 +1192,7 @@ namespace W3
                 // Records the lowest bottom edge in the layer, or the highest when the layout is
                 // flipped.
                 double lowerExtent = (flipped ? double.MaxValue : double.MinValue);
-                for (ListCell<Node> cell = nodes.LastCell; cell != null; cell = cell.nmi())
+                for (ListCell<Node> cell = nodes.LastCell; cell != null; cell = cell.Previous)
                 {
                     Node node = cell.Info;
                     NodeLayout layout = node.Layout;
@@ -1328,7 +1328,7 @@ namespace W3
                     BorderLine targetBorder = new BorderLine(double.MinValue, double.MaxValue, double.MaxValue);
                     // Walked from last to first to match the order used for the source layer.
                     // targetTop is measured with the current offset.
-                    for (ListCell<Node> cell = targetLayer.Nodes.LastCell; cell != null; cell = cell.nmi())
+                    for (ListCell<Node> cell = targetLayer.Nodes.LastCell; cell != null; cell = cell.Previous)
                     {
                         Node node = cell.Info;
                         targetTop = Math.Min(targetTop, node.Layout.Y + offset);
@@ -1349,7 +1349,7 @@ namespace W3
                         // First pass: register a horizontal segment for each orthogonal edge that
                         // changes X. Polyline edges are collected separately, and straight
                         // vertical edges are recorded as port positions only.
-                        for (ListCell<Node> cell = nodes.FirstCell; cell != null; cell = cell.nmQ())
+                        for (ListCell<Node> cell = nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node node = cell.Info;
                             // Nodes with no out-edges and group begin or end markers add no
@@ -1365,7 +1365,7 @@ namespace W3
                                 continue;
                             }
 
-                            for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                            for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
                             {
                                 PointD sourceLocation = edge.SourcePortLocation;
                                 PointD targetLocation = edge.TargetPortLocation;
@@ -1399,7 +1399,7 @@ namespace W3
                         // The channel is solved once all segments are registered. The second pass
                         // below reads the resulting Y positions.
                         extraDistance += RouteChannel(graph, context, layer, lowerExtent, targetLayer, targetTop, channel, polylineEdges, offset, minimumExtraDistance, portLocations, hasPolylineEdges, labelHelper);
-                        for (ListCell<Node> cell = nodes.FirstCell; cell != null; cell = cell.nmQ())
+                        for (ListCell<Node> cell = nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node node = cell.Info;
                             if (node.aX3P == null)
@@ -1413,7 +1413,7 @@ namespace W3
                                 continue;
                             }
 
-                            for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                            for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
                             {
                                 PointD sourceLocation = edge.SourcePortLocation;
                                 PointD targetLocation = edge.TargetPortLocation;
@@ -1482,7 +1482,7 @@ namespace W3
                     }
                     else if (hasSourceGroupLayer && hasTargetGroupLayer)
                     {
-                        for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                        for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
                             if (groupHandler.F7uH(groupNode))
@@ -1540,11 +1540,11 @@ namespace W3
                             double sourceLimit = double.MinValue;
                             double targetBound = double.MaxValue;
                             double targetLimit = double.MaxValue;
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.tXXh)
+                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
                             {
                                 Node targetGroupNode = outEdge.Target;
                                 double centerX = targetGroupNode.Layout.CenterX;
-                                for (Edge targetEdge = targetGroupNode.aX3P; targetEdge != null; targetEdge = targetEdge.tXXh)
+                                for (Edge targetEdge = targetGroupNode.aX3P; targetEdge != null; targetEdge = targetEdge.Next)
                                 {
                                     PointD targetLocation = targetEdge.TargetPortLocation;
                                     HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(targetEdge.Target);
@@ -1567,7 +1567,7 @@ namespace W3
                             }
 
                             PointD center = groupNode.Layout.Center;
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.PXXp)
+                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 PointD sourceLocation = inEdge.SourcePortLocation;
                                 portLocations.Add(sourceLocation);
@@ -1592,7 +1592,7 @@ namespace W3
                             // A new key for each group, so the fan-out segments of this group are
                             // bundled with each other and with nothing else.
                             object innerGroupId = new object();
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.tXXh)
+                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
                             {
                                 Node targetNode = outEdge.Target;
                                 object targetGroupId = GetEdgeGroupId(targetNode, context);
@@ -1632,7 +1632,7 @@ namespace W3
 
                         // The target side of each group, taken from the second group layer, is set
                         // up the same way, mirrored.
-                        for (ListCell<Node> cell = secondNextLayer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                        for (ListCell<Node> cell = secondNextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
                             if (groupHandler.F7uH(groupNode))
@@ -1648,11 +1648,11 @@ namespace W3
 
                             double sourceBound = double.MinValue;
                             double sourceLimit = double.MinValue;
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.PXXp)
+                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 Node sourceGroupNode = inEdge.Source;
                                 PointD sourceCenter = sourceGroupNode.Layout.Center;
-                                for (Edge sourceEdge = sourceGroupNode.YX3r; sourceEdge != null; sourceEdge = sourceEdge.PXXp)
+                                for (Edge sourceEdge = sourceGroupNode.YX3r; sourceEdge != null; sourceEdge = sourceEdge.NextLinked)
                                 {
                                     PointD sourceLocation = sourceEdge.SourcePortLocation;
                                     HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(sourceEdge.Source);
@@ -1668,7 +1668,7 @@ namespace W3
                             double targetBound = double.MaxValue;
                             double targetLimit = double.MaxValue;
                             PointD center = groupNode.Layout.Center;
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.tXXh)
+                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
                             {
                                 PointD targetLocation = outEdge.TargetPortLocation;
                                 portLocations.Add(targetLocation);
@@ -1691,7 +1691,7 @@ namespace W3
                             }
 
                             object innerGroupId = new object();
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.PXXp)
+                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 Node sourceNode = inEdge.Source;
                                 if (GetEdgeGroupId(sourceNode, context) != null)
@@ -1716,7 +1716,7 @@ namespace W3
                         // After solving, the group nodes are placed on their segment Y values and
                         // the port locations of the edges around them are set, so the chain
                         // through the group layers is drawn correctly.
-                        for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                        for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
                             if (groupHandler.F7uH(groupNode))
@@ -1808,7 +1808,7 @@ namespace W3
                             }
 
                             double groupTop = channelTop;
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.tXXh)
+                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
                             {
                                 Node targetNode = outEdge.Target;
                                 object targetGroupId = GetEdgeGroupId(targetNode, context);
@@ -1856,7 +1856,7 @@ namespace W3
                             {
                                 double groupY = channel.r7i8(groupId);
                                 groupNode.Layout.VX1L(centerX, groupY);
-                                for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.PXXp)
+                                for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
                                 {
                                     PointD sourceLocation = inEdge.SourcePortLocation;
                                     if (sourceLocation.X != centerX)
@@ -1880,7 +1880,7 @@ namespace W3
                             }
                         }
 
-                        for (ListCell<Node> cell = secondNextLayer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                        for (ListCell<Node> cell = secondNextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
                             if (groupHandler.F7uH(groupNode))
@@ -1899,7 +1899,7 @@ namespace W3
                             {
                                 double groupY = channel.r7i8(groupId);
                                 groupNode.Layout.VX1L(centerX, groupY);
-                                for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.tXXh)
+                                for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
                                 {
                                     PointD targetLocation = outEdge.TargetPortLocation;
                                     if (targetLocation.X != centerX)
@@ -1919,7 +1919,7 @@ namespace W3
                                 groupNode.Layout.VX1L(centerX, channelTop);
                             }
 
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.PXXp)
+                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 Node sourceNode = inEdge.Source;
                                 if (GetEdgeGroupId(sourceNode, context) != null)
@@ -1948,7 +1948,7 @@ namespace W3
                     }
                     else if (hasSourceGroupLayer)
                     {
-                        for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                        for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
                             if (groupHandler.F7uH(groupNode))
@@ -1995,7 +1995,7 @@ namespace W3
                             double targetBound = double.MaxValue;
                             double targetLimit = double.MaxValue;
                             PointD center = groupNode.Layout.Center;
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.tXXh)
+                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
                             {
                                 PointD targetLocation = outEdge.TargetPortLocation;
                                 HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(outEdge.Target);
@@ -2012,7 +2012,7 @@ namespace W3
                                 }
                             }
 
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.PXXp)
+                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 PointD sourceLocation = inEdge.SourcePortLocation;
                                 portLocations.Add(sourceLocation);
@@ -2035,7 +2035,7 @@ namespace W3
                             }
 
                             object innerGroupId = new object();
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.tXXh)
+                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
                             {
                                 PointD targetLocation = outEdge.TargetPortLocation;
                                 portLocations.Add(targetLocation);
@@ -2050,7 +2050,7 @@ namespace W3
                         }
 
                         extraDistance += RouteChannel(graph, context, layer, lowerExtent, targetLayer, targetTop, channel, polylineEdges, offset, minimumExtraDistance, portLocations, hasPolylineEdges, labelHelper);
-                        for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                        for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
                             if (groupHandler.F7uH(groupNode))
@@ -2127,7 +2127,7 @@ namespace W3
                             {
                                 double groupY = channel.r7i8(groupId);
                                 groupNode.Layout.VX1L(centerX, groupY);
-                                for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.PXXp)
+                                for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
                                 {
                                     PointD sourceLocation = inEdge.SourcePortLocation;
                                     if (sourceLocation.X != centerX)
@@ -2152,7 +2152,7 @@ namespace W3
                                 groupNode.Layout.VX1L(centerX, channelTop);
                             }
 
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.tXXh)
+                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
                             {
                                 PointD targetLocation = outEdge.TargetPortLocation;
                                 if (targetLocation.X != centerX)
@@ -2171,7 +2171,7 @@ namespace W3
                     }
                     else
                     {
-                        for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                        for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
                             if (groupHandler.F7uH(groupNode))
@@ -2218,7 +2218,7 @@ namespace W3
                             PointD center = groupNode.Layout.Center;
                             double sourceBound = double.MinValue;
                             double sourceLimit = double.MinValue;
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.PXXp)
+                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 PointD sourceLocation = inEdge.SourcePortLocation;
                                 HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(inEdge.Source);
@@ -2232,7 +2232,7 @@ namespace W3
 
                             double targetBound = double.MaxValue;
                             double targetLimit = double.MaxValue;
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.tXXh)
+                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
                             {
                                 PointD targetLocation = outEdge.TargetPortLocation;
                                 portLocations.Add(targetLocation);
@@ -2260,7 +2260,7 @@ namespace W3
                             }
 
                             object innerGroupId = new object();
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.PXXp)
+                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 PointD sourceLocation = inEdge.SourcePortLocation;
                                 portLocations.Add(sourceLocation);
@@ -2275,7 +2275,7 @@ namespace W3
                         }
 
                         extraDistance += RouteChannel(graph, context, layer, lowerExtent, targetLayer, targetTop, channel, polylineEdges, offset, minimumExtraDistance, portLocations, hasPolylineEdges, labelHelper);
-                        for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                        for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
                             if (groupHandler.F7uH(groupNode))
@@ -2352,7 +2352,7 @@ namespace W3
                             {
                                 double groupY = channel.r7i8(groupId);
                                 groupNode.Layout.VX1L(centerX, groupY);
-                                for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.tXXh)
+                                for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
                                 {
                                     PointD targetLocation = outEdge.TargetPortLocation;
                                     if (targetLocation.X != centerX)
@@ -2377,7 +2377,7 @@ namespace W3
                                 groupNode.Layout.VX1L(centerX, channelTop);
                             }
 
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.PXXp)
+                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 PointD sourceLocation = inEdge.SourcePortLocation;
                                 if (sourceLocation.X != centerX)
@@ -3537,7 +3537,7 @@ namespace W3
         {
             double y = minimumY;
             Edge previous = null;
-            for (ListCell<Edge> cell = edges.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<Edge> cell = edges.FirstCell; cell != null; cell = cell.Next)
             {
                 Edge edge = cell.Info;
                 PointD sourceLocation = edge.SourcePortLocation;
@@ -3572,7 +3572,7 @@ namespace W3
             // Target bends stack so that the last edge of a touching run ends at maximumY. The run
             // therefore starts its full thickness above it.
             double y = maximumY - GetBundleThickness(edges.FirstCell, context);
-            for (ListCell<Edge> cell = edges.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<Edge> cell = edges.FirstCell; cell != null; cell = cell.Next)
             {
                 Edge edge = cell.Info;
                 PointD targetLocation = GetChainEnd(edge, chainLength).TargetPortLocation;
@@ -3598,7 +3598,7 @@ namespace W3
         {
             Edge previous = null;
             double thickness = 0.0;
-            for (ListCell<Edge> cell = firstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<Edge> cell = firstCell; cell != null; cell = cell.Next)
             {
                 Edge edge = cell.Info;
                 if (previous != null && AreSeparated(previous, edge, context, false))
@@ -3814,7 +3814,7 @@ namespace W3
                     shapeLine.AddPositionOffset(0.0 - layout.X);
                 }
 
-                for (Edge edge = node.YX3r; edge != null; edge = edge.PXXp)
+                for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
                 {
                     PointD targetLocation = edge.TargetPortLocation;
                     // Ports that lie outside the node's spaced footprint get their own small
@@ -3837,7 +3837,7 @@ namespace W3
                     shapeLine2.AddPositionOffset(0.0 - layout.X);
                 }
 
-                for (Edge edge2 = node.aX3P; edge2 != null; edge2 = edge2.tXXh)
+                for (Edge edge2 = node.aX3P; edge2 != null; edge2 = edge2.Next)
                 {
                     PointD sourceLocation = edge2.SourcePortLocation;
                     if (sourceLocation.X < layout.X - distance - insets.Value.Left || sourceLocation.X > layout.X + layout.Width + distance + insets.Value.Right)

@@ -301,7 +301,7 @@ namespace W3
           queue.Add(new NWFp(infos, 0, portCalculatorConfiguration));
           while (queue.tRP != 0)
           {
-            var list = queue.oRe(0).QWFF();
+            var list = queue.RemoveAt(0).QWFF();
             if (list.Count > 0)
             {
               queue.Splice(list);
@@ -1583,7 +1583,7 @@ namespace W3
           }
           else
           {
-            for (ListCell<PointD> ll = points.LastCell; ll != null; ll = ll.nmi())
+            for (ListCell<PointD> ll = points.LastCell; ll != null; ll = ll.Previous)
             {
               edgePoints.Add(ll.Info);
             }

@@ -294,7 +294,7 @@ namespace W3
                 var first = cell.Info;
                 if (path.Count > 1)
                 {
-                    cell = cell.nmQ();
+                    cell = cell.Next;
                     var second = cell.Info;
 
                     Node last = null;
@@ -321,7 +321,7 @@ namespace W3
                         first = cell.Info;
                         last = first.Opposite(last);
                         nodes.Add(last);
-                        cell = cell.nmQ();
+                        cell = cell.Next;
                     }
                 }
                 else
@@ -537,7 +537,7 @@ namespace W3
             while (stack.tRP != 0)
             {
                 var n = stack.Pop();
-                for (var e = n.lX39; e != null; e = e.WXXf)
+                for (var e = n.lX39; e != null; e = e.Previous)
                 {
                     var p = e.Target;
                     var index = p.Index;
@@ -563,7 +563,7 @@ namespace W3
             while (stack.tRP != 0)
             {
                 var n = stack.Pop();
-                for (var e = n.AX3t; e != null; e = e.hXXI)
+                for (var e = n.AX3t; e != null; e = e.PreviousLinked)
                 {
                     var p = e.Source;
                     var index = p.Index;

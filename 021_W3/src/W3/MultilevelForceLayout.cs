@@ -691,7 +691,7 @@ namespace W3
 			sumX = (sumY = (double) 0);
 			zaldaNia.Layout.Graph.Edge edge;
 			// Attraction along all incident edges, growing with the square of the drawn length.
-			for (edge = node.YX3r; edge != null; edge = edge.PXXp)
+			for (edge = node.YX3r; edge != null; edge = edge.NextLinked)
 			{
 				int other;
 				double v = positionX[(other = edge.Source.Index)] - positionX[index];
@@ -700,7 +700,7 @@ namespace W3
 				sumX += v * l;
 				sumY += y * l;
 			}
-			for (edge = node.aX3P; edge != null; edge = edge.tXXh)
+			for (edge = node.aX3P; edge != null; edge = edge.Next)
 			{
 				int other;
 				double w = positionX[(other = edge.Target.Index)] - positionX[index];
@@ -839,7 +839,7 @@ namespace W3
 			{
 				visited[current.Index] = true;
 				zaldaNia.Layout.Graph.Edge edge;
-				for (edge = current.YX3r; edge != null; edge = edge.PXXp)
+				for (edge = current.YX3r; edge != null; edge = edge.NextLinked)
 				{
 					zaldaNia.Layout.Graph.Node neighbor = edge.Source;
 					int neighborIndex = neighbor.Index;
@@ -875,7 +875,7 @@ namespace W3
 						}
 					}
 				}
-				for (edge = current.aX3P; edge != null; edge = edge.tXXh)
+				for (edge = current.aX3P; edge != null; edge = edge.Next)
 				{
 					zaldaNia.Layout.Graph.Node neighbor = edge.Target;
 					int neighborIndex = neighbor.Index;
@@ -1044,7 +1044,7 @@ namespace W3
 				collected.Rge(start);
 				marks[start.Index] = mark;
 				zaldaNia.Layout.Graph.Edge edge;
-				for (edge = start.aX3P; edge != null; edge = edge.tXXh)
+				for (edge = start.aX3P; edge != null; edge = edge.Next)
 				{
 					zaldaNia.Layout.Graph.Node target = edge.Target;
 					int h = target.Index;
@@ -1056,7 +1056,7 @@ namespace W3
 						marks[h] = -mark;
 					}
 				}
-				for (edge = start.YX3r; edge != null; edge = edge.PXXp)
+				for (edge = start.YX3r; edge != null; edge = edge.NextLinked)
 				{
 					zaldaNia.Layout.Graph.Node source = edge.Source;
 					int h = source.Index;

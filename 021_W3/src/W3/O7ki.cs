@@ -1071,7 +1071,7 @@ namespace W3
         {
             foreach (Bend bend in source.Bends)
             {
-                target.FXXb(bend.X, bend.Y);
+                target.AddBend(bend.X, bend.Y);
             }
         }
 

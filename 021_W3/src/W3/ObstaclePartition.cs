@@ -411,7 +411,7 @@ namespace W3
                     ListCell<double> successor = openEnds.FirstCell;
                     while (successor != null && successor.Info < obstacleEnd)
                     {
-                        successor = successor.nmQ();
+                        successor = successor.Next;
                     }
                     openEnds.InsertBefore(obstacleEnd, successor);
                 }
@@ -644,7 +644,7 @@ namespace W3
             YList<PartitionCell> queue = new YList<PartitionCell> {rootCell};
             while (queue.tRP != 0)
             {
-                PartitionCell cell = queue.oRe(0);
+                PartitionCell cell = queue.RemoveAt(0);
                 CellData data = GetData(cell);
                 if (SSU.yS6(cell.Bounds, rect))
                 {

@@ -745,7 +745,7 @@ namespace W3
             target.nXXc();
             foreach (Bend current in System.Linq.Enumerable.Reverse((System.Collections.Generic.IEnumerable<Bend>)source.Bends))
             {
-                target.FXXb(current.X, current.Y, null, RelativePosition.After);
+                target.AddBend(current.X, current.Y, null, RelativePosition.After);
             }
         }
 
@@ -758,12 +758,12 @@ namespace W3
             target.nXXc();
             foreach (Bend current in first.Bends)
             {
-                target.FXXb(current.X, current.Y, null, RelativePosition.After);
+                target.AddBend(current.X, current.Y, null, RelativePosition.After);
             }
-            target.FXXb(center.X, center.Y, null, RelativePosition.After);
+            target.AddBend(center.X, center.Y, null, RelativePosition.After);
             foreach (Bend current in second.Bends)
             {
-                target.FXXb(current.X, current.Y, null, RelativePosition.After);
+                target.AddBend(current.X, current.Y, null, RelativePosition.After);
             }
         }
 

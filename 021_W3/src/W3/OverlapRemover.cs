@@ -649,7 +649,7 @@ namespace W3
 						level = Math.Max(level, segment.Y);
 						break;
 					}
-					cell = cell.nmQ();
+					cell = cell.Next;
 				}
 				while (cell != null)
 				{
@@ -660,7 +660,7 @@ namespace W3
 						lastCell = cell;
 						break;
 					}
-					cell = cell.nmQ();
+					cell = cell.Next;
 				}
 				// A fixed node that would need to move stays put and only raises the skyline where
 				// it sits higher than the existing segments, so lower segments under it are not
@@ -699,7 +699,7 @@ namespace W3
 					else
 					{
 						Segment previous = firstSegment;
-						ListCell<Segment> next = firstCell.nmQ();
+						ListCell<Segment> next = firstCell.Next;
 						if (firstSegment.Y < placed.Y)
 						{
 							skyline.InsertAfter(previous = new Segment(bottom, left, firstSegment.X2), firstCell);
@@ -712,7 +712,7 @@ namespace W3
 						}
 						// Segments above the fixed node's bottom are kept; lower ones are raised
 						// to it and merged with an equal-height neighbor on their left.
-						for (cell = next; cell != lastCell; cell = cell.nmQ())
+						for (cell = next; cell != lastCell; cell = cell.Next)
 						{
 							Segment segment = cell.Info;
 							if (segment.Y > bottom)
@@ -777,7 +777,7 @@ namespace W3
 					{
 						firstSegment.X2 = left;
 						lastSegment.X1 = right;
-						for (cell = firstCell.nmQ(); cell != lastCell; cell = cell.nmQ())
+						for (cell = firstCell.Next; cell != lastCell; cell = cell.Next)
 						{
 							skyline.RemoveCell(cell);
 						}

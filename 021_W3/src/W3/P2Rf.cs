@@ -131,7 +131,7 @@ namespace W3
 				
 				// Nodes come off the graph in reverse extraction order. Step III puts them back in
 				// forward order, so every node returns after the nodes it was taken out after.
-				for (ListCell<Node> cell = embedNodesSorted.LastCell; cell != null; cell = cell.nmi())
+				for (ListCell<Node> cell = embedNodesSorted.LastCell; cell != null; cell = cell.Previous)
 				{
 					Node nextNode = cell.Info;
 					// The edge list is saved before any edge is removed, because after removal the
@@ -1107,7 +1107,7 @@ namespace W3
 						continue;
 					}
 					
-					Edge an = edges.tR3().Current;
+					Edge an = edges.GetCursor().Current;
 					Node node = an.SourcePortLocation.Equals(loc)?an.Source:an.Target;
 					NodeLayout nl = node.Layout;
 					int pos = GetSide(nl, loc);

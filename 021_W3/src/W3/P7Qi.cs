@@ -1060,9 +1060,9 @@ namespace W3
 
          FrontierEntry previous = null;
 
-         for (zaldaNia.Utils.ListCell<FrontierEntry> cell = frontier.FirstCell; cell != null; cell = cell.nmQ())
+         for (zaldaNia.Utils.ListCell<FrontierEntry> cell = frontier.FirstCell; cell != null; cell = cell.Next)
          {
-            FrontierEntry entry = Flatten(cell.Info, cell.nmQ());
+            FrontierEntry entry = Flatten(cell.Info, cell.Next);
             if (previous == null)
             {
                // Each entry starts a span and the previous one ends there. When the new entry is
@@ -1178,43 +1178,43 @@ namespace W3
             if (lowerEntry.Position < upperEntry.Position)
             {
                double lowerValue = lowerEntry.Position + (upperEntry.Position - lowerEntry.Position) * lowerEntry.Slope;
-               FrontierEntry upperBefore = upper.nmi().Info;
+               FrontierEntry upperBefore = upper.Previous.Info;
                gap = -(Math.Min(upperEntry.Value, upperBefore.Value + (upperEntry.Position - upperBefore.Position) * upperBefore.Slope) + upperEntry.HalfWidth) - (lowerValue + lowerEntry.HalfWidth);
             }
             else
             {
                double upperValue = upperEntry.Position + (lowerEntry.Position - upperEntry.Position) * upperEntry.Slope;
-               FrontierEntry lowerBefore = lower.nmi().Info;
+               FrontierEntry lowerBefore = lower.Previous.Info;
                double lowerValue = Math.Max(lowerEntry.Value, lowerBefore.Value + (lowerEntry.Position - lowerBefore.Position) * lowerBefore.Slope);
                gap = -(upperValue + upperEntry.HalfWidth) - (lowerValue + lowerEntry.HalfWidth);
             }
             result = Math.Max(result, factor * (Math.Max(lowerEntry.Distance, upperEntry.Distance) - gap));
 
-            if (lower.nmQ() != null && upper.nmQ() != null)
+            if (lower.Next != null && upper.Next != null)
             {
-               if (lower.nmQ().Info.Position < upper.nmQ().Info.Position)
+               if (lower.Next.Info.Position < upper.Next.Info.Position)
                {
-                  lower = lower.nmQ();
+                  lower = lower.Next;
                }
                else
                {
-                  upper = upper.nmQ();
+                  upper = upper.Next;
                }
             }
             else
             {
-               if (upper.nmQ() != null)
+               if (upper.Next != null)
                {
-                  upper = upper.nmQ();
+                  upper = upper.Next;
                }
                else
                {
-                  if (lower.nmQ() == null)
+                  if (lower.Next == null)
                   {
                      break;
                   }
 
-                  lower = lower.nmQ();
+                  lower = lower.Next;
                }
             }
          }
@@ -1239,31 +1239,31 @@ namespace W3
             gap = grid.N7Yp(gap);
 
             result = Math.Max(result, Math.Max(distance, Math.Max(lowerEntry.Distance, upperEntry.Distance)) - gap);
-            if (lower.nmQ() != null && upper.nmQ() != null)
+            if (lower.Next != null && upper.Next != null)
             {
-               if (lower.nmQ().Info.Position < upper.nmQ().Info.Position)
+               if (lower.Next.Info.Position < upper.Next.Info.Position)
                {
-                  lower = lower.nmQ();
+                  lower = lower.Next;
                }
                else
                {
-                  upper = upper.nmQ();
+                  upper = upper.Next;
                }
             }
             else
             {
-               if (upper.nmQ() != null)
+               if (upper.Next != null)
                {
-                  upper = upper.nmQ();
+                  upper = upper.Next;
                }
                else
                {
-                  if (lower.nmQ() == null)
+                  if (lower.Next == null)
                   {
                      break;
                   }
 
-                  lower = lower.nmQ();
+                  lower = lower.Next;
                }
             }
          }
@@ -1795,7 +1795,7 @@ namespace W3
       private double GetMaxValue(zaldaNia.Utils.YList<FrontierEntry> frontier, double from, double to, double distance)
       {
          FrontierEntry previous = frontier.First;
-         for (zaldaNia.Utils.ListCell<FrontierEntry> cell = frontier.FirstCell.nmQ(); cell != null; cell = cell.nmQ())
+         for (zaldaNia.Utils.ListCell<FrontierEntry> cell = frontier.FirstCell.Next; cell != null; cell = cell.Next)
          {
             FrontierEntry entry = cell.Info;
             if (entry.Position > from)
@@ -1804,7 +1804,7 @@ namespace W3
                // highest requirement of every entry before the end.
                double max = previous.Value + Math.Max(previous.Distance, distance) + previous.Margin;
 
-               for (; cell != null; cell = cell.nmQ())
+               for (; cell != null; cell = cell.Next)
                {
                   FrontierEntry current = cell.Info;
                   if (current.Position >= to)
@@ -1829,7 +1829,7 @@ namespace W3
       private FrontierEntry FindEntry(zaldaNia.Utils.YList<FrontierEntry> frontier, double position)
       {
          FrontierEntry previous = frontier.First;
-         for (zaldaNia.Utils.ListCell<FrontierEntry> cell = frontier.FirstCell.nmQ(); cell != null; cell = cell.nmQ())
+         for (zaldaNia.Utils.ListCell<FrontierEntry> cell = frontier.FirstCell.Next; cell != null; cell = cell.Next)
          {
             FrontierEntry entry = cell.Info;
             if (previous.Position <= position && entry.Position >= position)
@@ -1874,7 +1874,7 @@ namespace W3
             }
          }
 
-         for (zaldaNia.Utils.ListCell<FrontierEntry> cell = upperFrontier.FirstCell; cell != null; cell = cell.nmQ())
+         for (zaldaNia.Utils.ListCell<FrontierEntry> cell = upperFrontier.FirstCell; cell != null; cell = cell.Next)
          {
             // The upper frontier stores negated values, so a shift up is subtracted.
             cell.Info.Value -= offset;
@@ -1899,7 +1899,7 @@ namespace W3
             bool endFlag = true;
             zaldaNia.Utils.YList<KynP> group = groupList[index];
             double lowerDistance = 0.0, upperDistance = 0.0, lowerMargin = 0.0, upperMargin = 0.0, halfWidth = 0.0, radius = 0.0;
-            for (zaldaNia.Utils.ListCell<KynP> cell = group.FirstCell; cell != null; cell = cell.nmQ())
+            for (zaldaNia.Utils.ListCell<KynP> cell = group.FirstCell; cell != null; cell = cell.Next)
             {
                KynP segment = cell.Info;
                halfWidth = Math.Max(halfWidth, segment.zynU);
@@ -2045,7 +2045,7 @@ namespace W3
          {
 
             previous = current;
-            cell = cell.nmQ(); current = cell.Info;
+            cell = cell.Next; current = cell.Info;
             distance = Math.Max(segment.vynb, current.Distance);
          }
 
@@ -2057,9 +2057,9 @@ namespace W3
             if (startEntry.Attached != current.Attached)
             {
 
-               if (cell.nmi() != null)
+               if (cell.Previous != null)
                {
-                  FrontierEntry before = cell.nmi().Info;
+                  FrontierEntry before = cell.Previous.Info;
                   value = Math.Max(value, before.Value + before.HalfWidth + before.Margin + Math.Max(segment.vynb, before.Distance));
                }
 
@@ -2067,7 +2067,7 @@ namespace W3
             }
 
             previous = current;
-            cell = cell.nmQ(); current = cell.Info;
+            cell = cell.Next; current = cell.Info;
          }
 
          value = Math.Max(value, ValueAt(previous, segment.wynD, segment));
@@ -2081,7 +2081,7 @@ namespace W3
             previous = current;
             value = Math.Max(value, current.Value + current.HalfWidth + current.Margin + Math.Max(current.Distance, segment.vynb));
             frontier.RemoveCell(cell);
-            cell = cell.nmQ();
+            cell = cell.Next;
             if (cell == null)
             {
                value = Math.Max(value, ValueAt(previous, segment.oynj, segment));
@@ -2100,7 +2100,7 @@ namespace W3
                value = Math.Max(current.Value + current.HalfWidth + distance + current.Margin, value);
             }
 
-            cell = cell.nmQ();
+            cell = cell.Next;
             if (cell == null)
             {
                break;
@@ -2110,22 +2110,22 @@ namespace W3
          }
 
          {
-            if (inserted.nmi() != null)
+            if (inserted.Previous != null)
             {
-               FrontierEntry before = inserted.nmi().Info;
+               FrontierEntry before = inserted.Previous.Info;
                // Neighbours less than 1 unit away with different attachment are treated as
                // touching. The entry before them also raises the value.
-               if (before.Position + 1 > segment.wynD && before.Attached != startEntry.Attached && inserted.nmi().nmi() != null)
+               if (before.Position + 1 > segment.wynD && before.Attached != startEntry.Attached && inserted.Previous.Previous != null)
                {
-                  before = inserted.nmi().nmi().Info;
+                  before = inserted.Previous.Previous.Info;
                   value = Math.Max(value, before.Value + before.HalfWidth + before.Margin + Math.Max(before.Distance, segment.vynb));
                }
 
             }
 
-            if (inserted.nmQ() != null)
+            if (inserted.Next != null)
             {
-               FrontierEntry after = inserted.nmQ().Info;
+               FrontierEntry after = inserted.Next.Info;
                if (after.Position - 1 < segment.oynj && after.Attached != endEntry.Attached)
                {
                   value = Math.Max(value, after.Value + after.HalfWidth + after.Margin + Math.Max(after.Distance, segment.vynb));
@@ -2199,7 +2199,7 @@ namespace W3
          {
 
             previous = current;
-            cell = cell.nmQ();
+            cell = cell.Next;
             if (cell != null)
             {
                current = cell.Info;
@@ -2220,7 +2220,7 @@ namespace W3
             }
 
             previous = current;
-            cell = cell.nmQ();
+            cell = cell.Next;
             if (cell != null)
             {
                current = cell.Info;
@@ -2267,7 +2267,7 @@ namespace W3
 
             }
             previous = current;
-            cell = cell.nmQ();
+            cell = cell.Next;
             if (cell != null)
             {
                current = cell.Info;
@@ -2305,7 +2305,7 @@ namespace W3
 
             }
             previous = current;
-            cell = cell.nmQ();
+            cell = cell.Next;
             if (cell != null)
             {
                current = cell.Info;
@@ -2340,7 +2340,7 @@ namespace W3
 
             }
             previous = current;
-            cell = cell.nmQ();
+            cell = cell.Next;
             if (cell != null)
             {
                current = cell.Info;
@@ -2371,7 +2371,7 @@ namespace W3
 
             }
             previous = current;
-            cell = cell.nmQ();
+            cell = cell.Next;
             if (cell != null)
             {
                current = cell.Info;
@@ -2452,7 +2452,7 @@ namespace W3
          {
 
             previous = current;
-            cell = cell.nmQ();
+            cell = cell.Next;
             if (cell != null)
             {
                current = cell.Info;
@@ -2474,7 +2474,7 @@ namespace W3
             }
 
             previous = current;
-            cell = cell.nmQ();
+            cell = cell.Next;
             if (cell != null)
             {
                current = cell.Info;
@@ -2533,7 +2533,7 @@ namespace W3
 
             }
             previous = current;
-            cell = cell.nmQ();
+            cell = cell.Next;
             if (cell != null)
             {
                current = cell.Info;
@@ -2590,7 +2590,7 @@ namespace W3
 
             }
             previous = current;
-            cell = cell.nmQ();
+            cell = cell.Next;
             if (cell != null)
             {
                current = cell.Info;
@@ -2709,7 +2709,7 @@ namespace W3
          {
 
             previous = current;
-            cell = cell.nmi();
+            cell = cell.Previous;
             if (cell != null)
             {
                current = cell.Info;
@@ -2731,7 +2731,7 @@ namespace W3
             }
 
             previous = current;
-            cell = cell.nmi();
+            cell = cell.Previous;
             if (cell != null)
             {
                current = cell.Info;
@@ -2792,7 +2792,7 @@ namespace W3
 
             }
             previous = current;
-            cell = cell.nmi();
+            cell = cell.Previous;
             if (cell != null)
             {
                current = cell.Info;
@@ -2839,7 +2839,7 @@ namespace W3
 
             }
             previous = current;
-            cell = cell.nmi();
+            cell = cell.Previous;
             if (cell != null)
             {
                current = cell.Info;
@@ -2982,7 +2982,7 @@ namespace W3
             while (cell != null && PositionOf(cell) < PositionOf(newCell))
             {
                last = cell.Info;
-               cell = cell.nmQ();
+               cell = cell.Next;
             }
 
             if (cell == null)
@@ -2995,7 +2995,7 @@ namespace W3
 
             while (newCell != null)
             {
-               zaldaNia.Utils.ListCell<FrontierEntry> following = newCell.nmQ();
+               zaldaNia.Utils.ListCell<FrontierEntry> following = newCell.Next;
 
                frontier.InsertCellBefore(newCell, cell);
                newCell = following;
@@ -3007,7 +3007,7 @@ namespace W3
             while (cell != null && PositionOf(cell) < lastNew.Position)
             {
                last = frontier.RemoveCell(cell);
-               cell = cell.nmQ();
+               cell = cell.Next;
             }
 
             if (last != null && cell != null)
@@ -3045,7 +3045,7 @@ namespace W3
       {
          double position = double.MinValue;
 
-         for (zaldaNia.Utils.ListCell<FrontierEntry> cell = frontier.FirstCell; cell != null; cell = cell.nmQ())
+         for (zaldaNia.Utils.ListCell<FrontierEntry> cell = frontier.FirstCell; cell != null; cell = cell.Next)
          {
             if (cell.Info == null)
             {

@@ -734,7 +734,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 					yList.PopLast();
 					PointD last = yList.Last;
 					PointD first = yList2.First;
-					PointD info = yList2.FirstCell.nmQ().Info;
+					PointD info = yList2.FirstCell.Next.Info;
 					if (IsStraight(last, first, info))
 					{
 						yList2.Pop();
@@ -777,11 +777,11 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			return;
 		}
 		ListCell<PointD> firstCell = points.FirstCell;
-		ListCell<PointD> listCell = firstCell.nmQ();
+		ListCell<PointD> listCell = firstCell.Next;
 		ListCell<PointD> next;
-		for (ListCell<PointD> listCell2 = listCell.nmQ(); listCell2 != null; listCell2 = next)
+		for (ListCell<PointD> listCell2 = listCell.Next; listCell2 != null; listCell2 = next)
 		{
-			next = listCell2.nmQ();
+			next = listCell2.Next;
 			if (IsStraight(firstCell.Info, listCell.Info, listCell2.Info))
 			{
 				points.RemoveCell(listCell);

@@ -53,7 +53,7 @@ namespace W3
 				// mark node as in_p
 				partition.Nodes.Add(node);
 				// get all incoming edges for node
-				for (Edge ed = node.YX3r; ed != null; ed = ed.PXXp)
+				for (Edge ed = node.YX3r; ed != null; ed = ed.NextLinked)
 				{
 					// Only the incoming edges of a node can be cross edges here. Inner edges are
 					// added once, from the source side, in the outgoing loop, so they never appear
@@ -73,7 +73,7 @@ namespace W3
 					}
 				}
 				// get all outgoing edges for nodes
-				for (Edge ed = node.aX3P; ed != null; ed = ed.tXXh)
+				for (Edge ed = node.aX3P; ed != null; ed = ed.Next)
 				{
 					object targetGroup = partitionId[ed.Target];
 					// mark all edges with source and target node in subgraph as in_p
@@ -272,7 +272,7 @@ namespace W3
 				Edge e = ed;
 				// The next edge is fetched before the current edge is removed, because removing it
 				// detaches it from the node's edge list.
-				ed = ed.PXXp;
+				ed = ed.NextLinked;
 				hiddenEdges.Add(e);
 				Graph.Remove(e);
 			}
@@ -282,7 +282,7 @@ namespace W3
 			while (ed != null)
 			{
 				Edge e = ed;
-				ed = ed.tXXh;
+				ed = ed.Next;
 				hiddenEdges.Add(e);
 				Graph.Remove(e);
 			}
@@ -399,7 +399,7 @@ namespace W3
 			foreach (Node child in childs)
 			{
 				// collect cross edges of child
-				for (Edge edge = child.YX3r; edge != null; edge = edge.PXXp)
+				for (Edge edge = child.YX3r; edge != null; edge = edge.NextLinked)
 				{
 					// Edges whose other end is a sibling inside the same group are inner edges at
 					// this level and are left out.
@@ -409,7 +409,7 @@ namespace W3
 						outgoing[edge] = outgoingEdges.AddLast(edge);
 					}
 				}
-				for (Edge edge = child.aX3P; edge != null; edge = edge.tXXh)
+				for (Edge edge = child.aX3P; edge != null; edge = edge.Next)
 				{
 					if (grouping.GetParent(edge.Target) != node)
 					{
@@ -433,7 +433,7 @@ namespace W3
 				if (incomingByGroup.TryGetValue(child, out incomingEdgesOfChild))
 				{
 					// inspect edges
-					for (ListCell<Edge> cell = incomingEdgesOfChild.FirstCell; cell != null; cell = cell.nmQ())
+					for (ListCell<Edge> cell = incomingEdgesOfChild.FirstCell; cell != null; cell = cell.Next)
 					{
 						Edge toke = cell.Info;
 						ListCell<Edge> otherCell = outgoing[toke];
@@ -459,7 +459,7 @@ namespace W3
 				if (outgoingByGroup.TryGetValue(child, out outgoingEdgesOfChild))
 				{
 					// inspect edges
-					for (ListCell<Edge> cell = outgoingEdgesOfChild.FirstCell; cell != null; cell = cell.nmQ())
+					for (ListCell<Edge> cell = outgoingEdgesOfChild.FirstCell; cell != null; cell = cell.Next)
 					{
 						Edge toke = cell.Info;
 						ListCell<Edge> otherCell = incoming[toke];

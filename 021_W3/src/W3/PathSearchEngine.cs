@@ -599,7 +599,7 @@ namespace W3
 			{
 				int[] array = new int[yList.Count];
 				int num = 0;
-				for (ListCell<xWSC> listCell = yList.FirstCell; listCell != null; listCell = listCell.nmQ())
+				for (ListCell<xWSC> listCell = yList.FirstCell; listCell != null; listCell = listCell.Next)
 				{
 					xWSC info = listCell.Info;
 					int count = this.candidateIntervals.Count;

@@ -191,14 +191,14 @@ namespace W3 {
     /// </summary>
     public Edge GetCyclicNextOutEdge(Edge edge){
       // Wraps to the node's first out edge after the last one, which makes the order cyclic.
-      return edge.tXXh ?? edge.Source.aX3P;
+      return edge.Next ?? edge.Source.aX3P;
     }
     
     /// <summary>
     /// Returns the out edge preceding the given one at the same node, cyclically.
     /// </summary>
     public Edge GetCyclicPreviousOutEdge(Edge edge){
-      return edge.WXXf ?? edge.Source.lX39;
+      return edge.Previous ?? edge.Source.lX39;
     }
     
     protected Edge GetFaceSuccessor(Edge edge){

@@ -842,7 +842,7 @@ namespace W3
           {
             if (segment == path.uRN(cell))
             {
-              ListCell<Edge> next = cell.nmQ();
+              ListCell<Edge> next = cell.Next;
               path.RemoveCell(cell);
               cell = next;
             }
@@ -885,7 +885,7 @@ namespace W3
               path.InsertAfter(segment, after);
               // Keeps insertion order. Each new segment goes right after the one added before it,
               // and the replaced segment's cell is removed last.
-              after = after.nmQ();
+              after = after.Next;
             }
             path.RemoveCell(cell);
             // After replacement the new segments must point at the path too. The loop relinks
@@ -915,11 +915,11 @@ namespace W3
             foreach (Edge segment in path)
             {
               foreach (Bend bend in segment.Bends)
-                edge.FXXb(bend.X, bend.Y, null, RelativePosition.After);
+                edge.AddBend(bend.X, bend.Y, null, RelativePosition.After);
               if (this.IsDummy(segment.Target))
               {
                 PointD center = segment.Target.Layout.Center;
-                edge.FXXb(center.X, center.Y, null, RelativePosition.After);
+                edge.AddBend(center.X, center.Y, null, RelativePosition.After);
               }
             }
             // Port offsets come from the first and last segments, the ones actually attached to
@@ -1060,7 +1060,7 @@ namespace W3
         {
           foreach (Edge edge in edges)
           {
-            ICursor<Edge> cursor = this.edgePaths[edge].tR3();
+            ICursor<Edge> cursor = this.edgePaths[edge].GetCursor();
             cursor.ToFirst();
             while (cursor.Ok)
             {

@@ -133,13 +133,13 @@ internal abstract class PolarEdgeRouterBase : tWZc
       ListCell<PolarPoint> firstCell = points.FirstCell;
       double lastKeptAngle = firstCell.Info.h5cO;
       double firstRadius = firstCell.Info.q5cP;
-      ListCell<PolarPoint> candidateCell = firstCell.nmQ();
+      ListCell<PolarPoint> candidateCell = firstCell.Next;
       double candidateAngle = candidateCell.Info.h5cO;
       // A first point at radius 0 has no meaningful angle, so the following point's angle stands
       // in for it.
       if (firstRadius == 0.0)
         lastKeptAngle = candidateAngle;
-      for (ListCell<PolarPoint> cell = candidateCell.nmQ(); cell != null; cell = cell.nmQ())
+      for (ListCell<PolarPoint> cell = candidateCell.Next; cell != null; cell = cell.Next)
       {
         double cellAngle = cell.Info.h5cO;
         if (Math.Abs(lastKeptAngle - candidateAngle) < 0.0001 && Math.Abs(candidateAngle - cellAngle) < 0.0001)
@@ -164,11 +164,11 @@ internal abstract class PolarEdgeRouterBase : tWZc
       return;
     ListCell<PointD> firstCell = points.FirstCell;
     PointD lastKept = firstCell.Info;
-    ListCell<PointD> candidateCell = firstCell.nmQ();
+    ListCell<PointD> candidateCell = firstCell.Next;
     PointD candidate = candidateCell.Info;
     double x = lastKept.X - candidate.X;
     double y = lastKept.Y - candidate.Y;
-    for (ListCell<PointD> cell = candidateCell.nmQ(); cell != null; cell = cell.nmQ())
+    for (ListCell<PointD> cell = candidateCell.Next; cell != null; cell = cell.Next)
     {
       PointD point = cell.Info;
       double dx = candidate.X - point.X;

@@ -380,11 +380,11 @@ namespace W3
                             // find the next aligned block
                             while (blockCell.Info.Descriptor.Type != BlockType.Aligned)
                             {
-                                blockCell = blockCell.nmQ();
+                                blockCell = blockCell.Next;
                             }
 
                             blockCell.Info.PartnerEdges.Add(edge);
-                            blockCell = blockCell.nmQ();
+                            blockCell = blockCell.Next;
                             break;
                         }
                     case BlockType.Fixed:
@@ -393,9 +393,9 @@ namespace W3
                             var newCoord = bd.Coordinate;
 
                             // see if fixed edge can be added to next fixed edge block in sequence
-                            if (blockCell.nmi()?.Info.Descriptor.Type == BlockType.Fixed && blockCell.nmi().Info.Descriptor.Coordinate == newCoord)
+                            if (blockCell.Previous?.Info.Descriptor.Type == BlockType.Fixed && blockCell.Previous.Info.Descriptor.Coordinate == newCoord)
                             {
-                                blockCell.nmi().Info.PartnerEdges.Add(edge);
+                                blockCell.Previous.Info.PartnerEdges.Add(edge);
                                 break;
                             }
 
@@ -418,13 +418,13 @@ namespace W3
                                     {
                                         // just add
                                         blockCell.Info.PartnerEdges.Add(edge);
-                                        blockCell = blockCell.nmQ();
+                                        blockCell = blockCell.Next;
                                         added = true;
                                         break;
                                     }
                                 }
 
-                                blockCell = blockCell.nmQ();
+                                blockCell = blockCell.Next;
                             }
 
                             if (!added)
@@ -485,7 +485,7 @@ namespace W3
                 var block = cell.Info;
                 if (block.Descriptor.Type != BlockType.Fixed)
                 {
-                    cell = cell.nmQ();
+                    cell = cell.Next;
                 }
                 else
                 {
@@ -494,7 +494,7 @@ namespace W3
                     // encountered, because each one is inserted after the previously moved block.
                     if (coordinate <= interval.Start)
                     {
-                        var next = cell.nmQ();
+                        var next = cell.Next;
                         blocks.RemoveCell(cell);
                         if (lastFrontCell == null)
                         {
@@ -510,7 +510,7 @@ namespace W3
                     }
                     else if (coordinate >= interval.End)
                     {
-                        var next = cell.nmQ();
+                        var next = cell.Next;
                         blocks.RemoveCell(cell);
                         blocks.AddLastCell(cell);
                         if (firstBackCell == null)
@@ -522,7 +522,7 @@ namespace W3
                     }
                     else
                     {
-                        cell = cell.nmQ();
+                        cell = cell.Next;
                     }
                 }
             }

@@ -681,7 +681,7 @@ namespace W3
 				if (context.GetEdgeContext(originalEdge).UpperSameLayerEdge)
 				{
 					Edge firstEdge = helperNode.aX3P;
-					Edge secondEdge = firstEdge.tXXh;
+					Edge secondEdge = firstEdge.Next;
 					g7U3 sourceGroup = PortLabelPlacer.GetLabelGroup(originalEdge, context, this.sourceLabelGroups);
 					if (sourceGroup != null)
 					{
@@ -727,7 +727,7 @@ namespace W3
 				else
 				{
 					Edge firstEdge = helperNode.YX3r;
-					Edge secondEdge = firstEdge.PXXp;
+					Edge secondEdge = firstEdge.NextLinked;
 					g7U3 sourceGroup = PortLabelPlacer.GetLabelGroup(originalEdge, context, this.sourceLabelGroups);
 					if (sourceGroup != null)
 					{

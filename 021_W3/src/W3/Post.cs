@@ -346,7 +346,7 @@ namespace W3
 				return false;
 
 			if (height2TreeEdges != null)
-				if (height2TreeEdges[node.FirstEdge.Index] || height2TreeEdges[node.LastEdge.Index])
+				if (height2TreeEdges[node.eX3H.Index] || height2TreeEdges[node.LastEdge.Index])
 					return false;
 			return true;
 		}
@@ -520,7 +520,7 @@ namespace W3
 		private YList<yEdge> GetVerticalCandidates(yNode node, bool upward)
 		{
 			var result = new YList<yEdge>();
-			for (var edge = node.FirstOutEdge; edge != null; edge = edge.NextOutEdge)
+			for (var edge = node.aX3P; edge != null; edge = edge.Next)
 			{
 				var opposite = edge.Target;
 				if ((upward && IsAbove(opposite, node)) || (!upward && IsBelow(opposite, node)))
@@ -532,7 +532,7 @@ namespace W3
 				}
 			}
 
-			for (var edge = node.FirstInEdge; edge != null; edge = edge.NextInEdge)
+			for (var edge = node.YX3r; edge != null; edge = edge.NextLinked)
 			{
 				var opposite = edge.Source;
 				if ((upward && IsAbove(opposite, node)) || (!upward && IsBelow(opposite, node)))
@@ -801,7 +801,7 @@ namespace W3
 				var curIndex = indexInLayerOfWorkGraph[node.Index];
 				if (curIndex < startIndex)
 				{
-					for (var edge = GetVerticalCandidates(node, upward).FirstCell; edge != null; edge = edge.Succ())
+					for (var edge = GetVerticalCandidates(node, upward).FirstCell; edge != null; edge = edge.Next)
 					{
 						var opposite = edge.Info.Opposite(node);
 						if (indexInLayerOfWorkGraph[opposite.Index] > end1Index)
@@ -812,7 +812,7 @@ namespace W3
 				}
 				else if (curIndex > startIndex)
 				{
-					for (var edge = GetVerticalCandidates(node, upward).FirstCell; edge != null; edge = edge.Succ())
+					for (var edge = GetVerticalCandidates(node, upward).FirstCell; edge != null; edge = edge.Next)
 					{
 						var opposite = edge.Info.Opposite(node);
 						if (indexInLayerOfWorkGraph[opposite.Index] < end2Index)
@@ -937,7 +937,7 @@ namespace W3
 			int down = 0;
 			upStarting = null;
 			downStarting = null;
-			for (var edge = node.FirstOutEdge; edge != null; edge = edge.NextOutEdge)
+			for (var edge = node.aX3P; edge != null; edge = edge.Next)
 			{
 				if (IsNotDownOrUp(node, edge, usedEdges, ref downStarting, ref upStarting, ref up, ref down))
 				{
@@ -951,7 +951,7 @@ namespace W3
 					return;
 				}
 			}
-			for (yEdge edge = node.FirstInEdge; edge != null; edge = edge.NextInEdge)
+			for (yEdge edge = node.YX3r; edge != null; edge = edge.NextLinked)
 			{
 				if (IsNotDownOrUp(node, edge, usedEdges, ref downStarting, ref upStarting, ref up, ref down))
 				{
@@ -1202,8 +1202,8 @@ namespace W3
 			private void RemoveMiddleNode(yNode middle, LayoutGraph graph, YList<yEdge> edges)
 			{
 				workNodes.Remove(middle);
-				var inEdge = middle.FirstInEdge;
-				var outEdge = middle.FirstOutEdge;
+				var inEdge = middle.YX3r;
+				var outEdge = middle.aX3P;
 				var source = inEdge.Source;
 				var target = outEdge.Target;
 				graph.Remove(inEdge);
@@ -1226,11 +1226,11 @@ namespace W3
 				var cell = workNodes.FirstCell;
 				for (int i = 0; i < half - 1; i++)
 				{
-					cell = cell.Succ();
+					cell = cell.Next;
 				}
 
 				var before = cell.Info;
-				cell = cell.Succ();
+				cell = cell.Next;
 				var after = cell.Info;
 				var edge = before.GetEdge(after);
 				post.workGraph.Remove(edge);

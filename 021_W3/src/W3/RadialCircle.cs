@@ -35,9 +35,9 @@ internal sealed class RadialCircle
   /// <summary>
   /// Wraps from the last node back to the first, so the ring has no end.
   /// </summary>
-  internal ListCell<iWsU> GetCyclicSuccessor(ListCell<iWsU> cell) => cell.nmQ() ?? this.nodes.FirstCell;
+  internal ListCell<iWsU> GetCyclicSuccessor(ListCell<iWsU> cell) => cell.Next ?? this.nodes.FirstCell;
 
-  internal ListCell<iWsU> GetCyclicPredecessor(ListCell<iWsU> cell) => cell.nmi() ?? this.nodes.LastCell;
+  internal ListCell<iWsU> GetCyclicPredecessor(ListCell<iWsU> cell) => cell.Previous ?? this.nodes.LastCell;
 
   internal void Add(iWsU node) => this.nodes.Add(node);
 }

@@ -146,7 +146,7 @@ namespace W3
                 for (int ind = 1; ind < points.Count - 1; ++ind)
                 {
                     var p = points[ind];
-                    edge.FXXb(p.X, p.Y);
+                    edge.AddBend(p.X, p.Y);
                 }
             }
         }

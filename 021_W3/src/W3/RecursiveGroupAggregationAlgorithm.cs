@@ -120,7 +120,7 @@ namespace W3
 			LayoutAbortController abortController = graph.Context.LayoutAbortController;
 			// Walks the descendants from last to first so inner groups are handled before the
 			// groups that contain them.
-			for (ListCell<zaldaNia.Layout.Graph.Node> cell = descendants.LastCell; cell != null; cell = cell.nmi())
+			for (ListCell<zaldaNia.Layout.Graph.Node> cell = descendants.LastCell; cell != null; cell = cell.Previous)
 			{
 				zaldaNia.Layout.Graph.Node node = cell.Info;
 				if (this.IsNonEmptyGroup(node))

@@ -219,10 +219,10 @@ namespace W3
             Node end, inner;
             if (atStart) {
                 end = first;
-                inner = chain.FirstCell.nmQ().Info;
+                inner = chain.FirstCell.Next.Info;
             } else {
                 end = last;
-                inner = chain.LastCell.nmi().Info;
+                inner = chain.LastCell.Previous.Info;
             }
             foreach (Edge edge in end.Edges) {
                 Node neighbor = edge.Opposite(end);

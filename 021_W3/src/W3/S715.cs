@@ -166,7 +166,7 @@ internal class S715
 			YList<Node> rightProxies = null;
 			int firstPosition = context.GetNodeContext((Node)y7oI.First).Position;
 			int lastPosition = context.GetNodeContext((Node)y7oI.Last).Position;
-			for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.nmQ())
+			for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.Next)
 			{
 				object info = listCell.Info;
 				if (info is Node)
@@ -192,7 +192,7 @@ internal class S715
 						continue;
 					}
 					double positionSum = 0.0;
-					for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.nmQ())
+					for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.Next)
 					{
 						Edge edge = edgeCell.Info;
 						HierarchicalLayoutNodeContext oppositeContext = context.GetNodeContext(edge.Opposite((Node)info));
@@ -249,7 +249,7 @@ internal class S715
 		int index = layer.Index;
 		Y7oI y7oI = i71j(index);
 		y7oI.J7oZ = 0.0;
-		for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.nmQ())
+		for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.Next)
 		{
 			if (listCell.Info is Node)
 			{
@@ -279,7 +279,7 @@ internal class S715
 		{
 			Y7oI y7oI = i71j(layerIndex);
 			int position = 0;
-			for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.nmQ())
+			for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.Next)
 			{
 				if (listCell.Info is S715)
 				{
@@ -314,7 +314,7 @@ internal class S715
 				Y7oI y7oI = i71j(i);
 				Node previousNode = null;
 				S715 previousCluster = null;
-				for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.nmQ())
+				for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.Next)
 				{
 					object info = listCell.Info;
 					if (!(info is S715))
@@ -364,7 +364,7 @@ internal class S715
 	/// </summary>
 	internal ListCell<T> L713<T>(int layerIndex, ListCell<T> cell) where T : class
 	{
-		for (ListCell<object> listCell = i71j(layerIndex).FirstCell; listCell != null; listCell = listCell.nmQ())
+		for (ListCell<object> listCell = i71j(layerIndex).FirstCell; listCell != null; listCell = listCell.Next)
 		{
 			object info = listCell.Info;
 			if (info is S715)
@@ -374,7 +374,7 @@ internal class S715
 			else
 			{
 				cell.Info = (T)info;
-				cell = cell.nmQ();
+				cell = cell.Next;
 			}
 		}
 		return cell;
@@ -400,7 +400,7 @@ internal class S715
 		{
 			Y7oI y7oI = i71j(i);
 			Node previousNode = null;
-			for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.nmQ())
+			for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.Next)
 			{
 				object info = listCell.Info;
 				if (!(info is S715))
@@ -441,7 +441,7 @@ internal class S715
 				S715 successor = nodeClusters[edge.Target];
 				cluster2.k71B.Cg2(successor.c7l7);
 				cluster2.Y714.hYP(successor);
-				edge = edge.tXXh;
+				edge = edge.Next;
 			}
 			cluster2.f71C = new X26(layoutGraph.Nodes.Count);
 			Edge edge2 = node2.YX3r;
@@ -450,7 +450,7 @@ internal class S715
 				S715 predecessor = nodeClusters[edge2.Source];
 				cluster2.f71C.Cg2(predecessor.c7l7);
 				cluster2.g71z.hYP(predecessor);
-				edge2 = edge2.tXXh;
+				edge2 = edge2.Next;
 			}
 			cluster2.x711();
 		}
@@ -542,7 +542,7 @@ internal class S715
 		HashSet<S715> hashSet = new HashSet<S715>();
 		for (int i = firstLayer; i <= lastLayer; i++)
 		{
-			for (ListCell<object> listCell = i71j(i).FirstCell; listCell != null; listCell = listCell.nmQ())
+			for (ListCell<object> listCell = i71j(i).FirstCell; listCell != null; listCell = listCell.Next)
 			{
 				S715 cluster = listCell.Info as S715;
 				if (cluster != null && hashSet.Add(cluster))
@@ -582,7 +582,7 @@ internal class S715
 				// Their current order acts as the anchor.
 				cluster.n7l5 = cluster.M71F > 0;
 			}
-			listCell = listCell.nmQ();
+			listCell = listCell.Next;
 		}
 		listCell = yList.FirstCell;
 		while (listCell != null)
@@ -593,14 +593,14 @@ internal class S715
 				S715 current = (S715)info2;
 				if (current.n7l5)
 				{
-					listCell = listCell.nmQ();
+					listCell = listCell.Next;
 					continue;
 				}
 				ListCell<object> targetCell = null;
 				// Scans left. The child moves before the leftmost fixed child that must come after
 				// it. The scan stops at the first fixed child that must come before it, so it
 				// never jumps past one.
-				ListCell<object> otherCell = listCell.nmi();
+				ListCell<object> otherCell = listCell.Previous;
 				while (otherCell != null)
 				{
 					if (otherCell.Info is S715)
@@ -615,7 +615,7 @@ internal class S715
 						}
 						if (order == 0)
 						{
-							otherCell = otherCell.nmi();
+							otherCell = otherCell.Previous;
 							continue;
 						}
 						if (order > 0)
@@ -624,11 +624,11 @@ internal class S715
 						}
 						targetCell = otherCell;
 					}
-					otherCell = otherCell.nmi();
+					otherCell = otherCell.Previous;
 				}
 				if (targetCell != null)
 				{
-					ListCell<object> next = listCell.nmQ();
+					ListCell<object> next = listCell.Next;
 					yList.RemoveCell(listCell);
 					yList.InsertCellBefore(listCell, targetCell);
 					listCell = next;
@@ -637,7 +637,7 @@ internal class S715
 				}
 				// The rightward scan runs only when the leftward scan found no target. It is the
 				// mirror case: the child moves after the rightmost fixed child it must follow.
-				otherCell = listCell.nmQ();
+				otherCell = listCell.Next;
 				while (otherCell != null)
 				{
 					if (otherCell.Info is S715)
@@ -650,7 +650,7 @@ internal class S715
 						}
 						if (order2 == 0)
 						{
-							otherCell = otherCell.nmQ();
+							otherCell = otherCell.Next;
 							continue;
 						}
 						if (order2 < 0)
@@ -659,11 +659,11 @@ internal class S715
 						}
 						targetCell = otherCell;
 					}
-					otherCell = otherCell.nmQ();
+					otherCell = otherCell.Next;
 				}
 				if (targetCell != null)
 				{
-					ListCell<object> next2 = listCell.nmQ();
+					ListCell<object> next2 = listCell.Next;
 					yList.RemoveCell(listCell);
 					yList.InsertCellAfter(listCell, targetCell);
 					listCell = next2;
@@ -674,7 +674,7 @@ internal class S715
 				// becomes fixed, so later children can order against it.
 				current.n7l5 = true;
 			}
-			listCell = listCell.nmQ();
+			listCell = listCell.Next;
 		}
 		YList<Node> pendingNodes = new YList<Node>();
 		LayoutGrid.Column[] lastColumns = null;
@@ -714,17 +714,17 @@ internal class S715
 					}
 				}
 			}
-			listCell4 = listCell4.nmQ();
+			listCell4 = listCell4.Next;
 		}
 		if (clusters.Count > 1)
 		{
 			// Predecessor sets accumulate left to right, so each child also holds everything that
 			// must precede its left neighbour. For example, with A, B, C where A has {X} and B has
 			// {Y}, C ends up with at least {X, Y}.
-			for (ListCell<S715> listCell5 = clusters.FirstCell.nmQ(); listCell5 != null; listCell5 = listCell5.nmQ())
+			for (ListCell<S715> listCell5 = clusters.FirstCell.Next; listCell5 != null; listCell5 = listCell5.Next)
 			{
 				S715 info3 = listCell5.Info;
-				S715 info4 = listCell5.nmi().Info;
+				S715 info4 = listCell5.Previous.Info;
 				if (info4.i7lW == null)
 				{
 					continue;
@@ -739,9 +739,9 @@ internal class S715
 				info3.S7lg.QYG(info4.S7lg);
 			}
 			// Successor sets accumulate right to left in the same way.
-			for (ListCell<S715> listCell6 = clusters.LastCell; listCell6 != null && listCell6.nmi() != null; listCell6 = listCell6.nmi())
+			for (ListCell<S715> listCell6 = clusters.LastCell; listCell6 != null && listCell6.Previous != null; listCell6 = listCell6.Previous)
 			{
-				S715 info5 = listCell6.nmi().Info;
+				S715 info5 = listCell6.Previous.Info;
 				S715 info6 = listCell6.Info;
 				if (info6.B7ld == null)
 				{
@@ -770,7 +770,7 @@ internal class S715
 				child.Q71s = position++;
 				child.T71P(layerIndex, fromTop, columns, fallbackColumns);
 			}
-			listCell7 = listCell7.nmQ();
+			listCell7 = listCell7.Next;
 		}
 	}
 
@@ -986,7 +986,7 @@ internal class S715
 	private void SortLayer(int layerIndex, System.Collections.Generic.IComparer<object> comparer, HierarchicalLayoutContext context)
 	{
 		YList<object> yList = i71j(layerIndex);
-		yList.IR1(comparer);
+		yList.Sort(comparer);
 		ListCell<object> beginCell = null;
 		ListCell<object> endCell = null;
 		ListCell<object> listCell = yList.FirstCell;
@@ -1010,7 +1010,7 @@ internal class S715
 					endCell = listCell;
 				}
 			}
-			listCell = listCell.nmQ();
+			listCell = listCell.Next;
 		}
 		if (beginCell != null && beginCell != yList.FirstCell)
 		{
@@ -1161,9 +1161,9 @@ internal class S715
 			}
 			else
 			{
-				cell = cell.nmQ();
+				cell = cell.Next;
 			}
-			listCell = listCell.nmQ();
+			listCell = listCell.Next;
 		}
 		return cell;
 	}
@@ -1192,7 +1192,7 @@ internal class S715
 			{
 				((S715)info).H71T(context);
 			}
-			listCell = listCell.nmQ();
+			listCell = listCell.Next;
 		}
 		if (l71I == null)
 		{
@@ -1213,7 +1213,7 @@ internal class S715
 						yList.RemoveCell(listCell2);
 					}
 				}
-				listCell2 = listCell2.nmQ();
+				listCell2 = listCell2.Next;
 			}
 		}
 	}
@@ -1273,7 +1273,7 @@ internal class S715
 									S715 cluster = v7Hm.O7HG(edge, edge.Source == node, context);
 									constraints.N7Qc(edge, cluster, 1);
 								}
-								edgeCell = edgeCell.nmQ();
+								edgeCell = edgeCell.Next;
 							}
 						}
 					}
@@ -1310,7 +1310,7 @@ internal class S715
 									S715 cluster = v7Hm.O7HG(edge, edge.Source == node, context);
 									constraints.N7Qc(edge, cluster, 1);
 								}
-								edgeCell = edgeCell.nmQ();
+								edgeCell = edgeCell.Next;
 							}
 						}
 					}
@@ -1333,7 +1333,7 @@ internal class S715
 							{
 								constraints.N7Qc(edge, this, 1);
 							}
-							edgeCell = edgeCell.nmQ();
+							edgeCell = edgeCell.Next;
 						}
 					}
 					else if (nodeContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend & hasConstraints)
@@ -1357,7 +1357,7 @@ internal class S715
 									constraints.N7Qc(cluster, edge, 1);
 								}
 							}
-							edgeCell = edgeCell.nmQ();
+							edgeCell = edgeCell.Next;
 						}
 					}
 					else if (nodeContext.Type == HierarchicalLayoutNodeType.SameLayerCenterNode & hasConstraints)
@@ -1371,7 +1371,7 @@ internal class S715
 							{
 								AddSameLayerEdgeConstraints(constraints, context, v7Hm, edge, true);
 							}
-							edgeCell = edgeCell.nmQ();
+							edgeCell = edgeCell.Next;
 						}
 					}
 					else if (nodeContext.Type == HierarchicalLayoutNodeType.Regular & hasConstraints)
@@ -1390,7 +1390,7 @@ internal class S715
 									AddSameLayerEdgeConstraints(constraints, context, v7Hm, edge, true);
 								}
 							}
-							edgeCell = edgeCell.nmQ();
+							edgeCell = edgeCell.Next;
 						}
 					}
 				}
@@ -1411,7 +1411,7 @@ internal class S715
 									S715 cluster = v7Hm.O7HG(edge, edge.Source == node, context);
 									constraints.N7Qc(cluster, edge, 1);
 								}
-								edgeCell = edgeCell.nmQ();
+								edgeCell = edgeCell.Next;
 							}
 						}
 					}
@@ -1455,7 +1455,7 @@ internal class S715
 									S715 cluster = v7Hm.O7HG(edge, edge.Source == node, context);
 									constraints.N7Qc(cluster, edge, 1);
 								}
-								edgeCell = edgeCell.nmQ();
+								edgeCell = edgeCell.Next;
 							}
 						}
 					}
@@ -1478,7 +1478,7 @@ internal class S715
 							{
 								constraints.N7Qc(this, edge, 1);
 							}
-							edgeCell = edgeCell.nmQ();
+							edgeCell = edgeCell.Next;
 						}
 					}
 					else if (nodeContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend & hasConstraints)
@@ -1502,7 +1502,7 @@ internal class S715
 									constraints.N7Qc(edge, cluster, 1);
 								}
 							}
-							edgeCell = edgeCell.nmQ();
+							edgeCell = edgeCell.Next;
 						}
 					}
 					else if (nodeContext.Type == HierarchicalLayoutNodeType.SameLayerCenterNode & hasConstraints)
@@ -1516,7 +1516,7 @@ internal class S715
 							{
 								AddSameLayerEdgeConstraints(constraints, context, v7Hm, edge, false);
 							}
-							edgeCell = edgeCell.nmQ();
+							edgeCell = edgeCell.Next;
 						}
 					}
 					else if (nodeContext.Type == HierarchicalLayoutNodeType.Regular & hasConstraints)
@@ -1535,12 +1535,12 @@ internal class S715
 									AddSameLayerEdgeConstraints(constraints, context, v7Hm, edge, false);
 								}
 							}
-							edgeCell = edgeCell.nmQ();
+							edgeCell = edgeCell.Next;
 						}
 					}
 				}
 			}
-			listCell = listCell.nmQ();
+			listCell = listCell.Next;
 		}
 	}
 
@@ -1658,7 +1658,7 @@ internal class S715
 							distance = Math.Max(distance, edgeDescriptor.MinimumLastSegmentLength);
 						}
 					}
-					listCell = listCell.nmQ();
+					listCell = listCell.Next;
 				}
 			}
 		}

@@ -362,7 +362,7 @@ namespace W3 {
                 // The stored priority is overwritten with the actual pop position. After the loop,
                 // order holds the topological rank 1, 2, 3, … for every node that was reached.
                 order[node.Index] = position++;
-                for(Edge edge = node.aX3P; edge != null; edge = edge.tXXh) {
+                for(Edge edge = node.aX3P; edge != null; edge = edge.Next) {
                     Node target = edge.Target;
                     int targetIndex = target.Index;
                     int degree = inDegrees[targetIndex];
@@ -1652,23 +1652,23 @@ namespace W3 {
                     maxOverlap = Math.Max(maxOverlap, Math.Max(lowerStep.distance, upperStep.distance) - gap);
                     // Both profiles are walked together in y order, advancing whichever has the
                     // nearer next step. Each overlapping pair of steps is thus compared once.
-                    if(lowerCell.nmQ() != null && upperCell.nmQ() != null) {
-                        if(lowerCell.nmQ().Info.position < upperCell.nmQ().Info.position) {
-                            lowerCell = lowerCell.nmQ();
+                    if(lowerCell.Next != null && upperCell.Next != null) {
+                        if(lowerCell.Next.Info.position < upperCell.Next.Info.position) {
+                            lowerCell = lowerCell.Next;
                         }
                         else {
-                            upperCell = upperCell.nmQ();
+                            upperCell = upperCell.Next;
                         }
                     }
-                    else if(upperCell.nmQ() != null) {
-                        upperCell = upperCell.nmQ();
+                    else if(upperCell.Next != null) {
+                        upperCell = upperCell.Next;
                     }
                     else {
-                        if(lowerCell.nmQ() == null) {
+                        if(lowerCell.Next == null) {
                             break;
                         }
 
-                        lowerCell = lowerCell.nmQ();
+                        lowerCell = lowerCell.Next;
                     }
                 }
 
@@ -1833,7 +1833,7 @@ namespace W3 {
 
             private YList<Step> CopyProfile(YList<Step> profile) {
                 var copy = new YList<Step>(profile);
-                for(ListCell<Step> cell = copy.FirstCell; cell != null; cell = cell.nmQ()) {
+                for(ListCell<Step> cell = copy.FirstCell; cell != null; cell = cell.Next) {
                     Step step = cell.Info;
                     cell.Info = (Step) step.Clone();
                 }
@@ -1870,11 +1870,11 @@ namespace W3 {
             private double GetLimit(YList<Step> profile, double min, double max, double distance) {
                 ListCell<Step> first = profile.FirstCell;
                 Step previous = first.Info;
-                for(ListCell<Step> cell = first.nmQ(); cell != null; cell = cell.nmQ()) {
+                for(ListCell<Step> cell = first.Next; cell != null; cell = cell.Next) {
                     Step step = cell.Info;
                     if(step.position > min) {
                         double limit = previous.value + Math.Max(previous.distance, distance);
-                        for(; cell != null; cell = cell.nmQ()) {
+                        for(; cell != null; cell = cell.Next) {
                             Step next = cell.Info;
                             if(next.position >= max) {
                                 return limit;
@@ -1896,7 +1896,7 @@ namespace W3 {
             private Step FindStep(YList<Step> profile, double position) {
                 ListCell<Step> first = profile.FirstCell;
                 Step previous = first.Info;
-                for(ListCell<Step> cell = first.nmQ(); cell != null; cell = cell.nmQ()) {
+                for(ListCell<Step> cell = first.Next; cell != null; cell = cell.Next) {
                     Step step = cell.Info;
                     if(previous.position <= position && step.position >= position) {
                         return previous;
@@ -1929,7 +1929,7 @@ namespace W3 {
                     }
                 }
 
-                for(ListCell<Step> cell = upperProfile.FirstCell; cell != null; cell = cell.nmQ()) {
+                for(ListCell<Step> cell = upperProfile.FirstCell; cell != null; cell = cell.Next) {
                     cell.Info.value -= offset;
                 }
             }
@@ -1958,7 +1958,7 @@ namespace W3 {
                     YList<Interval> group = groupList[a];
                     double distance = 0.0d;
                     double halfWidth = 0.0d;
-                    for(ListCell<Interval> cell = group.FirstCell; cell != null; cell = cell.nmQ()) {
+                    for(ListCell<Interval> cell = group.FirstCell; cell != null; cell = cell.Next) {
                         Interval interval = cell.Info;
                         lowerBound = Math.Max(lowerBound, interval.GetLowerBound());
                         upperBound = Math.Min(upperBound, interval.GetUpperBound());
@@ -2041,7 +2041,7 @@ namespace W3 {
                 while(interval.min - interval.halfWidth > step.position + step.extent) {
                     location = step.value + step.extent + Math.Max(step.distance, interval.distance);
                     previous = step;
-                    cell = cell.nmQ();
+                    cell = cell.Next;
                     step = cell.Info;
                 }
 
@@ -2050,7 +2050,7 @@ namespace W3 {
                     location = Math.Max(location, step.value + step.extent +
                                                     Math.Max(step.distance, interval.distance));
                     previous = step;
-                    cell = cell.nmQ();
+                    cell = cell.Next;
                     step = cell.Info;
                 }
 
@@ -2063,7 +2063,7 @@ namespace W3 {
                                                      Math.Max(step.distance, interval.distance),
                                                      location);
                     profile.RemoveCell(cell);
-                    cell = cell.nmQ();
+                    cell = cell.Next;
                     if(cell == null) {
                         break;
                     }
@@ -2078,7 +2078,7 @@ namespace W3 {
                     location = Math.Max(step.value + step.extent +
                                                      Math.Max(step.distance, interval.distance),
                                                      location);
-                    cell = cell.nmQ();
+                    cell = cell.Next;
                     if(cell == null) {
                         break;
                     }
@@ -2086,14 +2086,14 @@ namespace W3 {
                     step = cell.Info;
                 }
 
-                if(inserted.nmi() != null) {
-                    Step before = inserted.nmi().Info;
+                if(inserted.Previous != null) {
+                    Step before = inserted.Previous.Info;
                     // If the neighbouring step lies within epsilon (1 unit) of the start and
                     // connects to the other side, the step before it is also respected. This keeps
                     // bends on opposite sides from touching.
                     if(before.position + epsilon > interval.min &&
-                        before.connectsLeft != startStep.connectsLeft && inserted.nmi().nmi() != null) {
-                        before = inserted.nmi().nmi().Info;
+                        before.connectsLeft != startStep.connectsLeft && inserted.Previous.Previous != null) {
+                        before = inserted.Previous.Previous.Info;
                         location = Math.Max(location,
                                                          before.value + before.extent +
                                                          Math.Max(before.distance,
@@ -2101,8 +2101,8 @@ namespace W3 {
                     }
                 }
 
-                if(inserted.nmQ() != null) {
-                    Step after = inserted.nmQ().Info;
+                if(inserted.Next != null) {
+                    Step after = inserted.Next.Info;
                     if(after.position - epsilon < interval.max &&
                         after.connectsLeft != endStep.connectsLeft) {
                         location = Math.Max(location,

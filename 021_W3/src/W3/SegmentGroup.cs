@@ -33,7 +33,7 @@ namespace W3
             double total = 0;
             for (var cell = segments.FirstCell;
                 cell != null;
-                cell = cell.Successor())
+                cell = cell.Next)
             {
                 var segment = cell.Info;
                 total += segment.GetWeight();

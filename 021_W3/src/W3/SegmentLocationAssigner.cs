@@ -238,7 +238,7 @@ namespace W3
 						}
 						result.Add(source);
 					}
-					edge = edge.PXXp;
+					edge = edge.NextLinked;
 				}
 				edge = node.aX3P;
 				while (edge != null)
@@ -254,7 +254,7 @@ namespace W3
 						}
 						result.Add(target);
 					}
-					edge = edge.tXXh;
+					edge = edge.Next;
 				}
 				return result;
 			}
@@ -1192,7 +1192,7 @@ namespace W3
 			{
 				// The depth is the longest chain of conflicts from the run start. Carrying the
 				// maximum forward keeps depths non-decreasing along the channel order.
-				for (Edge edge = this.conflictGraph.GetNode(k).YX3r; edge != null; edge = edge.PXXp)
+				for (Edge edge = this.conflictGraph.GetNode(k).YX3r; edge != null; edge = edge.NextLinked)
 				{
 					int source = edge.Source.TXAZ;
 					if (source >= startIndex)

@@ -17,7 +17,7 @@ internal abstract class SegmentedEdgeRouterBase : PolarEdgeRouterBase
     YList<PointD> points = new YList<PointD>();
     PolarPoint beforePrevious = null;
     PolarPoint previous = null;
-    for (ListCell<PolarPoint> cell = polarPoints.FirstCell; cell != null; cell = cell.nmQ())
+    for (ListCell<PolarPoint> cell = polarPoints.FirstCell; cell != null; cell = cell.Next)
     {
       PolarPoint current = cell.Info;
       if (previous != null)
@@ -27,7 +27,7 @@ internal abstract class SegmentedEdgeRouterBase : PolarEdgeRouterBase
           wasOutward = beforePrevious.q5cP < previous.q5cP;
         bool isOutward = previous.q5cP < current.q5cP;
         bool directionChangesNext = false;
-        ListCell<PolarPoint> nextCell = cell.nmQ();
+        ListCell<PolarPoint> nextCell = cell.Next;
         if (nextCell != null)
         {
           PolarPoint next = nextCell.Info;

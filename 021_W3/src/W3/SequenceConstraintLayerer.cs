@@ -243,12 +243,12 @@ namespace W3
             arr = new Node[coreNodeOrder.Count];
           }
           int k = 0;
-          for (ListCell<Node> cell = coreNodeOrder.FirstCell; cell != null; cell = cell.nmQ()) {
+          for (ListCell<Node> cell = coreNodeOrder.FirstCell; cell != null; cell = cell.Next) {
             arr[k++] = cell.Info;
           }
           Sh.CW2(arr, 0, k, comparer);
           k = 0;
-          for (ListCell<Node> cell = coreNodeOrder.FirstCell; cell != null; cell = cell.nmQ()) {
+          for (ListCell<Node> cell = coreNodeOrder.FirstCell; cell != null; cell = cell.Next) {
             cell.Info = arr[k++];
           }
           coreLayers[i].SetNodeOrder(coreNodeOrder);

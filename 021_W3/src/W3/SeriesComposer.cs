@@ -18,8 +18,8 @@ namespace W3
         {
             LayoutGraph graph = context.GetGraph();
             SubgraphShape shape = context.GetShape(node);
-            SubgraphShape firstShape = context.GetShape(node.FirstOutEdge.Target);
-            SubgraphShape lastShape = context.GetShape(node.LastOutEdge.Target);
+            SubgraphShape firstShape = context.GetShape(node.aX3P.Target);
+            SubgraphShape lastShape = context.GetShape(node.lX39.Target);
             SubgraphShape upperShape;
             SubgraphShape lowerShape;
             // The out-edge order does not fix which part is upper, so it is taken from which

@@ -530,7 +530,7 @@ namespace W3
             previous = start;
             foreach (PointD bend in bends)
             {
-                edge.FXXb(bend.X, bend.Y);
+                edge.AddBend(bend.X, bend.Y);
                 targetShape.RWXb(previous.X, previous.Y, bend.X, bend.Y);
                 previous = bend;
             }

@@ -476,7 +476,7 @@ namespace W3
 			SetTotalSpacing(0.0);
 			nodeSpacings = new double[a.Count];
 			SetMaximumNodeDiameter(0.0);
-			ICursor<Node> cursor = a.tR3();
+			ICursor<Node> cursor = a.GetCursor();
 			cursor.ToFirst();
 			for (int i = 0; i < nodeSpacings.Length; i++)
 			{

@@ -362,7 +362,7 @@ namespace W3
       {
         Node node = source;
         Edge lastPart;
-        for (ListCell<Node> listCell = yList2.FirstCell; listCell != null; listCell = listCell.nmQ())
+        for (ListCell<Node> listCell = yList2.FirstCell; listCell != null; listCell = listCell.Next)
         {
           Node node2 = listCell.Info;
           if (node != source)
@@ -463,7 +463,7 @@ namespace W3
               {
                 foreach (Bend bend in part.Bends)
                 {
-                  edge.FXXb(bend.X, bend.Y, null, RelativePosition.After);
+                  edge.AddBend(bend.X, bend.Y, null, RelativePosition.After);
                 }
               }
               point = part.TargetPortOffset;

@@ -460,7 +460,7 @@ namespace W3
           edge.ResetPath(true);
           // Each restored edge gets a bend at the spot where the dummy hub sat, so it still passes
           // through the star's center.
-          edge.FXXb(center.X, center.Y, null, RelativePosition.After);
+          edge.AddBend(center.X, center.Y, null, RelativePosition.After);
         }
         substructure.ReplaceRoot(dummy, substructure._originalRoot);
         // The dummy can be removed only now, after every edge has been moved back to the original

@@ -465,7 +465,7 @@ namespace W3
 							flag = true;
 						}
 					}
-					listCell = listCell.nmQ();
+					listCell = listCell.Next;
 				}
 				neighbours[0] = this.yList.uRN(listCell2);
 				neighbours[1] = this.yList.uRN(listCell3);
@@ -513,7 +513,7 @@ namespace W3
 						seg.SetCell(listCell2);
 						return;
 					}
-					listCell = listCell.nmQ();
+					listCell = listCell.Next;
 				}
 				ListCell<SegmentStruct> listCell3 = this.yList.InsertAfter(seg, null);
 				seg.SetCell(listCell3);
@@ -567,7 +567,7 @@ namespace W3
 							flag = true;
 						}
 					}
-					listCell = listCell.nmQ();
+					listCell = listCell.Next;
 				}
 				SwapSegments(list);
 			}
@@ -585,7 +585,7 @@ namespace W3
 				SegmentStruct current = segments[0];
 				while (this.yList.uRN(listCell) != current)
 				{
-					listCell = listCell.nmQ();
+					listCell = listCell.Next;
 				}
 				for (int i = segments.Count - 1; i >= 0; i--)
 				{
@@ -600,12 +600,12 @@ namespace W3
 						current = current.next;
 					}
 					while (current != null);
-					listCell = listCell.nmQ();
+					listCell = listCell.Next;
 				}
 			}
 			internal SegmentStruct GetUpperNeighbour([NotNull] SegmentStruct seg)
 			{
-				ListCell<SegmentStruct> listCell = seg.cell.nmQ();
+				ListCell<SegmentStruct> listCell = seg.cell.Next;
 				if (listCell == null)
 				{
 					return null;
@@ -614,7 +614,7 @@ namespace W3
 			}
 			internal SegmentStruct GetLowerNeighbour([NotNull] SegmentStruct seg)
 			{
-				ListCell<SegmentStruct> listCell = seg.cell.nmi();
+				ListCell<SegmentStruct> listCell = seg.cell.Previous;
 				if (listCell == null)
 				{
 					return null;

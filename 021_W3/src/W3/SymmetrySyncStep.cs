@@ -67,7 +67,7 @@ namespace W3
                 get
                 {
                     YList<Edge> list = new YList<Edge>();
-                    list.TRX(IncomingCursor);
+                    list.AddAll(IncomingCursor);
                     list.AddAll(Outgoing);
                     return list;
                 }
@@ -80,12 +80,12 @@ namespace W3
 
             public ICursor<Edge> AllEdgesCursor
             {
-                get { return AllEdges.tR3(); }
+                get { return AllEdges.GetCursor(); }
             }
 
             public ICursor<Edge> IncomingCursor
             {
-                get { return incomingEdges.tR3(); }
+                get { return incomingEdges.GetCursor(); }
             }
 
             public ILinkedItemEnumerable<Edge> Outgoing
@@ -474,7 +474,7 @@ namespace W3
                                 // bends (5,5),(5,5),(9,5) add only (5,5) and (9,5).
                                 if (!location.Equals(lastLocation))
                                 {
-                                    bend = edge7.FXXb(location.X, location.Y, bend, RelativePosition.Before);
+                                    bend = edge7.AddBend(location.X, location.Y, bend, RelativePosition.Before);
                                     lastLocation = location;
                                 }
                             }
@@ -503,7 +503,7 @@ namespace W3
                                 PointD location2 = item6.Location;
                                 if (!location2.Equals(lastLocation2))
                                 {
-                                    edge7.FXXb(location2.X, location2.Y, null, RelativePosition.After);
+                                    edge7.AddBend(location2.X, location2.Y, null, RelativePosition.After);
                                     lastLocation2 = location2;
                                 }
                             }
@@ -549,7 +549,7 @@ namespace W3
             // overlap are joined. An edge is added only if the two nodes are not already
             // connected.
             list.Sort((first, second) => H7n.q7c(first.Source.Layout.CenterX, second.Source.Layout.CenterX));
-            ICursor<Edge> iCursor = list.tR3();
+            ICursor<Edge> iCursor = list.GetCursor();
             Edge current = iCursor.Current;
             RectD boundsInternal = current.Source.Layout.Bounds;
             iCursor.Next();
@@ -571,7 +571,7 @@ namespace W3
             // The second pass does the same along Y, joining neighbors whose horizontal extents
             // overlap.
             list.Sort((first, second) => H7n.q7c(first.Source.Layout.CenterY, second.Source.Layout.CenterY));
-            ICursor<Edge> iCursor2 = list.tR3();
+            ICursor<Edge> iCursor2 = list.GetCursor();
             Edge current3 = iCursor2.Current;
             RectD boundsInternal3 = current3.Source.Layout.Bounds;
             iCursor2.Next();
@@ -697,9 +697,9 @@ namespace W3
                 {
                     foreach (Bend item in bends)
                     {
-                        edgeToFix.FXXb(item.X, item.Y, null, RelativePosition.After);
+                        edgeToFix.AddBend(item.X, item.Y, null, RelativePosition.After);
                     }
-                    edgeToFix.FXXb(traceEdge.Target.Layout.CenterX, traceEdge.Target.Layout.CenterY, null, RelativePosition.After);
+                    edgeToFix.AddBend(traceEdge.Target.Layout.CenterX, traceEdge.Target.Layout.CenterY, null, RelativePosition.After);
                     return;
                 }
             }
@@ -710,11 +710,11 @@ namespace W3
             {
                 if (!edgeToFix.Bends.Last.Location.Equals(traceEdge.Source.Layout.Center))
                 {
-                    edgeToFix.FXXb(traceEdge.Source.Layout.CenterX, traceEdge.Source.Layout.CenterY, null, RelativePosition.After);
+                    edgeToFix.AddBend(traceEdge.Source.Layout.CenterX, traceEdge.Source.Layout.CenterY, null, RelativePosition.After);
                 }
                 foreach (Bend item2 in bends)
                 {
-                    edgeToFix.FXXb(item2.X, item2.Y, null, RelativePosition.After);
+                    edgeToFix.AddBend(item2.X, item2.Y, null, RelativePosition.After);
                 }
                 edgeToFix.TargetPortOffset = traceEdge.TargetPortOffset;
                 return;
@@ -725,11 +725,11 @@ namespace W3
             {
                 if (!edgeToFix.Bends.First.Equals(traceEdge.Target.Layout.Center))
                 {
-                    edgeToFix.FXXb(traceEdge.Target.Layout.CenterX, traceEdge.Target.Layout.CenterY, null, RelativePosition.After);
+                    edgeToFix.AddBend(traceEdge.Target.Layout.CenterX, traceEdge.Target.Layout.CenterY, null, RelativePosition.After);
                 }
                 foreach (Bend item3 in bends.Reverse())
                 {
-                    edgeToFix.FXXb(item3.X, item3.Y, null, RelativePosition.After);
+                    edgeToFix.AddBend(item3.X, item3.Y, null, RelativePosition.After);
                 }
                 edgeToFix.TargetPortOffset = traceEdge.SourcePortOffset;
                 return;
@@ -740,20 +740,20 @@ namespace W3
                 {
                     foreach (Bend item4 in bends.Reverse())
                     {
-                        edgeToFix.FXXb(item4.X, item4.Y, null, RelativePosition.After);
+                        edgeToFix.AddBend(item4.X, item4.Y, null, RelativePosition.After);
                     }
-                    edgeToFix.FXXb(traceEdge.Source.Layout.CenterX, traceEdge.Source.Layout.CenterY, null, RelativePosition.After);
+                    edgeToFix.AddBend(traceEdge.Source.Layout.CenterX, traceEdge.Source.Layout.CenterY, null, RelativePosition.After);
                     return;
                 }
             }
             // Neither end is shared, so this is the middle trace between two dummy nodes. Both
             // dummy centers are added around its bends.
-            edgeToFix.FXXb(traceEdge.Source.Layout.CenterX, traceEdge.Source.Layout.CenterY, null, RelativePosition.After);
+            edgeToFix.AddBend(traceEdge.Source.Layout.CenterX, traceEdge.Source.Layout.CenterY, null, RelativePosition.After);
             foreach (Bend item5 in bends)
             {
-                edgeToFix.FXXb(item5.X, item5.Y, null, RelativePosition.After);
+                edgeToFix.AddBend(item5.X, item5.Y, null, RelativePosition.After);
             }
-            edgeToFix.FXXb(traceEdge.Target.Layout.CenterX, traceEdge.Target.Layout.CenterY, null, RelativePosition.After);
+            edgeToFix.AddBend(traceEdge.Target.Layout.CenterX, traceEdge.Target.Layout.CenterY, null, RelativePosition.After);
         }
 
         private void RestoreBends()

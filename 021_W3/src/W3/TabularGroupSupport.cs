@@ -154,7 +154,7 @@ namespace W3
       IReadOnlyList<HierarchicalLayoutLayer> layers = a.Layers;
       for (int i = 0; i < layers.Count; i++)
       {
-        for (ListCell<Node> listCell = layers[i].Nodes.FirstCell; listCell != null; listCell = listCell.nmQ())
+        for (ListCell<Node> listCell = layers[i].Nodes.FirstCell; listCell != null; listCell = listCell.Next)
         {
           Node info = listCell.Info;
           HierarchicalLayoutNodeContext nodeContext = a.GetNodeContext(info);
@@ -162,7 +162,7 @@ namespace W3
           // graph's own edges.
           if (nodeContext.SameLayerEdgeCount > 0 && this.BelongsToTabularGroup(info, nodeContext))
           {
-            for (ListCell<Edge> listCell2 = nodeContext.FirstSameLayerEdgeCell; listCell2 != null; listCell2 = listCell2.nmQ())
+            for (ListCell<Edge> listCell2 = nodeContext.FirstSameLayerEdgeCell; listCell2 != null; listCell2 = listCell2.Next)
             {
               Edge info2 = listCell2.Info;
               this.AssignSameLayerPortCandidate(info2, a, info2.Source == info);
@@ -198,7 +198,7 @@ namespace W3
       {
         return;
       }
-      for (ListCell<Edge> listCell = a.FirstCell; listCell != null; listCell = listCell.nmQ())
+      for (ListCell<Edge> listCell = a.FirstCell; listCell != null; listCell = listCell.Next)
       {
         Edge info = listCell.Info;
         if (this.GetTabularGroup(info.Source) != null)
@@ -613,7 +613,7 @@ namespace W3
     {
       YList<object> yList = a.l71I[0].Ymm<object>();
       var comparer = new ChildComparer(c, b);
-      yList.IR1(comparer);
+      yList.Sort(comparer);
       return yList;
     }
 
@@ -741,12 +741,12 @@ namespace W3
           foreach (Node info in yList)
           {
             listCell.Info = info;
-            listCell = listCell.nmQ();
+            listCell = listCell.Next;
           }
         }
         else
         {
-          listCell = listCell.nmQ();
+          listCell = listCell.Next;
         }
       }
       // Positions are refreshed only when a position array is passed, because sorting a run moves
@@ -756,7 +756,7 @@ namespace W3
         return;
       }
       int num2 = 0;
-      for (ListCell<Node> listCell2 = a.FirstCell; listCell2 != null; listCell2 = listCell2.nmQ())
+      for (ListCell<Node> listCell2 = a.FirstCell; listCell2 != null; listCell2 = listCell2.Next)
       {
         positions[listCell2.Info.Index] = num2++;
       }
@@ -766,7 +766,7 @@ namespace W3
     {
       var yList = new YList<Node>();
       yList.Add(a.Info);
-      for (ListCell<Node> listCell = a.nmQ(); listCell != null; listCell = listCell.nmQ())
+      for (ListCell<Node> listCell = a.Next; listCell != null; listCell = listCell.Next)
       {
         if (this.tableIndices[listCell.Info] != b)
         {
@@ -913,7 +913,7 @@ namespace W3
       {
         return;
       }
-      for (ListCell<Node> listCell = b.Nodes.FirstCell; listCell != null; listCell = listCell.nmQ())
+      for (ListCell<Node> listCell = b.Nodes.FirstCell; listCell != null; listCell = listCell.Next)
       {
         Node info = listCell.Info;
         HierarchicalLayoutNodeContext nodeContext = c.GetNodeContext(info);

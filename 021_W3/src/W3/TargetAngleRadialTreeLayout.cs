@@ -216,7 +216,7 @@ namespace W3
             WFk(node, 1);
             ListCell<Edge> lastGapCell = null;
             s51I lastGapInfo = null;
-            for (ListCell<Edge> cell = childEdges.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<Edge> cell = childEdges.FirstCell; cell != null; cell = cell.Next)
             {
                 Edge edge = cell.Info;
                 Node child = edge.Target;
@@ -266,7 +266,7 @@ namespace W3
                     {
                         gap -= lastGapInfo.F514;
                         lastGapInfo.F514 = 0;
-                        lastGapCell = lastGapCell.nmi();
+                        lastGapCell = lastGapCell.Previous;
                         if (lastGapCell != null)
                         {
                             lastGapInfo = mFJ(lastGapCell.Info.Target);

@@ -37,7 +37,7 @@ namespace W3
 			{
 				// Walks the outgoing edges of localRoot. The target of each edge is one child
 				// whose connector direction is recorded.
-				for (var edge = localRoot.aX3P; edge != null; edge = edge.tXXh)
+				for (var edge = localRoot.aX3P; edge != null; edge = edge.Next)
 				{
 					var child = edge.Target;
 					var parentConnectorDirection = GetChildConnectorDirection(child);

@@ -201,7 +201,7 @@ namespace W3 {
                     continue;
                 }
 
-                Edge actEdge = edges[node.Index].tR3().Current;
+                Edge actEdge = edges[node.Index].GetCursor().Current;
                 Node opp = actEdge.Opposite(node);
 
                 //then do a union on the subtrees
@@ -611,7 +611,7 @@ namespace W3 {
             while (pending.tRP != 0) {
                 u = pending.Pop();
                 subtreeNodes.Add(u);
-                for (Edge edge = u.lX39; edge != null; edge = edge.WXXf) {
+                for (Edge edge = u.lX39; edge != null; edge = edge.Previous) {
                     pending.Push(edge.Target);
                 }
             }
@@ -707,10 +707,10 @@ namespace W3 {
             foreach (Node leaf in GetNodesRevDfsOrder(start)) {
                 int sum = 0;
                 int sumOfProducts = 0;
-                for (Edge child = leaf.aX3P; child != null; child = child.tXXh) {
+                for (Edge child = leaf.aX3P; child != null; child = child.Next) {
                     Node subtreeRoot = child.Target;
                     sum += subtreeSize[subtreeRoot];
-                    for (Edge child2 = child.tXXh; child2 != null; child2 = child2.tXXh) {
+                    for (Edge child2 = child.Next; child2 != null; child2 = child2.Next) {
                         Node subtreeRoot2 = child2.Target;
                         sumOfProducts += subtreeSize[subtreeRoot] * subtreeSize[subtreeRoot2];
                     }
@@ -745,7 +745,7 @@ namespace W3 {
                ) {
             int sum = 0;
             int sumOfProducts;
-            for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh) {
+            for (Edge edge = node.aX3P; edge != null; edge = edge.Next) {
                 Node subtreeRoot = edge.Target;
                 int childMaxWeight = ComputeWeightsRecursive(subtreeRoot, weights, root, subtreeSize, maxWeight);
                 if (childMaxWeight > maxWeight) {
@@ -757,9 +757,9 @@ namespace W3 {
             // boundary plus pairs between distinct subtrees below it. Example: the middle node of
             // a 3-node path gets 1 * (3 - 1 - 1) = 1.
             sumOfProducts = sum * (node.Graph.Nodes.Count - 1 - sum);
-            for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh) {
+            for (Edge edge = node.aX3P; edge != null; edge = edge.Next) {
                 Node subtreeRoot = edge.Target;
-                for (Edge edge2 = edge.tXXh; edge2 != null; edge2 = edge2.tXXh) {
+                for (Edge edge2 = edge.Next; edge2 != null; edge2 = edge2.Next) {
                     Node subtreeRoot2 = edge2.Target;
                     sumOfProducts += subtreeSize[subtreeRoot.Index] * subtreeSize[subtreeRoot2.Index];
                 }
@@ -788,7 +788,7 @@ namespace W3 {
                 // Prepending reverses the pre-order, so every node ends up after all nodes of its
                 // subtree.
                 ret.AddFirst(node);
-                for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh) {
+                for (Edge edge = node.aX3P; edge != null; edge = edge.Next) {
                     pending.Push(edge.Target);
                 }
             }
@@ -868,7 +868,7 @@ namespace W3 {
         private static int GetSubtreeSizesRecursive(Node subtreeRoot, IMapper<Node, int> subtreeSizes) {
             // Starting at 1 counts the subtree root. A leaf gets size 1.
             int sum = 1;
-            for (Edge edge = subtreeRoot.aX3P; edge != null; edge = edge.tXXh) {
+            for (Edge edge = subtreeRoot.aX3P; edge != null; edge = edge.Next) {
                 Node node = edge.Target;
                 sum += GetSubtreeSizesRecursive(node, subtreeSizes);
             }
@@ -887,7 +887,7 @@ namespace W3 {
                 Node subtreeRoot, IMapper<Node, int> subtreeDepths
                 ) {
             int maxDepth = 0;
-            for (Edge edge = subtreeRoot.aX3P; edge != null; edge = edge.tXXh) {
+            for (Edge edge = subtreeRoot.aX3P; edge != null; edge = edge.Next) {
                 Node node = edge.Target;
                 maxDepth = System.Math.Max(maxDepth, GetSubtreeDepthsRecursive(node, subtreeDepths));
             }

@@ -437,7 +437,7 @@ namespace W3
 							bool notAligned = sourcePortLocation.X != portCenter.X && sourcePortLocation.Y != portCenter.Y;
 							if (notAligned)
 							{
-								edge.FXXb(portCenter.X, portCenter.Y, null, RelativePosition.After);
+								edge.AddBend(portCenter.X, portCenter.Y, null, RelativePosition.After);
 							}
 						}
 						else
@@ -447,7 +447,7 @@ namespace W3
 					}
 					foreach (Bend bend in bends)
 					{
-						edge.FXXb(bend.X, bend.Y, null, RelativePosition.After);
+						edge.AddBend(bend.X, bend.Y, null, RelativePosition.After);
 					}
 					endNode = edge.Target;
 					bool targetIsStar = endNode.OutDegree > this.maxOutDegree;
@@ -462,7 +462,7 @@ namespace W3
 							bool notAligned = targetPortLocation.X != portCenter.X && targetPortLocation.Y != portCenter.Y;
 							if (notAligned)
 							{
-								edge.FXXb(portCenter.X, portCenter.Y, null, RelativePosition.After);
+								edge.AddBend(portCenter.X, portCenter.Y, null, RelativePosition.After);
 							}
 						}
 						else
@@ -557,7 +557,7 @@ namespace W3
 									// Region selects the axis and direction EdgeComparer uses, so
 									// the groups of one side share one port order.
 									comparer.Region = k;
-									edgeGroups[k][l].IR1(comparer);
+									edgeGroups[k][l].Sort(comparer);
 								}
 							}
 							for (int side = 0; side < edgeGroups.Length; side++)
@@ -905,8 +905,8 @@ namespace W3
 		/// </summary>
 		private int GetMedian(YList<int> values)
 		{
-			values.IR1( new U21C.IntComparer());
-			ICursor<int> cursor = values.tR3();
+			values.Sort( new U21C.IntComparer());
+			ICursor<int> cursor = values.GetCursor();
 			for (int i = 0; i < values.Count / 2; i++)
 			{
 				cursor.Next();

@@ -624,7 +624,7 @@ internal sealed class U73X
     ListCell<Node> busNode = null;
     // Only the first bus group between GroupBegin and GroupEnd is collected at a time. Its normal
     // nodes are the elements.
-    for (var node = layer.FirstCell; node != null; node = node.nmQ())
+    for (var node = layer.FirstCell; node != null; node = node.Next)
     {
       Node n = node.Info;
       HierarchicalLayoutNodeContext nodeCtx = hierarchicalLayoutContext_.GetNodeContext(n);
@@ -660,7 +660,7 @@ internal sealed class U73X
 
     // The indices are renumbered because fixGroupOrder may have reordered the layer.
     int index = 0;
-    for (ListCell<Node> cell = layer.FirstCell; cell != null; cell = cell.nmQ())
+    for (ListCell<Node> cell = layer.FirstCell; cell != null; cell = cell.Next)
     {
       nodeToIndex[cell.Info.Index] = index;
       ++index;
@@ -706,7 +706,7 @@ internal sealed class U73X
       if (firstAfterIndex >= 0 && lastBeforeIndex >= 0 && lastBeforeIndex > firstAfterIndex)
       {
         ListCell<Node> insertBefore = firstNodeAfterBus;
-        for (var oppCell = nodeList.LastCell; oppCell != null; oppCell = oppCell.nmi())
+        for (var oppCell = nodeList.LastCell; oppCell != null; oppCell = oppCell.Previous)
         {
           var moveCell = oppCell.Info;
           if (ReferenceEquals(moveCell, firstNodeAfterBus))
@@ -814,7 +814,7 @@ internal sealed class U73X
         ListCell<Edge> next;
         for (ListCell<Edge> cell = edges.FirstCell; cell != null; cell = next)
         {
-          next = cell.nmQ();
+          next = cell.Next;
           Node opposite = cell.Info.Opposite(representative);
           // Parallel edges to the same node keep only the first one, which may drop the key below
           // two edges.
@@ -1424,7 +1424,7 @@ internal sealed class U73X
             YList<BusElement> available = movableElements[source];
             if (available.tRP != 0)
             {
-              for (var cell = available.FirstCell; cell != null && missing > 0; cell = cell.nmQ())
+              for (var cell = available.FirstCell; cell != null && missing > 0; cell = cell.Next)
               {
                 BusElement element = cell.Info;
                 if (tryAssignToPair(bundle, element, source, i, hierarchicalLayoutContext_.Layers, null))
@@ -1464,7 +1464,7 @@ internal sealed class U73X
     if (movableElements != null)
     {
       YList<BusElement> replacementCandidates = movableElements[newPairIndex];
-      for (var cell = replacementCandidates.FirstCell; cell != null; cell = cell.nmQ())
+      for (var cell = replacementCandidates.FirstCell; cell != null; cell = cell.Next)
       {
         BusElement candidate = cell.Info;
         int targetPairIndex = -1;
@@ -2028,8 +2028,8 @@ internal sealed class U73X
               busEdgeDataMap[end1.Edge.Source] = end2.Edge.Source;
             }
 
-            before = before.nmQ();
-            nextBefore = nextBefore.nmQ();
+            before = before.Next;
+            nextBefore = nextBefore.Next;
           }
 
           while (after != null && nextAfter != null)
@@ -2045,8 +2045,8 @@ internal sealed class U73X
               busEdgeDataMap[end1.Edge.Source] = end2.Edge.Source;
             }
 
-            after = after.nmi();
-            nextAfter = nextAfter.nmi();
+            after = after.Previous;
+            nextAfter = nextAfter.Previous;
           }
         }
       }
@@ -2092,7 +2092,7 @@ internal sealed class U73X
             foreach (Edge edge in LinkedItemEnumerableExtensions.Ymm(helper.OutEdges))
             {
               YList<PointD> newPoints = rXAg.rXA5(edge);
-              for (var cell = points.LastCell; cell != null; cell = cell.nmi())
+              for (var cell = points.LastCell; cell != null; cell = cell.Previous)
               {
                 newPoints.AddFirst(cell.Info);
               }
@@ -2481,7 +2481,7 @@ internal sealed class U73X
       else
       {
         afterCell = pair.GetCell(before);
-        beforeCell = afterCell.nmi();
+        beforeCell = afterCell.Previous;
       }
 
       result[0] = afterCell;

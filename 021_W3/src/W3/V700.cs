@@ -69,7 +69,7 @@ namespace W3
 				affectedLtoS[i] = n;
 				int layerWeight = 0;
 				ListCell<Node> node = affectedLayers[i].Nodes.FirstCell;
-				for (; node != null; node = node.nmQ())
+				for (; node != null; node = node.Next)
 				{
 					Node v = node.Info;
 					layerWeight += v.InDegree;
@@ -107,7 +107,7 @@ namespace W3
 				affectedNtoS[affectedNode.Index] = subnode;
 				// Only neighbours already mapped to a structure node produce edges; the others are
 				// picked up when their own structure node is created later in the loop.
-				for (Edge edge = affectedNode.YX3r; edge != null; edge = edge.PXXp)
+				for (Edge edge = affectedNode.YX3r; edge != null; edge = edge.NextLinked)
 				{
 					if (edge.SelfLoop)
 					{
@@ -135,7 +135,7 @@ namespace W3
 						e2wMapper[e] = e2wMapper[e] + 1;
 					}
 				}
-				for (Edge edge = affectedNode.aX3P; edge != null; edge = edge.tXXh)
+				for (Edge edge = affectedNode.aX3P; edge != null; edge = edge.Next)
 				{
 					if (edge.SelfLoop)
 					{

@@ -70,7 +70,7 @@ namespace W3
                         // Walks back through bend nodes so every edge of the chain maps to the
                         // edge entering this node; a bend is taken to have one in edge and one out
                         // edge.
-                        for (var inEdge = node.YX3r; inEdge != null; inEdge = inEdge.PXXp)
+                        for (var inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
                         {
                             var chainEdge = inEdge;
                             var source = chainEdge.Source;
@@ -81,7 +81,7 @@ namespace W3
                                 source = chainEdge.Source;
                             }
                         }
-                        for (var outEdge = node.aX3P; outEdge != null; outEdge = outEdge.tXXh)
+                        for (var outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
                         {
                             var chainEdge = outEdge;
                             var target = chainEdge.Target;
@@ -93,7 +93,7 @@ namespace W3
                             }
                         }
                     }
-                    cell = cell.nmQ();
+                    cell = cell.Next;
                 }
             }
             for (int i = 0; i < layers.Count; i++)
@@ -103,7 +103,7 @@ namespace W3
                 {
                     var pred = cell.Info;
                     var nodeContext = context.GetNodeContext(pred);
-                    cell = cell.nmQ();
+                    cell = cell.Next;
                     while (cell != null)
                     {
                         Node succ = cell.Info;
@@ -166,7 +166,7 @@ namespace W3
                         }
                         pred = succ;
                         nodeContext = succContext;
-                        cell = cell.nmQ();
+                        cell = cell.Next;
                     }
                 }
             }

@@ -1353,7 +1353,7 @@ namespace W3
             ListCell<Edge> cell = helperEdges.FirstCell;
             while (cell != null)
             {
-                ListCell<Edge> next = cell.nmQ();
+                ListCell<Edge> next = cell.Next;
                 Edge helper = cell.Info;
                 Node helperTarget = helper.Target, helperSource = helper.Source;
                 // Segments touching either end are taken out of the list first. The remaining
@@ -1797,11 +1797,11 @@ namespace W3
                 YList<Node> layerNodes = layers[layerIndex];
                 YList<Edge> upperEdges = new YList<Edge>(), lowerEdges = new YList<Edge>();
                 IMapper<Edge, ListCell<Edge>> openCells = VAY.TAP<Edge, ListCell<Edge>>();
-                for (ListCell<Node> nodeCell = layerNodes.FirstCell; nodeCell != null; nodeCell = nodeCell.nmQ())
+                for (ListCell<Node> nodeCell = layerNodes.FirstCell; nodeCell != null; nodeCell = nodeCell.Next)
                 {
                     Node node = nodeCell.Info;
                     HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
-                    for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.nmQ())
+                    for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.Next)
                     {
                         Edge sameLayerEdge = edgeCell.Info;
                         Node opposite = Equals(node, sameLayerEdge.Source) ? sameLayerEdge.Target : sameLayerEdge.Source;
@@ -1920,7 +1920,7 @@ namespace W3
         {
             if (recursiveEdges == null || recursiveEdges.Count == 0) return;
             i34<Node, ListCell<Node>> groupBegins = new i34<Node, ListCell<Node>>();
-            for (ListCell<Node> cell = layer.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<Node> cell = layer.FirstCell; cell != null; cell = cell.Next)
             {
                 Node node = cell.Info;
                 HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -1933,7 +1933,7 @@ namespace W3
                     Node group = GetGroupFor(node, true, beforeGroups, afterGroups);
                     if (groupBegins[group] != null)
                     {
-                        ListCell<Node> previous = cell.nmi();
+                        ListCell<Node> previous = cell.Previous;
                         layer.RemoveCell(cell);
                         layer.InsertCellBefore(cell, groupBegins[group]);
                         // The cursor steps back to the previous cell so that iteration goes on
@@ -1963,7 +1963,7 @@ namespace W3
 
                     if (group != null && groupBegins[group] != null)
                     {
-                        ListCell<Node> previous = cell.nmi();
+                        ListCell<Node> previous = cell.Previous;
                         layer.RemoveCell(cell);
                         layer.InsertCellBefore(cell, groupBegins[group]);
                         cell = previous;
@@ -1972,7 +1972,7 @@ namespace W3
             }
 
             i34<Node, ListCell<Node>> groupEnds = new i34<Node, ListCell<Node>>();
-            for (ListCell<Node> cell = layer.LastCell; cell != null; cell = cell.nmi())
+            for (ListCell<Node> cell = layer.LastCell; cell != null; cell = cell.Previous)
             {
                 Node node = cell.Info;
                 HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -1985,7 +1985,7 @@ namespace W3
                     Node group = GetGroupFor(node, false, beforeGroups, afterGroups);
                     if (groupEnds[group] != null)
                     {
-                        ListCell<Node> next = cell.nmQ();
+                        ListCell<Node> next = cell.Next;
                         layer.RemoveCell(cell);
                         layer.InsertCellAfter(cell, groupEnds[group]);
                         cell = next;
@@ -2013,7 +2013,7 @@ namespace W3
 
                     if (group != null && groupEnds[group] != null)
                     {
-                        ListCell<Node> next = cell.nmQ();
+                        ListCell<Node> next = cell.Next;
                         layer.RemoveCell(cell);
                         layer.InsertCellAfter(cell, groupEnds[group]);
                         cell = next;
@@ -2033,7 +2033,7 @@ namespace W3
         private void UpdatePositions(YList<Node> layer, int[] positions)
         {
             int position = 0;
-            for (ListCell<Node> cell = layer.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<Node> cell = layer.FirstCell; cell != null; cell = cell.Next)
             {
                 Node node = cell.Info;
                 positions[node.Index] = position;
@@ -2414,7 +2414,7 @@ namespace W3
             {
                 FYu<LayoutGraphItem> itemsInLayers = new FYu<LayoutGraphItem>();
                 for (int layerIndex = 0; layerIndex < layers.Count; layerIndex++)
-                    for (ListCell<Node> cell = layers[layerIndex].Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                    for (ListCell<Node> cell = layers[layerIndex].Nodes.FirstCell; cell != null; cell = cell.Next)
                     {
                         Node node = cell.Info;
                         HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -2556,20 +2556,20 @@ namespace W3
             bool topInserted = false, bottomInserted = false;
             PointD previous = path.FirstCell.Info;
             int index = 1;
-            for (ListCell<PointD> cell = path.FirstCell.nmQ(); cell != null; cell = cell.nmQ())
+            for (ListCell<PointD> cell = path.FirstCell.Next; cell != null; cell = cell.Next)
             {
                 PointD point = cell.Info;
-                if (cell.nmQ() != null)
+                if (cell.Next != null)
                 {
-                    PointD next = cell.nmQ().Info;
+                    PointD next = cell.Next.Info;
                     // A 0.1 tolerance treats nearly equal y values as the same level, so rounding
                     // noise does not create false peaks.
                     if (previous.Y - 0.1 > point.Y && next.Y - 0.1 > point.Y)
                         topPeak = cell;
                     else if (bottomPeak == null && previous.Y + 0.1 < point.Y && next.Y + 0.1 < point.Y) bottomPeak = cell;
-                    if (cell.nmQ().nmQ() != null)
+                    if (cell.Next.Next != null)
                     {
-                        PointD afterNext = cell.nmQ().nmQ().Info;
+                        PointD afterNext = cell.Next.Next.Info;
                         double minY = System.Math.Min(point.Y, next.Y);
                         double maxY = System.Math.Max(point.Y, next.Y);
                         if (System.Math.Abs(point.Y - next.Y) < 0.1 && previous.Y > maxY && afterNext.Y > maxY)
@@ -2580,7 +2580,7 @@ namespace W3
 
                         if (bottomSegment == null && System.Math.Abs(point.Y - next.Y) < 0.1 && previous.Y < minY && afterNext.Y < minY)
                         {
-                            bottomSegment = cell.nmQ();
+                            bottomSegment = cell.Next;
                             bottomSegmentIndex = index + 1;
                         }
                     }
@@ -2598,7 +2598,7 @@ namespace W3
             if (bottomSegment != null && bottomSegmentIndex >= topSegmentIndex && direction != 2) bottomSegment = null;
             if (topSegment != null)
             {
-                PointD first = topSegment.Info, second = topSegment.nmQ().Info;
+                PointD first = topSegment.Info, second = topSegment.Next.Info;
                 if (first.Y > top && second.Y > top)
                 {
                     topInserted = true;
@@ -2609,18 +2609,18 @@ namespace W3
 
             if (bottomSegment != null)
             {
-                PointD first = bottomSegment.nmi().Info, second = bottomSegment.Info;
+                PointD first = bottomSegment.Previous.Info, second = bottomSegment.Info;
                 if (first.Y < bottom && second.Y < bottom)
                 {
                     bottomInserted = true;
-                    ListCell<PointD> inserted = path.InsertAfter(new PointD(first.X, bottom + 1), bottomSegment.nmi());
+                    ListCell<PointD> inserted = path.InsertAfter(new PointD(first.X, bottom + 1), bottomSegment.Previous);
                     path.InsertAfter(new PointD(second.X, bottom + 1), inserted);
                 }
             }
 
             // When points were inserted, the stored cell is moved onto the inserted run, so W7K7
             // splits the path at the detour itself.
-            DetourCells cells = new DetourCells(topInserted ? topSegment.nmQ() : topSegment, topPeak, bottomInserted ? bottomSegment.nmi() : bottomSegment, bottomPeak);
+            DetourCells cells = new DetourCells(topInserted ? topSegment.Next : topSegment, topPeak, bottomInserted ? bottomSegment.Previous : bottomSegment, bottomPeak);
             detourCells[edge] = cells;
         }
 
@@ -2650,14 +2650,14 @@ namespace W3
                 ListCell<PointD> end;
                 if (bottomCell != null)
                 {
-                    end = cells.BottomFromPeak ? bottomCell.nmQ() : bottomCell;
+                    end = cells.BottomFromPeak ? bottomCell.Next : bottomCell;
                 }
                 else
                 {
-                    end = topCell.nmQ();
+                    end = topCell.Next;
                 }
 
-                for (ListCell<PointD> cell = path.FirstCell; cell != null && !Equals(cell, end); cell = cell.nmQ())
+                for (ListCell<PointD> cell = path.FirstCell; cell != null && !Equals(cell, end); cell = cell.Next)
                     result.Add(cell.Info);
             }
             else if (effectiveType == a7H5.T7HN && hasAny)
@@ -2666,14 +2666,14 @@ namespace W3
                 ListCell<PointD> start;
                 if (topCell != null)
                 {
-                    start = cells.TopFromPeak ? topCell : topCell.nmQ();
+                    start = cells.TopFromPeak ? topCell : topCell.Next;
                 }
                 else
                 {
                     start = bottomCell;
                 }
 
-                for (ListCell<PointD> cell = start; cell != null; cell = cell.nmQ())
+                for (ListCell<PointD> cell = start; cell != null; cell = cell.Next)
                     result.Add(cell.Info);
             }
             else if (effectiveType == a7H5.M7HL)
@@ -2681,7 +2681,7 @@ namespace W3
                 if (hasBoth)
                 {
                     result = new YList<PointD>();
-                    for (ListCell<PointD> cell = bottomCell; cell != null && !Equals(cell, topCell.nmQ()); cell = cell.nmQ())
+                    for (ListCell<PointD> cell = bottomCell; cell != null && !Equals(cell, topCell.Next); cell = cell.Next)
                         result.Add(cell.Info);
                 }
                 else

@@ -703,9 +703,9 @@ namespace W3
 			}
 			Edge firstEdge = a.aX3P;
 			y2qw firstDirection = b.d2ft(firstEdge);
-			Edge secondEdge = firstEdge.tXXh;
+			Edge secondEdge = firstEdge.Next;
 			y2qw secondDirection = b.d2ft(secondEdge);
-			Edge thirdEdge = secondEdge.tXXh;
+			Edge thirdEdge = secondEdge.Next;
 			y2qw thirdDirection = b.d2ft(thirdEdge);
 			// Any two of the first three edges sharing a direction rules the node out.
 			if (firstDirection.N2qb(secondDirection) || firstDirection.N2qb(thirdDirection) || secondDirection.N2qb(thirdDirection))

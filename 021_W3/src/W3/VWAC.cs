@@ -550,7 +550,7 @@ namespace W3
         {
           // The next cell is read before the current one may be removed, so the walk goes on after
           // RemoveCell.
-          next = listCell.nmQ();
+          next = listCell.Next;
           LineSegment linesegment = listCell.Info;
           double? overlapOrientation = null;
           if (horizontal && linesegment.IsHorizontal(1e-08))
@@ -945,9 +945,9 @@ namespace W3
       // anyway.
       ListCell<PointD> firstPoint = points.FirstCell;
       PointD firstPointPosition = firstPoint.Info;
-      ListCell<PointD> secondPoint = firstPoint.nmQ();
+      ListCell<PointD> secondPoint = firstPoint.Next;
       PointD secondPointPosition = secondPoint.Info;
-      for (ListCell<PointD> thirdPoint = secondPoint.nmQ(); thirdPoint != null; thirdPoint = thirdPoint.nmQ())
+      for (ListCell<PointD> thirdPoint = secondPoint.Next; thirdPoint != null; thirdPoint = thirdPoint.Next)
       {
         PointD thirdPointPosition = thirdPoint.Info;
 
@@ -1122,7 +1122,7 @@ namespace W3
         throw new InvalidOperationException("Bus node not at source side!");
       }
       YList<PointD> localPoints = rXAg.rXA5(edge);
-      PointD secondPoint = localPoints.FirstCell.nmQ().Info;
+      PointD secondPoint = localPoints.FirstCell.Next.Info;
       PointD firstPoint = localPoints.First;
       bool horizontal = Math.Abs(firstPoint.Y - secondPoint.Y) < 1e-06;
       // The flag carries the bus orientation: true for a horizontal bus. When the first edge
@@ -1176,7 +1176,7 @@ namespace W3
     {
       // Inserting before the current first bend makes the point the first bend; calling twice
       // therefore puts the second point nearer to the port.
-      edge.FXXb(coordinates.X, coordinates.Y, edge.Bends.First, RelativePosition.Before);
+      edge.AddBend(coordinates.X, coordinates.Y, edge.Bends.First, RelativePosition.Before);
     }
 
     /// <summary>

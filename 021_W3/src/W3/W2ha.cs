@@ -294,7 +294,7 @@ namespace W3
 			// the obstacle list before the next label is checked, so the sort order decides which
 			// label claims space first.
 			NodeCoordinateComparer ascending = new NodeCoordinateComparer(coordinates, false);
-			horizontalNodes.IR1(ascending);
+			horizontalNodes.Sort(ascending);
 			foreach (Node node in horizontalNodes)
 			{
 				EQJ label = B2V7(node);
@@ -318,7 +318,7 @@ namespace W3
 				}
 			}
 
-			verticalNodes.IR1(ascending);
+			verticalNodes.Sort(ascending);
 			foreach (Node node in verticalNodes)
 			{
 				EQJ label = B2V7(node);
@@ -340,7 +340,7 @@ namespace W3
 			}
 
 			NodeCoordinateComparer descending = new NodeCoordinateComparer(coordinates, true);
-			horizontalNodes.IR1(descending);
+			horizontalNodes.Sort(descending);
 			foreach (Node node in horizontalNodes)
 			{
 				EQJ label = B2V7(node);
@@ -361,7 +361,7 @@ namespace W3
 				}
 			}
 
-			verticalNodes.IR1(descending);
+			verticalNodes.Sort(descending);
 			foreach (Node node in verticalNodes)
 			{
 				EQJ label = B2V7(node);

@@ -515,7 +515,7 @@ namespace W3 {
                 RestoreEdges(graph, reversedEdges);
             }
 
-            for (ICursor<Tuple<YList<Node>, bool>> cursor = trees.tR3(); cursor.Ok; cursor.Next()) {
+            for (ICursor<Tuple<YList<Node>, bool>> cursor = trees.GetCursor(); cursor.Ok; cursor.Next()) {
                 YList<Node> treeNodes = cursor.Current.Item1;
                 // Stars and chains are dropped from the result, since they do not benefit from a
                 // separate tree layout.

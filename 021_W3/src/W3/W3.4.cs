@@ -107,7 +107,7 @@ namespace W3
 
 			for (int m = 0; m < Math.Abs(moved); m++)
 			{
-				endcell = (isBackward) ? endcell.nmi() : endcell.nmQ();
+				endcell = (isBackward) ? endcell.Previous : endcell.Next;
 				if (endcell == null)
 				{
 					return false; // swapping would lead outside of column
@@ -186,7 +186,7 @@ namespace W3
 			// passed are counted.
 			for (int m = 0; m < Math.Abs(moved); m++)
 			{
-				nextnode = (moved < 0) ? nextnode.nmi() : nextnode.nmQ();
+				nextnode = (moved < 0) ? nextnode.Previous : nextnode.Next;
 				if (nextnode == null)
 				{
 					break; // traversed complete column
@@ -522,11 +522,11 @@ namespace W3
 		{
 			if (predecessor)
 			{
-				return extendedEdge.tXXh ?? extendedEdge.WXXf;
+				return extendedEdge.Next ?? extendedEdge.Previous;
 			}
 			else
 			{
-				return extendedEdge.PXXp ?? extendedEdge.hXXI;
+				return extendedEdge.NextLinked ?? extendedEdge.PreviousLinked;
 			}
 		}
 
@@ -945,11 +945,11 @@ namespace W3
 				}
 				for (ListCell<I7J1> cell = Layers().LastCell;
 				     cell != null;
-				     cell = cell.nmi())
+				     cell = cell.Previous)
 				{
 					for (ListCell<zaldaNia.Layout.Graph.Edge> edgeCell = cell.Info.C7Je().LastCell;
 					     edgeCell != null;
-					     edgeCell = edgeCell.nmi())
+					     edgeCell = edgeCell.Previous)
 					{
 						edges.Add(edgeCell.Info);
 					}
@@ -963,11 +963,11 @@ namespace W3
 				}
 				for (ListCell<I7J1> cell = Tracks().LastCell;
 				     cell != null;
-				     cell = cell.nmi())
+				     cell = cell.Previous)
 				{
 					for (ListCell<zaldaNia.Layout.Graph.Edge> edgeCell = cell.Info.C7Je().LastCell;
 					     edgeCell != null;
-					     edgeCell = edgeCell.nmi())
+					     edgeCell = edgeCell.Previous)
 					{
 						edges.Add(edgeCell.Info);
 					}

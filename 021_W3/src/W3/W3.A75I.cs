@@ -53,7 +53,7 @@ namespace W3 {
       var layers = context.Layers;
       for (int layerIndex = 0; layerIndex < layers.Count; layerIndex++) {
         var layer = layers[layerIndex];
-        for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.nmQ()) {
+        for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next) {
           Node node = cell.Info;
           HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
           if (!IsCandidate(node, nodeContext, specialNodes, markedNodes)) {
@@ -99,33 +99,33 @@ namespace W3 {
       for (var layerIndex = 0; layerIndex < layers.Count; layerIndex++) {
         var layer = layers[layerIndex];
         var order = new YList<Node>(layer.Nodes);
-        for (ListCell<Node> cell = order.FirstCell; cell != null; cell = cell.nmQ()) {
+        for (ListCell<Node> cell = order.FirstCell; cell != null; cell = cell.Next) {
           Node node = cell.Info;
           var nodeContext = context.GetNodeContext(node);
           if (!IsCandidate(node, nodeContext, specialNodes, markedNodes)) {
             continue;
           }
 
-          ListCell<Node> predecessor = cell.nmi();
+          ListCell<Node> predecessor = cell.Previous;
           ListCell<Node> anchor = null;
           if (predecessor != null) {
 #if SequenceLayersByNearestColumn
             for (Node predecessorNode = predecessor.Info; predecessor != null && predecessorNode != null && !MustStopBefore(cell, predecessor, graph, context, constraints); predecessorNode = predecessor?.Info) {
-              predecessor = predecessor.nmi();
+              predecessor = predecessor.Previous;
             }
 
 #endif
             if (predecessor == null) {
               ListCell<Node> movedCell = cell;
-              cell = cell.nmi();
+              cell = cell.Previous;
               order.RemoveCell(movedCell);
               order.AddFirstCell(movedCell);
               anchor = movedCell;
             }
 #if SequenceLayersByNearestColumn
-            else if (predecessor != cell.nmi()) {
+            else if (predecessor != cell.Previous) {
               ListCell<Node> movedCell = cell;
-              cell = cell.nmi();
+              cell = cell.Previous;
               order.RemoveCell(movedCell);
               order.InsertCellAfter(movedCell, predecessor);
               anchor = movedCell;
@@ -254,14 +254,14 @@ namespace W3 {
 
       // Don't cross group borders
       if (predecessorContext.Type == HierarchicalLayoutNodeType.GroupEnd) {
-        var groupCell = predecessor.nmi();
+        var groupCell = predecessor.Previous;
         var groupCellContext = predecessorContext;
         while (groupCell != null && (groupCellContext.Type != HierarchicalLayoutNodeType.GroupBegin || groupCellContext.GroupNode != predecessorContext.GroupNode)) {
           if (MustStopBefore(cell, groupCell, graph, context, constraints)) {
             return true;
           }
 
-          groupCell = groupCell.nmi();
+          groupCell = groupCell.Previous;
           if (groupCell != null) {
             groupCellContext = context.GetNodeContext(groupCell.Info);
           }

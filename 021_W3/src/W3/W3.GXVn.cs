@@ -69,7 +69,7 @@ namespace W3
 				}
 				bestCosts[index] = double.NegativeInfinity;
 				// Both outgoing and incoming edges are relaxed, so edge direction is ignored.
-				for (Edge edge = current.aX3P; edge != null; edge = edge.tXXh)
+				for (Edge edge = current.aX3P; edge != null; edge = edge.Next)
 				{
 					Node target = edge.Target;
 					int index2 = target.Index;
@@ -81,7 +81,7 @@ namespace W3
 						bestEdges[index2] = edge;
 					}
 				}
-				for (Edge edge2 = current.YX3r; edge2 != null; edge2 = edge2.PXXp)
+				for (Edge edge2 = current.YX3r; edge2 != null; edge2 = edge2.NextLinked)
 				{
 					Node source = edge2.Source;
 					int index3 = source.Index;

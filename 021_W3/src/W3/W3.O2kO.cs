@@ -1520,7 +1520,7 @@ namespace W3
                     for (int k = 0; k < edgeLayoutData.BX5l.Length; k++)
                     {
                         PointD bend = edgeLayoutData.BX5l[k];
-                        edge.FXXb(bend.X, bend.Y);
+                        edge.AddBend(bend.X, bend.Y);
                     }
                 }
                 if (edgeCandidates != null)

@@ -116,7 +116,7 @@ namespace W3
       bool changed = true;
       while (changed && !abortController.Check()) {
         changed = false;
-        ICursor<Node> nodesCursor = loopNodes.tR3();
+        ICursor<Node> nodesCursor = loopNodes.GetCursor();
         while (nodesCursor.Ok) {
           Node node = nodesCursor.Current;
           Edge spanningTreeEdge = outEdgeOnSpanningTree[node];
@@ -168,7 +168,7 @@ namespace W3
       bool changed = true;
       while (changed && !abortController.Check()) {
         changed = false;
-        ICursor<Edge> edgeCursor = outgoingSelfLoopPreds.tR3();
+        ICursor<Edge> edgeCursor = outgoingSelfLoopPreds.GetCursor();
         while (edgeCursor.Ok) {
           Edge candidate = edgeCursor.Current;
           // Edges already leaving the top root are skipped because they cannot be moved to it.
@@ -395,7 +395,7 @@ namespace W3
         bool changed = true;
         while (changed && !abortController.Check()) {
           changed = false;
-          ICursor<Edge> edgeCursor = rootEdges.tR3();
+          ICursor<Edge> edgeCursor = rootEdges.GetCursor();
           while (edgeCursor.Ok) {
             Edge candidate = edgeCursor.Current;
             graphHider2.Hide(candidate);

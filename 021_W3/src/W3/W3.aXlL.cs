@@ -792,7 +792,7 @@ namespace W3
 					// b, c give tail 1, pivot c, and offsets for a and b.
 					double[] offsets = new double[this.nodes.Count - tail];
 
-					ICursor<Node> cursor = this.nodes.tR3();
+					ICursor<Node> cursor = this.nodes.GetCursor();
 					for (int i = 0; i < offsets.Length; i++)
 					{
 						Node ncur = cursor.Current;

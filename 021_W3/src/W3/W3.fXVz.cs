@@ -74,7 +74,7 @@ namespace W3
 			order.Push(target);
 			order.Push(source);
 			YList<Node> path = new YList<Node>();
-			for (ListCell<Node> cell = order.FirstCell; cell != null; cell = cell.nmQ())
+			for (ListCell<Node> cell = order.FirstCell; cell != null; cell = cell.Next)
 			{
 				Node current = cell.Info;
 				yList.AddLast(current);
@@ -103,7 +103,7 @@ namespace W3
 									CollectPath(node2, path, parentEdges);
 								}
 							}
-							for (ListCell<Node> pathCell = path.FirstCell; pathCell != null; pathCell = pathCell.nmQ())
+							for (ListCell<Node> pathCell = path.FirstCell; pathCell != null; pathCell = pathCell.Next)
 							{
 								// Each insert goes right after the current cell, and CollectPath
 								// pushes nodes to the front, so the path ends up in its walk

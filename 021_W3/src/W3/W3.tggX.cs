@@ -174,7 +174,7 @@ namespace W3
          }
          // Null at either step means the edge sits in no list or is the last entry; no wrap-around
          // to the first entry is made.
-         cell = cell.nmi();
+         cell = cell.Previous;
          if (cell == null)
          {
             return null;
@@ -193,7 +193,7 @@ namespace W3
          {
             return null;
          }
-         cell = cell.nmQ();
+         cell = cell.Next;
          if (cell == null)
          {
             return null;
@@ -695,8 +695,8 @@ namespace W3
       {
          tggX.EdgeOrderComparer comparer = new tggX.EdgeOrderComparer();
          comparer.order = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
-         comparer.order.TRX(GetChildEdges(node).tR3());
-         comparer.order.TRX(GetNonChildEdges(node).tR3());
+         comparer.order.AddAll(GetChildEdges(node).GetCursor());
+         comparer.order.AddAll(GetNonChildEdges(node).GetCursor());
          node.SortOutEdges(new Comparison<zaldaNia.Layout.Graph.Edge>(comparer.Compare));
       }
 

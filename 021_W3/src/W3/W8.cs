@@ -1295,7 +1295,7 @@ namespace W3
                     }
                 }
                 var edges = bundle;
-                var cursor = edges.tR3();
+                var cursor = edges.GetCursor();
                 while (cursor.Ok)
                 {
                     zaldaNia.Layout.Graph.Edge edge = cursor.Current;

@@ -469,7 +469,7 @@ namespace W3
                     break;
                 }
                 int baseDistance = distances[nodeId] + potentials[nodeId];
-                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                     int edgeId = edge.Index;
                     if (residuals[edgeId] >= delta)
@@ -494,7 +494,7 @@ namespace W3
                         }
                     }
                 }
-                for (zaldaNia.Layout.Graph.Edge edge = node.YX3r; edge != null; edge = edge.PXXp)
+                for (zaldaNia.Layout.Graph.Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
                 {
                     int edgeId = edge.Index;
                     if (flows[edgeId] >= delta)

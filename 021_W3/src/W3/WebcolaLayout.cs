@@ -261,7 +261,7 @@ namespace W3 {
             if (movableNodes == null) { 
                 return false; 
             } 
-            for (ListCell<Node> end = block.Last.nmQ(), cell = block.First; cell != end; cell = cell.nmQ()) { 
+            for (ListCell<Node> end = block.Last.Next, cell = block.First; cell != end; cell = cell.Next) { 
                 if (!movableNodes[cell.Info]) { 
                     return true; 
                 } 
@@ -422,7 +422,7 @@ namespace W3 {
             var steps = Math.Abs(delta); 
             ListCell<Node> current = cell; 
             for (var i = 0; i < steps; i++) { 
-                current = backward ? current.nmi() : current.nmQ(); 
+                current = backward ? current.Previous : current.Next; 
                 if (current == null) { 
                     throw new ArgumentException("Cannot move cell by delta " + delta.ToString()); 
                 } 
@@ -448,8 +448,8 @@ namespace W3 {
         /// </summary>
         private void MoveNode(Block from, Block to, YList<Node> layer, ListCell<Node> cell, int delta) { 
             var wasSingle = from.Size() == 1; 
-            ListCell<Node> newFirst = cell == from.First ? cell.nmQ() : from.First; 
-            ListCell<Node> newLast = cell == from.Last ? cell.nmi() : from.Last; 
+            ListCell<Node> newFirst = cell == from.First ? cell.Next : from.First; 
+            ListCell<Node> newLast = cell == from.Last ? cell.Previous : from.Last; 
             MoveCell(layer, cell, delta); 
             if (wasSingle) { 
                 from.First = null; 
@@ -460,10 +460,10 @@ namespace W3 {
             } 
             // The target block grows only when the moved cell lands directly next to one of its
             // ends.
-            if (to.Last == null || to.Last.nmQ() == cell) { 
+            if (to.Last == null || to.Last.Next == cell) { 
                 to.Last = cell; 
             } 
-            if (to.First == null || to.First.nmi() == cell) { 
+            if (to.First == null || to.First.Previous == cell) { 
                 to.First = cell; 
             } 
         } 
@@ -527,13 +527,13 @@ namespace W3 {
                         var block = new Block(this); 
                         block.Type = previousType; 
                         block.First = blockStart; 
-                        block.Last = cell.nmi(); 
+                        block.Last = cell.Previous; 
                         blocks.Add(block); 
                     } 
                     blockStart = cell; 
                 } 
                 previousType = currentType; 
-                cell = cell.nmQ(); 
+                cell = cell.Next; 
                 index++; 
             } 
             if (type.Equals(previousType)) { 
@@ -566,7 +566,7 @@ namespace W3 {
                     } 
                 } 
                 previous = current; 
-                cell = cell.nmQ(); 
+                cell = cell.Next; 
                 index++; 
             } 
             // The final run is counted only if it is typed.
@@ -618,9 +618,9 @@ namespace W3 {
 
             internal YList<ListCell<Node>> GetCells(bool reversed) { 
                 ListCell<Node> start = First; 
-                ListCell<Node> end = Last.nmQ(); 
+                ListCell<Node> end = Last.Next; 
                 var cells = new YList<ListCell<Node>>(); 
-                for (ListCell<Node> cell = start; cell != end; cell = cell.nmQ()) { 
+                for (ListCell<Node> cell = start; cell != end; cell = cell.Next) { 
                     if (reversed) { 
                         cells.AddFirst(cell); 
                     } else { 
@@ -719,7 +719,7 @@ namespace W3 {
             } 
             // Edges reported as reversed by the layerer are flipped after layer assignment, so
             // layer placement uses their original direction.
-            for (ListCell<Edge> cell = reversedEdges.FirstCell; cell != null; cell = cell.nmQ()) { 
+            for (ListCell<Edge> cell = reversedEdges.FirstCell; cell != null; cell = cell.Next) { 
                 Edge edge = cell.Info; 
                 graph.ChangeEdge(edge, edge.Target, edge.Source, null, RelativePosition.After, null, RelativePosition.After);
             } 

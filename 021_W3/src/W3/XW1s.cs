@@ -138,7 +138,7 @@ namespace W3
         /// </summary>
         private void ClearReferences(YList<EW1P> slots)
         {
-            for (ListCell<EW1P> es = slots.FirstCell; es != null; es = es.nmQ())
+            for (ListCell<EW1P> es = slots.FirstCell; es != null; es = es.Next)
             {
                 W3e<sWfX> segments = es.Info.WW1o();
                 for (var s = 0; s < segments.S3H(); s++)
@@ -156,7 +156,7 @@ namespace W3
         private bool ResolveOverlappingSegments(YList<EW1P> slots, SWtm channels)
         {
             var changed = false;
-            for (ListCell<EW1P> cell = slots.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<EW1P> cell = slots.FirstCell; cell != null; cell = cell.Next)
             {
                 EW1P slot = cell.Info;
                 changed |= ResolveOverlappingSegments(slot, channels);
@@ -659,7 +659,7 @@ namespace W3
                     {
                         ListCell<EW1P> cmp2 = sci;
                         // sci is the cursor and stays there
-                        sci = sci.nmQ();
+                        sci = sci.Next;
                         preSlots.Add(processedSlots.RemoveCell(cmp2));
                     }
                     //bundle check
@@ -672,12 +672,12 @@ namespace W3
                         if (matchedSlot == null)
                         {
                             matchedSlot = sci;
-                            sci = sci.nmQ();
+                            sci = sci.Next;
                         }
                         else
                         {
                             // we have to get scj as well scj gets removed
-                            ListCell<EW1P> scj = sci.nmQ();
+                            ListCell<EW1P> scj = sci.Next;
                             EW1P del;
                             // if this is the second match, instantiate the slot that collects all matching slots
                             if (slot == null)
@@ -697,7 +697,7 @@ namespace W3
                     }
                     else
                     {
-                        sci = sci.nmQ();
+                        sci = sci.Next;
                     }
                 }
 
@@ -796,7 +796,7 @@ namespace W3
                 comparator = CreateSegmentComparator(slots, channels, Configuration);
             }
             vWiJ fallback = null;
-            for (ListCell<EW1P> cell = slots.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<EW1P> cell = slots.FirstCell; cell != null; cell = cell.Next)
             {
                 EW1P slot = cell.Info;
                 if (!slot.nW1D())
@@ -857,7 +857,7 @@ namespace W3
                     ListCell<sWfX> successor = null;
                     // Insertion sort scanning backwards from the end; equal elements keep input
                     // order, so the sort is stable.
-                    for (ListCell<sWfX> pred = sortedList.LastCell; pred != null; pred = pred.nmi())
+                    for (ListCell<sWfX> pred = sortedList.LastCell; pred != null; pred = pred.Previous)
                     {
                         var c = comparator.Invoke(edgeRouterSegment, pred.Info);
                         if (c > 0)

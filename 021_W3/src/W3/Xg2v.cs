@@ -74,7 +74,7 @@ namespace W3 {
     /// </summary>
     private void xg2n(YList<Edge> p, tggX graph) {
       // QRE removes the item at the cursor, and the cursor then moves on with Next.
-      ICursor<Edge> pathCursor = p.tR3();
+      ICursor<Edge> pathCursor = p.GetCursor();
       while (pathCursor.Ok) {
         Edge mergedEdge = pathCursor.Current;
         if (graph.bggS(mergedEdge)) {

@@ -171,7 +171,7 @@ namespace W3
                         // 60 and 3 children give offsets -20, 0 and 20.
                         double delta = node2.Layout.Width / node2.OutDegree;
                         double xoffset = -node2.Layout.Width / 2 + delta / 2;
-                        for (Edge edge = node2.aX3P; edge != null; edge = edge.tXXh) {
+                        for (Edge edge = node2.aX3P; edge != null; edge = edge.Next) {
                             edge.SourcePortOffset = new zaldaNia.Geometry.PointD(xoffset, node2.Layout.Height / 2);
                             edge.TargetPortOffset = new zaldaNia.Geometry.PointD(0, -edge.Target.Layout.Height / 2);
                             xoffset += delta;
@@ -193,8 +193,8 @@ namespace W3
                         // straight.
                         if (node.OutDegree > 1) {
                             foreach (Edge edge in node.OutEdges) {
-                                edge.FXXb(edge.SourcePortLocation.X, ybend - bendoffset, null, RelativePosition.After);
-                                edge.FXXb(edge.TargetPortLocation.X, ybend - bendoffset, null, RelativePosition.After);
+                                edge.AddBend(edge.SourcePortLocation.X, ybend - bendoffset, null, RelativePosition.After);
+                                edge.AddBend(edge.TargetPortLocation.X, ybend - bendoffset, null, RelativePosition.After);
                             }
                         }
                     }
@@ -292,8 +292,8 @@ namespace W3
                             foreach (Node child in children) {
                                 if (!child.Equals(children.First)) {
                                     offset = offsets[child];
-                                    ICursor<Offset> c1 = newOffset.Right.tR3();
-                                    ICursor<Offset> c2 = offset.Left.tR3();
+                                    ICursor<Offset> c1 = newOffset.Right.GetCursor();
+                                    ICursor<Offset> c2 = offset.Left.GetCursor();
                                     // The smallest gap between the right contour gathered so far
                                     // and the next child's left contour, level by level. The child
                                     // is shifted so this gap becomes the sibling distance.

@@ -11,7 +11,7 @@ namespace W3
 			List<Edge> result = new List<Edge>();
 			foreach (Node node in nodes)
 			{
-				for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.NextOutEdge)
+				for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
 				{
 					result.Add(edge);
 				}
@@ -85,7 +85,7 @@ namespace W3
 				{
 					Node v = Q.RemoveMin();
 					S.Add(v);
-					for (Edge edge = v.FirstOutEdge; edge != null; edge = edge.NextOutEdge)
+					for (Edge edge = v.aX3P; edge != null; edge = edge.Next)
 					{
 						Node actNode = edge.Target;
 						// A distance of -1 means the node has not been reached yet. It is given
@@ -114,7 +114,7 @@ namespace W3
 					}
 					if (!undirected)
 					{
-						for (Edge edge = v.FirstInEdge; edge != null; edge = edge.NextInEdge)
+						for (Edge edge = v.YX3r; edge != null; edge = edge.NextLinked)
 						{
 							Node actNode = edge.Source;
 							if (distancesFromSource[actNode] < 0)
@@ -217,7 +217,7 @@ namespace W3
 				// The source's neighbours are seeded straight from the edge weights. If there are
 				// parallel edges, the last one processed sets the key, even when an earlier one
 				// was lighter.
-				for (Edge key0 = s.FirstOutEdge; key0 != null; key0 = key0.NextOutEdge)
+				for (Edge key0 = s.aX3P; key0 != null; key0 = key0.Next)
 				{
 					Node actNode = key0.Target;
 					// Only outgoing weights are checked for infinity; incoming weights in the loop
@@ -241,7 +241,7 @@ namespace W3
 				}
 				if (!undirected)
 				{
-					for (Edge key0 = s.FirstInEdge; key0 != null; key0 = key0.NextInEdge)
+					for (Edge key0 = s.YX3r; key0 != null; key0 = key0.NextLinked)
 					{
 						Node actNode = key0.Source;
 						neighborOfSDistancePq[actNode] = weights[key0];
@@ -278,7 +278,7 @@ namespace W3
 					{
 						throw new ArithmeticException("Number of Paths between " + s + " and " + t + " overflows double");
 					}
-					for (Edge edge0 = t.FirstOutEdge; edge0 != null; edge0 = edge0.NextOutEdge)
+					for (Edge edge0 = t.aX3P; edge0 != null; edge0 = edge0.Next)
 					{
 						Node actNode = edge0.Target;
 						if (!contained[actNode])
@@ -317,7 +317,7 @@ namespace W3
 					}
 					if (!undirected)
 					{
-						for (Edge edge0 = t.FirstInEdge; edge0 != null; edge0 = edge0.NextInEdge)
+						for (Edge edge0 = t.YX3r; edge0 != null; edge0 = edge0.NextLinked)
 						{
 							Node actNode = edge0.Source;
 							if (!contained[actNode])

@@ -84,7 +84,7 @@ namespace W3 {
       AssignChildOrder(orderIds);
       // Deeper levels come first, because a higher level compares as smaller. Then the clearly
       // smaller subtree area comes first, and ties are broken by the child order id.
-      nodes.IR1(new NodeOrderComparer(rootLevels, subtreeAreas, orderIds));
+      nodes.Sort(new NodeOrderComparer(rootLevels, subtreeAreas, orderIds));
       YList<IPlaneObject> planes = CreatePlanes();
       var nodeCenters = graph.CreateNodeDataMap<PointD>();
       foreach (Node node in nodes) {
@@ -129,7 +129,7 @@ namespace W3 {
           int nextId = 1;
           while (children.tRP != 0) {
             bool inc = true;
-            ICursor<Node> childrenCursor = children.tR3();
+            ICursor<Node> childrenCursor = children.GetCursor();
             while (childrenCursor.Ok) {
               if (inc) orderIds[children.QRE(childrenCursor)] = nextId;
               inc = !inc;
@@ -650,7 +650,7 @@ namespace W3 {
       // The area of a subtree is the sum of the node areas of all its nodes, and it is stored for
       // every node on the way.
       var result = subtreeRoot.Layout.Width * subtreeRoot.Layout.Height;
-      for (var edge = subtreeRoot.aX3P; edge != null; edge = edge.tXXh) {
+      for (var edge = subtreeRoot.aX3P; edge != null; edge = edge.Next) {
         var target = edge.Target;
         result += ComputeSubtreeArea(target, nodeAreas);
       }

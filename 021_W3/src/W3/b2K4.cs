@@ -570,7 +570,7 @@ namespace W3
 			while (cell != null)
 			{
 				styles[count] = cell.Info;
-				cell = cell.nmQ();
+				cell = cell.Next;
 				count++;
 			}
 
@@ -717,7 +717,7 @@ namespace W3
 		/// </summary>
 		internal static ListCell<Q2n4> c2bN(ListCell<Q2n4> cell, YList<Q2n4> list)
 		{
-			return cell.nmi() ?? list.LastCell;
+			return cell.Previous ?? list.LastCell;
 		}
 
 		public b2K4()
@@ -779,11 +779,11 @@ namespace W3
 				// three cells would run out of cells to read.
 				while (index < spikes.Count)
 				{
-					ListCell<Q2n4> firstCell = spikes.LastCell.nmi();
+					ListCell<Q2n4> firstCell = spikes.LastCell.Previous;
 					Q2n4 first = firstCell.Info;
-					ListCell<Q2n4> secondCell = firstCell.nmi();
+					ListCell<Q2n4> secondCell = firstCell.Previous;
 					Q2n4 second = secondCell.Info;
-					Q2n4 third = secondCell.nmi().Info;
+					Q2n4 third = secondCell.Previous.Info;
 
 					StyleMatch match = CreateMatch(spikes.LastCell, first, second, third);
 					if (match != null)
@@ -907,11 +907,11 @@ namespace W3
 
 				ListCell<Q2n4> lastCell = spikes.LastCell;
 				Q2n4 last = lastCell.Info;
-				ListCell<Q2n4> firstCell = lastCell.nmi();
+				ListCell<Q2n4> firstCell = lastCell.Previous;
 				Q2n4 first = firstCell.Info;
-				ListCell<Q2n4> secondCell = firstCell.nmi();
+				ListCell<Q2n4> secondCell = firstCell.Previous;
 				Q2n4 second = secondCell.Info;
-				Q2n4 third = secondCell.nmi().Info;
+				Q2n4 third = secondCell.Previous.Info;
 
 				if (Matches(first, second, third))
 				{
@@ -1039,11 +1039,11 @@ namespace W3
 
 				ListCell<Q2n4> lastCell = spikes.LastCell;
 				Q2n4 last = lastCell.Info;
-				ListCell<Q2n4> firstCell = lastCell.nmi();
+				ListCell<Q2n4> firstCell = lastCell.Previous;
 				Q2n4 first = firstCell.Info;
-				ListCell<Q2n4> secondCell = firstCell.nmi();
+				ListCell<Q2n4> secondCell = firstCell.Previous;
 				Q2n4 second = secondCell.Info;
-				Q2n4 third = secondCell.nmi().Info;
+				Q2n4 third = secondCell.Previous.Info;
 
 				if (Matches(first, second, third))
 				{
@@ -1170,11 +1170,11 @@ namespace W3
 
 				ListCell<Q2n4> lastCell = spikes.LastCell;
 				Q2n4 last = lastCell.Info;
-				ListCell<Q2n4> firstCell = lastCell.nmi();
+				ListCell<Q2n4> firstCell = lastCell.Previous;
 				Q2n4 first = firstCell.Info;
-				ListCell<Q2n4> secondCell = firstCell.nmi();
+				ListCell<Q2n4> secondCell = firstCell.Previous;
 				Q2n4 second = secondCell.Info;
-				Q2n4 third = secondCell.nmi().Info;
+				Q2n4 third = secondCell.Previous.Info;
 
 				if (third.k2Hg() == 1 && second.k2Hg() == 0 && first.k2Hg() == 0)
 				{
@@ -1247,11 +1247,11 @@ namespace W3
 
 				ListCell<Q2n4> lastCell = spikes.LastCell;
 				Q2n4 last = lastCell.Info;
-				ListCell<Q2n4> firstCell = lastCell.nmi();
+				ListCell<Q2n4> firstCell = lastCell.Previous;
 				Q2n4 first = firstCell.Info;
-				ListCell<Q2n4> secondCell = firstCell.nmi();
+				ListCell<Q2n4> secondCell = firstCell.Previous;
 				Q2n4 second = secondCell.Info;
-				Q2n4 third = secondCell.nmi().Info;
+				Q2n4 third = secondCell.Previous.Info;
 
 				// This matches a full self-loop spike followed by two empty spikes and an empty
 				// last spike. All four are popped, the middle three are replaced by one merged
@@ -1312,11 +1312,11 @@ namespace W3
 
 				ListCell<Q2n4> lastCell = spikes.LastCell;
 				Q2n4 last = lastCell.Info;
-				ListCell<Q2n4> firstCell = lastCell.nmi();
+				ListCell<Q2n4> firstCell = lastCell.Previous;
 				Q2n4 first = firstCell.Info;
-				ListCell<Q2n4> secondCell = firstCell.nmi();
+				ListCell<Q2n4> secondCell = firstCell.Previous;
 				Q2n4 second = secondCell.Info;
-				Q2n4 third = secondCell.nmi().Info;
+				Q2n4 third = secondCell.Previous.Info;
 
 				// This is the mirror of Style1000: the last spike is the full self loop. Only
 				// three spikes are popped, and the merged spike ends at the last spike's end, so
@@ -1376,11 +1376,11 @@ namespace W3
 
 				ListCell<Q2n4> lastCell = spikes.LastCell;
 				Q2n4 last = lastCell.Info;
-				ListCell<Q2n4> firstCell = lastCell.nmi();
+				ListCell<Q2n4> firstCell = lastCell.Previous;
 				Q2n4 first = firstCell.Info;
-				ListCell<Q2n4> secondCell = firstCell.nmi();
+				ListCell<Q2n4> secondCell = firstCell.Previous;
 				Q2n4 second = secondCell.Info;
-				Q2n4 third = secondCell.nmi().Info;
+				Q2n4 third = secondCell.Previous.Info;
 
 				if (third.k2Hg() != 1 || second.k2Hg() != 0 || first.k2Hg() != 0 || last.k2Hg() != 1 || third.x2H5() != 2 || second.x2H5() != 1 || first.x2H5() != 1 || last.x2H5() != 2)
 				{
@@ -1420,11 +1420,11 @@ namespace W3
 
 				ListCell<Q2n4> lastCell = spikes.LastCell;
 				Q2n4 last = lastCell.Info;
-				ListCell<Q2n4> firstCell = lastCell.nmi();
+				ListCell<Q2n4> firstCell = lastCell.Previous;
 				Q2n4 first = firstCell.Info;
-				ListCell<Q2n4> secondCell = firstCell.nmi();
+				ListCell<Q2n4> secondCell = firstCell.Previous;
 				Q2n4 second = secondCell.Info;
-				Q2n4 third = secondCell.nmi().Info;
+				Q2n4 third = secondCell.Previous.Info;
 
 				if (third.k2Hg() == 1 && second.k2Hg() == 0 && first.k2Hg() == 0 && last.k2Hg() == 1 && third.x2H5() == 2 && second.x2H5() == 1 && first.x2H5() == 1 && last.x2H5() == 2)
 				{
@@ -1480,11 +1480,11 @@ namespace W3
 
 				ListCell<Q2n4> lastCell = spikes.LastCell;
 				Q2n4 last = lastCell.Info;
-				ListCell<Q2n4> firstCell = lastCell.nmi();
+				ListCell<Q2n4> firstCell = lastCell.Previous;
 				Q2n4 first = firstCell.Info;
-				ListCell<Q2n4> secondCell = firstCell.nmi();
+				ListCell<Q2n4> secondCell = firstCell.Previous;
 				Q2n4 second = secondCell.Info;
-				Q2n4 third = secondCell.nmi().Info;
+				Q2n4 third = secondCell.Previous.Info;
 
 				if (third.k2Hg() == 1 && second.k2Hg() == 0 && first.k2Hg() == 0 && last.k2Hg() == 1 && third.x2H5() == 2 && second.x2H5() == 1 && first.x2H5() == 1 && last.x2H5() == 2)
 				{

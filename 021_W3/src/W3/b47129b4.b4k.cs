@@ -350,7 +350,7 @@ internal sealed class GridCellAssigner
         int row = rowOf[node];
         int column = columnOf[node];
         double cost = 0;
-        for (Edge edge = node.YX3r; edge != null; edge = edge.PXXp)
+        for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
         {
             if (!edge.SelfLoop)
             {
@@ -360,7 +360,7 @@ internal sealed class GridCellAssigner
                 cost += MathLib.Abs(column - columnOf[edge.source]) + MathLib.Abs(row - rowOf[edge.source]);
             }
         }
-        for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+        for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
         {
             if (!edge.SelfLoop)
             {

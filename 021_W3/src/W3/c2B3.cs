@@ -109,7 +109,7 @@ namespace W3
 			// Runs before any constraint edges are added, since the sweep below inserts them all
 			// again.
 			graph.Q265();
-			ICursor<SweepEvent> cursor = o2Be(graph.c26O()).tR3();
+			ICursor<SweepEvent> cursor = o2Be(graph.c26O()).GetCursor();
 			SweepEvent sweepEvent;
 			SweepLine sweepLine = new SweepLine(graph);
 			int mode;
@@ -123,13 +123,13 @@ namespace W3
 					int start = bound.E2Bz().a2CE();
 					// Walks down the sweep line from the new bound and adds a constraint to each
 					// lower bound it sees.
-					ListCell<B2Ba> lowerCell = cell.nmi();
+					ListCell<B2Ba> lowerCell = cell.Previous;
 					while ((lowerCell != null)) {
 						B2Ba lowerBound = lowerCell.Info;
 						// Skips bounds on the same coordinate and aligned neighbors, because a
 						// distance constraint between them cannot be met.
 						while ((lowerBound != null && (lowerBound.a2CE() == bound.a2CE() || AreAlignedNeighbors(bound, lowerBound)))) {
-							lowerCell = lowerCell.nmi();
+							lowerCell = lowerCell.Previous;
 							lowerBound = lowerCell == null ? null : lowerCell.Info;
 						}
 						if ((lowerBound != null)) {
@@ -147,17 +147,17 @@ namespace W3
 							if ((lowerBound.E2Bz().a2CE() < start && start < lowerBound.H2C2().a2CE())) {
 								lowerCell = null;
 							} else {
-								lowerCell = lowerCell.nmi();
+								lowerCell = lowerCell.Previous;
 							}
 						}
 					}
 					// Does the same as the downward walk, upward, with the new bound as the lower
 					// end of each constraint.
-					ListCell<B2Ba> upperCell = cell.nmQ();
+					ListCell<B2Ba> upperCell = cell.Next;
 					while ((upperCell != null)) {
 						B2Ba upperBound = upperCell.Info;
 						while ((upperBound != null && (upperBound.a2CE() == bound.a2CE() || AreAlignedNeighbors(bound, upperBound)))) {
-							upperCell = upperCell.nmQ();
+							upperCell = upperCell.Next;
 							upperBound = upperCell == null ? null : upperCell.Info;
 						}
 						if ((upperBound != null)) {
@@ -171,7 +171,7 @@ namespace W3
 							if ((upperBound.E2Bz().a2CE() < start && start < upperBound.H2C2().a2CE())) {
 								upperCell = null;
 							} else {
-								upperCell = upperCell.nmQ();
+								upperCell = upperCell.Next;
 							}
 						}
 					}
@@ -340,7 +340,7 @@ namespace W3
 					if (activeBounds.uRN(cell).a2CE() >= bound.a2CE()) {
 						break;
 					}
-					cell = cell.nmQ();
+					cell = cell.Next;
 				}
 				return activeBounds.InsertBefore(bound, cell);
 			}

@@ -101,11 +101,11 @@ namespace W3
 			}
 			ListCell<Q2n4> lastCell = chain.LastCell;
 			Q2n4 last = lastCell.Info;
-			ListCell<Q2n4> secondCell = lastCell.nmi();
+			ListCell<Q2n4> secondCell = lastCell.Previous;
 			Q2n4 second = secondCell.Info;
-			ListCell<Q2n4> thirdCell = secondCell.nmi();
+			ListCell<Q2n4> thirdCell = secondCell.Previous;
 			Q2n4 third = thirdCell.Info;
-			Q2n4 fourth = thirdCell.nmi().Info;
+			Q2n4 fourth = thirdCell.Previous.Info;
 			if ((fourth.k2Hg() == 1 && third.k2Hg() == 0 && second.k2Hg() == 0)) {
 				chain.PopLast();
 				chain.PopLast();

@@ -645,7 +645,7 @@ namespace W3
                 }
               }
             }
-            cell = cell.nmQ();
+            cell = cell.Next;
           }
         }
         outPortXs = new double[outCount];

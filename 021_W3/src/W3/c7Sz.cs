@@ -22,7 +22,7 @@ namespace W3
         internal static double Y7Dd(Node node, LayoutGraph graph, bool startPoint, HierarchicalLayoutContext context, bool isLeft)
         {
             double edgePortPosition = 0.0;
-            for (ListCell<Edge> listCell = context.GetNodeContext(node).FirstSameLayerEdgeCell; listCell != null; listCell = listCell.nmQ())
+            for (ListCell<Edge> listCell = context.GetNodeContext(node).FirstSameLayerEdgeCell; listCell != null; listCell = listCell.Next)
             {
                 Edge info = listCell.Info;
                 bool isSource = node == info.Source;

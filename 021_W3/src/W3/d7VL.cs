@@ -230,7 +230,7 @@ namespace W3
             for (int i = 0; i < layer.Count - 1; i++)
             {
                 ListCell<Node> previousCell = cell;
-                cell = previousCell.nmQ();
+                cell = previousCell.Next;
                 Node left = previousCell.Info;
                 Node right = cell.Info;
                 if (swapFilter != null && !swapFilter.U70o(left, right))
@@ -261,7 +261,7 @@ namespace W3
             for (int i = layer.Count - 2; i >= 0; i--)
             {
                 ListCell<Node> nextCell = cell;
-                cell = cell.nmi();
+                cell = cell.Previous;
                 Node left = cell.Info;
                 Node right = nextCell.Info;
                 if (swapFilter != null && !swapFilter.U70o(left, right))
@@ -355,7 +355,7 @@ namespace W3
             {
                 list.Clear();
                 list2.Clear();
-                for (ListCell<Node> cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                for (ListCell<Node> cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.Next)
                 {
                     Node node = cell.Info;
                     if (incrementalMapper[node])
@@ -411,7 +411,7 @@ namespace W3
             int count = 0;
             for (int i = 0; i < layers.Count; i++)
             {
-                for (ListCell<Node> cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                for (ListCell<Node> cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.Next)
                 {
                     if (!J7wK.z7wz(cell.Info, currentContext))
                     {
@@ -609,7 +609,7 @@ namespace W3
                                                 // nodes in a layer of 5, step is 0.25 and the fixed
                                                 // weights are 0.25, 0.5 and 0.75.
                                                 float step = 1f / (1 + layoutData.G7cy[j].Count - incrementalNodes[j].Length);
-                                                for (ListCell<Node> cell = layoutData.G7cy[j].FirstCell; cell != null; cell = cell.nmQ())
+                                                for (ListCell<Node> cell = layoutData.G7cy[j].FirstCell; cell != null; cell = cell.Next)
                                                 {
                                                     int index = cell.Info.Index;
                                                     if (index < incrementalNodeCount)
@@ -760,7 +760,7 @@ namespace W3
             {
                 YList<Node> layer = layers[j];
                 int currentColumn = -1;
-                for (ListCell<Node> cell = layer.FirstCell; cell != null; cell = cell.nmQ())
+                for (ListCell<Node> cell = layer.FirstCell; cell != null; cell = cell.Next)
                 {
                     Node node = cell.Info;
                     bool isFixed = !IsIncremental(node);
@@ -953,7 +953,7 @@ namespace W3
             int scale = layerSize * 2;
             float maxWeight = 1f;
             int position = 0;
-            for (ListCell<Node> cell = layer.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<Node> cell = layer.FirstCell; cell != null; cell = cell.Next)
             {
                 int index = cell.Info.Index;
                 positions[index] = position + 1;
@@ -987,7 +987,7 @@ namespace W3
                 float preferred;
                 if (fromAbove)
                 {
-                    for (Edge edge = node.YX3r; edge != null; edge = edge.PXXp)
+                    for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
                     {
                         sum += GetSourcePosition(edge, layoutData.Y7cL, layerSize, scale);
                         degree++;
@@ -998,7 +998,7 @@ namespace W3
                 else
                 {
                     float outSum = 0f;
-                    for (Edge edge2 = node.aX3P; edge2 != null; edge2 = edge2.tXXh)
+                    for (Edge edge2 = node.aX3P; edge2 != null; edge2 = edge2.Next)
                     {
                         outSum += GetTargetPosition(edge2, layoutData.Y7cL, layerSize, scale);
                         degree++;
@@ -1113,7 +1113,7 @@ namespace W3
 
             if (sequenceConstraints != null)
             {
-                for (ListCell<Node> cell2 = layer.FirstCell; cell2 != null; cell2 = cell2.nmQ())
+                for (ListCell<Node> cell2 = layer.FirstCell; cell2 != null; cell2 = cell2.Next)
                 {
                     int index3 = cell2.Info.Index;
                     // Weights are normalized by the layer maximum and mapped into each node's
@@ -1129,7 +1129,7 @@ namespace W3
                 // Column bands are layer.Count*3 wide, so each pinned node stays inside its
                 // column's band. Unpinned weights are spread proportionally across all the bands.
                 float columnScale = layer.Count * 3;
-                for (ListCell<Node> cell3 = layer.FirstCell; cell3 != null; cell3 = cell3.nmQ())
+                for (ListCell<Node> cell3 = layer.FirstCell; cell3 != null; cell3 = cell3.Next)
                 {
                     int index4 = cell3.Info.Index;
                     int column = columnIndices[index4];
@@ -1252,7 +1252,7 @@ namespace W3
             int referenceSize = referenceLayer.Count;
             int layerSize = layer.Count;
             float maxWeight = 1f;
-            for (ListCell<Node> cell = layer.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<Node> cell = layer.FirstCell; cell != null; cell = cell.Next)
             {
                 Node node = cell.Info;
                 int index = node.Index;
@@ -1294,7 +1294,7 @@ namespace W3
 
             if (sequenceConstraints != null)
             {
-                for (ListCell<Node> cell2 = layer.FirstCell; cell2 != null; cell2 = cell2.nmQ())
+                for (ListCell<Node> cell2 = layer.FirstCell; cell2 != null; cell2 = cell2.Next)
                 {
                     int index2 = cell2.Info.Index;
                     layoutData.Q7cY[index2] = layoutData.Q7cY[index2] / maxWeight * (float)layoutData.o7cl[index2] + (float)layoutData.B7cu[index2];
@@ -1331,7 +1331,7 @@ namespace W3
             int referenceSize = referenceLayer.Count;
             int layerSize = layer.Count;
             float maxWeight = 1f;
-            for (ListCell<Node> cell = layer.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<Node> cell = layer.FirstCell; cell != null; cell = cell.Next)
             {
                 Node node = cell.Info;
                 int index = node.Index;
@@ -1368,7 +1368,7 @@ namespace W3
 
             if (sequenceConstraints != null)
             {
-                for (ListCell<Node> cell2 = layer.FirstCell; cell2 != null; cell2 = cell2.nmQ())
+                for (ListCell<Node> cell2 = layer.FirstCell; cell2 != null; cell2 = cell2.Next)
                 {
                     int index2 = cell2.Info.Index;
                     layoutData.Q7cY[index2] = layoutData.Q7cY[index2] / maxWeight * (float)layoutData.o7cl[index2] + (float)layoutData.B7cu[index2];
@@ -1405,7 +1405,7 @@ namespace W3
             int sourceIndex = edge.Source.iX30();
             if (layoutData.j7cN[sourceIndex] < 0)
             {
-                Edge other = edge.tXXh ?? edge.WXXf;
+                Edge other = edge.Next ?? edge.Previous;
                 return (float)((targetSize - 1) * positions[other.Target.iX30()]) / (float)(layerSize - 1) - GetTargetSideOffset(other) - GetTargetShift(other) - GetTargetGroupShift(other);
             }
 
@@ -1417,7 +1417,7 @@ namespace W3
             int targetIndex = edge.Target.iX30();
             if (layoutData.j7cN[targetIndex] < 0)
             {
-                Edge other = edge.PXXp ?? edge.hXXI;
+                Edge other = edge.NextLinked ?? edge.PreviousLinked;
                 return (float)((targetSize - 1) * positions[other.Source.iX30()]) / (float)(layerSize - 1) - GetSourceSideOffset(other) - GetSourceShift(other) - GetSourceGroupShift(edge);
             }
 
@@ -1430,7 +1430,7 @@ namespace W3
         /// </summary>
         private float GetSourceSideOffset(Edge edge)
         {
-            sbyte side = layoutData.e7cm[edge.BXXZ()];
+            sbyte side = layoutData.e7cm[edge.Index];
             if (side != -1)
             {
                 if (side == 1)
@@ -1448,7 +1448,7 @@ namespace W3
 
         private float GetTargetSideOffset(Edge edge)
         {
-            sbyte side = layoutData.D7cA[edge.BXXZ()];
+            sbyte side = layoutData.D7cA[edge.Index];
             if (side != -1)
             {
                 if (side == 1)
@@ -1470,12 +1470,12 @@ namespace W3
         /// </summary>
         private float GetSourceShift(Edge edge)
         {
-            return (float)layoutData.N7cE[edge.BXXZ()] * 0.01f;
+            return (float)layoutData.N7cE[edge.Index] * 0.01f;
         }
 
         private float GetTargetShift(Edge edge)
         {
-            return (float)layoutData.H7c3[edge.BXXZ()] * 0.01f;
+            return (float)layoutData.H7c3[edge.Index] * 0.01f;
         }
 
         private float GetSourceGroupShift(Edge edge)
@@ -1493,7 +1493,7 @@ namespace W3
             int count = 0;
             if (useOutEdges)
             {
-                for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                     layoutData.I7c8[count] = GetTargetPosition(edge, positions, layerSize, targetSize);
                     count++;
@@ -1501,7 +1501,7 @@ namespace W3
             }
             else
             {
-                for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.PXXp)
+                for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked)
                 {
                     layoutData.I7c8[count] = GetSourcePosition(edge2, positions, layerSize, targetSize);
                     count++;
@@ -1553,7 +1553,7 @@ namespace W3
             int count = 0;
             if (useOutEdges)
             {
-                for (Edge edge = member.aX3P; edge != null; edge = edge.tXXh)
+                for (Edge edge = member.aX3P; edge != null; edge = edge.Next)
                 {
                     Edge mappedEdge = layoutData.b7cX.P7Ay(edge);
                     layoutData.I7c8[count++] = GetTargetPosition(mappedEdge, positions, layerSize, targetSize);
@@ -1561,7 +1561,7 @@ namespace W3
             }
             else
             {
-                for (Edge edge2 = member.YX3r; edge2 != null; edge2 = edge2.PXXp)
+                for (Edge edge2 = member.YX3r; edge2 != null; edge2 = edge2.NextLinked)
                 {
                     Edge mappedEdge2 = layoutData.b7cX.P7Ay(edge2);
                     layoutData.I7c8[count++] = GetSourcePosition(mappedEdge2, positions, layerSize, targetSize);
@@ -1625,7 +1625,7 @@ namespace W3
             float sum = 0f;
             if (useOutEdges)
             {
-                for (Edge edge = member.aX3P; edge != null; edge = edge.tXXh)
+                for (Edge edge = member.aX3P; edge != null; edge = edge.Next)
                 {
                     Edge mappedEdge = layoutData.b7cX.P7Ay(edge);
                     sum += GetTargetPosition(mappedEdge, positions, layerSize, targetSize);
@@ -1633,7 +1633,7 @@ namespace W3
             }
             else
             {
-                for (Edge edge2 = member.YX3r; edge2 != null; edge2 = edge2.PXXp)
+                for (Edge edge2 = member.YX3r; edge2 != null; edge2 = edge2.NextLinked)
                 {
                     Edge mappedEdge2 = layoutData.b7cX.P7Ay(edge2);
                     sum += GetSourcePosition(mappedEdge2, positions, layerSize, targetSize);

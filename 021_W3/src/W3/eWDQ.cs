@@ -386,7 +386,7 @@ namespace W3
 			// Groups are taken in reverse creation order. An edge's groups were added source,
 			// middle, target, so its later requests are split before the earlier ones whose V5Df
 			// they follow.
-			ICursor<q5DH> cursor = labelGroups.tR3();
+			ICursor<q5DH> cursor = labelGroups.GetCursor();
 			cursor.ToLast();
 			while (cursor.Ok)
 			{

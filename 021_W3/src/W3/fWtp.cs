@@ -318,7 +318,7 @@ namespace W3
             // changes later, in DNop.
             var oldPoints = rXAg.rXA5(edge);
             PointD? previousPoint = null;
-            for (var cell = oldPoints.FirstCell; cell != null; cell = cell.nmQ())
+            for (var cell = oldPoints.FirstCell; cell != null; cell = cell.Next)
             {
               var currentPoint = cell.Info;
 

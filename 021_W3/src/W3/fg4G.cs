@@ -925,7 +925,7 @@ namespace W3 {
                 int position = NodeContext.Position;
                 // The counts include the neighbour's existing same-layer edges, split by whether
                 // the other end sits right or left of it.
-                for (ListCell<Edge> edgeCell = NodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.nmQ()) {
+                for (ListCell<Edge> edgeCell = NodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.Next) {
                     Node other = edgeCell.Info.Opposite(parentNode);
                     int otherPosition = owner.hlContext.GetNodeContext(other).Position;
                     if (otherPosition > position) {
@@ -941,7 +941,7 @@ namespace W3 {
                 }
                 if (CommonIncoming.Count == 0) {
                     YList<ListCell<Node>> movable = null;
-                    for (ListCell<Node> cell = CommonOutgoing.FirstCell; cell != null; cell = cell.nmQ()) {
+                    for (ListCell<Node> cell = CommonOutgoing.FirstCell; cell != null; cell = cell.Next) {
                         Node node = cell.Info;
                         if (!IsMarkedBend(node)) {
                             if (movable == null) {
@@ -980,7 +980,7 @@ namespace W3 {
                     }
                 } else if (CommonOutgoing.Count == 0) {
                     YList<ListCell<Node>> movable = null;
-                    for (ListCell<Node> cell = CommonIncoming.FirstCell; cell != null; cell = cell.nmQ()) {
+                    for (ListCell<Node> cell = CommonIncoming.FirstCell; cell != null; cell = cell.Next) {
                         Node node = cell.Info;
                         if (!IsMarkedBend(node)) {
                             if (movable == null) {

@@ -536,7 +536,7 @@ namespace W3
 	                    {
 	                        // The bend is appended after any existing bends of each edge in the
 	                        // group.
-	                        edge.FXXb(P2.X, P2.Y, null, RelativePosition.After);
+	                        edge.AddBend(P2.X, P2.Y, null, RelativePosition.After);
 	                    }
 	                }
 	            }

@@ -81,7 +81,7 @@ namespace W3
       {
         foreach (var u in layers[idx].Nodes)
         {
-          for (var loopCell = layoutContext.GetNodeContext(u).FirstSameLayerEdgeCell; loopCell != null; loopCell = loopCell.nmQ())
+          for (var loopCell = layoutContext.GetNodeContext(u).FirstSameLayerEdgeCell; loopCell != null; loopCell = loopCell.Next)
           {
             var loop = loopCell.Info;
             //Add only the loop for one direction.
@@ -189,7 +189,7 @@ namespace W3
       if (initialOrder[e.Target.Index] < 0)
       {
         // Takes the previous in-edge at the target, or the next one if there is no previous edge.
-        var previousEdgeIdx = (e.PXXp ?? e.hXXI).Index;
+        var previousEdgeIdx = (e.NextLinked ?? e.PreviousLinked).Index;
         //The order of edges must be kept from the previous edge.
         if (initialOrientations[previousEdgeIdx] == -2)
         {
@@ -334,13 +334,13 @@ namespace W3
       // Y7cL holds the current position of each node; each counted edge adds the sign of (other
       // position - own position).
       var ownOrderValue = gi.Y7cL[a.iX30()];
-      for (Edge e = a.YX3r; e != null; e = e.PXXp)
+      for (Edge e = a.YX3r; e != null; e = e.NextLinked)
       {
         var sourceOrder = gi.j7cN[e.Source.iX30()];
         // Only sources with a negative order, that is helper nodes, are counted; edges from real
         // nodes are skipped.
         if (sourceOrder >= 0) continue;
-        var otherNode = e.tXXh == null ? e.WXXf.Target : e.tXXh.Target;
+        var otherNode = e.Next == null ? e.Previous.Target : e.Next.Target;
         // The partner node being compared is skipped, since swapping with it changes the
         // difference by itself.
         if (otherNode == b) continue;
@@ -356,12 +356,12 @@ namespace W3
     {
       var improvementCount = 0;
       var ownOrderValue = gi.Y7cL[a.iX30()];
-      for (Edge e = a.aX3P; e != null; e = e.tXXh)
+      for (Edge e = a.aX3P; e != null; e = e.Next)
       {
         var targetOrder = gi.j7cN[e.Target.iX30()];
         // Only targets with a negative order, that is helper nodes, are counted, as with in-edges.
         if (targetOrder >= 0) continue;
-        var otherNode = e.PXXp == null ? e.hXXI.Source : e.PXXp.Source;
+        var otherNode = e.NextLinked == null ? e.PreviousLinked.Source : e.NextLinked.Source;
         if (otherNode == b) continue;
         var differenceSign = gi.Y7cL[otherNode.iX30()] - ownOrderValue;
         improvementCount += differenceSign > 0 ? 1 : differenceSign < 0 ? -1 : 0;
@@ -394,15 +394,15 @@ namespace W3
             // bubble down the last element
             while(inEdgeComparison(last, last2) > 0)
             {
-              if(last2.tXXh != null)
+              if(last2.Next != null)
               {
                 // situation:           last--last2--next
-                graph.ChangeEdge(last2, last2.Source, last2.Target, last2.tXXh, RelativePosition.Before, last, RelativePosition.Before);
+                graph.ChangeEdge(last2, last2.Source, last2.Target, last2.Next, RelativePosition.Before, last, RelativePosition.Before);
               }
               else
               {
                 // situation:           last2--last
-                graph.ChangeEdge(last2, last2.Source, last2.Target, last2.WXXf, RelativePosition.After, last, RelativePosition.Before);
+                graph.ChangeEdge(last2, last2.Source, last2.Target, last2.Previous, RelativePosition.After, last, RelativePosition.Before);
               }
               last2 = node.AX3t;
             }
@@ -419,16 +419,16 @@ namespace W3
             // bubble up the first element
             while (outEdgeComparison(first1, first2) > 0)
             {
-              if(first2.PXXp != null)
+              if(first2.NextLinked != null)
               {
                 // situation:           last--last2--next
-                graph.ChangeEdge(first2, first2.Source, first2.Target, first1, RelativePosition.Before, first2.PXXp,
+                graph.ChangeEdge(first2, first2.Source, first2.Target, first1, RelativePosition.Before, first2.NextLinked,
                     RelativePosition.Before);
               }
               else
               {
                 // situation:           first1--first2
-                graph.ChangeEdge(first2, first2.Source, first2.Target, first1, RelativePosition.Before, first2.hXXI,
+                graph.ChangeEdge(first2, first2.Source, first2.Target, first1, RelativePosition.Before, first2.PreviousLinked,
                     RelativePosition.After);
               }
               first2 = node.lX39;
@@ -447,15 +447,15 @@ namespace W3
           // bubble down the last element
           while(inEdgeComparison(last, last2) > 0)
           {
-            if(last.tXXh != null)
+            if(last.Next != null)
             {
               // situation:           last--last2--next
-              graph.ChangeEdge(last, last.Source, last.Target, last.tXXh, RelativePosition.Before, last2, RelativePosition.After);
+              graph.ChangeEdge(last, last.Source, last.Target, last.Next, RelativePosition.Before, last2, RelativePosition.After);
             }
             else
             {
               // situation:           last2--last
-              graph.ChangeEdge(last, last.Source, last.Target, last.WXXf, RelativePosition.After, last2, RelativePosition.After);
+              graph.ChangeEdge(last, last.Source, last.Target, last.Previous, RelativePosition.After, last2, RelativePosition.After);
             }
             last = node.YX3r;
           }
@@ -468,15 +468,15 @@ namespace W3
           // bubble up the first element
           while(outEdgeComparison(first1, first2) > 0)
           {
-            if(first1.PXXp != null)
+            if(first1.NextLinked != null)
             {
               // situation:           first1--first2
-              graph.ChangeEdge(first1, first1.Source, first1.Target, first2, RelativePosition.After, first1.PXXp, RelativePosition.Before);
+              graph.ChangeEdge(first1, first1.Source, first1.Target, first2, RelativePosition.After, first1.NextLinked, RelativePosition.Before);
             }
             else
             {
               // situation:           first1--first2
-              graph.ChangeEdge(first1, first1.Source, first1.Target, first2, RelativePosition.After, first1.hXXI, RelativePosition.After);
+              graph.ChangeEdge(first1, first1.Source, first1.Target, first2, RelativePosition.After, first1.PreviousLinked, RelativePosition.After);
             }
             first1 = node.aX3P;
           }
@@ -501,7 +501,7 @@ namespace W3
         return;
       }
 
-      for(ListCell<Node> c = nodes.FirstCell; c != null; c = c.nmQ())
+      for(ListCell<Node> c = nodes.FirstCell; c != null; c = c.Next)
       {
         var node = c.Info;
         if(inCompare != null)

@@ -68,7 +68,7 @@ namespace W3 {
                 area += rect.Width*rect.Height;
             }
             IMapper<object, int> typeOrder = GetTypeOrderByAverageHeight(rects);
-            list.IR1(new TypeFirstComparer(typeOrder));
+            list.Sort(new TypeFirstComparer(typeOrder));
             double width = 0.0;
             double height = 0.0;
             // Same starting row width as in the ratio mode of VXtZ: area fitted to the ratio,
@@ -88,7 +88,7 @@ namespace W3 {
                 totalWidth = totalHeight = rowWidth = 0.0;
                 // Rows here are simple: rectangles are added until the row width would be
                 // exceeded, with at least one rectangle per row.
-                for (ListCell<DXFB> cell = list.FirstCell; cell != null; cell = cell.nmQ()) {
+                for (ListCell<DXFB> cell = list.FirstCell; cell != null; cell = cell.Next) {
                     MutableRectangle rect = cell.Info.cXF4();
                     if (rowWidth + rect.Width > maxRowWidth && row.Count > 0) {
                         minOverflowWidth = System.Math.Min(rowWidth + rect.Width, minOverflowWidth);
@@ -158,7 +158,7 @@ namespace W3 {
                 case DXqo.aXqS:
                     foreach (YList<MutableRectangle> row in rows) {
                         double offset = (width - GetRowWidth(row))/2;
-                        for (ListCell<MutableRectangle> cell = row.FirstCell; cell != null; cell = cell.nmQ()) {
+                        for (ListCell<MutableRectangle> cell = row.FirstCell; cell != null; cell = cell.Next) {
                             MutableRectangle rect = cell.Info;
                             rect.SetShape(rect.X + offset, rect.Y, rect.Width, rect.Height);
                         }
@@ -167,7 +167,7 @@ namespace W3 {
                 case DXqo.RXqQ:
                     foreach (YList<MutableRectangle> row in rows) {
                         double offset = width - GetRowWidth(row);
-                        for (ListCell<MutableRectangle> cell = row.FirstCell; cell != null; cell = cell.nmQ()) {
+                        for (ListCell<MutableRectangle> cell = row.FirstCell; cell != null; cell = cell.Next) {
                             MutableRectangle rect = cell.Info;
                             rect.SetShape(rect.X + offset, rect.Y, rect.Width, rect.Height);
                         }
@@ -180,7 +180,7 @@ namespace W3 {
                         // is no gap to divide.
                         if (row.Count > 1) {
                             double gap = (width - GetRowWidth(row))/(row.Count - 1);
-                            for (ListCell<MutableRectangle> cell = row.FirstCell; cell != null; cell = cell.nmQ()) {
+                            for (ListCell<MutableRectangle> cell = row.FirstCell; cell != null; cell = cell.Next) {
                                 MutableRectangle rect = cell.Info;
                                 rect.SetShape(x, rect.Y, rect.Width, rect.Height);
                                 x += rect.Width + gap;
@@ -805,7 +805,7 @@ namespace W3 {
 		
 		private static double GetRowHeight(YList<MutableRectangle> row)  {
 			double height = 0.0;
-			for (var cell = row.FirstCell; cell != null; cell = cell.nmQ())
+			for (var cell = row.FirstCell; cell != null; cell = cell.Next)
 		    {
                 height = System.Math.Max(cell.Info.Height, height);
             }
@@ -814,7 +814,7 @@ namespace W3 {
 		
 		private static double GetRowWidth(YList<MutableRectangle> row) {
 			double width = 0.0;
-			for (var cell = row.FirstCell; cell != null; cell = cell.nmQ())
+			for (var cell = row.FirstCell; cell != null; cell = cell.Next)
 		    {
                 width += cell.Info.Width;
             }

@@ -249,7 +249,7 @@ namespace W3
             }
 
             //apply minimum size
-            for (var cell = potentialPaths.FirstCell; cell != null; cell = cell.nmQ())
+            for (var cell = potentialPaths.FirstCell; cell != null; cell = cell.Next)
             {
                 // Removing the current cell while walking the list relies on the loop having
                 // already read the next cell before the removal takes effect.

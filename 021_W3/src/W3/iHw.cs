@@ -1085,11 +1085,11 @@ namespace W3 {
 						if(forcedBreakpoints == null) {
 							if(!isAdjacentToSource) {
 								PointD pt1 = edgePath.First;
-								PointD pt2 = edgePath.FirstCell.nmQ().Info;
+								PointD pt2 = edgePath.FirstCell.Next.Info;
 								edgePath.Insert(1, new PointD((pt2.X + pt1.X) * 0.5d, (pt2.Y + pt1.Y) * 0.5d));
 							} else if(!isAdjacentToTarget) {
 								PointD pt1 = edgePath.Last;
-								PointD pt2 = edgePath.LastCell.nmi().Info;
+								PointD pt2 = edgePath.LastCell.Previous.Info;
 								edgePath.Insert(edgePath.Count - 1, new PointD((pt2.X + pt1.X) * 0.5d, (pt2.Y + pt1.Y) * 0.5d));
 							}
 						}
@@ -1105,11 +1105,11 @@ namespace W3 {
 
 					if(forcedBreakpoints != null) {
 						InsertForcedBends(edgePath, forcedBreakpoints);
-						PointD firstLocation = edgePath.FirstCell.nmQ().Info;
+						PointD firstLocation = edgePath.FirstCell.Next.Info;
 						// A forced bend right at the first or last inner point pins that end in
 						// the same way as a port bend.
 						isAdjacentToSource = isAdjacentToSource || forcedBreakpoints.Contains(firstLocation);
-						PointD lastLocation = edgePath.LastCell.nmi().Info;
+						PointD lastLocation = edgePath.LastCell.Previous.Info;
 						isAdjacentToTarget = isAdjacentToTarget || forcedBreakpoints.Contains(lastLocation);
 					}
 
@@ -1569,8 +1569,8 @@ namespace W3 {
 			ListCell<PointD> cell = edgePath.FirstCell;
 			while(cell != null) {
 				PointD pt1 = cell.Info;
-				if(cell.nmi() != null) {
-					PointD pt2 = cell.nmi().Info;
+				if(cell.Previous != null) {
+					PointD pt2 = cell.Previous.Info;
 					if(FHC(pt2, pt1) || dHB(pt2, pt1)) {
 						YList<PointD> items = new YList<PointD>();
 						foreach(PointD formerBendPosition in vP1) {
@@ -1591,12 +1591,12 @@ namespace W3 {
 								// Every point is inserted directly after the same cell, so each
 								// one lands in front of the points already inserted. The sort
 								// direction compensates for this reversal.
-								edgePath.InsertAfter(point, cell.nmi());
+								edgePath.InsertAfter(point, cell.Previous);
 							}
 						}
 					}
 				}
-				cell = cell.nmQ();
+				cell = cell.Next;
 			}
 		}
 
@@ -1654,7 +1654,7 @@ namespace W3 {
 			ListCell<EdgeData> cell = flagS ? issues.LastCell : issues.FirstCell;
 			while(cell != null) {
 				EdgeData l = cell.Info;
-				ListCell<EdgeData> next = flagS ? cell.nmi() : cell.nmQ();
+				ListCell<EdgeData> next = flagS ? cell.Previous : cell.Next;
 				List<CurveGroup> list = l.GetCurves();
 				Edge item1 = l.GetEdge();
 				RestoreSegments(item1, list);
@@ -1679,9 +1679,9 @@ namespace W3 {
 			ListCell<PointD> start = li.FirstCell;
 			while(start != null) {
 				PointD pt = start.Info;
-				if(start.nmi() != null && start.nmi().nmi() != null) {
-					PointD pt1 = start.nmi().Info;
-					PointD pt2 = start.nmi().nmi().Info;
+				if(start.Previous != null && start.Previous.Previous != null) {
+					PointD pt1 = start.Previous.Info;
+					PointD pt2 = start.Previous.Previous.Info;
 					if(!AreCollinear(pt2, pt1, pt, 3)) {
 						double d1 = pt2.DistanceTo(pt1);
 						double d2 = pt1.DistanceTo(pt);
@@ -1691,7 +1691,7 @@ namespace W3 {
 						// the way from pt1 towards pt2. The point is also recorded as a forced
 						// bend so later straightening keeps it.
 						if(d1 >= t && d1 > (d2 * l)) {
-							PointD? before = start.nmi().nmi().nmi() == null ? (PointD?) null : start.nmi().nmi().nmi().Info;
+							PointD? before = start.Previous.Previous.nmi() == null ? (PointD?) null : start.Previous.Previous.nmi().Info;
 							// When smoothing is on and the neighbouring segments are parallel, the
 							// split is skipped so the pair can still become one double-bend curve.
 							if(!smooth || before == null || !AreParallel(before.Value, pt2, pt1, pt)) {
@@ -1699,11 +1699,11 @@ namespace W3 {
 								PointD middle = new PointD(pt2.X * d3 + (1 - d3) * pt1.X,
 									pt2.Y * d3 + (1 - d3) * pt1.Y);
 								this.yHK(e, middle);
-								li.InsertAfter(middle, start.nmi().nmi());
+								li.InsertAfter(middle, start.Previous.Previous);
 							}
 						} else if(d2 >= t && (d1 * l) < d2) {
-							PointD? after = start.nmQ() != null ?
-								start.nmQ().Info : (PointD?) null;
+							PointD? after = start.Next != null ?
+								start.Next.Info : (PointD?) null;
 							if(!smooth || after == null || !AreParallel(pt2, pt1, pt, after.Value)) {
 								double d4 = Math.Min(0.5, d1 * l / d2);
 								PointD middle = new PointD(pt.X * d4 + (1 - d4) * pt1.X,
@@ -1714,7 +1714,7 @@ namespace W3 {
 						}
 					}
 				}
-				start = start.nmQ();
+				start = start.Next;
 			}
 		}
 
@@ -1753,9 +1753,9 @@ namespace W3 {
 				return false;
 			}
 			ListCell<PointD> cell1 = li.FirstCell;
-			ListCell<PointD> cell2 = cell1.nmQ();
-			ListCell<PointD> cell3 = cell2.nmQ();
-			ListCell<PointD> cell4 = cell3.nmQ();
+			ListCell<PointD> cell2 = cell1.Next;
+			ListCell<PointD> cell3 = cell2.Next;
+			ListCell<PointD> cell4 = cell3.Next;
 
 			bool changed = false;
 			int first = 0;
@@ -1770,7 +1770,7 @@ namespace W3 {
 				// into the final path.
 				bool checkedForces = formerForced == null || (!(formerForced.Contains(pt1) ||
 					formerForced.Contains(pt2) || formerForced.Contains(pt3)));
-				if(checkedForces && !HasSharpTurn(cell1.nmi(), pt1, pt3)) {
+				if(checkedForces && !HasSharpTurn(cell1.Previous, pt1, pt3)) {
 					t5AO seg1 = this.kHa(c, first);
 					t5AO seg2 = this.kHa(c, second);
 					// Removes pt2 only when the two turns at pt2 and pt3 bend in opposite
@@ -1790,11 +1790,11 @@ namespace W3 {
 						}
 					}
 				}
-				cell1 = cell1.nmQ();
+				cell1 = cell1.Next;
 				// After a removal cell1's successor is pt3, so the window moves on from the
 				// shortened list and the indices stay in step with edgeSegments.
-				cell2 = cell1.nmQ();
-				cell3 = cell2.nmQ();
+				cell2 = cell1.Next;
+				cell3 = cell2.Next;
 				cell4 = cell3?.nmQ();
 				first++;
 				second++;
@@ -1897,8 +1897,8 @@ namespace W3 {
 			bool smooth = this.tNoU(edge) > 0;
 			this.hitRoutedEdge = false;
 			ListCell<PointD> point1 = edgePath.FirstCell;
-			ListCell<PointD> point2 = point1.nmQ();
-			ListCell<PointD> point3 = point2.nmQ();
+			ListCell<PointD> point2 = point1.Next;
+			ListCell<PointD> point3 = point2.Next;
 			double shrinkFactor = 0.8;
 			double strongShrinkFactor = 0.5;
 			int forcedAttempts = 4;
@@ -1918,18 +1918,18 @@ namespace W3 {
 				} else {
 					int[] l = new int[1];
 					bool doubleBend = false;
-					if(smooth && edge.SelfLoop == false && point3.nmQ() != null) {
+					if(smooth && edge.SelfLoop == false && point3.Next != null) {
 						if(forced == null || !forced.Contains(i3)) {
 							PointD aim = (result.Count == 0) ? i1 :
 								result[result.Count - 1].GetEnd();
-							PointD i5 = point3.nmQ().Info;
+							PointD i5 = point3.Next.Info;
 							t5AO a = this.kHa(edge, num + 1);
 							CurveGroup med = this.CreateDoubleBendCurve(edge, aim, i2, i3, i5, r1, r2, a, l);
 							if(med != null) {
 								result.Add(med);
-								point1 = point1.nmQ();
-								point2 = point2.nmQ();
-								point3 = point3.nmQ();
+								point1 = point1.Next;
+								point2 = point2.Next;
+								point3 = point3.Next;
 								iteration++;
 								num++;
 								doubleBend = true;
@@ -1975,7 +1975,7 @@ namespace W3 {
 							// A line is added to close the gap between the path start, or the
 							// previous curve's end, and where this curve begins, so the result
 							// stays connected.
-							if(point1.nmi() == null && f1.DistanceTo(edgePath.First) > 0.001) {
+							if(point1.Previous == null && f1.DistanceTo(edgePath.First) > 0.001) {
 								CurveSegment pre = new CurveSegment(edge, CreateLine(edgePath.First, f1), r1);
 								nip.Add(pre, 0);
 							} else if(result.Count > 0) {
@@ -1993,7 +1993,7 @@ namespace W3 {
 				}
 				point1 = point2;
 				point2 = point3;
-				point3 = point3.nmQ();
+				point3 = point3.Next;
 				iteration++;
 				num++;
 			}
@@ -2585,7 +2585,7 @@ namespace W3 {
 					Node n2 = so1.obstacle.S5AR.G39(0).j5Ev;
 					gb1.R5ED.CreateEdge(n1, n2, null, RelativePosition.After, null, RelativePosition.After);
 				}
-				cell = cell.nmQ();
+				cell = cell.Next;
 			}
 		}
 
@@ -3058,12 +3058,12 @@ namespace W3 {
 			}
 			ListCell<PointD> cell1 = path.FirstCell;
 			PointD pt1 = cell1.Info;
-			ListCell<PointD> cell2 = cell1.nmQ();
+			ListCell<PointD> cell2 = cell1.Next;
 			PointD pt2 = cell2.Info;
-			ListCell<PointD> cell3 = cell2.nmQ();
+			ListCell<PointD> cell3 = cell2.Next;
 			while(cell3 != null) {
 				PointD pt3 = cell3.Info;
-				ListCell<PointD> sub = cell3.nmQ();
+				ListCell<PointD> sub = cell3.Next;
 				if(AreCollinear(pt1, pt2, pt3, 2)) {
 					path.RemoveCell(cell2);
 				} else {
@@ -3096,14 +3096,14 @@ namespace W3 {
 			ListCell<PointD> go = li.FirstCell;
 			while(go != null) {
 				PointD fst = go.Info;
-				ListCell<PointD> sec = go.nmi();
+				ListCell<PointD> sec = go.Previous;
 				if(sec != null) {
 					PointD snd = sec.Info;
 					if(fst.DistanceTo(snd) < rad) {
 						li.RemoveCell(go);
 					}
 				}
-				go = go.nmQ();
+				go = go.Next;
 			}
 		}
 
@@ -3112,13 +3112,13 @@ namespace W3 {
 			ListCell<PointD> cell = edgePath.FirstCell;
 			while(cell != null) {
 				PointD pointP1 = cell.Info;
-				cell = cell.nmQ();
+				cell = cell.Next;
 				if(cell != null) {
 					PointD pointP2 = cell.Info;
-					cell = cell.nmQ();
+					cell = cell.Next;
 					if(cell != null) {
 						PointD pointP3 = cell.Info;
-						cell = cell.nmQ();
+						cell = cell.Next;
 						if(cell != null) {
 							PointD pointP4 = cell.Info;
 							transport.Add(new zxA(pointP1, pointP2, pointP3, pointP4));
@@ -3264,7 +3264,7 @@ namespace W3 {
 			YList<PointD> path = rXAg.rXA5(edge);
 			ListCell<PointD> pt1 = flagS ? path.FirstCell : path.LastCell;
 			PointD p1 = pt1.Info;
-			PointD p2 = flagS ? pt1.nmQ().Info : pt1.nmi().Info;
+			PointD p2 = flagS ? pt1.Next.Info : pt1.Previous.Info;
 			double bizP = zNoF(edge, p1, p2, flagS);
 			double bvzP = p1.DistanceTo(p2);
 			// Places a forced bend at most bizP from the port, limited to the first segment's

@@ -837,7 +837,7 @@ namespace W3
 									}
 								}
 								points.AddFirst(center);
-								for (ListCell<PointD> cell = path.LastCell; cell != null; cell = cell.nmi()) {
+								for (ListCell<PointD> cell = path.LastCell; cell != null; cell = cell.Previous) {
 									points.AddFirst(cell.Info);
 								}
 								if (isReversed) {

@@ -296,14 +296,14 @@ namespace W3 {
                         PointD sourceCenter = sourceCopies[edge].Layout.Center;
                         // The ring copy's center becomes the first bend, so the edge starts at the
                         // busy node's copy nearest this edge.
-                        edge.FXXb(sourceCenter.X, sourceCenter.Y, null, RelativePosition.After);
+                        edge.AddBend(sourceCenter.X, sourceCenter.Y, null, RelativePosition.After);
                         }
                     foreach(Bend bend in edgeCopies[edge].Bends) {
-                        edge.FXXb(bend.X, bend.Y, null, RelativePosition.After);
+                        edge.AddBend(bend.X, bend.Y, null, RelativePosition.After);
                         }
                     if(edge.Target.OutDegree > 4) {
                         PointD targetCenter = targetCopies[edge].Layout.Center;
-                        edge.FXXb(targetCenter.X, targetCenter.Y, null, RelativePosition.After);
+                        edge.AddBend(targetCenter.X, targetCenter.Y, null, RelativePosition.After);
                         }
                     edge.SourcePortOffset = (new PointD(0, 0));
                     edge.TargetPortOffset = (new PointD(0, 0));
@@ -349,7 +349,7 @@ namespace W3 {
         /// </summary>
         int Median(YList<int> values) {
             values.Sort(new Comparison<int>(H7n.N79));
-            ICursor<int> cursor = values.tR3();
+            ICursor<int> cursor = values.GetCursor();
             for(int i = 0; i < values.Count / 2; i++) {
                 cursor.Next();
                 }

@@ -80,7 +80,7 @@ namespace W3 {
       }
       preOrder.Reverse();
       foreach(Node child in preOrder) {
-        Node parent = (child.InDegree == 0) ? null : child.FirstInEdge.Source;
+        Node parent = (child.InDegree == 0) ? null : child.YX3r.Source;
         if (HasCompactPlacer(child)){
           // A node counts as a subtree root when it has a compact placer and its parent has none
           // or it has no parent.
@@ -150,11 +150,11 @@ namespace W3 {
     private void RemoveVirtualNodes(LayoutGraph graph) {
       if (virtualNodes.Size != 0) {
         foreach (Node virtualNode in virtualNodes) {
-          Node virtualTarget = virtualNode.FirstInEdge.Source;
+          Node virtualTarget = virtualNode.YX3r.Source;
           // The next edge is read first because ChangeEdge moves the current edge out of this
           // node's list.
-          for (Edge outEdge = virtualNode.FirstOutEdge, nextOutEdge; outEdge != null; outEdge = nextOutEdge) {
-            nextOutEdge = outEdge.NextOutEdge;
+          for (Edge outEdge = virtualNode.aX3P, nextOutEdge; outEdge != null; outEdge = nextOutEdge) {
+            nextOutEdge = outEdge.Next;
             // Children move back to the source of the virtual node, appended at the end of its
             // out-edges.
             graph.ChangeEdge(outEdge, virtualTarget, outEdge.Target, null, RelativePosition.After,
@@ -185,12 +185,12 @@ namespace W3 {
         // The set stops a parent from being handled twice when several of its assistant children
         // are visited.
         if (IsParentNodeOfAssistant(node, isAssistantMap) && staySet.Add(node)) {
-          Node source = node.FirstInEdge.Source;
+          Node source = node.YX3r.Source;
           Node virtualNode = graph.CreateNode();
           // The virtual node gets a 1 by 1 size so the size multiples stay at one cell.
           virtualNode.Layout.SetSize(1, 1);
-          for (Edge outEdge = source.FirstOutEdge, nextOutEdge; outEdge != null; outEdge = nextOutEdge) {
-            nextOutEdge = outEdge.NextOutEdge;
+          for (Edge outEdge = source.aX3P, nextOutEdge; outEdge != null; outEdge = nextOutEdge) {
+            nextOutEdge = outEdge.Next;
             Node target = outEdge.Target;
             // Non-assistant children are moved under the virtual node; assistant children stay
             // with the original parent.

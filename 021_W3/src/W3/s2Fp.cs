@@ -428,7 +428,7 @@ namespace W3
     private static ListCell<Edge> FindInsertionCell(t2fd representation, YList<Edge> outEdges)
     {
       ListCell<Edge> listCell = null;
-      for (ListCell<Edge> listCell2 = outEdges.FirstCell; listCell2 != null; listCell2 = listCell2.nmQ())
+      for (ListCell<Edge> listCell2 = outEdges.FirstCell; listCell2 != null; listCell2 = listCell2.Next)
       {
         Edge info = listCell2.Info;
         int num = representation.o2fD(info);

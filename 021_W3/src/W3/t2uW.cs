@@ -580,7 +580,7 @@ namespace W3
 							incArcArr[u]  = i;
 						}
 					}
-					i = i.tXXh;
+					i = i.Next;
 				}
 				// Incoming arcs with at least delta flow are traversed backwards, which cancels
 				// flow; their reduced cost is the negative of the forward one.
@@ -608,7 +608,7 @@ namespace W3
 							incArcArr[v] = i;
 						}
 					}
-					i = i.PXXp;
+					i = i.NextLinked;
 				}
 			}
 			// adjust potentials of nodes in processed queue part

@@ -40,7 +40,7 @@ namespace W3
                 // Every node queued from this one is one step further away. In breadth-first order
                 // the first visit is the shortest, so later visits never overwrite it.
                 double nextDist = dist[node.Index] + 1d;
-                for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.tXXh) 
+                for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next) 
                 {
                     int targetIndex = outEdge.Target.Index;
                     if (pred[targetIndex] == null) 
@@ -55,7 +55,7 @@ namespace W3
                 // than Source.
                 if (!directed) 
                 {
-                    for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.PXXp) 
+                    for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked) 
                     {
                         int sourceIndex = inEdge.Source.Index;
                         if (pred[sourceIndex] == null) 
@@ -122,7 +122,7 @@ namespace W3
                 if (pred[currentIndex] != null)
         {
                     double currentDist = dist[currentIndex];
-                    for (zaldaNia.Layout.Graph.Edge edge = current.aX3P; edge != null; edge = edge.tXXh)
+                    for (zaldaNia.Layout.Graph.Edge edge = current.aX3P; edge != null; edge = edge.Next)
           {
                         int edgeIndex = edge.Index;
                         int targetIndex = edge.Target.Index;
@@ -257,13 +257,13 @@ namespace W3
                     }
                     else
                     {
-                        outEdge = outEdge.tXXh;
+                        outEdge = outEdge.Next;
                         continue;
                     }
                     // Reached only from the two improving branches, so pred always matches the
                     // edge that produced the stored dist.
                     pred[targetIndex] = outEdge;
-                    outEdge = outEdge.tXXh;
+                    outEdge = outEdge.Next;
                 }
                 // Undirected mode mirrors the loop over incoming edges, with the edge's source as
                 // the neighbour.
@@ -296,11 +296,11 @@ namespace W3
                         }
                         else
                         {
-                            inEdge = inEdge.PXXp;
+                            inEdge = inEdge.NextLinked;
                             continue;
                         }
                         pred[sourceIndex] = inEdge;
-                        inEdge = inEdge.PXXp;
+                        inEdge = inEdge.NextLinked;
                     }
                 }
             }
@@ -474,7 +474,7 @@ namespace W3
                             {
                                 // No improvement: advance without touching preds, switching to
                                 // incoming edges in undirected mode.
-                                edge = incoming ? edge.PXXp : edge.tXXh;
+                                edge = incoming ? edge.NextLinked : edge.Next;
                                 if (edge == null && !directed && !incoming)
                                 {
                                     edge = node.YX3r;
@@ -493,7 +493,7 @@ namespace W3
                                     bestLength = dists[0][oppositeIndex] + dists[1][oppositeIndex];
                                 }
                             }
-                            edge = incoming ? edge.PXXp : edge.tXXh;
+                            edge = incoming ? edge.NextLinked : edge.Next;
                             if (edge == null && !directed && !incoming)
                             {
                                 edge = node.YX3r;
@@ -555,7 +555,7 @@ namespace W3
                 int nodeIndex = node.Index;
                 inQueue[nodeIndex] = false;
                 double nodeDist = dist[nodeIndex];
-                for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.tXXh) 
+                for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next) 
                 {
                     zaldaNia.Layout.Graph.Node target = outEdge.Target;
                     int targetIndex = target.Index;
@@ -578,7 +578,7 @@ namespace W3
 
                 if (!directed)
                 {
-                    for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.PXXp) 
+                    for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked) 
                     {
                         zaldaNia.Layout.Graph.Node source = inEdge.Source;
                         int sourceIndex = source.Index;
@@ -660,7 +660,7 @@ namespace W3
                   [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> affected, [zaldaNia.Annotations.NotNull] bool[] visited, zaldaNia.Layout.Graph.Edge[] pred)
         {
             visited[node.Index] = true;
-            for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.tXXh)
+            for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
       {
                 zaldaNia.Layout.Graph.Node target = outEdge.Target;
                 int targetIndex = target.Index;
@@ -675,7 +675,7 @@ namespace W3
             }
             if (!directed)
       {
-                for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.PXXp)
+                for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
         {
                     zaldaNia.Layout.Graph.Node source = inEdge.Source;
                     int sourceIndex = source.Index;
@@ -823,7 +823,7 @@ namespace W3
                     layerIndex, directed ? zaldaNia.Analysis.TraversalDirection.Successor : zaldaNia.Analysis.TraversalDirection.Undirected, 
                     0);
             int endLayer = layerIndex[end];
-            for (zaldaNia.Layout.Graph.Edge inEdge = end.YX3r; inEdge != null; inEdge = inEdge.PXXp) {
+            for (zaldaNia.Layout.Graph.Edge inEdge = end.YX3r; inEdge != null; inEdge = inEdge.NextLinked) {
                 // An incoming edge is on a shortest path exactly when its source sits one layer
                 // before its target.
                 if (layerIndex[inEdge.Source] + 1 == layerIndex[inEdge.Target]) {
@@ -832,7 +832,7 @@ namespace W3
                 }
             }
             if (!directed) {
-                for (zaldaNia.Layout.Graph.Edge outEdge = end.aX3P; outEdge != null; outEdge = outEdge.tXXh) {
+                for (zaldaNia.Layout.Graph.Edge outEdge = end.aX3P; outEdge != null; outEdge = outEdge.Next) {
                     if (layerIndex[outEdge.Target] + 1 == layerIndex[outEdge.Source]) {
                         result[outEdge] = true;
                         onPath[outEdge.Target] = true;
@@ -844,14 +844,14 @@ namespace W3
             for (int layer = endLayer-1; layer > 0; layer--) {
                 foreach (zaldaNia.Layout.Graph.Node node in layers[layer]) {
                     if (onPath[node]) {
-                        for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.PXXp) {
+                        for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked) {
                             if (layerIndex[inEdge.Source] + 1 == layerIndex[inEdge.Target]) {
                                 result[inEdge] = true;
                                 onPath[inEdge.Source] = true;
                             }
                         }
                         if (!directed) {
-                            for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.tXXh) {
+                            for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next) {
                                 if (layerIndex[outEdge.Target] + 1 == layerIndex[outEdge.Source]) {
                                     result[outEdge] = true;
                                     onPath[outEdge.Target] = true;
@@ -1053,7 +1053,7 @@ namespace W3
                     level++;
                 }
                 zaldaNia.Layout.Graph.Node node = (zaldaNia.Layout.Graph.Node)queue.Ugu();
-                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                         zaldaNia.Layout.Graph.Node target = edge.Target;
 
@@ -1079,7 +1079,7 @@ namespace W3
                 if (!a)
         {
                     for  (
-                        zaldaNia.Layout.Graph.Edge edge = node.YX3r; edge != null; edge = edge.PXXp)
+                        zaldaNia.Layout.Graph.Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
           {
                         zaldaNia.Layout.Graph.Node source = edge.Source;
                         int otherLevel = levels[source];
@@ -1124,7 +1124,7 @@ namespace W3
                 zaldaNia.Layout.Graph.Node node = (zaldaNia.Layout.Graph.Node)queue.Ugu();
                 int nodeLevel = -levels[node];
                 pathNodes?.Add(node);
-                for (zaldaNia.Layout.Graph.Edge edge = node.YX3r; edge != null; edge = edge.PXXp)
+                for (zaldaNia.Layout.Graph.Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
         {
                     zaldaNia.Layout.Graph.Node source = edge.Source;
                     int otherLevel = levels[source];
@@ -1147,7 +1147,7 @@ namespace W3
                     continue;
                 }
                 for
-                    (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                    (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
         {
                     zaldaNia.Layout.Graph.Node target = edge.Target;
                     int otherLevel = levels[target];

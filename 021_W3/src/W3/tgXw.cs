@@ -55,7 +55,7 @@ namespace W3
                     // sort the lists
                     DNSe(ggXJ);
                     base.VNSM(tmp);
-                    ICursor<Node> tmpCursor = tmp.tR3();
+                    ICursor<Node> tmpCursor = tmp.GetCursor();
                     tmpCursor.ToLast();
                     while (tmpCursor.Ok)
                     {

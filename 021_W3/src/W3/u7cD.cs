@@ -134,20 +134,20 @@ namespace W3 {
                 crossings += CountIngoingCrossings(bu.Info, tempList2, tempList4, tempList1);
 
                 // next iteration
-                au = au.nmQ();
-                bu = bu.nmQ();
+                au = au.Next;
+                bu = bu.Next;
             }
 
             // When the layers differ in size, the remaining nodes of the longer layer are handled
             // alone; for example, 5 top nodes and 3 bottom nodes leave 2 top nodes for this loop.
             while (au != null) {
                 crossings += CountOutgoingCrossings(au.Info, tempList1, tempList3, tempList2);
-                au = au.nmQ();
+                au = au.Next;
             }
 
             while (bu != null) {
                 crossings += CountIngoingCrossings(bu.Info, tempList2, tempList4, tempList1);
-                bu = bu.nmQ() ?? null;
+                bu = bu.Next ?? null;
             }
 
             return crossings;
@@ -176,7 +176,7 @@ namespace W3 {
             var lastDefaultBoxCost = 0.0;
             var currentDefaultBoxCost = 0.0;
             for (var edge = node.aX3P; edge != null; edge = edge.next ?? null) {
-                var edgeindex = edge.BXXZ();
+                var edgeindex = edge.Index;
 
                 var w = layerer.Y7cL[edge.Target.iX30()];
 
@@ -212,8 +212,8 @@ namespace W3 {
                 if (edgeCells[edgeindex].Info == null) {
                     if (layerer.j7cN[edge.Target.iX30()] < 0) {
                         // selfloop
-                        var delegate2 = edge.PXXp ?? edge.hXXI;
-                        var normal = edgeCells[delegate2.BXXZ()];
+                        var delegate2 = edge.NextLinked ?? edge.PreviousLinked;
+                        var normal = edgeCells[delegate2.Index];
                         vSameLayerEdges.AddLastCell(normal);
                         normal.Info = delegate2;
                     } else {
@@ -239,7 +239,7 @@ namespace W3 {
                     // Info must go back to null so that this cell counts as free again for the
                     // next pass.
                     edgeCells[edgeindex].Info = null;
-                    for (var edgePointer2 = edgeCells[edgeindex].nmQ(); edgePointer2 != null; edgePointer2 = edgePointer2.nmQ()) {
+                    for (var edgePointer2 = edgeCells[edgeindex].Next; edgePointer2 != null; edgePointer2 = edgePointer2.nmQ()) {
                         crossings += GetCrossingCost(edgePointer2.Info, edge, layerer.X7c5);
                     }
                 } else {
@@ -256,7 +256,7 @@ namespace W3 {
 
                         // crossings with already inserted edges
                         var hasTargetYLayer = false;
-                        for (var edgePointer = edgeCells[edgeindex].nmi(); edgePointer != null; edgePointer = edgePointer.nmi()) {
+                        for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.nmi()) {
                             var edge2 = edgePointer.Info;
                             // Once one earlier edge ends above w, all edges before it also cross,
                             // so the flag stays set for the rest of the walk.
@@ -273,12 +273,12 @@ namespace W3 {
                         var hasSourceYLayer = false;
                         // This walks backwards from the newest open edge; the same sticky-flag
                         // rule applies, using the source position against u.
-                        for (var edgePointer = wLayer.LastCell; edgePointer != null; edgePointer = edgePointer.nmi()) {
+                        for (var edgePointer = wLayer.LastCell; edgePointer != null; edgePointer = edgePointer.Previous) {
                             var edge2 = edgePointer.Info;
                             hasSourceYLayer = hasSourceYLayer || layerer.Y7cL[edge2.Source.iX30()] < u;
                             if (hasSourceYLayer
-                                || !(layerer.e7cm[edge2.BXXZ()] == -2 || layerer.e7cm[edge2.BXXZ()] >= sourceYPortCandidateYPosOrDefault)
-                                || !(layerer.N7cE[edge2.BXXZ()] == 0 || layerer.N7cE[edge2.BXXZ()] >= toTargetPortCandidateYPosOrDefault)
+                                || !(layerer.e7cm[edge2.Index] == -2 || layerer.e7cm[edge2.Index] >= sourceYPortCandidateYPosOrDefault)
+                                || !(layerer.N7cE[edge2.Index] == 0 || layerer.N7cE[edge2.Index] >= toTargetPortCandidateYPosOrDefault)
                                 || (layerer.b7cX.t7AN(edge2) != 0 && layerer.b7cX.t7AN(edge2) < edgeSourcePortCandidateBox)) {
                                 crossings += GetCrossingCost(edge2, edge, layerer.X7c5);
                             }
@@ -295,7 +295,7 @@ namespace W3 {
                         var hasTargetYLayer = false;
                         // Only edges before this one in the list can cross it here; the inner test
                         // then drops pairs whose source side keeps them apart.
-                        for (var edgePointer = edgeCells[edgeindex].nmi(); edgePointer != null; edgePointer = edgePointer.nmi()) {
+                        for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.nmi()) {
                             var edge2 = edgePointer.Info;
                             hasTargetYLayer = hasTargetYLayer || layerer.Y7cL[edge2.Target.iX30()] < w;
                             if (hasTargetYLayer
@@ -355,8 +355,8 @@ namespace W3 {
             var currentDefaultBoxCost = 0.0;
             // Incoming edges are walked in the sorted order set by d7cj, so the box and port
             // groups form runs.
-            for (var edge = node.YX3r; edge != null; edge = edge.PXXp ?? null) {
-                var edgeindex = edge.BXXZ();
+            for (var edge = node.YX3r; edge != null; edge = edge.NextLinked ?? null) {
+                var edgeindex = edge.Index;
 
                 var u2 = layerer.Y7cL[edge.Source.iX30()];
 
@@ -388,8 +388,8 @@ namespace W3 {
                 if (edgeCells[edgeindex].Info == null) {
                     if (layerer.j7cN[edge.Source.iX30()] < 0) {
                         //selfloop
-                        var edgePointer2 = edge.tXXh ?? edge.WXXf;
-                        var normal = edgeCells[edgePointer2.BXXZ()];
+                        var edgePointer2 = edge.Next ?? edge.Previous;
+                        var normal = edgeCells[edgePointer2.Index];
                         vSameLayerEdges.AddLastCell(normal);
                         normal.Info = edgePointer2;
                     } else {
@@ -412,7 +412,7 @@ namespace W3 {
 
                     vSameLayerEdges.RemoveCell(edgeCells[edgeindex]);
                     edgeCells[edgeindex].Info = null;
-                    for (var edgePointer2 = edgeCells[edgeindex].nmQ(); edgePointer2 != null; edgePointer2 = edgePointer2.nmQ()) {
+                    for (var edgePointer2 = edgeCells[edgeindex].Next; edgePointer2 != null; edgePointer2 = edgePointer2.nmQ()) {
                         crossings += GetCrossingCost(edgePointer2.Info, edge, layerer.X7c5);
                     }
                 } else {
@@ -427,7 +427,7 @@ namespace W3 {
 
                         // crossings with already inserted edges
                         var hasSourceYLayer = false;
-                        for (var edgePointer = edgeCells[edgeindex].nmi(); edgePointer != null; edgePointer = edgePointer.nmi()) {
+                        for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.nmi()) {
                             var edge2 = edgePointer.Info;
                             hasSourceYLayer = hasSourceYLayer || layerer.Y7cL[edge2.Source.iX30()] < u2;
                             if (hasSourceYLayer
@@ -440,12 +440,12 @@ namespace W3 {
 
                         // crossings with not yet inserted edges
                         var hasTargetYLayer = false;
-                        for (var edgePointer = wLayer.LastCell; edgePointer != null; edgePointer = edgePointer.nmi()) {
+                        for (var edgePointer = wLayer.LastCell; edgePointer != null; edgePointer = edgePointer.Previous) {
                             var edge2 = edgePointer.Info;
                             hasTargetYLayer = hasTargetYLayer || layerer.Y7cL[edge2.Target.iX30()] < u;
                             if (hasTargetYLayer
-                                || !(layerer.D7cA[edge2.BXXZ()] == -2 || layerer.D7cA[edge2.BXXZ()] >= targetYPortCandidateYPosOrDefault)
-                                || !(layerer.H7c3[edge2.BXXZ()] == 0 || layerer.H7c3[edge2.BXXZ()] >= toSourcePortCandidateYPosOrDefault)
+                                || !(layerer.D7cA[edge2.Index] == -2 || layerer.D7cA[edge2.Index] >= targetYPortCandidateYPosOrDefault)
+                                || !(layerer.H7c3[edge2.Index] == 0 || layerer.H7c3[edge2.Index] >= toSourcePortCandidateYPosOrDefault)
                                 || (layerer.b7cX.C7AL(edge2) != 0 && layerer.b7cX.C7AL(edge2) < edgeSourcePortCandidateBox)) {
                                 crossings += GetCrossingCost(edge2, edge, layerer.X7c5);
                             }
@@ -458,7 +458,7 @@ namespace W3 {
                         // die eingehenden default>Y-Ports alle zusammen liegen! also hier zählen, dann cost abziehen.
                         // check all edges which might cross 'edge' till
                         var hasSourceYLayer = false;
-                        for (var edgePointer = edgeCells[edgeindex].nmi(); edgePointer != null; edgePointer = edgePointer.nmi()) {
+                        for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.nmi()) {
                             var edge2 = edgePointer.Info;
                             hasSourceYLayer = hasSourceYLayer || layerer.Y7cL[edge2.Source.iX30()] < u2;
                             if (hasSourceYLayer
@@ -510,13 +510,13 @@ namespace W3 {
                 if (layerer.j7cN[preferredEdgesU.Target.iX30()] < 0) {
                     // A loop edge is compared through its partner edge, and the partner's source
                     // decides the order.
-                    var edgePointer = preferredEdgesU.PXXp ?? preferredEdgesU.hXXI;
+                    var edgePointer = preferredEdgesU.NextLinked ?? preferredEdgesU.PreviousLinked;
                     // wups... lets assume here that source=v and target=u, edge is the slef-loop one
                     var s = edgePointer.Source;
                     // A loop that joins u and v adds no crossing between them, so it is skipped
                     // without being placed.
                     if (s == v) {
-                        preferredEdgesU = preferredEdgesU.tXXh;
+                        preferredEdgesU = preferredEdgesU.Next;
                         continue;
                     }
 
@@ -525,10 +525,10 @@ namespace W3 {
 
                     if (layerer.j7cN[preferredEdgesV.Target.iX30()] < 0) {
                         // both edges-to-u are loops
-                        var edgePointer2 = preferredEdgesV.PXXp ?? preferredEdgesV.hXXI;
+                        var edgePointer2 = preferredEdgesV.NextLinked ?? preferredEdgesV.PreviousLinked;
                         s = edgePointer2.Source;
                         if (s == u) {
-                            preferredEdgesV = preferredEdgesV.tXXh;
+                            preferredEdgesV = preferredEdgesV.Next;
                             continue;
                         }
 
@@ -541,8 +541,8 @@ namespace W3 {
                                 // check 2nd preference
                                 int edgeindex2,
                                     edgeindex3;
-                                var s1 = layerer.e7cm[edgeindex2 = edgePointer.BXXZ()];
-                                var s2 = layerer.e7cm[edgeindex3 = edgePointer2.BXXZ()];
+                                var s1 = layerer.e7cm[edgeindex2 = edgePointer.Index];
+                                var s2 = layerer.e7cm[edgeindex3 = edgePointer2.Index];
                                 if (s1 != -2 && s2 != -2) {
                                     if (s1 < s2)
                                         increase = false;
@@ -575,11 +575,11 @@ namespace W3 {
                     }
                 } else if (layerer.j7cN[preferredEdgesV.Target.iX30()] < 0) {
                     // case only v has an edge leading to node u
-                    YNode s = preferredEdgesV.PXXp != null ? preferredEdgesV.PXXp.Source : preferredEdgesV.hXXI.Source;
+                    YNode s = preferredEdgesV.NextLinked != null ? preferredEdgesV.NextLinked.Source : preferredEdgesV.PreviousLinked.Source;
 
                     if (s == u) {
                         // skip edge...
-                        preferredEdgesV = preferredEdgesV.tXXh;
+                        preferredEdgesV = preferredEdgesV.Next;
                         continue;
                     }
 
@@ -595,8 +595,8 @@ namespace W3 {
                     if (layerOfEnd1 == layerOfEnd2) {
                         int edgeindex2,
                             edgeindex3;
-                        var @default = layerer.D7cA[edgeindex2 = preferredEdgesU.BXXZ()];
-                        var default2 = layerer.D7cA[edgeindex3 = preferredEdgesV.BXXZ()];
+                        var @default = layerer.D7cA[edgeindex2 = preferredEdgesU.Index];
+                        var default2 = layerer.D7cA[edgeindex3 = preferredEdgesV.Index];
                         if (@default != -2 && default2 != -2) {
                             if (@default > default2)
                                 increase = false;
@@ -625,11 +625,11 @@ namespace W3 {
                 // Example: if v's edges x and y both come before u's edge a, a adds 2.
                 if (increase) {
                     crossings += selfloopcountv; //mutiply with inversions ;)
-                    preferredEdgesU = preferredEdgesU.tXXh;
+                    preferredEdgesU = preferredEdgesU.Next;
                 }
                 else {
                     ++selfloopcountv;
-                    preferredEdgesV = preferredEdgesV.tXXh;
+                    preferredEdgesV = preferredEdgesV.Next;
                 }
             }
 
@@ -637,7 +637,7 @@ namespace W3 {
             if (selfloopcountv > 0) {
                 while (preferredEdgesU != null) {
                     if (layerer.j7cN[preferredEdgesU.Target.iX30()] < 0) {
-                        if ((preferredEdgesU.PXXp != null ? preferredEdgesU.PXXp.Source : preferredEdgesU.hXXI.Source) != v) {
+                        if ((preferredEdgesU.NextLinked != null ? preferredEdgesU.NextLinked.Source : preferredEdgesU.PreviousLinked.Source) != v) {
                             crossings += selfloopcountv;
                         }
                     }
@@ -645,7 +645,7 @@ namespace W3 {
                         crossings += selfloopcountv;
                     }
 
-                    preferredEdgesU = preferredEdgesU.tXXh;
+                    preferredEdgesU = preferredEdgesU.Next;
                 }
             }
 
@@ -671,12 +671,12 @@ namespace W3 {
                 if (layerer.j7cN[preferredEdgesU.Source.iX30()] < 0) {
                     // A loop edge is compared through its partner edge, and the partner's target
                     // decides the order.
-                    var edgePointer = preferredEdgesU.tXXh ?? preferredEdgesU.WXXf;
+                    var edgePointer = preferredEdgesU.Next ?? preferredEdgesU.Previous;
                     // wups... lets assume here that source=node1 and target=node0, edge is the slef-loop one
                     var t = edgePointer.Target;
                     // A loop that joins u and v adds no crossing between them, so it is skipped.
                     if (t == v) {
-                        preferredEdgesU = preferredEdgesU.PXXp;
+                        preferredEdgesU = preferredEdgesU.NextLinked;
                         continue;
                     }
 
@@ -685,10 +685,10 @@ namespace W3 {
 
                     if (layerer.j7cN[preferredEdgesV.Source.iX30()] < 0) {
                         // both edges-to-node1 are loops
-                        var edgePointer2 = preferredEdgesV.tXXh ?? preferredEdgesV.WXXf;
+                        var edgePointer2 = preferredEdgesV.Next ?? preferredEdgesV.Previous;
                         t = edgePointer2.Target;
                         if (t == u) {
-                            preferredEdgesV = preferredEdgesV.PXXp;
+                            preferredEdgesV = preferredEdgesV.NextLinked;
                             continue;
                         }
 
@@ -701,8 +701,8 @@ namespace W3 {
                                 // check 2nd preference
                                 int edgeindex2,
                                     edgeindex3;
-                                var default1 = layerer.D7cA[edgeindex2 = edgePointer.BXXZ()];
-                                var default2 = layerer.D7cA[edgeindex3 = edgePointer2.BXXZ()];
+                                var default1 = layerer.D7cA[edgeindex2 = edgePointer.Index];
+                                var default2 = layerer.D7cA[edgeindex3 = edgePointer2.Index];
                                 if (default1 != -2 && default2 != -2) {
                                     if (default1 < default2)
                                         increase = false;
@@ -733,12 +733,12 @@ namespace W3 {
                     }
                 } else if (layerer.j7cN[preferredEdgesV.Source.iX30()] < 0) {
                     // case only node1 has an edge leading node0
-                    YNode t = preferredEdgesV.tXXh == null ? preferredEdgesV.WXXf.Target : preferredEdgesV.tXXh.Target;
+                    YNode t = preferredEdgesV.Next == null ? preferredEdgesV.Previous.Target : preferredEdgesV.Next.Target;
 
                     // A v loop whose far end is u is skipped.
                     if (t == u) {
                         // skip edge...
-                        preferredEdgesV = preferredEdgesV.PXXp;
+                        preferredEdgesV = preferredEdgesV.NextLinked;
                         continue;
                     }
 
@@ -754,8 +754,8 @@ namespace W3 {
                         //pick edge with less useful target preference
                         int edgeindex2,
                             edgeindex3;
-                        var source1 = layerer.e7cm[edgeindex2 = preferredEdgesU.BXXZ()];
-                        var source2 = layerer.e7cm[edgeindex3 = preferredEdgesV.BXXZ()];
+                        var source1 = layerer.e7cm[edgeindex2 = preferredEdgesU.Index];
+                        var source2 = layerer.e7cm[edgeindex3 = preferredEdgesV.Index];
                         if (source1 != -2 && source2 != -2) {
                             if (source1 > source2)
                                 increase = false;
@@ -782,11 +782,11 @@ namespace W3 {
 
                 if (increase) {
                     crossings += selfloopcountv; //mutiply with inversions ;)
-                    preferredEdgesU = preferredEdgesU.PXXp;
+                    preferredEdgesU = preferredEdgesU.NextLinked;
                 }
                 else {
                     ++selfloopcountv;
-                    preferredEdgesV = preferredEdgesV.PXXp;
+                    preferredEdgesV = preferredEdgesV.NextLinked;
                 }
             }
 
@@ -794,7 +794,7 @@ namespace W3 {
             if (selfloopcountv > 0) {
                 while (preferredEdgesU != null) {
                     if (layerer.j7cN[preferredEdgesU.Source.iX30()] < 0) {
-                        if ((preferredEdgesU.tXXh == null ? preferredEdgesU.WXXf.Target : preferredEdgesU.tXXh.Target) != v) {
+                        if ((preferredEdgesU.Next == null ? preferredEdgesU.Previous.Target : preferredEdgesU.Next.Target) != v) {
                             crossings += selfloopcountv;
                         }
                     }
@@ -802,7 +802,7 @@ namespace W3 {
                         crossings += selfloopcountv;
                     }
 
-                    preferredEdgesU = preferredEdgesU.PXXp;
+                    preferredEdgesU = preferredEdgesU.NextLinked;
                 }
             }
 

@@ -90,7 +90,7 @@ namespace W3 {
     /// to cggi. The edges between them are kept. If s never occurs, every edge is passed.
     /// </summary>
     private static void kg2B(tggX g, YList<Edge> l, Node s, Node t) {
-      ICursor<Edge> cur = l.tR3();
+      ICursor<Edge> cur = l.GetCursor();
       while (cur.Ok && cur.Current.Source != s) {
         g.cggi(cur.Current);
         cur.Next();

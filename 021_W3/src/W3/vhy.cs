@@ -35,7 +35,7 @@ namespace W3
 				// on the left.
 				bool placeRight = !this.oneSided;
 				IMapper<Node, bool> leftRightData = this.S0Y.Context.GetItemData<bool>(LeftRightSubtreePlacer.LeftRightDataKey);
-				for (Edge edge = localRoot.aX3P; edge != null; edge = edge.tXXh)
+				for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next)
 				{
 					Node target = edge.Target;
 					// Explicit left/right data overrides the alternation, but only in two-sided
@@ -113,7 +113,7 @@ namespace W3
 			// Bounding box of the children's connector points on the parent; it sets the left and
 			// right barriers and the connector box. maxY is filled in later from the placed
 			// children.
-			for (Edge edge = firstEdge; edge != null; edge = edge.tXXh)
+			for (Edge edge = firstEdge; edge != null; edge = edge.Next)
 			{
 				PointD connector = this.x0d(edge);
 				if (minY > connector.Y)
@@ -506,7 +506,7 @@ namespace W3
 				}
 				YList<Edge> edges = this.root.OutEdges.Ymm<Edge>();
 				this.treeLayout.Y6U(this.root, edges, null);
-				ICursor<Edge> cursor = edges.tR3();
+				ICursor<Edge> cursor = edges.GetCursor();
 				for (int j = 0; j < this.columnCount; j++)
 				{
 					Node dummy = this.graph.CreateNode((Node)null, (RectD?)null);

@@ -570,9 +570,9 @@ internal class w2a4
 
 						zaldaNia.Layout.Graph.Edge central = W29u(node, direction, before, after, counts);
 						zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> ordered = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
-						ordered.TRX(before.tR3());
+						ordered.AddAll(before.GetCursor());
 						ordered.Add(central);
-						ordered.TRX(after.tR3());
+						ordered.AddAll(after.GetCursor());
 						// Orders port nodes one unit apart along the side's axis: before, then
 						// central, then after.
 						char orientation = direction.J2q6() ? '>' : '_';
@@ -760,7 +760,7 @@ internal class w2a4
 				spacing = ((sideLength * scale) - extentSum) / (count * 2.0);
 			}
 		}
-		cursor = edges.tR3();
+		cursor = edges.GetCursor();
 		basePosition = offset + freeSpace;
 		slotIndex = 0;
 		for (int level = 0; level < levelCounts.Length; level++)
@@ -908,7 +908,7 @@ internal class w2a4
 				all.Splice(upper);
 				central = all[all.Count / 2];
 				zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> cell = all.FirstCell;
-				for (; cell != null && cell.Info != central; cell = cell.nmQ())
+				for (; cell != null && cell.Info != central; cell = cell.Next)
 				{
 					lower.Add(cell.Info);
 				}
@@ -917,8 +917,8 @@ internal class w2a4
 					upper.Add(cell.Info);
 					central = null;
 				}
-				cell = cell.nmQ();
-				for (; cell != null; cell = cell.nmQ())
+				cell = cell.Next;
+				for (; cell != null; cell = cell.Next)
 				{
 					upper.Add(cell.Info);
 				}
@@ -931,13 +931,13 @@ internal class w2a4
 		{
 			lower.Reverse();
 			upper.Reverse();
-			before.TRX(upper.tR3());
-			after.TRX(lower.tR3());
+			before.AddAll(upper.GetCursor());
+			after.AddAll(lower.GetCursor());
 		}
 		else
 		{
-			before.TRX(lower.tR3());
-			after.TRX(upper.tR3());
+			before.AddAll(lower.GetCursor());
+			after.AddAll(upper.GetCursor());
 		}
 		// Without alignment an edge is always chosen as central, taken from the longer half. This
 		// keeps the halves balanced when counts[1] is 0.

@@ -439,7 +439,7 @@ namespace W3
                     Node bestNode = null;
                     ListCell<LabelCandidate> bestCell = null;
                     YList<ListCell<LabelCandidate>> connectedCells = new YList<ListCell<LabelCandidate>>();
-                    for (ListCell<LabelCandidate> cell = candidates.FirstCell; cell != null; cell = cell.nmQ())
+                    for (ListCell<LabelCandidate> cell = candidates.FirstCell; cell != null; cell = cell.Next)
                     {
                         LabelCandidate info = cell.Info;
                         Node node = tg6J[info];
@@ -476,7 +476,7 @@ namespace W3
                     // The conflicting candidates are checked only after the loop has found the
                     // final best isolated weight. If a label has no isolated candidate, bestWeight
                     // stays at -1, so only conflicting candidates weighing -1 or less are dropped.
-                    for (ListCell<ListCell<LabelCandidate>> connectedCell = connectedCells.FirstCell; connectedCell != null; connectedCell = connectedCell.nmQ())
+                    for (ListCell<ListCell<LabelCandidate>> connectedCell = connectedCells.FirstCell; connectedCell != null; connectedCell = connectedCell.Next)
                     {
                         LabelCandidate candidate = connectedCell.Info.Info;
                         if (candidate.Weight <= bestWeight)

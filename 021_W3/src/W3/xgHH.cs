@@ -1663,7 +1663,7 @@ namespace W3
                     var grouping = support.grouping;
                     if (grouping != null)
                     {
-                        for (var cell = support.nodes.LastCell; cell != null; cell = cell.nmi())
+                        for (var cell = support.nodes.LastCell; cell != null; cell = cell.Previous)
                         {
                             var group = cell.Info;
                             if (grouping.IsGroupNode(group) && !data.Egvf(group).MyAc())
@@ -1753,7 +1753,7 @@ namespace W3
                         // The walk goes backwards over the descendant list so children are handled
                         // before their groups. A nested group's radius is then already set when
                         // its parent measures it.
-                        for (var cell = support.nodes.LastCell; cell != null; cell = cell.nmi())
+                        for (var cell = support.nodes.LastCell; cell != null; cell = cell.Previous)
                         {
                             var group = cell.Info;
                             if (support.grouping.IsGroupNode(group) && !data.Egvf(group).MyAc())

@@ -377,7 +377,7 @@ namespace W3
             Edge result = null;
             // Whether firstEdge itself already matched counts toward the "seen" state.
             bool seen = direction.N2qb(patterns.d2ft(firstEdge));
-            Edge current = firstEdge.tXXh;
+            Edge current = firstEdge.Next;
             while (true)
             {
                 y2qw currentDirection;
@@ -389,7 +389,7 @@ namespace W3
                     if (ReferenceEquals(patterns.d2ft(current), direction))
                     {
                         // if only one edge starts at a box-side --> search side wall (save) of box that has 4 edges
-                        for (Edge candidate = firstEdge; candidate != null; candidate = candidate.tXXh)
+                        for (Edge candidate = firstEdge; candidate != null; candidate = candidate.Next)
                         {
                             if (patterns.o2fD(candidate) == 4)
                             {
@@ -642,7 +642,7 @@ namespace W3
         internal bool L2cw(YList<Node> nodes, IMapper<Edge, double?> edgeValues, IMapper<Node, object> tags)
         {
             // The first node is skipped on purpose; the check applies from the second node on.
-            ICursor<Node> cursor = nodes.tR3();
+            ICursor<Node> cursor = nodes.GetCursor();
             cursor.Next();
             return T2cJ(cursor, edgeValues, tags);
         }

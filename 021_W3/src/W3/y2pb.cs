@@ -529,7 +529,7 @@ namespace W3
 					ListCell<Edge> candidate = null;
 					// The loop keeps the last flagged edge but stops early at the first flagged
 					// edge that has labels. That gives a labelled flagged edge priority.
-					for (ListCell<Edge> cell = edges.FirstCell; cell != null; cell = cell.nmQ())
+					for (ListCell<Edge> cell = edges.FirstCell; cell != null; cell = cell.Next)
 					{
 						Edge edge = cell.Info;
 						if (firstEdgesOnLocalBuses[edge])
@@ -917,7 +917,7 @@ namespace W3
 
 				// The cursor walks the chain forwards or backwards, in step with pos, so orderIds
 				// and the chain edges stay aligned.
-				zaldaNia.Utils.ICursor<Edge> it = edges.tR3();
+				zaldaNia.Utils.ICursor<Edge> it = edges.GetCursor();
 				if (shouldBeReversed)
 				{
 					it.ToLast();
@@ -1070,7 +1070,7 @@ namespace W3
 					{
 						lastLocalBusEdgeTargets = new YList<zaldaNia.Layout.Graph.Edge>();
 						//reorganize ids
-						for (ListCell<Edge> cell = orthogonalLocalBusEdges.LastCell; cell != null; cell = cell.nmi())
+						for (ListCell<Edge> cell = orthogonalLocalBusEdges.LastCell; cell != null; cell = cell.Previous)
 						{
 							Edge otherE = this.compoundEdges.m2ON(cell.Info);
 							lastLocalBusEdgeTargets.Add(otherE);
@@ -1510,7 +1510,7 @@ namespace W3
 			if (bus.s2Vb())
 			{
 				int index = 0;
-				for (ListCell<Edge> cell = others.FirstCell; cell != null; cell = cell.nmQ())
+				for (ListCell<Edge> cell = others.FirstCell; cell != null; cell = cell.Next)
 				{
 					lines[index] = cell.Info;
 					++index;
@@ -1519,7 +1519,7 @@ namespace W3
 			else
 			{
 				int index = 0;
-				for (ListCell<Edge> cell = others.LastCell; cell != null; cell = cell.nmi())
+				for (ListCell<Edge> cell = others.LastCell; cell != null; cell = cell.Previous)
 				{
 					lines[index] = cell.Info;
 					++index;

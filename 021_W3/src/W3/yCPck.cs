@@ -346,7 +346,7 @@ namespace W3
                 {
                     if (interval.Max < split)
                     {
-                        for (ListCell<object> cell = buckets[index].FirstCell; cell != null; cell = cell.nmQ())
+                        for (ListCell<object> cell = buckets[index].FirstCell; cell != null; cell = cell.Next)
                         {
                             SweepInterval other = (SweepInterval)cell.Info;
                             if (other.Max >= interval.Min && other.Min <= interval.Max)
@@ -359,7 +359,7 @@ namespace W3
                     }
                     if (interval.Min > split)
                     {
-                        for (ListCell<object> cell2 = buckets[index].FirstCell; cell2 != null; cell2 = cell2.nmQ())
+                        for (ListCell<object> cell2 = buckets[index].FirstCell; cell2 != null; cell2 = cell2.Next)
                         {
                             SweepInterval other2 = (SweepInterval)cell2.Info;
                             if (other2.Max >= interval.Min && other2.Min <= interval.Max)
@@ -371,7 +371,7 @@ namespace W3
                     }
                     else
                     {
-                        for (ListCell<object> cell3 = buckets[index].FirstCell; cell3 != null; cell3 = cell3.nmQ())
+                        for (ListCell<object> cell3 = buckets[index].FirstCell; cell3 != null; cell3 = cell3.Next)
                         {
                             SweepInterval other3 = (SweepInterval)cell3.Info;
                             handler.HandleIntersection(owner, other3.Owner);
@@ -381,7 +381,7 @@ namespace W3
                     }
                     return;
                 }
-                for (ListCell<object> cell4 = buckets[index].FirstCell; cell4 != null; cell4 = cell4.nmQ())
+                for (ListCell<object> cell4 = buckets[index].FirstCell; cell4 != null; cell4 = cell4.Next)
                 {
                     SweepInterval other4 = (SweepInterval)cell4.Info;
                     if (other4.Max >= interval.Min && other4.Min <= interval.Max)
@@ -551,7 +551,7 @@ namespace W3
             HeapNode parentHeap = ((parentIndex != -1) ? heaps[parentIndex] : null);
             int otherCount = 0;
             Edge best = null;
-            for (Edge edge = nodes[nodeIndex].aX3P; edge != null; edge = edge.tXXh)
+            for (Edge edge = nodes[nodeIndex].aX3P; edge != null; edge = edge.Next)
             {
                 bool sidetrack = isSidetrack[edge];
                 double cost = sidetrackCosts[edge];
@@ -581,7 +581,7 @@ namespace W3
                 {
                     Edge[] array = new Edge[otherCount];
                     int count = 0;
-                    for (Edge edge3 = nodes[nodeIndex].aX3P; edge3 != null; edge3 = edge3.tXXh)
+                    for (Edge edge3 = nodes[nodeIndex].aX3P; edge3 != null; edge3 = edge3.Next)
                     {
                         if (isSidetrack[edge3] && edge3 != best)
                         {
@@ -780,7 +780,7 @@ namespace W3
                         foreach (Node node in graph.Nodes)
                         {
                             Edge treeEdge = treeEdges[node];
-                            for (Edge edge4 = node.aX3P; edge4 != null; edge4 = edge4.tXXh)
+                            for (Edge edge4 = node.aX3P; edge4 != null; edge4 = edge4.Next)
                             {
                                 if (edge4 != treeEdge && distances[edge4.Target] < double.MaxValue)
                                 {
@@ -806,7 +806,7 @@ namespace W3
                             Node node2 = pending.hgJ();
                             Edge edge5 = treeEdges[node2];
                             owner.BuildHeap(node2.Index, (edge5 == null) ? (-1) : edge5.Target.Index);
-                            for (Edge edge6 = node2.YX3r; edge6 != null; edge6 = edge6.PXXp)
+                            for (Edge edge6 = node2.YX3r; edge6 != null; edge6 = edge6.NextLinked)
                             {
                                 Node edgeSource = edge6.Source;
                                 if (treeEdges[edgeSource] == edge6)

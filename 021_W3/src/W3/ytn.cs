@@ -97,12 +97,12 @@ namespace W3
             while (leftSubtree != null)
             {
                 //create the children for left subtree
-                var rightSubtree = leftSubtree.tXXh;
+                var rightSubtree = leftSubtree.Next;
                 if (rightSubtree == null)
                 {
                     break;
                 }
-                var nextLeftSubtree = rightSubtree.tXXh;
+                var nextLeftSubtree = rightSubtree.Next;
                 //left subtree follows
                 var leftSubtreeShape = D07(rightSubtree.Target);
 

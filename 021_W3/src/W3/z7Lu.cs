@@ -1659,7 +1659,7 @@ namespace W3
         {
             foreach (var layer in context.Layers)
             {
-                for (var current = layer.SameLayerEdges.FirstCell; current != null; current = current.nmQ())
+                for (var current = layer.SameLayerEdges.FirstCell; current != null; current = current.Next)
                 {
                     var edge = current.Info;
 
@@ -2327,7 +2327,7 @@ namespace W3
             }
             else
             {
-                for (var hcn = lhn.FirstSameLayerEdgeCell; hcn != null; hcn = hcn.nmQ())
+                for (var hcn = lhn.FirstSameLayerEdgeCell; hcn != null; hcn = hcn.Next)
                 {
                     var e = hcn.Info;
                     if (rhn.Type == HierarchicalLayoutNodeType.SameLayerSideProxy && rhn.AssociatedEdge == e)

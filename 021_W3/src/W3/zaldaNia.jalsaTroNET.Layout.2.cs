@@ -840,7 +840,7 @@ namespace W3
 		
 		public F2xf GetEdgePairCursor()
 		{
-			return new EdgePairCursor(edges.tR3());
+			return new EdgePairCursor(edges.GetCursor());
 		}
 		
 		internal void Append(zaldaNia.Layout.Graph.Edge edge)
@@ -857,7 +857,7 @@ namespace W3
 			zaldaNia.Layout.Graph.Node source = first.Source;
 			zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> cell = null;
 			cell = edges.FirstCell;
-			for(; cell != null; cell = cell.nmQ())
+			for(; cell != null; cell = cell.Next)
 			{
 				if(cell.Info.Source.Equals(source))
 				{
@@ -875,7 +875,7 @@ namespace W3
 		{
 			zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> cell = null;
 			cell = edges.FirstCell;
-			for(; cell != null; cell = cell.nmQ())
+			for(; cell != null; cell = cell.Next)
 			{
 				if(cell.Info.Equals(edge))
 				{
@@ -895,7 +895,7 @@ namespace W3
 		{
 			zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> cell = null;
 			cell = edges.FirstCell;
-			for(; cell != null; cell = cell.nmQ())
+			for(; cell != null; cell = cell.Next)
 			{
 				if(cell.Info.Equals(edge))
 				{
@@ -921,7 +921,7 @@ namespace W3
 		{
 			zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> cell = null;
 			cell = edges.FirstCell;
-			for(; cell != null; cell = cell.nmQ())
+			for(; cell != null; cell = cell.Next)
 			{
 				if(cell.Info.Equals(edge))
 				{
@@ -932,7 +932,7 @@ namespace W3
 			{
 				return ;
 			}
-			zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> nextCell = cell.nmQ();
+			zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> nextCell = cell.Next;
 			if(nextCell == null)
 			{
 				nextCell = edges.FirstCell;

@@ -70,7 +70,7 @@ namespace zaldaNia.Analysis
 
                     S.Add(v);
 
-                    for (Edge e = v.FirstOutEdge; e != null; e = e.NextOutEdge)
+                    for (Edge e = v.aX3P; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         // Crawling Graph:: Neighbors
@@ -108,7 +108,7 @@ namespace zaldaNia.Analysis
                     // crossed in both directions.
                     if (!directedMode)
                     {
-                        for (Edge e = v.FirstInEdge; e != null; e = e.NextInEdge)
+                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             // Crawling Graph:: Neighbors
@@ -229,7 +229,7 @@ namespace zaldaNia.Analysis
                 // The neighbours of s are seeded straight from its edges, with s as their only
                 // predecessor so far. Each one reaches the heap with the edge weight as its
                 // tentative distance.
-                for (Edge e = s.FirstOutEdge; e != null; e = e.NextOutEdge)
+                for (Edge e = s.aX3P; e != null; e = e.Next)
                 {
                     // Crawling Graph:: Neighbors  
                     Node target = e.Target;
@@ -244,7 +244,7 @@ namespace zaldaNia.Analysis
                 }
                 if (!directedMode)
                 {
-                    for (Edge e = s.FirstInEdge; e != null; e = e.NextInEdge)
+                    for (Edge e = s.YX3r; e != null; e = e.NextLinked)
                     {
                         // Crawling Graph:: Neighbors  
                         Node source = e.Source;
@@ -277,7 +277,7 @@ namespace zaldaNia.Analysis
                         sigma[v] = sigma[v] + sigma[(Node) l[p - 1]];
                     }
                     checkFinitenessOrThrow(sigma[v], v);
-                    for (Edge e = v.FirstOutEdge; e != null; e = e.NextOutEdge)
+                    for (Edge e = v.aX3P; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         // Finalised nodes are skipped, which keeps any node from becoming a
@@ -306,7 +306,7 @@ namespace zaldaNia.Analysis
                     }
                     if (!directedMode)
                     {
-                        for (Edge e = v.FirstInEdge; e != null; e = e.NextInEdge)
+                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             if (!_visited[src])
@@ -413,7 +413,7 @@ namespace zaldaNia.Analysis
 
                     S.Add(v);
 
-                    for (Edge e = v.FirstOutEdge; e != null; e = e.NextOutEdge)
+                    for (Edge e = v.aX3P; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         // Crawling Graph:: Neighbors
@@ -443,7 +443,7 @@ namespace zaldaNia.Analysis
 
                     if (!directedMode)
                     {
-                        for (Edge e = v.FirstInEdge; e != null; e = e.NextInEdge)
+                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             // Crawling Graph:: Neighbors
@@ -554,7 +554,7 @@ namespace zaldaNia.Analysis
                 }
 
                 heap.Initialize();
-                for (Edge e = s.FirstOutEdge; e != null; e = e.NextOutEdge)
+                for (Edge e = s.aX3P; e != null; e = e.Next)
                 {
                     Node target = e.Target;
                     // Only the raw weight is checked, and only on out-edges of s. The in-edge loop
@@ -580,7 +580,7 @@ namespace zaldaNia.Analysis
                 }
                 if (!directedMode)
                 {
-                    for (Edge e = s.FirstInEdge; e != null; e = e.NextInEdge)
+                    for (Edge e = s.YX3r; e != null; e = e.NextLinked)
                     {
                         Node source = e.Source;
                         nodeWeights[source] = getWeight(edgeWeight, e);
@@ -620,7 +620,7 @@ namespace zaldaNia.Analysis
                         throw new System.ArithmeticException(
                             "Number of Paths between " + s + " and " + v + " overflows double");
                     }
-                    for (Edge e = v.FirstOutEdge; e != null; e = e.NextOutEdge)
+                    for (Edge e = v.aX3P; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         if (!_visited[tgt])
@@ -659,7 +659,7 @@ namespace zaldaNia.Analysis
                     }
                     if (!directedMode)
                     {                        
-                        for (Edge e = v.FirstInEdge; e != null; e = e.NextInEdge)
+                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             if (!_visited[src])
@@ -780,7 +780,7 @@ namespace zaldaNia.Analysis
 
                     S.Add(v);
 
-                    for (Edge e = v.FirstOutEdge; e != null; e = e.NextOutEdge)
+                    for (Edge e = v.aX3P; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         // Crawling Graph:: Neighbors
@@ -807,7 +807,7 @@ namespace zaldaNia.Analysis
 
                     if (!directedMode)
                     {
-                        for (Edge e = v.FirstInEdge; e != null; e = e.NextInEdge)
+                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             // Crawling Graph:: Neighbors
@@ -933,7 +933,7 @@ namespace zaldaNia.Analysis
                 }
 
                 heap.Initialize();
-                for (Edge e = s.FirstOutEdge; e != null; e = e.NextOutEdge)
+                for (Edge e = s.aX3P; e != null; e = e.Next)
                 {
                     Node target = e.Target;
 
@@ -957,7 +957,7 @@ namespace zaldaNia.Analysis
                 }
                 if (!directedMode)
                 {
-                    for (Edge e = s.FirstInEdge; e != null; e = e.NextInEdge)
+                    for (Edge e = s.YX3r; e != null; e = e.NextLinked)
                     {
                         Node source = e.Source;
                         nodeWeights[source] = getWeight(edgeWeight, e);
@@ -994,7 +994,7 @@ namespace zaldaNia.Analysis
                         throw new System.ArithmeticException(
                             "Number of Paths between " + s + " and " + v + " overflows double");
                     }
-                    for (Edge e = v.FirstOutEdge; e != null; e = e.NextOutEdge)
+                    for (Edge e = v.aX3P; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         if (!_visited[tgt])
@@ -1033,7 +1033,7 @@ namespace zaldaNia.Analysis
                     }
                     if (!directedMode)
                     {
-                        for (Edge e = v.FirstInEdge; e != null; e = e.NextInEdge)
+                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             if (!_visited[src])

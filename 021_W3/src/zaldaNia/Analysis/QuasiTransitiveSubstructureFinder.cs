@@ -216,7 +216,7 @@ namespace zaldaNia.Analysis
       {
         if ( node.Degree == 1 )
         {
-          var edge = node.FirstEdge;
+          var edge = node.eX3H;
           // find forest leaves
           if ( !IsOuterEdge( edge, weights ) && edge.Target == node )
           {
@@ -232,7 +232,7 @@ namespace zaldaNia.Analysis
       {
         Node node = visitedQueue.Pop( );
         
-        Node oppositeNode = node.FirstInEdge.Source;
+        Node oppositeNode = node.YX3r.Source;
         int oppNodeIndex = oppositeNode.Index;
         if ( pathsVisitedRing[oppNodeIndex] == null )
         {
@@ -246,7 +246,7 @@ namespace zaldaNia.Analysis
         visitedDegree[oppNodeIndex]++;
         // check if there is only one edge left
         if ( visitedDegree[oppNodeIndex] == oppositeNode.Degree - 1 && oppositeNode.InDegree == 1 &&
-             !IsOuterEdge( oppositeNode.FirstInEdge, weights ) )
+             !IsOuterEdge( oppositeNode.YX3r, weights ) )
         {
           visitedQueue.AddLast( oppositeNode );
         }
@@ -271,7 +271,7 @@ namespace zaldaNia.Analysis
         }
         else if ( node.Degree == 1 )
         {
-          var edge = node.FirstEdge;
+          var edge = node.eX3H;
           //search remaining leaves connected to an outer edge
           if ( IsOuterEdge( edge, weights ) )
           {

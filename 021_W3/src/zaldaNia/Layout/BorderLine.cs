@@ -161,7 +161,7 @@ namespace zaldaNia.Layout
       if (negateOffsets)
       {
         // need to iterate the segments in reverse order
-        for (var segmentCell = mSegments.LastCell.Prev(); segmentCell != null; segmentCell = segmentCell.Prev())
+        for (var segmentCell = mSegments.LastCell.Previous; segmentCell != null; segmentCell = segmentCell.Previous)
         {
           // Mirroring the positions turns the start value of each new segment into the value at
           // the original segment's end. A slope flips sign under one negation and keeps its sign
@@ -303,7 +303,7 @@ namespace zaldaNia.Layout
           max -= _positionOffset;
           while (clst.Info.Min <= max)
             clst = clst.Next();
-          clst = clst.Prev();
+          clst = clst.Previous;
         }
       }
       // The new value and slope are stored relative to the value offset; the slope needs no shift.
@@ -365,16 +365,16 @@ namespace zaldaNia.Layout
 
         // Joins the new piece with the piece before it when both lie on one straight line, so no
         // redundant break point is left.
-        BorderLineSegment cpreceding = cfst.Prev() != null ? cfst.Prev().Info : null;
+        BorderLineSegment cpreceding = cfst.Previous != null ? cfst.Previous.Info : null;
         BorderLineSegment cInner = cfst.Info;
         if (cpreceding != null && cpreceding.Slope == cInner.Slope &&
             cpreceding.GetValueAt(cInner.Min) == cInner.Value)
         {
-          cfst = cfst.Prev();
+          cfst = cfst.Previous;
         }
         // The same straight-line test at the far end lets the trimmed tail be removed too when it
         // continues the new piece.
-        BorderLineSegment cprecedingOut = clst != null && clst.Prev() != null ? clst.Prev().Info : null;
+        BorderLineSegment cprecedingOut = clst != null && clst.Previous != null ? clst.Previous.Info : null;
         BorderLineSegment cOuter = clst != null ? clst.Info : null;
         // Jump forward to the ListCell that succeeds the last inner segment and remove all segments
         // between (exclusive) inner and outer segments. If these two segments are compatible, jump to the
@@ -804,7 +804,7 @@ namespace zaldaNia.Layout
           // search backwards in my segment list and move the segments starting at or after intervalStartOnOther back
           selfCell = newSeg.LastCell;
           var copyPosKeeper = selfCell;
-          selfCell = selfCell.Prev();
+          selfCell = selfCell.Previous;
           newSeg.RemoveCell(copyPosKeeper);
           own.AddFirstCell(copyPosKeeper);
 
@@ -812,7 +812,7 @@ namespace zaldaNia.Layout
           while (selfCell != ownFirst && GetMinPosition(selfCell) >= intervalStartOnOther)
           {
             copyPosKeeper = selfCell;
-            selfCell = selfCell.Prev();
+            selfCell = selfCell.Previous;
 
             newSeg.RemoveCell(copyPosKeeper);
             own.AddFirstCell(copyPosKeeper);

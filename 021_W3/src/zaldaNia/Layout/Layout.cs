@@ -43,7 +43,7 @@ namespace zaldaNia.Layout {
 
 		public double End {
 			get {
-				ListCell<BorderLineSegment> nextCell = Cell == null ? null : Cell.nmQ();
+				ListCell<BorderLineSegment> nextCell = Cell == null ? null : Cell.Next;
 				// A segment with no following cell is open-ended, so its end is double.MaxValue.
 				return nextCell == null ? double.MaxValue : nextCell.Info.Begin;
 			}
@@ -53,7 +53,7 @@ namespace zaldaNia.Layout {
 		[CanBeNull]
 		public BorderLineSegment Previous {
 			get {
-				ListCell<BorderLineSegment> pc = Cell == null ? null : Cell.nmi();
+				ListCell<BorderLineSegment> pc = Cell == null ? null : Cell.Previous;
 				return pc == null ? null : pc.Info;
 			}
 		} 
@@ -66,7 +66,7 @@ namespace zaldaNia.Layout {
 				if(nnc == null) {
 					return null;
 				} else {
-					return Cell.nmQ()?.Info;
+					return Cell.Next?.Info;
 				}
 			}
 		} 

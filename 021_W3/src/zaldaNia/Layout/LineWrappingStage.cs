@@ -192,7 +192,7 @@ namespace zaldaNia.Layout
 				// The scanline counts how many nodes cover the current x. Each stretch where the
 				// count is above zero is one block. Nodes that overlap horizontally are never
 				// split apart.
-				for (ListCell<EventBase> cell = allEvents.FirstCell; cell != null; cell = cell.NextCell())
+				for (ListCell<EventBase> cell = allEvents.FirstCell; cell != null; cell = cell.Next)
 				{
 					NodeEvent evt = (NodeEvent) cell.Info;
 					if (evt.HasBegin)
@@ -576,7 +576,7 @@ namespace zaldaNia.Layout
 				double prevY = double.MaxValue;
 				double miny = double.MaxValue;
 				double maxy = double.MinValue;
-				for (ListCell<EdgeEvent> c = block.EdgeEvents.FirstCell; c != null; c = c.NextCell())
+				for (ListCell<EdgeEvent> c = block.EdgeEvents.FirstCell; c != null; c = c.Next)
 				{
 					EdgeEvent evt = c.Info;
 					if (prevY != evt.y)
@@ -732,7 +732,7 @@ namespace zaldaNia.Layout
 			Block block = new Block(double.MaxValue);
 			allBlocksList.Add(block);
 			double firstX = startX;
-			for (ListCell<EventBase> cell = allEvents.FirstCell; cell != null; cell = cell.NextCell())
+			for (ListCell<EventBase> cell = allEvents.FirstCell; cell != null; cell = cell.Next)
 			{
 				EventBase evt = cell.Info;
 				// A cut is only allowed past the right end of everything seen so far, so no node
@@ -792,7 +792,7 @@ namespace zaldaNia.Layout
 			clone.Sort((o1, o2) => ((EdgeEvent)o1).y.CompareTo(((EdgeEvent)o2).y));
 			double prev = double.MinValue;
 			int count = 0;
-			for (ListCell<object> cell = clone.FirstCell; cell != null; cell = cell.NextCell())
+			for (ListCell<object> cell = clone.FirstCell; cell != null; cell = cell.Next)
 			{
 				EdgeEvent ev = (EdgeEvent)cell.Info;
 				if (ev.y == double.MinValue)
@@ -1027,7 +1027,7 @@ namespace zaldaNia.Layout
 				{
 					double offsetX = block.OffsetX;
 					double offsetY = block.OffsetY;
-					for (ListCell<Node> cell = block.Nodes.FirstCell; cell != null; cell = cell.NextCell())
+					for (ListCell<Node> cell = block.Nodes.FirstCell; cell != null; cell = cell.Next)
 					{
 						NodeLayout l = cell.Info.Layout;
 						l.SetLocation(l.X + offsetX, l.Y + offsetY);
@@ -1035,7 +1035,7 @@ namespace zaldaNia.Layout
 				}
 				else
 				{
-					for (ListCell<Node> cell = block.Nodes.FirstCell; cell != null; cell = cell.NextCell())
+					for (ListCell<Node> cell = block.Nodes.FirstCell; cell != null; cell = cell.Next)
 					{
 						Node node = cell.Info;
 						NodeLayout l = node.Layout;
@@ -1158,7 +1158,7 @@ namespace zaldaNia.Layout
 					// und die Eventliste sonst falsch sortiert ist.
 					//Kante, wenn hier zu Ende, nicht anfügen.
 					//Jedoch beenden.
-					for (ListCell<EdgeEvent> cell = edges.FirstCell; cell != null; cell = cell.NextCell())
+					for (ListCell<EdgeEvent> cell = edges.FirstCell; cell != null; cell = cell.Next)
 					{
 						EdgeEvent evt = cell.Info;
 						if (evt.ee == this.ee && evt.lane == lane)
@@ -1177,7 +1177,7 @@ namespace zaldaNia.Layout
 					edgeEvents[ee.Index][lane+1].block = block;
 					bool beginEncountered = false;
 					bool endEncountered = false;
-					for (ListCell<EdgeEvent> cell = edges.FirstCell; cell != null; cell = cell.NextCell())
+					for (ListCell<EdgeEvent> cell = edges.FirstCell; cell != null; cell = cell.Next)
 					{
 						EdgeEvent evt = cell.Info;
 						if (evt.ee == this.ee)
@@ -1302,7 +1302,7 @@ namespace zaldaNia.Layout
 			{
 				allBlocks[Node.Index] = block;
 				this.block = block;
-				for (ListCell<Node> cell = nodes.FirstCell; cell != null; cell = cell.NextCell())
+				for (ListCell<Node> cell = nodes.FirstCell; cell != null; cell = cell.Next)
 				{
 					Node n = cell.Info;
 					if (n == Node)

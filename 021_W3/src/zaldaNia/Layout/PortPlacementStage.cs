@@ -687,9 +687,9 @@ namespace zaldaNia.Layout
 
       // the edge will be rerouted, so the side of the adjacent bend counts as well
       var bends = edge.GetBendLocations();
-      if (bends.Length != 0)
+      if (bends.Count != 0)
       {
-        var bendOffset = bends[atSource ? 0 : bends.Length - 1] - nodeLayout.Center;
+        var bendOffset = bends[atSource ? 0 : bends.Count - 1] - nodeLayout.Center;
         var bendSides = GetSides(nodeLayout, bendOffset);
         sides |= bendSides;
       }
@@ -1379,9 +1379,9 @@ namespace zaldaNia.Layout
 
       //try to use the location of the adjacent bend if it lies on a valid side
       var bends = edge.GetBendLocations();
-      if (bends.Length != 0)
+      if (bends.Count != 0)
       {
-        var bendOffset = bends[sourceNode ? 0 : bends.Length - 1] - nodeLayout.Center;
+        var bendOffset = bends[sourceNode ? 0 : bends.Count - 1] - nodeLayout.Center;
 
         if (candidate.IsOnSide(PortSides.Top, LayoutOrientation) && IsAbove(nodeLayout, bendOffset)
             || candidate.IsOnSide(PortSides.Bottom, LayoutOrientation) && IsBelow(nodeLayout, bendOffset)

@@ -178,7 +178,7 @@ namespace zaldaNia.Layout {
                 return null;
             }
 
-            return node.FirstInEdge.Source;
+            return node.YX3r.Source;
         }
 
         private void BackupProperties([NotNull] LayoutGraph graph) 
@@ -252,7 +252,7 @@ namespace zaldaNia.Layout {
                 var tempGroupDesc = tempGroupDescriptorMap[node];
                 if (tempGroupDesc != null) 
                 {
-                    var edgeWithOriginalSource = nodeToOrig[node].FirstInEdge;
+                    var edgeWithOriginalSource = nodeToOrig[node].YX3r;
                     var originalSource = edgeWithOriginalSource.Source;
 
                     var currentTempGroup = tempGroupDesc;

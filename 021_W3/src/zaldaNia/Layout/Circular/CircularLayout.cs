@@ -959,7 +959,7 @@ namespace zaldaNia.Layout.Circular
                 {
                     // A perpendicular label follows the direction of the node's first edge. A node
                     // with no edges gets no direction and its labels stay at the center.
-                    Edge edge = node.InDegree > 0 ? node.FirstInEdge : node.FirstOutEdge;
+                    Edge edge = node.InDegree > 0 ? node.YX3r : node.aX3P;
                     if(edge != null)
                     {
                         orthogonalCenter = new Vector2D(node.Layout.Center,
@@ -2170,7 +2170,7 @@ namespace zaldaNia.Layout.Circular
             {
                 double centerX = partitionCenters[node.Index].Value.X;
                 double centerY = partitionCenters[node.Index].Value.Y;
-                for(Edge edge = node.FirstOutEdge; edge != null; edge = edge.NextOutEdge)
+                for(Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     PointD? parentCenter;
                     // The root has no parent, so π is used as its reference direction.

@@ -77,7 +77,7 @@ namespace zaldaNia.Layout.Grouping
                 return new RectD(0.0, 0.0, 0.0, 0.0);
             }
 
-            ICursor<Node> cursor = nodes.tR3();
+            ICursor<Node> cursor = nodes.GetCursor();
             Node node = nodes.First;
             // Starts from the first node so no sentinel extremes are needed.
             MutableRectangle rectangle = new MutableRectangle(node.Layout.X, node.Layout.Y, node.Layout.Width, node.Layout.Height);

@@ -240,7 +240,7 @@ namespace zaldaNia.Layout.Hierarchical
                 int inDegreeSum = 0;
                 // The in-degree sum of a layer weights the chain edge leading into it, so layers
                 // with many incoming edges are held tighter to the previous one.
-                for (ListCell<Node> cell = layers[layerIdx].Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                for (ListCell<Node> cell = layers[layerIdx].Nodes.FirstCell; cell != null; cell = cell.Next)
                 {
                     Node n = cell.Info;
                     inDegreeSum += n.InDegree;
@@ -1291,7 +1291,7 @@ namespace zaldaNia.Layout.Hierarchical
             ListCell<Node> cell = OXcQ.rXcS(graph).FirstCell;
             while (cell != null && cell.Info != source)
             {
-                cell = cell.nmQ();
+                cell = cell.Next;
             }
             while (cell != null)
             {
@@ -1334,7 +1334,7 @@ namespace zaldaNia.Layout.Hierarchical
                         }
                     }
                 }
-                cell = cell.nmQ();
+                cell = cell.Next;
             }
             return 0;
         }

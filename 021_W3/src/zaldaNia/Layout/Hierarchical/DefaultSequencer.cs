@@ -364,7 +364,7 @@ namespace zaldaNia.Layout.Hierarchical
                 NodeCell current = next;
                 // Advances before the swap, so a swap of current and next does not make the loop
                 // skip or revisit a cell.
-                next = current.nmQ();
+                next = current.Next;
                 GraphNode first = current.Info;
                 GraphNode second = next.Info;
                 blocked = this.fixedOrderHandler != null && W3.h7cI.p7ty(first.Index, blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
@@ -386,7 +386,7 @@ namespace zaldaNia.Layout.Hierarchical
             for (int i = nodes.Count - 2; i >= 0; i--)
             {
                 NodeCell current = previous;
-                previous = previous.nmi();
+                previous = previous.Previous;
                 GraphNode first = previous.Info;
                 GraphNode second = current.Info;
                 blocked = this.fixedOrderHandler != null && W3.h7cI.X7tN(second.Index, blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
@@ -539,7 +539,7 @@ namespace zaldaNia.Layout.Hierarchical
                             {
                                 for (int layer = 0; layer < this.data.G7cy.Length; layer++)
                                 {
-                                    for (NodeCell cell = this.data.G7cy[layer].FirstCell; cell != null; cell = cell.nmQ())
+                                    for (NodeCell cell = this.data.G7cy[layer].FirstCell; cell != null; cell = cell.Next)
                                     {
                                         int index = cell.Info.Index;
                                         int column = this.nodeColumns[index];
@@ -583,7 +583,7 @@ namespace zaldaNia.Layout.Hierarchical
                             for (int layer = 0; layer < this.data.G7cy.Length; layer++)
                             {
                                 NodeList nodes = this.data.G7cy[layer];
-                                for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.nmQ())
+                                for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.Next)
                                 {
                                     int index = cell.Info.Index;
                                     // Only the layer chosen by K7cd is jittered. Every other layer
@@ -816,7 +816,7 @@ namespace zaldaNia.Layout.Hierarchical
             maxColumn = -1;
             for (int layer = 0; layer < layers.Length; layer++)
             {
-                for (NodeCell cell = layers[layer].FirstCell; cell != null; cell = cell.nmQ())
+                for (NodeCell cell = layers[layer].FirstCell; cell != null; cell = cell.Next)
                 {
                     GraphNode node = cell.Info;
                     zaldaNia.Layout.Grid.LayoutGrid.Column column = context.GetNodeContext(node).Column;
@@ -961,7 +961,7 @@ namespace zaldaNia.Layout.Hierarchical
             int fixedCount = fixedLayer.Count;
             int count = nodes.Count;
             float maxWeight = 1.0f;
-            for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.nmQ())
+            for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.Next)
             {
                 GraphNode node = cell.Info;
                 int index = node.Index;
@@ -1004,7 +1004,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
             if (this.sequenceConstraints != null)
             {
-                for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.nmQ())
+                for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.Next)
                 {
                     int index = cell.Info.Index;
                     // Normalizes the weight into [0, 1] and maps it onto this node's allowed range
@@ -1039,7 +1039,7 @@ namespace zaldaNia.Layout.Hierarchical
             int fixedCount = fixedLayer.Count;
             int count = nodes.Count;
             float maxWeight = 1.0f;
-            for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.nmQ())
+            for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.Next)
             {
                 GraphNode node = cell.Info;
                 int index = node.Index;
@@ -1073,7 +1073,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
             if (this.sequenceConstraints != null)
             {
-                for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.nmQ())
+                for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.Next)
                 {
                     int index = cell.Info.Index;
                     this.data.Q7cY[index] = this.data.Q7cY[index] / maxWeight * this.data.o7cl[index] + this.data.B7cu[index];
@@ -1104,14 +1104,14 @@ namespace zaldaNia.Layout.Hierarchical
             int size = 0;
             if (downward)
             {
-                for (GraphEdge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                for (GraphEdge edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                     int target = edge.Target.Index;
                     if (this.data.j7cN[target] < 0)
                     {
                         // The target has a negative layer entry, so the weight uses the source of
                         // the edge found next to it.
-                        GraphEdge other = edge.PXXp ?? edge.hXXI;
+                        GraphEdge other = edge.NextLinked ?? edge.PreviousLinked;
                         GraphNode source = other.Source;
                         float weight = positions[source.Index];
                         weight += this.SourceSideOffset(other);
@@ -1133,12 +1133,12 @@ namespace zaldaNia.Layout.Hierarchical
             }
             else
             {
-                for (GraphEdge edge = node.YX3r; edge != null; edge = edge.PXXp)
+                for (GraphEdge edge = node.YX3r; edge != null; edge = edge.NextLinked)
                 {
                     int source = edge.Source.Index;
                     if (this.data.j7cN[source] < 0)
                     {
-                        GraphEdge other = edge.tXXh ?? edge.WXXf;
+                        GraphEdge other = edge.Next ?? edge.Previous;
                         GraphNode target = other.Target;
                         float weight = positions[target.Index];
                         weight += this.TargetSideOffset(other);
@@ -1241,14 +1241,14 @@ namespace zaldaNia.Layout.Hierarchical
             float sum = 0f;
             if (downward)
             {
-                for (GraphEdge edge = member.aX3P; edge != null; edge = edge.tXXh)
+                for (GraphEdge edge = member.aX3P; edge != null; edge = edge.Next)
                 {
                     sum += this.OutEdgeTargetPosition(this.data.b7cX.P7Ay(edge), positions, count, fixedCount);
                 }
             }
             else
             {
-                for (GraphEdge edge = member.YX3r; edge != null; edge = edge.PXXp)
+                for (GraphEdge edge = member.YX3r; edge != null; edge = edge.NextLinked)
                 {
                     sum += this.InEdgeSourcePosition(this.data.b7cX.P7Ay(edge), positions, count, fixedCount);
                 }
@@ -1262,7 +1262,7 @@ namespace zaldaNia.Layout.Hierarchical
             int source = original.Source.iX30();
             if (this.data.j7cN[source] < 0)
             {
-                GraphEdge other = original.tXXh ?? original.WXXf;
+                GraphEdge other = original.Next ?? original.Previous;
                 GraphNode target = other.Target;
                 return (float)((fixedCount - 1) * positions[target.iX30()]) / (float)(count - 1) + this.TargetSideOffset(other) - this.TargetGroupOffset(other) - this.TargetSecondaryOffset(other);
             }
@@ -1275,7 +1275,7 @@ namespace zaldaNia.Layout.Hierarchical
             int target = original.Target.iX30();
             if (this.data.j7cN[target] < 0)
             {
-                GraphEdge other = original.PXXp ?? original.hXXI;
+                GraphEdge other = original.NextLinked ?? original.PreviousLinked;
                 GraphNode source = other.Source;
                 return (float)((fixedCount - 1) * positions[source.iX30()]) / (float)(count - 1) + this.SourceSideOffset(other) - this.SourceGroupOffset(other) - this.SourceSecondaryOffset(other);
             }
@@ -1284,7 +1284,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private float SourceSideOffset(GraphEdge edge)
         {
-            sbyte side = this.data.e7cm[edge.BXXZ()];
+            sbyte side = this.data.e7cm[edge.Index];
             if (side != -1)
             {
                 if (side == 1)
@@ -1304,7 +1304,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private float TargetSideOffset(GraphEdge edge)
         {
-            sbyte side = this.data.D7cA[edge.BXXZ()];
+            sbyte side = this.data.D7cA[edge.Index];
             if (side != -1)
             {
                 if (side == 1)
@@ -1323,12 +1323,12 @@ namespace zaldaNia.Layout.Hierarchical
         {
             // Group offsets are 0.01 per unit, so a group value below 30 cannot outweigh a side
             // offset.
-            return this.data.N7cE[edge.BXXZ()] * 0.01f;
+            return this.data.N7cE[edge.Index] * 0.01f;
         }
 
         private float TargetGroupOffset(GraphEdge edge)
         {
-            return this.data.H7c3[edge.BXXZ()] * 0.01f;
+            return this.data.H7c3[edge.Index] * 0.01f;
         }
 
         private float SourceSecondaryOffset(GraphEdge edge)
@@ -1392,7 +1392,7 @@ namespace zaldaNia.Layout.Hierarchical
             NodeList nodes = this.data.G7cy[layer];
             NodeCell runStart = null;
             bool blocked = false;
-            for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.nmQ())
+            for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.Next)
             {
                 GraphNode node = cell.Info;
                 blocked = this.fixedOrderHandler != null && W3.h7cI.p7ty(node.iX30(), blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
@@ -1454,7 +1454,7 @@ namespace zaldaNia.Layout.Hierarchical
         private int CollectMatching(NodeCell start, NodeCell end, Predicate<GraphNode> predicate)
         {
             int count = 0;
-            for (NodeCell cell = start; cell != end; cell = cell.nmQ())
+            for (NodeCell cell = start; cell != end; cell = cell.Next)
             {
                 GraphNode node = cell.Info;
                 if (predicate(node))
@@ -1479,13 +1479,13 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 while (!predicate(cell.Info))
                 {
-                    cell = cell.nmQ();
+                    cell = cell.Next;
                     ++position;
                 }
                 GraphNode node = this.data.Y7ce[written];
                 cell.Info = node;
                 this.data.Y7cL[node.Index] = position;
-                cell = cell.nmQ();
+                cell = cell.Next;
                 ++position;
                 ++written;
             }

@@ -150,7 +150,7 @@ namespace zaldaNia.Layout.Hierarchical
                     if (leftNodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup && right != null)
                     {
                         double offset = 0;
-                        for (ListCell<Edge>? cell = leftNodeContext.FirstSameLayerEdgeCell; cell != null; cell = cell.Succ())
+                        for (ListCell<Edge>? cell = leftNodeContext.FirstSameLayerEdgeCell; cell != null; cell = cell.Next)
                         {
                             Edge edge = cell.Info;
                             if (right == edge.Target || right == edge.Source || IsEdgeNodeInSimpleChain(right, edge, layoutContext))
@@ -205,7 +205,7 @@ namespace zaldaNia.Layout.Hierarchical
                     if (rightNodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup && left != null && !foundCorrectTargetArea)
                     {
                         double offset = 0;
-                        for (ListCell<Edge>? cell = rightNodeContext.FirstSameLayerEdgeCell; cell != null; cell = cell.Succ())
+                        for (ListCell<Edge>? cell = rightNodeContext.FirstSameLayerEdgeCell; cell != null; cell = cell.Next)
                         {
                             Edge e = cell.Info;
                             if (left == e.Target || left == e.Source || IsEdgeNodeInSimpleChain(left, e, layoutContext))

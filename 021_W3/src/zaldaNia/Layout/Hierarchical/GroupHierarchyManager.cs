@@ -109,7 +109,7 @@ namespace zaldaNia.Layout.Hierarchical
 	        for (int j = 0; j < layers.Count; j++)
 	        {
 	            HierarchicalLayoutLayer layer = layers[j];
-	            for (ListCell<Node> item = layer.Nodes.FirstCell; item != null; item = item.Succ())
+	            for (ListCell<Node> item = layer.Nodes.FirstCell; item != null; item = item.Next)
 	            {
 	                Node node = item.Info;
 	                if (excludedNodes == null || !excludedNodes[node])
@@ -158,7 +158,7 @@ namespace zaldaNia.Layout.Hierarchical
 	            {
 	                if (nodeContext.Type == HierarchicalLayoutNodeType.Bend || nodeContext.Type == HierarchicalLayoutNodeType.TargetGroupNode) 
 	                {
-	                    Edge outEdge = node.FirstOutEdge;
+	                    Edge outEdge = node.aX3P;
 	                    Node targetGroupNode = context.GetNodeContext(outEdge.Target).GroupNode;
 	                    if (targetGroupNode != null && targetGroupNode != nodeContext.GroupNode) 
 	                    {
@@ -201,7 +201,7 @@ namespace zaldaNia.Layout.Hierarchical
 	                // Only a bend whose in-edge comes straight from the associated edge's source
 	                // starts a walk. That bend is the first of its chain, so each chain is
 	                // processed exactly once, starting at its head.
-	                if (!visited[node2] && node2.FirstInEdge.Source == edge.Source) 
+	                if (!visited[node2] && node2.YX3r.Source == edge.Source) 
 	                {
 	                    visited[node2] = true;
 	                    // The walk follows the single out-edge through consecutive bends and stops
@@ -229,7 +229,7 @@ namespace zaldaNia.Layout.Hierarchical
 	                        // Prefer the innermost source-side group that still reaches this
 	                        // bend's layer. The target-side loop runs afterwards, so a matching
 	                        // target group overrides the source choice.
-	                        for (ListCell<GroupItem> item = sourceBreadCrumbList.FirstCell; item != null; item = item.Succ()) 
+	                        for (ListCell<GroupItem> item = sourceBreadCrumbList.FirstCell; item != null; item = item.Next) 
 	                        {
 	                            GroupItem sourceGroup = item.Info;
 	                            if (!groupInfo.IsDummyGroup(sourceGroup.Node) && sourceGroup.LastLayer.Index >= layerIndex) 
@@ -238,7 +238,7 @@ namespace zaldaNia.Layout.Hierarchical
 	                                break;
 	                            }
 	                        }
-	                        for (ListCell<GroupItem> item = targetBreadCrumbList.FirstCell; item != null; item = item.Succ()) 
+	                        for (ListCell<GroupItem> item = targetBreadCrumbList.FirstCell; item != null; item = item.Next) 
 	                        {
 	                            GroupItem targetGroup = item.Info;
 	                            if (!groupInfo.IsDummyGroup(targetGroup.Node) && targetGroup.FirstLayer.Index <= layerIndex) 
@@ -247,7 +247,7 @@ namespace zaldaNia.Layout.Hierarchical
 	                                break;
 	                            }
 	                        }
-	                        node2 = node2.FirstOutEdge.Target;
+	                        node2 = node2.aX3P.Target;
 	                        nodeContext = context.GetNodeContext(node2);
 	                    }
 	                }
@@ -567,9 +567,9 @@ namespace zaldaNia.Layout.Hierarchical
 	            HierarchicalLayoutNodeContext centerNodeContext = context.GetNodeContext(centerNode);
 	            if (centerNodeContext.Type == HierarchicalLayoutNodeType.SameLayerCenterNode) 
 	            {
-	                Node sourceProxy = centerNode.FirstInEdge.Source;
+	                Node sourceProxy = centerNode.YX3r.Source;
 	                HierarchicalLayoutNodeContext sourceProxyContext = context.GetNodeContext(sourceProxy);
-	                Node targetProxy = centerNode.FirstOutEdge.Target;
+	                Node targetProxy = centerNode.aX3P.Target;
 	                HierarchicalLayoutNodeContext targetProxyContext = context.GetNodeContext(targetProxy);
 
 	                // The default is the source proxy's group. The later branches override it when
@@ -651,7 +651,7 @@ namespace zaldaNia.Layout.Hierarchical
 	        IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
 	        for (int i = 0; i < layers.Count; i++)
 	        {
-	            for (ListCell<object> item = GetLayerItems(i).FirstCell; item != null; item = item.Succ())
+	            for (ListCell<object> item = GetLayerItems(i).FirstCell; item != null; item = item.Next)
 	            {
 	                if (item.Info is GroupItem)
 	                {
@@ -670,7 +670,7 @@ namespace zaldaNia.Layout.Hierarchical
 
 	        if (source) 
 	        {
-	            HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(node.FirstInEdge.Source);
+	            HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(node.YX3r.Source);
 	            // A connector fed directly by a group-edge proxy goes to the parent of that
 	            // proxy's group. This puts it just outside the group the proxy belongs to.
 	            if (sourceContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup) 
@@ -680,7 +680,7 @@ namespace zaldaNia.Layout.Hierarchical
 	        } 
 	        else 
 	        {
-	            HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(node.FirstOutEdge.Target);
+	            HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(node.aX3P.Target);
 	            if (targetContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup) {
 	                return GetParentItem(owner.GetGroupItem(targetContext.GroupNode));
 	            }
@@ -706,7 +706,7 @@ namespace zaldaNia.Layout.Hierarchical
 	            }
 	            YList<GroupItem> breadCrumbList = GetAncestors(junctionNode);
 	            int breadCrumbCount = breadCrumbList.Count;
-	            for (ListCell<GroupItem> item = breadCrumbList.FirstCell; item != null; item = item.Succ()) 
+	            for (ListCell<GroupItem> item = breadCrumbList.FirstCell; item != null; item = item.Next) 
 	            {
 	                GroupItem parent = item.Info;
 	                // Keep a group only if its layer span covers layerId. For a source connector
@@ -760,7 +760,7 @@ namespace zaldaNia.Layout.Hierarchical
 	            }
 	            YList<GroupItem> breadCrumbList = GetAncestors(junctionNode);
 	            int breadCrumbCount = breadCrumbList.Count;
-	            for (ListCell<GroupItem> item = breadCrumbList.FirstCell; item != null; item = item.Succ()) 
+	            for (ListCell<GroupItem> item = breadCrumbList.FirstCell; item != null; item = item.Next) 
 	            {
 	                GroupItem parent = item.Info;
 	                // Unlike the source pass, breadCrumbCount is only decremented for groups that
@@ -875,7 +875,7 @@ namespace zaldaNia.Layout.Hierarchical
 	        IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
 	        for (int i = 0; i < layers.Count; i++)
 	        {
-	            for (ListCell<Node> item = layers[i].Nodes.FirstCell; item != null; item = item.Succ()) 
+	            for (ListCell<Node> item = layers[i].Nodes.FirstCell; item != null; item = item.Next) 
 	            {
 	                Node node = item.Info;
 	                HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -910,7 +910,7 @@ namespace zaldaNia.Layout.Hierarchical
 	        IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
 	        for (int i = 0; i < layers.Count; i++)
 	        {
-	            for (ListCell<Node> item = layers[i].Nodes.FirstCell; item != null; item = item.Succ())
+	            for (ListCell<Node> item = layers[i].Nodes.FirstCell; item != null; item = item.Next)
 	            {
 	                Node node = item.Info;
 	                GroupItem groupItem = GetParentItem(node);

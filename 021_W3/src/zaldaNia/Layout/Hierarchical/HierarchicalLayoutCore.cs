@@ -409,7 +409,7 @@ namespace zaldaNia.Layout.Hierarchical
       foreach (var node in graph.Nodes)
       {
         itemFactory.CreateNormalNodeContext(node);
-        for (var outEdge = node.FirstOutEdge; outEdge != null; outEdge = outEdge.NextOutEdge)
+        for (var outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
         {
           itemFactory.CreateNormalEdgeContext(outEdge);
         }
@@ -433,7 +433,7 @@ namespace zaldaNia.Layout.Hierarchical
           if (layer.Type != HierarchicalLayoutLayerType.SourceGroupNodes &&
               layer.Type != HierarchicalLayoutLayerType.TargetGroupNodes)
           {
-            for (var cell = layer.Nodes.FirstCell; cell != null; cell = cell.Succ())
+            for (var cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next)
             {
               var node = cell.Info;
               //Mark all nodes aggregated by this node as in the same layer as the node
@@ -472,7 +472,7 @@ namespace zaldaNia.Layout.Hierarchical
             // The index restarts at 0 in every layer and advances only for regular nodes. Dummy
             // nodes in between therefore leave no gaps.
             int sequence = 0;
-            for (var cell = layer.Nodes.FirstCell; cell != null; cell = cell.Succ())
+            for (var cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next)
             {
               var node = cell.Info;
               if (layoutContext.GetNodeContext(node).Type == HierarchicalLayoutNodeType.Regular)
@@ -529,7 +529,7 @@ namespace zaldaNia.Layout.Hierarchical
         double prevX = path[1].X;
         double prevY = path[1].Y;
         var pointPrev = path[1];
-        for (var i = 2; i < path.Length; i++)
+        for (var i = 2; i < path.Count; i++)
         {
           var pointCurr = path[i];
           double currX = pointCurr.X;
@@ -2421,7 +2421,7 @@ namespace zaldaNia.Layout.Hierarchical
         var descendants = CollectDescendants(groupingSupport, groupNode);
         descendants.Add(groupNode);
         var edges = new YList<Edge>();
-        for (var inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextInEdge)
+        for (var inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
         {
           if (descendants.Contains(inEdge.Source))
           {
@@ -2435,7 +2435,7 @@ namespace zaldaNia.Layout.Hierarchical
         }
 
         edges = new YList<Edge>();
-        for (var outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.NextOutEdge)
+        for (var outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
         {
           if (descendants.Contains(outEdge.Target))
           {
@@ -2748,7 +2748,7 @@ namespace zaldaNia.Layout.Hierarchical
 
       for (int i = 0; i < layers.Count; i++)
       {
-        for (var cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.Succ())
+        for (var cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.Next)
         {
           var node = cell.Info;
           var nodeContext = layoutContext.GetNodeContext(node);
@@ -2767,7 +2767,7 @@ namespace zaldaNia.Layout.Hierarchical
       var insideGroups = groupingSupport.MarkNodesInsideGroups(graph, layoutContext, alternativeGroupBounds, null);
       for (int i = 0; i < layers.Count; i++)
       {
-        for (var cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.Succ())
+        for (var cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.Next)
         {
           var node = cell.Info;
           if (IsIncrementalProxy(node, layoutContext.GetNodeContext(node), layoutContext, edgeHints, incremental, insideGroups, groupingSupport))
@@ -2779,7 +2779,7 @@ namespace zaldaNia.Layout.Hierarchical
 
       for (int i = 0; i < layers.Count; i++)
       {
-        for (var cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.Succ())
+        for (var cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.Next)
         {
           var node = cell.Info;
           if (IsIncrementalGroupConnector(node, layoutContext.GetNodeContext(node), layoutContext, edgeHints, incremental))
@@ -2791,7 +2791,7 @@ namespace zaldaNia.Layout.Hierarchical
 
       for (int i = 0; i < layers.Count; i++)
       {
-        for (var cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.Succ())
+        for (var cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.Next)
         {
           var node = cell.Info;
           if (IsIncrementalDummy(node, layoutContext.GetNodeContext(node), layoutContext, edgeHints, incremental, insideGroups))
@@ -2823,7 +2823,7 @@ namespace zaldaNia.Layout.Hierarchical
       for (int i = 0; i < layers.Count; i++)
       {
         var layerNodes = layers[i].Nodes;
-        for (var cell = layerNodes.FirstCell; cell != null; cell = cell.Succ())
+        for (var cell = layerNodes.FirstCell; cell != null; cell = cell.Next)
         {
           var node = cell.Info;
           if (incremental[node])
@@ -2863,7 +2863,7 @@ namespace zaldaNia.Layout.Hierarchical
         }
 
         bool result = false;
-        for (var inEdge = node.FirstInEdge; inEdge != null; inEdge = inEdge.NextInEdge)
+        for (var inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
         {
           bool edgeIncremental = incremental[inEdge.Source];
           if (!edgeIncremental)
@@ -2895,7 +2895,7 @@ namespace zaldaNia.Layout.Hierarchical
         }
 
         bool result = false;
-        for (var outEdge = node.FirstOutEdge; outEdge != null; outEdge = outEdge.NextOutEdge)
+        for (var outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
         {
           bool edgeIncremental = incremental[outEdge.Target];
           if (!edgeIncremental)
@@ -3005,7 +3005,7 @@ namespace zaldaNia.Layout.Hierarchical
           // hinted or leads to an incremental node.
           if (nodeContext.SameLayerEdgeCount + node.Degree > 1)
           {
-            for (var cell = nodeContext.FirstSameLayerEdgeCell; cell != null; cell = cell.Succ())
+            for (var cell = nodeContext.FirstSameLayerEdgeCell; cell != null; cell = cell.Next)
             {
               var originalEdge = HierarchicalLayout.GetOriginalEdge(cell.Info, layoutContext);
               if (!HasEdgeHint(originalEdge, edgeHints) && !incremental[originalEdge.Opposite(node)])
@@ -3089,7 +3089,7 @@ namespace zaldaNia.Layout.Hierarchical
           {
             return true;
           }
-          cell = cell.Succ();
+          cell = cell.Next;
           sameLayerEdge = cell.Info;
           return HasEdgeHint(sameLayerEdge, edgeHints) || incremental[sameLayerEdge.Opposite(node)];
         }

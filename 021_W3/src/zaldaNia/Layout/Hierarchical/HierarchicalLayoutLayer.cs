@@ -56,7 +56,7 @@ namespace zaldaNia.Layout.Hierarchical
     public void Remove([NotNull] Node node)
     {
       int index = 0;
-      for (ListCell<Node> cell = Nodes.FirstCell; cell != null; cell = cell.Succ)
+      for (ListCell<Node> cell = Nodes.FirstCell; cell != null; cell = cell.Next)
       {
         Node info = cell.Info;
         if (info == node)
@@ -95,8 +95,8 @@ namespace zaldaNia.Layout.Hierarchical
         Node info = listCell1.Info;
         listCell2.Info = info;
         context.GetHierarchicalLayoutNodeContext(info).Position = index;
-        listCell1 = listCell1.Succ;
-        listCell2 = listCell2.Succ;
+        listCell1 = listCell1.Next;
+        listCell2 = listCell2.Next;
       }
     }
 

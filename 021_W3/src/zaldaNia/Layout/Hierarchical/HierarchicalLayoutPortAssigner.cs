@@ -55,7 +55,7 @@ namespace zaldaNia.Layout.Hierarchical
 		{
 			while (cell != null && sides[cell.Info.Index] < side)
 			{
-				cell = cell.nmQ();
+				cell = cell.Next;
 			}
 			return cell;
 		}
@@ -66,7 +66,7 @@ namespace zaldaNia.Layout.Hierarchical
 			count = 0;
 			while (cell != null && (sides[cell.Info.Index] == side && !stop(cell.Info)))
 			{
-				cell = cell.nmQ();
+				cell = cell.Next;
 				count++;
 			}
 			return cell;
@@ -143,8 +143,8 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				int bestIndex = FindBestGroupIndex(groups, groupIndex, inCell.Info, outCell.Info, inComparer, outComparer);
 				PortGroup group = ((bestIndex < groups.Count) ? groups[bestIndex] : null);
-				ListCell<Edge> nextInCell = inCell.nmQ();
-				ListCell<Edge> nextOutCell = outCell.nmQ();
+				ListCell<Edge> nextInCell = inCell.Next;
+				ListCell<Edge> nextOutCell = outCell.Next;
 				// With no group found, or a group that has no in-cells after it, the edge goes
 				// just before the end of side 0, or to the end of the list when that end is null.
 				ListCell<Edge> inBefore = group?.FirstInCell ?? inEnd;
@@ -187,12 +187,12 @@ namespace zaldaNia.Layout.Hierarchical
 				while (listCell != inEnd && listCell.Info.TargetPortOffset.X == num)
 				{
 					group.InCells.Add(listCell);
-					listCell = listCell.nmQ();
+					listCell = listCell.Next;
 				}
 				while (listCell2 != outEnd && listCell2.Info.SourcePortOffset.X == num)
 				{
 					group.OutCells.Add(listCell2);
-					listCell2 = listCell2.nmQ();
+					listCell2 = listCell2.Next;
 				}
 				list.Add(group);
 			}
@@ -203,7 +203,7 @@ namespace zaldaNia.Layout.Hierarchical
 				while (listCell != inEnd && listCell.Info.TargetPortOffset.X == x)
 				{
 					group.InCells.Add(listCell);
-					listCell = listCell.nmQ();
+					listCell = listCell.Next;
 				}
 				list.Add(group);
 			}
@@ -214,7 +214,7 @@ namespace zaldaNia.Layout.Hierarchical
 				while (listCell2 != outEnd && listCell2.Info.SourcePortOffset.X == x2)
 				{
 					group.OutCells.Add(listCell2);
-					listCell2 = listCell2.nmQ();
+					listCell2 = listCell2.Next;
 				}
 				list.Add(group);
 			}
@@ -304,7 +304,7 @@ namespace zaldaNia.Layout.Hierarchical
 				}
 				ListCell<Edge> listCell3 = listCell2;
 				int num;
-				ListCell<Edge> listCell4 = SkipUntil(listCell3.nmQ(), sides, side, isPlaced, out num);
+				ListCell<Edge> listCell4 = SkipUntil(listCell3.Next, sides, side, isPlaced, out num);
 				// num2 includes the first unplaced cell itself, as well as the num unplaced cells
 				// that follow it.
 				int num2 = num + 1;
@@ -319,14 +319,14 @@ namespace zaldaNia.Layout.Hierarchical
 				}
 				// listCell marks the end of this side. The search for insertion spots never goes
 				// past it.
-				listCell = SkipSide(listCell4.nmQ(), sides, side);
+				listCell = SkipSide(listCell4.Next, sides, side);
 				for (int i = 0; i < num2; i++)
 				{
 					int num3 = 0;
 					ListCell<Edge> listCell5 = listCell4;
 					int num4 = 0;
 					Edge info = listCell3.Info;
-					for (ListCell<Edge> current = listCell4; current != listCell; current = current.nmQ())
+					for (ListCell<Edge> current = listCell4; current != listCell; current = current.Next)
 					{
 						Edge info2 = current.Info;
 						int num5 = comparer.Compare(info2, info);
@@ -344,11 +344,11 @@ namespace zaldaNia.Layout.Hierarchical
 						if (num3 < num4 && IsInsertionPoint(current, listCell, numbers))
 						{
 							num4 = num3;
-							listCell5 = current.nmQ();
+							listCell5 = current.Next;
 						}
 					}
 					ListCell<Edge> listCell6 = listCell3;
-					listCell3 = listCell3.nmQ();
+					listCell3 = listCell3.Next;
 					if (listCell5 != listCell3)
 					{
 						edges.RemoveCell(listCell6);
@@ -372,7 +372,7 @@ namespace zaldaNia.Layout.Hierarchical
 		{
 			Edge info = cell.Info;
 			bool flag = numbers[info.Index] == 0;
-			ListCell<Edge> listCell = cell.nmQ();
+			ListCell<Edge> listCell = cell.Next;
 			return flag || listCell == lastCell || numbers[info.Index] != numbers[listCell.Info.Index];
 		}
 
@@ -386,7 +386,7 @@ namespace zaldaNia.Layout.Hierarchical
 			int num = 0;
 			while (listCell != null && sides[listCell.Info.Index] == -2)
 			{
-				listCell = listCell.nmQ();
+				listCell = listCell.Next;
 				num++;
 			}
 			// Does nothing when no edge is undecided, or when every edge is, because then there is
@@ -405,7 +405,7 @@ namespace zaldaNia.Layout.Hierarchical
 				int num3 = 0;
 				Edge info = listCell3.Info;
 				sbyte b2 = -1;
-				for (ListCell<Edge> current = listCell2; current != null; current = current.nmQ())
+				for (ListCell<Edge> current = listCell2; current != null; current = current.Next)
 				{
 					Edge info2 = current.Info;
 					sbyte b3 = sides[info2.Index];
@@ -423,12 +423,12 @@ namespace zaldaNia.Layout.Hierarchical
 					if ((num2 < num3 || (num2 == num3 && b2 <= 0 && b3 >= 0)) && IsInsertionPoint(current, null, numbers))
 					{
 						num3 = num2;
-						listCell4 = current.nmQ();
+						listCell4 = current.Next;
 					}
 					b2 = b3;
 				}
 				ListCell<Edge> listCell5 = listCell3;
-				listCell3 = listCell3.nmQ();
+				listCell3 = listCell3.Next;
 				// The new side defaults to 0 (top or bottom). A right-side neighbour before the
 				// spot gives 1, and a left-side neighbour after it gives -1. The left side wins
 				// when both apply.
@@ -447,7 +447,7 @@ namespace zaldaNia.Layout.Hierarchical
 					}
 					else
 					{
-						sbyte b5 = ((listCell4.nmi() != null) ? sides[listCell4.nmi().Info.Index] : (sbyte)(-1));
+						sbyte b5 = ((listCell4.Previous != null) ? sides[listCell4.Previous.Info.Index] : (sbyte)(-1));
 						sbyte b6 = sides[listCell4.Info.Index];
 						edges.InsertCellBefore(listCell5, listCell4);
 						if (b5 > 0)
@@ -594,7 +594,7 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				foreach (Node node in layers[i].Nodes)
 				{
-					for (ListCell<Edge> firstCell = layoutContext.GetNodeContext(node).FirstSameLayerEdgeCell; firstCell != null; firstCell = firstCell.nmQ())
+					for (ListCell<Edge> firstCell = layoutContext.GetNodeContext(node).FirstSameLayerEdgeCell; firstCell != null; firstCell = firstCell.Next)
 					{
 						Edge info = firstCell.Info;
 						if (info.Source != node)
@@ -976,9 +976,9 @@ namespace zaldaNia.Layout.Hierarchical
 					double position = side.t7D0(offset, false);
 					if (position < maxPosition)
 					{
-						ListCell<Edge> next = cell.nmQ();
+						ListCell<Edge> next = cell.Next;
 						ListCell<ListCell<Edge>> fixedCell = fixedCells.FirstCell;
-						for (; fixedCell != null; fixedCell = fixedCell.nmQ())
+						for (; fixedCell != null; fixedCell = fixedCell.Next)
 						{
 							Edge other = fixedCell.Info.Info;
 							PointD otherOffset = other.Source == node ? other.SourcePortOffset : other.TargetPortOffset;
@@ -998,12 +998,12 @@ namespace zaldaNia.Layout.Hierarchical
 					{
 						maxPosition = position;
 						fixedCells.Add(cell);
-						cell = cell.nmQ();
+						cell = cell.Next;
 					}
 				}
 				else
 				{
-					cell = cell.nmQ();
+					cell = cell.Next;
 				}
 			}
 			ReplaceSideEdges(side, edges, false);
@@ -1067,7 +1067,7 @@ namespace zaldaNia.Layout.Hierarchical
 				int position;
 				if (id == null || !idToPosition.TryGetValue(id, out position))
 				{
-					cell = cell.nmQ();
+					cell = cell.Next;
 				}
 				else
 				{
@@ -1077,7 +1077,7 @@ namespace zaldaNia.Layout.Hierarchical
 					// because maxPosition was set by one.
 					if (position < maxPosition)
 					{
-						ListCell<Edge> next = cell.nmQ();
+						ListCell<Edge> next = cell.Next;
 						ListCell<Edge> before = null;
 						for (int i = position; i < maxPosition; i++)
 						{
@@ -1094,7 +1094,7 @@ namespace zaldaNia.Layout.Hierarchical
 					else
 					{
 						maxPosition = position;
-						cell = cell.nmQ();
+						cell = cell.Next;
 					}
 				}
 			}
@@ -1125,7 +1125,7 @@ namespace zaldaNia.Layout.Hierarchical
 		{
 			double[] limits = new double[idCount];
 			double nextFixedPosition = double.PositiveInfinity;
-			for (ListCell<Edge> cell = firstEdges.LastCell; cell != null; cell = cell.nmi())
+			for (ListCell<Edge> cell = firstEdges.LastCell; cell != null; cell = cell.Previous)
 			{
 				Edge edge = cell.Info;
 				bool atSource = edge.Source == node;
@@ -1150,7 +1150,7 @@ namespace zaldaNia.Layout.Hierarchical
 				{
 					lastFixedPosition = secondToPosition(edge);
 					fixedCells.Add(current);
-					current = current.nmQ();
+					current = current.Next;
 				}
 				else if (paSupport.t7wh(edge, atSource))
 				{
@@ -1158,9 +1158,9 @@ namespace zaldaNia.Layout.Hierarchical
 					double limit = limits[position - 1];
 					if (limit <= lastFixedPosition)
 					{
-						ListCell<Edge> next = current.nmQ();
+						ListCell<Edge> next = current.Next;
 						ListCell<ListCell<Edge>> fixedCell = fixedCells.FirstCell;
-						for (; fixedCell != null; fixedCell = fixedCell.nmQ())
+						for (; fixedCell != null; fixedCell = fixedCell.Next)
 						{
 							if (secondToPosition(fixedCell.Info.Info) >= limit)
 							{
@@ -1173,12 +1173,12 @@ namespace zaldaNia.Layout.Hierarchical
 					}
 					else
 					{
-						current = current.nmQ();
+						current = current.Next;
 					}
 				}
 				else
 				{
-					current = current.nmQ();
+					current = current.Next;
 				}
 			}
 		}

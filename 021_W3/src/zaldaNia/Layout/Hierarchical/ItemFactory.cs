@@ -193,7 +193,7 @@ namespace zaldaNia.Layout.Hierarchical
     private void RemoveHelperLayer(HierarchicalLayoutLayer layer)
     {
       context.RemoveLayer(layer.Index);
-      for (var n = layer.Nodes.FirstCell; n != null; n = n.nmQ())
+      for (var n = layer.Nodes.FirstCell; n != null; n = n.Next)
       {
         var node = n.Info;
         swimLaneDescriptor.u7mC(layoutGraph, node);
@@ -220,7 +220,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
           outEdgeComparer = new EdgeComparers.OutEdgeOrder(context);
         }
-        for (var ne = adjacentLayer.Nodes.FirstCell; ne != null; ne = ne.nmQ())
+        for (var ne = adjacentLayer.Nodes.FirstCell; ne != null; ne = ne.Next)
         {
           Node node = ne.Info;
           // Sorting first fixes the order in which split nodes are appended to newLayer, so the
@@ -246,7 +246,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
           inEdgeComparer = new EdgeComparers.InEdgeOrder(context);
         }
-        for (var ne = adjacentLayer.Nodes.FirstCell; ne != null; ne = ne.nmQ())
+        for (var ne = adjacentLayer.Nodes.FirstCell; ne != null; ne = ne.Next)
         {
           Node node = ne.Info;
           node.SortInEdges(inEdgeComparer.Compare);
@@ -303,12 +303,12 @@ namespace zaldaNia.Layout.Hierarchical
         // The edge is re-attached to the new node at its old position in the source's edge order,
         // next to its successor, or before the last entry when there is no successor, so the order
         // sorted earlier is kept.
-        Edge successor = edge.WXXf;
+        Edge successor = edge.Previous;
         if (successor == null)
         {
           // Only the target end moves to the new node. The rest of the edge from the new node to
           // the old target is added as a helper edge below.
-          layoutGraph.ChangeEdge(edge, edge.Source, result, edge.tXXh, RelativePosition.Before);
+          layoutGraph.ChangeEdge(edge, edge.Source, result, edge.Next, RelativePosition.Before);
         }
         else
         {
@@ -324,13 +324,13 @@ namespace zaldaNia.Layout.Hierarchical
         var source = edge.Source;
         // Mirrors the target case: the edge keeps its slot at its target, its source moves to the
         // new node, and a helper edge covers source to new node.
-        if (edge.hXXI == null)
+        if (edge.PreviousLinked == null)
         {
-          layoutGraph.ChangeEdge(edge, result, edge.Target, null, RelativePosition.After, edge.PXXp, RelativePosition.Before);
+          layoutGraph.ChangeEdge(edge, result, edge.Target, null, RelativePosition.After, edge.NextLinked, RelativePosition.Before);
         }
         else
         {
-          layoutGraph.ChangeEdge(edge, result, edge.Target, null, RelativePosition.After, edge.hXXI);
+          layoutGraph.ChangeEdge(edge, result, edge.Target, null, RelativePosition.After, edge.PreviousLinked);
         }
         CreateHelperEdge(source, result, edge, false, false);
         ClearColumnIfPredecessorHasNone(result);
@@ -340,10 +340,10 @@ namespace zaldaNia.Layout.Hierarchical
         var column3 = SwimLaneDescriptor.u7A2(nodeContext2.AssociatedEdge, layoutGraph, context);
         result = CreateBendNodeForEdge(layer, nodeContext2.AssociatedEdge, column3);
         var target = edge.Target;
-        Edge successor = edge.WXXf;
+        Edge successor = edge.Previous;
         if (successor == null)
         {
-          layoutGraph.ChangeEdge(edge, edge.Source, result, edge.tXXh, RelativePosition.Before);
+          layoutGraph.ChangeEdge(edge, edge.Source, result, edge.Next, RelativePosition.Before);
         }
         else
         {
@@ -596,21 +596,21 @@ namespace zaldaNia.Layout.Hierarchical
           double y= target.TargetPortLocation.Y;
           // At the target end, bends are appended, so the point at port height comes last and lies
           // next to the port.
-          edge.FXXb(proxyNode.Layout.CenterX, y);
+          edge.AddBend(proxyNode.Layout.CenterX, y);
         }
         else if (proxyNode.Layout.CenterX < target.TargetPortLocation.X)
         {
           double y = target.TargetPortLocation.Y - d2;
-          edge.FXXb(proxyNode.Layout.CenterX, y);
+          edge.AddBend(proxyNode.Layout.CenterX, y);
           double y2 = target.TargetPortLocation.Y;
-          edge.FXXb(proxyNode.Layout.CenterX + d2, y2);
+          edge.AddBend(proxyNode.Layout.CenterX + d2, y2);
         }
         else
         {
           double y = target.TargetPortLocation.Y - d2;
-          edge.FXXb(proxyNode.Layout.CenterX, y);
+          edge.AddBend(proxyNode.Layout.CenterX, y);
           double y2 = target.TargetPortLocation.Y;
-          edge.FXXb(proxyNode.Layout.CenterX - d2, y2);
+          edge.AddBend(proxyNode.Layout.CenterX - d2, y2);
         }
       }
       layer.Remove(proxyNode);
@@ -675,7 +675,7 @@ namespace zaldaNia.Layout.Hierarchical
       else
       {
         double y = associatedEdge.TargetPortLocation.Y;
-        associatedEdge.FXXb(proxyNode.Layout.CenterX, y);
+        associatedEdge.AddBend(proxyNode.Layout.CenterX, y);
       }
       layer.Remove(proxyNode);
       this.layoutGraph.Remove(proxyNode);
@@ -916,7 +916,7 @@ namespace zaldaNia.Layout.Hierarchical
         var source = edge.Source;
         var originalEdge = proxy.aX3P;
         var portLocation = edge.TargetPortLocation;
-        proxyEdge.FXXb(portLocation.X, portLocation.Y);
+        proxyEdge.AddBend(portLocation.X, portLocation.Y);
         originalEdge.SourcePortOffset = edge.SourcePortOffset;
         var firstBend = originalEdge.NXXB.First;
         foreach (var bend in proxyEdge.Bends)
@@ -932,11 +932,11 @@ namespace zaldaNia.Layout.Hierarchical
         var target = edge.Target;
         var originalEdge = proxy.YX3r;
         var portLocation = edge.SourcePortLocation;
-        originalEdge.FXXb(portLocation.X, portLocation.Y);
+        originalEdge.AddBend(portLocation.X, portLocation.Y);
         originalEdge.TargetPortOffset = edge.TargetPortOffset;
         foreach (var bend in proxyEdge.Bends)
         {
-          originalEdge.FXXb(bend.X, bend.Y);
+          originalEdge.AddBend(bend.X, bend.Y);
         }
         layoutGraph.ChangeEdge(edge = originalEdge, originalEdge.Source, target);
         layoutGraph.Remove(proxy);
@@ -1079,14 +1079,14 @@ namespace zaldaNia.Layout.Hierarchical
       edge.SourcePortOffset = yx.SourcePortOffset;
       foreach (var b in yx.Bends)
       {
-        edge.FXXb(b.X, b.Y);
+        edge.AddBend(b.X, b.Y);
       }
       var center = node.Layout.Center;
-      edge.FXXb(center.X, center.Y);
+      edge.AddBend(center.X, center.Y);
       yx = node.aX3P;
       foreach (var b in yx.Bends)
       {
-        edge.FXXb(b.X, b.Y);
+        edge.AddBend(b.X, b.Y);
       }
       edge.TargetPortOffset = yx.TargetPortOffset;
       this.layoutGraph.Remove(node);

@@ -56,7 +56,7 @@ namespace zaldaNia.Layout.Hierarchical
                 // check.
                 bool sortOrderShiftNecessary = true;
                 int l = -1;
-                for (ListCell<Node> cell = current.Nodes.FirstCell; cell != null; cell = cell.Succ())
+                for (ListCell<Node> cell = current.Nodes.FirstCell; cell != null; cell = cell.Next)
                 {
                     Node node = cell.Info;
                     int colIndex = colIndices[node.Index];
@@ -115,7 +115,7 @@ namespace zaldaNia.Layout.Hierarchical
                         lastIndex = Math.Max(lastIndex, colIndex);
                     }
                     nodesBuffer[layerNodesCount] = node;
-                    it = it.Succ();
+                    it = it.Next;
                     ++layerNodesCount;
                 }
                 // Sort the nodes of current layer with respect to the associated column indices.
@@ -128,7 +128,7 @@ namespace zaldaNia.Layout.Hierarchical
                 while (cell1 != null)
                 {
                     cell1.Info = nodesBuffer[layerNodesCount];
-                    cell1 = cell1.Succ();
+                    cell1 = cell1.Next;
                     ++layerNodesCount;
                 }
                 // Passes the rearranged node list back so the layer takes the new order.
@@ -159,7 +159,7 @@ namespace zaldaNia.Layout.Hierarchical
                 // Column index of the last column-assigned group begin or group end node seen in
                 // this layer, or -1 before the first one.
                 int normalBehindIdx = -1;
-                for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Succ())
+                for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next)
                 {
                     Node node = cell.Info;
                     HierarchicalLayoutNodeContext ctx = context.GetNodeContext(node);
@@ -281,7 +281,7 @@ namespace zaldaNia.Layout.Hierarchical
             for (int l = 0; l < layers.Count; l++)
             {
                 HierarchicalLayoutLayer layer = layers[l];
-                for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Succ())
+                for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next)
                 {
                     Node node = cell.Info;
                     LayoutGrid.Column gridColumn = context.GetNodeContext(node).Column;

@@ -788,7 +788,7 @@ namespace zaldaNia.Layout.Hierarchical
             ItemFactory itemFactory = layoutContext.ItemFactory;
             for (int i = 0; i < layers.Count; i++)
             {
-                for (ListCell<Node> cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                for (ListCell<Node> cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.Next)
                 {
                     Node node = cell.Info;
                     HierarchicalLayoutNodeContext nodeContext = layoutContext
@@ -797,7 +797,7 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         for (ListCell<Edge> sameLayerEdgeCell = nodeContext.FirstSameLayerEdgeCell;
                             sameLayerEdgeCell != null;
-                            sameLayerEdgeCell = sameLayerEdgeCell.nmQ())
+                            sameLayerEdgeCell = sameLayerEdgeCell.Next)
                         {
                             Edge sameLayerEdge = sameLayerEdgeCell.Info;
                             if (sameLayerEdge.Source.Equals(node))
@@ -970,7 +970,7 @@ namespace zaldaNia.Layout.Hierarchical
             IReadOnlyList<HierarchicalLayoutLayer> layers = layoutContext.Layers;
             for (int i = 0; i < layers.Count; i++)
             {
-                for (ListCell<Node> cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                for (ListCell<Node> cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.Next)
                 {
                     Node node = cell.Info;
                     if (layoutContext.GetNodeContext(node).Type == HierarchicalLayoutNodeType.Regular)
@@ -1425,7 +1425,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 inEdges[index] = inEdge;
                 index++;
-                inEdge = inEdge.PXXp;
+                inEdge = inEdge.NextLinked;
             }
 
             return inEdges;

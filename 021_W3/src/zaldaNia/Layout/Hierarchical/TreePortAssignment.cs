@@ -175,7 +175,7 @@ namespace zaldaNia.Layout.Hierarchical
         throw new InvalidOperationException(
           "Cannot hide self-loops when InitAndHideSelfLoops was not called before!");
       }
-      for (var cell = m_selfLoops.FirstCell; cell != null; cell = cell.Succ())
+      for (var cell = m_selfLoops.FirstCell; cell != null; cell = cell.Next)
       {
         if (graph.Contains(cell.Info))
         {
@@ -208,7 +208,7 @@ namespace zaldaNia.Layout.Hierarchical
         throw new InvalidOperationException(
           "Cannot un-hide self-loops when InitAndHideSelfLoops was not called before!");
       }
-      for (var cell = m_selfLoops.FirstCell; cell != null; cell = cell.Succ())
+      for (var cell = m_selfLoops.FirstCell; cell != null; cell = cell.Next)
       {
         if (!graph.Contains(cell.Info))
         {
@@ -271,7 +271,7 @@ namespace zaldaNia.Layout.Hierarchical
       IMapper<Edge, IncrementalEdgeHint> incrementalHints = graph.Context
         .GetItemData<IncrementalEdgeHint>(HierarchicalLayout.IncrementalEdgeHintsDataKey);
 
-      for (var cell = edges.FirstCell; cell != null; cell = cell.Succ())
+      for (var cell = edges.FirstCell; cell != null; cell = cell.Next)
       {
         var edge = cell.Info;
 
@@ -300,7 +300,7 @@ namespace zaldaNia.Layout.Hierarchical
     internal void UpdateEdgeData(LayoutGraph graph, YList edges,
         HierarchicalLayoutContext context, bool updatePortCandidates = true)
     {
-      for (var cell = edges.FirstCell; cell != null; cell = cell.Succ())
+      for (var cell = edges.FirstCell; cell != null; cell = cell.Next)
       {
         UpdateEdgeData(graph, cell.Info, context, updatePortCandidates);
       }
@@ -336,7 +336,7 @@ namespace zaldaNia.Layout.Hierarchical
       HashSet<object> outPortGroups = new HashSet<object>();
       HashSet<object> inPortGroups = new HashSet<object>();
 
-      for (var cell = m_selfLoops.FirstCell; cell != null; cell = cell.Succ())
+      for (var cell = m_selfLoops.FirstCell; cell != null; cell = cell.Next)
       {
         var edge = cell.Info;
         bool wasPresent = graph.Contains(edge);
@@ -1141,7 +1141,7 @@ namespace zaldaNia.Layout.Hierarchical
           "Cannot finalize self-loops when InitAndHideSelfLoops was not called before!");
       }
       // update self-loop bend locations
-      for (var cell = m_selfLoops.FirstCell; cell != null; cell = cell.Succ())
+      for (var cell = m_selfLoops.FirstCell; cell != null; cell = cell.Next)
       {
         var edge = cell.Info;
         if (graph.Contains(edge))

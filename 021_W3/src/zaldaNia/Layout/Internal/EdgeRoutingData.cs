@@ -251,12 +251,12 @@ namespace zaldaNia.Layout.Internal {
 		/// </summary>
 		private static bool UnmapSegments(YList<IPoint> bends) {
 			bool changed = false;
-			for(ListCell<IPoint> cell = bends.FirstCell; cell.nmQ() != null; cell = cell.nmQ() ) {
+			for(ListCell<IPoint> cell = bends.FirstCell; cell.Next != null; cell = cell.Next ) {
 				IPoint bend = cell.Info;
-				IPoint nextBend= cell.nmQ().Info;
+				IPoint nextBend= cell.Next.Info;
 				if(IsDiagonal(bend, nextBend)) {
 					// add an intermediate point
-					bends.mRL(cell.nmQ(), EdgeRouter.UWPz(bend, nextBend));
+					bends.mRL(cell.Next, EdgeRouter.UWPz(bend, nextBend));
 					changed = true;
 				}
 			}
@@ -274,10 +274,10 @@ namespace zaldaNia.Layout.Internal {
 		/// </summary>
 		private static bool RemoveNearPoints(YList<IPoint> bends) {
 			bool changed = false;
-			for(ListCell<IPoint> cell = bends.FirstCell; cell != null; cell = cell.nmQ()) {
+			for(ListCell<IPoint> cell = bends.FirstCell; cell != null; cell = cell.Next) {
 				IPoint bend = cell.Info;
 				IPoint otherBend;
-				ListCell<IPoint> o = cell.nmi();
+				ListCell<IPoint> o = cell.Previous;
 				if ( o != null )
 				{
 				    otherBend = o.Info;

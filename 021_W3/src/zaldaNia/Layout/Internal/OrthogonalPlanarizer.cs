@@ -275,7 +275,7 @@ namespace zaldaNia.Layout.Internal
 			// as well as the biggest node in the cyclic ordering (= highest node index)
 
 			//node with index 1
-			ICursor<Node> cursor = blockCutVertices.Cursor();
+			ICursor<Node> cursor = blockCutVertices.GetCursor();
 			cursor.ToFirst();
 			firstNode = cursor.Current;
 
@@ -284,7 +284,7 @@ namespace zaldaNia.Layout.Internal
 			lastNode = cursor.Current;
 
 			//determine the first node in the cyclic ordering that has incident edges
-			cursor = blockCutVertices.Cursor();
+			cursor = blockCutVertices.GetCursor();
 			// Nodes without edges are skipped. If every node has degree 0, firstConnectedNode
 			// keeps its previous value.
 			while (cursor.Ok)
@@ -327,11 +327,11 @@ namespace zaldaNia.Layout.Internal
 					// The first node has no predecessor and the last has no successor, so the list
 					// is not treated as a cycle here. If several edges lead to the same neighbour,
 					// the last one wins.
-					if (n != cyclicOrdering.First && edge.Opposite(n) == mrmData.Pred().Info)
+					if (n != cyclicOrdering.First && edge.Opposite(n) == mrmData.Previous.Info)
 					{
 						nextLeftEdges[n] = edge;
 					}
-					else if (n != cyclicOrdering.Last && edge.Opposite(n) == mrmData.Succ().Info)
+					else if (n != cyclicOrdering.Last && edge.Opposite(n) == mrmData.Next.Info)
 					{
 						nextRightEdges[n] = edge;
 					}

@@ -2023,7 +2023,7 @@ namespace zaldaNia.Layout.Multipage
       DateTime start = tYZ.wYB();
       var pages = new YList<LayoutGraph>(graphs);
       var pageCells = new Myk<LayoutGraph, ListCell<LayoutGraph>>();
-      for (ListCell<LayoutGraph> cell = pages.FirstCell; cell != null; cell = cell.nmQ())
+      for (ListCell<LayoutGraph> cell = pages.FirstCell; cell != null; cell = cell.Next)
       {
         LayoutGraph page = cell.Info;
         pageCells[page] = cell;

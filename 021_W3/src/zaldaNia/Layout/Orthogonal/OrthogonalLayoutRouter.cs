@@ -129,8 +129,8 @@ namespace zaldaNia.Layout.Orthogonal
 						
 							yrouter.AddEdgeToFake(me);
 							Node nmid = yrouter.CreateJunction(me);
-							Edge nsrc = me.Source.GetEdgeTo(nmid);
-							Edge ntgt = nmid.GetEdgeTo(me.Target);
+							Edge nsrc = me.Source.cXEz(nmid);
+							Edge ntgt = nmid.cXEz(me.Target);
 							YDirection meDirection = reducedGraph.GetDirection(me);
 							int me_deg = reducedGraph.GetDegree(me);
 							int rev_deg = reducedGraph.GetDegree(getReversedEdge(me));
@@ -273,8 +273,8 @@ namespace zaldaNia.Layout.Orthogonal
 							int rd1 = reducedGraph.GetDegree(getReversedEdge(e1));
 							string targetDirectionName = reducedGraph.GetDirectionName(e1);
 							Node n1 = yrouter.CreateJunction(yrouter.IsReversed(e1) ? yrouter.GetReversedEdge(e1) : e1);
-							Edge n11 = e1.Source.GetEdgeTo(n1);
-							Edge n12 = n1.GetEdgeTo(e1.Target);
+							Edge n11 = e1.Source.cXEz(n1);
+							Edge n12 = n1.cXEz(e1.Target);
 							reducedGraph.SetDirectionName(n11, direction.ToString());
 							reducedGraph.FixDirection(n11);
 							reducedGraph.SetDirectionName(n12, targetDirectionName);
@@ -310,7 +310,7 @@ namespace zaldaNia.Layout.Orthogonal
 						// boundary.
 						if(compound.OutDegree == 1)
 						{
-							Edge single = compound.FirstOutEdge;
+							Edge single = compound.aX3P;
 							Face singleFace = yrouter.GetFace(single);
 							YDirection singleDirection = reducedGraph.GetDirection(single);
 							Node dummy = layoutGraph.CreateNode(default(Node), default(RectD?));
@@ -338,7 +338,7 @@ namespace zaldaNia.Layout.Orthogonal
 
 						// Starts with the last out-edge as previous, so the first connector closes
 						// the cycle around the compound.
-						previous = compound.LastOutEdge;
+						previous = compound.lX39;
 						foreach(Edge e in LinkedItemEnumerableExtensions.ToList(compound.OutEdges))
 						{
 							YDirection direction = reducedGraph.GetDirection(e);
@@ -358,8 +358,8 @@ namespace zaldaNia.Layout.Orthogonal
 							if(degree == 1)
 							{
 								Node junction = yrouter.CreateJunction(connector);
-								Edge first = connector.Source.GetEdgeTo(junction);
-								Edge second = junction.GetEdgeTo(connector.Target);
+								Edge first = connector.Source.cXEz(junction);
+								Edge second = junction.cXEz(connector.Target);
 								reducedGraph.SetDirectionName(first, direction.ToString());
 								reducedGraph.FixDirection(first);
 								reducedGraph.SetDirectionName(second, direction.Opposite().ToString());
@@ -510,13 +510,13 @@ namespace zaldaNia.Layout.Orthogonal
 		internal Edge getNextOutEdge(Edge e) 
 		{
 			// Out-edges are treated as cyclic, wrapping to the first out-edge after the last one.
-			return e.NextOutEdge ?? e.Source.FirstOutEdge;
+			return e.Next ?? e.Source.aX3P;
 		}
 
 		internal Edge getPreviousOutEdge(Edge e) 
 		{		
 			// Wraps to the last out-edge when e is the first one.
-			return e.PrevOutEdge ?? e.Source.LastOutEdge;
+			return e.Previous ?? e.Source.lX39;
 		}
 
 		internal Edge getReversedEdge(Edge e) 

@@ -656,7 +656,7 @@ namespace zaldaNia.Layout.Partial
       PointD portLocation = atSource ? path.First : path.Last;
       // This is the bend right next to the port. The first segment's direction decides whether the
       // port sits on a horizontal or a vertical side.
-      PointD neighbor = atSource ? path.FirstCell.nmQ().Info : path.LastCell.nmi().Info;
+      PointD neighbor = atSource ? path.FirstCell.Next.Info : path.LastCell.Previous.Info;
       bool horizontal = i2Wc.G2gP(portLocation, neighbor);
       bool vertical = i2Wc.J2gO(portLocation, neighbor);
       if (!horizontal && !vertical)
@@ -1380,7 +1380,7 @@ namespace zaldaNia.Layout.Partial
       // The first node's ancestor chain is numbered upward from 1. A larger number means closer to
       // the root, and zero means the node is not on the chain.
       IMapper<Node, int> s = VAY.TAP<Node, int>();
-      ICursor<Node> cursor = nodes.tR3();
+      ICursor<Node> cursor = nodes.GetCursor();
       Node node = cursor.Current;
       // If the first node is the root, the result is the root.
       if ((object)node == (object)root)
@@ -1553,7 +1553,7 @@ namespace zaldaNia.Layout.Partial
               if ((lastSegment.IsHorizontal(1E-08) && IsOnTopOrBottomSide(edge, false)) || (lastSegment.IsVertical(1E-08) && IsOnLeftOrRightSide(edge, false)))
               {
                 PointD targetPortLocation = edge.TargetPortLocation;
-                edge.FXXb(targetPortLocation.X, targetPortLocation.Y, null, RelativePosition.After);
+                edge.AddBend(targetPortLocation.X, targetPortLocation.Y, null, RelativePosition.After);
               }
             }
           }

@@ -1913,7 +1913,7 @@ namespace zaldaNia.Layout.Partial
             {
                 var node = stack.Pop();
                 component.Add(node);
-                for (var edge = node.FirstOutEdge; edge != null; edge = edge.NextOutEdge)
+                for (var edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                     var target = edge.Target;
                     if (nodesToLayoutSet.Contains(target) && CollectionUtil.TryAdd(visited, target))
@@ -1922,7 +1922,7 @@ namespace zaldaNia.Layout.Partial
                     }
                 }
 
-                for (var edge = node.FirstInEdge; edge != null; edge = edge.NextInEdge)
+                for (var edge = node.YX3r; edge != null; edge = edge.NextLinked)
                 {
                     var source = edge.Source;
                     if (nodesToLayoutSet.Contains(source) && CollectionUtil.TryAdd(visited, source))

@@ -666,12 +666,12 @@ namespace zaldaNia.Layout.Radial
 					
 					if (path.Count > 2) {
 						zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> newPath=new zaldaNia.Utils.YList<zaldaNia.Geometry.PointD>();
-						for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell=path.FirstCell; cell!=null; cell=cell.nmQ()) {
+						for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell=path.FirstCell; cell!=null; cell=cell.Next) {
 							zaldaNia.Geometry.PointD point=cell.Info;
 							
 							newPath.Add(point);
-							if (cell.nmQ()!=null) {
-								zaldaNia.Geometry.PointD next=cell.nmQ().Info;
+							if (cell.Next!=null) {
+								zaldaNia.Geometry.PointD next=cell.Next.Info;
 								
 								newPath.Add(point.CXw3((next.X - point.X) * 0.33d,(next.Y - point.Y) * 0.33d));
 								
@@ -983,7 +983,7 @@ namespace zaldaNia.Layout.Radial
 			}
 			W3.FXwh direction;
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.nmQ()) {
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.Next) {
 					W3.iWsU item=cell.Info;
 					if (item is W3.RWBo) {
 						zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
@@ -1343,7 +1343,7 @@ namespace zaldaNia.Layout.Radial
 
 				int maximumLayer=int.MinValue;
 				for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
-					for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.nmQ()) {
+					for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.Next) {
 						W3.iWsU item=cell.Info;
 						if (item is W3.RWBo) {
 							zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
@@ -1417,7 +1417,7 @@ namespace zaldaNia.Layout.Radial
 			W3.iWsU root=layers[0].qWZJ().Info;
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
 				W3.TWZQ layer=layers[layerIndex];
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.qWZJ(); cell!=null; cell=cell.nmQ()) {
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.qWZJ(); cell!=null; cell=cell.Next) {
 					W3.iWsU item=cell.Info;
 					if (item is W3.RWBo) {
 						W3.RWBo nodeItem=(W3.RWBo)item;
@@ -1467,7 +1467,7 @@ namespace zaldaNia.Layout.Radial
 		private void AttachToParents(W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies, W3.iWsU root)
 		{
 			for (int layerIndex=1; layerIndex < layers.Length; layerIndex++) {
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.nmQ()) {
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.Next) {
 					W3.iWsU item=cell.Info;
 					if (item is W3.RWBo) {
 						W3.RWBo nodeItem=(W3.RWBo)item;
@@ -1533,7 +1533,7 @@ namespace zaldaNia.Layout.Radial
 
 					W3.RWBo lowerItem=sourceItem.iWsF < targetItem.iWsF ? targetItem : sourceItem;
 					W3.iWsU current=upperItem;
-					for (zaldaNia.Utils.ListCell<W3.iWsU> cell=dummies.FirstCell; cell!=null; cell=cell.nmQ()) {
+					for (zaldaNia.Utils.ListCell<W3.iWsU> cell=dummies.FirstCell; cell!=null; cell=cell.Next) {
 						W3.KWsD dummy=(W3.KWsD)cell.Info;
 						dummy.eWsZ=current;
 						current.yWsb(dummy);
@@ -1564,19 +1564,19 @@ namespace zaldaNia.Layout.Radial
 				while(cell!=null) {
 					W3.iWsU current=cell.Info;
 					if (!current.CWsa()) {
-						cell=cell.nmQ();
+						cell=cell.Next;
 						continue;
 					}
 					current.DWs9();
 					zaldaNia.Utils.ListCell<W3.iWsU> nextPreviousCell=cell;
-					zaldaNia.Utils.ListCell<W3.iWsU> nextCell=cell.nmQ();
+					zaldaNia.Utils.ListCell<W3.iWsU> nextCell=cell.Next;
 					if (previous!=null) {
 						int currentFirst=current.xWss.First.nWs0;
 						if (previousLast > currentFirst) {
 							bool reachesBack=currentFirst < previousFirst;
 							zaldaNia.Utils.YList<W3.iWsU> overlapping=new zaldaNia.Utils.YList<W3.iWsU>();
 							int previousCount=0;
-							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=previous.xWss.LastCell; childCell!=null; childCell=childCell.nmi()) {
+							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=previous.xWss.LastCell; childCell!=null; childCell=childCell.Previous) {
 								W3.iWsU child=childCell.Info;
 								if (child.nWs0 <= currentFirst) {
 									break;
@@ -1584,7 +1584,7 @@ namespace zaldaNia.Layout.Radial
 								overlapping.AddFirst(child);
 								previousCount++;
 							}
-							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=current.xWss.FirstCell; childCell!=null; childCell=childCell.nmQ()) {
+							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=current.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.iWsU child=childCell.Info;
 								if (child.nWs0 >= previousLast) {
 									break;
@@ -1600,7 +1600,7 @@ namespace zaldaNia.Layout.Radial
 							double bestDistance=double.MaxValue;
 							int currentChildren=0;
 							int remainingPrevious=previousCount;
-							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=overlapping.FirstCell; childCell!=null; childCell=childCell.nmQ()) {
+							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=overlapping.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.iWsU child=childCell.Info;
 								if (child.eWsZ==current) {
 									int imbalance=System.Math.Abs(remainingPrevious - currentChildren);
@@ -1621,7 +1621,7 @@ namespace zaldaNia.Layout.Radial
 							if (bestImbalance > currentChildren) {
 								splitPosition=previousLast + 1;
 							}
-							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=overlapping.FirstCell; childCell!=null; childCell=childCell.nmQ()) {
+							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=overlapping.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.iWsU child=childCell.Info;
 								if (child.nWs0 < splitPosition && child.eWsZ!=previous) {
 									current.xWss.Remove(child);
@@ -1668,7 +1668,7 @@ namespace zaldaNia.Layout.Radial
 							// created a new overlap there.
 							if (reachesBack) {
 								zaldaNia.Utils.ListCell<W3.iWsU> parentCell=null;
-								for (zaldaNia.Utils.ListCell<W3.iWsU> searchCell=previousCell.nmi(); searchCell!=null; searchCell=searchCell.nmi()) {
+								for (zaldaNia.Utils.ListCell<W3.iWsU> searchCell=previousCell.Previous; searchCell!=null; searchCell=searchCell.Previous) {
 									if (searchCell.Info.CWsa()) {
 										parentCell=searchCell;
 										break;
@@ -1722,7 +1722,7 @@ namespace zaldaNia.Layout.Radial
 				// Reduces the child sector limit by the angle a chord of maximumAngle subtends
 				// when seen from the parent's inner radius.
 				double limitedAngle=maximumAngle - 2d * System.Math.Asin(radius / nextRadius * System.Math.Sin(maximumAngle / 2d));
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.nmQ()) {
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.Next) {
 					W3.iWsU item=cell.Info;
 					item.hWsh=item.fWsc / radius;
 					item.oWsV=item.hWsh;
@@ -1767,7 +1767,7 @@ namespace zaldaNia.Layout.Radial
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
 				double radius=layers[layerIndex].XWZS();
 				double nextRadius=layerIndex < layers.Length - 1 ? layers[layerIndex + 1].XWZS() : radius;
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.nmQ()) {
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.Next) {
 					W3.iWsU parent=cell.Info;
 					if (parent.CWsa()) {
 						double requiredAngle=parent.aWsk / nextRadius;
@@ -1782,7 +1782,7 @@ namespace zaldaNia.Layout.Radial
 
 						double start=parent.uWst + offset + parent.DWsp / nextRadius;
 						if (scale <= 1) {
-							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.nmQ()) {
+							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.iWsU child=childCell.Info;
 
 								child.uWst=start;
@@ -1814,7 +1814,7 @@ namespace zaldaNia.Layout.Radial
 							double remainingAngle=parent.MWsq;
 
 							double remainingWidth=parent.aWsk;
-							for (zaldaNia.Utils.ListCell<object> childCell=sortedChildren.FirstCell; childCell!=null; childCell=childCell.nmQ()) {
+							for (zaldaNia.Utils.ListCell<object> childCell=sortedChildren.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.iWsU child=(W3.iWsU)childCell.Info;
 
 								remainingWidth-=child.hWsh * nextRadius;
@@ -1834,7 +1834,7 @@ namespace zaldaNia.Layout.Radial
 							if (UseSectorDistance() && parent.iWsF > 0) {
 								double gap=parent.DWsp;
 								double position=parent.uWst;
-								for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.nmQ()) {
+								for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
 									W3.iWsU child=childCell.Info;
 									position+=gap;
 									child.uWst=position;
@@ -1845,7 +1845,7 @@ namespace zaldaNia.Layout.Radial
 								// each child.
 								double gap=remainingAngle / (2 * parent.xWss.Count);
 								double position=parent.uWst;
-								for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.nmQ()) {
+								for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
 									W3.iWsU child=childCell.Info;
 									position+=gap;
  
@@ -1876,7 +1876,7 @@ namespace zaldaNia.Layout.Radial
 		private void ResetSectorData(W3.TWZQ[] layers)
 		{
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.nmQ()) {
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.Next) {
 					cell.Info.kWsH();
 				}
 			}
@@ -1906,11 +1906,11 @@ namespace zaldaNia.Layout.Radial
 					// radius at least one LayerSpacing step beyond this one whenever spacing is
 					// positive.
 					double nextRadius=RoundRadius(radius + 0.0001d);
-					for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.nmQ()) {
+					for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.Next) {
 						W3.iWsU parent=cell.Info;
 						if (parent.CWsa()) {
 							double childWidth=0d;
-							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.nmQ()) {
+							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.iWsU child=childCell.Info;
 								childWidth+=child.fWsc;
 								if (child.MWsq > 0d) {
@@ -1956,7 +1956,7 @@ namespace zaldaNia.Layout.Radial
 		private double GetMaximumLabelExtent(W3.TWZQ layer, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
 		{
 			double maximumExtent=0d;
-			for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.qWZJ(); cell!=null; cell=cell.nmQ()) {
+			for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.qWZJ(); cell!=null; cell=cell.Next) {
 				W3.iWsU item=cell.Info;
 				if (item is W3.RWBo) {
 					zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
@@ -2042,7 +2042,7 @@ namespace zaldaNia.Layout.Radial
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, NodePlacementResult> placementResults=graph.Context.GetItemData<NodePlacementResult>(NodePlacementResultDataKey);
 			
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.nmQ()) {
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.Next) {
 					W3.iWsU item=cell.Info;
 					if (item is W3.RWBo) {
 						PlaceNode(layers, (W3.RWBo)item, placementResults);
@@ -2302,7 +2302,7 @@ namespace zaldaNia.Layout.Radial
 					if (sourceItem.iWsF < targetItem.iWsF) {
 						path.AddAll((System.Collections.Generic.IEnumerable<W3.iWsU>)dummies);
 					}  else {
-						for (zaldaNia.Utils.ListCell<W3.iWsU> cell=dummies.LastCell; cell!=null; cell=cell.nmi()) {
+						for (zaldaNia.Utils.ListCell<W3.iWsU> cell=dummies.LastCell; cell!=null; cell=cell.Previous) {
 							path.Add(cell.Info);
 						}
 					}
@@ -2322,7 +2322,7 @@ namespace zaldaNia.Layout.Radial
 				System.Collections.Generic.IList<zaldaNia.Geometry.PointD> points=router.VNiP(path, layers);
 				if (!W3.Y7L.E7o<zaldaNia.Geometry.PointD>(points)) {
 					foreach(zaldaNia.Geometry.PointD point in points) {
-						edge.FXXb(point.X, point.Y, null, RelativePosition.After);
+						edge.AddBend(point.X, point.Y, null, RelativePosition.After);
 					}
 				}
 			}

@@ -175,7 +175,7 @@ namespace zaldaNia.Layout.Radial
       //go up around the point set from left to right
       foreach (Node n in sortedNodes)
       {
-        Edge incomingEdge = min.FirstOutEdge;
+        Edge incomingEdge = min.aX3P;
         min = n;
         PointD p = pointData[min];
         if(p.Equals(pointa))
@@ -223,11 +223,11 @@ namespace zaldaNia.Layout.Radial
     [NotNull]
     static Edge GetNextInFaceCCW([NotNull] Edge e, [NotNull] IMapper<Edge,Edge> revMap)
     {
-      Edge edge = e.PrevOutEdge;
+      Edge edge = e.Previous;
       if ( edge == null )
       {
         // Outgoing edges are treated as cyclic, so before the first comes the last.
-        edge = e.Source.LastOutEdge;
+        edge = e.Source.lX39;
       }
       return revMap[edge];
     }
@@ -238,7 +238,7 @@ namespace zaldaNia.Layout.Radial
     {
       Edge revedge = revMap[e];
       // Outgoing edges are treated as cyclic, so after the last comes the first.
-      return revedge.NextOutEdge ?? revedge.Source.FirstOutEdge;
+      return revedge.Next ?? revedge.Source.aX3P;
     }
 
     static bool IsRightTurn([NotNull] PointD p, [NotNull] Edge e, [NotNull] IMapper<Node,PointD> points)

@@ -201,7 +201,7 @@ namespace zaldaNia.Layout.Router {
                     double d = PointD.Distance(p.X, p.Y, targetX, targetY);
                     if(d < minTargetDistance) {
                         minTargetDistance = d;
-                        edge.FXXb(p.X, p.Y, null, RelativePosition.After);
+                        edge.AddBend(p.X, p.Y, null, RelativePosition.After);
                     }
                 }
             }
@@ -393,7 +393,7 @@ namespace zaldaNia.Layout.Router {
                 if(list != null) {
                     var indices = new int[list.Count];
                     var e = 0;
-                    for(ListCell cell = list.FirstCell; cell != null; cell = cell.nmQ()) {
+                    for(ListCell cell = list.FirstCell; cell != null; cell = cell.Next) {
                         // Relies on the edge Index matching its position in the edges array, since
                         // these indices address StepPositions.
                         indices[e++] = cell.Info.Index;

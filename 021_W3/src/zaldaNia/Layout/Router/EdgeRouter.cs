@@ -781,7 +781,7 @@ namespace zaldaNia.Layout.Router
         private void SortByFrozenEnds(YList<Edge> edges, W3.yWje data)
         {
             if (edges.Count > 1) {
-                edges.IR1(new FrozenEndComparer(data));
+                edges.Sort(new FrozenEndComparer(data));
             }
         }
 
@@ -1702,15 +1702,15 @@ namespace zaldaNia.Layout.Router
                 originalPaths[edge] = new YList<PointD>(points);
 
                 for (var cell = points.FirstCell;
-                    cell.nmQ() != null;
-                    cell = cell.nmQ()) {
+                    cell.Next != null;
+                    cell = cell.Next) {
                     var point1 = cell.Info;
-                    var point2 = cell.nmQ().Info;
+                    var point2 = cell.Next.Info;
                     // A corner point is inserted after each slightly diagonal pair, so that both
                     // resulting pieces are axis-parallel.
                     if (!W3.hWph.wWpC(point1, point2, EPSILON) && AreRoughlyAligned(point1, point2)) {
                         var corner = GetCornerPoint(point1, point2);
-                        points.mRL(cell.nmQ(), corner);
+                        points.mRL(cell.Next, corner);
                     }
                 }
 

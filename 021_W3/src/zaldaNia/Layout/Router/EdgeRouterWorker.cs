@@ -633,7 +633,7 @@ namespace zaldaNia.Layout.Router
 
     private void ResetNodeLabelViolationsOfNode(Node node)
     {
-      for (Edge edge = node.FirstInEdge; edge != null; edge = edge.NextInEdge)
+      for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
       {
         PathSearchEntry entry = LineGraph.GetEntry(edge);
         // Only entries that carry a crossing cost are zeroed and recorded. Cleanup restores them
@@ -663,7 +663,7 @@ namespace zaldaNia.Layout.Router
     private void AddGroupNodePCInfoForNode(Node node, double violation)
     {
       // Both the current cost and the restore value are set. Resets for a path can then be undone.
-      for (Edge edge2 = node.FirstInEdge; edge2 != null; edge2 = edge2.NextInEdge)
+      for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked)
       {
         PathSearchEntry entry2 = LineGraph.GetEntry(edge2);
         entry2.MaximumCrossingCost = violation;
@@ -783,7 +783,7 @@ namespace zaldaNia.Layout.Router
 
     private void AddIndividualEdgePCInfoForAdjacencyCells(Node node)
     {
-      for (Edge edge2 = node.FirstInEdge; edge2 != null; edge2 = edge2.NextInEdge)
+      for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked)
       {
         PathSearchEntry e = LineGraph.GetEntry(edge2);
         // Only entries that carry a node distance cost are zeroed and recorded. Cleanup restores
@@ -866,7 +866,7 @@ namespace zaldaNia.Layout.Router
         PathSearchEntry entry41 = wrapper.GetEntry(4, 1);
         entry41.EdgeCount = 0;
 
-        for (ListCell<EdgeCellInfo> ec = origEntries.FirstCell; ec != null; ec = ec.GetNext())
+        for (ListCell<EdgeCellInfo> ec = origEntries.FirstCell; ec != null; ec = ec.Next)
         {
           EdgeCellInfo ei = ec.Info;
           RoutingType type = ei.Type;
@@ -1117,7 +1117,7 @@ namespace zaldaNia.Layout.Router
       YList<EdgeCellInfo> origEdgeEntriesColl = pc.GetCellInfo().GetEdgeCellInfos();
       if (origEdgeEntriesColl != null && origEdgeEntriesColl.Size != 0) // at least 1 edge
       {
-        for (ListCell<EdgeCellInfo> ec = origEdgeEntriesColl.FirstCell; ec != null; ec = ec.GetNext())
+        for (ListCell<EdgeCellInfo> ec = origEdgeEntriesColl.FirstCell; ec != null; ec = ec.Next)
         {
           EdgeCellInfo ei = ec.Info;
           var enterDir = ei.EnterDirection;
@@ -1245,7 +1245,7 @@ namespace zaldaNia.Layout.Router
         {
           TraverseDependentEdges(lineNode);
         }
-        for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.NextOutEdge)
+        for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
         {
           var target = edge.Target;
           var targetNode = LineGraph.GetLineNode(target);
@@ -1699,7 +1699,7 @@ namespace zaldaNia.Layout.Router
       {
         // Throws or misbehaves if no edge exists between the two nodes. Callers only ask for the
         // straight traversal pairs.
-        return LineGraph.GetEntry(Nodes[sourceIndex].GetEdgeTo(Nodes[targetIndex]));
+        return LineGraph.GetEntry(Nodes[sourceIndex].cXEz(Nodes[targetIndex]));
       }
     }
 

@@ -635,9 +635,9 @@ namespace zaldaNia.Layout.Router
 			if (RouteAllEdges) {
 				routeSten = true;
 			} else {
-				for (ListCell<CreateBend> akt = bends.LastCell, vor = bends.FirstCell; akt != vor; vor = vor.Succ()) {
+				for (ListCell<CreateBend> akt = bends.LastCell, vor = bends.FirstCell; akt != vor; vor = vor.Next) {
 					CreateBend create = vor.Info;
-					CreateBend next = vor.Succ().Info;
+					CreateBend next = vor.Next.Info;
 
 					routeSten = CalcIntersection(create.x, create.y, next.x, next.y, sourceindex, targetindex);
 					if (routeSten) {
@@ -696,18 +696,18 @@ namespace zaldaNia.Layout.Router
 							b.ogrRepulsion = b.repulsion = 0.0;
 
 							//force on bends by nodes
-							for (ListCell<CreateBend> bAkt1 = bends.FirstCell.Succ(); bAkt1 != null; bAkt1 = bAkt1.Succ()) {
+							for (ListCell<CreateBend> bAkt1 = bends.FirstCell.Next; bAkt1 != null; bAkt1 = bAkt1.Next) {
 								CreateBend b1 = bAkt1.Info;
 								CalcBendrepulsions(b1);
 							}
 
-							for (ListCell<CreateBend> bAkt1 = bends.FirstCell.Succ(); akt != bAkt1; bAkt1 = bAkt1.Succ()) {
+							for (ListCell<CreateBend> bAkt1 = bends.FirstCell.Next; akt != bAkt1; bAkt1 = bAkt1.Next) {
 								CreateBend b1 = bAkt1.Info;
 								double absch = BendTarget(b1, localA);
 								moveBend(b1, localA, absch);
 							}
 
-							for (ListCell<CreateBend> bAkt1 = bends.FirstCell.Succ(); akt != bAkt1; bAkt1 = bAkt1.Succ()) {
+							for (ListCell<CreateBend> bAkt1 = bends.FirstCell.Next; akt != bAkt1; bAkt1 = bAkt1.Next) {
 								CreateBend b1 = bAkt1.Info;
 								BendInc(b1);
 							}
@@ -726,7 +726,7 @@ namespace zaldaNia.Layout.Router
 			// Only interior points become bends; the end points stay at the ports.
 			if (bends.Count > 2) {
 				DeleteStraightBends();
-				for (ListCell<CreateBend> akt = bends.LastCell, vor = bends.FirstCell.Succ(); vor != akt; vor = vor.Succ()) {
+				for (ListCell<CreateBend> akt = bends.LastCell, vor = bends.FirstCell.Next; vor != akt; vor = vor.Next) {
 					CreateBend create = vor.Info;
 					ed.AddBend(create.x, create.y, null, RelativePosition.After);
 				}
@@ -753,11 +753,11 @@ namespace zaldaNia.Layout.Router
 			CreateBend create = vor.Info;
 			double x1 = create.x;
 			double y1 = create.y;
-			vor = vor.Succ();
+			vor = vor.Next;
 			CreateBend pred = vor.Info;
 			double vecx = pred.x;
 			double vecy = pred.y;
-			vor = vor.Succ();
+			vor = vor.Next;
 			while (vor != null) {
 				pred = vor.Info;
 				double dirx = vecx - x1;
@@ -772,7 +772,7 @@ namespace zaldaNia.Layout.Router
 				double dist = dvx*dvx + dvy*dvy;
 				if (dist < toleranceDistToLine) {
 					/*delete*/
-					releaseBend(bends.RemoveCell(vor.Pred()));
+					releaseBend(bends.RemoveCell(vor.Previous));
 					vecx = x3;
 					vecy = y3;
 				} else {
@@ -781,7 +781,7 @@ namespace zaldaNia.Layout.Router
 					vecx = x3;
 					vecy = y3;
 				}
-				vor = vor.Succ();
+				vor = vor.Next;
 			}
 		}
 
@@ -849,7 +849,7 @@ namespace zaldaNia.Layout.Router
 		}
 
 		private void setupMove(double move) {
-			for (ListCell<CreateBend> last = bends.LastCell, akt = bends.FirstCell.Succ(); akt != last; akt = akt.Succ()) {
+			for (ListCell<CreateBend> last = bends.LastCell, akt = bends.FirstCell.Next; akt != last; akt = akt.Next) {
 				CreateBend bend = akt.Info;
 				bend.Reset();
 				bend.avgmove = move;
@@ -860,8 +860,8 @@ namespace zaldaNia.Layout.Router
 		}
 
 		private void subdivideSegments(double minDistMove) {
-			for (ListCell<CreateBend> akt = bends.FirstCell.Succ(); akt != null; akt = akt.Succ()) {
-				subdivideSegment(akt.Pred().Info, akt.Info, minDistMove);
+			for (ListCell<CreateBend> akt = bends.FirstCell.Next; akt != null; akt = akt.Next) {
+				subdivideSegment(akt.Previous.Info, akt.Info, minDistMove);
 			}
 		}
 
@@ -893,7 +893,7 @@ namespace zaldaNia.Layout.Router
 		/// </summary>
 		private void CalcBendrepulsions(CreateBend b) {
 			markCounter++;
-			CreateBend pred = b.bnd.Pred().Info;
+			CreateBend pred = b.bnd.Previous.Info;
 			double xOut, yOut;
 			xOut = yOut = 0.0;
 
@@ -1019,7 +1019,7 @@ namespace zaldaNia.Layout.Router
 		}
 
 		private double BendTarget(CreateBend b, MutablePoint a) {
-			CreateBend pred = b.bnd.Pred().Info;
+			CreateBend pred = b.bnd.Previous.Info;
 			double att1, att2;
 			double drvx = pred.x - b.x;
 			double drvy = pred.y - b.y;
@@ -1029,7 +1029,7 @@ namespace zaldaNia.Layout.Router
 			double drvFak = 3.0;
 			att1 = drvx*drvFak;
 			att2 = drvy*drvFak;
-			CreateBend next = b.bnd.Succ().Info;
+			CreateBend next = b.bnd.Next.Info;
 			double sEdgeX = next.x - b.x;
 			double sEdgeY = next.y - b.y;
 			double attFak = 3.0;

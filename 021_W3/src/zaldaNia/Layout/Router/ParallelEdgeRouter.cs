@@ -508,7 +508,7 @@ namespace zaldaNia.Layout.Router
             )
         {
             var leadingEdgePath = EdgePathUtilities.GetPath(leadingEdge);
-            int size = leadingEdgePath.Length;
+            int size = leadingEdgePath.Count;
             PointD[] leadingPathWithoutDoubleEntries = new PointD[size];
             int dp = 0;
             // This copies the path while dropping repeated points and merging collinear runs into
@@ -712,7 +712,7 @@ namespace zaldaNia.Layout.Router
             {
                 var a = source.FirstCell;
                 PointD pA = a.Info;
-                var b = a.GetNext();
+                var b = a.Next;
                 PointD pB = b.Info;
 
                 for (var c = b.GetNext(); c != null; c = c.GetNext())
@@ -1051,7 +1051,7 @@ namespace zaldaNia.Layout.Router
             Edge firstEdge = bunch.First;
             int inCount = 0;
             ListCell<Edge> cell = null;
-            for (ListCell<Edge> currCell = bunch.FirstCell; currCell != null; currCell = currCell.GetNext())
+            for (ListCell<Edge> currCell = bunch.FirstCell; currCell != null; currCell = currCell.Next)
             {
                 Edge currEdge = currCell.Info;
                 if (leadingEdgeMap != null && leadingEdgeMap[currEdge])

@@ -651,7 +651,7 @@ namespace zaldaNia.Layout.SeriesParallel
         /// </summary>
         private void PrepareChildren(Node node, W3.FWgj context)
         {
-            for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+            for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
             {
                 Node child = edge.Target;
                 W3.UWXT childInfo = context.XWgT(child);
@@ -666,7 +666,7 @@ namespace zaldaNia.Layout.SeriesParallel
 
         private void FinishChildren(Node node, W3.FWgj context)
         {
-            for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+            for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
             {
                 Node child = edge.Target;
                 W3.UWXT childInfo = context.XWgT(child);
@@ -702,7 +702,7 @@ namespace zaldaNia.Layout.SeriesParallel
                     foreach (Bend point in edge2.Bends)
                     {
                         PointD location = point.Location;
-                        edge.FXXb(location.X, location.Y, null, RelativePosition.After);
+                        edge.AddBend(location.X, location.Y, null, RelativePosition.After);
                         pointD = location;
                     }
 
@@ -711,13 +711,13 @@ namespace zaldaNia.Layout.SeriesParallel
                     // straight path. A differing y alone adds no bend.
                     if (Math.Abs(pointD.X - node.Layout.CenterX) > 1.0E-5)
                     {
-                        edge.FXXb(node.Layout.CenterX, node.Layout.CenterY, null, RelativePosition.After);
+                        edge.AddBend(node.Layout.CenterX, node.Layout.CenterY, null, RelativePosition.After);
                     }
 
                     Edge edge3 = node.aX3P;
                     foreach (Bend bend in edge3.Bends)
                     {
-                        edge.FXXb(bend.X, bend.Y, null, RelativePosition.After);
+                        edge.AddBend(bend.X, bend.Y, null, RelativePosition.After);
                     }
 
                     edge.TargetPortOffset = edge3.TargetPortOffset;

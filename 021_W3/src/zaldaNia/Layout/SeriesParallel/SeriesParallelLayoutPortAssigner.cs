@@ -41,7 +41,7 @@ namespace zaldaNia.Layout.SeriesParallel
 				// The first edge seen for a group id becomes its representative and gets a port.
 				// Later edges with that id are marked as grouped and skipped, and they copy the
 				// representative's offset at the end.
-				for (edge = node.YX3r; edge != null; edge = edge.PXXp)
+				for (edge = node.YX3r; edge != null; edge = edge.NextLinked)
 				{
 					object groupId = ((targetGroupIds != null) ? targetGroupIds[edge] : null);
 					if (groupId != null)
@@ -64,7 +64,7 @@ namespace zaldaNia.Layout.SeriesParallel
 						AssignToSide(edge, false, portConstraints, topEdges, topEdges, rightEdges, leftEdges);
 					}
 				}
-				for (edge = node.aX3P; edge != null; edge = edge.tXXh)
+				for (edge = node.aX3P; edge != null; edge = edge.Next)
 				{
 					object groupId = ((sourceGroupIds != null) ? sourceGroupIds[edge] : null);
 					if (groupId != null)
@@ -112,7 +112,7 @@ namespace zaldaNia.Layout.SeriesParallel
 						ListCell<Edge> cell = topEdges.FirstCell;
 						while (cell != null)
 						{
-							ListCell<Edge> next = cell.nmQ();
+							ListCell<Edge> next = cell.Next;
 							Edge current = cell.Info;
 							// Every top edge must have an entry in the incoming infos. A missing
 							// entry gives a null info, and the next call on it fails.
@@ -152,7 +152,7 @@ namespace zaldaNia.Layout.SeriesParallel
 						ListCell<Edge> cell = bottomEdges.FirstCell;
 						while (cell != null)
 						{
-							ListCell<Edge> next = cell.nmQ();
+							ListCell<Edge> next = cell.Next;
 							Edge current = cell.Info;
 							UWXT.e5Mc info = outgoingInfoByEdge[current];
 							if (info.p5Mh() < node.Layout.CenterX)
@@ -188,14 +188,14 @@ namespace zaldaNia.Layout.SeriesParallel
 			{
 				int index = 0;
 				Edge edge;
-				for (edge = node.YX3r; edge != null; edge = edge.PXXp)
+				for (edge = node.YX3r; edge != null; edge = edge.NextLinked)
 				{
 					// In the simple path the count is the full in-degree (or out-degree), so index
 					// / count spreads every edge evenly across the side.
 					SetPortOffset(node.Layout, edge, PortSides.Top, index++, node.InDegree, false);
 				}
 				index = 0;
-				for (edge = node.aX3P; edge != null; edge = edge.tXXh)
+				for (edge = node.aX3P; edge != null; edge = edge.Next)
 				{
 					SetPortOffset(node.Layout, edge, PortSides.Bottom, index++, node.OutDegree, true);
 				}

@@ -52,7 +52,7 @@ namespace zaldaNia.Layout.Tree {
     public void DetermineChildConnectors([NotNull] Node localRoot, [NotNull] IMapper<Node, ParentConnectorDirection> connectorMap) {
       graph = localRoot.Graph;
       try {
-        for (Edge edge = localRoot.aX3P; edge != null; edge = edge.tXXh) {
+        for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
           Node targetNode = edge.Target;
           connectorMap[targetNode] = ChildArrangement == ChildArrangementPolicy.Vertical ? ParentConnectorDirection.Left : ParentConnectorDirection.Up;
         }
@@ -148,7 +148,7 @@ namespace zaldaNia.Layout.Tree {
         MutableRectangle childrenBoundingBox = new MutableRectangle(0, 0, 0, 0);
 
         int index = 0;
-        for (Edge edge = localRoot.aX3P; edge != null; edge = edge.tXXh) {
+        for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
           Node targetNode = edge.Target;
 
           SubtreeShape shape = QuerySubtreeShape(targetNode);
@@ -222,7 +222,7 @@ namespace zaldaNia.Layout.Tree {
 
         // move child placements to their positions and reroute edges
         index = 0;
-        for (Edge edge = localRoot.aX3P; edge != null; edge = edge.tXXh) {
+        for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
           Node child = edge.Target;
 
           SubtreeShape shape = QuerySubtreeShape(child);
@@ -251,23 +251,23 @@ namespace zaldaNia.Layout.Tree {
           // Edges already on the hub or going to the first layer take the two-bend route.
           if (RootPlacement == RootPlacementPolicy.Center && !NodeShapesOnSameLayer(rect, childrenBoundingBox) && !AlreadyOnHub(edge, centerHubX, isHorizontal)) {
             if (isHorizontal) {
-              edge.FXXb(edge.SourcePortLocation.X, childrenBoundingBox.Y, null, RelativePosition.After);
-              edge.FXXb(centerHubX, childrenBoundingBox.Y, null, RelativePosition.After);
-              edge.FXXb(centerHubX, rect.Y, null, RelativePosition.After);
-              edge.FXXb(shape.ConnectorX, rect.Y, null, RelativePosition.After);
+              edge.AddBend(edge.SourcePortLocation.X, childrenBoundingBox.Y, null, RelativePosition.After);
+              edge.AddBend(centerHubX, childrenBoundingBox.Y, null, RelativePosition.After);
+              edge.AddBend(centerHubX, rect.Y, null, RelativePosition.After);
+              edge.AddBend(shape.ConnectorX, rect.Y, null, RelativePosition.After);
             } else {
-              edge.FXXb(childrenBoundingBox.Y, edge.SourcePortLocation.Y, null, RelativePosition.After);
-              edge.FXXb(childrenBoundingBox.Y, centerHubX, null, RelativePosition.After);
-              edge.FXXb(rect.Y, centerHubX, null, RelativePosition.After);
-              edge.FXXb(rect.Y, shape.ConnectorY, null, RelativePosition.After);
+              edge.AddBend(childrenBoundingBox.Y, edge.SourcePortLocation.Y, null, RelativePosition.After);
+              edge.AddBend(childrenBoundingBox.Y, centerHubX, null, RelativePosition.After);
+              edge.AddBend(rect.Y, centerHubX, null, RelativePosition.After);
+              edge.AddBend(rect.Y, shape.ConnectorY, null, RelativePosition.After);
             }
           } else {
             if (isHorizontal) {
-              edge.FXXb(edge.SourcePortLocation.X, rect.Y, null, RelativePosition.After);
-              edge.FXXb(shape.ConnectorX, rect.Y, null, RelativePosition.After);
+              edge.AddBend(edge.SourcePortLocation.X, rect.Y, null, RelativePosition.After);
+              edge.AddBend(shape.ConnectorX, rect.Y, null, RelativePosition.After);
             } else {
-              edge.FXXb(rect.Y, edge.SourcePortLocation.Y, null, RelativePosition.After);
-              edge.FXXb(rect.Y, shape.ConnectorY, null, RelativePosition.After);
+              edge.AddBend(rect.Y, edge.SourcePortLocation.Y, null, RelativePosition.After);
+              edge.AddBend(rect.Y, shape.ConnectorY, null, RelativePosition.After);
             }
           }
 
@@ -308,7 +308,7 @@ namespace zaldaNia.Layout.Tree {
       MutableRectangle[] boundingBoxes = new MutableRectangle[localRoot.OutDegree];
       MutableRectangle childBoundingBox = new MutableRectangle(0, 0, 0, 0);
       int index = 0;
-      for (Edge edge = localRoot.aX3P; edge != null; edge = edge.tXXh) {
+      for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
         Node targetNode = edge.Target;
 
         RectD childShapeBounds = QuerySubtreeShape(targetNode).Bounds;

@@ -99,7 +99,7 @@ namespace zaldaNia.Layout.Tree
         var counter = 0;
         // Walks backwards from the last edge, so the result is in reverse edge order; the counter
         // stops it after totalCount edges.
-        for( var e = localRoot.LastOutEdge; e != null && counter < totalCount; counter++, e = e.PrevOutEdge ){
+        for( var e = localRoot.lX39; e != null && counter < totalCount; counter++, e = e.Previous ){
           resList.Add( e.Target );
         }
       } else {
@@ -132,7 +132,7 @@ namespace zaldaNia.Layout.Tree
         var counter = 0;
         // The first OutDegree / 2 edges in their current order; a single child yields an empty
         // primary group.
-        for( var e = localRoot.FirstOutEdge; e != null && counter < localListCount; counter++, e = e.NextOutEdge ){
+        for( var e = localRoot.aX3P; e != null && counter < localListCount; counter++, e = e.Next ){
           resList.Add( e.Target );
         }
       } else {
@@ -233,9 +233,9 @@ namespace zaldaNia.Layout.Tree
         {
           // The next edge is read before ChangeEdge because moving the edge takes it out of this
           // node's out-edge list.
-          var edge = leftWedge.FirstOutEdge;
+          var edge = leftWedge.aX3P;
           while( edge != null ){
-            var nextEdge = edge.NextOutEdge;
+            var nextEdge = edge.Next;
 
             graph.ChangeEdge( edge, currentRoot, edge.Target );
 
@@ -246,9 +246,9 @@ namespace zaldaNia.Layout.Tree
         // children must be moved back first or their edges would be removed too.
         graph.Remove( leftWedge );
         {
-          var edge = rightWedge.FirstOutEdge;
+          var edge = rightWedge.aX3P;
           while( edge != null ){
-            var nextEdge = edge.NextOutEdge;
+            var nextEdge = edge.Next;
 
             graph.ChangeEdge( edge, currentRoot, edge.Target );
 

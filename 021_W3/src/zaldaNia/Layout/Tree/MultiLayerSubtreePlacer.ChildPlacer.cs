@@ -265,7 +265,7 @@ namespace zaldaNia.Layout.Tree
                 {
                     Node child = bus[childIndex];
                     // Each child's connector uses only its first incoming edge.
-                    Edge childEdge = child.FirstInEdge;
+                    Edge childEdge = child.YX3r;
                     RotatedSubtreeShape childSubtree = GetSubtreeShape(child);
 
                     ConnectorPath.ChildConnector connector = CreateConnector(childEdge, childSubtree);
@@ -343,8 +343,8 @@ namespace zaldaNia.Layout.Tree
             // First, split them all up onto separate layers
             List<Node[]> busses = new List<Node[]>();
             // This needs at least one out-edge; PlaceChildren returns early when a node has none.
-            int currentLayer = layerIndices[localRoot.FirstOutEdge.Target];
-            Edge lastEdge = localRoot.LastOutEdge;
+            int currentLayer = layerIndices[localRoot.aX3P.Target];
+            Edge lastEdge = localRoot.lX39;
             YList<Node> currentBus = new YList<Node>();
             foreach (Edge outEdge in localRoot.OutEdges)
             {
@@ -476,7 +476,7 @@ namespace zaldaNia.Layout.Tree
         private void PlaceConnector(Node localRoot, ParentConnectorDirection parentLocation, RotatedSubtreeShape shape)
         {
             // A root with no incoming edge has no parent connector to route.
-            if (localRoot.FirstInEdge == null)
+            if (localRoot.YX3r == null)
             {
                 return;
             }

@@ -1191,7 +1191,7 @@ namespace zaldaNia.Layout.Tree
 					info.UpperAngle = GetUpperAngle(child, scale);
 					info.LowerAngle = GetLowerAngle(child, scale);
 					double childAngle = info.LowerAngle + info.UpperAngle;
-					zaldaNia.Layout.Graph.Edge previousEdge = edge.tXXh;
+					zaldaNia.Layout.Graph.Edge previousEdge = edge.Next;
 					double previousAngle = 0d;
 					if (previousEdge != null)
 					{
@@ -1201,7 +1201,7 @@ namespace zaldaNia.Layout.Tree
 						previousAngle = ComputeLowerAngle(previousEdge.Target, scale, extent);
 					}
 					double neighborAngle = previousAngle;
-					zaldaNia.Layout.Graph.Edge nextEdge = edge.WXXf;
+					zaldaNia.Layout.Graph.Edge nextEdge = edge.Previous;
 					if (nextEdge != null)
 					{
 						zaldaNia.Layout.Graph.Node nextChild = nextEdge.Target;
@@ -1297,9 +1297,9 @@ namespace zaldaNia.Layout.Tree
 			zaldaNia.Geometry.PointD current = cell.Info;
 			// The leading points that share the first x are skipped so the lower walk starts past
 			// the vertical left edge. Otherwise the first hull slope would divide by zero.
-			while (cell.nmQ().Info.X == current.X)
+			while (cell.Next.Info.X == current.X)
 			{
-				cell = cell.nmQ();
+				cell = cell.Next;
 				current = cell.Info;
 			}
 			while (apexSlope < hullSlope)
@@ -1732,7 +1732,7 @@ namespace zaldaNia.Layout.Tree
 				// The loop stops before the last cell, so the last label point is never checked.
 				// The largest y/x ratio of the label points sets the wedge kept clear around the
 				// incoming edge.
-				for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = labelPoints.FirstCell; cell.nmQ() != null; cell = cell.nmQ())
+				for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = labelPoints.FirstCell; cell.Next != null; cell = cell.Next)
 				{
 					zaldaNia.Geometry.PointD point = cell.Info;
 					double slope = point.Y / point.X;
@@ -2071,7 +2071,7 @@ namespace zaldaNia.Layout.Tree
 					usedAngle += info.GetTotalAngle();
 					double sin = System.Math.Sin(angle);
 					double cos = System.Math.Cos(angle);
-					for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = info.Hull.FirstCell; cell != null; cell = cell.nmQ())
+					for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = info.Hull.FirstCell; cell != null; cell = cell.Next)
 					{
 						zaldaNia.Geometry.PointD point = cell.Info;
 						// Hull points are stored relative to the subtree's own frame. Shifting x

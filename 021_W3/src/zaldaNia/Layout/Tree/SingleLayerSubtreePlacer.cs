@@ -236,7 +236,7 @@ namespace zaldaNia.Layout.Tree
                     // and spans the whole axis. The root is moved to the other side of it, so the
                     // connector segments run between 0 and the root.
                     BorderLine verticalBorderLine = new BorderLine(double.MinValue, double.MaxValue, 0);
-                    bool topToBottom = orientation == TreeLayout.Transformation.TopToBottom;
+                    bool topToBottom = orientation == LayoutOrientation.TopToBottom;
 
                     // initialize vertical alignment
                     BorderLine lastHorizontalBorderLine = null;
@@ -302,7 +302,7 @@ namespace zaldaNia.Layout.Tree
                         // Children are visited in reverse when routing is flipped.
                         // hubForkCoordinates, the Median hub and the routing loop further down
                         // must all use this same order, because their indexes line up.
-                        Edge outEdge = flipRoutingDirection ? localRoot.LastOutEdge : localRoot.FirstOutEdge;
+                        Edge outEdge = flipRoutingDirection ? localRoot.lX39 : localRoot.aX3P;
                         while (outEdge != null)
                         {
                             TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(outEdge.Target);
@@ -546,7 +546,7 @@ namespace zaldaNia.Layout.Tree
                             currentChild = 0;
                             double maxPortOffsetFromCenter = 0;
                             {
-                                Edge outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().LastOutEdge : resultSubtreeShape.GetRoot().FirstOutEdge;
+                                Edge outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().lX39 : resultSubtreeShape.GetRoot().aX3P;
                                 while (outEdge != null)
                                 {
                                     // This is a horizontal coordinate: the centre of the root
@@ -627,7 +627,7 @@ namespace zaldaNia.Layout.Tree
                 }
                 else
                 {
-                    bool rightToLeft = orientation == TreeLayout.Transformation.RightToLeft;
+                    bool rightToLeft = orientation == LayoutOrientation.RightToLeft;
 
                     BorderLine horizontalBorderLine = new BorderLine(double.MinValue, double.MaxValue, 0);
 
@@ -690,7 +690,7 @@ namespace zaldaNia.Layout.Tree
 
                     // for each child
                     {
-                        Edge outEdge = flipRoutingDirection ? localRoot.LastOutEdge : localRoot.FirstOutEdge;
+                        Edge outEdge = flipRoutingDirection ? localRoot.lX39 : localRoot.aX3P;
                         while (outEdge != null)
                         {
                             TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(outEdge.Target);
@@ -902,7 +902,7 @@ namespace zaldaNia.Layout.Tree
                             currentChild = 0;
                             double maxPortOffsetFromCenter = 0;
                             {
-                                Edge outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().LastOutEdge : resultSubtreeShape.GetRoot().FirstOutEdge;
+                                Edge outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().lX39 : resultSubtreeShape.GetRoot().aX3P;
                                 while (outEdge != null)
                                 {
                                     // This is the vertical port coordinate, which is compared with
@@ -970,9 +970,9 @@ namespace zaldaNia.Layout.Tree
                 int choosenInEdgeCount = 0;
                 // For bottom-to-top and right-to-left, channel offsets are negated so the channels
                 // still stack away from the root.
-                bool runOrderedListForwards = orientation == TreeLayout.Transformation.BottomToTop ||
-                    orientation == TreeLayout.Transformation.RightToLeft;
-                for (Edge inEdge = (flipRoutingDirection ? localRoot.LastOutEdge : localRoot.FirstOutEdge); inEdge != null;)
+                bool runOrderedListForwards = orientation == LayoutOrientation.BottomToTop ||
+                    orientation == LayoutOrientation.RightToLeft;
+                for (Edge inEdge = (flipRoutingDirection ? localRoot.lX39 : localRoot.aX3P); inEdge != null;)
                 {
                     TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(inEdge.Target);
                     if (calculateEdgeGroupPositions)
@@ -1018,9 +1018,9 @@ namespace zaldaNia.Layout.Tree
 
             // Only a node that has a parent gets parent connector points. A leaf still reaches
             // this step, because the branch above is skipped when the out-degree is zero.
-            if (localRoot.FirstInEdge != null)
+            if (localRoot.YX3r != null)
             {
-                WriteParentEdgeLayout(localRoot, nodeLayout, resultSubtreeShape, localRoot.FirstInEdge, parentConnectorDirection);
+                WriteParentEdgeLayout(localRoot, nodeLayout, resultSubtreeShape, localRoot.YX3r, parentConnectorDirection);
             }
             return resultSubtreeShape;
         }
@@ -1058,7 +1058,7 @@ namespace zaldaNia.Layout.Tree
                     foreach (Node node in subtreeShape.GetRoot().Successors)
                     {
                         TreeLayout.SubtreeShape childSubtreeShape = GetSubtreeShape(node);
-                        double localPortX = node.FirstInEdge.SourcePortLocation.X;
+                        double localPortX = node.YX3r.SourcePortLocation.X;
                         double offsetX = childSubtreeShape.ConnectorX - localPortX;
                         if (Math.Abs(offsetX) < maxDeviation)
                         {
@@ -1084,7 +1084,7 @@ namespace zaldaNia.Layout.Tree
                         int middleIndex = (int)Math.Floor(localRootNode.OutDegree / 2.0);
                         Node target = children[middleIndex];
                         TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                        double localPortX = target.FirstInEdge.SourcePortLocation.X;
+                        double localPortX = target.YX3r.SourcePortLocation.X;
                         subtreeShape.Move(childlayout.ConnectorX - localPortX, 0);
                         return;
                     }
@@ -1095,9 +1095,9 @@ namespace zaldaNia.Layout.Tree
                         Node target2 = children[middleIndex + 1];
                         TreeLayout.SubtreeShape childlayout1 = GetSubtreeShape(target1);
                         TreeLayout.SubtreeShape childlayout2 = GetSubtreeShape(target2);
-                        double localPortX1 = target1.FirstInEdge.SourcePortLocation.X;
+                        double localPortX1 = target1.YX3r.SourcePortLocation.X;
                         double offsetX1 = childlayout1.ConnectorX - localPortX1;
-                        double localPortX2 = target2.FirstInEdge.SourcePortLocation.X;
+                        double localPortX2 = target2.YX3r.SourcePortLocation.X;
                         double offsetX2 = childlayout2.ConnectorX - localPortX2;
                         // With an even count, the shift is the smaller of the two middle
                         // differences. Ties go to the second child.
@@ -1110,17 +1110,17 @@ namespace zaldaNia.Layout.Tree
                 {
                     // Left and Right line up with the first or last out edge, and both use the
                     // child's incoming edge port as the reference.
-                    Node target = subtreeShape.GetRoot().FirstOutEdge.Target;
+                    Node target = subtreeShape.GetRoot().aX3P.Target;
                     TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                    double localPortX = target.FirstInEdge.SourcePortLocation.X;
+                    double localPortX = target.YX3r.SourcePortLocation.X;
                     subtreeShape.Move(childlayout.ConnectorX - localPortX, 0);
                     return;
                 }
                 else if (effectiveRootAlignment == SingleLayerSubtreePlacerRootAlignment.Right)
                 {
-                    Node target = subtreeShape.GetRoot().LastOutEdge.Target;
+                    Node target = subtreeShape.GetRoot().lX39.Target;
                     TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                    double localPortX = target.FirstInEdge.SourcePortLocation.X;
+                    double localPortX = target.YX3r.SourcePortLocation.X;
                     subtreeShape.Move(childlayout.ConnectorX - localPortX, 0);
                     return;
                 }
@@ -1134,7 +1134,7 @@ namespace zaldaNia.Layout.Tree
                     foreach (Node node in subtreeShape.GetRoot().Successors)
                     {
                         TreeLayout.SubtreeShape childSubtreeShape = GetSubtreeShape(node);
-                        double localPortY = node.FirstInEdge.SourcePortLocation.Y;
+                        double localPortY = node.YX3r.SourcePortLocation.Y;
                         double offsetY = childSubtreeShape.ConnectorY - localPortY;
                         if (Math.Abs(offsetY) < maxDeviation)
                         {
@@ -1157,7 +1157,7 @@ namespace zaldaNia.Layout.Tree
                         int middleIndex = (int)Math.Floor(localRootNode.OutDegree / 2.0);
                         Node target = children[middleIndex];
                         TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                        double localPortY = target.FirstInEdge.SourcePortLocation.Y;
+                        double localPortY = target.YX3r.SourcePortLocation.Y;
                         subtreeShape.Move(0, childlayout.ConnectorY - localPortY);
                         return;
                     }
@@ -1168,9 +1168,9 @@ namespace zaldaNia.Layout.Tree
                         Node target2 = children[middleIndex + 1];
                         TreeLayout.SubtreeShape childlayout1 = GetSubtreeShape(target1);
                         TreeLayout.SubtreeShape childlayout2 = GetSubtreeShape(target2);
-                        double localPortY1 = target1.FirstInEdge.SourcePortLocation.Y;
+                        double localPortY1 = target1.YX3r.SourcePortLocation.Y;
                         double offsetY1 = childlayout1.ConnectorY - localPortY1;
-                        double localPortY2 = target2.FirstInEdge.SourcePortLocation.Y;
+                        double localPortY2 = target2.YX3r.SourcePortLocation.Y;
                         double offsetY2 = childlayout2.ConnectorY - localPortY2;
                         double verticalOffset = Math.Abs(offsetY1) < Math.Abs(offsetY2) ? offsetY1 : offsetY2;
                         subtreeShape.Move(0, verticalOffset);
@@ -1179,17 +1179,17 @@ namespace zaldaNia.Layout.Tree
                 }
                 else if (effectiveRootAlignment == SingleLayerSubtreePlacerRootAlignment.Left)
                 {
-                    Node target = subtreeShape.GetRoot().FirstOutEdge.Target;
+                    Node target = subtreeShape.GetRoot().aX3P.Target;
                     TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                    double localPortY = target.FirstInEdge.SourcePortLocation.Y;
+                    double localPortY = target.YX3r.SourcePortLocation.Y;
                     subtreeShape.Move(0, childlayout.ConnectorY - localPortY);
                     return;
                 }
                 else if (effectiveRootAlignment == SingleLayerSubtreePlacerRootAlignment.Right)
                 {
-                    Node target = subtreeShape.GetRoot().LastOutEdge.Target;
+                    Node target = subtreeShape.GetRoot().lX39.Target;
                     TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                    double localPortY = target.FirstInEdge.SourcePortLocation.Y;
+                    double localPortY = target.YX3r.SourcePortLocation.Y;
                     subtreeShape.Move(0, childlayout.ConnectorY - localPortY);
                     return;
                 }
@@ -1246,8 +1246,8 @@ namespace zaldaNia.Layout.Tree
 
         private bool IsVertical()
         {
-            return orientation == TreeLayout.Transformation.TopToBottom ||
-                    orientation == TreeLayout.Transformation.BottomToTop;
+            return orientation == LayoutOrientation.TopToBottom ||
+                    orientation == LayoutOrientation.BottomToTop;
         }
 
         /// <summary>
@@ -1261,12 +1261,12 @@ namespace zaldaNia.Layout.Tree
             {
                 return -center;
             }
-            TreeLayout.Transformation transformation = orientation;
-            if (transformation == TreeLayout.Transformation.TopToBottom)
+            LayoutOrientation transformation = orientation;
+            if (transformation == LayoutOrientation.TopToBottom)
             {
                 return -max;
             }
-            else if (transformation == TreeLayout.Transformation.BottomToTop)
+            else if (transformation == LayoutOrientation.BottomToTop)
             {
                 return -min;
             }
@@ -1281,9 +1281,9 @@ namespace zaldaNia.Layout.Tree
             }
             switch (orientation)
             {
-                case TreeLayout.Transformation.RightToLeft:
+                case LayoutOrientation.RightToLeft:
                     return -min;
-                case TreeLayout.Transformation.LeftToRight:
+                case LayoutOrientation.LeftToRight:
                     return -max;
                 default:
                     return -center;
@@ -1313,7 +1313,7 @@ namespace zaldaNia.Layout.Tree
             double horizontalDistanceFourth = horizontalDistance * 0.25;
             switch (orientation)
             {
-                case TreeLayout.Transformation.RightToLeft:
+                case LayoutOrientation.RightToLeft:
                            switch (parentConnectorDirection)
                         {
                             case ParentConnectorDirection.Up:
@@ -1407,7 +1407,7 @@ namespace zaldaNia.Layout.Tree
                                 break;
                         }
                     break;
-                case TreeLayout.Transformation.LeftToRight:
+                case LayoutOrientation.LeftToRight:
                     switch (parentConnectorDirection)
                         {
                             case ParentConnectorDirection.Up:
@@ -1493,7 +1493,7 @@ namespace zaldaNia.Layout.Tree
                                 break;
                         }
                     break;
-                case TreeLayout.Transformation.TopToBottom:
+                case LayoutOrientation.TopToBottom:
                     switch (parentConnectorDirection)
                     {
                         case ParentConnectorDirection.Up:
@@ -1582,7 +1582,7 @@ namespace zaldaNia.Layout.Tree
                             break;
                     }
                     break;
-                case TreeLayout.Transformation.BottomToTop:
+                case LayoutOrientation.BottomToTop:
                     switch (parentConnectorDirection)
                         {
                             case ParentConnectorDirection.Down:
@@ -1720,7 +1720,7 @@ namespace zaldaNia.Layout.Tree
             if (edgeRoutingStyle == SingleLayerSubtreePlacerRoutingStyle.Orthogonal || edgeRoutingStyle == SingleLayerSubtreePlacerRoutingStyle.Polyline)
             {
                 PointD local = edge.SourcePortLocation;
-                if (orientation == TreeLayout.Transformation.BottomToTop)
+                if (orientation == LayoutOrientation.BottomToTop)
                 {
                     // These two bends sit on the root fork line above the port and on the child
                     // fork line above the connector. With polyline routing, the sloped segment
@@ -1728,12 +1728,12 @@ namespace zaldaNia.Layout.Tree
                     edge.AddBend(local.X, rootForkCoordinate, null, RelativePosition.After);
                     edge.AddBend(childShape.ConnectorX, childForkCoordinate, null, RelativePosition.After);
                 }
-                else if (orientation == TreeLayout.Transformation.TopToBottom)
+                else if (orientation == LayoutOrientation.TopToBottom)
                 {
                     edge.AddBend(local.X, rootForkCoordinate, null, RelativePosition.After);
                     edge.AddBend(childShape.ConnectorX, childForkCoordinate, null, RelativePosition.After);
                 }
-                else if (orientation == TreeLayout.Transformation.RightToLeft)
+                else if (orientation == LayoutOrientation.RightToLeft)
                 {
                     edge.AddBend(rootForkCoordinate, local.Y, null, RelativePosition.After);
                     edge.AddBend(childForkCoordinate, childShape.ConnectorY, null, RelativePosition.After);
@@ -1747,17 +1747,17 @@ namespace zaldaNia.Layout.Tree
             else if (edgeRoutingStyle == SingleLayerSubtreePlacerRoutingStyle.OrthogonalAtRoot)
             {
                 PointD local = edge.SourcePortLocation;
-                if (orientation == TreeLayout.Transformation.BottomToTop)
+                if (orientation == LayoutOrientation.BottomToTop)
                 {
                     // OrthogonalAtRoot uses a single bend at the port level, straight above or
                     // beside the child connector.
                     edge.AddBend(childShape.ConnectorX, local.Y, null, RelativePosition.After);
                 }
-                else if (orientation == TreeLayout.Transformation.TopToBottom)
+                else if (orientation == LayoutOrientation.TopToBottom)
                 {
                     edge.AddBend(childShape.ConnectorX, local.Y, null, RelativePosition.After);
                 }
-                else if (orientation == TreeLayout.Transformation.RightToLeft)
+                else if (orientation == LayoutOrientation.RightToLeft)
                 {
                     edge.AddBend(local.X, childShape.ConnectorY, null, RelativePosition.After);
                 }
@@ -1787,22 +1787,22 @@ namespace zaldaNia.Layout.Tree
                 // throws, and leaves the previous orientation in place.
                 if (value == SubtreeTransform.None || value == SubtreeTransform.FlipX)
                 {
-                    orientation = TreeLayout.Transformation.TopToBottom;
+                    orientation = LayoutOrientation.TopToBottom;
                     flipRoutingDirection = value == SubtreeTransform.FlipX;
                 }
                 else if (value == SubtreeTransform.FlipY || value == SubtreeTransform.Rotate180)
                 {
-                    orientation = TreeLayout.Transformation.BottomToTop;
+                    orientation = LayoutOrientation.BottomToTop;
                     flipRoutingDirection = value == SubtreeTransform.Rotate180;
                 }
                 else if (value == SubtreeTransform.RotateRight || value == SubtreeTransform.RotateRightFlipY)
                 {
-                    orientation = TreeLayout.Transformation.RightToLeft;
+                    orientation = LayoutOrientation.RightToLeft;
                     flipRoutingDirection = value == SubtreeTransform.RotateRightFlipY;
                 }
                 else if (value == SubtreeTransform.RotateLeftFlipY || value == SubtreeTransform.RotateLeft)
                 {
-                    orientation = TreeLayout.Transformation.LeftToRight;
+                    orientation = LayoutOrientation.LeftToRight;
                     flipRoutingDirection = value == SubtreeTransform.RotateLeft;
                 }
                 else
@@ -1855,7 +1855,7 @@ namespace zaldaNia.Layout.Tree
         /// </summary>
         public void DetermineChildConnectors([NotNull] Node localRoot, [NotNull] IMapper<Node, ParentConnectorDirection> connectorMap)
         {
-            for (Edge e = localRoot.FirstOutEdge; e != null; e = e.Succ)
+            for (Edge e = localRoot.aX3P; e != null; e = e.Succ)
             {
                 Node child = e.Target;
                 // The cast maps the orientation to a connector direction by its numeric value.
@@ -2036,17 +2036,17 @@ namespace zaldaNia.Layout.Tree
         }
 
         private SubtreeTransform placementTransformation;
-        private TreeLayout.Transformation orientation;
+        private LayoutOrientation orientation;
         private bool flipRoutingDirection;
 
-        internal TreeLayout.Transformation GetTransformation()
+        internal LayoutOrientation GetTransformation()
         {
             return orientation;
         }
 
-        internal void SetTransformation(TreeLayout.Transformation value)
+        internal void SetTransformation(LayoutOrientation value)
         {
-            if (Enum.IsDefined(typeof(TreeLayout.Transformation), value))
+            if (Enum.IsDefined(typeof(LayoutOrientation), value))
             {
                 orientation = value;
                 return;

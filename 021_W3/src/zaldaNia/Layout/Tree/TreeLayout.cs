@@ -961,16 +961,16 @@ namespace zaldaNia.Layout.Tree
 			var node2 = n2;
 			while (orderer[node] < orderer[node2])
 			{
-			    node2 = node2.FirstInEdge.Source;
+			    node2 = node2.YX3r.Source;
 			}
 			while (orderer[node] > orderer[node2])
 			{
-			    node = node.FirstInEdge.Source;
+			    node = node.YX3r.Source;
 			}
 			while (node != node2)
 			{
-			    node = node.FirstInEdge.Source;
-				node2 = node2.FirstInEdge.Source;
+			    node = node.YX3r.Source;
+				node2 = node2.YX3r.Source;
 			}
 			return node;
 		}
@@ -1049,7 +1049,7 @@ namespace zaldaNia.Layout.Tree
 				var cur = allNodes[i];
 				if (cur != root)
 				{
-					var par = cur.FirstInEdge.Source;
+					var par = cur.YX3r.Source;
 					var s = GetSubtreeShape(par);
 					dx = s.DX;
 					dy = s.DY;
@@ -1192,7 +1192,7 @@ namespace zaldaNia.Layout.Tree
 					// their ancestors.
 					breadthFirstSearchIter.AddFirst(layouter);
 				}
-				for (Edge outEdge = node.FirstOutEdge; outEdge != null; outEdge = outEdge.NextOutEdge)
+				for (Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
 				{
 					// push target
 					nodesToVisit.Add(outEdge.Target);
@@ -1277,7 +1277,7 @@ namespace zaldaNia.Layout.Tree
 		/// <param name="par">the node whose children are handled</param>
 		private void StoreChildOrigins([NotNull] Node par)
 		{
-			for (Edge outEdge = par.FirstOutEdge; outEdge != null; outEdge = outEdge.NextOutEdge)
+			for (Edge outEdge = par.aX3P; outEdge != null; outEdge = outEdge.Next)
 			{
 				Node child = outEdge.Target;
 				SubtreeShape childContext = GetSubtreeShape(child);
@@ -1295,7 +1295,7 @@ namespace zaldaNia.Layout.Tree
 		/// <param name="par">the root of a subtree</param>
 		private void ComputeChildOffsets([NotNull] Node par)
 		{
-			for (Edge outEdge = par.FirstOutEdge; outEdge != null; outEdge = outEdge.NextOutEdge)
+			for (Edge outEdge = par.aX3P; outEdge != null; outEdge = outEdge.Next)
 			{
 				Node child = outEdge.Target;
 				SubtreeShape childContext = GetSubtreeShape(child);
@@ -1327,7 +1327,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			SubtreeShape rootShape = GetSubtreeShape(localRoot);
 			rootShape.Move(dx, dy);
-			for (Edge ie = localRoot.FirstOutEdge; ie != null; ie = ie.NextOutEdge)
+			for (Edge ie = localRoot.aX3P; ie != null; ie = ie.Next)
 			{
 				foreach (Bend pos in ie.Bends)
 				{
@@ -2098,7 +2098,7 @@ namespace zaldaNia.Layout.Tree
 				// the size. A port offset of (5,0) on a 40x20 node gives (25,10).
 				if (rootNode.InDegree > 0)
 				{
-					PointD portOffset = rootNode.FirstInEdge.TargetPortOffset;
+					PointD portOffset = rootNode.YX3r.TargetPortOffset;
 					m_connectorX = portOffset.X + width * 0.5;
 					m_connectorY = portOffset.Y + height * 0.5;
 				}

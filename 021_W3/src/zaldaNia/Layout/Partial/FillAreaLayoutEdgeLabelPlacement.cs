@@ -1,13 +1,15 @@
 // Missing from the first commit; written from its callers and subclasses.
-namespace W3
+namespace zaldaNia.Layout.Partial
 {
   using zaldaNia.Annotations;
   using zaldaNia.Geometry;
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using W3;
 
-  internal partial class RgLJ
+  public enum FillAreaLayoutEdgeLabelPlacement
   {
+    Consider, Generic
   }
 }
