@@ -10,7 +10,7 @@ namespace InteractiveOrganicCore
 
   public partial class SimulationState
   {
-    public partial class NodeState
+    internal partial class NodeState
     {
     }
   }

@@ -126,7 +126,7 @@ namespace OBNOTO
 		{
 			YList<PointD> points = new YList<PointD>();
 			points.Add(PointOnCircle(centerX, centerY, radius, 0, 0));
-			Node[] nodes = graph.HXLR();
+			Node[] nodes = graph.Collect_All_Nodes();
 			// For 3 nodes the denominators run 1, 2, 4, giving 1 + 1 + 2 + 4 = 8 points.
 			for (int denominator = 1; denominator < 2 * nodes.Length; denominator <<= 1)
 			{
@@ -235,13 +235,13 @@ namespace OBNOTO
 			// Marks nodes already placed so each node takes at most one sample point.
 			IMapper<Node, bool> assigned = graph.CreateNodeDataMap<bool>();
 			sortContext.Positions = graph.CreateNodeDataMap<PointD?>();
-			Node[] nodes = graph.HXLR();
+			Node[] nodes = graph.Collect_All_Nodes();
 			int assignedCount = 0;
 			SetOrderedNodes(new YList<Node>());
 			LayoutAbortController abortController = graph.Context.LayoutAbortController;
 			foreach (PointD samplePoint in samplePoints)
 			{
-				abortController.bXNF();
+				abortController.Check();
 				if (assignedCount > nodes.Length)
 				{
 					break;
@@ -267,7 +267,7 @@ namespace OBNOTO
 					PointD? position = sortContext.Positions[graphNode];
 					if (position.HasValue)
 					{
-						graphNode.Layout.VX1L(position.Value.X, position.Value.Y);
+						graphNode.Layout.SetCenter(position.Value.X, position.Value.Y);
 					}
 				}
 				// Reference point is the leftmost point of the sampling circle on the center line.
@@ -287,7 +287,7 @@ namespace OBNOTO
 					// offset only widened the sampling circle.
 					double x = Math.Cos(angle) * vgDq;
 					double y = Math.Sin(angle) * vgDq;
-					sortedNode.Layout.VX1L(x, y);
+					sortedNode.Layout.SetCenter(x, y);
 					angle += angleStep;
 				}
 			}

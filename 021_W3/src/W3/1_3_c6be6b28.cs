@@ -422,31 +422,31 @@ namespace W3 {
         [zaldaNia.Annotations.NotNull]
         private zaldaNia.Layout.OrientationStage OrientationStage {
             get {
-                return Stages.VwA<zaldaNia.Layout.OrientationStage>();
+                return Stages.Get<zaldaNia.Layout.OrientationStage>();
             }
         }
         [zaldaNia.Annotations.NotNull]
         public zaldaNia.Layout.ComponentLayout ComponentLayout {
             get {
-                return Stages.VwA<zaldaNia.Layout.ComponentLayout>();
+                return Stages.Get<zaldaNia.Layout.ComponentLayout>();
             }
         }
         [zaldaNia.Annotations.NotNull]
         public zaldaNia.Layout.Labeling.GenericLabeling Labeling {
             get {
-                return Stages.VwA<zaldaNia.Layout.Labeling.GenericLabeling>();
+                return Stages.Get<zaldaNia.Layout.Labeling.GenericLabeling>();
             }
         }
         [zaldaNia.Annotations.NotNull]
         public zaldaNia.Layout.Router.SelfLoopRouter SelfLoopRouter {
             get {
-                return Stages.VwA<zaldaNia.Layout.Router.SelfLoopRouter>();
+                return Stages.Get<zaldaNia.Layout.Router.SelfLoopRouter>();
             }
         }
         [zaldaNia.Annotations.NotNull]
         public zaldaNia.Layout.Router.ParallelEdgeRouter ParallelEdgeRouter {
             get {
-                return Stages.VwA<zaldaNia.Layout.Router.ParallelEdgeRouter>();
+                return Stages.Get<zaldaNia.Layout.Router.ParallelEdgeRouter>();
             }
         }
         public zaldaNia.Layout.LayoutOrientation Orientation {
@@ -496,7 +496,7 @@ namespace W3 {
         /// </summary>
         private void ConfigureStages() {
             Stages.zwm();
-            Stages.VwA<zaldaNia.Layout.ComponentLayout>().Enabled = false;
+            Stages.Get<zaldaNia.Layout.ComponentLayout>().Enabled = false;
         }
         protected void AddDefaultModule() {
             AddModule(new tgjs());

@@ -41,7 +41,7 @@ namespace W3 {
             // the cells may use every row, from 0 to the row count minus 1.
             if (descriptor == null || descriptor.IsDynamic || Y7L.P7O<LayoutGrid.Cell>(descriptor.Cells))
             {
-                return new RowRange(0, grid.x7zk().Count - 1);
+                return new RowRange(0, grid.GetRows().Count - 1);
             }
             // The sentinels are replaced by the first cell. The result is the lowest and highest
             // row index among the node's cells, for example rows {3,1,2} give 1..3.

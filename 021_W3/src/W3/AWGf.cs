@@ -440,7 +440,7 @@ namespace W3
 			{
 				if (vWar.kW9d(entrance, cell).Equals(entrance.EnterDirection))
 				{
-					Interval intersection = Interval.CalculateIntersection(enterInterval.Range, interval.Range);
+					zaldaNia.Layout.Router.Interval intersection = zaldaNia.Layout.Router.Interval.CalculateIntersection(enterInterval.Range, interval.Range);
 					if (intersection != null)
 					{
 						interval = new OrthogonalInterval(intersection, interval.Location, interval.Vertical);
@@ -468,9 +468,9 @@ namespace W3
 			}
 			double location = interval.Location;
 			bool vertical = interval.Vertical;
-			Interval range = entrance.EnterInterval.Range;
-			Interval extendedRange = new Interval(range.Minimum - 1E-06D, range.Maximum + 1E-06D);
-			Interval intervalRange = interval.Range;
+			zaldaNia.Layout.Router.Interval range = entrance.EnterInterval.Range;
+			zaldaNia.Layout.Router.Interval extendedRange = new zaldaNia.Layout.Router.Interval(range.Minimum - 1E-06D, range.Maximum + 1E-06D);
+			zaldaNia.Layout.Router.Interval intervalRange = interval.Range;
 			// An interval that lies apart from or inside the entrance range cannot be split
 			// usefully, so it is used whole.
 			if (extendedRange.DistanceTo(intervalRange) > (double) 0 || intervalRange.CoveredBy(range, 1E-06D))
@@ -480,15 +480,15 @@ namespace W3
 			}
 			if (intervalRange.Minimum < extendedRange.Minimum)
 			{
-				OrthogonalInterval lowerInterval = new OrthogonalInterval(new Interval(intervalRange.Minimum, extendedRange.Minimum), location, vertical);
+				OrthogonalInterval lowerInterval = new OrthogonalInterval(new zaldaNia.Layout.Router.Interval(intervalRange.Minimum, extendedRange.Minimum), location, vertical);
 				this.candidateIntervals[0] = lowerInterval;
 			}
 			if (intervalRange.Maximum > extendedRange.Maximum)
 			{
-				OrthogonalInterval upperInterval = new OrthogonalInterval(new Interval(extendedRange.Maximum, intervalRange.Maximum), location, vertical);
+				OrthogonalInterval upperInterval = new OrthogonalInterval(new zaldaNia.Layout.Router.Interval(extendedRange.Maximum, intervalRange.Maximum), location, vertical);
 				this.candidateIntervals[1] = upperInterval;
 			}
-			Interval intersection = Interval.CalculateIntersection(range, intervalRange);
+			zaldaNia.Layout.Router.Interval intersection = zaldaNia.Layout.Router.Interval.CalculateIntersection(range, intervalRange);
 			if (intersection != null)
 			{
 				OrthogonalInterval middleInterval = new OrthogonalInterval(intersection, location, vertical);
@@ -1264,7 +1264,7 @@ namespace W3
 			RoutingType routingType = this.GetRoutingType(entrance.PreviousEdgeCellInfo);
 			if (routingType == RoutingType.Bending || routingType == RoutingType.StraightBending)
 			{
-				Interval range;
+				zaldaNia.Layout.Router.Interval range;
 				if (routingType == RoutingType.Bending)
 				{
 					range = previousEntrance.EnterInterval.Range;
@@ -1274,16 +1274,16 @@ namespace W3
 					PartitionCell cell = previousEntrance.Cell;
 					if (entrance.EnterInterval.Vertical)
 					{
-						range = new Interval(cell.MinX, cell.MaxX);
+						range = new zaldaNia.Layout.Router.Interval(cell.MinX, cell.MaxX);
 					}
 					else
 					{
-						range = new Interval(cell.MinY, cell.MaxY);
+						range = new zaldaNia.Layout.Router.Interval(cell.MinY, cell.MaxY);
 					}
 				}
 				if (range.Size > 0.5)
 				{
-					range = new Interval(range.Minimum + 1E-06D, range.Maximum - 1E-06D);
+					range = new zaldaNia.Layout.Router.Interval(range.Minimum + 1E-06D, range.Maximum - 1E-06D);
 				}
 				double value;
 				if (entrance.EnterDirection == Direction.Down)
@@ -1329,20 +1329,20 @@ namespace W3
 			if (type == RoutingType.Bending || type == RoutingType.StraightBending)
 			{
 				PartitionCell cell = previousEntrance.Cell;
-				Interval yRange;
-				Interval xRange;
-				Interval enteredXRange = null;
-				Interval enteredYRange = null;
+				zaldaNia.Layout.Router.Interval yRange;
+				zaldaNia.Layout.Router.Interval xRange;
+				zaldaNia.Layout.Router.Interval enteredXRange = null;
+				zaldaNia.Layout.Router.Interval enteredYRange = null;
 				if (type == RoutingType.Bending)
 				{
 					if (previousEntrance.EnterInterval.Vertical)
 					{
 						yRange = previousEntrance.EnterInterval.Range;
-						xRange = new Interval(cell.MinX, cell.MaxX);
+						xRange = new zaldaNia.Layout.Router.Interval(cell.MinX, cell.MaxX);
 					}
 					else
 					{
-						yRange = new Interval(cell.MinY, cell.MaxY);
+						yRange = new zaldaNia.Layout.Router.Interval(cell.MinY, cell.MaxY);
 						xRange = previousEntrance.EnterInterval.Range;
 					}
 				}
@@ -1350,16 +1350,16 @@ namespace W3
 				{
 					yRange = previousEntrance.EnterInterval.Range;
 					enteredYRange = entrance.EnterInterval.Range;
-					xRange = new Interval(cell.MinX, cell.MaxX);
+					xRange = new zaldaNia.Layout.Router.Interval(cell.MinX, cell.MaxX);
 				}
 				else
 				{
 					xRange = previousEntrance.EnterInterval.Range;
 					enteredXRange = entrance.EnterInterval.Range;
-					yRange = new Interval(cell.MinY, cell.MaxY);
+					yRange = new zaldaNia.Layout.Router.Interval(cell.MinY, cell.MaxY);
 				}
-				Interval sourceYRange = new Interval(this.sourceLayout.Y - this.sourceInsets.Value.Top - distance, this.sourceLayout.Y + this.sourceLayout.Height + this.sourceInsets.Value.Bottom + distance);
-				Interval sourceXRange = new Interval(this.sourceLayout.X - this.sourceInsets.Value.Left - distance, this.sourceLayout.X + this.sourceLayout.Width + this.sourceInsets.Value.Right + distance);
+				zaldaNia.Layout.Router.Interval sourceYRange = new zaldaNia.Layout.Router.Interval(this.sourceLayout.Y - this.sourceInsets.Value.Top - distance, this.sourceLayout.Y + this.sourceLayout.Height + this.sourceInsets.Value.Bottom + distance);
+				zaldaNia.Layout.Router.Interval sourceXRange = new zaldaNia.Layout.Router.Interval(this.sourceLayout.X - this.sourceInsets.Value.Left - distance, this.sourceLayout.X + this.sourceLayout.Width + this.sourceInsets.Value.Right + distance);
 				bool withinX = (xRange.CoveredBy(sourceXRange, 1E-06D) || (enteredXRange != null && enteredXRange.CoveredBy(sourceXRange, 1E-06D)));
 				bool withinY = (yRange.CoveredBy(sourceYRange, 1E-06D) || (enteredYRange != null && enteredYRange.CoveredBy(sourceYRange, 1E-06D)));
 				if (withinX && withinY)
@@ -1428,12 +1428,12 @@ namespace W3
 			if (Direction.Down.Equals(direction) || Direction.Up.Equals(direction))
 			{
 				double y = Math.Min(previousCell.MaxY, cell.MaxY);
-				return new OrthogonalInterval(new Interval(location.X, location.X), y, false);
+				return new OrthogonalInterval(new zaldaNia.Layout.Router.Interval(location.X, location.X), y, false);
 			}
 			if (Direction.Left.Equals(direction) || Direction.Right.Equals(direction))
 			{
 				double x = Math.Min(previousCell.MaxX, cell.MaxX);
-				return new OrthogonalInterval(new Interval(location.Y, location.Y), x, true);
+				return new OrthogonalInterval(new zaldaNia.Layout.Router.Interval(location.Y, location.Y), x, true);
 			}
 			throw new InvalidOperationException("Invalid enter direction");
 		}

@@ -76,7 +76,7 @@ namespace W3
                     tokenSupport.GXNM(color);
                 }
 
-                YList<Node> nodes = LinkedItemEnumerableExtensions.Ymm<Node>(graph.Nodes);
+                YList<Node> nodes = LinkedItemEnumerableExtensions.ToYList<Node>(graph.Nodes);
                 // sort descending according to their degree
                 nodes.Sort(delegate(Node o1, Node o2)
                 {

@@ -557,7 +557,7 @@ namespace W3
 			if (hasFixedGroups && QgNj == null)
 			{
 				hiddenInnerEdges = new List<Edge>(32);
-				ICursor<Edge> cursor = layoutGraph.zXLx();
+				ICursor<Edge> cursor = layoutGraph.Create_Edge_Cursor();
 				while (cursor.Ok)
 				{
 					Edge edge = cursor.Current;
@@ -2958,8 +2958,8 @@ namespace W3
 			for (int i = nodeInfos.Length - 1; i >= 0; i--)
 			{
 				LydL curInfo = nodeInfos[i];
-				curInfo.mydY.Layout.yX1m(curInfo.RydP, curInfo.VydO);
-				curInfo.mydY.Layout.VX1L(curInfo.AydM, curInfo.bydx);
+				curInfo.mydY.Layout.SetSize(curInfo.RydP, curInfo.VydO);
+				curInfo.mydY.Layout.SetCenter(curInfo.AydM, curInfo.bydx);
 				if (zMap != null)
 				{
 					zMap[curInfo.mydY] = curInfo.Oyd8;

@@ -436,8 +436,8 @@ namespace W3
 		{
 			// Constraint i is the boundary before row or column i, and i+1 the boundary after it.
 			// Example: boundaries at 0 and 120 give Position 0 and Height 120.
-			var rows = grid.x7zk();
-			var columns = grid.a7zh();
+			var rows = grid.GetRows();
+			var columns = grid.GetColumns();
 			if (rowConstraints != null)
 			{
 				foreach (var row in rows)
@@ -540,7 +540,7 @@ namespace W3
 				else
 				{
 					int i = 1;
-					foreach (Grid.LayoutGrid.Column column in grid.a7zh())
+					foreach (Grid.LayoutGrid.Column column in grid.GetColumns())
 					{
 						W3e<TXuR> lowerConstraintPartner = AsList(columnConstraints[i - 1]);
 						W3e<TXuR> upperConstraintPartner = AsList(columnConstraints[i]);
@@ -562,7 +562,7 @@ namespace W3
 					return;
 				}
 				int i = 1;
-				foreach (Grid.LayoutGrid.Row row in grid.x7zk())
+				foreach (Grid.LayoutGrid.Row row in grid.GetRows())
 				{
 					W3e<TXuR> lowerConstraintPartner = AsList(rowConstraints[i - 1]);
 					W3e<TXuR> upperConstraintPartner = AsList(rowConstraints[i]);
@@ -1175,11 +1175,11 @@ namespace W3
 					if (owner.groupLayoutHelper.HasChildren(gXuW))
 					{
 						// Group nodes also take the solved size.
-						lXlZ().Layout.yX1m(a.Width, a.Height);
+						lXlZ().Layout.SetSize(a.Width, a.Height);
 					}
 				}
 
-				lXlZ().Layout.VX1L(nodeOffsetX, nodeOffsetY);
+				lXlZ().Layout.SetCenter(nodeOffsetX, nodeOffsetY);
 
 				bounds = a;
 				center = new Geometry.PointD(newCenterX, newCenterY);

@@ -279,8 +279,8 @@ namespace W3 {
 				var dnl = dummy.Layout;
 				// The dummy is made 1 by 1, so it takes almost no room and gives the point where
 				// the comb branches.
-				dnl.yX1m(1, 1);
-				dnl.qX1N(0, 0);
+				dnl.SetSize(1, 1);
+				dnl.SetLocation(0, 0);
 				portAssigner[dummy] = centerPortAssigner;
 				// pretend the dummy exists and move all non-assistant children to this dummy node
 				IMapper<Node, bool> assistants = graph.Context.GetItemData(AssistantSubtreePlacer.AssistantNodeDataKey);

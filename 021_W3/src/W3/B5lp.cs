@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum B5lp
+  internal enum B5lp
   {
     X5lC
   }

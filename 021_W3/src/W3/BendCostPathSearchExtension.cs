@@ -23,10 +23,10 @@ namespace W3
 		private double singleSideSelfLoopCost;
 		private bool bothEndsRestricted;
 		private bool checkLastSegment;
-		private Interval extendedHorizontalRange;
-		private Interval extendedVerticalRange;
-		private Interval targetHorizontalRange;
-		private Interval targetVerticalRange;
+		private zaldaNia.Layout.Router.Interval extendedHorizontalRange;
+		private zaldaNia.Layout.Router.Interval extendedVerticalRange;
+		private zaldaNia.Layout.Router.Interval targetHorizontalRange;
+		private zaldaNia.Layout.Router.Interval targetVerticalRange;
 		private bool[] freeEntryDirections;
 		private List<object>[] fixedCandidates;
 		private double lastSegmentCost;
@@ -118,13 +118,13 @@ namespace W3
 			if (checkLastSegment)
 			{
 				RectD bounds = target.Bounds;
-				targetHorizontalRange = new Interval(bounds.X, bounds.X + bounds.Width);
-				targetVerticalRange = new Interval(bounds.Y, bounds.Y + bounds.Height);
+				targetHorizontalRange = new zaldaNia.Layout.Router.Interval(bounds.X, bounds.X + bounds.Width);
+				targetVerticalRange = new zaldaNia.Layout.Router.Interval(bounds.Y, bounds.Y + bounds.Height);
 				// The extended ranges grow the target bounds on each side by the minimum last
 				// segment length plus the insets. Example: x = 100, width = 50, length 10, left
 				// and right insets 5 gives [85, 165].
-				extendedHorizontalRange = new Interval(bounds.X - minimumLastSegmentLength - insets.Left, bounds.X + bounds.Width + minimumLastSegmentLength + insets.Right);
-				extendedVerticalRange = new Interval(bounds.Y - minimumLastSegmentLength - insets.Top, bounds.Y + bounds.Height + minimumLastSegmentLength + insets.Bottom);
+				extendedHorizontalRange = new zaldaNia.Layout.Router.Interval(bounds.X - minimumLastSegmentLength - insets.Left, bounds.X + bounds.Width + minimumLastSegmentLength + insets.Right);
+				extendedVerticalRange = new zaldaNia.Layout.Router.Interval(bounds.Y - minimumLastSegmentLength - insets.Top, bounds.Y + bounds.Height + minimumLastSegmentLength + insets.Bottom);
 				lastSegmentCost = edgeRouterCosts.MinimumFirstLastSegmentLengthCost;
 				// Capped at two bends so that taking a detour that turns onto a permitted side is
 				// never cheaper than paying the penalty.
@@ -278,8 +278,8 @@ namespace W3
 			bool inTargetCell = Context.IsTargetCell(entrance.Cell);
 			if (ShouldCheckLastSegment(entrance, inTargetCell))
 			{
-				Interval targetRange = (KPz.YOg(entrance.EnterDirection.Value) ? targetVerticalRange : targetHorizontalRange);
-				Interval overlap = Interval.CalculateIntersection(entrance.EnterInterval.Range, targetRange);
+				zaldaNia.Layout.Router.Interval targetRange = (KPz.YOg(entrance.EnterDirection.Value) ? targetVerticalRange : targetHorizontalRange);
+				zaldaNia.Layout.Router.Interval overlap = zaldaNia.Layout.Router.Interval.CalculateIntersection(entrance.EnterInterval.Range, targetRange);
 				bool canEnter = false;
 				if (overlap != null && overlap.Size > 0.0 && CanEnterTarget(entrance, overlap))
 				{
@@ -367,7 +367,7 @@ namespace W3
 		/// target on a side from which a turn onto a permitted side is still possible. The later
 		/// rule overrides the earlier one.
 		/// </summary>
-		private double CalculateLastSegmentCosts(CellEntrance entrance, Interval targetRange, Interval overlap)
+		private double CalculateLastSegmentCosts(CellEntrance entrance, zaldaNia.Layout.Router.Interval targetRange, zaldaNia.Layout.Router.Interval overlap)
 		{
 			Direction direction = entrance.EnterDirection.Value;
 			OrthogonalInterval enterInterval = entrance.EnterInterval;
@@ -399,7 +399,7 @@ namespace W3
 		private bool IsBeforeTarget(CellEntrance entrance)
 		{
 			Direction direction = entrance.EnterDirection.Value;
-			Interval range = (KPz.YOg(direction) ? targetHorizontalRange : targetVerticalRange);
+			zaldaNia.Layout.Router.Interval range = (KPz.YOg(direction) ? targetHorizontalRange : targetVerticalRange);
 			if (direction == Direction.Right || direction == Direction.Down)
 			{
 				return entrance.EnterInterval.Location <= range.Maximum;
@@ -409,7 +409,7 @@ namespace W3
 
 		private bool IsWithinExtendedRange(CellEntrance entrance)
 		{
-			Interval range = (KPz.YOg(entrance.EnterDirection.Value) ? extendedVerticalRange : extendedHorizontalRange);
+			zaldaNia.Layout.Router.Interval range = (KPz.YOg(entrance.EnterDirection.Value) ? extendedVerticalRange : extendedHorizontalRange);
 			return entrance.EnterInterval.Range.CoveredBy(range, 1E-06);
 		}
 
@@ -417,7 +417,7 @@ namespace W3
 		/// The entrance can end here if its direction is free for any position, or if a fixed
 		/// candidate of that direction lies inside the overlap with the target.
 		/// </summary>
-		private bool CanEnterTarget(CellEntrance entrance, Interval overlap)
+		private bool CanEnterTarget(CellEntrance entrance, zaldaNia.Layout.Router.Interval overlap)
 		{
 			int directionIndex = (int)entrance.EnterDirection.Value;
 			if (freeEntryDirections[directionIndex])

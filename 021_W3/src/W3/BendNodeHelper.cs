@@ -19,7 +19,7 @@ namespace W3
 		public void InsertBendNodes(LayoutGraph graph,
 		                                                   HierarchicalLayoutContext layoutContext) {
 			// insert bend nodes for edges that span more than one layer
-			foreach (Edge edge in graph.cXLe()) {
+			foreach (Edge edge in graph.Collect_All_Edges()) {
 				HierarchicalLayoutNodeContext sourceCtx = layoutContext.GetNodeContext(edge.Source);
 				HierarchicalLayoutNodeContext targetCtx = layoutContext.GetNodeContext(edge.Target);
 				// Relies on the backward edges already having been reversed. A negative difference

@@ -8,7 +8,7 @@ namespace W3
   using zaldaNia.Utils;
   using System.Collections.Generic;
 
-  public abstract partial class BfsGraphVisitor
+  internal abstract partial class BfsGraphVisitor
   {
     protected abstract void _startNodeVisit(Node v, int depth);
     protected abstract void _exploreEdge(Edge e, Node v, bool forward);

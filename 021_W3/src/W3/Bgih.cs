@@ -12,7 +12,7 @@ namespace W3
   using System.Linq;
   using zaldaNia.Layout.Circular;
 
-  public abstract partial class Bgih
+  internal abstract partial class Bgih
   {
     internal abstract egSl kNDH();
     protected virtual HashSet<Node> aNDK() { return default; }

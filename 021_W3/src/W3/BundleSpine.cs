@@ -17,7 +17,7 @@ namespace W3
     {
         internal readonly IList<YWxq> obstacles;
         internal readonly int segmentIndex;
-        internal readonly HashSet<Interval> intervals;
+        internal readonly HashSet<zaldaNia.Layout.Router.Interval> intervals;
         internal readonly bool horizontal;
         internal readonly RoutingGrid grid;
 
@@ -28,7 +28,7 @@ namespace W3
         /// <param name="grid">the optional grid the segments are snapped to</param>
         internal BundleSpine(IList<YWxq> obstacles, int segmentIndex, RoutingGrid grid)
         {
-            this.intervals = new HashSet<Interval>();
+            this.intervals = new HashSet<zaldaNia.Layout.Router.Interval>();
             this.obstacles = obstacles;
             this.segmentIndex = segmentIndex;
             this.grid = grid;
@@ -215,11 +215,11 @@ namespace W3
             for (ListCell<Candidate> cell = candidates.FirstCell; cell != null; cell = cell.Next)
             {
                 Candidate candidate = cell.Info;
-                Interval interval = candidate.interval;
+                zaldaNia.Layout.Router.Interval interval = candidate.interval;
                 for (ListCell<Candidate> previousCell = candidates.FirstCell; previousCell != cell; previousCell = previousCell.Next)
                 {
                     Candidate previous = previousCell.Info;
-                    Interval previousInterval = previous.interval;
+                    zaldaNia.Layout.Router.Interval previousInterval = previous.interval;
                     // A candidate covered by an earlier interval also receives that interval's
                     // obstacles. Partial overlaps add a new candidate for their intersection,
                     // unless an equal interval already follows in the sorted part.
@@ -229,13 +229,13 @@ namespace W3
                     }
                     else if (interval.Intersects(previousInterval, 1E-06))
                     {
-                        Interval intersection = Interval.CalculateIntersection(interval, previousInterval);
+                        zaldaNia.Layout.Router.Interval intersection = zaldaNia.Layout.Router.Interval.CalculateIntersection(interval, previousInterval);
                         bool exists = false;
                         ListCell<Candidate> nextCell = cell.Next;
                         while (nextCell != null)
                         {
                             Candidate next = nextCell.Info;
-                            Interval nextInterval = next.interval;
+                            zaldaNia.Layout.Router.Interval nextInterval = next.interval;
                             // The scan stops at the first interval that no longer spans the
                             // intersection, which is also the insertion point that keeps the
                             // order.
@@ -277,12 +277,12 @@ namespace W3
             for (ListCell<Candidate> cell = second.LastCell; cell != null; cell = cell.Previous)
             {
                 Candidate candidate = cell.Info;
-                Interval interval = candidate.interval;
+                zaldaNia.Layout.Router.Interval interval = candidate.interval;
                 ListCell<Candidate> otherCell = first.LastCell;
                 while (otherCell != null)
                 {
                     Candidate other = otherCell.Info;
-                    Interval otherInterval = other.interval;
+                    zaldaNia.Layout.Router.Interval otherInterval = other.interval;
                     if (otherInterval.HasSameRange(interval, 1E-06))
                     {
                         other.Merge(candidate);
@@ -300,7 +300,7 @@ namespace W3
                     }
                     else if (otherInterval.Intersects(interval, 1E-06))
                     {
-                        Interval intersection = Interval.CalculateIntersection(otherInterval, interval);
+                        zaldaNia.Layout.Router.Interval intersection = zaldaNia.Layout.Router.Interval.CalculateIntersection(otherInterval, interval);
                         // The spine's interval set prevents creating a candidate for an
                         // intersection that already exists.
                         if (!this.intervals.Contains(intersection))
@@ -341,9 +341,9 @@ namespace W3
 
         private int CompareObstacles(YWxq first, YWxq second)
         {
-            Interval firstInterval = first.QW8g(this.segmentIndex).uWfK();
+            zaldaNia.Layout.Router.Interval firstInterval = first.QW8g(this.segmentIndex).uWfK();
             double firstMinimum = firstInterval.Minimum;
-            Interval secondInterval = second.QW8g(this.segmentIndex).uWfK();
+            zaldaNia.Layout.Router.Interval secondInterval = second.QW8g(this.segmentIndex).uWfK();
             double secondMinimum = secondInterval.Minimum;
             if (firstMinimum < secondMinimum)
             {
@@ -416,7 +416,7 @@ namespace W3
         {
             internal YList<YWxq> obstacles;
             internal ISet<YWxq> obstacleSet;
-            internal Interval interval;
+            internal zaldaNia.Layout.Router.Interval interval;
             internal double cost;
 
             private readonly BundleSpine spine;
@@ -432,7 +432,7 @@ namespace W3
                 spine.intervals.Add(this.interval);
             }
 
-            internal Candidate(BundleSpine spine, Candidate first, Candidate second, Interval interval)
+            internal Candidate(BundleSpine spine, Candidate first, Candidate second, zaldaNia.Layout.Router.Interval interval)
             {
                 this.spine = spine;
                 this.obstacles = new YList<YWxq>(first.obstacles);
@@ -491,7 +491,7 @@ namespace W3
                 {
                     YWxq obstacle = cursor.Next();
                     EdgeSegmentCell cell = obstacle.QW8g(this.spine.segmentIndex);
-                    Interval cellInterval = cell.uWfK();
+                    zaldaNia.Layout.Router.Interval cellInterval = cell.uWfK();
                     // Zero-size cells are skipped to avoid dividing by zero, but they still count
                     // in the average below.
                     if (cellInterval.Size != 0)

@@ -339,7 +339,7 @@ namespace W3
 		/// </summary>
 		private void CreateDummyNodes() {
 			addedNodes = new YList();
-			for (IEnumerator<zaldaNia.Layout.Graph.Node> it = graph.HXLR().GetEnumerator(); it.MoveNext();) {
+			for (IEnumerator<zaldaNia.Layout.Graph.Node> it = graph.Collect_All_Nodes().GetEnumerator(); it.MoveNext();) {
 				zaldaNia.Layout.Graph.Node rrp = it.Current;
 				double cx = rrp.Layout.CenterX;
 				double cy = rrp.Layout.CenterY;
@@ -374,9 +374,9 @@ namespace W3
 					SetData(fictIn, gdIn);
 
 					double dummySep = 5;
-					fictIn.Layout.VX1L(cx, cy);
-					fictOut.Layout.VX1L(cx - dummySep, cy - dummySep);
-					fictM.Layout.VX1L(cx + dummySep, cy + dummySep);
+					fictIn.Layout.SetCenter(cx, cy);
+					fictOut.Layout.SetCenter(cx - dummySep, cy - dummySep);
+					fictM.Layout.SetCenter(cx + dummySep, cy + dummySep);
 				} else
 				{
 					rootNode = graph.CreateNode();
@@ -387,7 +387,7 @@ namespace W3
 					gdM.SetBundleNode(rrp);
 					data.SetBundleNode(rootNode);
 					SetData(rootNode, gdM);
-					rootNode.Layout.VX1L(cx, cy);
+					rootNode.Layout.SetCenter(cx, cy);
 				}
 			}
 		}

@@ -647,8 +647,8 @@ namespace W3
           SizeD size = originalSizes[node];
           PointD center = node.Layout.Center;
           // Resizing moves the box, so the center is set again afterwards.
-          node.Layout.yX1m(size.Width, size.Height);
-          node.Layout.VX1L(center.X, center.Y);
+          node.Layout.SetSize(size.Width, size.Height);
+          node.Layout.SetCenter(center.X, center.Y);
         }
         graph.DisposeDataMap(originalSizes);
       }
@@ -671,8 +671,8 @@ namespace W3
           SizeD size = new SizeD(node.Layout.Width, node.Layout.Height);
           PointD center = node.Layout.Center;
           originalSizes[node] = size;
-          node.Layout.yX1m(size.Width + enlargement*2, size.Height + enlargement*2);
-          node.Layout.VX1L(center.X, center.Y);
+          node.Layout.SetSize(size.Width + enlargement*2, size.Height + enlargement*2);
+          node.Layout.SetCenter(center.X, center.Y);
         }
         return originalSizes;
       }

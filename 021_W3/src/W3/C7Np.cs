@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class C7Np
+  internal partial class C7Np
   {
-    public partial class XyS3
+    internal partial class XyS3
     {
     }
   }

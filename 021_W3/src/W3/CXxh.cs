@@ -10,7 +10,7 @@ namespace W3
   using System.Collections.Generic;
   using System.Linq;
 
-  public abstract partial class CXxh
+  internal abstract partial class CXxh
   {
     public abstract void ApplyLayout([zaldaNia.Annotations.NotNull] LayoutGraph graph);
     protected abstract PointD[] VNiP(Edge edge, double strength, bool directed);

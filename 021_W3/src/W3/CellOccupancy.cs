@@ -21,9 +21,9 @@ namespace W3
 		private YList<SegmentEntry> horizontalSegments;
 
 		private readonly double minimumDistance;
-		private YList<Interval> horizontalBlocked;
+		private YList<zaldaNia.Layout.Router.Interval> horizontalBlocked;
 		private bool horizontalBlockedValid;
-		private YList<Interval> verticalBlocked;
+		private YList<zaldaNia.Layout.Router.Interval> verticalBlocked;
 		private bool verticalBlockedValid;
 		/// <summary>
 		/// Per side, how far this cell's segments plus spacing reach toward the neighbours. Min
@@ -200,15 +200,15 @@ namespace W3
 			UpdateBounds(horizontal);
 			if (horizontal && !horizontalBlockedValid)
 			{
-				BuildBlocked(new Interval(bounds[0], bounds[2]), true);
+				BuildBlocked(new zaldaNia.Layout.Router.Interval(bounds[0], bounds[2]), true);
 			}
 			else if (!horizontal && !verticalBlockedValid)
 			{
-				BuildBlocked(new Interval(bounds[1], bounds[3]), false);
+				BuildBlocked(new zaldaNia.Layout.Router.Interval(bounds[1], bounds[3]), false);
 			}
 			for (int i = 0; i < intervals.Length; i++)
 			{
-				YList<Interval> blocked = (horizontal ? horizontalBlocked : verticalBlocked);
+				YList<zaldaNia.Layout.Router.Interval> blocked = (horizontal ? horizontalBlocked : verticalBlocked);
 				bool unsnapped = ignoreGrid != null && ignoreGrid[i];
 				result[i] = IsPassable(intervals[i], blocked, unsnapped);
 			}
@@ -235,8 +235,8 @@ namespace W3
 				}
 			}
 			UpdateBounds(!vertical);
-			var range = vertical ? new Interval(bounds[1], bounds[3]) : new Interval(bounds[0], bounds[2]);
-			var blocked = new YList<Interval>();
+			var range = vertical ? new zaldaNia.Layout.Router.Interval(bounds[1], bounds[3]) : new zaldaNia.Layout.Router.Interval(bounds[0], bounds[2]);
+			var blocked = new YList<zaldaNia.Layout.Router.Interval>();
 			CollectBlocked(blocked, range, segmentsCopy, !vertical);
 			var result = new bool[intervals.Length];
 			for (int j = 0; j < intervals.Length; j++)
@@ -251,10 +251,10 @@ namespace W3
 		/// Returns false when the interval cannot be snapped to the grid, or when it falls outside
 		/// the current bounds.
 		/// </summary>
-		private bool IsPassable(OrthogonalInterval interval, YList<Interval> blocked, bool ignoreGrid)
+		private bool IsPassable(OrthogonalInterval interval, YList<zaldaNia.Layout.Router.Interval> blocked, bool ignoreGrid)
 		{
 			bool horizontal = !interval.Vertical;
-			Interval range = ((grid != null && !ignoreGrid) ? grid.YWF5(interval.Range, horizontal) : interval.Range);
+			zaldaNia.Layout.Router.Interval range = ((grid != null && !ignoreGrid) ? grid.YWF5(interval.Range, horizontal) : interval.Range);
 			if (range == null)
 			{
 				return false;
@@ -268,9 +268,9 @@ namespace W3
 			// The blocked list is sorted and disjoint, so only the first block that ends after min
 			// matters. The interval fails only if that block covers all of [min, max]. Partial
 			// overlap still leaves room.
-			for (ListCell<Interval> listCell = blocked.FirstCell; listCell != null; listCell = listCell.Next)
+			for (ListCell<zaldaNia.Layout.Router.Interval> listCell = blocked.FirstCell; listCell != null; listCell = listCell.Next)
 			{
-				Interval block = listCell.Info;
+				zaldaNia.Layout.Router.Interval block = listCell.Info;
 				if (block.Maximum > min)
 				{
 					return !(block.Minimum < min && block.Maximum > max);
@@ -388,11 +388,11 @@ namespace W3
 		/// </summary>
 		internal ListCell<SegmentEntry> InsertSorted(SegmentEntry entry, YList<SegmentEntry> list)
 		{
-			Interval range = entry.Range;
+			zaldaNia.Layout.Router.Interval range = entry.Range;
 			double min = range.Minimum;
 			double max = range.Maximum;
 			var current = list.FirstCell;
-			Interval currentRange = ((current != null) ? current.Info.Range : null);
+			zaldaNia.Layout.Router.Interval currentRange = ((current != null) ? current.Info.Range : null);
 			while (currentRange != null && (currentRange.Maximum < max || (currentRange.Maximum == max && currentRange.Minimum <= min)))
 			{
 				current = current.Next;
@@ -470,13 +470,13 @@ namespace W3
 			}
 		}
 
-		private void BuildBlocked(Interval range, bool horizontal)
+		private void BuildBlocked(zaldaNia.Layout.Router.Interval range, bool horizontal)
 		{
 			if (horizontal)
 			{
 				if (horizontalBlocked == null)
 				{
-					horizontalBlocked = new YList<Interval>();
+					horizontalBlocked = new YList<zaldaNia.Layout.Router.Interval>();
 				}
 				else
 				{
@@ -488,7 +488,7 @@ namespace W3
 			}
 			if (verticalBlocked == null)
 			{
-				verticalBlocked = new YList<Interval>();
+				verticalBlocked = new YList<zaldaNia.Layout.Router.Interval>();
 			}
 			else
 			{
@@ -502,7 +502,7 @@ namespace W3
 		/// An empty list leaves blocked empty. If the range cannot be snapped, the whole range plus
 		/// the spacing on both ends is blocked.
 		/// </summary>
-		private void CollectBlocked(YList<Interval> blocked, Interval range, YList<SegmentEntry> segments, bool horizontal)
+		private void CollectBlocked(YList<zaldaNia.Layout.Router.Interval> blocked, zaldaNia.Layout.Router.Interval range, YList<SegmentEntry> segments, bool horizontal)
 		{
 			if (segments == null || segments.tRP == 0)
 			{
@@ -511,7 +511,7 @@ namespace W3
 			var snapped = ((grid != null) ? grid.YWF5(range, horizontal) : range);
 			if (snapped == null)
 			{
-				blocked.Add(new Interval(range.Minimum - minimumDistance, range.Maximum + minimumDistance));
+				blocked.Add(new zaldaNia.Layout.Router.Interval(range.Minimum - minimumDistance, range.Maximum + minimumDistance));
 				return;
 			}
 			AssignPositions(segments, snapped, horizontal);
@@ -526,11 +526,11 @@ namespace W3
 				{
 					double min = segment.High - minimumDistance;
 					double max = segment.Low + minimumDistance;
-					ListCell<Interval> successor = null;
-					ListCell<Interval> current = blocked.FirstCell;
+					ListCell<zaldaNia.Layout.Router.Interval> successor = null;
+					ListCell<zaldaNia.Layout.Router.Interval> current = blocked.FirstCell;
 					while (current != null)
 					{
-						Interval existing = current.Info;
+						zaldaNia.Layout.Router.Interval existing = current.Info;
 						if (existing.Minimum >= max)
 						{
 							successor = current;
@@ -543,11 +543,11 @@ namespace W3
 						}
 						min = Math.Min(min, existing.Minimum);
 						max = Math.Max(max, existing.Maximum);
-						ListCell<Interval> merged = current;
+						ListCell<zaldaNia.Layout.Router.Interval> merged = current;
 						current = current.Next;
 						blocked.RemoveCell(merged);
 					}
-					var block = new Interval(min, max);
+					var block = new zaldaNia.Layout.Router.Interval(min, max);
 					if (successor != null)
 					{
 						blocked.InsertBefore(block, successor);
@@ -565,7 +565,7 @@ namespace W3
 		/// (Low), then from the high end to find its highest one (High). Steps are one spacing
 		/// apart and are snapped to the grid.
 		/// </summary>
-		private void AssignPositions(YList<SegmentEntry> segments, Interval range, bool horizontal)
+		private void AssignPositions(YList<SegmentEntry> segments, zaldaNia.Layout.Router.Interval range, bool horizontal)
 		{
 			var ascending = new W3e<SegmentEntry>(segments.Count);
 			var descending = new W3e<SegmentEntry>(segments.Count);
@@ -672,7 +672,7 @@ namespace W3
 		{
 			internal aWFJ Group;
 			internal int Count;
-			internal readonly Interval Range;
+			internal readonly zaldaNia.Layout.Router.Interval Range;
 			internal double Low;
 			internal double High;
 
@@ -688,7 +688,7 @@ namespace W3
 				Count = 1;
 			}
 
-			private Interval Snap(Interval range, fWp4 grid, bool horizontal)
+			private zaldaNia.Layout.Router.Interval Snap(zaldaNia.Layout.Router.Interval range, fWp4 grid, bool horizontal)
 			{
 				if (grid != null)
 				{

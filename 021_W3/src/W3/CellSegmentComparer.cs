@@ -439,7 +439,7 @@ namespace W3
         weights[edge] = 1;
       }
 
-      nodes = graph.HXLR();
+      nodes = graph.Collect_All_Nodes();
       order = CalculateNodeOrder(graph, nodes, weights);
       var segmentOrder = new Myk<sWfX, int>();
 
@@ -736,7 +736,7 @@ namespace W3
 
       YXHS.FXHj(graph, cycleEdges, Mappers.FromDelegate<Edge, double>(edge => weights[edge]));
 
-      Node[] nodes = graph.HXLR();
+      Node[] nodes = graph.Collect_All_Nodes();
       int half = graph.Nodes.Count / 2;
 
       foreach (Edge edge in graph.Edges)
@@ -788,7 +788,7 @@ namespace W3
         remaining[edge] = weights[edge];
       }
 
-      nodes = graph.HXLR();
+      nodes = graph.Collect_All_Nodes();
       half = graph.Nodes.Count / 2;
       removals = new List<CellSegmentComparer.EdgePairRemoval>();
 

@@ -19,9 +19,9 @@ namespace W3
 
 		private readonly bool unconstrained;
 		private readonly object[] sides;
-		private readonly Interval[] leftIntervals;
+		private readonly zaldaNia.Layout.Router.Interval[] leftIntervals;
 		internal bool parallelLeft;
-		private readonly Interval[] rightIntervals;
+		private readonly zaldaNia.Layout.Router.Interval[] rightIntervals;
 		internal bool parallelRight;
 
 		private static readonly object LeftSide = "LEFT_SIDE";
@@ -35,8 +35,8 @@ namespace W3
 		public CellSideOccupation(EdgeCellInfo edgeCellInfo)
 		{
 			this.sides = new object[4];
-			this.leftIntervals = new Interval[4];
-			this.rightIntervals = new Interval[4];
+			this.leftIntervals = new zaldaNia.Layout.Router.Interval[4];
+			this.rightIntervals = new zaldaNia.Layout.Router.Interval[4];
 			this.info = edgeCellInfo;
 
 			Direction? enterDirection = edgeCellInfo.EnterDirection;
@@ -59,8 +59,8 @@ namespace W3
 			if (enterIndex == exitIndex)
 			{
 				//we will have two segments in this cell but no bends, slightly optimize this case
-				Interval enterRange = this.info.EnterInterval.Range;
-				Interval exitRange = this.info.ExitInterval.Range;
+				zaldaNia.Layout.Router.Interval enterRange = this.info.EnterInterval.Range;
+				zaldaNia.Layout.Router.Interval exitRange = this.info.ExitInterval.Range;
 				// The tolerance is capped by the smaller range, so a zero-size range gives zero
 				// tolerance and only a real overlap counts.
 				if (enterRange.Intersects(exitRange, Math.Min(1e-6, Math.Min(enterRange.Size, exitRange.Size))))
@@ -84,8 +84,8 @@ namespace W3
 
 					// Built from the inner bounds of the two ranges, so it spans the space between
 					// them; leftIntervals and rightIntervals on this side are only filled here.
-					Interval gap = new Interval(Math.Min(enterRange.Maximum, exitRange.Maximum), Math.Max(enterRange.Minimum, exitRange.Minimum));
-					Interval union = Interval.CalculateUnion(enterRange, exitRange);
+					zaldaNia.Layout.Router.Interval gap = new zaldaNia.Layout.Router.Interval(Math.Min(enterRange.Maximum, exitRange.Maximum), Math.Max(enterRange.Minimum, exitRange.Minimum));
+					zaldaNia.Layout.Router.Interval union = zaldaNia.Layout.Router.Interval.CalculateUnion(enterRange, exitRange);
 					if (left)
 					{
 						this.parallelLeft = true;
@@ -137,28 +137,28 @@ namespace W3
 			}
 
 			RectD bounds = this.info.Cell.Bounds;
-			Interval leftInterval;
-			Interval rightInterval;
+			zaldaNia.Layout.Router.Interval leftInterval;
+			zaldaNia.Layout.Router.Interval rightInterval;
 			// For the entry side, everything from the cell bound up to the interval edge counts on
 			// one hand; which bound is used flips for indices 2 and 3 because their axis runs the
 			// other way.
 			switch (enterIndex)
 			{
 				case 0:
-					leftInterval = new Interval(bounds.X, this.info.EnterInterval.Maximum);
-					rightInterval = new Interval(this.info.EnterInterval.Minimum, bounds.X + bounds.Width);
+					leftInterval = new zaldaNia.Layout.Router.Interval(bounds.X, this.info.EnterInterval.Maximum);
+					rightInterval = new zaldaNia.Layout.Router.Interval(this.info.EnterInterval.Minimum, bounds.X + bounds.Width);
 					break;
 				case 1:
-					leftInterval = new Interval(bounds.Y, this.info.EnterInterval.Maximum);
-					rightInterval = new Interval(this.info.EnterInterval.Minimum, bounds.Y + bounds.Height);
+					leftInterval = new zaldaNia.Layout.Router.Interval(bounds.Y, this.info.EnterInterval.Maximum);
+					rightInterval = new zaldaNia.Layout.Router.Interval(this.info.EnterInterval.Minimum, bounds.Y + bounds.Height);
 					break;
 				case 2:
-					leftInterval = new Interval(this.info.EnterInterval.Minimum, bounds.X + bounds.Width);
-					rightInterval = new Interval(bounds.X, this.info.EnterInterval.Maximum);
+					leftInterval = new zaldaNia.Layout.Router.Interval(this.info.EnterInterval.Minimum, bounds.X + bounds.Width);
+					rightInterval = new zaldaNia.Layout.Router.Interval(bounds.X, this.info.EnterInterval.Maximum);
 					break;
 				case 3:
-					leftInterval = new Interval(this.info.EnterInterval.Minimum, bounds.Y + bounds.Height);
-					rightInterval = new Interval(bounds.Y, this.info.EnterInterval.Maximum);
+					leftInterval = new zaldaNia.Layout.Router.Interval(this.info.EnterInterval.Minimum, bounds.Y + bounds.Height);
+					rightInterval = new zaldaNia.Layout.Router.Interval(bounds.Y, this.info.EnterInterval.Maximum);
 					break;
 				default:
 					leftInterval = null;
@@ -173,20 +173,20 @@ namespace W3
 			switch (exitIndex)
 			{
 				case 0:
-					rightInterval = new Interval(bounds.X, this.info.ExitInterval.Maximum);
-					leftInterval = new Interval(this.info.ExitInterval.Minimum, bounds.X + bounds.Width);
+					rightInterval = new zaldaNia.Layout.Router.Interval(bounds.X, this.info.ExitInterval.Maximum);
+					leftInterval = new zaldaNia.Layout.Router.Interval(this.info.ExitInterval.Minimum, bounds.X + bounds.Width);
 					break;
 				case 1:
-					rightInterval = new Interval(bounds.Y, this.info.ExitInterval.Maximum);
-					leftInterval = new Interval(this.info.ExitInterval.Minimum, bounds.Y + bounds.Height);
+					rightInterval = new zaldaNia.Layout.Router.Interval(bounds.Y, this.info.ExitInterval.Maximum);
+					leftInterval = new zaldaNia.Layout.Router.Interval(this.info.ExitInterval.Minimum, bounds.Y + bounds.Height);
 					break;
 				case 2:
-					rightInterval = new Interval(this.info.ExitInterval.Minimum, bounds.X + bounds.Width);
-					leftInterval = new Interval(bounds.X, this.info.ExitInterval.Maximum);
+					rightInterval = new zaldaNia.Layout.Router.Interval(this.info.ExitInterval.Minimum, bounds.X + bounds.Width);
+					leftInterval = new zaldaNia.Layout.Router.Interval(bounds.X, this.info.ExitInterval.Maximum);
 					break;
 				case 3:
-					rightInterval = new Interval(this.info.ExitInterval.Minimum, bounds.Y + bounds.Height);
-					leftInterval = new Interval(bounds.Y, this.info.ExitInterval.Maximum);
+					rightInterval = new zaldaNia.Layout.Router.Interval(this.info.ExitInterval.Minimum, bounds.Y + bounds.Height);
+					leftInterval = new zaldaNia.Layout.Router.Interval(bounds.Y, this.info.ExitInterval.Maximum);
 					break;
 				default:
 					leftInterval = null;
@@ -216,7 +216,7 @@ namespace W3
 		/// Returns the number of crossings another edge would add in this cell, plus any side edge
 		/// still open; a pending side edge on the other side adds its amount.
 		/// </summary>
-		public ConflictResult CalculateConflicts(EdgeCellInfo other, SideEdge pending, Interval enterRange, Interval exitRange)
+		public ConflictResult CalculateConflicts(EdgeCellInfo other, SideEdge pending, zaldaNia.Layout.Router.Interval enterRange, zaldaNia.Layout.Router.Interval exitRange)
 		{
 			// A missing enter direction on the other edge makes it an end cell, which cannot be
 			// judged.
@@ -225,19 +225,19 @@ namespace W3
 				return new ConflictResult(0);
 			}
 
-			Interval intersection = null;
+			zaldaNia.Layout.Router.Interval intersection = null;
 			int enterSide = this.GetSideIndex(other.EnterDirection.Value, true);
 			object enterOccupation = this.sides[enterSide];
 			// A null entry means the side is split between both hands, so the other edge's
 			// interval decides where it falls.
 			if (enterOccupation == null)
 			{
-				Interval otherInterval;
+				zaldaNia.Layout.Router.Interval otherInterval;
 				if (other.Type == RoutingType.Bending)
 				{
 					// For a bending other edge only the overlap of both ranges is used; it is
 					// cached in intersection so the exit check below reuses it.
-					enterOccupation = this.GetSide(enterSide, intersection = Interval.CalculateIntersection(enterRange, exitRange));
+					enterOccupation = this.GetSide(enterSide, intersection = zaldaNia.Layout.Router.Interval.CalculateIntersection(enterRange, exitRange));
 				}
 				else
 				{
@@ -250,10 +250,10 @@ namespace W3
 			object exitOccupation = this.sides[exitSide];
 			if (exitOccupation == null)
 			{
-				Interval otherInterval2;
+				zaldaNia.Layout.Router.Interval otherInterval2;
 				if (other.Type == RoutingType.Bending)
 				{
-					exitOccupation = this.GetSide(exitSide, otherInterval2 = (intersection ?? Interval.CalculateIntersection(enterRange, exitRange)));
+					exitOccupation = this.GetSide(exitSide, otherInterval2 = (intersection ?? zaldaNia.Layout.Router.Interval.CalculateIntersection(enterRange, exitRange)));
 				}
 				else
 				{
@@ -327,15 +327,15 @@ namespace W3
 			return new ConflictResult(1 + pendingConflicts);
 		}
 
-		private object GetSide(int sideIndex, Interval interval)
+		private object GetSide(int sideIndex, zaldaNia.Layout.Router.Interval interval)
 		{
 			// Zero-size intervals get zero tolerance so a point on a boundary is not read as
 			// touching both hands.
 			double epsilon = ((interval.Size <= 1e-6) ? 0.0 : 1e-06);
 			if (this.parallelLeft)
 			{
-				Interval right = this.rightIntervals[sideIndex];
-				Interval left = this.leftIntervals[sideIndex];
+				zaldaNia.Layout.Router.Interval right = this.rightIntervals[sideIndex];
+				zaldaNia.Layout.Router.Interval left = this.leftIntervals[sideIndex];
 				bool intersectsRight = right.Intersects(interval, epsilon);
 				if (left.Intersects(interval, epsilon))
 				{
@@ -359,7 +359,7 @@ namespace W3
 
 			if (this.parallelRight)
 			{
-				Interval right = this.rightIntervals[sideIndex];
+				zaldaNia.Layout.Router.Interval right = this.rightIntervals[sideIndex];
 				bool intersectsLeft = this.leftIntervals[sideIndex].Intersects(interval, epsilon);
 				if (right.Intersects(interval, epsilon))
 				{

@@ -152,7 +152,7 @@ namespace W3
 					foreach (Node node in graph.Nodes)
 					{
 						PointD center = originalCenters[node];
-						node.Layout.VX1L(center.X, center.Y);
+						node.Layout.SetCenter(center.X, center.Y);
 					}
 					hider.UnhideAll();
 					for (int i = 0; splitEdges != null && i < splitEdges.Length; i++)
@@ -489,7 +489,7 @@ namespace W3
 				{
 					PointD location = nodeLocations[node];
 					nodeLocations[node] = node.Layout.Center;
-					node.Layout.VX1L(location.X, location.Y);
+					node.Layout.SetCenter(location.X, location.Y);
 				}
 				foreach (Edge edge in graph.Edges)
 				{
@@ -508,7 +508,7 @@ namespace W3
 				foreach (Node node in graph.Nodes)
 				{
 					PointD location = nodeLocations[node];
-					node.Layout.VX1L(location.X, location.Y);
+					node.Layout.SetCenter(location.X, location.Y);
 				}
 				foreach (Edge edge in graph.Edges)
 				{
@@ -613,9 +613,9 @@ namespace W3
 			}
 			if (!vertical)
 			{
-				return grid.a7zh().Count == 1;
+				return grid.GetColumns().Count == 1;
 			}
-			return grid.x7zk().Count == 1;
+			return grid.GetRows().Count == 1;
 		}
 		
 		/// <summary>
@@ -1360,7 +1360,7 @@ namespace W3
 								foreach (Node node in shifted)
 								{
 									PointD location = nodeLocations[node];
-									node.Layout.VX1L(location.X, location.Y);
+									node.Layout.SetCenter(location.X, location.Y);
 									if (straightLine)
 									{
 										foreach (Edge edge in node.OutEdges)
@@ -1698,7 +1698,7 @@ namespace W3
 			{
 				return proxies;
 			}
-			foreach (Node node in graph.HXLR())
+			foreach (Node node in graph.Collect_All_Nodes())
 			{
 				// Labels lying fully inside their node need no proxy. Their node's component gets
 				// a proxy only for a label that sticks out.
@@ -1747,7 +1747,7 @@ namespace W3
 			// The arrays are indexed in parallel, so splitEdges must be sized before edges are
 			// added.
 			SplitEdge[] splitEdges = new SplitEdge[graph.Edges.Count];
-			Edge[] edges = graph.cXLe();
+			Edge[] edges = graph.Collect_All_Edges();
 			for (int i = 0; i < edges.Length; i++)
 			{
 				Edge edge = edges[i];
@@ -1842,7 +1842,7 @@ namespace W3
 			YList<GroupInfo> result = new YList<GroupInfo>();
 			IMapper<Node, InsetsD?> paddings = graph.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
 			// Groups are visited in a fixed order, presumably the one defined by Ymm.
-			foreach (Node node in LinkedItemEnumerableExtensions.Ymm(graph.Nodes))
+			foreach (Node node in LinkedItemEnumerableExtensions.ToYList(graph.Nodes))
 			{
 				if (graph.IsGroupNode(node))
 				{
@@ -1871,8 +1871,8 @@ namespace W3
 			{
 				return null;
 			}
-			LayoutGrid.Row[] rows = grid.x7zk().ToArray();
-			LayoutGrid.Column[] columns = grid.a7zh().ToArray();
+			LayoutGrid.Row[] rows = grid.GetRows().ToArray();
+			LayoutGrid.Column[] columns = grid.GetColumns().ToArray();
 			Node[][] nodes = Sh.yWq<Node>(columns.Length + 1, rows.Length + 1);
 			for (int row = 0; row <= rows.Length; row++)
 			{
@@ -1919,7 +1919,7 @@ namespace W3
 			{
 				return result;
 			}
-			LayoutGrid.Row[] rows = grid.x7zk().ToArray();
+			LayoutGrid.Row[] rows = grid.GetRows().ToArray();
 			for (int row = 0; row < rows.Length; row++)
 			{
 				double minimumHeight = rows[row].MinimumHeight;
@@ -1946,7 +1946,7 @@ namespace W3
 					}
 				}
 			}
-			LayoutGrid.Column[] columns = grid.a7zh().ToArray();
+			LayoutGrid.Column[] columns = grid.GetColumns().ToArray();
 			for (int column = 0; column < columns.Length; column++)
 			{
 				double minimumWidth = columns[column].MinimumWidth;
@@ -1994,7 +1994,7 @@ namespace W3
 				return;
 			}
 			int rowIndex = 0;
-			foreach (LayoutGrid.Row row in grid.x7zk())
+			foreach (LayoutGrid.Row row in grid.GetRows())
 			{
 				double position = gridNodes[0][rowIndex].Layout.CenterY;
 				row.Position = position;
@@ -2003,7 +2003,7 @@ namespace W3
 				rowIndex++;
 			}
 			int columnIndex = 0;
-			foreach (LayoutGrid.Column column in grid.a7zh())
+			foreach (LayoutGrid.Column column in grid.GetColumns())
 			{
 				double position = gridNodes[columnIndex][0].Layout.CenterX;
 				column.Position = position;
@@ -2232,8 +2232,8 @@ namespace W3
 		
 		internal static Node CreateDummyNode(LayoutGraph graph, double x, double y)
 		{
-			Node node = graph.XXLA(DummySize, DummySize);
-			node.Layout.VX1L(x, y);
+			Node node = graph.CreateNode(DummySize, DummySize);
+			node.Layout.SetCenter(x, y);
 			return node;
 		}
 		
@@ -3245,7 +3245,7 @@ namespace W3
 				var bounds = GetBounds();
 				NodeLayout layout = groupNode.Layout;
 				double width = bounds.GetSize().Width;
-				layout.yX1m(width, bounds.GetSize().Height);
+				layout.SetSize(width, bounds.GetSize().Height);
 				groupNode.Layout.TopLeft = bounds.GetTopLeft();
 				foreach (Edge edge in outEdges)
 				{

@@ -728,7 +728,7 @@ namespace W3
                 if (definedCount != clusterCount)
                 {
                     centroids = new PointD?[clusterCount];
-                    Node[] nodes = graph.HXLR();
+                    Node[] nodes = graph.Collect_All_Nodes();
                     // The fixed seed makes the start centroids, and therefore the result, repeat
                     // for the same graph. Two picks may hit the same node, which can leave
                     // clusters empty.
@@ -948,7 +948,7 @@ namespace W3
                 int maxIndex = 0;
                 // The node order here must match the order of graph.Nodes above, because row i of
                 // the matrix belongs to nodes[i].
-                Node[] nodes = graph.HXLR();
+                Node[] nodes = graph.Collect_All_Nodes();
 
                 List<Cluster> initialClusters = new List<Cluster>();
                 // Initially each node represents a single cluster.

@@ -1039,7 +1039,7 @@ namespace W3
         else if (Kind == AGa.HG9)
         {
           Node node = (Node) Item;
-          node.Layout.qX1N(node.Layout.X + dx, node.Layout.Y + dy);
+          node.Layout.SetLocation(node.Layout.X + dx, node.Layout.Y + dy);
         }
       }
 

@@ -54,7 +54,7 @@ namespace W3
                 bool allUndirected = flags[0];
                 bool hasMixedDirections = flags[1];
                 zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> dummyNodes = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>();
-                foreach (zaldaNia.Layout.Graph.Node node in graph.HXLR())
+                foreach (zaldaNia.Layout.Graph.Node node in graph.Collect_All_Nodes())
                 {
                     // A node whose degree changed after hiding gets a dummy neighbour. This keeps
                     // the node from looking like a ring member with degree 2. The dummies are

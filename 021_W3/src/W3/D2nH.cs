@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class D2nH
+  internal partial class D2nH
   {
   }
 }

@@ -550,7 +550,7 @@ namespace W3 {
             }
 
             // Moves the node back by the same offset it was shifted by earlier.
-            layout.qX1N(layout.X - offsetX, layout.Y - offsetY);
+            layout.SetLocation(layout.X - offsetX, layout.Y - offsetY);
             if (borders != null) {
                 if (borders[0] != null) {
                     borders[0].AddPositionOffset(-offsetX);

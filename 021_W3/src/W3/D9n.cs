@@ -7,12 +7,12 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class D9n
+  internal partial class D9n
   {
-    public partial class d53i
+    internal partial class d53i
     {
     }
-    public partial class g53U
+    internal partial class g53U
     {
     }
   }

@@ -212,8 +212,8 @@ namespace W3 {
           index2RowCount[newNodeInRow.Index] = i;
           // Grid nodes are given a size of 0.001 so they act as points at the center of the node
           // they copy.
-          newNodeInRow.Layout.yX1m(0.001, 0.001);
-          newNodeInRow.Layout.VX1L(oldNodeInColumn.Layout.Center.X, oldNodeInColumn.Layout.Center.Y);
+          newNodeInRow.Layout.SetSize(0.001, 0.001);
+          newNodeInRow.Layout.SetCenter(oldNodeInColumn.Layout.Center.X, oldNodeInColumn.Layout.Center.Y);
           if (oldNodeInRow != null) {
             Edge newEdge = copy.CreateEdge(oldNodeInRow, newNodeInRow);
             edge2Horizontal[newEdge] = true;
@@ -291,7 +291,7 @@ namespace W3 {
           // interior position holds a node before ConnectGrid runs.
           if (matrix[x][y] == null) {
             matrix[x][y] = copy.CreateNode();
-            matrix[x][y].Layout.yX1m(0.001, 0.001);
+            matrix[x][y].Layout.SetSize(0.001, 0.001);
             isDummy[matrix[x][y].Index] = true;
           }
         }
@@ -306,7 +306,7 @@ namespace W3 {
         e.dXXt();
       }
 
-      IEnumerable<Intersection> intersections = KQm.qQA(copy, IntersectionItemTypes.Edge, copy.Edges.Ymm());
+      IEnumerable<Intersection> intersections = KQm.qQA(copy, IntersectionItemTypes.Edge, copy.Edges.ToYList());
       foreach (Intersection i in intersections) {
         Edge e1 = (Edge)i.Item1;
         Edge e2 = (Edge)i.Item2;
@@ -364,7 +364,7 @@ namespace W3 {
               if (!isDummy[dummyNode.Index]) {
                 throw new InvalidOperationException("Node should be a dummy node.");
               }
-              dummyNode.Layout.VX1L(intersection.X, intersection.Y);
+              dummyNode.Layout.SetCenter(intersection.X, intersection.Y);
             }
           }
         }
@@ -385,7 +385,7 @@ namespace W3 {
     private void CreateBoundaryNodes(LayoutGraph original, LayoutGraph copy, Node[][] matrix, int[] index2Row, int[] index2Column) {
       IMapper<Edge, bool> edge2Horizontal = original.Context.GetItemData<bool>(zaldaNia_Layout_ShapeNodes_ShapeNodeLayouter_isDummyBridge);
       RectD bbox = MDz.SjN(copy.Nodes, copy.Edges);
-      foreach (Node node in original.HXLR()) {
+      foreach (Node node in original.Collect_All_Nodes()) {
         if (!isDummy[node.Index]) {
           // A node with no incoming horizontal edge is the first in its row and needs a border
           // node on the left. The right side is the same test with outgoing edges.
@@ -490,8 +490,8 @@ namespace W3 {
 
     private Node CreateDummyNode(LayoutGraph original, double xCoord, double yCoord) {
       Node newNode = original.CreateNode();
-      newNode.Layout.yX1m(0.001, 0.001);
-      newNode.Layout.VX1L(xCoord, yCoord);
+      newNode.Layout.SetSize(0.001, 0.001);
+      newNode.Layout.SetCenter(xCoord, yCoord);
       return newNode;
     }
 
@@ -1566,10 +1566,10 @@ namespace W3 {
       for (int i = 0; i < cells.Length; i++) {
         for (int j = 0; j < cells[0].Length; j++) {
           JXCJ cell = cells[i][j];
-          Node dualNode = dualGraph.XXLA(1, 1);
+          Node dualNode = dualGraph.CreateNode(1, 1);
           cell.qXCb = dualNode;
           dualNodeToCell[dualNode.Index] = cell;
-          dualNode.Layout.VX1L(cell.nXCv.X, cell.nXCv.Y);
+          dualNode.Layout.SetCenter(cell.nXCv.X, cell.nXCv.Y);
         }
       }
 
@@ -1597,10 +1597,10 @@ namespace W3 {
       // create a node for each original node
       BMd = VAY.TAP<Node, Node>();
       foreach (Node node in originalGraph.Nodes) {
-        Node dualNode = dualGraph.XXLA(1, 1);
+        Node dualNode = dualGraph.CreateNode(1, 1);
         BMd[node] = dualNode;
         dualToOriginal[dualNode] = node;
-        dualNode.Layout.VX1L(node.Layout.Center.X, node.Layout.Center.Y);
+        dualNode.Layout.SetCenter(node.Layout.Center.X, node.Layout.Center.Y);
       }
 
       // connect the original nodes with the end cells of their edge paths

@@ -25,14 +25,14 @@ namespace W3
 			// The queue returns the candidate with the highest weight first, because it stores
 			// priorities as -100 minus the weight.
 			Ng0N queue = new WeightedNodeQueue(candidateGraph, weights);
-			queue.Add(candidateGraph.Nodes.Ymm());
+			queue.Add(candidateGraph.Nodes.ToYList());
 			bool[] visited = new bool[candidateGraph.Nodes.Count];
 			Layout.Graph.LayoutAbortController abortController = layoutGraph.Context.LayoutAbortController;
 			while (!queue.Empty)
 			{
 				Layout.Graph.Node node = queue.tNjj();
 				// Checked once per dequeued candidate, so a long greedy pass can still be stopped.
-				abortController.bXNF();
+				abortController.Check();
 				// A label whose candidate was already chosen skips all others, so at most one
 				// candidate per label is picked.
 				if (!labelDone[labelIndex[node]])

@@ -48,7 +48,7 @@ namespace W3 {
       data.yg1E();
       // Each undirected pair is reported once, from the edge whose source index is smaller. All
       // edges are then removed from the working graph.
-      foreach (Edge edge in graph.cXLe())
+      foreach (Edge edge in graph.Collect_All_Edges())
       {
         if (edge.Source.Index < edge.Target.Index)
         {

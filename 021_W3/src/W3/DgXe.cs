@@ -37,7 +37,7 @@ namespace W3
         {
             YList<Edge> specEdges = new YList<Edge>();
             owner.Mg7E();
-            Edge[] edges = layoutGraph.cXLe();
+            Edge[] edges = layoutGraph.Collect_All_Edges();
             for (int i = 0; i < edges.Length; i++)
             {
                 if (egX8(edges[i]) != null)

@@ -364,7 +364,7 @@ namespace W3
             LayoutGraphHider layoutGraphHider = new LayoutGraphHider(graph);
             // The quality measure is always scored against this full edge list, taken before any
             // edge is hidden.
-            Edge[] array = graph.cXLe();
+            Edge[] array = graph.Collect_All_Edges();
             EdgeQueue queue;
             if (mode == KXK4.wXbW)
             {
@@ -392,7 +392,7 @@ namespace W3
             // runs see the graph without it.
             while (queue.GetComponentCount() < maxClusterCount && queue.HasCandidates())
             {
-                abortController.bXNF();
+                abortController.Check();
                 Edge edge = queue.RemoveNextEdge();
                 layoutGraphHider.Hide(edge);
                 // The component must be fetched before the split, because SplitComponent rewrites

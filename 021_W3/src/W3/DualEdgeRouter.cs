@@ -131,7 +131,7 @@ namespace W3 {
     /// <param name="dual">the dual graph that is used</param>
     /// <param name="zeroEdges">the edges that cost nothing to cross</param>
     protected YList<Edge> ComputeRoute(Edge edge, q28G style, w2ey dual, Edge[] zeroEdges){
-      this.abortController.bXNF();
+      this.abortController.Check();
       LayoutGraph dualGraph = dual.GetGraph();
       // Every call adds a temporary source and target to the dual and removes them before
       // returning, so the dual's node count comes back to what it was.

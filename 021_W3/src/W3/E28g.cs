@@ -109,7 +109,7 @@ namespace W3
             // Nodes are handled from the highest position down, so paths from upper neighbours
             // exist before lower nodes use them.
             for (int index = count - 1; index > 0; index--) {
-                abortController.bXNF();
+                abortController.Check();
                 Node node = nodesByOrder[index];
                 if (!vu.yR(upperEdges[node.Index])) {
                     UpdatePaths(node, nodesByOrder, edgePaths, edgePathWeights, order);
@@ -135,7 +135,7 @@ namespace W3
             // graph.
             SortIncidentEdges(order);
             for (int index = count - 1; index > 0; index--) {
-                abortController.bXNF();
+                abortController.Check();
                 Node node = nodesByOrder[index];
                 if (!vu.yR(upperEdges[node.Index])) {
                     UpdatePaths(node, nodesByOrder, edgePaths, edgePathWeights, order);

@@ -85,7 +85,7 @@ namespace W3
 			// Graphs with fewer than 3 nodes have no cycle, so their node order is returned as is.
 			if (currentGraph.Nodes.Count < 3)
 			{
-				return currentGraph.Nodes.Ymm<Node>();
+				return currentGraph.Nodes.ToYList<Node>();
 			}
 			IMapper<Node, int> marks = currentGraph.CreateNodeDataMap<int>();
 			IMapper<Node, bool> covered = currentGraph.CreateNodeDataMap<bool>();

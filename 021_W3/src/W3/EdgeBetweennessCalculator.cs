@@ -64,7 +64,7 @@ namespace W3
             LayoutAbortController abortController = graph.Context.LayoutAbortController;
             foreach (Node node in SelectSources(nodes))
             {
-                abortController.bXNF();
+                abortController.Check();
                 Node node2 = node;
                 if (IsIncluded(node2))
                 {
@@ -178,7 +178,7 @@ namespace W3
 
         internal void ComputeForGraph(LayoutGraph a, IMapper<Edge, double> values)
         {
-            Compute(a, a.Nodes.Ymm(), values);
+            Compute(a, a.Nodes.ToYList(), values);
         }
 
         /// <summary>

@@ -284,7 +284,7 @@ namespace W3
             }
             // Snapshot of all edges, taken before any removal, so modularity is always scored
             // against the full graph.
-            zaldaNia.Layout.Graph.Edge[] originalEdges = graph.cXLe();
+            zaldaNia.Layout.Graph.Edge[] originalEdges = graph.Collect_All_Edges();
             int clusterCount = bXbk.IXbh(graph, clusterIds).Length;
             int newClusterCount;
             System.Collections.Generic.IList<System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>> clusters = GroupNodesByCluster(graph, clusterIds, clusterCount);

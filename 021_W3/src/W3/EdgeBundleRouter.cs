@@ -33,7 +33,7 @@ namespace W3
             }
             nX8L = graph.CreateNodeDataMap<kNdT>();
             oX8m = graph;
-            center = dX8y(graph.AXLM()).Value;
+            center = dX8y(graph.Create_Node_Cursor()).Value;
             positions = VAY.TAP<Node, PointD>();
             int nodeCount = graph.Nodes.Count;
             RXxf();
@@ -119,7 +119,7 @@ namespace W3
                 if (QXxp(node))
                 {
                     PointD position = positions[node];
-                    node.Layout.VX1L(position.X, position.Y);
+                    node.Layout.SetCenter(position.X, position.Y);
                 }
             }
         }
@@ -768,7 +768,7 @@ namespace W3
                     rootData.QNdV(node);
                     data.QNdV(rootNode);
                     zXxs(rootNode, rootData);
-                    rootNode.Layout.VX1L(x, y);
+                    rootNode.Layout.SetCenter(x, y);
                 }
             }
         }

@@ -221,7 +221,7 @@ namespace W3 {
 				// path to the stores. Their crossing costs then count all of those paths.
 				for(var pass = 0; pass < 2; ++pass) {
 					foreach(var edge in graph.Edges) {
-						abortController.bXNF();
+						abortController.Check();
 						// Starting at MaxValue means any finite cost wins the first comparison;
 						// path stays empty when no candidate produced one.
 						var minCosts = double.MaxValue;

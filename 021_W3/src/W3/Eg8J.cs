@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class Eg8J
+  internal partial class Eg8J
   {
   }
 }

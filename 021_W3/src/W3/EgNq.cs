@@ -151,7 +151,7 @@ namespace W3
 				foreach (zaldaNia.Layout.Graph.Node node in comp.Nodes)
 				{
 					PointD position = node.Layout.Center;
-					node.Layout.VX1L(position.X + deltaX, position.Y + deltaY);
+					node.Layout.SetCenter(position.X + deltaX, position.Y + deltaY);
 				}
 			}
 		}

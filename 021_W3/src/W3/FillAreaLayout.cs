@@ -230,7 +230,7 @@ namespace zaldaNia.Layout.Partial
         {
             get
             {
-                return LayoutStages.VwA<Layout.Labeling.GenericLabeling>();
+                return LayoutStages.Get<Layout.Labeling.GenericLabeling>();
             }
         }
 
@@ -672,11 +672,11 @@ namespace zaldaNia.Layout.Partial
                 // positions relative to the grid.
                 if (P2dZ != null)
                 {
-                    foreach (Grid.LayoutGrid.Row row in P2dZ.x7zk())
+                    foreach (Grid.LayoutGrid.Row row in P2dZ.GetRows())
                     {
                         row.Position += dy;
                     }
-                    foreach (Grid.LayoutGrid.Column column in P2dZ.a7zh())
+                    foreach (Grid.LayoutGrid.Column column in P2dZ.GetColumns())
                     {
                         column.Position += dx;
                     }

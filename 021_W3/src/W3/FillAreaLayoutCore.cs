@@ -209,7 +209,7 @@ namespace W3
                 foreach (Node node in graph.Nodes)
                 {
                     NodeInfo info = this.nodeInfos[node];
-                    node.Layout.VX1L(info.GetCenterX(), info.GetCenterY());
+                    node.Layout.SetCenter(info.GetCenterX(), info.GetCenterY());
                 }
             }
             // The winning direction is removed, so each direction can win at most once. The loop
@@ -221,7 +221,7 @@ namespace W3
                 foreach (Node node in graph.Nodes)
                 {
                     PointD center = bestCenters[node];
-                    node.Layout.VX1L(center.X, center.Y);
+                    node.Layout.SetCenter(center.X, center.Y);
                 }
                 graph.DisposeDataMap(bestCenters);
                 return true;
@@ -297,7 +297,7 @@ namespace W3
         private void PrepareEdges(LayoutGraph graph, LayoutGraphHider hider, IMapper<Node, i2Wc.K5hm> components)
         {
             TimeSpan maximumDuration = this.layout.L2dT();
-            foreach (Edge edge in graph.Edges.Ymm())
+            foreach (Edge edge in graph.Edges.ToYList())
             {
                 // only care for non-routed edges
                 if (!edge.SelfLoop && this.IsStraightEdge(edge))

@@ -37,7 +37,7 @@ namespace W3
                 if (info.J2fP(node))
                 {
                     // With nodeSize 20, each marked node becomes 30 by 30.
-                    node.Layout.yX1m(nodeSize * 1.5, nodeSize * 1.5);
+                    node.Layout.SetSize(nodeSize * 1.5, nodeSize * 1.5);
                     int[][] array = info.h2fa(node, portData);
                     // Only entries 0 and 2 of each of the four rows are read; for instance, values
                     // 3, 1, 4 and 2 give maxCount 4 and dNSp 8.

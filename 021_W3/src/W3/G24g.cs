@@ -70,7 +70,7 @@ namespace W3
     [NotNull]
     public OrientationStage H24Y
     {
-      get { return E24E.VwA<OrientationStage>(); }
+      get { return E24E.Get<OrientationStage>(); }
     }
 
     /// <summary>
@@ -79,7 +79,7 @@ namespace W3
     [NotNull]
     public ComponentLayout Q24u
     {
-      get { return E24E.VwA<ComponentLayout>(); }
+      get { return E24E.Get<ComponentLayout>(); }
       set { E24E.VwY(value); }
     }
 
@@ -89,7 +89,7 @@ namespace W3
     [NotNull]
     public SelfLoopRouter l24e
     {
-      get { return E24E.VwA<SelfLoopRouter>(); }
+      get { return E24E.Get<SelfLoopRouter>(); }
     }
 
     /// <summary>
@@ -98,7 +98,7 @@ namespace W3
     [NotNull]
     public ParallelEdgeRouter D24x
     {
-      get { return E24E.VwA<ParallelEdgeRouter>(); }
+      get { return E24E.Get<ParallelEdgeRouter>(); }
     }
 
     /// <summary>
@@ -107,7 +107,7 @@ namespace W3
     [NotNull]
     public GenericLabeling q24P
     {
-      get { return E24E.VwA<GenericLabeling>(); }
+      get { return E24E.Get<GenericLabeling>(); }
     }
 
     /// <summary>
@@ -116,7 +116,7 @@ namespace W3
     [NotNull]
     public GroupHidingStage K24r
     {
-      get { return E24E.VwA<GroupHidingStage>(); }
+      get { return E24E.Get<GroupHidingStage>(); }
     }
 
     /// <summary>
@@ -125,7 +125,7 @@ namespace W3
     [NotNull]
     public SubgraphLayoutStage u24G
     {
-      get { return E24E.VwA<SubgraphLayoutStage>(); }
+      get { return E24E.Get<SubgraphLayoutStage>(); }
     }
 
     /// <summary>
@@ -436,7 +436,7 @@ namespace W3
             {
               zaldaNia.Geometry.SizeD nodeSize = new zaldaNia.Geometry.SizeD(node.Layout.Width, node.Layout.Height);
               double finalHeight = System.Math.Max(nodeSize.Height, minSize.Value.Height);
-              node.Layout.yX1m(System.Math.Max(nodeSize.Width, minSize.Value.Width), finalHeight);
+              node.Layout.SetSize(System.Math.Max(nodeSize.Width, minSize.Value.Width), finalHeight);
             }
           }
         }
@@ -591,7 +591,7 @@ namespace W3
     private void SplitGroupEdges(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, List<EQJ>> edgeLabels,
                             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, OrthogonalLayoutEdgeDescriptor> edgeDescriptors)
     {
-      zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = currentGraph.zXLx();
+      zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = currentGraph.Create_Edge_Cursor();
       // Walking the edges backward from the last means edges appended by splitting are never
       // visited again.
       cursor.ToLast();
@@ -613,7 +613,7 @@ namespace W3
             fgdu papaPart = (fgdu)sourcePart.JNDm();
             zaldaNia.Layout.Graph.Node fakeNode = currentGraph.CreateNode(null, null);
             // The dummy has zero size so it adds only a bend point to the path.
-            fakeNode.Layout.yX1m(0, 0);
+            fakeNode.Layout.SetSize(0, 0);
 
             fgdu groupPart2 = groupHierarchy.Igdg(papaPart, fakeNode);
             papaPart.vgdt(groupPart2);
@@ -637,7 +637,7 @@ namespace W3
             // create a fake node
             fgdu papaPart = (fgdu)targetPart.JNDm();
             // Same split as above, for the case where the target group contains the source.
-            zaldaNia.Layout.Graph.Node fakeNode = currentGraph.XXLA(0, 0);
+            zaldaNia.Layout.Graph.Node fakeNode = currentGraph.CreateNode(0, 0);
 
             fgdu groupPart2 = groupHierarchy.Igdg(papaPart, fakeNode);
             papaPart.vgdt(groupPart2);

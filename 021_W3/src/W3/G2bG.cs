@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class G2bG
+  internal partial class G2bG
   {
-    public partial class B5Z6
+    internal partial class B5Z6
     {
     }
   }

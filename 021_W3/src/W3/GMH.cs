@@ -7,17 +7,17 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class GMH
+  internal partial class GMH
   {
-    public abstract partial class hX4S
+    internal abstract partial class hX4S
     {
       public abstract TXuR KNJL();
       public abstract int[] NNJm();
     }
-    public partial class eX4R
+    internal partial class eX4R
     {
     }
-    public partial class cX4E
+    internal partial class cX4E
     {
     }
   }

@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class GXM2
+  internal partial class GXM2
   {
-    public partial class Fyzc
+    internal partial class Fyzc
     {
     }
   }

@@ -227,7 +227,7 @@ namespace W3
 			weights = new int[edgeCount];
 			if (edgeWeights != null)
 			{
-				ICursor<Edge> weightCursor = graph.zXLx();
+				ICursor<Edge> weightCursor = graph.Create_Edge_Cursor();
 				while (weightCursor.Ok)
 				{
 					Edge current = weightCursor.Current;
@@ -245,7 +245,7 @@ namespace W3
 			minLengths = new int[edgeCount];
 			if (edgeMinLengths != null)
 			{
-				ICursor<Edge> lengthCursor = graph.zXLx();
+				ICursor<Edge> lengthCursor = graph.Create_Edge_Cursor();
 				while (lengthCursor.Ok)
 				{
 					Edge current2 = lengthCursor.Current;
@@ -263,7 +263,7 @@ namespace W3
 			ranks = new int[nodeCount];
 			if (useInitialRanks)
 			{
-				ICursor<Node> rankCursor = graph.AXLM();
+				ICursor<Node> rankCursor = graph.Create_Node_Cursor();
 				while (rankCursor.Ok)
 				{
 					Node current3 = rankCursor.Current;
@@ -287,7 +287,7 @@ namespace W3
 			treeEdges = new GXkJ.EdgeList();
 			if (_root == null)
 			{
-				rootNode = graph.AXLM().Current;
+				rootNode = graph.Create_Node_Cursor().Current;
 			}
 			else
 			{
@@ -309,7 +309,7 @@ namespace W3
 			inTree = new bool[edgeCount];
 			if (tree != null)
 			{
-				ICursor<Edge> treeCursor = graph.zXLx();
+				ICursor<Edge> treeCursor = graph.Create_Edge_Cursor();
 				while (treeCursor.Ok)
 				{
 					Edge current4 = treeCursor.Current;
@@ -331,7 +331,7 @@ namespace W3
 			rankShifts = new int[nodeCount];
 			sources = new int[edgeCount];
 			targets = new int[edgeCount];
-			edges = graph.cXLe();
+			edges = graph.Collect_All_Edges();
 			for (int k = 0; k < edgeCount; k++)
 			{
 				Edge edge = edges[k];
@@ -342,7 +342,7 @@ namespace W3
 			cycleTail = new List<Edge>(nodeCount);
 			stack = new int[2 * nodeCount];
 			incidentEdges = new int[nodeCount][];
-			ICursor<Node> nodeCursor = graph.AXLM();
+			ICursor<Node> nodeCursor = graph.Create_Node_Cursor();
 			while (nodeCursor.Ok)
 			{
 				Node current5 = nodeCursor.Current;
@@ -414,7 +414,7 @@ namespace W3
 			path.Add(rootNode);
 			bool[] visited = new bool[nodeCount];
 			ICursor<Edge>[] cursors = new ICursor<Edge>[nodeCount];
-			ICursor<Node> nodeCursor = graph.AXLM();
+			ICursor<Node> nodeCursor = graph.Create_Node_Cursor();
 			while (nodeCursor.Ok)
 			{
 				Node current = nodeCursor.Current;
@@ -453,7 +453,7 @@ namespace W3
 			path.Add(rootNode);
 			bool[] visited = new bool[nodeCount];
 			ICursor<Edge>[] cursors = new ICursor<Edge>[nodeCount];
-			ICursor<Node> nodeCursor = graph.AXLM();
+			ICursor<Node> nodeCursor = graph.Create_Node_Cursor();
 			while (nodeCursor.Ok)
 			{
 				Node current = nodeCursor.Current;

@@ -1312,9 +1312,9 @@ namespace W3
             var grid = rXAg.oXAo(graph);
             Node[] rowNodes = null;
             int rowCount;
-            if (grid != null && grid.x7zk().Count > 1)
+            if (grid != null && grid.GetRows().Count > 1)
             {
-                rowCount = grid.x7zk().Count;
+                rowCount = grid.GetRows().Count;
                 // The array holds rowCount + 1 entries: the head, the row separators, and the tail
                 // as the boundary after the last row.
                 rowNodes = new Node[rowCount + 1];
@@ -1654,11 +1654,11 @@ namespace W3
         private void MergeNodes(Node target, Node merged)
         {
             //replace the merged node with the target node to keep the structure
-            foreach (var outEdge in zaldaNia.Utils.LinkedItemEnumerableExtensions.Ymm<Edge>(merged.OutEdges))
+            foreach (var outEdge in zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList<Edge>(merged.OutEdges))
             {
                 constraintGraph.ChangeEdge(outEdge, target, outEdge.Target, null, RelativePosition.After, null, RelativePosition.After);
             }
-            foreach (var inEdge in zaldaNia.Utils.LinkedItemEnumerableExtensions.Ymm<Edge>(merged.InEdges))
+            foreach (var inEdge in zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList<Edge>(merged.InEdges))
             {
                 constraintGraph.ChangeEdge(inEdge, inEdge.Source, target, null, RelativePosition.After, null, RelativePosition.After);
             }

@@ -25,7 +25,7 @@ namespace W3
 
       // The cursor follows the graph's node order, which must match the row order of
       // shortestPaths.
-      var nodes = graph.AXLM();
+      var nodes = graph.Create_Node_Cursor();
       for (int k = 0; k != nodeCount; k++)
       {
         double maxDist = 0;

@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class GraphChecks
+  internal partial class GraphChecks
   {
-    public partial class Checker
+    internal partial class Checker
     {
     }
   }

@@ -105,7 +105,7 @@ namespace W3 {
 
         protected ICursor<Edge> GetEdgeCursor(LayoutGraph graph)
         {
-            return graph.zXLx();
+            return graph.Create_Edge_Cursor();
         }
 
         protected Node CopyNode(IGraphCopyFactory factory, LayoutGraph graph, Node node)

@@ -385,7 +385,7 @@ namespace W3
         double centerX = node.Layout.CenterX;
         // Scaling is about the origin, which is the circle center after the earlier re-centering.
         double centerY = node.Layout.CenterY*factor;
-        node.Layout.VX1L(centerX*factor, centerY);
+        node.Layout.SetCenter(centerX*factor, centerY);
       }
     }
 
@@ -596,7 +596,7 @@ namespace W3
         {
           double centerX = node.Layout.CenterX;
           double centerY = node.Layout.CenterY*ratio;
-          node.Layout.VX1L(centerX*ratio, centerY);
+          node.Layout.SetCenter(centerX*ratio, centerY);
         }
       }
     }
@@ -704,7 +704,7 @@ namespace W3
       {
         if (!isOnCircle[node])
         {
-          node.Layout.VX1L(0.0, 0.0);
+          node.Layout.SetCenter(0.0, 0.0);
         }
       }
     }

@@ -30,8 +30,8 @@ namespace W3
       W3e<Edge> changedEdges = GetTooShortEdges(expanded);
       if (changedEdges.S3H() == 0) return;
       IMapper<Node, LayoutGrid.CellDescriptor> gridMapping = CreateGridMapping(grid, sourceGridMapping);
-      columnShifts = new double[grid.a7zh().Count - 1];
-      rowShifts = new double[grid.x7zk().Count - 1];
+      columnShifts = new double[grid.GetColumns().Count - 1];
+      rowShifts = new double[grid.GetRows().Count - 1];
       // Edges spanning fewer grid cells are processed first. Shifts they cause are already
       // included when later, longer edges measure their current length.
       changedEdges.C3T(delegate(Edge o1, Edge o2)
@@ -65,8 +65,8 @@ namespace W3
     private IMapper<Node, LayoutGrid.CellDescriptor> CreateGridMapping(LayoutGrid grid, IMapper<Node, LayoutGrid.CellDescriptor> sourceGridMapping)
     {
       IMapper<Node, LayoutGrid.CellDescriptor> resultMapping = W3.ArrayMappers.CreateNodeMapper<LayoutGrid.CellDescriptor>(new LayoutGrid.CellDescriptor[layoutGraph.Nodes.Count]);
-      YList<LayoutGrid.Row> rows = grid.x7zk();
-      YList<LayoutGrid.Column> columns = grid.a7zh();
+      YList<LayoutGrid.Row> rows = grid.GetRows();
+      YList<LayoutGrid.Column> columns = grid.GetColumns();
       foreach (Node node in layoutGraph.Nodes)
       {
         LayoutGrid.CellDescriptor descriptor = sourceGridMapping[node];
@@ -236,7 +236,7 @@ namespace W3
     private void ApplyShifts(LayoutGrid grid, IMapper<Node, LayoutGrid.CellDescriptor> gridMapping)
     {
       AccumulateShifts();
-      YList<LayoutGrid.Row> cachedRows = grid.x7zk();
+      YList<LayoutGrid.Row> cachedRows = grid.GetRows();
       double lastShift = 0;
       foreach (LayoutGrid.Row cachedRow in cachedRows)
       {
@@ -246,7 +246,7 @@ namespace W3
         cachedRow.Height += currentShift - lastShift;
         lastShift = currentShift;
       }
-      YList<LayoutGrid.Column> cachedColumns = grid.a7zh();
+      YList<LayoutGrid.Column> cachedColumns = grid.GetColumns();
       lastShift = 0;
       foreach (LayoutGrid.Column cachedColumn in cachedColumns)
       {

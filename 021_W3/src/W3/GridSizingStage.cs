@@ -281,8 +281,8 @@ namespace W3
             // The size is set from the outer extent of all covered cells. For example, columns at
             // 0 (width 40) and 40 (width 60) together with a row at 10 (height 30) give a size of
             // 100 x 30 at position (0, 10).
-            node.Layout.yX1m(f - d, g - e);
-            node.Layout.qX1N(d, e);
+            node.Layout.SetSize(f - d, g - e);
+            node.Layout.SetLocation(d, e);
           }
 
 
@@ -332,7 +332,7 @@ namespace W3
       {
         if (orientation == LayoutOrientation.TopToBottom)
         {
-          foreach (LayoutGrid.Column column in originalGrid.a7zh())
+          foreach (LayoutGrid.Column column in originalGrid.GetColumns())
           {
             LayoutGrid.Column column2 = (LayoutGrid.Column) columnMapping[column];
             if (revertsColumns)
@@ -349,7 +349,7 @@ namespace W3
             column.Width = (column2.Width);
           }
 
-          foreach (LayoutGrid.Row row in originalGrid.x7zk())
+          foreach (LayoutGrid.Row row in originalGrid.GetRows())
           {
             LayoutGrid.Row row2 = (LayoutGrid.Row) rowMapping[row];
             row.Position = (row2.Position);
@@ -358,7 +358,7 @@ namespace W3
         }
         else if (orientation == LayoutOrientation.LeftToRight)
         {
-          foreach (LayoutGrid.Column column in originalGrid.a7zh())
+          foreach (LayoutGrid.Column column in originalGrid.GetColumns())
           {
             // For LeftToRight, original columns became inner rows, so their height becomes the
             // column width.
@@ -367,7 +367,7 @@ namespace W3
             column.Width = (row.Height);
           }
 
-          foreach (LayoutGrid.Row row in originalGrid.x7zk())
+          foreach (LayoutGrid.Row row in originalGrid.GetRows())
           {
             // For LeftToRight, original rows became inner columns, so their width becomes the row
             // height.
@@ -389,7 +389,7 @@ namespace W3
         }
         else if (orientation == LayoutOrientation.RightToLeft)
         {
-          foreach (LayoutGrid.Column column in originalGrid.a7zh())
+          foreach (LayoutGrid.Column column in originalGrid.GetColumns())
           {
             LayoutGrid.Row row = (LayoutGrid.Row) columnMapping[column];
             // The rows were built in mirrored order for RightToLeft, so every column takes the
@@ -398,7 +398,7 @@ namespace W3
             column.Width = (row.Height);
           }
 
-          foreach (LayoutGrid.Row row in originalGrid.x7zk())
+          foreach (LayoutGrid.Row row in originalGrid.GetRows())
           {
             LayoutGrid.Column column = (LayoutGrid.Column) rowMapping[row];
             if (revertsColumns)
@@ -415,7 +415,7 @@ namespace W3
         }
         else if (orientation == LayoutOrientation.BottomToTop)
         {
-          foreach (LayoutGrid.Column column in originalGrid.a7zh())
+          foreach (LayoutGrid.Column column in originalGrid.GetColumns())
           {
             LayoutGrid.Column column2 = (LayoutGrid.Column) columnMapping[column];
             if (revertsColumns)
@@ -430,7 +430,7 @@ namespace W3
             column.Width = (column2.Width);
           }
 
-          foreach (LayoutGrid.Row row in originalGrid.x7zk())
+          foreach (LayoutGrid.Row row in originalGrid.GetRows())
           {
             LayoutGrid.Row row2 = (LayoutGrid.Row) rowMapping[row];
             // The rows were mirrored for BottomToTop, so every row takes the bottom edge of its
@@ -485,9 +485,9 @@ namespace W3
         {
           // This is used to mirror column indices. With 4 columns, index 0 maps to 3 and index 3
           // maps to 0.
-          int num = b.a7zh().Count - 1;
-          innerGrid = new LayoutGrid(b.x7zk().Count, b.a7zh().Count, 0.0, 0.0, 0.0, 0.0);
-          foreach (LayoutGrid.Column column in b.a7zh())
+          int num = b.GetColumns().Count - 1;
+          innerGrid = new LayoutGrid(b.GetRows().Count, b.GetColumns().Count, 0.0, 0.0, 0.0, 0.0);
+          foreach (LayoutGrid.Column column in b.GetColumns())
           {
             LayoutGrid.Column column2;
             if (this.revertsColumns)
@@ -511,7 +511,7 @@ namespace W3
             this.columnMapping[column] = column2;
           }
 
-          foreach (LayoutGrid.Row row2 in b.x7zk())
+          foreach (LayoutGrid.Row row2 in b.GetRows())
           {
             LayoutGrid.Row row = innerGrid.GetRow(row2.Index);
             row.IndexFixed = (row2.IndexFixed);
@@ -574,9 +574,9 @@ namespace W3
         {
           // For LeftToRight the grid is transposed. Each original column becomes an inner row and
           // each original row becomes an inner column.
-          innerGrid = new LayoutGrid(b.a7zh().Count, b.x7zk().Count, 0.0, 0.0, 0.0, 0.0);
+          innerGrid = new LayoutGrid(b.GetColumns().Count, b.GetRows().Count, 0.0, 0.0, 0.0, 0.0);
           int num3;
-          foreach (LayoutGrid.Column column4 in b.a7zh())
+          foreach (LayoutGrid.Column column4 in b.GetColumns())
           {
             LayoutGrid.Row row4 = innerGrid.GetRow(column4.Index);
             row4.IndexFixed = (column4.IndexFixed);
@@ -590,8 +590,8 @@ namespace W3
           }
 
           {
-            num3 = b.x7zk().Count - 1;
-            foreach (LayoutGrid.Row row2 in b.x7zk())
+            num3 = b.GetRows().Count - 1;
+            foreach (LayoutGrid.Row row2 in b.GetRows())
             {
               LayoutGrid.Column column3;
               if (revertsColumns)
@@ -665,10 +665,10 @@ namespace W3
         }
         else if (this.orientation == LayoutOrientation.RightToLeft)
         {
-          innerGrid = new LayoutGrid(b.a7zh().Count, b.x7zk().Count, 0.0, 0.0, 0.0, 0.0);
-          int num5 = b.a7zh().Count - 1;
+          innerGrid = new LayoutGrid(b.GetColumns().Count, b.GetRows().Count, 0.0, 0.0, 0.0, 0.0);
+          int num5 = b.GetColumns().Count - 1;
           int num6;
-          foreach (LayoutGrid.Column column6 in b.a7zh())
+          foreach (LayoutGrid.Column column6 in b.GetColumns())
           {
             // For RightToLeft the original columns map to inner rows in reverse order. With 4
             // columns, column 0 maps to row 3.
@@ -682,8 +682,8 @@ namespace W3
           }
 
           {
-            num6 = b.x7zk().Count - 1;
-            foreach (LayoutGrid.Row row2 in b.x7zk())
+            num6 = b.GetRows().Count - 1;
+            foreach (LayoutGrid.Row row2 in b.GetRows())
             {
               LayoutGrid.Column column4;
               if (revertsColumns)
@@ -755,10 +755,10 @@ namespace W3
         }
         else if (this.orientation == LayoutOrientation.BottomToTop)
         {
-          innerGrid = new LayoutGrid(b.x7zk().Count, b.a7zh().Count, 0.0, 0.0, 0.0, 0.0);
-          int num7 = b.a7zh().Count - 1;
+          innerGrid = new LayoutGrid(b.GetRows().Count, b.GetColumns().Count, 0.0, 0.0, 0.0, 0.0);
+          int num7 = b.GetColumns().Count - 1;
           int num8;
-          foreach (LayoutGrid.Column column8 in b.a7zh())
+          foreach (LayoutGrid.Column column8 in b.GetColumns())
           {
             LayoutGrid.Column column9 = null;
             if (this.revertsColumns)
@@ -783,8 +783,8 @@ namespace W3
           }
 
           {
-            num8 = b.x7zk().Count - 1;
-            foreach (LayoutGrid.Row row8 in b.x7zk())
+            num8 = b.GetRows().Count - 1;
+            foreach (LayoutGrid.Row row8 in b.GetRows())
             {
               // Rows are always mirrored for BottomToTop, so the top padding and bottom padding
               // are swapped.
@@ -889,7 +889,7 @@ namespace W3
 
         i34<LayoutGrid.Column, LayoutGrid.Column> originalColumns = new i34<LayoutGrid.Column, LayoutGrid.Column>();
         {
-          YList<LayoutGrid.Column> columns = a.a7zh();
+          YList<LayoutGrid.Column> columns = a.GetColumns();
           if (columns != null && columns.tRP != 0)
           {
             cgB.RgC<LayoutGrid.Column>(columns);
@@ -1045,7 +1045,7 @@ namespace W3
           return;
         }
 
-        YList<LayoutGrid.Column> columns = b.a7zh();
+        YList<LayoutGrid.Column> columns = b.GetColumns();
         if (columns != null)
         {
           foreach (LayoutGrid.Column column in columns)
@@ -1105,7 +1105,7 @@ namespace W3
       private void AssignMinimumSizes(LayoutGrid a)
       {
         double num = 0.0;
-        for (int i = 0; i < a.a7zh().Count; i++)
+        for (int i = 0; i < a.GetColumns().Count; i++)
         {
           LayoutGrid.Column column = a.GetColumn(i);
           column.Position = (num);
@@ -1114,7 +1114,7 @@ namespace W3
         }
 
         double num2 = 0.0;
-        for (int i = 0; i < a.x7zk().Count; i++)
+        for (int i = 0; i < a.GetRows().Count; i++)
         {
           LayoutGrid.Row row = a.GetRow(i);
           row.Position = (num2);
@@ -1193,7 +1193,7 @@ namespace W3
         LayoutGraphGrouping layoutGraphGrouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
         // Duplicate references from the same descriptor are allowed. Two different descriptors
         // claiming one cell is rejected.
-        LayoutGrid.CellDescriptor[][] array = Sh.yWq<LayoutGrid.CellDescriptor>(grid.a7zh().Count, grid.x7zk().Count);
+        LayoutGrid.CellDescriptor[][] array = Sh.yWq<LayoutGrid.CellDescriptor>(grid.GetColumns().Count, grid.GetRows().Count);
         IMapper<Node, LayoutGrid.CellDescriptor> mapper = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
         foreach (Node node in graph.Nodes)
         {

@@ -400,7 +400,7 @@ namespace W3 {
 				// only.
 				double x = node.Layout.CenterX + ((!a.s5Wj) ? offset : 0.0);
 				double y = node.Layout.CenterY + (a.s5Wj ? offset : 0.0);
-				node.Layout.VX1L(x, y);
+				node.Layout.SetCenter(x, y);
 			}
 		}
 		private mO5.W5Wn RegisterObstacle(i34<object, mO5.W5Wn> a, GroupAlignmentStage.Line b, GMH.hX4S c) {

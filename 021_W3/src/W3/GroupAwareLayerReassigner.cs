@@ -165,7 +165,7 @@ namespace W3
                     {
                         int groupTopLayer = this.dummyLayers[groupTop];
                         int groupBottomLayer = this.dummyLayers[groupBottom];
-                        foreach (Edge edge in LinkedItemEnumerableExtensions.Ymm<Edge>(group.Edges))
+                        foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(group.Edges))
                         {
                             if (!handled[edge])
                             {
@@ -302,9 +302,9 @@ namespace W3
             if (group != null)
             {
                 Node top = this.graph.CreateNode(null, null);
-                top.Layout.yX1m(0.0, 0.0);
+                top.Layout.SetSize(0.0, 0.0);
                 Node bottom = this.graph.CreateNode(null, null);
-                bottom.Layout.yX1m(0.0, 0.0);
+                bottom.Layout.SetSize(0.0, 0.0);
                 this.groupTopDummies[group] = top;
                 this.groupBottomDummies[group] = bottom;
                 dummies.Add(top);
@@ -390,8 +390,8 @@ namespace W3
             {
                 // The node list is copied before the separators are added, so they are not treated
                 // as grid nodes.
-                Node[] graphNodes = this.graph.HXLR();
-                int columnCount = grid.x7zk().Count;
+                Node[] graphNodes = this.graph.Collect_All_Nodes();
+                int columnCount = grid.GetRows().Count;
                 Node[] columnDummies = new Node[columnCount - 1];
                 for (int i = 0; i < columnDummies.Length; i++)
                 {

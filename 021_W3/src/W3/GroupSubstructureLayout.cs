@@ -57,11 +57,11 @@ namespace W3
             this.coreLayout.jNDn(graph);
             // The bounds are computed while the group node is still hidden, so they cover only the
             // member nodes.
-            RectD bounds = this.boundsCalculator.CalculateBounds(graph, this.groupNode, graph.Nodes.Ymm());
+            RectD bounds = this.boundsCalculator.CalculateBounds(graph, this.groupNode, graph.Nodes.ToYList());
             hider.UnhideAll();
             // Size is set before position, so the position set next is applied with the new size.
-            this.groupNode.Layout.yX1m(bounds.Width, bounds.Height);
-            this.groupNode.Layout.VX1L(SSU.lSp(bounds), SSU.tSF(bounds));
+            this.groupNode.Layout.SetSize(bounds.Width, bounds.Height);
+            this.groupNode.Layout.SetCenter(SSU.lSp(bounds), SSU.tSF(bounds));
             if (this.nodeTypes != null)
             {
                 this.RemoveNodeTypes(graph);

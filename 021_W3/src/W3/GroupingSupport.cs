@@ -190,8 +190,8 @@ namespace W3
 				{
 					this.owner.graph.Reinsert(this.originalNode);
 				}
-				this.originalNode.Layout.yX1m(this.borderNode.Layout.Width, this.borderNode.Layout.Height);
-				this.originalNode.Layout.VX1L(this.borderNode.Layout.Center.X, this.borderNode.Layout.Center.Y);
+				this.originalNode.Layout.SetSize(this.borderNode.Layout.Width, this.borderNode.Layout.Height);
+				this.originalNode.Layout.SetCenter(this.borderNode.Layout.Center.X, this.borderNode.Layout.Center.Y);
 				if (this.edge.Source == this.borderNode)
 				{
 					this.owner.graph.ChangeEdge(this.edge, this.originalNode, this.edge.Target, null, RelativePosition.After, null, RelativePosition.After);
@@ -477,8 +477,8 @@ namespace W3
 					// Width and height are clamped to at least 1, so a degenerate group still gets
 					// a visible size.
 					double height = System.Math.Max(1.0, group.n7ly.Height);
-					group.i71c.Layout.yX1m(System.Math.Max(1.0, group.n7ly.Width), height);
-					group.i71c.Layout.qX1N(group.n7ly.X, group.n7ly.Y);
+					group.i71c.Layout.SetSize(System.Math.Max(1.0, group.n7ly.Width), height);
+					group.i71c.Layout.SetLocation(group.n7ly.X, group.n7ly.Y);
 				}
 			}
 		}
@@ -1352,7 +1352,7 @@ namespace W3
 					}
 					if (best != null)
 					{
-						node.Layout.yX1m(best.Layout.Width, best.Layout.Height);
+						node.Layout.SetSize(best.Layout.Width, best.Layout.Height);
 						node.Layout.TopLeft = best.Layout.TopLeft;
 					}
 					else
@@ -1389,8 +1389,8 @@ namespace W3
 						}
 						if (minX < double.MaxValue)
 						{
-							groupNode.Layout.yX1m(maxX - minX, maxY - minY);
-							groupNode.Layout.qX1N(minX, minY);
+							groupNode.Layout.SetSize(maxX - minX, maxY - minY);
+							groupNode.Layout.SetLocation(minX, minY);
 							updated[groupNode] = true;
 						}
 					}
@@ -1876,7 +1876,7 @@ namespace W3
 					// centered there and the offset reset, so the drawn end point stays in place.
 					PointD sourcePortLocation = edge.SourcePortLocation;
 					this.graph.ChangeEdge(edge, proxy, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
-					proxy.Layout.VX1L(sourcePortLocation.X, sourcePortLocation.Y);
+					proxy.Layout.SetCenter(sourcePortLocation.X, sourcePortLocation.Y);
 					edge.SourcePortOffset = PointD.Origin;
 				}
 				if (this.IsGroupNode(target))
@@ -2134,7 +2134,7 @@ namespace W3
 					}
 					PointD targetPortLocation = edge.TargetPortLocation;
 					this.graph.ChangeEdge(edge, edge.Source, proxy, null, RelativePosition.After, null, RelativePosition.After);
-					proxy.Layout.VX1L(targetPortLocation.X, targetPortLocation.Y);
+					proxy.Layout.SetCenter(targetPortLocation.X, targetPortLocation.Y);
 					edge.TargetPortOffset = PointD.Origin;
 				}
 			}
@@ -2366,7 +2366,7 @@ namespace W3
 					HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
 					if (nodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup)
 					{
-						foreach (Edge edge in LinkedItemEnumerableExtensions.Ymm<Edge>(node.Edges))
+						foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(node.Edges))
 						{
 							bool left = this.HasLeftPort(node, edge, context);
 							bool right = this.HasRightPort(node, edge, context);
@@ -2469,7 +2469,7 @@ namespace W3
 						graph.Reinsert(sourceProxy);
 					}
 					PointD sourcePortLocation = edge.SourcePortLocation;
-					sourceProxy.Layout.VX1L(edge.Source.Layout.Center.X, edge.Source.Layout.Center.Y);
+					sourceProxy.Layout.SetCenter(edge.Source.Layout.Center.X, edge.Source.Layout.Center.Y);
 					graph.ChangeEdge(edge, sourceProxy, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
 					edge.SourcePortLocation = sourcePortLocation;
 				}
@@ -2481,7 +2481,7 @@ namespace W3
 						graph.Reinsert(targetProxy);
 					}
 					PointD targetPortLocation = edge.TargetPortLocation;
-					targetProxy.Layout.VX1L(edge.Target.Layout.Center.X, edge.Target.Layout.Center.Y);
+					targetProxy.Layout.SetCenter(edge.Target.Layout.Center.X, edge.Target.Layout.Center.Y);
 					graph.ChangeEdge(edge, edge.Source, targetProxy, null, RelativePosition.After, null, RelativePosition.After);
 					edge.TargetPortLocation = targetPortLocation;
 				}
@@ -2688,7 +2688,7 @@ namespace W3
 							edge.TargetPortLocation = new PointD(last.X, upward ? bounds.Y : SSU.TSV(bounds));
 						}
 					}
-					foreach (Edge edge in LinkedItemEnumerableExtensions.Ymm<Edge>(node.OutEdges))
+					foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(node.OutEdges))
 					{
 						S715 group = this.GetGroupData(nodeContext.GroupNode);
 						Node groupNode = group.i71c;
@@ -2712,7 +2712,7 @@ namespace W3
 				}
 				else if (nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd)
 				{
-					foreach (Edge edge in LinkedItemEnumerableExtensions.Ymm<Edge>(node.Edges))
+					foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(node.Edges))
 					{
 						if (this.context.GetEdgeContext(edge).Type != HierarchicalLayoutEdgeType.BorderEdge)
 						{
@@ -2771,7 +2771,7 @@ namespace W3
 						// It never shrinks below the current height.
 						double height = System.Math.Max((double)edgeCount * proxySize.Value.Height, node.Layout.Height);
 						SizeD size = new SizeD(node.Layout.Width, height);
-						node.Layout.yX1m(size.Width, size.Height);
+						node.Layout.SetSize(size.Width, size.Height);
 					}
 				}
 			}

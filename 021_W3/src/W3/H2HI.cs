@@ -8,7 +8,7 @@ namespace W3
   using zaldaNia.Utils;
   using System;
 
-  public abstract partial class H2HI
+  internal abstract partial class H2HI
   {
     public abstract void vNiU();
   }

@@ -124,10 +124,10 @@ namespace W3
 				throw new Exception("Forgot to set PlanarInformation!");
 			}
 			abortController = planarInformation.e2OD().Context.LayoutAbortController;
-			abortController.bXNF();
+			abortController.Check();
 			Y2PJ helper = new Y2PJ(planarInformation);
 			helper.X2PT();
-			YList<Edge> originalEdges = LinkedItemEnumerableExtensions.Ymm<Edge>(planarInformation.e2OD().Edges);
+			YList<Edge> originalEdges = LinkedItemEnumerableExtensions.ToYList<Edge>(planarInformation.e2OD().Edges);
 			J2xB graphHelper = new J2xB();
 			graphHelper.g2xC(planarInformation.e2OD());
 			K2xI inserter = null;
@@ -150,7 +150,7 @@ namespace W3
 			{
 				new d2i8().oNiB(planarInformation);
 			}
-			abortController.bXNF();
+			abortController.Check();
 			x2eb optimizer = new x2eb(planarInformation);
 			YList<Edge> remainingEdges = inserter.vNiq();
 			helper.q2Pv();
@@ -166,7 +166,7 @@ namespace W3
 				optimizer.q2ec(c2RQ(), originalEdges);
 				optimizer.b2eh(remainingTime);
 			}
-			abortController.bXNF();
+			abortController.Check();
 			I2ef largestFace = null;
 			// Ties keep the earlier face, because only a strictly larger edge count replaces it.
 			foreach (I2ef face in planarInformation.J2OL())

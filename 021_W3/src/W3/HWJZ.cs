@@ -19,8 +19,8 @@ namespace W3 {
     /// <seealso cref="zaldaNia.Layout.Router.EdgeRouterEdgeDescriptor.MinimumLastSegmentLength"/>
     internal sealed class HWJZ : PathSearchExtension, CWS4, xWSC {
         private RectD? sourceSegmentBoundaries;
-        private Interval horizontalFirstLastSegmentInterval;
-        private Interval verticalFirstLastSegmentInterval;
+        private zaldaNia.Layout.Router.Interval horizontalFirstLastSegmentInterval;
+        private zaldaNia.Layout.Router.Interval verticalFirstLastSegmentInterval;
         private double fixSegmentCost;
         private double minFirstSegmentLength;
         private double minLastSegmentLength;
@@ -74,8 +74,8 @@ namespace W3 {
                 // The first segment must leave a box around the source enlarged by the minimum
                 // length plus insets; for example X = 100, width = 50, length = 10, left and right
                 // insets 5 give the horizontal range 85 to 165.
-                this.horizontalFirstLastSegmentInterval = new Interval(sourceBounds.X - minFirstSegmentLength - sourceNodeInsets.Value.Left, sourceBounds.X + sourceBounds.Width + minFirstSegmentLength + sourceNodeInsets.Value.Right);
-                verticalFirstLastSegmentInterval = new Interval(sourceBounds.Y - minFirstSegmentLength - sourceNodeInsets.Value.Top, sourceBounds.Y + sourceBounds.Height + minFirstSegmentLength + sourceNodeInsets.Value.Bottom);
+                this.horizontalFirstLastSegmentInterval = new zaldaNia.Layout.Router.Interval(sourceBounds.X - minFirstSegmentLength - sourceNodeInsets.Value.Left, sourceBounds.X + sourceBounds.Width + minFirstSegmentLength + sourceNodeInsets.Value.Right);
+                verticalFirstLastSegmentInterval = new zaldaNia.Layout.Router.Interval(sourceBounds.Y - minFirstSegmentLength - sourceNodeInsets.Value.Top, sourceBounds.Y + sourceBounds.Height + minFirstSegmentLength + sourceNodeInsets.Value.Bottom);
                 sourceSegmentBoundaries = new RectD(horizontalFirstLastSegmentInterval.Minimum, verticalFirstLastSegmentInterval.Minimum, horizontalFirstLastSegmentInterval.Size, verticalFirstLastSegmentInterval.Size);    
             }
             // Registered per request only when the source side is checked, and removed again by
@@ -197,7 +197,7 @@ namespace W3 {
                     case RoutingType.StraightBending:
                     case RoutingType.UTurn:
                         PartitionCell bendExitCell = bendEntrance.Cell;
-                        Interval spanningInterval = interval.Vertical ? new Interval(bendExitCell.MinX, bendExitCell.MaxX) : new Interval(bendExitCell.MinY, bendExitCell.MaxY);
+                        zaldaNia.Layout.Router.Interval spanningInterval = interval.Vertical ? new zaldaNia.Layout.Router.Interval(bendExitCell.MinX, bendExitCell.MaxX) : new zaldaNia.Layout.Router.Interval(bendExitCell.MinY, bendExitCell.MaxY);
                         return spanningInterval.DistanceTo(interval.Location) + spanningInterval.Size < minLastSegment;
                             
                     default:
@@ -212,7 +212,7 @@ namespace W3 {
                 // serves as the start of the segment, with no interval size added.
                 bendCell = Context.CombinedSourceCell;
             }
-            Interval spanningIntervalAlt = interval.Vertical ? new Interval(bendCell.MinX, bendCell.MaxX) : new Interval(bendCell.MinY, bendCell.MaxY);
+            zaldaNia.Layout.Router.Interval spanningIntervalAlt = interval.Vertical ? new zaldaNia.Layout.Router.Interval(bendCell.MinX, bendCell.MaxX) : new zaldaNia.Layout.Router.Interval(bendCell.MinY, bendCell.MaxY);
             return spanningIntervalAlt.DistanceTo(interval.Location) < minLastSegment;
         }
 
@@ -253,7 +253,7 @@ namespace W3 {
                     // A perpendicular interval is cut where it leaves the source box so the outer
                     // part can be routed without the first-segment penalty.
                     if (enterInterval.Vertical == isVertical) {
-                        Interval enterIntersection = this.FindIntersectingInterval(interval.Range, isVertical ? horizontalFirstLastSegmentInterval : verticalFirstLastSegmentInterval);
+                        zaldaNia.Layout.Router.Interval enterIntersection = this.FindIntersectingInterval(interval.Range, isVertical ? horizontalFirstLastSegmentInterval : verticalFirstLastSegmentInterval);
                         if (enterIntersection != null) {
                             segmentInterval = new OrthogonalInterval(enterIntersection.Minimum, enterIntersection.Maximum, interval.Location, interval.Vertical);
                             result.Add(segmentInterval);
@@ -263,16 +263,16 @@ namespace W3 {
             }
         }
 
-        private Interval FindIntersectingInterval(Interval range, Interval boundary) {
-            Interval bend = null;
+        private zaldaNia.Layout.Router.Interval FindIntersectingInterval(zaldaNia.Layout.Router.Interval range, zaldaNia.Layout.Router.Interval boundary) {
+            zaldaNia.Layout.Router.Interval bend = null;
             if (range.Intersects(boundary, 1e-6)) {
                 if (!range.CoveredBy(boundary, 1e-6)) {
                     // Only one side is returned: the part below the boundary if the range starts
                     // below it, otherwise the part above.
                     if (range.Minimum < boundary.Minimum) {
-                        bend = new Interval(range.Minimum, boundary.Minimum);
+                        bend = new zaldaNia.Layout.Router.Interval(range.Minimum, boundary.Minimum);
                     } else {
-                        bend = new Interval(boundary.Maximum, range.Maximum);
+                        bend = new zaldaNia.Layout.Router.Interval(boundary.Maximum, range.Maximum);
                     }
                 }
             }

@@ -146,7 +146,7 @@ namespace zaldaNia.Layout.Multipage
             // represented node, growing to fit them.
             Node graphNode = context.Xgkr(null);
             SizeD size = GetDefaultNodeSize(context, representedNodeId, MultiPageNodeType.Connector);
-            graphNode.Layout.yX1m(size.Width, size.Height);
+            graphNode.Layout.SetSize(size.Width, size.Height);
             CopyNodeLabels(context.tgkD(representedNodeId), graphNode, context, true);
             return graphNode;
         }
@@ -157,7 +157,7 @@ namespace zaldaNia.Layout.Multipage
             // Proxy reference nodes get only the default size and no labels.
             Node graphNode = context.Xgkr(null);
             SizeD size = GetDefaultNodeSize(context, referringProxyId, MultiPageNodeType.ProxyReference);
-            graphNode.Layout.yX1m(size.Width, size.Height);
+            graphNode.Layout.SetSize(size.Width, size.Height);
             return graphNode;
         }
 
@@ -166,7 +166,7 @@ namespace zaldaNia.Layout.Multipage
         {
             Node graphNode = context.Xgkr(origNodeId);
             SizeD size = GetDefaultNodeSize(context, origNodeId, MultiPageNodeType.Proxy);
-            graphNode.Layout.yX1m(size.Width, size.Height);
+            graphNode.Layout.SetSize(size.Width, size.Height);
             CopyNodeLabels(context.tgkD(origNodeId), graphNode, context, true);
             return graphNode;
         }
@@ -260,7 +260,7 @@ namespace zaldaNia.Layout.Multipage
                 }
                 SizeD unionSize = new SizeD(targetNode.Layout.Width, targetNode.Layout.Height);
                 double height = Math.Max(unionSize.Height, maxLabelHeight + LabelInsets.Bottom + LabelInsets.Top);
-                targetNode.Layout.yX1m(
+                targetNode.Layout.SetSize(
                     Math.Max(unionSize.Width, maxLabelWidth + LabelInsets.Left + LabelInsets.Right),
                     height);
             }

@@ -446,7 +446,7 @@ namespace W3
       // residual path. This assumes the sink stays reachable while supply remains.
       while (remaining >= 1)
       {
-        abortController.bXNF();
+        abortController.Check();
         FindShortestPath(source, sink, costs, residualCapacities, flows, pathEdges);
         int available;
         int augmentation = remaining;

@@ -343,7 +343,7 @@ namespace W3
 				// Polls the abort controller every 50 settled nodes to keep cancellation cheap.
 				if (checkCounter-- == 0)
 				{
-					abortController.bXNF();
+					abortController.Check();
 					checkCounter = 50;
 				}
 				V2UK item = queue.W2HV();

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public abstract partial class I2r6
+  internal abstract partial class I2r6
   {
     protected abstract void ANSO();
     internal abstract aNN<zaldaNia.Layout.Graph.Edge> cNSr(zaldaNia.Layout.Graph.Node node);

@@ -8,7 +8,7 @@ namespace W3
   using zaldaNia.Utils;
   using System.Collections.Generic;
 
-  public abstract partial class I35<T1, T2>
+  internal abstract partial class I35<T1, T2>
   {
     public abstract void Restore();
     public abstract T2 this[T1 key] { get; set; }

@@ -6,8 +6,14 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using zaldaNia.Analysis;
+  using System.Collections.Generic;
+  using zaldaNia.Layout.Hierarchical.Layering;
 
-  public partial interface IGraphLayerer
+  internal partial interface IGraphLayerer
   {
+    void AssignLayers(LayoutGraph graph, HierarchicalLayoutContext context);
+    int AssignLayers(LayoutGraph graph, IMapper<Node, int> layers, YList<Edge> backEdges);
   }
 }

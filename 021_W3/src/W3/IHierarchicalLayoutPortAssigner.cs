@@ -6,8 +6,13 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using System.Linq;
+  using zaldaNia.Layout.Hierarchical;
 
-  public partial class IHierarchicalLayoutPortAssigner
+  public partial interface IHierarchicalLayoutPortAssigner
   {
+    void AssignPorts(LayoutGraph graph, HierarchicalLayoutContext layoutContext);
   }
 }

@@ -6,8 +6,13 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Linq;
+  using zaldaNia.Analysis;
+  using zaldaNia.Layout.Hierarchical;
 
-  public partial interface ILayerLabeler
+  internal partial interface ILayerLabeler
   {
+    int DoLabeling([NotNull] LayoutGraph graph, [NotNull] IMapper<Node, int> layerID, [NotNull] YList<Edge> reversedEdges);
   }
 }

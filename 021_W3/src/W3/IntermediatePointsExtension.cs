@@ -112,7 +112,7 @@ sealed class IntermediatePointsExtension : PathSearchExtension
     /// </summary>
     internal static void RouteThroughIntermediatePoints([NotNull] LayoutGraph graph, yWje edgeMap, [NotNull] EdgeRouter edgeRouter)
     {
-      Edge[] edges = graph.cXLe();
+      Edge[] edges = graph.Collect_All_Edges();
       Myk<object, RoutingObstacle> obstaclesToBeRouted = new Myk<object, RoutingObstacle>();
       dWRh pathSearchConfiguration = edgeRouter.iNGF.WWSP;
       gWS3 context = edgeRouter.iNGF;

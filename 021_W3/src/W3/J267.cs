@@ -88,7 +88,7 @@ namespace W3
 
 		public ICursor<Edge> n26m()
 		{
-			return e26i().zXLx();
+			return e26i().Create_Edge_Cursor();
 		}
 
 		public double D26A(Edge edge)

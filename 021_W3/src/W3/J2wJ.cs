@@ -292,7 +292,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         {
             // The abort controller is checked once per inserted edge, so a cancelled layout stops
             // between insertions.
-            abortController.bXNF();
+            abortController.Check();
             Edge e = remainingEdges.Pop();
             edgeInserter.E2vk(e, remainingEdges, markedEdges);
         }
@@ -456,7 +456,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         P28S p28S = info.p2TH();
         // Each edge's h2O5 counterpart gets the type that t2Tp derives from the original edge's
         // type.
-        foreach (Edge item in graph.cXLe())
+        foreach (Edge item in graph.Collect_All_Edges())
         {
             Edge edge = p28S.h2O5(item);
             int i = info.y2Tt(item);

@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class J7v6
+  internal partial class J7v6
   {
-    public partial class Tyar
+    internal partial class Tyar
     {
     }
   }

@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class J7wK
+  internal partial class J7wK
   {
-    public partial class PyKg
+    internal partial class PyKg
     {
     }
   }

@@ -12,7 +12,7 @@ namespace W3
   using zaldaNia.Layout.Organic;
   using zaldaNia.Layout.Circular;
 
-  public abstract partial class JgO6
+  internal abstract partial class JgO6
   {
     internal abstract List<Bgih> kNDw(LayoutGraph graph);
     public virtual void Restore() { }

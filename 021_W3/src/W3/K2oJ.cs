@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class K2oJ
+  internal partial class K2oJ
   {
   }
 }

@@ -8,7 +8,7 @@ namespace W3
   using zaldaNia.Utils;
   using System;
 
-  public abstract partial class K2oY
+  internal abstract partial class K2oY
   {
     internal abstract int QNSw();
     internal abstract bool aNSD();

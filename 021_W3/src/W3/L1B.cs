@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class L1B<T1, T2>
+  internal partial class L1B<T1, T2>
   {
   }
 }

@@ -8,7 +8,7 @@ namespace W3
   using zaldaNia.Utils;
   using System;
 
-  public abstract partial class LXGl
+  internal abstract partial class LXGl
   {
     internal abstract OrientedRectangle[] VNwh(Node a);
   }

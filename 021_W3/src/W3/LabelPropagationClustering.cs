@@ -44,7 +44,7 @@ namespace W3 {
             int i, k;
             Label[] labels = new Label[graph.Nodes.Count];
             Dictionary<int, Label> labelsById = new Dictionary<int, Label>();
-            Node[] nodes = graph.HXLR();
+            Node[] nodes = graph.Collect_All_Nodes();
             double[] nodeWeights = new double[nodes.Length];
             double[] directedness, edgeWeights;
             HRQ random;

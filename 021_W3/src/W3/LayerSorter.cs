@@ -216,7 +216,7 @@ namespace W3
 
     private static void AddSwimlaneEdges(LayoutGraph graph, LayoutGraph structureGraph, IMapper<Node, SortPosition> node2Swimlane, IDictionary<SortPosition, Node> swimlaneNodes, IMapper<Edge, int> edgeWeights, Edge[][] movement)
     {
-      Node[] structureNodes = structureGraph.GetNodeArray();
+      Node[] structureNodes = structureGraph.Collect_All_Nodes();
       foreach (Edge edge in graph.Edges)
       {
         SortPosition swimlane1 = node2Swimlane[edge.Source];

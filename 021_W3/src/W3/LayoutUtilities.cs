@@ -48,11 +48,11 @@ namespace W3
                 // Undirected case: in-edges are added to out-edges without self-loops, because a
                 // self-loop already appears among the out-edges and would otherwise be counted
                 // twice.
-                YList<Edge> outEdgesAtNode = directed ? node.OutEdges.Ymm() : GetEdgesWithoutInSelfLoops(node);
+                YList<Edge> outEdgesAtNode = directed ? node.OutEdges.ToYList() : GetEdgesWithoutInSelfLoops(node);
                 result |= CollectAtNode(node, outEdgesAtNode, extractRepresentative, map, dataMap);
                 // With a single node, its in-edges must be checked too, since no other node's pass
                 // will report them. For all nodes, each directed bundle is found from its source.
-                if (singleNode != null && directed) { result |= CollectAtNode(node, node.InEdges.Ymm(), extractRepresentative, map, dataMap); }
+                if (singleNode != null && directed) { result |= CollectAtNode(node, node.InEdges.ToYList(), extractRepresentative, map, dataMap); }
             }
             graph.DisposeDataMap(map);
 
@@ -135,7 +135,7 @@ namespace W3
 
         private static YList<Edge> GetEdgesWithoutInSelfLoops(Node v)
         {
-            YList<Edge> yList = v.OutEdges.Ymm();
+            YList<Edge> yList = v.OutEdges.ToYList();
             foreach (Edge edge in v.InEdges)
             {
                 if (!edge.SelfLoop) { yList.Add(edge); }

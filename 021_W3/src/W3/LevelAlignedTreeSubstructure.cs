@@ -61,8 +61,8 @@ namespace W3
                     // circle around the node in any rotation. Example: 10x20 becomes about
                     // 28.3x28.3.
                     double size = Math.Max(node.Layout.Width, node.Layout.Height) * LevelAlignedTreeSubstructure.Sqrt2;
-                    node.Layout.yX1m(size, size);
-                    node.Layout.VX1L(center.X, center.Y);
+                    node.Layout.SetSize(size, size);
+                    node.Layout.SetCenter(center.X, center.Y);
                 }
             }
 
@@ -73,8 +73,8 @@ namespace W3
                     // The center is read before the size changes, so the node stays centered.
                     PointD center = node.Layout.Center;
                     SizeD size = originalSizes[node];
-                    node.Layout.yX1m(size.Width, size.Height);
-                    node.Layout.VX1L(center.X, center.Y);
+                    node.Layout.SetSize(size.Width, size.Height);
+                    node.Layout.SetCenter(center.X, center.Y);
                 }
             }
 

@@ -16,7 +16,7 @@ namespace W3
   using Graph = zaldaNia.Layout.Graph;
   using Tree = zaldaNia.Layout.Tree;
 
-  public abstract partial class Lf4
+  internal abstract partial class Lf4
   {
     protected virtual zaldaNia.Layout.Tree.ParentConnectorDirection yNo4([NotNull] zaldaNia.Layout.Graph.Node child) { return default; }
     protected virtual D0e gNoz([NotNull] zaldaNia.Layout.Graph.Node localRoot, zaldaNia.Layout.Tree.ParentConnectorDirection direction) { return default; }
@@ -24,13 +24,13 @@ namespace W3
     public virtual Comparison<Edge> CreateFromSketchComparison() { return default; }
     public virtual void DetermineChildConnectors([NotNull] Node localRoot, [NotNull] IMapper<Node, ParentConnectorDirection> connectorMap) { }
     public virtual ISubtreePlacerProcessor CreateProcessor([NotNull] TreeLayout treeLayout, [NotNull] LayoutGraph graph, [NotNull] Node currentRoot) { return default; }
-    public partial class e5lw
+    internal partial class e5lw
     {
     }
-    public partial class B5lp
+    internal partial class B5lp
     {
     }
-    public partial class A5um
+    internal partial class A5um
     {
     }
   }

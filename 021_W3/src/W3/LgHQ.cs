@@ -531,7 +531,7 @@ namespace W3
                             newNodeCenterY = jumpAreaToUse.Y + jumpAreaToUse.Height - nodeHeight2;
                         }
 
-                        node.Layout.VX1L(newNodeCenterX, newNodeCenterY);
+                        node.Layout.SetCenter(newNodeCenterX, newNodeCenterY);
                     }
                 }
             }
@@ -704,14 +704,14 @@ namespace W3
                 this.grouping = grouping;
                 cellDescriptors = graph.Context.GetItemData<Grid.CellDescriptor>(Grid.LayoutGridCellDescriptorDataKey);
                 
-                var gridColumns = grid.a7zh();
+                var gridColumns = grid.GetColumns();
                 columns = new GridElement[gridColumns.Count];
                 foreach (Grid.Column col in gridColumns)
                 {
                     GetColumns()[col.Index] = new ColumnElement(col);
                 }
 
-                var gridRows = grid.x7zk();
+                var gridRows = grid.GetRows();
                 rows = new GridElement[gridRows.Count];
                 foreach (Grid.Row row in gridRows)
                 {
@@ -779,7 +779,7 @@ namespace W3
             private static CellDescriptor FindCell(zaldaNia.Geometry.PointD point, Grid grid)
             {
                 Grid.Column column = grid.GetColumn(0);
-                foreach (Grid.Column col in grid.a7zh())
+                foreach (Grid.Column col in grid.GetColumns())
                 {
                     if (IsInColumn(col, point))
                     {
@@ -789,7 +789,7 @@ namespace W3
                 }
 
                 Grid.Row row = grid.GetRow(0);
-                foreach (Grid.Row rw in grid.x7zk())
+                foreach (Grid.Row rw in grid.GetRows())
                 {
                     if (IsInRow(rw, point))
                     {

@@ -954,7 +954,7 @@ namespace W3
                 }
                 else if (second == null)
                 {
-                    for (int j = first.Index + 1; j < grid.x7zk().Count; j++)
+                    for (int j = first.Index + 1; j < grid.GetRows().Count; j++)
                     {
                         rows.AddLast(grid.GetRow(j));
                     }
@@ -1199,7 +1199,7 @@ namespace W3
                     // The accumulated shift is snapped to the grid before each node is moved, so
                     // nodes stay aligned to the grid.
                     offset = snapper.i7Yh(offset);
-                    layout.qX1N(layout.X, layout.Y + offset);
+                    layout.SetLocation(layout.X, layout.Y + offset);
                     // The top outline is only needed for the first layer. Every later layer's top
                     // outline is built when that layer is the target of the channel above it.
                     if (layerIndex == 0)
@@ -1734,7 +1734,7 @@ namespace W3
                                 {
                                     // The group node is placed at the top of the channel. It takes
                                     // no part in a segment here.
-                                    groupNode.Layout.VX1L(centerX, channelTop);
+                                    groupNode.Layout.SetCenter(centerX, channelTop);
                                     continue;
                                 }
 
@@ -1744,8 +1744,8 @@ namespace W3
                                 PointD targetLocation = lastEdge.TargetPortLocation;
                                 if (!IsPolyline(context, firstEdge) || sourceLocation.X == targetLocation.X)
                                 {
-                                    groupNode.Layout.VX1L(sourceLocation.X, channelTop);
-                                    targetNode.Layout.VX1L(targetLocation.X, channelTop);
+                                    groupNode.Layout.SetCenter(sourceLocation.X, channelTop);
+                                    targetNode.Layout.SetCenter(targetLocation.X, channelTop);
                                     if (sourceLocation.X != targetLocation.X)
                                     {
                                         P7Qi.KynP segment = channel.W7QJ(firstEdge);
@@ -1815,14 +1815,14 @@ namespace W3
                                 if (targetGroupId == null)
                                 {
                                     PointD targetLocation = targetNode.aX3P.TargetPortLocation;
-                                    targetNode.Layout.VX1L(centerX, channelTop);
+                                    targetNode.Layout.SetCenter(centerX, channelTop);
                                     if (targetLocation.X != centerX)
                                     {
                                         double segmentY = channel.C7ie(outEdge);
                                         if (!double.IsNaN(segmentY))
                                         {
                                             groupTop = Math.Min(groupTop, segmentY);
-                                            targetNode.Layout.VX1L(centerX, segmentY);
+                                            targetNode.Layout.SetCenter(centerX, segmentY);
                                             outEdge.TargetPortLocation = new PointD(centerX, segmentY);
                                             targetNode.aX3P.SourcePortLocation = new PointD(targetLocation.X, segmentY);
                                             lowerBorder.MergeWithMax(new BorderLine(Math.Min(targetLocation.X, centerX), Math.Max(targetLocation.X, centerX), segmentY));
@@ -1833,7 +1833,7 @@ namespace W3
                                 }
 
                                 double targetCenterX = targetNode.Layout.CenterX;
-                                targetNode.Layout.VX1L(targetCenterX, channelTop);
+                                targetNode.Layout.SetCenter(targetCenterX, channelTop);
                                 if (!targetGroupId.Equals(groupId) && centerX != targetCenterX)
                                 {
                                     double segmentY = channel.C7ie(outEdge);
@@ -1851,11 +1851,11 @@ namespace W3
                             // The group point goes to the highest segment of its fan-out. If the
                             // channel keeps a position for the group itself, that position
                             // replaces it below.
-                            groupNode.Layout.VX1L(centerX, groupTop);
+                            groupNode.Layout.SetCenter(centerX, groupTop);
                             if (channel.r7Qk(groupId))
                             {
                                 double groupY = channel.r7i8(groupId);
-                                groupNode.Layout.VX1L(centerX, groupY);
+                                groupNode.Layout.SetCenter(centerX, groupY);
                                 for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
                                 {
                                     PointD sourceLocation = inEdge.SourcePortLocation;
@@ -1898,7 +1898,7 @@ namespace W3
                             if (channel.r7Qk(groupId))
                             {
                                 double groupY = channel.r7i8(groupId);
-                                groupNode.Layout.VX1L(centerX, groupY);
+                                groupNode.Layout.SetCenter(centerX, groupY);
                                 for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
                                 {
                                     PointD targetLocation = outEdge.TargetPortLocation;
@@ -1916,7 +1916,7 @@ namespace W3
                             }
                             else
                             {
-                                groupNode.Layout.VX1L(centerX, channelTop);
+                                groupNode.Layout.SetCenter(centerX, channelTop);
                             }
 
                             for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
@@ -1941,7 +1941,7 @@ namespace W3
                                 }
                                 else
                                 {
-                                    sourceNode.Layout.VX1L(centerX, channelTop);
+                                    sourceNode.Layout.SetCenter(centerX, channelTop);
                                 }
                             }
                         }
@@ -2067,7 +2067,7 @@ namespace W3
                                 PointD targetLocation = lastEdge.TargetPortLocation;
                                 if (!IsPolyline(context, firstEdge) || sourceLocation.X == targetLocation.X)
                                 {
-                                    groupNode.Layout.VX1L(sourceLocation.X, channelTop);
+                                    groupNode.Layout.SetCenter(sourceLocation.X, channelTop);
                                     if (sourceLocation.X != targetLocation.X)
                                     {
                                         P7Qi.KynP segment = channel.W7QJ(firstEdge);
@@ -2126,7 +2126,7 @@ namespace W3
                             if (channel.r7Qk(groupId))
                             {
                                 double groupY = channel.r7i8(groupId);
-                                groupNode.Layout.VX1L(centerX, groupY);
+                                groupNode.Layout.SetCenter(centerX, groupY);
                                 for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
                                 {
                                     PointD sourceLocation = inEdge.SourcePortLocation;
@@ -2149,7 +2149,7 @@ namespace W3
                             }
                             else
                             {
-                                groupNode.Layout.VX1L(centerX, channelTop);
+                                groupNode.Layout.SetCenter(centerX, channelTop);
                             }
 
                             for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
@@ -2292,7 +2292,7 @@ namespace W3
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
                                 if (!IsPolyline(context, lastEdge) || sourceLocation.X == targetLocation.X)
                                 {
-                                    groupNode.Layout.VX1L(sourceLocation.X, channelTop);
+                                    groupNode.Layout.SetCenter(sourceLocation.X, channelTop);
                                     if (sourceLocation.X != targetLocation.X)
                                     {
                                         P7Qi.KynP segment = channel.W7QJ(lastEdge);
@@ -2351,7 +2351,7 @@ namespace W3
                             if (channel.r7Qk(groupId))
                             {
                                 double groupY = channel.r7i8(groupId);
-                                groupNode.Layout.VX1L(centerX, groupY);
+                                groupNode.Layout.SetCenter(centerX, groupY);
                                 for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
                                 {
                                     PointD targetLocation = outEdge.TargetPortLocation;
@@ -2374,7 +2374,7 @@ namespace W3
                             }
                             else
                             {
-                                groupNode.Layout.VX1L(centerX, channelTop);
+                                groupNode.Layout.SetCenter(centerX, channelTop);
                             }
 
                             for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
@@ -3473,9 +3473,9 @@ namespace W3
                     middleEdge.SourcePortOffset = PointD.Origin;
                     middleEdge.TargetPortOffset = PointD.Origin;
                     lastEdge.SourcePortOffset = PointD.Origin;
-                    firstDummy.Layout.VX1L(first.X, first.Y);
+                    firstDummy.Layout.SetCenter(first.X, first.Y);
                     double y = last.Y + shift;
-                    secondDummy.Layout.VX1L(last.X, y);
+                    secondDummy.Layout.SetCenter(last.X, y);
                 }
             }
             else if (chainLength == 1)
@@ -3489,7 +3489,7 @@ namespace W3
                     Edge nextEdge = dummy.aX3P;
                     edge.TargetPortOffset = PointD.Origin;
                     nextEdge.SourcePortOffset = PointD.Origin;
-                    dummy.Layout.VX1L(last.X, last.Y);
+                    dummy.Layout.SetCenter(last.X, last.Y);
                 }
             }
 

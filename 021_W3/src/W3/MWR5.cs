@@ -446,7 +446,7 @@ namespace W3
     {
       var unoptimizableEdges = new List<SWMa>();
 
-      foreach (var node in graph.HXLR())
+      foreach (var node in graph.Collect_All_Nodes())
       {
         var inOutEdgesMap = new Myk<object, YList<Edge>>();
         var neighborSet = new HashSet<object>();
@@ -759,7 +759,7 @@ namespace W3
 
     internal static Myk<Node, List<Q5Gd>> lWRO(LayoutGraph graph, yWje edgeDataProvider)
     {
-      var nodes = graph.HXLR();
+      var nodes = graph.Collect_All_Nodes();
       var edgeOwnershipMap = new Myk<Node, List<Q5Gd>>();
       for (var j = 0; j < nodes.Length; j++)
       {

@@ -21,7 +21,7 @@ namespace W3
   using NodeList = zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>;
   using NodeCell = zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node>;
 
-  public abstract partial class MXHq
+  internal abstract partial class MXHq
   {
     public virtual void Start(LayoutGraph graph) { }
     protected virtual void cNJg(Node start, int startNr) { }

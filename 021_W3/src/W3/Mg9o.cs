@@ -499,7 +499,7 @@ namespace W3
             var mapper = VAY.MAe<bool>();
             // Group nodes are left out, so a child that lies inside its parent does not count as
             // overlapping.
-            var planeObjects = zaldaNia.Utils.LinkedItemEnumerableExtensions.YmE<NodeBoundsObject>(graph.Nodes.Where(n => !graph.IsGroupNode(n)).Select(n => new NodeBoundsObject(n, nodeBounds[n.Index].GetTranslated(GetCenter(n)))));
+            var planeObjects = zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList<NodeBoundsObject>(graph.Nodes.Where(n => !graph.IsGroupNode(n)).Select(n => new NodeBoundsObject(n, nodeBounds[n.Index].GetTranslated(GetCenter(n)))));
             UXaO.eXao<NodeBoundsObject>(planeObjects, new OverlapMarker(mapper));
             return mapper;
         }

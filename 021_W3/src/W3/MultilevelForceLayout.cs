@@ -118,27 +118,27 @@ namespace W3
 			initialHeat = value;
 		}
 		[zaldaNia.Annotations.NotNull]
-		private zaldaNia.Layout.OrientationStage OrientationStage { get { return LayoutStages.VwA<zaldaNia.Layout.OrientationStage>(); } }
+		private zaldaNia.Layout.OrientationStage OrientationStage { get { return LayoutStages.Get<zaldaNia.Layout.OrientationStage>(); } }
 		/// <summary>
 		/// Gets the <see cref="T:zaldaNia.Layout.ComponentLayout"/> stage of the stage stack.
 		/// </summary>
 		[zaldaNia.Annotations.NotNull]
-		public zaldaNia.Layout.ComponentLayout ComponentLayout { get { return LayoutStages.VwA<zaldaNia.Layout.ComponentLayout>(); } }
+		public zaldaNia.Layout.ComponentLayout ComponentLayout { get { return LayoutStages.Get<zaldaNia.Layout.ComponentLayout>(); } }
 		/// <summary>
 		/// Gets the <see cref="T:zaldaNia.Layout.Labeling.GenericLabeling"/> stage of the stage stack.
 		/// </summary>
 		[zaldaNia.Annotations.NotNull]
-		public zaldaNia.Layout.Labeling.GenericLabeling Labeling { get { return LayoutStages.VwA<zaldaNia.Layout.Labeling.GenericLabeling>(); } }
+		public zaldaNia.Layout.Labeling.GenericLabeling Labeling { get { return LayoutStages.Get<zaldaNia.Layout.Labeling.GenericLabeling>(); } }
 		/// <summary>
 		/// Gets the <see cref="T:zaldaNia.Layout.Router.SelfLoopRouter"/> instance that handles self-loops.
 		/// </summary>
 		[zaldaNia.Annotations.NotNull]
-		public zaldaNia.Layout.Router.SelfLoopRouter SelfLoopRouter { get { return LayoutStages.VwA<zaldaNia.Layout.Router.SelfLoopRouter>(); } }
+		public zaldaNia.Layout.Router.SelfLoopRouter SelfLoopRouter { get { return LayoutStages.Get<zaldaNia.Layout.Router.SelfLoopRouter>(); } }
 		/// <summary>
 		/// Gets the <see cref="T:zaldaNia.Layout.Router.ParallelEdgeRouter"/> instance that handles parallel edges.
 		/// </summary> 
 		[zaldaNia.Annotations.NotNull]
-		public zaldaNia.Layout.Router.ParallelEdgeRouter ParallelEdgeRouter { get { return LayoutStages.VwA<zaldaNia.Layout.Router.ParallelEdgeRouter>(); } }
+		public zaldaNia.Layout.Router.ParallelEdgeRouter ParallelEdgeRouter { get { return LayoutStages.Get<zaldaNia.Layout.Router.ParallelEdgeRouter>(); } }
 		/// <summary>
 		/// The desired layout orientation.
 		/// </summary>
@@ -180,26 +180,26 @@ namespace W3
 					edge.ResetPath(true);
 				}
 				{
-					zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Node> cursor = layoutGraph.AXLM();
+					zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Node> cursor = layoutGraph.Create_Node_Cursor();
 					{
 						zaldaNia.Layout.Graph.Node first = cursor.Current;
-						first.Layout.VX1L(0f, 0f);
+						first.Layout.SetCenter(0f, 0f);
 						cursor.Next();
 						if (considerNodeSizes)
 						{
 							// The second node is placed below the first with the edge length
 							// measured between the node borders instead of the centers.
-							cursor.Current.Layout.VX1L(0f, preferredEdgeLength + cursor.Current.Layout.Height / 2f + first.Layout.Height / 2f);
+							cursor.Current.Layout.SetCenter(0f, preferredEdgeLength + cursor.Current.Layout.Height / 2f + first.Layout.Height / 2f);
 						}
 						else
 						{
-							cursor.Current.Layout.VX1L(0f, preferredEdgeLength);
+							cursor.Current.Layout.SetCenter(0f, preferredEdgeLength);
 						}
 						return;
 					}
 				}
 			}
-			allNodes = layoutGraph.HXLR();
+			allNodes = layoutGraph.Collect_All_Nodes();
 			// if node sizes are taken into account, enlarge the preferred edge
 			// length by the average node width+height while the layout runs
 			if (considerNodeSizes)
@@ -287,7 +287,7 @@ namespace W3
 			// indexed by node index.
 			for (int p = nodeCount - 1; p >= 0; --p)
 			{
-				allNodes[p].Layout.VX1L(positionX[p], positionY[p]);
+				allNodes[p].Layout.SetCenter(positionX[p], positionY[p]);
 			}
 			Cleanup();
 		}

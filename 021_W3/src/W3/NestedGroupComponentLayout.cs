@@ -14,7 +14,7 @@ namespace W3 {
         private int AssignComponentNumbers([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraphGrouping grouping, [zaldaNia.Annotations.NotNull] oXNU groupingEdges, [zaldaNia.Annotations.NotNull] IMapper<zaldaNia.Layout.Graph.Node, int> compNumber) {
             // The descendant list is reversed so that inner groups are numbered before the groups
             // around them, and each group is laid out before its parent is sized.
-            YList<zaldaNia.Layout.Graph.Node> descendants = LinkedItemEnumerableExtensions.Ymm<zaldaNia.Layout.Graph.Node>(grouping.GetDescendants(grouping.Root));
+            YList<zaldaNia.Layout.Graph.Node> descendants = LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Node>(grouping.GetDescendants(grouping.Root));
             descendants.Reverse();
             foreach (zaldaNia.Layout.Graph.Node node in graph.Nodes) {
                 compNumber[node] = -1;
@@ -122,7 +122,7 @@ namespace W3 {
                     components[j].N5dP = new RectD(x0, y0, graphBounds.Width, graphBounds.Height);
                     // Resizing the group here means that when the enclosing component is laid out,
                     // it uses the group's new size.
-                    parents[j].Layout.yX1m(width, height);
+                    parents[j].Layout.SetSize(width, height);
                 }
                 foreach (zaldaNia.Layout.Graph.Edge edge3 in components[j].Q5de) {
                     graph.Remove(edge3);

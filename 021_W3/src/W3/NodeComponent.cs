@@ -202,7 +202,7 @@ namespace W3
     {
       if (IsDirected())
       {
-        GetFirstNode().Layout.VX1L(value.X, value.Y);
+        GetFirstNode().Layout.SetCenter(value.X, value.Y);
       }
       else
       {

@@ -1,5 +1,6 @@
 using System;
 using zaldaNia.Geometry;
+using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 using Edge = zaldaNia.Layout.Graph.Edge;

@@ -108,49 +108,49 @@ namespace W3
 		[NotNull]
 		public OrientationStage w2Io
 		{
-			get {return Q2IO.VwA<OrientationStage>(); }
+			get {return Q2IO.Get<OrientationStage>(); }
 		}
 		
 		
 		[NotNull]
 		public ComponentLayout F2Ii
 		{
-			get {return Q2IO.VwA<ComponentLayout>(); }
+			get {return Q2IO.Get<ComponentLayout>(); }
 		}
 		
 		
 		[NotNull]
 		public SelfLoopRouter Q2ID
 		{
-			get {return Q2IO.VwA<SelfLoopRouter>(); }
+			get {return Q2IO.Get<SelfLoopRouter>(); }
 		}
 		
 		
 		[NotNull]
 		public ParallelEdgeRouter x2Iw
 		{
-			get {return Q2IO.VwA<ParallelEdgeRouter>(); }
+			get {return Q2IO.Get<ParallelEdgeRouter>(); }
 		}
 		
 		
 		[NotNull]
 		public GenericLabeling M2IU
 		{
-			get {return Q2IO.VwA<GenericLabeling>(); }
+			get {return Q2IO.Get<GenericLabeling>(); }
 		}
 		
 		
 		[NotNull]
 		public GroupHidingStage P2IH
 		{
-			get {return Q2IO.VwA<GroupHidingStage>(); }
+			get {return Q2IO.Get<GroupHidingStage>(); }
 		}
 		
 		
 		[NotNull]
 		public SubgraphLayoutStage E2Ib
 		{
-			get { return Q2IO.VwA<SubgraphLayoutStage>(); }
+			get { return Q2IO.Get<SubgraphLayoutStage>(); }
 		}
 		
 		public void p2Ia(bool value)
@@ -362,10 +362,10 @@ namespace W3
 			// current layout is only moved to the origin.
 			if (graph.Edges.Count == 0 && !HasSubstructures())
 			{
-				graph.AXLM().Current.Layout.VX1L(0.0, 0.0);
+				graph.Create_Node_Cursor().Current.Layout.VX1L(0.0, 0.0);
 				return;
 			}
-			zaldaNia.Utils.YList<Edge> originalEdges = LinkedItemEnumerableExtensions.Ymm<Edge>(graph.Edges);
+			zaldaNia.Utils.YList<Edge> originalEdges = LinkedItemEnumerableExtensions.ToYList<Edge>(graph.Edges);
 			t2fd representation;
 			// When J2Zf is set, the embedding comes from p2ZF instead of being built from the
 			// graph. In that case the handlers' setup and the planarizer are skipped below.
@@ -425,7 +425,7 @@ namespace W3
 			{
 				embedding.T280(M2Zh());
 			}
-			abortController.bXNF();
+			abortController.Check();
 			bool groupingPrepared;
 			if (!J2Zf)
 			{
@@ -470,7 +470,7 @@ namespace W3
 				}
 			}
 			stateKeeper = new w20c();
-			abortController.bXNF();
+			abortController.Check();
 			if (M2Zh() != null)
 			{
 				M2Zh().H2Fo(defaultEdgeDescriptor);
@@ -506,7 +506,7 @@ namespace W3
 					o2Z6.oNiB();
 				}
 			}
-			abortController.bXNF();
+			abortController.Check();
 			isExtended = Q2Zz is Xg2v;
 			if (R2Z4 != null)
 			{
@@ -609,7 +609,7 @@ namespace W3
 			{
 				BalanceEdgeSides(graph, representation);
 			}
-			abortController.bXNF();
+			abortController.Check();
 			gridHelper = new j2aq();
 			if (IsGridHelperNeeded())
 			{
@@ -691,7 +691,7 @@ namespace W3
 							}
 						}
 					}
-					abortController.bXNF();
+					abortController.Check();
 					// Existing paths are cleared before compaction writes new bends.
 					foreach (Edge edge in graph.Edges)
 					{

@@ -73,7 +73,7 @@ namespace W3
             double halfWidth = layout.Width * 0.5;
             // Label offsets are relative to the node centre, so half the width and height are
             // added to get top-left based coordinates.
-            layout.qX1N(0.0, 0.0);
+            layout.SetLocation(0.0, 0.0);
             EQJ[] labels = A7SI(graph, node);
             if (labels != null && labels.Length != 0)
             {
@@ -94,7 +94,7 @@ namespace W3
             // origin.
             if (!processSpots)
             {
-                layout.qX1N(x, y);
+                layout.SetLocation(x, y);
                 return;
             }
             List<C7Np> spots = z7Lu.d7Lv(node, graph);
@@ -179,7 +179,7 @@ namespace W3
                     }
                 }
             }
-            layout.qX1N(x, y);
+            layout.SetLocation(x, y);
         }
 
         private void AddPortLabelBorders(Q7Z9 borders, NodeLayout layout, List<g7U3> portStructures, HierarchicalLayoutContext context)

@@ -436,7 +436,7 @@ namespace W3
             // ShowSubcomponentWithAnchor ensures that. The first non-anchor node decides the side.
             // All other nodes, every edge point and every edge label must then stay on that same
             // side within Tolerance.
-            ICursor<Node> cursor = graph.AXLM();
+            ICursor<Node> cursor = graph.Create_Node_Cursor();
             Node first = cursor.Current;
             if (first == anchor)
             {
@@ -1554,14 +1554,14 @@ namespace W3
                     if (asTarget)
                     {
                         PointD port = edge.TargetPortLocation;
-                        dummy.Layout.VX1L(port.X, port.Y);
+                        dummy.Layout.SetCenter(port.X, port.Y);
                         graph.ChangeEdge(edge, edge.Source, dummy);
                         edge.TargetPortLocation = port;
                     }
                     else
                     {
                         PointD port = edge.SourcePortLocation;
-                        dummy.Layout.VX1L(port.X, port.Y);
+                        dummy.Layout.SetCenter(port.X, port.Y);
                         graph.ChangeEdge(edge, dummy, edge.Target);
                         edge.SourcePortLocation = port;
                     }
@@ -2141,14 +2141,14 @@ namespace W3
             }
 
             double width = maxX - minX, height = maxY - minY;
-            up.Node.Layout.yX1m(width, 1);
-            down.Node.Layout.yX1m(width, 1);
-            left.Node.Layout.yX1m(1, height);
-            right.Node.Layout.yX1m(1, height);
-            up.Node.Layout.qX1N(minX, minY);
-            down.Node.Layout.qX1N(minX, maxY);
-            left.Node.Layout.qX1N(minX, minY);
-            right.Node.Layout.qX1N(maxX, minY);
+            up.Node.Layout.SetSize(width, 1);
+            down.Node.Layout.SetSize(width, 1);
+            left.Node.Layout.SetSize(1, height);
+            right.Node.Layout.SetSize(1, height);
+            up.Node.Layout.SetLocation(minX, minY);
+            down.Node.Layout.SetLocation(minX, maxY);
+            left.Node.Layout.SetLocation(minX, minY);
+            right.Node.Layout.SetLocation(maxX, minY);
         }
 
         private HierarchicalLayoutEdgeDescriptor GetEdgeDescriptor(Edge edge)
@@ -2420,8 +2420,8 @@ namespace W3
                 {
                     Node sourceDummy = graph.CreateNode();
                     Node targetDummy = graph.CreateNode();
-                    sourceDummy.Layout.yX1m(1, 1);
-                    targetDummy.Layout.yX1m(1, 1);
+                    sourceDummy.Layout.SetSize(1, 1);
+                    targetDummy.Layout.SetSize(1, 1);
                     connection.byt6 = sourceDummy;
                     connection.uyt4 = targetDummy;
                     sourceComponent.f7q1(connection);
@@ -2433,7 +2433,7 @@ namespace W3
                 }
                 else
                 {
-                    Node dummy = graph.XXLA(1, 1);
+                    Node dummy = graph.CreateNode(1, 1);
                     if (sourceComponent != null)
                     {
                         connection.byt6 = dummy;

@@ -9,7 +9,7 @@ namespace W3
   using System;
   using System.Globalization;
 
-  public abstract partial class OXDs<T>
+  internal abstract partial class OXDs<T>
   {
     internal abstract T Create(params double[] values);
     internal abstract double[] GetValues(T insets);

@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class OXn<T>
+  internal partial class OXn<T>
   {
-    public partial class CXI2
+    internal partial class CXI2
     {
     }
   }

@@ -6,8 +6,13 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Runtime.CompilerServices;
+  using OBNOTO;
 
-  public partial class OgHG
+  internal partial interface OgHG
   {
+    double XNjl(cgjK context);
+    bool xNju(cgjK context);
   }
 }

@@ -126,11 +126,11 @@ namespace W3 {
 
       // Each bXNF call between steps gives the abort controller a chance to stop the run before
       // the next step starts.
-      abortController.bXNF();
+      abortController.Check();
 
       YList<Edge> regularEdges = CollectPathEdges();
 
-      abortController.bXNF();
+      abortController.Check();
       // run the layout for the subgraph first
       QgXv subgraphLayouter = CreateSubgraphLayouter();
       subgraphLayouter.iNDl(orthogonalGraph);
@@ -141,18 +141,18 @@ namespace W3 {
         ValidateSubgraphLayout();
       }
 
-      abortController.bXNF();
+      abortController.Check();
 
       // These steps run in this order on the result of the subgraph layout and before compaction,
       // which works on the finished orthogonal representation.
       DgXe.UgXM(orthogonalGraph);
-      abortController.bXNF();
+      abortController.Check();
 
       qgXo.OgXG(orthogonalGraph);
-      abortController.bXNF();
+      abortController.Check();
 
       orthogonalGraph.Mg7E();
-      abortController.bXNF();
+      abortController.Check();
 
       // compaction
       Gg7f zgXI = new Gg7f(orthogonalGraph);
@@ -262,7 +262,7 @@ namespace W3 {
       }
       // Edges created by the failed attempt are removed before the set-aside edges are reinserted,
       // so the retry starts from the input graph.
-      foreach (Edge edge in graph.cXLe()) {
+      foreach (Edge edge in graph.Collect_All_Edges()) {
         if (orthogonalGraph.Wggy(edge)) {
           graph.Remove(edge);
         }

@@ -210,8 +210,8 @@ namespace W3
                         }
                         // Set the size before the location, so the group's top-left corner ends up
                         // at the smallest row and column position.
-                        node.Layout.yX1m(maxX - minX, maxY - minY);
-                        node.Layout.qX1N(minX, minY);
+                        node.Layout.SetSize(maxX - minX, maxY - minY);
+                        node.Layout.SetLocation(minX, minY);
                     }
                 }
                 foreach (var groupNode in spanningGroups) {
@@ -243,7 +243,7 @@ namespace W3
             // Top-to-bottom keeps both axes, so only a mirrored grid needs the far edge, position
             // plus width, of the mapped column.
             if (orientation == LayoutOrientation.TopToBottom) {
-                foreach (var column in grid.a7zh()) {
+                foreach (var column in grid.GetColumns()) {
                     var mappedColumn = (LayoutGrid.Column) columnMapping[column];
                     if (mirrored) {
                         column.Position = mappedColumn.Position + mappedColumn.Width;
@@ -253,19 +253,19 @@ namespace W3
                     }
                     column.Width = mappedColumn.Width;
                 }
-                foreach (var row in grid.x7zk()) {
+                foreach (var row in grid.GetRows()) {
                     var mappedRow = (LayoutGrid.Row) rowMapping[row];
                     row.Position = mappedRow.Position;
                     row.Height = mappedRow.Height;
                 }
             }
             else if (orientation == LayoutOrientation.LeftToRight) {
-                foreach (var column in grid.a7zh()) {
+                foreach (var column in grid.GetColumns()) {
                     var mappedRow = (LayoutGrid.Row) columnMapping[column];
                     column.Position = mappedRow.Position;
                     column.Width = mappedRow.Height;
                 }
-                foreach (var row in grid.x7zk()) {
+                foreach (var row in grid.GetRows()) {
                     var mappedColumn = (LayoutGrid.Column) rowMapping[row];
                     if (mirrored) {
                         row.Position = mappedColumn.Position;
@@ -277,12 +277,12 @@ namespace W3
                 }
             }
             else if (orientation == LayoutOrientation.RightToLeft) {
-                foreach (var column in grid.a7zh()) {
+                foreach (var column in grid.GetColumns()) {
                     var mappedRow = (LayoutGrid.Row) columnMapping[column];
                     column.Position = mappedRow.Position + mappedRow.Height;
                     column.Width = mappedRow.Height;
                 }
-                foreach (var row in grid.x7zk()) {
+                foreach (var row in grid.GetRows()) {
                     var mappedColumn = (LayoutGrid.Column) rowMapping[row];
                     if (mirrored) {
                         row.Position = mappedColumn.Position + mappedColumn.Width;
@@ -294,7 +294,7 @@ namespace W3
                 }
             }
             else if (orientation == LayoutOrientation.BottomToTop) {
-                foreach (var column in grid.a7zh()) {
+                foreach (var column in grid.GetColumns()) {
                     var mappedColumn = (LayoutGrid.Column) columnMapping[column];
                     if (mirrored) {
                         column.Position = mappedColumn.Position;
@@ -304,7 +304,7 @@ namespace W3
                     }
                     column.Width = mappedColumn.Width;
                 }
-                foreach (var row in grid.x7zk()) {
+                foreach (var row in grid.GetRows()) {
                     var mappedRow = (LayoutGrid.Row) rowMapping[row];
                     row.Position = mappedRow.Position + mappedRow.Height;
                     row.Height = mappedRow.Height;
@@ -320,14 +320,14 @@ namespace W3
         {
             double x = 0;
             double y;
-            for (var i = 0; i < layoutGrid.a7zh().Count; i++) {
+            for (var i = 0; i < layoutGrid.GetColumns().Count; i++) {
                 var column = layoutGrid.GetColumn(i);
                 column.Position = x;
                 column.Width = column.MinimumWidth;
                 x += column.Width;
             }
             y = 0;
-            for (var j = 0; j < layoutGrid.x7zk().Count; j++) {
+            for (var j = 0; j < layoutGrid.GetRows().Count; j++) {
                 var row = layoutGrid.GetRow(j);
                 row.Position = y;
                 row.Height = row.MinimumHeight;
@@ -424,9 +424,9 @@ namespace W3
             if (orientation == LayoutOrientation.TopToBottom) {
                 // Mirroring reverses the column order. With 3 columns, index 0 maps to 2 and index
                 // 2 maps to 0. Left and right padding are swapped to match.
-                var lastColumn = layoutGrid.a7zh().Count - 1;
-                orientedGrid = new LayoutGrid(layoutGrid.x7zk().Count, layoutGrid.a7zh().Count, 0d, 0d, 0d, 0d);
-                foreach (var column in layoutGrid.a7zh()) {
+                var lastColumn = layoutGrid.GetColumns().Count - 1;
+                orientedGrid = new LayoutGrid(layoutGrid.GetRows().Count, layoutGrid.GetColumns().Count, 0d, 0d, 0d, 0d);
+                foreach (var column in layoutGrid.GetColumns()) {
                     LayoutGrid.Column newColumn;
                     if (mirrored) {
                         newColumn = orientedGrid.GetColumn(lastColumn - column.Index);
@@ -445,7 +445,7 @@ namespace W3
                     // MapDescriptors both look values up through them.
                     columnMapping[column] = newColumn;
                 }
-                foreach (var row in layoutGrid.x7zk()) {
+                foreach (var row in layoutGrid.GetRows()) {
                     var newRow = orientedGrid.GetRow(row.Index);
                     newRow.IndexFixed = row.IndexFixed;
                     newRow.MinimumHeight = row.MinimumHeight;
@@ -459,8 +459,8 @@ namespace W3
             else if (orientation == LayoutOrientation.LeftToRight) {
                 // The row and column counts are swapped here relative to top-to-bottom, because
                 // the original columns become rows.
-                orientedGrid = new LayoutGrid(layoutGrid.a7zh().Count, layoutGrid.x7zk().Count, 0d, 0d, 0d, 0d);
-                foreach (var column in layoutGrid.a7zh()) {
+                orientedGrid = new LayoutGrid(layoutGrid.GetColumns().Count, layoutGrid.GetRows().Count, 0d, 0d, 0d, 0d);
+                foreach (var column in layoutGrid.GetColumns()) {
                     var newRow = orientedGrid.GetRow(column.Index);
                     newRow.IndexFixed = column.IndexFixed;
                     newRow.MinimumHeight = column.MinimumWidth;
@@ -470,8 +470,8 @@ namespace W3
                     columnMapping[column] = newRow;
                 }
                 {
-                    var lastRow = layoutGrid.x7zk().Count - 1;
-                    foreach (var row in layoutGrid.x7zk()) {
+                    var lastRow = layoutGrid.GetRows().Count - 1;
+                    foreach (var row in layoutGrid.GetRows()) {
                         LayoutGrid.Column newColumn = null;
                         if (mirrored) {
                             newColumn = orientedGrid.GetColumn(row.Index);
@@ -495,9 +495,9 @@ namespace W3
                 }
             }
             else if (orientation == LayoutOrientation.RightToLeft) {
-                orientedGrid = new LayoutGrid(layoutGrid.a7zh().Count, layoutGrid.x7zk().Count, 0d, 0d, 0d, 0d);
-                var lastColumn = layoutGrid.a7zh().Count - 1;
-                foreach (var column in layoutGrid.a7zh()) {
+                orientedGrid = new LayoutGrid(layoutGrid.GetColumns().Count, layoutGrid.GetRows().Count, 0d, 0d, 0d, 0d);
+                var lastColumn = layoutGrid.GetColumns().Count - 1;
+                foreach (var column in layoutGrid.GetColumns()) {
                     // Right-to-left reverses the original columns as they become rows. The right
                     // padding becomes the top padding.
                     var newRow = orientedGrid.GetRow(lastColumn - column.Index);
@@ -509,8 +509,8 @@ namespace W3
                     columnMapping[column] = newRow;
                 }
                 {
-                    var lastRow = layoutGrid.x7zk().Count - 1;
-                    foreach (var row in layoutGrid.x7zk()) {
+                    var lastRow = layoutGrid.GetRows().Count - 1;
+                    foreach (var row in layoutGrid.GetRows()) {
                         LayoutGrid.Column newColumn;
                         if (mirrored) {
                             newColumn = orientedGrid.GetColumn(lastRow - row.Index);
@@ -531,9 +531,9 @@ namespace W3
                 }
             }
             else if (orientation == LayoutOrientation.BottomToTop) {
-                orientedGrid = new LayoutGrid(layoutGrid.x7zk().Count, layoutGrid.a7zh().Count, 0d, 0d, 0d, 0d);
-                var lastColumn = layoutGrid.a7zh().Count - 1;
-                foreach (var column in layoutGrid.a7zh()) {
+                orientedGrid = new LayoutGrid(layoutGrid.GetRows().Count, layoutGrid.GetColumns().Count, 0d, 0d, 0d, 0d);
+                var lastColumn = layoutGrid.GetColumns().Count - 1;
+                foreach (var column in layoutGrid.GetColumns()) {
                     LayoutGrid.Column newColumn = null;
                     if (mirrored) {
                         newColumn = orientedGrid.GetColumn(column.Index);
@@ -551,8 +551,8 @@ namespace W3
                     columnMapping[column] = newColumn;
                 }
                 {
-                    var lastRow = layoutGrid.x7zk().Count - 1;
-                    foreach (var row in layoutGrid.x7zk()) {
+                    var lastRow = layoutGrid.GetRows().Count - 1;
+                    foreach (var row in layoutGrid.GetRows()) {
                         // Bottom-to-top always reverses the rows, so row 0 becomes the last row
                         // and top and bottom padding trade places.
                         var newRow = orientedGrid.GetRow(lastRow - row.Index);

@@ -77,22 +77,22 @@ namespace W3
         public LayoutStageStack LayoutStages => this.layoutStages;
 
         [NotNull]
-        public OrientationStage Orientation => this.LayoutStages.VwA<OrientationStage>();
+        public OrientationStage Orientation => this.LayoutStages.Get<OrientationStage>();
 
         [NotNull]
-        public SelfLoopRouter SelfLoopRouting => this.LayoutStages.VwA<SelfLoopRouter>();
+        public SelfLoopRouter SelfLoopRouting => this.LayoutStages.Get<SelfLoopRouter>();
 
         [NotNull]
-        public ParallelEdgeRouter ParallelEdgeRouting => this.LayoutStages.VwA<ParallelEdgeRouter>();
+        public ParallelEdgeRouter ParallelEdgeRouting => this.LayoutStages.Get<ParallelEdgeRouter>();
 
         [NotNull]
-        public GenericLabeling GenericLabelingStage => this.LayoutStages.VwA<GenericLabeling>();
+        public GenericLabeling GenericLabelingStage => this.LayoutStages.Get<GenericLabeling>();
 
         [NotNull]
-        public GroupHidingStage GroupHiding => this.LayoutStages.VwA<GroupHidingStage>();
+        public GroupHidingStage GroupHiding => this.LayoutStages.Get<GroupHidingStage>();
 
         [NotNull]
-        public IQZ IntegratedLabelingStage => this.LayoutStages.VwA<IQZ>();
+        public IQZ IntegratedLabelingStage => this.LayoutStages.Get<IQZ>();
 
         public void SetGroupHidingEnabled(bool value)
         {
@@ -300,7 +300,7 @@ namespace W3
             // With no edges only the first node is moved to the origin; no routing is needed.
             if (graph.Edges.Count == 0)
             {
-                graph.AXLM().Current.Layout.VX1L(0, 0);
+                graph.Create_Node_Cursor().Current.Layout.VX1L(0, 0);
             }
             else if (graph.Nodes.Count == 1)
             {

@@ -91,8 +91,8 @@ internal sealed class OrthogonalSegment
 			num2 = 4.0;
 			num4 -= num6;
 		}
-		node = graph.XXLA(num, num2);
-		node.Layout.qX1N(num3, num4);
+		node = graph.CreateNode(num, num2);
+		node.Layout.SetLocation(num3, num4);
 	}
 
 	internal Node GetNode()

@@ -416,8 +416,8 @@ namespace W3 {
       Node GetOrCreateNode(PointD point) {
         if (pointToNode.ContainsKey(point)) return pointToNode[point];
         Node node = graph.CreateNode(null);
-        node.Layout.yX1m(10, 10);
-        node.Layout.VX1L(point.X, point.Y);
+        node.Layout.SetSize(10, 10);
+        node.Layout.SetCenter(point.X, point.Y);
         pointToNode[point] = node;
         return node;
       }
@@ -521,10 +521,10 @@ namespace W3 {
 
       void MergeCollinearEdges() {
         // The node list is copied first, because nodes are removed during the loop.
-        foreach (Node node in zaldaNia.Utils.LinkedItemEnumerableExtensions.Ymm(graph.Nodes)) {
+        foreach (Node node in zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList(graph.Nodes)) {
           // Only nodes of degree 2 that are not fixed points can be merged away.
           if (node.Degree == 2 && !fixedPoints.Contains(node.Layout.Center)) {
-            YList<Edge> nodeEdges = zaldaNia.Utils.LinkedItemEnumerableExtensions.Ymm(node.Edges);
+            YList<Edge> nodeEdges = zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList(node.Edges);
             Edge firstEdge = nodeEdges.First;
             Edge lastEdge = nodeEdges.Last;
             if (GeometryUtilities.AreCollinear(firstEdge.Opposite(node).Layout.Center, lastEdge.Opposite(node).Layout.Center, node.Layout.Center)) {
@@ -545,7 +545,7 @@ namespace W3 {
 
       void RemoveIsolatedNodes() {
         YList<Node> isolated = new YList<Node>();
-        foreach (Node node in zaldaNia.Utils.LinkedItemEnumerableExtensions.Ymm(graph.Nodes)) {
+        foreach (Node node in zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList(graph.Nodes)) {
           if (node.Degree == 0) {
             isolated.Add(node);
           }
@@ -563,7 +563,7 @@ namespace W3 {
         graph.Remove(edge);
         Node center = graph.CreateNode(null);
         PointD pd = PointD.MidPoint(edge.Source.Layout.Center, edge.Target.Layout.Center);
-        center.Layout.VX1L(pd.X, pd.Y);
+        center.Layout.SetCenter(pd.X, pd.Y);
         graph.CreateEdge(center, edge.Source, null, RelativePosition.After, null, RelativePosition.After);
         graph.CreateEdge(center, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
       }
@@ -643,7 +643,7 @@ namespace W3 {
       /// </summary>
       void OrientEdges(Edge incoming) {
         Node node = incoming == null ? FindRoot() : incoming.Target;
-        foreach (Edge aEdge in zaldaNia.Utils.LinkedItemEnumerableExtensions.Ymm(node.InEdges)) {
+        foreach (Edge aEdge in zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList(node.InEdges)) {
           if (!aEdge.Equals(incoming)) {
             rXAg.sXAP(graph, aEdge);
           }

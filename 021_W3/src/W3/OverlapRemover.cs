@@ -277,7 +277,7 @@ namespace W3
 		/// </summary>
 		private void RemoveOverlaps(LayoutGraph graph)
 		{
-			nodes = graph.HXLR();
+			nodes = graph.Collect_All_Nodes();
 			boxes = new Box[graph.Nodes.Count];
 			double[] sizes = new double[graph.Nodes.Count * 2];
 			double[] locations = new double[graph.Nodes.Count * 2];
@@ -443,14 +443,14 @@ namespace W3
 				double height = sizes[(index << 1) + 1];
 				// Original sizes are restored; fixed nodes get their saved location back, and
 				// others are moved to their box center, so the grown margin is dropped.
-				node.Layout.yX1m(sizes[index << 1], height);
+				node.Layout.SetSize(sizes[index << 1], height);
 				if (IsFixed(node))
 				{
-					node.Layout.qX1N(locations[index << 1], locations[(index << 1) + 1]);
+					node.Layout.SetLocation(locations[index << 1], locations[(index << 1) + 1]);
 				}
 				else
 				{
-					node.Layout.VX1L(boxes[index].X + boxes[index].Width * 0.5, boxes[index].Y + boxes[index].Height * 0.5);
+					node.Layout.SetCenter(boxes[index].X + boxes[index].Width * 0.5, boxes[index].Y + boxes[index].Height * 0.5);
 				}
 				k--;
 			}

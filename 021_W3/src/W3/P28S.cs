@@ -9,10 +9,10 @@ namespace W3
   using System;
   using System.Collections.Generic;
 
-  public abstract partial class P28S
+  internal abstract partial class P28S
   {
     public abstract void Dispose();
-    public partial class P5f7
+    internal partial class P5f7
     {
     }
   }

@@ -137,7 +137,7 @@ namespace W3
 					// The edge list is saved before any edge is removed, because after removal the
 					// node no longer lists these edges. Step III uses the list for cost evaluation
 					// and the final marking.
-					savedOutEdges[nextNode] = LinkedItemEnumerableExtensions.Ymm<Edge>(nextNode.Edges);
+					savedOutEdges[nextNode] = LinkedItemEnumerableExtensions.ToYList<Edge>(nextNode.Edges);
 					
 					for (IEnumerator it2 = nextNode.Edges.GetEnumerator(); it2.MoveNext(); )
 					{
@@ -743,10 +743,10 @@ namespace W3
 				Node structNode = (Node) it.Current;
 				if (realExtNodeMap[structNode] == null)
 				{
-					Node createdNode = topology.XXLA(0, 0);
+					Node createdNode = topology.CreateNode(0, 0);
 					nodeToLocationMap[createdNode] = extToLocationMap[structNode];
 					PointD dright = orthogonalConverter.vNSl(extToLocationMap[structNode]);
-					createdNode.Layout.VX1L(dright.X, dright.Y);
+					createdNode.Layout.SetCenter(dright.X, dright.Y);
 					realExtNodeMap[structNode] = createdNode;
 					if (structNode.OutDegree == 4)
 					{

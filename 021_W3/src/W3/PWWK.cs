@@ -6,8 +6,20 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using zaldaNia.Layout.SeriesParallel;
 
-  public partial class PWWK
+  internal partial interface PWWK
   {
+    IList<UWXT.e5Mc> xNGN();
+    PointD cNGm(LayoutGraph graph, UWXT.e5Mc port);
+    PointD uNGA(LayoutGraph graph, UWXT.e5Mc port);
+    double lNGy(PointD sourcePoint, PointD targetPoint, Edge edge);
+    Node uNGL(Edge edge);
+    bool VNG1(double sourceX, double targetX, SeriesParallelLayoutEdgeDescriptor descriptor);
+    IList<PointD> vNG3(double sourceX, double targetX, double y, SeriesParallelLayoutEdgeDescriptor descriptor);
+    IList<PointD> iNGE(double sourceX, double targetX, double y);
+    IList<PointD> tNGl(Edge edge, double sourceX, double targetX);
   }
 }

@@ -391,7 +391,7 @@ namespace W3
             // 11.
             maxLabel = 2 * nodeCount - 1;
             phase = 1;
-            nodes = graph.HXLR();
+            nodes = graph.Collect_All_Nodes();
             edges = new zaldaNia.Layout.Graph.Edge[edgeCount];
             labels = new int[nodeCount];
             excess = new int[nodeCount];

@@ -86,7 +86,7 @@ namespace W3
                 return 0.0;
             if (nodeCount == 1)
             {
-                double rank = initialRanks != null ? initialRanks[graph.HXLR()[0]] : 1.0;
+                double rank = initialRanks != null ? initialRanks[graph.Collect_All_Nodes()[0]] : 1.0;
                 result[graph.Nodes.First] = rank;
                 return rank;
             }
@@ -193,7 +193,7 @@ namespace W3
                 return yList;
             HashSet<Edge> edgeSet = new HashSet<Edge>();
             // Iterates over a snapshot, since reverse edges are created inside the loop.
-            foreach (Edge edge in LinkedItemEnumerableExtensions.Ymm<Edge>(graph.Edges))
+            foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(graph.Edges))
             {
                 if (!edgeSet.Contains(edge))
                 {

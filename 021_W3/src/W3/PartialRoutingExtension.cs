@@ -166,7 +166,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	internal static List<SplitEdge> SplitEdges(LayoutGraph graph, EdgeRouter router, yWje helper, IMapper<Edge, EQJ[]> labelData)
 	{
 		List<SplitEdge> list = new List<SplitEdge>();
-		foreach (Edge item in graph.Edges.Ymm())
+		foreach (Edge item in graph.Edges.ToYList())
 		{
 			if (!helper.jWwE(item))
 			{

@@ -83,7 +83,7 @@ namespace W3
       // path between the two nodes.
       if ((object) node1 == (object) node0)
       {
-        edges = LinkedItemEnumerableExtensions.Ymm<Edge>(node0.Edges);
+        edges = LinkedItemEnumerableExtensions.ToYList<Edge>(node0.Edges);
       }
       else
       {

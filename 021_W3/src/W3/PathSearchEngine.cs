@@ -50,7 +50,7 @@ namespace W3
 
 		private W3e<OrthogonalInterval> uniqueIntervals;
 
-		private HashSet<Interval> seenRanges;
+		private HashSet<zaldaNia.Layout.Router.Interval> seenRanges;
 
 		internal AWGf GetFallbackRouter()
 		{
@@ -643,16 +643,16 @@ namespace W3
 			}
 			double location = orthogonalInterval.Location;
 			bool vertical = orthogonalInterval.Vertical;
-			Interval range = a.EnterInterval.Range;
+			zaldaNia.Layout.Router.Interval range = a.EnterInterval.Range;
 			// Widened by 1E-06 so that touching ranges count as overlapping despite rounding.
-			Interval interval = new Interval(range.Minimum - 1E-06, range.Maximum + 1E-06);
-			HashSet<Interval> hashSet = new HashSet<Interval>();
+			zaldaNia.Layout.Router.Interval interval = new zaldaNia.Layout.Router.Interval(range.Minimum - 1E-06, range.Maximum + 1E-06);
+			HashSet<zaldaNia.Layout.Router.Interval> hashSet = new HashSet<zaldaNia.Layout.Router.Interval>();
 			this.splitIntervals.Clear();
 			for (int k = 0; k < this.candidateIntervals.Count; k++)
 			{
 				bool flag = false;
 				OrthogonalInterval orthogonalInterval5 = this.candidateIntervals[k];
-				Interval range2 = orthogonalInterval5.Range;
+				zaldaNia.Layout.Router.Interval range2 = orthogonalInterval5.Range;
 				if (interval.DistanceTo(range2) > 0.0 || range2.CoveredBy(range, 1E-06))
 				{
 					if (hashSet.Add(range2))
@@ -665,7 +665,7 @@ namespace W3
 				{
 					if (range2.Minimum < interval.Minimum)
 					{
-						Interval interval2 = new Interval(range2.Minimum, interval.Minimum);
+						zaldaNia.Layout.Router.Interval interval2 = new zaldaNia.Layout.Router.Interval(range2.Minimum, interval.Minimum);
 						if (hashSet.Add(interval2))
 						{
 							OrthogonalInterval item = new OrthogonalInterval(interval2, location, vertical);
@@ -675,7 +675,7 @@ namespace W3
 					}
 					if (range2.Maximum > interval.Maximum)
 					{
-						Interval interval3 = new Interval(interval.Maximum, range2.Maximum);
+						zaldaNia.Layout.Router.Interval interval3 = new zaldaNia.Layout.Router.Interval(interval.Maximum, range2.Maximum);
 						if (hashSet.Add(interval3))
 						{
 							OrthogonalInterval item2 = new OrthogonalInterval(interval3, location, vertical);
@@ -683,7 +683,7 @@ namespace W3
 							flag = true;
 						}
 					}
-					Interval interval4 = Interval.CalculateIntersection(range, range2);
+					zaldaNia.Layout.Router.Interval interval4 = zaldaNia.Layout.Router.Interval.CalculateIntersection(range, range2);
 					if (interval4 != null && hashSet.Add(interval4))
 					{
 						OrthogonalInterval item3 = new OrthogonalInterval(interval4, location, vertical);
@@ -719,7 +719,7 @@ namespace W3
 			CellEntrance[] array = new CellEntrance[list.Count];
 			this.uniqueIntervals.k3i();
 			this.seenRanges.Clear();
-			HashSet<Interval> hashSet = this.seenRanges;
+			HashSet<zaldaNia.Layout.Router.Interval> hashSet = this.seenRanges;
 			int num = 0;
 			foreach (OrthogonalInterval current in list)
 			{

@@ -276,7 +276,7 @@ namespace W3
 			foreach (object id in sharedIds) {
 				Node newNode = graph.CreateNode(null);
 				// Extra split nodes are given a fixed small size in place of a real node's bounds.
-				newNode.Layout.yX1m(5, 5);
+				newNode.Layout.SetSize(5, 5);
 				split.IdToNode.Add(id, newNode);
 				split.Nodes.Add(newNode);
 			}

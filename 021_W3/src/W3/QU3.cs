@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class QU3
+  internal partial class QU3
   {
-    public partial class q5ya
+    internal partial class q5ya
     {
     }
   }

@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class QWBc
+  internal partial class QWBc
   {
-    public partial class z5cH
+    internal partial class z5cH
     {
     }
   }

@@ -8,15 +8,15 @@ namespace W3
   using zaldaNia.Utils;
   using System.Collections.Generic;
 
-  public abstract partial class Qg1I
+  internal abstract partial class Qg1I
   {
     public abstract Qg1I.FygC JNDo(int column, int row);
     public abstract Qg1I.lygZ mNDQ(int index);
     public abstract Qg1I.lygZ PNDi(int index);
-    public partial class FygC
+    internal partial class FygC
     {
     }
-    public partial class lygZ
+    internal partial class lygZ
     {
     }
   }

@@ -6,8 +6,14 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using OBNOTO;
+  using System;
+  using zaldaNia.Algorithms;
+  using zaldaNia.Layout.Circular;
+  using zaldaNia.Layout.Organic;
 
-  public partial interface QgUc
+  internal partial interface QgUc
   {
+    void zNDZ(cgjK context, ggvt state);
   }
 }

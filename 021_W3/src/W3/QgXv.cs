@@ -6,8 +6,11 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System.Collections.Generic;
 
-  public partial interface QgXv
+  internal partial interface QgXv
   {
+    void iNDl(tggX graph);
+    YList<Edge> nND1();
   }
 }

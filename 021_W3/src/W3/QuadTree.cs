@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class QuadTree
+  internal partial class QuadTree
   {
-    public partial class IIntersectionVisitor
+    internal partial class IIntersectionVisitor
     {
     }
   }

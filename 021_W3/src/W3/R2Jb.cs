@@ -88,7 +88,7 @@ C2Mu.DisposeDataMap<Edge>(predecessorEdges);C2Mu.DisposeDataMap<Edge>(successorE
 layoutData.I2OY();layoutData.W2OJ(layoutData.S2OA(Y2Mx));if(j2Jp()){z2Jt(ranks);}S2MR=true;}
 protected override void lNS2(){
 // The direction of each copy is stored reversed (1 becomes 2, 2 becomes 1), while 0 stays 0.
-foreach(Edge edge in LinkedItemEnumerableExtensions.Ymm<Edge>(C2Mu.Edges)){Edge copy=I2Ml.h2O5(edge);switch(edgeDirections.y2Tt(edge)){
+foreach(Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(C2Mu.Edges)){Edge copy=I2Ml.h2O5(edge);switch(edgeDirections.y2Tt(edge)){
 case 1:edgeDirections.i2Tq(copy,2);break;case 2:edgeDirections.i2Tq(copy,1);break;case 0:edgeDirections.i2Tq(copy,0);break;}}}
 /// <summary>
 /// Builds, for each node, the edge order predecessor, leading, successor, trailing, and picks its

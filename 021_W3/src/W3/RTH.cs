@@ -204,7 +204,7 @@ namespace W3 {
                 double dy = tJk[virtualRoot.Index];
                 foreach (var childNode in children) {
                     var center = childNode.Layout.Center;
-                    childNode.Layout.VX1L(center.X + dx, center.Y + dy);
+                    childNode.Layout.SetCenter(center.X + dx, center.Y + dy);
                     BJh[childNode.Index] += dx;
                     tJk[childNode.Index] += dy;
                 }
@@ -264,8 +264,8 @@ namespace W3 {
                 bounds = a;
                 double centerX = a.X + a.Width / 2.0;
                 double centerY = a.Y + a.Height / 2.0;
-                lXlZ().Layout.yX1m(a.Width, a.Height);
-                lXlZ().Layout.VX1L(centerX, centerY);
+                lXlZ().Layout.SetSize(a.Width, a.Height);
+                lXlZ().Layout.SetCenter(centerX, centerY);
             }
         }
     }

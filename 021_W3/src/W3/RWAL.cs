@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class RWAL<T1, T2>
+  internal partial class RWAL<T1, T2>
   {
-    public partial class C5Pf
+    internal partial class C5Pf
     {
     }
   }

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum RXVc
+  internal enum RXVc
   {
     qXVV, WXVk, mXVh
   }

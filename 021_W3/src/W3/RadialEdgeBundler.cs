@@ -575,7 +575,7 @@ namespace W3
         {
             dummyNodes = new YList<Node>();
             // Every node without a parent overwrites rootDummy, so only the last one is kept.
-            foreach (Node n in layoutGraph.HXLR())
+            foreach (Node n in layoutGraph.Collect_All_Nodes())
             {
                 var cx = n.Layout.CenterX;
                 var cy = n.Layout.CenterY;
@@ -609,9 +609,9 @@ namespace W3
                     SetData(m, n_data);
                     double r = 5;
 
-                    m.Layout.VX1L(cx, cy);
-                    h.Layout.VX1L(cx - r, cy - r);
-                    n2.Layout.VX1L(cx + r, cy + r);
+                    m.Layout.SetCenter(cx, cy);
+                    h.Layout.SetCenter(cx - r, cy - r);
+                    n2.Layout.SetCenter(cx + r, cy + r);
                 }
                 else
                 {
@@ -624,7 +624,7 @@ namespace W3
                     nData.SetCounterpart(rootDummy);
 
                     SetData(rootDummy, data);
-                    rootDummy.Layout.VX1L(cx, cy);
+                    rootDummy.Layout.SetCenter(cx, cy);
                 }
             }
         }

@@ -502,7 +502,7 @@ namespace W3
 						layouts[index] = labels[index].Layout;
 						anchors[index] = RotatePoint(centerPoint,layouts[index].GetAnchor(),angle);
 					}
-					node.Layout.VX1L(nodeCenter.X,nodeCenter.Y);
+					node.Layout.SetCenter(nodeCenter.X,nodeCenter.Y);
 					for(int index=0;index<labels.Length;index++)
 					{
 						IOrientedRectangle layout = layouts[index];
@@ -518,12 +518,12 @@ namespace W3
 				}
 				else
 				{
-					node.Layout.VX1L(nodeCenter.X,nodeCenter.Y);
+					node.Layout.SetCenter(nodeCenter.X,nodeCenter.Y);
 				}
 			}
 			else
 			{
-				node.Layout.VX1L(nodeCenter.X,nodeCenter.Y);
+				node.Layout.SetCenter(nodeCenter.X,nodeCenter.Y);
 			}
 		}
 
@@ -554,7 +554,7 @@ namespace W3
 			}
 			else
 			{
-				result = LinkedItemEnumerableExtensions.Ymm(grouping.GetChildren(group));
+				result = LinkedItemEnumerableExtensions.ToYList(grouping.GetChildren(group));
 				INode[] children = new INode[result.Count];
 				foreach(	INode child in result)
 				{
@@ -627,7 +627,7 @@ namespace W3
 			PointD center = node.Layout.Center;
 			double x = center.X+offset.oXJ2();
 			double y = center.Y+offset.TXJX();
-			node.Layout.VX1L(x,y);
+			node.Layout.SetCenter(x,y);
 			if(grouping.IsGroupNode(node)&&grouping.HasChildren(node))
 			{
 				foreach(INode child in grouping.GetChildren(node))

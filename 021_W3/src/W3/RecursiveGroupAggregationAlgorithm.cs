@@ -116,7 +116,7 @@ namespace W3
 			object rootMarker = new object();
 			// The parent map is filled and then disposed, and nothing in this method reads it.
 			this.MarkParents(null, rootMarker, parentMap);
-			YList<zaldaNia.Layout.Graph.Node> descendants = LinkedItemEnumerableExtensions.Ymm<zaldaNia.Layout.Graph.Node>(this.grouping.GetDescendants(null));
+			YList<zaldaNia.Layout.Graph.Node> descendants = LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Node>(this.grouping.GetDescendants(null));
 			LayoutAbortController abortController = graph.Context.LayoutAbortController;
 			// Walks the descendants from last to first so inner groups are handled before the
 			// groups that contain them.
@@ -126,7 +126,7 @@ namespace W3
 				if (this.IsNonEmptyGroup(node))
 				{
 					// Gives the layout context a chance to stop between groups.
-					abortController.bXNF();
+					abortController.Check();
 					hXaS algorithm = this.GetCore();
 					// Hides everything except this group's direct children, so the wrapped step
 					// sees only one level.
@@ -151,7 +151,7 @@ namespace W3
 			this.ShowChildren(null);
 			if (rootAlgorithm != null)
 			{
-				abortController.bXNF();
+				abortController.Check();
 				this.RedirectGroupEdges();
 				LayoutGraphGrouping rootGrouping = this.CreateLocalGrouping(null, this.grouping);
 				result &= rootAlgorithm.kNoy(graph, aggregations, settings);
@@ -173,7 +173,7 @@ namespace W3
 		// method
 		private void ShowChildren(zaldaNia.Layout.Graph.Node group)
 		{
-			this.hider.ShowOnly(LinkedItemEnumerableExtensions.Ymm<Node>(this.grouping.GetChildren(group)), true);
+			this.hider.ShowOnly(LinkedItemEnumerableExtensions.ToYList<Node>(this.grouping.GetChildren(group)), true);
 		}
 		
 		// method
@@ -288,7 +288,7 @@ namespace W3
 		{
 			// Redirected edges get their old ends back and are then removed, leaving them hidden
 			// until UnhideAll.
-			YList<Edge> edges = LinkedItemEnumerableExtensions.Ymm<Edge>(this.graph.Edges);
+			YList<Edge> edges = LinkedItemEnumerableExtensions.ToYList<Edge>(this.graph.Edges);
 			// Sources are restored in a first loop and targets in a second, because an edge may
 			// have had both ends moved.
 			IEnumerator<Edge> sourceEnumerator = edges.GetEnumerator();

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum Rg5L
+  internal enum Rg5L
   {
     Rg5E, Tg5A, Mg5m
   }

@@ -1098,7 +1098,7 @@ namespace W3
             // A group without its own box is resized only when its node is flagged by dgLx. A
             // group with a box is resized only after the box has dropped its FgRy flag.
             if (box == null && infos[group.Index].eydn.dgLx || box != null && !box.FgRy) {
-                RectD content = GetContentBounds(children.Ymm());
+                RectD content = GetContentBounds(children.ToYList());
                 IyWp shape = (IyWp) cXlM(group);
                 SizeD minimumSize = shape.TNwx();
                 InsetsD padding = shape.zNwM();
@@ -1226,7 +1226,7 @@ namespace W3
                     double height = node.Layout.Height;
                     double x = node.Layout.CenterX - width / 2;
                     double y = node.Layout.CenterY - height / 2;
-                    YList<Node> children = grouping.GetChildren(node).Ymm();
+                    YList<Node> children = grouping.GetChildren(node).ToYList();
                     ugmR(node, children, x + padding.Left, y + padding.Top, width - padding.Left - padding.Right, height - padding.Bottom - padding.Top);
                 }
             }

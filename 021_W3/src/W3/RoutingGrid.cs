@@ -43,7 +43,7 @@ namespace W3
         }
 
         /// <summary>Tests if the specified interval contains a grid line.</summary>
-        internal bool CoversGridLine(Interval interval, bool horizontal)
+        internal bool CoversGridLine(zaldaNia.Layout.Router.Interval interval, bool horizontal)
         {
             // An interval bounded by double.MinValue or double.MaxValue is treated as unbounded on
             // that side, so it always counts as covering a grid line.
@@ -60,7 +60,7 @@ namespace W3
         }
 
         /// <summary>Calculates the best snapping level of the specified interval to the grid.</summary>
-        internal int GetSnappingLevel(Interval interval, bool horizontal, int maxLevel)
+        internal int GetSnappingLevel(zaldaNia.Layout.Router.Interval interval, bool horizontal, int maxLevel)
         {
             // Unbounded intervals need no subdivision, so level 0 is returned.
             if (interval.Minimum == double.MinValue || interval.Maximum == double.MaxValue)
@@ -137,7 +137,7 @@ namespace W3
 
         internal OrthogonalInterval GetInnerInterval(OrthogonalInterval orthogonalInterval)
         {
-            Interval interval = this.GetInnerInterval(orthogonalInterval.Range, !orthogonalInterval.Vertical);
+            zaldaNia.Layout.Router.Interval interval = this.GetInnerInterval(orthogonalInterval.Range, !orthogonalInterval.Vertical);
             if (interval == null)
             {
                 return null;
@@ -150,7 +150,7 @@ namespace W3
         /// null if there is none. Lines that lie exactly on the ends are excluded because the lower
         /// and upper indices are strict.
         /// </summary>
-        internal Interval GetInnerInterval(Interval interval, bool horizontal)
+        internal zaldaNia.Layout.Router.Interval GetInnerInterval(zaldaNia.Layout.Router.Interval interval, bool horizontal)
         {
             int first = this.GetLowerLineIndex(interval.Minimum, horizontal) + 1;
             int last = this.GetUpperLineIndex(interval.Maximum, horizontal) - 1;
@@ -158,11 +158,11 @@ namespace W3
             {
                 return null;
             }
-            return new Interval(this.GetLineCoordinate(first, horizontal), this.GetLineCoordinate(last, horizontal));
+            return new zaldaNia.Layout.Router.Interval(this.GetLineCoordinate(first, horizontal), this.GetLineCoordinate(last, horizontal));
         }
 
         /// <summary>Snaps the given point to this grid such that the returned point lies within the specified interval.</summary>
-        internal double Snap(double value, Interval interval, bool horizontal)
+        internal double Snap(double value, zaldaNia.Layout.Router.Interval interval, bool horizontal)
         {
             return this.Snap(value, interval, horizontal, 0);
         }
@@ -171,7 +171,7 @@ namespace W3
         /// Level selects how many times the grid cell is halved. PositiveInfinity means no line at
         /// that level fits the interval, and callers test for exactly that value.
         /// </summary>
-        internal double Snap(double value, Interval interval, bool horizontal, int level)
+        internal double Snap(double value, zaldaNia.Layout.Router.Interval interval, bool horizontal, int level)
         {
             if (this.GetSnappingLevel(interval, horizontal, level) < 0)
             {

@@ -262,9 +262,9 @@ internal class S715
 			NodeLayout layout = ((Node)childLayer.First).Layout;
 			// The first and last entries of a child's list are stretched to the child's height, so
 			// both ends of the child match its tallest content.
-			layout.yX1m(layout.Width, childLayer.J7oZ);
+			layout.SetSize(layout.Width, childLayer.J7oZ);
 			NodeLayout layout2 = ((Node)childLayer.Last).Layout;
-			layout2.yX1m(layout2.Width, childLayer.J7oZ);
+			layout2.SetSize(layout2.Width, childLayer.J7oZ);
 			y7oI.J7oZ = Math.Max(y7oI.J7oZ, childLayer.J7oZ);
 		}
 	}

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class S7E7<T1, T2>
+  internal partial class S7E7<T1, T2>
   {
   }
 }

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class S7Yt
+  internal partial class S7Yt
   {
   }
 }

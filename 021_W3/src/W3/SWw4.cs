@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class SWw4
+  internal partial class SWw4
   {
-    public partial class a5jK
+    internal partial class a5jK
     {
     }
   }

@@ -14,7 +14,7 @@ namespace W3
   using zaldaNia.Layout.Router;
   using zaldaNia.Layout.Multipage;
 
-  public abstract partial class SXNy
+  internal abstract partial class SXNy
   {
     public abstract void mNwy<TData>(ValueDataKey<TData> dataKey, TData data);
     public abstract void mNwy<TData>(NodeDataKey<TData> dataKey, IMapper<Node, TData> data, bool remapAccess);

@@ -13,12 +13,12 @@ namespace W3
         /// The hash is fixed once the representative is created. It is 0 until then.
         /// </summary>
         private int hashCode;
-        private Interval interval;
+        private zaldaNia.Layout.Router.Interval interval;
         private readonly IList<EdgeSegmentCell> members;
         private EdgeSegmentCell representative;
 
         /// <summary>Initializes a new bundle with the specified interval and members.</summary>
-        public SegmentBundle(Interval interval, IList<EdgeSegmentCell> members)
+        public SegmentBundle(zaldaNia.Layout.Router.Interval interval, IList<EdgeSegmentCell> members)
         {
             this.SetInterval(interval);
             this.members = members;
@@ -26,18 +26,18 @@ namespace W3
 
         /// <summary>Gets the interval of this bundle.</summary>
         [global::System.Runtime.CompilerServices.SpecialName]
-        public Interval GetInterval()
+        public zaldaNia.Layout.Router.Interval GetInterval()
         {
             return this.interval;
         }
 
         [global::System.Runtime.CompilerServices.SpecialName]
-        private void SetInterval(Interval interval)
+        private void SetInterval(zaldaNia.Layout.Router.Interval interval)
         {
             this.interval = interval;
         }
 
-        internal void UpdateInterval(Interval interval)
+        internal void UpdateInterval(zaldaNia.Layout.Router.Interval interval)
         {
             this.SetInterval(interval);
         }
@@ -85,7 +85,7 @@ namespace W3
                     EdgeSegmentCell member = enumerator.Current;
                     // One blocked member blocks the whole bundle.
                     blocked |= member.blocked;
-                    Interval memberInterval = member.dWfJ();
+                    zaldaNia.Layout.Router.Interval memberInterval = member.dWfJ();
                     sameAlignment &= alignment == member.MWf9();
                     // Members without an interval are skipped. If no member has one, or the union
                     // is empty, the representative gets a null interval.
@@ -97,7 +97,7 @@ namespace W3
                     {
                         intervalMax = memberInterval.Maximum;
                     }
-                    Interval crossInterval = member.KWfU();
+                    zaldaNia.Layout.Router.Interval crossInterval = member.KWfU();
                     if (crossMin > crossInterval.Minimum)
                     {
                         crossMin = crossInterval.Minimum;
@@ -115,7 +115,7 @@ namespace W3
                     enumerator.Dispose();
                 }
             }
-            this.SetRepresentative(new EdgeSegmentCell(null, segmentIndex, direction, this.GetInterval(), intervalMin < intervalMax ? new Interval(intervalMin, intervalMax) : null, new Interval(crossMin, crossMax), YList<tW1R>.EmptyList));
+            this.SetRepresentative(new EdgeSegmentCell(null, segmentIndex, direction, this.GetInterval(), intervalMin < intervalMax ? new zaldaNia.Layout.Router.Interval(intervalMin, intervalMax) : null, new zaldaNia.Layout.Router.Interval(crossMin, crossMax), YList<tW1R>.EmptyList));
             this.GetRepresentative().mNiM(this);
             this.GetRepresentative().blocked = blocked;
             // The alignment is copied only when every member agrees on it.

@@ -145,16 +145,16 @@ namespace W3 {
             // the same matrix. Both passes add their votes to the same counters, so a pair's final
             // sign reflects both sides.
             LayoutStageStack.xwu(new OrientationStage(null, LayoutOrientation.RightToLeft), graph, g => CollectOrderConstraints(g, constraints));
-            abortController.bXNF();
+            abortController.Check();
             // The segment order must be computed before any distribution, because CompareSegments
             // reads upwardOrder and downwardOrder while the placer sorts intervals.
             ComputeSegmentOrder(constraints);
-            abortController.bXNF();
+            abortController.Check();
             // This flag selects which grid offset PlaceSegments uses. It must be set before each
             // DistributeSegments call: true for the unmirrored pass, false for the mirrored pass.
             originalOrientation = true;
             DistributeSegments(graph);
-            abortController.bXNF();
+            abortController.Check();
             OrientationStage orientation = new OrientationStage(null, LayoutOrientation.RightToLeft);
             originalOrientation = false;
             // The second distribution pass runs on the mirrored graph. It places segments against
@@ -197,7 +197,7 @@ namespace W3 {
             while(index < elements.Count) {
                 //Abort check
                 if(checkCountdown == 0) {
-                    abortController.bXNF();
+                    abortController.Check();
                     checkCountdown = 100;
                 }
                 SweepElement element = elements[index];

@@ -19,9 +19,9 @@ namespace W3
         private readonly Direction direction;
         private readonly SegmentKey key;
         private aWFJ adjustmentInfo;
-        private Interval minExtension;
-        private readonly Interval maxExtension;
-        private Interval locationRange;
+        private zaldaNia.Layout.Router.Interval minExtension;
+        private readonly zaldaNia.Layout.Router.Interval maxExtension;
+        private zaldaNia.Layout.Router.Interval locationRange;
         private aW5H auxiliaryInfo;
         private bool isFixed;
 
@@ -51,7 +51,7 @@ namespace W3
             return start.Y;
         }
 
-        internal static Interval GetSegmentExtension(LineSegment ls)
+        internal static zaldaNia.Layout.Router.Interval GetSegmentExtension(LineSegment ls)
         {
             PointD start = ls.FirstEndPoint;
             PointD end = ls.SecondEndPoint;
@@ -60,10 +60,10 @@ namespace W3
             // opposite axes.
             if (System.Math.Abs(start.X - end.X) < Epsilon)
             {
-                return new Interval(start.Y, end.Y);
+                return new zaldaNia.Layout.Router.Interval(start.Y, end.Y);
             }
 
-            return new Interval(start.X, end.X);
+            return new zaldaNia.Layout.Router.Interval(start.X, end.X);
         }
 
         internal static Direction GetSegmentDirection(LineSegment
@@ -98,8 +98,8 @@ namespace W3
         /// <summary>
         /// Starts unfixed with no location; a location must come from SetLocation within locRange.
         /// </summary>
-        protected SegmentInfoBase(object o, int i, Direction d, Interval locRange, Interval minExtension,
-            Interval maxExtension)
+        protected SegmentInfoBase(object o, int i, Direction d, zaldaNia.Layout.Router.Interval locRange, zaldaNia.Layout.Router.Interval minExtension,
+            zaldaNia.Layout.Router.Interval maxExtension)
         {
             direction = d;
             key = new SegmentKey(o, i);
@@ -117,7 +117,7 @@ namespace W3
             // The location range collapses to the single current location and the segment starts
             // fixed and pre-fixed; SetLocation on it throws until the fixed flag is cleared.
             location = GetSegmentLocation(ls);
-            StoreLocationRange(new Interval(location, location));
+            StoreLocationRange(new zaldaNia.Layout.Router.Interval(location, location));
             // The extension from the line segment becomes both the minimum and the maximum extent,
             // so a segment built from existing geometry cannot grow or shrink.
             StoreMinExtension(maxExtension = GetSegmentExtension(ls));
@@ -125,37 +125,37 @@ namespace W3
             preFixed = true;
         }
 
-        public Interval GetMinExtension()
+        public zaldaNia.Layout.Router.Interval GetMinExtension()
         {
             return minExtension;
         }
 
-        private void StoreMinExtension(Interval i)
+        private void StoreMinExtension(zaldaNia.Layout.Router.Interval i)
         {
             minExtension = i;
         }
 
-        internal void SetMinExtension(Interval i)
+        internal void SetMinExtension(zaldaNia.Layout.Router.Interval i)
         {
             StoreMinExtension(i);
         }
 
-        public Interval GetMaxExtension()
+        public zaldaNia.Layout.Router.Interval GetMaxExtension()
         {
             return maxExtension;
         }
 
-        public Interval GetLocationRange()
+        public zaldaNia.Layout.Router.Interval GetLocationRange()
         {
             return locationRange;
         }
 
-        private void StoreLocationRange(Interval i)
+        private void StoreLocationRange(zaldaNia.Layout.Router.Interval i)
         {
             locationRange = i;
         }
 
-        internal virtual void SetLocationRange(Interval i)
+        internal virtual void SetLocationRange(zaldaNia.Layout.Router.Interval i)
         {
             StoreLocationRange(i);
         }

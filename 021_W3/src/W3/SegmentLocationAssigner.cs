@@ -608,7 +608,7 @@ namespace W3
 			W3e<SegmentLocationAssigner.SwapCandidate> candidates = new W3e<SegmentLocationAssigner.SwapCandidate>();
 			for (int i = 0; i < this.channel.KW1r(); i++)
 			{
-				this.abortController.bXNF();
+				this.abortController.Check();
 				// Segments are placed in channel order and each reads the location of the one
 				// before it, so placements[i - 1] must be filled before position i is placed.
 				int score = this.PlaceSegment(i, placements, true, false, grid, useEdgeDistances, useMinimumDistance, this.identityMapping);
@@ -651,7 +651,7 @@ namespace W3
 			// The search for an earlier slot starts at the first already placed segment at or
 			// beyond this segment's range maximum, because every slot after that one forces this
 			// segment out of its range.
-			Interval range = this.channel.WW1G(index).uWfK();
+			zaldaNia.Layout.Router.Interval range = this.channel.WW1G(index).uWfK();
 			int start = index;
 			for (int j = 0; j < index; j++)
 			{
@@ -694,7 +694,7 @@ namespace W3
 			int target = lower;
 			while (target <= position)
 			{
-				this.abortController.bXNF();
+				this.abortController.Check();
 				this.swappedMapping.Move(index, target);
 				// Picks the first target in lower..position where replacing the whole span
 				// lower..index under the swap scores higher than keeping the current order. If
@@ -842,7 +842,7 @@ namespace W3
 			fallback = Math.Max(distanced, fallback);
 			// Snaps upward to the first grid line at or after fallback. If that line lies past the
 			// range maximum, the grid flag is not set.
-			double gridLocation = activeGrid.qWFy(fallback, new Interval(fallback, double.MaxValue), this.vertical);
+			double gridLocation = activeGrid.qWFy(fallback, new zaldaNia.Layout.Router.Interval(fallback, double.MaxValue), this.vertical);
 			if (gridLocation > maximum)
 			{
 				return this.StorePlacement(position, placements, store, trial, flags, fallback, distancedAtMinimum);
@@ -874,11 +874,11 @@ namespace W3
 		private void BuildConflictGraph()
 		{
 			this.conflictGraph = new SegmentLocationAssigner.ConflictGraph(this.channel.KW1r());
-			Interval[] extents = new Interval[this.channel.KW1r()];
+			zaldaNia.Layout.Router.Interval[] extents = new zaldaNia.Layout.Router.Interval[this.channel.KW1r()];
 			for (int i = 0; i < this.channel.KW1r(); i++)
 			{
 				sWfX segment = this.channel.WW1G(i);
-				Interval extent = segment.KWfU();
+				zaldaNia.Layout.Router.Interval extent = segment.KWfU();
 				extents[i] = extent;
 				Node node = this.conflictGraph.GetNode(i);
 				for (int j = 0; j < i; j++)
@@ -903,7 +903,7 @@ namespace W3
 			// preferFeasible=true means the last feasible tier is used, so the bounds come from a
 			// placement that met its rules wherever one exists.
 			SegmentLocationAssigner.PlacementResult placement = this.ComputePlacement(true);
-			this.abortController.bXNF();
+			this.abortController.Check();
 			double[] lower = this.GetLowerBounds(placement);
 			double[] upper = this.GetUpperBounds(placement);
 			double[] slack = new double[this.channel.KW1r()];
@@ -924,7 +924,7 @@ namespace W3
 					}
 					else
 					{
-						Interval range = this.channel.WW1G(i).uWfK();
+						zaldaNia.Layout.Router.Interval range = this.channel.WW1G(i).uWfK();
 						lower[i] = range.Minimum;
 						upper[i] = range.Maximum;
 						width = upper[i] - lower[i];
@@ -932,7 +932,7 @@ namespace W3
 				}
 				slack[i] = Math.Max(0.0, width);
 			}
-			this.abortController.bXNF();
+			this.abortController.Check();
 			RWAL<int, sWfX>.C5Pf[] entries = new RWAL<int, sWfX>.C5Pf[this.channel.KW1r()];
 			RWAL<int, sWfX> queue = this.CreateQueue(slack, entries);
 			// Segments are fixed in order of least slack first, so the most constrained ones are
@@ -947,7 +947,7 @@ namespace W3
 				double preferred = this.ComputePreferredLocation(index, lower, upper, slack);
 				sWfX segment = this.channel.WW1G(index);
 				double location = this.AdjustLocation(index, preferred, lower, upper, placement);
-				Interval segmentRange = segment.uWfK();
+				zaldaNia.Layout.Router.Interval segmentRange = segment.uWfK();
 				// When the adjusted location leaves the segment's own range by more than 1e-6, the
 				// segment is put at the range center instead.
 				if (segmentRange.Minimum > location + 1E-06 || segmentRange.Maximum + 1E-06 < location)
@@ -1063,7 +1063,7 @@ namespace W3
 					{
 						// Snaps downward to the nearest grid line at or before the bound so the
 						// segment stays on the grid.
-						bound = this.routingGrid.qWFy(bound, new Interval(-1.7976931348623157E+308, bound), this.vertical);
+						bound = this.routingGrid.qWFy(bound, new zaldaNia.Layout.Router.Interval(-1.7976931348623157E+308, bound), this.vertical);
 					}
 					bounds[i] = bound;
 				}
@@ -1090,7 +1090,7 @@ namespace W3
 					bound = Math.Max(bound, this.channel.WW1G(i).uWfK().Minimum);
 					if (segmentPlacement.RespectsGrid())
 					{
-						bound = this.routingGrid.qWFy(bound, new Interval(bound, double.MaxValue), this.vertical);
+						bound = this.routingGrid.qWFy(bound, new zaldaNia.Layout.Router.Interval(bound, double.MaxValue), this.vertical);
 					}
 					bounds[i] = bound;
 				}
@@ -1233,7 +1233,7 @@ namespace W3
 		private double AdjustLocation(int index, double preferred, double[] lower, double[] upper, SegmentLocationAssigner.PlacementResult placement)
 		{
 			SegmentLocationAssigner.SegmentPlacement segmentPlacement = placement.Placements[index];
-			Interval range = new Interval(lower[index], upper[index]);
+			zaldaNia.Layout.Router.Interval range = new zaldaNia.Layout.Router.Interval(lower[index], upper[index]);
 			if (segmentPlacement.RespectsGrid())
 			{
 				return this.routingGrid.qWFy(preferred, range, this.vertical);
@@ -1245,7 +1245,7 @@ namespace W3
 			// the plain clamped location is kept.
 			if (maximum >= minimum)
 			{
-				range = new Interval(minimum, maximum);
+				range = new zaldaNia.Layout.Router.Interval(minimum, maximum);
 				location = range.GetClosest(location);
 			}
 			if (this.routingGrid != null && !segmentPlacement.IsFixed())
@@ -1293,7 +1293,7 @@ namespace W3
 					// Without a grid, or for a fixed segment, the segment moves straight to the
 					// limit. Otherwise it moves to the grid line nearest the limit within the
 					// range it moves through, or stays put if no grid line lies in that range.
-					double location = (grid != null && !SegmentLocationAssigner.IsFixed(segment)) ? (grid.QWpz(new Interval(current, limit), vertical) ? grid.qWFy(limit, new Interval(current, limit), vertical) : current) : limit;
+					double location = (grid != null && !SegmentLocationAssigner.IsFixed(segment)) ? (grid.QWpz(new zaldaNia.Layout.Router.Interval(current, limit), vertical) ? grid.qWFy(limit, new zaldaNia.Layout.Router.Interval(current, limit), vertical) : current) : limit;
 					// A segment only ever moves toward the border, never back.
 					if (location > current)
 					{
@@ -1321,7 +1321,7 @@ namespace W3
 						}
 					}
 					double current = channel.cW1w(segment);
-					double location = (grid != null && !SegmentLocationAssigner.IsFixed(segment)) ? (grid.QWpz(new Interval(current, limit), vertical) ? grid.qWFy(limit, new Interval(current, limit), vertical) : current) : limit;
+					double location = (grid != null && !SegmentLocationAssigner.IsFixed(segment)) ? (grid.QWpz(new zaldaNia.Layout.Router.Interval(current, limit), vertical) ? grid.qWFy(limit, new zaldaNia.Layout.Router.Interval(current, limit), vertical) : current) : limit;
 					if (location < current)
 					{
 						channel.IW1J(segment, location);

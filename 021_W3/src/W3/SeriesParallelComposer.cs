@@ -11,7 +11,7 @@ namespace W3
   using System.Linq;
   using zaldaNia.Layout.SeriesParallel;
 
-  public abstract partial class SeriesParallelComposer
+  internal abstract partial class SeriesParallelComposer
   {
     public abstract SubgraphShape Compose(Node node, CompositionContext context);
   }

@@ -6,8 +6,15 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using zaldaNia.Analysis;
+  using zaldaNia.Layout.Grid;
+  using zaldaNia.Layout.Grouping;
+  using OBNOTO;
 
-  public partial interface SgU9
+  internal partial interface SgU9
   {
+    void KNj8(zaldaNia.Layout.Graph.LayoutGraph graph);
+    void Dispose(zaldaNia.Layout.Graph.LayoutGraph graph);
   }
 }

@@ -6,8 +6,12 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using OBNOTO;
 
-  public partial class SgUa
+  internal partial interface SgUa
   {
+    void WNiG(FgTX layouter);
   }
 }

@@ -267,7 +267,7 @@ namespace W3
 		{
 			get
 			{
-				return LayoutStages.VwA<ComponentLayout>();
+				return LayoutStages.Get<ComponentLayout>();
 			}
 		}
 
@@ -276,7 +276,7 @@ namespace W3
 		{
 			get
 			{
-				return LayoutStages.VwA<SelfLoopRouter>();
+				return LayoutStages.Get<SelfLoopRouter>();
 			}
 		}
 
@@ -285,7 +285,7 @@ namespace W3
 		{
 			get
 			{
-				return LayoutStages.VwA<ParallelEdgeRouter>();
+				return LayoutStages.Get<ParallelEdgeRouter>();
 			}
 		}
 
@@ -294,7 +294,7 @@ namespace W3
 		{
 			get
 			{
-				return LayoutStages.VwA<GenericLabeling>();
+				return LayoutStages.Get<GenericLabeling>();
 			}
 		}
 
@@ -398,7 +398,7 @@ namespace W3
 				double centerX = Math.Cos(num) * b;
 				double centerY = Math.Sin(num) * b;
 				num += num2 / 2.0;
-				a[i].Layout.VX1L(centerX, centerY);
+				a[i].Layout.SetCenter(centerX, centerY);
 				if (i > 0 && GetNodeDistance(a[i], a[i - 1]) < minimumNodeDistance)
 				{
 					return false;
@@ -435,7 +435,7 @@ namespace W3
 					{
 						SetGraph(current.Graph);
 					}
-					current.Layout.VX1L(centerX, centerY);
+					current.Layout.SetCenter(centerX, centerY);
 					num += a2;
 				}
 			}
@@ -508,7 +508,7 @@ namespace W3
 
 			public IEnumerable<Node> SNwV(LayoutGraph a)
 			{
-				YList<Node> yList = a.Nodes.Ymm();
+				YList<Node> yList = a.Nodes.ToYList();
 				IMapper<Node, double> angles = a.CreateNodeDataMap<double>();
 				double x = center.X;
 				double y = center.Y;
@@ -545,7 +545,7 @@ namespace W3
 
 			public IEnumerable<Node> SNwV(LayoutGraph a)
 			{
-				YList<Node> yList = a.Nodes.Ymm();
+				YList<Node> yList = a.Nodes.ToYList();
 				yList.Sort(comparison);
 				return yList;
 			}

@@ -102,8 +102,8 @@ namespace W3
               maxY = Math.Max(maxY, row.Position + row.Height);
             }
             // Example: columns at 0 (width 50) and 50 (width 30) give x 0 and width 80.
-            node.Layout.yX1m(maxX - minX, maxY - minY);
-            node.Layout.qX1N(minX, minY);
+            node.Layout.SetSize(maxX - minX, maxY - minY);
+            node.Layout.SetLocation(minX, minY);
           }
         }
         foreach (var groupNode in _spanningGroups)

@@ -286,7 +286,7 @@ namespace W3
         // room for the whole star.
         _hider.Unhide(_root, true);
         _rootSize = new SizeD(_root.Layout.Width, _root.Layout.Height);
-        _root.Layout.yX1m(bounds.Width, bounds.Height);
+        _root.Layout.SetSize(bounds.Width, bounds.Height);
       }
 
       private RectD CalculateBounds()
@@ -331,11 +331,11 @@ namespace W3
         // The root's corner is read before its size is restored, because the offsets were measured
         // from the enlarged square.
         PointD topLeft = _root.Layout.TopLeft;
-        _root.Layout.yX1m(_rootSize.Width, _rootSize.Height);
+        _root.Layout.SetSize(_rootSize.Width, _rootSize.Height);
         foreach (Node node in _nodes)
         {
           PointD offset = _offsets[node];
-          node.Layout.qX1N(topLeft.X + offset.X, topLeft.Y + offset.Y);
+          node.Layout.SetLocation(topLeft.X + offset.X, topLeft.Y + offset.Y);
         }
         if (_separated)
         {
@@ -426,7 +426,7 @@ namespace W3
       private static void InsertDummyRoot(StarSubstructure substructure)
       {
         LayoutGraph graph = substructure._graph;
-        Node dummy = graph.XXLA(1, 1);
+        Node dummy = graph.CreateNode(1, 1);
         foreach (Edge edge in substructure.Edges)
         {
           if (edge.Source == substructure._originalRoot)

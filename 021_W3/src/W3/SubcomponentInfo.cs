@@ -87,9 +87,9 @@ namespace W3
                     i++;
                 }
                 originalBounds = MDz.Qjy(nodes.ToArray());
-                referenceNode.Layout.yX1m(1d, 1d);
+                referenceNode.Layout.SetSize(1d, 1d);
                 double cy = SSU.tSF(originalBounds);
-                referenceNode.Layout.VX1L(SSU.lSp(originalBounds), cy);
+                referenceNode.Layout.SetCenter(SSU.lSp(originalBounds), cy);
             }
         }
 
@@ -262,7 +262,7 @@ namespace W3
             if (orientation == LayoutOrientation.TopToBottom || orientation == LayoutOrientation.BottomToTop)
             {
                 // Layout is vertical, reference node has width of content
-                referenceNode.Layout.yX1m(contentBounds.Width, 1d);
+                referenceNode.Layout.SetSize(contentBounds.Width, 1d);
                 repX = contentBounds.X;
                 if (orientation == LayoutOrientation.TopToBottom)
                 {
@@ -278,7 +278,7 @@ namespace W3
             else
             {
                 // Layout is horizontal, reference node has height of content
-                referenceNode.Layout.yX1m(1d, contentBounds.Height);
+                referenceNode.Layout.SetSize(1d, contentBounds.Height);
                 repY = contentBounds.Y;
                 if (orientation == LayoutOrientation.LeftToRight)
                 {
@@ -291,7 +291,7 @@ namespace W3
             }
             // representativePosition is recorded next to the placement, because MoveContent and
             // PlaceLabelCandidates later measure offsets from it.
-            referenceNode.Layout.qX1N(repX, repY);
+            referenceNode.Layout.SetLocation(repX, repY);
             representativePosition = new PointD(repX, repY);
             o7o2 helper = new o7o2();
             helper.w7og(toplevelGraph, referenceNode, contentBounds);

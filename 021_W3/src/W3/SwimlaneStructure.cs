@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum SwimlaneStructure
+  internal enum SwimlaneStructure
   {
     All, Grouping, Swimlanes
   }

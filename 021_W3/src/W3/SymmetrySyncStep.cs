@@ -262,8 +262,8 @@ namespace W3
             }
             // Nodes and edges are taken as snapshots, so the dummy nodes and edges added below are
             // not revisited.
-            Node[] array = graph.HXLR();
-            Edge[] array2 = graph.cXLe();
+            Node[] array = graph.Collect_All_Nodes();
+            Edge[] array2 = graph.Collect_All_Edges();
             dummyEdges = new YList<Edge>();
             Myk<p2Sz, ContourEdges> contourGroups = new Myk<p2Sz, ContourEdges>();
             IMapper<Edge, Node> mapper = graph.CreateEdgeDataMap<Node>();
@@ -335,11 +335,11 @@ namespace W3
                                 // group has more.
                                 if (yList2.Count > 1)
                                 {
-                                    Node node2 = graph.XXLA(DummyNodeSize.Width, DummyNodeSize.Height);
+                                    Node node2 = graph.CreateNode(DummyNodeSize.Width, DummyNodeSize.Height);
                                     groupsMap[node2] = 1;
                                     // pointD stays at the origin unless a common bend location was
                                     // found.
-                                    node2.Layout.VX1L(pointD.X, pointD.Y);
+                                    node2.Layout.SetCenter(pointD.X, pointD.Y);
                                     dummyNodeMap[node2] = true;
                                     contourEdgesMap[node2] = group2;
                                     // The dummy node becomes the new common source for the bundled
@@ -371,11 +371,11 @@ namespace W3
                                 }
                                 if (yList3.Count > 1)
                                 {
-                                    Node node3 = graph.XXLA(DummyNodeSize.Width, DummyNodeSize.Height);
+                                    Node node3 = graph.CreateNode(DummyNodeSize.Width, DummyNodeSize.Height);
                                     dummyNodeMap[node3] = true;
                                     contourEdgesMap[node3] = group2;
                                     groupsMap[node3] = 1;
-                                    node3.Layout.VX1L(pointD.X, pointD.Y);
+                                    node3.Layout.SetCenter(pointD.X, pointD.Y);
                                     Edge edge2 = graph.CreateEdge(node, node3, null, RelativePosition.After, null, RelativePosition.After);
                                     dummyEdges.Add(edge2);
                                     CreatedEdgeMap[edge2] = true;
@@ -395,9 +395,9 @@ namespace W3
                             yList4 = group2.AllEdges;
                             if (yList4.Count > 1)
                             {
-                                Node node4 = graph.XXLA(DummyNodeSize.Width, DummyNodeSize.Height);
+                                Node node4 = graph.CreateNode(DummyNodeSize.Width, DummyNodeSize.Height);
                                 groupsMap[node4] = 1;
-                                node4.Layout.VX1L(pointD.X, pointD.Y);
+                                node4.Layout.SetCenter(pointD.X, pointD.Y);
                                 dummyNodeMap[node4] = true;
                                 contourEdgesMap[node4] = group2;
                                 Edge edge3 = graph.CreateEdge(node4, node, null, RelativePosition.After, null, RelativePosition.After);

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum T7jM
+  internal enum T7jM
   {
     b7jO, a7j8, y7jP, TopDown, BottomUp, b7jx
   }

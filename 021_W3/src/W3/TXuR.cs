@@ -6,8 +6,29 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using System.Linq;
+  using zaldaNia.Layout.Grid;
 
-  public partial class TXuR
+  internal partial interface TXuR
   {
+    W3e<TXuR> tNwv();
+    TXuR cNwn();
+    bool pNwK();
+    RectD CNwD();
+    bool DNw9();
+    InsetsD zNwM();
+    SizeD TNwx();
+    bool MNwa();
+    bool MNw8();
+    void CNwj(RectD bounds);
+    object JNww();
+    double bNwT();
+    bool wNwP();
+    double HNwo();
+    double qNwG();
+    double ENwQ();
+    double FNwi();
   }
 }

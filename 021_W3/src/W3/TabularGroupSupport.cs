@@ -346,7 +346,7 @@ namespace W3
       LayoutGraphGrouping subject = LayoutGraphGrouping.CreateReadOnlyView(a);
       // Searching stops at the first tabular group on each path, so a tabular group inside another
       // is never collected on its own.
-      YList<Node> yList2 = subject.GetChildren(subject.Root).Ymm<Node>();
+      YList<Node> yList2 = subject.GetChildren(subject.Root).ToYList<Node>();
       while (yList2.tRP != 0)
       {
         Node node = yList2.Pop();
@@ -796,7 +796,7 @@ namespace W3
       {
         Node node = yList.Pop();
         Comparison<Node> comparison = itemData[node];
-        YList<Node> yList2 = subject.GetChildren(node).Ymm<Node>();
+        YList<Node> yList2 = subject.GetChildren(node).ToYList<Node>();
         foreach (Node node2 in yList2)
         {
           if (subject.IsGroupNode(node2))
@@ -977,7 +977,7 @@ namespace W3
           if (node != this.Representative)
           {
             // The edges are copied first because ChangeEdge and Hide change the node's edge list.
-            foreach (Edge edge in node.Edges.Ymm<Edge>())
+            foreach (Edge edge in node.Edges.ToYList<Edge>())
             {
               if (this.DescendantSet.JYr(edge.Source) && this.DescendantSet.JYr(edge.Target))
               {
@@ -1035,7 +1035,7 @@ namespace W3
       /// </summary>
       internal void Restore(IMapper<Edge, Node> a, IMapper<Edge, Node> b)
       {
-        foreach (Edge edge in this.Representative.Edges.Ymm<Edge>())
+        foreach (Edge edge in this.Representative.Edges.ToYList<Edge>())
         {
           this.ChangeEdgeIfNeeded(edge, this.GetOriginalSource(edge, a), this.GetOriginalTarget(edge, b));
         }

@@ -123,7 +123,7 @@ namespace W3
                 base.KNG2(a);
                 return;
             }
-            YList<Edge> childEdges = a.OutEdges.Ymm<Edge>();
+            YList<Edge> childEdges = a.OutEdges.ToYList<Edge>();
             double growthFactor = jf8();
             // The radii are saved first because CalculateMaximumRadius overwrites them while
             // probing.

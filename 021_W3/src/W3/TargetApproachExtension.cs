@@ -18,8 +18,8 @@ sealed class TargetApproachExtension : PathSearchExtension, CWS4
     /// class is skipped when it is false.
     /// </summary>
     private bool enabled;
-    private Interval targetRangeX;
-    private Interval targetRangeY;
+    private zaldaNia.Layout.Router.Interval targetRangeX;
+    private zaldaNia.Layout.Router.Interval targetRangeY;
 
     protected internal override void CleanUp()
     {
@@ -37,8 +37,8 @@ sealed class TargetApproachExtension : PathSearchExtension, CWS4
       if (enabled)
       {
         RectD bounds = Context.CombinedTargetCell.Bounds;
-        targetRangeX = new Interval(bounds.X, bounds.X + bounds.Width);
-        targetRangeY = new Interval(bounds.Y, bounds.Y + bounds.Height);
+        targetRangeX = new zaldaNia.Layout.Router.Interval(bounds.X, bounds.X + bounds.Width);
+        targetRangeY = new zaldaNia.Layout.Router.Interval(bounds.Y, bounds.Y + bounds.Height);
       }
       // Registered for every request, enabled or not, and removed on both cancel and finalize, so
       // no registration outlives its request.
@@ -72,7 +72,7 @@ sealed class TargetApproachExtension : PathSearchExtension, CWS4
       Direction d = candidate.EnterDirection!.Value;
       // For the axis picked by YOg the entrance position is checked on the X range, otherwise on
       // the Y range.
-      Interval restrictingInterval = KPz.YOg(d) ? targetRangeX : targetRangeY;
+      zaldaNia.Layout.Router.Interval restrictingInterval = KPz.YOg(d) ? targetRangeX : targetRangeY;
       if (d == Direction.Right || d == Direction.Down)
       {
         // Moving right or down, the entrance may not lie past the far side of the target; moving
@@ -87,7 +87,7 @@ sealed class TargetApproachExtension : PathSearchExtension, CWS4
     {
       // The entered interval must lie inside the target range across the direction of travel,
       // within 1e-6.
-      Interval restrictingInterval = KPz.YOg(candidate.EnterDirection!.Value) ? targetRangeY : targetRangeX;
+      zaldaNia.Layout.Router.Interval restrictingInterval = KPz.YOg(candidate.EnterDirection!.Value) ? targetRangeY : targetRangeX;
       return candidate.EnterInterval.Range.CoveredBy(restrictingInterval);
     }
 

@@ -801,7 +801,7 @@ namespace W3
                 // pair.
                 if (checkCounter-- == 0)
                 {
-                    abortController.bXNF();
+                    abortController.Check();
                     checkCounter = 20;
                 }
 
@@ -940,7 +940,7 @@ namespace W3
             {
                 if (checkCounter-- == 0)
                 {
-                    abortController.bXNF();
+                    abortController.Check();
                     checkCounter = 20;
                 }
 

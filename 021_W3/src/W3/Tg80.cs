@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class Tg80
+  internal partial class Tg80
   {
-    public partial class yyNX
+    internal partial class yyNX
     {
     }
   }

@@ -603,7 +603,7 @@ namespace W3 {
         private static void CollectSubtreeNodesIterative(
                 Node mother, ICollection<Node> subtreeNodes
                ) {
-            YList<Node> pending = LinkedItemEnumerableExtensions.Ymm<Node>(mother.nX3k);
+            YList<Node> pending = LinkedItemEnumerableExtensions.ToYList<Node>(mother.nX3k);
             Node u = null;
             // The pending list is used as a stack, so the nodes are added in depth-first
             // pre-order. The children of each node come out in reverse of the order they were

@@ -37,7 +37,7 @@ namespace W3
 
             var parentSize = layoutAttributes.Mq7(node);
             var parentSize2 = layoutAttributes.ft0(parentSize);
-            rootFragment.Layout.yX1m(parentSize2.Width, parentSize2.Height);
+            rootFragment.Layout.SetSize(parentSize2.Width, parentSize2.Height);
 
             G9D(layoutAttributes, node, null);
 
@@ -53,7 +53,7 @@ namespace W3
                 }
                 Node childFragment = g.CreateNode(null);
                 var childSize = layoutAttributes.ft0(childLayout.Value);
-                childFragment.Layout.yX1m(childSize.Width, childSize.Height);
+                childFragment.Layout.SetSize(childSize.Width, childSize.Height);
                 g.CreateEdge(rootFragment, childFragment, null, RelativePosition.After, null, RelativePosition.After);
             }
 

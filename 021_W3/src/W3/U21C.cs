@@ -81,7 +81,7 @@ namespace W3
 			// Must run after the simple copies exist, because GetEndNode reads nodeMap for simple
 			// sources; star sources get new nodes here.
 			this.AssignEndNodes(this.sourceNodeMap, this.targetNodeMap);
-			ICursor<Node> nodeCursor = this.originalGraph.AXLM();
+			ICursor<Node> nodeCursor = this.originalGraph.Create_Node_Cursor();
 			while (nodeCursor.Ok)
 			{
 				Node current = nodeCursor.Current;
@@ -125,7 +125,7 @@ namespace W3
 				}
 				nodeCursor.Next();
 			}
-			ICursor<Edge> allEdges = this.originalGraph.zXLx();
+			ICursor<Edge> allEdges = this.originalGraph.Create_Edge_Cursor();
 			while (allEdges.Ok)
 			{
 				Edge edge = allEdges.Current;
@@ -296,8 +296,8 @@ namespace W3
 				PointD center = node.Layout.Center;
 				// Every working node is shrunk to 10 by 10 around its own center so the center
 				// stays where the layout put it.
-				node.Layout.yX1m(10.0, 10.0);
-				node.Layout.VX1L(center.X, center.Y);
+				node.Layout.SetSize(10.0, 10.0);
+				node.Layout.SetCenter(center.X, center.Y);
 			}
 			IMapper<Node, YList<PointD>> pointLists = this.originalGraph.CreateNodeDataMap<YList<PointD>>();
 			foreach (Node original in this.originalGraph.Nodes)
@@ -398,13 +398,13 @@ namespace W3
 						}
 						int centerX = this.GetClampedPosition(minYPositions, maxYPositions, minX, maxX, (int)size.Width);
 						int centerY = this.GetClampedPosition(minXPositions, maxXPositions, minY, maxY, (int)size.Height);
-						original.Layout.VX1L((double)centerX, (double)centerY);
+						original.Layout.SetCenter((double)centerX, (double)centerY);
 					}
 					else
 					{
 						// Integer division: a box from 10 to 15 puts the center at 12.
 						double middleY = (double)((minY + maxY) / 2);
-						original.Layout.VX1L((double)((minX + maxX) / 2), middleY);
+						original.Layout.SetCenter((double)((minX + maxX) / 2), middleY);
 					}
 				}
 			}

@@ -239,8 +239,8 @@ internal sealed class U73X
         // The bus node takes the bounding box of the sketch elements, so sketch-based layering
         // places it among them.
         RectD bounds = MDz.Qjy(sketchNodes.ToArray());
-        busNode.Layout.yX1m(bounds.Width, bounds.Height);
-        busNode.Layout.qX1N(bounds.X, bounds.Y);
+        busNode.Layout.SetSize(bounds.Width, bounds.Height);
+        busNode.Layout.SetLocation(bounds.X, bounds.Y);
       }
     }
   }
@@ -418,7 +418,7 @@ internal sealed class U73X
   {
     var busNode = layoutGraph_.CreateNode();
 
-    busNode.Layout.yX1m(1, 1);
+    busNode.Layout.SetSize(1, 1);
 
     layoutContext.ItemFactory.CreateNormalNodeContext(busNode);
     grouping_.SetIsGroupNode(busNode, true);
@@ -2089,7 +2089,7 @@ internal sealed class U73X
             // The last point of the incoming bus segment is the helper itself, so it is dropped
             // before the segment is prepended.
             points.PopLast();
-            foreach (Edge edge in LinkedItemEnumerableExtensions.Ymm(helper.OutEdges))
+            foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList(helper.OutEdges))
             {
               YList<PointD> newPoints = rXAg.rXA5(edge);
               for (var cell = points.LastCell; cell != null; cell = cell.Previous)
@@ -2107,7 +2107,7 @@ internal sealed class U73X
           {
             YList<PointD> points = rXAg.rXA5(helper.aX3P);
             points.Pop();
-            foreach (Edge edge in LinkedItemEnumerableExtensions.Ymm(helper.InEdges))
+            foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList(helper.InEdges))
             {
               YList<PointD> oldPoints = rXAg.rXA5(edge);
               oldPoints.PopLast();

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum U76i
+  internal enum U76i
   {
     w76j, W76D, U76R
   }

@@ -6,8 +6,19 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using System.Linq;
+  using zaldaNia.Analysis;
+  using zaldaNia.Layout.Grid;
+  using zaldaNia.Layout.Hierarchical;
 
-  public partial class U7Oa
+  internal partial interface U7Oa
   {
+    Comparison<Node> qNj6(LayoutGraph graph, YList<Node>[] permutation, int[] oldIndices, bool isPreinitialized);
+    bool XNjI(LayoutGraph graph, Node layerNode);
+    void mNjC(LayoutGraph graph, HierarchicalLayoutContext context, bool incremental);
+    void mNjZ(LayoutGraph graph, int[] layerIdx, int[] positions);
+    void FNjB(LayoutGraph graph, HierarchicalLayoutContext context, bool incremental);
   }
 }

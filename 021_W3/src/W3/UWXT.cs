@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class UWXT
+  internal partial class UWXT
   {
-    public partial class e5Mc
+    internal partial class e5Mc
     {
     }
   }

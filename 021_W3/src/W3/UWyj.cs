@@ -1300,7 +1300,7 @@ namespace W3
                 RemoveDisconnectedComponents(structure, nodeSegments, null, excluded);
                 // Snapshot of the nodes left after pruning the fixed edges; it is taken before the
                 // checked edges add their nodes.
-                HashSet<Node> fixedNodes = new HashSet<Node>((IEnumerable<Node>)LinkedItemEnumerableExtensions.Ymm<Node>(structure.Nodes));
+                HashSet<Node> fixedNodes = new HashSet<Node>((IEnumerable<Node>)LinkedItemEnumerableExtensions.ToYList<Node>(structure.Nodes));
                 HashSet<Edge> invalid = CreateBusSegments(checkedEdges, structure, nodeSegments);
                 RemoveDisconnectedComponents(structure, nodeSegments, fixedNodes, invalid);
                 if (!HyH.EyK<Edge>(invalid))

@@ -175,8 +175,8 @@ namespace W3
 
         // Bounds come only from bends, so a group whose edges have no bends stays at MaxValue and
         // MinValue and receives an invalid size.
-        node.Layout.yX1m(maxX - minX, maxY - minY);
-        node.Layout.qX1N(minX, minY);
+        node.Layout.SetSize(maxX - minX, maxY - minY);
+        node.Layout.SetLocation(minX, minY);
       }
 
       internal GroupNodeFitter(V2zj parent)

@@ -1522,8 +1522,8 @@ namespace W3
             return !HasChildNodes(node, nodeContext, grouping)
                 ? new YList<Node>()
                 : nodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup
-                    ? grouping.GetDescendants(nodeContext.GroupNode).Ymm()
-                    : grouping.GetDescendants(node).Ymm();
+                    ? grouping.GetDescendants(nodeContext.GroupNode).ToYList()
+                    : grouping.GetDescendants(node).ToYList();
         }
 
         private bool HasChildNodes(Node node, HierarchicalLayoutNodeContext nodeContext, LayoutGraphGrouping grouping)

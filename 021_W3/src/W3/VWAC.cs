@@ -283,8 +283,8 @@ namespace W3
           // (10,5) to (30,5) gives a 20 by 1 rectangle at (10,4.5), centered at (20,5).
           RectD edgeCoveringBounds = GetCoveringBounds(relevantBusLineSegment.FirstEndPoint, relevantBusLineSegment.SecondEndPoint, 1);
           PointD newCenter = new PointD(edgeCoveringBounds.X + edgeCoveringBounds.Width * 0.5, edgeCoveringBounds.Y + edgeCoveringBounds.Height * 0.5);
-          busNode.Layout.yX1m(edgeCoveringBounds.Width, edgeCoveringBounds.Height);
-          busNode.Layout.VX1L(newCenter.X, newCenter.Y);
+          busNode.Layout.SetSize(edgeCoveringBounds.Width, edgeCoveringBounds.Height);
+          busNode.Layout.SetCenter(newCenter.X, newCenter.Y);
         }
       }
       // A bus whose pieces fall apart into more than one component cannot carry connections
@@ -494,7 +494,7 @@ namespace W3
         // Sorting by minimum lets one forward pass grow a union while neighbors touch and start a
         // new segment at each gap.
         cgB.P7W(overlapList, (oi1, oi2) => H7n.q7c(oi1.Minimum, oi2.Minimum));
-        Interval next = overlapList[0].Range;
+        zaldaNia.Layout.Router.Interval next = overlapList[0].Range;
         for (int j = 1; j < overlapList.Count; ++j)
         {
           OrthogonalInterval oi = overlapList[j];
@@ -503,7 +503,7 @@ namespace W3
           // become 0-9.
           if (oi.Range.Intersects(next, 0))
           {
-            next = Interval.CalculateUnion(oi.Range, next);
+            next = zaldaNia.Layout.Router.Interval.CalculateUnion(oi.Range, next);
             // The last interval must flush the running union, because no later iteration will emit
             // it.
             if (j == overlapList.Count - 1)

@@ -841,8 +841,8 @@ namespace W3
         private void ApplyGridLayout()
         {
             var grid = gridConstraint.grid;
-            var rows = grid.x7zk();
-            var columns = grid.a7zh();
+            var rows = grid.GetRows();
+            var columns = grid.GetColumns();
             var rowVariables = gridConstraint.rowVariables;
             var columnVariables = gridConstraint.columnVariables;
 
@@ -1149,12 +1149,12 @@ namespace W3
 
             // The user-supplied delimiter nodes must match the grid: one more delimiter than rows
             // or columns. If either list is empty, no grid constraint is set.
-            if (rowDelimiters.S3H() != grid.x7zk().Count + 1)
+            if (rowDelimiters.S3H() != grid.GetRows().Count + 1)
             {
                 throw new ArgumentException("The number of row delimiters must be equal to the number of rows in the grid + 1");
             }
 
-            if (columnDelimiters.S3H() != grid.a7zh().Count + 1)
+            if (columnDelimiters.S3H() != grid.GetColumns().Count + 1)
             {
                 throw new ArgumentException("The number of column delimiters must be equal to the number of columns in the grid + 1");
             }
@@ -2380,8 +2380,8 @@ namespace W3
 
                 if (createsDelimiters)
                 {
-                    var rowCount = grid.x7zk().Count;
-                    var columnCount = grid.a7zh().Count;
+                    var rowCount = grid.GetRows().Count;
+                    var columnCount = grid.GetColumns().Count;
 
                     SetConstraints(new W3e<qXeW>());
                     // There is one delimiter more than rows. Delimiter i is the top of row i, and
@@ -2427,7 +2427,7 @@ namespace W3
 
             private double AddRowConstraints(LayoutGrid layoutGrid)
             {
-                var rows = layoutGrid.x7zk();
+                var rows = layoutGrid.GetRows();
 
                 if (createsDelimiters)
                 {
@@ -2463,7 +2463,7 @@ namespace W3
 
             private double AddColumnConstraints(LayoutGrid layoutGrid)
             {
-                var columns = layoutGrid.a7zh();
+                var columns = layoutGrid.GetColumns();
 
                 if (createsDelimiters)
                 {

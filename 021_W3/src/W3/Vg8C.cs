@@ -9,10 +9,10 @@ namespace W3
 
   internal partial class Vg8C
   {
-    public partial class CyNk
+    internal partial class CyNk
     {
     }
-    public abstract partial class kyNH
+    internal abstract partial class kyNH
     {
       protected abstract W3e<PointD> aNDr(PointD origin, double width, double height, sbyte dir);
       protected virtual void HNDS(PointD originVector, double boundingCircleWidth) { }

@@ -176,7 +176,7 @@ namespace W3
 			SplittingEdges = true;
 
 			// Edges for which v2OG holds are left unsplit.
-			foreach (Edge edge in this.graph.cXLe())
+			foreach (Edge edge in this.graph.Collect_All_Edges())
 			{
 				if (!this.OwnerField.v2OG(edge))
 				{
@@ -735,7 +735,7 @@ namespace W3
 				this.LabelPerNodeDp[node] = label;
 				SizeD size = GetLabelSize(label, e);
 				// assign final size
-				node.Layout.yX1m((double)size.Width, (double)size.Height);
+				node.Layout.SetSize((double)size.Width, (double)size.Height);
 			}
 		}
 

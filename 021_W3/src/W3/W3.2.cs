@@ -138,7 +138,7 @@ internal class V2jg
     public void f2j7(IMapper<Node, YList<D2nH>> result)
     {
       // Labelled edges that fail R2f1 are passed to E20W before any grouping.
-      foreach (Edge edge in this.graph.cXLe())
+      foreach (Edge edge in this.graph.Collect_All_Edges())
       {
         if (!this.context.R2f1(edge) && this.context.Q2fj(edge) != null)
           this.context.E20W(edge);

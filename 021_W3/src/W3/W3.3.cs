@@ -268,8 +268,8 @@ namespace W3 {
                 Node original = GetOriginalNode(copyNode);
                 // The size is written before the center. Setting the center last keeps the node
                 // centered on the computed position once its size has changed.
-                original.Layout.yX1m(copyNode.Layout.Width, copyNode.Layout.Height);
-                original.Layout.VX1L(copyNode.Layout.Center.X, copyNode.Layout.Center.Y);
+                original.Layout.SetSize(copyNode.Layout.Width, copyNode.Layout.Height);
+                original.Layout.SetCenter(copyNode.Layout.Center.X, copyNode.Layout.Center.Y);
             }
 
             foreach (Edge copyEdge in copy.Edges) {
@@ -347,7 +347,7 @@ namespace W3 {
             foreach (Node node in nodes) {
                 SizeD size = new SizeD(node.Layout.Width, node.Layout.Height);
                 Node copyNode = copy.CreateNode();
-                copyNode.Layout.yX1m(size.Width, size.Height);
+                copyNode.Layout.SetSize(size.Width, size.Height);
                 // The original top-left position is kept, so the copy starts from the current
                 // geometry.
                 copyNode.Layout.TopLeft = node.Layout.TopLeft;
@@ -479,7 +479,7 @@ namespace W3 {
                 // a tree, it is taken as a single tree.
                 if (HasOriginalDegrees(graph.Nodes, originalDegrees) && IsTree(graph, flags)) {
                     if (graph.Nodes.Count >= SgrY) {
-                        trees.Add(new Tuple<YList<Node>, bool>(graph.Nodes.Ymm<Node>(), !allUndirected && !mixed));
+                        trees.Add(new Tuple<YList<Node>, bool>(graph.Nodes.ToYList<Node>(), !allUndirected && !mixed));
                     }
                 } else {
                     YList<Node> helperNodes = new YList<Node>();

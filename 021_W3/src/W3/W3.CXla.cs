@@ -172,14 +172,14 @@ namespace W3
 				// keeps its size.
 				if (xXlz() && !MNwa())
 				{
-					gXuW.Layout.yX1m(width, height);
+					gXuW.Layout.SetSize(width, height);
 				}
 
 				// The center is written only when pNwK is false, so such nodes keep their
 				// position.
 				if (!pNwK())
 				{
-					gXuW.Layout.VX1L(cx, cy);
+					gXuW.Layout.SetCenter(cx, cy);
 				}
 			}
 		}

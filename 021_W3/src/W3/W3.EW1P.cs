@@ -15,8 +15,8 @@ namespace W3{
         private readonly Myk<sWfX, double> segmentOffsets = null!;
         private readonly W3e<aWFJ> entries = null!;
         internal double maxSegmentWeight;
-        private Interval? widthInterval;
-        private Interval? lengthInterval;
+        private zaldaNia.Layout.Router.Interval? widthInterval;
+        private zaldaNia.Layout.Router.Interval? lengthInterval;
         private readonly bool vertical;
 
         public Channel(sWfX segment){
@@ -44,27 +44,27 @@ namespace W3{
             // Width and length intervals are always set together, so a null width interval means
             // no segment has been added yet and the first segment seeds both.
             if (GetWidthInterval() != null){
-                SetWidthInterval(Interval.CalculateUnion(GetWidthInterval()!, segment.uWfK()));
-                SetLengthInterval(Interval.CalculateUnion(GetLengthInterval()!, segment.KWfU()));
+                SetWidthInterval(zaldaNia.Layout.Router.Interval.CalculateUnion(GetWidthInterval()!, segment.uWfK()));
+                SetLengthInterval(zaldaNia.Layout.Router.Interval.CalculateUnion(GetLengthInterval()!, segment.KWfU()));
             } else{
                 SetWidthInterval(segment.uWfK());
                 SetLengthInterval(segment.KWfU());
             }
         }
 
-        public Interval? GetWidthInterval(){
+        public zaldaNia.Layout.Router.Interval? GetWidthInterval(){
             return widthInterval;
         }
 
-        private void SetWidthInterval(Interval? interval){
+        private void SetWidthInterval(zaldaNia.Layout.Router.Interval? interval){
             widthInterval = interval;
         }
 
-        public Interval? GetLengthInterval(){
+        public zaldaNia.Layout.Router.Interval? GetLengthInterval(){
             return lengthInterval;
         }
 
-        private void SetLengthInterval(Interval? interval){
+        private void SetLengthInterval(zaldaNia.Layout.Router.Interval? interval){
             lengthInterval = interval;
         }
 
@@ -120,7 +120,7 @@ namespace W3{
         /// intervals must be non-null, which holds once the constructor has run.
         /// </summary>
         public RectD GetBounds(){
-            return Interval.CalculateSpanningRectangle(IsVertical()
+            return zaldaNia.Layout.Router.Interval.CalculateSpanningRectangle(IsVertical()
                 ? GetWidthInterval()!
                 : GetLengthInterval()!, IsVertical()
                 ? GetLengthInterval()!
@@ -143,8 +143,8 @@ namespace W3{
 
             segments.w3P(other.segments);
             maxSegmentWeight = Math.Max(maxSegmentWeight, other.maxSegmentWeight);
-            SetWidthInterval(Interval.CalculateUnion(GetWidthInterval()!, other.GetWidthInterval()!));
-            SetLengthInterval(Interval.CalculateUnion(GetLengthInterval()!, other.GetLengthInterval()!));
+            SetWidthInterval(zaldaNia.Layout.Router.Interval.CalculateUnion(GetWidthInterval()!, other.GetWidthInterval()!));
+            SetLengthInterval(zaldaNia.Layout.Router.Interval.CalculateUnion(GetLengthInterval()!, other.GetLengthInterval()!));
         }
 
         public override string ToString(){

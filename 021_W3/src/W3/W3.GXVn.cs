@@ -23,7 +23,7 @@ namespace W3
 		{
 			YList<Edge> yList = new YList<Edge>();
 			RXcH partition = new RXcH(graph);
-			AddSpanningEdges(LinkedItemEnumerableExtensions.Ymm<Edge>(graph.Edges), cost, partition, yList);
+			AddSpanningEdges(LinkedItemEnumerableExtensions.ToYList<Edge>(graph.Edges), cost, partition, yList);
 			return yList;
 		}
 

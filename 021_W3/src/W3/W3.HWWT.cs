@@ -39,11 +39,11 @@ internal sealed class HWWT : oWWk
 		// enlarge the final group size.
 		rect = new RectD(rect.X - insets.Left, rect.Y - insets.Top, rect.Width + insets.Left + insets.Right, rect.Height + insets.Top + insets.Bottom);
 		bounds.NWXn(rect.X, rect.Y, rect.Width, rect.Height);
-		groupNode.Layout.yX1m(rect.Width, rect.Height);
+		groupNode.Layout.SetSize(rect.Width, rect.Height);
 		// The node position is stored relative to the bounds' offset, so the group rectangle and
 		// the returned bounds stay consistent.
 		double y = rect.Y - bounds.IW5A();
-		groupNode.Layout.qX1N(rect.X - bounds.aW5L(), y);
+		groupNode.Layout.SetLocation(rect.X - bounds.aW5L(), y);
 		return bounds;
 	}
 

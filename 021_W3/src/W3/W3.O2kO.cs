@@ -172,7 +172,7 @@ namespace W3
             IMapper<Node, object> nodeTypeDataMapper = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
             // When T2cJ holds, no substructures are collected. nodeSubstructures stays null, and
             // the method returns false below without replacing anything.
-            if (T2cJ(graph.AXLM(), edgeDirectednessMapper, nodeTypeDataMapper))
+            if (T2cJ(graph.Create_Node_Cursor(), edgeDirectednessMapper, nodeTypeDataMapper))
             {
                 V2t2(false);
             }
@@ -265,7 +265,7 @@ namespace W3
                 replacementGroup.Add(treeSubstructureInfo);
 
                 // insert dummy representative
-                Node dummy = graph.XXLA(1, 1);
+                Node dummy = graph.CreateNode(1, 1);
                 treeSubstructureInfo.Dummy = dummy;
                 union?.Add(dummy);
 

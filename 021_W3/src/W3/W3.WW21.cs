@@ -76,7 +76,7 @@ namespace W3
     /// </summary>
     private bool IsImprovement(LayoutGraph graph, lWdJ bendCostFactory)
     {
-      abortController.bXNF();
+      abortController.Check();
       return FW27.uW25(graph, null, bendCostFactory);
     }
 

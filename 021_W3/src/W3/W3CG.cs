@@ -255,7 +255,7 @@ internal sealed class ForceApplier {
 		// The block size is a third of the node count plus one, so there are at most three blocks.
 		// Example: 10 nodes give blocks of 4.
 		this.blockSize = a.YgUY().Nodes.Count / 3 + 1;
-		return a.YgUY().HXLR();
+		return a.YgUY().Collect_All_Nodes();
 	}
 
 	private void Swap(int a, int b)

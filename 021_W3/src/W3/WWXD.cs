@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum WWXD
+  internal enum WWXD
   {
     qWXw, Above, Below, fWXj
   }

@@ -224,7 +224,7 @@ namespace W3
                     while (excessValues[node] >= delta)
                     {
                         // This is a cancellation point for long runs.
-                        abortController.bXNF();
+                        abortController.Check();
                         statistics.Augmentations++;
                         zaldaNia.Layout.Graph.Node nextExcessNode = FindAugmentingPath(current, delta, edgeCosts, residuals, flow, excessValues, predecessors);
                         if (nextExcessNode == null)

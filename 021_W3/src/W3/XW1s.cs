@@ -210,13 +210,13 @@ namespace W3
                     YWxq currentEdge = GetEdgeRouterEdge(current, channels);
                     if (IsNotTurningBack(previous, previousEdge) && IsNotTurningBack(current, currentEdge))
                     {
-                        Interval previousExtent = GetExtent(previous, previousEdge);
-                        Interval currentExtent = GetExtent(current, currentEdge);
+                        zaldaNia.Layout.Router.Interval previousExtent = GetExtent(previous, previousEdge);
+                        zaldaNia.Layout.Router.Interval currentExtent = GetExtent(current, currentEdge);
                         // The 1e-06 tolerance lets extents that merely touch within rounding error
                         // count as intersecting.
                         if (previousExtent != null && currentExtent != null && previousExtent.Intersects(currentExtent, 1e-06))
                         {
-                            Interval overlap = Interval.CalculateIntersection(previousExtent, currentExtent);
+                            zaldaNia.Layout.Router.Interval overlap = zaldaNia.Layout.Router.Interval.CalculateIntersection(previousExtent, currentExtent);
                             // If one extent lies completely inside the other, no free part exists
                             // on either side to move into, so the pair is left alone.
                             if (overlap.Size < previousExtent.Size && overlap.Size < currentExtent.Size)
@@ -226,8 +226,8 @@ namespace W3
                                 bool previousFirst = previousExtent.Minimum < currentExtent.Minimum;
                                 sWfX first = previousFirst ? previous : current;
                                 sWfX second = previousFirst ? current : previous;
-                                Interval firstFree = GetFreeIntervalBefore(overlap, first);
-                                Interval secondFree = GetFreeIntervalAfter(overlap, second);
+                                zaldaNia.Layout.Router.Interval firstFree = GetFreeIntervalBefore(overlap, first);
+                                zaldaNia.Layout.Router.Interval secondFree = GetFreeIntervalAfter(overlap, second);
                                 // The first segment escapes below the overlap, which is towards
                                 // its predecessor only when it points backward (left or up).
                                 bool firstTowardsPredecessor = !IsForward(first);
@@ -253,7 +253,7 @@ namespace W3
                                     int neighborIndex = (moveFirst ? firstTowardsPredecessor : secondTowardsPredecessor)
                                         ? moved.yWfZ() - 1
                                         : moved.yWfZ() + 1;
-                                    Interval freeInterval = moveFirst ? firstFree : secondFree;
+                                    zaldaNia.Layout.Router.Interval freeInterval = moveFirst ? firstFree : secondFree;
                                     sWfX neighbor = movedEdge.QW8g(neighborIndex);
                                     bool neighborForward = IsForward(neighbor);
                                     // keepIndex decides whether the shifted segment takes the
@@ -277,33 +277,33 @@ namespace W3
         }
 
         /// Gets the free part of the segment's range behind the given overlap.
-        private static Interval GetFreeIntervalAfter(Interval overlap, sWfX segment)
+        private static zaldaNia.Layout.Router.Interval GetFreeIntervalAfter(zaldaNia.Layout.Router.Interval overlap, sWfX segment)
         {
-            Interval result = null;
+            zaldaNia.Layout.Router.Interval result = null;
             // Without a bend range the free part reaches from the overlap end to the end of the
             // coordinate range.
             if (segment.dWfJ() == null)
             {
-                result = new Interval(overlap.Maximum, segment.KWfU().Maximum);
+                result = new zaldaNia.Layout.Router.Interval(overlap.Maximum, segment.KWfU().Maximum);
             }
             else if (overlap.Maximum < segment.dWfJ().Minimum)
             {
-                result = Interval.CalculateBridge(segment.dWfJ(), overlap);
+                result = zaldaNia.Layout.Router.Interval.CalculateBridge(segment.dWfJ(), overlap);
             }
             return result;
         }
 
         /// Gets the free part of the segment's range before the given overlap.
-        private static Interval GetFreeIntervalBefore(Interval overlap, sWfX segment)
+        private static zaldaNia.Layout.Router.Interval GetFreeIntervalBefore(zaldaNia.Layout.Router.Interval overlap, sWfX segment)
         {
-            Interval result = null;
+            zaldaNia.Layout.Router.Interval result = null;
             if (segment.dWfJ() == null)
             {
-                result = new Interval(segment.KWfU().Minimum, overlap.Minimum);
+                result = new zaldaNia.Layout.Router.Interval(segment.KWfU().Minimum, overlap.Minimum);
             }
             else if (segment.dWfJ().Maximum < overlap.Minimum)
             {
-                result = Interval.CalculateBridge(segment.dWfJ(), overlap);
+                result = zaldaNia.Layout.Router.Interval.CalculateBridge(segment.dWfJ(), overlap);
             }
             return result;
         }
@@ -324,7 +324,7 @@ namespace W3
         }
 
         /// Splits the moved segment by inserting a connecting segment and a shifted segment into its edge (or the edges of its group).
-        private void SplitSegment(sWfX moved, sWfX neighbor, bool atMinimum, bool keepIndex, Interval freeInterval, Interval overlap, SWtm channels)
+        private void SplitSegment(sWfX moved, sWfX neighbor, bool atMinimum, bool keepIndex, zaldaNia.Layout.Router.Interval freeInterval, zaldaNia.Layout.Router.Interval overlap, SWtm channels)
         {
             int movedIndex = moved.yWfZ();
             int neighborIndex = neighbor.yWfZ();
@@ -332,7 +332,7 @@ namespace W3
             // path.
             aWFJ group = movedIndex < neighborIndex ? moved.FNi8() : neighbor.FNi8();
             sWfX connector, shifted;
-            Interval range;
+            zaldaNia.Layout.Router.Interval range;
             double movedCoordinate, neighborCoordinate;
             if (group == null)
             {
@@ -347,13 +347,13 @@ namespace W3
                     // Pins the moved segment to the range end facing away from the inserted
                     // segments so the connector can attach there.
                     movedCoordinate = keepIndex ^ IsForward(moved) ? range.Minimum : range.Maximum;
-                    moved.bWfi(new Interval(movedCoordinate, movedCoordinate));
+                    moved.bWfi(new zaldaNia.Layout.Router.Interval(movedCoordinate, movedCoordinate));
                 }
                 range = neighbor.dWfJ();
                 if (range != null)
                 {
                     neighborCoordinate = atMinimum ? range.Maximum : range.Minimum;
-                    neighbor.bWfi(new Interval(neighborCoordinate, neighborCoordinate));
+                    neighbor.bWfi(new zaldaNia.Layout.Router.Interval(neighborCoordinate, neighborCoordinate));
                 }
                 // Inserted after building both new segments, because their indices derive from the
                 // moved segment's index before insertion.
@@ -386,17 +386,17 @@ namespace W3
                     shiftedSegments.Add(memberShifted);
                     minimum = System.Math.Min(minimum, memberShifted.uWfK().Minimum);
                     maximum = System.Math.Max(maximum, memberShifted.uWfK().Maximum);
-                    Interval memberRange = movedMember.dWfJ();
+                    zaldaNia.Layout.Router.Interval memberRange = movedMember.dWfJ();
                     if (memberRange != null)
                     {
                         double coordinate = keepIndex ^ IsForward(movedMember) ? memberRange.Minimum : memberRange.Maximum;
-                        movedMember.bWfi(new Interval(coordinate, coordinate));
+                        movedMember.bWfi(new zaldaNia.Layout.Router.Interval(coordinate, coordinate));
                     }
                     memberRange = neighborMember.dWfJ();
                     if (memberRange != null)
                     {
                         double coordinate = atMinimum ? memberRange.Maximum : memberRange.Minimum;
-                        neighborMember.bWfi(new Interval(coordinate, coordinate));
+                        neighborMember.bWfi(new zaldaNia.Layout.Router.Interval(coordinate, coordinate));
                     }
                     edgeRouterEdge.OW83(memberConnector, memberShifted);
                 }
@@ -404,7 +404,7 @@ namespace W3
             connectorGroup.wWFv();
             // The shifted group gets the union range collected above; it was created with a null
             // range because that union is only known now.
-            shiftedGroup.HWFT(new Interval(minimum, maximum));
+            shiftedGroup.HWFT(new zaldaNia.Layout.Router.Interval(minimum, maximum));
             for (var i = 0; i < shiftedSegments.Count; i++)
             {
                 shiftedSegments[i].mNiM(shiftedGroup);
@@ -413,30 +413,30 @@ namespace W3
         }
 
         /// Creates the segment that continues the moved segment behind the inserted connector.
-        private sWfX CreateShiftedSegment(sWfX moved, sWfX neighbor, bool keepIndex, Interval freeInterval, Interval overlap)
+        private sWfX CreateShiftedSegment(sWfX moved, sWfX neighbor, bool keepIndex, zaldaNia.Layout.Router.Interval freeInterval, zaldaNia.Layout.Router.Interval overlap)
         {
             // Coordinate range shrinks one unit on each side inside the neighbour's, so the
             // shifted segment keeps off the neighbour's bounds.
-            Interval coordinateRange = new Interval(neighbor.KWfU().Minimum + 1, neighbor.KWfU().Maximum - 1);
+            zaldaNia.Layout.Router.Interval coordinateRange = new zaldaNia.Layout.Router.Interval(neighbor.KWfU().Minimum + 1, neighbor.KWfU().Maximum - 1);
             // Index moved.yWfZ() + 2 places it behind the connector at moved.yWfZ() + 1.
             int index = keepIndex ? moved.yWfZ() : moved.yWfZ() + 2;
             return new sWfX(moved.hWfE(), index, moved.lNix(), coordinateRange, overlap,
-                Interval.CalculateUnion(freeInterval, overlap), (IList<tW1R>) null);
+                zaldaNia.Layout.Router.Interval.CalculateUnion(freeInterval, overlap), (IList<tW1R>) null);
         }
 
         /// Creates the segment that connects the moved segment with the shifted segment.
-        private sWfX CreateConnectorSegment(sWfX moved, sWfX neighbor, bool atMinimum, Interval freeInterval)
+        private sWfX CreateConnectorSegment(sWfX moved, sWfX neighbor, bool atMinimum, zaldaNia.Layout.Router.Interval freeInterval)
         {
             // The connector sits on the neighbour's minimum or maximum coordinate, fixed to a
             // single point.
-            Interval position = atMinimum
-                ? new Interval(neighbor.KWfU().Minimum, neighbor.KWfU().Minimum)
-                : new Interval(neighbor.KWfU().Maximum, neighbor.KWfU().Maximum);
+            zaldaNia.Layout.Router.Interval position = atMinimum
+                ? new zaldaNia.Layout.Router.Interval(neighbor.KWfU().Minimum, neighbor.KWfU().Minimum)
+                : new zaldaNia.Layout.Router.Interval(neighbor.KWfU().Maximum, neighbor.KWfU().Maximum);
             return new sWfX(moved.hWfE(), moved.yWfZ() + 1, neighbor.lNix(), freeInterval, position, neighbor.KWfU(), (IList<tW1R>) null);
         }
 
         /// Checks whether the segment (and all segments of its group) can be moved into the free interval.
-        private bool CanMove(sWfX segment, Interval freeInterval, bool towardsPredecessor, SWtm channels)
+        private bool CanMove(sWfX segment, zaldaNia.Layout.Router.Interval freeInterval, bool towardsPredecessor, SWtm channels)
         {
             // No free interval means there is nowhere to move; immovable segments are rejected
             // before any group test.
@@ -497,7 +497,7 @@ namespace W3
         }
 
         /// Computes the extent of the segment between the coordinates of its preceding and following segments.
-        private Interval GetExtent(sWfX segment, YWxq edgeRouterEdge)
+        private zaldaNia.Layout.Router.Interval GetExtent(sWfX segment, YWxq edgeRouterEdge)
         {
             int index = segment.yWfZ();
             double start, end;
@@ -566,7 +566,7 @@ namespace W3
                 }
                 end = nextSlot.nW1D() ? next.PWfk() : nextSlot.cW1w(next);
             }
-            return new Interval(start, end);
+            return new zaldaNia.Layout.Router.Interval(start, end);
         }
 
         ///<summary>
@@ -637,8 +637,8 @@ namespace W3
             // e is the curent segment to approach the slot for
             foreach (sWfX e in rawChannel)
             {
-                Interval segmentRange = e.uWfK();
-                Interval coordinateRange = e.KWfU();
+                zaldaNia.Layout.Router.Interval segmentRange = e.uWfK();
+                zaldaNia.Layout.Router.Interval coordinateRange = e.KWfU();
                 // slot, matchedSlot, sci are pointer to bundles/slots
                 EW1P slot = null;
                 ListCell<EW1P> matchedSlot = null;
@@ -975,7 +975,7 @@ namespace W3
             {
                 // Taken before sorting, so the merged group range is that of the first fixed
                 // segment in input order.
-                Interval range = fixedSegments[0].uWfK();
+                zaldaNia.Layout.Router.Interval range = fixedSegments[0].uWfK();
                 cgB.P7W<sWfX>(fixedSegments, SegmentLowerBoundComparator);
                 List<sWfX> overlapping = new List<sWfX>();
                 double minimum = double.MaxValue;
@@ -1027,7 +1027,7 @@ namespace W3
         }
 
         /// Merges the segments and the groups they belong to into one new group.
-        private static void MergeIntoGroup(IList<sWfX> segments, IList<aWFJ> groups, Myk<aWFJ, aWFJ> groupMap, Interval range)
+        private static void MergeIntoGroup(IList<sWfX> segments, IList<aWFJ> groups, Myk<aWFJ, aWFJ> groupMap, zaldaNia.Layout.Router.Interval range)
         {
             aWFJ merged = new aWFJ(range, new YList<sWfX>());
             groupMap[merged] = merged;

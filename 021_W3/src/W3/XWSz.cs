@@ -6,8 +6,13 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using zaldaNia.Layout.Router;
 
-  public partial class XWSz
+  internal partial interface XWSz
   {
+    void PreparePartition(PathSearchConfiguration configuration, gWS3 partition);
+    void CleanUp();
   }
 }

@@ -152,7 +152,7 @@ namespace W3
                 y += childDistance + maxHeights[i];
                 foreach (Node currentNode in nodesPerLevel[i]) {
                     node = currentNode;
-                    node.Layout.VX1L(node.Layout.CenterX, y - (maxHeights[i] / 2));
+                    node.Layout.SetCenter(node.Layout.CenterX, y - (maxHeights[i] / 2));
                 }
             }
 
@@ -247,14 +247,14 @@ namespace W3
             if (root != null) {
                 todo.Push(root);
                 // The root sits at x 0; every other x is its parent's x plus its stored distance.
-                root.Layout.VX1L(0, root.Layout.CenterY);
+                root.Layout.SetCenter(0, root.Layout.CenterY);
             }
 
             while (todo.tRP != 0) {
                 Node parent = (Node)todo.Pop();
                 foreach (Node child in parent.nX3k) {
                     NodeOffset offset = offsets[child];
-                    child.Layout.VX1L(parent.Layout.CenterX + offset.Distance, child.Layout.CenterY);
+                    child.Layout.SetCenter(parent.Layout.CenterX + offset.Distance, child.Layout.CenterY);
                     todo.Push(child);
                 }
             }

@@ -124,26 +124,26 @@ namespace W3
           lastCell = FindCell(remainingPath, cells, lastCell, lineDir);
           LineSegment[] splitSegments = SplitAtCellBorder(remainingPath, lastCell, lineDir, nullCell);
           double fixedLocation, locs, locs2;
-          Interval range;
+          zaldaNia.Layout.Router.Interval range;
           if (hWph.hWpZ(remainingPath, Epsilon))
           {
             fixedLocation = remainingPath.FirstEndPoint.Y;
             locs2 = splitSegments[0].FirstEndPoint.X;
             locs = splitSegments[0].SecondEndPoint.X;
-            range = new Interval(locs2, locs);
+            range = new zaldaNia.Layout.Router.Interval(locs2, locs);
           }
           else
           {
             fixedLocation = remainingPath.FirstEndPoint.X;
             locs2 = splitSegments[0].FirstEndPoint.Y;
             locs = splitSegments[0].SecondEndPoint.Y;
-            range = new Interval(locs2, locs);
+            range = new zaldaNia.Layout.Router.Interval(locs2, locs);
           }
           // Pieces with an empty range are dropped, except for the first piece of each line, so
           // every line always yields at least one segment info.
           if (range.Size > 0 || nullCell)
           {
-            tW1R segmentInfo = new tW1R(XW8u(), i, lineDir, new Interval(fixedLocation, fixedLocation), range, range, lastCell);
+            tW1R segmentInfo = new tW1R(XW8u(), i, lineDir, new zaldaNia.Layout.Router.Interval(fixedLocation, fixedLocation), range, range, lastCell);
 
             segmentInfo.hWfh(fixedLocation);
             MW8n.Add(segmentInfo);
@@ -178,7 +178,7 @@ namespace W3
         sWfX segment = pathSegments[i];
 
         double fixedLocation = segment.PWfk();
-        Interval range = new Interval(fixedLocation, fixedLocation);
+        zaldaNia.Layout.Router.Interval range = new zaldaNia.Layout.Router.Interval(fixedLocation, fixedLocation);
         SetSegmentRange(segment, range);
 
         aWFJ group = segment.FNi8();
@@ -345,8 +345,8 @@ namespace W3
       Direction? previousDirection = null;
       int fromIndex = -1;
       tW1R prevSegInfo = null;
-      Interval currMinRange = null;
-      Interval currMaxRange = null;
+      zaldaNia.Layout.Router.Interval currMinRange = null;
+      zaldaNia.Layout.Router.Interval currMaxRange = null;
       List<tW1R> list = new List<tW1R>();
       for (int k = 0; k < segmentInfos.Count; k++)
       {
@@ -388,8 +388,8 @@ namespace W3
         {
           // A null min range leaves the accumulated one alone, so a segment keeps a min range as
           // soon as any of its parts has one.
-          currMinRange = segmentInfo.dWfJ() == null ? currMinRange : (currMinRange == null ? segmentInfo.dWfJ() : Interval.CalculateUnion(currMinRange, segmentInfo.dWfJ()));
-          currMaxRange = Interval.CalculateUnion(currMaxRange, segmentInfo.KWfU());
+          currMinRange = segmentInfo.dWfJ() == null ? currMinRange : (currMinRange == null ? segmentInfo.dWfJ() : zaldaNia.Layout.Router.Interval.CalculateUnion(currMinRange, segmentInfo.dWfJ()));
+          currMaxRange = zaldaNia.Layout.Router.Interval.CalculateUnion(currMaxRange, segmentInfo.KWfU());
         }
 
         list.Add(segmentInfo);
@@ -935,7 +935,7 @@ namespace W3
             continue;
           }
 
-          Interval range = segment.uWfK();
+          zaldaNia.Layout.Router.Interval range = segment.uWfK();
           double min = range.Minimum;
           double max = range.Maximum;
           bool rangeModified = false;
@@ -969,7 +969,7 @@ namespace W3
           }
           if (rangeModified)
           {
-            segment.aNie(new Interval(min, max));
+            segment.aNie(new zaldaNia.Layout.Router.Interval(min, max));
           }
         }
       } 
@@ -1006,20 +1006,20 @@ namespace W3
         (fixedGroup != null && node == fixedGroup.fWuZ()) == false)
       {
 
-        Interval range;
-        Interval fixedGroupRange;
+        zaldaNia.Layout.Router.Interval range;
+        zaldaNia.Layout.Router.Interval fixedGroupRange;
         if (segment.zWf0())
         {
-          range = new Interval(bounds.X, bounds.X + bounds.Width);
-          fixedGroupRange = new Interval(range.Minimum - minLength - insets.Left, range.Maximum + minLength + insets.Right);
+          range = new zaldaNia.Layout.Router.Interval(bounds.X, bounds.X + bounds.Width);
+          fixedGroupRange = new zaldaNia.Layout.Router.Interval(range.Minimum - minLength - insets.Left, range.Maximum + minLength + insets.Right);
         }
         else
         {
-          range = new Interval(bounds.Y, bounds.Y + bounds.Height);
-          fixedGroupRange = new Interval(range.Minimum - minLength - insets.Top, range.Maximum + minLength + insets.Bottom);
+          range = new zaldaNia.Layout.Router.Interval(bounds.Y, bounds.Y + bounds.Height);
+          fixedGroupRange = new zaldaNia.Layout.Router.Interval(range.Minimum - minLength - insets.Top, range.Maximum + minLength + insets.Bottom);
         }
 
-        Interval segmentRange = segment.uWfK();
+        zaldaNia.Layout.Router.Interval segmentRange = segment.uWfK();
         if (fixedGroupRange.Intersects(segmentRange, Epsilon))
         {
           // For example, with bounds 100 to 150, minLength 10 and no insets, a range of 80 to 200
@@ -1027,12 +1027,12 @@ namespace W3
           if (segmentRange.Minimum < range.Minimum + Epsilon)
           {
             double value = System.Math.Max(segmentRange.Minimum, fixedGroupRange.Minimum);
-            SetSegmentRange(segment, new Interval(segmentRange.Minimum, value));
+            SetSegmentRange(segment, new zaldaNia.Layout.Router.Interval(segmentRange.Minimum, value));
           }
           else
           {
             double value2 = System.Math.Min(fixedGroupRange.Maximum, segmentRange.Maximum);
-            SetSegmentRange(segment, new Interval(value2, segmentRange.Maximum));
+            SetSegmentRange(segment, new zaldaNia.Layout.Router.Interval(value2, segmentRange.Maximum));
           }
         }
       }
@@ -1050,8 +1050,8 @@ namespace W3
           x3 = bounds.Y + bounds.Height;
         }
 
-        Interval range2 = new Interval(x2 + minLength, x3 - minLength);
-        Interval segmentRange = segment.uWfK();
+        zaldaNia.Layout.Router.Interval range2 = new zaldaNia.Layout.Router.Interval(x2 + minLength, x3 - minLength);
+        zaldaNia.Layout.Router.Interval segmentRange = segment.uWfK();
         double newMin = segmentRange.Minimum;
         double newMax = segmentRange.Maximum;
         bool flag = false;
@@ -1070,7 +1070,7 @@ namespace W3
         }
         if (flag)
         {
-          SetSegmentRange(segment, new Interval(newMin, newMax));
+          SetSegmentRange(segment, new zaldaNia.Layout.Router.Interval(newMin, newMax));
         }
       }
     }
@@ -1079,7 +1079,7 @@ namespace W3
     /// Keeps the cell infos that enter or exit through this segment in step with its new range. Any
     /// range change should go through here rather than through aNie directly.
     /// </summary>
-    void SetSegmentRange(sWfX segment, Interval range)
+    void SetSegmentRange(sWfX segment, zaldaNia.Layout.Router.Interval range)
     {
       segment.aNie(range);
       if (this.IW8e() != null)

@@ -207,7 +207,7 @@ namespace W3
             
             IMapper<zaldaNia.Layout.Graph.Node, Int32> depths = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Int32>();
             UXnY.OXn1(structureGraph, new YList<zaldaNia.Layout.Graph.Node>(structure.Root), depths, TraversalDirection.Undirected, 0);
-            YList<zaldaNia.Layout.Graph.Node> nodes = LinkedItemEnumerableExtensions.Ymm<zaldaNia.Layout.Graph.Node>(structureGraph.Nodes);
+            YList<zaldaNia.Layout.Graph.Node> nodes = LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Node>(structureGraph.Nodes);
 
             // Sorts deepest nodes first, so a group is resized only after all groups below it have
             // been split or merged. A depth of 0 is the root.
@@ -241,7 +241,7 @@ namespace W3
                     Int32 childCount = node.OutDegree;
                     if (childCount > 0 && childCount < GetMinimumSize())
                     {
-                        YList<zaldaNia.Layout.Graph.Node> children = LinkedItemEnumerableExtensions.Ymm<zaldaNia.Layout.Graph.Node>(node.nX3k);
+                        YList<zaldaNia.Layout.Graph.Node> children = LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Node>(node.nX3k);
                         YList<zaldaNia.Layout.Graph.Node> mergeable = new YList<zaldaNia.Layout.Graph.Node>();
 
                         foreach (zaldaNia.Layout.Graph.Node child in children)

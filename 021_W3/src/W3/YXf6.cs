@@ -234,7 +234,7 @@ namespace W3
             {
                 // Nodes are looked up by index; this is valid only while copy and original share
                 // node indices.
-                return this.GetGraph().HXLR()[n.Index];
+                return this.GetGraph().Collect_All_Nodes()[n.Index];
             }
         }
 

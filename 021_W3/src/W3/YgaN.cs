@@ -12,7 +12,7 @@ namespace W3
   using zaldaNia.Analysis;
   using zaldaNia.Analysis.LayoutGraphAlgorithms;
 
-  public abstract partial class YgaN
+  internal abstract partial class YgaN
   {
     public abstract void Initialize(zaldaNia.Layout.Graph.LayoutGraph a, System.Collections.Generic.List<System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>> b);
     public abstract void Prepare(zaldaNia.Layout.Graph.LayoutGraph a);

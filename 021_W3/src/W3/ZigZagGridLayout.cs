@@ -43,7 +43,7 @@ namespace W3
             int rowCount = (int)Math.Ceiling(Math.Sqrt(graph.Nodes.Count / this.GetAspectRatio()));
             int rowLength = (int)Math.Ceiling((double)graph.Nodes.Count / rowCount);
             double[] rowSizes = new double[rowCount];
-            ICursor<Node> cursor = graph.AXLM();
+            ICursor<Node> cursor = graph.Create_Node_Cursor();
             IMapper<Node, double> sizes = W3.ArrayMappers.CreateNodeMapper<double>(new double[graph.Nodes.Count]);
             for (int row = 0; row < rowCount; row++)
             {
@@ -87,7 +87,7 @@ namespace W3
                             x -= (previousSize * 0.5 + this.GetSpacing() + size * 0.5);
                         }
                     }
-                    node.Layout.VX1L(x, y);
+                    node.Layout.SetCenter(x, y);
                     previousSize = size;
                     cursor.Next();
                 }

@@ -9,7 +9,7 @@ namespace W3
   using System;
   using System.Collections.Generic;
 
-  public abstract partial class a2rg
+  internal abstract partial class a2rg
   {
     public virtual void DNSe(LayoutGraph graph) { }
     protected virtual void TNSx() { }

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum aM3
+  internal enum aM3
   {
     mMl, oM1
   }

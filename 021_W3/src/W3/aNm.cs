@@ -6,8 +6,17 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using System.Linq;
 
-  public partial class aNm
+  internal partial interface aNm
   {
+    void Clear();
+    void Add(Node node, int priority);
+    bool Empty { get; }
+    Node yNre();
+    void gNrR(Node node, int priority);
+    int ANrM(Node node);
   }
 }

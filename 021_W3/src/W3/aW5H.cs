@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum aW5H
+  internal enum aW5H
   {
     WW5b, SW5K
   }

@@ -75,7 +75,7 @@ namespace W3 {
       YList<Edge> reversedEdges = KXF5.fXFO(graph, root);
 
       // compute the order in which the nodes are moved
-      YList<Node> nodes = LinkedItemEnumerableExtensions.Ymm(graph.Nodes);
+      YList<Node> nodes = LinkedItemEnumerableExtensions.ToYList(graph.Nodes);
       var rootLevels = graph.CreateNodeDataMap<int>();
       rXSp(root, rootLevels);
       var subtreeAreas = graph.CreateNodeDataMap<double>();
@@ -118,7 +118,7 @@ namespace W3 {
           PointD? parentCenter = node.InDegree > 0 ? (PointD?)node.YX3r.Source.Layout.Center : null;
           // With no parent, the angular order starts at π.
           comparer.StartAngle = parentCenter.HasValue ? GetAngle(comparer.Center, parentCenter.Value) : Math.PI;
-          YList<Edge> outEdges = LinkedItemEnumerableExtensions.Ymm(node.OutEdges);
+          YList<Edge> outEdges = LinkedItemEnumerableExtensions.ToYList(node.OutEdges);
           outEdges.Sort(new Comparison<Edge>(comparer.Compare));
 
           YList<Node> children = new YList<Node>();
@@ -334,7 +334,7 @@ namespace W3 {
     private void RestoreCenters(ILinkedItemEnumerable<Node> nodes, IMapper<Node, PointD> memory) {
       foreach (Node node in nodes) {
         PointD loc = memory[node];
-        node.Layout.VX1L(loc.X, loc.Y);
+        node.Layout.SetCenter(loc.X, loc.Y);
       }
     }
 

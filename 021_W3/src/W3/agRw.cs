@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum agRw
+  internal enum agRw
   {
     hgRT, GgRv, YgRJ, SgRU, vgRn
   }

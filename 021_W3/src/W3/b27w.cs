@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class b27w
+  internal partial class b27w
   {
-    public partial class j5hD
+    internal partial class j5hD
     {
     }
   }

@@ -10,11 +10,11 @@ namespace W3
   using System.Collections.Generic;
   using System.Runtime.CompilerServices;
 
-  public abstract partial class b2OX
+  internal abstract partial class b2OX
   {
     public abstract void Dispose();
     protected virtual b2OX.n5fD YNSR() { return default; }
-    public partial class n5fD
+    internal partial class n5fD
     {
     }
   }

@@ -85,7 +85,7 @@ internal sealed class GridCellAssigner
         var random = new HRQ(42L);
         double bestCost = double.MaxValue;
         var bestGrid = Sh.yWq<Node>(rowCount, columnCount);
-        var nodes = graph.HXLR();
+        var nodes = graph.Collect_All_Nodes();
         Node[] movableNodes = GetMovableNodes(nodes, cellDescriptors);
         for (int round = 0; round < 20; round++)
         {

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class bDM<T1, T2, T3>
+  internal partial class bDM<T1, T2, T3>
   {
   }
 }

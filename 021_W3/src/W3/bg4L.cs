@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum bg4L
+  internal enum bg4L
   {
     bg4A, Mg43, xg4E, Xg4m
   }

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum bg8c
+  internal enum bg8c
   {
     Fg8q, ag8h, agf5K
   }

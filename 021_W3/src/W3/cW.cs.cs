@@ -420,11 +420,11 @@ namespace W3
         return true;
       }
       RectD bounds = source ? this.sourceBounds : this.targetBounds;
-      Interval nodeRange;
+      zaldaNia.Layout.Router.Interval nodeRange;
       PortSides? side;
       if (interval.Vertical)
       {
-        nodeRange = new Interval(bounds.Y, bounds.Y + bounds.Height);
+        nodeRange = new zaldaNia.Layout.Router.Interval(bounds.Y, bounds.Y + bounds.Height);
         // The interval is beyond the left or right edge of the node, or the top or bottom edge for
         // a horizontal one, within a tolerance of 1e-06; an interval crossing the node leaves side
         // null, and the method then returns false.
@@ -446,7 +446,7 @@ namespace W3
       }
       else
       {
-        nodeRange = new Interval(bounds.X, bounds.X + bounds.Width);
+        nodeRange = new zaldaNia.Layout.Router.Interval(bounds.X, bounds.X + bounds.Width);
         if (bounds.Y >= interval.Location - 1e-06)
         {
           side = new PortSides?(PortSides.Top);
@@ -540,7 +540,7 @@ namespace W3
       }
       List<QU3.q5ya> result = new List<QU3.q5ya>(adjacentMatches.Count); 
 
-      Interval range = interval.Range;
+      zaldaNia.Layout.Router.Interval range = interval.Range;
       foreach (QU3.q5ya match in adjacentMatches)
       {
         if (!match.t5y0())

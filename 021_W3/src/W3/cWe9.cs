@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class cWe9
+  internal partial class cWe9
   {
-    public partial class T5G0
+    internal partial class T5G0
     {
     }
   }

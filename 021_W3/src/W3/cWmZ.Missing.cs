@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class cWmZ
+  internal partial class cWmZ
   {
-    public partial class c5Pq
+    internal partial class c5Pq
     {
     }
   }

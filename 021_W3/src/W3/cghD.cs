@@ -189,7 +189,7 @@ namespace W3 {
     /// </summary>
     private void SplitNonTreeEdges(LayoutGraph graph, IMapper<Edge, bool> nonTreeEdges, bool reversed) {
       // The edges are iterated over a snapshot because edges are removed inside the loop.
-      foreach (Edge edge in graph.Edges.Ymm()) {
+      foreach (Edge edge in graph.Edges.ToYList()) {
         if (nonTreeEdges[edge]) {
           Node targetConnector = multiPageLayout.lgtt(graph, new YList<Edge>(edge), edge.Target);
           Node sourceConnector = multiPageLayout.lgtt(graph, new YList<Edge>(edge), edge.Source);
@@ -705,7 +705,7 @@ namespace W3 {
         if (multiPageLayout.UseProxyReferenceNodes && !skipProxyReferenceRemoval) {
           Node proxyReference = multiPageLayout.Ogt0(graph, currentNode);
           // The proxy is placed at the fork node's centre, so the remaining layout stays in place.
-          proxyReference.Layout.VX1L(forkNode.Layout.Center.X, forkNode.Layout.Center.Y);
+          proxyReference.Layout.SetCenter(forkNode.Layout.Center.X, forkNode.Layout.Center.Y);
           AddProxyEdge(graph, proxyReference, forkNode, currentNode, reversed);
         }
       }

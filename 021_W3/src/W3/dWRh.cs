@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class dWRh
+  internal partial class dWRh
   {
-    public partial class S5GG
+    internal partial class S5GG
     {
     }
   }

@@ -77,11 +77,11 @@ namespace W3
 			// already contains the group rectangle.
 			shape.AddBoundsToShape(bounds);
 			treeChildLayerRoots[groupNode] = localRoot;
-			groupNode.Layout.yX1m(bounds.Width,bounds.Height);
+			groupNode.Layout.SetSize(bounds.Width,bounds.Height);
 			// The group position is stored relative to the subtree origin, not in absolute
 			// coordinates.
 			double offsetY = bounds.Y-shape.OriginY;
-			groupNode.Layout.qX1N(bounds.X-shape.OriginX,offsetY);
+			groupNode.Layout.SetLocation(bounds.X-shape.OriginX,offsetY);
 			return shape;
 		}
 

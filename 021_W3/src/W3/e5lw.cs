@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum e5lw
+  internal enum e5lw
   {
     E5lK, k5lh
   }

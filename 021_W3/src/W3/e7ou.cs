@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum e7ou
+  internal enum e7ou
   {
     L7oM, P7ox, d7oR
   }

@@ -239,7 +239,7 @@ namespace W3
 
 			LayoutGraphHider layoutGraphHider = new LayoutGraphHider(graph);
 			YList<Node> obstacleNodes = new YList<Node>();
-			Node[] nodes = graph.HXLR();
+			Node[] nodes = graph.Collect_All_Nodes();
 			HashSet<Edge> handledEdges = new HashSet<Edge>();
 			foreach (Edge edge in graph.Edges)
 			{
@@ -266,7 +266,7 @@ namespace W3
 						RectD labelBounds = xW8V.TW8p(edgeLabel, 0.0);
 						Node labelNode = he_finder.gWjn(PointD.Origin);
 						obstacleNodes.Add(labelNode);
-						labelNode.Layout.yX1m(labelBounds.GetSize().Width, labelBounds.GetSize().Height);
+						labelNode.Layout.SetSize(labelBounds.GetSize().Width, labelBounds.GetSize().Height);
 						labelNode.Layout.TopLeft = labelBounds.GetTopLeft();
 					}
 				}
@@ -336,7 +336,7 @@ namespace W3
 				SizeD sizeD = labelGroup.V5Db();
 				double groupWidth = sizeD.Width;
 				sizeD = labelGroup.V5Db();
-				groupLayout.yX1m(groupWidth, sizeD.Height);
+				groupLayout.SetSize(groupWidth, sizeD.Height);
 				groupNode.Layout.TopLeft = labelGroup.V5D9();
 				groupNodes[labelGroup] = groupNode;
 				labelGroupMap[groupNode] = labelGroup;
@@ -969,11 +969,11 @@ namespace W3
 			bool continuesOverlapping = sourceDirection == direction && enterInterval.Intersects(enterInterval2, 0.0);
 			bool continuesShifted = sourceDirection == direction && !enterInterval.Intersects(enterInterval2, 0.0);
 			PartitionCell.y5UC side = PartitionCell.FWaW(KPz.lOd(sourceDirection));
-			Interval range = current.Cell.eWb4(side).Range;
-			Interval range2 = enterInterval.Range;
-			Interval cornerInterval = changesOrientation ? Interval.CalculateUnion(enterInterval2.Range, enterInterval.Location) : range;
+			zaldaNia.Layout.Router.Interval range = current.Cell.eWb4(side).Range;
+			zaldaNia.Layout.Router.Interval range2 = enterInterval.Range;
+			zaldaNia.Layout.Router.Interval cornerInterval = changesOrientation ? zaldaNia.Layout.Router.Interval.CalculateUnion(enterInterval2.Range, enterInterval.Location) : range;
 			double length = changesOrientation ? (cornerInterval.Size - enterInterval2.Size / 2.0) : continuesOverlapping ? cornerInterval.Size : (cornerInterval.Size / 2.0);
-			RectD spanningRectangle = KPz.wO7(sourceDirection) ? Interval.CalculateSpanningRectangle(range2, cornerInterval) : Interval.CalculateSpanningRectangle(cornerInterval, range2);
+			RectD spanningRectangle = KPz.wO7(sourceDirection) ? zaldaNia.Layout.Router.Interval.CalculateSpanningRectangle(range2, cornerInterval) : zaldaNia.Layout.Router.Interval.CalculateSpanningRectangle(cornerInterval, range2);
 			if (previous != null)
 			{
 				previous.Merge(spanningRectangle, length);
@@ -987,19 +987,19 @@ namespace W3
 			if (turnsBack || continuesShifted)
 			{
 				range2 = range;
-				cornerInterval = Interval.CalculateUnion(enterInterval.Range, enterInterval2.Range);
+				cornerInterval = zaldaNia.Layout.Router.Interval.CalculateUnion(enterInterval.Range, enterInterval2.Range);
 				length = Math.Abs(enterInterval.Range.Center - enterInterval2.Range.Center);
 				Direction direction3 = EdgeCellInfo.mWMy(enterInterval, enterInterval2, sourceDirection);
-				RectD value = KPz.wO7(direction3) ? Interval.CalculateSpanningRectangle(range2, cornerInterval) : Interval.CalculateSpanningRectangle(cornerInterval, range2);
+				RectD value = KPz.wO7(direction3) ? zaldaNia.Layout.Router.Interval.CalculateSpanningRectangle(range2, cornerInterval) : zaldaNia.Layout.Router.Interval.CalculateSpanningRectangle(cornerInterval, range2);
 				segments.Add(new CorridorSegment(direction3, value, length));
 			}
 			// Overlapping straight runs need no turn into the next entrance direction.
 			if (!continuesOverlapping)
 			{
-				cornerInterval = Interval.CalculateUnion(range2, enterInterval2.Location);
+				cornerInterval = zaldaNia.Layout.Router.Interval.CalculateUnion(range2, enterInterval2.Location);
 				length = cornerInterval.Size - range2.Size / 2.0;
 				range2 = enterInterval2.Range;
-				RectD value2 = KPz.wO7(direction) ? Interval.CalculateSpanningRectangle(range2, cornerInterval) : Interval.CalculateSpanningRectangle(cornerInterval, range2);
+				RectD value2 = KPz.wO7(direction) ? zaldaNia.Layout.Router.Interval.CalculateSpanningRectangle(range2, cornerInterval) : zaldaNia.Layout.Router.Interval.CalculateSpanningRectangle(cornerInterval, range2);
 				segments.Add(new CorridorSegment(direction, value2, length));
 			}
 		}
@@ -1012,8 +1012,8 @@ namespace W3
 		private static Node CreateObstacleNode(yWje he_finder, double x, double y, double width, double height)
 		{
 			Node node = he_finder.gWjn(PointD.Origin);
-			node.Layout.yX1m(width, height);
-			node.Layout.qX1N(x, y);
+			node.Layout.SetSize(width, height);
+			node.Layout.SetLocation(x, y);
 			return node;
 		}
 

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum eg9P
+  internal enum eg9P
   {
     qg9O, qg9r
   }

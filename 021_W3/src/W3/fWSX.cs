@@ -204,17 +204,17 @@ namespace W3
       {
         return;
       }
-      Interval newInterval = null;
+      zaldaNia.Layout.Router.Interval newInterval = null;
       for (int k = 0; k < infos.Count; k++)
       {
-        Interval current = infos[k].Intervals[i];
+        zaldaNia.Layout.Router.Interval current = infos[k].Intervals[i];
         if (newInterval == null || current.CoveredBy(newInterval, 1.0E-06))
         {
           newInterval = current;
         }
         else if (!newInterval.CoveredBy(current, 1.0E-06))
         {
-           Interval intersection = Interval.CalculateIntersection(newInterval, current);
+           zaldaNia.Layout.Router.Interval intersection = zaldaNia.Layout.Router.Interval.CalculateIntersection(newInterval, current);
           if (intersection != null)
           {
             newInterval = intersection;
@@ -350,7 +350,7 @@ namespace W3
       internal readonly Edge MergedEdge;
       internal readonly LineSegment[] Path;
       internal readonly Side[] Sides;
-      internal readonly Interval[] Intervals;
+      internal readonly zaldaNia.Layout.Router.Interval[] Intervals;
       internal readonly double[] Positions;
 
       internal EdgeInfo(Edge edge, LineSegment[] cutPath)
@@ -358,7 +358,7 @@ namespace W3
         MergedEdge = edge;
         Path = cutPath;
         Sides = new Side[cutPath.Length];
-        Intervals = new Interval[cutPath.Length];
+        Intervals = new zaldaNia.Layout.Router.Interval[cutPath.Length];
         Positions = new double[cutPath.Length];
         for (int i = 0; i < cutPath.Length; i++)
         {
@@ -402,17 +402,17 @@ namespace W3
             LineSegment previous = Path[i - 1];
             if (Sides[i] == Side.top)
             {
-              Intervals[i - 1] = new Interval(previous.FirstEndPoint.X, previous.SecondEndPoint.X);
+              Intervals[i - 1] = new zaldaNia.Layout.Router.Interval(previous.FirstEndPoint.X, previous.SecondEndPoint.X);
             }
             else
             {
-              Intervals[i - 1] = new Interval(previous.FirstEndPoint.Y, previous.SecondEndPoint.Y);
+              Intervals[i - 1] = new zaldaNia.Layout.Router.Interval(previous.FirstEndPoint.Y, previous.SecondEndPoint.Y);
             }
           }
           else
           {
             double position = Sides[i] == Side.top ? Path[i].FirstEndPoint.Y : Path[i].FirstEndPoint.X;
-            Intervals[i - 1] = new Interval(position, position);
+            Intervals[i - 1] = new zaldaNia.Layout.Router.Interval(position, position);
           }
         }
       }

@@ -215,12 +215,12 @@ namespace W3
         }
         if (this.router.uWOx()) {
           this.dKJ();
-          this.cKT(Tb5.Edges.Ymm());
+          this.cKT(Tb5.Edges.ToYList());
         }
         var sourceEdgeGroupIds = Tb5.Context.GetItemData(LayoutKeys.SourceEdgeGroupIdDataKey) as IMapper<Edge, object>;
         var targetEdgeGroupIds = Tb5.Context.GetItemData(LayoutKeys.TargetEdgeGroupIdDataKey) as IMapper<Edge, object>;
         if (sourceEdgeGroupIds != null || targetEdgeGroupIds != null) {
-          EKV(Tb5.Edges.Ymm(), sourceEdgeGroupIds, targetEdgeGroupIds);
+          EKV(Tb5.Edges.ToYList(), sourceEdgeGroupIds, targetEdgeGroupIds);
         }
         var busDescriptors = Tb5.Context.GetItemData(EdgeRouter.BusDescriptorDataKey)  as IMapper<Edge, BusDescriptor>;
         if (busDescriptors != null) {

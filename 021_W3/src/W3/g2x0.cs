@@ -6,8 +6,14 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using System.Linq;
 
-  public partial interface g2x0
+  internal partial interface g2x0
   {
+    void eNin(P28S a);
+    void oNiB();
+    void Dispose();
   }
 }

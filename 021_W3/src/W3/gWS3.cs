@@ -248,7 +248,7 @@ namespace W3
     {
       double maxRequiredEdgeDistance = 0;
       EdgeRouter edgeRouter = currentConfiguration.EdgeRouter;
-      foreach (Edge edge in currentConfiguration.Graph.Edges.Ymm())
+      foreach (Edge edge in currentConfiguration.Graph.Edges.ToYList())
       {
         maxRequiredEdgeDistance = Math.Max(maxRequiredEdgeDistance,
             edgeRouter.GetEdgeDescriptor(edge).MinimumEdgeDistance);

@@ -12,13 +12,13 @@ namespace W3
   using zaldaNia.Layout.Organic;
   using OBNOTO;
 
-  public abstract partial class gXiL
+  internal abstract partial class gXiL
   {
     internal virtual double INwq(Node node) { return default; }
     public abstract bool MNwk { get; }
     internal abstract double gNjP(YList<Node> layerList, double aspectRatio);
     internal virtual void vNjO(ILinkedItemEnumerable<Node> selection, double minimumNodeLayerDistance) { }
-    public partial class sN7V
+    internal partial class sN7V
     {
     }
   }

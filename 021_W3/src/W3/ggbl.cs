@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class ggbl
+  internal partial class ggbl
   {
-    public partial class Xyu7
+    internal partial class Xyu7
     {
     }
   }

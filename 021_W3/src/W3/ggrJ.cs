@@ -62,7 +62,7 @@ namespace W3
 
 	            if (chainCircleStartNode != null)
 	            {
-	                chainCircleStartNode.Layout.VX1L(0.0, 0.0);
+	                chainCircleStartNode.Layout.SetCenter(0.0, 0.0);
 	                layoutGraph.Remove(chainCircleStartNode);
 
 	                double maxMargin = 0;

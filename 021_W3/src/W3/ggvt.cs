@@ -233,8 +233,8 @@ namespace W3 {
             foreach (Node node in YgUY().Nodes) {
                 JyAo info = Egvf(node);
                 NodeLayout layout = node.Layout;
-                layout.qX1N(info.eyE7() - (layout.Width / 2.0), info.EyE5() - (layout.Height / 2.0));
-                layout.yX1m(info.Width, info.Height);
+                layout.SetLocation(info.eyE7() - (layout.Width / 2.0), info.EyE5() - (layout.Height / 2.0));
+                layout.SetSize(info.Width, info.Height);
 
                 // A z-coordinate is stored only when a z-coordinate mapper has been registered in
                 // the graph context.

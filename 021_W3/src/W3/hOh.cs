@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public abstract partial class hOh
+  internal abstract partial class hOh
   {
     protected abstract EdgeLabelPreferredPlacement gNoN( EdgeLabelPreferredPlacement original);
   }

@@ -9,7 +9,7 @@ namespace W3
   using System.Collections.Generic;
   using RgLJ;
 
-  public abstract partial class hX1n
+  internal abstract partial class hX1n
   {
     public abstract bool IsEmpty();
   }

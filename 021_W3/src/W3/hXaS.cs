@@ -6,8 +6,13 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using zaldaNia.Analysis;
 
-  public partial class hXaS
+  internal partial interface hXaS
   {
+    Boolean bNJN(yXV7 config);
+    Boolean kNoy(LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, NodeAggregationInfo> nodeAggregationInfos, yXV7 config);
   }
 }

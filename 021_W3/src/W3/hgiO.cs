@@ -10,7 +10,7 @@ namespace W3
   using System;
   using System.Collections.Generic;
 
-  public abstract partial class hgiO
+  internal abstract partial class hgiO
   {
     internal abstract object sNDJ(Node node);
     internal abstract bool lNDh(Node node);

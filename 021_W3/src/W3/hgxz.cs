@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum hgxz
+  internal enum hgxz
   {
     ig82, ug8g, og8d, xg8W, Ig87
   }

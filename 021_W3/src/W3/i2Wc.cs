@@ -7,12 +7,12 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class i2Wc
+  internal partial class i2Wc
   {
-    public partial class K5hm
+    internal partial class K5hm
     {
     }
-    public partial class o5kO
+    internal partial class o5kO
     {
     }
   }

@@ -1063,7 +1063,7 @@ namespace W3 {
 			if(edgeTracks.tRP == 0) {
 				return;
 			}
-			abortController.bXNF();
+			abortController.Check();
 
 			List<EdgeData> processDatas = new List<EdgeData>();
 			foreach(Edge c in edgeTracks) {
@@ -1126,7 +1126,7 @@ namespace W3 {
 			}
 
 			if(!vu.yR(processDatas)) {
-				abortController.bXNF();
+				abortController.Check();
 				HKR();
 
 				SortByPortOrder(processDatas);
@@ -1136,7 +1136,7 @@ namespace W3 {
 				ImprovePortLocations(processDatas);
 
 				for(int i = 0; i < processDatas.Count; ++i) {
-					abortController.bXNF();
+					abortController.Check();
 					EdgeData k = processDatas[i];
 					Edge edge = k.GetEdge();
 					List<CurveGroup> segments = CreateCurves(rXAg.rXA5(edge), GetForcedBends(edge), edge);
@@ -2152,7 +2152,7 @@ namespace W3 {
 			if(obY == null) {
 				return new double[0];
 			}
-			YList<LayoutGrid.Row> rows = obY.x7zk();
+			YList<LayoutGrid.Row> rows = obY.GetRows();
 			double[] res = new double[rows.Count + 1];
 			int i = 0;
 			aNN<LayoutGrid.Row> enumL = rows.hRY();
@@ -2174,7 +2174,7 @@ namespace W3 {
 			if(obY == null) {
 				return new double[0];
 			}
-			YList<LayoutGrid.Column> columns = obY.a7zh();
+			YList<LayoutGrid.Column> columns = obY.GetColumns();
 			double[] res = new double[columns.Count + 1];
 			int i = 0;
 			aNN<LayoutGrid.Column> enumL = columns.hRY();

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum jOr
+  internal enum jOr
   {
     P9Y, iOQ, eOS, FOG, nOi, NOo
   }

@@ -6,8 +6,15 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using zaldaNia.Layout.Router;
 
-  public partial interface jWS6
+  internal partial interface jWS6
   {
+    void OnCellSubdivided(PartitionCell cell, IList<PartitionCell> subCells);
+    void OnCellFinalized(PartitionCell cell);
+    void OnCellUnlocked(PartitionCell cell);
+    void OnCellCreated(PartitionCell cell);
   }
 }

@@ -114,7 +114,7 @@ namespace W3
                 centerNode = substructures[0].Pop();
             }
 
-            centerNode.Layout.VX1L(0d, 0d);
+            centerNode.Layout.SetCenter(0d, 0d);
 
             double yOfPrevious = 0.0;
             var radiusPrevious = agS5.QgSm(centerNode);
@@ -182,7 +182,7 @@ namespace W3
         {
             if (nodeIndices == null)
             {
-                var nodes = LinkedItemEnumerableExtensions.Ymm(graph.Nodes);
+                var nodes = LinkedItemEnumerableExtensions.ToYList(graph.Nodes);
                 return new YList<Node>[] { nodes };
             }
 

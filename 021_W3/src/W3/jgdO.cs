@@ -7,7 +7,12 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class jgdO
+  internal partial interface jgdO
   {
+    System.Collections.Generic.IEnumerable<jgdO> MNDA();
+    bool ONDL();
+    jgdO JNDm();
+    int aND3();
+    bool nNDE();
   }
 }

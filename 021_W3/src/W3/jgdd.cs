@@ -6,8 +6,11 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
 
-  public partial class jgdd
+  internal partial interface jgdd
   {
+    jgdO oNDN();
   }
 }

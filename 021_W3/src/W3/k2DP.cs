@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class k2DP
+  internal partial class k2DP
   {
-    public partial class f504
+    internal partial class f504
     {
     }
   }

@@ -6,8 +6,12 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using System.Linq;
 
-  public partial interface k2hL
+  internal partial interface k2hL
   {
+    void RNi6(long a);
   }
 }

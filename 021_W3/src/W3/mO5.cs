@@ -7,12 +7,12 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class mO5
+  internal partial class mO5
   {
-    public partial class W5Wn
+    internal partial class W5Wn
     {
     }
-    public partial class x5Wi
+    internal partial class x5Wi
     {
     }
   }

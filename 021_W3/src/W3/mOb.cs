@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum mOb
+  internal enum mOb
   {
     xOa, GOq, mOc, jOb, bO9, vOk
   }

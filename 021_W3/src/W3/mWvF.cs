@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum mWvF
+  internal enum mWvF
   {
     LWv0
   }

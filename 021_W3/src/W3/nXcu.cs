@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum nXcu
+  internal enum nXcu
   {
     sXcR, bXcM, mXce
   }

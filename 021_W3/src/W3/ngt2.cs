@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class ngt2
+  internal partial class ngt2
   {
-    public abstract partial class VyRp
+    internal abstract partial class VyRp
     {
       public abstract Node FNTo(LayoutGraph graph, Node original);
       protected abstract NodeLabel YNTD(Node node, NodeLabel original);

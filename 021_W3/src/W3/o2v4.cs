@@ -10,7 +10,7 @@ namespace W3
   using System.Collections.Generic;
   using System.Runtime.CompilerServices;
 
-  public abstract partial class o2v4
+  internal abstract partial class o2v4
   {
     protected abstract void TNSx();
     protected abstract void dNS8(List<Node>candidates,List<Node>result);

@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class oW3Z
+  internal partial class oW3Z
   {
-    public partial class j5oE
+    internal partial class j5oE
     {
     }
   }

@@ -6,8 +6,12 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using zaldaNia.Layout.SeriesParallel;
 
-  public partial class oWWk
+  internal partial interface oWWk
   {
+    UWXT HNG5(Node node, FWgj direction);
   }
 }

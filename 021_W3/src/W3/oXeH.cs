@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class oXeH
+  internal partial class oXeH
   {
-    public partial class oyza
+    internal partial class oyza
     {
     }
   }

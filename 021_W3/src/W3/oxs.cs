@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum oxs
+  internal enum oxs
   {
     bx6, VxC, OxB
   }

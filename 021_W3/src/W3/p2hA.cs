@@ -74,7 +74,7 @@ namespace W3
 			IMapper<Edge, double?> directedness = graph.Context.GetItemData(LayoutKeys.EdgeDirectednessDataKey);
 			IMapper<Node, object> nodeTypes = graph.Context.GetItemData(LayoutKeys.NodeTypeDataKey);
 			LayoutGraphHider hider;
-			if (T2cJ(graph.AXLM(), directedness, nodeTypes)) {
+			if (T2cJ(graph.Create_Node_Cursor(), directedness, nodeTypes)) {
 				V2t2(false);
 			} else {
 				treeNodeLists = new System.Collections.Generic.List<YList<Node>>();
@@ -93,7 +93,7 @@ namespace W3
 			if (D2tW()) {
 				// When the whole graph is one tree, all nodes and edges form a single substructure
 				// rooted at the computed root, and nothing is hidden apart from non-root nodes.
-				TreeSubstructure whole = new TreeSubstructure(KXF5.HXFM(graph), graph.Nodes.Ymm(), graph.Edges.Ymm());
+				TreeSubstructure whole = new TreeSubstructure(KXF5.HXFM(graph), graph.Nodes.ToYList(), graph.Edges.ToYList());
 				substructures.Add(whole);
 				YList<Edge> reversed = KXF5.fXFO(graph, whole.Root);
 				System.Collections.Generic.HashSet<Edge> reversedSet = new System.Collections.Generic.HashSet<Edge>();
@@ -614,7 +614,7 @@ namespace W3
 		{
 			// The bend node is 1 by 1 in size and is recorded on the tree, so RestoreEdgePaths can
 			// later fold it back into the edge routes and remove it.
-			Node bendNode = graph.XXLA(1, 1);
+			Node bendNode = graph.CreateNode(1, 1);
 			embedding.W28K(bendNode);
 			tree.BendNodes.Add(bendNode);
 			Edge edge = graph.CreateEdge(node, bendNode);
@@ -816,7 +816,7 @@ namespace W3
 								path.Add(new PointD(center.X, last.Y));
 							}
 						}
-						foreach (Edge edge in bendNode.Edges.Ymm()) {
+						foreach (Edge edge in bendNode.Edges.ToYList()) {
 							if (edge != inEdge) {
 								bool isReversed = reversed.Contains(edge);
 								YList<PointD> points = rXAg.rXA5(edge);

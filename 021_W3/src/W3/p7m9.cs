@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum p7m9
+  internal enum p7m9
   {
     I7mk, K7mq, r7mc
   }

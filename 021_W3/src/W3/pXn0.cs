@@ -19,7 +19,7 @@ namespace W3
 			// node order, which is why rows are matched to nodes with a cursor.
 			double[][] distances = Sh.yWq<double>(nodeCount, nodeCount);
 			tXqq.SXky(graph, directed, costs, distances);
-			ICursor<Node> cursor = graph.AXLM();
+			ICursor<Node> cursor = graph.Create_Node_Cursor();
 			for (int row = 0; row != nodeCount; row++) {
 				double sum = 0;
 				for (int column = 0; column != nodeCount; column++) {

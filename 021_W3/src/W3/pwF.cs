@@ -20,7 +20,7 @@ namespace W3
     protected virtual CellDescriptor INor(GMH.cX4E a) { return default; }
     protected abstract bool UNoO(GMH.cX4E a);
     protected virtual void CleanUp(LayoutGraph a) { }
-    public partial class t5Xb
+    internal partial class t5Xb
     {
     }
   }

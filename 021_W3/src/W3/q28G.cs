@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum q28G
+  internal enum q28G
   {
     b28i, D28Q
   }

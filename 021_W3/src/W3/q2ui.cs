@@ -73,7 +73,7 @@ namespace W3 {
             // Source copies must exist before the ring loop below, which reads them for every
             // outgoing edge.
             AssignEndNodes(sourceCopies, targetCopies);
-            nodeCursor = originalGraph.AXLM();
+            nodeCursor = originalGraph.Create_Node_Cursor();
             while(nodeCursor.Ok) {
                 Node node = nodeCursor.Current;
                 if(node.OutDegree != 0) {
@@ -105,7 +105,7 @@ namespace W3 {
                     }
                 nodeCursor.Next();
                 }
-            edgeCursor = originalGraph.zXLx();
+            edgeCursor = originalGraph.Create_Edge_Cursor();
             while(edgeCursor.Ok) {
                 Edge edge = edgeCursor.Current;
                 if(originalPlanarization.v2OG(edge)) {
@@ -244,7 +244,7 @@ namespace W3 {
                     }
                 if(mode == 1) {
                     double halfSize = spacing * 0.5;
-                    node.Layout.yX1m(spacing * 0.5, halfSize);
+                    node.Layout.SetSize(spacing * 0.5, halfSize);
                     YList<int> topXs = new YList<int>();
                     YList<int> bottomXs = new YList<int>();
                     YList<int> leftYs = new YList<int>();
@@ -273,18 +273,18 @@ namespace W3 {
                             }
                         int x = GetCenterCoordinate(topXs, bottomXs, minX, maxX);
                         int y = GetCenterCoordinate(leftYs, rightYs, minY, maxY);
-                        node.Layout.VX1L(x, y);
+                        node.Layout.SetCenter(x, y);
                         }
                     else {
-                        node.Layout.VX1L(minX, minY);
+                        node.Layout.SetCenter(minX, minY);
                         }
                     }
                 if(mode == 0) {
                     // The node box is padded by half the spacing overall, a quarter on each side.
                     // For example, a ring spanning 0..40 with spacing 20 gives a width of 50
                     // starting at -5.
-                    node.Layout.yX1m(maxX - minX + spacing * 0.5, maxY - minY + spacing * 0.5);
-                    node.Layout.qX1N(minX - spacing * 0.25, minY - spacing * 0.25);
+                    node.Layout.SetSize(maxX - minX + spacing * 0.5, maxY - minY + spacing * 0.5);
+                    node.Layout.SetLocation(minX - spacing * 0.25, minY - spacing * 0.25);
                     }
                 }
             // Called only after every original node has its final geometry.

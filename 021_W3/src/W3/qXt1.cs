@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class qXt1
+  internal partial class qXt1
   {
-    public partial class kN3V
+    internal partial class kN3V
     {
     }
   }

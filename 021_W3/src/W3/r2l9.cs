@@ -56,7 +56,7 @@ namespace W3
         /// </summary>
         public void vNiU()
         {
-            foreach (Edge e in g.cXLe())
+            foreach (Edge e in g.Collect_All_Edges())
             {
                 if (!lwg.R2f1(e)) { lwg.E20W(e); }
             }
@@ -124,7 +124,7 @@ namespace W3
                 resultingnodeCenters[pr] = pointD;
                 // The scaled point is stored in the map and in the node layout, and the map is
                 // then disposed.
-                pr.Layout.VX1L(pointD.X, pointD.Y);
+                pr.Layout.SetCenter(pointD.X, pointD.Y);
             }
             g.DisposeDataMap(resultingnodeCenters);
         }

@@ -6,8 +6,12 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using zaldaNia.Layout.Orthogonal;
 
-  public partial class r2xV
+  internal partial interface r2xV
   {
+    int MNi0();
+    r2xV NNif(  r2xV number);
   }
 }

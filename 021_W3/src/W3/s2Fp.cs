@@ -189,7 +189,7 @@ namespace W3
         IMapper<Node, YList<Edge>> outEdgeLists = VAY.TAP<Node, YList<Edge>>();
         foreach (Node chainNode in chainNodes)
         {
-          YList<Edge> outEdges = LinkedItemEnumerableExtensions.Ymm<Edge>(chainNode.OutEdges);
+          YList<Edge> outEdges = LinkedItemEnumerableExtensions.ToYList<Edge>(chainNode.OutEdges);
           outEdgeLists[chainNode] = outEdges;
         }
         foreach (Node leaf in leaves)

@@ -11,10 +11,10 @@ namespace W3
   using System.Runtime.CompilerServices;
   using System.Text;
 
-  public abstract partial class t2fd
+  internal abstract partial class t2fd
   {
     protected abstract t2fd.a5CD WNS4();
-    public partial class a5CD
+    internal partial class a5CD
     {
     }
   }

@@ -213,14 +213,14 @@ namespace W3
 				return;
 			}
 			LayoutGraphGrouping layoutGraphGrouping = LayoutGraphGrouping.CreateReadOnlyView(layoutGraph);
-			YList<Node> queue = LinkedItemEnumerableExtensions.Ymm<Node>(layoutGraphGrouping.GetChildren(layoutGraphGrouping.Root));
+			YList<Node> queue = LinkedItemEnumerableExtensions.ToYList<Node>(layoutGraphGrouping.GetChildren(layoutGraphGrouping.Root));
 			// Breadth-first over the group hierarchy starting at the root's children.
 			while (queue.tRP != 0)
 			{
 				Node node = queue.Pop();
 				// Only nodes passing the fXL3 check free their ports, yet their children are still
 				// queued.
-				if (!layoutGraph.fXL3(node))
+				if (!layoutGraph.IsGroupNode(node))
 				{
 					continue;
 				}
@@ -279,8 +279,8 @@ namespace W3
 				}
 				double margin = additionalModelMargin;
 				RectD value = modelRectangle.Value;
-				modelNode.Layout.yX1m(value.Width + margin * 2.0, value.Height + margin * 2.0);
-				modelNode.Layout.qX1N(value.X - margin, value.Y - margin);
+				modelNode.Layout.SetSize(value.Width + margin * 2.0, value.Height + margin * 2.0);
+				modelNode.Layout.SetLocation(value.X - margin, value.Y - margin);
 			}
 			routingConfiguration.V2d5(edges);
 			routingConfiguration.H2dE(monotonicPathRestrictions);

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum t7QL
+  internal enum t7QL
   {
     q7Qm, c7QA
   }

@@ -6,8 +6,14 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using System.Collections;
+  using zaldaNia.Layout.Radial;
+  using zaldaNia.Algorithms;
 
-  public partial class tWZc
+  internal partial interface tWZc
   {
+    IList<PointD> VNiP(IList<iWsU> pathNodes, RadialCircle[] circles);
   }
 }

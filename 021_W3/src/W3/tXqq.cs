@@ -1205,7 +1205,7 @@ namespace W3
       {
         originalEdges = VAY.NAx<zaldaNia.Layout.Graph.Edge>();
         int remaining = graph.Edges.Count;
-        zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = graph.zXLx();
+        zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = graph.Create_Edge_Cursor();
         while (remaining > 0) {
           zaldaNia.Layout.Graph.Edge edge = cursor.Current;
           adjustedCosts[edge] = costs[edge];

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum tgLG
+  internal enum tgLG
   {
     None, fgLi, AgLS, EgLD, mgLj, FgLw
   }

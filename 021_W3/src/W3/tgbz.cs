@@ -7,9 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public partial class tgbz
+  internal partial class tgbz
   {
-    public partial class kyuX
+    internal partial class kyuX
     {
     }
   }

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum u2en
+  internal enum u2en
   {
     u2eK, R2eH
   }

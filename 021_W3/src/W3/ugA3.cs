@@ -166,7 +166,7 @@ namespace W3
 						var mp = FXwh.RXwI(origin, v);
 
 						// set new location
-						leafNode.Layout.VX1L(mp.X, mp.Y);
+						leafNode.Layout.SetCenter(mp.X, mp.Y);
 						result = true;
 					}
 				}

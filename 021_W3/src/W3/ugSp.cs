@@ -9,7 +9,7 @@ namespace W3
   using System;
   using zaldaNia.Layout.Tree;
 
-  public abstract partial class ugSp
+  internal abstract partial class ugSp
   {
     internal abstract egSl kNDH();
   }

@@ -11,7 +11,7 @@ namespace W3
   using System.Linq;
   using System.Runtime.CompilerServices;
 
-  public abstract partial class v2Mg
+  internal abstract partial class v2Mg
   {
     public virtual Node rNiz() { return default; }
     public virtual Node TNSd() { return default; }

@@ -6,8 +6,16 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Linq;
+  using System.Collections.Generic;
+  using System.Collections;
 
-  public partial class vNX
+  internal partial interface vNX
   {
+    Node INrO( );
+    void dNrV( Node node , int priority );
+    void Insert( Node node , int priority );
+    void Clear( );
   }
 }

@@ -14,7 +14,7 @@ namespace W3 {
       LayoutGraph lG = g.Lg7P();
       pgdW nD = g.Rg7x();
       bool ok;
-      Edge[] edges = lG.cXLe();
+      Edge[] edges = lG.Collect_All_Edges();
       for (int i0 = 0; i0 < edges.Length; i0++) {
         ok = false;
         Edge e = edges[i0];

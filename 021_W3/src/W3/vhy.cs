@@ -504,14 +504,14 @@ namespace W3
 					counts[column]++;
 					column = (column + 1) % this.columnCount;
 				}
-				YList<Edge> edges = this.root.OutEdges.Ymm<Edge>();
+				YList<Edge> edges = this.root.OutEdges.ToYList<Edge>();
 				this.treeLayout.Y6U(this.root, edges, null);
 				ICursor<Edge> cursor = edges.GetCursor();
 				for (int j = 0; j < this.columnCount; j++)
 				{
 					Node dummy = this.graph.CreateNode((Node)null, (RectD?)null);
 					// Dummy nodes have size 1 by 1.
-					dummy.Layout.yX1m(1.0, 1.0);
+					dummy.Layout.SetSize(1.0, 1.0);
 					this.graph.CreateEdge(this.root, dummy, null, RelativePosition.After, null, RelativePosition.After);
 					for (int k = 0; k < counts[j]; k++)
 					{
@@ -539,11 +539,11 @@ namespace W3
 				{
 					this.placer.splitRoots = null;
 				}
-				foreach (Edge edge in this.root.OutEdges.Ymm<Edge>())
+				foreach (Edge edge in this.root.OutEdges.ToYList<Edge>())
 				{
 					Node dummy = edge.Target;
 					YList<PointD> points = rXAg.rXA5(edge);
-					foreach (Edge edge2 in dummy.OutEdges.Ymm<Edge>())
+					foreach (Edge edge2 in dummy.OutEdges.ToYList<Edge>())
 					{
 						YList<PointD> combined = new YList<PointD>((IEnumerable<PointD>)points);
 						YList<PointD> childPoints = rXAg.rXA5(edge2);

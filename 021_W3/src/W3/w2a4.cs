@@ -975,18 +975,18 @@ internal class w2a4
 			{
 				// Only nodes for which J2fP is false get a size of 0 here. When i29T is set, the
 				// next step overwrites this size with the corner box plus half a grid cell.
-				node.Layout.yX1m(0.0, 0.0);
+				node.Layout.SetSize(0.0, 0.0);
 			}
 
 			if (i29T)
 			{
-				node.Layout.yX1m(width + scaleX / 2.0, height + scaleY / 2.0);
+				node.Layout.SetSize(width + scaleX / 2.0, height + scaleY / 2.0);
 			}
 			double nodeWidth = node.Layout.Width;
 			double nodeHeight = node.Layout.Height;
 			double x = firstCorner.X * scaleX + (width - nodeWidth) / 2.0;
 			double y = firstCorner.Y * scaleY + (height - nodeHeight) / 2.0;
-			node.Layout.qX1N(x, y);
+			node.Layout.SetLocation(x, y);
 		}
 
 		if (u29x())
@@ -1046,7 +1046,7 @@ internal class w2a4
 			}
 			else
 			{
-				source.Layout.VX1L(sourcePoint.X, sourcePoint.Y);
+				source.Layout.SetCenter(sourcePoint.X, sourcePoint.Y);
 			}
 
 			if (s29D.J2fP(target))
@@ -1055,7 +1055,7 @@ internal class w2a4
 			}
 			else
 			{
-				target.Layout.VX1L(targetPoint.X, targetPoint.Y);
+				target.Layout.SetCenter(targetPoint.X, targetPoint.Y);
 			}
 		}
 		f29S.DisposeDataMap<w2a4.A56R>(S29H);

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum w2mq
+  internal enum w2mq
   {
     v2mk, b2mV, O2mh, e2mp
   }

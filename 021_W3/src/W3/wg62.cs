@@ -669,12 +669,12 @@ namespace W3
             {
                 YList<LayoutGrid.Row> yList2 = new YList<LayoutGrid.Row>();
                 YList<LayoutGrid.Column> yList3 = new YList<LayoutGrid.Column>();
-                foreach (LayoutGrid.Row item in grid.x7zk())
+                foreach (LayoutGrid.Row item in grid.GetRows())
                 {
                     yList2.Add(item);
                 }
 
-                foreach (LayoutGrid.Column item2 in grid.a7zh())
+                foreach (LayoutGrid.Column item2 in grid.GetColumns())
                 {
                     yList3.Add(item2);
                 }
@@ -1187,7 +1187,7 @@ namespace W3
 
             public void tNJY(object first, object second)
             {
-                abortController.bXNF();
+                abortController.Check();
                 Qy8m firstItem = (Qy8m)first;
                 Qy8m secondItem = (Qy8m)second;
                 Qy8m labelItem = null;

@@ -1380,7 +1380,7 @@ internal sealed class xWNz
             for (int i = 0, l = this.events.Count; i < l; ++i)
             {
                 // Checked once per event so that a long sweep can be aborted.
-                abortController.bXNF();
+                abortController.Check();
                 var sweepEvent = this.events[i];
                 var entry = new SweepEntry(sweepEvent.min, sweepEvent.constant);
                 var oldPos = sweepStatus.iL6(entry);
@@ -1656,7 +1656,7 @@ internal sealed class xWNz
                 // A node is handled as a solid block unless it is both a group node and satisfies
                 // fXL3. Only that combination has just its border walls added, which leaves its
                 // interior free for lanes.
-                if (!graph.IsGroupNode(node) || !graph.fXL3(node))
+                if (!graph.IsGroupNode(node) || !graph.IsGroupNode(node))
                 {
                     // node is not a group node
                     var left = box.X - insets.Left;

@@ -6,8 +6,14 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using zaldaNia.Layout.Router;
+  using System.Runtime.CompilerServices;
+  using System.Linq;
 
-  public partial interface xWSC
+  internal partial interface xWSC
   {
+    void VNiA(zaldaNia.Layout.Router.CellEntrance entrance, zaldaNia.Layout.Router.PartitionCell cell, zaldaNia.Layout.Router.OrthogonalInterval interval, System.Collections.Generic.IList<zaldaNia.Layout.Router.OrthogonalInterval> intervals, zaldaNia.Layout.Router.PathSearchContext context);
   }
 }

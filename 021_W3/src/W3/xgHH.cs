@@ -349,11 +349,11 @@ namespace W3
                         line.SetPosition(coord);
                         if (vertical)
                         {
-                            line.GetNode().yyEe().Layout.VX1L(0, coord);
+                            line.GetNode().yyEe().Layout.SetCenter(0, coord);
                         }
                         else
                         {
-                            line.GetNode().yyEe().Layout.VX1L(coord, 0);
+                            line.GetNode().yyEe().Layout.SetCenter(coord, 0);
                         }
                         // Uniform placement advances by the minimum spacing of the line just
                         // placed, packing columns as tightly as allowed.
@@ -468,7 +468,7 @@ namespace W3
                     // where they are.
                     var rigidWeight = 2 * totalLineDistance;
 
-                    foreach (var edge in constraintGraph.cXLe())
+                    foreach (var edge in constraintGraph.Collect_All_Edges())
                     {
                         var sourceData = kindLookup.Data[edge.Source];
                         var targetData = kindLookup.Data[edge.Target];
@@ -796,18 +796,18 @@ namespace W3
                         return;
                     }
 
-                    var columnCount = support.grid.a7zh().Count;
+                    var columnCount = support.grid.GetColumns().Count;
                     support.columns = new LayoutGrid.Column[columnCount];
-                    foreach (var column in support.grid.a7zh())
+                    foreach (var column in support.grid.GetColumns())
                     {
                         // Columns and rows are stored by their own Index, which assumes the
                         // indices run from 0 to count - 1 without gaps.
                         support.columns[column.Index] = column;
                     }
 
-                    var rowCount = support.grid.x7zk().Count;
+                    var rowCount = support.grid.GetRows().Count;
                     support.rows = new LayoutGrid.Row[rowCount];
-                    foreach (var row in support.grid.x7zk())
+                    foreach (var row in support.grid.GetRows())
                     {
                         support.rows[row.Index] = row;
                     }
@@ -1745,7 +1745,7 @@ namespace W3
                         }
                     }
 
-                    support.nodes = LinkedItemEnumerableExtensions.Ymm(support.grouping.GetDescendants(support.grouping.Root));
+                    support.nodes = LinkedItemEnumerableExtensions.ToYList(support.grouping.GetDescendants(support.grouping.Root));
                     {
                         // Spacing is the mean of the two context spacings and is reused for
                         // padding in the size estimate below.

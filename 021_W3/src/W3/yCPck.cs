@@ -478,7 +478,7 @@ namespace W3
                 // filling the queue and while peeling.
                 if (++steps >= 2500)
                 {
-                    layoutAbortController.bXNF();
+                    layoutAbortController.Check();
                     steps = 0;
                 }
             }
@@ -504,7 +504,7 @@ namespace W3
                 }
                 if (steps >= 2500)
                 {
-                    layoutAbortController.bXNF();
+                    layoutAbortController.Check();
                     steps = 0;
                 }
             }
@@ -773,7 +773,7 @@ namespace W3
                     // requested.
                     if (initialCapacity > 1)
                     {
-                        owner.nodes = graph.HXLR();
+                        owner.nodes = graph.Collect_All_Nodes();
                         owner.heaps = new HeapNode[graph.Nodes.Count];
                         owner.sidetrackCosts = VAY.RAu<double>(new double[graph.Edges.Count]);
                         owner.isSidetrack = VAY.RAu<bool>(new bool[graph.Edges.Count]);

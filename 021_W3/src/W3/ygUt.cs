@@ -6,8 +6,13 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System;
+  using System.Runtime.CompilerServices;
+  using OBNOTO;
+  using System.Collections.Generic;
 
-  public partial class ygUt
+  internal partial interface ygUt
   {
+    rgKi NNDI(ggvt.JyAo node, cgjK context, rgKi force);
   }
 }

@@ -6,8 +6,12 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using System.Collections.Generic;
+  using System;
+  using zaldaNia.Layout.Grouping;
 
-  public partial class ygdr
+  internal partial interface ygdr
   {
+    void jNDY(jgdO v);
   }
 }

@@ -11,7 +11,7 @@ namespace W3
   using zaldaNia.Layout.Organic;
   using zaldaNia.Layout.Circular;
 
-  public abstract partial class ygre
+  internal abstract partial class ygre
   {
     internal abstract egSl kNDH();
     public abstract void OND9(LayoutGraphHider layoutGraphHider);

@@ -43,7 +43,7 @@ namespace W3
 					cells[node] = new z2Uw.GridCell(column, row);
 					// Centres the node in its cell; with spacing 10 the cell (2, 3) gives (25,
 					// 35).
-					node.Layout.yX1m(column * gridSpacing + gridSpacing / 2, row * gridSpacing + gridSpacing / 2);
+					node.Layout.SetSize(column * gridSpacing + gridSpacing / 2, row * gridSpacing + gridSpacing / 2);
 				}
 			}
 		}

@@ -153,8 +153,8 @@ namespace W3
             if (edgeLabelMap != null && edgeLabelMap[node] != null)
             {
                 var newCenter = node.Layout.Center;
-                node.Layout.yX1m(0, 0);
-                node.Layout.VX1L(newCenter.X, newCenter.Y);
+                node.Layout.SetSize(0, 0);
+                node.Layout.SetCenter(newCenter.X, newCenter.Y);
 
                 if (node.YX3r != null)
                 {
@@ -1064,7 +1064,7 @@ namespace W3
 
             var padding = copyLabelsToPorts ? 15 : 0;
             var newSize = borderLine.MaxValue + padding;
-            ghostNode.Layout.yX1m(maxWidthL + maxWidth1, newSize);
+            ghostNode.Layout.SetSize(maxWidthL + maxWidth1, newSize);
             // The x value is where the edge runs inside the node, measured from its center. For
             // example, with widths of 10 on the left and 30 on the other side, it is 30 - 20 = 10.
             var pp1 = new PointD(maxWidth1 - (maxWidthL + maxWidth1) * 0.5, -newSize * 0.5);
@@ -1226,7 +1226,7 @@ namespace W3
                 }
                 var padding = copyLabelsToPorts ? 15 : 0;
                 var newSize = borderLine.MaxValue + padding;
-                node.Layout.yX1m(maxWidthL + maxWidth1, newSize);
+                node.Layout.SetSize(maxWidthL + maxWidth1, newSize);
                 var pp1 = new PointD(maxWidth1 - (maxWidthL + maxWidth1) * 0.5, -newSize * 0.5);
                 if (node.YX3r != null)
                 {
@@ -1514,7 +1514,7 @@ namespace W3
                     copyLabelsToPorts[node] = layout.Height;
                 }
 
-                layout.yX1m(0, 0);
+                layout.SetSize(0, 0);
 
                 //reset the ports to center
                 foreach (var edge in node.OutEdges)
@@ -1528,7 +1528,7 @@ namespace W3
 
                 // The position must be changed AFTER we have changed the size, otherwise the size change
                 // messes up the position we have set here.
-                layout.qX1N(oldX, oldY);
+                layout.SetLocation(oldX, oldY);
             }
 
             // Removing a layer by index assumes that each removal leaves the indices of the layers

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  public enum z7o5
+  internal enum z7o5
   {
     G7om, l7oL
   }

@@ -127,11 +127,11 @@ namespace W3
 			//groups segments with overlapping ranges
 			YList<YList<sWfX>> groups = new YList<YList<sWfX>>();
 			YList<sWfX> group = new YList<sWfX>();
-			Interval intervalOld = null;
+			zaldaNia.Layout.Router.Interval intervalOld = null;
 			for (int i = 0; i < context.KW1r(); i++)
 			{
 				sWfX segment = context.WW1G(i);
-				Interval intervalNew = segment.uWfK();
+				zaldaNia.Layout.Router.Interval intervalNew = segment.uWfK();
 				if (intervalOld == null)
 				{
 					intervalOld = intervalNew;
@@ -143,7 +143,7 @@ namespace W3
 						// The running interval keeps the larger minimum and maximum, so a segment
 						// joins the group when it overlaps this span within 1e-6; otherwise a new
 						// group starts.
-						intervalOld = new Interval(Math.Max(intervalNew.Minimum, intervalOld.Minimum), Math.Max(intervalNew.Maximum, intervalOld.Maximum));
+						intervalOld = new zaldaNia.Layout.Router.Interval(Math.Max(intervalNew.Minimum, intervalOld.Minimum), Math.Max(intervalNew.Maximum, intervalOld.Maximum));
 					}
 					else
 					{
@@ -192,7 +192,7 @@ namespace W3
 				maxC = Math.Max(maxC, seg.uWfK().Maximum);
 				segments[i++] = seg;
 			}
-			Interval border = new Interval(minC, maxC);
+			zaldaNia.Layout.Router.Interval border = new zaldaNia.Layout.Router.Interval(minC, maxC);
 			// we compute solutions for pushing segments to minimum/maximum and take the better one
 			int[] mini = ComputePositions(minPositions, border, true);
 			int[] maxi = ComputePositions(maxPositions, border, false);
@@ -290,7 +290,7 @@ namespace W3
 				return;
 			}
 
-			Interval range = seg.uWfK();
+			zaldaNia.Layout.Router.Interval range = seg.uWfK();
 			double position = range.Center;
 
 			if (grid != null)
@@ -309,7 +309,7 @@ namespace W3
 		 * Returns the result of the packing (0 if none was found) and the segment order that was used
 		 * (0 for the original, 1 for the minimum sorted and 2 for the maximum sorted order).
 		 */
-		private int[] ComputePositions(double[] arr, Interval interval, bool minDir)
+		private int[] ComputePositions(double[] arr, zaldaNia.Layout.Router.Interval interval, bool minDir)
 		{
 			int result = 0;
 			int order = 0;

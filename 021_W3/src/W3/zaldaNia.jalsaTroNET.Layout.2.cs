@@ -473,8 +473,8 @@ namespace W3
 					crossed = embedding.m2ON(crossed);
 				}
 				zaldaNia.Layout.Graph.Node crossing = embedding.z28p(crossed);
-				zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> inEdges = crossing.InEdges.Ymm();
-				zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> outEdges = crossing.OutEdges.Ymm();
+				zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> inEdges = crossing.InEdges.ToYList();
+				zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> outEdges = crossing.OutEdges.ToYList();
 				// Splitting the crossed edge removes it, so a start or stop edge that was the
 				// crossed edge, or its reverse, is replaced by the matching out-edge of the
 				// crossing node.

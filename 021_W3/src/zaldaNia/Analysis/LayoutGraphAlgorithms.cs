@@ -10,7 +10,7 @@ namespace zaldaNia.Analysis
 
   public partial class LayoutGraphAlgorithms
   {
-    public partial class Intersection
+    internal partial class Intersection
     {
     }
   }

@@ -453,7 +453,7 @@ namespace zaldaNia.Analysis
 				}
 			}
 
-			Node[] nodeArray = structure.GetNodeArray();
+			Node[] nodeArray = structure.Collect_All_Nodes();
 
 			foreach (Edge edge in originalGraph.Edges)
 			{

@@ -170,7 +170,7 @@ namespace zaldaNia.Analysis
 				graphOriginalNodeMap[duplicateNode] = node;
 			}
 
-			Node[] orderedNodes = graphcopy.GetNodeArray();
+			Node[] orderedNodes = graphcopy.Collect_All_Nodes();
 			foreach (Edge edge in graph.Edges)
 			{
 				// Endpoints are found by Index, which relies on the copy's node array following

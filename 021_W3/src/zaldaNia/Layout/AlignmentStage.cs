@@ -197,7 +197,7 @@ namespace zaldaNia.Layout {
                 // that snap on y.
                 if (AlignmentPolicy == AlignmentPolicy.SnapXY || AlignmentPolicy == AlignmentPolicy.SnapX) {
                     LayoutGrid.Column column = null;
-                    foreach (LayoutGrid.Column column2 in layoutGrid.a7zh()) {
+                    foreach (LayoutGrid.Column column2 in layoutGrid.GetColumns()) {
                         column2.Width = column2.MinimumWidth;
                         if (column == null) {
                             column2.Position = 0;
@@ -209,7 +209,7 @@ namespace zaldaNia.Layout {
                 }
                 if (AlignmentPolicy == AlignmentPolicy.SnapXY || AlignmentPolicy == AlignmentPolicy.SnapY) {
                     LayoutGrid.Row row = null;
-                    foreach (LayoutGrid.Row row2 in layoutGrid.x7zk()) {
+                    foreach (LayoutGrid.Row row2 in layoutGrid.GetRows()) {
                         row2.Height = row2.MinimumHeight;
                         if (row == null) {
                             row2.Position = 0;

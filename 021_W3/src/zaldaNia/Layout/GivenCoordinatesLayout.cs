@@ -46,12 +46,12 @@ namespace zaldaNia.Layout
 					if (size != null)
 					{
 						var s = size.ToSizeD();
-						node.Layout.yX1m(s.Width, s.Height);
+						node.Layout.SetSize(s.Width, s.Height);
 					}
 					var location = nodeLocations?[node];
 					if (location != null)
 					{
-						node.Layout.qX1N(location.X, location.Y);
+						node.Layout.SetLocation(location.X, location.Y);
 					}
 				}
 			}

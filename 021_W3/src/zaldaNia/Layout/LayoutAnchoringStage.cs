@@ -88,12 +88,12 @@ namespace zaldaNia.Layout
                 if (gridDescriptor?.LayoutGrid is { } grid && !transformedGrids.Contains(grid))
                 {
                     transformedGrids.Add(grid);
-                    foreach (var gridColumn in grid.a7zh())
+                    foreach (var gridColumn in grid.GetColumns())
                     {
                         gridColumn.Position += deltaX;
                     }
 
-                    foreach (var gridRow in grid.x7zk())
+                    foreach (var gridRow in grid.GetRows())
                     {
                         gridRow.Position += deltaY;
                     }

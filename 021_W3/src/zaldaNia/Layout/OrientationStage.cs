@@ -447,12 +447,12 @@ namespace zaldaNia.Layout
 					NodeLayout layout = node.Layout;
 					// For horizontal orientations, width and height are exchanged because the core
 					// algorithm sees the graph turned by a quarter.
-					layout.yX1m(layout.Height, layout.Width);
+					layout.SetSize(layout.Height, layout.Width);
 				}
 				// Only the center is transformed. Corner positions are derived from it after the
 				// swap, which keeps the node's box correct.
 				PointD newCenter = ConvertPointToTTB(center);
-				node.Layout.VX1L(newCenter.X, newCenter.Y);
+				node.Layout.SetCenter(newCenter.X, newCenter.Y);
 			}
 		}
 
@@ -491,10 +491,10 @@ namespace zaldaNia.Layout
 				    Orientation == LayoutOrientation.RightToLeft)
 				{
 					NodeLayout layout = node.Layout;
-					layout.yX1m(layout.Height, layout.Width);
+					layout.SetSize(layout.Height, layout.Width);
 				}
 				PointD newCenter = TransformPointFromTTB(center);
-				node.Layout.VX1L(newCenter.X, newCenter.Y);
+				node.Layout.SetCenter(newCenter.X, newCenter.Y);
 			}
 		}
 

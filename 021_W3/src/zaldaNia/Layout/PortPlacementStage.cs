@@ -926,7 +926,7 @@ namespace zaldaNia.Layout
     {
       // Snapshot is needed because group nodes and center nodes are added to graph.Nodes during
       // the loop.
-      foreach (var node in LinkedItemEnumerableExtensions.Snapshot(graph.Nodes))
+      foreach (var node in LinkedItemEnumerableExtensions.ToArray(graph.Nodes))
       {
         var groupNode = context.TryCreateGroupNode(node, graph);
         if (groupNode == null)

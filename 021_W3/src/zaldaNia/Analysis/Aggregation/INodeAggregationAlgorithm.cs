@@ -7,8 +7,13 @@ namespace zaldaNia.Analysis.Aggregation
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
   using W3;
+  using System;
+  using System.Collections.Generic;
+  using zaldaNia.Analysis;
 
   public partial interface INodeAggregationAlgorithm
   {
+    bool IsApplicable(AggregationContext context);
+    bool Run(LayoutGraph graph, IMapper<Node, NodeAggregationInfo> result, AggregationContext context);
   }
 }

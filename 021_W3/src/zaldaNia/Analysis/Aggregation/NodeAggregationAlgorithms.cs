@@ -282,7 +282,7 @@ namespace zaldaNia.Analysis.Aggregation
 						// Damping factor 0.85 and convergence threshold 0.001 are passed to the
 						// PageRank computation.
 						PageRankComputation.Compute(graph, ranks, null, nodeWeights, edgeWeights, directedness, 0.85, 0.001);
-						Node[] nodes = graph.GetNodeArray();
+						Node[] nodes = graph.Collect_All_Nodes();
 						// Sorts by descending rank, so the first entries are the highest ranked
 						// nodes.
 						ArraySorter.Sort(nodes, (first, second) => -DoubleComparer.Compare(ranks[first], ranks[second]));

@@ -10,7 +10,7 @@ namespace zaldaNia.Layout.Circular
 
   public partial class OuterEdgeRouter
   {
-    public partial class CircleDescription
+    internal partial class CircleDescription
     {
     }
   }

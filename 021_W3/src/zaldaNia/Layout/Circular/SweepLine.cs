@@ -10,7 +10,7 @@ namespace zaldaNia.Layout.Circular
 
   public partial class SweepLine
   {
-    public partial class IIntersectionHandler
+    internal partial class IIntersectionHandler
     {
     }
   }

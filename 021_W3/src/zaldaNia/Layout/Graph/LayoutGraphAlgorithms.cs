@@ -9,7 +9,7 @@ namespace zaldaNia.Layout.Graph
 
   public partial class LayoutGraphAlgorithms
   {
-    public partial class Intersection
+    internal partial class Intersection
     {
     }
   }

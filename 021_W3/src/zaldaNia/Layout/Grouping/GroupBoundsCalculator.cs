@@ -206,13 +206,13 @@ namespace zaldaNia.Layout.Grouping
             double maxX = double.MinValue;
             double minY = double.MaxValue;
             double maxY = double.MinValue;
-            foreach (LayoutGrid.Column column in grid.a7zh())
+            foreach (LayoutGrid.Column column in grid.GetColumns())
             {
                 minX = Math.Min(minX, column.Position);
                 maxX = Math.Max(maxX, column.Position + column.Width);
             }
 
-            foreach (LayoutGrid.Row row in grid.x7zk())
+            foreach (LayoutGrid.Row row in grid.GetRows())
             {
                 minY = Math.Min(minY, row.Position);
                 maxY = Math.Max(maxY, row.Position + row.Height);

@@ -10,7 +10,7 @@ namespace zaldaNia.Layout.Hierarchical
 
   public partial class BackLoopDescription
   {
-    public partial class EdgeData
+    internal partial class EdgeData
     {
     }
   }

@@ -1030,7 +1030,7 @@ namespace zaldaNia.Layout.Hierarchical
                 return false;
             }
 
-            YList<Node> sortedNodes = graph.Nodes.Ymm();
+            YList<Node> sortedNodes = graph.Nodes.ToYList();
             sortedNodes.Sort((x, y) => H7n.N79(layerIndex[x], layerIndex[y]));
 
             int currentRow = -1;
@@ -1360,9 +1360,9 @@ namespace zaldaNia.Layout.Hierarchical
             int rows;
             // With more than one grid row, row nodes form a chain from top to bottom; each node is
             // tied between the row node of its first row and the one after its last row.
-            if (g != null && g.x7zk().Count > 1)
+            if (g != null && g.GetRows().Count > 1)
             {
-                rows = g.x7zk().Count;
+                rows = g.GetRows().Count;
                 rowNodes = new Node[rows + 1];
                 rowNodes[0] = topNode;
                 rowNodes[rows] = bottomNode;
@@ -1751,12 +1751,12 @@ namespace zaldaNia.Layout.Hierarchical
         /// <param name="removed"> </param>
         private void MergeNodes(Node keeper, Node removed)
         {
-            foreach (Edge edge in removed.OutEdges.Ymm())
+            foreach (Edge edge in removed.OutEdges.ToYList())
             {
                 layerGraph.ChangeEdge(edge, keeper, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
             }
 
-            foreach (Edge edge in removed.InEdges.Ymm())
+            foreach (Edge edge in removed.InEdges.ToYList())
             {
                 layerGraph.ChangeEdge(edge, edge.Source, keeper, null, RelativePosition.After, null, RelativePosition.After);
             }

@@ -10,7 +10,7 @@ namespace zaldaNia.Layout.Hierarchical
 
   public partial class CoordinateAssigner
   {
-    public partial class uyro
+    internal partial class uyro
     {
     }
   }

@@ -86,7 +86,7 @@ namespace zaldaNia.Layout.Hierarchical
 			if (graph.IsEmpty) {
 				return 0;
 			}
-			var nodes = graph.HXLR();
+			var nodes = graph.Collect_All_Nodes();
 			// Sorting by minimum is what makes a single running maximum enough. An overlap chain
 			// such as A [0,10], B [5,20], C [15,30] puts all three on one layer, even though A and
 			// C do not overlap.

@@ -464,14 +464,14 @@ namespace zaldaNia.Layout.Hierarchical
 
                 // assign closest x value and remove segment
                 currentSegments.RemoveCell(closestSegment);
-                node.Layout.VX1L(bestX, layerY);
+                node.Layout.SetCenter(bestX, layerY);
                 PropagateX(graph, unassignedDummies, node, node.YX3r, bestX);
             }
 
             private void AssignToSegment(Node node, W3.FYu<Node> unassignedDummies, Segment segment)
             {
                 double xPos = segment.ComputeX(upperBound, lowerBound, layerY);
-                node.Layout.VX1L(xPos, layerY);
+                node.Layout.SetCenter(xPos, layerY);
                 PropagateX(graph, unassignedDummies, node, node.YX3r, xPos);
             }
 
@@ -698,7 +698,7 @@ namespace zaldaNia.Layout.Hierarchical
 
                         if (i == group.P71q.Index)
                         {
-                            generated.Layout.qX1N(bounds.X, Math.Min(bounds.Y, p0Min));
+                            generated.Layout.SetLocation(bounds.X, Math.Min(bounds.Y, p0Min));
 
                         }
                         else
@@ -724,12 +724,12 @@ namespace zaldaNia.Layout.Hierarchical
                                 v = p0Min;
                                 y = v;
                             }
-                            generated.Layout.qX1N(bounds.X, v);
+                            generated.Layout.SetLocation(bounds.X, v);
                         }
 
                         // Each generated node has the group's width and a fixed height of 4, and
                         // is removed again after the second pass.
-                        generated.Layout.yX1m(bounds.Width, 4);
+                        generated.Layout.SetSize(bounds.Width, 4);
 
                         newLayer.Add(generated);
 
@@ -984,7 +984,7 @@ namespace zaldaNia.Layout.Hierarchical
                             IRectangle bounds = groupBoundsDp[node];
                             if (bounds != null)
                             {
-                                node.Layout.VX1L(bounds.X + bounds.Width * 0.5, y);
+                                node.Layout.SetCenter(bounds.X + bounds.Width * 0.5, y);
                             }
                         }
                         // The loop follows AssociatedEdge links until they end or return to the
@@ -1021,7 +1021,7 @@ namespace zaldaNia.Layout.Hierarchical
                             nodeX = AverageEdgeX(layoutContext, node, lower[previousLayerIdx], y, false);
                         }
 
-                        node.Layout.VX1L(nodeX, y);
+                        node.Layout.SetCenter(nodeX, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.TargetGroupNode)
                     {
@@ -1035,7 +1035,7 @@ namespace zaldaNia.Layout.Hierarchical
                         {
                             nodeX = AverageEdgeX(layoutContext, node, upper[nextLayerIdx], y, true);
                         }
-                        node.Layout.VX1L(nodeX, y);
+                        node.Layout.SetCenter(nodeX, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.SourceBackLoopProxy)
                     {
@@ -1082,7 +1082,7 @@ namespace zaldaNia.Layout.Hierarchical
                         {
                             nodeX = (p2.X + p1.X)*0.5;
                         }
-                        node.Layout.VX1L(nodeX, y);
+                        node.Layout.SetCenter(nodeX, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.TargetBackLoopProxy)
                     {
@@ -1127,7 +1127,7 @@ namespace zaldaNia.Layout.Hierarchical
                         {
                             nodeX = (p2.X + p1.X)*0.5;
                         }
-                        node.Layout.VX1L(nodeX, y);
+                        node.Layout.SetCenter(nodeX, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.SameLayerCenterNode)
                     {
@@ -1188,7 +1188,7 @@ namespace zaldaNia.Layout.Hierarchical
                             double maxX = tail.X;
                             nodeX = (minX + maxX)*0.5;
                         }
-                        node.Layout.VX1L(nodeX, y);
+                        node.Layout.SetCenter(nodeX, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.Bend)
                     {
@@ -1439,7 +1439,7 @@ namespace zaldaNia.Layout.Hierarchical
                                 }
 
                                 nodeX = InterpolatePathX(path, upper[i], lower[i], y);
-                                node.Layout.VX1L(nodeX, y);
+                                node.Layout.SetCenter(nodeX, y);
                             }
                             else
                             {
@@ -1463,12 +1463,12 @@ namespace zaldaNia.Layout.Hierarchical
                     else if (type == HierarchicalLayoutNodeType.GroupBegin)
                     {
                         W3.S715 group = groupingInfo.P7uZ(nodeContext.GroupNode);
-                        node.Layout.VX1L(group.Q7lm.X, y);
+                        node.Layout.SetCenter(group.Q7lm.X, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.GroupEnd)
                     {
                         W3.S715 group = groupingInfo.P7uZ(nodeContext.GroupNode);
-                        node.Layout.VX1L(group.Q7lm.X + group.Q7lm.Width, y);
+                        node.Layout.SetCenter(group.Q7lm.X + group.Q7lm.Width, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
                     {
@@ -1661,7 +1661,7 @@ namespace zaldaNia.Layout.Hierarchical
                     for (int i = 1; i < path.Length; i++)
                     {
                         Node nG = path[i].Dummy;
-                        nG.Layout.VX1L(nx, nG.Layout.CenterY);
+                        nG.Layout.SetCenter(nx, nG.Layout.CenterY);
                         nx += 0.000001;
                     }
 
@@ -2066,7 +2066,7 @@ namespace zaldaNia.Layout.Hierarchical
                 if (node.YX3r != null && !unassignedDummies.JYr(node.YX3r.Source))
                 {
                     double px = node.YX3r.Source.Layout.CenterX;
-                    node.Layout.VX1L(px, layerY);
+                    node.Layout.SetCenter(px, layerY);
                 }
                 else
                 {
@@ -2096,7 +2096,7 @@ namespace zaldaNia.Layout.Hierarchical
                         {
                             curX = (SourcePoint(edge).X + TargetPoint(edge).X)*0.5;
                         }
-                        node.Layout.VX1L(curX, layerY);
+                        node.Layout.SetCenter(curX, layerY);
                         PropagateX(graph, unassignedDummies, node, node.YX3r, curX);
                     }
                 }
@@ -2135,14 +2135,14 @@ namespace zaldaNia.Layout.Hierarchical
                     if (!unassignedDummies.JYr(predecessor))
                     {
                         double px = predecessor.Layout.CenterX;
-                        first.Layout.VX1L(px, layerY);
+                        first.Layout.SetCenter(px, layerY);
                     }
                     else
                     {
                         // ordering issues... none of those nodes is assigned by segmentation... so their relative order
                         // is undefined unless we set the points explicitly
                         double firstX = InterpolatePathX(path, upper, lower, upper);
-                        first.Layout.VX1L(firstX, layerY);
+                        first.Layout.SetCenter(firstX, layerY);
                         PropagateX(graph, unassignedDummies, first, first.YX3r, firstX);
                     }
 
@@ -2150,12 +2150,12 @@ namespace zaldaNia.Layout.Hierarchical
                     if (!unassignedDummies.JYr(target))
                     {
                         double px = target.Layout.CenterX;
-                        last.Layout.VX1L(px, layerY);
+                        last.Layout.SetCenter(px, layerY);
                     }
                     else
                     {
                         double lastX = InterpolatePathX(path, upper, lower, lower);
-                        last.Layout.VX1L(lastX, layerY);
+                        last.Layout.SetCenter(lastX, layerY);
                         PropagateX(graph, unassignedDummies, last, last.YX3r, lastX);
                     }
 
@@ -2163,12 +2163,12 @@ namespace zaldaNia.Layout.Hierarchical
                     if (!unassignedDummies.JYr(source))
                     {
                         double px = source.Layout.CenterX;
-                        middle.Layout.VX1L(px, layerY);
+                        middle.Layout.SetCenter(px, layerY);
                     }
                     else
                     {
                         double middleX = InterpolatePathX(path, upper, lower, layerY);
-                        middle.Layout.VX1L(middleX, layerY);
+                        middle.Layout.SetCenter(middleX, layerY);
                         PropagateX(graph, unassignedDummies, middle, middle.YX3r, middleX);
                     }
                 }
@@ -2236,8 +2236,8 @@ namespace zaldaNia.Layout.Hierarchical
                     )
                     {
                         // these nodes can be positioned via the incoming edges
-                        n1.Layout.VX1L(s1.Source.Layout.Center.X, s1.Source.Layout.Center.Y);
-                        n2.Layout.VX1L(s2.Source.Layout.Center.X, s2.Source.Layout.Center.Y);
+                        n1.Layout.SetCenter(s1.Source.Layout.Center.X, s1.Source.Layout.Center.Y);
+                        n2.Layout.SetCenter(s2.Source.Layout.Center.X, s2.Source.Layout.Center.Y);
                     }
                     else
                     {
@@ -2267,17 +2267,17 @@ namespace zaldaNia.Layout.Hierarchical
 
                             if (middle != null)
                             {
-                                middle.Layout.VX1L(averageX, y);
+                                middle.Layout.SetCenter(averageX, y);
                                 PropagateX(graph, unassignedDummies, middle, middle.YX3r, averageX);
                             }
                             if (first != null)
                             {
-                                first.Layout.VX1L(x0, y);
+                                first.Layout.SetCenter(x0, y);
                                 PropagateX(graph, unassignedDummies, first, first.YX3r, x0);
                             }
                             if (last != null)
                             {
-                                last.Layout.VX1L(x1, y);
+                                last.Layout.SetCenter(x1, y);
                                 PropagateX(graph, unassignedDummies, last, last.YX3r, x1);
                             }
                         }
@@ -2306,7 +2306,7 @@ namespace zaldaNia.Layout.Hierarchical
                 for (Node s = edge.Source;
                      unassignedDummies.JYr(s); s = s.YX3r.Source)
                 {
-                    s.Layout.VX1L(newX, s.Layout.CenterY);
+                    s.Layout.SetCenter(newX, s.Layout.CenterY);
                     if (s.YX3r == null)
                     {
                         break;

@@ -962,7 +962,7 @@ namespace zaldaNia.Layout.Hierarchical
 
 		private static void SortSideByFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] O7DV side, [NotNull] m7qW spcSupport)
 		{
-			YList<Edge> edges = LinkedItemEnumerableExtensions.YmE<Edge>(side.l7DC(false));
+			YList<Edge> edges = LinkedItemEnumerableExtensions.ToYList<Edge>(side.l7DC(false));
 			YList<ListCell<Edge>> fixedCells = new YList<ListCell<Edge>>();
 			double maxPosition = double.NegativeInfinity;
 			ListCell<Edge> cell = edges.FirstCell;
@@ -1017,8 +1017,8 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 			O7DV leftSide = snp.M7tZ(3);
 			O7DV rightSide = snp.M7tZ(1);
-			YList<Edge> leftEdges = LinkedItemEnumerableExtensions.YmE<Edge>(leftSide.l7DC(true));
-			YList<Edge> rightEdges = LinkedItemEnumerableExtensions.YmE<Edge>(rightSide.l7DC(false));
+			YList<Edge> leftEdges = LinkedItemEnumerableExtensions.ToYList<Edge>(leftSide.l7DC(true));
+			YList<Edge> rightEdges = LinkedItemEnumerableExtensions.ToYList<Edge>(rightSide.l7DC(false));
 			int idCount;
 			Dictionary<object, int> idToPosition = CollectIdPositions(node, leftEdges, layoutContext, paSupport, spcSupport, out idCount);
 			if (idCount == 0)

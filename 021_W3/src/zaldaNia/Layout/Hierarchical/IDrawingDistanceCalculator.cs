@@ -7,8 +7,12 @@ namespace zaldaNia.Layout.Hierarchical
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
   using W3;
+  using System;
+  using zaldaNia.Analysis;
 
-  public partial class IDrawingDistanceCalculator
+  public partial interface IDrawingDistanceCalculator
   {
+    void Initialize(LayoutGraph graph, HierarchicalLayoutContext layoutContext);
+    void Dispose(LayoutGraph graph, HierarchicalLayoutContext layoutContext);
   }
 }

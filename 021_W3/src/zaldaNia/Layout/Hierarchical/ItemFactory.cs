@@ -509,9 +509,9 @@ namespace zaldaNia.Layout.Hierarchical
       var layer = context.GetNodeContext(source ? edge.Source : edge.Target).Layer;
 
       Node node = layoutGraph.CreateNode();
-      node.Layout.yX1m(0d, 0d);
+      node.Layout.SetSize(0d, 0d);
       var p = source ? edge.SourcePortLocation : edge.TargetPortLocation;
-      node.Layout.qX1N(p.X, p.Y);
+      node.Layout.SetLocation(p.X, p.Y);
       CreateSideProxyNodeContext(node, source ? edge.Source : edge.Target, edge, column);
       context.Layers[layer].Add(node);
       if (source)
@@ -626,10 +626,10 @@ namespace zaldaNia.Layout.Hierarchical
     public Node CreateSameLayerSideProxy([NotNull] HierarchicalLayoutLayer inLayer, [NotNull] Node forNode, [NotNull] Edge sameLayerEdge, [CanBeNull] LayoutGrid.Column column = null)
     {
       Node node = layoutGraph.CreateNode();
-      node.Layout.yX1m(0d, 0d);
+      node.Layout.SetSize(0d, 0d);
       var atSource = forNode == sameLayerEdge.Source;
       var p = atSource ? sameLayerEdge.SourcePortLocation : sameLayerEdge.TargetPortLocation;
-      node.Layout.qX1N(p.X, p.Y);
+      node.Layout.SetLocation(p.X, p.Y);
       CreateSameLayerSideProxyNodeContext(node, atSource ? sameLayerEdge.Source : sameLayerEdge.Target, sameLayerEdge, column);
       inLayer.Add(node);
       return node;
@@ -686,7 +686,7 @@ namespace zaldaNia.Layout.Hierarchical
     {
       // Edge group nodes get a 1 by 1 size. The layer type decides whether the node is the
       // source-side or target-side group node.
-      Node node = layoutGraph.XXLA(1d, 1d);
+      Node node = layoutGraph.CreateNode(1d, 1d);
       CreateEdgeGroupNodeContext(node, groupId, layer.Type == HierarchicalLayoutLayerType.SourceGroupNodes);
       layer.Add(node);
       return node;
@@ -698,7 +698,7 @@ namespace zaldaNia.Layout.Hierarchical
     [NotNull]
     public Node CreateBendNode([NotNull] Edge edge, HierarchicalLayoutLayer layer = null, LayoutGrid.Column gridColumn = null, bool isRecursiveEdge = false)
     {
-      var node = layoutGraph.XXLA(0, 0);
+      var node = layoutGraph.CreateNode(0, 0);
       if (isRecursiveEdge)
       {
         CreateRecursiveBendNodeContext(node, edge, gridColumn);
@@ -722,7 +722,7 @@ namespace zaldaNia.Layout.Hierarchical
     [NotNull]
     internal Node CreateDistanceNode([NotNull] HierarchicalLayoutLayer layer, RectD bounds, [NotNull] Edge[] edges)
     {
-      var node = layoutGraph.XXLA(bounds.Width, bounds.Height);
+      var node = layoutGraph.CreateNode(bounds.Width, bounds.Height);
       node.Layout.qX1N(bounds.X, bounds.Y);
       CreateDistanceNodeContext(node, bounds.X, bounds.Y, edges);
       layer.Add(node);
@@ -876,7 +876,7 @@ namespace zaldaNia.Layout.Hierarchical
     {
       var atSource = edge.Source == toProxy;
       Node proxy = layoutGraph.CreateNode();
-      proxy.Layout.yX1m(0d, 0d);
+      proxy.Layout.SetSize(0d, 0d);
       Edge proxyEdge;
       HierarchicalLayoutEdgeContext proxyEdgeContext;
       if (atSource)
@@ -1001,7 +1001,7 @@ namespace zaldaNia.Layout.Hierarchical
     public Node CreateSameLayerSwitchProxy([NotNull] HierarchicalLayoutLayer layer, [NotNull] Edge edge)
     {
       Node node = layoutGraph.CreateNode();
-      node.Layout.yX1m(0d, 0d);
+      node.Layout.SetSize(0d, 0d);
 
       var labels1 = new List<EdgeLabelCandidate>();
       var labels2 = new List<EdgeLabelCandidate>();
@@ -1065,12 +1065,12 @@ namespace zaldaNia.Layout.Hierarchical
       if (edge.Source.Graph == null)
       {
         this.layoutGraph.Reinsert(edge.Source);
-        edge.Source.Layout.VX1L(node.YX3r.Source.Layout.Center.X,node.YX3r.Source.Layout.Center.Y);
+        edge.Source.Layout.SetCenter(node.YX3r.Source.Layout.Center.X,node.YX3r.Source.Layout.Center.Y);
       }
       if (edge.Target.Graph == null)
       {
         this.layoutGraph.Reinsert(edge.Target);
-        edge.Target.Layout.VX1L(node.aX3P.Target.Layout.Center.X, node.aX3P.Target.Layout.Center.Y);
+        edge.Target.Layout.SetCenter(node.aX3P.Target.Layout.Center.X, node.aX3P.Target.Layout.Center.Y);
       }
       this.layoutGraph.Reinsert(edge);
       edge.nXXc();
@@ -1160,11 +1160,11 @@ namespace zaldaNia.Layout.Hierarchical
       int targetSpread = targetPortSpreads?[edge] ?? 0;
       // For nodes that pass fXL3, fixed candidates are turned into free ones on the same side with
       // the same cost.
-      if (layoutGraph.fXL3(edge.Source))
+      if (layoutGraph.IsGroupNode(edge.Source))
       {
         sourceCandidates = FreeFixedCandidates(sourceCandidates);
       }
-      if (layoutGraph.fXL3(edge.Target))
+      if (layoutGraph.IsGroupNode(edge.Target))
       {
         targetCandidates = FreeFixedCandidates(targetCandidates);
       }
@@ -1428,7 +1428,7 @@ namespace zaldaNia.Layout.Hierarchical
         column = null;
       }
       Node node2 = layoutGraph.CreateNode();
-      node2.Layout.yX1m(0d, 0d);
+      node2.Layout.SetSize(0d, 0d);
       var proxyContext = ProxyForEdgeAtGroupContext.b7Z6(column, groupNode, layer, edge);
       if (directContentConnector)
       {
@@ -1448,7 +1448,7 @@ namespace zaldaNia.Layout.Hierarchical
       Node node = layoutGraph.CreateNode();
       // Bus nodes are 4 by 4 in size. They are registered with the group's stripe only when U7Rm
       // holds.
-      node.Layout.yX1m(4d, 4d);
+      node.Layout.SetSize(4d, 4d);
       CreateGridComponentBusNodeContext(node, groupNode, column);
       if(stripeDescriptor.U7Rm())
       {
@@ -1539,7 +1539,7 @@ namespace zaldaNia.Layout.Hierarchical
         throw new ArgumentException("Group border node must be either of type GroupBegin or of type GroupEnd");
       }
       Node node = layoutGraph.CreateNode();
-      node.Layout.yX1m(1d, 1d);
+      node.Layout.SetSize(1d, 1d);
       LayoutGrid.Column column = null;
       switch (type)
       {

@@ -469,7 +469,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
             // Every node of the graph is looked up in nodeLayerIndices by the comparison below, so
             // every node must have been in a layer.
-            Node[] topologicalOrdering = graph.GetNodeArray();
+            Node[] topologicalOrdering = graph.Collect_All_Nodes();
             Comparison<Node> comp = (Node o1, Node o2) =>
             {
                 int layerIndex1 = cellColumn.nodeLayerIndices[o1];

@@ -478,8 +478,8 @@ namespace zaldaNia.Layout.Internal {
 		/// UndoTransformation can restore it.
 		/// </summary>
 		internal zaldaNia.Layout.Graph.Node AddFakeNode(PointD pt) {
-			zaldaNia.Layout.Graph.Node node = graph.XXLA(1, 1);
-			node.Layout.VX1L(pt.X, pt.Y);
+			zaldaNia.Layout.Graph.Node node = graph.CreateNode(1, 1);
+			node.Layout.SetCenter(pt.X, pt.Y);
 			if(fakeNodes == null) {
 				fakeNodes = graph.CreateNodeDataMap<bool>();
 				CreateGroupingCopy();

@@ -36,7 +36,7 @@ internal sealed class InterEdgeComparer : IComparer<Segment> {
  /// from the single neighbour's direction.
  /// </summary>
  internal void AssignGroups(Channel channel) {
-  IndexedList<Segment> segments=channel.GetSegments();
+  W3.FastArrayList<Segment> segments=channel.GetSegments();
   for (int i=0; i<segments.Size(); i++) {
    Segment segment=segments.Get(i);
    int group=0;

@@ -21,7 +21,7 @@ namespace zaldaNia.Layout.Internal
     private IMapper<Node, LayoutGrid.CellDescriptor> CellDescriptorMapper;
     private readonly LayoutGraph graph;
     internal ItemSet<Node> DummyNodes;
-    internal ItemList<OrganicModel.NodeInfo>[][] EdgesForRowSegment;
+    internal W3.FastArrayList<OrganicModel.NodeInfo>[][] EdgesForRowSegment;
     private OrganicModel.NodeInfo[] NodeData;
     internal int columnCount;
     internal int rowCount;
@@ -55,7 +55,7 @@ namespace zaldaNia.Layout.Internal
       // line nodes.
       ColumnDummyNodes = new Node[numberOfColumns + 1];
       RowDummyNodes = new Node[numberOfRows + 1];
-      EdgesForRowSegment = ArrayHelper.CreateJaggedArray<ItemList<OrganicModel.NodeInfo>>(numberOfRows, numberOfColumns);
+      EdgesForRowSegment = ArrayHelper.CreateJaggedArray<W3.FastArrayList<OrganicModel.NodeInfo>>(numberOfRows, numberOfColumns);
       ColumnAssignments = new LayoutGrid.Row[numberOfRows];
       RowAssignments = new LayoutGrid.Column[numberOfColumns];
       OrganicLayoutContext context = graph.Context.GetData<OrganicLayoutContext>(OrganicLayoutContext.ContextDataKey);
@@ -125,7 +125,7 @@ namespace zaldaNia.Layout.Internal
       {
         for (int j = 0; j < columnCount; j++)
         {
-          EdgesForRowSegment[i][j] = new ItemList<OrganicModel.NodeInfo>();
+          EdgesForRowSegment[i][j] = new W3.FastArrayList<OrganicModel.NodeInfo>();
         }
       }
 
@@ -249,7 +249,7 @@ namespace zaldaNia.Layout.Internal
       {
         for (int i = 0; i < EdgesForRowSegment[index].Length; i++)
         {
-          ItemList<OrganicModel.NodeInfo> cellNodes = EdgesForRowSegment[index][i];
+          W3.FastArrayList<OrganicModel.NodeInfo> cellNodes = EdgesForRowSegment[index][i];
           for (int j = 0; j < cellNodes.Size(); j++)
           {
             OrganicModel.NodeInfo info = cellNodes.Get(j);
@@ -265,7 +265,7 @@ namespace zaldaNia.Layout.Internal
       {
         for (int k = 0; k < EdgesForRowSegment.Length; k++)
         {
-          ItemList<OrganicModel.NodeInfo> cellNodes = EdgesForRowSegment[k][index];
+          W3.FastArrayList<OrganicModel.NodeInfo> cellNodes = EdgesForRowSegment[k][index];
           for (int l = 0; l < cellNodes.Size(); l++)
           {
             OrganicModel.NodeInfo info = cellNodes.Get(l);
@@ -313,7 +313,7 @@ namespace zaldaNia.Layout.Internal
           // padding. The left padding is added when the position is picked.
           double width = ColumnDummyData(j + 1).X - columnInfo.X - column.RightPadding;
           double height = sc.Y - next.Y - row.BottomPadding;
-          ItemList<OrganicModel.NodeInfo> cellNodes = EdgesForRowSegment[i][j];
+          W3.FastArrayList<OrganicModel.NodeInfo> cellNodes = EdgesForRowSegment[i][j];
           for (int k = 0; k < cellNodes.Size(); k++)
           {
             OrganicModel.NodeInfo info = cellNodes.Get(k);
@@ -335,11 +335,11 @@ namespace zaldaNia.Layout.Internal
       {
         for (int j = 0; j < columnCount; j++)
         {
-          ItemList<OrganicModel.NodeInfo> cellNodes = EdgesForRowSegment[i][j];
+          W3.FastArrayList<OrganicModel.NodeInfo> cellNodes = EdgesForRowSegment[i][j];
           if (cellNodes.IsEmpty())
             continue;
-          ItemList<Node> isolatedNodes = new ItemList<Node>();
-          ItemList<Node> connectedNodes = new ItemList<Node>();
+          W3.FastArrayList<Node> isolatedNodes = new W3.FastArrayList<Node>();
+          W3.FastArrayList<Node> connectedNodes = new W3.FastArrayList<Node>();
           for (int k = 0; k < cellNodes.Size(); k++)
           {
             OrganicModel.NodeInfo info = cellNodes.Get(k);
@@ -453,7 +453,7 @@ namespace zaldaNia.Layout.Internal
 
     internal class CellElement : RectanglePacking.Cell
     {
-      private readonly ItemList<OrganicModel.NodeInfo> nodes;
+      private readonly W3.FastArrayList<OrganicModel.NodeInfo> nodes;
       private readonly OrganicModel.CenterSum center;
       private readonly LayoutGraphGrouping grouping;
       private readonly OrganicModel.NodeInfo[] nodeInfos;
@@ -461,7 +461,7 @@ namespace zaldaNia.Layout.Internal
       internal CellElement(int row, int column, OrganicModel.CenterSum center, LayoutGraphGrouping grouping,
         OrganicModel.NodeInfo[] nodeInfos) : base(row, column)
       {
-        nodes = new ItemList<OrganicModel.NodeInfo>();
+        nodes = new W3.FastArrayList<OrganicModel.NodeInfo>();
         this.center = center;
         this.grouping = grouping;
         this.nodeInfos = nodeInfos;
@@ -542,7 +542,7 @@ namespace zaldaNia.Layout.Internal
         return 0.0;
       }
 
-      private RectD CalculateBounds(ItemList<OrganicModel.NodeInfo> infos)
+      private RectD CalculateBounds(W3.FastArrayList<OrganicModel.NodeInfo> infos)
       {
         // With no nodes the result is an inverted rectangle from MaxValue to MinValue, so only
         // cells that hold nodes give usable bounds.

@@ -10,10 +10,10 @@ namespace zaldaNia.Layout.Internal
 
   public partial class OrganicModel
   {
-    public partial class NodeInfo
+    internal partial class NodeInfo
     {
     }
-    public partial class CenterSum
+    internal partial class CenterSum
     {
     }
   }

@@ -10,7 +10,7 @@ namespace zaldaNia.Layout.Internal
 
   public partial class RectanglePacking
   {
-    public abstract partial class Element
+    internal abstract partial class Element
     {
       public abstract object UserObject { get; }
       public abstract RectD GetBounds();
@@ -20,7 +20,7 @@ namespace zaldaNia.Layout.Internal
       public abstract double GetRightInset();
       public abstract double GetBottomInset();
     }
-    public abstract partial class Cell
+    internal abstract partial class Cell
     {
       public abstract object UserObject { get; }
       public abstract bool Empty { get; }

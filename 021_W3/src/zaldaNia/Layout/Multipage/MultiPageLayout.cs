@@ -490,7 +490,7 @@ namespace zaldaNia.Layout.Multipage
       {
         // The input grouping is hidden while pages are built and restored at the end, after the
         // result has been detached.
-        grouping = LayoutGraphGrouping.ReplaceGrouping(graph, graph.fXL3, graph.GetParent);
+        grouping = LayoutGraphGrouping.ReplaceGrouping(graph, graph.IsGroupNode, graph.GetParent);
       }
 
       Initialize(graph);
@@ -671,7 +671,7 @@ namespace zaldaNia.Layout.Multipage
         LayoutGraph g = graphs[i];
         bool changed = false;
         // A snapshot is iterated because JoinConnectors removes nodes from g.
-        foreach (Node node in g.Nodes.Ymm())
+        foreach (Node node in g.Nodes.ToYList())
         {
           ighW data = layoutContext.mgka(node);
           if (data.ighL() == MultiPageNodeType.Connector)
@@ -1292,7 +1292,7 @@ namespace zaldaNia.Layout.Multipage
       {
         // Snapshots are taken because new proxy edges are added to the node while its edges are
         // read.
-        foreach (Edge edge in node.Edges.Ymm())
+        foreach (Edge edge in node.Edges.ToYList())
         {
           CreateProxyEdge(graph, proxy, node, edge, original);
         }
@@ -1359,7 +1359,7 @@ namespace zaldaNia.Layout.Multipage
       parts[0].Add(pageNode);
       foreach (var node in parts[1])
       {
-        foreach (Edge edge in node.Edges.Ymm())
+        foreach (Edge edge in node.Edges.ToYList())
         {
           CreateProxyEdge(graph, proxy, node, edge, pageNode);
         }
@@ -1436,7 +1436,7 @@ namespace zaldaNia.Layout.Multipage
 
       foreach (var node in parts[1])
       {
-        foreach (Edge edge in node.Edges.Ymm())
+        foreach (Edge edge in node.Edges.ToYList())
         {
           CreateProxyEdge(graph, proxy, node, edge, pageNode);
         }
@@ -1807,8 +1807,8 @@ namespace zaldaNia.Layout.Multipage
       PointD center = new PointD(SSU.lSp(bounds), SSU.tSF(bounds));
       // page sized dummy group that contains all top-level nodes
       Node pageNode = graph.CreateNode();
-      pageNode.Layout.yX1m(maximumPageSize.Width, maximumPageSize.Height);
-      pageNode.Layout.VX1L(center.X, center.Y);
+      pageNode.Layout.SetSize(maximumPageSize.Width, maximumPageSize.Height);
+      pageNode.Layout.SetCenter(center.X, center.Y);
       // Every top-level node is put inside the dummy group for the run; the previous grouping is
       // restored afterwards.
       LayoutGraphGrouping helper = LayoutGraphGrouping.ReplaceGrouping(graph,
@@ -1881,17 +1881,17 @@ namespace zaldaNia.Layout.Multipage
 
         // create 4 virtual obstacles
         Node northNode = graph.CreateNode();
-        northNode.Layout.yX1m(boundingRectangle.Width, 30);
-        northNode.Layout.qX1N(boundingRectangle.X, boundingRectangle.Y - 30);
+        northNode.Layout.SetSize(boundingRectangle.Width, 30);
+        northNode.Layout.SetLocation(boundingRectangle.X, boundingRectangle.Y - 30);
         Node southNode = graph.CreateNode();
-        southNode.Layout.yX1m(boundingRectangle.Width, 30);
-        southNode.Layout.qX1N(boundingRectangle.X, boundingRectangle.Y + boundingRectangle.Height);
+        southNode.Layout.SetSize(boundingRectangle.Width, 30);
+        southNode.Layout.SetLocation(boundingRectangle.X, boundingRectangle.Y + boundingRectangle.Height);
         Node westNode = graph.CreateNode();
-        westNode.Layout.yX1m(30, boundingRectangle.Height);
-        westNode.Layout.qX1N(boundingRectangle.X - 30, boundingRectangle.Y);
+        westNode.Layout.SetSize(30, boundingRectangle.Height);
+        westNode.Layout.SetLocation(boundingRectangle.X - 30, boundingRectangle.Y);
         Node eastNode = graph.CreateNode();
-        eastNode.Layout.yX1m(30, boundingRectangle.Height);
-        eastNode.Layout.qX1N(boundingRectangle.X + boundingRectangle.Width, boundingRectangle.Y);
+        eastNode.Layout.SetSize(30, boundingRectangle.Height);
+        eastNode.Layout.SetLocation(boundingRectangle.X + boundingRectangle.Width, boundingRectangle.Y);
 
         using (graph.Context.vXmm(LayoutKeys.RouteEdgesDataKey, selectedEdgesDP))
         {
@@ -2062,7 +2062,7 @@ namespace zaldaNia.Layout.Multipage
           LayoutGraph smaller = first.Nodes.Count < second.Nodes.Count ? first : second;
           // The smaller page's nodes are marked and placed by the partial layout while the larger
           // page stays fixed.
-          markedNodes = new HashSet<Node>(smaller.Nodes.Ymm());
+          markedNodes = new HashSet<Node>(smaller.Nodes.ToYList());
 
           YList<Edge> changedEdges = new YList<Edge>();
           merged = MergeGraphs(candidateGraphs, markedNodes, changedEdges, obsoleteNodes);
@@ -2232,7 +2232,7 @@ namespace zaldaNia.Layout.Multipage
 
       // construct mapping of connectors
       Myk<object, Node> connectors = new Myk<object, Node>();
-      Node[] nodes = result.HXLR();
+      Node[] nodes = result.Collect_All_Nodes();
       YList<object> originalIds = new YList<object>();
       Myk<object, YList<Node>> representatives = new Myk<object, YList<Node>>();
       Myk<object, Node> nodesById = new Myk<object, Node>();
@@ -2296,7 +2296,7 @@ namespace zaldaNia.Layout.Multipage
           {
             if (other != kept)
             {
-              foreach (Edge inEdge in other.InEdges.Ymm())
+              foreach (Edge inEdge in other.InEdges.ToYList())
               {
                 // Edges between a duplicate and the kept node are not redirected, since that would
                 // make self-loops; they go with the removed node.
@@ -2310,7 +2310,7 @@ namespace zaldaNia.Layout.Multipage
                 }
               }
 
-              foreach (Edge outEdge in other.OutEdges.Ymm())
+              foreach (Edge outEdge in other.OutEdges.ToYList())
               {
                 if (outEdge.Target != kept)
                 {
@@ -2383,7 +2383,7 @@ namespace zaldaNia.Layout.Multipage
       Myk<object, Node> containers = new Myk<object, Node>();
       HashSet<object> clusters = new HashSet<object>();
       graphClusters[graph] = clusters;
-      YList<Node> pending = graph.Nodes.Ymm();
+      YList<Node> pending = graph.Nodes.ToYList();
       while (pending.Count != 0)
       {
         Node node = pending.Pop();
@@ -2945,7 +2945,7 @@ namespace zaldaNia.Layout.Multipage
           }
         }
 
-        Node[] nodes = graph.HXLR();
+        Node[] nodes = graph.Collect_All_Nodes();
         edgeWeights = VAY.TAP<Edge, int>();
         // With strict separation, pairs of incompatible clusters get no edge and are never merged.
         for (int i = 0; i < nodes.Length - 1; i++)
@@ -3095,7 +3095,7 @@ namespace zaldaNia.Layout.Multipage
 
       private YList<Edge> GetSortedEdges(Node node)
       {
-        YList<Edge> edges = node.Edges.Ymm();
+        YList<Edge> edges = node.Edges.ToYList();
         edges.Sort(CompareCosts);
         return edges;
       }
@@ -3118,7 +3118,7 @@ namespace zaldaNia.Layout.Multipage
         object cluster = nodeClusters[merged];
         foreach (Node node in candidate.GetNodes())
         {
-          foreach (Edge edge in node.Edges.Ymm())
+          foreach (Edge edge in node.Edges.ToYList())
           {
             // contract edge now - try to find the opposite node
             Node opposite = edge.Opposite(node);

@@ -163,7 +163,7 @@ namespace zaldaNia.Layout.Organic
           clusterNodes[i] = graph.CreateNode();
           clusterNodeMarks[clusterNodes[i]] = true;
           // Cluster groups start at 1×1 and are marked as groups in scope.
-          clusterNodes[i].Layout.yX1m(1, 1);
+          clusterNodes[i].Layout.SetSize(1, 1);
           isGroup[clusterNodes[i]] = true;
           scope.fgPC(clusterNodes[i], true, true);
         }
@@ -285,7 +285,7 @@ namespace zaldaNia.Layout.Organic
           if (layout.Width == 0 || layout.Height == 0)
           {
             var bounds = calculator.CalculateBounds(graph, groupNode, children);
-            layout.yX1m(bounds.Width, bounds.Height);
+            layout.SetSize(bounds.Width, bounds.Height);
           }
           return new RectD(layout.X, layout.Y, layout.Width, layout.Height);
         }
@@ -407,8 +407,8 @@ namespace zaldaNia.Layout.Organic
             {
               PointD center = node.Layout.Center;
               SizeD size = originalSizes[node].Value;
-              node.Layout.yX1m(size.Width, size.Height);
-              node.Layout.VX1L(center.X, center.Y);
+              node.Layout.SetSize(size.Width, size.Height);
+              node.Layout.SetCenter(center.X, center.Y);
             }
           }
           graph.DisposeDataMap(originalSizes);
@@ -501,7 +501,7 @@ namespace zaldaNia.Layout.Organic
       LayoutStages.Get<GroupHidingStage>().Enabled = false;
       LayoutStages.Get<SelfLoopRouter>().RoutingStyle = SelfLoopRoutingStyle.Rounded;
       LayoutStages.Append(new W3.zgxH(this));
-      defaultComponentLayout = LayoutStages.VwA<ComponentLayout>();
+      defaultComponentLayout = LayoutStages.Get<ComponentLayout>();
     }
         
     internal bool Fgex()
@@ -669,7 +669,7 @@ namespace zaldaNia.Layout.Organic
     internal OrientationStage kgei
     {
       get {
-        return LayoutStages.VwA<OrientationStage>();
+        return LayoutStages.Get<OrientationStage>();
       }
     }
     
@@ -677,7 +677,7 @@ namespace zaldaNia.Layout.Organic
     public ComponentLayout ComponentLayout
     {
       get {
-        return LayoutStages.VwA<ComponentLayout>();
+        return LayoutStages.Get<ComponentLayout>();
       }
     }
     
@@ -685,7 +685,7 @@ namespace zaldaNia.Layout.Organic
     public GenericLabeling GenericLabeling
     {
       get {
-        return LayoutStages.VwA<GenericLabeling>();
+        return LayoutStages.Get<GenericLabeling>();
       }
     }
     
@@ -693,7 +693,7 @@ namespace zaldaNia.Layout.Organic
     public SelfLoopRouter SelfLoopRouter
     {
       get {
-        return LayoutStages.VwA<SelfLoopRouter>();
+        return LayoutStages.Get<SelfLoopRouter>();
       }
     }
     
@@ -701,7 +701,7 @@ namespace zaldaNia.Layout.Organic
     public ParallelEdgeRouter ParallelEdgeRouter
     {
       get {
-        return LayoutStages.VwA<ParallelEdgeRouter>();
+        return LayoutStages.Get<ParallelEdgeRouter>();
       }
     }
     
@@ -889,7 +889,7 @@ namespace zaldaNia.Layout.Organic
         {
           anchor = node;
           anchorCenter = node.Layout.Center;
-          if (!graph.fXL3(node))
+          if (!graph.IsGroupNode(node))
           {
             break;
           }
@@ -1031,11 +1031,11 @@ namespace zaldaNia.Layout.Organic
       {
         return;
       }
-      foreach (LayoutGrid.Column column in grid.a7zh())
+      foreach (LayoutGrid.Column column in grid.GetColumns())
       {
         column.Position += dx;
       }
-      foreach (LayoutGrid.Row row in grid.x7zk())
+      foreach (LayoutGrid.Row row in grid.GetRows())
       {
         row.Position += dy;
       }
@@ -1124,8 +1124,8 @@ namespace zaldaNia.Layout.Organic
       double halfWidth = Math.Ceiling(RoundToThousandths(Math.Max(centerX - x, x + bounds.Width - centerX)));
       double halfHeight = Math.Ceiling(RoundToThousandths(Math.Max(centerY - y, y + bounds.Height - centerY)));
       double height = 2 * halfHeight;
-      node.Layout.yX1m(2 * halfWidth, height);
-      node.Layout.VX1L(center.X, center.Y);
+      node.Layout.SetSize(2 * halfWidth, height);
+      node.Layout.SetCenter(center.X, center.Y);
     }
     
     private static double RoundToThousandths(double value)
@@ -1146,8 +1146,8 @@ namespace zaldaNia.Layout.Organic
           {
             PointD center = node.Layout.Center;
             SizeD? size = originalNodeSizes[node];
-            node.Layout.yX1m(size.Value.Width, size.Value.Height);
-            node.Layout.VX1L(center.X, center.Y);
+            node.Layout.SetSize(size.Value.Width, size.Value.Height);
+            node.Layout.SetCenter(center.X, center.Y);
           }
         }
         graph.DisposeDataMap(originalNodeSizes);
@@ -1872,11 +1872,11 @@ namespace zaldaNia.Layout.Organic
                 SizeD? minimumSize = (minimumSizes == null) ? (SizeD?) null : minimumSizes[node];
                 if (!minimumSize.HasValue || minimumSize.Value == SizeD.Empty)
                 {
-                  node.Layout.yX1m(1, 1);
+                  node.Layout.SetSize(1, 1);
                 }
                 else
                 {
-                  node.Layout.yX1m(minimumSize.Value.Width, minimumSize.Value.Height);
+                  node.Layout.SetSize(minimumSize.Value.Width, minimumSize.Value.Height);
                 }
               }
             }
@@ -2048,7 +2048,7 @@ namespace zaldaNia.Layout.Organic
       IMapper<Node, bool> overlapping = graph.Context.GetItemData(OverlappingNodesDataKey);
       if (overlapping == null)
       {
-        return graph.Nodes.Ymm();
+        return graph.Nodes.ToYList();
       }
       YList<Node> result = new YList<Node>();
       foreach (Node node in graph.Nodes)

@@ -10,7 +10,7 @@ namespace zaldaNia.Layout.Organic
 
   public partial class SegmentIntersectionVisitor
   {
-    public partial class SegmentIntersectionVisitorInterface
+    internal partial class SegmentIntersectionVisitorInterface
     {
     }
   }

@@ -275,15 +275,15 @@ namespace zaldaNia.Layout.Orthogonal
             });
             LayoutStages.zwm();
 
-            GenericLabeling labeling = LayoutStages.VwA<GenericLabeling>();
+            GenericLabeling labeling = LayoutStages.Get<GenericLabeling>();
             labeling.Enabled = true;
             labeling.FillEmptyScope = false;
 
-            LayoutStages.VwA<ParallelEdgeRouter>().Enabled = false;
+            LayoutStages.Get<ParallelEdgeRouter>().Enabled = false;
 
-            LayoutStages.VwA<SelfLoopRouter>().Enabled = false;
+            LayoutStages.Get<SelfLoopRouter>().Enabled = false;
 
-            GroupHidingStage groupHiding = LayoutStages.VwA<GroupHidingStage>();
+            GroupHidingStage groupHiding = LayoutStages.Get<GroupHidingStage>();
             groupHiding.Enabled = false;
             groupHiding.HidingEmptyGroupNodes = false;
             groupHiding.ResetEdgePaths = true;
@@ -306,20 +306,20 @@ namespace zaldaNia.Layout.Orthogonal
         [NotNull]
         internal OrientationStage e2Y0
         {
-            get { return LayoutStages.VwA<OrientationStage>(); }
+            get { return LayoutStages.Get<OrientationStage>(); }
             set { LayoutStages.VwY<OrientationStage>(value); }
         }
 
         [NotNull]
         public ComponentLayout ComponentLayout
         {
-            get { return LayoutStages.VwA<ComponentLayout>(); }
+            get { return LayoutStages.Get<ComponentLayout>(); }
             internal set { LayoutStages.VwY<ComponentLayout>(value); }
         }
 
         private IQZ GetLabelingStage()
         {
-            return LayoutStages.VwA<IQZ>();
+            return LayoutStages.Get<IQZ>();
         }
 
         /// <summary>

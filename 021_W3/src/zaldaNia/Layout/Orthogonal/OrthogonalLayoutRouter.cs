@@ -77,7 +77,7 @@ namespace zaldaNia.Layout.Orthogonal
 			IMapper<Node, PointD> positions;
 
 			//restore all simply reduced edges
-			foreach(Edge reducedEdge in layoutGraph.GetEdgeArray()) 
+			foreach(Edge reducedEdge in layoutGraph.Collect_All_Edges()) 
 			{
 				// Chains stay reduced; every other edge has its junctions expanded before the
 				// router path is built.

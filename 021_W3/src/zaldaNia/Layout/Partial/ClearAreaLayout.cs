@@ -462,7 +462,7 @@ namespace zaldaNia.Layout.Partial
     {
       get
       {
-        return LayoutStages.VwA<GenericLabeling>();
+        return LayoutStages.Get<GenericLabeling>();
       }
     }
 
@@ -589,7 +589,7 @@ namespace zaldaNia.Layout.Partial
         //group node and need to fix the group node padding 
         //such that the reinserted expanded node looks like before
         ISet<Edge> movedEdges = new HashSet<Edge>();
-        foreach (Edge edge in LinkedItemEnumerableExtensions.Ymm(expandedNodeGroup.Edges)) {
+        foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList(expandedNodeGroup.Edges)) {
           // Each edge that was moved onto the temporary group still carries its original endpoint
           // in this mapper, so it can be reattached to the node it came from. Edges added to the
           // group after the mapping was built would miss this lookup.
@@ -776,8 +776,8 @@ namespace zaldaNia.Layout.Partial
           // the expanded node. Resizing it to the original bounds makes the layout start from the
           // pre-expansion size.
           Node parent = layoutGraph.GetParent(expandedNode);
-          parent.Layout.yX1m(w, h);
-          parent.Layout.VX1L(x_center, y_center);
+          parent.Layout.SetSize(w, h);
+          parent.Layout.SetCenter(x_center, y_center);
         }
 
         return CollectAreaElements(layoutGraph, nodeIsAreaMapper, layoutAlgorithm);
@@ -1030,7 +1030,7 @@ namespace zaldaNia.Layout.Partial
       IMapper<Node, TemporaryGroupDescriptor> m = VAY.MAe<TemporaryGroupDescriptor>();
       TemporaryGroupDescriptor value = new TemporaryGroupDescriptor(null, null);
       m[expandedNode] = value;
-      if (layoutGraph.fXL3(expandedNode))
+      if (layoutGraph.IsGroupNode(expandedNode))
       {
         foreach (Node item in LayoutGraphGrouping.CreateReadOnlyView(layoutGraph).GetDescendants(expandedNode))
         {

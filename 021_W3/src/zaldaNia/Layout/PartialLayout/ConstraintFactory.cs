@@ -24,7 +24,7 @@ namespace zaldaNia.Layout.Partial
     public ConstraintFactory()
     {
       // Constraints are kept in the order they were added and are replayed in that order.
-      constraintInitializers = new ItemList<ConstraintInitializer>();
+      constraintInitializers = new W3.FastArrayList<ConstraintInitializer>();
     }
 
     /// <summary>
@@ -51,7 +51,7 @@ namespace zaldaNia.Layout.Partial
     private static readonly ValueDataKey<OrientationStage> OrientationKey =  OrientationStage.CoreLayoutOrientationKey;
 
     private Graph.LayoutGraph layoutGraph;
-    private readonly ItemList<ConstraintInitializer> constraintInitializers;
+    private readonly W3.FastArrayList<ConstraintInitializer> constraintInitializers;
     private LayoutOrientation layoutOrientation;
     /// <summary>
     /// The orientation stage instance of the context.

@@ -355,7 +355,7 @@ namespace zaldaNia.Layout.Radial
 		/// If there is no such stage, a new one will be added to the layout stage stack.
 		/// </remarks>
 		[zaldaNia.Annotations.NotNull]
-		public zaldaNia.Layout.Router.ParallelEdgeRouter ParallelEdgeRouter => LayoutStages.VwA<zaldaNia.Layout.Router.ParallelEdgeRouter>();
+		public zaldaNia.Layout.Router.ParallelEdgeRouter ParallelEdgeRouter => LayoutStages.Get<zaldaNia.Layout.Router.ParallelEdgeRouter>();
 		
 		/// <summary>
 		/// Gets the <see cref="T:zaldaNia.Layout.Router.SelfLoopRouter">SelfLoopRouter</see> instance contained in this algorithm's <see cref="T:zaldaNia.Layout.LayoutStageStack">LayoutStageStack</see>.
@@ -364,7 +364,7 @@ namespace zaldaNia.Layout.Radial
 		/// If there is no such stage, a new one will be added to the layout stage stack.
 		/// </remarks>
 		[zaldaNia.Annotations.NotNull]
-		public zaldaNia.Layout.Router.SelfLoopRouter SelfLoopRouter => LayoutStages.VwA<zaldaNia.Layout.Router.SelfLoopRouter>();
+		public zaldaNia.Layout.Router.SelfLoopRouter SelfLoopRouter => LayoutStages.Get<zaldaNia.Layout.Router.SelfLoopRouter>();
 		
 		/// <summary>
 		/// Gets the <see cref="T:zaldaNia.Layout.ComponentLayout">ComponentLayout</see> instance contained in this algorithm's stage stack.
@@ -373,7 +373,7 @@ namespace zaldaNia.Layout.Radial
 		/// If there is no such stage, a new one will be added to the layout stage stack.
 		/// </remarks>
 		[zaldaNia.Annotations.NotNull]
-		public ComponentLayout ComponentLayout => LayoutStages.VwA<ComponentLayout>();
+		public ComponentLayout ComponentLayout => LayoutStages.Get<ComponentLayout>();
 		
 		/// <summary>
 		/// Gets the <see cref="T:zaldaNia.Layout.Tree.TreeReductionStage">TreeReductionStage</see> instance contained in this algorithm's stage stack.
@@ -382,7 +382,7 @@ namespace zaldaNia.Layout.Radial
 		/// If there is no such stage, a new one will be added to the layout stage stack.
 		/// </remarks>
 		[zaldaNia.Annotations.NotNull]
-		public zaldaNia.Layout.Tree.TreeReductionStage TreeReductionStage => LayoutStages.VwA<zaldaNia.Layout.Tree.TreeReductionStage>();
+		public zaldaNia.Layout.Tree.TreeReductionStage TreeReductionStage => LayoutStages.Get<zaldaNia.Layout.Tree.TreeReductionStage>();
 		
 		/// <summary>
 		/// Gets the list of wrapper and core algorithms.
@@ -661,7 +661,7 @@ namespace zaldaNia.Layout.Radial
 		private void AddControlPoints(zaldaNia.Layout.Graph.LayoutGraph graph)
 		{
 			if (EdgeRoutingStyle==RoutingStyle.Polyline) {
-				foreach(zaldaNia.Layout.Graph.Edge edge in zaldaNia.Utils.LinkedItemEnumerableExtensions.Ymm<zaldaNia.Layout.Graph.Edge>(graph.Edges)) {
+				foreach(zaldaNia.Layout.Graph.Edge edge in zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Edge>(graph.Edges)) {
 					zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path=W3.rXAg.rXA5(edge);
 					
 					if (path.Count > 2) {
@@ -961,8 +961,8 @@ namespace zaldaNia.Layout.Radial
 			double halfWidth=System.Math.Ceiling(RadialLayout.RoundToThousandths(System.Math.Max(centerX - left,left + bounds.Width - centerX)));
 			
 			double halfHeight=System.Math.Ceiling(RadialLayout.RoundToThousandths(System.Math.Max(centerY - top,top + bounds.Height - centerY)));
-			node.Layout.yX1m(2d * halfWidth,2d * halfHeight);
-			node.Layout.VX1L(center.X, center.Y);
+			node.Layout.SetSize(2d * halfWidth,2d * halfHeight);
+			node.Layout.SetCenter(center.X, center.Y);
 		}
 
 		private static double RoundToThousandths(double value)
@@ -1062,8 +1062,8 @@ namespace zaldaNia.Layout.Radial
 					zaldaNia.Geometry.PointD center=node.Layout.Center;
 					
 					zaldaNia.Geometry.SizeD size=originalSizes[node];
-					node.Layout.yX1m(size.Width, size.Height);
-					node.Layout.VX1L(center.X, center.Y);
+					node.Layout.SetSize(size.Width, size.Height);
+					node.Layout.SetCenter(center.X, center.Y);
 				}
 			}
 		}
@@ -1162,7 +1162,7 @@ namespace zaldaNia.Layout.Radial
 		{
 			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> keptEdges=W3.SpanningTrees.SpanningTree(graph);
 			
-			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> removedEdges=zaldaNia.Utils.LinkedItemEnumerableExtensions.Ymm<zaldaNia.Layout.Graph.Edge>(graph.Edges);
+			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> removedEdges=zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Edge>(graph.Edges);
 			
 			removedEdges.RemoveAll(keptEdges);
 			foreach(zaldaNia.Layout.Graph.Edge edge in removedEdges) {
@@ -2070,7 +2070,7 @@ namespace zaldaNia.Layout.Radial
 			double angle=nodeItem.GWsn();
 
 			zaldaNia.Geometry.PointD center=RadialLayout.X5c3.J5cx(radius, angle);
-			node.Layout.VX1L(center.X, center.Y);
+			node.Layout.SetCenter(center.X, center.Y);
 			nodeItem.FWsI=angle;
 			if (placementResults!=null) {
 				NodePlacementResult result=new NodePlacementResult(){CircleIndex=nodeItem.iWsF, Radius=radius, CenterOffset=center, SectorStart=ToSectorStartDegrees(nodeItem.uWst + nodeItem.MWsq),SectorSize=zaldaNia.Geometry.GeometryUtilities.YXDI(nodeItem.MWsq)};
@@ -2287,7 +2287,7 @@ namespace zaldaNia.Layout.Radial
 				edge.ResetPath(true);
 				// Polls for abort every 51 edges rather than on every edge.
 				if (checkCountdown--==0) {
-					abortController.bXNF();
+					abortController.Check();
 					checkCountdown=50;
 				}
 				zaldaNia.Utils.YList<W3.iWsU> path=new zaldaNia.Utils.YList<W3.iWsU>();

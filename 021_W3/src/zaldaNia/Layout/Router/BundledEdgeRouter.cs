@@ -113,7 +113,7 @@ namespace zaldaNia.Layout.Router {
             var c = EdgeBundling.BundlingQuality * 0.1;
             var numberOfSubdivisionPoints = 1;
 
-            var edges = graph.cXLe();
+            var edges = graph.Collect_All_Edges();
 
             var edgeLengths = new double[edges.Length];
             var sourcePositions = new PointD[edges.Length];

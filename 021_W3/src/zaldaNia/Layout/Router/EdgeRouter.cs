@@ -1434,7 +1434,7 @@ namespace zaldaNia.Layout.Router
         /// <param name="edge2Costs">a mapper that receives the cost of each routed edge. May be <c>null</c>.</param>
         private void RouteEdges(LayoutGraph graph, DateTime start, IMapper<Edge, double> edge2Costs = null)
         {
-            abortController.bXNF();
+            abortController.Check();
             //test if search is required or if we have a straight line solution
             List<Edge> simpleEdges;
             bool allSimple;
@@ -1567,7 +1567,7 @@ namespace zaldaNia.Layout.Router
                 var routingSucceeded = W3.VAY.TAP<Edge, bool>();
                 var successfullyCalculatedEdges = new YList<Edge>();
                 foreach (var edgeGroup in GroupEdges(graph.Edges, routingData, false)) {
-                    abortController.bXNF();
+                    abortController.Check();
 
                     searchContext.hW9n(edgeGroup);
                     if (unlimited) {
@@ -1601,7 +1601,7 @@ namespace zaldaNia.Layout.Router
                     }
                 }
 
-                abortController.bXNF();
+                abortController.Check();
 
                 var model = GetCostModel();
                 model.IW16(configuration);

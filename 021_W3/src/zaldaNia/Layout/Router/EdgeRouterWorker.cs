@@ -22,16 +22,16 @@ namespace zaldaNia.Layout.Router
     private readonly GraphPartition partition;
     // data caching
     private LineGraph lineGraph;
-    private SimpleList<PartitionCell> cells;
-    private IMapper<Node, SimpleList<object>> nodeToGroupInfoMapMapper;
+    private W3.FastArrayList<PartitionCell> cells;
+    private IMapper<Node, W3.FastArrayList<object>> nodeToGroupInfoMapMapper;
     private HashSet<Node> modifiedObstacles;
-    private HashMap<NodeLabel, SimpleList<LineCellWrapper>> nodeLabelToLineCellMap;
+    private HashMap<NodeLabel, W3.FastArrayList<LineCellWrapper>> nodeLabelToLineCellMap;
     private HashSet<NodeLabel> finalPathNodeLabels;
     private HashSet<LineCellWrapper> modifiedLineCellWrappers;
-    private IMapper<Node, SimpleList<object>> nodeToNearbyWrappersMapper;
-    private SimpleList<PathSearchEntry> nodeDistanceResetEntries;
-    private SimpleList<PathSearchEntry> crossingResetEntries;
-    private SimpleList<PathSearchEntry> portViolationEntries;
+    private IMapper<Node, W3.FastArrayList<object>> nodeToNearbyWrappersMapper;
+    private W3.FastArrayList<PathSearchEntry> nodeDistanceResetEntries;
+    private W3.FastArrayList<PathSearchEntry> crossingResetEntries;
+    private W3.FastArrayList<PathSearchEntry> portViolationEntries;
 
     private readonly YList<PathSearchResult> pathSearchResults;
 
@@ -63,11 +63,11 @@ namespace zaldaNia.Layout.Router
     {
       // Initial capacity only: about 30% of all partition cells are expected to receive a wrapper.
       int mapSize = (int) (partition.Cells.Size() * 0.3);
-      cells = new SimpleList<PartitionCell>(mapSize);
+      cells = new W3.FastArrayList<PartitionCell>(mapSize);
       lineGraph = new LineGraph();
-      nodeToGroupInfoMapMapper = myGreedySearchConfiguration.Graph.CreateNodeDataMap<SimpleList<object>>();
-      nodeToNearbyWrappersMapper = myGreedySearchConfiguration.Graph.CreateNodeDataMap<SimpleList<object>>();
-      nodeLabelToLineCellMap = new HashMap<NodeLabel, SimpleList<LineCellWrapper>>();
+      nodeToGroupInfoMapMapper = myGreedySearchConfiguration.Graph.CreateNodeDataMap<W3.FastArrayList<object>>();
+      nodeToNearbyWrappersMapper = myGreedySearchConfiguration.Graph.CreateNodeDataMap<W3.FastArrayList<object>>();
+      nodeLabelToLineCellMap = new HashMap<NodeLabel, W3.FastArrayList<LineCellWrapper>>();
     }
 
     /// <summary>
@@ -301,9 +301,9 @@ namespace zaldaNia.Layout.Router
 
       // These lists record every temporary change made for this path. The cleanup below reverts
       // each one after the search.
-      nodeDistanceResetEntries = new SimpleList<PathSearchEntry>();
-      crossingResetEntries = new SimpleList<PathSearchEntry>();
-      portViolationEntries = new SimpleList<PathSearchEntry>();
+      nodeDistanceResetEntries = new W3.FastArrayList<PathSearchEntry>();
+      crossingResetEntries = new W3.FastArrayList<PathSearchEntry>();
+      portViolationEntries = new W3.FastArrayList<PathSearchEntry>();
       double maxViol = currentCosts.PortViolationCost;
       modifiedLineCellWrappers = new HashSet<LineCellWrapper>();
       modifiedObstacles = new HashSet<Node>();
@@ -321,7 +321,7 @@ namespace zaldaNia.Layout.Router
       BufferGroupNodeNodes(context.CurrentRequest.Target.Bounds);
       BufferObstacleNodes(context.CurrentEdge.Source);
       BufferObstacleNodes(context.CurrentEdge.Target);
-      SimpleList<PathSearchEntry> startEntries = new SimpleList<PathSearchEntry>();
+      W3.FastArrayList<PathSearchEntry> startEntries = new W3.FastArrayList<PathSearchEntry>();
       bool[] sides = GetSourceSides(context);
       for (int i = 0; i < context.TargetCellCount(); ++i)
       {
@@ -396,9 +396,9 @@ namespace zaldaNia.Layout.Router
           // dispose the old mapper first to save memory
           myGreedySearchConfiguration.Graph.DisposeDataMap(nodeToGroupInfoMapMapper);
         }
-        nodeToGroupInfoMapMapper = myGreedySearchConfiguration.Graph.CreateNodeDataMap<SimpleList<object>>();
+        nodeToGroupInfoMapMapper = myGreedySearchConfiguration.Graph.CreateNodeDataMap<W3.FastArrayList<object>>();
 
-        nodeLabelToLineCellMap = new HashMap<NodeLabel, SimpleList<LineCellWrapper>>();
+        nodeLabelToLineCellMap = new HashMap<NodeLabel, W3.FastArrayList<LineCellWrapper>>();
 
         for (int i = 0; i < cells.Size(); i++)
         {
@@ -826,10 +826,10 @@ namespace zaldaNia.Layout.Router
         for (int i = 0; i < nodesInDistance.Count; i++)
         {
           Node node = nodesInDistance[i];
-          SimpleList<object> wrappers = nodeToNearbyWrappersMapper[node];
+          W3.FastArrayList<object> wrappers = nodeToNearbyWrappersMapper[node];
           if (wrappers == null)
           {
-            wrappers = new SimpleList<object>();
+            wrappers = new W3.FastArrayList<object>();
             nodeToNearbyWrappersMapper[node] = wrappers;
           }
           wrappers.Add(wrapper);
@@ -909,10 +909,10 @@ namespace zaldaNia.Layout.Router
         ResetNodeLabelViolations(lineCellWapper);
       }
       // add this wrapper to the list of wrappers for this nodeLabel
-      SimpleList<LineCellWrapper> containingWrappers = nodeLabelToLineCellMap[nodeLabel];
+      W3.FastArrayList<LineCellWrapper> containingWrappers = nodeLabelToLineCellMap[nodeLabel];
       if (containingWrappers == null)
       {
-        containingWrappers = new SimpleList<LineCellWrapper>();
+        containingWrappers = new W3.FastArrayList<LineCellWrapper>();
         nodeLabelToLineCellMap[nodeLabel] = containingWrappers;
       }
       containingWrappers.Add(lineCellWapper);
@@ -939,7 +939,7 @@ namespace zaldaNia.Layout.Router
           var infoset = nodeToGroupInfoMapMapper[node];
           if (infoset == null)
           {
-            infoset = new SimpleList<object>();
+            infoset = new W3.FastArrayList<object>();
             nodeToGroupInfoMapMapper[node] = infoset;
           }
           infoset.Add(lineCellWrapper);
@@ -999,7 +999,7 @@ namespace zaldaNia.Layout.Router
     /// <param name="wrapper">the wrapper</param>
     /// <param name="sides">the allowed sides</param>
     /// <param name="maxViolation">the violation</param>
-    private static void AddPortViolationEdges(SimpleList<PathSearchEntry> portViolatedPathSearchEntries,
+    private static void AddPortViolationEdges(W3.FastArrayList<PathSearchEntry> portViolatedPathSearchEntries,
       LineCellWrapper wrapper, bool[] sides, double maxViolation)
     {
       // Null means no side restriction, so no violation is added.
@@ -1029,7 +1029,7 @@ namespace zaldaNia.Layout.Router
       }
     }
 
-    private static void AddPortViolationForNode(SimpleList<PathSearchEntry> portViolatedPathSearchEntries, Node node,
+    private static void AddPortViolationForNode(W3.FastArrayList<PathSearchEntry> portViolatedPathSearchEntries, Node node,
       double maxViolation)
     {
       foreach (Edge edge2 in node.OutEdges)
@@ -1073,7 +1073,7 @@ namespace zaldaNia.Layout.Router
       {
         return;
       }
-      SimpleList<CellEntrance> entrances = pathSearchResult.GetCellEntrances();
+      W3.FastArrayList<CellEntrance> entrances = pathSearchResult.GetCellEntrances();
       for (int i = 0; i < entrances.Size(); ++i)
       {
         CellEntrance entrance = entrances.Get(i);

@@ -22,8 +22,8 @@ namespace zaldaNia.Layout.Router
 			}
 			// Sorting by position makes the indices follow geometric order, so index comparisons
 			// in the router match above, below, left and right.
-			YList<LayoutGrid.Column> yList = layoutGrid.a7zh();
-			YList<LayoutGrid.Row> yList2 = layoutGrid.x7zk();
+			YList<LayoutGrid.Column> yList = layoutGrid.GetColumns();
+			YList<LayoutGrid.Row> yList2 = layoutGrid.GetRows();
 			yList.Sort(new Comparison<LayoutGrid.Column>(GridCellPartitioner.CompareColumnsByPosition));
 			yList2.Sort(new Comparison<LayoutGrid.Row>(GridCellPartitioner.CompareRowsByPosition));
 			LayoutGrid.Column column = null;

@@ -194,8 +194,8 @@ namespace zaldaNia.Layout.Router
       {
         // outLoops holds the loops routed here. outEdges holds every other connection, including
         // loops left unrouted, which count toward corner density.
-        IndexedList<Edge> outLoops = new IndexedList<Edge>();
-        IndexedList<Edge> outEdges = new IndexedList<Edge>();
+        W3.FastArrayList<Edge> outLoops = new W3.FastArrayList<Edge>();
+        W3.FastArrayList<Edge> outEdges = new W3.FastArrayList<Edge>();
         foreach (Edge selfLoop in n.OutEdges)
         {
           if (selfLoop.SelfLoop && SelfLoopCrossesLabel(graph, selfLoop))
@@ -512,7 +512,7 @@ namespace zaldaNia.Layout.Router
     }
 
     private static SelfLoopRouter.CornerPosition FreeCorner(Node n, 
-                                                            IndexedList<Edge> outEdges)
+                                                            W3.FastArrayList<Edge> outEdges)
     {
       // With no other connections every corner is free; NE is the default.
       if (outEdges.Size() == 0)

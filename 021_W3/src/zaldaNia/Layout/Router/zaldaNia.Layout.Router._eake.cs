@@ -103,7 +103,7 @@ namespace zaldaNia.Layout.Router {
             router.iNGF.RWSY(configuration);
             SWtm paths = CreatePaths(graph, configuration);
             LayoutAbortController abortController = graph.Context.LayoutAbortController;
-            abortController.bXNF();
+            abortController.Check();
             new HWtG{jWth=OWUm}.aWtS(edgesToRoute, paths, configuration, qWUL);
             router.iNGF.pWSR();
             // Hiding unrouted edges restricts the bend removal below to the edges routed here.

@@ -7,8 +7,11 @@ namespace zaldaNia.Layout.SeriesParallel
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
   using W3;
+  using System;
+  using System.Collections.Generic;
 
-  public partial class ISeriesParallelLayoutPortAssigner
+  public partial interface ISeriesParallelLayoutPortAssigner
   {
+    void AssignPorts(LayoutGraph graph, Node node);
   }
 }

@@ -256,7 +256,7 @@ namespace zaldaNia.Layout.SeriesParallel
 
             LayoutStages.zwm();
             // configure the generic labeling
-            var labeling = LayoutStages.VwA<zaldaNia.Layout.Labeling.GenericLabeling>();
+            var labeling = LayoutStages.Get<zaldaNia.Layout.Labeling.GenericLabeling>();
             labeling.Enabled = true;
             // The generic labeling is enabled but does not fill an empty scope.
             labeling.FillEmptyScope = false;
@@ -306,7 +306,7 @@ namespace zaldaNia.Layout.SeriesParallel
                 {
                     // A node with edges that fails the check at this call makes the whole graph
                     // non-decomposable.
-                    if (graph.fXL3(n) && n.Degree > 0)
+                    if (graph.IsGroupNode(n) && n.Degree > 0)
                     {
                         // the graph contains a bad node
                         return false;
@@ -344,7 +344,7 @@ namespace zaldaNia.Layout.SeriesParallel
             {
                 foreach (Node n in graph.Nodes)
                 {
-                    n.Layout.VX1L(0, 0);
+                    n.Layout.SetCenter(0, 0);
                 }
                 foreach (Edge e in graph.Edges)
                 {
@@ -373,7 +373,7 @@ namespace zaldaNia.Layout.SeriesParallel
                 if (graph.Edges.Count == 0)
                 {
                     // move all nodes
-                    Node[] nodes = graph.HXLR();
+                    Node[] nodes = graph.Collect_All_Nodes();
                     Node entry = graph.CreateNode();
                     // Every temporary node is recorded in tempNodes so the finally block can
                     // remove it again, whether the layout succeeds or throws.
@@ -745,7 +745,7 @@ namespace zaldaNia.Layout.SeriesParallel
         {
             // The abort controller is checked once per decomposition node, so a long layout can be
             // stopped between nodes.
-            abortController.bXNF();
+            abortController.Check();
             W3.oWWk layouter = GetNodeLayouter(node, context.YW7m());
             return layouter.HNG5(node, context);
         }
@@ -799,7 +799,7 @@ namespace zaldaNia.Layout.SeriesParallel
             // The array is indexed by node index, so it relies on the indices running from 0 to
             // the node count minus 1.
             var remainingOutDegrees = new int[i];
-            Node[] order = graph.HXLR();
+            Node[] order = graph.Collect_All_Nodes();
             int num;
             for (num = 0; num < order.Length; num++)
             {
@@ -851,26 +851,26 @@ namespace zaldaNia.Layout.SeriesParallel
         #region Layout stages configuring
 
         [NotNull]
-        private OrientationStage OrientationLayoutStage => LayoutStages.VwA<OrientationStage>();
+        private OrientationStage OrientationLayoutStage => LayoutStages.Get<OrientationStage>();
 
         /// <summary>
         /// Gets the instance of <see cref="ComponentLayout"/> used by this layout algorithm.
         /// </summary>
         [NotNull]
-        public ComponentLayout ComponentLayout => LayoutStages.VwA<ComponentLayout>();
+        public ComponentLayout ComponentLayout => LayoutStages.Get<ComponentLayout>();
 
         /// <summary>
         /// Gets the instance of <see cref="SelfLoopRouter"/> used by this layout algorithm.
         /// </summary>
         [NotNull]
-        public zaldaNia.Layout.Router.SelfLoopRouter SelfLoopRouter => LayoutStages.VwA<zaldaNia.Layout.Router.SelfLoopRouter>();
+        public zaldaNia.Layout.Router.SelfLoopRouter SelfLoopRouter => LayoutStages.Get<zaldaNia.Layout.Router.SelfLoopRouter>();
 
         /// <summary>
         /// Gets the instance of <see cref="ParallelEdgeRouter"/> used by this layout algorithm.
         /// </summary>
         [NotNull]
         public zaldaNia.Layout.Router.ParallelEdgeRouter ParallelEdgeRouter =>
-            LayoutStages.VwA<zaldaNia.Layout.Router.ParallelEdgeRouter>();
+            LayoutStages.Get<zaldaNia.Layout.Router.ParallelEdgeRouter>();
 
         /// <summary>
         /// Gets and sets the current graph orientation.
@@ -886,19 +886,19 @@ namespace zaldaNia.Layout.SeriesParallel
         [SpecialName]
         private W3.IQZ GetLabelStage()
         {
-            return LayoutStages.VwA<W3.IQZ>();
+            return LayoutStages.Get<W3.IQZ>();
         }
 
         [SpecialName]
         private W3.WW21 GetNonSeriesParallelRoutingStage()
         {
-            return LayoutStages.VwA<W3.WW21>();
+            return LayoutStages.Get<W3.WW21>();
         }
 
         [SpecialName]
         private W3.zWWV GetNonSeriesParallelLabelingStage()
         {
-            return LayoutStages.VwA<W3.zWWV>();
+            return LayoutStages.Get<W3.zWWV>();
         }
         #endregion
 

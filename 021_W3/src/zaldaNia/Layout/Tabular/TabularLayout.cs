@@ -593,7 +593,7 @@ namespace zaldaNia.Layout.Tabular
             IMapper<Node, int> columnMapper = IMapperTool.Create<Node, int>();
             int rows = 0;
             int columns = 0;
-            Node[] nodes = graph.GetNodeArray();
+            Node[] nodes = graph.Collect_All_Nodes();
             HashMap<int, Node> indexMap = new HashMap<int, Node>();
             // sort nodes by y coordinate
             ArraySorter.Sort(nodes, new Comparison<Node>(new YCoordinateComparer().Compare));

@@ -7,8 +7,10 @@ namespace zaldaNia.Layout.Tree
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
   using W3;
+  using System;
 
   public partial interface IFromSketchSubtreePlacer
   {
+    Comparison<Graph.Edge> CreateFromSketchComparison();
   }
 }

@@ -10,7 +10,7 @@ namespace zaldaNia.Layout.Tree
 
   public partial class LayerPaddingData
   {
-    public partial class Context
+    internal partial class Context
     {
     }
   }

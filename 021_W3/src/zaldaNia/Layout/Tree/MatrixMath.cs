@@ -10,7 +10,7 @@ namespace zaldaNia.Layout.Tree
 
   public partial class MatrixMath
   {
-    public partial class Matrix
+    internal partial class Matrix
     {
     }
   }

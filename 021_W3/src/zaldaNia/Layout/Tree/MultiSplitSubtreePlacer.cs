@@ -87,7 +87,7 @@ namespace zaldaNia.Layout.Tree
                             lastGroupId = groupId;
                             // The group node is small and the child placer positions it, so it
                             // acts only as the shared branch point of its group.
-                            groupNode = graph.XXLA(1.0, 1.0);
+                            groupNode = graph.CreateNode(1.0, 1.0);
                             zaldaNia.Layout.Graph.Edge groupEdge = graph.CreateEdge(root, groupNode, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
                             // The group edge takes the port offset and port candidate of the
                             // group's first edge, so the whole group leaves the root where that
@@ -116,7 +116,7 @@ namespace zaldaNia.Layout.Tree
             {
                 // Every child of the root is a group node at this point, since PreProcess moved
                 // all original edges below them.
-                foreach (zaldaNia.Layout.Graph.Node groupNode in zaldaNia.Utils.LinkedItemEnumerableExtensions.Ymm<zaldaNia.Layout.Graph.Node>(root.nX3k)) {
+                foreach (zaldaNia.Layout.Graph.Node groupNode in zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Node>(root.nX3k)) {
                     zaldaNia.Layout.Graph.Edge groupEdge = groupNode.YX3r;
                     zaldaNia.Geometry.PointD sourceOffset = groupEdge.SourcePortOffset;
                     zaldaNia.Geometry.PointD center = groupNode.Layout.Center;

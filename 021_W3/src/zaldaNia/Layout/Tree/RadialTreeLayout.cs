@@ -30,7 +30,7 @@ namespace zaldaNia.Layout.Tree
 		private double nodeLabelSpacing;
 		private readonly zaldaNia.Layout.LayoutStageStack layoutStages;
 		private zaldaNia.Layout.Tree.ChildAlignmentPolicy childAlignmentPolicy;
-		private zaldaNia.Layout.Tree.RadialNodeLabelPlacement nodeLabelPlacement;
+		private zaldaNia.Layout.RadialNodeLabelPlacement nodeLabelPlacement;
 		private zaldaNia.Layout.EdgeLabelPlacement edgeLabelPlacement;
 		public RadialTreeLayout()
 		{
@@ -43,7 +43,7 @@ namespace zaldaNia.Layout.Tree
 			nodeLabelSpacing = 4d;
 			layoutStages = new zaldaNia.Layout.LayoutStageStack();
 			childAlignmentPolicy = zaldaNia.Layout.Tree.ChildAlignmentPolicy.Compact;
-			nodeLabelPlacement = zaldaNia.Layout.Tree.RadialNodeLabelPlacement.Consider;
+			nodeLabelPlacement = zaldaNia.Layout.RadialNodeLabelPlacement.Consider;
 			edgeLabelPlacement = zaldaNia.Layout.EdgeLabelPlacement.Integrated;
 			ConfigureLayoutStages();
 		}
@@ -53,8 +53,8 @@ namespace zaldaNia.Layout.Tree
 			this.LayoutStages.Append(new PortPlacementStage(null));
 			this.LayoutStages.zwm();
 			// Disconnected trees are arranged as packed circles by the component stage.
-			this.LayoutStages.VwA<zaldaNia.Layout.ComponentLayout>().Style = zaldaNia.Layout.ComponentArrangementStyle.PackedCircle;
-			zaldaNia.Layout.Labeling.GenericLabeling labeling = this.LayoutStages.VwA<zaldaNia.Layout.Labeling.GenericLabeling>();
+			this.LayoutStages.Get<zaldaNia.Layout.ComponentLayout>().Style = zaldaNia.Layout.ComponentArrangementStyle.PackedCircle;
+			zaldaNia.Layout.Labeling.GenericLabeling labeling = this.LayoutStages.Get<zaldaNia.Layout.Labeling.GenericLabeling>();
 			labeling.Enabled = true;
 			labeling.FillEmptyScope = false;
 			// Empty group nodes are kept, and edge paths are reset when groups are hidden.
@@ -81,7 +81,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			get
 			{
-				return LayoutStages.VwA<zaldaNia.Layout.ComponentLayout>();
+				return LayoutStages.Get<zaldaNia.Layout.ComponentLayout>();
 			}
 		}
 
@@ -90,7 +90,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			get
 			{
-				return LayoutStages.VwA<zaldaNia.Layout.Router.SelfLoopRouter>();
+				return LayoutStages.Get<zaldaNia.Layout.Router.SelfLoopRouter>();
 			}
 		}
 
@@ -99,7 +99,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			get
 			{
-				return LayoutStages.VwA<zaldaNia.Layout.Router.ParallelEdgeRouter>();
+				return LayoutStages.Get<zaldaNia.Layout.Router.ParallelEdgeRouter>();
 			}
 		}
 
@@ -108,7 +108,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			get
 			{
-				return LayoutStages.VwA<TreeReductionStage>();
+				return LayoutStages.Get<TreeReductionStage>();
 			}
 		}
 
@@ -313,7 +313,7 @@ namespace zaldaNia.Layout.Tree
 		/// <summary>
 		/// Determines how node labels are to be placed.
 		/// </summary>
-		public zaldaNia.Layout.Tree.RadialNodeLabelPlacement NodeLabelPlacement
+		public zaldaNia.Layout.RadialNodeLabelPlacement NodeLabelPlacement
 		{
 			get
 			{
@@ -520,8 +520,8 @@ namespace zaldaNia.Layout.Tree
 			double halfWidth = System.Math.Ceiling(RadialTreeLayout.RoundToThousandths(System.Math.Max(centerX - x, x + bounds.Width - centerX)));
 			double halfHeight = System.Math.Ceiling(RadialTreeLayout.RoundToThousandths(System.Math.Max(centerY - y, y + bounds.Height - centerY)));
 			double height = 2d * halfHeight;
-			node.Layout.yX1m(2d * halfWidth, height);
-			node.Layout.VX1L(center.X, center.Y);
+			node.Layout.SetSize(2d * halfWidth, height);
+			node.Layout.SetCenter(center.X, center.Y);
 		}
 		private static double RoundToThousandths(double value)
 		{
@@ -598,8 +598,8 @@ namespace zaldaNia.Layout.Tree
 				zaldaNia.Geometry.SizeD size = originalNodeSizes[node];
 				if (!size.IsEmpty())
 				{
-					node.Layout.yX1m(size.Width, size.Height);
-					node.Layout.VX1L(center.X, center.Y);
+					node.Layout.SetSize(size.Width, size.Height);
+					node.Layout.SetCenter(center.X, center.Y);
 				}
 			}
 			graph.DisposeDataMap<zaldaNia.Geometry.SizeD>(originalNodeSizes);
@@ -1455,11 +1455,11 @@ namespace zaldaNia.Layout.Tree
 		}
 		private bool HasHorizontalLabels([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node node)
 		{
-			if (this.NodeLabelPlacement == zaldaNia.Layout.Tree.RadialNodeLabelPlacement.Horizontal)
+			if (this.NodeLabelPlacement == zaldaNia.Layout.RadialNodeLabelPlacement.Horizontal)
 			{
 				return true;
 			}
-			if (this.NodeLabelPlacement == zaldaNia.Layout.Tree.RadialNodeLabelPlacement.RayLike)
+			if (this.NodeLabelPlacement == zaldaNia.Layout.RadialNodeLabelPlacement.RayLike)
 			{
 				return node.OutDegree > 1;
 			}
@@ -2019,7 +2019,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			// Abort checks are made before hull preparation and again before the bottom-up layout
 			// pass.
-			abortController.bXNF();
+			abortController.Check();
 			foreach (zaldaNia.Layout.Graph.Node node in nodes)
 			{
 				if (IsIntegratedNodeLabelPlacement())
@@ -2031,7 +2031,7 @@ namespace zaldaNia.Layout.Tree
 					AddEdgeLabelHull(node, GetNodeRadius(node), GetNodeInfo(node).Hull);
 				}
 			}
-			abortController.bXNF();
+			abortController.Check();
 			foreach (zaldaNia.Layout.Graph.Node node in nodes)
 			{
 				LayoutSubtree(node);
@@ -2102,7 +2102,7 @@ namespace zaldaNia.Layout.Tree
 			// The root is placed at the origin. The stack then places each child at its parent's
 			// center plus the child's stored offset, which requires the parent to be positioned
 			// before its children.
-			root.Layout.VX1L(0d, 0d);
+			root.Layout.SetCenter(0d, 0d);
 			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> stack = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>(root);
 			while (stack.tRP != 0)
 			{
@@ -2132,7 +2132,7 @@ namespace zaldaNia.Layout.Tree
 						info.CenterX = centerX;
 						info.CenterY = centerY;
 					}
-					child.Layout.VX1L(center.X + info.CenterX, center.Y + info.CenterY);
+					child.Layout.SetCenter(center.X + info.CenterX, center.Y + info.CenterY);
 					if (child.OutDegree > 0)
 					{
 						stack.Push(child);
@@ -2180,14 +2180,14 @@ namespace zaldaNia.Layout.Tree
 		}
 		private bool IsConsiderNodeLabels()
 		{
-			return this.NodeLabelPlacement == zaldaNia.Layout.Tree.RadialNodeLabelPlacement.Consider;
+			return this.NodeLabelPlacement == zaldaNia.Layout.RadialNodeLabelPlacement.Consider;
 		}
 		private bool IsIntegratedNodeLabelPlacement()
 		{
-			zaldaNia.Layout.Tree.RadialNodeLabelPlacement placement = this.NodeLabelPlacement;
-			return placement == zaldaNia.Layout.Tree.RadialNodeLabelPlacement.Horizontal
-				|| placement == zaldaNia.Layout.Tree.RadialNodeLabelPlacement.RayLike
-				|| placement == zaldaNia.Layout.Tree.RadialNodeLabelPlacement.RayLikeLeaves;
+			zaldaNia.Layout.RadialNodeLabelPlacement placement = this.NodeLabelPlacement;
+			return placement == zaldaNia.Layout.RadialNodeLabelPlacement.Horizontal
+				|| placement == zaldaNia.Layout.RadialNodeLabelPlacement.RayLike
+				|| placement == zaldaNia.Layout.RadialNodeLabelPlacement.RayLikeLeaves;
 		}
 		private bool UsesIntegratedEdgeLabels()
 		{

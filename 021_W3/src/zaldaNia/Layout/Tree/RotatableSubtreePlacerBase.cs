@@ -15,7 +15,7 @@ namespace zaldaNia.Layout.Tree
     protected abstract ParentConnectorDirection GetChildConnectorDirection([NotNull] Node child);
     protected abstract RotatedSubtreeShape PlaceChildren([NotNull] Node localRoot, ParentConnectorDirection parentLocation);
     public abstract Comparison<Edge> CreateFromSketchComparison();
-    public abstract partial class RootAligner
+    internal abstract partial class RootAligner
     {
       protected abstract void AlignRoot(RotatedSubtreeShape shape, IList<RotatedSubtreeShape> children, RectD childBounds, double spacing);
     }

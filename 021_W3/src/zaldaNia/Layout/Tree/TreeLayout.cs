@@ -1561,7 +1561,7 @@ namespace zaldaNia.Layout.Tree
 			int[] outDeg = new int[graph.Nodes.Count];
 			// The node array is reused as the output buffer; emitted entries overwrite slots that
 			// were already read in the degree loop.
-			Node[] allNodes = graph.GetNodeArray();
+			Node[] allNodes = graph.Collect_All_Nodes();
 			for (int i = 0; i < allNodes.Length; i++)
 			{
 				int outDegree = allNodes[i].OutDegree;

@@ -10,7 +10,7 @@ namespace zaldaNia.Layout.Router.Octilinear
 
   public partial class PlaneObjectIntersections
   {
-    public partial class IIntersectionHandler
+    internal partial class IIntersectionHandler
     {
     }
   }
