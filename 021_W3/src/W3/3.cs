@@ -93,7 +93,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 // The mapper receives each node's component index, and the returned length is the
                 // component count.
-                int num = W3.bXbk.IXbh(graph, mapper).Length;
+                int num = W3.GraphConnectivity.FindConnectedComponents(graph, mapper).Length;
                 // With a single component, the whole graph is passed straight to the delegate,
                 // with no filtering and no merging.
                 if (num == 1)

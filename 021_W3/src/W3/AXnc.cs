@@ -80,9 +80,9 @@ namespace W3
                 // sort descending according to their degree
                 nodes.Sort(delegate(Node o1, Node o2)
                 {
-                    return -H7n.N79(o1.Degree, o2.Degree);
+                    return -W3.IEnumerableExtensions.Compare(o1.Degree, o2.Degree);
                 });
-                IMapper<Node, bool> visited = VAY.MAe<bool>();
+                IMapper<Node, bool> visited = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
 
                 foreach (Node start in nodes)
                 {

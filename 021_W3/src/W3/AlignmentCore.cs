@@ -84,7 +84,7 @@ namespace W3
 		private void InitSnappingOffsets()
 		{
 			var offsetMapper = this.graph.Context.GetItemData<IPoint>(zaldaNia.Layout.AlignmentStage.SnapOffsetDataKey);
-			this.snappingNodeOffsetMapper = VAY.TAP<zaldaNia.Layout.Graph.Node, zaldaNia.Geometry.PointD>();
+			this.snappingNodeOffsetMapper = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Geometry.PointD>();
 			foreach (Node node in this.graph.Nodes)
 			{
 				// Group nodes and nodes without offset data get (0,0). Any other offset is clamped
@@ -605,9 +605,9 @@ namespace W3
 							return 1;
 						}
 						// Within one cell, groups keep their order by rX4l.
-						return H7n.N79(((GMH.cX4E)line1.Item).rX4l, ((GMH.cX4E)line2.Item).rX4l);
+						return W3.IEnumerableExtensions.Compare(((GMH.cX4E)line1.Item).rX4l, ((GMH.cX4E)line2.Item).rX4l);
 					}
-					return H7n.N79(line1.Index, line2.Index);
+					return W3.IEnumerableExtensions.Compare(line1.Index, line2.Index);
 				});
 			return mergeList;
 		}

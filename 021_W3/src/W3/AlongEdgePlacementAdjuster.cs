@@ -11,9 +11,9 @@ namespace W3 {
       EdgeLabelPreferredPlacement original)
     {
       EdgeLabelPreferredPlacement preferredPlacement = base.gNoN(original);
-      if (preferredPlacement.jri())
+      if (preferredPlacement.AllowsSource())
         preferredPlacement.PlacementAlongEdge = LabelAlongEdgePlacements.AtSource;
-      else if (preferredPlacement.crv())
+      else if (preferredPlacement.AllowsTarget())
         preferredPlacement.PlacementAlongEdge = LabelAlongEdgePlacements.AtTarget;
       return preferredPlacement;
     }

@@ -521,7 +521,7 @@ namespace W3
 		protected void ApplyCurveFitting(LayoutGraph layoutGraph, ILinkedItemEnumerable<Edge> edges, double maxEffort) {
 			// Only edges whose bundle descriptor asks for Bézier fitting are marked; the stage
 			// runs only if at least one is.
-			IMapper<Edge, bool> edgeIdMap = VAY.NAx<bool>();
+			IMapper<Edge, bool> edgeIdMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
 			bool anyBezierFitting = false;
 			CurveFittingStage curveFitting = new CurveFittingStage(null);
 			curveFitting.MaximumError = maxEffort;

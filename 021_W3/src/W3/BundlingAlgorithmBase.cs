@@ -277,7 +277,7 @@ namespace W3
 		{
 			var stage = new CurveFittingStage(null);
 			stage.MaximumError = maximumError;
-			var selection = VAY.NAx<bool>();
+			var selection = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
 			var hasBezierEdges = false;
 			foreach (var edge in edges)
 			{

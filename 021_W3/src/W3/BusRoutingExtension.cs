@@ -150,7 +150,7 @@ namespace W3
     static internal IList<BusDescriptor> CollectBusDescriptors(LayoutGraph graph, System.Collections.Generic.IDictionary<BusDescriptor, YList<Edge>> busEdges)
     {
       System.Collections.Generic.List<BusDescriptor> result = new System.Collections.Generic.List<BusDescriptor>();
-      IMapper<Edge, BusDescriptor> descriptors = graph.Context.GetItemData<BusDescriptor>(EdgeRouter.BusDescriptorDataKey);
+      IMapper<Edge, BusDescriptor> descriptors = graph.Context.GetItemData<BusDescriptor>(zaldaNia.Layout.Router.EdgeRouter.BusDescriptorDataKey);
       if (descriptors == null)
       {
         return result;
@@ -225,9 +225,9 @@ namespace W3
 
     private static IComparer<VWAC> CreateEdgeCountComparer()
     {
-      return H7n.G7H<VWAC>((bus1, bus2) =>
+      return W3.IEnumerableExtensions.CreateComparer<VWAC>((bus1, bus2) =>
           {
-            return H7n.N79(bus2.TWAz().Count, bus1.TWAz().Count);
+            return W3.IEnumerableExtensions.Compare(bus2.TWAz().Count, bus1.TWAz().Count);
           });
     }
 
@@ -247,7 +247,7 @@ namespace W3
           {
             path = rXAg.JXAN(edge);
           }
-          else if (EdgeRouter.gWPT(edge, graph))
+          else if (zaldaNia.Layout.Router.EdgeRouter.gWPT(edge, graph))
           {
             path = hWph.TWpV(edge, AW3H.DW3I, null, null);
           }
@@ -269,7 +269,7 @@ namespace W3
       // graph, so connected components are groups of touching edges.
       UXaO.eXao(segments, new IntersectionHandler(structureGraph));
       YList<Node>[] components;
-      components = bXbk.IXbh(structureGraph, null);
+      components = W3.GraphConnectivity.FindConnectedComponents(structureGraph, null);
       // Keeping the largest component: all other edges are reported as disconnected from the bus.
       if (components.Length <= 1)
       {
@@ -417,7 +417,7 @@ namespace W3
       return closest;
     }
 
-    static internal bool PrepareBusRouting(LayoutGraph graph, yWje data, EdgeRouter router, VWAC bus, double gridSpacing, YList<YList<LineSegment>> previousBackbones)
+    static internal bool PrepareBusRouting(LayoutGraph graph, yWje data, zaldaNia.Layout.Router.EdgeRouter router, VWAC bus, double gridSpacing, YList<YList<LineSegment>> previousBackbones)
     {
       YList<LineSegment> backbone = CalculateBackbone(graph, bus, router, data, gridSpacing);
       // An identical backbone to one already tried means another round would repeat the same
@@ -429,7 +429,7 @@ namespace W3
       previousBackbones.Add(backbone);
       bus.hWE7(graph, backbone, data);
       System.Collections.Generic.IDictionary<GroupKey, Edge> groupEdges = new Myk<GroupKey, Edge>();
-      IMapper<Edge, YList<Edge>> originalEdges = VAY.TAP<Edge, YList<Edge>>();
+      IMapper<Edge, YList<Edge>> originalEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<Edge>>();
       // All connector edges of routed bus edges hang off this first bus node; later code only
       // looks at its edges.
       Node firstBusNode = Y7L.k7u(bus.dWEE()).Next().iW37();
@@ -546,7 +546,7 @@ namespace W3
       }
     }
 
-    private static YList<LineSegment> CalculateBackbone(LayoutGraph graph, VWAC bus, EdgeRouter router, yWje data, double gridSpacing)
+    private static YList<LineSegment> CalculateBackbone(LayoutGraph graph, VWAC bus, zaldaNia.Layout.Router.EdgeRouter router, yWje data, double gridSpacing)
     {
       YList<LineSegment> backbone;
       if (bus.kWEX())
@@ -597,7 +597,7 @@ namespace W3
       foreach (Edge edge in bus.TWAz())
       {
         if (!data.jWwE(edge)
-          && EdgeRouter.gWPT(edge, graph))
+          && zaldaNia.Layout.Router.EdgeRouter.gWPT(edge, graph))
         {
           result.Add(edge);
         }
@@ -617,7 +617,7 @@ namespace W3
           PointD[] clippedPath = MDz.Wju(rXAg.JXAN(edge), sourceBounds, targetBounds);
           paths.Add(clippedPath);
         }
-        else if (EdgeRouter.gWPT(edge, graph))
+        else if (zaldaNia.Layout.Router.EdgeRouter.gWPT(edge, graph))
         {
           PointD[] path = hWph.TWpV(edge, AW3H.DW3I, null, null);
           RectD sourceBounds = GetEnlargedBounds(edge.Source);
@@ -686,7 +686,7 @@ namespace W3
       bus.AWEu(data);
       YList<Edge> additionalEdges = new YList<Edge>();
       IMapper<Edge, YList<Node>> edgePaths = graph.CreateEdgeDataMap<YList<Node>>();
-      IMapper<Node, Edge> nodeToEdge = VAY.TAP<Node, Edge>();
+      IMapper<Node, Edge> nodeToEdge = zaldaNia.Utils.Mappers.CreateMapper<Node, Edge>();
       foreach (Edge edge in busEdges)
       {
         if (data.jWwE(edge))

@@ -169,7 +169,7 @@ namespace W3
     /// routing. Otherwise it maps each edge between a group and one of its descendants to a wrapper
     /// of that group, checking the source first.
     /// </summary>
-    internal static IMapper<LayoutEdge, sWuI> nWuw(LayoutGraph graph, EdgeRouter edgeRouter, yWje group)
+    internal static IMapper<LayoutEdge, sWuI> nWuw(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, yWje group)
     {
       var defaultDescriptor = edgeRouter.DefaultEdgeDescriptor;
       if (!group.iWj9() && !defaultDescriptor.DirectGroupContentEdgeRouting)
@@ -178,7 +178,7 @@ namespace W3
       }
       // Descendant sets are cached per group node, since many edges can share one group.
       var descendantsCache = new Myk<LayoutNode, HashSet<LayoutNode>>();
-      var result = VAY.NAx<sWuI>();
+      var result = zaldaNia.Utils.Mappers.CreateEdgeMapper<sWuI>();
       var grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
       foreach (var edge in graph.Edges)
       {
@@ -245,7 +245,7 @@ namespace W3
 
     private static List<LayoutPortCandidate> CreateAnySideCandidates(LayoutPortCandidate sourceCandidate)
     {
-      return new List<LayoutPortCandidate> { sourceCandidate.gjK(PortSides.Any) };
+      return new List<LayoutPortCandidate> { sourceCandidate.WithSide(PortSides.Any) };
     }
 
     private static List<LayoutPortCandidate> CreateRelativeCandidates(LayoutPortCandidate otherCandidate, PointD portRelativeLocation, RectD bounds)
@@ -400,7 +400,7 @@ namespace W3
       return false;
     }
 
-    internal static void TWu9(LayoutGraph graph, LayoutGraphGrouping grouping, EdgeRouter edgeRouter, yWje group, IMapper<LayoutEdge, sWuI> edgeToSpecialNode, bool addGroupsAsObstacles)
+    internal static void TWu9(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter, yWje group, IMapper<LayoutEdge, sWuI> edgeToSpecialNode, bool addGroupsAsObstacles)
     {
       var routerData = edgeRouter.iNGF;
       var obstacleContext = routerData.WWSP;

@@ -165,13 +165,13 @@ namespace W3
 				return 800;
 			}
 			double endDistance = 0;
-			if (placement.jri() && !placement.Jro() || placement.crv() && !placement.YrH()) 
+			if (placement.AllowsSource() && !placement.AllowsSourcePort() || placement.AllowsTarget() && !placement.AllowsTargetPort()) 
 			{
-				if (placement.jri() && placement.crv()) 
+				if (placement.AllowsSource() && placement.AllowsTarget()) 
 				{
 					endDistance = System.Math.Max(values[0], values[2]);
 				}
-				else if (placement.jri()) 
+				else if (placement.AllowsSource()) 
 				{
 					endDistance = values[0];
 				}
@@ -180,13 +180,13 @@ namespace W3
 					endDistance = values[2];
 				}
 			}
-			else if (placement.Jro() || placement.YrH()) 
+			else if (placement.AllowsSourcePort() || placement.AllowsTargetPort()) 
 			{
-				if (placement.Jro() && placement.crv()) 
+				if (placement.AllowsSourcePort() && placement.AllowsTarget()) 
 				{
 					endDistance = System.Math.Max(values[1], values[3]);
 				}
-				else if (placement.Jro()) 
+				else if (placement.AllowsSourcePort()) 
 				{
 					endDistance = values[1];
 				}
@@ -196,7 +196,7 @@ namespace W3
 				}
 			}
 			double centerDistance = 0;
-			if (placement.FrJ()) 
+			if (placement.AllowsCenter()) 
 			{
 				// The center distance is 30 percent of the og0F value, but never less than 100;
 				// for 500 it gives 150.
@@ -218,8 +218,8 @@ namespace W3
 			}
 			zaldaNia.Layout.EdgeLabelPreferredPlacement placement = edgeLabel.CgZS();
 			zaldaNia.Layout.Graph.Edge edge = edgeLabel.VgZQ();
-			bool hasAlongPreference = (!placement.Jro() || !placement.FrJ() || !placement.YrH()) && (placement.Jro() || placement.FrJ() || placement.YrH() || placement.jri() || placement.crv());
-			bool hasSidePreference = (!placement.ur9() || !placement.Ort() || !placement.Vrb()) && (placement.ur9() || placement.Ort() || placement.Vrb());
+			bool hasAlongPreference = (!placement.AllowsSourcePort() || !placement.AllowsCenter() || !placement.AllowsTargetPort()) && (placement.AllowsSourcePort() || placement.AllowsCenter() || placement.AllowsTargetPort() || placement.AllowsSource() || placement.AllowsTarget());
+			bool hasSidePreference = (!placement.AllowsLeftOfEdge() || !placement.AllowsRightOfEdge() || !placement.AllowsOnEdge()) && (placement.AllowsLeftOfEdge() || placement.AllowsRightOfEdge() || placement.AllowsOnEdge());
 			if (hasAlongPreference & hasSidePreference) 
 			{
 				double alongScore = ComputeAlongEdgeScore(graph, edge, candidate, placement);
@@ -246,7 +246,7 @@ namespace W3
 			double factor = 1;
 			double preferredDistance = GetPreferredDistance(graph, edge, placement, preferredDistances);
 			zaldaNia.Geometry.IOrientedRectangle layout = candidate.Layout;
-			if (placement.jri()) 
+			if (placement.AllowsSource()) 
 			{
 				zaldaNia.Geometry.PointD[] bends = edge.tXXq();
 				zaldaNia.Geometry.PointD sourcePoint = bends.Length > 0 ? bends[0] : edge.SourcePortLocation;
@@ -265,7 +265,7 @@ namespace W3
 					factor *= sourceDistance / preferredDistance;
 				}
 			}
-			if (placement.crv()) 
+			if (placement.AllowsTarget()) 
 			{
 				zaldaNia.Geometry.PointD[] bends = edge.tXXq();
 				zaldaNia.Geometry.PointD targetPoint = bends.Length > 0 ? bends[bends.Length - 1] : edge.TargetPortLocation;
@@ -279,7 +279,7 @@ namespace W3
 					factor *= targetDistance / preferredDistance;
 				}
 			}
-			if (placement.Jro()) 
+			if (placement.AllowsSourcePort()) 
 			{
 				double sourceNodeDistance = SSU.BSH(Kwt.ywh(graph, edge.Source), layout);
 				if (sourceNodeDistance <= 10) 
@@ -291,7 +291,7 @@ namespace W3
 					factor *= sourceNodeDistance / preferredDistance;
 				}
 			}
-			if (placement.YrH()) 
+			if (placement.AllowsTargetPort()) 
 			{
 				double targetNodeDistance = SSU.BSH(Kwt.ywh(graph, edge.Target), layout);
 				if (targetNodeDistance <= 10) 
@@ -303,7 +303,7 @@ namespace W3
 					factor *= targetNodeDistance / preferredDistance;
 				}
 			}
-			if (placement.FrJ()) 
+			if (placement.AllowsCenter()) 
 			{
 				// Picks the middle segment: for 5 segments floor(2.5) = 2, the third one.
 				int middleIndex = (int)System.Math.Floor(edge.xXXC() * 0.5);
@@ -394,12 +394,12 @@ namespace W3
 			// Vertical movement of 0.51 or less counts as horizontal, so a slightly tilted segment
 			// is judged by the y of its first end point.
 			bool horizontal = !upward && !downward;
-			bool relativeToFlow = placement.urk();
+			bool relativeToFlow = placement.IsRelativeToEdgeFlow();
 			bool leftInNorth = placement.qrV();
 			bool rightInNorth = placement.wrF();
-			bool leftOfEdge = placement.ur9();
-			bool rightOfEdge = placement.Ort();
-			bool onEdge = placement.Vrb();
+			bool leftOfEdge = placement.AllowsLeftOfEdge();
+			bool rightOfEdge = placement.AllowsRightOfEdge();
+			bool onEdge = placement.AllowsOnEdge();
 			// A candidate touching the segment within the -1.02 tolerance counts as on the edge,
 			// and its score depends only on Vrb.
 			if (SSU.ISq(w, segment, -1.02d)) 

@@ -777,7 +777,7 @@ namespace W3
         return;
       }
 
-      IMapper<Edge, int> remaining = VAY.TAP<Edge, int>();
+      IMapper<Edge, int> remaining = zaldaNia.Utils.Mappers.CreateMapper<Edge, int>();
       Node[] nodes;
       int half;
       List<CellSegmentComparer.EdgePairRemoval> removals;

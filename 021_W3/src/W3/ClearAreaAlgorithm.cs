@@ -62,8 +62,8 @@ namespace W3
 			// falls back to global shifting.
 			bool global = strategy == ClearAreaStrategy.Global;
 			areaBorders = CreateAreaBorders(global);
-			edgeInsets = VAY.TAP<Edge, InsetsD?>();
-			componentMap = VAY.MAe<Component>();
+			edgeInsets = zaldaNia.Utils.Mappers.CreateMapper<Edge, InsetsD?>();
+			componentMap = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Component>();
 			AssignComponents(graph, clearAreaLayout.ComponentAssignmentStrategy, ClearAreaLayout.ComponentIdDataKey, componentMap);
 			// The router state is reset and bound to this graph before any routing data is
 			// requested from it.
@@ -72,15 +72,15 @@ namespace W3
 			// Marks the nodes that existed before any helper node is added. Helper nodes later get
 			// the default false, which keeps them out of movement cost and lets isolated helpers
 			// be hidden during routing.
-			IMapper<Node, bool> isOriginal = VAY.MAe<bool>();
+			IMapper<Node, bool> isOriginal = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
 			
 			foreach (Node node in graph.Nodes)
 			{
 				isOriginal[node] = true;
 			}
-			groupMap = VAY.MAe<GroupInfo>();
+			groupMap = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, GroupInfo>();
 			groups = CreateGroupInfos(graph, groupMap, edgeInsets, clearAreaLayout.Spacing);
-			labelOwners = VAY.TAP<Node, Node>();
+			labelOwners = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
 			YList<Node> labelNodes = CreateNodeLabelProxies(graph);
 			// Edge label proxies are only built for local clearing, because global clearing
 			// partitions by node position and never consults them.
@@ -476,8 +476,8 @@ namespace W3
 			{
 				return w2mq.v2mk;
 			}
-			IMapper<Node, PointD> nodeLocations = VAY.TAP<Node, PointD>();
-			IMapper<Edge, YList<PointD>> edgePaths = VAY.TAP<Edge, YList<PointD>>();
+			IMapper<Node, PointD> nodeLocations = zaldaNia.Utils.Mappers.CreateMapper<Node, PointD>();
+			IMapper<Edge, YList<PointD>> edgePaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<PointD>>();
 			StoreLayout(graph, nodeLocations, edgePaths, true);
 			bool horizontal = mode == w2mq.e2mp || mode == w2mq.b2mV;
 			YList<Edge> horizontalCrossings = horizontal ? SplitAndShift(graph, false) : null;
@@ -1146,7 +1146,7 @@ namespace W3
 			// among ordinary nodes only.
 			PartialLayout.P2y3(graph, hider, grouping, groupingHelper);
 			PartialLayout.n2yE(graph, hider);
-			foreach (YList<Node> nodes in bXbk.IXbh(graph, null))
+			foreach (YList<Node> nodes in W3.GraphConnectivity.FindConnectedComponents(graph, null))
 			{
 				Component component = new Component(nodes);
 				foreach (Node node in nodes)
@@ -1731,7 +1731,7 @@ namespace W3
 		/// </summary>
 		internal static SplitEdge[] SplitEdges(LayoutGraph graph, EdgeLabelProxy[] labelProxies, IMapper<Node, Component> components)
 		{
-			IMapper<Edge, YList<object>> proxiesByEdge = VAY.TAP<Edge, YList<object>>();
+			IMapper<Edge, YList<object>> proxiesByEdge = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<object>>();
 			
 			for (int i = 0; labelProxies != null && i < labelProxies.Length; i++)
 			{
@@ -2166,26 +2166,26 @@ namespace W3
 				{
 					Direction firstSide = first.Side;
 					Direction secondSide = second.Side;
-					int result = H7n.N79((int)firstSide, (int)secondSide);
+					int result = W3.IEnumerableExtensions.Compare((int)firstSide, (int)secondSide);
 					if (result == 0)
 					{
 						PointD firstLocation = first.Location;
 						PointD secondLocation = second.Location;
 						if (firstSide == Direction.Up)
 						{
-							return H7n.q7c(firstLocation.X, secondLocation.X);
+							return W3.IEnumerableExtensions.Compare(firstLocation.X, secondLocation.X);
 						}
 						if (firstSide == Direction.Right)
 						{
-							return H7n.q7c(firstLocation.Y, secondLocation.Y);
+							return W3.IEnumerableExtensions.Compare(firstLocation.Y, secondLocation.Y);
 						}
 						if (firstSide == Direction.Down)
 						{
-							return H7n.q7c(-firstLocation.X, -secondLocation.X);
+							return W3.IEnumerableExtensions.Compare(-firstLocation.X, -secondLocation.X);
 						}
 						if (firstSide == Direction.Left)
 						{
-							return H7n.q7c(-firstLocation.Y, -secondLocation.Y);
+							return W3.IEnumerableExtensions.Compare(-firstLocation.Y, -secondLocation.Y);
 						}
 						throw new InvalidOperationException("Unknown direction: " + firstSide);
 					}
@@ -3094,7 +3094,7 @@ namespace W3
 			{
 				RectD firstBounds = first.ObstacleNode.Layout.Bounds;
 				RectD secondBounds = second.ObstacleNode.Layout.Bounds;
-				return H7n.q7c(GetDistance(firstBounds), GetDistance(secondBounds));
+				return W3.IEnumerableExtensions.Compare(GetDistance(firstBounds), GetDistance(secondBounds));
 			}
 			
 			/// <summary>
@@ -3466,7 +3466,7 @@ namespace W3
 			internal Component(YList<Node> nodes)
 			{
 				Nodes = nodes;
-				cells = VAY.TAP<Node, ListCell<Node>>();
+				cells = zaldaNia.Utils.Mappers.CreateMapper<Node, ListCell<Node>>();
 			}
 			
 			internal void Add(Node node)

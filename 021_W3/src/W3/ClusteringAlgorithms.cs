@@ -178,7 +178,7 @@ namespace W3
             IMapper<Node, int> connectedComponentsMapper = workingGraph.CreateNodeDataMap<int>();
             // Each node gets the index of its connected component. The partition below then
             // exposes one component at a time.
-            int componentCount = bXbk.IXbh(workingGraph, connectedComponentsMapper).Length;
+            int componentCount = W3.GraphConnectivity.FindConnectedComponents(workingGraph, connectedComponentsMapper).Length;
             kXN1<int> partition = new kXN1<int>(workingGraph, connectedComponentsMapper);
             partition.SXN8();
             int result = 0;
@@ -219,13 +219,13 @@ namespace W3
         private static int AssignBiconnectedComponents(LayoutGraph graph,
                                IMapper<Node, int> resultClusters)
         {
-            IMapper<Node, object> component = VAY.QA1<object>(new object[graph.Nodes.Count]);
-            IMapper<Node, bool> visitMap = VAY.QA1<bool>(new bool[graph.Nodes.Count]);
-            IMapper<Edge, int> edgeState = VAY.RAu<int>(new int[graph.Edges.Count]);
+            IMapper<Node, object> component = W3.ArrayMappers.CreateNodeMapper<object>(new object[graph.Nodes.Count]);
+            IMapper<Node, bool> visitMap = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[graph.Nodes.Count]);
+            IMapper<Edge, int> edgeState = W3.ArrayMappers.CreateEdgeMapper<int>(new int[graph.Edges.Count]);
 
             // The edge state map receives the component index of each edge. It is used next to
             // group the edges per component.
-            int componentsCount = bXbk.UXb0(
+            int componentsCount = W3.GraphConnectivity.FindBiconnectedComponents(
                       graph, edgeState, visitMap).Length;
 
             // Without any component, no node is written and the caller sees 0 clusters.
@@ -236,7 +236,7 @@ namespace W3
 
             // mark the end nodes of the edges of each component as belonging to the same component,
             // larger components are handled last
-            YList<Edge>[] componentEdgeLists = bXbk.zXbZ(graph, edgeState, componentsCount);
+            YList<Edge>[] componentEdgeLists = W3.GraphConnectivity.GroupEdgesByComponent(graph, edgeState, componentsCount);
             // Lists are sorted by size, smallest first. A node shared by several components is
             // overwritten by each of them, so it ends up in the largest one.
             Sh.dI<YList<Edge>>(componentEdgeLists, (list1, list2) => list1.Count - list2.Count);
@@ -355,9 +355,9 @@ namespace W3
 
             IDictionary<int, YList<Node>> communities = new Myk<int, YList<Node>>();
 
-            IMapper<Node, double> nodeStrengthMap = VAY.TAP<Node, double>();
+            IMapper<Node, double> nodeStrengthMap = zaldaNia.Utils.Mappers.CreateMapper<Node, double>();
 
-            IMapper<Node, int> tmpNodeClusterIds = VAY.MAe<int>();
+            IMapper<Node, int> tmpNodeClusterIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
 
             // Indices are renumbered to 0..k-1 so that the loops below can run over a dense range
             // 0..max-1.

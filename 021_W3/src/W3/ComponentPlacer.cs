@@ -871,12 +871,12 @@ namespace W3
         {
           return 1;
         }
-        int bySegments = H7n.N79(second.Segments.Count, first.Segments.Count);
+        int bySegments = W3.IEnumerableExtensions.Compare(second.Segments.Count, first.Segments.Count);
         if (bySegments != 0)
         {
           return bySegments;
         }
-        return H7n.N79(first.Weight, second.Weight);
+        return W3.IEnumerableExtensions.Compare(first.Weight, second.Weight);
       }
     }
 
@@ -920,7 +920,7 @@ namespace W3
         source = groupSource;
         nodes = groupNodes;
         isObstacle = obstacle;
-        IMapper<Node, bool> isMember = VAY.MAe<bool>();
+        IMapper<Node, bool> isMember = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
         foreach (Node node in groupNodes)
         {
           isMember[node] = true;
@@ -932,7 +932,7 @@ namespace W3
       {
         Items = new YList<PlacementItem>();
         YList<Edge> edges = new YList<Edge>();
-        IMapper<Edge, bool> visited = VAY.TAP<Edge, bool>();
+        IMapper<Edge, bool> visited = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
         foreach (Node node in Nodes)
         {
           foreach (Edge edge in node.Edges)

@@ -147,7 +147,7 @@ namespace W3
 		public int CompareTo(object obj)
 		{
 			Constraint other = (Constraint)obj;
-			return H7n.N79((sbyte)GetPriority(), (sbyte)other.GetPriority());
+			return W3.IEnumerableExtensions.Compare((sbyte)GetPriority(), (sbyte)other.GetPriority());
 		}
 	}
 

@@ -279,8 +279,8 @@ internal class D2bK : M2Fz, k2hL
         zaldaNia.Layout.Graph.Node first = graph.Nodes.First;
         zaldaNia.Layout.Graph.Node result = first;
         int count = graph.Nodes.Count;
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> subtreeSizes = VAY.QA1(new int[count]);
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> levels = VAY.QA1(new int[count]);
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> subtreeSizes = W3.ArrayMappers.CreateNodeMapper(new int[count]);
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> levels = W3.ArrayMappers.CreateNodeMapper(new int[count]);
         zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] layers = UXnY.OXn1(graph, new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>(first), levels, zaldaNia.Analysis.TraversalDirection.Undirected);
         for (int layer = layers.Length - 1; layer >= 0; layer--)
         {
@@ -394,14 +394,14 @@ internal class D2bK : M2Fz, k2hL
 
     private static void AssignTreeShape(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> include, zaldaNia.Layout.Graph.Node root, t2fd representation, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends)
     {
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> levels = VAY.QA1(new int[graph.Nodes.Count]);
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> levels = W3.ArrayMappers.CreateNodeMapper(new int[graph.Nodes.Count]);
         zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] layers = BfsLayers(graph, root, include, levels);
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> subtreeSizes = VAY.QA1(new int[graph.Nodes.Count]);
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> subtreeSizes = W3.ArrayMappers.CreateNodeMapper(new int[graph.Nodes.Count]);
         CalculateSubtreeSizes(layers, levels, subtreeSizes);
         b2OX embedding = representation.e20x();
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> order = VAY.RAu(new int[graph.Edges.Count]);
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> order = W3.ArrayMappers.CreateEdgeMapper(new int[graph.Edges.Count]);
         System.Comparison<zaldaNia.Layout.Graph.Edge> bySubtreeSize = (first, second) => subtreeSizes[second.Target] - subtreeSizes[first.Target];
-        System.Comparison<zaldaNia.Layout.Graph.Edge> byOrder = (first, second) => H7n.N79(order[first], order[second]);
+        System.Comparison<zaldaNia.Layout.Graph.Edge> byOrder = (first, second) => W3.IEnumerableExtensions.Compare(order[first], order[second]);
         zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> queue = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>();
         queue.Add(root);
         zaldaNia.Layout.Graph.Edge edge;
@@ -549,7 +549,7 @@ internal class D2bK : M2Fz, k2hL
             {
                 continue;
             }
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> include = VAY.QA1(new bool[graph.Nodes.Count]);
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> include = W3.ArrayMappers.CreateNodeMapper(new bool[graph.Nodes.Count]);
             foreach (zaldaNia.Layout.Graph.Node node in component)
             {
                 include[node] = true;
@@ -597,9 +597,9 @@ internal class D2bK : M2Fz, k2hL
     protected virtual void iNS6(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends)
     {
         c2a2(K2aO, bends);
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> handled = VAY.RAu(new bool[f2aP.Edges.Count]);
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> handled = W3.ArrayMappers.CreateEdgeMapper(new bool[f2aP.Edges.Count]);
         AssignTreeShapes(f2aP, K2aO, bends, handled);
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> indices = VAY.RAu(new int[f2aP.Edges.Count]);
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> indices = W3.ArrayMappers.CreateEdgeMapper(new int[f2aP.Edges.Count]);
         b2OX embedding = K2aO.e20x();
         foreach (I2ef face in embedding.J2OL())
         {

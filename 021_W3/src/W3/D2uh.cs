@@ -32,7 +32,7 @@ namespace W3 {
             planarization = graphPlanarization;
             graph = graphPlanarization.e2OD();
             IMapper<Node, YList<Edge>> edgeOrder = (graph.CreateNodeDataMap<YList<Edge>>());
-            components = bXbk.UXb0(graphPlanarization.e2OD(), null, null);
+            components = W3.GraphConnectivity.FindBiconnectedComponents(graphPlanarization.e2OD(), null, null);
             edgesToRestore = RemoveAllEdges(graph);
             // Only one component's edges are in the graph at a time; nodes with no edges are
             // hidden so the inner planarizer sees just that component.
@@ -109,7 +109,7 @@ namespace W3 {
                 node.SortOutEdges(delegate (Edge edge, Edge other) {
                                 // Edges missing from the recorded list get index -1 and so sort
                                 // first.
-                                return H7n.N79(edgeOrder[node].IndexOf(edge), edgeOrder[node].IndexOf(other));
+                                return W3.IEnumerableExtensions.Compare(edgeOrder[node].IndexOf(edge), edgeOrder[node].IndexOf(other));
                                 });
                 }
             }

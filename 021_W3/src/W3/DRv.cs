@@ -88,8 +88,8 @@ namespace W3 {
     private double spacing = 10;
 
     public DRv() {
-      edgePaths = VAY.TAP<Edge, W3e<JXCJ>>();
-      source2SharedBoundary = VAY.TAP<Edge, BoundaryEdges>();
+      edgePaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, W3e<JXCJ>>();
+      source2SharedBoundary = zaldaNia.Utils.Mappers.CreateMapper<Edge, BoundaryEdges>();
     }
 
     internal void tRU(LayoutGraph graph, rXCD rowsColumns) {
@@ -161,13 +161,13 @@ namespace W3 {
       YList<Node>[] denseColumns = rowsColumns.FXCj;
 
       // create node maps
-      originalToCopy = VAY.TAP<Node, Node>();
-      copyToOriginal = VAY.TAP<Node, Node>();
+      originalToCopy = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
+      copyToOriginal = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
 
       // Sized for the full grid including the one-node border on every side: (rows + 2) * (columns
       // + 2) entries.
       isDummy = new bool[(denseRows.Length + 2) * (denseColumns.Length + 2)];
-      IMapper<Edge, bool> edge2Horizontal = VAY.NAx<bool>();
+      IMapper<Edge, bool> edge2Horizontal = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
       // create dummy nodes and edges according to the arrangements
       int[][] indices = CreateRowColumnNodes(rowsColumns, originalGraph, gridGraph, denseRows, denseColumns, edge2Horizontal);
       int[] index2Row = indices[0];
@@ -301,7 +301,7 @@ namespace W3 {
 
       // create bridges
       IMapper<Edge, bool> edge2Horizontal = copy.Context.GetItemData<bool>(zaldaNia_Layout_ShapeNodes_ShapeNodeLayouter_isDummyBridge);
-      IMapper<Edge, W3e<Intersection>> edge2BridgeNodes = VAY.TAP<Edge, W3e<Intersection>>();
+      IMapper<Edge, W3e<Intersection>> edge2BridgeNodes = zaldaNia.Utils.Mappers.CreateMapper<Edge, W3e<Intersection>>();
       foreach (Edge e in copy.Edges) {
         e.dXXt();
       }
@@ -332,7 +332,7 @@ namespace W3 {
               PointD p2 = i2.IntersectionPoints[0];
               // Crossings are sorted left to right so their order matches the dummy slots filled
               // in the loop below.
-              return H7n.q7c(p1.X, p2.X);
+              return W3.IEnumerableExtensions.Compare(p1.X, p2.X);
             });
 
             Node t = currentView.Target;
@@ -579,7 +579,7 @@ namespace W3 {
     #region stage 3
 
     private void ComputeSharedBoundaries() {
-      source2SharedBoundary = VAY.TAP<Edge, BoundaryEdges>();
+      source2SharedBoundary = zaldaNia.Utils.Mappers.CreateMapper<Edge, BoundaryEdges>();
 
       // iterate over all edges
       foreach (Edge e in originalGraph.Edges) {
@@ -1560,7 +1560,7 @@ namespace W3 {
       // order. The array also covers the original-node dual nodes created afterwards, which map to
       // null.
       dualNodeToCell = new JXCJ[cells.Length * cells[0].Length + originalGraph.Nodes.Count];
-      dualToOriginal = VAY.TAP<Node, Node>();
+      dualToOriginal = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
 
       // create a node for each cell
       for (int i = 0; i < cells.Length; i++) {
@@ -1595,7 +1595,7 @@ namespace W3 {
       }
 
       // create a node for each original node
-      BMd = VAY.TAP<Node, Node>();
+      BMd = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
       foreach (Node node in originalGraph.Nodes) {
         Node dualNode = dualGraph.CreateNode(1, 1);
         BMd[node] = dualNode;

@@ -418,7 +418,7 @@ namespace W3
 				throw new ArgumentException("Graph must be acyclic for this operation");
 			}
 			DirectedGraphUtils.TargetOrderComparer comparator=new DirectedGraphUtils.TargetOrderComparer();
-			comparator.NodeToTopo = VAY.QA1<int>(map);
+			comparator.NodeToTopo = W3.ArrayMappers.CreateNodeMapper<int>(map);
 			// Sorting the out edges by target position lets the transitive edge scan see the
 			// nearer targets first.
 			graph.SortEdges(null, comparator.Compare);
@@ -458,7 +458,7 @@ namespace W3
 			public IMapper<Node, int> NodeToTopo;
 			internal int Compare(Edge edge1, Edge edge2)
 			{
-				return H7n.N79(NodeToTopo[edge1.Target], NodeToTopo[edge2.Target]);
+				return W3.IEnumerableExtensions.Compare(NodeToTopo[edge1.Target], NodeToTopo[edge2.Target]);
 			}
 		}
 	}

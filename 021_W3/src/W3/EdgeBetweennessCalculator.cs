@@ -29,7 +29,7 @@ namespace W3
         private void AssignRandomValues(LayoutGraph graph, YList<Node> nodes, IMapper<Edge, double> values)
         {
             LEF random = new LEF(1234L);
-            IMapper<Node, bool> parent = VAY.QA1<bool>(new bool[graph.Nodes.Count]);
+            IMapper<Node, bool> parent = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[graph.Nodes.Count]);
             foreach (Node node in nodes)
             {
                 parent[node] = true;

@@ -280,17 +280,17 @@ namespace W3
         {
             if (graph.Edges.Count == 0)
             {
-                return bXbk.IXbh(graph, clusterIds).Length;
+                return W3.GraphConnectivity.FindConnectedComponents(graph, clusterIds).Length;
             }
             // Snapshot of all edges, taken before any removal, so modularity is always scored
             // against the full graph.
             zaldaNia.Layout.Graph.Edge[] originalEdges = graph.Collect_All_Edges();
-            int clusterCount = bXbk.IXbh(graph, clusterIds).Length;
+            int clusterCount = W3.GraphConnectivity.FindConnectedComponents(graph, clusterIds).Length;
             int newClusterCount;
             System.Collections.Generic.IList<System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>> clusters = GroupNodesByCluster(graph, clusterIds, clusterCount);
             System.Collections.Generic.IList<EdgeBetweennessClustering.Candidate> candidates = new System.Collections.Generic.List<EdgeBetweennessClustering.Candidate>();
             double bestModularity = double.MinValue;
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> bestClusterIds = VAY.QA1<int>(new int[graph.Nodes.Count]);
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> bestClusterIds = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
             int bestClusterCount = 0;
             // The starting partition competes only if it already has enough clusters; otherwise
             // the best count stays 0 until a split reaches the minimum.

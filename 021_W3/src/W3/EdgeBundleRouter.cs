@@ -34,7 +34,7 @@ namespace W3
             nX8L = graph.CreateNodeDataMap<kNdT>();
             oX8m = graph;
             center = dX8y(graph.Create_Node_Cursor()).Value;
-            positions = VAY.TAP<Node, PointD>();
+            positions = zaldaNia.Utils.Mappers.CreateMapper<Node, PointD>();
             int nodeCount = graph.Nodes.Count;
             RXxf();
             YList<Node> leafNodes = CreateLeafNodes(sourceNodes, clusterIds);
@@ -137,7 +137,7 @@ namespace W3
                 angles[index] = 2d * Math.PI * clusterSize / nodeCount;
             }
             YList<Node> levelNodes = new YList<Node>();
-            IMapper<Node, int> clusterOf = VAY.TAP<Node, int>();
+            IMapper<Node, int> clusterOf = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
             foreach (Node leaf in leafNodes)
             {
                 int clusterId = mXxZ(leaf).rNdp();

@@ -238,7 +238,7 @@ namespace W3 {
 		}
 
 
-		readonly EdgeRouter router;
+		readonly zaldaNia.Layout.Router.EdgeRouter router;
 
 		readonly LayoutGraphGrouping grouping;
 
@@ -247,7 +247,7 @@ namespace W3 {
 		internal EdgeGroupPointFinder(
     		LayoutGraph layoutGraph,
     		LayoutGraphGrouping layoutGraphGrouping,
-    		EdgeRouter edgeRouter) {
+    		zaldaNia.Layout.Router.EdgeRouter edgeRouter) {
 			this.router = edgeRouter;
 			this.grouping = layoutGraphGrouping;
 			this.obstacleNodes = layoutGraph.CreateNodeDataMap<bool>();

@@ -154,7 +154,7 @@ namespace W3
             if (edgeGroupingEnabled)
             {
                 // init lookups
-                edgeToGroup = VAY.TAP<Edge, EdgeGroupingPathSearchExtension.EdgeGroup>();
+                edgeToGroup = zaldaNia.Utils.Mappers.CreateMapper<Edge, EdgeGroupingPathSearchExtension.EdgeGroup>();
                 InitializeGroups();
             }
         }

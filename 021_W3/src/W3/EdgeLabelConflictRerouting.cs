@@ -25,10 +25,10 @@ namespace W3
         /// remaining time is positive. Edges in edgesWithInvalidLabels are treated as fixed: they
         /// are neither rerouted nor relabeled in later passes.
         /// </summary>
-        internal static void Apply(LayoutGraph graph, EdgeRouter edgeRouter)
+        internal static void Apply(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter)
         {
             HashSet<Edge> edgesWithInvalidLabels = new HashSet<Edge>();
-            EdgeRouter rerouter = CreateRerouter(edgeRouter);
+            zaldaNia.Layout.Router.EdgeRouter rerouter = CreateRerouter(edgeRouter);
             // The edges collected here have RouteEdgesDataKey false. They start out fixed, but
             // PlaceEdgeLabels still places their labels.
             HashSet<Edge> edgesToRoute = GetUnroutedEdges(graph);
@@ -107,8 +107,8 @@ namespace W3
                     }
                 }
                 IList<Conflict> conflictList = visitor.GetConflicts();
-                IMapper<Node, Edge> edgeMap = VAY.MAe<Edge>();
-                IMapper<Node, int> cliqueMapper = VAY.MAe<int>();
+                IMapper<Node, Edge> edgeMap = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Edge>();
+                IMapper<Node, int> cliqueMapper = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
                 LayoutGraph conflictGraph = CreateConflictGraph(conflictList, finalEdgesToRoute, edgeMap, graph, cliqueMapper);
                 // Each conflict graph node stands for one edge. The edges picked by the
                 // independent set become fixed, so no two fixed edges conflict with each other.
@@ -119,7 +119,7 @@ namespace W3
                 // resolved-edge map is not written.
                 if (edgesWithInvalidLabels.Count < graph.Edges.Count)
                 {
-                    IMapper<Edge, double> costBefore = VAY.TAP<Edge, double>();
+                    IMapper<Edge, double> costBefore = zaldaNia.Utils.Mappers.CreateMapper<Edge, double>();
                     RectD bounds = MDz.Qjy(graph.Nodes);
                     // Width plus height of the node bounds normalizes edge length in the cost. For
                     // a 300 by 200 layout, a path of length 250 adds EdgeLengthCost * 0.5.
@@ -222,7 +222,7 @@ namespace W3
         }
 
         internal static readonly EdgeDataKey<bool> ResolvedEdgesDataKey = bXdP.sX7H;
-        internal static void PlaceEdgeLabels(LayoutGraph graph, EdgeRouter router, GenericLabeling preconfiguredLabelerOrNull, HashSet<Edge> edgesToRoute, HashSet<Edge> edgesWithInvalidLabels)
+        internal static void PlaceEdgeLabels(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter router, GenericLabeling preconfiguredLabelerOrNull, HashSet<Edge> edgesToRoute, HashSet<Edge> edgesWithInvalidLabels)
         {
              // The data provider exists only while the labeler runs. The using block removes it
              // again afterwards.
@@ -252,7 +252,7 @@ namespace W3
             }
         }
 
-        private static GenericLabeling CreateLabeling(EdgeRouter edgeRouter)
+        private static GenericLabeling CreateLabeling(zaldaNia.Layout.Router.EdgeRouter edgeRouter)
         {
             // Labels are placed within the edge router's remaining time. They favor preferred
             // placement over overlap reduction, and the result is deterministic.
@@ -273,7 +273,7 @@ namespace W3
         /// not mark are saved before and written back after, so changing the path does not move
         /// them.
         /// </summary>
-        private static void RestorePreviousPaths(EdgeRouter edgeRouter, YList<Edge> edgesToRerouteOrigLabeling, HashSet<Edge> edgesWithInvalidLabels)
+        private static void RestorePreviousPaths(zaldaNia.Layout.Router.EdgeRouter edgeRouter, YList<Edge> edgesToRerouteOrigLabeling, HashSet<Edge> edgesWithInvalidLabels)
         {
             foreach (Edge edge in edgesToRerouteOrigLabeling)
             {
@@ -344,7 +344,7 @@ namespace W3
         /// over diameter times length cost. Before and after values must use the same diameter to
         /// be comparable.
         /// </summary>
-        private static double CalculateEdgeCost(Edge edge, EdgeRouter router, double diameter)
+        private static double CalculateEdgeCost(Edge edge, zaldaNia.Layout.Router.EdgeRouter router, double diameter)
         {
             EdgeRouterCosts costs = router.GetEdgeDescriptor(edge).EdgeRouterCosts;
             PointD[] path = rXAg.JXAN(edge);
@@ -418,9 +418,9 @@ namespace W3
         /// <summary>
         /// Collects the edges that are fixed before the conflict search.
         /// </summary>
-        private static ISet<Edge> GetExcludedEdges(LayoutGraph graph, LayoutGraphGrouping grouping, EdgeRouter router)
+        private static ISet<Edge> GetExcludedEdges(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter router)
         {
-            IMapper<Edge, BusDescriptor> busDescriptors = graph.Context.GetItemData<BusDescriptor>(EdgeRouter.BusDescriptorDataKey);
+            IMapper<Edge, BusDescriptor> busDescriptors = graph.Context.GetItemData<BusDescriptor>(zaldaNia.Layout.Router.EdgeRouter.BusDescriptorDataKey);
             ISet<Edge> edgesToBeRerouted = new HashSet<Edge>();
             foreach (Edge edge in graph.Edges)
             {
@@ -443,9 +443,9 @@ namespace W3
             return edgesToBeRerouted;
         }
 
-        private static EdgeRouter CreateRerouter(EdgeRouter router)
+        private static zaldaNia.Layout.Router.EdgeRouter CreateRerouter(zaldaNia.Layout.Router.EdgeRouter router)
         {
-            EdgeRouter rerouter = new DescriptorEdgeRouter(router.DefaultEdgeDescriptor.CreateCopy())
+            zaldaNia.Layout.Router.EdgeRouter rerouter = new DescriptorEdgeRouter(router.DefaultEdgeDescriptor.CreateCopy())
             {
                 EdgeLabelPlacement = router.EdgeLabelPlacement,
                 NodeLabelPlacement = router.NodeLabelPlacement,
@@ -481,7 +481,7 @@ namespace W3
             {
                 selectionHeap.Add(node, node.Degree + cliqueMapper[node]);
             }
-            IMapper<Node, bool> visited = VAY.QA1<bool>(new bool[graph.Nodes.Count]);
+            IMapper<Node, bool> visited = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[graph.Nodes.Count]);
             while (!selectionHeap.Empty)
             {
                 Node node = selectionHeap.yNre();
@@ -520,7 +520,7 @@ namespace W3
         /// </summary>
         private static LayoutGraph CreateConflictGraph(IList<Conflict> conflictList, YList<Edge> edgesToRelax, IMapper<Node, Edge> edgeMap, LayoutGraph graph, IMapper<Node, int> cliqueMap)
         {
-            IMapper<Edge, Node> inverseMap = VAY.TAP<Edge, Node>();
+            IMapper<Edge, Node> inverseMap = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();
             LayoutGraph cliqueGraph = LayoutGraph.CreateStructureGraph();
             // create nodes and maps for each edge
             foreach (Edge edge in graph.Edges)
@@ -993,7 +993,7 @@ namespace W3
             }
         }
 
-        private class DescriptorEdgeRouter : EdgeRouter
+        private class DescriptorEdgeRouter : zaldaNia.Layout.Router.EdgeRouter
         {
             private readonly EdgeRouterEdgeDescriptor defaultDescriptor;
             internal DescriptorEdgeRouter(EdgeRouterEdgeDescriptor descriptor) : base(null)

@@ -378,7 +378,7 @@ namespace W3
                 zaldaNia.Layout.EdgeLabelPreferredPlacement placement = label.pQF;
 
                 // Centered labels ignore both the opposite flag and the direction.
-                if( placement.Vrb( ) )
+                if( placement.AllowsOnEdge( ) )
                 {
                     GetCenteredLabels( ).Add( label );
                     return;
@@ -390,7 +390,7 @@ namespace W3
                 // preference is used as it stands and is not mirrored for upward groups.
                 if( owner.sidesFixed && !KPz.wO7( owner.direction ) )
                 {
-                    if( placement.ur9( ) )
+                    if( placement.AllowsLeftOfEdge( ) )
                     {
                         ( opposite ? GetLeftLabels( ) : GetRightLabels( ) ).Add( label );
                     }
@@ -404,7 +404,7 @@ namespace W3
                 // Without fixed sides, the preference is mirrored for upward groups, so the label
                 // stays on the same side as seen along the edge's own direction. The opposite flag
                 // then mirrors it again.
-                if( placement.ur9( ) ^ upward )
+                if( placement.AllowsLeftOfEdge( ) ^ upward )
                 {
                     ( opposite ? GetLeftLabels( ) : GetRightLabels( ) ).Add( label );
                 }
@@ -565,7 +565,7 @@ namespace W3
         internal static double GetDistanceToEdge( EQJ label )
         {
             zaldaNia.Layout.EdgeLabelPreferredPlacement placement = label.pQF;
-            if( !placement.ur9( ) && !placement.Ort( ) )
+            if( !placement.AllowsLeftOfEdge( ) && !placement.AllowsRightOfEdge( ) )
             {
                 return 0;
             }

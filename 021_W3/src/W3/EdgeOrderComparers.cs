@@ -355,12 +355,12 @@ namespace W3 {
             this.targetAdjustmentComparer = targetAdjustment;
             IComparer<Edge> sourceAlignmentOrZero = sourceAlignment;
             if (sourceAlignment == null) {
-                sourceAlignmentOrZero = H7n.G7H<Edge>((edge1, edge2) => 0);
+                sourceAlignmentOrZero = W3.IEnumerableExtensions.CreateComparer<Edge>((edge1, edge2) => 0);
             }
             this.sourceAlignmentComparer = sourceAlignmentOrZero;
             IComparer<Edge> targetAlignmentOrZero = targetAlignment;
             if (targetAlignment == null) {
-                targetAlignmentOrZero = H7n.G7H<Edge>((edge1, edge2) => 0);
+                targetAlignmentOrZero = W3.IEnumerableExtensions.CreateComparer<Edge>((edge1, edge2) => 0);
             }
             this.targetAlignmentComparer = targetAlignmentOrZero;
         }
@@ -507,7 +507,7 @@ namespace W3 {
                             }
                             // Last resort: node index order, flipped when the pair runs backwards.
                             // When num is 0 the result is 0.
-                            return H7n.N79(source.iX30(), source2.iX30()) * num;
+                            return W3.IEnumerableExtensions.Compare(source.iX30(), source2.iX30()) * num;
                         }
                         // Only the first edge has an unlayered source, and the result depends on
                         // that edge alone.
@@ -599,7 +599,7 @@ namespace W3 {
                         if (source6 != 0) {
                             return source6;
                         }
-                        return H7n.N79(target.iX30(), target2.iX30()) * num;
+                        return W3.IEnumerableExtensions.Compare(target.iX30(), target2.iX30()) * num;
                     }
                     return this.nodeComparer.Compare(source3, source);
                 }
@@ -628,7 +628,7 @@ namespace W3 {
                     }
                     // The final tie-break on edge index makes the order total and repeatable
                     // between runs.
-                    return H7n.N79(edge.Index, edge2.Index);
+                    return W3.IEnumerableExtensions.Compare(edge.Index, edge2.Index);
                 }
             }
         }
@@ -790,7 +790,7 @@ namespace W3 {
                         if ( alignmentComparer.Compare(edge4, edge3) != 0) {
                             return num6;
                         }
-                        return H7n.N79(target.iX30(), target2.iX30()) * num;
+                        return W3.IEnumerableExtensions.Compare(target.iX30(), target2.iX30()) * num;
                     }
                     return nodeComparer.Compare(source, edge.Source);
                 } else {
@@ -881,7 +881,7 @@ namespace W3 {
                         if (source4 != 0) {
                             return source4;
                         }
-                        return H7n.N79(source.iX30(), source2.iX30()) * num;
+                        return W3.IEnumerableExtensions.Compare(source.iX30(), source2.iX30()) * num;
                     }
                     return this.nodeComparer.Compare(target3, target);
                 }
@@ -907,7 +907,7 @@ namespace W3 {
                         return source7;
                     }
                     // Ties are broken by edge index, as in SourceContextComparer.
-                    return H7n.N79(edge.Index, edge2.Index);
+                    return W3.IEnumerableExtensions.Compare(edge.Index, edge2.Index);
                 }
             }
         }
@@ -1016,7 +1016,7 @@ namespace W3 {
                 positions = nodePositions;
             }
             public int Compare(Node first, Node second) {
-                return H7n.N79(positions[first.iX30()], positions[second.iX30()]);
+                return W3.IEnumerableExtensions.Compare(positions[first.iX30()], positions[second.iX30()]);
             }
         }
         /// <summary>
@@ -1034,7 +1034,7 @@ namespace W3 {
                 if (num == -2 || num2 == -2) {
                     return 0;
                 }
-                return H7n.N79(num, num2);
+                return W3.IEnumerableExtensions.Compare(num, num2);
             }
         }
         /// <summary>
@@ -1058,7 +1058,7 @@ namespace W3 {
                     if (num2 == -2) {
                         return 1;
                     }
-                    return H7n.N79(num, num2);
+                    return W3.IEnumerableExtensions.Compare(num, num2);
                 }
             }
         }
@@ -1083,7 +1083,7 @@ namespace W3 {
                     if (num2 == -2) {
                         return -1;
                     }
-                    return H7n.N79(num, num2);
+                    return W3.IEnumerableExtensions.Compare(num, num2);
                 }
             }
         }
@@ -1103,13 +1103,13 @@ namespace W3 {
                     if (num2 == -2) {
                         return 0;
                     }
-                    return H7n.N79(0, num2);
+                    return W3.IEnumerableExtensions.Compare(0, num2);
                 }
                 else {
                     if (num2 == -2) {
-                        return H7n.N79(num, 0);
+                        return W3.IEnumerableExtensions.Compare(num, 0);
                     }
-                    return H7n.N79(num, num2);
+                    return W3.IEnumerableExtensions.Compare(num, num2);
                 }
             }
         }
@@ -1128,7 +1128,7 @@ namespace W3 {
                 if (num <= 0 || num2 <= 0) {
                     return 0;
                 }
-                return H7n.N79(num, num2);
+                return W3.IEnumerableExtensions.Compare(num, num2);
             }
         }
         /// <summary>
@@ -1152,7 +1152,7 @@ namespace W3 {
                     if (num2 <= 0) {
                         return 1;
                     }
-                    return H7n.N79(num, num2);
+                    return W3.IEnumerableExtensions.Compare(num, num2);
                 }
             }
         }
@@ -1177,7 +1177,7 @@ namespace W3 {
                     if (num2 <= 0) {
                         return -1;
                     }
-                    return H7n.N79(num, num2);
+                    return W3.IEnumerableExtensions.Compare(num, num2);
                 }
             }
         }
@@ -1193,7 +1193,7 @@ namespace W3 {
                 alignmentPosition = position;
             }
             public int Compare(Edge first, Edge second) {
-                return H7n.N79(alignmentPosition(first), alignmentPosition(second));
+                return W3.IEnumerableExtensions.Compare(alignmentPosition(first), alignmentPosition(second));
             }
         }
         /// <summary>
@@ -1211,7 +1211,7 @@ namespace W3 {
                 if (num == 0 || num2 == 0) {
                     return 0;
                 }
-                return H7n.N79(num, num2);
+                return W3.IEnumerableExtensions.Compare(num, num2);
             }
         }
     
@@ -1233,14 +1233,14 @@ namespace W3 {
                 Edge edge2 = first;
                 if (this.forSource) {
                     if (this.horizontal) {
-                        return H7n.q7c(edge.SourcePortOffset.X, edge2.SourcePortOffset.X);
+                        return W3.IEnumerableExtensions.Compare(edge.SourcePortOffset.X, edge2.SourcePortOffset.X);
                     }
-                    return H7n.q7c(edge.SourcePortOffset.Y, edge2.SourcePortOffset.Y);
+                    return W3.IEnumerableExtensions.Compare(edge.SourcePortOffset.Y, edge2.SourcePortOffset.Y);
                 } else {
                     if (this.horizontal) {
-                        return H7n.q7c(edge.TargetPortOffset.X, edge2.TargetPortOffset.X);
+                        return W3.IEnumerableExtensions.Compare(edge.TargetPortOffset.X, edge2.TargetPortOffset.X);
                     }
-                    return H7n.q7c(edge.TargetPortOffset.Y, edge2.TargetPortOffset.Y);
+                    return W3.IEnumerableExtensions.Compare(edge.TargetPortOffset.Y, edge2.TargetPortOffset.Y);
                 }
             }
         }
@@ -1284,7 +1284,7 @@ namespace W3 {
                 }
             }
             public int Compare(Edge first, Edge second) {
-                return H7n.q7c(this.keys[first.Index], this.keys[second.Index]);
+                return W3.IEnumerableExtensions.Compare(this.keys[first.Index], this.keys[second.Index]);
             }
         }
     
@@ -1329,7 +1329,7 @@ namespace W3 {
                         return groupStart ? 1 : -1;
                     }
                 }
-                return H7n.q7c(GetKey(edge), GetKey(edge2));
+                return W3.IEnumerableExtensions.Compare(GetKey(edge), GetKey(edge2));
             }
         }
         /// <summary>
@@ -1365,7 +1365,7 @@ namespace W3 {
                 }
             }
             public int Compare(Edge first, Edge second) {
-                return H7n.q7c(this.keys[first.Index], this.keys[second.Index]);
+                return W3.IEnumerableExtensions.Compare(this.keys[first.Index], this.keys[second.Index]);
             }
         }
     
@@ -1408,7 +1408,7 @@ namespace W3 {
                         return groupStart ? -1 : 1;
                     }
                 }
-                return H7n.q7c(GetKey(edge), GetKey(edge2));
+                return W3.IEnumerableExtensions.Compare(GetKey(edge), GetKey(edge2));
             }
         }
     }

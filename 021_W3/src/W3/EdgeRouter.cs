@@ -2116,7 +2116,7 @@ namespace W3 {
 
 			public int CompareTo(object obj) {
 				var e = (Event) obj;
-				var compare = H7n.q7c(X, e.X);
+				var compare = W3.IEnumerableExtensions.Compare(X, e.X);
 				if(compare!=0) {
 					return compare;
 				}

@@ -28,7 +28,7 @@ namespace W3
 			// All per-run state is rebuilt here, so one instance can be applied to several graphs
 			// in turn.
 			_constraints = new W3e<AreaConstraint>();
-			_componentIndices = VAY.MAe<int>();
+			_componentIndices = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
 			int componentCount = FindGraphComponents(graph, _componentIndices);
 			// With fewer than two components there is nothing to move relative to another, so the
 			// graph is left untouched.
@@ -86,7 +86,7 @@ namespace W3
 		/// </summary>
 		private IMapper<Node, IComparable> getComponentIDs()
 		{
-			IMapper<Node, IComparable> nodesByComponent = VAY.MAe<IComparable>();
+			IMapper<Node, IComparable> nodesByComponent = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, IComparable>();
 			var nodes = _unionFind.GetDisjointSets();
 			for (var i = 0; i < nodes.S3H(); i++)
 			{

@@ -258,7 +258,7 @@ namespace W3
 
 			internal LayoutCandidate(J267 horizontal, J267 vertical, LayoutGraph graph)
 			{
-				locations = VAY.TAP<Node, PointD>();
+				locations = zaldaNia.Utils.Mappers.CreateMapper<Node, PointD>();
 				foreach (Node node in graph.Nodes)
 				{
 					int y = vertical.W26N(node).a2CE();

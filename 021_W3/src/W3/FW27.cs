@@ -29,7 +29,7 @@ namespace W3
             if (hasDecomposition)
             {
                 decomposition.Clear();
-                decomposition.Context.AddItemData<rWdy>(BW2Y, VAY.MAe<rWdy>());
+                decomposition.Context.AddItemData<rWdy>(BW2Y, zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, rWdy>());
             }
 
             IDictionary<SPNodePair, Node> nodePairsThatHaveBeenAdded = new Myk<SPNodePair, Node>();
@@ -114,7 +114,7 @@ namespace W3
                 return false;
             }
 
-            IMapper<Node, int> nodeIndexMapper = VAY.TAP<Node, int>();
+            IMapper<Node, int> nodeIndexMapper = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
             OXcQ.eXcT(graph, nodeIndex, nodeIndexMapper);
 
             //u and v are the Indegree/Outdegree nodes of the current spqr-node, or the single neighbour if we have two of it
@@ -349,7 +349,7 @@ namespace W3
                 Node cur = mySearchList.Pop();
                 int curIndex = IndexOf(nodeIndexMapper, cur);
                 yu[curIndex] = cur.Degree;
-                cur.SortOutEdges((edge1, edge2) => H7n.N79(nodeIndexMapper[edge1.Target], nodeIndexMapper[edge2.Target]));
+                cur.SortOutEdges((edge1, edge2) => W3.IEnumerableExtensions.Compare(nodeIndexMapper[edge1.Target], nodeIndexMapper[edge2.Target]));
 
                 foreach (Node target in cur.nX3k)
                 {

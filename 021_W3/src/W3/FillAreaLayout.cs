@@ -567,7 +567,7 @@ namespace zaldaNia.Layout.Partial
                 return;
             }
             zaldaNia.Geometry.RectD? area = Area;
-            markedGroups.marked = W3.VAY.MAe<bool>();
+            markedGroups.marked = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
             Graph.LayoutGraphGrouping grouping = Graph.LayoutGraphGrouping.CreateReadOnlyView(graph);
             zaldaNia.Utils.IMapper<Graph.Node, bool> fixedNodes = graph.Context.GetItemData<bool>(FixedNodeDataKey);
             foreach (Graph.Node node in graph.Nodes)
@@ -591,7 +591,7 @@ namespace zaldaNia.Layout.Partial
             graph.Context.AddItemData<bool>(W3.j7sh.z7sC, new zaldaNia.Utils.DataGetter<Graph.Node, bool>(markedGroups.IsUnmarked), (zaldaNia.Utils.DataSetter<Graph.Node, bool>)null);
             W3.s27M router = ClearAreaLayout.bWCL(RoutingStyle.Automatic);
             W3.t2my partialGraph = new W3.t2my(graph, this, router);
-            zaldaNia.Utils.IMapper<Graph.Edge, W3.x2Wg.N5qb> edgeData = W3.VAY.NAx<W3.x2Wg.N5qb>();
+            zaldaNia.Utils.IMapper<Graph.Edge, W3.x2Wg.N5qb> edgeData = zaldaNia.Utils.Mappers.CreateEdgeMapper<W3.x2Wg.N5qb>();
             W3.c2WN edgeRouter = new W3.c2WN(coreLayout, partialGraph, edgeData);
             // The core layout is wrapped in three layers. x2Wg sits outermost, then j7sh, then the
             // inner o5tA with edgeRouter, and all of them share the same edgeData map.

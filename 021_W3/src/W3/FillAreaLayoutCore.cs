@@ -37,9 +37,9 @@ namespace W3
         ///
         public void ApplyLayout(LayoutGraph graph)
         {
-            IMapper<Node, i2Wc.o5kO> nodeData = VAY.TAP<Node, i2Wc.o5kO>();
-            this.edgeInsets = VAY.TAP<Edge, InsetsD?>();
-            IMapper<Node, i2Wc.K5hm> components = VAY.MAe<i2Wc.K5hm>();
+            IMapper<Node, i2Wc.o5kO> nodeData = zaldaNia.Utils.Mappers.CreateMapper<Node, i2Wc.o5kO>();
+            this.edgeInsets = zaldaNia.Utils.Mappers.CreateMapper<Edge, InsetsD?>();
+            IMapper<Node, i2Wc.K5hm> components = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, i2Wc.K5hm>();
 
             i2Wc.z22e(graph, layout.ComponentAssignmentStrategy, FillAreaLayout.ComponentIdDataKey, components);
             i2Wc.o5kO[] nodeDataArray = i2Wc.O220(graph, nodeData, edgeInsets, this.layout.Spacing);
@@ -357,7 +357,7 @@ namespace W3
         {
             // No time budget, and all distance and crossing costs are set to zero. Only the
             // routing of the selected edges matters here.
-            EdgeRouter router = new EdgeRouter(null)
+            zaldaNia.Layout.Router.EdgeRouter router = new zaldaNia.Layout.Router.EdgeRouter(null)
             {
                 StopDuration = TimeSpan.Zero,
                 MinimumNodeToEdgeDistance = 0,

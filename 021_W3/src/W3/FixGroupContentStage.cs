@@ -53,7 +53,7 @@ namespace W3
         
         private static ILayoutAlgorithm CreateDefaultEdgeRoutingAlgorithm()
         {
-            EdgeRouter coreLayout = new EdgeRouter(null) {
+            zaldaNia.Layout.Router.EdgeRouter coreLayout = new zaldaNia.Layout.Router.EdgeRouter(null) {
                 DefaultEdgeDescriptor = { MinimumEdgeDistance = 4.0 },
                 MinimumNodeToEdgeDistance = 0.0
             };

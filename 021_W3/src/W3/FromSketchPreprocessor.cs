@@ -307,7 +307,7 @@ namespace W3
             {
                 return;
             }
-            comparers.layerIndices = VAY.MAe<int>();
+            comparers.layerIndices = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             int layerCount = AssignLayerIndices(children, comparers.layerIndices, comparers.grouping);
             // After sorting by layer index, adjacent non-group children either share a layer or
             // lie in consecutive layers. Chaining each neighbour pair therefore fixes the whole
@@ -329,7 +329,7 @@ namespace W3
                     constraintFactory.PlaceInSameLayer(previous, current);
                 }
             }
-            comparers.groupInfos = VAY.TAP<Node, GroupInfo>();
+            comparers.groupInfos = zaldaNia.Utils.Mappers.CreateMapper<Node, GroupInfo>();
             for (int j = 0; j < firstNonGroup; j++)
             {
                 comparers.groupInfos[children[j]] = new GroupInfo(children[j]);
@@ -353,7 +353,7 @@ namespace W3
                     node = comparers.grouping.GetParent(node);
                 }
             }
-            comparers.depths = VAY.TAP<Node, int>();
+            comparers.depths = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
             DetermineDepths(group, comparers.grouping, comparers.depths);
             Node[] lastInLayer = new Node[layerCount];
             // Sorting by x makes the left-to-right scan add sequence constraints in the drawn
@@ -587,7 +587,7 @@ namespace W3
 
             internal int CompareLayers(Node first, Node second)
             {
-                return H7n.N79(this.layerIndices[first], this.layerIndices[second]);
+                return W3.IEnumerableExtensions.Compare(this.layerIndices[first], this.layerIndices[second]);
             }
 
             internal int CompareX(Node first, Node second)
@@ -596,12 +596,12 @@ namespace W3
                 Node secondNode = second;
                 double firstX = (this.grouping.IsGroupNode(firstNode) ? this.groupInfos[firstNode].MinX : firstNode.Layout.CenterX);
                 double secondX = (this.grouping.IsGroupNode(secondNode) ? this.groupInfos[secondNode].MinX : secondNode.Layout.CenterX);
-                int result = H7n.q7c(firstX, secondX);
+                int result = W3.IEnumerableExtensions.Compare(firstX, secondX);
                 if (result != 0)
                 {
                     return result;
                 }
-                return H7n.N79(this.depths[firstNode], this.depths[secondNode]);
+                return W3.IEnumerableExtensions.Compare(this.depths[firstNode], this.depths[secondNode]);
             }
         }
         private sealed class LowerBoundComparer
@@ -630,7 +630,7 @@ namespace W3
                     // layering.
                     if (!firstIsGroup)
                     {
-                        return H7n.q7c(this.owner.GetLowerBound(first), this.owner.GetLowerBound(second));
+                        return W3.IEnumerableExtensions.Compare(this.owner.GetLowerBound(first), this.owner.GetLowerBound(second));
                     }
                     return 0;
                 }

@@ -374,7 +374,7 @@ namespace W3
       zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, OrthogonalLayoutEdgeDescriptor> edgeDescriptors =
         currentGraph.Context.GetItemData<OrthogonalLayoutEdgeDescriptor>(o23Y.d2Yx);
       zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, OrthogonalLayoutEdgeDescriptor> clonesMap =
-        VAY.NAx<OrthogonalLayoutEdgeDescriptor>();
+        zaldaNia.Utils.Mappers.CreateEdgeMapper<OrthogonalLayoutEdgeDescriptor>();
 
       // Each descriptor is copied so that raising segment lengths on split edges never changes the
       // caller's descriptors; edges without their own get a copy of the default.
@@ -687,14 +687,14 @@ namespace W3
         // others to the second; with swap, FrJ or YrH labels go to the second.
         if (swap)
         {
-          if (pp.FrJ() || pp.YrH())
+          if (pp.AllowsCenter() || pp.AllowsTargetPort())
             list2.Add(edgeLabel);
           else
             list1.Add(edgeLabel);
         }
         else
         {
-          if (pp.Jro() || pp.FrJ())
+          if (pp.AllowsSourcePort() || pp.AllowsCenter())
             list1.Add(edgeLabel);
           else
             list2.Add(edgeLabel);
@@ -794,9 +794,9 @@ namespace W3
       /// </summary>
       private int GetRank(EdgeLabelPreferredPlacement placement)
       {
-        if (placement.FrJ())
+        if (placement.AllowsCenter())
           return 1;
-        if (!placement.Jro() && !placement.FrJ())
+        if (!placement.AllowsSourcePort() && !placement.AllowsCenter())
           return 2;
         else
           return 0;

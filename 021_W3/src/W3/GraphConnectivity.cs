@@ -12,7 +12,7 @@ namespace W3 {
     [NotNull]
     internal static YList<Node>[] FindConnectedComponents([NotNull] LayoutGraph graph, [CanBeNull] IMapper<Node, int> compNum = null) {
       if (compNum == null) {
-        compNum = VAY.QA1<int>(new int[graph.Nodes.Count]);
+        compNum = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
       }
 
       // The value -1 marks a node as unassigned, and MarkComponent relies on it to avoid
@@ -72,7 +72,7 @@ namespace W3 {
         return false;
       }
 
-      return FindConnectedComponents(graph, VAY.QA1<int>(new int[graph.Nodes.Count])).Length <= 1;
+      return FindConnectedComponents(graph, W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count])).Length <= 1;
     }
 
     private static void MarkComponent([NotNull] Node startNode, [NotNull] xgj<Node> todo,
@@ -103,11 +103,11 @@ namespace W3 {
     internal static YList<Edge>[] FindBiconnectedComponents([NotNull] LayoutGraph graph, [CanBeNull] IMapper<Edge, int> compNum = null,
       [CanBeNull] IMapper<Node, bool> aPoint = null) {
       if (compNum == null) {
-        compNum = VAY.RAu<int>(new int[graph.Edges.Count]);
+        compNum = W3.ArrayMappers.CreateEdgeMapper<int>(new int[graph.Edges.Count]);
       }
 
       if (aPoint == null) {
-        aPoint = VAY.QA1<bool>(new bool[graph.Nodes.Count]);
+        aPoint = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[graph.Nodes.Count]);
       }
 
       BiconnectedComponentDecomposer biconnectedComponentDecomposer = new BiconnectedComponentDecomposer(compNum!, aPoint);
@@ -137,8 +137,8 @@ namespace W3 {
     [NotNull]
     internal static YList<Edge> MakeBiconnected([NotNull] LayoutGraph graph) {
       YList<Edge> result = new YList<Edge>();
-      IMapper<Node, bool> aPoint = VAY.QA1<bool>(new bool[graph.Nodes.Count]);
-      IMapper<Edge, int> compNum = VAY.RAu<int>(new int[graph.Edges.Count]);
+      IMapper<Node, bool> aPoint = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[graph.Nodes.Count]);
+      IMapper<Edge, int> compNum = W3.ArrayMappers.CreateEdgeMapper<int>(new int[graph.Edges.Count]);
       int compCount = FindBiconnectedComponents(graph, compNum, aPoint)!.Length;
       YList<Edge>[] components = GroupEdgesByComponent(graph, compNum, compCount);
       if (components!.Length > 1) {
@@ -250,7 +250,7 @@ namespace W3 {
     }
 
     internal static bool IsBiconnected([NotNull] LayoutGraph graph) {
-      IMapper<Edge, int> compNum = VAY.RAu<int>(new int[graph.Edges.Count]);
+      IMapper<Edge, int> compNum = W3.ArrayMappers.CreateEdgeMapper<int>(new int[graph.Edges.Count]);
       return FindBiconnectedComponents(graph, compNum)!.Length <= 1;
     }
 
@@ -262,7 +262,7 @@ namespace W3 {
     internal static YList<Node>? CollectNeighborhood(LayoutGraph graph, IEnumerable<Node> startNodes, int predecessorLevels,
       int successorLevels) {
       YList<Node> result = new YList<Node>();
-      IMapper<Node, bool> visited = VAY.QA1<bool>(new bool[graph.Nodes.Count]);
+      IMapper<Node, bool> visited = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[graph.Nodes.Count]);
       List<Node> starts = System.Linq.Enumerable.ToList(startNodes);
       if (!graph.IsEmpty && starts!.Count > 0) {
         YList<Node> current = new YList<Node>();
@@ -316,7 +316,7 @@ namespace W3 {
       [CanBeNull] IMapper<Edge, bool>? forbidden = null) {
       YList<Node> stack = new YList<Node>();
       stack!.Push(src!);
-      IMapper<Node, bool> reached = VAY.QA1<bool>(new bool[g.Nodes.Count]);
+      IMapper<Node, bool> reached = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[g.Nodes.Count]);
       foreach (Node item in g!.Nodes) {
         reached![item] = false;
       }
@@ -344,7 +344,7 @@ namespace W3 {
     [NotNull]
     internal static YList<Node>[] FindStronglyConnectedComponents([NotNull] LayoutGraph graph, [CanBeNull] IMapper<Node, int> compNum = null) {
       if (compNum == null) {
-        compNum = VAY.QA1<int>(new int[graph.Nodes.Count]);
+        compNum = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
       }
 
       foreach (Node node in graph.Nodes) {
@@ -357,7 +357,7 @@ namespace W3 {
     }
 
     internal static bool IsStronglyConnected([NotNull] LayoutGraph graph) {
-      return FindStronglyConnectedComponents(graph, VAY.QA1<int>(new int[graph.Nodes.Count])).Length <= 1;
+      return FindStronglyConnectedComponents(graph, W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count])).Length <= 1;
     }
 
     private static int ComputeStronglyConnectedComponents(LayoutGraph g, IMapper<Node, int> compNums) {

@@ -340,7 +340,7 @@ namespace W3 {
 						return 1;
 					}
 				}
-				return H7n.N79(line1.g5WT, line2.g5WT);
+				return W3.IEnumerableExtensions.Compare(line1.g5WT, line2.g5WT);
 			});
 		}
 		private W3e<GroupAlignmentStage.Line> GetGridLines(W3e<mO5.x5Wi> a) {

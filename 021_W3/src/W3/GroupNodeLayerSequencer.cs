@@ -97,7 +97,7 @@ namespace W3
                         // Target group nodes go into a new layer at the current index, right
                         // before the current layer.
                         HierarchicalLayoutLayer targetLayer = layoutContext.InsertLayer(HierarchicalLayoutLayerType.TargetGroupNodes, layerIndex);
-                        IMapper<Node, bool> isTargetGroupNode = VAY.TAP<Node, bool>();
+                        IMapper<Node, bool> isTargetGroupNode = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
                         foreach (EdgeGroup group in targetGroups)
                         {
                             Node groupNode = group.CreateGroupNode(graph, targetLayer, layoutContext);
@@ -127,7 +127,7 @@ namespace W3
                     {
                         // Source group nodes go into a new layer directly after the current layer.
                         HierarchicalLayoutLayer sourceLayer = layoutContext.InsertLayer(HierarchicalLayoutLayerType.SourceGroupNodes, layerIndex + 1);
-                        IMapper<Node, bool> isSourceGroupNode = VAY.TAP<Node, bool>();
+                        IMapper<Node, bool> isSourceGroupNode = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
                         foreach (EdgeGroup group in sourceGroups)
                         {
                             Node groupNode = group.CreateGroupNode(graph, sourceLayer, layoutContext);

@@ -10,7 +10,6 @@ using zaldaNia.Layout.Router;
 using zaldaNia.Utils;
 using static W3.IQZ;
 using static W3.MgfY;
-using static W3.VAY;
 
 namespace W3
 {
@@ -39,7 +38,7 @@ namespace W3
         protected override void ApplyLayoutImpl(LayoutGraph graph)
         {
             var selfLoops = new YList<Edge>();
-            var selfLoopScope = NAx<bool>();
+            var selfLoopScope = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             var hider = new LayoutGraphHider(graph);
             foreach (var edge in graph.Edges)
             {
@@ -74,7 +73,7 @@ namespace W3
 
                 if (this.ShouldPlaceLabels())
                 {
-                    var labelsToPlace = TAP<EdgeLabel, bool>();
+                    var labelsToPlace = zaldaNia.Utils.Mappers.CreateMapper<EdgeLabel, bool>();
                     var labelCandidates = new Dictionary<EdgeLabel, EQJ>();
                     var candidatesMap = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
                     foreach (var selfLoop in selfLoops)

@@ -94,7 +94,7 @@ namespace W3
 				if (!isRange1 && !isRange2)
 				{
 					// Two single positions compare directly.
-					return H7n.N79(max1, max2);
+					return W3.IEnumerableExtensions.Compare(max1, max2);
 				}
 				// Disjoint intervals are ordered by which one lies first.
 				if (max1 < min2)
@@ -298,10 +298,10 @@ namespace W3
 			this.nodeColumns = nodeColumns;
 			this.rootGroup = new v7RJ(this, graph, context);
 			this.groupColumnRanges = new i34<Node, LayoutGrid.Column[]>();
-			this.originalSourceProxies = VAY.TAP<Edge, Node>();
-			this.originalTargetProxies = VAY.TAP<Edge, Node>();
-			this.originalBounds = VAY.TAP<Node, RectD?>();
-			this.proxySides = VAY.TAP<Node, int>();
+			this.originalSourceProxies = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();
+			this.originalTargetProxies = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();
+			this.originalBounds = zaldaNia.Utils.Mappers.CreateMapper<Node, RectD?>();
+			this.proxySides = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
 			if (rXAg.DXAO(graph))
 			{
 				this.replacedGrouping = LayoutGraphGrouping.ReplaceGrouping(graph, new Func<Node, bool>(this.IsGroupNode), new Func<Node, Node>(graph.GetParent));
@@ -1297,8 +1297,8 @@ namespace W3
 		{
 			IMapper<Node, IRectangle> alternativeBounds = this.graph.Context.GetItemData<IRectangle>(HierarchicalLayout.AlternativeGroupBoundsDataKey);
 			YList<Node> alternativeNodes = new YList<Node>();
-			IMapper<Node, bool> hasAlternative = VAY.TAP<Node, bool>();
-			IMapper<Node, bool> isFixed = VAY.TAP<Node, bool>();
+			IMapper<Node, bool> hasAlternative = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
+			IMapper<Node, bool> isFixed = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
 			YList<Node> fixedNodes = new YList<Node>();
 			foreach (Node node in this.graph.Nodes)
 			{
@@ -1361,7 +1361,7 @@ namespace W3
 					}
 				}
 			}
-			IMapper<Node, bool> updated = VAY.TAP<Node, bool>();
+			IMapper<Node, bool> updated = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
 			YList<Node> groupNodes = this.GetGroupNodesBottomUp();
 			if (groupNodes != null)
 			{
@@ -1752,7 +1752,7 @@ namespace W3
 										}
 										else if (targetCandidate.IjZ())
 										{
-											itemFactory.b7rA(edge, false, targetCandidate.gjK(PortSides.Top));
+											itemFactory.b7rA(edge, false, targetCandidate.WithSide(PortSides.Top));
 										}
 									}
 									else
@@ -2019,7 +2019,7 @@ namespace W3
 										}
 										else if (sourceCandidate.IjZ())
 										{
-											itemFactory.b7rA(edge, true, sourceCandidate.gjK(PortSides.Bottom));
+											itemFactory.b7rA(edge, true, sourceCandidate.WithSide(PortSides.Bottom));
 										}
 									}
 									else
@@ -2650,7 +2650,7 @@ namespace W3
 			{
 				return;
 			}
-			IMapper<Edge, bool> isUpward = VAY.TAP<Edge, bool>();
+			IMapper<Edge, bool> isUpward = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
 			foreach (Edge edge in this.graph.Edges)
 			{
 				// Upward status is recorded before any edge changes, because the endpoint layers
@@ -3458,7 +3458,7 @@ namespace W3
 
 		private int DistributeToNewLayers(IList<Node> nodes, int index, HierarchicalLayoutLayer sourceLayer, LayoutGrid.Row row, HierarchicalLayoutContext context, bool top, bool allProxies)
 		{
-			IMapper<Node, int> levels = VAY.TAP<Node, int>();
+			IMapper<Node, int> levels = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
 			int layerCount = this.AssignConnectorLayers(nodes, levels, top, allProxies);
 			HierarchicalLayoutLayer[] newLayers = this.InsertConnectorLayers(layerCount, index, row, context, top);
 			foreach (Node node in nodes)
@@ -3482,10 +3482,10 @@ namespace W3
 		/// </summary>
 		private int AssignConnectorLayers(IList<Node> nodes, IMapper<Node, int> levels, bool top, bool allProxies)
 		{
-			IMapper<Node, Node> groupToStructure = VAY.TAP<Node, Node>();
-			IMapper<Node, Node> structureToGroup = VAY.TAP<Node, Node>();
-			IMapper<Node, YList<Node>> structureMembers = VAY.TAP<Node, YList<Node>>();
-			IMapper<Node, bool> structureFlags = VAY.TAP<Node, bool>();
+			IMapper<Node, Node> groupToStructure = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
+			IMapper<Node, Node> structureToGroup = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
+			IMapper<Node, YList<Node>> structureMembers = zaldaNia.Utils.Mappers.CreateMapper<Node, YList<Node>>();
+			IMapper<Node, bool> structureFlags = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
 			FYu<Node> nodeSet = new FYu<Node>(nodes);
 			LayoutGraph structureGraph = LayoutGraph.CreateStructureGraph();
 			FYu<Edge> nestingEdges = new FYu<Edge>();
@@ -3562,7 +3562,7 @@ namespace W3
 				}
 			}
 			YList<Node> sortedNodes = OXcQ.rXcS(structureGraph);
-			IMapper<Node, int> structureLevels = VAY.TAP<Node, int>();
+			IMapper<Node, int> structureLevels = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
 			int maxLevel = 0;
 			foreach (Node structureNode in sortedNodes)
 			{
@@ -3845,7 +3845,7 @@ namespace W3
 			IMapper<Node, IRectangle> alternativeBounds = graph.Context.GetItemData<IRectangle>(HierarchicalLayout.AlternativeGroupBoundsDataKey);
 			if (alternativeBounds != null)
 			{
-				this.alternativeEdges = VAY.TAP<Edge, bool>();
+				this.alternativeEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
 				IMapper<Node, bool> alternativeNodes = this.GetAlternativeNodes(graph, context, alternativeBounds, null);
 				foreach (Edge edge in graph.Edges)
 				{
@@ -3897,7 +3897,7 @@ namespace W3
 
 		internal IMapper<Node, bool> GetAlternativeNodes(LayoutGraph graph, HierarchicalLayoutContext context, IMapper<Node, IRectangle> alternativeBounds, IMapper<Node, int> node2Category)
 		{
-			IMapper<Node, bool> result = VAY.TAP<Node, bool>();
+			IMapper<Node, bool> result = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
 			if (this.HasGroups && alternativeBounds != null)
 			{
 				FYu<Node> visitedGroups = new FYu<Node>();

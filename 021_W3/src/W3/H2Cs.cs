@@ -44,7 +44,7 @@ namespace W3
         edgePenaltyMap[edge] = penalty;
       }
 
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> groupAncestorsMap = VAY.NAx<bool>();
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> groupAncestorsMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
       foreach (zaldaNia.Layout.Graph.Edge edge in GroupAncestorEdges)
       {
         // The replaced edge gets a penalty above every computed one, so group edges rank highest

@@ -54,7 +54,7 @@ namespace W3
 			}
 			IMapper<Edge, int> capacities = Mappers.FromConstant<Edge,int>(capacity);
 			IMapper<Edge, int> zeros = Mappers.FromConstant<Edge,int>(0);
-			IMapper<Node, int> supplies = VAY.QA1(supply);
+			IMapper<Node, int> supplies = W3.ArrayMappers.CreateNodeMapper(supply);
 			IMapper<Edge, int> flow = graph.CreateEdgeDataMap<int>();
 			IMapper<Node, int> potentials = graph.CreateNodeDataMap<int>();
 			mXcx.EXc8(graph, zeros, capacities, lengths, supplies, flow, potentials);

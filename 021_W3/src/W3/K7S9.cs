@@ -31,8 +31,8 @@ namespace W3
         /// </summary>
         public int d7Sc(LayoutGraph graph, IMapper<Node, int> layerIndexDP, YList<Edge> edgesToReverse, bool reverseEdges = true)
         {
-            IMapper<Node, HierarchicalLayoutNodeContext> nodeContextDP = VAY.TAP<Node, HierarchicalLayoutNodeContext>();
-            IMapper<Edge, HierarchicalLayoutEdgeContext> edgeContextDP = VAY.TAP<Edge, HierarchicalLayoutEdgeContext>();
+            IMapper<Node, HierarchicalLayoutNodeContext> nodeContextDP = zaldaNia.Utils.Mappers.CreateMapper<Node, HierarchicalLayoutNodeContext>();
+            IMapper<Edge, HierarchicalLayoutEdgeContext> edgeContextDP = zaldaNia.Utils.Mappers.CreateMapper<Edge, HierarchicalLayoutEdgeContext>();
             HierarchicalLayoutContext layoutContext = new HierarchicalLayoutContext(nodeContextDP, edgeContextDP, new YList<HierarchicalLayoutLayer>());
 
             IEnumerator<Node> enumerator = graph.Nodes.GetEnumerator();

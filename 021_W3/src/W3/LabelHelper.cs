@@ -1137,7 +1137,7 @@ namespace W3 {
             // Orders by sign first (-1 < 0 < 1), so magnitudes are compared only for equal nonzero
             // signs; the magnitude result is flipped for negatives, so larger magnitude means
             // smaller value.
-            int comparison = H7n.N79(signum, value.signum);
+            int comparison = W3.IEnumerableExtensions.Compare(signum, value.signum);
             if (comparison != 0) {
                 return comparison;
             }
@@ -1152,7 +1152,7 @@ namespace W3 {
         /// value and equal lengths fall through to a word-by-word scan from the top.
         /// </summary>
         private static int CompareMagnitudes([NotNull] LargeInteger value1, [NotNull] LargeInteger value2) {
-            int comparison = H7n.N79(value1.magnitude.Length, value2.magnitude.Length);
+            int comparison = W3.IEnumerableExtensions.Compare(value1.magnitude.Length, value2.magnitude.Length);
             if (comparison != 0) {
                 return comparison;
             }
@@ -1173,14 +1173,14 @@ namespace W3 {
         private static int CompareUnsigned(int first, int second) {
             if (first < 0) {
                 if (second < 0) {
-                    return H7n.N79(first, second);
+                    return W3.IEnumerableExtensions.Compare(first, second);
                 }
                 return 1;
             }
             if (second < 0) {
                 return -1;
             }
-            return H7n.N79(first, second);
+            return W3.IEnumerableExtensions.Compare(first, second);
         }
 
         /// <summary>

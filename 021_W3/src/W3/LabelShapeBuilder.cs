@@ -38,11 +38,11 @@ namespace W3 {
 				LabelEntry other = (LabelEntry)obj;
 				EdgeLabelPreferredPlacement placement = Label.pQF;
 				EdgeLabelPreferredPlacement otherPlacement = other.Label.pQF;
-				int rank = ((!placement.YrH()) ? (placement.FrJ() ? 0 : 1) : (-1));
+				int rank = ((!placement.AllowsTargetPort()) ? (placement.AllowsCenter() ? 0 : 1) : (-1));
 				if (reversed) {
 					rank *= -1;
 				}
-				int otherRank = ((!otherPlacement.YrH()) ? (otherPlacement.FrJ() ? 0 : 1) : (-1));
+				int otherRank = ((!otherPlacement.AllowsTargetPort()) ? (otherPlacement.AllowsCenter() ? 0 : 1) : (-1));
 				if (reversed) {
 					otherRank *= -1;
 				}
@@ -386,19 +386,19 @@ namespace W3 {
 		/// </summary>
 		private AoL GetAlignment(EQJ label, Direction direction) {
 			EdgeLabelPreferredPlacement placement = label.pQF;
-			if (!placement.Vrb()) {
+			if (!placement.AllowsOnEdge()) {
 				bool horizontal = direction == Direction.Left || direction == Direction.Right;
 				bool vertical = direction == Direction.Up || direction == Direction.Down;
-				if ((placement.urk() && direction == Direction.Up && placement.ur9()) || (placement.urk() && direction == Direction.Down && placement.Ort()) || (placement.qrV() && vertical && placement.ur9()) || (placement.wrF() && vertical && placement.ur9())) {
+				if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsRightOfEdge()) || (placement.qrV() && vertical && placement.AllowsLeftOfEdge()) || (placement.wrF() && vertical && placement.AllowsLeftOfEdge())) {
 					return AoL.Do3;
 				}
-				if ((placement.urk() && direction == Direction.Up && placement.Ort()) || (placement.urk() && direction == Direction.Down && placement.ur9()) || (placement.qrV() && vertical && placement.Ort()) || (placement.wrF() && vertical && placement.Ort())) {
+				if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsLeftOfEdge()) || (placement.qrV() && vertical && placement.AllowsRightOfEdge()) || (placement.wrF() && vertical && placement.AllowsRightOfEdge())) {
 					return AoL.uoE;
 				}
-				if ((placement.urk() && direction == Direction.Left && placement.Ort()) || (placement.urk() && direction == Direction.Right && placement.ur9()) || (placement.qrV() && horizontal && placement.ur9()) || (placement.wrF() && horizontal && placement.Ort())) {
+				if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsLeftOfEdge()) || (placement.qrV() && horizontal && placement.AllowsLeftOfEdge()) || (placement.wrF() && horizontal && placement.AllowsRightOfEdge())) {
 					return AoL.Tom;
 				}
-				if ((placement.urk() && direction == Direction.Left && placement.ur9()) || (placement.urk() && direction == Direction.Right && placement.Ort()) || (placement.qrV() && horizontal && placement.Ort()) || (placement.wrF() && horizontal && placement.ur9())) {
+				if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsRightOfEdge()) || (placement.qrV() && horizontal && placement.AllowsRightOfEdge()) || (placement.wrF() && horizontal && placement.AllowsLeftOfEdge())) {
 					return AoL.YoA;
 				}
 			}

@@ -426,7 +426,7 @@ namespace W3 {
 				// Ranges that overlap compare as equal, so a lookup returns some stored range that
 				// overlaps the key. Overlaps under 0.01 count as disjoint. For example, [0,10]
 				// against [9.995,20] gives -1 because 10 < 10.005.
-				ranges = new W3.L1B <W3.LaneAssigner.Range,W3.LaneAssigner.Range>(W3.H7n.G7H<W3.LaneAssigner.Range>(delegate (W3.LaneAssigner.Range range1,W3.LaneAssigner.Range range2) {
+				ranges = new W3.L1B <W3.LaneAssigner.Range,W3.LaneAssigner.Range>(W3.IEnumerableExtensions.CreateComparer<W3.LaneAssigner.Range>(delegate (W3.LaneAssigner.Range range1,W3.LaneAssigner.Range range2) {
 					double start1 = range1.start;
 					double start2 = range2.start;
 					if (start1 == start2) {
@@ -492,7 +492,7 @@ namespace W3 {
 				// Compares spans across the lane: X spans for a y lane and Y spans for an x lane.
 				// Spans that overlap by 0.01 or more compare as equal, the same rule RangeSet
 				// uses.
-				comparer = W3.H7n.G7H<W3.LaneAssigner.Item>(delegate (W3.LaneAssigner.Item item1,W3.LaneAssigner.Item item2) {
+				comparer = W3.IEnumerableExtensions.CreateComparer<W3.LaneAssigner.Item>(delegate (W3.LaneAssigner.Item item1,W3.LaneAssigner.Item item2) {
 					zaldaNia.Geometry.RectD rect = item1.bounds;
 					zaldaNia.Geometry.RectD rect2 = item2.bounds;
 					double start1 = this.forY?rect.X:rect.Y;

@@ -146,7 +146,7 @@ namespace W3
       {
         // These calls are paired around the loop that reads the owner's orientation.
         owner.bX1K();
-        var mapper = VAY.MAe<Tg80>();
+        var mapper = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Tg80>();
         for (var i = 0; i < keys.S3H(); i++)
         {
           var key = keys.G39(i);

@@ -292,8 +292,8 @@ namespace W3
             // from the previous border (lastN4) to n3. Edge minLengths are minimum distances, and
             // edgeDirections weight how strongly an edge should be kept short.
             zaldaNia.Layout.Graph.LayoutGraph temp = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> minLengths = VAY.NAx<int>();
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeDirections = VAY.NAx<int>();
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> minLengths = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeDirections = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
             int edgeDirectionDominant = 1;
             int edgeDirectionEvaluative = 1;
 
@@ -412,7 +412,7 @@ namespace W3
                 edgeDirections[edge2] = edgeDirectionDominant;
             }
 
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> startPlaces = VAY.MAe<int>();
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> startPlaces = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
 
             SXtk.jXth(temp, startPlaces, edgeDirections, minLengths, null, null, null, false);
 
@@ -718,7 +718,7 @@ namespace W3
                     GetRows()[row.Index] = new RowElement(row);
                 }
 
-                node2Cell = VAY.TAP<zaldaNia.Layout.Graph.Node, CellDescriptor>();
+                node2Cell = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, CellDescriptor>();
                 foreach (zaldaNia.Layout.Graph.Node n in graph.Nodes)
                 {
                     node2Cell[n] = DetermineCell(n);

@@ -1152,7 +1152,7 @@ namespace W3
             // Maps each original edge to the first edge of its chain whose source is a regular
             // node, a group proxy or a side proxy. UpdateRequiredExtraDistance uses it to find
             // where a long edge really starts.
-            originalEdgeMap = VAY.TAP<Edge, Edge>();
+            originalEdgeMap = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
             foreach (Node node in graph.Nodes)
             {
                 HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -3310,12 +3310,12 @@ namespace W3
                                     }
                                 }
 
-                                cgB.P7W<Edge>(rightToLeft, (edge1, edge2) => H7n.q7c(edge1.SourcePortLocation.X, edge2.SourcePortLocation.X));
-                                cgB.P7W<Edge>(leftToRight, (edge1, edge2) => -H7n.q7c(edge1.SourcePortLocation.X, edge2.SourcePortLocation.X));
+                                cgB.P7W<Edge>(rightToLeft, (edge1, edge2) => W3.IEnumerableExtensions.Compare(edge1.SourcePortLocation.X, edge2.SourcePortLocation.X));
+                                cgB.P7W<Edge>(leftToRight, (edge1, edge2) => -W3.IEnumerableExtensions.Compare(edge1.SourcePortLocation.X, edge2.SourcePortLocation.X));
                                 AssignSourceBends(rightToLeft, lowerY, context, gridSnapper);
                                 AssignSourceBends(leftToRight, lowerY, context, gridSnapper);
-                                cgB.P7W<Edge>(rightToLeft, (edge1, edge2) => H7n.q7c(edge1.TargetPortLocation.X, edge2.TargetPortLocation.X));
-                                cgB.P7W<Edge>(leftToRight, (edge1, edge2) => -H7n.q7c(edge1.TargetPortLocation.X, edge2.TargetPortLocation.X));
+                                cgB.P7W<Edge>(rightToLeft, (edge1, edge2) => W3.IEnumerableExtensions.Compare(edge1.TargetPortLocation.X, edge2.TargetPortLocation.X));
+                                cgB.P7W<Edge>(leftToRight, (edge1, edge2) => -W3.IEnumerableExtensions.Compare(edge1.TargetPortLocation.X, edge2.TargetPortLocation.X));
                                 AssignTargetBends(rightToLeft, upperY, chainLength, offset, context, gridSnapper);
                                 AssignTargetBends(leftToRight, upperY, chainLength, offset, context, gridSnapper);
                                 foreach (Edge bundleEdge in bundle)
@@ -3923,7 +3923,7 @@ namespace W3
 
             public int CompareTo(object other)
             {
-                return H7n.q7c(Position, ((IntervalBound)other).Position);
+                return W3.IEnumerableExtensions.Compare(Position, ((IntervalBound)other).Position);
             }
         }
 

@@ -167,7 +167,7 @@ namespace W3
       public int Compare(IList<LayoutPortCandidate> x, IList<LayoutPortCandidate> y)
       {
         // Negated so larger lists sort first.
-        return -H7n.N79(x.Count, y.Count);
+        return -W3.IEnumerableExtensions.Compare(x.Count, y.Count);
       }
     }
 
@@ -904,7 +904,7 @@ namespace W3
       }
     }
 
-    internal static void zWRr(LayoutGraph graph, EdgeRouter edgeRouter, yWje edgeDataProvider, IMapper<Edge, sWuI> edgeOwnershipProvider, Myk<Node, List<Q5Gd>> pairsByNode, List<SWMa> unoptimizableHyperEdges)
+    internal static void zWRr(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, yWje edgeDataProvider, IMapper<Edge, sWuI> edgeOwnershipProvider, Myk<Node, List<Q5Gd>> pairsByNode, List<SWMa> unoptimizableHyperEdges)
     {
       if (pairsByNode.RyI())
       {
@@ -979,7 +979,7 @@ namespace W3
         }
       }
     }
-    internal static void mWRo(LayoutGraph graph, LayoutGraphGrouping grouping, EdgeRouter edgeRouter,
+    internal static void mWRo(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter,
       yWje edgeOptimizationDatabase, IMapper<Edge, sWuI> edgeOwnershipProvider, List<SWMa> unoptimizableHyperEdges)
     {
       if (vu.yR(unoptimizableHyperEdges))
@@ -1038,7 +1038,7 @@ namespace W3
       return transparentEdgesInHE;
     }
 
-    private static void PerformOptimization(LayoutGraph graph, EdgeRouter edgeRouter, yWje edgeOptimizationDatabase,
+    private static void PerformOptimization(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, yWje edgeOptimizationDatabase,
         SWMa hyperEdge, hWxA hyperEdgeMediator, IMapper<Edge, sWuI> owneredges)
     {
       var transparentEdgesInHE = CollectTransparentEdges(hyperEdge, edgeOptimizationDatabase);

@@ -412,7 +412,7 @@ namespace W3
 
             // Every node is tested at most once as a chain start; nodes already placed in a chain
             // are skipped.
-            var visited = VAY.QA1(new bool[graph.Nodes.Count]);
+            var visited = W3.ArrayMappers.CreateNodeMapper(new bool[graph.Nodes.Count]);
 
             foreach (var v in graph.Nodes)
             {

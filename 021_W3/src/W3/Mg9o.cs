@@ -496,7 +496,7 @@ namespace W3
 
         private static zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> FindOverlappingNodes(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Geometry.RectD[] nodeBounds)
         {
-            var mapper = VAY.MAe<bool>();
+            var mapper = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
             // Group nodes are left out, so a child that lies inside its parent does not count as
             // overlapping.
             var planeObjects = zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList<NodeBoundsObject>(graph.Nodes.Where(n => !graph.IsGroupNode(n)).Select(n => new NodeBoundsObject(n, nodeBounds[n.Index].GetTranslated(GetCenter(n)))));

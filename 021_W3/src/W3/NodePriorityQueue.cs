@@ -71,12 +71,12 @@ namespace W3
 			priorities = values;
 			// Ordering is ascending by priority, and equal priorities fall back to the node index,
 			// so no two distinct nodes of one graph compare as equal.
-			queue = new pWV<Node>(H7n.G7H<Node>(delegate(Node n1, Node n2)
+			queue = new pWV<Node>(W3.IEnumerableExtensions.CreateComparer<Node>(delegate(Node n1, Node n2)
 				{
 					int p1 = priorities[n1], p2 = priorities[n2];
 					if (p1 == p2)
 					{
-						return H7n.N79(n1.Index, n2.Index);
+						return W3.IEnumerableExtensions.Compare(n1.Index, n2.Index);
 					}
 					if (p1 < p2)
 					{

@@ -44,7 +44,7 @@ namespace W3
             }
             // The most frequent type gets index 1, so its nodes come first.
             SortByFrequencyDescending(types, nodesByType);
-            IMapper<Node, int> indices = VAY.MAe<int>();
+            IMapper<Node, int> indices = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             int index = 1;
             foreach (object type in types)
             {
@@ -59,12 +59,12 @@ namespace W3
 
         private static void SortByFrequencyDescending(IList<object> types, IDictionary<object, YList<Node>> nodesByType)
         {
-            cgB.P7W<object>(types, (first, second) => -H7n.N79(nodesByType[first].Count, nodesByType[second].Count));
+            cgB.P7W<object>(types, (first, second) => -W3.IEnumerableExtensions.Compare(nodesByType[first].Count, nodesByType[second].Count));
         }
 
         public override int Compare(Node first, Node second)
         {
-            int result = (this.typeIndices == null) ? 0 : H7n.N79(this.typeIndices[first], this.typeIndices[second]);
+            int result = (this.typeIndices == null) ? 0 : W3.IEnumerableExtensions.Compare(this.typeIndices[first], this.typeIndices[second]);
             if (result == 0 && base.bgof() != null)
             {
                 return base.bgof().Compare(first, second);

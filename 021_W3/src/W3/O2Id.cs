@@ -533,7 +533,7 @@ namespace W3
 			addedEdges = new zaldaNia.Utils.YList<Edge>();
 			if (graph.Edges.Count != 0)
 			{
-				IMapper<Edge, bool> markedEdges = VAY.NAx<bool>();
+				IMapper<Edge, bool> markedEdges = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
 				// The marker map is registered only for the orientation phase and removed right
 				// after it. ConnectStarNeighbors later reads markedEdges directly.
 				graph.Context.AddItemData(x2j1.H2j4, markedEdges);
@@ -627,7 +627,7 @@ namespace W3
 			{
 				workingGraph=representation.H20e();
 				{
-					descriptors=VAY.TAP<Edge, OrthogonalLayoutEdgeDescriptor>();
+					descriptors=zaldaNia.Utils.Mappers.CreateMapper<Edge, OrthogonalLayoutEdgeDescriptor>();
 					foreach (Edge edge in workingGraph.Edges)
 					{
 						if (!representation.R2f1(edge))

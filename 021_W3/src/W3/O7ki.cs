@@ -186,11 +186,11 @@ namespace W3
                         // under this key. An earlier map is therefore saved here and registered
                         // again afterwards.
                         IMapper<Edge, EdgeRouterEdgeDescriptor?>
-                            routerDescriptors = graph.Context.GetItemData(EdgeRouter.EdgeDescriptorDataKey);
+                            routerDescriptors = graph.Context.GetItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey);
                         RouteOuterEdges(graph, component);
                         if (routerDescriptors != null)
                         {
-                            graph.Context.AddItemData(EdgeRouter.EdgeDescriptorDataKey, routerDescriptors);
+                            graph.Context.AddItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey, routerDescriptors);
                         }
 
                         // The layer alignment is read from the proxy node l7qE, or from the
@@ -766,9 +766,9 @@ namespace W3
             RestoreToken sequenceIndexToken = graph.Context.HideItemData(HierarchicalLayout.SequenceIndexResultDataKey);
             using (graph.Context.PushLayer())
             {
-                this.layerIndices = VAY.MAe<int?>();
+                this.layerIndices = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int?>();
                 graph.Context.AddItemData(HierarchicalLayout.LayerIndexResultDataKey, this.layerIndices);
-                this.layerSpans = VAY.MAe<int[]>();
+                this.layerSpans = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int[]>();
                 graph.Context.AddItemData(s7hc, this.layerSpans);
                 // The layout runs on a copy, so the real graph keeps its coordinates. The index
                 // maps are registered in a pushed layer and stay readable afterwards.
@@ -1103,10 +1103,10 @@ namespace W3
             {
                 IMapper<Node, Edge> dummyEdges = graph.CreateNodeDataMap<Edge>();
                 IMapper<Edge, EdgeRouterEdgeDescriptor?> routerDescriptors = graph.CreateEdgeDataMap<EdgeRouterEdgeDescriptor?>();
-                graph.Context.AddItemData(EdgeRouter.EdgeDescriptorDataKey, routerDescriptors);
+                graph.Context.AddItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey, routerDescriptors);
                 SideConnector?[] connectors = this.CreateConnectors(graph, subcomponent, dummyEdges);
                 List<YList<Edge>?>? mergedEdges = this.MergeGroupedEdges(graph, connectors);
-                EdgeRouter router = new EdgeRouter();
+                zaldaNia.Layout.Router.EdgeRouter router = new zaldaNia.Layout.Router.EdgeRouter();
                 EdgeRouterEdgeDescriptor defaultDescriptor = router.DefaultEdgeDescriptor;
                 // Segment minimums are zero by default. Per-edge minimums are set only at the end
                 // away from the component, in ConfigureEdgeDescriptors.
@@ -1171,7 +1171,7 @@ namespace W3
 
                 graph.DisposeDataMap(connectorNodes);
                 graph.DisposeDataMap(dummyEdges);
-                graph.Context.Remove(EdgeRouter.EdgeDescriptorDataKey);
+                graph.Context.Remove(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey);
                 graph.DisposeDataMap(routerDescriptors);
             }
         }
@@ -1572,7 +1572,7 @@ namespace W3
         /// <summary>
         /// Only edges with a connector at one end are routed; all other edges keep their routes.
         /// </summary>
-        private static void RouteEdges(LayoutGraph graph, EdgeRouter router, IMapper<Node, bool> connectorNodes)
+        private static void RouteEdges(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter router, IMapper<Node, bool> connectorNodes)
         {
             using (graph.Context.PushLayer())
             {
@@ -1929,27 +1929,27 @@ namespace W3
             {
                 if (candidate.IsOnAnySide(direction))
                 {
-                    return new O7ki.PortInfo(candidate.gjK(PortSides.Any), candidate, null);
+                    return new O7ki.PortInfo(candidate.WithSide(PortSides.Any), candidate, null);
                 }
 
                 if (candidate.IsOnSide(PortSides.Top, direction))
                 {
-                    return new O7ki.PortInfo(candidate.gjK(PortSides.Top), candidate, null);
+                    return new O7ki.PortInfo(candidate.WithSide(PortSides.Top), candidate, null);
                 }
 
                 if (candidate.IsOnSide(PortSides.Bottom, direction))
                 {
-                    return new O7ki.PortInfo(candidate.gjK(PortSides.Bottom), candidate, null);
+                    return new O7ki.PortInfo(candidate.WithSide(PortSides.Bottom), candidate, null);
                 }
 
                 if (candidate.IsOnSide(PortSides.Left, direction))
                 {
-                    return new O7ki.PortInfo(candidate.gjK(PortSides.Left), candidate, null);
+                    return new O7ki.PortInfo(candidate.WithSide(PortSides.Left), candidate, null);
                 }
 
                 if (candidate.IsOnSide(PortSides.Right, direction))
                 {
-                    return new O7ki.PortInfo(candidate.gjK(PortSides.Right), candidate, null);
+                    return new O7ki.PortInfo(candidate.WithSide(PortSides.Right), candidate, null);
                 }
             }
 
@@ -2273,7 +2273,7 @@ namespace W3
                 graph.Context.GetItemData(HierarchicalLayout.LayerIndexResultDataKey) != null ||
                 graph.Context.GetItemData(HierarchicalLayout.SequenceIndexResultDataKey) != null)
             {
-                this.proxyNodeData = VAY.MAe<a7q4>();
+                this.proxyNodeData = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, a7q4>();
                 graph.Context.AddItemData(B7ht, this.proxyNodeData);
             }
 

@@ -100,7 +100,7 @@ namespace W3 {
     /// </summary>
     YList<Edge> CollectPathEdges() {
       YList<Edge> regularEdges = new YList<Edge>();
-      var labelBendPaths = bXbk.UXb0(graph, null, null);
+      var labelBendPaths = W3.GraphConnectivity.FindBiconnectedComponents(graph, null, null);
       foreach (YList<Edge> labelBendPath in labelBendPaths) {
         if (labelBendPath.Count > 1) {
           regularEdges.Splice(labelBendPath);

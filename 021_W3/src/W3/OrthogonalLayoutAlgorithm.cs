@@ -12,7 +12,6 @@ using zaldaNia.Layout.Labeling;
 using zaldaNia.Layout.Grouping;
 using static W3.IQZ;
 using static W3.MgfY;
-using static W3.VAY;
 
 namespace W3
 {
@@ -330,7 +329,7 @@ namespace W3
         public void ApplyLayout([NotNull] LayoutGraph graph)
         {
             var yList = new YList<Edge>();
-            var mapper = NAx<bool>();
+            var mapper = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             var layoutGraphHider = new LayoutGraphHider(graph);
             // With self-loop routing enabled the stage chain handles these loops and nothing is
             // hidden here.
@@ -379,7 +378,7 @@ namespace W3
                 // its own check allows it.
                 if (labelingStage != null && labelingStage.Enabled && labelingStage.ci5())
                 {
-                    var mapper3 = TAP<EdgeLabel, bool>();
+                    var mapper3 = zaldaNia.Utils.Mappers.CreateMapper<EdgeLabel, bool>();
                     foreach (var edge2 in yList)
                     {
                         foreach (var edgeLabel in edge2.Labels)

@@ -263,7 +263,7 @@ namespace W3 {
         horizontalEvents = new Dictionary<double, IList<SweepEvent>>();
         verticalEvents = new Dictionary<double, IList<SweepEvent>>();
         pointToNode = new Dictionary<PointD, Node>();
-        fixedEdges = VAY.NAx<bool>();
+        fixedEdges = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
         fixedPoints = new HashSet<PointD>();
       }
 
@@ -722,7 +722,7 @@ namespace W3 {
         SweepEvent other = (SweepEvent) obj;
         int result = Compare(GetCoordinate(), other.GetCoordinate());
         if (result == 0) {
-          return H7n.N79((int) GetEventType(), (int) other.GetEventType());
+          return W3.IEnumerableExtensions.Compare((int) GetEventType(), (int) other.GetEventType());
         }
         return result;
       }

@@ -32,12 +32,12 @@ namespace W3
 				bool fixedB = owner.IsFixed(b);
 				if (fixedA == fixedB || boxA.X > boxB.X + boxB.Width || boxA.X + boxA.Width < boxB.X)
 				{
-					int result = H7n.q7c(boxA.Y + boxA.Height * 0.5, boxB.Y + boxB.Height * 0.5);
+					int result = W3.IEnumerableExtensions.Compare(boxA.Y + boxA.Height * 0.5, boxB.Y + boxB.Height * 0.5);
 					if (result != 0)
 					{
 						return result;
 					}
-					return H7n.N79(b.Index, a.Index);
+					return W3.IEnumerableExtensions.Compare(b.Index, a.Index);
 				}
 				if (fixedA)
 				{

@@ -78,7 +78,7 @@ namespace W3
 			
 			LayoutGraph graph = embedding.e2OD();
 			YList<Node> embedNodesSorted = new YList<Node>();
-			IMapper<Node, YList<Edge>> savedOutEdges = VAY.TAP<Node, YList<Edge>>();
+			IMapper<Node, YList<Edge>> savedOutEdges = zaldaNia.Utils.Mappers.CreateMapper<Node, YList<Edge>>();
 			/*
 			* I. Remove all nodes that are not needed for the embedding
 			*/
@@ -1252,9 +1252,9 @@ namespace W3
 			{
 				if (!ascending)
 				{
-					return H7n.q7c(dx2 * dx2 + dy2 * dy2, dx1 * dx1 + dy1 * dy1);
+					return W3.IEnumerableExtensions.Compare(dx2 * dx2 + dy2 * dy2, dx1 * dx1 + dy1 * dy1);
 				}
-				return H7n.q7c(dx1 * dx1 + dy1 * dy1, dx2 * dx2 + dy2 * dy2);
+				return W3.IEnumerableExtensions.Compare(dx1 * dx1 + dy1 * dy1, dx2 * dx2 + dy2 * dy2);
 			}
 			
 			private static int CompareSlopes(double dx1, double dy1, double dx2, double dy2)
@@ -1292,7 +1292,7 @@ namespace W3
 				// are ordered by sign alone.
 				if ((m1 * m2) >= 0.0)
 				{
-					return H7n.q7c(m1, m2);
+					return W3.IEnumerableExtensions.Compare(m1, m2);
 				}
 				
 				if (m1 < 0.0)
@@ -1335,7 +1335,7 @@ namespace W3
 					return neg;
 				}
 				
-				return H7n.q7c(dy1 / dx1, dy2 / dx2);
+				return W3.IEnumerableExtensions.Compare(dy1 / dx1, dy2 / dx2);
 			}
 			
 			private int CompareTurns(j2MV[] first, j2MV[] second)
@@ -1629,7 +1629,7 @@ namespace W3
 
 			internal int Compare(Edge o1, Edge o2)
 			{
-				return H7n.N79(order[o1], order[o2]);
+				return W3.IEnumerableExtensions.Compare(order[o1], order[o2]);
 			}
 		}
 	}

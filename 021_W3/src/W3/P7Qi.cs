@@ -225,7 +225,7 @@ namespace W3
             CreateGroupSegments();
          }
 
-         System.Comparison<KynP> byPosition = (o1, o2) => o1 != o2 ? H7n.q7c(o1.Rynv, o2.Rynv) : 0;
+         System.Comparison<KynP> byPosition = (o1, o2) => o1 != o2 ? W3.IEnumerableExtensions.Compare(o1.Rynv, o2.Rynv) : 0;
 
          components = new System.Collections.Generic.List<KynP[]>();
 
@@ -265,7 +265,7 @@ namespace W3
 
          // Events are processed in position order. A component ends exactly where the count of
          // open intervals falls back to zero.
-         Sh.dI(events, (o1, o2) => H7n.q7c(o1.Position, o2.Position));
+         Sh.dI(events, (o1, o2) => W3.IEnumerableExtensions.Compare(o1.Position, o2.Position));
 
          int openCount = 0;
          bool useMarkers = !Y7L.K7e(markedObjects);
@@ -321,7 +321,7 @@ namespace W3
 
                      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeKinds = graph.CreateEdgeDataMap<int>();
                      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeWeights = graph.CreateEdgeDataMap<int>();
-                     zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, KynP> nodeSegments = VAY.TAP<zaldaNia.Layout.Graph.Node, KynP>();
+                     zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, KynP> nodeSegments = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, KynP>();
                      for (int i = 0; i < count; i++)
                      {
 
@@ -596,8 +596,8 @@ namespace W3
                         penalties[kind] = cycleCounts[kind] * penalties[kind - 1] + 1;
                      }
 
-                     zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> layers = VAY.QA1(new int[graph.Nodes.Count]);
-                     zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> minLengths = VAY.RAu(new int[graph.Edges.Count]);
+                     zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> layers = W3.ArrayMappers.CreateNodeMapper(new int[graph.Nodes.Count]);
+                     zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> minLengths = W3.ArrayMappers.CreateEdgeMapper(new int[graph.Edges.Count]);
 
                      foreach (zaldaNia.Layout.Graph.Edge graphEdge in graph.Edges)
                      {
@@ -3257,7 +3257,7 @@ namespace W3
             G7QE firstType = first.TynQ(), secondType = second.TynQ();
             if (firstType != secondType)
             {
-               return H7n.N79((sbyte)firstType, (sbyte)secondType);
+               return W3.IEnumerableExtensions.Compare((sbyte)firstType, (sbyte)secondType);
             }
 
             double firstStart = first.Jynw, firstEnd = first.fynJ, secondStart = second.Jynw, secondEnd = second.fynJ;
@@ -3355,14 +3355,14 @@ namespace W3
             }
 
             // Fallback: by start port, then by end port.
-            int result = H7n.q7c(firstStart, secondStart);
+            int result = W3.IEnumerableExtensions.Compare(firstStart, secondStart);
             if (result == 0)
             {
-               result = H7n.q7c(firstEnd, secondEnd);
+               result = W3.IEnumerableExtensions.Compare(firstEnd, secondEnd);
                if (result == 0)
                {
                   // Equal start and end ports give 0 here as well.
-                  result = H7n.q7c(firstStart, secondStart); return -result;
+                  result = W3.IEnumerableExtensions.Compare(firstStart, secondStart); return -result;
                }
                else
                {

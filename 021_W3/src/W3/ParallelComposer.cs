@@ -245,7 +245,7 @@ namespace W3
             edgeInfos[edge] = new SeriesParallelLayout.SplitEdgeInfo(true, inEdge, outEdge);
             SubgraphShape dummyShape = context.CreateShape(dummy);
             if (context.ShouldRouteEdges()) {
-                EdgeRouter router = new EdgeRouter(dummy, graph, nodeInfos, edgeInfos);
+                zaldaNia.Layout.Router.EdgeRouter router = new zaldaNia.Layout.Router.EdgeRouter(dummy, graph, nodeInfos, edgeInfos);
                 router.Route(dummyShape, context, null, null);
             }
     

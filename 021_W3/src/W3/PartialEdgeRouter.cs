@@ -11,11 +11,11 @@ namespace W3
   /// </summary>
   sealed class PartialEdgeRouter : s27M
   {
-    private readonly EdgeRouter _router;
+    private readonly zaldaNia.Layout.Router.EdgeRouter _router;
     internal PartialEdgeRouter()
     {
       // Label placement is ignored so routing does not move edge labels.
-      _router = new EdgeRouter
+      _router = new zaldaNia.Layout.Router.EdgeRouter
       {
         EdgeLabelPlacement = EdgeRouterEdgeLabelPlacement.Ignore
       };
@@ -53,7 +53,7 @@ namespace W3
       var sourcePortCandidatesMap = graph.Context.GetItemData(EdgePortCandidates.SourcePortCandidatesDataKey);
       var targetPortCandidatesMap = graph.Context.GetItemData(EdgePortCandidates.TargetPortCandidatesDataKey);
       var nodePortCandidatesMap = graph.Context.GetItemData(NodePortCandidates.NodePortCandidatesDataKey);
-      var edgeDescriptorMap = graph.Context.GetItemData(EdgeRouter.EdgeDescriptorDataKey);
+      var edgeDescriptorMap = graph.Context.GetItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey);
 
       // When "fixing" the orientation by setting oriented port candidates the actually oriented port may become invalid post-layout
       // since the port candidates are used set on the edge only, we are still left wtih correct geometry, but need to remove the incorrect port candidates
@@ -73,7 +73,7 @@ namespace W3
         var fixableEdgeDescriptorMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<EdgeRouterEdgeDescriptor>();
         // A fresh descriptor map replaces the original for the duration of routing; the original
         // is put back afterwards.
-        graph.Context.AddItemData(EdgeRouter.EdgeDescriptorDataKey, fixableEdgeDescriptorMap);
+        graph.Context.AddItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey, fixableEdgeDescriptorMap);
 
         sourcePortCandidatesHandler = graph.Context.PXmr(EdgePortCandidates.SourcePortCandidatesDataKey, true);
         targetPortCandidatesHandler = graph.Context.PXmr(EdgePortCandidates.TargetPortCandidatesDataKey, true);
@@ -147,10 +147,10 @@ namespace W3
         targetPortCandidatesHandler?.Restore();
 
         // Restore original edge descriptor
-        graph.Context.Remove(EdgeRouter.EdgeDescriptorDataKey);
+        graph.Context.Remove(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey);
         if (edgeDescriptorMap != null)
         {
-          graph.Context.AddItemData(EdgeRouter.EdgeDescriptorDataKey, edgeDescriptorMap);
+          graph.Context.AddItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey, edgeDescriptorMap);
         }
       }
     }

@@ -115,7 +115,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 		{
 			suspendedEntries = new List<SuspendedEntry>();
 			LayoutGraph graph = base.Configuration.Graph;
-			IMapper<object, List<oW3Z.j5oE>> data = graph.Context.GetData<IMapper<object, List<oW3Z.j5oE>>>(EdgeRouter.tWOi);
+			IMapper<object, List<oW3Z.j5oE>> data = graph.Context.GetData<IMapper<object, List<oW3Z.j5oE>>>(zaldaNia.Layout.Router.EdgeRouter.tWOi);
 			foreach (Edge edge in graph.Edges)
 			{
 				if (helper.TWwX(edge) == group && !helper.jWwE(edge))
@@ -144,7 +144,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 		{
 			return;
 		}
-		IMapper<object, List<oW3Z.j5oE>> data = base.Context.Configuration.Graph.Context.GetData<IMapper<object, List<oW3Z.j5oE>>>(EdgeRouter.tWOi);
+		IMapper<object, List<oW3Z.j5oE>> data = base.Context.Configuration.Graph.Context.GetData<IMapper<object, List<oW3Z.j5oE>>>(zaldaNia.Layout.Router.EdgeRouter.tWOi);
 		foreach (SuspendedEntry current in suspendedEntries)
 		{
 			foreach (oW3Z.j5oE item in current.Items)
@@ -163,7 +163,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	/// into parts wherever the listed state changes from one segment to the next. The original edge
 	/// is removed from the graph and must be reinserted later by MergeSplitEdges.
 	/// </summary>
-	internal static List<SplitEdge> SplitEdges(LayoutGraph graph, EdgeRouter router, yWje helper, IMapper<Edge, EQJ[]> labelData)
+	internal static List<SplitEdge> SplitEdges(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter router, yWje helper, IMapper<Edge, EQJ[]> labelData)
 	{
 		List<SplitEdge> list = new List<SplitEdge>();
 		foreach (Edge item in graph.Edges.ToYList())

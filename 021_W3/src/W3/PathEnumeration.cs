@@ -37,7 +37,7 @@ namespace W3
     /// </summary>
     internal static IMapper<Edge, bool> CreateIgnoredEdgesMap(LayoutGraph graph, Node start, Node end, bool undirected)
     {
-      IMapper<Edge, bool> mapper = VAY.RAu<bool>(new bool[graph.Edges.Count]);
+      IMapper<Edge, bool> mapper = W3.ArrayMappers.CreateEdgeMapper<bool>(new bool[graph.Edges.Count]);
       if (undirected)
       {
         MarkUndirectedIgnoredEdges(graph, start, end, mapper);
@@ -56,7 +56,7 @@ namespace W3
       // component whenever they are connected at all. It is removed right after the labeling.
       Edge helper = graph.CreateEdge(node1, node0, null, RelativePosition.After, null,
         RelativePosition.After);
-      IMapper<Node, int> layers = VAY.QA1<int>(new int[graph.Nodes.Count]);
+      IMapper<Node, int> layers = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
       bXbk.AXbz(graph, layers);
       graph.Remove(helper);
 
@@ -75,8 +75,8 @@ namespace W3
 
     private static void MarkDirectedIgnoredEdges(LayoutGraph graph, Node node0, Node node1, IMapper<Edge, bool> ignoreFilter)
     {
-      IMapper<Edge, int> scc = VAY.RAu<int>(new int[graph.Edges.Count]);
-      bXbk.UXb0(graph, scc, null);
+      IMapper<Edge, int> scc = W3.ArrayMappers.CreateEdgeMapper<int>(new int[graph.Edges.Count]);
+      W3.GraphConnectivity.FindBiconnectedComponents(graph, scc, null);
       YList<Edge> edges = null;
 
       // When start equals end, the seed edges are the node's own edges; otherwise they come from a
@@ -174,8 +174,8 @@ namespace W3
 
       public void Init()
       {
-        visited = VAY.QA1<bool>(new bool[graph.Nodes.Count]);
-        cursors = VAY.QA1<ICursor<Edge>>(new ICursor<Edge>[graph.Nodes.Count]);
+        visited = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[graph.Nodes.Count]);
+        cursors = W3.ArrayMappers.CreateNodeMapper<ICursor<Edge>>(new ICursor<Edge>[graph.Nodes.Count]);
         foreach (Node node in graph.Nodes)
         {
           cursors[node] = undirected ? node.QXE6(null) : node.SXEZ();

@@ -116,7 +116,7 @@ namespace W3
             }
 
             // The map marks the nodes that are placed by the partial layout.
-            IMapper<Node, bool> fixedMap = VAY.MAe<bool>();
+            IMapper<Node, bool> fixedMap = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
             if (!MarkCrowdedStableNodes(lg, fixedMap))
             {
                 return;

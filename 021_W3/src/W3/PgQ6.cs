@@ -56,7 +56,7 @@ namespace W3
         {
             //sort layout graph nodes by indexMapper
             var nodes = graph.Collect_All_Nodes();
-            var comparison = new Comparison<Node>((x, y) => H7n.N79(indexMapper[x], indexMapper[y]));
+            var comparison = new Comparison<Node>((x, y) => W3.IEnumerableExtensions.Compare(indexMapper[x], indexMapper[y]));
             // Sorting by index makes equal indices adjacent, so one linear pass can split the
             // nodes into groups.
             Sh.dI(nodes, comparison);

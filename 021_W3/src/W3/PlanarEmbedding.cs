@@ -274,7 +274,7 @@ namespace W3 {
       nodeCount = graph.Nodes.Count;
       int edgeCount = graph.Edges.Count;
       int faceCount = this.GetFaces().Count;
-      int componentCount = bXbk.IXbh(graph, null).Length;
+      int componentCount = W3.GraphConnectivity.FindConnectedComponents(graph, null).Length;
       int isolatedNodeCount = System.Linq.Enumerable.Count<zaldaNia.Layout.Graph.Node>(graph.Nodes, node => node.Degree == 0);
       // Edges come in reverse pairs, so edgeCount/2 is the true edge count. This applies Euler's
       // formula per component, with isolated nodes left out. For example, a triangle gives 6/2 + 2

@@ -27,7 +27,7 @@ namespace W3
         this.nodeInfos = graph.CreateNodeDataMap<NodeInfo>();
         this.edgePaths = graph.CreateEdgeDataMap<YList<Edge>>();
         this.segmentToEdge = graph.CreateEdgeDataMap<Edge>();
-        this.splitEdgeCells = VAY.TAP<Edge, ListCell<Edge>>();
+        this.splitEdgeCells = zaldaNia.Utils.Mappers.CreateMapper<Edge, ListCell<Edge>>();
         this.listeners = new List<B2x6>();
         this.splitEdges = new YList<Edge>();
         // Every edge present at construction counts as original, so only those edges can later be
@@ -930,7 +930,7 @@ namespace W3
           this.edgePaths[edge] = null;
         }
         this.splitEdges.Clear();
-        this.splitEdgeCells = VAY.TAP<Edge, ListCell<Edge>>();
+        this.splitEdgeCells = zaldaNia.Utils.Mappers.CreateMapper<Edge, ListCell<Edge>>();
         // After restoration, all crossing and dummy nodes are hidden along with their segments.
         foreach (Node node in this.x2OK.Nodes)
         {

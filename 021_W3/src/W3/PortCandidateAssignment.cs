@@ -85,8 +85,8 @@ internal sealed class PortCandidateAssignment
         sourceEdgeCandidates = graph.Context.GetItemData<zaldaNia.Layout.EdgePortCandidates>(zaldaNia.Layout.EdgePortCandidates.SourcePortCandidatesDataKey);
         targetEdgeCandidates = graph.Context.GetItemData<zaldaNia.Layout.EdgePortCandidates>(zaldaNia.Layout.EdgePortCandidates.TargetPortCandidatesDataKey);
         nodeCandidates = graph.Context.GetItemData<zaldaNia.Layout.NodePortCandidates>(zaldaNia.Layout.NodePortCandidates.NodePortCandidatesDataKey);
-        sourceAssignment = VAY.TAP<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate>();
-        targetAssignment = VAY.TAP<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate>();
+        sourceAssignment = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate>();
+        targetAssignment = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate>();
         // Matching runs only when at least one candidate mapping was registered; otherwise both
         // assignment maps stay empty and the two flags stay false.
         if (sourceEdgeCandidates != null || targetEdgeCandidates != null || nodeCandidates != null)

@@ -32,7 +32,7 @@ namespace W3
 		    this.graph = layoutGraph;
             originalSourcePortGroupIds = layoutGraph.Context.GetItemData<object>(LayoutKeys.SourcePortGroupIdDataKey);
 		    originalTargetPortGroupIds = layoutGraph.Context.GetItemData<object>(LayoutKeys.TargetPortGroupIdDataKey);
-		    nodePortGroups = VAY.TAP<Node, List<PortGroup>>();
+		    nodePortGroups = zaldaNia.Utils.Mappers.CreateMapper<Node, List<PortGroup>>();
 	    }
 
 	    /// <summary>
@@ -422,7 +422,7 @@ namespace W3
                 {
                     return LayoutPortCandidate.CreateFree(side, 0.0, 1, null);
                 }
-                return layoutPortCandidate.gjK(side);
+                return layoutPortCandidate.WithSide(side);
             }
             int topLayer = layers.P71q.Index;
             int bottomLayer = layers.u71k.Index;
@@ -445,7 +445,7 @@ namespace W3
             {
                 return LayoutPortCandidate.CreateFree(portSides, 0.0, 1, null);
             }
-            return layoutPortCandidate.gjK(portSides);
+            return layoutPortCandidate.WithSide(portSides);
         }
 
         /// <summary>
@@ -521,9 +521,9 @@ namespace W3
             }
             // These maps are registered in the graph context so other steps can read them.
             // AssignPortCandidates removes them.
-            IMapper<Edge, Edge> sourceLeaders = VAY.NAx<Edge>();
+            IMapper<Edge, Edge> sourceLeaders = zaldaNia.Utils.Mappers.CreateEdgeMapper<Edge>();
             graph.Context.AddItemData<Edge>(SourceLeaderDataKey, sourceLeaders);
-            IMapper<Edge, Edge> targetLeaders = VAY.NAx<Edge>();
+            IMapper<Edge, Edge> targetLeaders = zaldaNia.Utils.Mappers.CreateEdgeMapper<Edge>();
             graph.Context.AddItemData<Edge>(TargetLeaderDataKey, targetLeaders);
             Myk<GroupKey, PortGroup> groupsByKey = new Myk<GroupKey, PortGroup>();
             foreach (Node item in graph.Nodes) {

@@ -51,7 +51,7 @@ namespace W3
 					for (int i = 0; i < labels.Length; i++)
 					{
 						EdgeLabelPreferredPlacement placement = labels[i].pQF;
-						if (placement.crv() || placement.jri())
+						if (placement.AllowsTarget() || placement.AllowsSource())
 						{
 							return true;
 						}
@@ -139,7 +139,7 @@ namespace W3
 									bool isAppliedToSegment = U73X.X7Y7(context, segmentData, edge, label);
 									// When a label applies to a segment, its start or end
 									// preference is swapped.
-									if ((placement.jri() && !isAppliedToSegment) || (placement.crv() && isAppliedToSegment))
+									if ((placement.AllowsSource() && !isAppliedToSegment) || (placement.AllowsTarget() && isAppliedToSegment))
 									{
 										if (sourceHasPortGroup || inFragment || (segmentData != null && segmentData.E73l(label)))
 										{
@@ -186,7 +186,7 @@ namespace W3
 									EQJ label = labels[i];
 									EdgeLabelPreferredPlacement placement = label.pQF;
 									bool isAppliedToSegment = U73X.X7Y7(context, segmentData, edge, label);
-									if ((placement.crv() && !isAppliedToSegment) || (placement.jri() && isAppliedToSegment))
+									if ((placement.AllowsTarget() && !isAppliedToSegment) || (placement.AllowsSource() && isAppliedToSegment))
 									{
 										if (targetHasPortGroup || inFragment || (segmentData != null && segmentData.E73l(label)))
 										{
@@ -235,12 +235,12 @@ namespace W3
 										EdgeLabelPreferredPlacement placement = label.pQF;
 										if (edge.Source == node)
 										{
-											if ((placement.jri() && !reversed) || (placement.crv() && reversed))
+											if ((placement.AllowsSource() && !reversed) || (placement.AllowsTarget() && reversed))
 											{
 												portLabels.zrN(label);
 											}
 										}
-										else if ((placement.crv() && !reversed) || (placement.jri() && reversed))
+										else if ((placement.AllowsTarget() && !reversed) || (placement.AllowsSource() && reversed))
 										{
 											portLabels.zrN(label);
 										}

@@ -109,7 +109,7 @@ namespace W3
         private void ApplyCurveFitting(LayoutGraph lg, ILinkedItemEnumerable<Edge> edges, double cfMaximumError)
         {
             var fittingStage = new CurveFittingStage() { MaximumError = cfMaximumError };
-            var routingDataMap = VAY.NAx<bool>();
+            var routingDataMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             bool needsFitting = false;
             foreach (var edge in edges)
             {

@@ -32,7 +32,7 @@ namespace W3
         {
             // Filled by CalculateLabelEdgeLength; pgEe reads it for every label of an edge with a
             // nonzero label length, so both must cover the same edges.
-            labelTransforms = VAY.TAP<EdgeLabel, LabelTransform>();
+            labelTransforms = zaldaNia.Utils.Mappers.CreateMapper<EdgeLabel, LabelTransform>();
 
             // Backup old mappers
             oldPreferredEdgeLengths = a.Context.GetItemData<double?>(OrganicLayout.PreferredEdgeLengthDataKey);
@@ -110,7 +110,7 @@ namespace W3
             var c = CreateLabelLayout();
 
             // Indentify the maximal excess of the node against the node center	
-            var d = VAY.QA1<double>(new double[a.Nodes.Count]);
+            var d = W3.ArrayMappers.CreateNodeMapper<double>(new double[a.Nodes.Count]);
             // Each excess is taken once per node, not per edge, since many edges share an end
             // node.
             foreach (var node in a.Nodes)
@@ -188,7 +188,7 @@ namespace W3
             {
                 // An empty placement map must exist in the temporary graph before AddLabelCopy can
                 // copy placements into it.
-                e.Context.AddItemData<EdgeLabelPreferredPlacement>(EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, VAY.TAP<EdgeLabel, EdgeLabelPreferredPlacement>());
+                e.Context.AddItemData<EdgeLabelPreferredPlacement>(EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, zaldaNia.Utils.Mappers.CreateMapper<EdgeLabel, EdgeLabelPreferredPlacement>());
             }
 
             IMapper<EdgeLabel, EdgeLabelPreferredPlacement> p = a.Context.GetItemData<EdgeLabelPreferredPlacement>(EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey);
@@ -315,7 +315,7 @@ namespace W3
             var tmpLabels = new EdgeLabel[labels.Length];
             if (labels.Length != 0)
             {
-                tmpGraph.Context.AddItemData<EdgeLabelPreferredPlacement>(EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, VAY.TAP<EdgeLabel, EdgeLabelPreferredPlacement>());
+                tmpGraph.Context.AddItemData<EdgeLabelPreferredPlacement>(EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, zaldaNia.Utils.Mappers.CreateMapper<EdgeLabel, EdgeLabelPreferredPlacement>());
             }
 
             var preferredPlacements = b.Context.GetItemData<EdgeLabelPreferredPlacement>(EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey);

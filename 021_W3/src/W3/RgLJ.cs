@@ -133,7 +133,7 @@ namespace W3
         // the chains follow the path through the nodes
         private W3e<YList<Node>> FindChains(LayoutGraph graph, IMapper<Node, object> chainKeys, int minLength) {
             W3e<YList<Node>> result = new W3e<YList<Node>>();
-            IMapper<Node, bool> visited = VAY.MAe<bool>();
+            IMapper<Node, bool> visited = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
             foreach (Node node in graph.Nodes) {
                 if (!visited[node] && chainKeys[node] != null) {
                     visited[node] = true;
@@ -329,7 +329,7 @@ namespace W3
                     clusters.K3x(substructure.Nodes);
                 }
             }
-            YList<Node>[] cycles = bXbk.IXbh(wXln, null);
+            YList<Node>[] cycles = W3.GraphConnectivity.FindConnectedComponents(wXln, null);
             if (cycles.Length > 1) {
                 for (int i = 0; i < cycles.Length; i++) {
                     YList<Node> cycle = cycles[i];
@@ -384,12 +384,12 @@ namespace W3
             }
             // sort by node indices and larger distances first, so that of duplicate pairs the largest distance is kept
             pairs.C3T((first, second) => {
-                    int bySource = H7n.N79(first.sy28.Index, second.sy28.Index);
+                    int bySource = W3.IEnumerableExtensions.Compare(first.sy28.Index, second.sy28.Index);
                     if (bySource != 0) {
                         return bySource;
                     }
-                    int byTarget = H7n.N79(first.Ty2P.Index, second.Ty2P.Index);
-                    return byTarget != 0 ? byTarget : H7n.q7c(second.Ny2O, first.Ny2O);
+                    int byTarget = W3.IEnumerableExtensions.Compare(first.Ty2P.Index, second.Ty2P.Index);
+                    return byTarget != 0 ? byTarget : W3.IEnumerableExtensions.Compare(second.Ny2O, first.Ny2O);
                 }
             );
             yy2M previous = null;
@@ -1400,10 +1400,10 @@ namespace W3
         }
 
         private void AssignComponents(Ag5D.LydL[] infos) {
-            IMapper<Node, int> componentIds = VAY.MAe<int>();
+            IMapper<Node, int> componentIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             // The component ids are stored only when there is more than one component. Otherwise
             // RgmH returns true at once.
-            if (bXbk.IXbh(wXln, componentIds).Length > 1) {
+            if (W3.GraphConnectivity.FindConnectedComponents(wXln, componentIds).Length > 1) {
                 hasSeveralComponents = true;
                 foreach (Node node in wXln.Nodes) {
                     infos[node.Index].eydn.lgLo = componentIds[node];
@@ -1727,7 +1727,7 @@ namespace W3
                     Ag5D.LydL secondInfo = infos[second.Index];
                     double firstCoordinate = orientation == ConstraintOrientation.Horizontal ? firstInfo.AydM : firstInfo.bydx;
                     double secondCoordinate = orientation == ConstraintOrientation.Horizontal ? secondInfo.AydM : secondInfo.bydx;
-                    return H7n.q7c(firstCoordinate, secondCoordinate);
+                    return W3.IEnumerableExtensions.Compare(firstCoordinate, secondCoordinate);
                 });
             }
 

@@ -975,7 +975,7 @@ internal class S715
 		ComputeWeights(layerIndex, weightComparer.Weights, relevantNodes, downward);
 		n7l3.l7R3.MXLr();
 		Comparison<object> comparison = weightComparer.Compare;
-		System.Collections.Generic.IComparer<object> comparer = H7n.G7H(comparison);
+		System.Collections.Generic.IComparer<object> comparer = W3.IEnumerableExtensions.CreateComparer(comparison);
 		SortLayer(layerIndex, comparer, context);
 	}
 
@@ -1676,7 +1676,7 @@ internal class S715
 
 	private int CompareProxyPositions(Node first, Node second)
 	{
-		return H7n.q7c(r7lx[first], r7lx[second]);
+		return W3.IEnumerableExtensions.Compare(r7lx[first], r7lx[second]);
 	}
 
 	private sealed class WeightComparer

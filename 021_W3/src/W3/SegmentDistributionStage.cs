@@ -122,7 +122,7 @@ namespace W3 {
         public SegmentDistributionStage() : base(null) {
             SetSpreadSegments(true);
             SetReduceDistances(true);
-            segmentComparer = H7n.G7H<object>(CompareSegments);
+            segmentComparer = W3.IEnumerableExtensions.CreateComparer<object>(CompareSegments);
         }
 
         #region Implementation of zaldaNia.Layout.LayoutStageBase
@@ -1195,7 +1195,7 @@ namespace W3 {
                     // Intervals of different kinds are ordered by their kind value alone. Ranges
                     // are compared only within one kind.
                     if(firstKind != secondKind) {
-                        return H7n.N79((sbyte) firstKind, (sbyte) secondKind);
+                        return W3.IEnumerableExtensions.Compare((sbyte) firstKind, (sbyte) secondKind);
                     }
                     
                     switch(firstKind) {
@@ -2198,7 +2198,7 @@ namespace W3 {
 
             public override int CompareTo(object obj) {
                 var other = (SweepElement) obj;
-                int result = H7n.q7c(GetPosition(), other.GetPosition());
+                int result = W3.IEnumerableExtensions.Compare(GetPosition(), other.GetPosition());
                 if (result != 0) {
                     return result;
                 }
@@ -2432,7 +2432,7 @@ namespace W3 {
 
             public virtual int CompareTo(object obj) {
                 var other = (SweepElement) obj;
-                int result = H7n.q7c(GetPosition(), other.GetPosition());
+                int result = W3.IEnumerableExtensions.Compare(GetPosition(), other.GetPosition());
                 if(result != 0) {
                     return result;
                 }
@@ -2590,7 +2590,7 @@ namespace W3 {
             // their edge's negated rank for their own direction.
             int firstPosition = firstUpward ? upwardOrder[first.edge.Index] : downwardOrder[first.edge.Index];
             int secondPosition = secondUpward ? upwardOrder[second.edge.Index] : downwardOrder[second.edge.Index];
-            return H7n.N79(firstPosition, secondPosition);
+            return W3.IEnumerableExtensions.Compare(firstPosition, secondPosition);
         }
     }
 }

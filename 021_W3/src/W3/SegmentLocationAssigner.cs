@@ -1332,7 +1332,7 @@ namespace W3
 
 		private static double GetMinimumEdgeDistance(sWfX segment, PathSearchConfiguration configuration)
 		{
-			EdgeRouter edgeRouter = configuration.EdgeRouter;
+			zaldaNia.Layout.Router.EdgeRouter edgeRouter = configuration.EdgeRouter;
 			if (segment.hWfE() == null)
 			{
 				return SegmentLocationAssigner.GetGroupEdgeDistance(segment.FNi8(), configuration);
@@ -1351,7 +1351,7 @@ namespace W3
 				return 0.0;
 			}
 			double distance = 0.0;
-			EdgeRouter edgeRouter = configuration.EdgeRouter;
+			zaldaNia.Layout.Router.EdgeRouter edgeRouter = configuration.EdgeRouter;
 			List<aWFJ> pending = new List<aWFJ>();
 			pending.Add(group);
 			while (!vu.yR<aWFJ>(pending))

@@ -54,7 +54,7 @@ namespace W3
             SeriesParallelComposer.AlignJoint(joint, upperShape, lowerShape, context);
             if (context.ShouldRouteEdges())
             {
-                EdgeRouter router = new EdgeRouter(joint, graph, context.GetNodeInfoMap(), context.GetEdgeInfoMap());
+                zaldaNia.Layout.Router.EdgeRouter router = new zaldaNia.Layout.Router.EdgeRouter(joint, graph, context.GetNodeInfoMap(), context.GetEdgeInfoMap());
                 router.Route(jointShape, context, upperShape.GetSinkConnectors(), lowerShape.GetSourceConnectors());
             }
     

@@ -67,7 +67,7 @@ namespace W3
 					context.aWgs().bOI(graph, label, Direction.Down);
 					// Only labels with a non-empty box that pass the placement test are placed.
 					// Empty boxes would add nothing useful to the bounds.
-					if (label.pQF.FrJ() && box.Width > 0.0 && box.Height > 0.0)
+					if (label.pQF.AllowsCenter() && box.Width > 0.0 && box.Height > 0.0)
 					{
 						labels.Add(label);
 						anchors[label] = node.Layout.Center;
@@ -172,12 +172,12 @@ namespace W3
 			{
 				if (atTarget)
 				{
-					return preferredPlacement.YrH();
+					return preferredPlacement.AllowsTargetPort();
 				}
 				SeriesParallelLayout.G5MX edgeInfo = edgeInfos[edge];
 				// Labels at the source end are accepted by the first placement test. They are also
 				// accepted by the second test, unless the edge info's flag is set.
-				return preferredPlacement.Jro() || ((edgeInfo == null || !edgeInfo.m5My()) && preferredPlacement.FrJ());
+				return preferredPlacement.AllowsSourcePort() || ((edgeInfo == null || !edgeInfo.m5My()) && preferredPlacement.AllowsCenter());
 			}
 			return false;
 		}
@@ -316,25 +316,25 @@ namespace W3
 		private AoL GetLabelSide(EQJ label, Direction direction)
 		{
 			EdgeLabelPreferredPlacement placement = label.pQF;
-			if (placement.Vrb())
+			if (placement.AllowsOnEdge())
 			{
 				return AoL.EoY;
 			}
 			bool horizontal = direction == Direction.Left || direction == Direction.Right;
 			bool vertical = direction == Direction.Up || direction == Direction.Down;
-			if ((placement.urk() && direction == Direction.Up && placement.ur9()) || (placement.urk() && direction == Direction.Down && placement.Ort()) || (((placement.qrV() & vertical) && placement.ur9()) || ((placement.wrF() & vertical) && placement.ur9())))
+			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsRightOfEdge()) || (((placement.qrV() & vertical) && placement.AllowsLeftOfEdge()) || ((placement.wrF() & vertical) && placement.AllowsLeftOfEdge())))
 			{
 				return AoL.Do3;
 			}
-			if ((placement.urk() && direction == Direction.Up && placement.Ort()) || (placement.urk() && direction == Direction.Down && placement.ur9()) || (((placement.qrV() & vertical) && placement.Ort()) || ((placement.wrF() & vertical) && placement.Ort())))
+			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsLeftOfEdge()) || (((placement.qrV() & vertical) && placement.AllowsRightOfEdge()) || ((placement.wrF() & vertical) && placement.AllowsRightOfEdge())))
 			{
 				return AoL.uoE;
 			}
-			if ((placement.urk() && direction == Direction.Left && placement.Ort()) || (placement.urk() && direction == Direction.Right && placement.ur9()) || (((placement.qrV() & horizontal) && placement.ur9()) || ((placement.wrF() & horizontal) && placement.Ort())))
+			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsLeftOfEdge()) || (((placement.qrV() & horizontal) && placement.AllowsLeftOfEdge()) || ((placement.wrF() & horizontal) && placement.AllowsRightOfEdge())))
 			{
 				return AoL.Tom;
 			}
-			if ((placement.urk() && direction == Direction.Left && placement.ur9()) || (placement.urk() && direction == Direction.Right && placement.Ort()) || (((placement.qrV() & horizontal) && placement.Ort()) || ((placement.wrF() & horizontal) && placement.ur9())))
+			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsRightOfEdge()) || (((placement.qrV() & horizontal) && placement.AllowsRightOfEdge()) || ((placement.wrF() & horizontal) && placement.AllowsLeftOfEdge())))
 			{
 				return AoL.YoA;
 			}

@@ -759,7 +759,7 @@ namespace W3
             {
                 double firstX = portLocations[first].X;
                 double secondX = portLocations[second].X;
-                return H7n.q7c(firstX, secondX);
+                return W3.IEnumerableExtensions.Compare(firstX, secondX);
             };
         }
     }

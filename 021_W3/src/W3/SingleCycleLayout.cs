@@ -520,7 +520,7 @@ namespace W3
 					num = CircularLayout.eXPq(num);
 					angles[node] = num;
 				}
-				yList.Sort((n1, n2) => H7n.q7c(angles[n1], angles[n2]));
+				yList.Sort((n1, n2) => W3.IEnumerableExtensions.Compare(angles[n1], angles[n2]));
 				// The data map is released before returning; the angles are only needed for the
 				// sort.
 				a.DisposeDataMap(angles);
@@ -569,7 +569,7 @@ namespace W3
 			{
 				distanceMetric = b;
 				quality = c;
-				clusterIds = VAY.MAe<int>();
+				clusterIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
 				graph = a;
 			}
 
@@ -604,7 +604,7 @@ namespace W3
 
 			private IDictionary<object, List<Node>> CalculateClusters()
 			{
-				IMapper<Node, PointD> mapper = VAY.MAe<PointD>();
+				IMapper<Node, PointD> mapper = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, PointD>();
 				// The organic layout runs on a copy so the real graph's positions are untouched;
 				// only the copied centres feed the clustering.
 				LayoutGraph graphCopy = LayoutGraph.CreateCopy(graph);

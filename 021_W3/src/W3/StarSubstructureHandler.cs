@@ -200,14 +200,14 @@ namespace W3
         {
           if (_typeIds != null)
           {
-            return H7n.N79(_typeIds[first], _typeIds[second]);
+            return W3.IEnumerableExtensions.Compare(_typeIds[first], _typeIds[second]);
           }
           return 0;
         }
 
         private int CompareSizes(Node first, Node second)
         {
-          return H7n.q7c(GetSize(first), GetSize(second));
+          return W3.IEnumerableExtensions.Compare(GetSize(first), GetSize(second));
         }
 
         public int Compare(Node first, Node second)
@@ -273,7 +273,7 @@ namespace W3
         _hider.ShowOnly(_nodes, true);
         _starLayout.ApplyLayout(_graph);
         RectD bounds = CalculateBounds();
-        _offsets = VAY.TAP<Node, PointD>();
+        _offsets = zaldaNia.Utils.Mappers.CreateMapper<Node, PointD>();
         foreach (Node node in _graph.Nodes)
         {
           // Offsets are taken from the top-left of the bounding square so that Restore can place

@@ -548,7 +548,7 @@ namespace W3
             // Sources are sorted by center X, and neighbors in that order whose vertical extents
             // overlap are joined. An edge is added only if the two nodes are not already
             // connected.
-            list.Sort((first, second) => H7n.q7c(first.Source.Layout.CenterX, second.Source.Layout.CenterX));
+            list.Sort((first, second) => W3.IEnumerableExtensions.Compare(first.Source.Layout.CenterX, second.Source.Layout.CenterX));
             ICursor<Edge> iCursor = list.GetCursor();
             Edge current = iCursor.Current;
             RectD boundsInternal = current.Source.Layout.Bounds;
@@ -570,7 +570,7 @@ namespace W3
             }
             // The second pass does the same along Y, joining neighbors whose horizontal extents
             // overlap.
-            list.Sort((first, second) => H7n.q7c(first.Source.Layout.CenterY, second.Source.Layout.CenterY));
+            list.Sort((first, second) => W3.IEnumerableExtensions.Compare(first.Source.Layout.CenterY, second.Source.Layout.CenterY));
             ICursor<Edge> iCursor2 = list.GetCursor();
             Edge current3 = iCursor2.Current;
             RectD boundsInternal3 = current3.Source.Layout.Bounds;

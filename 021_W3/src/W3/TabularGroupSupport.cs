@@ -129,7 +129,7 @@ namespace W3
         return;
       }
       LayoutGraphGrouping readOnlyView = LayoutGraphGrouping.CreateReadOnlyView(a);
-      overrides = VAY.MAe<LayoutGrid.CellDescriptor>();
+      overrides = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, LayoutGrid.CellDescriptor>();
       foreach (Node groupNode in yList)
       {
         TabularGroupSupport.PropagateCellDescriptor(groupNode, readOnlyView, a, overrides);
@@ -320,7 +320,7 @@ namespace W3
     private void CreateTabularGroups(YList<Node> a, IMapper<Node, Node> b)
     {
       this.tabularGroups = new TabularGroupSupport.TabularGroup[a.Count];
-      this.tabularGroupOf = VAY.TAP<Node, Node>();
+      this.tabularGroupOf = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
       LayoutGraphGrouping subject = LayoutGraphGrouping.CreateReadOnlyView(this.graph);
       int num = 0;
       foreach (Node node in a)
@@ -395,7 +395,7 @@ namespace W3
       {
         return;
       }
-      layerOverrides = VAY.TAP<Node, int?>();
+      layerOverrides = zaldaNia.Utils.Mappers.CreateMapper<Node, int?>();
       for (int i = 0; i < this.tabularGroups.Length; i++)
       {
         TabularGroupSupport.TabularGroup group = this.tabularGroups[i];
@@ -538,8 +538,8 @@ namespace W3
       {
         return;
       }
-      this.columnIndices = VAY.MAe<int>();
-      this.tableIndices = VAY.MAe<int>();
+      this.columnIndices = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
+      this.tableIndices = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
       int num = 1;
       IMapper<Node, Comparison<Node>> itemData = a.Context.GetItemData<Comparison<Node>>(HierarchicalLayout.TabularGroupChildComparisonDataKey);
       foreach (Node node in this.sortableGroups)

@@ -21,12 +21,12 @@ namespace W3
         /// <summary>
         /// The candidates that have been created for each node label.
         /// </summary>
-    	internal IMapper<NodeLabel, IEnumerable<LabelCandidate>> ugIk = VAY.TAP<NodeLabel, IEnumerable<LabelCandidate>>();
+    	internal IMapper<NodeLabel, IEnumerable<LabelCandidate>> ugIk = zaldaNia.Utils.Mappers.CreateMapper<NodeLabel, IEnumerable<LabelCandidate>>();
 
         /// <summary>
         /// The candidates that have been created for each edge label.
         /// </summary>
-    	internal IMapper<EdgeLabel, IEnumerable<LabelCandidate>> XgIh = VAY.TAP<EdgeLabel, IEnumerable<LabelCandidate>>();
+    	internal IMapper<EdgeLabel, IEnumerable<LabelCandidate>> XgIh = zaldaNia.Utils.Mappers.CreateMapper<EdgeLabel, IEnumerable<LabelCandidate>>();
 
         /// <summary>
         /// The costs used for edge labels and for the post-processing.
@@ -306,8 +306,8 @@ namespace W3
 
             // The map is created anew for each run and cleared in the finally block of Wg0n.
             // Because of this, wg0K returns only non-null values during a run.
-            edgeEndCosts = VAY.TAP<Edge, double[]>();
-            IMapper<Node, bool> processedNodes = VAY.TAP<Node, bool>();
+            edgeEndCosts = zaldaNia.Utils.Mappers.CreateMapper<Edge, double[]>();
+            IMapper<Node, bool> processedNodes = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
             foreach (var edge in graph.Edges)
             {
                 var edgeLabels = edge.Labels.ToArray();
@@ -425,9 +425,9 @@ namespace W3
 
                     if (isSource)
                     {
-                        if (ppdp.Jro() || ppdp.jri())
+                        if (ppdp.AllowsSourcePort() || ppdp.AllowsSource())
                         {
-                            if (ppdp.jri() && !ppdp.Jro())
+                            if (ppdp.AllowsSource() && !ppdp.AllowsSourcePort())
                                 costs[0] = 50 * numberOfSelfLoops * 0.5 + paddingDueToInteriorSelfLoops;
                             else
                             {
@@ -442,9 +442,9 @@ namespace W3
                     }
                     else
                     {
-                        if (ppdp.YrH() || ppdp.crv())
+                        if (ppdp.AllowsTargetPort() || ppdp.AllowsTarget())
                         {
-                            if (ppdp.crv() && !ppdp.YrH())
+                            if (ppdp.AllowsTarget() && !ppdp.AllowsTargetPort())
                                 costs[2] = 50 * numberOfSelfLoops * 0.5 + paddingDueToInteriorSelfLoops;
                             else
                             {
@@ -486,14 +486,14 @@ namespace W3
 
                     if (isSource)
                     {
-                        if (ppdp.Jro() || ppdp.jri())
+                        if (ppdp.AllowsSourcePort() || ppdp.AllowsSource())
                         {
                             numberOfSelfLoops++;
                         }
                     }
                     else
                     {
-                        if (ppdp.YrH() || ppdp.crv())
+                        if (ppdp.AllowsTargetPort() || ppdp.AllowsTarget())
                         {
                             numberOfSelfLoops++;
                         }
@@ -506,7 +506,7 @@ namespace W3
         private void UpdateCandidates(LayoutGraph graph, ygZc[] candidateItems)
         {
             //candidates that overlap nodes or edges are marked
-            IMapper<LabelCandidate, bool> overlappingCandidates = VAY.TAP<LabelCandidate, bool>();
+            IMapper<LabelCandidate, bool> overlappingCandidates = zaldaNia.Utils.Mappers.CreateMapper<LabelCandidate, bool>();
 
             //mark candidates that overlap nodes
             MarkNodeOverlaps(graph, candidateItems, overlappingCandidates);

@@ -63,8 +63,8 @@ namespace W3
 			Edge firstEdge = this.originalEmbedding.f2Ow().A2eI().First;
 			this.modifiedGraph = new LayoutGraph();
 			this.SetModifiedEmbedding(new P28S(this.modifiedGraph));
-			this.nodeMap = VAY.QA1<object>(new object[this.originalGraph.Nodes.Count]);
-			this.edgeMap = VAY.RAu<Edge>(new Edge[this.originalGraph.Edges.Count]);
+			this.nodeMap = W3.ArrayMappers.CreateNodeMapper<object>(new object[this.originalGraph.Nodes.Count]);
+			this.edgeMap = W3.ArrayMappers.CreateEdgeMapper<Edge>(new Edge[this.originalGraph.Edges.Count]);
 			foreach (Node node in this.originalGraph.Nodes)
 			{
 				// A node with out degree exactly maxOutDegree (4) still counts as simple; only 5
@@ -76,8 +76,8 @@ namespace W3
 					this.nodeMap[node] = copy;
 				}
 			}
-			this.sourceNodeMap = VAY.RAu<Node>(new Node[this.originalGraph.Edges.Count]);
-			this.targetNodeMap = VAY.RAu<Node>(new Node[this.originalGraph.Edges.Count]);
+			this.sourceNodeMap = W3.ArrayMappers.CreateEdgeMapper<Node>(new Node[this.originalGraph.Edges.Count]);
+			this.targetNodeMap = W3.ArrayMappers.CreateEdgeMapper<Node>(new Node[this.originalGraph.Edges.Count]);
 			// Must run after the simple copies exist, because GetEndNode reads nodeMap for simple
 			// sources; star sources get new nodes here.
 			this.AssignEndNodes(this.sourceNodeMap, this.targetNodeMap);
@@ -931,18 +931,18 @@ namespace W3
                 switch (this.Region)
                 {
                     case 0:
-                        result = H7n.q7c(p1.X, p2.X);
+                        result = W3.IEnumerableExtensions.Compare(p1.X, p2.X);
                         break;
                     case 3:
-                        result = H7n.q7c(p1.Y, p2.Y);
+                        result = W3.IEnumerableExtensions.Compare(p1.Y, p2.Y);
                         break;
 
                     case 2:
-                        result = H7n.q7c(p2.X, p1.X);
+                        result = W3.IEnumerableExtensions.Compare(p2.X, p1.X);
                         break;
 
                     case 1:
-                        result = H7n.q7c(p2.Y, p1.Y);
+                        result = W3.IEnumerableExtensions.Compare(p2.Y, p1.Y);
                         break;
                 }
                 return result;
@@ -962,7 +962,7 @@ namespace W3
 		{
             public int Compare(int first, int second)
 			{
-				return H7n.N79(first, second);
+				return W3.IEnumerableExtensions.Compare(first, second);
 			}
 		}
 

@@ -118,7 +118,7 @@ internal sealed class U73X
 
     grouping_ = LayoutGraphGrouping.CopyGrouping(layoutGraph_);
     busNodeToBundle_ = new i34<Node, BusBundle>();
-    nodeToElement_ = VAY.TAP<Node, BusElement>();
+    nodeToElement_ = zaldaNia.Utils.Mappers.CreateMapper<Node, BusElement>();
 
     var edgeGroupsDp = layoutGraph_.Context.GetItemData<EQJ[]>(IQZ.jiJ);
     var placeBeforeBusDp = layoutGraph_.Context.GetItemData<bool>(GridComponentDescriptor.PlaceBeforeBusDataKey);
@@ -1148,7 +1148,7 @@ internal sealed class U73X
       int representativeLayer = hierarchicalLayoutContext_.GetNodeContext(bundle.Representative).Layer;
       // Incremental elements are ordered by their largest layer distance to nodes outside any
       // bundle.
-      cgB.P7W<BusElement>(incrementalElements, (o1, o2) => H7n.N79(
+      cgB.P7W<BusElement>(incrementalElements, (o1, o2) => W3.IEnumerableExtensions.Compare(
         maxLayerDistance(o1.Node, elementNodes, representativeLayer),
         maxLayerDistance(o2.Node, elementNodes, representativeLayer)));
       foreach (BusElement element in incrementalElements)
@@ -1446,7 +1446,7 @@ internal sealed class U73X
 
   private static System.Comparison<int> createDistanceComparison(Dictionary<int, int> pairIndex2Dist)
   {
-    return (o1, o2) => H7n.N79(pairIndex2Dist[o1], pairIndex2Dist[o2]);
+    return (o1, o2) => W3.IEnumerableExtensions.Compare(pairIndex2Dist[o1], pairIndex2Dist[o2]);
   }
 
   /// <summary>
@@ -1926,7 +1926,7 @@ internal sealed class U73X
           EdgeLabelPreferredPlacement place = eg.pQF;
           if ((bundle.IsDirected && !reversed) || (!bundle.IsDirected && reversed))
           {
-            if (place.Jro() || place.jri() || place.FrJ())
+            if (place.AllowsSourcePort() || place.AllowsSource() || place.AllowsCenter())
             {
               splittedLeft.Add(eg);
             }
@@ -1937,7 +1937,7 @@ internal sealed class U73X
           }
           else
           {
-            if (place.YrH() || place.crv() || place.FrJ())
+            if (place.AllowsTargetPort() || place.AllowsTarget() || place.AllowsCenter())
             {
               splittedLeft.Add(eg);
             }
@@ -1976,7 +1976,7 @@ internal sealed class U73X
     {
       return;
     }
-    IMapper<Node, Node> busEdgeDataMap = VAY.MAe<Node>();
+    IMapper<Node, Node> busEdgeDataMap = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Node>();
     layoutGraph_.Context.AddItemData<Node>(CoordinateAssigner.C7gT, busEdgeDataMap);
     var itemFactory = layoutContext.ItemFactory;
 
@@ -2351,14 +2351,14 @@ internal sealed class U73X
 
   private int compareBySketchTop(BusElement first, BusElement second)
   {
-    return H7n.q7c(getSketchTop(first.Node), getSketchTop(second.Node));
+    return W3.IEnumerableExtensions.Compare(getSketchTop(first.Node), getSketchTop(second.Node));
   }
 
   private int compareByPosition(object first, object second)
   {
     Node firstNode = ((BusElement) first).Node;
     Node secondNode = ((BusElement) second).Node;
-    return H7n.N79(hierarchicalLayoutContext_.GetNodeContext(firstNode).Position,
+    return W3.IEnumerableExtensions.Compare(hierarchicalLayoutContext_.GetNodeContext(firstNode).Position,
       hierarchicalLayoutContext_.GetNodeContext(secondNode).Position);
   }
 

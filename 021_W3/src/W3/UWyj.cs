@@ -16,7 +16,7 @@ namespace W3
 
         internal static readonly EdgeDataKey<object[]> yWNH = bXdP.DX7Q;
 
-        private readonly EdgeRouter router;
+        private readonly zaldaNia.Layout.Router.EdgeRouter router;
 
         private bool skipNodeLabels;
 
@@ -58,7 +58,7 @@ namespace W3
 
         // Constructors
 
-        internal UWyj(EdgeRouter router)
+        internal UWyj(zaldaNia.Layout.Router.EdgeRouter router)
         {
             this.router = router;
             // Tolerance for grid steps and for shrinking labels.
@@ -233,7 +233,7 @@ namespace W3
                 // Labels are settled only after all segments have been marked.
                 FinishLabels(edge);
             }
-            IMapper<Edge, bool> result = VAY.NAx<bool>();
+            IMapper<Edge, bool> result = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             foreach (Edge edge in graph.Edges)
             {
                 if (affectedEdges[edge])
@@ -302,7 +302,7 @@ namespace W3
             {
                 return false;
             }
-            busDescriptors = graph.Context.GetItemData<BusDescriptor>(EdgeRouter.BusDescriptorDataKey);
+            busDescriptors = graph.Context.GetItemData<BusDescriptor>(zaldaNia.Layout.Router.EdgeRouter.BusDescriptorDataKey);
             originalBusDescriptors = busDescriptors;
             return true;
         }
@@ -350,7 +350,7 @@ namespace W3
                 if (filter.ExcludedEdges != null && !HyH.EyK<Edge>(filter.ExcludedEdges))
                 {
                     busDescriptors = Mappers.FromDelegate<Edge, BusDescriptor>(new DataGetter<Edge, BusDescriptor>(filter.GetBusDescriptor), null);
-                    graph.Context.AddItemData<BusDescriptor>(EdgeRouter.BusDescriptorDataKey, busDescriptors);
+                    graph.Context.AddItemData<BusDescriptor>(zaldaNia.Layout.Router.EdgeRouter.BusDescriptorDataKey, busDescriptors);
                 }
             }
         }
@@ -460,7 +460,7 @@ namespace W3
                 }
             }
             UXaO.eXao<IPlaneObject>(segments, new ParallelSegmentConnector(structure));
-            YList<Node>[] components = bXbk.IXbh(structure, null);
+            YList<Node>[] components = W3.GraphConnectivity.FindConnectedComponents(structure, null);
             if (components.Length <= 1)
             {
                 return;
@@ -1373,7 +1373,7 @@ namespace W3
 
         private void RemoveDisconnectedComponents(LayoutGraph structure, IMapper<Node, J5xs[]> nodeSegments, HashSet<Node> validBusRepNodes, HashSet<Edge> removedEdges)
         {
-            YList<Node>[] components = bXbk.IXbh(structure, null);
+            YList<Node>[] components = W3.GraphConnectivity.FindConnectedComponents(structure, null);
             if (components.Length <= 1)
             {
                 return;

@@ -46,7 +46,7 @@ namespace W3
 			// Each component index initially labels itself; components touching an existing layer
 			// are overwritten with skippedLabel below, so only untouched components keep their own
 			// index.
-			int[] assignedComponentIndices = new int[bXbk.IXbh(graph, nodeToComponentMapping).Length];
+			int[] assignedComponentIndices = new int[W3.GraphConnectivity.FindConnectedComponents(graph, nodeToComponentMapping).Length];
 			for (int i = 0; i < assignedComponentIndices.Length; ++i)
 			{
 				assignedComponentIndices[i] = i;
@@ -161,7 +161,7 @@ namespace W3
 					}
 				}
 			}
-			IMapper<Edge,double> e2tMapper = VAY.NAx<double>();
+			IMapper<Edge,double> e2tMapper = zaldaNia.Utils.Mappers.CreateEdgeMapper<double>();
 			int t = 1;
 			// Fixed layer edges cost more than all new edges combined (edge count + 1), so the
 			// tree computation favours keeping them and the cycle breaking reverses only new
@@ -176,7 +176,7 @@ namespace W3
 				Edge edge = countedEdges[i];
 				e2tMapper[edge] = t;
 			}
-			IMapper<Edge,bool> edgeIsNonTreeEdgeMapper = VAY.TAP<Edge,bool>();
+			IMapper<Edge,bool> edgeIsNonTreeEdgeMapper = zaldaNia.Utils.Mappers.CreateMapper<Edge,bool>();
 			YXHS.rXHT(structureGraph, edgeIsNonTreeEdgeMapper, e2tMapper);
 			YList<Edge> nonTreeEdges = new YList<Edge>();
 			foreach (Edge edge in countedEdges)

@@ -99,9 +99,9 @@ namespace W3
                 hider = new LayoutGraphHider(graph);
                 bendNodes = new YList<Node>();
                 reversedEdges = new YList<Edge>();
-                leftGroups = VAY.TAP<Node, Node>();
-                rightGroups = VAY.TAP<Node, Node>();
-                detourDirections = VAY.TAP<Edge, int>();
+                leftGroups = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
+                rightGroups = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
+                detourDirections = zaldaNia.Utils.Mappers.CreateMapper<Edge, int>();
                 IMapper<Node, NodePortCandidates> portCandidates =
                     graph.Context.GetItemData<NodePortCandidates>(NodePortCandidates.NodePortCandidatesDataKey);
                 B7J8 portAssigner = new B7J8(context, portCandidates);
@@ -189,7 +189,7 @@ namespace W3
             LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
             IMapper<Node, bool> folderNodes = graph.Context.GetItemData<bool>(HierarchicalLayout.FolderNodesDataKey);
             recursiveEdges = new YList<Edge>();
-            routingTypes = VAY.TAP<Edge, int>();
+            routingTypes = zaldaNia.Utils.Mappers.CreateMapper<Edge, int>();
             foreach (Edge edge in graph.Edges)
                 if (IsRecursiveEdge(edge, grouping, context, folderNodes, excludedEdges))
                 {
@@ -446,13 +446,13 @@ namespace W3
             // which is why edgeContext is fetched again below.
             if (sourceCandidate != null && sourceCandidate.IjZ())
             {
-                sourceCandidate = sourceCandidate.gjK(top ? PortSides.Top : PortSides.Bottom);
+                sourceCandidate = sourceCandidate.WithSide(top ? PortSides.Top : PortSides.Bottom);
                 factory.b7rA(edge, true, sourceCandidate);
             }
 
             if (targetCandidate != null && targetCandidate.IjZ())
             {
-                targetCandidate = targetCandidate.gjK(top ? PortSides.Top : PortSides.Bottom);
+                targetCandidate = targetCandidate.WithSide(top ? PortSides.Top : PortSides.Bottom);
                 factory.b7rA(edge, false, targetCandidate);
             }
 
@@ -1397,7 +1397,7 @@ namespace W3
             {
                 EQJ label = labels[index];
                 EdgeLabelPreferredPlacement placement = label.pQF;
-                if (placement.Jro())
+                if (placement.AllowsSourcePort())
                 {
                     // For a reversed edge, source and target placement swap, so the labels stay at
                     // the user's intended end.
@@ -1406,14 +1406,14 @@ namespace W3
                     else
                         targetLabels.Add(label);
                 }
-                else if (placement.YrH())
+                else if (placement.AllowsTargetPort())
                 {
                     if (!reversed)
                         targetLabels.Add(label);
                     else
                         sourceLabels.Add(label);
                 }
-                else if (placement.FrJ()) centerLabels.Add(label);
+                else if (placement.AllowsCenter()) centerLabels.Add(label);
             }
 
             YList<EQJ> upperLabels = new YList<EQJ>();
@@ -1660,7 +1660,7 @@ namespace W3
             HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(edge.Target);
             Node sourceNode = sourceContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup ? sourceContext.GroupNode : edge.Source;
             Node targetNode = targetContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup ? targetContext.GroupNode : edge.Target;
-            IMapper<Node, Node> result = VAY.TAP<Node, Node>();
+            IMapper<Node, Node> result = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
             foreach (Node child in children)
             {
                 var descendants = grouping.HasChildren(child) ? grouping.GetDescendants(child) : null;
@@ -1796,7 +1796,7 @@ namespace W3
             {
                 YList<Node> layerNodes = layers[layerIndex];
                 YList<Edge> upperEdges = new YList<Edge>(), lowerEdges = new YList<Edge>();
-                IMapper<Edge, ListCell<Edge>> openCells = VAY.TAP<Edge, ListCell<Edge>>();
+                IMapper<Edge, ListCell<Edge>> openCells = zaldaNia.Utils.Mappers.CreateMapper<Edge, ListCell<Edge>>();
                 for (ListCell<Node> nodeCell = layerNodes.FirstCell; nodeCell != null; nodeCell = nodeCell.Next)
                 {
                     Node node = nodeCell.Info;
@@ -2065,7 +2065,7 @@ namespace W3
 
             if (nodes.Count == 0) return;
             bool changed = false;
-            IMapper<Node, Node> beforeGroups = VAY.TAP<Node, Node>(), afterGroups = VAY.TAP<Node, Node>();
+            IMapper<Node, Node> beforeGroups = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>(), afterGroups = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
             FYu<Edge> sourceHandled = new FYu<Edge>(), targetHandled = new FYu<Edge>();
             foreach (Node bendNode in nodes)
             {
@@ -2117,7 +2117,7 @@ namespace W3
                     {
                         YList<Node> beforeNodes = new YList<Node>(), insideNodes = new YList<Node>(), afterNodes = new YList<Node>();
                         S715 sourceGroup = O7HG(original, true, context), targetGroup = O7HG(original, false, context);
-                        IMapper<Node, bool> inSourceGroup = VAY.TAP<Node, bool>(), inTargetGroup = VAY.TAP<Node, bool>();
+                        IMapper<Node, bool> inSourceGroup = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>(), inTargetGroup = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
                         bool sourceFirst = false;
                         YList<Node> chain = new YList<Node>();
                         Node current = bendNode;
@@ -2424,8 +2424,8 @@ namespace W3
                             itemsInLayers.hYP(node);
                     }
 
-                detourCells = VAY.TAP<Edge, DetourCells>();
-                hasDetour = VAY.TAP<Edge, bool>();
+                detourCells = zaldaNia.Utils.Mappers.CreateMapper<Edge, DetourCells>();
+                hasDetour = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
                 foreach (Edge edge in recursiveEdges)
                 {
                     if (S7Hq(edge) == l7KM.Y7Ko || S7Hq(edge) == l7KM.x7Kr)

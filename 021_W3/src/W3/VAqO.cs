@@ -587,7 +587,7 @@ namespace W3
 
 			internal int Compare(Edge o1, Edge o2)
 			{
-				return H7n.q7c(Ranks[o1], Ranks[o2]);
+				return W3.IEnumerableExtensions.Compare(Ranks[o1], Ranks[o2]);
 			}
 		}
 
@@ -601,7 +601,7 @@ namespace W3
 		{
 			LayoutGraph layoutGraph = a.H20e();
 			IMapper<Edge, bool> mapper = layoutGraph.Context.GetItemData<bool>(MarkedEdgesKey);
-			IMapper<Edge, double> mapper2 = VAY.RAu<double>(new double[layoutGraph.Edges.Count]);
+			IMapper<Edge, double> mapper2 = W3.ArrayMappers.CreateEdgeMapper<double>(new double[layoutGraph.Edges.Count]);
 			// Repeats full passes over all nodes until a pass flips no edge, because each flip can
 			// alter the faces seen by other nodes.
 			bool flag = true;

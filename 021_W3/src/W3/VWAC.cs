@@ -76,8 +76,8 @@ namespace W3
     {
       this.busDescriptor = busDescription;
       this.busRelevantEdges = busRelevantEdges;
-      switchMapping = VAY.TAP<Edge, Edge>();
-      reverseSwitchMapping = VAY.TAP<Edge, Edge>();
+      switchMapping = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
+      reverseSwitchMapping = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
       zWET(1);
       HashSet<Node> sourceSet = new HashSet<Node>();
       busNodes = new List<Node>();
@@ -493,7 +493,7 @@ namespace W3
         List<OrthogonalInterval> overlapList = intervalsMap[rem];
         // Sorting by minimum lets one forward pass grow a union while neighbors touch and start a
         // new segment at each gap.
-        cgB.P7W(overlapList, (oi1, oi2) => H7n.q7c(oi1.Minimum, oi2.Minimum));
+        cgB.P7W(overlapList, (oi1, oi2) => W3.IEnumerableExtensions.Compare(oi1.Minimum, oi2.Minimum));
         zaldaNia.Layout.Router.Interval next = overlapList[0].Range;
         for (int j = 1; j < overlapList.Count; ++j)
         {
@@ -745,7 +745,7 @@ namespace W3
     {
       // Each pass splits one bus structure edge into a chain through the source port locations of
       // its connecting edges, so that a connection can later enter the bus exactly at its port.
-      edgeToBusNodeMapping = VAY.TAP<Edge, Node>();
+      edgeToBusNodeMapping = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();
 
       foreach (EWE4 busStructureEdgeInfo in dWEE())
       {
@@ -765,7 +765,7 @@ namespace W3
         {
           PointD location1 = edge1.SourcePortLocation;
           PointD location2 = edge2.SourcePortLocation;
-          return horizontal ? H7n.q7c(location1.X, location2.X) : H7n.q7c(location1.Y, location2.Y);
+          return horizontal ? W3.IEnumerableExtensions.Compare(location1.X, location2.X) : W3.IEnumerableExtensions.Compare(location1.Y, location2.Y);
         });
 
         Node source = busStructureEdgeInfo.eW32().Source;
@@ -809,7 +809,7 @@ namespace W3
         // Ordering along the axis makes consecutive nodes neighbors, so the chain below links them
         // without crossings; for ends at 0 and 100 and ports at 60 and 20 this gives 0-20-60-100.
         orderedNodes.Sort((node1, node2) =>
-            H7n.q7c(horizontal ? GetX(node1) : GetY(node1), horizontal ? GetX(node2) : GetY(node2)));
+            W3.IEnumerableExtensions.Compare(horizontal ? GetX(node1) : GetY(node1), horizontal ? GetX(node2) : GetY(node2)));
 
         Node last = null;
         // now put together all the needed nodes with this new found essential ordering
@@ -1649,22 +1649,22 @@ namespace W3
         {
           if (segment.FirstEndPoint.X < segment.SecondEndPoint.X)
           {
-            return H7n.q7c(one.X, two.X);
+            return W3.IEnumerableExtensions.Compare(one.X, two.X);
           }
           else
           {
-            return -1 * H7n.q7c(one.X, two.X);
+            return -1 * W3.IEnumerableExtensions.Compare(one.X, two.X);
           }
         }
         else
         {
           if (segment.FirstEndPoint.Y < segment.SecondEndPoint.Y)
           {
-            return H7n.q7c(one.Y, two.Y);
+            return W3.IEnumerableExtensions.Compare(one.Y, two.Y);
           }
           else
           {
-            return -1 * H7n.q7c(one.Y, two.Y);
+            return -1 * W3.IEnumerableExtensions.Compare(one.Y, two.Y);
           }
         }
       }

@@ -1698,7 +1698,7 @@ namespace W3
                 var firstEnd = orientation == ConstraintOrientation.Horizontal ? firstInfo.centerX + firstInfo.width / 2d : firstInfo.centerY + firstInfo.height / 2d;
                 var secondEnd = orientation == ConstraintOrientation.Horizontal ? secondInfo.centerX + secondInfo.width / 2d : secondInfo.centerY + secondInfo.height / 2d;
 
-                return H7n.q7c(firstEnd, secondEnd);
+                return W3.IEnumerableExtensions.Compare(firstEnd, secondEnd);
             }
         }
 

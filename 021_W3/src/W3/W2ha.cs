@@ -83,13 +83,13 @@ namespace W3
 			this.OwnerField = owner;
 			this.OffsetField = offset;
 			this.graph = owner.e2OD();
-			this.U2Vl = VAY.NAx<List<EQJ>>();
+			this.U2Vl = zaldaNia.Utils.Mappers.CreateEdgeMapper<List<EQJ>>();
 			this.LabelPerNodeDp = this.graph.CreateNodeDataMap<EQJ>();
-			this.EnableOptionDp = VAY.TAP<EQJ, bool>();
+			this.EnableOptionDp = zaldaNia.Utils.Mappers.CreateMapper<EQJ, bool>();
 			// The label-per-node map is published under z2VE so other stages can look it up. n2hq
 			// removes it again.
 			this.graph.Context.AddItemData<EQJ>(z2VE, this.LabelPerNodeDp);
-			this.SynthesizedEdgesMapField = VAY.TAP<Edge, List<EQJ>>();
+			this.SynthesizedEdgesMapField = zaldaNia.Utils.Mappers.CreateMapper<Edge, List<EQJ>>();
 			this.AlgorithmField = CreateLabelAlgorithm();
 			this.AlgorithmField.xOf(this.graph);
 
@@ -634,11 +634,11 @@ namespace W3
 				// The labels are grouped with the same tests PlacementComparer uses for its ranks.
 				// The FrJ labels go to the middle stub, the second group goes to the last stub,
 				// and all others go to the first stub.
-				if (model.FrJ())
+				if (model.AllowsCenter())
 				{
 					end.Add(label);
 				}
-				else if (!model.Jro() && !model.FrJ())
+				else if (!model.AllowsSourcePort() && !model.AllowsCenter())
 				{
 					begin.Add(label);
 				}
@@ -774,7 +774,7 @@ namespace W3
 			EdgeLabelPreferredPlacement model = label.pQF;
 			double width = label.Width;
 			double height = label.Height;
-			if (!model.Vrb())
+			if (!model.AllowsOnEdge())
 			{ // side placement; (not inside on the edge)
 				if (dir == Direction.Down || dir == Direction.Up)
 				{
@@ -988,11 +988,11 @@ namespace W3
 
 			private int GetRank(EdgeLabelPreferredPlacement placement)
 			{
-				if (placement.FrJ())
+				if (placement.AllowsCenter())
 				{
 					return 1;
 				}
-				if (!placement.Jro() && !placement.FrJ())
+				if (!placement.AllowsSourcePort() && !placement.AllowsCenter())
 				{
 					return 2;
 				}

@@ -79,7 +79,7 @@ namespace W3 {
 
             // Layer indices drive the backward test, so they must be filled in before any degree
             // is counted.
-            IMapper<Node, int> layerIds = W3.VAY.TAP<Node, int>();
+            IMapper<Node, int> layerIds = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
             for (int i = 0; i < layers.Count; i++) {
                 foreach (Node node in layers[i].Nodes) {
                     layerIds[node] = i;
@@ -87,8 +87,8 @@ namespace W3 {
             }
 
             // the backward and forward layer assignments for the top-down and the bottom up constraints 
-            IMapper<Edge, object> firstGroups = W3.VAY.TAP<Edge, object>();
-            IMapper<Edge, object> secondGroups = W3.VAY.TAP<Edge, object>();
+            IMapper<Edge, object> firstGroups = zaldaNia.Utils.Mappers.CreateMapper<Edge, object>();
+            IMapper<Edge, object> secondGroups = zaldaNia.Utils.Mappers.CreateMapper<Edge, object>();
             
             var outForwardQueue = new W3.aAG(a);
             var inForwardQueue = new W3.aAG(a);

@@ -844,7 +844,7 @@ namespace W3
             // restored.
             originalSubtreePlacers = graph.Context.GetItemData<ISubtreePlacer>(TreeLayout.SubtreePlacerDataKey);
             subtreePlacersChanged = true;
-            var mapper = VAY.MAe<ISubtreePlacer>();
+            var mapper = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, ISubtreePlacer>();
             graph.Context.AddItemData<ISubtreePlacer>(TreeLayout.SubtreePlacerDataKey, mapper);
             // degree-2 nodes other than the root get a single layer placer
             foreach (Node node in graph.Nodes)

@@ -68,13 +68,13 @@ namespace W3 {
                             edge.TargetPortOffset = offset;
                         }
                     }
-                    return edgePortCandidate.gjK(portSides);
+                    return edgePortCandidate.WithSide(portSides);
                 }
                 // With no candidate given, a free port on the chosen side is used with zero cost
                 // and capacity 1.
                 return LayoutPortCandidate.CreateFree(portSides, 0, 1, null);
             }
-            return layoutPortCandidate.gjK(portSides);
+            return layoutPortCandidate.WithSide(portSides);
         }
 
         private static LayoutPortCandidate GetStaticEdgePortCandidate(HierarchicalLayoutEdgeContext edgeContext, bool source) {

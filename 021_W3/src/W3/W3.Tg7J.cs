@@ -33,7 +33,7 @@ namespace W3
 
       // set up correspondence maps between structure and original graph
       structureToOriginalEdgeMap = structureGraph.CreateEdgeDataMap<Edge>();
-      originalToStructureEdgeMap = VAY.TAP<Edge, Edge>();
+      originalToStructureEdgeMap = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
       cluster2NodeMap = new Myk<I2ef, Node>();
       node2ClusterMap = structureGraph.CreateNodeDataMap<I2ef>();
       structureEdgeWeights = structureGraph.CreateEdgeDataMap<int?>();

@@ -28,7 +28,7 @@ namespace W3
     {
       // All edges routed by the default router are restricted to monotonic paths in both
       // directions. Replacing RoutingAlgorithm drops this restriction.
-      EdgeRouter edgeRouter = new EdgeRouter(null);
+      zaldaNia.Layout.Router.EdgeRouter edgeRouter = new zaldaNia.Layout.Router.EdgeRouter(null);
       edgeRouter.DefaultEdgeDescriptor.MonotonicPathRestriction =
         MonotonicPathRestrictions.Both;
       RoutingAlgorithm = edgeRouter;
@@ -91,8 +91,8 @@ namespace W3
       YList<Node> loopNodes = new YList<Node>();
       // For each node, the original outgoing edges are candidates. Non-original outgoing tree
       // edges mark the node for replacement trials.
-      IMapper<Node, YList<Edge>> outEdgesNotOnSpanningTree = VAY.TAP<Node, YList<Edge>>();
-      IMapper<Node, Edge> outEdgeOnSpanningTree = VAY.TAP<Node, Edge>();
+      IMapper<Node, YList<Edge>> outEdgesNotOnSpanningTree = zaldaNia.Utils.Mappers.CreateMapper<Node, YList<Edge>>();
+      IMapper<Node, Edge> outEdgeOnSpanningTree = zaldaNia.Utils.Mappers.CreateMapper<Node, Edge>();
       foreach (Node node in nodeList) {
         YList<Edge> outEdges = new YList<Edge>();
         foreach (Edge edge in node.OutEdges) {
@@ -255,7 +255,7 @@ namespace W3
 
       // mark all original edges
       abortController = graph.Context.LayoutAbortController;
-      IMapper<Edge, bool> allEdges = VAY.NAx<bool>();
+      IMapper<Edge, bool> allEdges = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
       foreach (Edge edge in graph.Edges) {
         allEdges[edge] = true;
       }
@@ -273,7 +273,7 @@ namespace W3
 
       // reverse the marked edges
       YList<Edge> reversedEdges = new YList<Edge>();
-      IMapper<Edge, bool> edgesToReverse = VAY.NAx<bool>();
+      IMapper<Edge, bool> edgesToReverse = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
       // The edges marked here are reversed in place and collected, so that RestoreReversedEdges
       // can turn them back after the core layout.
       YXHS.FXHj(graph, edgesToReverse, null);
@@ -285,7 +285,7 @@ namespace W3
       }
 
       // after edge reversion, remember all reversed edges as a map
-      IMapper<Edge, bool> reversedEdgeMap = VAY.NAx<bool>();
+      IMapper<Edge, bool> reversedEdgeMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
       foreach (Edge edge in reversedEdges) {
         reversedEdgeMap[edge] = true;
       }
@@ -296,7 +296,7 @@ namespace W3
       // was reversed. The backup is taken first so the label state can be restored at the end.
       if (edgeLabels != null && reversedEdges.tRP != 0) {
         labelBackup.xOf(graph);
-        IMapper<Edge, EQJ[]> invertedLabels = VAY.NAx<EQJ[]>();
+        IMapper<Edge, EQJ[]> invertedLabels = zaldaNia.Utils.Mappers.CreateEdgeMapper<EQJ[]>();
         foreach (Edge edge in reversedEdges) {
           EQJ[] labeled = InvertLabels(edgeLabels[edge]);
           invertedLabels[edge] = labeled;
@@ -535,19 +535,19 @@ namespace W3
       EdgeLabelPreferredPlacement inverted = new EdgeLabelPreferredPlacement(placement);
       // One placement check maps to AtSource and the other to AtTarget, since source and target
       // are swapped while the edge is reversed.
-      if (placement.YrH()) {
+      if (placement.AllowsTargetPort()) {
         inverted.PlacementAlongEdge = LabelAlongEdgePlacements.AtSource;
       }
-      else if (placement.Jro()) {
+      else if (placement.AllowsSourcePort()) {
         inverted.PlacementAlongEdge = LabelAlongEdgePlacements.AtTarget;
       }
 
       // The left and right sides are swapped only when the first check holds.
-      if (placement.urk()) {
-        if (placement.ur9()) {
+      if (placement.IsRelativeToEdgeFlow()) {
+        if (placement.AllowsLeftOfEdge()) {
           inverted.EdgeSide = LabelEdgeSides.RightOfEdge;
         }
-        else if (placement.Ort()) {
+        else if (placement.AllowsRightOfEdge()) {
           inverted.EdgeSide = LabelEdgeSides.LeftOfEdge;
         }
       }

@@ -249,7 +249,7 @@ namespace W3
 		/// </summary>
 		private int CompareEdges(Edge first, Edge second)
 		{
-			return H7n.N79(context.KggF(second), context.KggF(first));
+			return W3.IEnumerableExtensions.Compare(context.KggF(second), context.KggF(first));
 		}
 	}
 }

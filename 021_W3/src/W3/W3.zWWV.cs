@@ -66,7 +66,7 @@ internal class zWWV : LayoutStageBase
 			return;
 		}
 		// Only the labels of selected edges are flagged. The others keep their current positions.
-		IMapper<EdgeLabel, bool> labelSelection = VAY.TAP<EdgeLabel, bool>();
+		IMapper<EdgeLabel, bool> labelSelection = zaldaNia.Utils.Mappers.CreateMapper<EdgeLabel, bool>();
 		bool hasLabels = false;
 		foreach (Edge edge in graph.Edges)
 		{

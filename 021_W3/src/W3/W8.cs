@@ -48,7 +48,7 @@ namespace W3
             nodeMargins = graph.Context.GetItemData<System.Nullable<zaldaNia.Geometry.InsetsD>>(zaldaNia.Layout.LayoutKeys.NodeMarginDataKey);
             if (nodeMargins != null)
             {
-                edgeMargins = VAY.NAx<System.Nullable<zaldaNia.Geometry.InsetsD>>();
+                edgeMargins = zaldaNia.Utils.Mappers.CreateEdgeMapper<System.Nullable<zaldaNia.Geometry.InsetsD>>();
                 graph.Context.AddItemData<System.Nullable<zaldaNia.Geometry.InsetsD>>(U2zk, edgeMargins);
             }
             edgeGroups = graph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
@@ -1280,13 +1280,13 @@ namespace W3
                 group.lgWx(owner.graph);
                 if (owner.connectionMode == 0)
                 {
-                    bundle = bXbk.dXbV(owner.graph);
+                    bundle = W3.GraphConnectivity.MakeConnected(owner.graph);
                 }
                 else
                 {
                     if (owner.connectionMode == 1)
                     {
-                        bundle = bXbk.nXbs(owner.graph);
+                        bundle = W3.GraphConnectivity.MakeBiconnected(owner.graph);
                     }
                     else
                     {

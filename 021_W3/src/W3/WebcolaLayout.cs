@@ -653,7 +653,7 @@ namespace W3 {
                 this.inner = inner; 
                 this.useSource = useSource; 
                 nextRank = 0; 
-                assignedRanks = VAY.TAP<object,int?>();
+                assignedRanks = zaldaNia.Utils.Mappers.CreateMapper<object,int?>();
                 if (random == null) { 
                     // Without a random source, types are ranked 1, 2, 3 and so on in the order
                     // they are first seen. Untyped nodes always rank 0, so they sort before typed
@@ -691,7 +691,7 @@ namespace W3 {
                 } 
                 Node first = useSource ? a.Source : a.Target; 
                 Node second = useSource ? b.Source : b.Target; 
-                return H7n.N79(GetRank(first), GetRank(second)); 
+                return W3.IEnumerableExtensions.Compare(GetRank(first), GetRank(second)); 
             } 
         }     
     } 

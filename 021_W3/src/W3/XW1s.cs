@@ -1146,7 +1146,7 @@ namespace W3
         /// Orders segments by the start of their range.
         /// </summary>
         private static readonly Comparison<sWfX> SegmentRangeComparator =
-          (o1, o2) => H7n.q7c(o1.uWfK().Minimum, o2.uWfK().Minimum);
+          (o1, o2) => W3.IEnumerableExtensions.Compare(o1.uWfK().Minimum, o2.uWfK().Minimum);
 
         /// <summary>
         /// Orders segments by the lower bound of their bend position.
@@ -1156,7 +1156,7 @@ namespace W3
             // Segments without a bend range sort by the maximum of their coordinate range.
             double first = o1.dWfJ() != null ? o1.dWfJ().Minimum : o1.KWfU().Maximum;
             double second = o2.dWfJ() != null ? o2.dWfJ().Minimum : o2.KWfU().Maximum;
-            return H7n.q7c(first, second);
+            return W3.IEnumerableExtensions.Compare(first, second);
         };
     }
 }

@@ -141,7 +141,7 @@ namespace W3 {
     internal sealed class x5zu : IComparer<EQJ> {
       public int Compare(EQJ first, EQJ second) {
         if (first == null || second == null) {
-          return H7n.b7t(first, second);
+          return W3.IEnumerableExtensions.CompareNulls(first, second);
         }
         int firstRank = Rank(first.pQF.PlacementAlongEdge);
         int secondRank = Rank(second.pQF.PlacementAlongEdge);

@@ -112,7 +112,7 @@ namespace W3
 		private IMapper<Edge, double?> buildEdgeDirectionsMapper
 			(LayoutGraph graph)
 		{
-			var dirs = VAY.NAx<double?>();
+			var dirs = zaldaNia.Utils.Mappers.CreateEdgeMapper<double?>();
 
 			// queue contains all leftmost nodes: nodes that do
 			// not have incoming edges in the direction of the edge

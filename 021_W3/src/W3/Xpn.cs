@@ -213,7 +213,7 @@ namespace W3
                 nodesPerLevel[i] = new YList<Node>();
             }
 
-            IMapper<Node, int> levelMap = VAY.TAP<Node, int>();
+            IMapper<Node, int> levelMap = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
             Node aktRoot = graph.ksU();
             int maxLevel = 0;
             levelMap[aktRoot] = maxLevel;
@@ -271,7 +271,7 @@ namespace W3
                 todo.Add(root);
             }
 
-            IMapper<Node, bool> visited = VAY.TAP<Node, bool>();
+            IMapper<Node, bool> visited = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
             while (todo.tRP != 0) {
                 Node treeNode = todo.First;
                 if (visited[treeNode]) {

@@ -111,9 +111,9 @@ namespace W3
                 // The copy must keep the original node indices, because GetCopiedNode maps nodes
                 // by index.
                 copyGraph = LayoutGraph.CreateCopy(g, null, null, false);
-                copyToOriginal = VAY.TAP<Edge, Edge>();
+                copyToOriginal = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
                 originalEdgeLengths = edgeLengths;
-                copyEdgeLengths = VAY.NAx<double>();
+                copyEdgeLengths = zaldaNia.Utils.Mappers.CreateEdgeMapper<double>();
                 parallelEdges = new YList<Edge>();
                 // This is sized before the dummy nodes are added, so it covers only the copied
                 // edges; CollectParallelEdges must run before InsertDummyNodes.

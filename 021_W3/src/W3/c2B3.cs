@@ -240,7 +240,7 @@ namespace W3
 			// At equal positions an end event sorts after a start event, so bounds that only touch
 			// still see each other; ties between events of one type are broken by coordinate.
 			events.Sort((first, second) => {
-				int result = H7n.q7c(first.Position(), second.Position());
+				int result = W3.IEnumerableExtensions.Compare(first.Position(), second.Position());
 				if (result != 0) {
 					return result;
 				}
@@ -250,7 +250,7 @@ namespace W3
 				if (first.EventType() == 0 && second.EventType() == 1) {
 					return -1;
 				}
-				return H7n.N79(first.Bound().a2CE(), second.Bound().a2CE());
+				return W3.IEnumerableExtensions.Compare(first.Bound().a2CE(), second.Bound().a2CE());
 			});
 			return events;
 		}

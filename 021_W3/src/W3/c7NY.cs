@@ -237,13 +237,13 @@ namespace W3
 
         var preferred = label.pQF;
         // Centered labels straddle the edge, so each contributes half its height to both sides.
-        if (preferred.Vrb())
+        if (preferred.AllowsOnEdge())
         {
           var halfHeight = label.Height / 2.0;
           above = System.Math.Max(above, halfHeight);
           below = System.Math.Max(below, halfHeight);
         }
-        else if (preferred.ur9() ^ Direction.Left.Equals(direction))
+        else if (preferred.AllowsLeftOfEdge() ^ Direction.Left.Equals(direction))
         {
           above = System.Math.Max(above, label.Height + GetAnchoredDistance(label));
         }
@@ -259,11 +259,11 @@ namespace W3
       foreach (var label in this.labels)
       {
         var preferred = label.pQF;
-        if (preferred.Vrb())
+        if (preferred.AllowsOnEdge())
         {
           centeredLabels.Add(label);
         }
-        else if (preferred.ur9() ^ (Direction.Left == direction))
+        else if (preferred.AllowsLeftOfEdge() ^ (Direction.Left == direction))
         {
           // Spacing is only inserted between labels, never before the first one in a row.
           if (aboveWidth > 0.0)
@@ -317,7 +317,7 @@ namespace W3
       var preferred = label.pQF;
       // Only labels placed on one side or explicitly anchored keep a distance to the edge; others
       // sit on it.
-      if (!preferred.ur9() && !preferred.Ort())
+      if (!preferred.AllowsLeftOfEdge() && !preferred.AllowsRightOfEdge())
       {
         return 0.0;
       }
@@ -435,7 +435,7 @@ namespace W3
       this.sortValue = sortValue;
       height = label.Height;
       var preferred = label.pQF;
-      if (preferred.Vrb())
+      if (preferred.AllowsOnEdge())
       {
         var halfWidth = label.Width / 2.0;
         rightExtent = halfWidth;
@@ -445,7 +445,7 @@ namespace W3
 
       // flipped mirrors the side, so a label to the right of its port extends right and has no
       // left extent.
-      if (preferred.ur9() ^ flipped)
+      if (preferred.AllowsLeftOfEdge() ^ flipped)
       {
         rightExtent = label.Width + z7Lu.y7mu(label);
         leftExtent = 0.0;
@@ -589,7 +589,7 @@ namespace W3
       {
         this.node = node;
         this.minDistance = minDistance;
-        portContexts = VAY.TAP<Edge, object>();
+        portContexts = zaldaNia.Utils.Mappers.CreateMapper<Edge, object>();
         var nodeContext = context.GetNodeContext(node);
         var outCount = 0;
         // Arrays are sized for the worst case, since same-layer edges may be added to either side;

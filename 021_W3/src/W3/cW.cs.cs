@@ -265,7 +265,7 @@ namespace W3
     //Stores the penalty of each target match relative to the minimum penalty
     private void CalculateTargetPenalties(IList<QU3.q5ya> matches)
     {
-      this.targetPenalties = VAY.TAP<QU3.q5ya, double>();
+      this.targetPenalties = zaldaNia.Utils.Mappers.CreateMapper<QU3.q5ya, double>();
 
       //Find the minimum penalty
       double minimum = double.MaxValue;

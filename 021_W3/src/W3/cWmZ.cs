@@ -24,14 +24,14 @@ namespace W3 {
         private int counter;
 
         public CellEntranceQueue() {
-            heap = new IndexedHeap<Priority, CellEntrance>(4096, H7n.G7H<Priority>((p1, p2) => {
+            heap = new IndexedHeap<Priority, CellEntrance>(4096, W3.IEnumerableExtensions.CreateComparer<Priority>((p1, p2) => {
                 // Costs within Epsilon count as equal. The tie is then broken on the insertion
                 // counter in reverse, so the most recently added or updated entrance comes first.
                 if (Math.Abs(p1.Cost - p2.Cost) < Epsilon) {
-                    return H7n.N79(p2.Order, p1.Order);
+                    return W3.IEnumerableExtensions.Compare(p2.Order, p1.Order);
                 }
 
-                return H7n.q7c(p1.Cost, p2.Cost);
+                return W3.IEnumerableExtensions.Compare(p1.Cost, p2.Cost);
             }));
         }
 

@@ -61,7 +61,7 @@ namespace W3 {
       } else {
         bool isTree = true;
         IMapper<Node, int> componentIds = graph.CreateNodeDataMap<int>();
-        int componentCount = bXbk.IXbh(graph, componentIds).Length;
+        int componentCount = W3.GraphConnectivity.FindConnectedComponents(graph, componentIds).Length;
         if (componentCount == 1) {
           isTree = IsDirectedTree(graph);
         } else {
@@ -116,7 +116,7 @@ namespace W3 {
       LayoutGraph workGraph = CreateSubgraph(graph, graph.Nodes, true);
 
       IMapper<Node, int> componentIds = workGraph.CreateNodeDataMap<int>();
-      int componentCount = bXbk.IXbh(workGraph, componentIds).Length;
+      int componentCount = W3.GraphConnectivity.FindConnectedComponents(workGraph, componentIds).Length;
       if (componentCount == 1) {
         SplitComponent(workGraph);
       } else {
@@ -429,7 +429,7 @@ namespace W3 {
 
       YList<Node> bottomUpNodes = GetBottomUpOrder(graph, reversed);
       YList<Node> sinkNodes = new YList<Node>();
-      IMapper<Node, RectD?> bounds = VAY.MAe<RectD?>();
+      IMapper<Node, RectD?> bounds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, RectD?>();
       Node largestNode = null;
       LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
       foreach (Node node in bottomUpNodes) {
@@ -621,7 +621,7 @@ namespace W3 {
     /// </summary>
     private static YList<Node> GetChildrenBySize(Node node, IMapper<Node, RectD?> bounds, bool reversed) {
       YList<Node> children = new YList<Node>((IEnumerable<Node>)GetChildren(node, reversed));
-      children.Sort((Node o1, Node o2) => H7n.q7c(Area(bounds[o2] ?? RectD.Empty), Area(bounds[o1] ?? RectD.Empty)));
+      children.Sort((Node o1, Node o2) => W3.IEnumerableExtensions.Compare(Area(bounds[o2] ?? RectD.Empty), Area(bounds[o1] ?? RectD.Empty)));
       return children;
     }
 

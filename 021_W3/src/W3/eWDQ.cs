@@ -93,7 +93,7 @@ namespace W3
 		internal static void bWDi(PathSearchConfiguration configuration, hOh labelSupport)
 		{
 			LayoutGraph graph = configuration.Graph;
-			EdgeRouter edgeRouter = configuration.EdgeRouter;
+			zaldaNia.Layout.Router.EdgeRouter edgeRouter = configuration.EdgeRouter;
 			vWar graphReader = edgeRouter.iWOR();
 			gWS3 routingStyle = edgeRouter.iNGF;
 			dWRh obstacleManager = edgeRouter.iNGF.WWSP;
@@ -326,8 +326,8 @@ namespace W3
 					}
 				}
 			}
-			IMapper<Node, q5DH> labelGroupMap = VAY.TAP<Node, q5DH>();
-			IMapper<Node, IList<RectD>> nodeBoundsMap = VAY.TAP<Node, IList<RectD>>();
+			IMapper<Node, q5DH> labelGroupMap = zaldaNia.Utils.Mappers.CreateMapper<Node, q5DH>();
+			IMapper<Node, IList<RectD>> nodeBoundsMap = zaldaNia.Utils.Mappers.CreateMapper<Node, IList<RectD>>();
 			Myk<q5DH, Node> groupNodes = new Myk<q5DH, Node>();
 			foreach (q5DH labelGroup in labelGroups)
 			{
@@ -530,11 +530,11 @@ namespace W3
 				labelSupport.bOI(graph, label, reversed ? KPz.MO2(sourceDirection) : sourceDirection);
 				EdgeLabelPreferredPlacement placement = label.pQF;
 				double extent = GetCrossExtent(label, sourceDirection) + GetDistanceToEdge(label);
-				if (placement.Vrb())
+				if (placement.AllowsOnEdge())
 				{
 					centeredExtent = Math.Max(centeredExtent, extent);
 				}
-				else if (placement.ur9() ^ reversed)
+				else if (placement.AllowsLeftOfEdge() ^ reversed)
 				{
 					firstSideExtent = Math.Max(firstSideExtent, extent);
 				}
@@ -583,11 +583,11 @@ namespace W3
 					{
 						continue;
 					}
-					if (placement.Vrb())
+					if (placement.AllowsOnEdge())
 					{
 						centeredLabels.Add(label);
 					}
-					else if (placement.ur9() ^ reversed)
+					else if (placement.AllowsLeftOfEdge() ^ reversed)
 					{
 						firstSideLabels.Add(label);
 					}
@@ -818,7 +818,7 @@ namespace W3
 			EdgeLabelPreferredPlacement placement = label.pQF;
 			// The distance to the edge counts only when either placement check holds. It is 0
 			// otherwise, and negative values are clamped to 0.
-			if (!placement.ur9() && !placement.Ort())
+			if (!placement.AllowsLeftOfEdge() && !placement.AllowsRightOfEdge())
 			{
 				return 0.0;
 			}
@@ -868,11 +868,11 @@ namespace W3
 				{
 					partitions[1].Add(label);
 				}
-				else if ((placement.jri() || placement.Jro()) && !reversed || (placement.crv() || placement.YrH()) & reversed)
+				else if ((placement.AllowsSource() || placement.AllowsSourcePort()) && !reversed || (placement.AllowsTarget() || placement.AllowsTargetPort()) & reversed)
 				{
 					partitions[0].Add(label);
 				}
-				else if ((placement.crv() || placement.YrH()) && !reversed || (placement.jri() || placement.Jro()) & reversed)
+				else if ((placement.AllowsTarget() || placement.AllowsTargetPort()) && !reversed || (placement.AllowsSource() || placement.AllowsSourcePort()) & reversed)
 				{
 					partitions[2].Add(label);
 				}
@@ -1161,7 +1161,7 @@ namespace W3
 			{
 				int firstRank = this.GetRank(first.pQF);
 				int secondRank = this.GetRank(second.pQF);
-				return H7n.N79(firstRank, secondRank);
+				return W3.IEnumerableExtensions.Compare(firstRank, secondRank);
 			}
 
 			/// <summary>
@@ -1170,19 +1170,19 @@ namespace W3
 			/// </summary>
 			private int GetRank(EdgeLabelPreferredPlacement placement)
 			{
-				if (placement.jri())
+				if (placement.AllowsSource())
 				{
 					return this.reversed ? 4 : 0;
 				}
-				if (placement.Jro())
+				if (placement.AllowsSourcePort())
 				{
 					return this.reversed ? 3 : 1;
 				}
-				if (placement.YrH())
+				if (placement.AllowsTargetPort())
 				{
 					return this.reversed ? 1 : 3;
 				}
-				if (placement.crv())
+				if (placement.AllowsTarget())
 				{
 					return this.reversed ? 0 : 4;
 				}

@@ -62,7 +62,7 @@ namespace W3
         if (
           !mergeGroupProvider.jWwE(edge) &&
           mergeGroupProvider.OWw5(edge) == mergeGroup &&
-          EdgeRouter.VWPv(EdgeRouter.OWPJ(edge), true)
+          zaldaNia.Layout.Router.EdgeRouter.VWPv(zaldaNia.Layout.Router.EdgeRouter.OWPJ(edge), true)
           )
         {
           edgesToMerge.Add(edge);
@@ -372,7 +372,7 @@ namespace W3
           }
           else
           {
-            if (EdgeRouter.wWPU(segment.Slope))
+            if (zaldaNia.Layout.Router.EdgeRouter.wWPU(segment.Slope))
             {
               Sides[i] = Side.bottom;
             }

@@ -10,13 +10,13 @@ namespace W3
   class fWtp : iHw
   {
     bool hasNodeToEdgeDistanceCosts;
-    private readonly EdgeRouter router;
+    private readonly zaldaNia.Layout.Router.EdgeRouter router;
     private IMapper<Edge, EdgeRouterEdgeDescriptor> originalDescriptors;
     private IMapper<Edge, EdgeRouterEdgeDescriptor> preprocessedDescriptors;
     
     private HashSet<Edge> busEdges;
 
-    internal fWtp(LayoutGraph aGraph, EdgeRouter aLayout): base (aGraph) {
+    internal fWtp(LayoutGraph aGraph, zaldaNia.Layout.Router.EdgeRouter aLayout): base (aGraph) {
       this.router = aLayout;
     }
 
@@ -77,7 +77,7 @@ namespace W3
     /// </summary>
     internal void FWtf()
     {
-      var actualDescriptors = Tb5.Context.GetItemData(EdgeRouter.EdgeDescriptorDataKey);
+      var actualDescriptors = Tb5.Context.GetItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey);
       // With no per-edge descriptors and a default style that is not curved, nothing is
       // preprocessed. Both descriptor fields stay null, so every getter falls back to the router's
       // default descriptor.
@@ -87,7 +87,7 @@ namespace W3
       
       hasNodeToEdgeDistanceCosts = false;
 
-      preprocessedDescriptors = VAY.NAx<EdgeRouterEdgeDescriptor>();
+      preprocessedDescriptors = zaldaNia.Utils.Mappers.CreateEdgeMapper<EdgeRouterEdgeDescriptor>();
       foreach (var edge in Tb5.Edges) {
         var actualDescriptor = this.GetDescriptor(edge, actualDescriptors);
         hasNodeToEdgeDistanceCosts |= actualDescriptor.EdgeRouterCosts.MinimumNodeToEdgeDistanceCost > 0;
@@ -99,7 +99,7 @@ namespace W3
             // preprocessed mapper then replaces it under the same key, and RestoreDescriptors puts
             // it back or removes the key when there was none.
             this.originalDescriptors = actualDescriptors;
-            Tb5.Context.AddItemData(EdgeRouter.EdgeDescriptorDataKey, preprocessedDescriptors);
+            Tb5.Context.AddItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey, preprocessedDescriptors);
           }
           var edgeRouterEdgeDescriptor = actualDescriptor.CreateCopy();
           preprocessedDescriptors[edge] = edgeRouterEdgeDescriptor;
@@ -222,7 +222,7 @@ namespace W3
         if (sourceEdgeGroupIds != null || targetEdgeGroupIds != null) {
           EKV(Tb5.Edges.ToYList(), sourceEdgeGroupIds, targetEdgeGroupIds);
         }
-        var busDescriptors = Tb5.Context.GetItemData(EdgeRouter.BusDescriptorDataKey)  as IMapper<Edge, BusDescriptor>;
+        var busDescriptors = Tb5.Context.GetItemData(zaldaNia.Layout.Router.EdgeRouter.BusDescriptorDataKey)  as IMapper<Edge, BusDescriptor>;
         if (busDescriptors != null) {
           this.HandleBuses(busDescriptors);
         }
@@ -240,11 +240,11 @@ namespace W3
     private void RestoreDescriptors() {
       if (originalDescriptors != null)
       {
-        Tb5.Context.AddItemData(EdgeRouter.EdgeDescriptorDataKey, originalDescriptors);
+        Tb5.Context.AddItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey, originalDescriptors);
       }
       else
       {
-        Tb5.Context.Remove(EdgeRouter.EdgeDescriptorDataKey);
+        Tb5.Context.Remove(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey);
       }
 
       preprocessedDescriptors = null;

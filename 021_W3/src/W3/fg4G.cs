@@ -114,7 +114,7 @@ namespace W3 {
             if (ells != null) {
                 for (int j = 0; j < ells.Length; j++) {
                     EdgeLabelPreferredPlacement edgePlacement = ells[j].pQF;
-                    if (edgePlacement.jri() || edgePlacement.crv()) {
+                    if (edgePlacement.AllowsSource() || edgePlacement.AllowsTarget()) {
                         return false;
                     }
                 }

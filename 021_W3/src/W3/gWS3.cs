@@ -99,7 +99,7 @@ namespace W3
     internal double MWS1()
     {
       LayoutGraph layoutGraph = currentConfiguration.Graph;
-      EdgeRouter edgeRouter = currentConfiguration.EdgeRouter;
+      zaldaNia.Layout.Router.EdgeRouter edgeRouter = currentConfiguration.EdgeRouter;
 
       double margin = edgeRouter.MinimumNodeToEdgeDistance;
 
@@ -247,7 +247,7 @@ namespace W3
     private double GetMaximumEdgeDistance()
     {
       double maxRequiredEdgeDistance = 0;
-      EdgeRouter edgeRouter = currentConfiguration.EdgeRouter;
+      zaldaNia.Layout.Router.EdgeRouter edgeRouter = currentConfiguration.EdgeRouter;
       foreach (Edge edge in currentConfiguration.Graph.Edges.ToYList())
       {
         maxRequiredEdgeDistance = Math.Max(maxRequiredEdgeDistance,

@@ -16,7 +16,7 @@ namespace W3
 
     public gWuG(LayoutGraph graph, PathSearchConfiguration configuration)
     {
-      edgeWeights = VAY.TAP<Edge, int>();
+      edgeWeights = zaldaNia.Utils.Mappers.CreateMapper<Edge, int>();
       foreach (Edge edge in graph.Edges)
       {
         cWq2 edgeInfo = configuration.xW9i(edge);

@@ -678,12 +678,12 @@ namespace W3
 
 	            List<Bgih> bucket = new List<Bgih>();
 
-	            YList<Edge>[] edgesWithEqualEndpoints = bXbk.UXb0(layoutGraph, null, null);
+	            YList<Edge>[] edgesWithEqualEndpoints = W3.GraphConnectivity.FindBiconnectedComponents(layoutGraph, null, null);
 	            // The arrays are sized by the node count at this point. Hidden nodes still occupy
 	            // indices.
-	            IMapper<Node, int> outgoingEdgeCount = VAY.QA1(new int[layoutGraph.Nodes.Count]);
-	            IMapper<Node, int> incommingEdgeCount = VAY.QA1(new int[layoutGraph.Nodes.Count]);
-	            IMapper<Node, bool> usedNode = VAY.QA1(new bool[layoutGraph.Nodes.Count]);
+	            IMapper<Node, int> outgoingEdgeCount = W3.ArrayMappers.CreateNodeMapper(new int[layoutGraph.Nodes.Count]);
+	            IMapper<Node, int> incommingEdgeCount = W3.ArrayMappers.CreateNodeMapper(new int[layoutGraph.Nodes.Count]);
+	            IMapper<Node, bool> usedNode = W3.ArrayMappers.CreateNodeMapper(new bool[layoutGraph.Nodes.Count]);
 
 	            IMapper<Edge, double?> edgeDirectedness = layoutGraph.Context.GetItemData(LayoutKeys.EdgeDirectednessDataKey);
 

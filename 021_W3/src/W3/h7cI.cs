@@ -615,8 +615,8 @@ namespace W3
       // The keys are cast to int before comparing, so two keys with the same whole part compare as
       // equal.
       graph.wXL8(
-          (e, f) => H7n.N79((int)gi.Q7cY[e.Source.Index], (int)gi.Q7cY[f.Source.Index]),
-          (e, f) => H7n.N79((int)gi.Q7cY[e.Target.Index], (int)gi.Q7cY[f.Target.Index]),
+          (e, f) => W3.IEnumerableExtensions.Compare((int)gi.Q7cY[e.Source.Index], (int)gi.Q7cY[f.Source.Index]),
+          (e, f) => W3.IEnumerableExtensions.Compare((int)gi.Q7cY[e.Target.Index], (int)gi.Q7cY[f.Target.Index]),
           gi.j7cx);
     }
 

@@ -728,7 +728,7 @@ namespace W3 {
 		    DXFB[] rects) {
             // Counts per type are kept as nullable ints so a missing entry tells a new type from
             // one already seen.
-            IMapper<object, int?> counts = VAY.TAP<object, int?>();
+            IMapper<object, int?> counts = zaldaNia.Utils.Mappers.CreateMapper<object, int?>();
             List<object> types = new List<object>();
             for (int i = 0; i < rects.Length; i++) {
                 object type = rects[i].RXFC();
@@ -743,13 +743,13 @@ namespace W3 {
                 return null;
             }
             cgB.P7W<object>(types, delegate(object type1, object type2) {
-				return -H7n.N79(counts[type1].Value, counts[type2].Value);
+				return -W3.IEnumerableExtensions.Compare(counts[type1].Value, counts[type2].Value);
 			});
             return CreateTypeIndices(types);
         }
 		
 		private static IMapper<object, int> CreateTypeIndices(List<object> types) {           
-			IMapper<object, int> indices = VAY.TAP<object, int>();
+			IMapper<object, int> indices = zaldaNia.Utils.Mappers.CreateMapper<object, int>();
             // Indices start at 1 and follow the sorted type order, so the comparers put the most
             // frequent or tallest type first.
             int index = 1;
@@ -768,7 +768,7 @@ namespace W3 {
 		
 		private static IMapper<object, int> GetTypeOrderByAverageHeight(DXFB[] rects) {
             List<object> types = new List<object>();
-            IMapper<object, List<MutableRectangle>> rectsByType = VAY.TAP<object, List<MutableRectangle>>();
+            IMapper<object, List<MutableRectangle>> rectsByType = zaldaNia.Utils.Mappers.CreateMapper<object, List<MutableRectangle>>();
             for (int i = 0; i < rects.Length; i++)
 		    {
                 object type = rects[i].RXFC();
@@ -786,7 +786,7 @@ namespace W3 {
                 // There is only the default type.
                 return null;
             }
-			IMapper<object, double> averageHeights = VAY.TAP<object, double>();            
+			IMapper<object, double> averageHeights = zaldaNia.Utils.Mappers.CreateMapper<object, double>();            
 			foreach (object type in types) {
                 List<MutableRectangle> typeRects = rectsByType[type];
                 double sum = 0.0;
@@ -797,7 +797,7 @@ namespace W3 {
                 averageHeights[type] = average;
 			}
             cgB.P7W<object>(types, delegate(object type1, object type2) {
-			    return -H7n.q7c(averageHeights[type1], averageHeights[type2]);
+			    return -W3.IEnumerableExtensions.Compare(averageHeights[type1], averageHeights[type2]);
 			});
             return CreateTypeIndices(types);
 		}
@@ -833,18 +833,18 @@ namespace W3 {
                 MutableRectangle rectB = b.cXF4();
                 // Sizes are compared as whole numbers, so heights differing by less than one count
                 // as equal and fall through to the type and width order.
-                int heightResult = H7n.N79((int) rectB.Height, (int) rectA.Height);
+                int heightResult = W3.IEnumerableExtensions.Compare((int) rectB.Height, (int) rectA.Height);
                 if (heightResult != 0) {
                     return heightResult;
                 }
                 int typeResult = 0;
                 if (typeIndices != null) {
-                    typeResult = H7n.N79(typeIndices[a.RXFC()], typeIndices[b.RXFC()]);
+                    typeResult = W3.IEnumerableExtensions.Compare(typeIndices[a.RXFC()], typeIndices[b.RXFC()]);
                 }
                 if (typeResult != 0) {
                     return typeResult;
                 }
-                return H7n.N79((int) rectB.Width, (int) rectA.Width);
+                return W3.IEnumerableExtensions.Compare((int) rectB.Width, (int) rectA.Width);
             }
         }
 
@@ -857,18 +857,18 @@ namespace W3 {
             }
             public int Compare(DXFB a, DXFB b) {
                 if (typeIndices != null) {
-                    int typeResult = H7n.N79(typeIndices[a.RXFC()], typeIndices[b.RXFC()]);
+                    int typeResult = W3.IEnumerableExtensions.Compare(typeIndices[a.RXFC()], typeIndices[b.RXFC()]);
                     if (typeResult != 0) {
                         return typeResult;
                     }
                 }
                 MutableRectangle rectA = a.cXF4();
                 MutableRectangle rectB = b.cXF4();
-                int heightResult = H7n.N79((int) rectB.Height, (int) rectA.Height);
+                int heightResult = W3.IEnumerableExtensions.Compare((int) rectB.Height, (int) rectA.Height);
                 if (heightResult != 0) {
                     return heightResult;
                 }
-                return H7n.N79((int) rectB.Width, (int) rectA.Width);
+                return W3.IEnumerableExtensions.Compare((int) rectB.Width, (int) rectA.Width);
             }
         }
     }	

@@ -1228,7 +1228,7 @@ namespace W3 {
 					Edge d = i[a];
 					edgeOrder[d] = index++;
 				}
-				segments.Sort((o1, o2) => H7n.N79(edgeOrder[o1.GetEdge()], edgeOrder[o2.GetEdge()]));
+				segments.Sort((o1, o2) => W3.IEnumerableExtensions.Compare(edgeOrder[o1.GetEdge()], edgeOrder[o2.GetEdge()]));
 			}
 			h.DisposeDataMap(i);
 			h.DisposeDataMap(j);
@@ -1256,15 +1256,15 @@ namespace W3 {
 
 		private static int ComparePortInfos(PortInfo e1, PortInfo e2, Direction direction, bool first) {
 			if(Direction.Down == direction) {
-				return (first ? -1 : 1) * H7n.q7c(e1.location.X, e2.location.X);
+				return (first ? -1 : 1) * W3.IEnumerableExtensions.Compare(e1.location.X, e2.location.X);
 			}
 			if(Direction.Up == direction) {
-				return (first ? 1 : -1) * H7n.q7c(e1.location.X, e2.location.X);
+				return (first ? 1 : -1) * W3.IEnumerableExtensions.Compare(e1.location.X, e2.location.X);
 			}
 			if(Direction.Right == direction) {
-				return (first ? -1 : 1) * H7n.q7c(e1.location.Y, e2.location.Y);
+				return (first ? -1 : 1) * W3.IEnumerableExtensions.Compare(e1.location.Y, e2.location.Y);
 			}
-			return (first ? 1 : -1) * H7n.q7c(e1.location.Y, e2.location.Y);
+			return (first ? 1 : -1) * W3.IEnumerableExtensions.Compare(e1.location.Y, e2.location.Y);
 		}
 
 		private Node GetOrCreateOrderNode(LayoutGraph a, Edge c, IMapper<Node, Edge> b, IMapper<Edge, Node> d) {
@@ -1583,7 +1583,7 @@ namespace W3 {
 								bool horizontal = FHC(pt2, pt1);
 								bool ascending = horizontal ? pt2.X < pt1.X : pt2.Y < pt1.Y;
 								items.Sort((o1, o2) => {
-									int sc = horizontal ? H7n.q7c(o1.X, o2.X) : H7n.q7c(o1.Y, o2.Y);
+									int sc = horizontal ? W3.IEnumerableExtensions.Compare(o1.X, o2.X) : W3.IEnumerableExtensions.Compare(o1.Y, o2.Y);
 									return ascending ? sc : -sc;
 								});
 							}
@@ -2472,11 +2472,11 @@ namespace W3 {
 		private static int CompareSweepObjects(SweepObject so1, SweepObject so2) {
 			// At equal coordinates begins sort before ends, so touching obstacles still count as
 			// overlapping.
-			int sc = H7n.q7c(so1.isBegin ? so1.GetStart() : so1.GetEnd(), so2.isBegin ? so2.GetStart() : so2.GetEnd());
+			int sc = W3.IEnumerableExtensions.Compare(so1.isBegin ? so1.GetStart() : so1.GetEnd(), so2.isBegin ? so2.GetStart() : so2.GetEnd());
 			if(sc != 0) {
 				return sc;
 			}
-			return H7n.N79(so1.isBegin ? 0 : 1, so2.isBegin ? 0 : 1);
+			return W3.IEnumerableExtensions.Compare(so1.isBegin ? 0 : 1, so2.isBegin ? 0 : 1);
 		}
 
 		internal W3e<H5A3> zKo(t5AO[] a) {
@@ -2642,7 +2642,7 @@ namespace W3 {
 					LineSegment j = null;
 					foreach(LineSegment i in cR) {
 						double d = GetDistance(h, i);
-						if(d == 0 && aq.Vrb() && i.Contains(h.Center, 1e-08)) {
+						if(d == 0 && aq.AllowsOnEdge() && i.Contains(h.Center, 1e-08)) {
 							j = i;
 							break;
 						}
@@ -2733,7 +2733,7 @@ namespace W3 {
 			double xc = a.DQa.Center.Y;
 			double aj = b.FirstEndPoint.X;
 			double xg = b.FirstEndPoint.Y;
-			if(aq.Vrb()) {
+			if(aq.AllowsOnEdge()) {
 				if(eKa(b)) {
 					return Math.Abs(aj - afZ) < 0.001;
 				}
@@ -2741,8 +2741,8 @@ namespace W3 {
 					return Math.Abs(xg - xc) < 0.001;
 				}
 			} else {
-				bool xG = aq.Ort();
-				if(aq.urk()) {
+				bool xG = aq.AllowsRightOfEdge();
+				if(aq.IsRelativeToEdgeFlow()) {
 					if(kR.Equals(Direction.Right)) {
 						return xG ? (xc > xg) : (xc < xg);
 					}
@@ -2782,7 +2782,7 @@ namespace W3 {
 		private bool HasPreferredDistance(EQJ a, LineSegment b) {
 			EdgeLabelPreferredPlacement aq = a.pQF;
 			double aw = GetDistance(a.DQa, b);
-			if(aq.Vrb() && aw < 0.001) {
+			if(aq.AllowsOnEdge() && aw < 0.001) {
 				return true;
 			}
 			double rel = aq.DistanceToEdge;
@@ -2808,25 +2808,25 @@ namespace W3 {
 
 		private static EdgeLabelPreferredPlacement NormalizePlacement(EdgeLabelPreferredPlacement pT) {
 			EdgeLabelPreferredPlacement p5 = new EdgeLabelPreferredPlacement(pT);
-			if(pT.FrJ()) {
+			if(pT.AllowsCenter()) {
 				p5.PlacementAlongEdge = LabelAlongEdgePlacements.AtCenter;
-			} else if(pT.jri()) {
+			} else if(pT.AllowsSource()) {
 				p5.PlacementAlongEdge = LabelAlongEdgePlacements.AtSourcePort;
-			} else if(pT.crv()) {
+			} else if(pT.AllowsTarget()) {
 				p5.PlacementAlongEdge = LabelAlongEdgePlacements.AtTargetPort;
-			} else if(pT.Jro()) {
+			} else if(pT.AllowsSourcePort()) {
 				p5.PlacementAlongEdge = LabelAlongEdgePlacements.AtSource;
 			} else {
 				p5.PlacementAlongEdge = LabelAlongEdgePlacements.AtTarget;
 			}
-			if(pT.Vrb()) {
+			if(pT.AllowsOnEdge()) {
 				p5.EdgeSide = LabelEdgeSides.OnEdge;
-			} else if(pT.ur9()) {
+			} else if(pT.AllowsLeftOfEdge()) {
 				p5.EdgeSide = LabelEdgeSides.LeftOfEdge;
 			} else {
 				p5.EdgeSide = LabelEdgeSides.RightOfEdge;
 			}
-			if(pT.urk()) {
+			if(pT.IsRelativeToEdgeFlow()) {
 				p5.SideReference = LabelSideReferences.RelativeToEdgeFlow;
 			} else if(pT.qrV()) {
 				p5.SideReference = LabelSideReferences.AbsoluteWithLeftAbove;
@@ -2954,8 +2954,8 @@ namespace W3 {
 
 		private void AddGroupBends(Dictionary<PointD, HashSet<EdgeLine>> lines, bool horizontal) {
 			Comparison<EdgeLine> comparison = (o1, o2) => horizontal
-				? H7n.q7c(Math.Abs(o1.segment.DeltaX), Math.Abs(o2.segment.DeltaX))
-				: H7n.q7c(Math.Abs(o1.segment.DeltaY), Math.Abs(o2.segment.DeltaY));
+				? W3.IEnumerableExtensions.Compare(Math.Abs(o1.segment.DeltaX), Math.Abs(o2.segment.DeltaX))
+				: W3.IEnumerableExtensions.Compare(Math.Abs(o1.segment.DeltaY), Math.Abs(o2.segment.DeltaY));
 			foreach(PointD nof in lines.Keys) {
 				List<EdgeLine> sortedLines = new List<EdgeLine>(lines[nof]);
 				cgB.P7W(sortedLines, comparison);

@@ -18,7 +18,7 @@ namespace W3
 			VWvT = configuration.EdgeRouter.jWOM();
 			if (VWvT)
 			{
-				IMapper<NodeLabel, double> itemData = configuration.Graph.Context.GetItemData<double>(EdgeRouter.NodeLabelCrossingCostFactorDataKey);
+				IMapper<NodeLabel, double> itemData = configuration.Graph.Context.GetItemData<double>(zaldaNia.Layout.Router.EdgeRouter.NodeLabelCrossingCostFactorDataKey);
 				bool flag = configuration.EdgeRouter.NodeLabelPlacement == EdgeRouterNodeLabelPlacement.IgnoreGroupLabels;
 				LayoutGraph graph = configuration.Graph;
 				IMapper<NodeLabel, bool> itemData2 = graph.Context.GetItemData<bool>(IQZ.ziv);

@@ -41,7 +41,7 @@ namespace W3
             {
                 IMapper<Node, bool> isGroupNode = CreateGroupNodeMapper(a);
                 insets = new G2bG(a, b);
-                nodeInsets = VAY.TAP<Node, G2bG.B5Z6>();
+                nodeInsets = zaldaNia.Utils.Mappers.CreateMapper<Node, G2bG.B5Z6>();
                 foreach (Node node in a.Nodes)
                 {
                     // ignore group nodes

@@ -237,7 +237,7 @@ namespace W3
 						}
 					}
 				}
-				nodeValues = VAY.TAP<Node, double>();
+				nodeValues = zaldaNia.Utils.Mappers.CreateMapper<Node, double>();
 			}
 			graphModifier.P7aS(Tb5);
 		}

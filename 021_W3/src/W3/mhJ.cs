@@ -671,7 +671,7 @@ namespace W3 {
 
         internal sealed class Q51i {
             internal Q51i(LayoutGraph graph) {
-                C51S = VAY.MAe<int>();
+                C51S = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
                 m51D = KXF5.HXFM(graph);
                 KXF5.YXFS(graph, C51S);
             }

@@ -59,8 +59,8 @@ namespace W3 {
             Edge firstFaceEdge = originalPlanarization.f2Ow().A2eI().First;
             expandedGraph = new LayoutGraph();
             SetExpandedPlanarization(new P28S(expandedGraph));
-            nodeRepresentatives = VAY.QA1<object>(new object[originalGraph.Nodes.Count]);
-            edgeCopies = VAY.RAu<Edge>(new Edge[originalGraph.Edges.Count]);
+            nodeRepresentatives = W3.ArrayMappers.CreateNodeMapper<object>(new object[originalGraph.Nodes.Count]);
+            edgeCopies = W3.ArrayMappers.CreateEdgeMapper<Edge>(new Edge[originalGraph.Edges.Count]);
             foreach(Node node in originalGraph.Nodes) {
                 // Nodes with at most four outgoing edges keep a single copy; busier nodes get
                 // their copies later, one per outgoing edge, in GetSourceCopy.
@@ -68,8 +68,8 @@ namespace W3 {
                     nodeRepresentatives[node] = expandedGraph.CreateNode((Node)null, default(RectD?));
                     }
                 }
-            sourceCopies = VAY.RAu<Node>(new Node[originalGraph.Edges.Count]);
-            targetCopies = VAY.RAu<Node>(new Node[originalGraph.Edges.Count]);
+            sourceCopies = W3.ArrayMappers.CreateEdgeMapper<Node>(new Node[originalGraph.Edges.Count]);
+            targetCopies = W3.ArrayMappers.CreateEdgeMapper<Node>(new Node[originalGraph.Edges.Count]);
             // Source copies must exist before the ring loop below, which reads them for every
             // outgoing edge.
             AssignEndNodes(sourceCopies, targetCopies);
@@ -348,7 +348,7 @@ namespace W3 {
         /// example, four values give index 2. The list must not be empty.
         /// </summary>
         int Median(YList<int> values) {
-            values.Sort(new Comparison<int>(H7n.N79));
+            values.Sort(new Comparison<int>(W3.IEnumerableExtensions.Compare));
             ICursor<int> cursor = values.GetCursor();
             for(int i = 0; i < values.Count / 2; i++) {
                 cursor.Next();

@@ -186,7 +186,7 @@ namespace W3
         OutEdgeOrder order = new OutEdgeOrder();
         // The out-edge order of each chain node is captured before leaves are unhidden, and each
         // leaf edge is then inserted into that list by position.
-        IMapper<Node, YList<Edge>> outEdgeLists = VAY.TAP<Node, YList<Edge>>();
+        IMapper<Node, YList<Edge>> outEdgeLists = zaldaNia.Utils.Mappers.CreateMapper<Node, YList<Edge>>();
         foreach (Node chainNode in chainNodes)
         {
           YList<Edge> outEdges = LinkedItemEnumerableExtensions.ToYList<Edge>(chainNode.OutEdges);
@@ -222,7 +222,7 @@ namespace W3
         }
         // Each chain node's out-edges are re-sorted by their positions in the captured lists, so
         // the node order matches the angles just assigned.
-        order.Index = VAY.RAu<int>(new int[graph.Edges.Count]);
+        order.Index = W3.ArrayMappers.CreateEdgeMapper<int>(new int[graph.Edges.Count]);
         Comparison<Edge> comparison = order.Compare;
         foreach (Node chainNode in chainNodes)
         {
@@ -451,7 +451,7 @@ namespace W3
       }
       internal int Compare(Edge x, Edge y)
       {
-        return H7n.N79(Index[x], Index[y]);
+        return W3.IEnumerableExtensions.Compare(Index[x], Index[y]);
       }
     }
   }

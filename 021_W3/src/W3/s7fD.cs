@@ -196,7 +196,7 @@ namespace W3
                             EdgeLabelPreferredPlacement place = label.pQF;
                             // Out-edges look at labels placed near the source, in-edges at labels
                             // placed near the target, judged by the preferred placement flags.
-                            if ((outEdges && (place.Jro() || place.jri())) || (!outEdges && (place.YrH() || place.crv())))
+                            if ((outEdges && (place.AllowsSourcePort() || place.AllowsSource())) || (!outEdges && (place.AllowsTargetPort() || place.AllowsTarget())))
                             {
                                 // Every qualifying label of one edge must lie on the same vertical
                                 // segment. If any label has no segment, or sits on a different
@@ -453,7 +453,7 @@ namespace W3
                     // A label that touches the segment and is centered on it matches right away.
                     // Other labels need vertical overlap with the segment and a distance that
                     // matches the preferred distance to within 0.01.
-                    if (tmpDistance == 0 && place.Vrb() && IsCenterOnSegment(s, t, box.Center))
+                    if (tmpDistance == 0 && place.AllowsOnEdge() && IsCenterOnSegment(s, t, box.Center))
                     {
                         return i;
                     }
@@ -465,7 +465,7 @@ namespace W3
                     {
 
                         //overlapping edges
-                        if (place.Vrb() && tmpDistance < 0.01)
+                        if (place.AllowsOnEdge() && tmpDistance < 0.01)
                         {
                             return i;
                         }

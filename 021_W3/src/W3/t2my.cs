@@ -20,11 +20,11 @@ namespace W3
 	{
 		internal sealed class EdgeRouterAlgorithm : s27M
 		{
-			private readonly EdgeRouter router;
+			private readonly zaldaNia.Layout.Router.EdgeRouter router;
 
 			internal EdgeRouterAlgorithm()
 			{
-				router = new EdgeRouter(null);
+				router = new zaldaNia.Layout.Router.EdgeRouter(null);
 			}
 			public void WNiG(EWzB mergedConfig)
 			{
@@ -64,8 +64,8 @@ namespace W3
 				IMapper<Edge, EdgeRouterEdgeDescriptor> edgeRouterEdgeDescriptors = layoutGraph.CreateEdgeDataMap<EdgeRouterEdgeDescriptor>();
 				// Any existing descriptor data is saved and put back after routing, so callers'
 				// settings survive.
-				IMapper<Edge, EdgeRouterEdgeDescriptor> previousDescriptors = layoutGraph.Context.GetItemData(EdgeRouter.EdgeDescriptorDataKey);
-				layoutGraph.Context.AddItemData(EdgeRouter.EdgeDescriptorDataKey, edgeRouterEdgeDescriptors);
+				IMapper<Edge, EdgeRouterEdgeDescriptor> previousDescriptors = layoutGraph.Context.GetItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey);
+				layoutGraph.Context.AddItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey, edgeRouterEdgeDescriptors);
 				EdgeRouterEdgeDescriptor defaultEdgeDescriptor = router.DefaultEdgeDescriptor;
 				foreach (h2Lk item in configuration.B2dX())
 				{
@@ -82,11 +82,11 @@ namespace W3
 				layoutGraph.DisposeDataMap(edgeRouterEdgeDescriptors);
 				if (previousDescriptors != null)
 				{
-					layoutGraph.Context.AddItemData(EdgeRouter.EdgeDescriptorDataKey, previousDescriptors);
+					layoutGraph.Context.AddItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey, previousDescriptors);
 				}
 				else
 				{
-					layoutGraph.Context.Remove(EdgeRouter.EdgeDescriptorDataKey);
+					layoutGraph.Context.Remove(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey);
 				}
 			}
 			public ILayoutAlgorithm XNiS()
@@ -200,7 +200,7 @@ namespace W3
 		}
 		private void InitializeExtendedEdges()
 		{
-			extendedEdges = VAY.TAP<Edge, h2Lk>();
+			extendedEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, h2Lk>();
 			foreach (Edge edge in graph.Edges)
 			{
 				extendedEdges[edge] = CreateExtendedEdge(edge);

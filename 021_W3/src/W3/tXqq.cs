@@ -607,7 +607,7 @@ namespace W3
 
             // Every edge that is not some node's current pred is marked. The undirected pass
             // checks both end nodes, since a pred edge there may be stored at its source.
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,bool> nonTreeEdges = VAY.RAu(new bool[graph.Edges.Count]);
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,bool> nonTreeEdges = W3.ArrayMappers.CreateEdgeMapper(new bool[graph.Edges.Count]);
             foreach (zaldaNia.Layout.Graph.Edge candidate in graph.Edges) 
             {
                 var edge = candidate;
@@ -813,12 +813,12 @@ namespace W3
     internal static zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> oXkN([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph,
                 [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node start, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node end, bool directed)
         {
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> result = VAY.NAx<bool>();
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> result = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             if (graph.IsEmpty) {
                 return result;
             }
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> layerIndex = VAY.QA1(new int[graph.Nodes.Count]);
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> onPath = VAY.QA1(new bool[graph.Nodes.Count]);
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> layerIndex = W3.ArrayMappers.CreateNodeMapper(new int[graph.Nodes.Count]);
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> onPath = W3.ArrayMappers.CreateNodeMapper(new bool[graph.Nodes.Count]);
             zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] layers = UXnY.OXn1(graph, new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>(start), 
                     layerIndex, directed ? zaldaNia.Analysis.TraversalDirection.Successor : zaldaNia.Analysis.TraversalDirection.Undirected, 
                     0);
@@ -1028,7 +1028,7 @@ namespace W3
       zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> reachedNodes = ((pathNodes != null) ? pathNodes : new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>());
       // Levels start at 1 so that 0 can mean unreached. The second phase stores negated levels to
       // mark nodes it has collected.
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> levels = VAY.QA1(new int[graph.Nodes.Count]);
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> levels = W3.ArrayMappers.CreateNodeMapper(new int[graph.Nodes.Count]);
       lg1<object> queue = new lg1<object>(graph.Nodes.Count + 1);
       // The marker object separates levels in the queue. The loop runs while anything besides the
       // marker is queued.
@@ -1173,7 +1173,7 @@ namespace W3
         {
             jX1R copier = new jX1R(graph);
             zaldaNia.Layout.Graph.LayoutGraph copy = copier.KX1j();
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> costs = VAY.NAx<double>();
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> costs = zaldaNia.Utils.Mappers.CreateEdgeMapper<double>();
             copier.KX1r(copy.Edges, costDP, costs);
             zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>[] paths = kXkS(copy, copier.wX18(source), copier.wX18(target), directed, costs);
             if (paths == null)
@@ -1198,12 +1198,12 @@ namespace W3
             [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node target, bool directed,
             [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> costs) {
       zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> reversedEdges = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> adjustedCosts = VAY.NAx<double>();
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> adjustedCosts = zaldaNia.Utils.Mappers.CreateEdgeMapper<double>();
       zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> originalEdges = null;
 
       if (!directed)
       {
-        originalEdges = VAY.NAx<zaldaNia.Layout.Graph.Edge>();
+        originalEdges = zaldaNia.Utils.Mappers.CreateEdgeMapper<zaldaNia.Layout.Graph.Edge>();
         int remaining = graph.Edges.Count;
         zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = graph.Create_Edge_Cursor();
         while (remaining > 0) {
@@ -1219,10 +1219,10 @@ namespace W3
           remaining--;
         }
         costs = adjustedCosts;
-        adjustedCosts = VAY.NAx<double>();
+        adjustedCosts = zaldaNia.Utils.Mappers.CreateEdgeMapper<double>();
       }
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> firstDist = VAY.MAe<double>();
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge> firstPred = VAY.MAe<zaldaNia.Layout.Graph.Edge>();
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> firstDist = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, double>();
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge> firstPred = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge>();
       XXk5(graph, source, true, costs, firstDist, firstPred);
       if (firstPred[target] == null)
       {
@@ -1247,7 +1247,7 @@ namespace W3
           hider.Hide(edge);
         }
       }
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> usage = VAY.NAx<int>();
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> usage = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
       // The same call is repeated later on every edge with non-zero usage, which covers exactly
       // these first-path edges. usage 1 marks them as used by the first path.
       foreach (zaldaNia.Layout.Graph.Edge edge in lXkY(source, target, firstPred))
@@ -1256,8 +1256,8 @@ namespace W3
         usage[edge] = 1;
       }
 
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge> secondPred = VAY.MAe<zaldaNia.Layout.Graph.Edge>();
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> secondDist = VAY.MAe<double>();
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge> secondPred = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge>();
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> secondDist = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, double>();
       XXk5(graph, source, true, adjustedCosts, secondDist, secondPred);
       zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>[] result = null;
 

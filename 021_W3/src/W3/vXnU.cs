@@ -119,7 +119,7 @@ namespace W3
 
                 // Only components with at least length nodes are considered. Cycles have no
                 // degree-1 node, so they never get both a start and an end and are skipped.
-                foreach (YList<Node> nodes in bXbk.IXbh(graph, null))
+                foreach (YList<Node> nodes in W3.GraphConnectivity.FindConnectedComponents(graph, null))
                 {
                     if (nodes.Count >= length)
                     {

@@ -680,7 +680,7 @@ internal class w2a4
 								bool reversed = centralDirection == y2qw.H2qC || centralDirection == y2qw.R2q4;
 								int lowerDistance = freeSpace + scaledExtent;
 								int upperDistance = freeSpace + scaledExtent;
-								if (!placement.ur9() && !placement.Vrb())
+								if (!placement.AllowsLeftOfEdge() && !placement.AllowsOnEdge())
 								{
 									// When neither ur9 nor Vrb holds, the central port is pushed
 									// fully to one end; ur9 alone pushes it to the other end. The
@@ -689,7 +689,7 @@ internal class w2a4
 									lowerDistance = reversed ? 0 : 2 * lowerDistance;
 									upperDistance = reversed ? 2 * upperDistance : 0;
 								}
-								else if (placement.ur9() && !placement.Vrb())
+								else if (placement.AllowsLeftOfEdge() && !placement.AllowsOnEdge())
 								{
 									lowerDistance = reversed ? 2 * lowerDistance : 0;
 									upperDistance = reversed ? 0 : 2 * upperDistance;

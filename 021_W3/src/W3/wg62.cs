@@ -51,7 +51,7 @@ namespace W3
             rg6D = graph;
             // tg6J must exist before CNjS runs, because Hg6L writes the candidate-to-node mapping
             // into it while the conflict graph is built.
-            tg6J = VAY.TAP<LabelCandidate, Node>();
+            tg6J = zaldaNia.Utils.Mappers.CreateMapper<LabelCandidate, Node>();
 
             grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
             sourceGroupIds = graph.Context.GetItemData<object>(LayoutKeys.SourceEdgeGroupIdDataKey) ?? Mappers.FromConstant<Edge, object>((object) null);
@@ -524,8 +524,8 @@ namespace W3
 
             // The component index array is sized after the anchors were added, so it has a slot
             // for every node, anchors included.
-            IMapper<Node, int> componentIndex = VAY.QA1(new int[bg6j.Nodes.Count]);
-            int componentCount = bXbk.IXbh(bg6j, componentIndex).Length;
+            IMapper<Node, int> componentIndex = W3.ArrayMappers.CreateNodeMapper(new int[bg6j.Nodes.Count]);
+            int componentCount = W3.GraphConnectivity.FindConnectedComponents(bg6j, componentIndex).Length;
             Xyx4[] components = new Xyx4[componentCount];
             for (int i = 0; i < componentCount; i++)
             {
@@ -681,8 +681,8 @@ namespace W3
 
                 // Rows and columns are sorted by position, so First and Last give the outer edges
                 // of the grid.
-                yList3.Sort((LayoutGrid.Column o1, LayoutGrid.Column o2) => H7n.q7c(o1.Position, o2.Position));
-                yList2.Sort((LayoutGrid.Row o1, LayoutGrid.Row o2) => H7n.q7c(o1.Position, o2.Position));
+                yList3.Sort((LayoutGrid.Column o1, LayoutGrid.Column o2) => W3.IEnumerableExtensions.Compare(o1.Position, o2.Position));
+                yList2.Sort((LayoutGrid.Row o1, LayoutGrid.Row o2) => W3.IEnumerableExtensions.Compare(o1.Position, o2.Position));
                 double position = yList3.First.Position;
                 LayoutGrid.Column info = yList3.Last;
                 double num = info.Position + info.Width;

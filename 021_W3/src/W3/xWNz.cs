@@ -257,8 +257,8 @@ internal sealed class xWNz
         // the index is out of range.
         var grid_x = ws[ws.Count / 2];
         var grid_y = hs[hs.Count / 2];
-        var horizClasses = VAY.MAe<int>();
-        var vertClasses = VAY.MAe<int>();
+        var horizClasses = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
+        var vertClasses = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
         altGraphHoriz.Context.AddItemData(zaldaNia.Layout.AlignmentStage.rMi, horizClasses);
         altGraphVert.Context.AddItemData(zaldaNia.Layout.AlignmentStage.TMS, vertClasses);
         var aligner = new zaldaNia.Layout.AlignmentStage(null) {
@@ -1001,7 +1001,7 @@ internal sealed class xWNz
     {
         // Candidates are ordered by preferred distance, ascending, then by RWLI with true first,
         // then by width, descending.
-        return H7n.G7H<KWLh>((b1, b2) =>
+        return W3.IEnumerableExtensions.CreateComparer<KWLh>((b1, b2) =>
         {
             var comp = AW3H.LW3b(nodeToDistance[b1.tWLs()], nodeToDistance[b2.tWLs()]);
             if (comp != 0)
@@ -1372,7 +1372,7 @@ internal sealed class xWNz
             // double.MaxValue, so every lookup finds a predecessor and every open event has a
             // successor whose coordinate bounds the walk. Removing either sentinel would let the
             // successor chain end in null inside the open-event loop.
-            var sweepStatus = new ULj<SweepEntry>(H7n.G7H<SweepEntry>(static (e1, e2) => e1.CompareTo(e2)));
+            var sweepStatus = new ULj<SweepEntry>(W3.IEnumerableExtensions.CreateComparer<SweepEntry>(static (e1, e2) => e1.CompareTo(e2)));
             sweepStatus.hLJ(new SweepEntry(double.MinValue, double.MinValue));
             sweepStatus.hLJ(new SweepEntry(double.MaxValue, double.MinValue));
             var obstacles = new HashSet<SweepEvent>();
@@ -1768,7 +1768,7 @@ internal sealed class xWNz
 
         public int CompareTo(object o)
         {
-            return H7n.q7c(this.coordinate, ((PositionEvent)o).coordinate);
+            return W3.IEnumerableExtensions.Compare(this.coordinate, ((PositionEvent)o).coordinate);
         }
 
     }
@@ -1785,7 +1785,7 @@ internal sealed class xWNz
 
         public int CompareTo(object other)
         {
-            return H7n.q7c(this.coordinate, ((SweepEntry)other).coordinate);
+            return W3.IEnumerableExtensions.Compare(this.coordinate, ((SweepEntry)other).coordinate);
         }
 
         public override string ToString()

@@ -285,7 +285,7 @@ namespace W3
                         return;
                     }
 
-                    var hiddenEdges = VAY.TAP<zaldaNia.Layout.Graph.Node, YList<zaldaNia.Layout.Graph.Edge>>();
+                    var hiddenEdges = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, YList<zaldaNia.Layout.Graph.Edge>>();
                     var sources = new YList<zaldaNia.Layout.Graph.Node>();
 
                     var hider = new zaldaNia.Layout.Graph.LayoutGraphHider(graph);
@@ -376,8 +376,8 @@ namespace W3
 
                     var kindLookup = new NodeKindLookup();
                     var constraintGraph = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
-                    var minLengths = VAY.NAx<int>();
-                    kindLookup.Data = VAY.TAP<zaldaNia.Layout.Graph.Node, ConstraintNodeData>();
+                    var minLengths = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
+                    kindLookup.Data = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, ConstraintNodeData>();
 
                     var constraintNodes = new Myk<ggvt.JyAo, zaldaNia.Layout.Graph.Node>();
                     // Rigid nodes are chained in coordinate order with edges of their current
@@ -462,7 +462,7 @@ namespace W3
                         return;
                     }
 
-                    var weights = VAY.NAx<int>();
+                    var weights = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
                     // Rigid-to-rigid edges get twice the total line spacing as weight, which
                     // outweighs all line edges together, so the solver prefers keeping rigid nodes
                     // where they are.
@@ -488,7 +488,7 @@ namespace W3
                         }
                     }
 
-                    var coordinates = VAY.MAe<int>();
+                    var coordinates = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
                     SXtk.jXth(constraintGraph, coordinates, weights, minLengths, null, null, null, false);
 
                     var lastData = kindLookup.Data[previousConstraintNode];
@@ -660,7 +660,7 @@ namespace W3
                     {
                         var n1 = o1;
                         var n2 = o2;
-                        return Vertical ? H7n.q7c(n1.EyE5(), n2.EyE5()) : H7n.q7c(n1.eyE7(), n2.eyE7());
+                        return Vertical ? W3.IEnumerableExtensions.Compare(n1.EyE5(), n2.EyE5()) : W3.IEnumerableExtensions.Compare(n1.eyE7(), n2.eyE7());
                     }
                 }
 
@@ -865,7 +865,7 @@ namespace W3
 
                     var graph = data.YgUY();
                     var cellDescriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
-                    rigidNodes = VAY.TAP<zaldaNia.Layout.Graph.Node, bool>();
+                    rigidNodes = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
                     foreach (var node in graph.Nodes)
                     {
                         var nodeData = data.Egvf(node);

@@ -621,7 +621,7 @@ namespace W3
             // Numbers the out-edges 0, 1, 2, … in their current order and gives the moved edge the
             // reference's number ±0.5, so the sort places it directly next to the reference. With
             // reference at 2 and after true, the edge gets 2.5 and lands between 2 and 3.
-            IMapper<Edge, double> mappedOutEdges = VAY.TAP<Edge, double>();
+            IMapper<Edge, double> mappedOutEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, double>();
 
             double position = 0.0, referencePosition, newPosition;
             foreach (Edge outEdge in node.OutEdges)

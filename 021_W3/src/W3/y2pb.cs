@@ -144,7 +144,7 @@ namespace W3
 			}
 			// A non-null edgeToBus marks that bundles were built. The early return above and e2pp
 			// both depend on that.
-			edgeToBus = VAY.TAP<zaldaNia.Layout.Graph.Edge, M2VS>();
+			edgeToBus = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Edge, M2VS>();
 
 			buses = new System.Collections.Generic.List<M2VS>();
 			YList<Edge> tmpEdges;

@@ -42,7 +42,7 @@ namespace W3
             {
                 queue.Add(n, n.Degree);
             }
-            IMapper<Node, bool> handled = VAY.QA1<bool>(new bool[conflictGraph.Nodes.Count]);
+            IMapper<Node, bool> handled = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[conflictGraph.Nodes.Count]);
             while (!queue.Empty)
             {
                 Node v = queue.yNre();
@@ -200,7 +200,7 @@ namespace W3
             {
                 if (a == null || b == null)
                 {
-                    return H7n.b7t<SweepEvent>(a, b);
+                    return W3.IEnumerableExtensions.CompareNulls<SweepEvent>(a, b);
                 }
                 if (a.Coordinate < b.Coordinate)
                 {
@@ -437,7 +437,7 @@ namespace W3
         /// </summary>
         internal static YList<Node> FindCore(LayoutGraph graph, int k)
         {
-            IMapper<Node, int> coreNumbers = VAY.QA1<int>(new int[graph.Nodes.Count]);
+            IMapper<Node, int> coreNumbers = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
             ComputeCoreNumbers(graph, coreNumbers, k);
             YList<Node> yList = new YList<Node>();
             foreach (Node node in graph.Nodes)
@@ -749,8 +749,8 @@ namespace W3
             internal void ComputeFirst()
             {
                 current = null;
-                treeEdges = VAY.QA1<Edge>(new Edge[graph.Nodes.Count]);
-                distances = VAY.QA1<double>(new double[graph.Nodes.Count]);
+                treeEdges = W3.ArrayMappers.CreateNodeMapper<Edge>(new Edge[graph.Nodes.Count]);
+                distances = W3.ArrayMappers.CreateNodeMapper<double>(new double[graph.Nodes.Count]);
                 foreach (Edge edge in graph.Edges)
                 {
                     // This is applied to every edge before the distance computation toward target
@@ -775,8 +775,8 @@ namespace W3
                     {
                         owner.nodes = graph.Collect_All_Nodes();
                         owner.heaps = new HeapNode[graph.Nodes.Count];
-                        owner.sidetrackCosts = VAY.RAu<double>(new double[graph.Edges.Count]);
-                        owner.isSidetrack = VAY.RAu<bool>(new bool[graph.Edges.Count]);
+                        owner.sidetrackCosts = W3.ArrayMappers.CreateEdgeMapper<double>(new double[graph.Edges.Count]);
+                        owner.isSidetrack = W3.ArrayMappers.CreateEdgeMapper<bool>(new bool[graph.Edges.Count]);
                         foreach (Node node in graph.Nodes)
                         {
                             Edge treeEdge = treeEdges[node];

@@ -68,7 +68,7 @@ namespace W3 {
             else {
                 crossingFactor = 100 / maxCrossingCost;
                 }
-            IMapper<Edge, EdgeCost> result = VAY.TAP<Edge, EdgeCost>();
+            IMapper<Edge, EdgeCost> result = zaldaNia.Utils.Mappers.CreateMapper<Edge, EdgeCost>();
             foreach(Edge edge in layouterGraph.Edges) {
                 double crossingCost = context == null ? 1 : context[edge];
                 double bendCost = localContext == null ? 1 : localContext[edge];

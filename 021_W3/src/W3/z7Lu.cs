@@ -302,8 +302,8 @@ namespace W3
                 return;
             }
 
-            this.nodeArrowLabels = VAY.TAP<Node, List<C7Np>>();
-            var nodeStorage = VAY.TAP<Node, C7Np.XyS3>();
+            this.nodeArrowLabels = zaldaNia.Utils.Mappers.CreateMapper<Node, List<C7Np>>();
+            var nodeStorage = zaldaNia.Utils.Mappers.CreateMapper<Node, C7Np.XyS3>();
             foreach (var node in graph.Nodes)
             {
                 var labels = edgeLabels?[node];
@@ -460,12 +460,12 @@ namespace W3
             // null before that.
             if (this.handledLabels == null)
             {
-                this.handledLabels = VAY.TAP<EQJ, bool>();
+                this.handledLabels = zaldaNia.Utils.Mappers.CreateMapper<EQJ, bool>();
             }
 
             if (this.nodeLabelUpdates == null)
             {
-                this.nodeLabelUpdates = VAY.TAP<Node, List<g7U3>>();
+                this.nodeLabelUpdates = zaldaNia.Utils.Mappers.CreateMapper<Node, List<g7U3>>();
             }
 
             foreach (var elj in elus.z7Ul())
@@ -557,9 +557,9 @@ namespace W3
                 if (hcl)
                 {
                     if ((!reversed
-                         && preferred.Jro())
+                         && preferred.AllowsSourcePort())
                         || (reversed
-                            && preferred.YrH()))
+                            && preferred.AllowsTargetPort()))
                     {
                         return true;
                     }
@@ -567,9 +567,9 @@ namespace W3
                 else
                 {
                     if ((reversed
-                         && preferred.Jro())
+                         && preferred.AllowsSourcePort())
                         || (!reversed
-                            && preferred.YrH()))
+                            && preferred.AllowsTargetPort()))
                     {
                         return true;
                     }
@@ -775,18 +775,18 @@ namespace W3
                         for (var i = 0; i < labs.Length; ++i)
                         {
                             var preferred = labs[i].pQF;
-                            if (preferred.Jro())
+                            if (preferred.AllowsSourcePort())
                             {
                                 // Source labels go to the first bend along the flow, or to the
                                 // last one when the edge is reversed. Target labels do the
                                 // opposite. For example, with sum = 5 the center index is 2.
                                 relatedLabelNode = node2labels[reversed ? sum - 1 : 0];
                             }
-                            else if (preferred.FrJ())
+                            else if (preferred.AllowsCenter())
                             {
                                 relatedLabelNode = node2labels[sum / 2];
                             }
-                            else if (preferred.YrH())
+                            else if (preferred.AllowsTargetPort())
                             {
                                 relatedLabelNode = node2labels[reversed ? 0 : sum - 1];
                             }
@@ -963,11 +963,11 @@ namespace W3
                     z7Lu.y7LI(elp, edge, context);
                 }
 
-                if (elp.Vrb())
+                if (elp.AllowsOnEdge())
                 {
                     maxWidthC = System.Math.Max(maxWidthC, ec.Width);
                 }
-                else if (elp.ur9() ^ isReversed)
+                else if (elp.AllowsLeftOfEdge() ^ isReversed)
                 {
                     maxWidthL = System.Math.Max(maxWidthL, ec.Width + z7Lu.y7mu(ec));
                 }
@@ -1025,11 +1025,11 @@ namespace W3
                         continue;
                     }
 
-                    if (elp.Vrb())
+                    if (elp.AllowsOnEdge())
                     {
                         labelsC1.Add(ec);
                     }
-                    else if (elp.ur9() ^ isReversed)
+                    else if (elp.AllowsLeftOfEdge() ^ isReversed)
                     {
                         labelsL1.Add(ec);
                     }
@@ -1137,11 +1137,11 @@ namespace W3
                         z7Lu.y7LI(elp, assocEdge, context);
                     }
 
-                    if (elp.Vrb())
+                    if (elp.AllowsOnEdge())
                     {
                         maxWidthC = System.Math.Max(maxWidthC, ec.Width);
                     }
-                    else if (elp.ur9() ^ isReversed)
+                    else if (elp.AllowsLeftOfEdge() ^ isReversed)
                     {
                         maxWidthL = System.Math.Max(maxWidthL, ec.Width + z7Lu.y7mu(ec));
                     }
@@ -1190,11 +1190,11 @@ namespace W3
                             continue;
                         }
 
-                        if (elp.Vrb())
+                        if (elp.AllowsOnEdge())
                         {
                             lablesC.Add(ec);
                         }
-                        else if (elp.ur9() ^ isReversed)
+                        else if (elp.AllowsLeftOfEdge() ^ isReversed)
                         {
                             labelsL.Add(ec);
                         }
@@ -1771,14 +1771,14 @@ namespace W3
 
                 // The forward pass places only labels that are not YrH, and the backward pass only
                 // YrH ones.
-                if ((inverted2forward && elp.YrH()) || (!inverted2forward && !elp.YrH()))
+                if ((inverted2forward && elp.AllowsTargetPort()) || (!inverted2forward && !elp.AllowsTargetPort()))
                 {
                     continue;
                 }
 
                 var lWidth = l.Width;
                 var lHeight = l.Height;
-                if (elp.ur9() || elp.Ort())
+                if (elp.AllowsLeftOfEdge() || elp.AllowsRightOfEdge())
                 {
                     if (this.UsesLeftSide(elp, place))
                     {
@@ -1946,14 +1946,14 @@ namespace W3
                     lastM = elp.PlacementAlongEdge;
                 }
 
-                if ((inverted2forward && elp.YrH()) || (!inverted2forward && !elp.YrH()))
+                if ((inverted2forward && elp.AllowsTargetPort()) || (!inverted2forward && !elp.AllowsTargetPort()))
                 {
                     continue;
                 }
 
                 var cWide = c.Width;
                 var cHigh = c.Height;
-                if (elp.ur9() || elp.Ort())
+                if (elp.AllowsLeftOfEdge() || elp.AllowsRightOfEdge())
                 {
                     if (this.UsesLeftSide(elp, placeform))
                     {
@@ -2002,7 +2002,7 @@ namespace W3
         /// </summary>
         private bool UsesLeftSide(EdgeLabelPreferredPlacement elp, Direction placeform)
         {
-            return elp.ur9() && (placeform == Direction.Up || placeform == Direction.Right) || elp.Ort() && (placeform == Direction.Down || placeform == Direction.Left);
+            return elp.AllowsLeftOfEdge() && (placeform == Direction.Up || placeform == Direction.Right) || elp.AllowsRightOfEdge() && (placeform == Direction.Down || placeform == Direction.Left);
         }
 
         [System.Runtime.CompilerServices.SpecialName]
@@ -2066,8 +2066,8 @@ namespace W3
                 {
                     var preferred = orderedLabels[i].pQF;
                     if ((sidesFilter == p7m9.r7mc)
-                        || (sidesFilter == p7m9.I7mk && (preferred.Jro() || preferred.FrJ()))
-                        || (sidesFilter == p7m9.K7mq && (!preferred.Jro() && !preferred.FrJ())))
+                        || (sidesFilter == p7m9.I7mk && (preferred.AllowsSourcePort() || preferred.AllowsCenter()))
+                        || (sidesFilter == p7m9.K7mq && (!preferred.AllowsSourcePort() && !preferred.AllowsCenter())))
                     {
                         edgeCopy.Add(orderedLabels[i]);
                         if (!this.thicknessAdjustedLabels.JYr(orderedLabels[i]))
@@ -2104,7 +2104,7 @@ namespace W3
                         last = preferred.PlacementAlongEdge;
                     }
 
-                    if (preferred.ur9() || preferred.Ort())
+                    if (preferred.AllowsLeftOfEdge() || preferred.AllowsRightOfEdge())
                     {
                         var inverse = this.UsesLeftSide(preferred, sideOfEdge);
                         var ab = inverse ? lix : rix;
@@ -2372,7 +2372,7 @@ namespace W3
         internal static double y7mu(EQJ item)
         {
             var preferred = item.pQF;
-            if (!preferred.ur9() && !preferred.Ort())
+            if (!preferred.AllowsLeftOfEdge() && !preferred.AllowsRightOfEdge())
             {
                 return 0;
             }

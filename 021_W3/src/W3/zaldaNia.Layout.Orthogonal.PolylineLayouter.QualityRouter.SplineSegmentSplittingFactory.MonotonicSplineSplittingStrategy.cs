@@ -274,7 +274,7 @@ namespace W3
 				{
 					continue;
 				}
-				if (EdgeRouter.gWPT(e, graph))
+				if (zaldaNia.Layout.Router.EdgeRouter.gWPT(e, graph))
 				{
 					PointD[] points = hWph.TWpV(e, 1e-6, 1e-6, null);
 					pendingEntries.Add(new EdgeSegmentsEntry(e, rXAg.eXAM(points).ToArray(), 0));

@@ -40,7 +40,7 @@ namespace W3
 			}
 			faceNodes = new Myk<Face,zaldaNia.Layout.Graph.Node>();
 			originalEdges = e2OD().CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-			dualEdges = VAY.TAP<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Edge>();
+			dualEdges = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Edge>();
 			nodeFaces = e2OD().CreateNodeDataMap<Face>();
 			if (hiddenEdges != null)
 			{
@@ -172,7 +172,7 @@ namespace W3
 		{
 			// The order map is sized to the original edge count; edges never reached by the dual
 			// keep order 0.
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> edgeOrder = VAY.RAu<int>(new int[originalGraph.Edges.Count]);
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> edgeOrder = W3.ArrayMappers.CreateEdgeMapper<int>(new int[originalGraph.Edges.Count]);
 			I2OY();
 			foreach (Face face in J2OL())
 			{

@@ -233,7 +233,7 @@ namespace zaldaNia.Layout {
             // never removes data the stage did not create.
             var dictionary2 = b.Context.GetItemData(PrimaryIndexDataKey);
             if (dictionary2 == null) {
-                dictionary2 = VAY.MAe<int>();
+                dictionary2 = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
                 b.Context.AddItemData(PrimaryIndexDataKey, dictionary2);
                 addedPrimaryIndexData = true;
             } else {
@@ -241,7 +241,7 @@ namespace zaldaNia.Layout {
             }
             IMapper<Node, int> mapper = b.Context.GetItemData(SecondaryIndexDataKey);
             if (mapper == null) {
-                mapper = VAY.MAe<int>();
+                mapper = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
                 b.Context.AddItemData(SecondaryIndexDataKey, mapper);
                 addedSecondaryIndexData = true;
             } else {

@@ -252,7 +252,7 @@ namespace zaldaNia.Layout
 			// CompleteOrientationChange, so nothing carries over between runs.
 			preferredEdgeSideTable = new W3.i34<W3.EQJ, EdgeLabelPreferredPlacement>();
 			preferredPlacementResultCache =
-				W3.VAY.TAP<EdgeLabelPreferredPlacement, EdgeLabelPreferredPlacement>();
+				zaldaNia.Utils.Mappers.CreateMapper<EdgeLabelPreferredPlacement, EdgeLabelPreferredPlacement>();
 
 			// The order matters here. Data is converted to top-to-bottom before the core layout
 			// and converted back after it, even when there is no core layout, so the coordinates
@@ -806,7 +806,7 @@ namespace zaldaNia.Layout
 			}
 			else
 			{
-				return oldPortCandidate.gjK(side);
+				return oldPortCandidate.WithSide(side);
 			}
 		}
 
@@ -990,15 +990,15 @@ namespace zaldaNia.Layout
 					// a label that preferred the right side now asks for the left, and the
 					// reverse.
 					LabelEdgeSides sides = LabelEdgeSides.Anywhere;
-					if (placement.Vrb())
+					if (placement.AllowsOnEdge())
 					{
 						sides |= LabelEdgeSides.OnEdge;
 					}
-					if (placement.ur9())
+					if (placement.AllowsLeftOfEdge())
 					{
 						sides |= LabelEdgeSides.RightOfEdge;
 					}
-					if (placement.Ort())
+					if (placement.AllowsRightOfEdge())
 					{
 						sides |= LabelEdgeSides.LeftOfEdge;
 					}

@@ -1134,11 +1134,11 @@ namespace zaldaNia.Layout.Grid {
         }
         Cell that = (Cell)o;
         // Cells order by row index first and by column index only within the same row.
-        int diff = W3.H7n.N79(this.row.Index, that.row.Index);
+        int diff = W3.IEnumerableExtensions.Compare(this.row.Index, that.row.Index);
         if (diff != 0) {
           return diff;
         }
-        return W3.H7n.N79(this.column.Index, that.column.Index);
+        return W3.IEnumerableExtensions.Compare(this.column.Index, that.column.Index);
       }
 
       public override bool Equals(object o) {

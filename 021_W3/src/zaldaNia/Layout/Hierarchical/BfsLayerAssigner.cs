@@ -42,7 +42,7 @@ namespace zaldaNia.Layout.Hierarchical
             // component without any such node, as a pure cycle, starts from its first node.
             if (startNodes.tRP == 0)
             {
-                var components = W3.bXbk.IXbh(graph, null);
+                var components = W3.GraphConnectivity.FindConnectedComponents(graph, null);
                 foreach (YNodeList component in components)
                 {
                     bool hasRoot = false;

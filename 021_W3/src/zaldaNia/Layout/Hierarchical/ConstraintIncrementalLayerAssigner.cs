@@ -171,7 +171,7 @@ namespace zaldaNia.Layout.Hierarchical
             IMapper<Node, bool> isNodeToLayout;
             if (createLayers)
             {
-                isNodeToLayout = VAY.MAe<bool>();
+                isNodeToLayout = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
                 foreach (Node n in graph.Nodes)
                 {
                     if (helperNodes == null || !helperNodes[n])
@@ -224,14 +224,14 @@ namespace zaldaNia.Layout.Hierarchical
             layerGraph = new LayoutGraph();
             layerGraph.Context.LayoutAbortController = graph.Context.LayoutAbortController;
             additionalEdgeWeights = graph.Context.GetItemData(AdditionalEdgeWeightDataKey);
-            representatives = VAY.TAP<Node, Node>();
+            representatives = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
             representedNodes = layerGraph.CreateNodeDataMap<YList<Node>>();
             dummyEdgeWeight = 0;
             edgeWeights = layerGraph.CreateEdgeDataMap<int>();
             minimumLengths = layerGraph.CreateEdgeDataMap<int>();
             Node[] layerNodes = new Node[layers.Count];
-            IMapper<Node, s7oA> layerPositions = VAY.MAe<s7oA>();
-            IMapper<Edge, bool> isLayerChainEdge = VAY.NAx<bool>();
+            IMapper<Node, s7oA> layerPositions = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, s7oA>();
+            IMapper<Edge, bool> isLayerChainEdge = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             for (int layerIdx = 0; layerIdx < layerNodes.Length; layerIdx++)
             {
                 Node layerNode = layerGraph.CreateNode(null);
@@ -315,9 +315,9 @@ namespace zaldaNia.Layout.Hierarchical
             }
 
             ComputeInitialLayering(graph, isNodeToLayout);
-            dummyNodeEdges = VAY.TAP<Node, Edge>();
+            dummyNodeEdges = zaldaNia.Utils.Mappers.CreateMapper<Node, Edge>();
             CreateEdgeConstraints(graph);
-            IMapper<Node, int> tempIdMap = VAY.MAe<int>();
+            IMapper<Node, int> tempIdMap = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             LayerConstraintGraph(graph, tempIdMap, helperNodes);
             // A second layering is run only after forcing apart edges that ended in one layer,
             // unless same-layer edges are allowed.
@@ -412,7 +412,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
 
             // determine components of the layer graph
-            YList<Node>[] components = bXbk.IXbh(layerGraph, null);
+            YList<Node>[] components = W3.GraphConnectivity.FindConnectedComponents(layerGraph, null);
 
             // determine the represented nodes of each component
             YList<Node>[] componentsOriginalNodes = new YList<Node>[components.Length];
@@ -669,7 +669,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             // check if all edges have the same priority
             bool differentPriorities = false;
-            IMapper<Edge, int> edge2Priority = VAY.TAP<Edge, int>();
+            IMapper<Edge, int> edge2Priority = zaldaNia.Utils.Mappers.CreateMapper<Edge, int>();
             int firstPriority = e2p[g.Edges.First];
             foreach (Edge e in g.Edges)
             {
@@ -760,7 +760,7 @@ namespace zaldaNia.Layout.Hierarchical
             if (differentPriorities)
             {
                 // reversed order
-                removedEdges.Sort((o1, o2) => -H7n.N79(e2p[o1], e2p[o2]));
+                removedEdges.Sort((o1, o2) => -W3.IEnumerableExtensions.Compare(e2p[o1], e2p[o2]));
             }
 
             // order before we add the back edges
@@ -989,7 +989,7 @@ namespace zaldaNia.Layout.Hierarchical
             YList<Edge> backedges = new YList<Edge>();
             new K7S9(assigner).d7Sc(layoutGraphCopy, layerIndex, backedges, true);
             LayoutGraphCopyData copyRegistry = layoutGraphCopy.Context.GraphCopyData;
-            IMapper<Node, int> inputIndex = VAY.MAe<int>();
+            IMapper<Node, int> inputIndex = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             foreach (Node n in graph.Nodes)
             {
                 inputIndex[n] = layerIndex[copyRegistry.GetCopiedNode(n)];
@@ -1031,7 +1031,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
 
             YList<Node> sortedNodes = graph.Nodes.ToYList();
-            sortedNodes.Sort((x, y) => H7n.N79(layerIndex[x], layerIndex[y]));
+            sortedNodes.Sort((x, y) => W3.IEnumerableExtensions.Compare(layerIndex[x], layerIndex[y]));
 
             int currentRow = -1;
             int currentLayer = -1;
@@ -1071,8 +1071,8 @@ namespace zaldaNia.Layout.Hierarchical
                 successorHider.HideEdges(bottomNode.Edges);
             }
             IMapper<Node, int> componentIds = layerGraph.CreateNodeDataMap<int>();
-            bXbk.IXbh(layerGraph, componentIds);
-            IMapper<Edge, int> edgePriorityMapper = VAY.NAx<int>();
+            W3.GraphConnectivity.FindConnectedComponents(layerGraph, componentIds);
+            IMapper<Edge, int> edgePriorityMapper = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
             // Structure edges get a priority above the count of copied edges, so cycle breaking
             // reverses copies of graph edges before any constraint or chain edge.
             int defaultEdgePriority = graph.Edges.Count + 1;
@@ -1080,7 +1080,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 edgePriorityMapper[memEdge] = defaultEdgePriority;
             }
-            IMapper<Edge, Edge> edgeSrcDataMap = VAY.NAx<Edge>();
+            IMapper<Edge, Edge> edgeSrcDataMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<Edge>();
             layerGraph.Context.AddItemData(OriginalEdgeDataKey, edgeSrcDataMap);
             foreach (Edge edge in graph.Edges)
             {
@@ -1115,7 +1115,7 @@ namespace zaldaNia.Layout.Hierarchical
             // compute an acyclic graph and an reversal set of edges
             g7dW(layerGraph, edgePriorityMapper);
             // connect each component with the top node
-            foreach (YList<Node> component in bXbk.IXbh(layerGraph, null))
+            foreach (YList<Node> component in W3.GraphConnectivity.FindConnectedComponents(layerGraph, null))
             {
                 Node firstNode = component.First;
                 if (firstNode != topNode)
@@ -1171,7 +1171,7 @@ namespace zaldaNia.Layout.Hierarchical
             IMapper<Node, int> layerIndexForCopy = graph.CreateNodeDataMap<int>();
             IMapper<Node, int> subComponentLabelMapper = layerGraph.CreateNodeDataMap<int>();
 
-            int subComponentsCount = bXbk.IXbh(layerGraph, subComponentLabelMapper).Length;
+            int subComponentsCount = W3.GraphConnectivity.FindConnectedComponents(layerGraph, subComponentLabelMapper).Length;
             kXN1<int> componentFilter = new kXN1<int>(layerGraph, subComponentLabelMapper);
 
             for (int subComponentNumber = 0; subComponentNumber < subComponentsCount; subComponentNumber++)
@@ -1679,7 +1679,7 @@ namespace zaldaNia.Layout.Hierarchical
             // realize ordering constraint "before"
             if (inList.tRP != 0)
             {
-                IMapper<Edge, int> removeData = VAY.NAx<int>();
+                IMapper<Edge, int> removeData = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
                 int minPrio = 1;
                 foreach (OrderingConstraintPair pair in inList)
                 {
@@ -1719,7 +1719,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 // Higher-priority "same" constraints are merged first, so a lower-priority one
                 // that would conflict with them finds a positive path and is skipped.
-                outList.Sort((o1, o2) => -H7n.N79(o1.GetPriority(), o2.GetPriority()));
+                outList.Sort((o1, o2) => -W3.IEnumerableExtensions.Compare(o1.GetPriority(), o2.GetPriority()));
                 foreach (OrderingConstraintPair pair in outList)
                 {
                     Node first = GetRepresentative(pair.FirstNode);

@@ -45,12 +45,12 @@ namespace zaldaNia.Layout.Hierarchical
                 GraphNode secondNeighbor = this.neighbor(second);
                 // Orders by the neighbor's position, and falls back to the node's own position so
                 // that ties keep the current order.
-                int result = W3.H7n.N79(this.positions[firstNeighbor.Index], this.positions[secondNeighbor.Index]);
+                int result = W3.IEnumerableExtensions.Compare(this.positions[firstNeighbor.Index], this.positions[secondNeighbor.Index]);
                 if (result != 0)
                 {
                     return result;
                 }
-                return W3.H7n.N79(this.positions[first.Index], this.positions[second.Index]);
+                return W3.IEnumerableExtensions.Compare(this.positions[first.Index], this.positions[second.Index]);
             }
 
             public bool HasSide(GraphNode node)
@@ -68,19 +68,19 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 GraphNode firstNeighbor = this.neighbor(first);
                 GraphNode secondNeighbor = this.neighbor(second);
-                int result = W3.H7n.N79(this.positions[firstNeighbor.Index], this.positions[secondNeighbor.Index]);
+                int result = W3.IEnumerableExtensions.Compare(this.positions[firstNeighbor.Index], this.positions[secondNeighbor.Index]);
                 if (result != 0)
                 {
                     return result;
                 }
                 GraphEdge firstEdge = this.chainEdge(first);
                 GraphEdge secondEdge = this.chainEdge(second);
-                int sideResult = W3.H7n.N79(this.edgeSides[firstEdge.Index], this.edgeSides[secondEdge.Index]);
+                int sideResult = W3.IEnumerableExtensions.Compare(this.edgeSides[firstEdge.Index], this.edgeSides[secondEdge.Index]);
                 if (sideResult != 0)
                 {
                     return sideResult;
                 }
-                return W3.H7n.N79(this.positions[first.Index], this.positions[second.Index]);
+                return W3.IEnumerableExtensions.Compare(this.positions[first.Index], this.positions[second.Index]);
             }
 
             public bool HasGroup(GraphNode node)
@@ -97,24 +97,24 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 GraphNode firstNeighbor = this.neighbor(first);
                 GraphNode secondNeighbor = this.neighbor(second);
-                int result = W3.H7n.N79(this.positions[firstNeighbor.Index], this.positions[secondNeighbor.Index]);
+                int result = W3.IEnumerableExtensions.Compare(this.positions[firstNeighbor.Index], this.positions[secondNeighbor.Index]);
                 if (result != 0)
                 {
                     return result;
                 }
                 GraphEdge firstEdge = this.chainEdge(first);
                 GraphEdge secondEdge = this.chainEdge(second);
-                int sideResult = W3.H7n.N79(this.edgeSides[firstEdge.Index], this.edgeSides[secondEdge.Index]);
+                int sideResult = W3.IEnumerableExtensions.Compare(this.edgeSides[firstEdge.Index], this.edgeSides[secondEdge.Index]);
                 if (sideResult != 0)
                 {
                     return sideResult;
                 }
-                int groupResult = W3.H7n.N79(this.edgeGroups[firstEdge.Index], this.edgeGroups[secondEdge.Index]);
+                int groupResult = W3.IEnumerableExtensions.Compare(this.edgeGroups[firstEdge.Index], this.edgeGroups[secondEdge.Index]);
                 if (groupResult != 0)
                 {
                     return groupResult;
                 }
-                return W3.H7n.N79(this.positions[first.Index], this.positions[second.Index]);
+                return W3.IEnumerableExtensions.Compare(this.positions[first.Index], this.positions[second.Index]);
             }
 
             public bool HasSecondaryGroup(GraphNode node)
@@ -133,24 +133,24 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 GraphNode firstNeighbor = this.neighbor(first);
                 GraphNode secondNeighbor = this.neighbor(second);
-                int result = W3.H7n.N79(this.positions[firstNeighbor.Index], this.positions[secondNeighbor.Index]);
+                int result = W3.IEnumerableExtensions.Compare(this.positions[firstNeighbor.Index], this.positions[secondNeighbor.Index]);
                 if (result != 0)
                 {
                     return result;
                 }
                 GraphEdge firstEdge = this.chainEdge(first);
                 GraphEdge secondEdge = this.chainEdge(second);
-                int sideResult = W3.H7n.N79(this.edgeSides[firstEdge.Index], this.edgeSides[secondEdge.Index]);
+                int sideResult = W3.IEnumerableExtensions.Compare(this.edgeSides[firstEdge.Index], this.edgeSides[secondEdge.Index]);
                 if (sideResult != 0)
                 {
                     return sideResult;
                 }
-                int groupResult = W3.H7n.N79(this.secondaryGroup(firstEdge), this.secondaryGroup(secondEdge));
+                int groupResult = W3.IEnumerableExtensions.Compare(this.secondaryGroup(firstEdge), this.secondaryGroup(secondEdge));
                 if (groupResult != 0)
                 {
                     return groupResult;
                 }
-                return W3.H7n.N79(this.positions[first.Index], this.positions[second.Index]);
+                return W3.IEnumerableExtensions.Compare(this.positions[first.Index], this.positions[second.Index]);
             }
         }
 
@@ -799,7 +799,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 nodeTendency[node.Index] = tendency < -1 ? 0 : tendency;
             }
-            Comparison<GraphNode> byTendency = (first, second) => W3.H7n.N79(nodeTendency[second.Index], nodeTendency[first.Index]);
+            Comparison<GraphNode> byTendency = (first, second) => W3.IEnumerableExtensions.Compare(nodeTendency[second.Index], nodeTendency[first.Index]);
             sequencingData.A79h(byTendency);
         }
 

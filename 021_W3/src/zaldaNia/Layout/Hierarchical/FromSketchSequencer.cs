@@ -600,7 +600,7 @@ namespace zaldaNia.Layout.Hierarchical
             if (groups.Count == 1)
             {
                 W3.S715 group = W3.HyH.Iyt<W3.S715>(groups).Next();
-                IMapper<HierarchicalLayoutLayer, int> layer2Index = W3.VAY.TAP<HierarchicalLayoutLayer, int>();
+                IMapper<HierarchicalLayoutLayer, int> layer2Index = zaldaNia.Utils.Mappers.CreateMapper<HierarchicalLayoutLayer, int>();
                 // First pass: all other nodes are hidden, so only the flagged nodes are placed,
                 // each layer of them becoming its own layer.
                 HierarchicalLayoutContext t = new HierarchicalLayoutContext(layoutContext, new YList<HierarchicalLayoutLayer>());
@@ -772,13 +772,13 @@ namespace zaldaNia.Layout.Hierarchical
 
                     if (con1 == con2)
                     {
-                        return W3.H7n.q7c(n1.Layout.CenterX, n2.Layout.CenterX);
+                        return W3.IEnumerableExtensions.Compare(n1.Layout.CenterX, n2.Layout.CenterX);
                     }
                     if (con1)
                     {
-                        return W3.H7n.q7c(groupCenterX, n2.Layout.CenterX);
+                        return W3.IEnumerableExtensions.Compare(groupCenterX, n2.Layout.CenterX);
                     }
-                    return W3.H7n.q7c(n1.Layout.CenterX, groupCenterX);
+                    return W3.IEnumerableExtensions.Compare(n1.Layout.CenterX, groupCenterX);
                 };
                 sequencer.SequenceNodeLayers(graph, layoutContext);
 
@@ -1565,7 +1565,7 @@ namespace zaldaNia.Layout.Hierarchical
             SeparateSameLayerNodes(layoutContext, sameLayerNodes);
 
             GivenSequenceSequencer sequencer = new GivenSequenceSequencer(null);
-            sequencer.SequenceComparison = (n1, n2) => W3.H7n.q7c(n1.Layout.CenterX, n2.Layout.CenterX);
+            sequencer.SequenceComparison = (n1, n2) => W3.IEnumerableExtensions.Compare(n1.Layout.CenterX, n2.Layout.CenterX);
             sequencer.SequenceNodeLayers(graph, layoutContext);
 
             edgePaths = null;
@@ -1592,7 +1592,7 @@ namespace zaldaNia.Layout.Hierarchical
                                  YList<Node> curSameLayerNodes)
         {
             curSameLayerNodes.Sort((Node o1, Node o2) =>
-                                             W3.H7n.q7c(o1.Layout.CenterX, o2.Layout.CenterX));
+                                             W3.IEnumerableExtensions.Compare(o1.Layout.CenterX, o2.Layout.CenterX));
             while (curSameLayerNodes.Count > 1)
             {
                 YList<Node> sameNodes = new YList<Node>();
@@ -1651,7 +1651,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 if (HasDistinctPositions(path))
                 {
-                    W3.Sh.dI<PathFollower>(path, (s1, s2) => W3.H7n.q7c(s1.X, s2.X));
+                    W3.Sh.dI<PathFollower>(path, (s1, s2) => W3.IEnumerableExtensions.Compare(s1.X, s2.X));
 
                     Node n1 = path[0].Dummy;
                     // Example: ties at x=10 whose followers sort as B, A, C get the new positions
@@ -1774,7 +1774,7 @@ namespace zaldaNia.Layout.Hierarchical
             YList<Edge> orderedEdges = groupingInfo.P7uI();
             if (orderedEdges != null && orderedEdges.Count != 0)
             {
-                edgePaths = W3.VAY.TAP<Edge, YList<PointD>>();
+                edgePaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<PointD>>();
 
 
                 foreach (Edge edge in orderedEdges)
@@ -1791,7 +1791,7 @@ namespace zaldaNia.Layout.Hierarchical
 
                 if (crossedBoundaries)
                 {
-                    IMapper<Node, int> index2Layer = W3.VAY.TAP<Node, int>();
+                    IMapper<Node, int> index2Layer = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
                     IMapper<Node, bool> unnecessaryNodes = groupingInfo.V7RX(graph, layoutContext, groupBoundsDp, index2Layer);
 
                     foreach (Edge edge in orderedEdges)
@@ -1839,7 +1839,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 if (edgePaths == null)
                 {
-                    edgePaths = W3.VAY.TAP<Edge, YList<PointD>>();
+                    edgePaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<PointD>>();
                 }
                 edgeOrderInfo.G7HC(graph, layoutContext, edgePaths, upper, lower, crossedBoundaries);
             }

@@ -821,10 +821,10 @@ namespace zaldaNia.Layout.Hierarchical
 			IComparer<Edge> comparer5 = sortSupport2.l7yD(true);
 			IComparer<Edge> comparer6 = sortSupport2.l7yD(false);
 			Edge[] buffer = new Edge[maxDegree];
-			IMapper<Edge, SharedPort> sourceSharedPorts = VAY.TAP<Edge, SharedPort>();
-			IMapper<Edge, SharedPort> targetSharedPorts = VAY.TAP<Edge, SharedPort>();
-			IMapper<J7v6.Tyar, SharedPort> groupedPorts = VAY.TAP<J7v6.Tyar, SharedPort>();
-			IMapper<J7wK.PyKg, SharedPort> alignedPorts = VAY.TAP<J7wK.PyKg, SharedPort>();
+			IMapper<Edge, SharedPort> sourceSharedPorts = zaldaNia.Utils.Mappers.CreateMapper<Edge, SharedPort>();
+			IMapper<Edge, SharedPort> targetSharedPorts = zaldaNia.Utils.Mappers.CreateMapper<Edge, SharedPort>();
+			IMapper<J7v6.Tyar, SharedPort> groupedPorts = zaldaNia.Utils.Mappers.CreateMapper<J7v6.Tyar, SharedPort>();
+			IMapper<J7wK.PyKg, SharedPort> alignedPorts = zaldaNia.Utils.Mappers.CreateMapper<J7wK.PyKg, SharedPort>();
 			for (int num7 = 0; num7 < layers.Count; num7++)
 			{
 				foreach (Node node3 in layers[num7].Nodes)

@@ -32,7 +32,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private long maxDuration = long.MaxValue;
 
-        private IMapper<Node, List<LayoutPortCandidate>> portAssignments = W3.VAY.TAP<Node, List<LayoutPortCandidate>>();
+        private IMapper<Node, List<LayoutPortCandidate>> portAssignments = zaldaNia.Utils.Mappers.CreateMapper<Node, List<LayoutPortCandidate>>();
 
         private bool deterministic = true;
 
@@ -543,8 +543,8 @@ namespace zaldaNia.Layout.Hierarchical
         private static Tuple<IMapper<Edge, bool>, IMapper<Edge, bool>> GetRestrictedEdges(Node node,
             LayoutGraph graph, HierarchicalLayoutContext context, W3.V7Hm edgeInfo)
         {
-            IMapper<Edge, bool> edgeMissing = W3.VAY.NAx<bool>();
-            IMapper<Edge, bool> moveSourceEdge = W3.VAY.NAx<bool>();
+            IMapper<Edge, bool> edgeMissing = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
+            IMapper<Edge, bool> moveSourceEdge = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
 
             MarkPortGroupEdges(node, graph, edgeMissing,
                 moveSourceEdge);
@@ -618,7 +618,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// <param name="layoutContext">the context containing current assignments, may be modified.</param>
         public virtual void SelectAfterLayering([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
         {
-            portAssignments = W3.VAY.TAP<Node, List<LayoutPortCandidate>>();
+            portAssignments = zaldaNia.Utils.Mappers.CreateMapper<Node, List<LayoutPortCandidate>>();
             W3.V7Hm edgeInfo = W3.V7Hm.s7Hp(graph);
             // We compute for each node the valid port candidates
             foreach (Node node in graph.Nodes)
@@ -935,8 +935,8 @@ namespace zaldaNia.Layout.Hierarchical
 
             comparers = new Comparison<Edge>[]
             {
-                (e1, e2) => W3.H7n.N79(inEdgeMap[e1], inEdgeMap[e2]),
-                (e1, e2) => W3.H7n.N79(outEdgeMap[e1], outEdgeMap[e2])
+                (e1, e2) => W3.IEnumerableExtensions.Compare(inEdgeMap[e1], inEdgeMap[e2]),
+                (e1, e2) => W3.IEnumerableExtensions.Compare(outEdgeMap[e1], outEdgeMap[e2])
             };
             return RestoreToken.gX1u(() =>
             {
@@ -1956,7 +1956,7 @@ namespace zaldaNia.Layout.Hierarchical
                     // Crossings compare the sorted candidate order of the two chosen ports against
                     // the edge order in the arrays: out-edges cross when order disagrees, and a
                     // left-side port reverses the expected direction.
-                    int compareValue = W3.H7n.N79(tuple.Order[selectedEdge.Source.TXAZ],
+                    int compareValue = W3.IEnumerableExtensions.Compare(tuple.Order[selectedEdge.Source.TXAZ],
                                                  tuple.Order[tuple.Selection[i].Source.TXAZ]);
 
                     if (!atTarget && !atTarget2)
@@ -2132,7 +2132,7 @@ namespace zaldaNia.Layout.Hierarchical
             public SameLayerData()
             {
                 helperNodes = new List<Node>();
-                helperNodeDP = W3.VAY.TAP<Node, Edge>();
+                helperNodeDP = zaldaNia.Utils.Mappers.CreateMapper<Node, Edge>();
             }
 
             /// <summary>
@@ -2331,13 +2331,13 @@ namespace zaldaNia.Layout.Hierarchical
                     switch (sideIndex)
                     {
                         case 0:
-                            return W3.H7n.q7c(candidate1.Offset.X, candidate2.Offset.X);
+                            return W3.IEnumerableExtensions.Compare(candidate1.Offset.X, candidate2.Offset.X);
                         case 1:
-                            return W3.H7n.q7c(candidate1.Offset.Y, candidate2.Offset.Y);
+                            return W3.IEnumerableExtensions.Compare(candidate1.Offset.Y, candidate2.Offset.Y);
                         case 3:
-                            return W3.H7n.q7c(candidate2.Offset.Y, candidate1.Offset.Y);
+                            return W3.IEnumerableExtensions.Compare(candidate2.Offset.Y, candidate1.Offset.Y);
                         default:
-                            return W3.H7n.q7c(candidate2.Offset.X, candidate1.Offset.X);
+                            return W3.IEnumerableExtensions.Compare(candidate2.Offset.X, candidate1.Offset.X);
                     }
                 }
 
@@ -2389,7 +2389,7 @@ namespace zaldaNia.Layout.Hierarchical
                     PortSides.Bottom, candidate2);
                 if (compareResult1 != compareResult2)
                 {
-                    return W3.H7n.N79(compareResult1, compareResult2);
+                    return W3.IEnumerableExtensions.Compare(compareResult1, compareResult2);
                 }
 
                 return positionComparer.CompareCandidates(candidate1, candidate2, compareResult1);

@@ -33,7 +33,7 @@ namespace zaldaNia.Layout.Hierarchical
 				return 0;
 			}
 			IMapper<Node,int> tmpMapper = graph.CreateNodeDataMap<int>();
-			int gnodeCount = W3.bXbk.IXbh(graph, tmpMapper).Length;
+			int gnodeCount = W3.GraphConnectivity.FindConnectedComponents(graph, tmpMapper).Length;
 			W3.kXN1<int> componentSkipper = new W3.kXN1<int>(graph, tmpMapper);
 			int maxLayerIndex = 0;
 			for (int componentIndex = 0; componentIndex < gnodeCount; ++componentIndex)

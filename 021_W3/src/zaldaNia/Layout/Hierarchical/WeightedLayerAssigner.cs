@@ -92,7 +92,7 @@ namespace zaldaNia.Layout.Hierarchical
 
       // This fills nodeIndex with each node's component number, which the filter below uses to
       // pick one component at a time.
-      int componentCount = bXbk.IXbh(graph, nodeIndex).Length;
+      int componentCount = W3.GraphConnectivity.FindConnectedComponents(graph, nodeIndex).Length;
 
       kXN1<int> componentFilter = new kXN1<int>(graph, nodeIndex);
 
@@ -211,7 +211,7 @@ namespace zaldaNia.Layout.Hierarchical
     private static void RemoveCyclesUnweighted([NotNull] LayoutGraph graph, [NotNull] YList<Edge> reversedEdges)
     {
       // The flag array is sized to the edge count at this moment.
-      IMapper<Edge, bool> isForward = VAY.RAu<bool>(new bool[graph.Edges.Count]);
+      IMapper<Edge, bool> isForward = W3.ArrayMappers.CreateEdgeMapper<bool>(new bool[graph.Edges.Count]);
 
       YXHS.zXHw(graph, isForward);
 

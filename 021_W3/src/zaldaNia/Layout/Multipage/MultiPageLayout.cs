@@ -621,7 +621,7 @@ namespace zaldaNia.Layout.Multipage
       {
         LayoutGraphGrouping view = LayoutGraphGrouping.CreateReadOnlyView(graph);
         YList<Node> emptyGroups = new YList<Node>();
-        IMapper<Node, int> childCounts = VAY.TAP<Node, int>();
+        IMapper<Node, int> childCounts = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
         foreach (Node node in graph.Nodes)
         {
           // remove group nodes with no children
@@ -665,7 +665,7 @@ namespace zaldaNia.Layout.Multipage
     {
       DateTime start = tYZ.wYB();
       // page index + 1 of each connector that was already visited
-      IMapper<Node, int> connectorPages = VAY.TAP<Node, int>();
+      IMapper<Node, int> connectorPages = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
       for (int i = 0; i < graphs.Count; i++)
       {
         LayoutGraph g = graphs[i];
@@ -1065,11 +1065,11 @@ namespace zaldaNia.Layout.Multipage
       {
         if (horizontal)
         {
-          return H7n.q7c(GetHeight(g2), GetHeight(g1));
+          return W3.IEnumerableExtensions.Compare(GetHeight(g2), GetHeight(g1));
         }
         else
         {
-          return H7n.q7c(GetWidth(g2), GetWidth(g1));
+          return W3.IEnumerableExtensions.Compare(GetWidth(g2), GetWidth(g1));
         }
       });
       return result;
@@ -1104,11 +1104,11 @@ namespace zaldaNia.Layout.Multipage
       {
         if (horizontal)
         {
-          return H7n.q7c(GetHeight(g2), GetHeight(g1));
+          return W3.IEnumerableExtensions.Compare(GetHeight(g2), GetHeight(g1));
         }
         else
         {
-          return H7n.q7c(GetWidth(g2), GetWidth(g1));
+          return W3.IEnumerableExtensions.Compare(GetWidth(g2), GetWidth(g1));
         }
       });
       return neighbors;
@@ -1732,7 +1732,7 @@ namespace zaldaNia.Layout.Multipage
     private void RerouteChangedEdges(YList<Edge> changedEdges, LayoutGraph graph, HashSet<Node> markedNodes)
     {
       bool reroute = false;
-      IMapper<Edge, bool> selectedEdges = VAY.NAx<bool>();
+      IMapper<Edge, bool> selectedEdges = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
       foreach (Edge edge in changedEdges)
       {
         if (!markedNodes.Contains(edge.Source) && !markedNodes.Contains(edge.Target))
@@ -2378,7 +2378,7 @@ namespace zaldaNia.Layout.Multipage
         return;
       }
 
-      IMapper<Node, InsetsD?> padding = VAY.MAe<InsetsD?>();
+      IMapper<Node, InsetsD?> padding = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, InsetsD?>();
       graph.Context.AddItemData(LayoutKeys.GroupNodePaddingDataKey, padding);
       Myk<object, Node> containers = new Myk<object, Node>();
       HashSet<object> clusters = new HashSet<object>();
@@ -2439,7 +2439,7 @@ namespace zaldaNia.Layout.Multipage
       IMapper<Node, InsetsD?> targetPadding = target.Context.GetItemData(LayoutKeys.GroupNodePaddingDataKey);
       if (targetPadding == null)
       {
-        targetPadding = VAY.MAe<InsetsD?>();
+        targetPadding = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, InsetsD?>();
         target.Context.AddItemData(LayoutKeys.GroupNodePaddingDataKey, targetPadding);
       }
 
@@ -2901,7 +2901,7 @@ namespace zaldaNia.Layout.Multipage
       internal MergeQueue(MultiPageLayout layout, YList<LayoutGraph> graphs, bool removeFullPages, int neighborhoodSize)
       {
         this.layout = layout;
-        IMapper<Edge, bNA<Edge>.pXIM> edgeCells = VAY.TAP<Edge, bNA<Edge>.pXIM>();
+        IMapper<Edge, bNA<Edge>.pXIM> edgeCells = zaldaNia.Utils.Mappers.CreateMapper<Edge, bNA<Edge>.pXIM>();
         // Edge queue capacity is the square of the page count, enough for one edge per pair.
         edgeQueue = new PA4<Edge>(graphs.Count * graphs.Count, edgeCells);
         this.removeFullPages = removeFullPages;
@@ -2912,7 +2912,7 @@ namespace zaldaNia.Layout.Multipage
         if (layout.expandNeighborhoods)
         {
           // compute number of connections for greedy selection
-          IMapper<Node, bNA<Node>.pXIM> nodeCells = VAY.TAP<Node, bNA<Node>.pXIM>();
+          IMapper<Node, bNA<Node>.pXIM> nodeCells = zaldaNia.Utils.Mappers.CreateMapper<Node, bNA<Node>.pXIM>();
           nodeQueue = new PA4<Node>(metaGraph.Nodes.Count, nodeCells);
           foreach (Node node in metaGraph.Nodes)
           {
@@ -2931,9 +2931,9 @@ namespace zaldaNia.Layout.Multipage
       private LayoutGraph CreateMetaGraph(YList<LayoutGraph> graphs)
       {
         LayoutGraph graph = LayoutGraph.CreateStructureGraph();
-        nodeToGraph = VAY.TAP<Node, LayoutGraph>();
-        nodeWeights = VAY.TAP<Node, int>();
-        nodeClusters = VAY.TAP<Node, object>();
+        nodeToGraph = zaldaNia.Utils.Mappers.CreateMapper<Node, LayoutGraph>();
+        nodeWeights = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
+        nodeClusters = zaldaNia.Utils.Mappers.CreateMapper<Node, object>();
         foreach (LayoutGraph g in graphs)
         {
           Node node = graph.CreateNode();
@@ -2946,7 +2946,7 @@ namespace zaldaNia.Layout.Multipage
         }
 
         Node[] nodes = graph.Collect_All_Nodes();
-        edgeWeights = VAY.TAP<Edge, int>();
+        edgeWeights = zaldaNia.Utils.Mappers.CreateMapper<Edge, int>();
         // With strict separation, pairs of incompatible clusters get no edge and are never merged.
         for (int i = 0; i < nodes.Length - 1; i++)
         {
@@ -3171,7 +3171,7 @@ namespace zaldaNia.Layout.Multipage
       {
         int firstCost = edgeQueue.mE3(first);
         // The order is by descending cost value as returned by the edge queue.
-        return H7n.N79(edgeQueue.mE3(second), firstCost);
+        return W3.IEnumerableExtensions.Compare(edgeQueue.mE3(second), firstCost);
       }
     }
 

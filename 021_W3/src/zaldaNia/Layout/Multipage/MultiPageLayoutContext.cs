@@ -29,7 +29,7 @@ namespace zaldaNia.Layout.Multipage {
         /// </summary>
         internal MultiPageLayoutContext(LayoutGraph graph) {
             representedIds = new W3.MAa<object, object>();
-            nodeInfos = W3.VAY.TAP<Node, MultiPageNodeInfo>();
+            nodeInfos = zaldaNia.Utils.Mappers.CreateMapper<Node, MultiPageNodeInfo>();
             nodeLabelInfos = new W3.Myk<NodeLabel, MultiPageNodeLabelInfo>();
             nodesById = new W3.Myk<object, Node>();
             nodeLabelsById = new W3.Myk<object, NodeLabel>();
@@ -58,7 +58,7 @@ namespace zaldaNia.Layout.Multipage {
             }
             // Edge tables are filled only after all nodes are known, using the same id rules as
             // the nodes.
-            edgeInfos = W3.VAY.TAP<Edge, W3.HgtY>();
+            edgeInfos = zaldaNia.Utils.Mappers.CreateMapper<Edge, W3.HgtY>();
             edgeLabelInfos = new W3.Myk<EdgeLabel, W3.VgtG>();
             edgesById = new W3.Myk<object, Edge>();
             edgeLabelsById = new W3.Myk<object, EdgeLabel>();

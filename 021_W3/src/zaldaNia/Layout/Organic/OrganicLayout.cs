@@ -73,9 +73,9 @@ namespace zaldaNia.Layout.Organic
       {
         YList<Node> affectedNodes = new YList<Node>();
         YList<Node> topLevelGroups = new YList<Node>();
-        IMapper<Node, bool> isGroup = W3.VAY.MAe<bool>();
-        IMapper<Node, int> clusterIds = W3.VAY.MAe<int>();
-        IMapper<Node, Node> parents = W3.VAY.MAe<Node>();
+        IMapper<Node, bool> isGroup = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
+        IMapper<Node, int> clusterIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
+        IMapper<Node, Node> parents = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Node>();
         LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
         W3.oXNU groupEdges = new W3.oXNU(grouping);
         foreach (Node node in graph.Nodes)
@@ -157,7 +157,7 @@ namespace zaldaNia.Layout.Organic
           graph.Remove(edge);
         }
         clusterNodes = new Node[clusterCount];
-        clusterNodeMarks = W3.VAY.MAe<bool>();
+        clusterNodeMarks = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
         for (int i = 0; i < clusterNodes.Length; i++)
         {
           clusterNodes[i] = graph.CreateNode();
@@ -1220,7 +1220,7 @@ namespace zaldaNia.Layout.Organic
       }
       // Degree-one nodes are recorded before substructures change the graph. They are handed to
       // the overlap stage later.
-      IMapper<Node, bool> degreeOneNodes = W3.VAY.MAe<bool>();
+      IMapper<Node, bool> degreeOneNodes = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
       if (!AllowNodeOverlaps)
       {
         foreach (Node node in graph.Nodes)
@@ -1336,7 +1336,7 @@ namespace zaldaNia.Layout.Organic
       {
         if (substructures.XgGi())
         {
-          IMapper<Node, bool> marks = W3.VAY.MAe<bool>();
+          IMapper<Node, bool> marks = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
           substructures.ogGO(marks);
           graph.Context.AddItemData(W3.Sg8X.Eg83, marks);
         }
@@ -1514,8 +1514,8 @@ namespace zaldaNia.Layout.Organic
       {
         graph.Context.PushLayer(null);
         IList<W3.Bgih> structures = groupSubstructures.MgrE;
-        IMapper<Node, object> structureIds = W3.VAY.MAe<object>();
-        IMapper<Node, bool> fixedNodes = W3.VAY.MAe<bool>();
+        IMapper<Node, object> structureIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, object>();
+        IMapper<Node, bool> fixedNodes = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
         foreach (W3.Bgih structure in structures)
         {
           foreach (Node node in structure.mgiZ)
@@ -1553,7 +1553,7 @@ namespace zaldaNia.Layout.Organic
         return;
       }
       savedPreferredEdgeLengths = graph.Context.GetItemData(PreferredEdgeLengthDataKey);
-      IMapper<Edge, double?> lengths = W3.VAY.NAx<double?>();
+      IMapper<Edge, double?> lengths = zaldaNia.Utils.Mappers.CreateEdgeMapper<double?>();
       foreach (Edge edge in graph.Edges)
       {
         double length = defaultPreferredEdgeLength;
@@ -2063,7 +2063,7 @@ namespace zaldaNia.Layout.Organic
     
     private void StoreInitialCenters(LayoutGraph graph)
     {
-      initialCenters = W3.VAY.MAe<PointD>();
+      initialCenters = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, PointD>();
       foreach (Node node in graph.Nodes)
       {
         PointD center = node.Layout.Center;

@@ -905,7 +905,7 @@ namespace zaldaNia.Layout.Partial
           IEnumerable<PointD> originalPath = originalPaths != null ? originalPaths[crossingEdge] : null;
           if (areaEdgesSourceGroupNodes == null)
           {
-            areaEdgesSourceGroupNodes = VAY.TAP<Edge, Node>();
+            areaEdgesSourceGroupNodes = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();
           }
           if (set.Contains(crossingEdge.Source))
           {
@@ -1027,7 +1027,7 @@ namespace zaldaNia.Layout.Partial
 
     private IMapper<Node, TemporaryGroupDescriptor> CreateTemporaryGroupDescriptors(LayoutGraph layoutGraph)
     {
-      IMapper<Node, TemporaryGroupDescriptor> m = VAY.MAe<TemporaryGroupDescriptor>();
+      IMapper<Node, TemporaryGroupDescriptor> m = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, TemporaryGroupDescriptor>();
       TemporaryGroupDescriptor value = new TemporaryGroupDescriptor(null, null);
       m[expandedNode] = value;
       if (layoutGraph.IsGroupNode(expandedNode))
@@ -1213,7 +1213,7 @@ namespace zaldaNia.Layout.Partial
         return;
       }
       AreaGroupMarker nodeIsGroupMapper = new AreaGroupMarker();
-      nodeIsGroupMapper.areaGroups = VAY.MAe<bool>();
+      nodeIsGroupMapper.areaGroups = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
       // The local strategy on a grid ignores the area group and works on the whole graph.
       if (grid != null && areaGroupNode != null && strategy is v279)
       {
@@ -1232,7 +1232,7 @@ namespace zaldaNia.Layout.Partial
       // own data again afterwards.
       IMapper<Node, bool> prevFixedNodesMapper = layoutGraph.Context.GetItemData(j7sh.z7sC);
       layoutGraph.Context.AddItemData(j7sh.z7sC, new DataGetter<Node, bool>(nodeIsGroupMapper.IsNotAreaGroup), (DataSetter<Node, bool>) null);
-      IMapper<Edge, x2Wg.N5qb> helperOrientationMapper = VAY.NAx<x2Wg.N5qb>();
+      IMapper<Edge, x2Wg.N5qb> helperOrientationMapper = zaldaNia.Utils.Mappers.CreateEdgeMapper<x2Wg.N5qb>();
       c2WN portSideEnsurer = new c2WN(strategy, router, helperOrientationMapper);
       new x2Wg(new j7sh(new ClearAreaLayout.o5tA(portSideEnsurer, helperOrientationMapper)), router, helperOrientationMapper, portSideEnsurer)
           .ApplyLayout(layoutGraph);
@@ -1379,7 +1379,7 @@ namespace zaldaNia.Layout.Partial
       Node root = pGrouping.Root;
       // The first node's ancestor chain is numbered upward from 1. A larger number means closer to
       // the root, and zero means the node is not on the chain.
-      IMapper<Node, int> s = VAY.TAP<Node, int>();
+      IMapper<Node, int> s = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
       ICursor<Node> cursor = nodes.GetCursor();
       Node node = cursor.Current;
       // If the first node is the root, the result is the root.

@@ -485,7 +485,7 @@ namespace zaldaNia.Layout.Radial
 			// the hidden data is restored.
 			graph.Context.PushLayer(null);
 			bundlingEnabled=CountBundledEdges(graph, this.EdgeBundling) > 1;
-			componentIds=W3.VAY.MAe<int>();
+			componentIds=zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
 			if (bundlingEnabled) {
 				previousBundling=graph.Context.GetData<EdgeBundling>(W3.RWZC.GWsO);
 				
@@ -514,7 +514,7 @@ namespace zaldaNia.Layout.Radial
 			}
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Geometry.SizeD> originalSizes=graph.CreateNodeDataMap<zaldaNia.Geometry.SizeD>();
 			
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos=W3.VAY.TAP<zaldaNia.Layout.Graph.Node, LabelInfo>();
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos=zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, LabelInfo>();
 			
 			EnlargeNodes(graph, originalSizes, labelInfos);
 			
@@ -752,7 +752,7 @@ namespace zaldaNia.Layout.Radial
 			
 			order.Reverse();
 			
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> layers=W3.VAY.MAe<int>();
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> layers=zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
 			
 			int maximumDepth=0;
 			foreach(zaldaNia.Layout.Graph.Node node in order) {
@@ -839,7 +839,7 @@ namespace zaldaNia.Layout.Radial
 			
 			EdgeBundleDescriptor defaultDescriptor=this.EdgeBundling.DefaultBundleDescriptor;
 			
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,bool> unbundledEdges=W3.VAY.NAx<bool>();
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,bool> unbundledEdges=zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
 			
 			foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
 				EdgeBundleDescriptor descriptor=defaultDescriptor;
@@ -1116,7 +1116,7 @@ namespace zaldaNia.Layout.Radial
 			if (centerNodes.tRP!=0) {
 				return centerNodes;
 			}
-			componentCount=W3.bXbk.IXbh(graph, componentIds).Length;
+			componentCount=W3.GraphConnectivity.FindConnectedComponents(graph, componentIds).Length;
 			if (componentCount > 1) {
 				W3.kXN1<int> componentView=new W3.kXN1<int>(graph, componentIds);
 				
@@ -1250,7 +1250,7 @@ namespace zaldaNia.Layout.Radial
 				W3.rXAg.sXAP(graph, edge);
 			}
 			if (!hasLayerIds && LayeringStrategy==RadialLayeringStrategy.Dendrogram) {
-				zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,bool> cycleEdges=W3.VAY.RAu<bool>(new bool[graph.Edges.Count]);
+				zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,bool> cycleEdges=W3.ArrayMappers.CreateEdgeMapper<bool>(new bool[graph.Edges.Count]);
 				
 				W3.YXHS.zXHw(graph, cycleEdges);
 				System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Edge> reversedSet=new System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Edge>(reversedEdges);

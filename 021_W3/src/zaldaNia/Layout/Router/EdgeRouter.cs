@@ -1013,7 +1013,7 @@ namespace zaldaNia.Layout.Router
                 pipeline.Ui8(true);
                 pipeline.diy(true);
                 pipeline.CoreLayout = routing;
-                selection.UnroutedEdgeLabels = W3.VAY.TAP<EdgeLabel, bool>();
+                selection.UnroutedEdgeLabels = zaldaNia.Utils.Mappers.CreateMapper<EdgeLabel, bool>();
                 foreach (var edge in graph.Edges) {
                     if (!IsAffected(edge)) {
                         foreach (var label in edge.Labels) {
@@ -1175,7 +1175,7 @@ namespace zaldaNia.Layout.Router
                 return null;
             }
 
-            var edgeCosts = W3.VAY.NAx<double>();
+            var edgeCosts = zaldaNia.Utils.Mappers.CreateEdgeMapper<double>();
 
             RouteEdges(graph, W3.tYZ.wYB(), edgeCosts);
 
@@ -1465,7 +1465,7 @@ namespace zaldaNia.Layout.Router
 
             var fixedPorts = graph.Context.GetItemData<W3.EQJ[]>(W3.IQZ.jiJ);
             // Ports are stored only in pipeline mode.
-            var storedPorts = pipelineMode ? W3.VAY.NAx<W3.EQJ[]>() : null;
+            var storedPorts = pipelineMode ? zaldaNia.Utils.Mappers.CreateEdgeMapper<W3.EQJ[]>() : null;
             var edgeLabelDataList = W3.fWwz.rWJd(graph, this, routingData, storedPorts);
 
             var sharedEdgesWithSameSourceAndTarget = W3.MWR5.LWRY(graph, routingData, joiningEquivalences);
@@ -1496,7 +1496,7 @@ namespace zaldaNia.Layout.Router
 
             // The selection data exists only while the search runs. It is removed in the finally
             // block below.
-            graph.Context.AddData<IMapper<object, List<W3.oW3Z.j5oE>>>(SelectionDataKey, W3.VAY.TAP<object, List<W3.oW3Z.j5oE>>());
+            graph.Context.AddData<IMapper<object, List<W3.oW3Z.j5oE>>>(SelectionDataKey, zaldaNia.Utils.Mappers.CreateMapper<object, List<W3.oW3Z.j5oE>>());
             var view = LayoutGraphGrouping.CreateReadOnlyView(graph);
             var configuration = new PathSearchConfiguration(graph, view, this);
 
@@ -1531,7 +1531,7 @@ namespace zaldaNia.Layout.Router
                 var unlimited = StopDuration == TimeSpan.MaxValue;
                 IMapper<Edge, bool> octilinearEdges = null;
                 var routedEdgeCount = 0;
-                var originalPaths = W3.VAY.TAP<Edge, YList<PointD>>();
+                var originalPaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<PointD>>();
                 foreach (var edge in graph.Edges) {
                     if (!routingData.jWwE(edge)) {
                         // Edges that are not routed are made orthogonal only while the search
@@ -1543,7 +1543,7 @@ namespace zaldaNia.Layout.Router
                     routedEdgeCount++;
                     if (routingData.GWjc(edge).RoutingStyle == RoutingStyle.Octilinear) {
                         if (octilinearEdges == null) {
-                            octilinearEdges = W3.VAY.NAx<bool>();
+                            octilinearEdges = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
                         }
 
                         octilinearEdges[edge] = true;
@@ -1564,7 +1564,7 @@ namespace zaldaNia.Layout.Router
                     searchContext.CW9V(timeLimitPerSearch);
                 }
 
-                var routingSucceeded = W3.VAY.TAP<Edge, bool>();
+                var routingSucceeded = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
                 var successfullyCalculatedEdges = new YList<Edge>();
                 foreach (var edgeGroup in GroupEdges(graph.Edges, routingData, false)) {
                     abortController.Check();
@@ -1738,7 +1738,7 @@ namespace zaldaNia.Layout.Router
         {
             var hider = new LayoutGraphHider(graph);
             var edgesWithIntermediatePoints = new YList<Edge>();
-            var originalPaths = W3.VAY.TAP<Edge, YList<PointD>>();
+            var originalPaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<PointD>>();
             var hasGroups = W3.rXAg.DXAO(graph);
             foreach (var edge in graph.Edges) {
                 if (!routingData.jWwE(edge)) {
@@ -1847,7 +1847,7 @@ namespace zaldaNia.Layout.Router
 
             // Sort edges by decreasing fitness value
             edges.Sort(new Comparison<Edge>((edge1, edge2) =>
-                -W3.H7n.N79(fitness[edge1].Fitness, fitness[edge2].Fitness)));
+                -W3.IEnumerableExtensions.Compare(fitness[edge1].Fitness, fitness[edge2].Fitness)));
 
             // At most three edges are rerouted per pass, whatever the ratio. For example, 10 edges
             // with ratio 0.5 give ceil(5) = 5, which is capped to 3.
@@ -2149,7 +2149,7 @@ namespace zaldaNia.Layout.Router
 
             //compute new paths
             foreach (var edgeGroup in GroupEdges(edges, routingData, true)) {
-                IMapper<W3.oWPy, List<W3.oW3Z.j5oE>> previousSelections = W3.VAY.TAP<W3.oWPy, List<W3.oW3Z.j5oE>>();
+                IMapper<W3.oWPy, List<W3.oW3Z.j5oE>> previousSelections = zaldaNia.Utils.Mappers.CreateMapper<W3.oWPy, List<W3.oW3Z.j5oE>>();
 
                 // Remove all paths
                 foreach (var edge in edgeGroup) {
@@ -2328,7 +2328,7 @@ namespace zaldaNia.Layout.Router
             public int Compare(Edge first, Edge second)
             {
                 // Ascending order, so edges with fewer frozen ends come first.
-                return W3.H7n.N79(CountFrozenEnds(first, data), CountFrozenEnds(second, data));
+                return W3.IEnumerableExtensions.Compare(CountFrozenEnds(first, data), CountFrozenEnds(second, data));
             }
 
             /// <param name="edge">the edge to count the frozen ends of</param>

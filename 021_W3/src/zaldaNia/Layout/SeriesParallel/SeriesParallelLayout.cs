@@ -356,7 +356,7 @@ namespace zaldaNia.Layout.SeriesParallel
 
             graph.Context.AddData(W3.uUh.tnX, graphContext);
 
-            nodeLayouters = W3.VAY.TAP<Node, W3.oWWk>();
+            nodeLayouters = zaldaNia.Utils.Mappers.CreateMapper<Node, W3.oWWk>();
 
             // The caller's out-edge comparison is saved here because sketch mode replaces it under
             // the same key. The finally block puts it back.
@@ -627,7 +627,7 @@ namespace zaldaNia.Layout.SeriesParallel
                             // The first two placement kinds are anchored to the source node and
                             // all others to the target node, so the label is shifted by that
                             // node's position.
-                            if (placement.Jro() || placement.FrJ())
+                            if (placement.AllowsSourcePort() || placement.AllowsCenter())
                             {
                                 label.mQv(x + sourceLayout.X, y + sourceLayout.Y);
                             }
@@ -729,7 +729,7 @@ namespace zaldaNia.Layout.SeriesParallel
                     {
                         foreach (W3.EQJ label in mapper[edge])
                         {
-                            if (label.pQF.FrJ())
+                            if (label.pQF.AllowsCenter())
                             {
                                 Node source = edge.Source;
                                 label.mQv(label.VQt() + node.Layout.X - source.Layout.X,
@@ -1036,14 +1036,14 @@ namespace zaldaNia.Layout.SeriesParallel
             private readonly IMapper<Edge, bool> hasSketchPosition;
             public SketchOrderComparer(LayoutGraph graph)
             {
-                hasSketchPosition = W3.VAY.TAP<Edge, bool>();
-                sketchPositions = W3.VAY.TAP<Edge, double>();
+                hasSketchPosition = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
+                sketchPositions = zaldaNia.Utils.Mappers.CreateMapper<Edge, double>();
                 CalculateSketchPositions(graph);
             }
 
             public int Compare(Edge a, Edge b)
             {
-                return W3.H7n.q7c(GetSortPosition(a), GetSortPosition(b));
+                return W3.IEnumerableExtensions.Compare(GetSortPosition(a), GetSortPosition(b));
             }
 
             /// <summary>

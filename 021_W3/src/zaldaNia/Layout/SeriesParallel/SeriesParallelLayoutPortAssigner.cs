@@ -28,9 +28,9 @@ namespace zaldaNia.Layout.SeriesParallel
 			// present. Otherwise every in-edge goes on top and every out-edge on the bottom.
 			if (sourceGroupIds != null || portConstraints.QUz() || targetGroupIds != null || portConstraints.fn2() || UsesSideModes)
 			{
-				IMapper<Edge, bool> groupedEdges = VAY.TAP<Edge, bool>();
-				IMapper<object, YList<Edge>> sourceGroups = VAY.TAP<object, YList<Edge>>();
-				IMapper<object, YList<Edge>> targetGroups = VAY.TAP<object, YList<Edge>>();
+				IMapper<Edge, bool> groupedEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
+				IMapper<object, YList<Edge>> sourceGroups = zaldaNia.Utils.Mappers.CreateMapper<object, YList<Edge>>();
+				IMapper<object, YList<Edge>> targetGroups = zaldaNia.Utils.Mappers.CreateMapper<object, YList<Edge>>();
 				YList<Edge> sourceGroupRepresentatives = new YList<Edge>();
 				YList<Edge> targetGroupRepresentatives = new YList<Edge>();
 				YList<Edge> topEdges = new YList<Edge>();

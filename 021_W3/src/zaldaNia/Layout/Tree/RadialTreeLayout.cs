@@ -1654,14 +1654,14 @@ namespace zaldaNia.Layout.Tree
 						if (placementAlongEdge == 0 || (placementAlongEdge & placements[i]) != 0)
 						{
 							handledLabels.Add(label);
-							if (preferredPlacement.Vrb())
+							if (preferredPlacement.AllowsOnEdge())
 							{
 								centeredLabels.Add(label);
 								centeredIndices.Add(j);
 							}
 							else
 							{
-								if (preferredPlacement.ur9() ^ reversed)
+								if (preferredPlacement.AllowsLeftOfEdge() ^ reversed)
 								{
 									leftLabels.Add(label);
 									leftIndices.Add(j);
@@ -2176,7 +2176,7 @@ namespace zaldaNia.Layout.Tree
 		}
 		private int CompareSectorAngles([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Edge first, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Edge second)
 		{
-			return W3.H7n.q7c(this.GetNodeInfo(first.Target).GetTotalAngle(), this.GetNodeInfo(second.Target).GetTotalAngle());
+			return W3.IEnumerableExtensions.Compare(this.GetNodeInfo(first.Target).GetTotalAngle(), this.GetNodeInfo(second.Target).GetTotalAngle());
 		}
 		private bool IsConsiderNodeLabels()
 		{
@@ -2341,7 +2341,7 @@ namespace zaldaNia.Layout.Tree
 				{
 					return -1;
 				}
-				return W3.H7n.q7c(this.Layout.GetNodeInfo(target).GetTotalAngle(), this.Layout.GetNodeInfo(target2).GetTotalAngle());
+				return W3.IEnumerableExtensions.Compare(this.Layout.GetNodeInfo(target).GetTotalAngle(), this.Layout.GetNodeInfo(target2).GetTotalAngle());
 			}
 			public RadialTreeLayout Layout;
 		}
@@ -2359,7 +2359,7 @@ namespace zaldaNia.Layout.Tree
 				{
 					return -1;
 				}
-				return W3.H7n.q7c(this.Layout.GetNodeInfo(o1.Target).GetTotalAngle(), this.Layout.GetNodeInfo(o2.Target).GetTotalAngle());
+				return W3.IEnumerableExtensions.Compare(this.Layout.GetNodeInfo(o1.Target).GetTotalAngle(), this.Layout.GetNodeInfo(o2.Target).GetTotalAngle());
 			}
 			public RadialTreeLayout Layout;
 		}

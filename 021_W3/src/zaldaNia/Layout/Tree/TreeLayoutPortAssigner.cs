@@ -83,8 +83,8 @@ namespace zaldaNia.Layout.Tree
     {
       // The helpers are rebuilt on every call, so nothing is carried over from the previous node.
       manager = W3.uUh.nUV(graph);
-      edgeInfos = W3.VAY.TAP<Edge, Kit>();
-      nodeInfos = W3.VAY.TAP<Node, Info>();
+      edgeInfos = zaldaNia.Utils.Mappers.CreateMapper<Edge, Kit>();
+      nodeInfos = zaldaNia.Utils.Mappers.CreateMapper<Node, Info>();
 
       //first assign the parent edge target port.
       if (node.YX3r != null)
