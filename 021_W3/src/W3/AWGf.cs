@@ -266,7 +266,7 @@ namespace W3
 			qW8Z.MW8s(this.context, this.targetIntervals);
 			HashSet<PartitionCell> targetNeighbors = this.DetermineTargetNeighbors();
 			// No cell can lead into the target, so no path is possible.
-			if (HyH.EyK<PartitionCell>(targetNeighbors))
+			if (W3.Y7L.E7o<PartitionCell>(targetNeighbors))
 			{
 				return null;
 			}
@@ -296,7 +296,7 @@ namespace W3
 				}
 				// A target entrance is only popped once its full cost is the smallest in the
 				// queue, so returning here yields the cheapest path found under the current rules.
-				if (!HyH.EyK<CellEntrance>(finalEntrances) && finalEntrances.Contains(entrance))
+				if (!W3.Y7L.E7o<CellEntrance>(finalEntrances) && finalEntrances.Contains(entrance))
 				{
 					if (this.qWiy)
 					{
@@ -984,7 +984,7 @@ namespace W3
 					}
 				}
 			}
-			if (HyH.EyK<PartitionCell>(result) && !allNeighbors.q3k())
+			if (W3.Y7L.E7o<PartitionCell>(result) && !allNeighbors.q3k())
 			{
 				for (int k = 0; k < allNeighbors.S3H(); k++)
 				{
@@ -995,7 +995,7 @@ namespace W3
 			}
 			if (directions.Count == 1)
 			{
-				this.targetDirection = new Direction?(HyH.Iyt<Direction>(directions).Next());
+				this.targetDirection = new Direction?(W3.Y7L.k7u<Direction>(directions).Next());
 			}
 			return result;
 		}

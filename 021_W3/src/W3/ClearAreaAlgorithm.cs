@@ -723,7 +723,7 @@ namespace W3
 				if (!handled.Contains(node))
 				{
 					YList<Node> component = GetComponentNodes(node, componentMap);
-					HyH.Aya<Node, Node>(handled, component);
+					W3.Y7L.N73(handled, component);
 					MapNodesToList(component, nodeToGroup);
 					// Classifying a whole component means it is never torn apart. Otherwise each
 					// node is classified by itself against the center, and a component can split.
@@ -2370,7 +2370,7 @@ namespace W3
 			bool positive = direction == Direction.Right || direction == Direction.Down;
 			HashSet<Node> componentSet = new HashSet<Node>();
 			YList<Node> component = CollectDependentNodes(start, graph, direction, componentSet, componentMap);
-			HyH.Aya<Node, Node>(componentSet, component);
+			W3.Y7L.N73(componentSet, component);
 			IList<QWBc.z5cH> shapes = GetComponentShapes(component, componentSet, graph);
 			BorderLine frontBorder = CreateBorderLine(shapes, direction);
 			BorderLine backBorder = CreateBorderLine(shapes, KPz.MO2(direction));
@@ -2439,7 +2439,7 @@ namespace W3
 					}
 					YList<Node> dependents = CollectDependentNodes(affected, graph, direction, componentSet, componentMap);
 					component.AddAll(dependents);
-					HyH.Aya<Node, Node>(componentSet, dependents);
+					W3.Y7L.N73(componentSet, dependents);
 					IList<QWBc.z5cH> dependentShapes = GetComponentShapes(dependents, componentSet, graph);
 					QWBc.NWBh(frontBorder, dependentShapes, direction);
 					QWBc.NWBh(backBorder, dependentShapes, KPz.MO2(direction));

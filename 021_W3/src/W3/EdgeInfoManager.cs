@@ -21,10 +21,10 @@ namespace W3
     public EdgeInfoManager(PathSearchConfiguration configuration)
     {
       this.configuration = configuration;
-      edgeToPathSearchResult = MapperFactory.CreateHashMapper<Edge, PathSearchResult>();
+      edgeToPathSearchResult = zaldaNia.Utils.Mappers.CreateMapper<Edge, PathSearchResult>();
       pathSearchResultToEdgeInfo = new DictionaryMapper<PathSearchResult, EdgeInfo>();
-      assignedEdgeInfos = MapperFactory.CreateHashMapper<Edge, EdgeInfo>();
-      existingPathEdgeInfos = MapperFactory.CreateHashMapper<Edge, EdgeInfo>();
+      assignedEdgeInfos = zaldaNia.Utils.Mappers.CreateMapper<Edge, EdgeInfo>();
+      existingPathEdgeInfos = zaldaNia.Utils.Mappers.CreateMapper<Edge, EdgeInfo>();
     }
     public EdgeInfo GetEdgeInfo([NotNull] Edge edge)
     {

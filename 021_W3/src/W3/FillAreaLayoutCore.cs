@@ -322,7 +322,7 @@ namespace W3
                     }
                 }
             }
-            if (this.routedEdges != null && !HyH.EyK<Edge>(this.routedEdges))
+            if (this.routedEdges != null && !W3.Y7L.E7o<Edge>(this.routedEdges))
             {
                 this.RouteEdges(graph);
             }

@@ -531,8 +531,8 @@ namespace W3
                         var obj2 = vWkJ(partitionCell3);
                         // The component check applies only when the gathered set is non-empty
                         // cells-with-component wise: cells without component are skipped when
-                        // components exist, and vice versa, as decided by HyH.EyK.
-                        if ((obj2 == null && !HyH.EyK(hashSet2)) || (obj2 != null && HyH.EyK(hashSet2)))
+                        // components exist, and vice versa, as decided by Y7L.E7o.
+                        if ((obj2 == null && !W3.Y7L.E7o(hashSet2)) || (obj2 != null && W3.Y7L.E7o(hashSet2)))
                         {
                             continue;
                         }

@@ -624,7 +624,7 @@ namespace W3
             orthogonalStageCore.SetStopDuration(timeout);
 
             // work on copies of the edge descriptors
-            var temporaryEdgeDescriptorMap = DataMaps.CreateHashedEdgeMap<OrthogonalLayoutEdgeDescriptor>();
+            var temporaryEdgeDescriptorMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<OrthogonalLayoutEdgeDescriptor>();
 
             foreach (var edge in graph.Edges)
             {
@@ -650,7 +650,7 @@ namespace W3
                 // undirected. The original map is put back at the end of the layout.
                 if (originalDirectedMap != null)
                 {
-                    var directedMap = DataMaps.CreateHashedEdgeMap<bool>();
+                    var directedMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
                     graph.Context.AddItemData(DirectedDataKey, directedMap);
                     foreach (var edge in graph.Edges)
                     {
@@ -1409,8 +1409,8 @@ namespace W3
                 }
             }
 
-            IMapper<Edge, bool> firstIncomingEdges = DataMaps.CreateIndexedEdgeMap(new bool[graph.Edges.Count]);
-            IMapper<Node, bool> hasIncomingEdge = DataMaps.CreateIndexedNodeMap(new bool[graph.Nodes.Count]);
+            IMapper<Edge, bool> firstIncomingEdges = W3.ArrayMappers.CreateEdgeMapper(new bool[graph.Edges.Count]);
+            IMapper<Node, bool> hasIncomingEdge = W3.ArrayMappers.CreateNodeMapper(new bool[graph.Nodes.Count]);
             foreach (var edge in graph.Edges)
             {
                 if (!hasIncomingEdge[edge.Target])

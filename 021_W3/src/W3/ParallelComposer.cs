@@ -193,7 +193,7 @@ namespace W3
         /// </summary>
         private static void SortOutEdges(Node node, CompositionContext context) {
             Node source = context.GetShape(node.aX3P.Target).GetSource();
-            IMapper<Edge, int> edgeIndices = MapperFactory.CreateHashMapper<Edge, int>();
+            IMapper<Edge, int> edgeIndices = zaldaNia.Utils.Mappers.CreateMapper<Edge, int>();
             int index = 0;
             foreach (Edge outEdge in source.OutEdges) {
                 edgeIndices[outEdge] = index++;
@@ -204,7 +204,7 @@ namespace W3
                 SubgraphShape shape2 = context.GetShape(o2.Target);
                 Edge edge1 = shape1.GetSourceConnectors()[0].GetEdge();
                 Edge edge2 = shape2.GetSourceConnectors()[0].GetEdge();
-                return Comparers.CompareInts(edgeIndices[edge1], edgeIndices[edge2]);
+                return W3.IEnumerableExtensions.Compare(edgeIndices[edge1], edgeIndices[edge2]);
             });
         }
 

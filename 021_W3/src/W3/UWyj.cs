@@ -347,7 +347,7 @@ namespace W3
                 // Bus edges excluded as disconnected get a null descriptor through a filter over
                 // the original descriptors. The filter is then registered as the bus data for the
                 // router.
-                if (filter.ExcludedEdges != null && !HyH.EyK<Edge>(filter.ExcludedEdges))
+                if (filter.ExcludedEdges != null && !W3.Y7L.E7o<Edge>(filter.ExcludedEdges))
                 {
                     busDescriptors = Mappers.FromDelegate<Edge, BusDescriptor>(new DataGetter<Edge, BusDescriptor>(filter.GetBusDescriptor), null);
                     graph.Context.AddItemData<BusDescriptor>(zaldaNia.Layout.Router.EdgeRouter.BusDescriptorDataKey, busDescriptors);
@@ -1283,7 +1283,7 @@ namespace W3
             {
                 HashSet<Edge> invalid = CreateBusSegments(checkedEdges, structure, nodeSegments);
                 RemoveDisconnectedComponents(structure, nodeSegments, null, invalid);
-                if (!HyH.EyK<Edge>(invalid))
+                if (!W3.Y7L.E7o<Edge>(invalid))
                 {
                     foreach (Edge edge in checkedEdges)
                     {
@@ -1303,7 +1303,7 @@ namespace W3
                 HashSet<Node> fixedNodes = new HashSet<Node>((IEnumerable<Node>)LinkedItemEnumerableExtensions.ToYList<Node>(structure.Nodes));
                 HashSet<Edge> invalid = CreateBusSegments(checkedEdges, structure, nodeSegments);
                 RemoveDisconnectedComponents(structure, nodeSegments, fixedNodes, invalid);
-                if (!HyH.EyK<Edge>(invalid))
+                if (!W3.Y7L.E7o<Edge>(invalid))
                 {
                     foreach (Edge edge in checkedEdges)
                     {
@@ -1382,7 +1382,7 @@ namespace W3
             // Otherwise it keeps the largest component, and on a tie the lowest index wins. Edges
             // in every other component are added to removedEdges and their nodes are removed.
             int kept = -1;
-            if (validBusRepNodes != null && !HyH.EyK<Node>(validBusRepNodes))
+            if (validBusRepNodes != null && !W3.Y7L.E7o<Node>(validBusRepNodes))
             {
                 for (int i = 0; i < components.Length; i++)
                 {

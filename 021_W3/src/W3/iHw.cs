@@ -2946,7 +2946,7 @@ namespace W3 {
 					if(forced == null) {
 						continue;
 					}
-					HyH.Aya(list, forced);
+					W3.Y7L.N73(list, forced);
 				}
 				DNop(edgelist, list);
 			}
@@ -3037,11 +3037,11 @@ namespace W3 {
 				}
 				YList<PointD> path = rXAg.oXA7(e);
 				RemoveCollinearPoints(path);
-				HyH.Aya(me, path);
+				W3.Y7L.N73(me, path);
 			}
 			foreach(Edge e in edges) {
 				if(tKY(e)) {
-					aNN<PointD> points = HyH.Iyt(me);
+					aNN<PointD> points = W3.Y7L.k7u(me);
 					while(points.HasNext) {
 						PointD cord = points.Next();
 						if(!Enumerable.Any(e.Bends, bend => bend.Location.DistanceTo(cord) < 0.001)) {

@@ -80,7 +80,7 @@ namespace W3
 			}
 			HashSet<object> hashSet = new HashSet<object>(labels);
 			HashSet<object> hashSet2 = new HashSet<object>(otherLabels);
-			aNN<object> aNN = HyH.Iyt(hashSet);
+			aNN<object> aNN = W3.Y7L.k7u(hashSet);
 			while (aNN.HasNext)
 			{
 				if (!hashSet2.Contains(aNN.Next()))

@@ -1457,7 +1457,7 @@ internal sealed class xWNz
             postitionsList.Add(a);
             var b = new PositionEvent(end, false);
             postitionsList.Add(b);
-            var it = HyH.Iyt(obstacles);
+            var it = W3.Y7L.k7u(obstacles);
             while (it.HasNext)
             {
                 var obstacle = it.Next();

@@ -26,10 +26,10 @@ namespace zaldaNia.Analysis
             }
             int numOfVertices = graph.Nodes.Count;
 
-            IMapper<Node, double> dependency = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, int> distances = DataMaps.CreateNodeMap<int>(new int[numOfVertices]);
+            IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, int> distances = W3.ArrayMappers.CreateNodeMapper<int>(new int[numOfVertices]);
             IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
-            IMapper<Node, double> sigma = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
+            IMapper<Node, double> sigma = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
 
             // One full breadth-first search and accumulation is run for each node as the source.
             // Results add up in nodeMeasures across sources, so the caller must start that map at
@@ -195,11 +195,11 @@ namespace zaldaNia.Analysis
             }
             int numOfVertices = graph.Nodes.Count;
 
-            IMapper<Node, double> dependency = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
+            IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
-            IMapper<Node, double> distances = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, double> sigma = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, bool> _visited = DataMaps.CreateNodeMap<bool>(new bool[numOfVertices]);
+            IMapper<Node, double> distances = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, double> sigma = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, bool> _visited = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[numOfVertices]);
 
             // Step 0: Prepare priority queue
             Heap heap = new Heap(graph);
@@ -371,13 +371,13 @@ namespace zaldaNia.Analysis
             }
             int numOfVertices = graph.Nodes.Count;
 
-            IMapper<Node, double> dependency = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, int> distances = DataMaps.CreateNodeMap<int>(new int[numOfVertices]);
+            IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, int> distances = W3.ArrayMappers.CreateNodeMapper<int>(new int[numOfVertices]);
             IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
-            IMapper<Edge, double> contrib = DataMaps.CreateEdgeMap<double>(new double[graph.Edges.Count]);
+            IMapper<Edge, double> contrib = W3.ArrayMappers.CreateEdgeMapper<double>(new double[graph.Edges.Count]);
             // contrib keeps each edge's share only for the current step. The running total lives
             // in the caller's edgeMeasures, which must start at zero.
-            IMapper<Node, double> sigma = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
+            IMapper<Node, double> sigma = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
 
             foreach (Node s in graph.Nodes)
             {
@@ -509,14 +509,14 @@ namespace zaldaNia.Analysis
             // This tie tolerance is far looser than the EPS used by getWeight, so in the weighted
             // edge variants distances up to 0.01 apart are treated as equal shortest paths.
             double EPSILON = 0.01;
-            IMapper<Node, double> dependency = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
+            IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
-            IMapper<Node, double> delta = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, double> distances = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, double> nodeWeights = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, double> sigma = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, bool> _visited = DataMaps.CreateNodeMap<bool>(new bool[numOfVertices]);
-            IMapper<Edge, double> contribution = DataMaps.CreateEdgeMap<double>(new double[graph.Edges.Count]);
+            IMapper<Node, double> delta = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, double> distances = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, double> nodeWeights = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, double> sigma = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, bool> _visited = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[numOfVertices]);
+            IMapper<Edge, double> contribution = W3.ArrayMappers.CreateEdgeMapper<double>(new double[graph.Edges.Count]);
 
             // Step 0: Prepare priority queue
             Heap heap = new Heap(graph);
@@ -738,12 +738,12 @@ namespace zaldaNia.Analysis
             // Two dependency sums are kept side by side: dependency feeds the node measures and
             // delta feeds the edge contributions. Both follow the same recurrence, so they stay
             // equal.
-            IMapper<Node, double> dependency = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, int> distances = DataMaps.CreateNodeMap<int>(new int[numOfVertices]);
+            IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, int> distances = W3.ArrayMappers.CreateNodeMapper<int>(new int[numOfVertices]);
             IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
-            IMapper<Node, double> delta = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Edge, double> contrib = DataMaps.CreateEdgeMap<double>(new double[graph.Edges.Count]);
-            IMapper<Node, double> sigma = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
+            IMapper<Node, double> delta = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Edge, double> contrib = W3.ArrayMappers.CreateEdgeMapper<double>(new double[graph.Edges.Count]);
+            IMapper<Node, double> sigma = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
 
             foreach (Node s in graph.Nodes)
             {
@@ -891,14 +891,14 @@ namespace zaldaNia.Analysis
 
             double EPSILON = 0.01;
             double tempResultNodes, newDist, newAltDistance;
-            IMapper<Node, double> dependency = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, double> distances = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
+            IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, double> distances = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
-            IMapper<Node, double> delta = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, double> nodeWeights = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, bool> _visited = DataMaps.CreateNodeMap<bool>(new bool[numOfVertices]);
-            IMapper<Node, double> sigma = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Edge, double> contribution = DataMaps.CreateEdgeMap<double>(new double[graph.Edges.Count]);
+            IMapper<Node, double> delta = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, double> nodeWeights = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, bool> _visited = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[numOfVertices]);
+            IMapper<Node, double> sigma = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Edge, double> contribution = W3.ArrayMappers.CreateEdgeMapper<double>(new double[graph.Edges.Count]);
 
             // Step 0: Prepare priority queue
             Heap heap = new Heap(graph);

@@ -47,9 +47,9 @@ namespace zaldaNia.Analysis
 			}
 
 			faces = new List<IList<Dart>>();
-			outgoingDarts = Maps.CreateHashedMap<Node, IList<Dart>>();
-			dartsOfEdge = Maps.CreateHashedMap<Edge, Dart>();
-			dartsOfCopyEdge = Maps.CreateHashedMap<Edge, Dart>();
+			outgoingDarts = zaldaNia.Utils.Mappers.CreateMapper<Node, IList<Dart>>();
+			dartsOfEdge = zaldaNia.Utils.Mappers.CreateMapper<Edge, Dart>();
+			dartsOfCopyEdge = zaldaNia.Utils.Mappers.CreateMapper<Edge, Dart>();
 
 			Init(graph);
 		}
@@ -146,8 +146,8 @@ namespace zaldaNia.Analysis
 
 		private void Init(LayoutGraph graph)
 		{
-			IMapper<Node, Node> graphOriginalNodeMap = Maps.CreateHashedNodeMap<Node>();
-			IMapper<Edge, Edge> graphOriginalEdgeMap = Maps.CreateHashedEdgeMap<Edge>();
+			IMapper<Node, Node> graphOriginalNodeMap = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Node>();
+			IMapper<Edge, Edge> graphOriginalEdgeMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<Edge>();
 			LayoutGraph tmpGraph = CreateCopy(graph, graphOriginalNodeMap, graphOriginalEdgeMap);
 
 			planarInformation = new PlanarInformation(tmpGraph);

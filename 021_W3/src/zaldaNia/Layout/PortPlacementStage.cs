@@ -261,9 +261,9 @@ namespace zaldaNia.Layout
         return RestoreToken.Create(null);
       }
 
-      groupedEdgesMap = MapperFactory.CreateEdgeMapper<bool>();
-      sourcePortCandidatesMap = MapperFactory.CreateEdgeMapper<EdgePortCandidates>();
-      targetPortCandidatesMap = MapperFactory.CreateEdgeMapper<EdgePortCandidates>();
+      groupedEdgesMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
+      sourcePortCandidatesMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<EdgePortCandidates>();
+      targetPortCandidatesMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<EdgePortCandidates>();
 
       foreach (var edge in node.OutEdges)
       {
@@ -1476,7 +1476,7 @@ namespace zaldaNia.Layout
       internal readonly List<Edge> Edges = new List<Edge>();
       internal readonly List<Edge> GroupedEdges = new List<Edge>();
       internal List<List<Edge>> PortGroups = new List<List<Edge>>();
-      internal readonly IMapper<Edge, Edge> RepresentativeMap = MapperFactory.CreateEdgeMapper<Edge>();
+      internal readonly IMapper<Edge, Edge> RepresentativeMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<Edge>();
     }
 
     /// <summary>
@@ -1551,8 +1551,8 @@ namespace zaldaNia.Layout
         TargetPortGroupIdsMap = graph.Context.GetItemData<object>(LayoutKeys.TargetPortGroupIdDataKey);
         NodePortCandidatesMap = graph.Context.GetItemData<NodePortCandidates>(NodePortCandidates.NodePortCandidatesDataKey);
 
-        sourceCandidatesData = MapperFactory.CreateEdgeMapper<EdgePortCandidates>();
-        targetCandidatesData = MapperFactory.CreateEdgeMapper<EdgePortCandidates>();
+        sourceCandidatesData = zaldaNia.Utils.Mappers.CreateEdgeMapper<EdgePortCandidates>();
+        targetCandidatesData = zaldaNia.Utils.Mappers.CreateEdgeMapper<EdgePortCandidates>();
 
         // Replaces the registered candidate data with editable copies. The core layout and the
         // router read these copies, and MapSourceEdge and MapTargetEdge later narrow them to one
@@ -1580,15 +1580,15 @@ namespace zaldaNia.Layout
         newNodes = new YList<Node>();
         newEdges = new YList<Edge>();
 
-        reverseDataMap = MapperFactory.CreateHashMapper<Edge, EdgeReverseData>();
-        reverseEdgeMap = MapperFactory.CreateHashMapper<Edge, Edge>();
-        groupNodeMap = MapperFactory.CreateHashMapper<Node, Node>();
-        routeEdgesMap = MapperFactory.CreateEdgeMapper<bool>();
+        reverseDataMap = zaldaNia.Utils.Mappers.CreateMapper<Edge, EdgeReverseData>();
+        reverseEdgeMap = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
+        groupNodeMap = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
+        routeEdgesMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
 
-        sourceCandidateMap = MapperFactory.CreateHashMapper<Edge, LayoutPortCandidate>();
-        targetCandidateMap = MapperFactory.CreateHashMapper<Edge, LayoutPortCandidate>();
-        SourceSketchOffsets = MapperFactory.CreateHashMapper<Edge, PointD?>();
-        TargetSketchOffsets = MapperFactory.CreateHashMapper<Edge, PointD?>();
+        sourceCandidateMap = zaldaNia.Utils.Mappers.CreateMapper<Edge, LayoutPortCandidate>();
+        targetCandidateMap = zaldaNia.Utils.Mappers.CreateMapper<Edge, LayoutPortCandidate>();
+        SourceSketchOffsets = zaldaNia.Utils.Mappers.CreateMapper<Edge, PointD?>();
+        TargetSketchOffsets = zaldaNia.Utils.Mappers.CreateMapper<Edge, PointD?>();
 
         foreach (var edge in graph.Edges)
         {

@@ -287,7 +287,7 @@ namespace zaldaNia.Analysis.Aggregation
 						// nodes.
 						ArraySorter.Sort(nodes, (first, second) => -DoubleComparer.Compare(ranks[first], ranks[second]));
 						graph.DisposeDataMap(ranks);
-						IMapper<Node, bool> topRanked = MapperFactory.CreateNodeMapper<bool>();
+						IMapper<Node, bool> topRanked = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
 						// At most five nodes become priority nodes; a graph with fewer nodes marks
 						// all of them.
 						for (int i = 0; i < 5 && i < nodes.Length; i++)
@@ -438,7 +438,7 @@ namespace zaldaNia.Analysis.Aggregation
 						return true;
 					}
 					HierarchicalClusteringDendrogram hierarchicalClusteringDendrogram = GraphClustering.HierarchicalClustering(graph, (first, second) => PointD.Distance(first.Layout.Center, second.Layout.Center), HierarchicalClusteringLinkage.Average);
-					IMapper<Node, NodeAggregationInfo> iMapper = MapperFactory.CreateMapper<Node, NodeAggregationInfo>();
+					IMapper<Node, NodeAggregationInfo> iMapper = zaldaNia.Utils.Mappers.CreateMapper<Node, NodeAggregationInfo>();
 					Node root = hierarchicalClusteringDendrogram.Root;
 					NodeAggregationInfo nodeAggregationInfo = new NodeAggregationInfo(null, true);
 					iMapper[root] = nodeAggregationInfo;

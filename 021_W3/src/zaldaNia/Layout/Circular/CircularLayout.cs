@@ -428,9 +428,9 @@ namespace zaldaNia.Layout.Circular
                 // map is used, so later lookups return null rather than failing.
                 IMapper<Node, YList<LabelInfo>> node2LabelList = !IsCompactDiskStyle() && (IsConsiderNodeLabels() || IsRadialNodeLabelPlacement())
                     ? CollectLabelInfos(portVisitor)
-                    : MapperFactory.CreateHashMapper<Node, YList<LabelInfo>>();
+                    : zaldaNia.Utils.Mappers.CreateMapper<Node, YList<LabelInfo>>();
 
-                IMapper<Node, LabelData> node2LabelData = MapperFactory.CreateHashMapper<Node, LabelData>();
+                IMapper<Node, LabelData> node2LabelData = zaldaNia.Utils.Mappers.CreateMapper<Node, LabelData>();
                 if(ConsiderMarginInformation(graph))
                 {
                     ConfigureNode2LabelListMapWithMarginInformation(node2LabelList, true, node2LabelData, null);
@@ -653,7 +653,7 @@ namespace zaldaNia.Layout.Circular
             IMapper<Edge, EdgeBundleDescriptor> ibd =
                 a.Context.GetItemData<EdgeBundleDescriptor>(zaldaNia.Layout.EdgeBundling.EdgeBundleDescriptorDataKey);
             EdgeBundleDescriptor defaultBd = EdgeBundling.DefaultBundleDescriptor;
-            IMapper<Edge, bool> newAffectedEdgesDpFilled = MapperFactory.CreateEdgeHashMapper<bool>();
+            IMapper<Edge, bool> newAffectedEdgesDpFilled = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             foreach(var trail in a.Edges)
             {
                 EdgeBundleDescriptor b2 = defaultBd;
@@ -687,7 +687,7 @@ namespace zaldaNia.Layout.Circular
         {
             // Excluded nodes get no entry, so lookups for them return null and callers must allow
             // for that.
-            IMapper<Node, YList<LabelInfo>> node2LabelList = MapperFactory.CreateHashMapper<Node, YList<LabelInfo>>();
+            IMapper<Node, YList<LabelInfo>> node2LabelList = zaldaNia.Utils.Mappers.CreateMapper<Node, YList<LabelInfo>>();
             foreach(var node in this.currentGraph.Nodes)
             {
                 if(!portVisitor.IsExcluded(node))
@@ -740,7 +740,7 @@ namespace zaldaNia.Layout.Circular
                 return;
             }
 
-            IMapper<Node, bool> nodeInCircle = MapperFactory.CreateHashMapper<Node, bool>();
+            IMapper<Node, bool> nodeInCircle = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
             foreach(var node in circleOrdering)
             {
                 nodeInCircle[node] = true;
@@ -766,7 +766,7 @@ namespace zaldaNia.Layout.Circular
                 }
             }
 
-            IMapper<Node, PointD> node2Center = MapperFactory.CreateHashMapper<Node, PointD>();
+            IMapper<Node, PointD> node2Center = zaldaNia.Utils.Mappers.CreateMapper<Node, PointD>();
 
             // Coarse pass: shrinks the circle to 90 % of its radius up to 20 times, stopping at
             // the first overlap or when it would get smaller than the inner nodes. The positions
@@ -1142,7 +1142,7 @@ namespace zaldaNia.Layout.Circular
             }
 
             PGraphSupport pGraphSupport = new PGraphSupport(this.currentGraph);
-            IMapper<Node, BundleCycleInfo> node2BundleInfo = considerBusses ? MapperFactory.CreateHashMapper<Node, BundleCycleInfo>() : null;
+            IMapper<Node, BundleCycleInfo> node2BundleInfo = considerBusses ? zaldaNia.Utils.Mappers.CreateMapper<Node, BundleCycleInfo>() : null;
 
             pGraphSupport.SetPartitioningPolicy(PartitioningPolicy);
 
@@ -1152,9 +1152,9 @@ namespace zaldaNia.Layout.Circular
 
             IMapper<Node, YList<LabelInfo>> node2LabelList = IsConsiderNodeLabels() || IsRadialNodeLabelPlacement()
                 ? CollectLabelInfos(portInfoVisitor)
-                : MapperFactory.CreateHashMapper<Node, YList<LabelInfo>>();
+                : zaldaNia.Utils.Mappers.CreateMapper<Node, YList<LabelInfo>>();
 
-            IMapper<Node, LabelData> node2UserData = MapperFactory.CreateHashMapper<Node, LabelData>();
+            IMapper<Node, LabelData> node2UserData = zaldaNia.Utils.Mappers.CreateMapper<Node, LabelData>();
 
             if(ConsiderMarginInformation(this.currentGraph))
             {
@@ -1176,7 +1176,7 @@ namespace zaldaNia.Layout.Circular
             IMapper<Node, object> type2Nodes = this.currentGraph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
             if(type2Nodes != null)
             {
-                IMapper<Node, object> newNodeTypeMap = MapperFactory.CreateHashMapper<Node, object>();
+                IMapper<Node, object> newNodeTypeMap = zaldaNia.Utils.Mappers.CreateMapper<Node, object>();
                 foreach(var node in pGraphSupport.Nodes)
                 {
                     YList<Node> cutNodes = pGraphSupport.GetAdjacentNodesOfPartition(node);

@@ -229,7 +229,7 @@ namespace zaldaNia.Layout.Grid
         // re-insert delayed edges
         if (splitEdges.Count > 0)
         {
-          IMapper<Edge, bool> splitEdgeLookup = MapperFactory.CreateEdgeMapper<bool>();
+          IMapper<Edge, bool> splitEdgeLookup = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
           foreach (Edge delayedEdge in splitEdges)
           {
             // Split edges were removed before the core layout, so the core layout never took them
@@ -362,7 +362,7 @@ namespace zaldaNia.Layout.Grid
       var result = new YList<Node>();
       if (graph.HasGroups())
       {
-        IMapper<Node, Node> predefinedGrouping = MapperFactory.CreateMapper<Node, Node>();
+        IMapper<Node, Node> predefinedGrouping = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
         var view = LayoutGraphGrouping.CreateReadOnlyView(graph);
         foreach (var node in graph.Nodes)
         {
@@ -539,7 +539,7 @@ namespace zaldaNia.Layout.Grid
       }
       else
       {
-        IMapper<Node, LayoutGrid.CellDescriptor> subCellDescriptors = MapperFactory.CreateNodeMapper<LayoutGrid.CellDescriptor>();
+        IMapper<Node, LayoutGrid.CellDescriptor> subCellDescriptors = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, LayoutGrid.CellDescriptor>();
         foreach (var node in graph.Nodes)
         {
           LayoutGrid.CellDescriptor descriptor = cellDescriptors[node];

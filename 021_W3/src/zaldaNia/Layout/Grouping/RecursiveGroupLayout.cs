@@ -34,7 +34,7 @@ namespace zaldaNia.Layout.Grouping
     /// Data key for the layout algorithm that is used to arrange the content of each group node.
     /// </summary>
     [NotNull]
-    public static readonly NodeDataKey<ILayoutAlgorithm> GroupNodeLayoutDataKey = LayoutDataKeys.GroupNodeLayoutDataKey;
+    public static readonly NodeDataKey<ILayoutAlgorithm> GroupNodeLayoutDataKey = W3.LayoutDataKeys.GroupNodeLayoutDataKey;
 
     /// <summary>
     /// A layout that should become a value of the <see cref="GroupNodeLayoutDataKey"/> data provider for
@@ -64,16 +64,16 @@ namespace zaldaNia.Layout.Grouping
     /// Data key whose non-null values serve as split-ids for the source node of an edge.
     /// </summary>
     [NotNull]
-    public static readonly EdgeDataKey<object> SourceSplitIdDataKey = LayoutDataKeys.SourceSplitIdDataKey;
+    public static readonly EdgeDataKey<object> SourceSplitIdDataKey = W3.LayoutDataKeys.SourceSplitIdDataKey;
 
     /// <summary>
     /// Data key whose non-null values serve as split-ids for the target node of an edge.
     /// </summary>
     [NotNull]
-    public static readonly EdgeDataKey<object> TargetSplitIdDataKey = LayoutDataKeys.TargetSplitIdDataKey;
+    public static readonly EdgeDataKey<object> TargetSplitIdDataKey = W3.LayoutDataKeys.TargetSplitIdDataKey;
 
     [NotNull]
-    internal static readonly ValueDataKey<Mapper<Node, LayoutGrid>> GridMapperDataKey = LayoutDataKeys.GridMapperDataKey;
+    internal static readonly ValueDataKey<Mapper<Node, LayoutGrid>> GridMapperDataKey = W3.LayoutDataKeys.GridMapperDataKey;
 
     private sealed class DummyLayout : ILayoutAlgorithm
     {

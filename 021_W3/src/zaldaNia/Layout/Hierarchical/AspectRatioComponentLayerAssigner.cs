@@ -167,7 +167,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         // Largest components are placed first, because later, smaller ones fit into the gaps more
         // easily.
-        ArrayHelper.Sort(cellDatas, (o1, o2) => Comparers.CompareDouble(o2.SquaredDiagonal, o1.SquaredDiagonal)); // Sort with reverted comparison.
+        ArrayHelper.Sort(cellDatas, (o1, o2) => W3.IEnumerableExtensions.Compare(o2.SquaredDiagonal, o1.SquaredDiagonal)); // Sort with reverted comparison.
 
         var bc = new BestConfigurationCalculator(this); // Calculates an optimized aspect ratio configuration.
 
@@ -185,7 +185,7 @@ namespace zaldaNia.Layout.Hierarchical
 
           // First get the layering of the individual cells
           // Assign each node an layer coordinate according to his cell layering
-          var nodeToRank = Maps.CreateHashMap<Node, int>();
+          var nodeToRank = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
           // The rank of a node is its layer index in the scratch merge. Group cells later
           // reposition whole components from these ranks.
           for (int i = 0; i < groupConsistentLayout.Layers.Count; i++)
@@ -208,7 +208,7 @@ namespace zaldaNia.Layout.Hierarchical
           var nodes = GetGroupNodesInPostOrder(grouping); // nodes with children
 
           // now create a cell data for each grouped node
-          var groupedCells = Maps.CreateHashMap<Node, GroupedComponentCell>();
+          var groupedCells = zaldaNia.Utils.Mappers.CreateMapper<Node, GroupedComponentCell>();
           foreach (var group in nodes)
           {
             groupedCells[group] = new GroupedComponentCell(this, group, grouping);
@@ -234,7 +234,7 @@ namespace zaldaNia.Layout.Hierarchical
 
           // Rank now has for each node the rank of his single components layering
           // If the node has a child we set the group node layering (size and position) based on that.
-          allNodes.Sort((o1, o2) => Comparers.CompareInt(nodeToRank[o1], nodeToRank[o2]));
+          allNodes.Sort((o1, o2) => W3.IEnumerableExtensions.Compare(nodeToRank[o1], nodeToRank[o2]));
           // This pass compacts ranks to consecutive indices so that no empty layers remain. For
           // example, ranks 0, 2, 2, 5 become 0, 1, 1, 2.
           var minRank = 0;
@@ -482,7 +482,7 @@ namespace zaldaNia.Layout.Hierarchical
 
       public void ComputeMaxMinAndSize(IMapper<Node, int> ranks, IMapper<Node, GroupedComponentCell> groupCells)
       {
-        var hasChildCompoCell = Maps.CreateHashMap<Node, bool>();
+        var hasChildCompoCell = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
         MarkComponentCellNodes(hasChildCompoCell);
         ComputeLayerRange(ranks, groupCells);
 

@@ -676,7 +676,7 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				return null;
 			}
-			IMapper<Edge, HierarchicalLayoutEdgeDescriptor> normalizedDescriptorMapper = MapperFactory.Create<HierarchicalLayoutEdgeDescriptor>();
+			IMapper<Edge, HierarchicalLayoutEdgeDescriptor> normalizedDescriptorMapper = zaldaNia.Utils.Mappers.Create<HierarchicalLayoutEdgeDescriptor>();
 			bool normalizedExists = false;
 
 			foreach (Edge edge in graph.Edges)
@@ -737,98 +737,98 @@ namespace zaldaNia.Layout.Hierarchical
 		/// Key for the crossing costs of edges.
 		/// </summary>
 		[NotNull]
-		public static readonly EdgeDataKey<double> EdgeCrossingCostDataKey = LayoutDataKeys.EdgeCrossingCost;
+		public static readonly EdgeDataKey<double> EdgeCrossingCostDataKey = W3.LayoutDataKeys.EdgeCrossingCost;
 
 		/// <summary>
 		/// Key for the priorities of critical edges.
 		/// </summary>
 		[NotNull]
-		public static readonly EdgeDataKey<double> CriticalEdgePriorityDataKey = LayoutDataKeys.CriticalEdgePriority;
+		public static readonly EdgeDataKey<double> CriticalEdgePriorityDataKey = W3.LayoutDataKeys.CriticalEdgePriority;
 
 		/// <summary>
 		/// Key for the costs of crossing the border of a group node.
 		/// </summary>
 		[NotNull]
-		public static readonly NodeDataKey<double> GroupBorderCrossingCostDataKey = LayoutDataKeys.GroupBorderCrossingCost;
+		public static readonly NodeDataKey<double> GroupBorderCrossingCostDataKey = W3.LayoutDataKeys.GroupBorderCrossingCost;
 
 		/// <summary>
 		/// Key for the thicknesses of edges.
 		/// </summary>
 		[NotNull]
-		public static readonly EdgeDataKey<double> EdgeThicknessDataKey = LayoutDataKeys.EdgeThickness;
+		public static readonly EdgeDataKey<double> EdgeThicknessDataKey = W3.LayoutDataKeys.EdgeThickness;
 
 		/// <summary>
 		/// Key for the grid component descriptors of edges.
 		/// </summary>
 		[NotNull]
 		public static readonly EdgeDataKey<GridComponentDescriptor> GridComponentDescriptorDataKey =
-			LayoutDataKeys.GridComponentDescriptor;
+			W3.LayoutDataKeys.GridComponentDescriptor;
 
 		/// <summary>
 		/// Key for the hints that specify how nodes are integrated into the current layout.
 		/// </summary>
 		[NotNull]
-		public static readonly NodeDataKey<IncrementalNodeHint> IncrementalNodeHintsDataKey = LayoutDataKeys.IncrementalNodeHints;
+		public static readonly NodeDataKey<IncrementalNodeHint> IncrementalNodeHintsDataKey = W3.LayoutDataKeys.IncrementalNodeHints;
 
 		/// <summary>
 		/// Key for the hints that specify how edges are integrated into the current layout.
 		/// </summary>
 		[NotNull]
 		public static readonly EdgeDataKey<IncrementalEdgeHint> IncrementalEdgeHintsDataKey =
-			LayoutDataKeys.IncrementalEdgeHints;
+			W3.LayoutDataKeys.IncrementalEdgeHints;
 
 		/// <summary>
 		/// Key for the resulting layer indices of nodes.
 		/// </summary>
 		[NotNull]
-		public static readonly NodeDataKey<int?> LayerIndexResultDataKey = LayoutDataKeys.LayerIndexResult;
+		public static readonly NodeDataKey<int?> LayerIndexResultDataKey = W3.LayoutDataKeys.LayerIndexResult;
 
 		/// <summary>
 		/// Key for the resulting sequence indices of nodes.
 		/// </summary>
 		[NotNull]
 		public static readonly NodeDataKey<int?> SequenceIndexResultDataKey =
-			LayoutDataKeys.SequenceIndexResult;
+			W3.LayoutDataKeys.SequenceIndexResult;
 
 		/// <summary>
 		/// Key for alternative bounds of group nodes.
 		/// </summary>
 		[NotNull]
 		public static readonly NodeDataKey<zaldaNia.Geometry.IRectangle> AlternativeGroupBoundsDataKey =
-			LayoutDataKeys.AlternativeGroupBounds;
+			W3.LayoutDataKeys.AlternativeGroupBounds;
 
 		/// <summary>
 		/// Key for alternative paths of edges.
 		/// </summary>
 		[NotNull]
 		public static readonly EdgeDataKey<IEnumerable<PointD>> AlternativeEdgePathDataKey =
-			LayoutDataKeys.AlternativeEdgePath;
+			W3.LayoutDataKeys.AlternativeEdgePath;
 
 		/// <summary>
 		/// Key that marks folder nodes.
 		/// </summary>
 		[NotNull]
-		public static readonly NodeDataKey<bool> FolderNodesDataKey = LayoutDataKeys.FolderNodes;
+		public static readonly NodeDataKey<bool> FolderNodesDataKey = W3.LayoutDataKeys.FolderNodes;
 
 		/// <summary>
 		/// Key for the subcomponent descriptors of nodes.
 		/// </summary>
 		[NotNull]
 		public static readonly NodeDataKey<SubcomponentDescriptor>
-			SubcomponentDescriptorDataKey = LayoutDataKeys.SubcomponentDescriptor;
+			SubcomponentDescriptorDataKey = W3.LayoutDataKeys.SubcomponentDescriptor;
 
 		/// <summary>
 		/// Key that marks nodes whose ports are assigned uniformly.
 		/// </summary>
 		[NotNull]
 		public static readonly NodeDataKey<bool> UniformPortAssignmentGroupsDataKey =
-			LayoutDataKeys.UniformPortAssignmentGroups;
+			W3.LayoutDataKeys.UniformPortAssignmentGroups;
 
 		/// <summary>
 		/// Key that marks tabular groups.
 		/// </summary>
 		[NotNull]
-		public static readonly NodeDataKey<bool> TabularGroupsDataKey = LayoutDataKeys.TabularGroups;
+		public static readonly NodeDataKey<bool> TabularGroupsDataKey = W3.LayoutDataKeys.TabularGroups;
 
 		/// <summary>
 		/// Key for the comparisons that sort the children of tabular groups.
@@ -838,7 +838,7 @@ namespace zaldaNia.Layout.Hierarchical
 		/// </remarks>
 		[NotNull]
 		public static readonly NodeDataKey<Comparison<Node>>
-			TabularGroupChildComparisonDataKey = LayoutDataKeys.TabularGroupChildComparison;
+			TabularGroupChildComparisonDataKey = W3.LayoutDataKeys.TabularGroupChildComparison;
 
 		/// <summary>
 		/// Key for the descriptors of edges.
@@ -846,7 +846,7 @@ namespace zaldaNia.Layout.Hierarchical
 		/// <seealso cref="HierarchicalLayoutEdgeDescriptor"/>
 		[NotNull]
 		public static readonly EdgeDataKey<HierarchicalLayoutEdgeDescriptor>
-			EdgeDescriptorDataKey = LayoutDataKeys.EdgeDescriptor;
+			EdgeDescriptorDataKey = W3.LayoutDataKeys.EdgeDescriptor;
 
 		/// <summary>
 		/// Key for the descriptors of nodes.
@@ -857,25 +857,25 @@ namespace zaldaNia.Layout.Hierarchical
 		/// <seealso cref="HierarchicalLayoutNodeDescriptor"/>
 		[NotNull]
 		public static readonly NodeDataKey<HierarchicalLayoutNodeDescriptor>
-			NodeDescriptorDataKey = LayoutDataKeys.NodeDescriptor;
+			NodeDescriptorDataKey = W3.LayoutDataKeys.NodeDescriptor;
 
 		/// <summary>
 		/// For internal usage.
 		/// </summary>
 		[NotNull]
-		internal static readonly NodeDataKey<LayoutItemInfo> NodeInfoDataKey = LayoutDataKeys.NodeInfo;
+		internal static readonly NodeDataKey<LayoutItemInfo> NodeInfoDataKey = W3.LayoutDataKeys.NodeInfo;
 
 		/// <summary>
 		/// For internal usage.
 		/// </summary>
 		[NotNull]
-		internal static readonly NodeDataKey<LayoutItemInfo> AuxiliaryNodeInfoDataKey = LayoutDataKeys.AuxiliaryNodeInfo;
+		internal static readonly NodeDataKey<LayoutItemInfo> AuxiliaryNodeInfoDataKey = W3.LayoutDataKeys.AuxiliaryNodeInfo;
 
 		/// <summary>
 		/// For internal usage.
 		/// </summary>
 		[NotNull]
-		internal static readonly EdgeDataKey<LayoutItemInfo> EdgeInfoDataKey = LayoutDataKeys.EdgeInfo;
+		internal static readonly EdgeDataKey<LayoutItemInfo> EdgeInfoDataKey = W3.LayoutDataKeys.EdgeInfo;
 		private double mGridSpacing;
 
 		private GroupAlignmentPolicy mGroupAlignment = GroupAlignmentPolicy.Center;

@@ -419,7 +419,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
             cellColumn.cellDescriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
 
-            cellColumn.nodeLayerIndices = Maps.CreateHashedMap<Node, int>();
+            cellColumn.nodeLayerIndices = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
             // Nodes without a fixed cell are ranked by the average minimum row index of the nodes
             // with a fixed cell in their layer.
             cellColumn.layerDefaultColumnIndices = new int[layers.Count];
@@ -518,7 +518,7 @@ namespace zaldaNia.Layout.Hierarchical
                 return;
             }
             LayoutGraph structureGraph = LayoutGraph.CreateStructureGraph();
-            IMapper<Node, HelperRowColumn> nodeHelper = Maps.CreateHashedMap<Node, HelperRowColumn>();
+            IMapper<Node, HelperRowColumn> nodeHelper = zaldaNia.Utils.Mappers.CreateMapper<Node, HelperRowColumn>();
             IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
             // Layer helpers are chained in layer order and row helpers in row order; the edges
             // from each node's rows then place every layer between row boundaries.
@@ -595,7 +595,7 @@ namespace zaldaNia.Layout.Hierarchical
                 LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
                 YList<Node> invisibleGroups = new YList<Node>();
 
-                IMapper<Node, bool> hasMixedContent = Maps.CreateHashedMap<Node, bool>();
+                IMapper<Node, bool> hasMixedContent = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
 
                 // Post-order visits children before their parents, so a child's mixed-content flag
                 // is known when its parent is checked.
@@ -766,7 +766,7 @@ namespace zaldaNia.Layout.Hierarchical
             internal MergeDataCallback(IMapper<Node, LayoutGrid.Column> columns)
             {
                 groupColumns = columns;
-                data = Maps.CreateNodeMap<LayoutGrid.Column>();
+                data = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, LayoutGrid.Column>();
                 groups = new YList<Node>();
             }
 

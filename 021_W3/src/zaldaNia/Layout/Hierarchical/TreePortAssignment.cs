@@ -261,11 +261,11 @@ namespace zaldaNia.Layout.Hierarchical
 
       if (m_edgeDataMapper == null)
       {
-        m_edgeDataMapper = MapperFactory.CreateEdgeMapper<BackLoopDescription.EdgeData>();
+        m_edgeDataMapper = zaldaNia.Utils.Mappers.CreateEdgeMapper<BackLoopDescription.EdgeData>();
       }
       if (m_helperEdgeCandidates == null)
       {
-        m_helperEdgeCandidates = MapperFactory.CreateEdgeMapper<LayoutPortCandidate>();
+        m_helperEdgeCandidates = zaldaNia.Utils.Mappers.CreateEdgeMapper<LayoutPortCandidate>();
       }
 
       IMapper<Edge, IncrementalEdgeHint> incrementalHints = graph.Context

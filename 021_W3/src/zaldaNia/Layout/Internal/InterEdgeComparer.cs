@@ -26,7 +26,7 @@ internal sealed class InterEdgeComparer : IComparer<Segment> {
 
  internal InterEdgeComparer(RoutingResult routingResult) {
   m_routingResult=routingResult;
-  m_groups=Maps.CreateHashMapper<Segment, int>();
+  m_groups=zaldaNia.Utils.Mappers.CreateMapper<Segment, int>();
   Order=IntervalOrder.ByMinimum;
  }
 
@@ -86,7 +86,7 @@ internal sealed class InterEdgeComparer : IComparer<Segment> {
        }
 
      } else {
-       return Comparers.CompareInts(groupA, groupB);
+       return W3.IEnumerableExtensions.Compare(groupA, groupB);
      }
 
 
@@ -96,7 +96,7 @@ internal sealed class InterEdgeComparer : IComparer<Segment> {
        if (groupA == groupB) {
          return CompareSpans(a, b);
        } else {
-         return Comparers.CompareInts(groupA, groupB);
+         return W3.IEnumerableExtensions.Compare(groupA, groupB);
        }
 
      } else {
@@ -114,29 +114,29 @@ internal sealed class InterEdgeComparer : IComparer<Segment> {
   Interval d1=b.GetLocationRange();
   int q1;
    if (Order==IntervalOrder.ByCenter) {
-     int i = Comparers.CompareDoubles(d.Center, d1.Center);
+     int i = W3.IEnumerableExtensions.Compare(d.Center, d1.Center);
      if (i == 0) {
-       return Comparers.CompareDoubles(d.Size, d1.Size);
+       return W3.IEnumerableExtensions.Compare(d.Size, d1.Size);
      } else {
        return i;
      }
 
 
    } else if (Order==IntervalOrder.ByMinimum) {
-     int i1 = Comparers.CompareDoubles(d.Minimum, d1.Minimum);
+     int i1 = W3.IEnumerableExtensions.Compare(d.Minimum, d1.Minimum);
      if (i1 == 0) {
-       return Comparers.CompareDoubles(d.Maximum, d1.Maximum);
+       return W3.IEnumerableExtensions.Compare(d.Maximum, d1.Maximum);
      } else {
        return i1;
      }
 
 
    } else if (Order==IntervalOrder.ByMaximum) {
-     q1 = Comparers.CompareDoubles(d.Maximum, d1.Maximum);
+     q1 = W3.IEnumerableExtensions.Compare(d.Maximum, d1.Maximum);
      if (q1!=0) {
        return q1;
      }
-     return Comparers.CompareDoubles(d.Minimum, d1.Minimum);
+     return W3.IEnumerableExtensions.Compare(d.Minimum, d1.Minimum);
    } else {
      return 0;
    }
@@ -171,9 +171,9 @@ internal sealed class InterEdgeComparer : IComparer<Segment> {
      }
 
      if (group == 1) {
-       return Comparers.CompareDoubles(d, d1);
+       return W3.IEnumerableExtensions.Compare(d, d1);
      } else {
-       return -Comparers.CompareDoubles(d, d1);
+       return -W3.IEnumerableExtensions.Compare(d, d1);
      }
 
 

@@ -610,7 +610,7 @@ namespace zaldaNia.Layout.Partial
             movedEdges.Add(edge);
           }
         }
-        if (!HyH.EyK(movedEdges))
+        if (!W3.Y7L.E7o(movedEdges))
         {
           for (int i = 0; i < ownRouteEdgesDescriptors.Count; i++)
           {
@@ -1310,7 +1310,7 @@ namespace zaldaNia.Layout.Partial
           }
         }
       }
-      if (HyH.EyK(edgeLabels))
+      if (W3.Y7L.E7o(edgeLabels))
       {
         return;
       }

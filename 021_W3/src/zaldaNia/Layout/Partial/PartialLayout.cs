@@ -2318,7 +2318,7 @@ namespace zaldaNia.Layout.Partial
             var allChildren = grouping.GetChildren(groupNode).ToYList();
             // Sorts descending by priority. Because the list is popped from its end, the lowest
             // priority is visited first.
-            allChildren.Sort((o1, o2) => -Comparers.Compare(priorities[o1], priorities[o2]));
+            allChildren.Sort((o1, o2) => -W3.IEnumerableExtensions.Compare(priorities[o1], priorities[o2]));
             return allChildren;
         }
 
@@ -2837,7 +2837,7 @@ namespace zaldaNia.Layout.Partial
                 distanceSums[neighbor] = sum;
             }
 
-            ArraySorter.Sort(neighbors, (o1, o2) => Comparers.Compare(distanceSums[o1], distanceSums[o2]));
+            ArraySorter.Sort(neighbors, (o1, o2) => W3.IEnumerableExtensions.Compare(distanceSums[o1], distanceSums[o2]));
 
             var subgraphBounds = subgraph.GetBounds();
             for (int i = 0; i < Math.Min(2, neighbors.Length); i++)
@@ -3176,7 +3176,7 @@ namespace zaldaNia.Layout.Partial
             var clusterIds = graph.CreateNodeDataMap<int>();
             ClusteringUtil.ComputeClusters(graph, clusterIds, false, 1, graph.Nodes.Count, null);
             var sortedNodes = nodes.ToArray();
-            ArraySorter.Sort(sortedNodes, (x, y) => Comparers.Compare(clusterIds[x], clusterIds[y]));
+            ArraySorter.Sort(sortedNodes, (x, y) => W3.IEnumerableExtensions.Compare(clusterIds[x], clusterIds[y]));
 
             var currentId = clusterIds[sortedNodes[0]];
             var clusterIndex = 0;
@@ -3296,7 +3296,7 @@ namespace zaldaNia.Layout.Partial
                 TopologicalOrder.ComputeRanks(constraintGraph, ranks);
                 // Pseudo nodes are kept in topological rank order so that Peek visits them in
                 // dependency order and each one is removed once its predecessors are gone.
-                pseudoNodes.Sort((o1, o2) => Comparers.Compare(ranks[o1.Index], ranks[o2.Index]));
+                pseudoNodes.Sort((o1, o2) => W3.IEnumerableExtensions.Compare(ranks[o1.Index], ranks[o2.Index]));
             }
 
             public bool Empty

@@ -1145,7 +1145,7 @@ namespace zaldaNia.Layout.Router
 		/// Temporarily enlarges the nodes to allow for a small amount of movement.
 		/// </summary>
 		private static IMapper<Node, SizeD> MakeSelfLoopNodesBigger(LayoutGraph graph, double minimumDistance) {
-			IMapper<Node, SizeD> mapper = Maps.CreateHashedNodeMapper<SizeD>();
+			IMapper<Node, SizeD> mapper = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, SizeD>();
 			foreach (Node node in graph.Nodes) {
 				mapper[node] = node.Layout.Size;
 				// Each node becomes a square whose side is its diagonal plus 2.5 times the

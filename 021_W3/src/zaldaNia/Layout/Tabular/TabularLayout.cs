@@ -848,7 +848,7 @@ namespace zaldaNia.Layout.Tabular
             {
                 NodeLayout firstLayout = first.Layout;
                 NodeLayout secondLayout = second.Layout;
-                return Comparers.Compare(firstLayout.Y, secondLayout.Y);
+                return W3.IEnumerableExtensions.Compare(firstLayout.Y, secondLayout.Y);
             }
         }
 
@@ -858,7 +858,7 @@ namespace zaldaNia.Layout.Tabular
             {
                 NodeLayout firstLayout = first.Layout;
                 NodeLayout secondLayout = second.Layout;
-                return Comparers.Compare(firstLayout.X, secondLayout.X);
+                return W3.IEnumerableExtensions.Compare(firstLayout.X, secondLayout.X);
             }
         }
 

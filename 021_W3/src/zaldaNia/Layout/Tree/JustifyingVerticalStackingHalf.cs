@@ -37,7 +37,7 @@ namespace zaldaNia.Layout.Tree
       InitFields( lhs, rhs );
 
       // Children are sorted by priority, highest first, because the rows are filled in this order.
-      SortChildren( context, localRoot, delegate( Edge o1, Edge o2 ) { return Comparers.Compare( context.GetPriority( o2.Target ), context.GetPriority( o1.Target ) ); } );
+      SortChildren( context, localRoot, delegate( Edge o1, Edge o2 ) { return W3.IEnumerableExtensions.Compare( context.GetPriority( o2.Target ), context.GetPriority( o1.Target ) ); } );
 
       Node[] orderedChildren = CursorHelper.ToArray( localRoot.Successors );
       CopyHalvesToArray( orderedChildren, rectangleHalves );

@@ -74,7 +74,7 @@ namespace zaldaNia.Layout.Tree
             }
             if (layering == ChildLayering.OneChildPerLayer)
             {
-                IMapper<Node, int> layers = MapperFactory.CreateNodeMapper<int>();
+                IMapper<Node, int> layers = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
                 int layer = 0;
                 foreach (Node child in localRoot.Successors)
                 {
@@ -104,7 +104,7 @@ namespace zaldaNia.Layout.Tree
             // Columns are the rounded-up square root of the child count, so 10 children give 4
             // columns and rows of 4, 4 and 2.
             int columns = (int)Math.Ceiling(Math.Sqrt(childCount));
-            IMapper<Node, int> gridLayers = MapperFactory.CreateNodeMapper<int>();
+            IMapper<Node, int> gridLayers = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             int currentLayer = 0;
             int nodesInLayer = 0;
             // Children are taken in out-edge order, and a new layer starts once the current one

@@ -31,7 +31,7 @@ namespace zaldaNia.Layout.Tree
       if( compareGroupsFirst ){
         object group1 = GetGroupId( e1.Target );
         object group2 = GetGroupId( e2.Target );
-        int groupResult = Comparers.Compare( GetRank( group1 ), GetRank( group2 ) );
+        int groupResult = W3.IEnumerableExtensions.Compare( GetRank( group1 ), GetRank( group2 ) );
         if( groupResult == 0 ){
           return result;
         }
@@ -40,7 +40,7 @@ namespace zaldaNia.Layout.Tree
       if( result == 0 ){
         object group1 = GetGroupId( e1.Target );
         object group2 = GetGroupId( e2.Target );
-        return Comparers.Compare( GetRank( group1 ), GetRank( group2 ) );
+        return W3.IEnumerableExtensions.Compare( GetRank( group1 ), GetRank( group2 ) );
       }
       return result;
     }
@@ -90,7 +90,7 @@ namespace zaldaNia.Layout.Tree
         }
       }
       // Sorted by member count, largest first, so the largest group gets rank 1.
-      SortUtil.Sort( groups, delegate( object o1, object o2 ) { return -Comparers.Compare( counts[o1].Value, counts[o2].Value ); } );
+      SortUtil.Sort( groups, delegate( object o1, object o2 ) { return -W3.IEnumerableExtensions.Compare( counts[o1].Value, counts[o2].Value ); } );
       groupRanks = MapperUtil.CreateMap<object, int?>();
       nextRank = 1;
       foreach( object group in groups ){

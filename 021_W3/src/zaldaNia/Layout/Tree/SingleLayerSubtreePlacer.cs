@@ -2011,7 +2011,7 @@ namespace zaldaNia.Layout.Tree
 
             public int Compare(Edge a, Edge b)
             {
-                int result = compareY ? Comparers.Compare(a.Target.Layout.CenterY, b.Target.Layout.CenterY) : Comparers.Compare(a.Target.Layout.CenterX, b.Target.Layout.CenterX);
+                int result = compareY ? W3.IEnumerableExtensions.Compare(a.Target.Layout.CenterY, b.Target.Layout.CenterY) : W3.IEnumerableExtensions.Compare(a.Target.Layout.CenterX, b.Target.Layout.CenterX);
                 return Factor * result;
             }
         }

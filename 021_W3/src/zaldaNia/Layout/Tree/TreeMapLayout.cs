@@ -750,13 +750,13 @@ namespace zaldaNia.Layout.Tree
 		/// </remarks>
 		///
 		[NotNull]
-		public static readonly NodeDataKey<double> NodeWeightDataKey = LayoutDataKeys.TreeMapNodeWeightDataKey;
+		public static readonly NodeDataKey<double> NodeWeightDataKey = W3.LayoutDataKeys.TreeMapNodeWeightDataKey;
 
 		/// <summary>
 		/// Data key for the comparison that orders the children of a node.
 		/// </summary>
 		[NotNull]
-		internal static readonly ValueDataKey<Comparison<Node>> ChildNodeComparisonDataKey = LayoutDataKeys.TreeMapChildNodeComparisonDataKey;
+		internal static readonly ValueDataKey<Comparison<Node>> ChildNodeComparisonDataKey = W3.LayoutDataKeys.TreeMapChildNodeComparisonDataKey;
 
 
 		internal sealed class SubtreeWeightComparer : IComparer<Node>

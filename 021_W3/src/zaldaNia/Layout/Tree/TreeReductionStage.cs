@@ -97,7 +97,7 @@ namespace zaldaNia.Layout.Tree
       // list.
       if (GroupingSupport.IsGrouped(graph) && !GraphChecks.IsConnected(graph))
       {
-        IMapper<Node, int> componentIds = MapperFactory.CreateNodeMapper<int>();
+        IMapper<Node, int> componentIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
         int componentCount = GraphChecks.ConnectedComponents(graph, componentIds).Length;
         Node[] representatives = new Node[componentCount];
         PartitionHider<int> partitionHider = new PartitionHider<int>(graph, componentIds);
@@ -311,7 +311,7 @@ namespace zaldaNia.Layout.Tree
 
           helper.ApplyLayout(graph);
 
-          IMapper<Edge,bool> routeEdges = MapperFactory.CreateEdgeMapper<bool>();
+          IMapper<Edge,bool> routeEdges = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
           foreach (Edge e in graph.Edges)
           {
             // Self-loops and unbundled non-tree edges still need the router; bundled edges keep
@@ -346,7 +346,7 @@ namespace zaldaNia.Layout.Tree
       }
 
       // mark all non-tree edge labels and let the NonTreeEdgeLabeling place them
-      IMapper<EdgeLabel, bool> nonTreeEdgeLabelMap = MapperFactory.CreateHashMapper<EdgeLabel, bool>();
+      IMapper<EdgeLabel, bool> nonTreeEdgeLabelMap = zaldaNia.Utils.Mappers.CreateMapper<EdgeLabel, bool>();
       // Labelling runs only if some non-tree edge has labels, so edges without labels never
       // trigger a labelling pass.
       bool hasEdgeLabelsToPlace = false;
@@ -438,7 +438,7 @@ namespace zaldaNia.Layout.Tree
     {
       if (hasMultiParent)
       {
-        IMapper<Node,Node> isGroupMap = MapperFactory.CreateNodeMapper<Node>();
+        IMapper<Node,Node> isGroupMap = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Node>();
         LayoutGraphHider hider = new LayoutGraphHider(graph);
 
         TreeGroupingSupport.PrepareGraph(graph, hider, isGroupMap, grouping);

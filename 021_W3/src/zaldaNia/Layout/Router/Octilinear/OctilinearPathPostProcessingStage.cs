@@ -51,7 +51,7 @@ namespace zaldaNia.Layout.Router.Octilinear
 
             LayoutGraph graph = configuration.Graph;
             
-            IMapper<Edge, EdgeBendConverter> edge2EdgeBendConverter = Maps.CreateHashedMap<Edge, EdgeBendConverter>();
+            IMapper<Edge, EdgeBendConverter> edge2EdgeBendConverter = zaldaNia.Utils.Mappers.CreateMapper<Edge, EdgeBendConverter>();
             
             YList<IPlaneObject> ascendingConverters = new YList<IPlaneObject>();
             YList<IPlaneObject> descendingConverters = new YList<IPlaneObject>();
@@ -156,7 +156,7 @@ namespace zaldaNia.Layout.Router.Octilinear
             // build corresponding mcf
             Node mcfSource = CreateMinimumCostFlowProblem(structureGraph, bendConverters, orientation);
             // solve
-            IMapper<Node, int> flowMap = Maps.CreateNodeMap<int>();
+            IMapper<Node, int> flowMap = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             IMapper<Edge, int> costs = structureGraph.Context.GetItemData<int>(COST_KEY);
             IMapper<Edge, int> capacities = structureGraph.Context.GetItemData<int>(CAPACITY_KEY);
             structureGraph.Context.LayoutAbortController = pathConfiguration.Graph.Context.LayoutAbortController;
@@ -199,16 +199,16 @@ namespace zaldaNia.Layout.Router.Octilinear
             RoutingOrientation orientation) {
             // SETUP DATA OBJECTS:
 
-            IMapper<Edge, int> costs = Maps.CreateEdgeMap<int>();
+            IMapper<Edge, int> costs = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
             structureGraph.Context.AddItemData(COST_KEY, costs);
-            IMapper<Edge, int> capacities = Maps.CreateEdgeMap<int>();
+            IMapper<Edge, int> capacities = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
             structureGraph.Context.AddItemData(CAPACITY_KEY, capacities);
 
             // list containing all location nodes
             YList<Node> mcfNodes = new YList<Node>();
 
             // the orthogonal locations of the location nodes
-            IMapper<Node, int> mcfNodes2Locations = Maps.CreateHashedMap<Node, int>();
+            IMapper<Node, int> mcfNodes2Locations = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
 
             // the location nodes by their orthogonal locations
             DictionaryMapper<int, Node> locations2mcfNodes = new DictionaryMapper<int, Node>();
@@ -223,7 +223,7 @@ namespace zaldaNia.Layout.Router.Octilinear
             locations2mcfNodes[zeroLocation] = mcfSource;
 
             // the locations of the dummy nodes of the bend converters
-            IMapper<Node, int> dummyLocations = Maps.CreateNodeMap<int>();
+            IMapper<Node, int> dummyLocations = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             
             // [2] create mcf nodes for each bend converter
             foreach (BendConverter bendConverter in bendConverters) {
