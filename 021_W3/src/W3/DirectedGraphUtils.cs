@@ -412,7 +412,7 @@ namespace W3
 		{
 			// the return value, maps a node to its position in the topological order
 			int[] map=new int[graph.Nodes.Count];
-			bool acyclic=OXcQ.AXci(graph,map);
+			bool acyclic=W3.TopologicalSorting.IsAcyclic(graph,map);
 			if (!acyclic)
 			{
 				throw new ArgumentException("Graph must be acyclic for this operation");

@@ -109,13 +109,13 @@ namespace W3
             int[] nodeIndex = new int[noOfNodes];
             // Fails early when no valid node ordering exists for the graph; nodeIndex then holds
             // each node's position.
-            if (!OXcQ.AXci(graph, nodeIndex))
+            if (!W3.TopologicalSorting.IsAcyclic(graph, nodeIndex))
             {
                 return false;
             }
 
             IMapper<Node, int> nodeIndexMapper = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
-            OXcQ.eXcT(graph, nodeIndex, nodeIndexMapper);
+            W3.TopologicalSorting.CopyOrderToMap(graph, nodeIndex, nodeIndexMapper);
 
             //u and v are the Indegree/Outdegree nodes of the current spqr-node, or the single neighbour if we have two of it
             //u...source v..target

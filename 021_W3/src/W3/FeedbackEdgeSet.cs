@@ -249,7 +249,7 @@ namespace W3
         {
             // Only edges whose source comes before their target in this order are marked.
             int[] order = new int[graph.Nodes.Count];
-            OXcQ.zXcD(graph, order);
+            W3.TopologicalSorting.AssignTopologicalOrder(graph, order);
             foreach (data::Edge edge in graph.Edges)
             {
                 resultCycleEdges[edge] = false;

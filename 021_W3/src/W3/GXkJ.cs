@@ -390,7 +390,7 @@ namespace W3
 
 		private void ComputeInitialRanks()
 		{
-			foreach (Node node in OXcQ.rXcS(graph))
+			foreach (Node node in W3.TopologicalSorting.SortTopologically(graph))
 			{
 				int rank = ranks[node.Index];
 				foreach (Edge edge in node.OutEdges)

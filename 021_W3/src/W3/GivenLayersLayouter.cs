@@ -1240,7 +1240,7 @@ namespace W3
             var predecessors = new Node[graph.Nodes.Count];
             // Nodes that come before start in this order are skipped, so only nodes from start
             // onward are examined.
-            var cell = OXcQ.rXcS(graph).FirstCell;
+            var cell = W3.TopologicalSorting.SortTopologically(graph).FirstCell;
             for (; cell != null; cell = cell.nmQ())
             {
                 if (cell.Info == start)

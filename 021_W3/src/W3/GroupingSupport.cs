@@ -3561,7 +3561,7 @@ namespace W3
 					}
 				}
 			}
-			YList<Node> sortedNodes = OXcQ.rXcS(structureGraph);
+			YList<Node> sortedNodes = W3.TopologicalSorting.SortTopologically(structureGraph);
 			IMapper<Node, int> structureLevels = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
 			int maxLevel = 0;
 			foreach (Node structureNode in sortedNodes)

@@ -147,7 +147,7 @@ namespace W3
         {
             // Relies on the graph being acyclic; nodes are processed in topological order, so each
             // node's distance is final before its out-edges are relaxed.
-            var topsort = OXcQ.rXcS(graph);
+            var topsort = W3.TopologicalSorting.SortTopologically(graph);
 
             // initialize levelvalues
             foreach (var node in topsort)
@@ -234,7 +234,7 @@ namespace W3
 
             // compute level[w] as the max. value of level[v] + distance[edge(v,w)]
             // for all v -> for all w
-            var topsort = OXcQ.rXcS(graph);
+            var topsort = W3.TopologicalSorting.SortTopologically(graph);
             while (topsort.tRP != 0)
             {
                 var w = topsort.Pop();

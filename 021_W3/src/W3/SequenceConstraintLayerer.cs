@@ -187,7 +187,7 @@ namespace W3
       }
       
       private static void MinLayerIndex(LayoutGraph graph, IMapper<Node, int> mapping) {
-        foreach (Node node in OXcQ.rXcS(graph)) {
+        foreach (Node node in W3.TopologicalSorting.SortTopologically(graph)) {
           int preds = -1;
           foreach (Edge edge in node.InEdges) {
             int pred = mapping[edge.Source];
@@ -292,7 +292,7 @@ namespace W3
         // The constraint graph must be acyclic before the layer chains are added, because Build
         // and Merge already removed every cycle; a cycle here means the stored state is
         // inconsistent.
-        if (!OXcQ.AXci(connectedGraph, numbers)) {
+        if (!W3.TopologicalSorting.IsAcyclic(connectedGraph, numbers)) {
           throw new ArgumentException("Cyclic sequence constraints!");
         }
         W3e<Edge> additionalEdges = new W3e<Edge>();
@@ -324,7 +324,7 @@ namespace W3
         // The chains that follow the current layer order can contradict the constraints, which
         // shows up as a cycle; the block below breaks such cycles by weight and recomputes the
         // order.
-        if (!OXcQ.AXci(connectedGraph, numbers)) {
+        if (!W3.TopologicalSorting.IsAcyclic(connectedGraph, numbers)) {
           SequenceConstraintNonRevEdgesCallback nonRevCallback = new SequenceConstraintNonRevEdgesCallback();
           res = true;
           nonRevCallback.isCritical = connectedGraph.CreateEdgeDataMap<bool>();
@@ -380,7 +380,7 @@ namespace W3
           
           connectedGraph.DisposeDataMap(nonRevCallback.isCritical);
           connectedGraph.DisposeDataMap(nonRevCallback.isFixed);
-          OXcQ.AXci(connectedGraph, numbers);
+          W3.TopologicalSorting.IsAcyclic(connectedGraph, numbers);
         }
 
         // The order is stored before the temporary edges are removed, so later lookups through
@@ -575,7 +575,7 @@ namespace W3
           }
           // Merging can add edges that contradict the current constraints; a cycle here is
           // reported as an error instead of being broken.
-          if (!OXcQ.AXci(constraintGraph, constraintOrder)) {
+          if (!W3.TopologicalSorting.IsAcyclic(constraintGraph, constraintOrder)) {
             throw new ArgumentException("Cyclic sequence constraints!");
           } 
           
@@ -1260,7 +1260,7 @@ namespace W3
 
           // compute the order of the constraint graph
           constraintOrder = new int[constraintGraph.Nodes.Count];
-          if (!OXcQ.AXci(constraintGraph, constraintOrder)) {
+          if (!W3.TopologicalSorting.IsAcyclic(constraintGraph, constraintOrder)) {
             throw new ArgumentException("Cyclic sequence constraints!");
           }
           

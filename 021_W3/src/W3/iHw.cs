@@ -1222,7 +1222,7 @@ namespace W3 {
 					}
 					h.DisposeDataMap(partitions);
 				}
-				YList<Node> sorted = OXcQ.rXcS(h);
+				YList<Node> sorted = W3.TopologicalSorting.SortTopologically(h);
 				int index = 0;
 				foreach(Node a in sorted) {
 					Edge d = i[a];

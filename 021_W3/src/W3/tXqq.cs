@@ -94,7 +94,7 @@ namespace W3
       int[] topOrder = new int[nodeCount];
       // topOrder maps a node index to its topological position. orderedNodes below inverts it into
       // position-to-node.
-      if (!OXcQ.AXci(graph, topOrder))
+      if (!W3.TopologicalSorting.IsAcyclic(graph, topOrder))
       {
                 return false;       
       }

@@ -21,7 +21,7 @@ namespace W3
 			IMapper<Node, double> positions = layoutGraph.CreateNodeDataMap<double>();
 			// A topological order; order[node.Index] is the node's place in that order.
 			int[] order = new int[layoutGraph.Nodes.Count];
-			OXcQ.AXci(layoutGraph, order);
+			W3.TopologicalSorting.IsAcyclic(layoutGraph, order);
 			Node[] sortedNodes = new Node[layoutGraph.Nodes.Count];
 			foreach (Node node in layoutGraph.Nodes) {
 				positions[node] = 0.0;

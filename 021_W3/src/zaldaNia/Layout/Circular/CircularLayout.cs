@@ -2336,7 +2336,7 @@ namespace zaldaNia.Layout.Circular
                 PointD center = partitionNode.Layout.Center;
                 YList<Edge> edges = pGraphSupport.GetEdgesInPartition(partitionNode);
                 RouteEdgesInCircle(edges, center, ignoreEdges);
-                CollectionUtil.AddAll<Edge, Edge>(inCircleEdges, edges);
+                W3.Y7L.N73<Edge, Edge>(inCircleEdges, edges);
             }
             betweenCircleEdges = new YList<Edge>();
             foreach(var edge in graph.Edges)

@@ -613,7 +613,7 @@ namespace zaldaNia.Layout.Hierarchical
             IMapper<Node, int> subComponentLabelMapper = layerGraph.CreateNodeDataMap<int>();
             // Topological numbering decides the direction of edges between ends in the same layer,
             // so the new edges cannot form a cycle.
-            OXcQ.bXcv(OXcQ.rXcS(layerGraph), subComponentLabelMapper);
+            W3.TopologicalSorting.StoreListOrder(W3.TopologicalSorting.SortTopologically(layerGraph), subComponentLabelMapper);
 
             foreach (Node n in tempList)
             {
@@ -765,7 +765,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             // order before we add the back edges
             int[] orderMapper = new int[g.Nodes.Count];
-            OXcQ.AXci(g, orderMapper);
+            W3.TopologicalSorting.IsAcyclic(g, orderMapper);
             foreach (Edge e in removedEdges)
             {
                 g.Reinsert(e);
@@ -781,7 +781,7 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                     else
                     {
-                        OXcQ.AXci(g, orderMapper);
+                        W3.TopologicalSorting.IsAcyclic(g, orderMapper);
                     }
                 }
             }
@@ -1288,7 +1288,7 @@ namespace zaldaNia.Layout.Hierarchical
             Node[] predecessors = new Node[graph.Nodes.Count];
             // Nodes are walked in topological order starting at the source, so every predecessor
             // of a node has been relaxed before the node itself is expanded.
-            ListCell<Node> cell = OXcQ.rXcS(graph).FirstCell;
+            ListCell<Node> cell = W3.TopologicalSorting.SortTopologically(graph).FirstCell;
             while (cell != null && cell.Info != source)
             {
                 cell = cell.Next;

@@ -69,7 +69,7 @@ namespace zaldaNia.Layout.Hierarchical
 		{
 			// The order is reversed before ranking; each node gets one more than the highest layer
 			// among its predecessors, with sources at layer 0.
-			YList<Node> nX3j = W3.OXcQ.yXcj(graph);
+			YList<Node> nX3j = W3.TopologicalSorting.GetTopologicalOrder(graph);
 			nX3j.Reverse();
 			int maxDepth = 0;
 			foreach (Node node in nX3j)

@@ -23,7 +23,7 @@ internal class StarLikeRadialSymmetricSubstructure : Substructure {
     nodes.Remove(centerNode);
 
     DetermineEdgeGroups();
-    hasEdgeGroups = !CollectionUtil.IsNullOrEmpty(groups);
+    hasEdgeGroups = !W3.Y7L.E7o(groups);
   }
 
   private void DetermineEdgeGroups() {
@@ -100,7 +100,7 @@ internal class StarLikeRadialSymmetricSubstructure : Substructure {
 
   public override void RerouteEdgesToProxy() {
     base.RerouteEdgesToProxy();
-    if (!CollectionUtil.IsNullOrEmpty(groups) && outerEdges != null) {
+    if (!W3.Y7L.E7o(groups) && outerEdges != null) {
       // The inner proxy joins the parent of the first leaf, so the leaf list must not be empty
       // here.
       innerProxy = CreateProxyRoot(nodes.First);

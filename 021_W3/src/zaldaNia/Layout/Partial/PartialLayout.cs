@@ -1590,7 +1590,7 @@ namespace zaldaNia.Layout.Partial
                                 edges.AddAll(incomingEdges);
                                 edges.AddAll(outgoingEdges);
                                 RouteInterEdges(graph, edges);
-                                CollectionUtil.AddAll(placed, edges);
+                                W3.Y7L.N73(placed, edges);
                             }
                             else
                             {
@@ -1602,7 +1602,7 @@ namespace zaldaNia.Layout.Partial
                         }
                     }
 
-                    CollectionUtil.AddAll(placed, subgraph.GetAllNodes());
+                    W3.Y7L.N73(placed, subgraph.GetAllNodes());
                 }
             }
         }
@@ -1709,10 +1709,10 @@ namespace zaldaNia.Layout.Partial
                 ClearArea(graph, subgraph, placed);
             }
 
-            CollectionUtil.AddAll(placed, subgraph.GetAllNodes());
+            W3.Y7L.N73(placed, subgraph.GetAllNodes());
             if (placedDescendants != null)
             {
-                CollectionUtil.AddAll(placed, placedDescendants);
+                W3.Y7L.N73(placed, placedDescendants);
             }
 
             // The last placed center becomes the fallback position for later subgraphs without any
@@ -1916,7 +1916,7 @@ namespace zaldaNia.Layout.Partial
                 for (var edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                     var target = edge.Target;
-                    if (nodesToLayoutSet.Contains(target) && CollectionUtil.TryAdd(visited, target))
+                    if (nodesToLayoutSet.Contains(target) && W3.Y7L.G7m(visited, target))
                     {
                         stack.Push(target);
                     }
@@ -1925,7 +1925,7 @@ namespace zaldaNia.Layout.Partial
                 for (var edge = node.YX3r; edge != null; edge = edge.NextLinked)
                 {
                     var source = edge.Source;
-                    if (nodesToLayoutSet.Contains(source) && CollectionUtil.TryAdd(visited, source))
+                    if (nodesToLayoutSet.Contains(source) && W3.Y7L.G7m(visited, source))
                     {
                         stack.Push(source);
                     }
@@ -1994,7 +1994,7 @@ namespace zaldaNia.Layout.Partial
             if (RouteInterEdgesImmediately)
             {
                 RouteInterEdges(graph, subgraph.GetInterEdges());
-                CollectionUtil.AddAll(placed, subgraph.GetInterEdges());
+                W3.Y7L.N73(placed, subgraph.GetInterEdges());
             }
         }
 
@@ -2702,7 +2702,7 @@ namespace zaldaNia.Layout.Partial
 
             var edgeCandidates = candidatesMapper[edge];
 
-            if (edgeCandidates == null || CollectionUtil.IsEmpty(edgeCandidates.Candidates))
+            if (edgeCandidates == null || W3.Y7L.P7O(edgeCandidates.Candidates))
             {
                 return null;
             }

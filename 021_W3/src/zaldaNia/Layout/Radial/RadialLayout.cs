@@ -748,7 +748,7 @@ namespace zaldaNia.Layout.Radial
 		/// </summary>
 		private void AssignDendrogramLayers(zaldaNia.Layout.Graph.LayoutGraph graph)
 		{
-			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> order=W3.OXcQ.rXcS(graph);
+			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> order=W3.TopologicalSorting.SortTopologically(graph);
 			
 			order.Reverse();
 			

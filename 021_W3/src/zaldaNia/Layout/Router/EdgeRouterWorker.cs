@@ -208,7 +208,7 @@ namespace zaldaNia.Layout.Router
       if (nodeDistanceCost > crossingCost && nodeDistanceCost > 0)
       {
         IList<Node> nodesInDistance = cell.GetNodesInNodeToEdgeDistance();
-        if (nodesInDistance != null && !CollectionUtil.IsEmpty(nodesInDistance))
+        if (nodesInDistance != null && !W3.Y7L.P7O(nodesInDistance))
         {
           for (int i = 0; i < nodesInDistance.Count; i++)
           {
@@ -817,7 +817,7 @@ namespace zaldaNia.Layout.Router
       // Inner edges must exist first, because this reads the straight traversal entries.
       AddOutEdgeSpreadInfo(cell, wrapper, TotalCrossingCost(currentCosts));
       IList<Node> nodesInDistance = cell.GetNodesInNodeToEdgeDistance();
-      if (nodesInDistance != null && !CollectionUtil.IsEmpty(nodesInDistance))
+      if (nodesInDistance != null && !W3.Y7L.P7O(nodesInDistance))
       {
         wrapper.HasNodesInDistance = true;
         bool allIgnored = true;
@@ -960,7 +960,7 @@ namespace zaldaNia.Layout.Router
       // Returns a four-element array in the order top, right, bottom, left. A single candidate
       // that allows any side means no restriction.
       IList<LayoutPortCandidate> candidates = context.CurrentRequest.GetTargetCandidateInfo().GetCandidates(false);
-      if (candidates != null && !CollectionUtil.IsEmpty(candidates))
+      if (candidates != null && !W3.Y7L.P7O(candidates))
       {
         bool[] sides = new bool[4];
         for (int i = 0; i < candidates.Count; i++)
@@ -1616,7 +1616,7 @@ namespace zaldaNia.Layout.Router
         if (nodesInDistance == null)
         {
           IList<Node> nodes = LineCell.GetNodesInNodeToEdgeDistance();
-          if (!CollectionUtil.IsEmpty(nodes))
+          if (!W3.Y7L.P7O(nodes))
           {
             nodesInDistance = HashSets.Create<Node>(nodes.Count);
             for (int i = 0; i < nodes.Count; i++)

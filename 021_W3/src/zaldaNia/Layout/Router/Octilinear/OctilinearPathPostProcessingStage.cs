@@ -132,7 +132,7 @@ namespace zaldaNia.Layout.Router.Octilinear
                     if (subPath.Source.Data is Specification.NodeAlignmentCostDataAccessor) {
                         IPathEnd pathEnd = subPath.PathSearchEnd();
                         IList<LayoutPortCandidate> layoutPortCandidates = pathEnd.GetPortCandidates(true);
-                        if (layoutPortCandidates != null && !CollectionUtil.IsEmpty(layoutPortCandidates)) {
+                        if (layoutPortCandidates != null && !W3.Y7L.P7O(layoutPortCandidates)) {
                             PointD candidateLocation = pathEnd.GetLocation(layoutPortCandidates[0], true); // use first source port candidate
                             if (newSortingPortPositions == null) {
                                 newSortingPortPositions = new List<IPoint>();
@@ -473,7 +473,7 @@ namespace zaldaNia.Layout.Router.Octilinear
                 IList<SegmentGroup> targets = y.GetGroups();
                 // Converters whose segments share a segment group are allowed to meet, so no
                 // separation constraint is added.
-                if (!CollectionUtil.IsEmpty(sources) && !CollectionUtil.IsEmpty(targets)) {
+                if (!W3.Y7L.P7O(sources) && !W3.Y7L.P7O(targets)) {
                     foreach (SegmentGroup sourceGroup in sources) {
                         if (targets.Contains(sourceGroup)) {
                             return;
@@ -638,7 +638,7 @@ namespace zaldaNia.Layout.Router.Octilinear
 
             public YList<PointD> CreateBendPoints() {
                 YList<PointD> resultList = new YList<PointD>();
-                if (BendConverters == null || CollectionUtil.IsEmpty(BendConverters)) {
+                if (BendConverters == null || W3.Y7L.P7O(BendConverters)) {
                     return resultList;
                 }
                 foreach (IPlaneObject planeObject in BendConverters) {
@@ -1137,10 +1137,10 @@ namespace zaldaNia.Layout.Router.Octilinear
             {
                 IList<SegmentGroup> firstGroups = first.GetGroups();
                 IList<SegmentGroup> secondGroups = second.GetGroups();
-                if (CollectionUtil.IsEmpty(firstGroups)) {
+                if (W3.Y7L.P7O(firstGroups)) {
                     return secondGroups;
                 }
-                if (CollectionUtil.IsEmpty(secondGroups)) {
+                if (W3.Y7L.P7O(secondGroups)) {
                     return firstGroups;
                 }
                 List<SegmentGroup> groups = new List<SegmentGroup>(firstGroups.Count + secondGroups.Count);
