@@ -45,7 +45,7 @@ public static class PrintableReportColumns
             return printable;
 
         List<ReportColumn> withData = printable
-            .Where(c => rows.Any(r => r.Value(c.ColumnName) != string.Empty))
+            .Where(c => rows.Any(r => (r.GetColumnValue(c.ColumnName)?.ToString() ?? string.Empty) != string.Empty))
             .ToList();
 
         // If every surviving column is a "Plano" column, the data is treated as empty and the full

@@ -508,7 +508,7 @@ namespace BelveTix.Data.Repositories
 
         private List<DeviceReportRow> ApplyColumnFilters(List<DeviceReportRow> rows, List<ReportColumn> reportColumns)
         {
-            var sortableColumns = reportColumns.Where(col => col.EnableColumnFilter).ToList();
+            var sortableColumns = reportColumns.Where(col => col.SortAscending).ToList();
             // Rows are ordered first by category report order, then by each filter-enabled column
             // in list order.
             var orderedRows = rows
@@ -555,6 +555,9 @@ namespace BelveTix.Data.Repositories
                 // equal and keep their prior relative order.
                 return string.Compare(xStr, yStr, StringComparison.OrdinalIgnoreCase);
             }
+
+            private static bool IsNumeric(object value) =>
+                value is sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal;
         }
 
     }

@@ -43,7 +43,7 @@ namespace BelveTix.Reports.Device
             // Set bulk load timeout for better performance during data retrieval
             DatabaseTimeoutConfig.SetContextTimeout(db, TimeoutType.BulkLoad);
 
-            var projectCache = db.GetOrCreateReportCache();
+            var projectCache = ReportCacheHelper.GetOrCreateReportCache(db);
 
             // The cache is returned as is. Change detection stays off on db after this call, for
             // the rest of the context's use.

@@ -43,7 +43,7 @@ namespace BelveTix.Reports.Device
             // Set bulk load timeout for better performance during data retrieval
             DatabaseTimeoutConfig.SetContextTimeout(db, TimeoutType.BulkLoad);
 
-            var projectCache = db.GetOrCreateReportCache();
+            var projectCache = ReportCacheHelper.GetOrCreateReportCache(db);
 
             // Change detection remains disabled on db after this returns.
             var reportEntities = projectCache;

@@ -3,22 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using amtsdata;
 using AlriMex.EntityCache.Core;
 using jalnenex.workingdb;
 using SytaRa.Logging;
-using BelveTix.Application;
 using BelveTix.Data.Interfaces;
 using BelveTix.DependencyInjection;
 using BelveTix.DesignAssistant.Validation.Interfaces;
 using BelveTix.DesignAssistant.Validation.Models;
 using ValidationResult = BelveTix.DesignAssistant.Validation.Models.ValidationResult;
-using BelveTix.DynamicBlockAlignment.Launcher;
 using BelveTix.Reports;
 using BelveTix.Reports.Circuit;
 using BelveTix.Reports.Circuit.Models.BatteryCalc;
 using BelveTix.Reports.Interfaces;
-using BelveTix.Reports.SingleStandBy.Models;
 
 namespace BelveTix.DesignAssistant.Rules.Precheck
 {

@@ -1,3 +1,4 @@
+using BelveTix.DependencyInjection;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using System;
@@ -21,7 +22,6 @@ using BelveTix.Reports.Circuit;
 using BelveTix.Reports.Circuit.Models.BatteryCalc;
 using BelveTix.Reports.Interfaces;
 using BelveTix.Reports.Models;
-using BelveTix.Reports.Services;
 
 namespace BelveTix.DesignAssistant.Rules.Precheck.Report
 {
@@ -30,6 +30,16 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
         private readonly IBatteryCalcRepository batteryCalcRepository;
         private readonly IBatteryCalcReport batteryCalcReport;
         private readonly ProjectCache? projectCache;
+
+        /// <summary>
+        /// Null arguments are resolved through the service locator.
+        /// </summary>
+        public BatteryCalcRule(IDrawingFingerprintService reportFingerprintService = null, IBatteryCalcRepository repository = null, IBatteryCalcReport report = null)
+            : base(reportFingerprintService ?? ServiceLocator.GetRequiredService<IDrawingFingerprintService>())
+        {
+            batteryCalcRepository = repository ?? ServiceLocator.GetRequiredService<IBatteryCalcRepository>();
+            batteryCalcReport = report ?? ServiceLocator.GetRequiredService<IBatteryCalcReport>();
+        }
 
         public override string RuleId => "BATTERY_CALC_VALIDATION";
         public override string RuleName => "后备电源计算表验证";
@@ -144,7 +154,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
 
                 // When every panel passes, the per-panel results are replaced by one summary. If
                 // any panel fails, all per-panel results, passing ones included, are kept.
-                if (results.All(r => r.Passed))
+                if (results.All(r => r.IsSuccess))
                 {
                     results.Clear();
                     results.Add(ValidationResult.Pass(

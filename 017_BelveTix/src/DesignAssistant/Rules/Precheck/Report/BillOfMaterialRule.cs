@@ -1,3 +1,5 @@
+using BelveTix.AutocadDrawing.Interfaces;
+using BelveTix.DependencyInjection;
 using System;
 using System.Collections.Generic;
 using BelveTix.DesignAssistant.Validation.Models;
@@ -6,7 +8,6 @@ using BelveTix.DesignAssistant.Rules.Abstractions;
 
 using BelveTix.AutocadDrawing;
 using BelveTix.AutocadDrawing.Models;
-using BelveTix.Common;
 using BelveTix.Reports.Interfaces;
 using BelveTix.Reports.Device.Models;
 using SytaRa.Logging;
@@ -27,6 +28,15 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
         /// success counts.
         /// </summary>
         private readonly IBillOfMaterialReport _billOfMaterialReport;
+
+        /// <summary>
+        /// Null arguments are resolved through the service locator.
+        /// </summary>
+        public BillOfMaterialRule(IDrawingFingerprintService reportFingerprintService = null, IBillOfMaterialReport report = null)
+            : base(reportFingerprintService ?? ServiceLocator.GetRequiredService<IDrawingFingerprintService>())
+        {
+            _billOfMaterialReport = report ?? ServiceLocator.GetRequiredService<IBillOfMaterialReport>();
+        }
 
         /// <summary>
         /// 规则唯一标识
@@ -91,7 +101,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                 // this check ran, not when the report was produced.
                 return new ReportFingerprintInfo
                 {
-                    ReportType = Reports.Core.ReportTypes.BillOfMaterial,
+                    ReportType = this.ReportType.ToString(),
                     WorksheetHashCode = hash,
                     GeneratedAt = DateTime.UtcNow
                 };

@@ -1,19 +1,16 @@
+using BelveTix.AutocadDrawing.Interfaces;
+using BelveTix.DependencyInjection;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using BelveTix.AutocadDrawing.Models;
 using BelveTix.DesignAssistant.Rules.Abstractions;
-using BelveTix.DesignAssistant.Rules.Contracts;
-using BelveTix.DesignAssistant.Validation.Base;
 using BelveTix.DesignAssistant.Validation.Models;
 using ValidationResult = BelveTix.DesignAssistant.Validation.Models.ValidationResult;
-using BelveTix.DesignAssistant.Specs;
 using BelveTix.Data.Interfaces;
 using BelveTix.DesignAssistant;
 using BelveTix.Reports;
 using BelveTix.Reports.Circuit.Models;
 using BelveTix.Reports.Circuit.Models.DecibelLoss;
-using BelveTix.Reports.Core;
-using BelveTix.Reports.Factory;
 using BelveTix.Reports.Models;
 using SytaRa.Logging;
 using jalnenex.workingdb;
@@ -37,12 +34,22 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report;
 public class DecibelLossSummaryRule : ReportValidationRule
 {
     // Cached decibel loss repository from universal service provider for performance
-    private readonly IDecibelLossReportRepository _decibelLossRepository = ServiceProviderAccessor.GetRequiredService<IDecibelLossReportRepository>();
+    private readonly IDecibelLossReportRepository _decibelLossRepository = ServiceLocator.GetRequiredService<IDecibelLossReportRepository>();
     /// <summary>
-    /// Never assigned in this class, so it stays null and each run falls back to ReportCacheHelper
-    /// for the cache.
+    /// Set only by the constructor; when it is null each run falls back to ReportCacheHelper for the
+    /// cache.
     /// </summary>
     private readonly ProjectCache? _projectCache;
+
+    /// <summary>
+    /// Null arguments are resolved through the service locator.
+    /// </summary>
+    public DecibelLossSummaryRule(IDrawingFingerprintService reportFingerprintService = null, IDecibelLossReportRepository repository = null, ProjectCache? projectCache = null)
+        : base(reportFingerprintService ?? ServiceLocator.GetRequiredService<IDrawingFingerprintService>())
+    {
+        _decibelLossRepository = repository ?? _decibelLossRepository;
+        _projectCache = projectCache;
+    }
 
     #region Rule Metadata
 

@@ -1,14 +1,12 @@
+using BelveTix.AutocadDrawing.Interfaces;
+using BelveTix.DependencyInjection;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.DatabaseServices.Filters;
 using BelveTix.AutocadDrawing.Models;
 using BelveTix.DesignAssistant.Rules.Abstractions;
-using BelveTix.DesignAssistant.Rules.Contracts;
-using BelveTix.DesignAssistant.Validation.Base;
 using BelveTix.DesignAssistant.Validation.Models;
 using ValidationResult = BelveTix.DesignAssistant.Validation.Models.ValidationResult;
-using BelveTix.Reports.Core;
 using BelveTix.Reports.Device.Models;
-using BelveTix.Reports.Factory;
 using BelveTix.Reports.Interfaces;
 using BelveTix.Reports.Models;
 using SytaRa.Logging;
@@ -26,7 +24,15 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report;
 public class DeviceLegendRule : ReportValidationRule
 {
     // Cached device legend report from universal service provider for performance
-    private readonly IDeviceLegendReport _deviceLegendReport = ServiceProviderAccessor.GetRequiredService<IDeviceLegendReport>();
+    private readonly IDeviceLegendReport _deviceLegendReport = ServiceLocator.GetRequiredService<IDeviceLegendReport>();
+
+    /// <summary>
+    /// Null arguments are resolved through the service locator.
+    /// </summary>
+    public DeviceLegendRule(IDrawingFingerprintService reportFingerprintService = null)
+        : base(reportFingerprintService ?? ServiceLocator.GetRequiredService<IDrawingFingerprintService>())
+    {
+    }
     #region Rule Metadata
 
     public override string RuleId => "1221321436";

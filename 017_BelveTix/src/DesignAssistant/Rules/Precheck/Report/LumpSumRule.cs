@@ -1,3 +1,5 @@
+using BelveTix.AutocadDrawing.Interfaces;
+using BelveTix.DependencyInjection;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -49,6 +51,16 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
 
         private readonly IVoltageDropReportRepository _voltageDropRepository;
         private readonly ILumpSumReport _lumpSumReport;
+
+        /// <summary>
+        /// Null arguments are resolved through the service locator.
+        /// </summary>
+        public LumpSumRule(IDrawingFingerprintService reportFingerprintService = null, IVoltageDropReportRepository repository = null, ILumpSumReport lumpSumReport = null)
+            : base(reportFingerprintService ?? ServiceLocator.GetRequiredService<IDrawingFingerprintService>())
+        {
+            _voltageDropRepository = repository ?? ServiceLocator.GetRequiredService<IVoltageDropReportRepository>();
+            _lumpSumReport = lumpSumReport ?? ServiceLocator.GetRequiredService<ILumpSumReport>();
+        }
 
         #region ReportValidationRule 抽象方法实现
 

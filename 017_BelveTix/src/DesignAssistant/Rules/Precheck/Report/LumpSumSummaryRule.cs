@@ -1,3 +1,5 @@
+using BelveTix.AutocadDrawing.Interfaces;
+using BelveTix.DependencyInjection;
 using Autodesk.AutoCAD.DatabaseServices;
 using SytaRa.Logging;
 using BelveTix.AutocadDrawing.Models;
@@ -23,6 +25,16 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
     {
         private readonly IVoltageDropReportRepository _voltageDropReportRepository;
         private readonly ILumpSumReport _voltageDropReportService;
+
+        /// <summary>
+        /// Null arguments are resolved through the service locator.
+        /// </summary>
+        public LumpSumSummaryRule(IDrawingFingerprintService reportFingerprintService = null, IVoltageDropReportRepository repository = null, ILumpSumReport lumpSumReport = null)
+            : base(reportFingerprintService ?? ServiceLocator.GetRequiredService<IDrawingFingerprintService>())
+        {
+            _voltageDropReportRepository = repository ?? ServiceLocator.GetRequiredService<IVoltageDropReportRepository>();
+            _voltageDropReportService = lumpSumReport ?? ServiceLocator.GetRequiredService<ILumpSumReport>();
+        }
 
         public override string RuleId => "LUMP_SUM_SUMMARY_001";
         public override string RuleName => "統整表";

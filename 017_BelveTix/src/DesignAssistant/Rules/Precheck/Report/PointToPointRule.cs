@@ -1,3 +1,5 @@
+using BelveTix.AutocadDrawing.Interfaces;
+using BelveTix.DependencyInjection;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,6 +32,16 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
         private readonly IVoltageDropReportRepository _circuitRepository;
         private readonly IPointToPointReport _pointToPointReport;
         private readonly AlriMex.EntityCache.Core.ProjectCache _entityCache;
+
+        /// <summary>
+        /// Null arguments are resolved through the service locator.
+        /// </summary>
+        public PointToPointRule(IDrawingFingerprintService reportFingerprintService = null, IVoltageDropReportRepository repository = null, IPointToPointReport pointToPointReport = null)
+            : base(reportFingerprintService ?? ServiceLocator.GetRequiredService<IDrawingFingerprintService>())
+        {
+            _circuitRepository = repository ?? ServiceLocator.GetRequiredService<IVoltageDropReportRepository>();
+            _pointToPointReport = pointToPointReport ?? ServiceLocator.GetRequiredService<IPointToPointReport>();
+        }
 
         public override string RuleId => "POINT_TO_POINT";
         public override string RuleName => "点对点报告有效性检查";

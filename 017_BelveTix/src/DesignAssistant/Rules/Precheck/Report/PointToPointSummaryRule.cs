@@ -1,3 +1,5 @@
+using BelveTix.AutocadDrawing.Interfaces;
+using BelveTix.DependencyInjection;
 using jalnenex.workingdb;
 using Autodesk.AutoCAD.DatabaseServices;
 using AlriMex.EntityCache.Core;
@@ -31,6 +33,16 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
         private readonly IVoltageDropReportRepository _reportRepository;
         private readonly IPointToPointReport _pointToPointReport;
         private readonly ProjectCache _projectCache;
+
+        /// <summary>
+        /// Null arguments are resolved through the service locator.
+        /// </summary>
+        public PointToPointSummaryRule(IDrawingFingerprintService reportFingerprintService = null, IVoltageDropReportRepository repository = null, IPointToPointReport pointToPointReport = null)
+            : base(reportFingerprintService ?? ServiceLocator.GetRequiredService<IDrawingFingerprintService>())
+        {
+            _reportRepository = repository ?? ServiceLocator.GetRequiredService<IVoltageDropReportRepository>();
+            _pointToPointReport = pointToPointReport ?? ServiceLocator.GetRequiredService<IPointToPointReport>();
+        }
 
         public override string RuleId => Strings.RulePointToPointSummaryId;
         public override string RuleName => Strings.RulePointToPointSummaryName;

@@ -1,7 +1,9 @@
 using jalnenex.workingdb;
 using Autodesk.AutoCAD.DatabaseServices;
 using SytaRa.Logging;
+using BelveTix.AutocadDrawing.Interfaces;
 using BelveTix.AutocadDrawing.Models;
+using BelveTix.DependencyInjection;
 using BelveTix.Data.Interfaces;
 using BelveTix.DesignAssistant.Rules.Abstractions;
 using BelveTix.DesignAssistant.Rules.Helper;
@@ -29,6 +31,15 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
     public class SpeakerScheduleSummaryRule : ReportValidationRule
     {
         private readonly IDecibelLossReportRepository _reportRepository;
+
+        /// <summary>
+        /// Null arguments are resolved through the service locator.
+        /// </summary>
+        public SpeakerScheduleSummaryRule(IDrawingFingerprintService reportFingerprintService = null, IDecibelLossReportRepository repository = null)
+            : base(reportFingerprintService ?? ServiceLocator.GetRequiredService<IDrawingFingerprintService>())
+        {
+            _reportRepository = repository ?? ServiceLocator.GetRequiredService<IDecibelLossReportRepository>();
+        }
 
         public override string RuleId => KeyCacheHelper._cmn(2035724236);
         public override string RuleName => KeyCacheHelper._cmn(2035724181);
@@ -303,5 +314,13 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                 return KeyCacheHelper._cmn(2035714279);
             }
         }
+
+        // This rule overrides ValidateAsync itself, so the base class fingerprint hooks are never
+        // reached.
+        protected override ReportFingerprintInfo RecalculateFingerprint(WorkingDbModel workingDb, ReportFingerprintInfo storedFingerprint) =>
+            throw new NotSupportedException("SpeakerScheduleSummaryRule uses custom implementation");
+
+        protected override string AnalyzeChanges(ReportFingerprintInfo storedFingerprint, WorkingDbModel workingDb) =>
+            throw new NotSupportedException("SpeakerScheduleSummaryRule uses custom implementation");
     }
 }
