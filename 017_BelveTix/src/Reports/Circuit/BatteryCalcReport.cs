@@ -265,8 +265,8 @@ public partial class BatteryCalcReport(
 
         // Boost lines are folded into the main totals
         data.BoostLines = BatteryBoost.Compute(data.Circuits);
-        data.TotalStandbyCurrent += data.BoostLines.Sum(l => l.StandbyCurrent);
-        data.TotalAlarmCurrent += data.BoostLines.Sum(l => l.AlarmCurrent);
+        data.TotalStandbyCurrent += data.BoostLines.Sum(l => l.ExtraStandbyCurrent);
+        data.TotalAlarmCurrent += data.BoostLines.Sum(l => l.ExtraAlarmCurrent);
 
         // Compute required AH
         var standbyHours = formattingOptions.AmpHours;

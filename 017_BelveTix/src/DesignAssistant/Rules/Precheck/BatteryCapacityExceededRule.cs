@@ -89,14 +89,13 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
 
                 // The first list of the tuple collects failing per-panel results and the second
                 // collects passing ones. Deconstruction is by position, so failed takes the first
-                // list and passed the second. Informational results are left out of both.
+                // list and passed the second.
                 var (failed, passed) = results
-                    .Where(r => !r.IsInformational)
                     .Aggregate(
                         (missing: new List<ValidationResult>(), exceeded: new List<ValidationResult>()),
                         (acc, r) =>
                         {
-                            if (r.IsPass)
+                            if (r.IsValid)
                                 acc.exceeded.Add(r);
                             else
                                 acc.missing.Add(r);
@@ -121,7 +120,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
                         .WithDetail(FireCadkeys.RepairCheckScopeKey, FireCadkeys.RepairCheckScopePanel)
                         .WithDetail(FireCadkeys.BatteryCalcStatus, failed.Any() ? FireCadkeys.RuleBatteryCapacityExceededActionNote5 : FireCadkeys.BatteryCapacityExceededSuccessNote));
                 }
-                else if (results.All(r => r.IsPass))
+                else if (results.All(r => r.IsValid))
                 {
                     results.Clear();
                     results.Add(ValidationResult.Pass(RuleId, $"محاسبات باتری برای {panels.Count} پنل انجام شد و ظرفیت باتری همه پنل‌ها کافی است")

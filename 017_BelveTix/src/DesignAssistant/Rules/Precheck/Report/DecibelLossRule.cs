@@ -1,3 +1,5 @@
+using BelveTix.AutocadDrawing.Interfaces;
+using BelveTix.DependencyInjection;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,8 +36,20 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
         /// <summary>
         /// 规则分类
         /// </summary>
+        /// <summary>The command that regenerates the decibel loss reports.</summary>
+        private const string DecibelLossCommandName = "atreport_db_loss";
+
         public override BelveTix.DesignAssistant.Validation.Models.RuleCategory Category => BelveTix.DesignAssistant.Validation.Models.RuleCategory.Report;
         private readonly IDecibelLossReportRepository _decibelLossReportRepository;
+
+        /// <summary>
+        /// Null arguments are resolved through the service locator.
+        /// </summary>
+        public DecibelLossRule(IDrawingFingerprintService reportFingerprintService = null, IDecibelLossReportRepository repository = null)
+            : base(reportFingerprintService ?? ServiceLocator.GetRequiredService<IDrawingFingerprintService>())
+        {
+            _decibelLossReportRepository = repository ?? ServiceLocator.GetRequiredService<IDecibelLossReportRepository>();
+        }
 
         /// <summary>
         /// 执行声压衰减报表一致性校验
@@ -78,7 +92,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                     results.Add(ValidationResult.Pass(RuleName, "当前圖檔無分流設備回路需要進行聲壓衰減計算,檢查通過")
                         .WithDetail(BelveTix.DesignAssistant.Rules.Abstractions.RuleValidationConstants.ResultKey_RuleExecution, RuleValidationConstants.ResultValue_Skipped)
                         .WithDetail(BelveTix.DesignAssistant.Rules.Abstractions.RuleValidationConstants.ResultKey_FilterExplanation, BelveTix.DesignAssistant.Rules.Abstractions.RuleValidationConstants.ResultValue_NoRecords));
-                    return BelveTix.DesignAssistant.Rules.Abstractions.ValidationRuleResult.Create(RuleId, RuleName, Description, Category, Coefficient, results);
+                    return ValidationRuleResult.Create(RuleId, RuleName, Description, Category, Coefficient, results);
                 }
 
                 // 使用报表指纹服务查找现有报表表格
@@ -163,12 +177,10 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                 // are reported together as one failure instead of one failure per table.
                 var extraReports = existingReportFingerprints.Where(kvp => !circuitSourceIds.Contains(kvp.Key)).ToList();
 
-                // Only fingerprints written with the current version are listed. A leftover table
-                // with an older version produces no message, even if its circuit no longer exists.
-                if (extraReports.Any(kvp => kvp.Value.Item1.Version == BelveTix.AutocadDrawing.Models.ReportFingerprintInfo.CurrentVersion))
+                // Fingerprints carry no version, so every leftover table is listed.
+                if (extraReports.Any())
                 {
                     var extraReportNames = extraReports
-                        .Where(kvp => kvp.Value.Item1.Version == BelveTix.AutocadDrawing.Models.ReportFingerprintInfo.CurrentVersion)
                             .Select(kvp => kvp.Value.Item2.Replace("DecibelLoss_", "")).Where(hash => !string.IsNullOrEmpty(hash)).ToList();
                     
                     // Entries whose text ends up empty after the prefix is stripped are dropped.
@@ -321,7 +333,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                     return ValidationResult.Fail(RuleName, Severity,
                         $"回路【{circuit.CircuitName}】在 {panelNodeName} " +
                         $"的最大声压衰减报表无法匹配到对应的源数据(不可获得)，" +
-                        $"检测到数据变更：{changeAnalysis}。请运行 {BelveTix.Reports.Circuit.CircuitDecibelLossReportService.Constants.CommandName} 命令更新报表。",
+                        $"检测到数据变更：{changeAnalysis}。请运行 {DecibelLossCommandName} 命令更新报表。",
                         null)
                         .WithDetail(BelveTix.DesignAssistant.Rules.Abstractions.RuleValidationConstants.ResultKey_CircuitId, circuit.CircuitId.ToString())
                         .WithDetail(BelveTix.DesignAssistant.Rules.Abstractions.RuleValidationConstants.ResultKey_CircuitName, circuit.CircuitName)
@@ -331,7 +343,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                         .WithDetail("ageInDays", $"{reportAge.TotalDays:F1}天")
                         .WithDetail("storedHash", storedFingerprint.WorksheetHashCode.ToString())
                         .WithDetail("calculatedHash", calculatedHash.ToString())
-                        .WithDetail("fixCommand", BelveTix.Reports.Circuit.CircuitDecibelLossReportService.Constants.CommandName)
+                        .WithDetail("fixCommand", DecibelLossCommandName)
                         .WithDetail(BelveTix.DesignAssistant.Rules.Abstractions.RuleValidationConstants.ResultKey_RuleExecution, RuleValidationConstants.ResultValue_Skipped);
                 }
             }

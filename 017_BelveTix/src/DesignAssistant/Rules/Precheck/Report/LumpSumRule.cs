@@ -171,10 +171,10 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                     // failing circuits; if every circuit fails, only the per-circuit failures are
                     // reported. Matching is done on the "面板" and "节点" details, so results from an
                     // earlier path with the same panel and node names are counted here too.
-                    if (sourceResults.Any(r => r.IsPassed) && sourceResults.Any(r => !r.IsPassed))
+                    if (sourceResults.Any(r => r.IsValid) && sourceResults.Any(r => !r.IsValid))
                     {
                         var failedCircuitNames = sourceResults
-                            .Where(r => !r.IsPassed)
+                            .Where(r => !r.IsValid)
                             .Select(r => r.Details.TryGetValue("回路名称", out var name) ? name?.ToString() : null)
                             .Where(name => !string.IsNullOrEmpty(name))
                             .ToList();
@@ -199,7 +199,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                 }
 
                 // 5. 比对通过统计
-                var allPassed = results.All(r => r.IsPassed);
+                var allPassed = results.All(r => r.IsValid);
                 // Per-circuit passes are kept only when something failed; when everything passes
                 // they are replaced by one summary result, so callers see either a single pass or
                 // the full list.

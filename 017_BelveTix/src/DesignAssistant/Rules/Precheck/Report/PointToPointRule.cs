@@ -168,7 +168,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                     // point-to-point table data as the failing ones.
                     if (relevantResults.Any(r => !r.IsValid) && relevantResults.Any(r => r.IsValid))
                     {
-                        var validCircuits = relevantResults.Where(r => r.IsValid).Select(r => r.Details.TryGetValue("CircuitName", out var cn) ? cn : "?").Where(cn => !string.IsNullOrEmpty(cn)).ToList();
+                        var validCircuits = relevantResults.Where(r => r.IsValid).Select(r => r.Details.TryGetValue("CircuitName", out var cn) ? cn?.ToString() : "?").Where(cn => !string.IsNullOrEmpty(cn)).ToList();
                         if (validCircuits.Any())
                         {
                             var handleWarning = "\n\n位于分配箱中的多个回路数据部分基于同一个点对点计算表。\n当前回路数据符合。\n其他回路：" + string.Join("，", validCircuits);

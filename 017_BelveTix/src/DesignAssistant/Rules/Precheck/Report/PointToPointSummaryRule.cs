@@ -258,7 +258,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                     // These ids cover every circuit in every group, including ones that failed
                     // above, so a refresh gets the full set. A group with null Circuits adds
                     // nothing.
-                    List<Guid> allCircuitIdsSummary = allCircuits.SelectMany(sg => sg.Circuits?.Select(c => c.CircuitObjectId) ?? Enumerable.Empty<Guid>()).ToList();
+                    List<Guid> allCircuitIdsSummary = allCircuits.SelectMany(sg => sg.Circuits?.Select(c => c.CircuitId) ?? Enumerable.Empty<Guid>()).ToList();
 
                     return ValidationResult.Fail(
                         RuleName,
