@@ -203,13 +203,13 @@ namespace BelveTix.Reports.Circuit
 
                     // The recursive id list includes the circuit itself, which is removed so it is
                     // not listed as its own sub-circuit; ids with no local circuit or no display
-                    // tag are dropped, and tags are deduplicated and sorted.
+                    // name are dropped, and names are deduplicated and sorted.
                     var subCircuitIds = ((ICircuitReportRepository)voltageRepository).GetAllCircuitIdsRecursive(db, circuit.CircuitId, cancellationToken);
                     detail.SubCircuitNames = subCircuitIds
                         .Where(id => id != circuit.CircuitId)
                         .Select(id => db.Circuits.Local.FirstOrDefault(c => c.CircuitId == id))
-                        .Where(c => c?.DisplayTag is not null)
-                        .Select(c => c!.DisplayTag!)
+                        .Where(c => c?.DisplayName is not null)
+                        .Select(c => c!.DisplayName!)
                         .Distinct()
                         .OrderBy(t => t)
                         .ToList();

@@ -115,7 +115,7 @@ public class PointToPointSummaryReport : CircuitReportBase, IPointToPointSummary
             GeneratedAt = DateTime.UtcNow,
             Options = queryOptions,
             SetDataformat = formattingOptions.SetPrecision,
-            TableWidthUnits = formattingOptions.OverallReportWidthUnits
+            TableWidthUnits = (int)formattingOptions.OverallReportWidthUnits
         };
 
         // The list starts with the metadata worksheet so the writer can fill in or replace entries
