@@ -66,7 +66,7 @@ public class LumpSumReport : CircuitReportBase, ILumpSumReport
         List<CircuitSource> voltageDropSources = _repository.GetVoltageDropSources(db, cache, queryOptions.SelectedCircuitIds, cancellationToken);
         // One selected source can expand into several circuits, so the count below is taken after
         // expansion, not from the selection.
-        List<CircuitReportData> list2 = voltageDropSources.SelectMany<CircuitSource, CircuitReportData>((CircuitSource cs) => CircuitSourceExpander.ExpandCircuitSource(db, cs, queryOptions.SelectCircuitsWithoutPanel)).ToList();
+        List<CircuitReportData> list2 = voltageDropSources.SelectMany<CircuitSource, CircuitReportData>((CircuitSource cs) => cs.Circuits).ToList();
         int count = list2.Count;
         // With nothing to report, the writer is never called and an empty list is returned, even
         // when saving to a file was requested.
@@ -210,8 +210,8 @@ public class LumpSumReport : CircuitReportBase, ILumpSumReport
                 // Blank part numbers and those starting with SUBPART, compared without regard to
                 // case, are left out of the child set.
                 List<string> list2 = (from d in DataHelper.GetCircuitDeviceDataSql(db, item)
-                    where !string.IsNullOrWhiteSpace(d.DevicePartNumber) && !d.DevicePartNumber.StartsWith("SUBPART", StringComparison.OrdinalIgnoreCase)
-                    select d.DevicePartNumber).Distinct().ToList();
+                    where !string.IsNullOrWhiteSpace(d.DynPartNo) && !d.DynPartNo.StartsWith("SUBPART", StringComparison.OrdinalIgnoreCase)
+                    select d.DynPartNo).Distinct().ToList();
                 foreach (string item2 in list2)
                 {
                     childCircuitPartNumbers.Add(item2);

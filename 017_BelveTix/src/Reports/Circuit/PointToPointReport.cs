@@ -34,7 +34,7 @@ namespace BelveTix.Reports.Circuit
             db.ChangeTracker.AutoDetectChangesEnabled = false;
             jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(db, jalnenex.Data.TimeoutType.Long);
 
-            return BelveTix.Reports.Infrastructure.ReportCacheHelper.GetOrCreateReportCache(db);
+            return ReportCacheHelper.GetOrCreateReportCache(db);
         }
 
         public List<ReportWorksheet> GeneratePointToPointReports(
@@ -57,7 +57,7 @@ namespace BelveTix.Reports.Circuit
             var sources = repository.GetVoltageDropSources(db, cache, queryOptions.SelectedCircuitIds, cancellationToken);
             // One source can hold several circuits. Each circuit yields one render item and one
             // worksheet, so both lists stay in the same order and have the same count.
-            var circuitsToProcess = sources.SelectMany(s => s.LocationAssemblyCircuits).ToList();
+            var circuitsToProcess = sources.SelectMany(s => s.Circuits).ToList();
             int totalCircuits = circuitsToProcess.Count;
 
             // With no circuits, progress jumps to 100 and an empty list is returned without
