@@ -15,6 +15,7 @@ using SytaRa.Purge;
 using Microsoft.EntityFrameworkCore;
 using zalrora.Helpers;
 using zalrora.UI.Events;
+using jalnenex.Data;
 
 internal static partial class DrawingSyncService
 {

@@ -15,6 +15,7 @@ using BelveTix.AutocadDrawing.Helpers;
 using BelveTix.AutocadDrawing.Models;
 using Microsoft.EntityFrameworkCore;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using jalnenex.Data;
 
 /// <summary>
 /// Tools the host calls on the open drawing; results come back as plain messages or compact JSON.

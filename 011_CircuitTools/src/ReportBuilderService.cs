@@ -7,6 +7,7 @@ using BelveTix.Reports.Device;
 using BelveTix.Reports.Device.Models;
 using BelveTix.Reports.Interfaces;
 using BelveTix.Reports.Models;
+using jalnenex.Data;
 
 /// <summary>
 /// Builds report worksheets through the shared report generation pipeline.

@@ -8,6 +8,7 @@ using jalnenex.Dialogs;
 using jalnenex.workingdb;
 using BelveTix.Reports.Models;
 using Serilog;
+using jalnenex.Data;
 
 /// <summary>
 /// Runs report worksheet generation on a background thread behind a cancellable progress dialog.

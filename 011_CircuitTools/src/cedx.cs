@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Exception = System.Exception;
 using SegmentEntry = System.ValueTuple<GridIndexing.RouteSegment, System.Nullable<CacheSettings.CacheMode>>;
+using jalnenex.Data;
 #nullable disable
 
 internal static partial class CadEntityExporter

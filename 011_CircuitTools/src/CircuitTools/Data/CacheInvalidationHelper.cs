@@ -19,7 +19,7 @@ public static class CacheInvalidationHelper
     /// Reloads all 30+ entity types from DB.
     /// </summary>
     public static void InvalidateCacheAfterUpdateEverything(
-        workingdb.WorkingDbModel context)
+        jalnenex.workingdb.WorkingDbModel context)
     {
         // Every step of this method runs inside this try. When any step throws, the caches are
         // left in whatever state that step reached.
@@ -158,7 +158,7 @@ public static class CacheInvalidationHelper
             // Only the listed columns are read into new instances. Any other column of
             // DefaultBlockDefinition stays at its default in the cache.
             foreach (var bd in context.DefaultBlockDefinitions
-                .Select(bd => new workingdb.DefaultBlockDefinition
+                .Select(bd => new jalnenex.workingdb.DefaultBlockDefinition
                 {
                     BlockId = bd.BlockId,
                     BlockName = bd.BlockName,
@@ -228,7 +228,7 @@ public static class CacheInvalidationHelper
     /// when circuit devices were removed.
     /// </summary>
     public static void InvalidateCacheAfterCircuitUpdate(
-        workingdb.WorkingDbModel context,
+        jalnenex.workingdb.WorkingDbModel context,
         Guid circuitId)
     {
         try
@@ -555,7 +555,7 @@ public static class CacheInvalidationHelper
     /// and the circuits (with their limits) hosted on the affected devices.
     /// </summary>
     public static void InvalidateCacheAfterValidation(
-        workingdb.WorkingDbModel context,
+        jalnenex.workingdb.WorkingDbModel context,
         List<(Guid? DrawingId, string EntityHandle)> affectedDevices)
     {
         try
@@ -688,7 +688,7 @@ public static class CacheInvalidationHelper
     /// and refreshes their labels. No need to reload circuits or full re-initialize.
     /// </summary>
     public static void InvalidateCacheAfterDeviceTypeUpdate(
-        workingdb.WorkingDbModel context,
+        jalnenex.workingdb.WorkingDbModel context,
         List<(Guid? DrawingId, string EntityHandle)> affectedDevices)
     {
         try
@@ -784,7 +784,7 @@ public static class CacheInvalidationHelper
     /// Invalidates only EntityProperties and affected devices.
     /// </summary>
     public static void InvalidateCacheAfterEntityPropertiesUpdate(
-        workingdb.WorkingDbModel context,
+        jalnenex.workingdb.WorkingDbModel context,
         Guid drawingId,
         List<string> entityHandles)
     {
@@ -837,7 +837,7 @@ public static class CacheInvalidationHelper
     /// device property visibility. Full reload is appropriate since visibility
     /// changes affect many rows.
     /// </summary>
-    public static void InvalidateCacheAfterPropertyVisibilityChange(workingdb.WorkingDbModel context)
+    public static void InvalidateCacheAfterPropertyVisibilityChange(jalnenex.workingdb.WorkingDbModel context)
     {
         try
         {
@@ -874,7 +874,7 @@ public static class CacheInvalidationHelper
     /// keeping the cached entities.
     /// </summary>
     public static void InvalidateCacheAfterLockedAddressChanges(
-        workingdb.WorkingDbModel context,
+        jalnenex.workingdb.WorkingDbModel context,
         List<Guid> affectedCircuitIds)
     {
         try
@@ -918,7 +918,7 @@ public static class CacheInvalidationHelper
     /// — no circuit, device, or options reload.
     /// </summary>
     public static void InvalidateCacheAfterSegmentDisplayUpdate(
-        workingdb.WorkingDbModel context, Guid drawingId,
+        jalnenex.workingdb.WorkingDbModel context, Guid drawingId,
         IEnumerable<string> entityHandles, bool conduitIdChanged = false)
     {
         try
@@ -1019,7 +1019,7 @@ public static class CacheInvalidationHelper
     /// Refreshes the cached entity rows for the given handles and their labels.
     /// </summary>
     public static void InvalidateCacheAfterEntityPropertyUpdate(
-        workingdb.WorkingDbModel context, Guid drawingId, IEnumerable<string> entityHandles)
+        jalnenex.workingdb.WorkingDbModel context, Guid drawingId, IEnumerable<string> entityHandles)
     {
         try
         {

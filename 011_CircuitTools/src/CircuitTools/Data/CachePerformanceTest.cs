@@ -10,6 +10,7 @@ using AlriMex.EntityCache.Core;
 using AlriMex.EntityCache.LabelGenerators;
 using CircuitTools.data;
 using jalnenex.projectdb;
+using jalnenex.Data;
 
 namespace CircuitTools.Data
 {

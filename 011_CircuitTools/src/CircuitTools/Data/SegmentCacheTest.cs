@@ -13,6 +13,7 @@ using AlriMex.EntityCache.Core;
 using AlriMex.EntityCache.LabelGenerators;
 
 using SytaRa.DependencyInjection;
+using jalnenex.Data;
 
 namespace CircuitTools.Data
 {

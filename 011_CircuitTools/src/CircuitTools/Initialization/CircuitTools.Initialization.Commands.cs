@@ -21,6 +21,7 @@ using AlriMex;
 using SytaRa.Logging;
 using SytaRa.RegistrySettings;
 using Exception = System.Exception;
+using jalnenex.Data;
 
 namespace CircuitTools.Initialization
 {

@@ -90,7 +90,7 @@ namespace CircuitTools.Initialization
                     jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                 {
                     var codeInfo = new CodeInfo();
-                    CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(ctx, CircuitTools.Data.TimeoutType.LargeTransaction);
+                    jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(ctx, jalnenex.Data.TimeoutType.LargeTransaction);
 
                     // Only this drawing's entities that are not erased and not missing are loaded,
                     // with null flags counted as false. The EntitiesTables navigation used below
@@ -463,7 +463,7 @@ namespace CircuitTools.Initialization
                     using (var ctx = new jalnenex.workingdb.WorkingDbModel(
                         jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                     {
-                        CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(ctx, CircuitTools.Data.TimeoutType.LargeTransaction); // maintenance operation
+                        jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(ctx, jalnenex.Data.TimeoutType.LargeTransaction); // maintenance operation
                         // The reset must succeed before labels are rebuilt, because the refresh
                         // below assumes a fresh cache.
                         CircuitTools.Data.CacheInvalidationHelper.InvalidateCacheAfterUpdateEverything(ctx);

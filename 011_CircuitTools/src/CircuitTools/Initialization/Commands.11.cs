@@ -46,7 +46,7 @@ namespace CircuitTools.Initialization
                 var initializeTimer = System.Diagnostics.Stopwatch.StartNew();
                 try
                 {
-                    using (var db = new workingdb.WorkingDbModel(projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
+                    using (var db = new jalnenex.workingdb.WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                     {
                         Data.DatabaseTimeoutConfig.SetContextTimeout(db, Data.TimeoutType.Initialize);
                         // Cache invalidation must finish before the maps are rebuilt, or later
@@ -139,7 +139,7 @@ namespace CircuitTools.Initialization
             var initializationTimer = System.Diagnostics.Stopwatch.StartNew();
             try
             {
-                using (var db = new workingdb.WorkingDbModel(projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
+                using (var db = new jalnenex.workingdb.WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                 {
                     Data.DatabaseTimeoutConfig.SetContextTimeout(db, Data.TimeoutType.Initialize);
                     Data.CacheInvalidationHelper.InvalidateCacheAfterUpdateEverything(db);
@@ -196,7 +196,7 @@ namespace CircuitTools.Initialization
                 progressDialog.Line1 = "Detect orphans";
                 PurgeDecision? archivedTrashDecision = null;
                 var purgeArchivedTrash = false;
-                using (var db = new workingdb.WorkingDbModel(projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
+                using (var db = new jalnenex.workingdb.WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                 {
                     Data.DatabaseTimeoutConfig.SetContextTimeout(db, Data.TimeoutType.FullRebuild);
                     // The preview is scoped to the current layout id. When it is empty no dialog

@@ -32,6 +32,7 @@ using WinFormsMessageBox = System.Windows.Forms.MessageBox;
 using WpfMessageBox = System.Windows.MessageBox;
 using CircuitTools.Data;
 using zalrora;
+using jalnenex.Data;
 namespace CircuitTools.Initialization
 {
     public partial class Commands

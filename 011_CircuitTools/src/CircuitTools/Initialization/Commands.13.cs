@@ -20,6 +20,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using jalnenex.Data;
 
 namespace CircuitTools.Initialization
 {

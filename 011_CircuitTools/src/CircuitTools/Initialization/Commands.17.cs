@@ -19,6 +19,7 @@ using zalrora.Runtime;
 using zalrora.Settings;
 using zaldaNia.Layout.Graph;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using jalnenex.Data;
 
 namespace CircuitTools.Initialization
 {

@@ -18,6 +18,7 @@ using zalrora.Helpers;
 using zalrora.Runtime;
 using zalrora.Settings;
 using zalrora.UI;
+using jalnenex.Data;
 
 #nullable disable
 

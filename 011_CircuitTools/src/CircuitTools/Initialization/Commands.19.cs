@@ -25,6 +25,7 @@ using Microsoft.VisualBasic;
 using Microsoft.Extensions.DependencyInjection;
 using BelveTix.Reports.Models;
 using Exception = System.Exception;
+using jalnenex.Data;
 
 #pragma warning disable CA1416
 

@@ -19,6 +19,7 @@ using MessageBoxImage = System.Windows.MessageBoxImage;
 using jalnenex.workingdb;
 using jalnenex.projectdb;
 using CircuitTools.Data;
+using jalnenex.Data;
 
 namespace CircuitTools.Initialization
 {

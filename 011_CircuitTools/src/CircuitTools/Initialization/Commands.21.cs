@@ -22,6 +22,7 @@ using BelveTix.Reports.Models;
 using CircuitTools.Data;
 using CircuitTools.Logging;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
+using jalnenex.Data;
 
 namespace CircuitTools.Initialization
 {

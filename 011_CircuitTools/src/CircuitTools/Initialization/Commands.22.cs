@@ -34,6 +34,7 @@ using CommandFlags = Autodesk.AutoCAD.Runtime.CommandFlags;
 using CommandMethodAttribute = Autodesk.AutoCAD.Runtime.CommandMethodAttribute;
 using File = System.IO.File;
 using Timer = System.Timers.Timer;
+using jalnenex.Data;
 
 namespace CircuitTools.Initialization;
 

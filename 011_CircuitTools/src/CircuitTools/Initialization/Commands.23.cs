@@ -239,7 +239,7 @@ namespace CircuitTools.Initialization
                 using (var context = new jalnenex.workingdb.WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                 {
                     // Configure timeouts for this operation
-                    CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(context, CircuitTools.Data.TimeoutType.CircuitOperations);
+                    jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(context, jalnenex.Data.TimeoutType.CircuitOperations);
                     
                     // Returns circuit ids; the query below matches segment rows by circuit id or
                     // by the id of a device on those circuits.

@@ -30,6 +30,7 @@ using BelveTix.RequestQuote.Models;
 using zalrora.Helpers;
 using zalrora.UI;
 using Exception = System.Exception;
+using jalnenex.Data;
 
 #pragma warning disable 1591
 

@@ -14,6 +14,7 @@ using zalrora.UI.Events;
 using BelveTix.AutocadDrawing.Helpers;
 using Microsoft.EntityFrameworkCore;
 using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using jalnenex.Data;
 
 #nullable disable
 namespace CircuitTools.Initialization

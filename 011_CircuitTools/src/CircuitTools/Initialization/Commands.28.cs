@@ -54,10 +54,10 @@ namespace CircuitTools.Initialization
                 return;
             }
             WorkingDbModel? ctx = null;
-            ctx = new(projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
+            ctx = new(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
             try
             {
-                CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(ctx, Data.TimeoutType.Standard);
+                jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(ctx, Data.TimeoutType.Standard);
                 ctx.Drawings.Load();
                 var drawing = ctx.Drawings.FirstOrDefault(it => it.DrawingId == zalrora.UI.ProjectTree.SelectedProjectTreeDrawing);
                 if (drawing == null)

@@ -47,7 +47,7 @@ namespace CircuitTools.Initialization
             try
             {
                 wdb.ChangeTracker.AutoDetectChangesEnabled = false;
-                CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(wdb, CircuitTools.Data.TimeoutType.InitialGathering);
+                jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(wdb, jalnenex.Data.TimeoutType.InitialGathering);
                 
                 segments = wdb.SegmentTables.Where(x => x.DrawingId == drawingId).ToList();
                 entities = wdb.EntitiesTables.Where(x => x.DrawingId == drawingId).ToList();
@@ -290,7 +290,7 @@ namespace CircuitTools.Initialization
                 try
                 {
                     wdb2.ChangeTracker.AutoDetectChangesEnabled = false;
-                    CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(wdb2, CircuitTools.Data.TimeoutType.InitialGathering);
+                    jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(wdb2, jalnenex.Data.TimeoutType.InitialGathering);
 
                     var tmpEntityList = new List<TmpEntityList>();
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Serilog;
+using jalnenex.Data;
 
 namespace CircuitTools.Initialization
 {

@@ -28,6 +28,7 @@ using System.IO.Compression;
 using Autodesk.AutoCAD.Geometry;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using jalnenex.Data;
 // ReSharper disable StringLiteralTypo
 
 

@@ -20,6 +20,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Exception = System.Exception;
+using jalnenex.Data;
 
 namespace CircuitTools.Initialization;
 

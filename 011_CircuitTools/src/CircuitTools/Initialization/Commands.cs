@@ -17,6 +17,7 @@ using AlriMex.EntityCache.Core;
 using Microsoft.EntityFrameworkCore;
 using AcAp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Exception = System.Exception;
+using jalnenex.Data;
 
 namespace CircuitTools.Initialization
 {
@@ -535,7 +536,7 @@ namespace CircuitTools.Initialization
                     return;
                 }
 
-                using var projDataModel = new WorkingDbModel(projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
+                using var projDataModel = new WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
                 // The mandatory timeout applies to both the clear and the segment reload that
                 // follow on this context.
                 DatabaseTimeoutConfig.SetContextTimeout(projDataModel, TimeoutType.Mandatory);

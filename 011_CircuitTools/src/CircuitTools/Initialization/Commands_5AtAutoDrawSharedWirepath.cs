@@ -19,6 +19,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using zaldaNia.Layout.Graph;
+using jalnenex.Data;
 
 namespace CircuitTools.Initialization;
 

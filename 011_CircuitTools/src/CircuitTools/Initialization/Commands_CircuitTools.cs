@@ -20,6 +20,7 @@ using Microsoft.EntityFrameworkCore;
 using Serilog;
 using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Exception = System.Exception;
+using jalnenex.Data;
 
 // ReSharper disable StringLiteralTypo
 namespace CircuitTools.Initialization;

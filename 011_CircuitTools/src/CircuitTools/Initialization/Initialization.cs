@@ -33,6 +33,7 @@ using SytaRa.Logging;
 using SytaRa.RegistrySettings;
 using BelveTix.DesignAssistant.Rules.Precheck;
 using Exception = System.Exception;
+using jalnenex.Data;
 
 [assembly: CommandClass(typeof(CircuitTools.Initialization.Initialization))]
 [assembly: CommandClass(typeof(CircuitTools.Initialization.Commands))]

@@ -24,6 +24,7 @@ using SytaRa.Logging;
 using BelveTix.AutocadDrawing.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
+using jalnenex.Data;
 
 namespace CircuitTools.Project
 {

@@ -22,6 +22,7 @@ using Microsoft.EntityFrameworkCore;
 using SytaRa.RegistrySettings;
 using SytaRa.Logging;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using jalnenex.Data;
 
 namespace CircuitTools.WPF_Controls
     {

@@ -37,9 +37,9 @@ namespace CircuitTools.WPF_Forms
                 }
                 else
                 {
-                    using (var OM = new jalnenex.workingdb.WorkingDbModel(projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
+                    using (var OM = new jalnenex.workingdb.WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                     {
-                        CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(OM, CircuitTools.Data.TimeoutType.RouteOperation);
+                        jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(OM, jalnenex.Data.TimeoutType.RouteOperation);
                         OM.CustomPropertiesTables.Load();
                         OM.EntityPropertiesTables.Load();
                         // Rows are grouped by name, so each name appears once in the grid; the
@@ -83,9 +83,9 @@ namespace CircuitTools.WPF_Forms
         {
             try
             {
-                using (var OM = new jalnenex.workingdb.WorkingDbModel(projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
+                using (var OM = new jalnenex.workingdb.WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                 {
-                    CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(OM, CircuitTools.Data.TimeoutType.QueryExecution);
+                    jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(OM, jalnenex.Data.TimeoutType.QueryExecution);
                     // Entities and devices are loaded first so the EntitiesTable and DeviceTable
                     // navigations can be filled in when the property rows load; the null checks
                     // below depend on that.

@@ -118,7 +118,7 @@ namespace CircuitTools.WPF_Forms
                 // and the Save and Remove buttons depend on it.
                 db = new WorkingDbModel(jalnenex.projectdb.WorkingDataHelper
                     .CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
-                CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(db, CircuitTools.Data.TimeoutType.LongRunning);
+                jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(db, jalnenex.Data.TimeoutType.LongRunning);
                 db.DefaultBlockDefinitions.Load();
                 ((CollectionViewSource)Resources["DefaultBlockDefinition"]).Source = db.DefaultBlockDefinitions.Local
                     .ToObservableCollection();

@@ -13,6 +13,7 @@ using zalrora.UI.Events;
 using CircuitTools.Data;
 using jalnenex.SQL;
 using AlriMex.Infrastructure.Database;
+using jalnenex.Data;
 
 namespace CircuitTools.WPF_Forms
 {

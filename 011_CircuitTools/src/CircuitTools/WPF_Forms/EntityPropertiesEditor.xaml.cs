@@ -13,6 +13,9 @@ using System.Windows.Documents;
 using zalrora.Helpers;
 using zalrora.UI.Events;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
+using jalnenex.Data;
+using jalnenex.projectdb;
+using AlriMex.Infrastructure.Database;
 
 namespace CircuitTools.WPF_Forms
 {
