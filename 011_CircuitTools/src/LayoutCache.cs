@@ -24,6 +24,12 @@ internal sealed class LayoutCache
     {
     }
 
+    /// <summary>The ids of the open project's drawings, as last loaded from the working database.</summary>
+    internal static List<Guid> GetDrawingIds() => _trackedIds;
+
+    /// <summary>Replaces the ids of the open project's drawings.</summary>
+    internal static void UpdateDrawingIds(List<Guid> drawingIds) => _trackedIds = drawingIds ?? new List<Guid>();
+
     internal sealed class NumericSettings
     {
         private Guid _id;

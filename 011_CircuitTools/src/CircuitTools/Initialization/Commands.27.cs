@@ -125,8 +125,8 @@ namespace CircuitTools.Initialization
           // The drawing list is reloaded after the sync, so the cache below receives any drawing
           // ids added by the sync.
           await context.Drawings.LoadAsync<Drawing>();
-          LayoutCache.mpu(context.Drawings.Local.Select<Drawing, Guid>(d => d.DrawingId).ToList<Guid>());
-          EmptyState.gou(drawingPath);
+          LayoutCache.UpdateDrawingIds(context.Drawings.Local.Select<Drawing, Guid>(d => d.DrawingId).ToList<Guid>());
+          EmptyState.GetDrawingId(drawingPath);
           if (!string.IsNullOrEmpty(drawingPath) && File.Exists(drawingPath))
             DeviceDataService.jjp(drawingPath);
           await ProjectDocumentHandler.ebu(CoreApplication.DocumentManager.MdiActiveDocument);

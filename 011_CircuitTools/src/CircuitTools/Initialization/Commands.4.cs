@@ -19,7 +19,7 @@ namespace CircuitTools.Initialization
         private static bool ImportDeviceBlocks(ISet<string> blockHandles)
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-            Guid drawingId = EmptyState.GetGuid(doc);
+            Guid drawingId = EmptyState.GetDrawingId(doc);
             
             var tmpEntitiesDict = new Dictionary<string, string>();
             

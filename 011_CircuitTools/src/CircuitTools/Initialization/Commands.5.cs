@@ -30,7 +30,7 @@ namespace CircuitTools.Initialization
         private static bool RebuildDrawingEntities(Guid oldFileGuid)
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
-            Guid drawingId = EmptyState.GetFileGuid(doc);
+            Guid drawingId = EmptyState.GetDrawingId(doc);
             // Both drawing ids are needed to find the source records and to tag the new mappings;
             // with either one empty nothing is changed and false is returned.
             if (drawingId == Guid.Empty || oldFileGuid == Guid.Empty)

@@ -188,7 +188,7 @@ public partial class Commands
     private static void ConnectSegmentsWithPolylines()
     {
         Document document = Application.DocumentManager.MdiActiveDocument;
-        Guid drawingGuid = EmptyState.GetDrawingGuid(document);
+        Guid drawingGuid = EmptyState.GetDrawingId(document);
         Dictionary<string, string> handleMap = new Dictionary<string, string>();
         // Commands flagged Session run in the application context, so the document must be locked
         // before its database is written.

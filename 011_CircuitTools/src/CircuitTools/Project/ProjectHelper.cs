@@ -61,7 +61,7 @@ namespace CircuitTools.Project
                 return;
 
             // Only embed into drawings that are part of the loaded project
-            if (!LayoutCache.mpu().Any(t => t == LayoutCache.CurrentId))
+            if (!LayoutCache.GetDrawingIds().Any(t => t == LayoutCache.CurrentId))
                 return;
 
             try
@@ -439,7 +439,7 @@ namespace CircuitTools.Project
                             // The tracked id set is reloaded after each file so that later files
                             // and the embed check see the drawing that was just added.
                             await workingDbModel.Drawings.LoadAsync();
-                            LayoutCache.mpu(workingDbModel.Drawings.Local.Select(a => a.DrawingId).ToList());
+                            LayoutCache.UpdateDrawingIds(workingDbModel.Drawings.Local.Select(a => a.DrawingId).ToList());
                         }
                     }
                     else
@@ -528,7 +528,7 @@ namespace CircuitTools.Project
                         {
                             DatabaseTimeoutConfig.SetContextTimeout(workingDbModel, TimeoutType.ValidationScan);
                             workingDbModel.Drawings.Load();
-                            LayoutCache.mpu(workingDbModel.Drawings.Local.Select(a => a.DrawingId).ToList());
+                            LayoutCache.UpdateDrawingIds(workingDbModel.Drawings.Local.Select(a => a.DrawingId).ToList());
                         }
                     }
                     else
@@ -593,7 +593,7 @@ namespace CircuitTools.Project
                     DatabaseTimeoutConfig.SetContextTimeout(workingDbModel, TimeoutType.ValidationScan);
                     await workingDbModel.Drawings.LoadAsync();
                     var localDrawings = workingDbModel.Drawings.Local;
-                    LayoutCache.mpu(localDrawings.Select(a => a.DrawingId).ToList());
+                    LayoutCache.UpdateDrawingIds(localDrawings.Select(a => a.DrawingId).ToList());
                 }
                 // Inform all listening for control update 
                 zalrora.UI.Events.EventsHelper.RaiseControlUpdateRequiredEvent();
@@ -643,7 +643,7 @@ namespace CircuitTools.Project
                 {
                     DatabaseTimeoutConfig.SetContextTimeout(workingDbModel, TimeoutType.ValidationScan);
                     workingDbModel.Drawings.Load();
-                    LayoutCache.mpu(workingDbModel.Drawings.Local.Select(a => a.DrawingId).ToList());
+                    LayoutCache.UpdateDrawingIds(workingDbModel.Drawings.Local.Select(a => a.DrawingId).ToList());
                 }
                 // Inform all listening for control update 
                 zalrora.UI.Events.EventsHelper.RaiseControlUpdateRequiredEvent();
@@ -661,7 +661,7 @@ namespace CircuitTools.Project
             {
                 // Reset to empty uid as conflicting uids would cause issue - and each instance needs a unique uid
                 LayoutCache.CurrentId = System.Guid.Empty;
-                System.Guid id = EmptyState.gou(filepath);
+                System.Guid id = EmptyState.GetDrawingId(filepath);
 
                 // Not part of a project
                 if (ProjectHelper.LocalProjectFilePath == null)
@@ -670,7 +670,7 @@ namespace CircuitTools.Project
                 ProjectHelper.UpsertDrawingRecord(filepath, id, skipInsert);
 
                 // Update uid from new working database value
-                LayoutCache.CurrentId = EmptyState.gou(filepath);
+                LayoutCache.CurrentId = EmptyState.GetDrawingId(filepath);
             }
             catch (System.Exception ex)
             {
@@ -689,7 +689,7 @@ namespace CircuitTools.Project
             {
                 // Reset to empty uid as conflicting uids would cause issue - and each instance needs a unique uid
                 LayoutCache.CurrentId = System.Guid.Empty;
-                System.Guid id = EmptyState.gou(document);
+                System.Guid id = EmptyState.GetDrawingId(document);
 
                 // Not part of a project
                 if (ProjectHelper.LocalProjectFilePath == null)
@@ -698,7 +698,7 @@ namespace CircuitTools.Project
                 ProjectHelper.UpsertDrawingRecord(document.Name, id, skipInsert);
 
                 // Update uid from new working database value
-                LayoutCache.CurrentId = EmptyState.gou(document);
+                LayoutCache.CurrentId = EmptyState.GetDrawingId(document);
             }
             catch (System.Exception ex)
             {
@@ -772,7 +772,7 @@ namespace CircuitTools.Project
                         else if (namedDrawing != currentDrawing && currentDrawing.IsMissing == false)
                         {
                             // Named drawing exists already on same path between both drawings - better to get new guid for this drawing - shouldn't happen but good to prevent asap - better to have twice the drawings than broken linkage to plans' etc
-                            id = EmptyState.gou(fileInfo.FullName, System.Guid.NewGuid(), null);
+                            id = EmptyState.GetDrawingId(fileInfo.FullName, System.Guid.NewGuid(), null);
                             if (id == System.Guid.Empty)
                             {
                                 Serilog.Log.Warning("Could not generate valid uid for drawing [{fn}] - uid not set on AutoCAD Drawing", fileInfo.Name);
@@ -798,7 +798,7 @@ namespace CircuitTools.Project
                     else if (namedDrawing != null)
                     {
                         // Named drawing found on another path - better to get correct guid and update record
-                        if (EmptyState.gou(fileInfo.FullName, namedDrawing.DrawingId, null) == System.Guid.Empty)
+                        if (EmptyState.GetDrawingId(fileInfo.FullName, namedDrawing.DrawingId, null) == System.Guid.Empty)
                         {
                             Serilog.Log.Warning("Could not generate valid uid for drawing [{fn}] using uid [{uid}] - uid not set on AutoCAD Drawing", fileInfo.Name, namedDrawing.DrawingId);
                         }
@@ -908,7 +908,7 @@ namespace CircuitTools.Project
             {
                 // Reset to empty uid as conflicting uids would cause issue - and each instance needs a unique uid
                 LayoutCache.CurrentId = System.Guid.Empty;
-                System.Guid uid = EmptyState.gou(filepath);
+                System.Guid uid = EmptyState.GetDrawingId(filepath);
 
                 // Not part of a project
                 if (ProjectHelper.LocalProjectFilePath == null)
@@ -917,7 +917,7 @@ namespace CircuitTools.Project
                 await ProjectHelper.UpsertDrawingRecordAsync(filepath, uid, skipInsert);
 
                 // Update uid from new working database value
-                LayoutCache.CurrentId = EmptyState.gou(filepath);
+                LayoutCache.CurrentId = EmptyState.GetDrawingId(filepath);
             }
             catch (System.Exception ex)
             {
@@ -936,7 +936,7 @@ namespace CircuitTools.Project
             {
                 // Reset to empty uid as conflicting uids would cause issue - and each instance needs a unique uid
                 LayoutCache.CurrentId = System.Guid.Empty;
-                System.Guid Oid = EmptyState.gou(doc);
+                System.Guid Oid = EmptyState.GetDrawingId(doc);
 
                 // Not part of project
                 if (ProjectHelper.LocalProjectFilePath == null)
@@ -945,7 +945,7 @@ namespace CircuitTools.Project
                 await ProjectHelper.UpsertDrawingRecordAsync(doc.Name, Oid, skipInsert);
 
                 // Update uid from new working database value
-                LayoutCache.CurrentId = EmptyState.gou(doc);
+                LayoutCache.CurrentId = EmptyState.GetDrawingId(doc);
             }
             catch (System.Exception ex)
             {
@@ -1012,7 +1012,7 @@ namespace CircuitTools.Project
                         else if (namedDrawing != currentDrawing && currentDrawing.IsMissing == false)
                         {
                             // Named drawing exists already on same path between both drawings - better to get new guid for this drawing - shouldn't happen but good to prevent asap - better to have twice the drawings than broken linkage to plans' etc
-                            id = EmptyState.gou(fileInfo.FullName, System.Guid.NewGuid(), null);
+                            id = EmptyState.GetDrawingId(fileInfo.FullName, System.Guid.NewGuid(), null);
                             if (id == System.Guid.Empty)
                             {
                                 Serilog.Log.Warning("Could not generate valid uid for drawing [{fn}] - uid not set on AutoCAD Drawing", fileInfo.Name);
@@ -1038,7 +1038,7 @@ namespace CircuitTools.Project
                     else if (namedDrawing != null)
                     {
                         // Named drawing found on another path - better to get correct guid and update record
-                        if (EmptyState.gou(fileInfo.FullName, namedDrawing.DrawingId, null) == System.Guid.Empty)
+                        if (EmptyState.GetDrawingId(fileInfo.FullName, namedDrawing.DrawingId, null) == System.Guid.Empty)
                         {
                             Serilog.Log.Warning("Could not generate valid uid for drawing [{fn}] using uid [{uid}] - uid not set on AutoCAD Drawing", fileInfo.Name, namedDrawing.DrawingId);
                         }
@@ -1158,7 +1158,7 @@ namespace CircuitTools.Project
                     jalnenexProgressDialog.Line3 = "Loading database from file";
                     // On a load failure the dialog is closed before the message box is shown, so
                     // the message is not hidden behind it.
-                    if (!ProjectFileHandler.LoadIntoWorkingDatabase(path, SettingsHelper.CurrentProjectSettings.BackupFileSaveQty))
+                    if (!jalnenex.ProjectFileHandler.LoadIntoWorkingDatabase(path, SettingsHelper.CurrentProjectSettings.BackupFileSaveQty))
                     {
                         jalnenexProgressDialog.Close();
                         zalrora.Helpers.WindowHelper.ShowMessageBox("Unable to load project from file." + Environment.NewLine + Environment.NewLine + "Please refer to the Plugin Log file for more details (if app log option is enabled).", "Load Project Failure", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK);
@@ -1361,7 +1361,7 @@ namespace CircuitTools.Project
                     Log.Information("Warming cache...");
 
                     // Use Task.Run to avoid deadlock, then block on the result
-                    Task.Run(async () => await WarmCacheAsync.WarmCacheFromDatabaseAsync(cacheProvider, workingDbContext)).GetAwaiter().GetResult();
+                    Task.Run(async () => await cacheProvider.InitializeAsync(workingDbContext)).GetAwaiter().GetResult();
 
                     // Log statistics
                     var stats = cacheProvider.GetStatistics();
@@ -1425,7 +1425,7 @@ namespace CircuitTools.Project
 
                 // The embed is limited to drawings whose current id is in the tracked project
                 // drawing set. A null set counts as not tracked.
-                if (LayoutCache.mpu() == null || !LayoutCache.mpu().Contains(LayoutCache.CurrentId))
+                if (LayoutCache.GetDrawingIds() == null || !LayoutCache.GetDrawingIds().Contains(LayoutCache.CurrentId))
                     return false;
 
                 // Split each blob out of its owner for the duration of the build only

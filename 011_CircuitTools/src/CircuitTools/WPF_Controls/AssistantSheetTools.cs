@@ -65,7 +65,7 @@ namespace CircuitTools.WPF_Controls
         private static HashSet<string> GetDrawingEntityHandles()
         {
             Guid drawingId = LayoutCache.CurrentId;
-            if (!LayoutCache.mpu().Contains(drawingId))
+            if (!LayoutCache.GetDrawingIds().Contains(drawingId))
             {
                 return new HashSet<string>();
             }
