@@ -54,6 +54,8 @@ namespace Autodesk.AutoCAD.GraphicsSystem
         public bool Erase(Drawable drawable) => _drawables.Remove(drawable);
         public void EraseAll() => _drawables.Clear();
         public void ZoomExtents(Point3d minPoint, Point3d maxPoint) { }
+        /// <summary>No renderer: the snapshot is a blank image of the asked size.</summary>
+        public System.Drawing.Bitmap GetSnapshot(System.Drawing.Rectangle rectangle) => new(rectangle.Width, rectangle.Height);
         public void Invalidate() { }
         public void Update() { }
         public void Dispose() { }

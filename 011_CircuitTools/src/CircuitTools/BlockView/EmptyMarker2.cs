@@ -1,0 +1,27 @@
+using Autodesk.AutoCAD.DatabaseServices;
+
+namespace CircuitTools
+{
+	/// <summary>
+	/// Gives a newly placed block reference the attributes its block definition declares.
+	/// </summary>
+	internal static class EmptyMarker2
+	{
+		/// <summary>
+		/// Adds one attribute reference for each non-constant attribute definition of the block,
+		/// placed by the reference's transform and holding the definition's default text.
+		/// </summary>
+		internal static void ApplyBlockAttributes(ref BlockTableRecord blockDefinition, Transaction tr, ref BlockReference blockReference)
+		{
+			foreach (ObjectId id in blockDefinition)
+			{
+				if (tr.GetObject(id, OpenMode.ForRead) is not AttributeDefinition definition || definition.Constant)
+					continue;
+				var attribute = new AttributeReference();
+				attribute.SetAttributeFromBlock(definition, blockReference.BlockTransform);
+				blockReference.AttributeCollection.AppendAttribute(attribute);
+				tr.AddNewlyCreatedDBObject(attribute, true);
+			}
+		}
+	}
+}
