@@ -19,7 +19,7 @@ namespace CircuitTools.Initialization
         private static bool ImportDeviceBlocks(ISet<string> blockHandles)
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-            Guid drawingId = EmptyState.GetGuid(doc);
+            Guid drawingId = EmptyState.GetDrawingId(doc);
             
             var tmpEntitiesDict = new Dictionary<string, string>();
             
@@ -271,7 +271,7 @@ namespace CircuitTools.Initialization
 
                                 // Attribute values from the block definition are copied to the new
                                 // reference only after the block has been placed on its layer.
-                                EmptyMarker2.CloneBlockAttributeValues(ref block, tr, ref newBlockRef);
+                                EmptyMarker2.ApplyBlockAttributes(ref block, tr, ref newBlockRef);
                                 
                             }
                         }
