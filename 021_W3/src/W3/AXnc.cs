@@ -76,7 +76,7 @@ namespace W3
                     tokenSupport.GXNM(color);
                 }
 
-                YList<Node> nodes = LinkedItemEnumerableExtensions.Ymm<Node>(graph.Nodes);
+                YList<Node> nodes = LinkedItemEnumerableExtensions.ToYList<Node>(graph.Nodes);
                 // sort descending according to their degree
                 nodes.Sort(delegate(Node o1, Node o2)
                 {
@@ -115,7 +115,7 @@ namespace W3
                             if (amount > possibleCliqueSize)
                             {
                                 // check per removal one neighbor whether the resulting subgraph is complete
-                                ICursor<Node> ncursor = newly.tR3();
+                                ICursor<Node> ncursor = newly.GetCursor();
                                 while (ncursor.Ok)
                                 {
                                     Node node = ncursor.Current;

@@ -48,7 +48,7 @@ namespace W3
             {
                 // Walks each node's outgoing edge chain, so each edge inside the cluster is listed
                 // once, under its source node.
-                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                     edges.Add(edge);
                 }
@@ -284,7 +284,7 @@ namespace W3
             }
             // Snapshot of all edges, taken before any removal, so modularity is always scored
             // against the full graph.
-            zaldaNia.Layout.Graph.Edge[] originalEdges = graph.cXLe();
+            zaldaNia.Layout.Graph.Edge[] originalEdges = graph.Collect_All_Edges();
             int clusterCount = bXbk.IXbh(graph, clusterIds).Length;
             int newClusterCount;
             System.Collections.Generic.IList<System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>> clusters = GroupNodesByCluster(graph, clusterIds, clusterCount);

@@ -385,7 +385,7 @@ namespace W3
         double centerX = node.Layout.CenterX;
         // Scaling is about the origin, which is the circle center after the earlier re-centering.
         double centerY = node.Layout.CenterY*factor;
-        node.Layout.VX1L(centerX*factor, centerY);
+        node.Layout.SetCenter(centerX*factor, centerY);
       }
     }
 
@@ -396,7 +396,7 @@ namespace W3
 
     private void RemoveResolvedOverlaps(YList<iylm> overlaps, double minimumNodeLayerDistance)
     {
-      for (ICursor<iylm> cursor = overlaps.tR3(); cursor.Ok; cursor.Next())
+      for (ICursor<iylm> cursor = overlaps.GetCursor(); cursor.Ok; cursor.Next())
       {
         // Pairs that still overlap are kept; resolved pairs are removed, so an empty list ends the
         // growth loop.
@@ -544,7 +544,7 @@ namespace W3
         ListCell<Node> cell2;
         for (ListCell<Node> cell = remaining.FirstCell; cell != null; cell = cell2)
         {
-          cell2 = cell.nmQ();
+          cell2 = cell.Next;
           Node node = cell.Info;
 
           YList<Node> list = new YList<Node>();
@@ -596,7 +596,7 @@ namespace W3
         {
           double centerX = node.Layout.CenterX;
           double centerY = node.Layout.CenterY*ratio;
-          node.Layout.VX1L(centerX*ratio, centerY);
+          node.Layout.SetCenter(centerX*ratio, centerY);
         }
       }
     }
@@ -704,7 +704,7 @@ namespace W3
       {
         if (!isOnCircle[node])
         {
-          node.Layout.VX1L(0.0, 0.0);
+          node.Layout.SetCenter(0.0, 0.0);
         }
       }
     }

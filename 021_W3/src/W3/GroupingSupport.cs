@@ -190,8 +190,8 @@ namespace W3
 				{
 					this.owner.graph.Reinsert(this.originalNode);
 				}
-				this.originalNode.Layout.yX1m(this.borderNode.Layout.Width, this.borderNode.Layout.Height);
-				this.originalNode.Layout.VX1L(this.borderNode.Layout.Center.X, this.borderNode.Layout.Center.Y);
+				this.originalNode.Layout.SetSize(this.borderNode.Layout.Width, this.borderNode.Layout.Height);
+				this.originalNode.Layout.SetCenter(this.borderNode.Layout.Center.X, this.borderNode.Layout.Center.Y);
 				if (this.edge.Source == this.borderNode)
 				{
 					this.owner.graph.ChangeEdge(this.edge, this.originalNode, this.edge.Target, null, RelativePosition.After, null, RelativePosition.After);
@@ -438,7 +438,7 @@ namespace W3
 				HierarchicalLayoutLayer layer = layers[i];
 				if (layer.Type != HierarchicalLayoutLayerType.SourceGroupNodes && layer.Type != HierarchicalLayoutLayerType.TargetGroupNodes)
 				{
-					for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+					for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next)
 					{
 						Node node = cell.Info;
 						HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -477,8 +477,8 @@ namespace W3
 					// Width and height are clamped to at least 1, so a degenerate group still gets
 					// a visible size.
 					double height = System.Math.Max(1.0, group.n7ly.Height);
-					group.i71c.Layout.yX1m(System.Math.Max(1.0, group.n7ly.Width), height);
-					group.i71c.Layout.qX1N(group.n7ly.X, group.n7ly.Y);
+					group.i71c.Layout.SetSize(System.Math.Max(1.0, group.n7ly.Width), height);
+					group.i71c.Layout.SetLocation(group.n7ly.X, group.n7ly.Y);
 				}
 			}
 		}
@@ -997,7 +997,7 @@ namespace W3
 				{
 					Node node = cell.Info;
 					positions[node.Index] = (float)position;
-					cell = cell.nmQ();
+					cell = cell.Next;
 					position++;
 				}
 				this.rootGroup.z71S(j, positions, this.GetNodeFilter(), context, true);
@@ -1095,7 +1095,7 @@ namespace W3
 			{
 				Node node = cell.Info;
 				positions[node.Index] = position;
-				cell = cell.nmQ();
+				cell = cell.Next;
 				position++;
 			}
 		}
@@ -1206,7 +1206,7 @@ namespace W3
 						}
 						lastEnd[groupNode] = node;
 					}
-					cell = cell.nmQ();
+					cell = cell.Next;
 				}
 			}
 		}
@@ -1252,7 +1252,7 @@ namespace W3
 					{
 						nodes.RemoveCell(cell);
 					}
-					cell = cell.nmQ();
+					cell = cell.Next;
 				}
 				layer.SetNodeOrder(nodes);
 			}
@@ -1352,7 +1352,7 @@ namespace W3
 					}
 					if (best != null)
 					{
-						node.Layout.yX1m(best.Layout.Width, best.Layout.Height);
+						node.Layout.SetSize(best.Layout.Width, best.Layout.Height);
 						node.Layout.TopLeft = best.Layout.TopLeft;
 					}
 					else
@@ -1389,8 +1389,8 @@ namespace W3
 						}
 						if (minX < double.MaxValue)
 						{
-							groupNode.Layout.yX1m(maxX - minX, maxY - minY);
-							groupNode.Layout.qX1N(minX, minY);
+							groupNode.Layout.SetSize(maxX - minX, maxY - minY);
+							groupNode.Layout.SetLocation(minX, minY);
 							updated[groupNode] = true;
 						}
 					}
@@ -1447,7 +1447,7 @@ namespace W3
 				return;
 			}
 			BorderLine borderLine = borders.m7iF();
-			for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+			for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next)
 			{
 				Node node = cell.Info;
 				HierarchicalLayoutNodeContext nodeContext = this.context.GetNodeContext(node);
@@ -1876,7 +1876,7 @@ namespace W3
 					// centered there and the offset reset, so the drawn end point stays in place.
 					PointD sourcePortLocation = edge.SourcePortLocation;
 					this.graph.ChangeEdge(edge, proxy, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
-					proxy.Layout.VX1L(sourcePortLocation.X, sourcePortLocation.Y);
+					proxy.Layout.SetCenter(sourcePortLocation.X, sourcePortLocation.Y);
 					edge.SourcePortOffset = PointD.Origin;
 				}
 				if (this.IsGroupNode(target))
@@ -2134,7 +2134,7 @@ namespace W3
 					}
 					PointD targetPortLocation = edge.TargetPortLocation;
 					this.graph.ChangeEdge(edge, edge.Source, proxy, null, RelativePosition.After, null, RelativePosition.After);
-					proxy.Layout.VX1L(targetPortLocation.X, targetPortLocation.Y);
+					proxy.Layout.SetCenter(targetPortLocation.X, targetPortLocation.Y);
 					edge.TargetPortOffset = PointD.Origin;
 				}
 			}
@@ -2204,7 +2204,7 @@ namespace W3
 
 		private Node FindBorderNode(Node groupNode, YList<object> groupLayer, HierarchicalLayoutContext context, HierarchicalLayoutNodeType type)
 		{
-			for (ListCell<object> cell = groupLayer.FirstCell; cell != null; cell = cell.nmQ())
+			for (ListCell<object> cell = groupLayer.FirstCell; cell != null; cell = cell.Next)
 			{
 				if (cell.Info is Node)
 				{
@@ -2360,13 +2360,13 @@ namespace W3
 			{
 				HierarchicalLayoutLayer layer = layers[i];
 				bool removed = false;
-				for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+				for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next)
 				{
 					Node node = cell.Info;
 					HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
 					if (nodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup)
 					{
-						foreach (Edge edge in LinkedItemEnumerableExtensions.Ymm<Edge>(node.Edges))
+						foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(node.Edges))
 						{
 							bool left = this.HasLeftPort(node, edge, context);
 							bool right = this.HasRightPort(node, edge, context);
@@ -2403,7 +2403,7 @@ namespace W3
 								}
 							}
 						}
-						for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.nmQ())
+						for (ListCell<Edge> edgeCell = nodeContext.FirstSameLayerEdgeCell; edgeCell != null; edgeCell = edgeCell.Next)
 						{
 							Edge sameLayerEdge = edgeCell.Info;
 							bool left = this.HasLeftPort(node, sameLayerEdge, context);
@@ -2469,7 +2469,7 @@ namespace W3
 						graph.Reinsert(sourceProxy);
 					}
 					PointD sourcePortLocation = edge.SourcePortLocation;
-					sourceProxy.Layout.VX1L(edge.Source.Layout.Center.X, edge.Source.Layout.Center.Y);
+					sourceProxy.Layout.SetCenter(edge.Source.Layout.Center.X, edge.Source.Layout.Center.Y);
 					graph.ChangeEdge(edge, sourceProxy, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
 					edge.SourcePortLocation = sourcePortLocation;
 				}
@@ -2481,7 +2481,7 @@ namespace W3
 						graph.Reinsert(targetProxy);
 					}
 					PointD targetPortLocation = edge.TargetPortLocation;
-					targetProxy.Layout.VX1L(edge.Target.Layout.Center.X, edge.Target.Layout.Center.Y);
+					targetProxy.Layout.SetCenter(edge.Target.Layout.Center.X, edge.Target.Layout.Center.Y);
 					graph.ChangeEdge(edge, edge.Source, targetProxy, null, RelativePosition.After, null, RelativePosition.After);
 					edge.TargetPortLocation = targetPortLocation;
 				}
@@ -2507,7 +2507,7 @@ namespace W3
 				HierarchicalLayoutLayer layer = layers[i];
 				YList<object> groupLayer = null;
 				bool removed = false;
-				for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+				for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next)
 				{
 					Node node = cell.Info;
 					HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -2546,7 +2546,7 @@ namespace W3
 					Node endNode = (Node)groupLayer.Last;
 					HierarchicalLayoutNodeContext beginContext = context.GetNodeContext(beginNode);
 					HierarchicalLayoutNodeContext endContext = context.GetNodeContext(endNode);
-					for (; edgeCell != null; edgeCell = edgeCell.nmQ())
+					for (; edgeCell != null; edgeCell = edgeCell.Next)
 					{
 						edge = edgeCell.Info;
 						Node opposite = edge.Opposite(node);
@@ -2601,7 +2601,7 @@ namespace W3
 				if (removed)
 				{
 					layer.SetNodeOrder(layer.Nodes);
-					for (ListCell<object> cell = groupLayer.FirstCell; cell != null; cell = cell.nmQ())
+					for (ListCell<object> cell = groupLayer.FirstCell; cell != null; cell = cell.Next)
 					{
 						// Nodes already removed from the graph have a null Graph and are purged
 						// from the group layer as well.
@@ -2688,7 +2688,7 @@ namespace W3
 							edge.TargetPortLocation = new PointD(last.X, upward ? bounds.Y : SSU.TSV(bounds));
 						}
 					}
-					foreach (Edge edge in LinkedItemEnumerableExtensions.Ymm<Edge>(node.OutEdges))
+					foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(node.OutEdges))
 					{
 						S715 group = this.GetGroupData(nodeContext.GroupNode);
 						Node groupNode = group.i71c;
@@ -2712,7 +2712,7 @@ namespace W3
 				}
 				else if (nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd)
 				{
-					foreach (Edge edge in LinkedItemEnumerableExtensions.Ymm<Edge>(node.Edges))
+					foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(node.Edges))
 					{
 						if (this.context.GetEdgeContext(edge).Type != HierarchicalLayoutEdgeType.BorderEdge)
 						{
@@ -2771,7 +2771,7 @@ namespace W3
 						// It never shrinks below the current height.
 						double height = System.Math.Max((double)edgeCount * proxySize.Value.Height, node.Layout.Height);
 						SizeD size = new SizeD(node.Layout.Width, height);
-						node.Layout.yX1m(size.Width, size.Height);
+						node.Layout.SetSize(size.Width, size.Height);
 					}
 				}
 			}
@@ -2797,7 +2797,7 @@ namespace W3
 					{
 						nodeContext.Position = position;
 					}
-					cell = cell.nmQ();
+					cell = cell.Next;
 					position++;
 				}
 			}
@@ -2812,7 +2812,7 @@ namespace W3
 			// A copy of the path is taken first because clipping can consume every point. If fewer
 			// than two points survive, the original path is restored so the edge keeps a usable
 			// route.
-			YList<PointD> copy = new YList<PointD>(path.tR3());
+			YList<PointD> copy = new YList<PointD>(path.GetCursor());
 			if (clipStart)
 			{
 				PointD? inside = null;
@@ -2946,7 +2946,7 @@ namespace W3
 					// and end node join the innermost open group. The structure is rebuilt
 					// afterwards.
 					groupStack.Add(currentGroup);
-					for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.nmQ())
+					for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next)
 					{
 						Node node = cell.Info;
 						HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -3103,7 +3103,7 @@ namespace W3
 		{
 			minPositions[group.o7lX] = int.MaxValue;
 			maxPositions[group.o7lX] = -1;
-			for (ListCell<object> cell = group.i71j(layer).FirstCell; cell != null; cell = cell.nmQ())
+			for (ListCell<object> cell = group.i71j(layer).FirstCell; cell != null; cell = cell.Next)
 			{
 				if (cell.Info is S715)
 				{

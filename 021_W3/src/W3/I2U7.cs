@@ -343,7 +343,7 @@ namespace W3
 				// Polls the abort controller every 50 settled nodes to keep cancellation cheap.
 				if (checkCounter-- == 0)
 				{
-					abortController.bXNF();
+					abortController.Check();
 					checkCounter = 50;
 				}
 				V2UK item = queue.W2HV();
@@ -359,7 +359,7 @@ namespace W3
 				}
 				int reducedDistance = distances[nodeIndex] + potentials[nodeIndex];
 				edge = node.aX3P;
-				for (; edge != null; edge = edge.tXXh)
+				for (; edge != null; edge = edge.Next)
 				{
 					edgeIndex = edge.Index;
 					if (forwardCapacities[edgeIndex] >= 1)
@@ -382,7 +382,7 @@ namespace W3
 					}
 				}
 				edge = node.YX3r;
-				for (; edge != null; edge = edge.PXXp)
+				for (; edge != null; edge = edge.NextLinked)
 				{
 					edgeIndex = edge.Index;
 					if (backwardCapacities[edgeIndex] >= 1)

@@ -277,7 +277,7 @@ namespace W3
 		/// </summary>
 		private void RemoveOverlaps(LayoutGraph graph)
 		{
-			nodes = graph.HXLR();
+			nodes = graph.Collect_All_Nodes();
 			boxes = new Box[graph.Nodes.Count];
 			double[] sizes = new double[graph.Nodes.Count * 2];
 			double[] locations = new double[graph.Nodes.Count * 2];
@@ -443,14 +443,14 @@ namespace W3
 				double height = sizes[(index << 1) + 1];
 				// Original sizes are restored; fixed nodes get their saved location back, and
 				// others are moved to their box center, so the grown margin is dropped.
-				node.Layout.yX1m(sizes[index << 1], height);
+				node.Layout.SetSize(sizes[index << 1], height);
 				if (IsFixed(node))
 				{
-					node.Layout.qX1N(locations[index << 1], locations[(index << 1) + 1]);
+					node.Layout.SetLocation(locations[index << 1], locations[(index << 1) + 1]);
 				}
 				else
 				{
-					node.Layout.VX1L(boxes[index].X + boxes[index].Width * 0.5, boxes[index].Y + boxes[index].Height * 0.5);
+					node.Layout.SetCenter(boxes[index].X + boxes[index].Width * 0.5, boxes[index].Y + boxes[index].Height * 0.5);
 				}
 				k--;
 			}
@@ -649,7 +649,7 @@ namespace W3
 						level = Math.Max(level, segment.Y);
 						break;
 					}
-					cell = cell.nmQ();
+					cell = cell.Next;
 				}
 				while (cell != null)
 				{
@@ -660,7 +660,7 @@ namespace W3
 						lastCell = cell;
 						break;
 					}
-					cell = cell.nmQ();
+					cell = cell.Next;
 				}
 				// A fixed node that would need to move stays put and only raises the skyline where
 				// it sits higher than the existing segments, so lower segments under it are not
@@ -699,7 +699,7 @@ namespace W3
 					else
 					{
 						Segment previous = firstSegment;
-						ListCell<Segment> next = firstCell.nmQ();
+						ListCell<Segment> next = firstCell.Next;
 						if (firstSegment.Y < placed.Y)
 						{
 							skyline.InsertAfter(previous = new Segment(bottom, left, firstSegment.X2), firstCell);
@@ -712,7 +712,7 @@ namespace W3
 						}
 						// Segments above the fixed node's bottom are kept; lower ones are raised
 						// to it and merged with an equal-height neighbor on their left.
-						for (cell = next; cell != lastCell; cell = cell.nmQ())
+						for (cell = next; cell != lastCell; cell = cell.Next)
 						{
 							Segment segment = cell.Info;
 							if (segment.Y > bottom)
@@ -777,7 +777,7 @@ namespace W3
 					{
 						firstSegment.X2 = left;
 						lastSegment.X1 = right;
-						for (cell = firstCell.nmQ(); cell != lastCell; cell = cell.nmQ())
+						for (cell = firstCell.Next; cell != lastCell; cell = cell.Next)
 						{
 							skyline.RemoveCell(cell);
 						}

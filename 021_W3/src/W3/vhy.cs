@@ -35,7 +35,7 @@ namespace W3
 				// on the left.
 				bool placeRight = !this.oneSided;
 				IMapper<Node, bool> leftRightData = this.S0Y.Context.GetItemData<bool>(LeftRightSubtreePlacer.LeftRightDataKey);
-				for (Edge edge = localRoot.aX3P; edge != null; edge = edge.tXXh)
+				for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next)
 				{
 					Node target = edge.Target;
 					// Explicit left/right data overrides the alternation, but only in two-sided
@@ -113,7 +113,7 @@ namespace W3
 			// Bounding box of the children's connector points on the parent; it sets the left and
 			// right barriers and the connector box. maxY is filled in later from the placed
 			// children.
-			for (Edge edge = firstEdge; edge != null; edge = edge.tXXh)
+			for (Edge edge = firstEdge; edge != null; edge = edge.Next)
 			{
 				PointD connector = this.x0d(edge);
 				if (minY > connector.Y)
@@ -504,14 +504,14 @@ namespace W3
 					counts[column]++;
 					column = (column + 1) % this.columnCount;
 				}
-				YList<Edge> edges = this.root.OutEdges.Ymm<Edge>();
+				YList<Edge> edges = this.root.OutEdges.ToYList<Edge>();
 				this.treeLayout.Y6U(this.root, edges, null);
-				ICursor<Edge> cursor = edges.tR3();
+				ICursor<Edge> cursor = edges.GetCursor();
 				for (int j = 0; j < this.columnCount; j++)
 				{
 					Node dummy = this.graph.CreateNode((Node)null, (RectD?)null);
 					// Dummy nodes have size 1 by 1.
-					dummy.Layout.yX1m(1.0, 1.0);
+					dummy.Layout.SetSize(1.0, 1.0);
 					this.graph.CreateEdge(this.root, dummy, null, RelativePosition.After, null, RelativePosition.After);
 					for (int k = 0; k < counts[j]; k++)
 					{
@@ -539,11 +539,11 @@ namespace W3
 				{
 					this.placer.splitRoots = null;
 				}
-				foreach (Edge edge in this.root.OutEdges.Ymm<Edge>())
+				foreach (Edge edge in this.root.OutEdges.ToYList<Edge>())
 				{
 					Node dummy = edge.Target;
 					YList<PointD> points = rXAg.rXA5(edge);
-					foreach (Edge edge2 in dummy.OutEdges.Ymm<Edge>())
+					foreach (Edge edge2 in dummy.OutEdges.ToYList<Edge>())
 					{
 						YList<PointD> combined = new YList<PointD>((IEnumerable<PointD>)points);
 						YList<PointD> childPoints = rXAg.rXA5(edge2);

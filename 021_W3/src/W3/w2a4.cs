@@ -570,9 +570,9 @@ internal class w2a4
 
 						zaldaNia.Layout.Graph.Edge central = W29u(node, direction, before, after, counts);
 						zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> ordered = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
-						ordered.TRX(before.tR3());
+						ordered.AddAll(before.GetCursor());
 						ordered.Add(central);
-						ordered.TRX(after.tR3());
+						ordered.AddAll(after.GetCursor());
 						// Orders port nodes one unit apart along the side's axis: before, then
 						// central, then after.
 						char orientation = direction.J2q6() ? '>' : '_';
@@ -760,7 +760,7 @@ internal class w2a4
 				spacing = ((sideLength * scale) - extentSum) / (count * 2.0);
 			}
 		}
-		cursor = edges.tR3();
+		cursor = edges.GetCursor();
 		basePosition = offset + freeSpace;
 		slotIndex = 0;
 		for (int level = 0; level < levelCounts.Length; level++)
@@ -908,7 +908,7 @@ internal class w2a4
 				all.Splice(upper);
 				central = all[all.Count / 2];
 				zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> cell = all.FirstCell;
-				for (; cell != null && cell.Info != central; cell = cell.nmQ())
+				for (; cell != null && cell.Info != central; cell = cell.Next)
 				{
 					lower.Add(cell.Info);
 				}
@@ -917,8 +917,8 @@ internal class w2a4
 					upper.Add(cell.Info);
 					central = null;
 				}
-				cell = cell.nmQ();
-				for (; cell != null; cell = cell.nmQ())
+				cell = cell.Next;
+				for (; cell != null; cell = cell.Next)
 				{
 					upper.Add(cell.Info);
 				}
@@ -931,13 +931,13 @@ internal class w2a4
 		{
 			lower.Reverse();
 			upper.Reverse();
-			before.TRX(upper.tR3());
-			after.TRX(lower.tR3());
+			before.AddAll(upper.GetCursor());
+			after.AddAll(lower.GetCursor());
 		}
 		else
 		{
-			before.TRX(lower.tR3());
-			after.TRX(upper.tR3());
+			before.AddAll(lower.GetCursor());
+			after.AddAll(upper.GetCursor());
 		}
 		// Without alignment an edge is always chosen as central, taken from the longer half. This
 		// keeps the halves balanced when counts[1] is 0.
@@ -975,18 +975,18 @@ internal class w2a4
 			{
 				// Only nodes for which J2fP is false get a size of 0 here. When i29T is set, the
 				// next step overwrites this size with the corner box plus half a grid cell.
-				node.Layout.yX1m(0.0, 0.0);
+				node.Layout.SetSize(0.0, 0.0);
 			}
 
 			if (i29T)
 			{
-				node.Layout.yX1m(width + scaleX / 2.0, height + scaleY / 2.0);
+				node.Layout.SetSize(width + scaleX / 2.0, height + scaleY / 2.0);
 			}
 			double nodeWidth = node.Layout.Width;
 			double nodeHeight = node.Layout.Height;
 			double x = firstCorner.X * scaleX + (width - nodeWidth) / 2.0;
 			double y = firstCorner.Y * scaleY + (height - nodeHeight) / 2.0;
-			node.Layout.qX1N(x, y);
+			node.Layout.SetLocation(x, y);
 		}
 
 		if (u29x())
@@ -1046,7 +1046,7 @@ internal class w2a4
 			}
 			else
 			{
-				source.Layout.VX1L(sourcePoint.X, sourcePoint.Y);
+				source.Layout.SetCenter(sourcePoint.X, sourcePoint.Y);
 			}
 
 			if (s29D.J2fP(target))
@@ -1055,7 +1055,7 @@ internal class w2a4
 			}
 			else
 			{
-				target.Layout.VX1L(targetPoint.X, targetPoint.Y);
+				target.Layout.SetCenter(targetPoint.X, targetPoint.Y);
 			}
 		}
 		f29S.DisposeDataMap<w2a4.A56R>(S29H);

@@ -240,7 +240,7 @@ namespace zaldaNia.Layout.Hierarchical
                 int inDegreeSum = 0;
                 // The in-degree sum of a layer weights the chain edge leading into it, so layers
                 // with many incoming edges are held tighter to the previous one.
-                for (ListCell<Node> cell = layers[layerIdx].Nodes.FirstCell; cell != null; cell = cell.nmQ())
+                for (ListCell<Node> cell = layers[layerIdx].Nodes.FirstCell; cell != null; cell = cell.Next)
                 {
                     Node n = cell.Info;
                     inDegreeSum += n.InDegree;
@@ -1030,7 +1030,7 @@ namespace zaldaNia.Layout.Hierarchical
                 return false;
             }
 
-            YList<Node> sortedNodes = graph.Nodes.Ymm();
+            YList<Node> sortedNodes = graph.Nodes.ToYList();
             sortedNodes.Sort((x, y) => H7n.N79(layerIndex[x], layerIndex[y]));
 
             int currentRow = -1;
@@ -1291,7 +1291,7 @@ namespace zaldaNia.Layout.Hierarchical
             ListCell<Node> cell = OXcQ.rXcS(graph).FirstCell;
             while (cell != null && cell.Info != source)
             {
-                cell = cell.nmQ();
+                cell = cell.Next;
             }
             while (cell != null)
             {
@@ -1334,7 +1334,7 @@ namespace zaldaNia.Layout.Hierarchical
                         }
                     }
                 }
-                cell = cell.nmQ();
+                cell = cell.Next;
             }
             return 0;
         }
@@ -1360,9 +1360,9 @@ namespace zaldaNia.Layout.Hierarchical
             int rows;
             // With more than one grid row, row nodes form a chain from top to bottom; each node is
             // tied between the row node of its first row and the one after its last row.
-            if (g != null && g.x7zk().Count > 1)
+            if (g != null && g.GetRows().Count > 1)
             {
-                rows = g.x7zk().Count;
+                rows = g.GetRows().Count;
                 rowNodes = new Node[rows + 1];
                 rowNodes[0] = topNode;
                 rowNodes[rows] = bottomNode;
@@ -1751,12 +1751,12 @@ namespace zaldaNia.Layout.Hierarchical
         /// <param name="removed"> </param>
         private void MergeNodes(Node keeper, Node removed)
         {
-            foreach (Edge edge in removed.OutEdges.Ymm())
+            foreach (Edge edge in removed.OutEdges.ToYList())
             {
                 layerGraph.ChangeEdge(edge, keeper, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
             }
 
-            foreach (Edge edge in removed.InEdges.Ymm())
+            foreach (Edge edge in removed.InEdges.ToYList())
             {
                 layerGraph.ChangeEdge(edge, edge.Source, keeper, null, RelativePosition.After, null, RelativePosition.After);
             }

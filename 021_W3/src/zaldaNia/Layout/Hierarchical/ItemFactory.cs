@@ -193,7 +193,7 @@ namespace zaldaNia.Layout.Hierarchical
     private void RemoveHelperLayer(HierarchicalLayoutLayer layer)
     {
       context.RemoveLayer(layer.Index);
-      for (var n = layer.Nodes.FirstCell; n != null; n = n.nmQ())
+      for (var n = layer.Nodes.FirstCell; n != null; n = n.Next)
       {
         var node = n.Info;
         swimLaneDescriptor.u7mC(layoutGraph, node);
@@ -220,7 +220,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
           outEdgeComparer = new EdgeComparers.OutEdgeOrder(context);
         }
-        for (var ne = adjacentLayer.Nodes.FirstCell; ne != null; ne = ne.nmQ())
+        for (var ne = adjacentLayer.Nodes.FirstCell; ne != null; ne = ne.Next)
         {
           Node node = ne.Info;
           // Sorting first fixes the order in which split nodes are appended to newLayer, so the
@@ -246,7 +246,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
           inEdgeComparer = new EdgeComparers.InEdgeOrder(context);
         }
-        for (var ne = adjacentLayer.Nodes.FirstCell; ne != null; ne = ne.nmQ())
+        for (var ne = adjacentLayer.Nodes.FirstCell; ne != null; ne = ne.Next)
         {
           Node node = ne.Info;
           node.SortInEdges(inEdgeComparer.Compare);
@@ -303,12 +303,12 @@ namespace zaldaNia.Layout.Hierarchical
         // The edge is re-attached to the new node at its old position in the source's edge order,
         // next to its successor, or before the last entry when there is no successor, so the order
         // sorted earlier is kept.
-        Edge successor = edge.WXXf;
+        Edge successor = edge.Previous;
         if (successor == null)
         {
           // Only the target end moves to the new node. The rest of the edge from the new node to
           // the old target is added as a helper edge below.
-          layoutGraph.ChangeEdge(edge, edge.Source, result, edge.tXXh, RelativePosition.Before);
+          layoutGraph.ChangeEdge(edge, edge.Source, result, edge.Next, RelativePosition.Before);
         }
         else
         {
@@ -324,13 +324,13 @@ namespace zaldaNia.Layout.Hierarchical
         var source = edge.Source;
         // Mirrors the target case: the edge keeps its slot at its target, its source moves to the
         // new node, and a helper edge covers source to new node.
-        if (edge.hXXI == null)
+        if (edge.PreviousLinked == null)
         {
-          layoutGraph.ChangeEdge(edge, result, edge.Target, null, RelativePosition.After, edge.PXXp, RelativePosition.Before);
+          layoutGraph.ChangeEdge(edge, result, edge.Target, null, RelativePosition.After, edge.NextLinked, RelativePosition.Before);
         }
         else
         {
-          layoutGraph.ChangeEdge(edge, result, edge.Target, null, RelativePosition.After, edge.hXXI);
+          layoutGraph.ChangeEdge(edge, result, edge.Target, null, RelativePosition.After, edge.PreviousLinked);
         }
         CreateHelperEdge(source, result, edge, false, false);
         ClearColumnIfPredecessorHasNone(result);
@@ -340,10 +340,10 @@ namespace zaldaNia.Layout.Hierarchical
         var column3 = SwimLaneDescriptor.u7A2(nodeContext2.AssociatedEdge, layoutGraph, context);
         result = CreateBendNodeForEdge(layer, nodeContext2.AssociatedEdge, column3);
         var target = edge.Target;
-        Edge successor = edge.WXXf;
+        Edge successor = edge.Previous;
         if (successor == null)
         {
-          layoutGraph.ChangeEdge(edge, edge.Source, result, edge.tXXh, RelativePosition.Before);
+          layoutGraph.ChangeEdge(edge, edge.Source, result, edge.Next, RelativePosition.Before);
         }
         else
         {
@@ -509,9 +509,9 @@ namespace zaldaNia.Layout.Hierarchical
       var layer = context.GetNodeContext(source ? edge.Source : edge.Target).Layer;
 
       Node node = layoutGraph.CreateNode();
-      node.Layout.yX1m(0d, 0d);
+      node.Layout.SetSize(0d, 0d);
       var p = source ? edge.SourcePortLocation : edge.TargetPortLocation;
-      node.Layout.qX1N(p.X, p.Y);
+      node.Layout.SetLocation(p.X, p.Y);
       CreateSideProxyNodeContext(node, source ? edge.Source : edge.Target, edge, column);
       context.Layers[layer].Add(node);
       if (source)
@@ -596,21 +596,21 @@ namespace zaldaNia.Layout.Hierarchical
           double y= target.TargetPortLocation.Y;
           // At the target end, bends are appended, so the point at port height comes last and lies
           // next to the port.
-          edge.FXXb(proxyNode.Layout.CenterX, y);
+          edge.AddBend(proxyNode.Layout.CenterX, y);
         }
         else if (proxyNode.Layout.CenterX < target.TargetPortLocation.X)
         {
           double y = target.TargetPortLocation.Y - d2;
-          edge.FXXb(proxyNode.Layout.CenterX, y);
+          edge.AddBend(proxyNode.Layout.CenterX, y);
           double y2 = target.TargetPortLocation.Y;
-          edge.FXXb(proxyNode.Layout.CenterX + d2, y2);
+          edge.AddBend(proxyNode.Layout.CenterX + d2, y2);
         }
         else
         {
           double y = target.TargetPortLocation.Y - d2;
-          edge.FXXb(proxyNode.Layout.CenterX, y);
+          edge.AddBend(proxyNode.Layout.CenterX, y);
           double y2 = target.TargetPortLocation.Y;
-          edge.FXXb(proxyNode.Layout.CenterX - d2, y2);
+          edge.AddBend(proxyNode.Layout.CenterX - d2, y2);
         }
       }
       layer.Remove(proxyNode);
@@ -626,10 +626,10 @@ namespace zaldaNia.Layout.Hierarchical
     public Node CreateSameLayerSideProxy([NotNull] HierarchicalLayoutLayer inLayer, [NotNull] Node forNode, [NotNull] Edge sameLayerEdge, [CanBeNull] LayoutGrid.Column column = null)
     {
       Node node = layoutGraph.CreateNode();
-      node.Layout.yX1m(0d, 0d);
+      node.Layout.SetSize(0d, 0d);
       var atSource = forNode == sameLayerEdge.Source;
       var p = atSource ? sameLayerEdge.SourcePortLocation : sameLayerEdge.TargetPortLocation;
-      node.Layout.qX1N(p.X, p.Y);
+      node.Layout.SetLocation(p.X, p.Y);
       CreateSameLayerSideProxyNodeContext(node, atSource ? sameLayerEdge.Source : sameLayerEdge.Target, sameLayerEdge, column);
       inLayer.Add(node);
       return node;
@@ -675,7 +675,7 @@ namespace zaldaNia.Layout.Hierarchical
       else
       {
         double y = associatedEdge.TargetPortLocation.Y;
-        associatedEdge.FXXb(proxyNode.Layout.CenterX, y);
+        associatedEdge.AddBend(proxyNode.Layout.CenterX, y);
       }
       layer.Remove(proxyNode);
       this.layoutGraph.Remove(proxyNode);
@@ -686,7 +686,7 @@ namespace zaldaNia.Layout.Hierarchical
     {
       // Edge group nodes get a 1 by 1 size. The layer type decides whether the node is the
       // source-side or target-side group node.
-      Node node = layoutGraph.XXLA(1d, 1d);
+      Node node = layoutGraph.CreateNode(1d, 1d);
       CreateEdgeGroupNodeContext(node, groupId, layer.Type == HierarchicalLayoutLayerType.SourceGroupNodes);
       layer.Add(node);
       return node;
@@ -698,7 +698,7 @@ namespace zaldaNia.Layout.Hierarchical
     [NotNull]
     public Node CreateBendNode([NotNull] Edge edge, HierarchicalLayoutLayer layer = null, LayoutGrid.Column gridColumn = null, bool isRecursiveEdge = false)
     {
-      var node = layoutGraph.XXLA(0, 0);
+      var node = layoutGraph.CreateNode(0, 0);
       if (isRecursiveEdge)
       {
         CreateRecursiveBendNodeContext(node, edge, gridColumn);
@@ -722,7 +722,7 @@ namespace zaldaNia.Layout.Hierarchical
     [NotNull]
     internal Node CreateDistanceNode([NotNull] HierarchicalLayoutLayer layer, RectD bounds, [NotNull] Edge[] edges)
     {
-      var node = layoutGraph.XXLA(bounds.Width, bounds.Height);
+      var node = layoutGraph.CreateNode(bounds.Width, bounds.Height);
       node.Layout.qX1N(bounds.X, bounds.Y);
       CreateDistanceNodeContext(node, bounds.X, bounds.Y, edges);
       layer.Add(node);
@@ -876,7 +876,7 @@ namespace zaldaNia.Layout.Hierarchical
     {
       var atSource = edge.Source == toProxy;
       Node proxy = layoutGraph.CreateNode();
-      proxy.Layout.yX1m(0d, 0d);
+      proxy.Layout.SetSize(0d, 0d);
       Edge proxyEdge;
       HierarchicalLayoutEdgeContext proxyEdgeContext;
       if (atSource)
@@ -916,7 +916,7 @@ namespace zaldaNia.Layout.Hierarchical
         var source = edge.Source;
         var originalEdge = proxy.aX3P;
         var portLocation = edge.TargetPortLocation;
-        proxyEdge.FXXb(portLocation.X, portLocation.Y);
+        proxyEdge.AddBend(portLocation.X, portLocation.Y);
         originalEdge.SourcePortOffset = edge.SourcePortOffset;
         var firstBend = originalEdge.NXXB.First;
         foreach (var bend in proxyEdge.Bends)
@@ -932,11 +932,11 @@ namespace zaldaNia.Layout.Hierarchical
         var target = edge.Target;
         var originalEdge = proxy.YX3r;
         var portLocation = edge.SourcePortLocation;
-        originalEdge.FXXb(portLocation.X, portLocation.Y);
+        originalEdge.AddBend(portLocation.X, portLocation.Y);
         originalEdge.TargetPortOffset = edge.TargetPortOffset;
         foreach (var bend in proxyEdge.Bends)
         {
-          originalEdge.FXXb(bend.X, bend.Y);
+          originalEdge.AddBend(bend.X, bend.Y);
         }
         layoutGraph.ChangeEdge(edge = originalEdge, originalEdge.Source, target);
         layoutGraph.Remove(proxy);
@@ -1001,7 +1001,7 @@ namespace zaldaNia.Layout.Hierarchical
     public Node CreateSameLayerSwitchProxy([NotNull] HierarchicalLayoutLayer layer, [NotNull] Edge edge)
     {
       Node node = layoutGraph.CreateNode();
-      node.Layout.yX1m(0d, 0d);
+      node.Layout.SetSize(0d, 0d);
 
       var labels1 = new List<EdgeLabelCandidate>();
       var labels2 = new List<EdgeLabelCandidate>();
@@ -1065,12 +1065,12 @@ namespace zaldaNia.Layout.Hierarchical
       if (edge.Source.Graph == null)
       {
         this.layoutGraph.Reinsert(edge.Source);
-        edge.Source.Layout.VX1L(node.YX3r.Source.Layout.Center.X,node.YX3r.Source.Layout.Center.Y);
+        edge.Source.Layout.SetCenter(node.YX3r.Source.Layout.Center.X,node.YX3r.Source.Layout.Center.Y);
       }
       if (edge.Target.Graph == null)
       {
         this.layoutGraph.Reinsert(edge.Target);
-        edge.Target.Layout.VX1L(node.aX3P.Target.Layout.Center.X, node.aX3P.Target.Layout.Center.Y);
+        edge.Target.Layout.SetCenter(node.aX3P.Target.Layout.Center.X, node.aX3P.Target.Layout.Center.Y);
       }
       this.layoutGraph.Reinsert(edge);
       edge.nXXc();
@@ -1079,14 +1079,14 @@ namespace zaldaNia.Layout.Hierarchical
       edge.SourcePortOffset = yx.SourcePortOffset;
       foreach (var b in yx.Bends)
       {
-        edge.FXXb(b.X, b.Y);
+        edge.AddBend(b.X, b.Y);
       }
       var center = node.Layout.Center;
-      edge.FXXb(center.X, center.Y);
+      edge.AddBend(center.X, center.Y);
       yx = node.aX3P;
       foreach (var b in yx.Bends)
       {
-        edge.FXXb(b.X, b.Y);
+        edge.AddBend(b.X, b.Y);
       }
       edge.TargetPortOffset = yx.TargetPortOffset;
       this.layoutGraph.Remove(node);
@@ -1160,11 +1160,11 @@ namespace zaldaNia.Layout.Hierarchical
       int targetSpread = targetPortSpreads?[edge] ?? 0;
       // For nodes that pass fXL3, fixed candidates are turned into free ones on the same side with
       // the same cost.
-      if (layoutGraph.fXL3(edge.Source))
+      if (layoutGraph.IsGroupNode(edge.Source))
       {
         sourceCandidates = FreeFixedCandidates(sourceCandidates);
       }
-      if (layoutGraph.fXL3(edge.Target))
+      if (layoutGraph.IsGroupNode(edge.Target))
       {
         targetCandidates = FreeFixedCandidates(targetCandidates);
       }
@@ -1428,7 +1428,7 @@ namespace zaldaNia.Layout.Hierarchical
         column = null;
       }
       Node node2 = layoutGraph.CreateNode();
-      node2.Layout.yX1m(0d, 0d);
+      node2.Layout.SetSize(0d, 0d);
       var proxyContext = ProxyForEdgeAtGroupContext.b7Z6(column, groupNode, layer, edge);
       if (directContentConnector)
       {
@@ -1448,7 +1448,7 @@ namespace zaldaNia.Layout.Hierarchical
       Node node = layoutGraph.CreateNode();
       // Bus nodes are 4 by 4 in size. They are registered with the group's stripe only when U7Rm
       // holds.
-      node.Layout.yX1m(4d, 4d);
+      node.Layout.SetSize(4d, 4d);
       CreateGridComponentBusNodeContext(node, groupNode, column);
       if(stripeDescriptor.U7Rm())
       {
@@ -1539,7 +1539,7 @@ namespace zaldaNia.Layout.Hierarchical
         throw new ArgumentException("Group border node must be either of type GroupBegin or of type GroupEnd");
       }
       Node node = layoutGraph.CreateNode();
-      node.Layout.yX1m(1d, 1d);
+      node.Layout.SetSize(1d, 1d);
       LayoutGrid.Column column = null;
       switch (type)
       {

@@ -87,7 +87,7 @@ namespace zaldaNia.Layout.Tree
                             lastGroupId = groupId;
                             // The group node is small and the child placer positions it, so it
                             // acts only as the shared branch point of its group.
-                            groupNode = graph.XXLA(1.0, 1.0);
+                            groupNode = graph.CreateNode(1.0, 1.0);
                             zaldaNia.Layout.Graph.Edge groupEdge = graph.CreateEdge(root, groupNode, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
                             // The group edge takes the port offset and port candidate of the
                             // group's first edge, so the whole group leaves the root where that
@@ -105,7 +105,7 @@ namespace zaldaNia.Layout.Tree
                         // The real edge is moved to start at the group node; its source port is
                         // reset to the group node's center and its candidate cleared while it is
                         // attached there.
-                        graph.ChangeEdge(edge, groupNode, edge.Target, groupNode.lX39, zaldaNia.Layout.RelativePosition.After, edge.PXXp, zaldaNia.Layout.RelativePosition.Before);
+                        graph.ChangeEdge(edge, groupNode, edge.Target, groupNode.lX39, zaldaNia.Layout.RelativePosition.After, edge.NextLinked, zaldaNia.Layout.RelativePosition.Before);
                         edge.SourcePortLocation = zaldaNia.Geometry.PointD.Origin;
                         candidates.wUI(edge, true, null);
                     }
@@ -116,7 +116,7 @@ namespace zaldaNia.Layout.Tree
             {
                 // Every child of the root is a group node at this point, since PreProcess moved
                 // all original edges below them.
-                foreach (zaldaNia.Layout.Graph.Node groupNode in zaldaNia.Utils.LinkedItemEnumerableExtensions.Ymm<zaldaNia.Layout.Graph.Node>(root.nX3k)) {
+                foreach (zaldaNia.Layout.Graph.Node groupNode in zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Node>(root.nX3k)) {
                     zaldaNia.Layout.Graph.Edge groupEdge = groupNode.YX3r;
                     zaldaNia.Geometry.PointD sourceOffset = groupEdge.SourcePortOffset;
                     zaldaNia.Geometry.PointD center = groupNode.Layout.Center;
@@ -125,11 +125,11 @@ namespace zaldaNia.Layout.Tree
                     zaldaNia.Layout.Graph.Edge next = groupNode.aX3P;
                     while (next != null) {
                         zaldaNia.Layout.Graph.Edge edge = next;
-                        next = next.tXXh;
+                        next = next.Next;
                         // Each edge is reattached to the root, gets back the group edge's port
                         // offset, and is then routed through the branch point and the group edge's
                         // bends.
-                        graph.ChangeEdge(edge, root, edge.Target, root.lX39, zaldaNia.Layout.RelativePosition.After, edge.PXXp, zaldaNia.Layout.RelativePosition.Before);
+                        graph.ChangeEdge(edge, root, edge.Target, root.lX39, zaldaNia.Layout.RelativePosition.After, edge.NextLinked, zaldaNia.Layout.RelativePosition.Before);
                         edge.SourcePortOffset = sourceOffset;
                         W3.rXAg.sXA3(edge, center.X, center.Y);
                         // Bends are appended from the group node back towards the root, so the

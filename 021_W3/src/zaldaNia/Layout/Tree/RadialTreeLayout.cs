@@ -30,7 +30,7 @@ namespace zaldaNia.Layout.Tree
 		private double nodeLabelSpacing;
 		private readonly zaldaNia.Layout.LayoutStageStack layoutStages;
 		private zaldaNia.Layout.Tree.ChildAlignmentPolicy childAlignmentPolicy;
-		private zaldaNia.Layout.Tree.RadialNodeLabelPlacement nodeLabelPlacement;
+		private zaldaNia.Layout.RadialNodeLabelPlacement nodeLabelPlacement;
 		private zaldaNia.Layout.EdgeLabelPlacement edgeLabelPlacement;
 		public RadialTreeLayout()
 		{
@@ -43,7 +43,7 @@ namespace zaldaNia.Layout.Tree
 			nodeLabelSpacing = 4d;
 			layoutStages = new zaldaNia.Layout.LayoutStageStack();
 			childAlignmentPolicy = zaldaNia.Layout.Tree.ChildAlignmentPolicy.Compact;
-			nodeLabelPlacement = zaldaNia.Layout.Tree.RadialNodeLabelPlacement.Consider;
+			nodeLabelPlacement = zaldaNia.Layout.RadialNodeLabelPlacement.Consider;
 			edgeLabelPlacement = zaldaNia.Layout.EdgeLabelPlacement.Integrated;
 			ConfigureLayoutStages();
 		}
@@ -53,8 +53,8 @@ namespace zaldaNia.Layout.Tree
 			this.LayoutStages.Append(new PortPlacementStage(null));
 			this.LayoutStages.zwm();
 			// Disconnected trees are arranged as packed circles by the component stage.
-			this.LayoutStages.VwA<zaldaNia.Layout.ComponentLayout>().Style = zaldaNia.Layout.ComponentArrangementStyle.PackedCircle;
-			zaldaNia.Layout.Labeling.GenericLabeling labeling = this.LayoutStages.VwA<zaldaNia.Layout.Labeling.GenericLabeling>();
+			this.LayoutStages.Get<zaldaNia.Layout.ComponentLayout>().Style = zaldaNia.Layout.ComponentArrangementStyle.PackedCircle;
+			zaldaNia.Layout.Labeling.GenericLabeling labeling = this.LayoutStages.Get<zaldaNia.Layout.Labeling.GenericLabeling>();
 			labeling.Enabled = true;
 			labeling.FillEmptyScope = false;
 			// Empty group nodes are kept, and edge paths are reset when groups are hidden.
@@ -81,7 +81,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			get
 			{
-				return LayoutStages.VwA<zaldaNia.Layout.ComponentLayout>();
+				return LayoutStages.Get<zaldaNia.Layout.ComponentLayout>();
 			}
 		}
 
@@ -90,7 +90,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			get
 			{
-				return LayoutStages.VwA<zaldaNia.Layout.Router.SelfLoopRouter>();
+				return LayoutStages.Get<zaldaNia.Layout.Router.SelfLoopRouter>();
 			}
 		}
 
@@ -99,7 +99,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			get
 			{
-				return LayoutStages.VwA<zaldaNia.Layout.Router.ParallelEdgeRouter>();
+				return LayoutStages.Get<zaldaNia.Layout.Router.ParallelEdgeRouter>();
 			}
 		}
 
@@ -108,7 +108,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			get
 			{
-				return LayoutStages.VwA<TreeReductionStage>();
+				return LayoutStages.Get<TreeReductionStage>();
 			}
 		}
 
@@ -313,7 +313,7 @@ namespace zaldaNia.Layout.Tree
 		/// <summary>
 		/// Determines how node labels are to be placed.
 		/// </summary>
-		public zaldaNia.Layout.Tree.RadialNodeLabelPlacement NodeLabelPlacement
+		public zaldaNia.Layout.RadialNodeLabelPlacement NodeLabelPlacement
 		{
 			get
 			{
@@ -520,8 +520,8 @@ namespace zaldaNia.Layout.Tree
 			double halfWidth = System.Math.Ceiling(RadialTreeLayout.RoundToThousandths(System.Math.Max(centerX - x, x + bounds.Width - centerX)));
 			double halfHeight = System.Math.Ceiling(RadialTreeLayout.RoundToThousandths(System.Math.Max(centerY - y, y + bounds.Height - centerY)));
 			double height = 2d * halfHeight;
-			node.Layout.yX1m(2d * halfWidth, height);
-			node.Layout.VX1L(center.X, center.Y);
+			node.Layout.SetSize(2d * halfWidth, height);
+			node.Layout.SetCenter(center.X, center.Y);
 		}
 		private static double RoundToThousandths(double value)
 		{
@@ -598,8 +598,8 @@ namespace zaldaNia.Layout.Tree
 				zaldaNia.Geometry.SizeD size = originalNodeSizes[node];
 				if (!size.IsEmpty())
 				{
-					node.Layout.yX1m(size.Width, size.Height);
-					node.Layout.VX1L(center.X, center.Y);
+					node.Layout.SetSize(size.Width, size.Height);
+					node.Layout.SetCenter(center.X, center.Y);
 				}
 			}
 			graph.DisposeDataMap<zaldaNia.Geometry.SizeD>(originalNodeSizes);
@@ -1191,7 +1191,7 @@ namespace zaldaNia.Layout.Tree
 					info.UpperAngle = GetUpperAngle(child, scale);
 					info.LowerAngle = GetLowerAngle(child, scale);
 					double childAngle = info.LowerAngle + info.UpperAngle;
-					zaldaNia.Layout.Graph.Edge previousEdge = edge.tXXh;
+					zaldaNia.Layout.Graph.Edge previousEdge = edge.Next;
 					double previousAngle = 0d;
 					if (previousEdge != null)
 					{
@@ -1201,7 +1201,7 @@ namespace zaldaNia.Layout.Tree
 						previousAngle = ComputeLowerAngle(previousEdge.Target, scale, extent);
 					}
 					double neighborAngle = previousAngle;
-					zaldaNia.Layout.Graph.Edge nextEdge = edge.WXXf;
+					zaldaNia.Layout.Graph.Edge nextEdge = edge.Previous;
 					if (nextEdge != null)
 					{
 						zaldaNia.Layout.Graph.Node nextChild = nextEdge.Target;
@@ -1297,9 +1297,9 @@ namespace zaldaNia.Layout.Tree
 			zaldaNia.Geometry.PointD current = cell.Info;
 			// The leading points that share the first x are skipped so the lower walk starts past
 			// the vertical left edge. Otherwise the first hull slope would divide by zero.
-			while (cell.nmQ().Info.X == current.X)
+			while (cell.Next.Info.X == current.X)
 			{
-				cell = cell.nmQ();
+				cell = cell.Next;
 				current = cell.Info;
 			}
 			while (apexSlope < hullSlope)
@@ -1455,11 +1455,11 @@ namespace zaldaNia.Layout.Tree
 		}
 		private bool HasHorizontalLabels([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node node)
 		{
-			if (this.NodeLabelPlacement == zaldaNia.Layout.Tree.RadialNodeLabelPlacement.Horizontal)
+			if (this.NodeLabelPlacement == zaldaNia.Layout.RadialNodeLabelPlacement.Horizontal)
 			{
 				return true;
 			}
-			if (this.NodeLabelPlacement == zaldaNia.Layout.Tree.RadialNodeLabelPlacement.RayLike)
+			if (this.NodeLabelPlacement == zaldaNia.Layout.RadialNodeLabelPlacement.RayLike)
 			{
 				return node.OutDegree > 1;
 			}
@@ -1732,7 +1732,7 @@ namespace zaldaNia.Layout.Tree
 				// The loop stops before the last cell, so the last label point is never checked.
 				// The largest y/x ratio of the label points sets the wedge kept clear around the
 				// incoming edge.
-				for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = labelPoints.FirstCell; cell.nmQ() != null; cell = cell.nmQ())
+				for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = labelPoints.FirstCell; cell.Next != null; cell = cell.Next)
 				{
 					zaldaNia.Geometry.PointD point = cell.Info;
 					double slope = point.Y / point.X;
@@ -2019,7 +2019,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			// Abort checks are made before hull preparation and again before the bottom-up layout
 			// pass.
-			abortController.bXNF();
+			abortController.Check();
 			foreach (zaldaNia.Layout.Graph.Node node in nodes)
 			{
 				if (IsIntegratedNodeLabelPlacement())
@@ -2031,7 +2031,7 @@ namespace zaldaNia.Layout.Tree
 					AddEdgeLabelHull(node, GetNodeRadius(node), GetNodeInfo(node).Hull);
 				}
 			}
-			abortController.bXNF();
+			abortController.Check();
 			foreach (zaldaNia.Layout.Graph.Node node in nodes)
 			{
 				LayoutSubtree(node);
@@ -2071,7 +2071,7 @@ namespace zaldaNia.Layout.Tree
 					usedAngle += info.GetTotalAngle();
 					double sin = System.Math.Sin(angle);
 					double cos = System.Math.Cos(angle);
-					for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = info.Hull.FirstCell; cell != null; cell = cell.nmQ())
+					for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = info.Hull.FirstCell; cell != null; cell = cell.Next)
 					{
 						zaldaNia.Geometry.PointD point = cell.Info;
 						// Hull points are stored relative to the subtree's own frame. Shifting x
@@ -2102,7 +2102,7 @@ namespace zaldaNia.Layout.Tree
 			// The root is placed at the origin. The stack then places each child at its parent's
 			// center plus the child's stored offset, which requires the parent to be positioned
 			// before its children.
-			root.Layout.VX1L(0d, 0d);
+			root.Layout.SetCenter(0d, 0d);
 			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> stack = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>(root);
 			while (stack.tRP != 0)
 			{
@@ -2132,7 +2132,7 @@ namespace zaldaNia.Layout.Tree
 						info.CenterX = centerX;
 						info.CenterY = centerY;
 					}
-					child.Layout.VX1L(center.X + info.CenterX, center.Y + info.CenterY);
+					child.Layout.SetCenter(center.X + info.CenterX, center.Y + info.CenterY);
 					if (child.OutDegree > 0)
 					{
 						stack.Push(child);
@@ -2180,14 +2180,14 @@ namespace zaldaNia.Layout.Tree
 		}
 		private bool IsConsiderNodeLabels()
 		{
-			return this.NodeLabelPlacement == zaldaNia.Layout.Tree.RadialNodeLabelPlacement.Consider;
+			return this.NodeLabelPlacement == zaldaNia.Layout.RadialNodeLabelPlacement.Consider;
 		}
 		private bool IsIntegratedNodeLabelPlacement()
 		{
-			zaldaNia.Layout.Tree.RadialNodeLabelPlacement placement = this.NodeLabelPlacement;
-			return placement == zaldaNia.Layout.Tree.RadialNodeLabelPlacement.Horizontal
-				|| placement == zaldaNia.Layout.Tree.RadialNodeLabelPlacement.RayLike
-				|| placement == zaldaNia.Layout.Tree.RadialNodeLabelPlacement.RayLikeLeaves;
+			zaldaNia.Layout.RadialNodeLabelPlacement placement = this.NodeLabelPlacement;
+			return placement == zaldaNia.Layout.RadialNodeLabelPlacement.Horizontal
+				|| placement == zaldaNia.Layout.RadialNodeLabelPlacement.RayLike
+				|| placement == zaldaNia.Layout.RadialNodeLabelPlacement.RayLikeLeaves;
 		}
 		private bool UsesIntegratedEdgeLabels()
 		{

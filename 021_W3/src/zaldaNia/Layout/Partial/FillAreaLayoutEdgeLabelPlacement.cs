@@ -8,7 +8,8 @@ namespace zaldaNia.Layout.Partial
   using zaldaNia.Utils;
   using W3;
 
-  public partial class ItemList<T>
+  public enum FillAreaLayoutEdgeLabelPlacement
   {
+    Consider, Generic
   }
 }
