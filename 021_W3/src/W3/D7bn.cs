@@ -545,12 +545,12 @@ namespace W3 {
                                                                 CreateOctilinearPath(layout, placers, edgeInfo, loopType, candidateOffset1, candidateOffset2, support, origin) 
                                                                 : CreateOrthogonalPath(layout, placers, edgeInfo, loopType, candidateOffset1, candidateOffset2, support, origin)) {
                     var bendY = bend.Y - offsetY;
-                    edge.FXXb(bend.X - offsetX, bendY, null, zaldaNia.Layout.RelativePosition.After);
+                    edge.AddBend(bend.X - offsetX, bendY, null, zaldaNia.Layout.RelativePosition.After);
                 }
             }
 
             // Moves the node back by the same offset it was shifted by earlier.
-            layout.qX1N(layout.X - offsetX, layout.Y - offsetY);
+            layout.SetLocation(layout.X - offsetX, layout.Y - offsetY);
             if (borders != null) {
                 if (borders[0] != null) {
                     borders[0].AddPositionOffset(-offsetX);

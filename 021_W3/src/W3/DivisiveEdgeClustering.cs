@@ -364,7 +364,7 @@ namespace W3
             LayoutGraphHider layoutGraphHider = new LayoutGraphHider(graph);
             // The quality measure is always scored against this full edge list, taken before any
             // edge is hidden.
-            Edge[] array = graph.cXLe();
+            Edge[] array = graph.Collect_All_Edges();
             EdgeQueue queue;
             if (mode == KXK4.wXbW)
             {
@@ -392,7 +392,7 @@ namespace W3
             // runs see the graph without it.
             while (queue.GetComponentCount() < maxClusterCount && queue.HasCandidates())
             {
-                abortController.bXNF();
+                abortController.Check();
                 Edge edge = queue.RemoveNextEdge();
                 layoutGraphHider.Hide(edge);
                 // The component must be fetched before the split, because SplitComponent rewrites
@@ -670,7 +670,7 @@ namespace W3
                     owner.betweenness.Compute(graph, component, betweennessValues);
                     foreach (Node node2 in component)
                     {
-                        for (Edge edge = node2.aX3P; edge != null; edge = edge.tXXh)
+                        for (Edge edge = node2.aX3P; edge != null; edge = edge.Next)
                         {
                             queue.i5z(edge, -betweennessValues[edge]);
                         }
@@ -734,7 +734,7 @@ namespace W3
                 owner.betweenness.Compute(graph, component, betweennessValues);
                 foreach (Node node in component)
                 {
-                    for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                    for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
                     {
                         UpdateEdge(edge);
                     }
@@ -759,7 +759,7 @@ namespace W3
             {
                 foreach (Node node in a)
                 {
-                    for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                    for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
                     {
                         queue.ky3(edge);
                     }

@@ -105,7 +105,7 @@ namespace W3 {
 
         protected ICursor<Edge> GetEdgeCursor(LayoutGraph graph)
         {
-            return graph.zXLx();
+            return graph.Create_Edge_Cursor();
         }
 
         protected Node CopyNode(IGraphCopyFactory factory, LayoutGraph graph, Node node)
@@ -175,7 +175,7 @@ namespace W3 {
                 newEdge.TargetPortOffset = originalEdge.TargetPortOffset;
                 foreach (Bend bend in originalEdge.Bends)
                 {
-                    newEdge.FXXb(bend.X, bend.Y, null, RelativePosition.After);
+                    newEdge.AddBend(bend.X, bend.Y, null, RelativePosition.After);
                 }
                 this.CopyEdgeLabels(graph3, originalEdge, layoutGraph, newEdge);
                 return newEdge;

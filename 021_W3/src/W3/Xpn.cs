@@ -152,7 +152,7 @@ namespace W3
                 y += childDistance + maxHeights[i];
                 foreach (Node currentNode in nodesPerLevel[i]) {
                     node = currentNode;
-                    node.Layout.VX1L(node.Layout.CenterX, y - (maxHeights[i] / 2));
+                    node.Layout.SetCenter(node.Layout.CenterX, y - (maxHeights[i] / 2));
                 }
             }
 
@@ -171,7 +171,7 @@ namespace W3
                         // 60 and 3 children give offsets -20, 0 and 20.
                         double delta = node2.Layout.Width / node2.OutDegree;
                         double xoffset = -node2.Layout.Width / 2 + delta / 2;
-                        for (Edge edge = node2.aX3P; edge != null; edge = edge.tXXh) {
+                        for (Edge edge = node2.aX3P; edge != null; edge = edge.Next) {
                             edge.SourcePortOffset = new zaldaNia.Geometry.PointD(xoffset, node2.Layout.Height / 2);
                             edge.TargetPortOffset = new zaldaNia.Geometry.PointD(0, -edge.Target.Layout.Height / 2);
                             xoffset += delta;
@@ -193,8 +193,8 @@ namespace W3
                         // straight.
                         if (node.OutDegree > 1) {
                             foreach (Edge edge in node.OutEdges) {
-                                edge.FXXb(edge.SourcePortLocation.X, ybend - bendoffset, null, RelativePosition.After);
-                                edge.FXXb(edge.TargetPortLocation.X, ybend - bendoffset, null, RelativePosition.After);
+                                edge.AddBend(edge.SourcePortLocation.X, ybend - bendoffset, null, RelativePosition.After);
+                                edge.AddBend(edge.TargetPortLocation.X, ybend - bendoffset, null, RelativePosition.After);
                             }
                         }
                     }
@@ -247,14 +247,14 @@ namespace W3
             if (root != null) {
                 todo.Push(root);
                 // The root sits at x 0; every other x is its parent's x plus its stored distance.
-                root.Layout.VX1L(0, root.Layout.CenterY);
+                root.Layout.SetCenter(0, root.Layout.CenterY);
             }
 
             while (todo.tRP != 0) {
                 Node parent = (Node)todo.Pop();
                 foreach (Node child in parent.nX3k) {
                     NodeOffset offset = offsets[child];
-                    child.Layout.VX1L(parent.Layout.CenterX + offset.Distance, child.Layout.CenterY);
+                    child.Layout.SetCenter(parent.Layout.CenterX + offset.Distance, child.Layout.CenterY);
                     todo.Push(child);
                 }
             }
@@ -292,8 +292,8 @@ namespace W3
                             foreach (Node child in children) {
                                 if (!child.Equals(children.First)) {
                                     offset = offsets[child];
-                                    ICursor<Offset> c1 = newOffset.Right.tR3();
-                                    ICursor<Offset> c2 = offset.Left.tR3();
+                                    ICursor<Offset> c1 = newOffset.Right.GetCursor();
+                                    ICursor<Offset> c2 = offset.Left.GetCursor();
                                     // The smallest gap between the right contour gathered so far
                                     // and the next child's left contour, level by level. The child
                                     // is shifted so this gap becomes the sibling distance.

@@ -75,7 +75,7 @@ namespace W3 {
       YList<Edge> reversedEdges = KXF5.fXFO(graph, root);
 
       // compute the order in which the nodes are moved
-      YList<Node> nodes = LinkedItemEnumerableExtensions.Ymm(graph.Nodes);
+      YList<Node> nodes = LinkedItemEnumerableExtensions.ToYList(graph.Nodes);
       var rootLevels = graph.CreateNodeDataMap<int>();
       rXSp(root, rootLevels);
       var subtreeAreas = graph.CreateNodeDataMap<double>();
@@ -84,7 +84,7 @@ namespace W3 {
       AssignChildOrder(orderIds);
       // Deeper levels come first, because a higher level compares as smaller. Then the clearly
       // smaller subtree area comes first, and ties are broken by the child order id.
-      nodes.IR1(new NodeOrderComparer(rootLevels, subtreeAreas, orderIds));
+      nodes.Sort(new NodeOrderComparer(rootLevels, subtreeAreas, orderIds));
       YList<IPlaneObject> planes = CreatePlanes();
       var nodeCenters = graph.CreateNodeDataMap<PointD>();
       foreach (Node node in nodes) {
@@ -118,7 +118,7 @@ namespace W3 {
           PointD? parentCenter = node.InDegree > 0 ? (PointD?)node.YX3r.Source.Layout.Center : null;
           // With no parent, the angular order starts at π.
           comparer.StartAngle = parentCenter.HasValue ? GetAngle(comparer.Center, parentCenter.Value) : Math.PI;
-          YList<Edge> outEdges = LinkedItemEnumerableExtensions.Ymm(node.OutEdges);
+          YList<Edge> outEdges = LinkedItemEnumerableExtensions.ToYList(node.OutEdges);
           outEdges.Sort(new Comparison<Edge>(comparer.Compare));
 
           YList<Node> children = new YList<Node>();
@@ -129,7 +129,7 @@ namespace W3 {
           int nextId = 1;
           while (children.tRP != 0) {
             bool inc = true;
-            ICursor<Node> childrenCursor = children.tR3();
+            ICursor<Node> childrenCursor = children.GetCursor();
             while (childrenCursor.Ok) {
               if (inc) orderIds[children.QRE(childrenCursor)] = nextId;
               inc = !inc;
@@ -334,7 +334,7 @@ namespace W3 {
     private void RestoreCenters(ILinkedItemEnumerable<Node> nodes, IMapper<Node, PointD> memory) {
       foreach (Node node in nodes) {
         PointD loc = memory[node];
-        node.Layout.VX1L(loc.X, loc.Y);
+        node.Layout.SetCenter(loc.X, loc.Y);
       }
     }
 
@@ -650,7 +650,7 @@ namespace W3 {
       // The area of a subtree is the sum of the node areas of all its nodes, and it is stored for
       // every node on the way.
       var result = subtreeRoot.Layout.Width * subtreeRoot.Layout.Height;
-      for (var edge = subtreeRoot.aX3P; edge != null; edge = edge.tXXh) {
+      for (var edge = subtreeRoot.aX3P; edge != null; edge = edge.Next) {
         var target = edge.Target;
         result += ComputeSubtreeArea(target, nodeAreas);
       }

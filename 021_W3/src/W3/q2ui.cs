@@ -73,7 +73,7 @@ namespace W3 {
             // Source copies must exist before the ring loop below, which reads them for every
             // outgoing edge.
             AssignEndNodes(sourceCopies, targetCopies);
-            nodeCursor = originalGraph.AXLM();
+            nodeCursor = originalGraph.Create_Node_Cursor();
             while(nodeCursor.Ok) {
                 Node node = nodeCursor.Current;
                 if(node.OutDegree != 0) {
@@ -105,7 +105,7 @@ namespace W3 {
                     }
                 nodeCursor.Next();
                 }
-            edgeCursor = originalGraph.zXLx();
+            edgeCursor = originalGraph.Create_Edge_Cursor();
             while(edgeCursor.Ok) {
                 Edge edge = edgeCursor.Current;
                 if(originalPlanarization.v2OG(edge)) {
@@ -244,7 +244,7 @@ namespace W3 {
                     }
                 if(mode == 1) {
                     double halfSize = spacing * 0.5;
-                    node.Layout.yX1m(spacing * 0.5, halfSize);
+                    node.Layout.SetSize(spacing * 0.5, halfSize);
                     YList<int> topXs = new YList<int>();
                     YList<int> bottomXs = new YList<int>();
                     YList<int> leftYs = new YList<int>();
@@ -273,18 +273,18 @@ namespace W3 {
                             }
                         int x = GetCenterCoordinate(topXs, bottomXs, minX, maxX);
                         int y = GetCenterCoordinate(leftYs, rightYs, minY, maxY);
-                        node.Layout.VX1L(x, y);
+                        node.Layout.SetCenter(x, y);
                         }
                     else {
-                        node.Layout.VX1L(minX, minY);
+                        node.Layout.SetCenter(minX, minY);
                         }
                     }
                 if(mode == 0) {
                     // The node box is padded by half the spacing overall, a quarter on each side.
                     // For example, a ring spanning 0..40 with spacing 20 gives a width of 50
                     // starting at -5.
-                    node.Layout.yX1m(maxX - minX + spacing * 0.5, maxY - minY + spacing * 0.5);
-                    node.Layout.qX1N(minX - spacing * 0.25, minY - spacing * 0.25);
+                    node.Layout.SetSize(maxX - minX + spacing * 0.5, maxY - minY + spacing * 0.5);
+                    node.Layout.SetLocation(minX - spacing * 0.25, minY - spacing * 0.25);
                     }
                 }
             // Called only after every original node has its final geometry.
@@ -296,14 +296,14 @@ namespace W3 {
                         PointD sourceCenter = sourceCopies[edge].Layout.Center;
                         // The ring copy's center becomes the first bend, so the edge starts at the
                         // busy node's copy nearest this edge.
-                        edge.FXXb(sourceCenter.X, sourceCenter.Y, null, RelativePosition.After);
+                        edge.AddBend(sourceCenter.X, sourceCenter.Y, null, RelativePosition.After);
                         }
                     foreach(Bend bend in edgeCopies[edge].Bends) {
-                        edge.FXXb(bend.X, bend.Y, null, RelativePosition.After);
+                        edge.AddBend(bend.X, bend.Y, null, RelativePosition.After);
                         }
                     if(edge.Target.OutDegree > 4) {
                         PointD targetCenter = targetCopies[edge].Layout.Center;
-                        edge.FXXb(targetCenter.X, targetCenter.Y, null, RelativePosition.After);
+                        edge.AddBend(targetCenter.X, targetCenter.Y, null, RelativePosition.After);
                         }
                     edge.SourcePortOffset = (new PointD(0, 0));
                     edge.TargetPortOffset = (new PointD(0, 0));
@@ -349,7 +349,7 @@ namespace W3 {
         /// </summary>
         int Median(YList<int> values) {
             values.Sort(new Comparison<int>(H7n.N79));
-            ICursor<int> cursor = values.tR3();
+            ICursor<int> cursor = values.GetCursor();
             for(int i = 0; i < values.Count / 2; i++) {
                 cursor.Next();
                 }

@@ -439,7 +439,7 @@ namespace W3
                     Node bestNode = null;
                     ListCell<LabelCandidate> bestCell = null;
                     YList<ListCell<LabelCandidate>> connectedCells = new YList<ListCell<LabelCandidate>>();
-                    for (ListCell<LabelCandidate> cell = candidates.FirstCell; cell != null; cell = cell.nmQ())
+                    for (ListCell<LabelCandidate> cell = candidates.FirstCell; cell != null; cell = cell.Next)
                     {
                         LabelCandidate info = cell.Info;
                         Node node = tg6J[info];
@@ -476,7 +476,7 @@ namespace W3
                     // The conflicting candidates are checked only after the loop has found the
                     // final best isolated weight. If a label has no isolated candidate, bestWeight
                     // stays at -1, so only conflicting candidates weighing -1 or less are dropped.
-                    for (ListCell<ListCell<LabelCandidate>> connectedCell = connectedCells.FirstCell; connectedCell != null; connectedCell = connectedCell.nmQ())
+                    for (ListCell<ListCell<LabelCandidate>> connectedCell = connectedCells.FirstCell; connectedCell != null; connectedCell = connectedCell.Next)
                     {
                         LabelCandidate candidate = connectedCell.Info.Info;
                         if (candidate.Weight <= bestWeight)
@@ -669,12 +669,12 @@ namespace W3
             {
                 YList<LayoutGrid.Row> yList2 = new YList<LayoutGrid.Row>();
                 YList<LayoutGrid.Column> yList3 = new YList<LayoutGrid.Column>();
-                foreach (LayoutGrid.Row item in grid.x7zk())
+                foreach (LayoutGrid.Row item in grid.GetRows())
                 {
                     yList2.Add(item);
                 }
 
-                foreach (LayoutGrid.Column item2 in grid.a7zh())
+                foreach (LayoutGrid.Column item2 in grid.GetColumns())
                 {
                     yList3.Add(item2);
                 }
@@ -1187,7 +1187,7 @@ namespace W3
 
             public void tNJY(object first, object second)
             {
-                abortController.bXNF();
+                abortController.Check();
                 Qy8m firstItem = (Qy8m)first;
                 Qy8m secondItem = (Qy8m)second;
                 Qy8m labelItem = null;

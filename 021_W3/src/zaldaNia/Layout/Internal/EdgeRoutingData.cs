@@ -251,12 +251,12 @@ namespace zaldaNia.Layout.Internal {
 		/// </summary>
 		private static bool UnmapSegments(YList<IPoint> bends) {
 			bool changed = false;
-			for(ListCell<IPoint> cell = bends.FirstCell; cell.nmQ() != null; cell = cell.nmQ() ) {
+			for(ListCell<IPoint> cell = bends.FirstCell; cell.Next != null; cell = cell.Next ) {
 				IPoint bend = cell.Info;
-				IPoint nextBend= cell.nmQ().Info;
+				IPoint nextBend= cell.Next.Info;
 				if(IsDiagonal(bend, nextBend)) {
 					// add an intermediate point
-					bends.mRL(cell.nmQ(), EdgeRouter.UWPz(bend, nextBend));
+					bends.mRL(cell.Next, EdgeRouter.UWPz(bend, nextBend));
 					changed = true;
 				}
 			}
@@ -274,10 +274,10 @@ namespace zaldaNia.Layout.Internal {
 		/// </summary>
 		private static bool RemoveNearPoints(YList<IPoint> bends) {
 			bool changed = false;
-			for(ListCell<IPoint> cell = bends.FirstCell; cell != null; cell = cell.nmQ()) {
+			for(ListCell<IPoint> cell = bends.FirstCell; cell != null; cell = cell.Next) {
 				IPoint bend = cell.Info;
 				IPoint otherBend;
-				ListCell<IPoint> o = cell.nmi();
+				ListCell<IPoint> o = cell.Previous;
 				if ( o != null )
 				{
 				    otherBend = o.Info;
@@ -478,8 +478,8 @@ namespace zaldaNia.Layout.Internal {
 		/// UndoTransformation can restore it.
 		/// </summary>
 		internal zaldaNia.Layout.Graph.Node AddFakeNode(PointD pt) {
-			zaldaNia.Layout.Graph.Node node = graph.XXLA(1, 1);
-			node.Layout.VX1L(pt.X, pt.Y);
+			zaldaNia.Layout.Graph.Node node = graph.CreateNode(1, 1);
+			node.Layout.SetCenter(pt.X, pt.Y);
 			if(fakeNodes == null) {
 				fakeNodes = graph.CreateNodeDataMap<bool>();
 				CreateGroupingCopy();

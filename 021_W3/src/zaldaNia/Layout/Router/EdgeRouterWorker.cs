@@ -22,16 +22,16 @@ namespace zaldaNia.Layout.Router
     private readonly GraphPartition partition;
     // data caching
     private LineGraph lineGraph;
-    private SimpleList<PartitionCell> cells;
-    private IMapper<Node, SimpleList<object>> nodeToGroupInfoMapMapper;
+    private W3.FastArrayList<PartitionCell> cells;
+    private IMapper<Node, W3.FastArrayList<object>> nodeToGroupInfoMapMapper;
     private HashSet<Node> modifiedObstacles;
-    private HashMap<NodeLabel, SimpleList<LineCellWrapper>> nodeLabelToLineCellMap;
+    private HashMap<NodeLabel, W3.FastArrayList<LineCellWrapper>> nodeLabelToLineCellMap;
     private HashSet<NodeLabel> finalPathNodeLabels;
     private HashSet<LineCellWrapper> modifiedLineCellWrappers;
-    private IMapper<Node, SimpleList<object>> nodeToNearbyWrappersMapper;
-    private SimpleList<PathSearchEntry> nodeDistanceResetEntries;
-    private SimpleList<PathSearchEntry> crossingResetEntries;
-    private SimpleList<PathSearchEntry> portViolationEntries;
+    private IMapper<Node, W3.FastArrayList<object>> nodeToNearbyWrappersMapper;
+    private W3.FastArrayList<PathSearchEntry> nodeDistanceResetEntries;
+    private W3.FastArrayList<PathSearchEntry> crossingResetEntries;
+    private W3.FastArrayList<PathSearchEntry> portViolationEntries;
 
     private readonly YList<PathSearchResult> pathSearchResults;
 
@@ -63,11 +63,11 @@ namespace zaldaNia.Layout.Router
     {
       // Initial capacity only: about 30% of all partition cells are expected to receive a wrapper.
       int mapSize = (int) (partition.Cells.Size() * 0.3);
-      cells = new SimpleList<PartitionCell>(mapSize);
+      cells = new W3.FastArrayList<PartitionCell>(mapSize);
       lineGraph = new LineGraph();
-      nodeToGroupInfoMapMapper = myGreedySearchConfiguration.Graph.CreateNodeDataMap<SimpleList<object>>();
-      nodeToNearbyWrappersMapper = myGreedySearchConfiguration.Graph.CreateNodeDataMap<SimpleList<object>>();
-      nodeLabelToLineCellMap = new HashMap<NodeLabel, SimpleList<LineCellWrapper>>();
+      nodeToGroupInfoMapMapper = myGreedySearchConfiguration.Graph.CreateNodeDataMap<W3.FastArrayList<object>>();
+      nodeToNearbyWrappersMapper = myGreedySearchConfiguration.Graph.CreateNodeDataMap<W3.FastArrayList<object>>();
+      nodeLabelToLineCellMap = new HashMap<NodeLabel, W3.FastArrayList<LineCellWrapper>>();
     }
 
     /// <summary>
@@ -301,9 +301,9 @@ namespace zaldaNia.Layout.Router
 
       // These lists record every temporary change made for this path. The cleanup below reverts
       // each one after the search.
-      nodeDistanceResetEntries = new SimpleList<PathSearchEntry>();
-      crossingResetEntries = new SimpleList<PathSearchEntry>();
-      portViolationEntries = new SimpleList<PathSearchEntry>();
+      nodeDistanceResetEntries = new W3.FastArrayList<PathSearchEntry>();
+      crossingResetEntries = new W3.FastArrayList<PathSearchEntry>();
+      portViolationEntries = new W3.FastArrayList<PathSearchEntry>();
       double maxViol = currentCosts.PortViolationCost;
       modifiedLineCellWrappers = new HashSet<LineCellWrapper>();
       modifiedObstacles = new HashSet<Node>();
@@ -321,7 +321,7 @@ namespace zaldaNia.Layout.Router
       BufferGroupNodeNodes(context.CurrentRequest.Target.Bounds);
       BufferObstacleNodes(context.CurrentEdge.Source);
       BufferObstacleNodes(context.CurrentEdge.Target);
-      SimpleList<PathSearchEntry> startEntries = new SimpleList<PathSearchEntry>();
+      W3.FastArrayList<PathSearchEntry> startEntries = new W3.FastArrayList<PathSearchEntry>();
       bool[] sides = GetSourceSides(context);
       for (int i = 0; i < context.TargetCellCount(); ++i)
       {
@@ -396,9 +396,9 @@ namespace zaldaNia.Layout.Router
           // dispose the old mapper first to save memory
           myGreedySearchConfiguration.Graph.DisposeDataMap(nodeToGroupInfoMapMapper);
         }
-        nodeToGroupInfoMapMapper = myGreedySearchConfiguration.Graph.CreateNodeDataMap<SimpleList<object>>();
+        nodeToGroupInfoMapMapper = myGreedySearchConfiguration.Graph.CreateNodeDataMap<W3.FastArrayList<object>>();
 
-        nodeLabelToLineCellMap = new HashMap<NodeLabel, SimpleList<LineCellWrapper>>();
+        nodeLabelToLineCellMap = new HashMap<NodeLabel, W3.FastArrayList<LineCellWrapper>>();
 
         for (int i = 0; i < cells.Size(); i++)
         {
@@ -633,7 +633,7 @@ namespace zaldaNia.Layout.Router
 
     private void ResetNodeLabelViolationsOfNode(Node node)
     {
-      for (Edge edge = node.FirstInEdge; edge != null; edge = edge.NextInEdge)
+      for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
       {
         PathSearchEntry entry = LineGraph.GetEntry(edge);
         // Only entries that carry a crossing cost are zeroed and recorded. Cleanup restores them
@@ -663,7 +663,7 @@ namespace zaldaNia.Layout.Router
     private void AddGroupNodePCInfoForNode(Node node, double violation)
     {
       // Both the current cost and the restore value are set. Resets for a path can then be undone.
-      for (Edge edge2 = node.FirstInEdge; edge2 != null; edge2 = edge2.NextInEdge)
+      for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked)
       {
         PathSearchEntry entry2 = LineGraph.GetEntry(edge2);
         entry2.MaximumCrossingCost = violation;
@@ -783,7 +783,7 @@ namespace zaldaNia.Layout.Router
 
     private void AddIndividualEdgePCInfoForAdjacencyCells(Node node)
     {
-      for (Edge edge2 = node.FirstInEdge; edge2 != null; edge2 = edge2.NextInEdge)
+      for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked)
       {
         PathSearchEntry e = LineGraph.GetEntry(edge2);
         // Only entries that carry a node distance cost are zeroed and recorded. Cleanup restores
@@ -826,10 +826,10 @@ namespace zaldaNia.Layout.Router
         for (int i = 0; i < nodesInDistance.Count; i++)
         {
           Node node = nodesInDistance[i];
-          SimpleList<object> wrappers = nodeToNearbyWrappersMapper[node];
+          W3.FastArrayList<object> wrappers = nodeToNearbyWrappersMapper[node];
           if (wrappers == null)
           {
-            wrappers = new SimpleList<object>();
+            wrappers = new W3.FastArrayList<object>();
             nodeToNearbyWrappersMapper[node] = wrappers;
           }
           wrappers.Add(wrapper);
@@ -866,7 +866,7 @@ namespace zaldaNia.Layout.Router
         PathSearchEntry entry41 = wrapper.GetEntry(4, 1);
         entry41.EdgeCount = 0;
 
-        for (ListCell<EdgeCellInfo> ec = origEntries.FirstCell; ec != null; ec = ec.GetNext())
+        for (ListCell<EdgeCellInfo> ec = origEntries.FirstCell; ec != null; ec = ec.Next)
         {
           EdgeCellInfo ei = ec.Info;
           RoutingType type = ei.Type;
@@ -909,10 +909,10 @@ namespace zaldaNia.Layout.Router
         ResetNodeLabelViolations(lineCellWapper);
       }
       // add this wrapper to the list of wrappers for this nodeLabel
-      SimpleList<LineCellWrapper> containingWrappers = nodeLabelToLineCellMap[nodeLabel];
+      W3.FastArrayList<LineCellWrapper> containingWrappers = nodeLabelToLineCellMap[nodeLabel];
       if (containingWrappers == null)
       {
-        containingWrappers = new SimpleList<LineCellWrapper>();
+        containingWrappers = new W3.FastArrayList<LineCellWrapper>();
         nodeLabelToLineCellMap[nodeLabel] = containingWrappers;
       }
       containingWrappers.Add(lineCellWapper);
@@ -939,7 +939,7 @@ namespace zaldaNia.Layout.Router
           var infoset = nodeToGroupInfoMapMapper[node];
           if (infoset == null)
           {
-            infoset = new SimpleList<object>();
+            infoset = new W3.FastArrayList<object>();
             nodeToGroupInfoMapMapper[node] = infoset;
           }
           infoset.Add(lineCellWrapper);
@@ -999,7 +999,7 @@ namespace zaldaNia.Layout.Router
     /// <param name="wrapper">the wrapper</param>
     /// <param name="sides">the allowed sides</param>
     /// <param name="maxViolation">the violation</param>
-    private static void AddPortViolationEdges(SimpleList<PathSearchEntry> portViolatedPathSearchEntries,
+    private static void AddPortViolationEdges(W3.FastArrayList<PathSearchEntry> portViolatedPathSearchEntries,
       LineCellWrapper wrapper, bool[] sides, double maxViolation)
     {
       // Null means no side restriction, so no violation is added.
@@ -1029,7 +1029,7 @@ namespace zaldaNia.Layout.Router
       }
     }
 
-    private static void AddPortViolationForNode(SimpleList<PathSearchEntry> portViolatedPathSearchEntries, Node node,
+    private static void AddPortViolationForNode(W3.FastArrayList<PathSearchEntry> portViolatedPathSearchEntries, Node node,
       double maxViolation)
     {
       foreach (Edge edge2 in node.OutEdges)
@@ -1073,7 +1073,7 @@ namespace zaldaNia.Layout.Router
       {
         return;
       }
-      SimpleList<CellEntrance> entrances = pathSearchResult.GetCellEntrances();
+      W3.FastArrayList<CellEntrance> entrances = pathSearchResult.GetCellEntrances();
       for (int i = 0; i < entrances.Size(); ++i)
       {
         CellEntrance entrance = entrances.Get(i);
@@ -1117,7 +1117,7 @@ namespace zaldaNia.Layout.Router
       YList<EdgeCellInfo> origEdgeEntriesColl = pc.GetCellInfo().GetEdgeCellInfos();
       if (origEdgeEntriesColl != null && origEdgeEntriesColl.Size != 0) // at least 1 edge
       {
-        for (ListCell<EdgeCellInfo> ec = origEdgeEntriesColl.FirstCell; ec != null; ec = ec.GetNext())
+        for (ListCell<EdgeCellInfo> ec = origEdgeEntriesColl.FirstCell; ec != null; ec = ec.Next)
         {
           EdgeCellInfo ei = ec.Info;
           var enterDir = ei.EnterDirection;
@@ -1245,7 +1245,7 @@ namespace zaldaNia.Layout.Router
         {
           TraverseDependentEdges(lineNode);
         }
-        for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.NextOutEdge)
+        for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
         {
           var target = edge.Target;
           var targetNode = LineGraph.GetLineNode(target);
@@ -1699,7 +1699,7 @@ namespace zaldaNia.Layout.Router
       {
         // Throws or misbehaves if no edge exists between the two nodes. Callers only ask for the
         // straight traversal pairs.
-        return LineGraph.GetEntry(Nodes[sourceIndex].GetEdgeTo(Nodes[targetIndex]));
+        return LineGraph.GetEntry(Nodes[sourceIndex].cXEz(Nodes[targetIndex]));
       }
     }
 
