@@ -9,10 +9,10 @@ internal static partial class GridIndexing
         /// </summary>
         public IEnumerable<(int, int)> EnumerateCells(BlockExportHelper.BoundingBox bounds)
         {
-            int firstColumn = (int)Math.Floor(bounds.GetMinX() / cellSize);
-            int lastColumn = (int)Math.Floor(bounds.GetMaxX() / cellSize);
-            int firstRow = (int)Math.Floor(bounds.GetMinY() / cellSize);
-            int lastRow = (int)Math.Floor(bounds.GetMaxY() / cellSize);
+            int firstColumn = (int)Math.Floor(bounds.GetMinX() / _cellSize);
+            int lastColumn = (int)Math.Floor(bounds.GetMaxX() / _cellSize);
+            int firstRow = (int)Math.Floor(bounds.GetMinY() / _cellSize);
+            int lastRow = (int)Math.Floor(bounds.GetMaxY() / _cellSize);
             for (int column = firstColumn; column <= lastColumn; column++)
             {
                 for (int row = firstRow; row <= lastRow; row++)

@@ -181,6 +181,17 @@ internal sealed partial class Profiler
     private readonly List<string> names = new List<string>();
     private readonly Dictionary<string, long> totals = new Dictionary<string, long>();
 
+    /// <summary>Adds a step's elapsed milliseconds to its total; steps keep the order they were first seen in.</summary>
+    private void Record(string name, long elapsedMilliseconds)
+    {
+        if (!totals.ContainsKey(name))
+        {
+            names.Add(name);
+            totals[name] = 0;
+        }
+        totals[name] += elapsedMilliseconds;
+    }
+
     private sealed class TimingScope : IDisposable
     {
         private readonly Profiler owner;

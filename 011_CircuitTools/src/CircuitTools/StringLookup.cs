@@ -5,4 +5,6 @@
 internal static class StringLookup
 {
 	public static string LookupString(int id) => "LookupString" + id;
+
+	public static string LookupString(long id) => "LookupString" + id;
 }
