@@ -17,7 +17,7 @@ namespace W3
     {
         internal readonly IList<YWxq> obstacles;
         internal readonly int segmentIndex;
-        internal readonly HashSet<Interval> intervals;
+        internal readonly HashSet<zaldaNia.Layout.Router.Interval> intervals;
         internal readonly bool horizontal;
         internal readonly RoutingGrid grid;
 
@@ -28,7 +28,7 @@ namespace W3
         /// <param name="grid">the optional grid the segments are snapped to</param>
         internal BundleSpine(IList<YWxq> obstacles, int segmentIndex, RoutingGrid grid)
         {
-            this.intervals = new HashSet<Interval>();
+            this.intervals = new HashSet<zaldaNia.Layout.Router.Interval>();
             this.obstacles = obstacles;
             this.segmentIndex = segmentIndex;
             this.grid = grid;
@@ -44,7 +44,7 @@ namespace W3
             // Maps each obstacle to every candidate list cell that contains it, so choosing one
             // candidate can shrink or drop all candidates that overlap it.
             Dictionary<YWxq, IList<ListCell<Candidate>>> cellsByObstacle = new Dictionary<YWxq, IList<ListCell<Candidate>>>();
-            for (ListCell<Candidate> cell = candidates.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<Candidate> cell = candidates.FirstCell; cell != null; cell = cell.Next)
             {
                 Candidate candidate = cell.Info;
                 candidate.UpdateCost();
@@ -212,14 +212,14 @@ namespace W3
                     candidates.Add(current);
                 }
             }
-            for (ListCell<Candidate> cell = candidates.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<Candidate> cell = candidates.FirstCell; cell != null; cell = cell.Next)
             {
                 Candidate candidate = cell.Info;
-                Interval interval = candidate.interval;
-                for (ListCell<Candidate> previousCell = candidates.FirstCell; previousCell != cell; previousCell = previousCell.nmQ())
+                zaldaNia.Layout.Router.Interval interval = candidate.interval;
+                for (ListCell<Candidate> previousCell = candidates.FirstCell; previousCell != cell; previousCell = previousCell.Next)
                 {
                     Candidate previous = previousCell.Info;
-                    Interval previousInterval = previous.interval;
+                    zaldaNia.Layout.Router.Interval previousInterval = previous.interval;
                     // A candidate covered by an earlier interval also receives that interval's
                     // obstacles. Partial overlaps add a new candidate for their intersection,
                     // unless an equal interval already follows in the sorted part.
@@ -229,13 +229,13 @@ namespace W3
                     }
                     else if (interval.Intersects(previousInterval, 1E-06))
                     {
-                        Interval intersection = Interval.CalculateIntersection(interval, previousInterval);
+                        zaldaNia.Layout.Router.Interval intersection = zaldaNia.Layout.Router.Interval.CalculateIntersection(interval, previousInterval);
                         bool exists = false;
-                        ListCell<Candidate> nextCell = cell.nmQ();
+                        ListCell<Candidate> nextCell = cell.Next;
                         while (nextCell != null)
                         {
                             Candidate next = nextCell.Info;
-                            Interval nextInterval = next.interval;
+                            zaldaNia.Layout.Router.Interval nextInterval = next.interval;
                             // The scan stops at the first interval that no longer spans the
                             // intersection, which is also the insertion point that keeps the
                             // order.
@@ -248,7 +248,7 @@ namespace W3
                                 exists = true;
                                 break;
                             }
-                            nextCell = nextCell.nmQ();
+                            nextCell = nextCell.Next;
                         }
                         if (!exists)
                         {
@@ -274,15 +274,15 @@ namespace W3
             // Both lists are walked from the back. An equal interval is merged into the first-list
             // candidate, and an enclosing first-list interval makes the second candidate absorb
             // its obstacles.
-            for (ListCell<Candidate> cell = second.LastCell; cell != null; cell = cell.nmi())
+            for (ListCell<Candidate> cell = second.LastCell; cell != null; cell = cell.Previous)
             {
                 Candidate candidate = cell.Info;
-                Interval interval = candidate.interval;
+                zaldaNia.Layout.Router.Interval interval = candidate.interval;
                 ListCell<Candidate> otherCell = first.LastCell;
                 while (otherCell != null)
                 {
                     Candidate other = otherCell.Info;
-                    Interval otherInterval = other.interval;
+                    zaldaNia.Layout.Router.Interval otherInterval = other.interval;
                     if (otherInterval.HasSameRange(interval, 1E-06))
                     {
                         other.Merge(candidate);
@@ -300,7 +300,7 @@ namespace W3
                     }
                     else if (otherInterval.Intersects(interval, 1E-06))
                     {
-                        Interval intersection = Interval.CalculateIntersection(otherInterval, interval);
+                        zaldaNia.Layout.Router.Interval intersection = zaldaNia.Layout.Router.Interval.CalculateIntersection(otherInterval, interval);
                         // The spine's interval set prevents creating a candidate for an
                         // intersection that already exists.
                         if (!this.intervals.Contains(intersection))
@@ -309,7 +309,7 @@ namespace W3
                             result.Add(item);
                         }
                     }
-                    otherCell = otherCell.nmi();
+                    otherCell = otherCell.Previous;
                     if (otherCell == null)
                     {
                         result.Add(candidate);
@@ -327,7 +327,7 @@ namespace W3
             // leave the result null.
             double minCost = double.MaxValue;
             ListCell<Candidate> cheapest = null;
-            for (ListCell<Candidate> cell = candidates.FirstCell; cell != null; cell = cell.nmQ())
+            for (ListCell<Candidate> cell = candidates.FirstCell; cell != null; cell = cell.Next)
             {
                 double cost = cell.Info.GetCost();
                 if (cost < minCost)
@@ -341,9 +341,9 @@ namespace W3
 
         private int CompareObstacles(YWxq first, YWxq second)
         {
-            Interval firstInterval = first.QW8g(this.segmentIndex).uWfK();
+            zaldaNia.Layout.Router.Interval firstInterval = first.QW8g(this.segmentIndex).uWfK();
             double firstMinimum = firstInterval.Minimum;
-            Interval secondInterval = second.QW8g(this.segmentIndex).uWfK();
+            zaldaNia.Layout.Router.Interval secondInterval = second.QW8g(this.segmentIndex).uWfK();
             double secondMinimum = secondInterval.Minimum;
             if (firstMinimum < secondMinimum)
             {
@@ -416,7 +416,7 @@ namespace W3
         {
             internal YList<YWxq> obstacles;
             internal ISet<YWxq> obstacleSet;
-            internal Interval interval;
+            internal zaldaNia.Layout.Router.Interval interval;
             internal double cost;
 
             private readonly BundleSpine spine;
@@ -432,7 +432,7 @@ namespace W3
                 spine.intervals.Add(this.interval);
             }
 
-            internal Candidate(BundleSpine spine, Candidate first, Candidate second, Interval interval)
+            internal Candidate(BundleSpine spine, Candidate first, Candidate second, zaldaNia.Layout.Router.Interval interval)
             {
                 this.spine = spine;
                 this.obstacles = new YList<YWxq>(first.obstacles);
@@ -491,7 +491,7 @@ namespace W3
                 {
                     YWxq obstacle = cursor.Next();
                     EdgeSegmentCell cell = obstacle.QW8g(this.spine.segmentIndex);
-                    Interval cellInterval = cell.uWfK();
+                    zaldaNia.Layout.Router.Interval cellInterval = cell.uWfK();
                     // Zero-size cells are skipped to avoid dividing by zero, but they still count
                     // in the average below.
                     if (cellInterval.Size != 0)

@@ -202,7 +202,7 @@ namespace W3
             // while iterating.
             if (!Y7L.K7e(disconnected))
             {
-              ICursor<Edge> cursor = edges.tR3();
+              ICursor<Edge> cursor = edges.GetCursor();
               while (cursor.Ok)
               {
                 Edge edge = cursor.Current;
@@ -647,8 +647,8 @@ namespace W3
           SizeD size = originalSizes[node];
           PointD center = node.Layout.Center;
           // Resizing moves the box, so the center is set again afterwards.
-          node.Layout.yX1m(size.Width, size.Height);
-          node.Layout.VX1L(center.X, center.Y);
+          node.Layout.SetSize(size.Width, size.Height);
+          node.Layout.SetCenter(center.X, center.Y);
         }
         graph.DisposeDataMap(originalSizes);
       }
@@ -671,8 +671,8 @@ namespace W3
           SizeD size = new SizeD(node.Layout.Width, node.Layout.Height);
           PointD center = node.Layout.Center;
           originalSizes[node] = size;
-          node.Layout.yX1m(size.Width + enlargement*2, size.Height + enlargement*2);
-          node.Layout.VX1L(center.X, center.Y);
+          node.Layout.SetSize(size.Width + enlargement*2, size.Height + enlargement*2);
+          node.Layout.SetCenter(center.X, center.Y);
         }
         return originalSizes;
       }
@@ -705,7 +705,7 @@ namespace W3
           Node anchor = insertion.Pop();
           Edge anchorEdge = nodeToEdge[anchor];
           YList<Node> path = edgePaths[anchorEdge];
-          for (ListCell<Node> cell = path.FirstCell; cell != null; cell = cell.nmQ()) {
+          for (ListCell<Node> cell = path.FirstCell; cell != null; cell = cell.Next) {
             if (Object.ReferenceEquals(cell.Info, anchor)) {
               foreach (Node node in insertion) {
                 cell = path.InsertAfter(node, cell);

@@ -83,7 +83,7 @@ namespace W3
     {
       var orderGraph = new CellSegmentComparer.EdgeOrderGraph(this, configuration.Graph);
 
-      for (ListCell<EW1P> cell = cells.FirstCell; cell != null; cell = cell.nmQ())
+      for (ListCell<EW1P> cell = cells.FirstCell; cell != null; cell = cell.Next)
       {
         EW1P cellInfo = cell.Info;
 
@@ -439,7 +439,7 @@ namespace W3
         weights[edge] = 1;
       }
 
-      nodes = graph.HXLR();
+      nodes = graph.Collect_All_Nodes();
       order = CalculateNodeOrder(graph, nodes, weights);
       var segmentOrder = new Myk<sWfX, int>();
 
@@ -686,7 +686,7 @@ namespace W3
 
         //decrease the in-degree of all targets of the current node
         //add a target to the queue, when its in-degree reaches zero
-        for (Edge edge = current.aX3P; edge != null; edge = edge.tXXh)
+        for (Edge edge = current.aX3P; edge != null; edge = edge.Next)
         {
           Node target = edge.Target;
           int degree = inDegrees[target.Index];
@@ -736,7 +736,7 @@ namespace W3
 
       YXHS.FXHj(graph, cycleEdges, Mappers.FromDelegate<Edge, double>(edge => weights[edge]));
 
-      Node[] nodes = graph.HXLR();
+      Node[] nodes = graph.Collect_All_Nodes();
       int half = graph.Nodes.Count / 2;
 
       foreach (Edge edge in graph.Edges)
@@ -788,7 +788,7 @@ namespace W3
         remaining[edge] = weights[edge];
       }
 
-      nodes = graph.HXLR();
+      nodes = graph.Collect_All_Nodes();
       half = graph.Nodes.Count / 2;
       removals = new List<CellSegmentComparer.EdgePairRemoval>();
 
@@ -897,7 +897,7 @@ namespace W3
         Node current = nodeQueue.BgR();
         ++visited;
 
-        for (Edge edge = current.aX3P; edge != null; edge = edge.tXXh)
+        for (Edge edge = current.aX3P; edge != null; edge = edge.Next)
         {
           ref int counter = ref inDegreeCounters[edge.Target.Index];
           degree = counter - 1;

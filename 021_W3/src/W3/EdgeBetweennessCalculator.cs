@@ -36,14 +36,14 @@ namespace W3
             }
             foreach (Node node2 in nodes)
             {
-                for (Edge edge = node2.YX3r; edge != null; edge = edge.PXXp)
+                for (Edge edge = node2.YX3r; edge != null; edge = edge.NextLinked)
                 {
                     if (parent[edge.Source])
                     {
                         values[edge] = random.yEI();
                     }
                 }
-                for (Edge edge2 = node2.aX3P; edge2 != null; edge2 = edge2.tXXh)
+                for (Edge edge2 = node2.aX3P; edge2 != null; edge2 = edge2.Next)
                 {
                     if (parent[edge2.Target])
                     {
@@ -64,7 +64,7 @@ namespace W3
             LayoutAbortController abortController = graph.Context.LayoutAbortController;
             foreach (Node node in SelectSources(nodes))
             {
-                abortController.bXNF();
+                abortController.Check();
                 Node node2 = node;
                 if (IsIncluded(node2))
                 {
@@ -178,7 +178,7 @@ namespace W3
 
         internal void ComputeForGraph(LayoutGraph a, IMapper<Edge, double> values)
         {
-            Compute(a, a.Nodes.Ymm(), values);
+            Compute(a, a.Nodes.ToYList(), values);
         }
 
         /// <summary>
@@ -272,14 +272,14 @@ namespace W3
             {
                 if (IsIncluded(node))
                 {
-                    for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                    for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
                     {
                         if (IsIncluded(edge.Opposite(node)))
                         {
                             b[edge] = doubleA;
                         }
                     }
-                    for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.PXXp)
+                    for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked)
                     {
                         if (IsIncluded(edge2.Opposite(node)))
                         {

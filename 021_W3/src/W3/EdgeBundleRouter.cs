@@ -33,7 +33,7 @@ namespace W3
             }
             nX8L = graph.CreateNodeDataMap<kNdT>();
             oX8m = graph;
-            center = dX8y(graph.AXLM()).Value;
+            center = dX8y(graph.Create_Node_Cursor()).Value;
             positions = VAY.TAP<Node, PointD>();
             int nodeCount = graph.Nodes.Count;
             RXxf();
@@ -119,7 +119,7 @@ namespace W3
                 if (QXxp(node))
                 {
                     PointD position = positions[node];
-                    node.Layout.VX1L(position.X, position.Y);
+                    node.Layout.SetCenter(position.X, position.Y);
                 }
             }
         }
@@ -253,7 +253,7 @@ namespace W3
         {
             YList<Node> levelNodes = new YList<Node>();
             int index = 0;
-            for (ListCell<Node> cell = nodes.FirstCell; cell != null; cell = cell.nmQ(), index++)
+            for (ListCell<Node> cell = nodes.FirstCell; cell != null; cell = cell.Next, index++)
             {
                 Node node = cell.Info;
                 // A node gets a parent at this level only while it has no link yet in the current
@@ -768,7 +768,7 @@ namespace W3
                     rootData.QNdV(node);
                     data.QNdV(rootNode);
                     zXxs(rootNode, rootData);
-                    rootNode.Layout.VX1L(x, y);
+                    rootNode.Layout.SetCenter(x, y);
                 }
             }
         }

@@ -301,7 +301,7 @@ namespace W3
           queue.Add(new NWFp(infos, 0, portCalculatorConfiguration));
           while (queue.tRP != 0)
           {
-            var list = queue.oRe(0).QWFF();
+            var list = queue.RemoveAt(0).QWFF();
             if (list.Count > 0)
             {
               queue.Splice(list);
@@ -446,7 +446,7 @@ namespace W3
     {
       var unoptimizableEdges = new List<SWMa>();
 
-      foreach (var node in graph.HXLR())
+      foreach (var node in graph.Collect_All_Nodes())
       {
         var inOutEdgesMap = new Myk<object, YList<Edge>>();
         var neighborSet = new HashSet<object>();
@@ -759,7 +759,7 @@ namespace W3
 
     internal static Myk<Node, List<Q5Gd>> lWRO(LayoutGraph graph, yWje edgeDataProvider)
     {
-      var nodes = graph.HXLR();
+      var nodes = graph.Collect_All_Nodes();
       var edgeOwnershipMap = new Myk<Node, List<Q5Gd>>();
       for (var j = 0; j < nodes.Length; j++)
       {
@@ -1583,7 +1583,7 @@ namespace W3
           }
           else
           {
-            for (ListCell<PointD> ll = points.LastCell; ll != null; ll = ll.nmi())
+            for (ListCell<PointD> ll = points.LastCell; ll != null; ll = ll.Previous)
             {
               edgePoints.Add(ll.Info);
             }

@@ -131,13 +131,13 @@ namespace W3
 				
 				// Nodes come off the graph in reverse extraction order. Step III puts them back in
 				// forward order, so every node returns after the nodes it was taken out after.
-				for (ListCell<Node> cell = embedNodesSorted.LastCell; cell != null; cell = cell.nmi())
+				for (ListCell<Node> cell = embedNodesSorted.LastCell; cell != null; cell = cell.Previous)
 				{
 					Node nextNode = cell.Info;
 					// The edge list is saved before any edge is removed, because after removal the
 					// node no longer lists these edges. Step III uses the list for cost evaluation
 					// and the final marking.
-					savedOutEdges[nextNode] = LinkedItemEnumerableExtensions.Ymm<Edge>(nextNode.Edges);
+					savedOutEdges[nextNode] = LinkedItemEnumerableExtensions.ToYList<Edge>(nextNode.Edges);
 					
 					for (IEnumerator it2 = nextNode.Edges.GetEnumerator(); it2.MoveNext(); )
 					{
@@ -743,10 +743,10 @@ namespace W3
 				Node structNode = (Node) it.Current;
 				if (realExtNodeMap[structNode] == null)
 				{
-					Node createdNode = topology.XXLA(0, 0);
+					Node createdNode = topology.CreateNode(0, 0);
 					nodeToLocationMap[createdNode] = extToLocationMap[structNode];
 					PointD dright = orthogonalConverter.vNSl(extToLocationMap[structNode]);
-					createdNode.Layout.VX1L(dright.X, dright.Y);
+					createdNode.Layout.SetCenter(dright.X, dright.Y);
 					realExtNodeMap[structNode] = createdNode;
 					if (structNode.OutDegree == 4)
 					{
@@ -1107,7 +1107,7 @@ namespace W3
 						continue;
 					}
 					
-					Edge an = edges.tR3().Current;
+					Edge an = edges.GetCursor().Current;
 					Node node = an.SourcePortLocation.Equals(loc)?an.Source:an.Target;
 					NodeLayout nl = node.Layout;
 					int pos = GetSide(nl, loc);

@@ -86,7 +86,7 @@ namespace W3
                 return 0.0;
             if (nodeCount == 1)
             {
-                double rank = initialRanks != null ? initialRanks[graph.HXLR()[0]] : 1.0;
+                double rank = initialRanks != null ? initialRanks[graph.Collect_All_Nodes()[0]] : 1.0;
                 result[graph.Nodes.First] = rank;
                 return rank;
             }
@@ -193,7 +193,7 @@ namespace W3
                 return yList;
             HashSet<Edge> edgeSet = new HashSet<Edge>();
             // Iterates over a snapshot, since reverse edges are created inside the loop.
-            foreach (Edge edge in LinkedItemEnumerableExtensions.Ymm<Edge>(graph.Edges))
+            foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(graph.Edges))
             {
                 if (!edgeSet.Contains(edge))
                 {
@@ -352,7 +352,7 @@ namespace W3
             {
                 double num2 = ranks[node.Index] * this.dampingFactor;
                 double val1 = 0.0;
-                for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                     double num3 = transitionWeights[edge.Index];
                     val1 += num3;

@@ -176,7 +176,7 @@ namespace W3
 			SplittingEdges = true;
 
 			// Edges for which v2OG holds are left unsplit.
-			foreach (Edge edge in this.graph.cXLe())
+			foreach (Edge edge in this.graph.Collect_All_Edges())
 			{
 				if (!this.OwnerField.v2OG(edge))
 				{
@@ -294,7 +294,7 @@ namespace W3
 			// the obstacle list before the next label is checked, so the sort order decides which
 			// label claims space first.
 			NodeCoordinateComparer ascending = new NodeCoordinateComparer(coordinates, false);
-			horizontalNodes.IR1(ascending);
+			horizontalNodes.Sort(ascending);
 			foreach (Node node in horizontalNodes)
 			{
 				EQJ label = B2V7(node);
@@ -318,7 +318,7 @@ namespace W3
 				}
 			}
 
-			verticalNodes.IR1(ascending);
+			verticalNodes.Sort(ascending);
 			foreach (Node node in verticalNodes)
 			{
 				EQJ label = B2V7(node);
@@ -340,7 +340,7 @@ namespace W3
 			}
 
 			NodeCoordinateComparer descending = new NodeCoordinateComparer(coordinates, true);
-			horizontalNodes.IR1(descending);
+			horizontalNodes.Sort(descending);
 			foreach (Node node in horizontalNodes)
 			{
 				EQJ label = B2V7(node);
@@ -361,7 +361,7 @@ namespace W3
 				}
 			}
 
-			verticalNodes.IR1(descending);
+			verticalNodes.Sort(descending);
 			foreach (Node node in verticalNodes)
 			{
 				EQJ label = B2V7(node);
@@ -735,7 +735,7 @@ namespace W3
 				this.LabelPerNodeDp[node] = label;
 				SizeD size = GetLabelSize(label, e);
 				// assign final size
-				node.Layout.yX1m((double)size.Width, (double)size.Height);
+				node.Layout.SetSize((double)size.Width, (double)size.Height);
 			}
 		}
 

@@ -85,7 +85,7 @@ internal sealed class GridCellAssigner
         var random = new HRQ(42L);
         double bestCost = double.MaxValue;
         var bestGrid = Sh.yWq<Node>(rowCount, columnCount);
-        var nodes = graph.HXLR();
+        var nodes = graph.Collect_All_Nodes();
         Node[] movableNodes = GetMovableNodes(nodes, cellDescriptors);
         for (int round = 0; round < 20; round++)
         {
@@ -350,7 +350,7 @@ internal sealed class GridCellAssigner
         int row = rowOf[node];
         int column = columnOf[node];
         double cost = 0;
-        for (Edge edge = node.YX3r; edge != null; edge = edge.PXXp)
+        for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
         {
             if (!edge.SelfLoop)
             {
@@ -360,7 +360,7 @@ internal sealed class GridCellAssigner
                 cost += MathLib.Abs(column - columnOf[edge.source]) + MathLib.Abs(row - rowOf[edge.source]);
             }
         }
-        for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+        for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
         {
             if (!edge.SelfLoop)
             {

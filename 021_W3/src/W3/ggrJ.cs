@@ -62,7 +62,7 @@ namespace W3
 
 	            if (chainCircleStartNode != null)
 	            {
-	                chainCircleStartNode.Layout.VX1L(0.0, 0.0);
+	                chainCircleStartNode.Layout.SetCenter(0.0, 0.0);
 	                layoutGraph.Remove(chainCircleStartNode);
 
 	                double maxMargin = 0;
@@ -536,7 +536,7 @@ namespace W3
 	                    {
 	                        // The bend is appended after any existing bends of each edge in the
 	                        // group.
-	                        edge.FXXb(P2.X, P2.Y, null, RelativePosition.After);
+	                        edge.AddBend(P2.X, P2.Y, null, RelativePosition.After);
 	                    }
 	                }
 	            }

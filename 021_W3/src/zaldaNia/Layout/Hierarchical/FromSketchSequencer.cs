@@ -364,7 +364,7 @@ namespace zaldaNia.Layout.Hierarchical
                     Node target = edge.Target;
                     if (n1 != null && n1.InDegree != 0)
                     {
-                        Node n1Pred = n1.FirstInEdge.Source;
+                        Node n1Pred = n1.YX3r.Source;
                         if (n1Pred != source && n1Pred != target
                             && !unassignedDummies.JYr(n1Pred))
                         {
@@ -377,7 +377,7 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                     if (n3 != null && n3.InDegree != 0)
                     {
-                        Node n3Pred = n3.FirstInEdge.Source;
+                        Node n3Pred = n3.YX3r.Source;
                         if (n3Pred != source && n3Pred != target
                             && !unassignedDummies.JYr(n3Pred))
                         {
@@ -390,7 +390,7 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                     if (n2 != null && n2.InDegree != 0)
                     {
-                        Node n2Pred = n2.FirstInEdge.Source;
+                        Node n2Pred = n2.YX3r.Source;
 
                         if (n2Pred != source && n2Pred != target
                             && !unassignedDummies.JYr(n2Pred))
@@ -464,15 +464,15 @@ namespace zaldaNia.Layout.Hierarchical
 
                 // assign closest x value and remove segment
                 currentSegments.RemoveCell(closestSegment);
-                node.Layout.VX1L(bestX, layerY);
-                PropagateX(graph, unassignedDummies, node, node.FirstInEdge, bestX);
+                node.Layout.SetCenter(bestX, layerY);
+                PropagateX(graph, unassignedDummies, node, node.YX3r, bestX);
             }
 
             private void AssignToSegment(Node node, W3.FYu<Node> unassignedDummies, Segment segment)
             {
                 double xPos = segment.ComputeX(upperBound, lowerBound, layerY);
-                node.Layout.VX1L(xPos, layerY);
-                PropagateX(graph, unassignedDummies, node, node.FirstInEdge, xPos);
+                node.Layout.SetCenter(xPos, layerY);
+                PropagateX(graph, unassignedDummies, node, node.YX3r, xPos);
             }
 
 
@@ -698,7 +698,7 @@ namespace zaldaNia.Layout.Hierarchical
 
                         if (i == group.P71q.Index)
                         {
-                            generated.Layout.qX1N(bounds.X, Math.Min(bounds.Y, p0Min));
+                            generated.Layout.SetLocation(bounds.X, Math.Min(bounds.Y, p0Min));
 
                         }
                         else
@@ -724,12 +724,12 @@ namespace zaldaNia.Layout.Hierarchical
                                 v = p0Min;
                                 y = v;
                             }
-                            generated.Layout.qX1N(bounds.X, v);
+                            generated.Layout.SetLocation(bounds.X, v);
                         }
 
                         // Each generated node has the group's width and a fixed height of 4, and
                         // is removed again after the second pass.
-                        generated.Layout.yX1m(bounds.Width, 4);
+                        generated.Layout.SetSize(bounds.Width, 4);
 
                         newLayer.Add(generated);
 
@@ -984,7 +984,7 @@ namespace zaldaNia.Layout.Hierarchical
                             IRectangle bounds = groupBoundsDp[node];
                             if (bounds != null)
                             {
-                                node.Layout.VX1L(bounds.X + bounds.Width * 0.5, y);
+                                node.Layout.SetCenter(bounds.X + bounds.Width * 0.5, y);
                             }
                         }
                         // The loop follows AssociatedEdge links until they end or return to the
@@ -1021,7 +1021,7 @@ namespace zaldaNia.Layout.Hierarchical
                             nodeX = AverageEdgeX(layoutContext, node, lower[previousLayerIdx], y, false);
                         }
 
-                        node.Layout.VX1L(nodeX, y);
+                        node.Layout.SetCenter(nodeX, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.TargetGroupNode)
                     {
@@ -1035,7 +1035,7 @@ namespace zaldaNia.Layout.Hierarchical
                         {
                             nodeX = AverageEdgeX(layoutContext, node, upper[nextLayerIdx], y, true);
                         }
-                        node.Layout.VX1L(nodeX, y);
+                        node.Layout.SetCenter(nodeX, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.SourceBackLoopProxy)
                     {
@@ -1082,7 +1082,7 @@ namespace zaldaNia.Layout.Hierarchical
                         {
                             nodeX = (p2.X + p1.X)*0.5;
                         }
-                        node.Layout.VX1L(nodeX, y);
+                        node.Layout.SetCenter(nodeX, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.TargetBackLoopProxy)
                     {
@@ -1127,7 +1127,7 @@ namespace zaldaNia.Layout.Hierarchical
                         {
                             nodeX = (p2.X + p1.X)*0.5;
                         }
-                        node.Layout.VX1L(nodeX, y);
+                        node.Layout.SetCenter(nodeX, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.SameLayerCenterNode)
                     {
@@ -1188,7 +1188,7 @@ namespace zaldaNia.Layout.Hierarchical
                             double maxX = tail.X;
                             nodeX = (minX + maxX)*0.5;
                         }
-                        node.Layout.VX1L(nodeX, y);
+                        node.Layout.SetCenter(nodeX, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.Bend)
                     {
@@ -1311,28 +1311,28 @@ namespace zaldaNia.Layout.Hierarchical
                                     if (e == null)
                                     {
                                         // nasty case we don't have the original edge, so search for it...
-                                        Edge current = bendAssociatedEdge.Source.FirstInEdge;
+                                        Edge current = bendAssociatedEdge.Source.YX3r;
                                         e = layoutContext.GetEdgeContext(current).AssociatedEdge;
                                         HierarchicalLayoutEdgeContext ctx = layoutContext.GetEdgeContext(e);
                                         // search for the entry edge with the same source and target group node first
                                         while (current != null && (!bendSrcCtx.EdgeGroupId.Equals(ctx.SourceGroup) ||
                                                                    !bendTgtCtx.EdgeGroupId.Equals(ctx.TargetGroup)))
                                         {
-                                            current = current.NextInEdge;
+                                            current = current.NextLinked;
                                             e = layoutContext.GetEdgeContext(current).AssociatedEdge;
                                             ctx = layoutContext.GetEdgeContext(e);
                                         }
                                         if (current == null)
                                         {
                                             // try again at target outgoing edges
-                                            current = bendAssociatedEdge.Target.FirstOutEdge;
+                                            current = bendAssociatedEdge.Target.aX3P;
                                             e = layoutContext.GetEdgeContext(current).AssociatedEdge;
                                             ctx = layoutContext.GetEdgeContext(e);
                                             // search for the exit edge with the same source and target group node
                                             while (current != null && (!bendSrcCtx.EdgeGroupId.Equals(ctx.SourceGroup) ||
                                                                        !bendTgtCtx.EdgeGroupId.Equals(ctx.TargetGroup)))
                                             {
-                                                current = current.NextOutEdge;
+                                                current = current.Next;
                                                 e = layoutContext.GetEdgeContext(current).AssociatedEdge;
                                                 ctx = layoutContext.GetEdgeContext(e);
                                             }
@@ -1396,8 +1396,8 @@ namespace zaldaNia.Layout.Hierarchical
                                     // until it reaches s and uses that edge's port as the fixed
                                     // upper end. If s is never reached and the source is a group
                                     // proxy, the proxy centre is used instead.
-                                    Edge portLoc = node.FirstInEdge;
-                                    for (; portLoc != null && portLoc.Source != s; portLoc = portLoc.Source.FirstInEdge)
+                                    Edge portLoc = node.YX3r;
+                                    for (; portLoc != null && portLoc.Source != s; portLoc = portLoc.Source.YX3r)
                                     {
                                     }
                                     if (portLoc != null)
@@ -1422,8 +1422,8 @@ namespace zaldaNia.Layout.Hierarchical
                                 }
                                 else
                                 {
-                                    Edge portLoc = node.FirstOutEdge;
-                                    for (; portLoc != null && portLoc.Target != t; portLoc = portLoc.Target.FirstOutEdge)
+                                    Edge portLoc = node.aX3P;
+                                    for (; portLoc != null && portLoc.Target != t; portLoc = portLoc.Target.aX3P)
                                     {
                                     }
                                     if (portLoc != null)
@@ -1439,7 +1439,7 @@ namespace zaldaNia.Layout.Hierarchical
                                 }
 
                                 nodeX = InterpolatePathX(path, upper[i], lower[i], y);
-                                node.Layout.VX1L(nodeX, y);
+                                node.Layout.SetCenter(nodeX, y);
                             }
                             else
                             {
@@ -1463,12 +1463,12 @@ namespace zaldaNia.Layout.Hierarchical
                     else if (type == HierarchicalLayoutNodeType.GroupBegin)
                     {
                         W3.S715 group = groupingInfo.P7uZ(nodeContext.GroupNode);
-                        node.Layout.VX1L(group.Q7lm.X, y);
+                        node.Layout.SetCenter(group.Q7lm.X, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.GroupEnd)
                     {
                         W3.S715 group = groupingInfo.P7uZ(nodeContext.GroupNode);
-                        node.Layout.VX1L(group.Q7lm.X + group.Q7lm.Width, y);
+                        node.Layout.SetCenter(group.Q7lm.X + group.Q7lm.Width, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
                     {
@@ -1541,14 +1541,14 @@ namespace zaldaNia.Layout.Hierarchical
                             }
                         }
 
-                        if (node.FirstInEdge != null && unassignedDummies.IYi() > 0 && edgeOrderInfo != null
+                        if (node.YX3r != null && unassignedDummies.IYi() > 0 && edgeOrderInfo != null
                             && edgeOrderInfo.E7Ht(fromGroupedEdge))
                         {
-                            Node prec = node.FirstInEdge.Source;
+                            Node prec = node.YX3r.Source;
                             if (unassignedDummies.JYr(prec))
                             {
                                 PointD anchor = node == fromGroupedEdge.Source ? SourcePoint(fromGroupedEdge) : TargetPoint(fromGroupedEdge);
-                                PropagateX(graph, unassignedDummies, node, node.FirstInEdge, anchor.X);
+                                PropagateX(graph, unassignedDummies, node, node.YX3r, anchor.X);
                             }
                         }
                     }
@@ -1636,11 +1636,11 @@ namespace zaldaNia.Layout.Hierarchical
                 Node dest;
                 if (forward)
                 {
-                    dest = node.OutDegree > 0 ? node.FirstOutEdge.Target : node;
+                    dest = node.OutDegree > 0 ? node.aX3P.Target : node;
                 }
                 else
                 {
-                    dest = node.InDegree > 0 ? node.FirstInEdge.Source : node;
+                    dest = node.InDegree > 0 ? node.YX3r.Source : node;
                 }
                 path[h] = new PathFollower(node, dest, dest.Layout.CenterX);
                 h++;
@@ -1661,7 +1661,7 @@ namespace zaldaNia.Layout.Hierarchical
                     for (int i = 1; i < path.Length; i++)
                     {
                         Node nG = path[i].Dummy;
-                        nG.Layout.VX1L(nx, nG.Layout.CenterY);
+                        nG.Layout.SetCenter(nx, nG.Layout.CenterY);
                         nx += 0.000001;
                     }
 
@@ -1675,7 +1675,7 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         if (ps.Current.OutDegree > 0)
                         {
-                            ps.Current = ps.Current.FirstOutEdge.Target;
+                            ps.Current = ps.Current.aX3P.Target;
                             ps.X = ps.Current.Layout.CenterX;
                             changed = true;
                         }
@@ -1684,7 +1684,7 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         if (ps.Current.InDegree > 0)
                         {
-                            ps.Current = ps.Current.FirstInEdge.Source;
+                            ps.Current = ps.Current.YX3r.Source;
                             ps.X = ps.Current.Layout.CenterX;
                             changed = true;
                         }
@@ -2063,10 +2063,10 @@ namespace zaldaNia.Layout.Hierarchical
             else
             { // must assign every node to something, otherwise they get assigned all by the same layer value...
                 // copy the position from the predecessor
-                if (node.FirstInEdge != null && !unassignedDummies.JYr(node.FirstInEdge.Source))
+                if (node.YX3r != null && !unassignedDummies.JYr(node.YX3r.Source))
                 {
-                    double px = node.FirstInEdge.Source.Layout.CenterX;
-                    node.Layout.VX1L(px, layerY);
+                    double px = node.YX3r.Source.Layout.CenterX;
+                    node.Layout.SetCenter(px, layerY);
                 }
                 else
                 {
@@ -2096,8 +2096,8 @@ namespace zaldaNia.Layout.Hierarchical
                         {
                             curX = (SourcePoint(edge).X + TargetPoint(edge).X)*0.5;
                         }
-                        node.Layout.VX1L(curX, layerY);
-                        PropagateX(graph, unassignedDummies, node, node.FirstInEdge, curX);
+                        node.Layout.SetCenter(curX, layerY);
+                        PropagateX(graph, unassignedDummies, node, node.YX3r, curX);
                     }
                 }
             }
@@ -2130,46 +2130,46 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 else
                 {
-                    Node predecessor = first.FirstInEdge.Source;
+                    Node predecessor = first.YX3r.Source;
 
                     if (!unassignedDummies.JYr(predecessor))
                     {
                         double px = predecessor.Layout.CenterX;
-                        first.Layout.VX1L(px, layerY);
+                        first.Layout.SetCenter(px, layerY);
                     }
                     else
                     {
                         // ordering issues... none of those nodes is assigned by segmentation... so their relative order
                         // is undefined unless we set the points explicitly
                         double firstX = InterpolatePathX(path, upper, lower, upper);
-                        first.Layout.VX1L(firstX, layerY);
-                        PropagateX(graph, unassignedDummies, first, first.FirstInEdge, firstX);
+                        first.Layout.SetCenter(firstX, layerY);
+                        PropagateX(graph, unassignedDummies, first, first.YX3r, firstX);
                     }
 
-                    Node target = last.FirstInEdge.Source;
+                    Node target = last.YX3r.Source;
                     if (!unassignedDummies.JYr(target))
                     {
                         double px = target.Layout.CenterX;
-                        last.Layout.VX1L(px, layerY);
+                        last.Layout.SetCenter(px, layerY);
                     }
                     else
                     {
                         double lastX = InterpolatePathX(path, upper, lower, lower);
-                        last.Layout.VX1L(lastX, layerY);
-                        PropagateX(graph, unassignedDummies, last, last.FirstInEdge, lastX);
+                        last.Layout.SetCenter(lastX, layerY);
+                        PropagateX(graph, unassignedDummies, last, last.YX3r, lastX);
                     }
 
-                    Node source = middle.FirstInEdge.Source;
+                    Node source = middle.YX3r.Source;
                     if (!unassignedDummies.JYr(source))
                     {
                         double px = source.Layout.CenterX;
-                        middle.Layout.VX1L(px, layerY);
+                        middle.Layout.SetCenter(px, layerY);
                     }
                     else
                     {
                         double middleX = InterpolatePathX(path, upper, lower, layerY);
-                        middle.Layout.VX1L(middleX, layerY);
-                        PropagateX(graph, unassignedDummies, middle, middle.FirstInEdge, middleX);
+                        middle.Layout.SetCenter(middleX, layerY);
+                        PropagateX(graph, unassignedDummies, middle, middle.YX3r, middleX);
                     }
                 }
             }
@@ -2229,15 +2229,15 @@ namespace zaldaNia.Layout.Hierarchical
                     // is not placed yet.
                     Node n1 = last ?? first;
                     Node n2 = middle ?? first;
-                    Edge s1 = n1.FirstInEdge;
-                    Edge s2 = n2.FirstInEdge;
+                    Edge s1 = n1.YX3r;
+                    Edge s2 = n2.YX3r;
                     if (s1 != null && s2 != null
                         && !unassignedDummies.JYr(s1.Source) && !unassignedDummies.JYr(s2.Source)
                     )
                     {
                         // these nodes can be positioned via the incoming edges
-                        n1.Layout.VX1L(s1.Source.Layout.Center.X, s1.Source.Layout.Center.Y);
-                        n2.Layout.VX1L(s2.Source.Layout.Center.X, s2.Source.Layout.Center.Y);
+                        n1.Layout.SetCenter(s1.Source.Layout.Center.X, s1.Source.Layout.Center.Y);
+                        n2.Layout.SetCenter(s2.Source.Layout.Center.X, s2.Source.Layout.Center.Y);
                     }
                     else
                     {
@@ -2267,18 +2267,18 @@ namespace zaldaNia.Layout.Hierarchical
 
                             if (middle != null)
                             {
-                                middle.Layout.VX1L(averageX, y);
-                                PropagateX(graph, unassignedDummies, middle, middle.FirstInEdge, averageX);
+                                middle.Layout.SetCenter(averageX, y);
+                                PropagateX(graph, unassignedDummies, middle, middle.YX3r, averageX);
                             }
                             if (first != null)
                             {
-                                first.Layout.VX1L(x0, y);
-                                PropagateX(graph, unassignedDummies, first, first.FirstInEdge, x0);
+                                first.Layout.SetCenter(x0, y);
+                                PropagateX(graph, unassignedDummies, first, first.YX3r, x0);
                             }
                             if (last != null)
                             {
-                                last.Layout.VX1L(x1, y);
-                                PropagateX(graph, unassignedDummies, last, last.FirstInEdge, x1);
+                                last.Layout.SetCenter(x1, y);
+                                PropagateX(graph, unassignedDummies, last, last.YX3r, x1);
                             }
                         }
 
@@ -2296,7 +2296,7 @@ namespace zaldaNia.Layout.Hierarchical
         internal static void PropagateX(LayoutGraph graph, W3.FYu<Node> unassignedDummies, Node node, Edge edge, double newX)
         {
             {
-                if (node.FirstInEdge == null)
+                if (node.YX3r == null)
                 {
                     return;
                 }
@@ -2304,10 +2304,10 @@ namespace zaldaNia.Layout.Hierarchical
                 // node lines up vertically under it. Nodes are not taken out of unassignedDummies
                 // here, so a later call can move them again.
                 for (Node s = edge.Source;
-                     unassignedDummies.JYr(s); s = s.FirstInEdge.Source)
+                     unassignedDummies.JYr(s); s = s.YX3r.Source)
                 {
-                    s.Layout.VX1L(newX, s.Layout.CenterY);
-                    if (s.FirstInEdge == null)
+                    s.Layout.SetCenter(newX, s.Layout.CenterY);
+                    if (s.YX3r == null)
                     {
                         break;
                     }

@@ -462,7 +462,7 @@ namespace zaldaNia.Layout.Partial
     {
       get
       {
-        return LayoutStages.VwA<GenericLabeling>();
+        return LayoutStages.Get<GenericLabeling>();
       }
     }
 
@@ -589,7 +589,7 @@ namespace zaldaNia.Layout.Partial
         //group node and need to fix the group node padding 
         //such that the reinserted expanded node looks like before
         ISet<Edge> movedEdges = new HashSet<Edge>();
-        foreach (Edge edge in LinkedItemEnumerableExtensions.Ymm(expandedNodeGroup.Edges)) {
+        foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList(expandedNodeGroup.Edges)) {
           // Each edge that was moved onto the temporary group still carries its original endpoint
           // in this mapper, so it can be reattached to the node it came from. Edges added to the
           // group after the mapping was built would miss this lookup.
@@ -656,7 +656,7 @@ namespace zaldaNia.Layout.Partial
       PointD portLocation = atSource ? path.First : path.Last;
       // This is the bend right next to the port. The first segment's direction decides whether the
       // port sits on a horizontal or a vertical side.
-      PointD neighbor = atSource ? path.FirstCell.nmQ().Info : path.LastCell.nmi().Info;
+      PointD neighbor = atSource ? path.FirstCell.Next.Info : path.LastCell.Previous.Info;
       bool horizontal = i2Wc.G2gP(portLocation, neighbor);
       bool vertical = i2Wc.J2gO(portLocation, neighbor);
       if (!horizontal && !vertical)
@@ -776,8 +776,8 @@ namespace zaldaNia.Layout.Partial
           // the expanded node. Resizing it to the original bounds makes the layout start from the
           // pre-expansion size.
           Node parent = layoutGraph.GetParent(expandedNode);
-          parent.Layout.yX1m(w, h);
-          parent.Layout.VX1L(x_center, y_center);
+          parent.Layout.SetSize(w, h);
+          parent.Layout.SetCenter(x_center, y_center);
         }
 
         return CollectAreaElements(layoutGraph, nodeIsAreaMapper, layoutAlgorithm);
@@ -1030,7 +1030,7 @@ namespace zaldaNia.Layout.Partial
       IMapper<Node, TemporaryGroupDescriptor> m = VAY.MAe<TemporaryGroupDescriptor>();
       TemporaryGroupDescriptor value = new TemporaryGroupDescriptor(null, null);
       m[expandedNode] = value;
-      if (layoutGraph.fXL3(expandedNode))
+      if (layoutGraph.IsGroupNode(expandedNode))
       {
         foreach (Node item in LayoutGraphGrouping.CreateReadOnlyView(layoutGraph).GetDescendants(expandedNode))
         {
@@ -1380,7 +1380,7 @@ namespace zaldaNia.Layout.Partial
       // The first node's ancestor chain is numbered upward from 1. A larger number means closer to
       // the root, and zero means the node is not on the chain.
       IMapper<Node, int> s = VAY.TAP<Node, int>();
-      ICursor<Node> cursor = nodes.tR3();
+      ICursor<Node> cursor = nodes.GetCursor();
       Node node = cursor.Current;
       // If the first node is the root, the result is the root.
       if ((object)node == (object)root)
@@ -1553,7 +1553,7 @@ namespace zaldaNia.Layout.Partial
               if ((lastSegment.IsHorizontal(1E-08) && IsOnTopOrBottomSide(edge, false)) || (lastSegment.IsVertical(1E-08) && IsOnLeftOrRightSide(edge, false)))
               {
                 PointD targetPortLocation = edge.TargetPortLocation;
-                edge.FXXb(targetPortLocation.X, targetPortLocation.Y, null, RelativePosition.After);
+                edge.AddBend(targetPortLocation.X, targetPortLocation.Y, null, RelativePosition.After);
               }
             }
           }

@@ -1,0 +1,17 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace W3
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+  using System;
+  using System.Collections.Generic;
+  using OBNOTO;
+
+  internal partial interface SgUa
+  {
+    void WNiG(FgTX layouter);
+  }
+}
