@@ -43,7 +43,7 @@ namespace AlriMex.EntityCache.LabelGenerators
                     return _representativeIndex;
                 _representativeIndex = new Dictionary<Guid, CircuitDevice>();
                 // Builds one representative per circuit: the device whose entity row exists and
-                // has the highest WallLevel. Circuits with no such device get no entry, so no
+                // has the highest Elevation. Circuits with no such device get no entry, so no
                 // device on them shows EOL.
                 foreach (var group in _cache.CircuitDevices.GetAll().GroupBy(e => e.Entity.CircuitId))
                 {
@@ -51,7 +51,7 @@ namespace AlriMex.EntityCache.LabelGenerators
                         .Where(e => e.Entity != null)
                         .Select(a => PairWithEntity(a))
                         .Where(x => x.Second() != null)
-                        .OrderByDescending(x => x.Second().WallLevel)
+                        .OrderByDescending(x => x.Second().Elevation)
                         .FirstOrDefault();
                     if (best != null)
                         _representativeIndex[group.Key] = best.First();

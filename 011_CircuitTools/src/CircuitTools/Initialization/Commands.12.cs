@@ -23,7 +23,6 @@ using System.Windows.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using zalrora.UI.Events;
 using Microsoft.EntityFrameworkCore;
-using static AlriMex.Core.SmartWiringOptions;
 using Accessibility;
 using zalrora.Helpers;
 using WinFormsControl = System.Windows.Forms.Control;
@@ -33,6 +32,7 @@ using WinFormsMessageBox = System.Windows.Forms.MessageBox;
 using WpfMessageBox = System.Windows.MessageBox;
 using CircuitTools.Data;
 using zalrora;
+using jalnenex.Data;
 namespace CircuitTools.Initialization
 {
     public partial class Commands

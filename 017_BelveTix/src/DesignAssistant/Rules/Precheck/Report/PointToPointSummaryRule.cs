@@ -1,3 +1,5 @@
+using BelveTix.AutocadDrawing.Interfaces;
+using BelveTix.DependencyInjection;
 using jalnenex.workingdb;
 using Autodesk.AutoCAD.DatabaseServices;
 using AlriMex.EntityCache.Core;
@@ -31,6 +33,16 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
         private readonly IVoltageDropReportRepository _reportRepository;
         private readonly IPointToPointReport _pointToPointReport;
         private readonly ProjectCache _projectCache;
+
+        /// <summary>
+        /// Null arguments are resolved through the service locator.
+        /// </summary>
+        public PointToPointSummaryRule(IDrawingFingerprintService reportFingerprintService = null, IVoltageDropReportRepository repository = null, IPointToPointReport pointToPointReport = null)
+            : base(reportFingerprintService ?? ServiceLocator.GetRequiredService<IDrawingFingerprintService>())
+        {
+            _reportRepository = repository ?? ServiceLocator.GetRequiredService<IVoltageDropReportRepository>();
+            _pointToPointReport = pointToPointReport ?? ServiceLocator.GetRequiredService<IPointToPointReport>();
+        }
 
         public override string RuleId => Strings.RulePointToPointSummaryId;
         public override string RuleName => Strings.RulePointToPointSummaryName;
@@ -246,7 +258,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                     // These ids cover every circuit in every group, including ones that failed
                     // above, so a refresh gets the full set. A group with null Circuits adds
                     // nothing.
-                    List<Guid> allCircuitIdsSummary = allCircuits.SelectMany(sg => sg.Circuits?.Select(c => c.CircuitObjectId) ?? Enumerable.Empty<Guid>()).ToList();
+                    List<Guid> allCircuitIdsSummary = allCircuits.SelectMany(sg => sg.Circuits?.Select(c => c.CircuitId) ?? Enumerable.Empty<Guid>()).ToList();
 
                     return ValidationResult.Fail(
                         RuleName,
