@@ -277,7 +277,7 @@ namespace W3
 		{
 			var stage = new CurveFittingStage(null);
 			stage.MaximumError = maximumError;
-			var selection = VAY.NAx<bool>();
+			var selection = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
 			var hasBezierEdges = false;
 			foreach (var edge in edges)
 			{
@@ -315,7 +315,7 @@ namespace W3
 					for (var i = 1; i < points.Count - 1; i++)
 					{
 						var point = points[i];
-						edge.FXXb(point.X, point.Y, null, RelativePosition.After);
+						edge.AddBend(point.X, point.Y, null, RelativePosition.After);
 					}
 				}
 			}

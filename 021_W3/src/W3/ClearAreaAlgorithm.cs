@@ -62,8 +62,8 @@ namespace W3
 			// falls back to global shifting.
 			bool global = strategy == ClearAreaStrategy.Global;
 			areaBorders = CreateAreaBorders(global);
-			edgeInsets = VAY.TAP<Edge, InsetsD?>();
-			componentMap = VAY.MAe<Component>();
+			edgeInsets = zaldaNia.Utils.Mappers.CreateMapper<Edge, InsetsD?>();
+			componentMap = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Component>();
 			AssignComponents(graph, clearAreaLayout.ComponentAssignmentStrategy, ClearAreaLayout.ComponentIdDataKey, componentMap);
 			// The router state is reset and bound to this graph before any routing data is
 			// requested from it.
@@ -72,15 +72,15 @@ namespace W3
 			// Marks the nodes that existed before any helper node is added. Helper nodes later get
 			// the default false, which keeps them out of movement cost and lets isolated helpers
 			// be hidden during routing.
-			IMapper<Node, bool> isOriginal = VAY.MAe<bool>();
+			IMapper<Node, bool> isOriginal = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
 			
 			foreach (Node node in graph.Nodes)
 			{
 				isOriginal[node] = true;
 			}
-			groupMap = VAY.MAe<GroupInfo>();
+			groupMap = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, GroupInfo>();
 			groups = CreateGroupInfos(graph, groupMap, edgeInsets, clearAreaLayout.Spacing);
-			labelOwners = VAY.TAP<Node, Node>();
+			labelOwners = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
 			YList<Node> labelNodes = CreateNodeLabelProxies(graph);
 			// Edge label proxies are only built for local clearing, because global clearing
 			// partitions by node position and never consults them.
@@ -152,7 +152,7 @@ namespace W3
 					foreach (Node node in graph.Nodes)
 					{
 						PointD center = originalCenters[node];
-						node.Layout.VX1L(center.X, center.Y);
+						node.Layout.SetCenter(center.X, center.Y);
 					}
 					hider.UnhideAll();
 					for (int i = 0; splitEdges != null && i < splitEdges.Length; i++)
@@ -476,8 +476,8 @@ namespace W3
 			{
 				return w2mq.v2mk;
 			}
-			IMapper<Node, PointD> nodeLocations = VAY.TAP<Node, PointD>();
-			IMapper<Edge, YList<PointD>> edgePaths = VAY.TAP<Edge, YList<PointD>>();
+			IMapper<Node, PointD> nodeLocations = zaldaNia.Utils.Mappers.CreateMapper<Node, PointD>();
+			IMapper<Edge, YList<PointD>> edgePaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<PointD>>();
 			StoreLayout(graph, nodeLocations, edgePaths, true);
 			bool horizontal = mode == w2mq.e2mp || mode == w2mq.b2mV;
 			YList<Edge> horizontalCrossings = horizontal ? SplitAndShift(graph, false) : null;
@@ -489,7 +489,7 @@ namespace W3
 				{
 					PointD location = nodeLocations[node];
 					nodeLocations[node] = node.Layout.Center;
-					node.Layout.VX1L(location.X, location.Y);
+					node.Layout.SetCenter(location.X, location.Y);
 				}
 				foreach (Edge edge in graph.Edges)
 				{
@@ -508,7 +508,7 @@ namespace W3
 				foreach (Node node in graph.Nodes)
 				{
 					PointD location = nodeLocations[node];
-					node.Layout.VX1L(location.X, location.Y);
+					node.Layout.SetCenter(location.X, location.Y);
 				}
 				foreach (Edge edge in graph.Edges)
 				{
@@ -613,9 +613,9 @@ namespace W3
 			}
 			if (!vertical)
 			{
-				return grid.a7zh().Count == 1;
+				return grid.GetColumns().Count == 1;
 			}
-			return grid.x7zk().Count == 1;
+			return grid.GetRows().Count == 1;
 		}
 		
 		/// <summary>
@@ -723,7 +723,7 @@ namespace W3
 				if (!handled.Contains(node))
 				{
 					YList<Node> component = GetComponentNodes(node, componentMap);
-					HyH.Aya<Node, Node>(handled, component);
+					W3.Y7L.N73(handled, component);
 					MapNodesToList(component, nodeToGroup);
 					// Classifying a whole component means it is never torn apart. Otherwise each
 					// node is classified by itself against the center, and a component can split.
@@ -1146,7 +1146,7 @@ namespace W3
 			// among ordinary nodes only.
 			PartialLayout.P2y3(graph, hider, grouping, groupingHelper);
 			PartialLayout.n2yE(graph, hider);
-			foreach (YList<Node> nodes in bXbk.IXbh(graph, null))
+			foreach (YList<Node> nodes in W3.GraphConnectivity.FindConnectedComponents(graph, null))
 			{
 				Component component = new Component(nodes);
 				foreach (Node node in nodes)
@@ -1313,7 +1313,7 @@ namespace W3
 				return false;
 			}
 			// Obstacles nearest the center on the first direction's axis are handled first.
-			obstacles.IR1(new ObstacleComparer(center, KPz.YOg(directions[0])));
+			obstacles.Sort(new ObstacleComparer(center, KPz.YOg(directions[0])));
 			bool straightLine = clearAreaLayout.aWCD().g2mL().j2dd() == RoutingStyle.StraightLine;
 			IMapper<Node, PointD> nodeLocations = graph.CreateNodeDataMap<PointD>();
 			IMapper<Edge, YList<PointD>> edgePaths = graph.CreateEdgeDataMap<YList<PointD>>();
@@ -1360,7 +1360,7 @@ namespace W3
 								foreach (Node node in shifted)
 								{
 									PointD location = nodeLocations[node];
-									node.Layout.VX1L(location.X, location.Y);
+									node.Layout.SetCenter(location.X, location.Y);
 									if (straightLine)
 									{
 										foreach (Edge edge in node.OutEdges)
@@ -1698,7 +1698,7 @@ namespace W3
 			{
 				return proxies;
 			}
-			foreach (Node node in graph.HXLR())
+			foreach (Node node in graph.Collect_All_Nodes())
 			{
 				// Labels lying fully inside their node need no proxy. Their node's component gets
 				// a proxy only for a label that sticks out.
@@ -1731,7 +1731,7 @@ namespace W3
 		/// </summary>
 		internal static SplitEdge[] SplitEdges(LayoutGraph graph, EdgeLabelProxy[] labelProxies, IMapper<Node, Component> components)
 		{
-			IMapper<Edge, YList<object>> proxiesByEdge = VAY.TAP<Edge, YList<object>>();
+			IMapper<Edge, YList<object>> proxiesByEdge = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<object>>();
 			
 			for (int i = 0; labelProxies != null && i < labelProxies.Length; i++)
 			{
@@ -1747,7 +1747,7 @@ namespace W3
 			// The arrays are indexed in parallel, so splitEdges must be sized before edges are
 			// added.
 			SplitEdge[] splitEdges = new SplitEdge[graph.Edges.Count];
-			Edge[] edges = graph.cXLe();
+			Edge[] edges = graph.Collect_All_Edges();
 			for (int i = 0; i < edges.Length; i++)
 			{
 				Edge edge = edges[i];
@@ -1842,7 +1842,7 @@ namespace W3
 			YList<GroupInfo> result = new YList<GroupInfo>();
 			IMapper<Node, InsetsD?> paddings = graph.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
 			// Groups are visited in a fixed order, presumably the one defined by Ymm.
-			foreach (Node node in LinkedItemEnumerableExtensions.Ymm(graph.Nodes))
+			foreach (Node node in LinkedItemEnumerableExtensions.ToYList(graph.Nodes))
 			{
 				if (graph.IsGroupNode(node))
 				{
@@ -1871,8 +1871,8 @@ namespace W3
 			{
 				return null;
 			}
-			LayoutGrid.Row[] rows = grid.x7zk().ToArray();
-			LayoutGrid.Column[] columns = grid.a7zh().ToArray();
+			LayoutGrid.Row[] rows = grid.GetRows().ToArray();
+			LayoutGrid.Column[] columns = grid.GetColumns().ToArray();
 			Node[][] nodes = Sh.yWq<Node>(columns.Length + 1, rows.Length + 1);
 			for (int row = 0; row <= rows.Length; row++)
 			{
@@ -1919,7 +1919,7 @@ namespace W3
 			{
 				return result;
 			}
-			LayoutGrid.Row[] rows = grid.x7zk().ToArray();
+			LayoutGrid.Row[] rows = grid.GetRows().ToArray();
 			for (int row = 0; row < rows.Length; row++)
 			{
 				double minimumHeight = rows[row].MinimumHeight;
@@ -1946,7 +1946,7 @@ namespace W3
 					}
 				}
 			}
-			LayoutGrid.Column[] columns = grid.a7zh().ToArray();
+			LayoutGrid.Column[] columns = grid.GetColumns().ToArray();
 			for (int column = 0; column < columns.Length; column++)
 			{
 				double minimumWidth = columns[column].MinimumWidth;
@@ -1994,7 +1994,7 @@ namespace W3
 				return;
 			}
 			int rowIndex = 0;
-			foreach (LayoutGrid.Row row in grid.x7zk())
+			foreach (LayoutGrid.Row row in grid.GetRows())
 			{
 				double position = gridNodes[0][rowIndex].Layout.CenterY;
 				row.Position = position;
@@ -2003,7 +2003,7 @@ namespace W3
 				rowIndex++;
 			}
 			int columnIndex = 0;
-			foreach (LayoutGrid.Column column in grid.a7zh())
+			foreach (LayoutGrid.Column column in grid.GetColumns())
 			{
 				double position = gridNodes[columnIndex][0].Layout.CenterX;
 				column.Position = position;
@@ -2166,26 +2166,26 @@ namespace W3
 				{
 					Direction firstSide = first.Side;
 					Direction secondSide = second.Side;
-					int result = H7n.N79((int)firstSide, (int)secondSide);
+					int result = W3.IEnumerableExtensions.Compare((int)firstSide, (int)secondSide);
 					if (result == 0)
 					{
 						PointD firstLocation = first.Location;
 						PointD secondLocation = second.Location;
 						if (firstSide == Direction.Up)
 						{
-							return H7n.q7c(firstLocation.X, secondLocation.X);
+							return W3.IEnumerableExtensions.Compare(firstLocation.X, secondLocation.X);
 						}
 						if (firstSide == Direction.Right)
 						{
-							return H7n.q7c(firstLocation.Y, secondLocation.Y);
+							return W3.IEnumerableExtensions.Compare(firstLocation.Y, secondLocation.Y);
 						}
 						if (firstSide == Direction.Down)
 						{
-							return H7n.q7c(-firstLocation.X, -secondLocation.X);
+							return W3.IEnumerableExtensions.Compare(-firstLocation.X, -secondLocation.X);
 						}
 						if (firstSide == Direction.Left)
 						{
-							return H7n.q7c(-firstLocation.Y, -secondLocation.Y);
+							return W3.IEnumerableExtensions.Compare(-firstLocation.Y, -secondLocation.Y);
 						}
 						throw new InvalidOperationException("Unknown direction: " + firstSide);
 					}
@@ -2232,8 +2232,8 @@ namespace W3
 		
 		internal static Node CreateDummyNode(LayoutGraph graph, double x, double y)
 		{
-			Node node = graph.XXLA(DummySize, DummySize);
-			node.Layout.VX1L(x, y);
+			Node node = graph.CreateNode(DummySize, DummySize);
+			node.Layout.SetCenter(x, y);
 			return node;
 		}
 		
@@ -2370,7 +2370,7 @@ namespace W3
 			bool positive = direction == Direction.Right || direction == Direction.Down;
 			HashSet<Node> componentSet = new HashSet<Node>();
 			YList<Node> component = CollectDependentNodes(start, graph, direction, componentSet, componentMap);
-			HyH.Aya<Node, Node>(componentSet, component);
+			W3.Y7L.N73(componentSet, component);
 			IList<QWBc.z5cH> shapes = GetComponentShapes(component, componentSet, graph);
 			BorderLine frontBorder = CreateBorderLine(shapes, direction);
 			BorderLine backBorder = CreateBorderLine(shapes, KPz.MO2(direction));
@@ -2439,7 +2439,7 @@ namespace W3
 					}
 					YList<Node> dependents = CollectDependentNodes(affected, graph, direction, componentSet, componentMap);
 					component.AddAll(dependents);
-					HyH.Aya<Node, Node>(componentSet, dependents);
+					W3.Y7L.N73(componentSet, dependents);
 					IList<QWBc.z5cH> dependentShapes = GetComponentShapes(dependents, componentSet, graph);
 					QWBc.NWBh(frontBorder, dependentShapes, direction);
 					QWBc.NWBh(backBorder, dependentShapes, KPz.MO2(direction));
@@ -3094,7 +3094,7 @@ namespace W3
 			{
 				RectD firstBounds = first.ObstacleNode.Layout.Bounds;
 				RectD secondBounds = second.ObstacleNode.Layout.Bounds;
-				return H7n.q7c(GetDistance(firstBounds), GetDistance(secondBounds));
+				return W3.IEnumerableExtensions.Compare(GetDistance(firstBounds), GetDistance(secondBounds));
 			}
 			
 			/// <summary>
@@ -3245,7 +3245,7 @@ namespace W3
 				var bounds = GetBounds();
 				NodeLayout layout = groupNode.Layout;
 				double width = bounds.GetSize().Width;
-				layout.yX1m(width, bounds.GetSize().Height);
+				layout.SetSize(width, bounds.GetSize().Height);
 				groupNode.Layout.TopLeft = bounds.GetTopLeft();
 				foreach (Edge edge in outEdges)
 				{
@@ -3466,7 +3466,7 @@ namespace W3
 			internal Component(YList<Node> nodes)
 			{
 				Nodes = nodes;
-				cells = VAY.TAP<Node, ListCell<Node>>();
+				cells = zaldaNia.Utils.Mappers.CreateMapper<Node, ListCell<Node>>();
 			}
 			
 			internal void Add(Node node)

@@ -871,12 +871,12 @@ namespace W3
         {
           return 1;
         }
-        int bySegments = H7n.N79(second.Segments.Count, first.Segments.Count);
+        int bySegments = W3.IEnumerableExtensions.Compare(second.Segments.Count, first.Segments.Count);
         if (bySegments != 0)
         {
           return bySegments;
         }
-        return H7n.N79(first.Weight, second.Weight);
+        return W3.IEnumerableExtensions.Compare(first.Weight, second.Weight);
       }
     }
 
@@ -920,7 +920,7 @@ namespace W3
         source = groupSource;
         nodes = groupNodes;
         isObstacle = obstacle;
-        IMapper<Node, bool> isMember = VAY.MAe<bool>();
+        IMapper<Node, bool> isMember = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
         foreach (Node node in groupNodes)
         {
           isMember[node] = true;
@@ -932,7 +932,7 @@ namespace W3
       {
         Items = new YList<PlacementItem>();
         YList<Edge> edges = new YList<Edge>();
-        IMapper<Edge, bool> visited = VAY.TAP<Edge, bool>();
+        IMapper<Edge, bool> visited = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
         foreach (Node node in Nodes)
         {
           foreach (Edge edge in node.Edges)
@@ -1039,7 +1039,7 @@ namespace W3
         else if (Kind == AGa.HG9)
         {
           Node node = (Node) Item;
-          node.Layout.qX1N(node.Layout.X + dx, node.Layout.Y + dy);
+          node.Layout.SetLocation(node.Layout.X + dx, node.Layout.Y + dy);
         }
       }
 
@@ -1243,7 +1243,7 @@ namespace W3
             OffsetX += dx;
             OffsetY += dy;
             IComparer<SnapCandidate> comparer = new SnapCandidateComparer(placer, gridCenterX, gridCenterY);
-            intersections.IR1(comparer);
+            intersections.Sort(comparer);
             foreach (SnapCandidate intersection in intersections)
             {
               if (comparer.Compare(intersection, candidate) >= 0)
@@ -1383,7 +1383,7 @@ namespace W3
         // The comparer has no reference point here, so it orders only by segment count and then by
         // weight.
         IComparer<SnapCandidate> comparer = new SnapCandidateComparer(placer);
-        candidates.IR1(comparer);
+        candidates.Sort(comparer);
         foreach (SnapCandidate candidate in candidates)
         {
           if (TryOffset(obstacles, candidate.X - gridCenterX, candidate.Y - gridCenterY, restrictions, useBestEffort))

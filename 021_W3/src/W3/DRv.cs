@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using zaldaNia.Analysis;
-using zaldaNia.Analysis.LayoutGraphAlgorithms;
+using static zaldaNia.Analysis.LayoutGraphAlgorithms;
 using zaldaNia.Geometry;
 using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
@@ -88,8 +88,8 @@ namespace W3 {
     private double spacing = 10;
 
     public DRv() {
-      edgePaths = VAY.TAP<Edge, W3e<JXCJ>>();
-      source2SharedBoundary = VAY.TAP<Edge, BoundaryEdges>();
+      edgePaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, W3e<JXCJ>>();
+      source2SharedBoundary = zaldaNia.Utils.Mappers.CreateMapper<Edge, BoundaryEdges>();
     }
 
     internal void tRU(LayoutGraph graph, rXCD rowsColumns) {
@@ -161,13 +161,13 @@ namespace W3 {
       YList<Node>[] denseColumns = rowsColumns.FXCj;
 
       // create node maps
-      originalToCopy = VAY.TAP<Node, Node>();
-      copyToOriginal = VAY.TAP<Node, Node>();
+      originalToCopy = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
+      copyToOriginal = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
 
       // Sized for the full grid including the one-node border on every side: (rows + 2) * (columns
       // + 2) entries.
       isDummy = new bool[(denseRows.Length + 2) * (denseColumns.Length + 2)];
-      IMapper<Edge, bool> edge2Horizontal = VAY.NAx<bool>();
+      IMapper<Edge, bool> edge2Horizontal = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
       // create dummy nodes and edges according to the arrangements
       int[][] indices = CreateRowColumnNodes(rowsColumns, originalGraph, gridGraph, denseRows, denseColumns, edge2Horizontal);
       int[] index2Row = indices[0];
@@ -212,8 +212,8 @@ namespace W3 {
           index2RowCount[newNodeInRow.Index] = i;
           // Grid nodes are given a size of 0.001 so they act as points at the center of the node
           // they copy.
-          newNodeInRow.Layout.yX1m(0.001, 0.001);
-          newNodeInRow.Layout.VX1L(oldNodeInColumn.Layout.Center.X, oldNodeInColumn.Layout.Center.Y);
+          newNodeInRow.Layout.SetSize(0.001, 0.001);
+          newNodeInRow.Layout.SetCenter(oldNodeInColumn.Layout.Center.X, oldNodeInColumn.Layout.Center.Y);
           if (oldNodeInRow != null) {
             Edge newEdge = copy.CreateEdge(oldNodeInRow, newNodeInRow);
             edge2Horizontal[newEdge] = true;
@@ -291,7 +291,7 @@ namespace W3 {
           // interior position holds a node before ConnectGrid runs.
           if (matrix[x][y] == null) {
             matrix[x][y] = copy.CreateNode();
-            matrix[x][y].Layout.yX1m(0.001, 0.001);
+            matrix[x][y].Layout.SetSize(0.001, 0.001);
             isDummy[matrix[x][y].Index] = true;
           }
         }
@@ -301,12 +301,12 @@ namespace W3 {
 
       // create bridges
       IMapper<Edge, bool> edge2Horizontal = copy.Context.GetItemData<bool>(zaldaNia_Layout_ShapeNodes_ShapeNodeLayouter_isDummyBridge);
-      IMapper<Edge, W3e<Intersection>> edge2BridgeNodes = VAY.TAP<Edge, W3e<Intersection>>();
+      IMapper<Edge, W3e<Intersection>> edge2BridgeNodes = zaldaNia.Utils.Mappers.CreateMapper<Edge, W3e<Intersection>>();
       foreach (Edge e in copy.Edges) {
         e.dXXt();
       }
 
-      IEnumerable<Intersection> intersections = KQm.qQA(copy, IntersectionItemTypes.Edge, copy.Edges.Ymm());
+      IEnumerable<Intersection> intersections = KQm.qQA(copy, IntersectionItemTypes.Edge, copy.Edges.ToYList());
       foreach (Intersection i in intersections) {
         Edge e1 = (Edge)i.Item1;
         Edge e2 = (Edge)i.Item2;
@@ -332,7 +332,7 @@ namespace W3 {
               PointD p2 = i2.IntersectionPoints[0];
               // Crossings are sorted left to right so their order matches the dummy slots filled
               // in the loop below.
-              return H7n.q7c(p1.X, p2.X);
+              return W3.IEnumerableExtensions.Compare(p1.X, p2.X);
             });
 
             Node t = currentView.Target;
@@ -364,7 +364,7 @@ namespace W3 {
               if (!isDummy[dummyNode.Index]) {
                 throw new InvalidOperationException("Node should be a dummy node.");
               }
-              dummyNode.Layout.VX1L(intersection.X, intersection.Y);
+              dummyNode.Layout.SetCenter(intersection.X, intersection.Y);
             }
           }
         }
@@ -385,7 +385,7 @@ namespace W3 {
     private void CreateBoundaryNodes(LayoutGraph original, LayoutGraph copy, Node[][] matrix, int[] index2Row, int[] index2Column) {
       IMapper<Edge, bool> edge2Horizontal = original.Context.GetItemData<bool>(zaldaNia_Layout_ShapeNodes_ShapeNodeLayouter_isDummyBridge);
       RectD bbox = MDz.SjN(copy.Nodes, copy.Edges);
-      foreach (Node node in original.HXLR()) {
+      foreach (Node node in original.Collect_All_Nodes()) {
         if (!isDummy[node.Index]) {
           // A node with no incoming horizontal edge is the first in its row and needs a border
           // node on the left. The right side is the same test with outgoing edges.
@@ -490,8 +490,8 @@ namespace W3 {
 
     private Node CreateDummyNode(LayoutGraph original, double xCoord, double yCoord) {
       Node newNode = original.CreateNode();
-      newNode.Layout.yX1m(0.001, 0.001);
-      newNode.Layout.VX1L(xCoord, yCoord);
+      newNode.Layout.SetSize(0.001, 0.001);
+      newNode.Layout.SetCenter(xCoord, yCoord);
       return newNode;
     }
 
@@ -579,7 +579,7 @@ namespace W3 {
     #region stage 3
 
     private void ComputeSharedBoundaries() {
-      source2SharedBoundary = VAY.TAP<Edge, BoundaryEdges>();
+      source2SharedBoundary = zaldaNia.Utils.Mappers.CreateMapper<Edge, BoundaryEdges>();
 
       // iterate over all edges
       foreach (Edge e in originalGraph.Edges) {
@@ -1560,16 +1560,16 @@ namespace W3 {
       // order. The array also covers the original-node dual nodes created afterwards, which map to
       // null.
       dualNodeToCell = new JXCJ[cells.Length * cells[0].Length + originalGraph.Nodes.Count];
-      dualToOriginal = VAY.TAP<Node, Node>();
+      dualToOriginal = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
 
       // create a node for each cell
       for (int i = 0; i < cells.Length; i++) {
         for (int j = 0; j < cells[0].Length; j++) {
           JXCJ cell = cells[i][j];
-          Node dualNode = dualGraph.XXLA(1, 1);
+          Node dualNode = dualGraph.CreateNode(1, 1);
           cell.qXCb = dualNode;
           dualNodeToCell[dualNode.Index] = cell;
-          dualNode.Layout.VX1L(cell.nXCv.X, cell.nXCv.Y);
+          dualNode.Layout.SetCenter(cell.nXCv.X, cell.nXCv.Y);
         }
       }
 
@@ -1595,12 +1595,12 @@ namespace W3 {
       }
 
       // create a node for each original node
-      BMd = VAY.TAP<Node, Node>();
+      BMd = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
       foreach (Node node in originalGraph.Nodes) {
-        Node dualNode = dualGraph.XXLA(1, 1);
+        Node dualNode = dualGraph.CreateNode(1, 1);
         BMd[node] = dualNode;
         dualToOriginal[dualNode] = node;
-        dualNode.Layout.VX1L(node.Layout.Center.X, node.Layout.Center.Y);
+        dualNode.Layout.SetCenter(node.Layout.Center.X, node.Layout.Center.Y);
       }
 
       // connect the original nodes with the end cells of their edge paths
@@ -1670,7 +1670,7 @@ namespace W3 {
         e.nXXc();
         for (int i = 0; i < path.S3H(); i++) {
           PointD cntr = path.G39(i).nXCv;
-          e.FXXb(cntr.X, cntr.Y, null, RelativePosition.After);
+          e.AddBend(cntr.X, cntr.Y, null, RelativePosition.After);
         }
       }
 
@@ -1706,7 +1706,7 @@ namespace W3 {
                         : new PointD(originalEdge.Source.Layout.CenterX, coordinates[dualNode.eXCH]);
           // Inserted before the first bend, so the boundary bend lies between the source and the
           // first cell center.
-          originalEdge.FXXb(coord.X, coord.Y, originalEdge.Bends.First, RelativePosition.Before);
+          originalEdge.AddBend(coord.X, coord.Y, originalEdge.Bends.First, RelativePosition.Before);
         } else if (targetDual == dual.Source) {
           // adjust edge target
           PointD coord = isHorizontal
@@ -1716,7 +1716,7 @@ namespace W3 {
 
           // Appended after the last bend, so the boundary bend lies between the last cell center
           // and the target.
-          originalEdge.FXXb(coord.X, coord.Y, null, RelativePosition.After);
+          originalEdge.AddBend(coord.X, coord.Y, null, RelativePosition.After);
         }
       }
     }

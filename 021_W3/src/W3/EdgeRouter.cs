@@ -221,7 +221,7 @@ namespace W3 {
 				// path to the stores. Their crossing costs then count all of those paths.
 				for(var pass = 0; pass < 2; ++pass) {
 					foreach(var edge in graph.Edges) {
-						abortController.bXNF();
+						abortController.Check();
 						// Starting at MaxValue means any finite cost wins the first comparison;
 						// path stays empty when no candidate produced one.
 						var minCosts = double.MaxValue;
@@ -1143,7 +1143,7 @@ namespace W3 {
 			}
 
 			// Transform the path back into the original orientation
-			for(var pc = path.FirstCell; pc!=null; pc = pc.nmQ()) {
+			for(var pc = path.FirstCell; pc!=null; pc = pc.Next) {
 				var temp = pc.Info;
 				pc.Info = new PointD(temp.X*transfPoints[0] + temp.Y*transfPoints[1],
 					temp.X*transfPoints[2] + temp.Y*transfPoints[3]);
@@ -1577,7 +1577,7 @@ namespace W3 {
 
 		private static bool IsOnRail(YList<PointD> path, LayoutPortCandidate spc, bool first) {
 			var sourceEnd = first ? path.First : path.Last;
-			var sourceSecond = first ? path.FirstCell.nmQ().Info : path.LastCell.nmi().Info;
+			var sourceSecond = first ? path.FirstCell.Next.Info : path.LastCell.Previous.Info;
 
 			// Ends closer than 0.001 count as equal. An end segment running along its port's side
 			// means the path leaves or enters parallel to the box edge.
@@ -2116,7 +2116,7 @@ namespace W3 {
 
 			public int CompareTo(object obj) {
 				var e = (Event) obj;
-				var compare = H7n.q7c(X, e.X);
+				var compare = W3.IEnumerableExtensions.Compare(X, e.X);
 				if(compare!=0) {
 					return compare;
 				}

@@ -29,7 +29,7 @@ namespace W3
             if (hasDecomposition)
             {
                 decomposition.Clear();
-                decomposition.Context.AddItemData<rWdy>(BW2Y, VAY.MAe<rWdy>());
+                decomposition.Context.AddItemData<rWdy>(BW2Y, zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, rWdy>());
             }
 
             IDictionary<SPNodePair, Node> nodePairsThatHaveBeenAdded = new Myk<SPNodePair, Node>();
@@ -109,13 +109,13 @@ namespace W3
             int[] nodeIndex = new int[noOfNodes];
             // Fails early when no valid node ordering exists for the graph; nodeIndex then holds
             // each node's position.
-            if (!OXcQ.AXci(graph, nodeIndex))
+            if (!W3.TopologicalSorting.IsAcyclic(graph, nodeIndex))
             {
                 return false;
             }
 
-            IMapper<Node, int> nodeIndexMapper = VAY.TAP<Node, int>();
-            OXcQ.eXcT(graph, nodeIndex, nodeIndexMapper);
+            IMapper<Node, int> nodeIndexMapper = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
+            W3.TopologicalSorting.CopyOrderToMap(graph, nodeIndex, nodeIndexMapper);
 
             //u and v are the Indegree/Outdegree nodes of the current spqr-node, or the single neighbour if we have two of it
             //u...source v..target
@@ -349,7 +349,7 @@ namespace W3
                 Node cur = mySearchList.Pop();
                 int curIndex = IndexOf(nodeIndexMapper, cur);
                 yu[curIndex] = cur.Degree;
-                cur.SortOutEdges((edge1, edge2) => H7n.N79(nodeIndexMapper[edge1.Target], nodeIndexMapper[edge2.Target]));
+                cur.SortOutEdges((edge1, edge2) => W3.IEnumerableExtensions.Compare(nodeIndexMapper[edge1.Target], nodeIndexMapper[edge2.Target]));
 
                 foreach (Node target in cur.nX3k)
                 {

@@ -230,7 +230,7 @@ namespace zaldaNia.Layout.Partial
         {
             get
             {
-                return LayoutStages.VwA<Layout.Labeling.GenericLabeling>();
+                return LayoutStages.Get<Layout.Labeling.GenericLabeling>();
             }
         }
 
@@ -567,7 +567,7 @@ namespace zaldaNia.Layout.Partial
                 return;
             }
             zaldaNia.Geometry.RectD? area = Area;
-            markedGroups.marked = W3.VAY.MAe<bool>();
+            markedGroups.marked = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
             Graph.LayoutGraphGrouping grouping = Graph.LayoutGraphGrouping.CreateReadOnlyView(graph);
             zaldaNia.Utils.IMapper<Graph.Node, bool> fixedNodes = graph.Context.GetItemData<bool>(FixedNodeDataKey);
             foreach (Graph.Node node in graph.Nodes)
@@ -591,7 +591,7 @@ namespace zaldaNia.Layout.Partial
             graph.Context.AddItemData<bool>(W3.j7sh.z7sC, new zaldaNia.Utils.DataGetter<Graph.Node, bool>(markedGroups.IsUnmarked), (zaldaNia.Utils.DataSetter<Graph.Node, bool>)null);
             W3.s27M router = ClearAreaLayout.bWCL(RoutingStyle.Automatic);
             W3.t2my partialGraph = new W3.t2my(graph, this, router);
-            zaldaNia.Utils.IMapper<Graph.Edge, W3.x2Wg.N5qb> edgeData = W3.VAY.NAx<W3.x2Wg.N5qb>();
+            zaldaNia.Utils.IMapper<Graph.Edge, W3.x2Wg.N5qb> edgeData = zaldaNia.Utils.Mappers.CreateEdgeMapper<W3.x2Wg.N5qb>();
             W3.c2WN edgeRouter = new W3.c2WN(coreLayout, partialGraph, edgeData);
             // The core layout is wrapped in three layers. x2Wg sits outermost, then j7sh, then the
             // inner o5tA with edgeRouter, and all of them share the same edgeData map.
@@ -672,11 +672,11 @@ namespace zaldaNia.Layout.Partial
                 // positions relative to the grid.
                 if (P2dZ != null)
                 {
-                    foreach (Grid.LayoutGrid.Row row in P2dZ.x7zk())
+                    foreach (Grid.LayoutGrid.Row row in P2dZ.GetRows())
                     {
                         row.Position += dy;
                     }
-                    foreach (Grid.LayoutGrid.Column column in P2dZ.a7zh())
+                    foreach (Grid.LayoutGrid.Column column in P2dZ.GetColumns())
                     {
                         column.Position += dx;
                     }
@@ -768,7 +768,7 @@ namespace zaldaNia.Layout.Partial
             }
         }
 
-        internal override void kNoy(W3.xGf<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
+        internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
         {
             // These calls pass the backing fields, not the properties, so a collection that was
             // never accessed is passed as null rather than as an empty one.
@@ -776,7 +776,7 @@ namespace zaldaNia.Layout.Partial
             LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Uip(layoutDataGraph, FillAreaLayout.ComponentIdDataKey, componentIds);
             LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Uip(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
             // Grid data is registered only when it has been created.
-            layoutGridData?.kNoy(layoutDataGraph);
+            layoutGridData?.Apply(layoutDataGraph);
         }
 
     }
@@ -825,7 +825,7 @@ namespace W3
                         // with AddFirst keeps the stored points in their original order at the
                         // front of the path.
                         path.Pop();
-                        for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = sourcePoints.LastCell; cell != null; cell = cell.nmi())
+                        for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = sourcePoints.LastCell; cell != null; cell = cell.Previous)
                         {
                             zaldaNia.Geometry.PointD offset = cell.Info;
                             path.AddFirst(new zaldaNia.Geometry.PointD(edge.Source.Layout.X + offset.X, edge.Source.Layout.Y + offset.Y));
@@ -836,7 +836,7 @@ namespace W3
                         // PopLast drops the current last point before the target-side points are
                         // appended.
                         path.PopLast();
-                        for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = targetPoints.LastCell; cell != null; cell = cell.nmi())
+                        for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = targetPoints.LastCell; cell != null; cell = cell.Previous)
                         {
                             zaldaNia.Geometry.PointD offset = cell.Info;
                             path.Add(new zaldaNia.Geometry.PointD(edge.Target.Layout.X + offset.X, edge.Target.Layout.Y + offset.Y));
@@ -869,9 +869,9 @@ namespace W3
             }
             zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> firstCell = points.FirstCell;
             zaldaNia.Geometry.PointD previous = firstCell.Info;
-            zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> middleCell = firstCell.nmQ();
+            zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> middleCell = firstCell.Next;
             zaldaNia.Geometry.PointD middle = middleCell.Info;
-            for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = middleCell.nmQ(); cell != null; cell = cell.nmQ())
+            for (zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = middleCell.Next; cell != null; cell = cell.Next)
             {
                 zaldaNia.Geometry.PointD point = cell.Info;
                 // The tolerance of 2 is passed to the collinearity test. When the middle point is

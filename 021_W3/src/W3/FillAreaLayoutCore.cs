@@ -37,9 +37,9 @@ namespace W3
         ///
         public void ApplyLayout(LayoutGraph graph)
         {
-            IMapper<Node, i2Wc.o5kO> nodeData = VAY.TAP<Node, i2Wc.o5kO>();
-            this.edgeInsets = VAY.TAP<Edge, InsetsD?>();
-            IMapper<Node, i2Wc.K5hm> components = VAY.MAe<i2Wc.K5hm>();
+            IMapper<Node, i2Wc.o5kO> nodeData = zaldaNia.Utils.Mappers.CreateMapper<Node, i2Wc.o5kO>();
+            this.edgeInsets = zaldaNia.Utils.Mappers.CreateMapper<Edge, InsetsD?>();
+            IMapper<Node, i2Wc.K5hm> components = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, i2Wc.K5hm>();
 
             i2Wc.z22e(graph, layout.ComponentAssignmentStrategy, FillAreaLayout.ComponentIdDataKey, components);
             i2Wc.o5kO[] nodeDataArray = i2Wc.O220(graph, nodeData, edgeInsets, this.layout.Spacing);
@@ -209,7 +209,7 @@ namespace W3
                 foreach (Node node in graph.Nodes)
                 {
                     NodeInfo info = this.nodeInfos[node];
-                    node.Layout.VX1L(info.GetCenterX(), info.GetCenterY());
+                    node.Layout.SetCenter(info.GetCenterX(), info.GetCenterY());
                 }
             }
             // The winning direction is removed, so each direction can win at most once. The loop
@@ -221,7 +221,7 @@ namespace W3
                 foreach (Node node in graph.Nodes)
                 {
                     PointD center = bestCenters[node];
-                    node.Layout.VX1L(center.X, center.Y);
+                    node.Layout.SetCenter(center.X, center.Y);
                 }
                 graph.DisposeDataMap(bestCenters);
                 return true;
@@ -297,7 +297,7 @@ namespace W3
         private void PrepareEdges(LayoutGraph graph, LayoutGraphHider hider, IMapper<Node, i2Wc.K5hm> components)
         {
             TimeSpan maximumDuration = this.layout.L2dT();
-            foreach (Edge edge in graph.Edges.Ymm())
+            foreach (Edge edge in graph.Edges.ToYList())
             {
                 // only care for non-routed edges
                 if (!edge.SelfLoop && this.IsStraightEdge(edge))
@@ -322,7 +322,7 @@ namespace W3
                     }
                 }
             }
-            if (this.routedEdges != null && !HyH.EyK<Edge>(this.routedEdges))
+            if (this.routedEdges != null && !W3.Y7L.E7o<Edge>(this.routedEdges))
             {
                 this.RouteEdges(graph);
             }
@@ -357,7 +357,7 @@ namespace W3
         {
             // No time budget, and all distance and crossing costs are set to zero. Only the
             // routing of the selected edges matters here.
-            EdgeRouter router = new EdgeRouter(null)
+            zaldaNia.Layout.Router.EdgeRouter router = new zaldaNia.Layout.Router.EdgeRouter(null)
             {
                 StopDuration = TimeSpan.Zero,
                 MinimumNodeToEdgeDistance = 0,

@@ -53,7 +53,7 @@ namespace W3
         
         private static ILayoutAlgorithm CreateDefaultEdgeRoutingAlgorithm()
         {
-            EdgeRouter coreLayout = new EdgeRouter(null) {
+            zaldaNia.Layout.Router.EdgeRouter coreLayout = new zaldaNia.Layout.Router.EdgeRouter(null) {
                 DefaultEdgeDescriptor = { MinimumEdgeDistance = 4.0 },
                 MinimumNodeToEdgeDistance = 0.0
             };
@@ -243,7 +243,7 @@ namespace W3
                 {
                     // Children are pushed last to first so they are popped in their original
                     // order.
-                    ICursor<Node> cursor = LinkedItemEnumerableExtensions.Ymm<Node>(grouping.GetChildren(node2)).tR3();
+                    ICursor<Node> cursor = LinkedItemEnumerableExtensions.ToYList<Node>(grouping.GetChildren(node2)).tR3();
                     cursor.ToLast();
                     while (cursor.Ok)
                     {

@@ -12,7 +12,7 @@ namespace W3 {
     [NotNull]
     internal static YList<Node>[] FindConnectedComponents([NotNull] LayoutGraph graph, [CanBeNull] IMapper<Node, int> compNum = null) {
       if (compNum == null) {
-        compNum = VAY.QA1<int>(new int[graph.Nodes.Count]);
+        compNum = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
       }
 
       // The value -1 marks a node as unassigned, and MarkComponent relies on it to avoid
@@ -72,7 +72,7 @@ namespace W3 {
         return false;
       }
 
-      return FindConnectedComponents(graph, VAY.QA1<int>(new int[graph.Nodes.Count])).Length <= 1;
+      return FindConnectedComponents(graph, W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count])).Length <= 1;
     }
 
     private static void MarkComponent([NotNull] Node startNode, [NotNull] xgj<Node> todo,
@@ -81,7 +81,7 @@ namespace W3 {
       compNum![startNode] = curComponentIndex;
       while (!todo.Empty) {
         Node node = todo.hgJ();
-        for (Edge edge = node.aX3P; edge != null; edge = edge.tXXh) {
+        for (Edge edge = node.aX3P; edge != null; edge = edge.Next) {
           Node target2 = edge.Target;
           if (compNum![target2] == -1) {
             compNum![target2] = curComponentIndex;
@@ -89,7 +89,7 @@ namespace W3 {
           }
         }
 
-        for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.PXXp) {
+        for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked) {
           Node source = edge2.Source;
           if (compNum![source] == -1) {
             compNum![source] = curComponentIndex;
@@ -103,11 +103,11 @@ namespace W3 {
     internal static YList<Edge>[] FindBiconnectedComponents([NotNull] LayoutGraph graph, [CanBeNull] IMapper<Edge, int> compNum = null,
       [CanBeNull] IMapper<Node, bool> aPoint = null) {
       if (compNum == null) {
-        compNum = VAY.RAu<int>(new int[graph.Edges.Count]);
+        compNum = W3.ArrayMappers.CreateEdgeMapper<int>(new int[graph.Edges.Count]);
       }
 
       if (aPoint == null) {
-        aPoint = VAY.QA1<bool>(new bool[graph.Nodes.Count]);
+        aPoint = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[graph.Nodes.Count]);
       }
 
       BiconnectedComponentDecomposer biconnectedComponentDecomposer = new BiconnectedComponentDecomposer(compNum!, aPoint);
@@ -137,8 +137,8 @@ namespace W3 {
     [NotNull]
     internal static YList<Edge> MakeBiconnected([NotNull] LayoutGraph graph) {
       YList<Edge> result = new YList<Edge>();
-      IMapper<Node, bool> aPoint = VAY.QA1<bool>(new bool[graph.Nodes.Count]);
-      IMapper<Edge, int> compNum = VAY.RAu<int>(new int[graph.Edges.Count]);
+      IMapper<Node, bool> aPoint = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[graph.Nodes.Count]);
+      IMapper<Edge, int> compNum = W3.ArrayMappers.CreateEdgeMapper<int>(new int[graph.Edges.Count]);
       int compCount = FindBiconnectedComponents(graph, compNum, aPoint)!.Length;
       YList<Edge>[] components = GroupEdgesByComponent(graph, compNum, compCount);
       if (components!.Length > 1) {
@@ -228,7 +228,7 @@ namespace W3 {
           return false;
         }
 
-        for (Edge edge = node.YX3r; edge != null; edge = edge.PXXp) {
+        for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked) {
           if (!edge!.SelfLoop) {
             return false;
           }
@@ -239,7 +239,7 @@ namespace W3 {
           return false;
         }
 
-        for (Edge edge2 = node.aX3P; edge2 != null; edge2 = edge2.tXXh) {
+        for (Edge edge2 = node.aX3P; edge2 != null; edge2 = edge2.Next) {
           if (!edge2!.SelfLoop) {
             return false;
           }
@@ -250,7 +250,7 @@ namespace W3 {
     }
 
     internal static bool IsBiconnected([NotNull] LayoutGraph graph) {
-      IMapper<Edge, int> compNum = VAY.RAu<int>(new int[graph.Edges.Count]);
+      IMapper<Edge, int> compNum = W3.ArrayMappers.CreateEdgeMapper<int>(new int[graph.Edges.Count]);
       return FindBiconnectedComponents(graph, compNum)!.Length <= 1;
     }
 
@@ -262,7 +262,7 @@ namespace W3 {
     internal static YList<Node>? CollectNeighborhood(LayoutGraph graph, IEnumerable<Node> startNodes, int predecessorLevels,
       int successorLevels) {
       YList<Node> result = new YList<Node>();
-      IMapper<Node, bool> visited = VAY.QA1<bool>(new bool[graph.Nodes.Count]);
+      IMapper<Node, bool> visited = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[graph.Nodes.Count]);
       List<Node> starts = System.Linq.Enumerable.ToList(startNodes);
       if (!graph.IsEmpty && starts!.Count > 0) {
         YList<Node> current = new YList<Node>();
@@ -279,7 +279,7 @@ namespace W3 {
           current = new YList<Node>();
           foreach (Node item2 in level) {
             if (successorLevels >= 0) {
-              for (Edge edge = item2!.aX3P; edge != null; edge = edge.tXXh) {
+              for (Edge edge = item2!.aX3P; edge != null; edge = edge.Next) {
                 Node target = edge.Target;
                 if (!visited![target]) {
                   visited![target] = true;
@@ -289,7 +289,7 @@ namespace W3 {
             }
 
             if (successorLevels <= 0) {
-              for (Edge edge2 = item2.YX3r; edge2 != null; edge2 = edge2.PXXp) {
+              for (Edge edge2 = item2.YX3r; edge2 != null; edge2 = edge2.NextLinked) {
                 Node source = edge2.Source;
                 if (!visited![source]) {
                   visited![source] = true;
@@ -316,7 +316,7 @@ namespace W3 {
       [CanBeNull] IMapper<Edge, bool>? forbidden = null) {
       YList<Node> stack = new YList<Node>();
       stack!.Push(src!);
-      IMapper<Node, bool> reached = VAY.QA1<bool>(new bool[g.Nodes.Count]);
+      IMapper<Node, bool> reached = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[g.Nodes.Count]);
       foreach (Node item in g!.Nodes) {
         reached![item] = false;
       }
@@ -344,7 +344,7 @@ namespace W3 {
     [NotNull]
     internal static YList<Node>[] FindStronglyConnectedComponents([NotNull] LayoutGraph graph, [CanBeNull] IMapper<Node, int> compNum = null) {
       if (compNum == null) {
-        compNum = VAY.QA1<int>(new int[graph.Nodes.Count]);
+        compNum = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
       }
 
       foreach (Node node in graph.Nodes) {
@@ -357,7 +357,7 @@ namespace W3 {
     }
 
     internal static bool IsStronglyConnected([NotNull] LayoutGraph graph) {
-      return FindStronglyConnectedComponents(graph, VAY.QA1<int>(new int[graph.Nodes.Count])).Length <= 1;
+      return FindStronglyConnectedComponents(graph, W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count])).Length <= 1;
     }
 
     private static int ComputeStronglyConnectedComponents(LayoutGraph g, IMapper<Node, int> compNums) {
@@ -390,7 +390,7 @@ namespace W3 {
               edge = (iter[index2] = node2.aX3P);
             }
             else {
-              edge = iter[index2]!.tXXh;
+              edge = iter[index2]!.Next;
               iter[index2] = edge;
             }
 

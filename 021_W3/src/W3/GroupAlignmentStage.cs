@@ -340,7 +340,7 @@ namespace W3 {
 						return 1;
 					}
 				}
-				return H7n.N79(line1.g5WT, line2.g5WT);
+				return W3.IEnumerableExtensions.Compare(line1.g5WT, line2.g5WT);
 			});
 		}
 		private W3e<GroupAlignmentStage.Line> GetGridLines(W3e<mO5.x5Wi> a) {
@@ -400,7 +400,7 @@ namespace W3 {
 				// only.
 				double x = node.Layout.CenterX + ((!a.s5Wj) ? offset : 0.0);
 				double y = node.Layout.CenterY + (a.s5Wj ? offset : 0.0);
-				node.Layout.VX1L(x, y);
+				node.Layout.SetCenter(x, y);
 			}
 		}
 		private mO5.W5Wn RegisterObstacle(i34<object, mO5.W5Wn> a, GroupAlignmentStage.Line b, GMH.hX4S c) {

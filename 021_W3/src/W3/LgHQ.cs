@@ -292,8 +292,8 @@ namespace W3
             // from the previous border (lastN4) to n3. Edge minLengths are minimum distances, and
             // edgeDirections weight how strongly an edge should be kept short.
             zaldaNia.Layout.Graph.LayoutGraph temp = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> minLengths = VAY.NAx<int>();
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeDirections = VAY.NAx<int>();
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> minLengths = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeDirections = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
             int edgeDirectionDominant = 1;
             int edgeDirectionEvaluative = 1;
 
@@ -412,7 +412,7 @@ namespace W3
                 edgeDirections[edge2] = edgeDirectionDominant;
             }
 
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> startPlaces = VAY.MAe<int>();
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> startPlaces = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
 
             SXtk.jXth(temp, startPlaces, edgeDirections, minLengths, null, null, null, false);
 
@@ -531,7 +531,7 @@ namespace W3
                             newNodeCenterY = jumpAreaToUse.Y + jumpAreaToUse.Height - nodeHeight2;
                         }
 
-                        node.Layout.VX1L(newNodeCenterX, newNodeCenterY);
+                        node.Layout.SetCenter(newNodeCenterX, newNodeCenterY);
                     }
                 }
             }
@@ -704,21 +704,21 @@ namespace W3
                 this.grouping = grouping;
                 cellDescriptors = graph.Context.GetItemData<Grid.CellDescriptor>(Grid.LayoutGridCellDescriptorDataKey);
                 
-                var gridColumns = grid.a7zh();
+                var gridColumns = grid.GetColumns();
                 columns = new GridElement[gridColumns.Count];
                 foreach (Grid.Column col in gridColumns)
                 {
                     GetColumns()[col.Index] = new ColumnElement(col);
                 }
 
-                var gridRows = grid.x7zk();
+                var gridRows = grid.GetRows();
                 rows = new GridElement[gridRows.Count];
                 foreach (Grid.Row row in gridRows)
                 {
                     GetRows()[row.Index] = new RowElement(row);
                 }
 
-                node2Cell = VAY.TAP<zaldaNia.Layout.Graph.Node, CellDescriptor>();
+                node2Cell = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, CellDescriptor>();
                 foreach (zaldaNia.Layout.Graph.Node n in graph.Nodes)
                 {
                     node2Cell[n] = DetermineCell(n);
@@ -779,7 +779,7 @@ namespace W3
             private static CellDescriptor FindCell(zaldaNia.Geometry.PointD point, Grid grid)
             {
                 Grid.Column column = grid.GetColumn(0);
-                foreach (Grid.Column col in grid.a7zh())
+                foreach (Grid.Column col in grid.GetColumns())
                 {
                     if (IsInColumn(col, point))
                     {
@@ -789,7 +789,7 @@ namespace W3
                 }
 
                 Grid.Row row = grid.GetRow(0);
-                foreach (Grid.Row rw in grid.x7zk())
+                foreach (Grid.Row rw in grid.GetRows())
                 {
                     if (IsInRow(rw, point))
                     {

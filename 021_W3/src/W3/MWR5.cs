@@ -167,7 +167,7 @@ namespace W3
       public int Compare(IList<LayoutPortCandidate> x, IList<LayoutPortCandidate> y)
       {
         // Negated so larger lists sort first.
-        return -H7n.N79(x.Count, y.Count);
+        return -W3.IEnumerableExtensions.Compare(x.Count, y.Count);
       }
     }
 
@@ -301,7 +301,7 @@ namespace W3
           queue.Add(new NWFp(infos, 0, portCalculatorConfiguration));
           while (queue.tRP != 0)
           {
-            var list = queue.oRe(0).QWFF();
+            var list = queue.RemoveAt(0).QWFF();
             if (list.Count > 0)
             {
               queue.Splice(list);
@@ -446,7 +446,7 @@ namespace W3
     {
       var unoptimizableEdges = new List<SWMa>();
 
-      foreach (var node in graph.HXLR())
+      foreach (var node in graph.Collect_All_Nodes())
       {
         var inOutEdgesMap = new Myk<object, YList<Edge>>();
         var neighborSet = new HashSet<object>();
@@ -759,7 +759,7 @@ namespace W3
 
     internal static Myk<Node, List<Q5Gd>> lWRO(LayoutGraph graph, yWje edgeDataProvider)
     {
-      var nodes = graph.HXLR();
+      var nodes = graph.Collect_All_Nodes();
       var edgeOwnershipMap = new Myk<Node, List<Q5Gd>>();
       for (var j = 0; j < nodes.Length; j++)
       {
@@ -904,7 +904,7 @@ namespace W3
       }
     }
 
-    internal static void zWRr(LayoutGraph graph, EdgeRouter edgeRouter, yWje edgeDataProvider, IMapper<Edge, sWuI> edgeOwnershipProvider, Myk<Node, List<Q5Gd>> pairsByNode, List<SWMa> unoptimizableHyperEdges)
+    internal static void zWRr(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, yWje edgeDataProvider, IMapper<Edge, sWuI> edgeOwnershipProvider, Myk<Node, List<Q5Gd>> pairsByNode, List<SWMa> unoptimizableHyperEdges)
     {
       if (pairsByNode.RyI())
       {
@@ -979,7 +979,7 @@ namespace W3
         }
       }
     }
-    internal static void mWRo(LayoutGraph graph, LayoutGraphGrouping grouping, EdgeRouter edgeRouter,
+    internal static void mWRo(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter,
       yWje edgeOptimizationDatabase, IMapper<Edge, sWuI> edgeOwnershipProvider, List<SWMa> unoptimizableHyperEdges)
     {
       if (vu.yR(unoptimizableHyperEdges))
@@ -1038,7 +1038,7 @@ namespace W3
       return transparentEdgesInHE;
     }
 
-    private static void PerformOptimization(LayoutGraph graph, EdgeRouter edgeRouter, yWje edgeOptimizationDatabase,
+    private static void PerformOptimization(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, yWje edgeOptimizationDatabase,
         SWMa hyperEdge, hWxA hyperEdgeMediator, IMapper<Edge, sWuI> owneredges)
     {
       var transparentEdgesInHE = CollectTransparentEdges(hyperEdge, edgeOptimizationDatabase);
@@ -1583,7 +1583,7 @@ namespace W3
           }
           else
           {
-            for (ListCell<PointD> ll = points.LastCell; ll != null; ll = ll.nmi())
+            for (ListCell<PointD> ll = points.LastCell; ll != null; ll = ll.Previous)
             {
               edgePoints.Add(ll.Info);
             }

@@ -147,7 +147,7 @@ namespace W3
         {
             // Relies on the graph being acyclic; nodes are processed in topological order, so each
             // node's distance is final before its out-edges are relaxed.
-            var topsort = OXcQ.rXcS(graph);
+            var topsort = W3.TopologicalSorting.SortTopologically(graph);
 
             // initialize levelvalues
             foreach (var node in topsort)
@@ -234,7 +234,7 @@ namespace W3
 
             // compute level[w] as the max. value of level[v] + distance[edge(v,w)]
             // for all v -> for all w
-            var topsort = OXcQ.rXcS(graph);
+            var topsort = W3.TopologicalSorting.SortTopologically(graph);
             while (topsort.tRP != 0)
             {
                 var w = topsort.Pop();
@@ -294,7 +294,7 @@ namespace W3
                 var first = cell.Info;
                 if (path.Count > 1)
                 {
-                    cell = cell.nmQ();
+                    cell = cell.Next;
                     var second = cell.Info;
 
                     Node last = null;
@@ -321,7 +321,7 @@ namespace W3
                         first = cell.Info;
                         last = first.Opposite(last);
                         nodes.Add(last);
-                        cell = cell.nmQ();
+                        cell = cell.Next;
                     }
                 }
                 else
@@ -412,7 +412,7 @@ namespace W3
 
             // Every node is tested at most once as a chain start; nodes already placed in a chain
             // are skipped.
-            var visited = VAY.QA1(new bool[graph.Nodes.Count]);
+            var visited = W3.ArrayMappers.CreateNodeMapper(new bool[graph.Nodes.Count]);
 
             foreach (var v in graph.Nodes)
             {
@@ -537,7 +537,7 @@ namespace W3
             while (stack.tRP != 0)
             {
                 var n = stack.Pop();
-                for (var e = n.lX39; e != null; e = e.WXXf)
+                for (var e = n.lX39; e != null; e = e.Previous)
                 {
                     var p = e.Target;
                     var index = p.Index;
@@ -563,7 +563,7 @@ namespace W3
             while (stack.tRP != 0)
             {
                 var n = stack.Pop();
-                for (var e = n.AX3t; e != null; e = e.hXXI)
+                for (var e = n.AX3t; e != null; e = e.PreviousLinked)
                 {
                     var p = e.Source;
                     var index = p.Index;

@@ -12,7 +12,6 @@ using zaldaNia.Layout.Labeling;
 using zaldaNia.Layout.Grouping;
 using static W3.IQZ;
 using static W3.MgfY;
-using static W3.VAY;
 
 namespace W3
 {
@@ -77,22 +76,22 @@ namespace W3
         public LayoutStageStack LayoutStages => this.layoutStages;
 
         [NotNull]
-        public OrientationStage Orientation => this.LayoutStages.VwA<OrientationStage>();
+        public OrientationStage Orientation => this.LayoutStages.Get<OrientationStage>();
 
         [NotNull]
-        public SelfLoopRouter SelfLoopRouting => this.LayoutStages.VwA<SelfLoopRouter>();
+        public SelfLoopRouter SelfLoopRouting => this.LayoutStages.Get<SelfLoopRouter>();
 
         [NotNull]
-        public ParallelEdgeRouter ParallelEdgeRouting => this.LayoutStages.VwA<ParallelEdgeRouter>();
+        public ParallelEdgeRouter ParallelEdgeRouting => this.LayoutStages.Get<ParallelEdgeRouter>();
 
         [NotNull]
-        public GenericLabeling GenericLabelingStage => this.LayoutStages.VwA<GenericLabeling>();
+        public GenericLabeling GenericLabelingStage => this.LayoutStages.Get<GenericLabeling>();
 
         [NotNull]
-        public GroupHidingStage GroupHiding => this.LayoutStages.VwA<GroupHidingStage>();
+        public GroupHidingStage GroupHiding => this.LayoutStages.Get<GroupHidingStage>();
 
         [NotNull]
-        public IQZ IntegratedLabelingStage => this.LayoutStages.VwA<IQZ>();
+        public IQZ IntegratedLabelingStage => this.LayoutStages.Get<IQZ>();
 
         public void SetGroupHidingEnabled(bool value)
         {
@@ -300,7 +299,7 @@ namespace W3
             // With no edges only the first node is moved to the origin; no routing is needed.
             if (graph.Edges.Count == 0)
             {
-                graph.AXLM().Current.Layout.VX1L(0, 0);
+                graph.Create_Node_Cursor().Current.Layout.VX1L(0, 0);
             }
             else if (graph.Nodes.Count == 1)
             {
@@ -330,7 +329,7 @@ namespace W3
         public void ApplyLayout([NotNull] LayoutGraph graph)
         {
             var yList = new YList<Edge>();
-            var mapper = NAx<bool>();
+            var mapper = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             var layoutGraphHider = new LayoutGraphHider(graph);
             // With self-loop routing enabled the stage chain handles these loops and nothing is
             // hidden here.
@@ -379,7 +378,7 @@ namespace W3
                 // its own check allows it.
                 if (labelingStage != null && labelingStage.Enabled && labelingStage.ci5())
                 {
-                    var mapper3 = TAP<EdgeLabel, bool>();
+                    var mapper3 = zaldaNia.Utils.Mappers.CreateMapper<EdgeLabel, bool>();
                     foreach (var edge2 in yList)
                     {
                         foreach (var edgeLabel in edge2.Labels)

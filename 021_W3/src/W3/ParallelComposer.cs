@@ -21,7 +21,7 @@ namespace W3
             // source node's out-edges.
             SortOutEdges(node, context);
             SubgraphShape shape = context.GetShape(node);
-            for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.NextOutEdge)
+            for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
             {
                 SubgraphShape childShape = context.GetShape(edge.Target);
                 // A null source or sink on the block means no branch has been appended yet, so the
@@ -192,8 +192,8 @@ namespace W3
         /// fail.
         /// </summary>
         private static void SortOutEdges(Node node, CompositionContext context) {
-            Node source = context.GetShape(node.FirstOutEdge.Target).GetSource();
-            IMapper<Edge, int> edgeIndices = MapperFactory.CreateHashMapper<Edge, int>();
+            Node source = context.GetShape(node.aX3P.Target).GetSource();
+            IMapper<Edge, int> edgeIndices = zaldaNia.Utils.Mappers.CreateMapper<Edge, int>();
             int index = 0;
             foreach (Edge outEdge in source.OutEdges) {
                 edgeIndices[outEdge] = index++;
@@ -204,7 +204,7 @@ namespace W3
                 SubgraphShape shape2 = context.GetShape(o2.Target);
                 Edge edge1 = shape1.GetSourceConnectors()[0].GetEdge();
                 Edge edge2 = shape2.GetSourceConnectors()[0].GetEdge();
-                return Comparers.CompareInts(edgeIndices[edge1], edgeIndices[edge2]);
+                return W3.IEnumerableExtensions.Compare(edgeIndices[edge1], edgeIndices[edge2]);
             });
         }
 
@@ -245,7 +245,7 @@ namespace W3
             edgeInfos[edge] = new SeriesParallelLayout.SplitEdgeInfo(true, inEdge, outEdge);
             SubgraphShape dummyShape = context.CreateShape(dummy);
             if (context.ShouldRouteEdges()) {
-                EdgeRouter router = new EdgeRouter(dummy, graph, nodeInfos, edgeInfos);
+                zaldaNia.Layout.Router.EdgeRouter router = new zaldaNia.Layout.Router.EdgeRouter(dummy, graph, nodeInfos, edgeInfos);
                 router.Route(dummyShape, context, null, null);
             }
     

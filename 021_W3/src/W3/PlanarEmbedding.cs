@@ -191,14 +191,14 @@ namespace W3 {
     /// </summary>
     public Edge GetCyclicNextOutEdge(Edge edge){
       // Wraps to the node's first out edge after the last one, which makes the order cyclic.
-      return edge.tXXh ?? edge.Source.aX3P;
+      return edge.Next ?? edge.Source.aX3P;
     }
     
     /// <summary>
     /// Returns the out edge preceding the given one at the same node, cyclically.
     /// </summary>
     public Edge GetCyclicPreviousOutEdge(Edge edge){
-      return edge.WXXf ?? edge.Source.lX39;
+      return edge.Previous ?? edge.Source.lX39;
     }
     
     protected Edge GetFaceSuccessor(Edge edge){
@@ -274,7 +274,7 @@ namespace W3 {
       nodeCount = graph.Nodes.Count;
       int edgeCount = graph.Edges.Count;
       int faceCount = this.GetFaces().Count;
-      int componentCount = bXbk.IXbh(graph, null).Length;
+      int componentCount = W3.GraphConnectivity.FindConnectedComponents(graph, null).Length;
       int isolatedNodeCount = System.Linq.Enumerable.Count<zaldaNia.Layout.Graph.Node>(graph.Nodes, node => node.Degree == 0);
       // Edges come in reverse pairs, so edgeCount/2 is the true edge count. This applies Euler's
       // formula per component, with isolated nodes left out. For example, a triangle gives 6/2 + 2

@@ -18,8 +18,8 @@ namespace W3
         {
             LayoutGraph graph = context.GetGraph();
             SubgraphShape shape = context.GetShape(node);
-            SubgraphShape firstShape = context.GetShape(node.FirstOutEdge.Target);
-            SubgraphShape lastShape = context.GetShape(node.LastOutEdge.Target);
+            SubgraphShape firstShape = context.GetShape(node.aX3P.Target);
+            SubgraphShape lastShape = context.GetShape(node.lX39.Target);
             SubgraphShape upperShape;
             SubgraphShape lowerShape;
             // The out-edge order does not fix which part is upper, so it is taken from which
@@ -54,7 +54,7 @@ namespace W3
             SeriesParallelComposer.AlignJoint(joint, upperShape, lowerShape, context);
             if (context.ShouldRouteEdges())
             {
-                EdgeRouter router = new EdgeRouter(joint, graph, context.GetNodeInfoMap(), context.GetEdgeInfoMap());
+                zaldaNia.Layout.Router.EdgeRouter router = new zaldaNia.Layout.Router.EdgeRouter(joint, graph, context.GetNodeInfoMap(), context.GetEdgeInfoMap());
                 router.Route(jointShape, context, upperShape.GetSinkConnectors(), lowerShape.GetSourceConnectors());
             }
     

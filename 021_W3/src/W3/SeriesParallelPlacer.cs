@@ -530,7 +530,7 @@ namespace W3
             previous = start;
             foreach (PointD bend in bends)
             {
-                edge.FXXb(bend.X, bend.Y);
+                edge.AddBend(bend.X, bend.Y);
                 targetShape.RWXb(previous.X, previous.Y, bend.X, bend.Y);
                 previous = bend;
             }
@@ -759,7 +759,7 @@ namespace W3
             {
                 double firstX = portLocations[first].X;
                 double secondX = portLocations[second].X;
-                return H7n.q7c(firstX, secondX);
+                return W3.IEnumerableExtensions.Compare(firstX, secondX);
             };
         }
     }

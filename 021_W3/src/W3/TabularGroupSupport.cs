@@ -129,7 +129,7 @@ namespace W3
         return;
       }
       LayoutGraphGrouping readOnlyView = LayoutGraphGrouping.CreateReadOnlyView(a);
-      overrides = VAY.MAe<LayoutGrid.CellDescriptor>();
+      overrides = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, LayoutGrid.CellDescriptor>();
       foreach (Node groupNode in yList)
       {
         TabularGroupSupport.PropagateCellDescriptor(groupNode, readOnlyView, a, overrides);
@@ -154,7 +154,7 @@ namespace W3
       IReadOnlyList<HierarchicalLayoutLayer> layers = a.Layers;
       for (int i = 0; i < layers.Count; i++)
       {
-        for (ListCell<Node> listCell = layers[i].Nodes.FirstCell; listCell != null; listCell = listCell.nmQ())
+        for (ListCell<Node> listCell = layers[i].Nodes.FirstCell; listCell != null; listCell = listCell.Next)
         {
           Node info = listCell.Info;
           HierarchicalLayoutNodeContext nodeContext = a.GetNodeContext(info);
@@ -162,7 +162,7 @@ namespace W3
           // graph's own edges.
           if (nodeContext.SameLayerEdgeCount > 0 && this.BelongsToTabularGroup(info, nodeContext))
           {
-            for (ListCell<Edge> listCell2 = nodeContext.FirstSameLayerEdgeCell; listCell2 != null; listCell2 = listCell2.nmQ())
+            for (ListCell<Edge> listCell2 = nodeContext.FirstSameLayerEdgeCell; listCell2 != null; listCell2 = listCell2.Next)
             {
               Edge info2 = listCell2.Info;
               this.AssignSameLayerPortCandidate(info2, a, info2.Source == info);
@@ -198,7 +198,7 @@ namespace W3
       {
         return;
       }
-      for (ListCell<Edge> listCell = a.FirstCell; listCell != null; listCell = listCell.nmQ())
+      for (ListCell<Edge> listCell = a.FirstCell; listCell != null; listCell = listCell.Next)
       {
         Edge info = listCell.Info;
         if (this.GetTabularGroup(info.Source) != null)
@@ -320,7 +320,7 @@ namespace W3
     private void CreateTabularGroups(YList<Node> a, IMapper<Node, Node> b)
     {
       this.tabularGroups = new TabularGroupSupport.TabularGroup[a.Count];
-      this.tabularGroupOf = VAY.TAP<Node, Node>();
+      this.tabularGroupOf = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
       LayoutGraphGrouping subject = LayoutGraphGrouping.CreateReadOnlyView(this.graph);
       int num = 0;
       foreach (Node node in a)
@@ -346,7 +346,7 @@ namespace W3
       LayoutGraphGrouping subject = LayoutGraphGrouping.CreateReadOnlyView(a);
       // Searching stops at the first tabular group on each path, so a tabular group inside another
       // is never collected on its own.
-      YList<Node> yList2 = subject.GetChildren(subject.Root).Ymm<Node>();
+      YList<Node> yList2 = subject.GetChildren(subject.Root).ToYList<Node>();
       while (yList2.tRP != 0)
       {
         Node node = yList2.Pop();
@@ -395,7 +395,7 @@ namespace W3
       {
         return;
       }
-      layerOverrides = VAY.TAP<Node, int?>();
+      layerOverrides = zaldaNia.Utils.Mappers.CreateMapper<Node, int?>();
       for (int i = 0; i < this.tabularGroups.Length; i++)
       {
         TabularGroupSupport.TabularGroup group = this.tabularGroups[i];
@@ -538,8 +538,8 @@ namespace W3
       {
         return;
       }
-      this.columnIndices = VAY.MAe<int>();
-      this.tableIndices = VAY.MAe<int>();
+      this.columnIndices = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
+      this.tableIndices = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
       int num = 1;
       IMapper<Node, Comparison<Node>> itemData = a.Context.GetItemData<Comparison<Node>>(HierarchicalLayout.TabularGroupChildComparisonDataKey);
       foreach (Node node in this.sortableGroups)
@@ -613,7 +613,7 @@ namespace W3
     {
       YList<object> yList = a.l71I[0].Ymm<object>();
       var comparer = new ChildComparer(c, b);
-      yList.IR1(comparer);
+      yList.Sort(comparer);
       return yList;
     }
 
@@ -741,12 +741,12 @@ namespace W3
           foreach (Node info in yList)
           {
             listCell.Info = info;
-            listCell = listCell.nmQ();
+            listCell = listCell.Next;
           }
         }
         else
         {
-          listCell = listCell.nmQ();
+          listCell = listCell.Next;
         }
       }
       // Positions are refreshed only when a position array is passed, because sorting a run moves
@@ -756,7 +756,7 @@ namespace W3
         return;
       }
       int num2 = 0;
-      for (ListCell<Node> listCell2 = a.FirstCell; listCell2 != null; listCell2 = listCell2.nmQ())
+      for (ListCell<Node> listCell2 = a.FirstCell; listCell2 != null; listCell2 = listCell2.Next)
       {
         positions[listCell2.Info.Index] = num2++;
       }
@@ -766,7 +766,7 @@ namespace W3
     {
       var yList = new YList<Node>();
       yList.Add(a.Info);
-      for (ListCell<Node> listCell = a.nmQ(); listCell != null; listCell = listCell.nmQ())
+      for (ListCell<Node> listCell = a.Next; listCell != null; listCell = listCell.Next)
       {
         if (this.tableIndices[listCell.Info] != b)
         {
@@ -796,7 +796,7 @@ namespace W3
       {
         Node node = yList.Pop();
         Comparison<Node> comparison = itemData[node];
-        YList<Node> yList2 = subject.GetChildren(node).Ymm<Node>();
+        YList<Node> yList2 = subject.GetChildren(node).ToYList<Node>();
         foreach (Node node2 in yList2)
         {
           if (subject.IsGroupNode(node2))
@@ -913,7 +913,7 @@ namespace W3
       {
         return;
       }
-      for (ListCell<Node> listCell = b.Nodes.FirstCell; listCell != null; listCell = listCell.nmQ())
+      for (ListCell<Node> listCell = b.Nodes.FirstCell; listCell != null; listCell = listCell.Next)
       {
         Node info = listCell.Info;
         HierarchicalLayoutNodeContext nodeContext = c.GetNodeContext(info);
@@ -977,7 +977,7 @@ namespace W3
           if (node != this.Representative)
           {
             // The edges are copied first because ChangeEdge and Hide change the node's edge list.
-            foreach (Edge edge in node.Edges.Ymm<Edge>())
+            foreach (Edge edge in node.Edges.ToYList<Edge>())
             {
               if (this.DescendantSet.JYr(edge.Source) && this.DescendantSet.JYr(edge.Target))
               {
@@ -1035,7 +1035,7 @@ namespace W3
       /// </summary>
       internal void Restore(IMapper<Edge, Node> a, IMapper<Edge, Node> b)
       {
-        foreach (Edge edge in this.Representative.Edges.Ymm<Edge>())
+        foreach (Edge edge in this.Representative.Edges.ToYList<Edge>())
         {
           this.ChangeEdgeIfNeeded(edge, this.GetOriginalSource(edge, a), this.GetOriginalTarget(edge, b));
         }

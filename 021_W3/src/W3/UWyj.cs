@@ -16,7 +16,7 @@ namespace W3
 
         internal static readonly EdgeDataKey<object[]> yWNH = bXdP.DX7Q;
 
-        private readonly EdgeRouter router;
+        private readonly zaldaNia.Layout.Router.EdgeRouter router;
 
         private bool skipNodeLabels;
 
@@ -58,7 +58,7 @@ namespace W3
 
         // Constructors
 
-        internal UWyj(EdgeRouter router)
+        internal UWyj(zaldaNia.Layout.Router.EdgeRouter router)
         {
             this.router = router;
             // Tolerance for grid steps and for shrinking labels.
@@ -233,7 +233,7 @@ namespace W3
                 // Labels are settled only after all segments have been marked.
                 FinishLabels(edge);
             }
-            IMapper<Edge, bool> result = VAY.NAx<bool>();
+            IMapper<Edge, bool> result = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             foreach (Edge edge in graph.Edges)
             {
                 if (affectedEdges[edge])
@@ -302,7 +302,7 @@ namespace W3
             {
                 return false;
             }
-            busDescriptors = graph.Context.GetItemData<BusDescriptor>(EdgeRouter.BusDescriptorDataKey);
+            busDescriptors = graph.Context.GetItemData<BusDescriptor>(zaldaNia.Layout.Router.EdgeRouter.BusDescriptorDataKey);
             originalBusDescriptors = busDescriptors;
             return true;
         }
@@ -347,10 +347,10 @@ namespace W3
                 // Bus edges excluded as disconnected get a null descriptor through a filter over
                 // the original descriptors. The filter is then registered as the bus data for the
                 // router.
-                if (filter.ExcludedEdges != null && !HyH.EyK<Edge>(filter.ExcludedEdges))
+                if (filter.ExcludedEdges != null && !W3.Y7L.E7o<Edge>(filter.ExcludedEdges))
                 {
                     busDescriptors = Mappers.FromDelegate<Edge, BusDescriptor>(new DataGetter<Edge, BusDescriptor>(filter.GetBusDescriptor), null);
-                    graph.Context.AddItemData<BusDescriptor>(EdgeRouter.BusDescriptorDataKey, busDescriptors);
+                    graph.Context.AddItemData<BusDescriptor>(zaldaNia.Layout.Router.EdgeRouter.BusDescriptorDataKey, busDescriptors);
                 }
             }
         }
@@ -460,7 +460,7 @@ namespace W3
                 }
             }
             UXaO.eXao<IPlaneObject>(segments, new ParallelSegmentConnector(structure));
-            YList<Node>[] components = bXbk.IXbh(structure, null);
+            YList<Node>[] components = W3.GraphConnectivity.FindConnectedComponents(structure, null);
             if (components.Length <= 1)
             {
                 return;
@@ -1283,7 +1283,7 @@ namespace W3
             {
                 HashSet<Edge> invalid = CreateBusSegments(checkedEdges, structure, nodeSegments);
                 RemoveDisconnectedComponents(structure, nodeSegments, null, invalid);
-                if (!HyH.EyK<Edge>(invalid))
+                if (!W3.Y7L.E7o<Edge>(invalid))
                 {
                     foreach (Edge edge in checkedEdges)
                     {
@@ -1300,10 +1300,10 @@ namespace W3
                 RemoveDisconnectedComponents(structure, nodeSegments, null, excluded);
                 // Snapshot of the nodes left after pruning the fixed edges; it is taken before the
                 // checked edges add their nodes.
-                HashSet<Node> fixedNodes = new HashSet<Node>((IEnumerable<Node>)LinkedItemEnumerableExtensions.Ymm<Node>(structure.Nodes));
+                HashSet<Node> fixedNodes = new HashSet<Node>((IEnumerable<Node>)LinkedItemEnumerableExtensions.ToYList<Node>(structure.Nodes));
                 HashSet<Edge> invalid = CreateBusSegments(checkedEdges, structure, nodeSegments);
                 RemoveDisconnectedComponents(structure, nodeSegments, fixedNodes, invalid);
-                if (!HyH.EyK<Edge>(invalid))
+                if (!W3.Y7L.E7o<Edge>(invalid))
                 {
                     foreach (Edge edge in checkedEdges)
                     {
@@ -1373,7 +1373,7 @@ namespace W3
 
         private void RemoveDisconnectedComponents(LayoutGraph structure, IMapper<Node, J5xs[]> nodeSegments, HashSet<Node> validBusRepNodes, HashSet<Edge> removedEdges)
         {
-            YList<Node>[] components = bXbk.IXbh(structure, null);
+            YList<Node>[] components = W3.GraphConnectivity.FindConnectedComponents(structure, null);
             if (components.Length <= 1)
             {
                 return;
@@ -1382,7 +1382,7 @@ namespace W3
             // Otherwise it keeps the largest component, and on a tie the lowest index wins. Edges
             // in every other component are added to removedEdges and their nodes are removed.
             int kept = -1;
-            if (validBusRepNodes != null && !HyH.EyK<Node>(validBusRepNodes))
+            if (validBusRepNodes != null && !W3.Y7L.E7o<Node>(validBusRepNodes))
             {
                 for (int i = 0; i < components.Length; i++)
                 {

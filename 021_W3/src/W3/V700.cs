@@ -46,7 +46,7 @@ namespace W3
 			// Each component index initially labels itself; components touching an existing layer
 			// are overwritten with skippedLabel below, so only untouched components keep their own
 			// index.
-			int[] assignedComponentIndices = new int[bXbk.IXbh(graph, nodeToComponentMapping).Length];
+			int[] assignedComponentIndices = new int[W3.GraphConnectivity.FindConnectedComponents(graph, nodeToComponentMapping).Length];
 			for (int i = 0; i < assignedComponentIndices.Length; ++i)
 			{
 				assignedComponentIndices[i] = i;
@@ -69,7 +69,7 @@ namespace W3
 				affectedLtoS[i] = n;
 				int layerWeight = 0;
 				ListCell<Node> node = affectedLayers[i].Nodes.FirstCell;
-				for (; node != null; node = node.nmQ())
+				for (; node != null; node = node.Next)
 				{
 					Node v = node.Info;
 					layerWeight += v.InDegree;
@@ -107,7 +107,7 @@ namespace W3
 				affectedNtoS[affectedNode.Index] = subnode;
 				// Only neighbours already mapped to a structure node produce edges; the others are
 				// picked up when their own structure node is created later in the loop.
-				for (Edge edge = affectedNode.YX3r; edge != null; edge = edge.PXXp)
+				for (Edge edge = affectedNode.YX3r; edge != null; edge = edge.NextLinked)
 				{
 					if (edge.SelfLoop)
 					{
@@ -135,7 +135,7 @@ namespace W3
 						e2wMapper[e] = e2wMapper[e] + 1;
 					}
 				}
-				for (Edge edge = affectedNode.aX3P; edge != null; edge = edge.tXXh)
+				for (Edge edge = affectedNode.aX3P; edge != null; edge = edge.Next)
 				{
 					if (edge.SelfLoop)
 					{
@@ -161,7 +161,7 @@ namespace W3
 					}
 				}
 			}
-			IMapper<Edge,double> e2tMapper = VAY.NAx<double>();
+			IMapper<Edge,double> e2tMapper = zaldaNia.Utils.Mappers.CreateEdgeMapper<double>();
 			int t = 1;
 			// Fixed layer edges cost more than all new edges combined (edge count + 1), so the
 			// tree computation favours keeping them and the cycle breaking reverses only new
@@ -176,7 +176,7 @@ namespace W3
 				Edge edge = countedEdges[i];
 				e2tMapper[edge] = t;
 			}
-			IMapper<Edge,bool> edgeIsNonTreeEdgeMapper = VAY.TAP<Edge,bool>();
+			IMapper<Edge,bool> edgeIsNonTreeEdgeMapper = zaldaNia.Utils.Mappers.CreateMapper<Edge,bool>();
 			YXHS.rXHT(structureGraph, edgeIsNonTreeEdgeMapper, e2tMapper);
 			YList<Edge> nonTreeEdges = new YList<Edge>();
 			foreach (Edge edge in countedEdges)

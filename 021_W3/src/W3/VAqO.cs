@@ -587,7 +587,7 @@ namespace W3
 
 			internal int Compare(Edge o1, Edge o2)
 			{
-				return H7n.q7c(Ranks[o1], Ranks[o2]);
+				return W3.IEnumerableExtensions.Compare(Ranks[o1], Ranks[o2]);
 			}
 		}
 
@@ -601,7 +601,7 @@ namespace W3
 		{
 			LayoutGraph layoutGraph = a.H20e();
 			IMapper<Edge, bool> mapper = layoutGraph.Context.GetItemData<bool>(MarkedEdgesKey);
-			IMapper<Edge, double> mapper2 = VAY.RAu<double>(new double[layoutGraph.Edges.Count]);
+			IMapper<Edge, double> mapper2 = W3.ArrayMappers.CreateEdgeMapper<double>(new double[layoutGraph.Edges.Count]);
 			// Repeats full passes over all nodes until a pass flips no edge, because each flip can
 			// alter the faces seen by other nodes.
 			bool flag = true;
@@ -703,9 +703,9 @@ namespace W3
 			}
 			Edge firstEdge = a.aX3P;
 			y2qw firstDirection = b.d2ft(firstEdge);
-			Edge secondEdge = firstEdge.tXXh;
+			Edge secondEdge = firstEdge.Next;
 			y2qw secondDirection = b.d2ft(secondEdge);
-			Edge thirdEdge = secondEdge.tXXh;
+			Edge thirdEdge = secondEdge.Next;
 			y2qw thirdDirection = b.d2ft(thirdEdge);
 			// Any two of the first three edges sharing a direction rules the node out.
 			if (firstDirection.N2qb(secondDirection) || firstDirection.N2qb(thirdDirection) || secondDirection.N2qb(thirdDirection))

@@ -76,8 +76,8 @@ namespace W3
     {
       this.busDescriptor = busDescription;
       this.busRelevantEdges = busRelevantEdges;
-      switchMapping = VAY.TAP<Edge, Edge>();
-      reverseSwitchMapping = VAY.TAP<Edge, Edge>();
+      switchMapping = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
+      reverseSwitchMapping = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
       zWET(1);
       HashSet<Node> sourceSet = new HashSet<Node>();
       busNodes = new List<Node>();
@@ -283,8 +283,8 @@ namespace W3
           // (10,5) to (30,5) gives a 20 by 1 rectangle at (10,4.5), centered at (20,5).
           RectD edgeCoveringBounds = GetCoveringBounds(relevantBusLineSegment.FirstEndPoint, relevantBusLineSegment.SecondEndPoint, 1);
           PointD newCenter = new PointD(edgeCoveringBounds.X + edgeCoveringBounds.Width * 0.5, edgeCoveringBounds.Y + edgeCoveringBounds.Height * 0.5);
-          busNode.Layout.yX1m(edgeCoveringBounds.Width, edgeCoveringBounds.Height);
-          busNode.Layout.VX1L(newCenter.X, newCenter.Y);
+          busNode.Layout.SetSize(edgeCoveringBounds.Width, edgeCoveringBounds.Height);
+          busNode.Layout.SetCenter(newCenter.X, newCenter.Y);
         }
       }
       // A bus whose pieces fall apart into more than one component cannot carry connections
@@ -493,8 +493,8 @@ namespace W3
         List<OrthogonalInterval> overlapList = intervalsMap[rem];
         // Sorting by minimum lets one forward pass grow a union while neighbors touch and start a
         // new segment at each gap.
-        cgB.P7W(overlapList, (oi1, oi2) => H7n.q7c(oi1.Minimum, oi2.Minimum));
-        Interval next = overlapList[0].Range;
+        cgB.P7W(overlapList, (oi1, oi2) => W3.IEnumerableExtensions.Compare(oi1.Minimum, oi2.Minimum));
+        zaldaNia.Layout.Router.Interval next = overlapList[0].Range;
         for (int j = 1; j < overlapList.Count; ++j)
         {
           OrthogonalInterval oi = overlapList[j];
@@ -503,7 +503,7 @@ namespace W3
           // become 0-9.
           if (oi.Range.Intersects(next, 0))
           {
-            next = Interval.CalculateUnion(oi.Range, next);
+            next = zaldaNia.Layout.Router.Interval.CalculateUnion(oi.Range, next);
             // The last interval must flush the running union, because no later iteration will emit
             // it.
             if (j == overlapList.Count - 1)
@@ -550,7 +550,7 @@ namespace W3
         {
           // The next cell is read before the current one may be removed, so the walk goes on after
           // RemoveCell.
-          next = listCell.nmQ();
+          next = listCell.Next;
           LineSegment linesegment = listCell.Info;
           double? overlapOrientation = null;
           if (horizontal && linesegment.IsHorizontal(1e-08))
@@ -745,7 +745,7 @@ namespace W3
     {
       // Each pass splits one bus structure edge into a chain through the source port locations of
       // its connecting edges, so that a connection can later enter the bus exactly at its port.
-      edgeToBusNodeMapping = VAY.TAP<Edge, Node>();
+      edgeToBusNodeMapping = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();
 
       foreach (EWE4 busStructureEdgeInfo in dWEE())
       {
@@ -765,7 +765,7 @@ namespace W3
         {
           PointD location1 = edge1.SourcePortLocation;
           PointD location2 = edge2.SourcePortLocation;
-          return horizontal ? H7n.q7c(location1.X, location2.X) : H7n.q7c(location1.Y, location2.Y);
+          return horizontal ? W3.IEnumerableExtensions.Compare(location1.X, location2.X) : W3.IEnumerableExtensions.Compare(location1.Y, location2.Y);
         });
 
         Node source = busStructureEdgeInfo.eW32().Source;
@@ -809,7 +809,7 @@ namespace W3
         // Ordering along the axis makes consecutive nodes neighbors, so the chain below links them
         // without crossings; for ends at 0 and 100 and ports at 60 and 20 this gives 0-20-60-100.
         orderedNodes.Sort((node1, node2) =>
-            H7n.q7c(horizontal ? GetX(node1) : GetY(node1), horizontal ? GetX(node2) : GetY(node2)));
+            W3.IEnumerableExtensions.Compare(horizontal ? GetX(node1) : GetY(node1), horizontal ? GetX(node2) : GetY(node2)));
 
         Node last = null;
         // now put together all the needed nodes with this new found essential ordering
@@ -945,9 +945,9 @@ namespace W3
       // anyway.
       ListCell<PointD> firstPoint = points.FirstCell;
       PointD firstPointPosition = firstPoint.Info;
-      ListCell<PointD> secondPoint = firstPoint.nmQ();
+      ListCell<PointD> secondPoint = firstPoint.Next;
       PointD secondPointPosition = secondPoint.Info;
-      for (ListCell<PointD> thirdPoint = secondPoint.nmQ(); thirdPoint != null; thirdPoint = thirdPoint.nmQ())
+      for (ListCell<PointD> thirdPoint = secondPoint.Next; thirdPoint != null; thirdPoint = thirdPoint.Next)
       {
         PointD thirdPointPosition = thirdPoint.Info;
 
@@ -1122,7 +1122,7 @@ namespace W3
         throw new InvalidOperationException("Bus node not at source side!");
       }
       YList<PointD> localPoints = rXAg.rXA5(edge);
-      PointD secondPoint = localPoints.FirstCell.nmQ().Info;
+      PointD secondPoint = localPoints.FirstCell.Next.Info;
       PointD firstPoint = localPoints.First;
       bool horizontal = Math.Abs(firstPoint.Y - secondPoint.Y) < 1e-06;
       // The flag carries the bus orientation: true for a horizontal bus. When the first edge
@@ -1176,7 +1176,7 @@ namespace W3
     {
       // Inserting before the current first bend makes the point the first bend; calling twice
       // therefore puts the second point nearer to the port.
-      edge.FXXb(coordinates.X, coordinates.Y, edge.Bends.First, RelativePosition.Before);
+      edge.AddBend(coordinates.X, coordinates.Y, edge.Bends.First, RelativePosition.Before);
     }
 
     /// <summary>
@@ -1649,22 +1649,22 @@ namespace W3
         {
           if (segment.FirstEndPoint.X < segment.SecondEndPoint.X)
           {
-            return H7n.q7c(one.X, two.X);
+            return W3.IEnumerableExtensions.Compare(one.X, two.X);
           }
           else
           {
-            return -1 * H7n.q7c(one.X, two.X);
+            return -1 * W3.IEnumerableExtensions.Compare(one.X, two.X);
           }
         }
         else
         {
           if (segment.FirstEndPoint.Y < segment.SecondEndPoint.Y)
           {
-            return H7n.q7c(one.Y, two.Y);
+            return W3.IEnumerableExtensions.Compare(one.Y, two.Y);
           }
           else
           {
-            return -1 * H7n.q7c(one.Y, two.Y);
+            return -1 * W3.IEnumerableExtensions.Compare(one.Y, two.Y);
           }
         }
       }

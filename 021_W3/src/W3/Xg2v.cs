@@ -74,7 +74,7 @@ namespace W3 {
     /// </summary>
     private void xg2n(YList<Edge> p, tggX graph) {
       // QRE removes the item at the cursor, and the cursor then moves on with Next.
-      ICursor<Edge> pathCursor = p.tR3();
+      ICursor<Edge> pathCursor = p.GetCursor();
       while (pathCursor.Ok) {
         Edge mergedEdge = pathCursor.Current;
         if (graph.bggS(mergedEdge)) {
@@ -141,7 +141,7 @@ namespace W3 {
     internal sealed class x5zu : IComparer<EQJ> {
       public int Compare(EQJ first, EQJ second) {
         if (first == null || second == null) {
-          return H7n.b7t(first, second);
+          return W3.IEnumerableExtensions.CompareNulls(first, second);
         }
         int firstRank = Rank(first.pQF.PlacementAlongEdge);
         int secondRank = Rank(second.pQF.PlacementAlongEdge);

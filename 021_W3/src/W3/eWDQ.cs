@@ -93,7 +93,7 @@ namespace W3
 		internal static void bWDi(PathSearchConfiguration configuration, hOh labelSupport)
 		{
 			LayoutGraph graph = configuration.Graph;
-			EdgeRouter edgeRouter = configuration.EdgeRouter;
+			zaldaNia.Layout.Router.EdgeRouter edgeRouter = configuration.EdgeRouter;
 			vWar graphReader = edgeRouter.iWOR();
 			gWS3 routingStyle = edgeRouter.iNGF;
 			dWRh obstacleManager = edgeRouter.iNGF.WWSP;
@@ -239,7 +239,7 @@ namespace W3
 
 			LayoutGraphHider layoutGraphHider = new LayoutGraphHider(graph);
 			YList<Node> obstacleNodes = new YList<Node>();
-			Node[] nodes = graph.HXLR();
+			Node[] nodes = graph.Collect_All_Nodes();
 			HashSet<Edge> handledEdges = new HashSet<Edge>();
 			foreach (Edge edge in graph.Edges)
 			{
@@ -266,7 +266,7 @@ namespace W3
 						RectD labelBounds = xW8V.TW8p(edgeLabel, 0.0);
 						Node labelNode = he_finder.gWjn(PointD.Origin);
 						obstacleNodes.Add(labelNode);
-						labelNode.Layout.yX1m(labelBounds.GetSize().Width, labelBounds.GetSize().Height);
+						labelNode.Layout.SetSize(labelBounds.GetSize().Width, labelBounds.GetSize().Height);
 						labelNode.Layout.TopLeft = labelBounds.GetTopLeft();
 					}
 				}
@@ -326,8 +326,8 @@ namespace W3
 					}
 				}
 			}
-			IMapper<Node, q5DH> labelGroupMap = VAY.TAP<Node, q5DH>();
-			IMapper<Node, IList<RectD>> nodeBoundsMap = VAY.TAP<Node, IList<RectD>>();
+			IMapper<Node, q5DH> labelGroupMap = zaldaNia.Utils.Mappers.CreateMapper<Node, q5DH>();
+			IMapper<Node, IList<RectD>> nodeBoundsMap = zaldaNia.Utils.Mappers.CreateMapper<Node, IList<RectD>>();
 			Myk<q5DH, Node> groupNodes = new Myk<q5DH, Node>();
 			foreach (q5DH labelGroup in labelGroups)
 			{
@@ -336,7 +336,7 @@ namespace W3
 				SizeD sizeD = labelGroup.V5Db();
 				double groupWidth = sizeD.Width;
 				sizeD = labelGroup.V5Db();
-				groupLayout.yX1m(groupWidth, sizeD.Height);
+				groupLayout.SetSize(groupWidth, sizeD.Height);
 				groupNode.Layout.TopLeft = labelGroup.V5D9();
 				groupNodes[labelGroup] = groupNode;
 				labelGroupMap[groupNode] = labelGroup;
@@ -386,7 +386,7 @@ namespace W3
 			// Groups are taken in reverse creation order. An edge's groups were added source,
 			// middle, target, so its later requests are split before the earlier ones whose V5Df
 			// they follow.
-			ICursor<q5DH> cursor = labelGroups.tR3();
+			ICursor<q5DH> cursor = labelGroups.GetCursor();
 			cursor.ToLast();
 			while (cursor.Ok)
 			{
@@ -530,11 +530,11 @@ namespace W3
 				labelSupport.bOI(graph, label, reversed ? KPz.MO2(sourceDirection) : sourceDirection);
 				EdgeLabelPreferredPlacement placement = label.pQF;
 				double extent = GetCrossExtent(label, sourceDirection) + GetDistanceToEdge(label);
-				if (placement.Vrb())
+				if (placement.AllowsOnEdge())
 				{
 					centeredExtent = Math.Max(centeredExtent, extent);
 				}
-				else if (placement.ur9() ^ reversed)
+				else if (placement.AllowsLeftOfEdge() ^ reversed)
 				{
 					firstSideExtent = Math.Max(firstSideExtent, extent);
 				}
@@ -583,11 +583,11 @@ namespace W3
 					{
 						continue;
 					}
-					if (placement.Vrb())
+					if (placement.AllowsOnEdge())
 					{
 						centeredLabels.Add(label);
 					}
-					else if (placement.ur9() ^ reversed)
+					else if (placement.AllowsLeftOfEdge() ^ reversed)
 					{
 						firstSideLabels.Add(label);
 					}
@@ -818,7 +818,7 @@ namespace W3
 			EdgeLabelPreferredPlacement placement = label.pQF;
 			// The distance to the edge counts only when either placement check holds. It is 0
 			// otherwise, and negative values are clamped to 0.
-			if (!placement.ur9() && !placement.Ort())
+			if (!placement.AllowsLeftOfEdge() && !placement.AllowsRightOfEdge())
 			{
 				return 0.0;
 			}
@@ -868,11 +868,11 @@ namespace W3
 				{
 					partitions[1].Add(label);
 				}
-				else if ((placement.jri() || placement.Jro()) && !reversed || (placement.crv() || placement.YrH()) & reversed)
+				else if ((placement.AllowsSource() || placement.AllowsSourcePort()) && !reversed || (placement.AllowsTarget() || placement.AllowsTargetPort()) & reversed)
 				{
 					partitions[0].Add(label);
 				}
-				else if ((placement.crv() || placement.YrH()) && !reversed || (placement.jri() || placement.Jro()) & reversed)
+				else if ((placement.AllowsTarget() || placement.AllowsTargetPort()) && !reversed || (placement.AllowsSource() || placement.AllowsSourcePort()) & reversed)
 				{
 					partitions[2].Add(label);
 				}
@@ -969,11 +969,11 @@ namespace W3
 			bool continuesOverlapping = sourceDirection == direction && enterInterval.Intersects(enterInterval2, 0.0);
 			bool continuesShifted = sourceDirection == direction && !enterInterval.Intersects(enterInterval2, 0.0);
 			PartitionCell.y5UC side = PartitionCell.FWaW(KPz.lOd(sourceDirection));
-			Interval range = current.Cell.eWb4(side).Range;
-			Interval range2 = enterInterval.Range;
-			Interval cornerInterval = changesOrientation ? Interval.CalculateUnion(enterInterval2.Range, enterInterval.Location) : range;
+			zaldaNia.Layout.Router.Interval range = current.Cell.eWb4(side).Range;
+			zaldaNia.Layout.Router.Interval range2 = enterInterval.Range;
+			zaldaNia.Layout.Router.Interval cornerInterval = changesOrientation ? zaldaNia.Layout.Router.Interval.CalculateUnion(enterInterval2.Range, enterInterval.Location) : range;
 			double length = changesOrientation ? (cornerInterval.Size - enterInterval2.Size / 2.0) : continuesOverlapping ? cornerInterval.Size : (cornerInterval.Size / 2.0);
-			RectD spanningRectangle = KPz.wO7(sourceDirection) ? Interval.CalculateSpanningRectangle(range2, cornerInterval) : Interval.CalculateSpanningRectangle(cornerInterval, range2);
+			RectD spanningRectangle = KPz.wO7(sourceDirection) ? zaldaNia.Layout.Router.Interval.CalculateSpanningRectangle(range2, cornerInterval) : zaldaNia.Layout.Router.Interval.CalculateSpanningRectangle(cornerInterval, range2);
 			if (previous != null)
 			{
 				previous.Merge(spanningRectangle, length);
@@ -987,19 +987,19 @@ namespace W3
 			if (turnsBack || continuesShifted)
 			{
 				range2 = range;
-				cornerInterval = Interval.CalculateUnion(enterInterval.Range, enterInterval2.Range);
+				cornerInterval = zaldaNia.Layout.Router.Interval.CalculateUnion(enterInterval.Range, enterInterval2.Range);
 				length = Math.Abs(enterInterval.Range.Center - enterInterval2.Range.Center);
 				Direction direction3 = EdgeCellInfo.mWMy(enterInterval, enterInterval2, sourceDirection);
-				RectD value = KPz.wO7(direction3) ? Interval.CalculateSpanningRectangle(range2, cornerInterval) : Interval.CalculateSpanningRectangle(cornerInterval, range2);
+				RectD value = KPz.wO7(direction3) ? zaldaNia.Layout.Router.Interval.CalculateSpanningRectangle(range2, cornerInterval) : zaldaNia.Layout.Router.Interval.CalculateSpanningRectangle(cornerInterval, range2);
 				segments.Add(new CorridorSegment(direction3, value, length));
 			}
 			// Overlapping straight runs need no turn into the next entrance direction.
 			if (!continuesOverlapping)
 			{
-				cornerInterval = Interval.CalculateUnion(range2, enterInterval2.Location);
+				cornerInterval = zaldaNia.Layout.Router.Interval.CalculateUnion(range2, enterInterval2.Location);
 				length = cornerInterval.Size - range2.Size / 2.0;
 				range2 = enterInterval2.Range;
-				RectD value2 = KPz.wO7(direction) ? Interval.CalculateSpanningRectangle(range2, cornerInterval) : Interval.CalculateSpanningRectangle(cornerInterval, range2);
+				RectD value2 = KPz.wO7(direction) ? zaldaNia.Layout.Router.Interval.CalculateSpanningRectangle(range2, cornerInterval) : zaldaNia.Layout.Router.Interval.CalculateSpanningRectangle(cornerInterval, range2);
 				segments.Add(new CorridorSegment(direction, value2, length));
 			}
 		}
@@ -1012,8 +1012,8 @@ namespace W3
 		private static Node CreateObstacleNode(yWje he_finder, double x, double y, double width, double height)
 		{
 			Node node = he_finder.gWjn(PointD.Origin);
-			node.Layout.yX1m(width, height);
-			node.Layout.qX1N(x, y);
+			node.Layout.SetSize(width, height);
+			node.Layout.SetLocation(x, y);
 			return node;
 		}
 
@@ -1161,7 +1161,7 @@ namespace W3
 			{
 				int firstRank = this.GetRank(first.pQF);
 				int secondRank = this.GetRank(second.pQF);
-				return H7n.N79(firstRank, secondRank);
+				return W3.IEnumerableExtensions.Compare(firstRank, secondRank);
 			}
 
 			/// <summary>
@@ -1170,19 +1170,19 @@ namespace W3
 			/// </summary>
 			private int GetRank(EdgeLabelPreferredPlacement placement)
 			{
-				if (placement.jri())
+				if (placement.AllowsSource())
 				{
 					return this.reversed ? 4 : 0;
 				}
-				if (placement.Jro())
+				if (placement.AllowsSourcePort())
 				{
 					return this.reversed ? 3 : 1;
 				}
-				if (placement.YrH())
+				if (placement.AllowsTargetPort())
 				{
 					return this.reversed ? 1 : 3;
 				}
-				if (placement.crv())
+				if (placement.AllowsTarget())
 				{
 					return this.reversed ? 0 : 4;
 				}

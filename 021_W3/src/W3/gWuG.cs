@@ -1,7 +1,7 @@
 namespace W3
 {
   using System.Collections.Generic;
-  using QU3;
+  using static W3.QU3;
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Layout.Router;
@@ -16,7 +16,7 @@ namespace W3
 
     public gWuG(LayoutGraph graph, PathSearchConfiguration configuration)
     {
-      edgeWeights = VAY.TAP<Edge, int>();
+      edgeWeights = zaldaNia.Utils.Mappers.CreateMapper<Edge, int>();
       foreach (Edge edge in graph.Edges)
       {
         cWq2 edgeInfo = configuration.xW9i(edge);

@@ -62,7 +62,7 @@ namespace W3
 
 	            if (chainCircleStartNode != null)
 	            {
-	                chainCircleStartNode.Layout.VX1L(0.0, 0.0);
+	                chainCircleStartNode.Layout.SetCenter(0.0, 0.0);
 	                layoutGraph.Remove(chainCircleStartNode);
 
 	                double maxMargin = 0;
@@ -536,7 +536,7 @@ namespace W3
 	                    {
 	                        // The bend is appended after any existing bends of each edge in the
 	                        // group.
-	                        edge.FXXb(P2.X, P2.Y, null, RelativePosition.After);
+	                        edge.AddBend(P2.X, P2.Y, null, RelativePosition.After);
 	                    }
 	                }
 	            }
@@ -678,12 +678,12 @@ namespace W3
 
 	            List<Bgih> bucket = new List<Bgih>();
 
-	            YList<Edge>[] edgesWithEqualEndpoints = bXbk.UXb0(layoutGraph, null, null);
+	            YList<Edge>[] edgesWithEqualEndpoints = W3.GraphConnectivity.FindBiconnectedComponents(layoutGraph, null, null);
 	            // The arrays are sized by the node count at this point. Hidden nodes still occupy
 	            // indices.
-	            IMapper<Node, int> outgoingEdgeCount = VAY.QA1(new int[layoutGraph.Nodes.Count]);
-	            IMapper<Node, int> incommingEdgeCount = VAY.QA1(new int[layoutGraph.Nodes.Count]);
-	            IMapper<Node, bool> usedNode = VAY.QA1(new bool[layoutGraph.Nodes.Count]);
+	            IMapper<Node, int> outgoingEdgeCount = W3.ArrayMappers.CreateNodeMapper(new int[layoutGraph.Nodes.Count]);
+	            IMapper<Node, int> incommingEdgeCount = W3.ArrayMappers.CreateNodeMapper(new int[layoutGraph.Nodes.Count]);
+	            IMapper<Node, bool> usedNode = W3.ArrayMappers.CreateNodeMapper(new bool[layoutGraph.Nodes.Count]);
 
 	            IMapper<Edge, double?> edgeDirectedness = layoutGraph.Context.GetItemData(LayoutKeys.EdgeDirectednessDataKey);
 

@@ -68,7 +68,7 @@ namespace W3 {
                 area += rect.Width*rect.Height;
             }
             IMapper<object, int> typeOrder = GetTypeOrderByAverageHeight(rects);
-            list.IR1(new TypeFirstComparer(typeOrder));
+            list.Sort(new TypeFirstComparer(typeOrder));
             double width = 0.0;
             double height = 0.0;
             // Same starting row width as in the ratio mode of VXtZ: area fitted to the ratio,
@@ -88,7 +88,7 @@ namespace W3 {
                 totalWidth = totalHeight = rowWidth = 0.0;
                 // Rows here are simple: rectangles are added until the row width would be
                 // exceeded, with at least one rectangle per row.
-                for (ListCell<DXFB> cell = list.FirstCell; cell != null; cell = cell.nmQ()) {
+                for (ListCell<DXFB> cell = list.FirstCell; cell != null; cell = cell.Next) {
                     MutableRectangle rect = cell.Info.cXF4();
                     if (rowWidth + rect.Width > maxRowWidth && row.Count > 0) {
                         minOverflowWidth = System.Math.Min(rowWidth + rect.Width, minOverflowWidth);
@@ -158,7 +158,7 @@ namespace W3 {
                 case DXqo.aXqS:
                     foreach (YList<MutableRectangle> row in rows) {
                         double offset = (width - GetRowWidth(row))/2;
-                        for (ListCell<MutableRectangle> cell = row.FirstCell; cell != null; cell = cell.nmQ()) {
+                        for (ListCell<MutableRectangle> cell = row.FirstCell; cell != null; cell = cell.Next) {
                             MutableRectangle rect = cell.Info;
                             rect.SetShape(rect.X + offset, rect.Y, rect.Width, rect.Height);
                         }
@@ -167,7 +167,7 @@ namespace W3 {
                 case DXqo.RXqQ:
                     foreach (YList<MutableRectangle> row in rows) {
                         double offset = width - GetRowWidth(row);
-                        for (ListCell<MutableRectangle> cell = row.FirstCell; cell != null; cell = cell.nmQ()) {
+                        for (ListCell<MutableRectangle> cell = row.FirstCell; cell != null; cell = cell.Next) {
                             MutableRectangle rect = cell.Info;
                             rect.SetShape(rect.X + offset, rect.Y, rect.Width, rect.Height);
                         }
@@ -180,7 +180,7 @@ namespace W3 {
                         // is no gap to divide.
                         if (row.Count > 1) {
                             double gap = (width - GetRowWidth(row))/(row.Count - 1);
-                            for (ListCell<MutableRectangle> cell = row.FirstCell; cell != null; cell = cell.nmQ()) {
+                            for (ListCell<MutableRectangle> cell = row.FirstCell; cell != null; cell = cell.Next) {
                                 MutableRectangle rect = cell.Info;
                                 rect.SetShape(x, rect.Y, rect.Width, rect.Height);
                                 x += rect.Width + gap;
@@ -728,7 +728,7 @@ namespace W3 {
 		    DXFB[] rects) {
             // Counts per type are kept as nullable ints so a missing entry tells a new type from
             // one already seen.
-            IMapper<object, int?> counts = VAY.TAP<object, int?>();
+            IMapper<object, int?> counts = zaldaNia.Utils.Mappers.CreateMapper<object, int?>();
             List<object> types = new List<object>();
             for (int i = 0; i < rects.Length; i++) {
                 object type = rects[i].RXFC();
@@ -743,13 +743,13 @@ namespace W3 {
                 return null;
             }
             cgB.P7W<object>(types, delegate(object type1, object type2) {
-				return -H7n.N79(counts[type1].Value, counts[type2].Value);
+				return -W3.IEnumerableExtensions.Compare(counts[type1].Value, counts[type2].Value);
 			});
             return CreateTypeIndices(types);
         }
 		
 		private static IMapper<object, int> CreateTypeIndices(List<object> types) {           
-			IMapper<object, int> indices = VAY.TAP<object, int>();
+			IMapper<object, int> indices = zaldaNia.Utils.Mappers.CreateMapper<object, int>();
             // Indices start at 1 and follow the sorted type order, so the comparers put the most
             // frequent or tallest type first.
             int index = 1;
@@ -768,7 +768,7 @@ namespace W3 {
 		
 		private static IMapper<object, int> GetTypeOrderByAverageHeight(DXFB[] rects) {
             List<object> types = new List<object>();
-            IMapper<object, List<MutableRectangle>> rectsByType = VAY.TAP<object, List<MutableRectangle>>();
+            IMapper<object, List<MutableRectangle>> rectsByType = zaldaNia.Utils.Mappers.CreateMapper<object, List<MutableRectangle>>();
             for (int i = 0; i < rects.Length; i++)
 		    {
                 object type = rects[i].RXFC();
@@ -786,7 +786,7 @@ namespace W3 {
                 // There is only the default type.
                 return null;
             }
-			IMapper<object, double> averageHeights = VAY.TAP<object, double>();            
+			IMapper<object, double> averageHeights = zaldaNia.Utils.Mappers.CreateMapper<object, double>();            
 			foreach (object type in types) {
                 List<MutableRectangle> typeRects = rectsByType[type];
                 double sum = 0.0;
@@ -797,7 +797,7 @@ namespace W3 {
                 averageHeights[type] = average;
 			}
             cgB.P7W<object>(types, delegate(object type1, object type2) {
-			    return -H7n.q7c(averageHeights[type1], averageHeights[type2]);
+			    return -W3.IEnumerableExtensions.Compare(averageHeights[type1], averageHeights[type2]);
 			});
             return CreateTypeIndices(types);
 		}
@@ -805,7 +805,7 @@ namespace W3 {
 		
 		private static double GetRowHeight(YList<MutableRectangle> row)  {
 			double height = 0.0;
-			for (var cell = row.FirstCell; cell != null; cell = cell.nmQ())
+			for (var cell = row.FirstCell; cell != null; cell = cell.Next)
 		    {
                 height = System.Math.Max(cell.Info.Height, height);
             }
@@ -814,7 +814,7 @@ namespace W3 {
 		
 		private static double GetRowWidth(YList<MutableRectangle> row) {
 			double width = 0.0;
-			for (var cell = row.FirstCell; cell != null; cell = cell.nmQ())
+			for (var cell = row.FirstCell; cell != null; cell = cell.Next)
 		    {
                 width += cell.Info.Width;
             }
@@ -833,18 +833,18 @@ namespace W3 {
                 MutableRectangle rectB = b.cXF4();
                 // Sizes are compared as whole numbers, so heights differing by less than one count
                 // as equal and fall through to the type and width order.
-                int heightResult = H7n.N79((int) rectB.Height, (int) rectA.Height);
+                int heightResult = W3.IEnumerableExtensions.Compare((int) rectB.Height, (int) rectA.Height);
                 if (heightResult != 0) {
                     return heightResult;
                 }
                 int typeResult = 0;
                 if (typeIndices != null) {
-                    typeResult = H7n.N79(typeIndices[a.RXFC()], typeIndices[b.RXFC()]);
+                    typeResult = W3.IEnumerableExtensions.Compare(typeIndices[a.RXFC()], typeIndices[b.RXFC()]);
                 }
                 if (typeResult != 0) {
                     return typeResult;
                 }
-                return H7n.N79((int) rectB.Width, (int) rectA.Width);
+                return W3.IEnumerableExtensions.Compare((int) rectB.Width, (int) rectA.Width);
             }
         }
 
@@ -857,18 +857,18 @@ namespace W3 {
             }
             public int Compare(DXFB a, DXFB b) {
                 if (typeIndices != null) {
-                    int typeResult = H7n.N79(typeIndices[a.RXFC()], typeIndices[b.RXFC()]);
+                    int typeResult = W3.IEnumerableExtensions.Compare(typeIndices[a.RXFC()], typeIndices[b.RXFC()]);
                     if (typeResult != 0) {
                         return typeResult;
                     }
                 }
                 MutableRectangle rectA = a.cXF4();
                 MutableRectangle rectB = b.cXF4();
-                int heightResult = H7n.N79((int) rectB.Height, (int) rectA.Height);
+                int heightResult = W3.IEnumerableExtensions.Compare((int) rectB.Height, (int) rectA.Height);
                 if (heightResult != 0) {
                     return heightResult;
                 }
-                return H7n.N79((int) rectB.Width, (int) rectA.Width);
+                return W3.IEnumerableExtensions.Compare((int) rectB.Width, (int) rectA.Width);
             }
         }
     }	

@@ -186,10 +186,10 @@ namespace W3
         OutEdgeOrder order = new OutEdgeOrder();
         // The out-edge order of each chain node is captured before leaves are unhidden, and each
         // leaf edge is then inserted into that list by position.
-        IMapper<Node, YList<Edge>> outEdgeLists = VAY.TAP<Node, YList<Edge>>();
+        IMapper<Node, YList<Edge>> outEdgeLists = zaldaNia.Utils.Mappers.CreateMapper<Node, YList<Edge>>();
         foreach (Node chainNode in chainNodes)
         {
-          YList<Edge> outEdges = LinkedItemEnumerableExtensions.Ymm<Edge>(chainNode.OutEdges);
+          YList<Edge> outEdges = LinkedItemEnumerableExtensions.ToYList<Edge>(chainNode.OutEdges);
           outEdgeLists[chainNode] = outEdges;
         }
         foreach (Node leaf in leaves)
@@ -222,7 +222,7 @@ namespace W3
         }
         // Each chain node's out-edges are re-sorted by their positions in the captured lists, so
         // the node order matches the angles just assigned.
-        order.Index = VAY.RAu<int>(new int[graph.Edges.Count]);
+        order.Index = W3.ArrayMappers.CreateEdgeMapper<int>(new int[graph.Edges.Count]);
         Comparison<Edge> comparison = order.Compare;
         foreach (Node chainNode in chainNodes)
         {
@@ -428,7 +428,7 @@ namespace W3
     private static ListCell<Edge> FindInsertionCell(t2fd representation, YList<Edge> outEdges)
     {
       ListCell<Edge> listCell = null;
-      for (ListCell<Edge> listCell2 = outEdges.FirstCell; listCell2 != null; listCell2 = listCell2.nmQ())
+      for (ListCell<Edge> listCell2 = outEdges.FirstCell; listCell2 != null; listCell2 = listCell2.Next)
       {
         Edge info = listCell2.Info;
         int num = representation.o2fD(info);
@@ -451,7 +451,7 @@ namespace W3
       }
       internal int Compare(Edge x, Edge y)
       {
-        return H7n.N79(Index[x], Index[y]);
+        return W3.IEnumerableExtensions.Compare(Index[x], Index[y]);
       }
     }
   }

@@ -20,11 +20,11 @@ namespace W3
 	{
 		internal sealed class EdgeRouterAlgorithm : s27M
 		{
-			private readonly EdgeRouter router;
+			private readonly zaldaNia.Layout.Router.EdgeRouter router;
 
 			internal EdgeRouterAlgorithm()
 			{
-				router = new EdgeRouter(null);
+				router = new zaldaNia.Layout.Router.EdgeRouter(null);
 			}
 			public void WNiG(EWzB mergedConfig)
 			{
@@ -64,8 +64,8 @@ namespace W3
 				IMapper<Edge, EdgeRouterEdgeDescriptor> edgeRouterEdgeDescriptors = layoutGraph.CreateEdgeDataMap<EdgeRouterEdgeDescriptor>();
 				// Any existing descriptor data is saved and put back after routing, so callers'
 				// settings survive.
-				IMapper<Edge, EdgeRouterEdgeDescriptor> previousDescriptors = layoutGraph.Context.GetItemData(EdgeRouter.EdgeDescriptorDataKey);
-				layoutGraph.Context.AddItemData(EdgeRouter.EdgeDescriptorDataKey, edgeRouterEdgeDescriptors);
+				IMapper<Edge, EdgeRouterEdgeDescriptor> previousDescriptors = layoutGraph.Context.GetItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey);
+				layoutGraph.Context.AddItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey, edgeRouterEdgeDescriptors);
 				EdgeRouterEdgeDescriptor defaultEdgeDescriptor = router.DefaultEdgeDescriptor;
 				foreach (h2Lk item in configuration.B2dX())
 				{
@@ -82,11 +82,11 @@ namespace W3
 				layoutGraph.DisposeDataMap(edgeRouterEdgeDescriptors);
 				if (previousDescriptors != null)
 				{
-					layoutGraph.Context.AddItemData(EdgeRouter.EdgeDescriptorDataKey, previousDescriptors);
+					layoutGraph.Context.AddItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey, previousDescriptors);
 				}
 				else
 				{
-					layoutGraph.Context.Remove(EdgeRouter.EdgeDescriptorDataKey);
+					layoutGraph.Context.Remove(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey);
 				}
 			}
 			public ILayoutAlgorithm XNiS()
@@ -200,7 +200,7 @@ namespace W3
 		}
 		private void InitializeExtendedEdges()
 		{
-			extendedEdges = VAY.TAP<Edge, h2Lk>();
+			extendedEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, h2Lk>();
 			foreach (Edge edge in graph.Edges)
 			{
 				extendedEdges[edge] = CreateExtendedEdge(edge);
@@ -213,14 +213,14 @@ namespace W3
 				return;
 			}
 			LayoutGraphGrouping layoutGraphGrouping = LayoutGraphGrouping.CreateReadOnlyView(layoutGraph);
-			YList<Node> queue = LinkedItemEnumerableExtensions.Ymm<Node>(layoutGraphGrouping.GetChildren(layoutGraphGrouping.Root));
+			YList<Node> queue = LinkedItemEnumerableExtensions.ToYList<Node>(layoutGraphGrouping.GetChildren(layoutGraphGrouping.Root));
 			// Breadth-first over the group hierarchy starting at the root's children.
 			while (queue.tRP != 0)
 			{
 				Node node = queue.Pop();
 				// Only nodes passing the fXL3 check free their ports, yet their children are still
 				// queued.
-				if (!layoutGraph.fXL3(node))
+				if (!layoutGraph.IsGroupNode(node))
 				{
 					continue;
 				}
@@ -279,8 +279,8 @@ namespace W3
 				}
 				double margin = additionalModelMargin;
 				RectD value = modelRectangle.Value;
-				modelNode.Layout.yX1m(value.Width + margin * 2.0, value.Height + margin * 2.0);
-				modelNode.Layout.qX1N(value.X - margin, value.Y - margin);
+				modelNode.Layout.SetSize(value.Width + margin * 2.0, value.Height + margin * 2.0);
+				modelNode.Layout.SetLocation(value.X - margin, value.Y - margin);
 			}
 			routingConfiguration.V2d5(edges);
 			routingConfiguration.H2dE(monotonicPathRestrictions);

@@ -40,7 +40,7 @@ namespace W3
                 // Every node queued from this one is one step further away. In breadth-first order
                 // the first visit is the shortest, so later visits never overwrite it.
                 double nextDist = dist[node.Index] + 1d;
-                for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.tXXh) 
+                for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next) 
                 {
                     int targetIndex = outEdge.Target.Index;
                     if (pred[targetIndex] == null) 
@@ -55,7 +55,7 @@ namespace W3
                 // than Source.
                 if (!directed) 
                 {
-                    for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.PXXp) 
+                    for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked) 
                     {
                         int sourceIndex = inEdge.Source.Index;
                         if (pred[sourceIndex] == null) 
@@ -94,7 +94,7 @@ namespace W3
       int[] topOrder = new int[nodeCount];
       // topOrder maps a node index to its topological position. orderedNodes below inverts it into
       // position-to-node.
-      if (!OXcQ.AXci(graph, topOrder))
+      if (!W3.TopologicalSorting.IsAcyclic(graph, topOrder))
       {
                 return false;       
       }
@@ -122,7 +122,7 @@ namespace W3
                 if (pred[currentIndex] != null)
         {
                     double currentDist = dist[currentIndex];
-                    for (zaldaNia.Layout.Graph.Edge edge = current.aX3P; edge != null; edge = edge.tXXh)
+                    for (zaldaNia.Layout.Graph.Edge edge = current.aX3P; edge != null; edge = edge.Next)
           {
                         int edgeIndex = edge.Index;
                         int targetIndex = edge.Target.Index;
@@ -257,13 +257,13 @@ namespace W3
                     }
                     else
                     {
-                        outEdge = outEdge.tXXh;
+                        outEdge = outEdge.Next;
                         continue;
                     }
                     // Reached only from the two improving branches, so pred always matches the
                     // edge that produced the stored dist.
                     pred[targetIndex] = outEdge;
-                    outEdge = outEdge.tXXh;
+                    outEdge = outEdge.Next;
                 }
                 // Undirected mode mirrors the loop over incoming edges, with the edge's source as
                 // the neighbour.
@@ -296,11 +296,11 @@ namespace W3
                         }
                         else
                         {
-                            inEdge = inEdge.PXXp;
+                            inEdge = inEdge.NextLinked;
                             continue;
                         }
                         pred[sourceIndex] = inEdge;
-                        inEdge = inEdge.PXXp;
+                        inEdge = inEdge.NextLinked;
                     }
                 }
             }
@@ -474,7 +474,7 @@ namespace W3
                             {
                                 // No improvement: advance without touching preds, switching to
                                 // incoming edges in undirected mode.
-                                edge = incoming ? edge.PXXp : edge.tXXh;
+                                edge = incoming ? edge.NextLinked : edge.Next;
                                 if (edge == null && !directed && !incoming)
                                 {
                                     edge = node.YX3r;
@@ -493,7 +493,7 @@ namespace W3
                                     bestLength = dists[0][oppositeIndex] + dists[1][oppositeIndex];
                                 }
                             }
-                            edge = incoming ? edge.PXXp : edge.tXXh;
+                            edge = incoming ? edge.NextLinked : edge.Next;
                             if (edge == null && !directed && !incoming)
                             {
                                 edge = node.YX3r;
@@ -555,7 +555,7 @@ namespace W3
                 int nodeIndex = node.Index;
                 inQueue[nodeIndex] = false;
                 double nodeDist = dist[nodeIndex];
-                for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.tXXh) 
+                for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next) 
                 {
                     zaldaNia.Layout.Graph.Node target = outEdge.Target;
                     int targetIndex = target.Index;
@@ -578,7 +578,7 @@ namespace W3
 
                 if (!directed)
                 {
-                    for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.PXXp) 
+                    for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked) 
                     {
                         zaldaNia.Layout.Graph.Node source = inEdge.Source;
                         int sourceIndex = source.Index;
@@ -607,7 +607,7 @@ namespace W3
 
             // Every edge that is not some node's current pred is marked. The undirected pass
             // checks both end nodes, since a pred edge there may be stored at its source.
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,bool> nonTreeEdges = VAY.RAu(new bool[graph.Edges.Count]);
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,bool> nonTreeEdges = W3.ArrayMappers.CreateEdgeMapper(new bool[graph.Edges.Count]);
             foreach (zaldaNia.Layout.Graph.Edge candidate in graph.Edges) 
             {
                 var edge = candidate;
@@ -660,7 +660,7 @@ namespace W3
                   [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> affected, [zaldaNia.Annotations.NotNull] bool[] visited, zaldaNia.Layout.Graph.Edge[] pred)
         {
             visited[node.Index] = true;
-            for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.tXXh)
+            for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
       {
                 zaldaNia.Layout.Graph.Node target = outEdge.Target;
                 int targetIndex = target.Index;
@@ -675,7 +675,7 @@ namespace W3
             }
             if (!directed)
       {
-                for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.PXXp)
+                for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
         {
                     zaldaNia.Layout.Graph.Node source = inEdge.Source;
                     int sourceIndex = source.Index;
@@ -813,17 +813,17 @@ namespace W3
     internal static zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> oXkN([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph,
                 [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node start, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node end, bool directed)
         {
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> result = VAY.NAx<bool>();
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> result = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             if (graph.IsEmpty) {
                 return result;
             }
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> layerIndex = VAY.QA1(new int[graph.Nodes.Count]);
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> onPath = VAY.QA1(new bool[graph.Nodes.Count]);
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> layerIndex = W3.ArrayMappers.CreateNodeMapper(new int[graph.Nodes.Count]);
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> onPath = W3.ArrayMappers.CreateNodeMapper(new bool[graph.Nodes.Count]);
             zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] layers = UXnY.OXn1(graph, new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>(start), 
                     layerIndex, directed ? zaldaNia.Analysis.TraversalDirection.Successor : zaldaNia.Analysis.TraversalDirection.Undirected, 
                     0);
             int endLayer = layerIndex[end];
-            for (zaldaNia.Layout.Graph.Edge inEdge = end.YX3r; inEdge != null; inEdge = inEdge.PXXp) {
+            for (zaldaNia.Layout.Graph.Edge inEdge = end.YX3r; inEdge != null; inEdge = inEdge.NextLinked) {
                 // An incoming edge is on a shortest path exactly when its source sits one layer
                 // before its target.
                 if (layerIndex[inEdge.Source] + 1 == layerIndex[inEdge.Target]) {
@@ -832,7 +832,7 @@ namespace W3
                 }
             }
             if (!directed) {
-                for (zaldaNia.Layout.Graph.Edge outEdge = end.aX3P; outEdge != null; outEdge = outEdge.tXXh) {
+                for (zaldaNia.Layout.Graph.Edge outEdge = end.aX3P; outEdge != null; outEdge = outEdge.Next) {
                     if (layerIndex[outEdge.Target] + 1 == layerIndex[outEdge.Source]) {
                         result[outEdge] = true;
                         onPath[outEdge.Target] = true;
@@ -844,14 +844,14 @@ namespace W3
             for (int layer = endLayer-1; layer > 0; layer--) {
                 foreach (zaldaNia.Layout.Graph.Node node in layers[layer]) {
                     if (onPath[node]) {
-                        for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.PXXp) {
+                        for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked) {
                             if (layerIndex[inEdge.Source] + 1 == layerIndex[inEdge.Target]) {
                                 result[inEdge] = true;
                                 onPath[inEdge.Source] = true;
                             }
                         }
                         if (!directed) {
-                            for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.tXXh) {
+                            for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next) {
                                 if (layerIndex[outEdge.Target] + 1 == layerIndex[outEdge.Source]) {
                                     result[outEdge] = true;
                                     onPath[outEdge.Target] = true;
@@ -1028,7 +1028,7 @@ namespace W3
       zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> reachedNodes = ((pathNodes != null) ? pathNodes : new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>());
       // Levels start at 1 so that 0 can mean unreached. The second phase stores negated levels to
       // mark nodes it has collected.
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> levels = VAY.QA1(new int[graph.Nodes.Count]);
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> levels = W3.ArrayMappers.CreateNodeMapper(new int[graph.Nodes.Count]);
       lg1<object> queue = new lg1<object>(graph.Nodes.Count + 1);
       // The marker object separates levels in the queue. The loop runs while anything besides the
       // marker is queued.
@@ -1053,7 +1053,7 @@ namespace W3
                     level++;
                 }
                 zaldaNia.Layout.Graph.Node node = (zaldaNia.Layout.Graph.Node)queue.Ugu();
-                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                         zaldaNia.Layout.Graph.Node target = edge.Target;
 
@@ -1079,7 +1079,7 @@ namespace W3
                 if (!a)
         {
                     for  (
-                        zaldaNia.Layout.Graph.Edge edge = node.YX3r; edge != null; edge = edge.PXXp)
+                        zaldaNia.Layout.Graph.Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
           {
                         zaldaNia.Layout.Graph.Node source = edge.Source;
                         int otherLevel = levels[source];
@@ -1124,7 +1124,7 @@ namespace W3
                 zaldaNia.Layout.Graph.Node node = (zaldaNia.Layout.Graph.Node)queue.Ugu();
                 int nodeLevel = -levels[node];
                 pathNodes?.Add(node);
-                for (zaldaNia.Layout.Graph.Edge edge = node.YX3r; edge != null; edge = edge.PXXp)
+                for (zaldaNia.Layout.Graph.Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
         {
                     zaldaNia.Layout.Graph.Node source = edge.Source;
                     int otherLevel = levels[source];
@@ -1147,7 +1147,7 @@ namespace W3
                     continue;
                 }
                 for
-                    (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.tXXh)
+                    (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
         {
                     zaldaNia.Layout.Graph.Node target = edge.Target;
                     int otherLevel = levels[target];
@@ -1173,7 +1173,7 @@ namespace W3
         {
             jX1R copier = new jX1R(graph);
             zaldaNia.Layout.Graph.LayoutGraph copy = copier.KX1j();
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> costs = VAY.NAx<double>();
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> costs = zaldaNia.Utils.Mappers.CreateEdgeMapper<double>();
             copier.KX1r(copy.Edges, costDP, costs);
             zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>[] paths = kXkS(copy, copier.wX18(source), copier.wX18(target), directed, costs);
             if (paths == null)
@@ -1198,14 +1198,14 @@ namespace W3
             [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node target, bool directed,
             [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> costs) {
       zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> reversedEdges = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> adjustedCosts = VAY.NAx<double>();
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> adjustedCosts = zaldaNia.Utils.Mappers.CreateEdgeMapper<double>();
       zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> originalEdges = null;
 
       if (!directed)
       {
-        originalEdges = VAY.NAx<zaldaNia.Layout.Graph.Edge>();
+        originalEdges = zaldaNia.Utils.Mappers.CreateEdgeMapper<zaldaNia.Layout.Graph.Edge>();
         int remaining = graph.Edges.Count;
-        zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = graph.zXLx();
+        zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = graph.Create_Edge_Cursor();
         while (remaining > 0) {
           zaldaNia.Layout.Graph.Edge edge = cursor.Current;
           adjustedCosts[edge] = costs[edge];
@@ -1219,10 +1219,10 @@ namespace W3
           remaining--;
         }
         costs = adjustedCosts;
-        adjustedCosts = VAY.NAx<double>();
+        adjustedCosts = zaldaNia.Utils.Mappers.CreateEdgeMapper<double>();
       }
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> firstDist = VAY.MAe<double>();
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge> firstPred = VAY.MAe<zaldaNia.Layout.Graph.Edge>();
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> firstDist = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, double>();
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge> firstPred = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge>();
       XXk5(graph, source, true, costs, firstDist, firstPred);
       if (firstPred[target] == null)
       {
@@ -1247,7 +1247,7 @@ namespace W3
           hider.Hide(edge);
         }
       }
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> usage = VAY.NAx<int>();
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> usage = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
       // The same call is repeated later on every edge with non-zero usage, which covers exactly
       // these first-path edges. usage 1 marks them as used by the first path.
       foreach (zaldaNia.Layout.Graph.Edge edge in lXkY(source, target, firstPred))
@@ -1256,8 +1256,8 @@ namespace W3
         usage[edge] = 1;
       }
 
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge> secondPred = VAY.MAe<zaldaNia.Layout.Graph.Edge>();
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> secondDist = VAY.MAe<double>();
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge> secondPred = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge>();
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> secondDist = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, double>();
       XXk5(graph, source, true, adjustedCosts, secondDist, secondPred);
       zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>[] result = null;
 

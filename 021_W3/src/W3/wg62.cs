@@ -51,7 +51,7 @@ namespace W3
             rg6D = graph;
             // tg6J must exist before CNjS runs, because Hg6L writes the candidate-to-node mapping
             // into it while the conflict graph is built.
-            tg6J = VAY.TAP<LabelCandidate, Node>();
+            tg6J = zaldaNia.Utils.Mappers.CreateMapper<LabelCandidate, Node>();
 
             grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
             sourceGroupIds = graph.Context.GetItemData<object>(LayoutKeys.SourceEdgeGroupIdDataKey) ?? Mappers.FromConstant<Edge, object>((object) null);
@@ -439,7 +439,7 @@ namespace W3
                     Node bestNode = null;
                     ListCell<LabelCandidate> bestCell = null;
                     YList<ListCell<LabelCandidate>> connectedCells = new YList<ListCell<LabelCandidate>>();
-                    for (ListCell<LabelCandidate> cell = candidates.FirstCell; cell != null; cell = cell.nmQ())
+                    for (ListCell<LabelCandidate> cell = candidates.FirstCell; cell != null; cell = cell.Next)
                     {
                         LabelCandidate info = cell.Info;
                         Node node = tg6J[info];
@@ -476,7 +476,7 @@ namespace W3
                     // The conflicting candidates are checked only after the loop has found the
                     // final best isolated weight. If a label has no isolated candidate, bestWeight
                     // stays at -1, so only conflicting candidates weighing -1 or less are dropped.
-                    for (ListCell<ListCell<LabelCandidate>> connectedCell = connectedCells.FirstCell; connectedCell != null; connectedCell = connectedCell.nmQ())
+                    for (ListCell<ListCell<LabelCandidate>> connectedCell = connectedCells.FirstCell; connectedCell != null; connectedCell = connectedCell.Next)
                     {
                         LabelCandidate candidate = connectedCell.Info.Info;
                         if (candidate.Weight <= bestWeight)
@@ -524,8 +524,8 @@ namespace W3
 
             // The component index array is sized after the anchors were added, so it has a slot
             // for every node, anchors included.
-            IMapper<Node, int> componentIndex = VAY.QA1(new int[bg6j.Nodes.Count]);
-            int componentCount = bXbk.IXbh(bg6j, componentIndex).Length;
+            IMapper<Node, int> componentIndex = W3.ArrayMappers.CreateNodeMapper(new int[bg6j.Nodes.Count]);
+            int componentCount = W3.GraphConnectivity.FindConnectedComponents(bg6j, componentIndex).Length;
             Xyx4[] components = new Xyx4[componentCount];
             for (int i = 0; i < componentCount; i++)
             {
@@ -669,20 +669,20 @@ namespace W3
             {
                 YList<LayoutGrid.Row> yList2 = new YList<LayoutGrid.Row>();
                 YList<LayoutGrid.Column> yList3 = new YList<LayoutGrid.Column>();
-                foreach (LayoutGrid.Row item in grid.x7zk())
+                foreach (LayoutGrid.Row item in grid.GetRows())
                 {
                     yList2.Add(item);
                 }
 
-                foreach (LayoutGrid.Column item2 in grid.a7zh())
+                foreach (LayoutGrid.Column item2 in grid.GetColumns())
                 {
                     yList3.Add(item2);
                 }
 
                 // Rows and columns are sorted by position, so First and Last give the outer edges
                 // of the grid.
-                yList3.Sort((LayoutGrid.Column o1, LayoutGrid.Column o2) => H7n.q7c(o1.Position, o2.Position));
-                yList2.Sort((LayoutGrid.Row o1, LayoutGrid.Row o2) => H7n.q7c(o1.Position, o2.Position));
+                yList3.Sort((LayoutGrid.Column o1, LayoutGrid.Column o2) => W3.IEnumerableExtensions.Compare(o1.Position, o2.Position));
+                yList2.Sort((LayoutGrid.Row o1, LayoutGrid.Row o2) => W3.IEnumerableExtensions.Compare(o1.Position, o2.Position));
                 double position = yList3.First.Position;
                 LayoutGrid.Column info = yList3.Last;
                 double num = info.Position + info.Width;
@@ -1187,7 +1187,7 @@ namespace W3
 
             public void tNJY(object first, object second)
             {
-                abortController.bXNF();
+                abortController.Check();
                 Qy8m firstItem = (Qy8m)first;
                 Qy8m secondItem = (Qy8m)second;
                 Qy8m labelItem = null;

@@ -285,7 +285,7 @@ namespace W3
                         return;
                     }
 
-                    var hiddenEdges = VAY.TAP<zaldaNia.Layout.Graph.Node, YList<zaldaNia.Layout.Graph.Edge>>();
+                    var hiddenEdges = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, YList<zaldaNia.Layout.Graph.Edge>>();
                     var sources = new YList<zaldaNia.Layout.Graph.Node>();
 
                     var hider = new zaldaNia.Layout.Graph.LayoutGraphHider(graph);
@@ -349,11 +349,11 @@ namespace W3
                         line.SetPosition(coord);
                         if (vertical)
                         {
-                            line.GetNode().yyEe().Layout.VX1L(0, coord);
+                            line.GetNode().yyEe().Layout.SetCenter(0, coord);
                         }
                         else
                         {
-                            line.GetNode().yyEe().Layout.VX1L(coord, 0);
+                            line.GetNode().yyEe().Layout.SetCenter(coord, 0);
                         }
                         // Uniform placement advances by the minimum spacing of the line just
                         // placed, packing columns as tightly as allowed.
@@ -376,8 +376,8 @@ namespace W3
 
                     var kindLookup = new NodeKindLookup();
                     var constraintGraph = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
-                    var minLengths = VAY.NAx<int>();
-                    kindLookup.Data = VAY.TAP<zaldaNia.Layout.Graph.Node, ConstraintNodeData>();
+                    var minLengths = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
+                    kindLookup.Data = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, ConstraintNodeData>();
 
                     var constraintNodes = new Myk<ggvt.JyAo, zaldaNia.Layout.Graph.Node>();
                     // Rigid nodes are chained in coordinate order with edges of their current
@@ -462,13 +462,13 @@ namespace W3
                         return;
                     }
 
-                    var weights = VAY.NAx<int>();
+                    var weights = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
                     // Rigid-to-rigid edges get twice the total line spacing as weight, which
                     // outweighs all line edges together, so the solver prefers keeping rigid nodes
                     // where they are.
                     var rigidWeight = 2 * totalLineDistance;
 
-                    foreach (var edge in constraintGraph.cXLe())
+                    foreach (var edge in constraintGraph.Collect_All_Edges())
                     {
                         var sourceData = kindLookup.Data[edge.Source];
                         var targetData = kindLookup.Data[edge.Target];
@@ -488,7 +488,7 @@ namespace W3
                         }
                     }
 
-                    var coordinates = VAY.MAe<int>();
+                    var coordinates = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
                     SXtk.jXth(constraintGraph, coordinates, weights, minLengths, null, null, null, false);
 
                     var lastData = kindLookup.Data[previousConstraintNode];
@@ -660,7 +660,7 @@ namespace W3
                     {
                         var n1 = o1;
                         var n2 = o2;
-                        return Vertical ? H7n.q7c(n1.EyE5(), n2.EyE5()) : H7n.q7c(n1.eyE7(), n2.eyE7());
+                        return Vertical ? W3.IEnumerableExtensions.Compare(n1.EyE5(), n2.EyE5()) : W3.IEnumerableExtensions.Compare(n1.eyE7(), n2.eyE7());
                     }
                 }
 
@@ -796,18 +796,18 @@ namespace W3
                         return;
                     }
 
-                    var columnCount = support.grid.a7zh().Count;
+                    var columnCount = support.grid.GetColumns().Count;
                     support.columns = new LayoutGrid.Column[columnCount];
-                    foreach (var column in support.grid.a7zh())
+                    foreach (var column in support.grid.GetColumns())
                     {
                         // Columns and rows are stored by their own Index, which assumes the
                         // indices run from 0 to count - 1 without gaps.
                         support.columns[column.Index] = column;
                     }
 
-                    var rowCount = support.grid.x7zk().Count;
+                    var rowCount = support.grid.GetRows().Count;
                     support.rows = new LayoutGrid.Row[rowCount];
-                    foreach (var row in support.grid.x7zk())
+                    foreach (var row in support.grid.GetRows())
                     {
                         support.rows[row.Index] = row;
                     }
@@ -865,7 +865,7 @@ namespace W3
 
                     var graph = data.YgUY();
                     var cellDescriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
-                    rigidNodes = VAY.TAP<zaldaNia.Layout.Graph.Node, bool>();
+                    rigidNodes = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
                     foreach (var node in graph.Nodes)
                     {
                         var nodeData = data.Egvf(node);
@@ -1663,7 +1663,7 @@ namespace W3
                     var grouping = support.grouping;
                     if (grouping != null)
                     {
-                        for (var cell = support.nodes.LastCell; cell != null; cell = cell.nmi())
+                        for (var cell = support.nodes.LastCell; cell != null; cell = cell.Previous)
                         {
                             var group = cell.Info;
                             if (grouping.IsGroupNode(group) && !data.Egvf(group).MyAc())
@@ -1745,7 +1745,7 @@ namespace W3
                         }
                     }
 
-                    support.nodes = LinkedItemEnumerableExtensions.Ymm(support.grouping.GetDescendants(support.grouping.Root));
+                    support.nodes = LinkedItemEnumerableExtensions.ToYList(support.grouping.GetDescendants(support.grouping.Root));
                     {
                         // Spacing is the mean of the two context spacings and is reused for
                         // padding in the size estimate below.
@@ -1753,7 +1753,7 @@ namespace W3
                         // The walk goes backwards over the descendant list so children are handled
                         // before their groups. A nested group's radius is then already set when
                         // its parent measures it.
-                        for (var cell = support.nodes.LastCell; cell != null; cell = cell.nmi())
+                        for (var cell = support.nodes.LastCell; cell != null; cell = cell.Previous)
                         {
                             var group = cell.Info;
                             if (support.grouping.IsGroupNode(group) && !data.Egvf(group).MyAc())

@@ -40,7 +40,7 @@ namespace W3
 			}
 			faceNodes = new Myk<Face,zaldaNia.Layout.Graph.Node>();
 			originalEdges = e2OD().CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-			dualEdges = VAY.TAP<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Edge>();
+			dualEdges = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Edge>();
 			nodeFaces = e2OD().CreateNodeDataMap<Face>();
 			if (hiddenEdges != null)
 			{
@@ -172,7 +172,7 @@ namespace W3
 		{
 			// The order map is sized to the original edge count; edges never reached by the dual
 			// keep order 0.
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> edgeOrder = VAY.RAu<int>(new int[originalGraph.Edges.Count]);
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> edgeOrder = W3.ArrayMappers.CreateEdgeMapper<int>(new int[originalGraph.Edges.Count]);
 			I2OY();
 			foreach (Face face in J2OL())
 			{
@@ -473,8 +473,8 @@ namespace W3
 					crossed = embedding.m2ON(crossed);
 				}
 				zaldaNia.Layout.Graph.Node crossing = embedding.z28p(crossed);
-				zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> inEdges = crossing.InEdges.Ymm();
-				zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> outEdges = crossing.OutEdges.Ymm();
+				zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> inEdges = crossing.InEdges.ToYList();
+				zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> outEdges = crossing.OutEdges.ToYList();
 				// Splitting the crossed edge removes it, so a start or stop edge that was the
 				// crossed edge, or its reverse, is replaced by the matching out-edge of the
 				// crossing node.
@@ -840,7 +840,7 @@ namespace W3
 		
 		public F2xf GetEdgePairCursor()
 		{
-			return new EdgePairCursor(edges.tR3());
+			return new EdgePairCursor(edges.GetCursor());
 		}
 		
 		internal void Append(zaldaNia.Layout.Graph.Edge edge)
@@ -857,7 +857,7 @@ namespace W3
 			zaldaNia.Layout.Graph.Node source = first.Source;
 			zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> cell = null;
 			cell = edges.FirstCell;
-			for(; cell != null; cell = cell.nmQ())
+			for(; cell != null; cell = cell.Next)
 			{
 				if(cell.Info.Source.Equals(source))
 				{
@@ -875,7 +875,7 @@ namespace W3
 		{
 			zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> cell = null;
 			cell = edges.FirstCell;
-			for(; cell != null; cell = cell.nmQ())
+			for(; cell != null; cell = cell.Next)
 			{
 				if(cell.Info.Equals(edge))
 				{
@@ -895,7 +895,7 @@ namespace W3
 		{
 			zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> cell = null;
 			cell = edges.FirstCell;
-			for(; cell != null; cell = cell.nmQ())
+			for(; cell != null; cell = cell.Next)
 			{
 				if(cell.Info.Equals(edge))
 				{
@@ -921,7 +921,7 @@ namespace W3
 		{
 			zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> cell = null;
 			cell = edges.FirstCell;
-			for(; cell != null; cell = cell.nmQ())
+			for(; cell != null; cell = cell.Next)
 			{
 				if(cell.Info.Equals(edge))
 				{
@@ -932,7 +932,7 @@ namespace W3
 			{
 				return ;
 			}
-			zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> nextCell = cell.nmQ();
+			zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> nextCell = cell.Next;
 			if(nextCell == null)
 			{
 				nextCell = edges.FirstCell;

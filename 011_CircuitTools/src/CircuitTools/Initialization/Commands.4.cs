@@ -19,7 +19,7 @@ namespace CircuitTools.Initialization
         private static bool ImportDeviceBlocks(ISet<string> blockHandles)
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-            Guid drawingId = EmptyState.GetGuid(doc);
+            Guid drawingId = EmptyState.GetDrawingId(doc);
             
             var tmpEntitiesDict = new Dictionary<string, string>();
             
@@ -47,7 +47,7 @@ namespace CircuitTools.Initialization
             try
             {
                 wdb.ChangeTracker.AutoDetectChangesEnabled = false;
-                CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(wdb, CircuitTools.Data.TimeoutType.InitialGathering);
+                jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(wdb, jalnenex.Data.TimeoutType.InitialGathering);
                 
                 segments = wdb.SegmentTables.Where(x => x.DrawingId == drawingId).ToList();
                 entities = wdb.EntitiesTables.Where(x => x.DrawingId == drawingId).ToList();
@@ -271,7 +271,7 @@ namespace CircuitTools.Initialization
 
                                 // Attribute values from the block definition are copied to the new
                                 // reference only after the block has been placed on its layer.
-                                EmptyMarker2.CloneBlockAttributeValues(ref block, tr, ref newBlockRef);
+                                EmptyMarker2.ApplyBlockAttributes(ref block, tr, ref newBlockRef);
                                 
                             }
                         }
@@ -290,7 +290,7 @@ namespace CircuitTools.Initialization
                 try
                 {
                     wdb2.ChangeTracker.AutoDetectChangesEnabled = false;
-                    CircuitTools.Data.DatabaseTimeoutConfig.SetContextTimeout(wdb2, CircuitTools.Data.TimeoutType.InitialGathering);
+                    jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(wdb2, jalnenex.Data.TimeoutType.InitialGathering);
 
                     var tmpEntityList = new List<TmpEntityList>();
 

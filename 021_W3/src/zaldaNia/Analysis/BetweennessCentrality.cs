@@ -26,10 +26,10 @@ namespace zaldaNia.Analysis
             }
             int numOfVertices = graph.Nodes.Count;
 
-            IMapper<Node, double> dependency = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, int> distances = DataMaps.CreateNodeMap<int>(new int[numOfVertices]);
+            IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, int> distances = W3.ArrayMappers.CreateNodeMapper<int>(new int[numOfVertices]);
             IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
-            IMapper<Node, double> sigma = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
+            IMapper<Node, double> sigma = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
 
             // One full breadth-first search and accumulation is run for each node as the source.
             // Results add up in nodeMeasures across sources, so the caller must start that map at
@@ -70,7 +70,7 @@ namespace zaldaNia.Analysis
 
                     S.Add(v);
 
-                    for (Edge e = v.FirstOutEdge; e != null; e = e.NextOutEdge)
+                    for (Edge e = v.aX3P; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         // Crawling Graph:: Neighbors
@@ -108,7 +108,7 @@ namespace zaldaNia.Analysis
                     // crossed in both directions.
                     if (!directedMode)
                     {
-                        for (Edge e = v.FirstInEdge; e != null; e = e.NextInEdge)
+                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             // Crawling Graph:: Neighbors
@@ -195,11 +195,11 @@ namespace zaldaNia.Analysis
             }
             int numOfVertices = graph.Nodes.Count;
 
-            IMapper<Node, double> dependency = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
+            IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
-            IMapper<Node, double> distances = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, double> sigma = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, bool> _visited = DataMaps.CreateNodeMap<bool>(new bool[numOfVertices]);
+            IMapper<Node, double> distances = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, double> sigma = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, bool> _visited = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[numOfVertices]);
 
             // Step 0: Prepare priority queue
             Heap heap = new Heap(graph);
@@ -229,7 +229,7 @@ namespace zaldaNia.Analysis
                 // The neighbours of s are seeded straight from its edges, with s as their only
                 // predecessor so far. Each one reaches the heap with the edge weight as its
                 // tentative distance.
-                for (Edge e = s.FirstOutEdge; e != null; e = e.NextOutEdge)
+                for (Edge e = s.aX3P; e != null; e = e.Next)
                 {
                     // Crawling Graph:: Neighbors  
                     Node target = e.Target;
@@ -244,7 +244,7 @@ namespace zaldaNia.Analysis
                 }
                 if (!directedMode)
                 {
-                    for (Edge e = s.FirstInEdge; e != null; e = e.NextInEdge)
+                    for (Edge e = s.YX3r; e != null; e = e.NextLinked)
                     {
                         // Crawling Graph:: Neighbors  
                         Node source = e.Source;
@@ -277,7 +277,7 @@ namespace zaldaNia.Analysis
                         sigma[v] = sigma[v] + sigma[(Node) l[p - 1]];
                     }
                     checkFinitenessOrThrow(sigma[v], v);
-                    for (Edge e = v.FirstOutEdge; e != null; e = e.NextOutEdge)
+                    for (Edge e = v.aX3P; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         // Finalised nodes are skipped, which keeps any node from becoming a
@@ -306,7 +306,7 @@ namespace zaldaNia.Analysis
                     }
                     if (!directedMode)
                     {
-                        for (Edge e = v.FirstInEdge; e != null; e = e.NextInEdge)
+                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             if (!_visited[src])
@@ -331,12 +331,12 @@ namespace zaldaNia.Analysis
                     }
                 }
                 // Step 3: Accumulation
-                while (!CollectionUtil.IsEmpty(S))
+                while (!W3.Y7L.P7O(S))
                 {
                     double d;
                     // S is consumed from its end, giving reverse order of extraction, which is
                     // non-increasing distance from s.
-                    Node w = CollectionUtil.RemoveAt(S, S.Count - 1);
+                    Node w = W3.Y7L.A7Q(S, S.Count - 1);
                     IList<object> l = preds[w];
                     for (int p = l.Count; p != 0; p--)
                     {
@@ -371,13 +371,13 @@ namespace zaldaNia.Analysis
             }
             int numOfVertices = graph.Nodes.Count;
 
-            IMapper<Node, double> dependency = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, int> distances = DataMaps.CreateNodeMap<int>(new int[numOfVertices]);
+            IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, int> distances = W3.ArrayMappers.CreateNodeMapper<int>(new int[numOfVertices]);
             IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
-            IMapper<Edge, double> contrib = DataMaps.CreateEdgeMap<double>(new double[graph.Edges.Count]);
+            IMapper<Edge, double> contrib = W3.ArrayMappers.CreateEdgeMapper<double>(new double[graph.Edges.Count]);
             // contrib keeps each edge's share only for the current step. The running total lives
             // in the caller's edgeMeasures, which must start at zero.
-            IMapper<Node, double> sigma = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
+            IMapper<Node, double> sigma = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
 
             foreach (Node s in graph.Nodes)
             {
@@ -413,7 +413,7 @@ namespace zaldaNia.Analysis
 
                     S.Add(v);
 
-                    for (Edge e = v.FirstOutEdge; e != null; e = e.NextOutEdge)
+                    for (Edge e = v.aX3P; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         // Crawling Graph:: Neighbors
@@ -443,7 +443,7 @@ namespace zaldaNia.Analysis
 
                     if (!directedMode)
                     {
-                        for (Edge e = v.FirstInEdge; e != null; e = e.NextInEdge)
+                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             // Crawling Graph:: Neighbors
@@ -509,14 +509,14 @@ namespace zaldaNia.Analysis
             // This tie tolerance is far looser than the EPS used by getWeight, so in the weighted
             // edge variants distances up to 0.01 apart are treated as equal shortest paths.
             double EPSILON = 0.01;
-            IMapper<Node, double> dependency = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
+            IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
-            IMapper<Node, double> delta = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, double> distances = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, double> nodeWeights = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, double> sigma = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, bool> _visited = DataMaps.CreateNodeMap<bool>(new bool[numOfVertices]);
-            IMapper<Edge, double> contribution = DataMaps.CreateEdgeMap<double>(new double[graph.Edges.Count]);
+            IMapper<Node, double> delta = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, double> distances = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, double> nodeWeights = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, double> sigma = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, bool> _visited = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[numOfVertices]);
+            IMapper<Edge, double> contribution = W3.ArrayMappers.CreateEdgeMapper<double>(new double[graph.Edges.Count]);
 
             // Step 0: Prepare priority queue
             Heap heap = new Heap(graph);
@@ -554,7 +554,7 @@ namespace zaldaNia.Analysis
                 }
 
                 heap.Initialize();
-                for (Edge e = s.FirstOutEdge; e != null; e = e.NextOutEdge)
+                for (Edge e = s.aX3P; e != null; e = e.Next)
                 {
                     Node target = e.Target;
                     // Only the raw weight is checked, and only on out-edges of s. The in-edge loop
@@ -580,7 +580,7 @@ namespace zaldaNia.Analysis
                 }
                 if (!directedMode)
                 {
-                    for (Edge e = s.FirstInEdge; e != null; e = e.NextInEdge)
+                    for (Edge e = s.YX3r; e != null; e = e.NextLinked)
                     {
                         Node source = e.Source;
                         nodeWeights[source] = getWeight(edgeWeight, e);
@@ -620,7 +620,7 @@ namespace zaldaNia.Analysis
                         throw new System.ArithmeticException(
                             "Number of Paths between " + s + " and " + v + " overflows double");
                     }
-                    for (Edge e = v.FirstOutEdge; e != null; e = e.NextOutEdge)
+                    for (Edge e = v.aX3P; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         if (!_visited[tgt])
@@ -659,7 +659,7 @@ namespace zaldaNia.Analysis
                     }
                     if (!directedMode)
                     {                        
-                        for (Edge e = v.FirstInEdge; e != null; e = e.NextInEdge)
+                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             if (!_visited[src])
@@ -738,12 +738,12 @@ namespace zaldaNia.Analysis
             // Two dependency sums are kept side by side: dependency feeds the node measures and
             // delta feeds the edge contributions. Both follow the same recurrence, so they stay
             // equal.
-            IMapper<Node, double> dependency = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, int> distances = DataMaps.CreateNodeMap<int>(new int[numOfVertices]);
+            IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, int> distances = W3.ArrayMappers.CreateNodeMapper<int>(new int[numOfVertices]);
             IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
-            IMapper<Node, double> delta = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Edge, double> contrib = DataMaps.CreateEdgeMap<double>(new double[graph.Edges.Count]);
-            IMapper<Node, double> sigma = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
+            IMapper<Node, double> delta = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Edge, double> contrib = W3.ArrayMappers.CreateEdgeMapper<double>(new double[graph.Edges.Count]);
+            IMapper<Node, double> sigma = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
 
             foreach (Node s in graph.Nodes)
             {
@@ -780,7 +780,7 @@ namespace zaldaNia.Analysis
 
                     S.Add(v);
 
-                    for (Edge e = v.FirstOutEdge; e != null; e = e.NextOutEdge)
+                    for (Edge e = v.aX3P; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         // Crawling Graph:: Neighbors
@@ -807,7 +807,7 @@ namespace zaldaNia.Analysis
 
                     if (!directedMode)
                     {
-                        for (Edge e = v.FirstInEdge; e != null; e = e.NextInEdge)
+                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             // Crawling Graph:: Neighbors
@@ -891,14 +891,14 @@ namespace zaldaNia.Analysis
 
             double EPSILON = 0.01;
             double tempResultNodes, newDist, newAltDistance;
-            IMapper<Node, double> dependency = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, double> distances = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
+            IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, double> distances = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
-            IMapper<Node, double> delta = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, double> nodeWeights = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Node, bool> _visited = DataMaps.CreateNodeMap<bool>(new bool[numOfVertices]);
-            IMapper<Node, double> sigma = DataMaps.CreateNodeMap<double>(new double[numOfVertices]);
-            IMapper<Edge, double> contribution = DataMaps.CreateEdgeMap<double>(new double[graph.Edges.Count]);
+            IMapper<Node, double> delta = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, double> nodeWeights = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Node, bool> _visited = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[numOfVertices]);
+            IMapper<Node, double> sigma = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
+            IMapper<Edge, double> contribution = W3.ArrayMappers.CreateEdgeMapper<double>(new double[graph.Edges.Count]);
 
             // Step 0: Prepare priority queue
             Heap heap = new Heap(graph);
@@ -933,7 +933,7 @@ namespace zaldaNia.Analysis
                 }
 
                 heap.Initialize();
-                for (Edge e = s.FirstOutEdge; e != null; e = e.NextOutEdge)
+                for (Edge e = s.aX3P; e != null; e = e.Next)
                 {
                     Node target = e.Target;
 
@@ -957,7 +957,7 @@ namespace zaldaNia.Analysis
                 }
                 if (!directedMode)
                 {
-                    for (Edge e = s.FirstInEdge; e != null; e = e.NextInEdge)
+                    for (Edge e = s.YX3r; e != null; e = e.NextLinked)
                     {
                         Node source = e.Source;
                         nodeWeights[source] = getWeight(edgeWeight, e);
@@ -994,7 +994,7 @@ namespace zaldaNia.Analysis
                         throw new System.ArithmeticException(
                             "Number of Paths between " + s + " and " + v + " overflows double");
                     }
-                    for (Edge e = v.FirstOutEdge; e != null; e = e.NextOutEdge)
+                    for (Edge e = v.aX3P; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         if (!_visited[tgt])
@@ -1033,7 +1033,7 @@ namespace zaldaNia.Analysis
                     }
                     if (!directedMode)
                     {
-                        for (Edge e = v.FirstInEdge; e != null; e = e.NextInEdge)
+                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             if (!_visited[src])

@@ -197,7 +197,7 @@ namespace zaldaNia.Layout {
                 // that snap on y.
                 if (AlignmentPolicy == AlignmentPolicy.SnapXY || AlignmentPolicy == AlignmentPolicy.SnapX) {
                     LayoutGrid.Column column = null;
-                    foreach (LayoutGrid.Column column2 in layoutGrid.a7zh()) {
+                    foreach (LayoutGrid.Column column2 in layoutGrid.GetColumns()) {
                         column2.Width = column2.MinimumWidth;
                         if (column == null) {
                             column2.Position = 0;
@@ -209,7 +209,7 @@ namespace zaldaNia.Layout {
                 }
                 if (AlignmentPolicy == AlignmentPolicy.SnapXY || AlignmentPolicy == AlignmentPolicy.SnapY) {
                     LayoutGrid.Row row = null;
-                    foreach (LayoutGrid.Row row2 in layoutGrid.x7zk()) {
+                    foreach (LayoutGrid.Row row2 in layoutGrid.GetRows()) {
                         row2.Height = row2.MinimumHeight;
                         if (row == null) {
                             row2.Position = 0;
@@ -233,7 +233,7 @@ namespace zaldaNia.Layout {
             // never removes data the stage did not create.
             var dictionary2 = b.Context.GetItemData(PrimaryIndexDataKey);
             if (dictionary2 == null) {
-                dictionary2 = VAY.MAe<int>();
+                dictionary2 = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
                 b.Context.AddItemData(PrimaryIndexDataKey, dictionary2);
                 addedPrimaryIndexData = true;
             } else {
@@ -241,7 +241,7 @@ namespace zaldaNia.Layout {
             }
             IMapper<Node, int> mapper = b.Context.GetItemData(SecondaryIndexDataKey);
             if (mapper == null) {
-                mapper = VAY.MAe<int>();
+                mapper = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
                 b.Context.AddItemData(SecondaryIndexDataKey, mapper);
                 addedSecondaryIndexData = true;
             } else {

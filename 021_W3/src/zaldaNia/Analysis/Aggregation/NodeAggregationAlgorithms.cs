@@ -282,12 +282,12 @@ namespace zaldaNia.Analysis.Aggregation
 						// Damping factor 0.85 and convergence threshold 0.001 are passed to the
 						// PageRank computation.
 						PageRankComputation.Compute(graph, ranks, null, nodeWeights, edgeWeights, directedness, 0.85, 0.001);
-						Node[] nodes = graph.GetNodeArray();
+						Node[] nodes = graph.Collect_All_Nodes();
 						// Sorts by descending rank, so the first entries are the highest ranked
 						// nodes.
 						ArraySorter.Sort(nodes, (first, second) => -DoubleComparer.Compare(ranks[first], ranks[second]));
 						graph.DisposeDataMap(ranks);
-						IMapper<Node, bool> topRanked = MapperFactory.CreateNodeMapper<bool>();
+						IMapper<Node, bool> topRanked = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
 						// At most five nodes become priority nodes; a graph with fewer nodes marks
 						// all of them.
 						for (int i = 0; i < 5 && i < nodes.Length; i++)
@@ -438,7 +438,7 @@ namespace zaldaNia.Analysis.Aggregation
 						return true;
 					}
 					HierarchicalClusteringDendrogram hierarchicalClusteringDendrogram = GraphClustering.HierarchicalClustering(graph, (first, second) => PointD.Distance(first.Layout.Center, second.Layout.Center), HierarchicalClusteringLinkage.Average);
-					IMapper<Node, NodeAggregationInfo> iMapper = MapperFactory.CreateMapper<Node, NodeAggregationInfo>();
+					IMapper<Node, NodeAggregationInfo> iMapper = zaldaNia.Utils.Mappers.CreateMapper<Node, NodeAggregationInfo>();
 					Node root = hierarchicalClusteringDendrogram.Root;
 					NodeAggregationInfo nodeAggregationInfo = new NodeAggregationInfo(null, true);
 					iMapper[root] = nodeAggregationInfo;

@@ -33,7 +33,7 @@ namespace zaldaNia.Layout.Hierarchical
 				return 0;
 			}
 			IMapper<Node,int> tmpMapper = graph.CreateNodeDataMap<int>();
-			int gnodeCount = W3.bXbk.IXbh(graph, tmpMapper).Length;
+			int gnodeCount = W3.GraphConnectivity.FindConnectedComponents(graph, tmpMapper).Length;
 			W3.kXN1<int> componentSkipper = new W3.kXN1<int>(graph, tmpMapper);
 			int maxLayerIndex = 0;
 			for (int componentIndex = 0; componentIndex < gnodeCount; ++componentIndex)
@@ -69,7 +69,7 @@ namespace zaldaNia.Layout.Hierarchical
 		{
 			// The order is reversed before ranking; each node gets one more than the highest layer
 			// among its predecessors, with sources at layer 0.
-			YList<Node> nX3j = W3.OXcQ.yXcj(graph);
+			YList<Node> nX3j = W3.TopologicalSorting.GetTopologicalOrder(graph);
 			nX3j.Reverse();
 			int maxDepth = 0;
 			foreach (Node node in nX3j)

@@ -490,7 +490,7 @@ namespace zaldaNia.Layout.Multipage
       {
         // The input grouping is hidden while pages are built and restored at the end, after the
         // result has been detached.
-        grouping = LayoutGraphGrouping.ReplaceGrouping(graph, graph.fXL3, graph.GetParent);
+        grouping = LayoutGraphGrouping.ReplaceGrouping(graph, graph.IsGroupNode, graph.GetParent);
       }
 
       Initialize(graph);
@@ -621,7 +621,7 @@ namespace zaldaNia.Layout.Multipage
       {
         LayoutGraphGrouping view = LayoutGraphGrouping.CreateReadOnlyView(graph);
         YList<Node> emptyGroups = new YList<Node>();
-        IMapper<Node, int> childCounts = VAY.TAP<Node, int>();
+        IMapper<Node, int> childCounts = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
         foreach (Node node in graph.Nodes)
         {
           // remove group nodes with no children
@@ -665,13 +665,13 @@ namespace zaldaNia.Layout.Multipage
     {
       DateTime start = tYZ.wYB();
       // page index + 1 of each connector that was already visited
-      IMapper<Node, int> connectorPages = VAY.TAP<Node, int>();
+      IMapper<Node, int> connectorPages = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
       for (int i = 0; i < graphs.Count; i++)
       {
         LayoutGraph g = graphs[i];
         bool changed = false;
         // A snapshot is iterated because JoinConnectors removes nodes from g.
-        foreach (Node node in g.Nodes.Ymm())
+        foreach (Node node in g.Nodes.ToYList())
         {
           ighW data = layoutContext.mgka(node);
           if (data.ighL() == MultiPageNodeType.Connector)
@@ -1065,11 +1065,11 @@ namespace zaldaNia.Layout.Multipage
       {
         if (horizontal)
         {
-          return H7n.q7c(GetHeight(g2), GetHeight(g1));
+          return W3.IEnumerableExtensions.Compare(GetHeight(g2), GetHeight(g1));
         }
         else
         {
-          return H7n.q7c(GetWidth(g2), GetWidth(g1));
+          return W3.IEnumerableExtensions.Compare(GetWidth(g2), GetWidth(g1));
         }
       });
       return result;
@@ -1104,11 +1104,11 @@ namespace zaldaNia.Layout.Multipage
       {
         if (horizontal)
         {
-          return H7n.q7c(GetHeight(g2), GetHeight(g1));
+          return W3.IEnumerableExtensions.Compare(GetHeight(g2), GetHeight(g1));
         }
         else
         {
-          return H7n.q7c(GetWidth(g2), GetWidth(g1));
+          return W3.IEnumerableExtensions.Compare(GetWidth(g2), GetWidth(g1));
         }
       });
       return neighbors;
@@ -1292,7 +1292,7 @@ namespace zaldaNia.Layout.Multipage
       {
         // Snapshots are taken because new proxy edges are added to the node while its edges are
         // read.
-        foreach (Edge edge in node.Edges.Ymm())
+        foreach (Edge edge in node.Edges.ToYList())
         {
           CreateProxyEdge(graph, proxy, node, edge, original);
         }
@@ -1359,7 +1359,7 @@ namespace zaldaNia.Layout.Multipage
       parts[0].Add(pageNode);
       foreach (var node in parts[1])
       {
-        foreach (Edge edge in node.Edges.Ymm())
+        foreach (Edge edge in node.Edges.ToYList())
         {
           CreateProxyEdge(graph, proxy, node, edge, pageNode);
         }
@@ -1436,7 +1436,7 @@ namespace zaldaNia.Layout.Multipage
 
       foreach (var node in parts[1])
       {
-        foreach (Edge edge in node.Edges.Ymm())
+        foreach (Edge edge in node.Edges.ToYList())
         {
           CreateProxyEdge(graph, proxy, node, edge, pageNode);
         }
@@ -1619,7 +1619,7 @@ namespace zaldaNia.Layout.Multipage
       HashSet<object> smaller = firstClusters.Count < secondClusters.Count ? firstClusters : secondClusters;
       HashSet<object> larger = firstClusters.Count < secondClusters.Count ? secondClusters : firstClusters;
       int sharedCount = 0;
-      aNN<object> iterator = HyH.Iyt<object>(smaller);
+      aNN<object> iterator = W3.Y7L.k7u<object>(smaller);
       while (iterator.HasNext)
       {
         if (larger.Contains(iterator.Next()))
@@ -1732,7 +1732,7 @@ namespace zaldaNia.Layout.Multipage
     private void RerouteChangedEdges(YList<Edge> changedEdges, LayoutGraph graph, HashSet<Node> markedNodes)
     {
       bool reroute = false;
-      IMapper<Edge, bool> selectedEdges = VAY.NAx<bool>();
+      IMapper<Edge, bool> selectedEdges = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
       foreach (Edge edge in changedEdges)
       {
         if (!markedNodes.Contains(edge.Source) && !markedNodes.Contains(edge.Target))
@@ -1807,8 +1807,8 @@ namespace zaldaNia.Layout.Multipage
       PointD center = new PointD(SSU.lSp(bounds), SSU.tSF(bounds));
       // page sized dummy group that contains all top-level nodes
       Node pageNode = graph.CreateNode();
-      pageNode.Layout.yX1m(maximumPageSize.Width, maximumPageSize.Height);
-      pageNode.Layout.VX1L(center.X, center.Y);
+      pageNode.Layout.SetSize(maximumPageSize.Width, maximumPageSize.Height);
+      pageNode.Layout.SetCenter(center.X, center.Y);
       // Every top-level node is put inside the dummy group for the run; the previous grouping is
       // restored afterwards.
       LayoutGraphGrouping helper = LayoutGraphGrouping.ReplaceGrouping(graph,
@@ -1881,17 +1881,17 @@ namespace zaldaNia.Layout.Multipage
 
         // create 4 virtual obstacles
         Node northNode = graph.CreateNode();
-        northNode.Layout.yX1m(boundingRectangle.Width, 30);
-        northNode.Layout.qX1N(boundingRectangle.X, boundingRectangle.Y - 30);
+        northNode.Layout.SetSize(boundingRectangle.Width, 30);
+        northNode.Layout.SetLocation(boundingRectangle.X, boundingRectangle.Y - 30);
         Node southNode = graph.CreateNode();
-        southNode.Layout.yX1m(boundingRectangle.Width, 30);
-        southNode.Layout.qX1N(boundingRectangle.X, boundingRectangle.Y + boundingRectangle.Height);
+        southNode.Layout.SetSize(boundingRectangle.Width, 30);
+        southNode.Layout.SetLocation(boundingRectangle.X, boundingRectangle.Y + boundingRectangle.Height);
         Node westNode = graph.CreateNode();
-        westNode.Layout.yX1m(30, boundingRectangle.Height);
-        westNode.Layout.qX1N(boundingRectangle.X - 30, boundingRectangle.Y);
+        westNode.Layout.SetSize(30, boundingRectangle.Height);
+        westNode.Layout.SetLocation(boundingRectangle.X - 30, boundingRectangle.Y);
         Node eastNode = graph.CreateNode();
-        eastNode.Layout.yX1m(30, boundingRectangle.Height);
-        eastNode.Layout.qX1N(boundingRectangle.X + boundingRectangle.Width, boundingRectangle.Y);
+        eastNode.Layout.SetSize(30, boundingRectangle.Height);
+        eastNode.Layout.SetLocation(boundingRectangle.X + boundingRectangle.Width, boundingRectangle.Y);
 
         using (graph.Context.vXmm(LayoutKeys.RouteEdgesDataKey, selectedEdgesDP))
         {
@@ -1985,7 +1985,7 @@ namespace zaldaNia.Layout.Multipage
 
       HashSet<object> firstClusters = graphClusters[first];
       HashSet<object> secondClusters = graphClusters[second];
-      aNN<object> iterator = HyH.Iyt<object>(firstClusters);
+      aNN<object> iterator = W3.Y7L.k7u<object>(firstClusters);
       while (iterator.HasNext)
       {
         if (secondClusters.Contains(iterator.Next()))
@@ -2023,7 +2023,7 @@ namespace zaldaNia.Layout.Multipage
       DateTime start = tYZ.wYB();
       var pages = new YList<LayoutGraph>(graphs);
       var pageCells = new Myk<LayoutGraph, ListCell<LayoutGraph>>();
-      for (ListCell<LayoutGraph> cell = pages.FirstCell; cell != null; cell = cell.nmQ())
+      for (ListCell<LayoutGraph> cell = pages.FirstCell; cell != null; cell = cell.Next)
       {
         LayoutGraph page = cell.Info;
         pageCells[page] = cell;
@@ -2062,7 +2062,7 @@ namespace zaldaNia.Layout.Multipage
           LayoutGraph smaller = first.Nodes.Count < second.Nodes.Count ? first : second;
           // The smaller page's nodes are marked and placed by the partial layout while the larger
           // page stays fixed.
-          markedNodes = new HashSet<Node>(smaller.Nodes.Ymm());
+          markedNodes = new HashSet<Node>(smaller.Nodes.ToYList());
 
           YList<Edge> changedEdges = new YList<Edge>();
           merged = MergeGraphs(candidateGraphs, markedNodes, changedEdges, obsoleteNodes);
@@ -2232,7 +2232,7 @@ namespace zaldaNia.Layout.Multipage
 
       // construct mapping of connectors
       Myk<object, Node> connectors = new Myk<object, Node>();
-      Node[] nodes = result.HXLR();
+      Node[] nodes = result.Collect_All_Nodes();
       YList<object> originalIds = new YList<object>();
       Myk<object, YList<Node>> representatives = new Myk<object, YList<Node>>();
       Myk<object, Node> nodesById = new Myk<object, Node>();
@@ -2296,7 +2296,7 @@ namespace zaldaNia.Layout.Multipage
           {
             if (other != kept)
             {
-              foreach (Edge inEdge in other.InEdges.Ymm())
+              foreach (Edge inEdge in other.InEdges.ToYList())
               {
                 // Edges between a duplicate and the kept node are not redirected, since that would
                 // make self-loops; they go with the removed node.
@@ -2310,7 +2310,7 @@ namespace zaldaNia.Layout.Multipage
                 }
               }
 
-              foreach (Edge outEdge in other.OutEdges.Ymm())
+              foreach (Edge outEdge in other.OutEdges.ToYList())
               {
                 if (outEdge.Target != kept)
                 {
@@ -2378,12 +2378,12 @@ namespace zaldaNia.Layout.Multipage
         return;
       }
 
-      IMapper<Node, InsetsD?> padding = VAY.MAe<InsetsD?>();
+      IMapper<Node, InsetsD?> padding = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, InsetsD?>();
       graph.Context.AddItemData(LayoutKeys.GroupNodePaddingDataKey, padding);
       Myk<object, Node> containers = new Myk<object, Node>();
       HashSet<object> clusters = new HashSet<object>();
       graphClusters[graph] = clusters;
-      YList<Node> pending = graph.Nodes.Ymm();
+      YList<Node> pending = graph.Nodes.ToYList();
       while (pending.Count != 0)
       {
         Node node = pending.Pop();
@@ -2439,7 +2439,7 @@ namespace zaldaNia.Layout.Multipage
       IMapper<Node, InsetsD?> targetPadding = target.Context.GetItemData(LayoutKeys.GroupNodePaddingDataKey);
       if (targetPadding == null)
       {
-        targetPadding = VAY.MAe<InsetsD?>();
+        targetPadding = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, InsetsD?>();
         target.Context.AddItemData(LayoutKeys.GroupNodePaddingDataKey, targetPadding);
       }
 
@@ -2447,7 +2447,7 @@ namespace zaldaNia.Layout.Multipage
       if (graphClusters.ContainsKey(target))
       {
         // Clusters from both pages are combined when several sources are copied into one target.
-        HyH.Aya<object, object>(graphClusters[target], sourceClusters);
+        W3.Y7L.N73(graphClusters[target], sourceClusters);
       }
       else
       {
@@ -2901,7 +2901,7 @@ namespace zaldaNia.Layout.Multipage
       internal MergeQueue(MultiPageLayout layout, YList<LayoutGraph> graphs, bool removeFullPages, int neighborhoodSize)
       {
         this.layout = layout;
-        IMapper<Edge, bNA<Edge>.pXIM> edgeCells = VAY.TAP<Edge, bNA<Edge>.pXIM>();
+        IMapper<Edge, bNA<Edge>.pXIM> edgeCells = zaldaNia.Utils.Mappers.CreateMapper<Edge, bNA<Edge>.pXIM>();
         // Edge queue capacity is the square of the page count, enough for one edge per pair.
         edgeQueue = new PA4<Edge>(graphs.Count * graphs.Count, edgeCells);
         this.removeFullPages = removeFullPages;
@@ -2912,7 +2912,7 @@ namespace zaldaNia.Layout.Multipage
         if (layout.expandNeighborhoods)
         {
           // compute number of connections for greedy selection
-          IMapper<Node, bNA<Node>.pXIM> nodeCells = VAY.TAP<Node, bNA<Node>.pXIM>();
+          IMapper<Node, bNA<Node>.pXIM> nodeCells = zaldaNia.Utils.Mappers.CreateMapper<Node, bNA<Node>.pXIM>();
           nodeQueue = new PA4<Node>(metaGraph.Nodes.Count, nodeCells);
           foreach (Node node in metaGraph.Nodes)
           {
@@ -2931,9 +2931,9 @@ namespace zaldaNia.Layout.Multipage
       private LayoutGraph CreateMetaGraph(YList<LayoutGraph> graphs)
       {
         LayoutGraph graph = LayoutGraph.CreateStructureGraph();
-        nodeToGraph = VAY.TAP<Node, LayoutGraph>();
-        nodeWeights = VAY.TAP<Node, int>();
-        nodeClusters = VAY.TAP<Node, object>();
+        nodeToGraph = zaldaNia.Utils.Mappers.CreateMapper<Node, LayoutGraph>();
+        nodeWeights = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
+        nodeClusters = zaldaNia.Utils.Mappers.CreateMapper<Node, object>();
         foreach (LayoutGraph g in graphs)
         {
           Node node = graph.CreateNode();
@@ -2945,8 +2945,8 @@ namespace zaldaNia.Layout.Multipage
           }
         }
 
-        Node[] nodes = graph.HXLR();
-        edgeWeights = VAY.TAP<Edge, int>();
+        Node[] nodes = graph.Collect_All_Nodes();
+        edgeWeights = zaldaNia.Utils.Mappers.CreateMapper<Edge, int>();
         // With strict separation, pairs of incompatible clusters get no edge and are never merged.
         for (int i = 0; i < nodes.Length - 1; i++)
         {
@@ -3095,7 +3095,7 @@ namespace zaldaNia.Layout.Multipage
 
       private YList<Edge> GetSortedEdges(Node node)
       {
-        YList<Edge> edges = node.Edges.Ymm();
+        YList<Edge> edges = node.Edges.ToYList();
         edges.Sort(CompareCosts);
         return edges;
       }
@@ -3118,7 +3118,7 @@ namespace zaldaNia.Layout.Multipage
         object cluster = nodeClusters[merged];
         foreach (Node node in candidate.GetNodes())
         {
-          foreach (Edge edge in node.Edges.Ymm())
+          foreach (Edge edge in node.Edges.ToYList())
           {
             // contract edge now - try to find the opposite node
             Node opposite = edge.Opposite(node);
@@ -3171,7 +3171,7 @@ namespace zaldaNia.Layout.Multipage
       {
         int firstCost = edgeQueue.mE3(first);
         // The order is by descending cost value as returned by the edge queue.
-        return H7n.N79(edgeQueue.mE3(second), firstCost);
+        return W3.IEnumerableExtensions.Compare(edgeQueue.mE3(second), firstCost);
       }
     }
 

@@ -462,7 +462,7 @@ namespace zaldaNia.Layout.Partial
     {
       get
       {
-        return LayoutStages.VwA<GenericLabeling>();
+        return LayoutStages.Get<GenericLabeling>();
       }
     }
 
@@ -589,7 +589,7 @@ namespace zaldaNia.Layout.Partial
         //group node and need to fix the group node padding 
         //such that the reinserted expanded node looks like before
         ISet<Edge> movedEdges = new HashSet<Edge>();
-        foreach (Edge edge in LinkedItemEnumerableExtensions.Ymm(expandedNodeGroup.Edges)) {
+        foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList(expandedNodeGroup.Edges)) {
           // Each edge that was moved onto the temporary group still carries its original endpoint
           // in this mapper, so it can be reattached to the node it came from. Edges added to the
           // group after the mapping was built would miss this lookup.
@@ -610,7 +610,7 @@ namespace zaldaNia.Layout.Partial
             movedEdges.Add(edge);
           }
         }
-        if (!HyH.EyK(movedEdges))
+        if (!W3.Y7L.E7o(movedEdges))
         {
           for (int i = 0; i < ownRouteEdgesDescriptors.Count; i++)
           {
@@ -656,7 +656,7 @@ namespace zaldaNia.Layout.Partial
       PointD portLocation = atSource ? path.First : path.Last;
       // This is the bend right next to the port. The first segment's direction decides whether the
       // port sits on a horizontal or a vertical side.
-      PointD neighbor = atSource ? path.FirstCell.nmQ().Info : path.LastCell.nmi().Info;
+      PointD neighbor = atSource ? path.FirstCell.Next.Info : path.LastCell.Previous.Info;
       bool horizontal = i2Wc.G2gP(portLocation, neighbor);
       bool vertical = i2Wc.J2gO(portLocation, neighbor);
       if (!horizontal && !vertical)
@@ -776,8 +776,8 @@ namespace zaldaNia.Layout.Partial
           // the expanded node. Resizing it to the original bounds makes the layout start from the
           // pre-expansion size.
           Node parent = layoutGraph.GetParent(expandedNode);
-          parent.Layout.yX1m(w, h);
-          parent.Layout.VX1L(x_center, y_center);
+          parent.Layout.SetSize(w, h);
+          parent.Layout.SetCenter(x_center, y_center);
         }
 
         return CollectAreaElements(layoutGraph, nodeIsAreaMapper, layoutAlgorithm);
@@ -905,7 +905,7 @@ namespace zaldaNia.Layout.Partial
           IEnumerable<PointD> originalPath = originalPaths != null ? originalPaths[crossingEdge] : null;
           if (areaEdgesSourceGroupNodes == null)
           {
-            areaEdgesSourceGroupNodes = VAY.TAP<Edge, Node>();
+            areaEdgesSourceGroupNodes = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();
           }
           if (set.Contains(crossingEdge.Source))
           {
@@ -1027,10 +1027,10 @@ namespace zaldaNia.Layout.Partial
 
     private IMapper<Node, TemporaryGroupDescriptor> CreateTemporaryGroupDescriptors(LayoutGraph layoutGraph)
     {
-      IMapper<Node, TemporaryGroupDescriptor> m = VAY.MAe<TemporaryGroupDescriptor>();
+      IMapper<Node, TemporaryGroupDescriptor> m = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, TemporaryGroupDescriptor>();
       TemporaryGroupDescriptor value = new TemporaryGroupDescriptor(null, null);
       m[expandedNode] = value;
-      if (layoutGraph.fXL3(expandedNode))
+      if (layoutGraph.IsGroupNode(expandedNode))
       {
         foreach (Node item in LayoutGraphGrouping.CreateReadOnlyView(layoutGraph).GetDescendants(expandedNode))
         {
@@ -1213,7 +1213,7 @@ namespace zaldaNia.Layout.Partial
         return;
       }
       AreaGroupMarker nodeIsGroupMapper = new AreaGroupMarker();
-      nodeIsGroupMapper.areaGroups = VAY.MAe<bool>();
+      nodeIsGroupMapper.areaGroups = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
       // The local strategy on a grid ignores the area group and works on the whole graph.
       if (grid != null && areaGroupNode != null && strategy is v279)
       {
@@ -1232,7 +1232,7 @@ namespace zaldaNia.Layout.Partial
       // own data again afterwards.
       IMapper<Node, bool> prevFixedNodesMapper = layoutGraph.Context.GetItemData(j7sh.z7sC);
       layoutGraph.Context.AddItemData(j7sh.z7sC, new DataGetter<Node, bool>(nodeIsGroupMapper.IsNotAreaGroup), (DataSetter<Node, bool>) null);
-      IMapper<Edge, x2Wg.N5qb> helperOrientationMapper = VAY.NAx<x2Wg.N5qb>();
+      IMapper<Edge, x2Wg.N5qb> helperOrientationMapper = zaldaNia.Utils.Mappers.CreateEdgeMapper<x2Wg.N5qb>();
       c2WN portSideEnsurer = new c2WN(strategy, router, helperOrientationMapper);
       new x2Wg(new j7sh(new ClearAreaLayout.o5tA(portSideEnsurer, helperOrientationMapper)), router, helperOrientationMapper, portSideEnsurer)
           .ApplyLayout(layoutGraph);
@@ -1310,7 +1310,7 @@ namespace zaldaNia.Layout.Partial
           }
         }
       }
-      if (HyH.EyK(edgeLabels))
+      if (W3.Y7L.E7o(edgeLabels))
       {
         return;
       }
@@ -1379,8 +1379,8 @@ namespace zaldaNia.Layout.Partial
       Node root = pGrouping.Root;
       // The first node's ancestor chain is numbered upward from 1. A larger number means closer to
       // the root, and zero means the node is not on the chain.
-      IMapper<Node, int> s = VAY.TAP<Node, int>();
-      ICursor<Node> cursor = nodes.tR3();
+      IMapper<Node, int> s = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
+      ICursor<Node> cursor = nodes.GetCursor();
       Node node = cursor.Current;
       // If the first node is the root, the result is the root.
       if ((object)node == (object)root)
@@ -1553,7 +1553,7 @@ namespace zaldaNia.Layout.Partial
               if ((lastSegment.IsHorizontal(1E-08) && IsOnTopOrBottomSide(edge, false)) || (lastSegment.IsVertical(1E-08) && IsOnLeftOrRightSide(edge, false)))
               {
                 PointD targetPortLocation = edge.TargetPortLocation;
-                edge.FXXb(targetPortLocation.X, targetPortLocation.Y, null, RelativePosition.After);
+                edge.AddBend(targetPortLocation.X, targetPortLocation.Y, null, RelativePosition.After);
               }
             }
           }

@@ -593,7 +593,7 @@ namespace zaldaNia.Layout.Tabular
             IMapper<Node, int> columnMapper = IMapperTool.Create<Node, int>();
             int rows = 0;
             int columns = 0;
-            Node[] nodes = graph.GetNodeArray();
+            Node[] nodes = graph.Collect_All_Nodes();
             HashMap<int, Node> indexMap = new HashMap<int, Node>();
             // sort nodes by y coordinate
             ArraySorter.Sort(nodes, new Comparison<Node>(new YCoordinateComparer().Compare));
@@ -848,7 +848,7 @@ namespace zaldaNia.Layout.Tabular
             {
                 NodeLayout firstLayout = first.Layout;
                 NodeLayout secondLayout = second.Layout;
-                return Comparers.Compare(firstLayout.Y, secondLayout.Y);
+                return W3.IEnumerableExtensions.Compare(firstLayout.Y, secondLayout.Y);
             }
         }
 
@@ -858,7 +858,7 @@ namespace zaldaNia.Layout.Tabular
             {
                 NodeLayout firstLayout = first.Layout;
                 NodeLayout secondLayout = second.Layout;
-                return Comparers.Compare(firstLayout.X, secondLayout.X);
+                return W3.IEnumerableExtensions.Compare(firstLayout.X, secondLayout.X);
             }
         }
 

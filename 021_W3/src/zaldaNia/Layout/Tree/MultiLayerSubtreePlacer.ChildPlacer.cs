@@ -74,7 +74,7 @@ namespace zaldaNia.Layout.Tree
             }
             if (layering == ChildLayering.OneChildPerLayer)
             {
-                IMapper<Node, int> layers = MapperFactory.CreateNodeMapper<int>();
+                IMapper<Node, int> layers = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
                 int layer = 0;
                 foreach (Node child in localRoot.Successors)
                 {
@@ -104,7 +104,7 @@ namespace zaldaNia.Layout.Tree
             // Columns are the rounded-up square root of the child count, so 10 children give 4
             // columns and rows of 4, 4 and 2.
             int columns = (int)Math.Ceiling(Math.Sqrt(childCount));
-            IMapper<Node, int> gridLayers = MapperFactory.CreateNodeMapper<int>();
+            IMapper<Node, int> gridLayers = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             int currentLayer = 0;
             int nodesInLayer = 0;
             // Children are taken in out-edge order, and a new layer starts once the current one
@@ -265,7 +265,7 @@ namespace zaldaNia.Layout.Tree
                 {
                     Node child = bus[childIndex];
                     // Each child's connector uses only its first incoming edge.
-                    Edge childEdge = child.FirstInEdge;
+                    Edge childEdge = child.YX3r;
                     RotatedSubtreeShape childSubtree = GetSubtreeShape(child);
 
                     ConnectorPath.ChildConnector connector = CreateConnector(childEdge, childSubtree);
@@ -343,8 +343,8 @@ namespace zaldaNia.Layout.Tree
             // First, split them all up onto separate layers
             List<Node[]> busses = new List<Node[]>();
             // This needs at least one out-edge; PlaceChildren returns early when a node has none.
-            int currentLayer = layerIndices[localRoot.FirstOutEdge.Target];
-            Edge lastEdge = localRoot.LastOutEdge;
+            int currentLayer = layerIndices[localRoot.aX3P.Target];
+            Edge lastEdge = localRoot.lX39;
             YList<Node> currentBus = new YList<Node>();
             foreach (Edge outEdge in localRoot.OutEdges)
             {
@@ -476,7 +476,7 @@ namespace zaldaNia.Layout.Tree
         private void PlaceConnector(Node localRoot, ParentConnectorDirection parentLocation, RotatedSubtreeShape shape)
         {
             // A root with no incoming edge has no parent connector to route.
-            if (localRoot.FirstInEdge == null)
+            if (localRoot.YX3r == null)
             {
                 return;
             }

@@ -592,7 +592,7 @@ namespace zaldaNia.Layout.Tree
 			child.Layout.SetSize(childWidth, childHeight);
 			// Positions are stored relative to the parent, the source of the single in-edge,
 			// because the parent may still be moved by a later pass.
-			PointD delta = child.FirstInEdge.Source.Layout.TopLeft;
+			PointD delta = child.YX3r.Source.Layout.TopLeft;
 			locationMapper[child] = new PointD(childAbsoluteX - delta.X, childAbsoluteY - delta.Y);
 		}
 
@@ -750,13 +750,13 @@ namespace zaldaNia.Layout.Tree
 		/// </remarks>
 		///
 		[NotNull]
-		public static readonly NodeDataKey<double> NodeWeightDataKey = LayoutDataKeys.TreeMapNodeWeightDataKey;
+		public static readonly NodeDataKey<double> NodeWeightDataKey = W3.LayoutDataKeys.TreeMapNodeWeightDataKey;
 
 		/// <summary>
 		/// Data key for the comparison that orders the children of a node.
 		/// </summary>
 		[NotNull]
-		internal static readonly ValueDataKey<Comparison<Node>> ChildNodeComparisonDataKey = LayoutDataKeys.TreeMapChildNodeComparisonDataKey;
+		internal static readonly ValueDataKey<Comparison<Node>> ChildNodeComparisonDataKey = W3.LayoutDataKeys.TreeMapChildNodeComparisonDataKey;
 
 
 		internal sealed class SubtreeWeightComparer : IComparer<Node>

@@ -1,3 +1,5 @@
+using BelveTix.AutocadDrawing.Interfaces;
+using BelveTix.DependencyInjection;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,6 +32,16 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
         private readonly IVoltageDropReportRepository _circuitRepository;
         private readonly IPointToPointReport _pointToPointReport;
         private readonly AlriMex.EntityCache.Core.ProjectCache _entityCache;
+
+        /// <summary>
+        /// Null arguments are resolved through the service locator.
+        /// </summary>
+        public PointToPointRule(IDrawingFingerprintService reportFingerprintService = null, IVoltageDropReportRepository repository = null, IPointToPointReport pointToPointReport = null)
+            : base(reportFingerprintService ?? ServiceLocator.GetRequiredService<IDrawingFingerprintService>())
+        {
+            _circuitRepository = repository ?? ServiceLocator.GetRequiredService<IVoltageDropReportRepository>();
+            _pointToPointReport = pointToPointReport ?? ServiceLocator.GetRequiredService<IPointToPointReport>();
+        }
 
         public override string RuleId => "POINT_TO_POINT";
         public override string RuleName => "点对点报告有效性检查";
@@ -156,7 +168,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                     // point-to-point table data as the failing ones.
                     if (relevantResults.Any(r => !r.IsValid) && relevantResults.Any(r => r.IsValid))
                     {
-                        var validCircuits = relevantResults.Where(r => r.IsValid).Select(r => r.Details.TryGetValue("CircuitName", out var cn) ? cn : "?").Where(cn => !string.IsNullOrEmpty(cn)).ToList();
+                        var validCircuits = relevantResults.Where(r => r.IsValid).Select(r => r.Details.TryGetValue("CircuitName", out var cn) ? cn?.ToString() : "?").Where(cn => !string.IsNullOrEmpty(cn)).ToList();
                         if (validCircuits.Any())
                         {
                             var handleWarning = "\n\n位于分配箱中的多个回路数据部分基于同一个点对点计算表。\n当前回路数据符合。\n其他回路：" + string.Join("，", validCircuits);

@@ -51,7 +51,7 @@ namespace zaldaNia.Layout.Router.Octilinear
 
             LayoutGraph graph = configuration.Graph;
             
-            IMapper<Edge, EdgeBendConverter> edge2EdgeBendConverter = Maps.CreateHashedMap<Edge, EdgeBendConverter>();
+            IMapper<Edge, EdgeBendConverter> edge2EdgeBendConverter = zaldaNia.Utils.Mappers.CreateMapper<Edge, EdgeBendConverter>();
             
             YList<IPlaneObject> ascendingConverters = new YList<IPlaneObject>();
             YList<IPlaneObject> descendingConverters = new YList<IPlaneObject>();
@@ -132,7 +132,7 @@ namespace zaldaNia.Layout.Router.Octilinear
                     if (subPath.Source.Data is Specification.NodeAlignmentCostDataAccessor) {
                         IPathEnd pathEnd = subPath.PathSearchEnd();
                         IList<LayoutPortCandidate> layoutPortCandidates = pathEnd.GetPortCandidates(true);
-                        if (layoutPortCandidates != null && !CollectionUtil.IsEmpty(layoutPortCandidates)) {
+                        if (layoutPortCandidates != null && !W3.Y7L.P7O(layoutPortCandidates)) {
                             PointD candidateLocation = pathEnd.GetLocation(layoutPortCandidates[0], true); // use first source port candidate
                             if (newSortingPortPositions == null) {
                                 newSortingPortPositions = new List<IPoint>();
@@ -156,7 +156,7 @@ namespace zaldaNia.Layout.Router.Octilinear
             // build corresponding mcf
             Node mcfSource = CreateMinimumCostFlowProblem(structureGraph, bendConverters, orientation);
             // solve
-            IMapper<Node, int> flowMap = Maps.CreateNodeMap<int>();
+            IMapper<Node, int> flowMap = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             IMapper<Edge, int> costs = structureGraph.Context.GetItemData<int>(COST_KEY);
             IMapper<Edge, int> capacities = structureGraph.Context.GetItemData<int>(CAPACITY_KEY);
             structureGraph.Context.LayoutAbortController = pathConfiguration.Graph.Context.LayoutAbortController;
@@ -199,16 +199,16 @@ namespace zaldaNia.Layout.Router.Octilinear
             RoutingOrientation orientation) {
             // SETUP DATA OBJECTS:
 
-            IMapper<Edge, int> costs = Maps.CreateEdgeMap<int>();
+            IMapper<Edge, int> costs = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
             structureGraph.Context.AddItemData(COST_KEY, costs);
-            IMapper<Edge, int> capacities = Maps.CreateEdgeMap<int>();
+            IMapper<Edge, int> capacities = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
             structureGraph.Context.AddItemData(CAPACITY_KEY, capacities);
 
             // list containing all location nodes
             YList<Node> mcfNodes = new YList<Node>();
 
             // the orthogonal locations of the location nodes
-            IMapper<Node, int> mcfNodes2Locations = Maps.CreateHashedMap<Node, int>();
+            IMapper<Node, int> mcfNodes2Locations = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
 
             // the location nodes by their orthogonal locations
             DictionaryMapper<int, Node> locations2mcfNodes = new DictionaryMapper<int, Node>();
@@ -223,7 +223,7 @@ namespace zaldaNia.Layout.Router.Octilinear
             locations2mcfNodes[zeroLocation] = mcfSource;
 
             // the locations of the dummy nodes of the bend converters
-            IMapper<Node, int> dummyLocations = Maps.CreateNodeMap<int>();
+            IMapper<Node, int> dummyLocations = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             
             // [2] create mcf nodes for each bend converter
             foreach (BendConverter bendConverter in bendConverters) {
@@ -473,7 +473,7 @@ namespace zaldaNia.Layout.Router.Octilinear
                 IList<SegmentGroup> targets = y.GetGroups();
                 // Converters whose segments share a segment group are allowed to meet, so no
                 // separation constraint is added.
-                if (!CollectionUtil.IsEmpty(sources) && !CollectionUtil.IsEmpty(targets)) {
+                if (!W3.Y7L.P7O(sources) && !W3.Y7L.P7O(targets)) {
                     foreach (SegmentGroup sourceGroup in sources) {
                         if (targets.Contains(sourceGroup)) {
                             return;
@@ -638,7 +638,7 @@ namespace zaldaNia.Layout.Router.Octilinear
 
             public YList<PointD> CreateBendPoints() {
                 YList<PointD> resultList = new YList<PointD>();
-                if (BendConverters == null || CollectionUtil.IsEmpty(BendConverters)) {
+                if (BendConverters == null || W3.Y7L.P7O(BendConverters)) {
                     return resultList;
                 }
                 foreach (IPlaneObject planeObject in BendConverters) {
@@ -1137,10 +1137,10 @@ namespace zaldaNia.Layout.Router.Octilinear
             {
                 IList<SegmentGroup> firstGroups = first.GetGroups();
                 IList<SegmentGroup> secondGroups = second.GetGroups();
-                if (CollectionUtil.IsEmpty(firstGroups)) {
+                if (W3.Y7L.P7O(firstGroups)) {
                     return secondGroups;
                 }
-                if (CollectionUtil.IsEmpty(secondGroups)) {
+                if (W3.Y7L.P7O(secondGroups)) {
                     return firstGroups;
                 }
                 List<SegmentGroup> groups = new List<SegmentGroup>(firstGroups.Count + secondGroups.Count);

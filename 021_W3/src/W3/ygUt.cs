@@ -1,0 +1,18 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace W3
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+  using System;
+  using System.Runtime.CompilerServices;
+  using OBNOTO;
+  using System.Collections.Generic;
+
+  internal partial interface ygUt
+  {
+    rgKi NNDI(ggvt.JyAo node, cgjK context, rgKi force);
+  }
+}

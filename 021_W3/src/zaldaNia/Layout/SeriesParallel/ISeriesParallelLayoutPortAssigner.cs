@@ -1,0 +1,17 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace zaldaNia.Layout.SeriesParallel
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+  using W3;
+  using System;
+  using System.Collections.Generic;
+
+  public partial interface ISeriesParallelLayoutPortAssigner
+  {
+    void AssignPorts(LayoutGraph graph, Node node);
+  }
+}
