@@ -216,6 +216,9 @@ namespace jalnenex.workingdb
         public Nullable<double> BatteryStandbyMultiplier { get; set; }
         public Nullable<double> BatteryAlarmMultiplier { get; set; }
         public Nullable<decimal> WarnVoltage { get; set; }
+        public Nullable<decimal> MaxCircuitDecibelLoss { get; set; }
+        public string OutputDevType { get; set; }
+        public bool IsDeleted { get; set; }
 
         public virtual IList<CircuitDevice> CircuitDevices { get; set; }
         public virtual IList<CircuitLimit> CircuitLimits { get; set; }
@@ -224,5 +227,6 @@ namespace jalnenex.workingdb
         public virtual CircuitTemplate CircuitTemplate { get; set; }
         public virtual EntitiesTable EntitiesTable { get; set; }
         public virtual AssemblyConfiguration AssemblyConfiguration { get; set; }
+        public virtual Drawing Drawing { get; set; }
     }
 }

@@ -1303,6 +1303,8 @@ namespace jalnenex.workingdb {
             }
         }
 
+        public bool IsControlDevice { get; set; }
+
         // FK
         public virtual IList<AssemblyConfiguration> AssemblyConfigurations_SubPartDeviceId { get; set; }
 

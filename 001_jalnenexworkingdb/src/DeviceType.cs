@@ -60,6 +60,8 @@ namespace jalnenex.workingdb
         public string Description { get; set; }
         public Guid? TypeId { get; set; }
         public decimal ReqdQuantity { get; set; }
+        /// <summary>A device type is addressable when it counts against a circuit limit type.</summary>
+        public bool IsAddressableDevice() => TypeId.HasValue;
         public decimal ReqdStandbyCurrent { get; set; }
         public decimal ReqdAlarmCurrent { get; set; }
         public bool ShowLabel { get; set; }

@@ -29,5 +29,9 @@ public class Drawing {
     public int? DrawingUnits { get; set; }
 
     public string DrawingUnitsName { get; set; }
+    public string ModelNumberCustom { get; set; }
+    public string DrawingNumberCustom { get; set; }
+    public string DrawingNumberGenerated { get; set; }
+    public string SheetNumber { get; set; }
     public virtual IList<EntitiesTable> EntitiesTables { get; set; }
 }

@@ -101,6 +101,7 @@ public partial class EntitiesTable
 
     public bool? SuppressEOL { get; set; } = false;
     public bool? ShowBranchNo { get; set; } = true;
+    public bool InLibrary { get; set; }
     #endregion
 
     #region Navigation Properties

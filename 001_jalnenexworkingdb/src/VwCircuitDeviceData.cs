@@ -75,6 +75,10 @@ namespace jalnenex.workingdb
 		[NotMapped]
 		public Nullable<decimal> DynLengthFromPrevious => CacheHelper.GetLengthFromPrevious(CircuitDeviceId);
 		public Nullable<decimal> DynResistanceFromPrevious { get; set; }
+		[NotMapped]
+		public Nullable<bool> IsHidden { get; set; }
+		[NotMapped]
+		public bool AddressType { get; set; }
 		public virtual CircuitDevice CircuitDevice { get; set; }
 	}
 }

@@ -115,6 +115,8 @@ public class CircuitDeviceData
   public string BlockName { get; set; } = string.Empty;
   public bool IsMissing { get; set; }
   public bool IsErased { get; set; }
+  public bool IsRemovedInFolder { get; set; }
+  public string? Config { get; set; }
 
   // Audible Calculation Fields
   public decimal DecibelLoss { get; set; } // Accumulated loss for audible devices along circuit

@@ -190,7 +190,7 @@ namespace BelveTix.DependencyInjection
                 services.AddSingleton<Serilog.ILogger>(Log.Logger);
 
                 // HTTP client
-                var apiUrl = FireCadApiSettings.ApiUrl.TrimEnd('/');
+                var apiUrl = AlriMexApiSettings.ApiUrl.TrimEnd('/');
 
                 // Add API configuration options
                 services.Configure<AuthOptions>(configuration);

@@ -6,6 +6,7 @@ namespace BelveTix.Data.Interfaces;
 /// </summary>
 public class AssemblyComponentInfo
 {
+    public Guid AssemblyId { get; set; }
     public int Quantity { get; set; }
     public string PartNo { get; set; }
     public string Description { get; set; }

@@ -90,21 +90,25 @@ public class BatteryCalcRepository : IBatteryCalcRepository
         // Local reads only the configurations already tracked by this context and sends no query
         // to the database, so rows not yet loaded are not seen.
         var assemblyConfigs = db.AssemblyConfigurations.Local
-            .Where(a => a.DrawingTable == drawingId
-                     && a.EntityTable == entityHandle)
-            .OrderBy(a => a.RowNo)
-            .ThenBy(a => a.ConfigurationId)
-            .GroupBy(a => a.ConfigurationId)
+            .Where(a => a.DrawingId == drawingId
+                     && a.EntityHandle == entityHandle)
+            .OrderBy(a => a.AssemblyConfigurationId)
+            .GroupBy(a => a.SubPartDeviceId)
             .Select(g => new AssemblyComponentInfo
             {
-                AssemblyId = g.Key
+                AssemblyId = g.Key,
+                Quantity = g.Count(),
+                PartNo = g.First().DeviceTable_SubPartDeviceId?.PartNo,
+                Description = g.First().DeviceTable_SubPartDeviceId?.Description,
+                BatteryCalcCurrentStdby = g.First().DeviceTable_SubPartDeviceId?.BatteryCalcCurrentStdby,
+                BatteryCalcCurrentAlarm = g.First().DeviceTable_SubPartDeviceId?.BatteryCalcCurrentAlarm
             })
             .ToList();
 
         if (!includeComponentsWithNoCurrent)
         {
             assemblyConfigs = assemblyConfigs
-                .Where(a => a.CurrentAlarm > 0 || a.CurrentStandby > 0)
+                .Where(a => a.BatteryCalcCurrentAlarm > 0 || a.BatteryCalcCurrentStdby > 0)
                 .ToList();
         }
 

@@ -81,7 +81,7 @@ namespace BelveTix.Data.Repositories
                 // zero.
                 var devices = vwCircuitDeviceData.GetValueOrDefault(limit.CircuitId) ?? new List<VwCircuitDeviceData>();
                 var devicesForThreshold = devices.Where(IsDeviceCountedForThreshold).ToList();
-                var actualCount = devicesForThreshold.Sum(d => d.Quantity);
+                var actualCount = devicesForThreshold.Sum(d => d.DynAddressQty ?? 1);
 
                 // Count for addresses limit
                 if (limit.QuantityLimit > 0)
@@ -134,8 +134,16 @@ namespace BelveTix.Data.Repositories
                 .ToList();
         }
 
+        private static List<VwCircuitDeviceData> QueryCircuitDevices(WorkingDbModel db, Guid circuitId, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            return jalnenex.SQL.DataHelper.GetCircuitDeviceDataSql(db, circuitId);
+        }
+
+        private static bool IsDeviceCountedForThreshold(VwCircuitDeviceData device) => !device.IsOrigin;
+
         public static int SumUnitLoads(IEnumerable<VwCircuitDeviceData> devices, IReadOnlyDictionary<Guid, int?> unitLoadsByDeviceId) =>
-            devices.Sum(d => d.Quantity * (unitLoadsByDeviceId.TryGetValue(d.DeviceId, out var ul) ? ul ?? 0 : 0));
+            devices.Sum(d => (d.DynAddressQty ?? 1) * (unitLoadsByDeviceId.TryGetValue(d.DeviceId, out var ul) ? ul ?? 0 : 0));
 
         public static bool CircuitBelongsToCard(
             Guid? circuitAssemblyConfigurationId,

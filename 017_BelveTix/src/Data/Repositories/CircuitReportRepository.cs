@@ -60,7 +60,7 @@ namespace BelveTix.Data.Repositories
             var projectCache = ReportCacheHelper.GetOrCreateReportCache(db);
             // A card is identified by its origin drawing and entity handle. Every circuit sharing
             // both is summed, including the requested circuit itself.
-            var cardCircuitIds = db.Circuits.Local.Where(c => c.OriginDrawingId == circuit.OriginDrawingId && c.OriginEntitityHandle == circuit.OriginEntitityHandle).Select(c => c.CircuitId).ToList();
+            var cardCircuitIds = db.Circuits.Local.Where(c => c.DrawingId == circuit.DrawingId && c.EntityHandle == circuit.EntityHandle).Select(c => c.CircuitId).ToList();
             // The requested circuit always matches its own origin, so this list is never empty
             // here. The check only guards the early return.
             if (!cardCircuitIds.Any())
@@ -132,10 +132,10 @@ namespace BelveTix.Data.Repositories
             
             // Sorting by name, then by the GUID string, gives a stable order when names repeat.
             return db.Circuits.Local
-                .Where(c => c.OriginDrawingId == drawingId &&
-                            c.OriginEntitityHandle == entityHandle)
+                .Where(c => c.DrawingId == drawingId &&
+                            c.EntityHandle == entityHandle)
                 .Select(c => new CircuitInfo(c))
-                .OrderBy(c => c.Name)
+                .OrderBy(c => c.CircuitName)
                 .ThenBy(c => c.CircuitId.ToString())
                 .ToList();
         }
@@ -227,8 +227,8 @@ namespace BelveTix.Data.Repositories
             
             // Get distinct device table IDs in this circuit
             var deviceTableIds = devices
-                .Where(d => d.DeviceTableId.HasValue)
-                .Select(d => new { d.DeviceTableId, d.DeviceFriendlyName, d.CircuitDeviceId })
+                .Where(d => d.DeviceId != Guid.Empty)
+                .Select(d => new { DeviceTableId = d.DeviceId, DeviceFriendlyName = d.DynDescription, d.CircuitDeviceId })
                 .Distinct()
                 .OrderBy(d => d.DeviceFriendlyName ?? string.Empty)
                 .ThenBy(d => d.CircuitDeviceId.ToString())
@@ -238,19 +238,16 @@ namespace BelveTix.Data.Repositories
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 
-                var deviceTable = db.DeviceTables.Local.FirstOrDefault(d => d.DeviceTableId == deviceInfo.DeviceTableId);
+                var deviceTable = db.DeviceTables.Local.FirstOrDefault(d => d.DeviceId == deviceInfo.DeviceTableId);
                 if (deviceTable?.PnlAllowCrossTypePassthrough == true)
                 {
                     // For pass-through panels, check if there are downstream CIRCUIT_LIMITs
                     var circuitDevice = db.CircuitDevices.Local.FirstOrDefault(cd => cd.CircuitDeviceId == deviceInfo.CircuitDeviceId);
                     if (circuitDevice?.TypeId.HasValue == true)
                     {
-                        // This matches on the CircuitDevice's Origin fields, while the cached
-                        // variant uses DrawingId and EntityHandle, so the two variants can follow
-                        // different circuits for the same device.
                         var downstreamCircuits = db.Circuits.Local
-                            .Where(c => c.OriginDrawingId == circuitDevice.OriginDrawingId &&
-                                       c.OriginEntitityHandle == circuitDevice.OriginEntitityHandle)
+                            .Where(c => c.DrawingId == circuitDevice.DrawingId &&
+                                       c.EntityHandle == circuitDevice.EntityHandle)
                             .OrderBy(c => c.CircuitId)
                             .ToList();
                         
@@ -294,22 +291,22 @@ namespace BelveTix.Data.Repositories
             // Get all devices in this circuit via CircuitDevice table
             var circuitDevices = db.CircuitDevices.Local
                 .Where(cd => cd.CircuitId == circuitId)
-                .OrderBy(cd => cd.DwgEntityIndex)
+                .OrderBy(cd => cd.Sequence)
                 .ToList();
 
             foreach (var circuitDevice in circuitDevices)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 
-                var deviceTable = db.DeviceTables.Local.FirstOrDefault(d => d.DeviceTableId == circuitDevice.DeviceTableId);
+                var deviceTable = db.DeviceTables.Local.FirstOrDefault(d => d.DeviceId == circuitDevice.DeviceId);
                 if (deviceTable?.PnlAllowCrossTypePassthrough == true)
                 {
                     // For pass-through panels, check if there are downstream CIRCUIT_LIMITs
                     if (circuitDevice.TypeId.HasValue)
                     {
                         var downstreamCircuits = db.Circuits.Local
-                            .Where(c => c.OriginDrawingId == circuitDevice.OriginDrawingId &&
-                                       c.OriginEntitityHandle == circuitDevice.OriginEntitityHandle)
+                            .Where(c => c.DrawingId == circuitDevice.DrawingId &&
+                                       c.EntityHandle == circuitDevice.EntityHandle)
                             .OrderBy(c => c.CircuitId)
                             .ToList();
                         
@@ -358,21 +355,21 @@ namespace BelveTix.Data.Repositories
             // Get all devices in this circuit via CircuitDevice table
             var circuitDevices = db.CircuitDevices.Local
                 .Where(cd => cd.CircuitId == circuitId)
-                .OrderBy(cd => cd.DwgEntityIndex)
+                .OrderBy(cd => cd.Sequence)
                 .ToList();
 
             foreach (var circuitDevice in circuitDevices)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 
-                var deviceTable = db.DeviceTables.Local.FirstOrDefault(d => d.DeviceTableId == circuitDevice.DeviceTableId);
+                var deviceTable = db.DeviceTables.Local.FirstOrDefault(d => d.DeviceId == circuitDevice.DeviceId);
                 if (deviceTable?.PnlAllowCrossTypePassthrough == true)
                 {
                     // Use project cache for circuits at this borrowed panel location.
                     // This ensures circuits from other tabs (defined at the shared TargetLocationId) are included.
                     var borrowedLocationCircuits = projectCache
                         .GetCircuitsByOrigin(circuitDevice.DrawingId, circuitDevice.EntityHandle)
-                        .Where(c => c.OriginDrawingId == circuitDevice.DrawingId && c.OriginEntitityHandle == circuitDevice.EntityHandle)
+                        .Where(c => c.DrawingId == circuitDevice.DrawingId && c.EntityHandle == circuitDevice.EntityHandle)
                         .Select(c => c.CircuitId)
                         .OrderBy(id => id)
                         .ToList();
@@ -428,8 +425,8 @@ namespace BelveTix.Data.Repositories
             
             // Get distinct device table IDs in this circuit
             var deviceTableIds = devices
-                .Where(d => d.DeviceTableId.HasValue)
-                .Select(d => new { d.DeviceTableId, d.DeviceFriendlyName, d.CircuitDeviceId, d.DrawingId, d.EntityHandle })
+                .Where(d => d.DeviceId != Guid.Empty)
+                .Select(d => new { DeviceTableId = d.DeviceId, DeviceFriendlyName = d.DynDescription, d.CircuitDeviceId, d.DrawingId, d.EntityHandle })
                 .Distinct()
                 .OrderBy(d => d.DeviceFriendlyName ?? string.Empty)
                 .ThenBy(d => d.CircuitDeviceId.ToString())
@@ -439,7 +436,7 @@ namespace BelveTix.Data.Repositories
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 
-                var deviceTable = db.DeviceTables.Local.FirstOrDefault(d => d.DeviceTableId == deviceInfo.DeviceTableId);
+                var deviceTable = db.DeviceTables.Local.FirstOrDefault(d => d.DeviceId == deviceInfo.DeviceTableId);
                 // Only panels that allow cross-type pass-through are followed. Devices on any
                 // other panel stay in this circuit's list and never pull in downstream circuits.
                 if (deviceTable?.PnlAllowCrossTypePassthrough == true)
@@ -447,7 +444,7 @@ namespace BelveTix.Data.Repositories
                     // Use project cache for circuits at this borrowed panel location.
                     var borrowedLocationCircuits = projectCache
                         .GetCircuitsByOrigin(deviceInfo.DrawingId, deviceInfo.EntityHandle)
-                        .Where(c => c.OriginDrawingId == deviceInfo.DrawingId && c.OriginEntitityHandle == deviceInfo.EntityHandle)
+                        .Where(c => c.DrawingId == deviceInfo.DrawingId && c.EntityHandle == deviceInfo.EntityHandle)
                         .Select(c => c.CircuitId)
                         .OrderBy(id => id)
                         .ToList();

@@ -187,8 +187,10 @@ public partial class CircuitRepository : ICircuitRepository
                 CircuitName = circuit.CircuitName,
                 PanelName = circuit.DynPanel ?? string.Empty,
 
+                MaxCircuitLength = circuit.MaxCircuitLength!.Value,
                 // Format single value: CircuitLength from CircuitSummary
-                MaxCircuitLength = FormatCircuitLength(cache, circuit.CircuitId, unitSystem)
+                ActualLength = FormatCircuitLength(cache, circuit.CircuitId, unitSystem),
+                Units = unitSystem
             })
             // CRITICAL: Sort by panel, then circuit name
             .OrderBy(c => c.PanelName)
@@ -271,8 +273,8 @@ public partial class CircuitRepository : ICircuitRepository
 
                 // Devices with MinVoltage of zero or less are ignored, so unset devices cannot
                 // pull the minimum down; if none qualify, 0.001 keeps the log finite.
-                decimal ptpMinVolt = devices.Any(d => d.MinVoltage > 0)
-                    ? devices.Where(d => d.MinVoltage > 0).Min(d => d.MinVoltage)
+                decimal ptpMinVolt = devices.Any(d => d.VoltageAtDevice > 0)
+                    ? devices.Where(d => d.VoltageAtDevice > 0).Min(d => d.VoltageAtDevice)
                     : 0.001m;
                 if (ptpMinVolt <= 0) ptpMinVolt = 0.001m;
 
@@ -346,5 +348,30 @@ public partial class CircuitRepository : ICircuitRepository
             .OrderBy(c => c.PanelName)
             .ThenBy(c => c.CircuitName)
             .ToList();
+    }
+
+    /// <summary>
+    /// Reads one "FireCAD.V.&lt;key&gt;=&lt;value&gt;" entry from a device's Config; 0 when absent.
+    /// </summary>
+    private static decimal V(string config, string key)
+    {
+        var prefix = "FireCAD.V." + key + "=";
+        foreach (var part in config.Split(';', '\n'))
+        {
+            var entry = part.Trim();
+            if (entry.StartsWith(prefix, StringComparison.Ordinal) &&
+                decimal.TryParse(entry.Substring(prefix.Length), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var value))
+                return value;
+        }
+        return 0m;
+    }
+
+    /// <summary>
+    /// The circuit's total length from the cached summary, rounded to one decimal; 0 without a summary.
+    /// </summary>
+    private static decimal FormatCircuitLength(AlriMex.EntityCache.Core.ProjectCache cache, Guid circuitId, int unitSystem)
+    {
+        var summary = cache.CircuitSummary.GetCircuitSummary(circuitId);
+        return summary == null ? 0m : Math.Round(summary.TotalLength, 1);
     }
 }

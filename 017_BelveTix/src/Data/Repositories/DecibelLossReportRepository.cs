@@ -47,7 +47,7 @@ public partial class DecibelLossReportRepository : CircuitReportRepository, IDec
         // A null or empty selection means every circuit is a candidate, not none.
         var hasSelection = selectedCircuitIds != null && selectedCircuitIds.Count > 0;
         if (hasSelection)
-            query = query.Where(c => selectedCircuitIds!.Contains(c.Id));
+            query = query.Where(c => selectedCircuitIds!.Contains(c.CircuitId));
         
         var circuits = query.ToList();
         
@@ -60,13 +60,13 @@ public partial class DecibelLossReportRepository : CircuitReportRepository, IDec
             .GroupBy(c => new 
             { 
                 DrawingId = c.DrawingId,
-                ModelNumber = c.Drawing?.ModelNumberCustom ?? c.Device?.ModelNumber ?? c.DeviceRule?.ModelNumber ?? string.Empty,
+                ModelNumber = c.Drawing?.ModelNumberCustom ?? c.OriginPartNumber,
                 DrawingNumber = c.Drawing?.DrawingNumberCustom ?? c.Drawing?.DrawingNumberGenerated ?? string.Empty,
                 SheetNumber = c.Drawing?.SheetNumber ?? string.Empty
             })
             .Select(g => new CircuitSource
             {
-                DrawingId = g.Key.DrawingId,
+                DrawingId = g.Key.DrawingId ?? Guid.Empty,
                 ModelNumber = g.Key.ModelNumber,
                 DrawingNumber = g.Key.DrawingNumber,
                 SheetNumber = g.Key.SheetNumber,
@@ -238,7 +238,7 @@ public partial class DecibelLossReportRepository : CircuitReportRepository, IDec
         if (summary == null)
             return new CircuitCalculationData();
 
-        var circuit = db.Circuits.Local.FirstOrDefault(c => c.Id == circuitId);
+        var circuit = db.Circuits.Local.FirstOrDefault(c => c.CircuitId == circuitId);
         if (circuit == null)
             return new CircuitCalculationData();
 
@@ -310,7 +310,7 @@ public partial class DecibelLossReportRepository : CircuitReportRepository, IDec
         if (!circuitDevices.Any())
         {
             // Handle case with no devices - return minimal calculation data
-            var circuitForEmpty = db.Circuits.Local.FirstOrDefault(c => c.Id == circuitId);
+            var circuitForEmpty = db.Circuits.Local.FirstOrDefault(c => c.CircuitId == circuitId);
             // A circuit with no devices still reports its card watt limit, because the limit can
             // come from the assembly configuration alone. All other calculated values stay at
             // their defaults.
@@ -323,20 +323,20 @@ public partial class DecibelLossReportRepository : CircuitReportRepository, IDec
 
         cancellationToken.ThrowIfCancellationRequested();
 
-        var minVoltage = circuitDevices.Min(d => d.StartVolts);
-        var startVoltsValue = circuitDevices.Min(d => d.StartVolts);
+        var minVoltage = circuitDevices.Min(d => d.StartVoltage);
+        var startVoltsValue = circuitDevices.Min(d => d.StartVoltage);
         var totalVoltageDrop = startVoltsValue - minVoltage;
         var totalVoltageDropPercent = startVoltsValue == 0 ? 0 : totalVoltageDrop / startVoltsValue;
 
         // Current, length, resistance, watts and the connection count use only devices not removed
         // in a folder. The voltage values above use the full device list.
         var visibleDevices = circuitDevices.Where(d => !d.IsRemovedInFolder).ToList();
-        var totalCurrent = visibleDevices.Sum(d => d.Current);
-        var totalLength = visibleDevices.Sum(d => d.WireLengthToLast);
-        var totalResistance = visibleDevices.Sum(d => d.WireResistanceToLast);
+        var totalCurrent = visibleDevices.Sum(d => d.RequiredCurrent);
+        var totalLength = visibleDevices.Sum(d => d.LengthFromPrevious);
+        var totalResistance = visibleDevices.Sum(d => d.ResistanceFromPrevious);
         var connectionCount = visibleDevices.Count;
 
-        var circuit = db.Circuits.Local.FirstOrDefault(c => c.Id == circuitId);
+        var circuit = db.Circuits.Local.FirstOrDefault(c => c.CircuitId == circuitId);
         // If the circuit is not in the local set, the limit and rated watts fall back to 0. The
         // zero checks below then report spare values as 0.
         var circuitCurrentLimit = (double)(circuit?.CurrentLimit ?? 0);
@@ -347,7 +347,7 @@ public partial class DecibelLossReportRepository : CircuitReportRepository, IDec
         var sparCurrent = circuitCurrentLimit == 0 ? 0 : circuitCurrentLimit - (double)totalCurrent;
         var sparPercent = circuitCurrentLimit == 0 ? 0 : sparCurrent / circuitCurrentLimit;
 
-        var totalWatts = visibleDevices.Sum(w => w.Watts);
+        var totalWatts = visibleDevices.Sum(w => w.RequiredWatts);
         var deltaWatts = circuitWatts == 0 ? 0 : circuitWatts - (double)totalWatts;
         var deltaPercent = circuitWatts == 0 ? 0 : deltaWatts / circuitWatts;
 
@@ -437,8 +437,8 @@ public partial class DecibelLossReportRepository : CircuitReportRepository, IDec
         // the circuit path.
         var circuitDevices = cache.CircuitDeviceData.GetCircuitDevices(circuitId)
             .Where(d => !d.IsRemovedInFolder)
-            .OrderBy(d => d.StartOrder)
-            .ThenBy(d => d.Order)
+            .OrderBy(d => d.MasterSequence)
+            .ThenBy(d => d.Sequence)
             .ToList();
 
         // Map the visible devices of this circuit by circuit device id
@@ -483,9 +483,9 @@ public partial class DecibelLossReportRepository : CircuitReportRepository, IDec
                 
                 // Find all circuits that have the same device type and location
                 var linkedCircuitIds = cache.GetCircuitsByOrigin(deviceData.DrawingId, deviceData.EntityHandle)
-                    .Where(c => c.Id != circuitId)
-                    .Where(c => c.DeviceTypeId == originalTypeId)
-                    .Select(c => c.Id)
+                    .Where(c => c.CircuitId != circuitId)
+                    .Where(c => c.CircuitTemplateId == originalTypeId)
+                    .Select(c => c.CircuitId)
                     .OrderBy(c => c)
                     .ToList();
                 
@@ -494,8 +494,8 @@ public partial class DecibelLossReportRepository : CircuitReportRepository, IDec
                 {
                     var linkedCircuitDevices = cache.CircuitDeviceData.GetCircuitDevices(linkedCircuitId)
                         .Where(d => !d.IsRemovedInFolder)
-                        .OrderBy(d => d.StartOrder)
-                        .ThenBy(d => d.Order)
+                        .OrderBy(d => d.MasterSequence)
+                        .ThenBy(d => d.Sequence)
                         .ToList();
                     
                     // Child circuit devices go through the fold exclusion filter as well as the
@@ -572,6 +572,9 @@ public partial class DecibelLossReportRepository : CircuitReportRepository, IDec
     /// </summary>
     private sealed class NaturalSortComparer : IComparer<object?>
     {
+        private static bool IsNumeric(object value) =>
+            value is byte or sbyte or short or ushort or int or uint or long or ulong or float or double or decimal;
+
         public int Compare(object? x, object? y)
         {
             // Nulls sort before DBNull, DBNull before numbers, and numbers before text. A column

@@ -41,14 +41,14 @@ public class QuoteRepository : IQuoteRepository
 
         // Parent rows, those not IsSub, tie a circuit to the panel entity that feeds it. Sub rows
         // tie a circuit to the devices on it.
-        var circuitParents = circuitDevices.Where(cd => !cd.IsSub).ToList();
+        var circuitParents = circuitDevices.Where(cd => cd.IsOrigin).ToList();
 
         Dictionary<System.Guid, string> circuitPanelMap = BuildCircuitPanelMap(db, circuitParents);
         // Maps each sub device, by drawing and handle, to every circuit it sits on. A device on
         // several circuits keeps all of its circuit ids in row order, and ResolveEntityPanel takes
         // the first one that has a panel.
         Dictionary<(System.Guid DrawingId, string Handle), List<System.Guid>> deviceToParentCircuits = circuitDevices
-            .Where(cd => cd.IsSub && !string.IsNullOrEmpty(cd.EntityHandle))
+            .Where(cd => !cd.IsOrigin && !string.IsNullOrEmpty(cd.EntityHandle))
             .GroupBy(cd => (cd.DrawingId, cd.EntityHandle))
             .ToDictionary(g => g.Key, g => g.Select(cd => cd.CircuitId).ToList());
 

@@ -12,6 +12,12 @@ namespace BelveTix.Data.Repositories
             return device.ExcludeFromReport || device.IsMissing || device.IsErased;
         }
 
+        /// <summary>Returns true if a circuit device row is listed in the circuit: hidden rows are not.</summary>
+        public static bool ShowInCircuitAlways(bool? isHidden)
+        {
+            return isHidden != true;
+        }
+
         /// <summary>
         /// Processes the ordered devices and returns only those that are not excluded.
         /// For excluded devices, sums their length, resistance, and voltage drop into a branch accumulator.

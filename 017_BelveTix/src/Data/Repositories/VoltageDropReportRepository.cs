@@ -64,11 +64,11 @@ namespace BelveTix.Data.Repositories
                     c.DrawingId,
                     c.EntityHandle,
                     c.OutputDevType,
-                    c.CircuitTemplate
+                    CircuitTemplate = c.CircuitTemplateId
                 })
                 .Select(g => new CircuitSource
                 {
-                    DrawingId = g.Key.DrawingId,
+                    DrawingId = g.Key.DrawingId ?? Guid.Empty,
                     EntityHandle = g.Key.EntityHandle!,
                     OutputDevType = g.Key.OutputDevType,
                     CircuitTemplate = g.Key.CircuitTemplate?.ToString() ?? string.Empty,
@@ -106,7 +106,7 @@ namespace BelveTix.Data.Repositories
             cancellationToken.ThrowIfCancellationRequested();
             // Devices without a TypeId are excluded before any column is resolved.
             var filteredDevices = allDeviceData
-                .Where(d => d.TypeId != null)
+                .Where(d => d.DeviceTypeId != null)
                 .ToList();
 
             cancellationToken.ThrowIfCancellationRequested();
@@ -263,15 +263,15 @@ namespace BelveTix.Data.Repositories
             }
 
             cancellationToken.ThrowIfCancellationRequested();
-            var circuitStartVoltage = deviceData.Min(d => d.MinStartVoltag);
-            var startVoltage = deviceData.Min(d => d.MinStartVoltag);
+            var circuitStartVoltage = deviceData.Min(d => d.VoltageAtDevice);
+            var startVoltage = deviceData.Min(d => d.StartVoltage);
             var voltageDropVal = startVoltage - circuitStartVoltage;
             var voltageDropValPercent = (startVoltage == 0m) ? 0m : voltageDropVal / startVoltage;
             // Only non-excluded devices that have a resistance value are counted as connections.
-            var resistanceDevices = deviceData.Where(d => !d.TypeExcluded && d.DeviceResistance.HasValue).ToList();
+            var resistanceDevices = deviceData.Where(d => !d.ExcludeFromReport && d.ResistanceFromPrevious > 0).ToList();
             var totalCurrent = deviceData.Sum(d => d.RequiredCurrent);
-            var totalLength = deviceData.Sum(d => d.Length);
-            var totalResistance = deviceData.Sum(d => d.DeviceResistance ?? 0m);
+            var totalLength = deviceData.Sum(d => d.LengthFromPrevious);
+            var totalResistance = deviceData.Sum(d => d.ResistanceFromPrevious);
             var connectionCount = resistanceDevices.Count;
             var circuit = db.Circuits.Local.FirstOrDefault(c => c.CircuitId == circuitId);
             // A circuit that is not tracked is treated as having a zero limit, so spare values
@@ -352,7 +352,7 @@ namespace BelveTix.Data.Repositories
                             {
                                 return false;
                             }
-                            return c.CircuitTemplate == expectedChildTypeId;
+                            return c.CircuitTemplateId == expectedChildTypeId;
                         })
                         .OrderBy(c => c.CircuitId)
                         .Select(c => c.CircuitId).ToList();
@@ -362,13 +362,13 @@ namespace BelveTix.Data.Repositories
                     {
                         var childDeviceData = projectCache.CircuitDeviceData.GetCircuitDevices(childCircuitId);
                         // Add child circuit devices at depth 1
-                        foreach (var childDevice in childDeviceData.OrderBy(d => d.SortIndex))
+                        foreach (var childDevice in childDeviceData.OrderBy(d => d.Sequence))
                         {
                             devicesFromPt2.Add(childDevice.CircuitDeviceId);
                         }
 
                         // Visible CircuitDevices
-                        foreach (var childDevice in ReportDeviceVisibility.FoldExcluded(childDeviceData.OrderBy(d => d.SortIndex).ToList()))
+                        foreach (var childDevice in ReportDeviceVisibility.FoldExcluded(childDeviceData.OrderBy(d => d.Sequence).ToList()))
                         {
                             devicesWithDepth.Add((childDevice, 1, parentCircuitDevice.PartNo ?? string.Empty));
                         }
@@ -381,7 +381,7 @@ namespace BelveTix.Data.Repositories
                 var circuitDevices = projectCache.CircuitDeviceData.GetCircuitDevices(circuitId);
                 // Without child circuits, all visible devices sit at depth 0 with no parent
                 // PartNo, so none of them is marked as from a child circuit.
-                foreach (var device in ReportDeviceVisibility.FoldExcluded(circuitDevices.OrderBy(d => d.SortIndex).ToList()))
+                foreach (var device in ReportDeviceVisibility.FoldExcluded(circuitDevices.OrderBy(d => d.Sequence).ToList()))
                 {
                     devicesWithDepth.Add((device, 0, string.Empty));
                 }
@@ -448,6 +448,9 @@ namespace BelveTix.Data.Repositories
 
         private sealed class ColumnValueComparer : IComparer<object>
         {
+            private static bool IsNumeric(object value) =>
+                value is byte or sbyte or short or ushort or int or uint or long or ulong or float or double or decimal;
+
             public int Compare(object? x, object? y)
             {
                 // Null sorts before DBNull, and DBNull sorts before everything else. Numbers sort

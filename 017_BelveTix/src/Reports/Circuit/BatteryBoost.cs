@@ -9,6 +9,12 @@ namespace BelveTix.Reports.Circuit;
 public static class BatteryBoost
 {
     /// <summary>
+    /// A stored battery multiplier as a factor: a missing or non-positive value means no boost (1).
+    /// </summary>
+    public static decimal Factor(double? multiplier) =>
+        multiplier is > 0 ? (decimal)multiplier.Value : 1M;
+
+    /// <summary>
     /// A power-limited circuit counts its limit instead of its devices, so its groups are left out.
     /// </summary>
     public static List<BatteryCalcBoostLine> Compute(IEnumerable<BatteryCalcCircuit> circuits) =>

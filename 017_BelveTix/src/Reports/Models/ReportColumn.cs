@@ -11,6 +11,7 @@ public class ReportColumn
     public string QueryColumnName { get; set; } = string.Empty;
     public string ColumnName { get; set; } = string.Empty;
     public bool SortAscending { get; set; }
+    public int? SortOrder { get; set; }
     public double ColumnWidth { get; set; }
     public string? FormatString { get; set; }
 }

@@ -5,6 +5,22 @@ namespace BelveTix.Reports.Circuit.Models
     /// </summary>
     public class CircuitInfo
     {
+        public CircuitInfo()
+        {
+        }
+
+        public CircuitInfo(jalnenex.workingdb.Circuit circuit)
+        {
+            CircuitId = circuit.CircuitId;
+            CircuitName = circuit.CircuitName;
+            AssemblyConfigurationId = circuit.AssemblyConfigurationId;
+            UsePowerLimitedCurrent = circuit.UsePowerLimitedCurrent;
+            PowerLimitedStandbyCurrent = circuit.PowerLimitedStandbyCurrent;
+            CurrentLimit = circuit.CurrentLimit;
+            NodeName = circuit.DynNode;
+            PanelName = circuit.DynPanel;
+        }
+
         /// <summary>
         /// Limits are nullable, so an absent value is kept apart from zero.
         /// </summary>

@@ -5,6 +5,26 @@ namespace BelveTix.Reports.Circuit.Models
     /// </summary>
     public class CircuitReportData
     {
+        public CircuitReportData()
+        {
+        }
+
+        public CircuitReportData(jalnenex.workingdb.Circuit circuit)
+        {
+            CircuitId = circuit.CircuitId;
+            EntityHandle = circuit.EntityHandle ?? string.Empty;
+            DrawingId = circuit.DrawingId;
+            CircuitName = circuit.CircuitName ?? string.Empty;
+            PanelName = circuit.DynPanel ?? string.Empty;
+            NodeName = circuit.DynNode ?? string.Empty;
+            CurrentLimit = (double)circuit.CurrentLimit;
+            MinVoltage = (double)(circuit.MinVoltage ?? 0m);
+            WarnVoltage = (double?)circuit.WarnVoltage;
+            CurrentThreshhold = (double)(circuit.CurrentThreshhold ?? 0m);
+            AssemblyConfigurationId = circuit.AssemblyConfigurationId;
+            CableId = circuit.CableId;
+        }
+
         // Device identification
         public Guid CircuitId { get; set; }
         /// <summary>

@@ -19,5 +19,17 @@ namespace BelveTix.Reports.Circuit.Models.BatteryCalc
         public bool IsExisting { get; set; }
         public bool IsChildCircuitDevice { get; set; }
         public string? BoostTypeName { get; set; }
+        public bool IncludesStandby { get; set; } = true;
+        public bool IncludesAlarm { get; set; } = true;
+        public bool IsAssemblyPart { get; set; }
+        public bool SourceIsDom { get; set; }
+        public decimal? AlarmCurrentBoost1 { get; set; }
+        public bool? BackAccess { get; set; }
+        public string? BasePlateForm { get; set; }
+        public Guid? LocationEntityId { get; set; }
+        public string? LocationWireGauge { get; set; }
+        public string? LocationWireColor { get; set; }
+        public decimal? LocationWireLength { get; set; }
+        public decimal? LocationVoltageDropPercent { get; set; }
     }
 }

@@ -32,5 +32,15 @@ namespace BelveTix.Reports.Circuit.Models.BatteryCalc
         public bool IncludeCircuitsWithNoCurrent { get; set; } = false;
         public bool ReportIgnoreEmptyCircuits { get; set; } = false;
         public bool ConvertWattsToAlarmCurrent { get; set; } = false;
+        public CurrentCalcMode CurrentCalcMode { get; set; } = CurrentCalcMode.Standard;
+    }
+
+    /// <summary>
+    /// How alarm current is reckoned: as drawn (Standard) or over the discharge stages (Discharge).
+    /// </summary>
+    public enum CurrentCalcMode
+    {
+        Standard,
+        Discharge
     }
 }
