@@ -70,6 +70,8 @@ namespace jalnenex.workingdb
 
         public bool IsFact { get; set; }
 
+        public bool? InPowerLoop { get; set; }
+
         public virtual DeviceTable DeviceTable { get; set; }
 
         public virtual Circuit Circuit { get; set; }

@@ -1,3 +1,4 @@
+using AlriMex.EntityCache.Extensions;
 using Duende.AccessTokenManagement;
 using SytaRa.Configuration;
 using SytaRa.Options;
@@ -209,6 +210,9 @@ namespace BelveTix.DependencyInjection
                 services.AddSingleton<ITitleBlockService, TitleBlockService>();
                 services.AddSingleton<IDrawingScaleService, DrawingScaleService>();
                 services.AddSingleton<IDrawingZoomService, DrawingZoomService>();
+
+                // Entity cache (ProjectCache, ICacheProvider, label generators)
+                services.AddAlriMexEntityCache();
 
                 // Data access services
                 services.AddSingleton<IDeviceReportRepository, DeviceReportRepository>();

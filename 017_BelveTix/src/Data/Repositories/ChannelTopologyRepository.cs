@@ -32,7 +32,7 @@ public sealed class ChannelTopologyRepository : IChannelTopologyRepository
 
     public IReadOnlyDictionary<Guid, ChannelTopology> GetChannels(WorkingDbModel db, CancellationToken cancellationToken = default)
     {
-        var typeById = db.LimitTypes.ToList().ToDictionary(t => t.LimitTypeId);
+        var typeById = db.LimitTypes.ToList().ToDictionary(t => t.TypeId);
 
         var caps = db.CircuitTemplates
             .Where(t => t.ChannelCaps != null || t.MaxBranchLength != null)
@@ -86,7 +86,7 @@ public sealed class ChannelTopologyRepository : IChannelTopologyRepository
         // Limit types that carry an active comms unit load.
         var singleLoadTypes = typeById.Values
             .Where(t => t.CommsUnitLoadAmps is > 0)
-            .Select(t => t.LimitTypeId)
+            .Select(t => t.TypeId)
             .ToHashSet();
 
         // Keys are built with EntityKey so that handles from different drawings cannot collide.
@@ -169,11 +169,11 @@ public sealed class ChannelTopologyRepository : IChannelTopologyRepository
             var deviceTable = deviceTables.GetValueOrDefault(cd.DeviceId);
 
             return (
-                cd.Jsondata.MergeSegmentLength ?? 0.0,
+                lengthFromPrevious(cd.CircuitDeviceId),
                 deviceTable?.UnitLoads ?? 0,
                 deviceTable?.PartNo ?? string.Empty,
                 singleLoadKeys.Contains(EntityKey(cd.DrawingId, cd.EntityHandle)),
-                $"{cd.DrawingId}:{cd.EntityHandle}:{cd.Id}");
+                $"{cd.DrawingId}:{cd.EntityHandle}:{cd.CircuitDeviceId}");
         }
     }
 
@@ -194,7 +194,7 @@ public sealed class ChannelTopologyRepository : IChannelTopologyRepository
         Dictionary<Guid, int> firstPlacement = [];
 
         var tail = -1;
-        foreach (var cd in cds.Where(cd => cd.DeviceType is null || cd.DeviceType.Hidden != true).OrderBy(cd => cd.Sequence))
+        foreach (var cd in cds.Where(cd => cd.DeviceType is null || cd.DeviceType.IsHidden != true).OrderBy(cd => cd.Sequence))
         {
             PlaceDevice(cd, tail);
             // The tail is always the newest node, so the visible devices form one path in sequence
@@ -204,9 +204,9 @@ public sealed class ChannelTopologyRepository : IChannelTopologyRepository
 
         var unresolved = cds
             .Where(cd =>
-                cd.DeviceType?.Hidden != true &&
-                CircuitDeviceRepository.MirrorParentKey(cd) is not null)
-            .GroupBy(cd => CircuitDeviceRepository.MirrorParentKey(cd)!.Value)
+                cd.DeviceType?.IsHidden != true &&
+                CircuitDevicesRepository.MirrorParentKey(cd) is not null)
+            .GroupBy(cd => CircuitDevicesRepository.MirrorParentKey(cd)!.Value)
             .Select(g => (ParentKey: g.Key.Item1, Devices: g.OrderBy(cd => cd.Sequence).ToList()))
             .ToList();
 
@@ -248,7 +248,7 @@ public sealed class ChannelTopologyRepository : IChannelTopologyRepository
         void PlaceDevice(CircuitDevice cd, int parentIndex)
         {
             var (length, unitLoads, part, isolator, nodeId) = info(cd);
-            var identity = CircuitDeviceRepository.Identity(cd.DrawingId, cd.EntityHandle);
+            var identity = CircuitDevicesRepository.Identity(cd.DrawingId, cd.EntityHandle);
             // A device whose identity is already placed becomes a SplitterNode that refers back to
             // that first node instead of adding a second powered node.
             var index = firstPlacement.TryGetValue(identity, out var first) ? first : -1;

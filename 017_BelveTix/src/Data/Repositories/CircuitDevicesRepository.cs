@@ -12,6 +12,25 @@ namespace BelveTix.Data.Repositories
     public class CircuitDevicesRepository : ICircuitDevicesRepository
     {
         /// <summary>
+        /// A stable key for a device placement: the same drawing and entity handle always give the
+        /// same Guid.
+        /// </summary>
+        public static System.Guid Identity(System.Guid drawingId, string entityHandle) =>
+            new System.Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes($"{drawingId}::{entityHandle}")));
+
+        /// <summary>
+        /// For a device on a branch, the identity of the device the branch leaves from and the
+        /// branch number; null for a device on the main run or whose branch device is not loaded.
+        /// </summary>
+        public static (System.Guid ParentIdentity, int BranchNo)? MirrorParentKey(CircuitDevice cd)
+        {
+            if (cd.BranchCircuitDeviceId is not { } parentId || cd.Circuit?.CircuitDevices == null)
+                return null;
+            var parent = cd.Circuit.CircuitDevices.FirstOrDefault(p => p.CircuitDeviceId == parentId);
+            return parent == null ? null : (Identity(parent.DrawingId, parent.EntityHandle), cd.BranchNo ?? 0);
+        }
+
+        /// <summary>
         /// Gets unique entity GUIDs from the CircuitDevices collection in the database.
         /// Returns one entry for each distinct combination of entity GUID and line type.
         /// </summary>

@@ -67,7 +67,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
                 ErrorLogger.LogException(ex, "FQQ 规则执行失败: " + RuleId, "Validation", "FqqTopologyRuleBase", 47);
                 results.Add(ValidationResult.Fail(RuleId, ValidationSeverity.Critical,
                     "规则执行失败: " + RuleName + ": " + ex.Message,
-                    location: null).WithDetail("ExceptionType", ex.GetType().Name));
+                    details: null).WithDetail("ExceptionType", ex.GetType().Name));
             }
 
             // The work is synchronous; the result is wrapped in a completed task to satisfy the

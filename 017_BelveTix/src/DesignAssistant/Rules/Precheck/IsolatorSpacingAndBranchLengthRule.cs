@@ -49,7 +49,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
                             RuleId + ":" + ch.Display,
                             ValidationSeverity.High,
                             $"{ch.Display}: {count} 个设备之间无隔离器 (> {isoLimit})，起始节点 {ch.Nodes[nodeIdx].Label} 处",
-                            location: null)
+                            details: null)
                             .WithDetail("回路",     ch.Display)
                             .WithDetail("实测间距",  count.ToString())
                             .WithDetail("限值",     isoLimit.ToString())
@@ -71,7 +71,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
                             RuleId + ":Len:" + ch.Display,
                             ValidationSeverity.High,
                             $"{ch.Display}: {totalLen:F1} ft 支路长度（最远设备 {ch.Nodes[nodeIdx].Label}）超过限值 {lenLimit:F1} ft",
-                            location: null)
+                            details: null)
                             .WithDetail("回路",     ch.Display)
                             .WithDetail("实测长度",  totalLen.ToString("F1"))
                             .WithDetail("限值 ft",   lenLimit.ToString("F1"))

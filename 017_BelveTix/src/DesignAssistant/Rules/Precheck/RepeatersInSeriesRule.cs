@@ -49,7 +49,7 @@ public sealed class RepeatersInSeriesRule : FqqTopologyRuleBase
                 {
                     findings.Add(ValidationResult.Fail(
                         $"{RuleId}:{ch.Display}:{rep.Label}",
-                        ValidationSeverity.Error,
+                        ValidationSeverity.High,
                         $"{ch.Display}, ретранслатор {rep.Label}: {count} ретранслатора в серия, максимум {ch.MaxRepeatersInSeries}.")
                         .WithDetail("Канал", ch.Display)
                         .WithDetail("Ретранслатор", rep.Label)
