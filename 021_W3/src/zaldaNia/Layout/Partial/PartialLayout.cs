@@ -1590,7 +1590,7 @@ namespace zaldaNia.Layout.Partial
                                 edges.AddAll(incomingEdges);
                                 edges.AddAll(outgoingEdges);
                                 RouteInterEdges(graph, edges);
-                                CollectionUtil.AddAll(placed, edges);
+                                W3.Y7L.N73(placed, edges);
                             }
                             else
                             {
@@ -1602,7 +1602,7 @@ namespace zaldaNia.Layout.Partial
                         }
                     }
 
-                    CollectionUtil.AddAll(placed, subgraph.GetAllNodes());
+                    W3.Y7L.N73(placed, subgraph.GetAllNodes());
                 }
             }
         }
@@ -1709,10 +1709,10 @@ namespace zaldaNia.Layout.Partial
                 ClearArea(graph, subgraph, placed);
             }
 
-            CollectionUtil.AddAll(placed, subgraph.GetAllNodes());
+            W3.Y7L.N73(placed, subgraph.GetAllNodes());
             if (placedDescendants != null)
             {
-                CollectionUtil.AddAll(placed, placedDescendants);
+                W3.Y7L.N73(placed, placedDescendants);
             }
 
             // The last placed center becomes the fallback position for later subgraphs without any
@@ -1916,7 +1916,7 @@ namespace zaldaNia.Layout.Partial
                 for (var edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                     var target = edge.Target;
-                    if (nodesToLayoutSet.Contains(target) && CollectionUtil.TryAdd(visited, target))
+                    if (nodesToLayoutSet.Contains(target) && W3.Y7L.G7m(visited, target))
                     {
                         stack.Push(target);
                     }
@@ -1925,7 +1925,7 @@ namespace zaldaNia.Layout.Partial
                 for (var edge = node.YX3r; edge != null; edge = edge.NextLinked)
                 {
                     var source = edge.Source;
-                    if (nodesToLayoutSet.Contains(source) && CollectionUtil.TryAdd(visited, source))
+                    if (nodesToLayoutSet.Contains(source) && W3.Y7L.G7m(visited, source))
                     {
                         stack.Push(source);
                     }
@@ -1994,7 +1994,7 @@ namespace zaldaNia.Layout.Partial
             if (RouteInterEdgesImmediately)
             {
                 RouteInterEdges(graph, subgraph.GetInterEdges());
-                CollectionUtil.AddAll(placed, subgraph.GetInterEdges());
+                W3.Y7L.N73(placed, subgraph.GetInterEdges());
             }
         }
 
@@ -2318,7 +2318,7 @@ namespace zaldaNia.Layout.Partial
             var allChildren = grouping.GetChildren(groupNode).ToYList();
             // Sorts descending by priority. Because the list is popped from its end, the lowest
             // priority is visited first.
-            allChildren.Sort((o1, o2) => -Comparers.Compare(priorities[o1], priorities[o2]));
+            allChildren.Sort((o1, o2) => -W3.IEnumerableExtensions.Compare(priorities[o1], priorities[o2]));
             return allChildren;
         }
 
@@ -2702,7 +2702,7 @@ namespace zaldaNia.Layout.Partial
 
             var edgeCandidates = candidatesMapper[edge];
 
-            if (edgeCandidates == null || CollectionUtil.IsEmpty(edgeCandidates.Candidates))
+            if (edgeCandidates == null || W3.Y7L.P7O(edgeCandidates.Candidates))
             {
                 return null;
             }
@@ -2837,7 +2837,7 @@ namespace zaldaNia.Layout.Partial
                 distanceSums[neighbor] = sum;
             }
 
-            ArraySorter.Sort(neighbors, (o1, o2) => Comparers.Compare(distanceSums[o1], distanceSums[o2]));
+            ArraySorter.Sort(neighbors, (o1, o2) => W3.IEnumerableExtensions.Compare(distanceSums[o1], distanceSums[o2]));
 
             var subgraphBounds = subgraph.GetBounds();
             for (int i = 0; i < Math.Min(2, neighbors.Length); i++)
@@ -3176,7 +3176,7 @@ namespace zaldaNia.Layout.Partial
             var clusterIds = graph.CreateNodeDataMap<int>();
             ClusteringUtil.ComputeClusters(graph, clusterIds, false, 1, graph.Nodes.Count, null);
             var sortedNodes = nodes.ToArray();
-            ArraySorter.Sort(sortedNodes, (x, y) => Comparers.Compare(clusterIds[x], clusterIds[y]));
+            ArraySorter.Sort(sortedNodes, (x, y) => W3.IEnumerableExtensions.Compare(clusterIds[x], clusterIds[y]));
 
             var currentId = clusterIds[sortedNodes[0]];
             var clusterIndex = 0;
@@ -3296,7 +3296,7 @@ namespace zaldaNia.Layout.Partial
                 TopologicalOrder.ComputeRanks(constraintGraph, ranks);
                 // Pseudo nodes are kept in topological rank order so that Peek visits them in
                 // dependency order and each one is removed once its predecessors are gone.
-                pseudoNodes.Sort((o1, o2) => Comparers.Compare(ranks[o1.Index], ranks[o2.Index]));
+                pseudoNodes.Sort((o1, o2) => W3.IEnumerableExtensions.Compare(ranks[o1.Index], ranks[o2.Index]));
             }
 
             public bool Empty
