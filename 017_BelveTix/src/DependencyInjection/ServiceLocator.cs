@@ -1,3 +1,4 @@
+using AlriMex.EntityCache.Extensions;
 using Duende.AccessTokenManagement;
 using SytaRa.Configuration;
 using SytaRa.Options;
@@ -190,7 +191,7 @@ namespace BelveTix.DependencyInjection
                 services.AddSingleton<Serilog.ILogger>(Log.Logger);
 
                 // HTTP client
-                var apiUrl = FireCadApiSettings.ApiUrl.TrimEnd('/');
+                var apiUrl = AlriMexApiSettings.ApiUrl.TrimEnd('/');
 
                 // Add API configuration options
                 services.Configure<AuthOptions>(configuration);
@@ -209,6 +210,9 @@ namespace BelveTix.DependencyInjection
                 services.AddSingleton<ITitleBlockService, TitleBlockService>();
                 services.AddSingleton<IDrawingScaleService, DrawingScaleService>();
                 services.AddSingleton<IDrawingZoomService, DrawingZoomService>();
+
+                // Entity cache (ProjectCache, ICacheProvider, label generators)
+                services.AddAlriMexEntityCache();
 
                 // Data access services
                 services.AddSingleton<IDeviceReportRepository, DeviceReportRepository>();
