@@ -56,6 +56,9 @@ namespace SytaRa.Circuits
         /// <summary>False when <see cref="InUse"/> — used to disable the row.</summary>
         public bool IsSelectable => !InUse;
 
+        /// <summary>True when the device is in use elsewhere, so connecting it needs the user's acknowledgment.</summary>
+        public bool RequiresAcknowledgment => InUse;
+
         /// <summary>
         /// The single line shown for this candidate, with any in-use circuit
         /// appended as a suffix, e.g. "[CARD] DESC (SELECTIONGROUP) (In use by SC-1)".

@@ -7,6 +7,9 @@ namespace SytaRa.Purge
     {
         Delete,
         Keep,
-        Restore
+        Restore,
+        /// <summary>Disconnect the live devices the item still anchors.</summary>
+        Disconnect,
+        Protect = Keep
     }
 }

@@ -34,6 +34,9 @@ namespace SytaRa.Purge
 		/// <summary>Raw member count.</summary>
 		public int Count => Entities.Count;
 
+		/// <summary>How many erased or missing entities the row covers.</summary>
+		public int MissingCount => Count;
+
 		/// <summary>The count-aware name: "{N} {name}" when N &gt; 1, otherwise
 		/// the DisplayName alone.</summary>
 		public string CountedName => Count > 1 ? $"{Count} {DisplayName}" : DisplayName;

@@ -15,6 +15,13 @@ namespace jalnenex.Data
         Report,
         Validation,
         Long,
-        BulkLoad
+        BulkLoad,
+        None,
+        Short, Interactive, Realtime, Preferences,
+        Standard, StandardTimeout, Command, Query, QueryExecution, Read, ReadOnly, Select, Initialize, Mandatory,
+        Medium, ValidationScan, SelectSegmentsForRisk, AfterCommit,
+        Slow, Extended, External, InitialGathering, StartupWarmup, RouteOperation, CircuitOperations, Import, VoltageDropReport,
+        LongRunning, LongOperation, LargeTransaction, DDL, FullRebuild, Replace,
+        BULK_OPERATION, BulkOperation
     }
 }
