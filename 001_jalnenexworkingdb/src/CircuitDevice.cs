@@ -85,5 +85,14 @@ namespace jalnenex.workingdb
         public virtual IList<PreviousSegmentsTable> PreviousSegmentsTables { get; set; }
 
         public virtual VwCircuitDeviceData VwCircuitDeviceData { get; set; }
+
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public int? BranchOrder { get; set; }
+
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public int? DisplayOrder { get; set; }
+
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public bool IsSwitch { get; set; }
     }
 }

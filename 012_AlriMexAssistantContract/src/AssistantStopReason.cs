@@ -19,5 +19,21 @@ public enum AssistantStopReason
     // The user has to agree to the terms of use.
     NeedsTerms,
     // The user has to sign in.
-    NeedsSignIn
+    NeedsSignIn,
+    // The turn made a change that no preview card describes.
+    UnknownMutation,
+    // The remote answer was cut short.
+    RemoteTruncated,
+    // The conversation was closed while the turn ran.
+    ConversationClosed,
+    // The client reconnected and picked the turn up again.
+    ClientReconnected,
+    // The user stopped the turn.
+    Stopped,
+    // The conversation reached the model's context limit.
+    ContextLimit,
+    // The turn reached its cap on fetched data.
+    FetchCap,
+    // The turn ran out of time.
+    Timeout
 }

@@ -52,7 +52,7 @@ namespace zalrora.UI {
         /// The gate to switch to when a send stopped for the reason given, or null when the chat should stay open on an error line. Only no_credits takes over: every other stop keeps its own line, or a network or gateway error would be shown as a refill problem.
         /// </summary>
         public static AssistantGateMode? GateAfterStop(AssistantStopReason reason) =>
-            reason == AssistantStopReason.NoCredits ? AssistantGateMode.Credits : null;
+            reason == AssistantStopReason.NeedsCredits ? AssistantGateMode.Credits : null;
 
         /// <summary>
         /// The header line under the panel title: the user and subscription, then the account's message when nothing is left, or the remaining count unless the rail shows it.

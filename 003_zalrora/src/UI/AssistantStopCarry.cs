@@ -27,7 +27,7 @@ public static class AssistantStopCarry
             return true;
 
         return result.StopReason is AssistantStopReason.Completed
-            or AssistantStopReason.MaxTokens
+            or AssistantStopReason.MaxOutputTokens
             or AssistantStopReason.Refused
             or AssistantStopReason.ClientReconnected;
     }
@@ -41,7 +41,7 @@ public static class AssistantStopCarry
         return result is null
             || result.StopReason is AssistantStopReason.Stopped
             or AssistantStopReason.Cancelled
-            or AssistantStopReason.MaxToolRounds;
+            or AssistantStopReason.ToolRoundLimit;
     }
 
     /// <summary>

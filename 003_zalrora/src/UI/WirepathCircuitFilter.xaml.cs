@@ -237,7 +237,7 @@ public partial class WirepathCircuitFilter
                     // The view is sorted by name, and the search filter applies on top of that
                     // order.
                     circuitViewSource.Source =
-                        circuits.OrderBy(c => c.NameAllowedCircuit);
+                        circuits.OrderBy(c => c.DisplayName);
                 }
 
                 // Only links belonging to the selected segments count. A link with a null
@@ -464,7 +464,7 @@ public partial class WirepathCircuitFilter
             {
                 // A circuit with a null name never matches a non-empty search.
                 circuitViewSource.View.Filter = node => node is Circuit circuit
-                    && (circuit.NameAllowedCircuit?.ToLower().Contains(filterText) ?? false);
+                    && (circuit.DisplayName?.ToLower().Contains(filterText) ?? false);
             }
         }
     }

@@ -202,7 +202,7 @@ namespace zalrora.UI
                         // Sorted by Id so the list order is stable between openings; ButtonSave
                         // relies on Source being this ordered sequence.
                         cvs.Source = limitTypes
-                                           .OrderBy(rt => rt.Id);
+                                           .OrderBy(rt => rt.TypeId);
                     }
                     // Only rows belonging to the selected segments are grouped; a row with a null
                     // SegmentId is matched as Guid.Empty.
