@@ -7,6 +7,8 @@ namespace jalnenex.SQL
     {
         Prompt = 0,
         Discard = 1,
-        Recover = 2
+        Recover = 2,
+        /// <summary>No mode chosen by the caller.</summary>
+        None = 3
     }
 }
