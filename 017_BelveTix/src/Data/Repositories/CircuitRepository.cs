@@ -271,7 +271,7 @@ public partial class CircuitRepository : ICircuitRepository
                 decimal ptpStartVolt = devices.FirstOrDefault()?.StartVoltage ?? 0.001m;
                 if (ptpStartVolt <= 0) ptpStartVolt = 0.001m;
 
-                // Devices with MinVoltage of zero or less are ignored, so unset devices cannot
+                // Devices with a voltage at device of zero or less are ignored, so unset devices cannot
                 // pull the minimum down; if none qualify, 0.001 keeps the log finite.
                 decimal ptpMinVolt = devices.Any(d => d.VoltageAtDevice > 0)
                     ? devices.Where(d => d.VoltageAtDevice > 0).Min(d => d.VoltageAtDevice)
