@@ -323,7 +323,7 @@ public partial class DecibelLossReportRepository : CircuitReportRepository, IDec
 
         cancellationToken.ThrowIfCancellationRequested();
 
-        var minVoltage = circuitDevices.Min(d => d.StartVoltage);
+        var minVoltage = circuitDevices.Min(d => d.VoltageAtDevice);
         var startVoltsValue = circuitDevices.Min(d => d.StartVoltage);
         var totalVoltageDrop = startVoltsValue - minVoltage;
         var totalVoltageDropPercent = startVoltsValue == 0 ? 0 : totalVoltageDrop / startVoltsValue;
