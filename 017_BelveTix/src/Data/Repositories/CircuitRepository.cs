@@ -351,7 +351,7 @@ public partial class CircuitRepository : ICircuitRepository
     }
 
     /// <summary>
-    /// Reads one "FireCAD.V.&lt;key&gt;=&lt;value&gt;" entry from a device's Config; 0 when absent.
+    /// Reads one "V.&lt;key&gt;=&lt;value&gt;" entry (the prefix the Edge check above reads) from a device's Config; 0 when absent.
     /// </summary>
     private static decimal V(string config, string key)
     {
