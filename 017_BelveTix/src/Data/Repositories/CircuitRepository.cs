@@ -271,7 +271,7 @@ public partial class CircuitRepository : ICircuitRepository
                 decimal ptpStartVolt = devices.FirstOrDefault()?.StartVoltage ?? 0.001m;
                 if (ptpStartVolt <= 0) ptpStartVolt = 0.001m;
 
-                // Devices with MinVoltage of zero or less are ignored, so unset devices cannot
+                // Devices with a voltage at device of zero or less are ignored, so unset devices cannot
                 // pull the minimum down; if none qualify, 0.001 keeps the log finite.
                 decimal ptpMinVolt = devices.Any(d => d.VoltageAtDevice > 0)
                     ? devices.Where(d => d.VoltageAtDevice > 0).Min(d => d.VoltageAtDevice)
@@ -351,7 +351,7 @@ public partial class CircuitRepository : ICircuitRepository
     }
 
     /// <summary>
-    /// Reads one "FireCAD.V.&lt;key&gt;=&lt;value&gt;" entry from a device's Config; 0 when absent.
+    /// Reads one "V.&lt;key&gt;=&lt;value&gt;" entry (the prefix the Edge check above reads) from a device's Config; 0 when absent.
     /// </summary>
     private static decimal V(string config, string key)
     {
