@@ -164,7 +164,7 @@ public partial class FormatWirepathLabels : UserControl
                 }
 
                 // set mode selection
-                CWlabelLines.SelectedIndex = CircuitSettings.WirepathLabelLines == WirepathLabelLineMode.Dual ? 1 : 0;
+                CWlabelLines.SelectedIndex = CircuitSettings.WirepathLabelLines == WirepathLabelLineMode.Stacked ? 1 : 0;
 
             }
         }
@@ -214,6 +214,20 @@ public partial class FormatWirepathLabels : UserControl
     /// Setting DialogResult to false on the hosting RadWindow closes it as cancelled; the copied
     /// settings are simply dropped.
     /// </summary>
+    private void OK_Button_Click(object sender, RoutedEventArgs e)
+    {
+        if (CircuitSettings != null)
+        {
+            // The format box is bound; the mode combo is read back here.
+            if (CWlabelLines.SelectedIndex == 1)
+                CircuitSettings.WirepathLabelLines = WirepathLabelLineMode.Stacked;
+            else if (CircuitSettings.WirepathLabelLines == WirepathLabelLineMode.Stacked)
+                CircuitSettings.WirepathLabelLines = WirepathLabelLineMode.SingleLine;
+            SettingsHelper.SaveProjectSettings(CircuitSettings);
+        }
+        Host.DialogResult = true;
+    }
+
     private void Cancel_Button_Click(object sender, RoutedEventArgs e)
     {
         Host.DialogResult = false;
