@@ -39,4 +39,16 @@ public class ConduitTable
     /// </summary> 
     public double? DynTotalArea { get; set; } = default!;
 
+    /// <summary>
+    /// Conduit type the selection dialog sorts by; no column holds it.
+    /// </summary>
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public string? ConduitType { get; set; }
+
+    /// <summary>
+    /// Capacity fraction the selection dialog sorts by; no column holds it.
+    /// </summary>
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public double? CapacityFraction { get; set; }
+
 }

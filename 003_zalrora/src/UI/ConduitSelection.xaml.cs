@@ -171,7 +171,7 @@ namespace zalrora.UI
                     // ConduitTables
                     conduitTableDataSource.Source = _localContext.ConduitTables.Local
                                     .ToObservableCollection()
-                                    .OrderBy(ct => ct.ConduitSize)
+                                    .OrderBy(ct => ct.Size)
                                     .ThenBy(ct => ct.ConduitType)
                                     .ThenBy(ct => ct.CapacityFraction);
                 }
