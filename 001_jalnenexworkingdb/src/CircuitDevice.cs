@@ -94,5 +94,20 @@ namespace jalnenex.workingdb
 
         [System.ComponentModel.DataAnnotations.Schema.NotMapped]
         public bool IsSwitch { get; set; }
+
+        /// <summary>
+        /// Whether moving circuits may replace this device; no column holds it.
+        /// </summary>
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public ReplaceLimit LimitType { get; set; }
+    }
+
+    /// <summary>
+    /// Replace limit of a circuit device: CannotReplace keeps its circuit off the move targets.
+    /// </summary>
+    public enum ReplaceLimit
+    {
+        None,
+        CannotReplace
     }
 }

@@ -147,4 +147,22 @@ public partial class EntitiesTable
                 + EntityHandle.GetHashCode();
         }
 
+    /// <summary>
+    /// The first circuit this entity is on, as PanelName reads it; null when it is on none.
+    /// </summary>
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public Guid? CircuitId => Circuits.FirstOrDefault()?.CircuitId;
+
+    /// <summary>
+    /// Floor of the entity, read as its drawing's elevation; null when the drawing is not loaded.
+    /// </summary>
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public decimal? FloorNo => Drawing?.Elevation;
+
+    /// <summary>
+    /// File name of the entity's drawing; null when the drawing is not loaded.
+    /// </summary>
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public string? DrawingName => Drawing?.DrawingName;
+
 }

@@ -323,7 +323,7 @@ namespace zalrora.UI
                             foreach (var c1 in e1.Circuits)
                             {
                                 //②已经关联至冗余，且回路内的器件能够替换
-                                bool isCompatibleCircuit = sourceIdsInSpace.Contains(c1.CircuitId) && c1.CircuitDevices.All(d => d.LimitType != LimitType.CannotReplace);
+                                bool isCompatibleCircuit = sourceIdsInSpace.Contains(c1.CircuitId) && c1.CircuitDevices.All(d => d.LimitType != ReplaceLimit.CannotReplace);
                                 if (isCompatibleCircuit)
                                 {
                                     circuits.Add(new CompatibleCircuit
