@@ -56,4 +56,19 @@ public class TmpDeviceTemplateOption
     public string? AssemblyIdSelectionGroup { get; set; }
 
     public string? CardName { get; set; }
+
+    /// <summary>
+    /// Sort keys the circuit selection dialog orders options by; no column holds them.
+    /// </summary>
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public string? AssemblyConfigurationName { get; set; }
+
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public int? Qty300A { get; set; }
+
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public int? QtyFDA { get; set; }
+
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public int? QtyOpenSlot { get; set; }
 }

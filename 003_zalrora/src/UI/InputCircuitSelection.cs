@@ -66,7 +66,7 @@ namespace zalrora.UI
             this.SelectedBrush = new SolidColorBrush(GreenPalette.Palette.SelectedColor);
             this.AlternativeBrush = new SolidColorBrush(GreenPalette.Palette.AlternativeColor);
             InitializeComponent();
-            this.Loaded += UserControl_Loaded;
+            this.Loaded += OnLoaded;
             this.Unloaded += OnUnloaded;
         }
 
@@ -124,10 +124,10 @@ namespace zalrora.UI
                 {
                     // Options for this device grouped by selection group alone. The first loop
                     // collects all of them under one Guid.Empty configuration node.
-                    var group1 = DeviceTemplateOptions.Where(o => o.DwgGuid == device.DwgGuid && o.TagName == device.TagName).GroupBy(o => new { o.SelectionGroup });
+                    var group1 = DeviceTemplateOptions.Where(o => o.DeviceId == device.DeviceId).GroupBy(o => new { o.SelectionGroup });
                     // The same options grouped by configuration and selection group. The second
                     // loop builds one node for each configuration.
-                    var group2 = DeviceTemplateOptions.Where(o => o.DwgGuid == device.DwgGuid && o.TagName == device.TagName).GroupBy(o => new { o.AssemblyConfigurationId, o.SelectionGroup });
+                    var group2 = DeviceTemplateOptions.Where(o => o.DeviceId == device.DeviceId).GroupBy(o => new { o.AssemblyConfigurationId, o.SelectionGroup });
                     var groupResult = new List<AssemblyConfigurationClass>();
                     foreach (var item1 in group1.OrderBy(o => o.Key.SelectionGroup))
                     {
@@ -145,12 +145,12 @@ namespace zalrora.UI
                         {
                             groupResult.Add(group);
                         }
-                        // Rows are distinct (DwgGuid, TagName, ParameterTable_Guid,
-                        // DeviceContainer_Guid) combinations. For example, three distinct
-                        // parameter/container pairs for this device give a PartNo such as
+                        // Rows are distinct (DeviceId, DrawingId, EntityHandle)
+                        // combinations. For example, three distinct placed
+                        // instances of this device give a PartNo such as
                         // "P100-3".
-                        var uniqueDeviceTemplateItems = DeviceTemplateItems.GroupBy(o => new { o.DwgGuid, o.TagName, o.ParameterTable_Guid, o.DeviceContainer_Guid });
-                        var rowNo = uniqueDeviceTemplateItems.Count(o => o.Key.DwgGuid == device.DwgGuid && o.Key.TagName == device.TagName);
+                        var uniqueDeviceTemplateItems = DeviceTemplateItems.GroupBy(o => new { o.DeviceId, o.DrawingId, o.EntityHandle });
+                        var rowNo = uniqueDeviceTemplateItems.Count(o => o.Key.DeviceId == device.DeviceId);
                         // This is rewritten on every pass through the loop, so the node ends up
                         // with the PartNo of the last selection group's first option.
                         group.PartNo = $"{item1.First().PartNo}-{rowNo}";
