@@ -72,7 +72,7 @@ namespace zalrora.UI {
         /// <summary>
         /// The link behind the support_fcad button: the subscription's own page when the account read gave one, the fixed page otherwise.
         /// </summary>
-        public static string SupportUrlOf(AccountView view) => view?.SupportUrl is { Length: > 0 } sent ? sent : AssistantOnlineSupport.SiteUrl;
+        public static string SupportUrlOf(AccountView view) => view?.SupportUrl is { Length: > 0 } sent ? sent : SytaRa.Licensing.DesignerIdentityLogic.DefaultSupportUrl;
 
         /// <summary>
         /// The link as an absolute https address on a trusted host, or null when it should not be opened.

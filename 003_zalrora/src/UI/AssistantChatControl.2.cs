@@ -35,27 +35,27 @@ namespace zalrora.UI
             if (e.Key != Key.Escape || bjs.IsDropDownOpen)
                 return;
             e.Handled = true;
-            hoc();
+            CloseFeedbackForm();
         }
 
         private bool IsReopenedForQuestion()
         {
-            return AssistantReopenLogic.ReopenedForQuestion(bhw, bgt);
+            return AssistantReopenLogic.ReopenedForQuestion(conversationId, selectedHistoryConversationId);
         }
 
         private string ServerIdForQuestion()
         {
-            return AssistantReopenLogic.ServerIdForQuestion(bhw, bgq, bgr, bgs);
+            return AssistantReopenLogic.ServerIdForQuestion(conversationId, bgq, bgr, bgs);
         }
 
         /// <summary>
-        /// The text id wins only while bhw is still the palette id it was paired with; once bhw is
+        /// The text id wins only while conversationId is still the palette id it was paired with; once conversationId is
         /// re-issued, the Guid string is reported instead.
         /// </summary>
         public string CurrentConversationId =>
-            bgq != null && bhw == bgr ? bgq : bhw.ToString("D");
+            bgq != null && conversationId == bgr ? bgq : conversationId.ToString("D");
 
-        public bool CanOpenConversations => bhh.History != null;
+        public bool CanOpenConversations => _hooks.History != null;
 
         private void OpenConversation(string spanId, Conversation opened)
         {
@@ -67,15 +67,15 @@ namespace zalrora.UI
             /// Newest first off the server; the transcript is old to new.
             IReadOnlyList<TurnRecord> chronological = AssistantHistoryRailLogic.TurnsInOrder(opened);
             var sw = Stopwatch.StartNew();
-            bhp++;
+            turnGeneration++;
             bkq();
             // This runs before any id changes, so CurrentConversationId is still the outgoing
             // conversation and its unreported preview lines are filed under that id.
             EndPreviews(CurrentConversationId);
-            bhk?.ResetConversation();
+            engine?.ResetConversation();
             bhj.Clear();
-            bhi.Stop();
-            hoc();
+            statusTimer.Stop();
+            CloseFeedbackForm();
             bir.Children.Clear();
             // Pager state is cleared before the new transcript is stored, so a stale earlier-turns
             // button from the previous conversation is dropped along with it.
@@ -83,7 +83,7 @@ namespace zalrora.UI
             UnifiedLogViewer.Hkx();
             // A null History counts as writable: readOnly is true only when a source exists and
             // says it cannot write.
-            bool readOnly = bhh.History?.CanWrite == false;
+            bool readOnly = _hooks.History?.CanWrite == false;
             AssistantReopenLogic.Plan plan = AssistantReopenLogic.For(
                 shownId,
                 readOnly,
@@ -99,15 +99,15 @@ namespace zalrora.UI
             UnifiedLogViewer.Vr(note, fromAgent: false);
 
             // The plan fields are copied in this order so CurrentConversationId, which compares
-            // bhw with bgr, resolves to the text id only after both are set together below.
-            bhw = plan.PaletteId;
+            // conversationId with bgr, resolves to the text id only after both are set together below.
+            conversationId = plan.PaletteId;
             // Lines filed for the reopened conversation are taken under the text id when the plan
             // has one, else under the new palette id, and carried into the fresh card set.
-            bhb.Carry(bhc.Take(plan.TextId ?? plan.PaletteId.ToString("D")));
+            previewCards.Carry(previewCarry.Take(plan.TextId ?? plan.PaletteId.ToString("D")));
             bgs = plan.KeepsOwnId;
-            // bgt is set only when the server holds the history; otherwise it is cleared so a
+            // selectedHistoryConversationId is set only when the server holds the history; otherwise it is cleared so a
             // question is not treated as reopened.
-            bgt = plan.ServerHoldsHistory ? plan.PaletteId : null;
+            selectedHistoryConversationId = plan.ServerHoldsHistory ? plan.PaletteId : null;
             if (plan.TextId is not null)
             {
                 bgq = plan.TextId;
@@ -127,20 +127,20 @@ namespace zalrora.UI
             /// asked now cannot collide with a reopened tool_call_id.
             bhx = AssistantHistoryRailLogic.NextTurnIndex(opened);
 
-            IAssistantFeedback? feedback = bhk as IAssistantFeedback;
+            IAssistantFeedback? feedback = engine as IAssistantFeedback;
             bool feedbackAvailable = false;
             // A throwing probe is logged and counts as unavailable, so the reopen still renders,
             // just without rating controls.
-            try { feedbackAvailable = bhh.FeedbackAvailable?.Invoke() ?? false; }
+            try { feedbackAvailable = _hooks.FeedbackAvailable?.Invoke() ?? false; }
             catch (Exception ex) { Log.Warning(ex, "Feedback availability probe failed"); }
 
-            bgu = chronological;
+            historyTurns = chronological;
             bgw = shownId;
             // A null here makes every rendered turn skip the rating control.
-            bgx = feedbackAvailable ? feedback : null;
+            feedbackSink = feedbackAvailable ? feedback : null;
             // The page cursor starts at zero so RenderNextReopenPage treats the next render as the
             // first page and leaves scrolling to ScrollToEnd below.
-            bgv = 0;
+            historyPage = 0;
             RenderNextReopenPage();
             bip.Text = banner ?? string.Empty;
             bio.Visibility = banner is null ? Visibility.Collapsed : Visibility.Visible;
@@ -149,17 +149,17 @@ namespace zalrora.UI
             Log.Information("Assistant reopen {SpanId}: page 1/{Total}, holding {Held} rendered from cache",
                 shownId, chronological.Count, bhx + 1);
             Log.Information("Assistant reopen {SpanId} transcript ready in {Elapsed} ms: {Held}/{Total} turns rendered",
-                bgv, chronological.Count, sw.ElapsedMilliseconds);
+                historyPage, chronological.Count, sw.ElapsedMilliseconds);
         }
 
         private void ClearReopenState()
         {
             // bgy is dropped along with the rest, so the earlier-turns button is recreated on
             // demand.
-            bgu = null;
-            bgv = 0;
+            historyTurns = null;
+            historyPage = 0;
             bgw = null;
-            bgx = null;
+            feedbackSink = null;
             bgy = null;
         }
 
@@ -169,15 +169,15 @@ namespace zalrora.UI
         /// it was.</summary>
         private void RenderNextReopenPage()
         {
-            IReadOnlyList<TurnRecord>? opened = bgu;
+            IReadOnlyList<TurnRecord>? opened = historyTurns;
             if (opened is null)
                 return;
             // A page holds at most 20 turns; count 0 means every turn is already on screen and
             // nothing changes.
-            var (first, count) = AssistantHistoryRailLogic.ReopenPage(opened.Count, bgv, 20);
+            var (first, count) = AssistantHistoryRailLogic.ReopenPage(opened.Count, historyPage, 20);
             if (count == 0)
                 return;
-            bool firstPage = bgv == 0;
+            bool firstPage = historyPage == 0;
             // Extent and offset are read before rendering so the offset can be shifted by the
             // height the page adds. Example: extent 1000, offset 300, new extent 1600 gives offset
             // 900.
@@ -197,14 +197,14 @@ namespace zalrora.UI
             try
             {
                 for (int held = first; held < first + count; held++)
-                    RenderLoadedTurn(opened[held], bgw, bgx);
+                    RenderLoadedTurn(opened[held], bgw, feedbackSink);
             }
             finally
             {
                 bhy = null;
             }
             // The cursor advances only after all the page's turns were rendered.
-            bgv += count;
+            historyPage += count;
             if (first > 0)
             {
                 bgy ??= CreateShowEarlierButton();
@@ -219,7 +219,7 @@ namespace zalrora.UI
                 // question box so it is not lost.
                 bgy = null;
                 if (holdsFocus)
-                    bjf.Focus();
+                    InputBox.Focus();
             }
             // The first page skips the offset shift because the caller scrolls to the end after
             // it.
@@ -230,7 +230,7 @@ namespace zalrora.UI
                 biq.UpdateLayout();
                 biq.ScrollToVerticalOffset(offsetBefore + biq.ExtentHeight - heightBefore);
                 Log.Information("Assistant reopen {SpanId}: page {Shown}/{Total} ({Held} held) rendered in {Elapsed} ms",
-                    count, bgv, opened.Count, sw.ElapsedMilliseconds);
+                    count, historyPage, opened.Count, sw.ElapsedMilliseconds);
             }
         }
 
@@ -256,52 +256,52 @@ namespace zalrora.UI
         {
             /// The turns stay — they are in the controls — but the conversation they
             /// hung under is gone, so nothing has to keep answering for it.
-            if (hnr() || !AssistantHistoryRailLogic.SameConversation(CurrentConversationId, goneId))
+            if (IsBusy || !AssistantHistoryRailLogic.SameConversation(CurrentConversationId, goneId))
                 return false;
             string spanId = CurrentConversationId;
-            bhw = Guid.NewGuid();
+            conversationId = Guid.NewGuid();
             // The turn counter restarts with the new id.
             bhx = 0;
             HideReopenBanner();
-            bka(A.s4403, false);
+            AddNote(A.s4403, false);
             UnifiedLogViewer.Vr($"Conversation '{spanId}' was deleted — new questions start " +
-                $"conversation '{bhw.ToString("D")}", fromAgent: false);
+                $"conversation '{conversationId.ToString("D")}", fromAgent: false);
 
             Log.Information("Assistant conversation {SpanId} re-ids after the save under it was deleted " +
-                "(now {NewId})", spanId, bhw);
+                "(now {NewId})", spanId, conversationId);
             return true;
         }
 
         private void RestartConversation(Guid id, string question, List<(string Name, AssistantAttachment Body)> restoredAttachments)
         {
-            // Only a restart of the conversation currently shown re-issues the id; otherwise bhw
+            // Only a restart of the conversation currently shown re-issues the id; otherwise conversationId
             // is kept and only the status and question are restored.
-            if (bhw == id)
+            if (conversationId == id)
             {
-                bhw = Guid.NewGuid();
+                conversationId = Guid.NewGuid();
                 bhx = 0;
                 HideReopenBanner();
             }
-            bka(A.s4401, false);
+            AddNote(A.s4401, false);
             /// The question goes back into the box it left, and the attachments along
             /// with it.
-            if (AssistantHistoryRailLogic.RestoresQuestion(bjf.Text, question))
+            if (AssistantHistoryRailLogic.RestoresQuestion(InputBox.Text, question))
             {
-                bjf.Text = question;
-                bjf.CaretIndex = bjf.Text.Length;
+                InputBox.Text = question;
+                InputBox.CaretIndex = InputBox.Text.Length;
                 // Attachments come back only if none are pending, so restored ones never mix with
                 // or duplicate what the user has attached since.
-                if (bht.Count == 0 && restoredAttachments.Count > 0)
+                if (pendingAttachments.Count == 0 && restoredAttachments.Count > 0)
                 {
-                    bht.AddRange(restoredAttachments);
+                    pendingAttachments.AddRange(restoredAttachments);
                     bkr();
                 }
             }
             bid.Text = A.s4403;
             UnifiedLogViewer.Vr($"Conversation '{id.ToString("D")}' restarted as " +
-                $"'{bhw.ToString("D")}", fromAgent: false);
+                $"'{conversationId.ToString("D")}", fromAgent: false);
 
-            Log.Information("Assistant conversation {OldId} restarted as {NewId}", id, bhw);
+            Log.Information("Assistant conversation {OldId} restarted as {NewId}", id, conversationId);
             // Raised last, after the new id, status and restored question are in place.
             ConversationRestarted?.Invoke(this, EventArgs.Empty);
         }
@@ -314,19 +314,19 @@ namespace zalrora.UI
         /// </summary>
         private void RenderLoadedTurn(TurnRecord turn, string? conversation, IAssistantFeedback? feedback)
         {
-            bkc(AssistantHistoryRailLogic.QuestionText(turn));
+            AddUserMessage(AssistantHistoryRailLogic.QuestionText(turn));
 
             if (turn.Tools is not null)
                 foreach (var call in turn.Tools)
                 {
                     if (call is null || string.IsNullOrWhiteSpace(call.Name))
                         continue;
-                    hnz(call.Name).boj(call.Failed);
+                    AddToolLine(call.Name).boj(call.Failed);
                 }
 
             // Loaded calls are passed with writes off, so the stub depends only on whether write
             // previews are available now.
-            bool writePreviewAvailable = bhh.WritePreviewEnabled?.Invoke() ?? false;
+            bool writePreviewAvailable = _hooks.WritePreviewEnabled?.Invoke() ?? false;
             IEnumerable<(string Name, bool WriteEnabled)>? calls = turn.Tools?
                 .Where(call => call is not null && !string.IsNullOrWhiteSpace(call.Name))
                 .Select(call => (call.Name, false));
@@ -336,11 +336,11 @@ namespace zalrora.UI
 
             if (!string.IsNullOrWhiteSpace(turn.Answer))
             {
-                gg answer = hnk();
+                AssistantStreamBubble answer = AddAssistantBubble();
                 answer.bnc(AssistantAnswerPartsLogic.DisplayText(turn.Answer, turn.Parts));
                 answer.bnc(true);
                 while (answer.bne()) { }
-                answer.bnc(hnn(), false);
+                answer.bnc(BubbleStyle(), false);
             }
 
             /// The same one-line status a live turn left — remembered with the turn,
@@ -348,14 +348,14 @@ namespace zalrora.UI
             /// answer at all, for the error outcomes).
             string? note = AssistantHistoryRailLogic.OutcomeNote(turn.Outcome);
             if (note is not null)
-                bka(note, AssistantHistoryRailLogic.OutcomeIsError(turn.Outcome));
+                AddNote(note, AssistantHistoryRailLogic.OutcomeIsError(turn.Outcome));
 
             if (!string.IsNullOrWhiteSpace(turn.Answer))
             {
                 // Rating needs both a feedback engine and a turn that OffersRating accepts for
                 // this conversation; otherwise no feedback or turn id is passed.
                 bool offered = feedback is not null && AssistantHistoryRailLogic.OffersRating(turn, conversation);
-                bka(offered ? feedback : null, offered ? turn.TurnId : null,
+                AppendFeedback(offered ? feedback : null, offered ? turn.TurnId : null,
                     turn.Seq, turn.Answer!);
             }
         }
@@ -366,7 +366,7 @@ namespace zalrora.UI
             bio.Visibility = Visibility.Collapsed;
             bip.Text = string.Empty;
             bgq = null;
-            bgt = null;
+            selectedHistoryConversationId = null;
         }
 
         private void SubscribeBusyChanged()
@@ -380,18 +380,18 @@ namespace zalrora.UI
             var card = new PreviewCard(offer);
             // Offer returns the cards the new one replaces; they are expired after the new card is
             // registered with the set.
-            IReadOnlyList<PreviewCard> superseded = bhb.Offer(card);
-            card.eyz(PreviewCardState.Pending);
+            IReadOnlyList<PreviewCard> superseded = previewCards.Offer(card);
+            card.Told = PreviewCardState.Pending;
 
             /// The older cards the new one supersedes expire.
             foreach (PreviewCard stale in superseded)
                 ExpirePreviewCard(stale, A.s4407);
 
-            hg control = BuildPreviewCard(card);
+            Holdout control = BuildPreviewCard(card);
             // The control is registered before the first refresh so RefreshPreviewCards also
             // reaches this card.
-            bhd[card.Id] = control;
-            bka(control.bul, false);
+            holdoutByObjectId[card.Id] = control;
+            AppendToTranscript(control.bul, false);
             RefreshPreviewCard(control);
 
             Log.Information(
@@ -404,10 +404,10 @@ namespace zalrora.UI
         /// <summary>Builds the preview card control; what it shows is the card's
         /// business (PreviewCard, PreviewCardSet); this is the WPF that turns it into a
         /// control.</summary>
-        private hg BuildPreviewCard(PreviewCard card)
+        private Holdout BuildPreviewCard(PreviewCard card)
         {
-            var control = new hg { buk = card };
-            Brush reference = hnm();
+            var control = new Holdout { buk = card };
+            Brush reference = MutedBrush();
 
             var icon = new System.Windows.Shapes.Path
             {
@@ -442,7 +442,7 @@ namespace zalrora.UI
                         : A.s4439 + card.DrawingName),
                 FontSize = 13,
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = hoa(A.s4440),
+                Foreground = ThemeBrush(A.s4440),
                 Margin = new Thickness(0, 8, 0, 0)
             };
             control.bun = new TextBlock
@@ -469,7 +469,7 @@ namespace zalrora.UI
                 Style = TryFindResource("LightButtonSectionStyle") as Style,
                 Height = 28,
                 FontSize = 13,
-                Foreground = hoa(A.s4440),
+                Foreground = ThemeBrush(A.s4440),
                 Padding = new Thickness(10, 0, 10, 0)
             };
             // The apply task is discarded; the click handler does not wait for it.
@@ -491,10 +491,10 @@ namespace zalrora.UI
 
             control.bul = new Border
             {
-                Background = TryFindResource(hnl() ? "DarkBackgroundBindingKey" : "LightBackgroundBindingKey") as Brush
-                    ?? hoa(A.s4398),
-                BorderBrush = TryFindResource(hnl() ? "DarkIconsBorderBindingKey" : "LightIconsBorderBindingKey") as Brush
-                    ?? hoa(A.s4399),
+                Background = TryFindResource(IsDarkMode() ? "DarkBackgroundBindingKey" : "LightBackgroundBindingKey") as Brush
+                    ?? ThemeBrush(A.s4398),
+                BorderBrush = TryFindResource(IsDarkMode() ? "DarkIconsBorderBindingKey" : "LightIconsBorderBindingKey") as Brush
+                    ?? ThemeBrush(A.s4399),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(8),
                 Padding = new Thickness(12, 10, 12, 10),
@@ -504,7 +504,7 @@ namespace zalrora.UI
             return control;
         }
 
-        private void RefreshPreviewCard(hg control)
+        private void RefreshPreviewCard(Holdout control)
         {
             PreviewCard card = control.buk;
             control.bum.Text = PreviewCardSet.Header(card);
@@ -514,7 +514,7 @@ namespace zalrora.UI
             control.buo.Visibility = PreviewCardSet.ShowsButtons(card) ? Visibility.Visible : Visibility.Collapsed;
             // Apply is also disabled while any card is applying, so at most one apply runs at a
             // time from these buttons.
-            control.bup.IsEnabled = PreviewCardSet.CanApply(card, hnr(), bhb.AnyApplying);
+            control.bup.IsEnabled = PreviewCardSet.CanApply(card, IsBusy, previewCards.AnyApplying);
             control.buq.IsEnabled = PreviewCardSet.CanDiscard(card);
             /// Discarded and expired cards sit greyed out; the still-live ones read full
             /// strength.
@@ -523,7 +523,7 @@ namespace zalrora.UI
 
         private void RefreshPreviewCards()
         {
-            foreach (hg control in bhd.Values)
+            foreach (Holdout control in holdoutByObjectId.Values)
                 RefreshPreviewCard(control);
         }
 
@@ -533,11 +533,11 @@ namespace zalrora.UI
         private void ExpirePreviewCard(PreviewCard card, string cause)
         {
             // A card without a control is still reported to the host; only the refresh is skipped.
-            if (bhd.TryGetValue(card.Id, out hg? control))
+            if (holdoutByObjectId.TryGetValue(card.Id, out Holdout? control))
                 RefreshPreviewCard(control);
             // A failing host callback is logged and does not stop the expiry from being logged and
             // shown.
-            try { bhh.DiscardPreview?.Invoke(card.Id); }
+            try { _hooks.DiscardPreview?.Invoke(card.Id); }
             catch (Exception ex) { Log.Warning(ex, "DiscardPreview failed for {Id}"); }
             Log.Information("Preview {Id} expired ({Expiry}: {Cause})", card.Id, card.Expiry, cause);
             UnifiedLogViewer.Vr("Preview '" + card.Tool + "' expired: " + PreviewCardSet.ExpiredText(card.Expiry),
@@ -551,7 +551,7 @@ namespace zalrora.UI
             // sends nothing and logs nothing.
             if (!card.Discard())
                 return;
-            try { bhh.DiscardPreview?.Invoke(card.Id); }
+            try { _hooks.DiscardPreview?.Invoke(card.Id); }
             catch (Exception ex) { Log.Warning(ex, "DiscardPreview failed for {Id}"); }
             Log.Information("Preview {Id} discarded — host DISCARD_PREVIEW sent", card.Id);
             UnifiedLogViewer.Vr("Preview '" + card.Tool + "' discarded.",
@@ -568,28 +568,28 @@ namespace zalrora.UI
         private void EndPreviews(string conversationId)
         {
             // Unreported lines are remembered before ExpireAll and Clear empty the set.
-            bhc.Remember(conversationId, bhb.UnreportedLines());
-            foreach (PreviewCard card in bhb.ExpireAll(PreviewExpiry.ConversationEnded))
+            previewCarry.Remember(conversationId, previewCards.UnreportedLines());
+            foreach (PreviewCard card in previewCards.ExpireAll(PreviewExpiry.ConversationEnded))
                 Log.Information("Preview {Id} expired ({Expiry})", card.Id, card.Expiry);
-            bhb.Clear();
+            previewCards.Clear();
             // Controls are dropped together with the cards so later refreshes never reach cards
             // from the conversation that ended.
-            bhd.Clear();
+            holdoutByObjectId.Clear();
             // The host is told to forget last, and a failure there only logs; local state is
             // already cleared.
-            try { bhh.ForgetPreviews?.Invoke(); }
+            try { _hooks.ForgetPreviews?.Invoke(); }
             catch (Exception ex) { Log.Warning(ex, "ForgetPreviews failed"); }
         }
 
         private void AddPreviewStub()
         {
-            bka(new TextBlock
+            AppendToTranscript(new TextBlock
             {
                 Text = PreviewCardSet.StubText,
                 TextWrapping = TextWrapping.Wrap,
                 FontSize = 12,
                 Margin = new Thickness(2, 0, 0, 8),
-                Foreground = hnm()
+                Foreground = MutedBrush()
             }, false);
         }
     }

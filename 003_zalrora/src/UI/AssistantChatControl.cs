@@ -103,7 +103,7 @@ public partial class AssistantChatControl : UserControl
 		Chips.Visibility = hooks.OpenSettings == null ? Visibility.Collapsed : Visibility.Visible;
 		if (hooks.StagingEnvironment)
 		{
-			EnvChipLabel.Text = AgentWorkbenchEnvironment.LongBanner;
+			EnvChipLabel.Text = AssistantAccountGateLogic.StagingBanner;
 			EnvChip.Visibility = Visibility.Visible;
 		}
 		statusTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher)
@@ -229,9 +229,9 @@ public partial class AssistantChatControl : UserControl
 
 	    // These outcomes already start their own validation or session handling in
 	    // HandleTurnAccountOutcome, so a second read here would duplicate it.
-	    if (result?.StopReason is AssistantStopReason.InsufficientCredits
-		    or AssistantStopReason.AuthRequired
-		    or AssistantStopReason.SessionEnded)
+	    if (result?.StopReason is AssistantStopReason.NeedsCredits
+		    or AssistantStopReason.NeedsTerms
+		    or AssistantStopReason.NeedsSignIn)
 	    {
 		    return;
 	    }
@@ -461,17 +461,17 @@ public partial class AssistantChatControl : UserControl
 		    // only for None and SignIn. The flags set next therefore survive, and the account read
 		    // that the validation triggers keeps the card through the override in
 		    // ApplyAccountRead.
-		    case AssistantStopReason.InsufficientCredits:
+		    case AssistantStopReason.NeedsCredits:
 			    SetGateMode(AssistantGateMode.Credits, result.Error);
 			    creditsOfferPending = true;
 			    pendingCardDetail = result.Error;
 			    creditsDismissed = true;
 			    _ = ValidateAccountAsync();
 			    return;
-		    case AssistantStopReason.AuthRequired:
+		    case AssistantStopReason.NeedsTerms:
 			    _ = ValidateAccountAsync();
 			    return;
-		    case AssistantStopReason.SessionEnded:
+		    case AssistantStopReason.NeedsSignIn:
 			    _ = HandleSessionEndedAsync();
 			    return;
 	    }
@@ -489,12 +489,12 @@ public partial class AssistantChatControl : UserControl
     {
 	    switch (result.StopReason)
 	    {
-		    case AssistantStopReason.InsufficientCredits:
+		    case AssistantStopReason.NeedsCredits:
 			    return result.Error ?? "Insufficient credits.";
-		    case AssistantStopReason.AuthRequired:
-			    return result.Error ?? "Sign-in required.";
-		    case AssistantStopReason.SessionEnded:
-			    return result.Error ?? "The session has ended.";
+		    case AssistantStopReason.NeedsTerms:
+			    return result.Error ?? "The terms of use must be accepted.";
+		    case AssistantStopReason.NeedsSignIn:
+			    return result.Error ?? "Sign-in required: the session has ended.";
 		    default:
 			    return null;
 	    }
@@ -521,7 +521,7 @@ public partial class AssistantChatControl : UserControl
 	    }
 	    // The turn generation is captured so the prompt can tell which turn it belongs to.
 	    FeedbackPrompt prompt = new FeedbackPrompt(this, rating, note, messageIndex, turnGeneration);
-	    AppendBlock(prompt.CreateElement(), false);
+	    AppendToTranscript(prompt.CreateElement(), false);
     }
 
     private ClipboardAttempt TryCopyToClipboard(string text)

@@ -122,22 +122,22 @@ namespace zalrora.UI
                     return result.WorkKept ? AssistantStrings.S(-2141127119) : AssistantStrings.S(-2141127346);
                 case AssistantStopReason.Timeout:
                     return result.WorkKept ? AssistantStrings.S(-2141127200) : AssistantStrings.S(-2141127563);
-                case AssistantStopReason.MaxTokens:
+                case AssistantStopReason.MaxOutputTokens:
                     return AssistantStrings.S(-2141127409);
-                case AssistantStopReason.ToolCallLimit:
+                case AssistantStopReason.ToolRoundLimit:
                     // The tool call count is placed between two fixed pieces of text.
                     return $"{AssistantStrings.S(-2141127534)}{result.ToolCalls}{AssistantStrings.S(-2141127546)}";
-                case AssistantStopReason.BudgetExhausted:
+                case AssistantStopReason.TokenBudget:
                     return result.WorkKept ? AssistantStrings.S(-2141127636) : AssistantStrings.S(-2141127748);
-                case AssistantStopReason.ContextOverflow:
+                case AssistantStopReason.ContextLimit:
                     return AssistantStrings.S(-2141127857);
-                case AssistantStopReason.RateLimited:
+                case AssistantStopReason.Paused:
                     return AssistantStrings.S(-2141127933);
                 default:
                     // Unlisted reasons use the helper's text when it gives one; otherwise a
                     // generic prefix is followed by the error, or by a fallback when the error is
                     // null.
-                    return hns(result) ?? AssistantStrings.S(-2141128050) + (result.Error ?? AssistantStrings.S(-2141128023));
+                    return DescribeStopReason(result) ?? AssistantStrings.S(-2141128050) + (result.Error ?? AssistantStrings.S(-2141128023));
             }
         }
 
@@ -152,7 +152,7 @@ namespace zalrora.UI
             {
                 // A failure here is logged and ignored, so the stopped turn is still carried over
                 // with a null tool list.
-                stoppedTools = bhh.TakeStoppedTools?.Invoke();
+                stoppedTools = _hooks.TakeStoppedTools?.Invoke();
             }
             catch (Exception e)
             {
@@ -166,8 +166,8 @@ namespace zalrora.UI
         {
             // The previous token source is disposed before it is replaced, so a turn that ends and
             // a new one that begins never leave a stale source behind.
-            bhl?.Dispose();
-            bhl = turnCts;
+            this.turnCts?.Dispose();
+            this.turnCts = turnCts;
             bkp();
             // The same null test drives every control: the buttons are enabled only when no turn
             // is running.
@@ -177,7 +177,7 @@ namespace zalrora.UI
             big.IsEnabled = turnCts == null;
             if (turnCts != null)
             {
-                bhm = false;
+                cancelling = false;
             }
             bko();
             bic.Active = turnCts != null;
@@ -190,12 +190,12 @@ namespace zalrora.UI
             }
             bkm();
             bkj();
-            bhs?.Invoke(this, EventArgs.Empty);
+            BusyChanged?.Invoke(this, EventArgs.Empty);
             // Focus returns to the input and the end event fires only when a turn is cleared,
             // after the controls have already been re-enabled.
             if (turnCts == null)
             {
-                bjf.Focus();
+                InputBox.Focus();
                 bhr?.Invoke(this, EventArgs.Empty);
             }
         }
@@ -325,9 +325,9 @@ namespace zalrora.UI
             {
                 bhj.Add(bubble);
             }
-            if (!bhi.IsEnabled)
+            if (!statusTimer.IsEnabled)
             {
-                bhi.Start();
+                statusTimer.Start();
             }
         }
 
@@ -358,7 +358,7 @@ namespace zalrora.UI
             {
                 // The timer stops once nothing is queued; QueueBubbleUpdate restarts it when the
                 // next bubble arrives.
-                bhi.Stop();
+                statusTimer.Stop();
             }
             if (atBottom)
             {
@@ -405,8 +405,8 @@ namespace zalrora.UI
             style.xu(ThemeColorBrush(AssistantStrings.S(-2141128426)) ?? ThemeBrush(AssistantStrings.S(-2141146522)));
             style.xv(ThemeBrush(AssistantStrings.S(-2141128434)));
             style.xw(ThemeBrush(AssistantStrings.S(-2141133790)));
-            style.xs(bhh.ShowDevices == null ? null : new Action<IReadOnlyList<string>>(hol));
-            style.xs(bhh.ShowCircuit == null ? null : new Action<string>(bke));
+            style.xs(_hooks.ShowDevices == null ? null : new Action<IReadOnlyList<string>>(hol));
+            style.xs(_hooks.ShowCircuit == null ? null : new Action<string>(bke));
             return style;
         }
 

@@ -48,7 +48,7 @@ namespace zalrora.UI
 			InitializeComponent();
 			// The XAML resolves brushes through DynamicResource, so the theme can be applied after
 			// the tree is built.
-			JalnenexTheme.Apply(this);
+			StandardColours.ApplyTo(this);
 			// The drawer's header carries New and Settings; the chat's own inline actions hide.
 			Chat.InlineActionsVisible = false;
 			ConversationRegion.Content = Chat;
@@ -485,7 +485,7 @@ namespace zalrora.UI
 		{
 			try
 			{
-				await Chat.StartDesignReviewAsync();
+				await Chat.StartReviewAsync();
 			}
 			catch (Exception ex)
 			{

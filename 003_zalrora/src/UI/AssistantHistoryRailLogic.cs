@@ -3,7 +3,7 @@ using SytaRa.Assistant.History;
 namespace zalrora.UI;
 
 /// <summary>The history rail's rules: search, grouping by day, and which conversation a change touches.</summary>
-public static class AssistantHistoryRailLogic
+public static partial class AssistantHistoryRailLogic
 {
     public enum RailState
     {

@@ -693,7 +693,7 @@ namespace zalrora.UI
                     return;
                 }
 
-                var zoomSuccess = zoomService.ZoomToEntity(layerName, guid, moveEntities: true);
+                var zoomSuccess = zoomService.ZoomToEntity(layerName, guid, highlight: true);
                 if (!zoomSuccess)
                 {
                     WindowHelper.ShowMessageBox(
@@ -791,7 +791,7 @@ namespace zalrora.UI
                     return;
                 }
 
-                var jumpSuccess = zoomService.ZoomToEntities(entityIds, firstGuid, moveEntities: true);
+                var jumpSuccess = zoomService.ZoomToEntities(entityIds, firstGuid, highlight: true);
 
                 // RECOVERY: If zoom fails, inform user with context
                 if (!jumpSuccess)
@@ -1025,10 +1025,10 @@ namespace zalrora.UI
         {
             return category switch
             {
-                RuleCategory.MINIMUM_REQUIREMENT => "Compact_Category_MinimumRequirement_Icon",
-                RuleCategory.LAYER_NOTATION => "Compact_Category_LayerNotation_Icon",
-                RuleCategory.NOTATION_VALUES => "Compact_Category_NotationValues_Icon",
-                RuleCategory.FIRE_CAD_COMPLIANCY => "Compact_Category_FireCadCompliancy_Icon",
+                RuleCategory.GeneralProject => "Compact_Category_MinimumRequirement_Icon",
+                RuleCategory.CircuitAndDevice => "Compact_Category_LayerNotation_Icon",
+                RuleCategory.Electrical => "Compact_Category_NotationValues_Icon",
+                RuleCategory.Report => "Compact_Category_FireCadCompliancy_Icon",
                 _ => null
             };
         }
@@ -1447,7 +1447,7 @@ namespace zalrora.UI
 
             // Column 3: "Select N" button for failed results that carry a zoom target
             var zoomTargets = result.Results
-                .Where(r => !r.IsPass)
+                .Where(r => !r.IsSuccess)
                 .Select(r => (
                     Layer: r.Metadata != null && r.Metadata.TryGetValue("layer", out var l) ? l?.ToString() : null,
                     EntityId: r.Metadata != null && r.Metadata.TryGetValue("entity_id", out var id) ? id?.ToString() : null))
@@ -1489,11 +1489,11 @@ namespace zalrora.UI
 
             var groupsByMessage = result.Results
                 .GroupBy(item => item.Message)
-                .OrderBy(g => g.All(item => item.IsPass));
+                .OrderBy(g => g.All(item => item.IsSuccess));
 
             foreach (var group in groupsByMessage)
             {
-                var allPassed = group.All(item => item.IsPass);
+                var allPassed = group.All(item => item.IsSuccess);
 
                 Brush? accent;
                 Brush background;
