@@ -60,11 +60,11 @@ internal static partial class ProjectDocumentHandler
 
                 // Awaited first so the migrations below run against the document as set up by this
                 // call.
-                await ebu(doc);
+                await SetupProjectDocumentAsync(doc);
 
-                ebu("LogJalnenexOpenFile", () => DebugLogHelper.LogJalnenexOpenFile(doc.OriginalFileName));
+                Execute("LogJalnenexOpenFile", () => DebugLogHelper.LogJalnenexOpenFile(doc.Database.OriginalFileName));
 
-                if (LayoutCache.mpu().Any(id => id == LayoutCache.CurrentId))
+                if (LayoutCache.GetDrawingIds().Any(id => id == LayoutCache.CurrentId))
                 {
                     // Stays 0 when the setting cannot be read and the transaction aborts, which
                     // makes the migrations run.
@@ -93,12 +93,12 @@ internal static partial class ProjectDocumentHandler
                             progressForm.Maximum = 4;
                             string cl;
                             progressForm.Line1 = cl = "MigrateEntityTag";
-                            var validationTables = LayoutCache.mpu(progressForm); progressForm.Value += 1;
+                            var validationTables = LayoutCache.GetModifiedValidationTables(progressForm); progressForm.Value += 1;
                             progressForm.Line1 = cl = "SAB.GenerateSheetViewportBlocks";
-                            LayoutCache.mpu(validationTables, progressForm, false); progressForm.Value += 1;
+                            LayoutCache.ValidateEntitiesFromDxfData(validationTables, progressForm, false); progressForm.Value += 1;
                             progressForm.Line1 = cl = "HistoryHelper.MigrateHistoryLayerName()";
 
-                            LayoutCache.mpu(true, progressForm, false, false);
+                            LayoutCache.Update(true, progressForm, false, false);
 
                             progressForm.Value += 1;
                             // The last migration is skipped if the user cancelled during the first
@@ -106,7 +106,7 @@ internal static partial class ProjectDocumentHandler
                             if (!progressForm.HasUserCancelled)
                             {
                                 progressForm.Line1 = cl = "MigrateReferences()";
-                                LayoutCache.mpu(true, (Dictionary<string, ObjectId>)null, false, progressForm, (ISet<Guid>)null);
+                                LayoutCache.Update(true, (Dictionary<string, ObjectId>)null, false, progressForm, (ISet<Guid>)null);
 
                                 progressForm.Value += 1;
                             }
@@ -155,7 +155,7 @@ internal static partial class ProjectDocumentHandler
         }
     }
 
-    private static async Task SetupProjectDocumentAsync(Document doc)
+    internal static async Task SetupProjectDocumentAsync(Document doc)
     {
         if (doc == null)
             return;
@@ -173,7 +173,7 @@ internal static partial class ProjectDocumentHandler
         if (CircuitTools.Project.ProjectHelper.LocalProjectFilePath == null)
             return;
 
-        if (LayoutCache.mpu().Any(id => id == LayoutCache.CurrentId))
+        if (LayoutCache.GetDrawingIds().Any(id => id == LayoutCache.CurrentId))
         {
             try
             {

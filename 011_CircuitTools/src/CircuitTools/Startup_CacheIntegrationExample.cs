@@ -27,11 +27,11 @@ namespace CircuitTools
         public void ConfigureServices()
         {
             // Only the entity cache is registered here; the label generators resolved later must
-            // come from AddFireCADEntityCache, or GetRequiredService throws.
+            // come from AddAlriMexEntityCache, or GetRequiredService throws.
             var services = new ServiceCollection();
 
             // 添加实体缓存服务
-            services.AddFireCADEntityCache(null);
+            services.AddAlriMexEntityCache(configureOptions: null);
 
             // 构建服务提供者
             _serviceProvider = services.BuildServiceProvider();

@@ -129,7 +129,7 @@ namespace CircuitTools.Initialization
           EmptyState.GetDrawingId(drawingPath);
           if (!string.IsNullOrEmpty(drawingPath) && File.Exists(drawingPath))
             DeviceDataService.jjp(drawingPath);
-          await ProjectDocumentHandler.ebu(CoreApplication.DocumentManager.MdiActiveDocument);
+          await ProjectDocumentHandler.SetupProjectDocumentAsync(CoreApplication.DocumentManager.MdiActiveDocument);
           // The selection is read again after the document handler runs, and a missing selection
           // only logs a warning and skips the entity rebuild.
           selectedProjectTreeDrawing = ProjectTree.SelectedProjectTreeDrawing;

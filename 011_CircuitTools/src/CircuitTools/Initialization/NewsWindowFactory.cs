@@ -30,7 +30,7 @@ namespace CircuitTools.Initialization
                 iconUrl: newsItem.IconUrl,
                 actionUrl: newsItem.ActionUrl,
                 actionButtonText: newsItem.ActionButtonText,
-                autoCloseSeconds: newsItem.DisplayDurationSeconds ?? 8 // Default to 8 seconds if not specified
+                displayDurationSeconds: newsItem.DisplayDurationSeconds ?? 8 // Default to 8 seconds if not specified
             );
 
             // Stacking position of this window
