@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using zaldaNia.Layout.Graph;
 
@@ -29,6 +30,42 @@ internal sealed class LayoutCache
 
     /// <summary>Replaces the ids of the open project's drawings.</summary>
     internal static void UpdateDrawingIds(List<Guid> drawingIds) => _trackedIds = drawingIds ?? new List<Guid>();
+
+    /// <summary>
+    /// Opens the active drawing's entities named by handle or id for write, so the host redraws them
+    /// with their current labels; drawingIds, when given, must hold the active drawing.
+    /// </summary>
+    internal static void RegenerateEntities(IEnumerable<Guid> drawingIds, IEnumerable<string> handles, IEnumerable<ObjectId> objectIds, bool regenerateAll, bool skipLock)
+    {
+        Autodesk.AutoCAD.ApplicationServices.Document document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+        if (document == null || (drawingIds != null && !drawingIds.Contains(CurrentId)))
+        {
+            return;
+        }
+        Database database = document.Database;
+        List<ObjectId> ids = new List<ObjectId>(objectIds ?? Enumerable.Empty<ObjectId>());
+        foreach (string handle in handles ?? Enumerable.Empty<string>())
+        {
+            if (long.TryParse(handle, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out long value)
+                && database.TryGetObjectId(new Handle(value), out ObjectId id))
+            {
+                ids.Add(id);
+            }
+        }
+        using (skipLock ? null : document.LockDocument())
+        using (Transaction transaction = database.TransactionManager.StartTransaction())
+        {
+            foreach (ObjectId id in ids.Where(x => !x.IsNull && !x.IsErased))
+            {
+                transaction.GetObject(id, OpenMode.ForWrite);
+            }
+            transaction.Commit();
+        }
+        if (regenerateAll)
+        {
+            document.Editor.Regen();
+        }
+    }
 
     internal sealed class NumericSettings
     {

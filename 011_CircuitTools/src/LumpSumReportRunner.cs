@@ -16,7 +16,7 @@ internal sealed partial class LumpSumReportRunner
     {
         // The factory delegates are passed unevaluated, so options are created inside the
         // processing pipeline rather than before it starts.
-        return await ReportGeneration.ProcessWorkingDbData<LumpSumQueryOptions, LumpSumFormattingOptions>(
+        return await ReportGeneration.RunReportAsync<LumpSumQueryOptions, LumpSumFormattingOptions>(
             "Generate Lump Sum Reports",
             "Processing circuit data",
             () => CreateLumpSumLuminaryQueryOptionsFromCircuits(circuits),
@@ -33,7 +33,7 @@ internal sealed partial class LumpSumReportRunner
     /// </summary>
     public static async Task<List<ReportWorksheet>> GenerateLumpSumLuminaryCircuit(string reportName, bool isDetailed)
     {
-        return await ReportGeneration.ProcessWorkingDbDataSingle<LumpSumQueryOptions, LumpSumFormattingOptions>(
+        return await ReportGeneration.RunSingleWorksheetReportAsync<LumpSumQueryOptions, LumpSumFormattingOptions>(
             "Generate Lump Sum Reports",
             "Processing circuit data",
             CreateLumpSumQueryOptions,

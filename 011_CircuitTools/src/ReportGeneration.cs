@@ -65,6 +65,24 @@ internal static partial class ReportGeneration
         }
     }
 
+    private static bool IsInReportScope() => _isInReportScope.Value;
+
+    /// <summary>
+    /// True once the user cancelled the dialog or the enclosing scope asks to cancel.
+    /// </summary>
+    private static bool ShouldCancel(JalnenexProgressDialog dialog, Func<bool> isCancelRequested)
+    {
+        return dialog.HasUserCancelled || (isCancelRequested?.Invoke() ?? false);
+    }
+
+    private static void RequestCancel(CancellationTokenSource cancelSource)
+    {
+        if (!cancelSource.IsCancellationRequested)
+        {
+            cancelSource.Cancel();
+        }
+    }
+
     /// <summary>
     /// Runs a report that produces a single worksheet.
     /// </summary>

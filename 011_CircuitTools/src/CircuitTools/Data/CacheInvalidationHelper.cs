@@ -295,12 +295,10 @@ public static class CacheInvalidationHelper
             {
                 if (existingIds.Contains(freshCD.CircuitDeviceId))
                 {
-                    // Existing rows copy over only these two fields. Every other cached field of
-                    // the circuit device keeps its previous value.
+                    // This version's circuit device holds no description or assembly fields to copy:
+                    // the cached row keeps its fields and is only marked dirty.
                     cache.CircuitDevices.Update(freshCD.CircuitDeviceId, cd =>
                     {
-                        cd.CustomDescription = freshCD.CustomDescription;
-                        cd.AssemblyConfigurationGuid = freshCD.AssemblyConfigurationGuid;
                     }, "Circuit update - CD fields");
                 }
                 else
@@ -943,10 +941,10 @@ public static class CacheInvalidationHelper
                 cache.Segments.Update(seg.SegmentId, cached =>
                 {
                     cached.Label = seg.Label;
-                    cached.StartX = (decimal)seg.StartX;
-                    cached.StartY = (decimal)seg.StartY;
-                    cached.EndX = (decimal)seg.EndX;
-                    cached.EndY = (decimal)seg.EndY;
+                    cached.StartPointX = (decimal)seg.StartPointX;
+                    cached.StartPointY = (decimal)seg.StartPointY;
+                    cached.EndPointX = (decimal)seg.EndPointX;
+                    cached.EndPointY = (decimal)seg.EndPointY;
                     cached.ConduitId = seg.ConduitId;
                 }, "Display-only segment update - label and endpoints");
 
