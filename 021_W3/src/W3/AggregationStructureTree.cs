@@ -171,7 +171,7 @@ namespace W3
 
 		internal YList<Node> GetChildren(Node treeNode)
 		{
-			return treeNode.Successors.Ymm<Node>();
+			return treeNode.nX3k.ToYList();
 		}
 
 		/// <summary>

@@ -13,8 +13,13 @@ namespace W3
     /// <summary>Whether the collection is null or empty.</summary>
     internal static bool yR<T>(IEnumerable<T> items) => items == null || !items.Any();
 
-    /// <summary>The greatest element.</summary>
-    internal static T HM<T>(IEnumerable<T> items) => items.Max();
+    /// <summary>Removes the last element and returns it (the callers use their lists as stacks).</summary>
+    internal static T HM<T>(IList<T> items)
+    {
+      T last = items[items.Count - 1];
+      items.RemoveAt(items.Count - 1);
+      return last;
+    }
 
     /// <summary>Adds all items to the collection.</summary>
     internal static void jO<T>(ICollection<T> target, IEnumerable<T> items)

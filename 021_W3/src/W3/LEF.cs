@@ -7,7 +7,20 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
+  /// <summary>A seeded random source, so runs that start from the same seed repeat.</summary>
   internal partial class LEF
   {
+    private readonly System.Random random;
+
+    public LEF(long seed)
+    {
+      random = new System.Random(unchecked((int)(seed ^ (seed >> 32))));
+    }
+
+    /// <summary>The next double in [0, 1).</summary>
+    public double yEI() => random.NextDouble();
+
+    /// <summary>The next int in [0, bound).</summary>
+    public int PNoX(int bound) => random.Next(bound);
   }
 }

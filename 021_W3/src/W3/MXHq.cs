@@ -1,34 +1,83 @@
 // Missing from the first commit; written from its callers and subclasses.
 namespace W3
 {
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
-  using zaldaNia.Utils;
-  using System;
   using System.Collections.Generic;
   using System.Linq;
-  using zaldaNia.Analysis;
-  using zaldaNia.Layout.Router;
-  using System.Runtime;
-  using zaldaNia.Layout.Grid;
-  using zaldaNia.Layout.Hierarchical;
-  using zaldaNia.Layout.Tree;
-  using zaldaNia.Layout.Orthogonal;
-  using GraphNode = zaldaNia.Layout.Graph.Node;
-  using GraphEdge = zaldaNia.Layout.Graph.Edge;
-  using NodeList = zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>;
-  using NodeCell = zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node>;
 
+  /// <summary>
+  /// A depth-first search over a graph. Subclasses hear of each step: cNJg when a node is reached
+  /// (with its depth-first number), hNiC before an edge is followed (with the node it leads to and
+  /// whether it is a tree edge), jNJ5 when the search comes back over a tree edge (with the node it
+  /// led to), vNJ7 when a node is done (with its depth-first and completion numbers) and hNJy when a
+  /// tree of the search is done (with its root). Each edge is followed once.
+  /// </summary>
   internal abstract partial class MXHq
   {
-    public virtual void Start(LayoutGraph graph) { }
+    private bool directed;
+    private bool lookFurther = true;
+
+    /// <summary>Whether only outgoing edges are followed (false: edges in either direction).</summary>
+    public void CXHp(bool directed) { this.directed = directed; }
+
+    /// <summary>Whether the search goes on from unreached nodes once the start node's tree is done.</summary>
+    public void jXHf(bool lookFurther) { this.lookFurther = lookFurther; }
+
+    public virtual void Start(LayoutGraph graph) { Start(graph, graph.Nodes.First); }
+
+    public virtual void Start(LayoutGraph graph, Node start)
+    {
+      if (start == null) return;
+      var dfsNumber = new int[graph.Nodes.Count];
+      var followed = new HashSet<Edge>();
+      int dfsCount = 0, completionCount = 0;
+      Search(start, dfsNumber, followed, ref dfsCount, ref completionCount);
+      if (!lookFurther) return;
+      foreach (Node node in graph.Nodes.ToArray())
+      {
+        if (dfsNumber[node.Index] == 0) Search(node, dfsNumber, followed, ref dfsCount, ref completionCount);
+      }
+    }
+
+    private void Search(Node root, int[] dfsNumber, HashSet<Edge> followed, ref int dfsCount, ref int completionCount)
+    {
+      // An explicit stack of (node, its edges, next position, edge it was reached by) keeps deep
+      // graphs off the call stack.
+      var stack = new Stack<(Node Node, Edge[] Edges, int Next, Edge Via)>();
+      dfsNumber[root.Index] = ++dfsCount;
+      cNJg(root, dfsCount);
+      stack.Push((root, EdgesOf(root), 0, null));
+      while (stack.Count > 0)
+      {
+        var top = stack.Pop();
+        if (top.Next < top.Edges.Length)
+        {
+          Edge edge = top.Edges[top.Next];
+          stack.Push((top.Node, top.Edges, top.Next + 1, top.Via));
+          if (!followed.Add(edge)) continue;
+          Node other = edge.Opposite(top.Node);
+          bool treeEdge = dfsNumber[other.Index] == 0;
+          hNiC(edge, other, treeEdge);
+          if (treeEdge)
+          {
+            dfsNumber[other.Index] = ++dfsCount;
+            cNJg(other, dfsCount);
+            stack.Push((other, EdgesOf(other), 0, edge));
+          }
+          continue;
+        }
+        vNJ7(top.Node, dfsNumber[top.Node.Index], ++completionCount);
+        if (top.Via != null) jNJ5(top.Via, top.Node);
+      }
+      hNJy(root);
+    }
+
+    private Edge[] EdgesOf(Node node) => (directed ? node.OutEdges : node.Edges).ToArray();
+
     protected virtual void cNJg(Node start, int startNr) { }
     protected virtual void hNiC(Edge edge, Node source, bool root) { }
     protected virtual void hNJy(Node node) { }
     protected virtual void jNJ5(Edge edge, Node target) { }
     protected virtual void vNJ7(Node node, int treeNumber, int depthFirstIndex) { }
-    protected virtual void cNJg(GraphNode node, int value) { }
   }
 }

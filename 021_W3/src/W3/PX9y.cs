@@ -401,7 +401,7 @@ namespace W3
             // created.
             if (createQueue)
             {
-                queue = new nNW(maxLabel);
+                queue = new BucketQueue(maxLabel);
             }
             stack = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>();
             sinkUnreachable = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>();

@@ -369,7 +369,7 @@ namespace W3
                 }
             }
 
-            return h;
+            return new zaldaNia.Utils.DictionaryMapper<TSubject, TTarget>(h);
         }
 
         TValue GetOrCreate<TValue>(TSubject key, [NotNull] Func<TValue> a, Myk<TSubject, TValue> b)

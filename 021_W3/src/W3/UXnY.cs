@@ -14,15 +14,15 @@ namespace W3
 			// A hashed map is created when the caller passes no layer map.
 			if (resultLayers == null)
 			{
-				resultLayers = HashedMaps.CreateHashedNodeMap<int>();
+				resultLayers = new zaldaNia.Utils.DictionaryMapper<Node, int>();
 			}
 			// For both directions, each node is placed at the smaller of its predecessor and
 			// successor BFS depths, and a node missing from one side takes its depth from the
 			// other. For example, pred depth 3 and succ depth -1 gives layer 3.
 			if (direction == TraversalDirection.Both)
 			{
-				IMapper<Node, int> predLayers = HashedMaps.CreateHashedNodeMap<int>();
-				IMapper<Node, int> succLayers = HashedMaps.CreateHashedNodeMap<int>();
+				IMapper<Node, int> predLayers = new zaldaNia.Utils.DictionaryMapper<Node, int>();
+				IMapper<Node, int> succLayers = new zaldaNia.Utils.DictionaryMapper<Node, int>();
 				YList<Node>[] preds = CalculateLayers(graph, startingNodes, TraversalDirection.Predecessor, predLayers, maxDepthLevel);
 				YList<Node>[] succs = CalculateLayers(graph, startingNodes, TraversalDirection.Successor, succLayers, maxDepthLevel);
 				// The layer count is the longer of the two runs; a layer can stay empty only if no
@@ -94,17 +94,17 @@ namespace W3
 					{
 						case TraversalDirection.Successor:
 							{
-								nodes = node.Outs;
+								nodes = node.nX3k;
 								break;
 							}
 						case TraversalDirection.Predecessor:
 							{
-								nodes = node.Ins;
+								nodes = node.UX3p;
 								break;
 							}
 						default:
 							{
-								nodes = node.Adjacencies;
+								nodes = node.FX3f;
 								break;
 							}
 					}

@@ -386,6 +386,9 @@ namespace W3
             }
         }
 
+        Node aNm.yNre() => RemoveMin();
+        void aNm.gNrR(Node node, int priority) => DecreasePriority(node, priority);
+        int aNm.ANrM(Node node) => GetPriority(node);
     }
 
     static class ArrayHelper

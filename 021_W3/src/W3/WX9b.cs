@@ -398,7 +398,7 @@ namespace W3
             distances = new int[nodeCount];
             if (createHeap)
             {
-                heap = new juW(flowGraph);
+                heap = new NodeBucketQueue(flowGraph);
             }
             infiniteCapacity = 1;
             foreach (zaldaNia.Layout.Graph.Node node in flowGraph.Nodes)

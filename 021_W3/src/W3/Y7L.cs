@@ -78,5 +78,17 @@ namespace W3
       }
       return hash;
     }
+
+    /// <summary>Whether the sequence has no elements.</summary>
+    internal static bool K7e<T>(IEnumerable<T> items)
+    {
+      return !items.Any();
+    }
+
+    /// <summary>Removes the last element of the list and returns it.</summary>
+    internal static T d7S<T>(zaldaNia.Utils.YList<T> list)
+    {
+      return list.PopLast();
+    }
   }
 }

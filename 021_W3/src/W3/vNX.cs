@@ -17,5 +17,6 @@ namespace W3
     void dNrV( Node node , int priority );
     void Insert( Node node , int priority );
     void Clear( );
+    bool IsEmpty( );
   }
 }

@@ -481,5 +481,27 @@ namespace zaldaNia.Utils
 
       public void ToLast() => Cell = List.lastCell;
     }
+
+    /// <summary>A forward iterator from the first cell on.</summary>
+    internal aNN<T> hRY() => new CellIterator(firstCell);
+
+    private sealed class CellIterator : aNN<T>
+    {
+      private ListCell<T> cell;
+
+      public CellIterator(ListCell<T> first)
+      {
+        cell = first;
+      }
+
+      public bool HasNext => cell != null;
+
+      public T Next()
+      {
+        T item = cell.info;
+        cell = cell.next;
+        return item;
+      }
+    }
   }
 }
