@@ -279,7 +279,7 @@ namespace OBNOTO
 				// origin, not from the center.
 				double startAngle = Math.Atan2(firstNode.Layout.Y, firstNode.Layout.X);
 				// Equal spacing over the full circle; with 4 nodes each step is 90 degrees.
-				double angleStep = GeometryUtilities.gXD0(360.0 / sortedNodes.Count);
+				double angleStep = GeometryUtilities.ToRadians(360.0 / sortedNodes.Count);
 				double angle = startAngle;
 				foreach (Node sortedNode in sortedNodes)
 				{

@@ -115,6 +115,9 @@ namespace W3
         array[i] = range[i - from].Value;
       }
     }
+
+    /// <summary>Sorts the array stably by the elements' own ordering.</summary>
+    internal static void D4<T>(T[] array) => CW2(array, 0, array.Length, Comparer<T>.Default.Compare);
   }
 
   /// <summary>Computes the points of an edge's path from its stored offsets and bends, checks label boxes and moves nodes.</summary>

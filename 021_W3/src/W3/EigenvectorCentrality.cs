@@ -24,7 +24,7 @@ namespace W3
       }
 
       LayoutGraphHider hider = new LayoutGraphHider(graph);
-      xXHE.wXHl(graph, hider, false);
+      ClusteringCoefficient.HideSelfLoopsAndMultiEdges(graph, hider, false);
 
       // Neighbor lists are indexed by node.Index, so the node indices must run densely from 0 to
       // Count-1.

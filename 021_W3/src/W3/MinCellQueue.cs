@@ -231,7 +231,7 @@ namespace W3
       {
         if (heap[index].Content == null)
         {
-          Nm0.Qms("cell with null content at " + index);
+          DebugLog.WriteLine("cell with null content at " + index);
           return false;
         }
       }
@@ -239,8 +239,8 @@ namespace W3
       {
         if (heap[index1].Priority < heap[index1 / 2].Priority)
         {
-          Nm0.Qms("check failed at " + index1);
-          Nm0.Qms("child = " + heap[index1].Priority + " parent = " + heap[index1 / 2].Priority);
+          DebugLog.WriteLine("check failed at " + index1);
+          DebugLog.WriteLine("child = " + heap[index1].Priority + " parent = " + heap[index1 / 2].Priority);
           return false;
         }
       }

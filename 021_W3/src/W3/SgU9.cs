@@ -8,7 +8,6 @@ namespace W3
   using zaldaNia.Utils;
   using System;
   using zaldaNia.Analysis;
-  using zaldaNia.Layout.Grid;
   using zaldaNia.Layout.Grouping;
   using OBNOTO;
 

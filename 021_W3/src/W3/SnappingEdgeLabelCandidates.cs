@@ -259,8 +259,8 @@ namespace W3
     {
       // A new helper is built for every candidate so each one reflects the current property
       // values.
-      return new SgV0(this.ReserveFreeSpace, this.AutoRotate, this.MirrorAtCenter, this.AngleOffset, this.Distance)
-        .tgVI(labelSize, edge.auxData, sourceLayout, targetLayout, position);
+      return new EdgeLabelBoxPlacer(this.ReserveFreeSpace, this.AutoRotate, this.MirrorAtCenter, this.AngleOffset, this.Distance)
+        .GetLabelBox(labelSize, edge.auxData, sourceLayout, targetLayout, position);
     }
 
     /// <summary>

@@ -9,7 +9,6 @@ namespace W3
   using System;
   using System.Collections.Generic;
   using System.Linq;
-  using zaldaNia.Layout.Grid;
 
   internal partial interface TXuR
   {

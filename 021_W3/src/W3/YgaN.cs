@@ -10,7 +10,6 @@ namespace W3
   using System;
   using System.Linq;
   using zaldaNia.Analysis;
-  using zaldaNia.Analysis.LayoutGraphAlgorithms;
 
   internal abstract partial class YgaN
   {

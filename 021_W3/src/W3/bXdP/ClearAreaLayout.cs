@@ -4,7 +4,6 @@ using System;
 using zaldaNia.Annotations;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
-using zaldaNia.Layout.Grid;
 using zaldaNia.Layout.Labeling;
 using zaldaNia.Layout.Partial;
 using zaldaNia.Layout.Router;

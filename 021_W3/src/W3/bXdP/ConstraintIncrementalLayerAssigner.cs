@@ -5,7 +5,6 @@ using System;
 using zaldaNia.Analysis;
 using zaldaNia.Annotations;
 using zaldaNia.Layout.Graph;
-using zaldaNia.Layout.Grid;
 using zaldaNia.Layout.Hierarchical;
 using zaldaNia.Layout;
 using zaldaNia.Utils;

@@ -6,7 +6,6 @@ using zaldaNia.Analysis;
 using zaldaNia.Annotations;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
-using zaldaNia.Layout.Grid;
 using zaldaNia.Layout.Hierarchical;
 using zaldaNia.Layout;
 using zaldaNia.Utils;

@@ -5,7 +5,6 @@ using System.Linq;
 using System;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
-using zaldaNia.Layout.Grid;
 using zaldaNia.Layout.Hierarchical;
 using zaldaNia.Layout.Router;
 using zaldaNia.Layout;
@@ -20,7 +19,7 @@ namespace W3
     /// <summary>The key behind B7ht.</summary>
     internal static readonly NodeDataKey<a7q4> RX2v = new NodeDataKey<a7q4>("bXdP.RX2v");
     /// <summary>The key behind I7Vy.</summary>
-    internal static readonly ValueDataKey<Jyqe[]?> CX2T = new ValueDataKey<Jyqe[]?>("bXdP.CX2T");
+    internal static readonly ValueDataKey<O7ki.Jyqe[]?> CX2T = new ValueDataKey<O7ki.Jyqe[]?>("bXdP.CX2T");
     /// <summary>The key behind u7VN.</summary>
     internal static readonly NodeDataKey<Node?> iX2U = new NodeDataKey<Node?>("bXdP.iX2U");
   }

@@ -6,7 +6,6 @@ using System;
 using zaldaNia.Annotations;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
-using zaldaNia.Layout.Grid;
 using zaldaNia.Layout.Grouping;
 using zaldaNia.Layout.Labeling;
 using zaldaNia.Layout.Organic;

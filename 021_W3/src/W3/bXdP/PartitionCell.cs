@@ -4,7 +4,6 @@ using System;
 using zaldaNia.Annotations;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
-using zaldaNia.Layout.Grid;
 using zaldaNia.Layout.Router;
 using zaldaNia.Layout;
 using zaldaNia.Utils;

@@ -4,7 +4,6 @@ using System.Linq;
 using System;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
-using zaldaNia.Layout.Grid;
 using zaldaNia.Layout.Partial;
 using zaldaNia.Layout;
 using zaldaNia.Utils;

@@ -13,7 +13,7 @@ namespace W3
     /// <summary>The key behind CenterNodesDataKey.</summary>
     internal static readonly NodeDataKey<bool> PX78 = new NodeDataKey<bool>("bXdP.PX78");
     /// <summary>The key behind NodePlacementResultDataKey.</summary>
-    internal static readonly NodeDataKey<NodePlacementResult> EX7O = new NodeDataKey<NodePlacementResult>("bXdP.EX7O");
+    internal static readonly NodeDataKey<zaldaNia.Layout.Radial.RadialLayout.NodePlacementResult> EX7O = new NodeDataKey<zaldaNia.Layout.Radial.RadialLayout.NodePlacementResult>("bXdP.EX7O");
     /// <summary>The key behind wWB7.</summary>
     internal static readonly NodeDataKey<zaldaNia.Layout.Graph.Node> VX7o = new NodeDataKey<zaldaNia.Layout.Graph.Node>("bXdP.VX7o");
     /// <summary>The key behind LayerIdDataKey.</summary>

@@ -12,6 +12,6 @@ namespace W3
   internal static partial class bXdP
   {
     /// <summary>The key behind ContourEdgesKey.</summary>
-    internal static readonly NodeDataKey<ContourEdges> BXgB = new NodeDataKey<ContourEdges>("bXdP.BXgB");
+    internal static readonly NodeDataKey<SymmetrySyncStep.ContourEdges> BXgB = new NodeDataKey<SymmetrySyncStep.ContourEdges>("bXdP.BXgB");
   }
 }

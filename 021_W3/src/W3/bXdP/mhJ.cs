@@ -13,6 +13,6 @@ namespace W3
   internal static partial class bXdP
   {
     /// <summary>The key behind kh9.</summary>
-    internal static readonly NodeDataKey<z51y> UXX1 = new NodeDataKey<z51y>("bXdP.UXX1");
+    internal static readonly NodeDataKey<mhJ.z51y> UXX1 = new NodeDataKey<mhJ.z51y>("bXdP.UXX1");
   }
 }

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
-using zaldaNia.Layout.Grid;
 using zaldaNia.Layout.Organic;
 using zaldaNia.Layout;
 using zaldaNia.Utils;

@@ -68,13 +68,13 @@ namespace zaldaNia.Layout.Hierarchical
         /// </summary>
         /// <seealso cref="MaximumNodesBeforeBus"/>
         [NotNull]
-        public static readonly NodeDataKey<int> RootOffsetDataKey = HierarchicalDataKeys.GridComponent.RootOffset;
+        public static readonly NodeDataKey<int> RootOffsetDataKey = W3.LayoutDataKeys.GridComponentRootOffsetDataKey;
         /// <summary>
         /// Defines the <see cref="INodeData"/> key to retrieve whether this node is supposed to be placed before
         /// a specific <c>bus</c> node in a multiple child relationship.
         /// </summary>
         /// <seealso cref="MaximumNodesBeforeBus"/>
         [NotNull]
-        public static readonly NodeDataKey<bool> PlaceBeforeBusDataKey = HierarchicalDataKeys.GridComponent.PlaceBeforeBus;
+        public static readonly NodeDataKey<bool> PlaceBeforeBusDataKey = W3.LayoutDataKeys.GridComponentPlaceBeforeBusDataKey;
     }
 }

@@ -10,5 +10,19 @@ namespace zaldaNia.Layout.Internal
 
   public partial class InstanceConfiguration<T1, T2>
   {
+    private readonly System.Collections.Generic.Dictionary<T1, T2> values = new System.Collections.Generic.Dictionary<T1, T2>();
+
+    /// <summary>The value kept for the instance; the default value when none is kept.</summary>
+    public T2 this[T1 key]
+    {
+      get { return values.TryGetValue(key, out T2 value) ? value : default(T2); }
+      set { values[key] = value; }
+    }
+
+    /// <summary>Forgets every kept value.</summary>
+    public void Clear()
+    {
+      values.Clear();
+    }
   }
 }

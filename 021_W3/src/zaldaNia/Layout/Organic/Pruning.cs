@@ -53,7 +53,7 @@ internal class Pruning {
   
   private YList<Node>[] GetIncidentNodeLists(Node node, LayoutGraphGrouping grouping, bool directed) {
     var edges = new List<EdgeInfo>();
-    OrderedMap<EdgeInfo, YList<Node>> nodeGroupMap = new OrderedMap<EdgeInfo, YList<Node>>();
+    Dictionary<EdgeInfo, YList<Node>> nodeGroupMap = new Dictionary<EdgeInfo, YList<Node>>();
     Node nodeParent = grouping.GetParent(node);
     foreach (Edge edge in node.Edges) {
       Node oppositeNode = edge.Opposite(node);

@@ -43,7 +43,7 @@ namespace zaldaNia.Layout.Router
     {
       // Passes the field, not the property, so an unset mapping stays null and reading here never
       // creates one. The key is optional, so edges with no descriptor are still laid out.
-      BindItemMappingForOptionalKey<EdgeBundleDescriptor>(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, edgeBundleDescriptors);
+      LoadData<EdgeBundleDescriptor>(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, edgeBundleDescriptors);
     }
   }
 }

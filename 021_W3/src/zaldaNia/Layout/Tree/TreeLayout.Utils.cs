@@ -86,7 +86,7 @@ namespace zaldaNia.Layout.Tree
 
     private int ComputeHeight( Node root )
     {
-      IMapper<Node, int> levels = MapperUtil.CreateMap<Node, int>();
+      IMapper<Node, int> levels = Mappers.CreateMapper<Node, int>();
       if( root == null ){
         return -1;
       }
@@ -101,7 +101,7 @@ namespace zaldaNia.Layout.Tree
         if( level > maxLevel ){
           maxLevel = level;
         }
-        foreach( Node child in current.Successors ){
+        foreach( Node child in current.nX3k ){
           // Each node is reached only from its parent in a tree, so every level is set once.
           levels[child] = level + 1;
           stack.Push( child );
