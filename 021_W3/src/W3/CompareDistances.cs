@@ -69,7 +69,7 @@ namespace W3
 				ToAxisParallelRect(r2);
 				return CompareAxisParallelRects(x1, y1, width1, height1, tmpRect.x, tmpRect.y, tmpRect.width, tmpRect.height);
 			}
-			if (SSU.kDN(r1, r2, 0.001) || SSU.kDN(r2, r1, 0.001) || r2.Equals(r1))
+			if (RectangleGeometry.Contains(r1, r2, 0.001) || RectangleGeometry.Contains(r2, r1, 0.001) || r2.Equals(r1))
 			{
 				return 1;
 			}
@@ -157,8 +157,8 @@ namespace W3
 		private static PointD[] GetIntersectionPolygon(IOrientedRectangle r1, IOrientedRectangle r2)
 		{
 			AngleComparer cc = new AngleComparer();
-			double[] c1 = SSU.aDy(r1);
-			double[] c2 = SSU.aDy(r2);
+			double[] c1 = RectangleGeometry.GetCoordinates(r1);
+			double[] c2 = RectangleGeometry.GetCoordinates(r2);
 			YList<PointD> il = new YList<PointD>();
 
 			//Intersection points of rect segments
@@ -185,11 +185,11 @@ namespace W3
 			//Points of one rect inside the other
 			for (int i1 = 0; i1 < 7; i1 += 2)
 			{
-				if (SSU.MDm(r1, c2[i1], c2[i1 + 1], 0.001))
+				if (RectangleGeometry.Contains(r1, c2[i1], c2[i1 + 1], 0.001))
 				{
 					il.Add(new PointD(c2[i1], c2[i1 + 1]));
 				}
-				if (SSU.MDm(r2, c1[i1], c1[i1 + 1], 0.001))
+				if (RectangleGeometry.Contains(r2, c1[i1], c1[i1 + 1], 0.001))
 				{
 					il.Add(new PointD(c1[i1], c1[i1 + 1]));
 				}
@@ -302,7 +302,7 @@ namespace W3
 			{
 				// With one crossing, the endpoint that lies inside the rectangle closes the inner
 				// part.
-				s = SSU.MDm(rect, x34, y34, 0.001) ? segment.FirstEndPoint : segment.SecondEndPoint;
+				s = RectangleGeometry.Contains(rect, x34, y34, 0.001) ? segment.FirstEndPoint : segment.SecondEndPoint;
 				t = intersectionPoints[0];
 			}
 			else

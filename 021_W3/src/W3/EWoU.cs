@@ -43,7 +43,7 @@ namespace W3
         /// Costs are always held locally rather than read through, so changing them never touches
         /// the wrapped descriptor's costs.
         /// </summary>
-        private MWrM costs;
+        private EdgeRouterCostsDecorator costs;
         private bool directGroupContentEdgeRouting;
         private bool hasDirectGroupContentEdgeRouting;
         private IEnumerable<IPoint> intermediateRoutingPoints;
@@ -53,21 +53,21 @@ namespace W3
         private CurveConnectionStyle targetCurveConnectionStyle;
         private bool hasTargetCurveConnectionStyle;
         /// <summary>
-        /// Costs that are already of type MWrM are copied, so this instance and the wrapped
-        /// descriptor never share one costs object. Any other type is passed to the MWrM
+        /// Costs that are already of type EdgeRouterCostsDecorator are copied, so this instance and the wrapped
+        /// descriptor never share one costs object. Any other type is passed to the EdgeRouterCostsDecorator
         /// constructor.
         /// </summary>
         public EWoU(EdgeRouterEdgeDescriptor descriptor)
         {
             original = descriptor;
             EdgeRouterCosts originalCosts = descriptor.EdgeRouterCosts;
-            if (originalCosts is MWrM)
+            if (originalCosts is EdgeRouterCostsDecorator)
             {
-                costs = (MWrM) originalCosts.CreateCopy();
+                costs = (EdgeRouterCostsDecorator) originalCosts.CreateCopy();
             }
             else
             {
-                costs = new MWrM(originalCosts);
+                costs = new EdgeRouterCostsDecorator(originalCosts);
             }
         }
         /// <summary>
@@ -175,7 +175,7 @@ namespace W3
             }
         }
         /// <summary>
-        /// Unlike the other properties, costs have no has-flag. An assigned MWrM is stored by
+        /// Unlike the other properties, costs have no has-flag. An assigned EdgeRouterCostsDecorator is stored by
         /// reference, not copied, so later changes to it by the caller also affect this descriptor.
         /// </summary>
         public override EdgeRouterCosts EdgeRouterCosts
@@ -183,13 +183,13 @@ namespace W3
             get => costs;
             set
             {
-                if (value is MWrM)
+                if (value is EdgeRouterCostsDecorator)
                 {
-                    costs = (MWrM) value;
+                    costs = (EdgeRouterCostsDecorator) value;
                 }
                 else
                 {
-                    costs = new MWrM(value);
+                    costs = new EdgeRouterCostsDecorator(value);
                 }
             }
         }
@@ -242,14 +242,14 @@ namespace W3
             }
         }
         /// <summary>
-        /// The copy wraps the same original, and sWoe copies the values across. The has-flags are
+        /// The copy wraps the same original, and CopyValues copies the values across. The has-flags are
         /// then copied so that the copy reads from the original exactly where this instance does,
         /// instead of treating every copied value as an override.
         /// </summary>
         public override EdgeRouterEdgeDescriptor CreateCopy()
         {
             EWoU copy = new EWoU(original);
-            EdgeRouterEdgeDescriptor.sWoe(this, copy);
+            EdgeRouterEdgeDescriptor.CopyValues(this, copy);
             copy.hasMinimumFirstSegmentLength = hasMinimumFirstSegmentLength;
             copy.hasMinimumLastSegmentLength = hasMinimumLastSegmentLength;
             copy.hasMinimumEdgeDistance = hasMinimumEdgeDistance;

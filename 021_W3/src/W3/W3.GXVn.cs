@@ -48,7 +48,7 @@ namespace W3
 		public static List<Edge> PrimSpanningTree([NotNull] LayoutGraph graph, [NotNull] IMapper<Edge, double> cost)
 		{
 			List<Edge> list = new List<Edge>();
-			K5H queue = new K5H(graph);
+			NodePriorityQueue queue = new NodePriorityQueue(graph);
 			// Infinity marks a node not yet reached. Negative infinity marks a node already in the
 			// tree, so no cost can replace its edge.
 			double[] bestCosts = new double[graph.Nodes.Count];
@@ -56,11 +56,11 @@ namespace W3
 			Edge[] bestEdges = new Edge[graph.Nodes.Count];
 			foreach (Node node in graph.Nodes)
 			{
-				queue.O5K(node, double.PositiveInfinity);
+				queue.Add(node, double.PositiveInfinity);
 			}
 			while (!queue.Empty)
 			{
-				Node current = queue.a5c();
+				Node current = queue.RemoveMin();
 				int index = current.Index;
 				// A node reached at infinite cost starts a new component and adds no edge.
 				if (bestCosts[index] != double.PositiveInfinity)
@@ -76,7 +76,7 @@ namespace W3
 					double num = cost[edge];
 					if (num < bestCosts[index2])
 					{
-						queue.D5b(target, num);
+						queue.DecreasePriority(target, num);
 						bestCosts[index2] = num;
 						bestEdges[index2] = edge;
 					}
@@ -88,7 +88,7 @@ namespace W3
 					double num2 = cost[edge2];
 					if (num2 < bestCosts[index3])
 					{
-						queue.D5b(source, num2);
+						queue.DecreasePriority(source, num2);
 						bestCosts[index3] = num2;
 						bestEdges[index3] = edge2;
 					}

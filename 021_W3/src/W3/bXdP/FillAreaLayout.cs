@@ -6,8 +6,8 @@ namespace W3
   internal static partial class bXdP
   {
     /// <summary>The key behind ComponentIdDataKey.</summary>
-    internal static readonly Graph.NodeDataKey<object> iX7E = new Graph.NodeDataKey<object>("bXdP.iX7E");
+    internal static readonly NodeDataKey<object> iX7E = new NodeDataKey<object>("bXdP.iX7E");
     /// <summary>The key behind FixedNodeDataKey.</summary>
-    internal static readonly Graph.NodeDataKey<bool> jX73 = new Graph.NodeDataKey<bool>("bXdP.jX73");
+    internal static readonly NodeDataKey<bool> jX73 = new NodeDataKey<bool>("bXdP.jX73");
   }
 }

@@ -25,5 +25,11 @@ namespace zaldaNia.Layout
 
     /// <summary>The caller's item for an edge of the layout graph.</summary>
     TEdge Edge(zaldaNia.Layout.Graph.Edge edge);
+
+    /// <summary>The caller's item for the source node of the caller's edge.</summary>
+    TNode ANou(TEdge edge);
+
+    /// <summary>The caller's item for the target node of the caller's edge.</summary>
+    TNode MNoR(TEdge edge);
   }
 }

@@ -1,5 +1,4 @@
 using zaldaNia.Annotations;
-using zaldaNia.Layout.Grid;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 
@@ -54,14 +53,14 @@ namespace zaldaNia.Layout.Partial
     internal void Attach<TNodeLabel,TEdgeLabel>([NotNull] zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph)
       where TNodeLabel : class where TEdgeLabel : class
     {
-      var nodeScope = _nodes?.HNn();
-      var edgeScope = _edges?.HNn();
+      var nodeScope = _nodes?.CreateMapping();
+      var edgeScope = _edges?.CreateMapping();
       if (nodeScope == null && edgeScope == null)
       {
         return;
       }
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.iS2<bool>(layoutDataGraph, _nodeScopeDataKey, nodeScope ?? Mappers.FromConstant<TNode, bool>(false));
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.gS7<bool>(layoutDataGraph, _edgeScopeDataKey, edgeScope ?? Mappers.FromConstant<TEdge, bool>(false));
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData<bool>(layoutDataGraph, _nodeScopeDataKey, nodeScope ?? Mappers.FromConstant<TNode, bool>(false));
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData<bool>(layoutDataGraph, _edgeScopeDataKey, edgeScope ?? Mappers.FromConstant<TEdge, bool>(false));
     }
   }
 }

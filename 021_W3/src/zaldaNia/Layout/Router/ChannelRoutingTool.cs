@@ -245,7 +245,7 @@ namespace zaldaNia.Layout.Router
 
             // The comparer orders segments by end-side class first, then by nesting and overlap,
             // so that inner segments are placed before outer ones.
-            Sorter.Sort(keyArray, new SegmentComparer(this));
+            W3.Sh.Ps(keyArray, 0, keyArray.Length, new SegmentComparer(this));
 
             YList<TubePoint> channelTube = new YList<TubePoint>();
             // The tube starts as a single column at height -1 covering the whole X range; the
@@ -303,7 +303,7 @@ namespace zaldaNia.Layout.Router
 
                 YList<Segment> segments = groups[i];
                 // iterate through all segments of the group
-                for (ListCell<Segment> n = segments.FirstCell; n != null; n = n.Next())
+                for (ListCell<Segment> n = segments.FirstCell; n != null; n = n.Next)
                 {
                     var k = n.Info;
 
@@ -433,7 +433,7 @@ namespace zaldaNia.Layout.Router
             while (lastCol1.X > val.X)
             {
                 prevY = val.Y;
-                searchCell = searchCell.Next();
+                searchCell = searchCell.Next;
                 val = searchCell.Info;
             }
 
@@ -451,14 +451,14 @@ namespace zaldaNia.Layout.Router
                 channelTube.RemoveCell(searchCell);
 
                 // took all channels for this segment
-                if ((searchCell = searchCell.Next()) == null)
+                if ((searchCell = searchCell.Next) == null)
                 {
                     break;
                 }
                 val = searchCell.Info;
             }
 
-            var prevElement = current.Previous();
+            var prevElement = current.Previous;
             if (prevElement != null)
             {
                 var pj = prevElement.Info;
@@ -467,7 +467,7 @@ namespace zaldaNia.Layout.Router
                 // well.
                 if ((pj.X + 5) > lastCol1.X && pj.IsBelowCenter != lastCol1.IsBelowCenter)
                 {
-                    prevElement = prevElement.Previous();
+                    prevElement = prevElement.Previous;
                     if (prevElement != null)
                     {
                         pj = prevElement.Info;
@@ -475,7 +475,7 @@ namespace zaldaNia.Layout.Router
                     }
                 }
             }
-            var nextElement = current.Next();
+            var nextElement = current.Next;
             if (nextElement != null)
             {
                 var pj = nextElement.Info;

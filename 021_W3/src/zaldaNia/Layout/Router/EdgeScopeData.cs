@@ -104,8 +104,8 @@ namespace zaldaNia.Layout.Router
     /// </summary>
     internal IMapper<TEdge,TEdgeScope> xWGx(zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> graph)
     {
-      IMapper<TEdge, bool> edgeSet = vWGv?.HNn();
-      IMapper<TNode, bool> nodeSet = sWGn?.HNn();
+      IMapper<TEdge, bool> edgeSet = vWGv?.CreateMapping();
+      IMapper<TNode, bool> nodeSet = sWGn?.CreateMapping();
       if (edgeSet == null && nodeSet == null)
       {
         return Mappers.FromConstant<TEdge, TEdgeScope>(LWGo().Invoke());
@@ -126,7 +126,7 @@ namespace zaldaNia.Layout.Router
 
     internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph)
     {
-      gS7(layoutDataGraph,QWGi(),xWGx(layoutDataGraph));
+      LoadData(layoutDataGraph,QWGi(),xWGx(layoutDataGraph));
     }
 
     internal delegate TEdgeScope I5iq();
