@@ -503,5 +503,13 @@ namespace zaldaNia.Utils
         return item;
       }
     }
+    /// <summary>A list that holds the one item.</summary>
+    public YList(T item)
+    {
+      AddLast(item);
+    }
+
+    /// <summary>An empty list that can't be changed.</summary>
+    public static IList<T> EmptyList => System.Array.Empty<T>();
   }
 }
