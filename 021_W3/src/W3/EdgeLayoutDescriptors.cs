@@ -237,6 +237,6 @@ namespace W3 {
     /// Exposes the shared data key that marks path segment flags per path element.
     /// </summary>
     internal static class PathSegmentKeys {
-        public static readonly ValueDataKey<IMapper<IPathElement, bool>> PathSegmentFlagKey = DataKeys.PathSegmentFlagKey;
+        public static readonly ValueDataKey<IMapper<IPathElement, bool>> PathSegmentFlagKey = new ValueDataKey<IMapper<IPathElement, bool>>("W3.PathSegmentKeys.PathSegmentFlagKey");
     }
 }

@@ -83,5 +83,10 @@ namespace W3
     }
 
     public override string ToString() => "(" + x + ", " + y + ")";
+
+    /// <summary>A copy of the vector.</summary>
+    internal FXwh(FXwh other) : this(other.x, other.y)
+    {
+    }
   }
 }

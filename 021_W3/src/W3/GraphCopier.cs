@@ -192,7 +192,7 @@ namespace W3 {
 
             protected void CopyEdgeLabels(LayoutGraph originalGraph, Edge originalEdge, LayoutGraph targetGraph, Edge newEdge)
             {
-                newEdge.UXXH();
+                newEdge.ClearLabels();
                 foreach (EdgeLabel label in originalEdge.Labels)
                 {
                     this.CopyEdgeLabel(newEdge, label);
@@ -201,7 +201,7 @@ namespace W3 {
 
             protected virtual EdgeLabel CopyEdgeLabel(Edge newEdge, EdgeLabel originalLabel)
             {
-                EdgeLabel edgeLabel = newEdge.XXXv(originalLabel.Layout);
+                EdgeLabel edgeLabel = newEdge.AddLabel(originalLabel.Layout);
                 EdgeLabelPreferredPlacement data = originalLabel.GetData<EdgeLabelPreferredPlacement>(EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey);
                 // Placement data is copied only when the original label carries some and the
                 // target graph has a mapper for it; otherwise the copy has none.

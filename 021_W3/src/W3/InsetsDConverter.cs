@@ -4,7 +4,7 @@ using zaldaNia.Geometry;
 
 namespace W3
 {
-    internal sealed class InsetsDConverter : OXDs<InsetsD>
+    internal sealed class InsetsDConverter : DoubleValuesConverter<InsetsD>
     {
         internal override InsetsD GetValueFromString(CultureInfo culture, string value)
         {

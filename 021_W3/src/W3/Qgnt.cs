@@ -9,5 +9,29 @@ namespace W3
 
   internal partial class Qgnt
   {
+    private double firstThreshold;
+    private double secondThreshold;
+    private System.TimeSpan maximumDuration = System.TimeSpan.MaxValue;
+
+    /// <summary>Sets the first of the criterion's two thresholds.</summary>
+    protected void bgnh(double value)
+    {
+      firstThreshold = value;
+    }
+
+    /// <summary>Sets the second of the criterion's two thresholds.</summary>
+    protected void fgnF(double value)
+    {
+      secondThreshold = value;
+    }
+
+    /// <summary>Sets the longest time the layout may run.</summary>
+    internal void Kgn6(System.TimeSpan value)
+    {
+      maximumDuration = value;
+    }
+
+    /// <summary>The longest time the layout may run.</summary>
+    internal System.TimeSpan ogns() => maximumDuration;
   }
 }

@@ -56,7 +56,7 @@ namespace W3
     /// </summary>
     internal static double GetDistance(RectD thisRect, IOrientedRectangle other)
     {
-      if (OrientedRectangleExtensions.gXjB(other))
+      if (OrientedRectangleExtensions.IsAxisAligned(other))
       {
         var bounds = GetAxisParallelBounds(other);
         return GetEuclideanDistance(thisRect, bounds.Value);
@@ -127,7 +127,7 @@ namespace W3
     /// </summary>
     internal static double GetDistance(IOrientedRectangle orientedRectangle, PointD p)
     {
-      if (OrientedRectangleExtensions.gXjB(orientedRectangle))
+      if (OrientedRectangleExtensions.IsAxisAligned(orientedRectangle))
       {
         var bounds = GetAxisParallelBounds(orientedRectangle);
         return GetDistance(bounds.Value, p);

@@ -9,5 +9,20 @@ namespace W3
 
   internal partial class aWFJ
   {
+    private readonly zaldaNia.Layout.Router.Interval range;
+    private readonly System.Collections.Generic.IList<sWfX> segments;
+
+    /// <summary>A group of segments that share one free range.</summary>
+    internal aWFJ(zaldaNia.Layout.Router.Interval range, System.Collections.Generic.IList<sWfX> segments)
+    {
+      this.range = range;
+      this.segments = segments;
+    }
+
+    /// <summary>The range the group's segments may lie in.</summary>
+    internal zaldaNia.Layout.Router.Interval dWFU() => range;
+
+    /// <summary>The group's segments.</summary>
+    internal System.Collections.Generic.IList<sWfX> KWFK() => segments;
   }
 }

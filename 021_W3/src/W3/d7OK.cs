@@ -9,12 +9,9 @@ namespace W3
   using System;
   using System.Collections.Generic;
   using zaldaNia.Layout.Hierarchical;
-  using zaldaNia.Layout.Grid;
 
   internal partial interface d7OK
   {
     int DNjb(LayoutGraph layoutGraph, IMapper<Node, int> layerIndexDP, YList<Edge> edgesToReverse);
-    int DNjb(LayoutGraph graph, IMapper<Node, int> layerID, YList<Edge> reversedEdges);
-    int DNjb([NotNull] LayoutGraph graph, [NotNull] IMapper<Node, int> layerID, [NotNull] YList<Edge> reversedEdges);
   }
 }

@@ -9,6 +9,7 @@ namespace W3
 
   internal abstract partial class hOh
   {
-    protected abstract EdgeLabelPreferredPlacement gNoN( EdgeLabelPreferredPlacement original);
+    /// <summary>The base adjustment: a changeable copy of the original, which may be frozen.</summary>
+    protected virtual EdgeLabelPreferredPlacement gNoN( EdgeLabelPreferredPlacement original) => new EdgeLabelPreferredPlacement(original);
   }
 }

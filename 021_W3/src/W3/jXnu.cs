@@ -36,7 +36,7 @@ namespace W3
 		{
 			// Colours are stored as object references and compared by identity, which is why Red
 			// and Blue are separate fields.
-			Visitor visitor = new Visitor(HashedMaps.CreateHashedNodeMap<object>(), partition1, partition2);
+			Visitor visitor = new Visitor(Mappers.CreateMapper<Node, object>(), partition1, partition2);
 			visitor.Start(graph);
 			// On failure both output collections are cleared, even if the caller passed in
 			// existing contents.

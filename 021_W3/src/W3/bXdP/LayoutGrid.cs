@@ -15,6 +15,6 @@ namespace W3
   internal static partial class bXdP
   {
     /// <summary>The key behind LayoutGridCellDescriptorDataKey.</summary>
-    internal static readonly NodeDataKey<CellDescriptor> qXWP = new NodeDataKey<CellDescriptor>("bXdP.qXWP");
+    internal static readonly NodeDataKey<LayoutGrid.CellDescriptor> qXWP = new NodeDataKey<LayoutGrid.CellDescriptor>("bXdP.qXWP");
   }
 }

@@ -481,5 +481,11 @@ namespace zaldaNia.Utils
 
       public void ToLast() => Cell = List.lastCell;
     }
+
+    /// <summary>A list that holds the one item.</summary>
+    public YList(T item)
+    {
+      AddLast(item);
+    }
   }
 }

@@ -1,0 +1,25 @@
+// Missing from the first commit; written from its callers: ModificationLogManager's default log
+// factory. Its callers pick it where multi-threading is allowed and the ignore factory's immediate
+// log otherwise, so its logs run the tokens in parallel.
+namespace W3
+{
+    using System.Collections.Generic;
+    using System.Threading.Tasks;
+
+    internal sealed class lAo : ModificationLogManager
+    {
+        public override INT CreateLog() => new ParallelLog();
+
+        private sealed class ParallelLog : INT
+        {
+            public void WNr4<T>(IList<T> tokens) where T : OND
+            {
+                Parallel.ForEach(tokens, token => token.dNr6());
+            }
+
+            public void Dispose()
+            {
+            }
+        }
+    }
+}
