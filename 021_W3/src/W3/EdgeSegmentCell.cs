@@ -19,7 +19,7 @@ namespace W3
         private readonly Edge edge;
         private bool marked;
 
-        public EdgeSegmentCell(Edge edge, int enterSegmentIndex, Direction direction, Interval main, Interval interval, Interval cross, IList<tW1R> borders) : base(edge, enterSegmentIndex, direction, main, interval, cross)
+        public EdgeSegmentCell(Edge edge, int enterSegmentIndex, Direction direction, zaldaNia.Layout.Router.Interval main, zaldaNia.Layout.Router.Interval interval, zaldaNia.Layout.Router.Interval cross, IList<tW1R> borders) : base(edge, enterSegmentIndex, direction, main, interval, cross)
         {
             this.edge = edge;
             this.borders = borders;
@@ -79,7 +79,7 @@ namespace W3
         /// <summary>
         /// The new interval is propagated to every border as well.
         /// </summary>
-        internal override void aNie(Interval interval)
+        internal override void aNie(zaldaNia.Layout.Router.Interval interval)
         {
             base.aNie(interval);
             if (this.borders != null)

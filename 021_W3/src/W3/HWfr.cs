@@ -10,9 +10,20 @@ namespace W3
   using zaldaNia.Layout.Router;
   using System.Collections.Generic;
 
-  internal abstract partial class HWfr
+  internal abstract partial class HWfr : SegmentInfoBase
   {
     public virtual void mNiM(SegmentBundle bundle) { }
-    internal virtual void aNie(Interval interval) { }
+    /// <summary>Sets the range the segment may lie in (SegmentInfoBase.SetLocationRange).</summary>
+    internal virtual void aNie(zaldaNia.Layout.Router.Interval interval) => SetLocationRange(interval);
+
+    protected HWfr(object owner, int index, Direction direction, zaldaNia.Layout.Router.Interval locationRange,
+      zaldaNia.Layout.Router.Interval minExtension, zaldaNia.Layout.Router.Interval maxExtension)
+      : base(owner, index, direction, locationRange, minExtension, maxExtension)
+    {
+    }
+
+    protected HWfr(object owner, int index, LineSegment segment) : base(owner, index, segment)
+    {
+    }
   }
 }

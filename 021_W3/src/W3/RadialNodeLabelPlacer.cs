@@ -6,7 +6,7 @@ using zaldaNia.Utils;
 
 namespace W3 {
     // Places node labels along the radial direction from an origin point
-    class RadialNodeLabelPlacer : LXGl {
+    class RadialNodeLabelPlacer : NodeLabelPlacer {
         // The origin of the radial directions
         private PointD origin;
         public PointD Origin {
@@ -31,7 +31,7 @@ namespace W3 {
             placeOutside = outside;
         }
 
-        internal override OrientedRectangle[] VNwh(Node a) {
+        internal override OrientedRectangle[] GetLabelLayouts(Node a) {
             PointD center = a.Layout.Center;
             double nodeSize = nodeSizes[a];
             FXwh labelDirection = new FXwh(0, 1);
@@ -61,12 +61,12 @@ namespace W3 {
                 labelDirection = new FXwh(0, -1);
             }
             // Turns the direction by 180° so the label text does not appear upside down.
-            if (QXGe() && labelDirection.TXJX() > 0)
+            if (IsAutoFlipEnabled() && labelDirection.TXJX() > 0)
             {
                 labelDirection = labelDirection.kXwp(Math.PI);
             }
-            double stackHeight = RXG8(a);
-            double labelWidth = jXGx(a);
+            double stackHeight = GetTotalLabelHeight(a);
+            double labelWidth = GetMaxLabelWidth(a);
             NodeLabel[] labels = a.Labels.ToArray<NodeLabel>();
             // Labels are stacked centred on the node: the first one starts half the stack height
             // from the middle, and each later one moves down by its height plus the spacing.
@@ -87,7 +87,7 @@ namespace W3 {
                 {
                     // Outside placement moves the label centre past the node half-size plus the
                     // spacing; for size 20, spacing 5 and width 30 that is 10 + 5 + 15 = 30.
-                    offset = halfSize + hXGu() + labelWidth / 2;
+                    offset = halfSize + GetSpacing() + labelWidth / 2;
                 }
                 // Labels narrower than the widest are shifted inward by half the difference, so
                 // all labels line up at the same edge.
@@ -109,7 +109,7 @@ namespace W3 {
                     rectangle.Center = FXwh.RXwI(center, stackDirection);
                 }
                 remaining -= rectangle.Height;
-                remaining -= hXGu();
+                remaining -= GetSpacing();
                 result[index] = rectangle;
             }
             return result;

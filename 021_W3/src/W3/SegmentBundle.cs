@@ -68,9 +68,9 @@ namespace W3
         internal void CreateRepresentative()
         {
             EdgeSegmentCell first = this.GetMembers()[0];
-            int segmentIndex = first.yWfZ();
-            Direction direction = first.lNix();
-            aW5H alignment = first.MWf9();
+            int segmentIndex = first.GetSegmentIndex();
+            Direction direction = first.GetDirection();
+            aW5H alignment = first.GetAuxiliaryInfo();
             bool sameAlignment = true;
             double intervalMin = double.MaxValue;
             double intervalMax = double.MinValue;
@@ -85,8 +85,8 @@ namespace W3
                     EdgeSegmentCell member = enumerator.Current;
                     // One blocked member blocks the whole bundle.
                     blocked |= member.blocked;
-                    zaldaNia.Layout.Router.Interval memberInterval = member.dWfJ();
-                    sameAlignment &= alignment == member.MWf9();
+                    zaldaNia.Layout.Router.Interval memberInterval = member.GetMinExtension();
+                    sameAlignment &= alignment == member.GetAuxiliaryInfo();
                     // Members without an interval are skipped. If no member has one, or the union
                     // is empty, the representative gets a null interval.
                     if (memberInterval != null && intervalMin > memberInterval.Minimum)
@@ -97,7 +97,7 @@ namespace W3
                     {
                         intervalMax = memberInterval.Maximum;
                     }
-                    zaldaNia.Layout.Router.Interval crossInterval = member.KWfU();
+                    zaldaNia.Layout.Router.Interval crossInterval = member.GetMaxExtension();
                     if (crossMin > crossInterval.Minimum)
                     {
                         crossMin = crossInterval.Minimum;
@@ -121,7 +121,7 @@ namespace W3
             // The alignment is copied only when every member agrees on it.
             if (sameAlignment)
             {
-                this.GetRepresentative().YWfc(alignment);
+                this.GetRepresentative().SetAuxiliaryInfo(alignment);
             }
             this.hashCode = base.GetHashCode();
         }

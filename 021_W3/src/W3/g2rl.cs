@@ -7,7 +7,51 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
+  /// <summary>An integer of any size, the big form of J2RX.</summary>
   internal partial class g2rl
   {
+    private readonly System.Numerics.BigInteger value;
+
+    private g2rl(System.Numerics.BigInteger value)
+    {
+      this.value = value;
+    }
+
+    /// <summary>The number for a long value.</summary>
+    internal static g2rl P2ru(long value) => new g2rl(value);
+
+    /// <summary>Whether the number fits in a long.</summary>
+    internal bool B2rq() => value >= long.MinValue && value <= long.MaxValue;
+
+    /// <summary>The number as a long; it must fit (see B2rq).</summary>
+    internal long K2rJ() => (long)value;
+
+    /// <summary>-1, 0 or 1 by the number's sign.</summary>
+    internal int t2rS() => value.Sign;
+
+    internal g2rl r2rR(g2rl other) => new g2rl(value + other.value);
+
+    internal g2rl m2re(g2rl other) => new g2rl(value - other.value);
+
+    internal g2rl U2r8(g2rl other) => new g2rl(value * other.value);
+
+    internal g2rl y2rG() => new g2rl(-value);
+
+    internal int E2ra(g2rl other) => value.CompareTo(other.value);
+
+    /// <summary>The number as a double; too large a number gives an infinity.</summary>
+    internal double K2rD() => (double)value;
+
+    public override bool Equals(object obj) => obj is g2rl other && value == other.value;
+
+    public override int GetHashCode() => value.GetHashCode();
+
+    /// <summary>Hexadecimal with a leading minus sign, as J2RX writes its long form.</summary>
+    public override string ToString()
+    {
+      // BigInteger's "x" format may lead with a 0 that only marks the sign.
+      string digits = System.Numerics.BigInteger.Abs(value).ToString("x").TrimStart('0');
+      return (value.Sign < 0 ? "-" : "") + (digits.Length > 0 ? digits : "0");
+    }
   }
 }

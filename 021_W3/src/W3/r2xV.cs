@@ -13,5 +13,9 @@ namespace W3
   {
     int MNi0();
     r2xV NNif(  r2xV number);
+    /// <summary>The difference of this number and the given one.</summary>
+    r2xV sNiF(r2xV number);
+    /// <summary>The number as a double.</summary>
+    double eNis();
   }
 }

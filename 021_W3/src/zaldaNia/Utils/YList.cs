@@ -487,5 +487,8 @@ namespace zaldaNia.Utils
     {
       AddLast(item);
     }
+
+    /// <summary>An empty list that can't be changed.</summary>
+    public static IList<T> EmptyList => System.Array.Empty<T>();
   }
 }

@@ -31,35 +31,35 @@ namespace zaldaNia.Layout.Internal
 		internal static LabelingCostProfile Create(LabelingCosts labelingPenalties = null)
 		{
 			var costs = new LabelingCostProfile();
-			if (labelingPenalties == null || labelingPenalties.IsDefaultProfile())
+			if (labelingPenalties == null || labelingPenalties.IsBalanced())
 			{
 				ApplyProfile(costs, Profiles[(int) ProfileIndex.Default]);
 			}
-			else if (labelingPenalties.IsNodeOverlapProfile())
+			else if (labelingPenalties.IsNodeOverlapsOnly())
 			{
 				ApplyProfile(costs, Profiles[(int) ProfileIndex.NodeOverlap]);
 			}
-			else if (labelingPenalties.IsLabelOverlapProfile())
+			else if (labelingPenalties.IsLabelOverlapsOnly())
 			{
 				ApplyProfile(costs, Profiles[(int) ProfileIndex.LabelOverlap]);
 			}
-			else if (labelingPenalties.IsEdgeOverlapProfile())
+			else if (labelingPenalties.IsEdgeOverlapsOnly())
 			{
 				ApplyProfile(costs, Profiles[(int) ProfileIndex.EdgeOverlap]);
 			}
-			else if (labelingPenalties.IsPreferredPlacementProfile())
+			else if (labelingPenalties.IsPreferredPlacementViolationsOnly())
 			{
 				ApplyProfile(costs, Profiles[(int) ProfileIndex.PreferredPlacement]);
 			}
-			else if (labelingPenalties.IsLayoutGridProfile())
+			else if (labelingPenalties.IsLayoutGridViolationsOnly())
 			{
 				ApplyProfile(costs, Profiles[(int) ProfileIndex.LayoutGrid]);
 			}
-			else if (labelingPenalties.IsCustomPreferenceProfile())
+			else if (labelingPenalties.IsCustom())
 			{
 				ApplyProfile(costs, Profiles[(int) ProfileIndex.CustomPreference]);
 			}
-			else if (labelingPenalties.IsAmbiguousPlacementProfile())
+			else if (labelingPenalties.IsAmbiguousPlacementsOnly())
 			{
 				ApplyProfile(costs, Profiles[(int) ProfileIndex.AmbiguousPlacement]);
 			}
@@ -68,7 +68,7 @@ namespace zaldaNia.Layout.Internal
 				// Each mixed cost is a weighted sum of profile rows divided by the total cost. For
 				// example, if only the node-overlap weight is nonzero, the result equals the
 				// NodeOverlap row scaled by that weight over the total.
-				double totalCosts = labelingPenalties.GetTotalCost();
+				double totalCosts = labelingPenalties.GetSumCosts();
 				costs.NodeOverlap = labelingPenalties.NodeOverlapCost == 0 ? 0 : Combine(labelingPenalties, (int) CostIndex.NodeOverlap) / totalCosts;
 				costs.EdgeOverlap = labelingPenalties.EdgeOverlapCost == 0 ? 0 : Combine(labelingPenalties, (int) CostIndex.EdgeOverlap) / totalCosts;
 				costs.LabelOverlap = labelingPenalties.LabelOverlapCost == 0 ? 0 : Combine(labelingPenalties, (int) CostIndex.LabelOverlap) / totalCosts;

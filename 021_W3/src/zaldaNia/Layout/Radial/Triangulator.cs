@@ -115,9 +115,9 @@ namespace zaldaNia.Layout.Radial
 
           // Both left-turn tests hold only for a convex quad; flipping the diagonal of a
           // non-convex quad would make triangles overlap.
-          if ( GeometryUtilities.IsLeftTurn( p4, p1, p2 ) && GeometryUtilities.IsLeftTurn( p2, p3, p4 ) )
+          if ( GeometryUtilities.HasPositiveOrientation( p4, p1, p2 ) && GeometryUtilities.HasPositiveOrientation( p2, p3, p4 ) )
           {
-            if (GeometryUtilities.InCircle(p1, p2, p3, p4) > 0)
+            if (GeometryUtilities.SideOfCircle(p1, p2, p3, p4) > 0)
             {
               Edge incomingEdgeOfA = GetNextInFace(newInEdgeSource, revMap);
               Edge incomingEdgeOfB = GetNextInFace(newInEdgeTarget, revMap);
@@ -180,7 +180,7 @@ namespace zaldaNia.Layout.Radial
         PointD p = pointData[min];
         if(p.Equals(pointa))
         {
-          DebugOutput.WriteLine("PRECONDITION VIOLATED! Identical points given to Triangulator!");
+          System.Diagnostics.Debug.WriteLine("PRECONDITION VIOLATED! Identical points given to Triangulator!");
           continue;
         }
         pointa = p;
@@ -243,7 +243,7 @@ namespace zaldaNia.Layout.Radial
 
     static bool IsRightTurn([NotNull] PointD p, [NotNull] Edge e, [NotNull] IMapper<Node,PointD> points)
     {
-      return GeometryUtilities.GetQuadrantSign( p, points[e.Source], points[e.Target] ) > 0;
+      return GeometryUtilities.HasNegativeOrientation( p, points[e.Source], points[e.Target] );
     }
   }
 }

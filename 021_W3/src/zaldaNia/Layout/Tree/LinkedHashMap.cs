@@ -8,7 +8,8 @@ namespace zaldaNia.Layout.Tree
   using zaldaNia.Utils;
   using W3;
 
-  public partial class LinkedHashMap<T1, T2>
+  /// <summary>A hash map; its callers add and never remove, so it lists its keys in the order they were added.</summary>
+  public partial class LinkedHashMap<T1, T2> : System.Collections.Generic.Dictionary<T1, T2>
   {
   }
 }

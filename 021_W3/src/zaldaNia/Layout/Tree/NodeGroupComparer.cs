@@ -60,7 +60,7 @@ namespace zaldaNia.Layout.Tree
 
     private void SetInheritedGroup( Node node, object group ){
       if( inheritedGroupIds == null ){
-        inheritedGroupIds = MapperUtil.CreateMap<Node, object>();
+        inheritedGroupIds = Mappers.CreateMapper<Node, object>();
       }
       inheritedGroupIds[node] = group;
     }
@@ -79,7 +79,7 @@ namespace zaldaNia.Layout.Tree
 
     private void InitRanks( LayoutGraph graph ){
       List<object> groups = new List<object>();
-      IMapper<object, int?> counts = MapperUtil.CreateMap<object, int?>();
+      IMapper<object, int?> counts = Mappers.CreateMapper<object, int?>();
       foreach( Node node in graph.Nodes ){
         object group = GetGroupId( node );
         if( counts[group].HasValue ){
@@ -90,8 +90,8 @@ namespace zaldaNia.Layout.Tree
         }
       }
       // Sorted by member count, largest first, so the largest group gets rank 1.
-      SortUtil.Sort( groups, delegate( object o1, object o2 ) { return -W3.IEnumerableExtensions.Compare( counts[o1].Value, counts[o2].Value ); } );
-      groupRanks = MapperUtil.CreateMap<object, int?>();
+      W3.cgB.P7W( groups, delegate( object o1, object o2 ) { return -W3.IEnumerableExtensions.Compare( counts[o1].Value, counts[o2].Value ); } );
+      groupRanks = Mappers.CreateMapper<object, int?>();
       nextRank = 1;
       foreach( object group in groups ){
         groupRanks[group] = nextRank++;
@@ -102,7 +102,7 @@ namespace zaldaNia.Layout.Tree
     /// Assigns a node without a group the group of its children if all of them belong to the same group.
     /// </summary>
     internal void PropagateGroups( Node root ){
-      YList<Node> nodes = TreeUtil.CollectSubtree( root );
+      YList<Node> nodes = TreeNodeUtil.CollectSubtree( root );
       LinkedHashMap<Node, HashSet<object>> childGroups = new LinkedHashMap<Node, HashSet<object>>();
       // Relies on CollectSubtree listing children before their parents, so a child's group is
       // already known when its parent is visited.
@@ -115,7 +115,7 @@ namespace zaldaNia.Layout.Tree
           // Inherits only when every grouped child agrees; children without a group do not count
           // against this.
           if( groups.Count == 1 ){
-            object singleGroup = IteratorUtil.GetIterator( groups ).Next();
+            object singleGroup = System.Linq.Enumerable.First( groups );
             SetInheritedGroup( node, singleGroup );
             AddToParentGroups( node, singleGroup, childGroups );
           }
