@@ -17,7 +17,8 @@ public static class ProjectCodeStore
         return rows.Count == 0
             ? ProjectCodeCatalog.FromLegacy(info?.NfpaCode, info?.IfcCode, info?.IbcCode, info?.NecCode)
             : rows.Select(r => new ProjectCodeRow
-                { System = r.System, Edition = r.Edition, Selected = r.Selected, Optional = r.Optional }).ToList();
+                { Category = r.Category, Document = r.Document, Edition = r.Edition,
+                    IsAutoAdded = r.IsAutoAdded, IsRemovedByUser = r.IsRemovedByUser, SortOrder = r.SortOrder }).ToList();
     }
 
     /// <summary>A number that changes each time the list is saved, so the dialog can tell whether the
@@ -33,17 +34,19 @@ public static class ProjectCodeStore
     /// anything still reading them sees the same answer. The caller saves the context.</summary>
     public static void Save(WorkingDbModel dc, ProjectInfo info, IEnumerable<ProjectCodeRow> rows)
     {
-        var kept = ProjectCodeCatalog.Ordered(rows.Where(ProjectCodeCatalog.Registered));
+        var kept = ProjectCodeCatalog.Ordered(rows.Where(r => !string.IsNullOrWhiteSpace(r.Document)));
 
         // Every existing row goes before the new ones are added, so saving the same list twice
         // leaves one copy, not two.
         dc.ProjectCodes.RemoveRange(dc.ProjectCodes.ToList());
         dc.ProjectCodes.AddRange(kept.Select(r => new ProjectCode
         {
-            System = r.System,
+            Category = r.Category,
+            Document = r.Document,
             Edition = r.Edition,
-            Selected = r.Selected,
-            Optional = r.Optional,
+            IsAutoAdded = r.IsAutoAdded,
+            IsRemovedByUser = r.IsRemovedByUser,
+            SortOrder = r.SortOrder,
         }));
 
         (info.NfpaCode, info.IfcCode, info.IbcCode, info.NecCode) = ProjectCodeCatalog.Summaries(kept);

@@ -11,7 +11,7 @@ public static class ProjectRevisionStore
     public static List<ProjectRevisionRow> Load(WorkingDbModel dc)
         => dc.ProjectRevisions.AsNoTracking().ToList()
             .OrderBy(r => r.SortOrder)
-            .ThenBy(r => r.RevisionDate ?? DateTime.MinValue)
+            .ThenBy(r => r.RevisionDate)
             .Select(r => new ProjectRevisionRow
                 { RevisionNumber = r.RevisionNumber, RevisionDate = r.RevisionDate,
                     Description = r.Description, IssuedBy = r.IssuedBy })
@@ -29,9 +29,9 @@ public static class ProjectRevisionStore
         dc.ProjectRevisions.RemoveRange(dc.ProjectRevisions.ToList());
         dc.ProjectRevisions.AddRange(kept.Select((r, i) => new ProjectRevision
         {
-            ProjectInfoID = info.Id,
+            ProjectId = info.ProjectId,
             RevisionNumber = Clip(r.RevisionNumber, 10),
-            RevisionDate = r.RevisionDate,
+            RevisionDate = r.RevisionDate.GetValueOrDefault(),
             Description = Clip(r.Description, 40),
             IssuedBy = Clip(r.IssuedBy, 4),
             SortOrder = i,

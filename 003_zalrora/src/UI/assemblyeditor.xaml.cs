@@ -262,7 +262,7 @@ public partial class AssemblyEditor
                 }
                 // This is a LINQ Where over the local collection, not a filtered view. It lists
                 // only devices of the current drawing.
-                deviceCollectionViewSource_.Source = _context.DeviceTables.Local.ToObservableCollection().Where(x => x.DrawingId == CurrentDrawingId);
+                deviceCollectionViewSource_.Source = _context.DeviceTables.Local.ToObservableCollection().Where(x => x.EntitiesTables.Any(e => e.DrawingId == CurrentDrawingId));
                 selectedAssemblyCollectionViewSource_.Source = _context.AssemblyConfigurations.Local.ToObservableCollection();
                 // The filter is attached after Source is set. Each assembly row is judged against
                 // the device currently selected in the device view.

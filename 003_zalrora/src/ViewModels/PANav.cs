@@ -1,16 +1,11 @@
 using zalrora.Settings.Core.Profiles;
 using SytaRa;
-using SytaRa.Interfaces;
-using SytaRa.Message;
 using SytaRa.Services;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using zalrora.Views.Menu;
-using DragMode = SytaRa.Interfaces.DragMode;
-using zalroraSHELL = zalrora.ШЛЮЗ;
 
 
 namespace zalrora.ViewModels
