@@ -26,7 +26,7 @@ public static class AreaCommands
     {
         // Stops before touching the document when the license check fails, so nothing is locked or
         // logged.
-        if (!Commands.EnsureLicensed()) return;
+        if (!Initialization.Commands.EnsureLicensed()) return;
         var doc = Application.DocumentManager.MdiActiveDocument;
         if (doc == null) return;
 
