@@ -136,7 +136,8 @@ internal static partial class ProjectDocumentHandler
 
     /// <summary>
     /// Keeps the icon ids current: after a command that erased them (undo, purge) or on another
-    /// drawing they are read again.
+    /// drawing they are read again. The project folder is scanned once for drawing files and
+    /// watched from then on.
     /// </summary>
     internal static void ebv(Document doc)
     {
@@ -147,6 +148,8 @@ internal static partial class ProjectDocumentHandler
             && new[] { cachedObjectId1, cachedObjectId2, cachedObjectId3, cachedObjectId4 }.All(id => !id.IsNull && !id.IsErased);
         if (!current)
             zzj(doc);
+
+        Execute("ScanAndAddLoadRiseFilesOnce", () => ScanAndAddLoadRiseFilesOnce(doc, force: false));
     }
 
     /// <summary>BeginSave of a project drawing: the project's backup goes into the drawing.</summary>
