@@ -10,7 +10,7 @@ namespace zalrora.Helpers {
     /// </summary>
     public static class AssistantProjectCodes {
         /// <summary>
-        /// Returns rows sorted by intId.
+        /// Returns rows sorted by their sort order.
         /// </summary>
         public static IReadOnlyList<AssistantProjectCode> For(IEnumerable<ProjectCodeRow> rows) {
             // A null input yields an empty list rather than null, so callers can always enumerate
@@ -18,15 +18,14 @@ namespace zalrora.Helpers {
             if (rows == null) {
                 return System.Array.Empty<AssistantProjectCode>();
             }
-            // Rows with no IntId sort after every numbered row; OrderBy is stable, so ties keep
-            // their input order.
+            // OrderBy is stable, so rows of the same sort order keep their input order.
             return rows
                 .Where(r => r != null
-                            && r.Code != null)
-                .OrderBy(r => r.IntId ?? int.MaxValue)
+                            && r.Document != null)
+                .OrderBy(r => r.SortOrder)
                 .Select(r => new AssistantProjectCode(
-                    r.Code ?? "",
-                    r.Title ?? ""))
+                    r.Document ?? "",
+                    r.Edition ?? ""))
                 .ToList();
         }
     }

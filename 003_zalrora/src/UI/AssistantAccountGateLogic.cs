@@ -273,9 +273,10 @@ namespace zalrora.UI {
             // This pattern ignores case and stops at white space or ")", so the url ends before
             // any quoted title that follows it.
             foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(markdown, @"\[[^\]\n]*\]\(#info/parts/[^)\s]*", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant)) {
-                var handles = AssistantDeviceLinkLogic.Handles(m.Value);
-                // When Handles returns null for a match, that match adds nothing to the set.
-                if (handles != null) foreach (var h in handles) set.Add(h);
+                // The handle is what follows the part prefix; a match with no hex handle adds
+                // nothing to the set.
+                string handle = m.Value[(m.Value.IndexOf(AssistantDevicePartMarkup.PartPrefix, StringComparison.OrdinalIgnoreCase) + AssistantDevicePartMarkup.PartPrefix.Length)..];
+                if (handle.Length > 0 && handle.All(Uri.IsHexDigit)) set.Add(handle);
             }
             return set;
         }

@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using AlriMex.Assistant.Contract;
+using SytaRa.Assistant.History;
 using SytaRa.Licensing;
 using Serilog;
 
@@ -160,6 +161,10 @@ public partial class AssistantChatControl
 		var attachments = pendingAttachments.Select(pending => pending.Attachment).ToList();
 		pendingAttachments.Clear();
 		bkr();
+		// Write tools of this turn offer their previews through the channel; the cards belong to this turn.
+		string turnKey = $"{conversationId:D}/{bhx}";
+		var previewTurn = new PreviewTurn(turnKey, offer => RunOnUiAsync(() => OnPreviewOffered(offer)));
+		AssistantPreviewChannel.Begin(previewTurn);
 		AssistantTurnResult result = null;
 		try
 		{
@@ -183,9 +188,10 @@ public partial class AssistantChatControl
 			AddNote(UserFacingError(ex.Message), true);
 		}
 
+		AssistantPreviewChannel.End(previewTurn);
 		if (result != null)
 		{
-			FinishTurn(question, bubble, result);
+			FinishTurn(question, bubble, result, turnKey);
 		}
 		bubble.bnc(true);
 		QueueBubbleUpdate(bubble);
@@ -193,7 +199,7 @@ public partial class AssistantChatControl
 		SetTurn(null);
 	}
 
-	private void FinishTurn(string question, AssistantStreamBubble bubble, AssistantTurnResult result)
+	private void FinishTurn(string question, AssistantStreamBubble bubble, AssistantTurnResult result, string turnKey)
 	{
 		if (!bubble.HasText && !string.IsNullOrEmpty(result.Answer))
 		{
@@ -204,7 +210,7 @@ public partial class AssistantChatControl
 			AddNote(StopReasonText(result), !result.WorkKept);
 			CarryStoppedTurn(question, result);
 		}
-		foreach (PreviewCard card in previewCards.ExpireForTurn(conversationId.ToString("D"), result))
+		foreach (PreviewCard card in previewCards.ExpireForTurn(turnKey, result))
 		{
 			ExpirePreviewCard(card, result.StopReason.ToString());
 		}
@@ -218,6 +224,21 @@ public partial class AssistantChatControl
 		HandleTurnAccountOutcome(result);
 		ValidateAfterTurn(result);
 		_ = AfterTurnAsync(result);
+		RecordTurn(question, result);
+	}
+
+	/// <summary>Saves the turn to a history the rail writes itself (a server-side history records its own).</summary>
+	private void RecordTurn(string question, AssistantTurnResult result)
+	{
+		if (_hooks.History?.CanWrite != true)
+		{
+			return;
+		}
+		string id = ServerIdForQuestion();
+		TurnRecord turn = ConversationHistoryLogic.FromTurn(id, bhx, question, Array.Empty<string>(),
+			Array.Empty<(string, bool)>(), result.Answer, result.StopReason.ToString(), null, result.TurnId,
+			result.Error, DateTimeOffset.UtcNow, 0);
+		_ = _hooks.History.RecordTurnAsync(id, bhx == 0 ? question : null, turn);
 	}
 
 	private async Task AfterTurnAsync(AssistantTurnResult result)

@@ -336,8 +336,8 @@ namespace zalrora.UI
                                 // and changes made elsewhere show up here. The drawing flags are
                                 // never overwritten on load.
                                 setting.DisplayName = circuit.DisplayName;
-                                // The entry takes the circuit's LimitTypes collection itself. The
-                                // preset buttons filter on it by LimitTypeCode.
+                                // The entry takes the circuit's comma-separated limit types. The
+                                // preset buttons filter on them by code.
                                 setting.LimitTypes = circuit.LimitTypes;
                             }
                         }
@@ -560,6 +560,10 @@ namespace zalrora.UI
             }
         }
 
+        /// <summary>Whether a circuit's comma-separated limit types hold the given code.</summary>
+        private static bool HasLimitTypeCode(CircuitRiserSettings circuit, string code) =>
+            (circuit.LimitTypes ?? string.Empty).Split(',').Any(type => type.Trim() == code);
+
         /// <summary>
         /// This preset works on every row, whatever the selection. It resets the circuits with
         /// limit type codes 10, 11, 12, 13 and 17 to plain drawing and numbers them in that code
@@ -572,7 +576,7 @@ namespace zalrora.UI
             // For example, two circuits with code 10 and one with code 11 get 1, 2 and 3.
             int order = 1;
             foreach (var item in RiserSettings.CircuitRiserSettings
-                .Where(c => c.LimitTypes.Any(l => l.LimitTypeCode == "10"))
+                .Where(c => HasLimitTypeCode(c, "10"))
                 .OrderBy(c => c.DisplayName))
             {
                 item.GenerateCircuit = true;
@@ -590,7 +594,7 @@ namespace zalrora.UI
             // group. It ends up with the last group's number, and the counter still advances,
             // which leaves gaps in the numbering.
             foreach (var item in RiserSettings.CircuitRiserSettings.Where(c
-                => c.LimitTypes.Any(l => l.LimitTypeCode == "11")).OrderBy(c => c.DisplayName))
+                => HasLimitTypeCode(c, "11")).OrderBy(c => c.DisplayName))
             {
                 item.GenerateCircuit = true;
                 item.IsPriorityCircuit = false;
@@ -604,7 +608,7 @@ namespace zalrora.UI
             }
 
             foreach (var item in RiserSettings.CircuitRiserSettings.Where(c
-                => c.LimitTypes.Any(l => l.LimitTypeCode == "12")).OrderBy(c => c.DisplayName))
+                => HasLimitTypeCode(c, "12")).OrderBy(c => c.DisplayName))
             {
                 item.GenerateCircuit = true;
                 item.IsPriorityCircuit = false;
@@ -618,7 +622,7 @@ namespace zalrora.UI
             }
 
             foreach (var item in RiserSettings.CircuitRiserSettings.Where(c
-                => c.LimitTypes.Any(l => l.LimitTypeCode == "13")).OrderBy(c => c.DisplayName))
+                => HasLimitTypeCode(c, "13")).OrderBy(c => c.DisplayName))
             {
                 item.GenerateCircuit = true;
                 item.IsPriorityCircuit = false;
@@ -632,7 +636,7 @@ namespace zalrora.UI
             }
 
             foreach (var item in RiserSettings.CircuitRiserSettings.Where(c
-                => c.LimitTypes.Any(l => l.LimitTypeCode == "17")).OrderBy(c => c.DisplayName))
+                => HasLimitTypeCode(c, "17")).OrderBy(c => c.DisplayName))
             {
                 item.GenerateCircuit = true;
                 item.IsPriorityCircuit = false;
@@ -653,7 +657,7 @@ namespace zalrora.UI
         private void SetPriorityConnection(object sender, RoutedEventArgs e)
         {
             foreach (var item in RiserSettings.CircuitRiserSettings.Where(c
-                => c.LimitTypes.Any(l => l.LimitTypeCode == "10")).OrderBy(c => c.DisplayName))
+                => HasLimitTypeCode(c, "10")).OrderBy(c => c.DisplayName))
             {
                 item.GenerateCircuit = true;
                 item.IsPriorityCircuit = true;
@@ -673,7 +677,7 @@ namespace zalrora.UI
         private void SetLowPriorityConnection(object sender, RoutedEventArgs e)
         {
             foreach (var item in RiserSettings.CircuitRiserSettings.Where(c
-                => c.LimitTypes.Any(l => l.LimitTypeCode == "11")).OrderBy(c => c.DisplayName))
+                => HasLimitTypeCode(c, "11")).OrderBy(c => c.DisplayName))
             {
                 item.GenerateCircuit = true;
                 item.IsPriorityCircuit = true;
@@ -687,7 +691,7 @@ namespace zalrora.UI
             // This loop runs second, so a circuit with both codes 11 and 12 ends up with the code
             // 12 settings.
             foreach (var item in RiserSettings.CircuitRiserSettings.Where(c
-                => c.LimitTypes.Any(l => l.LimitTypeCode == "12")).OrderBy(c => c.DisplayName))
+                => HasLimitTypeCode(c, "12")).OrderBy(c => c.DisplayName))
             {
                 item.GenerateCircuit = true;
                 item.IsPriorityCircuit = false;
@@ -706,7 +710,7 @@ namespace zalrora.UI
         private void SetRiserHighPriorityConnection(object sender, RoutedEventArgs e)
         {
             foreach (var item in RiserSettings.CircuitRiserSettings.Where(c
-                => c.LimitTypes.Any(l => l.LimitTypeCode == "13")).OrderBy(c => c.DisplayName))
+                => HasLimitTypeCode(c, "13")).OrderBy(c => c.DisplayName))
             {
                 item.GenerateCircuit = true;
                 item.IsPriorityCircuit = true;
@@ -720,7 +724,7 @@ namespace zalrora.UI
             // This loop runs second, so a circuit with both codes 13 and 17 ends up with the code
             // 17 settings.
             foreach (var item in RiserSettings.CircuitRiserSettings.Where(c
-                => c.LimitTypes.Any(l => l.LimitTypeCode == "17")).OrderBy(c => c.DisplayName))
+                => HasLimitTypeCode(c, "17")).OrderBy(c => c.DisplayName))
             {
                 item.GenerateCircuit = true;
                 item.IsPriorityCircuit = false;

@@ -25,7 +25,7 @@ namespace zalrora.UI
 
             DataContext = this;
             ProviderViewModels = providers
-                .Select(p => new ProviderViewModel { Provider = p })
+                .Select(p => new ProviderViewModel(p))
                 .ToList();
 
             ProviderListBox.ItemsSource = ProviderViewModels;

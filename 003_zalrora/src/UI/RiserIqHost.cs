@@ -150,16 +150,16 @@ namespace zalrora.UI
         {
             switch (setting)
             {
-                case nameof(TreeLayoutSettings.RiserIqHome): return "Tree layout";
-                case nameof(TreeLayoutSettings.RiserIqHomeDataModel): return "Standard GFCI receptacle outlet UL 2-pole ***New***";
-                case nameof(TreeLayoutSettings.ClipConnectorLabelByDevice): return "Write dropped wire labels on the device";
-                case nameof(TreeLayoutSettings.StaggerBaseDrops): return "Stagger wires off the labels";
-                case nameof(TreeLayoutSettings.MaxLabelsPerWireRun): return "Labels per wire run";
-                case nameof(TreeLayoutSettings.AcceptWiresWithinLabels): return "Run wires within labels";
-                case nameof(TreeLayoutSettings.ClipMissingStaggerClaims): return "Wire labels on wires";
-                case nameof(TreeLayoutSettings.NewCircuitsSplit): return "New circuits start new rows";
-                case nameof(TreeLayoutSettings.RightMargin): return "Page right margin";
-                case nameof(TreeLayoutSettings.LowerMargin): return "Page lower margin";
+                case "RiserIqHome": return "Tree layout";
+                case "RiserIqHomeDataModel": return "Standard GFCI receptacle outlet UL 2-pole ***New***";
+                case "ClipConnectorLabelByDevice": return "Write dropped wire labels on the device";
+                case "StaggerBaseDrops": return "Stagger wires off the labels";
+                case "MaxLabelsPerWireRun": return "Labels per wire run";
+                case "AcceptWiresWithinLabels": return "Run wires within labels";
+                case "ClipMissingStaggerClaims": return "Wire labels on wires";
+                case "NewCircuitsSplit": return "New circuits start new rows";
+                case "RightMargin": return "Page right margin";
+                case "LowerMargin": return "Page lower margin";
                 default: return setting;
             }
         }
