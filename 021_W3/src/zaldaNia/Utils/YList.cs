@@ -481,5 +481,36 @@ namespace zaldaNia.Utils
 
       public void ToLast() => Cell = List.lastCell;
     }
+
+    /// <summary>A list that holds the one item.</summary>
+    public YList(T item)
+    {
+      AddLast(item);
+    }
+
+    /// <summary>An empty list that can't be changed.</summary>
+    public static IList<T> EmptyList => System.Array.Empty<T>();
+
+    /// <summary>A forward iterator from the first cell on.</summary>
+    internal aNN<T> hRY() => new CellIterator(firstCell);
+
+    private sealed class CellIterator : aNN<T>
+    {
+      private ListCell<T> cell;
+
+      public CellIterator(ListCell<T> first)
+      {
+        cell = first;
+      }
+
+      public bool HasNext => cell != null;
+
+      public T Next()
+      {
+        T item = cell.info;
+        cell = cell.next;
+        return item;
+      }
+    }
   }
 }
