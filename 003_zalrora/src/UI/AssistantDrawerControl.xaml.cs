@@ -127,9 +127,16 @@ namespace zalrora.UI
 			PrecheckSection.Refresh();
 		}
 
+		/// <summary>A project switch begins: the rail shows it loading until the switch ends.</summary>
+		public void OnProjectLoading(string projectName)
+		{
+			HistoryRail.ShowProjectLoading(string.IsNullOrWhiteSpace(projectName) ? null : $"Loading {projectName}...");
+		}
+
 		public void OnProjectChanged(string pathOrName)
 		{
 			SetProjectName(pathOrName);
+			HistoryRail.EndProjectLoading();
 			// A precheck result belongs to the drawing it ran on, so a project change sends it
 			// back to not run.
 			Precheck?.ResetToNotRun();
