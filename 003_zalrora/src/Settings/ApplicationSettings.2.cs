@@ -299,6 +299,16 @@ namespace zalrora.Settings
             SettingsHelper.SaveFileToApplicationSettingsPath("application_settings.json", CurrentApplicationSettingsInstance);
         }
 
+        /// <summary>
+        /// Load the saved application settings into the shared instance; a missing or unreadable file keeps the defaults.
+        /// </summary>
+        public static void LoadCurrentSettings()
+        {
+            var settings = SettingsHelper.ReadFileFromApplicationSettingsPath<ApplicationSettings>("application_settings.json") ?? new ApplicationSettings();
+            settings.Sanitize();
+            CurrentApplicationSettingsInstance = settings;
+        }
+
         private void NotifyPropertyChanged(string info)
         {
             if (PropertyChanged != null)
