@@ -88,5 +88,10 @@ namespace W3
     internal FXwh(FXwh other) : this(other.x, other.y)
     {
     }
+
+    /// <summary>The vector from the origin to the point.</summary>
+    internal FXwh(PointD point) : this(point.X, point.Y)
+    {
+    }
   }
 }

@@ -51,7 +51,7 @@ namespace W3
                 for (int column = 0; column < rowLength && cursor.Ok; column++)
                 {
                     Node node = cursor.Current;
-                    double size = agS5.QgSm(node);
+                    double size = OrganicLayoutHelper.GetDiameter(node);
                     sizes[node] = size;
                     maxSize = Math.Max(maxSize, size);
                     cursor.Next();

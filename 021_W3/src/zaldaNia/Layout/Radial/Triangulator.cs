@@ -243,7 +243,7 @@ namespace zaldaNia.Layout.Radial
 
     static bool IsRightTurn([NotNull] PointD p, [NotNull] Edge e, [NotNull] IMapper<Node,PointD> points)
     {
-      return GeometryUtilities.HasNegativeOrientation( p, points[e.Source], points[e.Target] );
+      return GeometryUtilities.HasPositiveOrientation( p, points[e.Source], points[e.Target] );
     }
   }
 }
