@@ -7,7 +7,23 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
+  /// <summary>A rectangle to arrange, with the type that rows may be grouped by.</summary>
   internal partial class DXFB
   {
+    /// <summary>The type of rectangles given without one; with it alone there is one type.</summary>
+    private static readonly object DefaultType = new object();
+
+    private readonly MutableRectangle rectangle;
+
+    internal DXFB(MutableRectangle rectangle)
+    {
+      this.rectangle = rectangle;
+    }
+
+    /// <summary>The rectangle.</summary>
+    internal MutableRectangle cXF4() => rectangle;
+
+    /// <summary>The rectangle's type.</summary>
+    internal object RXFC() => DefaultType;
   }
 }

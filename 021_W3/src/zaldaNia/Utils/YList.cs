@@ -491,6 +491,12 @@ namespace zaldaNia.Utils
     /// <summary>An empty list that can't be changed.</summary>
     public static IList<T> EmptyList => System.Array.Empty<T>();
 
+    /// <summary>The item in the list's cell.</summary>
+    internal T uRN(ListCell<T> cell) => cell.info;
+
+    /// <summary>Replaces the item in the list's cell.</summary>
+    internal void mRL(ListCell<T> cell, T item) => cell.info = item;
+
     /// <summary>A forward iterator from the first cell on.</summary>
     internal aNN<T> hRY() => new CellIterator(firstCell);
 
