@@ -36,7 +36,7 @@ namespace CircuitTools.WPF_Forms
             this.InitializeComponent();
             this.SourceInitialized += (a, b) =>
             {
-                this.DisableMinimize(); // Disable the visible Minimize button
+                WindowHelper.DisableMinimize(this); // Disable the visible Minimize button
             };
             this.Loaded += new RoutedEventHandler(Window_Loaded);
             this.Unloaded += (a, b) =>
