@@ -39,9 +39,9 @@ internal sealed class ConnectionStatusOverrule : DrawableOverrule
             return result;
         }
 
-        // Returns when there is no local project file or when every Guid from LayoutCache.mpu is
+        // Returns when there is no local project file or when every Guid from LayoutCache.GetDrawingIds is
         // non-empty. An empty sequence also returns here, because All is true for no elements.
-        if (ProjectHelper.LocalProjectFilePath == null || LayoutCache.mpu().All(id => id != Guid.Empty))
+        if (ProjectHelper.LocalProjectFilePath == null || LayoutCache.GetDrawingIds().All(id => id != Guid.Empty))
         {
             return result;
         }

@@ -48,7 +48,7 @@ internal static partial class HostToolSource
         Guid drawingId = LayoutCache.CurrentId;
         // The drawing must be known to the working database; otherwise there are no stored handles
         // to match against.
-        if (!LayoutCache.mpu().Contains(drawingId))
+        if (!LayoutCache.GetDrawingIds().Contains(drawingId))
         {
             return StringLookup.LookupString(735422238);
         }

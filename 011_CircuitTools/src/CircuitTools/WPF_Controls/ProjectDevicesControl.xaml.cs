@@ -645,7 +645,7 @@ public partial class ProjectDevicesControl : UserControl
 
         // Facet values are stored lowercased in the filter. TokenLabel recases them to the facet's
         // own spelling for display.
-        FilterProp = DeviceFilter.Append(FilterProp, new DeviceSearchTerm(field, value.Trim().ToLowerInvariant(), negated: false));
+        FilterProp = DeviceFilter.Append(FilterProp, new DeviceSearchTerm(field, value.Trim().ToLowerInvariant(), Negated: false));
 
         // Clears the selection back to the hint, ready for the next facet pick. Deferred:
         // SelectedItem is mid-mutation here.
