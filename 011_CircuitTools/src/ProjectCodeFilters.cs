@@ -1,6 +1,7 @@
 using System;
 using zalrora;
 using zalrora.Helpers;
+using CircuitTools.Data;
 
 /// <summary>
 /// Fixed column-label lists for report filters plus small value types used as keys; everything is
