@@ -39,6 +39,8 @@ namespace jalnenex.Dialogs
         public bool AutoClose { get; set; } = true;
         public bool CancelButton { get; set; } = true;
         public bool Marquee { get; set; }
+        /// <summary>Opens the dialog modal to its owner window.</summary>
+        public bool Modal { get; set; }
         public bool ShowTimeRemaining { get; set; } = true;
         public bool CompactPaths { get; set; }
 
@@ -89,7 +91,7 @@ namespace jalnenex.Dialogs
 
             Type shellType = Type.GetTypeFromCLSID(new Guid("F8383852-FCD3-11d1-A6B9-006097DF5BD4"), true)!;
             _dialog = (IProgressDialog)Activator.CreateInstance(shellType)!;
-            uint flags = (Marquee ? 0x20u : 0u) | (CancelButton ? 0u : 0x40u) | (ShowTimeRemaining ? 0x2u : 0x4u);
+            uint flags = (Modal ? 0x1u : 0u) | (Marquee ? 0x20u : 0u) | (CancelButton ? 0u : 0x40u) | (ShowTimeRemaining ? 0x2u : 0x4u);
             _dialog.SetTitle(_title);
             for (uint line = 1; line <= 3; line++)
             {
