@@ -338,7 +338,7 @@ namespace W3 {
 									// Only the item of the range already in the list gets the
 									// newcomer added to its overlaps.
 									current.AddOverlap(range);
-									ranges.d3O(position);
+									ranges.RemoveAt(position);
 									if (!inserted) {
 										ranges.v3w(position,range);
 										inserted = true;
@@ -421,12 +421,12 @@ namespace W3 {
 			}
 		}
 		internal sealed class RangeSet {
-			internal W3.L1B <W3.LaneAssigner.Range,W3.LaneAssigner.Range> ranges;
+			internal W3.TreeMap <W3.LaneAssigner.Range,W3.LaneAssigner.Range> ranges;
 			internal RangeSet() {
 				// Ranges that overlap compare as equal, so a lookup returns some stored range that
 				// overlaps the key. Overlaps under 0.01 count as disjoint. For example, [0,10]
 				// against [9.995,20] gives -1 because 10 < 10.005.
-				ranges = new W3.L1B <W3.LaneAssigner.Range,W3.LaneAssigner.Range>(W3.IEnumerableExtensions.CreateComparer<W3.LaneAssigner.Range>(delegate (W3.LaneAssigner.Range range1,W3.LaneAssigner.Range range2) {
+				ranges = new W3.TreeMap <W3.LaneAssigner.Range,W3.LaneAssigner.Range>(W3.IEnumerableExtensions.CreateComparer<W3.LaneAssigner.Range>(delegate (W3.LaneAssigner.Range range1,W3.LaneAssigner.Range range2) {
 					double start1 = range1.start;
 					double start2 = range2.start;
 					if (start1 == start2) {
@@ -463,7 +463,7 @@ namespace W3 {
 				W3.W3e <W3.LaneAssigner.Range> pending = new W3.W3e <W3.LaneAssigner.Range>();
 				pending.K3x(range);
 				while (!pending.q3k()) {
-					W3.LaneAssigner.Range current = W3.y3p.N3F<W3.LaneAssigner.Range>(pending);
+					W3.LaneAssigner.Range current = W3.vu.HM<W3.LaneAssigner.Range>(pending);
 					W3.LaneAssigner.Range overlap = ranges[current];
 					if (overlap != null) {
 						W3.LaneAssigner.Range[] parts = current.Subtract(overlap);
@@ -476,7 +476,7 @@ namespace W3 {
 			}
 		}
 		internal sealed class LaneBuilder {
-			internal W3.XuN <W3.LaneAssigner.Item> members;
+			internal W3.TreeSet <W3.LaneAssigner.Item> members;
 			internal double startCoordinate;
 			internal bool forY;
 			private readonly bool descending;
@@ -518,7 +518,7 @@ namespace W3 {
 					}
 				}
 				);
-				members = new W3.XuN <W3.LaneAssigner.Item>(comparer);
+				members = new W3.TreeSet <W3.LaneAssigner.Item>(comparer);
 				this.forY = forY;
 				this.descending = descending;
 				// Backward builders count -1, -2 and so on, and forward builders count 1, 2 and so
@@ -543,7 +543,7 @@ namespace W3 {
 					}
 					if (!added) {
 						for (int j = 0; j < i; j++) {
-							members.RuR(group.members.G39(j));
+							members.Remove(group.members.G39(j));
 						}
 						return false;
 					}
@@ -665,7 +665,7 @@ namespace W3 {
 				laneIndex+= descending?- 1:1;
 				farMost = null;
 				nearMost = null;
-				members.vuE();
+				members.Clear();
 				return lane;
 			}
 		}
@@ -830,7 +830,7 @@ namespace W3 {
 				this.end = end;
 			}
 			internal void AddOverlap(W3.LaneAssigner.Range other) {
-				if (!item.overlapping.X3S(other.item)) {
+				if (!item.overlapping.Contains(other.item)) {
 					item.overlapping.K3x(other.item);
 				}
 			}

@@ -7,11 +7,11 @@ namespace W3
 	internal class TreeSet<T> : rNj<T>, IEnumerable<T> where T : class
 	{
 
-		protected L1B<T, object> map;
+		protected TreeMap<T, object> map;
 
 		public TreeSet()
 		{
-			map = new L1B<T, object>();
+			map = new TreeMap<T, object>();
 		}
 
 		/// <summary>
@@ -39,7 +39,7 @@ namespace W3
 
 		public TreeSet(IComparer<T> comp)
 		{
-			map = new L1B<T, object>(comp);
+			map = new TreeMap<T, object>(comp);
 		}
 
 		public bool Add(T item)
@@ -47,12 +47,12 @@ namespace W3
 			//if the map already held an entry for the item, the add operation
 			//in fact replaced an entry already existing in the set
 			//so in this case return false, that no new item was added
-			return (map.ll9(item, Present) != Present);
+			return (map.Put(item, Present) != Present);
 		}
 
 		public bool RemoveIf(System.Predicate<T> match)
 		{
-			return map.ilF(match);
+			return map.RemoveKeysWhere(match);
 		}
 
 		public void AddAll(IEnumerable<T> coll)
@@ -75,17 +75,17 @@ namespace W3
 
 		public IComparer<T> Comparator()
 		{
-			return map.NlH();
+			return map.GetComparer();
 		}
 
 		public T First()
 		{
-			return map.QlK();
+			return map.FirstKey();
 		}
 
 		public T Last()
 		{
-			return map.hla();
+			return map.LastKey();
 		}
 
 		public bool IsEmpty()
@@ -95,14 +95,14 @@ namespace W3
 
 		public aNN<T> GetKeys()
 		{
-			return map.NlI();
+			return map.CreateKeyIterator();
 		}
 
 		public bool Remove(T item)
 		{
 			// True only when an entry was actually removed, because the stored value is always
 			// Present.
-			return (map.Klq(item) == Present);
+			return (map.RemoveKey(item) == Present);
 		}
 
 		public int Count
