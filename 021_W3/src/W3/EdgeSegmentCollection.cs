@@ -48,13 +48,13 @@ namespace W3
         /// <inheritdoc />
         public ICursor<EdgeSegment> GetCursor()
         {
-            return new qmO<EdgeSegment>(this);
+            return new LinkedCursor<EdgeSegment>(this);
         }
 
         /// <inheritdoc />
         public IEnumerator<EdgeSegment> GetEnumerator()
         {
-            return new cml<EdgeSegment>(this);
+            return new LinkedEnumerator<EdgeSegment>(this);
         }
 
         IEnumerator IEnumerable.GetEnumerator()

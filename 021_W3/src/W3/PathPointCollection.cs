@@ -44,7 +44,7 @@ namespace W3
                 {
                     return First;
                 }
-                else if (index == bends.gXEE + 1)
+                else if (index == bends.Count + 1)
                 {
                     return Last;
                 }
@@ -59,13 +59,13 @@ namespace W3
         /// <inheritdoc />
         public ICursor<zaldaNia.Layout.Graph.EdgePathPoint> GetCursor()
         {
-            return new qmO<zaldaNia.Layout.Graph.EdgePathPoint>(this);
+            return new LinkedCursor<zaldaNia.Layout.Graph.EdgePathPoint>(this);
         }
 
         /// <inheritdoc />
         public IEnumerator<zaldaNia.Layout.Graph.EdgePathPoint> GetEnumerator()
         {
-            return new cml<zaldaNia.Layout.Graph.EdgePathPoint>(this);
+            return new LinkedEnumerator<zaldaNia.Layout.Graph.EdgePathPoint>(this);
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -74,9 +74,9 @@ namespace W3
         }
 
         /// <summary>
-        /// Count is the two end points plus the bend points, and equals gXEE + 2.
+        /// Count is the two end points plus the bend points, and equals the bend count + 2.
         /// </summary>
-        public int Count => edge.auxData.bends.gXEE + 2;
+        public int Count => edge.auxData.bends.Count + 2;
 
         /// <inheritdoc />
         [NotNull]
@@ -103,17 +103,17 @@ namespace W3
 
             if (a.IsFirst)
             {
-                // With no JXEm, the source's successor is the target point.
-                if (edge.auxData.bends.JXEm == null)
+                // With no first bend, the source's successor is the target point.
+                if (edge.auxData.bends.First == null)
                 {
                     return Last;
                 }
 
-                return new zaldaNia.Layout.Graph.EdgePathPoint(edge, edge.auxData.bends.JXEm);
+                return new zaldaNia.Layout.Graph.EdgePathPoint(edge, edge.auxData.bends.First);
             }
 
             // A bend with no following bend is followed by the target point.
-            if (a.bend.TXA6 is zaldaNia.Layout.Graph.Bend next)
+            if (a.bend.NextItem is zaldaNia.Layout.Graph.Bend next)
             {
                 return new zaldaNia.Layout.Graph.EdgePathPoint(edge, next);
             }
@@ -130,16 +130,16 @@ namespace W3
 
             if (a.IsLast)
             {
-                // With no yXEA, the target's predecessor is the source point.
-                if (edge.auxData.bends.yXEA == null)
+                // With no last bend, the target's predecessor is the source point.
+                if (edge.auxData.bends.Last == null)
                 {
                     return First;
                 }
 
-                return new zaldaNia.Layout.Graph.EdgePathPoint(edge, edge.auxData.bends.yXEA);
+                return new zaldaNia.Layout.Graph.EdgePathPoint(edge, edge.auxData.bends.Last);
             }
 
-            if (a.bend.cXAB is zaldaNia.Layout.Graph.Bend previous)
+            if (a.bend.PreviousItem is zaldaNia.Layout.Graph.Bend previous)
             {
                 return new zaldaNia.Layout.Graph.EdgePathPoint(edge, previous);
             }

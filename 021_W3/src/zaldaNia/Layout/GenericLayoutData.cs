@@ -80,7 +80,7 @@ namespace zaldaNia.Layout
 			var data = new ItemCollection<TNode>();
 			// The collection is captured and read only when the data is applied, so anything added
 			// to it before that still counts.
-			dataActions.Add(adapter => Ciq(adapter, dataKey, data));
+			dataActions.Add(adapter => LoadData(adapter, dataKey, data));
 			return data;
 		}
 
@@ -97,7 +97,7 @@ namespace zaldaNia.Layout
 		public ItemCollection<TNodeLabel> AddItemCollection([NotNull] NodeLabelDataKey<bool> dataKey)
 		{
 			var data = new ItemCollection<TNodeLabel>();
-			dataActions.Add(adapter => Iih(adapter, dataKey, data));
+			dataActions.Add(adapter => LoadData(adapter, dataKey, data));
 			return data;
 		}
 
@@ -114,7 +114,7 @@ namespace zaldaNia.Layout
 		public ItemCollection<TEdgeLabel> AddItemCollection([NotNull] EdgeLabelDataKey<bool> dataKey)
 		{
 			var data = new ItemCollection<TEdgeLabel>();
-			dataActions.Add(adapter => giV(adapter, dataKey, data));
+			dataActions.Add(adapter => LoadData(adapter, dataKey, data));
 			return data;
 		}
 
@@ -131,7 +131,7 @@ namespace zaldaNia.Layout
 		public ItemCollection<TEdge> AddItemCollection([NotNull] EdgeDataKey<bool> dataKey)
 		{
 			var data = new ItemCollection<TEdge>();
-			dataActions.Add(adapter => uik(adapter, dataKey, data));
+			dataActions.Add(adapter => LoadData(adapter, dataKey, data));
 			return data;
 		}
 
@@ -149,10 +149,10 @@ namespace zaldaNia.Layout
 		{
 			// Unmapped items get default(TValue).
 			var data = new ItemMapping<TNode, TValue>(default(TValue));
-			data.xLN(dataKey.HXdR);
+			data.DefaultValue = dataKey.FallbackValue;
 			// As with the collections, the mapping is read at apply time, so later edits to it
 			// still take effect.
-			dataActions.Add(adapter => Uip(adapter, dataKey, data));
+			dataActions.Add(adapter => LoadData(adapter, dataKey, data));
 			return data;
 		}
 
@@ -169,8 +169,8 @@ namespace zaldaNia.Layout
 		public ItemMapping<TEdge, TValue> AddItemMapping<TValue>([NotNull] EdgeDataKey<TValue> dataKey)
 		{
 			var data = new ItemMapping<TEdge, TValue>(default(TValue));
-			data.xLN(dataKey.HXdR);
-			dataActions.Add(adapter => Lif(adapter, dataKey, data));
+			data.DefaultValue = dataKey.FallbackValue;
+			dataActions.Add(adapter => LoadData(adapter, dataKey, data));
 			return data;
 		}
 
@@ -187,8 +187,8 @@ namespace zaldaNia.Layout
 		public ItemMapping<TNodeLabel, TValue> AddItemMapping<TValue>([NotNull] NodeLabelDataKey<TValue> dataKey)
 		{
 			var data = new ItemMapping<TNodeLabel, TValue>(default(TValue));
-			data.xLN(dataKey.HXdR);
-			dataActions.Add(adapter => aiI(adapter, dataKey, data));
+			data.DefaultValue = dataKey.FallbackValue;
+			dataActions.Add(adapter => LoadData(adapter, dataKey, data));
 			return data;
 		}
 
@@ -205,8 +205,8 @@ namespace zaldaNia.Layout
 		public ItemMapping<TEdgeLabel, TValue> AddItemMapping<TValue>([NotNull] EdgeLabelDataKey<TValue> dataKey)
 		{
 			var data = new ItemMapping<TEdgeLabel, TValue>(default(TValue));
-			data.xLN(dataKey.HXdR);
-			dataActions.Add(adapter => zis(adapter, dataKey, data));
+			data.DefaultValue = dataKey.FallbackValue;
+			dataActions.Add(adapter => LoadData(adapter, dataKey, data));
 			return data;
 		}
 	}
