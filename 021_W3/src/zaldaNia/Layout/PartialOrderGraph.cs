@@ -54,7 +54,7 @@ namespace zaldaNia.Layout
 		/// <returns>Returns true iff there are no cycles.</returns>
 		internal bool IsPartialOrder()
 		{
-			return LayoutGraphAlgorithms.IsAcyclic(_structure);
+			return W3.TopologicalSorting.IsAcyclic(_structure, new int[_structure.Nodes.Count]);
 		}
 
 		/// <summary>
@@ -401,13 +401,13 @@ namespace zaldaNia.Layout
 				{
 					// Each ChangeEdge moves the first edge away, so the loop ends when none is
 					// left.
-					while (node.FirstOutEdge != null)
+					while (node.aX3P != null)
 					{
-						_structure.ChangeEdge(node.FirstOutEdge, node2, node.FirstOutEdge.Target, null);
+						_structure.ChangeEdge(node.aX3P, node2, node.aX3P.Target, null);
 					}
-					while (node.FirstInEdge != null)
+					while (node.YX3r != null)
 					{
-						_structure.ChangeEdge(node.FirstInEdge, node.FirstInEdge.Source, node2, null);
+						_structure.ChangeEdge(node.YX3r, node.YX3r.Source, node2, null);
 					}
 				}
 			}
