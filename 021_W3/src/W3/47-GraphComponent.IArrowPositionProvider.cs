@@ -17,12 +17,12 @@ namespace W3 {
     /// The first edge that is not rerouted decides the result from its current port, so edges that
     /// keep their layout win over any candidate data.
     /// </summary>
-    internal zaldaNia.Layout.LayoutPortCandidate FindCommonPortCandidate(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Layout.Graph.Node node, zaldaNia.Layout.Graph.LayoutGraph graph, yWje data, object groupId) {
+    internal zaldaNia.Layout.LayoutPortCandidate FindCommonPortCandidate(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Layout.Graph.Node node, zaldaNia.Layout.Graph.LayoutGraph graph, EdgeRoutingData data, object groupId) {
       foreach (zaldaNia.Layout.Graph.Edge edge in edges) {
         // An edge counts as ending at the source only when the node is its source and its source
         // end belongs to this group; otherwise its target end is used.
-        bool atSource = (object) edge.Source == (object) node && groupId.Equals((object) data.yWjp(edge, true));
-        if (!data.jWwE(edge)) {
+        bool atSource = (object) edge.Source == (object) node && groupId.Equals((object) data.GetEdgeGroupId(edge, true));
+        if (!data.IsHierarchicalEdge(edge)) {
           return PortGroupCandidateFinder.CreateFromCurrentPort(edge, atSource);
         }
         zaldaNia.Layout.LayoutPortCandidate candidate = PortGroupCandidateFinder.GetSingleFixedCandidate(edge, atSource, data);
@@ -31,7 +31,7 @@ namespace W3 {
         }
         // A self loop may belong to the group at both ends, so the target end is tried when the
         // source end gave no single fixed candidate.
-        if (edge.SelfLoop & atSource && groupId.Equals((object) data.yWjp(edge, false))) {
+        if (edge.SelfLoop & atSource && groupId.Equals((object) data.GetEdgeGroupId(edge, false))) {
           zaldaNia.Layout.LayoutPortCandidate targetCandidate = PortGroupCandidateFinder.GetSingleFixedCandidate(edge, false, data);
           if (targetCandidate != null) {
             return targetCandidate;
@@ -80,8 +80,8 @@ namespace W3 {
     /// Returns a candidate only if the end has exactly one candidate and that one passes fjt; zero
     /// or several candidates yield null.
     /// </summary>
-    private static zaldaNia.Layout.LayoutPortCandidate GetSingleFixedCandidate(zaldaNia.Layout.Graph.Edge edge, bool atSource, yWje data) {
-      System.Collections.Generic.IEnumerable<zaldaNia.Layout.LayoutPortCandidate> candidates = data.lWjk(edge, atSource);
+    private static zaldaNia.Layout.LayoutPortCandidate GetSingleFixedCandidate(zaldaNia.Layout.Graph.Edge edge, bool atSource, EdgeRoutingData data) {
+      System.Collections.Generic.IEnumerable<zaldaNia.Layout.LayoutPortCandidate> candidates = data.GetPortCandidates(edge, atSource);
       System.Collections.Generic.List<zaldaNia.Layout.LayoutPortCandidate> candidateList;
       if (candidates == null)
         candidateList = (System.Collections.Generic.List<zaldaNia.Layout.LayoutPortCandidate>) null;
@@ -107,7 +107,7 @@ namespace W3 {
     /// Returns null when the node has its own node port candidates, so they are left in charge of
     /// the node.
     /// </summary>
-    private zaldaNia.Layout.LayoutPortCandidate ChooseCandidateFromPaths(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Layout.Graph.Node node, yWje data, object groupId) {
+    private zaldaNia.Layout.LayoutPortCandidate ChooseCandidateFromPaths(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Layout.Graph.Node node, EdgeRoutingData data, object groupId) {
       if (this.HasNodePortCandidates(node)) {
         return (zaldaNia.Layout.LayoutPortCandidate) null;
       }
@@ -116,7 +116,7 @@ namespace W3 {
       int[] directionCounts = new int[4];
       vWar grid = this.router.iWOR();
       foreach (zaldaNia.Layout.Graph.Edge edge in edges) {
-        bool atSource = (object) edge.Source == (object) node && groupId.Equals((object) data.yWjp(edge, true));
+        bool atSource = (object) edge.Source == (object) node && groupId.Equals((object) data.GetEdgeGroupId(edge, true));
         zaldaNia.Layout.Router.PathSearchContext context = new zaldaNia.Layout.Router.PathSearchContext(grid, grid.bW93);
         context.CurrentEdge = edge;
         // A fresh context per edge keeps one probe search from carrying state into the next.
@@ -184,7 +184,7 @@ namespace W3 {
     /// center of the opposite nodes while keeping clear of corners and of ports already used by
     /// other edges.
     /// </summary>
-    private static zaldaNia.Geometry.PointD CalculatePortOffset(zaldaNia.Layout.PortSides side, zaldaNia.Layout.Graph.Node node, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, yWje data) {
+    private static zaldaNia.Geometry.PointD CalculatePortOffset(zaldaNia.Layout.PortSides side, zaldaNia.Layout.Graph.Node node, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, EdgeRoutingData data) {
       zaldaNia.Geometry.PointD center = node.Layout.Center;
       zaldaNia.Geometry.RectD bounds = node.Layout.Bounds;
       double cornerDistance = PortGroupCandidateFinder.GetMaximumCornerDistance(edges, data);
@@ -328,20 +328,20 @@ namespace W3 {
     /// The largest value over the bundle is used so that no edge's spacing is broken; edges without
     /// a descriptor add nothing, and an empty bundle gives 0.
     /// </summary>
-    private static double GetMaximumCornerDistance(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, yWje data) {
+    private static double GetMaximumCornerDistance(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, EdgeRoutingData data) {
       double maximum = 0.0;
       foreach (zaldaNia.Layout.Graph.Edge edge in edges) {
-        zaldaNia.Layout.Router.EdgeRouterEdgeDescriptor edgeRouterEdgeDescriptor = data.GWjc(edge);
+        zaldaNia.Layout.Router.EdgeRouterEdgeDescriptor edgeRouterEdgeDescriptor = data.GetEdgeDescriptor(edge);
         if (edgeRouterEdgeDescriptor != null)
           maximum = System.Math.Max(maximum, edgeRouterEdgeDescriptor.MinimumNodeCornerDistance);
       }
       return maximum;
     }
 
-    private static double GetMaximumEdgeDistance(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, yWje data) {
+    private static double GetMaximumEdgeDistance(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, EdgeRoutingData data) {
       double maximum = 0.0;
       foreach (zaldaNia.Layout.Graph.Edge edge in edges) {
-        zaldaNia.Layout.Router.EdgeRouterEdgeDescriptor edgeRouterEdgeDescriptor = data.GWjc(edge);
+        zaldaNia.Layout.Router.EdgeRouterEdgeDescriptor edgeRouterEdgeDescriptor = data.GetEdgeDescriptor(edge);
         if (edgeRouterEdgeDescriptor != null)
           maximum = System.Math.Max(maximum, edgeRouterEdgeDescriptor.MinimumEdgeDistance);
       }
@@ -376,13 +376,13 @@ namespace W3 {
     /// no more than the best cost plus the route count gap, e.g. gap 2 lets a candidate of cost 3
     /// beat one of cost 1.
     /// </summary>
-    private static zaldaNia.Layout.LayoutPortCandidate ChooseCandidateBySides(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Layout.Graph.Node node, yWje data, object groupId, int[] directionCounts) {
+    private static zaldaNia.Layout.LayoutPortCandidate ChooseCandidateBySides(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Layout.Graph.Node node, EdgeRoutingData data, object groupId, int[] directionCounts) {
       System.Collections.Generic.IList<zaldaNia.Layout.LayoutPortCandidate>[] candidatesBySide = new System.Collections.Generic.IList<zaldaNia.Layout.LayoutPortCandidate>[4];
       for (int index = 0; index < candidatesBySide.Length; ++index) {
         candidatesBySide[index] = new System.Collections.Generic.List<zaldaNia.Layout.LayoutPortCandidate>();
       }
       foreach (zaldaNia.Layout.Graph.Edge edge in edges) {
-        bool sourceIsNode = (object) edge.Source == (object) node && groupId.Equals((object) data.yWjp(edge, true));
+        bool sourceIsNode = (object) edge.Source == (object) node && groupId.Equals((object) data.GetEdgeGroupId(edge, true));
         foreach (zaldaNia.Layout.LayoutPortCandidate layoutPortCandidate in PortGroupCandidateFinder.GetCheapestCandidates(edge, sourceIsNode, data)) {
           // One candidate can count for several sides when IsOnSide holds for more than one.
           if (layoutPortCandidate.IsOnSide(zaldaNia.Layout.PortSides.Top))
@@ -452,9 +452,9 @@ namespace W3 {
     /// this side. For a rerouted edge, a free candidate on this side clears the list, since its
     /// position is unknown.
     /// </summary>
-    private static zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> GetPortLocationsOnSide(zaldaNia.Layout.Graph.Edge edge, bool atSource, yWje data, zaldaNia.Layout.PortSides side) {
+    private static zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> GetPortLocationsOnSide(zaldaNia.Layout.Graph.Edge edge, bool atSource, EdgeRoutingData data, zaldaNia.Layout.PortSides side) {
       zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> locations = new zaldaNia.Utils.YList<zaldaNia.Geometry.PointD>();
-      if (!data.jWwE(edge)) {
+      if (!data.IsHierarchicalEdge(edge)) {
         zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path = rXAg.rXA5(edge);
         zaldaNia.Geometry.PointD end = atSource ? path.Pop() : path.PopLast();
         zaldaNia.Geometry.PointD start = atSource ? path.Pop() : path.PopLast();
@@ -497,9 +497,9 @@ namespace W3 {
     /// Keeps every candidate tied for the lowest cost, in input order; null data gives an empty
     /// list.
     /// </summary>
-    private static System.Collections.Generic.IList<zaldaNia.Layout.LayoutPortCandidate> GetCheapestCandidates(zaldaNia.Layout.Graph.Edge edge, bool atSource, yWje data) {
+    private static System.Collections.Generic.IList<zaldaNia.Layout.LayoutPortCandidate> GetCheapestCandidates(zaldaNia.Layout.Graph.Edge edge, bool atSource, EdgeRoutingData data) {
       System.Collections.Generic.List<zaldaNia.Layout.LayoutPortCandidate> result = new System.Collections.Generic.List<zaldaNia.Layout.LayoutPortCandidate>();
-      System.Collections.Generic.IEnumerable<zaldaNia.Layout.LayoutPortCandidate> layoutPortCandidates = data.lWjk(edge, atSource);
+      System.Collections.Generic.IEnumerable<zaldaNia.Layout.LayoutPortCandidate> layoutPortCandidates = data.GetPortCandidates(edge, atSource);
       if (layoutPortCandidates == null)
         return (System.Collections.Generic.IList<zaldaNia.Layout.LayoutPortCandidate>) result;
       double minimumCost = double.MaxValue;

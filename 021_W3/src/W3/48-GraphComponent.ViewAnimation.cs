@@ -201,7 +201,7 @@ namespace W3 {
       this.ApplyMatch(currentEdge, portData, sourceMatch, true);
       this.ApplyMatch(currentEdge, portData, targetMatch, false);
       // Every member of a group receives the same source match as this edge.
-      SWMa group = this.Configuration.LW9S().OWw5(currentEdge);
+      SWMa group = this.Configuration.LW9S().GetBorderedNetwork(currentEdge);
       if (group == null || group.kWMF())
         return;
       foreach (zaldaNia.Layout.Graph.Edge member in group.aWMq()) {

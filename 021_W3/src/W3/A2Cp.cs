@@ -20,7 +20,7 @@ namespace W3
 			IMapper<Edge, InsetsD?> secondInsetsMap = h2K8.Context.GetItemData<InsetsD?>(s2z9.U2zk);
 			if ((firstInsetsMap != null || secondInsetsMap != null)) {
 				foreach (Edge edge in h2K8.Edges) {
-					if ((e2Kx.R2f1(edge))) {
+					if ((e2Kx.IsInsertedEdge(edge))) {
 						continue;
 					}
 					InsetsD? first;
@@ -37,7 +37,7 @@ namespace W3
 						second = secondInsetsMap[edge];
 					}
 					InsetsD secondInsets = second != null ? second.Value : InsetsD.Empty;
-					y2qw direction = e2Kx.d2ft(edge);
+					y2qw direction = e2Kx.GetFirstDirection(edge);
 					double firstDistance = 0.0;
 					double secondDistance = 0.0;
 					if (y2qw.H2qC.N2qb(direction)) {
@@ -58,11 +58,11 @@ namespace W3
 					firstDistance = Math.Ceiling(firstDistance / O2KG);
 					secondDistance = Math.Ceiling(secondDistance / O2KG);
 					e2Kx.g2ff(edge, (int) secondDistance);
-					// The same values go to the edge returned by V2fW, so both keep the same
+					// The same values go to the edge returned by GetReverseEdge, so both keep the same
 					// inset.
-					e2Kx.g2ff(e2Kx.V2fW(edge), (int) secondDistance);
+					e2Kx.g2ff(e2Kx.GetReverseEdge(edge), (int) secondDistance);
 					e2Kx.P2f6(edge, (int) firstDistance);
-					e2Kx.P2f6(e2Kx.V2fW(edge), (int) firstDistance);
+					e2Kx.P2f6(e2Kx.GetReverseEdge(edge), (int) firstDistance);
 				}
 			}
 			IMapper<Node, SizeD?> minimumSizes = h2K8.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
@@ -74,7 +74,7 @@ namespace W3
 				IMapper<Node, YList<Edge>> boundaryEdges = h2K8.CreateNodeDataMap<YList<Edge>>();
 				foreach (Edge edge in h2K8.Edges) {
 					Node group = groupNodes[edge];
-					if ((e2Kx.R2f1(edge) || group == null)) {
+					if ((e2Kx.IsInsertedEdge(edge) || group == null)) {
 						continue;
 					}
 					YList<Edge> edges = boundaryEdges[group];
@@ -97,11 +97,11 @@ namespace W3
 						// Padding is taken away from the minimum size first; nothing is reserved
 						// when no width is left.
 						if ((width > 0)) {
-							e2Kx.R2f4(new o2ky(boundary.TopLeft, boundary.BottomRight, width, 1, y2qw.R2q4));
+							e2Kx.AddItem(new o2ky(boundary.TopLeft, boundary.BottomRight, width, 1, y2qw.R2q4));
 						}
 						int height = GetInnerHeight(minimumSize.Value, padding);
 						if ((height > 0)) {
-							e2Kx.R2f4(new o2ky(boundary.TopLeft, boundary.BottomRight, height, 1, y2qw.K2qz));
+							e2Kx.AddItem(new o2ky(boundary.TopLeft, boundary.BottomRight, height, 1, y2qw.K2qz));
 						}
 					}
 				}
@@ -149,7 +149,7 @@ namespace W3
 				Node corner = edge.Source;
 				string directions = string.Empty;
 				foreach (Edge outEdge in corner.OutEdges) {
-					y2qw direction = e2Kx.d2ft(outEdge);
+					y2qw direction = e2Kx.GetFirstDirection(outEdge);
 					directions += direction;
 				}
 				if ((directions.Equals(">_") || directions.Equals("_>"))) {

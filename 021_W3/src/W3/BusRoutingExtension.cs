@@ -18,7 +18,7 @@ namespace W3
     protected internal override void Initialize(PathSearchConfiguration configuration)
     {
       base.Initialize(configuration);
-      busStructure = configuration.LW9S().xWwg();
+      busStructure = configuration.LW9S().GetExistingPorts();
       if (busStructure != null)
       {
         gWS3 partition = configuration.lW9D();
@@ -180,7 +180,7 @@ namespace W3
       return result;
     }
 
-    static internal System.Collections.Generic.List<VWAC> CreateBuses(LayoutGraph graph, yWje data)
+    static internal System.Collections.Generic.List<VWAC> CreateBuses(LayoutGraph graph, EdgeRoutingData data)
     {
       Myk<BusDescriptor, YList<Edge>> busEdges = new Myk<BusDescriptor, YList<Edge>>();
       IList<BusDescriptor> descriptors = CollectBusDescriptors(graph, busEdges);
@@ -193,7 +193,7 @@ namespace W3
           VWAC bus;
           if (descriptor.BusPoints != null)
           {
-            data.bWjP(descriptor);
+            data.UnmapBusDescriptors(descriptor);
           }
           else if (HasFixedEdge(edges, data))
           {
@@ -231,7 +231,7 @@ namespace W3
           });
     }
 
-    private static System.Collections.Generic.ISet<Edge> FindDisconnectedEdges(LayoutGraph graph, YList<Edge> edges, yWje data)
+    private static System.Collections.Generic.ISet<Edge> FindDisconnectedEdges(LayoutGraph graph, YList<Edge> edges, EdgeRoutingData data)
     {
       YList<IPlaneObject> segments = new YList<IPlaneObject>();
       LayoutGraph structureGraph = LayoutGraph.CreateStructureGraph();
@@ -239,7 +239,7 @@ namespace W3
       System.Collections.Generic.HashSet<Edge> result = new System.Collections.Generic.HashSet<Edge>();
       foreach (Edge edge in edges)
       {
-        if (data == null || !data.jWwE(edge))
+        if (data == null || !data.IsHierarchicalEdge(edge))
         {
           PointD[] path;
           // Edges that cannot give a path are reported as disconnected right away.
@@ -296,11 +296,11 @@ namespace W3
       return result;
     }
 
-    private static bool HasFixedEdge(YList<Edge> edges, yWje data)
+    private static bool HasFixedEdge(YList<Edge> edges, EdgeRoutingData data)
     {
       foreach (Edge edge in edges)
       {
-        if (!data.jWwE(edge))
+        if (!data.IsHierarchicalEdge(edge))
         {
           return true;
         }
@@ -308,11 +308,11 @@ namespace W3
       return false;
     }
 
-    private static bool HasEdgeToRoute(YList<Edge> edges, yWje data)
+    private static bool HasEdgeToRoute(YList<Edge> edges, EdgeRoutingData data)
     {
       foreach (Edge edge in edges)
       {
-        if (data.jWwE(edge))
+        if (data.IsHierarchicalEdge(edge))
         {
           return true;
         }
@@ -320,7 +320,7 @@ namespace W3
       return false;
     }
 
-    private static void SplitFixedEdge(Edge edge, LayoutGraph graph, VWAC bus, yWje data, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges)
+    private static void SplitFixedEdge(Edge edge, LayoutGraph graph, VWAC bus, EdgeRoutingData data, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges)
     {
       // A fixed edge whose port already lies inside a bus node is left whole.
       if (IsInsideBusNode(bus, edge.SourcePortLocation) || IsInsideBusNode(bus, edge.TargetPortLocation))
@@ -349,10 +349,10 @@ namespace W3
       {
         return;
       }
-      Edge sourceEdge = data.KWjU(sourceIntersection.Node, edge.Source);
+      Edge sourceEdge = data.AddFakeEdge(sourceIntersection.Node, edge.Source);
       rXAg.TXAy(sourceEdge, sourcePath);
       data.sWwd(sourceEdge);
-      data.EWw3(sourceEdge, false);
+      data.SetHierarchicalEdge(sourceEdge, false);
       originalEdges[sourceEdge] = new YList<Edge>(edge);
       GroupKey sourceKey = new GroupKey(edge, data, bus.lWEU(), true);
       groupEdges[sourceKey] = sourceEdge;
@@ -374,10 +374,10 @@ namespace W3
       // source piece exists while the edge stays in the graph.
       if (targetIntersection != null)
       {
-        Edge targetEdge = data.KWjU(targetIntersection.Node, edge.Target);
+        Edge targetEdge = data.AddFakeEdge(targetIntersection.Node, edge.Target);
         rXAg.TXAy(targetEdge, targetPath);
         data.sWwd(targetEdge);
-        data.EWw3(targetEdge, false);
+        data.SetHierarchicalEdge(targetEdge, false);
         originalEdges[targetEdge] = new YList<Edge>(edge);
         GroupKey targetKey = new GroupKey(edge, data, bus.lWEU(), false);
         groupEdges[targetKey] = targetEdge;
@@ -417,7 +417,7 @@ namespace W3
       return closest;
     }
 
-    static internal bool PrepareBusRouting(LayoutGraph graph, yWje data, zaldaNia.Layout.Router.EdgeRouter router, VWAC bus, double gridSpacing, YList<YList<LineSegment>> previousBackbones)
+    static internal bool PrepareBusRouting(LayoutGraph graph, EdgeRoutingData data, zaldaNia.Layout.Router.EdgeRouter router, VWAC bus, double gridSpacing, YList<YList<LineSegment>> previousBackbones)
     {
       YList<LineSegment> backbone = CalculateBackbone(graph, bus, router, data, gridSpacing);
       // An identical backbone to one already tried means another round would repeat the same
@@ -441,7 +441,7 @@ namespace W3
       }
       foreach (Edge edge in bus.TWAz())
       {
-        if (data.jWwE(edge))
+        if (data.IsHierarchicalEdge(edge))
         {
           ConnectToBusNode(data, bus, groupEdges, originalEdges, firstBusNode, edge, true);
           ConnectToBusNode(data, bus, groupEdges, originalEdges, firstBusNode, edge, false);
@@ -453,13 +453,13 @@ namespace W3
         YList<Edge> represented = originalEdges[busEdge];
         if (represented != null && represented.Count != 0)
         {
-          EdgeRouterEdgeDescriptor descriptor = data.GWjc(represented.First).CreateCopy();
+          EdgeRouterEdgeDescriptor descriptor = data.GetEdgeDescriptor(represented.First).CreateCopy();
           descriptor.IntermediateRoutingPoints = null;
           descriptor.DirectGroupContentEdgeRouting = false;
           double minimumLastSegmentLength = 0;
           foreach (Edge original in represented)
           {
-            EdgeRouterEdgeDescriptor originalDescriptor = data.GWjc(original);
+            EdgeRouterEdgeDescriptor originalDescriptor = data.GetEdgeDescriptor(original);
             // When the connector reaches the original edge's source, the bus end is where that
             // edge's first segment was, so its first-segment minimum becomes the connector's
             // last-segment minimum.
@@ -477,7 +477,7 @@ namespace W3
           // segment and no corner distance.
           descriptor.MinimumFirstSegmentLength = 3;
           descriptor.MinimumNodeCornerDistance = 0;
-          data.AWjq(busEdge, descriptor);
+          data.MapEdgeDescriptor(busEdge, descriptor);
           CopyPortCandidates(represented.First, busEdge, data);
         }
       }
@@ -515,7 +515,7 @@ namespace W3
       return false;
     }
 
-    private static void ConnectToBusNode(yWje data, VWAC bus, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges, Node busNode, Edge edge, bool atSource)
+    private static void ConnectToBusNode(EdgeRoutingData data, VWAC bus, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges, Node busNode, Edge edge, bool atSource)
     {
       GroupKey key = new GroupKey(edge, data, bus.lWEU(), atSource);
       // Edges with the same end node and group id share one connector edge; the connector always
@@ -524,11 +524,11 @@ namespace W3
       if (busEdge == null)
       {
         Node endNode = atSource ? edge.Source : edge.Target;
-        busEdge = data.KWjU(busNode, endNode);
+        busEdge = data.AddFakeEdge(busNode, endNode);
         PointD portOffset = atSource ? edge.SourcePortOffset : edge.TargetPortOffset;
         busEdge.TargetPortOffset = portOffset;
         data.sWwd(busEdge);
-        data.EWw3(busEdge, true);
+        data.SetHierarchicalEdge(busEdge, true);
         groupEdges[key] = busEdge;
         originalEdges[busEdge] = new YList<Edge>();
       }
@@ -536,17 +536,17 @@ namespace W3
       originalEdges[busEdge].Add(edge);
     }
 
-    private static void CopyPortCandidates(Edge original, Edge busEdge, yWje data)
+    private static void CopyPortCandidates(Edge original, Edge busEdge, EdgeRoutingData data)
     {
       bool atSource = Object.ReferenceEquals(busEdge.Target, original.Source);
-      System.Collections.Generic.IEnumerable<LayoutPortCandidate> candidates = data.lWjk(original, atSource);
+      System.Collections.Generic.IEnumerable<LayoutPortCandidate> candidates = data.GetPortCandidates(original, atSource);
       if (candidates != null)
       {
-        data.TWjf(busEdge, candidates, false);
+        data.MapPortCandidates(busEdge, candidates, false);
       }
     }
 
-    private static YList<LineSegment> CalculateBackbone(LayoutGraph graph, VWAC bus, zaldaNia.Layout.Router.EdgeRouter router, yWje data, double gridSpacing)
+    private static YList<LineSegment> CalculateBackbone(LayoutGraph graph, VWAC bus, zaldaNia.Layout.Router.EdgeRouter router, EdgeRoutingData data, double gridSpacing)
     {
       YList<LineSegment> backbone;
       if (bus.kWEX())
@@ -572,7 +572,7 @@ namespace W3
         if (fixedEdges.Count == 0)
         {
           Edge firstEdge = bus.TWAz().First;
-          EdgeRouterEdgeDescriptor descriptor= data.GWjc(firstEdge);
+          EdgeRouterEdgeDescriptor descriptor= data.GetEdgeDescriptor(firstEdge);
           backbone = backboneCalculator.aWL7(graph, bus, descriptor.EdgeRouterCosts, originalSizes);
         }
         else
@@ -591,12 +591,12 @@ namespace W3
       return backbone;
     }
 
-    private static YList<Edge> GetFixedEdges(VWAC bus, yWje data, LayoutGraph graph)
+    private static YList<Edge> GetFixedEdges(VWAC bus, EdgeRoutingData data, LayoutGraph graph)
     {
       YList<Edge> result = new YList<Edge>();
       foreach (Edge edge in bus.TWAz())
       {
-        if (!data.jWwE(edge)
+        if (!data.IsHierarchicalEdge(edge)
           && zaldaNia.Layout.Router.EdgeRouter.gWPT(edge, graph))
         {
           result.Add(edge);
@@ -654,13 +654,13 @@ namespace W3
       }
     }
 
-    private static IMapper<Node, SizeD> EnlargeNodes(LayoutGraph graph, VWAC bus, yWje data, double minimumDistance)
+    private static IMapper<Node, SizeD> EnlargeNodes(LayoutGraph graph, VWAC bus, EdgeRoutingData data, double minimumDistance)
     {
       double enlargement = minimumDistance;
       IMapper<Node, SizeD> originalSizes = graph.CreateNodeDataMap<SizeD>();
       foreach (Edge edge in bus.TWAz())
       {
-        EdgeRouterEdgeDescriptor descriptor = data.GWjc(edge);
+        EdgeRouterEdgeDescriptor descriptor = data.GetEdgeDescriptor(edge);
         enlargement = System.Math.Max(enlargement, descriptor.MinimumFirstSegmentLength);
         enlargement = System.Math.Max(enlargement, descriptor.MinimumLastSegmentLength);
       }
@@ -680,7 +680,7 @@ namespace W3
       return null;
     }
 
-    internal static void ApplyBusRoutes(LayoutGraph graph, VWAC bus, yWje data)
+    internal static void ApplyBusRoutes(LayoutGraph graph, VWAC bus, EdgeRoutingData data)
     {
       YList<Edge> busEdges = bus.TWAz();
       bus.AWEu(data);
@@ -689,7 +689,7 @@ namespace W3
       IMapper<Node, Edge> nodeToEdge = zaldaNia.Utils.Mappers.CreateMapper<Node, Edge>();
       foreach (Edge edge in busEdges)
       {
-        if (data.jWwE(edge))
+        if (data.IsHierarchicalEdge(edge))
         {
           YList<Node> path = bus.tWE3(edge, additionalEdges, nodeToEdge);
           edgePaths[edge] = path;
@@ -717,7 +717,7 @@ namespace W3
       }
       foreach (Edge edge in busEdges)
       {
-        if (data.jWwE(edge))
+        if (data.IsHierarchicalEdge(edge))
         {
           YList<Node> path = edgePaths[edge];
           Edge sourceEdge = bus.SWE2(edge, true);
@@ -825,10 +825,10 @@ namespace W3
       readonly Node node;
       readonly object groupId;
 
-      internal GroupKey(Edge edge, yWje data, BusDescriptor descriptor, bool atSource)
+      internal GroupKey(Edge edge, EdgeRoutingData data, BusDescriptor descriptor, bool atSource)
       {
         this.node = atSource ? edge.Source : edge.Target;
-        object id = data.wWjh(edge, atSource);
+        object id = data.GetPortGroupId(edge, atSource);
         if (id != null)
         {
           this.groupId = id;

@@ -169,7 +169,7 @@ namespace W3
     /// routing. Otherwise it maps each edge between a group and one of its descendants to a wrapper
     /// of that group, checking the source first.
     /// </summary>
-    internal static IMapper<LayoutEdge, sWuI> nWuw(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, yWje group)
+    internal static IMapper<LayoutEdge, sWuI> nWuw(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, EdgeRoutingData group)
     {
       var defaultDescriptor = edgeRouter.DefaultEdgeDescriptor;
       if (!group.iWj9() && !defaultDescriptor.DirectGroupContentEdgeRouting)
@@ -400,21 +400,21 @@ namespace W3
       return false;
     }
 
-    internal static void TWu9(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter, yWje group, IMapper<LayoutEdge, sWuI> edgeToSpecialNode, bool addGroupsAsObstacles)
+    internal static void TWu9(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter, EdgeRoutingData group, IMapper<LayoutEdge, sWuI> edgeToSpecialNode, bool addGroupsAsObstacles)
     {
       var routerData = edgeRouter.iNGF;
       var obstacleContext = routerData.WWSP;
       foreach (var edge in graph.Edges)
       {
-        if (group.jWwE(edge))
+        if (group.IsHierarchicalEdge(edge))
         {
-          var request = group.nWwY(edge, routerData);
+          var request = group.GetRouteProcess(edge, routerData);
           var cell = edgeToSpecialNode == null ?
             null :
             edgeToSpecialNode[edge];
           if (cell != null)
           {
-            var cost = group.GWjc(edge).EdgeRouterCosts.PortCrossingCost;
+            var cost = group.GetEdgeDescriptor(edge).EdgeRouterCosts.PortCrossingCost;
             foreach (var path in request.gWPL())
             {
               // Only paths whose end at the group node is related by yDY to the opposite end's
@@ -533,13 +533,13 @@ namespace W3
     /// routes between the obstacle and the group node, and the original request is rewired to start
     /// or end at the obstacle border.
     /// </summary>
-    private static PathSearchRequest CreatePortObstacleRequest(PathSearchRequest request, gWS3 edgeRouter, dWRh edgeRouterContext, yWje layoutGroup, LayoutPortCandidate obstacleCandidate, LayoutEdge edge, bool fromSourceToTarget)
+    private static PathSearchRequest CreatePortObstacleRequest(PathSearchRequest request, gWS3 edgeRouter, dWRh edgeRouterContext, EdgeRoutingData layoutGroup, LayoutPortCandidate obstacleCandidate, LayoutEdge edge, bool fromSourceToTarget)
     {
       var obstacle = fromSourceToTarget ? request.Source : request.Target;
       var location = GetPortLocation(obstacle, obstacleCandidate);
       var rect = CreatePortObstacleBounds(obstacle, location);
       var portObstacle = edgeRouter.kWSM(rect, new CWuD.T5o4());
-      var cost = layoutGroup.GWjc(edge).EdgeRouterCosts.PortCrossingCost;
+      var cost = layoutGroup.GetEdgeDescriptor(edge).EdgeRouterCosts.PortCrossingCost;
       portObstacle.Cost = cost;
       edgeRouterContext.sWey(portObstacle, edgeRouter.MWS1());
       PathSearchRequest copyRequest;

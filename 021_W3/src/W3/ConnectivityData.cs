@@ -39,7 +39,7 @@ namespace W3
         public void SetEmbedding(P28S planarEmbedding)
         {
             embedding = planarEmbedding;
-            planarEmbedding.T280(this);
+            planarEmbedding.AddListener(this);
         }
 
         public void DisposeMaps()
@@ -546,12 +546,12 @@ namespace W3
                         int penaltyWeight;
                         if ((forbiddenEdges != null) && (forbiddenEdges[edge] || forbiddenEdges[reverseEdge]))
                         {
-                            penaltyWeight = baseEmbedding.v28D(edge);
+                            penaltyWeight = baseEmbedding.GetSecondaryWeight(edge);
                             SetCost(crossingEdge, penaltyWeight == 1 ? 100.0 : penaltyWeight);
                         }
                         else
                         {
-                            int weight = baseEmbedding.v28D(edge);
+                            int weight = baseEmbedding.GetSecondaryWeight(edge);
                             SetCost(crossingEdge, weight == 1 ? 10.0 : weight);
                         }
                     }

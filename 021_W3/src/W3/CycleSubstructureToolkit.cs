@@ -130,7 +130,7 @@ namespace W3
                 RouteCycle(part, layoutGraphAdapter, edgeTransformerKit);
                 foreach (Node node in part.Nodes)
                 {
-                    edgeTransformerKit.h2fy(node);
+                    edgeTransformerKit.SetBend(node);
                 }
                 layoutGraphAdapter.I2OY();
                 layoutGraphAdapter.W2OJ(layoutGraphAdapter.S2OA(part.Edges.First));
@@ -153,7 +153,7 @@ namespace W3
                     RouteCycle(deployment, layoutGraphAdapter, edgeTransformerKit);
                     foreach (Node cycleNode in deployment.Nodes)
                     {
-                        edgeTransformerKit.h2fy(cycleNode);
+                        edgeTransformerKit.SetBend(cycleNode);
                     }
                 }
                 layoutGraphAdapter.I2OY();
@@ -182,7 +182,7 @@ namespace W3
                 // orientation; the last character of its transformed description is read as a
                 // direction character.
                 connection = part.Connector.YX3r;
-                string str = edgeTransformer.Q2fj(connection);
+                string str = edgeTransformer.GetShape(connection);
                 direction = FourItemModelDirection.FromChar(str[str.Length - 1]);
             }
 
@@ -254,7 +254,7 @@ namespace W3
                     adapter.g2P2(cyclicEdge);
                     if (connection != null)
                     {
-                        adapter.b28V(cyclicEdge, nextNode, edgeTransformer.f2fX(connection));
+                        adapter.AddEdgeToFace(cyclicEdge, nextNode, edgeTransformer.GetFace(connection));
                     }
                     else
                     {
@@ -267,13 +267,13 @@ namespace W3
                     {
                         // The last edge of a side gets two directions, this side's then the next
                         // side's, which puts the corner bend on that edge.
-                        edgeTransformer.D2fw(orientedEdge, quarterDirections[j]?.ToString() + quarterDirections[(j + 1) % 4].ToString());
+                        edgeTransformer.SetShape(orientedEdge, quarterDirections[j]?.ToString() + quarterDirections[(j + 1) % 4].ToString());
                     }
                     else
                     {
-                        edgeTransformer.h2fv(orientedEdge, quarterDirections[j]);
+                        edgeTransformer.SetShapeDirection(orientedEdge, quarterDirections[j]);
                     }
-                    edgeTransformer.V2fn(orientedEdge);
+                    edgeTransformer.UpdateReverseShape(orientedEdge);
                     if (connection != null && cyclicEdge == cutEdge)
                     {
                         y2cu.r2cj(connection.Target, adapter.m2ON(orientedEdge), adapter.m2ON(connection), true);

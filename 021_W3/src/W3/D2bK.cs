@@ -118,7 +118,7 @@ internal class D2bK : M2Fz, k2hL
     public void eNiT(t2fd representation)
     {
         K2aO = representation;
-        f2aP = representation.H20e();
+        f2aP = representation.GetGraph();
     }
 
     [System.Runtime.CompilerServices.SpecialName]
@@ -167,7 +167,7 @@ internal class D2bK : M2Fz, k2hL
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends = f2aP.CreateEdgeDataMap<string>();
         G2bF(bends);
         // c2aJ should be read only after PNic returns, since it is accumulated during G2bF.
-        K2aO.Q2fK(bends, f2aP.Edges.First, y2qw.H2qC);
+        K2aO.AssignShapes(bends, f2aP.Edges.First, y2qw.H2qC);
         // The improvement step runs only while P2bb still allows more time.
         if (fNSZ() && P2bb(f2aP))
         {
@@ -178,14 +178,14 @@ internal class D2bK : M2Fz, k2hL
             foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
             {
                 // This picks nodes with exactly one outgoing edge whose bend string has a single
-                // character and whose target is not a node selected by G2fG. A straight edge like
+                // character and whose target is not a node selected by IsBend. A straight edge like
                 // this can be turned into two bends that point toward the side holding fewer of
                 // the parent's edges.
-                if (node.OutDegree == 1 && K2aO.Q2fj(node.aX3P).Length == 1 && !K2aO.G2fG(node.aX3P.Target))
+                if (node.OutDegree == 1 && K2aO.GetShape(node.aX3P).Length == 1 && !K2aO.IsBend(node.aX3P.Target))
                 {
                     zaldaNia.Layout.Graph.Edge edge = node.YX3r;
                     zaldaNia.Layout.Graph.Node source = edge.Source;
-                    y2qw direction = K2aO.d2ft(edge);
+                    y2qw direction = K2aO.GetFirstDirection(edge);
                     SidePartition partition = SidePartition.Create(source, direction, K2aO);
                     // When both sides are equal in size, the edge is left unchanged.
                     if (partition.Positive.Count > partition.Negative.Count)
@@ -221,7 +221,7 @@ internal class D2bK : M2Fz, k2hL
 
     private static void AssignTwoBends(zaldaNia.Layout.Graph.Edge edge, bool reverse, t2fd representation)
     {
-        string text = representation.Q2fj(edge);
+        string text = representation.GetShape(edge);
         // This expects exactly one direction character. Any other length throws.
         if (text.Length != 1)
         {
@@ -245,9 +245,9 @@ internal class D2bK : M2Fz, k2hL
         {
             newText = (reverse ? ">^" : ">_");
         }
-        representation.D2fw(edge, newText);
-        // The new bend text is written before V2fn is called on the edge.
-        representation.V2fn(edge);
+        representation.SetShape(edge, newText);
+        // The new bend text is written before UpdateReverseShape is called on the edge.
+        representation.UpdateReverseShape(edge);
     }
 
     private static void CalculateSubtreeSizes(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> levels, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> subtreeSizes)
@@ -398,7 +398,7 @@ internal class D2bK : M2Fz, k2hL
         zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] layers = BfsLayers(graph, root, include, levels);
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> subtreeSizes = W3.ArrayMappers.CreateNodeMapper(new int[graph.Nodes.Count]);
         CalculateSubtreeSizes(layers, levels, subtreeSizes);
-        b2OX embedding = representation.e20x();
+        b2OX embedding = representation.GetPlanarInformation();
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> order = W3.ArrayMappers.CreateEdgeMapper(new int[graph.Edges.Count]);
         System.Comparison<zaldaNia.Layout.Graph.Edge> bySubtreeSize = (first, second) => subtreeSizes[second.Target] - subtreeSizes[first.Target];
         System.Comparison<zaldaNia.Layout.Graph.Edge> byOrder = (first, second) => W3.IEnumerableExtensions.Compare(order[first], order[second]);
@@ -458,13 +458,13 @@ internal class D2bK : M2Fz, k2hL
                     {
                         bends[child] = string.Empty;
                         bends[embedding.m2ON(child)] = string.Empty;
-                        representation.t2fi(child, 1);
+                        representation.SetAngle(child, 1);
                     }
                     else
                     {
                         bends[child] = "<";
                         bends[embedding.m2ON(child)] = ">";
-                        representation.t2fi(child, (i == 1) ? 1 : 0);
+                        representation.SetAngle(child, (i == 1) ? 1 : 0);
                     }
                     continue;
                 }
@@ -474,13 +474,13 @@ internal class D2bK : M2Fz, k2hL
                     {
                         bends[child] = string.Empty;
                         bends[embedding.m2ON(child)] = string.Empty;
-                        representation.t2fi(child, 1);
+                        representation.SetAngle(child, 1);
                     }
                     else
                     {
                         bends[child] = ">";
                         bends[embedding.m2ON(child)] = "<";
-                        representation.t2fi(child, 0);
+                        representation.SetAngle(child, 0);
                     }
                     continue;
                 }
@@ -499,25 +499,25 @@ internal class D2bK : M2Fz, k2hL
                 {
                     angle = 0;
                 }
-                representation.t2fi(child, angle);
+                representation.SetAngle(child, angle);
             }
             // The reference edge takes the remaining angle: 4 at a leaf, 2 with two edges, 1 with
             // four or more edges. With three edges it depends on the angle of the first child.
             if (node.OutDegree == 1)
             {
-                representation.t2fi(edge, 4);
+                representation.SetAngle(edge, 4);
             }
             else if (node.OutDegree == 2)
             {
-                representation.t2fi(edge, 2);
+                representation.SetAngle(edge, 2);
             }
             else if (node.OutDegree == 3)
             {
-                representation.t2fi(edge, representation.o2fD(children[0]) == 1 ? 2 : 1);
+                representation.SetAngle(edge, representation.GetAngle(children[0]) == 1 ? 2 : 1);
             }
             else if (node.OutDegree >= 4)
             {
-                representation.t2fi(edge, 1);
+                representation.SetAngle(edge, 1);
             }
         }
         // The embedding is rebuilt, and then the face of the first outer edge is made the outer
@@ -529,7 +529,7 @@ internal class D2bK : M2Fz, k2hL
 
     private static void AssignTreeShapes(zaldaNia.Layout.Graph.LayoutGraph graph, t2fd representation, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> handled)
     {
-        b2OX embedding = representation.e20x();
+        b2OX embedding = representation.GetPlanarInformation();
         // When there is a single face, the whole graph is a tree and is shaped from its center.
         if (embedding.z2Om() == 1)
         {
@@ -600,7 +600,7 @@ internal class D2bK : M2Fz, k2hL
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> handled = W3.ArrayMappers.CreateEdgeMapper(new bool[f2aP.Edges.Count]);
         AssignTreeShapes(f2aP, K2aO, bends, handled);
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> indices = W3.ArrayMappers.CreateEdgeMapper(new int[f2aP.Edges.Count]);
-        b2OX embedding = K2aO.e20x();
+        b2OX embedding = K2aO.GetPlanarInformation();
         foreach (I2ef face in embedding.J2OL())
         {
             // Faces of up to 30 edges are always processed, and larger ones only while time
@@ -617,9 +617,9 @@ internal class D2bK : M2Fz, k2hL
                     // predecessor are never reshaped.
                     for (int i = 0; i < face.Q2Md() - 2; i++)
                     {
-                        int angle = K2aO.o2fD(current);
+                        int angle = K2aO.GetAngle(current);
                         zaldaNia.Layout.Graph.Edge next = embedding.a2O8(current);
-                        int nextAngle = K2aO.o2fD(next);
+                        int nextAngle = K2aO.GetAngle(next);
                         int available = angle + nextAngle - 1;
                         zaldaNia.Layout.Graph.Node source = current.Source;
                         if (!IsSameFaceOnBothSides(current, embedding) || (angle <= 1 && nextAngle <= 1 && source.OutDegree != 3) || next == current || handled[current] || handled[next])
@@ -639,8 +639,8 @@ internal class D2bK : M2Fz, k2hL
                         // with 2 and 2.
                         if (source.OutDegree == 2 && available >= 2)
                         {
-                            K2aO.t2fi(current, 2);
-                            K2aO.t2fi(next, 2);
+                            K2aO.SetAngle(current, 2);
+                            K2aO.SetAngle(next, 2);
                             handled[current] = true;
                             handled[next] = true;
                         }
@@ -650,24 +650,24 @@ internal class D2bK : M2Fz, k2hL
                             {
                                 if (angle == 1 && nextAngle == 2)
                                 {
-                                    K2aO.t2fi(current, 2);
-                                    K2aO.t2fi(next, 1);
+                                    K2aO.SetAngle(current, 2);
+                                    K2aO.SetAngle(next, 1);
                                 }
                                 else if (angle == 1 && nextAngle == 1)
                                 {
-                                    K2aO.t2fi(current, 2);
-                                    K2aO.t2fi(embedding.a2O8(next), 1);
+                                    K2aO.SetAngle(current, 2);
+                                    K2aO.SetAngle(embedding.a2O8(next), 1);
                                 }
                             }
                             else if (angle == 1 && nextAngle == 2)
                             {
-                                K2aO.t2fi(next, 1);
-                                K2aO.t2fi(embedding.a2O8(next), 2);
+                                K2aO.SetAngle(next, 1);
+                                K2aO.SetAngle(embedding.a2O8(next), 2);
                             }
                             else if (angle == 2 && nextAngle == 1)
                             {
-                                K2aO.t2fi(current, 1);
-                                K2aO.t2fi(embedding.a2O8(next), 2);
+                                K2aO.SetAngle(current, 1);
+                                K2aO.SetAngle(embedding.a2O8(next), 2);
                             }
                             handled[current] = true;
                             handled[next] = true;
@@ -677,8 +677,8 @@ internal class D2bK : M2Fz, k2hL
                         {
                             if (available >= 1)
                             {
-                                K2aO.t2fi(current, 1);
-                                K2aO.t2fi(next, nextAngle + angle - 1);
+                                K2aO.SetAngle(current, 1);
+                                K2aO.SetAngle(next, nextAngle + angle - 1);
                                 handled[current] = true;
                                 handled[next] = true;
                             }
@@ -687,23 +687,23 @@ internal class D2bK : M2Fz, k2hL
                         {
                             if (available >= 3)
                             {
-                                K2aO.t2fi(current, 3);
-                                K2aO.t2fi(next, nextAngle + angle - 3);
+                                K2aO.SetAngle(current, 3);
+                                K2aO.SetAngle(next, nextAngle + angle - 3);
                                 handled[current] = true;
                                 handled[next] = true;
                             }
                             else if (available == 2)
                             {
-                                K2aO.t2fi(current, 2);
-                                K2aO.t2fi(next, nextAngle + angle - 2);
+                                K2aO.SetAngle(current, 2);
+                                K2aO.SetAngle(next, nextAngle + angle - 2);
                                 handled[current] = true;
                                 handled[next] = true;
                             }
                         }
                         else if (available >= 2)
                         {
-                            K2aO.t2fi(current, 2);
-                            K2aO.t2fi(next, nextAngle + angle - 2);
+                            K2aO.SetAngle(current, 2);
+                            K2aO.SetAngle(next, nextAngle + angle - 2);
                             handled[current] = true;
                             handled[next] = true;
                         }
@@ -823,20 +823,20 @@ internal class D2bK : M2Fz, k2hL
 
     private static void ShiftAngle(Turn turn, int delta, t2fd representation)
     {
-        b2OX embedding = representation.e20x();
+        b2OX embedding = representation.GetPlanarInformation();
         if (turn.IsAtSource())
         {
             // A source-side shift moves delta between this edge's angle and the next one, so the
             // total stays constant.
-            representation.t2fi(turn.Edge, representation.o2fD(turn.Edge) + delta);
+            representation.SetAngle(turn.Edge, representation.GetAngle(turn.Edge) + delta);
             zaldaNia.Layout.Graph.Edge next = embedding.a2O8(turn.Edge);
-            representation.t2fi(next, representation.o2fD(next) - delta);
+            representation.SetAngle(next, representation.GetAngle(next) - delta);
             return;
         }
         zaldaNia.Layout.Graph.Edge reverse = embedding.m2ON(turn.Edge);
-        representation.t2fi(reverse, representation.o2fD(reverse) - delta);
+        representation.SetAngle(reverse, representation.GetAngle(reverse) - delta);
         zaldaNia.Layout.Graph.Edge following = embedding.a2O8(reverse);
-        representation.t2fi(following, representation.o2fD(following) + delta);
+        representation.SetAngle(following, representation.GetAngle(following) + delta);
     }
 
     private TurnPair[] FindSwapCandidates(System.Collections.Generic.IList<Turn> candidates)
@@ -913,7 +913,7 @@ internal class D2bK : M2Fz, k2hL
         int count = 0;
         foreach (zaldaNia.Layout.Graph.Edge outEdge in node.OutEdges)
         {
-            if (representation.o2fD(outEdge) > 0)
+            if (representation.GetAngle(outEdge) > 0)
             {
                 count++;
             }
@@ -933,7 +933,7 @@ internal class D2bK : M2Fz, k2hL
 
     private static int GetAngleTurn(zaldaNia.Layout.Graph.Edge edge, t2fd representation)
     {
-        int angle = representation.o2fD(edge);
+        int angle = representation.GetAngle(edge);
         // An angle in quarter turns becomes a turn: 1 is -1, 2 is 0, 3 is +1, 4 is +2, and 0 is
         // -2.
         if (angle == 1)
@@ -1010,12 +1010,12 @@ internal class D2bK : M2Fz, k2hL
 
     private int GetEdgeCost(zaldaNia.Layout.Graph.Edge edge)
     {
-        int cost = ((P28S)K2aO.e20x()).h28j(edge);
+        int cost = ((P28S)K2aO.GetPlanarInformation()).GetPrimaryWeight(edge);
         if (b2aX() == null)
         {
             return cost;
         }
-        zaldaNia.Layout.Graph.Edge original = (K2aO.R2f1(edge) ? K2aO.V2fW(edge) : edge);
+        zaldaNia.Layout.Graph.Edge original = (K2aO.IsInsertedEdge(edge) ? K2aO.GetReverseEdge(edge) : edge);
         // The provider's factor is raised by 1, so a factor of 0 keeps the base cost, and a factor
         // of 2 triples it.
         return (b2aX().D2pV(original) + 1) * cost;
@@ -1033,7 +1033,7 @@ internal class D2bK : M2Fz, k2hL
         B2aG = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
         v2aQ = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Node> nodeVertices = f2aP.CreateNodeDataMap<zaldaNia.Layout.Graph.Node>();
-        zaldaNia.Utils.IMapper<I2ef, zaldaNia.Layout.Graph.Node> faceVertices = K2aO.J2fL<zaldaNia.Layout.Graph.Node>();
+        zaldaNia.Utils.IMapper<I2ef, zaldaNia.Layout.Graph.Node> faceVertices = K2aO.CreateFaceMap<zaldaNia.Layout.Graph.Node>();
         k2aw = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
         s2aj = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
         zaldaNia.Layout.Graph.Node source = network.CreateNode();
@@ -1068,20 +1068,20 @@ internal class D2bK : M2Fz, k2hL
             }
         }
         int faceIndex = 0;
-        foreach (I2ef face in K2aO.V2fg())
+        foreach (I2ef face in K2aO.Faces())
         {
             zaldaNia.Layout.Graph.Node faceVertex = network.CreateNode();
             nodeLabelMap[faceVertex] = "F(" + faceIndex++ + ")";
             // An inner face with fewer than four edges is given 4 - count units of supply. This
             // per-face rule skips the outer face, which is handled separately below.
-            if (face.A2eI().Count < 4 && K2aO.K20P() != face)
+            if (face.A2eI().Count < 4 && K2aO.GetOuterFace() != face)
             {
                 zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source, faceVertex);
                 edgeWeightMap[supplyEdge] = r2aT;
                 constraintList.Add(new a2KJ(supplyEdge, 4 - face.A2eI().Count));
                 totalSupply += 4 - face.A2eI().Count;
             }
-            if (face.A2eI().Count > 4 && K2aO.K20P() != face)
+            if (face.A2eI().Count > 4 && K2aO.GetOuterFace() != face)
             {
                 zaldaNia.Layout.Graph.Edge demandEdge = network.CreateEdge(faceVertex, sink);
                 edgeWeightMap[demandEdge] = r2aT;
@@ -1089,7 +1089,7 @@ internal class D2bK : M2Fz, k2hL
             }
             // The outer face always drains count + 4 units to the sink, whatever its size. For
             // example, an outer face bounded by 6 edges takes 10.
-            if (K2aO.K20P() == face)
+            if (K2aO.GetOuterFace() == face)
             {
                 zaldaNia.Layout.Graph.Edge outerEdge = network.CreateEdge(faceVertex, sink);
                 edgeWeightMap[outerEdge] = r2aT;
@@ -1097,7 +1097,7 @@ internal class D2bK : M2Fz, k2hL
             }
             faceVertices[face] = faceVertex;
         }
-        foreach (I2ef face in K2aO.V2fg())
+        foreach (I2ef face in K2aO.Faces())
         {
             zaldaNia.Layout.Graph.Node faceVertex = faceVertices[face];
             foreach (zaldaNia.Layout.Graph.Edge faceEdge in face.A2eI())
@@ -1109,9 +1109,9 @@ internal class D2bK : M2Fz, k2hL
                 {
                     zaldaNia.Layout.Graph.Edge angleEdge = network.CreateEdge(nodeVertex, faceVertex);
                     edgeWeightMap[angleEdge] = r2aT;
-                    // Nodes that b2fM selects get a capacity of 0 on their angle arcs. Every other
+                    // Nodes that IsOriginal selects get a capacity of 0 on their angle arcs. Every other
                     // node gets 3, so that together with the +1 in JNSC an angle never exceeds 4.
-                    if (K2aO.b2fM(faceEdge.Source))
+                    if (K2aO.IsOriginal(faceEdge.Source))
                     {
                         constraintList.Add(new a2KJ(angleEdge, 0));
                     }
@@ -1121,7 +1121,7 @@ internal class D2bK : M2Fz, k2hL
                     }
                     N2ai[faceEdge] = angleEdge;
                 }
-                I2ef oppositeFace = K2aO.f2fX(K2aO.V2fW(faceEdge));
+                I2ef oppositeFace = K2aO.GetFace(K2aO.GetReverseEdge(faceEdge));
                 zaldaNia.Layout.Graph.Node target = faceVertices[oppositeFace];
                 zaldaNia.Layout.Graph.Edge bendEdge = network.CreateEdge(faceVertex, target);
                 edgeWeightMap[bendEdge] = GetEdgeCost(faceEdge);
@@ -1134,10 +1134,10 @@ internal class D2bK : M2Fz, k2hL
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> angleVertices = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
         foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
         {
-            // Nodes that b2fM selects are always skipped here. When l2av is set, nodes with
+            // Nodes that IsOriginal selects are always skipped here. When l2av is set, nodes with
             // in-degree up to four are skipped as well, so only nodes of higher degree get the
             // extra construction that follows.
-            if (K2aO.b2fM(node) || (l2av && node.InDegree <= 4))
+            if (K2aO.IsOriginal(node) || (l2av && node.InDegree <= 4))
             {
                 continue;
             }
@@ -1150,7 +1150,7 @@ internal class D2bK : M2Fz, k2hL
                 // one unit to the node vertex. This lets an angle shrink to 0 when the node has
                 // more than four edges.
                 zaldaNia.Layout.Graph.Node angleVertex = network.CreateNode();
-                I2ef face = K2aO.f2fX(cursor.Current);
+                I2ef face = K2aO.GetFace(cursor.Current);
                 nodeLabelMap[angleVertex] = "H(" + node + "," + nodeLabelMap[faceVertices[face]] + ")";
                 angleVertices[cursor.Current] = angleVertex;
                 zaldaNia.Layout.Graph.Edge angleEdge = network.CreateEdge(angleVertex, nodeVertex);
@@ -1175,8 +1175,8 @@ internal class D2bK : M2Fz, k2hL
                 mXNt.QXNq(cursor);
                 previous = current;
                 current = cursor.Current;
-                I2ef currentFace = K2aO.f2fX(current);
-                I2ef previousFace = K2aO.f2fX(previous);
+                I2ef currentFace = K2aO.GetFace(current);
+                I2ef previousFace = K2aO.GetFace(previous);
                 zaldaNia.Layout.Graph.Node leftVertex = network.CreateNode();
                 zaldaNia.Layout.Graph.Node rightVertex = network.CreateNode();
                 nodeLabelMap[leftVertex] = "NC-L (" + previous.Target + "," + node + ")";
@@ -1253,7 +1253,7 @@ internal class D2bK : M2Fz, k2hL
         System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(12);
         foreach (zaldaNia.Layout.Graph.Edge edge in f2aP.Edges)
         {
-            zaldaNia.Layout.Graph.Edge reverse = K2aO.V2fW(edge);
+            zaldaNia.Layout.Graph.Edge reverse = K2aO.GetReverseEdge(edge);
             stringBuilder.Length = 0;
             zaldaNia.Layout.Graph.Edge leftEdge = v2aQ[edge];
             int leftFlow = ((leftEdge != null) ? flow[leftEdge] : 0);
@@ -1285,7 +1285,7 @@ internal class D2bK : M2Fz, k2hL
             // Angle flow plus 1 gives the angle in quarter turns, and each unit of reducing flow
             // takes one quarter away. For example, an angle flow of 1 with a reducing flow of 0
             // gives 2.
-            K2aO.t2fi(edge, angleFlow - reducingFlow + 1);
+            K2aO.SetAngle(edge, angleFlow - reducingFlow + 1);
         }
         // This halving is done in place on c2aJ, which is not reset first, so calling this method
         // again adds to the earlier count.
@@ -1339,15 +1339,15 @@ internal class D2bK : M2Fz, k2hL
             zaldaNia.Layout.Graph.Edge straightEdge = null;
             zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> positive = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
             zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> negative = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
-            b2OX embedding = representation.e20x();
+            b2OX embedding = representation.GetPlanarInformation();
             foreach (zaldaNia.Layout.Graph.Edge outEdge in node.OutEdges)
             {
-                if (!representation.d2ft(outEdge).N2qb(direction))
+                if (!representation.GetFirstDirection(outEdge).N2qb(direction))
                 {
                     continue;
                 }
-                string text = representation.Q2fj(outEdge);
-                if (representation.G2fG(outEdge.Target))
+                string text = representation.GetShape(outEdge);
+                if (representation.IsBend(outEdge.Target))
                 {
                     zaldaNia.Layout.Graph.Edge reverse = embedding.m2ON(outEdge);
                     if (IsPositiveDummyPair(outEdge, embedding.a2O8(reverse), representation))
@@ -1381,11 +1381,11 @@ internal class D2bK : M2Fz, k2hL
 
         private static bool IsPositiveDummyPair(zaldaNia.Layout.Graph.Edge first, zaldaNia.Layout.Graph.Edge second, t2fd representation)
         {
-            if (!representation.G2fG(first.Target) || representation.Q2fj(first).Length != 1 || first.Target != second.Source)
+            if (!representation.IsBend(first.Target) || representation.GetShape(first).Length != 1 || first.Target != second.Source)
             {
                 throw new System.InvalidOperationException();
             }
-            return IsPositiveTurn(representation.d2ft(first), representation.d2ft(second));
+            return IsPositiveTurn(representation.GetFirstDirection(first), representation.GetFirstDirection(second));
         }
 
         private static bool IsPositiveBend(string text)
@@ -1486,19 +1486,19 @@ internal class D2bK : M2Fz, k2hL
         {
             if (IsAtSource())
             {
-                int angle = representation.o2fD(Edge);
-                zaldaNia.Layout.Graph.Edge next = representation.e20x().a2O8(Edge);
-                int nextAngle = representation.o2fD(next);
+                int angle = representation.GetAngle(Edge);
+                zaldaNia.Layout.Graph.Edge next = representation.GetPlanarInformation().a2O8(Edge);
+                int nextAngle = representation.GetAngle(next);
                 // The slack is how far each adjacent angle can drop before reaching 1.
                 LowerSlack = angle - 1;
                 UpperSlack = nextAngle - 1;
             }
             else
             {
-                zaldaNia.Layout.Graph.Edge reverse = representation.e20x().m2ON(Edge);
-                int reverseAngle = representation.o2fD(reverse);
-                zaldaNia.Layout.Graph.Edge following = representation.e20x().a2O8(reverse);
-                int followingAngle = representation.o2fD(following);
+                zaldaNia.Layout.Graph.Edge reverse = representation.GetPlanarInformation().m2ON(Edge);
+                int reverseAngle = representation.GetAngle(reverse);
+                zaldaNia.Layout.Graph.Edge following = representation.GetPlanarInformation().a2O8(reverse);
+                int followingAngle = representation.GetAngle(following);
                 UpperSlack = reverseAngle - 1;
                 LowerSlack = followingAngle - 1;
             }

@@ -73,7 +73,7 @@ namespace W3
 		/// </summary>
 		private CellEntrance intersection;
 
-		internal DependentEdgePair(Node start, YList<Edge> edges, bool returnEdge, bool resourceFlow, object subgraph, yWje router)
+		internal DependentEdgePair(Node start, YList<Edge> edges, bool returnEdge, bool resourceFlow, object subgraph, EdgeRoutingData router)
 		{
 			this.commonNode = start;
 			this.subgraph = subgraph;
@@ -86,31 +86,31 @@ namespace W3
 			// edge that is a self-loop at that node may mark both ends.
 			foreach (Edge edge in edges)
 			{
-				if (edge.Source == start && ((resourceFlow && subgraph.Equals(router.yWjp(edge, true))) || (!resourceFlow && subgraph.Equals(router.wWjh(edge, true)))))
+				if (edge.Source == start && ((resourceFlow && subgraph.Equals(router.GetEdgeGroupId(edge, true))) || (!resourceFlow && subgraph.Equals(router.GetPortGroupId(edge, true)))))
 				{
 					this.useSourceEnd[edge] = true;
 					if (resourceFlow)
 					{
 						// Clears the router's stored value for this end once it is taken over by
 						// the pair.
-						router.CWjF(edge, null, true);
+						router.SetEdgeGroupId(edge, null, true);
 					}
 					else
 					{
-						router.xWjV(edge, null, true);
+						router.SetPortGroupId(edge, null, true);
 					}
 				}
 
-				if (edge.Target == start && ((resourceFlow && subgraph.Equals(router.yWjp(edge, false))) || (!resourceFlow && subgraph.Equals(router.wWjh(edge, false)))))
+				if (edge.Target == start && ((resourceFlow && subgraph.Equals(router.GetEdgeGroupId(edge, false))) || (!resourceFlow && subgraph.Equals(router.GetPortGroupId(edge, false)))))
 				{
 					this.useTargetEnd[edge] = true;
 					if (resourceFlow)
 					{
-						router.CWjF(edge, null, false);
+						router.SetEdgeGroupId(edge, null, false);
 					}
 					else
 					{
-						router.xWjV(edge, null, false);
+						router.SetPortGroupId(edge, null, false);
 					}
 				}
 			}

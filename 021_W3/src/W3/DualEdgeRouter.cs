@@ -169,7 +169,7 @@ namespace W3 {
       else if (this.graphData.GetGraph().Context.GetItemData<double>(OrthogonalLayout.EdgeCrossingCostDataKey) != null) {
         foreach (Edge primalEdge in this.graphData.GetGraph().Edges){
           Edge dualEdge = dual.K2e3(primalEdge);
-          this.edgeLengths[dualEdge.Index] = this.graphData.v28D(primalEdge);
+          this.edgeLengths[dualEdge.Index] = this.graphData.GetSecondaryWeight(primalEdge);
         }
       }
       // Zero-cost edges are applied last so they override any cost set above. This lets an edge's
@@ -278,9 +278,9 @@ namespace W3 {
         foreach (Edge candidate in candidates){
           // Both directions of each current segment cost nothing. The new route is then compared
           // against the old one as if the old one were gone.
-          Edge[] zeroEdges = new Edge[2 * this.graphData.K28C(candidate).Count];
+          Edge[] zeroEdges = new Edge[2 * this.graphData.GetSegments(candidate).Count];
           int index = 0;
-          foreach (Edge segment in this.graphData.K28C(candidate)){
+          foreach (Edge segment in this.graphData.GetSegments(candidate)){
             Edge dualEdge = dual.K2e3(segment);
             zeroEdges[index++] = dualEdge;
             zeroEdges[index++] = dual.GetReverse(dualEdge);
@@ -296,7 +296,7 @@ namespace W3 {
           }
           // A route with k segments has k-1 crossings. The edge is rerouted only when the new path
           // strictly lowers that number, which makes sure the loop ends.
-          if (this.graphData.K28C(candidate).Count - 1 > crossings) {
+          if (this.graphData.GetSegments(candidate).Count - 1 > crossings) {
             this.RemoveRoute(candidate);
             path = this.ComputeRoute(candidate, q28G.b28i, dual, null);
             this.edgeInserter.I2eG(path, candidate);
@@ -321,7 +321,7 @@ namespace W3 {
     
     private void RemoveRoute(Edge edge){
       YList<Node> dummyNodes = new YList<Node>();
-      foreach (Edge segment in this.graphData.K28C(edge)){
+      foreach (Edge segment in this.graphData.GetSegments(edge)){
         // Every segment except the last ends in a dummy node. The segments are removed first and
         // the collected dummy nodes after them.
         if ((object) segment.Target != (object) edge.Target) {
@@ -330,7 +330,7 @@ namespace W3 {
         this.graphData.E28h(segment);
       }
       foreach (Node dummyNode in dummyNodes){
-        this.graphData.p28f(dummyNode);
+        this.graphData.RemoveCrossing(dummyNode);
       }
     }
     
@@ -397,14 +397,14 @@ namespace W3 {
     }
     
     private bool HasSingleSegment(Edge edge){
-      return this.graphData.K28C(edge).Count == 1;
+      return this.graphData.GetSegments(edge).Count == 1;
     }
     
     private int CompareBySegmentCount(Edge first, Edge second){
       Edge edge1 = first;
       Edge edge2 = second;
-      int count1 = this.graphData.K28C(edge1).Count;
-      int count2 = this.graphData.K28C(edge2).Count;
+      int count1 = this.graphData.GetSegments(edge1).Count;
+      int count2 = this.graphData.GetSegments(edge2).Count;
       if (count1 == count2) {
         return 0;
       }

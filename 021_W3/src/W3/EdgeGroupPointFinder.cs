@@ -264,7 +264,7 @@ namespace W3 {
 		internal PointD FindPoint(
 			[NotNull] SWMa edgeGroup, 
 			[NotNull] LayoutGraph layoutGraph, 
-			[NotNull] yWje routingData,
+			[NotNull] EdgeRoutingData routingData,
 			double pOIDistance)
 		{
 			IList<PartitionCell>[] array = new IList<PartitionCell>[edgeGroup.aWMq().Count];
@@ -436,7 +436,7 @@ namespace W3 {
 		}
 
 		[NotNull]
-		PointD CalculateCenter([NotNull] SWMa edgeGroup, [NotNull] yWje routingData, bool skipStart) {
+		PointD CalculateCenter([NotNull] SWMa edgeGroup, [NotNull] EdgeRoutingData routingData, bool skipStart) {
 			var node = edgeGroup.hWMt();
 			var yList = edgeGroup.aWMq();
 			var num = 0.0;
@@ -480,10 +480,10 @@ namespace W3 {
 			return pOICenter;
 		}
 
-		static IPoint GetEndPoint([NotNull] Node node, [NotNull] Edge edge, [NotNull] yWje routingData, bool isStart) {
+		static IPoint GetEndPoint([NotNull] Node node, [NotNull] Edge edge, [NotNull] EdgeRoutingData routingData, bool isStart) {
 			var center = node.Layout.Center;
 			if (!isStart) {
-				var points = routingData.GWjc(edge).IntermediateRoutingPoints;
+				var points = routingData.GetEdgeDescriptor(edge).IntermediateRoutingPoints;
 				if (points != null && points.Any()) {
 					return edge.Source == node ? points.Last() : points.First();
 				}
@@ -496,11 +496,11 @@ namespace W3 {
 		static PointD? GetPreferredPortLocation(
 			[NotNull] Node node, 
 			[NotNull] Edge edge,
-			[NotNull] yWje routingData, 
+			[NotNull] EdgeRoutingData routingData, 
 			[NotNull] PointD pointD)
 		{
 			var isSource = edge.Source == node;
-			var list = routingData.lWjk(edge, isSource)?.ToList();
+			var list = routingData.GetPortCandidates(edge, isSource)?.ToList();
 			if (list == null || list.Count == 0) {
 				return null;
 			}
@@ -544,7 +544,7 @@ namespace W3 {
 		/// This returns the first port side found that is not Any, as soon as an edge gives one,
 		/// and Any if none does.
 		/// </summary>
-		static PortSides GetCommonPortSide([NotNull] SWMa edgeGroup, yWje routingData) {
+		static PortSides GetCommonPortSide([NotNull] SWMa edgeGroup, EdgeRoutingData routingData) {
 			var portCandidateDeterminer = PortSides.Any;
 			foreach (var current in edgeGroup.aWMq()) {
 				var source = current.Source == edgeGroup.hWMt();
@@ -556,8 +556,8 @@ namespace W3 {
 			return portCandidateDeterminer;
 		}
 
-		static PortSides GetPortSide(Edge edge, bool isSource, yWje routingData) {
-			var portCandidates = routingData.lWjk(edge, isSource);
+		static PortSides GetPortSide(Edge edge, bool isSource, EdgeRoutingData routingData) {
+			var portCandidates = routingData.GetPortCandidates(edge, isSource);
 			if (portCandidates == null) {
 				return PortSides.Any;
 			}
@@ -580,7 +580,7 @@ namespace W3 {
 		/// The defaults are 5 when qWMc holds, else 30 for group nodes and 50 otherwise. For other
 		/// nodes the value can only shrink, down to the closest first bend or opposite node.
 		/// </summary>
-		double GetMinimumDistance([NotNull] SWMa edgeGroup, [NotNull] yWje routingData) {
+		double GetMinimumDistance([NotNull] SWMa edgeGroup, [NotNull] EdgeRoutingData routingData) {
 			var node = edgeGroup.hWMt();
 			if (this.IsGroupNode(node)) {
 				return edgeGroup.qWMc() ? 5.0 : 30.0;
@@ -588,7 +588,7 @@ namespace W3 {
 			var num = edgeGroup.qWMc() ? 5.0 : 50.0;
 			var bounds = node.Layout.Bounds;
 			foreach (var current in edgeGroup.aWMq()) {
-				var route = routingData.GWjc(current);
+				var route = routingData.GetEdgeDescriptor(current);
 				if (route.IntermediateRoutingPoints != null && route.IntermediateRoutingPoints.Any()) {
 					var iPoint = current.Source == node ? route.IntermediateRoutingPoints.First() : route.IntermediateRoutingPoints.Last();
 					num = Math.Min(num, EdgeGroupPointFinder.GetPointDistance(bounds, iPoint));
@@ -653,7 +653,7 @@ namespace W3 {
 		IList<Area> CollectObstacles(
 			[NotNull] SWMa edgeGroup, 
 			[NotNull] LayoutGraph layoutGraph, 
-			[NotNull] yWje routingData, 
+			[NotNull] EdgeRoutingData routingData, 
 			double labelSpace, 
 			[NotNull] RectD queryCallBounds)
 		{
@@ -685,7 +685,7 @@ namespace W3 {
 				}
 			}
 			foreach (var current2 in layoutGraph.Edges) {
-				if (!routingData.jWwE(current2)) {
+				if (!routingData.IsHierarchicalEdge(current2)) {
 					foreach (var current3 in rXAg.eXAM(rXAg.JXAN(current2))) {
 						if (hWph.RWps(current3, 1E-06)) {
 							var firstEndPoint = current3.FirstEndPoint;
@@ -718,7 +718,7 @@ namespace W3 {
 
 		bool RoutesInsideGroup(
 			[NotNull] SWMa edgeGroup, 
-			[NotNull] yWje routingData,
+			[NotNull] EdgeRoutingData routingData,
 			[NotNull] LayoutGraph layoutGraph)
 		{
 			if (!rXAg.DXAO(layoutGraph)) {
@@ -741,7 +741,7 @@ namespace W3 {
 				}
 				// All edges must stay inside the group and allow direct content routing. One
 				// exception means the edges are routed outward.
-				if (flag || !routingData.GWjc(current).DirectGroupContentEdgeRouting) {
+				if (flag || !routingData.GetEdgeDescriptor(current).DirectGroupContentEdgeRouting) {
 					return false;
 				}
 			}
@@ -831,7 +831,7 @@ namespace W3 {
 		QueryArea CreateQueryArea(
 			[NotNull] SWMa edgeGroup,
 			[NotNull] LayoutGraph layoutGraph, 
-			[NotNull] yWje routingData, 
+			[NotNull] EdgeRoutingData routingData, 
 			double labelSpace)
 		{
 			var node = edgeGroup.hWMt();

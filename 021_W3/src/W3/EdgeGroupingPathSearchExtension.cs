@@ -150,7 +150,7 @@ namespace W3
             base.Initialize(configuration);
             // All grouping work below is skipped when the routing data reports grouping off, and
             // edgeToGroup then stays null.
-            edgeGroupingEnabled = configuration.LW9S().rWjv();
+            edgeGroupingEnabled = configuration.LW9S().HasBorderedNetworks();
             if (edgeGroupingEnabled)
             {
                 // init lookups
@@ -182,10 +182,10 @@ namespace W3
         {
             LayoutGraph graph = Configuration.Graph;
             Myk<EdgeGroup, EdgeGroup> groups = new Myk<EdgeGroup, EdgeGroup>();
-            yWje routingData = Configuration.LW9S();
+            EdgeRoutingData routingData = Configuration.LW9S();
             foreach (Edge edge in graph.Edges)
             {
-                SWMa groupingEdgeDescriptor = routingData.OWw5(edge);
+                SWMa groupingEdgeDescriptor = routingData.GetBorderedNetwork(edge);
                 if (groupingEdgeDescriptor != null && !groupingEdgeDescriptor.kWMF())
                 {
                     // Grouped by source, so this is never a target group. A temporary instance is
@@ -214,7 +214,7 @@ namespace W3
                 {
                     // The wrapper redirects the minimum first segment length to the group, so
                     // every edge of the group reads and writes one shared value.
-                    routingData.AWjq(edge, new GroupEdgeDescriptor(this, edgeDescriptor, edge));
+                    routingData.MapEdgeDescriptor(edge, new GroupEdgeDescriptor(this, edgeDescriptor, edge));
                 }
             }
         }

@@ -36,8 +36,8 @@ namespace W3
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.EdgeLabel, bool> mixed = graph.Context.GetItemData<bool>(MixedLabelDataKey);
 			foreach (zaldaNia.Layout.Graph.Edge edge in graph.Edges)
 			{
-				// Edges that the configuration's jWwE check selects add no label obstacles.
-				if (configuration.LW9S().jWwE(edge))
+				// Edges that the configuration's IsHierarchicalEdge check selects add no label obstacles.
+				if (configuration.LW9S().IsHierarchicalEdge(edge))
 				{
 					continue;
 				}

@@ -1023,7 +1023,7 @@ namespace W3 {
         /// An unknown side (-2) ties with every side. Because of that, the order is not transitive
         /// when unknown and known sides are mixed.
         /// </summary>
-        private sealed class UnknownSideNeutralComparer : IComparer<Edge> {
+        internal sealed class UnknownSideNeutralComparer : IComparer<Edge> {
             internal readonly sbyte[] sides;
             internal UnknownSideNeutralComparer(sbyte[] sideByEdge) {
                 sides = sideByEdge;

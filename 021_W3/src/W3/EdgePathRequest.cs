@@ -31,8 +31,8 @@ namespace W3
 		/// Constructor that initializes the request at least with an edge and the nodes it connects.
 		/// Additionally edge-specific routing settings may be specified.
 		/// </summary>
-		public EdgePathRequest(Edge edge, RoutingObstacle source, RoutingObstacle target, yWje settings)
-			: base(edge, source, target, settings, settings.GWjc(edge), settings.DWjZ(edge))
+		public EdgePathRequest(Edge edge, RoutingObstacle source, RoutingObstacle target, EdgeRoutingData settings)
+			: base(edge, source, target, settings, settings.GetEdgeDescriptor(edge), settings.DWjZ(edge))
 		{
 			this.subRequestSet = new HashSet<PathSearchRequest>();
 			IList<IPoint> intermediatePoints = this.Descriptor.IntermediateRoutingPoints != null ? this.Descriptor.IntermediateRoutingPoints.ToList() : null;

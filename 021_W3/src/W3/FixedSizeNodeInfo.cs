@@ -32,13 +32,13 @@ namespace W3
             graphInfo = info;
             // Starts at 1 so dNSp is at least 2 even when no marked node reports a higher count.
             maxCount = 1;
-            foreach (zaldaNia.Layout.Graph.Node node in info.H20e().Nodes)
+            foreach (zaldaNia.Layout.Graph.Node node in info.GetGraph().Nodes)
             {
-                if (info.J2fP(node))
+                if (info.IsCrossing(node))
                 {
                     // With nodeSize 20, each marked node becomes 30 by 30.
                     node.Layout.SetSize(nodeSize * 1.5, nodeSize * 1.5);
-                    int[][] array = info.h2fa(node, portData);
+                    int[][] array = info.GetSideEdgeCounts(node, portData);
                     // Only entries 0 and 2 of each of the four rows are read; for instance, values
                     // 3, 1, 4 and 2 give maxCount 4 and dNSp 8.
                     maxCount = Math.Max(maxCount, array[0][0]);
@@ -57,7 +57,7 @@ namespace W3
 
         public bool xNSq(zaldaNia.Layout.Graph.Node node)
         {
-            return graphInfo.J2fP(node);
+            return graphInfo.IsCrossing(node);
         }
 
         public int bNSk(zaldaNia.Layout.Graph.Node node)

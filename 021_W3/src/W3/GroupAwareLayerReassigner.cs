@@ -19,19 +19,19 @@ namespace W3
         public void Reassign(LayoutGraph graph, LayoutGrid grid, HierarchicalLayoutContext context)
         {
             GroupAwareLayerReassigner.OrderRestorer orderRestorer = new GroupAwareLayerReassigner.OrderRestorer();
-            w7l8 data = graph.Context.GetData<w7l8>(HierarchicalLayoutCore.z7xN);
+            GroupingSupport data = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
             if (data == null)
             {
                 return;
             }
             this.graph = graph;
             this.layoutContext = context;
-            data.o7lr();
-            // W7lO is called on this early exit and again before layering below, so it pairs with
-            // the o7lr call above on both paths.
-            if (!data.U7Rm() || rXAg.jXAr(graph))
+            data.HideGroups();
+            // UnhideGroups is called on this early exit and again before layering below, so it pairs with
+            // the HideGroups call above on both paths.
+            if (!data.HasGroups || rXAg.jXAr(graph))
             {
-                data.W7lO();
+                data.UnhideGroups();
                 return;
             }
             this.groupTopDummies = graph.CreateNodeDataMap<Node>();
@@ -76,7 +76,7 @@ namespace W3
             this.ConstrainGroupEdges(constraints);
             Node[] columnDummies = this.CreateColumnDummies(constraints, grid);
             this.TransferUserConstraints(constraints, userConstraints);
-            data.W7lO();
+            data.UnhideGroups();
             IMapper<Node, int> layerIds = graph.CreateNodeDataMap<int>();
             YList<Edge> reversedEdges = new YList<Edge>();
             layerer.E7WW(true);

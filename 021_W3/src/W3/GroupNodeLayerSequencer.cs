@@ -30,7 +30,7 @@ namespace W3
 
             ItemFactory itemFactory = layoutContext.ItemFactory;
             YList<IRestorable> undoList = new YList<IRestorable>();
-            w7l8 groupingData = graph.Context.GetData<w7l8>(HierarchicalLayoutCore.z7xN);
+            GroupingSupport groupingData = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
             // The standard layers are collected up front because layers are inserted into the
             // context inside this loop.
             foreach (HierarchicalLayoutLayer layer in GetStandardLayers(layoutContext))
@@ -175,7 +175,7 @@ namespace W3
         /// <summary>
         /// After sequencing the new layers, it is required to update the group node information of the original target nodes.
         /// </summary>
-        private void UpdateGroupInformation(HierarchicalLayoutLayer layer, HierarchicalLayoutContext layoutContext, bool sourceSide, w7l8 groupingData)
+        private void UpdateGroupInformation(HierarchicalLayoutLayer layer, HierarchicalLayoutContext layoutContext, bool sourceSide, GroupingSupport groupingData)
         {
             foreach (Node node in layer.Nodes)
             {
@@ -189,7 +189,7 @@ namespace W3
                 // The group information and column of the original node are copied so the helper
                 // node is sequenced within the same group and grid column.
                 Node groupNode = originalContext.GroupNode;
-                S715 groupInfo = groupingData.P7uZ(groupNode);
+                S715 groupInfo = groupingData.GetGroupData(groupNode);
 
                 if (groupInfo != null)
                 {

@@ -34,12 +34,12 @@ namespace W3
     /// </summary>
     public override void PNic()
     {
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgePenaltyMap = K2aO.H20e().CreateEdgeDataMap<int>();
-      P28S pf = (P28S)K2aO.e20x();
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgePenaltyMap = K2aO.GetGraph().CreateEdgeDataMap<int>();
+      P28S pf = (P28S)K2aO.GetPlanarInformation();
       int maxPenalty = 0;
-      foreach (zaldaNia.Layout.Graph.Edge edge in K2aO.H20e().Edges)
+      foreach (zaldaNia.Layout.Graph.Edge edge in K2aO.GetGraph().Edges)
       {
-        int penalty = pf.h28j(edge);
+        int penalty = pf.GetPrimaryWeight(edge);
         maxPenalty = System.Math.Max(maxPenalty, penalty);
         edgePenaltyMap[edge] = penalty;
       }
@@ -49,7 +49,7 @@ namespace W3
       {
         // The replaced edge gets a penalty above every computed one, so group edges rank highest
         // whatever penalties the factory returns; e.g. with a max of 120 each gets 50120.
-        edgePenaltyMap[K2aO.V2fW(edge)] = 50000 + maxPenalty;
+        edgePenaltyMap[K2aO.GetReverseEdge(edge)] = 50000 + maxPenalty;
         groupAncestorsMap[edge] = true;
       }
 
@@ -60,7 +60,7 @@ namespace W3
       base.PNic();
       f2aP.Context.Remove(I2Hi.T2Hn);
       // The penalty map was created on the graph here, so it is disposed here after routing.
-      K2aO.H20e().DisposeDataMap(edgePenaltyMap);
+      K2aO.GetGraph().DisposeDataMap(edgePenaltyMap);
     }
 
     private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> GroupAncestorEdges

@@ -10,7 +10,7 @@ namespace W3
     private t2fd layerData;
     public bool xNSq(Node node)
     {
-      return layerData.J2fP(node);
+      return layerData.IsCrossing(node);
     }
 
     public int bNSk(Node node)
@@ -25,7 +25,7 @@ namespace W3
 
     public bool YNSV(Node node)
     {
-      return layerData.J2fP(node);
+      return layerData.IsCrossing(node);
     }
 
     public double dNSp()
@@ -99,7 +99,7 @@ namespace W3
     public void eNiT(t2fd data)
     {
       layerData = data;
-      LayoutGraph graph = data.H20e();
+      LayoutGraph graph = data.GetGraph();
       hasGrid = graph.CreateNodeDataMap<bool>();
       gridSizes = graph.CreateNodeDataMap<GridPair>();
       gridOffsets = graph.CreateNodeDataMap<GridPair>();
@@ -109,10 +109,10 @@ namespace W3
       // First pass: shrink the scale until every grid node's ports fit along the straight part of
       // each half-side. The scale starts at gridSpacing and is only ever lowered.
       foreach (Node node in graph.Nodes)
-        if (data.J2fP(node))
+        if (data.IsCrossing(node))
         {
           hasGrid[node] = true;
-          var portCounts = data.h2fa(node, null);
+          var portCounts = data.GetSideEdgeCounts(node, null);
           int[] sideCounts = new int[4];
           for (var side = 0; side < 4; ++side)
           {
@@ -197,7 +197,7 @@ namespace W3
       // Second pass: this needs the final scale and subdivision from above, so it cannot be merged
       // into the first loop.
       foreach (Node node in graph.Nodes)
-        if (data.J2fP(node))
+        if (data.IsCrossing(node))
         {
           var radius = 0;
           if (cornerRadii != null)
@@ -291,9 +291,9 @@ namespace W3
     /// </summary>
     public void Dispose()
     {
-      layerData.H20e().DisposeDataMap(hasGrid);
-      layerData.H20e().DisposeDataMap(gridSizes);
-      layerData.H20e().DisposeDataMap(gridOffsets);
+      layerData.GetGraph().DisposeDataMap(hasGrid);
+      layerData.GetGraph().DisposeDataMap(gridSizes);
+      layerData.GetGraph().DisposeDataMap(gridOffsets);
     }
 
     private sealed class GridPair

@@ -110,7 +110,7 @@ sealed class IntermediatePointsExtension : PathSearchExtension
     /// <summary>
     /// Checks for edges with intermediate points and let redirection to such points happen.
     /// </summary>
-    internal static void RouteThroughIntermediatePoints([NotNull] LayoutGraph graph, yWje edgeMap, [NotNull] zaldaNia.Layout.Router.EdgeRouter edgeRouter)
+    internal static void RouteThroughIntermediatePoints([NotNull] LayoutGraph graph, EdgeRoutingData edgeMap, [NotNull] zaldaNia.Layout.Router.EdgeRouter edgeRouter)
     {
       Edge[] edges = graph.Collect_All_Edges();
       Myk<object, RoutingObstacle> obstaclesToBeRouted = new Myk<object, RoutingObstacle>();
@@ -124,9 +124,9 @@ sealed class IntermediatePointsExtension : PathSearchExtension
       for (int i = 0; i < edges.Length; i++)
       {
         Edge edge = edges[i];
-        if (edgeMap.jWwE(edge))
+        if (edgeMap.IsHierarchicalEdge(edge))
         {
-          oWPy requests = edgeMap.nWwY(edge, context);
+          oWPy requests = edgeMap.GetRouteProcess(edge, context);
           IList<IPoint> intermediatePoints = requests.PWPE();
           if (intermediatePoints != null && !Y7L.E7o(intermediatePoints))
           {

@@ -27,7 +27,7 @@ namespace W3
 			}
 		}
 
-		public LayerSequencingData(LayoutGraph graph, Q7A7 groupInfo, q7yQ edgeOrder, HierarchicalLayoutContext layoutContext, int[] layerIndices, int[] sequenceIndices, sbyte[] primaryFlags, sbyte[] secondaryFlags, int[] primaryValues, int[] secondaryValues)
+		public LayerSequencingData(LayoutGraph graph, PortAlignmentSplitter groupInfo, EdgeOrderComparers edgeOrder, HierarchicalLayoutContext layoutContext, int[] layerIndices, int[] sequenceIndices, sbyte[] primaryFlags, sbyte[] secondaryFlags, int[] primaryValues, int[] secondaryValues)
 		{
 			// The degree starts at 2, so DegreeBuffer always has at least 4 entries.
 			int maxDegree = 2;
@@ -44,7 +44,7 @@ namespace W3
 			this.NodeWeights = new float[graph.Nodes.Count];
 			// Group weights get an empty array when there is no group information, so
 			// CompareGroupWeights is only valid with groups.
-			this.GroupNodeWeights = (groupInfo.u7AM() ? new float[groupInfo.a7AR().Nodes.Count] : new float[0]);
+			this.GroupNodeWeights = (groupInfo.HasSplits ? new float[groupInfo.ExpandedGraph.Nodes.Count] : new float[0]);
 			this.NodeBuffer = new Node[graph.Nodes.Count];
 			this.SortBuffer = new Node[graph.Nodes.Count];
 			this.EdgeBuffer = new Edge[graph.Edges.Count];
@@ -79,10 +79,10 @@ namespace W3
 			this.DegreeBuffer = new float[maxDegree + 2];
 			this.WeightComparison = new Comparison<Node>(this.CompareWeights);
 			this.GroupWeightComparison = new Comparison<Node>(this.CompareGroupWeights);
-			this.SourceEdgeComparison = new Comparison<Edge>(edgeOrder.V7yj(false, layoutContext).Compare);
-			this.TargetEdgeComparison = new Comparison<Edge>(edgeOrder.V7yj(true, layoutContext).Compare);
-			this.TargetPortComparison = new Comparison<Edge>(edgeOrder.x7yw(true).Compare);
-			this.SourcePortComparison = new Comparison<Edge>(edgeOrder.x7yw(false).Compare);
+			this.SourceEdgeComparison = new Comparison<Edge>(edgeOrder.CreateContextComparer(false, layoutContext).Compare);
+			this.TargetEdgeComparison = new Comparison<Edge>(edgeOrder.CreateContextComparer(true, layoutContext).Compare);
+			this.TargetPortComparison = new Comparison<Edge>(edgeOrder.CreateOrderComparer(true).Compare);
+			this.SourcePortComparison = new Comparison<Edge>(edgeOrder.CreateOrderComparer(false).Compare);
 			// Constraint index arrays are allocated only when that context data is present;
 			// otherwise both fields share one empty array.
 			if (graph.Context.GetData<U7Oa>(HierarchicalLayoutCore.A7xy) != null)
@@ -96,8 +96,8 @@ namespace W3
 				// Both fields point at the same empty array, so neither may be written to.
 				this.SecondaryConstraintIndices = this.ConstraintIndices;
 			}
-			w7l8 nodeContextSettings = graph.Context.GetData<w7l8>(HierarchicalLayoutCore.z7xN);
-			if (nodeContextSettings != null && nodeContextSettings.U7Rm())
+			GroupingSupport nodeContextSettings = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
+			if (nodeContextSettings != null && nodeContextSettings.HasGroups)
 			{
 				this.NodeContexts = new HierarchicalLayoutNodeContext[graph.Nodes.Count];
 				foreach (Node node in graph.Nodes)
@@ -118,7 +118,7 @@ namespace W3
 		public void SaveSequence(int[] sequence, int[] groupSequence)
 		{
 			CopyArray(this.SequenceIndices, sequence);
-			CopyArray(this.GroupInfo.f7A8(), groupSequence);
+			CopyArray(this.GroupInfo.OrientationIds, groupSequence);
 		}
 
 		/// <summary>
@@ -128,7 +128,7 @@ namespace W3
 		public void RestoreSequence(int[] sequence, int[] groupSequence)
 		{
 			CopyArray(sequence, this.SequenceIndices);
-			CopyArray(groupSequence, this.GroupInfo.f7A8());
+			CopyArray(groupSequence, this.GroupInfo.OrientationIds);
 			foreach (YList<Node> layer in this.Layers)
 			{
 				this.ReorderLayer(layer, this.SequenceIndices);
@@ -217,12 +217,12 @@ namespace W3
 
 		public void ArrangeGroups()
 		{
-			this.GroupInfo.n7Am(this.Layers, this.GroupWeightComparison);
+			this.GroupInfo.SortAll(this.Layers, this.GroupWeightComparison);
 		}
 
 		public void ArrangeGroups(YList<Node> layer)
 		{
-			this.GroupInfo.z7AA(layer, this.GroupWeightComparison);
+			this.GroupInfo.Sort(layer, this.GroupWeightComparison);
 		}
 
 		/// <summary>
@@ -278,7 +278,7 @@ namespace W3
 
 		public readonly LayoutGraph Graph;
 
-		public readonly Q7A7 GroupInfo;
+		public readonly PortAlignmentSplitter GroupInfo;
 
 		public readonly HierarchicalLayoutContext LayoutContext;
 

@@ -168,7 +168,7 @@ namespace W3
         internal static readonly NodeDataKey<ILayoutAlgorithm> RecursiveGroupNodeLayoutDataKey = new NodeDataKey<ILayoutAlgorithm>("zaldaNia.Layout.Grouping.RecursiveGroupLayout.GroupNodeLayoutDataKey", null);
         internal static readonly EdgeDataKey<object> RecursiveGroupSourceSplitIdDataKey = new EdgeDataKey<object>("zaldaNia.Layout.Grouping.RecursiveGroupLayout.SourceSplitIdDataKey", null);
         internal static readonly EdgeDataKey<object> RecursiveGroupTargetSplitIdDataKey = new EdgeDataKey<object>("zaldaNia.Layout.Grouping.RecursiveGroupLayout.TargetSplitIdDataKey", null);
-        internal static readonly ValueDataKey<w7l8> AspectRatioGroupingSupportDataKey = new ValueDataKey<w7l8>("zaldaNia.Layout.Hierarchical.AspectRatioComponentLayerer.GroupingSupportDataKey");
+        internal static readonly ValueDataKey<GroupingSupport> AspectRatioGroupingSupportDataKey = new ValueDataKey<GroupingSupport>("zaldaNia.Layout.Hierarchical.AspectRatioComponentLayerer.GroupingSupportDataKey");
         internal static readonly EdgeDataKey<object> AutoEdgeGroupTestSourceGroupIdDataKey = new EdgeDataKey<object>("zaldaNia.Layout.Hierarchical.AutoEdgeGroupConstraintHandler.TestSourceGroupIdDataKey", null);
         internal static readonly EdgeDataKey<object> AutoEdgeGroupTestTargetGroupIdDataKey = new EdgeDataKey<object>("zaldaNia.Layout.Hierarchical.AutoEdgeGroupConstraintHandler.TestTargetGroupIdDataKey", null);
         internal static readonly NodeDataKey<bool> BfsLayererCoreNodesDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Hierarchical.BFSLayerer.CoreNodesDataKey", false);
@@ -245,7 +245,7 @@ namespace W3
         internal static readonly ValueDataKey<U7Oa> CoreConstraintSupportDataKey = new ValueDataKey<U7Oa>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.ConstraintSupportDataKey");
         internal static readonly EdgeDataKey<HierarchicalLayoutEdgeDescriptor> CoreEdgeDescriptorDataKey = new EdgeDataKey<HierarchicalLayoutEdgeDescriptor>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.EdgeDescriptorDataKey", null);
         internal static readonly ValueDataKey<S7Yt> CoreGridSupportDataKey = new ValueDataKey<S7Yt>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.GridSupportDataKey");
-        internal static readonly ValueDataKey<w7l8> CoreGroupingSupportDataKey = new ValueDataKey<w7l8>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.GroupingSupportDataKey");
+        internal static readonly ValueDataKey<GroupingSupport> CoreGroupingSupportDataKey = new ValueDataKey<GroupingSupport>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.GroupingSupportDataKey");
         internal static readonly EdgeDataKey<bool> CoreIgnoreHorizontalCollinearBendsDataKey = new EdgeDataKey<bool>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.IgnoreHorizontalCollinearBendsDataKey", false);
         internal static readonly NodeDataKey<bool> CoreIncrementalNodesDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.IncrementalNodesDataKey", false);
         /// <summary>

@@ -20,7 +20,7 @@ namespace W3
 
         private readonly L7KC sameLayerRouter;
 
-        private readonly w7l8 groupHandler;
+        private readonly GroupingSupport groupHandler;
 
         private readonly LayoutGrid grid;
 
@@ -85,7 +85,7 @@ namespace W3
         /// </summary>
         private LayoutGrid.Row previousRow;
 
-        internal M7gq(L7KC sameLayerRouter, w7l8 groupHandler, LayoutGrid grid, S7Yt snapper, k7O2 slopeFilter, i7fV layerHelper, bool flipped)
+        internal M7gq(L7KC sameLayerRouter, GroupingSupport groupHandler, LayoutGrid grid, S7Yt snapper, k7O2 slopeFilter, i7fV layerHelper, bool flipped)
         {
             sideProxies = new List<Node>();
             sameLayerSideProxies = new List<Node>();
@@ -1218,7 +1218,7 @@ namespace W3
                 {
                     channel.v7ih(upperBorder);
                     sameLayerRouter.W7bL(graph, channel, layer, true, offset, layerHelper);
-                    groupHandler.X7u7(channel, layer, true, offset);
+                    groupHandler.UpdateBorderLine(channel, layer, true, offset);
                     layerHelper.E70D(channel, layer, context);
                     currentRow = layer.Row;
                     if (currentRow != null)
@@ -1229,7 +1229,7 @@ namespace W3
                     channel.i7i5();
                     sameLayerRouter.k7b8(graph, channel, layer, true, 0.0);
                     sameLayerRouter.i7bX(graph, lowerBorder, layer, 0.0, directEdgeNodes);
-                    groupHandler.z7uX(channel, layer, true, 0.0);
+                    groupHandler.UpdateGroupBorderDistances(channel, layer, true, 0.0);
                     if (currentRow != null)
                     {
                         double rowPosition = channel.C7ie(currentRow);
@@ -1254,7 +1254,7 @@ namespace W3
                 }
 
                 sameLayerRouter.W7bL(graph, channel, layer, false, offset, layerHelper);
-                groupHandler.X7u7(channel, layer, false, offset);
+                groupHandler.UpdateBorderLine(channel, layer, false, offset);
                 layerHelper.E70D(channel, layer, context);
                 // The channel starts at the snapped lowest point of everything above it.
                 double channelTop = snapper.i7Yh(lowerBorder.MaxValue);
@@ -1341,7 +1341,7 @@ namespace W3
                     // connector layers, no spacing is added.
                     double minimumExtraDistance = 0.0 - lowerBorder.GetDistanceTo(targetBorder) + (IsGroupConnectorPair(layer.Type, nextLayer.Type) ? 0.0 : P77k());
                     sameLayerRouter.W7bL(graph, channel, targetLayer, true, offset, layerHelper);
-                    groupHandler.X7u7(channel, targetLayer, true, offset);
+                    groupHandler.UpdateBorderLine(channel, targetLayer, true, offset);
                     layerHelper.E70D(channel, targetLayer, context);
                     bool hasPolylineEdges = false;
                     if (!hasSourceGroupLayer && !hasTargetGroupLayer)
@@ -1485,7 +1485,7 @@ namespace W3
                         for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
-                            if (groupHandler.F7uH(groupNode))
+                            if (groupHandler.IsBorderNode(groupNode))
                             {
                                 continue;
                             }
@@ -1635,7 +1635,7 @@ namespace W3
                         for (ListCell<Node> cell = secondNextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
-                            if (groupHandler.F7uH(groupNode))
+                            if (groupHandler.IsBorderNode(groupNode))
                             {
                                 continue;
                             }
@@ -1719,7 +1719,7 @@ namespace W3
                         for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
-                            if (groupHandler.F7uH(groupNode))
+                            if (groupHandler.IsBorderNode(groupNode))
                             {
                                 continue;
                             }
@@ -1883,7 +1883,7 @@ namespace W3
                         for (ListCell<Node> cell = secondNextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
-                            if (groupHandler.F7uH(groupNode))
+                            if (groupHandler.IsBorderNode(groupNode))
                             {
                                 continue;
                             }
@@ -1951,7 +1951,7 @@ namespace W3
                         for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
-                            if (groupHandler.F7uH(groupNode))
+                            if (groupHandler.IsBorderNode(groupNode))
                             {
                                 continue;
                             }
@@ -2053,7 +2053,7 @@ namespace W3
                         for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
-                            if (groupHandler.F7uH(groupNode))
+                            if (groupHandler.IsBorderNode(groupNode))
                             {
                                 continue;
                             }
@@ -2174,7 +2174,7 @@ namespace W3
                         for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
-                            if (groupHandler.F7uH(groupNode))
+                            if (groupHandler.IsBorderNode(groupNode))
                             {
                                 continue;
                             }
@@ -2278,7 +2278,7 @@ namespace W3
                         for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
-                            if (groupHandler.F7uH(groupNode))
+                            if (groupHandler.IsBorderNode(groupNode))
                             {
                                 continue;
                             }
@@ -2417,7 +2417,7 @@ namespace W3
 
                     sameLayerRouter.k7b8(graph, channel, targetLayer, true, offset);
                     sameLayerRouter.i7bX(graph, lowerBorder, targetLayer, offset, directEdgeNodes);
-                    groupHandler.z7uX(channel, targetLayer, true, offset);
+                    groupHandler.UpdateGroupBorderDistances(channel, targetLayer, true, offset);
                 }
                 else
                 {
@@ -2445,7 +2445,7 @@ namespace W3
 
                 sameLayerRouter.k7b8(graph, channel, layer, false, 0.0);
                 sameLayerRouter.i7bX(graph, lowerBorder, layer, 0.0, directEdgeNodes);
-                groupHandler.z7uX(channel, layer, false, 0.0);
+                groupHandler.UpdateGroupBorderDistances(channel, layer, false, 0.0);
                 if (currentRow != null)
                 {
                     double rowBottom = channel.C7ie(currentRow);
@@ -2490,7 +2490,7 @@ namespace W3
                 return null;
             }
 
-            return groupHandler.P7uZ(groupNode);
+            return groupHandler.GetGroupData(groupNode);
         }
 
         private S715 GetGroupRecordOfNode(Node node, HierarchicalLayoutContext context)
@@ -2768,7 +2768,7 @@ namespace W3
                 return y;
             }
 
-            S715 groupRecord = groupHandler.P7uZ(nodeContext.GroupNode);
+            S715 groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
             P7Qi.KynP segment = channel.W7QJ(groupRecord);
             return Math.Max(y, (segment == null) ? groupRecord.r7ll : segment.fynV);
         }
@@ -2784,7 +2784,7 @@ namespace W3
                 return y;
             }
 
-            S715 groupRecord = groupHandler.P7uZ(nodeContext.GroupNode);
+            S715 groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
             P7Qi.KynP segment = channel.W7QJ(groupRecord);
             if (segment != null)
             {
@@ -2820,18 +2820,18 @@ namespace W3
                     HierarchicalLayoutNodeType targetType = targetContext.Type;
                     if (sourceType == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup)
                     {
-                        channel.L7Qt(groupHandler.P7uZ(sourceContext.GroupNode), groupId, 1);
+                        channel.L7Qt(groupHandler.GetGroupData(sourceContext.GroupNode), groupId, 1);
                     }
                     else if (targetType == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup)
                     {
-                        channel.L7Qt(groupId, groupHandler.P7uZ(targetContext.GroupNode), 1);
+                        channel.L7Qt(groupId, groupHandler.GetGroupData(targetContext.GroupNode), 1);
                     }
                     else if (sourceType == HierarchicalLayoutNodeType.SideProxy)
                     {
                         HierarchicalLayoutNodeContext associatedContext = context.GetNodeContext(sourceContext.AssociatedNode);
                         if (associatedContext.Type == HierarchicalLayoutNodeType.GroupBegin || associatedContext.Type == HierarchicalLayoutNodeType.GroupEnd)
                         {
-                            channel.L7Qt(groupHandler.P7uZ(associatedContext.GroupNode), groupId, 1);
+                            channel.L7Qt(groupHandler.GetGroupData(associatedContext.GroupNode), groupId, 1);
                         }
                     }
                     else if (targetType == HierarchicalLayoutNodeType.SideProxy)
@@ -2839,7 +2839,7 @@ namespace W3
                         HierarchicalLayoutNodeContext associatedContext2 = context.GetNodeContext(targetContext.AssociatedNode);
                         if (associatedContext2.Type == HierarchicalLayoutNodeType.GroupBegin || associatedContext2.Type == HierarchicalLayoutNodeType.GroupEnd)
                         {
-                            channel.L7Qt(groupId, groupHandler.P7uZ(targetContext.GroupNode), 1);
+                            channel.L7Qt(groupId, groupHandler.GetGroupData(targetContext.GroupNode), 1);
                         }
                     }
 
@@ -2847,11 +2847,11 @@ namespace W3
                     {
                         if (sourceType == HierarchicalLayoutNodeType.ProxyForContentEdgeAtGroup)
                         {
-                            channel.L7Qt(groupHandler.P7uZ(sourceContext.GroupNode), groupId, 1);
+                            channel.L7Qt(groupHandler.GetGroupData(sourceContext.GroupNode), groupId, 1);
                         }
                         else if (targetType == HierarchicalLayoutNodeType.ProxyForContentEdgeAtGroup)
                         {
-                            channel.L7Qt(groupId, groupHandler.P7uZ(targetContext.GroupNode), 1);
+                            channel.L7Qt(groupId, groupHandler.GetGroupData(targetContext.GroupNode), 1);
                         }
                     }
                 }

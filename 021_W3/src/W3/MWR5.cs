@@ -23,12 +23,12 @@ namespace W3
     {
       base.Initialize(configuration);
       var edgeDataProvider = configuration.LW9S();
-      isEnabled = edgeDataProvider.rWjv();
+      isEnabled = edgeDataProvider.HasBorderedNetworks();
       if (isEnabled)
       {
         appendedEntrances = new HashSet<CellEntrance>();
         entrancesToBeAppended = new List<CellEntrance>();
-        foreach (var hyperEdge in edgeDataProvider.QWjz())
+        foreach (var hyperEdge in edgeDataProvider.BorderedNetworks())
         {
           if (hyperEdge.kWMF())
           {
@@ -46,7 +46,7 @@ namespace W3
       }
 
       var edgeDataProvider = Configuration.LW9S();
-      var currentHyperEdge = edgeDataProvider.OWw5(Context.CurrentEdge);
+      var currentHyperEdge = edgeDataProvider.GetBorderedNetwork(Context.CurrentEdge);
       if (currentHyperEdge == null || !currentHyperEdge.kWMF())
       {
         this.currentHyperEdge = null;
@@ -74,11 +74,11 @@ namespace W3
 
           foreach (var e in currentHyperEdge.aWMq())
           {
-            if (edgeDataProvider.jWwE(e))
+            if (edgeDataProvider.IsHierarchicalEdge(e))
             {
               continue;
             }
-            if (!ReferenceEquals(edgeDataProvider.OWw5(e), currentHyperEdge))
+            if (!ReferenceEquals(edgeDataProvider.GetBorderedNetwork(e), currentHyperEdge))
             {
               continue;
             }
@@ -133,12 +133,12 @@ namespace W3
       return nodesInNodeToEdgeDistance != null && nodesInNodeToEdgeDistance.Contains(node);
     }
 
-    private static void InitializeOptimizedHyperEdge(PathSearchConfiguration context, yWje edgeDataProvider, SWMa hyperEdge)
+    private static void InitializeOptimizedHyperEdge(PathSearchConfiguration context, EdgeRoutingData edgeDataProvider, SWMa hyperEdge)
     {
       var representativeEdge = hyperEdge.wWMI();
       // The representative edge first gets one Any-side candidate. If any member allows a free
       // side, this is replaced by the largest qualifying list after the descending sort.
-      edgeDataProvider.TWjf(representativeEdge, CreateSinglePortCandidates(), false);
+      edgeDataProvider.MapPortCandidates(representativeEdge, CreateSinglePortCandidates(), false);
 
       var sharedPortCandidates = new List<IList<LayoutPortCandidate>>();
       foreach (var edge in hyperEdge.aWMq())
@@ -152,13 +152,13 @@ namespace W3
           sharedPortCandidates.Add(portCandidates);
         }
 
-        edgeDataProvider.TWjf(edge, null, sourceSide);
+        edgeDataProvider.MapPortCandidates(edge, null, sourceSide);
       }
 
       if (!vu.yR(sharedPortCandidates))
       {
         cgB.Jgz(sharedPortCandidates, new SharedPortCandidatesComparer());
-        edgeDataProvider.TWjf(representativeEdge, sharedPortCandidates[0], true);
+        edgeDataProvider.MapPortCandidates(representativeEdge, sharedPortCandidates[0], true);
       }
     }
 
@@ -332,7 +332,7 @@ namespace W3
       var processedOwners = new HashSet<SWMa>();
       foreach (var edge in Context.Edges)
       {
-        var ownerEdge = edgeDataProvider.OWw5(edge);
+        var ownerEdge = edgeDataProvider.GetBorderedNetwork(edge);
         if (ownerEdge != null && ownerEdge.kWMF() && !ownerEdge.qWMc() && processedOwners.Add(ownerEdge))
         {
           UnifyEntrances(Context, ownerEdge);
@@ -404,7 +404,7 @@ namespace W3
     private IList<LayoutPortCandidate> GetRelaxedPortCandidates(Edge edge, Direction? ownerEnterDirection)
     {
       IList<LayoutPortCandidate> relaxedCandidatesForEdge = new List<LayoutPortCandidate>();
-      var bandConstraint = Configuration.LW9S().GWjc(edge).EdgeRouterCosts.BendCost;
+      var bandConstraint = Configuration.LW9S().GetEdgeDescriptor(edge).EdgeRouterCosts.BendCost;
 
       switch (ownerEnterDirection)
       {
@@ -442,7 +442,7 @@ namespace W3
     /// neighbors reached more than once, split into owned and regular edges. Only hyperedges that
     /// pass IsOptimizableHyperEdge are returned. Target-side ones that fail are reverted.
     /// </summary>
-    internal static List<SWMa> LWRY(LayoutGraph graph, yWje edgeDataProvider, IMapper<Edge, sWuI> edgeOwnershipProvider)
+    internal static List<SWMa> LWRY(LayoutGraph graph, EdgeRoutingData edgeDataProvider, IMapper<Edge, sWuI> edgeOwnershipProvider)
     {
       var unoptimizableEdges = new List<SWMa>();
 
@@ -454,7 +454,7 @@ namespace W3
 
         foreach (var edge in node.OutEdges)
         {
-          var neighbor = edgeDataProvider.wWjh(edge, true);
+          var neighbor = edgeDataProvider.GetPortGroupId(edge, true);
 
           if (neighbor == null)
           {
@@ -476,7 +476,7 @@ namespace W3
 
         foreach (var edge in node.InEdges)
         {
-          var neighbor = edgeDataProvider.wWjh(edge, false);
+          var neighbor = edgeDataProvider.GetPortGroupId(edge, false);
 
           if (neighbor == null)
           {
@@ -486,7 +486,7 @@ namespace W3
           // A self-loop whose two ends map to the same neighbor counts as a repeated neighbor
           // right away, even with no other edge. It is not added to the list, so its edge is not
           // bundled for that neighbor here.
-          if (edge.SelfLoop && neighbor.Equals(edgeDataProvider.wWjh(edge, true)))
+          if (edge.SelfLoop && neighbor.Equals(edgeDataProvider.GetPortGroupId(edge, true)))
           {
             neighborSet.Add(neighbor);
             continue;
@@ -537,17 +537,17 @@ namespace W3
             {
               foreach (var edge in regularEdges)
               {
-                var source = edgeDataProvider.wWjh(edge, true);
+                var source = edgeDataProvider.GetPortGroupId(edge, true);
                 if (neighbor.Equals(source))
                 {
-                  edgeDataProvider.xWjV(edge, null, true);
-                  edgeDataProvider.CWjF(edge, source, true);
+                  edgeDataProvider.SetPortGroupId(edge, null, true);
+                  edgeDataProvider.SetEdgeGroupId(edge, source, true);
                 }
-                var target = edgeDataProvider.wWjh(edge, false);
+                var target = edgeDataProvider.GetPortGroupId(edge, false);
                 if (neighbor.Equals(target))
                 {
-                  edgeDataProvider.xWjV(edge, null, false);
-                  edgeDataProvider.CWjF(edge, target, false);
+                  edgeDataProvider.SetPortGroupId(edge, null, false);
+                  edgeDataProvider.SetEdgeGroupId(edge, target, false);
                 }
               }
             }
@@ -606,7 +606,7 @@ namespace W3
       return hyperEdge.aWMq().First;
     }
 
-    private static bool AreEdgesShort(YList<Edge> ownerList, LayoutGraph graph, yWje edgeDataProvider)
+    private static bool AreEdgesShort(YList<Edge> ownerList, LayoutGraph graph, EdgeRoutingData edgeDataProvider)
     {
       // Border distance minus both minimum segment lengths. One edge longer than 150 prevents the
       // group from counting as short.
@@ -616,7 +616,7 @@ namespace W3
         var sourceBounds = Kwt.ywh(graph, edge.Source);
         var targetBounds = Kwt.ywh(graph, edge.Target);
         var borderDistance = SSU.WSC(sourceBounds, targetBounds);
-        var edgeRouterDescriptor = edgeDataProvider.GWjc(edge);
+        var edgeRouterDescriptor = edgeDataProvider.GetEdgeDescriptor(edge);
         if (edgeRouterDescriptor != null)
         {
           borderDistance -= edgeRouterDescriptor.MinimumFirstSegmentLength;
@@ -629,30 +629,30 @@ namespace W3
       }
       return true;
     }
-    private static void RevertOptimizedEdges(SWMa hyperEdge, yWje optimizationDataProvider)
+    private static void RevertOptimizedEdges(SWMa hyperEdge, EdgeRoutingData optimizationDataProvider)
     {
       // swap min lengths and remove HE from edge data maps
       foreach (var member in hyperEdge.aWMq())
       {
         // The copy receives swapped minimum lengths and reversed routing points, because the
         // member is reversed relative to the hyperedge.
-        var reverseDescriptor = optimizationDataProvider.GWjc(member).CreateCopy();
+        var reverseDescriptor = optimizationDataProvider.GetEdgeDescriptor(member).CreateCopy();
         RevertEdgeOwnerships(member, hyperEdge, reverseDescriptor, optimizationDataProvider);
-        optimizationDataProvider.AWjq(member, reverseDescriptor);
+        optimizationDataProvider.MapEdgeDescriptor(member, reverseDescriptor);
       }
     }
 
-    private static void RevertEdgeOwnerships(Edge edge, SWMa hyperEdge, EdgeRouterEdgeDescriptor descriptor, yWje dropbox)
+    private static void RevertEdgeOwnerships(Edge edge, SWMa hyperEdge, EdgeRouterEdgeDescriptor descriptor, EdgeRoutingData dropbox)
     {
       dropbox.FWjs(edge);
       hyperEdge.CWMV(edge);
-      var owner = dropbox.rWwy(edge);
+      var owner = dropbox.GetOriginal(edge);
       if (owner != null)
       {
         owner.CWMV(edge);
       }
 
-      var optimizedEdgeDescriptor = dropbox.GWjc(edge);
+      var optimizedEdgeDescriptor = dropbox.GetEdgeDescriptor(edge);
       descriptor.MinimumLastSegmentLength = optimizedEdgeDescriptor.MinimumFirstSegmentLength;
       descriptor.MinimumFirstSegmentLength = optimizedEdgeDescriptor.MinimumLastSegmentLength;
       descriptor.IntermediateRoutingPoints = optimizedEdgeDescriptor.IntermediateRoutingPoints?.Reverse();
@@ -662,7 +662,7 @@ namespace W3
     /// repeated opposite node, a member with the wrong end at the common node, or a member that
     /// belongs to another hyperedge. Otherwise it returns false.
     /// </summary>
-    private static bool IsOptimizableHyperEdge(SWMa candidateHE, yWje optimizationDataProvider, LayoutGraph graph, IMapper<Edge, sWuI> edgeOwnershipProvider)
+    private static bool IsOptimizableHyperEdge(SWMa candidateHE, EdgeRoutingData optimizationDataProvider, LayoutGraph graph, IMapper<Edge, sWuI> edgeOwnershipProvider)
     {
       if (candidateHE.sWMs())
       {
@@ -690,7 +690,7 @@ namespace W3
           return true;
         }
 
-        if (!optimizationDataProvider.jWwE(edge))
+        if (!optimizationDataProvider.IsHierarchicalEdge(edge))
         {
           return true;
         }
@@ -706,7 +706,7 @@ namespace W3
             !GetsSourcePort(edge, common) ||
             !haveCommonSource &&
             !GetsTargetPort(edge, common) ||
-            !ReferenceEquals(optimizationDataProvider.OWw5(edge), candidateHE))
+            !ReferenceEquals(optimizationDataProvider.GetBorderedNetwork(edge), candidateHE))
         {
           return true;
         }
@@ -716,7 +716,7 @@ namespace W3
     }
 
     private static bool IsOrthogonalConnection(Edge edge, Node node, RectD border,
-        yWje optimizationDataProvider)
+        EdgeRoutingData optimizationDataProvider)
     {
       var candidateProvider = optimizationDataProvider.DWjZ(edge);
       var sourceSide = GetsSourcePort(edge, node);
@@ -757,7 +757,7 @@ namespace W3
       }
     }
 
-    internal static Myk<Node, List<Q5Gd>> lWRO(LayoutGraph graph, yWje edgeDataProvider)
+    internal static Myk<Node, List<Q5Gd>> lWRO(LayoutGraph graph, EdgeRoutingData edgeDataProvider)
     {
       var nodes = graph.Collect_All_Nodes();
       var edgeOwnershipMap = new Myk<Node, List<Q5Gd>>();
@@ -770,7 +770,7 @@ namespace W3
 
         foreach (var edge in node.OutEdges)
         {
-          var neighbor = edgeDataProvider.yWjp(edge, true);
+          var neighbor = edgeDataProvider.GetEdgeGroupId(edge, true);
           if (neighbor == null)
           {
             continue;
@@ -792,13 +792,13 @@ namespace W3
 
         foreach (var edge in node.InEdges)
         {
-          var neighbor = edgeDataProvider.yWjp(edge, false);
+          var neighbor = edgeDataProvider.GetEdgeGroupId(edge, false);
           if (neighbor == null)
           {
             continue;
           }
 
-          if (edge.SelfLoop && neighbor.Equals(edgeDataProvider.yWjp(edge, true)))
+          if (edge.SelfLoop && neighbor.Equals(edgeDataProvider.GetEdgeGroupId(edge, true)))
           {
             redundant.Add(neighbor);
             continue;
@@ -854,16 +854,16 @@ namespace W3
 
     private sealed class RoutingPointsSource : IPointSource
     {
-      private readonly yWje dataProvider;
+      private readonly EdgeRoutingData dataProvider;
 
-      internal RoutingPointsSource(yWje dataProvider)
+      internal RoutingPointsSource(EdgeRoutingData dataProvider)
       {
         this.dataProvider = dataProvider;
       }
 
       public IEnumerable<IPoint> GetPoints(Edge edge)
       {
-        return dataProvider.GWjc(edge)?.IntermediateRoutingPoints;
+        return dataProvider.GetEdgeDescriptor(edge)?.IntermediateRoutingPoints;
       }
 
       public bool IsApplicable(Edge edge)
@@ -874,9 +874,9 @@ namespace W3
 
     private sealed class PathPointsSource : IPointSource
     {
-      private readonly yWje dataProvider;
+      private readonly EdgeRoutingData dataProvider;
 
-      internal PathPointsSource(yWje dataProvider)
+      internal PathPointsSource(EdgeRoutingData dataProvider)
       {
         this.dataProvider = dataProvider;
       }
@@ -888,7 +888,7 @@ namespace W3
 
       public bool IsApplicable(Edge edge)
       {
-        return !dataProvider.jWwE(edge);
+        return !dataProvider.IsHierarchicalEdge(edge);
       }
     }
 
@@ -904,7 +904,7 @@ namespace W3
       }
     }
 
-    internal static void zWRr(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, yWje edgeDataProvider, IMapper<Edge, sWuI> edgeOwnershipProvider, Myk<Node, List<Q5Gd>> pairsByNode, List<SWMa> unoptimizableHyperEdges)
+    internal static void zWRr(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, EdgeRoutingData edgeDataProvider, IMapper<Edge, sWuI> edgeOwnershipProvider, Myk<Node, List<Q5Gd>> pairsByNode, List<SWMa> unoptimizableHyperEdges)
     {
       if (pairsByNode.RyI())
       {
@@ -933,15 +933,15 @@ namespace W3
             sharedPortCandidates.Add(singlePortCandidate);
             foreach (var edge in owner)
             {
-              if (edgeDataProvider.jWwE(edge))
+              if (edgeDataProvider.IsHierarchicalEdge(edge))
               {
-                var isSourceSide = edge.Source == node && neighbor.Equals(edgeDataProvider.yWjp(edge, true));
-                edgeDataProvider.TWjf(edge, sharedPortCandidates, isSourceSide);
+                var isSourceSide = edge.Source == node && neighbor.Equals(edgeDataProvider.GetEdgeGroupId(edge, true));
+                edgeDataProvider.MapPortCandidates(edge, sharedPortCandidates, isSourceSide);
                 // A self-loop with both ends at this node and neighbor gets the shared candidate
                 // on both sides.
-                if (isSourceSide && edge.Target == node && neighbor.Equals(edgeDataProvider.yWjp(edge, false)))
+                if (isSourceSide && edge.Target == node && neighbor.Equals(edgeDataProvider.GetEdgeGroupId(edge, false)))
                 {
-                  edgeDataProvider.TWjf(edge, sharedPortCandidates, false);
+                  edgeDataProvider.MapPortCandidates(edge, sharedPortCandidates, false);
                 }
               }
             }
@@ -980,7 +980,7 @@ namespace W3
       }
     }
     internal static void mWRo(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter,
-      yWje edgeOptimizationDatabase, IMapper<Edge, sWuI> edgeOwnershipProvider, List<SWMa> unoptimizableHyperEdges)
+      EdgeRoutingData edgeOptimizationDatabase, IMapper<Edge, sWuI> edgeOwnershipProvider, List<SWMa> unoptimizableHyperEdges)
     {
       if (vu.yR(unoptimizableHyperEdges))
       {
@@ -997,7 +997,7 @@ namespace W3
       hyperEdgeMediator.vWxE(graph);
     }
 
-    private static SWMa CreateHyperEdge(yWje edgeOptimizationDatabase, Node ownerNode, YList<Edge> sharedEdges, bool isSelfloop, bool withRegularEdges, object otherNode)
+    private static SWMa CreateHyperEdge(EdgeRoutingData edgeOptimizationDatabase, Node ownerNode, YList<Edge> sharedEdges, bool isSelfloop, bool withRegularEdges, object otherNode)
     {
       if (sharedEdges.tRP == 0)
       {
@@ -1007,7 +1007,7 @@ namespace W3
       var containsAnyArc = false;
       foreach (var edge in sharedEdges)
       {
-        if (edgeOptimizationDatabase.jWwE(edge))
+        if (edgeOptimizationDatabase.IsHierarchicalEdge(edge))
         {
           containsAnyArc = true;
           break;
@@ -1024,12 +1024,12 @@ namespace W3
       return null;
     }
 
-    private static YList<Edge> CollectTransparentEdges(SWMa hyperEdge, yWje edgeOptimizationDatabase)
+    private static YList<Edge> CollectTransparentEdges(SWMa hyperEdge, EdgeRoutingData edgeOptimizationDatabase)
     {
       var transparentEdgesInHE = new YList<Edge>();
       foreach (var edge in hyperEdge.aWMq())
       {
-        if (!edgeOptimizationDatabase.jWwE(edge))
+        if (!edgeOptimizationDatabase.IsHierarchicalEdge(edge))
         {
           transparentEdgesInHE.Add(edge);
         }
@@ -1038,7 +1038,7 @@ namespace W3
       return transparentEdgesInHE;
     }
 
-    private static void PerformOptimization(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, yWje edgeOptimizationDatabase,
+    private static void PerformOptimization(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, EdgeRoutingData edgeOptimizationDatabase,
         SWMa hyperEdge, hWxA hyperEdgeMediator, IMapper<Edge, sWuI> owneredges)
     {
       var transparentEdgesInHE = CollectTransparentEdges(hyperEdge, edgeOptimizationDatabase);
@@ -1054,9 +1054,9 @@ namespace W3
       var largestMinLength = 0.0;
       foreach (var edge in edgesInHE)
       {
-        if (edgeOptimizationDatabase.jWwE(edge))
+        if (edgeOptimizationDatabase.IsHierarchicalEdge(edge))
         {
-          var edgeRouterDescriptor = edgeOptimizationDatabase.GWjc(edge);
+          var edgeRouterDescriptor = edgeOptimizationDatabase.GetEdgeDescriptor(edge);
           if (hyperEdge.LWMk(edge))
           {
             largestMinLength = Math.Max(largestMinLength, edgeRouterDescriptor.MinimumFirstSegmentLength);
@@ -1146,7 +1146,7 @@ namespace W3
         resultPoint = (PointD)Y7L.d7S(optimizedPoints);
       }
 
-      var newCommonNode = edgeOptimizationDatabase.gWjn(resultPoint);
+      var newCommonNode = edgeOptimizationDatabase.AddFakeNode(resultPoint);
 
       hyperEdgeMediator.kWx1(newCommonNode, layoutPortPolicy);
       hyperEdge.iWM0(newCommonNode);
@@ -1154,11 +1154,11 @@ namespace W3
       var onePortCandidateListOnly = new YList<LayoutPortCandidate> {LayoutPortCandidate.CreateFixed(newDirectionMapping, PointD.Origin, 0, 1)};
       foreach (var edge in edgesInHE)
       {
-        if (!edgeOptimizationDatabase.jWwE(edge))
+        if (!edgeOptimizationDatabase.IsHierarchicalEdge(edge))
         {
           continue;
         }
-        var edgeDescriptor = edgeOptimizationDatabase.GWjc(edge);
+        var edgeDescriptor = edgeOptimizationDatabase.GetEdgeDescriptor(edge);
         var newDescriptor = edgeDescriptor.CreateCopy();
 
         if (hyperEdge.LWMk(edge))
@@ -1176,7 +1176,7 @@ namespace W3
           // point toward the junction.
           if (patchStart > 0.0)
           {
-            edgeOptimizationDatabase.TWjf(edge, onePortCandidateListOnly, true);
+            edgeOptimizationDatabase.MapPortCandidates(edge, onePortCandidateListOnly, true);
           }
 
           if (hyperEdge.xWMh(edge))
@@ -1189,7 +1189,7 @@ namespace W3
             newDescriptor.MinimumLastSegmentLength = patchEnd;
             if (patchEnd > 0.0)
             {
-              edgeOptimizationDatabase.TWjf(edge, onePortCandidateListOnly, false);
+              edgeOptimizationDatabase.MapPortCandidates(edge, onePortCandidateListOnly, false);
             }
           }
         }
@@ -1203,13 +1203,13 @@ namespace W3
 
           // A member owned by this hyperedge is turned around, so its last-segment remainder
           // becomes the minimum first segment length after the swap.
-          if (edgeOptimizationDatabase.OWw5(edge) == hyperEdge)
+          if (edgeOptimizationDatabase.GetBorderedNetwork(edge) == hyperEdge)
           {
             RevertEdgeOwnerships(edge, hyperEdge, newDescriptor, edgeOptimizationDatabase);
             newDescriptor.MinimumFirstSegmentLength = patchEnd;
             if (patchEnd > 0.0)
             {
-              edgeOptimizationDatabase.TWjf(edge, onePortCandidateListOnly, true);
+              edgeOptimizationDatabase.MapPortCandidates(edge, onePortCandidateListOnly, true);
             }
           }
           else
@@ -1217,23 +1217,23 @@ namespace W3
             newDescriptor.MinimumLastSegmentLength = patchEnd;
             if (patchEnd > 0.0)
             {
-              edgeOptimizationDatabase.TWjf(edge, onePortCandidateListOnly, false);
+              edgeOptimizationDatabase.MapPortCandidates(edge, onePortCandidateListOnly, false);
             }
           }
         }
-        edgeOptimizationDatabase.AWjq(edge, newDescriptor);
+        edgeOptimizationDatabase.MapEdgeDescriptor(edge, newDescriptor);
       }
 
       // The connection between the old and new common nodes becomes the trunk edge. It is marked
       // as an arc only when no member is transparent.
-      var optimizedHyperEdge = edgeOptimizationDatabase.KWjU(commonNode, newCommonNode);
+      var optimizedHyperEdge = edgeOptimizationDatabase.AddFakeEdge(commonNode, newCommonNode);
       if (transparentEdgesInHE.tRP == 0)
       {
-        edgeOptimizationDatabase.EWw3(optimizedHyperEdge, true);
+        edgeOptimizationDatabase.SetHierarchicalEdge(optimizedHyperEdge, true);
       }
       else
       {
-        edgeOptimizationDatabase.EWw3(optimizedHyperEdge, false);
+        edgeOptimizationDatabase.SetHierarchicalEdge(optimizedHyperEdge, false);
         var oldBends = optimizedPoints.Where(d => d != null).ToList();
         oldBends.Add((IPoint)newCommonNode.Layout.Center);
         // For transparent members the trunk takes the shared points plus the new node's center as
@@ -1264,7 +1264,7 @@ namespace W3
         {
           descriptor.IntermediateRoutingPoints = optimizedPoints.Where(d => d != null).ToList();
         }
-        edgeOptimizationDatabase.AWjq(optimizedHyperEdge, descriptor);
+        edgeOptimizationDatabase.MapEdgeDescriptor(optimizedHyperEdge, descriptor);
 
         if (hyperEdge.sWMs())
         {
@@ -1398,15 +1398,15 @@ namespace W3
       return null;
     }
 
-    private static void PreserveNodeRelativeInformation(yWje edgeOptimizationDatabase, SWMa hyperEdge, IList<IPoint> optimizedPoints)
+    private static void PreserveNodeRelativeInformation(EdgeRoutingData edgeOptimizationDatabase, SWMa hyperEdge, IList<IPoint> optimizedPoints)
     {
       var it = hyperEdge.aWMq().tR3();
       while (it.Ok)
       {
         var edge = it.Current;
-        if (edgeOptimizationDatabase.jWwE(edge))
+        if (edgeOptimizationDatabase.IsHierarchicalEdge(edge))
         {
-          var edgeDescriptor = edgeOptimizationDatabase.GWjc(edge);
+          var edgeDescriptor = edgeOptimizationDatabase.GetEdgeDescriptor(edge);
           var points = edgeDescriptor.IntermediateRoutingPoints?.ToList();
           if (points != null && points.Any())
           {
@@ -1432,7 +1432,7 @@ namespace W3
 
             var newDescriptor = edgeDescriptor.CreateCopy();
             newDescriptor.IntermediateRoutingPoints = intermediateRoutingPoints;
-            edgeOptimizationDatabase.AWjq(edge, newDescriptor);
+            edgeOptimizationDatabase.MapEdgeDescriptor(edge, newDescriptor);
           }
         }
 
@@ -1547,14 +1547,14 @@ namespace W3
       return Math.Abs(a.X - b.X) < 1.0E-6 && Math.Abs(a.Y - b.Y) < 1.0E-6;
     }
 
-    internal static void bWRb(LayoutGraph graph, yWje edgeOptimizationController)
+    internal static void bWRb(LayoutGraph graph, EdgeRoutingData edgeOptimizationController)
     {
-      if (!edgeOptimizationController.rWjv())
+      if (!edgeOptimizationController.HasBorderedNetworks())
       {
         return;
       }
 
-      foreach (var edge1 in edgeOptimizationController.QWjz())
+      foreach (var edge1 in edgeOptimizationController.BorderedNetworks())
       {
         if (!edge1.kWMF())
         {

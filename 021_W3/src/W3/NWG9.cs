@@ -20,11 +20,11 @@ namespace W3
         {
             base.PreparePartition(configuration, partition);
             LayoutGraph graph = configuration.Graph;
-            yWje data = configuration.LW9S();
+            EdgeRoutingData data = configuration.LW9S();
             IMapper<Node, NodePortCandidates> nodePortCandidates = graph.Context.GetItemData(NodePortCandidates.NodePortCandidatesDataKey);
             // Without node port candidates or edge-level data, no edge can have candidates to
             // check.
-            if (nodePortCandidates == null && !data.dWjJ())
+            if (nodePortCandidates == null && !data.PortCandidatesModified())
             {
                 return;
             }
@@ -38,7 +38,7 @@ namespace W3
                 // when the edge defines none at either end.
                 if (HasEdgePortCandidates(data,edge))
                 {
-                    IEnumerable<LayoutPortCandidate> sourceEnumerable = data.lWjk(edge,true);
+                    IEnumerable<LayoutPortCandidate> sourceEnumerable = data.GetPortCandidates(edge,true);
                     List<LayoutPortCandidate> sourceList;
                     if (sourceEnumerable == null)
                     {
@@ -53,7 +53,7 @@ namespace W3
                     {
                         vu.jO(sourceCandidates, sourceEdgeCandidates);
                     }
-                    IEnumerable<LayoutPortCandidate> targetEnumerable = data.lWjk(edge,false);
+                    IEnumerable<LayoutPortCandidate> targetEnumerable = data.GetPortCandidates(edge,false);
                     List<LayoutPortCandidate> targetList;
                     if (targetEnumerable == null)
                     {
@@ -88,13 +88,13 @@ namespace W3
                         }
                     }
                 }
-                double portCrossingCost = data.GWjc(edge).EdgeRouterCosts.PortCrossingCost;
+                double portCrossingCost = data.GetEdgeDescriptor(edge).EdgeRouterCosts.PortCrossingCost;
                 RoutingObstacle sourceObstacle = CreatePortObstacle(graph, source, sourceCandidates, portCrossingCost);
                 // Blocking happens only when violating the port would cost much more than the
                 // usual detours; see IsPortViolationDominant.
                 if (sourceObstacle != null && !data.iWwm(edge) && IsPortViolationDominant(data,edge))
                 {
-                    oWPy sourceRequestData = data.nWwY(edge,partition);
+                    oWPy sourceRequestData = data.GetRouteProcess(edge,partition);
                     PathSearchRequest sourceRequest = sourceRequestData.yWPm();
                     // The obstacle is added to both the request and its data, and the candidate
                     // list is replaced only if the request accepts it.
@@ -113,7 +113,7 @@ namespace W3
                 RoutingObstacle targetObstacle = CreatePortObstacle(graph, target, targetCandidates, portCrossingCost);
                 if (targetObstacle != null && !data.iWwm(edge) && IsPortViolationDominant(data,edge))
                 {
-                    oWPy targetRequestData = data.nWwY(edge,partition);
+                    oWPy targetRequestData = data.GetRouteProcess(edge,partition);
                     PathSearchRequest targetRequest = targetRequestData.GWPA();
                     if (targetRequest.yWcT())
                     {
@@ -162,10 +162,10 @@ namespace W3
             return obstacle;
         }
 
-        private bool HasEdgePortCandidates(yWje data, Edge edge)
+        private bool HasEdgePortCandidates(EdgeRoutingData data, Edge edge)
         {
-            IEnumerable<LayoutPortCandidate> sourceCandidates = data.lWjk(edge,true);
-            IEnumerable<LayoutPortCandidate> targetCandidates = data.lWjk(edge,false);
+            IEnumerable<LayoutPortCandidate> sourceCandidates = data.GetPortCandidates(edge,true);
+            IEnumerable<LayoutPortCandidate> targetCandidates = data.GetPortCandidates(edge,false);
             return sourceCandidates != null && !Y7L.P7O(sourceCandidates) || targetCandidates != null && !Y7L.P7O(targetCandidates);
         }
 
@@ -207,9 +207,9 @@ namespace W3
         /// cost, where bend cost is weighted by 5, edge crossing by 5 and adjacent edge crossing by
         /// 2. For example, with a bend cost of 3 the violation cost must be above 15.
         /// </summary>
-        private static bool IsPortViolationDominant(yWje data, Edge edge)
+        private static bool IsPortViolationDominant(EdgeRoutingData data, Edge edge)
         {
-            EdgeRouterCosts costs = data.GWjc(edge).EdgeRouterCosts;
+            EdgeRouterCosts costs = data.GetEdgeDescriptor(edge).EdgeRouterCosts;
             double violationCost = costs.PortViolationCost;
             if (violationCost <= 10.0)
             {

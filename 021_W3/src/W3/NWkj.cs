@@ -974,7 +974,7 @@ namespace W3
             foreach (var routingObstacle in obstacles)
             {
                 var data = routingObstacle.Data;
-                if ((nodeCrossingCost > 0.0 && data is Node) && !partitionGrid.SWwA((Node) data))
+                if ((nodeCrossingCost > 0.0 && data is Node) && !partitionGrid.IsFakeGroupNode((Node) data))
                 {
                     var node = (Node) data;
                     // Group nodes are skipped, so routing through a group's area costs nothing

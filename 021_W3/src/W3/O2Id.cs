@@ -338,8 +338,8 @@ namespace W3
 		
 		private OrthogonalLayoutEdgeDescriptor GetEdgeDescriptor(Edge edge, t2fd representation)
 		{
-			P28S embedding = (P28S) representation.e20x();
-			Edge original = embedding.v2OG(edge)?embedding.H284(embedding.m2ON(edge)):embedding.H284(edge);
+			P28S embedding = (P28S) representation.GetPlanarInformation();
+			Edge original = embedding.v2OG(edge)?embedding.GetOriginalEdge(embedding.m2ON(edge)):embedding.GetOriginalEdge(edge);
 			if (original != null && edge.Graph != null)
 			{
 				IMapper<Edge, OrthogonalLayoutEdgeDescriptor> descriptors = edge.Graph.Context.GetItemData<zaldaNia.Layout.Orthogonal.OrthogonalLayoutEdgeDescriptor>(OrthogonalLayout.EdgeDescriptorDataKey);
@@ -371,7 +371,7 @@ namespace W3
 			// graph. In that case the handlers' setup and the planarizer are skipped below.
 			P28S embedding = J2Zf?p2ZF:new P28S(graph);
 			z2uB listener = new z2uB(graph, embedding);
-			embedding.i2P3(listener);
+			embedding.SetWeightProvider(listener);
 			w20c stateKeeper;
 			bool isExtended;
 			zaldaNia.Utils.YList<Edge> addedEdges;
@@ -423,7 +423,7 @@ namespace W3
 			}
 			if (M2Zh() != null)
 			{
-				embedding.T280(M2Zh());
+				embedding.AddListener(M2Zh());
 			}
 			abortController.Check();
 			bool groupingPrepared;
@@ -617,20 +617,20 @@ namespace W3
 			}
 			// Every non-reversed edge is normalized before segment lengths are read, so the next
 			// loops see a consistent representation.
-			foreach (Edge edge in representation.H20e().cXLe())
+			foreach (Edge edge in representation.GetGraph().cXLe())
 			{
-				if (!representation.R2f1(edge))
+				if (!representation.IsInsertedEdge(edge))
 				{
-					representation.E20W(edge);
+					representation.SplitAtBends(edge);
 				}
 			}
 			{
-				workingGraph=representation.H20e();
+				workingGraph=representation.GetGraph();
 				{
 					descriptors=zaldaNia.Utils.Mappers.CreateMapper<Edge, OrthogonalLayoutEdgeDescriptor>();
 					foreach (Edge edge in workingGraph.Edges)
 					{
-						if (!representation.R2f1(edge))
+						if (!representation.IsInsertedEdge(edge))
 						{
 							OrthogonalLayoutEdgeDescriptor descriptor=GetEdgeDescriptor(edge, representation);
 							if (descriptor != null)
@@ -651,7 +651,7 @@ namespace W3
 					}
 					foreach (Edge edge in workingGraph.Edges)
 					{
-						if (!representation.R2f1(edge))
+						if (!representation.IsInsertedEdge(edge))
 						{
 							OrthogonalLayoutEdgeDescriptor descriptor=descriptors[edge];
 							if (descriptor != null)
@@ -665,7 +665,7 @@ namespace W3
 								int minFirstLength=(int) Math.Ceiling((extraLength+descriptor.MinimumFirstSegmentLength)/U2Zs);
 								int minLastLength=(int) Math.Ceiling((extraLength+descriptor.MinimumLastSegmentLength)/U2Zs);
 								int minEndLength=Math.Max(minFirstLength, minLastLength);
-								int length=Math.Max(minLength, representation.q2fq(edge));
+								int length=Math.Max(minLength, representation.GetFirstValue(edge));
 								bool sourceFixed=IsFixedNode(edge.Source, representation);
 								bool targetFixed=IsFixedNode(edge.Target, representation);
 								// Fixed ends raise the length to the end-segment minimum. When
@@ -684,10 +684,10 @@ namespace W3
 								{
 									length=minLastLength;
 								}
-								representation.P2fh(edge, length);
+								representation.SetFirstValue(edge, length);
 								// The reverse edge in the representation gets the same length, so
 								// both directions of a segment stay consistent for compaction.
-								representation.P2fh(representation.V2fW(edge), length);
+								representation.SetFirstValue(representation.GetReverseEdge(edge), length);
 							}
 						}
 					}
@@ -725,11 +725,11 @@ namespace W3
 						Q2Zz.m2hF(gridHelper);
 						if (!isExtended && M2Zh() != null && M2Zh().u2FU().tRP != 0)
 						{
-							representation.T202(Q2Zz);
+							representation.Remove180DegreeBends(Q2Zz);
 						}
 						else
 						{
-							representation.T202(null);
+							representation.Remove180DegreeBends(null);
 						}
 					}
 					if (!isExtended && M2Zh() != null)
@@ -809,10 +809,10 @@ namespace W3
 				// Only straight edges (a one-character shape) between non-dummy nodes are
 				// considered. The edge gets one bend toward the side with fewer neighbours, giving
 				// the shape direction, bend, direction.
-				string shape=representation.Q2fj(edge);
-				if (!representation.R2f1(edge) && shape.Length == 1 && !representation.G2fG(edge.Source) && !representation.G2fG(edge.Target))
+				string shape=representation.GetShape(edge);
+				if (!representation.IsInsertedEdge(edge) && shape.Length == 1 && !representation.IsBend(edge.Source) && !representation.IsBend(edge.Target))
 				{
-					Edge reverse=representation.V2fW(edge);
+					Edge reverse=representation.GetReverseEdge(edge);
 					int nextCount=CountForward(edge, representation);
 					int previousCount=CountBackward(edge, representation);
 					int reverseNextCount=CountForward(reverse, representation);
@@ -847,8 +847,8 @@ namespace W3
 							suffix=last.ToString();
 						}
 						string newShape=prefix+middle+suffix;
-						representation.D2fw(edge, newShape);
-						representation.V2fn(edge);
+						representation.SetShape(edge, newShape);
+						representation.UpdateReverseShape(edge);
 					}
 				}
 			}
@@ -861,12 +861,12 @@ namespace W3
 			{
 				return 0;
 			}
-			b2OX embedding=representation.e20x();
+			b2OX embedding=representation.GetPlanarInformation();
 			int count=0;
 			Edge current=edge;
 			// Counts neighbouring edges around the node until one with a non-zero angle value,
 			// i.e. the edges sharing this side. This does not end if every edge has zero.
-			while (representation.o2fD(current)==0)
+			while (representation.GetAngle(current)==0)
 			{
 				count++;
 				current=embedding.i2OP(current);
@@ -880,10 +880,10 @@ namespace W3
 			{
 				return 0;
 			}
-			b2OX embedding=representation.e20x();
+			b2OX embedding=representation.GetPlanarInformation();
 			int count=0;
 			Edge current=embedding.a2O8(edge);
-			while (representation.o2fD(current)==0)
+			while (representation.GetAngle(current)==0)
 			{
 				count++;
 				current=embedding.a2O8(current);
@@ -912,11 +912,11 @@ namespace W3
 		{
 			zaldaNia.Utils.YList<YList<Edge>[]> sideLists=new zaldaNia.Utils.YList<YList<Edge>[]>();
 			zaldaNia.Utils.YList<Edge> result;
-			foreach (Node node in representation.H20e().Nodes)
+			foreach (Node node in representation.GetGraph().Nodes)
 			{
 				// Only qualifying nodes with degree 4 or more are candidates, since their edges
 				// are grouped per side.
-				if (representation.J2fP(node) && node.Degree >= 4)
+				if (representation.IsCrossing(node) && node.Degree >= 4)
 				{
 					sideLists.Add(GetSideEdges(node, representation));
 				}
@@ -993,7 +993,7 @@ namespace W3
 		{
 			// Both chains must be simple, the second must start at most one angle step after the
 			// first, their last directions must match, and neither end may be excluded.
-			return first.IsSimple() && second.IsSimple() && representation.o2fD(second.GetStartEdge())<=1 && second.GetLastDirection().N2qb(first.GetLastDirection()) && !excludedNodes.Contains(first.EndNode) && !excludedNodes.Contains(second.EndNode);
+			return first.IsSimple() && second.IsSimple() && representation.GetAngle(second.GetStartEdge())<=1 && second.GetLastDirection().N2qb(first.GetLastDirection()) && !excludedNodes.Contains(first.EndNode) && !excludedNodes.Contains(second.EndNode);
 		}
 		
 		private static Edge CreateConnectingEdge(Chain first, Chain second, t2fd representation)
@@ -1001,29 +1001,29 @@ namespace W3
 			// The new edge runs from the second chain's end to the first's. It is inserted into
 			// the embedding next to the second chain's start edge, and its shape is the single
 			// direction of that chain's last step.
-			Edge edge=representation.H20e().CreateEdge(second.GetEndNode(), first.GetEndNode(), null, RelativePosition.After, null, RelativePosition.After);
-			P28S embedding=(P28S) representation.e20x();
-			embedding.s28a(embedding.S2OA(second.GetStartEdge()), edge);
+			Edge edge=representation.GetGraph().CreateEdge(second.GetEndNode(), first.GetEndNode(), null, RelativePosition.After, null, RelativePosition.After);
+			P28S embedding=(P28S) representation.GetPlanarInformation();
+			embedding.SplitFace(embedding.S2OA(second.GetStartEdge()), edge);
 			y2qw direction=second.GetLastDirection();
 			if (y2qw.H2qC.N2qb(direction))
 			{
-				representation.D2fw(edge, "<");
+				representation.SetShape(edge, "<");
 			}
 			else if (y2qw.K2qz.N2qb(direction))
 			{
-				representation.D2fw(edge, ">");
+				representation.SetShape(edge, ">");
 			}
 			else if (y2qw.R2q4.N2qb(direction))
 			{
-				representation.D2fw(edge, "^");
+				representation.SetShape(edge, "^");
 			}
 			else if (y2qw.y2kd.N2qb(direction))
 			{
-				representation.D2fw(edge, "_");
+				representation.SetShape(edge, "_");
 			}
-			representation.V2fn(edge);
-			representation.h2fy(edge.Source);
-			representation.h2fy(edge.Target);
+			representation.UpdateReverseShape(edge);
+			representation.SetBend(edge.Source);
+			representation.SetBend(edge.Target);
 			return edge;
 		}
 		
@@ -1038,7 +1038,7 @@ namespace W3
 			}
 			foreach (Edge edge in edges)
 			{
-				if (!representation.J2fP(edge.Target) || representation.Q2fj(edge).Length > 2 || edge.Target.Degree != 2)
+				if (!representation.IsCrossing(edge.Target) || representation.GetShape(edge).Length > 2 || edge.Target.Degree != 2)
 				{
 					return ;
 				}
@@ -1051,8 +1051,8 @@ namespace W3
 			foreach (Edge edge in edges)
 			{
 				string shape=GetSpreadShape(edge, index-middle, representation);
-				representation.D2fw(edge, shape);
-				representation.V2fn(edge);
+				representation.SetShape(edge, shape);
+				representation.UpdateReverseShape(edge);
 				index++;
 			}
 		}
@@ -1099,7 +1099,7 @@ namespace W3
 		
 		private static string GetSpreadShape(Edge edge, int offset, t2fd representation)
 		{
-			string first=representation.Q2fj(edge).Substring(0, 1);
+			string first=representation.GetShape(edge).Substring(0, 1);
 			if (offset == 0)
 			{
 				return first;
@@ -1137,7 +1137,7 @@ namespace W3
 			for (int i=0;i < node.OutDegree;i++)
 			{
 				Edge edge=cursor.Current;
-				if (i > 0 && representation.o2fD(edge)!=0)
+				if (i > 0 && representation.GetAngle(edge)!=0)
 				{
 					side++;
 				}
@@ -1151,7 +1151,7 @@ namespace W3
 		{
 			foreach (Edge edge in node.OutEdges)
 			{
-				if (representation.o2fD(edge) > 0)
+				if (representation.GetAngle(edge) > 0)
 				{
 					return edge;
 				}
@@ -1161,7 +1161,7 @@ namespace W3
 		
 		private bool IsFixedNode(Node node, t2fd representation)
 		{
-			if (representation.J2fP(node))
+			if (representation.IsCrossing(node))
 			{
 				return true;
 			}
@@ -1173,14 +1173,14 @@ namespace W3
 		private int GetExtraLength(Edge edge, t2fd representation)
 		{
 			int length=0;
-			if (representation.G2fG(edge.Source))
+			if (representation.IsBend(edge.Source))
 			{
 				foreach (Edge outEdge in edge.Source.OutEdges)
 				{
 					Node target=outEdge.Target;
-					if ((object) outEdge != (object) edge && representation.J2fP(target))
+					if ((object) outEdge != (object) edge && representation.IsCrossing(target))
 					{
-						y2qw direction=representation.d2ft(outEdge);
+						y2qw direction=representation.GetFirstDirection(outEdge);
 						bool horizontal=y2qw.H2qC.N2qb(direction) || y2qw.K2qz.N2qb(direction);
 						// Half the width or height of each other adjacent marked node is added,
 						// depending on whether that edge runs horizontally. This value feeds the
@@ -1189,14 +1189,14 @@ namespace W3
 					}
 				}
 			}
-			if (representation.G2fG(edge.Target))
+			if (representation.IsBend(edge.Target))
 			{
 				foreach (Edge inEdge in edge.Target.InEdges)
 				{
 					Node source=inEdge.Source;
-					if ((object) inEdge != (object) edge && representation.J2fP(source))
+					if ((object) inEdge != (object) edge && representation.IsCrossing(source))
 					{
-						y2qw direction=representation.d2ft(inEdge);
+						y2qw direction=representation.GetFirstDirection(inEdge);
 						bool horizontal=y2qw.H2qC.N2qb(direction) || y2qw.K2qz.N2qb(direction);
 						length=(int) (length+(horizontal?source.Layout.Width*0.5:source.Layout.Height*0.5));
 					}
@@ -1223,16 +1223,16 @@ namespace W3
 			internal Chain(Edge edge, t2fd representation)
 			{
 				startEdge=edge;
-				shape=representation.Q2fj(edge);
+				shape=representation.GetShape(edge);
 				Edge current=edge;
 				// Follows the path through dummy nodes to a real end node, appending each
 				// segment's shape. It takes the node's other edge, so each dummy is assumed to
 				// have exactly two.
-				while (representation.G2fG(current.Target))
+				while (representation.IsBend(current.Target))
 				{
-					Edge reverse=representation.V2fW(current);
+					Edge reverse=representation.GetReverseEdge(current);
 					current=((object) current.Target.aX3P == (object) reverse)?current.Target.lX39:current.Target.aX3P;
-					shape=GetShape()+representation.Q2fj(current);
+					shape=GetShape()+representation.GetShape(current);
 				}
 				EndNode=current.Target;
 				// A chain is simple if its end has degree 2 and its shape has at most two turns,

@@ -13,7 +13,7 @@ namespace W3
     /// weight and four extra ints, plus per-node type (0 original, 1 crossing, 2 bend). Edges come
     /// in reverse pairs, and most checks assume both halves of a pair are kept consistent.
     /// </summary>
-    internal class OrthogonalRepresentation
+    internal abstract partial class t2fd
     {
         private readonly YList<o2ky> items;
         private readonly b2OX planarInfo;
@@ -27,12 +27,12 @@ namespace W3
         /// This overload creates its own planar information and so disposes it in Dispose; the
         /// other constructors leave the passed object to the caller.
         /// </summary>
-        public OrthogonalRepresentation(LayoutGraph graph) : this(new b2OX(graph))
+        public t2fd(LayoutGraph graph) : this(new b2OX(graph))
         {
             ownsPlanarInfo = true;
         }
 
-        public OrthogonalRepresentation(b2OX info)
+        public t2fd(b2OX info)
         {
             planarInfo = info;
             // When the planar information is a P28S, node types are stored there and no node data
@@ -51,7 +51,7 @@ namespace W3
             edgeDataMap = GetGraph().CreateEdgeDataMap<EdgeData>();
         }
 
-        public OrthogonalRepresentation(P28S info) : this((b2OX)info)
+        public t2fd(P28S info) : this((b2OX)info)
         {
 
         }
@@ -129,12 +129,12 @@ namespace W3
                 GetNodeData(node).SetNodeType(type);
                 return;
             }
-            extendedPlanarInfo.L28w(node, type);
+            extendedPlanarInfo.SetNodeKind(node, type);
         }
 
         protected int GetNodeType(Node node)
         {
-            return (extendedPlanarInfo != null) ? extendedPlanarInfo.T28J(node) : GetNodeData(node).GetNodeType();
+            return (extendedPlanarInfo != null) ? extendedPlanarInfo.GetNodeKind(node) : GetNodeData(node).GetNodeType();
         }
 
         /// <summary>
@@ -149,15 +149,15 @@ namespace W3
                 P28S info = (P28S)planarInfo;
                 foreach (Node node in GetGraph().Nodes)
                 {
-                    if (info.h28H(node))
+                    if (info.IsNormal(node))
                     {
                         SetOriginal(node);
                     }
-                    if (info.d28T(node))
+                    if (info.IsCrossing(node))
                     {
                         SetCrossing(node);
                     }
-                    if (info.w28n(node))
+                    if (info.IsDummy(node))
                     {
                         SetBend(node);
                     }
@@ -481,7 +481,7 @@ namespace W3
             int angle = GetAngle(edge);
             int reverseAngle = GetAngle(GetReverseEdge(edge));
 
-            YList<Edge> list = info.F28F(edge, count);
+            YList<Edge> list = info.SubdivideEdge(edge, count);
             foreach (Edge product in list)
             {
                 SetShapeDirection(product, direction);
@@ -532,7 +532,7 @@ namespace W3
             string reverseShape = GetShape(reverse);
 
             P28S info = (P28S) GetPlanarInformation();
-            YList<Edge> list = info.F28F(edge, shape.Length - 1);
+            YList<Edge> list = info.SubdivideEdge(edge, shape.Length - 1);
             int num = 0;
 
             foreach (Edge current in list)
@@ -563,7 +563,7 @@ namespace W3
                     int currentDirection = y2qw.v2qU(reverseShape[reverseShape.Length - num - 1]).X2qa();
                     SetAngle(currentReverse, y2qw.q2qv(previousDirection - currentDirection).X2qa());
                     SetBend(target);
-                    info.D28U(target);
+                    info.MarkDummy(target);
                 }
                 // A '+' segment does not overwrite the shape the split gave that piece.
                 if (!"+".Equals(Convert.ToString(shape[num])))
@@ -618,13 +618,13 @@ namespace W3
                 // faces are gone afterwards.
                 bool flag = planarInfo.S2OA(firstEdge) == planarInfo.f2Ow();
                 bool flag2 = planarInfo.S2OA(reverseFirst) == planarInfo.f2Ow();
-                Edge mergedEdge = info.p28f(bendNode);
+                Edge mergedEdge = info.RemoveCrossing(bendNode);
                 Edge reverseMerged = info.m2ON(mergedEdge);
                 if (listener != null)
                 {
                     listener.g2hf(bendNode, mergedEdge, reverseMerged, firstEdge, secondEdge);
                 }
-                // p28f may return the merged pair in either orientation, so the data is written to
+                // RemoveCrossing may return the merged pair in either orientation, so the data is written to
                 // whichever half runs from the first edge's far end to the second edge's far end.
                 // Any other outcome throws.
                 if (mergedEdge.Source == reverseFirst.Source && mergedEdge.Target == secondEdge.Target)
@@ -707,9 +707,9 @@ namespace W3
                 Edge reverseSecond = info.m2ON(secondEdge);
                 PointD sourcePortLocation = reverseFirst.SourcePortLocation;
                 PointD targetPortLocation = secondEdge.TargetPortLocation;
-                // Read before p28f removes the node.
+                // Read before RemoveCrossing removes the node.
                 PointD center = bendNode.Layout.Center;
-                Edge mergedEdge = info.p28f(bendNode);
+                Edge mergedEdge = info.RemoveCrossing(bendNode);
                 Edge reverseMerged = info.m2ON(mergedEdge);
                 if (mergedEdge.Source == reverseFirst.Source && mergedEdge.Target == secondEdge.Target)
                 {
@@ -1391,7 +1391,7 @@ namespace W3
 
             private string shape;
 
-            private readonly OrthogonalRepresentation owner;
+            private readonly t2fd owner;
 
             private int ordinal = int.MinValue;
 
@@ -1438,7 +1438,7 @@ namespace W3
                 weight = value;
             }
 
-            internal EdgeData(OrthogonalRepresentation representation)
+            internal EdgeData(t2fd representation)
             {
                 owner = representation;
             }

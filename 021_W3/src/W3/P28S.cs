@@ -9,9 +9,8 @@ namespace W3
   using System;
   using System.Collections.Generic;
 
-  internal abstract partial class P28S
+  internal partial class P28S
   {
-    public abstract void Dispose();
     internal partial class P5f7
     {
     }

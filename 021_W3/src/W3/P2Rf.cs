@@ -222,7 +222,7 @@ namespace W3
 								Edge actual = (Edge) it2.Current;
 								// Only a face edge whose target already belongs to the embedding
 								// can anchor the trial connection. Faces without one are skipped.
-								if (embedding.h28H(actual.Target))
+								if (embedding.IsNormal(actual.Target))
 								{
 									newStart = actual;
 									break;
@@ -231,7 +231,7 @@ namespace W3
 							if (newStart != null)
 							{
 								Edge newEmbEdge = graph.CreateEdge(newStart.Target, newNode, null, RelativePosition.After, null, RelativePosition.After);
-								embedding.n28q(newEmbEdge, newStart, null);
+								embedding.InsertBridgeEdge(newEmbEdge, newStart, null);
 								
 								int actCost = edgeCostProvider.H2e9(newEmbEdgeList);
 								
@@ -257,7 +257,7 @@ namespace W3
 						// This assumes at least one face offered an anchor. If no face has one,
 						// dummy stays null and this line throws.
 						Edge newEmbEdge2 = graph.CreateEdge(dummy.Target, newNode, null, RelativePosition.After, null, RelativePosition.After);
-						embedding.n28q(newEmbEdge2, dummy, null);
+						embedding.InsertBridgeEdge(newEmbEdge2, dummy, null);
 						
 						// The chosen connection is committed here, so the costs seen by later
 						// nodes include this node's saved edges.
@@ -322,7 +322,7 @@ namespace W3
 					Edge edge = (Edge) it.Current;
 					// Every part an original edge was split into, in both directions, inherits the
 					// mark, so later steps see the whole route as marked.
-					for (IEnumerator it2 = embedding.K28C(edge).GetEnumerator(); it2.MoveNext(); )
+					for (IEnumerator it2 = embedding.GetSegments(edge).GetEnumerator(); it2.MoveNext(); )
 					{
 						Edge part = (Edge) it2.Current;
 						markedEdges[part] = true;
@@ -336,7 +336,7 @@ namespace W3
 					for (IEnumerator it2 = savedOutEdges[node].GetEnumerator(); it2.MoveNext(); )
 					{
 						Edge edge = (Edge) it2.Current;
-						for (IEnumerator it3 = embedding.K28C(edge).GetEnumerator(); it3.MoveNext(); )
+						for (IEnumerator it3 = embedding.GetSegments(edge).GetEnumerator(); it3.MoveNext(); )
 						{
 							Edge part = (Edge) it3.Current;
 							markedEdges[part] = true;
@@ -753,11 +753,11 @@ namespace W3
 						// Helper points of degree four are registered as crossings and points of
 						// degree two as bends. The code below relies on this to tell helper nodes
 						// from original ones.
-						embedding.g28v(createdNode);
+						embedding.MarkCrossing(createdNode);
 					}
 					else if (structNode.OutDegree == 2)
 					{
-						embedding.D28U(createdNode);
+						embedding.MarkDummy(createdNode);
 					}
 				}
 			}
@@ -819,7 +819,7 @@ namespace W3
 				{
 					// A segment between two original nodes reuses the original edge. A segment
 					// touching a helper node gets a new edge.
-					if ((!(embedding.h28H(newSource))) || (!(embedding.h28H(newTarget))))
+					if ((!(embedding.IsNormal(newSource))) || (!(embedding.IsNormal(newTarget))))
 					{
 						// edge was not there before and has to be inserted as a new edge
 						newEdge = topology.CreateEdge(newSource, newTarget, null, RelativePosition.After, null, RelativePosition.After);
@@ -870,14 +870,14 @@ namespace W3
 			for (IEnumerator nodes = topology.Nodes.GetEnumerator(); nodes.MoveNext(); )
 			{
 				Node node = (Node) nodes.Current;
-				if (embedding.h28H(node))
+				if (embedding.IsNormal(node))
 				{
 					for (IEnumerator edges = node.OutEdges.GetEnumerator(); edges.MoveNext(); )
 					{
 						Edge curEdge = (Edge) edges.Current;
 						// A walk starts only at the first edge leaving an original node toward a
 						// helper node, so each split route is recorded once, from its source side.
-						if ((embedding.v2OG(curEdge)) || (embedding.h28H(curEdge.Target)))
+						if ((embedding.v2OG(curEdge)) || (embedding.IsNormal(curEdge.Target)))
 						{
 							continue;
 						}
@@ -885,7 +885,7 @@ namespace W3
 						YList<Edge> pathToBeReconnected = new YList<Edge>();
 						Edge firstEdge = structEdgeToOrigEdgeMap[reconnectedEdges[curEdge]];
 						
-						while (!embedding.h28H(curEdge.Target))
+						while (!embedding.IsNormal(curEdge.Target))
 						{
 							Node adjacentNode = curEdge.Target;
 							pathToBeReconnected.Add(curEdge);
@@ -903,8 +903,8 @@ namespace W3
 						
 						// add the last edge that reaches the original node
 						pathToBeReconnected.Add(curEdge);
-						embedding.F28Z(firstEdge, pathToBeReconnected.ToArray());
-						embedding.o28z(firstEdge, pathToBeReconnected, u2en.u2eK);
+						embedding.FireEdgeSplit(firstEdge, pathToBeReconnected.ToArray());
+						embedding.UpdateRecoveryInfo(firstEdge, pathToBeReconnected, u2en.u2eK);
 					}
 				}
 			}
@@ -925,7 +925,7 @@ namespace W3
 				for (IEnumerator it3 = topology.Nodes.GetEnumerator(); it3.MoveNext(); )
 				{
 					Node node = (Node) it3.Current;
-					if (embedding.h28H(node))
+					if (embedding.IsNormal(node))
 					{
 						for (IEnumerator ota = new YList<Edge>((IEnumerable<Edge>) node.OutEdges).GetEnumerator(); ota.MoveNext(); )
 						{
@@ -939,7 +939,7 @@ namespace W3
 							// For each route the walk follows helper nodes while they lie inside
 							// the grown box of the node. The port then moves to the last helper
 							// point, so the route leaves the node there.
-							while (embedding.w28n(anotherEdge.Target))
+							while (embedding.IsDummy(anotherEdge.Target))
 							{
 								Node targetNode = anotherEdge.Target;
 								j2MV targetLoc = nodeToLocationMap[targetNode];
@@ -954,7 +954,7 @@ namespace W3
 								Edge correct = (targetNode.YX3r == anotherEdge) ? targetNode.AX3t : targetNode.YX3r;
 								
 								lastTargetLoc = correct.SourcePortLocation;
-								anotherEdge = embedding.p28f(targetNode);
+								anotherEdge = embedding.RemoveCrossing(targetNode);
 								if (anotherEdge.Source != node)
 								{
 									anotherEdge = embedding.m2ON(anotherEdge);
@@ -981,11 +981,11 @@ namespace W3
 				for (IEnumerator it3 = topology.Nodes.GetEnumerator(); it3.MoveNext(); )
 				{
 					Node node = (Node) it3.Current;
-					if (embedding.w28n(node))
+					if (embedding.IsDummy(node))
 					{
 						// Called on every helper node of this kind even when ports are not
 						// adjusted.
-						embedding.p28f(node);
+						embedding.RemoveCrossing(node);
 					}
 				}
 			}
@@ -1030,7 +1030,7 @@ namespace W3
 		
 		public void  Dispose()
 		{
-			embedding.P2Pd();
+			embedding.RestoreOriginalEdges();
 			embedding.Dispose();
 		}
 		

@@ -102,13 +102,13 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 
 	/// <summary>
 	/// Applies only when the group object differs from the current edge itself. Each other edge of
-	/// that group that fails jWwE has its item list suspended with O5o1 and its mapper entry set to
+	/// that group that fails IsHierarchicalEdge has its item list suspended with O5o1 and its mapper entry set to
 	/// null. FinalizeCurrentEdge undoes this, so the two calls must come in pairs.
 	/// </summary>
 	protected internal override void InitializeCurrentEdge()
 	{
 		Edge currentEdge = base.Context.CurrentEdge;
-		yWje helper = base.Configuration.LW9S();
+		EdgeRoutingData helper = base.Configuration.LW9S();
 		object group = helper.TWwX(currentEdge);
 		suspendedEntries = null;
 		if (group != currentEdge)
@@ -118,7 +118,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			IMapper<object, List<oW3Z.j5oE>> data = graph.Context.GetData<IMapper<object, List<oW3Z.j5oE>>>(zaldaNia.Layout.Router.EdgeRouter.tWOi);
 			foreach (Edge edge in graph.Edges)
 			{
-				if (helper.TWwX(edge) == group && !helper.jWwE(edge))
+				if (helper.TWwX(edge) == group && !helper.IsHierarchicalEdge(edge))
 				{
 					List<oW3Z.j5oE> list = data[edge];
 					if (list != null)
@@ -158,17 +158,17 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	}
 
 	/// <summary>
-	/// Only edges that pass jWwE and list at least one valid segment index are considered. If every
+	/// Only edges that pass IsHierarchicalEdge and list at least one valid segment index are considered. If every
 	/// segment is listed, the edge stays whole and only gets port candidates. Otherwise it is cut
 	/// into parts wherever the listed state changes from one segment to the next. The original edge
 	/// is removed from the graph and must be reinserted later by MergeSplitEdges.
 	/// </summary>
-	internal static List<SplitEdge> SplitEdges(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter router, yWje helper, IMapper<Edge, EQJ[]> labelData)
+	internal static List<SplitEdge> SplitEdges(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter router, EdgeRoutingData helper, IMapper<Edge, EQJ[]> labelData)
 	{
 		List<SplitEdge> list = new List<SplitEdge>();
 		foreach (Edge item in graph.Edges.ToYList())
 		{
-			if (!helper.jWwE(item))
+			if (!helper.IsHierarchicalEdge(item))
 			{
 				continue;
 			}
@@ -199,11 +199,11 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			{
 				if (nW.CW5h(0).HasValue)
 				{
-					AssignPortCandidates(helper, item, item, helper.GWjc(item), true);
+					AssignPortCandidates(helper, item, item, helper.GetEdgeDescriptor(item), true);
 				}
 				if (nW.CW5h(array2.Length - 1).HasValue)
 				{
-					AssignPortCandidates(helper, item, item, helper.GWjc(item), false);
+					AssignPortCandidates(helper, item, item, helper.GetEdgeDescriptor(item), false);
 				}
 				continue;
 			}
@@ -223,12 +223,12 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 				if (array2[i - 1] != array2[i])
 				{
 					PointD firstEndPoint = lineSegment.FirstEndPoint;
-					Node node2 = helper.gWjn(firstEndPoint);
+					Node node2 = helper.AddFakeNode(firstEndPoint);
 					splitEdge.DummyNodes.Add(node2);
-					Edge edge = helper.KWjU(node, node2);
+					Edge edge = helper.AddFakeEdge(node, node2);
 					splitEdge.Parts.Add(new EdgePart(edge, num, i - 1));
-					helper.CWw7(edge, item);
-					EdgeRouterEdgeDescriptor edgeRouterEdgeDescriptor = helper.GWjc(item).CreateCopy();
+					helper.MapOriginal(edge, item);
+					EdgeRouterEdgeDescriptor edgeRouterEdgeDescriptor = helper.GetEdgeDescriptor(item).CreateCopy();
 					// Only the part that still starts at the original source keeps the sketched
 					// source port. Later parts start at a dummy node and need no minimum first
 					// segment.
@@ -243,16 +243,16 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 					}
 					edgeRouterEdgeDescriptor.MinimumLastSegmentLength = 0.0;
 					edgeRouterEdgeDescriptor.IntermediateRoutingPoints = null;
-					helper.AWjq(edge, edgeRouterEdgeDescriptor);
+					helper.MapEdgeDescriptor(edge, edgeRouterEdgeDescriptor);
 					if (array2[i])
 					{
-						helper.EWw3(edge, false);
+						helper.SetHierarchicalEdge(edge, false);
 						// Segments num to i-1 take their points straight from the sketch.
 						ApplyFixedPath(edge, array, num, i);
 					}
 					else
 					{
-						helper.EWw3(edge, true);
+						helper.SetHierarchicalEdge(edge, true);
 					}
 					node = node2;
 					num = i;
@@ -262,19 +262,19 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 				// belongs to it.
 				if (i == rXAg.GXAl(array) - 1)
 				{
-					Edge edge2 = helper.KWjU(node, item.Target);
-					helper.CWw7(edge2, item);
+					Edge edge2 = helper.AddFakeEdge(node, item.Target);
+					helper.MapOriginal(edge2, item);
 					edge2.TargetPortLocation = array[^1];
 					if (array2[i])
 					{
-						helper.EWw3(edge2, true);
+						helper.SetHierarchicalEdge(edge2, true);
 					}
 					else
 					{
-						helper.EWw3(edge2, false);
+						helper.SetHierarchicalEdge(edge2, false);
 						ApplyFixedPath(edge2, array, num, i + 1);
 					}
-					EdgeRouterEdgeDescriptor edgeRouterEdgeDescriptor2 = helper.GWjc(item).CreateCopy();
+					EdgeRouterEdgeDescriptor edgeRouterEdgeDescriptor2 = helper.GetEdgeDescriptor(item).CreateCopy();
 					if (item.Source == edge2.Source)
 					{
 						edge2.SourcePortLocation = array[0];
@@ -286,7 +286,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 					}
 					AssignPortCandidates(helper, item, edge2, edgeRouterEdgeDescriptor2, false);
 					edgeRouterEdgeDescriptor2.IntermediateRoutingPoints = null;
-					helper.AWjq(edge2, edgeRouterEdgeDescriptor2);
+					helper.MapEdgeDescriptor(edge2, edgeRouterEdgeDescriptor2);
 					splitEdge.Parts.Add(new EdgePart(edge2, num, i));
 				}
 			}
@@ -327,7 +327,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 					}
 				}
 			}
-			// Each joint between a part that passes jWwE and one that fails it gets port
+			// Each joint between a part that passes IsHierarchicalEdge and one that fails it gets port
 			// candidates at the dummy node. Those candidates follow the sketched direction when it
 			// is known, and otherwise the neighbouring fixed segment.
 			graph.Remove(item3.OriginalEdge);
@@ -339,7 +339,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 				nW59 nW3 = router.BWPp(item3.OriginalEdge);
 				if (previous != null)
 				{
-					if (!helper.jWwE(previous.Edge) && helper.jWwE(partEdge))
+					if (!helper.IsHierarchicalEdge(previous.Edge) && helper.IsHierarchicalEdge(partEdge))
 					{
 						PointD[] array5 = rXAg.JXAN(previous.Edge);
 						LineSegment lineSegment2 = rXAg.lXA1(array5, rXAg.GXAl(array5) - 1);
@@ -347,35 +347,35 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 						Direction? direction = nW3.CW5h(part.FirstSegment);
 						if (direction.HasValue)
 						{
-							EdgeRouterCosts edgeRouterCosts = helper.GWjc(partEdge).EdgeRouterCosts;
+							EdgeRouterCosts edgeRouterCosts = helper.GetEdgeDescriptor(partEdge).EdgeRouterCosts;
 							candidates = CreateDirectionCandidates(direction.Value, lineSegment2, false, edgeRouterCosts.SketchViolationCost);
 						}
 						else
 						{
-							candidates = CreateSegmentCandidates(lineSegment2, false, helper.GWjc(partEdge));
+							candidates = CreateSegmentCandidates(lineSegment2, false, helper.GetEdgeDescriptor(partEdge));
 						}
-						helper.TWjf(partEdge, candidates, true);
+						helper.MapPortCandidates(partEdge, candidates, true);
 					}
-					else if (helper.jWwE(previous.Edge) && !helper.jWwE(partEdge))
+					else if (helper.IsHierarchicalEdge(previous.Edge) && !helper.IsHierarchicalEdge(partEdge))
 					{
 						LineSegment lineSegment3 = rXAg.RXAR(partEdge);
 						List<LayoutPortCandidate> candidates2;
 						Direction? direction2 = nW3.CW5h(previous.LastSegment);
 						if (direction2.HasValue)
 						{
-							EdgeRouterCosts edgeRouterCosts2 = helper.GWjc(partEdge).EdgeRouterCosts;
+							EdgeRouterCosts edgeRouterCosts2 = helper.GetEdgeDescriptor(partEdge).EdgeRouterCosts;
 							candidates2 = CreateDirectionCandidates(KPz.MO2(direction2.Value), lineSegment3, true, edgeRouterCosts2.SketchViolationCost);
 						}
 						else
 						{
-							candidates2 = CreateSegmentCandidates(lineSegment3, true, helper.GWjc(previous.Edge));
+							candidates2 = CreateSegmentCandidates(lineSegment3, true, helper.GetEdgeDescriptor(previous.Edge));
 						}
-						helper.TWjf(previous.Edge, candidates2, false);
+						helper.MapPortCandidates(previous.Edge, candidates2, false);
 					}
 				}
-				if (helper.jWwE(partEdge))
+				if (helper.IsHierarchicalEdge(partEdge))
 				{
-					EdgeRouterEdgeDescriptor edgeRouterEdgeDescriptor3 = helper.GWjc(partEdge);
+					EdgeRouterEdgeDescriptor edgeRouterEdgeDescriptor3 = helper.GetEdgeDescriptor(partEdge);
 					// The extra 5 is taken off again in RestoreMinimumSegmentLengths. Both must
 					// match, or the octilinear minimums drift with every run.
 					if (edgeRouterEdgeDescriptor3.RoutingStyle == RoutingStyle.Octilinear)
@@ -395,21 +395,21 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	/// same edge. Otherwise candidates are built from the sketched port offset, if it lies on the
 	/// node border.
 	/// </summary>
-	private static void AssignPortCandidates(yWje helper, Edge originalEdge, Edge targetEdge, EdgeRouterEdgeDescriptor descriptor, bool atSource)
+	private static void AssignPortCandidates(EdgeRoutingData helper, Edge originalEdge, Edge targetEdge, EdgeRouterEdgeDescriptor descriptor, bool atSource)
 	{
-		IEnumerable<LayoutPortCandidate> enumerable = helper.lWjk(originalEdge, atSource);
+		IEnumerable<LayoutPortCandidate> enumerable = helper.GetPortCandidates(originalEdge, atSource);
 		if (enumerable != null)
 		{
 			if (targetEdge != originalEdge)
 			{
-				helper.TWjf(targetEdge, enumerable, atSource);
+				helper.MapPortCandidates(targetEdge, enumerable, atSource);
 			}
 			return;
 		}
 		List<LayoutPortCandidate> list = CreateSketchPortCandidates(originalEdge, descriptor, atSource);
 		if (list != null)
 		{
-			helper.TWjf(targetEdge, list, atSource);
+			helper.MapPortCandidates(targetEdge, list, atSource);
 		}
 	}
 
@@ -552,18 +552,18 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 
 	/// <summary>
 	/// Entries are matched to originalEdge.Labels by index, so both must be in the same order. An
-	/// entry on a segment of a part that passes jWwE is appended to that part's data. Any other
+	/// entry on a segment of a part that passes IsHierarchicalEdge is appended to that part's data. Any other
 	/// entry gets a copy of the label on its part, and the entry's shape is set to the label's
 	/// current layout.
 	/// </summary>
-	private static void TransferLabelData(yWje helper, IMapper<Edge, EQJ[]> labelData, SplitEdge splitEdge, EQJ[] entries, nW59 info)
+	private static void TransferLabelData(EdgeRoutingData helper, IMapper<Edge, EQJ[]> labelData, SplitEdge splitEdge, EQJ[] entries, nW59 info)
 	{
 		Edge originalEdge = splitEdge.OriginalEdge;
 		for (int i = 0; i < entries.Length; i++)
 		{
 			EQJ eQJ = entries[i];
 			EdgePart part = splitEdge.GetPartForSegment(info.KW5f(i));
-			if (info.YW5I(i) && helper.jWwE(part.Edge))
+			if (info.YW5I(i) && helper.IsHierarchicalEdge(part.Edge))
 			{
 				AppendLabelData(part.Edge, eQJ, labelData);
 				continue;
@@ -571,7 +571,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			EdgeLabel edgeLabel = originalEdge.Labels[i];
 			IOrientedRectangle layout = edgeLabel.Layout;
 			EdgeLabel edgeLabel2 = part.Edge.XXXv(layout);
-			helper.iWjI(edgeLabel2, helper.rWjt(edgeLabel));
+			helper.SetModelParameter(edgeLabel2, helper.GetModelParameter(edgeLabel));
 			edgeLabel2.Layout = layout;
 			eQJ.DQa.SetShape(layout);
 		}
@@ -598,7 +598,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	/// Labels on listed segments stay with the original edge. Each other label is copied onto its
 	/// part and recorded there, so MergeSplitEdges can write the routed layout back by index.
 	/// </summary>
-	private static void TransferLabels(yWje helper, nW59 info, SplitEdge splitEdge, EdgeLabel[] labels)
+	private static void TransferLabels(EdgeRoutingData helper, nW59 info, SplitEdge splitEdge, EdgeLabel[] labels)
 	{
 		HashSet<int> hashSet = new HashSet<int>(info.LWyd());
 		for (int i = 0; i < labels.Length; i++)
@@ -609,7 +609,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 				EdgePart part = splitEdge.GetPartForSegment(info.KW5f(i));
 				IOrientedRectangle layout = edgeLabel.Layout;
 				EdgeLabel edgeLabel2 = part.Edge.XXXv(layout);
-				helper.iWjI(edgeLabel2, helper.rWjt(edgeLabel));
+				helper.SetModelParameter(edgeLabel2, helper.GetModelParameter(edgeLabel));
 				edgeLabel2.Layout = layout;
 				part.AddOriginalLabel(edgeLabel);
 			}
@@ -678,7 +678,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 		return list;
 	}
 
-	internal static void RestoreMinimumSegmentLengths(yWje helper, List<SplitEdge> splitEdges)
+	internal static void RestoreMinimumSegmentLengths(EdgeRoutingData helper, List<SplitEdge> splitEdges)
 	{
 		if (splitEdges == null || vu.yR(splitEdges))
 		{
@@ -689,9 +689,9 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			for (int i = 0; i < item.Parts.Count; i++)
 			{
 				Edge partEdge = item.Parts[i].Edge;
-				if (helper.jWwE(partEdge))
+				if (helper.IsHierarchicalEdge(partEdge))
 				{
-					EdgeRouterEdgeDescriptor edgeRouterEdgeDescriptor = helper.GWjc(partEdge);
+					EdgeRouterEdgeDescriptor edgeRouterEdgeDescriptor = helper.GetEdgeDescriptor(partEdge);
 					if (edgeRouterEdgeDescriptor.RoutingStyle == RoutingStyle.Octilinear)
 					{
 						edgeRouterEdgeDescriptor.MinimumFirstSegmentLength -= 5.0;
@@ -707,7 +707,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	/// layouts back, and removes the dummy nodes. Must run after routing and before the parts are
 	/// reused.
 	/// </summary>
-	internal static void MergeSplitEdges(LayoutGraph graph, yWje helper, List<SplitEdge> splitEdges)
+	internal static void MergeSplitEdges(LayoutGraph graph, EdgeRoutingData helper, List<SplitEdge> splitEdges)
 	{
 		if (splitEdges == null || vu.yR(splitEdges))
 		{
@@ -722,7 +722,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			{
 				Edge partEdge = item.Parts[i].Edge;
 				YList<PointD> yList2 = rXAg.rXA5(partEdge);
-				if (helper.jWwE(partEdge))
+				if (helper.IsHierarchicalEdge(partEdge))
 				{
 					RemoveCollinearPoints(yList2);
 				}

@@ -193,16 +193,16 @@ namespace W3
         }
 
         /// <summary>
-        /// Does nothing unless U7Rm holds. After o7lr, W7lO is called on both later exits.
+        /// Does nothing unless U7Rm holds. After HideGroups, UnhideGroups is called on both later exits.
         /// </summary>
-        public void AssignGroupNodePortCandidates(HierarchicalLayoutContext context, w7l8 groupInfo, IMapper<Edge, bool> directSourceEdges, IMapper<Edge, bool> directTargetEdges)
+        public void AssignGroupNodePortCandidates(HierarchicalLayoutContext context, GroupingSupport groupInfo, IMapper<Edge, bool> directSourceEdges, IMapper<Edge, bool> directTargetEdges)
         {
-            if (!groupInfo.U7Rm())
+            if (!groupInfo.HasGroups)
             {
                 return;
             }
             ItemFactory itemFactory = context.ItemFactory;
-            groupInfo.o7lr();
+            groupInfo.HideGroups();
             V7Hm edgeInfo = V7Hm.s7Hp(graph);
             foreach (Edge edge in graph.Edges)
             {
@@ -211,14 +211,14 @@ namespace W3
                 Node target = edge.Target;
                 Node source = edge.Source;
                 // An edge gets a direct flag at an end only if that end is a group node that, by
-                // J7uz, holds the other end, and only if the edge is not excluded by edgeInfo.
+                // IsDescendant, holds the other end, and only if the edge is not excluded by edgeInfo.
                 if (directGroupContentEdgeRouting && !excluded)
                 {
-                    if (groupInfo.H7uY(source) && groupInfo.J7uz(target, source))
+                    if (groupInfo.IsGroupNode(source) && groupInfo.IsDescendant(target, source))
                     {
                         directSourceEdges[edge] = true;
                     }
-                    if (groupInfo.H7uY(target) && groupInfo.J7uz(source, target))
+                    if (groupInfo.IsGroupNode(target) && groupInfo.IsDescendant(source, target))
                     {
                         directTargetEdges[edge] = true;
                     }
@@ -228,7 +228,7 @@ namespace W3
             IMapper<Edge, object> targetPortGroupIds = graph.Context.GetItemData<object>(LayoutKeys.TargetPortGroupIdDataKey);
             if (sourcePortGroupIds == null && targetPortGroupIds == null)
             {
-                groupInfo.W7lO();
+                groupInfo.UnhideGroups();
                 return;
             }
             IMapper<Node, NodePortCandidates> nodePortCandidates = graph.Context.GetItemData<NodePortCandidates>(NodePortCandidates.NodePortCandidatesDataKey);
@@ -237,7 +237,7 @@ namespace W3
             IMapper<Edge, double?> directedness = graph.Context.GetItemData<double?>(LayoutKeys.EdgeDirectednessDataKey);
             foreach (Node node in graph.Nodes)
             {
-                if (!groupInfo.H7uY(node))
+                if (!groupInfo.IsGroupNode(node))
                 {
                     continue;
                 }
@@ -259,7 +259,7 @@ namespace W3
                         groupEdges.Add(nodeEdge);
                     }
                 }
-                S715 layers = groupInfo.P7uZ(node);
+                S715 layers = groupInfo.GetGroupData(node);
                 foreach (YList<Edge> item in edgeLists)
                 {
                     if (item.Count <= 1)
@@ -320,7 +320,7 @@ namespace W3
                     }
                 }
             }
-            groupInfo.W7lO();
+            groupInfo.UnhideGroups();
         }
 
         /// <summary>
@@ -328,9 +328,9 @@ namespace W3
         /// edge whose candidate passes Sjk or njF decides the side at once. Equal counts, including
         /// an empty list, give Any.
         /// </summary>
-        private static PortSides DetermineGroupSide(YList<Edge> edges, Node node, HierarchicalLayoutContext context, w7l8 groupInfo, IMapper<Edge, double?> directednessMapper)
+        private static PortSides DetermineGroupSide(YList<Edge> edges, Node node, HierarchicalLayoutContext context, GroupingSupport groupInfo, IMapper<Edge, double?> directednessMapper)
         {
-            S715 layers = groupInfo.P7uZ(node);
+            S715 layers = groupInfo.GetGroupData(node);
             int topLayer = layers.P71q.Index;
             int bottomLayer = layers.u71k.Index;
             int topCount = 0;
@@ -361,7 +361,7 @@ namespace W3
                     {
                         bottomCount++;
                     }
-                    else if (edgeContext.EdgeDescriptor.DirectGroupContentEdgeRouting && ((atSource && groupInfo.J7uz(edge.Target, node)) || (!atSource && groupInfo.J7uz(edge.Source, node))))
+                    else if (edgeContext.EdgeDescriptor.DirectGroupContentEdgeRouting && ((atSource && groupInfo.IsDescendant(edge.Target, node)) || (!atSource && groupInfo.IsDescendant(edge.Source, node))))
                     {
                         if (atSource == !reversed)
                         {
@@ -453,13 +453,13 @@ namespace W3
         /// 2..5, one opposite node at layer 7 adds 7. A group node spanning 1..3 is clipped to 2..3
         /// and adds 2.5. The result is floor(9.5 / 2) = 4. An empty list gives 0.
         /// </summary>
-        private static int CalculateAverageLayer(Node node, YList<Edge> edges, HierarchicalLayoutContext context, w7l8 groupInfo)
+        private static int CalculateAverageLayer(Node node, YList<Edge> edges, HierarchicalLayoutContext context, GroupingSupport groupInfo)
         {
             if (edges.tRP == 0)
             {
                 return 0;
             }
-            S715 layers = groupInfo.P7uZ(node);
+            S715 layers = groupInfo.GetGroupData(node);
             int topLayer = layers.P71q.Index;
             int bottomLayer = layers.u71k.Index;
             double sum = 0.0;
@@ -495,12 +495,12 @@ namespace W3
         /// Always returns a pair {first, last}. A group node gives its layer span, and any other
         /// node gives its own layer twice.
         /// </summary>
-        private static int[] GetLayerRange(Node node, HierarchicalLayoutContext context, w7l8 groupInfo)
+        private static int[] GetLayerRange(Node node, HierarchicalLayoutContext context, GroupingSupport groupInfo)
         {
             int layer;
-            if (groupInfo.H7uY(node))
+            if (groupInfo.IsGroupNode(node))
             {
-                S715 layers = groupInfo.P7uZ(node);
+                S715 layers = groupInfo.GetGroupData(node);
                 return new int[2] { layers.P71q.Index, layers.u71k.Index };
             }
             layer = context.GetNodeContext(node).Layer;

@@ -20,7 +20,7 @@ namespace W3 {
     public void iNDl(tggX graph) {
       C2Mu = graph.Lg7P();
       P28S layout = new P28S(C2Mu);
-      layout.i2P3(graph.Rg7R().B2PE());
+      layout.SetWeightProvider(graph.Rg7R().B2PE());
       // The list is cleared first, so it holds only the edges set aside in this run, plus those
       // added by vNiq.
       nND1().Clear();

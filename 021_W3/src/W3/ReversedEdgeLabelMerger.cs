@@ -22,23 +22,23 @@ namespace W3
 
         protected void MergeReversedEdgeLabels()
         {
-            bool[] isMarked = b2V3.r203();
+            bool[] isMarked = b2V3.ComputeKandinskyEdges();
             foreach (zaldaNia.Layout.Graph.Edge originalEdge in P2V1.Edges)
             {
                 zaldaNia.Layout.Graph.Edge edge = originalEdge;
                 if (isMarked[edge.Index])
                 {
-                    zaldaNia.Layout.Graph.Edge edge2 = g2VY.a2O8(b2V3.V2fW(edge));
-                    // Both ends are resolved through V2fW when R2f1 holds, so labels land on the
+                    zaldaNia.Layout.Graph.Edge edge2 = g2VY.a2O8(b2V3.GetReverseEdge(edge));
+                    // Both ends are resolved through GetReverseEdge when IsInsertedEdge holds, so labels land on the
                     // same edge whichever side of the pair is visited.
-                    if (b2V3.R2f1(edge2))
+                    if (b2V3.IsInsertedEdge(edge2))
                     {
-                        edge2 = b2V3.V2fW(edge2);
+                        edge2 = b2V3.GetReverseEdge(edge2);
                     }
 
-                    if (b2V3.R2f1(edge))
+                    if (b2V3.IsInsertedEdge(edge))
                     {
-                        edge = b2V3.V2fW(edge);
+                        edge = b2V3.GetReverseEdge(edge);
                     }
 
                     List<EQJ> list = U2Vl[edge];
@@ -48,9 +48,9 @@ namespace W3
                     U2Vl[edge] = null;
                     if (list2 != null && list != null)
                     {
-                        // Whether the edge as enumerated satisfies R2f1 decides which list
+                        // Whether the edge as enumerated satisfies IsInsertedEdge decides which list
                         // receives the other and is kept.
-                        if (b2V3.R2f1(originalEdge))
+                        if (b2V3.IsInsertedEdge(originalEdge))
                         {
                             vu.jO(list2, list);
                             U2Vl[edge2] = list2;

@@ -81,7 +81,7 @@ internal class S715
 
 	public HierarchicalLayoutLayer I7lE;
 
-	internal w7l8 n7l3;
+	internal GroupingSupport n7l3;
 
 	internal FYu<object> v7lY;
 
@@ -102,7 +102,7 @@ internal class S715
 	/// rectangle. t7lu is set and the node's real layout is kept in f7lR. ComputeWeights changes
 	/// its counting while t7lu is set.
 	/// </summary>
-	internal S715(w7l8 owner, Node groupNode)
+	internal S715(GroupingSupport owner, Node groupNode)
 	{
 		r7lx = new i34<Node, double>();
 		n7l3 = owner;
@@ -973,7 +973,7 @@ internal class S715
 		WeightComparer weightComparer = new WeightComparer();
 		weightComparer.Weights = weights;
 		ComputeWeights(layerIndex, weightComparer.Weights, relevantNodes, downward);
-		n7l3.l7R3.MXLr();
+		n7l3.graph.MXLr();
 		Comparison<object> comparison = weightComparer.Compare;
 		System.Collections.Generic.IComparer<object> comparer = W3.IEnumerableExtensions.CreateComparer(comparison);
 		SortLayer(layerIndex, comparer, context);
@@ -1063,7 +1063,7 @@ internal class S715
 				continue;
 			}
 			Node node = (Node)item;
-			HierarchicalLayoutNodeType type = n7l3.l7RY.GetNodeContext(node).Type;
+			HierarchicalLayoutNodeType type = n7l3.context.GetNodeContext(node).Type;
 			if (t7lu && type != HierarchicalLayoutNodeType.GroupBegin && type != HierarchicalLayoutNodeType.GroupEnd)
 			{
 				continue;
@@ -1225,8 +1225,8 @@ internal class S715
 	/// </summary>
 	public void Q71v(P7Qi constraints, HierarchicalLayoutLayer layer, bool top, double offset)
 	{
-		HierarchicalLayoutContext context = n7l3.l7RY;
-		LayoutGraph graph = n7l3.l7R3;
+		HierarchicalLayoutContext context = n7l3.context;
+		LayoutGraph graph = n7l3.graph;
 		bool useInsets = Kwt.Twq(graph);
 		Y7oI y7oI = i71j(layer.Index);
 		Node beginNode = null;
@@ -1284,9 +1284,9 @@ internal class S715
 						double left = beginNode.Layout.X + beginNode.Layout.Width;
 						double right = node.Layout.X;
 						Node associatedNode = nodeContext.AssociatedNode;
-						InsetsD insets = n7l3.k7l4(associatedNode);
+						InsetsD insets = n7l3.GetGroupPadding(associatedNode);
 						double borderDistance = GetBorderDistance(associatedNode, context, top);
-						InsetsD? extraInsets = w7l8.y7u5(nodeContext, context);
+						InsetsD? extraInsets = GroupingSupport.GetGroupInsets(nodeContext, context);
 						P7Qi.KynP kynP = ((!useInsets) ? constraints.o7Qv(this, 0.0, borderDistance, insets.Top, left, !top, right, !top) : constraints.l7QH(this, 0.0, borderDistance, insets.Top, extraInsets.Value.Top, 0.0, left - extraInsets.Value.Left, !top, right + extraInsets.Value.Right, !top, false, 0.0));
 						// The top limit is the higher of the two borders plus offset. It is then
 						// lowered so it clears the content between the borders and each child's
@@ -1353,7 +1353,7 @@ internal class S715
 								}
 								else if (v7Hm.S7Hq(associatedEdge) == l7KM.x7Kr)
 								{
-									S715 cluster = n7l3.P7uZ(oppositeContext.GroupNode);
+									S715 cluster = n7l3.GetGroupData(oppositeContext.GroupNode);
 									constraints.N7Qc(cluster, edge, 1);
 								}
 							}
@@ -1420,9 +1420,9 @@ internal class S715
 						double left = beginNode.Layout.X + beginNode.Layout.Width;
 						double right = node.Layout.X;
 						Node associatedNode = nodeContext.AssociatedNode;
-						InsetsD insets = n7l3.k7l4(associatedNode);
+						InsetsD insets = n7l3.GetGroupPadding(associatedNode);
 						double borderDistance = GetBorderDistance(associatedNode, context, top);
-						InsetsD? extraInsets = w7l8.y7u5(nodeContext, context);
+						InsetsD? extraInsets = GroupingSupport.GetGroupInsets(nodeContext, context);
 						P7Qi.KynP kynP = ((!useInsets) ? constraints.o7Qv(this, 0.0, insets.Bottom, borderDistance, left, !top, right, !top) : constraints.l7QH(this, 0.0, insets.Bottom, borderDistance, 0.0, extraInsets.Value.Bottom, left - extraInsets.Value.Left, !top, right + extraInsets.Value.Right, !top, false, 0.0));
 						IMapper<Node, SizeD?> itemData = graph.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
 						if (itemData != null)
@@ -1498,7 +1498,7 @@ internal class S715
 								}
 								else if (v7Hm.S7Hq(associatedEdge) == l7KM.x7Kr)
 								{
-									S715 cluster = n7l3.P7uZ(oppositeContext.GroupNode);
+									S715 cluster = n7l3.GetGroupData(oppositeContext.GroupNode);
 									constraints.N7Qc(edge, cluster, 1);
 								}
 							}
@@ -1592,23 +1592,23 @@ internal class S715
 	}
 
 	/// <summary>
-	/// A proxy or border node does not count as sharing a group with a node for which J7uz holds
+	/// A proxy or border node does not count as sharing a group with a node for which IsDescendant holds
 	/// against the proxy's group node.
 	/// </summary>
 	private bool InSameGroup(Node source, Node target, HierarchicalLayoutContext context)
 	{
 		HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(source);
-		if ((nodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup || nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd) && n7l3.J7uz(target, nodeContext.GroupNode))
+		if ((nodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup || nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd) && n7l3.IsDescendant(target, nodeContext.GroupNode))
 		{
 			return false;
 		}
 		HierarchicalLayoutNodeContext nodeContext2 = context.GetNodeContext(target);
-		if ((nodeContext2.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup || nodeContext2.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext2.Type == HierarchicalLayoutNodeType.GroupEnd) && n7l3.J7uz(source, nodeContext2.GroupNode))
+		if ((nodeContext2.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup || nodeContext2.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext2.Type == HierarchicalLayoutNodeType.GroupEnd) && n7l3.IsDescendant(source, nodeContext2.GroupNode))
 		{
 			return false;
 		}
-		S715 sourceCluster = n7l3.P7uZ(context.GetNodeContext(source).GroupNode);
-		S715 targetCluster = n7l3.P7uZ(context.GetNodeContext(target).GroupNode);
+		S715 sourceCluster = n7l3.GetGroupData(context.GetNodeContext(source).GroupNode);
+		S715 targetCluster = n7l3.GetGroupData(context.GetNodeContext(target).GroupNode);
 		if (sourceCluster.Equals(targetCluster))
 		{
 			return true;

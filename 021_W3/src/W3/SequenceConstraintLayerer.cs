@@ -823,13 +823,13 @@ namespace W3
           infoMap[topNode] = new SCAReversalInfo();
 
           // redirect edges whose end nodes belong to different groups
-          w7l8 gp = g.Context.GetData<w7l8>(HierarchicalLayoutCore.z7xN);
-          if (!skipGroupRedirection && gp.U7Rm()) {
+          GroupingSupport gp = g.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
+          if (!skipGroupRedirection && gp.HasGroups) {
             foreach (Edge edge in constraintGraph.Edges) {
               Node a = GetInfo(edge.Source).original;
               Node b = GetInfo(edge.Target).original;
-              Node p1 = gp.o7u4(a);
-              Node p2 = gp.o7u4(b);
+              Node p1 = gp.GetParent(a);
+              Node p2 = gp.GetParent(b);
 
               // An edge between different groups is redirected to the outermost group, or to the
               // children of the lowest common ancestor, so the order applies at the level where
@@ -839,7 +839,7 @@ namespace W3
                   Node c = p2;
                   while (p2 != null) {
                     c = p2;
-                    p2 = gp.o7u4(p2);
+                    p2 = gp.GetParent(p2);
                   }
                   Node m = GetRepresentative(c);
                   if (m == null) {
@@ -858,7 +858,7 @@ namespace W3
                   Node c = p1;
                   while (p1 != null) {
                     c = p1;
-                    p1 = gp.o7u4(p1);
+                    p1 = gp.GetParent(p1);
                   }
                   Node m = GetRepresentative(c);
                   if (m == null) {
@@ -878,16 +878,16 @@ namespace W3
                 while (p1 != null) {
                   path.Add(p1);
                   ancestors.hYP(p1);
-                  p1 = gp.o7u4(p1);
+                  p1 = gp.GetParent(p1);
                 }
                 path.Add(p1);
                 ancestors.hYP(p1);
                 Node lca = b;
-                while (!ancestors.JYr(gp.o7u4(lca))) {
-                  lca = gp.o7u4(lca);
+                while (!ancestors.JYr(gp.GetParent(lca))) {
+                  lca = gp.GetParent(lca);
                 }
                 Node p = lca;
-                Node ncestor = gp.o7u4(lca);
+                Node ncestor = gp.GetParent(lca);
                 Node pred = path[path.IndexOf(ncestor) - 1];
                 if (pred != p) {
                   Node first = GetRepresentative(p);
@@ -989,7 +989,7 @@ namespace W3
             SCAReversalInfo info = GetInfo(groupNode);
             if (info.orientation != SCAReversalInfo.UNDEF) {
               // An orientation set on a group passes to all descendants that do not yet have one.
-              PropagateOrientation(gp, gp.w7uC(group), info.orientation);
+              PropagateOrientation(gp, gp.GetDescendants(group), info.orientation);
             }
 
             // create new head node for group
@@ -1071,7 +1071,7 @@ namespace W3
             // as well; 2 is the mirror case for tails; 0 means mixed or unconstrained content.
             int anchor = GetGroupAnchor(group, gp, context);
             if (anchor != 0) {
-              foreach (Node n in gp.R7uB(group)) {
+              foreach (Node n in gp.GetChildren(group)) {
                 Node lo = GetRepresentative(n);
                 if (lo != null) {
                   tempMap[lo] = true;
@@ -1153,8 +1153,8 @@ namespace W3
                 Node parent = diaCons.GroupNode;
                 switch (diaCons.Type) {
                   case HierarchicalLayoutNodeType.GroupBegin:
-                    foreach (Node n in gp.w7uC(parent)) {
-                      if (gp.H7uY(n)) {
+                    foreach (Node n in gp.GetDescendants(parent)) {
+                      if (gp.IsGroupNode(n)) {
                         Node copy = groupHeads[n];
                         if (node != copy && copy != null && node.cXEz(copy) == null) {
                           constraintGraph.CreateEdge(node, copy);
@@ -1172,8 +1172,8 @@ namespace W3
                     }
                     break;
                   case HierarchicalLayoutNodeType.GroupEnd:
-                    foreach (Node n in gp.w7uC(parent)) {
-                      if (gp.H7uY(n)) {
+                    foreach (Node n in gp.GetDescendants(parent)) {
+                      if (gp.IsGroupNode(n)) {
                         Node copy = groupTails[n];
                         if (node != copy && copy != null && copy.cXEz(node) == null) {
                           constraintGraph.CreateEdge(copy, node);
@@ -1458,27 +1458,27 @@ namespace W3
           return c;
         }
         
-        private bool IsBeginOfEnclosingGroup(w7l8 partitioning, HierarchicalLayoutContext ctx, Node a, Node b) {
+        private bool IsBeginOfEnclosingGroup(GroupingSupport partitioning, HierarchicalLayoutContext ctx, Node a, Node b) {
           Node o1 = GetInfo(a).original;
           Node o2 = GetInfo(b).original;
           if (o1 == null || o2 == null) {
             return false;
           }
           HierarchicalLayoutNodeContext diaCons = ctx.GetNodeContext(o2);
-          return diaCons != null && diaCons.Type == HierarchicalLayoutNodeType.GroupBegin && partitioning.J7uz(o1, diaCons.GroupNode);
+          return diaCons != null && diaCons.Type == HierarchicalLayoutNodeType.GroupBegin && partitioning.IsDescendant(o1, diaCons.GroupNode);
         }
         
-        private bool IsEndOfEnclosingGroup(w7l8 partitioning, HierarchicalLayoutContext ctx, Node a, Node b) {
+        private bool IsEndOfEnclosingGroup(GroupingSupport partitioning, HierarchicalLayoutContext ctx, Node a, Node b) {
           Node o1 = GetInfo(a).original;
           Node o2 = GetInfo(b).original;
           if (o1 == null || o2 == null) {
             return false;
           }
           HierarchicalLayoutNodeContext diaCons = ctx.GetNodeContext(o2);
-          return diaCons != null && diaCons.Type == HierarchicalLayoutNodeType.GroupEnd && partitioning.J7uz(o1, diaCons.GroupNode);
+          return diaCons != null && diaCons.Type == HierarchicalLayoutNodeType.GroupEnd && partitioning.IsDescendant(o1, diaCons.GroupNode);
         }
 
-        private void PropagateOrientation(w7l8 partitioning, YList<Node> nodes, int ori) {
+        private void PropagateOrientation(GroupingSupport partitioning, YList<Node> nodes, int ori) {
           foreach (Node node in nodes) {
             Node copy = GetRepresentative(node);
             if (copy != null && GetInfo(copy).orientation == SCAReversalInfo.UNDEF) {
@@ -1486,8 +1486,8 @@ namespace W3
             }
 
             int orientation = copy != null ? GetInfo(copy).orientation : SCAReversalInfo.UNDEF;
-            if (orientation != SCAReversalInfo.UNDEF && partitioning.H7uY(node)) {
-              PropagateOrientation(partitioning, partitioning.w7uC(node), orientation);
+            if (orientation != SCAReversalInfo.UNDEF && partitioning.IsGroupNode(node)) {
+              PropagateOrientation(partitioning, partitioning.GetDescendants(node), orientation);
             }
           }
         }
@@ -1496,11 +1496,11 @@ namespace W3
         /// The result is the OR of the orientations inside the group and is cached in the map, so
         /// both calls in Build return the same bits; a value of 3 means both head and tail content.
         /// </summary>
-        private int PropagateConstraintClassification(Node n, i34<Node, object> map, w7l8 partitioning) {
+        private int PropagateConstraintClassification(Node n, i34<Node, object> map, GroupingSupport partitioning) {
           object cc = map[n];
           if (cc == null) {
             int orientation = 0;
-            foreach (Node m in partitioning.R7uB(n)) {
+            foreach (Node m in partitioning.GetChildren(n)) {
               Node nnu = GetRepresentative(m);
               if (nnu != null) {
                 orientation |= GetInfo(nnu).orientation;
@@ -1516,12 +1516,12 @@ namespace W3
         /// This returns 0 as soon as a regular member has no orientation or when head and tail
         /// nodes are mixed.
         /// </summary>
-        private int GetGroupAnchor(Node n, w7l8 i, HierarchicalLayoutContext dc) {
+        private int GetGroupAnchor(Node n, GroupingSupport i, HierarchicalLayoutContext dc) {
           int count = 0;
           bool hasOnlyExits = true;
           bool hasOnlyEntries = true;
           
-          foreach (Node m in i.R7uB(n)) {
+          foreach (Node m in i.GetChildren(n)) {
             Node nnu = GetRepresentative(m);
             if (nnu != null) {
               int layout = GetInfo(nnu).orientation;

@@ -90,23 +90,23 @@ namespace W3 {
 
         internal void FillNodeIndices(
             LayoutGraph layoutGraph,
-            w7l8 measures,
+            GroupingSupport measures,
             bool morePortCandidates)
         {
             O7ki.Jyqe[] labels = GetLabelData(layoutGraph);
             IMapper<Node, int[]> indices = layoutGraph.Context.GetItemData<int[]>(O7ki.s7hc);
             // The operators group as (!U7Rm && labels == null) || indices == null, so a missing
             // indices map always ends the method.
-            if (!measures.U7Rm() && labels == null || indices == null) {
+            if (!measures.HasGroups && labels == null || indices == null) {
                 return;
             }
             IMapper<Node, int[]> target = indices;
             foreach (Node node in layoutGraph.Nodes) {
-                Node mapped = measures.S7RW(node);
+                Node mapped = measures.GetOwnerGroupNode(node);
                 // Only nodes that have no entry yet get one, so existing results are never
                 // overwritten.
                 if (mapped != null && indices[mapped] == null) {
-                    S715 info = measures.P7uZ(mapped);
+                    S715 info = measures.GetGroupData(mapped);
                     target[mapped] = new int[]{
                 info.P71q.Index,
                 info.u71k.Index

@@ -18,7 +18,7 @@ namespace W3
 
     private LayoutGraphHider hider;
 
-    private w7l8 groupSupport;
+    private GroupingSupport groupSupport;
 
     private IMapper<Edge, Node> originalSources;
 
@@ -51,7 +51,7 @@ namespace W3
 
     internal bool IsHandledTabularNode(Node a)
     {
-      return this.GetTabularGroup(a) != null && this.groupSupport.H7uY(a);
+      return this.GetTabularGroup(a) != null && this.groupSupport.IsGroupNode(a);
     }
 
     internal Node GetTabularGroup(Node a)
@@ -282,12 +282,12 @@ namespace W3
       {
         return null;
       }
-      // o7lr and W7lO are always called in pairs around changes to groups.
-      this.groupSupport.o7lr();
+      // HideGroups and UnhideGroups are always called in pairs around changes to groups.
+      this.groupSupport.HideGroups();
       YList<Node> yList = TabularGroupSupport.CollectTabularGroups(this.graph);
       if (yList.tRP == 0)
       {
-        this.groupSupport.W7lO();
+        this.groupSupport.UnhideGroups();
         return null;
       }
       IMapper<Node, Node> result = a ? this.graph.CreateNodeDataMap<Node>() : null;
@@ -305,7 +305,7 @@ namespace W3
       {
         return;
       }
-      this.groupSupport.o7lr();
+      this.groupSupport.HideGroups();
       // Layer indices and layer constraints must be set up before Replace hides the descendants,
       // since both read the full descendant list and the group nodes.
       this.OverrideLayerIndices();
@@ -314,7 +314,7 @@ namespace W3
       {
         this.tabularGroups[i].Replace(this.hider, this.originalSources, this.originalTargets);
       }
-      this.groupSupport.W7lO();
+      this.groupSupport.UnhideGroups();
     }
 
     private void CreateTabularGroups(YList<Node> a, IMapper<Node, Node> b)
@@ -421,7 +421,7 @@ namespace W3
       {
         return;
       }
-      this.groupSupport.o7lr();
+      this.groupSupport.HideGroups();
       // Everything is unhidden before edges are restored, so the original end nodes exist again
       // when the edges are changed back.
       this.hider.UnhideAll();
@@ -440,7 +440,7 @@ namespace W3
           }
         }
       }
-      this.groupSupport.W7lO();
+      this.groupSupport.UnhideGroups();
       this.groupSupport.P7lo(a);
       this.groupSupport.A7lS(a);
       this.RestoreLayerIndices();
@@ -489,7 +489,7 @@ namespace W3
       this.graph = null;
     }
 
-    internal void SetGroupSupport(w7l8 a)
+    internal void SetGroupSupport(GroupingSupport a)
     {
       this.groupSupport = a;
     }
@@ -544,7 +544,7 @@ namespace W3
       IMapper<Node, Comparison<Node>> itemData = a.Context.GetItemData<Comparison<Node>>(HierarchicalLayout.TabularGroupChildComparisonDataKey);
       foreach (Node node in this.sortableGroups)
       {
-        YList<object> yList = TabularGroupSupport.GetSortedChildren(this.groupSupport.P7uZ(node), itemData[node], b);
+        YList<object> yList = TabularGroupSupport.GetSortedChildren(this.groupSupport.GetGroupData(node), itemData[node], b);
         YList<Node> yList2 = new YList<Node>();
         // The list is flattened depth first: a subgroup is swapped for its own sorted children at
         // the front, so its members stay together and in order.
@@ -601,8 +601,8 @@ namespace W3
       {
         return null;
       }
-      Node node = this.groupSupport.o7u4(a);
-      if (node != this.groupSupport.o7u4(b))
+      Node node = this.groupSupport.GetParent(a);
+      if (node != this.groupSupport.GetParent(b))
       {
         return null;
       }
@@ -919,7 +919,7 @@ namespace W3
         HierarchicalLayoutNodeContext nodeContext = c.GetNodeContext(info);
         if (this.BelongsToTabularGroup(info, nodeContext))
         {
-          a.R7Qj(this.groupSupport.P7uZ(this.GetContextTabularGroup(info, nodeContext)));
+          a.R7Qj(this.groupSupport.GetGroupData(this.GetContextTabularGroup(info, nodeContext)));
         }
       }
     }

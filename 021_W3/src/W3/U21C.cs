@@ -163,13 +163,13 @@ namespace W3
 			}
 			foreach (Node original in this.originalGraph.Nodes)
 			{
-				bool isIncluded = this.originalEmbedding.h28H(original);
+				bool isIncluded = this.originalEmbedding.IsNormal(original);
 				if (isIncluded)
 				{
 					bool isStar = original.OutDegree > this.maxOutDegree;
 					if (isStar)
 					{
-						// Only nodes that h28H reports as included are given a face or a size;
+						// Only nodes that IsNormal reports as included are given a face or a size;
 						// other star nodes keep the ring edge in nodeMap.
 						Edge ringEdge = (Edge)this.nodeMap[original];
 						I2ef face = this.dNiK().S2OA(ringEdge);
@@ -409,7 +409,7 @@ namespace W3
 				}
 			}
 			// Called after all original nodes are placed and before any edge paths are rebuilt.
-			this.dNiK().P2Pd();
+			this.dNiK().RestoreOriginalEdges();
 			bool useStyleTwo = this.routingStyle == 2;
 			if (useStyleTwo)
 			{

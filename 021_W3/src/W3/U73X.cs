@@ -24,7 +24,7 @@ internal sealed class U73X
   private FYu<EQJ> reversedEdgeGroups_;
   private FYu<EQJ> busEdgeGroups_;
   private FYu<Edge> busEdges_;
-  private w7l8 stateStorage_;
+  private GroupingSupport stateStorage_;
   private List<BusBundle> busBundles_;
   private i34<Node, BusBundle> busNodeToBundle_;
   private YList<Edge> storedEdges_;
@@ -57,12 +57,12 @@ internal sealed class U73X
     }
   }
 
-  internal void setGraphIntegratorStateStorage(w7l8 memento)
+  internal void setGraphIntegratorStateStorage(GroupingSupport memento)
   {
     stateStorage_ = memento;
   }
 
-  internal w7l8 getGraphIntegratorStateStorage()
+  internal GroupingSupport getGraphIntegratorStateStorage()
   {
     return stateStorage_;
   }
@@ -462,7 +462,7 @@ internal sealed class U73X
 
     // The state is captured before the bus elements are hidden, and restored in assignBusLayers
     // after unhiding.
-    stateStorage_.o7lr();
+    stateStorage_.HideGroups();
 
     hider_ = new LayoutGraphHider(layoutGraph_);
 
@@ -533,7 +533,7 @@ internal sealed class U73X
     }
 
     hider_.HideNodes(orderedNodes);
-    stateStorage_.W7lO();
+    stateStorage_.UnhideGroups();
   }
 
   /// <summary>
@@ -989,7 +989,7 @@ internal sealed class U73X
 
     stateStorage_.P7lo(layoutContext);
     stateStorage_.A7lS(layoutContext);
-    stateStorage_.Q7l9(layoutContext);
+    stateStorage_.ApplyGroupOrder(layoutContext);
   }
 
   private static void removeEmptyLayers(HierarchicalLayoutContext layoutContext)
@@ -1668,7 +1668,7 @@ internal sealed class U73X
 
   private bool isLayerExcludedByConstraints(BusBundle bundle, int layer)
   {
-    S715 descriptor = stateStorage_.P7uZ(bundle.BusNode).P719;
+    S715 descriptor = stateStorage_.GetGroupData(bundle.BusNode).P719;
     // Missing range data means no restriction.
     if (descriptor == null || descriptor.P71q == null || descriptor.u71k == null
         || isLayerInDescriptorRange(layer, descriptor))
@@ -1765,7 +1765,7 @@ internal sealed class U73X
     }
 
     stateStorage_.A7lS(layoutContext);
-    stateStorage_.Q7l9(layoutContext);
+    stateStorage_.ApplyGroupOrder(layoutContext);
   }
 
   private object getBusId(Node n, YList<Edge> busEdges, int idx)
@@ -2209,7 +2209,7 @@ internal sealed class U73X
       foreach (BusBundle busBundle in busBundles_)
       {
         layoutGraphHider.Hide(busBundle.BusNode);
-        parents.Add(stateStorage_.o7u4(busBundle.BusNode));
+        parents.Add(stateStorage_.GetParent(busBundle.BusNode));
       }
 
       foreach (var parent in parents)
@@ -2224,7 +2224,7 @@ internal sealed class U73X
           }
 
           layoutGraphHider.Hide(runner);
-          runner = stateStorage_.o7u4(runner);
+          runner = stateStorage_.GetParent(runner);
         }
       }
     }
@@ -2232,7 +2232,7 @@ internal sealed class U73X
 
   private bool hasOnlyHiddenChildren(Node folderNode)
   {
-    foreach (Node descendant in stateStorage_.w7uC(folderNode))
+    foreach (Node descendant in stateStorage_.GetDescendants(folderNode))
     {
       if (descendant.Graph != null)
       {

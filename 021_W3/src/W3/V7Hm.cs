@@ -24,7 +24,7 @@ namespace W3
         /// </summary>
         private static readonly ValueDataKey<V7Hm> InstanceDataKey = bXdP.BX2O;
 
-        private readonly w7l8 groupLayers;
+        private readonly GroupingSupport groupLayers;
 
         private readonly IMapper<Edge, EQJ[]> edgeLabels;
 
@@ -75,7 +75,7 @@ namespace W3
         private IMapper<Edge, bool>
             hasDetour;
 
-        internal V7Hm(w7l8 groupLayers, IMapper<Edge, EQJ[]> edgeLabels)
+        internal V7Hm(GroupingSupport groupLayers, IMapper<Edge, EQJ[]> edgeLabels)
         {
             this.groupLayers = groupLayers;
             this.edgeLabels = edgeLabels;
@@ -83,15 +83,15 @@ namespace W3
 
         /// <summary>
         /// Inserts the bend nodes and helper edges for every edge that A7H3 classified. The group
-        /// layer ranges are unlocked with o7lr for the duration and locked again with W7lO at the
+        /// layer ranges are unlocked with HideGroups for the duration and locked again with UnhideGroups at the
         /// end, because SetGroup registers new bend nodes in them.
         /// </summary>
         public void q7HA(LayoutGraph graph, HierarchicalLayoutContext context)
         {
             if (recursiveEdgeSet != null)
             {
-                if (groupLayers.U7Rm())
-                    groupLayers.o7lr();
+                if (groupLayers.HasGroups)
+                    groupLayers.HideGroups();
                 LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
                 IMapper<Node, bool> folderNodes = graph.Context.GetItemData<bool>(HierarchicalLayout.FolderNodesDataKey);
                 bool useColumns = graph.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.c7xX) != null;
@@ -137,8 +137,8 @@ namespace W3
                         RouteSelfLoop(edge, context);
                 }
 
-                if (groupLayers.U7Rm())
-                    groupLayers.W7lO();
+                if (groupLayers.HasGroups)
+                    groupLayers.UnhideGroups();
             }
         }
 
@@ -184,8 +184,8 @@ namespace W3
         public void A7H3(LayoutGraph graph, HierarchicalLayoutContext context, U73X excludedEdges)
         {
             graph.Context.AddData(InstanceDataKey, this);
-            if (groupLayers.U7Rm())
-                groupLayers.o7lr();
+            if (groupLayers.HasGroups)
+                groupLayers.HideGroups();
             LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
             IMapper<Node, bool> folderNodes = graph.Context.GetItemData<bool>(HierarchicalLayout.FolderNodesDataKey);
             recursiveEdges = new YList<Edge>();
@@ -206,8 +206,8 @@ namespace W3
                         bool targetIsGroup = grouping.IsGroupNode(target);
                         Node sourceGroup = sourceIsGroup ? source : sourceContext.GroupNode;
                         Node targetGroup = targetIsGroup ? target : targetContext.GroupNode;
-                        S715 sourceGroupLayers = sourceIsGroup ? groupLayers.P7uZ(sourceGroup) : null;
-                        S715 targetGroupLayers = targetIsGroup ? groupLayers.P7uZ(targetGroup) : null;
+                        S715 sourceGroupLayers = sourceIsGroup ? groupLayers.GetGroupData(sourceGroup) : null;
+                        S715 targetGroupLayers = targetIsGroup ? groupLayers.GetGroupData(targetGroup) : null;
                         Node ancestor = grouping.GetNearestCommonAncestor(source, target);
                         // The layer spans are measured on the ancestors that are direct children
                         // of the nearest common ancestor, so nested groups count as one block. For
@@ -301,8 +301,8 @@ namespace W3
                 routingTypes = null;
             }
 
-            if (groupLayers.U7Rm())
-                groupLayers.W7lO();
+            if (groupLayers.HasGroups)
+                groupLayers.UnhideGroups();
         }
 
         /// <summary>
@@ -321,7 +321,7 @@ namespace W3
                 parent = grouping.GetParent(current);
                 if (Equals(parent, ancestor))
                     return grouping.IsGroupNode(current)
-                        ? groupLayers.P7uZ(current).P71q.Index
+                        ? groupLayers.GetGroupData(current).P71q.Index
                         : context.GetNodeContext(current).Layer;
             }
 
@@ -341,7 +341,7 @@ namespace W3
                 parent = grouping.GetParent(current);
                 if (Equals(parent, ancestor))
                     return grouping.IsGroupNode(current)
-                        ? groupLayers.P7uZ(current).u71k.Index
+                        ? groupLayers.GetGroupData(current).u71k.Index
                         : context.GetNodeContext(current).Layer;
             }
 
@@ -1279,31 +1279,31 @@ namespace W3
         /// <summary>
         /// Returns the group range of the first end's side just below the level both ends share, or
         /// the range the edge enters when one end is a group proxy or group border. A proxy end
-        /// counts only when the other end lies inside that group. P7uZ(null) stands for the root
+        /// counts only when the other end lies inside that group. GetGroupData(null) stands for the root
         /// range.
         /// </summary>
         internal S715 O7HG(Edge edge, bool atSource, HierarchicalLayoutContext context)
         {
-            if (!groupLayers.U7Rm()) return null;
+            if (!groupLayers.HasGroups) return null;
             Node first = atSource ? edge.Source : edge.Target;
             Node second = atSource ? edge.Target : edge.Source;
             HierarchicalLayoutNodeContext firstContext = context.GetNodeContext(first);
             if (firstContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup ||
                 firstContext.Type == HierarchicalLayoutNodeType.GroupBegin ||
                 firstContext.Type == HierarchicalLayoutNodeType.GroupEnd)
-                if (groupLayers.J7uz(second, firstContext.GroupNode))
-                    return groupLayers.P7uZ(firstContext.GroupNode);
+                if (groupLayers.IsDescendant(second, firstContext.GroupNode))
+                    return groupLayers.GetGroupData(firstContext.GroupNode);
             HierarchicalLayoutNodeContext secondContext = context.GetNodeContext(second);
             if (secondContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup ||
                 secondContext.Type == HierarchicalLayoutNodeType.GroupBegin ||
                 secondContext.Type == HierarchicalLayoutNodeType.GroupEnd)
-                if (groupLayers.J7uz(first, secondContext.GroupNode))
-                    return groupLayers.P7uZ(secondContext.GroupNode);
-            S715 firstGroup = groupLayers.P7uZ(firstContext.GroupNode);
-            S715 secondGroup = groupLayers.P7uZ(secondContext.GroupNode);
+                if (groupLayers.IsDescendant(first, secondContext.GroupNode))
+                    return groupLayers.GetGroupData(secondContext.GroupNode);
+            S715 firstGroup = groupLayers.GetGroupData(firstContext.GroupNode);
+            S715 secondGroup = groupLayers.GetGroupData(secondContext.GroupNode);
             // Reached only when both ranges are null. If just one is null, the Equals call or the
             // P719 walk below would throw.
-            if (firstGroup == null && secondGroup == null) return groupLayers.P7uZ(null);
+            if (firstGroup == null && secondGroup == null) return groupLayers.GetGroupData(null);
             if (firstGroup.Equals(secondGroup)) return firstGroup;
             FYu<S715> secondAncestors = new FYu<S715>();
             if (secondGroup.P719 == null)
@@ -1316,7 +1316,7 @@ namespace W3
                 // below it is returned, or the root range when the two are the same.
                 for (S715 previous = null, current = secondGroup; current != null; current = current.P719)
                 {
-                    if (Equals(current, firstGroup)) return previous ?? groupLayers.P7uZ(null);
+                    if (Equals(current, firstGroup)) return previous ?? groupLayers.GetGroupData(null);
                     secondAncestors.hYP(current);
                     previous = current;
                 }
@@ -1328,7 +1328,7 @@ namespace W3
                 if (secondAncestors.JYr(current)) return child;
                 child = current;
             }
-            return groupLayers.P7uZ(null);
+            return groupLayers.GetGroupData(null);
         }
 
         /// <summary>
@@ -1562,7 +1562,7 @@ namespace W3
         {
             if (nodeContext.Type != HierarchicalLayoutNodeType.ProxyForEdgeAtGroup)
                 return nodeContext.Layer;
-            S715 groupLayerRange = groupLayers.P7uZ(nodeContext.GroupNode);
+            S715 groupLayerRange = groupLayers.GetGroupData(nodeContext.GroupNode);
             return !top ? groupLayerRange.u71k.Index : groupLayerRange.P71q.Index;
         }
 
@@ -1573,7 +1573,7 @@ namespace W3
             Node ancestor = GetCommonAncestor(edge, context, grouping);
             for (Node group = atSource ? GetEnclosingGroup(context.GetNodeContext(source), grouping) : GetEnclosingGroup(context.GetNodeContext(target), grouping); !Equals(group, ancestor); group = grouping.GetParent(group))
             {
-                S715 groupLayerRange = groupLayers.P7uZ(group);
+                S715 groupLayerRange = groupLayers.GetGroupData(group);
                 // Assigns the bend node to the innermost enclosing group whose top or bottom
                 // border is the turn layer. If none matches, the node belongs to the common
                 // ancestor.
@@ -1594,7 +1594,7 @@ namespace W3
         private void SetGroup(Node node, Node group, HierarchicalLayoutContext context)
         {
             context.GetNodeContext(node).GroupNode = group;
-            if (groupLayers.U7Rm()) groupLayers.P7uZ(group).r71y(node);
+            if (groupLayers.HasGroups) groupLayers.GetGroupData(group).r71y(node);
         }
 
         /// <summary>
@@ -1610,7 +1610,7 @@ namespace W3
             HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(edge.Target);
             Node sourceNode = sourceContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup ? sourceContext.GroupNode : edge.Source;
             Node targetNode = targetContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup ? targetContext.GroupNode : edge.Target;
-            S715 sourceChildGroup = groupLayers.P7uZ(topLevelChildren[sourceNode]), targetChildGroup = groupLayers.P7uZ(topLevelChildren[targetNode]);
+            S715 sourceChildGroup = groupLayers.GetGroupData(topLevelChildren[sourceNode]), targetChildGroup = groupLayers.GetGroupData(topLevelChildren[targetNode]);
             int sourceLayer = GetLayerIndex(context.GetNodeContext(edge.Source), top);
             int targetLayer = GetLayerIndex(context.GetNodeContext(edge.Target), top);
             int result;
@@ -1636,7 +1636,7 @@ namespace W3
             foreach (Node descendant in grouping.GetDescendants(GetCommonAncestor(edge, context, grouping)))
                 if (grouping.HasChildren(descendant))
                 {
-                    S715 groupLayerRange = groupLayers.P7uZ(descendant);
+                    S715 groupLayerRange = groupLayers.GetGroupData(descendant);
                     if (groupLayerRange.P71q.Index < result && groupLayerRange.u71k.Index > result)
                         if (top)
                             result = System.Math.Min(result, groupLayerRange.P71q.Index);
@@ -1673,7 +1673,7 @@ namespace W3
 
         /// <summary>
         /// An edge needs recursive routing when its policy is not Off, it is neither excluded nor
-        /// already handled by w7l8, and either end is a group or folder, or the two ends have
+        /// already handled by GroupingSupport, and either end is a group or folder, or the two ends have
         /// different parents.
         /// </summary>
         private bool IsRecursiveEdge(Edge edge, LayoutGraphGrouping grouping, HierarchicalLayoutContext context,
@@ -1681,7 +1681,7 @@ namespace W3
         {
             if (excludedEdges.e73u(edge)) return false;
             if (context.GetEdgeContext(edge).EdgeDescriptor.RecursiveEdgePolicy == RecursiveEdgePolicy.Off ||
-                w7l8.s7uc(edge, groupLayers, context))
+                GroupingSupport.s7uc(edge, groupLayers, context))
                 return false;
             Node source = edge.Source;
             Node target = edge.Target;
@@ -2049,7 +2049,7 @@ namespace W3
         /// </summary>
         internal void F7HZ(HierarchicalLayoutContext context, int[] positions, YList<Node>[] layers, IMapper<Node, bool> varNodesDp)
         {
-            if (bendNodes == null || bendNodes.Count == 0 || !groupLayers.U7Rm()) return;
+            if (bendNodes == null || bendNodes.Count == 0 || !groupLayers.HasGroups) return;
             YList<Node> nodes;
             if (varNodesDp != null)
             {
@@ -2095,13 +2095,13 @@ namespace W3
                 if (bendType == a7H5.i7Hy && sourceSideways)
                 {
                     bool left = sourceCandidate.Xj0();
-                    S715 group = groupLayers.P7uZ(sourceContext.GroupNode);
+                    S715 group = groupLayers.GetGroupData(sourceContext.GroupNode);
                     changed |= AssignToGroup(context, bendNode, group, positions, left ? beforeGroups : afterGroups, left, isChainStart);
                 }
                 else if (bendType == a7H5.T7HN && targetSideways)
                 {
                     bool left = targetCandidate.Xj0();
-                    S715 group = groupLayers.P7uZ(targetContext.GroupNode);
+                    S715 group = groupLayers.GetGroupData(targetContext.GroupNode);
                     changed |= AssignToGroup(context, bendNode, group, positions, left ? beforeGroups : afterGroups, left, isChainStart);
                 }
                 else if (!((bendType == a7H5.M7HL && (sourceInCommon || targetInCommon)) && isChainStart))
@@ -2288,7 +2288,7 @@ namespace W3
                             targetHandled.hYP(original);
                         }
                         Node endNode = bendType == a7H5.i7Hy ? original.Source : original.Target;
-                        if (endNode.Graph != null && Equals(groupLayers.S7RW(endNode), commonGroup.i71c))
+                        if (endNode.Graph != null && Equals(groupLayers.GetOwnerGroupNode(endNode), commonGroup.i71c))
                         {
                             int endLayer = (bendType == a7H5.i7Hy ? sourceContext : targetContext).Layer;
                             S715 endGroup = O7HG(original, bendType == a7H5.T7HN, context);
@@ -2451,7 +2451,7 @@ namespace W3
                     }
 
                     AddDetours(path, layerTops, layerBottoms, edge, context);
-                    if (groupLayers.v7R2(edge) && useAlternativePaths && alternativePaths != null && alternativePaths[edge] != null)
+                    if (groupLayers.IsAlternativeEdge(edge) && useAlternativePaths && alternativePaths != null && alternativePaths[edge] != null)
                     {
                         hasDetour[edge] = true;
                     }

@@ -48,7 +48,7 @@ namespace W3
 		public void eNiT(t2fd a)
 		{
 			representation = a;
-			graph = a.H20e();
+			graph = a.GetGraph();
 		}
 
 		[SpecialName]
@@ -128,7 +128,7 @@ namespace W3
 			ChooseBestRotation(mapper5, mapper2);
 			// Must run after ChooseBestRotation, which reads the direction strings held in mapper5
 			// before the maps are disposed.
-			representation.T202(null);
+			representation.Remove180DegreeBends(null);
 			graph.DisposeDataMap(mapper5);
 			graph.DisposeDataMap(mapper2);
 			graph.DisposeDataMap(mapper);
@@ -143,17 +143,17 @@ namespace W3
 		{
 			foreach (Node node in graph.Nodes)
 			{
-				if (!representation.G2fG(node))
+				if (!representation.IsBend(node))
 				{
 					continue;
 				}
-				// Marks the counterpart returned by V2fW of each out-edge of a G2fG node whose
-				// target is neither b2fM nor G2fG.
+				// Marks the counterpart returned by GetReverseEdge of each out-edge of a IsBend node whose
+				// target is neither IsOriginal nor IsBend.
 				foreach (Edge outEdge in node.OutEdges)
 				{
 					if (!IsSpecialNode(outEdge.Target))
 					{
-						a[representation.V2fW(outEdge)] = true;
+						a[representation.GetReverseEdge(outEdge)] = true;
 					}
 				}
 			}
@@ -169,17 +169,17 @@ namespace W3
 			for (int i = 0; i < 4; i++)
 			{
 				y2qw direction = y2qw.q2qv(i);
-				representation.Q2fK(a, first, direction);
+				representation.AssignShapes(a, first, direction);
 				double num2 = 0.0;
 				foreach (Edge edge in graph.Edges)
 				{
-					if (ignoredEdges[edge] || ignoredEdges[representation.V2fW(edge)])
+					if (ignoredEdges[edge] || ignoredEdges[representation.GetReverseEdge(edge)])
 					{
 						continue;
 					}
 					// Edge direction as a quarter-turn count times pi/2 gives its angle in
 					// radians; e.g. a count of 3 gives 3*pi/2.
-					double num3 = representation.d2ft(edge).D2qn(2).M2qc() * 3.1415926535897931 / 2.0;
+					double num3 = representation.GetFirstDirection(edge).D2qn(2).M2qc() * 3.1415926535897931 / 2.0;
 					double num4 = b[edge];
 					// Edges ignored while the angles were computed keep NaN and add nothing to the
 					// total.
@@ -204,14 +204,14 @@ namespace W3
 			}
 			// Reapplies the winning orientation, because the loop leaves the representation in the
 			// last one tried.
-			representation.Q2fK(a, first, bestDirection);
+			representation.AssignShapes(a, first, bestDirection);
 		}
 
 		private bool IsSpecialNode(Node a)
 		{
-			if (!representation.b2fM(a))
+			if (!representation.IsOriginal(a))
 			{
-				return representation.G2fG(a);
+				return representation.IsBend(a);
 			}
 			return true;
 		}
@@ -287,9 +287,9 @@ namespace W3
 								p = ToInt(System.Math.Floor(2.0 * num4 / System.Math.PI + 0.5)) - 1;
 							}
 							nodeAngle.SetAngle(p);
-							if (representation.G2fG(node))
+							if (representation.IsBend(node))
 							{
-								// At nodes where G2fG holds, angle 0 costs twice the
+								// At nodes where IsBend holds, angle 0 costs twice the
 								// primary-minus-secondary surplus and angle 2 twice the reverse
 								// surplus, each clamped at zero; other angles cost angleCost. E.g.
 								// primary 5 and secondary 2 give 6 for angle 0 and 0 for angle 2.
@@ -407,30 +407,30 @@ namespace W3
 
 		public bool IsEdgeMarked(Edge a)
 		{
-			return ((EdgeInfo)V20R(a)).IsMarked();
+			return ((EdgeInfo)GetEdgeData(a)).IsMarked();
 		}
 
 		public void MarkEdge(Edge a)
 		{
-			((EdgeInfo)V20R(a)).SetMarked(true);
+			((EdgeInfo)GetEdgeData(a)).SetMarked(true);
 		}
 
-		protected override t2fd.a5CD WNS4()
+		protected override t2fd.EdgeData CreateEdgeData()
 		{
 			return new EdgeInfo(this);
 		}
 
 		public bool IsSpecialNode(Node a)
 		{
-			return I2fu(a) == 3;
+			return GetNodeType(a) == 3;
 		}
 
 		public void SetSpecialNode(Node a)
 		{
-			E2fl(a, 3);
+			SetNodeType(a, 3);
 		}
 
-		public sealed class EdgeInfo : t2fd.a5CD
+		public sealed class EdgeInfo : t2fd.EdgeData
 		{
 			private bool marked;
 
@@ -599,7 +599,7 @@ namespace W3
 
 		public static void Apply(t2fd a)
 		{
-			LayoutGraph layoutGraph = a.H20e();
+			LayoutGraph layoutGraph = a.GetGraph();
 			IMapper<Edge, bool> mapper = layoutGraph.Context.GetItemData<bool>(MarkedEdgesKey);
 			IMapper<Edge, double> mapper2 = W3.ArrayMappers.CreateEdgeMapper<double>(new double[layoutGraph.Edges.Count]);
 			// Repeats full passes over all nodes until a pass flips no edge, because each flip can
@@ -635,7 +635,7 @@ namespace W3
 			mXNt.QXNq(cursor);
 			comparer.Ranks[cursor.Current] = 2.0;
 			source.SortOutEdges(comparer.Compare);
-			P28S obj = (P28S)c.e20x();
+			P28S obj = (P28S)c.GetPlanarInformation();
 			Edge first = obj.f2Ow().A2eI().First;
 			// The embedding is rebuilt after the out-edges are re-sorted, starting from the face
 			// that held the first edge of the old face.
@@ -645,7 +645,7 @@ namespace W3
 
 		private static void RotateEdges(Edge a, t2fd b)
 		{
-			P28S embedding = (P28S)b.e20x();
+			P28S embedding = (P28S)b.GetPlanarInformation();
 			YList<Edge> yList = new YList<Edge>();
 			if (!embedding.v2OG(a))
 			{
@@ -673,11 +673,11 @@ namespace W3
 			}
 			foreach (Edge item in yList)
 			{
-				string text = ReverseDirections(b.Q2fj(item));
-				b.D2fw(item, text);
-				b.V2fn(item);
+				string text = ReverseDirections(b.GetShape(item));
+				b.SetShape(item, text);
+				b.UpdateReverseShape(item);
 			}
-			b.h2fy(a.Source);
+			b.SetBend(a.Source);
 		}
 
 		private static string ReverseDirections(string a)
@@ -696,17 +696,17 @@ namespace W3
 
 		private static Edge FindEdgeToFlip(Node a, t2fd b, IMapper<Edge, bool> c)
 		{
-			// Only six-edge nodes passing J2fP qualify.
-			if (!b.J2fP(a) || a.Degree != 6)
+			// Only six-edge nodes passing IsCrossing qualify.
+			if (!b.IsCrossing(a) || a.Degree != 6)
 			{
 				return null;
 			}
 			Edge firstEdge = a.aX3P;
-			y2qw firstDirection = b.d2ft(firstEdge);
+			y2qw firstDirection = b.GetFirstDirection(firstEdge);
 			Edge secondEdge = firstEdge.Next;
-			y2qw secondDirection = b.d2ft(secondEdge);
+			y2qw secondDirection = b.GetFirstDirection(secondEdge);
 			Edge thirdEdge = secondEdge.Next;
-			y2qw thirdDirection = b.d2ft(thirdEdge);
+			y2qw thirdDirection = b.GetFirstDirection(thirdEdge);
 			// Any two of the first three edges sharing a direction rules the node out.
 			if (firstDirection.N2qb(secondDirection) || firstDirection.N2qb(thirdDirection) || secondDirection.N2qb(thirdDirection))
 			{
@@ -726,7 +726,7 @@ namespace W3
 			{
 				edge = firstEdge;
 			}
-			P28S obj = (P28S)b.e20x();
+			P28S obj = (P28S)b.GetPlanarInformation();
 			I2ef face = obj.S2OA(edge);
 			Edge edge2 = obj.i2OP(edge);
 			I2ef reverseFace = obj.S2OA(edge2);
@@ -978,7 +978,7 @@ namespace W3
 		[SpecialName]
 		public void eNiT(t2fd a)
 		{
-			graph = a.H20e();
+			graph = a.GetGraph();
 			representation = a;
 		}
 
@@ -1058,7 +1058,7 @@ namespace W3
 			obj2.a2sx(CreateCompactionStrategy());
 			obj2.T2se(obj.D29O());
 			obj2.A2su(GetMaximumDuration());
-			IMapper<Node, zaldaNia.Geometry.PointD> mapper = obj.D29O().H20e().CreateNodeDataMap<zaldaNia.Geometry.PointD>();
+			IMapper<Node, zaldaNia.Geometry.PointD> mapper = obj.D29O().GetGraph().CreateNodeDataMap<zaldaNia.Geometry.PointD>();
 			YList<I2ef> yList = obj.Y29o();
 			// Only the b2K4 compactor is given the face list.
 			if (compactor is b2K4)
@@ -1070,7 +1070,7 @@ namespace W3
 			obj2.q2sS(GetThirdOption());
 			obj2.n2sA(mapper);
 			obj.E29R(mapper, graph);
-			obj.D29O().H20e().DisposeDataMap(mapper);
+			obj.D29O().GetGraph().DisposeDataMap(mapper);
 		}
 
 		[SpecialName]

@@ -217,7 +217,7 @@ namespace W3
     /// <param name="layoutGraph">the graph to be routed</param>
     /// <param name="linesegments">the linesegment list of the bus polyline</param>
     /// <param name="busGrid">the grid containing all bus coordinates</param>
-    internal void hWE7(LayoutGraph layoutGraph, YList<LineSegment> linesegments, yWje busGrid)
+    internal void hWE7(LayoutGraph layoutGraph, YList<LineSegment> linesegments, EdgeRoutingData busGrid)
     {
       // Maps every split piece to the segment it was cut from, so each bus structure edge can
       // report the segment as it came from the polyline, whatever the number of splits in between.
@@ -274,7 +274,7 @@ namespace W3
           Edge busStructureEdge = busGraph.CreateEdge(sourceNode, targetNode);
           // Each bus structure edge gets its own node from the grid; its size and center are set
           // just below from the segment's covering rectangle.
-          Node busNode = busGrid.gWjn(PointD.Origin);
+          Node busNode = busGrid.AddFakeNode(PointD.Origin);
 
           LineSegment originalLineSegment = GetOriginalSegment(relevantBusLineSegment, originalSegmentMapping);
           EWE4 busStructureNodeInfo = new EWE4(busStructureEdge, relevantBusLineSegment, busNode, originalLineSegment);
@@ -741,7 +741,7 @@ namespace W3
     /// Adds nodes needed for bus routing to the layout graph.
     /// </summary>
     /// <param name="orthogonalBusDescriptorModuleContext"></param>
-    internal void AWEu(yWje orthogonalBusDescriptorModuleContext)
+    internal void AWEu(EdgeRoutingData orthogonalBusDescriptorModuleContext)
     {
       // Each pass splits one bus structure edge into a chain through the source port locations of
       // its connecting edges, so that a connection can later enter the bus exactly at its port.

@@ -118,8 +118,8 @@ namespace W3
 				}
 			}
 
-			// The handler registers itself with the owner. n2hq unregisters it with r28I.
-			owner.T280(this);
+			// The handler registers itself with the owner. n2hq unregisters it with RemoveListener.
+			owner.AddListener(this);
 		}
 
 		/// <returns> a new label placement algorithm. </returns>
@@ -166,7 +166,7 @@ namespace W3
 			this.graph.DisposeDataMap<EQJ>(this.LabelPerNodeDp);
 			EnableOptionDp = null;
 
-			this.OwnerField.r28I(this);
+			this.OwnerField.RemoveListener(this);
 		}
 
 		/// <summary>
@@ -188,7 +188,7 @@ namespace W3
 						{
 							// The edge is split into one part per label. The resulting callback
 							// reaches ANik while SplittingEdges is true.
-							this.RouterField.N20d(edge, n);
+							this.RouterField.SplitSimpleEdge(edge, n);
 						}
 					}
 				}
@@ -264,7 +264,7 @@ namespace W3
 				{
 					// Nodes of horizontal stubs are sorted by X, and all other nodes are sorted by
 					// Y.
-					if (this.RouterField.d2ft(node.aX3P).Y2qZ())
+					if (this.RouterField.GetFirstDirection(node.aX3P).Y2qZ())
 					{
 						horizontalNodes.Add(node);
 						coordinates[node] = node.Layout.X;
@@ -305,13 +305,13 @@ namespace W3
 					Edge otherEdge;
 					GetEdges(node, out edge, out otherEdge);
 					// A label is only moved when its preferred end lies in the shift direction of
-					// the stub, as given by the direction string from Q2fj. All other labels stay
+					// the stub, as given by the direction string from GetShape. All other labels stay
 					// at their routed position.
-					if (placement == LabelAlongEdgePlacements.AtSource && this.RouterField.Q2fj(edge).Equals(">"))
+					if (placement == LabelAlongEdgePlacements.AtSource && this.RouterField.GetShape(edge).Equals(">"))
 					{
 						ShiftTowardsLowerX(node, label, otherEdge.Target.Layout.X + otherEdge.Target.Layout.Width, edge.SourcePortLocation, obstacles, obstacleCells);
 					}
-					else if (placement == LabelAlongEdgePlacements.AtTarget && this.RouterField.Q2fj(edge).Equals("<"))
+					else if (placement == LabelAlongEdgePlacements.AtTarget && this.RouterField.GetShape(edge).Equals("<"))
 					{
 						ShiftTowardsLowerX(node, label, edge.Target.Layout.X + edge.Target.Layout.Width, edge.SourcePortLocation, obstacles, obstacleCells);
 					}
@@ -328,11 +328,11 @@ namespace W3
 					Edge edge;
 					Edge otherEdge;
 					GetEdges(node, out edge, out otherEdge);
-					if (placement == LabelAlongEdgePlacements.AtSource && this.RouterField.Q2fj(edge).Equals("_"))
+					if (placement == LabelAlongEdgePlacements.AtSource && this.RouterField.GetShape(edge).Equals("_"))
 					{
 						ShiftTowardsLowerY(node, label, otherEdge.Target.Layout.Y + otherEdge.Target.Layout.Height, edge.SourcePortLocation, obstacles, obstacleCells);
 					}
-					else if (placement == LabelAlongEdgePlacements.AtTarget && this.RouterField.Q2fj(edge).Equals("^"))
+					else if (placement == LabelAlongEdgePlacements.AtTarget && this.RouterField.GetShape(edge).Equals("^"))
 					{
 						ShiftTowardsLowerY(node, label, edge.Target.Layout.Y + edge.Target.Layout.Height, edge.SourcePortLocation, obstacles, obstacleCells);
 					}
@@ -350,11 +350,11 @@ namespace W3
 					Edge edge;
 					Edge otherEdge;
 					GetEdges(node, out edge, out otherEdge);
-					if (placement == LabelAlongEdgePlacements.AtTarget && this.RouterField.Q2fj(edge).Equals(">"))
+					if (placement == LabelAlongEdgePlacements.AtTarget && this.RouterField.GetShape(edge).Equals(">"))
 					{
 						ShiftTowardsHigherX(node, label, edge.Target.Layout.X, edge.SourcePortLocation, obstacles, obstacleCells);
 					}
-					else if (placement == LabelAlongEdgePlacements.AtSource && this.RouterField.Q2fj(edge).Equals("<"))
+					else if (placement == LabelAlongEdgePlacements.AtSource && this.RouterField.GetShape(edge).Equals("<"))
 					{
 						ShiftTowardsHigherX(node, label, otherEdge.Target.Layout.X, edge.SourcePortLocation, obstacles, obstacleCells);
 					}
@@ -371,11 +371,11 @@ namespace W3
 					Edge edge;
 					Edge otherEdge;
 					GetEdges(node, out edge, out otherEdge);
-					if (placement == LabelAlongEdgePlacements.AtSource && this.RouterField.Q2fj(edge).Equals("^"))
+					if (placement == LabelAlongEdgePlacements.AtSource && this.RouterField.GetShape(edge).Equals("^"))
 					{
 						ShiftTowardsHigherY(node, label, otherEdge.Target.Layout.Y, edge.SourcePortLocation, obstacles, obstacleCells);
 					}
-					else if (placement == LabelAlongEdgePlacements.AtTarget && this.RouterField.Q2fj(edge).Equals("_"))
+					else if (placement == LabelAlongEdgePlacements.AtTarget && this.RouterField.GetShape(edge).Equals("_"))
 					{
 						ShiftTowardsHigherY(node, label, edge.Target.Layout.Y, edge.SourcePortLocation, obstacles, obstacleCells);
 					}
@@ -401,7 +401,7 @@ namespace W3
 
 		private void GetEdges(Node node, out Edge edge, out Edge otherEdge)
 		{
-			bool firstIsStub = this.RouterField.R2f1(node.aX3P);
+			bool firstIsStub = this.RouterField.IsInsertedEdge(node.aX3P);
 			edge = firstIsStub ? node.lX39 : node.aX3P;
 			otherEdge = firstIsStub ? node.aX3P : node.lX39;
 		}
@@ -417,15 +417,15 @@ namespace W3
 			}
 			foreach (Edge edge in this.graph.Edges)
 			{
-				// Stub edges are skipped, so only edges for which R2f1 is false reserve an inset
+				// Stub edges are skipped, so only edges for which IsInsertedEdge is false reserve an inset
 				// area.
-				if (this.RouterField.R2f1(edge))
+				if (this.RouterField.IsInsertedEdge(edge))
 				{
 					continue;
 				}
 				PointD source = edge.SourcePortLocation;
 				PointD target = edge.TargetPortLocation;
-				y2qw direction = this.RouterField.d2ft(edge);
+				y2qw direction = this.RouterField.GetFirstDirection(edge);
 				InsetsD? edgeInsets = insets[edge];
 				if (!edgeInsets.HasValue)
 				{
@@ -725,7 +725,7 @@ namespace W3
 
 			// Label i is bound to the target node of stub i. This requires stubs.Length to be
 			// greater than labels.Count, which holds when the router split the edge with
-			// N20d(edge, labels.Count).
+			// SplitSimpleEdge(edge, labels.Count).
 			for (int i = 0; i < labels.Count; i++)
 			{
 				// find end label assigned to this stub
@@ -741,7 +741,7 @@ namespace W3
 
 		private Direction GetDirection(Edge e)
 		{
-			y2qw direction = this.RouterField.d2ft(e);
+			y2qw direction = this.RouterField.GetFirstDirection(e);
 			if (y2qw.H2qC.N2qb(direction))
 			{
 				return Direction.Up;
@@ -833,11 +833,11 @@ namespace W3
 		private Edge GetBendStub(Node stubNode)
 		{
 			Edge found = stubNode.YX3r;
-			// For a node's stub edge, the routed edge that R2f1 reports is replaced by the edge
-			// V2fW returns.
-			if (this.RouterField.R2f1(found))
+			// For a node's stub edge, the routed edge that IsInsertedEdge reports is replaced by the edge
+			// GetReverseEdge returns.
+			if (this.RouterField.IsInsertedEdge(found))
 			{
-				found = this.RouterField.V2fW(found);
+				found = this.RouterField.GetReverseEdge(found);
 			}
 
 			return found;

@@ -42,7 +42,7 @@ namespace W3 {
     #region Implementation of ISequencer
     public void SequenceNodeLayers(LayoutGraph graph, HierarchicalLayoutContext context) {
       U7Oa constraints = graph.Context.GetData<U7Oa>(HierarchicalLayoutCore.A7xy);
-      w7l8 layerUpdater = graph.Context.GetData<w7l8>(HierarchicalLayoutCore.z7xN);
+      GroupingSupport layerUpdater = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
       i7fV specialNodes = i7fV.V70Y(graph);
       IMapper<Node, bool> markedNodes = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.i7x7);
       IMapper<Node, object> nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);

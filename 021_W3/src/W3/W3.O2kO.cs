@@ -1314,7 +1314,7 @@ namespace W3
                     }
 
                     // which orientation is the replaced subtree currently on?
-                    string string3 = graphView.Q2fj(edge);
+                    string string3 = graphView.GetShape(edge);
                     // The last character of the edge's orientation string gives the side the
                     // subtree currently lies on.
                     y2qw subtreeOrientation = y2qw.v2qU(string3[string3.Length - 1]);
@@ -1335,7 +1335,7 @@ namespace W3
                             Node bypassAnchor = edge.Opposite(entry.Dummy);
                             if (graphView.V2fQ(bypassAnchor))
                             {
-                                string string2 = graphView.Q2fj(edge);
+                                string string2 = graphView.GetShape(edge);
                                 y2qw subtreeOrientation2 = y2qw.v2qU(string2[string2.Length - 1]);
                                 // If the desired side is reached by one turn, its symbol is
                                 // appended directly; otherwise an intermediate turn is added
@@ -1343,15 +1343,15 @@ namespace W3
                                 if ((desiredOrientation.M2qk() == subtreeOrientation2
                                      || desiredOrientation.s2qV() == subtreeOrientation2))
                                 {
-                                    graphView.D2fw(edge, string2 + desiredOrientation);
+                                    graphView.SetShape(edge, string2 + desiredOrientation);
                                 }
                                 else
                                 {
-                                    graphView.D2fw(edge,
+                                    graphView.SetShape(edge,
                                                  string2 + subtreeOrientation2.M2qk() + desiredOrientation);
                                 }
-                                graphView.V2fn(edge);
-                                graphView.h2fy(bypassAnchor);
+                                graphView.UpdateReverseShape(edge);
+                                graphView.SetBend(bypassAnchor);
                             }
                             else
                             {
@@ -1363,7 +1363,7 @@ namespace W3
                                 if (bypassAnchor.OutDegree == 1)
                                 {
                                     subtreeOrientation = desiredOrientation;
-                                    graphView.t2fi(edge, 4);
+                                    graphView.SetAngle(edge, 4);
                                     reverseThroughEndOfReferencedEdges = true;
                                 }
                                 else
@@ -1388,33 +1388,33 @@ namespace W3
                                 {
                                     if (reverseThroughEndOfReferencedEdges)
                                     {
-                                        graphView.D2fw(edge, "<");
+                                        graphView.SetShape(edge, "<");
                                     }
                                     else
                                     {
-                                        graphView.D2fw(edge, "<^<");
+                                        graphView.SetShape(edge, "<^<");
                                     }
                                 }
                                 else if (subtreeOrientation.N2qb(y2qw.R2q4))
                                 {
                                     if (reverseThroughEndOfReferencedEdges)
                                     {
-                                        graphView.D2fw(edge, ">");
+                                        graphView.SetShape(edge, ">");
                                     }
                                     else
                                     {
-                                        graphView.D2fw(edge, ">_>");
+                                        graphView.SetShape(edge, ">_>");
                                     }
                                 }
                                 else if (subtreeOrientation.N2qb(y2qw.H2qC))
                                 {
                                     if (reverseThroughEndOfReferencedEdges)
                                     {
-                                        graphView.D2fw(edge, "^");
+                                        graphView.SetShape(edge, "^");
                                     }
                                     else
                                     {
-                                        graphView.D2fw(edge, "^>^");
+                                        graphView.SetShape(edge, "^>^");
                                     }
                                 }
                                 else
@@ -1423,11 +1423,11 @@ namespace W3
                                     {
                                         if (reverseThroughEndOfReferencedEdges)
                                         {
-                                            graphView.D2fw(edge, "_");
+                                            graphView.SetShape(edge, "_");
                                         }
                                         else
                                         {
-                                            graphView.D2fw(edge, "_<_");
+                                            graphView.SetShape(edge, "_<_");
                                         }
                                     }
                                     else
@@ -1437,18 +1437,18 @@ namespace W3
                                     }
                                 }
                                 
-                                graphView.V2fn(edge);
+                                graphView.UpdateReverseShape(edge);
                                 if (actual != null && !reverseThroughEndOfReferencedEdges
-                                    && graphView.o2fD(actual) == 4)
+                                    && graphView.GetAngle(actual) == 4)
                                 {
-                                    graphView.t2fi(edge, 0);
+                                    graphView.SetAngle(edge, 0);
                                 }
                                 else
                                 {
-                                    graphView.h2fy(bypassAnchor);
+                                    graphView.SetBend(bypassAnchor);
                                 }
                             }
-                            graphView.t2fi(graphView.V2fW(edge), 4);
+                            graphView.SetAngle(graphView.GetReverseEdge(edge), 4);
                             routingData.I2OY();
                             routingData.W2OJ(routingData.S2OA(e));
 
@@ -1475,9 +1475,9 @@ namespace W3
         /// </summary>
         private void RemoveReferenceEdges(LayoutGraph graph, Edge edge, t2fd graphView)
         {
-            Edge local = graphView.e20x().a2O8(edge);
-            graphView.t2fi(local, graphView.o2fD(edge) + graphView.o2fD(local));
-            graph.Remove(graphView.V2fW(edge));
+            Edge local = graphView.GetPlanarInformation().a2O8(edge);
+            graphView.SetAngle(local, graphView.GetAngle(edge) + graphView.GetAngle(local));
+            graph.Remove(graphView.GetReverseEdge(edge));
             graph.Remove(edge);
         }
 

@@ -45,7 +45,7 @@ namespace W3 {
         bundle.Collapse(graph, context);
       }
 
-      var layerUpdater = graph.Context.GetData<w7l8>(HierarchicalLayoutCore.z7xN);
+      var layerUpdater = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
       // The layer data is refreshed only when nodes were removed. This keeps it consistent with
       // the shortened layers before the wrapped sequencer runs.
       if (!vu.yR(bundles)) {

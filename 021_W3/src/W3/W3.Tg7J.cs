@@ -154,7 +154,7 @@ namespace W3
           // the reverse edge in the original graph
           Edge ic = data.GetReverseEdge(e);
           //edge weight
-          int pathLength = cp.v28D(e);
+          int pathLength = cp.GetSecondaryWeight(e);
             
           // the node of the cluster on the other side
           Node n = GetNodeForCluster(data.GetCluster(ic));

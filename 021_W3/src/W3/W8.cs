@@ -81,7 +81,7 @@ namespace W3
             data.Cg7Y();
             this.SetRouter(new P28S(data.Lg7P()));
 
-            this.dNiK().i2P3(data.Rg7R().B2PE());
+            this.dNiK().SetWeightProvider(data.Rg7R().B2PE());
 
             // Every edge is registered with its twin; edges that data.Wggy reports are also passed
             // to j2Or.
@@ -98,27 +98,27 @@ namespace W3
             {
                 if (data.fg7N(node) || data.gg7X(node))
                 {
-                    this.dNiK().g28v(node);
+                    this.dNiK().MarkCrossing(node);
                 }
             }
             this.dNiK().I2OY();
             if (listener != null)
             {
-                this.dNiK().T280(listener);
+                this.dNiK().AddListener(listener);
             }
             // Listeners keep the per-edge maps filled when the router splits an edge into several
             // or joins several into one.
             if (edgePadding != null)
             {
                 paddingListener = new DataMapListener<System.Nullable<zaldaNia.Geometry.InsetsD>>(edgePadding);
-                this.dNiK().T280(paddingListener);
+                this.dNiK().AddListener(paddingListener);
             }
             if (edgeMargins != null)
             {
                 marginListener = new DataMapListener<System.Nullable<zaldaNia.Geometry.InsetsD>>(edgeMargins);
-                this.dNiK().T280(marginListener);
+                this.dNiK().AddListener(marginListener);
             }
-            this.dNiK().T280(new GroupNodeMapListener(edgeGroups));
+            this.dNiK().AddListener(new GroupNodeMapListener(edgeGroups));
 
             // Routing starts from the first edge of the first child's node under the tree root;
             // this throws if the root has no children or that node has no edges.
@@ -151,11 +151,11 @@ namespace W3
             }
             if (paddingListener != null)
             {
-                this.dNiK().r28I(paddingListener);
+                this.dNiK().RemoveListener(paddingListener);
             }
             if (listener != null)
             {
-                this.dNiK().r28I(listener);
+                this.dNiK().RemoveListener(listener);
             }
             if (edgeMargins != null)
             {
@@ -166,11 +166,11 @@ namespace W3
             }
             if (marginListener != null)
             {
-                this.dNiK().r28I(marginListener);
+                this.dNiK().RemoveListener(marginListener);
             }
             graph.Context.Remove<zaldaNia.Layout.Graph.Node>(V2zh);
             graph.DisposeDataMap<zaldaNia.Layout.Graph.Node>(edgeGroups);
-            this.dNiK().P2Pd();
+            this.dNiK().RestoreOriginalEdges();
             this.dNiK().Dispose();
             V2zj.k2zw(data, reroutedEdges);
         }

@@ -29,7 +29,7 @@ namespace W3 {
         }
       }
 
-      layout.T280(this);
+      layout.AddListener(this);
       E2VP = J2hc();
     }
 
@@ -66,7 +66,7 @@ namespace W3 {
           }
         }
       }
-      layout.T280(this);
+      layout.AddListener(this);
     }
 
     /// <summary>

@@ -199,7 +199,7 @@ namespace W3
 
     internal oWPy vWxp()
     {
-      return configuration.LW9S().nWwY(XW8u(), configuration.lW9D());
+      return configuration.LW9S().GetRouteProcess(XW8u(), configuration.lW9D());
     }
 
     /// <summary>
@@ -718,7 +718,7 @@ namespace W3
 
     internal IEnumerable<IPoint> nW8Y()
     {
-      return configuration.LW9S().GWjc(XW8u()).IntermediateRoutingPoints;
+      return configuration.LW9S().GetEdgeDescriptor(XW8u()).IntermediateRoutingPoints;
     }
 
     /// <summary>

@@ -34,7 +34,7 @@ namespace W3
     private IMapper<QU3.q5ya, double> targetPenalties;
     private QU3.q5ya fixedSourceMatch;
 
-    internal cWq2(Edge edge, yWje candidateData)
+    internal cWq2(Edge edge, EdgeRoutingData candidateData)
     {
       this.HWqg(edge, candidateData);
     }
@@ -55,13 +55,13 @@ namespace W3
       List<LayoutPortCandidate> targetList = (requestTargetCandidates == null) ? null : requestTargetCandidates.ToList<LayoutPortCandidate>();
       // A provider is only looked up when rWcJ() or yWcT() hold for the request; the cast assumes
       // the node data is a Node.
-      aWvn sourceCandidateProvider = request.rWcJ() ? request.DWcw().OWja((Node)request.Source.Data) : null;
-      aWvn targetCandidateProvider = request.yWcT() ? request.DWcw().OWja((Node)request.Target.Data) : null;
+      aWvn sourceCandidateProvider = request.rWcJ() ? request.DWcw().GetNodePortCandidates((Node)request.Source.Data) : null;
+      aWvn targetCandidateProvider = request.yWcT() ? request.DWcw().GetNodePortCandidates((Node)request.Target.Data) : null;
       this.Setup(sourceList, targetList, sourceCandidateProvider, targetCandidateProvider);
     }
       
     //Initializes the source and target port candidate lists from the edge
-    public void HWqg(Edge edge, yWje candidateData)
+    public void HWqg(Edge edge, EdgeRoutingData candidateData)
     {
       this.sourceBounds = edge.Source.Layout.Bounds;
       this.targetBounds = edge.Target.Layout.Bounds;
@@ -69,8 +69,8 @@ namespace W3
       IList<LayoutPortCandidate> sourceList = this.GetEdgeCandidates(edge, candidateData, true);
       IList<LayoutPortCandidate> targetList = this.GetEdgeCandidates(edge, candidateData, false);
       
-      aWvn sourceCandidateProvider = candidateData.OWja(edge.Source);
-      aWvn targetCandidateProvider = candidateData.OWja(edge.Target);
+      aWvn sourceCandidateProvider = candidateData.GetNodePortCandidates(edge.Source);
+      aWvn targetCandidateProvider = candidateData.GetNodePortCandidates(edge.Target);
 
       this.Setup(sourceList, targetList, sourceCandidateProvider, targetCandidateProvider);
     }
@@ -85,9 +85,9 @@ namespace W3
       this.EWqL();
     }
 
-    private IList<LayoutPortCandidate> GetEdgeCandidates(Edge edge, yWje candidateData, bool source)
+    private IList<LayoutPortCandidate> GetEdgeCandidates(Edge edge, EdgeRoutingData candidateData, bool source)
     {
-      IEnumerable<LayoutPortCandidate> enumerable = candidateData.lWjk(edge, source);
+      IEnumerable<LayoutPortCandidate> enumerable = candidateData.GetPortCandidates(edge, source);
       if (enumerable == null) 
       {
         return null;

@@ -19,7 +19,7 @@ namespace W3
     {
         private LayoutGraph currentGraph;
         private HierarchicalLayoutContext currentContext;
-        private G799 layoutData;
+        private LayerSequencingData layoutData;
         private u7cD crossingCounter;
         private DateTime startTime;
         private Node[][] incrementalNodes;
@@ -36,7 +36,7 @@ namespace W3
         private i7fV swapFilter;
         private V7Hm layerListener;
         private U73X blockHandler;
-        private w7l8 groupingSupport;
+        private GroupingSupport groupingSupport;
         private LayoutAbortController abortController;
         private k7jr sameLayerCrossings;
         private SequencerWeightHeuristic weightHeuristic;
@@ -134,7 +134,7 @@ namespace W3
 
         private H7tA TransposeAllLayers()
         {
-            return TransposeLayers(0, layoutData.G7cy.Length - 1);
+            return TransposeLayers(0, layoutData.Layers.Length - 1);
         }
 
         /// <summary>
@@ -162,11 +162,11 @@ namespace W3
                     {
                         if (incrementalNodes[i] != null)
                         {
-                            YList<Node> layer = layoutData.G7cy[i];
+                            YList<Node> layer = layoutData.Layers[i];
                             // Neighbour lists must be refreshed for the current order before swaps
                             // are evaluated, otherwise the crossing deltas would use stale
                             // positions.
-                            h7cI.e7tg(layer, layoutData, layoutData.x7cQ, layoutData.T7cG);
+                            h7cI.e7tg(layer, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
                             H7tA layerResult = TransposeLayer(i, layer, true, true);
                             // Only the last transposed layer decides whether another pass runs. An
                             // earlier layer that changed does not by itself force a repeat.
@@ -188,8 +188,8 @@ namespace W3
                 {
                     if (incrementalNodes[j] != null)
                     {
-                        YList<Node> layer2 = layoutData.G7cy[j];
-                        h7cI.e7tg(layer2, layoutData, layoutData.x7cQ, layoutData.T7cG);
+                        YList<Node> layer2 = layoutData.Layers[j];
+                        h7cI.e7tg(layer2, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
                         H7tA layerResult2 = TransposeLayer(j, layer2, true, true);
                         changed2 = (layerResult2 & H7tA.F7tu) != 0;
                         result |= layerResult2;
@@ -241,7 +241,7 @@ namespace W3
                 blocked = blockHandler != null && h7cI.p7ty(left.Index, blocked, layoutData, groupingSupport, blockHandler);
                 if (!blocked && CanSwap(left, right))
                 {
-                    result |= h7cI.x7c4(previousCell, cell, considerAbove, considerBelow, layoutData, crossingCounter, layoutData.T7cG, layoutData.x7cQ, sameLayerCrossings, false);
+                    result |= h7cI.x7c4(previousCell, cell, considerAbove, considerBelow, layoutData, crossingCounter, layoutData.SourcePortComparison, layoutData.TargetPortComparison, sameLayerCrossings, false);
                 }
             }
 
@@ -272,7 +272,7 @@ namespace W3
                 blocked = blockHandler != null && h7cI.X7tN(right.Index, blocked, layoutData, groupingSupport, blockHandler);
                 if (!blocked && CanSwap(left, right))
                 {
-                    result |= h7cI.x7c4(cell, nextCell, considerAbove, considerBelow, layoutData, crossingCounter, layoutData.T7cG, layoutData.x7cQ, sameLayerCrossings, true);
+                    result |= h7cI.x7c4(cell, nextCell, considerAbove, considerBelow, layoutData, crossingCounter, layoutData.SourcePortComparison, layoutData.TargetPortComparison, sameLayerCrossings, true);
                 }
             }
 
@@ -314,15 +314,15 @@ namespace W3
                 }
             }
 
-            if (groupingSupport.U7Rm())
+            if (groupingSupport.HasGroups)
             {
-                if (layoutData.g7cR[index].GroupNode != layoutData.g7cR[index2].GroupNode)
+                if (layoutData.NodeContexts[index].GroupNode != layoutData.NodeContexts[index2].GroupNode)
                 {
                     return false;
                 }
 
-                HierarchicalLayoutNodeType type = layoutData.g7cR[index].Type;
-                HierarchicalLayoutNodeType type2 = layoutData.g7cR[index2].Type;
+                HierarchicalLayoutNodeType type = layoutData.NodeContexts[index].Type;
+                HierarchicalLayoutNodeType type2 = layoutData.NodeContexts[index2].Type;
                 if (type == HierarchicalLayoutNodeType.GroupBegin || type == HierarchicalLayoutNodeType.GroupEnd ||
                     type2 == HierarchicalLayoutNodeType.GroupBegin || type2 == HierarchicalLayoutNodeType.GroupEnd)
                 {
@@ -459,7 +459,7 @@ namespace W3
         public void SequenceNodeLayers(LayoutGraph graph, HierarchicalLayoutContext context)
         {
             IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
-            groupingSupport = graph.Context.GetData<w7l8>(HierarchicalLayoutCore.z7xN);
+            groupingSupport = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
             sequenceConstraints = graph.Context.GetData<U7Oa>(HierarchicalLayoutCore.A7xy);
             swapFilter = i7fV.V70Y(graph);
             layerListener = V7Hm.s7Hp(graph);
@@ -497,18 +497,18 @@ namespace W3
                 graph.Context.AddData(J7Eq.M7E6, layers);
                 sequenceConstraints.mNjC(graph, context, true);
                 graph.Context.Remove<IReadOnlyList<HierarchicalLayoutLayer>>(J7Eq.M7E6);
-                sequenceConstraints.mNjZ(graph, layoutData.B7cu, layoutData.o7cl);
-                Comparison<Node> constraintComparison = sequenceConstraints.qNj6(graph, layoutData.G7cy, layoutData.Y7cL, false);
-                layoutData.A79h(constraintComparison);
+                sequenceConstraints.mNjZ(graph, layoutData.ConstraintIndices, layoutData.SecondaryConstraintIndices);
+                Comparison<Node> constraintComparison = sequenceConstraints.qNj6(graph, layoutData.Layers, layoutData.SequenceIndices, false);
+                layoutData.SortLayers(constraintComparison);
             }
-            else if (InitializeColumns(graph, layoutData.G7cy, context))
+            else if (InitializeColumns(graph, layoutData.Layers, context))
             {
-                columnComparison = new q7yQ.Uyi7(columnIndices).Compare;
-                layoutData.A79h(columnComparison);
+                columnComparison = new EdgeOrderComparers.PositionComparer(columnIndices).Compare;
+                layoutData.SortLayers(columnComparison);
             }
 
             currentGraph = graph;
-            sameLayerCrossings = new k7jr(graph, context, layoutData.G7cy, layoutData.Y7cL, sequenceConstraints, layoutData.N7cE, layoutData.H7c3, crossingCounter.U7ch, maximumDuration, abortController);
+            sameLayerCrossings = new k7jr(graph, context, layoutData.Layers, layoutData.SequenceIndices, sequenceConstraints, layoutData.PrimaryValues, layoutData.SecondaryValues, crossingCounter.U7ch, maximumDuration, abortController);
             sameLayerCrossings.s7jo(incrementalMapper);
             try
             {
@@ -517,13 +517,13 @@ namespace W3
                 // same order.
                 HRQ random = new HRQ(666L);
                 h7cI.k7t7(layoutData, null, CreateCellMover, sameLayerCrossings, sequenceConstraints, columnComparison, false, false);
-                groupingSupport.s7lh(layoutData.G7cy, layoutData.Y7cL, true);
-                blockHandler?.a73P(layoutData.G7cy, layoutData.Y7cL);
-                swapFilter?.C708(layoutData.G7cy, layoutData.Y7cL);
-                int[] bestPositions = new int[layoutData.Y7cL.Length];
-                int[] bestGroupData = new int[layoutData.b7cX.f7A8().Length];
+                groupingSupport.SortLayers(layoutData.Layers, layoutData.SequenceIndices, true);
+                blockHandler?.a73P(layoutData.Layers, layoutData.SequenceIndices);
+                swapFilter?.C708(layoutData.Layers, layoutData.SequenceIndices);
+                int[] bestPositions = new int[layoutData.SequenceIndices.Length];
+                int[] bestGroupData = new int[layoutData.GroupInfo.OrientationIds.Length];
                 Y7te best = Sweep(random);
-                layoutData.y79c(bestPositions, bestGroupData);
+                layoutData.SaveSequence(bestPositions, bestGroupData);
                 if (HasTimeLeft())
                 {
                     if (best.n7tP())
@@ -554,20 +554,20 @@ namespace W3
                                     break;
                                 default:
                                     {
-                                        for (int j = 0; j < layoutData.G7cy.Length; j++)
+                                        for (int j = 0; j < layoutData.Layers.Length; j++)
                                         {
                                             if (!incrementalMode)
                                             {
                                                 if (columnIndices == null && sequenceConstraints == null)
                                                 {
-                                                    for (int k = 0; k < layoutData.Q7cY.Length; k++)
+                                                    for (int k = 0; k < layoutData.NodeWeights.Length; k++)
                                                     {
-                                                        layoutData.Q7cY[k] = random.yEZ();
+                                                        layoutData.NodeWeights[k] = random.yEZ();
                                                     }
                                                 }
                                                 else if (columnIndices != null)
                                                 {
-                                                    for (int l = 0; l < layoutData.Q7cY.Length; l++)
+                                                    for (int l = 0; l < layoutData.NodeWeights.Length; l++)
                                                     {
                                                         int column = columnIndices[l];
                                                         if (column < 0)
@@ -577,26 +577,26 @@ namespace W3
                                                             // value in the band starting at 2(c+1). With a
                                                             // maximum column of 3, an unpinned node falls in [0,
                                                             // 8) and a node in column 1 falls in [4, 5).
-                                                            layoutData.Q7cY[l] = random.yEZ() * (maxColumns[j] + 1) * 2f;
+                                                            layoutData.NodeWeights[l] = random.yEZ() * (maxColumns[j] + 1) * 2f;
                                                         }
                                                         else
                                                         {
-                                                            layoutData.Q7cY[l] = random.yEZ() + (column + 1) * 2;
+                                                            layoutData.NodeWeights[l] = random.yEZ() + (column + 1) * 2;
                                                         }
                                                     }
                                                 }
                                                 else
                                                 {
-                                                    for (int m = 0; m < layoutData.Q7cY.Length; m++)
+                                                    for (int m = 0; m < layoutData.NodeWeights.Length; m++)
                                                     {
                                                         // Random weights are scaled into each node's
                                                         // constraint range, giving the start plus a random
                                                         // fraction of the width.
-                                                        layoutData.Q7cY[m] = random.yEZ() * (float)layoutData.o7cl[m] + (float)layoutData.B7cu[m];
+                                                        layoutData.NodeWeights[m] = random.yEZ() * (float)layoutData.SecondaryConstraintIndices[m] + (float)layoutData.ConstraintIndices[m];
                                                     }
                                                 }
 
-                                                layoutData.Y79V(j);
+                                                layoutData.SortLayerByWeight(j);
                                                 continue;
                                             }
 
@@ -608,36 +608,36 @@ namespace W3
                                                 // random value in [0, 1) between them. With 3 fixed
                                                 // nodes in a layer of 5, step is 0.25 and the fixed
                                                 // weights are 0.25, 0.5 and 0.75.
-                                                float step = 1f / (1 + layoutData.G7cy[j].Count - incrementalNodes[j].Length);
-                                                for (ListCell<Node> cell = layoutData.G7cy[j].FirstCell; cell != null; cell = cell.Next)
+                                                float step = 1f / (1 + layoutData.Layers[j].Count - incrementalNodes[j].Length);
+                                                for (ListCell<Node> cell = layoutData.Layers[j].FirstCell; cell != null; cell = cell.Next)
                                                 {
                                                     int index = cell.Info.Index;
                                                     if (index < incrementalNodeCount)
                                                     {
-                                                        layoutData.Q7cY[index] = random.yEZ();
+                                                        layoutData.NodeWeights[index] = random.yEZ();
                                                         continue;
                                                     }
 
                                                     fixedCount++;
-                                                    layoutData.Q7cY[index] = step * (float)fixedCount;
+                                                    layoutData.NodeWeights[index] = step * (float)fixedCount;
                                                 }
 
-                                                layoutData.Y79V(j);
+                                                layoutData.SortLayerByWeight(j);
                                                 if (columnIndices != null)
                                                 {
-                                                    layoutData.F79p(j, columnComparison);
+                                                    layoutData.SortLayer(j, columnComparison);
                                                 }
                                             }
                                         }
 
                                         if (incrementalMode && sequenceConstraints != null)
                                         {
-                                            Comparison<Node> constraintComparison2 = sequenceConstraints.qNj6(graph, layoutData.G7cy, layoutData.Y7cL, false);
-                                            for (int n = 0; n < layoutData.G7cy.Length; n++)
+                                            Comparison<Node> constraintComparison2 = sequenceConstraints.qNj6(graph, layoutData.Layers, layoutData.SequenceIndices, false);
+                                            for (int n = 0; n < layoutData.Layers.Length; n++)
                                             {
                                                 if (incrementalNodes[n] != null && incrementalNodes[n].Length != 0)
                                                 {
-                                                    layoutData.F79p(n, constraintComparison2);
+                                                    layoutData.SortLayer(n, constraintComparison2);
                                                 }
                                             }
                                         }
@@ -646,15 +646,15 @@ namespace W3
                                     }
                             }
 
-                            groupingSupport.s7lh(layoutData.G7cy, layoutData.Y7cL, true);
-                            blockHandler?.a73P(layoutData.G7cy, layoutData.Y7cL);
-                            swapFilter?.C708(layoutData.G7cy, layoutData.Y7cL);
+                            groupingSupport.SortLayers(layoutData.Layers, layoutData.SequenceIndices, true);
+                            blockHandler?.a73P(layoutData.Layers, layoutData.SequenceIndices);
+                            swapFilter?.C708(layoutData.Layers, layoutData.SequenceIndices);
                             current = Sweep(random);
                             // When a restart is better, the snapshot is saved so that the best
                             // order can be restored after the loop.
                             if (current.P7t8(best))
                             {
-                                layoutData.y79c(bestPositions, bestGroupData);
+                                layoutData.SaveSequence(bestPositions, bestGroupData);
                                 best = current;
                                 if (best.i7tM() == 0.0)
                                 {
@@ -663,11 +663,11 @@ namespace W3
                             }
                         }
 
-                        layoutData.Q79t(bestPositions, bestGroupData);
+                        layoutData.RestoreSequence(bestPositions, bestGroupData);
                     }
                 }
 
-                layerListener?.F7HZ(context, layoutData.Y7cL, layoutData.G7cy, incrementalMapper);
+                layerListener?.F7HZ(context, layoutData.SequenceIndices, layoutData.Layers, incrementalMapper);
                 if (j7Vh())
                 {
                     TransposeAllLayers();
@@ -677,16 +677,16 @@ namespace W3
             {
                 if (sequenceConstraints != null)
                 {
-                    Comparison<Node> constraintComparison3 = sequenceConstraints.qNj6(graph, layoutData.G7cy, layoutData.Y7cL, false);
-                    layoutData.A79h(constraintComparison3);
+                    Comparison<Node> constraintComparison3 = sequenceConstraints.qNj6(graph, layoutData.Layers, layoutData.SequenceIndices, false);
+                    layoutData.SortLayers(constraintComparison3);
                     sequenceConstraints.FNjB(graph, context, false);
                 }
                 else if (columnComparison != null)
                 {
-                    layoutData.A79h(columnComparison);
+                    layoutData.SortLayers(columnComparison);
                 }
 
-                layoutData.b7cX.o7A3(context);
+                layoutData.GroupInfo.WriteOrientationIds(context);
                 currentGraph = null;
                 columnComparison = null;
                 columnIndices = null;
@@ -694,18 +694,18 @@ namespace W3
 
             // This runs after the finally block, so on an exception the layers are never written
             // back.
-            layoutData.U79Z();
+            layoutData.Restore();
             if (blockHandler != null && sequenceConstraints != null)
             {
-                blockHandler!.a73P(layoutData.G7cy, layoutData.Y7cL);
+                blockHandler!.a73P(layoutData.Layers, layoutData.SequenceIndices);
             }
 
             for (int i2 = 0; i2 < layers.Count; i2++)
             {
-                layers[i2].SetNodeOrder(layoutData.G7cy[i2]);
+                layers[i2].SetNodeOrder(layoutData.Layers[i2]);
             }
 
-            groupingSupport.Q7l9(context);
+            groupingSupport.ApplyGroupOrder(context);
             swapFilter?.w70P(context);
             crossingCounter = null;
             layoutData = null;
@@ -792,7 +792,7 @@ namespace W3
                     maxColumns[k] = maxColumn;
                 }
 
-                if (groupingSupport != null && groupingSupport.U7Rm())
+                if (groupingSupport != null && groupingSupport.HasGroups)
                 {
                     groupingSupport.Q7ub(layers, columns, maxColumns);
                 }
@@ -826,8 +826,8 @@ namespace W3
                 return best;
             }
 
-            int[] positions = new int[layoutData.Y7cL.Length];
-            int[] groupData = new int[layoutData.b7cX.f7A8().Length];
+            int[] positions = new int[layoutData.SequenceIndices.Length];
+            int[] groupData = new int[layoutData.GroupInfo.OrientationIds.Length];
             bool topDown = random.NEs();
             int otherCount = 0;
             int worseCount = 0;
@@ -838,7 +838,7 @@ namespace W3
                 {
                     best = candidate;
                     improved = true;
-                    layoutData.y79c(positions, groupData);
+                    layoutData.SaveSequence(positions, groupData);
                 }
                 else if (best.P7t8(candidate))
                 {
@@ -854,7 +854,7 @@ namespace W3
 
             if (improved && best.P7t8(candidate))
             {
-                layoutData.Q79t(positions, groupData);
+                layoutData.RestoreSequence(positions, groupData);
             }
 
             return best;
@@ -871,14 +871,14 @@ namespace W3
                 {
                     // The group helper is anchored on the layer above the first layer swept, which
                     // is never below 0.
-                    groupingSupport.F7lk(System.Math.Max(1, firstLayer) - 1);
+                    groupingSupport.ProcessLayer(System.Math.Max(1, firstLayer) - 1);
                     for (int i = System.Math.Max(1, firstLayer); i <= lastLayer; i++)
                     {
-                        YList<Node> layer = layoutData.G7cy[i];
-                        YList<Node> layerAbove = layoutData.G7cy[i - 1];
+                        YList<Node> layer = layoutData.Layers[i];
+                        YList<Node> layerAbove = layoutData.Layers[i - 1];
                         if (incrementalNodes[i] != null)
                         {
-                            InsertIncrementalNodes(true, i, layer, layerAbove, layoutData.Q7cY, layoutData.Y7cL, currentContext, columnCache);
+                            InsertIncrementalNodes(true, i, layer, layerAbove, layoutData.NodeWeights, layoutData.SequenceIndices, currentContext, columnCache);
                         }
 
                         if (layersWithMarkedNodes[i])
@@ -889,16 +889,16 @@ namespace W3
                 }
                 else
                 {
-                    groupingSupport.F7lk(Math.Min(layoutData.G7cy.Length - 1, lastLayer));
+                    groupingSupport.ProcessLayer(Math.Min(layoutData.Layers.Length - 1, lastLayer));
                     // The bottom-up range starts one layer above the last affected layer, which is
                     // clamped to the last layer that exists.
-                    for (int j = Math.Min(layoutData.G7cy.Length - 1, lastLayer) - 1; j >= firstLayer; j--)
+                    for (int j = Math.Min(layoutData.Layers.Length - 1, lastLayer) - 1; j >= firstLayer; j--)
                     {
-                        YList<Node> layer2 = layoutData.G7cy[j];
-                        YList<Node> layerBelow = layoutData.G7cy[j + 1];
+                        YList<Node> layer2 = layoutData.Layers[j];
+                        YList<Node> layerBelow = layoutData.Layers[j + 1];
                         if (incrementalNodes[j] != null)
                         {
-                            InsertIncrementalNodes(false, j, layer2, layerBelow, layoutData.Q7cY, layoutData.Y7cL, currentContext, columnCache);
+                            InsertIncrementalNodes(false, j, layer2, layerBelow, layoutData.NodeWeights, layoutData.SequenceIndices, currentContext, columnCache);
                         }
 
                         if (layersWithMarkedNodes[j])
@@ -910,18 +910,18 @@ namespace W3
             }
             else if (topDown)
             {
-                groupingSupport.F7lk(0);
-                for (int k = 1; k < layoutData.G7cy.Length; k++)
+                groupingSupport.ProcessLayer(0);
+                for (int k = 1; k < layoutData.Layers.Length; k++)
                 {
-                    SweepFromAbove(layoutData.G7cy, k, currentContext, columnCache);
+                    SweepFromAbove(layoutData.Layers, k, currentContext, columnCache);
                 }
             }
             else
             {
-                groupingSupport.F7lk(layoutData.G7cy.Length - 1);
-                for (int l = layoutData.G7cy.Length - 2; l >= 0; l--)
+                groupingSupport.ProcessLayer(layoutData.Layers.Length - 1);
+                for (int l = layoutData.Layers.Length - 2; l >= 0; l--)
                 {
-                    SweepFromBelow(layoutData.G7cy, l, currentContext, columnCache);
+                    SweepFromBelow(layoutData.Layers, l, currentContext, columnCache);
                 }
             }
 
@@ -968,11 +968,11 @@ namespace W3
 
             if (fromAbove)
             {
-                h7cI.e7tg(layer, layoutData, layoutData.x7cQ, null);
+                h7cI.e7tg(layer, layoutData, layoutData.TargetPortComparison, null);
             }
             else
             {
-                h7cI.e7tg(layer, layoutData, null, layoutData.T7cG);
+                h7cI.e7tg(layer, layoutData, null, layoutData.SourcePortComparison);
             }
 
             Node[] nodes = incrementalNodes[layerIndex];
@@ -989,7 +989,7 @@ namespace W3
                 {
                     for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
                     {
-                        sum += GetSourcePosition(edge, layoutData.Y7cL, layerSize, scale);
+                        sum += GetSourcePosition(edge, layoutData.SequenceIndices, layerSize, scale);
                         degree++;
                     }
 
@@ -1000,7 +1000,7 @@ namespace W3
                     float outSum = 0f;
                     for (Edge edge2 = node.aX3P; edge2 != null; edge2 = edge2.Next)
                     {
-                        outSum += GetTargetPosition(edge2, layoutData.Y7cL, layerSize, scale);
+                        outSum += GetTargetPosition(edge2, layoutData.SequenceIndices, layerSize, scale);
                         degree++;
                     }
 
@@ -1009,7 +1009,7 @@ namespace W3
 
                 if (degree == 0)
                 {
-                    preferred = layoutData.Y7cL[nodeIndex];
+                    preferred = layoutData.SequenceIndices[nodeIndex];
                 }
                 else
                 {
@@ -1017,7 +1017,7 @@ namespace W3
                     // divided by 200 is a small tie-breaker that keeps equal weights in their
                     // existing order.
                     sum = sum * (float)scale / (float)degree;
-                    preferred = sum + (float)layoutData.Y7cL[nodeIndex] / 200f;
+                    preferred = sum + (float)layoutData.SequenceIndices[nodeIndex] / 200f;
                 }
 
                 int bestDelta = 0;
@@ -1036,7 +1036,7 @@ namespace W3
                             if (sequenceConstraints.XNjI(node.Graph, fixedNode, node))
                             {
                                 delta = bestDelta;
-                                bestSlot = layoutData.Y7cL[fixedNode.Index] + 1;
+                                bestSlot = layoutData.SequenceIndices[fixedNode.Index] + 1;
                                 continue;
                             }
 
@@ -1050,7 +1050,7 @@ namespace W3
                             if (columnIndices[nodeIndex] > columnIndices[fixedNode.Index])
                             {
                                 delta = bestDelta;
-                                bestSlot = layoutData.Y7cL[fixedNode.Index] + 1;
+                                bestSlot = layoutData.SequenceIndices[fixedNode.Index] + 1;
                                 continue;
                             }
 
@@ -1063,25 +1063,25 @@ namespace W3
                         // Places the node just before the fixed node and then just after it. The
                         // difference in crossings is added to a running total, so delta equals the
                         // crossing change of sitting right of all fixed nodes examined so far.
-                        int slot = layoutData.Y7cL[fixedNode.Index] - 1;
+                        int slot = layoutData.SequenceIndices[fixedNode.Index] - 1;
                         int change = 0;
                         if (fromAbove)
                         {
                             positions[nodeIndex] = slot;
-                            h7cI.G7t2(node, layoutData.x7cQ, null, true);
-                            change -= crossingCounter.o7cn(node, fixedNode, layoutData.Y7cL);
+                            h7cI.G7t2(node, layoutData.TargetPortComparison, null, true);
+                            change -= crossingCounter.o7cn(node, fixedNode, layoutData.SequenceIndices);
                             positions[nodeIndex] += 2;
-                            h7cI.G7t2(node, layoutData.x7cQ, null, true);
-                            change += crossingCounter.o7cn(fixedNode, node, layoutData.Y7cL);
+                            h7cI.G7t2(node, layoutData.TargetPortComparison, null, true);
+                            change += crossingCounter.o7cn(fixedNode, node, layoutData.SequenceIndices);
                         }
                         else
                         {
                             positions[nodeIndex] = slot;
-                            h7cI.G7t2(node, null, layoutData.T7cG, true);
-                            change -= crossingCounter.t7cU(node, fixedNode, layoutData.Y7cL);
+                            h7cI.G7t2(node, null, layoutData.SourcePortComparison, true);
+                            change -= crossingCounter.t7cU(node, fixedNode, layoutData.SequenceIndices);
                             positions[nodeIndex] += 2;
-                            h7cI.G7t2(node, null, layoutData.T7cG, true);
-                            change += crossingCounter.t7cU(fixedNode, node, layoutData.Y7cL);
+                            h7cI.G7t2(node, null, layoutData.SourcePortComparison, true);
+                            change += crossingCounter.t7cU(fixedNode, node, layoutData.SequenceIndices);
                         }
 
                         delta += change;
@@ -1119,7 +1119,7 @@ namespace W3
                     // Weights are normalized by the layer maximum and mapped into each node's
                     // constraint range. The minimum width of 0.0001 keeps zero-width ranges from
                     // collapsing distinct weights.
-                    weights[index3] = weights[index3] / maxWeight * (float)Math.Max(layoutData.o7cl[index3], 0.0001f) + (float)layoutData.B7cu[index3];
+                    weights[index3] = weights[index3] / maxWeight * (float)Math.Max(layoutData.SecondaryConstraintIndices[index3], 0.0001f) + (float)layoutData.ConstraintIndices[index3];
                 }
 
                 SortFixedNodeWeights(weights, fixedLayerNodes);
@@ -1144,23 +1144,23 @@ namespace W3
                 }
             }
 
-            if (groupingSupport.U7Rm())
+            if (groupingSupport.HasGroups)
             {
                 // Grouped ordering needs the fixed nodes' weights to be strictly increasing, so
                 // that they keep their relative order.
                 EnsureIncreasingWeights(fixedLayerNodes, weights);
-                groupingSupport.C7lF(layer, layerIndex, weights, layoutData.Y7cL, true, columnCache);
+                groupingSupport.SortLayer(layer, layerIndex, weights, layoutData.SequenceIndices, true, columnCache);
             }
             else
             {
-                layoutData.Y79V(layerIndex);
+                layoutData.SortLayerByWeight(layerIndex);
             }
 
             T7jM direction = (fromAbove ? T7jM.TopDown : T7jM.BottomUp);
             sameLayerCrossings.S7jT(layerIndex, direction, true);
-            layerListener?.c7HF(layer, layoutData.Y7cL, context);
-            blockHandler?.i73O(layer, layoutData.Y7cL, layerIndex);
-            swapFilter?.C708(layoutData.G7cy, layoutData.Y7cL);
+            layerListener?.c7HF(layer, layoutData.SequenceIndices, context);
+            blockHandler?.i73O(layer, layoutData.SequenceIndices, layerIndex);
+            swapFilter?.C708(layoutData.Layers, layoutData.SequenceIndices);
             if (j7Vh())
             {
                 if (fromAbove)
@@ -1207,14 +1207,14 @@ namespace W3
             int layerSize = layer.Count;
             foreach (Node node in layer)
             {
-                foreach (Node member in layoutData.b7cX.b7A5(node).eySv())
+                foreach (Node member in layoutData.GroupInfo.GetSplit(node).Nodes)
                 {
-                    float weight = GetMemberBarycenter(node, member, layerSize, fromAbove, referenceSize, layoutData.Y7cL);
-                    layoutData.i7c1[member.Index] = weight;
+                    float weight = GetMemberBarycenter(node, member, layerSize, fromAbove, referenceSize, layoutData.SequenceIndices);
+                    layoutData.GroupNodeWeights[member.Index] = weight;
                 }
             }
 
-            layoutData.P790(layer);
+            layoutData.ArrangeGroups(layer);
         }
 
         /// <summary>
@@ -1259,17 +1259,17 @@ namespace W3
                 switch (N7VZ())
                 {
                     case SequencerWeightHeuristic.Barycenter:
-                        layoutData.Q7cY[index] = GetBarycenter(node, layerSize, false, referenceSize, layoutData.Y7cL);
+                        layoutData.NodeWeights[index] = GetBarycenter(node, layerSize, false, referenceSize, layoutData.SequenceIndices);
                         break;
                     case SequencerWeightHeuristic.Median:
-                        layoutData.Q7cY[index] = GetMedian(node, layerSize, false, referenceSize, layoutData.Y7cL);
-                        UpdateMemberMedians(node, layerSize, false, referenceSize, layoutData.Y7cL);
+                        layoutData.NodeWeights[index] = GetMedian(node, layerSize, false, referenceSize, layoutData.SequenceIndices);
+                        UpdateMemberMedians(node, layerSize, false, referenceSize, layoutData.SequenceIndices);
                         break;
                 }
 
                 // The tie-breaker from the current position is under 1/200 of a slot, so equal
                 // weights keep their previous order.
-                layoutData.Q7cY[index] += (float)layoutData.Y7cL[index] / (float)(referenceSize * 200);
+                layoutData.NodeWeights[index] += (float)layoutData.SequenceIndices[index] / (float)(referenceSize * 200);
                 if (columnIndices != null)
                 {
                     int column = columnIndices[index];
@@ -1278,17 +1278,17 @@ namespace W3
                         // Nodes without a column are stretched across all bands. Pinned nodes are
                         // shifted into their own band, which is (referenceSize+1)*2 wide, so
                         // barycenter values cannot cross band boundaries.
-                        layoutData.Q7cY[index] = 2f * layoutData.Q7cY[index] * (maxColumns[layerIndex] + 1);
+                        layoutData.NodeWeights[index] = 2f * layoutData.NodeWeights[index] * (maxColumns[layerIndex] + 1);
                     }
                     else
                     {
-                        layoutData.Q7cY[index] += (float)((column + 1) * (referenceSize + 1) * 2);
+                        layoutData.NodeWeights[index] += (float)((column + 1) * (referenceSize + 1) * 2);
                     }
                 }
 
-                if (maxWeight < layoutData.Q7cY[index])
+                if (maxWeight < layoutData.NodeWeights[index])
                 {
-                    maxWeight = layoutData.Q7cY[index];
+                    maxWeight = layoutData.NodeWeights[index];
                 }
             }
 
@@ -1297,26 +1297,26 @@ namespace W3
                 for (ListCell<Node> cell2 = layer.FirstCell; cell2 != null; cell2 = cell2.Next)
                 {
                     int index2 = cell2.Info.Index;
-                    layoutData.Q7cY[index2] = layoutData.Q7cY[index2] / maxWeight * (float)layoutData.o7cl[index2] + (float)layoutData.B7cu[index2];
+                    layoutData.NodeWeights[index2] = layoutData.NodeWeights[index2] / maxWeight * (float)layoutData.SecondaryConstraintIndices[index2] + (float)layoutData.ConstraintIndices[index2];
                 }
             }
 
-            layoutData.P790(layer);
-            if (groupingSupport.U7Rm())
+            layoutData.ArrangeGroups(layer);
+            if (groupingSupport.HasGroups)
             {
-                groupingSupport.C7lF(layer, layerIndex, layoutData.Q7cY, layoutData.Y7cL, true, columnCache);
+                groupingSupport.SortLayer(layer, layerIndex, layoutData.NodeWeights, layoutData.SequenceIndices, true, columnCache);
             }
             else
             {
-                layoutData.Y79V(layerIndex);
+                layoutData.SortLayerByWeight(layerIndex);
             }
 
-            layerListener?.c7HF(layer, layoutData.Y7cL, context);
-            blockHandler?.i73O(layer, layoutData.Y7cL, layerIndex);
-            swapFilter?.a70G(layer, layoutData.Y7cL, layerIndex);
+            layerListener?.c7HF(layer, layoutData.SequenceIndices, context);
+            blockHandler?.i73O(layer, layoutData.SequenceIndices, layerIndex);
+            swapFilter?.a70G(layer, layoutData.SequenceIndices, layerIndex);
             if (j7Vh())
             {
-                h7cI.e7tg(layer, layoutData, layoutData.x7cQ, null);
+                h7cI.e7tg(layer, layoutData, layoutData.TargetPortComparison, null);
                 TransposeLayer(layerIndex, layer, true, false);
             }
         }
@@ -1338,31 +1338,31 @@ namespace W3
                 switch (N7VZ())
                 {
                     case SequencerWeightHeuristic.Barycenter:
-                        layoutData.Q7cY[index] = GetBarycenter(node, layerSize, true, referenceSize, layoutData.Y7cL);
+                        layoutData.NodeWeights[index] = GetBarycenter(node, layerSize, true, referenceSize, layoutData.SequenceIndices);
                         break;
                     case SequencerWeightHeuristic.Median:
-                        layoutData.Q7cY[index] = GetMedian(node, layerSize, true, referenceSize, layoutData.Y7cL);
-                        UpdateMemberMedians(node, layerSize, true, referenceSize, layoutData.Y7cL);
+                        layoutData.NodeWeights[index] = GetMedian(node, layerSize, true, referenceSize, layoutData.SequenceIndices);
+                        UpdateMemberMedians(node, layerSize, true, referenceSize, layoutData.SequenceIndices);
                         break;
                 }
 
-                layoutData.Q7cY[index] += (float)layoutData.Y7cL[index] / (float)(referenceSize * 200);
+                layoutData.NodeWeights[index] += (float)layoutData.SequenceIndices[index] / (float)(referenceSize * 200);
                 if (columnIndices != null)
                 {
                     int column = columnIndices[index];
                     if (column < 0)
                     {
-                        layoutData.Q7cY[index] = 2f * layoutData.Q7cY[index] * (maxColumns[layerIndex] + 1);
+                        layoutData.NodeWeights[index] = 2f * layoutData.NodeWeights[index] * (maxColumns[layerIndex] + 1);
                     }
                     else
                     {
-                        layoutData.Q7cY[index] += (float)((column + 1) * (referenceSize + 1) * 2);
+                        layoutData.NodeWeights[index] += (float)((column + 1) * (referenceSize + 1) * 2);
                     }
                 }
 
-                if (maxWeight < layoutData.Q7cY[index])
+                if (maxWeight < layoutData.NodeWeights[index])
                 {
-                    maxWeight = layoutData.Q7cY[index];
+                    maxWeight = layoutData.NodeWeights[index];
                 }
             }
 
@@ -1371,26 +1371,26 @@ namespace W3
                 for (ListCell<Node> cell2 = layer.FirstCell; cell2 != null; cell2 = cell2.Next)
                 {
                     int index2 = cell2.Info.Index;
-                    layoutData.Q7cY[index2] = layoutData.Q7cY[index2] / maxWeight * (float)layoutData.o7cl[index2] + (float)layoutData.B7cu[index2];
+                    layoutData.NodeWeights[index2] = layoutData.NodeWeights[index2] / maxWeight * (float)layoutData.SecondaryConstraintIndices[index2] + (float)layoutData.ConstraintIndices[index2];
                 }
             }
 
-            layoutData.P790(layer);
-            if (groupingSupport.U7Rm())
+            layoutData.ArrangeGroups(layer);
+            if (groupingSupport.HasGroups)
             {
-                groupingSupport.C7lF(layer, layerIndex, layoutData.Q7cY, layoutData.Y7cL, false, columnCache);
+                groupingSupport.SortLayer(layer, layerIndex, layoutData.NodeWeights, layoutData.SequenceIndices, false, columnCache);
             }
             else
             {
-                layoutData.Y79V(layerIndex);
+                layoutData.SortLayerByWeight(layerIndex);
             }
 
-            layerListener?.c7HF(layer, layoutData.Y7cL, context);
-            blockHandler?.i73O(layer, layoutData.Y7cL, layerIndex);
-            swapFilter?.a70G(layer, layoutData.Y7cL, layerIndex);
+            layerListener?.c7HF(layer, layoutData.SequenceIndices, context);
+            blockHandler?.i73O(layer, layoutData.SequenceIndices, layerIndex);
+            swapFilter?.a70G(layer, layoutData.SequenceIndices, layerIndex);
             if (j7Vh())
             {
-                h7cI.e7tg(layer, layoutData, null, layoutData.H7co);
+                h7cI.e7tg(layer, layoutData, null, layoutData.SourceEdgeComparison);
                 TransposeLayer(layerIndex, layer, false, true);
             }
         }
@@ -1403,7 +1403,7 @@ namespace W3
         private float GetSourcePosition(Edge edge, int[] positions, int layerSize, int targetSize)
         {
             int sourceIndex = edge.Source.iX30();
-            if (layoutData.j7cN[sourceIndex] < 0)
+            if (layoutData.LayerIndices[sourceIndex] < 0)
             {
                 Edge other = edge.Next ?? edge.Previous;
                 return (float)((targetSize - 1) * positions[other.Target.iX30()]) / (float)(layerSize - 1) - GetTargetSideOffset(other) - GetTargetShift(other) - GetTargetGroupShift(other);
@@ -1415,7 +1415,7 @@ namespace W3
         private float GetTargetPosition(Edge edge, int[] positions, int layerSize, int targetSize)
         {
             int targetIndex = edge.Target.iX30();
-            if (layoutData.j7cN[targetIndex] < 0)
+            if (layoutData.LayerIndices[targetIndex] < 0)
             {
                 Edge other = edge.NextLinked ?? edge.PreviousLinked;
                 return (float)((targetSize - 1) * positions[other.Source.iX30()]) / (float)(layerSize - 1) - GetSourceSideOffset(other) - GetSourceShift(other) - GetSourceGroupShift(edge);
@@ -1430,7 +1430,7 @@ namespace W3
         /// </summary>
         private float GetSourceSideOffset(Edge edge)
         {
-            sbyte side = layoutData.e7cm[edge.Index];
+            sbyte side = layoutData.PrimaryFlags[edge.Index];
             if (side != -1)
             {
                 if (side == 1)
@@ -1448,7 +1448,7 @@ namespace W3
 
         private float GetTargetSideOffset(Edge edge)
         {
-            sbyte side = layoutData.D7cA[edge.Index];
+            sbyte side = layoutData.SecondaryFlags[edge.Index];
             if (side != -1)
             {
                 if (side == 1)
@@ -1470,22 +1470,22 @@ namespace W3
         /// </summary>
         private float GetSourceShift(Edge edge)
         {
-            return (float)layoutData.N7cE[edge.Index] * 0.01f;
+            return (float)layoutData.PrimaryValues[edge.Index] * 0.01f;
         }
 
         private float GetTargetShift(Edge edge)
         {
-            return (float)layoutData.H7c3[edge.Index] * 0.01f;
+            return (float)layoutData.SecondaryValues[edge.Index] * 0.01f;
         }
 
         private float GetSourceGroupShift(Edge edge)
         {
-            return (float)layoutData.b7cX.t7AN(edge) * 0.01f;
+            return (float)layoutData.GroupInfo.GetSourceOrientationId(edge) * 0.01f;
         }
 
         private float GetTargetGroupShift(Edge edge)
         {
-            return (float)layoutData.b7cX.C7AL(edge) * 0.01f;
+            return (float)layoutData.GroupInfo.GetTargetOrientationId(edge) * 0.01f;
         }
 
         private float GetMedian(Node node, int layerSize, bool useOutEdges, int targetSize, int[] positions)
@@ -1495,7 +1495,7 @@ namespace W3
             {
                 for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
                 {
-                    layoutData.I7c8[count] = GetTargetPosition(edge, positions, layerSize, targetSize);
+                    layoutData.DegreeBuffer[count] = GetTargetPosition(edge, positions, layerSize, targetSize);
                     count++;
                 }
             }
@@ -1503,7 +1503,7 @@ namespace W3
             {
                 for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked)
                 {
-                    layoutData.I7c8[count] = GetSourcePosition(edge2, positions, layerSize, targetSize);
+                    layoutData.DegreeBuffer[count] = GetSourcePosition(edge2, positions, layerSize, targetSize);
                     count++;
                 }
             }
@@ -1527,19 +1527,19 @@ namespace W3
                 return (float)((targetSize - 1) * positions[node.Index]) / (float)(layerSize - 1);
             }
 
-            return h7cI.x7tL(layoutData.I7c8, count);
+            return h7cI.x7tL(layoutData.DegreeBuffer, count);
         }
 
         private void UpdateMemberMedians(Node node, int layerSize, bool useOutEdges, int targetSize, int[] positions)
         {
-            if (!layoutData.b7cX.u7AM())
+            if (!layoutData.GroupInfo.HasSplits)
             {
                 return;
             }
 
-            foreach (Node member in layoutData.b7cX.b7A5(node).EySn())
+            foreach (Node member in layoutData.GroupInfo.GetSplit(node).Nodes)
             {
-                layoutData.i7c1[member.Index] = GetMemberMedian(node, member, useOutEdges, layerSize, targetSize, positions);
+                layoutData.GroupNodeWeights[member.Index] = GetMemberMedian(node, member, useOutEdges, layerSize, targetSize, positions);
             }
         }
 
@@ -1555,20 +1555,20 @@ namespace W3
             {
                 for (Edge edge = member.aX3P; edge != null; edge = edge.Next)
                 {
-                    Edge mappedEdge = layoutData.b7cX.P7Ay(edge);
-                    layoutData.I7c8[count++] = GetTargetPosition(mappedEdge, positions, layerSize, targetSize);
+                    Edge mappedEdge = layoutData.GroupInfo.GetOriginalEdge(edge);
+                    layoutData.DegreeBuffer[count++] = GetTargetPosition(mappedEdge, positions, layerSize, targetSize);
                 }
             }
             else
             {
                 for (Edge edge2 = member.YX3r; edge2 != null; edge2 = edge2.NextLinked)
                 {
-                    Edge mappedEdge2 = layoutData.b7cX.P7Ay(edge2);
-                    layoutData.I7c8[count++] = GetSourcePosition(mappedEdge2, positions, layerSize, targetSize);
+                    Edge mappedEdge2 = layoutData.GroupInfo.GetOriginalEdge(edge2);
+                    layoutData.DegreeBuffer[count++] = GetSourcePosition(mappedEdge2, positions, layerSize, targetSize);
                 }
             }
 
-            return h7cI.x7tL(layoutData.I7c8, count);
+            return h7cI.x7tL(layoutData.DegreeBuffer, count);
         }
 
         /// <summary>
@@ -1596,18 +1596,18 @@ namespace W3
                 return (float)((targetSize - 1) * positions[node.iX30()]) / (float)(layerSize - 1);
             }
 
-            if (!layoutData.b7cX.u7AM())
+            if (!layoutData.GroupInfo.HasSplits)
             {
                 return GetMemberBarycenter(node, node, layerSize, useOutEdges, targetSize, positions);
             }
 
-            Q7A7.FySi members = layoutData.b7cX.b7A5(node);
+            PortAlignmentSplitter.NodeSplit members = layoutData.GroupInfo.GetSplit(node);
             float sum = 0f;
-            foreach (Node member in members.eySv())
+            foreach (Node member in members.Nodes)
             {
                 float weight = GetMemberBarycenter(node, member, layerSize, useOutEdges, targetSize, positions);
                 int memberDegree = (useOutEdges ? member.OutDegree : member.InDegree);
-                layoutData.i7c1[member.iX30()] = weight;
+                layoutData.GroupNodeWeights[member.iX30()] = weight;
                 sum += (float)memberDegree * weight;
             }
 
@@ -1627,7 +1627,7 @@ namespace W3
             {
                 for (Edge edge = member.aX3P; edge != null; edge = edge.Next)
                 {
-                    Edge mappedEdge = layoutData.b7cX.P7Ay(edge);
+                    Edge mappedEdge = layoutData.GroupInfo.GetOriginalEdge(edge);
                     sum += GetTargetPosition(mappedEdge, positions, layerSize, targetSize);
                 }
             }
@@ -1635,7 +1635,7 @@ namespace W3
             {
                 for (Edge edge2 = member.YX3r; edge2 != null; edge2 = edge2.NextLinked)
                 {
-                    Edge mappedEdge2 = layoutData.b7cX.P7Ay(edge2);
+                    Edge mappedEdge2 = layoutData.GroupInfo.GetOriginalEdge(edge2);
                     sum += GetSourcePosition(mappedEdge2, positions, layerSize, targetSize);
                 }
             }
@@ -1677,7 +1677,7 @@ namespace W3
                 int layerIndex = layerNumbers[node.Index] - 1;
                 if (layerIndex >= 0 && owner.IsIncremental(node))
                 {
-                    YList<Node> layer = owner.layoutData.G7cy[layerIndex];
+                    YList<Node> layer = owner.layoutData.Layers[layerIndex];
                     layer.RemoveCell(cell);
                     layer.AddLastCell(cell);
                 }

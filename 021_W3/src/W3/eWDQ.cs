@@ -97,14 +97,14 @@ namespace W3
 			vWar graphReader = edgeRouter.iWOR();
 			gWS3 routingStyle = edgeRouter.iNGF;
 			dWRh obstacleManager = edgeRouter.iNGF.WWSP;
-			yWje he_finder = configuration.LW9S();
+			EdgeRoutingData he_finder = configuration.LW9S();
 			IMapper<Edge, EQJ[]> labelMap = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
 			YList<q5DH> labelGroups = new YList<q5DH>();
 			PathSearchContext pathSearchContext = new PathSearchContext(graphReader, graphReader.bW93);
 			labelSupport.xOf(graph);
 			foreach (Edge edge in graph.Edges)
 			{
-				if (!he_finder.jWwE(edge))
+				if (!he_finder.IsHierarchicalEdge(edge))
 				{
 					continue;
 				}
@@ -117,11 +117,11 @@ namespace W3
 
 				pathSearchContext.CurrentEdge = edge;
 
-				oWPy requestChain = he_finder.nWwY(edge, routingStyle);
+				oWPy requestChain = he_finder.GetRouteProcess(edge, routingStyle);
 				int requestCount = requestChain.gWPL().Count;
 				IList<CorridorSegment>[] segmentsPerRequest = new IList<CorridorSegment>[requestCount];
 				double[] lengthPerRequest = new double[requestCount];
-				bool reversed = he_finder.hWj6(edge);
+				bool reversed = he_finder.IsReversedEdge(edge);
 				double totalLength = 0.0;
 				int segmentCount = 0;
 				Direction? enterDirection = null;
@@ -243,12 +243,12 @@ namespace W3
 			HashSet<Edge> handledEdges = new HashSet<Edge>();
 			foreach (Edge edge in graph.Edges)
 			{
-				if (he_finder.jWwE(edge))
+				if (he_finder.IsHierarchicalEdge(edge))
 				{
 					layoutGraphHider.Hide(edge);
 					// Routed edges are hidden so the partial layout ignores them. Their
 					// intermediate points are kept as obstacles instead.
-					IEnumerable<IPoint> intermediateRoutingPoints = he_finder.GWjc(edge).IntermediateRoutingPoints;
+					IEnumerable<IPoint> intermediateRoutingPoints = he_finder.GetEdgeDescriptor(edge).IntermediateRoutingPoints;
 					if (intermediateRoutingPoints != null && !Y7L.P7O(intermediateRoutingPoints))
 					{
 						foreach (IPoint point in intermediateRoutingPoints)
@@ -264,7 +264,7 @@ namespace W3
 					{
 						// Labels of edges not routed here keep their position as fixed obstacles.
 						RectD labelBounds = xW8V.TW8p(edgeLabel, 0.0);
-						Node labelNode = he_finder.gWjn(PointD.Origin);
+						Node labelNode = he_finder.AddFakeNode(PointD.Origin);
 						obstacleNodes.Add(labelNode);
 						labelNode.Layout.SetSize(labelBounds.GetSize().Width, labelBounds.GetSize().Height);
 						labelNode.Layout.TopLeft = labelBounds.GetTopLeft();
@@ -331,7 +331,7 @@ namespace W3
 			Myk<q5DH, Node> groupNodes = new Myk<q5DH, Node>();
 			foreach (q5DH labelGroup in labelGroups)
 			{
-				Node groupNode = he_finder.gWjn(PointD.Origin);
+				Node groupNode = he_finder.AddFakeNode(PointD.Origin);
 				NodeLayout groupLayout = groupNode.Layout;
 				SizeD sizeD = labelGroup.V5Db();
 				double groupWidth = sizeD.Width;
@@ -498,10 +498,10 @@ namespace W3
 		{
 			LayoutGraph layoutGraph = configuration.Graph;
 			IMapper<Edge, EQJ[]> labelMap = layoutGraph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
-			yWje he_finder = configuration.LW9S();
+			EdgeRoutingData he_finder = configuration.LW9S();
 			foreach (Edge edge in layoutGraph.Edges)
 			{
-				if (he_finder.jWwE(edge))
+				if (he_finder.IsHierarchicalEdge(edge))
 				{
 					EQJ[] labels = labelMap[edge];
 					if (labels != null)
@@ -1004,14 +1004,14 @@ namespace W3
 			}
 		}
 
-		private static Node CreateObstacleNode(yWje he_finder, RectD bounds)
+		private static Node CreateObstacleNode(EdgeRoutingData he_finder, RectD bounds)
 		{
 			return CreateObstacleNode(he_finder, bounds.X, bounds.Y, bounds.Width, bounds.Height);
 		}
 
-		private static Node CreateObstacleNode(yWje he_finder, double x, double y, double width, double height)
+		private static Node CreateObstacleNode(EdgeRoutingData he_finder, double x, double y, double width, double height)
 		{
-			Node node = he_finder.gWjn(PointD.Origin);
+			Node node = he_finder.AddFakeNode(PointD.Origin);
 			node.Layout.SetSize(width, height);
 			node.Layout.SetLocation(x, y);
 			return node;

@@ -38,12 +38,12 @@ namespace W3
 
     protected internal override void InitializeCurrentEdge()
     {
-      yWje mergeGroupProvider = Configuration.LW9S();
-      if (!mergeGroupProvider.rWjv())
+      EdgeRoutingData mergeGroupProvider = Configuration.LW9S();
+      if (!mergeGroupProvider.HasBorderedNetworks())
       {
         return;
       }
-      SWMa mergeGroup = mergeGroupProvider.OWw5(Context.CurrentEdge);
+      SWMa mergeGroup = mergeGroupProvider.GetBorderedNetwork(Context.CurrentEdge);
       // A null group means the edge is not merged; groups for which qWMc holds are skipped as
       // well.
       if (mergeGroup == null || mergeGroup.qWMc())
@@ -60,8 +60,8 @@ namespace W3
       foreach (Edge edge in mergeGroup.aWMq())
       {
         if (
-          !mergeGroupProvider.jWwE(edge) &&
-          mergeGroupProvider.OWw5(edge) == mergeGroup &&
+          !mergeGroupProvider.IsHierarchicalEdge(edge) &&
+          mergeGroupProvider.GetBorderedNetwork(edge) == mergeGroup &&
           zaldaNia.Layout.Router.EdgeRouter.VWPv(zaldaNia.Layout.Router.EdgeRouter.OWPJ(edge), true)
           )
         {

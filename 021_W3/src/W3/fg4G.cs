@@ -18,7 +18,7 @@ namespace W3 {
         private zaldaNia.Layout.Graph.LayoutGraphHider hider;
         private readonly X7mh layoutStage;
         private readonly zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext hlContext;
-        private readonly w7l8 orderer;
+        private readonly GroupingSupport orderer;
         private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> reversedEdges;
         private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, OrderInfo> orderInfos;
         private bool hasCandidates;
@@ -29,7 +29,7 @@ namespace W3 {
         private bool hasAtTailConstraint;
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> mergeableEdges;
         private zaldaNia.Layout.Hierarchical.LayoutGraphSequenceConstraints sequenceConstraints;
-        internal fg4G(X7mh layoutStage, w7l8 orderer, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext hlContext
+        internal fg4G(X7mh layoutStage, GroupingSupport orderer, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext hlContext
             , zaldaNia.Layout.Graph.LayoutGraph graph) {
             // Null when no mergeable data is registered; IsMergeable then treats every edge as
             // mergeable.
@@ -436,7 +436,7 @@ namespace W3 {
             // start another stage that fixes up the layout in the other layers
             orderer.P7lo(context);
             orderer.A7lS(context);
-            orderer.Q7l9(context);
+            orderer.ApplyGroupOrder(context);
         }
         
         /// <summary>
@@ -456,7 +456,7 @@ namespace W3 {
 
             // start another stage that fixes up the layout in the other layers
             orderer.A7lS(context);
-            orderer.Q7l9(context);
+            orderer.ApplyGroupOrder(context);
         }
 
         /// <summary>

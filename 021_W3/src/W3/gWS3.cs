@@ -72,12 +72,12 @@ namespace W3
     internal virtual RectD nNim(LayoutGraph graph, IList<RoutingObstacle> obstacles)
     {
       var edges = new List<Edge>();
-      yWje mergeGroupProvider = currentConfiguration.LW9S();
+      EdgeRoutingData mergeGroupProvider = currentConfiguration.LW9S();
       foreach (Edge edge in graph.Edges)
       {
-        // Edges for which jWwE holds are left out of the bounds; their space is covered by the
+        // Edges for which IsHierarchicalEdge holds are left out of the bounds; their space is covered by the
         // margin from MWS1.
-        if (!mergeGroupProvider.jWwE(edge))
+        if (!mergeGroupProvider.IsHierarchicalEdge(edge))
         {
           edges.Add(edge);
         }
@@ -94,7 +94,7 @@ namespace W3
 
     /// <summary>
     /// Margin around the graph: the largest of the node-to-edge distance, first/last segment
-    /// lengths of edges for which jWwE holds, and any node margin, plus a fixed 100.
+    /// lengths of edges for which IsHierarchicalEdge holds, and any node margin, plus a fixed 100.
     /// </summary>
     internal double MWS1()
     {
@@ -103,10 +103,10 @@ namespace W3
 
       double margin = edgeRouter.MinimumNodeToEdgeDistance;
 
-      yWje mergeGroupProvider = currentConfiguration.LW9S();
+      EdgeRoutingData mergeGroupProvider = currentConfiguration.LW9S();
       foreach (Edge edge in layoutGraph.Edges)
       {
-        if (mergeGroupProvider.jWwE(edge))
+        if (mergeGroupProvider.IsHierarchicalEdge(edge))
         {
           EdgeRouterEdgeDescriptor descriptor = edgeRouter.GetEdgeDescriptor(edge);
           margin = Math.Max(margin, descriptor.MinimumFirstSegmentLength);

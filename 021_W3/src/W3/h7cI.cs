@@ -16,7 +16,7 @@ namespace W3
     /// <summary>
     /// Creates the graph information used for crossing minimization and adds helper nodes for same-layer edges.
     /// </summary>
-    public static G799 a7cZ(LayoutGraph graph, HierarchicalLayoutContext layoutContext, bool originalOrderWins, bool normalizeSelfLoops)
+    public static LayerSequencingData a7cZ(LayoutGraph graph, HierarchicalLayoutContext layoutContext, bool originalOrderWins, bool normalizeSelfLoops)
     {
       // Each same-layer edge is counted at both of its end nodes, so this sum is twice the number
       // of same-layer edges.
@@ -46,8 +46,8 @@ namespace W3
       var restoreToken = PrepareSelfloops(graph, layoutContext, initialOrder, layerNodeIDs);
       // With originalOrderWins, the comparers come from the existing order; otherwise another pair
       // is used.
-      var comparers = originalOrderWins ? Q7A7.c7AY(graph, layoutContext) : Q7A7.a7A1(graph, layoutContext);
-      var rgi = q7yQ.D7yS(graph, layoutContext, initialOrder, layerNodeIDs, initialOrientations, sources, comparers.t7AN, orientations, targets, comparers.C7AL, bg4L.bg4A, G7ZO.t7Zr, UgCC.dgC4);
+      var comparers = originalOrderWins ? PortAlignmentSplitter.CreateUnsplit(graph, layoutContext) : PortAlignmentSplitter.Split(graph, layoutContext);
+      var rgi = EdgeOrderComparers.CreateFromLayers(graph, layoutContext, initialOrder, layerNodeIDs, initialOrientations, sources, comparers.GetSourceOrientationId, orientations, targets, comparers.GetTargetOrientationId, bg4L.bg4A, G7ZO.t7Zr, UgCC.dgC4);
       if (normalizeSelfLoops)
       {
         foreach (var graphEdge in graph.Edges)
@@ -59,10 +59,10 @@ namespace W3
         }
       }
 
-      var rfsi = new G799(graph, comparers, rgi, layoutContext, initialOrder, layerNodeIDs, initialOrientations, orientations, sources, targets);
+      var rfsi = new LayerSequencingData(graph, comparers, rgi, layoutContext, initialOrder, layerNodeIDs, initialOrientations, orientations, sources, targets);
       // The restore token is handed to the graph info so the helper nodes are removed again when
       // it is restored.
-      rfsi.Y7c2().KXd3(restoreToken);
+      rfsi.RestorePoint.KXd3(restoreToken);
       return rfsi;
     }
 
@@ -211,7 +211,7 @@ namespace W3
         ListCell<Node> nl2,
         bool useInEdges,
         bool useOutEdges,
-        G799 gi,
+        LayerSequencingData gi,
         u7cD c,
         Comparison<Edge> outEdgeComparison,
         Comparison<Edge> inEdgeComparison,
@@ -232,19 +232,19 @@ namespace W3
       //So the case that the difference is zero can be checked safely.
       if (useInEdges)
       {
-        crossings = c.o7cn(n1, n2, gi.Y7cL);
+        crossings = c.o7cn(n1, n2, gi.SequenceIndices);
         if (useOutEdges || crossings > 0)
         {
-          reverseCrossings = c.o7cn(n2, n1, gi.Y7cL);
+          reverseCrossings = c.o7cn(n2, n1, gi.SequenceIndices);
         }
       }
 
       if (useOutEdges)
       {
-        crossings += c.t7cU(n1, n2, gi.Y7cL);
+        crossings += c.t7cU(n1, n2, gi.SequenceIndices);
         if (useInEdges || crossings > 0)
         {
-          reverseCrossings += c.t7cU(n2, n1, gi.Y7cL);
+          reverseCrossings += c.t7cU(n2, n1, gi.SequenceIndices);
         }
       }
 
@@ -261,7 +261,7 @@ namespace W3
         result |= H7tA.F7tu;
         // The graph info, the two list cells and the edge order at both nodes must all be swapped
         // together, or they stop agreeing.
-        gi.C79F(n1Idx, n2Idx);
+        gi.SwapSequenceIndices(n1Idx, n2Idx);
         nl2.Info = n1;
         nl1.Info = n2;
         // These flags record which neighbouring layers see changed edge orders, so the caller
@@ -288,7 +288,7 @@ namespace W3
         //as primary criterion, prefer less edge bending
           if (reverseCrossingComplexity < crossingComplexity || (useAlternationRule && !random.n7jw() && (reverseCrossingComplexity == crossingComplexity) && useInEdges && useOutEdges))
         {
-          gi.C79F(n1Idx, n2Idx);
+          gi.SwapSequenceIndices(n1Idx, n2Idx);
           nl2.Info = n1;
           nl1.Info = n2;
           if (n1.OutDegree > 0 || n2.OutDegree > 0)
@@ -312,7 +312,7 @@ namespace W3
     /// <summary>
     /// Returns the number of bends which can be saved if node a and node b are swapped.
     /// </summary>
-    private static int ComplexityComparison(Node a, Node b, bool inEdges, bool outEdges, G799 gi)
+    private static int ComplexityComparison(Node a, Node b, bool inEdges, bool outEdges, LayerSequencingData gi)
     {
       // The in-edge part is assigned and the out-edge part added, so the result is 0 when both
       // flags are false.
@@ -328,15 +328,15 @@ namespace W3
       return improvementCount;
     }
 
-    private static int ComplexityCompareInEdges(Node a, Node b, G799 gi)
+    private static int ComplexityCompareInEdges(Node a, Node b, LayerSequencingData gi)
     {
       var improvementCount = 0;
-      // Y7cL holds the current position of each node; each counted edge adds the sign of (other
+      // SequenceIndices holds the current position of each node; each counted edge adds the sign of (other
       // position - own position).
-      var ownOrderValue = gi.Y7cL[a.iX30()];
+      var ownOrderValue = gi.SequenceIndices[a.iX30()];
       for (Edge e = a.YX3r; e != null; e = e.NextLinked)
       {
-        var sourceOrder = gi.j7cN[e.Source.iX30()];
+        var sourceOrder = gi.LayerIndices[e.Source.iX30()];
         // Only sources with a negative order, that is helper nodes, are counted; edges from real
         // nodes are skipped.
         if (sourceOrder >= 0) continue;
@@ -344,7 +344,7 @@ namespace W3
         // The partner node being compared is skipped, since swapping with it changes the
         // difference by itself.
         if (otherNode == b) continue;
-        var differenceSign = gi.Y7cL[otherNode.iX30()] - ownOrderValue;
+        var differenceSign = gi.SequenceIndices[otherNode.iX30()] - ownOrderValue;
         // Each edge adds only the sign (+1, 0 or -1), so the result counts edges, not distances.
         improvementCount += differenceSign > 0 ? 1 : differenceSign < 0 ? -1 : 0;
       }
@@ -352,18 +352,18 @@ namespace W3
       return improvementCount;
     }
 
-    private static int ComplexityCompareOutEdges(Node a, Node b, G799 gi)
+    private static int ComplexityCompareOutEdges(Node a, Node b, LayerSequencingData gi)
     {
       var improvementCount = 0;
-      var ownOrderValue = gi.Y7cL[a.iX30()];
+      var ownOrderValue = gi.SequenceIndices[a.iX30()];
       for (Edge e = a.aX3P; e != null; e = e.Next)
       {
-        var targetOrder = gi.j7cN[e.Target.iX30()];
+        var targetOrder = gi.LayerIndices[e.Target.iX30()];
         // Only targets with a negative order, that is helper nodes, are counted, as with in-edges.
         if (targetOrder >= 0) continue;
         var otherNode = e.NextLinked == null ? e.PreviousLinked.Source : e.NextLinked.Source;
         if (otherNode == b) continue;
-        var differenceSign = gi.Y7cL[otherNode.iX30()] - ownOrderValue;
+        var differenceSign = gi.SequenceIndices[otherNode.iX30()] - ownOrderValue;
         improvementCount += differenceSign > 0 ? 1 : differenceSign < 0 ? -1 : 0;
       }
       return improvementCount;
@@ -492,7 +492,7 @@ namespace W3
     /// <param name="gi">the current GraphInfo instance</param>
     /// <param name="inCompare">the comparison used to sort the incident incoming edges</param>
     /// <param name="outCompare">the comparison used to sort the incident outgoing edges</param>
-    public static void e7tg(YList<Node> nodes, G799 gi,
+    public static void e7tg(YList<Node> nodes, LayerSequencingData gi,
                             Comparison<Edge> inCompare, Comparison<Edge> outCompare)
     {
       // With neither comparison given, nothing is sorted.
@@ -506,29 +506,29 @@ namespace W3
         var node = c.Info;
         if(inCompare != null)
         {
-          node.TX3m(inCompare, gi.j7cx);
+          node.TX3m(inCompare, gi.EdgeBuffer);
         }
         if(outCompare != null)
         {
-          node.OX3L(outCompare, gi.j7cx);
+          node.OX3L(outCompare, gi.EdgeBuffer);
         }
       }
     }
 
     /// <summary>
-    /// Performes an ordering step in the iteratively optimization loop of <see cref="q7yQ"/>.
+    /// Performes an ordering step in the iteratively optimization loop of <see cref="EdgeOrderComparers"/>.
     /// </summary>
-    public static void k7t7(G799 gi, HRQ random, Func<ListCell<Node>[], int[], MXHq> crossMinStrategyFactory, k7jr swimlaneDescriptor,
+    public static void k7t7(LayerSequencingData gi, HRQ random, Func<ListCell<Node>[], int[], MXHq> crossMinStrategyFactory, k7jr swimlaneDescriptor,
         U7Oa postsorter, Comparison<Node> swimlaneComparison, bool noInterSwimlaneCrossingOptimization = true, bool postProcessSwimlanes = true)
     {
-      var graph = gi.F7c7;
+      var graph = gi.Graph;
       Node startNode = null;
       var nodeArray = new ListCell<Node>[graph.Nodes.Count];
       var layerArray = new int[graph.Nodes.Count];
       // The first node of the first layer is the start node unless a random one replaces it below.
-      for(var i = 0; i < gi.G7cy.Length; i++)
+      for(var i = 0; i < gi.Layers.Length; i++)
       {
-        var layer = gi.G7cy[i];
+        var layer = gi.Layers[i];
         if(startNode == null)
         {
           startNode = layer.First;
@@ -562,13 +562,13 @@ namespace W3
         ShuffleEdges(gi, random);
         // All positions are reset to 0 after the shuffle so the strategy begins with no
         // carried-over order.
-        Sh.RWj(gi.Y7cL, 0);
+        Sh.RWj(gi.SequenceIndices, 0);
       }
 
-      IComparer<Edge> normalOutEdgeComparer = swimlaneDescriptor.o7jZ(new q7yQ.tyiE(gi.e7cm), false, random);
-      var normalInEdgeComparer = new q7yQ.tyiE(gi.D7cA);
+      IComparer<Edge> normalOutEdgeComparer = swimlaneDescriptor.o7jZ(new EdgeOrderComparers.UnknownSideNeutralComparer(gi.PrimaryFlags), false, random);
+      var normalInEdgeComparer = new EdgeOrderComparers.UnknownSideNeutralComparer(gi.SecondaryFlags);
       // Edges are sorted before the strategy starts, because it reads the edge order at each node.
-      graph.wXL8(normalInEdgeComparer.Compare, normalOutEdgeComparer.Compare, gi.j7cx);
+      graph.wXL8(normalInEdgeComparer.Compare, normalOutEdgeComparer.Compare, gi.EdgeBuffer);
 
       var strategy = crossMinStrategyFactory(nodeArray, layerArray);
       strategy.CXHp(false);
@@ -577,23 +577,23 @@ namespace W3
 
       if(postsorter != null)
       {
-        // r79I runs before the post sorter, which then reads the orders in Y7cL.
-        gi.r79I();
-        var postProcessCompare = postsorter.qNj6(graph, gi.G7cy, gi.Y7cL, noInterSwimlaneCrossingOptimization);
-        gi.A79h(postProcessCompare);
+        // UpdateSequenceIndices runs before the post sorter, which then reads the orders in SequenceIndices.
+        gi.UpdateSequenceIndices();
+        var postProcessCompare = postsorter.qNj6(graph, gi.Layers, gi.SequenceIndices, noInterSwimlaneCrossingOptimization);
+        gi.SortLayers(postProcessCompare);
       }
       else if(swimlaneComparison != null)
       {
-        gi.A79h(swimlaneComparison);
+        gi.SortLayers(swimlaneComparison);
       }
       else
       {
-        gi.r79I();
+        gi.UpdateSequenceIndices();
       }
 
       if(postProcessSwimlanes)
       {
-        for(var i = 0; i < gi.G7cy.Length; i++)
+        for(var i = 0; i < gi.Layers.Length; i++)
         {
           swimlaneDescriptor.S7jT(i, T7jM.b7jx, false);
         }
@@ -603,32 +603,32 @@ namespace W3
     /// <summary>
     /// Do a pre-ordering step by shuffle in-edges and out-edges at each node.
     /// </summary>
-    private static void ShuffleEdges(G799 gi, HRQ random)
+    private static void ShuffleEdges(LayerSequencingData gi, HRQ random)
     {
-      var graph = gi.F7c7;
+      var graph = gi.Graph;
       foreach (var node in graph.Nodes)
       {
         // Each node gets a random key; the two comparisons then sort in-edges by source key and
         // out-edges by target key.
-        gi.Q7cY[node.Index] = random.gE0();
+        gi.NodeWeights[node.Index] = random.gE0();
       }
       // The keys are cast to int before comparing, so two keys with the same whole part compare as
       // equal.
       graph.wXL8(
-          (e, f) => W3.IEnumerableExtensions.Compare((int)gi.Q7cY[e.Source.Index], (int)gi.Q7cY[f.Source.Index]),
-          (e, f) => W3.IEnumerableExtensions.Compare((int)gi.Q7cY[e.Target.Index], (int)gi.Q7cY[f.Target.Index]),
-          gi.j7cx);
+          (e, f) => W3.IEnumerableExtensions.Compare((int)gi.NodeWeights[e.Source.Index], (int)gi.NodeWeights[f.Source.Index]),
+          (e, f) => W3.IEnumerableExtensions.Compare((int)gi.NodeWeights[e.Target.Index], (int)gi.NodeWeights[f.Target.Index]),
+          gi.EdgeBuffer);
     }
 
-    public static bool p7ty(int nodeIndex, bool isEnd, G799 rankingData, w7l8 parameters, U73X contextData)
+    public static bool p7ty(int nodeIndex, bool isEnd, LayerSequencingData rankingData, GroupingSupport parameters, U73X contextData)
     {
-      if(!parameters.U7Rm())
+      if(!parameters.HasGroups)
       {
         return false;
       }
 
       // When the option is off, the method always returns false.
-      var nc = rankingData.g7cR[nodeIndex];
+      var nc = rankingData.NodeContexts[nodeIndex];
 
       if(!isEnd)
       {
@@ -649,14 +649,14 @@ namespace W3
       return isEnd;
     }
 
-    public static bool X7tN(int nodeIndex, bool isStart, G799 rankingData, w7l8 parameters, U73X contextData)
+    public static bool X7tN(int nodeIndex, bool isStart, LayerSequencingData rankingData, GroupingSupport parameters, U73X contextData)
     {
-      if(!parameters.U7Rm())
+      if(!parameters.HasGroups)
       {
         return false;
       }
 
-      var nc = rankingData.g7cR[nodeIndex];
+      var nc = rankingData.NodeContexts[nodeIndex];
 
       if(!isStart)
       {

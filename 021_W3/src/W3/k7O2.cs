@@ -217,8 +217,8 @@ namespace W3
 				{
 					distanceCalculator.NodeToEdgeDistance = distanceCalculator.NodeToEdgeDistance + 15.0;
 				}
-				w7l8 dataItem = Tb5.Context.GetData<w7l8>(HierarchicalLayoutCore.z7xN);
-				if (dataItem != null && dataItem.U7Rm())
+				GroupingSupport dataItem = Tb5.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
+				if (dataItem != null && dataItem.HasGroups)
 				{
 					YList<Node> yList = dataItem.h7lb();
 					if (yList != null)

@@ -265,7 +265,7 @@ namespace W3
 					referenceEdge = g2cO(root, representation, embedding, directions, flags);
 				} else {
 					referenceEdge = filter.DummyNode.YX3r;
-					directions[0] = representation.d2ft(referenceEdge);
+					directions[0] = representation.GetFirstDirection(referenceEdge);
 				}
 				direction = directions[0];
 				Edge outerEdge = null;
@@ -283,23 +283,23 @@ namespace W3
 				}
 				// When the root's reference edge has a value of 4 and no dummy was used, the root
 				// edges that leave the root are reset to 0, not re-normalized through the node.
-				if (filter.DummyNode == null && !flags[0] && representation.o2fD(referenceEdge) == 4) {
+				if (filter.DummyNode == null && !flags[0] && representation.GetAngle(referenceEdge) == 4) {
 					var reversed = tree.ReversedEdges;
 					foreach (Edge edge in tree.Edges) {
 						if (edge.Source == root) {
-							representation.t2fi(edge, 0);
-						} else if (reversed.Contains(edge) && representation.V2fW(edge).Source == root) {
-							representation.t2fi(representation.V2fW(edge), 0);
+							representation.SetAngle(edge, 0);
+						} else if (reversed.Contains(edge) && representation.GetReverseEdge(edge).Source == root) {
+							representation.SetAngle(representation.GetReverseEdge(edge), 0);
 						}
 					}
 				} else {
-					representation.h2fy(root);
+					representation.SetBend(root);
 				}
 				foreach (Node node in tree.Nodes) {
-					representation.h2fy(node);
+					representation.SetBend(node);
 				}
 				foreach (Node bendNode in tree.BendNodes) {
-					representation.h2fy(bendNode);
+					representation.SetBend(bendNode);
 				}
 				// The embedding is rebuilt after each insertion. The outer face is then restored
 				// so later trees and the rest of the layout see the same outer boundary.
@@ -358,7 +358,7 @@ namespace W3
 			embedding.W2OJ(embedding.S2OA(firstEdge));
 			p2cM().UnhideAll();
 			Edge outerEdge = embedding.f2Ow().A2eI().First;
-			IMapper<Node, int> levels = representation.H20e().CreateNodeDataMap<int>();
+			IMapper<Node, int> levels = representation.GetGraph().CreateNodeDataMap<int>();
 			levels[root] = 1;
 			Node previous = null;
 			tree.BendNodes = new YList<Node>();
@@ -409,7 +409,7 @@ namespace W3
 						Node child = childEdge.Opposite(node);
 						if (childEdge != firstEdge) {
 							embedding.g2P2(childEdge);
-							embedding.b28V(childEdge, child, embedding.f2Ow());
+							embedding.AddEdgeToFace(childEdge, child, embedding.f2Ow());
 						}
 						// Consecutive children on the same level are paired across parent
 						// boundaries too, so each level is chained left to right by connector
@@ -466,18 +466,18 @@ namespace W3
 			foreach (Node node in tree.Nodes) {
 				if (node == root) {
 					foreach (Edge outEdge in node.OutEdges) {
-						representation.t2fi(outEdge, 0);
+						representation.SetAngle(outEdge, 0);
 					}
 					// The root's first in-edge gets the value 4, and its out-edges get 0.
-					representation.t2fi(node.aX3P, 4);
+					representation.SetAngle(node.aX3P, 4);
 				} else {
-					representation.h2fy(node);
+					representation.SetBend(node);
 				}
 			}
 			foreach (Node bendNode in tree.BendNodes) {
-				representation.h2fy(bendNode);
+				representation.SetBend(bendNode);
 			}
-			representation.H20e().DisposeDataMap(levels);
+			representation.GetGraph().DisposeDataMap(levels);
 		}
 
 		private void AssignShapes(TreeSubstructure tree, YList<Edge> edges, y2qw direction, bool straightStart, Edge refEdge)
@@ -498,32 +498,32 @@ namespace W3
 			int index = 0;
 			foreach (Edge edge in edges) {
 				// Shapes are always set on the edge in its tree direction, so reversed edges use
-				// their counterpart from V2fW.
-				Edge oriented = tree.ReversedEdges.Contains(edge) ? representation.V2fW(edge) : edge;
+				// their counterpart from GetReverseEdge.
+				Edge oriented = tree.ReversedEdges.Contains(edge) ? representation.GetReverseEdge(edge) : edge;
 				if (refEdge != null && oriented.Source == root) {
 					r2cj(root, oriented, refEdge, false);
 					if (tree.DummyNode != null) {
-						representation.D2fw(oriented, representation.Q2fj(tree.DummyNode.YX3r));
+						representation.SetShape(oriented, representation.GetShape(tree.DummyNode.YX3r));
 					} else if (straightStart) {
-						representation.H2fT(oriented, RotateChar('_', direction));
+						representation.SetShapeChar(oriented, RotateChar('_', direction));
 					} else {
-						representation.D2fw(oriented, RotateShape("_<_", direction));
+						representation.SetShape(oriented, RotateShape("_<_", direction));
 					}
 				} else if (index == middle) {
-					representation.H2fT(oriented, RotateChar('_', direction));
+					representation.SetShapeChar(oriented, RotateChar('_', direction));
 				} else if (index < half) {
-					representation.D2fw(oriented, RotateShape(">_", direction));
+					representation.SetShape(oriented, RotateShape(">_", direction));
 				} else {
-					representation.D2fw(oriented, RotateShape("<_", direction));
+					representation.SetShape(oriented, RotateShape("<_", direction));
 				}
-				representation.V2fn(oriented);
+				representation.UpdateReverseShape(oriented);
 				index++;
 			}
 		}
 
 		private void InsertSubstructure(LayoutGraph graph, TreeSubstructure tree, Edge refEdge, y2qw direction, bool straightStart)
 		{
-			I2ef face = refEdge != null ? representation.f2fX(refEdge) : representation.f2fX(tree.DummyNode.YX3r);
+			I2ef face = refEdge != null ? representation.GetFace(refEdge) : representation.GetFace(tree.DummyNode.YX3r);
 			Node root = tree.Root;
 			Node previous = null;
 			IMapper<Edge, OrthogonalLayoutEdgeDescriptor> descriptors = graph.Context.GetItemData(OrthogonalLayout.EdgeDescriptorDataKey);
@@ -592,7 +592,7 @@ namespace W3
 						}
 						levels[child] = childLevel;
 						embedding.g2P2(childEdge);
-						embedding.b28V(childEdge, child, face);
+						embedding.AddEdgeToFace(childEdge, child, face);
 						if (previous != null && levels[previous] == childLevel) {
 							ConnectSiblings(previous, child, levels, direction);
 						}
@@ -619,20 +619,20 @@ namespace W3
 			tree.BendNodes.Add(bendNode);
 			Edge edge = graph.CreateEdge(node, bendNode);
 			embedding.g2P2(edge);
-			embedding.b28V(edge, bendNode, refEdge == null ? representation.K20P() : representation.f2fX(refEdge));
+			embedding.AddEdgeToFace(edge, bendNode, refEdge == null ? representation.GetOuterFace() : representation.GetFace(refEdge));
 			if (refEdge != null && node == tree.Root) {
 				r2cj(node, edge, refEdge, false);
 				if (tree.DummyNode != null) {
-					representation.D2fw(edge, representation.Q2fj(tree.DummyNode.YX3r));
+					representation.SetShape(edge, representation.GetShape(tree.DummyNode.YX3r));
 				} else if (straightStart) {
-					representation.H2fT(edge, RotateChar('_', direction));
+					representation.SetShapeChar(edge, RotateChar('_', direction));
 				} else {
-					representation.D2fw(edge, RotateShape("_<_", direction));
+					representation.SetShape(edge, RotateShape("_<_", direction));
 				}
 			} else {
-				representation.H2fT(edge, RotateChar('_', direction));
+				representation.SetShapeChar(edge, RotateChar('_', direction));
 			}
-			representation.V2fn(edge);
+			representation.UpdateReverseShape(edge);
 			return bendNode;
 		}
 
@@ -647,8 +647,8 @@ namespace W3
 			r2cj(first, connector, firstParent, false);
 			Edge secondParent = FindParentEdge(second, levels);
 			r2cj(second, reverse, secondParent, true);
-			representation.D2fw(connector, GetDirectionShape(direction));
-			representation.V2fn(connector);
+			representation.SetShape(connector, GetDirectionShape(direction));
+			representation.UpdateReverseShape(connector);
 			if (connectorEdges == null) {
 				connectorEdges = new YList<Edge>();
 			}
@@ -806,7 +806,7 @@ namespace W3
 						path.RemoveCell(path.LastCell);
 						var center = bendNode.Layout.Center;
 						bool horizontal = IsHorizontalStart(others);
-						string shape = representation.Q2fj(inEdge);
+						string shape = representation.GetShape(inEdge);
 						y2qw lastDirection = y2qw.v2qU(shape[shape.Length - 1]);
 						if ((horizontal && !lastDirection.J2q6()) || (!horizontal && lastDirection.J2q6())) {
 							var last = path.PopLast();
@@ -862,9 +862,9 @@ namespace W3
 		private bool IsHorizontalStart(YList<Edge> edges)
 		{
 			Edge first = edges.First;
-			string shape = representation.Q2fj(first);
+			string shape = representation.GetShape(first);
 			if (shape.Length == 1) {
-				return representation.d2ft(first).J2q6();
+				return representation.GetFirstDirection(first).J2q6();
 			}
 			return !y2qw.v2qU(shape[0]).J2q6();
 		}

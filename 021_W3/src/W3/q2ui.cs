@@ -288,7 +288,7 @@ namespace W3 {
                     }
                 }
             // Called only after every original node has its final geometry.
-            dNiK().P2Pd();
+            dNiK().RestoreOriginalEdges();
             if(mode == 1) {
                 foreach(Edge edge in originalGraph.Edges) {
                     edge.nXXc();

@@ -14,9 +14,9 @@ namespace W3
         private readonly LayoutGraph graph;
         private readonly i7fV graphLayout;
         private readonly HashSet<EQJ> candidateLabels;
-        private readonly w7l8 graphAccessor;
+        private readonly GroupingSupport graphAccessor;
 
-        internal s7fD(LayoutGraph graph, i7fV graphLayout, w7l8 graphAccessor)
+        internal s7fD(LayoutGraph graph, i7fV graphLayout, GroupingSupport graphAccessor)
         {
             this.graph = graph;
             this.graphLayout = graphLayout;
@@ -577,13 +577,13 @@ namespace W3
 
         private sealed class OverlapVisitor : UXaO.iNAo
         {
-            private readonly w7l8 accessor;
+            private readonly GroupingSupport accessor;
 
             internal readonly List<MovedLabel> ToRestore;
             internal readonly List<LabelPair> DependentOverlaps;
             internal readonly List<LabelPair> MovedOverlaps;
 
-            internal OverlapVisitor(w7l8 builder)
+            internal OverlapVisitor(GroupingSupport builder)
             {
                 accessor = builder;
                 ToRestore = new List<MovedLabel>(20);
@@ -617,9 +617,9 @@ namespace W3
                             Node node = ((NodeObject)other).Node;
                             // The label may overlap a node only when the first accessor check
                             // holds for that node and the second ties it to the label's own node.
-                            if (accessor.H7uY(node))
+                            if (accessor.IsGroupNode(node))
                             {
-                                if (!accessor.J7uz(movedObject.Node, node))
+                                if (!accessor.IsDescendant(movedObject.Node, node))
                                 {
                                     //the node is not part of the target structure of the edge. Get rid of the label overlap.
                                     ToRestore.Add(movedObject);

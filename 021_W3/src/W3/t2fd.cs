@@ -13,9 +13,5 @@ namespace W3
 
   internal abstract partial class t2fd
   {
-    protected abstract t2fd.a5CD WNS4();
-    internal partial class a5CD
-    {
-    }
   }
 }

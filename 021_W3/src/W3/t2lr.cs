@@ -24,7 +24,7 @@ namespace W3
         public void eNiT(t2fd lwg)
         {
             this.J2lw = lwg;
-            this.F2lj = this.J2lw.H20e();
+            this.F2lj = this.J2lw.GetGraph();
         }
         private static readonly int ZeroWeight = 0;
         private static readonly int UnitWeight = 1;
@@ -47,14 +47,14 @@ namespace W3
             {
                 IMapper<I2ef, bool> debugBoundarySequenceSegment = this.F2lj.Context.GetData<IMapper<I2ef, bool>>(s2VQ.H2Vi);
 
-                b2OX segmentLookup = J2lw.e20x();
+                b2OX segmentLookup = J2lw.GetPlanarInformation();
                 s2Fp.l2FF(this.F2lj, J2lw,
                     Mappers.FromDelegate<Edge, bool>(e => seqStrings[e].Length > 0 ||
                     debugBoundarySequenceSegment[segmentLookup.S2OA(e)] ||
 debugBoundarySequenceSegment[segmentLookup.S2OA(segmentLookup.m2ON(e))], null),
                     null);
             }
-            J2lw.Q2fK(seqStrings, F2lj.Edges.First, y2qw.H2qC);
+            J2lw.AssignShapes(seqStrings, F2lj.Edges.First, y2qw.H2qC);
             this.F2lj.DisposeDataMap(seqStrings);
             this.F2lj.DisposeDataMap(sourceTieEdges);
             this.F2lj.DisposeDataMap(sequenceEdges);
@@ -76,7 +76,7 @@ debugBoundarySequenceSegment[segmentLookup.S2OA(segmentLookup.m2ON(e))], null),
             sequenceEdges = this.F2lj.CreateEdgeDataMap<Edge>();
             IMapper<Node, Node> originalToNewNodeMapping = this.F2lj.CreateNodeDataMap<Node>();
 
-            IMapper<I2ef, Node> seqToNodeMap = J2lw.J2fL<Node>();
+            IMapper<I2ef, Node> seqToNodeMap = J2lw.CreateFaceMap<Node>();
             IMapper<I2ef, bool> isSequenceSegment = this.F2lj.Context.GetData<IMapper<I2ef, bool>>(s2VQ.H2Vi);
             foreach (Node u in this.F2lj.Nodes)
             {
@@ -92,28 +92,28 @@ debugBoundarySequenceSegment[segmentLookup.S2OA(segmentLookup.m2ON(e))], null),
                     originalToNewNodeMapping[u] = sn;
                 }
             }
-            foreach (I2ef r in J2lw.V2fg())
+            foreach (I2ef r in J2lw.Faces())
             {
                 Node sn = graph.CreateNode();
                 graphNodeWeight[sn] = ZeroWeight;
                 // Sequences with fewer than four edges draw the shortfall from the top node; the
-                // sequence returned by K20P is excluded here and handled separately below.
-                if (r.A2eI().Count < 4 && J2lw.K20P() != r)
+                // sequence returned by GetOuterFace is excluded here and handled separately below.
+                if (r.A2eI().Count < 4 && J2lw.GetOuterFace() != r)
                 {
                     Edge se = graph.CreateEdge(segmentsTopNode, sn);
                     graphLabelTieWeight[se] = ZeroWeight;
                     graphLabelTieMinLength[se] = 4 - r.A2eI().Count;
                 }
                 if (r.A2eI().Count > 4 &&
-                J2lw.K20P() != r)
+                J2lw.GetOuterFace() != r)
                 {
                     Edge ts = graph.CreateEdge(sn, segmentsBottomNode);
                     graphLabelTieWeight[ts] = ZeroWeight;
                     graphLabelTieMinLength[ts] = r.A2eI().Count - 4;
                 }
-                // The K20P sequence always drains its edge count plus four into the bottom node,
+                // The GetOuterFace sequence always drains its edge count plus four into the bottom node,
                 // so 6 edges give a minimum of 10.
-                if (J2lw.K20P() == r)
+                if (J2lw.GetOuterFace() == r)
                 {
                     Edge ts = graph.CreateEdge(sn, segmentsBottomNode);
                     graphLabelTieWeight[ts] = ZeroWeight;
@@ -121,12 +121,12 @@ debugBoundarySequenceSegment[segmentLookup.S2OA(segmentLookup.m2ON(e))], null),
                 }
                 seqToNodeMap[r] = sn;
             }
-            foreach (I2ef r in J2lw.V2fg())
+            foreach (I2ef r in J2lw.Faces())
             {
                 Node sn2 = seqToNodeMap[r];
                 foreach (Edge e2 in r.A2eI())
                 {
-                    I2ef rn = J2lw.f2fX(J2lw.V2fW(e2));
+                    I2ef rn = J2lw.GetFace(J2lw.GetReverseEdge(e2));
                     Node rn2 = seqToNodeMap[rn];
                     Edge te = graph.CreateEdge(sn2, rn2);
                     graphLabelTieWeight[te] = UnitWeight;
@@ -184,7 +184,7 @@ debugBoundarySequenceSegment[segmentLookup.S2OA(segmentLookup.m2ON(e))], null),
                 // Each edge reads its own sequence tie for '<' turns and its partner's tie for '>'
                 // turns, so outgoing turns come first in the string.
                 int inseq = segmentSequence[sequenceEdges[e]];
-                int outseq = segmentSequence[sequenceEdges[J2lw.V2fW(e)]];
+                int outseq = segmentSequence[sequenceEdges[J2lw.GetReverseEdge(e)]];
 
                 AppendCharNTimes(writer, outseq, '>');
                 AppendCharNTimes(writer, inseq, '<');
@@ -197,11 +197,11 @@ debugBoundarySequenceSegment[segmentLookup.S2OA(segmentLookup.m2ON(e))], null),
                     // The start offset is one past the flow on the source tie; edges whose source
                     // has in-degree of four or more start at 1.
                     int ns = segmentSequence[sourceTieEdges[e]];
-                    J2lw.t2fi(e, ns + 1);
+                    J2lw.SetAngle(e, ns + 1);
                 }
                 else
                 {
-                    J2lw.t2fi(e, 1);
+                    J2lw.SetAngle(e, 1);
                 }
             }
             // Each turn is counted once from each side of an edge pair, so the total is halved.

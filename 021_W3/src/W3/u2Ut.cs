@@ -66,7 +66,7 @@ namespace W3
 			{
 				zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,string> shapes = f2aP.CreateEdgeDataMap<string>();
 				G2bF(shapes);
-				K2aO.Q2fK(shapes,f2aP.Edges.First,y2qw.H2qC);
+				K2aO.AssignShapes(shapes,f2aP.Edges.First,y2qw.H2qC);
 				// Post-processing runs only when it is enabled and the graph passes the P2bb
 				// check.
 				if (fNSZ() && P2bb(f2aP))
@@ -84,7 +84,7 @@ namespace W3
 
 		protected override void iNS6(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,string> shapes)
 		{
-			// Any node with a non-empty stair list, or any G2fG node, sends the graph down the
+			// Any node with a non-empty stair list, or any IsBend node, sends the graph down the
 			// stair path instead of c2a2.
 			bool hasStairs = false;
 			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
@@ -95,7 +95,7 @@ namespace W3
 					hasStairs = true;
 					break;
 				}
-				if (K2aO.G2fG(node))
+				if (K2aO.IsBend(node))
 				{
 					hasStairs = true;
 					break;
@@ -107,14 +107,14 @@ namespace W3
 				{
 					// A degree-4 plain node whose first and last edges border the same face gets a
 					// length of 2 on both edges.
-					if (node.Degree == 4 && !K2aO.G2fG(node) && !HasRelevantStairs(node,m2UC))
+					if (node.Degree == 4 && !K2aO.IsBend(node) && !HasRelevantStairs(node,m2UC))
 					{
 						zaldaNia.Layout.Graph.Edge firstEdge = node.aX3P;
 						zaldaNia.Layout.Graph.Edge lastEdge = node.lX39;
-						if (K2aO.f2fX(firstEdge) == K2aO.f2fX(lastEdge))
+						if (K2aO.GetFace(firstEdge) == K2aO.GetFace(lastEdge))
 						{
-							K2aO.t2fi(firstEdge,2);
-							K2aO.t2fi(lastEdge,2);
+							K2aO.SetAngle(firstEdge,2);
+							K2aO.SetAngle(lastEdge,2);
 						}
 					}
 				}
@@ -165,7 +165,7 @@ namespace W3
 			// Maps each original edge to the network node its angle flow leaves from; filled first
 			// for special nodes, then stair nodes, then the vertex node as a fallback.
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Node> edgeToPortNode = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
-			zaldaNia.Utils.IMapper<I2ef,zaldaNia.Layout.Graph.Node> faceNodes = K2aO.J2fL<zaldaNia.Layout.Graph.Node>();
+			zaldaNia.Utils.IMapper<I2ef,zaldaNia.Layout.Graph.Node> faceNodes = K2aO.CreateFaceMap<zaldaNia.Layout.Graph.Node>();
 			k2aw = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 			s2aj = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 			zaldaNia.Layout.Graph.Node source = network.CreateNode();
@@ -185,7 +185,7 @@ namespace W3
 					if (bendEdges[edge])
 					{
 						zaldaNia.Utils.YList<D2nH> stairs = m2UC[edge.Target];
-						zaldaNia.Layout.Graph.Edge reverse = K2aO.V2fW(edge);
+						zaldaNia.Layout.Graph.Edge reverse = K2aO.GetReverseEdge(edge);
 						foreach (D2nH stair in stairs)
 						{
 							if (stair.a2na().First == reverse)
@@ -211,7 +211,7 @@ namespace W3
 			{
 				// Special nodes get two port nodes, fed from the source, in place of a vertex
 				// node.
-				if (K2aO.G2fG(node))
+				if (K2aO.IsBend(node))
 				{
 					zaldaNia.Layout.Graph.Edge lastEdge = null;
 					zaldaNia.Layout.Graph.Edge firstEdge = null;
@@ -258,7 +258,7 @@ namespace W3
 								networkEdges.Add(new a2KJ(supplyEdge,2));
 								supply += 2;
 							}
-							edge = K2aO.e20x().a2O8(edge);
+							edge = K2aO.GetPlanarInformation().a2O8(edge);
 						}
 						zaldaNia.Layout.Graph.Edge linkEdge = network.CreateEdge(portNodes[1],portNodes[0]);
 						networkEdges.Add(new a2KJ(linkEdge,1));
@@ -268,7 +268,7 @@ namespace W3
 			}
 			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
 			{
-				if (!K2aO.G2fG(node))
+				if (!K2aO.IsBend(node))
 				{
 					zaldaNia.Layout.Graph.Node vertexNode = network.CreateNode();
 					nodeNames[vertexNode] = "V(" + node + ")";
@@ -335,26 +335,26 @@ namespace W3
 				}
 			}
 			int faceIndex = 0;
-			foreach (I2ef face in K2aO.V2fg())
+			foreach (I2ef face in K2aO.Faces())
 			{
 				zaldaNia.Layout.Graph.Node faceNode = network.CreateNode();
 				nodeNames[faceNode] = "F(" + faceIndex++ + ")";
 				// An inner face of k edges needs 4 - k net angle units; the outer face always
 				// demands k + 4.
-				if (face.A2eI().Count < 4 && !(K2aO.K20P() == face))
+				if (face.A2eI().Count < 4 && !(K2aO.GetOuterFace() == face))
 				{
 					zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source,faceNode);
 					costs[supplyEdge] = D2bK.r2aT;
 					networkEdges.Add(new a2KJ(supplyEdge,4 - face.A2eI().Count));
 					supply += 4 - face.A2eI().Count;
 				}
-				if (face.A2eI().Count > 4 && !(K2aO.K20P() == face))
+				if (face.A2eI().Count > 4 && !(K2aO.GetOuterFace() == face))
 				{
 					zaldaNia.Layout.Graph.Edge demandEdge = network.CreateEdge(faceNode,sink);
 					costs[demandEdge] = D2bK.r2aT;
 					networkEdges.Add(new a2KJ(demandEdge,face.A2eI().Count - 4));
 				}
-				if (K2aO.K20P() == face)
+				if (K2aO.GetOuterFace() == face)
 				{
 					zaldaNia.Layout.Graph.Edge outerDemandEdge = network.CreateEdge(faceNode,sink);
 					costs[outerDemandEdge] = D2bK.r2aT;
@@ -362,12 +362,12 @@ namespace W3
 				}
 				faceNodes[face] = faceNode;
 			}
-			foreach (I2ef face in K2aO.V2fg())
+			foreach (I2ef face in K2aO.Faces())
 			{
 				zaldaNia.Layout.Graph.Node faceNode = faceNodes[face];
 				foreach (zaldaNia.Layout.Graph.Edge faceEdge in face.A2eI())
 				{
-					I2ef oppositeFace = K2aO.f2fX(K2aO.V2fW(faceEdge));
+					I2ef oppositeFace = K2aO.GetFace(K2aO.GetReverseEdge(faceEdge));
 					zaldaNia.Layout.Graph.Node oppositeFaceNode = faceNodes[oppositeFace];
 					// Flow on a dual edge from a face to its neighbour across faceEdge is a bend
 					// on that edge, costed by I2U4 and uncapped.
@@ -378,9 +378,9 @@ namespace W3
 					zaldaNia.Layout.Graph.Node portNode = edgeToPortNode[faceEdge];
 					zaldaNia.Layout.Graph.Edge portEdge = network.CreateEdge(portNode,faceNode);
 					costs[portEdge] = D2bK.r2aT;
-					// Port edges from nodes where b2fM holds get capacity 0, so they carry no
+					// Port edges from nodes where IsOriginal holds get capacity 0, so they carry no
 					// angle flow.
-					if (K2aO.b2fM(faceEdge.Source))
+					if (K2aO.IsOriginal(faceEdge.Source))
 					{
 						networkEdges.Add(new a2KJ(portEdge,0));
 					}
@@ -407,7 +407,7 @@ namespace W3
 							zaldaNia.Layout.Graph.Edge outEdge = cursor.Current;
 							zaldaNia.Layout.Graph.Node helperNode = network.CreateNode();
 							zaldaNia.Layout.Graph.Node portNode = edgeToPortNode[outEdge];
-							I2ef face = K2aO.f2fX(outEdge);
+							I2ef face = K2aO.GetFace(outEdge);
 							nodeNames[helperNode] = "H(" + node.Index + "," + nodeNames[faceNodes[face]] + ")";
 							edgeToHelperNode[outEdge] = helperNode;
 							zaldaNia.Layout.Graph.Edge helperEdge = network.CreateEdge(helperNode,portNode);
@@ -431,8 +431,8 @@ namespace W3
 							mXNt.QXNq(cursor);
 							previous = current;
 							current = cursor.Current;
-							I2ef currentFace = K2aO.f2fX(current);
-							I2ef previousFace = K2aO.f2fX(previous);
+							I2ef currentFace = K2aO.GetFace(current);
+							I2ef previousFace = K2aO.GetFace(previous);
 							zaldaNia.Layout.Graph.Node leftNode = network.CreateNode();
 							zaldaNia.Layout.Graph.Node rightNode = network.CreateNode();
 							artificialNodes.Add(leftNode);
@@ -482,7 +482,7 @@ namespace W3
 							cycleEdge.m2KT(leftEdge);
 							networkEdges.Add(cycleEdge);
 							nodeCycle.Add(cycleEdge);
-							if (bendEdges != null && bendEdges[previous] && K2aO.G2fG(previous.Target))
+							if (bendEdges != null && bendEdges[previous] && K2aO.IsBend(previous.Target))
 							{
 								zaldaNia.Layout.Graph.Node stairTarget = null;
 								if (stairSides[previous] == 2)
@@ -505,7 +505,7 @@ namespace W3
 								}
 								if (stairTarget != null && previous != null && firstStairEdges[previous.Target] != null)
 								{
-									zaldaNia.Layout.Graph.Node stairSource = edgeToPortNode[K2aO.e20x().a2O8(firstStairEdges[previous.Target])];
+									zaldaNia.Layout.Graph.Node stairSource = edgeToPortNode[K2aO.GetPlanarInformation().a2O8(firstStairEdges[previous.Target])];
 									zaldaNia.Layout.Graph.Edge stairEdge = network.CreateEdge(stairSource,stairTarget);
 									costs[stairEdge] = bendCost;
 									networkEdges.Add(new a2KJ(stairEdge,1));
@@ -525,7 +525,7 @@ namespace W3
 			}
 			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
 			{
-				if (K2aO.G2fG(node))
+				if (K2aO.IsBend(node))
 				{
 					zaldaNia.Utils.YList<D2nH> stairs = m2UC[node];
 					// Starts near int.MaxValue / 2, so when there is no kind-2 stair the stair
@@ -544,7 +544,7 @@ namespace W3
 					}
 					foreach (var outEdge in node.OutEdges)
 					{
-						zaldaNia.Layout.Graph.Edge stairEdge = stairNetworkEdges[K2aO.V2fW(outEdge)];
+						zaldaNia.Layout.Graph.Edge stairEdge = stairNetworkEdges[K2aO.GetReverseEdge(outEdge)];
 						if (stairEdge != null)
 						{
 							costs[stairEdge] = verticalCost;
@@ -578,7 +578,7 @@ namespace W3
 			measurement.F11();
 			foreach (zaldaNia.Layout.Graph.Edge edge in f2aP.Edges)
 			{
-				zaldaNia.Layout.Graph.Edge reverse = K2aO.V2fW(edge);
+				zaldaNia.Layout.Graph.Edge reverse = K2aO.GetReverseEdge(edge);
 				System.Text.StringBuilder shape = new System.Text.StringBuilder();
 				zaldaNia.Layout.Graph.Edge leftEdge = v2aQ[edge];
 				zaldaNia.Layout.Graph.Edge rightEdge = B2aG[edge];
@@ -611,15 +611,15 @@ namespace W3
 				}
 				// Length is 1 plus port flow minus helper flow; special source nodes have no
 				// helper edge, so their helper flow counts as 0.
-				K2aO.t2fi(edge,portFlow - helperFlow + 1);
+				K2aO.SetAngle(edge,portFlow - helperFlow + 1);
 			}
 			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
 			{
-				if (K2aO.G2fG(node))
+				if (K2aO.IsBend(node))
 				{
 					foreach (zaldaNia.Layout.Graph.Edge outEdge in node.OutEdges)
 					{
-						zaldaNia.Layout.Graph.Edge edge = K2aO.V2fW(outEdge);
+						zaldaNia.Layout.Graph.Edge edge = K2aO.GetReverseEdge(outEdge);
 						if (bendEdges[edge])
 						{
 							zaldaNia.Layout.Graph.Edge firstEdge = firstStairEdges[node];
@@ -632,14 +632,14 @@ namespace W3
 								int extra = flows[stairEdge];
 								if (extra > 0)
 								{
-									K2aO.t2fi(firstEdge,K2aO.o2fD(firstEdge) + extra);
-									zaldaNia.Layout.Graph.Edge reverse = K2aO.V2fW(edge);
+									K2aO.SetAngle(firstEdge,K2aO.GetAngle(firstEdge) + extra);
+									zaldaNia.Layout.Graph.Edge reverse = K2aO.GetReverseEdge(edge);
 									string shape = shapes[edge];
 									string reverseShape = shapes[reverse];
 									zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(reverse);
 									mXNt.QXNq(cursor);
 									zaldaNia.Layout.Graph.Edge next = cursor.Current;
-									zaldaNia.Layout.Graph.Edge nextReverse = K2aO.V2fW(cursor.Current);
+									zaldaNia.Layout.Graph.Edge nextReverse = K2aO.GetReverseEdge(cursor.Current);
 									string nextShape = shapes[next];
 									string nextReverseShape = shapes[nextReverse];
 									shapes[next] = shape + nextShape;
@@ -667,7 +667,7 @@ namespace W3
 
 		private bool IsSpecialNode(zaldaNia.Layout.Graph.Node node)
 		{
-			return K2aO.b2fM(node) || K2aO.G2fG(node);
+			return K2aO.IsOriginal(node) || K2aO.IsBend(node);
 		}
 
 		protected static readonly System.Nullable<int> o2UB = 2;

@@ -6,7 +6,7 @@ namespace W3 {
     /// <summary>Helper class to count the edge crossings between YLists.</summary>
     internal class u7cD {
         /// <summary>The instance of the layerer this crossing counter belongs to.</summary>
-        private readonly G799 layerer;
+        private readonly LayerSequencingData layerer;
 
         private readonly System.Comparison<zaldaNia.Layout.Graph.Edge> firstEdgeComparison;
         private readonly System.Comparison<zaldaNia.Layout.Graph.Edge> secondEdgeComparison;
@@ -40,26 +40,26 @@ namespace W3 {
 
         /// <summary>Initialize the crossing counter.</summary>
         public u7cD(
-            G799 owner,
+            LayerSequencingData owner,
             System.Func<zaldaNia.Layout.Graph.Edge,
                 zaldaNia.Layout.Graph.Edge,
                 zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext,
                 double> costFunction) {
             layerer = owner;
-            firstEdgeComparison = owner.j7cr;
-            secondEdgeComparison = owner.H7co;
+            firstEdgeComparison = owner.TargetEdgeComparison;
+            secondEdgeComparison = owner.SourceEdgeComparison;
             crossingCostFunction = costFunction;
             // Both arrays are sized by the graph's edge count, so every edge index must stay below
             // Edges.Count for the lifetime of this counter.
-            edgeCells = new ListCell<zaldaNia.Layout.Graph.Edge>[owner.F7c7.Edges.Count];
-            U7ch = new double[owner.F7c7.Edges.Count];
+            edgeCells = new ListCell<zaldaNia.Layout.Graph.Edge>[owner.Graph.Edges.Count];
+            U7ch = new double[owner.Graph.Edges.Count];
             // Each cell is created in this scratch list and popped straight away, leaving a
             // detached cell per slot that later gets linked into and unlinked from the temp lists
             // without any further allocation.
             var edges = new YList<zaldaNia.Layout.Graph.Edge>();
-            var j = owner.F7c7.Edges.Count - 1;
-            foreach (var edge in owner.F7c7.Edges) {
-                U7ch[edge.Index] = owner.X7c5.GetEdgeContext(edge).CrossingCost;
+            var j = owner.Graph.Edges.Count - 1;
+            foreach (var edge in owner.Graph.Edges) {
+                U7ch[edge.Index] = owner.LayoutContext.GetEdgeContext(edge).CrossingCost;
                 // A cell whose Info is null marks an edge that is not in any temp list yet; the
                 // count methods depend on this to tell the first endpoint visit from the second.
                 edgeCells[j] = edges.AddFirst(null);
@@ -68,19 +68,19 @@ namespace W3 {
             }
 
             // This may be null, and then the flat-hierarchy term is left out of the total.
-            flatCrossingCounter = V7Hm.s7Hp(owner.F7c7);
+            flatCrossingCounter = V7Hm.s7Hp(owner.Graph);
         }
 
         /// <summary>Counts the edge crossings in the graph using the current layering.</summary>
         public double d7cj() {
             // The counts below read each node's edge lists in order, so the edges must be sorted
             // with the current comparisons before any counting starts.
-            layerer.F7c7.wXL8(firstEdgeComparison, secondEdgeComparison, layerer.j7cx);
+            layerer.Graph.wXL8(firstEdgeComparison, secondEdgeComparison, layerer.EdgeBuffer);
             var crossings = 0.0d;
             // The loop runs over neighbouring layer pairs from the bottom up; with fewer than two
             // layers it adds nothing.
-            for (var i = layerer.G7cy.Length - 1; i > 0; i--) {
-                crossings += J7cw(layerer.G7cy[i - 1], layerer.G7cy[i]);
+            for (var i = layerer.Layers.Length - 1; i > 0; i--) {
+                crossings += J7cw(layerer.Layers[i - 1], layerer.Layers[i]);
             }
 
             // compare vs. other layers/YLists
@@ -95,7 +95,7 @@ namespace W3 {
             tempList4.Clear();
             // The same lists are passed in a different role order from the outgoing pass, so an
             // edge put in by one endpoint is taken out when its other endpoint is reached.
-            foreach (var node in nmw.lmv<YList<YNode>>(layerer.G7cy)) {
+            foreach (var node in nmw.lmv<YList<YNode>>(layerer.Layers)) {
                 crossings += CountIngoingCrossings(node, tempList2, tempList4, tempList1);
             }
 
@@ -104,12 +104,12 @@ namespace W3 {
             tempList2.Clear();
             tempList3.Clear();
             // This walks the layers in the opposite direction to the pass above.
-            foreach (var node in nmw.KmJ<YList<YNode>>(layerer.G7cy)) {
+            foreach (var node in nmw.KmJ<YList<YNode>>(layerer.Layers)) {
                 crossings += CountOutgoingCrossings(node, tempList1, tempList3, tempList2);
             }
 
             if (flatCrossingCounter != null) {
-                crossings += flatCrossingCounter.G7Hk(layerer.G7cy, layerer.Y7cL, layerer.X7c5);
+                crossings += flatCrossingCounter.G7Hk(layerer.Layers, layerer.SequenceIndices, layerer.LayoutContext);
             }
 
             return crossings;
@@ -165,7 +165,7 @@ namespace W3 {
         private double CountOutgoingCrossings(YNode node, YList<zaldaNia.Layout.Graph.Edge> vLayer, YList<zaldaNia.Layout.Graph.Edge> vSameLayerEdges, YList<zaldaNia.Layout.Graph.Edge> wLayer) {
             // u is the position of this node in the order; it is compared with positions of other
             // edge ends to decide which edges must cross.
-            var u = layerer.Y7cL[node.iX30()];
+            var u = layerer.SequenceIndices[node.iX30()];
             // portCosts is shared between calls and must be zeroed per node. Index k holds the
             // cost of edges whose source port value is k - 2, so a value of -2 goes to slot 0 and
             // 1 goes to slot 3.
@@ -178,10 +178,10 @@ namespace W3 {
             for (var edge = node.aX3P; edge != null; edge = edge.next ?? null) {
                 var edgeindex = edge.Index;
 
-                var w = layerer.Y7cL[edge.Target.iX30()];
+                var w = layerer.SequenceIndices[edge.Target.iX30()];
 
-                var sourceYPortCandidateYPosOrDefault = layerer.e7cm[edgeindex];
-                var targetYPortCandidateYPosOrDefault = layerer.D7cA[edgeindex];
+                var sourceYPortCandidateYPosOrDefault = layerer.PrimaryFlags[edgeindex];
+                var targetYPortCandidateYPosOrDefault = layerer.SecondaryFlags[edgeindex];
 
                 // check for default port box change
                 if (sourceYPortCandidateYPosOrDefault != lastDefaultYPortCandidateYPosOrDefault) {
@@ -195,8 +195,8 @@ namespace W3 {
                 }
 
                 // check for source port box change
-                var edgeSourcePortCandidateBox = layerer.b7cX.t7AN(edge);
-                var edgeTargetPortCandidateBox = layerer.b7cX.C7AL(edge);
+                var edgeSourcePortCandidateBox = layerer.GroupInfo.GetSourceOrientationId(edge);
+                var edgeTargetPortCandidateBox = layerer.GroupInfo.GetTargetOrientationId(edge);
                 // Box 0 means no box. When the box changes, the cost of the finished box moves
                 // into lastDefaultBoxCost, which case 2 adds back below.
                 if (edgeSourcePortCandidateBox != lastDefaultBoxIndex) {
@@ -210,7 +210,7 @@ namespace W3 {
 
                 //a) gegen andere object-YEdges
                 if (edgeCells[edgeindex].Info == null) {
-                    if (layerer.j7cN[edge.Target.iX30()] < 0) {
+                    if (layerer.LayerIndices[edge.Target.iX30()] < 0) {
                         // selfloop
                         var delegate2 = edge.NextLinked ?? edge.PreviousLinked;
                         var normal = edgeCells[delegate2.Index];
@@ -230,9 +230,9 @@ namespace W3 {
 
                     // This relies on port values being between -2 and 1; any other value would go
                     // outside the four slots.
-                    portCosts[layerer.e7cm[edgeindex] + 2] += edgeCost;
+                    portCosts[layerer.PrimaryFlags[edgeindex] + 2] += edgeCost;
                 }
-                else if (layerer.j7cN[edge.Target.iX30()] < 0) {
+                else if (layerer.LayerIndices[edge.Target.iX30()] < 0) {
                     // if edge is a self-loop insert crossing cost with all edges
                     // which are crossing this loop
                     vSameLayerEdges.RemoveCell(edgeCells[edgeindex]);
@@ -240,19 +240,19 @@ namespace W3 {
                     // next pass.
                     edgeCells[edgeindex].Info = null;
                     for (var edgePointer2 = edgeCells[edgeindex].Next; edgePointer2 != null; edgePointer2 = edgePointer2.nmQ()) {
-                        crossings += GetCrossingCost(edgePointer2.Info, edge, layerer.X7c5);
+                        crossings += GetCrossingCost(edgePointer2.Info, edge, layerer.LayoutContext);
                     }
                 } else {
                     // nach den Endpoints der object-YEdges, die bei w-edgeCells eingefügt wurden
                     vLayer.RemoveCell(edgeCells[edgeindex]);
                     edgeCells[edgeindex].Info = null;
 
-                    var toTargetPortCandidateYPosOrDefault = layerer.N7cE[edgeindex];
+                    var toTargetPortCandidateYPosOrDefault = layerer.PrimaryValues[edgeindex];
                     // Values above 0 mark an explicit target port, which may cross any open edge,
                     // so every candidate is tested instead of relying on order.
                     if (toTargetPortCandidateYPosOrDefault > 0) {
                         // case 1. target port candidates are given and off default -> check ALL edges whether they cross 'edge'
-                        var fromSourcePortCandidateYPosOrDefault = layerer.H7c3[edgeindex];
+                        var fromSourcePortCandidateYPosOrDefault = layerer.SecondaryValues[edgeindex];
 
                         // crossings with already inserted edges
                         var hasTargetYLayer = false;
@@ -260,12 +260,12 @@ namespace W3 {
                             var edge2 = edgePointer.Info;
                             // Once one earlier edge ends above w, all edges before it also cross,
                             // so the flag stays set for the rest of the walk.
-                            hasTargetYLayer = hasTargetYLayer || layerer.Y7cL[edge2.Target.iX30()] < w;
+                            hasTargetYLayer = hasTargetYLayer || layerer.SequenceIndices[edge2.Target.iX30()] < w;
                             if (hasTargetYLayer
-                                || !(layerer.D7cA[edge2.BXXZ()] == -2 || layerer.D7cA[edge2.BXXZ()] >= targetYPortCandidateYPosOrDefault)
-                                || !(layerer.H7c3[edge2.BXXZ()] == 0 || layerer.H7c3[edge2.BXXZ()] >= fromSourcePortCandidateYPosOrDefault)
-                                || (layerer.b7cX.C7AL(edge2) != 0 && layerer.b7cX.C7AL(edge2) < edgeTargetPortCandidateBox)) {
-                                crossings += GetCrossingCost(edge2, edge, layerer.X7c5);
+                                || !(layerer.SecondaryFlags[edge2.BXXZ()] == -2 || layerer.SecondaryFlags[edge2.BXXZ()] >= targetYPortCandidateYPosOrDefault)
+                                || !(layerer.SecondaryValues[edge2.BXXZ()] == 0 || layerer.SecondaryValues[edge2.BXXZ()] >= fromSourcePortCandidateYPosOrDefault)
+                                || (layerer.GroupInfo.GetTargetOrientationId(edge2) != 0 && layerer.GroupInfo.GetTargetOrientationId(edge2) < edgeTargetPortCandidateBox)) {
+                                crossings += GetCrossingCost(edge2, edge, layerer.LayoutContext);
                             }
                         }
 
@@ -275,12 +275,12 @@ namespace W3 {
                         // rule applies, using the source position against u.
                         for (var edgePointer = wLayer.LastCell; edgePointer != null; edgePointer = edgePointer.Previous) {
                             var edge2 = edgePointer.Info;
-                            hasSourceYLayer = hasSourceYLayer || layerer.Y7cL[edge2.Source.iX30()] < u;
+                            hasSourceYLayer = hasSourceYLayer || layerer.SequenceIndices[edge2.Source.iX30()] < u;
                             if (hasSourceYLayer
-                                || !(layerer.e7cm[edge2.Index] == -2 || layerer.e7cm[edge2.Index] >= sourceYPortCandidateYPosOrDefault)
-                                || !(layerer.N7cE[edge2.Index] == 0 || layerer.N7cE[edge2.Index] >= toTargetPortCandidateYPosOrDefault)
-                                || (layerer.b7cX.t7AN(edge2) != 0 && layerer.b7cX.t7AN(edge2) < edgeSourcePortCandidateBox)) {
-                                crossings += GetCrossingCost(edge2, edge, layerer.X7c5);
+                                || !(layerer.PrimaryFlags[edge2.Index] == -2 || layerer.PrimaryFlags[edge2.Index] >= sourceYPortCandidateYPosOrDefault)
+                                || !(layerer.PrimaryValues[edge2.Index] == 0 || layerer.PrimaryValues[edge2.Index] >= toTargetPortCandidateYPosOrDefault)
+                                || (layerer.GroupInfo.GetSourceOrientationId(edge2) != 0 && layerer.GroupInfo.GetSourceOrientationId(edge2) < edgeSourcePortCandidateBox)) {
+                                crossings += GetCrossingCost(edge2, edge, layerer.LayoutContext);
                             }
                         }
 
@@ -297,14 +297,14 @@ namespace W3 {
                         // then drops pairs whose source side keeps them apart.
                         for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.nmi()) {
                             var edge2 = edgePointer.Info;
-                            hasTargetYLayer = hasTargetYLayer || layerer.Y7cL[edge2.Target.iX30()] < w;
+                            hasTargetYLayer = hasTargetYLayer || layerer.SequenceIndices[edge2.Target.iX30()] < w;
                             if (hasTargetYLayer
-                                || !(layerer.D7cA[edge2.BXXZ()] == -2 || layerer.D7cA[edge2.BXXZ()] >= targetYPortCandidateYPosOrDefault)
-                                || (layerer.b7cX.C7AL(edge2) != 0 && layerer.b7cX.C7AL(edge2) < edgeTargetPortCandidateBox)) {
-                                if (layerer.Y7cL[edge2.Source.iX30()] > u
-                                    || !(sourceYPortCandidateYPosOrDefault == -2 || layerer.e7cm[edge2.BXXZ()] <= sourceYPortCandidateYPosOrDefault)
-                                    || (edgeSourcePortCandidateBox != 0 && layerer.b7cX.t7AN(edge2) > edgeSourcePortCandidateBox)) {
-                                    crossings += GetCrossingCost(edge2, edge, layerer.X7c5);
+                                || !(layerer.SecondaryFlags[edge2.BXXZ()] == -2 || layerer.SecondaryFlags[edge2.BXXZ()] >= targetYPortCandidateYPosOrDefault)
+                                || (layerer.GroupInfo.GetTargetOrientationId(edge2) != 0 && layerer.GroupInfo.GetTargetOrientationId(edge2) < edgeTargetPortCandidateBox)) {
+                                if (layerer.SequenceIndices[edge2.Source.iX30()] > u
+                                    || !(sourceYPortCandidateYPosOrDefault == -2 || layerer.PrimaryFlags[edge2.BXXZ()] <= sourceYPortCandidateYPosOrDefault)
+                                    || (edgeSourcePortCandidateBox != 0 && layerer.GroupInfo.GetSourceOrientationId(edge2) > edgeSourcePortCandidateBox)) {
+                                    crossings += GetCrossingCost(edge2, edge, layerer.LayoutContext);
                                 }
                             }
                         }
@@ -344,7 +344,7 @@ namespace W3 {
             // iterate over ingoing edges and calc the crossing cost
             // new crossing caused by neighbour edges reaching the same position
 
-            var u = layerer.Y7cL[node.iX30()];
+            var u = layerer.SequenceIndices[node.iX30()];
             // Same layout as the outgoing pass, with source and target roles swapped: slot k holds
             // the cost of edges whose target port value is k - 2.
             double crossings = portCosts[0] = portCosts[1] = portCosts[2] = portCosts[3] = 0;
@@ -358,10 +358,10 @@ namespace W3 {
             for (var edge = node.YX3r; edge != null; edge = edge.NextLinked ?? null) {
                 var edgeindex = edge.Index;
 
-                var u2 = layerer.Y7cL[edge.Source.iX30()];
+                var u2 = layerer.SequenceIndices[edge.Source.iX30()];
 
-                var targetYPortCandidateYPosOrDefault = layerer.D7cA[edgeindex];
-                var sourceYPortCandidateYPosOrDefault = layerer.e7cm[edgeindex];
+                var targetYPortCandidateYPosOrDefault = layerer.SecondaryFlags[edgeindex];
+                var sourceYPortCandidateYPosOrDefault = layerer.PrimaryFlags[edgeindex];
 
                 // check for default port box change
                 if (targetYPortCandidateYPosOrDefault != lastDefaultYPortCandidateYPosOrDefault) {
@@ -373,8 +373,8 @@ namespace W3 {
                 }
 
                 // check for source port box change
-                var edgeSourcePortCandidateBox = layerer.b7cX.C7AL(edge);
-                var edgeTargetPortCandidateBox = layerer.b7cX.t7AN(edge);
+                var edgeSourcePortCandidateBox = layerer.GroupInfo.GetTargetOrientationId(edge);
+                var edgeTargetPortCandidateBox = layerer.GroupInfo.GetSourceOrientationId(edge);
                 if (edgeSourcePortCandidateBox != lastDefaultBoxIndex) {
                     // default box change
                     lastDefaultBoxCost += currentDefaultBoxCost;
@@ -386,7 +386,7 @@ namespace W3 {
 
                 //a) gegen andere object-YEdges
                 if (edgeCells[edgeindex].Info == null) {
-                    if (layerer.j7cN[edge.Source.iX30()] < 0) {
+                    if (layerer.LayerIndices[edge.Source.iX30()] < 0) {
                         //selfloop
                         var edgePointer2 = edge.Next ?? edge.Previous;
                         var normal = edgeCells[edgePointer2.Index];
@@ -404,37 +404,37 @@ namespace W3 {
                         currentDefaultBoxCost += edgiCost;
                     }
 
-                    portCosts[layerer.D7cA[edgeindex] + 2] += edgiCost;
+                    portCosts[layerer.SecondaryFlags[edgeindex] + 2] += edgiCost;
                 }
-                else if (layerer.j7cN[edge.Source.iX30()] < 0) {
+                else if (layerer.LayerIndices[edge.Source.iX30()] < 0) {
                     // if edge is a self-loop insert crossing cost with all edges
                     // which are crossing this loop
 
                     vSameLayerEdges.RemoveCell(edgeCells[edgeindex]);
                     edgeCells[edgeindex].Info = null;
                     for (var edgePointer2 = edgeCells[edgeindex].Next; edgePointer2 != null; edgePointer2 = edgePointer2.nmQ()) {
-                        crossings += GetCrossingCost(edgePointer2.Info, edge, layerer.X7c5);
+                        crossings += GetCrossingCost(edgePointer2.Info, edge, layerer.LayoutContext);
                     }
                 } else {
                     // nach den Endpoints der object-YEdges, die bei w-edgeCells eingefügt wurden
                     vLayer.RemoveCell(edgeCells[edgeindex]);
                     edgeCells[edgeindex].Info = null;
-                    var toSourcePortCandidateYPosOrDefault = layerer.H7c3[edgeindex];
+                    var toSourcePortCandidateYPosOrDefault = layerer.SecondaryValues[edgeindex];
                     // Values above 0 mark an explicit source port, so every open edge is tested.
                     if (toSourcePortCandidateYPosOrDefault > 0) {
                         // case 1. target port candidates are given and off default -> check ALL edges whether they cross 'edge'
-                        var fromTargetPortCandidateYPosOrDefault = layerer.N7cE[edgeindex];
+                        var fromTargetPortCandidateYPosOrDefault = layerer.PrimaryValues[edgeindex];
 
                         // crossings with already inserted edges
                         var hasSourceYLayer = false;
                         for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.nmi()) {
                             var edge2 = edgePointer.Info;
-                            hasSourceYLayer = hasSourceYLayer || layerer.Y7cL[edge2.Source.iX30()] < u2;
+                            hasSourceYLayer = hasSourceYLayer || layerer.SequenceIndices[edge2.Source.iX30()] < u2;
                             if (hasSourceYLayer
-                                || !(layerer.e7cm[edge2.BXXZ()] == -2 || layerer.e7cm[edge2.BXXZ()] >= sourceYPortCandidateYPosOrDefault)
-                                || !(layerer.N7cE[edge2.BXXZ()] == 0 || layerer.N7cE[edge2.BXXZ()] >= fromTargetPortCandidateYPosOrDefault)
-                                || (layerer.b7cX.t7AN(edge2) != 0 && layerer.b7cX.t7AN(edge2) < edgeTargetPortCandidateBox)) {
-                                crossings += GetCrossingCost(edge2, edge, layerer.X7c5);
+                                || !(layerer.PrimaryFlags[edge2.BXXZ()] == -2 || layerer.PrimaryFlags[edge2.BXXZ()] >= sourceYPortCandidateYPosOrDefault)
+                                || !(layerer.PrimaryValues[edge2.BXXZ()] == 0 || layerer.PrimaryValues[edge2.BXXZ()] >= fromTargetPortCandidateYPosOrDefault)
+                                || (layerer.GroupInfo.GetSourceOrientationId(edge2) != 0 && layerer.GroupInfo.GetSourceOrientationId(edge2) < edgeTargetPortCandidateBox)) {
+                                crossings += GetCrossingCost(edge2, edge, layerer.LayoutContext);
                             }
                         }
 
@@ -442,12 +442,12 @@ namespace W3 {
                         var hasTargetYLayer = false;
                         for (var edgePointer = wLayer.LastCell; edgePointer != null; edgePointer = edgePointer.Previous) {
                             var edge2 = edgePointer.Info;
-                            hasTargetYLayer = hasTargetYLayer || layerer.Y7cL[edge2.Target.iX30()] < u;
+                            hasTargetYLayer = hasTargetYLayer || layerer.SequenceIndices[edge2.Target.iX30()] < u;
                             if (hasTargetYLayer
-                                || !(layerer.D7cA[edge2.Index] == -2 || layerer.D7cA[edge2.Index] >= targetYPortCandidateYPosOrDefault)
-                                || !(layerer.H7c3[edge2.Index] == 0 || layerer.H7c3[edge2.Index] >= toSourcePortCandidateYPosOrDefault)
-                                || (layerer.b7cX.C7AL(edge2) != 0 && layerer.b7cX.C7AL(edge2) < edgeSourcePortCandidateBox)) {
-                                crossings += GetCrossingCost(edge2, edge, layerer.X7c5);
+                                || !(layerer.SecondaryFlags[edge2.Index] == -2 || layerer.SecondaryFlags[edge2.Index] >= targetYPortCandidateYPosOrDefault)
+                                || !(layerer.SecondaryValues[edge2.Index] == 0 || layerer.SecondaryValues[edge2.Index] >= toSourcePortCandidateYPosOrDefault)
+                                || (layerer.GroupInfo.GetTargetOrientationId(edge2) != 0 && layerer.GroupInfo.GetTargetOrientationId(edge2) < edgeSourcePortCandidateBox)) {
+                                crossings += GetCrossingCost(edge2, edge, layerer.LayoutContext);
                             }
                         }
 
@@ -460,14 +460,14 @@ namespace W3 {
                         var hasSourceYLayer = false;
                         for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.nmi()) {
                             var edge2 = edgePointer.Info;
-                            hasSourceYLayer = hasSourceYLayer || layerer.Y7cL[edge2.Source.iX30()] < u2;
+                            hasSourceYLayer = hasSourceYLayer || layerer.SequenceIndices[edge2.Source.iX30()] < u2;
                             if (hasSourceYLayer
-                                || !(layerer.e7cm[edge2.BXXZ()] == -2 || layerer.e7cm[edge2.BXXZ()] >= sourceYPortCandidateYPosOrDefault)
-                                || (layerer.b7cX.t7AN(edge2) != 0 && layerer.b7cX.t7AN(edge2) < edgeTargetPortCandidateBox)) {
-                                if (layerer.Y7cL[edge2.Target.iX30()] > u
-                                    || !(targetYPortCandidateYPosOrDefault == -2 || layerer.D7cA[edge2.BXXZ()] <= targetYPortCandidateYPosOrDefault)
-                                    || (edgeSourcePortCandidateBox != 0 && layerer.b7cX.C7AL(edge2) > edgeSourcePortCandidateBox)) {
-                                    crossings += GetCrossingCost(edge2, edge, layerer.X7c5);
+                                || !(layerer.PrimaryFlags[edge2.BXXZ()] == -2 || layerer.PrimaryFlags[edge2.BXXZ()] >= sourceYPortCandidateYPosOrDefault)
+                                || (layerer.GroupInfo.GetSourceOrientationId(edge2) != 0 && layerer.GroupInfo.GetSourceOrientationId(edge2) < edgeTargetPortCandidateBox)) {
+                                if (layerer.SequenceIndices[edge2.Target.iX30()] > u
+                                    || !(targetYPortCandidateYPosOrDefault == -2 || layerer.SecondaryFlags[edge2.BXXZ()] <= targetYPortCandidateYPosOrDefault)
+                                    || (edgeSourcePortCandidateBox != 0 && layerer.GroupInfo.GetTargetOrientationId(edge2) > edgeSourcePortCandidateBox)) {
+                                    crossings += GetCrossingCost(edge2, edge, layerer.LayoutContext);
                                 }
                             }
                         }
@@ -507,7 +507,7 @@ namespace W3 {
                 var increase = true;
 
                 //normal*/loop-edge? -> get opp edge
-                if (layerer.j7cN[preferredEdgesU.Target.iX30()] < 0) {
+                if (layerer.LayerIndices[preferredEdgesU.Target.iX30()] < 0) {
                     // A loop edge is compared through its partner edge, and the partner's source
                     // decides the order.
                     var edgePointer = preferredEdgesU.NextLinked ?? preferredEdgesU.PreviousLinked;
@@ -523,7 +523,7 @@ namespace W3 {
                     // get (top) layerofEnd, and determine if it is the same as u (the first node)
                     var t = nodeIndices[s.iX30()] < nodeIndices[u.iX30()];
 
-                    if (layerer.j7cN[preferredEdgesV.Target.iX30()] < 0) {
+                    if (layerer.LayerIndices[preferredEdgesV.Target.iX30()] < 0) {
                         // both edges-to-u are loops
                         var edgePointer2 = preferredEdgesV.NextLinked ?? preferredEdgesV.PreviousLinked;
                         s = edgePointer2.Source;
@@ -541,21 +541,21 @@ namespace W3 {
                                 // check 2nd preference
                                 int edgeindex2,
                                     edgeindex3;
-                                var s1 = layerer.e7cm[edgeindex2 = edgePointer.Index];
-                                var s2 = layerer.e7cm[edgeindex3 = edgePointer2.Index];
+                                var s1 = layerer.PrimaryFlags[edgeindex2 = edgePointer.Index];
+                                var s2 = layerer.PrimaryFlags[edgeindex3 = edgePointer2.Index];
                                 if (s1 != -2 && s2 != -2) {
                                     if (s1 < s2)
                                         increase = false;
                                     else if (s1 == s2) {
-                                        var t1 = layerer.N7cE[edgeindex2];
-                                        var t2 = layerer.N7cE[edgeindex3];
+                                        var t1 = layerer.PrimaryValues[edgeindex2];
+                                        var t2 = layerer.PrimaryValues[edgeindex3];
                                         if (t1 != 0 && t2 != 0 && t1 < t2) {
                                             increase = false;
                                         }
                                         else {
                                             // check 3rd preference
-                                            var defaultSourceBox1 = layerer.b7cX.t7AN(edgePointer);
-                                            var defaultSourceBox2 = layerer.b7cX.t7AN(edgePointer2);
+                                            var defaultSourceBox1 = layerer.GroupInfo.GetSourceOrientationId(edgePointer);
+                                            var defaultSourceBox2 = layerer.GroupInfo.GetSourceOrientationId(edgePointer2);
                                             if (defaultSourceBox1 > 0 && defaultSourceBox2 > 0 && defaultSourceBox1 < defaultSourceBox2) {
                                                 increase = false;
                                             }
@@ -573,7 +573,7 @@ namespace W3 {
                     } else {
                         increase = t;
                     }
-                } else if (layerer.j7cN[preferredEdgesV.Target.iX30()] < 0) {
+                } else if (layerer.LayerIndices[preferredEdgesV.Target.iX30()] < 0) {
                     // case only v has an edge leading to node u
                     YNode s = preferredEdgesV.NextLinked != null ? preferredEdgesV.NextLinked.Source : preferredEdgesV.PreviousLinked.Source;
 
@@ -595,21 +595,21 @@ namespace W3 {
                     if (layerOfEnd1 == layerOfEnd2) {
                         int edgeindex2,
                             edgeindex3;
-                        var @default = layerer.D7cA[edgeindex2 = preferredEdgesU.Index];
-                        var default2 = layerer.D7cA[edgeindex3 = preferredEdgesV.Index];
+                        var @default = layerer.SecondaryFlags[edgeindex2 = preferredEdgesU.Index];
+                        var default2 = layerer.SecondaryFlags[edgeindex3 = preferredEdgesV.Index];
                         if (@default != -2 && default2 != -2) {
                             if (@default > default2)
                                 increase = false;
                             else if (@default == default2) {
-                                var port1 = layerer.H7c3[edgeindex2];
-                                var port2 = layerer.H7c3[edgeindex3];
+                                var port1 = layerer.SecondaryValues[edgeindex2];
+                                var port2 = layerer.SecondaryValues[edgeindex3];
                                 if (port1 != 0 && port2 != 0 && port1 > port2) {
                                     increase = false;
                                 }
                                 else {
                                     // check 3rd preference
-                                    var defaultBox1 = layerer.b7cX.C7AL(preferredEdgesU);
-                                    var defaultBox2 = layerer.b7cX.C7AL(preferredEdgesV);
+                                    var defaultBox1 = layerer.GroupInfo.GetTargetOrientationId(preferredEdgesU);
+                                    var defaultBox2 = layerer.GroupInfo.GetTargetOrientationId(preferredEdgesV);
 
                                     if (defaultBox1 > 0 && defaultBox2 > 0 && defaultBox1 > defaultBox2) {
                                         increase = false;
@@ -636,7 +636,7 @@ namespace W3 {
             // Any u edges left after v runs out cross all placed v edges, except loops back to v.
             if (selfloopcountv > 0) {
                 while (preferredEdgesU != null) {
-                    if (layerer.j7cN[preferredEdgesU.Target.iX30()] < 0) {
+                    if (layerer.LayerIndices[preferredEdgesU.Target.iX30()] < 0) {
                         if ((preferredEdgesU.NextLinked != null ? preferredEdgesU.NextLinked.Source : preferredEdgesU.PreviousLinked.Source) != v) {
                             crossings += selfloopcountv;
                         }
@@ -668,7 +668,7 @@ namespace W3 {
                 var increase = true;
 
                 //normal*/loop-edge? -> get opp edge
-                if (layerer.j7cN[preferredEdgesU.Source.iX30()] < 0) {
+                if (layerer.LayerIndices[preferredEdgesU.Source.iX30()] < 0) {
                     // A loop edge is compared through its partner edge, and the partner's target
                     // decides the order.
                     var edgePointer = preferredEdgesU.Next ?? preferredEdgesU.Previous;
@@ -683,7 +683,7 @@ namespace W3 {
                     // get (top) layerofEnd, and determine if it is the same as node0 (the first node)
                     var s = nodeIndices[t.iX30()] < nodeIndices[u.iX30()];
 
-                    if (layerer.j7cN[preferredEdgesV.Source.iX30()] < 0) {
+                    if (layerer.LayerIndices[preferredEdgesV.Source.iX30()] < 0) {
                         // both edges-to-node1 are loops
                         var edgePointer2 = preferredEdgesV.Next ?? preferredEdgesV.Previous;
                         t = edgePointer2.Target;
@@ -701,21 +701,21 @@ namespace W3 {
                                 // check 2nd preference
                                 int edgeindex2,
                                     edgeindex3;
-                                var default1 = layerer.D7cA[edgeindex2 = edgePointer.Index];
-                                var default2 = layerer.D7cA[edgeindex3 = edgePointer2.Index];
+                                var default1 = layerer.SecondaryFlags[edgeindex2 = edgePointer.Index];
+                                var default2 = layerer.SecondaryFlags[edgeindex3 = edgePointer2.Index];
                                 if (default1 != -2 && default2 != -2) {
                                     if (default1 < default2)
                                         increase = false;
                                     else if (default1 == default2) {
-                                        var sourcePort1 = layerer.H7c3[edgeindex2];
-                                        var sourcePort2 = layerer.H7c3[edgeindex3];
+                                        var sourcePort1 = layerer.SecondaryValues[edgeindex2];
+                                        var sourcePort2 = layerer.SecondaryValues[edgeindex3];
                                         if (sourcePort1 != 0 && sourcePort2 != 0 && sourcePort1 < sourcePort2) {
                                             increase = false;
                                         }
                                         else {
                                             // check 3rd preference
-                                            var defaultTargetBox1 = layerer.b7cX.C7AL(edgePointer);
-                                            var defaultTargetBox2 = layerer.b7cX.C7AL(edgePointer2);
+                                            var defaultTargetBox1 = layerer.GroupInfo.GetTargetOrientationId(edgePointer);
+                                            var defaultTargetBox2 = layerer.GroupInfo.GetTargetOrientationId(edgePointer2);
                                             if (defaultTargetBox1 > 0 && defaultTargetBox2 > 0 && defaultTargetBox1 < defaultTargetBox2) {
                                                 increase = false;
                                             }
@@ -731,7 +731,7 @@ namespace W3 {
                     } else {
                         increase = s;
                     }
-                } else if (layerer.j7cN[preferredEdgesV.Source.iX30()] < 0) {
+                } else if (layerer.LayerIndices[preferredEdgesV.Source.iX30()] < 0) {
                     // case only node1 has an edge leading node0
                     YNode t = preferredEdgesV.Next == null ? preferredEdgesV.Previous.Target : preferredEdgesV.Next.Target;
 
@@ -754,21 +754,21 @@ namespace W3 {
                         //pick edge with less useful target preference
                         int edgeindex2,
                             edgeindex3;
-                        var source1 = layerer.e7cm[edgeindex2 = preferredEdgesU.Index];
-                        var source2 = layerer.e7cm[edgeindex3 = preferredEdgesV.Index];
+                        var source1 = layerer.PrimaryFlags[edgeindex2 = preferredEdgesU.Index];
+                        var source2 = layerer.PrimaryFlags[edgeindex3 = preferredEdgesV.Index];
                         if (source1 != -2 && source2 != -2) {
                             if (source1 > source2)
                                 increase = false;
                             else if (source1 == source2) {
-                                var port1 = layerer.N7cE[edgeindex2];
-                                var port2 = layerer.N7cE[edgeindex3];
+                                var port1 = layerer.PrimaryValues[edgeindex2];
+                                var port2 = layerer.PrimaryValues[edgeindex3];
                                 if (port1 != 0 && port2 != 0 && port1 > port2) {
                                     increase = false;
                                 }
                                 else {
                                     // check 3th preference
-                                    var defaultBox1 = layerer.b7cX.t7AN(preferredEdgesU);
-                                    var defaultBox2 = layerer.b7cX.t7AN(preferredEdgesV);
+                                    var defaultBox1 = layerer.GroupInfo.GetSourceOrientationId(preferredEdgesU);
+                                    var defaultBox2 = layerer.GroupInfo.GetSourceOrientationId(preferredEdgesV);
                                     if (defaultBox1 > 0 && defaultBox2 > 0 && defaultBox1 > defaultBox2) {
                                         increase = false;
                                     }
@@ -793,7 +793,7 @@ namespace W3 {
             // Any u edges left after v runs out cross all placed v edges, except loops back to v.
             if (selfloopcountv > 0) {
                 while (preferredEdgesU != null) {
-                    if (layerer.j7cN[preferredEdgesU.Source.iX30()] < 0) {
+                    if (layerer.LayerIndices[preferredEdgesU.Source.iX30()] < 0) {
                         if ((preferredEdgesU.Next == null ? preferredEdgesU.Previous.Target : preferredEdgesU.Next.Target) != v) {
                             crossings += selfloopcountv;
                         }
@@ -831,7 +831,7 @@ namespace W3 {
 
             // The result is the sum of pairwise costs, so it is 0 for an empty list.
             for (var edgePointer = otherEdges.FirstCell; edgePointer != null; edgePointer = edgePointer.Next) {
-                nCrossings += GetCrossingCost(edgePointer.Info, edge, layerer.X7c5);
+                nCrossings += GetCrossingCost(edgePointer.Info, edge, layerer.LayoutContext);
             }
 
             return nCrossings;

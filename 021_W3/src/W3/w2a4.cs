@@ -46,7 +46,7 @@ internal class w2a4
 	/// </summary>
 	public w2a4(t2fd representation, short nodeModel, int gridDistance, y2pb grouping)
 	{
-		f29S = representation.H20e();
+		f29S = representation.GetGraph();
 		s29D = representation;
 		g29U = gridDistance;
 		groupingData = grouping;
@@ -120,7 +120,7 @@ internal class w2a4
 
 		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge> nodeEdges = f29S.CreateNodeDataMap<zaldaNia.Layout.Graph.Edge>();
 
-		zaldaNia.Layout.Graph.Edge firstEdge = s29D.K20P().A2eI().First;
+		zaldaNia.Layout.Graph.Edge firstEdge = s29D.GetOuterFace().A2eI().First;
 		double boundaryLength = 30;
 		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 
@@ -136,7 +136,7 @@ internal class w2a4
 		CopyConstraints(s29D, x29J);
 
 		// Edges whose flag is set are marked in the network. The array is indexed by Edge.Index.
-		bool[] flags = s29D.r203();
+		bool[] flags = s29D.ComputeKandinskyEdges();
 		foreach (zaldaNia.Layout.Graph.Node current in f29S.Nodes)
 		{
 			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = null;
@@ -155,7 +155,7 @@ internal class w2a4
 			}
 			zaldaNia.Layout.Graph.Edge edge = startEdge;
 			// Walks the four sides in order. For each side it chains border edges corner -> port
-			// -> port -> next corner, consuming the edges that R2fc assigns to that side while the
+			// -> port -> next corner, consuming the edges that GetFirstDirectionIndex assigns to that side while the
 			// cursor advances around the node.
 			for (int side = 0; side < 4; side++)
 			{
@@ -164,7 +164,7 @@ internal class w2a4
 				int minLength = defaultMinimumLength;
 				while (more)
 				{
-					if (s29D.R2fc(edge) == side)
+					if (s29D.GetFirstDirectionIndex(edge) == side)
 					{
 						zaldaNia.Layout.Graph.Node sourceNode = C29K[edge];
 						zaldaNia.Layout.Graph.Node targetNode = S29b[edge];
@@ -179,20 +179,20 @@ internal class w2a4
 						{
 							x29J.b2n6(structureEdge);
 						}
-						x29J.D2fw(structureEdge, s29D.Q2fj(edge));
-						x29J.i2fF(structureEdge, 1.0);
+						x29J.SetShape(structureEdge, s29D.GetShape(edge));
+						x29J.SetWeight(structureEdge, 1.0);
 						if (s29D.i2fk(edge))
 						{
 							// Edges with a set minimum length get at least 1; all other edges get
 							// exactly 1.
-							x29J.P2fh(structureEdge, Math.Max(s29D.q2fq(edge), 1));
+							x29J.SetFirstValue(structureEdge, Math.Max(s29D.GetFirstValue(edge), 1));
 						}
 						else
 						{
-							x29J.P2fh(structureEdge, 1);
+							x29J.SetFirstValue(structureEdge, 1);
 						}
-						x29J.g2ff(structureEdge, s29D.E2fB(edge));
-						x29J.P2f6(structureEdge, s29D.c2fC(edge));
+						x29J.g2ff(structureEdge, s29D.GetSecondValue(edge));
+						x29J.P2f6(structureEdge, s29D.GetThirdValue(edge));
 						edgeMap[edge] = structureEdge;
 						mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
 						edge = cursor.Current;
@@ -223,15 +223,15 @@ internal class w2a4
 			// lower.
 			if (edge.Target.Index < edge.Source.Index)
 			{
-				zaldaNia.Layout.Graph.Edge reverse = s29D.V2fW(edge);
+				zaldaNia.Layout.Graph.Edge reverse = s29D.GetReverseEdge(edge);
 				x29J.P2f2(edgeMap[edge], edgeMap[reverse]);
 			}
 		}
-		x29J.B2fN();
+		x29J.UpdateFaces();
 		AssignTurns();
 		zaldaNia.Layout.Graph.Edge firstStructureEdge = edgeMap[firstEdge];
-		// The face next to the first edge's structure edge is passed to j20O.
-		x29J.j20O(x29J.f2fX(firstStructureEdge));
+		// The face next to the first edge's structure edge is passed to SetOuterFace.
+		x29J.SetOuterFace(x29J.GetFace(firstStructureEdge));
 		R29v = new zaldaNia.Utils.YList<I2ef>();
 
 		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
@@ -239,17 +239,17 @@ internal class w2a4
 			if (v29j.xNSq(node))
 			{
 				zaldaNia.Layout.Graph.Edge border = nodeEdges[node];
-				I2ef face = x29J.f2fX(border);
+				I2ef face = x29J.GetFace(border);
 				R29v.Add(face);
 			}
 		}
 		AddNodeSizeConstraints();
-		// Edges between two G2fG nodes with no set minimum length may shrink to zero.
+		// Edges between two IsBend nodes with no set minimum length may shrink to zero.
 		foreach (zaldaNia.Layout.Graph.Edge structureEdge in N29w.Edges)
 		{
-			if (x29J.G2fG(structureEdge.Source) && x29J.G2fG(structureEdge.Target) && !x29J.i2fk(structureEdge))
+			if (x29J.IsBend(structureEdge.Source) && x29J.IsBend(structureEdge.Target) && !x29J.i2fk(structureEdge))
 			{
-				x29J.P2fh(structureEdge, 0);
+				x29J.SetFirstValue(structureEdge, 0);
 			}
 		}
 		p29a = f29S.CreateEdgeDataMap<double>();
@@ -265,9 +265,9 @@ internal class w2a4
 
 	private void CopyConstraints(t2fd source, t2fd target)
 	{
-		foreach (o2ky constraint in source.J20Q())
+		foreach (o2ky constraint in source.Items())
 		{
-			target.R2f4(TransformConstraint(constraint));
+			target.AddItem(TransformConstraint(constraint));
 		}
 	}
 
@@ -325,15 +325,15 @@ internal class w2a4
 			if (!v29j.xNSq(node))
 			{
 				zaldaNia.Layout.Graph.Node structureNode = N29w.CreateNode();
-				if (s29D.J2fP(node))
+				if (s29D.IsCrossing(node))
 				{
 					x29J.P2fx(structureNode);
 				}
-				if (s29D.G2fG(node))
+				if (s29D.IsBend(node))
 				{
 					x29J.z2fo(structureNode);
 				}
-				if (s29D.b2fM(node))
+				if (s29D.IsOriginal(node))
 				{
 					x29J.P2fx(structureNode);
 				}
@@ -364,7 +364,7 @@ internal class w2a4
 	/// Returns the edge from which the node's sides are walked, or null when there are no
 	/// out-edges. When several sides are used, it is the first edge on the lowest side after a run
 	/// of other sides, so that side is walked from its start. When exactly one side is used, it is
-	/// the first edge for which o2fD gives 4.
+	/// the first edge for which GetAngle gives 4.
 	/// </summary>
 	protected zaldaNia.Layout.Graph.Edge z29y(zaldaNia.Layout.Graph.Node node)
 	{
@@ -380,7 +380,7 @@ internal class w2a4
 		foreach (zaldaNia.Layout.Graph.Edge outEdge in node.OutEdges)
 		{
 			edge = outEdge;
-			int side = s29D.R2fc(edge);
+			int side = s29D.GetFirstDirectionIndex(edge);
 			usedSides[side] = 1;
 			if (side < minSide)
 			{
@@ -396,7 +396,7 @@ internal class w2a4
 			while (searching)
 			{
 				edge = cursor.Current;
-				if (s29D.R2fc(edge) != minSide)
+				if (s29D.GetFirstDirectionIndex(edge) != minSide)
 				{
 					searching = false;
 				}
@@ -406,7 +406,7 @@ internal class w2a4
 			while (searching)
 			{
 				edge = cursor.Current;
-				if (s29D.R2fc(edge) == minSide)
+				if (s29D.GetFirstDirectionIndex(edge) == minSide)
 				{
 					searching = false;
 				}
@@ -419,7 +419,7 @@ internal class w2a4
 		while (searching)
 		{
 			edge = allEdges.Current;
-			if (s29D.o2fD(edge) == 4)
+			if (s29D.GetAngle(edge) == 4)
 			{
 				searching = false;
 			}
@@ -438,9 +438,9 @@ internal class w2a4
 		y2qw forward = y2qw.q2qv(side).M2qk();
 		y2qw backward = y2qw.q2qv(side).s2qV();
 		zaldaNia.Layout.Graph.Edge forwardEdge = N29w.CreateEdge(from, to, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
-		x29J.D2fw(forwardEdge, forward.ToString());
-		x29J.i2fF(forwardEdge, length);
-		x29J.P2fh(forwardEdge, minLength);
+		x29J.SetShape(forwardEdge, forward.ToString());
+		x29J.SetWeight(forwardEdge, length);
+		x29J.SetFirstValue(forwardEdge, minLength);
 		// The backward edge is inserted before the second edge at 'to' when one exists, so the
 		// cyclic edge order there matches the planar embedding.
 		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = to.QXE6(null);
@@ -456,9 +456,9 @@ internal class w2a4
 			backwardEdge = N29w.CreateEdge(to, from, reference, zaldaNia.Layout.RelativePosition.Before, null, zaldaNia.Layout.RelativePosition.After);
 
 		}
-		x29J.D2fw(backwardEdge, backward.ToString());
-		x29J.i2fF(backwardEdge, length);
-		x29J.P2fh(backwardEdge, minLength);
+		x29J.SetShape(backwardEdge, backward.ToString());
+		x29J.SetWeight(backwardEdge, length);
+		x29J.SetFirstValue(backwardEdge, minLength);
 		x29J.P2f2(forwardEdge, backwardEdge);
 		return backwardEdge;
 	}
@@ -467,9 +467,9 @@ internal class w2a4
 	{
 		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
 		{
-			// Port nodes are created in the same order that b292 later walks. s2fb supplies the
+			// Port nodes are created in the same order that b292 later walks. CountEdgesPerSide supplies the
 			// per-side counts, and a2O8 moves to the next edge.
-			int[] sideCounts = s29D.s2fb(node);
+			int[] sideCounts = s29D.CountEdgesPerSide(node);
 			zaldaNia.Layout.Graph.Edge edge = z29y(node);
 			for (int side = 0; side < 4; side++)
 			{
@@ -477,13 +477,13 @@ internal class w2a4
 				{
 					zaldaNia.Layout.Graph.Node endNode = CreatePortNode(edge);
 					C29K[edge] = endNode;
-					edge = s29D.e20x().a2O8(edge);
+					edge = s29D.GetPlanarInformation().a2O8(edge);
 				}
 			}
 		}
 		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
 		{
-			zaldaNia.Layout.Graph.Edge reverse = s29D.V2fW(edge);
+			zaldaNia.Layout.Graph.Edge reverse = s29D.GetReverseEdge(edge);
 			// An edge's target port is its reverse's source port.
 			S29b[edge] = C29K[reverse];
 			S29b[reverse] = C29K[edge];
@@ -521,9 +521,9 @@ internal class w2a4
 				// A weight of 0 is used when YNSV holds for the node, and 1 otherwise.
 				int weight = !v29j.YNSV(node) ? 1 : 0;
 				o2ky firstConstraint = new o2ky(firstCorner, thirdCorner, v29j.bNSk(node), weight, y2qw.R2q4);
-				x29J.R2f4(firstConstraint);
+				x29J.AddItem(firstConstraint);
 				o2ky secondConstraint = new o2ky(firstCorner, thirdCorner, v29j.zNSh(node), weight, y2qw.K2qz);
-				x29J.R2f4(secondConstraint);
+				x29J.AddItem(secondConstraint);
 			}
 		}
 	}
@@ -534,7 +534,7 @@ internal class w2a4
 	/// </summary>
 	private void AssignTurns()
 	{
-		foreach (I2ef face in x29J.V2fg())
+		foreach (I2ef face in x29J.Faces())
 		{
 			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = face.A2eI().GetCursor();
 			zaldaNia.Layout.Graph.Edge previous = cursor.Current;
@@ -543,9 +543,9 @@ internal class w2a4
 			do
 			{
 				zaldaNia.Layout.Graph.Edge current = cursor.Current;
-				int previousDirection = x29J.d2ft(previous).p2q0().X2qa();
-				int currentDirection = x29J.R2fc(current);
-				x29J.t2fi(current, y2qw.q2qv(currentDirection - previousDirection).X2qa());
+				int previousDirection = x29J.GetFirstDirection(previous).p2q0().X2qa();
+				int currentDirection = x29J.GetFirstDirectionIndex(current);
+				x29J.SetAngle(current, y2qw.q2qv(currentDirection - previousDirection).X2qa());
 				previous = current;
 				mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
 			} while (cursor.Current != start);
@@ -558,7 +558,7 @@ internal class w2a4
 		{
 			if (v29j.xNSq(node))
 			{
-				int[][] sideCounts = s29D.n2f9(node);
+				int[][] sideCounts = s29D.GetSideEdgeCounts(node);
 				for (int side = 0; side < 4; side++)
 				{
 					y2qw direction = y2qw.q2qv(side);
@@ -586,7 +586,7 @@ internal class w2a4
 								zaldaNia.Layout.Graph.Node previousNode = C29K[previous];
 								zaldaNia.Layout.Graph.Node currentNode = C29K[current];
 								o2ky constraint = new o2ky(previousNode, currentNode, 1, 1, y2qw.v2qU(orientation));
-								x29J.R2f4(constraint);
+								x29J.AddItem(constraint);
 							}
 						}
 					}
@@ -598,15 +598,15 @@ internal class w2a4
 	private void AddPortDistributionConstraints(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap)
 	{
 		// Either map may be absent. Label placement is applied only for the Q29q model.
-		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, EQJ> nodeData = s29D.H20e().Context.GetItemData<EQJ>(W2ha.z2VE);
-		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, G2bG.B5Z6> insets = s29D.H20e().Context.GetItemData<G2bG.B5Z6>(G2bG.s2bj);
+		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, EQJ> nodeData = s29D.GetGraph().Context.GetItemData<EQJ>(W2ha.z2VE);
+		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, G2bG.B5Z6> insets = s29D.GetGraph().Context.GetItemData<G2bG.B5Z6>(G2bG.s2bj);
 		bool useLabelPlacement = v29j is Q29q && nodeData != null;
 		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
 		{
 			if (v29j.xNSq(node))
 			{
 				w2a4.A56R corners = S29H[node];
-				int[][] sideCounts = s29D.n2f9(node);
+				int[][] sideCounts = s29D.GetSideEdgeCounts(node);
 				for (int side = 0; side < 4; side++)
 				{
 					y2qw direction = y2qw.q2qv(side);
@@ -641,7 +641,7 @@ internal class w2a4
 						int upperOffset = scaledExtent;
 						int freeSpace;
 						w2a4.SideSlots slots;
-						if (insets != null && s29D.J2fP(node))
+						if (insets != null && s29D.IsCrossing(node))
 						{
 							G2bG.B5Z6 inset = insets[node];
 							if (inset != null)
@@ -669,14 +669,14 @@ internal class w2a4
 						// allocate a too-short level array, so the offsets must not exceed
 						// sideLength.
 						freeSpace = (int)(Math.Floor((sideLength - lowerOffset - upperOffset) * 0.5));
-						slots = new w2a4.SideSlots(before, central, after, groupingData, s29D.e20x());
+						slots = new w2a4.SideSlots(before, central, after, groupingData, s29D.GetPlanarInformation());
 						DistributePorts(before, corners, sideLength, freeSpace, scale, upperExtent + lowerExtent, lowerOffset, true, alignCentralEdge && central == null, slots.FirstSlots());
 						if (central != null)
 						{
 							if (useLabelPlacement && nodeData[node] != null)
 							{
 								zaldaNia.Layout.EdgeLabelPreferredPlacement placement = nodeData[node].pQF;
-								y2qw centralDirection = s29D.R2f1(central) ? direction.p2q0() : direction;
+								y2qw centralDirection = s29D.IsInsertedEdge(central) ? direction.p2q0() : direction;
 								bool reversed = centralDirection == y2qw.H2qC || centralDirection == y2qw.R2q4;
 								int lowerDistance = freeSpace + scaledExtent;
 								int upperDistance = freeSpace + scaledExtent;
@@ -798,7 +798,7 @@ internal class w2a4
 					// The sub-grid shift is stored for both directions of the edge. E29R later
 					// converts it to a coordinate offset using g29U / dNSp().
 					p29a[edge] = sign * shift;
-					p29a[s29D.V2fW(edge)] = sign * shift;
+					p29a[s29D.GetReverseEdge(edge)] = sign * shift;
 				}
 				if (slots != null)
 				{
@@ -824,7 +824,7 @@ internal class w2a4
 		o2ky first = null;
 		o2ky second = null;
 		zaldaNia.Layout.Graph.Node portNode = C29K[edge];
-		y2qw direction = s29D.d2ft(edge);
+		y2qw direction = s29D.GetFirstDirection(edge);
 		if (direction.N2qb(y2qw.y2kd))
 		{
 			first = new o2ky(corners.bNJ6(), portNode, lowerDistance, 1, y2qw.K2qz);
@@ -845,8 +845,8 @@ internal class w2a4
 			first = new o2ky(corners.eNJB(), portNode, lowerDistance, 1, y2qw.R2q4);
 			second = new o2ky(portNode, corners.zNJC(), upperDistance, 1, y2qw.R2q4);
 		}
-		x29J.R2f4(first);
-		x29J.R2f4(second);
+		x29J.AddItem(first);
+		x29J.AddItem(second);
 	}
 
 	protected zaldaNia.Layout.Graph.Edge W29u(zaldaNia.Layout.Graph.Node node, y2qw direction, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> before, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> after, int[] counts)
@@ -869,7 +869,7 @@ internal class w2a4
 		while (found < total)
 		{
 			zaldaNia.Layout.Graph.Edge edge = cursor.Current;
-			if (s29D.d2ft(edge).N2qb(direction))
+			if (s29D.GetFirstDirection(edge).N2qb(direction))
 			{
 				// The first counts[2] edges found on this side form the lower part. One edge is
 				// central only when counts[1] is exactly 1; all remaining edges form the upper
@@ -971,9 +971,9 @@ internal class w2a4
 			// box their corners span.
 			double width = (thirdCorner.X - firstCorner.X) * scaleX;
 			double height = (thirdCorner.Y - firstCorner.Y) * scaleY;
-			if (!s29D.J2fP(node))
+			if (!s29D.IsCrossing(node))
 			{
-				// Only nodes for which J2fP is false get a size of 0 here. When i29T is set, the
+				// Only nodes for which IsCrossing is false get a size of 0 here. When i29T is set, the
 				// next step overwrites this size with the corner box plus half a grid cell.
 				node.Layout.SetSize(0.0, 0.0);
 			}
@@ -1000,7 +1000,7 @@ internal class w2a4
 			zaldaNia.Layout.Graph.Node target = edge.Target;
 			double offsetX = 0.0;
 			double offsetY = 0.0;
-			if (s29D.d2ft(edge).J2q6())
+			if (s29D.GetFirstDirection(edge).J2q6())
 			{
 				// The sub-grid shift runs along the side: along X when J2q6 holds for the edge
 				// direction, and along Y otherwise.
@@ -1017,30 +1017,30 @@ internal class w2a4
 
 			if (!i29T)
 			{
-				if (s29D.d2ft(edge).N2qb(y2qw.y2kd))
+				if (s29D.GetFirstDirection(edge).N2qb(y2qw.y2kd))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(source.Layout.X, sourcePoint.Y);
 					targetPoint = new zaldaNia.Geometry.PointD(target.Layout.X + target.Layout.Width, targetPoint.Y);
 				}
-				if (s29D.d2ft(edge).N2qb(y2qw.R2q4))
+				if (s29D.GetFirstDirection(edge).N2qb(y2qw.R2q4))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(source.Layout.X + source.Layout.Width, sourcePoint.Y);
 					targetPoint = new zaldaNia.Geometry.PointD(target.Layout.X, targetPoint.Y);
 				}
-				if (s29D.d2ft(edge).N2qb(y2qw.H2qC))
+				if (s29D.GetFirstDirection(edge).N2qb(y2qw.H2qC))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(sourcePoint.X, source.Layout.Y);
 					targetPoint = new zaldaNia.Geometry.PointD(targetPoint.X, target.Layout.Y + target.Layout.Height);
 				}
-				if (s29D.d2ft(edge).N2qb(y2qw.K2qz))
+				if (s29D.GetFirstDirection(edge).N2qb(y2qw.K2qz))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(sourcePoint.X, source.Layout.Y + source.Layout.Height);
 					targetPoint = new zaldaNia.Geometry.PointD(targetPoint.X, target.Layout.Y);
 				}
 			}
-			// Nodes for which J2fP holds keep their position and get port locations. For other
+			// Nodes for which IsCrossing holds keep their position and get port locations. For other
 			// nodes the node itself is placed at the point through VX1L.
-			if (s29D.J2fP(source))
+			if (s29D.IsCrossing(source))
 			{
 				edge.SourcePortLocation = sourcePoint;
 			}
@@ -1049,7 +1049,7 @@ internal class w2a4
 				source.Layout.SetCenter(sourcePoint.X, sourcePoint.Y);
 			}
 
-			if (s29D.J2fP(target))
+			if (s29D.IsCrossing(target))
 			{
 				edge.TargetPortLocation = targetPoint;
 			}
@@ -1066,17 +1066,17 @@ internal class w2a4
 	}
 
 	/// <summary>
-	/// Rebuilds edges whose end nodes ended up at the same location, when both ends pass w28n and
+	/// Rebuilds edges whose end nodes ended up at the same location, when both ends pass IsDummy and
 	/// v2OG does not hold for the edge. The split edge copies direction, ports and shift from a
 	/// neighbour, and the shift is then copied along the chains on both sides.
 	/// </summary>
 	private void FixCoincidentEdges()
 	{
 		zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> coincident = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
-		P28S structure = (P28S) s29D.e20x();
+		P28S structure = (P28S) s29D.GetPlanarInformation();
 		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
 		{
-			if (!structure.v2OG(edge) && HasCoincidentEnds(edge) && structure.w28n(edge.Source) && structure.w28n(edge.Target))
+			if (!structure.v2OG(edge) && HasCoincidentEnds(edge) && structure.IsDummy(edge.Source) && structure.IsDummy(edge.Target))
 			{
 				coincident.Add(edge);
 			}
@@ -1101,23 +1101,23 @@ internal class w2a4
 					}
 					zaldaNia.Layout.Graph.Edge targetEdge = cursor.Current;
 					zaldaNia.Layout.Graph.Edge targetReverse = structure.m2ON(targetEdge);
-					if (!structure.h28H(sourceEdge.Source) || !structure.h28H(targetEdge.Target))
+					if (!structure.IsNormal(sourceEdge.Source) || !structure.IsNormal(targetEdge.Target))
 					{
-						if (structure.h28H(sourceEdge.Source) || structure.h28H(targetEdge.Target))
+						if (structure.IsNormal(sourceEdge.Source) || structure.IsNormal(targetEdge.Target))
 						{
-							if (!structure.h28H(sourceEdge.Source))
+							if (!structure.IsNormal(sourceEdge.Source))
 							{
 								sourceEdge = targetEdge;
 								sourceReverse = targetReverse;
 							}
-							structure.p28f(edge.Source);
-							zaldaNia.Layout.Graph.Edge splitEdge = structure.p28f(edge.Target);
+							structure.RemoveCrossing(edge.Source);
+							zaldaNia.Layout.Graph.Edge splitEdge = structure.RemoveCrossing(edge.Target);
 							structure.g2P2(splitEdge);
 							zaldaNia.Layout.Graph.Edge splitReverse = structure.m2ON(splitEdge);
 							p29a[splitEdge] = p29a[sourceEdge];
 							p29a[splitReverse] = p29a[sourceEdge];
-							s29D.D2fw(splitEdge, s29D.Q2fj(sourceEdge));
-							s29D.D2fw(splitReverse, s29D.Q2fj(sourceReverse));
+							s29D.SetShape(splitEdge, s29D.GetShape(sourceEdge));
+							s29D.SetShape(splitReverse, s29D.GetShape(sourceReverse));
 							C29K[splitEdge] = C29K[sourceEdge];
 							S29b[splitEdge] = S29b[sourceEdge];
 							S29b[splitReverse] = C29K[sourceEdge];
@@ -1127,15 +1127,15 @@ internal class w2a4
 							zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> chainCursor;
 							zaldaNia.Layout.Graph.Edge candidate;
 							zaldaNia.Layout.Graph.Edge next;
-							for (; structure.d28T(current.Source); current = next)
+							for (; structure.IsCrossing(current.Source); current = next)
 							{
-								chain = structure.H284(current);
+								chain = structure.GetOriginalEdge(current);
 								chainCursor = current.Source.QXE6(current);
 								// The cursor moves before the loop test, so current itself is
 								// never taken as the candidate.
 								mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(chainCursor);
 								candidate = chainCursor.Current;
-								while (structure.H284(structure.m2ON(candidate)) != chain)
+								while (structure.GetOriginalEdge(structure.m2ON(candidate)) != chain)
 								{
 									mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(chainCursor);
 									candidate = chainCursor.Current;
@@ -1148,13 +1148,13 @@ internal class w2a4
 							zaldaNia.Layout.Graph.Edge targetChain;
 							zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> targetCursor;
 							zaldaNia.Layout.Graph.Edge targetCandidate;
-							for (; structure.d28T(current.Target); current = targetCandidate)
+							for (; structure.IsCrossing(current.Target); current = targetCandidate)
 							{
-								targetChain = structure.H284(current);
+								targetChain = structure.GetOriginalEdge(current);
 								targetCursor = current.Target.QXE6(current);
 								mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(targetCursor);
 								targetCandidate = targetCursor.Current;
-								while (structure.H284(targetCandidate) != targetChain)
+								while (structure.GetOriginalEdge(targetCandidate) != targetChain)
 								{
 									mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(targetCursor);
 									targetCandidate = targetCursor.Current;
@@ -1307,14 +1307,14 @@ internal class w2a4
 					int secondDistance = (int)(Math.Min(Math.Floor(Math.Abs(group.Q2p3()) / gridSize), Math.Floor(Math.Abs(group.d2py()) / gridSize)));
 					network.A2f0(group.R2V9(), secondDistance);
 					network.N2fZ(group.R2V9(), firstDistance);
-					zaldaNia.Layout.Graph.Edge reverse = network.V2fW(group.R2V9());
+					zaldaNia.Layout.Graph.Edge reverse = network.GetReverseEdge(group.R2V9());
 					network.A2f0(reverse, secondDistance);
 					network.N2fZ(reverse, firstDistance);
 					if (group.E2Vq() != reverse)
 					{
 						network.A2f0(group.E2Vq(), secondDistance);
 						network.N2fZ(group.E2Vq(), firstDistance);
-						zaldaNia.Layout.Graph.Edge otherReverse = network.V2fW(group.E2Vq());
+						zaldaNia.Layout.Graph.Edge otherReverse = network.GetReverseEdge(group.E2Vq());
 						network.A2f0(otherReverse, secondDistance);
 						network.N2fZ(otherReverse, firstDistance);
 					}
@@ -1323,7 +1323,7 @@ internal class w2a4
 				{
 					network.A2f0(master, lowerCount);
 					network.N2fZ(master, upperCount);
-					zaldaNia.Layout.Graph.Edge masterReverse = network.V2fW(master);
+					zaldaNia.Layout.Graph.Edge masterReverse = network.GetReverseEdge(master);
 					network.A2f0(masterReverse, lowerCount);
 					network.N2fZ(masterReverse, upperCount);
 				}

@@ -59,7 +59,7 @@ namespace W3
         public void eNiT(t2fd a)
         {
             D2wd = a;
-            p2jz = a.H20e();
+            p2jz = a.GetGraph();
         }
         [System.Runtime.CompilerServices.SpecialName]
         public void f2j9(F2Tn a)
@@ -135,9 +135,9 @@ namespace W3
         {
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> bendFlags = p2jz.CreateEdgeDataMap<bool>();
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeWeights = p2jz.CreateEdgeDataMap<int>();
-            P28S network = (P28S)(object)this.D2wd.e20x();
+            P28S network = (P28S)(object)this.D2wd.GetPlanarInformation();
             B2x6 listener = new E2D6(network, priorityEdges, ignoredEdges, bendFlags, edgeWeights);
-            network.T280(listener);
+            network.AddListener(listener);
             AssignEdgeShapes(bendFlags);
             AssignEdgeWeights(edgeWeights);
             V2jg portAssigner = new V2jg();
@@ -163,15 +163,15 @@ namespace W3
             zaldaNia.Layout.Graph.Edge startEdge = p2jz.Edges.First;
             foreach (zaldaNia.Layout.Graph.Edge edge in p2jz.Edges)
             {
-                string shape = this.D2wd.Q2fj(edge);
+                string shape = this.D2wd.GetShape(edge);
                 if (this.IsRoutedEdge(edge) && shape != null && shape.Equals("^"))
                 {
                     startEdge = edge;
                     break;
                 }
             }
-            this.D2wd.Q2fK(edgeLabels, startEdge, this.orientation);
-            this.D2wd.T202(null);
+            this.D2wd.AssignShapes(edgeLabels, startEdge, this.orientation);
+            this.D2wd.Remove180DegreeBends(null);
             this.result = solver.dNi9();
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> markedEdges = null;
             // Marked edges are written only when the context already holds a map under H2j4. This
@@ -184,7 +184,7 @@ namespace W3
                     markedEdges[edge] = this.IsRoutedEdge(edge);
                 }
             }
-            network.r28I(listener);
+            network.RemoveListener(listener);
             p2jz.DisposeDataMap<string>(edgeLabels);
             p2jz.DisposeDataMap<int>(edgeWeights);
             p2jz.DisposeDataMap<bool>(bendFlags);
@@ -220,27 +220,27 @@ namespace W3
         private bool IsPriorityEdge(
           zaldaNia.Layout.Graph.Edge what)
         {
-            // An edge is treated as priority if either it or its V2fW partner is flagged. This
+            // An edge is treated as priority if either it or its GetReverseEdge partner is flagged. This
             // keeps both directions of the same connection consistent.
-            return priorityEdges[what] || priorityEdges[this.D2wd.V2fW(what)];
+            return priorityEdges[what] || priorityEdges[this.D2wd.GetReverseEdge(what)];
         }
 
         private bool IsCenterEdge(
           zaldaNia.Layout.Graph.Edge what)
         {
-            return centerEdges[what] || centerEdges[D2wd.V2fW(what)];
+            return centerEdges[what] || centerEdges[D2wd.GetReverseEdge(what)];
         }
 
         /// <summary>
         /// The weight tiers are checked in order, and the first match wins. Priority edges get 700,
         /// top or bottom edges get 500, p2wW edges get 5, and all other edges get the network
-        /// weight h28j. Only the last group is rescaled, so the fixed tiers always stay far above
+        /// weight GetPrimaryWeight. Only the last group is rescaled, so the fixed tiers always stay far above
         /// or below it.
         /// </summary>
         private void AssignEdgeWeights(
           zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeWeights)
         {
-            P28S network = (P28S)(object)this.D2wd.e20x();
+            P28S network = (P28S)(object)this.D2wd.GetPlanarInformation();
             zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> regularEdges = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
             int maxWeight = 0;
             foreach (zaldaNia.Layout.Graph.Edge edge in p2jz.Edges)
@@ -253,13 +253,13 @@ namespace W3
                 {
                     edgeWeights[edge] = 500;
                 }
-                else if (p2wW[edge] || p2wW[this.D2wd.V2fW(edge)])
+                else if (p2wW[edge] || p2wW[this.D2wd.GetReverseEdge(edge)])
                 {
                     edgeWeights[edge] = 5;
                 }
                 else
                 {
-                    int weight = network.h28j(edge);
+                    int weight = network.GetPrimaryWeight(edge);
                     edgeWeights[edge] = weight;
                     maxWeight = System.Math.Max(maxWeight, weight);
                     regularEdges.Add(edge);
@@ -297,10 +297,10 @@ namespace W3
         {
             string[] forwardShapes = new string[p2jz.Edges.Count];
             string[] reverseShapes = new string[p2jz.Edges.Count];
-            P28S network = (P28S)(object)this.D2wd.e20x();
+            P28S network = (P28S)(object)this.D2wd.GetPlanarInformation();
             foreach (zaldaNia.Layout.Graph.Node node in p2jz.Nodes)
             {
-                if (!D2wd.b2fM(node))
+                if (!D2wd.IsOriginal(node))
                 {
                     zaldaNia.Layout.Graph.Edge firstTopEdge = sideAssignment.A2Tc(node);
                     if (firstTopEdge != null)
@@ -317,7 +317,7 @@ namespace W3
                         for (int index = 0; index < cursor.Count; ++index)
                         {
                             zaldaNia.Layout.Graph.Edge edge = cursor.Current;
-                            int weight = network.h28j(edge);
+                            int weight = network.GetPrimaryWeight(edge);
                             if (this.IsTopEdge(edge))
                             {
                                 lastIndex = index;
@@ -394,9 +394,9 @@ namespace W3
                                 bendFlags[edge] = true;
                             }
                             forwardShapes[edge.Index] = shape;
-                            // The reverse edge always receives f2fH of the forward code. The
+                            // The reverse edge always receives ReverseShape of the forward code. The
                             // consistency check further down depends on this pairing.
-                            reverseShapes[D2wd.V2fW(edge).Index] = t2fd.f2fH(shape);
+                            reverseShapes[D2wd.GetReverseEdge(edge).Index] = t2fd.ReverseShape(shape);
                             mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(shapeCursor);
                         }
                     }
@@ -415,7 +415,7 @@ namespace W3
                         for (int index = 0; index < cursor.Count; ++index)
                         {
                             zaldaNia.Layout.Graph.Edge edge = cursor.Current;
-                            int weight = network.h28j(edge);
+                            int weight = network.GetPrimaryWeight(edge);
                             if (this.IsBottomEdge(edge))
                             {
                                 lastIndex = index;
@@ -486,7 +486,7 @@ namespace W3
                                 bendFlags[edge] = true;
                             }
                             forwardShapes[edge.Index] = shape;
-                            reverseShapes[D2wd.V2fW(edge).Index] = t2fd.f2fH(shape);
+                            reverseShapes[D2wd.GetReverseEdge(edge).Index] = t2fd.ReverseShape(shape);
                             mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(shapeCursor);
                         }
                     }
@@ -500,7 +500,7 @@ namespace W3
                 // depends on whether that edge is priority. Otherwise only the first and third
                 // edges get a straight '^' or '_' code, and the second and fourth keep whatever
                 // they already had.
-                if (D2wd.b2fM(node) && firstEdge != null)
+                if (D2wd.IsOriginal(node) && firstEdge != null)
                 {
                     zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(firstEdge);
                     if (cursor.Count != 4)
@@ -534,17 +534,17 @@ namespace W3
                             forwardShapes[third.Index] = "_";
                             forwardShapes[fourth.Index] = "<_";
                         }
-                        reverseShapes[D2wd.V2fW(first).Index] = t2fd.f2fH(forwardShapes[first.Index]);
-                        reverseShapes[D2wd.V2fW(second).Index] = t2fd.f2fH(forwardShapes[second.Index]);
-                        reverseShapes[D2wd.V2fW(third).Index] = t2fd.f2fH(forwardShapes[third.Index]);
-                        reverseShapes[D2wd.V2fW(fourth).Index] = t2fd.f2fH(forwardShapes[fourth.Index]);
+                        reverseShapes[D2wd.GetReverseEdge(first).Index] = t2fd.ReverseShape(forwardShapes[first.Index]);
+                        reverseShapes[D2wd.GetReverseEdge(second).Index] = t2fd.ReverseShape(forwardShapes[second.Index]);
+                        reverseShapes[D2wd.GetReverseEdge(third).Index] = t2fd.ReverseShape(forwardShapes[third.Index]);
+                        reverseShapes[D2wd.GetReverseEdge(fourth).Index] = t2fd.ReverseShape(forwardShapes[fourth.Index]);
                     }
                     else
                     {
                         forwardShapes[first.Index] = "^";
                         forwardShapes[third.Index] = "_";
-                        reverseShapes[D2wd.V2fW(first).Index] = t2fd.f2fH("^");
-                        reverseShapes[D2wd.V2fW(third).Index] = t2fd.f2fH("_");
+                        reverseShapes[D2wd.GetReverseEdge(first).Index] = t2fd.ReverseShape("^");
+                        reverseShapes[D2wd.GetReverseEdge(third).Index] = t2fd.ReverseShape("_");
                     }
                 }
             }
@@ -554,39 +554,39 @@ namespace W3
             {
                 int index;
                 if (forwardShapes[index = edge.Index] != null && reverseShapes[index] != null)
-                    D2wd.D2fw(edge, forwardShapes[index] + reverseShapes[index]);
+                    D2wd.SetShape(edge, forwardShapes[index] + reverseShapes[index]);
                 else if (forwardShapes[index] != null)
-                    D2wd.D2fw(edge, forwardShapes[index]);
+                    D2wd.SetShape(edge, forwardShapes[index]);
                 else if (reverseShapes[index] != null)
-                    D2wd.D2fw(edge, reverseShapes[index]);
+                    D2wd.SetShape(edge, reverseShapes[index]);
             }
-            // Every shaped edge must have a shaped V2fW partner, and its shape must equal f2fH of
+            // Every shaped edge must have a shaped GetReverseEdge partner, and its shape must equal ReverseShape of
             // that partner's shape. A mismatch means the forward and reverse arrays drifted apart,
             // and the method throws.
             foreach (zaldaNia.Layout.Graph.Edge edge in p2jz.Edges)
             {
-                if (D2wd.Q2fj(edge) != null)
+                if (D2wd.GetShape(edge) != null)
                 {
-                    if (D2wd.Q2fj(D2wd.V2fW(edge)) == null)
+                    if (D2wd.GetShape(D2wd.GetReverseEdge(edge)) == null)
                     {
                         throw new System.Exception("Reverse shape of " + edge + " is null !");
                     }
-                    if (!D2wd.Q2fj(edge).Equals(t2fd.f2fH(D2wd.Q2fj(D2wd.V2fW(edge)))))
+                    if (!D2wd.GetShape(edge).Equals(t2fd.ReverseShape(D2wd.GetShape(D2wd.GetReverseEdge(edge)))))
                     {
-                        throw new System.Exception("Reverse shape of " + edge + " shape: " + D2wd.Q2fj(edge) + " = " + D2wd.Q2fj(D2wd.V2fW(edge)));
+                        throw new System.Exception("Reverse shape of " + edge + " shape: " + D2wd.GetShape(edge) + " = " + D2wd.GetShape(D2wd.GetReverseEdge(edge)));
                     }
                 }
             }
             foreach (zaldaNia.Layout.Graph.Edge edge in p2jz.Edges)
             {
-                string shape = D2wd.Q2fj(edge);
+                string shape = D2wd.GetShape(edge);
                 if (shape != null)
                 {
-                    // Each shape is stored again and V2fn is called right after, presumably so the
+                    // Each shape is stored again and UpdateReverseShape is called right after, presumably so the
                     // partner edge stays consistent with it.
                     shape = CollapseRepeats(shape);
-                    D2wd.D2fw(edge, shape);
-                    D2wd.V2fn(edge);
+                    D2wd.SetShape(edge, shape);
+                    D2wd.UpdateReverseShape(edge);
                 }
             }
             // At a crossing, if all four codes turn the same way (every one one step, or every one
@@ -596,33 +596,33 @@ namespace W3
             // sees such a code.
             foreach (zaldaNia.Layout.Graph.Node node in p2jz.Nodes)
             {
-                if (D2wd.b2fM(node))
+                if (D2wd.IsOriginal(node))
                 {
                     zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(null);
                     zaldaNia.Layout.Graph.Edge first = cursor.Current;
-                    string firstShape = D2wd.Q2fj(first);
+                    string firstShape = D2wd.GetShape(first);
                     mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
                     zaldaNia.Layout.Graph.Edge second = cursor.Current;
-                    string secondShape = D2wd.Q2fj(second);
+                    string secondShape = D2wd.GetShape(second);
                     mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
                     zaldaNia.Layout.Graph.Edge third = cursor.Current;
-                    string thirdShape = D2wd.Q2fj(third);
+                    string thirdShape = D2wd.GetShape(third);
                     mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
                     zaldaNia.Layout.Graph.Edge fourth = cursor.Current;
-                    string fourthShape = D2wd.Q2fj(fourth);
+                    string fourthShape = D2wd.GetShape(fourth);
                     if (AllTurnsMatch(1, firstShape, secondShape, thirdShape, fourthShape) || AllTurnsMatch(0, firstShape, secondShape, thirdShape, fourthShape))
                     {
-                        D2wd.D2fw(first, firstShape.Substring(1, firstShape.Length - 1));
-                        D2wd.V2fn(first);
+                        D2wd.SetShape(first, firstShape.Substring(1, firstShape.Length - 1));
+                        D2wd.UpdateReverseShape(first);
                         bendFlags[first] = false;
-                        D2wd.D2fw(second, secondShape.Substring(1, secondShape.Length - 1));
-                        D2wd.V2fn(second);
+                        D2wd.SetShape(second, secondShape.Substring(1, secondShape.Length - 1));
+                        D2wd.UpdateReverseShape(second);
                         bendFlags[second] = false;
-                        D2wd.D2fw(third, thirdShape.Substring(1, thirdShape.Length - 1));
-                        D2wd.V2fn(third);
+                        D2wd.SetShape(third, thirdShape.Substring(1, thirdShape.Length - 1));
+                        D2wd.UpdateReverseShape(third);
                         bendFlags[third] = false;
-                        D2wd.D2fw(fourth, fourthShape.Substring(1, fourthShape.Length - 1));
-                        D2wd.V2fn(fourth);
+                        D2wd.SetShape(fourth, fourthShape.Substring(1, fourthShape.Length - 1));
+                        D2wd.UpdateReverseShape(fourth);
                         bendFlags[fourth] = false;
                     }
                 }
@@ -632,7 +632,7 @@ namespace W3
             // in the same direction. Codes of length 5 are reduced without checking either end.
             foreach (zaldaNia.Layout.Graph.Edge edge in p2jz.Edges)
             {
-                string shape = D2wd.Q2fj(edge);
+                string shape = D2wd.GetShape(edge);
                 int length = shape == null ? 0 : shape.Length;
                 if (length > 2)
                 {
@@ -667,7 +667,7 @@ namespace W3
             // Mixed patterns such as "^>^<" are shortened only when the forward side allows it.
             foreach (zaldaNia.Layout.Graph.Edge edge in p2jz.Edges)
             {
-                string shape = D2wd.Q2fj(edge);
+                string shape = D2wd.GetShape(edge);
                 if ((shape == null ? 0 : shape.Length) > 3)
                 {
                     bool canShorten = CanShorten(edge, shape, bendFlags);
@@ -712,8 +712,8 @@ namespace W3
           bool left,
           zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> leftMap)
         {
-            this.D2wd.D2fw(what, str);
-            this.D2wd.V2fn(what);
+            this.D2wd.SetShape(what, str);
+            this.D2wd.UpdateReverseShape(what);
             this.UpdateBendFlags(what, left, leftMap);
         }
 
@@ -722,11 +722,11 @@ namespace W3
           bool forward)
         {
             zaldaNia.Layout.Graph.Node node = forward ? edge.Source : edge.Target;
-            return this.D2wd.b2fM(node) || this.HasUniqueDirection(edge, forward);
+            return this.D2wd.IsOriginal(node) || this.HasUniqueDirection(edge, forward);
         }
 
         /// <summary>
-        /// This clears the bend flag for the edge or its V2fW partner, whichever is chosen by
+        /// This clears the bend flag for the edge or its GetReverseEdge partner, whichever is chosen by
         /// forward. It then flags the embedding neighbours of the edge whose shape starts with the
         /// same direction as the updated code, because they now share that side and must bend.
         /// </summary>
@@ -735,18 +735,18 @@ namespace W3
           bool forward,
           zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> leftMap)
         {
-            zaldaNia.Layout.Graph.Edge edge1 = forward ? edge : D2wd.V2fW(edge);
+            zaldaNia.Layout.Graph.Edge edge1 = forward ? edge : D2wd.GetReverseEdge(edge);
             leftMap[edge1] = false;
             // This holds the first direction character of the updated code, as its char code. It
             // throws if that shape is null or empty.
-            int index = D2wd.Q2fj(edge1)[0];
-            b2OX embedding = this.D2wd.e20x();
+            int index = D2wd.GetShape(edge1)[0];
+            b2OX embedding = this.D2wd.GetPlanarInformation();
             zaldaNia.Layout.Graph.Edge pred = embedding.i2OP(edge);
-            string str = this.D2wd.Q2fj(pred);
+            string str = this.D2wd.GetShape(pred);
             if (str != null && index == (int)str[0])
                 leftMap[pred] = true;
             zaldaNia.Layout.Graph.Edge next = embedding.a2O8(edge);
-            string shapeNext = this.D2wd.Q2fj(next);
+            string shapeNext = this.D2wd.GetShape(next);
             if (shapeNext != null && index == (int)shapeNext[0])
                 leftMap[next] = true;
         }
@@ -755,8 +755,8 @@ namespace W3
           zaldaNia.Layout.Graph.Edge edge,
           zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> leftMap)
         {
-            zaldaNia.Layout.Graph.Edge rev = this.D2wd.V2fW(edge);
-            string revStr = this.D2wd.Q2fj(rev);
+            zaldaNia.Layout.Graph.Edge rev = this.D2wd.GetReverseEdge(edge);
+            string revStr = this.D2wd.GetShape(rev);
             return this.CanShorten(rev, revStr, leftMap);
         }
 
@@ -769,7 +769,7 @@ namespace W3
             // clash with.
             if (!leftMap[edge] || edge.Source.OutDegree == 1)
                 return true;
-            b2OX embedding = this.D2wd.e20x();
+            b2OX embedding = this.D2wd.GetPlanarInformation();
             zaldaNia.Layout.Graph.Edge pred = embedding.i2OP(edge);
             zaldaNia.Layout.Graph.Edge next = embedding.a2O8(edge);
             // When pred and next are the same edge, the source has only two out-edges. One side of
@@ -799,7 +799,7 @@ namespace W3
             int directon = (int)edgeShape[0];
             if (prev != null)
             {
-                string str1 = this.D2wd.Q2fj(prev);
+                string str1 = this.D2wd.GetShape(prev);
                 if (str1 != null && str1.Length > 0 && directon == (int)str1[0])
                 {
                     if (str1.Length == 1)
@@ -815,7 +815,7 @@ namespace W3
             }
             if (next != null)
             {
-                string str1 = this.D2wd.Q2fj(next);
+                string str1 = this.D2wd.GetShape(next);
                 if (str1 != null && str1.Length > 0 && directon == (int)str1[0])
                 {
                     if (str1.Length == 1)
@@ -850,31 +850,31 @@ namespace W3
           bool forward,
           zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> leftMap)
         {
-            zaldaNia.Layout.Graph.Edge edge = forward ? what : this.D2wd.V2fW(what);
+            zaldaNia.Layout.Graph.Edge edge = forward ? what : this.D2wd.GetReverseEdge(what);
             // When the source has more than two out-edges, only the embedding neighbour on the
             // side the code turns toward is checked for a clash in first direction. Otherwise the
             // check falls back to whether the direction is unique at the node.
             if (edge.Source.OutDegree == 1 || !leftMap[edge])
                 return true;
-            string k = this.D2wd.Q2fj(edge);
+            string k = this.D2wd.GetShape(edge);
             if (k != null && k.Length > 1 && edge.Source.OutDegree > 2)
             {
                 int direction = (int)k[0];
                 if (IsLeftTurnStart(k))
                 {
-                    zaldaNia.Layout.Graph.Edge next = this.D2wd.e20x().a2O8(edge);
-                    string shape = this.D2wd.Q2fj(next);
+                    zaldaNia.Layout.Graph.Edge next = this.D2wd.GetPlanarInformation().a2O8(edge);
+                    string shape = this.D2wd.GetShape(next);
                     return shape == null || shape[0] != direction;
                 }
-                zaldaNia.Layout.Graph.Edge pred = this.D2wd.e20x().i2OP(edge);
-                string shape1 = this.D2wd.Q2fj(pred);
+                zaldaNia.Layout.Graph.Edge pred = this.D2wd.GetPlanarInformation().i2OP(edge);
+                string shape1 = this.D2wd.GetShape(pred);
                 return shape1 == null || shape1[0] != direction;
             }
             return this.HasUniqueDirection(what, forward);
         }
 
         /// <summary>
-        /// This is true if no other out-edge at the chosen end, other than this edge and its V2fW
+        /// This is true if no other out-edge at the chosen end, other than this edge and its GetReverseEdge
         /// partner, starts with the same direction. Reading [0] throws if the relevant shape is
         /// null or empty, so callers must pass only shaped edges.
         /// </summary>
@@ -885,13 +885,13 @@ namespace W3
             zaldaNia.Layout.Graph.Node node = forward ? edge.Source : edge.Target;
             if (node.OutDegree == 1)
                 return true;
-            zaldaNia.Layout.Graph.Edge reverse = this.D2wd.V2fW(edge);
-            char direction = (forward ? this.D2wd.Q2fj(edge) : this.D2wd.Q2fj(reverse))[0];
+            zaldaNia.Layout.Graph.Edge reverse = this.D2wd.GetReverseEdge(edge);
+            char direction = (forward ? this.D2wd.GetShape(edge) : this.D2wd.GetShape(reverse))[0];
             foreach (zaldaNia.Layout.Graph.Edge other in node.OutEdges)
             {
                 if ((object)other != (object)edge && (object)other != (object)reverse)
                 {
-                    string str = this.D2wd.Q2fj(other);
+                    string str = this.D2wd.GetShape(other);
                     if (str != null && str.Length > 0 && direction == str[0])
                         return false;
                 }
@@ -905,12 +905,12 @@ namespace W3
           string pattern,
           string replacement)
         {
-            // The shape is replaced only when it equals the pattern exactly. V2fn is then called,
+            // The shape is replaced only when it equals the pattern exactly. UpdateReverseShape is then called,
             // as in the other places that rewrite a shape.
             if (shape.Equals(pattern))
             {
-                this.D2wd.D2fw(edge, replacement);
-                this.D2wd.V2fn(edge);
+                this.D2wd.SetShape(edge, replacement);
+                this.D2wd.UpdateReverseShape(edge);
             }
         }
 

@@ -551,11 +551,11 @@ internal sealed class xWNz
 
         var edgeIndependentPortCandidateFound = false;
         double cost = 0;
-        if (portCandidatePlanner.dWjJ())
+        if (portCandidatePlanner.PortCandidatesModified())
         {
             foreach (var edge in grp.TWAz())
             {
-                var candidates = portCandidatePlanner.lWjk(edge, true)?.ToArray();
+                var candidates = portCandidatePlanner.GetPortCandidates(edge, true)?.ToArray();
                 if (candidates != null && candidates.Length > 0)
                 {
                     // If none of the edge's source port candidates lie on a side, the lane costs 3
@@ -589,7 +589,7 @@ internal sealed class xWNz
                 }
                 // The same check runs for the target end, with false selecting its port
                 // candidates.
-                candidates = portCandidatePlanner.lWjk(edge, false)?.ToArray();
+                candidates = portCandidatePlanner.GetPortCandidates(edge, false)?.ToArray();
                 if (candidates != null && candidates.Length > 0)
                 {
                     if (!candidates.Any(candidate => IsOnDirectionSide(zaldaNia.Layout.Direction.Left, candidate)))

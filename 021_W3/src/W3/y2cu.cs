@@ -257,8 +257,8 @@ namespace W3
             }
             foreach (Edge edge in node.OutEdges)
             {
-                int length = patterns.o2fD(edge);
-                y2qw firstDirection = patterns.d2ft(edge);
+                int length = patterns.GetAngle(edge);
+                y2qw firstDirection = patterns.GetFirstDirection(edge);
                 // Counts how often each first direction is used, so that a rootless layout can
                 // later take the least used side.
                 directionCounts[firstDirection.X2qa()]++;
@@ -352,7 +352,7 @@ namespace W3
                 flagOut[0] = true;
                 // For a rootless layout the reported direction is derived from the first direction
                 // of the chosen edge through s2qV.
-                directionOut[0] = rooted ? rootDirection : patterns.d2ft(result).s2qV();
+                directionOut[0] = rooted ? rootDirection : patterns.GetFirstDirection(result).s2qV();
             }
             return result;
         }
@@ -373,10 +373,10 @@ namespace W3
             // all non root edges at a root have to be found
             // only if edge1 is routed in "save" direction
             // also "save" has to be found
-            b2OX order = patterns.e20x();
+            b2OX order = patterns.GetPlanarInformation();
             Edge result = null;
             // Whether firstEdge itself already matched counts toward the "seen" state.
-            bool seen = direction.N2qb(patterns.d2ft(firstEdge));
+            bool seen = direction.N2qb(patterns.GetFirstDirection(firstEdge));
             Edge current = firstEdge.Next;
             while (true)
             {
@@ -386,12 +386,12 @@ namespace W3
                     // Back at firstEdge: this compares references, unlike the N2qb checks
                     // elsewhere. On a match it takes the first edge of length 4 along the tXXh
                     // links, which may still be null.
-                    if (ReferenceEquals(patterns.d2ft(current), direction))
+                    if (ReferenceEquals(patterns.GetFirstDirection(current), direction))
                     {
                         // if only one edge starts at a box-side --> search side wall (save) of box that has 4 edges
                         for (Edge candidate = firstEdge; candidate != null; candidate = candidate.Next)
                         {
-                            if (patterns.o2fD(candidate) == 4)
+                            if (patterns.GetAngle(candidate) == 4)
                             {
                                 result = candidate;
                                 break;
@@ -404,7 +404,7 @@ namespace W3
                     }
                     break;
                 }
-                currentDirection = patterns.d2ft(current);
+                currentDirection = patterns.GetFirstDirection(current);
                 if (seen && !direction.N2qb(currentDirection))
                 {
                     result = current;
@@ -436,7 +436,7 @@ namespace W3
             {
                 // Finds the first out-edge whose route leaves in another direction; the embedding
                 // walk below begins right after it.
-                if (!patterns.d2ft(edge).N2qb(direction))
+                if (!patterns.GetFirstDirection(edge).N2qb(direction))
                 {
                     //ups, somebody did not take the root direction for
                     //his local processing path ... ok
@@ -459,7 +459,7 @@ namespace W3
                 // only the edges that start in the given direction, keeping their circular order.
                 for (Edge current = embedding.a2O8(deviating); !ReferenceEquals(current, deviating); current = embedding.a2O8(current))
                 {
-                    if (patterns.d2ft(current).N2qb(direction))
+                    if (patterns.GetFirstDirection(current).N2qb(direction))
                     {
                         aligned.Add(current);
                     }
@@ -471,7 +471,7 @@ namespace W3
             bool started = false;
             foreach (Edge edge in aligned)
             {
-                string pattern = patterns.Q2fj(edge);
+                string pattern = patterns.GetShape(edge);
                 // A one-character pattern is a straight route, so the direction is prefixed as a
                 // two-character turn.
                 if (pattern.Length == 1)
@@ -480,26 +480,26 @@ namespace W3
                     // we still have to insert the direction
                     if (y2qw.H2qC.N2qb(direction))
                     {
-                        patterns.D2fw(edge, ">^");
+                        patterns.SetShape(edge, ">^");
                     }
                     else if (y2qw.R2q4.N2qb(direction))
                     {
-                        patterns.D2fw(edge, "_>");
+                        patterns.SetShape(edge, "_>");
                     }
                     else if (y2qw.K2qz.N2qb(direction))
                     {
-                        patterns.D2fw(edge, "<_");
+                        patterns.SetShape(edge, "<_");
                     }
                     else if (y2qw.y2kd.N2qb(direction))
                     {
-                        patterns.D2fw(edge, "^<");
+                        patterns.SetShape(edge, "^<");
                     }
                     // The newest straight edge takes length 1 and the previous holder loses one,
                     // so only one edge keeps the extra segment.
-                    patterns.t2fi(edge, 1);
+                    patterns.SetAngle(edge, 1);
                     if (last != null)
                     {
-                        patterns.t2fi(last, patterns.o2fD(last) - 1);
+                        patterns.SetAngle(last, patterns.GetAngle(last) - 1);
                     }
                     last = edge;
                     started = true;
@@ -514,7 +514,7 @@ namespace W3
                         {
                             if (last != null)
                             {
-                                patterns.t2fi(last, patterns.o2fD(last) - 1);
+                                patterns.SetAngle(last, patterns.GetAngle(last) - 1);
                             }
                             last = edge;
                         }
@@ -522,26 +522,26 @@ namespace W3
                     if (started)
                     {
                         // insert the direction LL, BB, RR or TT
-                        patterns.D2fw(edge, direction.M2qk()?.ToString() + pattern);
+                        patterns.SetShape(edge, direction.M2qk()?.ToString() + pattern);
                         // Every rewritten edge except the current holder of the extra segment gets
                         // length 0.
                         if (!ReferenceEquals(edge, last))
                         {
-                            patterns.t2fi(edge, 0);
+                            patterns.SetAngle(edge, 0);
                         }
                     }
                     else
                     {
-                        patterns.D2fw(edge, direction.s2qV()?.ToString() + pattern);
-                        patterns.t2fi(edge, 0);
+                        patterns.SetShape(edge, direction.s2qV()?.ToString() + pattern);
+                        patterns.SetAngle(edge, 0);
                         if (last == null)
                         {
                             last = edge;
                         }
                     }
                 }
-                // V2fn runs for every aligned edge after its pattern and length have been set.
-                patterns.V2fn(edge);
+                // UpdateReverseShape runs for every aligned edge after its pattern and length have been set.
+                patterns.UpdateReverseShape(edge);
             }
             return last;
         }

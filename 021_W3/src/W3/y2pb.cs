@@ -588,7 +588,7 @@ namespace W3
 			int length = 0;
 			foreach (Edge edge in edges)
 			{
-				   string str = representation.Q2fj(edge);
+				   string str = representation.GetShape(edge);
 				   // Each id string is read from its first character, so every edge must have a
 				   // non-empty direction string.
 				   y2qw direction = y2qw.v2qU(str[0]);
@@ -669,7 +669,7 @@ namespace W3
 		{
 			foreach (Edge edge in edges)
 			{
-				if (representation.b2fM(edge.Target))
+				if (representation.IsOriginal(edge.Target))
 				{
 					return true;
 				}
@@ -739,9 +739,9 @@ namespace W3
 			foreach (var edge in edges)
 			{
 				// The last chain edge is excluded, as in RearrangeLocalBuses.
-				if (this.representation.b2fM(edge.Target) && edge != edges.Last)
+				if (this.representation.IsOriginal(edge.Target) && edge != edges.Last)
 				{
-					Edge t = this.representation.V2fW(edge);
+					Edge t = this.representation.GetReverseEdge(edge);
 					Edge edge1 = this.compoundEdges.a2O8(t);
 					Edge edge2 = this.compoundEdges.m2ON(edge1);
 
@@ -749,8 +749,8 @@ namespace W3
 					// a local bus that must have its ports swapped.
 					if (!h.Add(edge1) || !h.Add(edge2))
 					{
-						// The part chosen for swapping depends on R2f1 of the first part.
-						edgesToBeRemoved.Add(this.representation.R2f1(edge1) ? edge2 : edge1);
+						// The part chosen for swapping depends on IsInsertedEdge of the first part.
+						edgesToBeRemoved.Add(this.representation.IsInsertedEdge(edge1) ? edge2 : edge1);
 					}
 				}
 			}
@@ -762,7 +762,7 @@ namespace W3
 				Edge masterLocalBusEdge = GetFirstSplitEdge(edge, this.representation);
 				// The first orthogonal edge of the local bus's first split part ends at the node
 				// whose ports get swapped.
-				YList<Edge> orthogonalEdges = this.representation.N20d(masterLocalBusEdge, 1);
+				YList<Edge> orthogonalEdges = this.representation.SplitSimpleEdge(masterLocalBusEdge, 1);
 				nodes.Add(orthogonalEdges.First.Target);
 			}
 
@@ -777,7 +777,7 @@ namespace W3
 		/// <returns>the first part of the edge or the edge itself</returns>
 		private static Edge GetFirstSplitEdge(Edge edge, t2fd representation)
 		{
-			YList<Edge> edges = representation.E20W(edge);
+			YList<Edge> edges = representation.SplitAtBends(edge);
 			if (edges != null)
 			{
 				return edges.First;
@@ -791,7 +791,7 @@ namespace W3
 		/// <param name="nodes">the nodes whose assigned edge order has to change</param>
 		private void SwapPorts(YList<zaldaNia.Layout.Graph.Node> nodes)
 		{
-			P28S adjacentEdgeDetection = (P28S) this.representation.e20x();
+			P28S adjacentEdgeDetection = (P28S) this.representation.GetPlanarInformation();
 
 			foreach (var node in nodes)
 			{
@@ -799,29 +799,29 @@ namespace W3
 				// the adjacent node. The pairing depends on which of them shares the in edge's
 				// target.
 				Edge inEdge = node.aX3P;
-				string inEdgeIDs = this.representation.Q2fj(inEdge);
-				int inEdgeOrder = this.representation.o2fD(this.representation.V2fW(inEdge));
+				string inEdgeIDs = this.representation.GetShape(inEdge);
+				int inEdgeOrder = this.representation.GetAngle(this.representation.GetReverseEdge(inEdge));
 
 				Edge outEdge = node.lX39;
-				string outEdgeIDs = this.representation.Q2fj(outEdge);
-				int outEdgeOrder = this.representation.o2fD(this.representation.V2fW(outEdge));
+				string outEdgeIDs = this.representation.GetShape(outEdge);
+				int outEdgeOrder = this.representation.GetAngle(this.representation.GetReverseEdge(outEdge));
 
-				Edge edgeInAnotherNode = adjacentEdgeDetection.p28f(node);
-				Edge realEdge = this.representation.V2fW(edgeInAnotherNode);
+				Edge edgeInAnotherNode = adjacentEdgeDetection.RemoveCrossing(node);
+				Edge realEdge = this.representation.GetReverseEdge(edgeInAnotherNode);
 
 				if (edgeInAnotherNode.Target == inEdge.Target)
 				{
-					this.representation.D2fw(edgeInAnotherNode, inEdgeIDs);
-					this.representation.t2fi(edgeInAnotherNode, outEdgeOrder);
-					this.representation.D2fw(realEdge, outEdgeIDs);
-					this.representation.t2fi(realEdge, inEdgeOrder);
+					this.representation.SetShape(edgeInAnotherNode, inEdgeIDs);
+					this.representation.SetAngle(edgeInAnotherNode, outEdgeOrder);
+					this.representation.SetShape(realEdge, outEdgeIDs);
+					this.representation.SetAngle(realEdge, inEdgeOrder);
 				}
 				else
 				{
-					this.representation.D2fw(edgeInAnotherNode, outEdgeIDs);
-					this.representation.t2fi(edgeInAnotherNode, inEdgeOrder);
-					this.representation.D2fw(realEdge, inEdgeIDs);
-					this.representation.t2fi(realEdge, outEdgeOrder);
+					this.representation.SetShape(edgeInAnotherNode, outEdgeIDs);
+					this.representation.SetAngle(edgeInAnotherNode, inEdgeOrder);
+					this.representation.SetShape(realEdge, inEdgeIDs);
+					this.representation.SetAngle(realEdge, outEdgeOrder);
 				}
 			}
 		}
@@ -843,13 +843,13 @@ namespace W3
 
 			foreach (var edge in edges)
 			{
-				if (this.representation.b2fM(edge.Target) && edge != edges.Last)
+				if (this.representation.IsOriginal(edge.Target) && edge != edges.Last)
 				{
-					Edge localBusEdge = this.representation.V2fW(edge);
+					Edge localBusEdge = this.representation.GetReverseEdge(edge);
 					Edge realLocalBusEdge = this.compoundEdges.a2O8(localBusEdge);
 					localBusEdgeTargets.Add(this.compoundEdges.m2ON(realLocalBusEdge));
-					orderIds[pos] = this.representation.Q2fj(realLocalBusEdge);
-					orderIdsOrderingS[pos] = this.representation.o2fD(this.representation.V2fW(realLocalBusEdge));
+					orderIds[pos] = this.representation.GetShape(realLocalBusEdge);
+					orderIdsOrderingS[pos] = this.representation.GetAngle(this.representation.GetReverseEdge(realLocalBusEdge));
 					localBusEdgeTargetsSet.Add(edge.Target);
 				}
 
@@ -908,7 +908,7 @@ namespace W3
 				foreach (var edge in orthogonalLocalBusEdges)
 				{
 					currentLocalBusEdges.Add(edge);
-					currentLocalBusEdges.Add(this.representation.V2fW(edge));
+					currentLocalBusEdges.Add(this.representation.GetReverseEdge(edge));
 				}
 
 				localBusEdgeTargets = new YList<Edge>();
@@ -926,13 +926,13 @@ namespace W3
 				// swap ids and order of all edges in between
 				foreach (Edge first in orthogonalLocalBusEdges)
 				{
-					Edge current = shouldBeReversed ? this.representation.V2fW(it.Current) : it.Current;
-					string ids = this.representation.Q2fj(current);
+					Edge current = shouldBeReversed ? this.representation.GetReverseEdge(it.Current) : it.Current;
+					string ids = this.representation.GetShape(current);
 
 					Edge last = current;
-					// Edges that pass through G2fG nodes are merged. Their direction ids are
+					// Edges that pass through IsBend nodes are merged. Their direction ids are
 					// appended and the cursor and pos move past them.
-					while (this.representation.G2fG(last.Target))
+					while (this.representation.IsBend(last.Target))
 					{
 						if (shouldBeReversed)
 						{
@@ -944,13 +944,13 @@ namespace W3
 							it.Next();
 							pos++;
 						}
-						last = shouldBeReversed ? this.representation.V2fW(it.Current) : it.Current;
-						ids += this.representation.Q2fj(last);
+						last = shouldBeReversed ? this.representation.GetReverseEdge(it.Current) : it.Current;
+						ids += this.representation.GetShape(last);
 					}
 
 					// Only targets that are local bus nodes are recorded, so their out edges are
 					// redistributed below.
-					zaldaNia.Layout.Graph.Node target = this.representation.b2fM(first.Target) ? first.Target : null;
+					zaldaNia.Layout.Graph.Node target = this.representation.IsOriginal(first.Target) ? first.Target : null;
 					if (target != null)
 					{
 						localBusEdgeTargetsSet.Add(target);
@@ -985,37 +985,37 @@ namespace W3
 					}
 					else
 					{
-						this.representation.D2fw(first, ids);
+						this.representation.SetShape(first, ids);
 					}
 
-					this.representation.V2fn(first);
+					this.representation.UpdateReverseShape(first);
 
 					// The end that begins the run takes order 0. On the last outer edge it first
 					// inherits the order of the run's matching edge, which is then set to 0.
 					if (isFirst && !shouldBeReversed || isLast & shouldBeReversed)
 					{
-						Edge temp = shouldBeReversed ? this.representation.V2fW(first) : first;
+						Edge temp = shouldBeReversed ? this.representation.GetReverseEdge(first) : first;
 
 						if (outerBusEdge == outerBusEdges.Last)
 						{
-							Edge temp2 = shouldBeReversed ? this.representation.V2fW(last) : current;
-							this.representation.t2fi(temp, this.representation.o2fD(temp2));
-							this.representation.t2fi(temp2, 0);
+							Edge temp2 = shouldBeReversed ? this.representation.GetReverseEdge(last) : current;
+							this.representation.SetAngle(temp, this.representation.GetAngle(temp2));
+							this.representation.SetAngle(temp2, 0);
 						}
 						else
 						{
-							this.representation.t2fi(temp, 0);
+							this.representation.SetAngle(temp, 0);
 						}
 					}
 					else if (isLast && !shouldBeReversed || isFirst & shouldBeReversed)
 					{
 						if (shouldBeReversed)
 						{
-							this.representation.t2fi(first, 0);
+							this.representation.SetAngle(first, 0);
 						}
 						else
 						{
-							this.representation.t2fi(this.representation.V2fW(first), 0);
+							this.representation.SetAngle(this.representation.GetReverseEdge(first), 0);
 						}
 					}
 
@@ -1032,21 +1032,21 @@ namespace W3
 							{
 								if (localBusEdgeTargetsSet.Contains(edgeInTarget.Target))
 								{
-									this.representation.D2fw(edgeInTarget, y2qw.v2qU(targetIds[0]).p2q0().ToString());
-									this.representation.t2fi(this.representation.V2fW(edgeInTarget), 1);
+									this.representation.SetShape(edgeInTarget, y2qw.v2qU(targetIds[0]).p2q0().ToString());
+									this.representation.SetAngle(this.representation.GetReverseEdge(edgeInTarget), 1);
 								}
 								else
 								{
 									localBusEdgeTargets.Add(edgeInTarget);
-									this.representation.D2fw(edgeInTarget, targetIds);
-									this.representation.t2fi(this.representation.V2fW(edgeInTarget), orderIdsOrderingS[pos]);
+									this.representation.SetShape(edgeInTarget, targetIds);
+									this.representation.SetAngle(this.representation.GetReverseEdge(edgeInTarget), orderIdsOrderingS[pos]);
 								}
 
-								this.representation.V2fn(edgeInTarget);
+								this.representation.UpdateReverseShape(edgeInTarget);
 							}
 							// Every out edge of the target ends with order 1, including the
 							// current local bus edges.
-							this.representation.t2fi(edgeInTarget, 1);
+							this.representation.SetAngle(edgeInTarget, 1);
 						}
 					}
 					if (shouldBeReversed)
@@ -1091,29 +1091,29 @@ namespace W3
 
 		private void AssignEndOrientations(Edge firstEdge, Edge lastEdge, int index, int count, int middle, bool wasLastLocalBus)
 		{
-			y2qw orientation = this.representation.d2ft(lastEdge);
+			y2qw orientation = this.representation.GetFirstDirection(lastEdge);
 			string[] newNumbers = this.ComputeEndOrientations(orientation, wasLastLocalBus);
 
 			// The middle edge keeps the original orientation. Edges before it take the first
 			// detour and edges after it take the second.
 			if (index == middle)
 			{
-				this.representation.h2fv(firstEdge, orientation);
+				this.representation.SetShapeDirection(firstEdge, orientation);
 			}
 			else if (index < middle)
 			{
-				this.representation.D2fw(firstEdge, newNumbers[0]);
+				this.representation.SetShape(firstEdge, newNumbers[0]);
 			}
 			else
 			{
-				this.representation.D2fw(firstEdge, newNumbers[1]);
+				this.representation.SetShape(firstEdge, newNumbers[1]);
 			}
 
 			// The last outer edge also rewrites the far edge with the first detour.
 			if (index == count - 1)
 			{
-				this.representation.D2fw(lastEdge, newNumbers[0]);
-				this.representation.V2fn(lastEdge);
+				this.representation.SetShape(lastEdge, newNumbers[0]);
+				this.representation.UpdateReverseShape(lastEdge);
 			}
 		}
 
@@ -1122,17 +1122,17 @@ namespace W3
 			System.Collections.Generic.ISet<Edge> localBusEdges = new System.Collections.Generic.HashSet<Edge>();
 			foreach (var edge in edges)
 			{
-				Edge t = this.representation.V2fW(edge);
+				Edge t = this.representation.GetReverseEdge(edge);
 				localBusEdges.Add(edge);
 				localBusEdges.Add(t);
 			}
 
 			// selectedEdge must lie outside this bundle. If the first entry is inside, the first
 			// outside entry replaces it, and if there is none, the first entry is kept.
-			Edge selectedEdge = this.representation.K20P().A2eI().First;
+			Edge selectedEdge = this.representation.GetOuterFace().A2eI().First;
 			if (localBusEdges.Contains(selectedEdge))
 			{
-				foreach (var edge in this.representation.K20P().A2eI())
+				foreach (var edge in this.representation.GetOuterFace().A2eI())
 				{
 					if (!localBusEdges.Contains(edge))
 					{
@@ -1147,7 +1147,7 @@ namespace W3
 			string ids = string.Empty;
 			foreach (var edge in edges)
 			{
-				ids += this.representation.Q2fj(edge);
+				ids += this.representation.GetShape(edge);
 			}
 
 			string[] orderedNumbers = null;
@@ -1160,7 +1160,7 @@ namespace W3
 			// example, 5 split edges give middle 2 and the pattern n2, n2, o, n, n.
 			if (ids.Length == 1)
 			{
-				y2qw orientation = this.representation.d2ft(sourceLocalBusEdge);
+				y2qw orientation = this.representation.GetFirstDirection(sourceLocalBusEdge);
 				string[] numbers = ComputeLoopOrientations(orientation);
 				string newN = numbers[0];
 				string newN2 = numbers[1];
@@ -1184,8 +1184,8 @@ namespace W3
 					}
 				}
 				bus.Y2VT();
-				this.representation.D2fw(sourceLocalBusEdge, newN);
-				this.representation.V2fn(sourceLocalBusEdge);
+				this.representation.SetShape(sourceLocalBusEdge, newN);
+				this.representation.UpdateReverseShape(sourceLocalBusEdge);
 			}
 			else if (ids.Length == 2)
 			{
@@ -1196,19 +1196,19 @@ namespace W3
 
 				if (areEdges)
 				{
-					this.representation.D2fw(sourceLocalBusEdge, ids);
-					this.representation.V2fn(sourceLocalBusEdge);
-					this.representation.D2fw(targetLocalBusEdge, ids);
-					this.representation.V2fn(targetLocalBusEdge);
-					this.representation.h2fy(targetLocalBusEdge.Source);
+					this.representation.SetShape(sourceLocalBusEdge, ids);
+					this.representation.UpdateReverseShape(sourceLocalBusEdge);
+					this.representation.SetShape(targetLocalBusEdge, ids);
+					this.representation.UpdateReverseShape(targetLocalBusEdge);
+					this.representation.SetBend(targetLocalBusEdge.Source);
 				}
 
 				ids += ids;
 
 				if (!areEdges)
 				{
-					this.representation.D2fw(sourceLocalBusEdge, ids);
-					this.representation.V2fn(sourceLocalBusEdge);
+					this.representation.SetShape(sourceLocalBusEdge, ids);
+					this.representation.UpdateReverseShape(sourceLocalBusEdge);
 				}
 			}
 
@@ -1217,7 +1217,7 @@ namespace W3
 
 			Edge masterEdge = null;
 
-			Edge t2 = this.representation.V2fW(targetLocalBusEdge);
+			Edge t2 = this.representation.GetReverseEdge(targetLocalBusEdge);
 
 			// Split edges are reinserted and expanded before their ends are connected to the local
 			// bus edges at the source and target.
@@ -1249,21 +1249,21 @@ namespace W3
 					}
 					// count advances only here, so orderedNumbers is indexed by split edge
 					// position.
-					this.representation.D2fw(firstE, orderedNumbers[count++]);
+					this.representation.SetShape(firstE, orderedNumbers[count++]);
 				}
 				else
 				{
-					this.representation.D2fw(firstE, ids);
+					this.representation.SetShape(firstE, ids);
 				}
 
-				this.representation.V2fn(firstE);
+				this.representation.UpdateReverseShape(firstE);
 			}
 
 			// The source edge's order moves to the first split edge's first part, and the source
 			// edge becomes order 0.
-			int order = this.representation.o2fD(sourceLocalBusEdge);
-			this.representation.t2fi(sourceLocalBusEdge, 0);
-			this.representation.t2fi(masterEdge, order);
+			int order = this.representation.GetAngle(sourceLocalBusEdge);
+			this.representation.SetAngle(sourceLocalBusEdge, 0);
+			this.representation.SetAngle(masterEdge, order);
 
 			this.compoundEdges.I2OY();
 
@@ -1370,7 +1370,7 @@ namespace W3
 			// fixed.
 			foreach (zaldaNia.Layout.Graph.Node node in graph.Nodes)
 			{
-				if (this.compoundEdges.h28H(node))
+				if (this.compoundEdges.IsNormal(node))
 				{
 					objects.Add(new BusSweeper(node.Layout.Bounds));
 				}
@@ -1753,9 +1753,9 @@ namespace W3
 
 				bool skip = true;
 
-				foreach (var bend in this.compoundEdges.K28C(current))
+				foreach (var bend in this.compoundEdges.GetSegments(current))
 				{
-					y2qw copyOfCurrent = this.representation.d2ft(bend);
+					y2qw copyOfCurrent = this.representation.GetFirstDirection(bend);
 					if (last != null)
 					{
 						if (copyOfCurrent != last)
@@ -1848,7 +1848,7 @@ namespace W3
 					PointD? lastTarget = null;
 					bool skip = true;
 
-					var it = this.compoundEdges.K28C(current).tR3();
+					var it = this.compoundEdges.GetSegments(current).tR3();
 					// The direction is flipped by XOR for edges that start away from A2VZ, so all
 					// backs are read from the same side.
 					bool inOrder = forward ^ current.Source != bus.A2VZ();
@@ -1863,10 +1863,10 @@ namespace W3
 					{
 						Edge current2 = inOrder ? it.Current : this.compoundEdges.m2ON(it.Current);
 
-						y2qw copyOfCurrent2 = this.representation.d2ft(current2);
+						y2qw copyOfCurrent2 = this.representation.GetFirstDirection(current2);
 						if (iterationLastEdge != null)
 						{
-							if (copyOfCurrent2 != this.representation.d2ft(iterationLastEdge))
+							if (copyOfCurrent2 != this.representation.GetFirstDirection(iterationLastEdge))
 							{
 								// Changes beyond four are counted but not stored. The count is
 								// checked to be 5 below.
@@ -2167,7 +2167,7 @@ namespace W3
 		/// </summary>
 		private static void MergeLabels(W2ha labels, Edge edge, P28S parts)
 		{
-			YList<Edge> edgeParts = parts.K28C(edge);
+			YList<Edge> edgeParts = parts.GetSegments(edge);
 			int index = 0;
 			Edge labelPart = null;
 			System.Collections.Generic.List<EQJ> collected = null;

@@ -585,7 +585,7 @@ namespace W3
         /// Returns null when the graph has no labels at all.
         /// </summary>
         public IList<HierarchicalLayoutLayer> b7L9(LayoutGraph graph, HierarchicalLayoutContext context,
-            w7l8 sameLayerEdgeManager, U73X portAssignment)
+            GroupingSupport sameLayerEdgeManager, U73X portAssignment)
         {
             if (!this.HasLabels(graph))
             {
@@ -817,7 +817,7 @@ namespace W3
         /// <param name="context">The layout context.</param>
         /// <returns><c>true</c> when the node corresponding to the given context is known to belong to a critical channel.</returns>
         private static bool IsInCriticalChannel(HierarchicalLayoutNodeContext contextCP, HierarchicalLayoutContext context,
-            w7l8 sameLayerEdgeManager)
+            GroupingSupport sameLayerEdgeManager)
         {
             var sourceContext = context.GetNodeContext(contextCP.AssociatedEdge.Source);
             if (sourceContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup)
@@ -825,7 +825,7 @@ namespace W3
                 var sourceGroup = sourceContext.GroupNode;
                 if (sourceGroup != null && sourceGroup == contextCP.GroupNode)
                 {
-                    return sameLayerEdgeManager.P7uZ(sourceGroup).u71k.Index == contextCP.Layer;
+                    return sameLayerEdgeManager.GetGroupData(sourceGroup).u71k.Index == contextCP.Layer;
                 }
             }
             return false;

@@ -265,12 +265,12 @@ namespace W3
 			base.PreparePartition(context, grid);
 			LayoutGraph graph = context.Graph;
 			cellEntries = new Myk<PartitionCell, IList<EdgeSegmentsEntry>>();
-			yWje fixedCrossHintOracle = context.LW9S();
+			EdgeRoutingData fixedCrossHintOracle = context.LW9S();
 			pendingEntries = new List<EdgeSegmentsEntry>();
 			foreach (zaldaNia.Layout.Graph.Edge e in graph.Edges)
 			{
-				// Edges accepted by the oracle's jWwE check are skipped and get no entries.
-				if (fixedCrossHintOracle.jWwE(e))
+				// Edges accepted by the oracle's IsHierarchicalEdge check are skipped and get no entries.
+				if (fixedCrossHintOracle.IsHierarchicalEdge(e))
 				{
 					continue;
 				}

@@ -227,7 +227,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private NeighborOrdering inNeighborOrdering;
         private NeighborOrdering outNeighborOrdering;
-        private W3.G799 data;
+        private W3.LayerSequencingData data;
         private W3.u7cD crossingCounter;
         private W3.U7Oa sequenceConstraints;
         private W3.V7Hm layerPostProcessor;
@@ -237,7 +237,7 @@ namespace zaldaNia.Layout.Hierarchical
         private W3.U73X fixedOrderHandler;
         private W3.i7fV swapRestriction;
         private W3.k7jr costTracker;
-        private W3.w7l8 groupingSupport;
+        private W3.GroupingSupport groupingSupport;
         private System.DateTime startTime;
         private zaldaNia.Layout.Graph.LayoutAbortController abortController;
         private zaldaNia.Layout.Graph.LayoutGraph graph;
@@ -295,13 +295,13 @@ namespace zaldaNia.Layout.Hierarchical
 
         private void CreateNeighborOrderings()
         {
-            this.inNeighborOrdering = new NeighborOrdering(this.data.j7cN, this.data.Y7cL, this.data.e7cm, this.data.N7cE, this.data.b7cX.t7AN, node => node.YX3r, node => node.YX3r.Source);
-            this.outNeighborOrdering = new NeighborOrdering(this.data.j7cN, this.data.Y7cL, this.data.D7cA, this.data.H7c3, this.data.b7cX.C7AL, node => node.aX3P, node => node.aX3P.Target);
+            this.inNeighborOrdering = new NeighborOrdering(this.data.LayerIndices, this.data.SequenceIndices, this.data.PrimaryFlags, this.data.PrimaryValues, this.data.GroupInfo.GetSourceOrientationId, node => node.YX3r, node => node.YX3r.Source);
+            this.outNeighborOrdering = new NeighborOrdering(this.data.LayerIndices, this.data.SequenceIndices, this.data.SecondaryFlags, this.data.SecondaryValues, this.data.GroupInfo.GetTargetOrientationId, node => node.aX3P, node => node.aX3P.Target);
         }
 
         private W3.H7tA TransposeAll()
         {
-            return this.Transpose(0, this.data.G7cy.Length - 1);
+            return this.Transpose(0, this.data.Layers.Length - 1);
         }
 
         private W3.H7tA Transpose(int firstLayer, int lastLayer)
@@ -318,8 +318,8 @@ namespace zaldaNia.Layout.Hierarchical
                     changed = false;
                     for (int layer = firstLayer; layer <= lastLayer; layer++)
                     {
-                        NodeList nodes = this.data.G7cy[layer];
-                        W3.h7cI.e7tg(nodes, this.data, this.data.x7cQ, this.data.T7cG);
+                        NodeList nodes = this.data.Layers[layer];
+                        W3.h7cI.e7tg(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
                         W3.H7tA swaps = this.TransposeLayer(nodes, true, true);
                         changed = (swaps & W3.H7tA.F7tu) != 0;
                         result |= swaps;
@@ -335,8 +335,8 @@ namespace zaldaNia.Layout.Hierarchical
                     changed = false;
                     for (int layer = firstLayer; layer >= lastLayer; layer--)
                     {
-                        NodeList nodes = this.data.G7cy[layer];
-                        W3.h7cI.e7tg(nodes, this.data, this.data.x7cQ, this.data.T7cG);
+                        NodeList nodes = this.data.Layers[layer];
+                        W3.h7cI.e7tg(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
                         W3.H7tA swaps = this.TransposeLayer(nodes, true, true);
                         changed = (swaps & W3.H7tA.F7tu) != 0;
                         result |= swaps;
@@ -370,7 +370,7 @@ namespace zaldaNia.Layout.Hierarchical
                 blocked = this.fixedOrderHandler != null && W3.h7cI.p7ty(first.Index, blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
                 if (!blocked && this.CanSwap(first, second))
                 {
-                    result |= W3.h7cI.x7c4(current, next, up, down, this.data, this.crossingCounter, this.data.T7cG, this.data.x7cQ, this.costTracker, true);
+                    result |= W3.h7cI.x7c4(current, next, up, down, this.data, this.crossingCounter, this.data.SourcePortComparison, this.data.TargetPortComparison, this.costTracker, true);
                 }
             }
             return result;
@@ -392,7 +392,7 @@ namespace zaldaNia.Layout.Hierarchical
                 blocked = this.fixedOrderHandler != null && W3.h7cI.X7tN(second.Index, blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
                 if (!blocked && this.CanSwap(first, second))
                 {
-                    result |= W3.h7cI.x7c4(previous, current, up, down, this.data, this.crossingCounter, this.data.T7cG, this.data.x7cQ, this.costTracker, true);
+                    result |= W3.h7cI.x7c4(previous, current, up, down, this.data, this.crossingCounter, this.data.SourcePortComparison, this.data.TargetPortComparison, this.costTracker, true);
                 }
             }
             return result;
@@ -426,16 +426,16 @@ namespace zaldaNia.Layout.Hierarchical
                     return false;
                 }
             }
-            if (this.groupingSupport.U7Rm())
+            if (this.groupingSupport.HasGroups)
             {
                 // Nodes may never swap across different groups. Group begin and end nodes never
                 // move by swapping.
-                if (this.data.g7cR[firstIndex].GroupNode != this.data.g7cR[secondIndex].GroupNode)
+                if (this.data.NodeContexts[firstIndex].GroupNode != this.data.NodeContexts[secondIndex].GroupNode)
                 {
                     return false;
                 }
-                HierarchicalLayoutNodeType firstType = this.data.g7cR[firstIndex].Type;
-                HierarchicalLayoutNodeType secondType = this.data.g7cR[secondIndex].Type;
+                HierarchicalLayoutNodeType firstType = this.data.NodeContexts[firstIndex].Type;
+                HierarchicalLayoutNodeType secondType = this.data.NodeContexts[secondIndex].Type;
                 if (firstType == HierarchicalLayoutNodeType.GroupBegin || firstType == HierarchicalLayoutNodeType.GroupEnd || secondType == HierarchicalLayoutNodeType.GroupBegin || secondType == HierarchicalLayoutNodeType.GroupEnd)
                 {
                     return false;
@@ -446,7 +446,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         public virtual void SequenceNodeLayers(zaldaNia.Layout.Graph.LayoutGraph graph, HierarchicalLayoutContext layoutContext)
         {
-            this.groupingSupport = graph.Context.GetData<W3.w7l8>(HierarchicalLayoutCore.z7xN);
+            this.groupingSupport = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.z7xN);
             this.sequenceConstraints = graph.Context.GetData<W3.U7Oa>(HierarchicalLayoutCore.A7xy);
             this.layerPostProcessor = W3.V7Hm.s7Hp(graph);
             this.fixedOrderHandler = W3.U73X.K7YX(graph);
@@ -461,20 +461,20 @@ namespace zaldaNia.Layout.Hierarchical
             this.data = W3.h7cI.a7cZ(graph, layoutContext, this.GetDataCreationFlag(), true);
             this.CreateNeighborOrderings();
             this.crossingCounter = new W3.u7cD(this.data, this.GetCrossingCost);
-            this.costTracker = new W3.k7jr(graph, layoutContext, this.data.G7cy, this.data.Y7cL, this.sequenceConstraints, this.data.N7cE, this.data.H7c3, this.crossingCounter.U7ch, this.stopDuration, this.abortController);
+            this.costTracker = new W3.k7jr(graph, layoutContext, this.data.Layers, this.data.SequenceIndices, this.sequenceConstraints, this.data.PrimaryValues, this.data.SecondaryValues, this.crossingCounter.U7ch, this.stopDuration, this.abortController);
             SortByTendency(this.data);
             if (this.sequenceConstraints != null)
             {
                 graph.Context.AddData<IReadOnlyList<HierarchicalLayoutLayer>>(W3.J7Eq.M7E6, layers);
                 this.sequenceConstraints.mNjC(graph, layoutContext, false);
                 graph.Context.Remove<IReadOnlyList<HierarchicalLayoutLayer>>(W3.J7Eq.M7E6);
-                this.sequenceConstraints.mNjZ(graph, this.data.B7cu, this.data.o7cl);
-                this.data.A79h(this.sequenceConstraints.qNj6(graph, this.data.G7cy, this.data.Y7cL, false));
+                this.sequenceConstraints.mNjZ(graph, this.data.ConstraintIndices, this.data.SecondaryConstraintIndices);
+                this.data.SortLayers(this.sequenceConstraints.qNj6(graph, this.data.Layers, this.data.SequenceIndices, false));
             }
-            else if (this.InitializeColumns(graph, this.data.G7cy, layoutContext))
+            else if (this.InitializeColumns(graph, this.data.Layers, layoutContext))
             {
-                this.columnComparison = new W3.q7yQ.Uyi7(this.nodeColumns).Compare;
-                this.data.A79h(this.columnComparison);
+                this.columnComparison = new W3.EdgeOrderComparers.PositionComparer(this.nodeColumns).Compare;
+                this.data.SortLayers(this.columnComparison);
             }
             try
             {
@@ -484,15 +484,15 @@ namespace zaldaNia.Layout.Hierarchical
                 // input.
                 W3.HRQ random = new W3.HRQ(666L);
                 W3.h7cI.k7t7(this.data, null, this.CreateCellMover, this.costTracker, this.sequenceConstraints, this.columnComparison, true, true);
-                this.groupingSupport.s7lh(this.data.G7cy, this.data.Y7cL, true);
-                this.fixedOrderHandler?.a73P(this.data.G7cy, this.data.Y7cL);
-                this.swapRestriction?.C708(this.data.G7cy, this.data.Y7cL);
-                int[] bestPositions = new int[this.data.Y7cL.Length];
-                int[] bestEdgeData = new int[this.data.b7cX.f7A8().Length];
+                this.groupingSupport.SortLayers(this.data.Layers, this.data.SequenceIndices, true);
+                this.fixedOrderHandler?.a73P(this.data.Layers, this.data.SequenceIndices);
+                this.swapRestriction?.C708(this.data.Layers, this.data.SequenceIndices);
+                int[] bestPositions = new int[this.data.SequenceIndices.Length];
+                int[] bestEdgeData = new int[this.data.GroupInfo.OrientationIds.Length];
                 // The first sweep set is the baseline. Its order is saved at once so that later
                 // restarts can only replace it with a better score.
                 W3.Y7te best = this.RunSweeps(random, layoutContext);
-                this.data.y79c(bestPositions, bestEdgeData);
+                this.data.SaveSequence(bestPositions, bestEdgeData);
                 if (this.IsTimeLeft() && best.n7tP())
                 {
                     int attempt = 0;
@@ -530,16 +530,16 @@ namespace zaldaNia.Layout.Hierarchical
                         {
                             if (this.nodeColumns == null && this.sequenceConstraints == null)
                             {
-                                for (int i = 0; i < this.data.Q7cY.Length; ++i)
+                                for (int i = 0; i < this.data.NodeWeights.Length; ++i)
                                 {
-                                    this.data.Q7cY[i] = random.yEZ();
+                                    this.data.NodeWeights[i] = random.yEZ();
                                 }
                             }
                             else if (this.nodeColumns != null)
                             {
-                                for (int layer = 0; layer < this.data.G7cy.Length; layer++)
+                                for (int layer = 0; layer < this.data.Layers.Length; layer++)
                                 {
-                                    for (NodeCell cell = this.data.G7cy[layer].FirstCell; cell != null; cell = cell.Next)
+                                    for (NodeCell cell = this.data.Layers[layer].FirstCell; cell != null; cell = cell.Next)
                                     {
                                         int index = cell.Info.Index;
                                         int column = this.nodeColumns[index];
@@ -548,57 +548,57 @@ namespace zaldaNia.Layout.Hierarchical
                                             // A node without a column gets a random weight over
                                             // all bands. A node with a column gets a random weight
                                             // inside band (column + 1) * 2.
-                                            this.data.Q7cY[index] = random.yEZ() * (this.layerColumnLimits[layer] + 1) * 2.0f;
+                                            this.data.NodeWeights[index] = random.yEZ() * (this.layerColumnLimits[layer] + 1) * 2.0f;
                                         }
                                         else
                                         {
-                                            this.data.Q7cY[index] = random.yEZ() + (column + 1) * 2;
+                                            this.data.NodeWeights[index] = random.yEZ() + (column + 1) * 2;
                                         }
                                     }
                                 }
                             }
                             else
                             {
-                                for (int i = 0; i < this.data.Q7cY.Length; i++)
+                                for (int i = 0; i < this.data.NodeWeights.Length; i++)
                                 {
                                     // Draws a random weight inside each node's allowed range
-                                    // starting at B7cu.
-                                    this.data.Q7cY[i] = random.yEZ() * this.data.o7cl[i] + this.data.B7cu[i];
+                                    // starting at ConstraintIndices.
+                                    this.data.NodeWeights[i] = random.yEZ() * this.data.SecondaryConstraintIndices[i] + this.data.ConstraintIndices[i];
                                 }
                             }
-                            if (this.data.b7cX.u7AM())
+                            if (this.data.GroupInfo.HasSplits)
                             {
-                                for (int i = 0; i < this.data.i7c1.Length; ++i)
+                                for (int i = 0; i < this.data.GroupNodeWeights.Length; ++i)
                                 {
-                                    this.data.i7c1[i] = random.yEZ();
+                                    this.data.GroupNodeWeights[i] = random.yEZ();
                                 }
                             }
-                            this.data.A79h(this.data.P7cP);
-                            this.data.D79f();
+                            this.data.SortLayers(this.data.WeightComparison);
+                            this.data.ArrangeGroups();
                             this.startLayerMode = StartLayerMode.Random;
                         }
                         else
                         {
-                            this.data.Q79t(bestPositions, bestEdgeData);
-                            for (int layer = 0; layer < this.data.G7cy.Length; layer++)
+                            this.data.RestoreSequence(bestPositions, bestEdgeData);
+                            for (int layer = 0; layer < this.data.Layers.Length; layer++)
                             {
-                                NodeList nodes = this.data.G7cy[layer];
+                                NodeList nodes = this.data.Layers[layer];
                                 for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.Next)
                                 {
                                     int index = cell.Info.Index;
                                     // Only the layer chosen by K7cd is jittered. Every other layer
                                     // takes its best-known position as its weight, so sorting
                                     // leaves that layer as it was.
-                                    if (layer != this.data.K7cd())
+                                    if (layer != this.data.WidestLayer)
                                     {
-                                        this.data.Q7cY[index] = this.data.Y7cL[index];
+                                        this.data.NodeWeights[index] = this.data.SequenceIndices[index];
                                     }
                                     else
                                     {
                                         // Shifts the position down by 4 and adds nine times the
                                         // random value. With position 10 and a random value of
                                         // 0.5, this gives 10 - 4 + 4.5 = 10.5.
-                                        float jittered = this.data.Y7cL[index] - 4 + 9.0f * random.yEZ();
+                                        float jittered = this.data.SequenceIndices[index] - 4 + 9.0f * random.yEZ();
                                         if (this.nodeColumns != null)
                                         {
                                             int column = this.nodeColumns[index];
@@ -608,39 +608,39 @@ namespace zaldaNia.Layout.Hierarchical
                                             float scaled = jittered / nodes.Count;
                                             if (column < 0)
                                             {
-                                                this.data.Q7cY[index] = scaled * (this.layerColumnLimits[layer] + 1) * 2.0f;
+                                                this.data.NodeWeights[index] = scaled * (this.layerColumnLimits[layer] + 1) * 2.0f;
                                             }
                                             else
                                             {
-                                                this.data.Q7cY[index] = scaled + (column + 1) * 2;
+                                                this.data.NodeWeights[index] = scaled + (column + 1) * 2;
                                             }
                                         }
                                         else if (this.sequenceConstraints != null)
                                         {
-                                            // Clamps the floored weight to [B7cu, B7cu + o7cl] for
+                                            // Clamps the floored weight to [ConstraintIndices, ConstraintIndices + SecondaryConstraintIndices] for
                                             // this node, so perturbing cannot move a node out of
                                             // its allowed range.
-                                            this.data.Q7cY[index] = System.Math.Max(this.data.B7cu[index], System.Math.Min(this.data.B7cu[index] + this.data.o7cl[index], (int)System.Math.Floor(jittered)));
+                                            this.data.NodeWeights[index] = System.Math.Max(this.data.ConstraintIndices[index], System.Math.Min(this.data.ConstraintIndices[index] + this.data.SecondaryConstraintIndices[index], (int)System.Math.Floor(jittered)));
                                         }
                                         else
                                         {
-                                            this.data.Q7cY[index] = (int)System.Math.Floor(jittered);
+                                            this.data.NodeWeights[index] = (int)System.Math.Floor(jittered);
                                         }
                                     }
                                 }
-                                this.data.Y79V(layer);
+                                this.data.SortLayerByWeight(layer);
                             }
                             // The next sweeps start at the perturbed layer and spread outward from
                             // it.
                             this.startLayerMode = StartLayerMode.Designated;
                         }
-                        this.groupingSupport.s7lh(this.data.G7cy, this.data.Y7cL, true);
-                        this.fixedOrderHandler?.a73P(this.data.G7cy, this.data.Y7cL);
-                        this.swapRestriction?.C708(this.data.G7cy, this.data.Y7cL);
+                        this.groupingSupport.SortLayers(this.data.Layers, this.data.SequenceIndices, true);
+                        this.fixedOrderHandler?.a73P(this.data.Layers, this.data.SequenceIndices);
+                        this.swapRestriction?.C708(this.data.Layers, this.data.SequenceIndices);
                         W3.Y7te score = this.RunSweeps(random, layoutContext);
                         if (score.P7t8(best))
                         {
-                            this.data.y79c(bestPositions, bestEdgeData);
+                            this.data.SaveSequence(bestPositions, bestEdgeData);
                             best = score;
                             if (best.i7tM() == 0d)
                             {
@@ -653,12 +653,12 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                     // Restores the best saved order before chain sorting and the final passes,
                     // because the last restart may have left a worse order in place.
-                    this.data.Q79t(bestPositions, bestEdgeData);
+                    this.data.RestoreSequence(bestPositions, bestEdgeData);
                 }
                 this.SortChains();
-                this.fixedOrderHandler?.a73P(this.data.G7cy, this.data.Y7cL);
-                this.layerPostProcessor?.F7HZ(layoutContext, this.data.Y7cL, this.data.G7cy, null);
-                for (int layer = 0; layer < this.data.G7cy.Length; ++layer)
+                this.fixedOrderHandler?.a73P(this.data.Layers, this.data.SequenceIndices);
+                this.layerPostProcessor?.F7HZ(layoutContext, this.data.SequenceIndices, this.data.Layers, null);
+                for (int layer = 0; layer < this.data.Layers.Length; ++layer)
                 {
                     this.costTracker.S7jT(layer, W3.T7jM.b7jx, false);
                 }
@@ -676,31 +676,31 @@ namespace zaldaNia.Layout.Hierarchical
                 // are re-applied and the constraint state is closed.
                 if (this.sequenceConstraints != null)
                 {
-                    this.data.A79h(this.sequenceConstraints.qNj6(graph, this.data.G7cy, this.data.Y7cL, false));
+                    this.data.SortLayers(this.sequenceConstraints.qNj6(graph, this.data.Layers, this.data.SequenceIndices, false));
                     this.sequenceConstraints.FNjB(graph, layoutContext, false);
                 }
                 else if (this.columnComparison != null)
                 {
-                    this.data.A79h(this.columnComparison);
+                    this.data.SortLayers(this.columnComparison);
                 }
-                this.data.b7cX.o7A3(layoutContext);
+                this.data.GroupInfo.WriteOrientationIds(layoutContext);
             }
-            this.data.U79Z();
-            if (this.data.G7cy != null)
+            this.data.Restore();
+            if (this.data.Layers != null)
             {
                 if (this.fixedOrderHandler != null)
                 {
                     if (this.sequenceConstraints != null)
                     {
-                        this.fixedOrderHandler.a73P(this.data.G7cy, this.data.Y7cL);
+                        this.fixedOrderHandler.a73P(this.data.Layers, this.data.SequenceIndices);
                     }
                     else if (this.costTracker != null && this.costTracker.n7jw())
                     {
-                        for (int layer = 0; layer < this.data.G7cy.Length; ++layer)
+                        for (int layer = 0; layer < this.data.Layers.Length; ++layer)
                         {
                             if (this.costTracker.j7jJ(layer))
                             {
-                                this.fixedOrderHandler.i73O(this.data.G7cy[layer], this.data.Y7cL, layer);
+                                this.fixedOrderHandler.i73O(this.data.Layers[layer], this.data.SequenceIndices, layer);
                             }
                         }
                     }
@@ -709,9 +709,9 @@ namespace zaldaNia.Layout.Hierarchical
                 // layers. Index i of the context layers matches index i of the node lists.
                 for (int layer = 0; layer < layers.Count; ++layer)
                 {
-                    layers[layer].SetNodeOrder(this.data.G7cy[layer]);
+                    layers[layer].SetNodeOrder(this.data.Layers[layer]);
                 }
-                this.groupingSupport.Q7l9(layoutContext);
+                this.groupingSupport.ApplyGroupOrder(layoutContext);
                 this.swapRestriction?.w70P(layoutContext);
             }
             // Releases all per-call state, so the sequencer does not keep the graph alive and can
@@ -772,10 +772,10 @@ namespace zaldaNia.Layout.Hierarchical
         /// side -1, and tendency 0 to nodes with mixed sides or none. The node is then sorted in
         /// descending order, 1 before 0 before -1.
         /// </summary>
-        private static void SortByTendency(W3.G799 sequencingData)
+        private static void SortByTendency(W3.LayerSequencingData sequencingData)
         {
-            int[] nodeTendency = new int[sequencingData.Y7cL.Length];
-            foreach (GraphNode node in sequencingData.F7c7.Nodes)
+            int[] nodeTendency = new int[sequencingData.SequenceIndices.Length];
+            foreach (GraphNode node in sequencingData.Graph.Nodes)
             {
                 sbyte tendency = 0;
                 foreach (GraphEdge edge in node.Edges)
@@ -786,7 +786,7 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         break;
                     }
-                    sbyte side = edge.Source == node ? sequencingData.e7cm[edge.Index] : sequencingData.D7cA[edge.Index];
+                    sbyte side = edge.Source == node ? sequencingData.PrimaryFlags[edge.Index] : sequencingData.SecondaryFlags[edge.Index];
                     if (side == -1)
                     {
                         tendency = (sbyte)(tendency != 1 ? -1 : -3);
@@ -800,7 +800,7 @@ namespace zaldaNia.Layout.Hierarchical
                 nodeTendency[node.Index] = tendency < -1 ? 0 : tendency;
             }
             Comparison<GraphNode> byTendency = (first, second) => W3.IEnumerableExtensions.Compare(nodeTendency[second.Index], nodeTendency[first.Index]);
-            sequencingData.A79h(byTendency);
+            sequencingData.SortLayers(byTendency);
         }
 
         private bool InitializeColumns(zaldaNia.Layout.Graph.LayoutGraph layoutGraph, NodeList[] layers, HierarchicalLayoutContext context)
@@ -841,7 +841,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 // The per-layer column limits start at the global maximum. Only grouping support
                 // changes them.
-                if (this.groupingSupport != null && this.groupingSupport.U7Rm())
+                if (this.groupingSupport != null && this.groupingSupport.HasGroups)
                 {
                     this.groupingSupport.Q7ub(layers, columns, this.layerColumnLimits);
                 }
@@ -862,8 +862,8 @@ namespace zaldaNia.Layout.Hierarchical
             bool improved = false;
             W3.Y7te best = new W3.Y7te();
             W3.Y7te current = null;
-            int[] positions = new int[this.data.Y7cL.Length];
-            int[] edgeData = new int[this.data.b7cX.f7A8().Length];
+            int[] positions = new int[this.data.SequenceIndices.Length];
+            int[] edgeData = new int[this.data.GroupInfo.OrientationIds.Length];
             // AnyRandom draws any mode from PNoX(4). Random (-1) draws from PNoX(2). Any other
             // mode is used as given.
             StartLayerMode mode = (StartLayerMode)(this.startLayerMode == StartLayerMode.AnyRandom ? random.PNoX(4) : ((int)this.startLayerMode >= 0 ? (int)this.startLayerMode : random.PNoX(2)));
@@ -882,7 +882,7 @@ namespace zaldaNia.Layout.Hierarchical
                 {
                     best = current;
                     improved = true;
-                    this.data.y79c(positions, edgeData);
+                    this.data.SaveSequence(positions, edgeData);
                 }
                 else if (best.P7t8(current))
                 {
@@ -900,7 +900,7 @@ namespace zaldaNia.Layout.Hierarchical
             // because otherwise the current order is already as good.
             if (improved && best.P7t8(current))
             {
-                this.data.Q79t(positions, edgeData);
+                this.data.RestoreSequence(positions, edgeData);
             }
             return best;
         }
@@ -914,19 +914,19 @@ namespace zaldaNia.Layout.Hierarchical
                 case StartLayerMode.UpperHalf:
                     // For 10 layers and a random value of 7, UpperHalf starts at 7 / 2 = 3 and
                     // LowerHalf starts at (10 + 7) / 2 = 8.
-                    startLayer = random.PNoX(this.data.G7cy.Length) / 2;
+                    startLayer = random.PNoX(this.data.Layers.Length) / 2;
                     break;
                 case StartLayerMode.LowerHalf:
-                    startLayer = (this.data.G7cy.Length + random.PNoX(this.data.G7cy.Length)) / 2;
+                    startLayer = (this.data.Layers.Length + random.PNoX(this.data.Layers.Length)) / 2;
                     break;
                 case StartLayerMode.Designated:
-                    startLayer = this.data.K7cd();
+                    startLayer = this.data.WidestLayer;
                     break;
                 default:
                     startLayer = 0;
                     break;
             }
-            this.groupingSupport.F7lk(startLayer);
+            this.groupingSupport.ProcessLayer(startLayer);
             this.costTracker.S7jT(startLayer, W3.T7jM.b7jO, false);
             W3.i34<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache = new W3.i34<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]>();
             // Layers above the start are ordered against the layer below them, and layers below
@@ -934,11 +934,11 @@ namespace zaldaNia.Layout.Hierarchical
             // ordered.
             for (int layer = startLayer - 1; layer >= 0; layer--)
             {
-                this.OrderByLowerLayer(this.data.G7cy, layer, context, columnCache);
+                this.OrderByLowerLayer(this.data.Layers, layer, context, columnCache);
             }
-            for (int layer = startLayer + 1; layer < this.data.G7cy.Length; layer++)
+            for (int layer = startLayer + 1; layer < this.data.Layers.Length; layer++)
             {
-                this.OrderByUpperLayer(this.data.G7cy, layer, context, columnCache);
+                this.OrderByUpperLayer(this.data.Layers, layer, context, columnCache);
             }
             if (this.Transposition)
             {
@@ -968,16 +968,16 @@ namespace zaldaNia.Layout.Hierarchical
                 switch (this.WeightHeuristic)
                 {
                     case SequencerWeightHeuristic.Barycenter:
-                        this.data.Q7cY[index] = this.BarycenterWeight(node, count, false, fixedCount, this.data.Y7cL);
+                        this.data.NodeWeights[index] = this.BarycenterWeight(node, count, false, fixedCount, this.data.SequenceIndices);
                         break;
                     case SequencerWeightHeuristic.Median:
-                        this.data.Q7cY[index] = this.MedianWeight(node, count, false, fixedCount, this.data.Y7cL);
-                        this.UpdateGroupMedianWeights(node, count, false, fixedCount, this.data.Y7cL);
+                        this.data.NodeWeights[index] = this.MedianWeight(node, count, false, fixedCount, this.data.SequenceIndices);
+                        this.UpdateGroupMedianWeights(node, count, false, fixedCount, this.data.SequenceIndices);
                         break;
                 }
                 // Adds a small tie-breaker from the current position, so equal weights keep their
                 // order. For example, with 5 fixed nodes, position 3 adds 3 / 1000 = 0.003.
-                this.data.Q7cY[index] += (float)this.data.Y7cL[index] / (fixedCount * 200);
+                this.data.NodeWeights[index] += (float)this.data.SequenceIndices[index] / (fixedCount * 200);
                 if (this.nodeColumns != null)
                 {
                     int column = this.nodeColumns[index];
@@ -985,21 +985,21 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         // A node without a column is spread over all column bands. With a column
                         // limit of 3, a weight w becomes 8w.
-                        this.data.Q7cY[index] = 2.0f * this.data.Q7cY[index] * (this.layerColumnLimits[layerIndex] + 1);
+                        this.data.NodeWeights[index] = 2.0f * this.data.NodeWeights[index] * (this.layerColumnLimits[layerIndex] + 1);
                     }
                     else
                     {
                         // A node with a column is shifted into its band. With 4 fixed nodes and
                         // column 2, this adds 3 * 5 * 2 = 30, which is more than any neighbor
                         // weight can add, so columns come before crossings.
-                        this.data.Q7cY[index] += (column + 1) * (fixedCount + 1) * 2;
+                        this.data.NodeWeights[index] += (column + 1) * (fixedCount + 1) * 2;
                     }
                 }
                 // maxWeight starts at 1, so the division below never scales weights up and never
                 // divides by a value below 1.
-                if (maxWeight < this.data.Q7cY[index])
+                if (maxWeight < this.data.NodeWeights[index])
                 {
-                    maxWeight = this.data.Q7cY[index];
+                    maxWeight = this.data.NodeWeights[index];
                 }
             }
             if (this.sequenceConstraints != null)
@@ -1008,26 +1008,26 @@ namespace zaldaNia.Layout.Hierarchical
                 {
                     int index = cell.Info.Index;
                     // Normalizes the weight into [0, 1] and maps it onto this node's allowed range
-                    // [B7cu, B7cu + o7cl].
-                    this.data.Q7cY[index] = this.data.Q7cY[index] / maxWeight * this.data.o7cl[index] + this.data.B7cu[index];
+                    // [ConstraintIndices, ConstraintIndices + SecondaryConstraintIndices].
+                    this.data.NodeWeights[index] = this.data.NodeWeights[index] / maxWeight * this.data.SecondaryConstraintIndices[index] + this.data.ConstraintIndices[index];
                 }
             }
-            this.data.P790(nodes);
-            if (this.groupingSupport.U7Rm())
+            this.data.ArrangeGroups(nodes);
+            if (this.groupingSupport.HasGroups)
             {
-                this.groupingSupport.C7lF(nodes, layerIndex, this.data.Q7cY, this.data.Y7cL, true, columnCache);
+                this.groupingSupport.SortLayer(nodes, layerIndex, this.data.NodeWeights, this.data.SequenceIndices, true, columnCache);
             }
             else
             {
-                this.data.Y79V(layerIndex);
+                this.data.SortLayerByWeight(layerIndex);
             }
             this.costTracker.S7jT(layerIndex, W3.T7jM.a7j8, true);
-            this.layerPostProcessor?.c7HF(nodes, this.data.Y7cL, context);
-            this.fixedOrderHandler?.i73O(nodes, this.data.Y7cL, layerIndex);
-            this.swapRestriction?.a70G(nodes, this.data.Y7cL, layerIndex);
+            this.layerPostProcessor?.c7HF(nodes, this.data.SequenceIndices, context);
+            this.fixedOrderHandler?.i73O(nodes, this.data.SequenceIndices, layerIndex);
+            this.swapRestriction?.a70G(nodes, this.data.SequenceIndices, layerIndex);
             if (this.Transposition)
             {
-                W3.h7cI.e7tg(nodes, this.data, this.data.x7cQ, null);
+                W3.h7cI.e7tg(nodes, this.data, this.data.TargetPortComparison, null);
                 this.TransposeLayer(nodes, true, false);
             }
         }
@@ -1046,29 +1046,29 @@ namespace zaldaNia.Layout.Hierarchical
                 switch (this.WeightHeuristic)
                 {
                     case SequencerWeightHeuristic.Barycenter:
-                        this.data.Q7cY[index] = this.BarycenterWeight(node, count, true, fixedCount, this.data.Y7cL);
+                        this.data.NodeWeights[index] = this.BarycenterWeight(node, count, true, fixedCount, this.data.SequenceIndices);
                         break;
                     case SequencerWeightHeuristic.Median:
-                        this.data.Q7cY[index] = this.MedianWeight(node, count, true, fixedCount, this.data.Y7cL);
-                        this.UpdateGroupMedianWeights(node, count, true, fixedCount, this.data.Y7cL);
+                        this.data.NodeWeights[index] = this.MedianWeight(node, count, true, fixedCount, this.data.SequenceIndices);
+                        this.UpdateGroupMedianWeights(node, count, true, fixedCount, this.data.SequenceIndices);
                         break;
                 }
-                this.data.Q7cY[index] += (float)this.data.Y7cL[index] / (fixedCount * 200);
+                this.data.NodeWeights[index] += (float)this.data.SequenceIndices[index] / (fixedCount * 200);
                 if (this.nodeColumns != null)
                 {
                     int column = this.nodeColumns[index];
                     if (column < 0)
                     {
-                        this.data.Q7cY[index] = 2.0f * this.data.Q7cY[index] * (this.layerColumnLimits[layerIndex] + 1);
+                        this.data.NodeWeights[index] = 2.0f * this.data.NodeWeights[index] * (this.layerColumnLimits[layerIndex] + 1);
                     }
                     else
                     {
-                        this.data.Q7cY[index] += (column + 1) * (fixedCount + 1) * 2;
+                        this.data.NodeWeights[index] += (column + 1) * (fixedCount + 1) * 2;
                     }
                 }
-                if (maxWeight < this.data.Q7cY[index])
+                if (maxWeight < this.data.NodeWeights[index])
                 {
-                    maxWeight = this.data.Q7cY[index];
+                    maxWeight = this.data.NodeWeights[index];
                 }
             }
             if (this.sequenceConstraints != null)
@@ -1076,25 +1076,25 @@ namespace zaldaNia.Layout.Hierarchical
                 for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.Next)
                 {
                     int index = cell.Info.Index;
-                    this.data.Q7cY[index] = this.data.Q7cY[index] / maxWeight * this.data.o7cl[index] + this.data.B7cu[index];
+                    this.data.NodeWeights[index] = this.data.NodeWeights[index] / maxWeight * this.data.SecondaryConstraintIndices[index] + this.data.ConstraintIndices[index];
                 }
             }
-            this.data.P790(nodes);
-            if (this.groupingSupport.U7Rm())
+            this.data.ArrangeGroups(nodes);
+            if (this.groupingSupport.HasGroups)
             {
-                this.groupingSupport.C7lF(nodes, layerIndex, this.data.Q7cY, this.data.Y7cL, false, columnCache);
+                this.groupingSupport.SortLayer(nodes, layerIndex, this.data.NodeWeights, this.data.SequenceIndices, false, columnCache);
             }
             else
             {
-                this.data.Y79V(layerIndex);
+                this.data.SortLayerByWeight(layerIndex);
             }
             this.costTracker.S7jT(layerIndex, W3.T7jM.y7jP, true);
-            this.layerPostProcessor?.c7HF(nodes, this.data.Y7cL, context);
-            this.fixedOrderHandler?.i73O(nodes, this.data.Y7cL, layerIndex);
-            this.swapRestriction?.a70G(nodes, this.data.Y7cL, layerIndex);
+            this.layerPostProcessor?.c7HF(nodes, this.data.SequenceIndices, context);
+            this.fixedOrderHandler?.i73O(nodes, this.data.SequenceIndices, layerIndex);
+            this.swapRestriction?.a70G(nodes, this.data.SequenceIndices, layerIndex);
             if (this.Transposition)
             {
-                W3.h7cI.e7tg(nodes, this.data, null, this.data.T7cG);
+                W3.h7cI.e7tg(nodes, this.data, null, this.data.SourcePortComparison);
                 this.TransposeLayer(nodes, false, true);
             }
         }
@@ -1107,7 +1107,7 @@ namespace zaldaNia.Layout.Hierarchical
                 for (GraphEdge edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                     int target = edge.Target.Index;
-                    if (this.data.j7cN[target] < 0)
+                    if (this.data.LayerIndices[target] < 0)
                     {
                         // The target has a negative layer entry, so the weight uses the source of
                         // the edge found next to it.
@@ -1119,7 +1119,7 @@ namespace zaldaNia.Layout.Hierarchical
                         // on this path, which is the reverse of the direct path below.
                         weight -= this.SourceGroupOffset(other);
                         weight -= this.SourceSecondaryOffset(other);
-                        this.data.I7c8[size++] = weight;
+                        this.data.DegreeBuffer[size++] = weight;
                     }
                     else
                     {
@@ -1127,7 +1127,7 @@ namespace zaldaNia.Layout.Hierarchical
                         weight += this.TargetSideOffset(edge);
                         weight += this.TargetGroupOffset(edge);
                         weight += this.TargetSecondaryOffset(edge);
-                        this.data.I7c8[size++] = weight;
+                        this.data.DegreeBuffer[size++] = weight;
                     }
                 }
             }
@@ -1136,7 +1136,7 @@ namespace zaldaNia.Layout.Hierarchical
                 for (GraphEdge edge = node.YX3r; edge != null; edge = edge.NextLinked)
                 {
                     int source = edge.Source.Index;
-                    if (this.data.j7cN[source] < 0)
+                    if (this.data.LayerIndices[source] < 0)
                     {
                         GraphEdge other = edge.Next ?? edge.Previous;
                         GraphNode target = other.Target;
@@ -1144,7 +1144,7 @@ namespace zaldaNia.Layout.Hierarchical
                         weight += this.TargetSideOffset(other);
                         weight -= this.TargetGroupOffset(other);
                         weight -= this.TargetSecondaryOffset(other);
-                        this.data.I7c8[size++] = weight;
+                        this.data.DegreeBuffer[size++] = weight;
                     }
                     else
                     {
@@ -1152,7 +1152,7 @@ namespace zaldaNia.Layout.Hierarchical
                         weight += this.SourceSideOffset(edge);
                         weight += this.SourceGroupOffset(edge);
                         weight += this.SourceSecondaryOffset(edge);
-                        this.data.I7c8[size++] = weight;
+                        this.data.DegreeBuffer[size++] = weight;
                     }
                 }
             }
@@ -1163,18 +1163,18 @@ namespace zaldaNia.Layout.Hierarchical
                 // = 4.
                 return (float)((fixedCount - 1) * positions[node.Index]) / (float)(count - 1);
             }
-            return W3.h7cI.x7tL(this.data.I7c8, size);
+            return W3.h7cI.x7tL(this.data.DegreeBuffer, size);
         }
 
         private void UpdateGroupMedianWeights(GraphNode node, int count, bool downward, int fixedCount, int[] positions)
         {
-            if (!this.data.b7cX.u7AM())
+            if (!this.data.GroupInfo.HasSplits)
             {
                 return;
             }
-            foreach (GraphNode member in this.data.b7cX.b7A5(node).EySn())
+            foreach (GraphNode member in this.data.GroupInfo.GetSplit(node).Nodes)
             {
-                this.data.i7c1[member.Index] = this.GroupMedianWeight(node, member, count, downward, fixedCount, positions);
+                this.data.GroupNodeWeights[member.Index] = this.GroupMedianWeight(node, member, count, downward, fixedCount, positions);
             }
         }
 
@@ -1189,17 +1189,17 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 foreach (GraphEdge edge in member.OutEdges)
                 {
-                    this.data.I7c8[size++] = this.OutEdgeTargetPosition(this.data.b7cX.P7Ay(edge), positions, count, fixedCount);
+                    this.data.DegreeBuffer[size++] = this.OutEdgeTargetPosition(this.data.GroupInfo.GetOriginalEdge(edge), positions, count, fixedCount);
                 }
             }
             else
             {
                 foreach (GraphEdge edge in member.InEdges)
                 {
-                    this.data.I7c8[size++] = this.InEdgeSourcePosition(this.data.b7cX.P7Ay(edge), positions, count, fixedCount);
+                    this.data.DegreeBuffer[size++] = this.InEdgeSourcePosition(this.data.GroupInfo.GetOriginalEdge(edge), positions, count, fixedCount);
                 }
             }
-            return W3.h7cI.x7tL(this.data.I7c8, size);
+            return W3.h7cI.x7tL(this.data.DegreeBuffer, size);
         }
 
         private float BarycenterWeight(GraphNode node, int count, bool downward, int fixedCount, int[] positions)
@@ -1210,19 +1210,19 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 return (float)((fixedCount - 1) * positions[node.iX30()]) / (float)(count - 1);
             }
-            if (!this.data.b7cX.u7AM())
+            if (!this.data.GroupInfo.HasSplits)
             {
                 return this.NodeBarycenter(node, node, count, downward, fixedCount, positions);
             }
-            W3.Q7A7.FySi group = this.data.b7cX.b7A5(node);
+            W3.PortAlignmentSplitter.NodeSplit group = this.data.GroupInfo.GetSplit(node);
             float sum = 0f;
-            foreach (GraphNode member in group.eySv())
+            foreach (GraphNode member in group.Nodes)
             {
                 float weight = this.NodeBarycenter(node, member, count, downward, fixedCount, positions);
                 int memberDegree = downward ? member.OutDegree : member.InDegree;
                 // Each member's own barycenter is stored as well, so that members can be ordered
                 // within the group.
-                this.data.i7c1[member.iX30()] = weight;
+                this.data.GroupNodeWeights[member.iX30()] = weight;
                 sum += memberDegree * weight;
             }
             // This is a degree-weighted average of the member barycenters. For members with
@@ -1243,14 +1243,14 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 for (GraphEdge edge = member.aX3P; edge != null; edge = edge.Next)
                 {
-                    sum += this.OutEdgeTargetPosition(this.data.b7cX.P7Ay(edge), positions, count, fixedCount);
+                    sum += this.OutEdgeTargetPosition(this.data.GroupInfo.GetOriginalEdge(edge), positions, count, fixedCount);
                 }
             }
             else
             {
                 for (GraphEdge edge = member.YX3r; edge != null; edge = edge.NextLinked)
                 {
-                    sum += this.InEdgeSourcePosition(this.data.b7cX.P7Ay(edge), positions, count, fixedCount);
+                    sum += this.InEdgeSourcePosition(this.data.GroupInfo.GetOriginalEdge(edge), positions, count, fixedCount);
                 }
             }
             return sum / degree;
@@ -1258,9 +1258,9 @@ namespace zaldaNia.Layout.Hierarchical
 
         private float InEdgeSourcePosition(GraphEdge edge, int[] positions, int count, int fixedCount)
         {
-            GraphEdge original = this.data.b7cX.P7Ay(edge);
+            GraphEdge original = this.data.GroupInfo.GetOriginalEdge(edge);
             int source = original.Source.iX30();
-            if (this.data.j7cN[source] < 0)
+            if (this.data.LayerIndices[source] < 0)
             {
                 GraphEdge other = original.Next ?? original.Previous;
                 GraphNode target = other.Target;
@@ -1271,9 +1271,9 @@ namespace zaldaNia.Layout.Hierarchical
 
         private float OutEdgeTargetPosition(GraphEdge edge, int[] positions, int count, int fixedCount)
         {
-            GraphEdge original = this.data.b7cX.P7Ay(edge);
+            GraphEdge original = this.data.GroupInfo.GetOriginalEdge(edge);
             int target = original.Target.iX30();
-            if (this.data.j7cN[target] < 0)
+            if (this.data.LayerIndices[target] < 0)
             {
                 GraphEdge other = original.NextLinked ?? original.PreviousLinked;
                 GraphNode source = other.Source;
@@ -1284,7 +1284,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private float SourceSideOffset(GraphEdge edge)
         {
-            sbyte side = this.data.e7cm[edge.Index];
+            sbyte side = this.data.PrimaryFlags[edge.Index];
             if (side != -1)
             {
                 if (side == 1)
@@ -1304,7 +1304,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private float TargetSideOffset(GraphEdge edge)
         {
-            sbyte side = this.data.D7cA[edge.Index];
+            sbyte side = this.data.SecondaryFlags[edge.Index];
             if (side != -1)
             {
                 if (side == 1)
@@ -1323,22 +1323,22 @@ namespace zaldaNia.Layout.Hierarchical
         {
             // Group offsets are 0.01 per unit, so a group value below 30 cannot outweigh a side
             // offset.
-            return this.data.N7cE[edge.Index] * 0.01f;
+            return this.data.PrimaryValues[edge.Index] * 0.01f;
         }
 
         private float TargetGroupOffset(GraphEdge edge)
         {
-            return this.data.H7c3[edge.Index] * 0.01f;
+            return this.data.SecondaryValues[edge.Index] * 0.01f;
         }
 
         private float SourceSecondaryOffset(GraphEdge edge)
         {
-            return this.data.b7cX.t7AN(edge) * 0.01f;
+            return this.data.GroupInfo.GetSourceOrientationId(edge) * 0.01f;
         }
 
         private float TargetSecondaryOffset(GraphEdge edge)
         {
-            return this.data.b7cX.C7AL(edge) * 0.01f;
+            return this.data.GroupInfo.GetTargetOrientationId(edge) * 0.01f;
         }
 
         private void SortChains()
@@ -1349,11 +1349,11 @@ namespace zaldaNia.Layout.Hierarchical
             }
             // Chains are first aligned downward to their predecessors and then upward to their
             // successors. The second pass can override the first.
-            for (int layer = 1; layer < this.data.G7cy.Length; layer++)
+            for (int layer = 1; layer < this.data.Layers.Length; layer++)
             {
                 this.SortChainsByPredecessor(layer);
             }
-            for (int layer = this.data.G7cy.Length - 2; layer >= 0; layer--)
+            for (int layer = this.data.Layers.Length - 2; layer >= 0; layer--)
             {
                 this.SortChainsBySuccessor(layer);
             }
@@ -1389,7 +1389,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private void SortChainsInLayer(int layer, Predicate<GraphNode> isChainNode, NeighborOrdering ordering)
         {
-            NodeList nodes = this.data.G7cy[layer];
+            NodeList nodes = this.data.Layers[layer];
             NodeCell runStart = null;
             bool blocked = false;
             for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.Next)
@@ -1438,16 +1438,16 @@ namespace zaldaNia.Layout.Hierarchical
         private void SortRun(NodeCell start, NodeCell end, NeighborOrdering ordering)
         {
             int count = this.CollectMatching(start, end, ordering.HasLayeredNeighbor);
-            W3.Sh.TW7<GraphNode>(this.data.Y7ce, 0, count, ordering.CompareByNeighbor, this.data.G7cM);
+            W3.Sh.TW7<GraphNode>(this.data.NodeBuffer, 0, count, ordering.CompareByNeighbor, this.data.SortBuffer);
             this.WriteBack(count, start, ordering.HasLayeredNeighbor);
             count = this.CollectMatching(start, end, ordering.HasSide);
-            W3.Sh.TW7<GraphNode>(this.data.Y7ce, 0, count, ordering.CompareByNeighborAndSide, this.data.G7cM);
+            W3.Sh.TW7<GraphNode>(this.data.NodeBuffer, 0, count, ordering.CompareByNeighborAndSide, this.data.SortBuffer);
             this.WriteBack(count, start, ordering.HasSide);
             count = this.CollectMatching(start, end, ordering.HasGroup);
-            W3.Sh.TW7<GraphNode>(this.data.Y7ce, 0, count, ordering.CompareByNeighborSideAndGroup, this.data.G7cM);
+            W3.Sh.TW7<GraphNode>(this.data.NodeBuffer, 0, count, ordering.CompareByNeighborSideAndGroup, this.data.SortBuffer);
             this.WriteBack(count, start, ordering.HasGroup);
             count = this.CollectMatching(start, end, ordering.HasSecondaryGroup);
-            W3.Sh.TW7<GraphNode>(this.data.Y7ce, 0, count, ordering.CompareByNeighborSideAndSecondaryGroup, this.data.G7cM);
+            W3.Sh.TW7<GraphNode>(this.data.NodeBuffer, 0, count, ordering.CompareByNeighborSideAndSecondaryGroup, this.data.SortBuffer);
             this.WriteBack(count, start, ordering.HasSecondaryGroup);
         }
 
@@ -1459,7 +1459,7 @@ namespace zaldaNia.Layout.Hierarchical
                 GraphNode node = cell.Info;
                 if (predicate(node))
                 {
-                    this.data.Y7ce[count++] = node;
+                    this.data.NodeBuffer[count++] = node;
                 }
             }
             return count;
@@ -1473,7 +1473,7 @@ namespace zaldaNia.Layout.Hierarchical
         private void WriteBack(int count, NodeCell start, Predicate<GraphNode> predicate)
         {
             NodeCell cell = start;
-            int position = this.data.Y7cL[start.Info.Index];
+            int position = this.data.SequenceIndices[start.Info.Index];
             int written = 0;
             while (written < count)
             {
@@ -1482,9 +1482,9 @@ namespace zaldaNia.Layout.Hierarchical
                     cell = cell.Next;
                     ++position;
                 }
-                GraphNode node = this.data.Y7ce[written];
+                GraphNode node = this.data.NodeBuffer[written];
                 cell.Info = node;
-                this.data.Y7cL[node.Index] = position;
+                this.data.SequenceIndices[node.Index] = position;
                 cell = cell.Next;
                 ++position;
                 ++written;
@@ -1497,13 +1497,13 @@ namespace zaldaNia.Layout.Hierarchical
             // a predecessor in a layer, and an in-edge cost at least as large as its out-edge
             // cost.
             return node.InDegree == 1 && node.OutDegree <= 1
-                && this.data.j7cN[node.YX3r.Source.Index] >= 0 && this.InCrossingWeight(node) >= this.OutCrossingWeight(node);
+                && this.data.LayerIndices[node.YX3r.Source.Index] >= 0 && this.InCrossingWeight(node) >= this.OutCrossingWeight(node);
         }
 
         private bool FollowsSuccessor(GraphNode node)
         {
             return node.OutDegree == 1 && node.InDegree <= 1
-                && this.data.j7cN[node.aX3P.Target.Index] >= 0 && this.OutCrossingWeight(node) >= this.InCrossingWeight(node);
+                && this.data.LayerIndices[node.aX3P.Target.Index] >= 0 && this.OutCrossingWeight(node) >= this.InCrossingWeight(node);
         }
 
         private sealed class CellMover : W3.MXHq
@@ -1529,7 +1529,7 @@ namespace zaldaNia.Layout.Hierarchical
                 int layer = this.layerIndices[node.Index] - 1;
                 if (layer >= 0)
                 {
-                    NodeList nodes = this.sequencer.data.G7cy[layer];
+                    NodeList nodes = this.sequencer.data.Layers[layer];
                     nodes.RemoveCell(cell);
                     nodes.AddLastCell(cell);
                 }

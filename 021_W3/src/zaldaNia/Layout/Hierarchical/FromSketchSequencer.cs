@@ -13,7 +13,7 @@ namespace zaldaNia.Layout.Hierarchical
     /// </summary>
     public class FromSketchSequencer : ISequencer
     {
-        private W3.w7l8 groupingInfo;
+        private W3.GroupingSupport groupingInfo;
         private W3.V7Hm edgeOrderInfo;
         private IMapper<Edge, YList<PointD>> edgePaths;
 
@@ -558,14 +558,14 @@ namespace zaldaNia.Layout.Hierarchical
         public virtual void SequenceNodeLayers([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
         {
             IReadOnlyList<HierarchicalLayoutLayer> layers = layoutContext.Layers;
-            groupingInfo = graph.Context.GetData<W3.w7l8>(HierarchicalLayoutCore.z7xN);
+            groupingInfo = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.z7xN);
             edgeOrderInfo = W3.V7Hm.s7Hp(graph);
 
             // When no alternative group bounds are set, groupBoundsDp is null and the group-aware
             // path below is skipped.
             IMapper<Node, IRectangle> groupBoundsDp = graph.Context.GetItemData<IRectangle>(HierarchicalLayout.AlternativeGroupBoundsDataKey);
 
-            IMapper<Node, bool> unnecessary = groupingInfo.V7RX(graph, layoutContext, groupBoundsDp, null);
+            IMapper<Node, bool> unnecessary = groupingInfo.GetAlternativeNodes(graph, layoutContext, groupBoundsDp, null);
 
             HashSet<W3.S715> groups = new HashSet<W3.S715>();
             if (groupBoundsDp != null)
@@ -578,17 +578,17 @@ namespace zaldaNia.Layout.Hierarchical
                         if (unnecessary[node])
                         {
 
-                            Node ga = groupingInfo.o7u4(node);
+                            Node ga = groupingInfo.GetParent(node);
 
                             // Climbs the group parents until one has a box of its own. The box
                             // test runs before the null test, so the climb relies on finding such
                             // a parent first.
                             while (groupBoundsDp[ga] == null && ga != null)
                             {
-                                ga = groupingInfo.o7u4(ga);
+                                ga = groupingInfo.GetParent(ga);
                             }
 
-                            groups.Add(groupingInfo.P7uZ(ga));
+                            groups.Add(groupingInfo.GetGroupData(ga));
                         }
                     }
                 }
@@ -691,7 +691,7 @@ namespace zaldaNia.Layout.Hierarchical
                         HierarchicalLayoutNodeContext nodeContext = layoutContext.ItemFactory.CreateNormalNodeContext(generated);
                         if (nodeContext != null)
                         {
-                            nodeContext.GroupNode = groupingInfo.o7u4(group.i71c);
+                            nodeContext.GroupNode = groupingInfo.GetParent(group.i71c);
                         }
                         addedNodes.Add(generated);
 
@@ -790,7 +790,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             // Runs after placement in either branch, and hands the grouping data the final
             // context.
-            groupingInfo.Q7l9(layoutContext);
+            groupingInfo.ApplyGroupOrder(layoutContext);
         }
 
         /// <summary>
@@ -1462,12 +1462,12 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                     else if (type == HierarchicalLayoutNodeType.GroupBegin)
                     {
-                        W3.S715 group = groupingInfo.P7uZ(nodeContext.GroupNode);
+                        W3.S715 group = groupingInfo.GetGroupData(nodeContext.GroupNode);
                         node.Layout.SetCenter(group.Q7lm.X, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.GroupEnd)
                     {
-                        W3.S715 group = groupingInfo.P7uZ(nodeContext.GroupNode);
+                        W3.S715 group = groupingInfo.GetGroupData(nodeContext.GroupNode);
                         node.Layout.SetCenter(group.Q7lm.X + group.Q7lm.Width, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
@@ -1771,7 +1771,7 @@ namespace zaldaNia.Layout.Hierarchical
             // at the intersection of the segment that is closest to the preferred intersection point...
             IMapper<Edge, IEnumerable<PointD>> edgePathDp = graph.Context.GetItemData<IEnumerable<PointD>>(HierarchicalLayout.AlternativeEdgePathDataKey);
             IMapper<Node, IRectangle> groupBoundsDp = graph.Context.GetItemData<IRectangle>(HierarchicalLayout.AlternativeGroupBoundsDataKey);
-            YList<Edge> orderedEdges = groupingInfo.P7uI();
+            YList<Edge> orderedEdges = groupingInfo.GetAlternativePathEdges();
             if (orderedEdges != null && orderedEdges.Count != 0)
             {
                 edgePaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<PointD>>();
@@ -1792,11 +1792,11 @@ namespace zaldaNia.Layout.Hierarchical
                 if (crossedBoundaries)
                 {
                     IMapper<Node, int> index2Layer = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
-                    IMapper<Node, bool> unnecessaryNodes = groupingInfo.V7RX(graph, layoutContext, groupBoundsDp, index2Layer);
+                    IMapper<Node, bool> unnecessaryNodes = groupingInfo.GetAlternativeNodes(graph, layoutContext, groupBoundsDp, index2Layer);
 
                     foreach (Edge edge in orderedEdges)
                     {
-                        if (groupingInfo.v7R2(edge))
+                        if (groupingInfo.IsAlternativeEdge(edge))
                         {
                             bool isReversed = unnecessaryNodes[edge.Source];
                             Node nToBeClipped = isReversed ? edge.Source : edge.Target;
@@ -1806,11 +1806,11 @@ namespace zaldaNia.Layout.Hierarchical
                             // climb!
                             while (nsourceGroupNode != null && groupBoundsDp[nsourceGroupNode] == null)
                             {
-                                nsourceGroupNode = groupingInfo.o7u4(nsourceGroupNode);
+                                nsourceGroupNode = groupingInfo.GetParent(nsourceGroupNode);
                             }
                             // This check runs before the null test below, so a climb that ends at
                             // null is reported through this check rather than skipped.
-                            if (!groupingInfo.H7uY(nsourceGroupNode))
+                            if (!groupingInfo.IsGroupNode(nsourceGroupNode))
                             {
                                 throw new InvalidOperationException("Did not find group node!");
                             }
@@ -1820,7 +1820,7 @@ namespace zaldaNia.Layout.Hierarchical
                                 if (layoutContext.GetNodeContext(nToBeClipped).Type != HierarchicalLayoutNodeType.ProxyForEdgeAtGroup
                                         || layoutContext.GetNodeContext(nToBeClipped).GroupNode != nsourceGroupNode)
                                 {
-                                    W3.S715 group = groupingInfo.P7uZ(nsourceGroupNode);
+                                    W3.S715 group = groupingInfo.GetGroupData(nsourceGroupNode);
                                     YList<PointD> path = W3.rXAg.rXA5(edge);
                                     ClipPathToGroup(path, group.f7lR, isReversed);
 

@@ -647,7 +647,7 @@ namespace zaldaNia.Layout.Hierarchical
       if (nodeType == HierarchicalLayoutNodeType.GroupBegin || nodeType == HierarchicalLayoutNodeType.GroupEnd ||
           nodeType == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup)
       {
-        var groupNode = this.stripeDescriptor.o7u4(this.context.GetNodeContext(associatedNode).GroupNode);
+        var groupNode = this.stripeDescriptor.GetParent(this.context.GetNodeContext(associatedNode).GroupNode);
         proxyContext.GroupNode = groupNode;
       }
       else
@@ -1450,9 +1450,9 @@ namespace zaldaNia.Layout.Hierarchical
       // holds.
       node.Layout.SetSize(4d, 4d);
       CreateGridComponentBusNodeContext(node, groupNode, column);
-      if(stripeDescriptor.U7Rm())
+      if(stripeDescriptor.HasGroups)
       {
-        stripeDescriptor.P7uZ(groupNode).r71y(node);
+        stripeDescriptor.GetGroupData(groupNode).r71y(node);
       }
       layer.Add(node);
       return node;
@@ -1553,7 +1553,7 @@ namespace zaldaNia.Layout.Hierarchical
       HierarchicalLayoutNodeContext borderContext = new GroupNodeContext(column, groupNode, layer, type,
                                                               GetNodeMargin(groupNode));
       nodeContexts[node] = borderContext;
-      stripeDescriptor.P7uZ(groupNode).r71y(node);
+      stripeDescriptor.GetGroupData(groupNode).r71y(node);
       return node;
     }
 

@@ -833,7 +833,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             int[] layer = new int[graph.Nodes.Count];
 
-            W3.q7yQ tool = W3.q7yQ.D7yS(graph, context, layer, new int[graph.Nodes.Count],
+            W3.EdgeOrderComparers tool = W3.EdgeOrderComparers.CreateFromLayers(graph, context, layer, new int[graph.Nodes.Count],
                 new sbyte[graph.Edges.Count], new int[graph.Edges.Count],
                 edge => context.GetEdgeContext(edge)?.Y7xB() ?? 0, new sbyte[graph.Edges.Count], new int[graph.Edges.Count],
                 edge => context.GetEdgeContext(edge)?.h7xz() ?? 0, W3.bg4L.bg4A, W3.G7ZO.t7Zr, W3.UgCC.dgC4);
@@ -847,24 +847,24 @@ namespace zaldaNia.Layout.Hierarchical
             }
 
             IComparer<Edge> inEdgeComparer =
-                tool.x7yw(true);
+                tool.CreateOrderComparer(true);
 
-            if (inEdgeComparer is W3.q7yQ.PyQo)
+            if (inEdgeComparer is W3.EdgeOrderComparers.SourceOrderComparer)
             {
-                W3.q7yQ.PyQo pyQo = (W3.q7yQ.PyQo)inEdgeComparer;
-                pyQo.fyQQ(new EdgePortCandidateComparer(
+                W3.EdgeOrderComparers.SourceOrderComparer pyQo = (W3.EdgeOrderComparers.SourceOrderComparer)inEdgeComparer;
+                pyQo.SetOppositeAdjustmentComparer(new EdgePortCandidateComparer(
                     graph.Context.GetItemData<EdgePortCandidates>(EdgePortCandidates
-                        .TargetPortCandidatesDataKey), pyQo.CyQG()));
+                        .TargetPortCandidatesDataKey), pyQo.GetOppositeAdjustmentComparer()));
             }
 
             IComparer<Edge> outEdgeComparer =
-                tool.x7yw(false);
-            if (outEdgeComparer is W3.q7yQ.EyQZ)
+                tool.CreateOrderComparer(false);
+            if (outEdgeComparer is W3.EdgeOrderComparers.TargetOrderComparer)
             {
-                W3.q7yQ.EyQZ eyQ = (W3.q7yQ.EyQZ)outEdgeComparer;
-                eyQ.TyQ6(new EdgePortCandidateComparer(
+                W3.EdgeOrderComparers.TargetOrderComparer eyQ = (W3.EdgeOrderComparers.TargetOrderComparer)outEdgeComparer;
+                eyQ.SetOppositeAdjustmentComparer(new EdgePortCandidateComparer(
                     graph.Context.GetItemData<EdgePortCandidates>(EdgePortCandidates
-                        .SourcePortCandidatesDataKey), eyQ.oyQs()));
+                        .SourcePortCandidatesDataKey), eyQ.GetOppositeAdjustmentComparer()));
             }
 
             return new IComparer<Edge>[]

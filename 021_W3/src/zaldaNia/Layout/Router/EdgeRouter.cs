@@ -97,7 +97,7 @@ namespace zaldaNia.Layout.Router
         /// The edge data used during the current layout run.
         /// </summary>
         [CanBeNull]
-        private W3.yWje routingData;
+        private W3.EdgeRoutingData routingData;
 
         /// <summary>
         /// The bus data used during the current layout run.
@@ -286,7 +286,7 @@ namespace zaldaNia.Layout.Router
         {
             // During a run, the run's edge data takes precedence over the graph's mapping.
             if (routingData != null) {
-                return routingData.GWjc(edge);
+                return routingData.GetEdgeDescriptor(edge);
             }
 
             return GetMappedEdgeDescriptor(edge);
@@ -716,20 +716,20 @@ namespace zaldaNia.Layout.Router
         /// <param name="data">the edge data</param>
         /// <param name="includeAll">true, if edges that are not routed are included into the result.</param>
         /// <returns>groups of edges such that each bus group is contained in one group.</returns>
-        private IList<YList<Edge>> GroupEdges(ILinkedItemEnumerable<Edge> edges, W3.yWje data, bool includeAll)
+        private IList<YList<Edge>> GroupEdges(ILinkedItemEnumerable<Edge> edges, W3.EdgeRoutingData data, bool includeAll)
         {
             // Each non-bus edge forms its own group. Bus edges are grouped per bus, and the
             // backbone edge itself is left out of its bus group.
             var groups = new YList<YList<Edge>>();
-            if (data.rWjv()) {
+            if (data.HasBorderedNetworks()) {
                 var groupOfBus = new W3.Myk<W3.SWMa, YList<Edge>>();
                 var backboneGroups = new YList<YList<Edge>>();
-                foreach (var bus in data.QWjz()) {
+                foreach (var bus in data.BorderedNetworks()) {
                     var busEdges = new YList<Edge>();
                     groupOfBus[bus] = busEdges;
                     if (bus.kWMF()) {
                         var backboneEdge = bus.wWMI();
-                        if (data.jWwE(backboneEdge)) {
+                        if (data.IsHierarchicalEdge(backboneEdge)) {
                             // Backbone edges that are to be routed get single groups, and these
                             // groups come before all the others.
                             backboneGroups.Add(new YList<Edge>(backboneEdge));
@@ -738,8 +738,8 @@ namespace zaldaNia.Layout.Router
                 }
 
                 foreach (var edge in edges) {
-                    if (includeAll || data.jWwE(edge)) {
-                        var bus = data.OWw5(edge);
+                    if (includeAll || data.IsHierarchicalEdge(edge)) {
+                        var bus = data.GetBorderedNetwork(edge);
                         if (bus == null) {
                             groups.Add(new YList<Edge>(edge));
                         }
@@ -749,7 +749,7 @@ namespace zaldaNia.Layout.Router
                     }
                 }
 
-                foreach (var bus in data.QWjz()) {
+                foreach (var bus in data.BorderedNetworks()) {
                     var busEdges = groupOfBus[bus];
                     if (busEdges.tRP != 0) {
                         if (bus.kWMF()) {
@@ -770,7 +770,7 @@ namespace zaldaNia.Layout.Router
             }
 
             foreach (var edge in edges) {
-                if (includeAll || data.jWwE(edge)) {
+                if (includeAll || data.IsHierarchicalEdge(edge)) {
                     groups.Add(new YList<Edge>(edge));
                 }
             }
@@ -778,7 +778,7 @@ namespace zaldaNia.Layout.Router
             return groups;
         }
 
-        private void SortByFrozenEnds(YList<Edge> edges, W3.yWje data)
+        private void SortByFrozenEnds(YList<Edge> edges, W3.EdgeRoutingData data)
         {
             if (edges.Count > 1) {
                 edges.Sort(new FrozenEndComparer(data));
@@ -824,23 +824,23 @@ namespace zaldaNia.Layout.Router
             return result;
         }
 
-        private static void PrepareEdgeData(LayoutGraph graph, W3.yWje data)
+        private static void PrepareEdgeData(LayoutGraph graph, W3.EdgeRoutingData data)
         {
-            if (data.dWjJ() || data.lWjT()) {
+            if (data.PortCandidatesModified() || data.NodePortCandidatesModified()) {
                 foreach (var edge in graph.Edges) {
                     data.DWjZ(edge);
                 }
             }
         }
 
-        private static void SplitMultiSideCandidates(LayoutGraph graph, W3.yWje data, bool source)
+        private static void SplitMultiSideCandidates(LayoutGraph graph, W3.EdgeRoutingData data, bool source)
         {
-            if (!data.dWjJ()) {
+            if (!data.PortCandidatesModified()) {
                 return;
             }
 
             foreach (var edge in graph.Edges) {
-                var candidates = data.lWjk(edge, source);
+                var candidates = data.GetPortCandidates(edge, source);
                 if (candidates != null) {
                     var changed = false;
                     var newCandidates = new YList<LayoutPortCandidate>();
@@ -870,7 +870,7 @@ namespace zaldaNia.Layout.Router
 
                     // The candidate list is rewritten only if at least one candidate was split.
                     if (changed) {
-                        data.TWjf(edge, newCandidates, source);
+                        data.MapPortCandidates(edge, newCandidates, source);
                     }
                 }
             }
@@ -1047,14 +1047,14 @@ namespace zaldaNia.Layout.Router
         {
             LogStart(W3.tYZ.r1d());
             PartitionCell.RWbC();
-            routingData = new W3.yWje(graph, DefaultEdgeDescriptor, affectedEdges, true);
+            routingData = new W3.EdgeRoutingData(graph, DefaultEdgeDescriptor, affectedEdges, true);
             startTime = W3.tYZ.wYB();
             try {
                 var sortedBlocks = W3.SW3A.TW3Y(graph, routingData);
 
                 //if there are no blocks, all edges are routed together
                 if (sortedBlocks.Count == 0) {
-                    routingData.MWw2(null);
+                    routingData.MapToExistingPorts(null);
                     RouteEdges(graph, startTime);
                     return;
                 }
@@ -1065,12 +1065,12 @@ namespace zaldaNia.Layout.Router
                 // Only descriptors with a positive minimum-edge-distance cost affect the distance
                 // passed to the blocks.
                 foreach (var edge in graph.Edges) {
-                    var descriptor = routingData.GWjc(edge);
+                    var descriptor = routingData.GetEdgeDescriptor(edge);
                     if (descriptor != null && descriptor.EdgeRouterCosts.MinimumEdgeDistanceCost > 0) {
                         maxMinEdgeDist = Math.Max(maxMinEdgeDist, descriptor.MinimumEdgeDistance);
                     }
 
-                    if (routingData.jWwE(edge)) {
+                    if (routingData.IsHierarchicalEdge(edge)) {
                         edgesCount++;
                         hider.Hide(edge);
                     }
@@ -1145,12 +1145,12 @@ namespace zaldaNia.Layout.Router
                         foreach (var edgeToFix in block.TWAz()) {
                             // The committed edges get the same flag as simple edges, so that later
                             // blocks and the final run do not route them again.
-                            routingData.EWw3(edgeToFix, false);
+                            routingData.SetHierarchicalEdge(edgeToFix, false);
                         }
                     }
                 }
 
-                routingData.MWw2(null);
+                routingData.MapToExistingPorts(null);
 
                 // Edges still hidden here are routed together in one final run, with a fresh start
                 // time.
@@ -1170,7 +1170,7 @@ namespace zaldaNia.Layout.Router
         /// </summary>
         private RoutingResult RouteBlock(LayoutGraph graph, W3.VWAC block, double minimumEdgeDist, int partCount, YList<YList<LineSegment>> segments)
         {
-            routingData.MWw2(block);
+            routingData.MapToExistingPorts(block);
             if (!W3.SW3A.rW38(graph, routingData, this, block, minimumEdgeDist, segments)) {
                 return null;
             }
@@ -1192,7 +1192,7 @@ namespace zaldaNia.Layout.Router
 
             var paths = new List<PointD[]>();
             foreach (var edge in block.TWAz()) {
-                var costs = routingData.GWjc(edge).EdgeRouterCosts;
+                var costs = routingData.GetEdgeDescriptor(edge).EdgeRouterCosts;
                 var path = W3.rXAg.JXAN(edge);
                 // Path length is weighted by each edge's own length cost.
                 cost += W3.rXAg.iXAu(path) * costs.EdgeLengthCost;
@@ -1253,10 +1253,10 @@ namespace zaldaNia.Layout.Router
             computedBuses = buses;
         }
 
-        private static double ComputeBusCost(W3.VWAC block, IMapper<Edge, double> edgeCosts, W3.yWje data, double normalization)
+        private static double ComputeBusCost(W3.VWAC block, IMapper<Edge, double> edgeCosts, W3.EdgeRoutingData data, double normalization)
         {
             var firstEdge = block.TWAz().First;
-            var costs = data.GWjc(firstEdge).EdgeRouterCosts;
+            var costs = data.GetEdgeDescriptor(firstEdge).EdgeRouterCosts;
 
             double cost = 0;
             double backboneLength = 0;
@@ -1283,19 +1283,19 @@ namespace zaldaNia.Layout.Router
             // The straight-line shortcut is taken only when the stop duration is zero, labels are
             // not integrated and the checked value is null. With the default stop duration of
             // MaxValue, it is never taken.
-            if (StopDuration > TimeSpan.Zero || IsIntegratedEdgeLabeling() || routingData.xWwg() != null) {
+            if (StopDuration > TimeSpan.Zero || IsIntegratedEdgeLabeling() || routingData.GetExistingPorts() != null) {
                 return false;
             }
 
             simpleEdges = new List<Edge>();
             allSimple = true;
 
-            foreach (var edge in graph.Edges.Where(routingData.jWwE)) {
+            foreach (var edge in graph.Edges.Where(routingData.IsHierarchicalEdge)) {
                 var descriptor = GetEdgeDescriptor(edge);
 
                 // checks if the route has no port constraints
-                if (routingData.yWjp(edge, true) == null && routingData.yWjp(edge, false) == null &&
-                    routingData.wWjh(edge, true) == null && routingData.wWjh(edge, false) == null &&
+                if (routingData.GetEdgeGroupId(edge, true) == null && routingData.GetEdgeGroupId(edge, false) == null &&
+                    routingData.GetPortGroupId(edge, true) == null && routingData.GetPortGroupId(edge, false) == null &&
                     !descriptor.DirectGroupContentEdgeRouting) {
                     if (descriptor.IntermediateRoutingPoints == null || !descriptor.IntermediateRoutingPoints.Any()) {
                         if (descriptor.EdgeRouterCosts.jWOZ()) {
@@ -1363,7 +1363,7 @@ namespace zaldaNia.Layout.Router
         }
 
         //Routes the edges of backbones with a single edge again while the other backbones stay fixed.
-        private void RerouteBackboneSegments(W3.VWAC block, LayoutGraph graph, W3.yWje data,
+        private void RerouteBackboneSegments(W3.VWAC block, LayoutGraph graph, W3.EdgeRoutingData data,
             IMapper<Edge, double> edgeCosts)
         {
             // If any segment of the block has no backbone, nothing is rerouted.
@@ -1401,9 +1401,9 @@ namespace zaldaNia.Layout.Router
             }
 
             if (!W3.vu.yR(singleEdgeGroups)) {
-                data.MWw2(block);
+                data.MapToExistingPorts(block);
                 RouteEdges(graph, W3.tYZ.wYB(), edgeCosts);
-                data.MWw2(null);
+                data.MapToExistingPorts(null);
                 // The segment state of the single-edge groups is switched back on after their
                 // edges are rerouted.
                 foreach (var group in singleEdgeGroups) {
@@ -1449,7 +1449,7 @@ namespace zaldaNia.Layout.Router
                 // In a mixed graph, the simple edges are flagged so that the path search below
                 // skips them.
                 foreach (var edge in simpleEdges) {
-                    routingData.EWw3(edge, false);
+                    routingData.SetHierarchicalEdge(edge, false);
                 }
             }
 
@@ -1533,7 +1533,7 @@ namespace zaldaNia.Layout.Router
                 var routedEdgeCount = 0;
                 var originalPaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<PointD>>();
                 foreach (var edge in graph.Edges) {
-                    if (!routingData.jWwE(edge)) {
+                    if (!routingData.IsHierarchicalEdge(edge)) {
                         // Edges that are not routed are made orthogonal only while the search
                         // runs. They are restored by RestorePaths before the post-processing.
                         OrthogonalizeFixedEdge(edge, originalPaths);
@@ -1541,7 +1541,7 @@ namespace zaldaNia.Layout.Router
                     }
 
                     routedEdgeCount++;
-                    if (routingData.GWjc(edge).RoutingStyle == RoutingStyle.Octilinear) {
+                    if (routingData.GetEdgeDescriptor(edge).RoutingStyle == RoutingStyle.Octilinear) {
                         if (octilinearEdges == null) {
                             octilinearEdges = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
                         }
@@ -1741,13 +1741,13 @@ namespace zaldaNia.Layout.Router
             var originalPaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<PointD>>();
             var hasGroups = W3.rXAg.DXAO(graph);
             foreach (var edge in graph.Edges) {
-                if (!routingData.jWwE(edge)) {
+                if (!routingData.IsHierarchicalEdge(edge)) {
                     hider.Hide(edge);
                     continue;
                 }
 
                 var path = W3.rXAg.JXAN(edge);
-                var intermediatePoints = routingData.GWjc(edge).IntermediateRoutingPoints;
+                var intermediatePoints = routingData.GetEdgeDescriptor(edge).IntermediateRoutingPoints;
                 var hasIntermediatePoints = intermediatePoints != null && !W3.Y7L.P7O(intermediatePoints);
                 // Hidden edges are left out of the collinear-bend removal below.
                 if (edge.SelfLoop && !hasIntermediatePoints && W3.rXAg.GXAl(path) <= 3) {
@@ -1759,7 +1759,7 @@ namespace zaldaNia.Layout.Router
                 var targetBounds = edge.Target.Layout.Bounds;
                 PointD[] clippedPath;
 
-                var directGroupContentRouting = routingData.GWjc(edge).DirectGroupContentEdgeRouting;
+                var directGroupContentRouting = routingData.GetEdgeDescriptor(edge).DirectGroupContentEdgeRouting;
                 if (!hasGroups || edge.SelfLoop || directGroupContentRouting) {
                     clippedPath = path;
                 }
@@ -1903,7 +1903,7 @@ namespace zaldaNia.Layout.Router
 
         private bool IsBusMember(Edge edge)
         {
-            var bus = routingData.OWw5(edge);
+            var bus = routingData.GetBorderedNetwork(edge);
             // Only bus edges that fail the qWMc check count as members, and these are never
             // selected for rerouting on their own.
             return bus != null && !bus.qWMc();
@@ -2243,12 +2243,12 @@ namespace zaldaNia.Layout.Router
         /// <summary>
         /// Sets the edge data of the current run.
         /// </summary>
-        internal void SetRoutingData(W3.yWje data)
+        internal void SetRoutingData(W3.EdgeRoutingData data)
         {
             routingData = data;
         }
 
-        internal W3.yWje GetRoutingData()
+        internal W3.EdgeRoutingData GetRoutingData()
         {
             return routingData;
         }
@@ -2334,23 +2334,23 @@ namespace zaldaNia.Layout.Router
             /// <param name="edge">the edge to count the frozen ends of</param>
             /// <param name="edgeData">the edge data</param>
             /// <returns>how many end points are frozen.</returns>
-            internal int CountFrozenEnds(Edge edge, W3.yWje edgeData)
+            internal int CountFrozenEnds(Edge edge, W3.EdgeRoutingData edgeData)
             {
                 var count = 0;
-                if (edgeData.SWwA(edge.Source)) {
+                if (edgeData.IsFakeGroupNode(edge.Source)) {
                     count++;
                 }
 
-                if (edgeData.SWwA(edge.Target)) {
+                if (edgeData.IsFakeGroupNode(edge.Target)) {
                     count++;
                 }
 
                 return count;
             }
 
-            private readonly W3.yWje data;
+            private readonly W3.EdgeRoutingData data;
 
-            public FrozenEndComparer(W3.yWje data)
+            public FrozenEndComparer(W3.EdgeRoutingData data)
             {
                 this.data = data;
             }
@@ -2409,10 +2409,10 @@ namespace zaldaNia.Layout.Router
                 edges.AddAll(segment.iW37().Edges);
             }
 
-            internal void SetEdgesState(bool state, W3.yWje data)
+            internal void SetEdgesState(bool state, W3.EdgeRoutingData data)
             {
                 foreach (var edge in edges) {
-                    data.EWw3(edge, state);
+                    data.SetHierarchicalEdge(edge, state);
                 }
             }
 
@@ -2584,7 +2584,7 @@ namespace zaldaNia.Layout.Router
         {
             internal bool IsSkipped(Edge edge)
             {
-                if (!RoutingData.jWwE(edge)) {
+                if (!RoutingData.IsHierarchicalEdge(edge)) {
                     return true;
                 }
 
@@ -2607,7 +2607,7 @@ namespace zaldaNia.Layout.Router
             public EdgeRouter Router;
             public bool SkipLabeledEdges;
 
-            public W3.yWje RoutingData;
+            public W3.EdgeRoutingData RoutingData;
         }
 
 

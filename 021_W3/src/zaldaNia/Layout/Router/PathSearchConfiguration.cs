@@ -122,7 +122,7 @@ namespace zaldaNia.Layout.Router
 			return GetLayoutDataProvider ().DWjZ (a) ;
 		}
 
-		internal yWje GetLayoutDataProvider ()
+		internal EdgeRoutingData GetLayoutDataProvider ()
 		{
 			return this.EdgeRouter.CWOu () ;
 		}

@@ -154,7 +154,7 @@ namespace zaldaNia.Layout.Router
 
 		internal oWPy GetAdjacencyHandler ( Edge a )
 		{
-			return Configuration.GetLayoutDataProvider () .nWwY (a, Configuration.GetRouterPartition ()) ;
+			return Configuration.GetLayoutDataProvider () .GetRouteProcess (a, Configuration.GetRouterPartition ()) ;
 		}
 
 		internal oWPy GetCurrentAdjacencyHandler ()

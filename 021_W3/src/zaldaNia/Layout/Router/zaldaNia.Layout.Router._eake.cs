@@ -83,7 +83,7 @@ namespace zaldaNia.Layout.Router {
             // edgesToRoute still follows the scope.
             IMapper<Edge, bool> selectedEdges = routedEdgesOverride ?? routedEdges;
             EdgeRouterEdgeDescriptor defaultDescriptor = router.DefaultEdgeDescriptor;
-            yWje descriptorMap = new yWje(graph, defaultDescriptor, selectedEdges, false);
+            EdgeRoutingData descriptorMap = new EdgeRoutingData(graph, defaultDescriptor, selectedEdges, false);
             // With explicit descriptors, this stage's segment length and ratio are not copied to
             // the default descriptor. Edges whose descriptor is null get the router default
             // unchanged.
@@ -91,7 +91,7 @@ namespace zaldaNia.Layout.Router {
                 foreach (Edge edge in graph.Edges) {
                     EdgeRouterEdgeDescriptor descriptor = edgeDescriptors[edge];
                     if (descriptor != null) {
-                        descriptorMap.AWjq(edge, descriptor);
+                        descriptorMap.MapEdgeDescriptor(edge, descriptor);
                     }
                 }
             } else {
