@@ -17,7 +17,7 @@ namespace W3 {
     /// The first edge that is not rerouted decides the result from its current port, so edges that
     /// keep their layout win over any candidate data.
     /// </summary>
-    internal zaldaNia.Layout.LayoutPortCandidate FindCommonPortCandidate(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Layout.Graph.Node node, zaldaNia.Layout.Graph.LayoutGraph graph, EdgeRoutingData data, object groupId) {
+    internal zaldaNia.Layout.LayoutPortCandidate FindCommonPortCandidate(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Layout.Graph.Node node, zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data, object groupId) {
       foreach (zaldaNia.Layout.Graph.Edge edge in edges) {
         // An edge counts as ending at the source only when the node is its source and its source
         // end belongs to this group; otherwise its target end is used.
@@ -80,7 +80,7 @@ namespace W3 {
     /// Returns a candidate only if the end has exactly one candidate and that one passes fjt; zero
     /// or several candidates yield null.
     /// </summary>
-    private static zaldaNia.Layout.LayoutPortCandidate GetSingleFixedCandidate(zaldaNia.Layout.Graph.Edge edge, bool atSource, EdgeRoutingData data) {
+    private static zaldaNia.Layout.LayoutPortCandidate GetSingleFixedCandidate(zaldaNia.Layout.Graph.Edge edge, bool atSource, zaldaNia.Layout.Internal.EdgeRoutingData data) {
       System.Collections.Generic.IEnumerable<zaldaNia.Layout.LayoutPortCandidate> candidates = data.GetPortCandidates(edge, atSource);
       System.Collections.Generic.List<zaldaNia.Layout.LayoutPortCandidate> candidateList;
       if (candidates == null)
@@ -91,7 +91,7 @@ namespace W3 {
       if (list == null || list.Count != 1)
         return (zaldaNia.Layout.LayoutPortCandidate) null;
       zaldaNia.Layout.LayoutPortCandidate single = nmw.lmv<zaldaNia.Layout.LayoutPortCandidate>(list);
-      if (!single.fjt())
+      if (!single.IsConcrete)
         return (zaldaNia.Layout.LayoutPortCandidate) null;
       return single;
     }
@@ -107,7 +107,7 @@ namespace W3 {
     /// Returns null when the node has its own node port candidates, so they are left in charge of
     /// the node.
     /// </summary>
-    private zaldaNia.Layout.LayoutPortCandidate ChooseCandidateFromPaths(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Layout.Graph.Node node, EdgeRoutingData data, object groupId) {
+    private zaldaNia.Layout.LayoutPortCandidate ChooseCandidateFromPaths(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Layout.Graph.Node node, zaldaNia.Layout.Internal.EdgeRoutingData data, object groupId) {
       if (this.HasNodePortCandidates(node)) {
         return (zaldaNia.Layout.LayoutPortCandidate) null;
       }
@@ -127,7 +127,7 @@ namespace W3 {
       }
       zaldaNia.Layout.LayoutPortCandidate candidate = PortGroupCandidateFinder.ChooseCandidateBySides(edges, node, data, groupId, directionCounts);
       if (candidate != null) {
-        if (candidate.fjt()) {
+        if (candidate.IsConcrete) {
           return candidate;
         }
         // A candidate failing fjt has no offset of its own, so a spaced offset is computed and a
@@ -184,7 +184,7 @@ namespace W3 {
     /// center of the opposite nodes while keeping clear of corners and of ports already used by
     /// other edges.
     /// </summary>
-    private static zaldaNia.Geometry.PointD CalculatePortOffset(zaldaNia.Layout.PortSides side, zaldaNia.Layout.Graph.Node node, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, EdgeRoutingData data) {
+    private static zaldaNia.Geometry.PointD CalculatePortOffset(zaldaNia.Layout.PortSides side, zaldaNia.Layout.Graph.Node node, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Layout.Internal.EdgeRoutingData data) {
       zaldaNia.Geometry.PointD center = node.Layout.Center;
       zaldaNia.Geometry.RectD bounds = node.Layout.Bounds;
       double cornerDistance = PortGroupCandidateFinder.GetMaximumCornerDistance(edges, data);
@@ -328,7 +328,7 @@ namespace W3 {
     /// The largest value over the bundle is used so that no edge's spacing is broken; edges without
     /// a descriptor add nothing, and an empty bundle gives 0.
     /// </summary>
-    private static double GetMaximumCornerDistance(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, EdgeRoutingData data) {
+    private static double GetMaximumCornerDistance(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Layout.Internal.EdgeRoutingData data) {
       double maximum = 0.0;
       foreach (zaldaNia.Layout.Graph.Edge edge in edges) {
         zaldaNia.Layout.Router.EdgeRouterEdgeDescriptor edgeRouterEdgeDescriptor = data.GetEdgeDescriptor(edge);
@@ -338,7 +338,7 @@ namespace W3 {
       return maximum;
     }
 
-    private static double GetMaximumEdgeDistance(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, EdgeRoutingData data) {
+    private static double GetMaximumEdgeDistance(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Layout.Internal.EdgeRoutingData data) {
       double maximum = 0.0;
       foreach (zaldaNia.Layout.Graph.Edge edge in edges) {
         zaldaNia.Layout.Router.EdgeRouterEdgeDescriptor edgeRouterEdgeDescriptor = data.GetEdgeDescriptor(edge);
@@ -376,7 +376,7 @@ namespace W3 {
     /// no more than the best cost plus the route count gap, e.g. gap 2 lets a candidate of cost 3
     /// beat one of cost 1.
     /// </summary>
-    private static zaldaNia.Layout.LayoutPortCandidate ChooseCandidateBySides(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Layout.Graph.Node node, EdgeRoutingData data, object groupId, int[] directionCounts) {
+    private static zaldaNia.Layout.LayoutPortCandidate ChooseCandidateBySides(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Layout.Graph.Node node, zaldaNia.Layout.Internal.EdgeRoutingData data, object groupId, int[] directionCounts) {
       System.Collections.Generic.IList<zaldaNia.Layout.LayoutPortCandidate>[] candidatesBySide = new System.Collections.Generic.IList<zaldaNia.Layout.LayoutPortCandidate>[4];
       for (int index = 0; index < candidatesBySide.Length; ++index) {
         candidatesBySide[index] = new System.Collections.Generic.List<zaldaNia.Layout.LayoutPortCandidate>();
@@ -412,7 +412,7 @@ namespace W3 {
       // A candidate matched through a combined side is rebuilt on the single chosen side, keeping
       // its cost and, when fixed, its offset.
       if (best.Side != side) {
-        if (best.fjt())
+        if (best.IsConcrete)
           return zaldaNia.Layout.LayoutPortCandidate.CreateFixed(side, new System.Nullable<zaldaNia.Geometry.PointD>(best.Offset), best.Cost, 1, (zaldaNia.Layout.Graph.LayoutGraph) null);
         else
           return zaldaNia.Layout.LayoutPortCandidate.CreateFree(side, best.Cost, 1, (zaldaNia.Layout.Graph.LayoutGraph) null);
@@ -428,7 +428,7 @@ namespace W3 {
       foreach (zaldaNia.Layout.LayoutPortCandidate candidate in candidates) {
         if (best == null || best.Cost > candidate.Cost)
           best = candidate;
-        else if (best.Cost == candidate.Cost && candidate.fjt())
+        else if (best.Cost == candidate.Cost && candidate.IsConcrete)
           best = candidate;
       }
       return best;
@@ -452,7 +452,7 @@ namespace W3 {
     /// this side. For a rerouted edge, a free candidate on this side clears the list, since its
     /// position is unknown.
     /// </summary>
-    private static zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> GetPortLocationsOnSide(zaldaNia.Layout.Graph.Edge edge, bool atSource, EdgeRoutingData data, zaldaNia.Layout.PortSides side) {
+    private static zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> GetPortLocationsOnSide(zaldaNia.Layout.Graph.Edge edge, bool atSource, zaldaNia.Layout.Internal.EdgeRoutingData data, zaldaNia.Layout.PortSides side) {
       zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> locations = new zaldaNia.Utils.YList<zaldaNia.Geometry.PointD>();
       if (!data.IsHierarchicalEdge(edge)) {
         zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path = rXAg.rXA5(edge);
@@ -466,7 +466,7 @@ namespace W3 {
         zaldaNia.Geometry.PointD center = (atSource ? edge.Source : edge.Target).Layout.Center;
         foreach (zaldaNia.Layout.LayoutPortCandidate layoutPortCandidate in list) {
           if (layoutPortCandidate.IsOnSide(side)) {
-            if (layoutPortCandidate.fjt())
+            if (layoutPortCandidate.IsConcrete)
               locations.Add(center + layoutPortCandidate.Offset);
             else
               return new zaldaNia.Utils.YList<zaldaNia.Geometry.PointD>();
@@ -497,7 +497,7 @@ namespace W3 {
     /// Keeps every candidate tied for the lowest cost, in input order; null data gives an empty
     /// list.
     /// </summary>
-    private static System.Collections.Generic.IList<zaldaNia.Layout.LayoutPortCandidate> GetCheapestCandidates(zaldaNia.Layout.Graph.Edge edge, bool atSource, EdgeRoutingData data) {
+    private static System.Collections.Generic.IList<zaldaNia.Layout.LayoutPortCandidate> GetCheapestCandidates(zaldaNia.Layout.Graph.Edge edge, bool atSource, zaldaNia.Layout.Internal.EdgeRoutingData data) {
       System.Collections.Generic.List<zaldaNia.Layout.LayoutPortCandidate> result = new System.Collections.Generic.List<zaldaNia.Layout.LayoutPortCandidate>();
       System.Collections.Generic.IEnumerable<zaldaNia.Layout.LayoutPortCandidate> layoutPortCandidates = data.GetPortCandidates(edge, atSource);
       if (layoutPortCandidates == null)

@@ -229,7 +229,7 @@ namespace W3 {
       if (chosenMatch == null || !chosenMatch.t5y0())
         return;
       // Uses T5yh when it is fixed, otherwise C5yp.
-      zaldaNia.Layout.LayoutPortCandidate candidate = chosenMatch.T5yh != null && chosenMatch.T5yh.fjt() ? chosenMatch.T5yh : chosenMatch.C5yp;
+      zaldaNia.Layout.LayoutPortCandidate candidate = chosenMatch.T5yh != null && chosenMatch.T5yh.IsConcrete ? chosenMatch.T5yh : chosenMatch.C5yp;
       zaldaNia.Geometry.PointD pointD = portData.vWqr(candidate, atSource);
       YWxq edgePath = this.Context.KW9C().WWtA(edge);
       if (atSource)

@@ -232,22 +232,22 @@ namespace W3
         LayoutPortCandidate targetCandidate = SelectedTargetPortCandidate;
         if (sourceCandidate != null)
         {
-          if (sourceCandidate.Sjk())
+          if (sourceCandidate.IsOnTopSide)
           {
             return true;
           }
-          if (sourceCandidate.njF())
+          if (sourceCandidate.IsOnBottomSide)
           {
             return false;
           }
         }
         if (targetCandidate != null)
         {
-          if (targetCandidate.Sjk())
+          if (targetCandidate.IsOnTopSide)
           {
             return true;
           }
-          if (targetCandidate.njF())
+          if (targetCandidate.IsOnBottomSide)
           {
             return false;
           }

@@ -1026,7 +1026,7 @@ namespace W3
 				for (int i = 0; i < matchingCandidates.Count; i++)
 				{
 					LayoutPortCandidate candidate = matchingCandidates[i];
-					if (candidate.fjt())
+					if (candidate.IsConcrete)
 					{
 						PointD location = portCandidateInfo.vWqr(candidate, atSource);
 						double coordinate = interval.Vertical ? location.Y : location.X;

@@ -87,7 +87,7 @@ namespace W3
 						while (enumerator.MoveNext())
 						{
 							LayoutPortCandidate candidate = enumerator.Current;
-							if (!candidate.fjt() && candidate.Side == PortSides.Any)
+							if (!candidate.IsConcrete && candidate.Side == PortSides.Any)
 							{
 								hasAnySideCandidate = true;
 								break;
@@ -154,7 +154,7 @@ namespace W3
 							// Candidates without a fixed location free the whole side; fixed ones
 							// are kept per entry direction so that their exact coordinate can be
 							// tested later.
-							if (!candidate.fjt())
+							if (!candidate.IsConcrete)
 							{
 								freeEntryDirections[(int)direction.Value] = true;
 							}
@@ -921,7 +921,7 @@ namespace W3
 			{
 				this.owner = owner;
 				PointD? location;
-				if (!candidate.fjt())
+				if (!candidate.IsConcrete)
 				{
 					location = null;
 				}
@@ -937,22 +937,22 @@ namespace W3
 					int index = 0;
 					if (candidate.IsOnSide(PortSides.Top))
 					{
-						Intervals[index] = GetInterval(PortSides.Top, candidate.fjt(), location);
+						Intervals[index] = GetInterval(PortSides.Top, candidate.IsConcrete, location);
 						Directions[index++] = Direction.Down;
 					}
 					if (candidate.IsOnSide(PortSides.Bottom))
 					{
-						Intervals[index] = GetInterval(PortSides.Bottom, candidate.fjt(), location);
+						Intervals[index] = GetInterval(PortSides.Bottom, candidate.IsConcrete, location);
 						Directions[index++] = Direction.Up;
 					}
 					if (candidate.IsOnSide(PortSides.Right))
 					{
-						Intervals[index] = GetInterval(PortSides.Right, candidate.fjt(), location);
+						Intervals[index] = GetInterval(PortSides.Right, candidate.IsConcrete, location);
 						Directions[index++] = Direction.Left;
 					}
 					if (candidate.IsOnSide(PortSides.Left))
 					{
-						Intervals[index] = GetInterval(PortSides.Left, candidate.fjt(), location);
+						Intervals[index] = GetInterval(PortSides.Left, candidate.IsConcrete, location);
 						Directions[index++] = Direction.Right;
 						// Left is checked last, so returning here leaves the arrays fully filled.
 						return;
@@ -960,7 +960,7 @@ namespace W3
 				}
 				else
 				{
-					Intervals = new OrthogonalInterval[] { GetInterval(candidate.Side, candidate.fjt(), location) };
+					Intervals = new OrthogonalInterval[] { GetInterval(candidate.Side, candidate.IsConcrete, location) };
 					Directions = new Direction[] { GetEntryDirection(candidate) };
 				}
 			}

@@ -180,7 +180,7 @@ namespace W3
       return result;
     }
 
-    static internal System.Collections.Generic.List<VWAC> CreateBuses(LayoutGraph graph, EdgeRoutingData data)
+    static internal System.Collections.Generic.List<VWAC> CreateBuses(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data)
     {
       Myk<BusDescriptor, YList<Edge>> busEdges = new Myk<BusDescriptor, YList<Edge>>();
       IList<BusDescriptor> descriptors = CollectBusDescriptors(graph, busEdges);
@@ -231,7 +231,7 @@ namespace W3
           });
     }
 
-    private static System.Collections.Generic.ISet<Edge> FindDisconnectedEdges(LayoutGraph graph, YList<Edge> edges, EdgeRoutingData data)
+    private static System.Collections.Generic.ISet<Edge> FindDisconnectedEdges(LayoutGraph graph, YList<Edge> edges, zaldaNia.Layout.Internal.EdgeRoutingData data)
     {
       YList<IPlaneObject> segments = new YList<IPlaneObject>();
       LayoutGraph structureGraph = LayoutGraph.CreateStructureGraph();
@@ -296,7 +296,7 @@ namespace W3
       return result;
     }
 
-    private static bool HasFixedEdge(YList<Edge> edges, EdgeRoutingData data)
+    private static bool HasFixedEdge(YList<Edge> edges, zaldaNia.Layout.Internal.EdgeRoutingData data)
     {
       foreach (Edge edge in edges)
       {
@@ -308,7 +308,7 @@ namespace W3
       return false;
     }
 
-    private static bool HasEdgeToRoute(YList<Edge> edges, EdgeRoutingData data)
+    private static bool HasEdgeToRoute(YList<Edge> edges, zaldaNia.Layout.Internal.EdgeRoutingData data)
     {
       foreach (Edge edge in edges)
       {
@@ -320,7 +320,7 @@ namespace W3
       return false;
     }
 
-    private static void SplitFixedEdge(Edge edge, LayoutGraph graph, VWAC bus, EdgeRoutingData data, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges)
+    private static void SplitFixedEdge(Edge edge, LayoutGraph graph, VWAC bus, zaldaNia.Layout.Internal.EdgeRoutingData data, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges)
     {
       // A fixed edge whose port already lies inside a bus node is left whole.
       if (IsInsideBusNode(bus, edge.SourcePortLocation) || IsInsideBusNode(bus, edge.TargetPortLocation))
@@ -417,7 +417,7 @@ namespace W3
       return closest;
     }
 
-    static internal bool PrepareBusRouting(LayoutGraph graph, EdgeRoutingData data, zaldaNia.Layout.Router.EdgeRouter router, VWAC bus, double gridSpacing, YList<YList<LineSegment>> previousBackbones)
+    static internal bool PrepareBusRouting(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data, zaldaNia.Layout.Router.EdgeRouter router, VWAC bus, double gridSpacing, YList<YList<LineSegment>> previousBackbones)
     {
       YList<LineSegment> backbone = CalculateBackbone(graph, bus, router, data, gridSpacing);
       // An identical backbone to one already tried means another round would repeat the same
@@ -515,7 +515,7 @@ namespace W3
       return false;
     }
 
-    private static void ConnectToBusNode(EdgeRoutingData data, VWAC bus, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges, Node busNode, Edge edge, bool atSource)
+    private static void ConnectToBusNode(zaldaNia.Layout.Internal.EdgeRoutingData data, VWAC bus, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges, Node busNode, Edge edge, bool atSource)
     {
       GroupKey key = new GroupKey(edge, data, bus.lWEU(), atSource);
       // Edges with the same end node and group id share one connector edge; the connector always
@@ -536,7 +536,7 @@ namespace W3
       originalEdges[busEdge].Add(edge);
     }
 
-    private static void CopyPortCandidates(Edge original, Edge busEdge, EdgeRoutingData data)
+    private static void CopyPortCandidates(Edge original, Edge busEdge, zaldaNia.Layout.Internal.EdgeRoutingData data)
     {
       bool atSource = Object.ReferenceEquals(busEdge.Target, original.Source);
       System.Collections.Generic.IEnumerable<LayoutPortCandidate> candidates = data.GetPortCandidates(original, atSource);
@@ -546,7 +546,7 @@ namespace W3
       }
     }
 
-    private static YList<LineSegment> CalculateBackbone(LayoutGraph graph, VWAC bus, zaldaNia.Layout.Router.EdgeRouter router, EdgeRoutingData data, double gridSpacing)
+    private static YList<LineSegment> CalculateBackbone(LayoutGraph graph, VWAC bus, zaldaNia.Layout.Router.EdgeRouter router, zaldaNia.Layout.Internal.EdgeRoutingData data, double gridSpacing)
     {
       YList<LineSegment> backbone;
       if (bus.kWEX())
@@ -591,7 +591,7 @@ namespace W3
       return backbone;
     }
 
-    private static YList<Edge> GetFixedEdges(VWAC bus, EdgeRoutingData data, LayoutGraph graph)
+    private static YList<Edge> GetFixedEdges(VWAC bus, zaldaNia.Layout.Internal.EdgeRoutingData data, LayoutGraph graph)
     {
       YList<Edge> result = new YList<Edge>();
       foreach (Edge edge in bus.TWAz())
@@ -654,7 +654,7 @@ namespace W3
       }
     }
 
-    private static IMapper<Node, SizeD> EnlargeNodes(LayoutGraph graph, VWAC bus, EdgeRoutingData data, double minimumDistance)
+    private static IMapper<Node, SizeD> EnlargeNodes(LayoutGraph graph, VWAC bus, zaldaNia.Layout.Internal.EdgeRoutingData data, double minimumDistance)
     {
       double enlargement = minimumDistance;
       IMapper<Node, SizeD> originalSizes = graph.CreateNodeDataMap<SizeD>();
@@ -680,7 +680,7 @@ namespace W3
       return null;
     }
 
-    internal static void ApplyBusRoutes(LayoutGraph graph, VWAC bus, EdgeRoutingData data)
+    internal static void ApplyBusRoutes(LayoutGraph graph, VWAC bus, zaldaNia.Layout.Internal.EdgeRoutingData data)
     {
       YList<Edge> busEdges = bus.TWAz();
       bus.AWEu(data);
@@ -825,7 +825,7 @@ namespace W3
       readonly Node node;
       readonly object groupId;
 
-      internal GroupKey(Edge edge, EdgeRoutingData data, BusDescriptor descriptor, bool atSource)
+      internal GroupKey(Edge edge, zaldaNia.Layout.Internal.EdgeRoutingData data, BusDescriptor descriptor, bool atSource)
       {
         this.node = atSource ? edge.Source : edge.Target;
         object id = data.GetPortGroupId(edge, atSource);

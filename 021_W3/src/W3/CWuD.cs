@@ -53,7 +53,7 @@ namespace W3
         // With no fixed candidate, or a fixed exit side, the path may start or end in any cell
         // next to the group cells. Visited begins with the group cells, so the group's own cells
         // are never added.
-        if (candidate == null || !(candidate.fjt()) || specialNode.uWu4())
+        if (candidate == null || !(candidate.IsConcrete) || specialNode.uWu4())
         {
           var visited = new HashSet<PartitionCell>(groupCells);
           if (specialNode.uWu4())
@@ -169,7 +169,7 @@ namespace W3
     /// routing. Otherwise it maps each edge between a group and one of its descendants to a wrapper
     /// of that group, checking the source first.
     /// </summary>
-    internal static IMapper<LayoutEdge, sWuI> nWuw(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, EdgeRoutingData group)
+    internal static IMapper<LayoutEdge, sWuI> nWuw(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData group)
     {
       var defaultDescriptor = edgeRouter.DefaultEdgeDescriptor;
       if (!group.iWj9() && !defaultDescriptor.DirectGroupContentEdgeRouting)
@@ -253,7 +253,7 @@ namespace W3
       var offset = portRelativeLocation - bounds.GetCenter();
       return new List<LayoutPortCandidate>
       {
-        otherCandidate.hja(offset)
+        otherCandidate.WithOffset(offset)
       };
     }
 
@@ -273,7 +273,7 @@ namespace W3
         x = side == PortSides.Left ? -bounds.Width * 0.5 : bounds.Width * 0.5;
         y = candidate.Offset.Y;
       }
-      return candidate.hja(new PointD(x, y));
+      return candidate.WithOffset(new PointD(x, y));
     }
 
     /// <summary>
@@ -311,7 +311,7 @@ namespace W3
       {
         throw new InvalidOperationException("Did not find PortCandidate");
       }
-      if (groupNodeCandidate.fjt())
+      if (groupNodeCandidate.IsConcrete)
       {
         var side = GetBorderSide(specialPortGroupNode.fWuZ().Layout.Bounds, group, groupNodeCandidate, fromSourceToTarget);
         specialPortGroupNode.YWRW(side);
@@ -400,7 +400,7 @@ namespace W3
       return false;
     }
 
-    internal static void TWu9(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter, EdgeRoutingData group, IMapper<LayoutEdge, sWuI> edgeToSpecialNode, bool addGroupsAsObstacles)
+    internal static void TWu9(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData group, IMapper<LayoutEdge, sWuI> edgeToSpecialNode, bool addGroupsAsObstacles)
     {
       var routerData = edgeRouter.iNGF;
       var obstacleContext = routerData.WWSP;
@@ -444,7 +444,7 @@ namespace W3
               path.CWcK(cell);
               var candidate = cell.bWuC;
               // Nodes with a fixed exit side get no port obstacle.
-              if (addGroupsAsObstacles && candidate != null && candidate.fjt() && !(cell.uWu4()) && obstacleContext != null)
+              if (addGroupsAsObstacles && candidate != null && candidate.IsConcrete && !(cell.uWu4()) && obstacleContext != null)
               {
                 var node = path.Source.Data == cell.fWuZ() ? path.Source : path.Target;
                 var location = GetPortLocation(node, candidate);
@@ -533,7 +533,7 @@ namespace W3
     /// routes between the obstacle and the group node, and the original request is rewired to start
     /// or end at the obstacle border.
     /// </summary>
-    private static PathSearchRequest CreatePortObstacleRequest(PathSearchRequest request, gWS3 edgeRouter, dWRh edgeRouterContext, EdgeRoutingData layoutGroup, LayoutPortCandidate obstacleCandidate, LayoutEdge edge, bool fromSourceToTarget)
+    private static PathSearchRequest CreatePortObstacleRequest(PathSearchRequest request, gWS3 edgeRouter, dWRh edgeRouterContext, zaldaNia.Layout.Internal.EdgeRoutingData layoutGroup, LayoutPortCandidate obstacleCandidate, LayoutEdge edge, bool fromSourceToTarget)
     {
       var obstacle = fromSourceToTarget ? request.Source : request.Target;
       var location = GetPortLocation(obstacle, obstacleCandidate);
@@ -644,7 +644,7 @@ namespace W3
       var needsEdgeChange = false;
       foreach (var candidate in groupInfo.TWqx(fromSourceToTarget))
       {
-        if (!(candidate.fjt()))
+        if (!(candidate.IsConcrete))
         {
           continue;
         }
@@ -727,7 +727,7 @@ namespace W3
     /// </summary>
     internal static bool jWuV(RectD groupBounds, cWq2 group, LayoutPortCandidate candidate, bool fromSource)
     {
-      return candidate.fjt() && !(NWG9.yWGh(groupBounds, candidate) || IsOnAllowedBorderSide(groupBounds, group, candidate, fromSource));
+      return candidate.IsConcrete && !(NWG9.yWGh(groupBounds, candidate) || IsOnAllowedBorderSide(groupBounds, group, candidate, fromSource));
     }
 
     private static PointD GetPortLocation(RoutingObstacle node, LayoutPortCandidate candidate)

@@ -527,18 +527,18 @@ namespace W3
 					bool targetIsHelper = !isOriginal[edge.Target];
 					LayoutPortCandidate sourceCandidate = data.d2LV();
 					LayoutPortCandidate targetCandidate = data.T2Lp();
-					// When a helper end node carries a port candidate flagged by fjt(), that end
+					// When a helper end node carries a port candidate flagged by IsConcrete, that end
 					// is pinned to its current offset. This keeps the router from moving the port
 					// along a group side or grid line.
-					if ((sourceIsHelper && sourceCandidate != null && sourceCandidate.fjt()) || (targetIsHelper && targetCandidate != null && targetCandidate.fjt()))
+					if ((sourceIsHelper && sourceCandidate != null && sourceCandidate.IsConcrete) || (targetIsHelper && targetCandidate != null && targetCandidate.IsConcrete))
 					{
 						h2Lk copy = data.y2Lz();
-						if (sourceIsHelper && sourceCandidate != null && sourceCandidate.fjt())
+						if (sourceIsHelper && sourceCandidate != null && sourceCandidate.IsConcrete)
 						{
 							PointD sourceOffset = edge.SourcePortOffset;
 							copy.j2LF(LayoutPortCandidate.CreateFixed(sourceCandidate.Side, sourceOffset, sourceCandidate.Cost, 1, null));
 						}
-						if (targetIsHelper && targetCandidate != null && targetCandidate.fjt())
+						if (targetIsHelper && targetCandidate != null && targetCandidate.IsConcrete)
 						{
 							PointD targetOffset = edge.TargetPortOffset;
 							copy.N2Lf(LayoutPortCandidate.CreateFixed(targetCandidate.Side, targetOffset, targetCandidate.Cost, 1, null));

@@ -73,7 +73,7 @@ namespace W3
 		/// </summary>
 		private CellEntrance intersection;
 
-		internal DependentEdgePair(Node start, YList<Edge> edges, bool returnEdge, bool resourceFlow, object subgraph, EdgeRoutingData router)
+		internal DependentEdgePair(Node start, YList<Edge> edges, bool returnEdge, bool resourceFlow, object subgraph, zaldaNia.Layout.Internal.EdgeRoutingData router)
 		{
 			this.commonNode = start;
 			this.subgraph = subgraph;

@@ -19,8 +19,8 @@ namespace W3
         public DgXe(tggX parent)
         {
             owner = parent;
-            layoutGraph = owner.Lg7P();
-            treeManager = owner.Rg7x();
+            layoutGraph = owner.GetGraph();
+            treeManager = owner.GetHierarchy();
         }
 
         public static YList<Edge> UgXM(tggX parent)
@@ -64,7 +64,7 @@ namespace W3
             {
                 edge = owner.Bggm(edge);
             }
-            z2uB graph = owner.Rg7R().B2PE();
+            z2uB graph = owner.GetEmbedding().GetWeightProvider();
 
             // retrieve a source to target tree path
             Edge backEdge = owner.Bggm(edge);
@@ -80,7 +80,7 @@ namespace W3
 
             YList<fgdu> algoTargetToRoot = new YList<fgdu>();
             edgePath = new YList<Edge>();
-            owner.mggY(edge, edgePath);
+            owner.SetEdgeList(edge, edgePath);
             // Raises the target side to the source's depth, pushing the skipped tree nodes so the
             // downward half can be rebuilt in reverse. For example, depths 2 and 5 push the three
             // target-side nodes at depths 5, 4 and 3.
@@ -109,7 +109,7 @@ namespace W3
                 owner.Pggr(currentEdge);
                 ListCell<Edge>
                 pos = edgePath.AddLast(currentEdge);
-                owner.FggP(currentEdge, pos);
+                owner.SetEdgeCell(currentEdge, pos);
                 owner.Aggl(currentEdge, edge);
 
                 if (prevEdge != null)
@@ -143,7 +143,7 @@ namespace W3
                 owner.Pggr(currentEdge);
                 ListCell<Edge>
                 pos = edgePath.AddLast(currentEdge);
-                owner.FggP(currentEdge, pos);
+                owner.SetEdgeCell(currentEdge, pos);
                 owner.Aggl(currentEdge, edge);
 
                 owner.uggx(currentEdge, prevBackEdge);

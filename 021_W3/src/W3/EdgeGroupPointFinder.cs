@@ -264,7 +264,7 @@ namespace W3 {
 		internal PointD FindPoint(
 			[NotNull] SWMa edgeGroup, 
 			[NotNull] LayoutGraph layoutGraph, 
-			[NotNull] EdgeRoutingData routingData,
+			[NotNull] zaldaNia.Layout.Internal.EdgeRoutingData routingData,
 			double pOIDistance)
 		{
 			IList<PartitionCell>[] array = new IList<PartitionCell>[edgeGroup.aWMq().Count];
@@ -436,7 +436,7 @@ namespace W3 {
 		}
 
 		[NotNull]
-		PointD CalculateCenter([NotNull] SWMa edgeGroup, [NotNull] EdgeRoutingData routingData, bool skipStart) {
+		PointD CalculateCenter([NotNull] SWMa edgeGroup, [NotNull] zaldaNia.Layout.Internal.EdgeRoutingData routingData, bool skipStart) {
 			var node = edgeGroup.hWMt();
 			var yList = edgeGroup.aWMq();
 			var num = 0.0;
@@ -480,7 +480,7 @@ namespace W3 {
 			return pOICenter;
 		}
 
-		static IPoint GetEndPoint([NotNull] Node node, [NotNull] Edge edge, [NotNull] EdgeRoutingData routingData, bool isStart) {
+		static IPoint GetEndPoint([NotNull] Node node, [NotNull] Edge edge, [NotNull] zaldaNia.Layout.Internal.EdgeRoutingData routingData, bool isStart) {
 			var center = node.Layout.Center;
 			if (!isStart) {
 				var points = routingData.GetEdgeDescriptor(edge).IntermediateRoutingPoints;
@@ -496,7 +496,7 @@ namespace W3 {
 		static PointD? GetPreferredPortLocation(
 			[NotNull] Node node, 
 			[NotNull] Edge edge,
-			[NotNull] EdgeRoutingData routingData, 
+			[NotNull] zaldaNia.Layout.Internal.EdgeRoutingData routingData, 
 			[NotNull] PointD pointD)
 		{
 			var isSource = edge.Source == node;
@@ -517,7 +517,7 @@ namespace W3 {
 			}
 			// For this kind of candidate the edge's port offset is written as a side effect, and
 			// the resulting port location is returned.
-			if (layoutPortCandidate.fjt()) {
+			if (layoutPortCandidate.IsConcrete) {
 				if (isSource) {
 					edge.SourcePortOffset = layoutPortCandidate.Offset;
 					return edge.SourcePortLocation;
@@ -544,7 +544,7 @@ namespace W3 {
 		/// This returns the first port side found that is not Any, as soon as an edge gives one,
 		/// and Any if none does.
 		/// </summary>
-		static PortSides GetCommonPortSide([NotNull] SWMa edgeGroup, EdgeRoutingData routingData) {
+		static PortSides GetCommonPortSide([NotNull] SWMa edgeGroup, zaldaNia.Layout.Internal.EdgeRoutingData routingData) {
 			var portCandidateDeterminer = PortSides.Any;
 			foreach (var current in edgeGroup.aWMq()) {
 				var source = current.Source == edgeGroup.hWMt();
@@ -556,7 +556,7 @@ namespace W3 {
 			return portCandidateDeterminer;
 		}
 
-		static PortSides GetPortSide(Edge edge, bool isSource, EdgeRoutingData routingData) {
+		static PortSides GetPortSide(Edge edge, bool isSource, zaldaNia.Layout.Internal.EdgeRoutingData routingData) {
 			var portCandidates = routingData.GetPortCandidates(edge, isSource);
 			if (portCandidates == null) {
 				return PortSides.Any;
@@ -580,7 +580,7 @@ namespace W3 {
 		/// The defaults are 5 when qWMc holds, else 30 for group nodes and 50 otherwise. For other
 		/// nodes the value can only shrink, down to the closest first bend or opposite node.
 		/// </summary>
-		double GetMinimumDistance([NotNull] SWMa edgeGroup, [NotNull] EdgeRoutingData routingData) {
+		double GetMinimumDistance([NotNull] SWMa edgeGroup, [NotNull] zaldaNia.Layout.Internal.EdgeRoutingData routingData) {
 			var node = edgeGroup.hWMt();
 			if (this.IsGroupNode(node)) {
 				return edgeGroup.qWMc() ? 5.0 : 30.0;
@@ -653,7 +653,7 @@ namespace W3 {
 		IList<Area> CollectObstacles(
 			[NotNull] SWMa edgeGroup, 
 			[NotNull] LayoutGraph layoutGraph, 
-			[NotNull] EdgeRoutingData routingData, 
+			[NotNull] zaldaNia.Layout.Internal.EdgeRoutingData routingData, 
 			double labelSpace, 
 			[NotNull] RectD queryCallBounds)
 		{
@@ -718,7 +718,7 @@ namespace W3 {
 
 		bool RoutesInsideGroup(
 			[NotNull] SWMa edgeGroup, 
-			[NotNull] EdgeRoutingData routingData,
+			[NotNull] zaldaNia.Layout.Internal.EdgeRoutingData routingData,
 			[NotNull] LayoutGraph layoutGraph)
 		{
 			if (!rXAg.DXAO(layoutGraph)) {
@@ -831,7 +831,7 @@ namespace W3 {
 		QueryArea CreateQueryArea(
 			[NotNull] SWMa edgeGroup,
 			[NotNull] LayoutGraph layoutGraph, 
-			[NotNull] EdgeRoutingData routingData, 
+			[NotNull] zaldaNia.Layout.Internal.EdgeRoutingData routingData, 
 			double labelSpace)
 		{
 			var node = edgeGroup.hWMt();

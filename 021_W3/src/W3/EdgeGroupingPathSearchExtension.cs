@@ -182,7 +182,7 @@ namespace W3
         {
             LayoutGraph graph = Configuration.Graph;
             Myk<EdgeGroup, EdgeGroup> groups = new Myk<EdgeGroup, EdgeGroup>();
-            EdgeRoutingData routingData = Configuration.LW9S();
+            zaldaNia.Layout.Internal.EdgeRoutingData routingData = Configuration.LW9S();
             foreach (Edge edge in graph.Edges)
             {
                 SWMa groupingEdgeDescriptor = routingData.GetBorderedNetwork(edge);

@@ -38,7 +38,7 @@ namespace W3
                 if( selfLoopSource )
                 {
                     zaldaNia.Layout.Hierarchical.PortCandidate sourceCandidate = context.SelectedSourcePortCandidate;
-                    if( sourceCandidate != null && sourceCandidate.Sjk() )
+                    if( sourceCandidate != null && sourceCandidate.IsOnTopSide )
                     {
                         return zaldaNia.Layout.Direction.Up;
                     }

@@ -71,7 +71,7 @@ namespace W3
 					zaldaNia.Layout.Router.OrthogonalInterval segment = targetCell.eWb4(GetCellSide(portCandidate));
 					// A candidate with a fixed location gives a single point on that side; the
 					// others give the whole side, trimmed by the corner margin.
-					if (portCandidate.fjt())
+					if (portCandidate.IsConcrete)
 					{
 						zaldaNia.Geometry.PointD actualLocation = scpc.vWqr(portCandidate, false);
 						double value2 = segment.Vertical ? actualLocation.Y : actualLocation.X;

@@ -162,19 +162,19 @@ namespace W3 {
     
                         // get ports
                         LayoutPortCandidate sourcePort = context.GetEdgeContext(adjEdge).SelectedSourcePortCandidate;
-                        // A missing port, or one for which IjZ() holds, leaves the edge at -2, the
+                        // A missing port, or one for which IsOnAllSides holds, leaves the edge at -2, the
                         // unknown side.
-                        if (sourcePort == null || sourcePort.IjZ()) {
+                        if (sourcePort == null || sourcePort.IsOnAllSides) {
                             sourceSideByEdge[index2] = -2;
                         } else if (sourcePort != null) {
-                            // Only ports for which fjt() holds are put into a bucket and get an
+                            // Only ports for which IsConcrete holds are put into a bucket and get an
                             // adjustment. The other ports record a side only, so their adjustment
                             // stays unset.
-                            if (sourcePort.fjt()) {
-                                if (sourcePort.yjV()) {
+                            if (sourcePort.IsConcrete) {
+                                if (sourcePort.IsOnRightSide) {
                                     sourceSideByEdge[index2] = 1;
                                     onSourceSide.Add(adjEdge);
-                                } else if (sourcePort.Xj0()) {
+                                } else if (sourcePort.IsOnLeftSide) {
                                     sourceSideByEdge[index2] = -1;
                                     onLayerSide.Add(adjEdge);
                                 } else {
@@ -182,9 +182,9 @@ namespace W3 {
                                     onTargetSide.Add(adjEdge);
                                 }
                             } else {
-                                if (sourcePort.yjV()) {
+                                if (sourcePort.IsOnRightSide) {
                                     sourceSideByEdge[index2] = 1;
-                                } else if(sourcePort.Xj0()){
+                                } else if(sourcePort.IsOnLeftSide){
                                     sourceSideByEdge[index2] = -1;
                                 } else {
                                     // no preference
@@ -261,14 +261,14 @@ namespace W3 {
     
                         // get target ports
                         LayoutPortCandidate targetPort = context.GetEdgeContext(inEdge).SelectedTargetPortCandidate;
-                        if (targetPort == null || targetPort.IjZ()) {
+                        if (targetPort == null || targetPort.IsOnAllSides) {
                             targetSideByEdge[index1] = -2;
                         } else if (targetPort != null) {
-                            if (targetPort.fjt()) {
-                                if (targetPort.yjV()) {
+                            if (targetPort.IsConcrete) {
+                                if (targetPort.IsOnRightSide) {
                                     targetSideByEdge[index1] = 1;
                                     onSourceSide.Add(inEdge);
-                                } else if (targetPort.Xj0()) {
+                                } else if (targetPort.IsOnLeftSide) {
                                     targetSideByEdge[index1] = -1;
                                     onLayerSide.Add(inEdge);
                                 } else {
@@ -276,9 +276,9 @@ namespace W3 {
                                     onTargetSide.Add(inEdge);
                                 }
                             } else {
-                                if (targetPort.yjV()) {
+                                if (targetPort.IsOnRightSide) {
                                     targetSideByEdge[index1] = 1;
-                                } else if (targetPort.Xj0()) {
+                                } else if (targetPort.IsOnLeftSide) {
                                     targetSideByEdge[index1] = -1;
                                 } else {
                                     // no preference
@@ -432,9 +432,9 @@ namespace W3 {
             HierarchicalLayoutEdgeContext hierarchicalLayoutEdgeContext = context.GetEdgeContext(edge);
             LayoutPortCandidate sourcePort = hierarchicalLayoutEdgeContext.SelectedSourcePortCandidate;
             LayoutPortCandidate targetPort = hierarchicalLayoutEdgeContext.SelectedTargetPortCandidate;
-            // A port that exists but for which IjZ() holds counts as not selected. This matches
+            // A port that exists but for which IsOnAllSides holds counts as not selected. This matches
             // the test used when the sides are assigned.
-            return sourcePort != null && !sourcePort.IjZ() || targetPort != null && !targetPort.IjZ();
+            return sourcePort != null && !sourcePort.IsOnAllSides || targetPort != null && !targetPort.IsOnAllSides;
         }
         private sealed class SourceEdgeComparer : IComparer<Edge> {
             internal readonly int[] layerIndices;
@@ -1265,7 +1265,7 @@ namespace W3 {
                             var port = context.GetEdgeContext(edge).SelectedSourcePortCandidate;
                             float num;
                             PointD point3 = edge.SourcePortOffset;
-                            if (port == null || port.IjZ()) {
+                            if (port == null || port.IsOnAllSides) {
                                 // With no usable port, the X offset alone places the edge between
                                 // its node's position and the next one.
                                 num = (float)(point3.X / 10000.0);
@@ -1301,7 +1301,7 @@ namespace W3 {
                 LayoutPortCandidate port = context.GetEdgeContext(edge).SelectedSourcePortCandidate;
                 float num;
                 PointD point3 = edge.SourcePortOffset;
-                if (port == null || port.IjZ()) {
+                if (port == null || port.IsOnAllSides) {
                     num = (float)(point3.X / 10000.0);
                 } else if (port.Side == PortSides.Left || port.Side == PortSides.Right) {
                     num = port.Side == PortSides.Right ? (0.3f - (float)(point3.Y / 10000.0)) : (-0.3f + (float)(point3.Y / 10000.0));
@@ -1351,7 +1351,7 @@ namespace W3 {
                             LayoutPortCandidate port = context.GetEdgeContext(inEdge).SelectedTargetPortCandidate;
                             float num;
                             PointD point3 = inEdge.TargetPortOffset;
-                            if (port == null || port.IjZ()) {
+                            if (port == null || port.IsOnAllSides) {
                                 num = (float)(point3.X / 10000.0);
                             } else if (port.Side == PortSides.Left || port.Side == PortSides.Right) {
                                 num = port.Side == PortSides.Right ? (0.3f + (float)(point3.Y / 10000.0)) : (-0.3f - (float)(point3.Y / 10000.0));
@@ -1381,7 +1381,7 @@ namespace W3 {
                 LayoutPortCandidate port = context.GetEdgeContext(edge).SelectedTargetPortCandidate;
                 float num;
                 PointD point3 = edge.TargetPortOffset;
-                if (port == null || port.IjZ()) {
+                if (port == null || port.IsOnAllSides) {
                     num = (float)(point3.X / 10000.0);
                 } else if (port.Side == PortSides.Left || port.Side == PortSides.Right) {
                     num = port.Side == PortSides.Right ? (0.3f + (float)(point3.Y / 10000.0)) : (-0.3f - (float)(point3.Y / 10000.0));

@@ -92,7 +92,7 @@ namespace W3 {
 			return true;
 		}
 		/// <summary>
-		/// True unless a port candidate for that end reports fjt(). A missing mapper or a null
+		/// True unless a port candidate for that end reports IsConcrete. A missing mapper or a null
 		/// candidate entry counts as free.
 		/// </summary>
 		internal bool HasFreePort (Edge edge, bool atSource) {
@@ -101,7 +101,7 @@ namespace W3 {
 				EdgePortCandidates portCandidates = candidates[edge];
 				if (portCandidates != null) {
 					foreach (LayoutPortCandidate candidate in portCandidates.IoN) {
-						if (candidate.fjt()) {
+						if (candidate.IsConcrete) {
 							return false;
 						}
 					}

@@ -31,7 +31,7 @@ namespace W3
 		/// Constructor that initializes the request at least with an edge and the nodes it connects.
 		/// Additionally edge-specific routing settings may be specified.
 		/// </summary>
-		public EdgePathRequest(Edge edge, RoutingObstacle source, RoutingObstacle target, EdgeRoutingData settings)
+		public EdgePathRequest(Edge edge, RoutingObstacle source, RoutingObstacle target, zaldaNia.Layout.Internal.EdgeRoutingData settings)
 			: base(edge, source, target, settings, settings.GetEdgeDescriptor(edge), settings.DWjZ(edge))
 		{
 			this.subRequestSet = new HashSet<PathSearchRequest>();

@@ -477,7 +477,7 @@ namespace W3 {
 						// each keeps its offset and cost. PortSides.Any with all four flags
 						// becomes four candidates.
 						if((candidate.Side & side)==side) {
-							if(candidate.fjt()) {
+							if(candidate.IsConcrete) {
 								result.Add(LayoutPortCandidate.CreateFixed(side, candidate.Offset, candidate.Cost));
 							} else {
 								result.Add(LayoutPortCandidate.CreateFree(side, candidate.Cost));
@@ -570,7 +570,7 @@ namespace W3 {
 			}
 
 			// Forced to have fixed port candidate for node sides; thus, translate them if free port candidate for that node side
-			if(!lspc.fjt()) {
+			if(!lspc.IsConcrete) {
 				// The source is always Top in this frame, whatever side lspc names.
 				lspc = CreateFixedPortCandidate(lspc, sourcelayout, PortSides.Top);
 			} else {
@@ -581,7 +581,7 @@ namespace W3 {
 				lspc = LayoutPortCandidate.CreateFixed(lspc.Side, offs, lspc.Cost);
 			}
 
-			if(!ltpc.fjt()) {
+			if(!ltpc.IsConcrete) {
 				ltpc = CreateFixedPortCandidate(ltpc, targetlayout, targetside);
 			} else {
 				var x = ltpc.Offset.X*transfPoints[0] + ltpc.Offset.Y*transfPoints[2];
@@ -765,7 +765,7 @@ namespace W3 {
 							// share. Example: ranges 0–100 and 40–160 share 40–100, giving 70.
 							var realPoint = realPoint1+0.5*(realPoint2-realPoint1);
 
-							if(spc.fjt() && tpc.fjt()) {
+							if(spc.IsConcrete && tpc.IsConcrete) {
 								if(Math.Abs(p1.X-p2.X)<0.001) {
 									LineUp(path, p1.Y-p2.Y, false);
 								} else {
@@ -773,7 +773,7 @@ namespace W3 {
 									LineRight(path, p2.X-p1.X, false);
 									LineUp(path, GetRelevantYValue(path)-p2.Y, false);
 								}
-							} else if(spc.fjt()) {
+							} else if(spc.IsConcrete) {
 								// First, check if source PortCandidate lies on the x range of both nodes
 								if(p1.X>=realPoint1 && p1.X<=realPoint2) {
 									LineUp(path, p1.Y-p2.Y, false);
@@ -782,7 +782,7 @@ namespace W3 {
 									LineRight(path, realPoint-p1.X, false);
 									LineUp(path, y1-p2.Y-minDist, false);
 								}
-							} else if(tpc.fjt()) {
+							} else if(tpc.IsConcrete) {
 								// First, check if target PortCandidate lies on the x range of both nodes
 								if(p2.X>=realPoint1 && p2.X<=realPoint2) {
 									// The path restarts at the shared point on the source's top

@@ -194,7 +194,7 @@ namespace W3
                 foreach (Edge edge4 in this.originalSources.Keys)
                 {
                     LayoutPortCandidate candidate = portCandidates.IUZ(edge4, true);
-                    if ((candidate == null) || !candidate.fjt())
+                    if ((candidate == null) || !candidate.IsConcrete)
                     {
                         edge4.SourcePortOffset = PointD.Origin;
                     }
@@ -203,7 +203,7 @@ namespace W3
                 foreach (Edge edge5 in this.originalTargets.Keys)
                 {
                     LayoutPortCandidate candidate2 = portCandidates.IUZ(edge5, true);
-                    if ((candidate2 == null) || !candidate2.fjt())
+                    if ((candidate2 == null) || !candidate2.IsConcrete)
                     {
                         edge5.TargetPortOffset = PointD.Origin;
                     }

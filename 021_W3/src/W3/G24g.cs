@@ -443,14 +443,14 @@ namespace W3
       }
 
       grid = new tggX(currentGraph, groupHierarchy);
-      foreach (zaldaNia.Layout.Graph.Edge edge in grid.Lg7P().Edges)
+      foreach (zaldaNia.Layout.Graph.Edge edge in grid.GetGraph().Edges)
       {
         grid.wggG(edge);
       }
 
       // split edges between a group node and its content
       SplitGroupEdges(labelMap, clonesMap);
-      foreach (zaldaNia.Layout.Graph.Edge edge in rgWP.NgWr(grid.Lg7P(), grid.Rg7x()))
+      foreach (zaldaNia.Layout.Graph.Edge edge in rgWP.NgWr(grid.GetGraph(), grid.GetHierarchy()))
       {
         grid.Aggw(edge);
       }

@@ -21,8 +21,8 @@ namespace W3
         public Gg7f(tggX parent)
         {
             owner = parent;
-            layoutGraph = owner.Lg7P();
-            treeManager = owner.Rg7x();
+            layoutGraph = owner.GetGraph();
+            treeManager = owner.GetHierarchy();
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace W3
         public static bool vg7Z(tggX parent, Edge edge)
         {
             YList<Edge> erroneousTreeEdges = new YList<Edge>();
-            YList<Edge> fullPath = parent.Lgg1(edge);
+            YList<Edge> fullPath = parent.GetEdgeList(edge);
             Gg7f routingAlgorithm = new Gg7f(parent);
             routingAlgorithm.pathFollower = new wgXh(parent);
             routingAlgorithm.bgXy(false);
@@ -214,7 +214,7 @@ namespace W3
             // adds non-tree edge to newEdge List
             ListCell<Edge> cell = routedEdgeList.AddLast(routedEdge);
             //store cell in edge
-            owner.FggP(routedEdge, cell);
+            owner.SetEdgeCell(routedEdge, cell);
             // set tree edge info
             owner.Aggl(routedEdge, nonTreeEdge);
 
@@ -236,7 +236,7 @@ namespace W3
             owner.hggB(nonTreeEdge.Target, inEdge, reverseEdge);
             // Stores the collected segment list under the connector edge, so the full routed path
             // can be read back from it later.
-            owner.mggY(nonTreeEdge, routedEdgeList);
+            owner.SetEdgeList(nonTreeEdge, routedEdgeList);
             return routedEdge;
         }
 
@@ -281,7 +281,7 @@ namespace W3
             // add the new edge to the list
             ListCell<Edge> cell = routedEdgeList.AddLast(routedEdge);
             //store cell in edge
-            owner.FggP(routedEdge, cell);
+            owner.SetEdgeCell(routedEdge, cell);
             owner.Aggl(routedEdge, nonTreeEdge);
 
             // The finished segment is returned so its tree places can be updated, while the new
@@ -325,7 +325,7 @@ namespace W3
             // add the new edge to the list
             ListCell<Edge> cell = routedEdgeList.AddLast(routedEdge);
             //store cell in edge
-            owner.FggP(routedEdge, cell);
+            owner.SetEdgeCell(routedEdge, cell);
             // set tree edge info
             owner.Aggl(routedEdge, nonTreeEdge);
             // export path
@@ -385,7 +385,7 @@ namespace W3
                     Edge prevEdge = owner.PggM(backEdge);
                     Edge linkedEdge = owner.wgg8(backEdge);
                     Edge originalEdge = owner.xggu(backEdge);
-                    YList<Edge> originalPath = owner.Lgg1(originalEdge);
+                    YList<Edge> originalPath = owner.GetEdgeList(originalEdge);
                     owner.Cggh(originalEdge);
                     firstToSplit = layoutGraph.CreateEdge(firstNode, splitNode, null, RelativePosition.After, null,
                         RelativePosition.After);
@@ -397,10 +397,10 @@ namespace W3
                     owner.Aggl(splitToSecond, originalEdge);
                     // Both new halves go in before the removed edge, in path order, and every list
                     // cell is stored so later splits can insert relative to it.
-                    ListCell<Edge> cell = originalPath.InsertBefore(firstToSplit, owner.uggO(backEdge));
-                    owner.FggP(firstToSplit, cell);
-                    cell = originalPath.InsertBefore(splitToSecond, owner.uggO(backEdge));
-                    owner.FggP(splitToSecond, cell);
+                    ListCell<Edge> cell = originalPath.InsertBefore(firstToSplit, owner.GetEdgeCell(backEdge));
+                    owner.SetEdgeCell(firstToSplit, cell);
+                    cell = originalPath.InsertBefore(splitToSecond, owner.GetEdgeCell(backEdge));
+                    owner.SetEdgeCell(splitToSecond, cell);
                     originalPath.Remove(backEdge);
                     owner.uggx(firstToSplit, linkedEdge);
                     // The predecessor is relinked only when it already had a link, so a path start
@@ -415,7 +415,7 @@ namespace W3
                     Edge nextEdge = owner.Ngge(edge);
                     Edge linkedEdge = owner.wgg8(edge);
                     Edge originalEdge = owner.xggu(edge);
-                    YList<Edge> originalPath = owner.Lgg1(originalEdge);
+                    YList<Edge> originalPath = owner.GetEdgeList(originalEdge);
                     owner.Cggh(originalEdge);
                     splitToFirst = layoutGraph.CreateEdge(splitNode, firstNode, null, RelativePosition.After, null,
                         RelativePosition.After);
@@ -425,10 +425,10 @@ namespace W3
                     splitToSecond = owner.Pggr(secondToSplit);
                     owner.Aggl(splitToFirst, originalEdge);
                     owner.Aggl(secondToSplit, originalEdge);
-                    ListCell<Edge> cell = originalPath.InsertBefore(secondToSplit, owner.uggO(edge));
-                    owner.FggP(secondToSplit, cell);
-                    cell = originalPath.InsertBefore(splitToFirst, owner.uggO(edge));
-                    owner.FggP(splitToFirst, cell);
+                    ListCell<Edge> cell = originalPath.InsertBefore(secondToSplit, owner.GetEdgeCell(edge));
+                    owner.SetEdgeCell(secondToSplit, cell);
+                    cell = originalPath.InsertBefore(splitToFirst, owner.GetEdgeCell(edge));
+                    owner.SetEdgeCell(splitToFirst, cell);
                     originalPath.Remove(edge);
                     owner.uggx(splitToFirst, linkedEdge);
                     if (nextEdge != null && owner.wgg8(nextEdge) != null)
@@ -465,11 +465,11 @@ namespace W3
                     if (originalEdge == null)
                     {
                         YList<Edge> path = new YList<Edge>();
-                        owner.mggY(backEdge, path);
+                        owner.SetEdgeList(backEdge, path);
                         ListCell<Edge> cell = path.AddLast(firstToSplit);
-                        owner.FggP(firstToSplit, cell);
+                        owner.SetEdgeCell(firstToSplit, cell);
                         cell = path.AddLast(splitToSecond);
-                        owner.FggP(splitToSecond, cell);
+                        owner.SetEdgeCell(splitToSecond, cell);
                         owner.Aggl(firstToSplit, backEdge);
                         owner.Aggl(splitToSecond, backEdge);
                         owner.Cggh(backEdge);
@@ -477,13 +477,13 @@ namespace W3
                     else
                     {
                         owner.Cggh(originalEdge);
-                        YList<Edge> originalPath = owner.Lgg1(originalEdge);
+                        YList<Edge> originalPath = owner.GetEdgeList(originalEdge);
                         Edge prevEdge = owner.PggM(backEdge);
                         Edge nextEdge = owner.Ngge(backEdge);
-                        ListCell<Edge> cell = originalPath.InsertBefore(firstToSplit, owner.uggO(backEdge));
-                        owner.FggP(firstToSplit, cell);
-                        cell = originalPath.InsertBefore(splitToSecond, owner.uggO(backEdge));
-                        owner.FggP(splitToSecond, cell);
+                        ListCell<Edge> cell = originalPath.InsertBefore(firstToSplit, owner.GetEdgeCell(backEdge));
+                        owner.SetEdgeCell(firstToSplit, cell);
+                        cell = originalPath.InsertBefore(splitToSecond, owner.GetEdgeCell(backEdge));
+                        owner.SetEdgeCell(splitToSecond, cell);
                         originalPath.Remove(backEdge);
                         owner.Aggl(firstToSplit, originalEdge);
                         owner.Aggl(splitToSecond, originalEdge);
@@ -512,11 +512,11 @@ namespace W3
                     if (originalEdge == null)
                     {
                         YList<Edge> path = new YList<Edge>();
-                        owner.mggY(edge, path);
+                        owner.SetEdgeList(edge, path);
                         ListCell<Edge> cell = path.AddLast(secondToSplit);
-                        owner.FggP(secondToSplit, cell);
+                        owner.SetEdgeCell(secondToSplit, cell);
                         cell = path.AddLast(splitToFirst);
-                        owner.FggP(splitToFirst, cell);
+                        owner.SetEdgeCell(splitToFirst, cell);
                         owner.Aggl(secondToSplit, edge);
                         owner.Aggl(splitToFirst, edge);
                         owner.Cggh(edge);
@@ -524,13 +524,13 @@ namespace W3
                     else
                     {
                         owner.Cggh(originalEdge);
-                        YList<Edge> originalPath = owner.Lgg1(originalEdge);
+                        YList<Edge> originalPath = owner.GetEdgeList(originalEdge);
                         Edge prevEdge = owner.PggM(edge);
                         Edge nextEdge = owner.Ngge(edge);
-                        ListCell<Edge> cell = originalPath.InsertBefore(secondToSplit, owner.uggO(edge));
-                        owner.FggP(secondToSplit, cell);
-                        cell = originalPath.InsertBefore(splitToFirst, owner.uggO(edge));
-                        owner.FggP(splitToFirst, cell);
+                        ListCell<Edge> cell = originalPath.InsertBefore(secondToSplit, owner.GetEdgeCell(edge));
+                        owner.SetEdgeCell(secondToSplit, cell);
+                        cell = originalPath.InsertBefore(splitToFirst, owner.GetEdgeCell(edge));
+                        owner.SetEdgeCell(splitToFirst, cell);
                         originalPath.Remove(edge);
                         owner.Aggl(secondToSplit, originalEdge);
                         owner.Aggl(splitToFirst, originalEdge);
@@ -585,7 +585,7 @@ namespace W3
 
             owner.Aggl(routedEdge, nonTreeEdge);
             ListCell<Edge> routedCell = routedEdgeList.AddLast(routedEdge);
-            owner.FggP(routedEdge, routedCell);
+            owner.SetEdgeCell(routedEdge, routedCell);
             // The segment that now ends at the split node is returned, and the new segment from
             // the split node becomes the routed edge.
             return oldRoutedEdge;

@@ -1019,7 +1019,7 @@ namespace W3
             foreach (var candidate in candidates.IoN)
             {
                 // Mixed or unrecognized candidates give the neutral direction.
-                if (!candidate.Sjk() && !candidate.njF())
+                if (!candidate.IsOnTopSide && !candidate.IsOnBottomSide)
                 {
                     return e7ou.P7ox;
                 }
@@ -1046,11 +1046,11 @@ namespace W3
             {
                 return e7ou.P7ox;
             }
-            if (candidate.Sjk())
+            if (candidate.IsOnTopSide)
             {
                 return isSource ? e7ou.L7oM : e7ou.d7oR;
             }
-            if (candidate.njF())
+            if (candidate.IsOnBottomSide)
             {
                 return !isSource ? e7ou.L7oM : e7ou.d7oR;
             }

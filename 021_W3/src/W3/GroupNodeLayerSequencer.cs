@@ -108,7 +108,7 @@ namespace W3
                         // rerouting, and the inserted layer is not queued for removal.
                         if (layerIndex > 0)
                         {
-                            foreach (ItemFactory.PyvM replacement in itemFactory.R7OF(layer, false, targetLayer,
+                            foreach (ItemFactory.SplitEdgeInfo replacement in itemFactory.SplitEdgesIntoLayer(layer, false, targetLayer,
                                 Mappers.FromDelegate<Edge, bool>(edge => isTargetGroupNode[edge.Source] || isTargetGroupNode[edge.Target], null)))
                             {
                                 undoList.Add(new ReplacedEdge(replacement));
@@ -136,7 +136,7 @@ namespace W3
 
                         // layers is the live layer list, so layers[layerIndex] is the current
                         // layer after any shift by a target layer.
-                        foreach (ItemFactory.PyvM replacement in itemFactory.R7OF(layers[layerIndex], true, sourceLayer,
+                        foreach (ItemFactory.SplitEdgeInfo replacement in itemFactory.SplitEdgesIntoLayer(layers[layerIndex], true, sourceLayer,
                             Mappers.FromDelegate<Edge, bool>(edge => isSourceGroupNode[edge.Source] || isSourceGroupNode[edge.Target], null)))
                         {
                             undoList.Add(new ReplacedEdge(replacement));
@@ -248,23 +248,23 @@ namespace W3
 
         private sealed class ReplacedEdge : IRestorable
         {
-            private readonly ItemFactory.PyvM replacement;
+            private readonly ItemFactory.SplitEdgeInfo replacement;
 
-            internal ReplacedEdge(ItemFactory.PyvM replacement)
+            internal ReplacedEdge(ItemFactory.SplitEdgeInfo replacement)
             {
                 this.replacement = replacement;
             }
 
             public void Restore(LayoutGraph graph, HierarchicalLayoutContext layoutContext)
             {
-                HierarchicalLayoutEdgeContext sourceContext = layoutContext.GetEdgeContext(replacement.iyvj().YX3r);
-                HierarchicalLayoutEdgeContext targetContext = layoutContext.GetEdgeContext(replacement.iyvj().aX3P);
-                Edge edge = replacement.AyvO();
+                HierarchicalLayoutEdgeContext sourceContext = layoutContext.GetEdgeContext(replacement.SplitNode.YX3r);
+                HierarchicalLayoutEdgeContext targetContext = layoutContext.GetEdgeContext(replacement.SplitNode.aX3P);
+                Edge edge = replacement.Edge;
                 // An edge still in the graph is moved back to its recorded end nodes; an edge that
                 // was removed is put back in.
                 if (graph.Contains(edge))
                 {
-                    graph.ChangeEdge(edge, replacement.FyvQ(), replacement.JyvS(), null, RelativePosition.After, null,
+                    graph.ChangeEdge(edge, replacement.Source, replacement.Target, null, RelativePosition.After, null,
                         RelativePosition.After);
                 }
                 else
@@ -272,18 +272,18 @@ namespace W3
                     graph.Reinsert(edge);
                 }
 
-                replacement.nyv8()[edge] = replacement.qyvo();
-                if (replacement.qyvo() != null)
+                replacement.EdgeContexts[edge] = replacement.EdgeContext;
+                if (replacement.EdgeContext != null)
                 {
                     // Missing edge contexts fall back to zero for the port values taken over from
                     // the helper edges.
-                    replacement.qyvo().z7xC(sourceContext?.Y7xB() ?? 0);
-                    replacement.qyvo().E78d(targetContext?.h7xz() ?? 0);
+                    replacement.EdgeContext.z7xC(sourceContext?.Y7xB() ?? 0);
+                    replacement.EdgeContext.E78d(targetContext?.h7xz() ?? 0);
                 }
 
                 // The helper edge of the replacement is removed after its port values have been
                 // read.
-                graph.Remove(replacement.iyvj());
+                graph.Remove(replacement.SplitNode);
             }
         }
 
@@ -385,8 +385,8 @@ namespace W3
                 // Grouping applies only when the first edge has a selected port candidate on the
                 // grouped side and that candidate passes the check; a missing candidate means no
                 // grouping.
-                return IsTargetGroup() && edgeContext.SelectedTargetPortCandidate != null && edgeContext.SelectedTargetPortCandidate.Sjk() 
-                    || !IsTargetGroup() && edgeContext.SelectedSourcePortCandidate != null && edgeContext.SelectedSourcePortCandidate.njF();
+                return IsTargetGroup() && edgeContext.SelectedTargetPortCandidate != null && edgeContext.SelectedTargetPortCandidate.IsOnTopSide 
+                    || !IsTargetGroup() && edgeContext.SelectedSourcePortCandidate != null && edgeContext.SelectedSourcePortCandidate.IsOnBottomSide;
             }
         }
     }

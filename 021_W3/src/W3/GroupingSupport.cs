@@ -1189,8 +1189,8 @@ namespace W3
 						if (previous != null && previous.cXEz(node) == null)
 						{
 							Edge edge = itemFactory.CreateGroupBorderEdge(previous, node);
-							itemFactory.b7rA(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
-							itemFactory.b7rA(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
+							itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
+							itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 						}
 						lastBegin[groupNode] = node;
 					}
@@ -1201,8 +1201,8 @@ namespace W3
 						if (previous != null && previous.cXEz(node) == null)
 						{
 							Edge edge = itemFactory.CreateGroupBorderEdge(previous, node);
-							itemFactory.b7rA(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
-							itemFactory.b7rA(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
+							itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
+							itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 						}
 						lastEnd[groupNode] = node;
 					}
@@ -1656,8 +1656,8 @@ namespace W3
 						if (targetContext != null)
 						{
 							LayoutPortCandidate candidate = edgeContext.SelectedSourcePortCandidate;
-							// A candidate for which IjZ() is true is treated as no fixed side.
-							if (candidate != null && candidate.IjZ())
+							// A candidate for which IsOnAllSides is true is treated as no fixed side.
+							if (candidate != null && candidate.IsOnAllSides)
 							{
 								candidate = null;
 							}
@@ -1667,15 +1667,15 @@ namespace W3
 							}
 							if (candidate != null)
 							{
-								itemFactory.b7rA(edge, true, LayoutPortCandidate.CreateFree(candidate.Side, 0.0, 1, null));
+								itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(candidate.Side, 0.0, 1, null));
 							}
 							HierarchicalLayoutLayer proxyLayer;
-							if (candidate != null && candidate.Sjk())
+							if (candidate != null && candidate.IsOnTopSide)
 							{
 								proxyLayer = firstLayer;
 								side = 0;
 							}
-							else if (candidate != null && candidate.njF())
+							else if (candidate != null && candidate.IsOnBottomSide)
 							{
 								proxyLayer = lastLayer;
 								side = 1;
@@ -1687,7 +1687,7 @@ namespace W3
 								{
 									if (candidate == null)
 									{
-										itemFactory.b7rA(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
+										itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 										proxyLayer = lastLayer;
 										side = 1;
 									}
@@ -1703,7 +1703,7 @@ namespace W3
 									side = 1;
 									if (candidate == null && this.IsDescendant(target, source))
 									{
-										itemFactory.b7rA(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
+										itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 									}
 								}
 								else
@@ -1712,7 +1712,7 @@ namespace W3
 									side = 0;
 									if (candidate == null && this.IsDescendant(target, source))
 									{
-										itemFactory.b7rA(edge, true, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
+										itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 									}
 								}
 							}
@@ -1740,7 +1740,7 @@ namespace W3
 										proxyLayer = isContentEdge ? firstLayer : lastLayer;
 										side = isContentEdge ? 0 : 1;
 										toContent = isContentEdge;
-										itemFactory.b7rA(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
+										itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 										LayoutPortCandidate targetCandidate = edgeContext.SelectedTargetPortCandidate;
 										if (targetCandidate == null && portCandidateHelper.n7JG(edge, false))
 										{
@@ -1748,11 +1748,11 @@ namespace W3
 										}
 										if (targetCandidate == null)
 										{
-											itemFactory.b7rA(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
+											itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 										}
-										else if (targetCandidate.IjZ())
+										else if (targetCandidate.IsOnAllSides)
 										{
-											itemFactory.b7rA(edge, false, targetCandidate.WithSide(PortSides.Top));
+											itemFactory.SetSelectedPortCandidate(edge, false, targetCandidate.WithSide(PortSides.Top));
 										}
 									}
 									else
@@ -1773,7 +1773,7 @@ namespace W3
 									toContent = (isContentEdge && candidate == null);
 									if (candidate == null)
 									{
-										itemFactory.b7rA(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
+										itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 									}
 								}
 								else if (this.IsDescendant(source, targetGroup.i71c))
@@ -1782,17 +1782,17 @@ namespace W3
 									side = 1;
 									if (candidate == null)
 									{
-										itemFactory.b7rA(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
+										itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 									}
 								}
 								else if (source == targetGroup.i71c)
 								{
 									LayoutPortCandidate targetCandidate = edgeContext.SelectedTargetPortCandidate;
-									if (targetCandidate != null && targetCandidate.IjZ())
+									if (targetCandidate != null && targetCandidate.IsOnAllSides)
 									{
 										targetCandidate = null;
 									}
-									if (candidate != null && targetCandidate != null && targetCandidate.njF() && (candidate.yjV() || candidate.Xj0()))
+									if (candidate != null && targetCandidate != null && targetCandidate.IsOnBottomSide && (candidate.IsOnRightSide || candidate.IsOnLeftSide))
 									{
 										proxyLayer = lastLayer;
 										side = 1;
@@ -1804,7 +1804,7 @@ namespace W3
 									}
 									if (candidate == null)
 									{
-										itemFactory.b7rA(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
+										itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 									}
 								}
 								else if (firstLayer.Index > targetGroup.u71k.Index)
@@ -1861,11 +1861,11 @@ namespace W3
 						}
 						if (this.proxySides[proxy] == 0)
 						{
-							itemFactory.b7rA(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
+							itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 						}
 						else
 						{
-							itemFactory.b7rA(edge, true, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
+							itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 						}
 					}
 					if (edgeContext.SourcePortCandidates != null)
@@ -1911,7 +1911,7 @@ namespace W3
 						{
 							HierarchicalLayoutLayer proxyLayer = null;
 							LayoutPortCandidate candidate = edgeContext.SelectedTargetPortCandidate;
-							if (candidate != null && candidate.IjZ())
+							if (candidate != null && candidate.IsOnAllSides)
 							{
 								candidate = null;
 							}
@@ -1921,14 +1921,14 @@ namespace W3
 							}
 							if (candidate != null)
 							{
-								itemFactory.b7rA(edge, false, LayoutPortCandidate.CreateFree(candidate.Side, 0.0, 1, null));
+								itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(candidate.Side, 0.0, 1, null));
 							}
-							if (candidate != null && candidate.Sjk())
+							if (candidate != null && candidate.IsOnTopSide)
 							{
 								proxyLayer = firstLayer;
 								side = 0;
 							}
-							else if (candidate != null && candidate.njF())
+							else if (candidate != null && candidate.IsOnBottomSide)
 							{
 								proxyLayer = lastLayer;
 								side = 1;
@@ -1940,14 +1940,14 @@ namespace W3
 								{
 									if (candidate == null)
 									{
-										itemFactory.b7rA(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
+										itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 										proxyLayer = firstLayer;
 										side = 0;
 									}
 									else if (candidate.Side != PortSides.Top)
 									{
 										LayoutPortCandidate sourceCandidate = edgeContext.SelectedSourcePortCandidate;
-										if (sourceCandidate != null && sourceCandidate.IjZ())
+										if (sourceCandidate != null && sourceCandidate.IsOnAllSides)
 										{
 											sourceCandidate = null;
 										}
@@ -1974,7 +1974,7 @@ namespace W3
 									side = 0;
 									if (candidate == null && this.IsDescendant(source, target))
 									{
-										itemFactory.b7rA(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
+										itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 									}
 								}
 								else
@@ -1983,7 +1983,7 @@ namespace W3
 									side = 1;
 									if (candidate == null && this.IsDescendant(source, target))
 									{
-										itemFactory.b7rA(edge, false, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
+										itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 									}
 								}
 							}
@@ -2007,7 +2007,7 @@ namespace W3
 										proxyLayer = isContentEdge ? lastLayer : firstLayer;
 										side = isContentEdge ? 1 : 0;
 										toContent = isContentEdge;
-										itemFactory.b7rA(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
+										itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 										LayoutPortCandidate sourceCandidate = edgeContext.SelectedSourcePortCandidate;
 										if (sourceCandidate == null && portCandidateHelper.n7JG(edge, true))
 										{
@@ -2015,11 +2015,11 @@ namespace W3
 										}
 										if (sourceCandidate == null)
 										{
-											itemFactory.b7rA(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
+											itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 										}
-										else if (sourceCandidate.IjZ())
+										else if (sourceCandidate.IsOnAllSides)
 										{
-											itemFactory.b7rA(edge, true, sourceCandidate.WithSide(PortSides.Bottom));
+											itemFactory.SetSelectedPortCandidate(edge, true, sourceCandidate.WithSide(PortSides.Bottom));
 										}
 									}
 									else
@@ -2040,7 +2040,7 @@ namespace W3
 									side = toContent ? 1 : 0;
 									if (candidate == null)
 									{
-										itemFactory.b7rA(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
+										itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 									}
 								}
 								else if (this.IsDescendant(target, sourceGroup.i71c))
@@ -2049,17 +2049,17 @@ namespace W3
 									side = 0;
 									if (candidate == null)
 									{
-										itemFactory.b7rA(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
+										itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 									}
 								}
 								else if (target == sourceGroup.i71c)
 								{
 									LayoutPortCandidate sourceCandidate = edgeContext.SelectedSourcePortCandidate;
-									if (sourceCandidate != null && sourceCandidate.IjZ())
+									if (sourceCandidate != null && sourceCandidate.IsOnAllSides)
 									{
 										sourceCandidate = null;
 									}
-									if (sourceCandidate != null && candidate != null && sourceCandidate.njF() && (candidate.yjV() || candidate.Xj0()))
+									if (sourceCandidate != null && candidate != null && sourceCandidate.IsOnBottomSide && (candidate.IsOnRightSide || candidate.IsOnLeftSide))
 									{
 										proxyLayer = lastLayer;
 										side = 1;
@@ -2071,7 +2071,7 @@ namespace W3
 									}
 									if (candidate == null)
 									{
-										itemFactory.b7rA(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
+										itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 									}
 								}
 								else if (firstLayer.Index > sourceGroup.u71k.Index)
@@ -2121,11 +2121,11 @@ namespace W3
 						}
 						if (this.proxySides[proxy] == 0)
 						{
-							itemFactory.b7rA(edge, false, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
+							itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 						}
 						else
 						{
-							itemFactory.b7rA(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
+							itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 						}
 					}
 					if (edgeContext.TargetPortCandidates != null)
@@ -2244,7 +2244,7 @@ namespace W3
 				HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(edge.Source);
 				HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(edge.Target);
 				LayoutPortCandidate candidate = edgeContext.SelectedSourcePortCandidate;
-				if (sourceContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup && targetContext.Type == sourceContext.Type && sourceContext.GroupNode == targetContext.GroupNode && candidate != null && candidate == edgeContext.SelectedTargetPortCandidate && (candidate.yjV() || candidate.Xj0()))
+				if (sourceContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup && targetContext.Type == sourceContext.Type && sourceContext.GroupNode == targetContext.GroupNode && candidate != null && candidate == edgeContext.SelectedTargetPortCandidate && (candidate.IsOnRightSide || candidate.IsOnLeftSide))
 				{
 					this.hiddenSideEdges.Add(edge);
 					graph.Remove(edge);
@@ -2414,7 +2414,7 @@ namespace W3
 								YList<object> groupLayer = this.GetGroupData(groupNode).i71j(nodeContext.Layer);
 								Node borderNode = left ? this.FindGroupBegin(groupNode, groupLayer, context) : this.FindGroupEnd(groupNode, groupLayer, context);
 								HierarchicalLayoutNodeContext borderContext = context.GetNodeContext(borderNode);
-								ItemFactory.G7Os(sameLayerEdge, borderContext);
+								ItemFactory.RegisterSameLayerEdge(sameLayerEdge, borderContext);
 								((i7Z0)nodeContext).R7ZZ(edgeCell);
 								this.edgeReconnections.Add(new GroupingSupport.EdgeReconnection(this, sameLayerEdge, node, borderNode));
 								if (sameLayerEdge.Source == node)
@@ -2530,7 +2530,7 @@ namespace W3
 					{
 						continue;
 					}
-					if (candidate != null && (candidate.Sjk() || candidate.njF()))
+					if (candidate != null && (candidate.IsOnTopSide || candidate.IsOnBottomSide))
 					{
 						continue;
 					}
@@ -2557,27 +2557,27 @@ namespace W3
 						{
 							borderNode = beginNode;
 							borderContext = beginContext;
-							itemFactory.b7rA(edge, node == edge.Source, LayoutPortCandidate.CreateFree(PortSides.Left, 0.0, 1, null));
+							itemFactory.SetSelectedPortCandidate(edge, node == edge.Source, LayoutPortCandidate.CreateFree(PortSides.Left, 0.0, 1, null));
 						}
 						else if (otherContext.Position > endContext.Position)
 						{
 							borderNode = endNode;
 							borderContext = endContext;
-							itemFactory.b7rA(edge, node == edge.Source, LayoutPortCandidate.CreateFree(PortSides.Right, 0.0, 1, null));
+							itemFactory.SetSelectedPortCandidate(edge, node == edge.Source, LayoutPortCandidate.CreateFree(PortSides.Right, 0.0, 1, null));
 						}
 						else if (proxyContext.Position > otherContext.Position)
 						{
 							borderNode = endNode;
 							borderContext = endContext;
-							itemFactory.b7rA(edge, node == edge.Source, LayoutPortCandidate.CreateFree(PortSides.Right, 0.0, 1, null));
+							itemFactory.SetSelectedPortCandidate(edge, node == edge.Source, LayoutPortCandidate.CreateFree(PortSides.Right, 0.0, 1, null));
 						}
 						else
 						{
 							borderNode = beginNode;
 							borderContext = beginContext;
-							itemFactory.b7rA(edge, node == edge.Source, LayoutPortCandidate.CreateFree(PortSides.Left, 0.0, 1, null));
+							itemFactory.SetSelectedPortCandidate(edge, node == edge.Source, LayoutPortCandidate.CreateFree(PortSides.Left, 0.0, 1, null));
 						}
-						ItemFactory.G7Os(edge, borderContext);
+						ItemFactory.RegisterSameLayerEdge(edge, borderContext);
 						proxyContext.R7ZZ(edgeCell);
 						if (edge.Source == node)
 						{
@@ -3153,7 +3153,7 @@ namespace W3
 				{
 					bool atTop = this.proxySides[edge.Source] == 0;
 					LayoutPortCandidate sourceCandidate = edgeContext.SelectedSourcePortCandidate;
-					if (sourceCandidate != null && ((atTop && sourceCandidate.njF()) || (!atTop && sourceCandidate.Sjk())))
+					if (sourceCandidate != null && ((atTop && sourceCandidate.IsOnBottomSide) || (!atTop && sourceCandidate.IsOnTopSide)))
 					{
 						return true;
 					}
@@ -3162,7 +3162,7 @@ namespace W3
 				{
 					bool atTop = this.proxySides[edge.Target] == 0;
 					LayoutPortCandidate targetCandidate = edgeContext.SelectedTargetPortCandidate;
-					if (targetCandidate != null && ((atTop && targetCandidate.njF()) || (!atTop && targetCandidate.Sjk())))
+					if (targetCandidate != null && ((atTop && targetCandidate.IsOnBottomSide) || (!atTop && targetCandidate.IsOnTopSide)))
 					{
 						return true;
 					}

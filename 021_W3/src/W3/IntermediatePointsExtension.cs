@@ -110,7 +110,7 @@ sealed class IntermediatePointsExtension : PathSearchExtension
     /// <summary>
     /// Checks for edges with intermediate points and let redirection to such points happen.
     /// </summary>
-    internal static void RouteThroughIntermediatePoints([NotNull] LayoutGraph graph, EdgeRoutingData edgeMap, [NotNull] zaldaNia.Layout.Router.EdgeRouter edgeRouter)
+    internal static void RouteThroughIntermediatePoints([NotNull] LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData edgeMap, [NotNull] zaldaNia.Layout.Router.EdgeRouter edgeRouter)
     {
       Edge[] edges = graph.Collect_All_Edges();
       Myk<object, RoutingObstacle> obstaclesToBeRouted = new Myk<object, RoutingObstacle>();

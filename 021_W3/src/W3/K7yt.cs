@@ -108,7 +108,7 @@ for(int ri=removedEdges.Count-1;ri>=0;ri--){graph.Remove(removedEdges[ri]);}}
 /// </summary>
 static void AdoptThickness(Edge helperEdge,Edge original,HierarchicalLayoutContext context){var thickness=context.GetEdgeContext(original).Thickness;if(thickness>context.GetEdgeContext(helperEdge).Thickness){context.GetEdgeContext(helperEdge).Thickness=thickness;}}
 static void AdoptCrossingCost(Edge helperEdge,Edge original,HierarchicalLayoutContext context){var cost=context.GetEdgeContext(original).CrossingCost;if(cost>context.GetEdgeContext(helperEdge).CrossingCost){context.GetEdgeContext(helperEdge).CrossingCost=cost;}}
-static void AdoptCriticalPriority(Edge helperEdge,Edge original,HierarchicalLayoutContext context){var priority=context.GetEdgeContext(original).CriticalEdgePriority;if(priority>context.GetEdgeContext(helperEdge).CriticalEdgePriority){context.ItemFactory.b7rE(helperEdge,priority);}}
+static void AdoptCriticalPriority(Edge helperEdge,Edge original,HierarchicalLayoutContext context){var priority=context.GetEdgeContext(original).CriticalEdgePriority;if(priority>context.GetEdgeContext(helperEdge).CriticalEdgePriority){context.ItemFactory.SetCriticalEdgePriority(helperEdge,priority);}}
 static bool UsesSlantedGroupRouting(HierarchicalLayoutContext context,Edge edge){if(context==null||context.GetEdgeContext(edge)==null||context.GetEdgeContext(edge).EdgeDescriptor==null)return false;var style=context.GetEdgeContext(edge).EdgeDescriptor.RoutingStyleDescriptor.GroupedEdgeRoutingStyle;return style==RoutingStyle.Octilinear||style==RoutingStyle.Polyline;}
 /// <summary>
 /// Each original is reinserted with its bends cleared. Its path is rebuilt by following helper

@@ -82,10 +82,10 @@ namespace W3 {
 			foreach (Edge edge in graph.Edges) {
 				if (IsSameLayerEdge(edge, layoutContext)) {
 					if (sourceAlignmentIds != null && sourceAlignmentIds[edge] != null && layoutContext.GetEdgeContext(edge).SelectedSourcePortCandidate == null) {
-						itemFactory.b7rA(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0, 1, null));
+						itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0, 1, null));
 					}
 					if (targetAlignmentIds != null && targetAlignmentIds[edge] != null && layoutContext.GetEdgeContext(edge).SelectedTargetPortCandidate == null) {
-						itemFactory.b7rA(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0, 1, null));
+						itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0, 1, null));
 					}
 				}
 			}
@@ -271,10 +271,10 @@ namespace W3 {
 										// position is therefore already in the list, so each edge
 										// is examined only from its right end.
 										if (oppositePosition < precedingCells.Count) {
-											if (edgeContext.SelectedSourcePortCandidate == null || edgeContext.SelectedSourcePortCandidate.IjZ()
-												|| edgeContext.SelectedSourcePortCandidate.yjV()
-												|| edgeContext.SelectedSourcePortCandidate.Xj0()) {
-												if (edgeContext.SelectedTargetPortCandidate == null || edgeContext.SelectedTargetPortCandidate.IjZ() || edgeContext.SelectedTargetPortCandidate.yjV() || edgeContext.SelectedTargetPortCandidate.Xj0()) 
+											if (edgeContext.SelectedSourcePortCandidate == null || edgeContext.SelectedSourcePortCandidate.IsOnAllSides
+												|| edgeContext.SelectedSourcePortCandidate.IsOnRightSide
+												|| edgeContext.SelectedSourcePortCandidate.IsOnLeftSide) {
+												if (edgeContext.SelectedTargetPortCandidate == null || edgeContext.SelectedTargetPortCandidate.IsOnAllSides || edgeContext.SelectedTargetPortCandidate.IsOnRightSide || edgeContext.SelectedTargetPortCandidate.IsOnLeftSide) 
 												{
 													count++;
 													ListCell<Node> oppositeCell = precedingCells[oppositePosition];
@@ -285,17 +285,17 @@ namespace W3 {
 														// node itself inside the span. Otherwise the span
 														// starts after it. A right-side port on the right
 														// node extends the span past that node.
-														if (edgeContext.SelectedSourcePortCandidate == null || !edgeContext.SelectedSourcePortCandidate.Xj0()) {
+														if (edgeContext.SelectedSourcePortCandidate == null || !edgeContext.SelectedSourcePortCandidate.IsOnLeftSide) {
 															current = oppositeCell.Next;
 														}
-														if (edgeContext.SelectedTargetPortCandidate != null && edgeContext.SelectedTargetPortCandidate.yjV()) {
+														if (edgeContext.SelectedTargetPortCandidate != null && edgeContext.SelectedTargetPortCandidate.IsOnRightSide) {
 															end = end.Next;
 														}
 													} else {
-														if (edgeContext.SelectedTargetPortCandidate == null || !edgeContext.SelectedTargetPortCandidate.Xj0()) {
+														if (edgeContext.SelectedTargetPortCandidate == null || !edgeContext.SelectedTargetPortCandidate.IsOnLeftSide) {
 															current = oppositeCell.Next;
 														}
-														if (edgeContext.SelectedSourcePortCandidate != null && edgeContext.SelectedSourcePortCandidate.yjV()) {
+														if (edgeContext.SelectedSourcePortCandidate != null && edgeContext.SelectedSourcePortCandidate.IsOnRightSide) {
 															end = end.Next;
 														}
 													}
@@ -784,15 +784,15 @@ namespace W3 {
 											ownCandidate = edgeContext.SelectedTargetPortCandidate;
 											oppositeCandidate = edgeContext.SelectedSourcePortCandidate;
 										}
-										if (ownCandidate == null || ownCandidate.IjZ() || ownCandidate.Xj0()) {
-											if (oppositeCandidate == null || oppositeCandidate.IjZ() || oppositeCandidate.yjV()) {
+										if (ownCandidate == null || ownCandidate.IsOnAllSides || ownCandidate.IsOnLeftSide) {
+											if (oppositeCandidate == null || oppositeCandidate.IsOnAllSides || oppositeCandidate.IsOnRightSide) {
 												edgeContext.Type = HierarchicalLayoutEdgeType.DirectSameLayerEdge;
 												if (isSource) {
-													itemFactory.b7rA(edge, true, LayoutPortCandidate.pjv(PortSides.Left, ownCandidate != null && ownCandidate.fjt(), edge, true));
-													itemFactory.b7rA(edge, false, LayoutPortCandidate.pjv(PortSides.Right, oppositeCandidate != null && oppositeCandidate.fjt(), edge, false));
+													itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Left, ownCandidate != null && ownCandidate.IsConcrete, edge, true));
+													itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Right, oppositeCandidate != null && oppositeCandidate.IsConcrete, edge, false));
 												} else {
-													itemFactory.b7rA(edge, false, LayoutPortCandidate.pjv(PortSides.Left, ownCandidate != null && ownCandidate.fjt(), edge, false));
-													itemFactory.b7rA(edge, true, LayoutPortCandidate.pjv(PortSides.Right, oppositeCandidate != null && oppositeCandidate.fjt(), edge, true));
+													itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Left, ownCandidate != null && ownCandidate.IsConcrete, edge, false));
+													itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Right, oppositeCandidate != null && oppositeCandidate.IsConcrete, edge, true));
 												}
 												converted = true;
 											}
@@ -830,9 +830,9 @@ namespace W3 {
 								graph.Remove(edge);
 							} else {
 								LayoutPortCandidate selectedSourcePortCandidate = edgeContext.SelectedSourcePortCandidate;
-								bool sourceAtSide = selectedSourcePortCandidate != null && (selectedSourcePortCandidate.yjV() || selectedSourcePortCandidate.Xj0());
+								bool sourceAtSide = selectedSourcePortCandidate != null && (selectedSourcePortCandidate.IsOnRightSide || selectedSourcePortCandidate.IsOnLeftSide);
 								LayoutPortCandidate selectedTargetPortCandidate = edgeContext.SelectedTargetPortCandidate;
-								bool targetAtSide = selectedTargetPortCandidate != null && (selectedTargetPortCandidate.yjV() || selectedTargetPortCandidate.Xj0());
+								bool targetAtSide = selectedTargetPortCandidate != null && (selectedTargetPortCandidate.IsOnRightSide || selectedTargetPortCandidate.IsOnLeftSide);
 								if (this.IsOrthogonal(context, edge)) {
 									double sourceX;
 									if (sourceAtSide) {
@@ -877,7 +877,7 @@ namespace W3 {
 									double targetSideY = leftToRight ? endY : startY;
 									if (sourceAtSide) {
 										double portY = edge.SourcePortLocation.Y + offset;
-										bool sourceOnRight = selectedSourcePortCandidate.yjV();
+										bool sourceOnRight = selectedSourcePortCandidate.IsOnRightSide;
 										double gap = Math.Abs(portY - sourceSideY);
 										// If there is room for a full 45 degree corner, it is
 										// used. Otherwise a shorter diagonal of the available gap
@@ -901,7 +901,7 @@ namespace W3 {
 									edge.AddBend(leftToRight ? segment.Cyns : segment.mynZ, segment.Rynv, null, RelativePosition.After);
 									if (targetAtSide) {
 										double portY = edge.TargetPortLocation.Y + offset;
-										bool targetOnLeft = selectedTargetPortCandidate.Xj0();
+										bool targetOnLeft = selectedTargetPortCandidate.IsOnLeftSide;
 										double gap = Math.Abs(portY - targetSideY);
 										if (gap > slopedOffset) {
 											edge.AddBend(targetX, targetSideY, null, RelativePosition.After);

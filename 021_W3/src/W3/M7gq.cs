@@ -264,7 +264,7 @@ namespace W3
                             // is created for it.
                             if (bounds.HasValue && (bounds.Value.Height > 0.0 || bounds.Value.Width > 0.0))
                             {
-                                directSameLayerNodes.Add(itemFactory.j7O6(layer, bounds.Value, directSameLayerEdges.ToArray()));
+                                directSameLayerNodes.Add(itemFactory.CreateDistanceNode(layer, bounds.Value, directSameLayerEdges.ToArray()));
                                 // The factory call is followed by treating the layer's last cell
                                 // as the new node. That cell is moved to sit just before the
                                 // current node, which places it between the two nodes it connects.
@@ -321,13 +321,13 @@ namespace W3
                             sameLayerEdge.nXXc();
                             // Edges whose port is on the top or bottom, or matches the third
                             // excluded check, need no side proxy and are left alone.
-                            if (candidate != null && !candidate.Sjk() && !candidate.njF() && !candidate.IjZ())
+                            if (candidate != null && !candidate.IsOnTopSide && !candidate.IsOnBottomSide && !candidate.IsOnAllSides)
                             {
                                 // Edges are sorted into twelve lists by port side (left or right),
                                 // by the direction the opposite end lies in, and by whether the
                                 // edge runs above or below. The later insertion order depends on
                                 // this split.
-                                if (candidate.yjV())
+                                if (candidate.IsOnRightSide)
                                 {
                                     if (positionDelta < 0)
                                     {
@@ -380,13 +380,13 @@ namespace W3
                         for (Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
                         {
                             HierarchicalLayoutEdgeContext inEdgeContext = context.GetEdgeContext(inEdge);
-                            if (inEdgeContext.SelectedTargetPortCandidate != null && !inEdgeContext.SelectedTargetPortCandidate.Sjk())
+                            if (inEdgeContext.SelectedTargetPortCandidate != null && !inEdgeContext.SelectedTargetPortCandidate.IsOnTopSide)
                             {
-                                if (inEdgeContext.SelectedTargetPortCandidate.Xj0())
+                                if (inEdgeContext.SelectedTargetPortCandidate.IsOnLeftSide)
                                 {
                                     leftInEdges.Add(inEdge);
                                 }
-                                else if (inEdgeContext.SelectedTargetPortCandidate.yjV())
+                                else if (inEdgeContext.SelectedTargetPortCandidate.IsOnRightSide)
                                 {
                                     rightInEdges.Add(inEdge);
                                 }
@@ -398,13 +398,13 @@ namespace W3
                         for (Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
                         {
                             HierarchicalLayoutEdgeContext outEdgeContext = context.GetEdgeContext(outEdge);
-                            if (outEdgeContext.SelectedSourcePortCandidate != null && !outEdgeContext.SelectedSourcePortCandidate.njF())
+                            if (outEdgeContext.SelectedSourcePortCandidate != null && !outEdgeContext.SelectedSourcePortCandidate.IsOnBottomSide)
                             {
-                                if (outEdgeContext.SelectedSourcePortCandidate.Xj0())
+                                if (outEdgeContext.SelectedSourcePortCandidate.IsOnLeftSide)
                                 {
                                     leftOutEdges.Add(outEdge);
                                 }
-                                else if (outEdgeContext.SelectedSourcePortCandidate.yjV())
+                                else if (outEdgeContext.SelectedSourcePortCandidate.IsOnRightSide)
                                 {
                                     rightOutEdges.Add(outEdge);
                                 }
@@ -721,7 +721,7 @@ namespace W3
                 LayoutPortCandidate candidate = ((associatedNode == associatedEdge.Source) ? context.GetEdgeContext(associatedEdge).SelectedSourcePortCandidate : context.GetEdgeContext(associatedEdge).SelectedTargetPortCandidate);
                 // Only side ports on a node whose context carries shape border lines need this
                 // step.
-                if (candidate != null && (candidate.yjV() || candidate.Xj0()) && associatedContext is Q7Z9 shapedContext)
+                if (candidate != null && (candidate.IsOnRightSide || candidate.IsOnLeftSide) && associatedContext is Q7Z9 shapedContext)
                 {
                     PointD topLeft = node.Layout.TopLeft;
                     BorderLine upperLine = shapedContext.v7Zc(0, layout);
@@ -767,7 +767,7 @@ namespace W3
             for (int i = 0; i < directSameLayerNodes.Count; i++)
             {
                 Node node = directSameLayerNodes[i];
-                itemFactory.d7OB(node);
+                itemFactory.DestroyDistanceNode(node);
             }
 
             directSameLayerNodes.Clear();
@@ -849,7 +849,7 @@ namespace W3
         {
             LayoutPortCandidate sourceCandidate = edgeContext.SelectedSourcePortCandidate;
             LayoutPortCandidate targetCandidate = edgeContext.SelectedTargetPortCandidate;
-            if (sourceCandidate != null && targetCandidate != null && !sourceCandidate.IjZ() && !targetCandidate.IjZ() && ((sourceCandidate.njF() && targetCandidate.Sjk()) || (sourceCandidate.Sjk() && targetCandidate.njF())))
+            if (sourceCandidate != null && targetCandidate != null && !sourceCandidate.IsOnAllSides && !targetCandidate.IsOnAllSides && ((sourceCandidate.IsOnBottomSide && targetCandidate.IsOnTopSide) || (sourceCandidate.IsOnTopSide && targetCandidate.IsOnBottomSide)))
             {
                 sameLayerSwitchProxies.Add(context.ItemFactory.CreateSameLayerSwitchProxy(layer, edge));
             }
@@ -863,13 +863,13 @@ namespace W3
         {
             if (node == edge.Target)
             {
-                if (edgeContext.SelectedTargetPortCandidate != null && edgeContext.SelectedTargetPortCandidate.njF())
+                if (edgeContext.SelectedTargetPortCandidate != null && edgeContext.SelectedTargetPortCandidate.IsOnBottomSide)
                 {
                     Edge item = context.ItemFactory.CreateSameLayerProxyEdge(layer, edge, node);
                     sameLayerProxyEdges.Add(item);
                 }
             }
-            else if (edgeContext.SelectedSourcePortCandidate != null && edgeContext.SelectedSourcePortCandidate.Sjk())
+            else if (edgeContext.SelectedSourcePortCandidate != null && edgeContext.SelectedSourcePortCandidate.IsOnTopSide)
             {
                 Edge item2 = context.ItemFactory.CreateSameLayerProxyEdge(layer, edge, node);
                 sameLayerProxyEdges.Add(item2);
@@ -3499,7 +3499,7 @@ namespace W3
             }
 
             // The group handler may adjust the shift so that groups keep the layer distance.
-            shift = groupHandler.E7uK(channel, layerDistance, shift);
+            shift = groupHandler.EnsureDistance(channel, layerDistance, shift);
             if (currentRow != null)
             {
                 double rowBoundary = channel.C7ie(currentRow);

@@ -133,7 +133,7 @@ namespace W3
       return nodesInNodeToEdgeDistance != null && nodesInNodeToEdgeDistance.Contains(node);
     }
 
-    private static void InitializeOptimizedHyperEdge(PathSearchConfiguration context, EdgeRoutingData edgeDataProvider, SWMa hyperEdge)
+    private static void InitializeOptimizedHyperEdge(PathSearchConfiguration context, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider, SWMa hyperEdge)
     {
       var representativeEdge = hyperEdge.wWMI();
       // The representative edge first gets one Any-side candidate. If any member allows a free
@@ -190,7 +190,7 @@ namespace W3
     private static bool DoesAnySideConstraint(LayoutPortCandidate p)
     {
       // Counts as a free side only when the candidate is not fixed and allows any side.
-      return !p.fjt() && p.Side == PortSides.Any;
+      return !p.IsConcrete && p.Side == PortSides.Any;
     }
 
     protected internal override void AppendStartEntrances(IList<CellEntrance> entrancesToBeExpanded)
@@ -442,7 +442,7 @@ namespace W3
     /// neighbors reached more than once, split into owned and regular edges. Only hyperedges that
     /// pass IsOptimizableHyperEdge are returned. Target-side ones that fail are reverted.
     /// </summary>
-    internal static List<SWMa> LWRY(LayoutGraph graph, EdgeRoutingData edgeDataProvider, IMapper<Edge, sWuI> edgeOwnershipProvider)
+    internal static List<SWMa> LWRY(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider, IMapper<Edge, sWuI> edgeOwnershipProvider)
     {
       var unoptimizableEdges = new List<SWMa>();
 
@@ -606,7 +606,7 @@ namespace W3
       return hyperEdge.aWMq().First;
     }
 
-    private static bool AreEdgesShort(YList<Edge> ownerList, LayoutGraph graph, EdgeRoutingData edgeDataProvider)
+    private static bool AreEdgesShort(YList<Edge> ownerList, LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider)
     {
       // Border distance minus both minimum segment lengths. One edge longer than 150 prevents the
       // group from counting as short.
@@ -629,7 +629,7 @@ namespace W3
       }
       return true;
     }
-    private static void RevertOptimizedEdges(SWMa hyperEdge, EdgeRoutingData optimizationDataProvider)
+    private static void RevertOptimizedEdges(SWMa hyperEdge, zaldaNia.Layout.Internal.EdgeRoutingData optimizationDataProvider)
     {
       // swap min lengths and remove HE from edge data maps
       foreach (var member in hyperEdge.aWMq())
@@ -642,7 +642,7 @@ namespace W3
       }
     }
 
-    private static void RevertEdgeOwnerships(Edge edge, SWMa hyperEdge, EdgeRouterEdgeDescriptor descriptor, EdgeRoutingData dropbox)
+    private static void RevertEdgeOwnerships(Edge edge, SWMa hyperEdge, EdgeRouterEdgeDescriptor descriptor, zaldaNia.Layout.Internal.EdgeRoutingData dropbox)
     {
       dropbox.FWjs(edge);
       hyperEdge.CWMV(edge);
@@ -662,7 +662,7 @@ namespace W3
     /// repeated opposite node, a member with the wrong end at the common node, or a member that
     /// belongs to another hyperedge. Otherwise it returns false.
     /// </summary>
-    private static bool IsOptimizableHyperEdge(SWMa candidateHE, EdgeRoutingData optimizationDataProvider, LayoutGraph graph, IMapper<Edge, sWuI> edgeOwnershipProvider)
+    private static bool IsOptimizableHyperEdge(SWMa candidateHE, zaldaNia.Layout.Internal.EdgeRoutingData optimizationDataProvider, LayoutGraph graph, IMapper<Edge, sWuI> edgeOwnershipProvider)
     {
       if (candidateHE.sWMs())
       {
@@ -716,7 +716,7 @@ namespace W3
     }
 
     private static bool IsOrthogonalConnection(Edge edge, Node node, RectD border,
-        EdgeRoutingData optimizationDataProvider)
+        zaldaNia.Layout.Internal.EdgeRoutingData optimizationDataProvider)
     {
       var candidateProvider = optimizationDataProvider.DWjZ(edge);
       var sourceSide = GetsSourcePort(edge, node);
@@ -757,7 +757,7 @@ namespace W3
       }
     }
 
-    internal static Myk<Node, List<Q5Gd>> lWRO(LayoutGraph graph, EdgeRoutingData edgeDataProvider)
+    internal static Myk<Node, List<Q5Gd>> lWRO(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider)
     {
       var nodes = graph.Collect_All_Nodes();
       var edgeOwnershipMap = new Myk<Node, List<Q5Gd>>();
@@ -854,9 +854,9 @@ namespace W3
 
     private sealed class RoutingPointsSource : IPointSource
     {
-      private readonly EdgeRoutingData dataProvider;
+      private readonly zaldaNia.Layout.Internal.EdgeRoutingData dataProvider;
 
-      internal RoutingPointsSource(EdgeRoutingData dataProvider)
+      internal RoutingPointsSource(zaldaNia.Layout.Internal.EdgeRoutingData dataProvider)
       {
         this.dataProvider = dataProvider;
       }
@@ -874,9 +874,9 @@ namespace W3
 
     private sealed class PathPointsSource : IPointSource
     {
-      private readonly EdgeRoutingData dataProvider;
+      private readonly zaldaNia.Layout.Internal.EdgeRoutingData dataProvider;
 
-      internal PathPointsSource(EdgeRoutingData dataProvider)
+      internal PathPointsSource(zaldaNia.Layout.Internal.EdgeRoutingData dataProvider)
       {
         this.dataProvider = dataProvider;
       }
@@ -904,7 +904,7 @@ namespace W3
       }
     }
 
-    internal static void zWRr(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, EdgeRoutingData edgeDataProvider, IMapper<Edge, sWuI> edgeOwnershipProvider, Myk<Node, List<Q5Gd>> pairsByNode, List<SWMa> unoptimizableHyperEdges)
+    internal static void zWRr(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider, IMapper<Edge, sWuI> edgeOwnershipProvider, Myk<Node, List<Q5Gd>> pairsByNode, List<SWMa> unoptimizableHyperEdges)
     {
       if (pairsByNode.RyI())
       {
@@ -980,7 +980,7 @@ namespace W3
       }
     }
     internal static void mWRo(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter,
-      EdgeRoutingData edgeOptimizationDatabase, IMapper<Edge, sWuI> edgeOwnershipProvider, List<SWMa> unoptimizableHyperEdges)
+      zaldaNia.Layout.Internal.EdgeRoutingData edgeOptimizationDatabase, IMapper<Edge, sWuI> edgeOwnershipProvider, List<SWMa> unoptimizableHyperEdges)
     {
       if (vu.yR(unoptimizableHyperEdges))
       {
@@ -997,7 +997,7 @@ namespace W3
       hyperEdgeMediator.vWxE(graph);
     }
 
-    private static SWMa CreateHyperEdge(EdgeRoutingData edgeOptimizationDatabase, Node ownerNode, YList<Edge> sharedEdges, bool isSelfloop, bool withRegularEdges, object otherNode)
+    private static SWMa CreateHyperEdge(zaldaNia.Layout.Internal.EdgeRoutingData edgeOptimizationDatabase, Node ownerNode, YList<Edge> sharedEdges, bool isSelfloop, bool withRegularEdges, object otherNode)
     {
       if (sharedEdges.tRP == 0)
       {
@@ -1024,7 +1024,7 @@ namespace W3
       return null;
     }
 
-    private static YList<Edge> CollectTransparentEdges(SWMa hyperEdge, EdgeRoutingData edgeOptimizationDatabase)
+    private static YList<Edge> CollectTransparentEdges(SWMa hyperEdge, zaldaNia.Layout.Internal.EdgeRoutingData edgeOptimizationDatabase)
     {
       var transparentEdgesInHE = new YList<Edge>();
       foreach (var edge in hyperEdge.aWMq())
@@ -1038,7 +1038,7 @@ namespace W3
       return transparentEdgesInHE;
     }
 
-    private static void PerformOptimization(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, EdgeRoutingData edgeOptimizationDatabase,
+    private static void PerformOptimization(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData edgeOptimizationDatabase,
         SWMa hyperEdge, hWxA hyperEdgeMediator, IMapper<Edge, sWuI> owneredges)
     {
       var transparentEdgesInHE = CollectTransparentEdges(hyperEdge, edgeOptimizationDatabase);
@@ -1398,7 +1398,7 @@ namespace W3
       return null;
     }
 
-    private static void PreserveNodeRelativeInformation(EdgeRoutingData edgeOptimizationDatabase, SWMa hyperEdge, IList<IPoint> optimizedPoints)
+    private static void PreserveNodeRelativeInformation(zaldaNia.Layout.Internal.EdgeRoutingData edgeOptimizationDatabase, SWMa hyperEdge, IList<IPoint> optimizedPoints)
     {
       var it = hyperEdge.aWMq().tR3();
       while (it.Ok)
@@ -1547,7 +1547,7 @@ namespace W3
       return Math.Abs(a.X - b.X) < 1.0E-6 && Math.Abs(a.Y - b.Y) < 1.0E-6;
     }
 
-    internal static void bWRb(LayoutGraph graph, EdgeRoutingData edgeOptimizationController)
+    internal static void bWRb(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData edgeOptimizationController)
     {
       if (!edgeOptimizationController.HasBorderedNetworks())
       {

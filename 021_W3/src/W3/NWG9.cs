@@ -20,7 +20,7 @@ namespace W3
         {
             base.PreparePartition(configuration, partition);
             LayoutGraph graph = configuration.Graph;
-            EdgeRoutingData data = configuration.LW9S();
+            zaldaNia.Layout.Internal.EdgeRoutingData data = configuration.LW9S();
             IMapper<Node, NodePortCandidates> nodePortCandidates = graph.Context.GetItemData(NodePortCandidates.NodePortCandidatesDataKey);
             // Without node port candidates or edge-level data, no edge can have candidates to
             // check.
@@ -140,7 +140,7 @@ namespace W3
             for (int i = 0; i < candidates.Count; i++)
             {
                 LayoutPortCandidate candidate = candidates[i];
-                if (candidate.fjt() && SWGV(graph,node,candidate))
+                if (candidate.IsConcrete && SWGV(graph,node,candidate))
                 {
                     PointD location = GetPortLocation(node,candidate);
                     // This is a 1x1 square centred on the port location. For example, a port at
@@ -162,7 +162,7 @@ namespace W3
             return obstacle;
         }
 
-        private bool HasEdgePortCandidates(EdgeRoutingData data, Edge edge)
+        private bool HasEdgePortCandidates(zaldaNia.Layout.Internal.EdgeRoutingData data, Edge edge)
         {
             IEnumerable<LayoutPortCandidate> sourceCandidates = data.GetPortCandidates(edge,true);
             IEnumerable<LayoutPortCandidate> targetCandidates = data.GetPortCandidates(edge,false);
@@ -207,7 +207,7 @@ namespace W3
         /// cost, where bend cost is weighted by 5, edge crossing by 5 and adjacent edge crossing by
         /// 2. For example, with a bend cost of 3 the violation cost must be above 15.
         /// </summary>
-        private static bool IsPortViolationDominant(EdgeRoutingData data, Edge edge)
+        private static bool IsPortViolationDominant(zaldaNia.Layout.Internal.EdgeRoutingData data, Edge edge)
         {
             EdgeRouterCosts costs = data.GetEdgeDescriptor(edge).EdgeRouterCosts;
             double violationCost = costs.PortViolationCost;

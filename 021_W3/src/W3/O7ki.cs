@@ -963,7 +963,7 @@ namespace W3
                     if (connection.Wyt9() != null)
                     {
                         edge.SourcePortLocation = sourcePort;
-                        this.U7hZ![edge] = new EdgePortCandidates(connection.GytF!.hja(edge.SourcePortOffset));
+                        this.U7hZ![edge] = new EdgePortCandidates(connection.GytF!.WithOffset(edge.SourcePortOffset));
                         if (hasSourceGroups)
                         {
                             object? edgeGroupId = this.sourceEdgeGroupIds?[edge];
@@ -987,7 +987,7 @@ namespace W3
                     if (connection.tytq() != null)
                     {
                         edge.TargetPortLocation = targetPort;
-                        this.H7hs![edge] = new EdgePortCandidates(connection.KytI!.hja(edge.TargetPortOffset));
+                        this.H7hs![edge] = new EdgePortCandidates(connection.KytI!.WithOffset(edge.TargetPortOffset));
                         if (hasTargetGroups)
                         {
                             object? edgeGroupId = this.targetEdgeGroupIds?[edge];
@@ -1702,7 +1702,7 @@ namespace W3
                                     // candidate is not on any side, or for which fjt holds.
                                     // Otherwise the shared info has no candidate.
                                     if (!info.Candidate!.IsOnAnySide(null) ||
-                                        info.Candidate.fjt())
+                                        info.Candidate.IsConcrete)
                                     {
                                         shared.Candidate = info.Candidate;
                                         shared.OriginalCandidate = info.OriginalCandidate;
@@ -2047,7 +2047,7 @@ namespace W3
             Xuh<Edge, EdgePortCandidates>? portCandidates = isOutgoing ? this.U7hZ : this.H7hs;
             if (info != null && info.Candidate != null)
             {
-                if (info.Candidate.fjt())
+                if (info.Candidate.IsConcrete)
                 {
                     if (info.OriginalCandidate != null)
                     {

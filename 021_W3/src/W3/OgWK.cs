@@ -62,8 +62,8 @@ namespace W3 {
 
     public void igWp(tggX value) {
       orthogonalGraph = value;
-      graph = orthogonalGraph.Lg7P();
-      decomposition = orthogonalGraph.Rg7x();
+      graph = orthogonalGraph.GetGraph();
+      decomposition = orthogonalGraph.GetHierarchy();
     }
 
     public void eNin(P28S value) {
@@ -174,7 +174,7 @@ namespace W3 {
       vg2I.gg26(orthogonalGraph, sortedEdges);
       for (int i = 0; i < origEdges.Length; i++) {
         Edge origEdge = origEdges[i];
-        YList<Edge> newLabelPath = orthogonalGraph.Lgg1(origEdge);
+        YList<Edge> newLabelPath = orthogonalGraph.GetEdgeList(origEdge);
         // copy the edge descriptors to the new edges
         CopyEdgeDescriptors(origEdge, newLabelPath);
 

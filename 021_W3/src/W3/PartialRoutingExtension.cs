@@ -108,7 +108,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	protected internal override void InitializeCurrentEdge()
 	{
 		Edge currentEdge = base.Context.CurrentEdge;
-		EdgeRoutingData helper = base.Configuration.LW9S();
+		zaldaNia.Layout.Internal.EdgeRoutingData helper = base.Configuration.LW9S();
 		object group = helper.TWwX(currentEdge);
 		suspendedEntries = null;
 		if (group != currentEdge)
@@ -163,7 +163,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	/// into parts wherever the listed state changes from one segment to the next. The original edge
 	/// is removed from the graph and must be reinserted later by MergeSplitEdges.
 	/// </summary>
-	internal static List<SplitEdge> SplitEdges(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter router, EdgeRoutingData helper, IMapper<Edge, EQJ[]> labelData)
+	internal static List<SplitEdge> SplitEdges(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter router, zaldaNia.Layout.Internal.EdgeRoutingData helper, IMapper<Edge, EQJ[]> labelData)
 	{
 		List<SplitEdge> list = new List<SplitEdge>();
 		foreach (Edge item in graph.Edges.ToYList())
@@ -395,7 +395,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	/// same edge. Otherwise candidates are built from the sketched port offset, if it lies on the
 	/// node border.
 	/// </summary>
-	private static void AssignPortCandidates(EdgeRoutingData helper, Edge originalEdge, Edge targetEdge, EdgeRouterEdgeDescriptor descriptor, bool atSource)
+	private static void AssignPortCandidates(zaldaNia.Layout.Internal.EdgeRoutingData helper, Edge originalEdge, Edge targetEdge, EdgeRouterEdgeDescriptor descriptor, bool atSource)
 	{
 		IEnumerable<LayoutPortCandidate> enumerable = helper.GetPortCandidates(originalEdge, atSource);
 		if (enumerable != null)
@@ -556,7 +556,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	/// entry gets a copy of the label on its part, and the entry's shape is set to the label's
 	/// current layout.
 	/// </summary>
-	private static void TransferLabelData(EdgeRoutingData helper, IMapper<Edge, EQJ[]> labelData, SplitEdge splitEdge, EQJ[] entries, nW59 info)
+	private static void TransferLabelData(zaldaNia.Layout.Internal.EdgeRoutingData helper, IMapper<Edge, EQJ[]> labelData, SplitEdge splitEdge, EQJ[] entries, nW59 info)
 	{
 		Edge originalEdge = splitEdge.OriginalEdge;
 		for (int i = 0; i < entries.Length; i++)
@@ -598,7 +598,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	/// Labels on listed segments stay with the original edge. Each other label is copied onto its
 	/// part and recorded there, so MergeSplitEdges can write the routed layout back by index.
 	/// </summary>
-	private static void TransferLabels(EdgeRoutingData helper, nW59 info, SplitEdge splitEdge, EdgeLabel[] labels)
+	private static void TransferLabels(zaldaNia.Layout.Internal.EdgeRoutingData helper, nW59 info, SplitEdge splitEdge, EdgeLabel[] labels)
 	{
 		HashSet<int> hashSet = new HashSet<int>(info.LWyd());
 		for (int i = 0; i < labels.Length; i++)
@@ -678,7 +678,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 		return list;
 	}
 
-	internal static void RestoreMinimumSegmentLengths(EdgeRoutingData helper, List<SplitEdge> splitEdges)
+	internal static void RestoreMinimumSegmentLengths(zaldaNia.Layout.Internal.EdgeRoutingData helper, List<SplitEdge> splitEdges)
 	{
 		if (splitEdges == null || vu.yR(splitEdges))
 		{
@@ -707,7 +707,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	/// layouts back, and removes the dummy nodes. Must run after routing and before the parts are
 	/// reused.
 	/// </summary>
-	internal static void MergeSplitEdges(LayoutGraph graph, EdgeRoutingData helper, List<SplitEdge> splitEdges)
+	internal static void MergeSplitEdges(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData helper, List<SplitEdge> splitEdges)
 	{
 		if (splitEdges == null || vu.yR(splitEdges))
 		{

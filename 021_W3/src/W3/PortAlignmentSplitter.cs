@@ -249,7 +249,7 @@ namespace W3
 					// An alignment counts only when no port candidate is selected, or when the
 					// selected candidate passes neither check. In either case the edge falls back
 					// to the default node.
-					if (cand == null || !cand.yjV() && !cand.Xj0()) {
+					if (cand == null || !cand.IsOnRightSide && !cand.IsOnLeftSide) {
 						outIds.Add(id);
 					}
 				}
@@ -260,7 +260,7 @@ namespace W3
 				object id = edgeCtx.SourcePortAlignment;
 				if (id != null) {
 					LayoutPortCandidate cand = edgeCtx.SelectedSourcePortCandidate;
-					if (cand == null || !cand.yjV() && !cand.Xj0()) {
+					if (cand == null || !cand.IsOnRightSide && !cand.IsOnLeftSide) {
 						// An ID gets its own node only if it appears on both incoming and outgoing
 						// edges. Adding to the shared list only on the first insertion keeps
 						// duplicates out.
@@ -313,11 +313,11 @@ namespace W3
 			NodeSplit ss = nodeSplits[edge.Source.Index];
 			// This must use the same candidate test as SplitNode. A non-null ID whose candidate
 			// passes that test was never mapped, so the lookup would find no entry.
-			Node ds = sourceCandidate == null || sourceCandidate.yjV() || sourceCandidate.Xj0() ? ss.DefaultNode : ss.GetNode(sourceID);
+			Node ds = sourceCandidate == null || sourceCandidate.IsOnRightSide || sourceCandidate.IsOnLeftSide ? ss.DefaultNode : ss.GetNode(sourceID);
 			object targetID = edgeCtx.TargetPortAlignment;
 			LayoutPortCandidate targetCandidate = edgeCtx.SelectedTargetPortCandidate;
 			NodeSplit st = nodeSplits[edge.Target.Index];
-			Node dt = targetCandidate == null || targetCandidate.yjV() || targetCandidate.Xj0() ? st.DefaultNode : st.GetNode(targetID);
+			Node dt = targetCandidate == null || targetCandidate.IsOnRightSide || targetCandidate.IsOnLeftSide ? st.DefaultNode : st.GetNode(targetID);
 			//add copy to expanded
 			Edge copy = graph.CreateEdge(ds, dt, null, RelativePosition.After, null, RelativePosition.After);
 			// Works only because the expanded graph gets exactly one edge per original edge, in

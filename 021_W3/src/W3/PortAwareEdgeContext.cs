@@ -153,22 +153,22 @@ namespace W3
 				LayoutPortCandidate targetPortCandidate = SelectedTargetPortCandidate;
 				if (sourcePortCandidate != null)
 				{
-					if (sourcePortCandidate.Sjk())
+					if (sourcePortCandidate.IsOnTopSide)
 					{
 						return true;
 					}
-					else if (sourcePortCandidate.njF())
+					else if (sourcePortCandidate.IsOnBottomSide)
 					{
 						return false;
 					}
 				}
 				if (targetPortCandidate != null)
 				{
-					if (targetPortCandidate.Sjk())
+					if (targetPortCandidate.IsOnTopSide)
 					{
 						return true;
 					}
-					else if (targetPortCandidate.njF())
+					else if (targetPortCandidate.IsOnBottomSide)
 					{
 						return false;
 					}

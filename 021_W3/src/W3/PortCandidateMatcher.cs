@@ -323,7 +323,7 @@ namespace W3 {
 
               // fill matches for each side group
               // note: each side is mapped onto an index [0..3]
-              foreach (var pair in LayoutPortCandidate.ejw(match.Sides(), Direction.Down)) {
+              foreach (var pair in LayoutPortCandidate.Sides(match.Sides(), Direction.Down)) {
                 var siteGroupIdx = SideGroupIndex(pair);
                 if (where[siteGroupIdx] == null || cost.Value < where[siteGroupIdx].Cost()) {
                   where[siteGroupIdx] = match.WithCost(cost.Value);
@@ -498,7 +498,7 @@ namespace W3 {
         return false;
       }
 
-      if (!nodeCandidate.fjt() || !edgeCandidate.fjt()) {
+      if (!nodeCandidate.IsConcrete || !edgeCandidate.IsConcrete) {
         // at least one candidate is free
         return true;
       }
@@ -525,7 +525,7 @@ namespace W3 {
     /// </summary>
     internal static LayoutPortCandidate CreateCompatibleCandidate(LayoutPortCandidate a, LayoutPortCandidate restriction) {
       if (restriction == null) {
-        return a.VjH(0.0d);
+        return a.WithCost(0.0d);
       }
 
       // Both side sets are flags, so & keeps only the sides both allow.
@@ -722,7 +722,7 @@ namespace W3 {
       /// Determines whether the node candidate or the edge candidate have a fixed port.
       /// </summary>
       public bool IsFixed() {
-        return (NodeCandidate?.fjt() ?? false) || (EdgeCandidate?.fjt() ?? false);
+        return (NodeCandidate?.IsConcrete ?? false) || (EdgeCandidate?.IsConcrete ?? false);
       }
 
       /// <summary>
@@ -740,11 +740,11 @@ namespace W3 {
       /// </summary>
       public LayoutPortCandidate CreateCandidate() {
         if ( NodeCandidate == null ) {
-          return EdgeCandidate.VjH(Cost());
+          return EdgeCandidate.WithCost(Cost());
         }
         
         if ( EdgeCandidate == null ) {
-          return NodeCandidate.VjH(Cost());
+          return NodeCandidate.WithCost(Cost());
         }
 
         var layoutPortSites = NodeCandidate.Side & EdgeCandidate.Side;

@@ -110,7 +110,7 @@ namespace W3
                                 // Non-leader edges take the leader's offset at this node,
                                 // whichever end of the leader touches it, so the whole group
                                 // starts at one port point.
-                                if (groupEdge != leader && candidate.fjt()) {
+                                if (groupEdge != leader && candidate.IsConcrete) {
                                     PointD portOffset = leader.Source == node ? leader.SourcePortOffset : leader.TargetPortOffset;
                                     if (atSource) {
                                         groupEdge.SourcePortOffset = portOffset;
@@ -121,7 +121,7 @@ namespace W3
                                 }
                                 // Every edge of the group, the leader included, is given the same
                                 // candidate.
-                                itemFactory.b7rA(groupEdge, atSource, candidate);
+                                itemFactory.SetSelectedPortCandidate(groupEdge, atSource, candidate);
                             }
                         }
                     }
@@ -143,34 +143,34 @@ namespace W3
             HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);
             bool atSource = edge.Source == node;
             LayoutPortCandidate layoutPortCandidate = atSource ? edgeContext.SelectedSourcePortCandidate : edgeContext.SelectedTargetPortCandidate;
-            if (layoutPortCandidate != null && !layoutPortCandidate.IjZ())
+            if (layoutPortCandidate != null && !layoutPortCandidate.IsOnAllSides)
             {
                 return layoutPortCandidate;
             }
-            bool direction = layoutPortCandidate != null && layoutPortCandidate.IjZ() && layoutPortCandidate.fjt();
+            bool direction = layoutPortCandidate != null && layoutPortCandidate.IsOnAllSides && layoutPortCandidate.IsConcrete;
             HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
             Node opposite = edge.Opposite(node);
             int layerDifference = context.GetNodeContext(opposite).Layer - nodeContext.Layer;
             if (layerDifference > 0)
             {
-                return LayoutPortCandidate.pjv(PortSides.Bottom, direction, edge, atSource);
+                return LayoutPortCandidate.CreateFree(PortSides.Bottom, direction, edge, atSource);
             }
             if (layerDifference < 0)
             {
-                return LayoutPortCandidate.pjv(PortSides.Top, direction, edge, atSource);
+                return LayoutPortCandidate.CreateFree(PortSides.Top, direction, edge, atSource);
             }
             // For a same-layer edge whose end node has partition data, the UpperSameLayerEdge flag
             // picks top or bottom. Otherwise the port goes on the side facing the opposite node,
             // and equal centers give Left.
             if (partitionData != null && partitionData.i7ff(atSource ? edge.Source : edge.Target) != null)
             {
-                return LayoutPortCandidate.pjv((edgeContext.UpperSameLayerEdge ? PortSides.Top : PortSides.Bottom), direction, edge, atSource);
+                return LayoutPortCandidate.CreateFree((edgeContext.UpperSameLayerEdge ? PortSides.Top : PortSides.Bottom), direction, edge, atSource);
             }
             if (node.Layout.CenterX < opposite.Layout.CenterX)
             {
-                return LayoutPortCandidate.pjv(PortSides.Right, direction, edge, atSource);
+                return LayoutPortCandidate.CreateFree(PortSides.Right, direction, edge, atSource);
             }
-            return LayoutPortCandidate.pjv(PortSides.Left, direction, edge, atSource);
+            return LayoutPortCandidate.CreateFree(PortSides.Left, direction, edge, atSource);
         }
 
         /// <summary>
@@ -277,7 +277,7 @@ namespace W3
                     foreach (Edge groupEdge in item)
                     {
                         bool atSource = groupEdge.Source == node;
-                        itemFactory.b7rA(groupEdge, atSource, layoutPortCandidate);
+                        itemFactory.SetSelectedPortCandidate(groupEdge, atSource, layoutPortCandidate);
                         HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(groupEdge);
                         object group = (atSource ? edgeContext.SourceGroup : edgeContext.TargetGroup);
                         bool direct = (atSource ? directSourceEdges[groupEdge] : directTargetEdges[groupEdge]);
@@ -340,7 +340,7 @@ namespace W3
                 HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);
                 bool atSource = edge.Source == node;
                 LayoutPortCandidate layoutPortCandidate = (atSource ? edgeContext.SelectedSourcePortCandidate : edgeContext.SelectedTargetPortCandidate);
-                if (layoutPortCandidate != null && (layoutPortCandidate.Sjk() || layoutPortCandidate.njF()))
+                if (layoutPortCandidate != null && (layoutPortCandidate.IsOnTopSide || layoutPortCandidate.IsOnBottomSide))
                 {
                     return layoutPortCandidate.Side;
                 }
@@ -409,13 +409,13 @@ namespace W3
             {
                 layoutPortCandidate = candidateProvider.a7JO(edge, atSource);
             }
-            if (layoutPortCandidate != null && !layoutPortCandidate.IjZ())
+            if (layoutPortCandidate != null && !layoutPortCandidate.IsOnAllSides)
             {
                 return layoutPortCandidate;
             }
             // Unless fjt holds on an IjZ candidate, a new free candidate with cost 1 is made on
             // the chosen side. Otherwise the existing candidate is adjusted through gjK.
-            bool direction = layoutPortCandidate != null && layoutPortCandidate.IjZ() && layoutPortCandidate.fjt();
+            bool direction = layoutPortCandidate != null && layoutPortCandidate.IsOnAllSides && layoutPortCandidate.IsConcrete;
             if (side != PortSides.Any)
             {
                 if (!direction)
@@ -643,7 +643,7 @@ namespace W3
                 bool atSource = e.Source == this.node;
                 HierarchicalLayoutEdgeContext edgeContext = this.context.GetEdgeContext(e);
                 LayoutPortCandidate layoutPortCandidate = (atSource ? edgeContext.SelectedSourcePortCandidate : edgeContext.SelectedTargetPortCandidate);
-                return layoutPortCandidate != null && !layoutPortCandidate.IjZ();
+                return layoutPortCandidate != null && !layoutPortCandidate.IsOnAllSides;
             }
 
             public YList<Edge> GetEdges()

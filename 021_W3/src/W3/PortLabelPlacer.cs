@@ -500,8 +500,8 @@ namespace W3
 			HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(selfLoop.GetSelfLoop());
 			LayoutPortCandidate selectedSourcePortCandidate = edgeContext.SelectedSourcePortCandidate;
 			LayoutPortCandidate selectedTargetPortCandidate = edgeContext.SelectedTargetPortCandidate;
-			bool sourceCondition = selectedSourcePortCandidate != null && selectedSourcePortCandidate.yjV();
-			bool targetCondition = selectedTargetPortCandidate != null && selectedTargetPortCandidate.yjV();
+			bool sourceCondition = selectedSourcePortCandidate != null && selectedSourcePortCandidate.IsOnRightSide;
+			bool targetCondition = selectedTargetPortCandidate != null && selectedTargetPortCandidate.IsOnRightSide;
 			return !sourceCondition && !targetCondition;
 		}
 
@@ -611,7 +611,7 @@ namespace W3
 				{
 					edge.TargetPortOffset = portOffset;
 				}
-				itemFactory.b7rA(edge, atSource, candidate);
+				itemFactory.SetSelectedPortCandidate(edge, atSource, candidate);
 			}
 		}
 
@@ -630,13 +630,13 @@ namespace W3
 						LayoutPortCandidate selectedSourcePortCandidate = edgeContext.SelectedSourcePortCandidate;
 						if (selectedSourcePortCandidate == null)
 						{
-							itemFactory.b7rA(edge, true, freeCandidate);
+							itemFactory.SetSelectedPortCandidate(edge, true, freeCandidate);
 						}
-						else if (selectedSourcePortCandidate.IjZ())
+						else if (selectedSourcePortCandidate.IsOnAllSides)
 						{
 							// Fixed candidates become yjU candidates on this side, and other IjZ
 							// candidates become free ones.
-							itemFactory.b7rA(edge, true, selectedSourcePortCandidate.fjt() ? LayoutPortCandidate.yjU(edge, true, side) : freeCandidate);
+							itemFactory.SetSelectedPortCandidate(edge, true, selectedSourcePortCandidate.IsConcrete ? LayoutPortCandidate.CreateFixed(edge, true, side) : freeCandidate);
 						}
 					}
 					else
@@ -644,11 +644,11 @@ namespace W3
 						LayoutPortCandidate selectedTargetPortCandidate = edgeContext.SelectedTargetPortCandidate;
 						if (selectedTargetPortCandidate == null)
 						{
-							itemFactory.b7rA(edge, false, freeCandidate);
+							itemFactory.SetSelectedPortCandidate(edge, false, freeCandidate);
 						}
-						else if (selectedTargetPortCandidate.IjZ())
+						else if (selectedTargetPortCandidate.IsOnAllSides)
 						{
-							itemFactory.b7rA(edge, false, selectedTargetPortCandidate.fjt() ? LayoutPortCandidate.yjU(edge, false, side) : freeCandidate);
+							itemFactory.SetSelectedPortCandidate(edge, false, selectedTargetPortCandidate.IsConcrete ? LayoutPortCandidate.CreateFixed(edge, false, side) : freeCandidate);
 						}
 					}
 				}
@@ -1014,10 +1014,10 @@ namespace W3
 				LayoutPortCandidate selectedSourcePortCandidate = edgeContext.SelectedSourcePortCandidate;
 				// A port can be assigned when no candidate is selected, or when the candidate is
 				// IjZ or the end-specific flag and not fixed.
-				return selectedSourcePortCandidate == null || ((selectedSourcePortCandidate.IjZ() || selectedSourcePortCandidate.njF()) && !selectedSourcePortCandidate.fjt());
+				return selectedSourcePortCandidate == null || ((selectedSourcePortCandidate.IsOnAllSides || selectedSourcePortCandidate.IsOnBottomSide) && !selectedSourcePortCandidate.IsConcrete);
 			}
 			LayoutPortCandidate selectedTargetPortCandidate = edgeContext.SelectedTargetPortCandidate;
-			return selectedTargetPortCandidate == null || ((selectedTargetPortCandidate.IjZ() || selectedTargetPortCandidate.Sjk()) && !selectedTargetPortCandidate.fjt());
+			return selectedTargetPortCandidate == null || ((selectedTargetPortCandidate.IsOnAllSides || selectedTargetPortCandidate.IsOnTopSide) && !selectedTargetPortCandidate.IsConcrete);
 		}
 
 		internal double GetBorderGapRatio(HierarchicalLayoutContext context, Node node)
@@ -1108,11 +1108,11 @@ namespace W3
 				LayoutPortCandidate selectedTargetPortCandidate = edgeContext.SelectedTargetPortCandidate;
 				// The source helper is reversed when the source candidate is Sjk, or when both
 				// ends are Xj0, or both yjV.
-				if ((selectedSourcePortCandidate != null && selectedSourcePortCandidate.Sjk()) || (selectedSourcePortCandidate != null && selectedSourcePortCandidate.Xj0() && selectedTargetPortCandidate != null && selectedTargetPortCandidate.Xj0()) || (selectedSourcePortCandidate != null && selectedSourcePortCandidate.yjV() && selectedTargetPortCandidate != null && selectedTargetPortCandidate.yjV()))
+				if ((selectedSourcePortCandidate != null && selectedSourcePortCandidate.IsOnTopSide) || (selectedSourcePortCandidate != null && selectedSourcePortCandidate.IsOnLeftSide && selectedTargetPortCandidate != null && selectedTargetPortCandidate.IsOnLeftSide) || (selectedSourcePortCandidate != null && selectedSourcePortCandidate.IsOnRightSide && selectedTargetPortCandidate != null && selectedTargetPortCandidate.IsOnRightSide))
 				{
 					this.SourceHelperReversed = true;
 				}
-				if (selectedTargetPortCandidate != null && selectedTargetPortCandidate.njF())
+				if (selectedTargetPortCandidate != null && selectedTargetPortCandidate.IsOnBottomSide)
 				{
 					this.TargetHelperReversed = true;
 				}
@@ -1173,8 +1173,8 @@ namespace W3
 				// free on top for the target.
 				LayoutPortCandidate sourceCandidate = edgeContext.SelectedSourcePortCandidate ?? SelfLoopData.DefaultSourceCandidate;
 				bool sourceAtSource = this.SourceHelperEdge.Source == source;
-				itemFactory.b7rA(this.SourceHelperEdge, sourceAtSource, sourceCandidate);
-				if (sourceCandidate.fjt())
+				itemFactory.SetSelectedPortCandidate(this.SourceHelperEdge, sourceAtSource, sourceCandidate);
+				if (sourceCandidate.IsConcrete)
 				{
 					if (sourceAtSource)
 					{
@@ -1187,8 +1187,8 @@ namespace W3
 				}
 				LayoutPortCandidate targetCandidate = edgeContext.SelectedTargetPortCandidate ?? SelfLoopData.DefaultTargetCandidate;
 				bool targetAtSource = this.TargetHelperEdge.Source == source;
-				itemFactory.b7rA(this.TargetHelperEdge, targetAtSource, targetCandidate);
-				if (targetCandidate.fjt())
+				itemFactory.SetSelectedPortCandidate(this.TargetHelperEdge, targetAtSource, targetCandidate);
+				if (targetCandidate.IsConcrete)
 				{
 					if (targetAtSource)
 					{
@@ -1227,13 +1227,13 @@ namespace W3
 				this.selfLoop.TargetPortOffset = targetPortOffset;
 				if (candidate2 != null)
 				{
-					itemFactory.b7rA(this.selfLoop, false, candidate2);
+					itemFactory.SetSelectedPortCandidate(this.selfLoop, false, candidate2);
 				}
 				else if (candidate != null)
 				{
 					// When only one end has a candidate, the other end gets the default source
 					// candidate (free on the left), even at the target end.
-					itemFactory.b7rA(this.selfLoop, false, SelfLoopData.DefaultSourceCandidate);
+					itemFactory.SetSelectedPortCandidate(this.selfLoop, false, SelfLoopData.DefaultSourceCandidate);
 				}
 				// Removing the dummy node also removes its helper edge, so offsets and candidates
 				// must be read before this.
@@ -1242,11 +1242,11 @@ namespace W3
 				this.selfLoop.SourcePortOffset = sourcePortOffset;
 				if (candidate != null)
 				{
-					itemFactory.b7rA(this.selfLoop, true, candidate);
+					itemFactory.SetSelectedPortCandidate(this.selfLoop, true, candidate);
 				}
 				else if (candidate2 != null)
 				{
-					itemFactory.b7rA(this.selfLoop, true, SelfLoopData.DefaultSourceCandidate);
+					itemFactory.SetSelectedPortCandidate(this.selfLoop, true, SelfLoopData.DefaultSourceCandidate);
 				}
 				graph.Remove(this.SourceHelperEdge.Opposite(source));
 			}
@@ -1327,13 +1327,13 @@ namespace W3
 								verticalEdges.Add(edge);
 							}
 						}
-						else if (!candidate.fjt())
+						else if (!candidate.IsConcrete)
 						{
-							if (candidate.Xj0())
+							if (candidate.IsOnLeftSide)
 							{
 								leftEdges.Add(edge);
 							}
-							else if (candidate.yjV())
+							else if (candidate.IsOnRightSide)
 							{
 								rightEdges.AddFirst(edge);
 							}
@@ -1601,7 +1601,7 @@ namespace W3
 				foreach (LayoutPortCandidate candidate in portCandidates.IoN)
 				{
 					PortSides sideForFlow = candidate.GetSideForFlow(new Direction?(HierarchicalLayout.s7ey));
-					if (!candidate.fjt() && (sideForFlow & side) != PortSides.None)
+					if (!candidate.IsConcrete && (sideForFlow & side) != PortSides.None)
 					{
 						return true;
 					}
@@ -1626,7 +1626,7 @@ namespace W3
 					group.J7U9(Side.Bottom);
 					PointD portLocation = new PointD(centerX, layout.Y + layout.Height);
 					edge.SourcePortLocation = portLocation;
-					this.context.ItemFactory.b7rA(edge, true, LayoutPortCandidate.yjU(edge, true, PortSides.Bottom));
+					this.context.ItemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFixed(edge, true, PortSides.Bottom));
 					group.A7UM(centerX - group.E7UU(), portLocation.Y + this.GetLabelDistance(group));
 					group.a7Us(portLocation);
 				}
@@ -1635,7 +1635,7 @@ namespace W3
 					group.J7U9(Side.Top);
 					PointD portLocation = new PointD(centerX, layout.Y);
 					edge.TargetPortLocation = portLocation;
-					this.context.ItemFactory.b7rA(edge, false, LayoutPortCandidate.yjU(edge, false, PortSides.Top));
+					this.context.ItemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFixed(edge, false, PortSides.Top));
 					// Top labels are placed above the port, at the group's height plus the label
 					// distance.
 					group.A7UM(centerX - group.E7UU(), portLocation.Y - group.Height - this.GetLabelDistance(group));
@@ -1673,7 +1673,7 @@ namespace W3
 				{
 					edge.TargetPortLocation = portLocation;
 				}
-				this.context.ItemFactory.b7rA(edge, atSource, candidate);
+				this.context.ItemFactory.SetSelectedPortCandidate(edge, atSource, candidate);
 				if (group != null)
 				{
 					double x;
@@ -1840,7 +1840,7 @@ namespace W3
 					PointD portOffset = isSource ? edge.SourcePortOffset : edge.TargetPortOffset;
 					// The fixed candidate takes the port offset that was just set through the
 					// absolute port location, so the two must stay in this order.
-					this.context.ItemFactory.b7rA(edge, isSource, LayoutPortCandidate.CreateFixed(PortSides.Left, new PointD?(portOffset), 0.0, 1, null));
+					this.context.ItemFactory.SetSelectedPortCandidate(edge, isSource, LayoutPortCandidate.CreateFixed(PortSides.Left, new PointD?(portOffset), 0.0, 1, null));
 					if (group != null)
 					{
 						group.a7Us(portLocation);
@@ -1948,7 +1948,7 @@ namespace W3
 						y += halfThickness;
 					}
 					PointD portOffset = isSource ? edge.SourcePortOffset : edge.TargetPortOffset;
-					this.context.ItemFactory.b7rA(edge, isSource, LayoutPortCandidate.CreateFixed(PortSides.Right, new PointD?(portOffset), 0.0, 1, null));
+					this.context.ItemFactory.SetSelectedPortCandidate(edge, isSource, LayoutPortCandidate.CreateFixed(PortSides.Right, new PointD?(portOffset), 0.0, 1, null));
 					if (group != null)
 					{
 						group.a7Us(portLocation);
@@ -2010,7 +2010,7 @@ namespace W3
 						PointD portLocation = new PointD(portX, y);
 						edge.TargetPortLocation = portLocation;
 						PointD targetPortOffset = edge.TargetPortOffset;
-						this.context.ItemFactory.b7rA(edge, false, LayoutPortCandidate.CreateFixed(PortSides.Top, new PointD?(targetPortOffset), 0.0, 1, null));
+						this.context.ItemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFixed(PortSides.Top, new PointD?(targetPortOffset), 0.0, 1, null));
 						// The next slot starts after this edge's trailing width, the even gap and
 						// the fixed 3.0 spacing that GetHorizontalSpan also adds between edges.
 						// Both must use the same constant or the ports drift out of the node.
@@ -2073,7 +2073,7 @@ namespace W3
 						PointD portLocation = new PointD(portX, y);
 						edge.SourcePortLocation = portLocation;
 						PointD sourcePortOffset = edge.SourcePortOffset;
-						this.context.ItemFactory.b7rA(edge, true, LayoutPortCandidate.CreateFixed(PortSides.Bottom, new PointD?(sourcePortOffset), 0.0, 1, null));
+						this.context.ItemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFixed(PortSides.Bottom, new PointD?(sourcePortOffset), 0.0, 1, null));
 						// Must advance exactly as PlaceTopEdges does, so that top and bottom rows
 						// are spaced by the same rule.
 						x = portX + trailingWidth + gap + 3.0;
@@ -2101,9 +2101,9 @@ namespace W3
 						{
 							// Strict mode needs an explicit left candidate, or direct neighbours
 							// in position with a free or missing candidate.
-							return (candidate != null && candidate.Xj0()) || (Math.Abs(sourceContext.Position - targetContext.Position) == 1 && (candidate == null || candidate.IjZ()));
+							return (candidate != null && candidate.IsOnLeftSide) || (Math.Abs(sourceContext.Position - targetContext.Position) == 1 && (candidate == null || candidate.IsOnAllSides));
 						}
-						return candidate == null || candidate.IjZ() || candidate.Xj0();
+						return candidate == null || candidate.IsOnAllSides || candidate.IsOnLeftSide;
 					}
 				}
 				return false;
@@ -2123,9 +2123,9 @@ namespace W3
 					{
 						if (strict)
 						{
-							return (candidate != null && candidate.yjV()) || (Math.Abs(sourceContext.Position - targetContext.Position) == 1 && (candidate == null || candidate.IjZ()));
+							return (candidate != null && candidate.IsOnRightSide) || (Math.Abs(sourceContext.Position - targetContext.Position) == 1 && (candidate == null || candidate.IsOnAllSides));
 						}
-						return candidate == null || candidate.IjZ() || candidate.yjV();
+						return candidate == null || candidate.IsOnAllSides || candidate.IsOnRightSide;
 					}
 				}
 				return false;

@@ -107,7 +107,7 @@ namespace W3
       if (nodeCandidates != null && nodeCandidates.LTs() > 0)
       {
         // if a fixed edge port candidate has been matched skip that matching
-        if (matchingEdgeCandidate == null || !matchingEdgeCandidate.fjt())
+        if (matchingEdgeCandidate == null || !matchingEdgeCandidate.IsConcrete)
         {
           LayoutPortCandidate matchingNodeCandidate =
             getMatchingPortCandidate(portSide, nodeCandidates.Candidates, portOffset);
@@ -239,7 +239,7 @@ namespace W3
 
       public bool IsFixed
       {
-        get { return pc != null && pc.fjt(); }
+        get { return pc != null && pc.IsConcrete; }
       }
     }
     #endregion

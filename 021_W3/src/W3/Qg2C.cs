@@ -18,9 +18,9 @@ namespace W3 {
     }
 
     public void iNDl(tggX graph) {
-      C2Mu = graph.Lg7P();
+      C2Mu = graph.GetGraph();
       P28S layout = new P28S(C2Mu);
-      layout.SetWeightProvider(graph.Rg7R().B2PE());
+      layout.SetWeightProvider(graph.GetEmbedding().GetWeightProvider());
       // The list is cleared first, so it holds only the edges set aside in this run, plus those
       // added by vNiq.
       nND1().Clear();
@@ -29,7 +29,7 @@ namespace W3 {
       // Self-loops go first, so the parallel edge check never meets a loop.
       RemoveParallelEdges();
 
-      g2MM = new tgXw(graph.Lg7P(), graph.Rg7x());
+      g2MM = new tgXw(graph.GetGraph(), graph.GetHierarchy());
       cNit(layout);
 
       foreach (Edge edge in C2Mu.Edges) {

@@ -1624,9 +1624,9 @@ internal class S715
 	/// </summary>
 	private double GetBorderDistance(Node groupNode, HierarchicalLayoutContext context, bool top)
 	{
-		double distance = Math.Max(context.GetNodeContext(groupNode).NodeDescriptor?.MinimumDistance ?? 0.0, n7l3.P7Ry());
+		double distance = Math.Max(context.GetNodeContext(groupNode).NodeDescriptor?.MinimumDistance ?? 0.0, n7l3.MinimumDistance);
 		double extraDistance;
-		if (n7l3.M7uy())
+		if (n7l3.IsEnabled())
 		{
 			extraDistance = 0.0;
 			foreach (object item in i71j(top ? D7lA.Index : I7lE.Index))

@@ -942,7 +942,7 @@ namespace W3 {
 
                 foreach(LayoutPortCandidate candidate in edgeCandidates.IoN) {
                     // found a fixed port candidate
-                    if(candidate.fjt()) {
+                    if(candidate.IsConcrete) {
                         NodeLayout nodeLayout;
                         PointD portLocation;
                         if(atSource) {

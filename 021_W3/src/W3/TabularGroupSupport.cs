@@ -188,7 +188,7 @@ namespace W3
       bool flag = nodeContext.Layer - nodeContext2.Layer == 0;
       if (layoutPortCandidate == null & flag)
       {
-        b.ItemFactory.b7rA(a, c, LayoutPortCandidate.CreateFree(edgeContext.UpperSameLayerEdge ? PortSides.Top : PortSides.Bottom, 0.0, 1, null));
+        b.ItemFactory.SetSelectedPortCandidate(a, c, LayoutPortCandidate.CreateFree(edgeContext.UpperSameLayerEdge ? PortSides.Top : PortSides.Bottom, 0.0, 1, null));
       }
     }
 
@@ -215,11 +215,11 @@ namespace W3
       LayoutPortCandidate selectedTargetPortCandidate = edgeContext.SelectedTargetPortCandidate;
       if (selectedSourcePortCandidate == null)
       {
-        b.ItemFactory.b7rA(a, true, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
+        b.ItemFactory.SetSelectedPortCandidate(a, true, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
       }
       if (selectedTargetPortCandidate == null)
       {
-        b.ItemFactory.b7rA(a, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
+        b.ItemFactory.SetSelectedPortCandidate(a, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
       }
     }
 

@@ -1805,15 +1805,15 @@ internal sealed class U73X
       if (index > 0)
       {
         var column = representativeContext.Column;
-        Node m = itemFactory.G7rY(layers[nextLayer], bundle.BusNode, column);
+        Node m = itemFactory.CreateGridComponentBusNode(layers[nextLayer], bundle.BusNode, column);
         inheritContextDataFromExistingBus(layoutContext.GetNodeContext(m), representativeContext);
 
         // Only the first bus segment keeps the minimum end segment lengths. Later segments are
         // zero.
         var edgeDescriptor = index == 1 ? busEdgeDescriptor : copyBusEdgeDescriptor;
         Edge edge = bundle.IsDirected ?
-          itemFactory.E7rl(busNode, m, edgeDescriptor, busId, true) :
-          itemFactory.E7rl(m, busNode, edgeDescriptor, busId, false);
+          itemFactory.CreateGridComponentBusEdge(busNode, m, edgeDescriptor, busId, true) :
+          itemFactory.CreateGridComponentBusEdge(m, busNode, edgeDescriptor, busId, false);
 
         if (edgeHints != null)
         {
@@ -1878,12 +1878,12 @@ internal sealed class U73X
       else if (bundle.Size == 1)
       {
         var col = representativeContext.Column;
-        Node m = itemFactory.G7rY(layers[nextLayer], bundle.BusNode, col);
+        Node m = itemFactory.CreateGridComponentBusNode(layers[nextLayer], bundle.BusNode, col);
         inheritContextDataFromExistingBus(layoutContext.GetNodeContext(m), representativeContext);
 
         Edge edge = bundle.IsDirected ?
-          itemFactory.E7rl(representative, m, busEdgeDescriptor, busId, true) :
-          itemFactory.E7rl(m, representative, busEdgeDescriptor, busId, false);
+          itemFactory.CreateGridComponentBusEdge(representative, m, busEdgeDescriptor, busId, true) :
+          itemFactory.CreateGridComponentBusEdge(m, representative, busEdgeDescriptor, busId, false);
 
         if (edgeHints != null)
         {
@@ -1994,14 +1994,14 @@ internal sealed class U73X
             double criticalPriority = layoutContext.GetEdgeContext(incomingEdge).CriticalEdgePriority;
             // Bus path edges get a critical priority of at least 100, so the coordinate assignment
             // keeps the bus straight.
-            itemFactory.b7rE(incomingEdge, System.Math.Max(100, criticalPriority));
+            itemFactory.SetCriticalEdgePriority(incomingEdge, System.Math.Max(100, criticalPriority));
           }
 
           Edge outgoingEdge = pathNode.aX3P;
           if (outgoingEdge != null)
           {
             double criticalPriority = layoutContext.GetEdgeContext(outgoingEdge).CriticalEdgePriority;
-            itemFactory.b7rE(outgoingEdge, System.Math.Max(100, criticalPriority));
+            itemFactory.SetCriticalEdgePriority(outgoingEdge, System.Math.Max(100, criticalPriority));
           }
         }
 

@@ -17,8 +17,8 @@ namespace W3
     public V2zj(tggX grid, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> externalEdges)
     {
       routingGrid = grid;
-      graph = routingGrid.Lg7P();
-      groupHierarchy = routingGrid.Rg7x();
+      graph = routingGrid.GetGraph();
+      groupHierarchy = routingGrid.GetHierarchy();
       edges = externalEdges;
     }
 
@@ -82,14 +82,14 @@ namespace W3
       zaldaNia.Layout.Graph.Edge originalEdge = routingGrid.wgga(renamedEdge);
       if (originalEdge != null)
       {
-        newEdges = routingGrid.Lgg1(originalEdge);
+        newEdges = routingGrid.GetEdgeList(originalEdge);
         // When the edge maps back to an original, the grid's excluded edges are dropped from the
         // chain.
         newEdges.RemoveAll(IsExcludedEdge);
       }
       else
       {
-        newEdges = routingGrid.Lgg1(renamedEdge);
+        newEdges = routingGrid.GetEdgeList(renamedEdge);
       }
       if (newEdges == null)
       {

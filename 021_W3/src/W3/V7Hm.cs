@@ -157,21 +157,21 @@ namespace W3
             if (context.GetNodeContext(edge.Source).Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup &&
                 context.GetNodeContext(edge.Target).Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup)
             {
-                if (targetCandidate == null || targetCandidate.Sjk())
-                    factory.C7re(edge, edgeContext, true);
-                else if (sourceCandidate == null || sourceCandidate.njF())
-                    factory.C7re(edge, edgeContext, false);
-                else if (targetCandidate.njF())
-                    factory.C7re(edge, edgeContext, false);
+                if (targetCandidate == null || targetCandidate.IsOnTopSide)
+                    factory.SetSameLayerEdgeContext(edge, edgeContext, true);
+                else if (sourceCandidate == null || sourceCandidate.IsOnBottomSide)
+                    factory.SetSameLayerEdgeContext(edge, edgeContext, false);
+                else if (targetCandidate.IsOnBottomSide)
+                    factory.SetSameLayerEdgeContext(edge, edgeContext, false);
                 else
-                    factory.C7re(edge, edgeContext, true);
+                    factory.SetSameLayerEdgeContext(edge, edgeContext, true);
             }
             else
             {
-                if (sourceCandidate == null || sourceCandidate.IjZ())
-                    factory.b7rA(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom));
-                if (targetCandidate == null || targetCandidate.IjZ())
-                    factory.b7rA(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top));
+                if (sourceCandidate == null || sourceCandidate.IsOnAllSides)
+                    factory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom));
+                if (targetCandidate == null || targetCandidate.IsOnAllSides)
+                    factory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top));
             }
         }
 
@@ -375,7 +375,7 @@ namespace W3
             LayoutGrid.Column sourceColumn = sourceContext.Column;
             LayoutGrid.Column targetColumn = targetContext.Column;
             Node sourceBend;
-            if (sourceCandidate != null && sourceCandidate.Sjk())
+            if (sourceCandidate != null && sourceCandidate.IsOnTopSide)
             {
                 sourceBend = CreateBendNode(edge, context, sourceLayer, sourceGroup, a7H5.i7Hy, sourceColumn);
                 CreateHelperEdge(edge, context, source, sourceBend, true, false, helperEdges);
@@ -386,7 +386,7 @@ namespace W3
             }
 
             Node targetBend;
-            if (targetCandidate != null && targetCandidate.njF())
+            if (targetCandidate != null && targetCandidate.IsOnBottomSide)
             {
                 targetBend = CreateBendNode(edge, context, targetLayer, targetGroup, a7H5.T7HN, targetColumn);
                 CreateHelperEdge(edge, context, targetBend, target, false, true, helperEdges);
@@ -444,16 +444,16 @@ namespace W3
                 edgeContext.SelectedTargetPortCandidate;
             // A fixed port candidate is turned to face the turn side. The factory is updated here,
             // which is why edgeContext is fetched again below.
-            if (sourceCandidate != null && sourceCandidate.IjZ())
+            if (sourceCandidate != null && sourceCandidate.IsOnAllSides)
             {
                 sourceCandidate = sourceCandidate.WithSide(top ? PortSides.Top : PortSides.Bottom);
-                factory.b7rA(edge, true, sourceCandidate);
+                factory.SetSelectedPortCandidate(edge, true, sourceCandidate);
             }
 
-            if (targetCandidate != null && targetCandidate.IjZ())
+            if (targetCandidate != null && targetCandidate.IsOnAllSides)
             {
                 targetCandidate = targetCandidate.WithSide(top ? PortSides.Top : PortSides.Bottom);
-                factory.b7rA(edge, false, targetCandidate);
+                factory.SetSelectedPortCandidate(edge, false, targetCandidate);
             }
 
             edgeContext = context.GetEdgeContext(edge);
@@ -461,10 +461,10 @@ namespace W3
             // bottom port on a top route. Then the edge first runs one layer away before it can
             // turn.
             bool bendAtSource = sourceCandidate != null &&
-                                (!top && sourceCandidate.Sjk() || top && sourceCandidate.njF()) &&
+                                (!top && sourceCandidate.IsOnTopSide || top && sourceCandidate.IsOnBottomSide) &&
                                 sourceContext.Layer != turnLayerIndex;
             bool bendAtTarget = targetCandidate != null &&
-                                (top && targetCandidate.njF() || !top && targetCandidate.Sjk()) &&
+                                (top && targetCandidate.IsOnBottomSide || !top && targetCandidate.IsOnTopSide) &&
                                 targetContext.Layer != turnLayerIndex;
             Node sourceTurn, sourceBend;
             if (sourceContext.Layer == turnLayerIndex && !IsOnOppositeSide(edgeContext, true, side))
@@ -525,7 +525,7 @@ namespace W3
                 // Free ports are set only on ends without a candidate, so a user-fixed side is
                 // never overwritten.
                 if (sourceCandidate == null)
-                    factory.b7rA(sourceEdge, true,
+                    factory.SetSelectedPortCandidate(sourceEdge, true,
                         top ? LayoutPortCandidate.CreateFree(PortSides.Top) : LayoutPortCandidate.CreateFree(PortSides.Bottom));
                 Edge targetEdge;
                 if (bendAtTarget)
@@ -539,7 +539,7 @@ namespace W3
                 }
 
                 if (targetCandidate == null)
-                    factory.b7rA(targetEdge, false,
+                    factory.SetSelectedPortCandidate(targetEdge, false,
                         top ? LayoutPortCandidate.CreateFree(PortSides.Top) : LayoutPortCandidate.CreateFree(PortSides.Bottom));
                 CreateRoutedEdge(edge, context, sourceTurn, targetTurn, false, false, top, helperEdges);
                 hider.Hide(edge);
@@ -558,10 +558,10 @@ namespace W3
                 }
 
                 if (sourceCandidate == null)
-                    factory.b7rA(sourceEdge, true,
+                    factory.SetSelectedPortCandidate(sourceEdge, true,
                         top ? LayoutPortCandidate.CreateFree(PortSides.Top) : LayoutPortCandidate.CreateFree(PortSides.Bottom));
                 Edge turnEdge = CreateHelperEdge(edge, context, sourceTurn, targetTurn, false, true, helperEdges);
-                factory.b7rA(turnEdge, true,
+                factory.SetSelectedPortCandidate(turnEdge, true,
                     top ? LayoutPortCandidate.CreateFree(PortSides.Top) : LayoutPortCandidate.CreateFree(PortSides.Bottom));
                 hider.Hide(edge);
             }
@@ -579,25 +579,25 @@ namespace W3
                 }
 
                 if (targetCandidate == null)
-                    factory.b7rA(targetEdge, false,
+                    factory.SetSelectedPortCandidate(targetEdge, false,
                         top ? LayoutPortCandidate.CreateFree(PortSides.Top) : LayoutPortCandidate.CreateFree(PortSides.Bottom));
                 Edge turnEdge = CreateHelperEdge(edge, context, sourceTurn, targetTurn, true, false, helperEdges);
-                factory.b7rA(turnEdge, false,
+                factory.SetSelectedPortCandidate(turnEdge, false,
                     top ? LayoutPortCandidate.CreateFree(PortSides.Top) : LayoutPortCandidate.CreateFree(PortSides.Bottom));
                 hider.Hide(edge);
             }
             else if (sourceCandidate == null || targetCandidate == null)
             {
                 if (sourceCandidate == null)
-                    factory.b7rA(edge, true,
+                    factory.SetSelectedPortCandidate(edge, true,
                         top ? LayoutPortCandidate.CreateFree(PortSides.Top) : LayoutPortCandidate.CreateFree(PortSides.Bottom));
                 if (targetCandidate == null)
-                    factory.b7rA(edge, false,
+                    factory.SetSelectedPortCandidate(edge, false,
                         top ? LayoutPortCandidate.CreateFree(PortSides.Top) : LayoutPortCandidate.CreateFree(PortSides.Bottom));
             }
             else
             {
-                factory.C7re(edge, edgeContext, top);
+                factory.SetSameLayerEdgeContext(edge, edgeContext, top);
             }
 
             DistributeLabels(edge, helperEdges, context);
@@ -682,7 +682,7 @@ namespace W3
             Node start;
             // The source bend is skipped when the source's enclosing group already is the
             // ancestor, because then no group border needs to be left.
-            if (!sourceAtAncestor && sourceCandidate != null && sourceCandidate.Sjk())
+            if (!sourceAtAncestor && sourceCandidate != null && sourceCandidate.IsOnTopSide)
             {
                 start = CreateBendNode(edge, context, sourceLayer, sourceGroup, a7H5.i7Hy, sourceColumn);
                 CreateEdgeWithPortSide(edge, context, PortSides.Top, source, start, true, false, false, helperEdges);
@@ -693,7 +693,7 @@ namespace W3
             }
 
             Node end;
-            if (!targetAtAncestor && targetCandidate != null && targetCandidate.njF())
+            if (!targetAtAncestor && targetCandidate != null && targetCandidate.IsOnBottomSide)
             {
                 end = CreateBendNode(edge, context, targetLayer, targetGroup, a7H5.T7HN, targetColumn);
                 CreateEdgeWithPortSide(edge, context, PortSides.Bottom, end, target, false, true, true, helperEdges);
@@ -709,20 +709,20 @@ namespace W3
             // candidate overrides it at the ancestor level. Plain nodes at the ancestor default to
             // the reversed sides, top and bottom.
             if (!sourceAtAncestor || sourceIsGroup || sourceIsFolder)
-                sourceSide = !sourceAtAncestor || sourceCandidate == null || sourceCandidate.IjZ()
+                sourceSide = !sourceAtAncestor || sourceCandidate == null || sourceCandidate.IsOnAllSides
                     ? PortSides.Bottom
                     : sourceCandidate.GetSideForFlow(HierarchicalLayout.s7ey);
             else
-                sourceSide = sourceCandidate == null || sourceCandidate.IjZ()
+                sourceSide = sourceCandidate == null || sourceCandidate.IsOnAllSides
                     ? PortSides.Top
                     : sourceCandidate.GetSideForFlow(HierarchicalLayout.s7ey);
             PortSides targetSide;
             if (!targetAtAncestor || targetIsGroup || targetIsFolder)
-                targetSide = !targetAtAncestor || targetCandidate == null || targetCandidate.IjZ()
+                targetSide = !targetAtAncestor || targetCandidate == null || targetCandidate.IsOnAllSides
                     ? PortSides.Top
                     : targetCandidate.GetSideForFlow(HierarchicalLayout.s7ey);
             else
-                targetSide = targetCandidate == null || targetCandidate.IjZ()
+                targetSide = targetCandidate == null || targetCandidate.IsOnAllSides
                     ? PortSides.Bottom
                     : targetCandidate.GetSideForFlow(HierarchicalLayout.s7ey);
             // When the top and bottom turn layers coincide, the whole route runs inside one layer.
@@ -747,21 +747,21 @@ namespace W3
                         bool endsAtTarget = Equals(end, target);
                         routedEdge = CreateHelperEdge(edge, context, start, end, startsAtSource, endsAtTarget, helperEdges);
                         if (!Equals(source, start))
-                            factory.b7rA(routedEdge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom));
+                            factory.SetSelectedPortCandidate(routedEdge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom));
                         if (!Equals(target, end))
-                            factory.b7rA(routedEdge, false, LayoutPortCandidate.CreateFree(PortSides.Top));
+                            factory.SetSelectedPortCandidate(routedEdge, false, LayoutPortCandidate.CreateFree(PortSides.Top));
                         hider.Hide(edge);
                     }
                     else
                     {
                         routedEdge = edge;
-                        // The edge is kept as it is and only its ports are redirected by C7re. The
+                        // The edge is kept as it is and only its ports are redirected by SetSameLayerEdgeContext. The
                         // false and true arguments correspond to the bottom and top use in
                         // RouteOnOneSide.
                         if (!sourceAtAncestor || (sourceIsGroup || sourceIsFolder) && sourceSide == PortSides.Bottom)
-                            factory.C7re(routedEdge, edgeContext, false);
+                            factory.SetSameLayerEdgeContext(routedEdge, edgeContext, false);
                         if (!targetAtAncestor || (targetIsGroup || targetIsFolder) && targetSide == PortSides.Top)
-                            factory.C7re(routedEdge, edgeContext, true);
+                            factory.SetSameLayerEdgeContext(routedEdge, edgeContext, true);
                     }
                 }
             else if (sourceSide == PortSides.Bottom && targetSide == PortSides.Top)
@@ -890,7 +890,7 @@ namespace W3
                 }
                 else
                 {
-                    factory.C7re(edge, edgeContext, true);
+                    factory.SetSameLayerEdgeContext(edge, edgeContext, true);
                 }
             }
             else if (targetSide != PortSides.Top)
@@ -936,7 +936,7 @@ namespace W3
                 }
                 else
                 {
-                    factory.C7re(edge, edgeContext, false);
+                    factory.SetSameLayerEdgeContext(edge, edgeContext, false);
                 }
             }
 
@@ -947,7 +947,7 @@ namespace W3
             bool atSource, bool atTarget, bool top, YList<Edge> helperEdges)
         {
             Edge helper = CreateHelperEdge(original, context, from, to, atSource, atTarget, helperEdges);
-            context.ItemFactory.C7re(helper, context.GetEdgeContext(helper), top);
+            context.ItemFactory.SetSameLayerEdgeContext(helper, context.GetEdgeContext(helper), top);
             return helper;
         }
 
@@ -955,7 +955,7 @@ namespace W3
             Node to, bool atSource, bool atTarget, bool portAtSource, YList<Edge> helperEdges)
         {
             Edge helper = CreateHelperEdge(original, context, from, to, atSource, atTarget, helperEdges);
-            context.ItemFactory.b7rA(helper, portAtSource, LayoutPortCandidate.CreateFree(side));
+            context.ItemFactory.SetSelectedPortCandidate(helper, portAtSource, LayoutPortCandidate.CreateFree(side));
             return helper;
         }
 
@@ -1079,9 +1079,9 @@ namespace W3
                         targetMaxColumn = -1;
                     }
 
-                    if (sourceCandidate != null && (sourceCandidate.yjV() || sourceCandidate.Xj0()))
+                    if (sourceCandidate != null && (sourceCandidate.IsOnRightSide || sourceCandidate.IsOnLeftSide))
                     {
-                        if (sourceCandidate.yjV())
+                        if (sourceCandidate.IsOnRightSide)
                         {
                             // A non-short-circuit | is used, so IsOnOppositeSide is evaluated in
                             // both cases. The result is the same as with ||.
@@ -1090,7 +1090,7 @@ namespace W3
                             else
                                 columnNode = sourceMinColumn < targetMinColumn ? sourceLeft : targetLeft;
                         }
-                        else if (sourceCandidate.Xj0())
+                        else if (sourceCandidate.IsOnLeftSide)
                         {
                             if (!IsOnOppositeSide(edgeContext, false, PortSides.Left))
                                 columnNode = sourceMinColumn < targetMinColumn ? sourceLeft : targetLeft;
@@ -1098,13 +1098,13 @@ namespace W3
                                 columnNode = sourceMaxColumn < targetMaxColumn ? targetRight : sourceRight;
                         }
                     }
-                    else if (targetCandidate != null && (targetCandidate.yjV() || targetCandidate.Xj0()))
+                    else if (targetCandidate != null && (targetCandidate.IsOnRightSide || targetCandidate.IsOnLeftSide))
                     {
-                        if (targetCandidate.yjV())
+                        if (targetCandidate.IsOnRightSide)
                         {
                             columnNode = sourceMaxColumn < targetMaxColumn ? targetRight : sourceRight;
                         }
-                        else if (targetCandidate.Xj0())
+                        else if (targetCandidate.IsOnLeftSide)
                         {
                             columnNode = sourceMinColumn < targetMinColumn ? sourceLeft : targetLeft;
                         }
@@ -1144,24 +1144,24 @@ namespace W3
                 {
                     sourceMinColumn = context.GetNodeContext(sourceLeft).Column.Index;
                     sourceMaxColumn = context.GetNodeContext(sourceRight).Column.Index;
-                    if (sourceCandidate != null && (sourceCandidate.yjV() || sourceCandidate.Xj0()))
+                    if (sourceCandidate != null && (sourceCandidate.IsOnRightSide || sourceCandidate.IsOnLeftSide))
                     {
-                        if (sourceCandidate.yjV())
+                        if (sourceCandidate.IsOnRightSide)
                         {
                             columnNode = !IsOnOppositeSide(edgeContext, false, PortSides.Right) | targetInSource ? sourceRight : sourceLeft;
                         }
-                        else if (sourceCandidate.Xj0())
+                        else if (sourceCandidate.IsOnLeftSide)
                         {
                             columnNode = !IsOnOppositeSide(edgeContext, false, PortSides.Left) | targetInSource ? sourceLeft : sourceRight;
                         }
                     }
-                    else if (targetCandidate != null && (targetCandidate.yjV() || targetCandidate.Xj0()))
+                    else if (targetCandidate != null && (targetCandidate.IsOnRightSide || targetCandidate.IsOnLeftSide))
                     {
-                        if (targetCandidate.yjV())
+                        if (targetCandidate.IsOnRightSide)
                         {
                             columnNode = sourceRight;
                         }
-                        else if (targetCandidate.Xj0())
+                        else if (targetCandidate.IsOnLeftSide)
                         {
                             columnNode = sourceLeft;
                         }
@@ -1503,7 +1503,7 @@ namespace W3
             LayoutPortCandidate candidate = atSource
                 ? edgeContext.SelectedSourcePortCandidate
                 : edgeContext.SelectedTargetPortCandidate;
-            return candidate != null && !candidate.IjZ() && !(candidate.Side == side);
+            return candidate != null && !candidate.IsOnAllSides && !(candidate.Side == side);
         }
 
         private bool IsInsideGroup(Node node, HierarchicalLayoutNodeContext groupContext, Node group,
@@ -1681,7 +1681,7 @@ namespace W3
         {
             if (excludedEdges.e73u(edge)) return false;
             if (context.GetEdgeContext(edge).EdgeDescriptor.RecursiveEdgePolicy == RecursiveEdgePolicy.Off ||
-                GroupingSupport.s7uc(edge, groupLayers, context))
+                GroupingSupport.IsDirectContentEdge(edge, groupLayers, context))
                 return false;
             Node source = edge.Source;
             Node target = edge.Target;
@@ -2079,7 +2079,7 @@ namespace W3
                 HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(original.Source), targetContext = context.GetNodeContext(original.Target);
                 bool sourceIsProxy = sourceContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup,
                     targetIsProxy = targetContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup;
-                S715 commonGroup = groupLayers.i7Rd(original.Source, original.Target);
+                S715 commonGroup = groupLayers.GetCommonGroup(original.Source, original.Target);
                 bool sourceInCommon = sourceContext.Type == HierarchicalLayoutNodeType.Normal && Equals(sourceContext.GroupNode, commonGroup.i71c),
                     targetInCommon = targetContext.Type == HierarchicalLayoutNodeType.Normal && Equals(targetContext.GroupNode, commonGroup.i71c);
                 if (sourceInCommon && targetInCommon)
@@ -2088,19 +2088,19 @@ namespace W3
                 }
 
                 LayoutPortCandidate sourceCandidate = edgeContext.SelectedSourcePortCandidate, targetCandidate = edgeContext.SelectedTargetPortCandidate;
-                bool sourceSideways = sourceIsProxy && sourceCandidate != null && (sourceCandidate.yjV() || sourceCandidate.Xj0()),
-                    targetSideways = targetIsProxy && targetCandidate != null && (targetCandidate.yjV() || targetCandidate.Xj0());
+                bool sourceSideways = sourceIsProxy && sourceCandidate != null && (sourceCandidate.IsOnRightSide || sourceCandidate.IsOnLeftSide),
+                    targetSideways = targetIsProxy && targetCandidate != null && (targetCandidate.IsOnRightSide || targetCandidate.IsOnLeftSide);
                 // A sideways port on a group proxy puts the whole chain on that side of the group:
                 // left ports go before it, right ports after it.
                 if (bendType == a7H5.i7Hy && sourceSideways)
                 {
-                    bool left = sourceCandidate.Xj0();
+                    bool left = sourceCandidate.IsOnLeftSide;
                     S715 group = groupLayers.GetGroupData(sourceContext.GroupNode);
                     changed |= AssignToGroup(context, bendNode, group, positions, left ? beforeGroups : afterGroups, left, isChainStart);
                 }
                 else if (bendType == a7H5.T7HN && targetSideways)
                 {
-                    bool left = targetCandidate.Xj0();
+                    bool left = targetCandidate.IsOnLeftSide;
                     S715 group = groupLayers.GetGroupData(targetContext.GroupNode);
                     changed |= AssignToGroup(context, bendNode, group, positions, left ? beforeGroups : afterGroups, left, isChainStart);
                 }

@@ -217,7 +217,7 @@ namespace W3
     /// <param name="layoutGraph">the graph to be routed</param>
     /// <param name="linesegments">the linesegment list of the bus polyline</param>
     /// <param name="busGrid">the grid containing all bus coordinates</param>
-    internal void hWE7(LayoutGraph layoutGraph, YList<LineSegment> linesegments, EdgeRoutingData busGrid)
+    internal void hWE7(LayoutGraph layoutGraph, YList<LineSegment> linesegments, zaldaNia.Layout.Internal.EdgeRoutingData busGrid)
     {
       // Maps every split piece to the segment it was cut from, so each bus structure edge can
       // report the segment as it came from the polyline, whatever the number of splits in between.
@@ -741,7 +741,7 @@ namespace W3
     /// Adds nodes needed for bus routing to the layout graph.
     /// </summary>
     /// <param name="orthogonalBusDescriptorModuleContext"></param>
-    internal void AWEu(EdgeRoutingData orthogonalBusDescriptorModuleContext)
+    internal void AWEu(zaldaNia.Layout.Internal.EdgeRoutingData orthogonalBusDescriptorModuleContext)
     {
       // Each pass splits one bus structure edge into a chain through the source port locations of
       // its connecting edges, so that a connection can later enter the bus exactly at its port.

@@ -39,7 +39,7 @@ namespace W3 {
                 edgeContext = layoutContext.GetEdgeContext(edge);
                 if (edgeContext != null) {
                     // check selected and available source port candidates
-                    if ((edgeContext.SelectedSourcePortCandidate != null) && !edgeContext.SelectedSourcePortCandidate.IjZ()) {
+                    if ((edgeContext.SelectedSourcePortCandidate != null) && !edgeContext.SelectedSourcePortCandidate.IsOnAllSides) {
                         return false;
                     }
                     if ((edgeContext.SourcePortCandidates != null) && !Y7L.E7o<LayoutPortCandidate>(edgeContext.SourcePortCandidates.IoN)) {
@@ -56,7 +56,7 @@ namespace W3 {
                 var targetEdgeContext = layoutContext.GetEdgeContext(edge);
                 if (targetEdgeContext != null) {
                     // check selected and available target port candidates
-                    if ((targetEdgeContext.SelectedTargetPortCandidate != null) && !targetEdgeContext.SelectedTargetPortCandidate.IjZ()) {
+                    if ((targetEdgeContext.SelectedTargetPortCandidate != null) && !targetEdgeContext.SelectedTargetPortCandidate.IsOnAllSides) {
                         return false;
                     }
                     if ((targetEdgeContext.TargetPortCandidates != null) && !Y7L.E7o<LayoutPortCandidate>(targetEdgeContext.TargetPortCandidates.IoN)) {

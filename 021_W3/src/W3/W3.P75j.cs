@@ -154,14 +154,14 @@ namespace W3 {
         }
 
         PortCandidateKey other = (PortCandidateKey) obj;
-        // Two keys are equal when they agree on whether fjt() holds and on Side; Offset is
-        // compared only when fjt() holds. All other candidate properties are ignored, so
+        // Two keys are equal when they agree on whether IsConcrete holds and on Side; Offset is
+        // compared only when IsConcrete holds. All other candidate properties are ignored, so
         // candidates that differ only there fall into the same bundle.
-        if (candidate.fjt() != other.candidate.fjt() || candidate.Side != other.candidate.Side) {
+        if (candidate.IsConcrete != other.candidate.IsConcrete || candidate.Side != other.candidate.Side) {
           return false;
         }
 
-        if (candidate.fjt() && candidate.Offset != other.candidate.Offset) {
+        if (candidate.IsConcrete && candidate.Offset != other.candidate.Offset) {
           return false;
         }
 

@@ -38,10 +38,10 @@ namespace W3 {
                     var edgeContext = layoutContext.GetEdgeContext(edge);
                     var directedness = GetDirectedness(edge, layoutContext, edgeDirectedness);
                     if (!IsPortConstrained(edgeContext, true)) {
-                        itemFactory.b7rA(edge, true, CreateBackLoopCandidate(edgeContext, true, edge, directedness));
+                        itemFactory.SetSelectedPortCandidate(edge, true, CreateBackLoopCandidate(edgeContext, true, edge, directedness));
                     }
                     if (!IsPortConstrained(edgeContext, false)) {
-                        itemFactory.b7rA(edge, false, CreateBackLoopCandidate(edgeContext, false, edge, directedness));
+                        itemFactory.SetSelectedPortCandidate(edge, false, CreateBackLoopCandidate(edgeContext, false, edge, directedness));
                     }                    
                 }
 
@@ -59,7 +59,7 @@ namespace W3 {
                 if (edgePortCandidate != null) {
                     // When fjt holds, the candidate offset is written onto the edge before its
                     // side is changed.
-                    if (edgePortCandidate.fjt()) {
+                    if (edgePortCandidate.IsConcrete) {
                         var offset = edgePortCandidate.Offset;
                         if (source) {
                             edge.SourcePortOffset = offset;
@@ -95,7 +95,7 @@ namespace W3 {
         private static bool IsPortConstrained(HierarchicalLayoutEdgeContext edgeContext, bool source) {
             LayoutPortCandidate layoutPortCandidate = source ? edgeContext.SelectedSourcePortCandidate : edgeContext.SelectedTargetPortCandidate;
             if (layoutPortCandidate != null) {
-                return !layoutPortCandidate.IjZ();
+                return !layoutPortCandidate.IsOnAllSides;
             }
             EdgePortCandidates edgePortCandidates = source ? edgeContext.SourcePortCandidates : edgeContext.TargetPortCandidates;
             if (edgePortCandidates == null || Y7L.E7o<LayoutPortCandidate>(edgePortCandidates.IoN)) {

@@ -24,8 +24,8 @@ namespace W3
 		{
 			currentEdge = null;
 			this.context = context;
-			graph = this.context.Lg7P();
-			tree = this.context.Rg7x();
+			graph = this.context.GetGraph();
+			tree = this.context.GetHierarchy();
 		}
 
 		public void IgXn(YList<Edge> edges)
@@ -39,7 +39,7 @@ namespace W3
 				// Skips edges that FggJ flags and edges whose KggF value is below one.
 				if (!context.FggJ(currentEdge) && context.KggF(currentEdge) >= 1)
 				{
-					YList<Edge> sequence = context.Lgg1(currentEdge);
+					YList<Edge> sequence = context.GetEdgeList(currentEdge);
 					if (sequence != null && Gg7f.vg7Z(context, currentEdge))
 					{
 						hgXH(sequence);
@@ -176,8 +176,8 @@ namespace W3
 					joinedTwin = context.Pggr(joined);
 
 					// replace old diagonal edges in sequence
-					ListCell<Edge> cell = sequence.InsertBefore(joined, context.uggO(first));
-					context.FggP(joined, cell);
+					ListCell<Edge> cell = sequence.InsertBefore(joined, context.GetEdgeCell(first));
+					context.SetEdgeCell(joined, cell);
 					sequence.Remove(first);
 					sequence.Remove(second);
 

@@ -84,7 +84,7 @@ namespace W3
 		{
 			// The sequence is read before temporary edges are removed and terminals are
 			// reconnected.
-			YList<Edge> sequence = hg79.Lgg1(edge);
+			YList<Edge> sequence = hg79.GetEdgeList(edge);
 
 			RemoveTemporaryEdges();
 

@@ -36,7 +36,7 @@ namespace W3
             this.data = data;
             reroutedEdges = edges;
 
-            graph = data.Lg7P();
+            graph = data.GetGraph();
             groupNodePadding = graph.Context.GetItemData<System.Nullable<zaldaNia.Geometry.InsetsD>>(zaldaNia.Layout.LayoutKeys.GroupNodePaddingDataKey);
             // The padding and margin maps exist only when the graph supplies group padding or node
             // margins; later code checks them for null and never assumes they are there.
@@ -53,7 +53,7 @@ namespace W3
             }
             edgeGroups = graph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
             graph.Context.AddItemData<zaldaNia.Layout.Graph.Node>(V2zh, edgeGroups);
-            groupTree = data.Rg7x();
+            groupTree = data.GetHierarchy();
         }
 
         public void jNiH(y2pb value)
@@ -79,13 +79,13 @@ namespace W3
             data.Mg7E();
             bgWN.qgWm(new GroupNodeSplitter(this), groupTree);
             data.Cg7Y();
-            this.SetRouter(new P28S(data.Lg7P()));
+            this.SetRouter(new P28S(data.GetGraph()));
 
-            this.dNiK().SetWeightProvider(data.Rg7R().B2PE());
+            this.dNiK().SetWeightProvider(data.GetEmbedding().GetWeightProvider());
 
             // Every edge is registered with its twin; edges that data.Wggy reports are also passed
             // to j2Or.
-            foreach (zaldaNia.Layout.Graph.Edge edge in data.Lg7P().Edges)
+            foreach (zaldaNia.Layout.Graph.Edge edge in data.GetGraph().Edges)
             {
                 zaldaNia.Layout.Graph.Edge twin = data.Bggm(edge);
                 this.dNiK().g2Oy(edge, twin);
@@ -291,7 +291,7 @@ namespace W3
                     owner.edgeGroups[reverseEdge] = groupNode;
                     // Only the reverse edge of each ring pair is handed to j2Or, which is also
                     // called for edges that match data.Wggy in fNib.
-                    owner.data.Rg7R().j2Or(reverseEdge);
+                    owner.data.GetEmbedding().j2Or(reverseEdge);
                     ringEdges.AddLast(ringEdge);
                     zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> nodeEdges = owner.data.MggI(previous);
                     // The ring edge goes after the last edge of the previous dummy and the reverse

@@ -54,7 +54,7 @@ namespace W3 {
         List<EQJ> labels = U2Vl[edge];
         // if there was no edge data for the edge then we can skip the edge while processing the labels
         if (labels != null && !vu.yR<EQJ>(labels)) {
-          YList<Edge> labelPath = graph.Lgg1(edge);
+          YList<Edge> labelPath = graph.GetEdgeList(edge);
           if (labelPath != null) {
             // Masked pieces are removed first, so that labels are only put on edges that stay in
             // the graph.

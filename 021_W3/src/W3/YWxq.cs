@@ -271,8 +271,8 @@ namespace W3
                 bool isVerticalEntrance = KPz.wO7(enterDir);
 
                 QU3.q5ya first = candidates[0];
-                // Uses T5yh when its fjt() reports true, and otherwise falls back to C5yp.
-                LayoutPortCandidate candidate = first.T5yh?.fjt() == true ? first.T5yh : first.C5yp;
+                // Uses T5yh when its IsConcrete reports true, and otherwise falls back to C5yp.
+                LayoutPortCandidate candidate = first.T5yh?.IsConcrete == true ? first.T5yh : first.C5yp;
                 PointD point = portCandidates.vWqr(candidate, false);
 
                 // Collapses the enter interval to the single port coordinate across the entrance

@@ -42,7 +42,7 @@ namespace W3
 		{
 			foreach (LayoutPortCandidate item in rWvc().HTB)
 			{
-				if (item.fjt() && item.Offset == offset)
+				if (item.IsConcrete && item.Offset == offset)
 				{
 					return true;
 				}

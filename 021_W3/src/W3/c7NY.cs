@@ -633,12 +633,12 @@ namespace W3
 
                 // Same-layer edges join the outgoing list or the incoming list by their candidate,
                 // and are skipped when neither applies.
-                if (candidate.njF())
+                if (candidate.IsOnBottomSide)
                 {
                   portContexts[edge] = new PortContext(node, false, x);
                   outXs[outCount++] = x;
                 }
-                else if (candidate.Sjk())
+                else if (candidate.IsOnTopSide)
                 {
                   portContexts[edge] = (new PortContext(node, true, x));
                   inXs[inCount++] = x;

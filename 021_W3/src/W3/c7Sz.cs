@@ -29,10 +29,10 @@ namespace W3
                 var offset = isSource ? info.SourcePortOffset : info.TargetPortOffset;
                 HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(info);
                 var layoutPortCandidate = isSource ? edgeContext.SelectedSourcePortCandidate : edgeContext.SelectedTargetPortCandidate;
-                var restricted = layoutPortCandidate != null && (layoutPortCandidate.Sjk() || layoutPortCandidate.njF());
+                var restricted = layoutPortCandidate != null && (layoutPortCandidate.IsOnTopSide || layoutPortCandidate.IsOnBottomSide);
                 // A restricted candidate decides the end; otherwise a negative y offset means the
                 // port lies on the start side.
-                if ((restricted && ((layoutPortCandidate.Sjk() && startPoint) || (layoutPortCandidate.njF() && !startPoint))) || (!restricted && offset.Y < 0.0 == startPoint))
+                if ((restricted && ((layoutPortCandidate.IsOnTopSide && startPoint) || (layoutPortCandidate.IsOnBottomSide && !startPoint))) || (!restricted && offset.Y < 0.0 == startPoint))
                 {
                     edgePortPosition = (isLeft ? Math.Min(edgePortPosition, offset.X) : Math.Max(edgePortPosition, offset.X));
                 }

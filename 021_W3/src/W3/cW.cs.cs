@@ -34,7 +34,7 @@ namespace W3
     private IMapper<QU3.q5ya, double> targetPenalties;
     private QU3.q5ya fixedSourceMatch;
 
-    internal cWq2(Edge edge, EdgeRoutingData candidateData)
+    internal cWq2(Edge edge, zaldaNia.Layout.Internal.EdgeRoutingData candidateData)
     {
       this.HWqg(edge, candidateData);
     }
@@ -61,7 +61,7 @@ namespace W3
     }
       
     //Initializes the source and target port candidate lists from the edge
-    public void HWqg(Edge edge, EdgeRoutingData candidateData)
+    public void HWqg(Edge edge, zaldaNia.Layout.Internal.EdgeRoutingData candidateData)
     {
       this.sourceBounds = edge.Source.Layout.Bounds;
       this.targetBounds = edge.Target.Layout.Bounds;
@@ -85,7 +85,7 @@ namespace W3
       this.EWqL();
     }
 
-    private IList<LayoutPortCandidate> GetEdgeCandidates(Edge edge, EdgeRoutingData candidateData, bool source)
+    private IList<LayoutPortCandidate> GetEdgeCandidates(Edge edge, zaldaNia.Layout.Internal.EdgeRoutingData candidateData, bool source)
     {
       IEnumerable<LayoutPortCandidate> enumerable = candidateData.GetPortCandidates(edge, source);
       if (enumerable == null) 
@@ -141,9 +141,9 @@ namespace W3
       List<QU3.q5ya> filteredMatches = new List<QU3.q5ya>();
       foreach (QU3.q5ya match in allMatches)
       {
-        // Only matches whose first candidate is present and fails fjt() while the second one
-        // passes fjt() are offered to the provider for rejection; all others are kept as they are.
-        if (match.T5yh?.fjt() == false && match.C5yp.fjt())
+        // Only matches whose first candidate is present and fails IsConcrete while the second one
+        // passes IsConcrete are offered to the provider for rejection; all others are kept as they are.
+        if (match.T5yh?.IsConcrete == false && match.C5yp.IsConcrete)
         {
           PointD offset = match.C5yp.Offset;
           if (provider.QWvb(offset))
@@ -480,7 +480,7 @@ namespace W3
             }
             else
             {
-              LayoutPortCandidate candidate = (match.T5yh?.fjt() ?? false) ? match.T5yh : match.C5yp;
+              LayoutPortCandidate candidate = (match.T5yh?.IsConcrete ?? false) ? match.T5yh : match.C5yp;
               PointD location = this.vWqr(candidate, source);
               double coordinate = interval.Vertical ? location.Y : location.X;
               // A match with a sub path needs its absolute candidate location to lie inside the
@@ -549,9 +549,9 @@ namespace W3
         }
         else
         {
-          // The first candidate is preferred when it is present and fjt() holds for it, otherwise
+          // The first candidate is preferred when it is present and IsConcrete holds for it, otherwise
           // the second candidate decides the location.
-          LayoutPortCandidate candidate = (match.T5yh?.fjt() ?? false) ? match.T5yh : match.C5yp;
+          LayoutPortCandidate candidate = (match.T5yh?.IsConcrete ?? false) ? match.T5yh : match.C5yp;
           PointD location = this.vWqr(candidate, source);
           double coordinate = interval.Vertical ? location.Y : location.X;
           RectD bounds = source ? this.sourceBounds : this.targetBounds;

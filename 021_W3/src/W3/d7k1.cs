@@ -264,7 +264,7 @@ namespace W3 {
                                 edgePortCandidates.JoX(layoutPortCandidate);
                             }
                         } else {
-                            if (layoutPortCandidate.fjt()) {
+                            if (layoutPortCandidate.IsConcrete) {
                                 edgePortCandidates.AddFixedCandidate(side, (zaldaNia.Geometry.PointD?)layoutPortCandidate.Offset, 0.0, null);
                             } else {
                                 edgePortCandidates.AddFreeCandidate(side, 0.0, null);

@@ -97,7 +97,7 @@ namespace W3
 			vWar graphReader = edgeRouter.iWOR();
 			gWS3 routingStyle = edgeRouter.iNGF;
 			dWRh obstacleManager = edgeRouter.iNGF.WWSP;
-			EdgeRoutingData he_finder = configuration.LW9S();
+			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.LW9S();
 			IMapper<Edge, EQJ[]> labelMap = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
 			YList<q5DH> labelGroups = new YList<q5DH>();
 			PathSearchContext pathSearchContext = new PathSearchContext(graphReader, graphReader.bW93);
@@ -498,7 +498,7 @@ namespace W3
 		{
 			LayoutGraph layoutGraph = configuration.Graph;
 			IMapper<Edge, EQJ[]> labelMap = layoutGraph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
-			EdgeRoutingData he_finder = configuration.LW9S();
+			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.LW9S();
 			foreach (Edge edge in layoutGraph.Edges)
 			{
 				if (he_finder.IsHierarchicalEdge(edge))
@@ -1004,12 +1004,12 @@ namespace W3
 			}
 		}
 
-		private static Node CreateObstacleNode(EdgeRoutingData he_finder, RectD bounds)
+		private static Node CreateObstacleNode(zaldaNia.Layout.Internal.EdgeRoutingData he_finder, RectD bounds)
 		{
 			return CreateObstacleNode(he_finder, bounds.X, bounds.Y, bounds.Width, bounds.Height);
 		}
 
-		private static Node CreateObstacleNode(EdgeRoutingData he_finder, double x, double y, double width, double height)
+		private static Node CreateObstacleNode(zaldaNia.Layout.Internal.EdgeRoutingData he_finder, double x, double y, double width, double height)
 		{
 			Node node = he_finder.AddFakeNode(PointD.Origin);
 			node.Layout.SetSize(width, height);

@@ -263,7 +263,7 @@ namespace W3 {
                 return false;
             }
             // a fixed (here means not any side) port candidate is also an indication for not splitting
-            if (targetPort.Sjk() && sourcePort.Sjk() || targetPort.njF() && sourcePort.njF()) {
+            if (targetPort.IsOnTopSide && sourcePort.IsOnTopSide || targetPort.IsOnBottomSide && sourcePort.IsOnBottomSide) {
                 return true;
             }
             return false;
@@ -607,19 +607,19 @@ namespace W3 {
                 if (!isMergeableEdgePair) {
                     // A non-mergeable edge whose port would force a same-layer placement is left
                     // for the second pass.
-                    if (scandidate.Xj0() || scandidate.yjV()) {
+                    if (scandidate.IsOnLeftSide || scandidate.IsOnRightSide) {
                         return false;
                     }
                 }
-                if (scandidate.Sjk() && !isFirstLayer) {
+                if (scandidate.IsOnTopSide && !isFirstLayer) {
                     scheme.PreviousLayerNodes.Add(node);
                     return true;
                 }
-                if (scandidate.njF() && !isLastLayer) {
+                if (scandidate.IsOnBottomSide && !isLastLayer) {
                     scheme.NextLayerNodes.Add(node);
                     return true;
                 }
-                if (scandidate.yjV()) {
+                if (scandidate.IsOnRightSide) {
                     scheme.CommonOutgoing.Add(node);
                     scheme.MarkBend(node);
                     return true;
@@ -630,19 +630,19 @@ namespace W3 {
             }
             if (!hasRestrictedNodeSPC) {
                 if (!isMergeableEdgePair) {
-                    if (pcandidate.Xj0() || pcandidate.yjV()) {
+                    if (pcandidate.IsOnLeftSide || pcandidate.IsOnRightSide) {
                         return false;
                     }
                 }
-                if (pcandidate.Sjk() && !isLastLayer) {
+                if (pcandidate.IsOnTopSide && !isLastLayer) {
                     scheme.NextLayerNodes.Add(node);
                     return true;
                 }
-                if (pcandidate.njF() && !isFirstLayer) {
+                if (pcandidate.IsOnBottomSide && !isFirstLayer) {
                     scheme.PreviousLayerNodes.Add(node);
                     return true;
                 }
-                if (pcandidate.yjV()) {
+                if (pcandidate.IsOnRightSide) {
                     scheme.CommonIncoming.Add(node);
                     scheme.MarkBend(node);
                     return true;
@@ -653,8 +653,8 @@ namespace W3 {
             }
             // Matching side kinds at both ends give no preferred direction; the node goes above or
             // below, balancing the two counts, or forced by first or last layer.
-            if ((pcandidate.Xj0() && scandidate.Xj0()) ||
-                (pcandidate.yjV() && scandidate.yjV())) {
+            if ((pcandidate.IsOnLeftSide && scandidate.IsOnLeftSide) ||
+                (pcandidate.IsOnRightSide && scandidate.IsOnRightSide)) {
                 // do either side when both are installed at left/right or top/bottom
                 if (isFirstLayer) {
                     // in the first layer, prefer the next layer
@@ -676,29 +676,29 @@ namespace W3 {
             }
             if (!isLastLayer) {
                 // only consider incoming if not in last layer
-                if ((pcandidate.Sjk() && !scandidate.Sjk()) ||
-                    ((pcandidate.Xj0() && scandidate.njF()) ||
-                     (pcandidate.yjV() && scandidate.njF()))) {
+                if ((pcandidate.IsOnTopSide && !scandidate.IsOnTopSide) ||
+                    ((pcandidate.IsOnLeftSide && scandidate.IsOnBottomSide) ||
+                     (pcandidate.IsOnRightSide && scandidate.IsOnBottomSide))) {
                     scheme.NextLayerNodes.Add(node);
                     return true;
                 }
             }
             if (!isFirstLayer) {
                 // only consider outgoing if not in first layer
-                if ((pcandidate.njF() && !scandidate.njF()) ||
-                    ((pcandidate.Xj0() && scandidate.Sjk()) ||
-                     (pcandidate.yjV() && scandidate.Sjk()))) {
+                if ((pcandidate.IsOnBottomSide && !scandidate.IsOnBottomSide) ||
+                    ((pcandidate.IsOnLeftSide && scandidate.IsOnTopSide) ||
+                     (pcandidate.IsOnRightSide && scandidate.IsOnTopSide))) {
                     scheme.PreviousLayerNodes.Add(node);
                     return true;
                 }
             }
             if (isMergeableEdgePair) {
-                if (pcandidate.Xj0() && scandidate.yjV()) {
+                if (pcandidate.IsOnLeftSide && scandidate.IsOnRightSide) {
                     scheme.CommonOutgoing.Add(node);
                     scheme.MarkBend(node);
                     return true;
                 }
-                if (pcandidate.yjV() && scandidate.Xj0()) {
+                if (pcandidate.IsOnRightSide && scandidate.IsOnLeftSide) {
                     scheme.CommonIncoming.Add(node);
                     scheme.MarkBend(node);
                     return true;

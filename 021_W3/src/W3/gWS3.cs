@@ -72,7 +72,7 @@ namespace W3
     internal virtual RectD nNim(LayoutGraph graph, IList<RoutingObstacle> obstacles)
     {
       var edges = new List<Edge>();
-      EdgeRoutingData mergeGroupProvider = currentConfiguration.LW9S();
+      zaldaNia.Layout.Internal.EdgeRoutingData mergeGroupProvider = currentConfiguration.LW9S();
       foreach (Edge edge in graph.Edges)
       {
         // Edges for which IsHierarchicalEdge holds are left out of the bounds; their space is covered by the
@@ -103,7 +103,7 @@ namespace W3
 
       double margin = edgeRouter.MinimumNodeToEdgeDistance;
 
-      EdgeRoutingData mergeGroupProvider = currentConfiguration.LW9S();
+      zaldaNia.Layout.Internal.EdgeRoutingData mergeGroupProvider = currentConfiguration.LW9S();
       foreach (Edge edge in layoutGraph.Edges)
       {
         if (mergeGroupProvider.IsHierarchicalEdge(edge))

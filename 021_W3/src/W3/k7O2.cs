@@ -220,7 +220,7 @@ namespace W3
 				GroupingSupport dataItem = Tb5.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
 				if (dataItem != null && dataItem.HasGroups)
 				{
-					YList<Node> yList = dataItem.h7lb();
+					YList<Node> yList = dataItem.GetGroupNodesBottomUp();
 					if (yList != null)
 					{
 						foreach (Node node in yList)

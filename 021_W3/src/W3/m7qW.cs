@@ -43,7 +43,7 @@ namespace W3
       var edgeContext = layoutContext.g7ei(edge);
       var candidate = isForSource ? edgeContext.SelectedSourcePortCandidate : edgeContext.SelectedTargetPortCandidate;
       // The candidate counts only when it is set and fjt returns true.
-      return candidate != null && candidate.fjt();
+      return candidate != null && candidate.IsConcrete;
     }
   }
 }

@@ -17,7 +17,7 @@ namespace W3
         public qgXo(tggX parent)
         {
             owner = parent;
-            treeManager = owner.Rg7x();
+            treeManager = owner.GetHierarchy();
         }
 
         public static void OgXG(tggX parent)

@@ -102,7 +102,7 @@ namespace W3
           var result = nmw.lmv<LayoutPortCandidate>(portCandidatesSource.IoN);
           // The port offset is set only for a matching candidate that is not taken from the
           // sketch.
-          if (result.fjt() && result.Type != PortCandidateType.FixedFromSketch)
+          if (result.IsConcrete && result.Type != PortCandidateType.FixedFromSketch)
             edge.SourcePortOffset = result.Offset;
           return result;
         }
@@ -115,7 +115,7 @@ namespace W3
           //suppress automated port location change - callers should consider the options if they don't want our algo's output
 
           var result = nmw.lmv<LayoutPortCandidate>(portCandidatesTarget.IoN);
-          if (result.fjt() && result.Type != PortCandidateType.FixedFromSketch)
+          if (result.IsConcrete && result.Type != PortCandidateType.FixedFromSketch)
             edge.TargetPortOffset = result.Offset;
           return result;
         }

@@ -368,7 +368,7 @@ namespace W3
 			{
 				Edge edge = extendedEdge.GetEdge();
 				portCandidates[edge] = new EdgePortCandidates(layoutPortCandidate);
-				if (layoutPortCandidate.fjt())
+				if (layoutPortCandidate.IsConcrete)
 				{
 					// A from-sketch candidate keeps the edge's existing offset; other fixed
 					// candidates set the stored offset.

@@ -11,8 +11,8 @@ namespace W3 {
     /// </summary>
     /// <param name="g">The graph instance to modify.</param>
     public static void Ig2Z(tggX g, IMapper<Edge, List<EQJ>> edge2Labels, IMapper<Edge, OrthogonalLayoutEdgeDescriptor> edge2LayoutDescriptor) {
-      LayoutGraph lG = g.Lg7P();
-      pgdW nD = g.Rg7x();
+      LayoutGraph lG = g.GetGraph();
+      pgdW nD = g.GetHierarchy();
       bool ok;
       Edge[] edges = lG.Collect_All_Edges();
       for (int i0 = 0; i0 < edges.Length; i0++) {
@@ -69,17 +69,17 @@ namespace W3 {
           Edge n1 = labelPath.Last;
           Edge m1 = graph.wgga(n1);
           if (m1 != null) {
-            kg2B(graph, graph.Lgg1(m1), n1.Source, n1.Target);
+            kg2B(graph, graph.GetEdgeList(m1), n1.Source, n1.Target);
           }
           n1 = labelPath.First;
           m1 = graph.wgga(n1);
           if (m1 != null) {
-            kg2B(graph, graph.Lgg1(m1), n1.Source, n1.Target);
+            kg2B(graph, graph.GetEdgeList(m1), n1.Source, n1.Target);
           }
         } else { // there was no path
           Edge e2 = graph.wgga(origEdge);
           if (e2 != null) {
-            kg2B(graph, graph.Lgg1(e2), origEdge.Source, origEdge.Target);
+            kg2B(graph, graph.GetEdgeList(e2), origEdge.Source, origEdge.Target);
           }
         }
       }

@@ -764,7 +764,7 @@ namespace zaldaNia.Layout
       {
         if (candidate.IsOnSide(side, LayoutOrientation))
         {
-          if (!candidate.HasFixedOffset())
+          if (!candidate.IsConcrete)
           {
             return true;
           }
@@ -1344,7 +1344,7 @@ namespace zaldaNia.Layout
         return;
       }
 
-      if (candidate.HasFixedOffset())
+      if (candidate.IsConcrete)
       {
         if (IsSketchCandidate(candidate))
         {
@@ -2187,7 +2187,7 @@ namespace zaldaNia.Layout
         }
         // A candidate that allows all four sides is not moved. The port has to be moved only when
         // the fixed location is inside the bounds and on none of the borders.
-        if (candidate.HasFixedOffset() && !IsOnAllSides(candidate.Side))
+        if (candidate.IsConcrete && !IsOnAllSides(candidate.Side))
         {
           fixedLocation = nodeLayout.Center + candidate.Offset;
           return nodeLayout.Bounds.Contains(fixedLocation, 0) && FindConstraintSide(nodeLayout.Bounds, fixedLocation) == PortSides.Any;

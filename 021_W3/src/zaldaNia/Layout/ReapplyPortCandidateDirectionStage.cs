@@ -102,7 +102,7 @@ namespace zaldaNia.Layout {
 
     [NotNull]
     private LayoutPortCandidate GetUndirectedPortCandidate(LayoutPortCandidate candidate) {
-      return candidate.WithDirection(DirectionToReapply);
+      return candidate.WithSideForFlow(DirectionToReapply);
     }
   }
 }

@@ -771,7 +771,7 @@ namespace zaldaNia.Layout.Grouping
       List<LayoutPortCandidate> result = new List<LayoutPortCandidate>();
       // A fixed candidate only moves by the offset. A free candidate is expanded into the side's
       // candidate set computed from the recorded crossing points.
-      if (candidate.IsFixed)
+      if (candidate.IsConcrete)
       {
         PointD newLocation = candidate.Offset + offset;
         result.Add(LayoutPortCandidate.CreateFixed(candidate.Side, newLocation, candidate.Cost, nodeLocation: null));

@@ -1134,8 +1134,8 @@ namespace zaldaNia.Layout.Hierarchical
                         Edge edge = nodeContext.AssociatedEdge;
                         LayoutPortCandidate srcPortCandidate = layoutContext.GetEdgeContext(edge).SelectedSourcePortCandidate;
                         LayoutPortCandidate tgtPortCandidate = layoutContext.GetEdgeContext(edge).SelectedTargetPortCandidate;
-                        bool isReversedEdge = (srcPortCandidate != null && srcPortCandidate.Sjk()) ||
-                                              (tgtPortCandidate != null && tgtPortCandidate.njF());
+                        bool isReversedEdge = (srcPortCandidate != null && srcPortCandidate.IsOnTopSide) ||
+                                              (tgtPortCandidate != null && tgtPortCandidate.IsOnBottomSide);
                         YList<PointD> points = W3.rXAg.oXA7(edge);
                         Edge upper_sl = nodeContext.FirstSameLayerEdgeCell.Info;
                         // This assumes the centre node has at least two same-layer edges. The

@@ -2691,14 +2691,14 @@ namespace zaldaNia.Layout.Hierarchical
             && (edgeContext.SourcePortCandidates == null || portCandidateSelector == null))
         {
           var selected = edgeContext.SelectedSourcePortCandidate;
-          if (selected == null || selected.IsFlexible())
+          if (selected == null || !selected.IsConcrete)
           {
             // A flexible candidate with a fixed position keeps its current point and gets only the
             // side.
-            if (selected != null && selected.HasFixedPosition())
+            if (selected != null && selected.IsConcrete)
             {
               var side = layerDifference > 0 ? PortSides.Bottom : PortSides.Top;
-              itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateAtCurrentPort(edge, true, side));
+              itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFixed(edge, true, side));
             }
             else
             {
@@ -2712,12 +2712,12 @@ namespace zaldaNia.Layout.Hierarchical
             && !HasNodePortCandidates(edge.Target))
         {
           var selected = edgeContext.SelectedTargetPortCandidate;
-          if (selected == null || selected.IsFlexible())
+          if (selected == null || !selected.IsConcrete)
           {
-            if (selected != null && selected.HasFixedPosition())
+            if (selected != null && selected.IsConcrete)
             {
               var side = layerDifference > 0 ? PortSides.Top : PortSides.Bottom;
-              itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateAtCurrentPort(edge, false, side));
+              itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFixed(edge, false, side));
             }
             else
             {

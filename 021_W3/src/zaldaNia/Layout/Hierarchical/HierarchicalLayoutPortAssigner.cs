@@ -109,7 +109,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 			HierarchicalLayoutEdgeContext edgeContext = layoutContext.GetEdgeContext(edge);
 			LayoutPortCandidate layoutPortCandidate = (source ? edgeContext.SelectedSourcePortCandidate : edgeContext.SelectedTargetPortCandidate);
-			return layoutPortCandidate != null && layoutPortCandidate.fjt() && layoutPortCandidate.IjZ();
+			return layoutPortCandidate != null && layoutPortCandidate.IsConcrete && layoutPortCandidate.IsOnAllSides;
 		}
 
 		private static void MergeSideEdges(YList<Edge> inEdges, YList<Edge> outEdges, IComparer<Edge> inComparer, IComparer<Edge> outComparer, int[] sourceNumbers, int[] targetNumbers, sbyte[] sourceSides, sbyte[] targetSides, J7wK paSupport)
@@ -474,7 +474,7 @@ namespace zaldaNia.Layout.Hierarchical
 				PortSides portSide = ((b4 == 0) ? (source ? PortSides.Bottom : PortSides.Top) : ((b4 >= 0) ? PortSides.Right : PortSides.Left));
 				// The new candidate is recorded before sides is overwritten, and it keeps the
 				// fixed flag that the edge had before.
-				layoutContext.ItemFactory.b7rA(info, source, LayoutPortCandidate.pjv(portSide, flag, info, source));
+				layoutContext.ItemFactory.SetSelectedPortCandidate(info, source, LayoutPortCandidate.CreateFree(portSide, flag, info, source));
 				sides[info.Index] = b4;
 				listCell2 = listCell4;
 			}
@@ -647,11 +647,11 @@ namespace zaldaNia.Layout.Hierarchical
 					{
 						if (edgeContext2.SelectedTargetPortCandidate != edgeContext.SelectedSourcePortCandidate)
 						{
-							edgeContext = itemFactory.b7rA(edge, true, edgeContext2.SelectedTargetPortCandidate);
+							edgeContext = itemFactory.SetSelectedPortCandidate(edge, true, edgeContext2.SelectedTargetPortCandidate);
 						}
 						if (edgeContext3.SelectedTargetPortCandidate != edgeContext.SelectedTargetPortCandidate)
 						{
-							edgeContext = itemFactory.b7rA(edge, false, edgeContext3.SelectedTargetPortCandidate);
+							edgeContext = itemFactory.SetSelectedPortCandidate(edge, false, edgeContext3.SelectedTargetPortCandidate);
 						}
 						edge.SourcePortOffset = edge2.TargetPortOffset;
 						edge.TargetPortOffset = edge3.TargetPortOffset;
@@ -660,11 +660,11 @@ namespace zaldaNia.Layout.Hierarchical
 					{
 						if (edgeContext3.SelectedTargetPortCandidate != edgeContext.SelectedSourcePortCandidate)
 						{
-							edgeContext = itemFactory.b7rA(edge, true, edgeContext3.SelectedTargetPortCandidate);
+							edgeContext = itemFactory.SetSelectedPortCandidate(edge, true, edgeContext3.SelectedTargetPortCandidate);
 						}
 						if (edgeContext2.SelectedTargetPortCandidate != edgeContext.SelectedTargetPortCandidate)
 						{
-							edgeContext = itemFactory.b7rA(edge, false, edgeContext2.SelectedTargetPortCandidate);
+							edgeContext = itemFactory.SetSelectedPortCandidate(edge, false, edgeContext2.SelectedTargetPortCandidate);
 						}
 						edge.SourcePortOffset = edge3.TargetPortOffset;
 						edge.TargetPortOffset = edge2.TargetPortOffset;
@@ -680,11 +680,11 @@ namespace zaldaNia.Layout.Hierarchical
 					{
 						if (edgeContext4.SelectedSourcePortCandidate != edgeContext.SelectedSourcePortCandidate)
 						{
-							edgeContext = itemFactory.b7rA(edge, true, edgeContext4.SelectedSourcePortCandidate);
+							edgeContext = itemFactory.SetSelectedPortCandidate(edge, true, edgeContext4.SelectedSourcePortCandidate);
 						}
 						if (edgeContext5.SelectedSourcePortCandidate != edgeContext.SelectedTargetPortCandidate)
 						{
-							edgeContext = itemFactory.b7rA(edge, false, edgeContext5.SelectedSourcePortCandidate);
+							edgeContext = itemFactory.SetSelectedPortCandidate(edge, false, edgeContext5.SelectedSourcePortCandidate);
 						}
 						edge.SourcePortOffset = edge4.SourcePortOffset;
 						edge.TargetPortOffset = edge5.SourcePortOffset;
@@ -693,11 +693,11 @@ namespace zaldaNia.Layout.Hierarchical
 					{
 						if (edgeContext5.SelectedSourcePortCandidate != edgeContext.SelectedSourcePortCandidate)
 						{
-							edgeContext = itemFactory.b7rA(edge, true, edgeContext5.SelectedSourcePortCandidate);
+							edgeContext = itemFactory.SetSelectedPortCandidate(edge, true, edgeContext5.SelectedSourcePortCandidate);
 						}
 						if (edgeContext4.SelectedSourcePortCandidate != edgeContext.SelectedTargetPortCandidate)
 						{
-							edgeContext = itemFactory.b7rA(edge, false, edgeContext4.SelectedSourcePortCandidate);
+							edgeContext = itemFactory.SetSelectedPortCandidate(edge, false, edgeContext4.SelectedSourcePortCandidate);
 						}
 						edge.SourcePortOffset = edge5.SourcePortOffset;
 						edge.TargetPortOffset = edge4.SourcePortOffset;
@@ -888,25 +888,25 @@ namespace zaldaNia.Layout.Hierarchical
 				// by njF all go to the bottom, side 0. A fixed candidate is only put into the side
 				// lists when ConsiderFixedPorts is on. Its side value is still recorded either
 				// way.
-				if (selectedSourcePortCandidate == null || selectedSourcePortCandidate.IjZ() || selectedSourcePortCandidate.njF())
+				if (selectedSourcePortCandidate == null || selectedSourcePortCandidate.IsOnAllSides || selectedSourcePortCandidate.IsOnBottomSide)
 				{
-					if (selectedSourcePortCandidate == null || ConsiderFixedPorts || !selectedSourcePortCandidate.fjt())
+					if (selectedSourcePortCandidate == null || ConsiderFixedPorts || !selectedSourcePortCandidate.IsConcrete)
 					{
 						bottomEdges.v7Ju(item);
 					}
 					sides[item.Index] = 0;
 				}
-				else if (selectedSourcePortCandidate.yjV())
+				else if (selectedSourcePortCandidate.IsOnRightSide)
 				{
-					if (ConsiderFixedPorts || !selectedSourcePortCandidate.fjt())
+					if (ConsiderFixedPorts || !selectedSourcePortCandidate.IsConcrete)
 					{
 						rightEdges.E7Jl(item);
 					}
 					sides[item.Index] = 1;
 				}
-				else if (selectedSourcePortCandidate.Xj0())
+				else if (selectedSourcePortCandidate.IsOnLeftSide)
 				{
-					if (ConsiderFixedPorts || !selectedSourcePortCandidate.fjt())
+					if (ConsiderFixedPorts || !selectedSourcePortCandidate.IsConcrete)
 					{
 						leftEdges.v7Ju(item);
 					}
@@ -927,25 +927,25 @@ namespace zaldaNia.Layout.Hierarchical
 			foreach (Edge item in edges)
 			{
 				LayoutPortCandidate selectedTargetPortCandidate = layoutContext.GetEdgeContext(item).SelectedTargetPortCandidate;
-				if (selectedTargetPortCandidate == null || selectedTargetPortCandidate.IjZ() || selectedTargetPortCandidate.Sjk())
+				if (selectedTargetPortCandidate == null || selectedTargetPortCandidate.IsOnAllSides || selectedTargetPortCandidate.IsOnTopSide)
 				{
-					if (selectedTargetPortCandidate == null || ConsiderFixedPorts || !selectedTargetPortCandidate.fjt())
+					if (selectedTargetPortCandidate == null || ConsiderFixedPorts || !selectedTargetPortCandidate.IsConcrete)
 					{
 						topEdges.E7Jl(item);
 					}
 					sides[item.Index] = 0;
 				}
-				else if (selectedTargetPortCandidate.yjV())
+				else if (selectedTargetPortCandidate.IsOnRightSide)
 				{
-					if (ConsiderFixedPorts || !selectedTargetPortCandidate.fjt())
+					if (ConsiderFixedPorts || !selectedTargetPortCandidate.IsConcrete)
 					{
 						rightEdges.E7Jl(item);
 					}
 					sides[item.Index] = 1;
 				}
-				else if (selectedTargetPortCandidate.Xj0())
+				else if (selectedTargetPortCandidate.IsOnLeftSide)
 				{
-					if (ConsiderFixedPorts || !selectedTargetPortCandidate.fjt())
+					if (ConsiderFixedPorts || !selectedTargetPortCandidate.IsConcrete)
 					{
 						leftEdges.v7Ju(item);
 					}

@@ -1263,7 +1263,7 @@ namespace zaldaNia.Layout.Hierarchical
       {
         foreach (LayoutPortCandidate e in candidates.IoN)
         {
-          if (e.fjt())
+          if (e.IsConcrete)
           {
             if (list == null)
             {

@@ -35,7 +35,7 @@ namespace zaldaNia.Layout.Hierarchical
       // two-argument overload passes null and records nothing.
       if (candidate != null && layoutContext != null)
       {
-        layoutContext.ItemFactory.RegisterPortCandidateAssignment(edge, forSource, candidate);
+        layoutContext.ItemFactory.SetSelectedPortCandidate(edge, forSource, candidate);
       }
 
       return candidate;
@@ -258,11 +258,11 @@ namespace zaldaNia.Layout.Hierarchical
       private static bool ArePortCandidatesCompatible(LayoutPortCandidate candidate, LayoutPortCandidate definedCandidate, PointD definedPoint)
       {
         PortSides candidateSide = candidate.GetSideForFlow(HierarchicalLayout.CanonicDirection);
-        PointD candidateOffset = candidate.IsFixed ? candidate.Offset : PointD.Origin;
+        PointD candidateOffset = candidate.IsConcrete ? candidate.Offset : PointD.Origin;
         // Compatible means: a fixed selection also needs a fixed candidate at exactly the offset
         // already stored on the edge, and a selection that is not free also needs a candidate on
         // the same side in canonical flow.
-        return (!definedCandidate.IsFixed || (candidate.IsFixed && candidateOffset == definedPoint)) && (definedCandidate.Free || candidateSide == definedCandidate.Side);
+        return (!definedCandidate.IsConcrete || (candidate.IsConcrete && candidateOffset == definedPoint)) && (!definedCandidate.IsConcrete || candidateSide == definedCandidate.Side);
       }
 
       private LayoutPortCandidate GetBestPortCandidate(ICollection<LayoutPortCandidate> candidates)
@@ -399,7 +399,7 @@ namespace zaldaNia.Layout.Hierarchical
     {
       // Only fixed candidates have a real offset; for others the offset already on the edge is
       // kept.
-      if (!candidate.IsFixed)
+      if (!candidate.IsConcrete)
       {
         return;
       }
@@ -417,12 +417,12 @@ namespace zaldaNia.Layout.Hierarchical
     {
       // A free candidate gets a side by direction in canonical flow: the source end leaves at
       // Bottom and the target end enters at Top.
-      if (!candidate.Free)
+      if (candidate.IsConcrete)
       {
         return candidate;
       }
       PortSides newSide = forSource ? PortSides.Bottom : PortSides.Top;
-      return candidate.ChangeSide(newSide);
+      return candidate.WithSide(newSide);
     }
   }
 }

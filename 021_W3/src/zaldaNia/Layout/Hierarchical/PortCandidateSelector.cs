@@ -288,7 +288,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// </summary>
         private double GetDefaultCost(LayoutPortCandidate candidate, Edge edge, HierarchicalLayoutContext context, bool atSource)
         {
-            double costs = candidate.fjt() ? 0.5 : 0.0;
+            double costs = candidate.IsConcrete ? 0.5 : 0.0;
             if (IsBackLoop(atSource, candidate))
             {
                 bool backLoop = context.GetEdgeContext(edge).Reversed;
@@ -380,7 +380,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// </summary>
         private double GetPortCost(LayoutPortCandidate candidate, Edge edge, HierarchicalLayoutContext context, bool atSource)
         {
-            double costs = candidate.fjt() ? 0.5 : 0.0;
+            double costs = candidate.IsConcrete ? 0.5 : 0.0;
 
             if (IsSameLayerEdge(edge, context))
             {
@@ -504,7 +504,7 @@ namespace zaldaNia.Layout.Hierarchical
                 {
                     PortSides side = GetPortSide(commonCandidate, atSource);
                     LayoutPortCandidate portCand;
-                    if (commonCandidate.fjt() && (edgeCompleteMissing || HasAtMostOneOnSides(side, epc)))
+                    if (commonCandidate.IsConcrete && (edgeCompleteMissing || HasAtMostOneOnSides(side, epc)))
                     {
                         PointD point = commonCandidate.Offset;
                         if (atSource)
@@ -522,7 +522,7 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         portCand = CreateFreeCandidate(side);
                     }
-                    layoutContext.ItemFactory.b7rA(edge, atSource, portCand);
+                    layoutContext.ItemFactory.SetSelectedPortCandidate(edge, atSource, portCand);
                 }
             };
 
@@ -701,12 +701,12 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         if (sameLayerDownEdgeContext.SelectedTargetPortCandidate != orgEdgeContext.SelectedSourcePortCandidate)
                         {
-                            itemFactory.b7rA(orgEdge, true, sameLayerDownEdgeContext.SelectedTargetPortCandidate);
+                            itemFactory.SetSelectedPortCandidate(orgEdge, true, sameLayerDownEdgeContext.SelectedTargetPortCandidate);
 
                         }
                         if (sameLayerUpEdgeContext.SelectedTargetPortCandidate != orgEdgeContext.SelectedTargetPortCandidate)
                         {
-                            itemFactory.b7rA(orgEdge, false, sameLayerUpEdgeContext.SelectedTargetPortCandidate);
+                            itemFactory.SetSelectedPortCandidate(orgEdge, false, sameLayerUpEdgeContext.SelectedTargetPortCandidate);
 
                         }
                         orgEdge.SourcePortOffset = sameLayerDownEdge.TargetPortOffset;
@@ -716,12 +716,12 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         if (sameLayerUpEdgeContext.SelectedTargetPortCandidate != orgEdgeContext.SelectedSourcePortCandidate)
                         {
-                            itemFactory.b7rA(orgEdge, true, sameLayerUpEdgeContext.SelectedTargetPortCandidate);
+                            itemFactory.SetSelectedPortCandidate(orgEdge, true, sameLayerUpEdgeContext.SelectedTargetPortCandidate);
 
                         }
                         if (sameLayerDownEdgeContext.SelectedTargetPortCandidate != orgEdgeContext.SelectedTargetPortCandidate)
                         {
-                            itemFactory.b7rA(orgEdge, false, sameLayerDownEdgeContext.SelectedTargetPortCandidate);
+                            itemFactory.SetSelectedPortCandidate(orgEdge, false, sameLayerDownEdgeContext.SelectedTargetPortCandidate);
 
                         }
                         orgEdge.SourcePortOffset = sameLayerUpEdge.TargetPortOffset;
@@ -740,11 +740,11 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         if (sameLayerDownEdgeContext.SelectedSourcePortCandidate != orgEdgeContext.SelectedSourcePortCandidate)
                         {
-                            itemFactory.b7rA(orgEdge, true, sameLayerDownEdgeContext.SelectedSourcePortCandidate);
+                            itemFactory.SetSelectedPortCandidate(orgEdge, true, sameLayerDownEdgeContext.SelectedSourcePortCandidate);
                         }
                         if (sameLayerUpEdgeContext.SelectedSourcePortCandidate != orgEdgeContext.SelectedTargetPortCandidate)
                         {
-                            itemFactory.b7rA(orgEdge, false, sameLayerUpEdgeContext.SelectedSourcePortCandidate);
+                            itemFactory.SetSelectedPortCandidate(orgEdge, false, sameLayerUpEdgeContext.SelectedSourcePortCandidate);
                         }
                         orgEdge.SourcePortOffset = sameLayerDownEdge.SourcePortOffset;
                         orgEdge.TargetPortOffset = sameLayerUpEdge.SourcePortOffset;
@@ -753,11 +753,11 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         if (sameLayerUpEdgeContext.SelectedSourcePortCandidate != orgEdgeContext.SelectedSourcePortCandidate)
                         {
-                            itemFactory.b7rA(orgEdge, true, sameLayerUpEdgeContext.SelectedSourcePortCandidate);
+                            itemFactory.SetSelectedPortCandidate(orgEdge, true, sameLayerUpEdgeContext.SelectedSourcePortCandidate);
                         }
                         if (sameLayerDownEdgeContext.SelectedSourcePortCandidate != orgEdgeContext.SelectedTargetPortCandidate)
                         {
-                            itemFactory.b7rA(orgEdge, false, sameLayerDownEdgeContext.SelectedSourcePortCandidate);
+                            itemFactory.SetSelectedPortCandidate(orgEdge, false, sameLayerDownEdgeContext.SelectedSourcePortCandidate);
 
                         }
                         orgEdge.SourcePortOffset = sameLayerUpEdge.SourcePortOffset;
@@ -1790,7 +1790,7 @@ namespace zaldaNia.Layout.Hierarchical
                 atSource
                     ? PortSides.Bottom | PortSides.Right | PortSides.Left | PortSides.EndInFlow | PortSides.LeftInFlow | PortSides.RightInFlow
                     : PortSides.Top | PortSides.Right | PortSides.Left | PortSides.StartInFlow | PortSides.LeftInFlow | PortSides.RightInFlow)
-                || (!portCandidate.fjt() && portCandidate.IsOnAnySide(HierarchicalLayout.s7ey)))
+                || (!portCandidate.IsConcrete && portCandidate.IsOnAnySide(HierarchicalLayout.s7ey)))
 
             {
                 return;
@@ -1798,7 +1798,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             PortSides side = GetPortSide(portCandidate, atSource);
             LayoutPortCandidate candToSet;
-            if (portCandidate.fjt())
+            if (portCandidate.IsConcrete)
             {
                 PointD point = portCandidate.Offset;
                 if (atSource)
@@ -1817,7 +1817,7 @@ namespace zaldaNia.Layout.Hierarchical
                 candToSet = CreateFreeCandidate(side);
             }
 
-            layoutContext.ItemFactory.b7rA(edge, atSource, candToSet);
+            layoutContext.ItemFactory.SetSelectedPortCandidate(edge, atSource, candToSet);
         }
 
         /// <summary>
@@ -2023,7 +2023,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private static bool IsFreeWithSide(LayoutPortCandidate candidate, PortSides side)
         {
-            return !candidate.fjt() && candidate.Side == side;
+            return !candidate.IsConcrete && candidate.Side == side;
         }
 
         // provide preferred side order for the ports
@@ -2326,7 +2326,7 @@ namespace zaldaNia.Layout.Hierarchical
                     return 0;
                 }
 
-                if (candidate1.fjt() && candidate2.fjt())
+                if (candidate1.IsConcrete && candidate2.IsConcrete)
                 {
                     switch (sideIndex)
                     {
@@ -2341,12 +2341,12 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                 }
 
-                if (candidate1.fjt())
+                if (candidate1.IsConcrete)
                 {
                     return -1;
                 }
 
-                if (candidate2.fjt())
+                if (candidate2.IsConcrete)
                 {
                     return 1;
                 }

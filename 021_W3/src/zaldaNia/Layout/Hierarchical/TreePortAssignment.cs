@@ -314,8 +314,8 @@ namespace zaldaNia.Layout.Hierarchical
       edgeData.TargetPortCandidate = GetTargetPortCandidate(edge, context);
       if (updatePortCandidates)
       {
-        context.ItemFactory.SetPortCandidate(edge, true, edgeData.SourcePortCandidate);
-        context.ItemFactory.SetPortCandidate(edge, false, edgeData.TargetPortCandidate);
+        context.ItemFactory.SetSelectedPortCandidate(edge, true, edgeData.SourcePortCandidate);
+        context.ItemFactory.SetSelectedPortCandidate(edge, false, edgeData.TargetPortCandidate);
       }
       // Unspecified sides default to index 2 for the source and 0 for the target.
       edgeData.SourceSide = PortSideIndices.FromSide(edgeData.SourcePortCandidate.Side, 2);
@@ -360,8 +360,8 @@ namespace zaldaNia.Layout.Hierarchical
 
         // With considerAll false, only loop ends whose port candidate is not fixed get helper
         // edges.
-        bool considered = considerAll || !edgeData.SourcePortCandidate.IsFixed();
-        bool otherConsidered = considerAll || !edgeData.TargetPortCandidate.IsFixed();
+        bool considered = considerAll || !edgeData.SourcePortCandidate.IsConcrete;
+        bool otherConsidered = considerAll || !edgeData.TargetPortCandidate.IsConcrete;
         if (considered | otherConsidered)
         {
           // A temporary bend node stands between the loop's source and target so that the two
@@ -1169,25 +1169,25 @@ namespace zaldaNia.Layout.Hierarchical
       // at the left.
       if (candidate == null || candidate.IsOnAnySide())
       {
-        bool isFixed = candidate != null && candidate.IsFixed();
+        bool isFixed = candidate != null && candidate.IsConcrete;
         var other = edgeContext.SelectedTargetPortCandidate ?? GetFreePortCandidate(edge, edgeContext, false);
         if (other == null || other.IsOnAnySide())
         {
-          return LayoutPortCandidate.CreatePortCandidate(PortSides.Left, isFixed, edge, true);
+          return LayoutPortCandidate.CreateFree(PortSides.Left, isFixed, edge, true);
         }
         if (other.IsOnSide(PortSides.Top))
         {
-          return LayoutPortCandidate.CreatePortCandidate(PortSides.Left, isFixed, edge, true);
+          return LayoutPortCandidate.CreateFree(PortSides.Left, isFixed, edge, true);
         }
         if (other.IsOnSide(PortSides.Left))
         {
-          return LayoutPortCandidate.CreatePortCandidate(PortSides.Bottom, isFixed, edge, true);
+          return LayoutPortCandidate.CreateFree(PortSides.Bottom, isFixed, edge, true);
         }
         if (other.IsOnSide(PortSides.Right))
         {
-          return LayoutPortCandidate.CreatePortCandidate(PortSides.Bottom, isFixed, edge, true);
+          return LayoutPortCandidate.CreateFree(PortSides.Bottom, isFixed, edge, true);
         }
-        return LayoutPortCandidate.CreatePortCandidate(PortSides.Left, isFixed, edge, true);
+        return LayoutPortCandidate.CreateFree(PortSides.Left, isFixed, edge, true);
       }
       return candidate;
     }
@@ -1228,7 +1228,7 @@ namespace zaldaNia.Layout.Hierarchical
             prescribedPortSide = PortSides.Top;
           }
         }
-        context.ItemFactory.SetPortCandidate(edge, considerSource, LayoutPortCandidate.CreatePortCandidate(prescribedPortSide, candidate != null && candidate.IsFixed(), edge, considerSource));
+        context.ItemFactory.SetSelectedPortCandidate(edge, considerSource, LayoutPortCandidate.CreateFree(prescribedPortSide, candidate != null && candidate.IsConcrete, edge, considerSource));
       }
     }
 
@@ -1238,25 +1238,25 @@ namespace zaldaNia.Layout.Hierarchical
       var candidate = edgeContext.SelectedTargetPortCandidate ?? GetFreePortCandidate(edge, edgeContext, false);
       if (candidate == null || candidate.IsOnAnySide())
       {
-        bool isFixed = candidate != null && candidate.IsFixed();
+        bool isFixed = candidate != null && candidate.IsConcrete;
         var other = edgeContext.SelectedSourcePortCandidate ?? GetFreePortCandidate(edge, edgeContext, true);
         if (other == null || other.IsOnAnySide())
         {
-          return LayoutPortCandidate.CreatePortCandidate(PortSides.Top, isFixed, edge, false);
+          return LayoutPortCandidate.CreateFree(PortSides.Top, isFixed, edge, false);
         }
         if (other.IsOnSide(PortSides.Top))
         {
-          return LayoutPortCandidate.CreatePortCandidate(PortSides.Right, isFixed, edge, false);
+          return LayoutPortCandidate.CreateFree(PortSides.Right, isFixed, edge, false);
         }
         if (other.IsOnSide(PortSides.Left))
         {
-          return LayoutPortCandidate.CreatePortCandidate(PortSides.Top, isFixed, edge, false);
+          return LayoutPortCandidate.CreateFree(PortSides.Top, isFixed, edge, false);
         }
         if (other.IsOnSide(PortSides.Bottom))
         {
-          return LayoutPortCandidate.CreatePortCandidate(PortSides.Right, isFixed, edge, false);
+          return LayoutPortCandidate.CreateFree(PortSides.Right, isFixed, edge, false);
         }
-        return LayoutPortCandidate.CreatePortCandidate(PortSides.Top, isFixed, edge, false);
+        return LayoutPortCandidate.CreateFree(PortSides.Top, isFixed, edge, false);
       }
       return candidate;
     }
@@ -1273,7 +1273,7 @@ namespace zaldaNia.Layout.Hierarchical
           // Ties in cost favour a non-fixed candidate; otherwise the first cheapest one in list
           // order wins.
           if (cheapest == null || candidate.Cost < cheapest.Cost ||
-              (candidate.Cost == cheapest.Cost && !candidate.IsFixed() && cheapest.IsFixed()))
+              (candidate.Cost == cheapest.Cost && !candidate.IsConcrete && cheapest.IsFixed()))
           {
             cheapest = candidate;
           }

@@ -511,12 +511,12 @@ namespace zaldaNia.Layout.Partial
             foreach (Edge edge in innerPartialEdges)
             {
                 edge.ResetPath();
-                if (LayoutPortCandidate.GetSourcePortCandidates(edge) == null)
+                if (LayoutPortCandidate.Source(edge) == null)
                 {
                     edge.SourcePortOffset = PointD.Origin;
                 }
 
-                if (LayoutPortCandidate.GetTargetPortCandidates(edge) == null)
+                if (LayoutPortCandidate.Target(edge) == null)
                 {
                     edge.TargetPortOffset = PointD.Origin;
                 }
@@ -2105,7 +2105,7 @@ namespace zaldaNia.Layout.Partial
 
             foreach (var candidate in candidates.Candidates)
             {
-                if (candidate.IsFixed() || candidate.Side != PortSides.Any)
+                if (candidate.IsConcrete || candidate.Side != PortSides.Any)
                 {
                     return true;
                 }
@@ -2124,7 +2124,7 @@ namespace zaldaNia.Layout.Partial
 
             foreach (var candidate in candidates.Candidates)
             {
-                if (candidate.IsFixed() || candidate.Side != PortSides.Any)
+                if (candidate.IsConcrete || candidate.Side != PortSides.Any)
                 {
                     return true;
                 }
@@ -2712,7 +2712,7 @@ namespace zaldaNia.Layout.Partial
             foreach (var candidate in edgeCandidates.Candidates)
             {
                 var cost = candidate.Cost;
-                if (cost < bestCost || (cost == bestCost && best.IsFixed() && !candidate.IsFixed()) || (cost == bestCost
+                if (cost < bestCost || (cost == bestCost && best.IsConcrete && !candidate.IsConcrete) || (cost == bestCost
                     && !best.IsOnAnySide(preferredOrientation)
                     && candidate.IsOnAnySide(preferredOrientation)))
                 {
@@ -2721,7 +2721,7 @@ namespace zaldaNia.Layout.Partial
                 }
             }
 
-            if (best.IsOnSide(PortSides.Any) && !best.IsFixed())
+            if (best.IsOnSide(PortSides.Any) && !best.IsConcrete)
             {
                 return null;
             }

@@ -97,7 +97,7 @@ namespace zaldaNia.Layout.Router
         /// The edge data used during the current layout run.
         /// </summary>
         [CanBeNull]
-        private W3.EdgeRoutingData routingData;
+        private zaldaNia.Layout.Internal.EdgeRoutingData routingData;
 
         /// <summary>
         /// The bus data used during the current layout run.
@@ -716,7 +716,7 @@ namespace zaldaNia.Layout.Router
         /// <param name="data">the edge data</param>
         /// <param name="includeAll">true, if edges that are not routed are included into the result.</param>
         /// <returns>groups of edges such that each bus group is contained in one group.</returns>
-        private IList<YList<Edge>> GroupEdges(ILinkedItemEnumerable<Edge> edges, W3.EdgeRoutingData data, bool includeAll)
+        private IList<YList<Edge>> GroupEdges(ILinkedItemEnumerable<Edge> edges, zaldaNia.Layout.Internal.EdgeRoutingData data, bool includeAll)
         {
             // Each non-bus edge forms its own group. Bus edges are grouped per bus, and the
             // backbone edge itself is left out of its bus group.
@@ -778,7 +778,7 @@ namespace zaldaNia.Layout.Router
             return groups;
         }
 
-        private void SortByFrozenEnds(YList<Edge> edges, W3.EdgeRoutingData data)
+        private void SortByFrozenEnds(YList<Edge> edges, zaldaNia.Layout.Internal.EdgeRoutingData data)
         {
             if (edges.Count > 1) {
                 edges.Sort(new FrozenEndComparer(data));
@@ -824,7 +824,7 @@ namespace zaldaNia.Layout.Router
             return result;
         }
 
-        private static void PrepareEdgeData(LayoutGraph graph, W3.EdgeRoutingData data)
+        private static void PrepareEdgeData(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data)
         {
             if (data.PortCandidatesModified() || data.NodePortCandidatesModified()) {
                 foreach (var edge in graph.Edges) {
@@ -833,7 +833,7 @@ namespace zaldaNia.Layout.Router
             }
         }
 
-        private static void SplitMultiSideCandidates(LayoutGraph graph, W3.EdgeRoutingData data, bool source)
+        private static void SplitMultiSideCandidates(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data, bool source)
         {
             if (!data.PortCandidatesModified()) {
                 return;
@@ -856,7 +856,7 @@ namespace zaldaNia.Layout.Router
                             changed = true;
                             for (var i = 0; i < sides.Length; i++) {
                                 LayoutPortCandidate sideCandidate;
-                                if (candidate.fjt()) {
+                                if (candidate.IsConcrete) {
                                     sideCandidate = LayoutPortCandidate.CreateFixed(sides[i], candidate.Offset, candidate.Cost, 1, null);
                                 }
                                 else {
@@ -1047,7 +1047,7 @@ namespace zaldaNia.Layout.Router
         {
             LogStart(W3.tYZ.r1d());
             PartitionCell.RWbC();
-            routingData = new W3.EdgeRoutingData(graph, DefaultEdgeDescriptor, affectedEdges, true);
+            routingData = new zaldaNia.Layout.Internal.EdgeRoutingData(graph, DefaultEdgeDescriptor, affectedEdges, true);
             startTime = W3.tYZ.wYB();
             try {
                 var sortedBlocks = W3.SW3A.TW3Y(graph, routingData);
@@ -1253,7 +1253,7 @@ namespace zaldaNia.Layout.Router
             computedBuses = buses;
         }
 
-        private static double ComputeBusCost(W3.VWAC block, IMapper<Edge, double> edgeCosts, W3.EdgeRoutingData data, double normalization)
+        private static double ComputeBusCost(W3.VWAC block, IMapper<Edge, double> edgeCosts, zaldaNia.Layout.Internal.EdgeRoutingData data, double normalization)
         {
             var firstEdge = block.TWAz().First;
             var costs = data.GetEdgeDescriptor(firstEdge).EdgeRouterCosts;
@@ -1363,7 +1363,7 @@ namespace zaldaNia.Layout.Router
         }
 
         //Routes the edges of backbones with a single edge again while the other backbones stay fixed.
-        private void RerouteBackboneSegments(W3.VWAC block, LayoutGraph graph, W3.EdgeRoutingData data,
+        private void RerouteBackboneSegments(W3.VWAC block, LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data,
             IMapper<Edge, double> edgeCosts)
         {
             // If any segment of the block has no backbone, nothing is rerouted.
@@ -1929,7 +1929,7 @@ namespace zaldaNia.Layout.Router
             else {
                 foreach (var candidate in sourceCandidates) {
                     var direction = ToDirection(candidate.Side);
-                    if (!candidate.fjt()) {
+                    if (!candidate.IsConcrete) {
                         sourceIntervals.Add(CreateInterval(PartitionCell.iWa2(candidate), sourceLayout));
                         sourceDirections.Add(direction);
                     }
@@ -1960,7 +1960,7 @@ namespace zaldaNia.Layout.Router
             else {
                 foreach (var candidate in targetCandidates) {
                     var direction = W3.KPz.MO2(ToDirection(candidate.Side));
-                    if (!candidate.fjt()) {
+                    if (!candidate.IsConcrete) {
                         targetIntervals.Add(CreateInterval(PartitionCell.FWaW(direction), targetLayout));
                         targetDirections.Add(direction);
                     }
@@ -2243,12 +2243,12 @@ namespace zaldaNia.Layout.Router
         /// <summary>
         /// Sets the edge data of the current run.
         /// </summary>
-        internal void SetRoutingData(W3.EdgeRoutingData data)
+        internal void SetRoutingData(zaldaNia.Layout.Internal.EdgeRoutingData data)
         {
             routingData = data;
         }
 
-        internal W3.EdgeRoutingData GetRoutingData()
+        internal zaldaNia.Layout.Internal.EdgeRoutingData GetRoutingData()
         {
             return routingData;
         }
@@ -2334,7 +2334,7 @@ namespace zaldaNia.Layout.Router
             /// <param name="edge">the edge to count the frozen ends of</param>
             /// <param name="edgeData">the edge data</param>
             /// <returns>how many end points are frozen.</returns>
-            internal int CountFrozenEnds(Edge edge, W3.EdgeRoutingData edgeData)
+            internal int CountFrozenEnds(Edge edge, zaldaNia.Layout.Internal.EdgeRoutingData edgeData)
             {
                 var count = 0;
                 if (edgeData.IsFakeGroupNode(edge.Source)) {
@@ -2348,9 +2348,9 @@ namespace zaldaNia.Layout.Router
                 return count;
             }
 
-            private readonly W3.EdgeRoutingData data;
+            private readonly zaldaNia.Layout.Internal.EdgeRoutingData data;
 
-            public FrozenEndComparer(W3.EdgeRoutingData data)
+            public FrozenEndComparer(zaldaNia.Layout.Internal.EdgeRoutingData data)
             {
                 this.data = data;
             }
@@ -2409,7 +2409,7 @@ namespace zaldaNia.Layout.Router
                 edges.AddAll(segment.iW37().Edges);
             }
 
-            internal void SetEdgesState(bool state, W3.EdgeRoutingData data)
+            internal void SetEdgesState(bool state, zaldaNia.Layout.Internal.EdgeRoutingData data)
             {
                 foreach (var edge in edges) {
                     data.SetHierarchicalEdge(edge, state);
@@ -2607,7 +2607,7 @@ namespace zaldaNia.Layout.Router
             public EdgeRouter Router;
             public bool SkipLabeledEdges;
 
-            public W3.EdgeRoutingData RoutingData;
+            public zaldaNia.Layout.Internal.EdgeRoutingData RoutingData;
         }
 
 

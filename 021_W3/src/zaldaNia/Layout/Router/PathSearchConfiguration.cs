@@ -122,7 +122,7 @@ namespace zaldaNia.Layout.Router
 			return GetLayoutDataProvider ().DWjZ (a) ;
 		}
 
-		internal EdgeRoutingData GetLayoutDataProvider ()
+		internal zaldaNia.Layout.Internal.EdgeRoutingData GetLayoutDataProvider ()
 		{
 			return this.EdgeRouter.CWOu () ;
 		}

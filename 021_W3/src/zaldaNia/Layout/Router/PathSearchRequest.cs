@@ -14,7 +14,7 @@ namespace zaldaNia.Layout.Router
 		private readonly Edge originalEdge;
 		private readonly Node sourceNode;
 		private readonly Node targetNode;
-		private readonly EdgeRoutingData layoutDataProvider;
+		private readonly zaldaNia.Layout.Internal.EdgeRoutingData layoutDataProvider;
 		private cWq2 portCandidateInfo;
 		private sWuI mergeInfo;
 		private NWhN preRoutingResult;
@@ -32,7 +32,7 @@ namespace zaldaNia.Layout.Router
 		/// obstacles can be replaced later, and IsSourceOriginal and IsTargetOriginal compare the
 		/// two.
 		/// </summary>
-		private PathSearchRequest ( Edge originalEdge , RoutingObstacle source , RoutingObstacle target , EdgeRoutingData ldp , EdgeRouterEdgeDescriptor descriptor )
+		private PathSearchRequest ( Edge originalEdge , RoutingObstacle source , RoutingObstacle target , zaldaNia.Layout.Internal.EdgeRoutingData ldp , EdgeRouterEdgeDescriptor descriptor )
 		{
 			this.originalEdge = originalEdge;
 			Source = source;
@@ -47,7 +47,7 @@ namespace zaldaNia.Layout.Router
 		/// Port candidates are read from the given info: true selects the source side, false the
 		/// target side.
 		/// </summary>
-		internal PathSearchRequest ( Edge originalEdge , RoutingObstacle source , RoutingObstacle target , EdgeRoutingData ldp , EdgeRouterEdgeDescriptor descriptor , cWq2 portCandidateInfo )
+		internal PathSearchRequest ( Edge originalEdge , RoutingObstacle source , RoutingObstacle target , zaldaNia.Layout.Internal.EdgeRoutingData ldp , EdgeRouterEdgeDescriptor descriptor , cWq2 portCandidateInfo )
 			:this (originalEdge, source, target, ldp, descriptor)
 		{
 			this.portCandidateInfo = portCandidateInfo;
@@ -58,7 +58,7 @@ namespace zaldaNia.Layout.Router
 		/// <summary>
 		/// Candidates are given directly, so port candidate info is created from them afterwards.
 		/// </summary>
-		internal PathSearchRequest ( Edge originalEdge , RoutingObstacle source , RoutingObstacle target , EdgeRoutingData ldp , EdgeRouterEdgeDescriptor descriptor , ICollection<LayoutPortCandidate> sourcePortCandidates , ICollection<LayoutPortCandidate> targetPortCandidates )
+		internal PathSearchRequest ( Edge originalEdge , RoutingObstacle source , RoutingObstacle target , zaldaNia.Layout.Internal.EdgeRoutingData ldp , EdgeRouterEdgeDescriptor descriptor , ICollection<LayoutPortCandidate> sourcePortCandidates , ICollection<LayoutPortCandidate> targetPortCandidates )
 			:this (originalEdge, source, target, ldp, descriptor)
 		{
 			SourcePortCandidates = sourcePortCandidates;
@@ -188,7 +188,7 @@ namespace zaldaNia.Layout.Router
 			return portCandidateInfo;
 		}
 
-		internal EdgeRoutingData GetLayoutDataProvider()
+		internal zaldaNia.Layout.Internal.EdgeRoutingData GetLayoutDataProvider()
 		{
 			return layoutDataProvider;
 		}

@@ -83,7 +83,7 @@ namespace zaldaNia.Layout.Router {
             // edgesToRoute still follows the scope.
             IMapper<Edge, bool> selectedEdges = routedEdgesOverride ?? routedEdges;
             EdgeRouterEdgeDescriptor defaultDescriptor = router.DefaultEdgeDescriptor;
-            EdgeRoutingData descriptorMap = new EdgeRoutingData(graph, defaultDescriptor, selectedEdges, false);
+            zaldaNia.Layout.Internal.EdgeRoutingData descriptorMap = new zaldaNia.Layout.Internal.EdgeRoutingData(graph, defaultDescriptor, selectedEdges, false);
             // With explicit descriptors, this stage's segment length and ratio are not copied to
             // the default descriptor. Edges whose descriptor is null get the router default
             // unchanged.

@@ -219,7 +219,7 @@ namespace zaldaNia.Layout.SeriesParallel
 			}
 			else
 			{
-				if (layoutPortCandidate.fjt())
+				if (layoutPortCandidate.IsConcrete)
 				{
 					// Edges matched by this check get no side and keep their current port offset.
 					return;

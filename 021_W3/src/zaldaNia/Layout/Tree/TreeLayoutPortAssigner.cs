@@ -120,7 +120,7 @@ namespace zaldaNia.Layout.Tree
     {
       LayoutPortCandidate targetPortCandidate = GetTargetPortCandidate(edge);
       // A candidate with a fixed offset is taken as is and overrides every side rule below.
-      if (targetPortCandidate != null && targetPortCandidate.fjt())
+      if (targetPortCandidate != null && targetPortCandidate.IsConcrete)
       {
         edge.TargetPortOffset = targetPortCandidate.Offset;
         return;
@@ -164,7 +164,7 @@ namespace zaldaNia.Layout.Tree
       NodeLayout childLayout = node.Layout;
 
       LayoutPortCandidate sourcePortCandidate = GetSourcePortCandidate(edge);
-      if (sourcePortCandidate != null && sourcePortCandidate.fjt())
+      if (sourcePortCandidate != null && sourcePortCandidate.IsConcrete)
       {
         childEdge.SourcePortOffset = sourcePortCandidate.Offset;
         return;
@@ -271,7 +271,7 @@ namespace zaldaNia.Layout.Tree
           LayoutPortCandidate sourcePortCandidate = GetSourcePortCandidate(edge);
           // Edges with a fixed-offset candidate take up no slot and so do not widen the spacing of
           // the others.
-          if (sourcePortCandidate == null || !sourcePortCandidate.fjt())
+          if (sourcePortCandidate == null || !sourcePortCandidate.IsConcrete)
           {
             
             int index = 0;

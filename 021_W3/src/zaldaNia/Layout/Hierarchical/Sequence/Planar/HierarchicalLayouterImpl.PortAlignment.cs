@@ -491,7 +491,7 @@ internal sealed class PortAlignmentCoordinator
               !Equals(newGroupAlignmentPair.Id, edgeContext.TargetPortAlignment))
           {
             // Only the target id changes; the source alignment is passed through unchanged.
-            itemFactory.SetPortCandidateIds(edge, edgeContext.SourcePortAlignment, newGroupAlignmentPair.Id);
+            itemFactory.SetPortAlignment(edge, edgeContext.SourcePortAlignment, newGroupAlignmentPair.Id);
             continue;
           }
         }
@@ -502,7 +502,7 @@ internal sealed class PortAlignmentCoordinator
                                                                                         edgeContext.TargetPortAlignment));
           if (newGroupAlignmentPair != null && !Equals(newGroupAlignmentPair.Id, edgeContext.TargetPortAlignment))
           {
-            itemFactory.SetPortCandidateIds(edge, edgeContext.SourcePortAlignment, newGroupAlignmentPair.Id);
+            itemFactory.SetPortAlignment(edge, edgeContext.SourcePortAlignment, newGroupAlignmentPair.Id);
           }
         }
       }
@@ -519,7 +519,7 @@ internal sealed class PortAlignmentCoordinator
               !Equals(newGroupAlignmentPair.Id, edgeContext.SourcePortAlignment))
           {
             // Only the source id changes; the target alignment is passed through unchanged.
-            itemFactory.SetPortCandidateIds(edge, newGroupAlignmentPair.Id, edgeContext.TargetPortAlignment);
+            itemFactory.SetPortAlignment(edge, newGroupAlignmentPair.Id, edgeContext.TargetPortAlignment);
             continue;
           }
         }
@@ -530,7 +530,7 @@ internal sealed class PortAlignmentCoordinator
                                                                                         edgeContext.SourcePortAlignment));
           if (newGroupAlignmentPair != null && !Equals(newGroupAlignmentPair.Id, edgeContext.SourcePortAlignment))
           {
-            itemFactory.SetPortCandidateIds(edge, newGroupAlignmentPair.Id, edgeContext.TargetPortAlignment);
+            itemFactory.SetPortAlignment(edge, newGroupAlignmentPair.Id, edgeContext.TargetPortAlignment);
           }
         }
       }

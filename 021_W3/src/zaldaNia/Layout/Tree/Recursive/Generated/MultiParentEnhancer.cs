@@ -808,7 +808,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
                       if (!portCandidate.IsOnAnySide())
                       {
                         LayoutPortCandidate fixedPC;
-                        if (portCandidate.IsFixed())
+                        if (portCandidate.IsConcrete)
                         {
                           fixedPC = LayoutPortCandidate.CreateFixed(PortSides.Bottom);
                         }
@@ -836,7 +836,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
                       if (!portCandidate.IsOnAnySide())
                       {
                         LayoutPortCandidate fixedPC;
-                        if (portCandidate.IsFixed())
+                        if (portCandidate.IsConcrete)
                         {
                           fixedPC = LayoutPortCandidate.CreateFixed(PortSides.Top);
                         }
