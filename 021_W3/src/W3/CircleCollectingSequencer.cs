@@ -75,7 +75,7 @@ internal sealed class CircleCollectingSequencer : ISequencer
           HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
           // Only normal and bend nodes get a slot. Positions stay consecutive within a circle
           // because other node types take no index.
-          if (nodeContext.Type == HierarchicalLayoutNodeType.Normal)
+          if (nodeContext.Type == HierarchicalLayoutNodeType.Regular)
           {
             RWBo circleNode = new RWBo(circleIndex, position++, node);
             circle.Add(circleNode);
@@ -111,7 +111,7 @@ internal sealed class CircleCollectingSequencer : ISequencer
     for (ListCell<Node> cell = layers[0].Nodes.FirstCell; cell != null; cell = cell.Next)
     {
       Node node = cell.Info;
-      if (context.GetNodeContext(node).Type == HierarchicalLayoutNodeType.Normal)
+      if (context.GetNodeContext(node).Type == HierarchicalLayoutNodeType.Regular)
         ++count;
     }
     return count;

@@ -115,6 +115,47 @@ namespace W3
         array[i] = range[i - from].Value;
       }
     }
+
+    /// <summary>Sorts the range [from, to) stably; the buffer is scratch space of at least the array's length.</summary>
+    internal static void TW7<T>(T[] array, int from, int to, Comparison<T> comparison, T[] buffer) => CW2(array, from, to, comparison);
+
+    internal static void nWu(double[] array) => Array.Sort(array);
+
+    internal static void D4<T>(T[] array) => Array.Sort(array);
+
+    internal static void IW5<T>(T[] array, int from, int to) => Array.Sort(array, from, to - from);
+
+    internal static void mWx(float[] array, int from, int to) => Array.Sort(array, from, to - from);
+
+    internal static void KWJ(bool[] array, bool value) => Array.Fill(array, value);
+
+    internal static void vWT(sbyte[] array, sbyte value) => Array.Fill(array, value);
+
+    /// <summary>Binary search in a sorted array: the index, or the complement of the insertion point.</summary>
+    internal static int TWn(double[] array, double value) => Array.BinarySearch(array, value);
+
+    internal static int bWv<T>(T[] array, T value) => Array.IndexOf(array, value);
+
+    /// <summary>Row by row equality of two jagged arrays.</summary>
+    internal static bool tWa(double[][] first, double[][] second)
+    {
+      if (first.Length != second.Length)
+      {
+        return false;
+      }
+      for (int i = 0; i < first.Length; i++)
+      {
+        if (!first[i].AsSpan().SequenceEqual(second[i]))
+        {
+          return false;
+        }
+      }
+      return true;
+    }
+
+    internal static bool gWb(int[] first, int[] second) => first.AsSpan().SequenceEqual(second);
+
+    internal static IList<T> AWc<T>(T[] array) => array;
   }
 
   /// <summary>Computes the points of an edge's path from its stored offsets and bends, checks label boxes and moves nodes.</summary>

@@ -86,7 +86,7 @@ namespace W3
             }
             else
             {
-                newNodeMap = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.i7x7);
+                newNodeMap = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
                 if (newNodeMap != null)
                 {
                     foreach (var node in graph.Nodes)

@@ -963,14 +963,14 @@ namespace W3
 
             // If column data was already present, it is replaced and a token is kept.
             // ApplyStitchedColumns then restores it instead of removing it.
-            if (b.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.c7xX) != null)
+            if (b.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.ColumnDataKey) != null)
             {
-              this.columnDataRestoreToken = b.Context.FXm5<LayoutGrid.Column>(HierarchicalLayoutCore.c7xX,
+              this.columnDataRestoreToken = b.Context.FXm5<LayoutGrid.Column>(HierarchicalLayoutCore.ColumnDataKey,
                 columnBackupMap1);
             }
             else
             {
-              b.Context.AddItemData(HierarchicalLayoutCore.c7xX, columnBackupMap1);
+              b.Context.AddItemData(HierarchicalLayoutCore.ColumnDataKey, columnBackupMap1);
             }
           }
         }
@@ -1037,7 +1037,7 @@ namespace W3
         }
         else
         {
-          a.Context.Remove<LayoutGrid.Column>(HierarchicalLayoutCore.c7xX);
+          a.Context.Remove<LayoutGrid.Column>(HierarchicalLayoutCore.ColumnDataKey);
         }
 
         if (this.avoidSideEffects)

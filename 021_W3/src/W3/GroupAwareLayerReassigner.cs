@@ -19,7 +19,7 @@ namespace W3
         public void Reassign(LayoutGraph graph, LayoutGrid grid, HierarchicalLayoutContext context)
         {
             GroupAwareLayerReassigner.OrderRestorer orderRestorer = new GroupAwareLayerReassigner.OrderRestorer();
-            GroupingSupport data = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
+            GroupingSupport data = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
             if (data == null)
             {
                 return;

@@ -30,7 +30,7 @@ namespace W3
 
             ItemFactory itemFactory = layoutContext.ItemFactory;
             YList<IRestorable> undoList = new YList<IRestorable>();
-            GroupingSupport groupingData = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
+            GroupingSupport groupingData = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
             // The standard layers are collected up front because layers are inserted into the
             // context inside this loop.
             foreach (HierarchicalLayoutLayer layer in GetStandardLayers(layoutContext))

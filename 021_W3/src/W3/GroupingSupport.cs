@@ -2157,7 +2157,7 @@ namespace W3
 
 		private SizeD? GetProxySize()
 		{
-			return this.graph.Context.GetNullableData<SizeD>(HierarchicalLayoutCore.w7x5);
+			return this.graph.Context.GetNullableData<SizeD>(HierarchicalLayoutCore.GroupSizeDataKey);
 		}
 
 		private bool HasLeftPort(Node node, Edge edge, HierarchicalLayoutContext context)
@@ -3281,7 +3281,7 @@ namespace W3
 								else
 								{
 									HierarchicalLayoutNodeContext oppositeContext = context.GetNodeContext(opposite);
-									if (oppositeContext.Type == HierarchicalLayoutNodeType.RegularNode)
+									if (oppositeContext.Type == HierarchicalLayoutNodeType.Regular)
 									{
 										if (oppositeContext.Layer > group.u71k.Index)
 										{

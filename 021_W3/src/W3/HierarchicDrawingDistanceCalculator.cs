@@ -494,7 +494,7 @@ internal sealed class HierarchicDrawingDistanceCalculator : zaldaNia.Layout.Hier
         }
     }
     internal static double GetAdditionalSpace(zaldaNia.Layout.Graph.Node node, zaldaNia.Layout.Hierarchical.HierarchicalLayoutNodeContext nodeContext, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context) {
-        return zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.q7Mp(node, nodeContext, context);
+        return zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.GetCompactionOffset(node, nodeContext, context);
     }
     public bool IsEdgePairHandling() {
         return this.edgePairHandling;

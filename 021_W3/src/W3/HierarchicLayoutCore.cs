@@ -89,8 +89,8 @@ namespace W3
         return false;
       foreach (Edge edge in graph.Edges)
       {
-        M2VS edgeData = edgeDataProvider.e2pp(edge);
-        if (edgeData != null && !edgeData.J2Vf() && edgeData.C2p7() > 0)
+        PathSegment edgeData = edgeDataProvider.e2pp(edge);
+        if (edgeData != null && !edgeData.IsReversed() && edgeData.GetEdgeCount() > 0)
           return true;
       }
       return false;

@@ -425,9 +425,9 @@ namespace W3 {
 										xLeft = sourcePoint.X + overhang;
 										xRight = targetPoint.X - overhang;
 									}
-									segment = router.i7QK(edge, thickness, distance, distance, labelExtents[0], labelExtents[1], xLeft, sourcePoint.X, !upper, xRight, targetPoint.X, !upper, !this.IsOrthogonal(this.context, edge), HierarchicalLayoutCore.H7MV(this.context.GetEdgeContext(edge)));
+									segment = router.i7QK(edge, thickness, distance, distance, labelExtents[0], labelExtents[1], xLeft, sourcePoint.X, !upper, xRight, targetPoint.X, !upper, !this.IsOrthogonal(this.context, edge), HierarchicalLayoutCore.GetEdgeConnectionOffset(this.context.GetEdgeContext(edge)));
 								} else {
-									segment = router.l7QH(edge, thickness, distance, distance, labelExtents[0], labelExtents[1], sourcePoint.X, !upper, targetPoint.X, !upper, !this.IsOrthogonal(this.context, edge), HierarchicalLayoutCore.H7MV(this.context.GetEdgeContext(edge)));
+									segment = router.l7QH(edge, thickness, distance, distance, labelExtents[0], labelExtents[1], sourcePoint.X, !upper, targetPoint.X, !upper, !this.IsOrthogonal(this.context, edge), HierarchicalLayoutCore.GetEdgeConnectionOffset(this.context.GetEdgeContext(edge)));
 								}
 								if (upper) {
 									segment.Dynp = minY;
@@ -464,7 +464,7 @@ namespace W3 {
 			}
 		}
 		private SizeD? GetProxySize(LayoutGraph graph) {
-			return graph.Context.GetNullableData<SizeD>(HierarchicalLayoutCore.w7x5);
+			return graph.Context.GetNullableData<SizeD>(HierarchicalLayoutCore.GroupSizeDataKey);
 		}
 		/// <summary>
 		/// The spacing between channels. It is half the proxy height larger when either end is an
@@ -942,7 +942,7 @@ namespace W3 {
 		/// that length divided by √2. For example, 14.14 gives 10.
 		/// </summary>
 		private static double GetSlopedOffset(HierarchicalLayoutEdgeContext edgeContext) {
-			return HierarchicalLayoutCore.H7MV(edgeContext) / SquareRootOfTwo;
+			return HierarchicalLayoutCore.GetEdgeConnectionOffset(edgeContext) / SquareRootOfTwo;
 		}
 		private static readonly double SquareRootOfTwo = Math.Sqrt(2d);
 	}

@@ -92,7 +92,7 @@ namespace W3
                     }
                 }
             }
-            reversals.KXd3(graph.Context.FXm5<bool>(HierarchicalLayoutCore.i7x7, scope));
+            reversals.KXd3(graph.Context.FXm5<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey, scope));
             new ConstraintIncrementalLayerAssigner(new WeightedLayerAssigner(null)).AssignLayers(graph, context);
             // Undoes the reversals once layering is done, so callers see the original edge
             // directions.

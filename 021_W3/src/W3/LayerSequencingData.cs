@@ -85,7 +85,7 @@ namespace W3
 			this.SourcePortComparison = new Comparison<Edge>(edgeOrder.CreateOrderComparer(false).Compare);
 			// Constraint index arrays are allocated only when that context data is present;
 			// otherwise both fields share one empty array.
-			if (graph.Context.GetData<U7Oa>(HierarchicalLayoutCore.A7xy) != null)
+			if (graph.Context.GetData<U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey) != null)
 			{
 				this.ConstraintIndices = new int[graph.Nodes.Count];
 				this.SecondaryConstraintIndices = new int[graph.Nodes.Count];
@@ -96,7 +96,7 @@ namespace W3
 				// Both fields point at the same empty array, so neither may be written to.
 				this.SecondaryConstraintIndices = this.ConstraintIndices;
 			}
-			GroupingSupport nodeContextSettings = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
+			GroupingSupport nodeContextSettings = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
 			if (nodeContextSettings != null && nodeContextSettings.HasGroups)
 			{
 				this.NodeContexts = new HierarchicalLayoutNodeContext[graph.Nodes.Count];

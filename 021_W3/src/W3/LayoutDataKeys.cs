@@ -604,5 +604,17 @@ namespace W3
         /// </summary>
         internal static readonly EdgeDataKey<IList<string>> EdgeInfoDataKey = new EdgeDataKey<IList<string>>("YTF.Core.Helpers.NodeEdgeInfoSupport.EdgeInfoDataKey", null);
         internal static readonly NodeDataKey<IList<string>> NodeInfoDataKey = new NodeDataKey<IList<string>>("YTF.Core.Helpers.NodeEdgeInfoSupport.NodeInfoDataKey", null);
+        // Keys of the hierarchical layout and its core, the recursive group layout and the node enlarger.
+        internal static readonly ValueDataKey<zaldaNia.Layout.Grouping.Mapper<Node, LayoutGrid>> GridMapperDataKey = new ValueDataKey<zaldaNia.Layout.Grouping.Mapper<Node, LayoutGrid>>("zaldaNia.Layout.Grouping.RecursiveGroupLayout.GridMapperDataKey");
+        internal static readonly EdgeDataKey<HierarchicalLayoutEdgeDescriptor> EdgeDescriptor = new EdgeDataKey<HierarchicalLayoutEdgeDescriptor>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.EdgeDescriptorDataKey", null);
+        internal static readonly NodeDataKey<HierarchicalLayoutNodeDescriptor> NodeDescriptor = new NodeDataKey<HierarchicalLayoutNodeDescriptor>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.NodeDescriptorDataKey", null);
+        internal static readonly NodeDataKey<LayoutItemInfo> NodeInfo = new NodeDataKey<LayoutItemInfo>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.NodeInfoDataKey", null);
+        internal static readonly NodeDataKey<LayoutItemInfo> AuxiliaryNodeInfo = new NodeDataKey<LayoutItemInfo>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.AuxiliaryNodeInfoDataKey", null);
+        internal static readonly EdgeDataKey<LayoutItemInfo> EdgeInfo = new EdgeDataKey<LayoutItemInfo>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.EdgeInfoDataKey", null);
+        internal static readonly NodeDataKey<NodeEnlarger.EnlargedNode> EnlargedNodeKey = new NodeDataKey<NodeEnlarger.EnlargedNode>("W3.NodeEnlarger.NodeInfoKey");
+        internal static readonly ValueDataKey<SizeD> GroupSize = new ValueDataKey<SizeD>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.GroupSizeDataKey");
+        internal static readonly ValueDataKey<GridSpacingInfo> GridSpacing = new ValueDataKey<GridSpacingInfo>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.GridSpacingDataKey");
+        internal static readonly EdgeDataKey<bool> RecursiveEdges = new EdgeDataKey<bool>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.RecursiveEdgesDataKey", false);
+        internal static readonly ValueDataKey<double> MinimumDistance = new ValueDataKey<double>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.MinimumDistanceDataKey");
     }
 }

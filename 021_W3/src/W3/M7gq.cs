@@ -2922,7 +2922,7 @@ namespace W3
 
         private double GetOctilinearSegmentLength(HierarchicalLayoutContext context, Edge edge)
         {
-            return HierarchicalLayoutCore.H7MV(context.GetEdgeContext(edge));
+            return HierarchicalLayoutCore.GetEdgeConnectionOffset(context.GetEdgeContext(edge));
         }
 
         private bool IsOctilinear(HierarchicalLayoutContext context, Edge edge)
@@ -3735,7 +3735,7 @@ namespace W3
                 {
                     // Octilinear side runs start with a 45-degree piece, so the outline slopes by
                     // the same run as that piece.
-                    double slopeWidth = HierarchicalLayoutCore.H7MV(edgeContext) / Sqrt2;
+                    double slopeWidth = HierarchicalLayoutCore.GetEdgeConnectionOffset(edgeContext) / Sqrt2;
                     if (isTop)
                     {
                         if (centerX > center.X)

@@ -646,7 +646,7 @@ namespace W3
     {
       dropbox.FWjs(edge);
       hyperEdge.CWMV(edge);
-      var owner = dropbox.GetOriginal(edge);
+      var owner = dropbox.GetSecondaryBorderedNetwork(edge);
       if (owner != null)
       {
         owner.CWMV(edge);

@@ -39,7 +39,7 @@ namespace W3
         private IMapper<Node, int[]>? layerSpans;
         private List<jytJ>? connectingEdges;
         private i34<jytJ, Direction>? edgeDirections;
-        private IMapper<Node, j7qN?>? subcomponentOfNode;
+        private IMapper<Node, SubcomponentInfo?>? subcomponentOfNode;
         internal static NodeDataKey<int[]> s7hc = bXdP.aX2J;
         internal static NodeDataKey<a7q4> B7ht = bXdP.RX2v;
         /// <summary>
@@ -63,8 +63,8 @@ namespace W3
         {
             IMapper<Node, SubcomponentDescriptor?> subcomponentDescriptors = graph.Context.GetItemData(HierarchicalLayout.SubcomponentDescriptorDataKey);
             IMapper<Node, HierarchicalLayoutNodeDescriptor?> nodeDescriptors = graph.Context.GetItemData(HierarchicalLayout.NodeDescriptorDataKey);
-            this.subcomponentOfNode = graph.CreateNodeDataMap<j7qN?>();
-            j7qN[]? subcomponents = this.CreateSubcomponents(graph, subcomponentDescriptors);
+            this.subcomponentOfNode = graph.CreateNodeDataMap<SubcomponentInfo?>();
+            SubcomponentInfo[]? subcomponents = this.CreateSubcomponents(graph, subcomponentDescriptors);
             if (subcomponents != null)
             {
                 ReplaceEdgeData(graph);
@@ -77,12 +77,12 @@ namespace W3
                 CollectConnectingEdges(graph);
                 LayoutGraphSequenceConstraints sequenceConstraints = LayoutGraphSequenceConstraints.CreateReadonlyView(graph);
                 this.FindAnchors(graph, subcomponents, sequenceConstraints);
-                i34<Node, j7qN[]> componentsByAnchor = new i34<Node, j7qN[]>(subcomponents.Length);
+                i34<Node, SubcomponentInfo[]> componentsByAnchor = new i34<Node, SubcomponentInfo[]>(subcomponents.Length);
                 LayoutGraphHider hider = new LayoutGraphHider(graph);
                 for (int i = 0; i < subcomponents.Length; i++)
                 {
-                    j7qN subcomponent = subcomponents[i];
-                    Node? anchor = subcomponent.T7qe();
+                    SubcomponentInfo subcomponent = subcomponents[i];
+                    Node? anchor = subcomponent.GetReferenceNode();
                     if (anchor != null)
                     {
                         ShowSubcomponentWithAnchor(hider, subcomponent);
@@ -110,8 +110,8 @@ namespace W3
                                 bool? placedAfter = this.IsPlacedAfterAnchor(subcomponent);
                                 if (placedAfter != null && !sequenceConstraints.IsEmpty && sequenceConstraints.HasConstraints(anchor))
                                 {
-                                    if (placedAfter.Value && subcomponent.J7qL().Any(node => sequenceConstraints.g7GW(node, anchor).Any(constraint => constraint.Type == OrderingConstraintType.Before)) ||
-                                        !placedAfter.Value && subcomponent.J7qL().Any(node => sequenceConstraints.g7GW(anchor, node).Any(constraint => constraint.Type == OrderingConstraintType.Before)))
+                                    if (placedAfter.Value && subcomponent.GetNodes().Any(node => sequenceConstraints.g7GW(node, anchor).Any(constraint => constraint.Type == OrderingConstraintType.Before)) ||
+                                        !placedAfter.Value && subcomponent.GetNodes().Any(node => sequenceConstraints.g7GW(anchor, node).Any(constraint => constraint.Type == OrderingConstraintType.Before)))
                                     {
                                         this.DiscardAnchor(graph, subcomponent, i);
                                     }
@@ -120,7 +120,7 @@ namespace W3
 
                             // DiscardAnchor above may have cleared the anchor, so this is checked
                             // again before N7qS runs.
-                            if (subcomponent.T7qe() != null)
+                            if (subcomponent.GetReferenceNode() != null)
                             {
                                 subcomponent.N7qS(graph);
                             }
@@ -164,19 +164,19 @@ namespace W3
                 // component's border before the proxy takes its place.
                 for (int i = 0; i < subcomponents.Length; i++)
                 {
-                    j7qN component = subcomponents[i];
-                    if (component.T7qe() == null)
+                    SubcomponentInfo component = subcomponents[i];
+                    if (component.GetReferenceNode() == null)
                     {
-                        YList<Node> nodes = component.J7qL();
+                        YList<Node> nodes = component.GetNodes();
                         hider.ShowOnly(nodes);
                         ApplySubcomponentLayout(graph, component);
-                        YList<Node>? outDummies = component.q7qr();
+                        YList<Node>? outDummies = component.GetOutgoingNodes();
                         if (outDummies != null && outDummies.Count != 0)
                         {
                             hider.bXAp(outDummies, true);
                         }
 
-                        YList<Node>? inDummies = component.T7qo();
+                        YList<Node>? inDummies = component.GetIncomingNodes();
                         if (inDummies != null && inDummies.Count != 0)
                         {
                             hider.bXAp(inDummies, true);
@@ -196,7 +196,7 @@ namespace W3
                         // The layer alignment is read from the proxy node l7qE, or from the
                         // default descriptor when the proxy has none.
                         double layerAlignment = GetLayerAlignment(component.l7qE(), nodeDescriptors);
-                        component.x7qQ(graph, d7hF.LayoutOrientation, layerAlignment);
+                        component.PrepareReferenceNode(graph, d7hF.LayoutOrientation, layerAlignment);
                         if (labelOffsets != null)
                         {
                             StoreLabelOffsets(component.l7qE());
@@ -211,15 +211,15 @@ namespace W3
                 // the rest of the graph together with the proxies.
                 for (int i = 0; i < subcomponents.Length; i++)
                 {
-                    j7qN component = subcomponents[i];
-                    hider.HideNodes(component.J7qL());
-                    YList<Node>? outDummies = component.q7qr();
+                    SubcomponentInfo component = subcomponents[i];
+                    hider.HideNodes(component.GetNodes());
+                    YList<Node>? outDummies = component.GetOutgoingNodes();
                     if (outDummies != null && outDummies.Count != 0)
                     {
                         hider.HideNodes(outDummies);
                     }
 
-                    YList<Node>? inDummies = component.T7qo();
+                    YList<Node>? inDummies = component.GetIncomingNodes();
                     if (inDummies != null && inDummies.Count != 0)
                     {
                         hider.HideNodes(inDummies);
@@ -256,7 +256,7 @@ namespace W3
 
                 // Layer constraints are hidden during this run because the layers are already
                 // given. The token must be restored before the layout is handed back.
-                RestoreToken layerConstraintsToken = graph.Context.HideItemData(HierarchicalLayout.w7em);
+                RestoreToken layerConstraintsToken = graph.Context.HideItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
                 using (graph.Context.PushLayer())
                 {
                     this.ywy(graph);
@@ -292,7 +292,7 @@ namespace W3
                 hider.UnhideAll();
                 for (int i = 0; i < subcomponents.Length; i++)
                 {
-                    j7qN component = subcomponents[i];
+                    SubcomponentInfo component = subcomponents[i];
                     // These three calls run only after UnhideAll, when all component nodes are
                     // back in the graph.
                     component.U7qj(graph);
@@ -322,7 +322,7 @@ namespace W3
         /// the layer order. For example, Left with LeftToRight gives true, and Left with
         /// TopToBottom gives false. Any other side value throws.
         /// </summary>
-        private bool? IsPlacedAfterAnchor(j7qN subcomponent)
+        private bool? IsPlacedAfterAnchor(SubcomponentInfo subcomponent)
         {
             LayoutOrientation orientation = d7hF.LayoutOrientation;
             if (subcomponent.k7qx() == PortSides.Left)
@@ -348,11 +348,11 @@ namespace W3
             throw new InvalidOperationException("Unexpected component side: " + subcomponent.k7qx());
         }
 
-        private void ShowSubcomponentWithAnchor(LayoutGraphHider hider, j7qN subcomponent)
+        private void ShowSubcomponentWithAnchor(LayoutGraphHider hider, SubcomponentInfo subcomponent)
         {
-            YList<Node> nodes = subcomponent.J7qL();
+            YList<Node> nodes = subcomponent.GetNodes();
             hider.ShowOnly(nodes);
-            Node anchor = subcomponent.T7qe()!;
+            Node anchor = subcomponent.GetReferenceNode()!;
             hider.Unhide(anchor);
             foreach (Edge edge in anchor.OutEdges)
             {
@@ -405,17 +405,17 @@ namespace W3
 
         /// <summary>
         /// Tests whether an anchored component, laid out together with its anchor, can be attached
-        /// on one side of the anchor. On success the chosen side is stored with f7q8. For
+        /// on one side of the anchor. On success the chosen side is stored with SetExternalPorts. For
         /// top-to-bottom and bottom-to-top layouts the test runs on X, otherwise on Y.
         /// </summary>
-        private bool CanIntegrate(LayoutGraph graph, j7qN subcomponent, i34<Node, j7qN[]?> componentsByAnchor)
+        private bool CanIntegrate(LayoutGraph graph, SubcomponentInfo subcomponent, i34<Node, SubcomponentInfo[]?> componentsByAnchor)
         {
             if (subcomponent.h7qU())
             {
                 return true;
             }
 
-            Node anchor = subcomponent.T7qe()!;
+            Node anchor = subcomponent.GetReferenceNode()!;
             bool horizontal = d7hF.LayoutOrientation == LayoutOrientation.TopToBottom ||
                               d7hF.LayoutOrientation == LayoutOrientation.BottomToTop;
             double anchorMin, anchorMax;
@@ -451,13 +451,13 @@ namespace W3
             if (firstExtent[1] <= anchorMin)
             {
                 before = true;
-                subcomponent.f7q8(horizontal ? PortSides.Left : PortSides.Top);
+                subcomponent.SetExternalPorts(horizontal ? PortSides.Left : PortSides.Top);
                 limit = anchorMin;
             }
             else if (firstExtent[0] >= anchorMax)
             {
                 before = false;
-                subcomponent.f7q8(horizontal ? PortSides.Right : PortSides.Bottom);
+                subcomponent.SetExternalPorts(horizontal ? PortSides.Right : PortSides.Bottom);
                 limit = anchorMax;
             }
             else
@@ -467,7 +467,7 @@ namespace W3
 
             // An anchor takes at most two components, and they must be on opposite sides. A third
             // one, or a second one on an occupied side, is refused.
-            j7qN[]? existing = componentsByAnchor[anchor];
+            SubcomponentInfo[]? existing = componentsByAnchor[anchor];
             if (existing != null)
             {
                 if (existing[0] != null && existing[1] != null)
@@ -696,20 +696,20 @@ namespace W3
         /// layering only. Each member then takes its proxy's layer. The edges are changed back at
         /// the end, so later steps see the original endpoints.
         /// </summary>
-        private void AssignLayers(LayoutGraph graph, j7qN[] subcomponents)
+        private void AssignLayers(LayoutGraph graph, SubcomponentInfo[] subcomponents)
         {
             for (int i = 0; i < this.connectingEdges!.Count; i++)
             {
                 jytJ connection = this.connectingEdges[i];
                 Node source = connection.tytU();
                 Node target = connection.gytH();
-                j7qN? sourceComponent = connection.Wyt9();
+                SubcomponentInfo? sourceComponent = connection.Wyt9();
                 if (sourceComponent != null)
                 {
                     source = sourceComponent.l7qE()!;
                 }
 
-                j7qN? targetComponent = connection.tytq();
+                SubcomponentInfo? targetComponent = connection.tytq();
                 if (targetComponent != null)
                 {
                     target = targetComponent.l7qE()!;
@@ -725,21 +725,21 @@ namespace W3
             if (d7hF.FromSketchMode && hints != null)
             {
                 proxyHints = graph.Context.bXmP(HierarchicalLayout.IncrementalNodeHintsDataKey, true)!;
-                foreach (j7qN subcomponent in subcomponents)
+                foreach (SubcomponentInfo subcomponent in subcomponents)
                 {
-                    IncrementalNodeHint hint = hints[subcomponent.J7qL().First];
+                    IncrementalNodeHint hint = hints[subcomponent.GetNodes().First];
                     proxyHints[subcomponent.l7qE()!] = hint;
                 }
             }
 
-            IMapper<Node, m7wo>? layerConstraintData = graph.Context.GetItemData(HierarchicalLayout.w7em);
+            IMapper<Node, m7wo>? layerConstraintData = graph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
             LayoutGraphLayerConstraints? layerConstraints = null;
             if (layerConstraintData != null)
             {
                 layerConstraints = LayoutGraphLayerConstraints.CreateWritableCopy(graph);
-                foreach (j7qN subcomponent in subcomponents)
+                foreach (SubcomponentInfo subcomponent in subcomponents)
                 {
-                    foreach (Node node in subcomponent.J7qL())
+                    foreach (Node node in subcomponent.GetNodes())
                     {
                         Node proxy = subcomponent.l7qE()!;
                         if (proxy != null)
@@ -756,7 +756,7 @@ namespace W3
             LayoutGraphHider hider = new LayoutGraphHider(graph);
             for (int i = 0; i < subcomponents.Length; i++)
             {
-                hider.HideNodes(subcomponents[i].J7qL());
+                hider.HideNodes(subcomponents[i].GetNodes());
             }
 
             // StopAfterLayering is forced on and then restored. The sequence-index result is
@@ -775,9 +775,9 @@ namespace W3
                 CoreLayout.ApplyLayout(LayoutGraph.CreateCopy(graph));
                 for (int i = 0; i < subcomponents.Length; i++)
                 {
-                    j7qN subcomponent = subcomponents[i];
+                    SubcomponentInfo subcomponent = subcomponents[i];
                     int? layer = this.layerIndices[subcomponent.l7qE()!];
-                    foreach (Node node in subcomponent.J7qL())
+                    foreach (Node node in subcomponent.GetNodes())
                     {
                         this.layerIndices[node] = layer;
                     }
@@ -804,22 +804,22 @@ namespace W3
         /// Adds sequence constraints that tie each component node either to its anchor (when
         /// anchored) or to its proxy. Components for which L7qK is true are skipped.
         /// </summary>
-        private static void AddSequenceConstraints(j7qN[] subcomponents, LayoutGraphSequenceConstraints constraints)
+        private static void AddSequenceConstraints(SubcomponentInfo[] subcomponents, LayoutGraphSequenceConstraints constraints)
         {
             if (!constraints.IsEmpty)
             {
-                foreach (j7qN subcomponent in subcomponents.Where(subcomponent => !subcomponent.L7qK()))
+                foreach (SubcomponentInfo subcomponent in subcomponents.Where(subcomponent => !subcomponent.L7qK()))
                 {
-                    if (subcomponent.T7qe() != null)
+                    if (subcomponent.GetReferenceNode() != null)
                     {
-                        foreach (Node node in subcomponent.J7qL())
+                        foreach (Node node in subcomponent.GetNodes())
                         {
-                            constraints.m7Gl(node, subcomponent.T7qe()!);
+                            constraints.m7Gl(node, subcomponent.GetReferenceNode()!);
                         }
                     }
                     else
                     {
-                        foreach (Node node in subcomponent.J7qL())
+                        foreach (Node node in subcomponent.GetNodes())
                         {
                             constraints.m7Gl(node, subcomponent.l7qE()!);
                         }
@@ -845,12 +845,12 @@ namespace W3
         /// proxy is removed only if it is still in the graph, because IntegrateSubcomponents
         /// already removes the proxies of anchored components.
         /// </summary>
-        private void Cleanup(LayoutGraph graph, j7qN[] subcomponents)
+        private void Cleanup(LayoutGraph graph, SubcomponentInfo[] subcomponents)
         {
             for (int i = 0; i < subcomponents.Length; i++)
             {
-                j7qN subcomponent = subcomponents[i];
-                YList<Node>? outDummies = subcomponent.q7qr();
+                SubcomponentInfo subcomponent = subcomponents[i];
+                YList<Node>? outDummies = subcomponent.GetOutgoingNodes();
                 if (outDummies != null)
                 {
                     while (outDummies.Count != 0)
@@ -859,7 +859,7 @@ namespace W3
                     }
                 }
 
-                YList<Node>? inDummies = subcomponent.T7qo();
+                YList<Node>? inDummies = subcomponent.GetIncomingNodes();
                 if (inDummies != null)
                 {
                     while (inDummies.Count != 0)
@@ -1095,10 +1095,10 @@ namespace W3
         /// framing it. Only edges touching a connector are routed. The dummies are then put back at
         /// the routed ports, and the connectors and the temporary maps are removed.
         /// </summary>
-        private void RouteOuterEdges(LayoutGraph graph, j7qN subcomponent)
+        private void RouteOuterEdges(LayoutGraph graph, SubcomponentInfo subcomponent)
         {
-            YList<Node>? outDummies = subcomponent.q7qr();
-            YList<Node>? inDummies = subcomponent.T7qo();
+            YList<Node>? outDummies = subcomponent.GetOutgoingNodes();
+            YList<Node>? inDummies = subcomponent.GetIncomingNodes();
             if (outDummies != null || inDummies != null)
             {
                 IMapper<Node, Edge> dummyEdges = graph.CreateNodeDataMap<Edge>();
@@ -1183,7 +1183,7 @@ namespace W3
         /// side. For example, with a component bottom at 100, routes reaching 110 and a layer
         /// distance of 20, maxY becomes 120 in a top-to-bottom layout.
         /// </summary>
-        private void AlignConnectorPorts(j7qN subcomponent, SideConnector?[] connectors)
+        private void AlignConnectorPorts(SubcomponentInfo subcomponent, SideConnector?[] connectors)
         {
             double minX = double.MaxValue;
             double maxX = double.MinValue;
@@ -1220,7 +1220,7 @@ namespace W3
             }
 
             RectD
-                bounds = subcomponent.l7q3();
+                bounds = subcomponent.GetRepresentativeBounds();
             minX = Math.Min(minX, bounds.X);
             maxX = Math.Max(maxX, bounds.X + bounds.Width);
             minY = Math.Min(minY, bounds.Y);
@@ -1589,10 +1589,10 @@ namespace W3
         /// for its direction, and the dummy is removed. Nothing is created when the component has
         /// no connections.
         /// </summary>
-        private SideConnector?[] CreateConnectors(LayoutGraph graph, j7qN subcomponent, IMapper<Node, Edge> dummyEdges)
+        private SideConnector?[] CreateConnectors(LayoutGraph graph, SubcomponentInfo subcomponent, IMapper<Node, Edge> dummyEdges)
         {
-            List<jytJ>? outgoing = subcomponent.u7qu();
-            List<jytJ>? incoming = subcomponent.J7qR();
+            List<jytJ>? outgoing = subcomponent.GetOutgoing();
+            List<jytJ>? incoming = subcomponent.GetIncoming();
             List<jytJ> connections = new List<jytJ>();
             if (outgoing != null)
             {
@@ -2090,7 +2090,7 @@ namespace W3
         /// example, bounds 0..100 in Y with a layer distance of 80 in a top-to-bottom layout give a
         /// frame from -60 to 180.
         /// </summary>
-        private void PlaceConnectors(j7qN subcomponent, SideConnector?[] connectors)
+        private void PlaceConnectors(SubcomponentInfo subcomponent, SideConnector?[] connectors)
         {
             SideConnector
                 up = connectors[(int) Direction.Up]!,
@@ -2102,7 +2102,7 @@ namespace W3
                 maxX = double.MinValue,
                 minY = double.MaxValue,
                 maxY = double.MinValue;
-            foreach (Node node in subcomponent.J7qL())
+            foreach (Node node in subcomponent.GetNodes())
             {
                 NodeLayout layout = node.Layout;
                 minX = Math.Min(layout.X, minX);
@@ -2111,7 +2111,7 @@ namespace W3
                 maxY = Math.Max(layout.Y + layout.Height, maxY);
             }
 
-            subcomponent.H7qY(new RectD(minX, minY, maxX - minX, maxY - minY));
+            subcomponent.SetRepresentativeBounds(new RectD(minX, minY, maxX - minX, maxY - minY));
             switch (d7hF.LayoutOrientation)
             {
                 case LayoutOrientation.RightToLeft:
@@ -2177,19 +2177,19 @@ namespace W3
         /// All of them are restored afterwards. A component without an algorithm keeps its
         /// positions.
         /// </summary>
-        private void ApplySubcomponentLayout(LayoutGraph graph, j7qN subcomponent)
+        private void ApplySubcomponentLayout(LayoutGraph graph, SubcomponentInfo subcomponent)
         {
-            ILayoutAlgorithm? algorithm = subcomponent.n7q9.LayoutAlgorithm;
+            ILayoutAlgorithm? algorithm = subcomponent.descriptor.LayoutAlgorithm;
             if (algorithm == null)
             {
                 return;
             }
 
             RestoreToken descriptorToken = graph.Context.HideItemData(HierarchicalLayout.SubcomponentDescriptorDataKey);
-            subcomponent.n7q9.q7k2(subcomponent.T7qe());
-            RestoreToken firstConstraintToken = graph.Context.HideItemData(HierarchicalLayout.w7em);
-            RestoreToken secondConstraintToken = graph.Context.HideItemData(HierarchicalLayout.w7eN);
-            RestoreToken thirdConstraintToken = graph.Context.HideItemData(HierarchicalLayout.K7eL);
+            subcomponent.descriptor.q7k2(subcomponent.GetReferenceNode());
+            RestoreToken firstConstraintToken = graph.Context.HideItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
+            RestoreToken secondConstraintToken = graph.Context.HideItemData(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+            RestoreToken thirdConstraintToken = graph.Context.HideItemData(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
             IDisposable? cellToken = null;
             if (cellDescriptors != null)
             {
@@ -2202,7 +2202,7 @@ namespace W3
             }
 
             descriptorToken.Restore();
-            subcomponent.n7q9.q7k2(null);
+            subcomponent.descriptor.q7k2(null);
             if (cellToken != null)
             {
                 cellToken.Dispose();
@@ -2213,7 +2213,7 @@ namespace W3
             thirdConstraintToken.Restore();
         }
 
-        internal j7qN? q7hu(Node node)
+        internal SubcomponentInfo? q7hu(Node node)
         {
             return this.subcomponentOfNode![node];
         }
@@ -2225,7 +2225,7 @@ namespace W3
         /// when a group node's descendants are not all in the group node's component. The proxy
         /// takes over the group parent, grid cell and given layer from the members.
         /// </summary>
-        private j7qN[]? CreateSubcomponents(LayoutGraph graph, IMapper<Node, SubcomponentDescriptor?>? subcomponentDescriptors)
+        private SubcomponentInfo[]? CreateSubcomponents(LayoutGraph graph, IMapper<Node, SubcomponentDescriptor?>? subcomponentDescriptors)
         {
             if (subcomponentDescriptors == null)
             {
@@ -2267,9 +2267,9 @@ namespace W3
                 this.cellDescriptors = graph.Context.bXmP(LayoutGrid.LayoutGridCellDescriptorDataKey, false);
             }
 
-            if (graph.Context.GetItemData(HierarchicalLayout.w7em) != null ||
-                graph.Context.GetItemData(HierarchicalLayout.w7eN) != null ||
-                graph.Context.GetItemData(HierarchicalLayout.K7eL) != null ||
+            if (graph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) != null ||
+                graph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey) != null ||
+                graph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey) != null ||
                 graph.Context.GetItemData(HierarchicalLayout.LayerIndexResultDataKey) != null ||
                 graph.Context.GetItemData(HierarchicalLayout.SequenceIndexResultDataKey) != null)
             {
@@ -2278,12 +2278,12 @@ namespace W3
             }
 
             this.givenLayerIndices = graph.Context.bXmP(GivenLayersAssigner.LayerIndexDataKey, false);
-            j7qN[] subcomponents = new j7qN[descriptors.Count];
+            SubcomponentInfo[] subcomponents = new SubcomponentInfo[descriptors.Count];
             for (int i = 0; i < descriptors.Count; i++)
             {
                 SubcomponentDescriptor descriptor = descriptors[i];
                 YList<Node>? nodes = nodesByDescriptor[descriptor];
-                j7qN subcomponent = new j7qN(descriptor, graph, nodes, fromSketch);
+                SubcomponentInfo subcomponent = new SubcomponentInfo(descriptor, graph, nodes, fromSketch);
                 subcomponents[i] = subcomponent;
                 LayoutGrid.CellDescriptor cell = EmptyCell;
                 LayoutGrid.CellDescriptor? firstCell = this.cellDescriptors?[nodes.First!];
@@ -2394,8 +2394,8 @@ namespace W3
             this.connectingEdges = new List<jytJ>();
             foreach (Edge edge in graph.Edges)
             {
-                j7qN? sourceComponent = this.q7hu(edge.Source);
-                j7qN? targetComponent = this.q7hu(edge.Target);
+                SubcomponentInfo? sourceComponent = this.q7hu(edge.Source);
+                SubcomponentInfo? targetComponent = this.q7hu(edge.Target);
                 if (sourceComponent != targetComponent)
                 {
                     this.connectingEdges.Add(new jytJ(edge, sourceComponent, targetComponent));
@@ -2414,8 +2414,8 @@ namespace W3
             {
                 jytJ connection = this.connectingEdges[i];
                 Edge edge = connection.Jytb();
-                j7qN? sourceComponent = connection.Wyt9();
-                j7qN? targetComponent = connection.tytq();
+                SubcomponentInfo? sourceComponent = connection.Wyt9();
+                SubcomponentInfo? targetComponent = connection.tytq();
                 if (sourceComponent != null && targetComponent != null)
                 {
                     Node sourceDummy = graph.CreateNode();
@@ -2424,8 +2424,8 @@ namespace W3
                     targetDummy.Layout.SetSize(1, 1);
                     connection.byt6 = sourceDummy;
                     connection.uyt4 = targetDummy;
-                    sourceComponent.f7q1(connection);
-                    targetComponent.L7ql(connection);
+                    sourceComponent.AddOutgoing(connection);
+                    targetComponent.AddIncoming(connection);
                     graph.CreateEdge(edge.Source, sourceDummy);
                     Edge innerEdge = graph.CreateEdge(sourceDummy, targetDummy);
                     connection.Iyqd(innerEdge);
@@ -2440,7 +2440,7 @@ namespace W3
                         graph.CreateEdge(edge.Source, dummy);
                         Edge innerEdge = graph.CreateEdge(dummy, edge.Target);
                         connection.Iyqd(innerEdge);
-                        sourceComponent.f7q1(connection);
+                        sourceComponent.AddOutgoing(connection);
                     }
                     else if (targetComponent != null)
                     {
@@ -2448,7 +2448,7 @@ namespace W3
                         Edge innerEdge = graph.CreateEdge(edge.Source, dummy);
                         connection.Iyqd(innerEdge);
                         graph.CreateEdge(dummy, edge.Target);
-                        targetComponent.L7ql(connection);
+                        targetComponent.AddIncoming(connection);
                     }
                 }
 
@@ -2463,19 +2463,19 @@ namespace W3
         /// anchorConnections. Rejection is final: a rejected component is skipped for all later
         /// connections.
         /// </summary>
-        private void FindAnchors(LayoutGraph graph, j7qN[] subcomponents, LayoutGraphSequenceConstraints constraints)
+        private void FindAnchors(LayoutGraph graph, SubcomponentInfo[] subcomponents, LayoutGraphSequenceConstraints constraints)
         {
-            i34<j7qN, Node>
-                anchors = new i34<j7qN, Node>();
-            FYu<j7qN>
-                rejected = new FYu<j7qN>();
-            i34<j7qN, List<jytJ>> anchorConnections = new i34<j7qN, List<jytJ>>();
+            i34<SubcomponentInfo, Node>
+                anchors = new i34<SubcomponentInfo, Node>();
+            FYu<SubcomponentInfo>
+                rejected = new FYu<SubcomponentInfo>();
+            i34<SubcomponentInfo, List<jytJ>> anchorConnections = new i34<SubcomponentInfo, List<jytJ>>();
             foreach (jytJ connection in this.connectingEdges!)
             {
                 Node
                     source = connection.tytU(),
                     target = connection.gytH();
-                j7qN? sourceComponent = connection.Wyt9(),
+                SubcomponentInfo? sourceComponent = connection.Wyt9(),
                     targetComponent = connection.tytq();
                 // Each connection is checked from both ends. An edge between two subcomponents is
                 // tested for each of them, and PreventsAnchoring rejects it, because the far node
@@ -2543,14 +2543,14 @@ namespace W3
             {
                 for (int i = 0; i < subcomponents.Length; i++)
                 {
-                    j7qN subcomponent = subcomponents[i];
+                    SubcomponentInfo subcomponent = subcomponents[i];
                     Node anchor = anchors[subcomponent];
                     if (!rejected.JYr(subcomponent) && anchor != null && !subcomponent.h7qU())
                     {
                         LayoutGrid.CellDescriptor?
                             anchorCell = cells[anchor];
                         LayoutGrid.CellDescriptor
-                            componentCell = cells[subcomponent.J7qL().First!];
+                            componentCell = cells[subcomponent.GetNodes().First!];
                         if (!AreEqual(anchorCell, componentCell))
                         {
                             rejected.hYP(subcomponent);
@@ -2566,7 +2566,7 @@ namespace W3
             {
                 IMapper<Node, IncrementalNodeHint>?
                     hints = graph.Context.GetItemData(HierarchicalLayout.IncrementalNodeHintsDataKey);
-                foreach (j7qN subcomponent in subcomponents)
+                foreach (SubcomponentInfo subcomponent in subcomponents)
                 {
                     Node?
                         anchor = anchors[subcomponent];
@@ -2581,7 +2581,7 @@ namespace W3
             // stays null and IntegrateSubcomponents does nothing.
             for (int i = 0; i < subcomponents.Length && anchors.fY5() > 0; i++)
             {
-                j7qN
+                SubcomponentInfo
                     subcomponent = subcomponents[i];
                 if (!rejected.JYr(subcomponent))
                 {
@@ -2590,18 +2590,18 @@ namespace W3
                     // This is also called with a null anchor for components that were never
                     // anchored but not rejected either. In that case no integration info is
                     // created.
-                    subcomponent.o7qM(anchor);
+                    subcomponent.SetLayoutReferenceNode(anchor);
                     List<jytJ> connectionsToAnchor = new List<jytJ>();
                     if (anchor != null)
                     {
-                        subcomponent.N7qZ = anchor.Layout.TopLeft;
+                        subcomponent.referencePosition = anchor.Layout.TopLeft;
                         List<jytJ> collected = anchorConnections[subcomponent];
                         for (int j = 0; j < collected.Count; j++)
                         {
                             connectionsToAnchor.Add(collected[j]);
                         }
 
-                        subcomponent.i7qO(connectionsToAnchor);
+                        subcomponent.SetOverwriteRouting(connectionsToAnchor);
                         if (this.integrationInfos == null)
                         {
                             // integrationInfos is indexed in parallel with subcomponents. Slot i
@@ -2627,15 +2627,15 @@ namespace W3
         /// not, when the sequence constraints conflict, when the grouping parents differ, or when
         /// the connection shares an edge or port group with edges from outside this subcomponent.
         /// </summary>
-        private bool PreventsAnchoring(j7qN subcomponent, Node anchor, Node node, jytJ connection, LayoutGraphSequenceConstraints constraints)
+        private bool PreventsAnchoring(SubcomponentInfo subcomponent, Node anchor, Node node, jytJ connection, LayoutGraphSequenceConstraints constraints)
         {
             if (this.subcomponentOfNode![anchor] != null)
             {
                 return true;
             }
 
-            IMapper<Node, m7wo>? layerConstraintData = connection.Jytb().Graph.Context.GetItemData(HierarchicalLayout.w7em);
-            j7qN?
+            IMapper<Node, m7wo>? layerConstraintData = connection.Jytb().Graph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
+            SubcomponentInfo?
                 ownComponent;
             if (layerConstraintData != null)
             {
@@ -2683,7 +2683,7 @@ namespace W3
         /// refused. A Before constraint in both directions between anchor and node is also a
         /// conflict.
         /// </summary>
-        private bool HasConflictingConstraints(LayoutGraphSequenceConstraints constraints, j7qN subcomponent, Node anchor, Node node)
+        private bool HasConflictingConstraints(LayoutGraphSequenceConstraints constraints, SubcomponentInfo subcomponent, Node anchor, Node node)
         {
             sbyte anchorTypes = 0;
             foreach (OrderingConstraint constraint in constraints.j7G7(anchor))
@@ -2693,7 +2693,7 @@ namespace W3
 
             sbyte
                 componentTypes = 0;
-            foreach (Node componentNode in subcomponent.J7qL())
+            foreach (Node componentNode in subcomponent.GetNodes())
             {
                 foreach (OrderingConstraint constraint in constraints.j7G7(componentNode))
                 {
@@ -2722,9 +2722,9 @@ namespace W3
         /// anchor across the flow direction. A component holding a node hinted LayerIncrementally
         /// is always accepted. An anchor with that hint is always refused.
         /// </summary>
-        private bool IsOutsideAnchorRange(j7qN subcomponent, Node anchor, IMapper<Node, IncrementalNodeHint>? hints)
+        private bool IsOutsideAnchorRange(SubcomponentInfo subcomponent, Node anchor, IMapper<Node, IncrementalNodeHint>? hints)
         {
-            YList<Node> nodes = subcomponent.J7qL();
+            YList<Node> nodes = subcomponent.GetNodes();
             if (hints != null)
             {
                 if (HasLayerIncrementalNode(subcomponent, hints))
@@ -2772,7 +2772,7 @@ namespace W3
         /// anchor layer lies between them. It is also the case when a fixed edge crossing the
         /// anchor layer passes through the gap between component and anchor.
         /// </summary>
-        private bool IsBlocked(LayoutGraph graph, j7qN subcomponent, IMapper<Node, IncrementalNodeHint>? hints,
+        private bool IsBlocked(LayoutGraph graph, SubcomponentInfo subcomponent, IMapper<Node, IncrementalNodeHint>? hints,
             IMapper<Edge, IncrementalEdgeHint>? edgeHints)
         {
             if (!d7hF.FromSketchMode || HasIncrementalNode(subcomponent, hints))
@@ -2787,8 +2787,8 @@ namespace W3
 
             bool horizontal = d7hF.LayoutOrientation == LayoutOrientation.TopToBottom ||
                               d7hF.LayoutOrientation == LayoutOrientation.BottomToTop;
-            RectD bounds = subcomponent.D7qs;
-            Node anchor = subcomponent.T7qe()!;
+            RectD bounds = subcomponent.originalBounds;
+            Node anchor = subcomponent.GetReferenceNode()!;
             int? anchorLayer = this.layerIndices![anchor];
             double layerMin = double.MaxValue;
             double layerMax = double.MinValue;
@@ -2914,14 +2914,14 @@ namespace W3
             return false;
         }
 
-        private static bool HasIncrementalNode(j7qN subcomponent, IMapper<Node, IncrementalNodeHint>? hints)
+        private static bool HasIncrementalNode(SubcomponentInfo subcomponent, IMapper<Node, IncrementalNodeHint>? hints)
         {
             if (hints == null)
             {
                 return false;
             }
 
-            foreach (Node node in subcomponent.J7qL())
+            foreach (Node node in subcomponent.GetNodes())
             {
                 if (O7ki.IsIncremental(node, hints))
                 {
@@ -2953,9 +2953,9 @@ namespace W3
             return edgeHints[edge] == IncrementalEdgeHint.SequenceIncrementally;
         }
 
-        private static bool HasLayerIncrementalNode(j7qN subcomponent, IMapper<Node, IncrementalNodeHint>? hints)
+        private static bool HasLayerIncrementalNode(SubcomponentInfo subcomponent, IMapper<Node, IncrementalNodeHint>? hints)
         {
-            return hints != null && subcomponent.J7qL().
+            return hints != null && subcomponent.GetNodes().
                 Any(node => hints[node] == IncrementalNodeHint.LayerIncrementally);
         }
 
@@ -3000,7 +3000,7 @@ namespace W3
         /// same outside node whose other end is not in this subcomponent. Anchoring would split
         /// such a group, so it is refused.
         /// </summary>
-        private bool SharesGroupWithOtherComponent(IMapper<Node, j7qN?> componentOfNode, j7qN subcomponent, jytJ connection)
+        private bool SharesGroupWithOtherComponent(IMapper<Node, SubcomponentInfo?> componentOfNode, SubcomponentInfo subcomponent, jytJ connection)
         {
             Edge edge = connection.Jytb();
             bool fromComponent = componentOfNode[edge.Source] == subcomponent;
@@ -3038,7 +3038,7 @@ namespace W3
         /// listed twice is processed once. Anchored components are then attached, their connections
         /// to the anchor leave the connecting-edge list, and their proxies are removed.
         /// </summary>
-        private void IntegrateSubcomponents(LayoutGraph graph, j7qN[] subcomponents, i34<Node, j7qN[]?> componentsByAnchor)
+        private void IntegrateSubcomponents(LayoutGraph graph, SubcomponentInfo[] subcomponents, i34<Node, SubcomponentInfo[]?> componentsByAnchor)
         {
             if (this.integrationInfos == null)
             {
@@ -3053,10 +3053,10 @@ namespace W3
             YList<Node> anchors = new YList<Node>();
             for (int i = 0; i < count; i++)
             {
-                j7qN
+                SubcomponentInfo
                     subcomponent = subcomponents[i];
                 Node
-                    anchor = subcomponent.T7qe()!;
+                    anchor = subcomponent.GetReferenceNode()!;
                 if (anchor != null)
                 {
                     if (IsBlocked(graph, subcomponent, hints, edgeHints))
@@ -3073,15 +3073,15 @@ namespace W3
             d7k1 integrator = new d7k1(graph, this);
             foreach (Node anchor in anchors)
             {
-                j7qN?[]? components = componentsByAnchor[anchor];
+                SubcomponentInfo?[]? components = componentsByAnchor[anchor];
                 if (components != null)
                 {
-                    j7qN? first = null, second = null;
+                    SubcomponentInfo? first = null, second = null;
                     // A slot counts only if it is still anchored to this anchor and h7qU is false.
                     // When only the second slot is valid it is passed as the first.
-                    bool firstValid = components[0] != null && components[0]!.T7qe() == anchor && !components[0]!.h7qU();
+                    bool firstValid = components[0] != null && components[0]!.GetReferenceNode() == anchor && !components[0]!.h7qU();
                     bool
-                        secondValid = components[1] != null && components[1]!.T7qe() == anchor && !components[1]!.h7qU();
+                        secondValid = components[1] != null && components[1]!.GetReferenceNode() == anchor && !components[1]!.h7qU();
                     if (firstValid)
                     {
                         first = components[0];
@@ -3105,11 +3105,11 @@ namespace W3
                 hider = new LayoutGraphHider(graph);
             for (int i = 0; i < count; i++)
             {
-                j7qN subcomponent = subcomponents[i];
-                if (subcomponent.T7qe() != null)
+                SubcomponentInfo subcomponent = subcomponents[i];
+                if (subcomponent.GetReferenceNode() != null)
                 {
                     List<jytJ>
-                        anchorConnections = subcomponent.w7qP();
+                        anchorConnections = subcomponent.GetOverwriteRouting();
                     for (int j = 0; j < anchorConnections.Count; j++)
                     {
                         this.connectingEdges!.Remove(anchorConnections[j]);
@@ -3119,7 +3119,7 @@ namespace W3
                     subcomponent.U7qi(graph);
                     if (labelOffsets != null)
                     {
-                        StoreLabelOffsets(subcomponent.T7qe()!);
+                        StoreLabelOffsets(subcomponent.GetReferenceNode()!);
                     }
 
                     hider.UnhideAll();
@@ -3128,7 +3128,7 @@ namespace W3
 
                 if (anchorOfFirstNode != null)
                 {
-                    anchorOfFirstNode[subcomponent.J7qL().First!] = subcomponent.T7qe()!;
+                    anchorOfFirstNode[subcomponent.GetNodes().First!] = subcomponent.GetReferenceNode()!;
                 }
             }
         }
@@ -3137,7 +3137,7 @@ namespace W3
         /// Finds the integration slot whose proxy belongs to this component and drops its anchor.
         /// It does nothing when no slot matches.
         /// </summary>
-        internal void U7hH(LayoutGraph graph, j7qN subcomponent)
+        internal void U7hH(LayoutGraph graph, SubcomponentInfo subcomponent)
         {
             for (int i = 0; i < this.integrationInfos!.Length; i++)
             {
@@ -3153,11 +3153,11 @@ namespace W3
         /// Undoes an anchor assignment and clears slot "index" of integrationInfos. The index must
         /// be the component's position in the subcomponent array.
         /// </summary>
-        private void DiscardAnchor(LayoutGraph graph, j7qN subcomponent, int index)
+        private void DiscardAnchor(LayoutGraph graph, SubcomponentInfo subcomponent, int index)
         {
             subcomponent.g7qG(graph);
-            subcomponent.o7qM(null);
-            subcomponent.i7qO(null);
+            subcomponent.SetLayoutReferenceNode(null);
+            subcomponent.SetOverwriteRouting(null);
             this.integrationInfos![index] = null;
         }
 
@@ -3315,10 +3315,10 @@ namespace W3
             private readonly Node source;
             private readonly Node target;
             private readonly Edge edge;
-            private j7qN? sourceComponent;
-            private j7qN? targetComponent;
+            private SubcomponentInfo? sourceComponent;
+            private SubcomponentInfo? targetComponent;
 
-            internal jytJ(Edge edge, j7qN? sourceComponent, j7qN? targetComponent)
+            internal jytJ(Edge edge, SubcomponentInfo? sourceComponent, SubcomponentInfo? targetComponent)
             {
                 source = edge.Source;
                 target = edge.Target;
@@ -3342,22 +3342,22 @@ namespace W3
                 return edge;
             }
 
-            internal j7qN? Wyt9()
+            internal SubcomponentInfo? Wyt9()
             {
                 return sourceComponent;
             }
 
-            internal void qytc(j7qN? component)
+            internal void qytc(SubcomponentInfo? component)
             {
                 sourceComponent = component;
             }
 
-            internal j7qN? tytq()
+            internal SubcomponentInfo? tytq()
             {
                 return targetComponent;
             }
 
-            internal void Gytk(j7qN? component)
+            internal void Gytk(SubcomponentInfo? component)
             {
                 targetComponent = component;
             }

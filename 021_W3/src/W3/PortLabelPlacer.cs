@@ -1600,7 +1600,7 @@ namespace W3
 				}
 				foreach (LayoutPortCandidate candidate in portCandidates.IoN)
 				{
-					PortSides sideForFlow = candidate.GetSideForFlow(new Direction?(HierarchicalLayout.s7ey));
+					PortSides sideForFlow = candidate.GetSideForFlow(new Direction?(HierarchicalLayout.DIR_DOWN));
 					if (!candidate.IsConcrete && (sideForFlow & side) != PortSides.None)
 					{
 						return true;

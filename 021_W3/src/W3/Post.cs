@@ -252,7 +252,7 @@ namespace W3
 				tortoiseHare.rabbitGMap[node] = centerGNode;
 				bool inconsistent = false;
 				var type = layoutContext.GetNodeContext(tortoiseHare.rabbit.First).Type;
-				if (type == HierarchicalLayoutNodeType.Normal || type == HierarchicalLayoutNodeType.Bend)
+				if (type == HierarchicalLayoutNodeType.Regular || type == HierarchicalLayoutNodeType.Bend)
 				{
 					foreach (var hareNode in tortoiseHare.rabbit)
 					{
@@ -1011,7 +1011,7 @@ namespace W3
 			{
 				var type = this.layoutContext.GetNodeContext(node).Type;
 				nodes[node.Index] = 
-					type == HierarchicalLayoutNodeType.Normal
+					type == HierarchicalLayoutNodeType.Regular
 					|| type == HierarchicalLayoutNodeType.SourceGroupNode
 					|| type == HierarchicalLayoutNodeType.TargetGroupNode;
 			}

@@ -1707,3 +1707,57 @@ internal class S715
 		}
 	}
 }
+
+/// <summary>
+/// The root of the group tree: it holds every top-level node and group and indexes all groups by
+/// their group node.
+/// </summary>
+internal partial class v7RJ : S715
+{
+	internal readonly List<S715> W7R4 = new List<S715>();
+	internal readonly IMapper<Node, S715> G7RC = Mappers.CreateMapper<Node, S715>();
+	internal readonly HierarchicalLayoutContext I7RB;
+	private readonly Dictionary<Node, S715> owners = new Dictionary<Node, S715>();
+
+	internal v7RJ(GroupingSupport owner, LayoutGraph graph, HierarchicalLayoutContext context) : base(owner, null)
+	{
+		I7RB = context;
+		LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
+		foreach (Node node in graph.Nodes)
+		{
+			if (grouping.IsGroupNode(node))
+			{
+				S715 group = new S715(owner, node);
+				G7RC[node] = group;
+				W7R4.Add(group);
+			}
+		}
+		foreach (Node node in graph.Nodes)
+		{
+			Node parent = grouping.GetParent(node);
+			S715 parentGroup = (parent != null ? G7RC[parent] : null) ?? this;
+			owners[node] = parentGroup;
+			S715 group = G7RC[node];
+			if (group != null)
+			{
+				group.P719 = parentGroup;
+				parentGroup.r71y(group);
+			}
+			else
+			{
+				parentGroup.r71y(node);
+			}
+		}
+	}
+
+	/// <summary>The group that directly holds the node; the root for top-level nodes.</summary>
+	internal S715 y7Rc(Node node)
+	{
+		return owners.TryGetValue(node, out S715 group) ? group : this;
+	}
+
+	internal bool B7RZ()
+	{
+		return W7R4.Count > 0;
+	}
+}

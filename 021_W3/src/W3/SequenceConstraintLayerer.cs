@@ -45,8 +45,8 @@ namespace W3
       }
       
       public bool XNjI(LayoutGraph graph, Node layerNode) {
-        IMapper<Node, m7wo> nodeMap = graph.Context.GetItemData<m7wo>(HierarchicalLayout.w7eN);
-        IMapper<Edge, m7wo> edgeMap = graph.Context.GetItemData<m7wo>(HierarchicalLayout.K7eL);
+        IMapper<Node, m7wo> nodeMap = graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+        IMapper<Edge, m7wo> edgeMap = graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
         if (nodeMap != null && nodeMap[layerNode] != null) {
           return true;
         }
@@ -230,7 +230,7 @@ namespace W3
         
         // The in-layer order is only re-sorted when ArrangeNodeOrder had to break a cycle;
         // otherwise the existing layer order already agrees with the constraint order.
-        if (!ArrangeNodeOrder(coreLayers.Select(l => l.Nodes), null, isIncrementalContext ? graph.Context.GetItemData<bool>(HierarchicalLayoutCore.i7x7) : null, false)) {
+        if (!ArrangeNodeOrder(coreLayers.Select(l => l.Nodes), null, isIncrementalContext ? graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey) : null, false)) {
           return;
         }
         Comparison<Node> comparer = (n1, n2) => {
@@ -261,7 +261,7 @@ namespace W3
         }
         bool isIncrementalContext = graph.Context.GetItemData(HierarchicalLayout.IncrementalNodeHintsDataKey) != null ||
                                     graph.Context.GetItemData(HierarchicalLayout.IncrementalEdgeHintsDataKey) != null;
-        ArrangeNodeOrder(permutation, oldIndices, isIncrementalContext ? graph.Context.GetItemData<bool>(HierarchicalLayoutCore.i7x7) : null, isPreinitialized);
+        ArrangeNodeOrder(permutation, oldIndices, isIncrementalContext ? graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey) : null, isPreinitialized);
         return (n1, n2) => {
                  return IEnumerableExtensions.Compare(internalData.GetConstraintIndex(n1), internalData.GetConstraintIndex(n2));
                };
@@ -588,8 +588,8 @@ namespace W3
         
         internal void Build() {
           LayoutGraph g = graph;
-          IMapper<Node, m7wo> nCons = g.Context.GetItemData<m7wo>(HierarchicalLayout.w7eN);
-          IMapper<Edge, m7wo> eCons = g.Context.GetItemData<m7wo>(HierarchicalLayout.K7eL);
+          IMapper<Node, m7wo> nCons = g.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+          IMapper<Edge, m7wo> eCons = g.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
           i34<m7wo, YList<Node>> coreNodeMap = new i34<m7wo, YList<Node>>();
           FYu<Node> visited = new FYu<Node>();
           V7Hm cstr = V7Hm.s7Hp(g);
@@ -823,7 +823,7 @@ namespace W3
           infoMap[topNode] = new SCAReversalInfo();
 
           // redirect edges whose end nodes belong to different groups
-          GroupingSupport gp = g.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
+          GroupingSupport gp = g.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
           if (!skipGroupRedirection && gp.HasGroups) {
             foreach (Edge edge in constraintGraph.Edges) {
               Node a = GetInfo(edge.Source).original;
@@ -909,7 +909,7 @@ namespace W3
           }
           
           if (considerFixedElements) {
-            IMapper<Node, bool> fixedElements = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.i7x7);
+            IMapper<Node, bool> fixedElements = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
             if (fixedElements != null) {
               IList<Edge> remove = new List<Edge>(constraintGraph.Edges.Count);
               foreach (Edge edge in constraintGraph.Edges) {

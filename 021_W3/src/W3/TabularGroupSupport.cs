@@ -367,7 +367,7 @@ namespace W3
 
     private void AddLayerConstraints()
     {
-      if (this.graph.Context.GetItemData<m7wo>(HierarchicalLayout.w7em) == null)
+      if (this.graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) == null)
       {
         return;
       }

@@ -349,8 +349,8 @@ internal sealed class U73X
 
   private bool hasSubsequentHint(BusBundle bundle)
   {
-    var nodeHintDp = layoutGraph_.Context.GetItemData<m7wo>(HierarchicalLayout.w7eN);
-    var edgeHintDp = layoutGraph_.Context.GetItemData<m7wo>(HierarchicalLayout.K7eL);
+    var nodeHintDp = layoutGraph_.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+    var edgeHintDp = layoutGraph_.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
     if (nodeHintDp != null || edgeHintDp != null)
     {
       foreach (BusElement busElement in bundle.Elements)
@@ -647,7 +647,7 @@ internal sealed class U73X
       }
       else if (busBundle != null)
       {
-        if (type == HierarchicalLayoutNodeType.Normal)
+        if (type == HierarchicalLayoutNodeType.Regular)
         { // bus elements
           nodeList.Add(node);
         }

@@ -27,7 +27,7 @@ namespace W3
 
 		public void AssignLayers(LayoutGraph graph, HierarchicalLayoutContext layoutContext)
 		{
-			IMapper<Node,bool> affectedNodesMapper = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.i7x7);
+			IMapper<Node,bool> affectedNodesMapper = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
 			if (affectedNodesMapper == null)
 			{
 				return;

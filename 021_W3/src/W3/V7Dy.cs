@@ -195,7 +195,7 @@ namespace W3
 
         private static double GetNodeDistance(Node node, HierarchicalLayoutNodeContext nodeContext, HierarchicalLayoutContext context)
         {
-            return HierarchicalLayoutCore.q7Mp(node, nodeContext, context);
+            return HierarchicalLayoutCore.GetCompactionOffset(node, nodeContext, context);
         }
     }
 }

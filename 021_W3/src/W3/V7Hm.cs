@@ -94,7 +94,7 @@ namespace W3
                     groupLayers.HideGroups();
                 LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
                 IMapper<Node, bool> folderNodes = graph.Context.GetItemData<bool>(HierarchicalLayout.FolderNodesDataKey);
-                bool useColumns = graph.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.c7xX) != null;
+                bool useColumns = graph.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.ColumnDataKey) != null;
                 edgeReverser = new X7mh();
                 hider = new LayoutGraphHider(graph);
                 bendNodes = new YList<Node>();
@@ -711,20 +711,20 @@ namespace W3
             if (!sourceAtAncestor || sourceIsGroup || sourceIsFolder)
                 sourceSide = !sourceAtAncestor || sourceCandidate == null || sourceCandidate.IsOnAllSides
                     ? PortSides.Bottom
-                    : sourceCandidate.GetSideForFlow(HierarchicalLayout.s7ey);
+                    : sourceCandidate.GetSideForFlow(HierarchicalLayout.DIR_DOWN);
             else
                 sourceSide = sourceCandidate == null || sourceCandidate.IsOnAllSides
                     ? PortSides.Top
-                    : sourceCandidate.GetSideForFlow(HierarchicalLayout.s7ey);
+                    : sourceCandidate.GetSideForFlow(HierarchicalLayout.DIR_DOWN);
             PortSides targetSide;
             if (!targetAtAncestor || targetIsGroup || targetIsFolder)
                 targetSide = !targetAtAncestor || targetCandidate == null || targetCandidate.IsOnAllSides
                     ? PortSides.Top
-                    : targetCandidate.GetSideForFlow(HierarchicalLayout.s7ey);
+                    : targetCandidate.GetSideForFlow(HierarchicalLayout.DIR_DOWN);
             else
                 targetSide = targetCandidate == null || targetCandidate.IsOnAllSides
                     ? PortSides.Bottom
-                    : targetCandidate.GetSideForFlow(HierarchicalLayout.s7ey);
+                    : targetCandidate.GetSideForFlow(HierarchicalLayout.DIR_DOWN);
             // When the top and bottom turn layers coincide, the whole route runs inside one layer.
             // Only opposite sides need an intermediate turn node there.
             if (topLayerIndex == bottomLayerIndex)
@@ -2080,8 +2080,8 @@ namespace W3
                 bool sourceIsProxy = sourceContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup,
                     targetIsProxy = targetContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup;
                 S715 commonGroup = groupLayers.GetCommonGroup(original.Source, original.Target);
-                bool sourceInCommon = sourceContext.Type == HierarchicalLayoutNodeType.Normal && Equals(sourceContext.GroupNode, commonGroup.i71c),
-                    targetInCommon = targetContext.Type == HierarchicalLayoutNodeType.Normal && Equals(targetContext.GroupNode, commonGroup.i71c);
+                bool sourceInCommon = sourceContext.Type == HierarchicalLayoutNodeType.Regular && Equals(sourceContext.GroupNode, commonGroup.i71c),
+                    targetInCommon = targetContext.Type == HierarchicalLayoutNodeType.Regular && Equals(targetContext.GroupNode, commonGroup.i71c);
                 if (sourceInCommon && targetInCommon)
                 {
                     continue;
@@ -2325,7 +2325,7 @@ namespace W3
                 current = forward ? current.OutDegree > 0 ? current.aX3P.Target : null : current.InDegree > 0 ? current.YX3r.Source : null)
             {
                 HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(current);
-                if (nodeContext == null || nodeContext.Type == HierarchicalLayoutNodeType.Normal ||
+                if (nodeContext == null || nodeContext.Type == HierarchicalLayoutNodeType.Regular ||
                     nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin ||
                     nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd)
                     break;
@@ -2386,7 +2386,7 @@ namespace W3
                             }
 
                             if (!Equals(bendNode, current) && (currentContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend ||
-                                                  currentContext.Type == HierarchicalLayoutNodeType.Normal))
+                                                  currentContext.Type == HierarchicalLayoutNodeType.Regular))
                                 break;
                             if (forward)
                                 current = current.aX3P != null ? current.aX3P.Target : null;

@@ -26,7 +26,7 @@ namespace W3 {
     }
 
     private bool IsCandidate(Node node, HierarchicalLayoutNodeContext nodeContext, i7fV specialNodes, IMapper<Node, bool> markedNodes) {
-      return node.Degree == 0 && nodeContext.SameLayerEdgeCount == 0 && nodeContext.Type == HierarchicalLayoutNodeType.Normal &&
+      return node.Degree == 0 && nodeContext.SameLayerEdgeCount == 0 && nodeContext.Type == HierarchicalLayoutNodeType.Regular &&
           IsNotSpecial(node, nodeContext, specialNodes) &&
           IsMarked(markedNodes, node);
     }
@@ -41,10 +41,10 @@ namespace W3 {
 
     #region Implementation of ISequencer
     public void SequenceNodeLayers(LayoutGraph graph, HierarchicalLayoutContext context) {
-      U7Oa constraints = graph.Context.GetData<U7Oa>(HierarchicalLayoutCore.A7xy);
-      GroupingSupport layerUpdater = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
+      U7Oa constraints = graph.Context.GetData<U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
+      GroupingSupport layerUpdater = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
       i7fV specialNodes = i7fV.V70Y(graph);
-      IMapper<Node, bool> markedNodes = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.i7x7);
+      IMapper<Node, bool> markedNodes = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
       IMapper<Node, object> nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
       var hider = new LayoutGraphHider(graph);
       Dictionary<IsolatedNodeKey, YList<Node>> isolatedNodes = new Dictionary<IsolatedNodeKey, YList<Node>>();

@@ -37,15 +37,15 @@ namespace W3 {
       layoutContext = context;
       nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
       specialNodes = i7fV.V70Y(graph);
-      sequenceConstraints = graph.Context.GetData<U7Oa>(HierarchicalLayoutCore.A7xy);
+      sequenceConstraints = graph.Context.GetData<U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
       groupInfo = U73X.K7YX(graph);
-      markedNodes = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.i7x7);
+      markedNodes = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
       List<NodeBundle> bundles = CollectBundles(context);
       foreach (NodeBundle bundle in bundles) {
         bundle.Collapse(graph, context);
       }
 
-      var layerUpdater = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
+      var layerUpdater = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
       // The layer data is refreshed only when nodes were removed. This keeps it consistent with
       // the shortened layers before the wrapped sequencer runs.
       if (!vu.yR(bundles)) {
@@ -292,14 +292,14 @@ namespace W3 {
         HierarchicalLayoutNodeContext nodeContext = layoutContext.GetNodeContext(node);
         // Only plain leaves are taken: exactly one edge, no same-layer edges and a Normal node
         // type. Expand reads representative.Edges.First and relies on that single edge.
-        if (node.Degree != 1 || nodeContext.SameLayerEdgeCount > 0 || nodeContext.Type != HierarchicalLayoutNodeType.Normal) {
+        if (node.Degree != 1 || nodeContext.SameLayerEdgeCount > 0 || nodeContext.Type != HierarchicalLayoutNodeType.Regular) {
           continue;
         }
 
         Node neighbor = node.vXEB().Current;
         // The shared neighbor needs degree two or more. When two degree-one nodes are joined only
         // to each other, neither is bundled.
-        if (neighbor.Degree <= 1 || layoutContext.GetNodeContext(neighbor).Type != HierarchicalLayoutNodeType.Normal) {
+        if (neighbor.Degree <= 1 || layoutContext.GetNodeContext(neighbor).Type != HierarchicalLayoutNodeType.Regular) {
           continue;
         }
 

@@ -82,7 +82,7 @@ namespace W3 {
             LayoutPortCandidate result = edgePortCandidates == null || Y7L.E7o<LayoutPortCandidate>(edgePortCandidates.IoN) ? null : nmw.lmv<LayoutPortCandidate>(edgePortCandidates.IoN);
             // A static candidate is reused only when it lies on one of the s7ey sides. Otherwise
             // it is dropped.
-            if (result == null || !result.IsOnAnySide(HierarchicalLayout.s7ey)) {
+            if (result == null || !result.IsOnAnySide(HierarchicalLayout.DIR_DOWN)) {
                 return null;
             }
             return result;
@@ -101,7 +101,7 @@ namespace W3 {
             if (edgePortCandidates == null || Y7L.E7o<LayoutPortCandidate>(edgePortCandidates.IoN)) {
                 return false;
             }
-            return edgePortCandidates.xo5() != 1 || !nmw.lmv<LayoutPortCandidate>(edgePortCandidates.IoN).IsOnAnySide(HierarchicalLayout.s7ey);
+            return edgePortCandidates.xo5() != 1 || !nmw.lmv<LayoutPortCandidate>(edgePortCandidates.IoN).IsOnAnySide(HierarchicalLayout.DIR_DOWN);
         }
 
         private static double GetDirectedness(Edge edge, HierarchicalLayoutContext layoutContext, IMapper<Edge, double?> edgeDirectedness) {

@@ -530,7 +530,7 @@ namespace W3
     {
       // A missing candidate or one allowed on any side counts as restricted to nothing, so its
       // port is included.
-      return candidate == null || candidate.IsOnAnySide(HierarchicalLayout.s7ey) || candidate.Side == side;
+      return candidate == null || candidate.IsOnAnySide(HierarchicalLayout.DIR_DOWN) || candidate.Side == side;
     }
 
 

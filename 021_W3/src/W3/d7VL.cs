@@ -459,13 +459,13 @@ namespace W3
         public void SequenceNodeLayers(LayoutGraph graph, HierarchicalLayoutContext context)
         {
             IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
-            groupingSupport = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
-            sequenceConstraints = graph.Context.GetData<U7Oa>(HierarchicalLayoutCore.A7xy);
+            groupingSupport = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
+            sequenceConstraints = graph.Context.GetData<U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
             swapFilter = i7fV.V70Y(graph);
             layerListener = V7Hm.s7Hp(graph);
             blockHandler = U73X.K7YX(graph);
             currentContext = context;
-            IMapper<Node, bool> incrementalMapper = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.i7x7);
+            IMapper<Node, bool> incrementalMapper = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
             if (incrementalMapper != null)
             {
                 incrementalMode = CollectIncrementalNodes(graph, layers, incrementalMapper);

@@ -128,9 +128,9 @@ namespace W3 {
         /// constraint, ordering or sequence data exists.
         /// </summary>
         private void SetConstraintData(zaldaNia.Layout.Graph.LayoutGraph graph, YList<Node> nc) {
-            var constraintData = graph.Context.GetItemData<m7wo>(HierarchicalLayout.w7em);
-            var orderingData = graph.Context.GetItemData<m7wo>(HierarchicalLayout.w7eN);
-            var sequenceData = graph.Context.GetItemData<m7wo>(HierarchicalLayout.K7eL);
+            var constraintData = graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
+            var orderingData = graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+            var sequenceData = graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
             if (constraintData != null || orderingData != null || sequenceData != null) {
                 orderInfos = zaldaNia.Utils.Mappers.CreateMapper<Node, OrderInfo>();
                 foreach (Node node in nc) {
@@ -596,8 +596,8 @@ namespace W3 {
             // fixed port on one side and not so at the opposite side
             LayoutPortCandidate pcandidate = edge.Source == node ? el_context.SelectedSourcePortCandidate : el_context.SelectedTargetPortCandidate;
             LayoutPortCandidate scandidate = edge.Source == node ? el_context.SelectedTargetPortCandidate : el_context.SelectedSourcePortCandidate;
-            bool hasRestrictedNodePPC = pcandidate != null && !pcandidate.IsOnAnySide(HierarchicalLayout.s7ey);
-            bool hasRestrictedNodeSPC = scandidate != null && !scandidate.IsOnAnySide(HierarchicalLayout.s7ey);
+            bool hasRestrictedNodePPC = pcandidate != null && !pcandidate.IsOnAnySide(HierarchicalLayout.DIR_DOWN);
+            bool hasRestrictedNodeSPC = scandidate != null && !scandidate.IsOnAnySide(HierarchicalLayout.DIR_DOWN);
 
             if (hasRestrictedNodePPC == false && hasRestrictedNodeSPC == false) {
                 return false; // remaining in place

@@ -217,7 +217,7 @@ namespace W3
 				{
 					distanceCalculator.NodeToEdgeDistance = distanceCalculator.NodeToEdgeDistance + 15.0;
 				}
-				GroupingSupport dataItem = Tb5.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.z7xN);
+				GroupingSupport dataItem = Tb5.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
 				if (dataItem != null && dataItem.HasGroups)
 				{
 					YList<Node> yList = dataItem.GetGroupNodesBottomUp();
@@ -465,7 +465,7 @@ namespace W3
 		/// </summary>
 		protected override double[] UNo9()
 		{
-			if (obY == null && Tb5.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.c7xX) != null)
+			if (obY == null && Tb5.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.ColumnDataKey) != null)
 			{
 				RectD rectD = zaldaNia.Layout.Graph.LayoutGraphUtilities.GetBounds(Tb5, Tb5.Nodes, Tb5.Edges, true, true, true);
 				return new double[2]

@@ -1194,10 +1194,10 @@ internal class w2a4
 			bool centralGrouped = false;
 			if (groupedEdge != null && grouping != null)
 			{
-				M2VS group = grouping.e2pp(groupedEdge);
-				// A group reserves extra slots only when J2Vf() is false and C2p7() is positive.
+				PathSegment group = grouping.e2pp(groupedEdge);
+				// A group reserves extra slots only when IsReversed() is false and GetEdgeCount() is positive.
 				// Only then is the central edge counted as grouped.
-				centralGrouped = group != null && !group.J2Vf() && group.C2p7() > 0;
+				centralGrouped = group != null && !group.IsReversed() && group.GetEdgeCount() > 0;
 			}
 			firstSlots = CreateSlots(firstEdges, centralGrouped, structure);
 			secondSlots = CreateSlots(secondEdges, centralGrouped, structure);
@@ -1263,7 +1263,7 @@ internal class w2a4
 				double max = double.MinValue;
 				double masterPosition = 0.0;
 				zaldaNia.Layout.Graph.Edge master = null;
-				M2VS group = slotGroup.GetGroup();
+				PathSegment group = slotGroup.GetGroup();
 				int lowerCount, upperCount;
 
 				foreach (w2a4.Slot slot in slotGroup.GetSlots())
@@ -1276,13 +1276,13 @@ internal class w2a4
 					min = Math.Min(slot.GetPosition(), min);
 					max = Math.Max(slot.GetPosition(), max);
 				}
-				if (group.A2VZ() == node)
+				if (group.GetSource() == node)
 				{
 					group.X2pN(min);
 					group.x2pA(max);
 					group.a2Vc(master);
 				}
-				else if (group.R2VB() == node)
+				else if (group.GetTarget() == node)
 				{
 					group.f2pY(min);
 					group.n2pu(max);
@@ -1301,7 +1301,7 @@ internal class w2a4
 				// When both ends of the group have been resolved, the tighter of the two ends'
 				// spans is applied to both structure edges and to their reverses. Otherwise only
 				// the master edge gets this end's counts.
-				if (group.u2VV() == 0 && group.R2V9() != null && group.E2Vq() != null)
+				if (group.GetInsertionPolicy() == 0 && group.R2V9() != null && group.E2Vq() != null)
 				{
 					int firstDistance = (int)(Math.Min(Math.Floor(Math.Abs(group.c2pl()) / gridSize), Math.Floor(Math.Abs(group.B2pm()) / gridSize)));
 					int secondDistance = (int)(Math.Min(Math.Floor(Math.Abs(group.Q2p3()) / gridSize), Math.Floor(Math.Abs(group.d2py()) / gridSize)));
@@ -1340,10 +1340,10 @@ internal class w2a4
 			foreach (zaldaNia.Layout.Graph.Edge edge in edges)
 			{
 				zaldaNia.Layout.Graph.Edge groupedEdge = structure.v2OG(edge) ? structure.m2ON(edge) : edge;
-				M2VS group = groupData.e2pp(groupedEdge);
-				if (group != null && !group.J2Vf())
+				PathSegment group = groupData.e2pp(groupedEdge);
+				if (group != null && !group.IsReversed())
 				{
-					extraCount += group.C2p7();
+					extraCount += group.GetEdgeCount();
 				}
 			}
 			// Returns null when nothing is grouped, so DistributePorts falls back to plain edge
@@ -1359,15 +1359,15 @@ internal class w2a4
 				zaldaNia.Layout.Graph.Edge groupedEdge = structure.v2OG(edge) ? structure.m2ON(edge) : edge;
 				w2a4.Slot slot = new w2a4.Slot(edge, false);
 				result[index++] = slot;
-				M2VS group = groupData.e2pp(groupedEdge);
-				if (group != null && !group.J2Vf() && group.C2p7() > 0)
+				PathSegment group = groupData.e2pp(groupedEdge);
+				if (group != null && !group.IsReversed() && group.GetEdgeCount() > 0)
 				{
 					w2a4.SlotGroup slotGroup = new w2a4.SlotGroup(group);
 					slotGroup.Add(slot);
 					groups.Add(slotGroup);
-					// Each group member reserves C2p7() placeholder slots directly after its real
+					// Each group member reserves GetEdgeCount() placeholder slots directly after its real
 					// slot.
-					for (int count = 0; count < group.C2p7(); count++)
+					for (int count = 0; count < group.GetEdgeCount(); count++)
 					{
 						w2a4.Slot placeholder = new w2a4.Slot(edge, true);
 						slotGroup.Add(placeholder);
@@ -1382,15 +1382,15 @@ internal class w2a4
 	private sealed class SlotGroup
 	{
 		private readonly IList<w2a4.Slot> slots;
-		private readonly M2VS group;
+		private readonly PathSegment group;
 
-		internal SlotGroup(M2VS group)
+		internal SlotGroup(PathSegment group)
 		{
 			this.group = group;
 			slots = new List<w2a4.Slot>();
 		}
 
-		public M2VS GetGroup()
+		public PathSegment GetGroup()
 		{
 			return group;
 		}

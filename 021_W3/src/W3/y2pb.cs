@@ -14,10 +14,10 @@ namespace W3
 	internal sealed class y2pb : B2x6
 	{
 		// maps edges to the bundle they belong to
-		private IMapper<Edge, M2VS> edgeToBus;
+		private IMapper<Edge, PathSegment> edgeToBus;
 
 		// the list of busses
-		private System.Collections.Generic.List<M2VS> buses;
+		private System.Collections.Generic.List<PathSegment> buses;
 
 		private bool hasBuses; // flag that stores if any bundle has been found
 
@@ -28,7 +28,7 @@ namespace W3
 		private W2ha labelData;
 
 		// the relation from a bundle to its sweep line objects
-		private Myk<M2VS, System.Collections.Generic.List<BusSweeper>> sweepersByBus;
+		private Myk<PathSegment, System.Collections.Generic.List<BusSweeper>> sweepersByBus;
 
 		/*
 		* A dictionary for the new label locations.
@@ -144,9 +144,9 @@ namespace W3
 			}
 			// A non-null edgeToBus marks that bundles were built. The early return above and e2pp
 			// both depend on that.
-			edgeToBus = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Edge, M2VS>();
+			edgeToBus = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Edge, PathSegment>();
 
-			buses = new System.Collections.Generic.List<M2VS>();
+			buses = new System.Collections.Generic.List<PathSegment>();
 			YList<Edge> tmpEdges;
 			IMapper<zaldaNia.Layout.Graph.Node, YList<Edge>> nodeLayoutInfos = graph.CreateNodeDataMap<YList<Edge>>();
 
@@ -201,7 +201,7 @@ namespace W3
 						// a bundle is made up of multiple edges and is treated differently from a single edge
 						// choose the edge for layout that is supposed to be the representative (master) edge in the bundle
 						Edge masterEdge = ChooseMasterEdge(graph, tmpEdges);
-						M2VS bus = new M2VS(masterEdge.Source, masterEdge.Target, masterEdge, tmpEdges);
+						PathSegment bus = new PathSegment(masterEdge.Source, masterEdge.Target, masterEdge, tmpEdges);
 						buses.Add(bus);
 						// the master edge has a hook back to its bundle object
 						edgeToBus[masterEdge] = bus;
@@ -229,15 +229,15 @@ namespace W3
 
 			// iterate of all previously extracted bundles and assign the calculated
 			// bends to the edges in the bundle
-			foreach (M2VS bus in buses)
+			foreach (PathSegment bus in buses)
 			{
 				// skip edge bundles that are disconnected - they weren't treated by the algorithm during layout
-				if (!bus.J2Vf())
+				if (!bus.IsReversed())
 				{
-					int numberOfEdgesInBundle = bus.C2p7();
-					Edge masterEdge = bus.W2p2().First; // master edge of the bundle
+					int numberOfEdgesInBundle = bus.GetEdgeCount();
+					Edge masterEdge = bus.GetEdges().First; // master edge of the bundle
 
-					YList<Edge> copyOfOtherEdgesInBundle = bus.v2pd(); // get all other edges in the bundle (without the master edge)
+					YList<Edge> copyOfOtherEdgesInBundle = bus.GetSubPath(); // get all other edges in the bundle (without the master edge)
 					// The master is placed first so it takes the first offset. The Pop at the end
 					// of this block removes it again.
 					copyOfOtherEdgesInBundle.AddFirst(masterEdge);
@@ -400,10 +400,10 @@ namespace W3
 		/// <returns>the number of connector curves of the bundle of the edge</returns>
 		public int D2pV(Edge edge)
 		{
-			M2VS edgeBus = e2pp(edge);
+			PathSegment edgeBus = e2pp(edge);
 			if (edgeBus != null)
 			{
-				return edgeBus.C2p7(); // number of connector curves
+				return edgeBus.GetEdgeCount(); // number of connector curves
 			}
 			return 0;
 		}
@@ -413,7 +413,7 @@ namespace W3
 		/// </summary>
 		/// <param name="e">the edge whose bundle should be checked</param>
 		/// <returns>the bundle the edge is part of or null</returns>
-		public M2VS e2pp(Edge e)
+		public PathSegment e2pp(Edge e)
 		{
 			// The map is only read when bundles exist. Any edge without a mapping yields null.
 			if (hasBuses && edgeToBus != null)
@@ -435,9 +435,9 @@ namespace W3
 			var result = new YList<zaldaNia.Layout.Graph.Edge>();
 			if (hasBuses)
 			{
-				foreach (M2VS connectorBus in buses)
+				foreach (PathSegment connectorBus in buses)
 				{
-					result.AddAll(connectorBus.v2pd());
+					result.AddAll(connectorBus.GetSubPath());
 				}
 			}
 			return result;
@@ -568,9 +568,9 @@ namespace W3
 		/// </summary>
 		/// <param name="graph">the graph to remove the bundle's edges from</param>
 		/// <param name="bus">the bundle object the edges of which should be removed</param>
-		private static void RemoveBusEdges( zaldaNia.Layout.Graph.LayoutGraph graph,  M2VS bus)
+		private static void RemoveBusEdges( zaldaNia.Layout.Graph.LayoutGraph graph,  PathSegment bus)
 		{
-		    foreach (Edge currentEdge in bus.v2pd())
+		    foreach (Edge currentEdge in bus.GetSubPath())
 		    {
 			    graph.Remove(currentEdge);
 		    }
@@ -627,7 +627,7 @@ namespace W3
 				this.labelData = labelData;
 			}
 
-			foreach (M2VS bus in buses)
+			foreach (PathSegment bus in buses)
 			{
 				// collect components in ordered list beginning at the master edge
 				YList<Edge> orderedEdges = CollectOrderedEdges(bus);
@@ -638,9 +638,9 @@ namespace W3
 
 				// A bus is rearranged when its chain bends more than once, when port order
 				// stamping is requested, or when any of its edges carries labels.
-				if (edgesWithChangedPortOrder > 1 || stampPortOrder || HasMovedLabels(orderedEdges, bus.v2pd()))
+				if (edgesWithChangedPortOrder > 1 || stampPortOrder || HasMovedLabels(orderedEdges, bus.GetSubPath()))
 				{
-					bus.N2V0(true);
+					bus.SetReversed(true);
 
 					// If any chain edge ends at a local bus node, the local-bus path is taken for
 					// the whole bundle.
@@ -703,17 +703,17 @@ namespace W3
 		/// </summary>
 		/// <param name="bus">the bus to construct the list of edges for</param>
 		/// <returns>a list of edges that contains all edges but starts at mastereedge</returns>
-		private YList<Edge> CollectOrderedEdges(M2VS bus)
+		private YList<Edge> CollectOrderedEdges(PathSegment bus)
 		{
-			Edge mainEdge = FindMasterEdge(bus.W2p2(), bus.A2VZ());
+			Edge mainEdge = FindMasterEdge(bus.GetEdges(), bus.GetSource());
 			YList<Edge> orderedEdges = new YList<Edge>();
 			System.Collections.Generic.HashSet<Edge> set = new System.Collections.Generic.HashSet<Edge>();
 			orderedEdges.Add(mainEdge);
 			set.Add(mainEdge);
 			zaldaNia.Layout.Graph.Node nextNode = mainEdge.Target;
-			// The walk follows outgoing edges of the same bus from A2VZ until it reaches R2VB.
-			// Those edges must form a chain that reaches R2VB for this loop to end.
-			while (nextNode != bus.R2VB())
+			// The walk follows outgoing edges of the same bus from GetSource until it reaches GetTarget.
+			// Those edges must form a chain that reaches GetTarget for this loop to end.
+			while (nextNode != bus.GetTarget())
 			{
 				foreach (var edge in nextNode.OutEdges)
 				{
@@ -828,7 +828,7 @@ namespace W3
 
 		/// <param name="edges">the ordered edges of the bundle</param>
 		/// <param name="bus">the bundle to rearrange</param>
-		private void RearrangeLocalBuses(YList<Edge> edges, M2VS bus)
+		private void RearrangeLocalBuses(YList<Edge> edges, PathSegment bus)
 		{
 			YList<zaldaNia.Layout.Graph.Node> vipNodes = FindSwapNodes(edges);
 
@@ -864,7 +864,7 @@ namespace W3
 
 			int count = 0;
 
-			YList<Edge> outerBusEdges = bus.v2pd();
+			YList<Edge> outerBusEdges = bus.GetSubPath();
 			// The middle index rounds down. For example, 5 other edges give 2 and 4 give 1.
 			int middleOfBus = (outerBusEdges.Count - 1) / 2;
 
@@ -874,9 +874,9 @@ namespace W3
 			{
 				this.compoundEdges.g2P2(outerBusEdge);
 
-				// Outer edges that start away from A2VZ are walked backwards. The target list is
+				// Outer edges that start away from GetSource are walked backwards. The target list is
 				// reversed whenever that direction flips between consecutive outer edges.
-				bool shouldBeReversed = outerBusEdge.Source != bus.A2VZ();
+				bool shouldBeReversed = outerBusEdge.Source != bus.GetSource();
 				bool different = shouldBeReversed != reversed;
 				if (different)
 				{
@@ -968,10 +968,10 @@ namespace W3
 						this.AssignEndOrientations(first, current, count, outerBusEdges.Count, middleOfBus, wasLastLocalBus);
 
 						// The outer edge at the middle index is registered with the bus through
-						// A2px.
+						// AddSubPathEdge.
 						if (count == middleOfBus)
 						{
-							bus.A2px(outerBusEdge);
+							bus.AddSubPathEdge(outerBusEdge);
 						}
 
 						if (wasLastLocalBus)
@@ -1117,7 +1117,7 @@ namespace W3
 			}
 		}
 
-		private void RearrangeBus(zaldaNia.Layout.Graph.LayoutGraph graph, YList<Edge> edges, M2VS bus)
+		private void RearrangeBus(zaldaNia.Layout.Graph.LayoutGraph graph, YList<Edge> edges, PathSegment bus)
 		{
 			System.Collections.Generic.ISet<Edge> localBusEdges = new System.Collections.Generic.HashSet<Edge>();
 			foreach (var edge in edges)
@@ -1142,7 +1142,7 @@ namespace W3
 				}
 			}
 
-			YList<Edge> splitedEdges = bus.v2pd();
+			YList<Edge> splitedEdges = bus.GetSubPath();
 
 			string ids = string.Empty;
 			foreach (var edge in edges)
@@ -1245,7 +1245,7 @@ namespace W3
 				{
 					if (count == middleOfBus)
 					{
-						bus.A2px(splitedEdge);
+						bus.AddSubPathEdge(splitedEdge);
 					}
 					// count advances only here, so orderedNumbers is indexed by split edge
 					// position.
@@ -1335,16 +1335,16 @@ namespace W3
 			YList<IPlaneObject> objects = new YList<IPlaneObject>();
 			for (int busPos = 0; busPos < buses.Count; busPos++)
 			{
-				M2VS bus = buses[busPos];
+				PathSegment bus = buses[busPos];
 
-				// s2Vb bundles always try curves. Back bundles fall back to backs only when no
+				// IsUseLastSegment bundles always try curves. Back bundles fall back to backs only when no
 				// curve could be built.
-				if (bus.s2Vb())
+				if (bus.IsUseLastSegment())
 				{
 					//build curve
 					this.AddCurveSweepers(objects, bus);
 				}
-				else if (bus.a2VH() || bus.I2VK())
+				else if (bus.IsAdjustAfterFirstLayout() || bus.IsAdjustAfterSecondLayout())
 				{
 					//build horizontal or vertical back, unless curves could be built
 					if (this.AddCurveSweepers(objects, bus))
@@ -1352,12 +1352,12 @@ namespace W3
 						continue;
 					}
 
-					if (bus.a2VH())
+					if (bus.IsAdjustAfterFirstLayout())
 					{
 						this.AddBackSweepers(objects, bus, true);
 					}
 
-					if (bus.I2VK())
+					if (bus.IsAdjustAfterSecondLayout())
 					{
 						this.AddBackSweepers(objects, bus, false);
 					}
@@ -1379,7 +1379,7 @@ namespace W3
 			// Overlap handling fixes bus sweepers that touch nodes or labels before they are
 			// grouped by bus.
 			UXaO.eXao<IPlaneObject>(objects, new NodeOverlapHandler());
-			this.sweepersByBus = new Myk<M2VS, System.Collections.Generic.List<BusSweeper>>();
+			this.sweepersByBus = new Myk<PathSegment, System.Collections.Generic.List<BusSweeper>>();
 			// Every plane object is cast to BusSweeper, so only BusSweeper objects may be added to
 			// this list.
 			foreach (BusSweeper sweeper in objects)
@@ -1435,7 +1435,7 @@ namespace W3
 
 			var mapper = graph.Context.GetItemData<OrthogonalLayoutEdgeDescriptor>(OrthogonalLayout.EdgeDescriptorDataKey);
 
-			foreach (M2VS bus in buses)
+			foreach (PathSegment bus in buses)
 			{
 				// Buses without sweepers read null here and are skipped.
 				System.Collections.Generic.List<BusSweeper> sweepers = this.sweepersByBus[bus];
@@ -1477,7 +1477,7 @@ namespace W3
 					{
 						// Merged positions are moved only for bundles that have both kinds of
 						// back, after the top level has been applied.
-						if (topLevelDataMap != null && bus.I2VK() && bus.a2VH())
+						if (topLevelDataMap != null && bus.IsAdjustAfterSecondLayout() && bus.IsAdjustAfterFirstLayout())
 						{
 							this.MoveMergedPositions(bus, topLevelDataMap, straightDataMap);
 						}
@@ -1497,17 +1497,17 @@ namespace W3
 		private void StraightenBus(
 			OrthogonalLayoutEdgeDescriptor defaultDescriptor,
 			IMapper<Edge, OrthogonalLayoutEdgeDescriptor> descriptorMap,
-			M2VS bus,
+			PathSegment bus,
 			IMapper<Edge, BusSweeper> sweeperMap)
 		{
-			Edge master = bus.W2p2().First;
-			// lines holds the other edges, in reverse order unless s2Vb is set, followed by the
+			Edge master = bus.GetEdges().First;
+			// lines holds the other edges, in reverse order unless IsUseLastSegment is set, followed by the
 			// master as the last entry.
-			int linesSize = bus.C2p7() + 1;
+			int linesSize = bus.GetEdgeCount() + 1;
 			Edge[] lines = new Edge[linesSize];
-			var others = bus.v2pd();
+			var others = bus.GetSubPath();
 
-			if (bus.s2Vb())
+			if (bus.IsUseLastSegment())
 			{
 				int index = 0;
 				for (ListCell<Edge> cell = others.FirstCell; cell != null; cell = cell.Next)
@@ -1649,10 +1649,10 @@ namespace W3
 			throw new InvalidOperationException("Unexpected object type");
 		}
 
-		private void MoveMergedPositions(M2VS bus, IMapper<Edge, BusSweeper> topLevelSweepers, IMapper<Edge, BusSweeper> straightSweepers)
+		private void MoveMergedPositions(PathSegment bus, IMapper<Edge, BusSweeper> topLevelSweepers, IMapper<Edge, BusSweeper> straightSweepers)
 		{
-			Edge masterEdge = bus.W2p2().First;
-			var edges = bus.v2pd();
+			Edge masterEdge = bus.GetEdges().First;
+			var edges = bus.GetSubPath();
 			edges.Add(masterEdge);
 
 			// for all edges of a bundle determine whether the regular edge is to be moved
@@ -1730,14 +1730,14 @@ namespace W3
 			return this.labelData != null && (this.labelData.s2hh(edgesOfSecondBus) || this.labelData.s2hh(edgesOfFirstBus));
 		}
 
-		private bool AddCurveSweepers(YList<IPlaneObject> objects, M2VS bus)
+		private bool AddCurveSweepers(YList<IPlaneObject> objects, PathSegment bus)
 		{
 			//get all edges
 			bool success = false;
-			YList<Edge> edges = bus.v2pd();
+			YList<Edge> edges = bus.GetSubPath();
 			// The master is appended so curves are checked for every edge. PopLast removes it
 			// again.
-			edges.Add(bus.W2p2().First);
+			edges.Add(bus.GetEdges().First);
 
 			foreach (var current in edges)
 			{
@@ -1832,10 +1832,10 @@ namespace W3
 			return success;
 		}
 
-		private void AddBackSweepers(YList<IPlaneObject> objects, M2VS bus, bool forward)
+		private void AddBackSweepers(YList<IPlaneObject> objects, PathSegment bus, bool forward)
 		{
-			YList<Edge> all = bus.v2pd();
-			all.Add(bus.W2p2().First);
+			YList<Edge> all = bus.GetSubPath();
+			all.Add(bus.GetEdges().First);
 			foreach (var current in all)
 			{
 				if (current != bus.R2pM())
@@ -1849,9 +1849,9 @@ namespace W3
 					bool skip = true;
 
 					var it = this.compoundEdges.GetSegments(current).tR3();
-					// The direction is flipped by XOR for edges that start away from A2VZ, so all
+					// The direction is flipped by XOR for edges that start away from GetSource, so all
 					// backs are read from the same side.
-					bool inOrder = forward ^ current.Source != bus.A2VZ();
+					bool inOrder = forward ^ current.Source != bus.GetSource();
 
 					if (!inOrder)
 					{
@@ -1933,7 +1933,7 @@ namespace W3
 							// The type 3 merge ends segment 2 at the forward sweeper's position
 							// and redraws segment 3 from there, so the sweeper is rebuilt.
 							bends[2] = new LineSegment(bends[2].FirstEndPoint, x);
-							bends[3] = new LineSegment(x, iterationLastEdge.Source == bus.A2VZ()
+							bends[3] = new LineSegment(x, iterationLastEdge.Source == bus.GetSource()
 									? iterationLastEdge.SourcePortLocation : iterationLastEdge.TargetPortLocation);
 
 							//must recreate sweeper because bend 3 is different
@@ -1993,7 +1993,7 @@ namespace W3
 			var points = new YList<PointD>();
 
 			// reverse the path if needed
-			bool notReversed = sweeper.Type == 1 || sweeper.Forward ^ edge.Source != sweeper.Bus.A2VZ();
+			bool notReversed = sweeper.Type == 1 || sweeper.Forward ^ edge.Source != sweeper.Bus.GetSource();
 			if (!notReversed)
 			{
 				bends.Reverse();
@@ -2097,7 +2097,7 @@ namespace W3
 			var points = new YList<PointD>();
 
 			// reverse the path if needed
-			bool notReversed = sweeper.Forward ^ edge.Source != sweeper.Bus.A2VZ();
+			bool notReversed = sweeper.Forward ^ edge.Source != sweeper.Bus.GetSource();
 			if (!notReversed)
 			{
 				bends.Reverse();
@@ -2149,12 +2149,12 @@ namespace W3
 
 		public void t2F8(W2ha labels)
 		{
-			foreach (M2VS bus in buses)
+			foreach (PathSegment bus in buses)
 			{
-				if (bus.s2Vb())
+				if (bus.IsUseLastSegment())
 				{
-					MergeLabels(labels, bus.W2p2().First, compoundEdges);
-					foreach (Edge edge in bus.v2pd())
+					MergeLabels(labels, bus.GetEdges().First, compoundEdges);
+					foreach (Edge edge in bus.GetSubPath())
 					{
 						MergeLabels(labels, edge, compoundEdges);
 					}
@@ -2218,12 +2218,12 @@ namespace W3
 			YList<IPlaneObject> objects = new YList<IPlaneObject>();
 			foreach (Edge edge in graph.Edges)
 			{
-				M2VS bus = e2pp(edge);
+				PathSegment bus = e2pp(edge);
 				// Only segments of active bundles join the sweep, but labels of every edge do.
-				if (bus != null && !bus.J2Vf())
+				if (bus != null && !bus.IsReversed())
 				{
 					AddSegmentObjects(objects, edge);
-					foreach (Edge other in bus.v2pd())
+					foreach (Edge other in bus.GetSubPath())
 					{
 						AddSegmentObjects(objects, other);
 					}
@@ -2253,9 +2253,9 @@ namespace W3
 
 		internal void H2Fo(OrthogonalLayoutEdgeDescriptor defaultDescriptor)
 		{
-			foreach (M2VS bus in buses)
+			foreach (PathSegment bus in buses)
 			{
-				bus.l2Vj(m2FJ(), defaultDescriptor);
+				bus.MergeDescriptors(m2FJ(), defaultDescriptor);
 			}
 		}
 
@@ -2293,7 +2293,7 @@ namespace W3
 
 		public void ANik(Edge edge, Edge[] newEdges)
 		{
-			M2VS bus = e2pp(edge);
+			PathSegment bus = e2pp(edge);
 			if (bus != null)
 			{
 				for (int i = 0; i < newEdges.Length; i++)
@@ -2310,7 +2310,7 @@ namespace W3
 			for (int i = 0; i < edges.Length; i++)
 			{
 				Edge edge = edges[i];
-				M2VS bus = e2pp(edge);
+				PathSegment bus = e2pp(edge);
 				// Only the first bundled source edge is used, and only when newEdge has no bus
 				// yet.
 				if (bus != null && edgeToBus[newEdge] == null)
@@ -2446,7 +2446,7 @@ namespace W3
 
 			internal readonly Edge OwnerEdge;
 
-			internal readonly M2VS Bus;
+			internal readonly PathSegment Bus;
 
 			internal readonly System.Collections.Generic.List<EQJ> LabelsToMove;
 
@@ -2481,7 +2481,7 @@ namespace W3
 			* @param bus the bundle supplying this sweep-line
 			* @param segments the segments of the 'edge'
 			*/
-			internal BusSweeper(Edge edge, M2VS bus, LineSegment[] segments, System.Collections.Generic.List<EQJ> labelsToMove, int type)
+			internal BusSweeper(Edge edge, PathSegment bus, LineSegment[] segments, System.Collections.Generic.List<EQJ> labelsToMove, int type)
 			{
 				this.Type = type;
 				this.OwnerEdge = edge;

@@ -236,7 +236,7 @@ namespace W3
         )
         {
             var nodeContext = context.GetNodeContext(node);
-            if (nodeContext.Type != HierarchicalLayoutNodeType.Normal
+            if (nodeContext.Type != HierarchicalLayoutNodeType.Regular
                 || t7LK(node) != null
                 || IsCenterLabelNode(node, nodeContext, contextCenterLabel)
                 || criticalEdgePriorityNodeMapping?[node] != null)
@@ -2362,7 +2362,7 @@ namespace W3
         {
             var ec = context.GetEdgeContext(edge);
             return ec.EdgeDescriptor.RoutingStyleDescriptor.SameLayerEdgeRoutingStyle == RoutingStyle.Octilinear
-                 ? (HierarchicalLayoutCore.H7MV(ec) / z7Lu.Sqrt2)
+                 ? (HierarchicalLayoutCore.GetEdgeConnectionOffset(ec) / z7Lu.Sqrt2)
                  : 0;
         }
 

@@ -184,20 +184,20 @@ namespace zaldaNia.Layout.Grouping
     /// The key to mark nodes whose subtree is to be drawn collapsed.
     /// </summary>
     [NotNull]
-    public static readonly NodeDataKey<bool> CollapsedSubtreeRootsDataKey = W3.LayoutDataKeys.RadialGroupCollapsedSubtreeRoots;
+    public static readonly NodeDataKey<bool> CollapsedSubtreeRootsDataKey = W3.LayoutDataKeys.RadialGroupCollapsedSubtreeRootsDataKey;
 
     /// <summary>
     /// The key to specify for each node the ratio by which it overlaps the boundary of its parent.
     /// Values are clamped to range between 0 and 1.
     /// </summary>
     [NotNull]
-    public static readonly NodeDataKey<double> ParentOverlapRatioDataKey = W3.LayoutDataKeys.RadialGroupParentOverlapRatio;
+    public static readonly NodeDataKey<double> ParentOverlapRatioDataKey = W3.LayoutDataKeys.RadialGroupParentOverlapRatioDataKey;
 
     /// <summary>
     /// Data key which may be specified to set a comparer for sorting the children of a node.
     /// </summary>
     [NotNull]
-    internal static readonly ValueDataKey<Comparison<Node>> GroupNodeComparer = W3.LayoutDataKeys.RadialGroupNodeComparer;
+    internal static readonly ValueDataKey<Comparison<Node>> GroupNodeComparer = W3.LayoutDataKeys.RadialGroupChildNodeComparisonDataKey;
 
     //the comparer used when no comparer is registered with the graph
     private readonly Comparison<Node> defaultNodeComparer;

@@ -34,7 +34,7 @@ namespace zaldaNia.Layout.Grouping
     /// Data key for the layout algorithm that is used to arrange the content of each group node.
     /// </summary>
     [NotNull]
-    public static readonly NodeDataKey<ILayoutAlgorithm> GroupNodeLayoutDataKey = W3.LayoutDataKeys.GroupNodeLayoutDataKey;
+    public static readonly NodeDataKey<ILayoutAlgorithm> GroupNodeLayoutDataKey = W3.LayoutDataKeys.RecursiveGroupNodeLayoutDataKey;
 
     /// <summary>
     /// A layout that should become a value of the <see cref="GroupNodeLayoutDataKey"/> data provider for
@@ -64,13 +64,13 @@ namespace zaldaNia.Layout.Grouping
     /// Data key whose non-null values serve as split-ids for the source node of an edge.
     /// </summary>
     [NotNull]
-    public static readonly EdgeDataKey<object> SourceSplitIdDataKey = W3.LayoutDataKeys.SourceSplitIdDataKey;
+    public static readonly EdgeDataKey<object> SourceSplitIdDataKey = W3.LayoutDataKeys.RecursiveGroupSourceSplitIdDataKey;
 
     /// <summary>
     /// Data key whose non-null values serve as split-ids for the target node of an edge.
     /// </summary>
     [NotNull]
-    public static readonly EdgeDataKey<object> TargetSplitIdDataKey = W3.LayoutDataKeys.TargetSplitIdDataKey;
+    public static readonly EdgeDataKey<object> TargetSplitIdDataKey = W3.LayoutDataKeys.RecursiveGroupTargetSplitIdDataKey;
 
     [NotNull]
     internal static readonly ValueDataKey<Mapper<Node, LayoutGrid>> GridMapperDataKey = W3.LayoutDataKeys.GridMapperDataKey;

@@ -196,7 +196,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 // With existing layers only nodes flagged for layout are placed; without that flag
                 // nothing is done.
-                isNodeToLayout = graph.Context.GetItemData(HierarchicalLayoutCore.i7x7);
+                isNodeToLayout = graph.Context.GetItemData(HierarchicalLayoutCore.IncrementalNodesDataKey);
                 if (isNodeToLayout != null)
                 {
                     foreach (Node n in graph.Nodes)
@@ -363,7 +363,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private static bool HasNodeGridInformation(LayoutGraph layoutGraph)
         {
-            IMapper<Node, m7wo> gridInformation = layoutGraph.Context.GetItemData(HierarchicalLayout.w7em);
+            IMapper<Node, m7wo> gridInformation = layoutGraph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
             return gridInformation != null && layoutGraph.Nodes.Any(node => gridInformation[node] != null);
         }
 

@@ -446,8 +446,8 @@ namespace zaldaNia.Layout.Hierarchical
 
         public virtual void SequenceNodeLayers(zaldaNia.Layout.Graph.LayoutGraph graph, HierarchicalLayoutContext layoutContext)
         {
-            this.groupingSupport = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.z7xN);
-            this.sequenceConstraints = graph.Context.GetData<W3.U7Oa>(HierarchicalLayoutCore.A7xy);
+            this.groupingSupport = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
+            this.sequenceConstraints = graph.Context.GetData<W3.U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
             this.layerPostProcessor = W3.V7Hm.s7Hp(graph);
             this.fixedOrderHandler = W3.U73X.K7YX(graph);
             this.swapRestriction = W3.i7fV.V70Y(graph);

@@ -61,7 +61,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             // Keeps the previous value when the graph has no entry under this key. It is not reset
             // to 0.
-            double? additionalDistance = graph.Context.GetNullableData<double>(HierarchicalLayoutCore.DATA_KEY);
+            double? additionalDistance = graph.Context.GetNullableData<double>(HierarchicalLayoutCore.MinimumDistanceDataKey);
             if (additionalDistance.HasValue)
             {
                 m_additionalDistance = additionalDistance.Value;

@@ -558,7 +558,7 @@ namespace zaldaNia.Layout.Hierarchical
         public virtual void SequenceNodeLayers([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
         {
             IReadOnlyList<HierarchicalLayoutLayer> layers = layoutContext.Layers;
-            groupingInfo = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.z7xN);
+            groupingInfo = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
             edgeOrderInfo = W3.V7Hm.s7Hp(graph);
 
             // When no alternative group bounds are set, groupBoundsDp is null and the group-aware
@@ -674,7 +674,7 @@ namespace zaldaNia.Layout.Hierarchical
                         }
                         else
                         {
-                            if (t2.GetNodeContext(node).Type == HierarchicalLayoutNodeType.Normal)
+                            if (t2.GetNodeContext(node).Type == HierarchicalLayoutNodeType.Regular)
                             {
                                 isLower = false;
                                 p0Min = Math.Min(p0Min, node.Layout.Y);
@@ -822,7 +822,7 @@ namespace zaldaNia.Layout.Hierarchical
                 {
                     Node node = n.Info;
                     HierarchicalLayoutNodeContext nodeContext = layoutContext.GetNodeContext(node);
-                    if (nodeContext.Type == HierarchicalLayoutNodeType.Normal
+                    if (nodeContext.Type == HierarchicalLayoutNodeType.Regular
                         || nodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup)
                     {
                         IRectangle sRect = GetBounds(node, groupBoundsDp);
@@ -977,7 +977,7 @@ namespace zaldaNia.Layout.Hierarchical
                     HierarchicalLayoutNodeContext nodeContext = layoutContext.GetNodeContext(node);
                     double nodeX = node.Layout.CenterX;
                     HierarchicalLayoutNodeType type = nodeContext.Type;
-                    if (type == HierarchicalLayoutNodeType.Normal)
+                    if (type == HierarchicalLayoutNodeType.Regular)
                     {
                         if (groupBoundsDp != null)
                         {

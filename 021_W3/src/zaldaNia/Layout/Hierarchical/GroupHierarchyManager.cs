@@ -604,7 +604,7 @@ namespace zaldaNia.Layout.Hierarchical
 	                } 
 	                else if (sourceProxyContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend) 
 	                {
-	                    if (targetProxyContext.Type == HierarchicalLayoutNodeType.Normal) 
+	                    if (targetProxyContext.Type == HierarchicalLayoutNodeType.Regular) 
 	                    {
 	                        parentGroup = GetParentItem(targetProxy);
 	                    } 
@@ -615,7 +615,7 @@ namespace zaldaNia.Layout.Hierarchical
 	                } 
 	                else if (targetProxyContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend) 
 	                {
-	                    if (sourceProxyContext.Type == HierarchicalLayoutNodeType.Normal) 
+	                    if (sourceProxyContext.Type == HierarchicalLayoutNodeType.Regular) 
 	                    {
 	                        parentGroup = GetParentItem(sourceProxy);
 	                    } 

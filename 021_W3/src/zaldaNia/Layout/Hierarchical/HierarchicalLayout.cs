@@ -508,7 +508,7 @@ namespace zaldaNia.Layout.Hierarchical
 		private static void AssignGridSequenceIndices(LayoutGraph graph)
 		{
 			// Without column data this does nothing and lane indices stay as they are.
-			IMapper<Node, LayoutGrid.Column> laneMapper = graph.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.ColumnDescriptorDataKey);
+			IMapper<Node, LayoutGrid.Column> laneMapper = graph.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.ColumnDataKey);
 			if (laneMapper == null)
 			{
 				return;
@@ -737,98 +737,98 @@ namespace zaldaNia.Layout.Hierarchical
 		/// Key for the crossing costs of edges.
 		/// </summary>
 		[NotNull]
-		public static readonly EdgeDataKey<double> EdgeCrossingCostDataKey = W3.LayoutDataKeys.EdgeCrossingCost;
+		public static readonly EdgeDataKey<double> EdgeCrossingCostDataKey = W3.LayoutDataKeys.HierarchicalEdgeCrossingCostDataKey;
 
 		/// <summary>
 		/// Key for the priorities of critical edges.
 		/// </summary>
 		[NotNull]
-		public static readonly EdgeDataKey<double> CriticalEdgePriorityDataKey = W3.LayoutDataKeys.CriticalEdgePriority;
+		public static readonly EdgeDataKey<double> CriticalEdgePriorityDataKey = W3.LayoutDataKeys.HierarchicalCriticalEdgePriorityDataKey;
 
 		/// <summary>
 		/// Key for the costs of crossing the border of a group node.
 		/// </summary>
 		[NotNull]
-		public static readonly NodeDataKey<double> GroupBorderCrossingCostDataKey = W3.LayoutDataKeys.GroupBorderCrossingCost;
+		public static readonly NodeDataKey<double> GroupBorderCrossingCostDataKey = W3.LayoutDataKeys.HierarchicalGroupBorderCrossingCostDataKey;
 
 		/// <summary>
 		/// Key for the thicknesses of edges.
 		/// </summary>
 		[NotNull]
-		public static readonly EdgeDataKey<double> EdgeThicknessDataKey = W3.LayoutDataKeys.EdgeThickness;
+		public static readonly EdgeDataKey<double> EdgeThicknessDataKey = W3.LayoutDataKeys.HierarchicalEdgeThicknessDataKey;
 
 		/// <summary>
 		/// Key for the grid component descriptors of edges.
 		/// </summary>
 		[NotNull]
 		public static readonly EdgeDataKey<GridComponentDescriptor> GridComponentDescriptorDataKey =
-			W3.LayoutDataKeys.GridComponentDescriptor;
+			W3.LayoutDataKeys.HierarchicalGridComponentDescriptorDataKey;
 
 		/// <summary>
 		/// Key for the hints that specify how nodes are integrated into the current layout.
 		/// </summary>
 		[NotNull]
-		public static readonly NodeDataKey<IncrementalNodeHint> IncrementalNodeHintsDataKey = W3.LayoutDataKeys.IncrementalNodeHints;
+		public static readonly NodeDataKey<IncrementalNodeHint> IncrementalNodeHintsDataKey = W3.LayoutDataKeys.HierarchicalIncrementalNodeHintsDataKey;
 
 		/// <summary>
 		/// Key for the hints that specify how edges are integrated into the current layout.
 		/// </summary>
 		[NotNull]
 		public static readonly EdgeDataKey<IncrementalEdgeHint> IncrementalEdgeHintsDataKey =
-			W3.LayoutDataKeys.IncrementalEdgeHints;
+			W3.LayoutDataKeys.HierarchicalIncrementalEdgeHintsDataKey;
 
 		/// <summary>
 		/// Key for the resulting layer indices of nodes.
 		/// </summary>
 		[NotNull]
-		public static readonly NodeDataKey<int?> LayerIndexResultDataKey = W3.LayoutDataKeys.LayerIndexResult;
+		public static readonly NodeDataKey<int?> LayerIndexResultDataKey = W3.LayoutDataKeys.HierarchicalLayerIndexResultDataKey;
 
 		/// <summary>
 		/// Key for the resulting sequence indices of nodes.
 		/// </summary>
 		[NotNull]
 		public static readonly NodeDataKey<int?> SequenceIndexResultDataKey =
-			W3.LayoutDataKeys.SequenceIndexResult;
+			W3.LayoutDataKeys.HierarchicalSequenceIndexResultDataKey;
 
 		/// <summary>
 		/// Key for alternative bounds of group nodes.
 		/// </summary>
 		[NotNull]
 		public static readonly NodeDataKey<zaldaNia.Geometry.IRectangle> AlternativeGroupBoundsDataKey =
-			W3.LayoutDataKeys.AlternativeGroupBounds;
+			W3.LayoutDataKeys.HierarchicalAlternativeGroupBoundsDataKey;
 
 		/// <summary>
 		/// Key for alternative paths of edges.
 		/// </summary>
 		[NotNull]
 		public static readonly EdgeDataKey<IEnumerable<PointD>> AlternativeEdgePathDataKey =
-			W3.LayoutDataKeys.AlternativeEdgePath;
+			W3.LayoutDataKeys.HierarchicalAlternativeEdgePathDataKey;
 
 		/// <summary>
 		/// Key that marks folder nodes.
 		/// </summary>
 		[NotNull]
-		public static readonly NodeDataKey<bool> FolderNodesDataKey = W3.LayoutDataKeys.FolderNodes;
+		public static readonly NodeDataKey<bool> FolderNodesDataKey = W3.LayoutDataKeys.HierarchicalFolderNodesDataKey;
 
 		/// <summary>
 		/// Key for the subcomponent descriptors of nodes.
 		/// </summary>
 		[NotNull]
 		public static readonly NodeDataKey<SubcomponentDescriptor>
-			SubcomponentDescriptorDataKey = W3.LayoutDataKeys.SubcomponentDescriptor;
+			SubcomponentDescriptorDataKey = W3.LayoutDataKeys.HierarchicalSubcomponentDescriptorDataKey;
 
 		/// <summary>
 		/// Key that marks nodes whose ports are assigned uniformly.
 		/// </summary>
 		[NotNull]
 		public static readonly NodeDataKey<bool> UniformPortAssignmentGroupsDataKey =
-			W3.LayoutDataKeys.UniformPortAssignmentGroups;
+			W3.LayoutDataKeys.HierarchicalUniformPortAssignmentGroupsDataKey;
 
 		/// <summary>
 		/// Key that marks tabular groups.
 		/// </summary>
 		[NotNull]
-		public static readonly NodeDataKey<bool> TabularGroupsDataKey = W3.LayoutDataKeys.TabularGroups;
+		public static readonly NodeDataKey<bool> TabularGroupsDataKey = W3.LayoutDataKeys.HierarchicalTabularGroupsDataKey;
 
 		/// <summary>
 		/// Key for the comparisons that sort the children of tabular groups.
@@ -838,7 +838,7 @@ namespace zaldaNia.Layout.Hierarchical
 		/// </remarks>
 		[NotNull]
 		public static readonly NodeDataKey<Comparison<Node>>
-			TabularGroupChildComparisonDataKey = W3.LayoutDataKeys.TabularGroupChildComparison;
+			TabularGroupChildComparisonDataKey = W3.LayoutDataKeys.HierarchicalTabularGroupChildComparisonDataKey;
 
 		/// <summary>
 		/// Key for the descriptors of edges.

@@ -23,28 +23,28 @@ namespace zaldaNia.Layout.Hierarchical
     /// Marks the nodes that are handled incrementally while the layout runs.
     /// </summary>
     [NotNull]
-    internal static readonly NodeDataKey<bool> IncrementalNodesDataKey = DataKeys.IncrementalNodes;
+    internal static readonly NodeDataKey<bool> IncrementalNodesDataKey = W3.LayoutDataKeys.CoreIncrementalNodesDataKey;
 
     [NotNull]
-    internal static readonly NodeDataKey<LayoutGrid.Column> ColumnDataKey = DataKeys.Column;
+    internal static readonly NodeDataKey<LayoutGrid.Column> ColumnDataKey = W3.LayoutDataKeys.CoreColumnDescriptorDataKey;
 
     [NotNull]
-    internal static readonly ValueDataKey<SizeD> GroupSizeDataKey = DataKeys.GroupSize;
+    internal static readonly ValueDataKey<SizeD> GroupSizeDataKey = W3.LayoutDataKeys.GroupSize;
 
     [NotNull]
-    internal static readonly ValueDataKey<ISequenceConstraintSupport> SequenceConstraintSupportDataKey = DataKeys.SequenceConstraintSupport;
+    internal static readonly ValueDataKey<ISequenceConstraintSupport> SequenceConstraintSupportDataKey = W3.LayoutDataKeys.SequenceConstraintSupport;
 
     [NotNull]
-    internal static readonly ValueDataKey<GroupingSupport> GroupingSupportDataKey = DataKeys.GroupingSupport;
+    internal static readonly ValueDataKey<GroupingSupport> GroupingSupportDataKey = W3.LayoutDataKeys.CoreGroupingSupportDataKey;
 
     [NotNull]
-    internal static readonly ValueDataKey<GridSpacingInfo> GridSpacingDataKey = DataKeys.GridSpacing;
+    internal static readonly ValueDataKey<GridSpacingInfo> GridSpacingDataKey = W3.LayoutDataKeys.GridSpacing;
 
-    private static readonly EdgeDataKey<bool> RecursiveEdgesDataKey = DataKeys.RecursiveEdges;
+    private static readonly EdgeDataKey<bool> RecursiveEdgesDataKey = W3.LayoutDataKeys.RecursiveEdges;
 
     internal static readonly string ReversedEdgeGroupPrefix = "HierarchicalLayout.REVERSED_EDGE_GROUP_PREFIX";
 
-    internal static readonly ValueDataKey<double> MinimumDistanceDataKey = DataKeys.MinimumDistance;
+    internal static readonly ValueDataKey<double> MinimumDistanceDataKey = W3.LayoutDataKeys.MinimumDistance;
 
     private HierarchicalLayout hierarchicalLayout;
     private ILayerAssigner layerAssigner;

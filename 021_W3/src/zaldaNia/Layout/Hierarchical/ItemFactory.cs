@@ -561,7 +561,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         var edgeContext = this.context.GetEdgeContext(target);
         var d = edgeContext.EdgeDescriptor;
-        double d2 = HierarchicalLayoutCore.H7MV(edgeContext) / Sqrt2;
+        double d2 = HierarchicalLayoutCore.GetEdgeConnectionOffset(edgeContext) / Sqrt2;
 
         if (d.RoutingStyleDescriptor.DefaultRoutingStyle != RoutingStyle.Octilinear)
         {
@@ -589,7 +589,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         var edgeContext = this.context.GetEdgeContext(target);
         var d = edgeContext.EdgeDescriptor;
-        double d2 = HierarchicalLayoutCore.H7MV(edgeContext) / Sqrt2;
+        double d2 = HierarchicalLayoutCore.GetEdgeConnectionOffset(edgeContext) / Sqrt2;
 
         if (d.RoutingStyleDescriptor.DefaultRoutingStyle != RoutingStyle.Octilinear)
         {

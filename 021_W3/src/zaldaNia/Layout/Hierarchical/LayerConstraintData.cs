@@ -310,6 +310,6 @@ where TNode : class
 		// The mapping covers exactly the nodes the layout data provides, taken from the grouped
 		// copy when grouping ran.
 		constraintMapping = effectiveConstraints.G7wU(layoutData.SNoY());
-		LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.iS2(layoutData, HierarchicalLayout.w7em, constraintMapping);
+		LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.iS2(layoutData, W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey, constraintMapping);
 	}
 }

@@ -30,7 +30,7 @@ namespace zaldaNia.Layout.Hierarchical
                 // context; the returned handle is what Restore later calls.
                 W3.XE4<Node, W3.m7wo> nodeLayerConstraints
                     = graph.Context.FXm5(
-                        HierarchicalLayout.w7em,
+                        W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey,
                         Mappers.FromDelegate<Node, W3.m7wo>(GetNodeLayerConstraint, null));
 
                 restoreConstraints = () => nodeLayerConstraints.Restore();
@@ -56,7 +56,7 @@ namespace zaldaNia.Layout.Hierarchical
         [NotNull]
         public static LayoutGraphLayerConstraints CreateReadonlyView([NotNull] LayoutGraph graph)
         {
-            IMapper<Node, W3.m7wo> layerConstraintMapping = graph.Context.GetItemData<W3.m7wo>(HierarchicalLayout.w7em);
+            IMapper<Node, W3.m7wo> layerConstraintMapping = graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
             if (layerConstraintMapping == null)
             {
                 // Nothing to do, the graph has no constraints
@@ -89,7 +89,7 @@ namespace zaldaNia.Layout.Hierarchical
         public static LayoutGraphLayerConstraints CreateWritableCopy([NotNull] LayoutGraph graph)
         {
             IMapper<Node, m7wo> layerConstraintMapping =
-                graph.Context.GetItemData<W3.m7wo>(HierarchicalLayout.w7em);
+                graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
             if (layerConstraintMapping == null)
             {
                 // Nothing to do, the graph has no constraints

@@ -23,12 +23,12 @@ namespace zaldaNia.Layout.Hierarchical
                 // the two never drift apart.
                 W3.XE4<Node, W3.m7wo> nodeSequenceConstraints
                     = graph.Context.FXm5(
-                        HierarchicalLayout.w7eN,
+                        W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey,
                         Mappers.FromDelegate<Node, W3.m7wo>(GetNodeSequenceConstraint, null));
 
                 W3.XE4<Edge, W3.m7wo>
                     edgeSequenceConstraints = graph.Context.vXmm(
-                        HierarchicalLayout.K7eL,
+                        W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey,
                         Mappers.FromDelegate<Edge, W3.m7wo>(GetEdgeSequenceConstraint, null));
 
                 restoreConstraints = () =>
@@ -62,9 +62,9 @@ namespace zaldaNia.Layout.Hierarchical
         public static LayoutGraphSequenceConstraints CreateReadonlyView([NotNull] LayoutGraph graph)
         {
             IMapper<Node, W3.m7wo> nodeSequenceMapping =
-                graph.Context.GetItemData<W3.m7wo>(HierarchicalLayout.w7eN);
+                graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
             IMapper<Edge, W3.m7wo> edgeSequenceMapping =
-                graph.Context.GetItemData<W3.m7wo>(HierarchicalLayout.K7eL);
+                graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
             if (nodeSequenceMapping == null && edgeSequenceMapping == null)
             {
                 // Nothing to do, the graph has no constraints
@@ -99,9 +99,9 @@ namespace zaldaNia.Layout.Hierarchical
         public static LayoutGraphSequenceConstraints CreateWritableCopy([NotNull] LayoutGraph graph)
         {
             IMapper<Node, W3.m7wo> nodeSequenceConstraintsMapping =
-                graph.Context.GetItemData<W3.m7wo>(HierarchicalLayout.w7eN);
+                graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
             IMapper<Edge, W3.m7wo> edgeSequenceConstraintsMapping =
-                graph.Context.GetItemData<W3.m7wo>(HierarchicalLayout.K7eL);
+                graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
             if (nodeSequenceConstraintsMapping == null && edgeSequenceConstraintsMapping == null)
             {
                 // Nothing to do, the graph has no constraints

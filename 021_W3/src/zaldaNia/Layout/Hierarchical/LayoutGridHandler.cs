@@ -353,7 +353,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// <returns>the columns of the nodes</returns>
         internal IMapper<Node, LayoutGrid.Column> RetrieveCellColumns(LayoutGraph graph)
         {
-            IMapper<Node, LayoutGrid.Column> columns = graph.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.ColumnDPKey);
+            IMapper<Node, LayoutGrid.Column> columns = graph.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.ColumnDataKey);
             if (columns != null)
             {
                 if (LayoutGraphUtil.IsGrouped(graph))

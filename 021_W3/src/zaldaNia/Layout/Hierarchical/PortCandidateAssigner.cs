@@ -257,7 +257,7 @@ namespace zaldaNia.Layout.Hierarchical
 
       private static bool ArePortCandidatesCompatible(LayoutPortCandidate candidate, LayoutPortCandidate definedCandidate, PointD definedPoint)
       {
-        PortSides candidateSide = candidate.GetSideForFlow(HierarchicalLayout.CanonicDirection);
+        PortSides candidateSide = candidate.GetSideForFlow(HierarchicalLayout.DIR_DOWN);
         PointD candidateOffset = candidate.IsConcrete ? candidate.Offset : PointD.Origin;
         // Compatible means: a fixed selection also needs a fixed candidate at exactly the offset
         // already stored on the edge, and a selection that is not free also needs a candidate on

@@ -180,7 +180,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private static bool IsOnTopOrBottom(LayoutPortCandidate candidate)
         {
-            return !candidate.IsOnAnySide(HierarchicalLayout.s7ey) && candidate.IsOnSide(PortSides.Top | PortSides.Bottom, HierarchicalLayout.s7ey);
+            return !candidate.IsOnAnySide(HierarchicalLayout.DIR_DOWN) && candidate.IsOnSide(PortSides.Top | PortSides.Bottom, HierarchicalLayout.DIR_DOWN);
         }
 
         /// <summary>
@@ -195,7 +195,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private static bool IsOnFlowSide(bool atSource, LayoutPortCandidate candidate)
         {
-            return candidate.IsOnSide(atSource ? PortSides.Bottom : PortSides.Top, HierarchicalLayout.s7ey);
+            return candidate.IsOnSide(atSource ? PortSides.Bottom : PortSides.Top, HierarchicalLayout.DIR_DOWN);
         }
 
         /// <summary>
@@ -326,7 +326,7 @@ namespace zaldaNia.Layout.Hierarchical
                 Node otherNode = HasNoNodeContext(edge.Source, context) ? edge.Target : edge.Source;
                 bool sameTail = orgEdge.Source == otherNode;
                 PortSides neededSides = GetFlowSide(layerOfSource, layerOfTarget, sameTail);
-                if (!candidate.IsOnSide(neededSides, HierarchicalLayout.s7ey))
+                if (!candidate.IsOnSide(neededSides, HierarchicalLayout.DIR_DOWN))
                 {
                     return 0.0;
                 }
@@ -399,7 +399,7 @@ namespace zaldaNia.Layout.Hierarchical
                 int targetLayer = context.GetNodeContext(edge.Target).Position;
 
                 PortSides neededFlow = GetFlowSide(sourceLayer, targetLayer, atSource);
-                return costs + (candidate.IsOnSide(neededFlow, HierarchicalLayout.s7ey) ? 1 : 0);
+                return costs + (candidate.IsOnSide(neededFlow, HierarchicalLayout.DIR_DOWN) ? 1 : 0);
             }
             return GetDefaultCost(candidate, edge, context, atSource);
         }
@@ -875,7 +875,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private static bool IsOnFixedSide(LayoutPortCandidate candidate)
         {
-            return candidate != null && !candidate.IsOnAnySide(HierarchicalLayout.s7ey);
+            return candidate != null && !candidate.IsOnAnySide(HierarchicalLayout.DIR_DOWN);
         }
 
         [CanBeNull]
@@ -1790,7 +1790,7 @@ namespace zaldaNia.Layout.Hierarchical
                 atSource
                     ? PortSides.Bottom | PortSides.Right | PortSides.Left | PortSides.EndInFlow | PortSides.LeftInFlow | PortSides.RightInFlow
                     : PortSides.Top | PortSides.Right | PortSides.Left | PortSides.StartInFlow | PortSides.LeftInFlow | PortSides.RightInFlow)
-                || (!portCandidate.IsConcrete && portCandidate.IsOnAnySide(HierarchicalLayout.s7ey)))
+                || (!portCandidate.IsConcrete && portCandidate.IsOnAnySide(HierarchicalLayout.DIR_DOWN)))
 
             {
                 return;
@@ -1826,8 +1826,8 @@ namespace zaldaNia.Layout.Hierarchical
         /// </summary>
         private static PortSides GetPortSide(LayoutPortCandidate candidate, bool atSource)
         {
-            PortSides side = candidate.GetSideForFlow(HierarchicalLayout.s7ey);
-            if (candidate.IsOnAnySide(HierarchicalLayout.s7ey) || side == PortSides.Any)
+            PortSides side = candidate.GetSideForFlow(HierarchicalLayout.DIR_DOWN);
+            if (candidate.IsOnAnySide(HierarchicalLayout.DIR_DOWN) || side == PortSides.Any)
             {
                 return atSource
                     ? PortSides.Bottom
@@ -1968,7 +1968,7 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                     else if (atTarget && !atTarget2)
                     {
-                        if (!candA.IsOnSide(PortSides.Left, HierarchicalLayout.s7ey))
+                        if (!candA.IsOnSide(PortSides.Left, HierarchicalLayout.DIR_DOWN))
                         {
                             if (compareValue > 0)
                             {
@@ -1985,8 +1985,8 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                     else
                     {
-                        bool aLeft = candA.IsOnSide(PortSides.Left, HierarchicalLayout.s7ey);
-                        bool bLeft = candB.IsOnSide(PortSides.Left, HierarchicalLayout.s7ey);
+                        bool aLeft = candA.IsOnSide(PortSides.Left, HierarchicalLayout.DIR_DOWN);
+                        bool bLeft = candB.IsOnSide(PortSides.Left, HierarchicalLayout.DIR_DOWN);
                         if (aLeft != bLeft)
                         {
                             if (compareValue < 0)

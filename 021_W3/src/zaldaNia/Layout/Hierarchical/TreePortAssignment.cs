@@ -1291,7 +1291,7 @@ namespace zaldaNia.Layout.Hierarchical
             edge.TargetPortOffset = offset;
           }
         }
-        return cheapest.GetCandidateInDirection(HierarchicalLayout.DefaultDirection);
+        return cheapest.GetCandidateInDirection(HierarchicalLayout.DIR_DOWN);
       }
       return null;
     }
