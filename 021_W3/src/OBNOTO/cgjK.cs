@@ -82,7 +82,7 @@ namespace OBNOTO
 
 		public virtual double sNj7()
 		{
-			return layouter.ogv7();
+			return layouter.LengthParameter;
 		}
 
 		internal virtual INT rNjX()

@@ -24,7 +24,7 @@ namespace W3 {
         this.active = false;
       }
       else {
-        cWq2 portData = this.Context.CurrentRequest.JWcj();
+        cWq2 portData = this.Context.CurrentRequest.GetPortCandidateInfo();
         this.sourceRestricted = portData.xWqM(true);
         this.targetRestricted = portData.xWqM(false);
         this.active = this.sourceRestricted || this.targetRestricted;
@@ -39,7 +39,7 @@ namespace W3 {
           this.AddCandidateCells(this.Context.CurrentRequest, portData, this.targetCandidates, false);
           // Registered only when target candidates exist; FinalizePath and
           // CancelCurrentPathRequest undo it under the same condition.
-          this.Context.MW9I().hWaU(this);
+          this.Context.GetPathSearchResults().hWaU(this);
         }
         else
           this.targetCandidates = (System.Collections.Generic.IList<zaldaNia.Layout.LayoutPortCandidate>) null;
@@ -69,14 +69,14 @@ namespace W3 {
       base.CancelCurrentPathRequest();
       if (!this.active || this.targetCandidates == null)
         return;
-      this.Context.MW9I().cWan(this);
+      this.Context.GetPathSearchResults().cWan(this);
     }
 
     protected internal override void FinalizePath(zaldaNia.Layout.Router.PathSearchResult result) {
       base.FinalizePath(result);
       if (!this.active || this.targetCandidates == null)
         return;
-      this.Context.MW9I().cWan(this);
+      this.Context.GetPathSearchResults().cWan(this);
     }
 
     internal override void CalculateAllCosts(zaldaNia.Layout.Router.CellEntrance currentEntrance, zaldaNia.Layout.Router.PartitionCell enteredCell, zaldaNia.Layout.Router.OrthogonalInterval[] enterIntervals, zaldaNia.Layout.Router.EdgeCellInfo[] lastEdgeCellInfos, double[] costs, double[] maxAllowedCosts) {
@@ -95,7 +95,7 @@ namespace W3 {
       double sourceCost = 0.0;
       if (this.inSourceArea) {
         sourceCost = this.violationCost;
-        foreach (QU3.q5ya match in this.Context.CurrentRequest.JWcj().mWql(cell, enteredCell, enterInterval, true)) {
+        foreach (QU3.q5ya match in this.Context.CurrentRequest.GetPortCandidateInfo().mWql(cell, enteredCell, enterInterval, true)) {
           sourceCost = System.Math.Min(sourceCost, match.J5yF());
         }
       }
@@ -110,7 +110,7 @@ namespace W3 {
       // The target cost applies only on the step that first enters the target area from outside.
       if (!this.targetRestricted || this.Context.IsTargetCell(fromCell) || !this.Context.IsTargetCell(toCell))
         return 0.0;
-      cWq2 portData = this.Context.CurrentRequest.JWcj();
+      cWq2 portData = this.Context.CurrentRequest.GetPortCandidateInfo();
       System.Collections.Generic.IList<QU3.q5ya> list = portData.mWql(fromCell, toCell, interval, false);
       double cost = this.violationCost;
       foreach (QU3.q5ya match in list) {
@@ -122,7 +122,7 @@ namespace W3 {
     public void VNiA(zaldaNia.Layout.Router.CellEntrance entrance, zaldaNia.Layout.Router.PartitionCell cell, zaldaNia.Layout.Router.OrthogonalInterval interval, System.Collections.Generic.IList<zaldaNia.Layout.Router.OrthogonalInterval> intervals, zaldaNia.Layout.Router.PathSearchContext context) {
       if (this.targetCandidates == null || !this.Context.IsTargetCell(cell))
         return;
-      cWq2 portData = this.Context.CurrentRequest.JWcj();
+      cWq2 portData = this.Context.CurrentRequest.GetPortCandidateInfo();
       foreach (zaldaNia.Layout.LayoutPortCandidate layoutPortCandidate in portData.cWqY(this.targetCandidates, entrance.Cell, cell, false)) {
         zaldaNia.Geometry.PointD point = portData.vWqr(layoutPortCandidate, false);
         double coordinate = interval.Vertical ? point.Y : point.X;
@@ -140,7 +140,7 @@ namespace W3 {
       if (from != null) {
         if (this.sourceRestricted && this.Context.IsSourceCell(from.Cell)) {
           sourceCost = this.violationCost;
-          foreach (QU3.q5ya match in this.Context.CurrentRequest.JWcj().mWql(from.Cell, entrance.Cell, entrance.EnterInterval, true)) {
+          foreach (QU3.q5ya match in this.Context.CurrentRequest.GetPortCandidateInfo().mWql(from.Cell, entrance.Cell, entrance.EnterInterval, true)) {
             sourceCost = System.Math.Min(sourceCost, match.J5yF());
           }
         }
@@ -152,11 +152,11 @@ namespace W3 {
     protected internal override void AppendStartEntrances(System.Collections.Generic.IList<zaldaNia.Layout.Router.CellEntrance> entrances) {
       if (!this.active)
         return;
-      cWq2 portData = this.Context.CurrentRequest.JWcj();
+      cWq2 portData = this.Context.CurrentRequest.GetPortCandidateInfo();
       System.Collections.Generic.IList<zaldaNia.Layout.LayoutPortCandidate> list = portData.gWqO(true);
       if (list == null || list.Count == 0)
         return;
-      sWuI sourceInfo = this.Context.CurrentRequest.HWcb();
+      sWuI sourceInfo = this.Context.CurrentRequest.GetMergeInfo();
       zaldaNia.Layout.Graph.Node node = sourceInfo == null || !sourceInfo.uWu4() ? (zaldaNia.Layout.Graph.Node) null : sourceInfo.fWuZ();
       int index = 0;
       for (int count = this.Context.SourceCellCount(); index < count; ++index) {
@@ -191,7 +191,7 @@ namespace W3 {
       zaldaNia.Layout.Router.PathSearchResult pathSearchResult = pathResults.nWt1(currentEdge);
       if (pathSearchResult == null)
         return;
-      cWq2 portData = this.Context.RW9H(currentEdge).JWcj();
+      cWq2 portData = this.Context.RW9H(currentEdge).GetPortCandidateInfo();
       System.Collections.Generic.IList<QU3.q5ya> sourceMatches = portData.WWq1(pathSearchResult, true);
       System.Collections.Generic.IList<QU3.q5ya> targetMatches = portData.WWq1(pathSearchResult, false);
       QU3.q5ya sourceMatch = PortCandidatePathSearchExtension.ChooseBestMatch(sourceMatches);

@@ -155,7 +155,7 @@ namespace W3
 					PathSearchResult pathSearchResult = this.FindPath(direction);
 					if (pathSearchResult != null)
 					{
-						request.gNGk(pathSearchResult);
+						request.SetFoundPath(pathSearchResult);
 					}
 					else
 					{
@@ -168,7 +168,7 @@ namespace W3
 		}
 
 		/// <summary>
-		/// With two or more requests, a first or last request that has a value from HWcb is handed
+		/// With two or more requests, a first or last request that has a value from GetMergeInfo is handed
 		/// to lWP1 or iWPl before the requests are searched in order.
 		/// </summary>
 		private static void PrepareRequests(oWPy requests)
@@ -178,12 +178,12 @@ namespace W3
 				return;
 			}
 			PathSearchRequest firstRequest = requests.yWPm();
-			if (firstRequest.HWcb() != null)
+			if (firstRequest.GetMergeInfo() != null)
 			{
 				requests.lWP1(firstRequest);
 			}
 			PathSearchRequest lastRequest = requests.GWPA();
-			if (lastRequest.HWcb() != null)
+			if (lastRequest.GetMergeInfo() != null)
 			{
 				requests.iWPl(lastRequest);
 			}
@@ -228,7 +228,7 @@ namespace W3
 			{
 				this.sourceInsets = new InsetsD?(InsetsD.Empty);
 			}
-			this.sourceLayout = this.context.CurrentRequest.oWcS().Layout;
+			this.sourceLayout = this.context.CurrentRequest.GetSourceNode().Layout;
 			
 			PathSearchResult pathSearchResult = this.SearchPath(direction);
 			// Retries loosen the rules in a fixed order: distance rules first, then crossings,
@@ -272,8 +272,8 @@ namespace W3
 			}
 			Myk<string, CellEntrance> bestEntrances = new Myk<string, CellEntrance>();
 			IMapper<CellEntrance, OXn<CellEntrance>.CXI2> queueCells = Mappers.FromDelegate(
-				new DataGetter<CellEntrance, OXn<CellEntrance>.CXI2>(key => key.DWY4()),
-				new DataSetter<CellEntrance, OXn<CellEntrance>.CXI2>((key, value) => key.LWYz(value)));
+				new DataGetter<CellEntrance, OXn<CellEntrance>.CXI2>(key => key.GetHandle()),
+				new DataSetter<CellEntrance, OXn<CellEntrance>.CXI2>((key, value) => key.SetHandle(value)));
 			B5C<CellEntrance> queue = new B5C<CellEntrance>(100, queueCells);
 			this.InitializeQueue(queue, bestEntrances, startDirection);
 			if (queue.Empty)
@@ -300,7 +300,7 @@ namespace W3
 				{
 					if (this.qWiy)
 					{
-						this.context.MW9I();
+						this.context.GetPathSearchResults();
 					}
 					return vWar.aW9W(entrance);
 				}
@@ -317,8 +317,8 @@ namespace W3
 					{
 						continue;
 					}
-					this.context.MW9I().KW9N += 1;
-					this.context.MW9I().MW9L += 1;
+					this.context.GetPathSearchResults().KW9N += 1;
+					this.context.GetPathSearchResults().MW9L += 1;
 					visitedCount++;
 					bool isTargetNeighbor = targetNeighbors.Contains(neighbor);
 					// Skip neighbors that are source or target cells unless one encloses the
@@ -356,7 +356,7 @@ namespace W3
 									PortCandidateInfo info = candidates.G39(k);
 									if (info.GetCell() == targetCell)
 									{
-										portLocation = new PointD?(this.context.CurrentRequest.JWcj().vWqr(info.GetCandidate(), false));
+										portLocation = new PointD?(this.context.CurrentRequest.GetPortCandidateInfo().vWqr(info.GetCandidate(), false));
 									}
 								}
 							}
@@ -663,9 +663,9 @@ namespace W3
 				return 0.0D;
 			}
 			double distance = this.GetDistanceToTarget(entrance);
-			// Length is normalized by IW9t, so a distance of 200 with IW9t 100, cost 1 and factor
+			// Length is normalized by GetMaxDistance, so a distance of 200 with GetMaxDistance 100, cost 1 and factor
 			// 3 gives 6.
-			return distance / (double) this.context.IW9t() * lengthCost * this.GetLengthFactor();
+			return distance / (double) this.context.GetMaxDistance() * lengthCost * this.GetLengthFactor();
 		}
 
 		/// <summary>
@@ -703,8 +703,8 @@ namespace W3
 			if (this.usePortCandidates)
 			{
 				oWPy requests = context.RW9H(context.CurrentEdge);
-				this.ApplyPortLocation(context, requests.yWPm().JWcj(), true);
-				this.ApplyPortLocation(context, requests.GWPA().JWcj(), false);
+				this.ApplyPortLocation(context, requests.yWPm().GetPortCandidateInfo(), true);
+				this.ApplyPortLocation(context, requests.GWPA().GetPortCandidateInfo(), false);
 			}
 			if (this.cellPairUsage == null)
 			{
@@ -770,7 +770,7 @@ namespace W3
 			{
 				return false;
 			}
-			NWhN exemptCells = this.context.hW9F();
+			NWhN exemptCells = this.context.GetPreRoutingResult();
 			if (exemptCells != null && (exemptCells.MWhm(cell) || exemptCells.IWh3(cell)))
 			{
 				return false;
@@ -821,7 +821,7 @@ namespace W3
 							PortCandidateInfo info = candidates.G39(k);
 							if (info.GetCell() == sourceCell)
 							{
-								portLocation = new PointD?(currentRequest.JWcj().vWqr(info.GetCandidate(), true));
+								portLocation = new PointD?(currentRequest.GetPortCandidateInfo().vWqr(info.GetCandidate(), true));
 								break;
 							}
 						}
@@ -1011,7 +1011,7 @@ namespace W3
 			{
 				return true;
 			}
-			cWq2 portCandidateInfo = this.context.CurrentRequest.JWcj();
+			cWq2 portCandidateInfo = this.context.CurrentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> candidates = portCandidateInfo.TWqx(atSource);
 			if (candidates == null || Y7L.E7o<LayoutPortCandidate>(candidates))
 			{
@@ -1077,7 +1077,7 @@ namespace W3
 		{
 			if (this.qWiy)
 			{
-				this.context.MW9I();
+				this.context.GetPathSearchResults();
 			}
 		}
 
@@ -1141,7 +1141,7 @@ namespace W3
 				return 0.0D;
 			}
 			double distance = entrance.PreviousEntrance.EnterInterval.ManhattanDistanceTo(entrance.EnterInterval);
-			return ((double)distance / (double) this.context.IW9t()) * lengthCost * this.GetLengthFactor();
+			return ((double)distance / (double) this.context.GetMaxDistance()) * lengthCost * this.GetLengthFactor();
 		}
 
 		/// <summary>

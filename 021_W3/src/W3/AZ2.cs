@@ -99,7 +99,7 @@ namespace W3
                 childShape.w0f();
             }
 
-            if (zaldaNia.Layout.Tree.TreeLayout.f6B(localRoot, S0Y))
+            if (zaldaNia.Layout.Tree.TreeLayout.HasCriticalOutEdge(localRoot, S0Y))
                 Lf4.e5lw.k5lh.V5lv(shape, M0R, rZE);
             else
                 BZy.y5lU(shape, M0R, rZE, yZA, S0Y);

@@ -66,7 +66,7 @@ namespace W3
 			singleSideSelfLoopCost = edgeRouterCosts.SingleSideSelfLoopCost;
 			targetCell = Context.CombinedTargetCell;
 			bothEndsRestricted = false;
-			cWq2 requestData = Context.CurrentRequest.JWcj();
+			cWq2 requestData = Context.CurrentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> candidates = ((requestData != null) ? requestData.TWqx(false) : null);
 			if (HasRestrictedSide(candidates) && HasRestrictedSide(requestData.TWqx(true)))
 			{
@@ -358,7 +358,7 @@ namespace W3
 		private bool ShouldCheckLastSegment(CellEntrance entrance, bool inTargetCell)
 		{
 			PathSearchRequest currentRequest = Context.CurrentRequest;
-			return checkLastSegment && !inTargetCell && !currentRequest.dWcn() && currentRequest.yWcT() && IsBeforeTarget(entrance) && IsWithinExtendedRange(entrance);
+			return checkLastSegment && !inTargetCell && !currentRequest.IsMergedAtTarget() && currentRequest.IsTargetOriginal() && IsBeforeTarget(entrance) && IsWithinExtendedRange(entrance);
 		}
 
 		/// <summary>
@@ -428,7 +428,7 @@ namespace W3
 			{
 				return false;
 			}
-			cWq2 requestData = Context.CurrentRequest.JWcj();
+			cWq2 requestData = Context.CurrentRequest.GetPortCandidateInfo();
 			List<object> directionCandidates = fixedCandidates[directionIndex];
 			int index = 0;
 			int count = directionCandidates.Count;
@@ -617,19 +617,19 @@ namespace W3
 		{
 			if (direction == Direction.Right)
 			{
-				return cell.eWb4(PartitionCell.y5UC.Y5nW);
+				return cell.GetSideInterval(PartitionCell.y5UC.Y5nW);
 			}
 			if (direction == Direction.Left)
 			{
-				return cell.eWb4(PartitionCell.y5UC.I5nd);
+				return cell.GetSideInterval(PartitionCell.y5UC.I5nd);
 			}
 			if (direction == Direction.Down)
 			{
-				return cell.eWb4(PartitionCell.y5UC.C5U4);
+				return cell.GetSideInterval(PartitionCell.y5UC.C5U4);
 			}
 			if (direction == Direction.Up)
 			{
-				return cell.eWb4(PartitionCell.y5UC.d5Uz);
+				return cell.GetSideInterval(PartitionCell.y5UC.d5Uz);
 			}
 			throw new ArgumentException("Unknown direction: " + direction);
 		}
@@ -638,19 +638,19 @@ namespace W3
 		{
 			if (direction == Direction.Right)
 			{
-				return cell.eWb4(PartitionCell.y5UC.I5nd);
+				return cell.GetSideInterval(PartitionCell.y5UC.I5nd);
 			}
 			if (direction == Direction.Left)
 			{
-				return cell.eWb4(PartitionCell.y5UC.Y5nW);
+				return cell.GetSideInterval(PartitionCell.y5UC.Y5nW);
 			}
 			if (direction == Direction.Down)
 			{
-				return cell.eWb4(PartitionCell.y5UC.d5Uz);
+				return cell.GetSideInterval(PartitionCell.y5UC.d5Uz);
 			}
 			if (direction == Direction.Up)
 			{
-				return cell.eWb4(PartitionCell.y5UC.C5U4);
+				return cell.GetSideInterval(PartitionCell.y5UC.C5U4);
 			}
 			throw new ArgumentException("Unknown direction: " + direction);
 		}
@@ -659,11 +659,11 @@ namespace W3
 		{
 			if (direction == Direction.Right || direction == Direction.Left)
 			{
-				return cell.eWb4(PartitionCell.y5UC.C5U4);
+				return cell.GetSideInterval(PartitionCell.y5UC.C5U4);
 			}
 			if (direction == Direction.Down || direction == Direction.Up)
 			{
-				return cell.eWb4(PartitionCell.y5UC.Y5nW);
+				return cell.GetSideInterval(PartitionCell.y5UC.Y5nW);
 			}
 			throw new ArgumentException("Unknown direction: " + direction);
 		}
@@ -733,7 +733,7 @@ namespace W3
 			{
 				if (KPz.MO2(enterDirection.Value) == candidateDirection)
 				{
-					OrthogonalInterval side = targetCell.eWb4(PartitionCell.QWad(candidateDirection));
+					OrthogonalInterval side = targetCell.GetSideInterval(PartitionCell.ToSideOfMappedDirection(candidateDirection));
 					if (IsAhead(enterInterval.Location, side.Location, enterDirection.Value) && enterInterval.CoveredBy(side))
 					{
 						return 4;
@@ -995,19 +995,19 @@ namespace W3
 				{
 					if (side == PortSides.Top)
 					{
-						return owner.targetCell.eWb4(PartitionCell.y5UC.C5U4);
+						return owner.targetCell.GetSideInterval(PartitionCell.y5UC.C5U4);
 					}
 					if (side == PortSides.Bottom)
 					{
-						return owner.targetCell.eWb4(PartitionCell.y5UC.d5Uz);
+						return owner.targetCell.GetSideInterval(PartitionCell.y5UC.d5Uz);
 					}
 					if (side == PortSides.Right)
 					{
-						return owner.targetCell.eWb4(PartitionCell.y5UC.I5nd);
+						return owner.targetCell.GetSideInterval(PartitionCell.y5UC.I5nd);
 					}
 					if (side == PortSides.Left)
 					{
-						return owner.targetCell.eWb4(PartitionCell.y5UC.Y5nW);
+						return owner.targetCell.GetSideInterval(PartitionCell.y5UC.Y5nW);
 					}
 				}
 				return null;

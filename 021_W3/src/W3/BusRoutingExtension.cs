@@ -48,7 +48,7 @@ namespace W3
     {
       if (busStructure != null)
       {
-        Context.iW9b();
+        Context.ResetSourceCells();
         RoutingObstacle target = Context.CurrentRequest.Target;
         foreach (PartitionCell cell in busSourceCells)
         {
@@ -130,7 +130,7 @@ namespace W3
         LayoutGraph graph = Configuration.Graph;
         // The first entrance of the found path tells which bus node the route really starts from;
         // the edge is then re-attached to that node.
-        PartitionCell firstCell = Context.MW9I().AWac(Context.CurrentEdge).GetEntrance(0).Cell;
+        PartitionCell firstCell = Context.GetPathSearchResults().AWac(Context.CurrentEdge).GetEntrance(0).Cell;
         Node busNode = cellToBusNode[firstCell];
         Edge edge = Context.CurrentEdge;
         if (busNode != null && !Object.ReferenceEquals(edge.Source, busNode))

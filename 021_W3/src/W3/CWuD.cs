@@ -37,16 +37,16 @@ namespace W3
       if (this.hasSpecialGroupNode)
       {
         var fromSource = currentRequest.eWcv();
-        var specialNode = currentRequest.HWcb();
+        var specialNode = currentRequest.GetMergeInfo();
         var groupCells = Configuration.lW9D().JWSu(specialNode.fWuZ());
         this.groupNodeCells = new HashSet<PartitionCell>(groupCells);
         if (fromSource)
         {
-          Context.iW9b();
+          Context.ResetSourceCells();
         }
         else
         {
-          Context.jW99();
+          Context.ResetTargetCells();
         }
         var partition = Configuration.Partition;
         var candidate = specialNode.bWuC;
@@ -421,7 +421,7 @@ namespace W3
               // bounds are handled here.
               if (path.Source.Data == cell.fWuZ() && SSU.yDY(path.Source.Bounds, path.Target.Bounds))
               {
-                AssignGroupNodeCandidate(cell, path.JWcj(), true);
+                AssignGroupNodeCandidate(cell, path.GetPortCandidateInfo(), true);
                 var sourceCandidate = cell.bWuC;
                 if (sourceCandidate != null)
                 {
@@ -434,7 +434,7 @@ namespace W3
                 {
                   continue;
                 }
-                AssignGroupNodeCandidate(cell, path.JWcj(), false);
+                AssignGroupNodeCandidate(cell, path.GetPortCandidateInfo(), false);
                 var targetCandidate = cell.bWuC;
                 if (targetCandidate != null)
                 {
@@ -512,7 +512,7 @@ namespace W3
         }
         else
         {
-          request.ENGa(candidates);
+          request.SetTargetPortCandidates(candidates);
         }
       }
       else
@@ -523,7 +523,7 @@ namespace W3
         }
         else
         {
-          request.CNGc(candidates);
+          request.SetSourcePortCandidates(candidates);
         }
       }
     }
@@ -565,12 +565,12 @@ namespace W3
       if (fromSourceToTarget)
       {
         var sourceCandidates = new List<LayoutPortCandidate> { portObstacleCandidate };
-        request.ENGa(sourceCandidates);
+        request.SetTargetPortCandidates(sourceCandidates);
       }
       else
       {
         var targetCandidates = new List<LayoutPortCandidate> { portObstacleCandidate };
-        request.CNGc(targetCandidates);
+        request.SetSourcePortCandidates(targetCandidates);
       }
       return copyRequest;
     }
@@ -623,7 +623,7 @@ namespace W3
 
     private static LayoutPortCandidate ProcessGroupCandidates(oWPy structure, PathSearchRequest request, LayoutGraphGrouping grouping, bool fromSourceToTarget)
     {
-      if (fromSourceToTarget && !request.rWcJ() || !fromSourceToTarget && !request.yWcT())
+      if (fromSourceToTarget && !request.IsSourceOriginal() || !fromSourceToTarget && !request.IsTargetOriginal())
       {
         return null;
       }
@@ -632,7 +632,7 @@ namespace W3
       {
         return null;
       }
-      var groupInfo = request.JWcj();
+      var groupInfo = request.GetPortCandidateInfo();
       if (!(groupInfo.JWqP(fromSourceToTarget)))
       {
         return null;

@@ -330,7 +330,7 @@ namespace W3
 				{
 					for (int i = 0; i < sideNeighbors.S3H(); i++)
 					{
-						double extent = ((PartitionCell) sideNeighbors.G39(i)).HWbI().extents[side];
+						double extent = ((PartitionCell) sideNeighbors.G39(i)).GetAttachedData().extents[side];
 						if (IsMinSide(side))
 						{
 							bound = Math.Max(bound, extent);
@@ -465,7 +465,7 @@ namespace W3
 			{
 				for (int i = 0; i < oppositeNeighbors.S3H(); i++)
 				{
-					((PartitionCell) oppositeNeighbors.G39(i)).HWbI().boundDirty[side] = true;
+					((PartitionCell) oppositeNeighbors.G39(i)).GetAttachedData().boundDirty[side] = true;
 				}
 			}
 		}

@@ -136,22 +136,7 @@ namespace W3
 
     internal static int bWv<T>(T[] array, T value) => Array.IndexOf(array, value);
 
-    /// <summary>Row by row equality of two jagged arrays.</summary>
-    internal static bool tWa(double[][] first, double[][] second)
-    {
-      if (first.Length != second.Length)
-      {
-        return false;
-      }
-      for (int i = 0; i < first.Length; i++)
-      {
-        if (!first[i].AsSpan().SequenceEqual(second[i]))
-        {
-          return false;
-        }
-      }
-      return true;
-    }
+    internal static bool tWa(double[] first, double[] second) => first.AsSpan().SequenceEqual(second);
 
     internal static bool gWb(int[] first, int[] second) => first.AsSpan().SequenceEqual(second);
 

@@ -28,7 +28,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       enabled = edgeCrossingCost > 0 || adjacentEdgeCrossingCost > 0 || selfCrossingCost > 0;
       if (enabled)
       {
-        Context.MW9I().GWaw(this);
+        Context.GetPathSearchResults().GWaw(this);
       }
     }
         
@@ -37,7 +37,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       base.CancelCurrentPathRequest();
       if (enabled)
       {
-        Context.MW9I().KWaJ(this);
+        Context.GetPathSearchResults().KWaJ(this);
       }
     }
         
@@ -46,7 +46,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       base.FinalizePath(path);
       if (enabled)
       {
-        Context.MW9I().KWaJ(this);
+        Context.GetPathSearchResults().KWaJ(this);
       }
     }
 
@@ -120,7 +120,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
 
     private void CountCrossings(CellEntrance ended, EdgeCellInfo lane, Interval enterInterval, Interval exitIvalPrev, bool isNewLane, HashSet<object> ignoreItems, bool final)
     {
-      YList<EdgeCellInfo> crossingLanes = ended.Cell.HWbI().OWYr();
+      YList<EdgeCellInfo> crossingLanes = ended.Cell.GetAttachedData().OWYr();
       if (crossingLanes != null && crossingLanes.tRP != 0)
       {
         W3e<cWe9.T5G0> crossings = new W3e<cWe9.T5G0>(crossingLanes.Count);
@@ -220,7 +220,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
 
       if (crossingLane.Item is PathSearchRequest)
       {
-        otherEdge = ((PathSearchRequest)crossingLane.Item).PWcG();
+        otherEdge = ((PathSearchRequest)crossingLane.Item).GetOriginalEdge();
       }
       else if (crossingLane.Item is zaldaNia.Layout.Graph.Edge)
       {
@@ -248,7 +248,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
           
       if (crossingLane.Item is PathSearchRequest)
       {
-        return currentEdge == ((PathSearchRequest)crossingLane.Item).PWcG();
+        return currentEdge == ((PathSearchRequest)crossingLane.Item).GetOriginalEdge();
       }
           
       if (crossingLane.Item is zaldaNia.Layout.Graph.Edge)

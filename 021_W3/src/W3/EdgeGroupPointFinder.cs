@@ -298,7 +298,7 @@ namespace W3 {
 			var previousHeuristic = pathSearch.MWGZ();
 			// The search uses its faster heuristic once routing has taken over 100 ms. The
 			// previous setting is put back afterwards so later searches are not affected.
-			pathSearch.pWGs(configurationData.bW93.EdgeRouter.EWPV().TotalMilliseconds > 100);
+			pathSearch.pWGs(configurationData.bW93.EdgeRouter.StopDuration.TotalMilliseconds > 100);
 			var pathSearchResult = pathSearch.qWQ5(pathSearchContext);
 			pathSearch.pWGs(previousHeuristic);
 			return EdgeGroupPointFinder.GetCells(pathSearchResult);

@@ -376,7 +376,7 @@ namespace W3
                 for (int i = 0; i < group.Edges.Count; i++)
                 {
                     Edge edge = group.Edges[i];
-                    PathSearchResult result = Context.MW9I().AWac(edge);
+                    PathSearchResult result = Context.GetPathSearchResults().AWac(edge);
                     if (result == null || !adjustedEntrances.ContainsKey(result))
                         continue;
                     {
@@ -428,7 +428,7 @@ namespace W3
                 List<EdgePath> remaining = new List<EdgePath>(group.Edges.Count);
                 for (int i = 0; i < group.Edges.Count; i++) {
                     Edge edge = group.Edges[i];
-                    PathSearchResult result = Context.MW9I().AWac(edge);
+                    PathSearchResult result = Context.GetPathSearchResults().AWac(edge);
                     if (result == null) {
                         result = Context.KW9C().nWt1(edge);
                     }
@@ -505,7 +505,7 @@ namespace W3
         /// </summary>
         protected internal override double CalculateStartEntranceCost(CellEntrance entrance)
         {
-            if (currentGroup != null && Context.CurrentRequest.rWcJ() && !Y7L.E7o(currentGroup.Entrances) && !currentGroup.EntranceSet.Contains(entrance))
+            if (currentGroup != null && Context.CurrentRequest.IsSourceOriginal() && !Y7L.E7o(currentGroup.Entrances) && !currentGroup.EntranceSet.Contains(entrance))
             {
                 return Context.CurrentEdgeDescriptor.EdgeRouterCosts.InvalidEdgeGroupingCost;
             }
@@ -539,7 +539,7 @@ namespace W3
         /// </summary>
         private void UpdateGroupEntrances()
         {
-            PathSearchResult result = Context.MW9I().AWac(Context.CurrentEdge);
+            PathSearchResult result = Context.GetPathSearchResults().AWac(Context.CurrentEdge);
             if (result == null)
             {
                 return;
@@ -598,7 +598,7 @@ namespace W3
         /// </summary>
         private void CollectPathEntrances(IList<CellEntrance> entrances, Myk<CellEntrance, CellEntrance> pathEntrances)
         {
-            PathSearchResult result = Context.MW9I().AWac(Context.CurrentEdge);
+            PathSearchResult result = Context.GetPathSearchResults().AWac(Context.CurrentEdge);
             if (result == null)
             {
                 return;

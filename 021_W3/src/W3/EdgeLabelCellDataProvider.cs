@@ -114,8 +114,8 @@ namespace W3
 			// zero cost.
 			if (labels.Count > 0)
 			{
-				cell.rWbq<IList<object>>(PartitionCell.sWau, labels);
-				cell.rWbq<IList<double>>(PartitionCell.JWaR, overlapLength);
+				cell.SetContextData<IList<object>>(PartitionCell.ObjectsKey, labels);
+				cell.SetContextData<IList<double>>(PartitionCell.SecondaryValuesKey, overlapLength);
 			}
 		}
 
@@ -126,8 +126,8 @@ namespace W3
 		{
 			// Both keys are removed even when label crossing is off, which leaves no stale lists
 			// on reused cells.
-			cell.XWbF<IList<object>>(PartitionCell.sWau);
-			cell.XWbF<IList<double>>(PartitionCell.JWaR);
+			cell.RemoveContextData<IList<object>>(PartitionCell.ObjectsKey);
+			cell.RemoveContextData<IList<double>>(PartitionCell.SecondaryValuesKey);
 		}
 
 		/// <summary>

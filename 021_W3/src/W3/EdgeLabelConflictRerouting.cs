@@ -37,7 +37,7 @@ namespace W3
             PlaceEdgeLabels(graph, edgeRouter, labelerOrNull, edgesToRoute, edgesWithInvalidLabels);
             // A zero or negative time budget skips all conflict handling, so only the first
             // labeling pass takes effect.
-            if (edgeRouter.EWPV() > TimeSpan.Zero)
+            if (edgeRouter.StopDuration > TimeSpan.Zero)
             {
                 YList<IPlaneObject> list = new YList<IPlaneObject>();
                 LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
@@ -163,7 +163,7 @@ namespace W3
                     // pass.
                     RestorePreviousPaths(edgeRouter, edgesToRerouteOrigLabeling, edgesWithInvalidLabels);
                     rerouter.ApplyLayout(graph);
-                    TimeSpan rerouteDuration = edgeRouter.EWPV();
+                    TimeSpan rerouteDuration = edgeRouter.StopDuration;
                     // When time remains, this copy is taken before the loop below adds to
                     // edgesWithInvalidLabels. That way, edges kept by the cost check are not
                     // marked resolved.
@@ -208,7 +208,7 @@ namespace W3
                             // Here labelerOrNull is always non-null because CreateLabeling never
                             // returns null.
                             labelerOrNull.DefaultEdgeLabelingCosts = new LabelingCosts(LabelingOptimizationStrategy.Balanced);
-                            TimeSpan labelerDuration = edgeRouter.EWPV();
+                            TimeSpan labelerDuration = edgeRouter.StopDuration;
                             // A negative remaining time is clamped to zero, since a negative stop
                             // duration is never passed to the labeler.
                             labelerOrNull.StopDuration = labelerDuration < TimeSpan.Zero ? TimeSpan.Zero : labelerDuration;
@@ -262,7 +262,7 @@ namespace W3
                 ReduceLabelOverlaps = false,
                 Scope = LabelingScope.EdgeLabels
             };
-            TimeSpan labelLayouttime = edgeRouter.EWPV();
+            TimeSpan labelLayouttime = edgeRouter.StopDuration;
             labeler.StopDuration = labelLayouttime < TimeSpan.Zero ? TimeSpan.Zero : labelLayouttime;
             labeler.Deterministic = true;
             return labeler;
@@ -453,7 +453,7 @@ namespace W3
                 Rerouting = router.Rerouting,
                 MinimumNodeToEdgeDistance = router.MinimumNodeToEdgeDistance
             };
-            TimeSpan rerouterTimeFactor = router.EWPV();
+            TimeSpan rerouterTimeFactor = router.StopDuration;
             rerouter.StopDuration = rerouterTimeFactor < TimeSpan.Zero ? TimeSpan.Zero : rerouterTimeFactor;
             rerouter.KWPf(Mappers.FromDelegate<Edge, nW59>(router.BWPp));
             return rerouter;

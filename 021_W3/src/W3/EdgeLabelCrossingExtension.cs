@@ -25,7 +25,7 @@ namespace W3
 				return 0;
 			}
 			
-			IList<double> overlapList = entrance.Cell.nWbV<IList<double>>(zaldaNia.Layout.Router.PartitionCell.JWaR);
+			IList<double> overlapList = entrance.Cell.GetContextData<IList<double>>(zaldaNia.Layout.Router.PartitionCell.SecondaryValuesKey);
 			if (overlapList == null || overlapList.Count == 0)
 			{
 				return 0;
@@ -56,7 +56,7 @@ namespace W3
 		protected internal override double CalculateHeuristicCosts(zaldaNia.Layout.Router.CellEntrance entrance)
 		{
 			var context = this.Context;
-			NWhN helper = context.hW9F();
+			NWhN helper = context.GetPreRoutingResult();
 			double success = 0;
 			// The estimate stays zero inside the target cell and for cells the helper does not
 			// report, so it only adds cost where the helper counts remaining steps.
@@ -82,14 +82,14 @@ namespace W3
 				return 0;
 			}
 
-			IList<double> overlapList = sourceCell.nWbV<IList<double>>(zaldaNia.Layout.Router.PartitionCell.JWaR);
+			IList<double> overlapList = sourceCell.GetContextData<IList<double>>(zaldaNia.Layout.Router.PartitionCell.SecondaryValuesKey);
 			if (overlapList == null || overlapList.Count == 0)
 			{
 				return 0;
 			}
 
-			IList<object> sourceObstacles = sourceCell.nWbV<IList<object>>(zaldaNia.Layout.Router.PartitionCell.sWau);
-			IList<object> targetObstacles = targetCell.nWbV<IList<object>>(zaldaNia.Layout.Router.PartitionCell.sWau);
+			IList<object> sourceObstacles = sourceCell.GetContextData<IList<object>>(zaldaNia.Layout.Router.PartitionCell.ObjectsKey);
+			IList<object> targetObstacles = targetCell.GetContextData<IList<object>>(zaldaNia.Layout.Router.PartitionCell.ObjectsKey);
 			// Moving between two cells that hold the same set of labels does not cross a label
 			// border, so no cost is charged.
 			if (sourceObstacles != null && targetObstacles != null && CheckLabels(sourceObstacles, targetObstacles))
@@ -97,7 +97,7 @@ namespace W3
 				return 0;
 			}
 
-			if (Context.hW9F().xWhx<object>(sourceObstacles))
+			if (Context.GetPreRoutingResult().xWhx<object>(sourceObstacles))
 			{
 				return 0;
 			}

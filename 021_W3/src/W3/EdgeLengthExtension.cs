@@ -54,7 +54,7 @@ namespace W3
 			// The list is refilled for each request, so segments from the previous request never
 			// remain.
 			targetSegments.k3i();
-			cWq2 scpc = currentRequest.JWcj();
+			cWq2 scpc = currentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> portCandidates = scpc == null ? null : scpc.TWqx(false);
 			if (portCandidates != null && !Y7L.E7o<LayoutPortCandidate>(portCandidates))
 			{
@@ -68,7 +68,7 @@ namespace W3
 						break;
 					}
 
-					zaldaNia.Layout.Router.OrthogonalInterval segment = targetCell.eWb4(GetCellSide(portCandidate));
+					zaldaNia.Layout.Router.OrthogonalInterval segment = targetCell.GetSideInterval(GetCellSide(portCandidate));
 					// A candidate with a fixed location gives a single point on that side; the
 					// others give the whole side, trimmed by the corner margin.
 					if (portCandidate.IsConcrete)
@@ -88,10 +88,10 @@ namespace W3
 			// target cell is a possible goal.
 			if (targetSegments.q3k()) // could be empty if all port candidate sides==Any and were cleared
 			{
-				zaldaNia.Layout.Router.OrthogonalInterval leftSegment = targetCell.eWb4(zaldaNia.Layout.Router.PartitionCell.y5UC.Y5nW);
-				zaldaNia.Layout.Router.OrthogonalInterval rightSegment = targetCell.eWb4(zaldaNia.Layout.Router.PartitionCell.y5UC.I5nd);
-				zaldaNia.Layout.Router.OrthogonalInterval topSegment = targetCell.eWb4(zaldaNia.Layout.Router.PartitionCell.y5UC.C5U4);
-				zaldaNia.Layout.Router.OrthogonalInterval bottomSegment = targetCell.eWb4(zaldaNia.Layout.Router.PartitionCell.y5UC.d5Uz);
+				zaldaNia.Layout.Router.OrthogonalInterval leftSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.y5UC.Y5nW);
+				zaldaNia.Layout.Router.OrthogonalInterval rightSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.y5UC.I5nd);
+				zaldaNia.Layout.Router.OrthogonalInterval topSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.y5UC.C5U4);
+				zaldaNia.Layout.Router.OrthogonalInterval bottomSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.y5UC.d5Uz);
 				targetSegments.K3x(ApplyCornerMargin(topSegment, useNavigationCornerMargin, navigationCornerMargin));
 				targetSegments.K3x(ApplyCornerMargin(bottomSegment, useNavigationCornerMargin, navigationCornerMargin));
 				targetSegments.K3x(ApplyCornerMargin(rightSegment, useNavigationCornerMargin, navigationCornerMargin));
@@ -198,9 +198,9 @@ namespace W3
 				edgeLength += previousSegment.ManhattanDistanceTo(target);
 			}
 
-			// Length is divided by the context's IW9t value before it is scaled by the cost; a
-			// length of 40, IW9t 10 and cost 2 give 8.
-			return edgeLength / Context.IW9t() * edgeLengthCost;
+			// Length is divided by the context's GetMaxDistance value before it is scaled by the cost; a
+			// length of 40, GetMaxDistance 10 and cost 2 give 8.
+			return edgeLength / Context.GetMaxDistance() * edgeLengthCost;
 		}
 
 		private zaldaNia.Layout.Router.OrthogonalInterval DelimitTarget(zaldaNia.Layout.Router.OrthogonalInterval targetSegment, zaldaNia.Layout.Router.OrthogonalInterval sourceSegment)
@@ -263,7 +263,7 @@ namespace W3
 					}
 				}
 			}
-			return minDistance / Context.IW9t() * edgeLengthCost;
+			return minDistance / Context.GetMaxDistance() * edgeLengthCost;
 		}
 	
 		private zaldaNia.Layout.Router.OrthogonalInterval DelimitParallel(zaldaNia.Layout.Router.OrthogonalInterval source, zaldaNia.Layout.Router.OrthogonalInterval target)
@@ -340,7 +340,7 @@ namespace W3
 			// Vertical segments start on the left side of the cell and horizontal ones on the top
 			// side.
 			zaldaNia.Layout.Router.PartitionCell.y5UC start = vertical ? zaldaNia.Layout.Router.PartitionCell.y5UC.Y5nW : zaldaNia.Layout.Router.PartitionCell.y5UC.C5U4;
-			return cell.eWb4(start);
+			return cell.GetSideInterval(start);
 		}
 	}
 }

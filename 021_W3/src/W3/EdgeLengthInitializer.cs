@@ -18,7 +18,7 @@ internal sealed class EdgeLengthInitializer : QgUc
 
     public void zNDZ(cgjK context, ggvt state)
     {
-        IMapper<zaldaNia.Layout.Graph.Edge, double?> preferredLengths = state.YgUY().Context.GetItemData<double?>(FgTX.EgvO);
+        IMapper<zaldaNia.Layout.Graph.Edge, double?> preferredLengths = state.YgUY().Context.GetItemData<double?>(FgTX.PreferredEdgeLengthDataKey);
         foreach (zaldaNia.Layout.Graph.Edge edge in state.YgUY().Edges)
         {
             ggvt.iyAu edgeState = state.dgvZ(edge);
@@ -26,7 +26,7 @@ internal sealed class EdgeLengthInitializer : QgUc
             {
                 continue;
             }
-            double length = layout.ogv7();
+            double length = layout.LengthParameter;
             // With no preferred-length data registered, every such edge gets the default.
             double? preferred = preferredLengths?[edge];
             if (preferred.HasValue)

@@ -54,22 +54,22 @@ namespace W3
 			{
 				// Clearing each stored result removes every partial path, so the next search has
 				// to solve all of them again.
-				this.subRequests[i].gNGk(null);
+				this.subRequests[i].SetFoundPath(null);
 			}
 		}
 
-		internal override void ENGa(ICollection<LayoutPortCandidate> sourcePortCandidates)
+		internal override void SetTargetPortCandidates(ICollection<LayoutPortCandidate> sourcePortCandidates)
 		{
-			base.ENGa(sourcePortCandidates);
+			base.SetTargetPortCandidates(sourcePortCandidates);
 			// Source candidates belong to the first sub-request only, and target candidates go to
 			// the last sub-request only.
-			this.subRequests[0].ENGa(sourcePortCandidates);
+			this.subRequests[0].SetTargetPortCandidates(sourcePortCandidates);
 		}
 
-		internal override void CNGc(ICollection<LayoutPortCandidate> targetPortCandidates)
+		internal override void SetSourcePortCandidates(ICollection<LayoutPortCandidate> targetPortCandidates)
 		{
-			base.CNGc(targetPortCandidates);
-			this.subRequests[subRequests.Count - 1].CNGc(targetPortCandidates);
+			base.SetSourcePortCandidates(targetPortCandidates);
+			this.subRequests[subRequests.Count - 1].SetSourcePortCandidates(targetPortCandidates);
 		}
 
 		internal IList<PathSearchRequest> GetSubRequests()
@@ -112,9 +112,9 @@ namespace W3
 			// The new part runs from the new obstacle to the old target and takes over the old
 			// target's candidates; the first part ends at the new obstacle with cWq2.gWqJ as its
 			// candidates.
-			PathSearchRequest nextRequest = new PathSearchRequest(subRequest.PWcG(), newTarget, subRequest.Target, subRequest.DWcw(), subRequest.Descriptor.CreateCopy(), cWq2.gWqJ, subRequest.TargetPortCandidates);
-			subRequest.MWci(newTarget);
-			subRequest.CNGc(cWq2.gWqJ);
+			PathSearchRequest nextRequest = new PathSearchRequest(subRequest.GetOriginalEdge(), newTarget, subRequest.Target, subRequest.GetLayoutDataProvider(), subRequest.Descriptor.CreateCopy(), cWq2.gWqJ, subRequest.TargetPortCandidates);
+			subRequest.SetTarget(newTarget);
+			subRequest.SetSourcePortCandidates(cWq2.gWqJ);
 			// Inserting after the given index updates this request's target when the new part
 			// becomes the last one.
 			this.InsertSubRequest(index + 1, nextRequest);
@@ -134,13 +134,13 @@ namespace W3
 			// are copied only when the obstacle actually changes.
 			if (index == 0 && this.Source != subRequest.Source)
 			{
-				this.rWcQ(subRequest.Source);
-				this.ENGa(subRequest.SourcePortCandidates);
+				this.SetSource(subRequest.Source);
+				this.SetTargetPortCandidates(subRequest.SourcePortCandidates);
 			}
 			if (index == (this.subRequests.Count - 1) && this.Target != subRequest.Target)
 			{
-				this.MWci(subRequest.Target);
-				this.CNGc(subRequest.TargetPortCandidates);
+				this.SetTarget(subRequest.Target);
+				this.SetSourcePortCandidates(subRequest.TargetPortCandidates);
 			}
 		}
 
@@ -160,7 +160,7 @@ namespace W3
 			}
 			PathSearchRequest other = this.subRequests[index + 1];
 			// new source start at the old source, new target starts at the old target...
-			PathSearchRequest combination = new PathSearchRequest(subRequest.PWcG(), subRequest.Source, other.Target, subRequest.DWcw(), subRequest.Descriptor.CreateCopy(), subRequest.SourcePortCandidates, other.TargetPortCandidates);
+			PathSearchRequest combination = new PathSearchRequest(subRequest.GetOriginalEdge(), subRequest.Source, other.Target, subRequest.GetLayoutDataProvider(), subRequest.Descriptor.CreateCopy(), subRequest.SourcePortCandidates, other.TargetPortCandidates);
 			// Both parts are removed from the list and the set before the combination is inserted,
 			// so the list and set stay in step.
 			this.subRequestSet.Remove(subRequest);
@@ -195,19 +195,19 @@ namespace W3
 			return subRequestSet.Contains(pathSearchRequest);
 		}
 
-		internal override NWhN BNGt()
+		internal override NWhN GetPreRoutingResult()
 		{
 			// Results are kept per sub-request only, so the outer request rejects reading or
 			// writing them.
 			throw new System.InvalidOperationException("Should not query pre-routing result on EdgePathRequest - query on inner PathRequest(s) instead.");
 		}
 
-		internal override void QNGq(NWhN value)
+		internal override void SetPreRoutingResult(NWhN value)
 		{
 			throw new System.InvalidOperationException("Should not set pre-routing result on EdgePathRequest - set on inner PathRequest(s) instead.");
 		}
 
-		internal override void gNGk(PathSearchResult value)
+		internal override void SetFoundPath(PathSearchResult value)
 		{
 			throw new System.InvalidOperationException("Should not set found path on EdgePathRequest, but on inner PathRequest(s).");
 		}

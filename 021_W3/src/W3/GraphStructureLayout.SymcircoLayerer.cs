@@ -43,7 +43,7 @@ namespace W3
 
     public void XgHC(FgTX partitioner, TimeSpan timeLimit)
     {
-      ((ngw9)(object)partitioner.kgvx()).Vgws(timeLimit);
+      ((ngw9)(object)partitioner.TerminationCriterion).Vgws(timeLimit);
     }
 
     internal override double gNjP(YList<Node> selection, double minimumNodeLayerDistance)

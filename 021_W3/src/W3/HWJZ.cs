@@ -47,7 +47,7 @@ namespace W3 {
             base.InitializeCurrentEdge();
             // Registers this instance with the edge-level service for the whole edge; it is
             // removed again in CancelCurrentEdge or FinalizeCurrentEdge.
-            Context.MW9I().GWaw(this);
+            Context.GetPathSearchResults().GWaw(this);
         }
 
         protected internal override void InitializeCurrentPathRequest()
@@ -55,8 +55,8 @@ namespace W3 {
             base.InitializeCurrentPathRequest();            
             LayoutGraph graph = this.Configuration.Graph;
             PathSearchRequest request = this.Context.CurrentRequest;
-            sourceNodeInsets = request.rWcJ() ? Kwt.Iwk(graph, (Node) request.Source.Data) : InsetsD.Empty;
-            targetNodeInsets = request.yWcT() ? Kwt.Iwk(graph, (Node) request.Target.Data) : InsetsD.Empty;
+            sourceNodeInsets = request.IsSourceOriginal() ? Kwt.Iwk(graph, (Node) request.Source.Data) : InsetsD.Empty;
+            targetNodeInsets = request.IsTargetOriginal() ? Kwt.Iwk(graph, (Node) request.Target.Data) : InsetsD.Empty;
             EdgeRouterEdgeDescriptor descriptor = Context.CurrentEdgeDescriptor;
             fixSegmentCost = descriptor.EdgeRouterCosts.MinimumFirstLastSegmentLengthCost;
             minFirstSegmentLength = descriptor.MinimumFirstSegmentLength;
@@ -64,7 +64,7 @@ namespace W3 {
             // The check is active only with a positive cost and at least one constraint: a minimum
             // length on either end or non-empty insets on source or target.
             hasMinFirstLastSegmentLengthCost = fixSegmentCost > 0 && (minLastSegmentLength > 0 || minFirstSegmentLength > 0 || !InsetsD.Empty.Equals(sourceNodeInsets) || !InsetsD.Empty.Equals(targetNodeInsets));
-            if (!hasMinFirstLastSegmentLengthCost || !Context.CurrentRequest.rWcJ()) {
+            if (!hasMinFirstLastSegmentLengthCost || !Context.CurrentRequest.IsSourceOriginal()) {
                 return;
             }
 
@@ -80,32 +80,32 @@ namespace W3 {
             }
             // Registered per request only when the source side is checked, and removed again by
             // the matching cancel or finalize calls using the same condition.
-            Context.MW9I().hWaU(this);
+            Context.GetPathSearchResults().hWaU(this);
         }
 
         protected internal override void CancelCurrentPathRequest()
         {
             base.CancelCurrentPathRequest();
-            if (hasMinFirstLastSegmentLengthCost && Context.CurrentRequest.rWcJ()) {
-                Context.MW9I().cWan(this);
+            if (hasMinFirstLastSegmentLengthCost && Context.CurrentRequest.IsSourceOriginal()) {
+                Context.GetPathSearchResults().cWan(this);
             }
         }
 
         protected internal override void CancelCurrentEdge() {
             base.CancelCurrentEdge();
-            Context.MW9I().KWaJ(this);
+            Context.GetPathSearchResults().KWaJ(this);
         }
 
         protected internal override void FinalizePath(PathSearchResult result) {
             base.FinalizePath(result);
-            if (hasMinFirstLastSegmentLengthCost && Context.CurrentRequest.rWcJ()) {
-                Context.MW9I().cWan(this);
+            if (hasMinFirstLastSegmentLengthCost && Context.CurrentRequest.IsSourceOriginal()) {
+                Context.GetPathSearchResults().cWan(this);
             }
         }
 
         protected internal override void FinalizeCurrentEdge() {
             base.FinalizeCurrentEdge();
-            Context.MW9I().KWaJ(this);
+            Context.GetPathSearchResults().KWaJ(this);
         }
 
         internal override void CalculateAllCosts(CellEntrance entrance, PartitionCell nextCell, OrthogonalInterval[] crossingIntervals, EdgeCellInfo[] crossCellInfos, double[] costs, double[] auxiliaryCosts) {
@@ -115,7 +115,7 @@ namespace W3 {
             // The first-segment check applies only while the entrance interval lies within the
             // source box and no side exclusion or uWYB flag applies; sourceSegmentBoundaries is
             // set whenever this condition can hold.
-            checkFirstSegmentLength = Context.CurrentRequest.rWcJ() && (minFirstSegmentLength > 0 || !InsetsD.Empty.Equals(sourceNodeInsets)) && entrance.EnterInterval != null && !this.IsSideExcluded(true) && !entrance.uWYB() && OrthogonalInterval.qWnw(sourceSegmentBoundaries.Value, entrance.EnterInterval);
+            checkFirstSegmentLength = Context.CurrentRequest.IsSourceOriginal() && (minFirstSegmentLength > 0 || !InsetsD.Empty.Equals(sourceNodeInsets)) && entrance.EnterInterval != null && !this.IsSideExcluded(true) && !entrance.uWYB() && OrthogonalInterval.qWnw(sourceSegmentBoundaries.Value, entrance.EnterInterval);
             base.CalculateAllCosts(entrance, nextCell, crossingIntervals, crossCellInfos, costs, auxiliaryCosts);
         }
 
@@ -152,7 +152,7 @@ namespace W3 {
             }
             // The last-segment penalty is added to any first-segment penalty, so one crossing can
             // be charged twice the cost.
-            if (Context.CurrentRequest.yWcT()) {
+            if (Context.CurrentRequest.IsTargetOriginal()) {
                 if (minLastSegmentLength > 0 || !InsetsD.Empty.Equals(targetNodeInsets)) {
                     if (Context.IsTargetCell(cell) && !this.IsSideExcluded(false) && IsLastSegmentTooShort(entrance, info, interval)) {
                         // the target is to close to the last bend.                        
@@ -218,7 +218,7 @@ namespace W3 {
 
         private bool IsSideExcluded(bool source) {
             PathSearchRequest request = Context.CurrentRequest;
-            if ((source && request.eWcv()) || (!source && request.dWcn())) {
+            if ((source && request.eWcv()) || (!source && request.IsMergedAtTarget())) {
                 return true;
             }
             return false;

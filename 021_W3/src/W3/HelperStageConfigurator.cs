@@ -12,9 +12,9 @@ internal sealed class HelperStageConfigurator : GgS4
     {
         base.WNiG(layout);
         EgDW(layout, typeof(QgDL));
-        layout.zgTz.Prepend(new ygUw());
+        layout.Stages.Prepend(new ygUw());
         cgJC helper = new cgJC(layout);
-        layout.agTU(helper);
+        layout.AddModule(helper);
         layout.DgTw(new HelperInvoker(helper));
     }
 

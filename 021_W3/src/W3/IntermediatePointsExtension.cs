@@ -156,8 +156,8 @@ sealed class IntermediatePointsExtension : PathSearchExtension
               // Each intermediate point splits the chain: the previous query now ends at the point
               // and the new query starts there.
               PathSearchRequest nextQuery = requests.EWP3(previousQuery, routingObstacle);
-              previousQuery.CNGc(intermediatePortCandidates);
-              nextQuery.ENGa(intermediatePortCandidates);
+              previousQuery.SetSourcePortCandidates(intermediatePortCandidates);
+              nextQuery.SetTargetPortCandidates(intermediatePortCandidates);
               // Intermediate point search assumes that all cells along the search are passable without port violations.
               // By setting MinimumSegmentLength to 0 for the first and last segment we prevent perpendicular 
               // port restriction violations.

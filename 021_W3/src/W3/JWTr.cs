@@ -34,11 +34,11 @@ namespace W3
             if (nodeCornerDistanceCost > 0.0 && minimumNodeCornerDistance > 0.0)
             {
                 PathSearchRequest request = Context.CurrentRequest;
-                if (request.rWcJ())
+                if (request.IsSourceOriginal())
                 {
                     considerSourceCorners = true;
                 }
-                if (request.yWcT())
+                if (request.IsTargetOriginal())
                 {
                     targetBounds = Context.CurrentRequest.Target.Bounds;
                     RectD rectD = targetBounds.Value;
@@ -47,7 +47,7 @@ namespace W3
                     // distance of 10 with a 20x20 target disables the check.
                     if (rectD.Width > minimumNodeCornerDistance*2.0 || rectD.Height > minimumNodeCornerDistance*2.0)
                     {
-                        ((Context.MW9I())).hWaU(this);
+                        ((Context.GetPathSearchResults())).hWaU(this);
                         targetMinY = rectD.Y + minimumNodeCornerDistance;
                         targetMaxY = rectD.Y + rectD.Height - minimumNodeCornerDistance;
                         targetMinX = rectD.X + minimumNodeCornerDistance;
@@ -63,7 +63,7 @@ namespace W3
             base.CancelCurrentPathRequest();
             if (considerTargetCorners)
             {
-                ((Context.MW9I())).cWan(this);
+                ((Context.GetPathSearchResults())).cWan(this);
             }
         }
 
@@ -72,7 +72,7 @@ namespace W3
             base.FinalizePath(result);
             if (considerTargetCorners)
             {
-                ((Context.MW9I())).cWan(this);
+                ((Context.GetPathSearchResults())).cWan(this);
             }
         }
 
@@ -204,7 +204,7 @@ namespace W3
                                                  double totalCosts)
         {
             int num = 0;
-            cWq2 layoutDescriptor = Context.CurrentRequest.JWcj();
+            cWq2 layoutDescriptor = Context.CurrentRequest.GetPortCandidateInfo();
             bool flag = false;
             // A port constraint along this step for which t5y0 is true removes the corner penalty.
             foreach (QU3.q5ya obj in layoutDescriptor.mWql(entrance.Cell, exitCell, enterInterval, false))

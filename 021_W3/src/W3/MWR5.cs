@@ -248,7 +248,7 @@ namespace W3
       // pick up results for member edges
       foreach (var memberEdge in ownerEdge.aWMq())
       {
-        var result = context.MW9I().AWac(memberEdge);
+        var result = context.GetPathSearchResults().AWac(memberEdge);
         result ??= context.KW9C().nWt1(memberEdge);
         if (result != null)
         {
@@ -348,7 +348,7 @@ namespace W3
 
       var currentEdge = Context.CurrentEdge;
 
-      var pathSearchResult = Context.MW9I().AWac(currentEdge);
+      var pathSearchResult = Context.GetPathSearchResults().AWac(currentEdge);
       if (pathSearchResult == null)
       {
         return;
@@ -369,11 +369,11 @@ namespace W3
           var edgeCandidates = Context.RW9H(memberEdge);
           if (sourceSide)
           {
-            edgeCandidates.ENGa(candidates);
+            edgeCandidates.SetTargetPortCandidates(candidates);
           }
           else
           {
-            edgeCandidates.CNGc(candidates);
+            edgeCandidates.SetSourcePortCandidates(candidates);
           }
         }
       }

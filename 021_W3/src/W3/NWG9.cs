@@ -98,9 +98,9 @@ namespace W3
                     PathSearchRequest sourceRequest = sourceRequestData.yWPm();
                     // The obstacle is added to both the request and its data, and the candidate
                     // list is replaced only if the request accepts it.
-                    if (sourceRequest.rWcJ())
+                    if (sourceRequest.IsSourceOriginal())
                     {
-                        sourceRequest.rWcQ(sourceObstacle);
+                        sourceRequest.SetSource(sourceObstacle);
                         sourceRequestData.rWcQ(sourceObstacle);
                         List<LayoutPortCandidate> fixedSourceCandidates = new List<LayoutPortCandidate>(1);
                         // CreatePortObstacle returns non-null only when at least one candidate
@@ -115,9 +115,9 @@ namespace W3
                 {
                     oWPy targetRequestData = data.GetRouteProcess(edge,partition);
                     PathSearchRequest targetRequest = targetRequestData.GWPA();
-                    if (targetRequest.yWcT())
+                    if (targetRequest.IsTargetOriginal())
                     {
-                        targetRequest.MWci(targetObstacle);
+                        targetRequest.SetTarget(targetObstacle);
                         targetRequestData.MWci(targetObstacle);
                         List<LayoutPortCandidate> fixedTargetCandidates = new List<LayoutPortCandidate>(1);
                         LayoutPortCandidate firstTargetCandidate = targetCandidates[0];

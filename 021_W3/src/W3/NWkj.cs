@@ -46,7 +46,7 @@ namespace W3
         internal void qWkw(PathSearchContext context)
         {
             searchContext = context;
-            NWhN path = context.hW9F();
+            NWhN path = context.GetPreRoutingResult();
             EdgeRouterCosts edgeRouterCosts = context.CurrentRequest.Descriptor.EdgeRouterCosts;
             if (CostsChanged(edgeRouterCosts))
             {
@@ -347,7 +347,7 @@ namespace W3
                 return true;
             }
 
-            var candidateSet = request.JWcj();
+            var candidateSet = request.GetPortCandidateInfo();
             foreach (var layoutPortCandidate in candidateSet.gWqO(true))
             {
                 if (NWG9.yWGh(source.Bounds, layoutPortCandidate))
@@ -426,7 +426,7 @@ namespace W3
 
         private bool SearchDirect(bool forward)
         {
-            var path = searchContext.hW9F();
+            var path = searchContext.GetPreRoutingResult();
             if (searchContext.CurrentRequest.wWcH())
             {
                 return true;
@@ -453,7 +453,7 @@ namespace W3
                 return true;
             }
 
-            var partitionCell = PartitionCell.sWbz(targetCells);
+            var partitionCell = PartitionCell.CreateEnclosingCell(targetCells);
             IMapper<CellEntrance, OXn<CellEntrance>.CXI2> otherMapper =
                 zaldaNia.Utils.Mappers.CreateMapper<CellEntrance, OXn<CellEntrance>.CXI2>();
             var priorityQueue = new B5C<CellEntrance>(100, otherMapper);
@@ -515,7 +515,7 @@ namespace W3
                     // here is not kept.
                     if (hashSet.Contains(partitionCell3))
                     {
-                        if (forward && searchContext.MW9I().hW9X(searchContext, true))
+                        if (forward && searchContext.GetPathSearchResults().hW9X(searchContext, true))
                         {
                             var cellEntrance2 = new CellEntrance(partitionCell3);
                             cellEntrance2.PreviousEntrance = cellEntrance;
@@ -671,7 +671,7 @@ namespace W3
             if (targetCells.q3k())
             {
                 pathFound[0] = false;
-                var path = searchContext.hW9F();
+                var path = searchContext.GetPreRoutingResult();
                 IMapper<PartitionCell, Node> imapper =
                     zaldaNia.Utils.Mappers.CreateMapper<PartitionCell, Node>();
                 IMapper<Node, PartitionCell> imapper2 =
@@ -917,7 +917,7 @@ namespace W3
         private bool IsValidPortSide(PartitionCell cell, PartitionCell neighbor, bool reverse)
         {
             var request = searchContext.CurrentRequest;
-            var candidateSet = request.JWcj();
+            var candidateSet = request.GetPortCandidateInfo();
             var interval = vWar.LWa4(cell, neighbor);
             return candidateSet.cWqu(interval, reverse);
         }

@@ -1176,13 +1176,13 @@ namespace W3
                             // rotated counter-clockwise with a half rotation gives -0.3 + pi.
                             if (standardizedPlace.IsRelativeToEdgeFlow())
                             {
-                                if (standardizedPlace.IsLeftOfEdge())
+                                if (standardizedPlace.AllowsLeftOfEdge())
                                 {
                                     newPrefPlace.EdgeSide = LabelEdgeSides.RightOfEdge;
                                     newPrefPlace.AngleRotationOnRightSide = LabelAngleOnRightSideRotations.Clockwise;
                                     newPrefPlace.AddHalfRotationOnRightSide = false;
                                 }
-                                else if (standardizedPlace.IsRightOfEdge())
+                                else if (standardizedPlace.AllowsRightOfEdge())
                                 {
                                     newPrefPlace.EdgeSide = LabelEdgeSides.LeftOfEdge;
                                     double tmpAngle = standardizedPlace.Angle;
@@ -1209,11 +1209,11 @@ namespace W3
                             // This step swaps them back, so a label kept at the source of the
                             // original edge ends up at the target of the reversed edge, which is
                             // the same end.
-                            if (standardizedPlace.IsAtTarget())
+                            if (standardizedPlace.AllowsTarget())
                             {
                                 newPrefPlace.PlacementAlongEdge = LabelAlongEdgePlacements.AtTarget;
                             }
-                            else if (standardizedPlace.IsAtSource())
+                            else if (standardizedPlace.AllowsSource())
                             {
                                 newPrefPlace.PlacementAlongEdge = LabelAlongEdgePlacements.AtSource;
                             }
@@ -1620,11 +1620,11 @@ namespace W3
         {
             var newPreferredEdgeLabelPlacement = new EdgeLabelPreferredPlacement(oldPreferredEdgeLabelPlacement);
 
-            if (oldPreferredEdgeLabelPlacement.IsAtCenter())
+            if (oldPreferredEdgeLabelPlacement.AllowsCenter())
             {
                 newPreferredEdgeLabelPlacement.PlacementAlongEdge = LabelAlongEdgePlacements.AtCenter;
             }
-            else if (oldPreferredEdgeLabelPlacement.IsAtTarget() || oldPreferredEdgeLabelPlacement.IsBetweenSourceAndTarget())
+            else if (oldPreferredEdgeLabelPlacement.AllowsTarget() || oldPreferredEdgeLabelPlacement.IsBetweenSourceAndTarget())
             {
                 newPreferredEdgeLabelPlacement.PlacementAlongEdge = LabelAlongEdgePlacements.AtSource;
             }
@@ -1633,11 +1633,11 @@ namespace W3
                 newPreferredEdgeLabelPlacement.PlacementAlongEdge = LabelAlongEdgePlacements.AtTarget;
             }
 
-            if (oldPreferredEdgeLabelPlacement.IsOnEdge())
+            if (oldPreferredEdgeLabelPlacement.AllowsOnEdge())
             {
                 newPreferredEdgeLabelPlacement.EdgeSide = LabelEdgeSides.OnEdge;
             }
-            else if (oldPreferredEdgeLabelPlacement.IsLeftOfEdge())
+            else if (oldPreferredEdgeLabelPlacement.AllowsLeftOfEdge())
             {
                 newPreferredEdgeLabelPlacement.EdgeSide = LabelEdgeSides.LeftOfEdge;
             }

@@ -158,7 +158,7 @@ namespace W3
 
 		private void SetFoundPath(PathSearchRequest a, PathSearchResult b)
 		{
-			a.gNGk(b);
+			a.SetFoundPath(b);
 			if (b != null)
 			{
 				this.heuristicProvider.HWVJ(b);
@@ -195,7 +195,7 @@ namespace W3
 			{
 				PathSearchRequest pathSearchRequest = list[i];
 				array[i] = pathSearchRequest.Descriptor.EdgeRouterCosts;
-				pathSearchRequest.QNGq(new NWhN(searchHelper));
+				pathSearchRequest.SetPreRoutingResult(new NWhN(searchHelper));
 			}
 			this.edgeExpansionCount = 0;
 			this.expansionCounts = new int[1];
@@ -266,7 +266,7 @@ namespace W3
 								PathSearchResult path = PathSearchEngine.CreateResult(cellEntrance);
 								this.FinalizePath(path);
 								this.SetFoundPath(pathSearchRequest2, path);
-								pathSearchRequest2.IWca(this.configuration.Graph);
+								pathSearchRequest2.RegisterPath(this.configuration.Graph);
 								if (!this.CheckDebugStop(a, false))
 								{
 									break;
@@ -294,7 +294,7 @@ namespace W3
 								}
 								// Caps runaway expansion at 10000 neighbour steps for self loops
 								// and for requests whose state reports exhaustion.
-								if (num2 > 10000 && (currentEdge.SelfLoop || pathSearchRequest2.BNGt().HWhA()))
+								if (num2 > 10000 && (currentEdge.SelfLoop || pathSearchRequest2.GetPreRoutingResult().HWhA()))
 								{
 									break;
 								}
@@ -402,7 +402,7 @@ namespace W3
 		{
 			foreach (PathSearchRequest current in a)
 			{
-				NWhN nWhN = current.BNGt();
+				NWhN nWhN = current.GetPreRoutingResult();
 				if (nWhN != null && nWhN.HWhA())
 				{
 					return true;
@@ -462,7 +462,7 @@ namespace W3
 		{
 			for (int i = 0; i < this.cellsWithEntranceMaps.Count; i++)
 			{
-				this.cellsWithEntranceMaps[i].dWb6(null);
+				this.cellsWithEntranceMaps[i].SetSecondaryData(null);
 			}
 			this.cellsWithEntranceMaps.Clear();
 			this.queue.MWmz();
@@ -535,7 +535,7 @@ namespace W3
 		{
 			foreach (EdgeCellInfo current in a.IW8e())
 			{
-				current.Cell.HWbI().GWYm(current, b, a.XW8u().Graph);
+				current.Cell.GetAttachedData().GWYm(current, b, a.XW8u().Graph);
 			}
 		}
 
@@ -856,12 +856,12 @@ namespace W3
 		private void RegisterEntrance(CellEntrance a, CellEntrance b)
 		{
 			PartitionCell cell = b.Cell;
-			Myk<object, object> hashMap = cell.xWbs();
+			Myk<object, object> hashMap = cell.GetSecondaryData();
 			if (hashMap == null)
 			{
 				hashMap = new Myk<object, object>();
 				this.cellsWithEntranceMaps.Add(cell);
-				cell.dWb6(hashMap);
+				cell.SetSecondaryData(hashMap);
 			}
 			PartitionCell cell2 = a.Cell;
 			W3e<CellEntrance> w3e = (W3e<CellEntrance>)hashMap[cell2];
@@ -875,7 +875,7 @@ namespace W3
 
 		private W3e<CellEntrance> GetCoveredEntrances(CellEntrance a, PartitionCell b, OrthogonalInterval c)
 		{
-			Myk<object, object> hashMap = a.Cell.xWbs();
+			Myk<object, object> hashMap = a.Cell.GetSecondaryData();
 			if (hashMap == null)
 			{
 				return null;

@@ -107,7 +107,7 @@ return shape;
 /// A shape stored with SetNodeShape is returned first. Otherwise one is derived from the item data,
 /// or an empty shape is returned.
 /// </summary>
-public UWXT GetNodeShape(zaldaNia.Layout.Graph.Node node){
+public UWXT CreateDefaultSubtreeShape(zaldaNia.Layout.Graph.Node node){
 UWXT shape=nodeShapes[node];
 if(shape!=null){
 return shape;

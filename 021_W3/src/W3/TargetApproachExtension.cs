@@ -42,19 +42,19 @@ sealed class TargetApproachExtension : PathSearchExtension, CWS4
       }
       // Registered for every request, enabled or not, and removed on both cancel and finalize, so
       // no registration outlives its request.
-      Context.MW9I().GWaw(this);
+      Context.GetPathSearchResults().GWaw(this);
     }
 
     protected internal override void CancelCurrentPathRequest()
     {
       base.CancelCurrentPathRequest();
-      Context.MW9I().KWaJ(this);
+      Context.GetPathSearchResults().KWaJ(this);
     }
 
     protected internal override void FinalizePath(PathSearchResult path)
     {
       base.FinalizePath(path);
-      Context.MW9I().KWaJ(this);
+      Context.GetPathSearchResults().KWaJ(this);
     }
 
     /// <summary>
@@ -156,7 +156,7 @@ sealed class TargetApproachExtension : PathSearchExtension, CWS4
     private bool IsTargetCell(PartitionCell c)
     {
       PathSearchRequest prq = Context.CurrentRequest;
-      if (prq.yWcT())
+      if (prq.IsTargetOriginal())
       {
         // For these requests the target counts as reached in any cell that intersects the target
         // node.

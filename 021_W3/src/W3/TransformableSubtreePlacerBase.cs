@@ -819,8 +819,8 @@ namespace W3
 				protected override void Align(D0e rootShape, IList<D0e> shapes, RectD shapeBounds, double spacing)
 				{
 					var root = rootShape.B0F().K5Rr();
-					// The root's center moves to the center of the child chosen by TreeLayout.E6C.
-					var criticalChild = TreeLayout.E6C(root, root.Graph).Target;
+					// The root's center moves to the center of the child chosen by TreeLayout.GetCriticalOutEdge.
+					var criticalChild = TreeLayout.GetCriticalOutEdge(root, root.Graph).Target;
 					var inverse = rootShape.II8().Inverse;
 					var rootBox = new gpy(inverse, root.Layout);
 					var childBox = new gpy(inverse, criticalChild.Layout);

@@ -59,7 +59,7 @@ namespace W3
                 // IsNearTarget and ContainsPortCandidate read requestDescriptor and
                 // targetCellBounds, so they are only valid while considerNodeToEdgeDistance is
                 // true.
-                requestDescriptor = request.JWcj();
+                requestDescriptor = request.GetPortCandidateInfo();
                 hasPortSideConstraints = HasPortSideConstraints(requestDescriptor);
             }
         }
@@ -159,7 +159,7 @@ namespace W3
         /// </summary>
         private bool ViolatesNodeToEdgeDistance(CellEntrance entrance, PartitionCell exitCell, OrthogonalInterval enterInterval)
         {
-            NWhN costs = Context.hW9F();
+            NWhN costs = Context.GetPreRoutingResult();
             // Cells that the cost context marks as exempt never count as violations, so these
             // checks run before any node lookup.
             if (costs.yWhr(exitCell) && costs.IWh3(exitCell)) {

@@ -229,7 +229,7 @@ namespace W3
         {
           EdgeCellInfo info = new EdgeCellInfo(requests, cell, null, prevSpareEnterInterval, null, cellEntrance.EnterDirection, 0)
           {
-            fWMD = entrance.KW1g
+            fWMD = entrance.Reached
           };
           infos[i] = info;
           if (cellInfoMap != null)
@@ -252,7 +252,7 @@ namespace W3
             }
             EdgeCellInfo info = new EdgeCellInfo(requests, cell, enterInterval, prevSpareEnterInterval, enterDirection, previousEnterDirection, 0)
             {
-              fWMD = entrance.KW1g
+              fWMD = entrance.Reached
             };
             infos[i] = info;
             if (cellInfoMap != null)
@@ -285,7 +285,7 @@ namespace W3
             }
             EdgeCellInfo info = new EdgeCellInfo(requests, cell, enterInterval, null, entrance.EnterDirection, null, 0)
             {
-              fWMD = entrance.KW1g
+              fWMD = entrance.Reached
             };
             infos[i] = info;
             if (cellInfoMap != null)
@@ -910,7 +910,7 @@ namespace W3
       sWuI fixedGroup = null;
       foreach (PathSearchRequest request in vWxp().gWPL())
       {
-        fixedGroup = request.HWcb();
+        fixedGroup = request.GetMergeInfo();
         if (fixedGroup != null)
         {
           break;
@@ -1110,7 +1110,7 @@ namespace W3
       
       PathSearchRequest request1 = list[0];
       PathSearchRequest request2 = list[list.Count - 1];
-      return new sWuI[] { request1.HWcb(), request2.HWcb() };
+      return new sWuI[] { request1.GetMergeInfo(), request2.GetMergeInfo() };
     }
 
   }

@@ -53,10 +53,10 @@ namespace W3
       List<LayoutPortCandidate> sourceList = (requestSourceCandidates == null) ? null : requestSourceCandidates.ToList<LayoutPortCandidate>();
       ICollection<LayoutPortCandidate> requestTargetCandidates = request.TargetPortCandidates;
       List<LayoutPortCandidate> targetList = (requestTargetCandidates == null) ? null : requestTargetCandidates.ToList<LayoutPortCandidate>();
-      // A provider is only looked up when rWcJ() or yWcT() hold for the request; the cast assumes
+      // A provider is only looked up when IsSourceOriginal() or IsTargetOriginal() hold for the request; the cast assumes
       // the node data is a Node.
-      aWvn sourceCandidateProvider = request.rWcJ() ? request.DWcw().GetNodePortCandidates((Node)request.Source.Data) : null;
-      aWvn targetCandidateProvider = request.yWcT() ? request.DWcw().GetNodePortCandidates((Node)request.Target.Data) : null;
+      aWvn sourceCandidateProvider = request.IsSourceOriginal() ? request.GetLayoutDataProvider().GetNodePortCandidates((Node)request.Source.Data) : null;
+      aWvn targetCandidateProvider = request.IsTargetOriginal() ? request.GetLayoutDataProvider().GetNodePortCandidates((Node)request.Target.Data) : null;
       this.Setup(sourceList, targetList, sourceCandidateProvider, targetCandidateProvider);
     }
       

@@ -362,7 +362,7 @@ namespace W3
 			graph.Context.AddItemData<bool>(PartialLayout.NodeScopeDataKey, isLabelGroupNode, null);
 			partialLayout.ComponentAssignmentStrategy = ComponentAssignmentStrategy.Single;
 			partialLayout.SubgraphPlacement = SubgraphPlacement.FromSketch;
-			TimeSpan stopDuration = edgeRouter.EWPV();
+			TimeSpan stopDuration = edgeRouter.StopDuration;
 			partialLayout.StopDuration = stopDuration;
 			// This keeps at least 3 units between the moved label groups and other nodes.
 			partialLayout.MinimumNodeDistance = 3.0;
@@ -407,8 +407,8 @@ namespace W3
 				PathSearchRequest secondRequest = labelGroup.o5D0.EWP3(firstRequest, obstacle);
 				// The entry port goes on the request that reaches the box and the exit port on the
 				// one that leaves it, so the route passes straight through.
-				firstRequest.CNGc(CreatePortCandidates(labelGroup, true));
-				secondRequest.ENGa(CreatePortCandidates(labelGroup, false));
+				firstRequest.SetSourcePortCandidates(CreatePortCandidates(labelGroup, true));
+				secondRequest.SetTargetPortCandidates(CreatePortCandidates(labelGroup, false));
 				// The fixed ports sit on the box border, so a minimum segment length would push
 				// the route away from them. Both sides are set to zero.
 				secondRequest.Descriptor.MinimumFirstSegmentLength = 0.0;
@@ -968,8 +968,8 @@ namespace W3
 			bool turnsBack = KPz.MO2(sourceDirection) == direction;
 			bool continuesOverlapping = sourceDirection == direction && enterInterval.Intersects(enterInterval2, 0.0);
 			bool continuesShifted = sourceDirection == direction && !enterInterval.Intersects(enterInterval2, 0.0);
-			PartitionCell.y5UC side = PartitionCell.FWaW(KPz.lOd(sourceDirection));
-			zaldaNia.Layout.Router.Interval range = current.Cell.eWb4(side).Range;
+			PartitionCell.y5UC side = PartitionCell.ToSide(KPz.lOd(sourceDirection));
+			zaldaNia.Layout.Router.Interval range = current.Cell.GetSideInterval(side).Range;
 			zaldaNia.Layout.Router.Interval range2 = enterInterval.Range;
 			zaldaNia.Layout.Router.Interval cornerInterval = changesOrientation ? zaldaNia.Layout.Router.Interval.CalculateUnion(enterInterval2.Range, enterInterval.Location) : range;
 			double length = changesOrientation ? (cornerInterval.Size - enterInterval2.Size / 2.0) : continuesOverlapping ? cornerInterval.Size : (cornerInterval.Size / 2.0);

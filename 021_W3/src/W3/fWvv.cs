@@ -25,11 +25,11 @@ namespace W3
 		}
 		public override void OnCellFinalized(PartitionCell cell)
 		{
-			cell.rWbq<IList<Node>>(PartitionCell.uWa3, CWSD().kWSl(cell));
+			cell.SetContextData<IList<Node>>(PartitionCell.IntersectingNodesKey, CWSD().kWSl(cell));
 		}
 		public override void OnCellUnlocked(PartitionCell cell)
 		{
-			cell.XWbF<IList<Node>>(PartitionCell.uWa3);
+			cell.RemoveContextData<IList<Node>>(PartitionCell.IntersectingNodesKey);
 		}
 		private static SizeD GetObstacleSize(Node node)
 		{

@@ -9,5 +9,24 @@ namespace W3
 
   internal partial class iWsU
   {
+    /// <summary>The layer (ring) the item is placed on; 0 is the root.</summary>
+    internal int iWsF;
+    /// <summary>The child items in their order around the parent.</summary>
+    internal YList<iWsU> xWss;
+    /// <summary>The item this one hangs from.</summary>
+    internal iWsU eWsZ;
+    /// <summary>The item's position among the items of its layer.</summary>
+    internal int nWs0;
+    // Angles (radians) and widths of the item's sector: MWsq maximal and oWsV used sector angle,
+    // uWst its start angle, hWsh the angle the item itself needs, FWsI the angle it is placed at;
+    // fWsc the width of the item, aWsk the width of its subtree and DWsp the gap between sectors.
+    internal double MWsq;
+    internal double oWsV;
+    internal double uWst;
+    internal double hWsh;
+    internal double FWsI;
+    internal double fWsc;
+    internal double aWsk;
+    internal double DWsp;
   }
 }

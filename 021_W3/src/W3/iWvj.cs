@@ -77,8 +77,8 @@ namespace W3
 				// nothing, which readers treat as zero cost.
 				if (list.Count > 0)
 				{
-					cell.rWbq(PartitionCell.kWa1, list);
-					cell.rWbq(PartitionCell.cWal, list2);
+					cell.SetContextData(PartitionCell.NodeLabelsKey, list);
+					cell.SetContextData(PartitionCell.PrimaryValuesKey, list2);
 				}
 			}
 		}
@@ -86,8 +86,8 @@ namespace W3
 		{
 			// Removes the cached data so an unlocked cell is recomputed when it is finalized
 			// again.
-			cell.XWbF<IList<NodeLabel>>(PartitionCell.kWa1);
-			cell.XWbF<IList<double>>(PartitionCell.cWal);
+			cell.RemoveContextData<IList<NodeLabel>>(PartitionCell.NodeLabelsKey);
+			cell.RemoveContextData<IList<double>>(PartitionCell.PrimaryValuesKey);
 		}
 		internal sealed class L5wL
 		{

@@ -129,8 +129,8 @@ namespace W3 {
             // whose incoming step was not straight; they list intervals this route already
             // occupies in the source and next cell.
             if (dWJD() && entrance.BW1m != null) {
-                additionalSourceIntervals = (W3e<OrthogonalInterval>) entrance.BW1m.UW1A[entrance.Cell];
-                additionalTargetIntervals = (W3e<OrthogonalInterval>) entrance.BW1m.UW1A[nextCell];
+                additionalSourceIntervals = (W3e<OrthogonalInterval>) entrance.BW1m.Data[entrance.Cell];
+                additionalTargetIntervals = (W3e<OrthogonalInterval>) entrance.BW1m.Data[nextCell];
             }
             PartitionCell sourceCell = entrance.Cell;            
             // The routing type of the first crossing interval decides which cost tables are
@@ -177,7 +177,7 @@ namespace W3 {
         /// <param name="crossCellInfos">The cross cell infos.</param>
         /// <param name="exceptions">The array to store calculated exceptions in.</param>
         private void IdentifyEdgeCellExceptions(CellEntrance entrance, PartitionCell nextCell, OrthogonalInterval[] crossingIntervals, EdgeCellInfo[] crossCellInfos, bool[] exceptions) {
-            cWq2 exceptionData = this.Context.CurrentRequest.JWcj();
+            cWq2 exceptionData = this.Context.CurrentRequest.GetPortCandidateInfo();
             // The first pass adds straight-route exceptions only for straight intervals and only
             // when the entrance is not flagged by uWYB; the second pass ORs in the general
             // exceptions for all intervals.
@@ -286,7 +286,7 @@ namespace W3 {
 
         private void CalculateCellIntervalCosts(PartitionCell cell, OrthogonalInterval[] possibleFreeIntervals, W3e<OrthogonalInterval> additionalIntervals, bool[] gridExceptions, double[] freeCosts)
         {
-            oW3Z intervalData = cell.HWbI();
+            oW3Z intervalData = cell.GetAttachedData();
             // Without occupied intervals only the grid and exceptions are checked; otherwise the
             // occupied intervals of the current route also count as blocking.
             bool[] isFree = additionalIntervals == null || additionalIntervals.q3k() ? intervalData.mWYg(possibleFreeIntervals, gridExceptions) : intervalData.lWY7(possibleFreeIntervals, gridExceptions, additionalIntervals);
@@ -315,18 +315,18 @@ namespace W3 {
                     // lookups by cell see the whole route.
                     CellEntrance lastStraightRouteIncompatibleEntrance = entrance.PreviousEntrance.BW1m;
                     if (lastStraightRouteIncompatibleEntrance != null) {
-                        entrance.UW1A = new Myk<object, object>((IDictionary<object, object>) lastStraightRouteIncompatibleEntrance.UW1A);
+                        entrance.Data = new Myk<object, object>((IDictionary<object, object>) lastStraightRouteIncompatibleEntrance.Data);
                     } else {
-                        entrance.UW1A = new Myk<object, object>();
+                        entrance.Data = new Myk<object, object>();
                     }
                     entrance.BW1m = entrance;
                     // The walk stops at the previous anchor or at the first entrance that has no
                     // previous cell info.
                     for (CellEntrance current = entrance.PreviousEntrance; current != lastStraightRouteIncompatibleEntrance && current.PreviousEdgeCellInfo != null; current = current.PreviousEntrance) {
-                        entrance.UW1A[current.PreviousEdgeCellInfo.Cell] = current.CW1E;
+                        entrance.Data[current.PreviousEdgeCellInfo.Cell] = current.CW1E;
                     }
                     entrance.CW1E = this.CalcAdditionalIntervals(entrance.PreviousEdgeCellInfo, lastStraightRouteIncompatibleEntrance);
-                    entrance.UW1A[entrance.PreviousEdgeCellInfo.Cell] = entrance.CW1E;
+                    entrance.Data[entrance.PreviousEdgeCellInfo.Cell] = entrance.CW1E;
                 }                
             }
             return 0;
@@ -336,7 +336,7 @@ namespace W3 {
             RoutingType type = edgeCellInfo.Type;
             W3e<OrthogonalInterval> additionalIntervals = null;
             if (lastStraightRouteIncompatibleEntrance != null) {
-                additionalIntervals = (W3e<OrthogonalInterval>) lastStraightRouteIncompatibleEntrance.UW1A[edgeCellInfo.Cell];
+                additionalIntervals = (W3e<OrthogonalInterval>) lastStraightRouteIncompatibleEntrance.Data[edgeCellInfo.Cell];
             }
             // Capacity is the inherited count plus one interval for straight steps and up to three
             // otherwise: enter, exit and exit buffer.
@@ -361,14 +361,14 @@ namespace W3 {
 
         protected internal override void FinalizeEdges() {
             foreach (zaldaNia.Layout.Graph.Edge edge in Context.Edges) {
-                PathSearchResult result = this.Context.MW9I().AWac(edge);
+                PathSearchResult result = this.Context.GetPathSearchResults().AWac(edge);
                 if (result != null) {
                     W3e<CellEntrance> entrances = result.sWtX();
                     for (int i = 0; i < entrances.S3H(); i++) {
                         CellEntrance cellEntrance = entrances.G39(i);
                         // Clearing the per-entrance maps and lists once all edges are finished
                         // drops references held by stored path results.
-                        cellEntrance.UW1A = null;
+                        cellEntrance.Data = null;
                         cellEntrance.CW1E = null;
                         cellEntrance.BW1m = null;
                     }
@@ -379,7 +379,7 @@ namespace W3 {
         private OrthogonalInterval GetExitBufferInterval(PartitionCell cell, Boolean vertical)
         {
             PartitionCell.y5UC exitOrientation = vertical ? PartitionCell.y5UC.cWbd : PartitionCell.y5UC.IWbj;
-            return cell.eWb4(exitOrientation);
+            return cell.GetSideInterval(exitOrientation);
         }
 
         private OrthogonalInterval[] GetBufferIntervalBuffer(int size)

@@ -212,7 +212,7 @@ namespace W3
 		/// </summary>
 		private IList<Direction> GetPortDirections(bool start)
 		{
-			IList<LayoutPortCandidate> allowedSourcePorts = Context.CurrentRequest.JWcj().TWqx(start);
+			IList<LayoutPortCandidate> allowedSourcePorts = Context.CurrentRequest.GetPortCandidateInfo().TWqx(start);
 			if (allowedSourcePorts == null || Y7L.E7o(allowedSourcePorts))
 			{
 				return YList<Direction>.EmptyList;

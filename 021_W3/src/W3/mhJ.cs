@@ -111,7 +111,7 @@ namespace W3 {
                 previousConnectorX = childShape.I0G();
             }
 
-            if (TreeLayout.f6B(localRoot, S0Y)) {
+            if (TreeLayout.HasCriticalOutEdge(localRoot, S0Y)) {
                 Lf4.e5lw.k5lh.V5lv(shape, M0R, Vhq);
             }
             else {
@@ -308,10 +308,10 @@ namespace W3 {
         }
 
         internal static D0e aha(Node node, LayoutGraph graph, TreeLayout treeLayout, Lf4.B5lp matrix) {
-            TreeLayout.SubtreeShape nodeShape = treeLayout.ModifyNodeShape(node, treeLayout.j6f(node));
-            if (treeLayout.jBe()) {
+            TreeLayout.SubtreeShape nodeShape = treeLayout.ModifyNodeShape(node, treeLayout.CreateDefaultSubtreeShape(node));
+            if (treeLayout.ConsiderLabels()) {
                 YIG labelPlacer = new YIG(node, graph);
-                ParentConnectorDirection direction = treeLayout.q6M()[node];
+                ParentConnectorDirection direction = treeLayout.GetParentDirectionMapper()[node];
                 labelPlacer.rIQ(nodeShape, direction, 2d, 5d, treeLayout.q6x(), treeLayout.b68(), treeLayout.k6O());
             }
             return new D0e(matrix, nodeShape);

@@ -72,7 +72,7 @@ namespace W3
 		protected internal override double CalculateHeuristicCosts(CellEntrance entrance)
 		{
 			PathSearchContext context = Context;
-			NWhN nWhN = context.hW9F();
+			NWhN nWhN = context.GetPreRoutingResult();
 			double num = 0.0;
 			if (!Context.IsTargetCell(entrance.Cell) && nWhN.yWhr(entrance.Cell))
 			{
@@ -95,7 +95,7 @@ namespace W3
 		}
 		private double GetCrossingCost(CellEntrance entrance, IList<Node> previousNodes, IList<Node> nextNodes)
 		{
-			if (Context.hW9F().xWhx(nextNodes))
+			if (Context.GetPreRoutingResult().xWhx(nextNodes))
 			{
 				return 0.0;
 			}
@@ -108,7 +108,7 @@ namespace W3
 				}
 				// A node that holds a target port is free to cross only when exactly one target
 				// candidate exists; otherwise the reduced cost applies.
-				if (Context.CurrentRequest.JWcj().KWqe(false).Count != 1)
+				if (Context.CurrentRequest.GetPortCandidateInfo().KWqe(false).Count != 1)
 				{
 					return reducedNodeCrossingCost;
 				}
@@ -150,7 +150,7 @@ namespace W3
 		private bool HasTargetPortInside(Node node)
 		{
 			PathSearchRequest currentRequest = Context.CurrentRequest;
-			cWq2 portCandidates = currentRequest.JWcj();
+			cWq2 portCandidates = currentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> nodePortCandidatesForEdge = portCandidates.gWqO(false);
 			if (nodePortCandidatesForEdge != null && nodePortCandidatesForEdge.Count > 0)
 			{

@@ -52,7 +52,7 @@ namespace W3 {
 
     // determines whether the node has a compact placer
     private bool HasCompactPlacer(Node node) {
-      return tLayout.I6R(node) != null;
+      return tLayout.GetLayoutData(node) != null;
     }
 
     // determines whether the graph contains tree edges
@@ -98,7 +98,7 @@ namespace W3 {
       IMapper<Node, object> strategyMementoDpKey =
         graph.Context.GetItemData(CompactSubtreePlacer.StrategyMementoDataKey);
       foreach (Node n in graph.Nodes) {
-        if (!utc.IsSubtreeRoot(n) && tLayout.I6R(n) != null) {
+        if (!utc.IsSubtreeRoot(n) && tLayout.GetLayoutData(n) != null) {
           SubtreePlacement order = utc.GetSetUp(n);
           CompactSubtreePlacer.s5YW mem = (strategyMementoDpKey == null)
 							? null
@@ -112,7 +112,7 @@ namespace W3 {
 								? SubtreePlacement.Stacked
 								: order);
           }
-          CompactSubtreePlacer.w53p sp = tLayout.I6R(n);
+          CompactSubtreePlacer.w53p sp = tLayout.GetLayoutData(n);
           // if order is assistant set the child subtree placer
           if (order == SubtreePlacement.Assistant) {
             // add assistant subtree placer

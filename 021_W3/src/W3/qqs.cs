@@ -248,7 +248,7 @@ namespace W3
             var extents = adapter.Oq2(pChild);
             var vecExtentsV = extents[0];
             var vecExtentsH = extents[1];
-            var aspectRatio = zaldaNia.Layout.Tree.CompactSubtreePlacer.atA(adapter.Lq5()).I6R(pChild).D53f();
+            var aspectRatio = zaldaNia.Layout.Tree.CompactSubtreePlacer.atA(adapter.Lq5()).GetLayoutData(pChild).D53f();
             int dimension;
             SizeD size;
             // A ratio of 0 means no target ratio; then the size with the smallest squared diagonal
@@ -558,7 +558,7 @@ namespace W3
 
         private bool IsBusNode(Graph.Node node)
         {
-            var mResult = underlyingTreeLayout.I6R(node);
+            var mResult = underlyingTreeLayout.GetLayoutData(node);
             return mResult != null;
         }
 

@@ -505,7 +505,7 @@ namespace W3
 					column = (column + 1) % this.columnCount;
 				}
 				YList<Edge> edges = this.root.OutEdges.ToYList<Edge>();
-				this.treeLayout.Y6U(this.root, edges, null);
+				this.treeLayout.SortOutEdges(this.root, edges, null);
 				ICursor<Edge> cursor = edges.GetCursor();
 				for (int j = 0; j < this.columnCount; j++)
 				{

@@ -30,7 +30,7 @@ namespace W3
 		protected internal override double CalculateHeuristicCosts(CellEntrance entrance)
 		{
 			PathSearchContext context = Context;
-			NWhN nWhN = context.hW9F();
+			NWhN nWhN = context.GetPreRoutingResult();
 			double num = 0.0;
 			if (!Context.IsTargetCell(entrance.Cell) && nWhN.yWhr(entrance.Cell))
 			{
@@ -49,19 +49,19 @@ namespace W3
 			{
 				return 0.0;
 			}
-			IList<double> list = nextCell.nWbV<IList<double>>(PartitionCell.cWal);
+			IList<double> list = nextCell.GetContextData<IList<double>>(PartitionCell.PrimaryValuesKey);
 			if (list == null || list.Count == 0)
 			{
 				return 0.0;
 			}
-			IList<NodeLabel> list2 = nextCell.nWbV<IList<NodeLabel>>(PartitionCell.kWa1);
-			IList<NodeLabel> currentLabels = currentCell.nWbV<IList<NodeLabel>>(PartitionCell.kWa1);
+			IList<NodeLabel> list2 = nextCell.GetContextData<IList<NodeLabel>>(PartitionCell.NodeLabelsKey);
+			IList<NodeLabel> currentLabels = currentCell.GetContextData<IList<NodeLabel>>(PartitionCell.NodeLabelsKey);
 			// Staying among the same set of labels is free, so only entering new labels costs.
 			if (list2 != null && currentLabels != null && ContainSameLabels(list2, currentLabels))
 			{
 				return 0.0;
 			}
-			if (Context.hW9F().xWhx(list2))
+			if (Context.GetPreRoutingResult().xWhx(list2))
 			{
 				return 0.0;
 			}

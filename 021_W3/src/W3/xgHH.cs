@@ -29,7 +29,7 @@ namespace W3
 
             // add the layout stages
             pLayout.mgTH(gridSupport.GetSetupHandler());
-            pLayout.agTU(gridSupport.GetSetupStage());
+            pLayout.AddModule(gridSupport.GetSetupStage());
             pLayout.ggTD(gridSupport.GetPlacementStage());
             // Grid forces are added alongside the node and edge forces supplied by this class.
             pLayout.DgTi(new ggbl(gridSupport.GetLineSpacingForce(), ggbl.ggbJ, 0, 200));
@@ -40,9 +40,9 @@ namespace W3
             if (groupingEnabled)
             {
                 // disable group hiding stage
-                pLayout.zgTz.VwA<GroupHidingStage>().Enabled = false;
+                pLayout.Stages.VwA<GroupHidingStage>().Enabled = false;
 
-                pLayout.agTU(groupSupport.GetGroupSetupStage());
+                pLayout.AddModule(groupSupport.GetGroupSetupStage());
                 pLayout.AgTT(groupSupport.GetGroupSizeStage());
                 pLayout.DgTw(groupSupport.GetCleanupStage());
                 pLayout.DgTi(new ggbl(groupSupport.GetParentAttractionForce(), ggbl.ggbJ, 0, 200));

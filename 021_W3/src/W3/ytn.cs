@@ -166,7 +166,7 @@ namespace W3
 
             }
             //place the root 
-            if (TreeLayout.f6B(localRoot, S0Y))
+            if (TreeLayout.HasCriticalOutEdge(localRoot, S0Y))
             {
                 e5lw.k5lh.V5lv(result, M0R, lta);
             }

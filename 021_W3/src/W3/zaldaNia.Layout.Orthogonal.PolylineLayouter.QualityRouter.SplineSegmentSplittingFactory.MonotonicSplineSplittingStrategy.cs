@@ -184,7 +184,7 @@ namespace W3
 			IList<EdgeSegmentsEntry> entries = cellEntries[cell];
 			if (entries != null && entries.Count > 0)
 			{
-				oW3Z routeInfoMap = cell.HWbI();
+				oW3Z routeInfoMap = cell.GetAttachedData();
 				aNN<EdgeSegmentsEntry> iter = Y7L.k7u(entries);
 				while (iter.HasNext)
 				{
@@ -202,9 +202,9 @@ namespace W3
 
 		public override void OnCellUnlocked(PartitionCell cell)
 		{
-			if (cell.HWbI().KWYQ() != null)
+			if (cell.GetAttachedData().KWYQ() != null)
 			{
-				W3e<oW3Z.j5oE> i2r = cell.HWbI().KWYQ();
+				W3e<oW3Z.j5oE> i2r = cell.GetAttachedData().KWYQ();
 				for (int i = 0; i < i2r.S3H(); i++)
 				{
 					i2r.G39(i).O5o1();

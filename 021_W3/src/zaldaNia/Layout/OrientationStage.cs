@@ -126,7 +126,7 @@ namespace zaldaNia.Layout
 			}
 			else if (ila is W3.FgTX)
 			{
-				layoutStageStack = ((W3.FgTX) ila).zgTz;
+				layoutStageStack = ((W3.FgTX) ila).Stages;
 			}
 			else if (ila is OrganicLayout)
 			{

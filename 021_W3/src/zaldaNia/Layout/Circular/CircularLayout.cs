@@ -104,12 +104,12 @@ namespace zaldaNia.Layout.Circular
                     throw new ArgumentException("Unknown partition layout style!");
             }
 
-            PartitionLayout.FromSketchMode = FromSketchMode;
-            PartitionLayout.AutomaticRadius = PartitionDescriptor.AutomaticRadius;
-            PartitionLayout.FixedRadius = PartitionDescriptor.FixedRadius;
-            PartitionLayout.InitialAngle = PartitionDescriptor.InitialAngle;
-            PartitionLayout.MinimumNodeDistance = PartitionDescriptor.MinimumNodeDistance;
-            PartitionLayout.MinimumRadius = PartitionDescriptor.MinimumRadius;
+            PartitionLayout.SetFromSketchMode(FromSketchMode);
+            PartitionLayout.SetAutomaticRadius(PartitionDescriptor.AutomaticRadius);
+            PartitionLayout.SetFixedRadius(PartitionDescriptor.FixedRadius);
+            PartitionLayout.SetInitialAngle(PartitionDescriptor.InitialAngle);
+            PartitionLayout.SetMinimumNodeDistance(PartitionDescriptor.MinimumNodeDistance);
+            PartitionLayout.SetMinimumRadius(PartitionDescriptor.MinimumRadius);
             if(PartitionDescriptor.Style == PartitionStyle.CompactDisk)
             {
                 RegisterMultiCycleLayoutWithLabelAwarenessConfiguration();
@@ -1238,7 +1238,7 @@ namespace zaldaNia.Layout.Circular
 
                     // arrange nodes of one partition on a circle
                     double angleInDegrees = 180d / this.currentGraph.Nodes.Count;
-                    PartitionLayout.InitialAngle = angleInDegrees;
+                    PartitionLayout.SetInitialAngle(angleInDegrees);
 
                     PartitionLayout.ConsiderBusses = considerBusses;
                     if(considerBusses)
@@ -2757,7 +2757,7 @@ namespace zaldaNia.Layout.Circular
             {
                 // replace the component layout stage to separate the partitions first
                 ComponentLayout registeredComponentLayout = this.ComponentLayout;
-                bool partitionComponentLayoutEnabled = PartitionLayout.ComponentLayout.Enabled;
+                bool partitionComponentLayoutEnabled = PartitionLayout.ComponentLayoutStage.Enabled;
                 GroupedComponentStage groupedStage = new GroupedComponentStage(registeredComponentLayout);
                 groupedStage.SetGroupSeparation(true);
                 int index = LayoutStages.Stack.IndexOf(registeredComponentLayout);
@@ -2765,8 +2765,8 @@ namespace zaldaNia.Layout.Circular
                 LayoutStages.Remove(registeredComponentLayout);
                 scope.AddRestoreAction(() => LayoutStages.Stack.Insert(index, registeredComponentLayout));
                 scope.AddRestoreAction(() => LayoutStages.Remove(groupedStage));
-                PartitionLayout.ComponentLayout.Enabled = false;
-                scope.AddRestoreAction(() => PartitionLayout.ComponentLayout.Enabled = partitionComponentLayoutEnabled);
+                PartitionLayout.ComponentLayoutStage.Enabled = false;
+                scope.AddRestoreAction(() => PartitionLayout.ComponentLayoutStage.Enabled = partitionComponentLayoutEnabled);
             }
 
             // Must be called before linking, so the labeling stages are configured for this run.

@@ -50,9 +50,9 @@ namespace zaldaNia.Layout.Organic {
 			CompactnessFactor = 0.4;
 			organicLayout.QgTL(multiscaleStopCriterion);
 
-			// Turns off every option in zgTz, leaving only the settings made by this class and its
+			// Turns off every option in Stages, leaving only the settings made by this class and its
 			// callers.
-			organicLayout.zgTz.DisableAll();
+			organicLayout.Stages.DisableAll();
 		}
 
 		/// <summary>
@@ -211,7 +211,7 @@ namespace zaldaNia.Layout.Organic {
 		/// are no other hints available.
 		/// </summary>
 		public double DefaultPreferredEdgeLength {
-			get => organicLayout.ogv7();
+			get => organicLayout.LengthParameter;
 			set {
 				// Zero is allowed; only negative lengths are rejected.
 				if (value < 0) {

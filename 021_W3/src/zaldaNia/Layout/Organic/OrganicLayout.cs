@@ -1730,11 +1730,11 @@ namespace zaldaNia.Layout.Organic
     private W3.FgTX CreateConstraintLayout(LayoutGraph graph, W3.lgP9 scope)
     {
       W3.FgTX layout = new W3.FgTX(false);
-      layout.zgTz.DisableAll();
+      layout.Stages.DisableAll();
       layout.rgTa(AllowMultiThreading);
       if (!scope.WgOl())
       {
-        layout.agTU(new W3.rgTg(scope));
+        layout.AddModule(new W3.rgTg(scope));
       }
       W3.tgjs forces;
       if (layoutGrid != null)
@@ -1767,7 +1767,7 @@ namespace zaldaNia.Layout.Organic
       layout.AgvX(DefaultPreferredEdgeLength);
       layout.UgvN(DefaultPreferredEdgeLength);
       layout.lgvA(Deterministic);
-      W3.ngw9 schedule = (W3.ngw9) layout.kgvx();
+      W3.ngw9 schedule = (W3.ngw9) layout.TerminationCriterion;
       if (stopDuration < TimeSpan.MaxValue)
       {
         // The schedule gets 80% of the quality share of the stop duration. For 30 s and a ratio of

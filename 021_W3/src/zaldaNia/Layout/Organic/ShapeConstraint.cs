@@ -35,7 +35,7 @@ namespace zaldaNia.Layout.Organic
         /// </summary>
         internal mgDh GetOrCreateRestriction(FgTX context)
         {
-            foreach (ygUt item in context.ogv3())
+            foreach (ygUt item in context.Forces)
             {
                 if (item is mgDh)
                 {

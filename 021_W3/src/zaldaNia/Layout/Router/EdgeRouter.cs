@@ -1046,7 +1046,7 @@ namespace zaldaNia.Layout.Router
         private void Route(LayoutGraph graph)
         {
             LogStart(W3.tYZ.r1d());
-            PartitionCell.RWbC();
+            PartitionCell.ResetIdCounter();
             routingData = new zaldaNia.Layout.Internal.EdgeRoutingData(graph, DefaultEdgeDescriptor, affectedEdges, true);
             startTime = W3.tYZ.wYB();
             try {
@@ -1552,7 +1552,7 @@ namespace zaldaNia.Layout.Router
 
                 var searchContext = new PathSearchContext(pathSearch, configuration);
                 if (unlimited) {
-                    searchContext.CW9V(long.MaxValue);
+                    searchContext.SetPrimaryMark(long.MaxValue);
                 }
                 else {
                     // The stop duration is split evenly over the edges that are routed, with at
@@ -1561,7 +1561,7 @@ namespace zaldaNia.Layout.Router
                     var timePerEdge = (long) StopDuration.TotalMilliseconds/Math.Max(1, routedEdgeCount);
                     //If the total time is very restricted, still allow for at least 100ms per path search.
                     var timeLimitPerSearch = Math.Max(100L, timePerEdge);
-                    searchContext.CW9V(timeLimitPerSearch);
+                    searchContext.SetPrimaryMark(timeLimitPerSearch);
                 }
 
                 var routingSucceeded = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
@@ -1569,9 +1569,9 @@ namespace zaldaNia.Layout.Router
                 foreach (var edgeGroup in GroupEdges(graph.Edges, routingData, false)) {
                     abortController.Check();
 
-                    searchContext.hW9n(edgeGroup);
+                    searchContext.SetEdges(edgeGroup);
                     if (unlimited) {
-                        searchContext.XW9q(long.MaxValue);
+                        searchContext.SetSecondaryMark(long.MaxValue);
                     }
                     else {
                         var remainingEdgeCount = routedEdgeCount - successfullyCalculatedEdges.Count;
@@ -1580,7 +1580,7 @@ namespace zaldaNia.Layout.Router
                         // edges left and 6000 ms remaining gets 1500 ms. If no edges are left, the
                         // group gets all of the remaining time.
                         var ratio = remainingEdgeCount > 0 ? (double) edgeGroup.Count/remainingEdgeCount : 1.0;
-                        searchContext.XW9q((long) (ratio * configuration.RemainingTime.TotalMilliseconds));
+                        searchContext.SetSecondaryMark((long) (ratio * configuration.RemainingTime.TotalMilliseconds));
                     }
 
                     pathSearch.JNiu(searchContext);
@@ -1917,27 +1917,27 @@ namespace zaldaNia.Layout.Router
             var sourceLayout = edge.Source.Layout;
             var sourceCandidates = portData?.TWqx(true);
             if (sourceCandidates == null || sourceCandidates.Count == 0) {
-                sourceIntervals.Add(CreateInterval(PartitionCell.QWad(Direction.Up), sourceLayout));
+                sourceIntervals.Add(CreateInterval(PartitionCell.ToSideOfMappedDirection(Direction.Up), sourceLayout));
                 sourceDirections.Add(Direction.Up);
-                sourceIntervals.Add(CreateInterval(PartitionCell.QWad(Direction.Down), sourceLayout));
+                sourceIntervals.Add(CreateInterval(PartitionCell.ToSideOfMappedDirection(Direction.Down), sourceLayout));
                 sourceDirections.Add(Direction.Down);
-                sourceIntervals.Add(CreateInterval(PartitionCell.QWad(Direction.Right), sourceLayout));
+                sourceIntervals.Add(CreateInterval(PartitionCell.ToSideOfMappedDirection(Direction.Right), sourceLayout));
                 sourceDirections.Add(Direction.Right);
-                sourceIntervals.Add(CreateInterval(PartitionCell.QWad(Direction.Left), sourceLayout));
+                sourceIntervals.Add(CreateInterval(PartitionCell.ToSideOfMappedDirection(Direction.Left), sourceLayout));
                 sourceDirections.Add(Direction.Left);
             }
             else {
                 foreach (var candidate in sourceCandidates) {
                     var direction = ToDirection(candidate.Side);
                     if (!candidate.IsConcrete) {
-                        sourceIntervals.Add(CreateInterval(PartitionCell.iWa2(candidate), sourceLayout));
+                        sourceIntervals.Add(CreateInterval(PartitionCell.GetSide(candidate), sourceLayout));
                         sourceDirections.Add(direction);
                     }
                     else {
                         //if the port is fixed, then use a zero-width interval.
                         var location = portData.vWqr(candidate, true);
                         var coordinate = W3.KPz.YOg(direction) ? location.Y : location.X;
-                        sourceIntervals.Add(CreateInterval(PartitionCell.iWa2(candidate), sourceLayout, coordinate, coordinate));
+                        sourceIntervals.Add(CreateInterval(PartitionCell.GetSide(candidate), sourceLayout, coordinate, coordinate));
                         sourceDirections.Add(direction);
                     }
                 }
@@ -1948,27 +1948,27 @@ namespace zaldaNia.Layout.Router
             var targetLayout = edge.Target.Layout;
             var targetCandidates = portData?.TWqx(false);
             if (targetCandidates == null || targetCandidates.Count == 0) {
-                targetIntervals.Add(CreateInterval(PartitionCell.FWaW(Direction.Up), targetLayout));
+                targetIntervals.Add(CreateInterval(PartitionCell.ToSide(Direction.Up), targetLayout));
                 targetDirections.Add(Direction.Up);
-                targetIntervals.Add(CreateInterval(PartitionCell.FWaW(Direction.Down), targetLayout));
+                targetIntervals.Add(CreateInterval(PartitionCell.ToSide(Direction.Down), targetLayout));
                 targetDirections.Add(Direction.Down);
-                targetIntervals.Add(CreateInterval(PartitionCell.FWaW(Direction.Right), targetLayout));
+                targetIntervals.Add(CreateInterval(PartitionCell.ToSide(Direction.Right), targetLayout));
                 targetDirections.Add(Direction.Right);
-                targetIntervals.Add(CreateInterval(PartitionCell.FWaW(Direction.Left), targetLayout));
+                targetIntervals.Add(CreateInterval(PartitionCell.ToSide(Direction.Left), targetLayout));
                 targetDirections.Add(Direction.Left);
             }
             else {
                 foreach (var candidate in targetCandidates) {
                     var direction = W3.KPz.MO2(ToDirection(candidate.Side));
                     if (!candidate.IsConcrete) {
-                        targetIntervals.Add(CreateInterval(PartitionCell.FWaW(direction), targetLayout));
+                        targetIntervals.Add(CreateInterval(PartitionCell.ToSide(direction), targetLayout));
                         targetDirections.Add(direction);
                     }
                     else {
                         //if the port is fixed, then use a zero-width interval.
                         var location = portData.vWqr(candidate, false);
                         var coordinate = W3.KPz.YOg(direction) ? location.Y : location.X;
-                        targetIntervals.Add(CreateInterval(PartitionCell.FWaW(direction), targetLayout, coordinate, coordinate));
+                        targetIntervals.Add(CreateInterval(PartitionCell.ToSide(direction), targetLayout, coordinate, coordinate));
                         targetDirections.Add(direction);
                     }
                 }
@@ -2126,7 +2126,7 @@ namespace zaldaNia.Layout.Router
 
         private void ReleasePorts(Edge edge, PathSearchContext context)
         {
-            var result = context.MW9I().AWac(edge);
+            var result = context.GetPathSearchResults().AWac(edge);
             var portData = context.Configuration.xW9i(edge);
             portData.nWqG(result, true);
             portData.nWqG(result, false);
@@ -2137,7 +2137,7 @@ namespace zaldaNia.Layout.Router
             var graph = configuration.Graph;
             var results = context.KW9C();
             // This is switched back off at the end of the method.
-            context.gW90(true);
+            context.SetMarked(true);
             IMapper<object, List<W3.oW3Z.j5oE>> selections = graph.Context.GetData<IMapper<object, List<W3.oW3Z.j5oE>>>(SelectionDataKey);
 
             //make changes visible to the path search context
@@ -2155,7 +2155,7 @@ namespace zaldaNia.Layout.Router
                 foreach (var edge in edgeGroup) {
                     var key = context.RW9H(edge);
                     ReleasePorts(edge, context);
-                    context.MW9I().kWa9(context, edge, null);
+                    context.GetPathSearchResults().kWa9(context, edge, null);
                     var selection = selections[key];
                     previousSelections[key] = selection;
                     selections[key] = null;
@@ -2164,7 +2164,7 @@ namespace zaldaNia.Layout.Router
                     }
                 }
 
-                context.hW9n(edgeGroup);
+                context.SetEdges(edgeGroup);
                 GetPathSearch().JNiu(context);
 
                 // Check for success and undo the routing if needed.
@@ -2201,7 +2201,7 @@ namespace zaldaNia.Layout.Router
                 GetCostModel().qNob(reroutedEdges, results);
             }
 
-            context.gW90(false);
+            context.SetMarked(false);
         }
 
         [CanBeNull]

@@ -66,7 +66,7 @@ namespace zaldaNia.Layout.Router
       base.FinalizeCurrentEdge();
 
       Graph.Edge current = Context.CurrentEdge;
-      PathSearchResult result = Context.MW9I().AWac(current);
+      PathSearchResult result = Context.GetPathSearchResults().AWac(current);
 
       // A path that ends at its start entrance records nothing, so a later parallel edge gets no
       // penalty from it.
@@ -89,7 +89,7 @@ namespace zaldaNia.Layout.Router
 
       // Applies only when a parallel edge was routed before and both request checks pass;
       // otherwise the start costs nothing extra.
-      if (hasRoutedPredecessor && request.rWcJ() && request.yWcT())
+      if (hasRoutedPredecessor && request.IsSourceOriginal() && request.IsTargetOriginal())
       {
         RectD entranceBounds = entrance.PreviousEntrance.Cell.Bounds;
         RectD combinedTargetCell = Context.CombinedTargetCell.Bounds;

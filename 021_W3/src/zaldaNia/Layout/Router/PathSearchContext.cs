@@ -237,7 +237,7 @@ namespace zaldaNia.Layout.Router
 				// ResetSourceCells set it back to null so it is rebuilt on the next read.
 				if (combinedSourceCell == null)
 				{
-					combinedSourceCell = PartitionCell.sWbz (sourceCells) ;
+					combinedSourceCell = PartitionCell.CreateEnclosingCell (sourceCells) ;
 				}
 				return combinedSourceCell;
 			}
@@ -300,7 +300,7 @@ namespace zaldaNia.Layout.Router
 				// Lazy cache; AddTargetCell and ResetTargetCells invalidate it.
 				if (combinedTargetCell == null)
 				{
-					combinedTargetCell = PartitionCell.sWbz (targetCells) ;
+					combinedTargetCell = PartitionCell.CreateEnclosingCell (targetCells) ;
 				}
 				return combinedTargetCell;
 			}

@@ -275,7 +275,7 @@ namespace zaldaNia.Layout.Router
 				for (int i = 0 ; i < edgeCellInfos.Length ; i++)
 				{
 					EdgeCellInfo edgeCellInfo = edgeCellInfos[i];
-					edgeCellInfo.Cell.HWbI () .GWYm (edgeCellInfo, this, a) ;
+					edgeCellInfo.Cell.GetAttachedData () .GWYm (edgeCellInfo, this, a) ;
 				}
 			}
 			else

@@ -76,8 +76,8 @@ namespace zaldaNia.Layout.Router
 					}
 					else
 					{
-						PartitionCell.y5UC location = PartitionCell.FWaW (direction) ;
-						OrthogonalInterval enterInterval = nextCellInfo.VW1e ().eWb4 (location) ;
+						PartitionCell.y5UC location = PartitionCell.ToSide (direction) ;
+						OrthogonalInterval enterInterval = nextCellInfo.VW1e ().GetSideInterval (location) ;
 						cellEntrance2.EnterInterval = new OrthogonalInterval (nextCellInfo.uWfK () , enterInterval.Location, enterInterval.Vertical) ;
 						cellEntrance2.UWYC (cellEntrance.uWYB () || cellEntrance.EnterDirection != direction) ;
 						// The running bend count becomes the segment index of the next cell info.
@@ -135,9 +135,9 @@ namespace zaldaNia.Layout.Router
 				// than one entrance.
 				if (cellEntrance != null && pathSearchResult.CellEntranceCount > 1)
 				{
-					cellEntrance.KW1g = true;
+					cellEntrance.Reached = true;
 					CellEntrance cellEntrance2 = pathSearchResult.GetEntrance (0) ;
-					cellEntrance2.KW1g = true;
+					cellEntrance2.Reached = true;
 					// A leading entrance without a predecessor is a start marker; it is skipped
 					// and never copied.
 					if (cellEntrance2.PreviousEntrance == null)
@@ -322,10 +322,10 @@ namespace zaldaNia.Layout.Router
 				flag3 = cell.MaxY <= targetCell.MinY + 1E-06;
 			}
 			direction = (flag ? enterDirection.Value : (flag2 ? KPz.lOd (enterDirection.Value) : (flag3 ? KPz.BOW (enterDirection.Value) : KPz.MO2 (enterDirection.Value)))) ;
-			PartitionCell.y5UC location = PartitionCell.QWad (direction) ;
-			PartitionCell.y5UC location2 = PartitionCell.FWaW (direction) ;
-			OrthogonalInterval orthogonalInterval = cell.eWb4 (location) ;
-			OrthogonalInterval orthogonalInterval2 = targetCell.eWb4 (location2) ;
+			PartitionCell.y5UC location = PartitionCell.ToSideOfMappedDirection (direction) ;
+			PartitionCell.y5UC location2 = PartitionCell.ToSide (direction) ;
+			OrthogonalInterval orthogonalInterval = cell.GetSideInterval (location) ;
+			OrthogonalInterval orthogonalInterval2 = targetCell.GetSideInterval (location2) ;
 			// When exit and entry lie on the same axis, the exit range is narrowed to the range
 			// the path entered with, so no lateral offset is introduced.
 			if (KPz.YOg (enterDirection.Value) == KPz.YOg (direction))
@@ -344,7 +344,7 @@ namespace zaldaNia.Layout.Router
 				{
 					continue;
 				}
-				OrthogonalInterval orthogonalInterval4 = partitionCell2.eWb4 (location2) ;
+				OrthogonalInterval orthogonalInterval4 = partitionCell2.GetSideInterval (location2) ;
 				if (!orthogonalInterval.Intersects (orthogonalInterval4, 0.0))
 				{
 					continue;

@@ -136,7 +136,7 @@ namespace zaldaNia.Layout.Tree
             {
                 return null;
             }
-            return CompactSubtreePlacer.atA(graph).I6R(node).n530();
+            return CompactSubtreePlacer.atA(graph).GetLayoutData(node).n530();
         }
 
         internal static TreeLayout atA(Graph.LayoutGraph graph)

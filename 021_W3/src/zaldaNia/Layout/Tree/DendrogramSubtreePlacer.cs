@@ -118,7 +118,7 @@ namespace zaldaNia.Layout.Tree
             }
 
             //position root
-            rootChildStemEdge = TreeLayout.E6C(nodeSubtreeShape.K5Rr(), graph);
+            rootChildStemEdge = TreeLayout.GetCriticalOutEdge(nodeSubtreeShape.K5Rr(), graph);
             if (rootChildStemEdge != null)
             {
                 rootRootX = rootChildStemEdge.Target.Layout.CenterX;

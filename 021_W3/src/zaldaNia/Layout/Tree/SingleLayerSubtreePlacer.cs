@@ -208,7 +208,7 @@ namespace zaldaNia.Layout.Tree
             // A leaf only contributes its node shape, with no edges to route.
             if (localRoot.OutDegree == 0)
             {
-                resultSubtreeShape = GetNodeShape(localRoot);
+                resultSubtreeShape = CreateDefaultSubtreeShape(localRoot);
 
             }
             else
@@ -227,7 +227,7 @@ namespace zaldaNia.Layout.Tree
                 int edgeGroupCountBefore = 0;
 
                 TreeLayout.SubtreeShape lastSubtreeShape = null;
-                resultSubtreeShape = GetNodeShape(localRoot);
+                resultSubtreeShape = CreateDefaultSubtreeShape(localRoot);
                 double childForkCoordinate = 0;
                 double rootForkCoordinate = 0;
                 if (IsVertical())
@@ -439,7 +439,7 @@ namespace zaldaNia.Layout.Tree
                         double busOffset = 0;
                         // A critical edge overrides every root alignment. The root is centred on
                         // that child's node so the critical path stays straight.
-                        Edge criticalEdge = TreeLayout.GetCriticalEdge(resultSubtreeShape.GetRoot(), graph);
+                        Edge criticalEdge = TreeLayout.GetCriticalOutEdge(resultSubtreeShape.GetRoot(), graph);
                         if (criticalEdge != null)
                         {
                             horizontalOffset = criticalEdge.Target.Layout.CenterX - localRootShape.CenterX;
@@ -813,7 +813,7 @@ namespace zaldaNia.Layout.Tree
 
                         double busOffset = 0;
                         double verticalOffset;
-                        Edge criticalEdge = TreeLayout.GetCriticalEdge(resultSubtreeShape.GetRoot(), graph);
+                        Edge criticalEdge = TreeLayout.GetCriticalOutEdge(resultSubtreeShape.GetRoot(), graph);
                         if (criticalEdge != null)
                         {
                             verticalOffset = criticalEdge.Target.Layout.CenterY - localRootShape.CenterY;
@@ -1032,7 +1032,7 @@ namespace zaldaNia.Layout.Tree
         }
 
         [CanBeNull]
-        private TreeLayout.SubtreeShape GetNodeShape([NotNull] Node node)
+        private TreeLayout.SubtreeShape CreateDefaultSubtreeShape([NotNull] Node node)
         {
             return nodeLayoutProvider[node];
         }

@@ -1029,7 +1029,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
           {
             // For each node the shape is the layout's modified node shape, extended by an
             // assistant bus when assistant nodes are used, except for the representative.
-            SubtreeShape shape = layout.ModifyNodeShape(node, layout.GetNodeShape(node));
+            SubtreeShape shape = layout.ModifyNodeShape(node, layout.CreateDefaultSubtreeShape(node));
             if (layout.HasAssistantNodes())
             {
               if (!ReferenceEquals(node, representative))
