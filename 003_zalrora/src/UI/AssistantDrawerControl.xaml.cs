@@ -48,7 +48,7 @@ namespace zalrora.UI
 			InitializeComponent();
 			// The XAML resolves brushes through DynamicResource, so the theme can be applied after
 			// the tree is built.
-			JalnenexTheme.Apply(this);
+			StandardColours.ApplyTo(this);
 			// The drawer's header carries New and Settings; the chat's own inline actions hide.
 			Chat.InlineActionsVisible = false;
 			ConversationRegion.Content = Chat;
@@ -127,9 +127,16 @@ namespace zalrora.UI
 			PrecheckSection.Refresh();
 		}
 
+		/// <summary>A project switch begins: the rail shows it loading until the switch ends.</summary>
+		public void OnProjectLoading(string projectName)
+		{
+			HistoryRail.ShowProjectLoading(string.IsNullOrWhiteSpace(projectName) ? null : $"Loading {projectName}...");
+		}
+
 		public void OnProjectChanged(string pathOrName)
 		{
 			SetProjectName(pathOrName);
+			HistoryRail.EndProjectLoading();
 			// A precheck result belongs to the drawing it ran on, so a project change sends it
 			// back to not run.
 			Precheck?.ResetToNotRun();
@@ -485,7 +492,7 @@ namespace zalrora.UI
 		{
 			try
 			{
-				await Chat.StartDesignReviewAsync();
+				await Chat.StartReviewAsync();
 			}
 			catch (Exception ex)
 			{

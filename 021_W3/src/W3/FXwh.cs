@@ -83,5 +83,15 @@ namespace W3
     }
 
     public override string ToString() => "(" + x + ", " + y + ")";
+
+    /// <summary>A copy of the vector.</summary>
+    internal FXwh(FXwh other) : this(other.x, other.y)
+    {
+    }
+
+    /// <summary>The vector from the origin to the point.</summary>
+    internal FXwh(PointD point) : this(point.X, point.Y)
+    {
+    }
   }
 }
