@@ -168,7 +168,7 @@ namespace W3
         internal static readonly NodeDataKey<ILayoutAlgorithm> RecursiveGroupNodeLayoutDataKey = new NodeDataKey<ILayoutAlgorithm>("zaldaNia.Layout.Grouping.RecursiveGroupLayout.GroupNodeLayoutDataKey", null);
         internal static readonly EdgeDataKey<object> RecursiveGroupSourceSplitIdDataKey = new EdgeDataKey<object>("zaldaNia.Layout.Grouping.RecursiveGroupLayout.SourceSplitIdDataKey", null);
         internal static readonly EdgeDataKey<object> RecursiveGroupTargetSplitIdDataKey = new EdgeDataKey<object>("zaldaNia.Layout.Grouping.RecursiveGroupLayout.TargetSplitIdDataKey", null);
-        internal static readonly ValueDataKey<w7l8> AspectRatioGroupingSupportDataKey = new ValueDataKey<w7l8>("zaldaNia.Layout.Hierarchical.AspectRatioComponentLayerer.GroupingSupportDataKey");
+        internal static readonly ValueDataKey<GroupingSupport> AspectRatioGroupingSupportDataKey = new ValueDataKey<GroupingSupport>("zaldaNia.Layout.Hierarchical.AspectRatioComponentLayerer.GroupingSupportDataKey");
         internal static readonly EdgeDataKey<object> AutoEdgeGroupTestSourceGroupIdDataKey = new EdgeDataKey<object>("zaldaNia.Layout.Hierarchical.AutoEdgeGroupConstraintHandler.TestSourceGroupIdDataKey", null);
         internal static readonly EdgeDataKey<object> AutoEdgeGroupTestTargetGroupIdDataKey = new EdgeDataKey<object>("zaldaNia.Layout.Hierarchical.AutoEdgeGroupConstraintHandler.TestTargetGroupIdDataKey", null);
         internal static readonly NodeDataKey<bool> BfsLayererCoreNodesDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Hierarchical.BFSLayerer.CoreNodesDataKey", false);
@@ -245,7 +245,7 @@ namespace W3
         internal static readonly ValueDataKey<U7Oa> CoreConstraintSupportDataKey = new ValueDataKey<U7Oa>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.ConstraintSupportDataKey");
         internal static readonly EdgeDataKey<HierarchicalLayoutEdgeDescriptor> CoreEdgeDescriptorDataKey = new EdgeDataKey<HierarchicalLayoutEdgeDescriptor>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.EdgeDescriptorDataKey", null);
         internal static readonly ValueDataKey<S7Yt> CoreGridSupportDataKey = new ValueDataKey<S7Yt>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.GridSupportDataKey");
-        internal static readonly ValueDataKey<w7l8> CoreGroupingSupportDataKey = new ValueDataKey<w7l8>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.GroupingSupportDataKey");
+        internal static readonly ValueDataKey<GroupingSupport> CoreGroupingSupportDataKey = new ValueDataKey<GroupingSupport>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.GroupingSupportDataKey");
         internal static readonly EdgeDataKey<bool> CoreIgnoreHorizontalCollinearBendsDataKey = new EdgeDataKey<bool>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.IgnoreHorizontalCollinearBendsDataKey", false);
         internal static readonly NodeDataKey<bool> CoreIncrementalNodesDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.IncrementalNodesDataKey", false);
         /// <summary>
@@ -604,5 +604,17 @@ namespace W3
         /// </summary>
         internal static readonly EdgeDataKey<IList<string>> EdgeInfoDataKey = new EdgeDataKey<IList<string>>("YTF.Core.Helpers.NodeEdgeInfoSupport.EdgeInfoDataKey", null);
         internal static readonly NodeDataKey<IList<string>> NodeInfoDataKey = new NodeDataKey<IList<string>>("YTF.Core.Helpers.NodeEdgeInfoSupport.NodeInfoDataKey", null);
+        // Keys of the hierarchical layout and its core, the recursive group layout and the node enlarger.
+        internal static readonly ValueDataKey<zaldaNia.Layout.Grouping.Mapper<Node, LayoutGrid>> GridMapperDataKey = new ValueDataKey<zaldaNia.Layout.Grouping.Mapper<Node, LayoutGrid>>("zaldaNia.Layout.Grouping.RecursiveGroupLayout.GridMapperDataKey");
+        internal static readonly EdgeDataKey<HierarchicalLayoutEdgeDescriptor> EdgeDescriptor = new EdgeDataKey<HierarchicalLayoutEdgeDescriptor>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.EdgeDescriptorDataKey", null);
+        internal static readonly NodeDataKey<HierarchicalLayoutNodeDescriptor> NodeDescriptor = new NodeDataKey<HierarchicalLayoutNodeDescriptor>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.NodeDescriptorDataKey", null);
+        internal static readonly NodeDataKey<LayoutItemInfo> NodeInfo = new NodeDataKey<LayoutItemInfo>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.NodeInfoDataKey", null);
+        internal static readonly NodeDataKey<LayoutItemInfo> AuxiliaryNodeInfo = new NodeDataKey<LayoutItemInfo>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.AuxiliaryNodeInfoDataKey", null);
+        internal static readonly EdgeDataKey<LayoutItemInfo> EdgeInfo = new EdgeDataKey<LayoutItemInfo>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.EdgeInfoDataKey", null);
+        internal static readonly NodeDataKey<NodeEnlarger.EnlargedNode> EnlargedNodeKey = new NodeDataKey<NodeEnlarger.EnlargedNode>("W3.NodeEnlarger.NodeInfoKey");
+        internal static readonly ValueDataKey<SizeD> GroupSize = new ValueDataKey<SizeD>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.GroupSizeDataKey");
+        internal static readonly ValueDataKey<GridSpacingInfo> GridSpacing = new ValueDataKey<GridSpacingInfo>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.GridSpacingDataKey");
+        internal static readonly EdgeDataKey<bool> RecursiveEdges = new EdgeDataKey<bool>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.RecursiveEdgesDataKey", false);
+        internal static readonly ValueDataKey<double> MinimumDistance = new ValueDataKey<double>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.MinimumDistanceDataKey");
     }
 }

@@ -20,7 +20,7 @@ namespace W3
 
         private readonly L7KC sameLayerRouter;
 
-        private readonly w7l8 groupHandler;
+        private readonly GroupingSupport groupHandler;
 
         private readonly LayoutGrid grid;
 
@@ -85,7 +85,7 @@ namespace W3
         /// </summary>
         private LayoutGrid.Row previousRow;
 
-        internal M7gq(L7KC sameLayerRouter, w7l8 groupHandler, LayoutGrid grid, S7Yt snapper, k7O2 slopeFilter, i7fV layerHelper, bool flipped)
+        internal M7gq(L7KC sameLayerRouter, GroupingSupport groupHandler, LayoutGrid grid, S7Yt snapper, k7O2 slopeFilter, i7fV layerHelper, bool flipped)
         {
             sideProxies = new List<Node>();
             sameLayerSideProxies = new List<Node>();
@@ -264,7 +264,7 @@ namespace W3
                             // is created for it.
                             if (bounds.HasValue && (bounds.Value.Height > 0.0 || bounds.Value.Width > 0.0))
                             {
-                                directSameLayerNodes.Add(itemFactory.j7O6(layer, bounds.Value, directSameLayerEdges.ToArray()));
+                                directSameLayerNodes.Add(itemFactory.CreateDistanceNode(layer, bounds.Value, directSameLayerEdges.ToArray()));
                                 // The factory call is followed by treating the layer's last cell
                                 // as the new node. That cell is moved to sit just before the
                                 // current node, which places it between the two nodes it connects.
@@ -321,13 +321,13 @@ namespace W3
                             sameLayerEdge.nXXc();
                             // Edges whose port is on the top or bottom, or matches the third
                             // excluded check, need no side proxy and are left alone.
-                            if (candidate != null && !candidate.Sjk() && !candidate.njF() && !candidate.IjZ())
+                            if (candidate != null && !candidate.IsOnTopSide && !candidate.IsOnBottomSide && !candidate.IsOnAllSides)
                             {
                                 // Edges are sorted into twelve lists by port side (left or right),
                                 // by the direction the opposite end lies in, and by whether the
                                 // edge runs above or below. The later insertion order depends on
                                 // this split.
-                                if (candidate.yjV())
+                                if (candidate.IsOnRightSide)
                                 {
                                     if (positionDelta < 0)
                                     {
@@ -380,13 +380,13 @@ namespace W3
                         for (Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
                         {
                             HierarchicalLayoutEdgeContext inEdgeContext = context.GetEdgeContext(inEdge);
-                            if (inEdgeContext.SelectedTargetPortCandidate != null && !inEdgeContext.SelectedTargetPortCandidate.Sjk())
+                            if (inEdgeContext.SelectedTargetPortCandidate != null && !inEdgeContext.SelectedTargetPortCandidate.IsOnTopSide)
                             {
-                                if (inEdgeContext.SelectedTargetPortCandidate.Xj0())
+                                if (inEdgeContext.SelectedTargetPortCandidate.IsOnLeftSide)
                                 {
                                     leftInEdges.Add(inEdge);
                                 }
-                                else if (inEdgeContext.SelectedTargetPortCandidate.yjV())
+                                else if (inEdgeContext.SelectedTargetPortCandidate.IsOnRightSide)
                                 {
                                     rightInEdges.Add(inEdge);
                                 }
@@ -398,13 +398,13 @@ namespace W3
                         for (Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
                         {
                             HierarchicalLayoutEdgeContext outEdgeContext = context.GetEdgeContext(outEdge);
-                            if (outEdgeContext.SelectedSourcePortCandidate != null && !outEdgeContext.SelectedSourcePortCandidate.njF())
+                            if (outEdgeContext.SelectedSourcePortCandidate != null && !outEdgeContext.SelectedSourcePortCandidate.IsOnBottomSide)
                             {
-                                if (outEdgeContext.SelectedSourcePortCandidate.Xj0())
+                                if (outEdgeContext.SelectedSourcePortCandidate.IsOnLeftSide)
                                 {
                                     leftOutEdges.Add(outEdge);
                                 }
-                                else if (outEdgeContext.SelectedSourcePortCandidate.yjV())
+                                else if (outEdgeContext.SelectedSourcePortCandidate.IsOnRightSide)
                                 {
                                     rightOutEdges.Add(outEdge);
                                 }
@@ -721,7 +721,7 @@ namespace W3
                 LayoutPortCandidate candidate = ((associatedNode == associatedEdge.Source) ? context.GetEdgeContext(associatedEdge).SelectedSourcePortCandidate : context.GetEdgeContext(associatedEdge).SelectedTargetPortCandidate);
                 // Only side ports on a node whose context carries shape border lines need this
                 // step.
-                if (candidate != null && (candidate.yjV() || candidate.Xj0()) && associatedContext is Q7Z9 shapedContext)
+                if (candidate != null && (candidate.IsOnRightSide || candidate.IsOnLeftSide) && associatedContext is Q7Z9 shapedContext)
                 {
                     PointD topLeft = node.Layout.TopLeft;
                     BorderLine upperLine = shapedContext.v7Zc(0, layout);
@@ -767,7 +767,7 @@ namespace W3
             for (int i = 0; i < directSameLayerNodes.Count; i++)
             {
                 Node node = directSameLayerNodes[i];
-                itemFactory.d7OB(node);
+                itemFactory.DestroyDistanceNode(node);
             }
 
             directSameLayerNodes.Clear();
@@ -849,7 +849,7 @@ namespace W3
         {
             LayoutPortCandidate sourceCandidate = edgeContext.SelectedSourcePortCandidate;
             LayoutPortCandidate targetCandidate = edgeContext.SelectedTargetPortCandidate;
-            if (sourceCandidate != null && targetCandidate != null && !sourceCandidate.IjZ() && !targetCandidate.IjZ() && ((sourceCandidate.njF() && targetCandidate.Sjk()) || (sourceCandidate.Sjk() && targetCandidate.njF())))
+            if (sourceCandidate != null && targetCandidate != null && !sourceCandidate.IsOnAllSides && !targetCandidate.IsOnAllSides && ((sourceCandidate.IsOnBottomSide && targetCandidate.IsOnTopSide) || (sourceCandidate.IsOnTopSide && targetCandidate.IsOnBottomSide)))
             {
                 sameLayerSwitchProxies.Add(context.ItemFactory.CreateSameLayerSwitchProxy(layer, edge));
             }
@@ -863,13 +863,13 @@ namespace W3
         {
             if (node == edge.Target)
             {
-                if (edgeContext.SelectedTargetPortCandidate != null && edgeContext.SelectedTargetPortCandidate.njF())
+                if (edgeContext.SelectedTargetPortCandidate != null && edgeContext.SelectedTargetPortCandidate.IsOnBottomSide)
                 {
                     Edge item = context.ItemFactory.CreateSameLayerProxyEdge(layer, edge, node);
                     sameLayerProxyEdges.Add(item);
                 }
             }
-            else if (edgeContext.SelectedSourcePortCandidate != null && edgeContext.SelectedSourcePortCandidate.Sjk())
+            else if (edgeContext.SelectedSourcePortCandidate != null && edgeContext.SelectedSourcePortCandidate.IsOnTopSide)
             {
                 Edge item2 = context.ItemFactory.CreateSameLayerProxyEdge(layer, edge, node);
                 sameLayerProxyEdges.Add(item2);
@@ -1218,7 +1218,7 @@ namespace W3
                 {
                     channel.v7ih(upperBorder);
                     sameLayerRouter.W7bL(graph, channel, layer, true, offset, layerHelper);
-                    groupHandler.X7u7(channel, layer, true, offset);
+                    groupHandler.UpdateBorderLine(channel, layer, true, offset);
                     layerHelper.E70D(channel, layer, context);
                     currentRow = layer.Row;
                     if (currentRow != null)
@@ -1229,7 +1229,7 @@ namespace W3
                     channel.i7i5();
                     sameLayerRouter.k7b8(graph, channel, layer, true, 0.0);
                     sameLayerRouter.i7bX(graph, lowerBorder, layer, 0.0, directEdgeNodes);
-                    groupHandler.z7uX(channel, layer, true, 0.0);
+                    groupHandler.UpdateGroupBorderDistances(channel, layer, true, 0.0);
                     if (currentRow != null)
                     {
                         double rowPosition = channel.C7ie(currentRow);
@@ -1254,7 +1254,7 @@ namespace W3
                 }
 
                 sameLayerRouter.W7bL(graph, channel, layer, false, offset, layerHelper);
-                groupHandler.X7u7(channel, layer, false, offset);
+                groupHandler.UpdateBorderLine(channel, layer, false, offset);
                 layerHelper.E70D(channel, layer, context);
                 // The channel starts at the snapped lowest point of everything above it.
                 double channelTop = snapper.i7Yh(lowerBorder.MaxValue);
@@ -1341,7 +1341,7 @@ namespace W3
                     // connector layers, no spacing is added.
                     double minimumExtraDistance = 0.0 - lowerBorder.GetDistanceTo(targetBorder) + (IsGroupConnectorPair(layer.Type, nextLayer.Type) ? 0.0 : P77k());
                     sameLayerRouter.W7bL(graph, channel, targetLayer, true, offset, layerHelper);
-                    groupHandler.X7u7(channel, targetLayer, true, offset);
+                    groupHandler.UpdateBorderLine(channel, targetLayer, true, offset);
                     layerHelper.E70D(channel, targetLayer, context);
                     bool hasPolylineEdges = false;
                     if (!hasSourceGroupLayer && !hasTargetGroupLayer)
@@ -1485,7 +1485,7 @@ namespace W3
                         for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
-                            if (groupHandler.F7uH(groupNode))
+                            if (groupHandler.IsBorderNode(groupNode))
                             {
                                 continue;
                             }
@@ -1635,7 +1635,7 @@ namespace W3
                         for (ListCell<Node> cell = secondNextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
-                            if (groupHandler.F7uH(groupNode))
+                            if (groupHandler.IsBorderNode(groupNode))
                             {
                                 continue;
                             }
@@ -1719,7 +1719,7 @@ namespace W3
                         for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
-                            if (groupHandler.F7uH(groupNode))
+                            if (groupHandler.IsBorderNode(groupNode))
                             {
                                 continue;
                             }
@@ -1883,7 +1883,7 @@ namespace W3
                         for (ListCell<Node> cell = secondNextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
-                            if (groupHandler.F7uH(groupNode))
+                            if (groupHandler.IsBorderNode(groupNode))
                             {
                                 continue;
                             }
@@ -1951,7 +1951,7 @@ namespace W3
                         for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
-                            if (groupHandler.F7uH(groupNode))
+                            if (groupHandler.IsBorderNode(groupNode))
                             {
                                 continue;
                             }
@@ -2053,7 +2053,7 @@ namespace W3
                         for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
-                            if (groupHandler.F7uH(groupNode))
+                            if (groupHandler.IsBorderNode(groupNode))
                             {
                                 continue;
                             }
@@ -2174,7 +2174,7 @@ namespace W3
                         for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
-                            if (groupHandler.F7uH(groupNode))
+                            if (groupHandler.IsBorderNode(groupNode))
                             {
                                 continue;
                             }
@@ -2278,7 +2278,7 @@ namespace W3
                         for (ListCell<Node> cell = nextLayer.Nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node groupNode = cell.Info;
-                            if (groupHandler.F7uH(groupNode))
+                            if (groupHandler.IsBorderNode(groupNode))
                             {
                                 continue;
                             }
@@ -2417,7 +2417,7 @@ namespace W3
 
                     sameLayerRouter.k7b8(graph, channel, targetLayer, true, offset);
                     sameLayerRouter.i7bX(graph, lowerBorder, targetLayer, offset, directEdgeNodes);
-                    groupHandler.z7uX(channel, targetLayer, true, offset);
+                    groupHandler.UpdateGroupBorderDistances(channel, targetLayer, true, offset);
                 }
                 else
                 {
@@ -2445,7 +2445,7 @@ namespace W3
 
                 sameLayerRouter.k7b8(graph, channel, layer, false, 0.0);
                 sameLayerRouter.i7bX(graph, lowerBorder, layer, 0.0, directEdgeNodes);
-                groupHandler.z7uX(channel, layer, false, 0.0);
+                groupHandler.UpdateGroupBorderDistances(channel, layer, false, 0.0);
                 if (currentRow != null)
                 {
                     double rowBottom = channel.C7ie(currentRow);
@@ -2490,7 +2490,7 @@ namespace W3
                 return null;
             }
 
-            return groupHandler.P7uZ(groupNode);
+            return groupHandler.GetGroupData(groupNode);
         }
 
         private S715 GetGroupRecordOfNode(Node node, HierarchicalLayoutContext context)
@@ -2768,7 +2768,7 @@ namespace W3
                 return y;
             }
 
-            S715 groupRecord = groupHandler.P7uZ(nodeContext.GroupNode);
+            S715 groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
             P7Qi.KynP segment = channel.W7QJ(groupRecord);
             return Math.Max(y, (segment == null) ? groupRecord.r7ll : segment.fynV);
         }
@@ -2784,7 +2784,7 @@ namespace W3
                 return y;
             }
 
-            S715 groupRecord = groupHandler.P7uZ(nodeContext.GroupNode);
+            S715 groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
             P7Qi.KynP segment = channel.W7QJ(groupRecord);
             if (segment != null)
             {
@@ -2820,18 +2820,18 @@ namespace W3
                     HierarchicalLayoutNodeType targetType = targetContext.Type;
                     if (sourceType == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup)
                     {
-                        channel.L7Qt(groupHandler.P7uZ(sourceContext.GroupNode), groupId, 1);
+                        channel.L7Qt(groupHandler.GetGroupData(sourceContext.GroupNode), groupId, 1);
                     }
                     else if (targetType == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup)
                     {
-                        channel.L7Qt(groupId, groupHandler.P7uZ(targetContext.GroupNode), 1);
+                        channel.L7Qt(groupId, groupHandler.GetGroupData(targetContext.GroupNode), 1);
                     }
                     else if (sourceType == HierarchicalLayoutNodeType.SideProxy)
                     {
                         HierarchicalLayoutNodeContext associatedContext = context.GetNodeContext(sourceContext.AssociatedNode);
                         if (associatedContext.Type == HierarchicalLayoutNodeType.GroupBegin || associatedContext.Type == HierarchicalLayoutNodeType.GroupEnd)
                         {
-                            channel.L7Qt(groupHandler.P7uZ(associatedContext.GroupNode), groupId, 1);
+                            channel.L7Qt(groupHandler.GetGroupData(associatedContext.GroupNode), groupId, 1);
                         }
                     }
                     else if (targetType == HierarchicalLayoutNodeType.SideProxy)
@@ -2839,7 +2839,7 @@ namespace W3
                         HierarchicalLayoutNodeContext associatedContext2 = context.GetNodeContext(targetContext.AssociatedNode);
                         if (associatedContext2.Type == HierarchicalLayoutNodeType.GroupBegin || associatedContext2.Type == HierarchicalLayoutNodeType.GroupEnd)
                         {
-                            channel.L7Qt(groupId, groupHandler.P7uZ(targetContext.GroupNode), 1);
+                            channel.L7Qt(groupId, groupHandler.GetGroupData(targetContext.GroupNode), 1);
                         }
                     }
 
@@ -2847,11 +2847,11 @@ namespace W3
                     {
                         if (sourceType == HierarchicalLayoutNodeType.ProxyForContentEdgeAtGroup)
                         {
-                            channel.L7Qt(groupHandler.P7uZ(sourceContext.GroupNode), groupId, 1);
+                            channel.L7Qt(groupHandler.GetGroupData(sourceContext.GroupNode), groupId, 1);
                         }
                         else if (targetType == HierarchicalLayoutNodeType.ProxyForContentEdgeAtGroup)
                         {
-                            channel.L7Qt(groupId, groupHandler.P7uZ(targetContext.GroupNode), 1);
+                            channel.L7Qt(groupId, groupHandler.GetGroupData(targetContext.GroupNode), 1);
                         }
                     }
                 }
@@ -2922,7 +2922,7 @@ namespace W3
 
         private double GetOctilinearSegmentLength(HierarchicalLayoutContext context, Edge edge)
         {
-            return HierarchicalLayoutCore.H7MV(context.GetEdgeContext(edge));
+            return HierarchicalLayoutCore.GetEdgeConnectionOffset(context.GetEdgeContext(edge));
         }
 
         private bool IsOctilinear(HierarchicalLayoutContext context, Edge edge)
@@ -3499,7 +3499,7 @@ namespace W3
             }
 
             // The group handler may adjust the shift so that groups keep the layer distance.
-            shift = groupHandler.E7uK(channel, layerDistance, shift);
+            shift = groupHandler.EnsureDistance(channel, layerDistance, shift);
             if (currentRow != null)
             {
                 double rowBoundary = channel.C7ie(currentRow);
@@ -3735,7 +3735,7 @@ namespace W3
                 {
                     // Octilinear side runs start with a 45-degree piece, so the outline slopes by
                     // the same run as that piece.
-                    double slopeWidth = HierarchicalLayoutCore.H7MV(edgeContext) / Sqrt2;
+                    double slopeWidth = HierarchicalLayoutCore.GetEdgeConnectionOffset(edgeContext) / Sqrt2;
                     if (isTop)
                     {
                         if (centerX > center.X)

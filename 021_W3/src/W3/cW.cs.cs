@@ -34,7 +34,7 @@ namespace W3
     private IMapper<QU3.q5ya, double> targetPenalties;
     private QU3.q5ya fixedSourceMatch;
 
-    internal cWq2(Edge edge, yWje candidateData)
+    internal cWq2(Edge edge, zaldaNia.Layout.Internal.EdgeRoutingData candidateData)
     {
       this.HWqg(edge, candidateData);
     }
@@ -53,15 +53,15 @@ namespace W3
       List<LayoutPortCandidate> sourceList = (requestSourceCandidates == null) ? null : requestSourceCandidates.ToList<LayoutPortCandidate>();
       ICollection<LayoutPortCandidate> requestTargetCandidates = request.TargetPortCandidates;
       List<LayoutPortCandidate> targetList = (requestTargetCandidates == null) ? null : requestTargetCandidates.ToList<LayoutPortCandidate>();
-      // A provider is only looked up when rWcJ() or yWcT() hold for the request; the cast assumes
+      // A provider is only looked up when IsSourceOriginal() or IsTargetOriginal() hold for the request; the cast assumes
       // the node data is a Node.
-      aWvn sourceCandidateProvider = request.rWcJ() ? request.DWcw().OWja((Node)request.Source.Data) : null;
-      aWvn targetCandidateProvider = request.yWcT() ? request.DWcw().OWja((Node)request.Target.Data) : null;
+      aWvn sourceCandidateProvider = request.IsSourceOriginal() ? request.GetLayoutDataProvider().GetNodePortCandidates((Node)request.Source.Data) : null;
+      aWvn targetCandidateProvider = request.IsTargetOriginal() ? request.GetLayoutDataProvider().GetNodePortCandidates((Node)request.Target.Data) : null;
       this.Setup(sourceList, targetList, sourceCandidateProvider, targetCandidateProvider);
     }
       
     //Initializes the source and target port candidate lists from the edge
-    public void HWqg(Edge edge, yWje candidateData)
+    public void HWqg(Edge edge, zaldaNia.Layout.Internal.EdgeRoutingData candidateData)
     {
       this.sourceBounds = edge.Source.Layout.Bounds;
       this.targetBounds = edge.Target.Layout.Bounds;
@@ -69,8 +69,8 @@ namespace W3
       IList<LayoutPortCandidate> sourceList = this.GetEdgeCandidates(edge, candidateData, true);
       IList<LayoutPortCandidate> targetList = this.GetEdgeCandidates(edge, candidateData, false);
       
-      aWvn sourceCandidateProvider = candidateData.OWja(edge.Source);
-      aWvn targetCandidateProvider = candidateData.OWja(edge.Target);
+      aWvn sourceCandidateProvider = candidateData.GetNodePortCandidates(edge.Source);
+      aWvn targetCandidateProvider = candidateData.GetNodePortCandidates(edge.Target);
 
       this.Setup(sourceList, targetList, sourceCandidateProvider, targetCandidateProvider);
     }
@@ -85,9 +85,9 @@ namespace W3
       this.EWqL();
     }
 
-    private IList<LayoutPortCandidate> GetEdgeCandidates(Edge edge, yWje candidateData, bool source)
+    private IList<LayoutPortCandidate> GetEdgeCandidates(Edge edge, zaldaNia.Layout.Internal.EdgeRoutingData candidateData, bool source)
     {
-      IEnumerable<LayoutPortCandidate> enumerable = candidateData.lWjk(edge, source);
+      IEnumerable<LayoutPortCandidate> enumerable = candidateData.GetPortCandidates(edge, source);
       if (enumerable == null) 
       {
         return null;
@@ -141,9 +141,9 @@ namespace W3
       List<QU3.q5ya> filteredMatches = new List<QU3.q5ya>();
       foreach (QU3.q5ya match in allMatches)
       {
-        // Only matches whose first candidate is present and fails fjt() while the second one
-        // passes fjt() are offered to the provider for rejection; all others are kept as they are.
-        if (match.T5yh?.fjt() == false && match.C5yp.fjt())
+        // Only matches whose first candidate is present and fails IsConcrete while the second one
+        // passes IsConcrete are offered to the provider for rejection; all others are kept as they are.
+        if (match.T5yh?.IsConcrete == false && match.C5yp.IsConcrete)
         {
           PointD offset = match.C5yp.Offset;
           if (provider.QWvb(offset))
@@ -480,7 +480,7 @@ namespace W3
             }
             else
             {
-              LayoutPortCandidate candidate = (match.T5yh?.fjt() ?? false) ? match.T5yh : match.C5yp;
+              LayoutPortCandidate candidate = (match.T5yh?.IsConcrete ?? false) ? match.T5yh : match.C5yp;
               PointD location = this.vWqr(candidate, source);
               double coordinate = interval.Vertical ? location.Y : location.X;
               // A match with a sub path needs its absolute candidate location to lie inside the
@@ -549,9 +549,9 @@ namespace W3
         }
         else
         {
-          // The first candidate is preferred when it is present and fjt() holds for it, otherwise
+          // The first candidate is preferred when it is present and IsConcrete holds for it, otherwise
           // the second candidate decides the location.
-          LayoutPortCandidate candidate = (match.T5yh?.fjt() ?? false) ? match.T5yh : match.C5yp;
+          LayoutPortCandidate candidate = (match.T5yh?.IsConcrete ?? false) ? match.T5yh : match.C5yp;
           PointD location = this.vWqr(candidate, source);
           double coordinate = interval.Vertical ? location.Y : location.X;
           RectD bounds = source ? this.sourceBounds : this.targetBounds;

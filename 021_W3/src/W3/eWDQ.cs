@@ -97,14 +97,14 @@ namespace W3
 			vWar graphReader = edgeRouter.iWOR();
 			gWS3 routingStyle = edgeRouter.iNGF;
 			dWRh obstacleManager = edgeRouter.iNGF.WWSP;
-			yWje he_finder = configuration.LW9S();
+			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.LW9S();
 			IMapper<Edge, EQJ[]> labelMap = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
 			YList<q5DH> labelGroups = new YList<q5DH>();
 			PathSearchContext pathSearchContext = new PathSearchContext(graphReader, graphReader.bW93);
 			labelSupport.xOf(graph);
 			foreach (Edge edge in graph.Edges)
 			{
-				if (!he_finder.jWwE(edge))
+				if (!he_finder.IsHierarchicalEdge(edge))
 				{
 					continue;
 				}
@@ -117,11 +117,11 @@ namespace W3
 
 				pathSearchContext.CurrentEdge = edge;
 
-				oWPy requestChain = he_finder.nWwY(edge, routingStyle);
+				oWPy requestChain = he_finder.GetRouteProcess(edge, routingStyle);
 				int requestCount = requestChain.gWPL().Count;
 				IList<CorridorSegment>[] segmentsPerRequest = new IList<CorridorSegment>[requestCount];
 				double[] lengthPerRequest = new double[requestCount];
-				bool reversed = he_finder.hWj6(edge);
+				bool reversed = he_finder.IsReversedEdge(edge);
 				double totalLength = 0.0;
 				int segmentCount = 0;
 				Direction? enterDirection = null;
@@ -243,12 +243,12 @@ namespace W3
 			HashSet<Edge> handledEdges = new HashSet<Edge>();
 			foreach (Edge edge in graph.Edges)
 			{
-				if (he_finder.jWwE(edge))
+				if (he_finder.IsHierarchicalEdge(edge))
 				{
 					layoutGraphHider.Hide(edge);
 					// Routed edges are hidden so the partial layout ignores them. Their
 					// intermediate points are kept as obstacles instead.
-					IEnumerable<IPoint> intermediateRoutingPoints = he_finder.GWjc(edge).IntermediateRoutingPoints;
+					IEnumerable<IPoint> intermediateRoutingPoints = he_finder.GetEdgeDescriptor(edge).IntermediateRoutingPoints;
 					if (intermediateRoutingPoints != null && !Y7L.P7O(intermediateRoutingPoints))
 					{
 						foreach (IPoint point in intermediateRoutingPoints)
@@ -264,7 +264,7 @@ namespace W3
 					{
 						// Labels of edges not routed here keep their position as fixed obstacles.
 						RectD labelBounds = xW8V.TW8p(edgeLabel, 0.0);
-						Node labelNode = he_finder.gWjn(PointD.Origin);
+						Node labelNode = he_finder.AddFakeNode(PointD.Origin);
 						obstacleNodes.Add(labelNode);
 						labelNode.Layout.SetSize(labelBounds.GetSize().Width, labelBounds.GetSize().Height);
 						labelNode.Layout.TopLeft = labelBounds.GetTopLeft();
@@ -331,7 +331,7 @@ namespace W3
 			Myk<q5DH, Node> groupNodes = new Myk<q5DH, Node>();
 			foreach (q5DH labelGroup in labelGroups)
 			{
-				Node groupNode = he_finder.gWjn(PointD.Origin);
+				Node groupNode = he_finder.AddFakeNode(PointD.Origin);
 				NodeLayout groupLayout = groupNode.Layout;
 				SizeD sizeD = labelGroup.V5Db();
 				double groupWidth = sizeD.Width;
@@ -362,7 +362,7 @@ namespace W3
 			graph.Context.AddItemData<bool>(PartialLayout.NodeScopeDataKey, isLabelGroupNode, null);
 			partialLayout.ComponentAssignmentStrategy = ComponentAssignmentStrategy.Single;
 			partialLayout.SubgraphPlacement = SubgraphPlacement.FromSketch;
-			TimeSpan stopDuration = edgeRouter.EWPV();
+			TimeSpan stopDuration = edgeRouter.StopDuration;
 			partialLayout.StopDuration = stopDuration;
 			// This keeps at least 3 units between the moved label groups and other nodes.
 			partialLayout.MinimumNodeDistance = 3.0;
@@ -407,8 +407,8 @@ namespace W3
 				PathSearchRequest secondRequest = labelGroup.o5D0.EWP3(firstRequest, obstacle);
 				// The entry port goes on the request that reaches the box and the exit port on the
 				// one that leaves it, so the route passes straight through.
-				firstRequest.CNGc(CreatePortCandidates(labelGroup, true));
-				secondRequest.ENGa(CreatePortCandidates(labelGroup, false));
+				firstRequest.SetSourcePortCandidates(CreatePortCandidates(labelGroup, true));
+				secondRequest.SetTargetPortCandidates(CreatePortCandidates(labelGroup, false));
 				// The fixed ports sit on the box border, so a minimum segment length would push
 				// the route away from them. Both sides are set to zero.
 				secondRequest.Descriptor.MinimumFirstSegmentLength = 0.0;
@@ -498,10 +498,10 @@ namespace W3
 		{
 			LayoutGraph layoutGraph = configuration.Graph;
 			IMapper<Edge, EQJ[]> labelMap = layoutGraph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
-			yWje he_finder = configuration.LW9S();
+			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.LW9S();
 			foreach (Edge edge in layoutGraph.Edges)
 			{
-				if (he_finder.jWwE(edge))
+				if (he_finder.IsHierarchicalEdge(edge))
 				{
 					EQJ[] labels = labelMap[edge];
 					if (labels != null)
@@ -968,8 +968,8 @@ namespace W3
 			bool turnsBack = KPz.MO2(sourceDirection) == direction;
 			bool continuesOverlapping = sourceDirection == direction && enterInterval.Intersects(enterInterval2, 0.0);
 			bool continuesShifted = sourceDirection == direction && !enterInterval.Intersects(enterInterval2, 0.0);
-			PartitionCell.y5UC side = PartitionCell.FWaW(KPz.lOd(sourceDirection));
-			zaldaNia.Layout.Router.Interval range = current.Cell.eWb4(side).Range;
+			PartitionCell.y5UC side = PartitionCell.ToSide(KPz.lOd(sourceDirection));
+			zaldaNia.Layout.Router.Interval range = current.Cell.GetSideInterval(side).Range;
 			zaldaNia.Layout.Router.Interval range2 = enterInterval.Range;
 			zaldaNia.Layout.Router.Interval cornerInterval = changesOrientation ? zaldaNia.Layout.Router.Interval.CalculateUnion(enterInterval2.Range, enterInterval.Location) : range;
 			double length = changesOrientation ? (cornerInterval.Size - enterInterval2.Size / 2.0) : continuesOverlapping ? cornerInterval.Size : (cornerInterval.Size / 2.0);
@@ -1004,14 +1004,14 @@ namespace W3
 			}
 		}
 
-		private static Node CreateObstacleNode(yWje he_finder, RectD bounds)
+		private static Node CreateObstacleNode(zaldaNia.Layout.Internal.EdgeRoutingData he_finder, RectD bounds)
 		{
 			return CreateObstacleNode(he_finder, bounds.X, bounds.Y, bounds.Width, bounds.Height);
 		}
 
-		private static Node CreateObstacleNode(yWje he_finder, double x, double y, double width, double height)
+		private static Node CreateObstacleNode(zaldaNia.Layout.Internal.EdgeRoutingData he_finder, double x, double y, double width, double height)
 		{
-			Node node = he_finder.gWjn(PointD.Origin);
+			Node node = he_finder.AddFakeNode(PointD.Origin);
 			node.Layout.SetSize(width, height);
 			node.Layout.SetLocation(x, y);
 			return node;

@@ -14,10 +14,10 @@ namespace W3
 	internal sealed class y2pb : B2x6
 	{
 		// maps edges to the bundle they belong to
-		private IMapper<Edge, M2VS> edgeToBus;
+		private IMapper<Edge, PathSegment> edgeToBus;
 
 		// the list of busses
-		private System.Collections.Generic.List<M2VS> buses;
+		private System.Collections.Generic.List<PathSegment> buses;
 
 		private bool hasBuses; // flag that stores if any bundle has been found
 
@@ -28,7 +28,7 @@ namespace W3
 		private W2ha labelData;
 
 		// the relation from a bundle to its sweep line objects
-		private Myk<M2VS, System.Collections.Generic.List<BusSweeper>> sweepersByBus;
+		private Myk<PathSegment, System.Collections.Generic.List<BusSweeper>> sweepersByBus;
 
 		/*
 		* A dictionary for the new label locations.
@@ -144,9 +144,9 @@ namespace W3
 			}
 			// A non-null edgeToBus marks that bundles were built. The early return above and e2pp
 			// both depend on that.
-			edgeToBus = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Edge, M2VS>();
+			edgeToBus = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Edge, PathSegment>();
 
-			buses = new System.Collections.Generic.List<M2VS>();
+			buses = new System.Collections.Generic.List<PathSegment>();
 			YList<Edge> tmpEdges;
 			IMapper<zaldaNia.Layout.Graph.Node, YList<Edge>> nodeLayoutInfos = graph.CreateNodeDataMap<YList<Edge>>();
 
@@ -201,7 +201,7 @@ namespace W3
 						// a bundle is made up of multiple edges and is treated differently from a single edge
 						// choose the edge for layout that is supposed to be the representative (master) edge in the bundle
 						Edge masterEdge = ChooseMasterEdge(graph, tmpEdges);
-						M2VS bus = new M2VS(masterEdge.Source, masterEdge.Target, masterEdge, tmpEdges);
+						PathSegment bus = new PathSegment(masterEdge.Source, masterEdge.Target, masterEdge, tmpEdges);
 						buses.Add(bus);
 						// the master edge has a hook back to its bundle object
 						edgeToBus[masterEdge] = bus;
@@ -229,15 +229,15 @@ namespace W3
 
 			// iterate of all previously extracted bundles and assign the calculated
 			// bends to the edges in the bundle
-			foreach (M2VS bus in buses)
+			foreach (PathSegment bus in buses)
 			{
 				// skip edge bundles that are disconnected - they weren't treated by the algorithm during layout
-				if (!bus.J2Vf())
+				if (!bus.IsReversed())
 				{
-					int numberOfEdgesInBundle = bus.C2p7();
-					Edge masterEdge = bus.W2p2().First; // master edge of the bundle
+					int numberOfEdgesInBundle = bus.GetEdgeCount();
+					Edge masterEdge = bus.GetEdges().First; // master edge of the bundle
 
-					YList<Edge> copyOfOtherEdgesInBundle = bus.v2pd(); // get all other edges in the bundle (without the master edge)
+					YList<Edge> copyOfOtherEdgesInBundle = bus.GetSubPath(); // get all other edges in the bundle (without the master edge)
 					// The master is placed first so it takes the first offset. The Pop at the end
 					// of this block removes it again.
 					copyOfOtherEdgesInBundle.AddFirst(masterEdge);
@@ -400,10 +400,10 @@ namespace W3
 		/// <returns>the number of connector curves of the bundle of the edge</returns>
 		public int D2pV(Edge edge)
 		{
-			M2VS edgeBus = e2pp(edge);
+			PathSegment edgeBus = e2pp(edge);
 			if (edgeBus != null)
 			{
-				return edgeBus.C2p7(); // number of connector curves
+				return edgeBus.GetEdgeCount(); // number of connector curves
 			}
 			return 0;
 		}
@@ -413,7 +413,7 @@ namespace W3
 		/// </summary>
 		/// <param name="e">the edge whose bundle should be checked</param>
 		/// <returns>the bundle the edge is part of or null</returns>
-		public M2VS e2pp(Edge e)
+		public PathSegment e2pp(Edge e)
 		{
 			// The map is only read when bundles exist. Any edge without a mapping yields null.
 			if (hasBuses && edgeToBus != null)
@@ -435,9 +435,9 @@ namespace W3
 			var result = new YList<zaldaNia.Layout.Graph.Edge>();
 			if (hasBuses)
 			{
-				foreach (M2VS connectorBus in buses)
+				foreach (PathSegment connectorBus in buses)
 				{
-					result.AddAll(connectorBus.v2pd());
+					result.AddAll(connectorBus.GetSubPath());
 				}
 			}
 			return result;
@@ -568,9 +568,9 @@ namespace W3
 		/// </summary>
 		/// <param name="graph">the graph to remove the bundle's edges from</param>
 		/// <param name="bus">the bundle object the edges of which should be removed</param>
-		private static void RemoveBusEdges( zaldaNia.Layout.Graph.LayoutGraph graph,  M2VS bus)
+		private static void RemoveBusEdges( zaldaNia.Layout.Graph.LayoutGraph graph,  PathSegment bus)
 		{
-		    foreach (Edge currentEdge in bus.v2pd())
+		    foreach (Edge currentEdge in bus.GetSubPath())
 		    {
 			    graph.Remove(currentEdge);
 		    }
@@ -588,7 +588,7 @@ namespace W3
 			int length = 0;
 			foreach (Edge edge in edges)
 			{
-				   string str = representation.Q2fj(edge);
+				   string str = representation.GetShape(edge);
 				   // Each id string is read from its first character, so every edge must have a
 				   // non-empty direction string.
 				   y2qw direction = y2qw.v2qU(str[0]);
@@ -627,7 +627,7 @@ namespace W3
 				this.labelData = labelData;
 			}
 
-			foreach (M2VS bus in buses)
+			foreach (PathSegment bus in buses)
 			{
 				// collect components in ordered list beginning at the master edge
 				YList<Edge> orderedEdges = CollectOrderedEdges(bus);
@@ -638,9 +638,9 @@ namespace W3
 
 				// A bus is rearranged when its chain bends more than once, when port order
 				// stamping is requested, or when any of its edges carries labels.
-				if (edgesWithChangedPortOrder > 1 || stampPortOrder || HasMovedLabels(orderedEdges, bus.v2pd()))
+				if (edgesWithChangedPortOrder > 1 || stampPortOrder || HasMovedLabels(orderedEdges, bus.GetSubPath()))
 				{
-					bus.N2V0(true);
+					bus.SetReversed(true);
 
 					// If any chain edge ends at a local bus node, the local-bus path is taken for
 					// the whole bundle.
@@ -669,7 +669,7 @@ namespace W3
 		{
 			foreach (Edge edge in edges)
 			{
-				if (representation.b2fM(edge.Target))
+				if (representation.IsOriginal(edge.Target))
 				{
 					return true;
 				}
@@ -703,17 +703,17 @@ namespace W3
 		/// </summary>
 		/// <param name="bus">the bus to construct the list of edges for</param>
 		/// <returns>a list of edges that contains all edges but starts at mastereedge</returns>
-		private YList<Edge> CollectOrderedEdges(M2VS bus)
+		private YList<Edge> CollectOrderedEdges(PathSegment bus)
 		{
-			Edge mainEdge = FindMasterEdge(bus.W2p2(), bus.A2VZ());
+			Edge mainEdge = FindMasterEdge(bus.GetEdges(), bus.GetSource());
 			YList<Edge> orderedEdges = new YList<Edge>();
 			System.Collections.Generic.HashSet<Edge> set = new System.Collections.Generic.HashSet<Edge>();
 			orderedEdges.Add(mainEdge);
 			set.Add(mainEdge);
 			zaldaNia.Layout.Graph.Node nextNode = mainEdge.Target;
-			// The walk follows outgoing edges of the same bus from A2VZ until it reaches R2VB.
-			// Those edges must form a chain that reaches R2VB for this loop to end.
-			while (nextNode != bus.R2VB())
+			// The walk follows outgoing edges of the same bus from GetSource until it reaches GetTarget.
+			// Those edges must form a chain that reaches GetTarget for this loop to end.
+			while (nextNode != bus.GetTarget())
 			{
 				foreach (var edge in nextNode.OutEdges)
 				{
@@ -739,9 +739,9 @@ namespace W3
 			foreach (var edge in edges)
 			{
 				// The last chain edge is excluded, as in RearrangeLocalBuses.
-				if (this.representation.b2fM(edge.Target) && edge != edges.Last)
+				if (this.representation.IsOriginal(edge.Target) && edge != edges.Last)
 				{
-					Edge t = this.representation.V2fW(edge);
+					Edge t = this.representation.GetReverseEdge(edge);
 					Edge edge1 = this.compoundEdges.a2O8(t);
 					Edge edge2 = this.compoundEdges.m2ON(edge1);
 
@@ -749,8 +749,8 @@ namespace W3
 					// a local bus that must have its ports swapped.
 					if (!h.Add(edge1) || !h.Add(edge2))
 					{
-						// The part chosen for swapping depends on R2f1 of the first part.
-						edgesToBeRemoved.Add(this.representation.R2f1(edge1) ? edge2 : edge1);
+						// The part chosen for swapping depends on IsInsertedEdge of the first part.
+						edgesToBeRemoved.Add(this.representation.IsInsertedEdge(edge1) ? edge2 : edge1);
 					}
 				}
 			}
@@ -762,7 +762,7 @@ namespace W3
 				Edge masterLocalBusEdge = GetFirstSplitEdge(edge, this.representation);
 				// The first orthogonal edge of the local bus's first split part ends at the node
 				// whose ports get swapped.
-				YList<Edge> orthogonalEdges = this.representation.N20d(masterLocalBusEdge, 1);
+				YList<Edge> orthogonalEdges = this.representation.SplitSimpleEdge(masterLocalBusEdge, 1);
 				nodes.Add(orthogonalEdges.First.Target);
 			}
 
@@ -777,7 +777,7 @@ namespace W3
 		/// <returns>the first part of the edge or the edge itself</returns>
 		private static Edge GetFirstSplitEdge(Edge edge, t2fd representation)
 		{
-			YList<Edge> edges = representation.E20W(edge);
+			YList<Edge> edges = representation.SplitAtBends(edge);
 			if (edges != null)
 			{
 				return edges.First;
@@ -791,7 +791,7 @@ namespace W3
 		/// <param name="nodes">the nodes whose assigned edge order has to change</param>
 		private void SwapPorts(YList<zaldaNia.Layout.Graph.Node> nodes)
 		{
-			P28S adjacentEdgeDetection = (P28S) this.representation.e20x();
+			P28S adjacentEdgeDetection = (P28S) this.representation.GetPlanarInformation();
 
 			foreach (var node in nodes)
 			{
@@ -799,36 +799,36 @@ namespace W3
 				// the adjacent node. The pairing depends on which of them shares the in edge's
 				// target.
 				Edge inEdge = node.aX3P;
-				string inEdgeIDs = this.representation.Q2fj(inEdge);
-				int inEdgeOrder = this.representation.o2fD(this.representation.V2fW(inEdge));
+				string inEdgeIDs = this.representation.GetShape(inEdge);
+				int inEdgeOrder = this.representation.GetAngle(this.representation.GetReverseEdge(inEdge));
 
 				Edge outEdge = node.lX39;
-				string outEdgeIDs = this.representation.Q2fj(outEdge);
-				int outEdgeOrder = this.representation.o2fD(this.representation.V2fW(outEdge));
+				string outEdgeIDs = this.representation.GetShape(outEdge);
+				int outEdgeOrder = this.representation.GetAngle(this.representation.GetReverseEdge(outEdge));
 
-				Edge edgeInAnotherNode = adjacentEdgeDetection.p28f(node);
-				Edge realEdge = this.representation.V2fW(edgeInAnotherNode);
+				Edge edgeInAnotherNode = adjacentEdgeDetection.RemoveCrossing(node);
+				Edge realEdge = this.representation.GetReverseEdge(edgeInAnotherNode);
 
 				if (edgeInAnotherNode.Target == inEdge.Target)
 				{
-					this.representation.D2fw(edgeInAnotherNode, inEdgeIDs);
-					this.representation.t2fi(edgeInAnotherNode, outEdgeOrder);
-					this.representation.D2fw(realEdge, outEdgeIDs);
-					this.representation.t2fi(realEdge, inEdgeOrder);
+					this.representation.SetShape(edgeInAnotherNode, inEdgeIDs);
+					this.representation.SetAngle(edgeInAnotherNode, outEdgeOrder);
+					this.representation.SetShape(realEdge, outEdgeIDs);
+					this.representation.SetAngle(realEdge, inEdgeOrder);
 				}
 				else
 				{
-					this.representation.D2fw(edgeInAnotherNode, outEdgeIDs);
-					this.representation.t2fi(edgeInAnotherNode, inEdgeOrder);
-					this.representation.D2fw(realEdge, inEdgeIDs);
-					this.representation.t2fi(realEdge, outEdgeOrder);
+					this.representation.SetShape(edgeInAnotherNode, outEdgeIDs);
+					this.representation.SetAngle(edgeInAnotherNode, inEdgeOrder);
+					this.representation.SetShape(realEdge, inEdgeIDs);
+					this.representation.SetAngle(realEdge, outEdgeOrder);
 				}
 			}
 		}
 
 		/// <param name="edges">the ordered edges of the bundle</param>
 		/// <param name="bus">the bundle to rearrange</param>
-		private void RearrangeLocalBuses(YList<Edge> edges, M2VS bus)
+		private void RearrangeLocalBuses(YList<Edge> edges, PathSegment bus)
 		{
 			YList<zaldaNia.Layout.Graph.Node> vipNodes = FindSwapNodes(edges);
 
@@ -843,13 +843,13 @@ namespace W3
 
 			foreach (var edge in edges)
 			{
-				if (this.representation.b2fM(edge.Target) && edge != edges.Last)
+				if (this.representation.IsOriginal(edge.Target) && edge != edges.Last)
 				{
-					Edge localBusEdge = this.representation.V2fW(edge);
+					Edge localBusEdge = this.representation.GetReverseEdge(edge);
 					Edge realLocalBusEdge = this.compoundEdges.a2O8(localBusEdge);
 					localBusEdgeTargets.Add(this.compoundEdges.m2ON(realLocalBusEdge));
-					orderIds[pos] = this.representation.Q2fj(realLocalBusEdge);
-					orderIdsOrderingS[pos] = this.representation.o2fD(this.representation.V2fW(realLocalBusEdge));
+					orderIds[pos] = this.representation.GetShape(realLocalBusEdge);
+					orderIdsOrderingS[pos] = this.representation.GetAngle(this.representation.GetReverseEdge(realLocalBusEdge));
 					localBusEdgeTargetsSet.Add(edge.Target);
 				}
 
@@ -864,7 +864,7 @@ namespace W3
 
 			int count = 0;
 
-			YList<Edge> outerBusEdges = bus.v2pd();
+			YList<Edge> outerBusEdges = bus.GetSubPath();
 			// The middle index rounds down. For example, 5 other edges give 2 and 4 give 1.
 			int middleOfBus = (outerBusEdges.Count - 1) / 2;
 
@@ -874,9 +874,9 @@ namespace W3
 			{
 				this.compoundEdges.g2P2(outerBusEdge);
 
-				// Outer edges that start away from A2VZ are walked backwards. The target list is
+				// Outer edges that start away from GetSource are walked backwards. The target list is
 				// reversed whenever that direction flips between consecutive outer edges.
-				bool shouldBeReversed = outerBusEdge.Source != bus.A2VZ();
+				bool shouldBeReversed = outerBusEdge.Source != bus.GetSource();
 				bool different = shouldBeReversed != reversed;
 				if (different)
 				{
@@ -908,7 +908,7 @@ namespace W3
 				foreach (var edge in orthogonalLocalBusEdges)
 				{
 					currentLocalBusEdges.Add(edge);
-					currentLocalBusEdges.Add(this.representation.V2fW(edge));
+					currentLocalBusEdges.Add(this.representation.GetReverseEdge(edge));
 				}
 
 				localBusEdgeTargets = new YList<Edge>();
@@ -926,13 +926,13 @@ namespace W3
 				// swap ids and order of all edges in between
 				foreach (Edge first in orthogonalLocalBusEdges)
 				{
-					Edge current = shouldBeReversed ? this.representation.V2fW(it.Current) : it.Current;
-					string ids = this.representation.Q2fj(current);
+					Edge current = shouldBeReversed ? this.representation.GetReverseEdge(it.Current) : it.Current;
+					string ids = this.representation.GetShape(current);
 
 					Edge last = current;
-					// Edges that pass through G2fG nodes are merged. Their direction ids are
+					// Edges that pass through IsBend nodes are merged. Their direction ids are
 					// appended and the cursor and pos move past them.
-					while (this.representation.G2fG(last.Target))
+					while (this.representation.IsBend(last.Target))
 					{
 						if (shouldBeReversed)
 						{
@@ -944,13 +944,13 @@ namespace W3
 							it.Next();
 							pos++;
 						}
-						last = shouldBeReversed ? this.representation.V2fW(it.Current) : it.Current;
-						ids += this.representation.Q2fj(last);
+						last = shouldBeReversed ? this.representation.GetReverseEdge(it.Current) : it.Current;
+						ids += this.representation.GetShape(last);
 					}
 
 					// Only targets that are local bus nodes are recorded, so their out edges are
 					// redistributed below.
-					zaldaNia.Layout.Graph.Node target = this.representation.b2fM(first.Target) ? first.Target : null;
+					zaldaNia.Layout.Graph.Node target = this.representation.IsOriginal(first.Target) ? first.Target : null;
 					if (target != null)
 					{
 						localBusEdgeTargetsSet.Add(target);
@@ -968,10 +968,10 @@ namespace W3
 						this.AssignEndOrientations(first, current, count, outerBusEdges.Count, middleOfBus, wasLastLocalBus);
 
 						// The outer edge at the middle index is registered with the bus through
-						// A2px.
+						// AddSubPathEdge.
 						if (count == middleOfBus)
 						{
-							bus.A2px(outerBusEdge);
+							bus.AddSubPathEdge(outerBusEdge);
 						}
 
 						if (wasLastLocalBus)
@@ -985,37 +985,37 @@ namespace W3
 					}
 					else
 					{
-						this.representation.D2fw(first, ids);
+						this.representation.SetShape(first, ids);
 					}
 
-					this.representation.V2fn(first);
+					this.representation.UpdateReverseShape(first);
 
 					// The end that begins the run takes order 0. On the last outer edge it first
 					// inherits the order of the run's matching edge, which is then set to 0.
 					if (isFirst && !shouldBeReversed || isLast & shouldBeReversed)
 					{
-						Edge temp = shouldBeReversed ? this.representation.V2fW(first) : first;
+						Edge temp = shouldBeReversed ? this.representation.GetReverseEdge(first) : first;
 
 						if (outerBusEdge == outerBusEdges.Last)
 						{
-							Edge temp2 = shouldBeReversed ? this.representation.V2fW(last) : current;
-							this.representation.t2fi(temp, this.representation.o2fD(temp2));
-							this.representation.t2fi(temp2, 0);
+							Edge temp2 = shouldBeReversed ? this.representation.GetReverseEdge(last) : current;
+							this.representation.SetAngle(temp, this.representation.GetAngle(temp2));
+							this.representation.SetAngle(temp2, 0);
 						}
 						else
 						{
-							this.representation.t2fi(temp, 0);
+							this.representation.SetAngle(temp, 0);
 						}
 					}
 					else if (isLast && !shouldBeReversed || isFirst & shouldBeReversed)
 					{
 						if (shouldBeReversed)
 						{
-							this.representation.t2fi(first, 0);
+							this.representation.SetAngle(first, 0);
 						}
 						else
 						{
-							this.representation.t2fi(this.representation.V2fW(first), 0);
+							this.representation.SetAngle(this.representation.GetReverseEdge(first), 0);
 						}
 					}
 
@@ -1032,21 +1032,21 @@ namespace W3
 							{
 								if (localBusEdgeTargetsSet.Contains(edgeInTarget.Target))
 								{
-									this.representation.D2fw(edgeInTarget, y2qw.v2qU(targetIds[0]).p2q0().ToString());
-									this.representation.t2fi(this.representation.V2fW(edgeInTarget), 1);
+									this.representation.SetShape(edgeInTarget, y2qw.v2qU(targetIds[0]).p2q0().ToString());
+									this.representation.SetAngle(this.representation.GetReverseEdge(edgeInTarget), 1);
 								}
 								else
 								{
 									localBusEdgeTargets.Add(edgeInTarget);
-									this.representation.D2fw(edgeInTarget, targetIds);
-									this.representation.t2fi(this.representation.V2fW(edgeInTarget), orderIdsOrderingS[pos]);
+									this.representation.SetShape(edgeInTarget, targetIds);
+									this.representation.SetAngle(this.representation.GetReverseEdge(edgeInTarget), orderIdsOrderingS[pos]);
 								}
 
-								this.representation.V2fn(edgeInTarget);
+								this.representation.UpdateReverseShape(edgeInTarget);
 							}
 							// Every out edge of the target ends with order 1, including the
 							// current local bus edges.
-							this.representation.t2fi(edgeInTarget, 1);
+							this.representation.SetAngle(edgeInTarget, 1);
 						}
 					}
 					if (shouldBeReversed)
@@ -1091,48 +1091,48 @@ namespace W3
 
 		private void AssignEndOrientations(Edge firstEdge, Edge lastEdge, int index, int count, int middle, bool wasLastLocalBus)
 		{
-			y2qw orientation = this.representation.d2ft(lastEdge);
+			y2qw orientation = this.representation.GetFirstDirection(lastEdge);
 			string[] newNumbers = this.ComputeEndOrientations(orientation, wasLastLocalBus);
 
 			// The middle edge keeps the original orientation. Edges before it take the first
 			// detour and edges after it take the second.
 			if (index == middle)
 			{
-				this.representation.h2fv(firstEdge, orientation);
+				this.representation.SetShapeDirection(firstEdge, orientation);
 			}
 			else if (index < middle)
 			{
-				this.representation.D2fw(firstEdge, newNumbers[0]);
+				this.representation.SetShape(firstEdge, newNumbers[0]);
 			}
 			else
 			{
-				this.representation.D2fw(firstEdge, newNumbers[1]);
+				this.representation.SetShape(firstEdge, newNumbers[1]);
 			}
 
 			// The last outer edge also rewrites the far edge with the first detour.
 			if (index == count - 1)
 			{
-				this.representation.D2fw(lastEdge, newNumbers[0]);
-				this.representation.V2fn(lastEdge);
+				this.representation.SetShape(lastEdge, newNumbers[0]);
+				this.representation.UpdateReverseShape(lastEdge);
 			}
 		}
 
-		private void RearrangeBus(zaldaNia.Layout.Graph.LayoutGraph graph, YList<Edge> edges, M2VS bus)
+		private void RearrangeBus(zaldaNia.Layout.Graph.LayoutGraph graph, YList<Edge> edges, PathSegment bus)
 		{
 			System.Collections.Generic.ISet<Edge> localBusEdges = new System.Collections.Generic.HashSet<Edge>();
 			foreach (var edge in edges)
 			{
-				Edge t = this.representation.V2fW(edge);
+				Edge t = this.representation.GetReverseEdge(edge);
 				localBusEdges.Add(edge);
 				localBusEdges.Add(t);
 			}
 
 			// selectedEdge must lie outside this bundle. If the first entry is inside, the first
 			// outside entry replaces it, and if there is none, the first entry is kept.
-			Edge selectedEdge = this.representation.K20P().A2eI().First;
+			Edge selectedEdge = this.representation.GetOuterFace().A2eI().First;
 			if (localBusEdges.Contains(selectedEdge))
 			{
-				foreach (var edge in this.representation.K20P().A2eI())
+				foreach (var edge in this.representation.GetOuterFace().A2eI())
 				{
 					if (!localBusEdges.Contains(edge))
 					{
@@ -1142,12 +1142,12 @@ namespace W3
 				}
 			}
 
-			YList<Edge> splitedEdges = bus.v2pd();
+			YList<Edge> splitedEdges = bus.GetSubPath();
 
 			string ids = string.Empty;
 			foreach (var edge in edges)
 			{
-				ids += this.representation.Q2fj(edge);
+				ids += this.representation.GetShape(edge);
 			}
 
 			string[] orderedNumbers = null;
@@ -1160,7 +1160,7 @@ namespace W3
 			// example, 5 split edges give middle 2 and the pattern n2, n2, o, n, n.
 			if (ids.Length == 1)
 			{
-				y2qw orientation = this.representation.d2ft(sourceLocalBusEdge);
+				y2qw orientation = this.representation.GetFirstDirection(sourceLocalBusEdge);
 				string[] numbers = ComputeLoopOrientations(orientation);
 				string newN = numbers[0];
 				string newN2 = numbers[1];
@@ -1184,8 +1184,8 @@ namespace W3
 					}
 				}
 				bus.Y2VT();
-				this.representation.D2fw(sourceLocalBusEdge, newN);
-				this.representation.V2fn(sourceLocalBusEdge);
+				this.representation.SetShape(sourceLocalBusEdge, newN);
+				this.representation.UpdateReverseShape(sourceLocalBusEdge);
 			}
 			else if (ids.Length == 2)
 			{
@@ -1196,19 +1196,19 @@ namespace W3
 
 				if (areEdges)
 				{
-					this.representation.D2fw(sourceLocalBusEdge, ids);
-					this.representation.V2fn(sourceLocalBusEdge);
-					this.representation.D2fw(targetLocalBusEdge, ids);
-					this.representation.V2fn(targetLocalBusEdge);
-					this.representation.h2fy(targetLocalBusEdge.Source);
+					this.representation.SetShape(sourceLocalBusEdge, ids);
+					this.representation.UpdateReverseShape(sourceLocalBusEdge);
+					this.representation.SetShape(targetLocalBusEdge, ids);
+					this.representation.UpdateReverseShape(targetLocalBusEdge);
+					this.representation.SetBend(targetLocalBusEdge.Source);
 				}
 
 				ids += ids;
 
 				if (!areEdges)
 				{
-					this.representation.D2fw(sourceLocalBusEdge, ids);
-					this.representation.V2fn(sourceLocalBusEdge);
+					this.representation.SetShape(sourceLocalBusEdge, ids);
+					this.representation.UpdateReverseShape(sourceLocalBusEdge);
 				}
 			}
 
@@ -1217,7 +1217,7 @@ namespace W3
 
 			Edge masterEdge = null;
 
-			Edge t2 = this.representation.V2fW(targetLocalBusEdge);
+			Edge t2 = this.representation.GetReverseEdge(targetLocalBusEdge);
 
 			// Split edges are reinserted and expanded before their ends are connected to the local
 			// bus edges at the source and target.
@@ -1245,25 +1245,25 @@ namespace W3
 				{
 					if (count == middleOfBus)
 					{
-						bus.A2px(splitedEdge);
+						bus.AddSubPathEdge(splitedEdge);
 					}
 					// count advances only here, so orderedNumbers is indexed by split edge
 					// position.
-					this.representation.D2fw(firstE, orderedNumbers[count++]);
+					this.representation.SetShape(firstE, orderedNumbers[count++]);
 				}
 				else
 				{
-					this.representation.D2fw(firstE, ids);
+					this.representation.SetShape(firstE, ids);
 				}
 
-				this.representation.V2fn(firstE);
+				this.representation.UpdateReverseShape(firstE);
 			}
 
 			// The source edge's order moves to the first split edge's first part, and the source
 			// edge becomes order 0.
-			int order = this.representation.o2fD(sourceLocalBusEdge);
-			this.representation.t2fi(sourceLocalBusEdge, 0);
-			this.representation.t2fi(masterEdge, order);
+			int order = this.representation.GetAngle(sourceLocalBusEdge);
+			this.representation.SetAngle(sourceLocalBusEdge, 0);
+			this.representation.SetAngle(masterEdge, order);
 
 			this.compoundEdges.I2OY();
 
@@ -1335,16 +1335,16 @@ namespace W3
 			YList<IPlaneObject> objects = new YList<IPlaneObject>();
 			for (int busPos = 0; busPos < buses.Count; busPos++)
 			{
-				M2VS bus = buses[busPos];
+				PathSegment bus = buses[busPos];
 
-				// s2Vb bundles always try curves. Back bundles fall back to backs only when no
+				// IsUseLastSegment bundles always try curves. Back bundles fall back to backs only when no
 				// curve could be built.
-				if (bus.s2Vb())
+				if (bus.IsUseLastSegment())
 				{
 					//build curve
 					this.AddCurveSweepers(objects, bus);
 				}
-				else if (bus.a2VH() || bus.I2VK())
+				else if (bus.IsAdjustAfterFirstLayout() || bus.IsAdjustAfterSecondLayout())
 				{
 					//build horizontal or vertical back, unless curves could be built
 					if (this.AddCurveSweepers(objects, bus))
@@ -1352,12 +1352,12 @@ namespace W3
 						continue;
 					}
 
-					if (bus.a2VH())
+					if (bus.IsAdjustAfterFirstLayout())
 					{
 						this.AddBackSweepers(objects, bus, true);
 					}
 
-					if (bus.I2VK())
+					if (bus.IsAdjustAfterSecondLayout())
 					{
 						this.AddBackSweepers(objects, bus, false);
 					}
@@ -1370,7 +1370,7 @@ namespace W3
 			// fixed.
 			foreach (zaldaNia.Layout.Graph.Node node in graph.Nodes)
 			{
-				if (this.compoundEdges.h28H(node))
+				if (this.compoundEdges.IsNormal(node))
 				{
 					objects.Add(new BusSweeper(node.Layout.Bounds));
 				}
@@ -1379,7 +1379,7 @@ namespace W3
 			// Overlap handling fixes bus sweepers that touch nodes or labels before they are
 			// grouped by bus.
 			UXaO.eXao<IPlaneObject>(objects, new NodeOverlapHandler());
-			this.sweepersByBus = new Myk<M2VS, System.Collections.Generic.List<BusSweeper>>();
+			this.sweepersByBus = new Myk<PathSegment, System.Collections.Generic.List<BusSweeper>>();
 			// Every plane object is cast to BusSweeper, so only BusSweeper objects may be added to
 			// this list.
 			foreach (BusSweeper sweeper in objects)
@@ -1435,7 +1435,7 @@ namespace W3
 
 			var mapper = graph.Context.GetItemData<OrthogonalLayoutEdgeDescriptor>(OrthogonalLayout.EdgeDescriptorDataKey);
 
-			foreach (M2VS bus in buses)
+			foreach (PathSegment bus in buses)
 			{
 				// Buses without sweepers read null here and are skipped.
 				System.Collections.Generic.List<BusSweeper> sweepers = this.sweepersByBus[bus];
@@ -1477,7 +1477,7 @@ namespace W3
 					{
 						// Merged positions are moved only for bundles that have both kinds of
 						// back, after the top level has been applied.
-						if (topLevelDataMap != null && bus.I2VK() && bus.a2VH())
+						if (topLevelDataMap != null && bus.IsAdjustAfterSecondLayout() && bus.IsAdjustAfterFirstLayout())
 						{
 							this.MoveMergedPositions(bus, topLevelDataMap, straightDataMap);
 						}
@@ -1497,17 +1497,17 @@ namespace W3
 		private void StraightenBus(
 			OrthogonalLayoutEdgeDescriptor defaultDescriptor,
 			IMapper<Edge, OrthogonalLayoutEdgeDescriptor> descriptorMap,
-			M2VS bus,
+			PathSegment bus,
 			IMapper<Edge, BusSweeper> sweeperMap)
 		{
-			Edge master = bus.W2p2().First;
-			// lines holds the other edges, in reverse order unless s2Vb is set, followed by the
+			Edge master = bus.GetEdges().First;
+			// lines holds the other edges, in reverse order unless IsUseLastSegment is set, followed by the
 			// master as the last entry.
-			int linesSize = bus.C2p7() + 1;
+			int linesSize = bus.GetEdgeCount() + 1;
 			Edge[] lines = new Edge[linesSize];
-			var others = bus.v2pd();
+			var others = bus.GetSubPath();
 
-			if (bus.s2Vb())
+			if (bus.IsUseLastSegment())
 			{
 				int index = 0;
 				for (ListCell<Edge> cell = others.FirstCell; cell != null; cell = cell.Next)
@@ -1649,10 +1649,10 @@ namespace W3
 			throw new InvalidOperationException("Unexpected object type");
 		}
 
-		private void MoveMergedPositions(M2VS bus, IMapper<Edge, BusSweeper> topLevelSweepers, IMapper<Edge, BusSweeper> straightSweepers)
+		private void MoveMergedPositions(PathSegment bus, IMapper<Edge, BusSweeper> topLevelSweepers, IMapper<Edge, BusSweeper> straightSweepers)
 		{
-			Edge masterEdge = bus.W2p2().First;
-			var edges = bus.v2pd();
+			Edge masterEdge = bus.GetEdges().First;
+			var edges = bus.GetSubPath();
 			edges.Add(masterEdge);
 
 			// for all edges of a bundle determine whether the regular edge is to be moved
@@ -1730,14 +1730,14 @@ namespace W3
 			return this.labelData != null && (this.labelData.s2hh(edgesOfSecondBus) || this.labelData.s2hh(edgesOfFirstBus));
 		}
 
-		private bool AddCurveSweepers(YList<IPlaneObject> objects, M2VS bus)
+		private bool AddCurveSweepers(YList<IPlaneObject> objects, PathSegment bus)
 		{
 			//get all edges
 			bool success = false;
-			YList<Edge> edges = bus.v2pd();
+			YList<Edge> edges = bus.GetSubPath();
 			// The master is appended so curves are checked for every edge. PopLast removes it
 			// again.
-			edges.Add(bus.W2p2().First);
+			edges.Add(bus.GetEdges().First);
 
 			foreach (var current in edges)
 			{
@@ -1753,9 +1753,9 @@ namespace W3
 
 				bool skip = true;
 
-				foreach (var bend in this.compoundEdges.K28C(current))
+				foreach (var bend in this.compoundEdges.GetSegments(current))
 				{
-					y2qw copyOfCurrent = this.representation.d2ft(bend);
+					y2qw copyOfCurrent = this.representation.GetFirstDirection(bend);
 					if (last != null)
 					{
 						if (copyOfCurrent != last)
@@ -1832,10 +1832,10 @@ namespace W3
 			return success;
 		}
 
-		private void AddBackSweepers(YList<IPlaneObject> objects, M2VS bus, bool forward)
+		private void AddBackSweepers(YList<IPlaneObject> objects, PathSegment bus, bool forward)
 		{
-			YList<Edge> all = bus.v2pd();
-			all.Add(bus.W2p2().First);
+			YList<Edge> all = bus.GetSubPath();
+			all.Add(bus.GetEdges().First);
 			foreach (var current in all)
 			{
 				if (current != bus.R2pM())
@@ -1848,10 +1848,10 @@ namespace W3
 					PointD? lastTarget = null;
 					bool skip = true;
 
-					var it = this.compoundEdges.K28C(current).tR3();
-					// The direction is flipped by XOR for edges that start away from A2VZ, so all
+					var it = this.compoundEdges.GetSegments(current).tR3();
+					// The direction is flipped by XOR for edges that start away from GetSource, so all
 					// backs are read from the same side.
-					bool inOrder = forward ^ current.Source != bus.A2VZ();
+					bool inOrder = forward ^ current.Source != bus.GetSource();
 
 					if (!inOrder)
 					{
@@ -1863,10 +1863,10 @@ namespace W3
 					{
 						Edge current2 = inOrder ? it.Current : this.compoundEdges.m2ON(it.Current);
 
-						y2qw copyOfCurrent2 = this.representation.d2ft(current2);
+						y2qw copyOfCurrent2 = this.representation.GetFirstDirection(current2);
 						if (iterationLastEdge != null)
 						{
-							if (copyOfCurrent2 != this.representation.d2ft(iterationLastEdge))
+							if (copyOfCurrent2 != this.representation.GetFirstDirection(iterationLastEdge))
 							{
 								// Changes beyond four are counted but not stored. The count is
 								// checked to be 5 below.
@@ -1933,7 +1933,7 @@ namespace W3
 							// The type 3 merge ends segment 2 at the forward sweeper's position
 							// and redraws segment 3 from there, so the sweeper is rebuilt.
 							bends[2] = new LineSegment(bends[2].FirstEndPoint, x);
-							bends[3] = new LineSegment(x, iterationLastEdge.Source == bus.A2VZ()
+							bends[3] = new LineSegment(x, iterationLastEdge.Source == bus.GetSource()
 									? iterationLastEdge.SourcePortLocation : iterationLastEdge.TargetPortLocation);
 
 							//must recreate sweeper because bend 3 is different
@@ -1993,7 +1993,7 @@ namespace W3
 			var points = new YList<PointD>();
 
 			// reverse the path if needed
-			bool notReversed = sweeper.Type == 1 || sweeper.Forward ^ edge.Source != sweeper.Bus.A2VZ();
+			bool notReversed = sweeper.Type == 1 || sweeper.Forward ^ edge.Source != sweeper.Bus.GetSource();
 			if (!notReversed)
 			{
 				bends.Reverse();
@@ -2097,7 +2097,7 @@ namespace W3
 			var points = new YList<PointD>();
 
 			// reverse the path if needed
-			bool notReversed = sweeper.Forward ^ edge.Source != sweeper.Bus.A2VZ();
+			bool notReversed = sweeper.Forward ^ edge.Source != sweeper.Bus.GetSource();
 			if (!notReversed)
 			{
 				bends.Reverse();
@@ -2149,12 +2149,12 @@ namespace W3
 
 		public void t2F8(W2ha labels)
 		{
-			foreach (M2VS bus in buses)
+			foreach (PathSegment bus in buses)
 			{
-				if (bus.s2Vb())
+				if (bus.IsUseLastSegment())
 				{
-					MergeLabels(labels, bus.W2p2().First, compoundEdges);
-					foreach (Edge edge in bus.v2pd())
+					MergeLabels(labels, bus.GetEdges().First, compoundEdges);
+					foreach (Edge edge in bus.GetSubPath())
 					{
 						MergeLabels(labels, edge, compoundEdges);
 					}
@@ -2167,7 +2167,7 @@ namespace W3
 		/// </summary>
 		private static void MergeLabels(W2ha labels, Edge edge, P28S parts)
 		{
-			YList<Edge> edgeParts = parts.K28C(edge);
+			YList<Edge> edgeParts = parts.GetSegments(edge);
 			int index = 0;
 			Edge labelPart = null;
 			System.Collections.Generic.List<EQJ> collected = null;
@@ -2218,12 +2218,12 @@ namespace W3
 			YList<IPlaneObject> objects = new YList<IPlaneObject>();
 			foreach (Edge edge in graph.Edges)
 			{
-				M2VS bus = e2pp(edge);
+				PathSegment bus = e2pp(edge);
 				// Only segments of active bundles join the sweep, but labels of every edge do.
-				if (bus != null && !bus.J2Vf())
+				if (bus != null && !bus.IsReversed())
 				{
 					AddSegmentObjects(objects, edge);
-					foreach (Edge other in bus.v2pd())
+					foreach (Edge other in bus.GetSubPath())
 					{
 						AddSegmentObjects(objects, other);
 					}
@@ -2253,9 +2253,9 @@ namespace W3
 
 		internal void H2Fo(OrthogonalLayoutEdgeDescriptor defaultDescriptor)
 		{
-			foreach (M2VS bus in buses)
+			foreach (PathSegment bus in buses)
 			{
-				bus.l2Vj(m2FJ(), defaultDescriptor);
+				bus.MergeDescriptors(m2FJ(), defaultDescriptor);
 			}
 		}
 
@@ -2293,7 +2293,7 @@ namespace W3
 
 		public void ANik(Edge edge, Edge[] newEdges)
 		{
-			M2VS bus = e2pp(edge);
+			PathSegment bus = e2pp(edge);
 			if (bus != null)
 			{
 				for (int i = 0; i < newEdges.Length; i++)
@@ -2310,7 +2310,7 @@ namespace W3
 			for (int i = 0; i < edges.Length; i++)
 			{
 				Edge edge = edges[i];
-				M2VS bus = e2pp(edge);
+				PathSegment bus = e2pp(edge);
 				// Only the first bundled source edge is used, and only when newEdge has no bus
 				// yet.
 				if (bus != null && edgeToBus[newEdge] == null)
@@ -2446,7 +2446,7 @@ namespace W3
 
 			internal readonly Edge OwnerEdge;
 
-			internal readonly M2VS Bus;
+			internal readonly PathSegment Bus;
 
 			internal readonly System.Collections.Generic.List<EQJ> LabelsToMove;
 
@@ -2481,7 +2481,7 @@ namespace W3
 			* @param bus the bundle supplying this sweep-line
 			* @param segments the segments of the 'edge'
 			*/
-			internal BusSweeper(Edge edge, M2VS bus, LineSegment[] segments, System.Collections.Generic.List<EQJ> labelsToMove, int type)
+			internal BusSweeper(Edge edge, PathSegment bus, LineSegment[] segments, System.Collections.Generic.List<EQJ> labelsToMove, int type)
 			{
 				this.Type = type;
 				this.OwnerEdge = edge;

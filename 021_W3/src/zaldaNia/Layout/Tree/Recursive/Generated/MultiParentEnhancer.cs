@@ -808,7 +808,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
                       if (!portCandidate.IsOnAnySide())
                       {
                         LayoutPortCandidate fixedPC;
-                        if (portCandidate.IsFixed())
+                        if (portCandidate.IsConcrete)
                         {
                           fixedPC = LayoutPortCandidate.CreateFixed(PortSides.Bottom);
                         }
@@ -836,7 +836,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
                       if (!portCandidate.IsOnAnySide())
                       {
                         LayoutPortCandidate fixedPC;
-                        if (portCandidate.IsFixed())
+                        if (portCandidate.IsConcrete)
                         {
                           fixedPC = LayoutPortCandidate.CreateFixed(PortSides.Top);
                         }
@@ -1029,7 +1029,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
           {
             // For each node the shape is the layout's modified node shape, extended by an
             // assistant bus when assistant nodes are used, except for the representative.
-            SubtreeShape shape = layout.ModifyNodeShape(node, layout.GetNodeShape(node));
+            SubtreeShape shape = layout.ModifyNodeShape(node, layout.CreateDefaultSubtreeShape(node));
             if (layout.HasAssistantNodes())
             {
               if (!ReferenceEquals(node, representative))
