@@ -6,13 +6,13 @@ namespace OBNOTO
 {
 	internal abstract class GgS4 : SgUa
 	{
-		public virtual void WNiG(FgTX layouter)
+		public virtual void WNiG(ForceDirectedLayoutCore layouter)
 		{
 			wgDd(layouter);
 			AgSz(layouter);
 		}
 
-		protected void AgSz(FgTX layouter)
+		protected void AgSz(ForceDirectedLayoutCore layouter)
 		{
 		}
 
@@ -20,7 +20,7 @@ namespace OBNOTO
 		/// Throws if a feature of exactly this runtime type is already registered; subclasses are
 		/// compared by exact type, not by inheritance.
 		/// </summary>
-		protected void wgDd(FgTX layouter)
+		protected void wgDd(ForceDirectedLayoutCore layouter)
 		{
 			IList<SgUa> features = layouter.igvd();
 			for (int i = 0; i < features.Count; i++)
@@ -36,7 +36,7 @@ namespace OBNOTO
 		/// Throws unless a feature of exactly the given type was registered earlier, so
 		/// registration order matters.
 		/// </summary>
-		protected void EgDW(FgTX layouter, Type requiredFeature)
+		protected void EgDW(ForceDirectedLayoutCore layouter, Type requiredFeature)
 		{
 			IList<SgUa> features = layouter.igvd();
 			for (int i = 0; i < features.Count; i++)

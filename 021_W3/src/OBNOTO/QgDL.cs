@@ -29,7 +29,7 @@ namespace OBNOTO
 			}
 		}
 
-		public override void WNiG(FgTX layouter)
+		public override void WNiG(ForceDirectedLayoutCore layouter)
 		{
 			// The base call runs the duplicate check before the preparation step is registered.
 			base.WNiG(layouter);

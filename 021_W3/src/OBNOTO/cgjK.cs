@@ -9,7 +9,7 @@ namespace OBNOTO
 
 		private ggvt state;
 
-		private readonly FgTX layouter;
+		private readonly ForceDirectedLayoutCore layouter;
 
 		private int round;
 
@@ -25,7 +25,7 @@ namespace OBNOTO
 		{
 		}
 
-		internal virtual FgTX XNiS()
+		internal virtual ForceDirectedLayoutCore XNiS()
 		{
 			return layouter;
 		}
@@ -103,12 +103,12 @@ namespace OBNOTO
 			graphSizeSource = null;
 		}
 
-		internal cgjK(ggvt state, FgTX layouter)
+		internal cgjK(ggvt state, ForceDirectedLayoutCore layouter)
 			: this(state, layouter, true, true)
 		{
 		}
 
-		internal cgjK(ggvt state, FgTX layouter, bool deterministic, bool randomizeByLayoutGraphSize)
+		internal cgjK(ggvt state, ForceDirectedLayoutCore layouter, bool deterministic, bool randomizeByLayoutGraphSize)
 		{
 			this.state = state;
 			this.layouter = layouter;

@@ -1,10 +1,10 @@
 using OBNOTO;
 namespace W3 {
     internal sealed class GroupNodeForceHandler : QgUc {
-        private readonly FgTX algorithm;
+        private readonly ForceDirectedLayoutCore algorithm;
         private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Collections.Generic.List<ggbl>> nodeForces;
         private GroupNodeForceHandler.NodeForceProvider groupForce;
-        internal GroupNodeForceHandler(FgTX algorithm) {
+        internal GroupNodeForceHandler(ForceDirectedLayoutCore algorithm) {
             this.algorithm = algorithm;
         }
         private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> CreateGroupNodeFilter(zaldaNia.Layout.Graph.LayoutGraph graph) {
@@ -385,7 +385,7 @@ namespace W3 {
     /// Runs a force simulation inside the layout stage stack. The call order is Initialize, then
     /// Iterate, then Finish.
     /// </summary>
-    internal partial class FgTX : zaldaNia.Layout.ILayoutAlgorithm {
+    internal partial class ForceDirectedLayoutCore : zaldaNia.Layout.ILayoutAlgorithm {
         private readonly System.Collections.Generic.IList<SgU9> graphHandlers;
         private readonly System.Collections.Generic.IList<QgUc> initializers;
         private readonly System.Collections.Generic.IList<ygUt> forces;
@@ -401,7 +401,7 @@ namespace W3 {
         private bool running;
         private ggvt graphData;
         private OgHG terminationCriterion;
-        public FgTX() : this(true) {
+        public ForceDirectedLayoutCore() : this(true) {
         }
         public bool SecondaryStateOption {
             get {
@@ -472,7 +472,7 @@ namespace W3 {
         /// The optional default module is added before the qgJG initializer and the standard
         /// module, so modules are always registered in that order.
         /// </summary>
-        public FgTX(bool addDefaultModule) {
+        public ForceDirectedLayoutCore(bool addDefaultModule) {
             graphHandlers = new System.Collections.Generic.List<SgU9>();
             initializers = new System.Collections.Generic.List<QgUc>();
             forces = new System.Collections.Generic.List<ygUt>();

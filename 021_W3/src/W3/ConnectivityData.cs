@@ -14,7 +14,7 @@ namespace W3
         protected IMapper<Node, NodeEdges> nodeEdges;
         protected IMapper<Edge, int> edgeDirections;
 
-        protected P28S embedding;
+        protected PlanarizationInfo embedding;
         protected LayoutGraph graph;
 
         public SpanningTreeData(LayoutGraph layoutGraph) : base()
@@ -26,17 +26,17 @@ namespace W3
             edgeDirections = layoutGraph.CreateEdgeDataMap<int>();
         }
 
-        public SpanningTreeData(P28S planarEmbedding) : this(planarEmbedding.e2OD())
+        public SpanningTreeData(PlanarizationInfo planarEmbedding) : this(planarEmbedding.e2OD())
         {
             SetEmbedding(planarEmbedding);
         }
 
-        internal P28S GetEmbedding()
+        internal PlanarizationInfo GetEmbedding()
         {
             return embedding;
         }
 
-        public void SetEmbedding(P28S planarEmbedding)
+        public void SetEmbedding(PlanarizationInfo planarEmbedding)
         {
             embedding = planarEmbedding;
             planarEmbedding.AddListener(this);
@@ -362,10 +362,10 @@ namespace W3
     /// <summary>
     /// Class that derives outer face lines of a PlanarEmbeddedGraph.
     /// </summary>
-    internal class FaceLineGraph : P28S
+    internal class FaceLineGraph : PlanarizationInfo
     {
         private IMapper<Node, int> nodeLayers;
-        private P28S baseEmbedding;
+        private PlanarizationInfo baseEmbedding;
         private LayoutGraph originalGraph;
         private IMapper<I2ef, IList<Node>> faceNodes;
         private IMapper<I2ef, int> faceMinLayers;
@@ -379,7 +379,7 @@ namespace W3
         private IList<Node> leftOuterNodes;
         private IList<Node> rightOuterNodes;
 
-        public FaceLineGraph(P28S embedding, SpanningTreeData spanningTreeData) : base(LayoutGraph.CreateStructureGraph())
+        public FaceLineGraph(PlanarizationInfo embedding, SpanningTreeData spanningTreeData) : base(LayoutGraph.CreateStructureGraph())
         {
             baseEmbedding = embedding;
             originalGraph = baseEmbedding.e2OD();
@@ -756,14 +756,14 @@ namespace W3
     /// </summary>
     internal class FacePathFinder
     {
-        private P28S embedding;
+        private PlanarizationInfo embedding;
         private SpanningTreeData treeData;
         private Node sourceNode;
         private Node sinkNode;
         private IMapper<Edge, bool> forbiddenEdges = null, requiredEdges = null;
 
 
-        public FacePathFinder(P28S planarEmbedding, SpanningTreeData spanningTreeData, Node source, Node sink)
+        public FacePathFinder(PlanarizationInfo planarEmbedding, SpanningTreeData spanningTreeData, Node source, Node sink)
         {
             embedding = planarEmbedding;
             treeData = spanningTreeData;

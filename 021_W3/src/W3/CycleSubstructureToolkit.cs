@@ -121,7 +121,7 @@ namespace W3
         /// Each cycle's nodes are restored before its edges are routed, since routing walks every
         /// node and edge of the cycle.
         /// </summary>
-        internal void RouteCycles(t2fd edgeTransformerKit, P28S layoutGraphAdapter)
+        internal void RouteCycles(OrthogonalRepresentation edgeTransformerKit, PlanarizationInfo layoutGraphAdapter)
         {
             if (isWholeGraphCycle)
             {
@@ -168,7 +168,7 @@ namespace W3
             }
         }
 
-        private void RouteCycle(CyclePart part, P28S adapter, t2fd edgeTransformer)
+        private void RouteCycle(CyclePart part, PlanarizationInfo adapter, OrthogonalRepresentation edgeTransformer)
         {
             Edge connection = null;
             FourItemModelDirection direction;

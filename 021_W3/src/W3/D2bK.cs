@@ -8,7 +8,7 @@ internal class D2bK : M2Fz, k2hL
 {
     protected zaldaNia.Layout.Graph.LayoutGraph f2aP;
 
-    protected t2fd K2aO;
+    protected OrthogonalRepresentation K2aO;
 
     protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> m2ar;
 
@@ -115,7 +115,7 @@ internal class D2bK : M2Fz, k2hL
     }
 
     [System.Runtime.CompilerServices.SpecialName]
-    public void eNiT(t2fd representation)
+    public void eNiT(OrthogonalRepresentation representation)
     {
         K2aO = representation;
         f2aP = representation.GetGraph();
@@ -219,7 +219,7 @@ internal class D2bK : M2Fz, k2hL
         return q2aL() > tYZ.RYs(h2aH);
     }
 
-    private static void AssignTwoBends(zaldaNia.Layout.Graph.Edge edge, bool reverse, t2fd representation)
+    private static void AssignTwoBends(zaldaNia.Layout.Graph.Edge edge, bool reverse, OrthogonalRepresentation representation)
     {
         string text = representation.GetShape(edge);
         // This expects exactly one direction character. Any other length throws.
@@ -392,7 +392,7 @@ internal class D2bK : M2Fz, k2hL
         return layers.ToArray();
     }
 
-    private static void AssignTreeShape(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> include, zaldaNia.Layout.Graph.Node root, t2fd representation, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends)
+    private static void AssignTreeShape(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> include, zaldaNia.Layout.Graph.Node root, OrthogonalRepresentation representation, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends)
     {
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> levels = W3.ArrayMappers.CreateNodeMapper(new int[graph.Nodes.Count]);
         zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] layers = BfsLayers(graph, root, include, levels);
@@ -527,7 +527,7 @@ internal class D2bK : M2Fz, k2hL
         embedding.W2OJ(embedding.S2OA(edge));
     }
 
-    private static void AssignTreeShapes(zaldaNia.Layout.Graph.LayoutGraph graph, t2fd representation, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> handled)
+    private static void AssignTreeShapes(zaldaNia.Layout.Graph.LayoutGraph graph, OrthogonalRepresentation representation, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> handled)
     {
         b2OX embedding = representation.GetPlanarInformation();
         // When there is a single face, the whole graph is a tree and is shaped from its center.
@@ -821,7 +821,7 @@ internal class D2bK : M2Fz, k2hL
         }
     }
 
-    private static void ShiftAngle(Turn turn, int delta, t2fd representation)
+    private static void ShiftAngle(Turn turn, int delta, OrthogonalRepresentation representation)
     {
         b2OX embedding = representation.GetPlanarInformation();
         if (turn.IsAtSource())
@@ -908,7 +908,7 @@ internal class D2bK : M2Fz, k2hL
         return System.Math.Abs(indices[edge] - indices[reverse]);
     }
 
-    private static int CountNonZeroAngles(zaldaNia.Layout.Graph.Node node, t2fd representation)
+    private static int CountNonZeroAngles(zaldaNia.Layout.Graph.Node node, OrthogonalRepresentation representation)
     {
         int count = 0;
         foreach (zaldaNia.Layout.Graph.Edge outEdge in node.OutEdges)
@@ -931,7 +931,7 @@ internal class D2bK : M2Fz, k2hL
         }
     }
 
-    private static int GetAngleTurn(zaldaNia.Layout.Graph.Edge edge, t2fd representation)
+    private static int GetAngleTurn(zaldaNia.Layout.Graph.Edge edge, OrthogonalRepresentation representation)
     {
         int angle = representation.GetAngle(edge);
         // An angle in quarter turns becomes a turn: 1 is -1, 2 is 0, 3 is +1, 4 is +2, and 0 is
@@ -1010,7 +1010,7 @@ internal class D2bK : M2Fz, k2hL
 
     private int GetEdgeCost(zaldaNia.Layout.Graph.Edge edge)
     {
-        int cost = ((P28S)K2aO.GetPlanarInformation()).GetPrimaryWeight(edge);
+        int cost = ((PlanarizationInfo)K2aO.GetPlanarInformation()).GetPrimaryWeight(edge);
         if (b2aX() == null)
         {
             return cost;
@@ -1301,7 +1301,7 @@ internal class D2bK : M2Fz, k2hL
         return result;
     }
 
-    protected void c2a2(t2fd representation, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends)
+    protected void c2a2(OrthogonalRepresentation representation, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends)
     {
         s2Fp.l2FF(f2aP, representation, zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Edge, bool>(edge =>
         {
@@ -1334,7 +1334,7 @@ internal class D2bK : M2Fz, k2hL
             Negative = negative;
         }
 
-        internal static SidePartition Create(zaldaNia.Layout.Graph.Node node, y2qw direction, t2fd representation)
+        internal static SidePartition Create(zaldaNia.Layout.Graph.Node node, y2qw direction, OrthogonalRepresentation representation)
         {
             zaldaNia.Layout.Graph.Edge straightEdge = null;
             zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> positive = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
@@ -1379,7 +1379,7 @@ internal class D2bK : M2Fz, k2hL
             return new SidePartition(positive, negative);
         }
 
-        private static bool IsPositiveDummyPair(zaldaNia.Layout.Graph.Edge first, zaldaNia.Layout.Graph.Edge second, t2fd representation)
+        private static bool IsPositiveDummyPair(zaldaNia.Layout.Graph.Edge first, zaldaNia.Layout.Graph.Edge second, OrthogonalRepresentation representation)
         {
             if (!representation.IsBend(first.Target) || representation.GetShape(first).Length != 1 || first.Target != second.Source)
             {
@@ -1446,9 +1446,9 @@ internal class D2bK : M2Fz, k2hL
 
         private readonly bool atSource;
 
-        private readonly t2fd representation;
+        private readonly OrthogonalRepresentation representation;
 
-        internal Turn(zaldaNia.Layout.Graph.Edge edge, int position, int index, t2fd representation, bool atSource)
+        internal Turn(zaldaNia.Layout.Graph.Edge edge, int position, int index, OrthogonalRepresentation representation, bool atSource)
         {
             Edge = edge;
             Position = position;

@@ -16,7 +16,7 @@ namespace W3 {
         LayoutGraph graph;
         readonly YList<Edge> removedEdges;
         readonly K2xI innerPlanarizer;
-        P28S planarization;
+        PlanarizationInfo planarization;
         bool planarized;
 
         public D2uh(K2xI planarizer) {
@@ -25,7 +25,7 @@ namespace W3 {
             removedEdges = new YList<Edge>();
             planarized = false;
         }
-        public void cNit(P28S graphPlanarization) {
+        public void cNit(PlanarizationInfo graphPlanarization) {
             YList<Edge> edgesToRestore = null;
             YList<Edge>[] components = null;
             YList<Node> isolatedNodes = new YList<Node>();

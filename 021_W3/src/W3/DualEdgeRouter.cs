@@ -12,7 +12,7 @@ namespace W3 {
   /// faces around the target, so that the edge crosses as few edges as possible.
   /// </summary>
   internal class DualEdgeRouter{
-    private readonly P28S graphData;
+    private readonly PlanarizationInfo graphData;
     private readonly x2eo edgeInserter;
     
     /// <summary>
@@ -47,7 +47,7 @@ namespace W3 {
     /// </summary>
     /// <param name="graphData">the embedded input graph</param>
     /// <param name="maximumDuration">the maximum time of this step</param>
-    public DualEdgeRouter(P28S graphData, long maximumDuration){
+    public DualEdgeRouter(PlanarizationInfo graphData, long maximumDuration){
       this.edgeCosts = null;
       this.graphData = graphData;
       // Starts at twice the node count because each route adds a source and a target node to the

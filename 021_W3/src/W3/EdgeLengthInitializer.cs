@@ -9,16 +9,16 @@ namespace W3;
 /// </summary>
 internal sealed class EdgeLengthInitializer : QgUc
 {
-    private readonly FgTX layout;
+    private readonly ForceDirectedLayoutCore layout;
 
-    internal EdgeLengthInitializer(FgTX layout)
+    internal EdgeLengthInitializer(ForceDirectedLayoutCore layout)
     {
         this.layout = layout;
     }
 
     public void zNDZ(cgjK context, ggvt state)
     {
-        IMapper<zaldaNia.Layout.Graph.Edge, double?> preferredLengths = state.YgUY().Context.GetItemData<double?>(FgTX.PreferredEdgeLengthDataKey);
+        IMapper<zaldaNia.Layout.Graph.Edge, double?> preferredLengths = state.YgUY().Context.GetItemData<double?>(ForceDirectedLayoutCore.PreferredEdgeLengthDataKey);
         foreach (zaldaNia.Layout.Graph.Edge edge in state.YgUY().Edges)
         {
             ggvt.iyAu edgeState = state.dgvZ(edge);

@@ -15,9 +15,9 @@ namespace W3
 
 		private readonly IMapper<Edge, bool> fourthMarks;
 
-		private readonly P28S graphData;
+		private readonly PlanarizationInfo graphData;
 
-		public EdgeMarkTransfer(P28S data, IMapper<Edge, bool> first, IMapper<Edge, bool> second, IMapper<Edge, bool> shared, IMapper<Edge, bool> third, IMapper<Edge, bool> fourth)
+		public EdgeMarkTransfer(PlanarizationInfo data, IMapper<Edge, bool> first, IMapper<Edge, bool> second, IMapper<Edge, bool> shared, IMapper<Edge, bool> third, IMapper<Edge, bool> fourth)
 		{
 			firstMarks = first;
 			secondMarks = second;

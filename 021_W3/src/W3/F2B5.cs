@@ -5,6 +5,6 @@ namespace W3
         /// <summary>
         /// The owner-changed object is passed with both the old and the new J267 location.
         /// </summary>
-        void vNiU(t2fd ownerChangedObject, J267 oldLocation, J267 newLocation);
+        void vNiU(OrthogonalRepresentation ownerChangedObject, J267 oldLocation, J267 newLocation);
     }
 }

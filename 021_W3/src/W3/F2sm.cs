@@ -11,7 +11,7 @@ namespace W3
 	/// </summary>
 	internal sealed  class F2sm
 	{
-		private t2fd layoutData;
+		private OrthogonalRepresentation layoutData;
 		private F2By preprocessor;
 		private F2B5 solver;
 		private readonly O1E timer;
@@ -41,7 +41,7 @@ namespace W3
 			maximumDuration = value;
 		}
 
-		public void T2se(t2fd value)
+		public void T2se(OrthogonalRepresentation value)
 		{
 			layoutData = value;
 		}

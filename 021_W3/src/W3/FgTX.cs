@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class FgTX
+  internal partial class ForceDirectedLayoutCore
   {
   }
 }

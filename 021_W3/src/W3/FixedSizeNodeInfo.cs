@@ -9,7 +9,7 @@ namespace W3
     /// </summary>
     sealed class FixedSizeNodeInfo : G2HK
     {
-        t2fd graphInfo;
+        OrthogonalRepresentation graphInfo;
         int spacing;
         private readonly int nodeSize;
         private readonly y2pb portData;
@@ -27,7 +27,7 @@ namespace W3
         }
 
         [SpecialName]
-        public void eNiT(t2fd info)
+        public void eNiT(OrthogonalRepresentation info)
         {
             graphInfo = info;
             // Starts at 1 so dNSp is at least 2 even when no marked node reports a higher count.

@@ -8,7 +8,7 @@ namespace W3
         /// The other members here are getters that return a bool, a double and an int.
         /// </summary>
         [System.Runtime.CompilerServices.SpecialName]
-        void eNiT(t2fd value);
+        void eNiT(OrthogonalRepresentation value);
         [System.Runtime.CompilerServices.SpecialName]
         bool yNSt();
         [System.Runtime.CompilerServices.SpecialName]

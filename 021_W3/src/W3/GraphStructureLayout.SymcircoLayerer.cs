@@ -41,7 +41,7 @@ namespace W3
       preferredCircleNodes = value;
     }
 
-    public void XgHC(FgTX partitioner, TimeSpan timeLimit)
+    public void XgHC(ForceDirectedLayoutCore partitioner, TimeSpan timeLimit)
     {
       ((ngw9)(object)partitioner.TerminationCriterion).Vgws(timeLimit);
     }
@@ -71,7 +71,7 @@ namespace W3
 
       isOnCircle = graph.CreateNodeDataMap<bool>();
       {
-        FgTX selectionPartitioner = new FgTX(false);
+        ForceDirectedLayoutCore selectionPartitioner = new ForceDirectedLayoutCore(false);
         tgjs algorithm = new tgjs();
         selectionPartitioner.QgTL(algorithm);
         selectionPartitioner.lgvA(true);
@@ -191,7 +191,7 @@ namespace W3
       return circlePlacer.ogDS();
     }
 
-    private double PlaceWithForces(FgTX partitioner, double minimumNodeLayerDistance, int minimumCircleSize, tgjs algorithm)
+    private double PlaceWithForces(ForceDirectedLayoutCore partitioner, double minimumNodeLayerDistance, int minimumCircleSize, tgjs algorithm)
     {
       LayoutGraph workGraph = KXi8();
       nodeForces = workGraph.CreateNodeDataMap<double>();
@@ -264,7 +264,7 @@ namespace W3
       return radius;
     }
 
-    private double RefineLayout(FgTX partitioner, double radius, tgjs algorithm, double minNodeLayerDistance)
+    private double RefineLayout(ForceDirectedLayoutCore partitioner, double radius, tgjs algorithm, double minNodeLayerDistance)
     {
       if(MNwk() && YXin())
       {
@@ -651,7 +651,7 @@ namespace W3
       var graph = KXi8();
       isOnCircle = graph.CreateNodeDataMap<bool>();
       orderedNodes = new YList<Node>(selection);
-      FgTX selectionPartitioner = new FgTX(false);
+      ForceDirectedLayoutCore selectionPartitioner = new ForceDirectedLayoutCore(false);
       tgjs algorithm = new tgjs();
       selectionPartitioner.QgTL(algorithm);
       selectionPartitioner.lgvA(true);

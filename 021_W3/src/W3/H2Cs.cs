@@ -35,7 +35,7 @@ namespace W3
     public override void PNic()
     {
       zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgePenaltyMap = K2aO.GetGraph().CreateEdgeDataMap<int>();
-      P28S pf = (P28S)K2aO.GetPlanarInformation();
+      PlanarizationInfo pf = (PlanarizationInfo)K2aO.GetPlanarInformation();
       int maxPenalty = 0;
       foreach (zaldaNia.Layout.Graph.Edge edge in K2aO.GetGraph().Edges)
       {

@@ -10,7 +10,7 @@ namespace W3
 	/// </summary>
 	internal class H2RY : g2x0, k2hL
 	{
-		private P28S planarInformation;
+		private PlanarizationInfo planarInformation;
 
 		private DateTime startTime;
 
@@ -34,7 +34,7 @@ namespace W3
 
 		private bool inserterFlag;
 
-		public void eNin(P28S value)
+		public void eNin(PlanarizationInfo value)
 		{
 			planarInformation = value;
 		}

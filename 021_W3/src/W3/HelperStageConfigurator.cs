@@ -8,7 +8,7 @@ namespace W3;
 /// </summary>
 internal sealed class HelperStageConfigurator : GgS4
 {
-    public override void WNiG(FgTX layout)
+    public override void WNiG(ForceDirectedLayoutCore layout)
     {
         base.WNiG(layout);
         EgDW(layout, typeof(QgDL));

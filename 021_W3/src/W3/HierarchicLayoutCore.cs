@@ -7,7 +7,7 @@ namespace W3
 {
   internal sealed class UnitGridDescriptor : G2HK
   {
-    private t2fd layerData;
+    private OrthogonalRepresentation layerData;
     public bool xNSq(Node node)
     {
       return layerData.IsCrossing(node);
@@ -58,7 +58,7 @@ namespace W3
       return true;
     }
 
-    public void eNiT(t2fd data)
+    public void eNiT(OrthogonalRepresentation data)
     {
       layerData = data;
     }
@@ -69,7 +69,7 @@ namespace W3
 
   internal sealed class ScaledGridDescriptor : G2HK
   {
-    private t2fd layerData;
+    private OrthogonalRepresentation layerData;
     private zaldaNia.Utils.IMapper<Node, bool> hasGrid;
     private zaldaNia.Utils.IMapper<Node, GridPair> gridSizes;
     private zaldaNia.Utils.IMapper<Node, GridPair> gridOffsets;
@@ -96,7 +96,7 @@ namespace W3
       return false;
     }
 
-    public void eNiT(t2fd data)
+    public void eNiT(OrthogonalRepresentation data)
     {
       layerData = data;
       LayoutGraph graph = data.GetGraph();

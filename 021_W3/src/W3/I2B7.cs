@@ -9,7 +9,7 @@ namespace W3
 	/// </summary>
 	internal sealed  class I2B7 : F2B5
 	{
-		public void vNiU(t2fd data, J267 horizontal, J267 vertical)
+		public void vNiU(OrthogonalRepresentation data, J267 horizontal, J267 vertical)
 		{
 			P2BX(horizontal);
 			P2BX(vertical);

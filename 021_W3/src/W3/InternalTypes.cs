@@ -82,7 +82,7 @@ namespace W3
 
     internal interface IPartitionStep
     {
-        void Apply(FgTX data);
+        void Apply(ForceDirectedLayoutCore data);
     }
 
     internal enum QuadrantSide
@@ -308,7 +308,7 @@ namespace W3
         /// Context is set-only, so an implementation has to keep its own reference if it needs the
         /// value later.
         /// </summary>
-        P28S Context { set; }
+        PlanarizationInfo Context { set; }
         void Reset();
         /// <summary>
         /// This interface does not implement IDisposable, so Dispose must be called explicitly.

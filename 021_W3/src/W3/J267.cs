@@ -13,7 +13,7 @@ namespace W3
 	internal sealed  class J267
 	{
 		private readonly int dimension;
-		private readonly t2fd layoutData;
+		private readonly OrthogonalRepresentation layoutData;
 		private IMapper<Edge, double> minimumDistances;
 		private IMapper<Edge, int> edgeWeights;
 		private IMapper<Node, B2Ba> segmentOfStructureNode;
@@ -24,7 +24,7 @@ namespace W3
 		private int segmentCount;
 		private LayoutGraph structureGraph;
 
-		public J267(int dimension, t2fd layoutData)
+		public J267(int dimension, OrthogonalRepresentation layoutData)
 		{
 			this.dimension = dimension;
 			this.layoutData = layoutData;
@@ -171,7 +171,7 @@ namespace W3
 			throw new Exception("separate in non-matrix mode");
 		}
 
-		private void CreateSegments(int dimension, t2fd data)
+		private void CreateSegments(int dimension, OrthogonalRepresentation data)
 		{
 			LayoutGraph graph = data.H20e();
 			y2qw forward;
@@ -245,7 +245,7 @@ namespace W3
 			edgeWeights = e26i().CreateEdgeDataMap<int>();
 		}
 
-		private void CreateDistanceConstraints(int dimension, t2fd data)
+		private void CreateDistanceConstraints(int dimension, OrthogonalRepresentation data)
 		{
 			LayoutGraph graph = data.H20e();
 			y2qw forward;
@@ -326,7 +326,7 @@ namespace W3
 			}
 		}
 
-		private void CreatePairedConstraints(int dimension, t2fd data)
+		private void CreatePairedConstraints(int dimension, OrthogonalRepresentation data)
 		{
 			pairedConstraints = e26i().CreateNodeDataMap<r266>();
 			y2qw forward;
@@ -372,7 +372,7 @@ namespace W3
 			}
 		}
 
-		private Edge FindChainEdge(Node node, y2qw direction, t2fd data)
+		private Edge FindChainEdge(Node node, y2qw direction, OrthogonalRepresentation data)
 		{
 			// The first matching out-edge is taken, so a node is expected to have at most one
 			// chain edge per direction.

@@ -8,7 +8,7 @@ namespace W3;
 
 internal sealed class J2wJ : y2wj, g2x0, k2hL
 {
-    private P28S planarInformation;
+    private PlanarizationInfo planarInformation;
     private F2Tn edgeInfo;
     private IMapper<Edge, bool> edgeFlagsA;
     private IMapper<Edge, bool> edgeFlagsB;
@@ -40,7 +40,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         maximumDuration = a;
     }
 
-    public void eNin(P28S a)
+    public void eNin(PlanarizationInfo a)
     {
         planarInformation = a;
     }
@@ -453,7 +453,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
 
     private void HandleTrivialGraph(LayoutGraph graph, F2Tn info)
     {
-        P28S p28S = info.p2TH();
+        PlanarizationInfo p28S = info.p2TH();
         // Each edge's h2O5 counterpart gets the type that t2Tp derives from the original edge's
         // type.
         foreach (Edge item in graph.Collect_All_Edges())

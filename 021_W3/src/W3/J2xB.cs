@@ -56,7 +56,7 @@ namespace W3
         /// <summary>
         /// Appends every removed edge to the result; the first argument is not used.
         /// </summary>
-        public void a2x4(P28S a, YList<Edge> result)
+        public void a2x4(PlanarizationInfo a, YList<Edge> result)
         {
             foreach (Edge edge in removedEdges) {
                 result.Add(edge);

@@ -15,7 +15,7 @@ namespace W3
 	/// </summary>
 	internal class  e2Qf:M2iR
 	{
-		internal P28S data;
+		internal PlanarizationInfo data;
 		internal LayoutGraph inputGraph;
 		internal p2Gx[] nodes;
 		
@@ -1074,7 +1074,7 @@ namespace W3
 		}
 		
 		
-		private bool TryEmbed(P28S m1)
+		private bool TryEmbed(PlanarizationInfo m1)
 		{
 			if (m1 == null)
 			{
@@ -1110,7 +1110,7 @@ namespace W3
 		}
 		
 		
-		private bool TryEmbedAll(P28S m1)
+		private bool TryEmbedAll(PlanarizationInfo m1)
 		{
 			if (m1 == null)
 			{
@@ -1164,7 +1164,7 @@ namespace W3
 		/// Picks the face with the most edges as the outer face. A tie keeps the first one found,
 		/// because only a strictly larger count replaces it.
 		/// </summary>
-		public virtual bool oNiB(P28S m1)
+		public virtual bool oNiB(PlanarizationInfo m1)
 		{
 			if (TryEmbed(m1))
 			{
@@ -1210,7 +1210,7 @@ namespace W3
 		}
 		
 		
-		public bool A2iN(P28S gmlObject)
+		public bool A2iN(PlanarizationInfo gmlObject)
 		{
 			// An edgeless graph is trivially planar, so only the scratch lists are cleared.
 			if (gmlObject.e2OD().Edges.Count == 0)
@@ -1239,7 +1239,7 @@ namespace W3
 
 	internal class  I2ie:H2ir
 	{
-		internal P28S data;
+		internal PlanarizationInfo data;
 		internal zaldaNia.Layout.Graph.Node[] edgeOrder;
 		public  I2ie()
 		{
@@ -1253,7 +1253,7 @@ namespace W3
 		/// node's key is the greatest cycle length among faces containing one of its outgoing
 		/// edges, so with cycles of 3 and 5 touching a node, its key is 5.
 		/// </summary>
-		public  I2ie(P28S m1):base(m1.e2OD())
+		public  I2ie(PlanarizationInfo m1):base(m1.e2OD())
 		{
 			edgeOrder = null;
 

@@ -7,7 +7,7 @@ namespace W3
 	/// </summary>
 	internal class K269
 	{
-		protected t2fd t26f;
+		protected OrthogonalRepresentation t26f;
 		protected J267 b260;
 		protected J267 O26I;
 		protected LayoutGraph w26Z;
@@ -20,7 +20,7 @@ namespace W3
 			LinkSegments();
 		}
 
-		public void E26h(t2fd value)
+		public void E26h(OrthogonalRepresentation value)
 		{
 			t26f = value;
 		}
@@ -67,7 +67,7 @@ namespace W3
 		/// The sum of edge lengths along both axes is measured as target minus source. Edges
 		/// pointing in the opposite chain directions are not counted.
 		/// </summary>
-		public static int p26k(t2fd data, J267 horizontal, J267 vertical)
+		public static int p26k(OrthogonalRepresentation data, J267 horizontal, J267 vertical)
 		{
 			int total = 0;
 			foreach (Edge edge in data.H20e().Edges)

@@ -6,9 +6,9 @@ namespace W3
     internal interface K2xI
     {
         /// <summary>
-        /// The setter takes a P28S value and the getter returns an edge list.
+        /// The setter takes a PlanarizationInfo value and the getter returns an edge list.
         /// </summary>
-        void cNit(P28S value);
+        void cNit(PlanarizationInfo value);
         [System.Runtime.CompilerServices.SpecialName]
         YList<Edge> vNiq();
     }

@@ -5,9 +5,9 @@ namespace W3
     internal interface M2iR
     {
         /// <summary>
-        /// One check takes a whole graph, the other a single P28S.
+        /// One check takes a whole graph, the other a single PlanarizationInfo.
         /// </summary>
         bool eNSU(LayoutGraph graph);
-        bool oNiB(P28S node);
+        bool oNiB(PlanarizationInfo node);
     }
 }

@@ -54,7 +54,7 @@ namespace W3
 			triples = new List<NodeTriple>();
 		}
 
-		public void CollectTriples(P28S graphData)
+		public void CollectTriples(PlanarizationInfo graphData)
 		{
 			IMapper<Node, k2DP.f504> itemData = graphData.e2OD().Context.GetItemData<k2DP.f504>(k2DP.M2Dt);
 			foreach (Node node in graphData.e2OD().Nodes)
@@ -115,7 +115,7 @@ namespace W3
 			}
 		}
 
-		private int[] CountOutEdges(Node node, P28S graphData)
+		private int[] CountOutEdges(Node node, PlanarizationInfo graphData)
 		{
 			// Slot 0 counts out-edges where v2OG is true, slot 1 those where it is false.
 			int[] array = new int[2];
@@ -133,7 +133,7 @@ namespace W3
 			return array;
 		}
 
-		public YList<Edge> InsertConnectingEdges(P28S graphData)
+		public YList<Edge> InsertConnectingEdges(PlanarizationInfo graphData)
 		{
 			YList<Edge> yList = new YList<Edge>();
 			LayoutGraph layoutGraph = graphData.e2OD();

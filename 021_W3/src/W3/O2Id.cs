@@ -20,7 +20,7 @@ namespace W3
 	internal class O2Id : ILayoutAlgorithm
 	{
 		
-		protected P28S p2ZF;
+		protected PlanarizationInfo p2ZF;
 		
 		protected bool J2Zf;
 		
@@ -203,7 +203,7 @@ namespace W3
 			defaultEdgeDescriptor = value;
 		}
 		
-		public void j2ZW(P28S value)
+		public void j2ZW(PlanarizationInfo value)
 		{
 			p2ZF = value;
 		}
@@ -336,9 +336,9 @@ namespace W3
 			return result;
 		}
 		
-		private OrthogonalLayoutEdgeDescriptor GetEdgeDescriptor(Edge edge, t2fd representation)
+		private OrthogonalLayoutEdgeDescriptor GetEdgeDescriptor(Edge edge, OrthogonalRepresentation representation)
 		{
-			P28S embedding = (P28S) representation.GetPlanarInformation();
+			PlanarizationInfo embedding = (PlanarizationInfo) representation.GetPlanarInformation();
 			Edge original = embedding.v2OG(edge)?embedding.GetOriginalEdge(embedding.m2ON(edge)):embedding.GetOriginalEdge(edge);
 			if (original != null && edge.Graph != null)
 			{
@@ -366,10 +366,10 @@ namespace W3
 				return;
 			}
 			zaldaNia.Utils.YList<Edge> originalEdges = LinkedItemEnumerableExtensions.ToYList<Edge>(graph.Edges);
-			t2fd representation;
+			OrthogonalRepresentation representation;
 			// When J2Zf is set, the embedding comes from p2ZF instead of being built from the
 			// graph. In that case the handlers' setup and the planarizer are skipped below.
-			P28S embedding = J2Zf?p2ZF:new P28S(graph);
+			PlanarizationInfo embedding = J2Zf?p2ZF:new PlanarizationInfo(graph);
 			z2uB listener = new z2uB(graph, embedding);
 			embedding.SetWeightProvider(listener);
 			w20c stateKeeper;
@@ -523,11 +523,11 @@ namespace W3
 						((Xg2v)Q2Zz).Pg2U(auxiliaryData, embedding, extendedPortData, originalEdges);
 					}
 				}
-				representation = new t2fd(embedding);
+				representation = new OrthogonalRepresentation(embedding);
 			}
 			else
 			{
-				representation = new t2fd(embedding);
+				representation = new OrthogonalRepresentation(embedding);
 			}
 			a2ZB.eNiT(representation);
 			addedEdges = new zaldaNia.Utils.YList<Edge>();
@@ -802,7 +802,7 @@ namespace W3
 			}
 		}
 		
-		private void BalanceEdgeSides(zaldaNia.Layout.Graph.LayoutGraph graph, t2fd representation)
+		private void BalanceEdgeSides(zaldaNia.Layout.Graph.LayoutGraph graph, OrthogonalRepresentation representation)
 		{
 			foreach (Edge edge in graph.Edges)
 			{
@@ -854,7 +854,7 @@ namespace W3
 			}
 		}
 		
-		private static int CountBackward(Edge edge, t2fd representation)
+		private static int CountBackward(Edge edge, OrthogonalRepresentation representation)
 		{
 			// A source with a single out-edge has no neighbours to count.
 			if (edge.Source.OutDegree == 1)
@@ -874,7 +874,7 @@ namespace W3
 			return count;
 		}
 		
-		private static int CountForward(Edge edge, t2fd representation)
+		private static int CountForward(Edge edge, OrthogonalRepresentation representation)
 		{
 			if (edge.Source.OutDegree == 1)
 			{
@@ -908,7 +908,7 @@ namespace W3
 			return false;
 		}
 		
-		private zaldaNia.Utils.YList<Edge> ConnectStarNeighbors(t2fd representation, IMapper<Edge, bool> markedEdges, System.Collections.Generic.ISet<Node> excludedNodes, P28S embedding)
+		private zaldaNia.Utils.YList<Edge> ConnectStarNeighbors(OrthogonalRepresentation representation, IMapper<Edge, bool> markedEdges, System.Collections.Generic.ISet<Node> excludedNodes, PlanarizationInfo embedding)
 		{
 			zaldaNia.Utils.YList<YList<Edge>[]> sideLists=new zaldaNia.Utils.YList<YList<Edge>[]>();
 			zaldaNia.Utils.YList<Edge> result;
@@ -954,7 +954,7 @@ namespace W3
 			return false;
 		}
 		
-		private zaldaNia.Utils.YList<Edge> CreateConnectingEdges(zaldaNia.Utils.YList<Edge> edges, t2fd representation, System.Collections.Generic.ISet<Node> excludedNodes, P28S embedding)
+		private zaldaNia.Utils.YList<Edge> CreateConnectingEdges(zaldaNia.Utils.YList<Edge> edges, OrthogonalRepresentation representation, System.Collections.Generic.ISet<Node> excludedNodes, PlanarizationInfo embedding)
 		{
 			zaldaNia.Utils.YList<Edge> result=new zaldaNia.Utils.YList<Edge>();
 			if (edges.Count < 2)
@@ -989,20 +989,20 @@ namespace W3
 			return result;
 		}
 		
-		private static bool CanConnect(Chain first, Chain second, t2fd representation, System.Collections.Generic.ISet<Node> excludedNodes)
+		private static bool CanConnect(Chain first, Chain second, OrthogonalRepresentation representation, System.Collections.Generic.ISet<Node> excludedNodes)
 		{
 			// Both chains must be simple, the second must start at most one angle step after the
 			// first, their last directions must match, and neither end may be excluded.
 			return first.IsSimple() && second.IsSimple() && representation.GetAngle(second.GetStartEdge())<=1 && second.GetLastDirection().N2qb(first.GetLastDirection()) && !excludedNodes.Contains(first.EndNode) && !excludedNodes.Contains(second.EndNode);
 		}
 		
-		private static Edge CreateConnectingEdge(Chain first, Chain second, t2fd representation)
+		private static Edge CreateConnectingEdge(Chain first, Chain second, OrthogonalRepresentation representation)
 		{
 			// The new edge runs from the second chain's end to the first's. It is inserted into
 			// the embedding next to the second chain's start edge, and its shape is the single
 			// direction of that chain's last step.
 			Edge edge=representation.GetGraph().CreateEdge(second.GetEndNode(), first.GetEndNode(), null, RelativePosition.After, null, RelativePosition.After);
-			P28S embedding=(P28S) representation.GetPlanarInformation();
+			PlanarizationInfo embedding=(PlanarizationInfo) representation.GetPlanarInformation();
 			embedding.SplitFace(embedding.S2OA(second.GetStartEdge()), edge);
 			y2qw direction=second.GetLastDirection();
 			if (y2qw.H2qC.N2qb(direction))
@@ -1027,7 +1027,7 @@ namespace W3
 			return edge;
 		}
 		
-		private void SpreadSideEdges(zaldaNia.Utils.YList<Edge> edges, t2fd representation)
+		private void SpreadSideEdges(zaldaNia.Utils.YList<Edge> edges, OrthogonalRepresentation representation)
 		{
 			// Fanning out needs at least three edges. It is only done when every target is a
 			// degree-2 qualifying node and every shape has at most two characters; otherwise the
@@ -1097,7 +1097,7 @@ namespace W3
 			groupingHandler = value;
 		}
 		
-		private static string GetSpreadShape(Edge edge, int offset, t2fd representation)
+		private static string GetSpreadShape(Edge edge, int offset, OrthogonalRepresentation representation)
 		{
 			string first=representation.GetShape(edge).Substring(0, 1);
 			if (offset == 0)
@@ -1121,7 +1121,7 @@ namespace W3
 			return first+((offset < 0)?">":"<");
 		}
 		
-		private static YList<Edge>[] GetSideEdges(Node node, t2fd representation)
+		private static YList<Edge>[] GetSideEdges(Node node, OrthogonalRepresentation representation)
 		{
 			YList<Edge>[] sides=new YList<Edge>[4];
 			for (int i=0;i < sides.Length;i++)
@@ -1147,7 +1147,7 @@ namespace W3
 			return sides;
 		}
 		
-		private static Edge GetFirstCornerEdge(Node node, t2fd representation)
+		private static Edge GetFirstCornerEdge(Node node, OrthogonalRepresentation representation)
 		{
 			foreach (Edge edge in node.OutEdges)
 			{
@@ -1159,7 +1159,7 @@ namespace W3
 			return null;
 		}
 		
-		private bool IsFixedNode(Node node, t2fd representation)
+		private bool IsFixedNode(Node node, OrthogonalRepresentation representation)
 		{
 			if (representation.IsCrossing(node))
 			{
@@ -1170,7 +1170,7 @@ namespace W3
 			return T2ZO() is OgWK && ((OgWK) T2ZO()).ogWh().fg7N(node);
 		}
 		
-		private int GetExtraLength(Edge edge, t2fd representation)
+		private int GetExtraLength(Edge edge, OrthogonalRepresentation representation)
 		{
 			int length=0;
 			if (representation.IsBend(edge.Source))
@@ -1220,7 +1220,7 @@ namespace W3
 			
 			private readonly string shape;
 			
-			internal Chain(Edge edge, t2fd representation)
+			internal Chain(Edge edge, OrthogonalRepresentation representation)
 			{
 				startEdge=edge;
 				shape=representation.GetShape(edge);

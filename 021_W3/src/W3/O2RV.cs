@@ -9,7 +9,7 @@ namespace W3
 
 		private readonly YList<Edge> removedEdges;
 
-		public void cNit(P28S planarInformation)
+		public void cNit(PlanarizationInfo planarInformation)
 		{
 			graph = planarInformation.e2OD();
 			Start(graph);

@@ -6,10 +6,10 @@ namespace W3
     internal interface O2hm
     {
         /// <summary>
-        /// Setters for a P28S, a y2pb and an int; dNiK returns a P28S.
+        /// Setters for a PlanarizationInfo, a y2pb and an int; dNiK returns a PlanarizationInfo.
         /// </summary>
         [System.Runtime.CompilerServices.SpecialName]
-        void eNin(P28S value);
+        void eNin(PlanarizationInfo value);
 
         [System.Runtime.CompilerServices.SpecialName]
         void jNiH(y2pb value);
@@ -20,7 +20,7 @@ namespace W3
         void fNib();
 
         [System.Runtime.CompilerServices.SpecialName]
-        P28S dNiK();
+        PlanarizationInfo dNiK();
 
         void Merge();
     }

@@ -15,7 +15,7 @@ namespace W3 {
     LayoutGraph graph;
     pgdW decomposition;
 
-    P28S layout;
+    PlanarizationInfo layout;
     tggX orthogonalGraph;
 
     readonly YList<Edge> sortedEdges;
@@ -66,7 +66,7 @@ namespace W3 {
       decomposition = orthogonalGraph.GetHierarchy();
     }
 
-    public void eNin(P28S value) {
+    public void eNin(PlanarizationInfo value) {
       layout = value;
     }
 

@@ -13,11 +13,11 @@ namespace W3
     /// weight and four extra ints, plus per-node type (0 original, 1 crossing, 2 bend). Edges come
     /// in reverse pairs, and most checks assume both halves of a pair are kept consistent.
     /// </summary>
-    internal abstract partial class t2fd
+    internal abstract partial class OrthogonalRepresentation
     {
         private readonly YList<o2ky> items;
         private readonly b2OX planarInfo;
-        private readonly P28S extendedPlanarInfo;
+        private readonly PlanarizationInfo extendedPlanarInfo;
         private readonly IMapper<Edge, EdgeData> edgeDataMap;
         private readonly IMapper<Node, NodeData> nodeDataMap;
         private readonly bool ownsPlanarInfo;
@@ -27,19 +27,19 @@ namespace W3
         /// This overload creates its own planar information and so disposes it in Dispose; the
         /// other constructors leave the passed object to the caller.
         /// </summary>
-        public t2fd(LayoutGraph graph) : this(new b2OX(graph))
+        public OrthogonalRepresentation(LayoutGraph graph) : this(new b2OX(graph))
         {
             ownsPlanarInfo = true;
         }
 
-        public t2fd(b2OX info)
+        public OrthogonalRepresentation(b2OX info)
         {
             planarInfo = info;
-            // When the planar information is a P28S, node types are stored there and no node data
+            // When the planar information is a PlanarizationInfo, node types are stored there and no node data
             // map is created, so GetNodeData must never be reached in that case.
-            if (planarInfo is P28S)
+            if (planarInfo is PlanarizationInfo)
             {
-                extendedPlanarInfo = (P28S)planarInfo;
+                extendedPlanarInfo = (PlanarizationInfo)planarInfo;
             }
             else
             {
@@ -51,7 +51,7 @@ namespace W3
             edgeDataMap = GetGraph().CreateEdgeDataMap<EdgeData>();
         }
 
-        public t2fd(P28S info) : this((b2OX)info)
+        public OrthogonalRepresentation(PlanarizationInfo info) : this((b2OX)info)
         {
 
         }
@@ -138,15 +138,15 @@ namespace W3
         }
 
         /// <summary>
-        /// Copies original, crossing and bend flags from P28S into this representation; it does
+        /// Copies original, crossing and bend flags from PlanarizationInfo into this representation; it does
         /// nothing when the planar information is of another type. A node flagged for more than one
         /// kind keeps the last one set in this order.
         /// </summary>
         public void CopyNodeTypes()
         {
-            if (planarInfo is P28S)
+            if (planarInfo is PlanarizationInfo)
             {
-                P28S info = (P28S)planarInfo;
+                PlanarizationInfo info = (PlanarizationInfo)planarInfo;
                 foreach (Node node in GetGraph().Nodes)
                 {
                     if (info.IsNormal(node))
@@ -471,7 +471,7 @@ namespace W3
         /// </summary>
         public YList<Edge> SplitSimpleEdge(Edge edge, int count)
         {
-            P28S info = (P28S)GetPlanarInformation();
+            PlanarizationInfo info = (PlanarizationInfo)GetPlanarInformation();
             if (GetShape(edge).Length != 1)
             {
                 throw new Exception("Shape not simple: " + GetShape(edge));
@@ -513,7 +513,7 @@ namespace W3
         /// <summary>
         /// Splits an edge into one piece per shape segment, with each inner joint becoming a bend
         /// node. It returns null when the shape has one segment, and throws for inserted edges. The
-        /// planar information must be a P28S.
+        /// planar information must be a PlanarizationInfo.
         /// </summary>
         public YList<Edge> SplitAtBends(Edge edge)
         {
@@ -531,7 +531,7 @@ namespace W3
             Edge reverse = GetReverseEdge(edge);
             string reverseShape = GetShape(reverse);
 
-            P28S info = (P28S) GetPlanarInformation();
+            PlanarizationInfo info = (PlanarizationInfo) GetPlanarInformation();
             YList<Edge> list = info.SubdivideEdge(edge, shape.Length - 1);
             int num = 0;
 
@@ -587,7 +587,7 @@ namespace W3
         public void Remove180DegreeBends(W2ha listener)
         {
             LayoutGraph layoutGraph = GetGraph();
-            P28S info = (P28S)GetPlanarInformation();
+            PlanarizationInfo info = (PlanarizationInfo)GetPlanarInformation();
 
             foreach (Node bendNode in layoutGraph.Nodes)
             {
@@ -690,7 +690,7 @@ namespace W3
         public void RemoveBendNodes()
         {
             LayoutGraph layoutGraph = GetGraph();
-            P28S info = (P28S)GetPlanarInformation();
+            PlanarizationInfo info = (PlanarizationInfo)GetPlanarInformation();
 
             foreach (Node bendNode in layoutGraph.Nodes)
             {
@@ -1323,7 +1323,7 @@ namespace W3
         }
 
         /// <summary>
-        /// Creates node data on first use; only valid when no P28S holds node types.
+        /// Creates node data on first use; only valid when no PlanarizationInfo holds node types.
         /// </summary>
         protected NodeData GetNodeData(Node node)
         {
@@ -1377,7 +1377,7 @@ namespace W3
             }
         }
 
-        public class EdgeData : P28S.P5f7
+        public class EdgeData : PlanarizationInfo.P5f7
         {
             internal int FirstValue;
 
@@ -1391,7 +1391,7 @@ namespace W3
 
             private string shape;
 
-            private readonly t2fd owner;
+            private readonly OrthogonalRepresentation owner;
 
             private int ordinal = int.MinValue;
 
@@ -1438,7 +1438,7 @@ namespace W3
                 weight = value;
             }
 
-            internal EdgeData(t2fd representation)
+            internal EdgeData(OrthogonalRepresentation representation)
             {
                 owner = representation;
             }

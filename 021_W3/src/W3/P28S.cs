@@ -9,7 +9,7 @@ namespace W3
   using System;
   using System.Collections.Generic;
 
-  internal partial class P28S
+  internal partial class PlanarizationInfo
   {
     internal partial class P5f7
     {

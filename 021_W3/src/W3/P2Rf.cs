@@ -32,9 +32,9 @@ namespace W3
 			maximumDuration = value;
 		}
 		
-		private P28S embedding;
+		private PlanarizationInfo embedding;
 		
-		public void  eNin(P28S value)
+		public void  eNin(PlanarizationInfo value)
 		{
 			embedding = value;
 		}

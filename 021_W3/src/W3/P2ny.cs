@@ -8,14 +8,14 @@ namespace W3
 	/// </summary>
 	internal sealed class P2ny : G2HK
 	{
-		private t2fd orderProvider;
+		private OrthogonalRepresentation orderProvider;
 
 		public bool yNSt()
 		{
 			return true;
 		}
 
-		public void eNiT(t2fd value)
+		public void eNiT(OrthogonalRepresentation value)
 		{
 			orderProvider = value;
 		}

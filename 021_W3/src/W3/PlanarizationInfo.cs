@@ -12,7 +12,7 @@ namespace W3
 	/// dummy) and, for each original edge that has been split, the ordered chain of segments that
 	/// replaces it. Listeners are told about every split, merge, insertion and removal.
 	/// </summary>
-	internal partial class P28S : b2OX
+	internal partial class PlanarizationInfo : b2OX
     {
       private readonly IMapper<Edge, YList<Edge>> edgePaths;
       private readonly IMapper<Edge, Edge> segmentToEdge;
@@ -22,7 +22,7 @@ namespace W3
       private readonly List<B2x6> listeners;
       private z2uB weightProvider;
 
-      public P28S(LayoutGraph graph):base(graph)
+      public PlanarizationInfo(LayoutGraph graph):base(graph)
       {
         this.nodeInfos = graph.CreateNodeDataMap<NodeInfo>();
         this.edgePaths = graph.CreateEdgeDataMap<YList<Edge>>();
@@ -204,7 +204,7 @@ namespace W3
         // If the split face was the designated one, the role passes to the new face with more
         // boundary edges. On a tie the second face wins.
         if (this.f2Ow() == face)
-          this.W2OJ(P28S.GetLargerFace(firstFace, secondFace));
+          this.W2OJ(PlanarizationInfo.GetLargerFace(firstFace, secondFace));
         // Reorders the adjacency of both directions so that each sits right after the reverse of
         // its closing boundary edge, which keeps the embedding consistent with the new faces.
         this.x2OK.ChangeEdge(firstEdge, firstEdge.Source, firstEdge.Target, this.m2ON(stop), RelativePosition.After, null, RelativePosition.Before);

@@ -19,7 +19,7 @@ namespace W3 {
 
     public void iNDl(tggX graph) {
       C2Mu = graph.GetGraph();
-      P28S layout = new P28S(C2Mu);
+      PlanarizationInfo layout = new PlanarizationInfo(C2Mu);
       layout.SetWeightProvider(graph.GetEmbedding().GetWeightProvider());
       // The list is cleared first, so it holds only the edges set aside in this run, plus those
       // added by vNiq.

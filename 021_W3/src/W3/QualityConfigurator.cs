@@ -65,7 +65,7 @@ internal class QualityConfigurator : GgS4
     /// <summary>
     /// The base registration runs first, then the five parameters are added in this fixed order.
     /// </summary>
-    public override void WNiG(FgTX layout)
+    public override void WNiG(ForceDirectedLayoutCore layout)
     {
         base.WNiG(layout);
         layout.DgTi(firstCountParameter);

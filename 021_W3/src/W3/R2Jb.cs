@@ -65,7 +65,7 @@ edgeDirections=value;
 [SpecialName]public void JNS9(IMapper<Edge,bool>value){
 a2TW=value;
 }
-public override void cNit(P28S layoutData){
+public override void cNit(PlanarizationInfo layoutData){
 I2Ml=layoutData;C2Mu=layoutData.e2OD();
 // An empty node or edge set ends here with no ranking; the flag is still set so the getters do not
 // throw.

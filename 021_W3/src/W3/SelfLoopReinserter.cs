@@ -11,9 +11,9 @@ namespace W3 {
   /// </summary>
   internal sealed class SelfLoopReinserter{
     private readonly YList<Edge> removedSelfLoops;
-    private readonly P28S graphData;
+    private readonly PlanarizationInfo graphData;
     
-    public SelfLoopReinserter(P28S graphData){
+    public SelfLoopReinserter(PlanarizationInfo graphData){
       this.removedSelfLoops = new YList<Edge>();
       this.graphData = graphData;
     }

@@ -12,6 +12,6 @@ namespace W3
 
   internal partial interface SgUa
   {
-    void WNiG(FgTX layouter);
+    void WNiG(ForceDirectedLayoutCore layouter);
   }
 }

@@ -17,7 +17,7 @@ namespace W3
     internal sealed class U21C : O2hm
 	{
 		[SpecialName]
-		public void eNin(P28S embedding)
+		public void eNin(PlanarizationInfo embedding)
 		{
 			this.originalGraph = embedding.e2OD();
 			this.originalEmbedding = embedding;
@@ -40,13 +40,13 @@ namespace W3
 		}
 
 		[SpecialName]
-		public P28S dNiK()
+		public PlanarizationInfo dNiK()
 		{
 			return this.modifiedEmbedding;
 		}
 
 		[SpecialName]
-		private void SetModifiedEmbedding(P28S embedding)
+		private void SetModifiedEmbedding(PlanarizationInfo embedding)
 		{
 			this.modifiedEmbedding = embedding;
 		}
@@ -62,7 +62,7 @@ namespace W3
 			// can later pick the outer face of the working embedding.
 			Edge firstEdge = this.originalEmbedding.f2Ow().A2eI().First;
 			this.modifiedGraph = new LayoutGraph();
-			this.SetModifiedEmbedding(new P28S(this.modifiedGraph));
+			this.SetModifiedEmbedding(new PlanarizationInfo(this.modifiedGraph));
 			this.nodeMap = W3.ArrayMappers.CreateNodeMapper<object>(new object[this.originalGraph.Nodes.Count]);
 			this.edgeMap = W3.ArrayMappers.CreateEdgeMapper<Edge>(new Edge[this.originalGraph.Edges.Count]);
 			foreach (Node node in this.originalGraph.Nodes)
@@ -968,7 +968,7 @@ namespace W3
 
         private LayoutGraph originalGraph;
 
-        private P28S originalEmbedding;
+        private PlanarizationInfo originalEmbedding;
 
         private LayoutGraph modifiedGraph;
 
@@ -983,7 +983,7 @@ namespace W3
         private IMapper<Edge, Node> targetNodeMap;
 
         private IMapper<Node, SizeD?> nodeSizeMap;
-        private P28S modifiedEmbedding;
+        private PlanarizationInfo modifiedEmbedding;
 
         /// <summary>
         ///     Stores the maximal out degree threshold. In case a node's out

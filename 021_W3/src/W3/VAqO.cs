@@ -13,7 +13,7 @@ namespace W3
 
 		protected LayoutGraph graph;
 
-		protected t2fd representation;
+		protected OrthogonalRepresentation representation;
 
 		protected IMapper<Edge, bool> ignoredEdges;
 
@@ -45,7 +45,7 @@ namespace W3
 		}
 
 		[SpecialName]
-		public void eNiT(t2fd a)
+		public void eNiT(OrthogonalRepresentation a)
 		{
 			representation = a;
 			graph = a.GetGraph();
@@ -398,7 +398,7 @@ namespace W3
 			return text;
 		}
 	}
-	internal class MarkableRepresentation : t2fd
+	internal class MarkableRepresentation : OrthogonalRepresentation
 	{
 		public MarkableRepresentation(LayoutGraph a)
 			: base(a)
@@ -415,7 +415,7 @@ namespace W3
 			((EdgeInfo)GetEdgeData(a)).SetMarked(true);
 		}
 
-		protected override t2fd.EdgeData CreateEdgeData()
+		protected override OrthogonalRepresentation.EdgeData CreateEdgeData()
 		{
 			return new EdgeInfo(this);
 		}
@@ -430,7 +430,7 @@ namespace W3
 			SetNodeType(a, 3);
 		}
 
-		public sealed class EdgeInfo : t2fd.EdgeData
+		public sealed class EdgeInfo : OrthogonalRepresentation.EdgeData
 		{
 			private bool marked;
 
@@ -597,7 +597,7 @@ namespace W3
 		{
 		}
 
-		public static void Apply(t2fd a)
+		public static void Apply(OrthogonalRepresentation a)
 		{
 			LayoutGraph layoutGraph = a.GetGraph();
 			IMapper<Edge, bool> mapper = layoutGraph.Context.GetItemData<bool>(MarkedEdgesKey);
@@ -621,7 +621,7 @@ namespace W3
 			}
 		}
 
-		private static void ReorderOutEdges(Edge a, IMapper<Edge, double> b, t2fd c)
+		private static void ReorderOutEdges(Edge a, IMapper<Edge, double> b, OrthogonalRepresentation c)
 		{
 			EdgeRankComparer comparer = new EdgeRankComparer();
 			comparer.Ranks = b;
@@ -635,7 +635,7 @@ namespace W3
 			mXNt.QXNq(cursor);
 			comparer.Ranks[cursor.Current] = 2.0;
 			source.SortOutEdges(comparer.Compare);
-			P28S obj = (P28S)c.GetPlanarInformation();
+			PlanarizationInfo obj = (PlanarizationInfo)c.GetPlanarInformation();
 			Edge first = obj.f2Ow().A2eI().First;
 			// The embedding is rebuilt after the out-edges are re-sorted, starting from the face
 			// that held the first edge of the old face.
@@ -643,9 +643,9 @@ namespace W3
 			obj.W2OJ(obj.S2OA(first));
 		}
 
-		private static void RotateEdges(Edge a, t2fd b)
+		private static void RotateEdges(Edge a, OrthogonalRepresentation b)
 		{
-			P28S embedding = (P28S)b.GetPlanarInformation();
+			PlanarizationInfo embedding = (PlanarizationInfo)b.GetPlanarInformation();
 			YList<Edge> yList = new YList<Edge>();
 			if (!embedding.v2OG(a))
 			{
@@ -694,7 +694,7 @@ namespace W3
 			return stringBuilder.ToString();
 		}
 
-		private static Edge FindEdgeToFlip(Node a, t2fd b, IMapper<Edge, bool> c)
+		private static Edge FindEdgeToFlip(Node a, OrthogonalRepresentation b, IMapper<Edge, bool> c)
 		{
 			// Only six-edge nodes passing IsCrossing qualify.
 			if (!b.IsCrossing(a) || a.Degree != 6)
@@ -726,7 +726,7 @@ namespace W3
 			{
 				edge = firstEdge;
 			}
-			P28S obj = (P28S)b.GetPlanarInformation();
+			PlanarizationInfo obj = (PlanarizationInfo)b.GetPlanarInformation();
 			I2ef face = obj.S2OA(edge);
 			Edge edge2 = obj.i2OP(edge);
 			I2ef reverseFace = obj.S2OA(edge2);
@@ -776,7 +776,7 @@ namespace W3
 			return false;
 		}
 
-		private static int CountPathLength(Edge a, P28S b)
+		private static int CountPathLength(Edge a, PlanarizationInfo b)
 		{
 			// Counts edges from the given edge up to the edge that m2ON returns for it, both
 			// included, so the result is at least one.
@@ -915,7 +915,7 @@ namespace W3
 	{
 		public static readonly NodeDataKey<int> NodeInfoKey = bXdP.MXgI;
 
-		protected t2fd representation;
+		protected OrthogonalRepresentation representation;
 
 		protected LayoutGraph graph;
 
@@ -976,7 +976,7 @@ namespace W3
 		}
 
 		[SpecialName]
-		public void eNiT(t2fd a)
+		public void eNiT(OrthogonalRepresentation a)
 		{
 			graph = a.GetGraph();
 			representation = a;

@@ -29,7 +29,7 @@ namespace W3
 		public static readonly NodeDataKey<EQJ> z2VE = bXdP.gXgp;
 
 		protected hOh AlgorithmField;
-		protected P28S OwnerField;
+		protected PlanarizationInfo OwnerField;
 		protected zaldaNia.Layout.Graph.LayoutGraph graph;
 		/// <summary>
 		/// The labels per edge data 
@@ -51,7 +51,7 @@ namespace W3
 		protected bool SplittingEdges;
 
 		protected int OffsetField;
-		protected t2fd RouterField;
+		protected OrthogonalRepresentation RouterField;
 		/// <summary>
 		/// Labels of all split edges </summary>
 		protected internal IList<EQJ> Y2VO;
@@ -78,7 +78,7 @@ namespace W3
 			this.LabelCentersField = labelCenters;
 		}
 
-		public virtual void ANSO(P28S owner, IMapper<Edge, EQJ[]> newEdges, int offset)
+		public virtual void ANSO(PlanarizationInfo owner, IMapper<Edge, EQJ[]> newEdges, int offset)
 		{
 			this.OwnerField = owner;
 			this.OffsetField = offset;
@@ -133,7 +133,7 @@ namespace W3
 			this.CDescriptorsField = descriptors;
 		}
 
-		public void x2Vm(t2fd router)
+		public void x2Vm(OrthogonalRepresentation router)
 		{
 			this.RouterField = router;
 		}

@@ -14,9 +14,9 @@ namespace W3
 		private readonly IMapper<Edge, bool> endMarks;
 		private readonly IMapper<Edge, bool> secondaryFlags;
 		private readonly IMapper<Edge, int> edgeValues;
-		private readonly P28S reversal;
+		private readonly PlanarizationInfo reversal;
 
-		public E2D6(P28S reversal, IMapper<Edge,bool> primaryFlags, IMapper<Edge,bool> secondaryFlags, IMapper<Edge, bool> endMarks, IMapper<Edge, int> edgeValues)
+		public E2D6(PlanarizationInfo reversal, IMapper<Edge,bool> primaryFlags, IMapper<Edge,bool> secondaryFlags, IMapper<Edge, bool> endMarks, IMapper<Edge, int> edgeValues)
 		{
 			this.primaryFlags = primaryFlags;
 			this.secondaryFlags = secondaryFlags;
@@ -119,13 +119,13 @@ namespace W3
 internal class V2jg
   {
     protected LayoutGraph graph;
-    protected t2fd context;
+    protected OrthogonalRepresentation context;
     protected F2Tn portInfo;
     public V2jg()
     {
     }
     [SpecialName]
-    public void x2jN(t2fd value)
+    public void x2jN(OrthogonalRepresentation value)
     {
       this.context = value;
       this.graph = value.H20e();

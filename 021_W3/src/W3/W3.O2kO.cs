@@ -1052,7 +1052,7 @@ namespace W3
         }
 
         /// <inheritdoc/>
-        public override void UND5(LayoutGraph graph, t2fd graphView)
+        public override void UND5(LayoutGraph graph, OrthogonalRepresentation graphView)
         {
             if (d2cR() == null || Y7L.E7o<object>(d2cR()))
             {
@@ -1292,7 +1292,7 @@ namespace W3
         }
 
         /// <inheritdoc/>
-        public override void RNDX(LayoutGraph graph, t2fd graphView, P28S routingData)
+        public override void RNDX(LayoutGraph graph, OrthogonalRepresentation graphView, PlanarizationInfo routingData)
         {
             if (d2cR() != null && !Y7L.E7o<object>(d2cR()))
             {
@@ -1473,7 +1473,7 @@ namespace W3
         /// Adds the orientation value of edge to its paired edge, then removes both reference edges
         /// from the graph. The caller reinserts them.
         /// </summary>
-        private void RemoveReferenceEdges(LayoutGraph graph, Edge edge, t2fd graphView)
+        private void RemoveReferenceEdges(LayoutGraph graph, Edge edge, OrthogonalRepresentation graphView)
         {
             Edge local = graphView.GetPlanarInformation().a2O8(edge);
             graphView.SetAngle(local, graphView.GetAngle(edge) + graphView.GetAngle(local));

@@ -134,7 +134,7 @@ namespace W3
       // compute the clusters
       data.CalculateClusters();
 
-      P28S cp = data.GetEmbedding();
+      PlanarizationInfo cp = data.GetEmbedding();
       // All cluster nodes must exist before the second pass, because an edge may point to a
       // cluster that comes later in the order.
       foreach (I2ef c in data.GetClusters())

@@ -10,7 +10,7 @@ namespace W3
    {
 
       internal zaldaNia.Layout.Graph.LayoutGraph graph;
-      internal P28S embedding;
+      internal PlanarizationInfo embedding;
       private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, tggX.NodeData> nodeDataMap;
       private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, tggX.EdgeData> edgeDataMap;
       private readonly r2xF nextEdgeProvider;
@@ -28,13 +28,13 @@ namespace W3
       }
 
       [System.Runtime.CompilerServices.SpecialName]
-      public P28S GetEmbedding()
+      public PlanarizationInfo GetEmbedding()
       {
          return embedding;
       }
 
       [System.Runtime.CompilerServices.SpecialName]
-      public void SetEmbedding(P28S value)
+      public void SetEmbedding(PlanarizationInfo value)
       {
          embedding = value;
       }

@@ -314,7 +314,7 @@ internal sealed class ForceApplier {
 			this.random = new HRQ(a.VNjW().gE0());
 		}
 		
-		internal override FgTX XNiS() {
+		internal override ForceDirectedLayoutCore XNiS() {
 			return this.inner.XNiS();
 		}
 		

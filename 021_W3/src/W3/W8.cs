@@ -28,7 +28,7 @@ namespace W3
         private B2x6 marginListener;
         private y2pb listener;
 
-        private P28S router;
+        private PlanarizationInfo router;
 
         /// <param name="edges">an yList of edges to be rerouted.</param>
         public s2z9(tggX data, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges)
@@ -61,7 +61,7 @@ namespace W3
             listener = value;
         }
 
-        public void eNin(P28S value)
+        public void eNin(PlanarizationInfo value)
         {
         }
 
@@ -79,7 +79,7 @@ namespace W3
             data.Mg7E();
             bgWN.qgWm(new GroupNodeSplitter(this), groupTree);
             data.Cg7Y();
-            this.SetRouter(new P28S(data.GetGraph()));
+            this.SetRouter(new PlanarizationInfo(data.GetGraph()));
 
             this.dNiK().SetWeightProvider(data.GetEmbedding().GetWeightProvider());
 
@@ -128,12 +128,12 @@ namespace W3
             this.dNiK().W2OJ(dNiK().S2OA(firstEdge));
         }
 
-        public P28S dNiK()
+        public PlanarizationInfo dNiK()
         {
             return router;
         }
 
-        private void SetRouter(P28S value)
+        private void SetRouter(PlanarizationInfo value)
         {
             router = value;
         }

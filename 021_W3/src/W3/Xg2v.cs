@@ -14,7 +14,7 @@ namespace W3 {
     /// Registers a node label map under z2VE and collects the labels of every edge before attaching
     /// itself to the layout.
     /// </summary>
-    public override void ANSO(P28S layout, IMapper<Edge, EQJ[]> result, int subgraphLayouter) {
+    public override void ANSO(PlanarizationInfo layout, IMapper<Edge, EQJ[]> result, int subgraphLayouter) {
       g2VY = layout;
       c2V8 = subgraphLayouter;
       P2V1 = layout.e2OD();
@@ -40,7 +40,7 @@ namespace W3 {
     /// <param name="layout">the layout pipeline</param>
     /// <param name="result"></param>
     /// <param name="mergedEdges"></param>
-    public void Pg2U(tggX graph, P28S layout, IMapper<Edge, EQJ[]> result, YList<Edge> mergedEdges) {
+    public void Pg2U(tggX graph, PlanarizationInfo layout, IMapper<Edge, EQJ[]> result, YList<Edge> mergedEdges) {
       g2VY = layout;
       P2V1 = layout.e2OD();
       // prepare node labels

@@ -30,7 +30,7 @@ namespace W3 {
     /// Deletes a part of the given graph so that the rest can be embedded.
     /// Returns whether this succeeded.
     /// </summary>
-    public bool Simplify(P28S graphData){
+    public bool Simplify(PlanarizationInfo graphData){
       return this.embedder.oNiB(graphData);
     }
     
@@ -47,7 +47,7 @@ namespace W3 {
     /// This method reinserts a deleted part of the graph into an embedded graph.
     /// </summary>
     /// <param name="graphData">the embedded graph</param>
-    public bool ReinsertDeletedPart(P28S graphData){
+    public bool ReinsertDeletedPart(PlanarizationInfo graphData){
       return this.embedder.A2iN(graphData);
     }
   }
@@ -88,7 +88,7 @@ namespace W3 {
     /// <summary>
     /// compute the planarization of the graph.
     /// </summary>
-    public void cNit(P28S graphData){
+    public void cNit(PlanarizationInfo graphData){
       // The simplifier is always tried first, and the handler runs only when it reports failure.
       if (this.simplifier.Simplify(graphData)) {
         this.usedPlanarizer = 1;

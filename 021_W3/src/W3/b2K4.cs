@@ -35,7 +35,7 @@ namespace W3
 			randomizer = value;
 		}
 
-		public void kNDd(t2fd topology, J267 first, J267 second)
+		public void kNDd(OrthogonalRepresentation topology, J267 first, J267 second)
 		{
 			graph = (B2nZ)topology;
 			firstConstraints = first;

@@ -46,7 +46,7 @@ namespace W3
 		
 		private DateTime startTime;
 		private LayoutAbortController abortController;
-		public void vNiU(t2fd layoutGraph, J267 horizontalGraph, J267 verticalGraph)
+		public void vNiU(OrthogonalRepresentation layoutGraph, J267 horizontalGraph, J267 verticalGraph)
 		{
 			startTime = tYZ.wYB();
 			abortController = layoutGraph.H20e().Context.LayoutAbortController;
@@ -104,7 +104,7 @@ namespace W3
 			return t2BO() > tYZ.RYs(startTime);
 		}
 		
-		public void T2B1(t2fd layoutGraph, J267 graph)
+		public void T2B1(OrthogonalRepresentation layoutGraph, J267 graph)
 		{
 			// Runs before any constraint edges are added, since the sweep below inserts them all
 			// again.
@@ -258,7 +258,7 @@ namespace W3
 		/// <summary> Checks whether the two bounds follow each other and an edge joins
 		/// the last node of the one with the first node of the other.
 		/// </summary>
-		protected static bool k2BM(t2fd layoutGraph, B2Ba first, B2Ba second)
+		protected static bool k2BM(OrthogonalRepresentation layoutGraph, B2Ba first, B2Ba second)
 		{
 			Edge edge;
 			if (first.H2C2() == second.E2Bz()) {

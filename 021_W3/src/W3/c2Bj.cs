@@ -8,10 +8,10 @@ namespace W3
 	/// </summary>
 	internal sealed class c2Bj : F2By
 	{
-		private t2fd layoutGraph;
+		private OrthogonalRepresentation layoutGraph;
 		private J267 horizontalGraph;
 		private J267 verticalGraph;
-		public void kNDd(t2fd graph, J267 horizontal, J267 vertical)
+		public void kNDd(OrthogonalRepresentation graph, J267 horizontal, J267 vertical)
 		{
 			layoutGraph = graph;
 			horizontalGraph = horizontal;

@@ -319,7 +319,7 @@ namespace W3
 		/// Tries the base with an empty H2ir first and only then with an I2ie built from the graph;
 		/// false from the first attempt skips the second.
 		/// </summary>
-		public override bool oNiB(P28S graph)
+		public override bool oNiB(PlanarizationInfo graph)
 		{
 			o2iu = new H2ir();
 			if (base.oNiB(graph))
@@ -337,7 +337,7 @@ namespace W3
 		{
 			t2iE = graph;
 			o2iu = new H2ir();
-			P28S copy = new P28S(graph);
+			PlanarizationInfo copy = new PlanarizationInfo(graph);
 			if (base.oNiB(copy))
 			{
 				o2iu = new I2ie(copy);

@@ -37,8 +37,8 @@ namespace W3
         private HashSet<Edge> changedEdges;
         private CycleSubstructureStyle cycleStyle;
         private int minimumCycleSize;
-        private t2fd representation;
-        private P28S embedding;
+        private OrthogonalRepresentation representation;
+        private PlanarizationInfo embedding;
         private ISet<Node> excludedNodes;
         private p2hA groupInfo;
         public e2tQ(ChainSubstructureStyle style, int minimumSize) { chainStyle = style; minimumChainSize = minimumSize; }
@@ -106,7 +106,7 @@ graph.DisposeDataMap(isEndpoint); A2tT(); }
         /// then recomputed, starting from a face edge whose ends are still in the graph, because
         /// hidden or removed dummies leave stale edges behind.
         /// </summary>
-        internal void n2tn(t2fd rep, P28S emb) { if (chains == null || Y7L.E7o(chains)) { return; } representation = rep; embedding = emb; if (wholeGraphIsChain) { O56c chain = chains[0]; Node anchor = chain.m56k; U2tv(); LayoutChain(chain, null, y2qw.K2qz); rep.SetBend(anchor); foreach (Node node in chain.S56V) { rep.SetBend(node); } emb.I2OY(); emb.W2OJ(emb.S2OA(chain.d56p.First)); } else { foreach (O56c chain in chains) { ILinkedItemEnumerable<Edge> faceEdges = rep.GetOuterFace().A2eI();
+        internal void n2tn(OrthogonalRepresentation rep, PlanarizationInfo emb) { if (chains == null || Y7L.E7o(chains)) { return; } representation = rep; embedding = emb; if (wholeGraphIsChain) { O56c chain = chains[0]; Node anchor = chain.m56k; U2tv(); LayoutChain(chain, null, y2qw.K2qz); rep.SetBend(anchor); foreach (Node node in chain.S56V) { rep.SetBend(node); } emb.I2OY(); emb.W2OJ(emb.S2OA(chain.d56p.First)); } else { foreach (O56c chain in chains) { ILinkedItemEnumerable<Edge> faceEdges = rep.GetOuterFace().A2eI();
                     if (chain.w56h) { LayoutConnectingChain(chain); } else { LayoutDanglingChain(chain); }
 emb.I2OY(); emb.W2OJ(emb.S2OA(faceEdges.FirstOrDefault(e => e.Source.Graph != null && e.Target.Graph != null) ?? faceEdges.First)); } }
 }

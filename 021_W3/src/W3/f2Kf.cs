@@ -11,6 +11,6 @@ namespace W3
 
   internal abstract partial class f2Kf
   {
-    public abstract void ANSO(P28S layout, IMapper<Edge, EQJ[]> result, int subgraphLayouter);
+    public abstract void ANSO(PlanarizationInfo layout, IMapper<Edge, EQJ[]> result, int subgraphLayouter);
   }
 }

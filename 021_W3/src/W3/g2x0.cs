@@ -12,7 +12,7 @@ namespace W3
 
   internal partial interface g2x0
   {
-    void eNin(P28S a);
+    void eNin(PlanarizationInfo a);
     void oNiB();
     void Dispose();
   }

@@ -21,7 +21,7 @@ namespace W3
 			skipInitialCompaction = skip;
 		}
 		
-		public void vNiU(t2fd layoutGraph, J267 horizontalGraph, J267 verticalGraph)
+		public void vNiU(OrthogonalRepresentation layoutGraph, J267 horizontalGraph, J267 verticalGraph)
 		{
 			A2C9(horizontalGraph);
 			A2C9(verticalGraph);

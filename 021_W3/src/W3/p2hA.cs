@@ -19,8 +19,8 @@ namespace W3
 
 		private readonly LayoutOrientation orientation;
 		private readonly e2tQ rootListener;
-		private t2fd representation;
-		private P28S embedding;
+		private OrthogonalRepresentation representation;
+		private PlanarizationInfo embedding;
 		private YList<Edge> connectorEdges;
 		private YList<Edge> siblingEdges;
 
@@ -235,7 +235,7 @@ namespace W3
 		/// <summary>
 		/// Inserts the tree substructures into the orthogonal representation.
 		/// </summary>
-		public override void RNDX(LayoutGraph graph, t2fd orthogonalRepresentation, P28S planarEmbedding)
+		public override void RNDX(LayoutGraph graph, OrthogonalRepresentation orthogonalRepresentation, PlanarizationInfo planarEmbedding)
 		{
 			representation = orthogonalRepresentation;
 			embedding = planarEmbedding;
@@ -737,7 +737,7 @@ namespace W3
 		/// <summary>
 		/// Removes the inserted bend nodes and restores the edge paths.
 		/// </summary>
-		public override void UND5(LayoutGraph graph, t2fd orthogonalRepresentation)
+		public override void UND5(LayoutGraph graph, OrthogonalRepresentation orthogonalRepresentation)
 		{
 			RestoreEdgePaths(graph);
 		}

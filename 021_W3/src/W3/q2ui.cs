@@ -18,7 +18,7 @@ namespace W3 {
         int spacing;
         short mode;
         LayoutGraph originalGraph;
-        P28S expandedPlanarization;
+        PlanarizationInfo expandedPlanarization;
         b2OX originalPlanarization;
         LayoutGraph expandedGraph;
         IMapper<Node, object> nodeRepresentatives;
@@ -28,11 +28,11 @@ namespace W3 {
 
         public q2ui() {
         }
-        public P28S dNiK() {
+        public PlanarizationInfo dNiK() {
             return expandedPlanarization;
         }
 
-        private void SetExpandedPlanarization(P28S planarization) {
+        private void SetExpandedPlanarization(PlanarizationInfo planarization) {
             expandedPlanarization = planarization;
         }
         public void ENiv(int value) {
@@ -47,7 +47,7 @@ namespace W3 {
         /// Must be called before fNib, which reads both the original graph and its planarization
         /// from here.
         /// </summary>
-        public void eNin(P28S planarization) {
+        public void eNin(PlanarizationInfo planarization) {
             originalGraph = planarization.e2OD();
             originalPlanarization = planarization;
         }
@@ -58,7 +58,7 @@ namespace W3 {
             // later be chosen through the copy of this edge.
             Edge firstFaceEdge = originalPlanarization.f2Ow().A2eI().First;
             expandedGraph = new LayoutGraph();
-            SetExpandedPlanarization(new P28S(expandedGraph));
+            SetExpandedPlanarization(new PlanarizationInfo(expandedGraph));
             nodeRepresentatives = W3.ArrayMappers.CreateNodeMapper<object>(new object[originalGraph.Nodes.Count]);
             edgeCopies = W3.ArrayMappers.CreateEdgeMapper<Edge>(new Edge[originalGraph.Edges.Count]);
             foreach(Node node in originalGraph.Nodes) {

@@ -11,13 +11,13 @@ namespace W3
         private short bundlingMode;
         private int depth = 3;
         private short boundaryMode;
-        private t2fd lwg;
+        private OrthogonalRepresentation lwg;
         private LayoutGraph g;
         private bool dm;
         public r2l9()
         {
         }
-        public void eNiT(t2fd lwg)
+        public void eNiT(OrthogonalRepresentation lwg)
         {
             this.lwg = lwg;
             this.g = lwg.H20e();

@@ -9,7 +9,7 @@ namespace W3
     private s2Fp()
     {
     }
-    public static void l2FF(LayoutGraph graph, t2fd representation, IMapper<Edge, bool> fixedEdges, IMapper<Edge, string> edgeLabels)
+    public static void l2FF(LayoutGraph graph, OrthogonalRepresentation representation, IMapper<Edge, bool> fixedEdges, IMapper<Edge, string> edgeLabels)
     {
       b2OX embedding = representation.e20x();
       bool hideLeaves = edgeLabels != null;
@@ -240,7 +240,7 @@ namespace W3
         representation.j20O(representation.f2fX(referenceEdge));
       }
     }
-    private static void StraightenChain(t2fd representation, Edge[] chain, int chainLength, int directionChange, I2ef face)
+    private static void StraightenChain(OrthogonalRepresentation representation, Edge[] chain, int chainLength, int directionChange, I2ef face)
     {
       if (chainLength <= 1)
       {
@@ -379,7 +379,7 @@ namespace W3
     /// to the first outer-face edge. The chosen edge's face is reset as the outer face after each
     /// rebuild.
     /// </summary>
-    private static Edge FindReferenceEdge(t2fd representation)
+    private static Edge FindReferenceEdge(OrthogonalRepresentation representation)
     {
       I2ef outerFace = representation.K20P();
       foreach (Edge edge in outerFace.A2eI())
@@ -425,7 +425,7 @@ namespace W3
       return fixedEdges != null && fixedEdges[edge];
     }
 
-    private static ListCell<Edge> FindInsertionCell(t2fd representation, YList<Edge> outEdges)
+    private static ListCell<Edge> FindInsertionCell(OrthogonalRepresentation representation, YList<Edge> outEdges)
     {
       ListCell<Edge> listCell = null;
       for (ListCell<Edge> listCell2 = outEdges.FirstCell; listCell2 != null; listCell2 = listCell2.Next)

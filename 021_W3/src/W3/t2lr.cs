@@ -8,7 +8,7 @@ namespace W3
     class t2lr : M2Fz
     {
         protected LayoutGraph F2lj;
-        protected t2fd J2lw;
+        protected OrthogonalRepresentation J2lw;
         private int sequenceLength;
         private bool debugBoundarySequences;
         private static readonly double Epsilon = 0.001;
@@ -21,7 +21,7 @@ namespace W3
         {
             return sequenceLength;
         }
-        public void eNiT(t2fd lwg)
+        public void eNiT(OrthogonalRepresentation lwg)
         {
             this.J2lw = lwg;
             this.F2lj = this.J2lw.GetGraph();

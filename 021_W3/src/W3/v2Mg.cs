@@ -15,7 +15,7 @@ namespace W3
   {
     public virtual Node rNiz() { return default; }
     public virtual Node TNSd() { return default; }
-    public virtual void cNit(P28S layoutData) { }
+    public virtual void cNit(PlanarizationInfo layoutData) { }
     protected virtual void lNS2() { }
     protected virtual void tNSW(YList<Edge>leadingEdges,YList<Edge>trailingEdges,IMapper<Node,Edge>predecessorEdges,IMapper<Node,Edge>successorEdges,int[]ranks) { }
   }

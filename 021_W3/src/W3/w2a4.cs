@@ -16,7 +16,7 @@ internal class w2a4
 	private bool alignCentralEdge = false;
 	private static readonly int defaultMinimumLength;
 	protected zaldaNia.Layout.Graph.LayoutGraph f29S;
-	protected t2fd s29D;
+	protected OrthogonalRepresentation s29D;
 	protected G2HK v29j;
 	protected zaldaNia.Layout.Graph.LayoutGraph N29w;
 	protected B2nZ x29J;
@@ -44,7 +44,7 @@ internal class w2a4
 	/// gridDistance must be at least 1, and nodeModel must be one of the values B29W accepts. Both
 	/// cases throw ArgumentException otherwise.
 	/// </summary>
-	public w2a4(t2fd representation, short nodeModel, int gridDistance, y2pb grouping)
+	public w2a4(OrthogonalRepresentation representation, short nodeModel, int gridDistance, y2pb grouping)
 	{
 		f29S = representation.GetGraph();
 		s29D = representation;
@@ -263,7 +263,7 @@ internal class w2a4
 		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(nodeEdges);
 	}
 
-	private void CopyConstraints(t2fd source, t2fd target)
+	private void CopyConstraints(OrthogonalRepresentation source, OrthogonalRepresentation target)
 	{
 		foreach (o2ky constraint in source.Items())
 		{
@@ -1073,7 +1073,7 @@ internal class w2a4
 	private void FixCoincidentEdges()
 	{
 		zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> coincident = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
-		P28S structure = (P28S) s29D.GetPlanarInformation();
+		PlanarizationInfo structure = (PlanarizationInfo) s29D.GetPlanarInformation();
 		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
 		{
 			if (!structure.v2OG(edge) && HasCoincidentEnds(edge) && structure.IsDummy(edge.Source) && structure.IsDummy(edge.Target))

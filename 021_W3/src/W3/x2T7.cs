@@ -26,7 +26,7 @@ public void o2Ty(){graph.DisposeDataMap<YList<Edge>>(mergedEdges);}
 /// Removed edges are split by direction: direction 1 goes to the upward list and the rest to the
 /// other list.
 /// </summary>
-public void j2TN(P28S layoutData,YList<Edge>otherEdges,YList<Edge>upwardEdges){foreach(Edge edge in removedEdges){if(IsUpward(edge)){upwardEdges.Add(edge);}else{otherEdges.Add(edge);}}}
+public void j2TN(PlanarizationInfo layoutData,YList<Edge>otherEdges,YList<Edge>upwardEdges){foreach(Edge edge in removedEdges){if(IsUpward(edge)){upwardEdges.Add(edge);}else{otherEdges.Add(edge);}}}
 bool IsUpward(Edge edge){return directions[edge]==1;}
 }
 }

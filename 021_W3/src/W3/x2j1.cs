@@ -3,7 +3,7 @@ namespace W3
     internal class x2j1 : M2Fz, k2hL
     {
         protected zaldaNia.Layout.Graph.LayoutGraph p2jz;
-        protected t2fd D2wd;
+        protected OrthogonalRepresentation D2wd;
         protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> p2wW;
         protected bool S2w2;
         private F2Tn sideAssignment;
@@ -56,7 +56,7 @@ namespace W3
             option = a;
         }
         [System.Runtime.CompilerServices.SpecialName]
-        public void eNiT(t2fd a)
+        public void eNiT(OrthogonalRepresentation a)
         {
             D2wd = a;
             p2jz = a.GetGraph();
@@ -135,7 +135,7 @@ namespace W3
         {
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> bendFlags = p2jz.CreateEdgeDataMap<bool>();
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeWeights = p2jz.CreateEdgeDataMap<int>();
-            P28S network = (P28S)(object)this.D2wd.GetPlanarInformation();
+            PlanarizationInfo network = (PlanarizationInfo)(object)this.D2wd.GetPlanarInformation();
             B2x6 listener = new E2D6(network, priorityEdges, ignoredEdges, bendFlags, edgeWeights);
             network.AddListener(listener);
             AssignEdgeShapes(bendFlags);
@@ -240,7 +240,7 @@ namespace W3
         private void AssignEdgeWeights(
           zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeWeights)
         {
-            P28S network = (P28S)(object)this.D2wd.GetPlanarInformation();
+            PlanarizationInfo network = (PlanarizationInfo)(object)this.D2wd.GetPlanarInformation();
             zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> regularEdges = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
             int maxWeight = 0;
             foreach (zaldaNia.Layout.Graph.Edge edge in p2jz.Edges)
@@ -297,7 +297,7 @@ namespace W3
         {
             string[] forwardShapes = new string[p2jz.Edges.Count];
             string[] reverseShapes = new string[p2jz.Edges.Count];
-            P28S network = (P28S)(object)this.D2wd.GetPlanarInformation();
+            PlanarizationInfo network = (PlanarizationInfo)(object)this.D2wd.GetPlanarInformation();
             foreach (zaldaNia.Layout.Graph.Node node in p2jz.Nodes)
             {
                 if (!D2wd.IsOriginal(node))
@@ -396,7 +396,7 @@ namespace W3
                             forwardShapes[edge.Index] = shape;
                             // The reverse edge always receives ReverseShape of the forward code. The
                             // consistency check further down depends on this pairing.
-                            reverseShapes[D2wd.GetReverseEdge(edge).Index] = t2fd.ReverseShape(shape);
+                            reverseShapes[D2wd.GetReverseEdge(edge).Index] = OrthogonalRepresentation.ReverseShape(shape);
                             mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(shapeCursor);
                         }
                     }
@@ -486,7 +486,7 @@ namespace W3
                                 bendFlags[edge] = true;
                             }
                             forwardShapes[edge.Index] = shape;
-                            reverseShapes[D2wd.GetReverseEdge(edge).Index] = t2fd.ReverseShape(shape);
+                            reverseShapes[D2wd.GetReverseEdge(edge).Index] = OrthogonalRepresentation.ReverseShape(shape);
                             mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(shapeCursor);
                         }
                     }
@@ -534,17 +534,17 @@ namespace W3
                             forwardShapes[third.Index] = "_";
                             forwardShapes[fourth.Index] = "<_";
                         }
-                        reverseShapes[D2wd.GetReverseEdge(first).Index] = t2fd.ReverseShape(forwardShapes[first.Index]);
-                        reverseShapes[D2wd.GetReverseEdge(second).Index] = t2fd.ReverseShape(forwardShapes[second.Index]);
-                        reverseShapes[D2wd.GetReverseEdge(third).Index] = t2fd.ReverseShape(forwardShapes[third.Index]);
-                        reverseShapes[D2wd.GetReverseEdge(fourth).Index] = t2fd.ReverseShape(forwardShapes[fourth.Index]);
+                        reverseShapes[D2wd.GetReverseEdge(first).Index] = OrthogonalRepresentation.ReverseShape(forwardShapes[first.Index]);
+                        reverseShapes[D2wd.GetReverseEdge(second).Index] = OrthogonalRepresentation.ReverseShape(forwardShapes[second.Index]);
+                        reverseShapes[D2wd.GetReverseEdge(third).Index] = OrthogonalRepresentation.ReverseShape(forwardShapes[third.Index]);
+                        reverseShapes[D2wd.GetReverseEdge(fourth).Index] = OrthogonalRepresentation.ReverseShape(forwardShapes[fourth.Index]);
                     }
                     else
                     {
                         forwardShapes[first.Index] = "^";
                         forwardShapes[third.Index] = "_";
-                        reverseShapes[D2wd.GetReverseEdge(first).Index] = t2fd.ReverseShape("^");
-                        reverseShapes[D2wd.GetReverseEdge(third).Index] = t2fd.ReverseShape("_");
+                        reverseShapes[D2wd.GetReverseEdge(first).Index] = OrthogonalRepresentation.ReverseShape("^");
+                        reverseShapes[D2wd.GetReverseEdge(third).Index] = OrthogonalRepresentation.ReverseShape("_");
                     }
                 }
             }
@@ -571,7 +571,7 @@ namespace W3
                     {
                         throw new System.Exception("Reverse shape of " + edge + " is null !");
                     }
-                    if (!D2wd.GetShape(edge).Equals(t2fd.ReverseShape(D2wd.GetShape(D2wd.GetReverseEdge(edge)))))
+                    if (!D2wd.GetShape(edge).Equals(OrthogonalRepresentation.ReverseShape(D2wd.GetShape(D2wd.GetReverseEdge(edge)))))
                     {
                         throw new System.Exception("Reverse shape of " + edge + " shape: " + D2wd.GetShape(edge) + " = " + D2wd.GetShape(D2wd.GetReverseEdge(edge)));
                     }

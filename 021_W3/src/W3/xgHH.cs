@@ -23,7 +23,7 @@ namespace W3
             gridSupport = new GridSupport();
         }
 
-        public override void WNiG(FgTX pLayout)
+        public override void WNiG(ForceDirectedLayoutCore pLayout)
         {
             base.WNiG(pLayout);
 

@@ -55,12 +55,12 @@ namespace W3
         /// Routes the edgesegments of this structure by using an edgepattern generator or using fixed
         /// port constraints at the non-fixed nodes.
         /// </summary>
-        public abstract void RNDX(LayoutGraph graph, t2fd patterns, P28S embedding);
+        public abstract void RNDX(LayoutGraph graph, OrthogonalRepresentation patterns, PlanarizationInfo embedding);
 
         /// <summary>
         /// Creates an initial configuration of the edge paths on the overall graph.
         /// </summary>
-        public abstract void UND5(LayoutGraph graph, t2fd patterns);
+        public abstract void UND5(LayoutGraph graph, OrthogonalRepresentation patterns);
 
         /// <summary>
         /// Identifies non-fixed nodes, whose connected edges should be considered for determining a preferred direction.
@@ -220,7 +220,7 @@ namespace W3
             return q2ct();
         }
 
-        internal Edge g2cO(Node node, t2fd patterns, P28S embedding, y2qw[] directionOut, bool[] flagOut)
+        internal Edge g2cO(Node node, OrthogonalRepresentation patterns, PlanarizationInfo embedding, y2qw[] directionOut, bool[] flagOut)
         {
             return c2co(node, patterns, embedding, directionOut, flagOut, (LayoutOrientation)A2cF(), z2t7());
         }
@@ -240,7 +240,7 @@ namespace W3
         /// multi-segment edge was found, false when only a start edge was searched for. Both arrays
         /// must hold at least one element.
         /// </summary>
-        internal static Edge c2co(Node node, t2fd patterns, P28S embedding,
+        internal static Edge c2co(Node node, OrthogonalRepresentation patterns, PlanarizationInfo embedding,
                                y2qw[] directionOut, bool[] flagOut, LayoutOrientation orientation, bool adjust)
         {
             Edge result = null;
@@ -362,7 +362,7 @@ namespace W3
         /// differs after one that matched the given direction. Returns null when the walk ends at
         /// firstEdge without a match.
         /// </summary>
-        private static Edge FindStartEdge(t2fd patterns, y2qw direction, Edge firstEdge)
+        private static Edge FindStartEdge(OrthogonalRepresentation patterns, y2qw direction, Edge firstEdge)
         {
             // identify the direction of the longest edge possible
             if (firstEdge.Source.OutDegree == 1)
@@ -424,7 +424,7 @@ namespace W3
         /// exactly one of them, the returned one, keeps a length of 1 and the others get 0. Returns
         /// null when no edge was aligned.
         /// </summary>
-        private static Edge ApplyDirection(Node node, y2qw direction, t2fd patterns, P28S embedding)
+        private static Edge ApplyDirection(Node node, y2qw direction, OrthogonalRepresentation patterns, PlanarizationInfo embedding)
         {
             Edge deviating = null, last;
             /*******************************************************

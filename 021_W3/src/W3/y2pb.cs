@@ -21,9 +21,9 @@ namespace W3
 
 		private bool hasBuses; // flag that stores if any bundle has been found
 
-		private t2fd representation; // stores the direction ids and the orders of the edges
+		private OrthogonalRepresentation representation; // stores the direction ids and the orders of the edges
 
-		private P28S compoundEdges; // utilities to access the parts of the edges
+		private PlanarizationInfo compoundEdges; // utilities to access the parts of the edges
 
 		private W2ha labelData;
 
@@ -578,7 +578,7 @@ namespace W3
 
 		/// <param name="edges">the ordered edges of the bundle</param>
 		/// <param name="representation">the direction ids of the edges</param>
-		private int CountDirectionChanges( YList<Edge> edges,  t2fd representation)
+		private int CountDirectionChanges( YList<Edge> edges,  OrthogonalRepresentation representation)
 		{
 
 			// The count is the number of bends along the chain. It adds the turns inside each
@@ -611,7 +611,7 @@ namespace W3
 		/// such a change is detected all orders are rearranged, and consequently the local buses are
 		/// rearranged as well
 		/// </summary>
-		public void A2ps(zaldaNia.Layout.Graph.LayoutGraph graph,  t2fd representation,  P28S compoundEdges,  W2ha labelData,  bool stampPortOrder)
+		public void A2ps(zaldaNia.Layout.Graph.LayoutGraph graph,  OrthogonalRepresentation representation,  PlanarizationInfo compoundEdges,  W2ha labelData,  bool stampPortOrder)
 		{
 			if (!hasBuses) //If no buses are present nothing needs to be done
 			{
@@ -665,7 +665,7 @@ namespace W3
 		/// <param name="edges">the list of edges to check</param>
 		/// <param name="representation">the representation that knows the local bus nodes</param>
 		/// <returns>true if any of the edges targets a local bus node</returns>
-		private static bool TargetsLocalBusNode(YList<Edge> edges,  t2fd representation)
+		private static bool TargetsLocalBusNode(YList<Edge> edges,  OrthogonalRepresentation representation)
 		{
 			foreach (Edge edge in edges)
 			{
@@ -775,7 +775,7 @@ namespace W3
 		/// <param name="edge">the local bus edge</param>
 		/// <param name="representation">the representation that knows the divided edges</param>
 		/// <returns>the first part of the edge or the edge itself</returns>
-		private static Edge GetFirstSplitEdge(Edge edge, t2fd representation)
+		private static Edge GetFirstSplitEdge(Edge edge, OrthogonalRepresentation representation)
 		{
 			YList<Edge> edges = representation.SplitAtBends(edge);
 			if (edges != null)
@@ -791,7 +791,7 @@ namespace W3
 		/// <param name="nodes">the nodes whose assigned edge order has to change</param>
 		private void SwapPorts(YList<zaldaNia.Layout.Graph.Node> nodes)
 		{
-			P28S adjacentEdgeDetection = (P28S) this.representation.GetPlanarInformation();
+			PlanarizationInfo adjacentEdgeDetection = (PlanarizationInfo) this.representation.GetPlanarInformation();
 
 			foreach (var node in nodes)
 			{
@@ -2165,7 +2165,7 @@ namespace W3
 		/// <summary>
 		/// Collects the labels of all parts of the edge and assigns them to its third part.
 		/// </summary>
-		private static void MergeLabels(W2ha labels, Edge edge, P28S parts)
+		private static void MergeLabels(W2ha labels, Edge edge, PlanarizationInfo parts)
 		{
 			YList<Edge> edgeParts = parts.GetSegments(edge);
 			int index = 0;

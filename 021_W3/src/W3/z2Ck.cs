@@ -9,7 +9,7 @@ namespace W3
 	/// </summary>
 	internal sealed class z2Ck : F2B5
 	{
-		public void vNiU(t2fd layoutGraph, J267 horizontalGraph, J267 verticalGraph)
+		public void vNiU(OrthogonalRepresentation layoutGraph, J267 horizontalGraph, J267 verticalGraph)
 		{
 			T2Ch(horizontalGraph);
 			T2Ch(verticalGraph);

@@ -5,7 +5,7 @@ namespace W3
 	/// </summary>
 	internal sealed class z2Uw : G2HK
 	{
-		private t2fd routingData;
+		private OrthogonalRepresentation routingData;
 		private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, z2Uw.GridCell> cells;
 		private readonly int gridSpacing;
 		public z2Uw(int spacing)
@@ -13,7 +13,7 @@ namespace W3
 			gridSpacing = spacing;
 		}
 
-		public void eNiT(t2fd data)
+		public void eNiT(OrthogonalRepresentation data)
 		{
 			routingData = data;
 			cells = data.H20e().CreateNodeDataMap<z2Uw.GridCell>();

@@ -14,9 +14,9 @@ namespace W3 {
 
         IMapper<Edge, EdgeCost> costs;
         EdgeCost defaultCost;
-        P28S planarization;
+        PlanarizationInfo planarization;
 
-        public z2uB(LayoutGraph graph, P28S graphPlanarization) {
+        public z2uB(LayoutGraph graph, PlanarizationInfo graphPlanarization) {
             defaultCost = new EdgeCost(1, 1);
             planarization = graphPlanarization;
             costs = CreateCosts(graph);

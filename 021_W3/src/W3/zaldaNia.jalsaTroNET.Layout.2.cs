@@ -54,17 +54,17 @@ namespace W3
 		
 		public void Register()
 		{
-			if((System.Object) embedding is P28S)
+			if((System.Object) embedding is PlanarizationInfo)
 			{
-				((P28S) (System.Object) embedding).T280(this);
+				((PlanarizationInfo) (System.Object) embedding).T280(this);
 			}
 		}
 		
 		public void Unregister()
 		{
-			if((System.Object) embedding is P28S)
+			if((System.Object) embedding is PlanarizationInfo)
 			{
-				((P28S) (System.Object) embedding).r28I(this);
+				((PlanarizationInfo) (System.Object) embedding).r28I(this);
 			}
 		}
 		
@@ -402,9 +402,9 @@ namespace W3
 	/// </summary>
 	internal class EdgeInserter
 	{
-		private readonly P28S embedding;
+		private readonly PlanarizationInfo embedding;
 		private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
-		public EdgeInserter(P28S embedding)
+		public EdgeInserter(PlanarizationInfo embedding)
 		{
 			this.embedding = embedding;
 			graph = embedding.e2OD();
@@ -759,8 +759,8 @@ namespace W3
 	
 	sealed class EdgeInsertionRunner
 	{
-		private readonly P28S embedding;
-		public EdgeInsertionRunner(P28S embedding)
+		private readonly PlanarizationInfo embedding;
+		public EdgeInsertionRunner(PlanarizationInfo embedding)
 		{
 			this.embedding = embedding;
 		}

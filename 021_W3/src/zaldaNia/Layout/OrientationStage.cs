@@ -124,9 +124,9 @@ namespace zaldaNia.Layout
 			{
 				layoutStageStack = ((W3.LgEp) ila).lg3A;
 			}
-			else if (ila is W3.FgTX)
+			else if (ila is W3.ForceDirectedLayoutCore)
 			{
-				layoutStageStack = ((W3.FgTX) ila).Stages;
+				layoutStageStack = ((W3.ForceDirectedLayoutCore) ila).Stages;
 			}
 			else if (ila is OrganicLayout)
 			{

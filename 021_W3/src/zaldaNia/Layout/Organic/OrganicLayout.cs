@@ -1255,7 +1255,7 @@ namespace zaldaNia.Layout.Organic
       {
         if (UseConstraintLayout(scope))
         {
-          W3.FgTX constraintLayout = CreateConstraintLayout(graph, scope);
+          W3.ForceDirectedLayoutCore constraintLayout = CreateConstraintLayout(graph, scope);
           if (constraintLayout != null)
           {
             shapeConstraint.PreProcess(constraintLayout, graph);
@@ -1727,9 +1727,9 @@ namespace zaldaNia.Layout.Organic
     /// The force model depends on the case: a grid, a flat graph, or groups. Group compactness
     /// applies only when the scope does not restrict groups.
     /// </summary>
-    private W3.FgTX CreateConstraintLayout(LayoutGraph graph, W3.lgP9 scope)
+    private W3.ForceDirectedLayoutCore CreateConstraintLayout(LayoutGraph graph, W3.lgP9 scope)
     {
-      W3.FgTX layout = new W3.FgTX(false);
+      W3.ForceDirectedLayoutCore layout = new W3.ForceDirectedLayoutCore(false);
       layout.Stages.DisableAll();
       layout.rgTa(AllowMultiThreading);
       if (!scope.WgOl())

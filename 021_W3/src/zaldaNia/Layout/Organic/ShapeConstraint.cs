@@ -19,13 +19,13 @@ namespace zaldaNia.Layout.Organic
         [NotNullAttribute]
         public static readonly ShapeConstraint None = new NoConstraint();
 
-        internal abstract void Configure(FgTX gol);
+        internal abstract void Configure(ForceDirectedLayoutCore gol);
 
-        internal virtual void PreProcess(W3.FgTX context, zaldaNia.Layout.Graph.LayoutGraph graph)
+        internal virtual void PreProcess(W3.ForceDirectedLayoutCore context, zaldaNia.Layout.Graph.LayoutGraph graph)
         {
         }
 
-        internal virtual void PostProcess(W3.FgTX context, zaldaNia.Layout.Graph.LayoutGraph graph)
+        internal virtual void PostProcess(W3.ForceDirectedLayoutCore context, zaldaNia.Layout.Graph.LayoutGraph graph)
         {
         }
 
@@ -33,7 +33,7 @@ namespace zaldaNia.Layout.Organic
         /// All constraints share one restriction object per context, and it is created only if none
         /// exists yet.
         /// </summary>
-        internal mgDh GetOrCreateRestriction(FgTX context)
+        internal mgDh GetOrCreateRestriction(ForceDirectedLayoutCore context)
         {
             foreach (ygUt item in context.Forces)
             {
@@ -100,7 +100,7 @@ namespace zaldaNia.Layout.Organic
 
         internal sealed class NoConstraint : ShapeConstraint
         {
-            internal override void Configure(FgTX context)
+            internal override void Configure(ForceDirectedLayoutCore context)
             {
                 GetOrCreateRestriction(context).CgDF();
             }
@@ -132,7 +132,7 @@ namespace zaldaNia.Layout.Organic
                 cage = new VgbN(new RectD(x, y, w, h));
             }
 
-            internal override void Configure(FgTX context)
+            internal override void Configure(ForceDirectedLayoutCore context)
             {
                 GetOrCreateRestriction(context).YgDV(x, y, width, height);
             }
@@ -141,13 +141,13 @@ namespace zaldaNia.Layout.Organic
             /// Each cage is registered in PreProcess and removed in PostProcess with the matching
             /// calls, so the context is restored after the layout.
             /// </summary>
-            internal override void PreProcess(W3.FgTX context, zaldaNia.Layout.Graph.LayoutGraph graph)
+            internal override void PreProcess(W3.ForceDirectedLayoutCore context, zaldaNia.Layout.Graph.LayoutGraph graph)
             {
                 context.ggTD(cage);
                 context.DgTw(cage);
             }
 
-            internal override void PostProcess(W3.FgTX context, zaldaNia.Layout.Graph.LayoutGraph graph)
+            internal override void PostProcess(W3.ForceDirectedLayoutCore context, zaldaNia.Layout.Graph.LayoutGraph graph)
             {
                 context.WgTj(cage);
                 context.NgTJ(cage);
@@ -182,18 +182,18 @@ namespace zaldaNia.Layout.Organic
                 circleCage = new ogJS(x, y, r, r);
             }
 
-            internal override void Configure(FgTX context)
+            internal override void Configure(ForceDirectedLayoutCore context)
             {
                 GetOrCreateRestriction(context).wgDp(centerX, centerY, radius);
             }
 
-            internal override void PreProcess(W3.FgTX context, zaldaNia.Layout.Graph.LayoutGraph graph)
+            internal override void PreProcess(W3.ForceDirectedLayoutCore context, zaldaNia.Layout.Graph.LayoutGraph graph)
             {
                 context.ggTD(boundsCage);
                 context.DgTw(circleCage);
             }
 
-            internal override void PostProcess(W3.FgTX context, zaldaNia.Layout.Graph.LayoutGraph graph)
+            internal override void PostProcess(W3.ForceDirectedLayoutCore context, zaldaNia.Layout.Graph.LayoutGraph graph)
             {
                 context.WgTj(boundsCage);
                 context.NgTJ(circleCage);
@@ -233,18 +233,18 @@ namespace zaldaNia.Layout.Organic
                 ellipseCage = new ogJS(x + w * 0.5, y + h * 0.5, w * 0.5, h * 0.5);
             }
 
-            internal override void Configure(FgTX context)
+            internal override void Configure(ForceDirectedLayoutCore context)
             {
                 GetOrCreateRestriction(context).OgDf(x, y, width, height);
             }
 
-            internal override void PreProcess(W3.FgTX context, zaldaNia.Layout.Graph.LayoutGraph graph)
+            internal override void PreProcess(W3.ForceDirectedLayoutCore context, zaldaNia.Layout.Graph.LayoutGraph graph)
             {
                 context.ggTD(boundsCage);
                 context.DgTw(ellipseCage);
             }
 
-            internal override void PostProcess(W3.FgTX context, zaldaNia.Layout.Graph.LayoutGraph graph)
+            internal override void PostProcess(W3.ForceDirectedLayoutCore context, zaldaNia.Layout.Graph.LayoutGraph graph)
             {
                 context.WgTj(boundsCage);
                 context.NgTJ(ellipseCage);
@@ -267,7 +267,7 @@ namespace zaldaNia.Layout.Organic
                 ratio = value;
             }
 
-            internal override void Configure(FgTX context)
+            internal override void Configure(ForceDirectedLayoutCore context)
             {
                 GetOrCreateRestriction(context).HgD0(ratio);
             }
