@@ -27,7 +27,7 @@ namespace zalrora.Runtime
         /// <param name="dc">数据库上下文</param>
         /// <returns>层级电路列表（树形结构）</returns>
         public static List<CircuitSelectionClass> BuildCircuitHierarchy(
-            IEnumerable<Circuit> circuits,
+            IEnumerable<jalnenex.workingdb.Circuit> circuits,
             WorkingDbModel dc)
         {
             return BuildCircuitHierarchy(circuits, dc, out _, null);
@@ -41,7 +41,7 @@ namespace zalrora.Runtime
         /// <param name="childOrigins">子电路源信息（输出参数）</param>
         /// <returns>层级电路列表（树形结构）</returns>
         public static List<CircuitSelectionClass> BuildCircuitHierarchy(
-            IEnumerable<Circuit> circuits,
+            IEnumerable<jalnenex.workingdb.Circuit> circuits,
             WorkingDbModel dc,
             out List<ChildOriginInfo> childOrigins)
         {
@@ -57,7 +57,7 @@ namespace zalrora.Runtime
         /// <param name="parentProgress">父级进度对话框（Line2 用于显示构建进度）</param>
         /// <returns>层级电路列表（树形结构）</returns>
         public static List<CircuitSelectionClass> BuildCircuitHierarchy(
-            IEnumerable<Circuit> circuits,
+            IEnumerable<jalnenex.workingdb.Circuit> circuits,
             WorkingDbModel dc,
             out List<ChildOriginInfo> childOrigins,
             JalnenexProgressDialog parentProgress)
@@ -234,8 +234,8 @@ namespace zalrora.Runtime
         /// 递归构建单个电路的层级节点
         /// </summary>
         private static CircuitSelectionClass BuildHierarchyNode(
-            Circuit circuit,
-            Dictionary<Guid, Circuit> circuitMap,
+            jalnenex.workingdb.Circuit circuit,
+            Dictionary<Guid, jalnenex.workingdb.Circuit> circuitMap,
             Dictionary<Guid, HashSet<Guid>> addedEdges,
             int hierarchyLevel,
             Dictionary<string, ChildOriginInfo> childOriginMap,
@@ -257,7 +257,7 @@ namespace zalrora.Runtime
                 var childIds = addedEdges[circuit.CircuitId];
 
                 // 按源分组子电路（避免同一源的重复子电路）
-                var groupedChildCircuits = new Dictionary<string, List<Circuit>>();
+                var groupedChildCircuits = new Dictionary<string, List<jalnenex.workingdb.Circuit>>();
 
                 foreach (var childId in childIds)
                 {
@@ -270,7 +270,7 @@ namespace zalrora.Runtime
                         var originKey = $"{childCircuit.DrawingId}-{childCircuit.EntityHandle}";
                         if (!groupedChildCircuits.ContainsKey(originKey))
                         {
-                            groupedChildCircuits[originKey] = new List<Circuit>();
+                            groupedChildCircuits[originKey] = new List<jalnenex.workingdb.Circuit>();
                         }
                         groupedChildCircuits[originKey].Add(childCircuit);
                     }

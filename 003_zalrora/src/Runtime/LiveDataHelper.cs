@@ -76,7 +76,7 @@ namespace zalrora.Runtime
         /// This overload reads totals from the cached summary. It adds items only when the circuit
         /// is not null, and a null summary leaves the used values null.
         /// </summary>
-        public static void GetBasicCircuitSummaryInfo(ref CircuitLimitsSummary circuitLimitsSummary, Circuit? ckt, IEnumerable<CircuitDevice> circuitDeviceViews, CircuitSummary cacheSummary, int units)
+        public static void GetBasicCircuitSummaryInfo(ref CircuitLimitsSummary circuitLimitsSummary, jalnenex.workingdb.Circuit? ckt, IEnumerable<CircuitDevice> circuitDeviceViews, CircuitSummary cacheSummary, int units)
         {
             if (ckt is not null)
             {
@@ -181,7 +181,7 @@ namespace zalrora.Runtime
         /// This overload reads totals from the first circuit view row only. With no row, the used
         /// values are null rather than 0.
         /// </summary>
-        public static void GetBasicCircuitSummaryInfo(ref CircuitLimitsSummary circuitLimitsSummary, Circuit? ckt, IEnumerable<VwCircuitDeviceData> circuitDeviceViews, IEnumerable<VwCircuitData> circuitViews, int units)
+        public static void GetBasicCircuitSummaryInfo(ref CircuitLimitsSummary circuitLimitsSummary, jalnenex.workingdb.Circuit? ckt, IEnumerable<VwCircuitDeviceData> circuitDeviceViews, IEnumerable<VwCircuitData> circuitViews, int units)
         {
             if (ckt is not null)
             {
@@ -277,7 +277,7 @@ namespace zalrora.Runtime
         /// Same as the cache overload, but takes device view rows and resolves unit loads by
         /// subpart.
         /// </summary>
-        public static void GetBasicCircuitSummaryInfo(ref CircuitLimitsSummary circuitLimitsSummary, Circuit? ckt, IEnumerable<VwCircuitDeviceData> circuitDeviceViews, CircuitSummary cacheSummary, int units)
+        public static void GetBasicCircuitSummaryInfo(ref CircuitLimitsSummary circuitLimitsSummary, jalnenex.workingdb.Circuit? ckt, IEnumerable<VwCircuitDeviceData> circuitDeviceViews, CircuitSummary cacheSummary, int units)
         {
             if (ckt is not null)
             {
@@ -370,7 +370,7 @@ namespace zalrora.Runtime
         /// <summary>
         /// Adds the voltage drop and decibel loss rows computed from per-device voltages.
         /// </summary>
-        internal static void GetBasicCircuitSummaryInfo(ref CircuitLimitsSummary circuitLimitsSummary, Circuit? ckt, IEnumerable<VwCircuitDeviceDataT5> circuitDeviceViews)
+        internal static void GetBasicCircuitSummaryInfo(ref CircuitLimitsSummary circuitLimitsSummary, jalnenex.workingdb.Circuit? ckt, IEnumerable<VwCircuitDeviceDataT5> circuitDeviceViews)
         {
             if (ckt is not null)
             {
@@ -474,7 +474,7 @@ namespace zalrora.Runtime
             return (startingVoltage, endVoltage);
         }
 
-        internal static void GetBasicCircuitSummaryInfo(ref CircuitLimitsSummary circuitLimitsSummary, Circuit? ckt, CircuitSummary cacheSummary)
+        internal static void GetBasicCircuitSummaryInfo(ref CircuitLimitsSummary circuitLimitsSummary, jalnenex.workingdb.Circuit? ckt, CircuitSummary cacheSummary)
         {
             // Both the circuit and its cached summary are required, because the voltages come only
             // from the summary.
@@ -634,7 +634,7 @@ namespace zalrora.Runtime
 
             // The format is "0." padded with zeros to two plus the precision. For example,
             // precision 2 gives "0.00".
-            builder.AppendLine($"Available Voltage: {startVoltage.GetValueOrDefault().ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.VoltagePrecision, '0'))}V / Maximum Circuit Voltage Drop: {ckt.MinVoltage.GetValueOrDefault().ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.VoltagePrecision, '0'))}V");
+            builder.AppendLine($"Available Voltage: {startVoltage.GetValueOrDefault().ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.VoltagePrecision, '0'))}V / Maximum jalnenex.workingdb.Circuit Voltage Drop: {ckt.MinVoltage.GetValueOrDefault().ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.VoltagePrecision, '0'))}V");
             builder.AppendLine($"Total in-rush current: {totalCurrent.ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.CurrentPrecision, '0'))}A / Total distance: {totalDist.ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.LengthPrecision, '0'))}{(units2 == (int)CircuitUnits2.Metric ? Localizer.m : Localizer.ft)}");
             // The end voltage is compared with MinVoltage, and a missing MinVoltage counts as 0.
             // The "exceeds" and "unacceptable" notes appear together or not at all.

@@ -48,12 +48,12 @@ namespace zalrora.UI
             // in the constructor.
             SourceInitialized += (s, e) => WindowHelper.DisableMinimize(this);
 
-            int totalDeleted = groups.Sum(g => g.DeletableCount);
+            int totalDeleted = groups.Sum(g => g.Count);
 
             // The two lists split on IsJalnenexGroup and together cover every group exactly once.
             List<PurgeCandidateGroup> nonStandards = groups.Where(g => !g.IsJalnenexGroup).ToList();
             List<PurgeCandidateGroup> recados = groups.Where(g => g.IsJalnenexGroup).ToList();
-            int recadoCount = recados.Sum(g => g.DeletableCount);
+            int recadoCount = recados.Sum(g => g.Count);
 
             HeaderText.Text = totalDeleted == 1
                 ? "Nothing will be deleted."
@@ -80,7 +80,7 @@ namespace zalrora.UI
             }
 
             // Depends on there being such groups, not on a count, so it still shows when their
-            // DeletableCount totals zero.
+            // Count totals zero.
             if (recados.Count > 0)
             {
                 int keptCount = recados.Sum(g => g.KeptProtectedCount);
@@ -92,10 +92,10 @@ namespace zalrora.UI
                 ProtectedSummary.Visibility = Visibility.Visible;
             }
 
-            // Checkboxes bind two-way to DeleteGroup on each group.
+            // Checkboxes bind two-way to Purge on each group.
             BlocksList.ItemsSource = groups;
 
-            // Flipping one group's DeleteGroup must immediately re-render the
+            // Flipping one group's Purge must immediately re-render the
             // primary button, so each group subscribes once here.
             foreach (PurgeCandidateGroup group in groups)
             {
@@ -104,7 +104,7 @@ namespace zalrora.UI
                 group.PropertyChanged += OnGroupPropertyChanged;
             }
 
-            // Sets the initial label from the groups' starting DeleteGroup values.
+            // Sets the initial label from the groups' starting Purge values.
             UpdatePurgeButtonText();
         }
 
@@ -132,7 +132,7 @@ namespace zalrora.UI
             // dialog.
             if (WindowHelper.SuppressForAutomation)
             {
-                WindowHelper.AutomationMessageSink?.Invoke($"PurgeConfirmationDialog — suppression de {groups.Sum(g => g.DeletableCount)} entités sans confirmation");
+                WindowHelper.AutomationMessageSink?.Invoke($"PurgeConfirmationDialog — suppression de {groups.Sum(g => g.Count)} entités sans confirmation");
                 return null;
             }
 
@@ -145,28 +145,26 @@ namespace zalrora.UI
                 return null;
             }
 
-            // Only items marked SelectForDeletion in checked groups. Unmarked items of a checked
-            // group appear in neither list.
-            List<(Guid Id, string FileName)> toDelete = groups
-                .Where(g => g.DeleteGroup)
-                .SelectMany(g => g.Items.Where(n => n.SelectForDeletion)
-                    .Select(n => (n.EntityId, n.FileName)))
+            // The restorable entities of groups set to Restore; everything else in a checked group
+            // is deleted.
+            List<(Guid Id, string FileName)> toRestore = groups
+                .Where(g => g.Restore)
+                .SelectMany(g => g.RestorableEntities)
                 .ToList();
 
-            // Every item of an unchecked group, whatever its SelectForDeletion flag. For example,
-            // groups A (checked, 3 items, 2 marked) and B (unchecked, 4 items) give 2 to delete
-            // and 4 to protect.
+            // Every entity of a group left to Keep. For example, groups A (checked, 3 entities) and
+            // B (kept, 4 entities) give 4 to protect; A's 3 are deleted.
             List<(Guid Id, string FileName)> protectedByZalroraA = groups
-                .Where(g => !g.DeleteGroup)
-                .SelectMany(g => g.Items.Select(n => (n.EntityId, n.FileName)))
+                .Where(g => g.Action == PurgeAction.Keep)
+                .SelectMany(g => g.Entities)
                 .ToList();
 
-            return new PurgeDecision(toDelete, protectedByZalroraA);
+            return new PurgeDecision(protectedByZalroraA, toRestore);
         }
 
         private void OnGroupPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(PurgeCandidateGroup.DeleteGroup))
+            if (e.PropertyName == nameof(PurgeCandidateGroup.Purge))
             {
                 UpdatePurgeButtonText();
             }
@@ -175,8 +173,8 @@ namespace zalrora.UI
         private void UpdatePurgeButtonText()
         {
             // With no groups both flags are false. Confirm never opens the dialog in that case.
-            bool anyDeleted = _groups.Any(g => g.DeleteGroup);
-            bool anyProtected = _groups.Any(g => !g.DeleteGroup);
+            bool anyDeleted = _groups.Any(g => g.Purge);
+            bool anyProtected = _groups.Any(g => !g.Purge);
 
             string label = anyDeleted && anyProtected
                 ? "Purge & Protect"

@@ -376,16 +376,16 @@ namespace zalrora.UI
 
 										// One origin per EntitiesTable that has devices on at
 										// least one circuit. The name is the calculated dynamic
-										// panel name, then the TextString, then "N/A", and origins
+										// panel name, then the Label, then "N/A", and origins
 										// are ordered by the dynamic name.
 										var groups = db.CircuitDevices.Local
-														.Where(c => c.Circuits.Any())
+														.Where(c => c.EntitiesTable.Circuits.Any())
 														.GroupBy(d => d.EntitiesTable)
 														.Select(g => new
 														{
 															EntitiesTable = g,
-															DynPanel = control.JALNENEXData.GetCalculatedFields().CalculateDynamicPanelName(g.ToList()),
-															DevicePanel = g.Key.TextString ?? "N/A"
+															DynPanel = g.Key.PanelName,
+															DevicePanel = g.Key.Label ?? "N/A"
 														})
 														.OrderBy(o => o.DynPanel)
 														.ToList();
@@ -451,13 +451,13 @@ namespace zalrora.UI
 										Dictionary<string, ChildOriginInfo> childOrigins = new Dictionary<string, ChildOriginInfo>();
 
 										var groups = db.CircuitDevices.Local
-													.Where(c => c.Circuits.Any())
+													.Where(c => c.EntitiesTable.Circuits.Any())
 														.GroupBy(d => d.EntitiesTable)
 														.Select(g => new
 														{
 															EntitiesTable = g,
-															DynPanel = control.JALNENEXData.GetCalculatedFields().CalculateDynamicPanelName(g.ToList()),
-															DevicePanel = g.Key.TextString ?? "N/A"
+															DynPanel = g.Key.PanelName,
+															DevicePanel = g.Key.Label ?? "N/A"
 														})
 														.OrderBy(o => o.DynPanel)
 														.ToList();
@@ -545,19 +545,19 @@ namespace zalrora.UI
 											// DefaultPriority order.
 											if (!CurrentReportSettings.ReportColumns.Any())
 											{
-												foreach (var col in pTPColumns.AvailableColumns.Where(w => w.IsSelectedByDefault).OrderBy(o => o.DefaultPriority))
+												foreach (var col in pTPColumns.AvailableColumns.Where(w => w.IsDefault).OrderBy(o => o.DefaultListDisplayColumnOrder))
 												{
 													CurrentReportSettings.ReportColumns.Add(col);
 												}
 											}
 
 											// Columns already chosen are removed from the
-											// available list by matching Text, not by reference,
+											// available list by matching ColumnName, not by reference,
 											// because saved columns and a freshly built column set
 											// are separate objects.
 											foreach (var col in CurrentReportSettings.ReportColumns)
 											{
-												var matchingItems = AvailableColumns.Where(w => w.Text == col.Text).ToList();
+												var matchingItems = AvailableColumns.Where(w => w.ColumnName == col.ColumnName).ToList();
 
 												foreach (var item in matchingItems)
 												{
@@ -569,7 +569,7 @@ namespace zalrora.UI
 											// chosen list keeps its own order because that order
 											// is the report column order.
 											CollectionViewSource availableColumnsViewSource = new CollectionViewSource { Source = AvailableColumns };
-											availableColumnsViewSource.SortDescriptions.Add(new SortDescription("Text", ListSortDirection.Ascending));
+											availableColumnsViewSource.SortDescriptions.Add(new SortDescription("ColumnName", ListSortDirection.Ascending));
 
 											AvailableColumnsListBox.ItemsSource = availableColumnsViewSource.View;
 
@@ -595,8 +595,8 @@ namespace zalrora.UI
 														.Select(g => new
 														{
 															EntitiesTable = g,
-															DynPanel = control.JALNENEXData.GetCalculatedFields().CalculateDynamicPanelName(g.ToList()),
-															DevicePanel = g.Key.TextString ?? "N/A"
+															DynPanel = g.Key.PanelName,
+															DevicePanel = g.Key.Label ?? "N/A"
 														})
 														.OrderBy(o => o.DynPanel)
 														.ToList();
@@ -670,7 +670,7 @@ namespace zalrora.UI
 
 											if (!CurrentReportSettings.ReportColumns.Any())
 											{
-												foreach (var col in AvailableColumns.Where(w => w.IsSelectedByDefault).OrderBy(o => o.DefaultPriority))
+												foreach (var col in AvailableColumns.Where(w => w.IsDefault).OrderBy(o => o.DefaultListDisplayColumnOrder))
 												{
 													CurrentReportSettings.ReportColumns.Add(col);
 												}
@@ -678,7 +678,7 @@ namespace zalrora.UI
 
 											foreach (var col in CurrentReportSettings.ReportColumns)
 											{
-												var matchingItems = AvailableColumns.Where(w => w.Text == col.Text).ToList();
+												var matchingItems = AvailableColumns.Where(w => w.ColumnName == col.ColumnName).ToList();
 
 												foreach (var item in matchingItems)
 												{
@@ -687,7 +687,7 @@ namespace zalrora.UI
 											}
 
 											CollectionViewSource availableColumnsViewSourceVoltageDrop = new CollectionViewSource { Source = AvailableColumns };
-											availableColumnsViewSourceVoltageDrop.SortDescriptions.Add(new SortDescription("Text", ListSortDirection.Ascending));
+											availableColumnsViewSourceVoltageDrop.SortDescriptions.Add(new SortDescription("ColumnName", ListSortDirection.Ascending));
 
 											AvailableColumnsListBox.ItemsSource = availableColumnsViewSourceVoltageDrop.View;
 
@@ -710,8 +710,8 @@ namespace zalrora.UI
 														.Select(g => new
 														{
 															EntitiesTable = g,
-															DynPanel = control.JALNENEXData.GetCalculatedFields().CalculateDynamicPanelName(g.ToList()),
-															DevicePanel = g.Key.TextString ?? "N/A"
+															DynPanel = g.Key.PanelName,
+															DevicePanel = g.Key.Label ?? "N/A"
 														})
 														.OrderBy(o => o.DynPanel)
 														.ToList();
@@ -728,11 +728,11 @@ namespace zalrora.UI
 											os.PartNo = entitiesTable.Key.DeviceTable.PartNo;
 
 											// Only circuits with a positive
-											// TotalSourcePowerVoltage take part in this report,
+											// Voltage take part in this report,
 											// both for own origins and, through the filter passed
 											// below, for child origins.
 											var circuits = entitiesTable.Key.Circuits
-												.Where(w => w.TotalSourcePowerVoltage > 0).ToList();
+												.Where(w => w.Voltage > 0).ToList();
 
 											progress.Line2 = $"Panel: {os.PanelName}";
 
@@ -787,7 +787,7 @@ namespace zalrora.UI
 
 											if (!CurrentReportSettings.ReportColumns.Any())
 											{
-												foreach (var col in AvailableColumns.Where(w => w.IsSelectedByDefault).OrderBy(o => o.DefaultPriority))
+												foreach (var col in AvailableColumns.Where(w => w.IsDefault).OrderBy(o => o.DefaultListDisplayColumnOrder))
 												{
 													CurrentReportSettings.ReportColumns.Add(col);
 												}
@@ -795,7 +795,7 @@ namespace zalrora.UI
 
 											foreach (var col in CurrentReportSettings.ReportColumns)
 											{
-												var matchingItems = AvailableColumns.Where(w => w.Text == col.Text).ToList();
+												var matchingItems = AvailableColumns.Where(w => w.ColumnName == col.ColumnName).ToList();
 
 												foreach (var item in matchingItems)
 												{
@@ -804,7 +804,7 @@ namespace zalrora.UI
 											}
 
 											CollectionViewSource availableColumnsViewSourceDbLoss = new CollectionViewSource { Source = AvailableColumns };
-											availableColumnsViewSourceDbLoss.SortDescriptions.Add(new SortDescription("Text", ListSortDirection.Ascending));
+											availableColumnsViewSourceDbLoss.SortDescriptions.Add(new SortDescription("ColumnName", ListSortDirection.Ascending));
 
 											AvailableColumnsListBox.ItemsSource = availableColumnsViewSourceDbLoss.View;
 
@@ -814,7 +814,7 @@ namespace zalrora.UI
 											currentReportSettingsViewSourceDbLoss.View.CurrentChanged += ReportColumns_CurrentChanged;
 										}
 
-										ShowChildReferenceOrigins(childOrigins, list, db, x => x.TotalSourcePowerVoltage > 0);
+										ShowChildReferenceOrigins(childOrigins, list, db, x => x.Voltage > 0);
 										break;
 									}
 								case SelectCircuits.ReportType.DeviceSchedule:
@@ -822,13 +822,13 @@ namespace zalrora.UI
 										Dictionary<string, ChildOriginInfo> childOrigins = new Dictionary<string, ChildOriginInfo>();
 
 										var groups = db.CircuitDevices.Local
-													.Where(c => c.Circuits.Any())
+													.Where(c => c.EntitiesTable.Circuits.Any())
 														.GroupBy(d => d.EntitiesTable)
 														.Select(g => new
 														{
 															EntitiesTable = g,
-															DynPanel = control.JALNENEXData.GetCalculatedFields().CalculateDynamicPanelName(g.ToList()),
-															DevicePanel = g.Key.TextString ?? "N/A"
+															DynPanel = g.Key.PanelName,
+															DevicePanel = g.Key.Label ?? "N/A"
 														})
 														.OrderBy(o => o.DynPanel)
 														.ToList();
@@ -902,7 +902,7 @@ namespace zalrora.UI
 
 											if (!CurrentReportSettings.ReportColumns.Any())
 											{
-												foreach (var col in AvailableColumns.Where(w => w.IsSelectedByDefault).OrderBy(o => o.DefaultPriority))
+												foreach (var col in AvailableColumns.Where(w => w.IsDefault).OrderBy(o => o.DefaultListDisplayColumnOrder))
 												{
 													CurrentReportSettings.ReportColumns.Add(col);
 												}
@@ -910,7 +910,7 @@ namespace zalrora.UI
 
 											foreach (var col in CurrentReportSettings.ReportColumns)
 											{
-												var matchingItems = AvailableColumns.Where(w => w.Text == col.Text).ToList();
+												var matchingItems = AvailableColumns.Where(w => w.ColumnName == col.ColumnName).ToList();
 
 												foreach (var item in matchingItems)
 												{
@@ -919,7 +919,7 @@ namespace zalrora.UI
 											}
 
 											CollectionViewSource availableColumnsViewSourceDeviceSchedule = new CollectionViewSource { Source = AvailableColumns };
-											availableColumnsViewSourceDeviceSchedule.SortDescriptions.Add(new SortDescription("Text", ListSortDirection.Ascending));
+											availableColumnsViewSourceDeviceSchedule.SortDescriptions.Add(new SortDescription("ColumnName", ListSortDirection.Ascending));
 
 											AvailableColumnsListBox.ItemsSource = availableColumnsViewSourceDeviceSchedule.View;
 
@@ -932,7 +932,7 @@ namespace zalrora.UI
 										// Child origins list only circuits that have circuits
 										// below them, the same rule used for grouping the own
 										// origins.
-										ShowChildReferenceOrigins(childOrigins, list, db, x => x.Circuits.Any());
+										ShowChildReferenceOrigins(childOrigins, list, db, x => x.CircuitDevices.Any());
 
 										break;
 									}
@@ -946,8 +946,8 @@ namespace zalrora.UI
 														.Select(g => new
 														{
 															EntitiesTable = g,
-															DynPanel = control.JALNENEXData.GetCalculatedFields().CalculateDynamicPanelName(g.ToList()),
-															DevicePanel = g.Key.TextString ?? "N/A"
+															DynPanel = g.Key.PanelName,
+															DevicePanel = g.Key.Label ?? "N/A"
 														})
 														.OrderBy(o => o.DynPanel)
 														.ToList();
@@ -1021,7 +1021,7 @@ namespace zalrora.UI
 
 											if (!CurrentReportSettings.ReportColumns.Any())
 											{
-												foreach (var col in AvailableColumns.Where(w => w.IsSelectedByDefault).OrderBy(o => o.DefaultPriority))
+												foreach (var col in AvailableColumns.Where(w => w.IsDefault).OrderBy(o => o.DefaultListDisplayColumnOrder))
 												{
 													CurrentReportSettings.ReportColumns.Add(col);
 												}
@@ -1029,7 +1029,7 @@ namespace zalrora.UI
 
 											foreach (var col in CurrentReportSettings.ReportColumns)
 											{
-												var matchingItems = AvailableColumns.Where(w => w.Text == col.Text).ToList();
+												var matchingItems = AvailableColumns.Where(w => w.ColumnName == col.ColumnName).ToList();
 
 												foreach (var item in matchingItems)
 												{
@@ -1038,7 +1038,7 @@ namespace zalrora.UI
 											}
 
 											CollectionViewSource availableColumnsViewSourceDbLoss = new CollectionViewSource { Source = AvailableColumns };
-											availableColumnsViewSourceDbLoss.SortDescriptions.Add(new SortDescription("Text", ListSortDirection.Ascending));
+											availableColumnsViewSourceDbLoss.SortDescriptions.Add(new SortDescription("ColumnName", ListSortDirection.Ascending));
 
 											AvailableColumnsListBox.ItemsSource = availableColumnsViewSourceDbLoss.View;
 
@@ -1049,22 +1049,22 @@ namespace zalrora.UI
 										}
 
 										// Child origins list only circuits with a known, positive
-										// TotalSourcePowerAmps.
-										ShowChildReferenceOrigins(childOrigins, list, db, x => x.TotalSourcePowerAmps != null && x.TotalSourcePowerAmps > 0);
+										// CurrentLimit.
+										ShowChildReferenceOrigins(childOrigins, list, db, x => x.CurrentLimit > 0);
 										break;
 									}
 								case SelectCircuits.ReportType.BatteryCalc:
 									{
-										// Only panels that have a BatteryCalc_RValue are offered.
+										// Only panels whose device generates a battery calculation are offered.
 										// No circuit rows are built, so the tree shows panels
 										// only.
 										var panels =
 											db.EntitiesTables.Local
-											.Where(w => w.BatteryCalc_RValue != null)
+											.Where(w => w.DeviceTable.GenerateBatteryCalculation == true)
 											.Select(g => new
 											{
 												key = g,
-												DynPanel = control.JALNENEXData.GetCalculatedFields().CalculateDynamicPanelName(g.CircuitDevices.ToList())
+												DynPanel = g.PanelName
 											})
 											.OrderBy(o => o.DynPanel)
 											.ToList();
@@ -1127,7 +1127,7 @@ namespace zalrora.UI
 											.Select(g => new
 											{
 												key = g,
-												DynPanel = control.JALNENEXData.GetCalculatedFields().CalculateDynamicPanelName(g.CircuitDevices.ToList())
+												DynPanel = g.PanelName
 											})
 											.OrderBy(o => o.DynPanel)
 											.ToList();
@@ -1195,7 +1195,7 @@ namespace zalrora.UI
 
 										if (!CurrentReportSettings.ReportColumns.Any())
 										{
-											foreach (var col in AvailableColumns.Where(w => w.IsSelectedByDefault).OrderBy(o => o.DefaultPriority))
+											foreach (var col in AvailableColumns.Where(w => w.IsDefault).OrderBy(o => o.DefaultListDisplayColumnOrder))
 											{
 												CurrentReportSettings.ReportColumns.Add(col);
 											}
@@ -1203,7 +1203,7 @@ namespace zalrora.UI
 
 										foreach (var col in CurrentReportSettings.ReportColumns)
 										{
-											var matchingItems = AvailableColumns.Where(w => w.Text == col.Text).ToList();
+											var matchingItems = AvailableColumns.Where(w => w.ColumnName == col.ColumnName).ToList();
 
 											foreach (var item in matchingItems)
 											{
@@ -1212,7 +1212,7 @@ namespace zalrora.UI
 										}
 
 										CollectionViewSource availableColumnsViewSource = new CollectionViewSource { Source = AvailableColumns };
-										availableColumnsViewSource.SortDescriptions.Add(new SortDescription("Text", ListSortDirection.Ascending));
+										availableColumnsViewSource.SortDescriptions.Add(new SortDescription("ColumnName", ListSortDirection.Ascending));
 
 										AvailableColumnsListBox.ItemsSource = availableColumnsViewSource.View;
 
@@ -1244,7 +1244,7 @@ namespace zalrora.UI
 
 										if (!CurrentReportSettings.ReportColumns.Any())
 										{
-											foreach (var col in AvailableColumns.Where(w => w.IsSelectedByDefault).OrderBy(o => o.DefaultPriority))
+											foreach (var col in AvailableColumns.Where(w => w.IsDefault).OrderBy(o => o.DefaultListDisplayColumnOrder))
 											{
 												CurrentReportSettings.ReportColumns.Add(col);
 											}
@@ -1252,7 +1252,7 @@ namespace zalrora.UI
 
 										foreach (var col in CurrentReportSettings.ReportColumns)
 										{
-											var matchingItems = AvailableColumns.Where(w => w.Text == col.Text).ToList();
+											var matchingItems = AvailableColumns.Where(w => w.ColumnName == col.ColumnName).ToList();
 
 											foreach (var item in matchingItems)
 											{
@@ -1261,7 +1261,7 @@ namespace zalrora.UI
 										}
 
 										CollectionViewSource availableColumnsViewSourceCable = new CollectionViewSource { Source = AvailableColumns };
-										availableColumnsViewSourceCable.SortDescriptions.Add(new SortDescription("Text", ListSortDirection.Ascending));
+										availableColumnsViewSourceCable.SortDescriptions.Add(new SortDescription("ColumnName", ListSortDirection.Ascending));
 
 										AvailableColumnsListBox.ItemsSource = availableColumnsViewSourceCable.View;
 
@@ -1326,8 +1326,8 @@ namespace zalrora.UI
 					var circuits = filter != null ? refOrigin.Circuits.Where(filter).ToList() : refOrigin.Circuits.Where(w => w.CircuitId != null).ToList();
 
 					// Child circuits are flat, all at HierarchyLevel 0, and ordered by
-					// CircuitIdText.
-					foreach (var circuit in circuits.OrderBy(o => o.CircuitIdText))
+					// CircuitName.
+					foreach (var circuit in circuits.OrderBy(o => o.CircuitName))
 					{
 						CircuitSelectionClass circuitSelectionClass = new CircuitSelectionClass
 						{
