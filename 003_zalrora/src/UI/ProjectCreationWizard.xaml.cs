@@ -23,6 +23,9 @@ using System.Threading.Tasks;
 using System.Windows.Media;
 using Microsoft.Win32;
 using jalnenex.master;
+using ProjectInfo = jalnenex.workingdb.ProjectInfo;
+using Template = jalnenex.serverdb.Models.Template;
+using DeviceTable = jalnenex.serverdb.Models.DeviceTable;
 
 namespace zalrora.UI;
 

@@ -71,13 +71,13 @@ namespace zalrora.UI
             _sprinklerStandardPicker.ItemsSource = WithEmpty(ProjectPropertyChoices.SprinklerStandards);
             // Only non-reference documents can be added here. Reference documents are cited from
             // the references panel.
-            _newCodePicker.ItemsSource = ProjectCodeCatalog.Documents.Where(d => !d.IsReference).ToList();
+            _newCodePicker.ItemsSource = ProjectCodeCatalog.Documents.Where(d => d.Category != ProjectCodeCatalog.References).ToList();
             _industryTypePicker.SelectionChanged += (_, _) => UpdateSuggestions();
             _occupancySubgroupPicker.SelectionChanged += (_, _) => UpdateSuggestions();
             // Rescan the suggested codes whenever the project's location changes.
             StateAddress.TextChanged += (_, _) => UpdateSuggestions();
             CityAddress.TextChanged += (_, _) => UpdateSuggestions();
-            LoadCodes(new());
+            LoadCodes(new List<ProjectCodeRow>());
 
             DataContextChanged += Properties_DataContextChanged;
             Loaded += ProjectPropertiesControl_Loaded;
@@ -216,6 +216,12 @@ namespace zalrora.UI
             if (entry.Row.IsAutoAdded) entry.Row.IsRemovedByUser = true;
             else _codeRows.Remove(entry.Row);
             RebuildSuggestions();
+        }
+
+        /// <summary>Offers the chosen document's editions in the edition box.</summary>
+        private void NewCodePicker_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            _newEditionBox.ItemsSource = (_newCodePicker.SelectedItem as CodeDocument)?.Editions;
         }
 
         private void AddCode_Click(object sender, RoutedEventArgs e)
@@ -428,10 +434,8 @@ namespace zalrora.UI
                     // copies are what gets cached.
                     var cleanedResults = response.predictions.Select(p => new Prediction
                     {
-                        description = p.description,
-                        PlaceId = p.PlaceId,
-                        types = p.types,
-                        structured_formatting = p.structured_formatting
+                        Description = p.Description,
+                        PlaceId = p.PlaceId
                     }).ToList();
 
                     _predictionCache[text] = cleanedResults;
