@@ -22,6 +22,7 @@ namespace zalrora.UI
 {
     public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
     {
+#if REPEAT // repeat of the constructor in ProjectCreationWizard.xaml.cs
         /// <summary>
         /// Создает новый мастер создания проекта
         /// </summary>
@@ -62,10 +63,12 @@ namespace zalrora.UI
             Closing += Window_Closing;
         }
 
+#endif
+
         /// <summary>
         /// Загружает данные шаблонов и устройств из базы данных
         /// </summary>
-        private async Task LoadDataFromDatabaseAsync()
+        private async Task ConnectCurrentServerAsync()
         {
             // Any exception, including a failed connection or query, is only traced. In that case
             // the view sources keep whatever source they had, and the window stays open.
