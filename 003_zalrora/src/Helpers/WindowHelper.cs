@@ -171,6 +171,9 @@ namespace zalrora.Helpers
         /// <summary>
         /// Shows a modal message box owned by the preferred owner window.
         /// </summary>
+        /// <summary>The caption of the plug-in's own questions.</summary>
+        public static string ApplicationTitle => "CircuitTools";
+
         public static MessageBoxResult ShowMessageBox(string messageBoxText)
         {
             return ShowMessageBox(messageBoxText, string.Empty, MessageBoxButton.OK, MessageBoxImage.None);

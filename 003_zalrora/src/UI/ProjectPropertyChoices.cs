@@ -77,6 +77,19 @@ public static class ProjectPropertyChoices
     public static List<string> BlankRequiredDetails(Func<string, string?> valueOf)
         => RequiredDetails.Where(d => string.IsNullOrWhiteSpace(valueOf(d.Field))).Select(d => d.Label).ToList();
 
+    /// <summary>Warnings for the project name box of the properties window.</summary>
+    public const string NameAlert = "A project name is required.";
+    public const string NameAlertInvalidChar = "The project name cannot contain: ";
+
+    /// <summary>Labels of the code and revision details, as listed in the blank-details question.</summary>
+    public const string CodeDocumentType = "Code document type";
+    public const string CodeName = "Code name";
+    public const string CodeNumber = "Code number";
+    public const string CodeYear = "Code year";
+    public const string DateIssued = "Date issued";
+    public const string RevisionType = "Revision type";
+    public const string RevisionSymbol = "Revision symbol";
+
     /// <summary>
     /// The question to ask before continuing when required details are blank.
     /// </summary>
