@@ -66,7 +66,7 @@ namespace W3
 			singleSideSelfLoopCost = edgeRouterCosts.SingleSideSelfLoopCost;
 			targetCell = Context.CombinedTargetCell;
 			bothEndsRestricted = false;
-			cWq2 requestData = Context.CurrentRequest.JWcj();
+			cWq2 requestData = Context.CurrentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> candidates = ((requestData != null) ? requestData.TWqx(false) : null);
 			if (HasRestrictedSide(candidates) && HasRestrictedSide(requestData.TWqx(true)))
 			{
@@ -87,7 +87,7 @@ namespace W3
 						while (enumerator.MoveNext())
 						{
 							LayoutPortCandidate candidate = enumerator.Current;
-							if (!candidate.fjt() && candidate.Side == PortSides.Any)
+							if (!candidate.IsConcrete && candidate.Side == PortSides.Any)
 							{
 								hasAnySideCandidate = true;
 								break;
@@ -154,7 +154,7 @@ namespace W3
 							// Candidates without a fixed location free the whole side; fixed ones
 							// are kept per entry direction so that their exact coordinate can be
 							// tested later.
-							if (!candidate.fjt())
+							if (!candidate.IsConcrete)
 							{
 								freeEntryDirections[(int)direction.Value] = true;
 							}
@@ -358,7 +358,7 @@ namespace W3
 		private bool ShouldCheckLastSegment(CellEntrance entrance, bool inTargetCell)
 		{
 			PathSearchRequest currentRequest = Context.CurrentRequest;
-			return checkLastSegment && !inTargetCell && !currentRequest.dWcn() && currentRequest.yWcT() && IsBeforeTarget(entrance) && IsWithinExtendedRange(entrance);
+			return checkLastSegment && !inTargetCell && !currentRequest.IsMergedAtTarget() && currentRequest.IsTargetOriginal() && IsBeforeTarget(entrance) && IsWithinExtendedRange(entrance);
 		}
 
 		/// <summary>
@@ -428,7 +428,7 @@ namespace W3
 			{
 				return false;
 			}
-			cWq2 requestData = Context.CurrentRequest.JWcj();
+			cWq2 requestData = Context.CurrentRequest.GetPortCandidateInfo();
 			List<object> directionCandidates = fixedCandidates[directionIndex];
 			int index = 0;
 			int count = directionCandidates.Count;
@@ -617,19 +617,19 @@ namespace W3
 		{
 			if (direction == Direction.Right)
 			{
-				return cell.eWb4(PartitionCell.y5UC.Y5nW);
+				return cell.GetSideInterval(PartitionCell.y5UC.Y5nW);
 			}
 			if (direction == Direction.Left)
 			{
-				return cell.eWb4(PartitionCell.y5UC.I5nd);
+				return cell.GetSideInterval(PartitionCell.y5UC.I5nd);
 			}
 			if (direction == Direction.Down)
 			{
-				return cell.eWb4(PartitionCell.y5UC.C5U4);
+				return cell.GetSideInterval(PartitionCell.y5UC.C5U4);
 			}
 			if (direction == Direction.Up)
 			{
-				return cell.eWb4(PartitionCell.y5UC.d5Uz);
+				return cell.GetSideInterval(PartitionCell.y5UC.d5Uz);
 			}
 			throw new ArgumentException("Unknown direction: " + direction);
 		}
@@ -638,19 +638,19 @@ namespace W3
 		{
 			if (direction == Direction.Right)
 			{
-				return cell.eWb4(PartitionCell.y5UC.I5nd);
+				return cell.GetSideInterval(PartitionCell.y5UC.I5nd);
 			}
 			if (direction == Direction.Left)
 			{
-				return cell.eWb4(PartitionCell.y5UC.Y5nW);
+				return cell.GetSideInterval(PartitionCell.y5UC.Y5nW);
 			}
 			if (direction == Direction.Down)
 			{
-				return cell.eWb4(PartitionCell.y5UC.d5Uz);
+				return cell.GetSideInterval(PartitionCell.y5UC.d5Uz);
 			}
 			if (direction == Direction.Up)
 			{
-				return cell.eWb4(PartitionCell.y5UC.C5U4);
+				return cell.GetSideInterval(PartitionCell.y5UC.C5U4);
 			}
 			throw new ArgumentException("Unknown direction: " + direction);
 		}
@@ -659,11 +659,11 @@ namespace W3
 		{
 			if (direction == Direction.Right || direction == Direction.Left)
 			{
-				return cell.eWb4(PartitionCell.y5UC.C5U4);
+				return cell.GetSideInterval(PartitionCell.y5UC.C5U4);
 			}
 			if (direction == Direction.Down || direction == Direction.Up)
 			{
-				return cell.eWb4(PartitionCell.y5UC.Y5nW);
+				return cell.GetSideInterval(PartitionCell.y5UC.Y5nW);
 			}
 			throw new ArgumentException("Unknown direction: " + direction);
 		}
@@ -733,7 +733,7 @@ namespace W3
 			{
 				if (KPz.MO2(enterDirection.Value) == candidateDirection)
 				{
-					OrthogonalInterval side = targetCell.eWb4(PartitionCell.QWad(candidateDirection));
+					OrthogonalInterval side = targetCell.GetSideInterval(PartitionCell.ToSideOfMappedDirection(candidateDirection));
 					if (IsAhead(enterInterval.Location, side.Location, enterDirection.Value) && enterInterval.CoveredBy(side))
 					{
 						return 4;
@@ -921,7 +921,7 @@ namespace W3
 			{
 				this.owner = owner;
 				PointD? location;
-				if (!candidate.fjt())
+				if (!candidate.IsConcrete)
 				{
 					location = null;
 				}
@@ -937,22 +937,22 @@ namespace W3
 					int index = 0;
 					if (candidate.IsOnSide(PortSides.Top))
 					{
-						Intervals[index] = GetInterval(PortSides.Top, candidate.fjt(), location);
+						Intervals[index] = GetInterval(PortSides.Top, candidate.IsConcrete, location);
 						Directions[index++] = Direction.Down;
 					}
 					if (candidate.IsOnSide(PortSides.Bottom))
 					{
-						Intervals[index] = GetInterval(PortSides.Bottom, candidate.fjt(), location);
+						Intervals[index] = GetInterval(PortSides.Bottom, candidate.IsConcrete, location);
 						Directions[index++] = Direction.Up;
 					}
 					if (candidate.IsOnSide(PortSides.Right))
 					{
-						Intervals[index] = GetInterval(PortSides.Right, candidate.fjt(), location);
+						Intervals[index] = GetInterval(PortSides.Right, candidate.IsConcrete, location);
 						Directions[index++] = Direction.Left;
 					}
 					if (candidate.IsOnSide(PortSides.Left))
 					{
-						Intervals[index] = GetInterval(PortSides.Left, candidate.fjt(), location);
+						Intervals[index] = GetInterval(PortSides.Left, candidate.IsConcrete, location);
 						Directions[index++] = Direction.Right;
 						// Left is checked last, so returning here leaves the arrays fully filled.
 						return;
@@ -960,7 +960,7 @@ namespace W3
 				}
 				else
 				{
-					Intervals = new OrthogonalInterval[] { GetInterval(candidate.Side, candidate.fjt(), location) };
+					Intervals = new OrthogonalInterval[] { GetInterval(candidate.Side, candidate.IsConcrete, location) };
 					Directions = new Direction[] { GetEntryDirection(candidate) };
 				}
 			}
@@ -995,19 +995,19 @@ namespace W3
 				{
 					if (side == PortSides.Top)
 					{
-						return owner.targetCell.eWb4(PartitionCell.y5UC.C5U4);
+						return owner.targetCell.GetSideInterval(PartitionCell.y5UC.C5U4);
 					}
 					if (side == PortSides.Bottom)
 					{
-						return owner.targetCell.eWb4(PartitionCell.y5UC.d5Uz);
+						return owner.targetCell.GetSideInterval(PartitionCell.y5UC.d5Uz);
 					}
 					if (side == PortSides.Right)
 					{
-						return owner.targetCell.eWb4(PartitionCell.y5UC.I5nd);
+						return owner.targetCell.GetSideInterval(PartitionCell.y5UC.I5nd);
 					}
 					if (side == PortSides.Left)
 					{
-						return owner.targetCell.eWb4(PartitionCell.y5UC.Y5nW);
+						return owner.targetCell.GetSideInterval(PartitionCell.y5UC.Y5nW);
 					}
 				}
 				return null;

@@ -24,7 +24,7 @@ internal sealed class U73X
   private FYu<EQJ> reversedEdgeGroups_;
   private FYu<EQJ> busEdgeGroups_;
   private FYu<Edge> busEdges_;
-  private w7l8 stateStorage_;
+  private GroupingSupport stateStorage_;
   private List<BusBundle> busBundles_;
   private i34<Node, BusBundle> busNodeToBundle_;
   private YList<Edge> storedEdges_;
@@ -57,12 +57,12 @@ internal sealed class U73X
     }
   }
 
-  internal void setGraphIntegratorStateStorage(w7l8 memento)
+  internal void setGraphIntegratorStateStorage(GroupingSupport memento)
   {
     stateStorage_ = memento;
   }
 
-  internal w7l8 getGraphIntegratorStateStorage()
+  internal GroupingSupport getGraphIntegratorStateStorage()
   {
     return stateStorage_;
   }
@@ -349,8 +349,8 @@ internal sealed class U73X
 
   private bool hasSubsequentHint(BusBundle bundle)
   {
-    var nodeHintDp = layoutGraph_.Context.GetItemData<m7wo>(HierarchicalLayout.w7eN);
-    var edgeHintDp = layoutGraph_.Context.GetItemData<m7wo>(HierarchicalLayout.K7eL);
+    var nodeHintDp = layoutGraph_.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+    var edgeHintDp = layoutGraph_.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
     if (nodeHintDp != null || edgeHintDp != null)
     {
       foreach (BusElement busElement in bundle.Elements)
@@ -462,7 +462,7 @@ internal sealed class U73X
 
     // The state is captured before the bus elements are hidden, and restored in assignBusLayers
     // after unhiding.
-    stateStorage_.o7lr();
+    stateStorage_.HideGroups();
 
     hider_ = new LayoutGraphHider(layoutGraph_);
 
@@ -533,7 +533,7 @@ internal sealed class U73X
     }
 
     hider_.HideNodes(orderedNodes);
-    stateStorage_.W7lO();
+    stateStorage_.UnhideGroups();
   }
 
   /// <summary>
@@ -647,7 +647,7 @@ internal sealed class U73X
       }
       else if (busBundle != null)
       {
-        if (type == HierarchicalLayoutNodeType.Normal)
+        if (type == HierarchicalLayoutNodeType.Regular)
         { // bus elements
           nodeList.Add(node);
         }
@@ -989,7 +989,7 @@ internal sealed class U73X
 
     stateStorage_.P7lo(layoutContext);
     stateStorage_.A7lS(layoutContext);
-    stateStorage_.Q7l9(layoutContext);
+    stateStorage_.ApplyGroupOrder(layoutContext);
   }
 
   private static void removeEmptyLayers(HierarchicalLayoutContext layoutContext)
@@ -1668,7 +1668,7 @@ internal sealed class U73X
 
   private bool isLayerExcludedByConstraints(BusBundle bundle, int layer)
   {
-    S715 descriptor = stateStorage_.P7uZ(bundle.BusNode).P719;
+    S715 descriptor = stateStorage_.GetGroupData(bundle.BusNode).P719;
     // Missing range data means no restriction.
     if (descriptor == null || descriptor.P71q == null || descriptor.u71k == null
         || isLayerInDescriptorRange(layer, descriptor))
@@ -1765,7 +1765,7 @@ internal sealed class U73X
     }
 
     stateStorage_.A7lS(layoutContext);
-    stateStorage_.Q7l9(layoutContext);
+    stateStorage_.ApplyGroupOrder(layoutContext);
   }
 
   private object getBusId(Node n, YList<Edge> busEdges, int idx)
@@ -1805,15 +1805,15 @@ internal sealed class U73X
       if (index > 0)
       {
         var column = representativeContext.Column;
-        Node m = itemFactory.G7rY(layers[nextLayer], bundle.BusNode, column);
+        Node m = itemFactory.CreateGridComponentBusNode(layers[nextLayer], bundle.BusNode, column);
         inheritContextDataFromExistingBus(layoutContext.GetNodeContext(m), representativeContext);
 
         // Only the first bus segment keeps the minimum end segment lengths. Later segments are
         // zero.
         var edgeDescriptor = index == 1 ? busEdgeDescriptor : copyBusEdgeDescriptor;
         Edge edge = bundle.IsDirected ?
-          itemFactory.E7rl(busNode, m, edgeDescriptor, busId, true) :
-          itemFactory.E7rl(m, busNode, edgeDescriptor, busId, false);
+          itemFactory.CreateGridComponentBusEdge(busNode, m, edgeDescriptor, busId, true) :
+          itemFactory.CreateGridComponentBusEdge(m, busNode, edgeDescriptor, busId, false);
 
         if (edgeHints != null)
         {
@@ -1878,12 +1878,12 @@ internal sealed class U73X
       else if (bundle.Size == 1)
       {
         var col = representativeContext.Column;
-        Node m = itemFactory.G7rY(layers[nextLayer], bundle.BusNode, col);
+        Node m = itemFactory.CreateGridComponentBusNode(layers[nextLayer], bundle.BusNode, col);
         inheritContextDataFromExistingBus(layoutContext.GetNodeContext(m), representativeContext);
 
         Edge edge = bundle.IsDirected ?
-          itemFactory.E7rl(representative, m, busEdgeDescriptor, busId, true) :
-          itemFactory.E7rl(m, representative, busEdgeDescriptor, busId, false);
+          itemFactory.CreateGridComponentBusEdge(representative, m, busEdgeDescriptor, busId, true) :
+          itemFactory.CreateGridComponentBusEdge(m, representative, busEdgeDescriptor, busId, false);
 
         if (edgeHints != null)
         {
@@ -1994,14 +1994,14 @@ internal sealed class U73X
             double criticalPriority = layoutContext.GetEdgeContext(incomingEdge).CriticalEdgePriority;
             // Bus path edges get a critical priority of at least 100, so the coordinate assignment
             // keeps the bus straight.
-            itemFactory.b7rE(incomingEdge, System.Math.Max(100, criticalPriority));
+            itemFactory.SetCriticalEdgePriority(incomingEdge, System.Math.Max(100, criticalPriority));
           }
 
           Edge outgoingEdge = pathNode.aX3P;
           if (outgoingEdge != null)
           {
             double criticalPriority = layoutContext.GetEdgeContext(outgoingEdge).CriticalEdgePriority;
-            itemFactory.b7rE(outgoingEdge, System.Math.Max(100, criticalPriority));
+            itemFactory.SetCriticalEdgePriority(outgoingEdge, System.Math.Max(100, criticalPriority));
           }
         }
 
@@ -2209,7 +2209,7 @@ internal sealed class U73X
       foreach (BusBundle busBundle in busBundles_)
       {
         layoutGraphHider.Hide(busBundle.BusNode);
-        parents.Add(stateStorage_.o7u4(busBundle.BusNode));
+        parents.Add(stateStorage_.GetParent(busBundle.BusNode));
       }
 
       foreach (var parent in parents)
@@ -2224,7 +2224,7 @@ internal sealed class U73X
           }
 
           layoutGraphHider.Hide(runner);
-          runner = stateStorage_.o7u4(runner);
+          runner = stateStorage_.GetParent(runner);
         }
       }
     }
@@ -2232,7 +2232,7 @@ internal sealed class U73X
 
   private bool hasOnlyHiddenChildren(Node folderNode)
   {
-    foreach (Node descendant in stateStorage_.w7uC(folderNode))
+    foreach (Node descendant in stateStorage_.GetDescendants(folderNode))
     {
       if (descendant.Graph != null)
       {

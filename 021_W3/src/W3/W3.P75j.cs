@@ -37,15 +37,15 @@ namespace W3 {
       layoutContext = context;
       nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
       specialNodes = i7fV.V70Y(graph);
-      sequenceConstraints = graph.Context.GetData<U7Oa>(HierarchicalLayoutCore.A7xy);
+      sequenceConstraints = graph.Context.GetData<U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
       groupInfo = U73X.K7YX(graph);
-      markedNodes = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.i7x7);
+      markedNodes = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
       List<NodeBundle> bundles = CollectBundles(context);
       foreach (NodeBundle bundle in bundles) {
         bundle.Collapse(graph, context);
       }
 
-      var layerUpdater = graph.Context.GetData<w7l8>(HierarchicalLayoutCore.z7xN);
+      var layerUpdater = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
       // The layer data is refreshed only when nodes were removed. This keeps it consistent with
       // the shortened layers before the wrapped sequencer runs.
       if (!vu.yR(bundles)) {
@@ -154,14 +154,14 @@ namespace W3 {
         }
 
         PortCandidateKey other = (PortCandidateKey) obj;
-        // Two keys are equal when they agree on whether fjt() holds and on Side; Offset is
-        // compared only when fjt() holds. All other candidate properties are ignored, so
+        // Two keys are equal when they agree on whether IsConcrete holds and on Side; Offset is
+        // compared only when IsConcrete holds. All other candidate properties are ignored, so
         // candidates that differ only there fall into the same bundle.
-        if (candidate.fjt() != other.candidate.fjt() || candidate.Side != other.candidate.Side) {
+        if (candidate.IsConcrete != other.candidate.IsConcrete || candidate.Side != other.candidate.Side) {
           return false;
         }
 
-        if (candidate.fjt() && candidate.Offset != other.candidate.Offset) {
+        if (candidate.IsConcrete && candidate.Offset != other.candidate.Offset) {
           return false;
         }
 
@@ -292,14 +292,14 @@ namespace W3 {
         HierarchicalLayoutNodeContext nodeContext = layoutContext.GetNodeContext(node);
         // Only plain leaves are taken: exactly one edge, no same-layer edges and a Normal node
         // type. Expand reads representative.Edges.First and relies on that single edge.
-        if (node.Degree != 1 || nodeContext.SameLayerEdgeCount > 0 || nodeContext.Type != HierarchicalLayoutNodeType.Normal) {
+        if (node.Degree != 1 || nodeContext.SameLayerEdgeCount > 0 || nodeContext.Type != HierarchicalLayoutNodeType.Regular) {
           continue;
         }
 
         Node neighbor = node.vXEB().Current;
         // The shared neighbor needs degree two or more. When two degree-one nodes are joined only
         // to each other, neither is bundled.
-        if (neighbor.Degree <= 1 || layoutContext.GetNodeContext(neighbor).Type != HierarchicalLayoutNodeType.Normal) {
+        if (neighbor.Degree <= 1 || layoutContext.GetNodeContext(neighbor).Type != HierarchicalLayoutNodeType.Regular) {
           continue;
         }
 

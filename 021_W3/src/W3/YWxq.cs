@@ -199,7 +199,7 @@ namespace W3
 
     internal oWPy vWxp()
     {
-      return configuration.LW9S().nWwY(XW8u(), configuration.lW9D());
+      return configuration.LW9S().GetRouteProcess(XW8u(), configuration.lW9D());
     }
 
     /// <summary>
@@ -229,7 +229,7 @@ namespace W3
         {
           EdgeCellInfo info = new EdgeCellInfo(requests, cell, null, prevSpareEnterInterval, null, cellEntrance.EnterDirection, 0)
           {
-            fWMD = entrance.KW1g
+            fWMD = entrance.Reached
           };
           infos[i] = info;
           if (cellInfoMap != null)
@@ -252,7 +252,7 @@ namespace W3
             }
             EdgeCellInfo info = new EdgeCellInfo(requests, cell, enterInterval, prevSpareEnterInterval, enterDirection, previousEnterDirection, 0)
             {
-              fWMD = entrance.KW1g
+              fWMD = entrance.Reached
             };
             infos[i] = info;
             if (cellInfoMap != null)
@@ -271,8 +271,8 @@ namespace W3
                 bool isVerticalEntrance = KPz.wO7(enterDir);
 
                 QU3.q5ya first = candidates[0];
-                // Uses T5yh when its fjt() reports true, and otherwise falls back to C5yp.
-                LayoutPortCandidate candidate = first.T5yh?.fjt() == true ? first.T5yh : first.C5yp;
+                // Uses T5yh when its IsConcrete reports true, and otherwise falls back to C5yp.
+                LayoutPortCandidate candidate = first.T5yh?.IsConcrete == true ? first.T5yh : first.C5yp;
                 PointD point = portCandidates.vWqr(candidate, false);
 
                 // Collapses the enter interval to the single port coordinate across the entrance
@@ -285,7 +285,7 @@ namespace W3
             }
             EdgeCellInfo info = new EdgeCellInfo(requests, cell, enterInterval, null, entrance.EnterDirection, null, 0)
             {
-              fWMD = entrance.KW1g
+              fWMD = entrance.Reached
             };
             infos[i] = info;
             if (cellInfoMap != null)
@@ -718,7 +718,7 @@ namespace W3
 
     internal IEnumerable<IPoint> nW8Y()
     {
-      return configuration.LW9S().GWjc(XW8u()).IntermediateRoutingPoints;
+      return configuration.LW9S().GetEdgeDescriptor(XW8u()).IntermediateRoutingPoints;
     }
 
     /// <summary>
@@ -910,7 +910,7 @@ namespace W3
       sWuI fixedGroup = null;
       foreach (PathSearchRequest request in vWxp().gWPL())
       {
-        fixedGroup = request.HWcb();
+        fixedGroup = request.GetMergeInfo();
         if (fixedGroup != null)
         {
           break;
@@ -1110,7 +1110,7 @@ namespace W3
       
       PathSearchRequest request1 = list[0];
       PathSearchRequest request2 = list[list.Count - 1];
-      return new sWuI[] { request1.HWcb(), request2.HWcb() };
+      return new sWuI[] { request1.GetMergeInfo(), request2.GetMergeInfo() };
     }
 
   }

@@ -18,7 +18,7 @@ namespace W3 {
         private zaldaNia.Layout.Graph.LayoutGraphHider hider;
         private readonly X7mh layoutStage;
         private readonly zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext hlContext;
-        private readonly w7l8 orderer;
+        private readonly GroupingSupport orderer;
         private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> reversedEdges;
         private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, OrderInfo> orderInfos;
         private bool hasCandidates;
@@ -29,7 +29,7 @@ namespace W3 {
         private bool hasAtTailConstraint;
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> mergeableEdges;
         private zaldaNia.Layout.Hierarchical.LayoutGraphSequenceConstraints sequenceConstraints;
-        internal fg4G(X7mh layoutStage, w7l8 orderer, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext hlContext
+        internal fg4G(X7mh layoutStage, GroupingSupport orderer, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext hlContext
             , zaldaNia.Layout.Graph.LayoutGraph graph) {
             // Null when no mergeable data is registered; IsMergeable then treats every edge as
             // mergeable.
@@ -128,9 +128,9 @@ namespace W3 {
         /// constraint, ordering or sequence data exists.
         /// </summary>
         private void SetConstraintData(zaldaNia.Layout.Graph.LayoutGraph graph, YList<Node> nc) {
-            var constraintData = graph.Context.GetItemData<m7wo>(HierarchicalLayout.w7em);
-            var orderingData = graph.Context.GetItemData<m7wo>(HierarchicalLayout.w7eN);
-            var sequenceData = graph.Context.GetItemData<m7wo>(HierarchicalLayout.K7eL);
+            var constraintData = graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
+            var orderingData = graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+            var sequenceData = graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
             if (constraintData != null || orderingData != null || sequenceData != null) {
                 orderInfos = zaldaNia.Utils.Mappers.CreateMapper<Node, OrderInfo>();
                 foreach (Node node in nc) {
@@ -263,7 +263,7 @@ namespace W3 {
                 return false;
             }
             // a fixed (here means not any side) port candidate is also an indication for not splitting
-            if (targetPort.Sjk() && sourcePort.Sjk() || targetPort.njF() && sourcePort.njF()) {
+            if (targetPort.IsOnTopSide && sourcePort.IsOnTopSide || targetPort.IsOnBottomSide && sourcePort.IsOnBottomSide) {
                 return true;
             }
             return false;
@@ -436,7 +436,7 @@ namespace W3 {
             // start another stage that fixes up the layout in the other layers
             orderer.P7lo(context);
             orderer.A7lS(context);
-            orderer.Q7l9(context);
+            orderer.ApplyGroupOrder(context);
         }
         
         /// <summary>
@@ -456,7 +456,7 @@ namespace W3 {
 
             // start another stage that fixes up the layout in the other layers
             orderer.A7lS(context);
-            orderer.Q7l9(context);
+            orderer.ApplyGroupOrder(context);
         }
 
         /// <summary>
@@ -596,8 +596,8 @@ namespace W3 {
             // fixed port on one side and not so at the opposite side
             LayoutPortCandidate pcandidate = edge.Source == node ? el_context.SelectedSourcePortCandidate : el_context.SelectedTargetPortCandidate;
             LayoutPortCandidate scandidate = edge.Source == node ? el_context.SelectedTargetPortCandidate : el_context.SelectedSourcePortCandidate;
-            bool hasRestrictedNodePPC = pcandidate != null && !pcandidate.IsOnAnySide(HierarchicalLayout.s7ey);
-            bool hasRestrictedNodeSPC = scandidate != null && !scandidate.IsOnAnySide(HierarchicalLayout.s7ey);
+            bool hasRestrictedNodePPC = pcandidate != null && !pcandidate.IsOnAnySide(HierarchicalLayout.DIR_DOWN);
+            bool hasRestrictedNodeSPC = scandidate != null && !scandidate.IsOnAnySide(HierarchicalLayout.DIR_DOWN);
 
             if (hasRestrictedNodePPC == false && hasRestrictedNodeSPC == false) {
                 return false; // remaining in place
@@ -607,19 +607,19 @@ namespace W3 {
                 if (!isMergeableEdgePair) {
                     // A non-mergeable edge whose port would force a same-layer placement is left
                     // for the second pass.
-                    if (scandidate.Xj0() || scandidate.yjV()) {
+                    if (scandidate.IsOnLeftSide || scandidate.IsOnRightSide) {
                         return false;
                     }
                 }
-                if (scandidate.Sjk() && !isFirstLayer) {
+                if (scandidate.IsOnTopSide && !isFirstLayer) {
                     scheme.PreviousLayerNodes.Add(node);
                     return true;
                 }
-                if (scandidate.njF() && !isLastLayer) {
+                if (scandidate.IsOnBottomSide && !isLastLayer) {
                     scheme.NextLayerNodes.Add(node);
                     return true;
                 }
-                if (scandidate.yjV()) {
+                if (scandidate.IsOnRightSide) {
                     scheme.CommonOutgoing.Add(node);
                     scheme.MarkBend(node);
                     return true;
@@ -630,19 +630,19 @@ namespace W3 {
             }
             if (!hasRestrictedNodeSPC) {
                 if (!isMergeableEdgePair) {
-                    if (pcandidate.Xj0() || pcandidate.yjV()) {
+                    if (pcandidate.IsOnLeftSide || pcandidate.IsOnRightSide) {
                         return false;
                     }
                 }
-                if (pcandidate.Sjk() && !isLastLayer) {
+                if (pcandidate.IsOnTopSide && !isLastLayer) {
                     scheme.NextLayerNodes.Add(node);
                     return true;
                 }
-                if (pcandidate.njF() && !isFirstLayer) {
+                if (pcandidate.IsOnBottomSide && !isFirstLayer) {
                     scheme.PreviousLayerNodes.Add(node);
                     return true;
                 }
-                if (pcandidate.yjV()) {
+                if (pcandidate.IsOnRightSide) {
                     scheme.CommonIncoming.Add(node);
                     scheme.MarkBend(node);
                     return true;
@@ -653,8 +653,8 @@ namespace W3 {
             }
             // Matching side kinds at both ends give no preferred direction; the node goes above or
             // below, balancing the two counts, or forced by first or last layer.
-            if ((pcandidate.Xj0() && scandidate.Xj0()) ||
-                (pcandidate.yjV() && scandidate.yjV())) {
+            if ((pcandidate.IsOnLeftSide && scandidate.IsOnLeftSide) ||
+                (pcandidate.IsOnRightSide && scandidate.IsOnRightSide)) {
                 // do either side when both are installed at left/right or top/bottom
                 if (isFirstLayer) {
                     // in the first layer, prefer the next layer
@@ -676,29 +676,29 @@ namespace W3 {
             }
             if (!isLastLayer) {
                 // only consider incoming if not in last layer
-                if ((pcandidate.Sjk() && !scandidate.Sjk()) ||
-                    ((pcandidate.Xj0() && scandidate.njF()) ||
-                     (pcandidate.yjV() && scandidate.njF()))) {
+                if ((pcandidate.IsOnTopSide && !scandidate.IsOnTopSide) ||
+                    ((pcandidate.IsOnLeftSide && scandidate.IsOnBottomSide) ||
+                     (pcandidate.IsOnRightSide && scandidate.IsOnBottomSide))) {
                     scheme.NextLayerNodes.Add(node);
                     return true;
                 }
             }
             if (!isFirstLayer) {
                 // only consider outgoing if not in first layer
-                if ((pcandidate.njF() && !scandidate.njF()) ||
-                    ((pcandidate.Xj0() && scandidate.Sjk()) ||
-                     (pcandidate.yjV() && scandidate.Sjk()))) {
+                if ((pcandidate.IsOnBottomSide && !scandidate.IsOnBottomSide) ||
+                    ((pcandidate.IsOnLeftSide && scandidate.IsOnTopSide) ||
+                     (pcandidate.IsOnRightSide && scandidate.IsOnTopSide))) {
                     scheme.PreviousLayerNodes.Add(node);
                     return true;
                 }
             }
             if (isMergeableEdgePair) {
-                if (pcandidate.Xj0() && scandidate.yjV()) {
+                if (pcandidate.IsOnLeftSide && scandidate.IsOnRightSide) {
                     scheme.CommonOutgoing.Add(node);
                     scheme.MarkBend(node);
                     return true;
                 }
-                if (pcandidate.yjV() && scandidate.Xj0()) {
+                if (pcandidate.IsOnRightSide && scandidate.IsOnLeftSide) {
                     scheme.CommonIncoming.Add(node);
                     scheme.MarkBend(node);
                     return true;

@@ -180,7 +180,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private static bool IsOnTopOrBottom(LayoutPortCandidate candidate)
         {
-            return !candidate.IsOnAnySide(HierarchicalLayout.s7ey) && candidate.IsOnSide(PortSides.Top | PortSides.Bottom, HierarchicalLayout.s7ey);
+            return !candidate.IsOnAnySide(HierarchicalLayout.DIR_DOWN) && candidate.IsOnSide(PortSides.Top | PortSides.Bottom, HierarchicalLayout.DIR_DOWN);
         }
 
         /// <summary>
@@ -195,7 +195,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private static bool IsOnFlowSide(bool atSource, LayoutPortCandidate candidate)
         {
-            return candidate.IsOnSide(atSource ? PortSides.Bottom : PortSides.Top, HierarchicalLayout.s7ey);
+            return candidate.IsOnSide(atSource ? PortSides.Bottom : PortSides.Top, HierarchicalLayout.DIR_DOWN);
         }
 
         /// <summary>
@@ -288,7 +288,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// </summary>
         private double GetDefaultCost(LayoutPortCandidate candidate, Edge edge, HierarchicalLayoutContext context, bool atSource)
         {
-            double costs = candidate.fjt() ? 0.5 : 0.0;
+            double costs = candidate.IsConcrete ? 0.5 : 0.0;
             if (IsBackLoop(atSource, candidate))
             {
                 bool backLoop = context.GetEdgeContext(edge).Reversed;
@@ -326,7 +326,7 @@ namespace zaldaNia.Layout.Hierarchical
                 Node otherNode = HasNoNodeContext(edge.Source, context) ? edge.Target : edge.Source;
                 bool sameTail = orgEdge.Source == otherNode;
                 PortSides neededSides = GetFlowSide(layerOfSource, layerOfTarget, sameTail);
-                if (!candidate.IsOnSide(neededSides, HierarchicalLayout.s7ey))
+                if (!candidate.IsOnSide(neededSides, HierarchicalLayout.DIR_DOWN))
                 {
                     return 0.0;
                 }
@@ -380,7 +380,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// </summary>
         private double GetPortCost(LayoutPortCandidate candidate, Edge edge, HierarchicalLayoutContext context, bool atSource)
         {
-            double costs = candidate.fjt() ? 0.5 : 0.0;
+            double costs = candidate.IsConcrete ? 0.5 : 0.0;
 
             if (IsSameLayerEdge(edge, context))
             {
@@ -399,7 +399,7 @@ namespace zaldaNia.Layout.Hierarchical
                 int targetLayer = context.GetNodeContext(edge.Target).Position;
 
                 PortSides neededFlow = GetFlowSide(sourceLayer, targetLayer, atSource);
-                return costs + (candidate.IsOnSide(neededFlow, HierarchicalLayout.s7ey) ? 1 : 0);
+                return costs + (candidate.IsOnSide(neededFlow, HierarchicalLayout.DIR_DOWN) ? 1 : 0);
             }
             return GetDefaultCost(candidate, edge, context, atSource);
         }
@@ -504,7 +504,7 @@ namespace zaldaNia.Layout.Hierarchical
                 {
                     PortSides side = GetPortSide(commonCandidate, atSource);
                     LayoutPortCandidate portCand;
-                    if (commonCandidate.fjt() && (edgeCompleteMissing || HasAtMostOneOnSides(side, epc)))
+                    if (commonCandidate.IsConcrete && (edgeCompleteMissing || HasAtMostOneOnSides(side, epc)))
                     {
                         PointD point = commonCandidate.Offset;
                         if (atSource)
@@ -522,7 +522,7 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         portCand = CreateFreeCandidate(side);
                     }
-                    layoutContext.ItemFactory.b7rA(edge, atSource, portCand);
+                    layoutContext.ItemFactory.SetSelectedPortCandidate(edge, atSource, portCand);
                 }
             };
 
@@ -701,12 +701,12 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         if (sameLayerDownEdgeContext.SelectedTargetPortCandidate != orgEdgeContext.SelectedSourcePortCandidate)
                         {
-                            itemFactory.b7rA(orgEdge, true, sameLayerDownEdgeContext.SelectedTargetPortCandidate);
+                            itemFactory.SetSelectedPortCandidate(orgEdge, true, sameLayerDownEdgeContext.SelectedTargetPortCandidate);
 
                         }
                         if (sameLayerUpEdgeContext.SelectedTargetPortCandidate != orgEdgeContext.SelectedTargetPortCandidate)
                         {
-                            itemFactory.b7rA(orgEdge, false, sameLayerUpEdgeContext.SelectedTargetPortCandidate);
+                            itemFactory.SetSelectedPortCandidate(orgEdge, false, sameLayerUpEdgeContext.SelectedTargetPortCandidate);
 
                         }
                         orgEdge.SourcePortOffset = sameLayerDownEdge.TargetPortOffset;
@@ -716,12 +716,12 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         if (sameLayerUpEdgeContext.SelectedTargetPortCandidate != orgEdgeContext.SelectedSourcePortCandidate)
                         {
-                            itemFactory.b7rA(orgEdge, true, sameLayerUpEdgeContext.SelectedTargetPortCandidate);
+                            itemFactory.SetSelectedPortCandidate(orgEdge, true, sameLayerUpEdgeContext.SelectedTargetPortCandidate);
 
                         }
                         if (sameLayerDownEdgeContext.SelectedTargetPortCandidate != orgEdgeContext.SelectedTargetPortCandidate)
                         {
-                            itemFactory.b7rA(orgEdge, false, sameLayerDownEdgeContext.SelectedTargetPortCandidate);
+                            itemFactory.SetSelectedPortCandidate(orgEdge, false, sameLayerDownEdgeContext.SelectedTargetPortCandidate);
 
                         }
                         orgEdge.SourcePortOffset = sameLayerUpEdge.TargetPortOffset;
@@ -740,11 +740,11 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         if (sameLayerDownEdgeContext.SelectedSourcePortCandidate != orgEdgeContext.SelectedSourcePortCandidate)
                         {
-                            itemFactory.b7rA(orgEdge, true, sameLayerDownEdgeContext.SelectedSourcePortCandidate);
+                            itemFactory.SetSelectedPortCandidate(orgEdge, true, sameLayerDownEdgeContext.SelectedSourcePortCandidate);
                         }
                         if (sameLayerUpEdgeContext.SelectedSourcePortCandidate != orgEdgeContext.SelectedTargetPortCandidate)
                         {
-                            itemFactory.b7rA(orgEdge, false, sameLayerUpEdgeContext.SelectedSourcePortCandidate);
+                            itemFactory.SetSelectedPortCandidate(orgEdge, false, sameLayerUpEdgeContext.SelectedSourcePortCandidate);
                         }
                         orgEdge.SourcePortOffset = sameLayerDownEdge.SourcePortOffset;
                         orgEdge.TargetPortOffset = sameLayerUpEdge.SourcePortOffset;
@@ -753,11 +753,11 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         if (sameLayerUpEdgeContext.SelectedSourcePortCandidate != orgEdgeContext.SelectedSourcePortCandidate)
                         {
-                            itemFactory.b7rA(orgEdge, true, sameLayerUpEdgeContext.SelectedSourcePortCandidate);
+                            itemFactory.SetSelectedPortCandidate(orgEdge, true, sameLayerUpEdgeContext.SelectedSourcePortCandidate);
                         }
                         if (sameLayerDownEdgeContext.SelectedSourcePortCandidate != orgEdgeContext.SelectedTargetPortCandidate)
                         {
-                            itemFactory.b7rA(orgEdge, false, sameLayerDownEdgeContext.SelectedSourcePortCandidate);
+                            itemFactory.SetSelectedPortCandidate(orgEdge, false, sameLayerDownEdgeContext.SelectedSourcePortCandidate);
 
                         }
                         orgEdge.SourcePortOffset = sameLayerUpEdge.SourcePortOffset;
@@ -833,7 +833,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             int[] layer = new int[graph.Nodes.Count];
 
-            W3.q7yQ tool = W3.q7yQ.D7yS(graph, context, layer, new int[graph.Nodes.Count],
+            W3.EdgeOrderComparers tool = W3.EdgeOrderComparers.CreateFromLayers(graph, context, layer, new int[graph.Nodes.Count],
                 new sbyte[graph.Edges.Count], new int[graph.Edges.Count],
                 edge => context.GetEdgeContext(edge)?.Y7xB() ?? 0, new sbyte[graph.Edges.Count], new int[graph.Edges.Count],
                 edge => context.GetEdgeContext(edge)?.h7xz() ?? 0, W3.bg4L.bg4A, W3.G7ZO.t7Zr, W3.UgCC.dgC4);
@@ -847,24 +847,24 @@ namespace zaldaNia.Layout.Hierarchical
             }
 
             IComparer<Edge> inEdgeComparer =
-                tool.x7yw(true);
+                tool.CreateOrderComparer(true);
 
-            if (inEdgeComparer is W3.q7yQ.PyQo)
+            if (inEdgeComparer is W3.EdgeOrderComparers.SourceOrderComparer)
             {
-                W3.q7yQ.PyQo pyQo = (W3.q7yQ.PyQo)inEdgeComparer;
-                pyQo.fyQQ(new EdgePortCandidateComparer(
+                W3.EdgeOrderComparers.SourceOrderComparer pyQo = (W3.EdgeOrderComparers.SourceOrderComparer)inEdgeComparer;
+                pyQo.SetOppositeAdjustmentComparer(new EdgePortCandidateComparer(
                     graph.Context.GetItemData<EdgePortCandidates>(EdgePortCandidates
-                        .TargetPortCandidatesDataKey), pyQo.CyQG()));
+                        .TargetPortCandidatesDataKey), pyQo.GetOppositeAdjustmentComparer()));
             }
 
             IComparer<Edge> outEdgeComparer =
-                tool.x7yw(false);
-            if (outEdgeComparer is W3.q7yQ.EyQZ)
+                tool.CreateOrderComparer(false);
+            if (outEdgeComparer is W3.EdgeOrderComparers.TargetOrderComparer)
             {
-                W3.q7yQ.EyQZ eyQ = (W3.q7yQ.EyQZ)outEdgeComparer;
-                eyQ.TyQ6(new EdgePortCandidateComparer(
+                W3.EdgeOrderComparers.TargetOrderComparer eyQ = (W3.EdgeOrderComparers.TargetOrderComparer)outEdgeComparer;
+                eyQ.SetOppositeAdjustmentComparer(new EdgePortCandidateComparer(
                     graph.Context.GetItemData<EdgePortCandidates>(EdgePortCandidates
-                        .SourcePortCandidatesDataKey), eyQ.oyQs()));
+                        .SourcePortCandidatesDataKey), eyQ.GetOppositeAdjustmentComparer()));
             }
 
             return new IComparer<Edge>[]
@@ -875,7 +875,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private static bool IsOnFixedSide(LayoutPortCandidate candidate)
         {
-            return candidate != null && !candidate.IsOnAnySide(HierarchicalLayout.s7ey);
+            return candidate != null && !candidate.IsOnAnySide(HierarchicalLayout.DIR_DOWN);
         }
 
         [CanBeNull]
@@ -1790,7 +1790,7 @@ namespace zaldaNia.Layout.Hierarchical
                 atSource
                     ? PortSides.Bottom | PortSides.Right | PortSides.Left | PortSides.EndInFlow | PortSides.LeftInFlow | PortSides.RightInFlow
                     : PortSides.Top | PortSides.Right | PortSides.Left | PortSides.StartInFlow | PortSides.LeftInFlow | PortSides.RightInFlow)
-                || (!portCandidate.fjt() && portCandidate.IsOnAnySide(HierarchicalLayout.s7ey)))
+                || (!portCandidate.IsConcrete && portCandidate.IsOnAnySide(HierarchicalLayout.DIR_DOWN)))
 
             {
                 return;
@@ -1798,7 +1798,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             PortSides side = GetPortSide(portCandidate, atSource);
             LayoutPortCandidate candToSet;
-            if (portCandidate.fjt())
+            if (portCandidate.IsConcrete)
             {
                 PointD point = portCandidate.Offset;
                 if (atSource)
@@ -1817,7 +1817,7 @@ namespace zaldaNia.Layout.Hierarchical
                 candToSet = CreateFreeCandidate(side);
             }
 
-            layoutContext.ItemFactory.b7rA(edge, atSource, candToSet);
+            layoutContext.ItemFactory.SetSelectedPortCandidate(edge, atSource, candToSet);
         }
 
         /// <summary>
@@ -1826,8 +1826,8 @@ namespace zaldaNia.Layout.Hierarchical
         /// </summary>
         private static PortSides GetPortSide(LayoutPortCandidate candidate, bool atSource)
         {
-            PortSides side = candidate.GetSideForFlow(HierarchicalLayout.s7ey);
-            if (candidate.IsOnAnySide(HierarchicalLayout.s7ey) || side == PortSides.Any)
+            PortSides side = candidate.GetSideForFlow(HierarchicalLayout.DIR_DOWN);
+            if (candidate.IsOnAnySide(HierarchicalLayout.DIR_DOWN) || side == PortSides.Any)
             {
                 return atSource
                     ? PortSides.Bottom
@@ -1968,7 +1968,7 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                     else if (atTarget && !atTarget2)
                     {
-                        if (!candA.IsOnSide(PortSides.Left, HierarchicalLayout.s7ey))
+                        if (!candA.IsOnSide(PortSides.Left, HierarchicalLayout.DIR_DOWN))
                         {
                             if (compareValue > 0)
                             {
@@ -1985,8 +1985,8 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                     else
                     {
-                        bool aLeft = candA.IsOnSide(PortSides.Left, HierarchicalLayout.s7ey);
-                        bool bLeft = candB.IsOnSide(PortSides.Left, HierarchicalLayout.s7ey);
+                        bool aLeft = candA.IsOnSide(PortSides.Left, HierarchicalLayout.DIR_DOWN);
+                        bool bLeft = candB.IsOnSide(PortSides.Left, HierarchicalLayout.DIR_DOWN);
                         if (aLeft != bLeft)
                         {
                             if (compareValue < 0)
@@ -2023,7 +2023,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private static bool IsFreeWithSide(LayoutPortCandidate candidate, PortSides side)
         {
-            return !candidate.fjt() && candidate.Side == side;
+            return !candidate.IsConcrete && candidate.Side == side;
         }
 
         // provide preferred side order for the ports
@@ -2326,7 +2326,7 @@ namespace zaldaNia.Layout.Hierarchical
                     return 0;
                 }
 
-                if (candidate1.fjt() && candidate2.fjt())
+                if (candidate1.IsConcrete && candidate2.IsConcrete)
                 {
                     switch (sideIndex)
                     {
@@ -2341,12 +2341,12 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                 }
 
-                if (candidate1.fjt())
+                if (candidate1.IsConcrete)
                 {
                     return -1;
                 }
 
-                if (candidate2.fjt())
+                if (candidate2.IsConcrete)
                 {
                     return 1;
                 }
