@@ -72,4 +72,25 @@ internal sealed class GeometryHelpers2
             Size = Extent = 0d;
         }
     }
+
+    /// <summary>
+    /// Grows extents over every entity of a block definition that has extents; attribute
+    /// definitions count only when includeAttributeDefinitions is set. The other two flags change
+    /// nothing.
+    /// </summary>
+    internal static void GetBlockAllEntitiesExtents(Autodesk.AutoCAD.DatabaseServices.Transaction transaction, ref Autodesk.AutoCAD.DatabaseServices.BlockTableRecord block, ref Autodesk.AutoCAD.DatabaseServices.Extents3d extents, bool includeAttributeDefinitions, bool unusedFlag1, bool unusedFlag2)
+    {
+        foreach (Autodesk.AutoCAD.DatabaseServices.ObjectId id in block)
+        {
+            if (transaction.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) is not Autodesk.AutoCAD.DatabaseServices.Entity entity)
+                continue;
+            if (!includeAttributeDefinitions && entity is Autodesk.AutoCAD.DatabaseServices.AttributeDefinition)
+                continue;
+            if (entity.Bounds is Autodesk.AutoCAD.DatabaseServices.Extents3d bounds)
+            {
+                extents.AddPoint(bounds.MinPoint);
+                extents.AddPoint(bounds.MaxPoint);
+            }
+        }
+    }
 }

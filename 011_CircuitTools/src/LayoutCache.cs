@@ -4,7 +4,7 @@ using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using zaldaNia.Layout.Graph;
 
-internal sealed class LayoutCache
+internal sealed partial class LayoutCache
 {
     /// <summary>
     /// Shared state: these static fields are common to every instance and are not guarded for
@@ -99,7 +99,7 @@ internal sealed class LayoutCache
         }
     }
 
-    internal sealed class BlockInfo
+    internal sealed partial class BlockInfo
     {
         private ObjectId _objectId;
 

@@ -216,7 +216,7 @@ namespace CircuitTools.Initialization
                     // run the same drawing-wide query.
                     _dbModel.SetContextTimeout(TimeoutType.SelectSegmentsForRisk);
                     // check if any exists...
-                    if (!LayoutCache.GetAllEntityIds().Any(y => y == LayoutCache.CurrentId))
+                    if (!LayoutCache.GetDrawingIds().Any(y => y == LayoutCache.CurrentId))
                         return;
 
                     // The query only restricts by drawing. The cable filters below run in memory
@@ -294,7 +294,7 @@ namespace CircuitTools.Initialization
                 {
                     _dbModel.SetContextTimeout(TimeoutType.SelectSegmentsForRisk);
                     // check if any exists...
-                    if (!LayoutCache.GetAllEntityIds().Any(y => y == LayoutCache.CurrentId))
+                    if (!LayoutCache.GetDrawingIds().Any(y => y == LayoutCache.CurrentId))
                         return;
 
                     List<SegmentTable> segmentTables = _dbModel.SegmentTables
@@ -359,7 +359,7 @@ namespace CircuitTools.Initialization
                 {
                     _dbModel.SetContextTimeout(TimeoutType.SelectSegmentsForRisk);
                     // check if any exists...
-                    if (!LayoutCache.GetAllEntityIds().Any(y => y == LayoutCache.CurrentId))
+                    if (!LayoutCache.GetDrawingIds().Any(y => y == LayoutCache.CurrentId))
                         return;
 
                     List<LabelTable> segmentTables = _dbModel.LabelTables

@@ -47,7 +47,7 @@ namespace CircuitTools.Initialization
             string? leaderText;
             // Labels are only placed when the current layout id is one of the service ids; any
             // other layout prints the STR_520 message and stops before any prompt.
-            if (!LayoutCache.GetServiceIds().Any(x => x == LayoutCache.CurrentId))
+            if (!LayoutCache.GetDrawingIds().Any(x => x == LayoutCache.CurrentId))
             {
                 document.Editor.WriteMessage(ln.STR_520);
                 return;
@@ -178,7 +178,7 @@ namespace CircuitTools.Initialization
             var database = document.Database;
 
             var serviceId = LayoutCache.CurrentId;
-            if (!LayoutCache.GetServiceIds().Any(x => x == serviceId))
+            if (!LayoutCache.GetDrawingIds().Any(x => x == serviceId))
             {
                 editor.WriteMessage(ln.STR_520);
                 return;
@@ -278,7 +278,7 @@ namespace CircuitTools.Initialization
             string? leaderText;
             // Same layout check as the angle command; the two commands differ only in how the
             // label position is chosen.
-            if (!LayoutCache.GetServiceIds().Any(x => x == LayoutCache.CurrentId))
+            if (!LayoutCache.GetDrawingIds().Any(x => x == LayoutCache.CurrentId))
             {
                 document.Editor.WriteMessage(ln.STR_520);
                 return;

@@ -114,7 +114,7 @@ public partial class Commands
       if (mdiActiveDocument == null)
         return;
       // Runs only when the current drawing is one of the active working drawings.
-      if (!LayoutCache.GetActiveWorkingDrawingIds().Any<Guid>((Func<Guid, bool>) (id => id == LayoutCache.CurrentId)))
+      if (!LayoutCache.GetDrawingIds().Any<Guid>((Func<Guid, bool>) (id => id == LayoutCache.CurrentId)))
         return;
       Dictionary<string, ObjectId> selectedEntities;
       // A cancelled prompt or an empty selection ends the command before any label is changed.
@@ -133,7 +133,7 @@ public partial class Commands
       Document mdiActiveDocument = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
       if (mdiActiveDocument == null)
         return;
-      if (!LayoutCache.GetActiveWorkingDrawingIds().Any<Guid>((Func<Guid, bool>) (id => id == LayoutCache.CurrentId)))
+      if (!LayoutCache.GetDrawingIds().Any<Guid>((Func<Guid, bool>) (id => id == LayoutCache.CurrentId)))
         return;
       Dictionary<string, ObjectId> dictionary = EntityIndex.SelectSegmentEntities(mdiActiveDocument);
       // When SelectSegmentEntities returns null, null is passed on instead of an empty key list.
@@ -149,7 +149,7 @@ public partial class Commands
       Document mdiActiveDocument = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
       if (mdiActiveDocument == null)
         return;
-      if (!LayoutCache.GetActiveWorkingDrawingIds().Any<Guid>((Func<Guid, bool>) (id => id == LayoutCache.CurrentId)))
+      if (!LayoutCache.GetDrawingIds().Any<Guid>((Func<Guid, bool>) (id => id == LayoutCache.CurrentId)))
         return;
       Dictionary<string, ObjectId> dictionary = EntityIndex.SelectSegmentEntities(mdiActiveDocument);
       EntityIndex.ConvertCircuitPairsForEntitiesWithKeys(mdiActiveDocument, (ICollection<string>) dictionary?.Keys.ToList<string>());

@@ -154,7 +154,7 @@ public partial class Commands
 
 								// If the current drawing has no persisted circuit ids, the command
 								// ends here and generation is skipped too.
-								if (!LayoutCache.GetPersistedCircuitIds().Any(x => x == LayoutCache.CurrentId))
+								if (!LayoutCache.GetDrawingIds().Any(x => x == LayoutCache.CurrentId))
 								{
 									return;
 								}

@@ -54,12 +54,25 @@ namespace CircuitTools.WPF_Controls
         {
             // Minimum of both lower corners and maximum of both upper corners: boxes 0,0–2,2 and
             // 1,1–5,3 give 0,0–5,3.
-            return new BoundingBox(Math.Min(first.hch(), second.hch()), Math.Min(first.hci(), second.hci()), Math.Max(first.hcj(), second.hcj()), Math.Max(first.hck(), second.hck()));
+            return new BoundingBox(Math.Min(first.GetMinX(), second.GetMinX()), Math.Min(first.GetMinY(), second.GetMinY()), Math.Max(first.GetMaxX(), second.GetMaxX()), Math.Max(first.GetMaxY(), second.GetMaxY()));
         }
 
         private static BoundingBox OffsetExtents(BoundingBox extents, double offsetX, double offsetY)
         {
-            return new BoundingBox(extents.hch() + offsetX, extents.hci() + offsetY, extents.hcj() + offsetX, extents.hck() + offsetY);
+            return new BoundingBox(extents.GetMinX() + offsetX, extents.GetMinY() + offsetY, extents.GetMaxX() + offsetX, extents.GetMaxY() + offsetY);
+        }
+
+        /// <summary>The plan rectangle of an entity's extents; Z is dropped.</summary>
+        private static BoundingBox ToBoundingBox(Extents3d extents)
+        {
+            return new BoundingBox(extents.MinPoint.X, extents.MinPoint.Y, extents.MaxPoint.X, extents.MaxPoint.Y);
+        }
+
+        /// <summary>True when the two boxes overlap or share an edge.</summary>
+        private static bool TouchesExtents(BoundingBox extents, BoundingBox region)
+        {
+            return extents.GetMinX() <= region.GetMaxX() && region.GetMinX() <= extents.GetMaxX()
+                && extents.GetMinY() <= region.GetMaxY() && region.GetMinY() <= extents.GetMaxY();
         }
 
         private static HashSet<string> GetDrawingEntityHandles()
@@ -106,7 +119,7 @@ namespace CircuitTools.WPF_Controls
                 {
                     try
                     {
-                        result.Add((objectId, BlockExportHelper.hbu(entity.GeometricExtents)));
+                        result.Add((objectId, ToBoundingBox(entity.GeometricExtents)));
                     }
                     catch
                     {
@@ -148,10 +161,10 @@ namespace CircuitTools.WPF_Controls
             EnsureLayer(database, transaction, StringLookup.LookupString(735276552), true);
             EnsureLayer(database, transaction, StringLookup.LookupString(735276650), false);
             Polyline frame = new Polyline();
-            frame.AddVertexAt(0, new Point2d(extents.hch(), extents.hci()), 0d, 0d, 0d);
-            frame.AddVertexAt(1, new Point2d(extents.hcj(), extents.hci()), 0d, 0d, 0d);
-            frame.AddVertexAt(2, new Point2d(extents.hcj(), extents.hck()), 0d, 0d, 0d);
-            frame.AddVertexAt(3, new Point2d(extents.hch(), extents.hck()), 0d, 0d, 0d);
+            frame.AddVertexAt(0, new Point2d(extents.GetMinX(), extents.GetMinY()), 0d, 0d, 0d);
+            frame.AddVertexAt(1, new Point2d(extents.GetMaxX(), extents.GetMinY()), 0d, 0d, 0d);
+            frame.AddVertexAt(2, new Point2d(extents.GetMaxX(), extents.GetMaxY()), 0d, 0d, 0d);
+            frame.AddVertexAt(3, new Point2d(extents.GetMinX(), extents.GetMaxY()), 0d, 0d, 0d);
             frame.Closed = true;
             frame.Layer = StringLookup.LookupString(735276552);
             space.AppendEntity(frame);
@@ -275,15 +288,15 @@ namespace CircuitTools.WPF_Controls
                     extents = LabelPlacer.roy(mainViewport.ViewTarget.X, mainViewport.ViewTarget.Y, mainViewport.ViewCenter.X, mainViewport.ViewCenter.Y, mainViewport.Width, mainViewport.Height, mainViewport.CustomScale);
                     scale = LabelPlacer.abzz(mainViewport.CustomScale);
                     BoundingBox viewExtents = extents.Value;
-                    double centerX = (viewExtents.hch() + viewExtents.hcj()) / 2d;
-                    double centerY = (viewExtents.hci() + viewExtents.hck()) / 2d;
+                    double centerX = (viewExtents.GetMinX() + viewExtents.GetMaxX()) / 2d;
+                    double centerY = (viewExtents.GetMinY() + viewExtents.GetMaxY()) / 2d;
                     // The title block is the smallest frame containing the viewport's view centre;
                     // when no frame contains it, a title block whose number equals the layout name
                     // is used.
                     titleBlock = titleBlocks
-                        .Where(candidate => centerX >= candidate.Extents.hch() && centerX <= candidate.Extents.hcj() &&
-                                            centerY >= candidate.Extents.hci() && centerY <= candidate.Extents.hck())
-                        .OrderBy(candidate => candidate.Extents.hcl() * candidate.Extents.hcm())
+                        .Where(candidate => centerX >= candidate.Extents.GetMinX() && centerX <= candidate.Extents.GetMaxX() &&
+                                            centerY >= candidate.Extents.GetMinY() && centerY <= candidate.Extents.GetMaxY())
+                        .OrderBy(candidate => candidate.Extents.GetWidth() * candidate.Extents.GetHeight())
                         .FirstOrDefault()
                         ?? titleBlocks.FirstOrDefault(candidate => string.Equals(candidate.TitleNumber, layout.LayoutName, StringComparison.OrdinalIgnoreCase));
                 }
@@ -318,7 +331,7 @@ namespace CircuitTools.WPF_Controls
                 {
                     try
                     {
-                        frames.Add((BlockExportHelper.hbu(polyline.GeometricExtents), objectId));
+                        frames.Add((ToBoundingBox(polyline.GeometricExtents), objectId));
                         continue;
                     }
                     catch
@@ -337,7 +350,7 @@ namespace CircuitTools.WPF_Controls
             foreach ((BoundingBox extents, ObjectId frameId) in frames)
             {
                 List<(double X, double Y, string Text, ObjectId Id)> inside = texts
-                    .Where(text => text.X >= extents.hch() && text.X <= extents.hcj() && text.Y >= extents.hci() && text.Y <= extents.hck())
+                    .Where(text => text.X >= extents.GetMinX() && text.X <= extents.GetMaxX() && text.Y >= extents.GetMinY() && text.Y <= extents.GetMaxY())
                     .OrderByDescending(text => text.Y)
                     .ToList();
                 string titleLine = inside.Select(text => text.Text).FirstOrDefault(text => text != null);
@@ -376,7 +389,7 @@ namespace CircuitTools.WPF_Controls
                 BoundingBox extents;
                 try
                 {
-                    extents = BlockExportHelper.hbu(entity.GeometricExtents);
+                    extents = ToBoundingBox(entity.GeometricExtents);
                 }
                 catch
                 {
@@ -386,9 +399,9 @@ namespace CircuitTools.WPF_Controls
                 // Entities that touch the region count; those more than four times the region's
                 // width or height are ignored unless they are on a classified layer, so large
                 // backgrounds do not block the whole sheet.
-                if (extents.hch(region))
+                if (TouchesExtents(extents, region))
                 {
-                    if ((!(extents.hcl() > region.hcl() * 4d) && !(extents.hcm() > region.hcm() * 4d)) || ClassifyLayer(entity.Layer) != null)
+                    if ((!(extents.GetWidth() > region.GetWidth() * 4d) && !(extents.GetHeight() > region.GetHeight() * 4d)) || ClassifyLayer(entity.Layer) != null)
                     {
                         obstacles.Add(extents);
                         if (entity.Layer.Equals(StringLookup.LookupString(735277985), StringComparison.OrdinalIgnoreCase))
@@ -425,13 +438,13 @@ namespace CircuitTools.WPF_Controls
                     BoundingBox extents;
                     try
                     {
-                        extents = BlockExportHelper.hbu(blockReference.GeometricExtents);
+                        extents = ToBoundingBox(blockReference.GeometricExtents);
                     }
                     catch
                     {
                         continue;
                     }
-                    if (!excludedRegions.Any(region => extents.hch(region)))
+                    if (!excludedRegions.Any(region => TouchesExtents(extents, region)))
                     {
                         result.Add((blockReference.Handle.ToString(), extents));
                     }
@@ -457,7 +470,7 @@ namespace CircuitTools.WPF_Controls
                     BoundingBox extents;
                     try
                     {
-                        extents = BlockExportHelper.hbu(entity.GeometricExtents);
+                        extents = ToBoundingBox(entity.GeometricExtents);
                     }
                     catch
                     {
@@ -468,13 +481,13 @@ namespace CircuitTools.WPF_Controls
                     Item item = CreateEntityItem(entity, transaction, extents);
                     if (item != null && item.Kind == StringLookup.LookupString(735270400) && string.Equals(item.Title, title, StringComparison.Ordinal))
                     {
-                        double centerX = (extents.hch() + extents.hcj()) / 2d;
-                        double centerY = (extents.hci() + extents.hck()) / 2d;
+                        double centerX = (extents.GetMinX() + extents.GetMaxX()) / 2d;
+                        double centerY = (extents.GetMinY() + extents.GetMaxY()) / 2d;
                         // A block is assigned to the first sheet, in tab order, whose view area
                         // contains the block's centre; the name is null when none does.
                         string sheetName = sheets.FirstOrDefault(sheet => sheet.Extents.HasValue &&
-                            centerX >= sheet.Extents.Value.hch() && centerX <= sheet.Extents.Value.hcj() &&
-                            centerY >= sheet.Extents.Value.hci() && centerY <= sheet.Extents.Value.hck())?.Name;
+                            centerX >= sheet.Extents.Value.GetMinX() && centerX <= sheet.Extents.Value.GetMaxX() &&
+                            centerY >= sheet.Extents.Value.GetMinY() && centerY <= sheet.Extents.Value.GetMaxY())?.Name;
                         result.Add((item.Handle, extents, sheetName));
                     }
                 }
@@ -720,7 +733,7 @@ namespace CircuitTools.WPF_Controls
                     {
                         try
                         {
-                            result.Add(BlockExportHelper.hbu(entity.GeometricExtents));
+                            result.Add(ToBoundingBox(entity.GeometricExtents));
                         }
                         catch
                         {
@@ -754,7 +767,7 @@ namespace CircuitTools.WPF_Controls
                         continue;
                     }
                     List<BoundingBox> viewportExtents = GetViewportExtents(layout, transaction);
-                    if (viewportExtents.Any(extents => regions.Any(region => extents.hch(region))))
+                    if (viewportExtents.Any(extents => regions.Any(region => TouchesExtents(extents, region))))
                     {
                         result.Add((layout.LayoutName, bey.qhm(layout), viewportExtents));
                     }
@@ -857,7 +870,7 @@ namespace CircuitTools.WPF_Controls
                             // The title block is moved by the offset between the lower-left
                             // corners of the source and target areas, so it keeps its place
                             // relative to its sheet.
-                            Matrix3d displacement = Matrix3d.Displacement(new Vector3d(targetExtents.hch() - sourceExtents.hch(), targetExtents.hci() - sourceExtents.hci(), 0d));
+                            Matrix3d displacement = Matrix3d.Displacement(new Vector3d(targetExtents.GetMinX() - sourceExtents.GetMinX(), targetExtents.GetMinY() - sourceExtents.GetMinY(), 0d));
                             foreach (ObjectId objectId in new[] { source.TitleBlock.BlockId }.Concat(source.TitleBlock.EntityIds))
                             {
                                 // The frame and its texts are cloned as new model-space entities;
@@ -951,8 +964,8 @@ namespace CircuitTools.WPF_Controls
                     Viewport mainViewport = FindMainViewport(layout, viewports, transaction, OpenMode.ForWrite);
                     if (mainViewport != null)
                     {
-                        double centerX = (targetExtents.hch() + targetExtents.hcj()) / 2d;
-                        double centerY = (targetExtents.hci() + targetExtents.hck()) / 2d;
+                        double centerX = (targetExtents.GetMinX() + targetExtents.GetMaxX()) / 2d;
+                        double centerY = (targetExtents.GetMinY() + targetExtents.GetMaxY()) / 2d;
                         // ViewCenter is stored relative to ViewTarget, so the target is subtracted
                         // to make the viewport show the centre of the target area.
                         mainViewport.ViewCenter = new Point2d(centerX - mainViewport.ViewTarget.X, centerY - mainViewport.ViewTarget.Y);
@@ -1069,7 +1082,7 @@ namespace CircuitTools.WPF_Controls
                     {
                         try
                         {
-                            entities.Add((objectId, BlockExportHelper.hbu(entity.GeometricExtents)));
+                            entities.Add((objectId, ToBoundingBox(entity.GeometricExtents)));
                         }
                         catch
                         {
@@ -1097,13 +1110,13 @@ namespace CircuitTools.WPF_Controls
             total = entities.Count;
             // Tallest entities go first, and among equal heights the narrower ones, so the hardest
             // items are placed while the sheet is still emptiest.
-            entities = entities.OrderByDescending(entity => entity.Item2.hcm()).ThenBy(entity => entity.Item2.hcl()).ToList();
+            entities = entities.OrderByDescending(entity => entity.Item2.GetHeight()).ThenBy(entity => entity.Item2.GetWidth()).ToList();
 
             BoundingBox usableExtents = LabelPlacer.acad(sheetExtents);
             // The scale is the largest that fits the tallest and the widest entity into the usable
             // sheet area, capped at 1 so content is never enlarged. For example, a usable height
             // of 400 and a tallest entity of 800 give 0.5.
-            double scale = Math.Min(1d, Math.Min(usableExtents.hcm() / entities.Max(entity => entity.Item2.hcm()), usableExtents.hcl() / entities.Max(entity => entity.Item2.hcl())));
+            double scale = Math.Min(1d, Math.Min(usableExtents.GetHeight() / entities.Max(entity => entity.Item2.GetHeight()), usableExtents.GetWidth() / entities.Max(entity => entity.Item2.GetWidth())));
             // With scaling allowed the factor is rounded down to a multiple of 0.05 and kept at or
             // above 0.5, so 0.73 becomes 0.70 and 0.3 becomes 0.5. Without scaling every entity
             // keeps its size.
@@ -1117,7 +1130,7 @@ namespace CircuitTools.WPF_Controls
                 // The footprint is rebuilt at the origin from the scaled extents; its top edge
                 // sits at Y = 0 and its bottom at minus the scaled height, so only size matters to
                 // the placer, not the source position.
-                BoundingBox footprint = new BoundingBox((extents.hch() - extents.hch()) * scale, (extents.hci() - extents.hck()) * scale, (extents.hcj() - extents.hch()) * scale, 0d);
+                BoundingBox footprint = new BoundingBox((extents.GetMinX() - extents.GetMinX()) * scale, (extents.GetMinY() - extents.GetMaxY()) * scale, (extents.GetMaxX() - extents.GetMinX()) * scale, 0d);
                 LabelPlacer.PlacementRecord placement = LabelPlacer.roy(sheetExtents, footprint, obstacles, spacing, false, out error, 0.5, null);
                 // A new or reused sheet is only tried when the current sheet already holds
                 // something; an item that fails on an empty sheet would fail on any copy of it too
@@ -1150,8 +1163,8 @@ namespace CircuitTools.WPF_Controls
                         // The entity is scaled about its own top-left corner first and then moved
                         // so that corner lands on the placement point; the scaling has to come
                         // first, or the displacement would be scaled too.
-                        Matrix3d transform = Matrix3d.Displacement(new Vector3d(placement.acae() - extents.hch(), placement.rqz() - extents.hck(), 0d)) *
-                            Matrix3d.Scaling(scale, new Point3d(extents.hch(), extents.hck(), 0d));
+                        Matrix3d transform = Matrix3d.Displacement(new Vector3d(placement.acae() - extents.GetMinX(), placement.rqz() - extents.GetMaxY(), 0d)) *
+                            Matrix3d.Scaling(scale, new Point3d(extents.GetMinX(), extents.GetMaxY(), 0d));
                         ez.eaz(entity, transform, scale);
                         transaction.Commit();
                     }
@@ -1258,7 +1271,7 @@ namespace CircuitTools.WPF_Controls
                 {
                     try
                     {
-                        result.Add(BlockExportHelper.hbu(entity.GeometricExtents));
+                        result.Add(ToBoundingBox(entity.GeometricExtents));
                     }
                     catch
                     {
