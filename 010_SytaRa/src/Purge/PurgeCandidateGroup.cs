@@ -95,11 +95,11 @@ namespace SytaRa.Purge
 		/// <summary>True when not every entity is restorable.</summary>
 		public bool HasRestoreNote => RestorableCount < Count;
 
+		/// <summary>True when the row holds the program's own leftover message blocks.</summary>
+		public bool IsJalnenexGroup { get; init; }
 
-
-
-
-
+		/// <summary>How many protected blocks of this group are kept, not purged.</summary>
+		public int KeptProtectedCount { get; set; }
 
 		/// <summary>
 		/// New rows start as Delete, so every group is purged unless the user changes it.
