@@ -7,7 +7,50 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
+  /// <summary>
+  /// A node of the balanced search tree e2i: its item, its left and right child, its parent and
+  /// its balance (right height less left height).
+  /// </summary>
   internal partial class A1k<T>
   {
+    public A1k(T item)
+    {
+      R1s = item;
+    }
+
+    /// <summary>The item.</summary>
+    public T R1s { get; set; }
+
+    /// <summary>The left child.</summary>
+    public A1k<T> C1I { get; set; }
+
+    /// <summary>The right child.</summary>
+    public A1k<T> d1Z { get; set; }
+
+    /// <summary>The parent, null at the root.</summary>
+    public A1k<T> p10 { get; private set; }
+
+    /// <summary>The balance: right height less left height.</summary>
+    public sbyte V16 { get; set; }
+
+    public A1k<T> Left() => C1I;
+
+    public A1k<T> Right() => d1Z;
+
+    /// <summary>Makes the node (which may be null) the left child.</summary>
+    public void J1F(A1k<T> child)
+    {
+      C1I = child;
+      if (child != null) child.p10 = this;
+    }
+
+    /// <summary>Makes the node (which may be null) the right child.</summary>
+    public void r1f(A1k<T> child)
+    {
+      d1Z = child;
+      if (child != null) child.p10 = this;
+    }
+
+    public override string ToString() => R1s?.ToString();
   }
 }

@@ -50,7 +50,7 @@ namespace W3
 
             // Must run before the loops below, which read indices through iX30 and BXXZ rather
             // than Index.
-            graph.MXLr();
+            graph.Call_resetChanges();
             // Stops early when the abort controller signals, leaving the ranks shifted only
             // partway.
             while (!queue.Empty && !l.Check())

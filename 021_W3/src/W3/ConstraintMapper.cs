@@ -160,7 +160,7 @@ namespace W3
       var a = this.Maps[value];
       if (a == null)
       {
-        IEnumerable<System.Tuple<TPredicate, ICollection<TItem>>> rtn1 = gyQ<System.Tuple<TPredicate, ICollection<TItem>>>.oyv;
+        IEnumerable<System.Tuple<TPredicate, ICollection<TItem>>> rtn1 = Enumerable.Empty<System.Tuple<TPredicate, ICollection<TItem>>>();
         return rtn1;
       }
       return this.Constraints.yo9(a).Select(r => this.MapPair(r));
@@ -171,7 +171,7 @@ namespace W3
       var b = this.Maps[second];
       if (a == null || b == null)
       {
-        IEnumerable<TPredicate> rtn1 = gyQ<TPredicate>.oyv;
+        IEnumerable<TPredicate> rtn1 = Enumerable.Empty<TPredicate>();
         return rtn1;
       }
       return this.Constraints.foK(a, b);
@@ -181,7 +181,7 @@ namespace W3
       var a = this.Maps[item];
       if (a == null)
       {
-        IEnumerable<TPredicate> rtn1 = gyQ<TPredicate>.oyv;
+        IEnumerable<TPredicate> rtn1 = Enumerable.Empty<TPredicate>();
         return rtn1;
       }
       return this.Constraints.jok(a);
@@ -191,7 +191,7 @@ namespace W3
       var a = Maps[item];
       if (a == null)
       {
-        return gyQ<System.Tuple<TPredicate, ICollection<TItem>>>.oyv;
+        return Enumerable.Empty<System.Tuple<TPredicate, ICollection<TItem>>>();
       }
       return Constraints.yo9(a).Select(tuple => MapPair(tuple)).Where(tuple => tuple != null);
     }

@@ -44,13 +44,13 @@ namespace W3
 		{
 			// This throws ArgumentException for a cyclic graph, before anything is changed.
 			int[] nodeIndexToTopo=ComputeSortedOutEdges(graph);
-			YList<Node> topo=OXcQ.wXcJ(graph,nodeIndexToTopo);
+			YList<Node> topo=TopologicalSorting.SortByOrder(graph,nodeIndexToTopo);
 			YList<YList<Node>> chains=new YList<YList<Node>>();
 			PartitionIntoChains(topo,chains);
 			YList<Node>[] chainsArr=chains.ToArray();
 			// A fresh topological list is passed here, because the partition step has emptied the
 			// first list.
-			int[][] firstReachable=ComputeFirstReachable(chainsArr,OXcQ.wXcJ(graph,nodeIndexToTopo),nodeIndexToTopo);
+			int[][] firstReachable=ComputeFirstReachable(chainsArr,TopologicalSorting.SortByOrder(graph,nodeIndexToTopo),nodeIndexToTopo);
 			foreach(Node v in graph.Nodes)
 			{
 				int v_id=nodeIndexToTopo[v.Index];
@@ -62,7 +62,7 @@ namespace W3
 						// position is at least the first reachable position of chain i from v. A
 						// chain is a path, so reaching one of its nodes also reaches every later
 						// node in that chain. Existing edges and self loops are skipped.
-						if (firstReachable[i][v_id] <= nodeIndexToTopo[u.Index] && !ReferenceEquals(v, u) && !graph.lXLl(v, u, true))
+						if (firstReachable[i][v_id] <= nodeIndexToTopo[u.Index] && !ReferenceEquals(v, u) && v.cXEz(u) == null)
 						{
 							// Appending with RelativePosition.After leaves the existing edge order
 							// in place. The new edges are not re-sorted.
@@ -91,7 +91,7 @@ namespace W3
 		public static void RemoveTransitiveEdges([NotNull]LayoutGraph graph, [CanBeNull]ICollection<Edge> transitiveEdges = null)
 		{
 			int[] nodeIndexToTopo=ComputeSortedOutEdges(graph);
-			Node[] topo=OXcQ.wXcJ(graph,nodeIndexToTopo).ToArray();
+			Node[] topo=TopologicalSorting.SortByOrder(graph,nodeIndexToTopo).ToArray();
 			int size=nodeIndexToTopo.Length;
 			bool[][] isReachable=Sh.yWq<bool>(size,size);
 			bool[] visited=new bool[size];

@@ -96,7 +96,7 @@ namespace W3
 			}, null);
 			// Nodes are repeatedly taken by degree from the bucket queue. Degrees are read live,
 			// so the queue must be updated whenever edges change.
-			tmn queue = new tmn(currentGraph, degrees, 0, GetMaxDegree(currentGraph));
+			NodeBucketQueue queue = new NodeBucketQueue(currentGraph, degrees, 0, GetMaxDegree(currentGraph));
 			int remaining = currentGraph.Nodes.Count;
 			YList<Edge> allEarEdges = new YList<Edge>();
 			YList<Edge> earEdges = new YList<Edge>();
@@ -105,7 +105,7 @@ namespace W3
 			// base cycle from which the order is built.
 			for (; remaining > 3; remaining--)
 			{
-				Node node = queue.Wmc();
+				Node node = queue.PopFirst();
 				// The remaining count is unique per round, so it serves as a stamp. Marks from
 				// earlier rounds never match without clearing the map.
 				int mark = remaining;
@@ -194,14 +194,14 @@ namespace W3
 				// gained degree, so their queue keys are refreshed.
 				foreach (Node neighbor in node.FX3f)
 				{
-					queue.Wmk(neighbor);
+					queue.Decrement(neighbor);
 				}
 				foreach (Edge earEdge in earEdges)
 				{
 					if (artificialEdges[earEdge])
 					{
-						queue.Bmq(earEdge.Source);
-						queue.Bmq(earEdge.Target);
+						queue.Increment(earEdge.Source);
+						queue.Increment(earEdge.Target);
 					}
 				}
 				allEarEdges.Splice(earEdges);
@@ -281,13 +281,13 @@ namespace W3
 				{
 					return node.FX3f.Count(neighbor => cells[neighbor] != null);
 				}, null);
-				tmn queue = new tmn(currentGraph, placedNeighborCounts, 0, order.Count, Mappers.FromDelegate<Node, bool>(delegate(Node node)
+				NodeBucketQueue queue = new NodeBucketQueue(currentGraph, placedNeighborCounts, 0, order.Count, Mappers.FromDelegate<Node, bool>(delegate(Node node)
 				{
 					return cells[node] == null;
 				}, null));
 				while (!queue.Empty)
 				{
-					Node next = queue.emt();
+					Node next = queue.PopLast();
 					foreach (Node neighbor in next.FX3f)
 					{
 						if (cells[neighbor] != null)
@@ -306,7 +306,7 @@ namespace W3
 					{
 						if (cells[neighbor] == null)
 						{
-							queue.Bmq(neighbor);
+							queue.Increment(neighbor);
 						}
 					}
 				}

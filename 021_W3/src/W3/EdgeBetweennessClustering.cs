@@ -151,7 +151,7 @@ namespace W3
         /// </summary>
         private int SplitCluster(zaldaNia.Layout.Graph.LayoutGraph graph, System.Collections.Generic.IList<zaldaNia.Layout.Graph.Node> clusterNodes, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> clusterIds, System.Collections.Generic.IList<System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>> clusters, int nextClusterId)
         {
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> reachable = bXbk.HXb4(graph, clusterNodes[0], false, null);
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> reachable = GraphConnectivity.FindReachableNodes(graph, clusterNodes[0], false, null);
             foreach (zaldaNia.Layout.Graph.Node node in clusterNodes)
             {
                 if (!reachable[node])

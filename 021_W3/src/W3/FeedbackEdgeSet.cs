@@ -50,7 +50,7 @@ namespace W3
             double[] inCosts = new double[graph.Nodes.Count];
             double[] inDeltas = new double[graph.Nodes.Count];
             double[] outDeltas = new double[graph.Nodes.Count];
-            m5u heap = new m5u(graph);
+            NodeTwoKeyQueue heap = new NodeTwoKeyQueue(graph);
             foreach (data::Node node in graph.Nodes)
             {
                 double sum = 0.0;
@@ -117,11 +117,11 @@ namespace W3
                     priority = outCosts[index];
                     tieBreaker = outDeltas[index];
                 }
-                heap.H5R(node, priority, tieBreaker);
+                heap.Add(node, priority, tieBreaker);
             }
             while (!heap.Empty)
             {
-                data::Node node = heap.g58();
+                data::Node node = heap.RemoveMin();
                 int index = node.Index;
                 double nodeCost = Math.Min(inCosts[index], outCosts[index]);
                 // The out side is chosen when it is cheaper, or when it is equal and its delta is
@@ -152,7 +152,7 @@ namespace W3
                                 priority = outCosts[targetIndex];
                                 tieBreaker = outDeltas[targetIndex];
                             }
-                            heap.j5x(target, priority, tieBreaker);
+                            heap.ChangePriority(target, priority, tieBreaker);
                             cycleEdges[edge] = true;
                             handled[edge.Index] = true;
                         }
@@ -180,7 +180,7 @@ namespace W3
                                 priority = outCosts[sourceIndex];
                                 tieBreaker = outDeltas[sourceIndex];
                             }
-                            heap.j5x(source, priority, tieBreaker);
+                            heap.ChangePriority(source, priority, tieBreaker);
                             handled[edge.Index] = true;
                         }
                     }
@@ -208,7 +208,7 @@ namespace W3
                             priority = outCosts[sourceIndex];
                             tieBreaker = outDeltas[sourceIndex];
                         }
-                        heap.j5x(source, priority, tieBreaker);
+                        heap.ChangePriority(source, priority, tieBreaker);
                         cycleEdges[edge] = true;
                         handled[edge.Index] = true;
                     }
@@ -234,7 +234,7 @@ namespace W3
                             priority = outCosts[targetIndex];
                             tieBreaker = outDeltas[targetIndex];
                         }
-                        heap.j5x(target, priority, tieBreaker);
+                        heap.ChangePriority(target, priority, tieBreaker);
                         handled[edge.Index] = true;
                     }
                 }
@@ -266,7 +266,7 @@ namespace W3
             comparison.costs = costs;
             // An acyclic graph returns without writing anything to cycleEdges. Callers must start
             // from an all-false map.
-            if (algo::LayoutGraphAlgorithms.IsAcyclic(graph))
+            if (TopologicalSorting.IsAcyclic(graph, new int[graph.Nodes.Count]))
             {
                 return;
             }
@@ -325,7 +325,7 @@ namespace W3
             foreach (data::Edge edge in removedEdges)
             {
                 layoutGraphHider.Unhide(edge);
-                if (!algo::LayoutGraphAlgorithms.IsAcyclic(graph))
+                if (!TopologicalSorting.IsAcyclic(graph, new int[graph.Nodes.Count]))
                 {
                     layoutGraphHider.Hide(edge);
                     cycleEdges[edge] = true;

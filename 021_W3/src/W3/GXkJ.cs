@@ -170,7 +170,7 @@ namespace W3
 			LayoutAbortController layoutAbortController = a.Context.LayoutAbortController;
 			graph = a;
 			Initialize(b, c, d, e, root, tree);
-			TimeSpan timeSpan = a.Context.LayoutAbortController.FXNs();
+			TimeSpan timeSpan = a.Context.LayoutAbortController.timeToStopTime();
 			int checkInterval;
 			// The full abort check runs only every checkInterval iterations, and iXNf runs on the
 			// others. With no time limit the full check effectively never repeats. With a limit of
@@ -200,7 +200,7 @@ namespace W3
 					}
 					countdown = checkInterval;
 				}
-				else if (layoutAbortController.iXNf())
+				else if (layoutAbortController.checkStopped())
 				{
 					break;
 				}
@@ -494,7 +494,7 @@ namespace W3
 		{
 			Relabel(rootNode, null, 1, 0);
 			int count = graph.Nodes.Count;
-			Xj queue = new Xj(graph, count + 1);
+			BucketNodePriorityQueue queue = new BucketNodePriorityQueue(graph, count + 1);
 			// The key is count minus depth, so every node's key exceeds its parent's.
 			// ComputeCutValue needs the cut values of a node's child tree edges before it computes
 			// the value of its parent edge.

@@ -75,7 +75,7 @@ namespace W3
                 // exactly once.
                 if (edgesByOpposite[n] == null)
                 {
-                    edgesByOpposite[n] = new YList<Edge>(edge);
+                    edgesByOpposite[n] = new YList<Edge>(new[] { edge });
                     list.Add(n);
                 }
                 else

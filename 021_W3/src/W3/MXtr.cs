@@ -593,7 +593,7 @@ namespace W3
             [NotNull] Node endNode, bool
             directed)
         {
-            return aXbA.rXbE(graph, startNode, endNode, directed, null);
+            return PathEnumeration.FindAllPaths(graph, startNode, endNode, !directed, null);
         }
 
         /// <summary>
@@ -614,7 +614,11 @@ namespace W3
             [NotNull] Node endNode, bool directed, Predicate<YList<Edge>> filter = null)
         {
             // The enumeration is wrapped so that no search runs until the result is iterated.
-            return new RXaT.CNAI<YList<Edge>>(() => aXbA.PXb3(graph, startNode, endNode, directed, filter));
+            IEnumerator<YList<Edge>> paths = PathEnumeration.CreatePathEnumerator(graph, startNode, endNode, !directed, filter);
+            while (paths.MoveNext())
+            {
+                yield return paths.Current;
+            }
         }
 
         /// <summary>
@@ -634,7 +638,7 @@ namespace W3
         internal static YList<Edge>[] bXt9([NotNull] LayoutGraph graph, [NotNull] Node startNode,
             [NotNull] Node endNode, bool directed, [CanBeNull] Predicate<YList<Edge>> filter)
         {
-            return aXbA.rXbE(graph, startNode, endNode, directed, filter);
+            return PathEnumeration.FindAllPaths(graph, startNode, endNode, !directed, filter);
         }
 
         /// <summary>

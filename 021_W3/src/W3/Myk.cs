@@ -3,21 +3,23 @@ using System.Collections.Generic;
 namespace W3
 {
   /// <summary>
-  /// A map whose entries are kept sorted by key.
+  /// A hashed map that is also a mapper: reading a key without an entry gives the default value.
   /// </summary>
-  internal class Myk<K, V> : SortedDictionary<K, V>
+  internal class Myk<K, V> : Dictionary<K, V>, zaldaNia.Utils.IMapper<K, V>
   {
     public Myk()
     {
     }
 
-    /// <summary>A sorted map has no capacity to reserve; the size is ignored.</summary>
-    public Myk(int capacity)
+    public Myk(int capacity) : base(capacity)
     {
     }
 
-    public Myk(IComparer<K> comparer) : base(comparer)
+    /// <summary>The value of the key, or the default when the key has no entry.</summary>
+    public new V this[K key]
     {
+      get => key != null && TryGetValue(key, out V value) ? value : default(V);
+      set => base[key] = value;
     }
 
     /// <summary>Whether the map is empty.</summary>

@@ -32,7 +32,7 @@ namespace W3
 				groupHider.HideAll();
 				foreach (YList<Node> group in groups)
 				{
-					groupHider.bXAp(group, true);
+					groupHider.UnhideNodes(group, true);
 					order.AddAll(innerDecomposition.SNwV(graph));
 					groupHider.HideNodes(group);
 				}
@@ -66,7 +66,7 @@ namespace W3
 				}
 				else
 				{
-					YList<Node> newGroup = new YList<Node>(item);
+					YList<Node> newGroup = new YList<Node>(new[] { item });
 					list.Add(newGroup);
 					groupsByType[key] = newGroup;
 				}
@@ -77,7 +77,7 @@ namespace W3
 
 		private static LayoutGraphHider HideParallelEdges(LayoutGraph graph)
 		{
-			YList<Edge>[] edgeGroups = zXcL.jXcm(graph, false, null);
+			YList<Edge>[] edgeGroups = ParallelEdges.FindParallelEdges(graph, false, null);
 			LayoutGraphHider layoutGraphHider = null;
 			if (edgeGroups.Length != 0)
 			{

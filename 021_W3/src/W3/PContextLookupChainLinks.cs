@@ -31,13 +31,13 @@ namespace W3
     public void SetNext(IContextLookup next)
     {
       // Rewiring drops the cache, since earlier answers came from the old next link.
-      cache.NYW();
+      cache.Clear();
       this.next = next ?? Lookups.EmptyContextLookup;
     }
 
     public void ClearCache()
     {
-      cache.NYW();
+      cache.Clear();
     }
 
     private static readonly object NullMarker = new object();

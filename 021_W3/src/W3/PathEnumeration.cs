@@ -57,7 +57,7 @@ namespace W3
       Edge helper = graph.CreateEdge(node1, node0, null, RelativePosition.After, null,
         RelativePosition.After);
       IMapper<Node, int> layers = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
-      bXbk.AXbz(graph, layers);
+      W3.GraphConnectivity.FindConnectedComponents(graph, layers);
       graph.Remove(helper);
 
       int layer0 = layers[node0];

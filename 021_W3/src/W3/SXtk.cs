@@ -25,7 +25,7 @@ namespace W3
 			{
 				// The returned action is called once the solver has finished, so the time limit
 				// only covers this ranking step.
-				callOnceAfterLayout = la.xXNI(stopDuration.Value);
+				callOnceAfterLayout = la.registerStopTime(stopDuration.Value);
 			}
 			var result = solver.DXkv(graph, layer, w, minLength, tree, root, incoming);
 			// This is not inside a finally block, so if the solver throws, this action is never
@@ -52,7 +52,7 @@ namespace W3
             Action callOnceAfterLayout = null;
             if (stopDuration != null && stopDuration.Value != TimeSpan.MaxValue)
             {
-                callOnceAfterLayout = la.xXNI(stopDuration.Value);
+                callOnceAfterLayout = la.registerStopTime(stopDuration.Value);
             }
             // The rank array is filled with one entry per node, and the return value is what the
             // summary documents.

@@ -386,9 +386,9 @@ namespace W3
             }
         }
 
-        Node aNm.yNre() => RemoveMin();
-        void aNm.gNrR(Node node, int priority) => DecreasePriority(node, priority);
-        int aNm.ANrM(Node node) => GetPriority(node);
+        public Node yNre() => RemoveMin();
+        public void gNrR(Node node, int priority) => DecreasePriority(node, priority);
+        public int ANrM(Node node) => GetPriority(node);
     }
 
     static class ArrayHelper

@@ -39,21 +39,21 @@ namespace W3
 			{
 				return;
 			}
-			graph.UpdateEdgeInformation();
+			graph.Call_resetChanges();
 			int numNodes = graph.Nodes.Count;
 			// The index-based maps are sized by the node and edge counts, so they rely on
 			// contiguous indices refreshed by the update call above.
-			IMapper<Node, double> numPathsFromSource = IndexedMaps.CreateIndexNodeMap<double>(new double[numNodes]);
-			IMapper<Node, int> distancesFromSource = IndexedMaps.CreateIndexNodeMap<int>(new int[numNodes]);
+			IMapper<Node, double> numPathsFromSource = ArrayMappers.CreateNodeMapper<double>(new double[numNodes]);
+			IMapper<Node, int> distancesFromSource = ArrayMappers.CreateNodeMapper<int>(new int[numNodes]);
 			// Holds the edges that reach a node on one of its shortest paths, not the predecessor
 			// nodes themselves.
-			IMapper<Node, List<object>> pred = IndexedMaps.CreateIndexNodeMap<List<object>>(new List<object>[numNodes]);
-			IMapper<Edge, double> e = IndexedMaps.CreateIndexEdgeMap<double>(new double[graph.Edges.Count]);
-			IMapper<Node, double> nCrossings = IndexedMaps.CreateIndexNodeMap<double>(new double[numNodes]);
+			IMapper<Node, List<object>> pred = ArrayMappers.CreateNodeMapper<List<object>>(new List<object>[numNodes]);
+			IMapper<Edge, double> e = ArrayMappers.CreateEdgeMapper<double>(new double[graph.Edges.Count]);
+			IMapper<Node, double> nCrossings = ArrayMappers.CreateNodeMapper<double>(new double[numNodes]);
 			LayoutAbortController abortController = graph.Context.LayoutAbortController;
 			foreach (Node temp_aux in nodes)
 			{
-				abortController.CheckAborted();
+				abortController.checkAbortTime();
 				Node s = temp_aux;
 				// Nodes in the order they are settled, which is nondecreasing distance; it is
 				// walked back in reverse when dependencies are accumulated.
@@ -79,11 +79,11 @@ namespace W3
 						distancesFromSource[node] = 0;
 					}
 				}
-				IndexBinaryHeap<Node> Q = new IndexBinaryHeap<Node>(numNodes);
-				Q.Insert(s);
+				lg1<Node> Q = new lg1<Node>(numNodes);
+				Q.agx(s);
 				while (!Q.Empty)
 				{
-					Node v = Q.RemoveMin();
+					Node v = Q.BgR();
 					S.Add(v);
 					for (Edge edge = v.aX3P; edge != null; edge = edge.Next)
 					{
@@ -93,7 +93,7 @@ namespace W3
 						// reaches it also counts as a shortest-path edge.
 						if (distancesFromSource[actNode] < 0)
 						{
-							Q.Insert(actNode);
+							Q.agx(actNode);
 							distancesFromSource[actNode] = distancesFromSource[v] + 1;
 						}
 						if (distancesFromSource[actNode] == distancesFromSource[v] + 1)
@@ -119,7 +119,7 @@ namespace W3
 							Node actNode = edge.Source;
 							if (distancesFromSource[actNode] < 0)
 							{
-								Q.Insert(actNode);
+								Q.agx(actNode);
 								distancesFromSource[actNode] = distancesFromSource[v] + 1;
 							}
 							if (distancesFromSource[actNode] == distancesFromSource[v] + 1)
@@ -136,9 +136,9 @@ namespace W3
 						}
 					}
 				}
-				while (!SCollections.IsEmpty(S))
+				while (S.Count != 0)
 				{
-					Node w = SCollections.RemoveLast(S);
+					Node w = vu.HM(S);
 					List<object> temp_list3 = pred[w];
 					for (int i = temp_list3.Count - 1; i >= 0; i--)
 					{
@@ -170,23 +170,23 @@ namespace W3
 			{
 				return;
 			}
-			graph.UpdateEdgeInformation();
+			graph.Call_resetChanges();
 			int numNodes = graph.Nodes.Count;
 			double EPSILON = 0.01;
 			double temp, another;
-			IMapper<Node, double> numPathsFromSource = IndexedMaps.CreateIndexNodeMap<double>(new double[numNodes]);
-			IMapper<Node, double> neighborOfSDistancePq = IndexedMaps.CreateIndexNodeMap<double>(new double[numNodes]);
-			IMapper<Node, List<object>> pred = IndexedMaps.CreateIndexNodeMap<List<object>>(new List<object>[numNodes]);
-			IMapper<Node, double> distance = IndexedMaps.CreateIndexNodeMap<double>(new double[numNodes]);
-			IMapper<Node, double> lastDistanceFromSource = IndexedMaps.CreateIndexNodeMap<double>(new double[numNodes]);
-			IMapper<Node, bool> contained = IndexedMaps.CreateIndexNodeMap<bool>(new bool[numNodes]);
-			IMapper<Node, double> nCrossings = IndexedMaps.CreateIndexNodeMap<double>(new double[numNodes]);
-			IMapper<Edge, double> e = IndexedMaps.CreateIndexEdgeMap<double>(new double[graph.Edges.Count]);
+			IMapper<Node, double> numPathsFromSource = ArrayMappers.CreateNodeMapper<double>(new double[numNodes]);
+			IMapper<Node, double> neighborOfSDistancePq = ArrayMappers.CreateNodeMapper<double>(new double[numNodes]);
+			IMapper<Node, List<object>> pred = ArrayMappers.CreateNodeMapper<List<object>>(new List<object>[numNodes]);
+			IMapper<Node, double> distance = ArrayMappers.CreateNodeMapper<double>(new double[numNodes]);
+			IMapper<Node, double> lastDistanceFromSource = ArrayMappers.CreateNodeMapper<double>(new double[numNodes]);
+			IMapper<Node, bool> contained = ArrayMappers.CreateNodeMapper<bool>(new bool[numNodes]);
+			IMapper<Node, double> nCrossings = ArrayMappers.CreateNodeMapper<double>(new double[numNodes]);
+			IMapper<Edge, double> e = ArrayMappers.CreateEdgeMapper<double>(new double[graph.Edges.Count]);
 			NodePriorityQueue comp = new NodePriorityQueue(graph);
 			LayoutAbortController abortController = graph.Context.LayoutAbortController;
 			foreach (Node temp_aux in nodes)
 			{
-				abortController.CheckAborted();
+				abortController.checkAbortTime();
 				Node s = temp_aux;
 				List<Node> S = new List<Node>();
 				foreach (Edge edge in edges)
@@ -354,9 +354,9 @@ namespace W3
 						}
 					}
 				}
-				while (!SCollections.IsEmpty(S))
+				while (S.Count != 0)
 				{
-					Node w = SCollections.RemoveLast(S);
+					Node w = vu.HM(S);
 					List<object> temp_list8 = pred[w];
 					for (int i = temp_list8.Count - 1; i >= 0; i--)
 					{

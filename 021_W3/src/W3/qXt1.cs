@@ -7,10 +7,54 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
+  /// <summary>
+  /// Disjoint sets (union-find) with union by rank and path compression; each element carries
+  /// the object it was made for.
+  /// </summary>
   internal partial class qXt1
   {
+    /// <summary>Makes a one-element set for the object and returns its element.</summary>
+    public kN3V FXtl(object value) => new kN3V(value);
+
+    /// <summary>The representative element of the element's set.</summary>
+    public kN3V wXtu(kN3V element)
+    {
+      kN3V root = element;
+      while (root.Parent != root) root = root.Parent;
+      while (element != root)
+      {
+        kN3V next = element.Parent;
+        element.Parent = root;
+        element = next;
+      }
+      return root;
+    }
+
+    /// <summary>Joins the sets of the two elements.</summary>
+    public void qXte(kN3V first, kN3V second)
+    {
+      kN3V a = wXtu(first), b = wXtu(second);
+      if (a == b) return;
+      if (a.Rank < b.Rank) (a, b) = (b, a);
+      b.Parent = a;
+      if (a.Rank == b.Rank) a.Rank++;
+    }
+
+    /// <summary>The object the element was made for.</summary>
+    public object XXt8(kN3V element) => element.Value;
+
+    /// <summary>An element of a set.</summary>
     internal partial class kN3V
     {
+      internal kN3V(object value)
+      {
+        Value = value;
+        Parent = this;
+      }
+
+      internal readonly object Value;
+      internal kN3V Parent;
+      internal int Rank;
     }
   }
 }

@@ -27,11 +27,11 @@ namespace zaldaNia.Analysis
     internal HierarchicalClusteringDendrogram()
     {
       myDendrogram = LayoutGraph.CreateStructureGraph();
-      myLevels = new NodeHashMap<int>();
+      myLevels = new DictionaryMapper<Node, int>();
       myLevelsInverse = new Dictionary<int, Node>();
-      myOriginalNodes = new NodeHashMap<Node>();
-      myDissimilarityValues = new NodeHashMap<double>();
-      myClusterNodes = new NodeHashMap<YList<Node>[]>();
+      myOriginalNodes = new DictionaryMapper<Node, Node>();
+      myDissimilarityValues = new DictionaryMapper<Node, double>();
+      myClusterNodes = new DictionaryMapper<Node, YList<Node>[]>();
     }
 
     private int myMaxLevel;
@@ -60,7 +60,7 @@ namespace zaldaNia.Analysis
     {
       // Children are the targets of outgoing edges, so edges must always point from a merge node
       // to the nodes it joins.
-      return parent.OutEdges.TargetNodes();      
+      return parent.OutEdges.Select(edge => edge.Target);      
     }
 
     /// <summary>
@@ -220,14 +220,14 @@ namespace zaldaNia.Analysis
 
     internal Node[] GetRootNodes()
     {
-      return myDendrogram.GetRootNodes();
+      return myDendrogram.Nodes.Where(node => node.InDegree == 0).ToArray();
     }
 
     internal YList<Node>[] GetNodesPartition()
     {
       // Passing null applies no extra data to the partition, so it is computed from the graph
       // structure alone.
-      return Partition.GetTargetNodePartition(myDendrogram, null);
+      return W3.GraphConnectivity.FindConnectedComponents(myDendrogram, null);
     }
   }
 

@@ -72,14 +72,14 @@ namespace zaldaNia.Layout
             var bls = BorderLineSegment.Create(min, value, 0);
             // Each segment keeps its own list cell so later edits can insert after it or remove it
             // without searching.
-            bls.SegmentCell = mSegments.AddFirst(bls);
+            bls.Cell = mSegments.AddFirst(bls);
         }
         {
             // create second segment
             var bls = BorderLineSegment.Create(max, 0, 0);
             // The end marker's value and slope are never read as line data; only its Min is used,
             // as the right end of the domain.
-            bls.SegmentCell = mSegments.AddLast(bls);
+            bls.Cell = mSegments.AddLast(bls);
         }
 	}
 
@@ -106,12 +106,12 @@ namespace zaldaNia.Layout
         {
             // create first segment
             var bls = BorderLineSegment.Create(min, valueAtMin, slope);
-            bls.SegmentCell = mSegments.AddFirst(bls);
+            bls.Cell = mSegments.AddFirst(bls);
         }
         {
             // create second segment
             var bls = BorderLineSegment.Create(max, 0, 0);
-            bls.SegmentCell = mSegments.AddLast(bls);
+            bls.Cell = mSegments.AddLast(bls);
         }
 	}
 
@@ -128,9 +128,9 @@ namespace zaldaNia.Layout
                 // The min and max are not checked or widened here, unlike in the public
                 // constructors, so callers must pass min < max.
                 BorderLineSegment bls = BorderLineSegment.Create(min, valueAtMin, slopeAtMin);
-                bls.SegmentCell = bline.mSegments.AddFirst(bls);
+                bls.Cell = bline.mSegments.AddFirst(bls);
                 BorderLineSegment bls2 = BorderLineSegment.Create(max, 0, 0);
-                bls2.SegmentCell = bline.mSegments.AddLast(bls2);
+                bls2.Cell = bline.mSegments.AddLast(bls2);
 	
 		return bline;
 	}
@@ -171,23 +171,23 @@ namespace zaldaNia.Layout
                                                                  GetSlope(segmentCell))
                                       : BorderLineSegment.Create(-GetMax(segmentCell), GetValue(segmentCell),
                                                                  -GetSlope(segmentCell));
-          bls.SegmentCell = cpy.AddLast(bls);
+          bls.Cell = cpy.AddLast(bls);
         }
         // The old domain start, negated, becomes the new end marker.
         BorderLineSegment segment = BorderLineSegment.Create(-MinPosition, 0, 0);
-        segment.SegmentCell = cpy.AddLast(segment);
+        segment.Cell = cpy.AddLast(segment);
       }
       else
       {
         // This loop also copies the end marker, so the copy keeps the same count of cells.
-        for (var segmentCell = mSegments.FirstCell; segmentCell != null; segmentCell = segmentCell.Next())
+        for (var segmentCell = mSegments.FirstCell; segmentCell != null; segmentCell = segmentCell.Next)
         {
           BorderLineSegment bls = negateValues
                                       ? BorderLineSegment.Create(GetMinPosition(segmentCell), -GetValue(segmentCell),
                                                                  -GetSlope(segmentCell))
                                       : BorderLineSegment.Create(GetMinPosition(segmentCell), GetValue(segmentCell),
                                                                  GetSlope(segmentCell));
-          bls.SegmentCell = cpy.AddLast(bls);
+          bls.Cell = cpy.AddLast(bls);
         }
       }
 		  return new BorderLine
@@ -262,12 +262,12 @@ namespace zaldaNia.Layout
 	        {
 		        // create first segment
 		        var bls = BorderLineSegment.Create(min, value, slope);
-		        bls.SegmentCell = mSegments.AddFirst(bls);
+		        bls.Cell = mSegments.AddFirst(bls);
 	        }
 	        {
 		        // create second segment
 		        var bls = BorderLineSegment.Create(max, 0, 0);
-		        bls.SegmentCell  = mSegments.AddLast(bls);
+		        bls.Cell  = mSegments.AddLast(bls);
 	        }
 	        // Resetting the offsets is right here because the new segments were built from
 	        // unshifted arguments.
@@ -280,7 +280,7 @@ namespace zaldaNia.Layout
         cfst = null;
         // This lookup adds the position offset itself, so max must still be in public coordinates
         // at this point and is shifted only afterwards.
-        clst = SegmentCellAt(max);
+        clst = CellAt(max);
         max -= _positionOffset;
         min -= _positionOffset;
       }
@@ -289,7 +289,7 @@ namespace zaldaNia.Layout
         // Here min is shifted first so that the stored Min values compared below are in the same
         // frame.
         min -= _positionOffset;
-        cfst = SegmentCellAt(min);
+        cfst = CellAt(min);
         if (max >= MaxPosition)
         {
           clst = mSegments.LastCell;
@@ -299,10 +299,10 @@ namespace zaldaNia.Layout
         {
           // This walks to the last segment whose stored Min is at or before max; that segment is
           // cut at max and keeps its tail.
-          clst = cfst.Next();
+          clst = cfst.Next;
           max -= _positionOffset;
-          while (clst.Info.Min <= max)
-            clst = clst.Next();
+          while (clst.Info.Begin <= max)
+            clst = clst.Next;
           clst = clst.Previous;
         }
       }
@@ -317,10 +317,10 @@ namespace zaldaNia.Layout
         // The tail keeps the old slope and starts at the old line's value at max, so the line
         // stays the same after max.
         BorderLineSegment endWithoutInner = BorderLineSegment.Create(max, endSegment.GetValueAt(max), endSegment.Slope);
-        endWithoutInner.SegmentCell = mSegments.InsertAfter(endWithoutInner, endSegment.SegmentCell);
+        endWithoutInner.Cell = mSegments.InsertAfter(endWithoutInner, endSegment.Cell);
         // When the inner piece starts exactly at the segment start, the segment is reused in place
         // and no empty head piece is made.
-        if (endSegment.Min == min)
+        if (endSegment.Begin == min)
         {
           endSegment.Value = value;
           endSegment.Slope = slope;
@@ -330,7 +330,7 @@ namespace zaldaNia.Layout
           BorderLineSegment innerSegment = BorderLineSegment.Create(min, value, slope);
           // Inserting after the original places the inner piece before the tail, since the tail
           // was inserted right after the original above.
-          innerSegment.SegmentCell = mSegments.InsertAfter(innerSegment, endSegment.SegmentCell);
+          innerSegment.Cell = mSegments.InsertAfter(innerSegment, endSegment.Cell);
         }
       }
       else
@@ -338,12 +338,12 @@ namespace zaldaNia.Layout
         if (cfst == null)
         {
           BorderLineSegment innerSegment = BorderLineSegment.Create(min, value, slope);
-          cfst = innerSegment.SegmentCell = mSegments.AddFirst(innerSegment);
+          cfst = innerSegment.Cell = mSegments.AddFirst(innerSegment);
         }
         else
         {
           BorderLineSegment innerSegment = cfst.Info;
-          if (innerSegment.Min == min)
+          if (innerSegment.Begin == min)
           {
             innerSegment.Value = value;
             innerSegment.Slope = slope;
@@ -351,7 +351,7 @@ namespace zaldaNia.Layout
           else
           {
             BorderLineSegment innerSegment2 = BorderLineSegment.Create(min, value, slope);
-            cfst = innerSegment2.SegmentCell = mSegments.InsertAfter(innerSegment2, innerSegment.SegmentCell);
+            cfst = innerSegment2.Cell = mSegments.InsertAfter(innerSegment2, innerSegment.Cell);
           }
         }
         // The last touched segment is trimmed to start at max, keeping its value there, so the
@@ -360,7 +360,7 @@ namespace zaldaNia.Layout
         {
           BorderLineSegment endSegment = clst.Info;
           endSegment.Value = endSegment.GetValueAt(max);
-          endSegment.Min = max;
+          endSegment.Begin = max;
         }
 
         // Joins the new piece with the piece before it when both lie on one straight line, so no
@@ -368,7 +368,7 @@ namespace zaldaNia.Layout
         BorderLineSegment cpreceding = cfst.Previous != null ? cfst.Previous.Info : null;
         BorderLineSegment cInner = cfst.Info;
         if (cpreceding != null && cpreceding.Slope == cInner.Slope &&
-            cpreceding.GetValueAt(cInner.Min) == cInner.Value)
+            cpreceding.GetValueAt(cInner.Begin) == cInner.Value)
         {
           cfst = cfst.Previous;
         }
@@ -380,17 +380,17 @@ namespace zaldaNia.Layout
         // between (exclusive) inner and outer segments. If these two segments are compatible, jump to the
         // outer segment (inclusive removal).
         if (clst != null && clst != mSegments.LastCell && cprecedingOut != null && cprecedingOut.Slope == cOuter.Slope
-            && cprecedingOut.GetValueAt(cOuter.Min) == cOuter.Value)
+            && cprecedingOut.GetValueAt(cOuter.Begin) == cOuter.Value)
         {
-          clst = clst.Next();
+          clst = clst.Next;
         }
         // Every cell strictly between the new piece and the kept tail is covered by the new piece
         // and is removed.
-        cfst = cfst.Next();
+        cfst = cfst.Next;
         while (cfst != clst)
         {
           mSegments.RemoveCell(cfst);
-          cfst = cfst.Next();
+          cfst = cfst.Next;
         }
       }
     }
@@ -420,7 +420,7 @@ namespace zaldaNia.Layout
     public double MinPosition
     {
       // The first stored Min gives the domain start; the end marker's Min gives the domain end.
-      get { return mSegments.First.Min + _positionOffset; }
+      get { return mSegments.First.Begin + _positionOffset; }
     }
 
 
@@ -429,7 +429,7 @@ namespace zaldaNia.Layout
     /// </summary>
     public double MaxPosition
     {
-      get { return mSegments.Last.Min + _positionOffset; }
+      get { return mSegments.Last.Begin + _positionOffset; }
     }
 
 
@@ -457,7 +457,7 @@ namespace zaldaNia.Layout
     /// </summary>
     public double GetValueAt(double position)
     {
-      ListCell<BorderLineSegment> cell = SegmentCellAt(position);
+      ListCell<BorderLineSegment> cell = CellAt(position);
       // Position and value offsets are applied inside the two-argument overload.
       return GetValueAt(cell.Info, position);
     }
@@ -472,7 +472,7 @@ namespace zaldaNia.Layout
       // not throw. The value then comes from extending the segment's own straight line.
       const double eps = 0.01;
       position -= _positionOffset;
-      if (position - eps > segment.End || position + eps < segment.Min)
+      if (position - eps > segment.End || position + eps < segment.Begin)
       {
         throw new ArgumentException(position + " is outside of " + segment);
       }
@@ -571,17 +571,17 @@ namespace zaldaNia.Layout
         // A flat segment1 crosses segment2 where segment2 reaches segment1's value. Example:
         // segment2 starts at 0 with value 2 and slope 0.5; the flat value 5 gives x = 0 + 3 / 0.5
         // = 6.
-        double intPoint = segment2.Min + ((value - segment2.Value)/segment2.Slope);
+        double intPoint = segment2.Begin + ((value - segment2.Value)/segment2.Slope);
         return new PointD(intPoint, value);
       }
       if (segment2.Slope == 0.0)
       {
         double value = segment2.Value;
-        double intPoint = segment1.Min + ((value - segment1.Value)/segment1.Slope);
+        double intPoint = segment1.Begin + ((value - segment1.Value)/segment1.Slope);
         return new PointD(intPoint, value);
       }
       // both segments are sloped: start at the later start of both segments
-      double start = Math.Max(segment1.Min, segment2.Min);
+      double start = Math.Max(segment1.Begin, segment2.Begin);
       double valueAtStart = segment1.GetValueAt(start);
       double valueDiff = segment2.GetValueAt(start) - valueAtStart;
       double slopeDiff = segment1.Slope - segment2.Slope;
@@ -650,10 +650,10 @@ namespace zaldaNia.Layout
             BorderLineSegment ownSeg = selfCell.Info;
             // Re-basing keeps each public position the same: the stored value plus the old offset
             // must equal the new stored value plus the new offset.
-            ownSeg.Min += _positionOffset - offsetPos;
+            ownSeg.Begin += _positionOffset - offsetPos;
             ownSeg.Value += _valueOffset - offsetVal;
 
-            selfCell = selfCell.Next();
+            selfCell = selfCell.Next;
           }
         }
         // configure the end of our list to have a discontinuity
@@ -661,7 +661,7 @@ namespace zaldaNia.Layout
         while (otherCell != null)
         {
           var cell = otherCell;
-          otherCell = otherCell.Next();
+          otherCell = otherCell.Next;
           // With updateThis set, the other line's cells are moved rather than copied, so the other
           // line is emptied by this call.
           if (updateThis)
@@ -671,7 +671,7 @@ namespace zaldaNia.Layout
             {
               BorderLineSegment seg2 = cell.Info;
               seg2.Value = other.GetValue(cell) - _valueOffset;
-              seg2.Min = other.GetMinPosition(cell) - _positionOffset;
+              seg2.Begin = other.GetMinPosition(cell) - _positionOffset;
             }
             // The other line's former start cell carries on from the modified end marker, so its
             // first segment starts the tail part.
@@ -682,7 +682,7 @@ namespace zaldaNia.Layout
             BorderLineSegment bls = BorderLineSegment.Create(other.GetMinPosition(cell) - offsetPos,
                                                              other.GetValue(cell) - offsetVal,
                                                              other.GetSlope(cell));
-            bls.SegmentCell = own.AddLast(bls);
+            bls.Cell = own.AddLast(bls);
           }
         }
         // The result is stored in the frame chosen above; without copySelf these are the current
@@ -702,8 +702,8 @@ namespace zaldaNia.Layout
           var cell = otherCell;
           // The other line's end marker takes the extreme value, so the jump up to this line's
           // domain is marked.
-          double otherExtend = otherCell.Next() == null ? extremm : other.GetValue(cell);
-          otherCell = otherCell.Next();
+          double otherExtend = otherCell.Next == null ? extremm : other.GetValue(cell);
+          otherCell = otherCell.Next;
 
           if (updateThis)
           {
@@ -712,7 +712,7 @@ namespace zaldaNia.Layout
             {
               BorderLineSegment seg2 = cell.Info;
               seg2.Value = otherExtend - _valueOffset;
-              seg2.Min = other.GetMinPosition(cell) - _positionOffset;
+              seg2.Begin = other.GetMinPosition(cell) - _positionOffset;
             }
             newSeg.AddLastCell(cell);
           }
@@ -720,7 +720,7 @@ namespace zaldaNia.Layout
           {
             BorderLineSegment bls = BorderLineSegment.Create(other.GetMinPosition(cell) - offsetPos,
                                                              otherExtend - offsetVal, other.GetSlope(cell));
-            bls.SegmentCell = newSeg.AddLast(bls);
+            bls.Cell = newSeg.AddLast(bls);
           }
         }
 
@@ -730,10 +730,10 @@ namespace zaldaNia.Layout
           while (selfCell != null)
           {
             BorderLineSegment ownSeg = selfCell.Info;
-            ownSeg.Min += _positionOffset - offsetPos;
+            ownSeg.Begin += _positionOffset - offsetPos;
             ownSeg.Value += _valueOffset - offsetVal;
 
-            selfCell = selfCell.Next();
+            selfCell = selfCell.Next;
           }
         }
         // The re-based segments of this line, end marker included, go after the other line's
@@ -767,10 +767,10 @@ namespace zaldaNia.Layout
           var chopped = selfCell;
           if (copySelf)
           {
-            chopped.Info.Min += _positionOffset - offsetPos;
+            chopped.Info.Begin += _positionOffset - offsetPos;
             chopped.Info.Value += _valueOffset - offsetVal;
           }
-          selfCell = selfCell.Next();
+          selfCell = selfCell.Next;
           own.RemoveCell(chopped);
           newSeg.AddLastCell(chopped);
 
@@ -780,10 +780,10 @@ namespace zaldaNia.Layout
             chopped = selfCell;
             if (copySelf)
             {
-              chopped.Info.Min += _positionOffset - offsetPos;
+              chopped.Info.Begin += _positionOffset - offsetPos;
               chopped.Info.Value += _valueOffset - offsetVal;
             }
-            selfCell = selfCell.Next();
+            selfCell = selfCell.Next;
             own.RemoveCell(chopped);
             newSeg.AddLastCell(chopped);
           }
@@ -837,7 +837,7 @@ namespace zaldaNia.Layout
         while (otherCell != otherPastEnd && other.GetMinPosition(otherCell) < intervalStart)
         {
           var cell = otherCell;
-          otherCell = otherCell.Next();
+          otherCell = otherCell.Next;
           if (updateThis)
           {
             seg.RemoveCell(cell);
@@ -845,7 +845,7 @@ namespace zaldaNia.Layout
             {
               BorderLineSegment seg2 = cell.Info;
               seg2.Value = other.GetValue(cell) - _valueOffset;
-              seg2.Min = other.GetMinPosition(cell) - _positionOffset;
+              seg2.Begin = other.GetMinPosition(cell) - _positionOffset;
             }
             newSeg.AddLastCell(cell);
           }
@@ -854,7 +854,7 @@ namespace zaldaNia.Layout
             BorderLineSegment bls = BorderLineSegment.Create(other.GetMinPosition(cell) - offsetPos,
                                                              other.GetValue(cell) - offsetVal,
                                                              other.GetSlope(cell));
-            bls.SegmentCell = newSeg.AddLast(bls);
+            bls.Cell = newSeg.AddLast(bls);
           }
         }
         var seg1 = newSeg.LastCell.Info;
@@ -880,11 +880,11 @@ namespace zaldaNia.Layout
         // cell is kept for reuse as output.
         if (GetMinPosition(selfCell) == endOfCurrent)
         {
-          bSegment.Min = endOfCurrent;
+          bSegment.Begin = endOfCurrent;
           bSegment.Value = GetValue(selfCell);
           bSegment.Slope = GetSlope(selfCell);
           skipSelf = selfCell;
-          selfCell = selfCell.Next();
+          selfCell = selfCell.Next;
           own.RemoveCell(skipSelf);
 
           copySelfSegments = true;
@@ -913,7 +913,7 @@ namespace zaldaNia.Layout
         // the same way.
         if (other.GetMinPosition(otherCell) == endOfCurrent)
         {
-          bSegment2.Min = endOfCurrent;
+          bSegment2.Begin = endOfCurrent;
           bSegment2.Value = other.GetValue(otherCell);
           bSegment2.Slope = other.GetSlope(otherCell);
           if (skipSelf == null)
@@ -922,7 +922,7 @@ namespace zaldaNia.Layout
             // when it was really removed from that line.
             skipOther = otherCell;
             skipSelf = skipOther;
-            otherCell = otherCell.Next();
+            otherCell = otherCell.Next;
             if (updateThis)
             {
               seg.RemoveCell(skipOther);
@@ -934,12 +934,12 @@ namespace zaldaNia.Layout
             if (updateThis)
             {
               ListCell<BorderLineSegment> rcell = otherCell;
-              otherCell = otherCell.Next();
+              otherCell = otherCell.Next;
               seg.RemoveCell(rcell);
             }
             else
             {
-              otherCell = otherCell.Next();
+              otherCell = otherCell.Next;
             }
           }
           if (otherCell == null)
@@ -967,15 +967,15 @@ namespace zaldaNia.Layout
           var s = skipSelf.Info;
           if (copySelfSegments)
           {
-            s.Min = endOfCurrent - offsetPos;
+            s.Begin = endOfCurrent - offsetPos;
             s.Value = extremm - offsetVal;
             s.Slope = 0;
             newSeg.AddLastCell(skipSelf);
           }
           else
           {
-            BorderLineSegment bls = BorderLineSegment.Create(s.Min, s.Value, s.Slope);
-            bls.SegmentCell = newSeg.AddLast(bls);
+            BorderLineSegment bls = BorderLineSegment.Create(s.Begin, s.Value, s.Slope);
+            bls.Cell = newSeg.AddLast(bls);
           }
           continue;
         }
@@ -1037,7 +1037,7 @@ namespace zaldaNia.Layout
           if (skipSelf != null && copySelfSegments)
           {
             var bls = skipSelf.Info;
-            bls.Min = endOfCurrent - offsetPos;
+            bls.Begin = endOfCurrent - offsetPos;
             bls.Value = ownValue - offsetVal;
             bls.Slope = ownSlope;
             newSeg.AddLastCell(skipSelf);
@@ -1045,7 +1045,7 @@ namespace zaldaNia.Layout
           else
           {
             BorderLineSegment last = BorderLineSegment.Create(endOfCurrent - offsetPos, ownValue - offsetVal, ownSlope);
-            last.SegmentCell = newSeg.AddLast(last);
+            last.Cell = newSeg.AddLast(last);
           }
         }
       } // end while
@@ -1059,11 +1059,11 @@ namespace zaldaNia.Layout
           while (selfCell != null)
           {
             BorderLineSegment nxts = selfCell.Info;
-            nxts.Min += _positionOffset - offsetPos;
+            nxts.Begin += _positionOffset - offsetPos;
             nxts.Value += _valueOffset - offsetVal;
 
             var copier = selfCell;
-            selfCell = selfCell.Next();
+            selfCell = selfCell.Next;
             own.RemoveCell(copier);
             newSeg.AddLastCell(copier);
           }
@@ -1079,7 +1079,7 @@ namespace zaldaNia.Layout
         while (otherCell != null)
         {
           var copier = otherCell;
-          otherCell = otherCell.Next();
+          otherCell = otherCell.Next;
           if (updateThis)
           {
             seg.RemoveCell(copier);
@@ -1088,7 +1088,7 @@ namespace zaldaNia.Layout
               BorderLineSegment nxts = copier.Info;
               // These cells were stored in the other line's frame and are moved into this line's
               // frame.
-              nxts.Min += other._positionOffset - _positionOffset;
+              nxts.Begin += other._positionOffset - _positionOffset;
               nxts.Value += other._valueOffset - _valueOffset;
             }
             newSeg.AddLastCell(copier);
@@ -1098,7 +1098,7 @@ namespace zaldaNia.Layout
             BorderLineSegment last = BorderLineSegment.Create(other.GetMinPosition(copier) - offsetPos,
                                                               other.GetValue(copier) - offsetVal,
                                                               other.GetSlope(copier));
-            last.SegmentCell = newSeg.AddLast(last);
+            last.Cell = newSeg.AddLast(last);
           }
         }
       }
@@ -1144,11 +1144,11 @@ namespace zaldaNia.Layout
     /// </summary>
     private double GetMax([NotNull] ListCell<BorderLineSegment> cell)
     {
-      if (cell.Next() == null)
+      if (cell.Next == null)
       {
         throw new ArgumentException("Cell is unbound!");
       }
-      return cell.Next().Info.Min + _positionOffset;
+      return cell.Next.Info.Begin + _positionOffset;
     }
 
 
@@ -1157,14 +1157,14 @@ namespace zaldaNia.Layout
     //////////////////////////////////////
 
     [CanBeNull]
-    private ListCell<BorderLineSegment> SegmentCellAt(double position)
+    private ListCell<BorderLineSegment> CellAt(double position)
     {
       // start browsing at the very beginning:
       ListCell<BorderLineSegment> ownSegment = mSegments.FirstCell;
       // The search is done in stored coordinates, so the offset is subtracted once from position
       // below.
-      double minPos = ownSegment.Info.Min;
-      double maxPos = mSegments.Last.Min;
+      double minPos = ownSegment.Info.Begin;
+      double maxPos = mSegments.Last.Begin;
 
       position -= _positionOffset;
       if (position < minPos || position > maxPos)
@@ -1174,13 +1174,13 @@ namespace zaldaNia.Layout
       if (position == maxPos)
         return mSegments.LastCell;
 
-      double minOf2nd = ownSegment.Next().Info.Min;
+      double minOf2nd = ownSegment.Next.Info.Begin;
       // This always stops before the end marker, because a position below maxPos is less than the
       // marker's Min.
       while (position >= minOf2nd)
       {
-        ownSegment = ownSegment.Next();
-        minOf2nd = ownSegment.Next().Info.Min;
+        ownSegment = ownSegment.Next;
+        minOf2nd = ownSegment.Next.Info.Begin;
       }
 
       return ownSegment;
@@ -1200,7 +1200,7 @@ namespace zaldaNia.Layout
     /// </summary>
     public double GetMinPosition([NotNull] BorderLineSegment segment)
     {
-      return segment.Min + _positionOffset;
+      return segment.Begin + _positionOffset;
     }
 
 
@@ -1219,7 +1219,7 @@ namespace zaldaNia.Layout
     [CanBeNull]
     public BorderLineSegment GetSegmentAt(double position)
     {
-      return SegmentCellAt(position)?.Info;
+      return CellAt(position)?.Info;
     }
 
 
@@ -1228,12 +1228,12 @@ namespace zaldaNia.Layout
     /// </summary>
     public double GetMax([NotNull] BorderLineSegment segment)
     {
-      if (segment.SegmentCell.Next() == null)
+      if (segment.Cell.Next == null)
       {
         throw new ArgumentException("Segment is unbound!");
       }
       // Note: THIS ASSUMES THAT THE CELLS ARE ORDERED
-      return segment.SegmentCell.Next().Info.Min + _positionOffset;
+      return segment.Cell.Next.Info.Begin + _positionOffset;
     }
 
 
@@ -1254,7 +1254,7 @@ namespace zaldaNia.Layout
     public BorderLineSegment LastSegment
     {
       // The last real segment is the one before the end marker.
-      get { return mSegments.LastCell?.Prev()?.Info; }
+      get { return mSegments.LastCell?.Previous?.Info; }
     }
 
 
@@ -1493,7 +1493,7 @@ namespace zaldaNia.Layout
       // The loop also prints the end marker as its own segment.
       for (BorderLineSegment seg = mSegments.First; seg != null; seg = seg.Next)
       {
-        sb.Append("Segment [").Append(seg.Min + _positionOffset).Append(" - ").Append(seg.End + _positionOffset).
+        sb.Append("Segment [").Append(seg.Begin + _positionOffset).Append(" - ").Append(seg.End + _positionOffset).
           Append("], value=").Append(seg.Value + _valueOffset).Append(", slope=").Append(seg.Slope);
       }
       return sb.ToString();
@@ -1567,13 +1567,13 @@ namespace zaldaNia.Layout
 
       // Each real segment becomes one flat interval at its highest or lowest value, so after
       // widening the line is a step function.
-      for (ListCell<BorderLineSegment> cell = mSegments.FirstCell; cell != null && cell.Next() != null; cell = cell.Next())
+      for (ListCell<BorderLineSegment> cell = mSegments.FirstCell; cell != null && cell.Next != null; cell = cell.Next)
       {
         BorderLineSegment bls = cell.Info;
         var enlargedSegment = new XInterval(GetExtremeValue(bls, positive));
         // Infinite ends stored as double.MaxValue are not shifted, so they do not overflow or lose
         // their meaning.
-        double min = Math.Abs(bls.Min) == double.MaxValue ? bls.Min : bls.Min - toMin;
+        double min = Math.Abs(bls.Begin) == double.MaxValue ? bls.Begin : bls.Begin - toMin;
         // Type 0 marks a start and type 1 an end. Start events come in segment order and so stay
         // sorted; end events are sorted too because each is an End plus toMax.
         events.Add(new XEvent(min, 0, enlargedSegment));
@@ -1602,15 +1602,15 @@ namespace zaldaNia.Layout
             if (currentCell == null)
             {
               currentBlseg = new BorderLineSegment(current, val, 0);
-              currentBlseg.SegmentCell = mSegments.AddLast(currentBlseg);
+              currentBlseg.Cell = mSegments.AddLast(currentBlseg);
             }
             else
             {
               currentBlseg = currentCell.Info;
-              currentBlseg.Min = current;
+              currentBlseg.Begin = current;
               currentBlseg.Value = val;
               currentBlseg.Slope = 0;
-              currentCell = currentCell.Next();
+              currentCell = currentCell.Next;
             }
           }
           current = xe.X;
@@ -1625,14 +1625,14 @@ namespace zaldaNia.Layout
         }
       }
       // Cells left over from the old line past the last written step are removed.
-      while (currentBlseg != null && currentBlseg.SegmentCell.Next() != null)
+      while (currentBlseg != null && currentBlseg.Cell.Next != null)
       {
-        mSegments.RemoveCell(currentBlseg.SegmentCell.Next());
+        mSegments.RemoveCell(currentBlseg.Cell.Next);
       }
 
       // The new end marker sits at the last event position, which is the widened domain end.
       var lastBlSeg = new BorderLineSegment(current, 0, 0);
-      lastBlSeg.SegmentCell = mSegments.AddLast(lastBlSeg);
+      lastBlSeg.Cell = mSegments.AddLast(lastBlSeg);
     }
 
     /// <summary>
@@ -1712,7 +1712,7 @@ namespace zaldaNia.Layout
       {
         // With no open intervals the sweep gives the neutral extreme value.
         double val = positive ? double.MinValue : double.MaxValue;
-        for (ListCell<XInterval> cell = intervals.FirstCell; cell != null; cell = cell.Next())
+        for (ListCell<XInterval> cell = intervals.FirstCell; cell != null; cell = cell.Next)
         {
           XInterval xInterval = cell.Info;
           if (positive && xInterval.yValue > val || !positive && xInterval.yValue < val)

@@ -25,5 +25,8 @@ namespace zaldaNia.Layout
 
     /// <summary>The caller's item for an edge of the layout graph.</summary>
     TEdge Edge(zaldaNia.Layout.Graph.Edge edge);
+
+    /// <summary>The target of one of the caller's edges.</summary>
+    TNode Target(TEdge edge);
   }
 }

@@ -62,7 +62,7 @@ namespace zaldaNia.Layout {
 		[CanBeNull]
 		public BorderLineSegment Next{
 			get {
-				ListCell<BorderLineSegment> nnc = Cell?.nmQ()?.nmQ();
+				ListCell<BorderLineSegment> nnc = Cell?.NextUnchecked()?.NextUnchecked();
 				if(nnc == null) {
 					return null;
 				} else {
@@ -142,24 +142,24 @@ namespace zaldaNia.Layout {
 			where TEdgeLabel : class {
 			// Sources are tried in a fixed precedence: edge comparisons, edge keys, target node
 			// comparisons, then target node keys. Null means no order was given.
-			if (outEdgeComparisons != null && outEdgeComparisons.iLu()) {
+			if (outEdgeComparisons != null && outEdgeComparisons.IsSpecified) {
 				return outEdgeComparisons;
 			}
-			IMapper<TEdge, IComparable> edgeComparables = outEdgeComparables?.HL7();
+			IMapper<TEdge, IComparable> edgeComparables = outEdgeComparables?.CreateMapping();
 			if (edgeComparables != null) {
 				return CreateComparisonMapping(e => edgeComparables[e]);
 			}
-			IMapper<TNode, Comparison<TNode>> nodeComparisons = targetNodeComparisons?.HL7();
+			IMapper<TNode, Comparison<TNode>> nodeComparisons = targetNodeComparisons?.CreateMapping();
 			if (nodeComparisons != null) {
 				// The comparison is looked up per source node and applied to the two edges' mapped
 				// nodes. A node without a comparison treats all its edges as equal.
 				return new ItemMapping<TNode, Comparison<TEdge>>(null) {
-					MapperFunction = n => (e1, e2) => nodeComparisons[n]?.Invoke(graph.MNoR(e1), graph.MNoR(e2)) ?? 0
+					MapperFunction = n => (e1, e2) => nodeComparisons[n]?.Invoke(graph.Target(e1), graph.Target(e2)) ?? 0
 				};
 			}
-			IMapper<TNode, IComparable> nodeComparables = targetNodeComparables?.HL7();
+			IMapper<TNode, IComparable> nodeComparables = targetNodeComparables?.CreateMapping();
 			if (nodeComparables != null) {
-				return CreateComparisonMapping(e => nodeComparables[graph.MNoR(e)]);
+				return CreateComparisonMapping(e => nodeComparables[graph.Target(e)]);
 			}
 			return null;
 		}
