@@ -482,6 +482,15 @@ namespace zaldaNia.Utils
       public void ToLast() => Cell = List.lastCell;
     }
 
+    /// <summary>A list that holds the one item.</summary>
+    public YList(T item)
+    {
+      AddLast(item);
+    }
+
+    /// <summary>An empty list that can't be changed.</summary>
+    public static IList<T> EmptyList => System.Array.Empty<T>();
+
     /// <summary>A forward iterator from the first cell on.</summary>
     internal aNN<T> hRY() => new CellIterator(firstCell);
 
