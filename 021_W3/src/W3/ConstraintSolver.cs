@@ -1,6 +1,6 @@
 namespace W3
 {
-	internal sealed class Constraint : System.IComparable
+	internal sealed class Constraint : qXeW, System.IComparable
 	{
 		internal readonly Variable left;
 		internal readonly Variable right;
@@ -245,6 +245,12 @@ namespace W3
 				// bypass this mapping and share heap 0.
 				return heaps[(int)(sbyte)constraint.GetPriority()];
 			}
+
+			void OXMW.Add(qXeW value) => Add((Constraint)value);
+
+			void OXMW.Remove(qXeW obj) => Remove((Constraint)obj);
+
+			qXeW OXMW.RNwt() => RNwt();
 		}
 	}
 
@@ -429,7 +435,7 @@ namespace W3
 
 		internal Constraint GetNextConstraint()
 		{
-			return queue.RNwt();
+			return (Constraint)queue.RNwt();
 		}
 
 		internal void AddConstraints(W3e<Constraint> newConstraints)
@@ -536,8 +542,8 @@ namespace W3
 
 		private void Swap(HeapItem first, HeapItem second)
 		{
-			items.P3c(first.GetIndex(), second);
-			items.P3c(second.GetIndex(), first);
+			items.v3w(first.GetIndex(), second);
+			items.v3w(second.GetIndex(), first);
 			int index = first.GetIndex();
 			first.SetIndex(second.GetIndex());
 			second.SetIndex(index);
@@ -623,7 +629,7 @@ namespace W3
 			// at the root.
 			HeapItem last = items.G39(items.S3H() - 1);
 			Swap(min, last);
-			y3p.N3F(items);
+			vu.HM(items);
 			SiftDown(last);
 			return min;
 		}
@@ -989,7 +995,7 @@ namespace W3
 			pending.K3x(rootFrame);
 			while (!pending.q3k())
 			{
-				TreeFrame frame = y3p.N3F(pending);
+				TreeFrame frame = vu.HM(pending);
 				if (frame != rootFrame)
 				{
 					AddVariable(frame.variable);
@@ -1017,7 +1023,7 @@ namespace W3
 			pending.K3x(rootFrame);
 			while (!pending.q3k())
 			{
-				TreeFrame frame = y3p.N3F(pending);
+				TreeFrame frame = vu.HM(pending);
 				if (frame != rootFrame)
 				{
 					postOrder.K3x(frame);
@@ -1027,7 +1033,7 @@ namespace W3
 			}
 			while (!postOrder.q3k())
 			{
-				TreeFrame frame = y3p.N3F(postOrder);
+				TreeFrame frame = vu.HM(postOrder);
 				TreeFrame parent = frame.parent;
 				// Example: a right child with subtree derivative 4 gives its edge a multiplier of
 				// 4. A left child with the same sum gives -4.
@@ -1072,7 +1078,7 @@ namespace W3
 			// cleared so the shared list starts empty next time.
 			while (!pending.q3k() && pathSearchVisitor.found == null)
 			{
-				TreeFrame frame = y3p.N3F(pending);
+				TreeFrame frame = vu.HM(pending);
 				pathSearchVisitor.current = frame;
 				pathSearchVisitor.target = to;
 				frame.variable.VisitNeighbors(frame.parentVariable, pathSearchVisitor);

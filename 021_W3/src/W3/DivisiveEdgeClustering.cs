@@ -14,7 +14,7 @@ namespace W3
     {
         private readonly EdgeBetweennessCalculator betweenness;
         private KXK4 mode;
-        private TXHM qualityMeasure;
+        private ClusteringQualityMeasure qualityMeasure;
         private int splitSize;
         private int minClusterCount;
         private int maxClusterCount;
@@ -151,7 +151,7 @@ namespace W3
             SetMaxClusterCount(2147483647);
             SetSplitSize(1);
             betweenness = new EdgeBetweennessCalculator();
-            qualityMeasure = TXHM.XXHx();
+            qualityMeasure = ClusteringQualityMeasure.CreateDefault();
             mode = KXK4.BXKz;
             protectLeafEdges = true;
             batchUpdate = false;
@@ -198,12 +198,12 @@ namespace W3
             SetMaxPathLength(2);
         }
 
-        internal TXHM GetQualityMeasure()
+        internal ClusteringQualityMeasure GetQualityMeasure()
         {
             return qualityMeasure;
         }
 
-        internal void SetQualityMeasure(TXHM measure)
+        internal void SetQualityMeasure(ClusteringQualityMeasure measure)
         {
             if (measure == null)
             {
@@ -384,7 +384,7 @@ namespace W3
                 queue.AddComponent(array2[i]);
             }
             // The unsplit connected components form the starting baseline.
-            ClusteringResult result = ClusteringResult.Create(graph, queue.GetComponentIds(), queue.GetComponentCount(), qualityMeasure.SNJ2(array, queue.GetComponentIds(), queue.GetComponentCount()));
+            ClusteringResult result = ClusteringResult.Create(graph, queue.GetComponentIds(), queue.GetComponentCount(), qualityMeasure.Evaluate(array, queue.GetComponentIds(), queue.GetComponentCount()));
             IMapper<Node, int> marks = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
             int num = 1;
             LayoutAbortController abortController = graph.Context.LayoutAbortController;
@@ -408,7 +408,7 @@ namespace W3
                 if (num2 == 2)
                 {
                     array2 = queue.SplitComponent(yList, marks);
-                    ClusteringResult result2 = ClusteringResult.Create(graph, queue.GetComponentIds(), queue.GetComponentCount(), qualityMeasure.SNJ2(array, queue.GetComponentIds(), queue.GetComponentCount()));
+                    ClusteringResult result2 = ClusteringResult.Create(graph, queue.GetComponentIds(), queue.GetComponentCount(), qualityMeasure.Evaluate(array, queue.GetComponentIds(), queue.GetComponentCount()));
                     // Reaching exactly the minimum cluster count is always accepted, even with
                     // lower quality. Beyond that, a split only replaces the best result when its
                     // quality is strictly higher.
@@ -427,7 +427,7 @@ namespace W3
             CopyValues(graph.Nodes, result.GetClusterIds(), clusterIds);
             queue.Dispose();
             // Every hidden edge is unhidden so the caller gets the graph back unchanged.
-            layoutGraphHider.jXAV(layoutGraphHider.HiddenEdges);
+            layoutGraphHider.UnhideEdges(layoutGraphHider.HiddenEdges);
             return result.GetClusterCount();
         }
 
@@ -554,7 +554,7 @@ namespace W3
         internal class BatchEdgeQueue : EdgeQueue
         {
             internal int removalsSinceUpdate;
-            internal readonly tXM<YList<Node>> pendingComponents;
+            internal readonly HashSet<YList<Node>> pendingComponents;
             internal int batchSize;
             private readonly DivisiveEdgeClustering clustering;
 
@@ -570,12 +570,12 @@ namespace W3
                 {
                     batchSize = (int)Math.Round((double)(graph.Edges.Count / 15f));
                 }
-                pendingComponents = new tXM<YList<Node>>(batchSize);
+                pendingComponents = new HashSet<YList<Node>>(batchSize);
             }
 
             internal override void Dispose()
             {
-                pendingComponents.IXP();
+                pendingComponents.Clear();
                 base.Dispose();
             }
 
@@ -589,7 +589,7 @@ namespace W3
             {
                 // A component being split is dropped from the pending set, since its halves are
                 // queued on their own.
-                pendingComponents.bXo(a);
+                pendingComponents.Remove(a);
                 return base.SplitComponent(a, marks);
             }
 
@@ -598,7 +598,7 @@ namespace W3
                 components[componentIds[a.First]] = a;
                 if (a.Count > Math.Max(clustering.splitSize, 1))
                 {
-                    pendingComponents.aXO(a);
+                    pendingComponents.Add(a);
                     // All pending components are re-scored together once enough removals have
                     // accumulated.
                     if (removalsSinceUpdate >= batchSize)
@@ -608,14 +608,14 @@ namespace W3
                             RecalculateComponent(pending);
                         }
                         removalsSinceUpdate = 0;
-                        pendingComponents.IXP();
+                        pendingComponents.Clear();
                         return;
                     }
                     return;
                 }
                 else
                 {
-                    pendingComponents.bXo(a);
+                    pendingComponents.Remove(a);
                     RemoveComponentEdges(a);
                 }
             }
@@ -632,7 +632,7 @@ namespace W3
             internal IMapper<Node, int> componentIds;
             internal int componentCount;
             internal List<YList<Node>> components;
-            private readonly B5C<Edge> queue;
+            private readonly MappedPriorityQueue<Edge> queue;
             private readonly IMapper<Edge, OXn<Edge>.CXI2> queueCells;
             private readonly DivisiveEdgeClustering owner;
 
@@ -642,7 +642,7 @@ namespace W3
                 this.graph = graph;
                 betweennessValues = graph.CreateEdgeDataMap<double>();
                 queueCells = graph.CreateEdgeDataMap<OXn<Edge>.CXI2>();
-                queue = new B5C<Edge>(graph.Edges.Count, queueCells);
+                queue = new MappedPriorityQueue<Edge>(graph.Edges.Count, queueCells);
                 componentIds = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
                 componentCount = 0;
                 components = new List<YList<Node>>();
@@ -650,7 +650,7 @@ namespace W3
 
             internal virtual void Dispose()
             {
-                queue.ryu();
+                queue.Dispose();
                 graph.DisposeDataMap<double>(betweennessValues);
                 graph.DisposeDataMap<OXn<Edge>.CXI2>(queueCells);
                 graph = null;
@@ -672,7 +672,7 @@ namespace W3
                     {
                         for (Edge edge = node2.aX3P; edge != null; edge = edge.Next)
                         {
-                            queue.i5z(edge, -betweennessValues[edge]);
+                            queue.Add(edge, -betweennessValues[edge]);
                         }
                     }
                 }
@@ -749,10 +749,10 @@ namespace W3
             {
                 if (owner.protectLeafEdges && IsLeafEdge(edge))
                 {
-                    queue.qyX(edge, double.MaxValue);
+                    queue.ChangePriority(edge, double.MaxValue);
                     return;
                 }
-                queue.qyX(edge, -betweennessValues[edge]);
+                queue.ChangePriority(edge, -betweennessValues[edge]);
             }
 
             internal void RemoveComponentEdges(YList<Node> a)
@@ -761,7 +761,7 @@ namespace W3
                 {
                     for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
                     {
-                        queue.ky3(edge);
+                        queue.Remove(edge);
                     }
                 }
             }
@@ -783,7 +783,7 @@ namespace W3
                     {
                         if (!edge.Equals(a))
                         {
-                            queue.qyX(edge, double.MaxValue);
+                            queue.ChangePriority(edge, double.MaxValue);
                         }
                     }
                     if (a.Target.Degree == 2)
@@ -792,7 +792,7 @@ namespace W3
                         {
                             if (!edge2.Equals(a))
                             {
-                                queue.qyX(edge2, double.MaxValue);
+                                queue.ChangePriority(edge2, double.MaxValue);
                             }
                         }
                     }
@@ -801,13 +801,13 @@ namespace W3
 
             internal virtual Edge RemoveNextEdge()
             {
-                Edge edge = queue.Jyy();
+                Edge edge = queue.RemoveMin();
                 // Leaf edges are re-inserted with the maximum key until a non-leaf edge is found,
                 // or until only protected edges remain.
                 while (owner.protectLeafEdges && (IsLeafEdge(edge) && HasCandidates()))
                 {
-                    queue.i5z(edge, double.MaxValue);
-                    edge = queue.Jyy();
+                    queue.Add(edge, double.MaxValue);
+                    edge = queue.RemoveMin();
                 }
                 ProtectChainEdges(edge);
                 return edge;
@@ -817,7 +817,7 @@ namespace W3
             {
                 // A minimum key of 1 or more means only protected or zero-betweenness edges are
                 // left, so no removal is worthwhile.
-                return !queue.Empty && queue.nyM() < 1.0;
+                return !queue.Empty && queue.GetMinPriority() < 1.0;
             }
 
             internal bool IsLeafEdge(Edge edge)
@@ -840,7 +840,7 @@ namespace W3
                 return componentIds;
             }
 
-            internal B5C<Edge> GetQueue()
+            internal MappedPriorityQueue<Edge> GetQueue()
             {
                 return queue;
             }

@@ -58,7 +58,7 @@ namespace W3
 				owner = source;
 				// Cursor is taken once at construction, so nodes added after that are not part of
 				// this walk.
-				cursor = owner.o2rC.AXLM();
+				cursor = owner.o2rC.Nodes.GetCursor();
 			}
 			public bool HasNext
 			{
