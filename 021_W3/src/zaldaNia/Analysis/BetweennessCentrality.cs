@@ -28,7 +28,7 @@ namespace zaldaNia.Analysis
 
             IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Node, int> distances = W3.ArrayMappers.CreateNodeMapper<int>(new int[numOfVertices]);
-            IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
+            IMapper<Node, List<object>> preds = W3.ArrayMappers.CreateNodeMapper<List<object>>(new List<object>[numOfVertices]);
             IMapper<Node, double> sigma = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
 
             // One full breadth-first search and accumulation is run for each node as the source.
@@ -61,12 +61,12 @@ namespace zaldaNia.Analysis
                 }
 
                 // Step 2: Find all shortest paths
-                ArrayQueue<Node> Q = new ArrayQueue<Node>(numOfVertices);
-                Q.Enqueue(s);
+                lg1<Node> Q = new lg1<Node>(numOfVertices);
+                Q.agx(s);
 
                 while (!Q.Empty)
                 {
-                    Node v = Q.Dequeue();
+                    Node v = Q.BgR();
 
                     S.Add(v);
 
@@ -77,7 +77,7 @@ namespace zaldaNia.Analysis
                         // first time visited?
                         if (distances[tgt] < 0)
                         {
-                            Q.Enqueue(tgt);
+                            Q.agx(tgt);
                             // A node's distance is fixed the first time it is reached.
                             // Breadth-first order guarantees that this first distance is the
                             // shortest, so no later visit changes it.
@@ -115,7 +115,7 @@ namespace zaldaNia.Analysis
                             // first time visited?
                             if (distances[src] < 0)
                             {
-                                Q.Enqueue(src);
+                                Q.agx(src);
                                 distances[src] = distances[v] + 1;
                             }
                             // Shortest path to v used to acces w ?
@@ -136,13 +136,13 @@ namespace zaldaNia.Analysis
                 } // while(!Q.Empty)
 
                 // Step 3: Accumulation
-                while (!ListUtil.IsEmpty(S))
+                while (S.Count != 0)
                 {
                     double d;
                     // Nodes are taken off S in the reverse order of their discovery, so every node
                     // farther from s has already passed its dependency to its predecessors before
                     // this node's own dependency is read.
-                    Node w = ListUtil.RemoveLast(S);
+                    Node w = vu.HM(S);
                     IList<object> l = preds[w];
                     for (int p = l.Count; p != 0; p--)
                     {
@@ -196,13 +196,13 @@ namespace zaldaNia.Analysis
             int numOfVertices = graph.Nodes.Count;
 
             IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
-            IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
+            IMapper<Node, List<object>> preds = W3.ArrayMappers.CreateNodeMapper<List<object>>(new List<object>[numOfVertices]);
             IMapper<Node, double> distances = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Node, double> sigma = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Node, bool> _visited = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[numOfVertices]);
 
             // Step 0: Prepare priority queue
-            Heap heap = new Heap(graph);
+            NodePriorityQueue heap = new NodePriorityQueue(graph);
 
             foreach (Node s in graph.Nodes)
             {
@@ -224,7 +224,7 @@ namespace zaldaNia.Analysis
                 // predecessor of some other node.
                 _visited[s] = true;
 
-                heap.Initialize();
+                heap.Clear();
 
                 // The neighbours of s are seeded straight from its edges, with s as their only
                 // predecessor so far. Each one reaches the heap with the edge weight as its
@@ -264,7 +264,7 @@ namespace zaldaNia.Analysis
                     // The smallest tentative distance is final when it is extracted, because every
                     // edge weight is at least EPS. The node's distance is the one stored in
                     // distances.
-                    Node v = heap.ExtractMin();
+                    Node v = heap.RemoveMin();
                     double dist_v = distances[v];
                     S.Add(v);
                     _visited[v] = true;
@@ -373,7 +373,7 @@ namespace zaldaNia.Analysis
 
             IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Node, int> distances = W3.ArrayMappers.CreateNodeMapper<int>(new int[numOfVertices]);
-            IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
+            IMapper<Node, List<object>> preds = W3.ArrayMappers.CreateNodeMapper<List<object>>(new List<object>[numOfVertices]);
             IMapper<Edge, double> contrib = W3.ArrayMappers.CreateEdgeMapper<double>(new double[graph.Edges.Count]);
             // contrib keeps each edge's share only for the current step. The running total lives
             // in the caller's edgeMeasures, which must start at zero.
@@ -404,12 +404,12 @@ namespace zaldaNia.Analysis
                 }
 
                 // Step 2: Find all shortest paths
-                ArrayQueue<Node> Q = new ArrayQueue<Node>(numOfVertices);
-                Q.Enqueue(s);
+                lg1<Node> Q = new lg1<Node>(numOfVertices);
+                Q.agx(s);
 
                 while (!Q.Empty)
                 {
-                    Node v = Q.Dequeue();
+                    Node v = Q.BgR();
 
                     S.Add(v);
 
@@ -420,7 +420,7 @@ namespace zaldaNia.Analysis
                         // first time visited?
                         if (distances[tgt] < 0)
                         {
-                            Q.Enqueue(tgt);
+                            Q.agx(tgt);
                             distances[tgt] = distances[v] + 1;
                         }
                         // Shortest path to v used to acces w ?
@@ -450,7 +450,7 @@ namespace zaldaNia.Analysis
                             // first time visited?
                             if (distances[src] < 0)
                             {
-                                Q.Enqueue(src);
+                                Q.agx(src);
                                 distances[src] = distances[v] + 1;
                             }
                             // Shortest path to v used to acces w ?
@@ -471,9 +471,9 @@ namespace zaldaNia.Analysis
                 } // while(!Q.Empty)
 
                 // Step 3: Accumulation
-                while (!ListUtil.IsEmpty(S))
+                while (S.Count != 0)
                 {
-                    Node w = ListUtil.RemoveLast(S);
+                    Node w = vu.HM(S);
                     IList<object> l = preds[w];
                     // With the edge stored, undirected mode still works: Opposite gives the
                     // predecessor whether w is the target or the source of the edge.
@@ -510,7 +510,7 @@ namespace zaldaNia.Analysis
             // edge variants distances up to 0.01 apart are treated as equal shortest paths.
             double EPSILON = 0.01;
             IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
-            IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
+            IMapper<Node, List<object>> preds = W3.ArrayMappers.CreateNodeMapper<List<object>>(new List<object>[numOfVertices]);
             IMapper<Node, double> delta = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Node, double> distances = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Node, double> nodeWeights = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
@@ -519,7 +519,7 @@ namespace zaldaNia.Analysis
             IMapper<Edge, double> contribution = W3.ArrayMappers.CreateEdgeMapper<double>(new double[graph.Edges.Count]);
 
             // Step 0: Prepare priority queue
-            Heap heap = new Heap(graph);
+            NodePriorityQueue heap = new NodePriorityQueue(graph);
 
             foreach (Node s in graph.Nodes)
             {
@@ -553,7 +553,7 @@ namespace zaldaNia.Analysis
                     }
                 }
 
-                heap.Initialize();
+                heap.Clear();
                 for (Edge e = s.aX3P; e != null; e = e.Next)
                 {
                     Node target = e.Target;
@@ -568,13 +568,13 @@ namespace zaldaNia.Analysis
                     // distance and adds one more predecessor edge, so parallel edges all count as
                     // shortest.
                     nodeWeights[target] = getWeight(edgeWeight, e);
-                    if (!heap.contains(target))
+                    if (!heap.Contains(target))
                     {
-                        heap.BubbleUp(target, nodeWeights[target]);
+                        heap.Add(target, nodeWeights[target]);
                     }
                     else
                     {
-                        heap.RebubbleUp(target, nodeWeights[target]);
+                        heap.DecreasePriority(target, nodeWeights[target]);
                     }
                     preds[target].Add(e);
                 }
@@ -584,13 +584,13 @@ namespace zaldaNia.Analysis
                     {
                         Node source = e.Source;
                         nodeWeights[source] = getWeight(edgeWeight, e);
-                        if (!heap.contains(source))
+                        if (!heap.Contains(source))
                         {
-                            heap.BubbleUp(source, nodeWeights[source]);
+                            heap.Add(source, nodeWeights[source]);
                         }
                         else
                         {
-                            heap.RebubbleUp(source, nodeWeights[source]);
+                            heap.DecreasePriority(source, nodeWeights[source]);
                         }
                         preds[source].Add(e);
                     }
@@ -598,7 +598,7 @@ namespace zaldaNia.Analysis
                 S.Add(s);
                 while (!heap.Empty)
                 {
-                    Node v = heap.ExtractMin();
+                    Node v = heap.RemoveMin();
                     S.Add(v);
 
                     // The tentative distance is copied into distances only at extraction, so
@@ -642,13 +642,13 @@ namespace zaldaNia.Analysis
                             else if (alt < dist)
                             {
                                 nodeWeights[tgt] = alt;
-                                if (!heap.contains(tgt))
+                                if (!heap.Contains(tgt))
                                 {
-                                    heap.BubbleUp(tgt, nodeWeights[tgt]);
+                                    heap.Add(tgt, nodeWeights[tgt]);
                                 }
                                 else
                                 {
-                                    heap.RebubbleUp(tgt, nodeWeights[tgt]);
+                                    heap.DecreasePriority(tgt, nodeWeights[tgt]);
                                 }
                                 List<object> lst = preds[tgt];
                                 lst.Clear();
@@ -680,13 +680,13 @@ namespace zaldaNia.Analysis
                                 else if (alt < dist)
                                 {
                                     nodeWeights[src] = alt;
-                                    if (!heap.contains(src))
+                                    if (!heap.Contains(src))
                                     {
-                                        heap.BubbleUp(src, nodeWeights[src]);
+                                        heap.Add(src, nodeWeights[src]);
                                     }
                                     else
                                     {
-                                        heap.RebubbleUp(src, nodeWeights[src]);
+                                        heap.DecreasePriority(src, nodeWeights[src]);
                                     }
                                     List<object> lst = preds[src];
                                     lst.Clear();
@@ -740,7 +740,7 @@ namespace zaldaNia.Analysis
             // equal.
             IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Node, int> distances = W3.ArrayMappers.CreateNodeMapper<int>(new int[numOfVertices]);
-            IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
+            IMapper<Node, List<object>> preds = W3.ArrayMappers.CreateNodeMapper<List<object>>(new List<object>[numOfVertices]);
             IMapper<Node, double> delta = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Edge, double> contrib = W3.ArrayMappers.CreateEdgeMapper<double>(new double[graph.Edges.Count]);
             IMapper<Node, double> sigma = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
@@ -771,12 +771,12 @@ namespace zaldaNia.Analysis
                 }
 
                 // Step 2: Find all shortest paths
-                ArrayQueue<Node> Q = new ArrayQueue<Node>(numOfVertices);
-                Q.Enqueue(s);
+                lg1<Node> Q = new lg1<Node>(numOfVertices);
+                Q.agx(s);
 
                 while (!Q.Empty)
                 {
-                    Node v = Q.Dequeue();
+                    Node v = Q.BgR();
 
                     S.Add(v);
 
@@ -787,7 +787,7 @@ namespace zaldaNia.Analysis
                         // first time visited?
                         if (distances[tgt] < 0)
                         {
-                            Q.Enqueue(tgt);
+                            Q.agx(tgt);
                             distances[tgt] = distances[v] + 1;
                         }
                         // Shortest path to v used to acces w ?
@@ -814,7 +814,7 @@ namespace zaldaNia.Analysis
                             // first time visited?
                             if (distances[src] < 0)
                             {
-                                Q.Enqueue(src);
+                                Q.agx(src);
                                 distances[src] = distances[v] + 1;
                             }
                             // Shortest path to v used to acces w ?
@@ -835,9 +835,9 @@ namespace zaldaNia.Analysis
                 } // while(!Q.Empty)
 
                 // Step 3: Accumulation
-                while (!ListUtil.IsEmpty(S))
+                while (S.Count != 0)
                 {
-                    Node w = ListUtil.RemoveLast(S);
+                    Node w = vu.HM(S);
                     IList<object> l = preds[w];
                     for (int p = l.Count - 1; p >= 0; p--)
                     {
@@ -893,7 +893,7 @@ namespace zaldaNia.Analysis
             double tempResultNodes, newDist, newAltDistance;
             IMapper<Node, double> dependency = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Node, double> distances = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
-            IMapper<Node, List<object>> preds = DataMaps.CreateNodeMap<List<object>>(new List<object>[numOfVertices]);
+            IMapper<Node, List<object>> preds = W3.ArrayMappers.CreateNodeMapper<List<object>>(new List<object>[numOfVertices]);
             IMapper<Node, double> delta = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Node, double> nodeWeights = W3.ArrayMappers.CreateNodeMapper<double>(new double[numOfVertices]);
             IMapper<Node, bool> _visited = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[numOfVertices]);
@@ -901,7 +901,7 @@ namespace zaldaNia.Analysis
             IMapper<Edge, double> contribution = W3.ArrayMappers.CreateEdgeMapper<double>(new double[graph.Edges.Count]);
 
             // Step 0: Prepare priority queue
-            Heap heap = new Heap(graph);
+            NodePriorityQueue heap = new NodePriorityQueue(graph);
 
             foreach (Node s in graph.Nodes)
             {
@@ -932,7 +932,7 @@ namespace zaldaNia.Analysis
                     }
                 }
 
-                heap.Initialize();
+                heap.Clear();
                 for (Edge e = s.aX3P; e != null; e = e.Next)
                 {
                     Node target = e.Target;
@@ -945,13 +945,13 @@ namespace zaldaNia.Analysis
                             "Edge weight between " + s + " and " + target + " overflows double");
                     }
                     nodeWeights[target] = getWeight(edgeWeight, e);
-                    if (!heap.contains(target))
+                    if (!heap.Contains(target))
                     {
-                        heap.BubbleUp(target, nodeWeights[target]);
+                        heap.Add(target, nodeWeights[target]);
                     }
                     else
                     {
-                        heap.RebubbleUp(target, nodeWeights[target]);
+                        heap.DecreasePriority(target, nodeWeights[target]);
                     }
                     preds[target].Add(e);
                 }
@@ -961,13 +961,13 @@ namespace zaldaNia.Analysis
                     {
                         Node source = e.Source;
                         nodeWeights[source] = getWeight(edgeWeight, e);
-                        if (!heap.contains(source))
+                        if (!heap.Contains(source))
                         {
-                            heap.BubbleUp(source, nodeWeights[source]);
+                            heap.Add(source, nodeWeights[source]);
                         }
                         else
                         {
-                            heap.RebubbleUp(source, nodeWeights[source]);
+                            heap.DecreasePriority(source, nodeWeights[source]);
                         }
                         preds[source].Add(e);
                     }
@@ -975,7 +975,7 @@ namespace zaldaNia.Analysis
                 S.Add(s);
                 while (!heap.Empty)
                 {
-                    Node v = heap.ExtractMin();
+                    Node v = heap.RemoveMin();
                     S.Add(v);
 
                     // The distance becomes final only when the node leaves the heap. Until then it
@@ -1016,13 +1016,13 @@ namespace zaldaNia.Analysis
                             else if (newAltDistance < newDist)
                             {
                                 nodeWeights[tgt] = newAltDistance;
-                                if (!heap.contains(tgt))
+                                if (!heap.Contains(tgt))
                                 {
-                                    heap.BubbleUp(tgt, nodeWeights[tgt]);
+                                    heap.Add(tgt, nodeWeights[tgt]);
                                 }
                                 else
                                 {
-                                    heap.RebubbleUp(tgt, nodeWeights[tgt]);
+                                    heap.DecreasePriority(tgt, nodeWeights[tgt]);
                                 }
                                 List<object> lst = preds[tgt];
                                 lst.Clear();
@@ -1054,13 +1054,13 @@ namespace zaldaNia.Analysis
                                 else if (newAltDistance < newDist)
                                 {
                                     nodeWeights[src] = newAltDistance;
-                                    if (!heap.contains(src))
+                                    if (!heap.Contains(src))
                                     {
-                                        heap.BubbleUp(src, nodeWeights[src]);
+                                        heap.Add(src, nodeWeights[src]);
                                     }
                                     else
                                     {
-                                        heap.RebubbleUp(src, nodeWeights[src]);
+                                        heap.DecreasePriority(src, nodeWeights[src]);
                                     }
                                     List<object> lst = preds[src];
                                     lst.Clear();
@@ -1073,9 +1073,9 @@ namespace zaldaNia.Analysis
                 } // while(!heap.Empty)
 
                 // Step 3: Accumulation
-                while (!ListUtil.IsEmpty(S))
+                while (S.Count != 0)
                 {
-                    Node w = ListUtil.RemoveLast(S);
+                    Node w = vu.HM(S);
                     IList<object> l = preds[w];
                     for (int p = l.Count - 1; p >= 0; p--)
                     {
@@ -1120,17 +1120,17 @@ namespace zaldaNia.Analysis
             }
         }
         
-        private static void updateHeap(Heap heap, Node n, double newDist)
+        private static void updateHeap(NodePriorityQueue heap, Node n, double newDist)
         {
             // A node already in the heap has its key changed in place rather than being inserted a
             // second time, so each node appears in the heap at most once per source.
-            if(heap.contains(n))
+            if(heap.Contains(n))
             {
-                heap.RebubbleUp(n, newDist);
+                heap.DecreasePriority(n, newDist);
             }
             else
             {
-                heap.BubbleUp(n, newDist);
+                heap.Add(n, newDist);
             }
         }
         
