@@ -37,23 +37,23 @@ namespace W3
       if (this.hasSpecialGroupNode)
       {
         var fromSource = currentRequest.eWcv();
-        var specialNode = currentRequest.HWcb();
+        var specialNode = currentRequest.GetMergeInfo();
         var groupCells = Configuration.lW9D().JWSu(specialNode.fWuZ());
         this.groupNodeCells = new HashSet<PartitionCell>(groupCells);
         if (fromSource)
         {
-          Context.iW9b();
+          Context.ResetSourceCells();
         }
         else
         {
-          Context.jW99();
+          Context.ResetTargetCells();
         }
         var partition = Configuration.Partition;
         var candidate = specialNode.bWuC;
         // With no fixed candidate, or a fixed exit side, the path may start or end in any cell
         // next to the group cells. Visited begins with the group cells, so the group's own cells
         // are never added.
-        if (candidate == null || !(candidate.fjt()) || specialNode.uWu4())
+        if (candidate == null || !(candidate.IsConcrete) || specialNode.uWu4())
         {
           var visited = new HashSet<PartitionCell>(groupCells);
           if (specialNode.uWu4())
@@ -169,7 +169,7 @@ namespace W3
     /// routing. Otherwise it maps each edge between a group and one of its descendants to a wrapper
     /// of that group, checking the source first.
     /// </summary>
-    internal static IMapper<LayoutEdge, sWuI> nWuw(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, yWje group)
+    internal static IMapper<LayoutEdge, sWuI> nWuw(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData group)
     {
       var defaultDescriptor = edgeRouter.DefaultEdgeDescriptor;
       if (!group.iWj9() && !defaultDescriptor.DirectGroupContentEdgeRouting)
@@ -253,7 +253,7 @@ namespace W3
       var offset = portRelativeLocation - bounds.GetCenter();
       return new List<LayoutPortCandidate>
       {
-        otherCandidate.hja(offset)
+        otherCandidate.WithOffset(offset)
       };
     }
 
@@ -273,7 +273,7 @@ namespace W3
         x = side == PortSides.Left ? -bounds.Width * 0.5 : bounds.Width * 0.5;
         y = candidate.Offset.Y;
       }
-      return candidate.hja(new PointD(x, y));
+      return candidate.WithOffset(new PointD(x, y));
     }
 
     /// <summary>
@@ -311,7 +311,7 @@ namespace W3
       {
         throw new InvalidOperationException("Did not find PortCandidate");
       }
-      if (groupNodeCandidate.fjt())
+      if (groupNodeCandidate.IsConcrete)
       {
         var side = GetBorderSide(specialPortGroupNode.fWuZ().Layout.Bounds, group, groupNodeCandidate, fromSourceToTarget);
         specialPortGroupNode.YWRW(side);
@@ -400,28 +400,28 @@ namespace W3
       return false;
     }
 
-    internal static void TWu9(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter, yWje group, IMapper<LayoutEdge, sWuI> edgeToSpecialNode, bool addGroupsAsObstacles)
+    internal static void TWu9(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData group, IMapper<LayoutEdge, sWuI> edgeToSpecialNode, bool addGroupsAsObstacles)
     {
       var routerData = edgeRouter.iNGF;
       var obstacleContext = routerData.WWSP;
       foreach (var edge in graph.Edges)
       {
-        if (group.jWwE(edge))
+        if (group.IsHierarchicalEdge(edge))
         {
-          var request = group.nWwY(edge, routerData);
+          var request = group.GetRouteProcess(edge, routerData);
           var cell = edgeToSpecialNode == null ?
             null :
             edgeToSpecialNode[edge];
           if (cell != null)
           {
-            var cost = group.GWjc(edge).EdgeRouterCosts.PortCrossingCost;
+            var cost = group.GetEdgeDescriptor(edge).EdgeRouterCosts.PortCrossingCost;
             foreach (var path in request.gWPL())
             {
               // Only paths whose end at the group node is related by yDY to the opposite end's
               // bounds are handled here.
               if (path.Source.Data == cell.fWuZ() && SSU.yDY(path.Source.Bounds, path.Target.Bounds))
               {
-                AssignGroupNodeCandidate(cell, path.JWcj(), true);
+                AssignGroupNodeCandidate(cell, path.GetPortCandidateInfo(), true);
                 var sourceCandidate = cell.bWuC;
                 if (sourceCandidate != null)
                 {
@@ -434,7 +434,7 @@ namespace W3
                 {
                   continue;
                 }
-                AssignGroupNodeCandidate(cell, path.JWcj(), false);
+                AssignGroupNodeCandidate(cell, path.GetPortCandidateInfo(), false);
                 var targetCandidate = cell.bWuC;
                 if (targetCandidate != null)
                 {
@@ -444,7 +444,7 @@ namespace W3
               path.CWcK(cell);
               var candidate = cell.bWuC;
               // Nodes with a fixed exit side get no port obstacle.
-              if (addGroupsAsObstacles && candidate != null && candidate.fjt() && !(cell.uWu4()) && obstacleContext != null)
+              if (addGroupsAsObstacles && candidate != null && candidate.IsConcrete && !(cell.uWu4()) && obstacleContext != null)
               {
                 var node = path.Source.Data == cell.fWuZ() ? path.Source : path.Target;
                 var location = GetPortLocation(node, candidate);
@@ -512,7 +512,7 @@ namespace W3
         }
         else
         {
-          request.ENGa(candidates);
+          request.SetTargetPortCandidates(candidates);
         }
       }
       else
@@ -523,7 +523,7 @@ namespace W3
         }
         else
         {
-          request.CNGc(candidates);
+          request.SetSourcePortCandidates(candidates);
         }
       }
     }
@@ -533,13 +533,13 @@ namespace W3
     /// routes between the obstacle and the group node, and the original request is rewired to start
     /// or end at the obstacle border.
     /// </summary>
-    private static PathSearchRequest CreatePortObstacleRequest(PathSearchRequest request, gWS3 edgeRouter, dWRh edgeRouterContext, yWje layoutGroup, LayoutPortCandidate obstacleCandidate, LayoutEdge edge, bool fromSourceToTarget)
+    private static PathSearchRequest CreatePortObstacleRequest(PathSearchRequest request, gWS3 edgeRouter, dWRh edgeRouterContext, zaldaNia.Layout.Internal.EdgeRoutingData layoutGroup, LayoutPortCandidate obstacleCandidate, LayoutEdge edge, bool fromSourceToTarget)
     {
       var obstacle = fromSourceToTarget ? request.Source : request.Target;
       var location = GetPortLocation(obstacle, obstacleCandidate);
       var rect = CreatePortObstacleBounds(obstacle, location);
       var portObstacle = edgeRouter.kWSM(rect, new CWuD.T5o4());
-      var cost = layoutGroup.GWjc(edge).EdgeRouterCosts.PortCrossingCost;
+      var cost = layoutGroup.GetEdgeDescriptor(edge).EdgeRouterCosts.PortCrossingCost;
       portObstacle.Cost = cost;
       edgeRouterContext.sWey(portObstacle, edgeRouter.MWS1());
       PathSearchRequest copyRequest;
@@ -565,12 +565,12 @@ namespace W3
       if (fromSourceToTarget)
       {
         var sourceCandidates = new List<LayoutPortCandidate> { portObstacleCandidate };
-        request.ENGa(sourceCandidates);
+        request.SetTargetPortCandidates(sourceCandidates);
       }
       else
       {
         var targetCandidates = new List<LayoutPortCandidate> { portObstacleCandidate };
-        request.CNGc(targetCandidates);
+        request.SetSourcePortCandidates(targetCandidates);
       }
       return copyRequest;
     }
@@ -623,7 +623,7 @@ namespace W3
 
     private static LayoutPortCandidate ProcessGroupCandidates(oWPy structure, PathSearchRequest request, LayoutGraphGrouping grouping, bool fromSourceToTarget)
     {
-      if (fromSourceToTarget && !request.rWcJ() || !fromSourceToTarget && !request.yWcT())
+      if (fromSourceToTarget && !request.IsSourceOriginal() || !fromSourceToTarget && !request.IsTargetOriginal())
       {
         return null;
       }
@@ -632,7 +632,7 @@ namespace W3
       {
         return null;
       }
-      var groupInfo = request.JWcj();
+      var groupInfo = request.GetPortCandidateInfo();
       if (!(groupInfo.JWqP(fromSourceToTarget)))
       {
         return null;
@@ -644,7 +644,7 @@ namespace W3
       var needsEdgeChange = false;
       foreach (var candidate in groupInfo.TWqx(fromSourceToTarget))
       {
-        if (!(candidate.fjt()))
+        if (!(candidate.IsConcrete))
         {
           continue;
         }
@@ -727,7 +727,7 @@ namespace W3
     /// </summary>
     internal static bool jWuV(RectD groupBounds, cWq2 group, LayoutPortCandidate candidate, bool fromSource)
     {
-      return candidate.fjt() && !(NWG9.yWGh(groupBounds, candidate) || IsOnAllowedBorderSide(groupBounds, group, candidate, fromSource));
+      return candidate.IsConcrete && !(NWG9.yWGh(groupBounds, candidate) || IsOnAllowedBorderSide(groupBounds, group, candidate, fromSource));
     }
 
     private static PointD GetPortLocation(RoutingObstacle node, LayoutPortCandidate candidate)

@@ -150,7 +150,7 @@ namespace W3
             base.Initialize(configuration);
             // All grouping work below is skipped when the routing data reports grouping off, and
             // edgeToGroup then stays null.
-            edgeGroupingEnabled = configuration.LW9S().rWjv();
+            edgeGroupingEnabled = configuration.LW9S().HasBorderedNetworks();
             if (edgeGroupingEnabled)
             {
                 // init lookups
@@ -182,10 +182,10 @@ namespace W3
         {
             LayoutGraph graph = Configuration.Graph;
             Myk<EdgeGroup, EdgeGroup> groups = new Myk<EdgeGroup, EdgeGroup>();
-            yWje routingData = Configuration.LW9S();
+            zaldaNia.Layout.Internal.EdgeRoutingData routingData = Configuration.LW9S();
             foreach (Edge edge in graph.Edges)
             {
-                SWMa groupingEdgeDescriptor = routingData.OWw5(edge);
+                SWMa groupingEdgeDescriptor = routingData.GetBorderedNetwork(edge);
                 if (groupingEdgeDescriptor != null && !groupingEdgeDescriptor.kWMF())
                 {
                     // Grouped by source, so this is never a target group. A temporary instance is
@@ -214,7 +214,7 @@ namespace W3
                 {
                     // The wrapper redirects the minimum first segment length to the group, so
                     // every edge of the group reads and writes one shared value.
-                    routingData.AWjq(edge, new GroupEdgeDescriptor(this, edgeDescriptor, edge));
+                    routingData.MapEdgeDescriptor(edge, new GroupEdgeDescriptor(this, edgeDescriptor, edge));
                 }
             }
         }
@@ -376,7 +376,7 @@ namespace W3
                 for (int i = 0; i < group.Edges.Count; i++)
                 {
                     Edge edge = group.Edges[i];
-                    PathSearchResult result = Context.MW9I().AWac(edge);
+                    PathSearchResult result = Context.GetPathSearchResults().AWac(edge);
                     if (result == null || !adjustedEntrances.ContainsKey(result))
                         continue;
                     {
@@ -428,7 +428,7 @@ namespace W3
                 List<EdgePath> remaining = new List<EdgePath>(group.Edges.Count);
                 for (int i = 0; i < group.Edges.Count; i++) {
                     Edge edge = group.Edges[i];
-                    PathSearchResult result = Context.MW9I().AWac(edge);
+                    PathSearchResult result = Context.GetPathSearchResults().AWac(edge);
                     if (result == null) {
                         result = Context.KW9C().nWt1(edge);
                     }
@@ -505,7 +505,7 @@ namespace W3
         /// </summary>
         protected internal override double CalculateStartEntranceCost(CellEntrance entrance)
         {
-            if (currentGroup != null && Context.CurrentRequest.rWcJ() && !Y7L.E7o(currentGroup.Entrances) && !currentGroup.EntranceSet.Contains(entrance))
+            if (currentGroup != null && Context.CurrentRequest.IsSourceOriginal() && !Y7L.E7o(currentGroup.Entrances) && !currentGroup.EntranceSet.Contains(entrance))
             {
                 return Context.CurrentEdgeDescriptor.EdgeRouterCosts.InvalidEdgeGroupingCost;
             }
@@ -539,7 +539,7 @@ namespace W3
         /// </summary>
         private void UpdateGroupEntrances()
         {
-            PathSearchResult result = Context.MW9I().AWac(Context.CurrentEdge);
+            PathSearchResult result = Context.GetPathSearchResults().AWac(Context.CurrentEdge);
             if (result == null)
             {
                 return;
@@ -598,7 +598,7 @@ namespace W3
         /// </summary>
         private void CollectPathEntrances(IList<CellEntrance> entrances, Myk<CellEntrance, CellEntrance> pathEntrances)
         {
-            PathSearchResult result = Context.MW9I().AWac(Context.CurrentEdge);
+            PathSearchResult result = Context.GetPathSearchResults().AWac(Context.CurrentEdge);
             if (result == null)
             {
                 return;

@@ -36,8 +36,8 @@ namespace W3
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.EdgeLabel, bool> mixed = graph.Context.GetItemData<bool>(MixedLabelDataKey);
 			foreach (zaldaNia.Layout.Graph.Edge edge in graph.Edges)
 			{
-				// Edges that the configuration's jWwE check selects add no label obstacles.
-				if (configuration.LW9S().jWwE(edge))
+				// Edges that the configuration's IsHierarchicalEdge check selects add no label obstacles.
+				if (configuration.LW9S().IsHierarchicalEdge(edge))
 				{
 					continue;
 				}
@@ -114,8 +114,8 @@ namespace W3
 			// zero cost.
 			if (labels.Count > 0)
 			{
-				cell.rWbq<IList<object>>(PartitionCell.sWau, labels);
-				cell.rWbq<IList<double>>(PartitionCell.JWaR, overlapLength);
+				cell.SetContextData<IList<object>>(PartitionCell.ObjectsKey, labels);
+				cell.SetContextData<IList<double>>(PartitionCell.SecondaryValuesKey, overlapLength);
 			}
 		}
 
@@ -126,8 +126,8 @@ namespace W3
 		{
 			// Both keys are removed even when label crossing is off, which leaves no stale lists
 			// on reused cells.
-			cell.XWbF<IList<object>>(PartitionCell.sWau);
-			cell.XWbF<IList<double>>(PartitionCell.JWaR);
+			cell.RemoveContextData<IList<object>>(PartitionCell.ObjectsKey);
+			cell.RemoveContextData<IList<double>>(PartitionCell.SecondaryValuesKey);
 		}
 
 		/// <summary>

@@ -24,7 +24,7 @@ namespace W3
         /// </summary>
         private static readonly ValueDataKey<V7Hm> InstanceDataKey = bXdP.BX2O;
 
-        private readonly w7l8 groupLayers;
+        private readonly GroupingSupport groupLayers;
 
         private readonly IMapper<Edge, EQJ[]> edgeLabels;
 
@@ -75,7 +75,7 @@ namespace W3
         private IMapper<Edge, bool>
             hasDetour;
 
-        internal V7Hm(w7l8 groupLayers, IMapper<Edge, EQJ[]> edgeLabels)
+        internal V7Hm(GroupingSupport groupLayers, IMapper<Edge, EQJ[]> edgeLabels)
         {
             this.groupLayers = groupLayers;
             this.edgeLabels = edgeLabels;
@@ -83,18 +83,18 @@ namespace W3
 
         /// <summary>
         /// Inserts the bend nodes and helper edges for every edge that A7H3 classified. The group
-        /// layer ranges are unlocked with o7lr for the duration and locked again with W7lO at the
+        /// layer ranges are unlocked with HideGroups for the duration and locked again with UnhideGroups at the
         /// end, because SetGroup registers new bend nodes in them.
         /// </summary>
         public void q7HA(LayoutGraph graph, HierarchicalLayoutContext context)
         {
             if (recursiveEdgeSet != null)
             {
-                if (groupLayers.U7Rm())
-                    groupLayers.o7lr();
+                if (groupLayers.HasGroups)
+                    groupLayers.HideGroups();
                 LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
                 IMapper<Node, bool> folderNodes = graph.Context.GetItemData<bool>(HierarchicalLayout.FolderNodesDataKey);
-                bool useColumns = graph.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.c7xX) != null;
+                bool useColumns = graph.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.ColumnDataKey) != null;
                 edgeReverser = new X7mh();
                 hider = new LayoutGraphHider(graph);
                 bendNodes = new YList<Node>();
@@ -137,8 +137,8 @@ namespace W3
                         RouteSelfLoop(edge, context);
                 }
 
-                if (groupLayers.U7Rm())
-                    groupLayers.W7lO();
+                if (groupLayers.HasGroups)
+                    groupLayers.UnhideGroups();
             }
         }
 
@@ -157,21 +157,21 @@ namespace W3
             if (context.GetNodeContext(edge.Source).Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup &&
                 context.GetNodeContext(edge.Target).Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup)
             {
-                if (targetCandidate == null || targetCandidate.Sjk())
-                    factory.C7re(edge, edgeContext, true);
-                else if (sourceCandidate == null || sourceCandidate.njF())
-                    factory.C7re(edge, edgeContext, false);
-                else if (targetCandidate.njF())
-                    factory.C7re(edge, edgeContext, false);
+                if (targetCandidate == null || targetCandidate.IsOnTopSide)
+                    factory.SetSameLayerEdgeContext(edge, edgeContext, true);
+                else if (sourceCandidate == null || sourceCandidate.IsOnBottomSide)
+                    factory.SetSameLayerEdgeContext(edge, edgeContext, false);
+                else if (targetCandidate.IsOnBottomSide)
+                    factory.SetSameLayerEdgeContext(edge, edgeContext, false);
                 else
-                    factory.C7re(edge, edgeContext, true);
+                    factory.SetSameLayerEdgeContext(edge, edgeContext, true);
             }
             else
             {
-                if (sourceCandidate == null || sourceCandidate.IjZ())
-                    factory.b7rA(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom));
-                if (targetCandidate == null || targetCandidate.IjZ())
-                    factory.b7rA(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top));
+                if (sourceCandidate == null || sourceCandidate.IsOnAllSides)
+                    factory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom));
+                if (targetCandidate == null || targetCandidate.IsOnAllSides)
+                    factory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top));
             }
         }
 
@@ -184,8 +184,8 @@ namespace W3
         public void A7H3(LayoutGraph graph, HierarchicalLayoutContext context, U73X excludedEdges)
         {
             graph.Context.AddData(InstanceDataKey, this);
-            if (groupLayers.U7Rm())
-                groupLayers.o7lr();
+            if (groupLayers.HasGroups)
+                groupLayers.HideGroups();
             LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
             IMapper<Node, bool> folderNodes = graph.Context.GetItemData<bool>(HierarchicalLayout.FolderNodesDataKey);
             recursiveEdges = new YList<Edge>();
@@ -206,8 +206,8 @@ namespace W3
                         bool targetIsGroup = grouping.IsGroupNode(target);
                         Node sourceGroup = sourceIsGroup ? source : sourceContext.GroupNode;
                         Node targetGroup = targetIsGroup ? target : targetContext.GroupNode;
-                        S715 sourceGroupLayers = sourceIsGroup ? groupLayers.P7uZ(sourceGroup) : null;
-                        S715 targetGroupLayers = targetIsGroup ? groupLayers.P7uZ(targetGroup) : null;
+                        S715 sourceGroupLayers = sourceIsGroup ? groupLayers.GetGroupData(sourceGroup) : null;
+                        S715 targetGroupLayers = targetIsGroup ? groupLayers.GetGroupData(targetGroup) : null;
                         Node ancestor = grouping.GetNearestCommonAncestor(source, target);
                         // The layer spans are measured on the ancestors that are direct children
                         // of the nearest common ancestor, so nested groups count as one block. For
@@ -301,8 +301,8 @@ namespace W3
                 routingTypes = null;
             }
 
-            if (groupLayers.U7Rm())
-                groupLayers.W7lO();
+            if (groupLayers.HasGroups)
+                groupLayers.UnhideGroups();
         }
 
         /// <summary>
@@ -321,7 +321,7 @@ namespace W3
                 parent = grouping.GetParent(current);
                 if (Equals(parent, ancestor))
                     return grouping.IsGroupNode(current)
-                        ? groupLayers.P7uZ(current).P71q.Index
+                        ? groupLayers.GetGroupData(current).P71q.Index
                         : context.GetNodeContext(current).Layer;
             }
 
@@ -341,7 +341,7 @@ namespace W3
                 parent = grouping.GetParent(current);
                 if (Equals(parent, ancestor))
                     return grouping.IsGroupNode(current)
-                        ? groupLayers.P7uZ(current).u71k.Index
+                        ? groupLayers.GetGroupData(current).u71k.Index
                         : context.GetNodeContext(current).Layer;
             }
 
@@ -375,7 +375,7 @@ namespace W3
             LayoutGrid.Column sourceColumn = sourceContext.Column;
             LayoutGrid.Column targetColumn = targetContext.Column;
             Node sourceBend;
-            if (sourceCandidate != null && sourceCandidate.Sjk())
+            if (sourceCandidate != null && sourceCandidate.IsOnTopSide)
             {
                 sourceBend = CreateBendNode(edge, context, sourceLayer, sourceGroup, a7H5.i7Hy, sourceColumn);
                 CreateHelperEdge(edge, context, source, sourceBend, true, false, helperEdges);
@@ -386,7 +386,7 @@ namespace W3
             }
 
             Node targetBend;
-            if (targetCandidate != null && targetCandidate.njF())
+            if (targetCandidate != null && targetCandidate.IsOnBottomSide)
             {
                 targetBend = CreateBendNode(edge, context, targetLayer, targetGroup, a7H5.T7HN, targetColumn);
                 CreateHelperEdge(edge, context, targetBend, target, false, true, helperEdges);
@@ -444,16 +444,16 @@ namespace W3
                 edgeContext.SelectedTargetPortCandidate;
             // A fixed port candidate is turned to face the turn side. The factory is updated here,
             // which is why edgeContext is fetched again below.
-            if (sourceCandidate != null && sourceCandidate.IjZ())
+            if (sourceCandidate != null && sourceCandidate.IsOnAllSides)
             {
                 sourceCandidate = sourceCandidate.WithSide(top ? PortSides.Top : PortSides.Bottom);
-                factory.b7rA(edge, true, sourceCandidate);
+                factory.SetSelectedPortCandidate(edge, true, sourceCandidate);
             }
 
-            if (targetCandidate != null && targetCandidate.IjZ())
+            if (targetCandidate != null && targetCandidate.IsOnAllSides)
             {
                 targetCandidate = targetCandidate.WithSide(top ? PortSides.Top : PortSides.Bottom);
-                factory.b7rA(edge, false, targetCandidate);
+                factory.SetSelectedPortCandidate(edge, false, targetCandidate);
             }
 
             edgeContext = context.GetEdgeContext(edge);
@@ -461,10 +461,10 @@ namespace W3
             // bottom port on a top route. Then the edge first runs one layer away before it can
             // turn.
             bool bendAtSource = sourceCandidate != null &&
-                                (!top && sourceCandidate.Sjk() || top && sourceCandidate.njF()) &&
+                                (!top && sourceCandidate.IsOnTopSide || top && sourceCandidate.IsOnBottomSide) &&
                                 sourceContext.Layer != turnLayerIndex;
             bool bendAtTarget = targetCandidate != null &&
-                                (top && targetCandidate.njF() || !top && targetCandidate.Sjk()) &&
+                                (top && targetCandidate.IsOnBottomSide || !top && targetCandidate.IsOnTopSide) &&
                                 targetContext.Layer != turnLayerIndex;
             Node sourceTurn, sourceBend;
             if (sourceContext.Layer == turnLayerIndex && !IsOnOppositeSide(edgeContext, true, side))
@@ -525,7 +525,7 @@ namespace W3
                 // Free ports are set only on ends without a candidate, so a user-fixed side is
                 // never overwritten.
                 if (sourceCandidate == null)
-                    factory.b7rA(sourceEdge, true,
+                    factory.SetSelectedPortCandidate(sourceEdge, true,
                         top ? LayoutPortCandidate.CreateFree(PortSides.Top) : LayoutPortCandidate.CreateFree(PortSides.Bottom));
                 Edge targetEdge;
                 if (bendAtTarget)
@@ -539,7 +539,7 @@ namespace W3
                 }
 
                 if (targetCandidate == null)
-                    factory.b7rA(targetEdge, false,
+                    factory.SetSelectedPortCandidate(targetEdge, false,
                         top ? LayoutPortCandidate.CreateFree(PortSides.Top) : LayoutPortCandidate.CreateFree(PortSides.Bottom));
                 CreateRoutedEdge(edge, context, sourceTurn, targetTurn, false, false, top, helperEdges);
                 hider.Hide(edge);
@@ -558,10 +558,10 @@ namespace W3
                 }
 
                 if (sourceCandidate == null)
-                    factory.b7rA(sourceEdge, true,
+                    factory.SetSelectedPortCandidate(sourceEdge, true,
                         top ? LayoutPortCandidate.CreateFree(PortSides.Top) : LayoutPortCandidate.CreateFree(PortSides.Bottom));
                 Edge turnEdge = CreateHelperEdge(edge, context, sourceTurn, targetTurn, false, true, helperEdges);
-                factory.b7rA(turnEdge, true,
+                factory.SetSelectedPortCandidate(turnEdge, true,
                     top ? LayoutPortCandidate.CreateFree(PortSides.Top) : LayoutPortCandidate.CreateFree(PortSides.Bottom));
                 hider.Hide(edge);
             }
@@ -579,25 +579,25 @@ namespace W3
                 }
 
                 if (targetCandidate == null)
-                    factory.b7rA(targetEdge, false,
+                    factory.SetSelectedPortCandidate(targetEdge, false,
                         top ? LayoutPortCandidate.CreateFree(PortSides.Top) : LayoutPortCandidate.CreateFree(PortSides.Bottom));
                 Edge turnEdge = CreateHelperEdge(edge, context, sourceTurn, targetTurn, true, false, helperEdges);
-                factory.b7rA(turnEdge, false,
+                factory.SetSelectedPortCandidate(turnEdge, false,
                     top ? LayoutPortCandidate.CreateFree(PortSides.Top) : LayoutPortCandidate.CreateFree(PortSides.Bottom));
                 hider.Hide(edge);
             }
             else if (sourceCandidate == null || targetCandidate == null)
             {
                 if (sourceCandidate == null)
-                    factory.b7rA(edge, true,
+                    factory.SetSelectedPortCandidate(edge, true,
                         top ? LayoutPortCandidate.CreateFree(PortSides.Top) : LayoutPortCandidate.CreateFree(PortSides.Bottom));
                 if (targetCandidate == null)
-                    factory.b7rA(edge, false,
+                    factory.SetSelectedPortCandidate(edge, false,
                         top ? LayoutPortCandidate.CreateFree(PortSides.Top) : LayoutPortCandidate.CreateFree(PortSides.Bottom));
             }
             else
             {
-                factory.C7re(edge, edgeContext, top);
+                factory.SetSameLayerEdgeContext(edge, edgeContext, top);
             }
 
             DistributeLabels(edge, helperEdges, context);
@@ -682,7 +682,7 @@ namespace W3
             Node start;
             // The source bend is skipped when the source's enclosing group already is the
             // ancestor, because then no group border needs to be left.
-            if (!sourceAtAncestor && sourceCandidate != null && sourceCandidate.Sjk())
+            if (!sourceAtAncestor && sourceCandidate != null && sourceCandidate.IsOnTopSide)
             {
                 start = CreateBendNode(edge, context, sourceLayer, sourceGroup, a7H5.i7Hy, sourceColumn);
                 CreateEdgeWithPortSide(edge, context, PortSides.Top, source, start, true, false, false, helperEdges);
@@ -693,7 +693,7 @@ namespace W3
             }
 
             Node end;
-            if (!targetAtAncestor && targetCandidate != null && targetCandidate.njF())
+            if (!targetAtAncestor && targetCandidate != null && targetCandidate.IsOnBottomSide)
             {
                 end = CreateBendNode(edge, context, targetLayer, targetGroup, a7H5.T7HN, targetColumn);
                 CreateEdgeWithPortSide(edge, context, PortSides.Bottom, end, target, false, true, true, helperEdges);
@@ -709,22 +709,22 @@ namespace W3
             // candidate overrides it at the ancestor level. Plain nodes at the ancestor default to
             // the reversed sides, top and bottom.
             if (!sourceAtAncestor || sourceIsGroup || sourceIsFolder)
-                sourceSide = !sourceAtAncestor || sourceCandidate == null || sourceCandidate.IjZ()
+                sourceSide = !sourceAtAncestor || sourceCandidate == null || sourceCandidate.IsOnAllSides
                     ? PortSides.Bottom
-                    : sourceCandidate.GetSideForFlow(HierarchicalLayout.s7ey);
+                    : sourceCandidate.GetSideForFlow(HierarchicalLayout.DIR_DOWN);
             else
-                sourceSide = sourceCandidate == null || sourceCandidate.IjZ()
+                sourceSide = sourceCandidate == null || sourceCandidate.IsOnAllSides
                     ? PortSides.Top
-                    : sourceCandidate.GetSideForFlow(HierarchicalLayout.s7ey);
+                    : sourceCandidate.GetSideForFlow(HierarchicalLayout.DIR_DOWN);
             PortSides targetSide;
             if (!targetAtAncestor || targetIsGroup || targetIsFolder)
-                targetSide = !targetAtAncestor || targetCandidate == null || targetCandidate.IjZ()
+                targetSide = !targetAtAncestor || targetCandidate == null || targetCandidate.IsOnAllSides
                     ? PortSides.Top
-                    : targetCandidate.GetSideForFlow(HierarchicalLayout.s7ey);
+                    : targetCandidate.GetSideForFlow(HierarchicalLayout.DIR_DOWN);
             else
-                targetSide = targetCandidate == null || targetCandidate.IjZ()
+                targetSide = targetCandidate == null || targetCandidate.IsOnAllSides
                     ? PortSides.Bottom
-                    : targetCandidate.GetSideForFlow(HierarchicalLayout.s7ey);
+                    : targetCandidate.GetSideForFlow(HierarchicalLayout.DIR_DOWN);
             // When the top and bottom turn layers coincide, the whole route runs inside one layer.
             // Only opposite sides need an intermediate turn node there.
             if (topLayerIndex == bottomLayerIndex)
@@ -747,21 +747,21 @@ namespace W3
                         bool endsAtTarget = Equals(end, target);
                         routedEdge = CreateHelperEdge(edge, context, start, end, startsAtSource, endsAtTarget, helperEdges);
                         if (!Equals(source, start))
-                            factory.b7rA(routedEdge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom));
+                            factory.SetSelectedPortCandidate(routedEdge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom));
                         if (!Equals(target, end))
-                            factory.b7rA(routedEdge, false, LayoutPortCandidate.CreateFree(PortSides.Top));
+                            factory.SetSelectedPortCandidate(routedEdge, false, LayoutPortCandidate.CreateFree(PortSides.Top));
                         hider.Hide(edge);
                     }
                     else
                     {
                         routedEdge = edge;
-                        // The edge is kept as it is and only its ports are redirected by C7re. The
+                        // The edge is kept as it is and only its ports are redirected by SetSameLayerEdgeContext. The
                         // false and true arguments correspond to the bottom and top use in
                         // RouteOnOneSide.
                         if (!sourceAtAncestor || (sourceIsGroup || sourceIsFolder) && sourceSide == PortSides.Bottom)
-                            factory.C7re(routedEdge, edgeContext, false);
+                            factory.SetSameLayerEdgeContext(routedEdge, edgeContext, false);
                         if (!targetAtAncestor || (targetIsGroup || targetIsFolder) && targetSide == PortSides.Top)
-                            factory.C7re(routedEdge, edgeContext, true);
+                            factory.SetSameLayerEdgeContext(routedEdge, edgeContext, true);
                     }
                 }
             else if (sourceSide == PortSides.Bottom && targetSide == PortSides.Top)
@@ -890,7 +890,7 @@ namespace W3
                 }
                 else
                 {
-                    factory.C7re(edge, edgeContext, true);
+                    factory.SetSameLayerEdgeContext(edge, edgeContext, true);
                 }
             }
             else if (targetSide != PortSides.Top)
@@ -936,7 +936,7 @@ namespace W3
                 }
                 else
                 {
-                    factory.C7re(edge, edgeContext, false);
+                    factory.SetSameLayerEdgeContext(edge, edgeContext, false);
                 }
             }
 
@@ -947,7 +947,7 @@ namespace W3
             bool atSource, bool atTarget, bool top, YList<Edge> helperEdges)
         {
             Edge helper = CreateHelperEdge(original, context, from, to, atSource, atTarget, helperEdges);
-            context.ItemFactory.C7re(helper, context.GetEdgeContext(helper), top);
+            context.ItemFactory.SetSameLayerEdgeContext(helper, context.GetEdgeContext(helper), top);
             return helper;
         }
 
@@ -955,7 +955,7 @@ namespace W3
             Node to, bool atSource, bool atTarget, bool portAtSource, YList<Edge> helperEdges)
         {
             Edge helper = CreateHelperEdge(original, context, from, to, atSource, atTarget, helperEdges);
-            context.ItemFactory.b7rA(helper, portAtSource, LayoutPortCandidate.CreateFree(side));
+            context.ItemFactory.SetSelectedPortCandidate(helper, portAtSource, LayoutPortCandidate.CreateFree(side));
             return helper;
         }
 
@@ -1079,9 +1079,9 @@ namespace W3
                         targetMaxColumn = -1;
                     }
 
-                    if (sourceCandidate != null && (sourceCandidate.yjV() || sourceCandidate.Xj0()))
+                    if (sourceCandidate != null && (sourceCandidate.IsOnRightSide || sourceCandidate.IsOnLeftSide))
                     {
-                        if (sourceCandidate.yjV())
+                        if (sourceCandidate.IsOnRightSide)
                         {
                             // A non-short-circuit | is used, so IsOnOppositeSide is evaluated in
                             // both cases. The result is the same as with ||.
@@ -1090,7 +1090,7 @@ namespace W3
                             else
                                 columnNode = sourceMinColumn < targetMinColumn ? sourceLeft : targetLeft;
                         }
-                        else if (sourceCandidate.Xj0())
+                        else if (sourceCandidate.IsOnLeftSide)
                         {
                             if (!IsOnOppositeSide(edgeContext, false, PortSides.Left))
                                 columnNode = sourceMinColumn < targetMinColumn ? sourceLeft : targetLeft;
@@ -1098,13 +1098,13 @@ namespace W3
                                 columnNode = sourceMaxColumn < targetMaxColumn ? targetRight : sourceRight;
                         }
                     }
-                    else if (targetCandidate != null && (targetCandidate.yjV() || targetCandidate.Xj0()))
+                    else if (targetCandidate != null && (targetCandidate.IsOnRightSide || targetCandidate.IsOnLeftSide))
                     {
-                        if (targetCandidate.yjV())
+                        if (targetCandidate.IsOnRightSide)
                         {
                             columnNode = sourceMaxColumn < targetMaxColumn ? targetRight : sourceRight;
                         }
-                        else if (targetCandidate.Xj0())
+                        else if (targetCandidate.IsOnLeftSide)
                         {
                             columnNode = sourceMinColumn < targetMinColumn ? sourceLeft : targetLeft;
                         }
@@ -1144,24 +1144,24 @@ namespace W3
                 {
                     sourceMinColumn = context.GetNodeContext(sourceLeft).Column.Index;
                     sourceMaxColumn = context.GetNodeContext(sourceRight).Column.Index;
-                    if (sourceCandidate != null && (sourceCandidate.yjV() || sourceCandidate.Xj0()))
+                    if (sourceCandidate != null && (sourceCandidate.IsOnRightSide || sourceCandidate.IsOnLeftSide))
                     {
-                        if (sourceCandidate.yjV())
+                        if (sourceCandidate.IsOnRightSide)
                         {
                             columnNode = !IsOnOppositeSide(edgeContext, false, PortSides.Right) | targetInSource ? sourceRight : sourceLeft;
                         }
-                        else if (sourceCandidate.Xj0())
+                        else if (sourceCandidate.IsOnLeftSide)
                         {
                             columnNode = !IsOnOppositeSide(edgeContext, false, PortSides.Left) | targetInSource ? sourceLeft : sourceRight;
                         }
                     }
-                    else if (targetCandidate != null && (targetCandidate.yjV() || targetCandidate.Xj0()))
+                    else if (targetCandidate != null && (targetCandidate.IsOnRightSide || targetCandidate.IsOnLeftSide))
                     {
-                        if (targetCandidate.yjV())
+                        if (targetCandidate.IsOnRightSide)
                         {
                             columnNode = sourceRight;
                         }
-                        else if (targetCandidate.Xj0())
+                        else if (targetCandidate.IsOnLeftSide)
                         {
                             columnNode = sourceLeft;
                         }
@@ -1279,31 +1279,31 @@ namespace W3
         /// <summary>
         /// Returns the group range of the first end's side just below the level both ends share, or
         /// the range the edge enters when one end is a group proxy or group border. A proxy end
-        /// counts only when the other end lies inside that group. P7uZ(null) stands for the root
+        /// counts only when the other end lies inside that group. GetGroupData(null) stands for the root
         /// range.
         /// </summary>
         internal S715 O7HG(Edge edge, bool atSource, HierarchicalLayoutContext context)
         {
-            if (!groupLayers.U7Rm()) return null;
+            if (!groupLayers.HasGroups) return null;
             Node first = atSource ? edge.Source : edge.Target;
             Node second = atSource ? edge.Target : edge.Source;
             HierarchicalLayoutNodeContext firstContext = context.GetNodeContext(first);
             if (firstContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup ||
                 firstContext.Type == HierarchicalLayoutNodeType.GroupBegin ||
                 firstContext.Type == HierarchicalLayoutNodeType.GroupEnd)
-                if (groupLayers.J7uz(second, firstContext.GroupNode))
-                    return groupLayers.P7uZ(firstContext.GroupNode);
+                if (groupLayers.IsDescendant(second, firstContext.GroupNode))
+                    return groupLayers.GetGroupData(firstContext.GroupNode);
             HierarchicalLayoutNodeContext secondContext = context.GetNodeContext(second);
             if (secondContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup ||
                 secondContext.Type == HierarchicalLayoutNodeType.GroupBegin ||
                 secondContext.Type == HierarchicalLayoutNodeType.GroupEnd)
-                if (groupLayers.J7uz(first, secondContext.GroupNode))
-                    return groupLayers.P7uZ(secondContext.GroupNode);
-            S715 firstGroup = groupLayers.P7uZ(firstContext.GroupNode);
-            S715 secondGroup = groupLayers.P7uZ(secondContext.GroupNode);
+                if (groupLayers.IsDescendant(first, secondContext.GroupNode))
+                    return groupLayers.GetGroupData(secondContext.GroupNode);
+            S715 firstGroup = groupLayers.GetGroupData(firstContext.GroupNode);
+            S715 secondGroup = groupLayers.GetGroupData(secondContext.GroupNode);
             // Reached only when both ranges are null. If just one is null, the Equals call or the
             // P719 walk below would throw.
-            if (firstGroup == null && secondGroup == null) return groupLayers.P7uZ(null);
+            if (firstGroup == null && secondGroup == null) return groupLayers.GetGroupData(null);
             if (firstGroup.Equals(secondGroup)) return firstGroup;
             FYu<S715> secondAncestors = new FYu<S715>();
             if (secondGroup.P719 == null)
@@ -1316,7 +1316,7 @@ namespace W3
                 // below it is returned, or the root range when the two are the same.
                 for (S715 previous = null, current = secondGroup; current != null; current = current.P719)
                 {
-                    if (Equals(current, firstGroup)) return previous ?? groupLayers.P7uZ(null);
+                    if (Equals(current, firstGroup)) return previous ?? groupLayers.GetGroupData(null);
                     secondAncestors.hYP(current);
                     previous = current;
                 }
@@ -1328,7 +1328,7 @@ namespace W3
                 if (secondAncestors.JYr(current)) return child;
                 child = current;
             }
-            return groupLayers.P7uZ(null);
+            return groupLayers.GetGroupData(null);
         }
 
         /// <summary>
@@ -1503,7 +1503,7 @@ namespace W3
             LayoutPortCandidate candidate = atSource
                 ? edgeContext.SelectedSourcePortCandidate
                 : edgeContext.SelectedTargetPortCandidate;
-            return candidate != null && !candidate.IjZ() && !(candidate.Side == side);
+            return candidate != null && !candidate.IsOnAllSides && !(candidate.Side == side);
         }
 
         private bool IsInsideGroup(Node node, HierarchicalLayoutNodeContext groupContext, Node group,
@@ -1562,7 +1562,7 @@ namespace W3
         {
             if (nodeContext.Type != HierarchicalLayoutNodeType.ProxyForEdgeAtGroup)
                 return nodeContext.Layer;
-            S715 groupLayerRange = groupLayers.P7uZ(nodeContext.GroupNode);
+            S715 groupLayerRange = groupLayers.GetGroupData(nodeContext.GroupNode);
             return !top ? groupLayerRange.u71k.Index : groupLayerRange.P71q.Index;
         }
 
@@ -1573,7 +1573,7 @@ namespace W3
             Node ancestor = GetCommonAncestor(edge, context, grouping);
             for (Node group = atSource ? GetEnclosingGroup(context.GetNodeContext(source), grouping) : GetEnclosingGroup(context.GetNodeContext(target), grouping); !Equals(group, ancestor); group = grouping.GetParent(group))
             {
-                S715 groupLayerRange = groupLayers.P7uZ(group);
+                S715 groupLayerRange = groupLayers.GetGroupData(group);
                 // Assigns the bend node to the innermost enclosing group whose top or bottom
                 // border is the turn layer. If none matches, the node belongs to the common
                 // ancestor.
@@ -1594,7 +1594,7 @@ namespace W3
         private void SetGroup(Node node, Node group, HierarchicalLayoutContext context)
         {
             context.GetNodeContext(node).GroupNode = group;
-            if (groupLayers.U7Rm()) groupLayers.P7uZ(group).r71y(node);
+            if (groupLayers.HasGroups) groupLayers.GetGroupData(group).r71y(node);
         }
 
         /// <summary>
@@ -1610,7 +1610,7 @@ namespace W3
             HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(edge.Target);
             Node sourceNode = sourceContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup ? sourceContext.GroupNode : edge.Source;
             Node targetNode = targetContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup ? targetContext.GroupNode : edge.Target;
-            S715 sourceChildGroup = groupLayers.P7uZ(topLevelChildren[sourceNode]), targetChildGroup = groupLayers.P7uZ(topLevelChildren[targetNode]);
+            S715 sourceChildGroup = groupLayers.GetGroupData(topLevelChildren[sourceNode]), targetChildGroup = groupLayers.GetGroupData(topLevelChildren[targetNode]);
             int sourceLayer = GetLayerIndex(context.GetNodeContext(edge.Source), top);
             int targetLayer = GetLayerIndex(context.GetNodeContext(edge.Target), top);
             int result;
@@ -1636,7 +1636,7 @@ namespace W3
             foreach (Node descendant in grouping.GetDescendants(GetCommonAncestor(edge, context, grouping)))
                 if (grouping.HasChildren(descendant))
                 {
-                    S715 groupLayerRange = groupLayers.P7uZ(descendant);
+                    S715 groupLayerRange = groupLayers.GetGroupData(descendant);
                     if (groupLayerRange.P71q.Index < result && groupLayerRange.u71k.Index > result)
                         if (top)
                             result = System.Math.Min(result, groupLayerRange.P71q.Index);
@@ -1673,7 +1673,7 @@ namespace W3
 
         /// <summary>
         /// An edge needs recursive routing when its policy is not Off, it is neither excluded nor
-        /// already handled by w7l8, and either end is a group or folder, or the two ends have
+        /// already handled by GroupingSupport, and either end is a group or folder, or the two ends have
         /// different parents.
         /// </summary>
         private bool IsRecursiveEdge(Edge edge, LayoutGraphGrouping grouping, HierarchicalLayoutContext context,
@@ -1681,7 +1681,7 @@ namespace W3
         {
             if (excludedEdges.e73u(edge)) return false;
             if (context.GetEdgeContext(edge).EdgeDescriptor.RecursiveEdgePolicy == RecursiveEdgePolicy.Off ||
-                w7l8.s7uc(edge, groupLayers, context))
+                GroupingSupport.IsDirectContentEdge(edge, groupLayers, context))
                 return false;
             Node source = edge.Source;
             Node target = edge.Target;
@@ -2049,7 +2049,7 @@ namespace W3
         /// </summary>
         internal void F7HZ(HierarchicalLayoutContext context, int[] positions, YList<Node>[] layers, IMapper<Node, bool> varNodesDp)
         {
-            if (bendNodes == null || bendNodes.Count == 0 || !groupLayers.U7Rm()) return;
+            if (bendNodes == null || bendNodes.Count == 0 || !groupLayers.HasGroups) return;
             YList<Node> nodes;
             if (varNodesDp != null)
             {
@@ -2079,29 +2079,29 @@ namespace W3
                 HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(original.Source), targetContext = context.GetNodeContext(original.Target);
                 bool sourceIsProxy = sourceContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup,
                     targetIsProxy = targetContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup;
-                S715 commonGroup = groupLayers.i7Rd(original.Source, original.Target);
-                bool sourceInCommon = sourceContext.Type == HierarchicalLayoutNodeType.Normal && Equals(sourceContext.GroupNode, commonGroup.i71c),
-                    targetInCommon = targetContext.Type == HierarchicalLayoutNodeType.Normal && Equals(targetContext.GroupNode, commonGroup.i71c);
+                S715 commonGroup = groupLayers.GetCommonGroup(original.Source, original.Target);
+                bool sourceInCommon = sourceContext.Type == HierarchicalLayoutNodeType.Regular && Equals(sourceContext.GroupNode, commonGroup.i71c),
+                    targetInCommon = targetContext.Type == HierarchicalLayoutNodeType.Regular && Equals(targetContext.GroupNode, commonGroup.i71c);
                 if (sourceInCommon && targetInCommon)
                 {
                     continue;
                 }
 
                 LayoutPortCandidate sourceCandidate = edgeContext.SelectedSourcePortCandidate, targetCandidate = edgeContext.SelectedTargetPortCandidate;
-                bool sourceSideways = sourceIsProxy && sourceCandidate != null && (sourceCandidate.yjV() || sourceCandidate.Xj0()),
-                    targetSideways = targetIsProxy && targetCandidate != null && (targetCandidate.yjV() || targetCandidate.Xj0());
+                bool sourceSideways = sourceIsProxy && sourceCandidate != null && (sourceCandidate.IsOnRightSide || sourceCandidate.IsOnLeftSide),
+                    targetSideways = targetIsProxy && targetCandidate != null && (targetCandidate.IsOnRightSide || targetCandidate.IsOnLeftSide);
                 // A sideways port on a group proxy puts the whole chain on that side of the group:
                 // left ports go before it, right ports after it.
                 if (bendType == a7H5.i7Hy && sourceSideways)
                 {
-                    bool left = sourceCandidate.Xj0();
-                    S715 group = groupLayers.P7uZ(sourceContext.GroupNode);
+                    bool left = sourceCandidate.IsOnLeftSide;
+                    S715 group = groupLayers.GetGroupData(sourceContext.GroupNode);
                     changed |= AssignToGroup(context, bendNode, group, positions, left ? beforeGroups : afterGroups, left, isChainStart);
                 }
                 else if (bendType == a7H5.T7HN && targetSideways)
                 {
-                    bool left = targetCandidate.Xj0();
-                    S715 group = groupLayers.P7uZ(targetContext.GroupNode);
+                    bool left = targetCandidate.IsOnLeftSide;
+                    S715 group = groupLayers.GetGroupData(targetContext.GroupNode);
                     changed |= AssignToGroup(context, bendNode, group, positions, left ? beforeGroups : afterGroups, left, isChainStart);
                 }
                 else if (!((bendType == a7H5.M7HL && (sourceInCommon || targetInCommon)) && isChainStart))
@@ -2288,7 +2288,7 @@ namespace W3
                             targetHandled.hYP(original);
                         }
                         Node endNode = bendType == a7H5.i7Hy ? original.Source : original.Target;
-                        if (endNode.Graph != null && Equals(groupLayers.S7RW(endNode), commonGroup.i71c))
+                        if (endNode.Graph != null && Equals(groupLayers.GetOwnerGroupNode(endNode), commonGroup.i71c))
                         {
                             int endLayer = (bendType == a7H5.i7Hy ? sourceContext : targetContext).Layer;
                             S715 endGroup = O7HG(original, bendType == a7H5.T7HN, context);
@@ -2325,7 +2325,7 @@ namespace W3
                 current = forward ? current.OutDegree > 0 ? current.aX3P.Target : null : current.InDegree > 0 ? current.YX3r.Source : null)
             {
                 HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(current);
-                if (nodeContext == null || nodeContext.Type == HierarchicalLayoutNodeType.Normal ||
+                if (nodeContext == null || nodeContext.Type == HierarchicalLayoutNodeType.Regular ||
                     nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin ||
                     nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd)
                     break;
@@ -2386,7 +2386,7 @@ namespace W3
                             }
 
                             if (!Equals(bendNode, current) && (currentContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend ||
-                                                  currentContext.Type == HierarchicalLayoutNodeType.Normal))
+                                                  currentContext.Type == HierarchicalLayoutNodeType.Regular))
                                 break;
                             if (forward)
                                 current = current.aX3P != null ? current.aX3P.Target : null;
@@ -2451,7 +2451,7 @@ namespace W3
                     }
 
                     AddDetours(path, layerTops, layerBottoms, edge, context);
-                    if (groupLayers.v7R2(edge) && useAlternativePaths && alternativePaths != null && alternativePaths[edge] != null)
+                    if (groupLayers.IsAlternativeEdge(edge) && useAlternativePaths && alternativePaths != null && alternativePaths[edge] != null)
                     {
                         hasDetour[edge] = true;
                     }
