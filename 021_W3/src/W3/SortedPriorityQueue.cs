@@ -170,7 +170,7 @@ namespace W3
             // Bumping the stamp invalidates every entry in O(1). Old cells stay in the array but
             // no longer count.
             ++stamp;
-            queue.QX9();
+            queue.bXa();
         }
     }
 }
