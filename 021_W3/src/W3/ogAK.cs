@@ -11,26 +11,26 @@ namespace W3
 		public double K { get; private set; }
 		// spring constant
 		public double k { get; private set; }
-		private gglc source;
-		private gglc target;
+		private NodeInfo source;
+		private NodeInfo target;
 
-		internal ogAK(gglc source, gglc target)
+		internal ogAK(NodeInfo source, NodeInfo target)
 		{
 			Source = source;
 			Target = target;
 		}
 
-		internal void replaceSource(gglc source)
+		internal void replaceSource(NodeInfo source)
 		{
 			Source = source;
 		}
 
-		internal void replaceTarget(gglc source)
+		internal void replaceTarget(NodeInfo source)
 		{
 			Target = source;
 		}
 
-		public gglc Source
+		public NodeInfo Source
 		{
 			get => source;
 
@@ -38,7 +38,7 @@ namespace W3
 
 		}
 
-		public gglc Target
+		public NodeInfo Target
 		{
 			get => target;
 
@@ -50,11 +50,11 @@ namespace W3
 		{
 			double d = distance();
 			// When both ends satisfy pguP, the current distance is kept as the ideal length.
-			if (Source.pguP() && Target.pguP())
+			if (Source.RespectsOccupiedRanks() && Target.RespectsOccupiedRanks())
 			{
 				L = d;
 			}
-			else if (gglc.mgls(Source, Target))
+			else if (NodeInfo.Intersects(Source, Target))
 			{
 				// The stretch factor lies between 1 and 1.5. The ideal length is then at least d +
 				// 2, so for d = 10 and a factor of 1.5 it is 16.
@@ -69,21 +69,21 @@ namespace W3
 			k = 1 / (L * L);
 		}
 
-		private static double ell_sim(gglc source, gglc target)
+		private static double ell_sim(NodeInfo source, NodeInfo target)
 		{
-			double xDist = source.pguM() - target.pguM();
+			double xDist = source.GetCenterX() - target.GetCenterX();
 			// When the centres share a coordinate, the maximum factor of 1.5 is used instead of
 			// dividing by zero.
 			double xELL = xDist == 0 ? 1.5 : (source.Width + target.Width) / 2 / System.Math.Abs(xDist);
-			double yDist = source.Ygul() - target.Ygul();
+			double yDist = source.GetCenterY() - target.GetCenterY();
 			double yELL = yDist == 0 ? 1.5 : (source.Height + target.Height) / 2 / System.Math.Abs(yDist);
 			return System.Math.Max(1, System.Math.Min(xELL, yELL));
 		}
 
 		public double distance()
 		{
-			double a = Source.pguM() - Target.pguM();
-			double b = Source.Ygul() - Target.Ygul();
+			double a = Source.GetCenterX() - Target.GetCenterX();
+			double b = Source.GetCenterY() - Target.GetCenterY();
 			return System.Math.Sqrt(a * a + b * b);
 		}
 
@@ -94,7 +94,7 @@ namespace W3
 			return K;
 		}
 
-		public gglc getOpposite(gglc item)
+		public NodeInfo getOpposite(NodeInfo item)
 		{
 			// Returns Source for any item other than the Source instance itself, including an item
 			// that is on neither end.
