@@ -29,13 +29,13 @@ namespace W3
     {
     }
 
-    public SubgraphFilter([NotNull] LayoutDataGraph<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph,
+    public SubgraphFilter([NotNull] zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph,
         [CanBeNull] ItemCollection<TNode> nodeFilter, [CanBeNull] ItemCollection<TEdge> edgeFilter,
         [CanBeNull] ItemCollection<TNodeLabel> nodeLabelFilter = null, [CanBeNull] ItemCollection<TEdgeLabel> edgeLabelFilter = null)
     {
-      Initialize(layoutDataGraph.GetNodes(), layoutDataGraph.GetEdges(),
-          layoutDataGraph.GetSource, layoutDataGraph.GetTarget,
-          layoutDataGraph.GetNodeLabels, layoutDataGraph.GetEdgeLabels,
+      Initialize(layoutDataGraph.Nodes, layoutDataGraph.Edges,
+          layoutDataGraph.ANou, layoutDataGraph.MNoR,
+          layoutDataGraph.Labels, layoutDataGraph.Labels,
           nodeFilter, edgeFilter, nodeLabelFilter, edgeLabelFilter);
     }
 
@@ -47,20 +47,20 @@ namespace W3
     {
       // A null or empty collection turns its filter off, so an empty subset means the whole graph
       // rather than nothing.
-      FilterNodes = subgraphNodes != null && subgraphNodes.HasItems();
-      FilterEdges = subgraphEdges != null && subgraphEdges.HasItems();
-      FilterNodeLabels = subgraphNodeLabels != null && subgraphNodeLabels.HasItems();
-      FilterEdgeLabels = subgraphEdgeLabels != null && subgraphEdgeLabels.HasItems();
+      FilterNodes = subgraphNodes != null && subgraphNodes.IsSpecified();
+      FilterEdges = subgraphEdges != null && subgraphEdges.IsSpecified();
+      FilterNodeLabels = subgraphNodeLabels != null && subgraphNodeLabels.IsSpecified();
+      FilterEdgeLabels = subgraphEdgeLabels != null && subgraphEdgeLabels.IsSpecified();
 
       if (FilterNodes)
       {
         // Materialized so the node set and the exposed Nodes stay the same even if the source
         // changes later.
-        Nodes = subgraphNodes.Filter(allNodes).ToList();
+        Nodes = subgraphNodes.FilterDomain(allNodes).ToList();
         var nodeSet = new HashSet<TNode>(Nodes);
         // With both filters active an edge must pass the edge filter and have both ends among the
         // filtered nodes.
-        IEnumerable<TEdge> candidateEdges = FilterEdges ? subgraphEdges.Filter(allEdges) : allEdges;
+        IEnumerable<TEdge> candidateEdges = FilterEdges ? subgraphEdges.FilterDomain(allEdges) : allEdges;
         // only edges whose both end nodes belong to the subgraph
         Edges = candidateEdges.Where(edge => nodeSet.Contains(getSource(edge)) && nodeSet.Contains(getTarget(edge))).ToList();
       }
@@ -68,16 +68,16 @@ namespace W3
       {
         Nodes = allNodes;
         // Without a node filter, edges whose ends lie outside the subgraph are still kept.
-        Edges = FilterEdges ? (IEnumerable<TEdge>) subgraphEdges.Filter(allEdges).ToList() : allEdges;
+        Edges = FilterEdges ? (IEnumerable<TEdge>) subgraphEdges.FilterDomain(allEdges).ToList() : allEdges;
       }
 
       // Labels are taken only from the chosen nodes and edges, so a selected label on an excluded
       // owner is dropped; this part stays lazy and is evaluated when read.
       IEnumerable<TNodeLabel> nodeLabels = Nodes.SelectMany(getNodeLabels);
-      NodeLabels = FilterNodeLabels ? subgraphNodeLabels.Filter(nodeLabels) : nodeLabels;
+      NodeLabels = FilterNodeLabels ? subgraphNodeLabels.FilterDomain(nodeLabels) : nodeLabels;
 
       IEnumerable<TEdgeLabel> edgeLabels = Edges.SelectMany(getEdgeLabels);
-      EdgeLabels = FilterEdgeLabels ? subgraphEdgeLabels.Filter(edgeLabels) : edgeLabels;
+      EdgeLabels = FilterEdgeLabels ? subgraphEdgeLabels.FilterDomain(edgeLabels) : edgeLabels;
     }
   }
 }

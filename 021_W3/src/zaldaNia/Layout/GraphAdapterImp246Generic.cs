@@ -31,5 +31,17 @@ namespace zaldaNia.Layout
 
     /// <summary>The caller's item for the target node of the caller's edge.</summary>
     TNode MNoR(TEdge edge);
+
+    /// <summary>The caller's nodes.</summary>
+    System.Collections.Generic.IReadOnlyList<TNode> Nodes { get; }
+
+    /// <summary>The caller's edges.</summary>
+    System.Collections.Generic.IReadOnlyList<TEdge> Edges { get; }
+
+    /// <summary>The labels of the caller's node.</summary>
+    System.Collections.Generic.IEnumerable<TNodeLabel> Labels(TNode node);
+
+    /// <summary>The labels of the caller's edge.</summary>
+    System.Collections.Generic.IEnumerable<TEdgeLabel> Labels(TEdge edge);
   }
 }

@@ -292,7 +292,7 @@ namespace zaldaNia.Layout.Labeling
 		{
 			// The scope is registered first, so the place-labels keys are written before the other
 			// mappings.
-			Scope.Agss(layoutDataGraph);
+			Scope.BackConvert(layoutDataGraph);
 			
 			// The fields are passed as they are, so mappings never read or assigned are still null
 			// here.

@@ -87,15 +87,15 @@ namespace zaldaNia.Layout.Labeling
     /// Merges the direct label choices and the owner choices into one flag per label. A side with
     /// neither collection set attaches nothing.
     /// </summary>
-    internal void BackConvert(ILabelingGraph<TNode, TEdge, TNodeLabel, TEdgeLabel> graph)
+    internal void BackConvert(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> graph)
     {
       // Either collection alone is enough; the other side then contributes no labels.
       if (affectedNodeLabelsCollection != null || affectedNodesCollection != null)
       {
-        var affectedNodes = affectedNodesCollection?.GetMapper();
+        var affectedNodes = affectedNodesCollection?.CreateMapping();
         // Without a direct label choice, a mapper defaulting to false starts empty, so only labels
         // of chosen nodes end up true.
-        var affectedLabels = affectedNodeLabelsCollection?.GetMapper() ?? new DictionaryMapper<TNodeLabel, bool>(false);
+        var affectedLabels = affectedNodeLabelsCollection?.CreateMapping() ?? new DictionaryMapper<TNodeLabel, bool>(false);
         if (affectedNodes != null)
         {
           //add all labels of all affected nodes
@@ -104,7 +104,7 @@ namespace zaldaNia.Layout.Labeling
             // Only nodes of the graph are visited, so chosen nodes outside it add no labels.
             if (affectedNodes[node])
             {
-              foreach (TNodeLabel label in graph.GetLabels(node))
+              foreach (TNodeLabel label in graph.Labels(node))
               {
                 // Labels are only ever set to true here, so a label chosen directly stays chosen
                 // even if its node is not chosen.
@@ -113,15 +113,15 @@ namespace zaldaNia.Layout.Labeling
             }
           }
         }
-        LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.AddLabelDataBackInternal(graph, affectedNodeLabelsKey, affectedLabels);
+        graph.AddItemData(affectedNodeLabelsKey, affectedLabels);
       }
 
       if (affectedLabelsCollection != null || affectedEdgesCollection != null)
       {
-        var affectedEdges = affectedEdgesCollection?.GetMapper();
+        var affectedEdges = affectedEdgesCollection?.CreateMapping();
         // With no edge labels picked, this fresh mapper defaults to false and only the labels of
         // chosen edges get set.
-        var affectedLabels = affectedLabelsCollection?.GetMapper() ?? new DictionaryMapper<TEdgeLabel, bool>(false);
+        var affectedLabels = affectedLabelsCollection?.CreateMapping() ?? new DictionaryMapper<TEdgeLabel, bool>(false);
         if (affectedEdges != null)
         {
           //add all labels of all affected edges
@@ -129,14 +129,14 @@ namespace zaldaNia.Layout.Labeling
           {
             if (affectedEdges[edge])
             {
-              foreach (TEdgeLabel label in graph.GetLabels(edge))
+              foreach (TEdgeLabel label in graph.Labels(edge))
               {
                 affectedLabels[label] = true;
               }
             }
           }
         }
-        LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.AddLabelDataBackInternal(graph, affectedLabelsKey, affectedLabels);
+        graph.AddItemData(affectedLabelsKey, affectedLabels);
       }
     }
   }
