@@ -7,7 +7,66 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
+  /// <summary>
+  /// A min-priority queue of items on an OXn heap; each item's heap entry is kept in the mapper
+  /// that the caller hands in, so an item can be found, re-prioritized or removed.
+  /// </summary>
   internal partial class B5C<T>
   {
+    private readonly OXn<T> heap;
+    private readonly IMapper<T, OXn<T>.CXI2> entries;
+
+    public B5C(int capacity, IMapper<T, OXn<T>.CXI2> entries)
+    {
+      heap = new OXn<T>(capacity);
+      this.entries = entries;
+    }
+
+    /// <summary>Whether the queue is empty.</summary>
+    public bool Empty => heap.Empty;
+
+    /// <summary>Adds the item with the priority.</summary>
+    public void i5z(T item, double priority)
+    {
+      entries[item] = heap.RXK(priority, item);
+    }
+
+    /// <summary>Whether the item is in the queue.</summary>
+    public bool jyN(T item)
+    {
+      OXn<T>.CXI2 entry = entries[item];
+      return entry != null && entry.Position >= 0;
+    }
+
+    /// <summary>Sets the priority of the item; an item not in the queue is added.</summary>
+    public void qyX(T item, double priority)
+    {
+      if (jyN(item))
+      {
+        heap.PXV(entries[item], priority);
+      }
+      else
+      {
+        i5z(item, priority);
+      }
+    }
+
+    /// <summary>The smallest priority in the queue.</summary>
+    public double nyM() => heap.uXp().RXIy;
+
+    /// <summary>Removes the item with the smallest priority and returns it.</summary>
+    public T Jyy()
+    {
+      OXn<T>.CXI2 first = heap.uXp();
+      ky3(first.rXIN);
+      return first.rXIN;
+    }
+
+    /// <summary>Removes the item.</summary>
+    public void ky3(T item)
+    {
+      heap.qXq(entries[item]);
+      entries[item] = null;
+    }
   }
 }
