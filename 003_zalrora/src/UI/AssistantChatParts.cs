@@ -143,13 +143,10 @@ public static class AssistantProgressOverlay
 	/// <summary>The current progress line, or null when none.</summary>
 	public static string Status { get; private set; }
 
-	public static event Action<string> StatusChanged;
-
 	/// <summary>Reports a progress line; a fraction of null means no known amount.</summary>
 	public static void Report(string text, double? fraction)
 	{
 		Status = fraction is double done ? $"{text} ({done:P0})" : text;
-		StatusChanged?.Invoke(Status);
 	}
 
 	/// <summary>Shows a waiting line until the returned handle is disposed.</summary>
@@ -158,9 +155,6 @@ public static class AssistantProgressOverlay
 		Report(string.IsNullOrEmpty(detail) ? text : text + " " + detail, null);
 		return new Waiting();
 	}
-
-	/// <summary>Handles Escape: stops the running turn.</summary>
-	public static void PressEscape() => EscapePressed?.Invoke();
 
 	private sealed class Waiting : IDisposable
 	{
