@@ -165,4 +165,18 @@ public partial class EntitiesTable
     [System.ComponentModel.DataAnnotations.Schema.NotMapped]
     public string? DrawingName => Drawing?.DrawingName;
 
+    /// <summary>
+    /// Per-device label flags that the format-device-labels dialog reads and writes.
+    /// </summary>
+    public bool SplitRatingsAroundAddress { get; set; }
+    public bool ShowCircuitAttributes { get; set; } = true;
+    public bool CreateMultipleDeviceAttributes { get; set; }
+    public bool ShowDeviceAttributes { get; set; } = true;
+    public bool ShowRatingAttributes { get; set; } = true;
+    public bool ShowAddressAttributes { get; set; } = true;
+    public bool ForceShowDeviceAttributes { get; set; }
+    public bool OrderedCircuitLabel { get; set; }
+    public bool ShowRatingsInBlockAttributeForTL { get; set; }
+    public bool DisplayLocationInBlock { get; set; } = true;
+
 }

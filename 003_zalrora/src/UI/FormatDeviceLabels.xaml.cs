@@ -300,6 +300,64 @@ namespace zalrora.UI
 		{
 		}
 
+		/// <summary>
+		/// Writes the ticked flags back to the selected devices (an undecided box leaves each
+		/// device as it was, a "hide", "do not" or "outside block" box stores the opposite flag),
+		/// then saves the project-wide options and closes the dialog as accepted.
+		/// </summary>
+		private void OkButton_Click(object sender, System.Windows.RoutedEventArgs e)
+		{
+			try
+			{
+				if (ProjectSettings != null)
+				{
+					using var db = new jalnenex.workingdb.WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
+					jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(db, jalnenex.Data.TimeoutType.Short);
+
+					var devices = db.EntitiesTables.Where(a => a.DrawingId == this.DwgGuid).ToList()
+						.Where(a => SelectedDevices != null && SelectedDevices.Contains(a.EntityHandle)).ToList();
+					foreach (var device in devices)
+					{
+						if (disabledSplitRating.IsChecked.HasValue) device.SplitRatingsAroundAddress = !disabledSplitRating.IsChecked.Value;
+						if (hideCircuitAttributes.IsChecked.HasValue) device.ShowCircuitAttributes = !hideCircuitAttributes.IsChecked.Value;
+						if (disabledMultipleDeviceAttributes.IsChecked.HasValue) device.CreateMultipleDeviceAttributes = !disabledMultipleDeviceAttributes.IsChecked.Value;
+						if (hideDeviceAttributes.IsChecked.HasValue) device.ShowDeviceAttributes = !hideDeviceAttributes.IsChecked.Value;
+						if (hideRatingAttributes.IsChecked.HasValue) device.ShowRatingAttributes = !hideRatingAttributes.IsChecked.Value;
+						if (hideAddressAttributes.IsChecked.HasValue) device.ShowAddressAttributes = !hideAddressAttributes.IsChecked.Value;
+						if (ForceShowDeviceAttributes.IsChecked.HasValue) device.ForceShowDeviceAttributes = ForceShowDeviceAttributes.IsChecked.Value;
+						if (OrderedCircuitLabel.IsChecked.HasValue) device.OrderedCircuitLabel = OrderedCircuitLabel.IsChecked.Value;
+						if (ShowRatingsInBlockAttributeForTL.IsChecked.HasValue) device.ShowRatingsInBlockAttributeForTL = ShowRatingsInBlockAttributeForTL.IsChecked.Value;
+						if (DisplayLocationUn_Block.IsChecked.HasValue) device.DisplayLocationInBlock = !DisplayLocationUn_Block.IsChecked.Value;
+					}
+
+					bool singleLineChanged = OtherFriendlySettings.IsChecked.HasValue && OtherFriendlySettings.IsChecked != ShowPropertiesOnSingeLine;
+					if (singleLineChanged)
+					{
+						foreach (var option in db.Options.ToList())
+							option.ShowPropertiesOnSingleLine = OtherFriendlySettings.IsChecked;
+					}
+					db.SaveChanges();
+
+					if (addressRangeDisplay.SelectedIndex >= 0)
+						ProjectSettings.AddressRangeDisplay = (AddressRangeDisplayMode)addressRangeDisplay.SelectedIndex;
+
+					GlobalOptionChanged = singleLineChanged
+						|| ProjectSettings.SplitRatingsAroundAddress != OriginalSplitRating
+						|| ProjectSettings.CreateMultipleDeviceAttributes != OriginalCreateMultipleDeviceAttributes
+						|| ProjectSettings.AddressRangeDisplay != OriginalAddressRangeDisplay
+						|| !(ProjectSettings.CircuitLabelOrderPatterns ?? Array.Empty<string>()).SequenceEqual(OriginalLabelOrderPatterns ?? Array.Empty<string>());
+					if (GlobalOptionChanged)
+						SettingsHelper.SaveProjectSettings(ProjectSettings);
+				}
+				if (Host != null)
+					Host.DialogResult = true;
+			}
+			catch (Exception ex)
+			{
+				WindowHelper.ShowMessageBox(ex.ToString(), ar.ys(-2141126213), MessageBoxButton.OK, MessageBoxImage.Information);
+			}
+		}
+
 		private void SetCircuitLabelPatterns(object sender, System.Windows.RoutedEventArgs e)
 		{
 			try
