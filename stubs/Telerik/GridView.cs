@@ -256,7 +256,9 @@ namespace Telerik.Windows.Controls.GridView
 
     public class GridViewCell : DataGridCell
     {
-        public new GridViewColumn Column => base.Column as GridViewColumn;
+        internal GridViewColumn EditedColumn;
+
+        public new GridViewColumn Column => EditedColumn ?? base.Column as GridViewColumn;
     }
 
     public enum GridViewEditAction
@@ -296,5 +298,8 @@ namespace Telerik.Windows.Controls
         public bool IsCanceled { get; set; }
 
         public TreeListViewDropPosition DropPosition { get; set; }
+
+        /// <summary>The row the items were dropped on.</summary>
+        public FrameworkElement TargetDropItem { get; set; }
     }
 }

@@ -146,7 +146,7 @@ namespace zalrora.Runtime
                     if(circuitDeviceViews.Any())
                     {
                         // Used quantity is the sum of Quantity across rows for the limit's device.
-                        totalUsed = circuitDeviceViews.Where(x => x.DeviceId == limit.DeviceId).Sum(x => x.Quantity);
+                        totalUsed = circuitDeviceViews.Where(x => x.DeviceId == limit.DeviceId).Count();
                     }
 
                     // In this overload the quantity row is added before the unit-load row. The
@@ -168,7 +168,7 @@ namespace zalrora.Runtime
                     {
                         // Each matching row adds its own unit loads, resolved from its subpart or
                         // device.
-                        var totalUsedUL = circuitDeviceViews.Where(x => x.DeviceId == limit.DeviceId).Sum(x => GetUnitLoads(x.VwSpecialData?.SubPartId, x.DeviceId));
+                        var totalUsedUL = circuitDeviceViews.Where(x => x.DeviceId == limit.DeviceId).Sum(x => GetUnitLoads(x.DeviceTypeId, x.DeviceId));
                         circuitLimitsSummary.CircuitLimitsSummaryItems.Add(CreateCircuitLimitsSummaryItem(limit, totalUsedUL));
                     }
                 }
@@ -246,13 +246,13 @@ namespace zalrora.Runtime
                     double totalUsed = 0;
                     if (circuitDeviceViews.Any())
                     {
-                        totalUsed = circuitDeviceViews.Where(x => x.DeviceId == limit.DeviceId).Sum(x => x.Quantity);
+                        totalUsed = circuitDeviceViews.Where(x => x.DeviceId == limit.DeviceId).Count();
                     }
 
                     if (limit.UnitLoadLimit > 0)
                     {
                         // A row without a dynamic unit load counts as one.
-                        var totalUsedUL = circuitDeviceViews.Where(x => x.DeviceId == limit.DeviceId).Sum(x => x.DynUnitLoad ?? 1);
+                        var totalUsedUL = circuitDeviceViews.Where(x => x.DeviceId == limit.DeviceId).Sum(x => GetUnitLoads(x.DeviceTypeId, x.DeviceId));
                         circuitLimitsSummary.CircuitLimitsSummaryItems.Add(CreateCircuitLimitsSummaryItem(limit, totalUsedUL));
                     }
                     if (limit.QuantityLimit > 0)
@@ -341,12 +341,12 @@ namespace zalrora.Runtime
                     double totalUsed = 0;
                     if (circuitDeviceViews.Any())
                     {
-                        totalUsed = circuitDeviceViews.Where(x => x.DeviceId == limit.DeviceId).Sum(x => x.Quantity);
+                        totalUsed = circuitDeviceViews.Where(x => x.DeviceId == limit.DeviceId).Count();
                     }
 
                     if (limit.UnitLoadLimit > 0)
                     {
-                        var totalUsedUL = circuitDeviceViews.Where(x => x.DeviceId == limit.DeviceId).Sum(x => GetUnitLoads(x.SubPartId, x.DeviceId));
+                        var totalUsedUL = circuitDeviceViews.Where(x => x.DeviceId == limit.DeviceId).Sum(x => GetUnitLoads(x.DeviceTypeId, x.DeviceId));
                         circuitLimitsSummary.CircuitLimitsSummaryItems.Add(CreateCircuitLimitsSummaryItem(limit, totalUsedUL));
                     }
                     if (limit.QuantityLimit > 0)
@@ -401,7 +401,7 @@ namespace zalrora.Runtime
                         // The end voltage is the lowest device voltage, which is the worst point
                         // on the circuit. With no rows it stays null, so the used drop below is
                         // also null.
-                        circuitVoltageDropItem.EndVoltage = (double?)circuitDeviceViews.Min(x => x.DynMinVoltage);
+                        circuitVoltageDropItem.EndVoltage = (double?)circuitDeviceViews.Min(x => x.DynVoltageAtDevice);
                     }
 
                     circuitVoltageDropItem.TotalUsedCapacity = circuitVoltageDropItem.StartVoltage - circuitVoltageDropItem.EndVoltage;
@@ -433,7 +433,7 @@ namespace zalrora.Runtime
 
                     if (circuitDeviceViews?.Any() == true)
                     {
-                        Vn = (double)circuitDeviceViews.Min(x => x.DynMinVoltage);
+                        Vn = (double)circuitDeviceViews.Min(x => x.DynVoltageAtDevice);
                     }
 
                     // Decibel loss is |20·log10(Vn/Vs)|. For example, Vs = 24 V and Vn = 21 V

@@ -223,6 +223,20 @@ namespace zalrora.UI
                    ?? string.Empty;
         }
 
+        /// <summary>Column names of the palette's Branch No and lock columns: the node properties they edit.</summary>
+        public const string PinnedBranchNoColumn = nameof(BranchNoEdit);
+        public const string BranchNoLockedColumn = nameof(IsBranchNoLocked);
+
+        /// <summary>
+        /// The values a device is saved with at the given flatten order: its branch number (null on
+        /// the trunk), its branch parent (the node it hangs from, null on the trunk), its master
+        /// sequence and its lengths.
+        /// </summary>
+        public (int? BranchNo, Guid? BranchParentId, int MasterSequence, decimal? PrevLength, bool? OverrideLength) ToPersistence(int order, int branchNo, bool onBranch)
+        {
+            return (onBranch ? branchNo : null, onBranch ? Parent?.Device.CircuitDeviceId : null, order, Device.PrevLength, Device.OverrideLength);
+        }
+
         public event PropertyChangedEventHandler PropertyChanged;
 
         private void OnPropertyChanged([CallerMemberName] string n = null)

@@ -425,7 +425,7 @@ namespace zalrora.UI
                 dragged = dragged.Where(n => !ReferenceEquals(n, target)).ToList();
                 // The target cannot be inside a dragged node, because reparenting that node under
                 // its own descendant would cut the subtree loose.
-                dragged = dragged.Where(n => !IsDescendantOf(target, n)).ToList();
+                dragged = dragged.Where(n => !IsAncestor(n, target)).ToList();
                 if (dragged.Count == 0)
                 {
                     return;

@@ -66,10 +66,10 @@ public partial class ProjectCircuitsPalette : UserControl
 
             if (currentCircuit == null)
             {
-                // If the stored current id no longer matches a circuit, the project's default
-                // circuit is used instead, and line 71 writes it back so the rest of the tool
-                // follows the same circuit.
-                currentCircuit = _circuitsContext.Circuits.Local.FirstOrDefault(x => x.IsDefaultCircuit);
+                // If the stored current id no longer matches a circuit, the first circuit the
+                // palette lists is used instead, and it is written back below so the rest of the
+                // tool follows the same circuit.
+                currentCircuit = _circuitsContext.Circuits.Local.FirstOrDefault(x => x.IsHidden != true);
             }
 
             if (currentCircuit != null)
@@ -77,9 +77,9 @@ public partial class ProjectCircuitsPalette : UserControl
                 StaticRuntimeVars.CurrentCircuitId = currentCircuit.CircuitId;
             }
 
-            // Only circuits flagged for the palette are listed, but the current circuit is chosen
+            // Only circuits that are not hidden are listed, but the current circuit is chosen
             // from all circuits, so the selected item may not be in the list.
-            var filteredCircuits = _circuitsContext.Circuits.Local.Where(c => c.ShowInCircuitPalette).ToList();
+            var filteredCircuits = _circuitsContext.Circuits.Local.Where(c => c.IsHidden != true).ToList();
             // Phantom origins are set on the listed circuits before the list is bound, so a
             // warning built from PhantomOrigin sees the data from this refresh.
             MarkPhantomOrigins(_circuitsContext, filteredCircuits);
@@ -109,6 +109,7 @@ public partial class ProjectCircuitsPalette : UserControl
         }
     }
 
+#if REPEAT // other version of RefreshCircuitDevicesAsync in ProjectCircuitsPalette.6.xaml.cs (circuit segments this product lacks)
     private async Task RefreshConnectedDevicesListAsync(CancellationToken token)
     {
         #region Update Dataset
@@ -176,6 +177,7 @@ public partial class ProjectCircuitsPalette : UserControl
 
         #endregion Update Dataset
     }
+#endif
 
     public void SelectCircuit(Guid circuitId)
     {
@@ -263,7 +265,7 @@ public partial class ProjectCircuitsPalette : UserControl
     /// </summary>
     private async void RefreshAllDatasources()
     {
-        await RefreshConnectedDevicesListAsync(CancellationToken.None);
+        await RefreshCircuitDevicesAsync(CancellationToken.None);
 
         RefreshCircuitList();
     }
@@ -398,8 +400,8 @@ public partial class ProjectCircuitsPalette : UserControl
         // The current circuit id is set before the commands are sent so that
         // _AMCIRCUITSCURRENTCIRCUIT picks up this circuit and the next command works on it.
         StaticRuntimeVars.CurrentCircuitId = circuit.CircuitId;
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")");
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCONNECTDEVICES\" )", forceLispCommand: true);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")", true, false, false);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCONNECTDEVICES\" )", true, false, false);
     }
 
     private void DisconnectButton_OnClick(object sender, RoutedEventArgs e)
@@ -412,8 +414,8 @@ public partial class ProjectCircuitsPalette : UserControl
         }
 
         StaticRuntimeVars.CurrentCircuitId = circuit.CircuitId;
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")");
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMDISCONNECTDEVICES\" )", forceLispCommand: true);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")", true, false, false);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMDISCONNECTDEVICES\" )", true, false, false);
     }
 
     private void InsertButton_OnClick(object sender, RoutedEventArgs e)
@@ -426,8 +428,8 @@ public partial class ProjectCircuitsPalette : UserControl
         }
 
         StaticRuntimeVars.CurrentCircuitId = circuit.CircuitId;
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")");
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMINSERTCIRCUITDEVICES\" )", forceLispCommand: true);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")", true, false, false);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMINSERTCIRCUITDEVICES\" )", true, false, false);
     }
 
     private void BtnRefresh_OnClick(object sender, RoutedEventArgs e)
@@ -454,8 +456,8 @@ public partial class ProjectCircuitsPalette : UserControl
         }
 
         StaticRuntimeVars.CurrentCircuitId = circuit.CircuitId;
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")");
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMUPDATECIRCUITSHORTESTPATHS\" )", forceLispCommand: true);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")", true, false, false);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMUPDATECIRCUITSHORTESTPATHS\" )", true, false, false);
     }
 
     private void BtnResequence_OnClick(object sender, RoutedEventArgs e)
@@ -468,8 +470,8 @@ public partial class ProjectCircuitsPalette : UserControl
         }
 
         StaticRuntimeVars.CurrentCircuitId = circuit.CircuitId;
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")");
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMRESEQUENCECIRCUITDEVICES\" )", forceLispCommand: true);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")", true, false, false);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMRESEQUENCECIRCUITDEVICES\" )", true, false, false);
     }
 
     /// <summary>
@@ -477,25 +479,25 @@ public partial class ProjectCircuitsPalette : UserControl
     /// </summary>
     private void BtnLockAll_OnClick(object sender, RoutedEventArgs e)
     {
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")");
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMMASSCIRCUITSLOCK\" )", forceLispCommand: true);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")", true, false, false);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMMASSCIRCUITSLOCK\" )", true, false, false);
     }
 
     private void BtnUnlockAll_OnClick(object sender, RoutedEventArgs e)
     {
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")");
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMMASSCIRCUITSUNLOCK\" )", forceLispCommand: true);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")", true, false, false);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMMASSCIRCUITSUNLOCK\" )", true, false, false);
     }
 
     private void BtnManageAddresses_OnClick(object sender, RoutedEventArgs e)
     {
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")");
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMDEVICEADDRESS\" )", forceLispCommand: true);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")", true, false, false);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMDEVICEADDRESS\" )", true, false, false);
     }
 
     private void BtnOverrideSegmentLabel_OnClick(object sender, RoutedEventArgs e)
     {
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")");
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")", true, false, false);
     }
 
     private void BranchButton_OnClick(object sender, RoutedEventArgs e)
@@ -508,14 +510,14 @@ public partial class ProjectCircuitsPalette : UserControl
         }
 
         StaticRuntimeVars.CurrentCircuitId = circuit.CircuitId;
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")");
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITRELOCATEBRANCH\" )", forceLispCommand: true);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")", true, false, false);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITRELOCATEBRANCH\" )", true, false, false);
     }
 
     private void BtnProjectCircuitsEditor_OnClick(object sender, RoutedEventArgs e)
     {
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")");
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMPROJECTCIRCUITEDITOR\" )", forceLispCommand: true);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")", true, false, false);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMPROJECTCIRCUITEDITOR\" )", true, false, false);
     }
 
     private async void BtnDisableLiveCalcuation_OnChecked(object sender, RoutedEventArgs e)
@@ -538,8 +540,8 @@ public partial class ProjectCircuitsPalette : UserControl
         }
 
         StaticRuntimeVars.CurrentCircuitId = circuit.CircuitId;
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")");
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMOPTIMIZECIRCUITS\" )", forceLispCommand: true);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")", true, false, false);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMOPTIMIZECIRCUITS\" )", true, false, false);
     }
 
     private async void MultiColumnComboBox_OnSelectionChanged(object sender, SelectionChangeEventArgs e)
@@ -555,7 +557,7 @@ public partial class ProjectCircuitsPalette : UserControl
 
         StaticRuntimeVars.CurrentCircuitId = circuit.CircuitId;
 
-        EventsHelper.OnCircuitUpdatedEvent();
+        EventsHelper.RaiseControlUpdateRequiredEvent();
     }
 
     private void RelocateBranchButton_OnClick(object sender, RoutedEventArgs e)
@@ -568,8 +570,8 @@ public partial class ProjectCircuitsPalette : UserControl
         }
 
         StaticRuntimeVars.CurrentCircuitId = circuit.CircuitId;
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")");
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMRELOCATEBRANCH\" )", forceLispCommand: true);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")", true, false, false);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMRELOCATEBRANCH\" )", true, false, false);
     }
 
     private void RemoveBranchButton_OnClick(object sender, RoutedEventArgs e)
@@ -582,8 +584,8 @@ public partial class ProjectCircuitsPalette : UserControl
         }
 
         StaticRuntimeVars.CurrentCircuitId = circuit.CircuitId;
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")");
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITREMOVEBRANCH\" )", forceLispCommand: true);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")", true, false, false);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITREMOVEBRANCH\" )", true, false, false);
     }
 
     private void BtnDrawCircuitPath_OnClick(object sender, RoutedEventArgs e)
@@ -596,25 +598,25 @@ public partial class ProjectCircuitsPalette : UserControl
         }
 
         StaticRuntimeVars.CurrentCircuitId = circuit.CircuitId;
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")");
-        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMUPDATECIRCUITPATH\" )", forceLispCommand: true);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMCIRCUITSCURRENTCIRCUIT\" \"\")", true, false, false);
+        EventsHelper.OnSendStringToExecuteEvent("(command \"_AMUPDATECIRCUITPATH\" )", true, false, false);
     }
 
     private async void btnDisableConnectedDeviceListUpdates_Checked(object sender, RoutedEventArgs e)
     {
-        await RefreshConnectedDevicesListAsync(CancellationToken.None);
+        await RefreshCircuitDevicesAsync(CancellationToken.None);
 
         RefreshCircuitList();
         // The flag is read from the button after the refresh, so updates stay on or off to match
         // the checked state whether checking or unchecking triggered it.
-        DatasourceUpdates.AreDatasourceUpdatesEnabled = !(btnDisableConnectedDeviceListUpdates.IsChecked ?? false);
+        EnableConnectedDeviceUpdates = !(btnDisableConnectedDeviceListUpdates.IsChecked ?? false);
     }
 
     private async void btnDisableConnectedDeviceListUpdates_Unchecked(object sender, RoutedEventArgs e)
     {
-        await RefreshConnectedDevicesListAsync(CancellationToken.None);
+        await RefreshCircuitDevicesAsync(CancellationToken.None);
 
         RefreshCircuitList();
-        DatasourceUpdates.AreDatasourceUpdatesEnabled = !(btnDisableConnectedDeviceListUpdates.IsChecked ?? false);
+        EnableConnectedDeviceUpdates = !(btnDisableConnectedDeviceListUpdates.IsChecked ?? false);
     }
 }

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using jalnenex.workingdb;
-using zalrora.UserSettings;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 using Brushes = System.Windows.Media.Brushes;
@@ -18,16 +17,12 @@ using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using Orientation = Telerik.Windows.Controls.Orientation;
 using AlriMex.EntityCache;
-using jalnenex.winforms.services;
 using AlriMex.EntityCache.Core;
-using zalrora.UI.CustomControls;
 using AlriMex.EntityCache.CircuitCalculations;
-using AlriMex.EntityCache.MultiDb;
 using Telerik.Windows.Data;
 using zalrora.Runtime;
-using zalrora.Proxy;
-using AlriMex.EntityCache.Events;
 using AlriMex;
+using SytaRa.DependencyInjection;
 using Brush = System.Windows.Media.Brush;
 
 namespace zalrora.UI
@@ -126,6 +121,7 @@ namespace zalrora.UI
             return result;
         }
 
+#if REPEAT // repeat of the tree, menu and refresh members in ProjectCircuitsPalette.xaml.cs, .2, .3 and .6 (another version of them); only the cache-row converter above is built
         /// <summary>
         /// The Delete key here never disconnects anything; it only moves the drawing highlight to
         /// the device upstream of the single selected row.
@@ -586,5 +582,6 @@ namespace zalrora.UI
             }
         }
 
+    #endif
     }
 }

@@ -100,18 +100,18 @@ namespace zalrora.UI
             var cache = SytaRa.DependencyInjection.ServiceLocator.GetService<AlriMex.EntityCache.Core.ICacheProvider>() 
                 as AlriMex.EntityCache.Core.ProjectCache;
 
-            // Null and empty next-circuit ids are both treated as "not linked", so such devices
-            // add no sub-circuits.
+            // A device on this circuit feeds the circuits whose origin it is (by drawing and
+            // entity handle); devices with no handle feed none.
             var devicesWithNextId = circuitDeviceList
-                .Where(d => d.NextListCircuitId != null && d.NextListCircuitId != Guid.Empty)
-                .Select(d => (DeviceId: d.DeviceId, NextCircuitId: d.NextListCircuitId, NextValveId: d.NextValveId) )
+                .Where(d => !string.IsNullOrEmpty(d.EntityHandle))
+                .Select(d => (DeviceId: d.DeviceId, NextCircuitId: d.DrawingId, NextValveId: d.EntityHandle) )
                 .ToList();
 
             foreach (var (DeviceId, NextCircuitId, NextValveId) in devicesWithNextId)
             {
                 // Find all circuits with the same origin
                 var relatedCircuitIds = cache?.GetCircuitsByOrigin(NextCircuitId, NextValveId)
-                    .Where(x => x.IsOrigin == false)
+                    .Where(x => x.CircuitId != mainCircuitId)
                     .Select(x => x.CircuitId)
                     .ToList() ?? new List<Guid>();
 
@@ -149,7 +149,7 @@ namespace zalrora.UI
 
             // Awaited so the caller sees this refresh finish; an earlier cancelled refresh may
             // still be unwinding at this point.
-            await RefreshCalculatedDataAsync(token);
+            await UpdateAllTabElementsAsync(token);
         }
         #endregion Cancellation of calculated data refresh
 

@@ -6,6 +6,8 @@ using System.Windows.Controls;
 using jalnenex.projectdb;
 using jalnenex.SQL;
 using jalnenex.workingdb;
+using Circuit = jalnenex.workingdb.Circuit;
+using AlriMex.EntityCache.CircuitCalculations;
 using zalrora;
 using AlriMex;
 using AlriMex.Assistant.Contract;
@@ -112,39 +114,39 @@ public partial class ProjectCircuitsPalette : UserControl
                         // First() throws if the Options table is empty; the catch below then
                         // resets the panel. A null Units value counts as 0.
                         var units = context.Options.First().Units ?? 0;
-                        jalnenex.Entities.Context.UnitsEnum u = jalnenex.Entities.Context.UnitsEnum.English;
+                        CircuitUnits2 u = CircuitUnits2.Imperial;
                         // Codes 4 to 6 select Metric. Codes 0 to 3 and any unknown code select
                         // English; for example, 5 gives Metric and 9 gives English.
                         switch (units)
                         {
                             case 0:
-                                u = jalnenex.Entities.Context.UnitsEnum.English;
+                                u = CircuitUnits2.Imperial;
                                 break;
                             case 1:
-                                u = jalnenex.Entities.Context.UnitsEnum.English;
+                                u = CircuitUnits2.Imperial;
                                 break;
                             case 2:
-                                u = jalnenex.Entities.Context.UnitsEnum.English;
+                                u = CircuitUnits2.Imperial;
                                 break;
                             case 3:
-                                u = jalnenex.Entities.Context.UnitsEnum.English;
+                                u = CircuitUnits2.Imperial;
                                 break;
                             case 4:
-                                u = jalnenex.Entities.Context.UnitsEnum.Metric;
+                                u = CircuitUnits2.Metric;
                                 break;
                             case 5:
-                                u = jalnenex.Entities.Context.UnitsEnum.Metric;
+                                u = CircuitUnits2.Metric;
                                 break;
                             case 6:
-                                u = jalnenex.Entities.Context.UnitsEnum.Metric;
+                                u = CircuitUnits2.Metric;
                                 break;
                             default:
-                                u = jalnenex.Entities.Context.UnitsEnum.English;
+                                u = CircuitUnits2.Imperial;
                                 break;
                         }
                         zalrora.Runtime.CircuitLimitsSummary circuitLimitsSummary = new zalrora.Runtime.CircuitLimitsSummary();
                         ProjectCache projectCache = ServiceLocator.GetService<ICacheProvider>() as ProjectCache;
-                        CircuitSummaryT8 cachedSummary = (CircuitSummaryT8) null;
+                        CircuitSummary cachedSummary = (CircuitSummary) null;
                         // The cached summary stays null when no initialized ProjectCache is
                         // registered, so the summary helpers must accept null.
                         if (projectCache != null && projectCache.IsInitialized)
@@ -157,7 +159,7 @@ public partial class ProjectCircuitsPalette : UserControl
                             string name = await context.LimitTypes.Where(p => p.TypeId == (Guid?) group.Key).Select(p => p.TypeName)
                                 .FirstOrDefaultAsync(token);
                         }
-                        LiveDataHelper.GetBasicCircuitSummaryInfo(ref circuitLimitsSummary, currentCircuit, circuitDevices, cachedSummary, (UnitsEnum)u);
+                        LiveDataHelper.GetBasicCircuitSummaryInfo(ref circuitLimitsSummary, currentCircuit, circuitDevices, cachedSummary, (int)u);
                         // Device-level results load only when calculations are enabled and the
                         // circuit takes part in either report. Otherwise DynCircuitDeviceDatas
                         // stays as the empty list set above.
@@ -170,7 +172,7 @@ public partial class ProjectCircuitsPalette : UserControl
                             }));
                             if (projectCache != null && projectCache.IsInitialized)
                             {
-                                List<VwCircuitDeviceDataT5> cachedDevices = projectCache.CircuitDeviceData.GetCircuitDevices(currentCircuit.CircuitId);
+                                List<VwCircuitDeviceDataT5> cachedDevices = ConvertCircuitDeviceDataToVwT5(projectCache.CircuitDeviceData.GetCircuitDevices(currentCircuit.CircuitId));
                                 // Prefers the project cache over SQL. Task.Run only returns the
                                 // list already fetched on the calling thread.
                                 this.DynCircuitDeviceDatas = await Task.Run<List<VwCircuitDeviceDataT5>>((Func<List<VwCircuitDeviceDataT5>>) (() => cachedDevices), token);
@@ -178,7 +180,7 @@ public partial class ProjectCircuitsPalette : UserControl
                             else
                                 this.DynCircuitDeviceDatas = await DataHelper.GetCircuitDeviceDataExtSqlAsync(context, currentCircuit.CircuitId, token);
 
-                            LiveDataHelper.SetRecipientCircuitLimitsSummaryWithSummaries(ref circuitLimitsSummary, currentCircuit, this.DynCircuitDeviceDatas);
+                            LiveDataHelper.GetBasicCircuitSummaryInfo(ref circuitLimitsSummary, currentCircuit, this.DynCircuitDeviceDatas);
                             if (currentCircuit.GenerateCircuitReport)
                             {
                                 updateEveryThing = true;
@@ -194,7 +196,7 @@ public partial class ProjectCircuitsPalette : UserControl
                         // second call runs last.
                         if (ProjectCircuitsPalette.Instance.EnableLumpSumCalculations && (currentCircuit.GenerateCircuitReport || currentCircuit.IncludeInDecibelLossReport.GetValueOrDefault()))
                         {
-                            LiveDataHelper.SetRecipientCircuitLimitsSummaryWithSummaries(ref circuitLimitsSummary, currentCircuit, cachedSummary);
+                            LiveDataHelper.GetBasicCircuitSummaryInfo(ref circuitLimitsSummary, currentCircuit, cachedSummary);
                         }
                         // The summary is built locally and published in one step, so bindings
                         // never see a half-filled object.
@@ -211,7 +213,7 @@ public partial class ProjectCircuitsPalette : UserControl
                 {
                     // Setting null first forces the grid to rebind even if the same summary
                     // instance is assigned again.
-                    this.RadCircuitLimitsSummary.ItemsSource = (object) null;
+                    this.RadCircuitLimitsSummary.ItemsSource = null;
                     this.RadCircuitLimitsSummary.ItemsSource = new object[1]
                     {
                         (object) this.CircuitLimitsSummary

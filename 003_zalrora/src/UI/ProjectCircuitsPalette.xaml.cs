@@ -15,6 +15,7 @@ using Telerik.Windows.Controls;
 using DBTransaction = Autodesk.AutoCAD.DatabaseServices.Transaction;
 
 using jalnenex.workingdb;
+using Circuit = jalnenex.workingdb.Circuit;
 using zalrora.Runtime;
 using zalrora.UI.Events;
 
@@ -491,7 +492,7 @@ namespace zalrora.UI
         /// <summary>
         /// Persists pending SEQ/BRANCH edits. Only devices whose CURRENT order or checkbox
         /// state differs from their BASELINE snapshot (taken at last Apply/Reset/Refresh)
-        /// are rewritten. PinBranch pos 3 and MasterSequence come straight from
+        /// are rewritten. Branch number, branch parent and MasterSequence come straight from
         /// CircuitDeviceNode.ToPersistence(), the one shared mapping helper.
         /// </summary>
         private async Task ApplyReorderAsync()
@@ -512,7 +513,7 @@ namespace zalrora.UI
                     int branchNo = onOriginBranch
                         ? (branchNoByDeviceId.TryGetValue(node.Device.CircuitDeviceId, out var bn) ? bn : 1)
                         : 0;
-                    var (rawBranch, pos3, masterSeq, prevLength, overrideLength) =
+                    var (rawBranch, branchParentId, masterSeq, prevLength, overrideLength) =
                         node.ToPersistence(orderCounter, branchNo, onOriginBranch);
                     bool isOriginDirect = node.Parent != null && node.Parent.IsOrigin && !node.IsOnOriginBranch;
                     // Origin-direct trunk devices compare with a null parent, the same as their
@@ -534,55 +535,31 @@ namespace zalrora.UI
 
                     if (!changedThisDevice) continue;
                     node.Device.MasterSequence = masterSeq; // also refreshes node.EffectiveOrder via NotifySequenceChanged
-                    node.Device.BranchNo = rawBranch.HasValue ? rawBranch.Value.ToString() : string.Empty;
+                    node.Device.BranchNo = rawBranch;
                     node.Device.PrevLength = prevLength;
                     node.Device.OverrideLength = overrideLength;
-                    // Only set PinBranch non-zero for the 1:1 first-child-of-origin case — everything
-                    // else (because its position happens to be 1/2/3, but its parent isn't origin)
-                    // must be reset to 0, otherwise stray pin values left over from before a
-                    // drag-reparent silently pull the device back onto the origin branch on Refresh.
-                    string rawPin = pos3?.ToString() ?? "0";
-                    // Any value other than 0 to 3 matches no case, so PinBranch keeps its previous
-                    // value.
-                    switch (rawPin)
-                    {
-                        case "0":
-                            node.Device.PinBranch = null;
-                            break;
-                        case "1":
-                            node.Device.PinBranch = 1;
-                            break;
-                        case "2":
-                            node.Device.PinBranch = 2;
-                            break;
-                        case "3":
-                            node.Device.PinBranch = 3;
-                            break;
-                    }
+                    // The branch parent and lock are stored as BranchNumbering.ApplyToDevices stores
+                    // them: trunk devices keep neither, so a reload puts them back on the trunk.
+                    node.Device.BranchCircuitDeviceId = branchParentId;
+                    node.Device.BranchNoLocked = onOriginBranch && node.IsBranchNoLocked ? true : null;
                     changed.Add(node.Device.CircuitDeviceId);
                 }
 
-                // Length and winding data are recalculated only for the devices that were
-                // rewritten, and only after every device has its new sequence and branch.
-                var calcService = new LiveCalculationService(null);
-                foreach (var node in flat)
-                {
-                    if (!changed.Contains(node.Device.CircuitDeviceId)) continue;
-                    await calcService.UpdateSingleLengthWindingDataAsync(node.Device, false);
-                }
+                // The rewritten devices are tracked by the palette's context, so one save stores
+                // them all, after every device has its new sequence and branch.
+                if (changed.Count > 0 && _formContext != null)
+                    await _formContext.SaveChangesAsync();
                 // The rebuild makes the applied state the new baseline, which clears the pending
                 // changes.
                 RebuildDeviceTree();
 
                 try
                 {
-                    // Any device that has a StartDeviceId is preferred for finding the circuit
-                    // reference. If none has one, the first device is used.
-                    var circuit = CircuitDevices?.FirstOrDefault(d => d.StartDeviceId != null)
-        ?? CircuitDevices?.FirstOrDefault();
+                    // The circuit's cached copy is reloaded from the database it was saved to.
+                    var circuit = CircuitDevices?.FirstOrDefault();
 
-                    if (circuit != null)
-                        EntityCacheSyncHelper.RefreshCircuitCacheFromDb(circuit.CircuitReference);
+                    if (circuit != null && _formContext != null)
+                        SytaRa.DependencyInjection.ServiceLocator.GetService<AlriMex.EntityCache.Core.CacheInvalidationService>()?.ReloadCircuits(_formContext, new[] { circuit.CircuitId });
 
                 }
                 catch (Exception labelEx)
