@@ -27,4 +27,10 @@ internal static class CaseInsensitiveFlags
     private static readonly Dictionary<string, bool> flags = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 
     #endregion 变量定义
+
+    /// <summary>Marks in the log where a long maintenance run begins.</summary>
+    internal static void LogStart(string message) => Serilog.Log.Information(message);
+
+    /// <summary>Marks in the log where a long maintenance run ended.</summary>
+    internal static void LogEnd(string message) => Serilog.Log.Information(message);
 }

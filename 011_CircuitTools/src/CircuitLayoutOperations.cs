@@ -144,7 +144,7 @@ internal static partial class CircuitLayoutOperations
                         List<EntityValidationTable> validationTableModels;
                         using (timings.Measure(StringLookup.LookupString(735403701)))
                         {
-                            validationTableModels = LayoutCache.GetTransformeredValidationTables(progressDialog);
+                            validationTableModels = LayoutCache.LoadValidationTables(progressDialog);
                         }
                         progressDialog.Value++;
                         if (context.Canceller.IsCancelled())
@@ -155,7 +155,7 @@ internal static partial class CircuitLayoutOperations
                         progressDialog.Line1 = StringLookup.LookupString(735548580);
                         using (timings.Measure(StringLookup.LookupString(735403678)))
                         {
-                            LayoutCache.AddorUpdateValidationTables(validationTableModels, progressDialog, false);
+                            LayoutCache.ValidateEntities(validationTableModels, progressDialog, false);
                         }
                         progressDialog.Value++;
                         if (context.Canceller.IsCancelled())
@@ -176,7 +176,7 @@ internal static partial class CircuitLayoutOperations
                             CircuitTools2.InvalidateCache(Guid.Empty);
 
                             progressDialog.Line1 = StringLookup.LookupString(735477013);
-                            LayoutCache.ReloadCircuitBlocks(false, progressDialog, true, false);
+                            LayoutCache.RefreshLabelsTask(false, progressDialog, true, false);
                             progressDialog.Value++;
                             if (context.Canceller.IsCancelled())
                             {
@@ -200,7 +200,7 @@ internal static partial class CircuitLayoutOperations
                             }
 
                             progressDialog.Line1 = StringLookup.LookupString(735477628);
-                            LayoutCache.ReloadCircuitLines(true, null, false, progressDialog, null);
+                            LayoutCache.RefreshLabelsTask(true, null, false, progressDialog, null);
                             progressDialog.Value++;
                             if (context.Canceller.IsCancelled())
                             {
@@ -214,7 +214,7 @@ internal static partial class CircuitLayoutOperations
                         LayoutCache.ClearCircuitCache(targetId.Value);
 
                         progressDialog.Line1 = StringLookup.LookupString(735477013);
-                        LayoutCache.ReloadCircuitBlocks(false, progressDialog, false, false);
+                        LayoutCache.RefreshLabelsTask(false, progressDialog, false, false);
                         progressDialog.Value++;
                         if (context.Canceller.IsCancelled())
                         {
@@ -226,7 +226,7 @@ internal static partial class CircuitLayoutOperations
                         }
 
                         progressDialog.Line1 = StringLookup.LookupString(735477628);
-                        LayoutCache.ReloadCircuitLines(false, null, false, progressDialog, null);
+                        LayoutCache.RefreshLabelsTask(false, null, false, progressDialog, null);
                         progressDialog.Value++;
                         if (context.Canceller.IsCancelled())
                         {
@@ -272,7 +272,7 @@ internal static partial class CircuitLayoutOperations
                         List<EntityValidationTable> validationTableModels;
                         using (timings.Measure(StringLookup.LookupString(735403701)))
                         {
-                            validationTableModels = LayoutCache.GetTransformeredValidationTables(progressDialog);
+                            validationTableModels = LayoutCache.LoadValidationTables(progressDialog);
                         }
                         progressDialog.Value++;
                         if (context.Canceller.IsCancelled())
@@ -283,7 +283,7 @@ internal static partial class CircuitLayoutOperations
                         progressDialog.Line1 = StringLookup.LookupString(735548580);
                         using (timings.Measure(StringLookup.LookupString(735403678)))
                         {
-                            LayoutCache.AddorUpdateValidationTables(validationTableModels, progressDialog, false);
+                            LayoutCache.ValidateEntities(validationTableModels, progressDialog, false);
                         }
                         progressDialog.Value++;
                         if (context.Canceller.IsCancelled())

@@ -165,7 +165,7 @@ internal static partial class DrawingSyncService
         if (parameters.Parameters.Count > 0)
         {
             db.SaveChanges();
-            syncResult = CoverSheetFields.SyncProblem(RevisionQueries.CurrentRevision());
+            syncResult = CoverSheetFields.SyncProblem(RevisionQueries.SyncCoverSheets());
             EventsHelper.RaiseControlUpdateRequiredEvent();
         }
         return SerializeProjectResult(parameters, project, properties, syncResult);

@@ -127,6 +127,13 @@ internal static partial class ProjectDocumentHandler
         return id;
     }
 
+    /// <summary>After the project is saved, the palettes show the project's new state.</summary>
+    internal static void ApplyProjectDashboard()
+    {
+        zalrora.UI.Events.EventsHelper.RaiseProjectStatusChangeEvent(zalrora.Runtime.Project.LocalProjectFilePath);
+        zalrora.UI.Events.EventsHelper.RaiseControlUpdateRequiredEvent();
+    }
+
     /// <summary>CommandEnded of a project drawing.</summary>
     internal static void ebv(object sender, CommandEventArgs e)
     {

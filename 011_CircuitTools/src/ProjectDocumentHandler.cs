@@ -93,12 +93,12 @@ internal static partial class ProjectDocumentHandler
                             progressForm.Maximum = 4;
                             string cl;
                             progressForm.Line1 = cl = "MigrateEntityTag";
-                            var validationTables = LayoutCache.GetModifiedValidationTables(progressForm); progressForm.Value += 1;
+                            var validationTables = LayoutCache.LoadValidationTables(progressForm); progressForm.Value += 1;
                             progressForm.Line1 = cl = "SAB.GenerateSheetViewportBlocks";
-                            LayoutCache.ValidateEntitiesFromDxfData(validationTables, progressForm, false); progressForm.Value += 1;
+                            LayoutCache.ValidateEntities(validationTables, progressForm, false); progressForm.Value += 1;
                             progressForm.Line1 = cl = "HistoryHelper.MigrateHistoryLayerName()";
 
-                            LayoutCache.Update(true, progressForm, false, false);
+                            LayoutCache.RefreshLabelsTask(true, progressForm, false, false);
 
                             progressForm.Value += 1;
                             // The last migration is skipped if the user cancelled during the first
@@ -106,7 +106,7 @@ internal static partial class ProjectDocumentHandler
                             if (!progressForm.HasUserCancelled)
                             {
                                 progressForm.Line1 = cl = "MigrateReferences()";
-                                LayoutCache.Update(true, (Dictionary<string, ObjectId>)null, false, progressForm, (ISet<Guid>)null);
+                                LayoutCache.RefreshLabelsTask(true, (Dictionary<string, ObjectId>)null, false, progressForm, (ISet<Guid>)null);
 
                                 progressForm.Value += 1;
                             }
@@ -178,7 +178,7 @@ internal static partial class ProjectDocumentHandler
             try
             {
                 zzj(doc);
-                RevisionQueries.wgg();
+                RevisionQueries.SyncCoverSheets();
                 // Unsubscribing before subscribing keeps the handler attached once when setup runs
                 // repeatedly for the same document.
                 doc.CommandEnded -= ebv;

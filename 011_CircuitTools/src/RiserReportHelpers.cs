@@ -21,4 +21,14 @@ internal static class RiserReportHelpers
             get { return handle; }
         }
     }
+
+    /// <summary>
+    /// A riser is made from the project's working database: without its database file there is
+    /// nothing to read, and the command stops with this message before any window opens.
+    /// </summary>
+    internal static void ThrowIfDbEnginesAreMissing()
+    {
+        if (!System.IO.File.Exists(AlriMex.Infrastructure.Database.PathHelper.WorkingProjectDataPath))
+            throw new System.InvalidOperationException("The project's working database is missing: " + AlriMex.Infrastructure.Database.PathHelper.WorkingProjectDataPath);
+    }
 }

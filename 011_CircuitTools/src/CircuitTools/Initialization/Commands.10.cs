@@ -14,6 +14,7 @@ using Microsoft.EntityFrameworkCore;
 using jalnenex.projectdb;
 using jalnenex.SQL;
 using zalrora.UI.Events;
+using Dialogs = jalnenex.Dialogs;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using DocumentLock = Autodesk.AutoCAD.ApplicationServices.DocumentLock;
 
@@ -114,7 +115,7 @@ namespace CircuitTools.Initialization
                         : null;
                     // This has to run after PropertiesGenerator is set, because GetLabel may use
                     // it. The predicates read labels from this cache through codeInfo.
-                    codeInfo.LabelCache = ctx.DeviceTables.Local.ToDictionary(d => d.Id, d => codeInfo.GetLabel(d));
+                    codeInfo.LabelCache = ctx.DeviceTables.Local.ToDictionary(d => d.DeviceId, d => codeInfo.GetLabel(d));
 
                     var devices = ctx.DeviceTables.Local.ToObservableCollection();
                     ctx.EntitiesTables.Local.ToObservableCollection();
@@ -334,7 +335,7 @@ namespace CircuitTools.Initialization
                 {
                     // Errors are only logged. The transaction is then disposed without Commit, and
                     // the original layout is not restored.
-                    SytaRa.Logging.ErrorLogger.LogException(ex, string.Empty, source: nameof(CircuitTools));
+                    SytaRa.Logging.ErrorLogger.LogException(ex, nameof(CircuitTools));
                 }
             }
         }

@@ -73,7 +73,7 @@ namespace CircuitTools.Initialization
                 {
                     progressDialog.Line1 = "Build maps";
                     initializeTimer.Restart();
-                    var validationTables = LayoutCache.GetModifiedValidationTables(progressDialog);
+                    var validationTables = LayoutCache.LoadValidationTables(progressDialog);
 
                     completedStep = initializeTimer.ElapsedMilliseconds;
                     progressDialog.Value += 1;
@@ -84,7 +84,7 @@ namespace CircuitTools.Initialization
                         initializeTimer.Restart();
                         // Passing true here and false in the non-interactive commands changes how
                         // validation behaves. This command and atvalidate both pass true.
-                        LayoutCache.ValidateEntitiesFromDxfData(validationTables, progressDialog, true);
+                        LayoutCache.ValidateEntities(validationTables, progressDialog, true);
 
                         completedStep = initializeTimer.ElapsedMilliseconds;
                         progressDialog.Value += 1;
@@ -186,11 +186,11 @@ namespace CircuitTools.Initialization
                 progressDialog.Maximum = 6;
 
                 progressDialog.Line1 = "Build maps";
-                var validationTables = LayoutCache.GetModifiedValidationTables(progressDialog);
+                var validationTables = LayoutCache.LoadValidationTables(progressDialog);
                 progressDialog.Value += 1;
 
                 progressDialog.Line1 = "Update labels";
-                LayoutCache.ValidateEntitiesFromDxfData(validationTables, progressDialog, false);
+                LayoutCache.ValidateEntities(validationTables, progressDialog, false);
                 progressDialog.Value += 1;
 
                 progressDialog.Line1 = "Detect orphans";
@@ -320,7 +320,7 @@ namespace CircuitTools.Initialization
 
                 progressDialog.Line1 = "Build maps";
                 var buildMapsTimer = System.Diagnostics.Stopwatch.StartNew();
-                var validationTables = LayoutCache.GetModifiedValidationTables(progressDialog);
+                var validationTables = LayoutCache.LoadValidationTables(progressDialog);
                 var buildMapsMilliseconds = buildMapsTimer.ElapsedMilliseconds;
                 progressDialog.Value += 1;
                 cancelled = progressDialog.HasUserCancelled;
@@ -328,7 +328,7 @@ namespace CircuitTools.Initialization
                 {
                     progressDialog.Line1 = "Update labels";
                     var updateLabelsTimer = System.Diagnostics.Stopwatch.StartNew();
-                    LayoutCache.ValidateEntitiesFromDxfData(validationTables, progressDialog, true);
+                    LayoutCache.ValidateEntities(validationTables, progressDialog, true);
                     var updateLabelsMilliseconds = updateLabelsTimer.ElapsedMilliseconds;
                     progressDialog.Value += 1;
                     cancelled = progressDialog.HasUserCancelled;
@@ -498,11 +498,11 @@ namespace CircuitTools.Initialization
                 progressDialog.Maximum = 6;
 
                 progressDialog.Line1 = "Build maps";
-                var validationTables = LayoutCache.GetModifiedValidationTables(progressDialog);
+                var validationTables = LayoutCache.LoadValidationTables(progressDialog);
                 progressDialog.Value += 1;
 
                 progressDialog.Line1 = "Update labels";
-                LayoutCache.ValidateEntitiesFromDxfData(validationTables, progressDialog, false);
+                LayoutCache.ValidateEntities(validationTables, progressDialog, false);
                 progressDialog.Value += 1;
 
                 progressDialog.Line1 = "Detect orphans";
@@ -541,11 +541,11 @@ namespace CircuitTools.Initialization
                 progressDialog.Maximum = 6;
 
                 progressDialog.Line1 = "Build maps";
-                var validationTables = LayoutCache.GetModifiedValidationTables(progressDialog);
+                var validationTables = LayoutCache.LoadValidationTables(progressDialog);
                 progressDialog.Value += 1;
 
                 progressDialog.Line1 = "Update labels";
-                LayoutCache.ValidateEntitiesFromDxfData(validationTables, progressDialog, false);
+                LayoutCache.ValidateEntities(validationTables, progressDialog, false);
                 progressDialog.Value += 1;
 
                 progressDialog.Line1 = "Update trades with circuit paths";

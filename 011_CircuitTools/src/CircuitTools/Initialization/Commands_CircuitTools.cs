@@ -179,13 +179,13 @@ public partial class Commands
                 // Two steps, one per LayoutCache.Update call.
                 progress.Maximum = 2;
                 progress.Line1 = StringLookup.LookupString(735477013);
-                LayoutCache.Update(true, progress, false, false);
+                LayoutCache.RefreshLabelsTask(true, progress, false, false);
                 progress.Value += 1;
 
                 // The second update is skipped when the user cancelled during the first.
                 if (!progress.HasUserCancelled) {
                     progress.Line1 = StringLookup.LookupString(735477628);
-                    LayoutCache.Update(true, null, false, progress, null);
+                    LayoutCache.RefreshLabelsTask(true, null, false, progress, null);
                     progress.Value += 1;
                 }
                 EventsHelper.RaiseControlUpdateRequiredEvent();
@@ -229,7 +229,7 @@ public partial class Commands
                         workingDb.SaveChanges();
                         // The cover sheet check reads the latest revision after the save, so it
                         // reflects the edits just made.
-                        var syncProblem = CoverSheetFields.SyncProblem(RevisionQueries.GetLatest());
+                        var syncProblem = CoverSheetFields.SyncProblem(RevisionQueries.SyncCoverSheets());
                         CoreApplication.DocumentManager.MdiActiveDocument.Editor.WriteMessage(syncProblem == null
                             ? StringLookup.LookupString(735372559)
                             : StringLookup.LookupString(735467261) + syncProblem);

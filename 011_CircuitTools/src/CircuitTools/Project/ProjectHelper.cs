@@ -1224,7 +1224,7 @@ namespace CircuitTools.Project
                     // This may fail due to Cover Sheets attempting to refer to title block info held within any number of other drawings that may not be part of the project
                     try
                     {
-                        int problemCoversheets = RevisionQueries.acre();
+                        int problemCoversheets = RevisionQueries.SyncCoverSheets();
                         Log.Information("All linked cover sheets validated in {0}ms", stopwatch.ElapsedMilliseconds, problemCoversheets);
                         stopwatch.Restart();
 

@@ -306,7 +306,7 @@ namespace CircuitTools.WPF_Controls
                         frm.Show();
                         frm.Maximum = 1;
                         frm.Line1 = frm.Line1 = JalnenexMessageStrings.RefreshingLabels;
-                        LayoutCache.CheckConnectionLabelsAcrossAllDrawings(false, frm, false, false);
+                        LayoutCache.RefreshLabelsTask(false, frm, false, false);
                         frm.Value += 1;
                         }
 
@@ -969,8 +969,8 @@ namespace CircuitTools.WPF_Controls
             {
             using (JalnenexProgressDialog frmProgress = new JalnenexProgressDialog())
                 {
-                LayoutCache.UpdateDeviceLabelsInDrawing(new List<Guid>() { circuitid }, null,
-                    frmProgress, false, false);
+                LayoutCache.RefreshLabelCommandsShared(new List<Guid>() { circuitid }, null,
+                    frmProgress);
                 }
             }
 

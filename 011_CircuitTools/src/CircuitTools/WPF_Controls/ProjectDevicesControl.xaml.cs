@@ -359,7 +359,7 @@ public partial class ProjectDevicesControl : UserControl
 
         // Setting FilterProp here comes back through ApplyFilter. SyncTokensFromText then finds
         // the tokens already match and returns without changing anything.
-        FilterProp = string.Join(" ", _tokens.Select(t => t.Text));
+        FilterProp = string.Join(" ", _tokens.Select(t => t.SearchKey));
     }
 
     private void UpdateFilterSummary(CollectionViewSource src)

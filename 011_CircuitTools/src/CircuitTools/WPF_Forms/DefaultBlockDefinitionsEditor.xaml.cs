@@ -46,9 +46,9 @@ namespace CircuitTools.WPF_Forms
                     if (DesignerProperties.GetIsInDesignMode(this))
                         return;
 
-                    if (!System.IO.Directory.Exists(Project.CurrentProjectFolder + "\\Temp"))
+                    if (!System.IO.Directory.Exists(zalrora.Runtime.Project.CurrentProjectFolder + "\\Temp"))
                     {
-                        System.IO.Directory.CreateDirectory(Project.CurrentProjectFolder + "\\Temp");
+                        System.IO.Directory.CreateDirectory(zalrora.Runtime.Project.CurrentProjectFolder + "\\Temp");
                     }
 
                     // The context lives for the whole window and is disposed only here, so any

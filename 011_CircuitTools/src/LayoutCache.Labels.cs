@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using AlriMex.EntityCache.Core;
+using AlriMex.Infrastructure.Database;
+using jalnenex.Dialogs;
+using jalnenex.projectdb;
+using jalnenex.workingdb;
+using Microsoft.EntityFrameworkCore;
+
+/// <summary>
+/// The label passes. Device and segment labels are computed from the entity cache when the host
+/// draws an entity (the Dyn values), so a pass drops the cached labels that may be stale and opens
+/// the active drawing's labelled entities again, which makes the host redraw them.
+/// </summary>
+internal sealed partial class LayoutCache
+{
+    private static WorkingDbModel OpenWorkingDb() =>
+        new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
+
+    private static ProjectCache CurrentProjectCache() =>
+        SytaRa.DependencyInjection.ServiceLocator.GetService<ICacheProvider>() as ProjectCache;
+
+    /// <summary>
+    /// Device labels of the active drawing. cacheRolled tells that the caller has just dropped the
+    /// cached labels; otherwise they are dropped here. fullRebuild also drops the cached circuit
+    /// data the labels are made from.
+    /// </summary>
+    internal static void RefreshLabelsTask(bool regenerate, JalnenexProgressDialog progress, bool cacheRolled, bool fullRebuild)
+    {
+        if (!cacheRolled)
+        {
+            ProjectCache cache = CurrentProjectCache();
+            cache?.DeviceLabels?.InvalidateAll();
+            cache?.DeviceAddressLabels?.InvalidateAll();
+            if (fullRebuild)
+            {
+                cache?.CircuitDeviceData.InvalidateAll();
+                cache?.CircuitSummary.InvalidateAll();
+            }
+        }
+        List<string> handles;
+        using (WorkingDbModel workingDb = OpenWorkingDb())
+        {
+            handles = workingDb.EntitiesTables.AsNoTracking()
+                .Where(e => e.DrawingId == CurrentId && e.IsErased != true && e.IsMissing != true)
+                .Select(e => e.EntityHandle)
+                .ToList();
+        }
+        RegenerateEntities(null, handles, null, regenerate, false);
+    }
+
+    /// <summary>
+    /// Segment labels of the active drawing: handleMap, when given, names the segment entities by
+    /// handle; segmentIds, when given, limits the pass to those segments.
+    /// </summary>
+    internal static void RefreshLabelsTask(bool regenerate, Dictionary<string, ObjectId> handleMap, bool cacheRolled, JalnenexProgressDialog progress, ISet<Guid> segmentIds)
+    {
+        if (!cacheRolled)
+        {
+            ProjectCache cache = CurrentProjectCache();
+            cache?.SegmentLabels?.InvalidateAll();
+            cache?.WirePathLabels?.InvalidateAll();
+        }
+        List<SegmentTable> segments;
+        using (WorkingDbModel workingDb = OpenWorkingDb())
+        {
+            segments = workingDb.SegmentTables.AsNoTracking()
+                .Where(s => s.DrawingId == CurrentId && s.IsErased != true && s.IsMissing != true)
+                .ToList();
+        }
+        IEnumerable<SegmentTable> selected = segmentIds == null ? segments : segments.Where(s => segmentIds.Contains(s.SegmentId));
+        List<ObjectId> ids = new List<ObjectId>();
+        List<string> handles = new List<string>();
+        foreach (SegmentTable segment in selected)
+        {
+            if (handleMap != null && segment.EntityHandle != null && handleMap.TryGetValue(segment.EntityHandle, out ObjectId id))
+                ids.Add(id);
+            else
+                handles.Add(segment.EntityHandle);
+        }
+        RegenerateEntities(null, handles, ids, regenerate, false);
+    }
+
+    /// <summary>The device labels of the given circuits, and of the entities named by handle, in the active drawing.</summary>
+    internal static void RefreshLabelCommandsShared(List<Guid> circuitIds, IEnumerable<string> handles, JalnenexProgressDialog progress)
+    {
+        List<string> circuitHandles;
+        using (WorkingDbModel workingDb = OpenWorkingDb())
+        {
+            circuitHandles = workingDb.CircuitDevices.AsNoTracking()
+                .Where(cd => cd.DrawingId == CurrentId && circuitIds.Contains(cd.CircuitId))
+                .Select(cd => cd.EntityHandle)
+                .ToList();
+        }
+        CurrentProjectCache()?.DeviceLabels?.InvalidateAll();
+        RegenerateEntities(null, circuitHandles.Concat(handles ?? Enumerable.Empty<string>()).Distinct(), null, false, false);
+    }
+
+    /// <summary>
+    /// After drawings were removed from the project: the connection labels of the active drawing,
+    /// when it is one of the remaining drawings, may name devices that are gone.
+    /// </summary>
+    internal static void CheckConnectionLabelsAcrossAllDrawings(List<Guid> drawingIds)
+    {
+        if (drawingIds == null || !drawingIds.Contains(CurrentId))
+            return;
+        RefreshLabelsTask(true, null, false, false);
+    }
+
+    /// <summary>The conduit blocks given by id are opened again so they show their cleared conduit ids.</summary>
+    internal static void ResetConduitBlockReferences(List<ObjectId> items, bool regenerate, bool skipLock)
+    {
+        CurrentProjectCache()?.ConduitIdGen?.InvalidateAll();
+        RegenerateEntities(null, null, items, regenerate, skipLock);
+    }
+}
