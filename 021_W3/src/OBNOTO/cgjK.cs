@@ -122,9 +122,9 @@ namespace OBNOTO
 			{
 				random = new HRQ();
 			}
-			defaultSource = g1X.Q1L.LNo7();
+			defaultSource = ModificationLogManager.IgnoreLogFactory.CreateLog();
 			// When not randomized by graph size, both sources are the same object.
-			graphSizeSource = (randomizeByLayoutGraphSize ? g1X.P15().LNo7() : defaultSource);
+			graphSizeSource = (randomizeByLayoutGraphSize ? ModificationLogManager.GetLogFactory().CreateLog() : defaultSource);
 		}
 	}
 }

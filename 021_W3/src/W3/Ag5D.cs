@@ -320,7 +320,7 @@ namespace W3
 			// Threads are used only from 20 movable nodes upwards. Below that the sequential loop
 			// is used even if multithreading is on.
 			bool parallel = LgyE() && movableInfos.Length >= 20;
-			INT executor = parallel ? g1X.P15().LNo7() : g1X.Q1L.LNo7();
+			INT executor = parallel ? ModificationLogManager.GetLogFactory().CreateLog() : ModificationLogManager.IgnoreLogFactory.CreateLog();
 			bool[] closeNodes = new bool[layoutGraph.Nodes.Count];
 			ForceJob job = new ForceJob(this, null);
 			int half = movableInfos.Length / 2;

@@ -20,7 +20,7 @@ namespace W3
 		/// the first child and the last element is the last child, so descs needs at least two
 		/// entries. When the first and last angles coincide, the result is an empty list.
 		/// </summary>
-		public IList<PointD> VNiP(IList<iWsU> descs, TWZQ[] nodePlacements)
+		public IList<PointD> VNiP(IList<iWsU> descs, RadialCircle[] nodePlacements)
 		{
 			YList<PointD> points = new YList<PointD>();
 			// build points 
@@ -28,8 +28,8 @@ namespace W3
 			iWsU first = descs[1];
 			iWsU last = descs[descs.Count - 1];
 
-			double firstXRadius = nodePlacements[child.iWsF].XWZS();
-			double lastXRadius = nodePlacements[last.iWsF].XWZS();
+			double firstXRadius = nodePlacements[child.iWsF].GetRadius();
+			double lastXRadius = nodePlacements[last.iWsF].GetRadius();
 
 			// revert arc sense if it goes backwards
 			bool reversed = false;
@@ -42,7 +42,7 @@ namespace W3
 				child = descs[0];
 				first = descs[1];
 				last = descs[descs.Count - 1];
-				firstXRadius = nodePlacements[child.iWsF].XWZS();
+				firstXRadius = nodePlacements[child.iWsF].GetRadius();
 				reversed = true;
 			}
 
@@ -53,18 +53,18 @@ namespace W3
 			if (Math.Abs(firstAngle - lastAngle) > 0.000001)
 			{
 				double mantleXRadius;
-				int parIndex = nodePlacements[child.iWsF].TWZi();
-				int firstChildIndex = nodePlacements[first.iWsF].TWZi();
+				int parIndex = nodePlacements[child.iWsF].GetIndex();
+				int firstChildIndex = nodePlacements[first.iWsF].GetIndex();
 				// There are three cases for the mantle radius. A gap in ring indices uses the next
 				// placement's radius. An adjacent ring uses the first child's radius. Otherwise
 				// the mantle lies half a ring beyond the parent.
 				if (firstChildIndex > parIndex + 1)
 				{
-					mantleXRadius = nodePlacements[child.iWsF + 1].XWZS();
+					mantleXRadius = nodePlacements[child.iWsF + 1].GetRadius();
 				}
 				else if (firstChildIndex == parIndex + 1)
 				{
-					mantleXRadius = nodePlacements[first.iWsF].XWZS();
+					mantleXRadius = nodePlacements[first.iWsF].GetRadius();
 				}
 				else
 				{
@@ -73,11 +73,11 @@ namespace W3
 					// half the widest subcircle extent, or half the distance to the inner ring,
 					// whichever is larger. For example, subcircle extents of 40 and 60 against an
 					// inner gap of 50 give max(30, 25) = 30.
-					if (nodePlacements[child.iWsF].TWZi() == nodePlacements.Length - 1)
+					if (nodePlacements[child.iWsF].GetIndex() == nodePlacements.Length - 1)
 					{ // maximum xradius, no next node
 						// determine maximum outer radius in the subtree
 						double maxXRad = 0.0;
-						for (zaldaNia.Utils.ListCell<iWsU> descCell = nodePlacements[child.iWsF].qWZJ();
+						for (zaldaNia.Utils.ListCell<iWsU> descCell = nodePlacements[child.iWsF].GetFirstCell();
 								descCell != null;
 								descCell = descCell.Next)
 						{
@@ -88,12 +88,12 @@ namespace W3
 								maxXRad = Math.Max(maxXRad, subPlacement.fWsc * 0.5);
 							}
 						}
-						arcXRadius = Math.Max(maxXRad, (firstXRadius - nodePlacements[parIndex - 1].XWZS()) * 0.5);
+						arcXRadius = Math.Max(maxXRad, (firstXRadius - nodePlacements[parIndex - 1].GetRadius()) * 0.5);
 					}
 					else
 					{
 						// [ next x radius - first x radius ] / 2
-						arcXRadius = (nodePlacements[parIndex + 1].XWZS() - firstXRadius) * 0.5;
+						arcXRadius = (nodePlacements[parIndex + 1].GetRadius() - firstXRadius) * 0.5;
 					}
 					mantleXRadius = firstXRadius + arcXRadius;
 				}

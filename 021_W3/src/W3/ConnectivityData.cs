@@ -26,7 +26,7 @@ namespace W3
             edgeDirections = layoutGraph.CreateEdgeDataMap<int>();
         }
 
-        public SpanningTreeData(PlanarizationInfo planarEmbedding) : this(planarEmbedding.e2OD())
+        public SpanningTreeData(PlanarizationInfo planarEmbedding) : this(planarEmbedding.GetGraph())
         {
             SetEmbedding(planarEmbedding);
         }
@@ -95,12 +95,12 @@ namespace W3
                 // Each new edge inherits the split edge's direction and its twin gets the reverse,
                 // for example 1 and 2.
                 edgeDirections[newEdges[i]] = direction;
-                edgeDirections[embedding.m2ON(newEdges[i])] = reverseDirection;
+                edgeDirections[embedding.GetReverse(newEdges[i])] = reverseDirection;
             }
 
-            Edge reverseEdge = embedding.m2ON(splitEdge);
+            Edge reverseEdge = embedding.GetReverse(splitEdge);
             Edge firstNewEdge = newEdges[0];
-            Edge lastReverseEdge = embedding.m2ON(newEdges[newEdges.Length - 1]);
+            Edge lastReverseEdge = embedding.GetReverse(newEdges[newEdges.Length - 1]);
             if (splitEdge == GetFirstIncoming(source))
             {
                 SetFirstIncoming(source, firstNewEdge);
@@ -133,9 +133,9 @@ namespace W3
         /// </summary>
         public void nNih(Edge[] oldEdges, Edge joinedEdge)
         {
-            Edge reverseJoined = embedding.m2ON(joinedEdge);
+            Edge reverseJoined = embedding.GetReverse(joinedEdge);
             Edge firstOld = oldEdges[0];
-            Edge reverseSecondOld = embedding.m2ON(oldEdges[1]);
+            Edge reverseSecondOld = embedding.GetReverse(oldEdges[1]);
             if (GetFirstOutgoing(firstOld.Source) == firstOld)
             {
                 SetFirstOutgoing(firstOld.Source, joinedEdge);
@@ -169,7 +169,7 @@ namespace W3
         public void DNiV(Edge edge, I2ef[] oldFaces, I2ef[] newFaces)
         {
             int direction = edgeDirections[edge];
-            edgeDirections[embedding.m2ON(edge)] = ReverseDirection(direction);
+            edgeDirections[embedding.GetReverse(edge)] = ReverseDirection(direction);
         }
 
         public void TNip(Edge edge, I2ef[] oldFaces, I2ef[] newFaces)
@@ -242,7 +242,7 @@ namespace W3
         {
             int firstDirection;
             int otherDirection;
-            foreach (Node node in embedding.e2OD().Nodes)
+            foreach (Node node in embedding.GetGraph().Nodes)
             {
                 if ((!source.Equals(node)) && (!sink.Equals(node)))
                 {
@@ -278,7 +278,7 @@ namespace W3
         public String ToDebugString()
         {
             System.Text.StringBuilder builder = new System.Text.StringBuilder("\n");
-            foreach (Node node in embedding.e2OD().Nodes)
+            foreach (Node node in embedding.GetGraph().Nodes)
             {
                 builder.Append("Node: " + node + " First Incoming: " + GetFirstIncoming(node) + " First Outgoing: " + GetFirstOutgoing(node) + "\n");
             }
@@ -382,16 +382,16 @@ namespace W3
         public FaceLineGraph(PlanarizationInfo embedding, SpanningTreeData spanningTreeData) : base(LayoutGraph.CreateStructureGraph())
         {
             baseEmbedding = embedding;
-            originalGraph = baseEmbedding.e2OD();
+            originalGraph = baseEmbedding.GetGraph();
             treeData = spanningTreeData;
             nodeLayers = originalGraph.CreateNodeDataMap<int>();
             leftOuterNodes = new List<Node>();
             rightOuterNodes = new List<Node>();
-            nodeLabels = e2OD().CreateNodeDataMap<String>();
-            edgeCosts = e2OD().CreateEdgeDataMap<double>();
-            faceNodes = baseEmbedding.X2Ou<IList<Node>>();
-            faceNode = baseEmbedding.X2Ou<Node>();
-            originalEdges = e2OD().CreateEdgeDataMap<Edge>();
+            nodeLabels = GetGraph().CreateNodeDataMap<String>();
+            edgeCosts = GetGraph().CreateEdgeDataMap<double>();
+            faceNodes = baseEmbedding.CreateFaceMap<IList<Node>>();
+            faceNode = baseEmbedding.CreateFaceMap<Node>();
+            originalEdges = GetGraph().CreateEdgeDataMap<Edge>();
         }
 
         /// <summary>
@@ -424,14 +424,14 @@ namespace W3
         /// </summary>
         public void Build(Edge initialEdge, YList<Edge> additionalEdges)
         {
-            LayoutGraph graph = e2OD();
+            LayoutGraph graph = GetGraph();
             // initialEdge is only included while the layers are computed and is removed again at
             // the end of Build.
             additionalEdges.Add(initialEdge);
             layerCount = ComputeLayers(nodeLayers, additionalEdges);
-            faceMinLayers = baseEmbedding.X2Ou<int>();
+            faceMinLayers = baseEmbedding.CreateFaceMap<int>();
 
-            foreach (I2ef face in baseEmbedding.J2OL())
+            foreach (I2ef face in baseEmbedding.GetFaces())
             {
                 int minLayer = Int32.MaxValue;
                 int maxLayer = 0;
@@ -452,7 +452,7 @@ namespace W3
                 // The outer face gets two parallel chains, left and right, so that a path can pass
                 // around either side; every other face gets a single chain with one node per layer
                 // gap.
-                if (face == baseEmbedding.f2Ow())
+                if (face == baseEmbedding.GetOuterFace())
                 {
                     // A face spanning layers 2 to 5 yields 3 nodes, labelled 2, 3 and 4.
                     for (int i = 0; i < maxLayer - minLayer; i++)
@@ -480,9 +480,9 @@ namespace W3
                 }
             }
 
-            foreach (I2ef face in baseEmbedding.J2OL())
+            foreach (I2ef face in baseEmbedding.GetFaces())
             {
-                if (!(face.Equals(baseEmbedding.f2Ow())))
+                if (!(face.Equals(baseEmbedding.GetOuterFace())))
                 {
                     IList<Node> list = GetFaceNodes(face);
                     for (int i = 1; i < list.Count; i++)
@@ -507,10 +507,10 @@ namespace W3
 
             foreach (Edge edge in originalGraph.Edges)
             {
-                Edge reverseEdge = baseEmbedding.m2ON(edge);
+                Edge reverseEdge = baseEmbedding.GetReverse(edge);
 
-                I2ef face = baseEmbedding.S2OA(edge);
-                I2ef reverseFace = baseEmbedding.S2OA(reverseEdge);
+                I2ef face = baseEmbedding.GetFace(edge);
+                I2ef reverseFace = baseEmbedding.GetFace(reverseEdge);
 
                 // Faces without their own list fall back to the outer chains, with the left chain
                 // on the edge side and the right chain on the twin side.
@@ -562,7 +562,7 @@ namespace W3
 
             // Presumably refreshes the embedding state, since edges were temporarily reinserted
             // and removed during layer computation.
-            baseEmbedding.T2O3();
+            baseEmbedding.NormalizeFaces();
             additionalEdges.Remove(initialEdge);
         }
 
@@ -590,7 +590,7 @@ namespace W3
         {
             set
             {
-                foreach (Edge edge in e2OD().Edges)
+                foreach (Edge edge in GetGraph().Edges)
                 {
                     GetCosts()[edge] = value;
                 }
@@ -648,7 +648,7 @@ namespace W3
         /// </summary>
         protected internal IList<Node> GetNodeList(Edge edge)
         {
-            I2ef faceline = baseEmbedding.S2OA(edge);
+            I2ef faceline = baseEmbedding.GetFace(edge);
             IList<Node> list = GetFaceNodes(faceline);
             if (list == null)
             {
@@ -730,11 +730,11 @@ namespace W3
 
         public override void Dispose()
         {
-            LayoutGraph graph = e2OD();
+            LayoutGraph graph = GetGraph();
             originalGraph.DisposeDataMap(nodeLayers);
             graph.DisposeDataMap(GetCosts());
-            baseEmbedding.F2OM(faceNodes);
-            baseEmbedding.F2OM(faceMinLayers);
+            baseEmbedding.DisposeFaceMap(faceNodes);
+            baseEmbedding.DisposeFaceMap(faceMinLayers);
             graph.DisposeDataMap(originalEdges);
             graph.DisposeDataMap(nodeLabels);
             base.Dispose();
@@ -800,7 +800,7 @@ namespace W3
             faceGraph.RequiredEdges = requiredEdges;
             faceGraph.Build(edge, additionalEdges);
 
-            LayoutGraph graph = faceGraph.e2OD();
+            LayoutGraph graph = faceGraph.GetGraph();
             int startLayer = faceGraph.GetLayer(edge.Source);
             // The path must cross every layer gap from the source's layer up to the one just below
             // the target's layer.
@@ -815,7 +815,7 @@ namespace W3
 
             foreach (Edge outEdge in edge.Source.OutEdges)
             {
-                I2ef faceline = embedding.S2OA(outEdge);
+                I2ef faceline = embedding.GetFace(outEdge);
                 IList<Node> list = faceGraph.GetNodeList(outEdge);
                 // Connect only to face chains that contain a node for startLayer; index converts
                 // the layer into a position in the chain.
@@ -839,7 +839,7 @@ namespace W3
 
             foreach (Edge outEdge in edge.Target.OutEdges)
             {
-                I2ef faceline = embedding.S2OA(outEdge);
+                I2ef faceline = embedding.GetFace(outEdge);
                 IList<Node> list = faceGraph.GetNodeList(outEdge);
                 if ((faceGraph.GetFaceMinLayer(faceline) <= endLayer) && (faceGraph.GetFaceMinLayer(faceline) + list.Count > endLayer))
                 {
@@ -875,11 +875,11 @@ namespace W3
             // that edge as the anchor for inserting at the source; the same is done at the target.
             ICursor<Edge> cursor = edge.Source.QXE6(firstConnector);
             mXNt.SXNh(cursor);
-            Edge sourceEdge = embedding.m2ON(cursor.Current);
+            Edge sourceEdge = embedding.GetReverse(cursor.Current);
             lastConnector = connectorEdges[path.Last];
             cursor = edge.Target.QXE6(lastConnector);
             mXNt.SXNh(cursor);
-            Edge targetEdge = embedding.m2ON(cursor.Current);
+            Edge targetEdge = embedding.GetReverse(cursor.Current);
             YList<Edge> insertedEdges = inserter.P2eQ(crossedEdges, sourceEdge, targetEdge, edge);
             graph.DisposeDataMap(connectorEdges);
 
@@ -894,7 +894,7 @@ namespace W3
                 }
                 else
                 {
-                    treeData.SetFirstOutgoing(sourceNode, embedding.m2ON(firstEdge));
+                    treeData.SetFirstOutgoing(sourceNode, embedding.GetReverse(firstEdge));
                 }
             }
 
@@ -907,14 +907,14 @@ namespace W3
                 }
                 else
                 {
-                    treeData.SetFirstIncoming(sinkNode, embedding.m2ON(lastEdge));
+                    treeData.SetFirstIncoming(sinkNode, embedding.GetReverse(lastEdge));
                 }
             }
 
-            embedding.T2O3();
+            embedding.NormalizeFaces();
             // The face to the left of the source's first outgoing edge is set as the outer face
             // again after the insertion.
-            embedding.W2OJ(embedding.S2OA(treeData.GetFirstOutgoing(sourceNode)));
+            embedding.SetOuterFace(embedding.GetFace(treeData.GetFirstOutgoing(sourceNode)));
             faceGraph.Dispose();
 
             return crossedEdges;

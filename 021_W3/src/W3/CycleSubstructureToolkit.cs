@@ -132,15 +132,15 @@ namespace W3
                 {
                     edgeTransformerKit.SetBend(node);
                 }
-                layoutGraphAdapter.I2OY();
-                layoutGraphAdapter.W2OJ(layoutGraphAdapter.S2OA(part.Edges.First));
+                layoutGraphAdapter.CalculateFaces();
+                layoutGraphAdapter.SetOuterFace(layoutGraphAdapter.GetFace(part.Edges.First));
             }
             else if (cycleParts != null && !(cycleParts.Count <= 0))
             {
                 // The adapter's first edge is captured before routing, which may add cycle edges,
                 // so the same edge can be passed back afterwards; the first cycle edge is used
                 // only when there was none.
-                Edge first = layoutGraphAdapter.f2Ow()?.A2eI().First;
+                Edge first = layoutGraphAdapter.GetOuterFace()?.A2eI().First;
                 foreach (CyclePart deployment in cycleParts)
                 {
                     foreach (var node in deployment.Nodes)
@@ -156,14 +156,14 @@ namespace W3
                         edgeTransformerKit.SetBend(cycleNode);
                     }
                 }
-                layoutGraphAdapter.I2OY();
+                layoutGraphAdapter.CalculateFaces();
                 if (first != null)
                 {
-                    layoutGraphAdapter.W2OJ(layoutGraphAdapter.S2OA(first));
+                    layoutGraphAdapter.SetOuterFace(layoutGraphAdapter.GetFace(first));
                 }
                 else
                 {
-                    layoutGraphAdapter.W2OJ(layoutGraphAdapter.S2OA(cycleParts[0].Edges.First));
+                    layoutGraphAdapter.SetOuterFace(layoutGraphAdapter.GetFace(cycleParts[0].Edges.First));
                 }
             }
         }
@@ -262,7 +262,7 @@ namespace W3
                     }
                     // Edges that point against the walk are reversed, so every side's direction is
                     // set in walking order.
-                    Edge orientedEdge = (cyclicEdge.Target == nextNode) ? cyclicEdge : adapter.m2ON(cyclicEdge);
+                    Edge orientedEdge = (cyclicEdge.Target == nextNode) ? cyclicEdge : adapter.GetReverse(cyclicEdge);
                     if (bendsAtCorners && cyclicEdge == lastQuarterEdge)
                     {
                         // The last edge of a side gets two directions, this side's then the next
@@ -276,7 +276,7 @@ namespace W3
                     edgeTransformer.UpdateReverseShape(orientedEdge);
                     if (connection != null && cyclicEdge == cutEdge)
                     {
-                        y2cu.r2cj(connection.Target, adapter.m2ON(orientedEdge), adapter.m2ON(connection), true);
+                        y2cu.r2cj(connection.Target, adapter.GetReverse(orientedEdge), adapter.GetReverse(connection), true);
                     }
                     currentNode = nextNode;
                 }

@@ -398,7 +398,7 @@ internal class D2bK : M2Fz, k2hL
         zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] layers = BfsLayers(graph, root, include, levels);
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> subtreeSizes = W3.ArrayMappers.CreateNodeMapper(new int[graph.Nodes.Count]);
         CalculateSubtreeSizes(layers, levels, subtreeSizes);
-        b2OX embedding = representation.GetPlanarInformation();
+        PlanarEmbedding embedding = representation.GetPlanarInformation();
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> order = W3.ArrayMappers.CreateEdgeMapper(new int[graph.Edges.Count]);
         System.Comparison<zaldaNia.Layout.Graph.Edge> bySubtreeSize = (first, second) => subtreeSizes[second.Target] - subtreeSizes[first.Target];
         System.Comparison<zaldaNia.Layout.Graph.Edge> byOrder = (first, second) => W3.IEnumerableExtensions.Compare(order[first], order[second]);
@@ -427,7 +427,7 @@ internal class D2bK : M2Fz, k2hL
                 // straight reference edge, because the list is sorted by size in descending order.
                 edge = treeEdges.Pop();
                 bends[edge] = string.Empty;
-                bends[embedding.m2ON(edge)] = string.Empty;
+                bends[embedding.GetReverse(edge)] = string.Empty;
                 queue.Add(edge.Target);
             }
             // The reference edge gets the largest order value, so it is placed last once the
@@ -457,13 +457,13 @@ internal class D2bK : M2Fz, k2hL
                     if (i == 0)
                     {
                         bends[child] = string.Empty;
-                        bends[embedding.m2ON(child)] = string.Empty;
+                        bends[embedding.GetReverse(child)] = string.Empty;
                         representation.SetAngle(child, 1);
                     }
                     else
                     {
                         bends[child] = "<";
-                        bends[embedding.m2ON(child)] = ">";
+                        bends[embedding.GetReverse(child)] = ">";
                         representation.SetAngle(child, (i == 1) ? 1 : 0);
                     }
                     continue;
@@ -473,19 +473,19 @@ internal class D2bK : M2Fz, k2hL
                     if (i == children.Length - 1)
                     {
                         bends[child] = string.Empty;
-                        bends[embedding.m2ON(child)] = string.Empty;
+                        bends[embedding.GetReverse(child)] = string.Empty;
                         representation.SetAngle(child, 1);
                     }
                     else
                     {
                         bends[child] = ">";
-                        bends[embedding.m2ON(child)] = "<";
+                        bends[embedding.GetReverse(child)] = "<";
                         representation.SetAngle(child, 0);
                     }
                     continue;
                 }
                 bends[child] = string.Empty;
-                bends[embedding.m2ON(child)] = string.Empty;
+                bends[embedding.GetReverse(child)] = string.Empty;
                 int angle;
                 if (i == 0)
                 {
@@ -522,16 +522,16 @@ internal class D2bK : M2Fz, k2hL
         }
         // The embedding is rebuilt, and then the face of the first outer edge is made the outer
         // face again.
-        edge = embedding.f2Ow().A2eI().First;
-        embedding.I2OY();
-        embedding.W2OJ(embedding.S2OA(edge));
+        edge = embedding.GetOuterFace().A2eI().First;
+        embedding.CalculateFaces();
+        embedding.SetOuterFace(embedding.GetFace(edge));
     }
 
     private static void AssignTreeShapes(zaldaNia.Layout.Graph.LayoutGraph graph, OrthogonalRepresentation representation, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> handled)
     {
-        b2OX embedding = representation.GetPlanarInformation();
+        PlanarEmbedding embedding = representation.GetPlanarInformation();
         // When there is a single face, the whole graph is a tree and is shaped from its center.
-        if (embedding.z2Om() == 1)
+        if (embedding.FaceCount() == 1)
         {
             zaldaNia.Layout.Graph.Node center = FindCenterNode(graph);
             AssignTreeShape(graph, zaldaNia.Utils.Mappers.FromConstant<zaldaNia.Layout.Graph.Node, bool>(true), center, representation, bends);
@@ -541,7 +541,7 @@ internal class D2bK : M2Fz, k2hL
             }
             return;
         }
-        zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] components = KXF5.zXFA(graph, zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Edge, bool>(candidate => !embedding.v2OG(candidate)));
+        zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] components = KXF5.zXFA(graph, zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Edge, bool>(candidate => !embedding.IsTemporary(candidate)));
         foreach (zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> component in components)
         {
             // Components with fewer than 5 nodes are left to the flow result.
@@ -600,8 +600,8 @@ internal class D2bK : M2Fz, k2hL
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> handled = W3.ArrayMappers.CreateEdgeMapper(new bool[f2aP.Edges.Count]);
         AssignTreeShapes(f2aP, K2aO, bends, handled);
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> indices = W3.ArrayMappers.CreateEdgeMapper(new int[f2aP.Edges.Count]);
-        b2OX embedding = K2aO.GetPlanarInformation();
-        foreach (I2ef face in embedding.J2OL())
+        PlanarEmbedding embedding = K2aO.GetPlanarInformation();
+        foreach (I2ef face in embedding.GetFaces())
         {
             // Faces of up to 30 edges are always processed, and larger ones only while time
             // remains.
@@ -618,7 +618,7 @@ internal class D2bK : M2Fz, k2hL
                     for (int i = 0; i < face.Q2Md() - 2; i++)
                     {
                         int angle = K2aO.GetAngle(current);
-                        zaldaNia.Layout.Graph.Edge next = embedding.a2O8(current);
+                        zaldaNia.Layout.Graph.Edge next = embedding.GetCyclicNextOutEdge(current);
                         int nextAngle = K2aO.GetAngle(next);
                         int available = angle + nextAngle - 1;
                         zaldaNia.Layout.Graph.Node source = current.Source;
@@ -656,22 +656,22 @@ internal class D2bK : M2Fz, k2hL
                                 else if (angle == 1 && nextAngle == 1)
                                 {
                                     K2aO.SetAngle(current, 2);
-                                    K2aO.SetAngle(embedding.a2O8(next), 1);
+                                    K2aO.SetAngle(embedding.GetCyclicNextOutEdge(next), 1);
                                 }
                             }
                             else if (angle == 1 && nextAngle == 2)
                             {
                                 K2aO.SetAngle(next, 1);
-                                K2aO.SetAngle(embedding.a2O8(next), 2);
+                                K2aO.SetAngle(embedding.GetCyclicNextOutEdge(next), 2);
                             }
                             else if (angle == 2 && nextAngle == 1)
                             {
                                 K2aO.SetAngle(current, 1);
-                                K2aO.SetAngle(embedding.a2O8(next), 2);
+                                K2aO.SetAngle(embedding.GetCyclicNextOutEdge(next), 2);
                             }
                             handled[current] = true;
                             handled[next] = true;
-                            handled[embedding.a2O8(next)] = true;
+                            handled[embedding.GetCyclicNextOutEdge(next)] = true;
                         }
                         else if (turn > 0)
                         {
@@ -717,7 +717,7 @@ internal class D2bK : M2Fz, k2hL
                     }
                 }
                 // Small faces and the outer face are not balanced.
-                if (face.Q2Md() <= 4 || face == embedding.f2Ow())
+                if (face.Q2Md() <= 4 || face == embedding.GetOuterFace())
                 {
                     continue;
                 }
@@ -735,7 +735,7 @@ internal class D2bK : M2Fz, k2hL
                     }
                     Turn sourceTurn = new Turn(edge, position, index++, K2aO, atSource: true);
                     turnList.Add(sourceTurn);
-                    I2ef oppositeFace = embedding.S2OA(embedding.m2ON(edge));
+                    I2ef oppositeFace = embedding.GetFace(embedding.GetReverse(edge));
                     System.Collections.Generic.List<Turn> faceTurns = turnsByFace[oppositeFace];
                     if (faceTurns == null)
                     {
@@ -823,19 +823,19 @@ internal class D2bK : M2Fz, k2hL
 
     private static void ShiftAngle(Turn turn, int delta, OrthogonalRepresentation representation)
     {
-        b2OX embedding = representation.GetPlanarInformation();
+        PlanarEmbedding embedding = representation.GetPlanarInformation();
         if (turn.IsAtSource())
         {
             // A source-side shift moves delta between this edge's angle and the next one, so the
             // total stays constant.
             representation.SetAngle(turn.Edge, representation.GetAngle(turn.Edge) + delta);
-            zaldaNia.Layout.Graph.Edge next = embedding.a2O8(turn.Edge);
+            zaldaNia.Layout.Graph.Edge next = embedding.GetCyclicNextOutEdge(turn.Edge);
             representation.SetAngle(next, representation.GetAngle(next) - delta);
             return;
         }
-        zaldaNia.Layout.Graph.Edge reverse = embedding.m2ON(turn.Edge);
+        zaldaNia.Layout.Graph.Edge reverse = embedding.GetReverse(turn.Edge);
         representation.SetAngle(reverse, representation.GetAngle(reverse) - delta);
-        zaldaNia.Layout.Graph.Edge following = embedding.a2O8(reverse);
+        zaldaNia.Layout.Graph.Edge following = embedding.GetCyclicNextOutEdge(reverse);
         representation.SetAngle(following, representation.GetAngle(following) + delta);
     }
 
@@ -902,9 +902,9 @@ internal class D2bK : M2Fz, k2hL
         return cost;
     }
 
-    private static int GetIndexDistance(zaldaNia.Layout.Graph.Edge edge, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> indices, b2OX embedding)
+    private static int GetIndexDistance(zaldaNia.Layout.Graph.Edge edge, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> indices, PlanarEmbedding embedding)
     {
-        zaldaNia.Layout.Graph.Edge reverse = embedding.m2ON(edge);
+        zaldaNia.Layout.Graph.Edge reverse = embedding.GetReverse(edge);
         return System.Math.Abs(indices[edge] - indices[reverse]);
     }
 
@@ -921,7 +921,7 @@ internal class D2bK : M2Fz, k2hL
         return count;
     }
 
-    private static void NumberFaceEdges(zaldaNia.Layout.Graph.Edge start, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> indices, b2OX embedding)
+    private static void NumberFaceEdges(zaldaNia.Layout.Graph.Edge start, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> indices, PlanarEmbedding embedding)
     {
         int index = 0;
         indices[start] = index++;
@@ -978,12 +978,12 @@ internal class D2bK : M2Fz, k2hL
         return turn;
     }
 
-    private static zaldaNia.Layout.Graph.Edge NextInFace(zaldaNia.Layout.Graph.Edge edge, b2OX embedding)
+    private static zaldaNia.Layout.Graph.Edge NextInFace(zaldaNia.Layout.Graph.Edge edge, PlanarEmbedding embedding)
     {
-        return embedding.a2O8(embedding.m2ON(edge));
+        return embedding.GetCyclicNextOutEdge(embedding.GetReverse(edge));
     }
 
-    private static zaldaNia.Layout.Graph.Edge FindStartEdge(I2ef face, b2OX embedding)
+    private static zaldaNia.Layout.Graph.Edge FindStartEdge(I2ef face, PlanarEmbedding embedding)
     {
         zaldaNia.Layout.Graph.Edge result = face.A2eI().First;
         foreach (zaldaNia.Layout.Graph.Edge edge in face.A2eI())
@@ -1003,9 +1003,9 @@ internal class D2bK : M2Fz, k2hL
         return result;
     }
 
-    private static bool IsSameFaceOnBothSides(zaldaNia.Layout.Graph.Edge edge, b2OX embedding)
+    private static bool IsSameFaceOnBothSides(zaldaNia.Layout.Graph.Edge edge, PlanarEmbedding embedding)
     {
-        return embedding.S2OA(edge) == embedding.S2OA(embedding.m2ON(edge));
+        return embedding.GetFace(edge) == embedding.GetFace(embedding.GetReverse(edge));
     }
 
     private int GetEdgeCost(zaldaNia.Layout.Graph.Edge edge)
@@ -1339,7 +1339,7 @@ internal class D2bK : M2Fz, k2hL
             zaldaNia.Layout.Graph.Edge straightEdge = null;
             zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> positive = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
             zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> negative = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
-            b2OX embedding = representation.GetPlanarInformation();
+            PlanarEmbedding embedding = representation.GetPlanarInformation();
             foreach (zaldaNia.Layout.Graph.Edge outEdge in node.OutEdges)
             {
                 if (!representation.GetFirstDirection(outEdge).N2qb(direction))
@@ -1349,8 +1349,8 @@ internal class D2bK : M2Fz, k2hL
                 string text = representation.GetShape(outEdge);
                 if (representation.IsBend(outEdge.Target))
                 {
-                    zaldaNia.Layout.Graph.Edge reverse = embedding.m2ON(outEdge);
-                    if (IsPositiveDummyPair(outEdge, embedding.a2O8(reverse), representation))
+                    zaldaNia.Layout.Graph.Edge reverse = embedding.GetReverse(outEdge);
+                    if (IsPositiveDummyPair(outEdge, embedding.GetCyclicNextOutEdge(reverse), representation))
                     {
                         positive.Add(outEdge);
                     }
@@ -1487,7 +1487,7 @@ internal class D2bK : M2Fz, k2hL
             if (IsAtSource())
             {
                 int angle = representation.GetAngle(Edge);
-                zaldaNia.Layout.Graph.Edge next = representation.GetPlanarInformation().a2O8(Edge);
+                zaldaNia.Layout.Graph.Edge next = representation.GetPlanarInformation().GetCyclicNextOutEdge(Edge);
                 int nextAngle = representation.GetAngle(next);
                 // The slack is how far each adjacent angle can drop before reaching 1.
                 LowerSlack = angle - 1;
@@ -1495,9 +1495,9 @@ internal class D2bK : M2Fz, k2hL
             }
             else
             {
-                zaldaNia.Layout.Graph.Edge reverse = representation.GetPlanarInformation().m2ON(Edge);
+                zaldaNia.Layout.Graph.Edge reverse = representation.GetPlanarInformation().GetReverse(Edge);
                 int reverseAngle = representation.GetAngle(reverse);
-                zaldaNia.Layout.Graph.Edge following = representation.GetPlanarInformation().a2O8(reverse);
+                zaldaNia.Layout.Graph.Edge following = representation.GetPlanarInformation().GetCyclicNextOutEdge(reverse);
                 int followingAngle = representation.GetAngle(following);
                 UpperSlack = reverseAngle - 1;
                 LowerSlack = followingAngle - 1;

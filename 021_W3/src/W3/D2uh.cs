@@ -30,9 +30,9 @@ namespace W3 {
             YList<Edge>[] components = null;
             YList<Node> isolatedNodes = new YList<Node>();
             planarization = graphPlanarization;
-            graph = graphPlanarization.e2OD();
+            graph = graphPlanarization.GetGraph();
             IMapper<Node, YList<Edge>> edgeOrder = (graph.CreateNodeDataMap<YList<Edge>>());
-            components = W3.GraphConnectivity.FindBiconnectedComponents(graphPlanarization.e2OD(), null, null);
+            components = W3.GraphConnectivity.FindBiconnectedComponents(graphPlanarization.GetGraph(), null, null);
             edgesToRestore = RemoveAllEdges(graph);
             // Only one component's edges are in the graph at a time; nodes with no edges are
             // hidden so the inner planarizer sees just that component.
@@ -57,10 +57,10 @@ namespace W3 {
                 foreach(Node node in isolatedNodes) {
                     graph.Reinsert(node);
                     }
-                // Edges that v2OG reports are kept to be restored; the others are only removed so
+                // Edges that IsTemporary reports are kept to be restored; the others are only removed so
                 // the next component starts from an empty edge set.
                 foreach(Edge edge in graph.Edges) {
-                    if(planarization.v2OG(edge)) {
+                    if(planarization.IsTemporary(edge)) {
                         edgesToRestore.Add(edge);
                         }
                     graph.Remove(edge);
@@ -75,7 +75,7 @@ namespace W3 {
             // Reinsertion changes the outgoing order at nodes, so the recorded order is put back
             // before faces are rebuilt.
             RestoreEdgeOrder(edgeOrder);
-            planarization.I2OY();
+            planarization.CalculateFaces();
             graph.DisposeDataMap<YList<Edge>>(edgeOrder);
             planarized = true;
             f2uf();

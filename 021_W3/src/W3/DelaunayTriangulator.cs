@@ -10,31 +10,31 @@ namespace W3 {
   /// </summary>
   static class DelaunayTriangulator
   {
-    public static void Triangulate(jg12 data)
+    public static void Triangulate(OverlapRemovalGraph data)
     {
-      gglc[] points = data.og15();
+      NodeInfo[] points = data.GetNodeBuilders();
       // Points are sorted by x, then y. The sweep below relies on this order.
-      Sh.dI<gglc>(points, ComparePositions);
+      Sh.dI<NodeInfo>(points, ComparePositions);
       double lastX = double.MinValue;
       double lastY = double.MinValue;
       for (int i = 0; i < points.Length; i++)
       {
-        gglc point = points[i];
-        double x = point.pguM();
-        double y = point.Ygul();
+        NodeInfo point = points[i];
+        double x = point.GetCenterX();
+        double y = point.GetCenterY();
         // Points with equal x get strictly increasing y values. For example, y values 5, 5, 5
         // become 5, 5.1, 5.2, so no two points share a position.
         if (lastX == x && y <= lastY)
         {
           // separate points that share a position
           y = lastY + 0.1;
-          point.nguu(y);
+          point.SetCenterY(y);
         }
         lastX = x;
         lastY = y;
       }
 
-      LayoutGraph graph = data.ig13();
+      LayoutGraph graph = data.GetGraph();
       // Each directed edge is paired with its reverse through this map. The face walks need the
       // pairing.
       IMapper<Edge, Edge> reverseEdges = graph.CreateEdgeDataMap<Edge>();
@@ -45,16 +45,16 @@ namespace W3 {
       }
       graph.DisposeDataMap<Edge>(reverseEdges);
 
-      data.yg1E();
+      data.ClearEdgeConstraints();
       // Each undirected pair is reported once, from the edge whose source index is smaller. All
       // edges are then removed from the working graph.
       foreach (Edge edge in graph.Collect_All_Edges())
       {
         if (edge.Source.Index < edge.Target.Index)
         {
-          gglc sourcePoint = data.eg17(edge.Source);
-          gglc targetPoint = data.eg17(edge.Target);
-          data.Ug1m(sourcePoint, targetPoint);
+          NodeInfo sourcePoint = data.GetNodeBuilder(edge.Source);
+          NodeInfo targetPoint = data.GetNodeBuilder(edge.Target);
+          data.CreateEdgeConstraint(sourcePoint, targetPoint);
         }
         graph.Remove(edge);
       }
@@ -63,14 +63,14 @@ namespace W3 {
     /// <summary>
     /// Flips edges until the triangulation satisfies the Delaunay condition.
     /// </summary>
-    private static void FlipEdges(jg12 data, IMapper<Edge, Edge> reverseEdges, Edge hullEdge)
+    private static void FlipEdges(OverlapRemovalGraph data, IMapper<Edge, Edge> reverseEdges, Edge hullEdge)
     {
       // Three points or fewer leave no interior edge to flip.
-      if (data.Gg1L() <= 3)
+      if (data.GetNodeCount() <= 3)
       {
         return;
       }
-      LayoutGraph graph = data.ig13();
+      LayoutGraph graph = data.GetGraph();
       bool[] onHull = new bool[graph.Edges.Count];
       Edge edge = hullEdge;
       // Walks around the outer face from hullEdge and marks the hull edges, which are never
@@ -97,10 +97,10 @@ namespace W3 {
         {
           Edge reverseNext = NextFaceEdge(reverse, reverseEdges);
           Edge currentNext = NextFaceEdge(current, reverseEdges);
-          gglc p1 = data.eg17(reverseNext.Source);
-          gglc p2 = data.eg17(reverseNext.Target);
-          gglc p3 = data.eg17(currentNext.Source);
-          gglc p4 = data.eg17(currentNext.Target);
+          NodeInfo p1 = data.GetNodeBuilder(reverseNext.Source);
+          NodeInfo p2 = data.GetNodeBuilder(reverseNext.Target);
+          NodeInfo p3 = data.GetNodeBuilder(currentNext.Source);
+          NodeInfo p4 = data.GetNodeBuilder(currentNext.Target);
           if (IsPositiveTurn(p4, p1, p2) && IsPositiveTurn(p2, p3, p4) && InCircle(p1, p2, p3, p4) > 0)
           {
             Edge reverseNextNext = NextFaceEdge(reverseNext, reverseEdges);
@@ -121,21 +121,21 @@ namespace W3 {
     /// <summary>
     /// Returns the sign of the in-circle test of the fourth point against the circle through the first three.
     /// </summary>
-    private static int InCircle(gglc p1, gglc p2, gglc p3, gglc p4)
+    private static int InCircle(NodeInfo p1, NodeInfo p2, NodeInfo p3, NodeInfo p4)
     {
-      double originX = p1.pguM();
-      double originY = p1.Ygul();
-      double dx2 = p2.pguM() - originX;
-      double dy2 = p2.Ygul() - originY;
+      double originX = p1.GetCenterX();
+      double originY = p1.GetCenterY();
+      double dx2 = p2.GetCenterX() - originX;
+      double dy2 = p2.GetCenterY() - originY;
       double sq2 = dx2 * dx2 + dy2 * dy2;
-      double dx3 = p3.pguM() - originX;
-      double dy3 = p3.Ygul() - originY;
+      double dx3 = p3.GetCenterX() - originX;
+      double dy3 = p3.GetCenterY() - originY;
       double sq3 = dx3 * dx3 + dy3 * dy3;
       double cx = dy3 * sq2 - dy2 * sq3;
       double cy = dx2 * sq3 - dx3 * sq2;
       double cz = dy2 * dx3 - dx2 * dy3;
-      double dx4 = p4.pguM() - originX;
-      double dy4 = p4.Ygul() - originY;
+      double dx4 = p4.GetCenterX() - originX;
+      double dy4 = p4.GetCenterY() - originY;
       double sq4 = dx4 * dx4 + dy4 * dy4;
       // This is the sign of the lifted 3x3 determinant, with p1 taken as the origin.
       double det = cx * dx4 + cy * dy4 + cz * sq4;
@@ -149,23 +149,23 @@ namespace W3 {
     /// <summary>
     /// Creates an initial triangulation by inserting the sorted points one after another.
     /// </summary>
-    private static Edge CreateTriangulation(jg12 data, gglc[] points, IMapper<Edge, Edge> reverseEdges)
+    private static Edge CreateTriangulation(OverlapRemovalGraph data, NodeInfo[] points, IMapper<Edge, Edge> reverseEdges)
     {
       // Fewer than two points give no edges and no hull edge.
       if (points.Length < 2)
       {
         return null;
       }
-      LayoutGraph graph = data.ig13();
-      gglc first = points[0];
-      gglc last = points[1];
-      Edge edge = graph.CreateEdge(first.Fgud(), last.Fgud(), null, RelativePosition.After, null, RelativePosition.After);
-      Edge reverse = graph.CreateEdge(last.Fgud(), first.Fgud(), null, RelativePosition.After, null, RelativePosition.After);
+      LayoutGraph graph = data.GetGraph();
+      NodeInfo first = points[0];
+      NodeInfo last = points[1];
+      Edge edge = graph.CreateEdge(first.GetNode(), last.GetNode(), null, RelativePosition.After, null, RelativePosition.After);
+      Edge reverse = graph.CreateEdge(last.GetNode(), first.GetNode(), null, RelativePosition.After, null, RelativePosition.After);
       reverseEdges[edge] = reverse;
       reverseEdges[reverse] = edge;
       for (int i = 2; i < points.Length; i++)
       {
-        Edge hullEdge = last.Fgud().lX39;
+        Edge hullEdge = last.GetNode().lX39;
         last = points[i];
         // Steps backwards along the hull while the new point sees the edge, to find the first hull
         // edge visible from it.
@@ -178,8 +178,8 @@ namespace W3 {
         do
         {
           Edge next = NextFaceEdge(hullEdge, reverseEdges);
-          Edge toPoint = graph.CreateEdge(next.Source, last.Fgud(), next, RelativePosition.After, null, RelativePosition.After);
-          Edge fromPoint = graph.CreateEdge(last.Fgud(), next.Source, null, RelativePosition.After, null, RelativePosition.After);
+          Edge toPoint = graph.CreateEdge(next.Source, last.GetNode(), next, RelativePosition.After, null, RelativePosition.After);
+          Edge fromPoint = graph.CreateEdge(last.GetNode(), next.Source, null, RelativePosition.After, null, RelativePosition.After);
           reverseEdges[toPoint] = fromPoint;
           reverseEdges[fromPoint] = toPoint;
           hullEdge = next;
@@ -208,33 +208,33 @@ namespace W3 {
       return reverse.Previous ?? reverse.Source.lX39;
     }
 
-    private static bool IsPositiveTurn(gglc p1, gglc p2, gglc p3)
+    private static bool IsPositiveTurn(NodeInfo p1, NodeInfo p2, NodeInfo p3)
     {
-      return GeometryUtilities.VXDq(p1.uguY(), p2.uguY(), p3.uguY()) > 0;
+      return GeometryUtilities.VXDq(p1.GetCenter(), p2.GetCenter(), p3.GetCenter()) > 0;
     }
 
-    private static bool IsPositiveTurnToEdge(gglc point, Edge edge, jg12 data)
+    private static bool IsPositiveTurnToEdge(NodeInfo point, Edge edge, OverlapRemovalGraph data)
     {
-      gglc sourcePoint = data.eg17(edge.Source);
-      gglc targetPoint = data.eg17(edge.Target);
-      return GeometryUtilities.VXDq(point.uguY(), sourcePoint.uguY(), targetPoint.uguY()) > 0;
+      NodeInfo sourcePoint = data.GetNodeBuilder(edge.Source);
+      NodeInfo targetPoint = data.GetNodeBuilder(edge.Target);
+      return GeometryUtilities.VXDq(point.GetCenter(), sourcePoint.GetCenter(), targetPoint.GetCenter()) > 0;
     }
 
-    private static int ComparePositions(gglc p1, gglc p2)
+    private static int ComparePositions(NodeInfo p1, NodeInfo p2)
     {
-      if (p1.pguM() < p2.pguM())
+      if (p1.GetCenterX() < p2.GetCenterX())
       {
         return -1;
       }
-      if (p1.pguM() > p2.pguM())
+      if (p1.GetCenterX() > p2.GetCenterX())
       {
         return 1;
       }
-      if (p1.Ygul() < p2.Ygul())
+      if (p1.GetCenterY() < p2.GetCenterY())
       {
         return -1;
       }
-      if (p1.Ygul() > p2.Ygul())
+      if (p1.GetCenterY() > p2.GetCenterY())
       {
         return 1;
       }

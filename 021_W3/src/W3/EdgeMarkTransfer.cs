@@ -36,9 +36,9 @@ namespace W3
 			bool flag3 = sharedMarks[original];
 			bool flag4 = thirdMarks[original];
 			bool flag5 = fourthMarks[original];
-			// The partner edge from m2ON may be null; its four marks then count as false instead
+			// The partner edge from GetReverse may be null; its four marks then count as false instead
 			// of being read.
-			Edge edge = graphData.m2ON(original);
+			Edge edge = graphData.GetReverse(original);
 			bool flag6 = edge != null && firstMarks[edge];
 			bool flag7 = edge != null && secondMarks[edge];
 			bool flag8 = edge != null && thirdMarks[edge];
@@ -47,7 +47,7 @@ namespace W3
 			for (int i = 0; i < parts.Length; i++)
 			{
 				Edge edge3 = parts[i];
-				edge2 = graphData.m2ON(edge3);
+				edge2 = graphData.GetReverse(edge3);
 				firstMarks[edge3] = flag;
 				firstMarks[edge2] = flag6;
 				thirdMarks[edge3] = flag4;
@@ -74,14 +74,14 @@ namespace W3
 			bool flag3 = thirdMarks[parts[0]];
 			bool flag4 = secondMarks[parts[0]];
 			bool flag5 = fourthMarks[parts[0]];
-			Edge edge = graphData.m2ON(parts[0]);
+			Edge edge = graphData.GetReverse(parts[0]);
 			// Unlike the split case, this partner is read with no null check, so parts[0] must
 			// have one.
 			bool flag6 = firstMarks[edge];
 			bool flag7 = thirdMarks[edge];
 			bool flag8 = secondMarks[edge];
 			bool flag9 = fourthMarks[edge];
-			Edge edge2 = graphData.m2ON(merged);
+			Edge edge2 = graphData.GetReverse(merged);
 			firstMarks[merged] = flag;
 			firstMarks[edge2] = flag6;
 			secondMarks[merged] = flag4;

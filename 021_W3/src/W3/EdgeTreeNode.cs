@@ -35,11 +35,11 @@ namespace W3
         /// Places the edge's angle between the parent's center and the first descendant with a
         /// non-empty sector. The position is interpolated in proportion to the layout values.
         /// </summary>
-        public void CalculateAngle(TWZQ[] nodeLayout)
+        public void CalculateAngle(RadialCircle[] nodeLayout)
         {
-            double wedgeMin = nodeLayout[Index].XWZS();
+            double wedgeMin = nodeLayout[Index].GetRadius();
             double aMin = Parent.GetCenterAngle();
-            double firstChildAng = nodeLayout[Parent.Index].XWZS();
+            double firstChildAng = nodeLayout[Parent.Index].GetRadius();
             RadialTreeNode firstChild = this;
             do
             {
@@ -49,7 +49,7 @@ namespace W3
             } while (firstChild.SectorSize == 0);
 
             double aMax = firstChild.GetCenterAngle();
-            double lastChildAng = nodeLayout[firstChild.Index].XWZS();
+            double lastChildAng = nodeLayout[firstChild.Index].GetRadius();
             bool a1v2 = zaldaNia.Layout.Radial.RadialLayout.X5c3.t5cl(aMin, aMax);
             double a1v = zaldaNia.Layout.Radial.RadialLayout.X5c3.K5cY(aMin, aMax, a1v2);
             // Divides by zero when both layout values are equal.

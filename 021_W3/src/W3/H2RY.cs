@@ -123,17 +123,17 @@ namespace W3
 			{
 				throw new Exception("Forgot to set PlanarInformation!");
 			}
-			abortController = planarInformation.e2OD().Context.LayoutAbortController;
+			abortController = planarInformation.GetGraph().Context.LayoutAbortController;
 			abortController.Check();
 			Y2PJ helper = new Y2PJ(planarInformation);
 			helper.X2PT();
-			YList<Edge> originalEdges = LinkedItemEnumerableExtensions.ToYList<Edge>(planarInformation.e2OD().Edges);
+			YList<Edge> originalEdges = LinkedItemEnumerableExtensions.ToYList<Edge>(planarInformation.GetGraph().Edges);
 			J2xB graphHelper = new J2xB();
-			graphHelper.g2xC(planarInformation.e2OD());
+			graphHelper.g2xC(planarInformation.GetGraph());
 			K2xI inserter = null;
 			// Once aborted or over time, a plain default-configured inserter is used instead of
 			// the configured strategy.
-			if (!c2R1(planarInformation.e2OD()))
+			if (!c2R1(planarInformation.GetGraph()))
 			{
 				inserter = new W2PS(new v2Mg());
 			}
@@ -161,7 +161,7 @@ namespace W3
 			long remainingTime = z2Ru() - tYZ.RYs(startTime);
 			optimizer.P2ea(remainingEdges);
 			optimizer.b2eh(remainingTime);
-			if (k2RR() && c2R1(planarInformation.e2OD()))
+			if (k2RR() && c2R1(planarInformation.GetGraph()))
 			{
 				optimizer.q2ec(c2RQ(), originalEdges);
 				optimizer.b2eh(remainingTime);
@@ -169,7 +169,7 @@ namespace W3
 			abortController.Check();
 			I2ef largestFace = null;
 			// Ties keep the earlier face, because only a strictly larger edge count replaces it.
-			foreach (I2ef face in planarInformation.J2OL())
+			foreach (I2ef face in planarInformation.GetFaces())
 			{
 				if (largestFace == null)
 				{
@@ -180,8 +180,8 @@ namespace W3
 					largestFace = face;
 				}
 			}
-			planarInformation.W2OJ(largestFace);
-			planarInformation.T2O3();
+			planarInformation.SetOuterFace(largestFace);
+			planarInformation.NormalizeFaces();
 		}
 
 		/// <summary>

@@ -485,7 +485,7 @@ namespace W3
 
     internal interface IRouteFactory
     {
-        UWXT Create(Node node, FWgj data);
+        UWXT Create(Node node, SeriesParallelLayoutContext data);
     }
 
     internal interface INodeLabelBoxFactory
@@ -624,7 +624,7 @@ namespace W3
 
     internal interface IPathBuilder
     {
-        IList<PointD> BuildPath(IList<iWsU> segments, TWZQ[] data);
+        IList<PointD> BuildPath(IList<iWsU> segments, RadialCircle[] data);
     }
 
     internal enum ConnectorType : sbyte

@@ -168,7 +168,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         }
 
         edgeInfo.q2T0(planarInformation);
-        LayoutGraph layoutGraph = planarInformation.e2OD();
+        LayoutGraph layoutGraph = planarInformation.GetGraph();
         startTime = tYZ.wYB();
         abortController = layoutGraph.Context.LayoutAbortController;
         IMapper<Edge, bool> originalEdges = layoutGraph.CreateEdgeDataMap<bool>();
@@ -186,12 +186,12 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             }
         }
 
-        // A graph with no edges gets its embedding restored and the first item of J2OL selected,
+        // A graph with no edges gets its embedding restored and the first item of GetFaces selected,
         // and nothing else runs. Counts and phase times keep their earlier values.
         if (layoutGraph.Edges.Count == 0)
         {
             embeddingGuard.q2Pv();
-            planarInformation.W2OJ(planarInformation.J2OL().First);
+            planarInformation.SetOuterFace(planarInformation.GetFaces().First);
             layoutGraph.DisposeDataMap(originalEdges);
             return;
         }
@@ -269,12 +269,12 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         edgeRouter.j2TN(planarInformation, directEdges, remainingEdges);
         edgeRouter.o2Ty();
         YList<Edge> markedEdges = solver.vNSb();
-        // Each marked edge and its m2ON counterpart are flagged, so later steps treat both as
+        // Each marked edge and its GetReverse counterpart are flagged, so later steps treat both as
         // original.
         foreach (Edge item in markedEdges)
         {
             originalEdges[item] = true;
-            originalEdges[planarInformation.m2ON(item)] = true;
+            originalEdges[planarInformation.GetReverse(item)] = true;
         }
 
         B2x6 component = new U2w1(planarInformation, edgeFlagsB, edgeFlagsC, originalEdges, edgeFlagsA, edgeFlagsD);
@@ -324,8 +324,8 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         }
 
         SetThirdPhaseTime((int)timer.f1l());
-        planarInformation.T2O3();
-        // Marked edges are removed only after T2O3, and the component is unregistered last.
+        planarInformation.NormalizeFaces();
+        // Marked edges are removed only after NormalizeFaces, and the component is unregistered last.
         RemoveMarkedEdges(markedEdges, originalEdges);
         layoutGraph.DisposeDataMap(originalEdges);
         planarInformation.r28I(component);
@@ -352,18 +352,18 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
                 Edge edge2 = edgeInfo.A2Tc(node);
                 if (edge != null)
                 {
-                    planarInformation.n28q(firstEdge, null, planarInformation.m2ON(edge));
+                    planarInformation.n28q(firstEdge, null, planarInformation.GetReverse(edge));
                 }
                 else if (edge2 != null)
                 {
-                    Edge reversed = planarInformation.i2OP(edge2);
-                    planarInformation.n28q(firstEdge, null, planarInformation.m2ON(reversed));
-                    edgeInfo.L2Tb(node, planarInformation.m2ON(firstEdge));
+                    Edge reversed = planarInformation.GetCyclicPreviousOutEdge(edge2);
+                    planarInformation.n28q(firstEdge, null, planarInformation.GetReverse(reversed));
+                    edgeInfo.L2Tb(node, planarInformation.GetReverse(firstEdge));
                 }
                 else
                 {
                     planarInformation.s28k(firstEdge);
-                    edgeInfo.L2Tb(node, planarInformation.m2ON(firstEdge));
+                    edgeInfo.L2Tb(node, planarInformation.GetReverse(firstEdge));
                 }
             }
             else
@@ -372,12 +372,12 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
                 Edge edge4 = edgeInfo.G2T9(node);
                 if (edge3 != null)
                 {
-                    planarInformation.n28q(firstEdge, planarInformation.m2ON(edge3), null);
+                    planarInformation.n28q(firstEdge, planarInformation.GetReverse(edge3), null);
                 }
                 else if (edge4 != null)
                 {
-                    Edge reversed = planarInformation.i2OP(edge4);
-                    planarInformation.n28q(firstEdge, planarInformation.m2ON(reversed), null);
+                    Edge reversed = planarInformation.GetCyclicPreviousOutEdge(edge4);
+                    planarInformation.n28q(firstEdge, planarInformation.GetReverse(reversed), null);
                     edgeInfo.B2Ta(node, firstEdge);
                 }
                 else
@@ -386,12 +386,12 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
                     edgeInfo.B2Ta(node, firstEdge);
                 }
 
-                edgeInfo.L2Tb(current, planarInformation.m2ON(firstEdge));
+                edgeInfo.L2Tb(current, planarInformation.GetReverse(firstEdge));
             }
 
-            // A re-inserted leaf edge always gets type 2 on its m2ON counterpart, whichever way
+            // A re-inserted leaf edge always gets type 2 on its GetReverse counterpart, whichever way
             // the edge points.
-            edgeInfo.i2Tq(planarInformation.m2ON(firstEdge), 2);
+            edgeInfo.i2Tq(planarInformation.GetReverse(firstEdge), 2);
         }
     }
 
@@ -490,13 +490,13 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             }
         }
 
-        p28S.I2OY();
-        p28S.W2OJ(p28S.J2OL().First);
+        p28S.CalculateFaces();
+        p28S.SetOuterFace(p28S.GetFaces().First);
     }
 
     public void U2wK(F2Tn info, IMapper<Edge, bool> originalEdges, Node startNode, Node endNode)
     {
-        LayoutGraph layoutGraph = planarInformation.e2OD();
+        LayoutGraph layoutGraph = planarInformation.GetGraph();
         foreach (Node node in layoutGraph.Nodes)
         {
             if (!startNode.Equals(node) && !endNode.Equals(node))
@@ -616,14 +616,14 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         {
             // All flags are cleared over the edges that remain after p2PW removes the marked ones.
             planarInformation.p2PW(markedEdges);
-            IEnumerator<Edge> enumerator = planarInformation.e2OD().Edges.GetEnumerator();
+            IEnumerator<Edge> enumerator = planarInformation.GetGraph().Edges.GetEnumerator();
             while (enumerator.MoveNext())
             {
                 Edge current = enumerator.Current;
                 originalEdges[current] = false;
             }
 
-            planarInformation.T2O3();
+            planarInformation.NormalizeFaces();
         }
     }
 
@@ -632,16 +632,16 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         foreach (Edge item in edges)
         {
             edgeInfo.i2Tq(item, 0);
-            // Type 0 is also set on every edge in K28C of the item and on each of their m2ON
+            // Type 0 is also set on every edge in K28C of the item and on each of their GetReverse
             // counterparts.
             foreach (Edge current in planarInformation.K28C(item))
             {
                 edgeInfo.i2Tq(current, 0);
-                edgeInfo.i2Tq(planarInformation.m2ON(current), 0);
+                edgeInfo.i2Tq(planarInformation.GetReverse(current), 0);
             }
         }
 
-        IEnumerator<Node> enumerator = planarInformation.e2OD().Nodes.GetEnumerator();
+        IEnumerator<Node> enumerator = planarInformation.GetGraph().Nodes.GetEnumerator();
         while (enumerator.MoveNext())
         {
             Node node = enumerator.Current;
@@ -694,7 +694,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         // removed.
         planarInformation.P2Pd();
         planarInformation.Dispose();
-        LayoutGraph layoutGraph = planarInformation.e2OD();
+        LayoutGraph layoutGraph = planarInformation.GetGraph();
         if (layoutGraph != null && addedEdges != null)
         {
             foreach (Edge item in addedEdges)

@@ -130,7 +130,7 @@ namespace W3
 		{
 			if (data != null)
 			{
-				zaldaNia.Layout.Graph.Edge b = data.m2ON(a);
+				zaldaNia.Layout.Graph.Edge b = data.GetReverse(a);
 				if (b != null)
 				{
 					return b;
@@ -150,7 +150,7 @@ namespace W3
 			}
 			else
 			{
-				return data.v2OG(data.H284(a));
+				return data.IsTemporary(data.H284(a));
 			}
 		}
 		
@@ -1083,7 +1083,7 @@ namespace W3
 			
 			data = m1;
 			
-			return eNSU(m1.e2OD());
+			return eNSU(m1.GetGraph());
 		}
 		
 		
@@ -1119,7 +1119,7 @@ namespace W3
 			
 			data = m1;
 			
-			return EmbedAllBackEdges(m1.e2OD());
+			return EmbedAllBackEdges(m1.GetGraph());
 		}
 		
 		
@@ -1169,12 +1169,12 @@ namespace W3
 			if (TryEmbed(m1))
 			{
 				ApplyEmbedding();
-				m1.I2OY();
-				if (m1.J2OL().Count == 0)
+				m1.CalculateFaces();
+				if (m1.GetFaces().Count == 0)
 					return true;
 				W3.I2ef cs = null;
 				int wh = 0;
-				for (System.Collections.Generic.IEnumerator <W3.I2ef> e = m1.J2OL().GetEnumerator(); e.MoveNext(); )
+				for (System.Collections.Generic.IEnumerator <W3.I2ef> e = m1.GetFaces().GetEnumerator(); e.MoveNext(); )
 				{
 					W3.I2ef fc = e.Current;
 					int m2 = fc.A2eI().Count;
@@ -1183,8 +1183,8 @@ namespace W3
 					wh = m2;
 					cs = fc;
 				}
-				m1.W2OJ(cs);
-				if (m1.O2Ov())
+				m1.SetOuterFace(cs);
+				if (m1.IsConsistent())
 					return true;
 				else
 				{
@@ -1213,7 +1213,7 @@ namespace W3
 		public bool A2iN(PlanarizationInfo gmlObject)
 		{
 			// An edgeless graph is trivially planar, so only the scratch lists are cleared.
-			if (gmlObject.e2OD().Edges.Count == 0)
+			if (gmlObject.GetGraph().Edges.Count == 0)
 			{
 				g2Q0();
 				return true;
@@ -1223,9 +1223,9 @@ namespace W3
 			// listed through r2iL.
 			bool un = TryEmbedAll(gmlObject);
 			ApplyEmbedding();
-			gmlObject.I2OY();
-			I2ef mv_0 = gmlObject.J2OL().First;
-			gmlObject.W2OJ(mv_0);
+			gmlObject.CalculateFaces();
+			I2ef mv_0 = gmlObject.GetFaces().First;
+			gmlObject.SetOuterFace(mv_0);
 			return un;
 		}
 		
@@ -1253,7 +1253,7 @@ namespace W3
 		/// node's key is the greatest cycle length among faces containing one of its outgoing
 		/// edges, so with cycles of 3 and 5 touching a node, its key is 5.
 		/// </summary>
-		public  I2ie(PlanarizationInfo m1):base(m1.e2OD())
+		public  I2ie(PlanarizationInfo m1):base(m1.GetGraph())
 		{
 			edgeOrder = null;
 
@@ -1264,7 +1264,7 @@ namespace W3
 			// Keyed by node index; a node that is the source of no face edge keeps the key 0 and
 			// sorts last.
 			int[] lc = new int[o2rC.Nodes.Count];
-			foreach (I2ef fc in m1.J2OL())
+			foreach (I2ef fc in m1.GetFaces())
 			{
 				int c2_ = fc.A2eI().Count;
 				for (System.Collections.Generic.IEnumerator <zaldaNia.Layout.Graph.Edge> e = fc.A2eI().GetEnumerator(); e.MoveNext(); )

@@ -400,7 +400,7 @@ namespace W3
 
             // A constraint graph with a cycle has no solution, so the grid is reported as not
             // aligned.
-            if (zaldaNia.Analysis.LayoutGraphAlgorithms.SXvb(temp))
+            if (zaldaNia.Analysis.LayoutGraphAlgorithms.HasCycle(temp))
             {
                 return false;
             }

@@ -236,8 +236,8 @@ namespace W3
             List<Edge> rightLowerToRight = new List<Edge>(32);
             List<Edge> directSameLayerEdges = new List<Edge>(32);
             graph.MXLr();
-            q7yQ.gyiQ inEdgeComparer = new q7yQ.gyiQ(graph, context);
-            q7yQ.Hyiw outEdgeComparer = new q7yQ.Hyiw(graph, context);
+            EdgeOrderComparers.TargetPortOrderComparer inEdgeComparer = new EdgeOrderComparers.TargetPortOrderComparer(graph, context);
+            EdgeOrderComparers.SourcePortOrderComparer outEdgeComparer = new EdgeOrderComparers.SourcePortOrderComparer(graph, context);
             PortOffsetComparer offsetComparer = new PortOffsetComparer();
             ItemFactory itemFactory = context.ItemFactory;
             IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;

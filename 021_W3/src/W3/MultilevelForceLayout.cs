@@ -218,8 +218,8 @@ namespace W3
 				preferredEdgeLength = (int) (preferredEdgeLength + 2f * averageNodeSize);
 			}
 			Initialize(layoutGraph);
-			defaultExecutor = g1X.Q1L.LNo7();
-			parallelExecutor = IsMultiThreadingAllowed() ? g1X.P15().LNo7() : defaultExecutor;
+			defaultExecutor = ModificationLogManager.IgnoreLogFactory.CreateLog();
+			parallelExecutor = IsMultiThreadingAllowed() ? ModificationLogManager.GetLogFactory().CreateLog() : defaultExecutor;
 			// Work starts on the coarsest level and proceeds to level 0, which holds all nodes.
 			level = levelCount - 1;
 			PlaceCoarsestLevel();

@@ -56,8 +56,8 @@ namespace W3
 
 		public void CollectTriples(PlanarizationInfo graphData)
 		{
-			IMapper<Node, k2DP.f504> itemData = graphData.e2OD().Context.GetItemData<k2DP.f504>(k2DP.M2Dt);
-			foreach (Node node in graphData.e2OD().Nodes)
+			IMapper<Node, k2DP.f504> itemData = graphData.GetGraph().Context.GetItemData<k2DP.f504>(k2DP.M2Dt);
+			foreach (Node node in graphData.GetGraph().Nodes)
 			{
 				if (!candidateNodes[node])
 				{
@@ -99,10 +99,10 @@ namespace W3
 				{
 					Edge current = cursor.Current;
 					Node node3 = node2;
-					// Only edges of the same kind as the chosen one (v2OG true when the single
+					// Only edges of the same kind as the chosen one (IsTemporary true when the single
 					// edge had it true, otherwise false) advance the neighbour, so each triple
 					// pairs consecutive neighbours of that kind.
-					if ((graphData.v2OG(current) & flag2) || (!graphData.v2OG(current) & flag))
+					if ((graphData.IsTemporary(current) & flag2) || (!graphData.IsTemporary(current) & flag))
 					{
 						node2 = current.Target;
 						if (graphData.h28H(node3) && graphData.h28H(node2))
@@ -117,11 +117,11 @@ namespace W3
 
 		private int[] CountOutEdges(Node node, PlanarizationInfo graphData)
 		{
-			// Slot 0 counts out-edges where v2OG is true, slot 1 those where it is false.
+			// Slot 0 counts out-edges where IsTemporary is true, slot 1 those where it is false.
 			int[] array = new int[2];
 			foreach (Edge outEdge in node.OutEdges)
 			{
-				if (graphData.v2OG(outEdge))
+				if (graphData.IsTemporary(outEdge))
 				{
 					array[0]++;
 				}
@@ -136,7 +136,7 @@ namespace W3
 		public YList<Edge> InsertConnectingEdges(PlanarizationInfo graphData)
 		{
 			YList<Edge> yList = new YList<Edge>();
-			LayoutGraph layoutGraph = graphData.e2OD();
+			LayoutGraph layoutGraph = graphData.GetGraph();
 			// Triples are handled from last to first.
 			for (int num = triples.Count - 1; num >= 0; num--)
 			{
@@ -164,7 +164,7 @@ namespace W3
 					{
 						matchedEdge = current;
 						mXNt.SXNh<Edge>(cursor);
-						edge2 = graphData.m2ON(cursor.Current);
+						edge2 = graphData.GetReverse(cursor.Current);
 						mXNt.QXNq<Edge>(cursor);
 						num2++;
 					}
@@ -183,8 +183,8 @@ namespace W3
 				{
 					continue;
 				}
-				I2ef obj = graphData.S2OA(graphData.m2ON(edge3));
-				I2ef obj2 = graphData.S2OA(matchedEdge);
+				I2ef obj = graphData.GetFace(graphData.GetReverse(edge3));
+				I2ef obj2 = graphData.GetFace(matchedEdge);
 				// An edge is only created when exactly two matching edges were found in total and
 				// both resolve to the same I2ef object.
 				if (num2 == 2 && (object)obj2 == (object)obj)
@@ -196,7 +196,7 @@ namespace W3
 					yList.Add(edge4);
 					edgeData.i2Tq(edge4, 0);
 					graphData.g2P2(edge4);
-					Edge reverseEdge = graphData.m2ON(edge3);
+					Edge reverseEdge = graphData.GetReverse(edge3);
 					graphData.w289(obj2, edge4, edge2, reverseEdge);
 				}
 			}

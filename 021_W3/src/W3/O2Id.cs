@@ -339,7 +339,7 @@ namespace W3
 		private OrthogonalLayoutEdgeDescriptor GetEdgeDescriptor(Edge edge, OrthogonalRepresentation representation)
 		{
 			PlanarizationInfo embedding = (PlanarizationInfo) representation.GetPlanarInformation();
-			Edge original = embedding.v2OG(edge)?embedding.GetOriginalEdge(embedding.m2ON(edge)):embedding.GetOriginalEdge(edge);
+			Edge original = embedding.IsTemporary(edge)?embedding.GetOriginalEdge(embedding.GetReverse(edge)):embedding.GetOriginalEdge(edge);
 			if (original != null && edge.Graph != null)
 			{
 				IMapper<Edge, OrthogonalLayoutEdgeDescriptor> descriptors = edge.Graph.Context.GetItemData<zaldaNia.Layout.Orthogonal.OrthogonalLayoutEdgeDescriptor>(OrthogonalLayout.EdgeDescriptorDataKey);
@@ -861,7 +861,7 @@ namespace W3
 			{
 				return 0;
 			}
-			b2OX embedding=representation.GetPlanarInformation();
+			PlanarEmbedding embedding=representation.GetPlanarInformation();
 			int count=0;
 			Edge current=edge;
 			// Counts neighbouring edges around the node until one with a non-zero angle value,
@@ -869,7 +869,7 @@ namespace W3
 			while (representation.GetAngle(current)==0)
 			{
 				count++;
-				current=embedding.i2OP(current);
+				current=embedding.GetCyclicPreviousOutEdge(current);
 			}
 			return count;
 		}
@@ -880,13 +880,13 @@ namespace W3
 			{
 				return 0;
 			}
-			b2OX embedding=representation.GetPlanarInformation();
+			PlanarEmbedding embedding=representation.GetPlanarInformation();
 			int count=0;
-			Edge current=embedding.a2O8(edge);
+			Edge current=embedding.GetCyclicNextOutEdge(edge);
 			while (representation.GetAngle(current)==0)
 			{
 				count++;
-				current=embedding.a2O8(current);
+				current=embedding.GetCyclicNextOutEdge(current);
 			}
 			return count;
 		}
@@ -1003,7 +1003,7 @@ namespace W3
 			// direction of that chain's last step.
 			Edge edge=representation.GetGraph().CreateEdge(second.GetEndNode(), first.GetEndNode(), null, RelativePosition.After, null, RelativePosition.After);
 			PlanarizationInfo embedding=(PlanarizationInfo) representation.GetPlanarInformation();
-			embedding.SplitFace(embedding.S2OA(second.GetStartEdge()), edge);
+			embedding.SplitFace(embedding.GetFace(second.GetStartEdge()), edge);
 			y2qw direction=second.GetLastDirection();
 			if (y2qw.H2qC.N2qb(direction))
 			{

@@ -11,7 +11,7 @@ namespace W3
 
 		public void cNit(PlanarizationInfo planarInformation)
 		{
-			graph = planarInformation.e2OD();
+			graph = planarInformation.GetGraph();
 			Start(graph);
 			// Edges are added from last to first.
 			ICursor<Edge> cursor = graph.Edges.GetCursor();
@@ -21,8 +21,8 @@ namespace W3
 				planarInformation.h2O5(cursor.Current);
 				cursor.Previous();
 			}
-			planarInformation.I2OY();
-			planarInformation.W2OJ(planarInformation.S2OA(graph.Edges.First));
+			planarInformation.CalculateFaces();
+			planarInformation.SetOuterFace(planarInformation.GetFace(graph.Edges.First));
 		}
 
 		/// <summary>

@@ -116,11 +116,11 @@ namespace W3 {
       // The start time is taken first so that the time check in CanImproveRoutes covers every step
       // below.
       startTime = tYZ.wYB();
-      abortController = layout.e2OD().Context.LayoutAbortController;
+      abortController = layout.GetGraph().Context.LayoutAbortController;
 
       // The original edges are captured before any step below replaces or splits them, so the
       // label paths can be looked up by original edge at the end.
-      Edge[] origEdges = layout.e2OD().cXLe();
+      Edge[] origEdges = layout.GetGraph().cXLe();
 
       orthogonalGraph.qg7e(layout);
 

@@ -16,7 +16,7 @@ namespace W3
     internal abstract partial class OrthogonalRepresentation
     {
         private readonly YList<o2ky> items;
-        private readonly b2OX planarInfo;
+        private readonly PlanarEmbedding planarInfo;
         private readonly PlanarizationInfo extendedPlanarInfo;
         private readonly IMapper<Edge, EdgeData> edgeDataMap;
         private readonly IMapper<Node, NodeData> nodeDataMap;
@@ -27,12 +27,12 @@ namespace W3
         /// This overload creates its own planar information and so disposes it in Dispose; the
         /// other constructors leave the passed object to the caller.
         /// </summary>
-        public OrthogonalRepresentation(LayoutGraph graph) : this(new b2OX(graph))
+        public OrthogonalRepresentation(LayoutGraph graph) : this(new PlanarEmbedding(graph))
         {
             ownsPlanarInfo = true;
         }
 
-        public OrthogonalRepresentation(b2OX info)
+        public OrthogonalRepresentation(PlanarEmbedding info)
         {
             planarInfo = info;
             // When the planar information is a PlanarizationInfo, node types are stored there and no node data
@@ -51,31 +51,31 @@ namespace W3
             edgeDataMap = GetGraph().CreateEdgeDataMap<EdgeData>();
         }
 
-        public OrthogonalRepresentation(PlanarizationInfo info) : this((b2OX)info)
+        public OrthogonalRepresentation(PlanarizationInfo info) : this((PlanarEmbedding)info)
         {
 
         }
 
-        public LayoutGraph GetGraph() => planarInfo.e2OD();
+        public LayoutGraph GetGraph() => planarInfo.GetGraph();
 
-        public b2OX GetPlanarInformation() => planarInfo;
+        public PlanarEmbedding GetPlanarInformation() => planarInfo;
 
 
-        public Edge GetReverseEdge(Edge edge) => planarInfo.m2ON(edge);
+        public Edge GetReverseEdge(Edge edge) => planarInfo.GetReverse(edge);
 
-        public void SetReverseEdge(Edge edge, Edge reverse) => planarInfo.g2Oy(edge, reverse);
+        public void SetReverseEdge(Edge edge, Edge reverse) => planarInfo.SetReverse(edge, reverse);
 
-        public ILinkedItemEnumerable<I2ef> Faces() => planarInfo.J2OL();
+        public ILinkedItemEnumerable<I2ef> Faces() => planarInfo.GetFaces();
 
-        public I2ef GetOuterFace() => planarInfo.f2Ow();
+        public I2ef GetOuterFace() => planarInfo.GetOuterFace();
 
-        public void SetOuterFace(I2ef face) => planarInfo.W2OJ(face);
+        public void SetOuterFace(I2ef face) => planarInfo.SetOuterFace(face);
 
-        public int FaceCount() => planarInfo.z2Om();
+        public int FaceCount() => planarInfo.FaceCount();
 
-        public I2ef GetFace(Edge edge) => planarInfo.S2OA(edge);
+        public I2ef GetFace(Edge edge) => planarInfo.GetFace(edge);
 
-        public void UpdateFaces() => planarInfo.T2O3();
+        public void UpdateFaces() => planarInfo.NormalizeFaces();
 
         /// <summary>
         /// Sets the angle of each outgoing edge of the node from the difference between its first
@@ -110,17 +110,17 @@ namespace W3
             } while (cursor.Current != first);
         }
 
-        public void InitFaces() => planarInfo.I2OY();
+        public void InitFaces() => planarInfo.CalculateFaces();
 
-        public IMapper<I2ef, T> CreateFaceMap<T>() => planarInfo.X2Ou<T>();
+        public IMapper<I2ef, T> CreateFaceMap<T>() => planarInfo.CreateFaceMap<T>();
 
-        public void DisposeFaceMap<T>(IMapper<I2ef, T> map) => planarInfo.F2OM(map);
+        public void DisposeFaceMap<T>(IMapper<I2ef, T> map) => planarInfo.DisposeFaceMap(map);
 
-        public bool IsPlanar() => planarInfo.O2Ov();
+        public bool IsPlanar() => planarInfo.IsConsistent();
 
-        public void MarkEdgeInserted(Edge edge) => planarInfo.j2Or(edge);
+        public void MarkEdgeInserted(Edge edge) => planarInfo.MarkAsTemporary(edge);
 
-        public bool IsInsertedEdge(Edge edge) => planarInfo.v2OG(edge);
+        public bool IsInsertedEdge(Edge edge) => planarInfo.IsTemporary(edge);
 
         protected void SetNodeType(Node node, int type)
         {
@@ -382,7 +382,7 @@ namespace W3
             {
                 // Inserted edges are looked up through their reverse so the parallel-edge tool
                 // sees the edge it knows about.
-                Edge edge = planarInfo.v2OG(outEdge) ? planarInfo.m2ON(outEdge) : outEdge;
+                Edge edge = planarInfo.IsTemporary(outEdge) ? planarInfo.GetReverse(outEdge) : outEdge;
                 int num = (parallelEdgesTool == null) ? 0 : parallelEdgesTool.D2pV(edge);
                 y2qw direction = y2qw.v2qU(GetShape(outEdge)[0]);
                 if (IsOriginal(outEdge.Target) || IsCrossing(outEdge.Target))
@@ -517,7 +517,7 @@ namespace W3
         /// </summary>
         public YList<Edge> SplitAtBends(Edge edge)
         {
-            if (planarInfo.v2OG(edge))
+            if (planarInfo.IsTemporary(edge))
             {
                 throw new ArgumentException("Edge: " + edge + " is inserted !");
             }
@@ -605,8 +605,8 @@ namespace W3
                     continue;
                 }
 
-                Edge reverseFirst = info.m2ON(firstEdge);
-                Edge reverseSecond = info.m2ON(secondEdge);
+                Edge reverseFirst = info.GetReverse(firstEdge);
+                Edge reverseSecond = info.GetReverse(secondEdge);
                 string text = GetShape(reverseFirst);
                 string text2 = GetShape(secondEdge);
                 // The shared middle segment appears in both shapes, so the second shape's first
@@ -616,10 +616,10 @@ namespace W3
                 double num2 = GetAngle(reverseSecond);
                 // The outer face flags are read before the merge because the old edges and their
                 // faces are gone afterwards.
-                bool flag = planarInfo.S2OA(firstEdge) == planarInfo.f2Ow();
-                bool flag2 = planarInfo.S2OA(reverseFirst) == planarInfo.f2Ow();
+                bool flag = planarInfo.GetFace(firstEdge) == planarInfo.GetOuterFace();
+                bool flag2 = planarInfo.GetFace(reverseFirst) == planarInfo.GetOuterFace();
                 Edge mergedEdge = info.RemoveCrossing(bendNode);
-                Edge reverseMerged = info.m2ON(mergedEdge);
+                Edge reverseMerged = info.GetReverse(mergedEdge);
                 if (listener != null)
                 {
                     listener.g2hf(bendNode, mergedEdge, reverseMerged, firstEdge, secondEdge);
@@ -635,11 +635,11 @@ namespace W3
                     SetAngleRounded(reverseMerged, num2);
                     if (flag2)
                     {
-                        info.W2OJ(planarInfo.S2OA(mergedEdge));
+                        info.SetOuterFace(planarInfo.GetFace(mergedEdge));
                     }
                     if (flag)
                     {
-                        info.W2OJ(planarInfo.S2OA(reverseMerged));
+                        info.SetOuterFace(planarInfo.GetFace(reverseMerged));
                     }
                     PointD sourcePortLocation = reverseFirst.SourcePortLocation;
                     PointD targetPortLocation = secondEdge.TargetPortLocation;
@@ -663,11 +663,11 @@ namespace W3
                     SetAngleRounded(reverseMerged, num);
                     if (flag)
                     {
-                        info.W2OJ(planarInfo.S2OA(mergedEdge));
+                        info.SetOuterFace(planarInfo.GetFace(mergedEdge));
                     }
                     if (flag2)
                     {
-                        info.W2OJ(planarInfo.S2OA(reverseMerged));
+                        info.SetOuterFace(planarInfo.GetFace(reverseMerged));
                     }
                     PointD sourcePortLocation2 = reverseSecond.SourcePortLocation;
                     PointD targetPortLocation2 = firstEdge.TargetPortLocation;
@@ -680,7 +680,7 @@ namespace W3
                 }
             }
             // Faces are rebuilt once after all merges rather than per node.
-            info.T2O3();
+            info.NormalizeFaces();
         }
 
         /// <summary>
@@ -703,14 +703,14 @@ namespace W3
                 Edge firstEdge = c.Current;
                 c.Next();
                 Edge secondEdge = c.Current;
-                Edge reverseFirst = info.m2ON(firstEdge);
-                Edge reverseSecond = info.m2ON(secondEdge);
+                Edge reverseFirst = info.GetReverse(firstEdge);
+                Edge reverseSecond = info.GetReverse(secondEdge);
                 PointD sourcePortLocation = reverseFirst.SourcePortLocation;
                 PointD targetPortLocation = secondEdge.TargetPortLocation;
                 // Read before RemoveCrossing removes the node.
                 PointD center = bendNode.Layout.Center;
                 Edge mergedEdge = info.RemoveCrossing(bendNode);
-                Edge reverseMerged = info.m2ON(mergedEdge);
+                Edge reverseMerged = info.GetReverse(mergedEdge);
                 if (mergedEdge.Source == reverseFirst.Source && mergedEdge.Target == secondEdge.Target)
                 {
                     mergedEdge.SourcePortLocation = sourcePortLocation;
@@ -731,7 +731,7 @@ namespace W3
                     CopyReversed(mergedEdge, reverseMerged);
                 }
             }
-            info.T2O3();
+            info.NormalizeFaces();
         }
 
         /// <summary>
@@ -818,7 +818,7 @@ namespace W3
             {
                 foreach (Edge edge in node2.OutEdges)
                 {
-                    Edge edge2 = planarInfo.a2O8(edge);
+                    Edge edge2 = planarInfo.GetCyclicNextOutEdge(edge);
                     int num2 = GetFirstDirectionIndex(edge);
                     int num3 = GetFirstDirectionIndex(edge2);
                     int num4 = GetAngle(edge2);
@@ -1065,7 +1065,7 @@ namespace W3
         /// </summary>
         protected bool IsConvexBend(Edge edge)
         {
-            Edge next = planarInfo.a2O8(planarInfo.m2ON(edge));
+            Edge next = planarInfo.GetCyclicNextOutEdge(planarInfo.GetReverse(edge));
             int num = GetAngle(next);
             if (num == 1)
             {
@@ -1080,7 +1080,7 @@ namespace W3
 
         protected bool IsKandinskyCandidate(Edge edge)
         {
-            Edge previous = planarInfo.i2OP(edge);
+            Edge previous = planarInfo.GetCyclicPreviousOutEdge(edge);
             if (!IsOriginal(edge.Source))
             {
                 return false;
@@ -1115,8 +1115,8 @@ namespace W3
                         continue;
                     }
 
-                    Edge edge2 = planarInfo.a2O8(edge);
-                    Edge edge3 = planarInfo.i2OP(edge);
+                    Edge edge2 = planarInfo.GetCyclicNextOutEdge(edge);
+                    Edge edge3 = planarInfo.GetCyclicPreviousOutEdge(edge);
                     if (GetAngle(edge2) == 0)
                     {
                         if (!IsBend(edge2.Target))
@@ -1141,7 +1141,7 @@ namespace W3
                     }
                 }
             }
-            foreach (I2ef face in planarInfo.J2OL())
+            foreach (I2ef face in planarInfo.GetFaces())
             {
                 Edge edge4 = null;
                 ICursor<Edge> iCursor = face.A2eI().GetCursor();
@@ -1174,10 +1174,10 @@ namespace W3
                 while (iCursor.Current != edge4)
                 {
                     Edge edge5 = iCursor.Current;
-                    Edge edge6 = planarInfo.i2OP(edge5);
+                    Edge edge6 = planarInfo.GetCyclicPreviousOutEdge(edge5);
                     if (IsKandinskyCandidate(edge5))
                     {
-                        Edge edge7 = planarInfo.m2ON(planarInfo.a2O8(planarInfo.m2ON(edge6)));
+                        Edge edge7 = planarInfo.GetReverse(planarInfo.GetCyclicNextOutEdge(planarInfo.GetReverse(edge6)));
                         if (array[edge7.Index])
                         {
                             array[edge5.Index] = true;
@@ -1227,7 +1227,7 @@ namespace W3
                 Edge edge2 = edge;
                 do
                 {
-                    edge2 = planarInfo.a2O8(edge2);
+                    edge2 = planarInfo.GetCyclicNextOutEdge(edge2);
                     array2[GetFirstDirection(edge2).M2qc()].Add(edge2);
                 }
                 while (edge2 != edge);

@@ -6,20 +6,20 @@ namespace W3 {
 	/// constraints are pooled and reused between passes.
 	/// </summary>
 	internal sealed class OverlapRemovalGraph {
-		private readonly gglc[] nodeBuilders;
+		private readonly NodeInfo[] nodeBuilders;
 		private readonly List<ogAK> edgeConstraints;
 		private int edgeConstraintCount;
 		private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
-		private readonly List<gglc> movableNodeBuilders;
-		private readonly zaldaNia.Utils.YList<gglc> allNodeBuilders;
+		private readonly List<NodeInfo> movableNodeBuilders;
+		private readonly zaldaNia.Utils.YList<NodeInfo> allNodeBuilders;
 		internal OverlapRemovalGraph(zaldaNia.Layout.Graph.LayoutGraph layoutGraph, double minimumNodeDistance, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> eliminatedNodes) {
 			graph = layoutGraph;
 			edgeConstraintCount = 0;
 			// Presized for roughly four constraints per node to limit list growth.
 			edgeConstraints = new List<ogAK>(layoutGraph.Nodes.Count * 4);
-			nodeBuilders = new gglc[layoutGraph.Nodes.Count];
-			movableNodeBuilders = new List<gglc>(layoutGraph.Nodes.Count);
-			allNodeBuilders = new zaldaNia.Utils.YList<gglc>();
+			nodeBuilders = new NodeInfo[layoutGraph.Nodes.Count];
+			movableNodeBuilders = new List<NodeInfo>(layoutGraph.Nodes.Count);
+			allNodeBuilders = new zaldaNia.Utils.YList<NodeInfo>();
 			var fixedNodes = layoutGraph.Context.GetItemData<bool>(zaldaNia.Layout.RemoveOverlapsStage.FixedNodeDataKey);
 			var mindistProvider = layoutGraph.Context.GetItemData<double>(zaldaNia.Layout.RemoveOverlapsStage.MinimumDistanceDataKey);
 			foreach (zaldaNia.Layout.Graph.Node node in layoutGraph.Nodes) {
@@ -27,7 +27,7 @@ namespace W3 {
 				// eliminated.
 				var isFixed = fixedNodes != null && fixedNodes[node];
 				var isEliminated = eliminatedNodes != null && eliminatedNodes[node];
-				var nodeBuilder = new gglc(node, isFixed, node.Layout.Bounds, mindistProvider != null ? mindistProvider[node] : minimumNodeDistance, isEliminated);
+				var nodeBuilder = new NodeInfo(node, isFixed, node.Layout.Bounds, mindistProvider != null ? mindistProvider[node] : minimumNodeDistance, isEliminated);
 				if (!isFixed) {
 					GetMovableNodeBuilders().Add(nodeBuilder);
 				}
@@ -42,19 +42,19 @@ namespace W3 {
 		}
 
 		public zaldaNia.Geometry.PointD GetPosition(zaldaNia.Layout.Graph.Node node) {
-			return GetNodeBuilder(node).uguY();
+			return GetNodeBuilder(node).GetCenter();
 		}
 
-		public gglc GetNodeBuilder(zaldaNia.Layout.Graph.Node node) {
+		public NodeInfo GetNodeBuilder(zaldaNia.Layout.Graph.Node node) {
 			return GetNodeBuilder(node.Index);
 		}
 
-		public gglc GetNodeBuilder(int index) {
+		public NodeInfo GetNodeBuilder(int index) {
 			return nodeBuilders[index];
 		}
 
-		public gglc[] GetNodeBuilders() {
-			var builders = new gglc[nodeBuilders.Length];
+		public NodeInfo[] GetNodeBuilders() {
+			var builders = new NodeInfo[nodeBuilders.Length];
 			System.Array.Copy(nodeBuilders, 0, builders, 0, nodeBuilders.Length);
 			return builders;
 		}
@@ -64,22 +64,22 @@ namespace W3 {
 			for (int i = 0; i < nodeBuilders.Length; i++) {
 				// Resets per-node state before the pass, so each builder's total reflects only
 				// this call.
-				nodeBuilders[i].rglk();
+				nodeBuilders[i].ShiftBottomToTop();
 			}
 			// Iterates only up to edgeConstraintCount, not the list's Count; entries beyond that
 			// are pooled leftovers from earlier passes.
 			for (int i = 0; i < edgeConstraintCount; i++) {
 				ogAK edgeConstraint = edgeConstraints[i];
 
-				gglc b1 = edgeConstraint.DgA6();
-				gglc b2 = edgeConstraint.CgA4();
+				NodeInfo b1 = edgeConstraint.Source;
+				NodeInfo b2 = edgeConstraint.Target;
 				
 				// A pair adds cost only when at least one side fails pguP. The same cost is
 				// charged to both nodes but counted once in the sum.
-				if (!b1.pguP() || !b2.pguP()) {
-					double cost = edgeConstraint.SgAq();
-					b1.Nglq(cost);
-					b2.Nglq(cost);
+				if (!b1.RespectsOccupiedRanks() || !b2.RespectsOccupiedRanks()) {
+					double cost = edgeConstraint.calculateEnergy();
+					b1.IncreaseBottom(cost);
+					b2.IncreaseBottom(cost);
 					summedUpCost += cost;
 				}
 			}
@@ -98,30 +98,30 @@ namespace W3 {
 			return edgeConstraintCount;
 		}
 
-		public List<gglc> GetMovableNodeBuilders() {
+		public List<NodeInfo> GetMovableNodeBuilders() {
 			return movableNodeBuilders;
 		}
 
-		public zaldaNia.Utils.YList<gglc> GetAllNodeBuilders() {
+		public zaldaNia.Utils.YList<NodeInfo> GetAllNodeBuilders() {
 			return allNodeBuilders;
 		}
 
-		public ogAK CreateEdgeConstraint(gglc A, gglc B) {
+		public ogAK CreateEdgeConstraint(NodeInfo A, NodeInfo B) {
 			ogAK edgeConstraint;
 			// Reuses a pooled constraint where one exists, rebinding its endpoints, to avoid
 			// allocation across repeated passes.
 			if (edgeConstraintCount < edgeConstraints.Count) {
 				edgeConstraint = edgeConstraints[edgeConstraintCount];
-				edgeConstraint.LgAb(A);
-				edgeConstraint.ugAa(B);
+				edgeConstraint.replaceSource(A);
+				edgeConstraint.replaceTarget(B);
 			} else {
 				edgeConstraint = new ogAK(A, B);
 				edgeConstraints.Add(edgeConstraint);
 			}
 			edgeConstraintCount++;
 
-			A.dglp(edgeConstraint);
-			B.dglp(edgeConstraint);
+			A.AddEntry(edgeConstraint);
+			B.AddEntry(edgeConstraint);
 
 			return edgeConstraint;
 		}
@@ -129,8 +129,8 @@ namespace W3 {
 		public void ApplyPositions() {
 			// Only movable builders are written back; fixed nodes keep their original layout.
 			for (int i = 0; i < GetMovableNodeBuilders().Count; i++) {
-				gglc nodeBuilder = GetMovableNodeBuilders()[i];
-				nodeBuilder.Fgud().Layout.VX1L(nodeBuilder.pguM(),nodeBuilder.Ygul());
+				NodeInfo nodeBuilder = GetMovableNodeBuilders()[i];
+				nodeBuilder.GetNode().Layout.VX1L(nodeBuilder.GetCenterX(),nodeBuilder.GetCenterY());
 			}
 		}
 
@@ -139,7 +139,7 @@ namespace W3 {
 			// node's references.
 			edgeConstraintCount = 0;
 			for (int i = 0; i < nodeBuilders.Length; i++) {
-				nodeBuilders[i].rglF();
+				nodeBuilders[i].ClearEntries();
 			}
 		}
 	}

@@ -76,7 +76,7 @@ namespace W3
 			
 			var startTime = tYZ.wYB();
 			
-			LayoutGraph graph = embedding.e2OD();
+			LayoutGraph graph = embedding.GetGraph();
 			YList<Node> embedNodesSorted = new YList<Node>();
 			IMapper<Node, YList<Edge>> savedOutEdges = zaldaNia.Utils.Mappers.CreateMapper<Node, YList<Edge>>();
 			/*
@@ -213,7 +213,7 @@ namespace W3
 						
 						// The face list is copied first, because trying out an edge below changes
 						// the faces of the embedding while the loop runs.
-						for (IEnumerator it = new YList<I2ef>((IEnumerable<I2ef>) embedding.J2OL()).GetEnumerator(); it.MoveNext(); )
+						for (IEnumerator it = new YList<I2ef>((IEnumerable<I2ef>) embedding.GetFaces()).GetEnumerator(); it.MoveNext(); )
 						{
 							I2ef face = (I2ef) it.Current;
 							Edge newStart = null;
@@ -237,7 +237,7 @@ namespace W3
 								
 								// Ties go to the outer face, so a node with equal cost at several
 								// faces is attached outside.
-								if (actCost < bestCosts || (actCost == bestCosts && embedding.S2OA(newEmbEdge) == embedding.f2Ow()))
+								if (actCost < bestCosts || (actCost == bestCosts && embedding.GetFace(newEmbEdge) == embedding.GetOuterFace()))
 								{
 									bestCosts = actCost;
 									dummy = newStart;
@@ -249,8 +249,8 @@ namespace W3
 								embedding.E28h(newEmbEdge);
 								graph.Reinsert(newEmbEdge);
 								graph.Remove(newEmbEdge);
-								graph.Reinsert(embedding.m2ON(newEmbEdge));
-								graph.Remove(embedding.m2ON(newEmbEdge));
+								graph.Reinsert(embedding.GetReverse(newEmbEdge));
+								graph.Remove(embedding.GetReverse(newEmbEdge));
 							}
 						}
 						
@@ -266,8 +266,8 @@ namespace W3
 						
 						graph.Reinsert(newEmbEdge2);
 						graph.Remove(newEmbEdge2);
-						graph.Reinsert(embedding.m2ON(newEmbEdge2));
-						graph.Remove(embedding.m2ON(newEmbEdge2));
+						graph.Reinsert(embedding.GetReverse(newEmbEdge2));
+						graph.Remove(embedding.GetReverse(newEmbEdge2));
 					}
 				}
 				
@@ -310,10 +310,10 @@ namespace W3
 			// face of the first graph edge. This needs at least one edge in the graph.
 			if (!embedding.f2On())
 			{
-				embedding.W2OJ(embedding.S2OA(graph.Edges.First));
+				embedding.SetOuterFace(embedding.GetFace(graph.Edges.First));
 			}
 			
-			embedding.T2O3();
+			embedding.NormalizeFaces();
 			
 			if (markedEdges != null)
 			{
@@ -326,7 +326,7 @@ namespace W3
 					{
 						Edge part = (Edge) it2.Current;
 						markedEdges[part] = true;
-						markedEdges[embedding.m2ON(part)] = true;
+						markedEdges[embedding.GetReverse(part)] = true;
 					}
 				}
 				
@@ -340,7 +340,7 @@ namespace W3
 						{
 							Edge part = (Edge) it3.Current;
 							markedEdges[part] = true;
-							markedEdges[embedding.m2ON(part)] = true;
+							markedEdges[embedding.GetReverse(part)] = true;
 						}
 					}
 				}
@@ -540,7 +540,7 @@ namespace W3
 			* 2) build the structure graph from the segments
 			*/
 			LayoutGraph extendedTopology = LayoutGraph.CreateStructureGraph();
-			var structureTopology = new b2OX(extendedTopology);
+			var structureTopology = new PlanarEmbedding(extendedTopology);
 			var extToLocationMap = extendedTopology.CreateNodeDataMap<j2MV>();
 			var edgSegToStrucEdge = extendedTopology.CreateEdgeDataMap<S2xr>();
 			new L2Oh().P2Op(orthogonalConverter, listOfBends, structureTopology, extToLocationMap, edgSegToStrucEdge);
@@ -557,7 +557,7 @@ namespace W3
 				structEdgeToOrigEdgeMap[edge] = inOrTg;
 				// The structure graph stores each segment in both directions, and both directions
 				// must resolve to the same original edge.
-				structEdgeToOrigEdgeMap[structureTopology.m2ON(edge)] = inOrTg;
+				structEdgeToOrigEdgeMap[structureTopology.GetReverse(edge)] = inOrTg;
 			}
 			
 			/*
@@ -762,8 +762,8 @@ namespace W3
 				}
 			}
 			
-			structureTopology.I2OY();
-			foreach (I2ef face in structureTopology.J2OL())
+			structureTopology.CalculateFaces();
+			foreach (I2ef face in structureTopology.GetFaces())
 			{
 				YList<j2MV> listOfStrNodes = new YList<j2MV>();
 				for (IEnumerator edgeIter = face.A2eI().GetEnumerator(); edgeIter.MoveNext(); )
@@ -777,16 +777,16 @@ namespace W3
 				// of the structure graph.
 				if (currentCHull.k2x3() == 0)
 				{
-					structureTopology.W2OJ(face);
+					structureTopology.SetOuterFace(face);
 					break;
 				}
 			}
 			
 			// If no face matched, the first face is used, so an outer face is set whenever faces
 			// exist.
-			if (structureTopology.f2Ow() == null && structureTopology.z2Om() > 0)
+			if (structureTopology.GetOuterFace() == null && structureTopology.FaceCount() > 0)
 			{
-				structureTopology.W2OJ(structureTopology.J2OL().First);
+				structureTopology.SetOuterFace(structureTopology.GetFaces().First);
 			}
 			
 			for (IEnumerator edgesIt = topology.Edges.GetEnumerator(); edgesIt.MoveNext(); )
@@ -815,7 +815,7 @@ namespace W3
 				// A pass over the first direction of each segment comes before the pass over
 				// reverse edges, because a reverse edge needs its partner's graph edge from
 				// reconnedClusterEdge.
-				if (!structureTopology.v2OG(edge))
+				if (!structureTopology.IsTemporary(edge))
 				{
 					// A segment between two original nodes reuses the original edge. A segment
 					// touching a helper node gets a new edge.
@@ -841,12 +841,12 @@ namespace W3
 				Node newTarget = realExtNodeMap[edge.Target];
 				
 				Edge newEdge = null;
-				if (structureTopology.v2OG(edge))
+				if (structureTopology.IsTemporary(edge))
 				{
 					newEdge = topology.CreateEdge(newSource, newTarget, null, RelativePosition.After, null, RelativePosition.After);
-					embedding.j2Or(newEdge);
+					embedding.MarkAsTemporary(newEdge);
 					
-					embedding.g2Oy(newEdge, reconnedClusterEdge[structureTopology.m2ON(edge)]);
+					embedding.SetReverse(newEdge, reconnedClusterEdge[structureTopology.GetReverse(edge)]);
 					reconnectedEdges[newEdge] = edge;
 					reconnedClusterEdge[edge] = newEdge;
 					edgeOrder.order[newEdge] = structEdgesOrderMap[edge];
@@ -877,7 +877,7 @@ namespace W3
 						Edge curEdge = (Edge) edges.Current;
 						// A walk starts only at the first edge leaving an original node toward a
 						// helper node, so each split route is recorded once, from its source side.
-						if ((embedding.v2OG(curEdge)) || (embedding.IsNormal(curEdge.Target)))
+						if ((embedding.IsTemporary(curEdge)) || (embedding.IsNormal(curEdge.Target)))
 						{
 							continue;
 						}
@@ -912,12 +912,12 @@ namespace W3
 			// sort the edges according to their order in the structure graph
 			topology.SortEdges((Comparison<Edge>) null, edgeOrder.Compare);
 			
-			if (structureTopology.f2Ow() != null)
+			if (structureTopology.GetOuterFace() != null)
 			{
-				embedding.I2OY();
+				embedding.CalculateFaces();
 				
-				Edge dedge = structureTopology.f2Ow().A2eI().First;
-				embedding.W2OJ(embedding.S2OA(reconnedClusterEdge[dedge]));
+				Edge dedge = structureTopology.GetOuterFace().A2eI().First;
+				embedding.SetOuterFace(embedding.GetFace(reconnedClusterEdge[dedge]));
 			}
 			
 			if (J2Rz())
@@ -957,7 +957,7 @@ namespace W3
 								anotherEdge = embedding.RemoveCrossing(targetNode);
 								if (anotherEdge.Source != node)
 								{
-									anotherEdge = embedding.m2ON(anotherEdge);
+									anotherEdge = embedding.GetReverse(anotherEdge);
 								}
 								lastLoc = orthogonalConverter.vNSl(targetLoc);
 							}
@@ -965,12 +965,12 @@ namespace W3
 							if (lastLoc != null)
 							{
 								anotherEdge.SourcePortLocation = lastLoc.Value;
-								embedding.m2ON(anotherEdge).TargetPortLocation = lastLoc.Value;
+								embedding.GetReverse(anotherEdge).TargetPortLocation = lastLoc.Value;
 							}
 							if (lastTargetLoc != null)
 							{
 								anotherEdge.TargetPortLocation = lastTargetLoc.Value;
-								embedding.m2ON(anotherEdge).SourcePortLocation = lastTargetLoc.Value;
+								embedding.GetReverse(anotherEdge).SourcePortLocation = lastTargetLoc.Value;
 							}
 						}
 					}

@@ -12,7 +12,7 @@ namespace W3
 	/// dummy) and, for each original edge that has been split, the ordered chain of segments that
 	/// replaces it. Listeners are told about every split, merge, insertion and removal.
 	/// </summary>
-	internal partial class PlanarizationInfo : b2OX
+	internal partial class PlanarizationInfo : PlanarEmbedding
     {
       private readonly IMapper<Edge, YList<Edge>> edgePaths;
       private readonly IMapper<Edge, Edge> segmentToEdge;
@@ -121,9 +121,9 @@ namespace W3
       {
         // Both given boundary edges must already belong to the face being split. Otherwise the
         // face assignment is inconsistent and the method throws.
-        if (start != null && this.S2OA(start) != face)
+        if (start != null && this.GetFace(start) != face)
           throw new Exception("Fatal Error in edge to face assignment!");
-        if (stop != null && this.S2OA(stop) != face)
+        if (stop != null && this.GetFace(stop) != face)
           throw new Exception("Fatal Error in edge to face assignment!");
         // A dummy endpoint of the new edge becomes a crossing, because another edge now passes
         // through it.
@@ -133,7 +133,7 @@ namespace W3
           this.MarkCrossing(edge.Target);
         // The old face is removed from the face set before the walk. The two new faces replace it,
         // and it is reported only as an old face.
-        this.S2Ob.Remove(face);
+        this.faces.Remove(face);
         ICursor<Edge> cursor = face.A2eI().GetCursor();
         if (start == null)
         {
@@ -187,7 +187,7 @@ namespace W3
         this.GetEdgeInfo(stop).Y5fn(firstFace);
         firstFace.T2e6(stop);
         firstFace.T2e6(firstEdge);
-        this.S2Ob.Add(firstFace);
+        this.faces.Add(firstFace);
         result[0] = firstFace;
         mXNt.QXNq<Edge>(cursor);
         while (cursor.Ok && cursor.Current != start)
@@ -199,16 +199,16 @@ namespace W3
         this.GetEdgeInfo(start).Y5fn(secondFace);
         secondFace.T2e6(start);
         secondFace.T2e6(secondEdge);
-        this.S2Ob.Add(secondFace);
+        this.faces.Add(secondFace);
         result[1] = secondFace;
         // If the split face was the designated one, the role passes to the new face with more
         // boundary edges. On a tie the second face wins.
-        if (this.f2Ow() == face)
-          this.W2OJ(PlanarizationInfo.GetLargerFace(firstFace, secondFace));
+        if (this.GetOuterFace() == face)
+          this.SetOuterFace(PlanarizationInfo.GetLargerFace(firstFace, secondFace));
         // Reorders the adjacency of both directions so that each sits right after the reverse of
         // its closing boundary edge, which keeps the embedding consistent with the new faces.
-        this.x2OK.ChangeEdge(firstEdge, firstEdge.Source, firstEdge.Target, this.m2ON(stop), RelativePosition.After, null, RelativePosition.Before);
-        this.x2OK.ChangeEdge(secondEdge, secondEdge.Source, secondEdge.Target, this.m2ON(start), RelativePosition.After, null, RelativePosition.Before);
+        this.x2OK.ChangeEdge(firstEdge, firstEdge.Source, firstEdge.Target, this.GetReverse(stop), RelativePosition.After, null, RelativePosition.Before);
+        this.x2OK.ChangeEdge(secondEdge, secondEdge.Source, secondEdge.Target, this.GetReverse(start), RelativePosition.After, null, RelativePosition.Before);
         I2ef[] oldFaces = new I2ef[1]{ face };
         I2ef[] newFaces = new I2ef[2]
         {
@@ -252,7 +252,7 @@ namespace W3
             {
               if (candidate == null)
                 candidate = outEdge;
-              if (this.S2OA(outEdge).A2eI().Count == 1)
+              if (this.GetFace(outEdge).A2eI().Count == 1)
                 candidate = outEdge;
             }
           }
@@ -267,11 +267,11 @@ namespace W3
           I2ef newFace = new I2ef();
           Edge reverse = this.h2O5(edge);
           newFace.T2e6(reverse);
-          this.S2Ob.Add(newFace);
+          this.faces.Add(newFace);
           this.GetEdgeInfo(reverse).Y5fn(newFace);
           if (neighbor != null)
           {
-            I2ef neighborFace = this.S2OA(neighbor);
+            I2ef neighborFace = this.GetFace(neighbor);
             neighborFace.v2eC(neighbor, edge, neighbor);
             this.GetEdgeInfo(edge).Y5fn(neighborFace);
             I2ef[] oldFaces = new I2ef[1]{ neighborFace };
@@ -281,7 +281,7 @@ namespace W3
           else
           {
             I2ef otherFace = new I2ef();
-            this.S2Ob.Add(otherFace);
+            this.faces.Add(otherFace);
             this.GetEdgeInfo(edge).Y5fn(otherFace);
             otherFace.T2e6(edge);
             // With no neighbor no existing face changes, so listeners get an empty old-face array
@@ -328,8 +328,8 @@ namespace W3
             // face to attach to.
             if (first == edge)
               throw new Exception("Bridge Face failed !");
-            startFace = this.S2OA(first);
-            this.S2Ob.Remove(startFace);
+            startFace = this.GetFace(first);
+            this.faces.Remove(startFace);
             startCursor = startFace.A2eI().GetCursor();
             while (startCursor.Ok && startCursor.Current != first)
               mXNt.QXNq<Edge>(startCursor);
@@ -347,16 +347,16 @@ namespace W3
             }
             face.T2e6(edge);
             this.GetEdgeInfo(edge).Y5fn(face);
-            if (this.f2Ow() == startFace)
-              this.W2OJ(face);
+            if (this.GetOuterFace() == startFace)
+              this.SetOuterFace(face);
           }
         }
         else
         {
           face.T2e6(reverse);
           this.GetEdgeInfo(reverse).Y5fn(face);
-          startFace = this.S2OA(start);
-          this.S2Ob.Remove(startFace);
+          startFace = this.GetFace(start);
+          this.faces.Remove(startFace);
           startCursor = startFace.A2eI().GetCursor();
           while (startCursor.Ok && startCursor.Current != start)
             mXNt.QXNq<Edge>(startCursor);
@@ -374,8 +374,8 @@ namespace W3
           this.GetEdgeInfo(start).Y5fn(face);
           face.T2e6(edge);
           this.GetEdgeInfo(edge).Y5fn(face);
-          if (this.f2Ow() == startFace)
-            this.W2OJ(face);
+          if (this.GetOuterFace() == startFace)
+            this.SetOuterFace(face);
         }
         if (stop == null)
         {
@@ -385,8 +385,8 @@ namespace W3
             Edge first = target.aX3P;
             if (first == reverse)
               throw new Exception("Error in bridge Face !");
-            stopFace = this.S2OA(first);
-            this.S2Ob.Remove(stopFace);
+            stopFace = this.GetFace(first);
+            this.faces.Remove(stopFace);
             stopCursor = stopFace.A2eI().GetCursor();
             while (stopCursor.Ok && stopCursor.Current != first)
               mXNt.QXNq<Edge>(stopCursor);
@@ -400,14 +400,14 @@ namespace W3
               this.GetEdgeInfo(stopCursor.Current).Y5fn(face);
               mXNt.QXNq<Edge>(stopCursor);
             }
-            if (this.f2Ow() == stopFace)
-              this.W2OJ(face);
+            if (this.GetOuterFace() == stopFace)
+              this.SetOuterFace(face);
           }
         }
         else
         {
-          stopFace = this.S2OA(stop);
-          this.S2Ob.Remove(stopFace);
+          stopFace = this.GetFace(stop);
+          this.faces.Remove(stopFace);
           stopCursor = stopFace.A2eI().GetCursor();
           while (stopCursor.Ok && stopCursor.Current != stop)
             mXNt.QXNq<Edge>(stopCursor);
@@ -422,19 +422,19 @@ namespace W3
           face.T2e6(stop);
           this.GetEdgeInfo(stop).Y5fn(face);
         }
-        this.S2Ob.Add(face);
+        this.faces.Add(face);
         // The designated-face check is repeated after the face is registered. Both the start and
         // the stop face may have held that role.
-        if (this.f2Ow() == stopFace)
-          this.W2OJ(face);
+        if (this.GetOuterFace() == stopFace)
+          this.SetOuterFace(face);
         // Adjacency is adjusted only for endpoints given explicitly. Default attachment leaves the
         // adjacency order as it is.
         if (start != null)
-          this.x2OK.ChangeEdge(edge, edge.Source, edge.Target, this.m2ON(start), RelativePosition.After, null, RelativePosition.Before);
+          this.x2OK.ChangeEdge(edge, edge.Source, edge.Target, this.GetReverse(start), RelativePosition.After, null, RelativePosition.Before);
         if (stop != null)
         {
-          Edge reversed = this.m2ON(edge);
-          this.x2OK.ChangeEdge(reversed, reversed.Source, reversed.Target, this.m2ON(stop), RelativePosition.After, null, RelativePosition.Before);
+          Edge reversed = this.GetReverse(edge);
+          this.x2OK.ChangeEdge(reversed, reversed.Source, reversed.Target, this.GetReverse(stop), RelativePosition.After, null, RelativePosition.Before);
         }
         I2ef[] newFaces = new I2ef[1]{ face };
         // Only faces actually consumed are reported as old, so the array holds zero to two
@@ -468,11 +468,11 @@ namespace W3
       /// </summary>
       public void RemoveEdge(Edge edge)
       {
-        Edge reverse = this.m2ON(edge);
-        if (this.S2OA(edge) != this.S2OA(reverse))
+        Edge reverse = this.GetReverse(edge);
+        if (this.GetFace(edge) != this.GetFace(reverse))
         {
-          I2ef face = this.S2OA(edge);
-          I2ef reverseFace = this.S2OA(reverse);
+          I2ef face = this.GetFace(edge);
+          I2ef reverseFace = this.GetFace(reverse);
           I2ef mergedFace = new I2ef();
           I2ef[] oldFaces = new I2ef[2]
           {
@@ -482,8 +482,8 @@ namespace W3
           I2ef[] newFaces = new I2ef[1]{ mergedFace };
           ILinkedItemEnumerable<Edge> edges = face.A2eI();
           ICursor<Edge> cursor = reverseFace.A2eI().GetCursor();
-          this.S2Ob.Remove(face);
-          this.S2Ob.Remove(reverseFace);
+          this.faces.Remove(face);
+          this.faces.Remove(reverseFace);
           // Walks the first face and, at the removed edge, splices in the other face's cycle from
           // just after the reverse up to, but not including, the reverse. Both removed directions
           // are thereby left out.
@@ -509,19 +509,19 @@ namespace W3
           }
           this.HideEdge(edge);
           this.HideEdge(reverse);
-          this.S2Ob.Add(mergedFace);
-          if (face == this.f2Ow() || reverseFace == this.f2Ow())
-            this.W2OJ(mergedFace);
+          this.faces.Add(mergedFace);
+          if (face == this.GetOuterFace() || reverseFace == this.GetOuterFace())
+            this.SetOuterFace(mergedFace);
           this.FireEdgeRemoved(edge, oldFaces, newFaces);
         }
         else
         {
-          I2ef face = this.S2OA(edge);
+          I2ef face = this.GetFace(edge);
           I2ef firstFace = new I2ef();
           I2ef secondFace = new I2ef();
           I2ef[] oldFaces = new I2ef[1]{ face };
           I2ef[] newFaces = new I2ef[2]{ firstFace, secondFace };
-          this.S2Ob.Remove(face);
+          this.faces.Remove(face);
           ICursor<Edge> cursor = face.A2eI().GetCursor();
           while (cursor.Current != edge)
             mXNt.QXNq<Edge>(cursor);
@@ -541,20 +541,20 @@ namespace W3
           }
           if (firstFace.A2eI().Count > 0)
           {
-            if (face == this.f2Ow())
-              this.W2OJ(firstFace);
-            this.S2Ob.Add(firstFace);
+            if (face == this.GetOuterFace())
+              this.SetOuterFace(firstFace);
+            this.faces.Add(firstFace);
           }
           if (secondFace.A2eI().Count > 0)
           {
-            if (face == this.f2Ow())
-              this.W2OJ(secondFace);
-            this.S2Ob.Add(secondFace);
+            if (face == this.GetOuterFace())
+              this.SetOuterFace(secondFace);
+            this.faces.Add(secondFace);
           }
           // When both parts are empty the edge pair was the entire face, so the designated face
           // becomes the first remaining face.
           if (firstFace.A2eI().Count == 0 && secondFace.A2eI().Count == 0)
-            this.W2OJ(this.J2OL().First);
+            this.SetOuterFace(this.GetFaces().First);
           this.HideEdge(edge);
           this.HideEdge(reverse);
           this.FireEdgeRemoved(edge, oldFaces, newFaces);
@@ -583,7 +583,7 @@ namespace W3
       /// </summary>
       public Node InsertDummyNode(Edge edge)
       {
-        Edge reverse = this.m2ON(edge);
+        Edge reverse = this.GetReverse(edge);
         Node source = edge.Source;
         Node target = edge.Target;
         Node dummy = this.x2OK.CreateNode((Node) null, (RectD?) null);
@@ -604,8 +604,8 @@ namespace W3
         // Recovery info must be updated while the edge is still present, because
         // UpdateRecoveryInfo reads its original flag and path.
         this.UpdateRecoveryInfo(edge, segments, u2en.u2eK);
-        I2ef face = this.S2OA(edge);
-        I2ef reverseFace = this.S2OA(reverse);
+        I2ef face = this.GetFace(edge);
+        I2ef reverseFace = this.GetFace(reverse);
         this.GetEdgeInfo(firstSegment).Y5fn(face);
         this.GetEdgeInfo(secondSegment).Y5fn(face);
         this.GetEdgeInfo(firstReverseSegment).Y5fn(reverseFace);
@@ -614,8 +614,8 @@ namespace W3
         reverseFace.v2eC(reverse, firstReverseSegment, secondReverseSegment);
         // Pairs each forward segment with the reverse segment running between the same two nodes:
         // first with secondReverse, second with firstReverse.
-        this.g2Oy(firstSegment, secondReverseSegment);
-        this.g2Oy(secondSegment, firstReverseSegment);
+        this.SetReverse(firstSegment, secondReverseSegment);
+        this.SetReverse(secondSegment, firstReverseSegment);
         this.FireEdgeSplit(edge, segments.ToArray());
         // Listeners are notified before the old edges are hidden, so they can still read them.
         this.HideEdge(edge);
@@ -630,14 +630,14 @@ namespace W3
       /// </summary>
       public YList<Edge> SubdivideEdge(Edge edge, int count)
       {
-        Edge reverse = this.m2ON(edge);
+        Edge reverse = this.GetReverse(edge);
         Node source = edge.Source;
         Node target = edge.Target;
-        I2ef face = this.S2OA(edge);
-        I2ef reverseFace = this.S2OA(reverse);
+        I2ef face = this.GetFace(edge);
+        I2ef reverseFace = this.GetFace(reverse);
         Node[] dummies = new Node[count];
         Node[] pathNodes = new Node[count + 2];
-        bool reversed = this.v2OG(edge);
+        bool reversed = this.IsTemporary(edge);
         pathNodes[0] = source;
         pathNodes[count + 1] = target;
         for (int i = 0; i < count; ++i)
@@ -653,20 +653,20 @@ namespace W3
         Edge firstReverseSegment = this.x2OK.CreateEdge(dummies[0], source, null, RelativePosition.After, reverse, RelativePosition.Before);
         // Reverse segments are added at the front, so that list runs from target back to source.
         reverseSegments.AddFirst(firstReverseSegment);
-        this.g2Oy(firstSegment, firstReverseSegment);
+        this.SetReverse(firstSegment, firstReverseSegment);
         for (int i = 1; i < count; ++i)
         {
           Edge segment = this.x2OK.CreateEdge(pathNodes[i], pathNodes[i + 1], null, RelativePosition.After, null, RelativePosition.After);
           Edge reverseSegment = this.x2OK.CreateEdge(pathNodes[i + 1], pathNodes[i], null, RelativePosition.After, null, RelativePosition.After);
           segments.AddLast(segment);
           reverseSegments.AddFirst(reverseSegment);
-          this.g2Oy(segment, reverseSegment);
+          this.SetReverse(segment, reverseSegment);
         }
         Edge lastSegment = this.x2OK.CreateEdge(dummies[count - 1], target, null, RelativePosition.After, edge, RelativePosition.Before);
         segments.AddLast(lastSegment);
         Edge lastReverseSegment = this.x2OK.CreateEdge(target, dummies[count - 1], reverse, RelativePosition.Before, null, RelativePosition.After);
         reverseSegments.AddFirst(lastReverseSegment);
-        this.g2Oy(lastSegment, lastReverseSegment);
+        this.SetReverse(lastSegment, lastReverseSegment);
         // If the edge is itself a reverse direction, the chain is recorded on its reverse. This
         // way recovery info is always kept for the forward edge and its forward-ordered segments.
         if (reversed)
@@ -713,7 +713,7 @@ namespace W3
         Edge inEdge;
         Edge reverseIn;
         // Chooses the in-edge that is not a reverse direction. Its reverse is the other in-edge.
-        if (this.v2OG(firstIn))
+        if (this.IsTemporary(firstIn))
         {
           inEdge = secondIn;
           reverseIn = firstIn;
@@ -727,7 +727,7 @@ namespace W3
         Edge reverseOut;
         // Of the two out-edges, the reverse of the chosen in-edge belongs to the reverse
         // direction, so the other out-edge continues the forward path.
-        if (firstOut == this.m2ON(inEdge))
+        if (firstOut == this.GetReverse(inEdge))
         {
           outEdge = secondOut;
           reverseOut = firstOut;
@@ -751,10 +751,10 @@ namespace W3
         // segments. Otherwise the face structure cannot be rewritten and the method throws.
         if (reverseIn.Source != mergedReverse.Source || reverseOut.Target != mergedReverse.Target)
           throw new Exception("Reverse Edge Restauration failed!");
-        I2ef face = this.S2OA(inEdge);
+        I2ef face = this.GetFace(inEdge);
         face.D2ez(inEdge, outEdge, merged);
         this.GetEdgeInfo(merged).Y5fn(face);
-        I2ef reverseFace = this.S2OA(reverseIn);
+        I2ef reverseFace = this.GetFace(reverseIn);
         reverseFace.D2ez(reverseIn, reverseOut, mergedReverse);
         this.GetEdgeInfo(mergedReverse).Y5fn(reverseFace);
         // Hiding the node also hides all four segments attached to it.
@@ -986,11 +986,9 @@ namespace W3
 
       protected NodeInfo CreateNodeInfo() => new NodeInfo();
 
-      protected EdgeInfo GetEdgeInfo(Edge edge) => (EdgeInfo) this.s2OS(edge);
+      protected EdgeInfo GetEdgeInfo(Edge edge) => (EdgeInfo) this.GetInfo(edge);
 
-      protected EdgeInfo CreateEdgeInfo() => new EdgeInfo();
-
-      protected override b2OX.n5fD YNSR() => this.CreateEdgeInfo();
+      protected override PlanarEmbedding.EdgeInfo CreateEdgeInfo() => new EdgeInfo();
 
       /// <summary>
       /// Both branches remove the edge the same way. The original flag only matters for
@@ -1047,7 +1045,7 @@ namespace W3
         }
         foreach (Edge edge in this.x2OK.Edges)
         {
-          if (!this.v2OG(edge) && !this.GetEdgeInfo(edge).IsOriginal() && !covered[edge.Index])
+          if (!this.IsTemporary(edge) && !this.GetEdgeInfo(edge).IsOriginal() && !covered[edge.Index])
             throw new Exception("Edge " + edge?.ToString() + " is contained in no path");
         }
       }
@@ -1095,7 +1093,7 @@ namespace W3
       /// The original flag marks edges that existed when this info was built or were restored
       /// whole. Only such edges may be reinserted.
       /// </summary>
-      public class EdgeInfo : b2OX.n5fD
+      public class EdgeInfo : PlanarEmbedding.EdgeInfo
       {
         private bool original;
 

@@ -35,10 +35,10 @@ namespace W3 {
       foreach (Edge edge in C2Mu.Edges) {
         // Edges flagged by the layout are marked in the orthogonal graph and linked to their
         // original edges.
-        if (layout.v2OG(edge)) {
+        if (layout.IsTemporary(edge)) {
           graph.UggN(edge, true);
           layout.p2Oo(edge, false);
-          Edge origEdge = layout.m2ON(edge);
+          Edge origEdge = layout.GetReverse(edge);
           graph.jggA(edge, origEdge);
         }
       }

@@ -66,7 +66,7 @@ edgeDirections=value;
 a2TW=value;
 }
 public override void cNit(PlanarizationInfo layoutData){
-I2Ml=layoutData;C2Mu=layoutData.e2OD();
+I2Ml=layoutData;C2Mu=layoutData.GetGraph();
 // An empty node or edge set ends here with no ranking; the flag is still set so the getters do not
 // throw.
 if(C2Mu.Nodes.Count==0||C2Mu.Edges.Count==0){q2MP=new YList<Edge>();S2MR=true;return;}
@@ -85,7 +85,7 @@ tNSW(leadingEdges,trailingEdges,predecessorEdges,successorEdges,ranks);
 C2Mu.DisposeDataMap<Edge>(predecessorEdges);C2Mu.DisposeDataMap<Edge>(successorEdges);
 // The terminal check runs only after the connecting edges exist; without them most graphs would
 // fail it.
-layoutData.I2OY();layoutData.W2OJ(layoutData.S2OA(Y2Mx));if(j2Jp()){z2Jt(ranks);}S2MR=true;}
+layoutData.CalculateFaces();layoutData.SetOuterFace(layoutData.GetFace(Y2Mx));if(j2Jp()){z2Jt(ranks);}S2MR=true;}
 protected override void lNS2(){
 // The direction of each copy is stored reversed (1 becomes 2, 2 becomes 1), while 0 stays 0.
 foreach(Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(C2Mu.Edges)){Edge copy=I2Ml.h2O5(edge);switch(edgeDirections.y2Tt(edge)){
@@ -104,52 +104,52 @@ leading=leadingByNode[node];if(leading!=null){H2MN(ranks,leading,node);}
 trailing=trailingByNode[node];if(trailing!=null){n2My(ranks,trailing,node);}
 edge=predecessorEdges[node];
 if(edge!=null){
-// Edges the node does not own as source are added as their counterpart from m2ON, so the order
+// Edges the node does not own as source are added as their counterpart from GetReverse, so the order
 // only holds the node's outgoing side.
-if(edge.Source==node){order.Add(edge);}else{order.Add(I2Ml.m2ON(edge));}
+if(edge.Source==node){order.Add(edge);}else{order.Add(I2Ml.GetReverse(edge));}
 // Direction 1 keeps the edge as it is and direction 2 uses its counterpart; direction 0 sets no in
 // edge.
-if(directionMap[edge]==1){inEdge=edge;}else if(directionMap[edge]==2){inEdge=I2Ml.m2ON(edge);}
+if(directionMap[edge]==1){inEdge=edge;}else if(directionMap[edge]==2){inEdge=I2Ml.GetReverse(edge);}
 }
 if(leading!=null){
 foreach(Edge current in leading){
 edge=current;
-if(edge.Source==node){order.Add(edge);}else{order.Add(I2Ml.m2ON(edge));}
+if(edge.Source==node){order.Add(edge);}else{order.Add(I2Ml.GetReverse(edge));}
 // Only the first edge added for that node is recorded, so later edges never overwrite it.
 if(node==B2M8&&Y2Mx==null){Y2Mx=order.Last;}
 if(directionMap[edge]==1){
 if(node==edge.Target&&inEdge==null){inEdge=edge;}
 if(node==edge.Source&&outEdge==null){outEdge=edge;}
 }else if(directionMap[edge]==2){
-if(node==edge.Source&&inEdge==null){inEdge=I2Ml.m2ON(edge);}
-if(node==edge.Target&&outEdge==null){outEdge=I2Ml.m2ON(edge);}
+if(node==edge.Source&&inEdge==null){inEdge=I2Ml.GetReverse(edge);}
+if(node==edge.Target&&outEdge==null){outEdge=I2Ml.GetReverse(edge);}
 }
 }
 }
 edge=successorEdges[node];
 if(edge!=null){
 if(edge.Source==node){order.Add(edge);if(directionMap[edge]==1&&outEdge==null){outEdge=edge;}}
-else{order.Add(I2Ml.m2ON(edge));if(directionMap[edge]==2&&outEdge==null){outEdge=I2Ml.m2ON(edge);}}
+else{order.Add(I2Ml.GetReverse(edge));if(directionMap[edge]==2&&outEdge==null){outEdge=I2Ml.GetReverse(edge);}}
 if(node==B2M8&&Y2Mx==null){Y2Mx=order.Last;}
 }
 if(trailing!=null){
 foreach(Edge current in trailing){
 edge=current;
-if(edge.Source==node){order.Add(edge);}else{order.Add(I2Ml.m2ON(edge));}
+if(edge.Source==node){order.Add(edge);}else{order.Add(I2Ml.GetReverse(edge));}
 if(node==B2M8&&Y2Mx==null){Y2Mx=order.Last;}
 if(directionMap[edge]==1){
 if(outEdge==null&&node==edge.Source){outEdge=edge;}
 // Among trailing edges the first incoming one replaces any earlier in edge, but only once.
 if(node==edge.Target&&!inEdgeFixed){inEdge=edge;inEdgeFixed=true;}
 }else if(directionMap[edge]==2){
-if(outEdge==null&&node==edge.Target){outEdge=I2Ml.m2ON(edge);}
-if(node==edge.Source&&!inEdgeFixed){inEdge=I2Ml.m2ON(edge);inEdgeFixed=true;}
+if(outEdge==null&&node==edge.Target){outEdge=I2Ml.GetReverse(edge);}
+if(node==edge.Source&&!inEdgeFixed){inEdge=I2Ml.GetReverse(edge);inEdgeFixed=true;}
 }
 }
 }
 // The stored in edge is the counterpart of the one chosen, and a missing in edge is stored as
 // null.
-edgeDirections.L2Tb(node,inEdge==null?null:I2Ml.m2ON(inEdge));edgeDirections.B2Ta(node,outEdge);
+edgeDirections.L2Tb(node,inEdge==null?null:I2Ml.GetReverse(inEdge));edgeDirections.B2Ta(node,outEdge);
 // Out edges are sorted by their position in the built order.
 node.SortOutEdges(delegate(Edge e1,Edge e2){return IEnumerableExtensions.Compare(order.IndexOf(e1),order.IndexOf(e2));});
 }

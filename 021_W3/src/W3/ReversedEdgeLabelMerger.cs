@@ -28,7 +28,7 @@ namespace W3
                 zaldaNia.Layout.Graph.Edge edge = originalEdge;
                 if (isMarked[edge.Index])
                 {
-                    zaldaNia.Layout.Graph.Edge edge2 = g2VY.a2O8(b2V3.GetReverseEdge(edge));
+                    zaldaNia.Layout.Graph.Edge edge2 = g2VY.GetCyclicNextOutEdge(b2V3.GetReverseEdge(edge));
                     // Both ends are resolved through GetReverseEdge when IsInsertedEdge holds, so labels land on the
                     // same edge whichever side of the pair is visited.
                     if (b2V3.IsInsertedEdge(edge2))

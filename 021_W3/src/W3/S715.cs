@@ -350,7 +350,7 @@ internal class S715
 			}
 			// A final check over the whole order graph can also reject the grouping, for
 			// inconsistencies that span more than two children.
-			if (LayoutGraphAlgorithms.SXvb(layoutGraph))
+			if (LayoutGraphAlgorithms.HasCycle(layoutGraph))
 			{
 				throw new InvalidOperationException("grouping inconsistent");
 			}

@@ -24,7 +24,7 @@ namespace W3
 			this.dummyInfos = dummyInfos;
 			this.edgeInfos = edgeInfos;
 		}
-		internal void PlaceEdgeLabels(UWXT shape, FWgj context, IList<UWXT.e5Mc> incomingInfos, IList<UWXT.e5Mc> outgoingInfos)
+		internal void PlaceEdgeLabels(UWXT shape, SeriesParallelLayoutContext context, IList<UWXT.e5Mc> incomingInfos, IList<UWXT.e5Mc> outgoingInfos)
 		{
 			IMapper<Edge, EQJ[]> labelData = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
 			// A node without label data or without edges leaves the shape unchanged.
@@ -52,7 +52,7 @@ namespace W3
 		{
 			return dummyInfos[node] != null;
 		}
-		private void PlaceDummyLabels(UWXT shape, IMapper<Edge, EQJ[]> labelData, FWgj context)
+		private void PlaceDummyLabels(UWXT shape, IMapper<Edge, EQJ[]> labelData, SeriesParallelLayoutContext context)
 		{
 			Edge edge = dummyInfos[node].a5M2();
 			IDictionary<EQJ, PointD> anchors = new Myk<EQJ, PointD>();
@@ -64,7 +64,7 @@ namespace W3
 				{
 					EQJ label = edgeLabels[i];
 					OrientedRectangle box = label.DQa;
-					context.aWgs().bOI(graph, label, Direction.Down);
+					context.GetLayoutHelper().bOI(graph, label, Direction.Down);
 					// Only labels with a non-empty box that pass the placement test are placed.
 					// Empty boxes would add nothing useful to the bounds.
 					if (label.pQF.AllowsCenter() && box.Width > 0.0 && box.Height > 0.0)
@@ -79,7 +79,7 @@ namespace W3
 				ArrangeLabels(shape, labels, anchors, WWXD.qWXw, context);
 			}
 		}
-		private void PlaceLabelsAtNode(UWXT shape, IMapper<Edge, EQJ[]> labelData, IList<UWXT.e5Mc> incomingInfos, IList<UWXT.e5Mc> outgoingInfos, FWgj context, bool atTarget)
+		private void PlaceLabelsAtNode(UWXT shape, IMapper<Edge, EQJ[]> labelData, IList<UWXT.e5Mc> incomingInfos, IList<UWXT.e5Mc> outgoingInfos, SeriesParallelLayoutContext context, bool atTarget)
 		{
 			IDictionary<EQJ, PointD> anchors = new Myk<EQJ, PointD>();
 			IList<EQJ> labels = new List<EQJ>();
@@ -89,9 +89,9 @@ namespace W3
 			// label anchors at the edge's bend and not its port. The anchor is pushed at least the
 			// minimum segment length beyond the node's left or right border, on the side the bend
 			// lies.
-			if (context.PWg9(node) && edgeInfoList != null && degree > 1.0)
+			if (context.RequiresPortHandling(node) && edgeInfoList != null && degree > 1.0)
 			{
-				IMapper<Node, SeriesParallelLayout.E5MW> dummies = context.kWgf();
+				IMapper<Node, SeriesParallelLayout.E5MW> dummies = context.GetNodeData();
 				foreach (UWXT.e5Mc current in edgeInfoList)
 				{
 					Edge edge = current.G5Mt();
@@ -111,7 +111,7 @@ namespace W3
 					{
 						EQJ label = edgeLabels[i];
 						OrientedRectangle box = label.DQa;
-						context.aWgs().bOI(graph, label, Direction.Down);
+						context.GetLayoutHelper().bOI(graph, label, Direction.Down);
 						EdgeLabelPreferredPlacement preferredPlacement = label.pQF;
 						if (!ShouldPlaceLabel(box, preferredPlacement, edge, atTarget))
 						{
@@ -120,7 +120,7 @@ namespace W3
 						labels.Add(label);
 						PointD portLocation = GetPortLocation(edge, atTarget);
 						PointD bendLocation = current.n5Ms();
-						SeriesParallelLayoutEdgeDescriptor descriptor = context.aWgH(edge);
+						SeriesParallelLayoutEdgeDescriptor descriptor = context.GetEdgeDescriptor(edge);
 						double minSegmentLength = (atTarget ? descriptor.MinimumLastSegmentLength : descriptor.MinimumFirstSegmentLength);
 						NodeLayout layout = node.Layout;
 						if (portLocation.X > bendLocation.X)
@@ -151,7 +151,7 @@ namespace W3
 					{
 						EQJ label = edgeLabels[i];
 						OrientedRectangle box = label.DQa;
-						context.aWgs().bOI(graph, label, Direction.Down);
+						context.GetLayoutHelper().bOI(graph, label, Direction.Down);
 						EdgeLabelPreferredPlacement preferredPlacement = label.pQF;
 						if (ShouldPlaceLabel(box, preferredPlacement, edge, atTarget))
 						{
@@ -197,7 +197,7 @@ namespace W3
 			}
 			return edge.TargetPortLocation;
 		}
-		private void ArrangeLabels(UWXT shape, IList<EQJ> labels, IDictionary<EQJ, PointD> anchors, WWXD placement, FWgj context)
+		private void ArrangeLabels(UWXT shape, IList<EQJ> labels, IDictionary<EQJ, PointD> anchors, WWXD placement, SeriesParallelLayoutContext context)
 		{
 			NodeLayout layout = node.Layout;
 			Direction nodeOrientation = Direction.Down;
@@ -238,7 +238,7 @@ namespace W3
 				border = new BorderLine(double.MinValue, double.MaxValue, shape.bWXF());
 				maxY = shape.bWXF();
 			}
-			double spacing = context.sWgB();
+			double spacing = context.GetMinimumEdgeDistance();
 			EdgeLabelPreferredPlacement previousPlacement = null;
 			foreach (EQJ label in labels)
 			{

@@ -11,18 +11,18 @@ namespace W3
 {
     internal abstract class SeriesParallelPlacer : oWWk
     {
-        public abstract UWXT CreateShape(Node node, FWgj context);
+        public abstract UWXT CreateShape(Node node, SeriesParallelLayoutContext context);
 
         /// <summary>
         /// Assigns ports for every edge of the node, sorting in-edges by the connectors of the
         /// shape above and out-edges by the connectors of the shape below so that port order
         /// follows connector order left to right.
         /// </summary>
-        public static void AssignPorts(Node node, UWXT above, UWXT below, FWgj context)
+        public static void AssignPorts(Node node, UWXT above, UWXT below, SeriesParallelLayoutContext context)
         {
-            LayoutGraph graph = context.vWgp();
-            var edges = context.TWgI();
-            var portLocations = context.WWg4();
+            LayoutGraph graph = context.GetGraph();
+            var edges = context.GetEdgeData();
+            var portLocations = context.GetEdgePoints();
             LayoutGraphHider hider;
             // Edges that already have an edge record in the context are hidden while the port
             // assigner runs, so it only places ports for the remaining edges; their offsets are
@@ -48,7 +48,7 @@ namespace W3
                 node.SortOutEdges(CreatePortComparison(below.pW5X(), portLocations));
             }
             lWdJ nodeTypes;
-            nodeTypes = context.YW7m();
+            nodeTypes = context.GetDecomposition();
             ISeriesParallelLayoutPortAssigner portAssigner;
             // Nodes of these two kinds always get centered ports with a ratio of 0.5, whatever
             // assigner the context would supply.
@@ -58,10 +58,10 @@ namespace W3
             }
             else
             {
-                portAssigner = context.pWgn(node);
+                portAssigner = context.GetPortAssigner(node);
             }
             
-            bool usesConnectors = portAssigner is SeriesParallelLayoutPortAssigner && FWgj.KWgc((SeriesParallelLayoutPortAssigner)portAssigner);
+            bool usesConnectors = portAssigner is SeriesParallelLayoutPortAssigner && SeriesParallelLayoutContext.RequiresPortHandling((SeriesParallelLayoutPortAssigner)portAssigner);
             // The connectors are handed to the assigner only for the duration of AssignPorts and
             // cleared afterwards, so a shared assigner does not keep connectors from a previous
             // node.
@@ -116,14 +116,14 @@ namespace W3
         /// then merges both into the given shape and routes the edges in between. The upper side is
         /// fully placed and merged before the lower node is handled.
         /// </summary>
-        public void PlaceAdjacent(UWXT shape, Node upperNode, Node lowerNode, FWgj context)
+        public void PlaceAdjacent(UWXT shape, Node upperNode, Node lowerNode, SeriesParallelLayoutContext context)
         {
             LayoutGraph layoutGraph;
-            layoutGraph = context.vWgp();
+            layoutGraph = context.GetGraph();
             bool refineRouting;
-            refineRouting = context.BW75();
+            refineRouting = context.IsAlternativeMode();
             UWXT upperShape;
-            upperShape = context.RWgJ(upperNode);
+            upperShape = context.CreateNodeShape(upperNode);
             upperShape.PWXa(upperNode, layoutGraph);
             // Centers the upper shape horizontally on the middle shape by shifting it by the
             // difference of the two values read from their bounds.
@@ -132,7 +132,7 @@ namespace W3
             if (refineRouting)
             {
                 cWX1 upperRefiner;
-                upperRefiner = new cWX1(upperNode, layoutGraph, context.kWgf(), context.TWgI());
+                upperRefiner = new cWX1(upperNode, layoutGraph, context.GetNodeData(), context.GetEdgeData());
                 upperRefiner.IWXl(upperShape, context, null, shape.pW5X());
             }
 
@@ -149,14 +149,14 @@ namespace W3
             shape.PWXa(upperNode, layoutGraph);
             shape.aWXv(upperShape, false);
             UWXT lowerShape;
-            lowerShape = context.RWgJ(lowerNode);
+            lowerShape = context.CreateNodeShape(lowerNode);
             lowerShape.PWXa(lowerNode, layoutGraph);
             lowerShape.BWXq(shape.zW5x().O5Mw() - lowerShape.zW5x().O5Mw(), 0.0);
             AssignPorts(lowerNode, shape, null, context);
             if (refineRouting)
             {
                 cWX1 lowerRefiner;
-                lowerRefiner = new cWX1(lowerNode, layoutGraph, context.kWgf(), context.TWgI());
+                lowerRefiner = new cWX1(lowerNode, layoutGraph, context.GetNodeData(), context.GetEdgeData());
                 lowerRefiner.IWXl(lowerShape, context, shape.VW5y(), null);
             }
 
@@ -178,7 +178,7 @@ namespace W3
         /// Returns the vertical gap needed between the middle shape and the shape above it.
         /// Requires at least one connector, since connectors[0] is read without a check.
         /// </summary>
-        public double CalculateUpperDistance(UWXT shape, double routingDistance, FWgj context)
+        public double CalculateUpperDistance(UWXT shape, double routingDistance, SeriesParallelLayoutContext context)
         {
             IList<UWXT.e5Mc> connectors;
             connectors = shape.pW5X();
@@ -195,12 +195,12 @@ namespace W3
                 Edge firstEdge;
                 firstEdge = firstConnector.G5Mt();
                 SeriesParallelLayoutEdgeDescriptor firstDescriptor;
-                firstDescriptor = context.aWgH(firstEdge);
+                firstDescriptor = context.GetEdgeDescriptor(firstEdge);
                 UWXT.D5MG bounds;
                 bounds = shape.zW5x();
                 double offset;
                 offset = bounds != null ? bounds.F5MS() - shape.bWXF() : 0.0;
-                return Math.Max(0.0, Math.Max(context.CW7d(), Math.Max(firstDescriptor.MinimumLength, Math.Max(firstDescriptor.MinimumFirstSegmentLength, firstDescriptor.MinimumLastSegmentLength))) - offset);
+                return Math.Max(0.0, Math.Max(context.GetMinimumNodeDistance(), Math.Max(firstDescriptor.MinimumLength, Math.Max(firstDescriptor.MinimumFirstSegmentLength, firstDescriptor.MinimumLastSegmentLength))) - offset);
             }
 
             double maxFirstSegment;
@@ -214,7 +214,7 @@ namespace W3
                 zaldaNia.Layout.Graph.Edge edge;
                 edge = connector.G5Mt();
                 SeriesParallelLayoutEdgeDescriptor descriptor;
-                descriptor = context.aWgH(edge);
+                descriptor = context.GetEdgeDescriptor(edge);
                 maxFirstSegment = Math.Max(maxFirstSegment, descriptor.MinimumFirstSegmentLength);
                 double connectorX;
                 connectorX = connector.p5Mh();
@@ -236,16 +236,16 @@ namespace W3
             }
 
             // The gap covers the first segment, the routing distance and the last segment, each
-            // segment at least the context value YW72, and is never less than CW7d or the
+            // segment at least the context value GetMinimumNodeToEdgeDistance, and is never less than GetMinimumNodeDistance or the
             // remaining minimum length.
-            return Math.Max(context.CW7d(), Math.Max(maxLength, Math.Max(maxFirstSegment, context.YW72()) + routingDistance + Math.Max(maxLastSegment, context.YW72())));
+            return Math.Max(context.GetMinimumNodeDistance(), Math.Max(maxLength, Math.Max(maxFirstSegment, context.GetMinimumNodeToEdgeDistance()) + routingDistance + Math.Max(maxLastSegment, context.GetMinimumNodeToEdgeDistance())));
         }
 
         /// <summary>
         /// Mirror of CalculateUpperDistance for the shape below, measuring from target ports
         /// instead of source ports; it also needs at least one connector.
         /// </summary>
-        public double CalculateLowerDistance(UWXT shape, double routingDistance, FWgj context)
+        public double CalculateLowerDistance(UWXT shape, double routingDistance, SeriesParallelLayoutContext context)
         {
             IList<UWXT.e5Mc> connectors;
             connectors = shape.VW5y();
@@ -258,14 +258,14 @@ namespace W3
                 Edge firstEdge;
                 firstEdge = firstConnector.G5Mt();
                 SeriesParallelLayoutEdgeDescriptor firstDescriptor;
-                firstDescriptor = context.aWgH(firstEdge);
+                firstDescriptor = context.GetEdgeDescriptor(firstEdge);
                 UWXT.D5MG bounds;
                 bounds = shape.zW5x();
                 double offset;
                 // Here the offset is the part of the shape below its connection line, which
                 // already adds to the distance.
                 offset = shape.zW5x() != null ? shape.YWXZ() - bounds.G5MD() : 0.0;
-                return Math.Max(0.0, Math.Max(context.CW7d(), Math.Max(firstDescriptor.MinimumLength, Math.Max(firstDescriptor.MinimumFirstSegmentLength, firstDescriptor.MinimumLastSegmentLength))) - offset);
+                return Math.Max(0.0, Math.Max(context.GetMinimumNodeDistance(), Math.Max(firstDescriptor.MinimumLength, Math.Max(firstDescriptor.MinimumFirstSegmentLength, firstDescriptor.MinimumLastSegmentLength))) - offset);
             }
 
             double maxLastSegment;
@@ -281,7 +281,7 @@ namespace W3
                 Node source;
                 source = edge.Source;
                 SeriesParallelLayoutEdgeDescriptor descriptor;
-                descriptor = context.aWgH(edge);
+                descriptor = context.GetEdgeDescriptor(edge);
                 maxLastSegment = Math.Max(maxLastSegment, descriptor.MinimumLastSegmentLength);
                 point = edge.TargetPortLocation;
                 double horizontalDistance;
@@ -299,17 +299,17 @@ namespace W3
                 maxFirstSegment = Math.Max(maxFirstSegment, Math.Max(0.0, descriptor.MinimumFirstSegmentLength - verticalDistance));
             }
 
-            return Math.Max(context.CW7d(), Math.Max(maxLength, Math.Max(maxFirstSegment, context.YW72()) + routingDistance + Math.Max(maxLastSegment, context.YW72())));
+            return Math.Max(context.GetMinimumNodeDistance(), Math.Max(maxLength, Math.Max(maxFirstSegment, context.GetMinimumNodeToEdgeDistance()) + routingDistance + Math.Max(maxLastSegment, context.GetMinimumNodeToEdgeDistance())));
         }
 
         /// <summary>
         /// Routes the edges from the middle shape's lower connectors to the child below; any style
         /// other than octilinear or polyline is routed orthogonally.
         /// </summary>
-        public static void RouteLowerEdges(UWXT childShape, UWXT shape, UWXT targetShape, FWgj context)
+        public static void RouteLowerEdges(UWXT childShape, UWXT shape, UWXT targetShape, SeriesParallelLayoutContext context)
         {
             AWWb router = new AWWb(shape.VW5y(), childShape, context);
-            switch (context.fW7Y())
+            switch (context.GetRoutingStyle())
             {
                 case RoutingStyle.Octilinear:
                     RouteOctilinear(shape, targetShape, router, context);
@@ -327,10 +327,10 @@ namespace W3
         /// Routes the edges from the upper child to the middle shape's upper connectors, with the
         /// same choice of style as RouteLowerEdges.
         /// </summary>
-        public static void RouteUpperEdges(UWXT childShape, UWXT shape, UWXT targetShape, FWgj context)
+        public static void RouteUpperEdges(UWXT childShape, UWXT shape, UWXT targetShape, SeriesParallelLayoutContext context)
         {
             TWW4 router = new TWW4(shape.pW5X(), childShape, context);
-            switch (context.fW7Y())
+            switch (context.GetRoutingStyle())
             {
                 case RoutingStyle.Octilinear:
                     RouteOctilinear(shape, targetShape, router, context);
@@ -344,12 +344,12 @@ namespace W3
             }
         }
 
-        private static void RouteOrthogonal(UWXT shape, UWXT targetShape, PWWK router, FWgj context)
+        private static void RouteOrthogonal(UWXT shape, UWXT targetShape, PWWK router, SeriesParallelLayoutContext context)
         {
             LayoutGraph layoutGraph;
-            layoutGraph = context.vWgp();
+            layoutGraph = context.GetGraph();
             lWdJ nodeTypes;
-            nodeTypes = context.YW7m();
+            nodeTypes = context.GetDecomposition();
             foreach (UWXT.e5Mc connector in router.xNGN())
             {
                 Edge edge;
@@ -365,12 +365,12 @@ namespace W3
                 double segmentY;
                 segmentY = router.lNGy(start, end, edge);
                 SeriesParallelLayoutEdgeDescriptor descriptor;
-                descriptor = context.aWgH(edge);
+                descriptor = context.GetEdgeDescriptor(edge);
                 Node node;
                 node = router.uNGL(edge);
                 // For nodes matching PWg9 the router chooses the bends; otherwise an edge that is
                 // offset sideways gets two bends on segmentY and a vertical edge gets none.
-                if (context.PWg9(node))
+                if (context.RequiresPortHandling(node))
                 {
                     if (!nodeTypes.HWdH(node) && !nodeTypes.NWdK(node) && router.VNG1(startX, endX, descriptor))
                     {
@@ -406,16 +406,16 @@ namespace W3
             }
         }
 
-        private static void RouteOctilinear(UWXT shape, UWXT targetShape, PWWK router, FWgj context)
+        private static void RouteOctilinear(UWXT shape, UWXT targetShape, PWWK router, SeriesParallelLayoutContext context)
         {
             LayoutGraph layoutGraph;
-            layoutGraph = context.vWgp();
+            layoutGraph = context.GetGraph();
             IList<UWXT.e5Mc> connectors;
             connectors = router.xNGN();
             double cornerLength;
-            cornerLength = context.cW7R();
+            cornerLength = context.GetOctilinearSegmentOffset();
             lWdJ nodeTypes;
-            nodeTypes = context.YW7m();
+            nodeTypes = context.GetDecomposition();
             foreach (UWXT.e5Mc connector in connectors)
             {
                 Edge edge;
@@ -443,12 +443,12 @@ namespace W3
                 }
                 else
                 {
-                    if (context.PWg9(edge.Source))
+                    if (context.RequiresPortHandling(edge.Source))
                     {
                         Node node;
                         node = router.uNGL(edge);
                         SeriesParallelLayoutEdgeDescriptor descriptor;
-                        descriptor = context.aWgH(edge);
+                        descriptor = context.GetEdgeDescriptor(edge);
                         if (!nodeTypes.HWdH(node) && !nodeTypes.NWdK(node) && router.VNG1(startX, endX, descriptor))
                         {
                             IList<PointD> bends;
@@ -501,10 +501,10 @@ namespace W3
             }
         }
 
-        private static void RoutePolyline(UWXT shape, UWXT targetShape, PWWK router, FWgj context)
+        private static void RoutePolyline(UWXT shape, UWXT targetShape, PWWK router, SeriesParallelLayoutContext context)
         {
             LayoutGraph layoutGraph;
-            layoutGraph = context.vWgp();
+            layoutGraph = context.GetGraph();
             foreach (UWXT.e5Mc connector in router.xNGN())
             {
                 Edge edge;
@@ -538,7 +538,7 @@ namespace W3
             targetShape.RWXb(previous.X, previous.Y, end.X, end.Y);
         }
 
-        internal static double GetMaxFirstSegmentLength(IList<UWXT.e5Mc> connectors, FWgj context)
+        internal static double GetMaxFirstSegmentLength(IList<UWXT.e5Mc> connectors, SeriesParallelLayoutContext context)
         {
             double maxLength;
             maxLength = 0.0;
@@ -547,14 +547,14 @@ namespace W3
                 Edge edge;
                 edge = connector.G5Mt();
                 SeriesParallelLayoutEdgeDescriptor descriptor;
-                descriptor = context.aWgH(edge);
+                descriptor = context.GetEdgeDescriptor(edge);
                 maxLength = Math.Max(maxLength, descriptor.MinimumFirstSegmentLength);
             }
 
             return maxLength;
         }
 
-        internal static double GetMaxLastSegmentLength(IList<UWXT.e5Mc> connectors, FWgj context)
+        internal static double GetMaxLastSegmentLength(IList<UWXT.e5Mc> connectors, SeriesParallelLayoutContext context)
         {
             double maxLength;
             maxLength = 0.0;
@@ -563,7 +563,7 @@ namespace W3
                 Edge edge;
                 edge = connector.G5Mt();
                 SeriesParallelLayoutEdgeDescriptor descriptor;
-                descriptor = context.aWgH(edge);
+                descriptor = context.GetEdgeDescriptor(edge);
                 maxLength = Math.Max(maxLength, descriptor.MinimumLastSegmentLength);
             }
 
@@ -572,10 +572,10 @@ namespace W3
 
         /// <summary>
         /// For polyline routing each edge needs enough height so that its slanted part is at least
-        /// WW7l long, or a height proportional to its horizontal run by the zW7M factor, whichever
+        /// GetMinimumPolylineSegmentLength long, or a height proportional to its horizontal run by the GetMinimumSlope factor, whichever
         /// is larger. E.g. minimum 10 and run 6 gives a height of sqrt(100 - 36) = 8.
         /// </summary>
-        internal static double CalculatePolylineDistance(IList<UWXT.e5Mc> connectors, bool upper, FWgj context)
+        internal static double CalculatePolylineDistance(IList<UWXT.e5Mc> connectors, bool upper, SeriesParallelLayoutContext context)
         {
             double distance;
             distance = 0.0;
@@ -590,12 +590,12 @@ namespace W3
                 double horizontalDistance;
                 horizontalDistance = Math.Abs(sourceX - targetX);
                 double minimumDistance;
-                minimumDistance = context.WW7l();
+                minimumDistance = context.GetMinimumPolylineSegmentLength();
                 double height;
                 // The square root is only taken when the run is below the minimum, so its argument
                 // stays positive.
                 height = ((!(horizontalDistance < minimumDistance)) ? 0.0 : Math.Sqrt(Math.Pow(minimumDistance, 2.0) - Math.Pow(horizontalDistance, 2.0)));
-                distance = Math.Max(distance, Math.Max(height, context.zW7M() * horizontalDistance));
+                distance = Math.Max(distance, Math.Max(height, context.GetMinimumSlope() * horizontalDistance));
             }
 
             return distance;
@@ -605,10 +605,10 @@ namespace W3
         /// Returns the extra vertical room the routing style needs between the connectors and the
         /// adjacent shape. For non-polyline styles at least one connector is required.
         /// </summary>
-        public static double CalculateRoutingDistance(IList<UWXT.e5Mc> connectors, LayoutGraph graph, bool upper, FWgj context, UWXT shape)
+        public static double CalculateRoutingDistance(IList<UWXT.e5Mc> connectors, LayoutGraph graph, bool upper, SeriesParallelLayoutContext context, UWXT shape)
         {
             RoutingStyle routingStyle;
-            routingStyle = context.fW7Y();
+            routingStyle = context.GetRoutingStyle();
             if (routingStyle == RoutingStyle.Polyline)
             {
                 return CalculatePolylineDistance(connectors, upper, context);
@@ -617,16 +617,16 @@ namespace W3
             Edge firstEdge;
             firstEdge = connectors[0].G5Mt();
             double cornerLength;
-            cornerLength = context.cW7R();
+            cornerLength = context.GetOctilinearSegmentOffset();
             double octilinearLength;
             // Orthogonal routing adds no corner length; octilinear adds one corner length.
             octilinearLength = (routingStyle == RoutingStyle.Octilinear ? cornerLength : 0.0);
             Node node;
             node = (upper ? firstEdge.Source : firstEdge.Target);
             bool isSpecialNode;
-            isSpecialNode = context.PWg9(node);
+            isSpecialNode = context.RequiresPortHandling(node);
             bool distributesEdges;
-            distributesEdges = context.GWga(node);
+            distributesEdges = context.UsesDistributedPorts(node);
             double distance;
             distance = 0.0;
             double rightCount;
@@ -644,7 +644,7 @@ namespace W3
                 double targetX;
                 targetX = (upper ? connector.p5Mh() : edge.TargetPortLocation.X);
                 SeriesParallelLayoutEdgeDescriptor descriptor;
-                descriptor = context.aWgH(connector.G5Mt());
+                descriptor = context.GetEdgeDescriptor(connector.G5Mt());
                 double minX;
                 minX = bounds.E5MQ();
                 double maxX;
@@ -703,7 +703,7 @@ namespace W3
                     case RoutingStyle.Orthogonal:
                         if (isSpecialNode && blocked)
                         {
-                            distance = Math.Max(distance, context.YW72());
+                            distance = Math.Max(distance, context.GetMinimumNodeToEdgeDistance());
                         }
 
                         break;
@@ -734,7 +734,7 @@ namespace W3
             if (distributesEdges && !isSpecialNode)
             {
                 double edgeSpacing;
-                edgeSpacing = context.cW77();
+                edgeSpacing = context.GetMinimumEdgeDistance();
                 // Adds one edge spacing per extra edge on the busier side; e.g. 3 edges going
                 // right and spacing 10 add 20.
                 return distance + Math.Max(0.0, Math.Max((rightCount - 1.0) * edgeSpacing, (leftCount - 1.0) * edgeSpacing));

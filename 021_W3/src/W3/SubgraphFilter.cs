@@ -34,7 +34,7 @@ namespace W3
         [CanBeNull] ItemCollection<TNodeLabel> nodeLabelFilter = null, [CanBeNull] ItemCollection<TEdgeLabel> edgeLabelFilter = null)
     {
       Initialize(layoutDataGraph.Nodes, layoutDataGraph.Edges,
-          layoutDataGraph.ANou, layoutDataGraph.MNoR,
+          layoutDataGraph.Source, layoutDataGraph.Target,
           layoutDataGraph.Labels, layoutDataGraph.Labels,
           nodeFilter, edgeFilter, nodeLabelFilter, edgeLabelFilter);
     }

@@ -35,11 +35,11 @@ namespace W3
 			this.pointMap = null;
 			this.mode = 1;
 		}
-		public void ComputePlanarGraph([NotNull] H2xZ kernel, [NotNull] ICollection<S2xr> segments, [NotNull] b2OX planar, [NotNull] IMapper<Node, j2MV> pointMap, [NotNull] IMapper<Edge, S2xr> segmentMap)
+		public void ComputePlanarGraph([NotNull] H2xZ kernel, [NotNull] ICollection<S2xr> segments, [NotNull] PlanarEmbedding planar, [NotNull] IMapper<Node, j2MV> pointMap, [NotNull] IMapper<Edge, S2xr> segmentMap)
 		{
 			// The graph is cleared before sweeping because node and edge maps are filled from
 			// scratch.
-			this.graph = planar.e2OD();
+			this.graph = planar.GetGraph();
 			this.graph.Clear();
 			this.pointMap = pointMap;
 			this.segmentMap = segmentMap;
@@ -53,21 +53,21 @@ namespace W3
 			}
 			// Edges are sorted so that reverse edges are created and paired in a fixed order. Each
 			// sweep edge gets a twin running the other way, and the twin pointing along the
-			// original segment direction is passed to j2Or.
+			// original segment direction is passed to MarkAsTemporary.
 			cgB.Jgz<Edge>(edgeList, new EdgeComparator(this, this.segmentStructMap));
 			for (int i = 0; i < edgeList.Count; i++)
 			{
 				Edge edge2 = edgeList[i];
 				Edge edge3 = this.graph.CreateEdge(edge2.Target, edge2.Source, edge2.Target.aX3P, RelativePosition.Before, null, RelativePosition.Before);
-				planar.g2Oy(edge2, edge3);
+				planar.SetReverse(edge2, edge3);
 				SegmentStruct segmentStruct = this.segmentStructMap[edge2];
 				if (segmentStruct.IsDirectionCorrect())
 				{
-					planar.j2Or(edge2);
+					planar.MarkAsTemporary(edge2);
 				}
 				else
 				{
-					planar.j2Or(edge3);
+					planar.MarkAsTemporary(edge3);
 				}
 				this.segmentMap[edge2] = segmentStruct.origSegment;
 				this.segmentMap[edge3] = segmentStruct.origSegment;

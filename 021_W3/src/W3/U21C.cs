@@ -19,7 +19,7 @@ namespace W3
 		[SpecialName]
 		public void eNin(PlanarizationInfo embedding)
 		{
-			this.originalGraph = embedding.e2OD();
+			this.originalGraph = embedding.GetGraph();
 			this.originalEmbedding = embedding;
 		}
 
@@ -60,7 +60,7 @@ namespace W3
 		{
 			// Taken from the original embedding before anything is built, so the same edge's copy
 			// can later pick the outer face of the working embedding.
-			Edge firstEdge = this.originalEmbedding.f2Ow().A2eI().First;
+			Edge firstEdge = this.originalEmbedding.GetOuterFace().A2eI().First;
 			this.modifiedGraph = new LayoutGraph();
 			this.SetModifiedEmbedding(new PlanarizationInfo(this.modifiedGraph));
 			this.nodeMap = W3.ArrayMappers.CreateNodeMapper<object>(new object[this.originalGraph.Nodes.Count]);
@@ -129,35 +129,35 @@ namespace W3
 			while (allEdges.Ok)
 			{
 				Edge edge = allEdges.Current;
-				bool isMarked = this.originalEmbedding.v2OG(edge);
+				bool isMarked = this.originalEmbedding.IsTemporary(edge);
 				if (isMarked)
 				{
 					// Marking is carried over edge by edge, and each copy is paired with the copy
 					// of the original reverse edge, so the working embedding keeps the same pairs.
-					this.dNiK().j2Or(this.edgeMap[edge]);
+					this.dNiK().MarkAsTemporary(this.edgeMap[edge]);
 				}
 				else
 				{
 					this.dNiK().g2P2(this.edgeMap[edge]);
 				}
-				Edge reverse = this.originalEmbedding.m2ON(edge);
-				this.dNiK().g2Oy(this.edgeMap[edge], this.edgeMap[reverse]);
+				Edge reverse = this.originalEmbedding.GetReverse(edge);
+				this.dNiK().SetReverse(this.edgeMap[edge], this.edgeMap[reverse]);
 				allEdges.Next();
 			}
 			// Per-face star flags and star sizes are published in the graph context under their
 			// keys so the layout stage can read them.
-			IMapper<I2ef, bool> starFlags = this.dNiK().X2Ou<bool>();
+			IMapper<I2ef, bool> starFlags = this.dNiK().CreateFaceMap<bool>();
 			this.modifiedGraph.Context.AddData<IMapper<I2ef, bool>>(s2VQ.H2Vi, starFlags);
-			IMapper<I2ef, int[]> starSizes = this.dNiK().X2Ou<int[]>();
-			this.nodeSizeMap = this.dNiK().e2OD().CreateNodeDataMap<SizeD?>();
+			IMapper<I2ef, int[]> starSizes = this.dNiK().CreateFaceMap<int[]>();
+			this.nodeSizeMap = this.dNiK().GetGraph().CreateNodeDataMap<SizeD?>();
 			this.modifiedGraph.Context.AddItemData<SizeD?>(U21C.x2lA, this.nodeSizeMap);
 			this.modifiedGraph.Context.AddData<IMapper<I2ef, int[]>>(U21C.n2lE, starSizes);
-			// Faces of the working embedding must be computed before S2OA and J2OL below can be
+			// Faces of the working embedding must be computed before GetFace and GetFaces below can be
 			// used.
-			this.dNiK().I2OY();
+			this.dNiK().CalculateFaces();
 			Edge firstCopy = this.edgeMap[firstEdge];
-			this.dNiK().W2OJ(this.dNiK().S2OA(firstCopy));
-			foreach (I2ef face in this.dNiK().J2OL())
+			this.dNiK().SetOuterFace(this.dNiK().GetFace(firstCopy));
+			foreach (I2ef face in this.dNiK().GetFaces())
 			{
 				starFlags[face] = false;
 			}
@@ -172,7 +172,7 @@ namespace W3
 						// Only nodes that IsNormal reports as included are given a face or a size;
 						// other star nodes keep the ring edge in nodeMap.
 						Edge ringEdge = (Edge)this.nodeMap[original];
-						I2ef face = this.dNiK().S2OA(ringEdge);
+						I2ef face = this.dNiK().GetFace(ringEdge);
 						this.nodeMap[original] = face;
 						starFlags[face] = true;
 						double width = original.Layout.Width;
@@ -193,15 +193,15 @@ namespace W3
 				}
 			}
 			// Second pass over the faces: for every face flagged as a star face, each edge's
-			// reverse is marked with j2Or and the edge itself passed to g2P2.
-			foreach (I2ef face in this.dNiK().J2OL())
+			// reverse is marked with MarkAsTemporary and the edge itself passed to g2P2.
+			foreach (I2ef face in this.dNiK().GetFaces())
 			{
 				bool isNotStar = !starFlags[face];
 				if (!isNotStar)
 				{
 					foreach (Edge edge in face.A2eI())
 					{
-						this.dNiK().j2Or(this.dNiK().m2ON(edge));
+						this.dNiK().MarkAsTemporary(this.dNiK().GetReverse(edge));
 						this.dNiK().g2P2(edge);
 					}
 				}
@@ -239,7 +239,7 @@ namespace W3
 					Edge next = cursor.Current;
 					backward = this.modifiedGraph.CreateEdge(second, first, next, RelativePosition.Before, null, RelativePosition.After);
 				}
-				this.dNiK().g2Oy(forward, backward);
+				this.dNiK().SetReverse(forward, backward);
 				result = backward;
 			}
 			return result;
@@ -262,7 +262,7 @@ namespace W3
 			}
 			foreach (Edge edge in this.originalGraph.Edges)
 			{
-				Edge reverse = this.originalEmbedding.m2ON(edge);
+				Edge reverse = this.originalEmbedding.GetReverse(edge);
 				targetNodes[edge] = sourceNodes[reverse];
 				targetNodes[reverse] = sourceNodes[edge];
 			}
@@ -482,7 +482,7 @@ namespace W3
 						// Non-marked edges take the path of their working copy; I2l2 also writes
 						// the reversed path onto the reverse edge.
 						YList<PointD> path = rXAg.rXA5(this.edgeMap[edge]);
-						bool isUnmarked = !this.originalEmbedding.v2OG(edge);
+						bool isUnmarked = !this.originalEmbedding.IsTemporary(edge);
 						if (isUnmarked)
 						{
 							this.I2l2(edge, path);
@@ -830,7 +830,7 @@ namespace W3
 			bool hasSizeMap = this.nodeSizeMap != null;
 			if (hasSizeMap)
 			{
-				this.dNiK().e2OD().DisposeDataMap<SizeD?>(this.nodeSizeMap);
+				this.dNiK().GetGraph().DisposeDataMap<SizeD?>(this.nodeSizeMap);
 				this.nodeSizeMap = null;
 			}
 		}
@@ -842,7 +842,7 @@ namespace W3
 		internal void I2l2(Edge edge, YList<PointD> points)
 		{
 			rXAg.TXAy(edge, points);
-			edge = this.originalEmbedding.m2ON(edge);
+			edge = this.originalEmbedding.GetReverse(edge);
 			points.Reverse();
 			rXAg.TXAy(edge, points);
 		}

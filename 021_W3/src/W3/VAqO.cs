@@ -636,18 +636,18 @@ namespace W3
 			comparer.Ranks[cursor.Current] = 2.0;
 			source.SortOutEdges(comparer.Compare);
 			PlanarizationInfo obj = (PlanarizationInfo)c.GetPlanarInformation();
-			Edge first = obj.f2Ow().A2eI().First;
+			Edge first = obj.GetOuterFace().A2eI().First;
 			// The embedding is rebuilt after the out-edges are re-sorted, starting from the face
 			// that held the first edge of the old face.
-			obj.I2OY();
-			obj.W2OJ(obj.S2OA(first));
+			obj.CalculateFaces();
+			obj.SetOuterFace(obj.GetFace(first));
 		}
 
 		private static void RotateEdges(Edge a, OrthogonalRepresentation b)
 		{
 			PlanarizationInfo embedding = (PlanarizationInfo)b.GetPlanarInformation();
 			YList<Edge> yList = new YList<Edge>();
-			if (!embedding.v2OG(a))
+			if (!embedding.IsTemporary(a))
 			{
 				yList.Add(a);
 			}
@@ -665,7 +665,7 @@ namespace W3
 					{
 						yList2.Add(outEdge.Target);
 					}
-					if (!embedding.v2OG(outEdge))
+					if (!embedding.IsTemporary(outEdge))
 					{
 						yList.Add(outEdge);
 					}
@@ -727,15 +727,15 @@ namespace W3
 				edge = firstEdge;
 			}
 			PlanarizationInfo obj = (PlanarizationInfo)b.GetPlanarInformation();
-			I2ef face = obj.S2OA(edge);
-			Edge edge2 = obj.i2OP(edge);
-			I2ef reverseFace = obj.S2OA(edge2);
+			I2ef face = obj.GetFace(edge);
+			Edge edge2 = obj.GetCyclicPreviousOutEdge(edge);
+			I2ef reverseFace = obj.GetFace(edge2);
 			// An edge whose counterpart is marked is never flipped.
 			if (c == null || !c[edge2])
 			{
-				if (face != obj.f2Ow() && face != reverseFace && face == obj.S2OA(obj.m2ON(edge)))
+				if (face != obj.GetOuterFace() && face != reverseFace && face == obj.GetFace(obj.GetReverse(edge)))
 				{
-					if (reverseFace == obj.f2Ow())
+					if (reverseFace == obj.GetOuterFace())
 					{
 						return edge;
 					}
@@ -778,14 +778,14 @@ namespace W3
 
 		private static int CountPathLength(Edge a, PlanarizationInfo b)
 		{
-			// Counts edges from the given edge up to the edge that m2ON returns for it, both
+			// Counts edges from the given edge up to the edge that GetReverse returns for it, both
 			// included, so the result is at least one.
 			int num = 1;
-			Edge edge = b.m2ON(a);
+			Edge edge = b.GetReverse(a);
 			Edge edge2 = a;
 			while (edge2 != edge)
 			{
-				edge2 = b.a2O8(b.m2ON(edge2));
+				edge2 = b.GetCyclicNextOutEdge(b.GetReverse(edge2));
 				num++;
 			}
 			return num;

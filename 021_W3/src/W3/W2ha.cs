@@ -82,7 +82,7 @@ namespace W3
 		{
 			this.OwnerField = owner;
 			this.OffsetField = offset;
-			this.graph = owner.e2OD();
+			this.graph = owner.GetGraph();
 			this.U2Vl = zaldaNia.Utils.Mappers.CreateEdgeMapper<List<EQJ>>();
 			this.LabelPerNodeDp = this.graph.CreateNodeDataMap<EQJ>();
 			this.EnableOptionDp = zaldaNia.Utils.Mappers.CreateMapper<EQJ, bool>();
@@ -175,10 +175,10 @@ namespace W3
 		{
 			SplittingEdges = true;
 
-			// Edges for which v2OG holds are left unsplit.
+			// Edges for which IsTemporary holds are left unsplit.
 			foreach (Edge edge in this.graph.Collect_All_Edges())
 			{
-				if (!this.OwnerField.v2OG(edge))
+				if (!this.OwnerField.IsTemporary(edge))
 				{
 					List<EQJ> labels = this.U2Vl[edge];
 					if (labels != null)

@@ -37,7 +37,7 @@ namespace W3
 			bool marked = endMarks[original];
 			int value = edgeValues[original];
 			
-			Edge reverse = reversal.m2ON(original);
+			Edge reverse = reversal.GetReverse(original);
 			bool reversePrimary;
 			if (reverse != null)
 				reversePrimary = primaryFlags[reverse];
@@ -50,14 +50,14 @@ namespace W3
 				reverseSecondary = false;
 			bool reverseMarked;
 			if (reverse != null)
-				reverseMarked = endMarks[reversal.m2ON(original)];
+				reverseMarked = endMarks[reversal.GetReverse(original)];
 			else
 				reverseMarked = false;
 			Edge lastReverse = null;
 			for (int index = 0; index < parts.Length; index++)
 			{
 				Edge part = parts[index];
-				lastReverse = reversal.m2ON(part);
+				lastReverse = reversal.GetReverse(part);
 				primaryFlags[part] = primary;
 				primaryFlags[lastReverse] = reversePrimary;
 				secondaryFlags[part] = secondary;
@@ -81,7 +81,7 @@ namespace W3
 			for (int index = 0; index < parts.Length; index++)
 			{
 				Edge part = parts[index];
-				Edge partReverse = reversal.m2ON(part);
+				Edge partReverse = reversal.GetReverse(part);
 				if (endMarks[part])
 					anyMarked = true;
 				if (endMarks[partReverse])
@@ -90,14 +90,14 @@ namespace W3
 			if (anyMarked)
 				endMarks[merged] = true;
 			if (anyReverseMarked)
-				endMarks[reversal.m2ON(merged)] = true;
+				endMarks[reversal.GetReverse(merged)] = true;
 			bool primary = primaryFlags[parts[0]];
 			bool secondary = secondaryFlags[parts[0]];
 			int value = edgeValues[parts[0]];
-			Edge firstReverse = reversal.m2ON(parts[0]);
+			Edge firstReverse = reversal.GetReverse(parts[0]);
 			bool reversePrimary = primaryFlags[firstReverse];
 			bool reverseSecondary = secondaryFlags[firstReverse];
-			Edge mergedReverse = reversal.m2ON(merged);
+			Edge mergedReverse = reversal.GetReverse(merged);
 			primaryFlags[merged] = primary;
 			primaryFlags[mergedReverse] = reversePrimary;
 			secondaryFlags[merged] = secondary;

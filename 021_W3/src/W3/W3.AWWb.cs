@@ -17,47 +17,47 @@ internal sealed class AWWb : PWWK
 
 	private readonly UWXT targetBounds;
 
-	private readonly FWgj direction;
+	private readonly SeriesParallelLayoutContext direction;
 
 	internal double leftOffset;
 
 	internal double rightOffset;
 
-	public AWWb(IList<UWXT.e5Mc> ports, UWXT targetBounds, FWgj direction)
+	public AWWb(IList<UWXT.e5Mc> ports, UWXT targetBounds, SeriesParallelLayoutContext direction)
 	{
 		this.ports = ports;
 		this.targetBounds = targetBounds;
 		this.direction = direction;
-		if (direction.KW78())
+		if (direction.IsOctilinear())
 		{
 			// With rounded corners, two radii are subtracted so the stacked channels leave room
 			// for both arcs of a bend.
-			leftOffset = Tzf.eWdX(ports, direction.vWgp(), horizontalLeft: false, direction, targetBounds) - 2.0 * direction.cW7R();
+			leftOffset = Tzf.eWdX(ports, direction.GetGraph(), horizontalLeft: false, direction, targetBounds) - 2.0 * direction.GetOctilinearSegmentOffset();
 			rightOffset = 0.0;
 		}
 		else
 		{
-			leftOffset = Tzf.eWdX(ports, direction.vWgp(), horizontalLeft: false, direction, targetBounds);
+			leftOffset = Tzf.eWdX(ports, direction.GetGraph(), horizontalLeft: false, direction, targetBounds);
 			rightOffset = 0.0;
 		}
 	}
 
 	public double lNGy(PointD sourcePoint, PointD targetPoint, Edge edge)
 	{
-		if (direction.PWg9(edge.Target))
+		if (direction.RequiresPortHandling(edge.Target))
 		{
 			return targetPoint.Y;
 		}
-		double spacing = direction.cW77();
-		double minimumDistance = direction.YW72();
+		double spacing = direction.GetMinimumEdgeDistance();
+		double minimumDistance = direction.GetMinimumNodeToEdgeDistance();
 		// The radius is capped at half the horizontal gap, so two opposite arcs can never overlap.
 		// For example, a gap of 6 with a radius of 10 gives 3.
-		double radius = Math.Min(direction.cW7R(), Math.Abs(sourcePoint.X - targetPoint.X) * 0.5);
+		double radius = Math.Min(direction.GetOctilinearSegmentOffset(), Math.Abs(sourcePoint.X - targetPoint.X) * 0.5);
 		double portDistance = Tzf.pWdg(ports, direction);
 		// The channel sits above the target top by the larger of the port distance and the minimum
 		// distance, and by one radius more when corners are rounded.
-		double y = targetBounds.bWXF() - Math.Max(portDistance, minimumDistance) - (direction.KW78() ? radius : 0.0);
-		if (direction.GWga(edge.Target))
+		double y = targetBounds.bWXF() - Math.Max(portDistance, minimumDistance) - (direction.IsOctilinear() ? radius : 0.0);
+		if (direction.UsesDistributedPorts(edge.Target))
 		{
 			double targetX = targetPoint.X;
 			double sourceX = sourcePoint.X;
@@ -102,14 +102,14 @@ internal sealed class AWWb : PWWK
 	public IList<PointD> iNGE(double sourceX, double targetX, double y)
 	{
 		List<PointD> list = new List<PointD>();
-		if (direction.KW78())
+		if (direction.IsOctilinear())
 		{
 			UWXT.D5MG range = targetBounds.zW5x();
 			double distance = Math.Abs(sourceX - ((!(sourceX < targetX)) ? range.j5Mi() : range.E5MQ()));
-			double clearance = Math.Max(Tzf.pWdg(ports, direction), direction.YW72());
+			double clearance = Math.Max(Tzf.pWdg(ports, direction), direction.GetMinimumNodeToEdgeDistance());
 			// The radius shrinks so the arc fits between the source X and the near side of the
 			// target range, less the clearance when the clearance fits.
-			double radius = Math.Min(direction.cW7R(), distance - ((clearance < distance) ? clearance : 0.0));
+			double radius = Math.Min(direction.GetOctilinearSegmentOffset(), distance - ((clearance < distance) ? clearance : 0.0));
 			list.Add(new PointD(sourceX, y - radius));
 			list.Add(new PointD((sourceX < targetX) ? (sourceX + radius) : (sourceX - radius), y));
 		}
@@ -125,19 +125,19 @@ internal sealed class AWWb : PWWK
 		List<PointD> list = new List<PointD>();
 		UWXT.D5MG range = targetBounds.zW5x();
 		double center = range.O5Mw();
-		if (direction.fW7Y() == Placement.Implicit)
+		if (direction.GetRoutingStyle() == Placement.Implicit)
 		{
 			double minimumLastSegmentLength = descriptor.MinimumLastSegmentLength;
 			// The detour goes around the right side when the source lies right of center,
 			// otherwise around the left side, offset by the minimum last segment length.
 			PointD lastPoint = ((sourceX > targetX && sourceX > center) || (sourceX < targetX && sourceX > center)) ? new PointD(range.j5Mi() + minimumLastSegmentLength, y) : new PointD(range.E5MQ() - minimumLastSegmentLength, y);
-			list.Add(new PointD(sourceX, targetBounds.bWXF() - direction.YW72()));
-			list.Add(new PointD(lastPoint.X, targetBounds.bWXF() - direction.YW72()));
+			list.Add(new PointD(sourceX, targetBounds.bWXF() - direction.GetMinimumNodeToEdgeDistance()));
+			list.Add(new PointD(lastPoint.X, targetBounds.bWXF() - direction.GetMinimumNodeToEdgeDistance()));
 			list.Add(lastPoint);
 			return list;
 		}
-		double radius = direction.cW7R();
-		double top = targetBounds.bWXF() - direction.YW72();
+		double radius = direction.GetOctilinearSegmentOffset();
+		double top = targetBounds.bWXF() - direction.GetMinimumNodeToEdgeDistance();
 		if ((sourceX > targetX && sourceX > center) || (sourceX < targetX && sourceX > center))
 		{
 			double bendX = range.j5Mi() + descriptor.MinimumLastSegmentLength;
@@ -180,7 +180,7 @@ internal sealed class AWWb : PWWK
 	public bool VNG1(double sourceX, double targetX, SeriesParallelLayoutEdgeDescriptor descriptor)
 	{
 		double minimumSegmentLength = descriptor.MinimumLastSegmentLength;
-		double radius = (direction.KW78() ? direction.cW7R() : 0.0);
+		double radius = (direction.IsOctilinear() ? direction.GetOctilinearSegmentOffset() : 0.0);
 		UWXT.D5MG range = targetBounds.zW5x();
 		double rangeStart = range.E5MQ();
 		double rangeEnd = range.j5Mi();
@@ -204,12 +204,12 @@ internal sealed class AWWb : PWWK
 	{
 		List<PointD> list = new List<PointD>();
 		double portDistance = Tzf.LWd7(ports, horizontalLeft: false, direction);
-		double minimumLastSegmentLength = direction.aWgH(edge).MinimumLastSegmentLength;
+		double minimumLastSegmentLength = direction.GetEdgeDescriptor(edge).MinimumLastSegmentLength;
 		// Near-vertical edges get no extra points, so the result is empty.
 		if (Math.Abs(targetX - sourceX) > 0.01)
 		{
 			double top = targetBounds.bWXF();
-			if (direction.PWg9(edge.Target))
+			if (direction.RequiresPortHandling(edge.Target))
 			{
 				list.Add(new PointD(sourceX, top - Math.Max(portDistance, minimumLastSegmentLength)));
 			}

@@ -22,10 +22,10 @@ internal sealed class HWWT : oWWk
 		groupNode = node;
 	}
 
-	public UWXT HNG5(Node node, FWgj direction)
+	public UWXT HNG5(Node node, SeriesParallelLayoutContext direction)
 	{
 		UWXT bounds = innerProvider.HNG5(node, direction);
-		LayoutGraph layoutGraph = direction.vWgp();
+		LayoutGraph layoutGraph = direction.GetGraph();
 		InsetsD insets = Kwt.Iwk(layoutGraph, groupNode);
 		InsetsD padding = GetGroupPadding(layoutGraph, groupNode);
 		// Padding widens the inner bounds on all four sides before the group's own constraints are

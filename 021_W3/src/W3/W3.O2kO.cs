@@ -1324,7 +1324,7 @@ namespace W3
                     {
 
                         // capture current edge direction
-                        Edge e = routingData.f2Ow().A2eI().First;
+                        Edge e = routingData.GetOuterFace().A2eI().First;
                         y2qw desiredOrientation =
                             y2cu.C2cS((LayoutOrientation)A2cF());
 
@@ -1375,7 +1375,7 @@ namespace W3
                                     actual = g2cO(bypassAnchor, graphView, routingData, parsedSubtreeOrientation,
                                                   reverseThroughEndOfReferencedEdges2);
                                     graph.Reinsert(edge);
-                                    graph.Reinsert(routingData.m2ON(edge));
+                                    graph.Reinsert(routingData.GetReverse(edge));
                                     if (actual != null)
                                     {
                                         y2cu.r2cj(bypassAnchor, edge, actual, false);
@@ -1449,8 +1449,8 @@ namespace W3
                                 }
                             }
                             graphView.SetAngle(graphView.GetReverseEdge(edge), 4);
-                            routingData.I2OY();
-                            routingData.W2OJ(routingData.S2OA(e));
+                            routingData.CalculateFaces();
+                            routingData.SetOuterFace(routingData.GetFace(e));
 
                         }
                     }
@@ -1475,7 +1475,7 @@ namespace W3
         /// </summary>
         private void RemoveReferenceEdges(LayoutGraph graph, Edge edge, OrthogonalRepresentation graphView)
         {
-            Edge local = graphView.GetPlanarInformation().a2O8(edge);
+            Edge local = graphView.GetPlanarInformation().GetCyclicNextOutEdge(edge);
             graphView.SetAngle(local, graphView.GetAngle(edge) + graphView.GetAngle(local));
             graph.Remove(graphView.GetReverseEdge(edge));
             graph.Remove(edge);

@@ -74,17 +74,17 @@ namespace W3
             zaldaNia.Layout.Graph.LayoutGraphHider layoutGraphHider = new zaldaNia.Layout.Graph.LayoutGraphHider(graph);
             layoutGraphHider.HideEdges(graph.Edges);
             var mapper = graph.Context.GetItemData<bool>(OverlapRemovalStage.AffectedNodesDataKey);
-            jg12 problem = new jg12(graph, GetMinimumDistance(), mapper);
+            OverlapRemovalGraph problem = new OverlapRemovalGraph(graph, GetMinimumDistance(), mapper);
             double error;
             zaldaNia.Layout.Graph.LayoutAbortController abortController = graph.Context.LayoutAbortController;
             // First phase: keep relaxing until the reported error reaches zero, the stage is
             // stopped, or the abort controller fires.
             for (error = double.MaxValue; !abortController.Check() && !this.stopped && error > 0.0;)
             {
-                pgOq.KgOk(problem);
-                for (int i = 0; i < problem.E(); i++)
+                DelaunayTriangulator.Triangulate(problem);
+                for (int i = 0; i < problem.GetEdgeConstraintCount(); i++)
                 {
-                    problem.Xg1N(i).ygA9();
+                    problem.GetEdgeConstraint(i).computeIdealLength();
                 }
 
                 error = this.Relax(problem, abortController);
@@ -95,15 +95,15 @@ namespace W3
             var foundOverlaps = true;
             while (!abortController.Check() && !this.stopped && foundOverlaps)
             {
-                pgOq.KgOk(problem);
+                DelaunayTriangulator.Triangulate(problem);
                 OverlapCollector collector = new OverlapCollector(problem);
-                UXaO.eXao<gglc>(problem.lg1u(), collector);
+                UXaO.eXao<NodeInfo>(problem.GetAllNodeBuilders(), collector);
                 foundOverlaps = collector.FoundOverlap();
                 if (foundOverlaps)
                 {
-                    for (int i = 0; i < problem.E(); i++)
+                    for (int i = 0; i < problem.GetEdgeConstraintCount(); i++)
                     {
-                        problem.Xg1N(i).ygA9();
+                        problem.GetEdgeConstraint(i).computeIdealLength();
                     }
 
                     // Relax returns double.MinValue when the starting error is already zero; more
@@ -115,7 +115,7 @@ namespace W3
                 }
             }
 
-            problem.dg1A();
+            problem.ApplyPositions();
             layoutGraphHider.UnhideAll();
         }
 
@@ -124,9 +124,9 @@ namespace W3
         /// for. It stops once an iteration lowers the error by 0.01% of the previous value or less,
         /// or the error reaches zero.
         /// </summary>
-        private double Relax(jg12 problem, zaldaNia.Layout.Graph.LayoutAbortController abortController)
+        private double Relax(OverlapRemovalGraph problem, zaldaNia.Layout.Graph.LayoutAbortController abortController)
         {
-            double error = problem.bg1y();
+            double error = problem.CalculateCost();
             if (error == 0.0)
             {
                 return double.MinValue;
@@ -135,7 +135,7 @@ namespace W3
             // Starting previousError at twice the error makes the progress test true for the first
             // iteration.
             double previousError = 2.0 * error;
-            var nodes = problem.vg11();
+            var nodes = problem.GetMovableNodeBuilders();
             // Large graphs check the clock more often. With more than 5000 nodes each iteration is
             // expensive, so 500 iterations are allowed between checks instead of 1500.
             var checkInterval = nodes.Count > 5000 ? 500 : 1500;
@@ -143,32 +143,32 @@ namespace W3
             {
                 this.iterationCount++;
                 previousError = error;
-                foreach (gglc node in nodes)
+                foreach (NodeInfo node in nodes)
                 {
-                    if (node.UguX() > .0 && !node.cguN())
+                    if (node.GetBottom() > .0 && !node.IsConsidered())
                     {
                         double weightedX = 0.0;
                         double weightedY = 0.0;
                         double weightSum = 0.0;
                         double maxFixedY = double.MinValue;
-                        for (int index = 0; index < node.dglf(); index++)
+                        for (int index = 0; index < node.GetEntryCount(); index++)
                         {
-                            ogAK constraint = node.AglI(index);
-                            gglc neighbor = constraint.agAk(node);
-                            double neighborX = neighbor.pguM();
-                            double neighborY = neighbor.Ygul();
-                            if (neighbor.pguP() && neighborY > maxFixedY)
+                            ogAK constraint = node.GetEntry(index);
+                            NodeInfo neighbor = constraint.getOpposite(node);
+                            double neighborX = neighbor.GetCenterX();
+                            double neighborY = neighbor.GetCenterY();
+                            if (neighbor.RespectsOccupiedRanks() && neighborY > maxFixedY)
                             {
                                 maxFixedY = neighborY;
                             }
 
-                            double dx = node.pguM() - neighborX;
-                            double dy = node.Ygul() - neighborY;
+                            double dx = node.GetCenterX() - neighborX;
+                            double dy = node.GetCenterY() - neighborY;
                             // Scales the offset from the neighbour to the constraint's length. Two
                             // nodes at the same position give a distance of zero, so this divides
                             // by zero.
-                            double factor = constraint.PgAh() / System.Math.Sqrt(dx * dx + dy * dy);
-                            double weight = constraint.wgAI();
+                            double factor = constraint.L / System.Math.Sqrt(dx * dx + dy * dy);
+                            double weight = constraint.k;
                             weightedX += weight * (neighborX + factor * dx);
                             weightedY += weight * (neighborY + factor * dy);
                             weightSum += weight;
@@ -176,19 +176,19 @@ namespace W3
 
                         // The new position is the weighted mean of the targets. weightSum is zero
                         // for a node with no constraints.
-                        node.Cgux(weightedX / weightSum);
-                        node.nguu(weightedY / weightSum);
-                        for (int index = 0; index < node.dglf(); index++)
+                        node.SetCenterX(weightedX / weightSum);
+                        node.SetCenterY(weightedY / weightSum);
+                        for (int index = 0; index < node.GetEntryCount(); index++)
                         {
-                            ogAK constraint = node.AglI(index);
-                            double oldValue = constraint.bgAF();
-                            double newValue = constraint.SgAq();
+                            ogAK constraint = node.GetEntry(index);
+                            double oldValue = constraint.K;
+                            double newValue = constraint.calculateEnergy();
                             double delta = newValue - oldValue;
                             // Marks the node when a constraint against a fixed neighbour did not
                             // shrink and is still positive.
-                            if (constraint.agAk(node).pguP() && newValue >= oldValue && newValue > 0.0)
+                            if (constraint.getOpposite(node).RespectsOccupiedRanks() && newValue >= oldValue && newValue > 0.0)
                             {
-                                node.RguL(true);
+                                node.SetConsidered(true);
                             }
 
                             if (delta != 0.0)
@@ -196,16 +196,16 @@ namespace W3
                                 // The error is updated incrementally. The same delta is also
                                 // passed on to both endpoints of the constraint.
                                 error += delta;
-                                constraint.DgA6().Nglq(delta);
-                                constraint.CgA4().Nglq(delta);
+                                constraint.Source.IncreaseBottom(delta);
+                                constraint.Target.IncreaseBottom(delta);
                             }
                         }
 
-                        if (node.UguX() >= node.wgu2() && node.cguN())
+                        if (node.GetBottom() >= node.GetTop() && node.IsConsidered())
                         {
                             // Places the node just above the highest fixed neighbour, 0.1 past its
                             // Y value.
-                            node.SglV(maxFixedY + 0.1);
+                            node.ExtendRight(maxFixedY + 0.1);
                         }
                     }
                 }
@@ -233,11 +233,11 @@ namespace W3
         /// </summary>
         private sealed class OverlapCollector : UXaO.iNAo
         {
-            private readonly jg12 problem;
+            private readonly OverlapRemovalGraph problem;
 
             private bool foundOverlap;
 
-            internal OverlapCollector(jg12 problem)
+            internal OverlapCollector(OverlapRemovalGraph problem)
             {
                 this.problem = problem;
             }
@@ -249,14 +249,14 @@ namespace W3
 
             public void tNJY(object first, object second)
             {
-                gglc firstNode = (gglc)first;
-                gglc secondNode = (gglc)second;
-                if (!gglc.mgls(firstNode, secondNode) || (firstNode.pguP() && secondNode.pguP()))
+                NodeInfo firstNode = (NodeInfo)first;
+                NodeInfo secondNode = (NodeInfo)second;
+                if (!NodeInfo.Intersects(firstNode, secondNode) || (firstNode.RespectsOccupiedRanks() && secondNode.RespectsOccupiedRanks()))
                 {
                     return;
                 }
 
-                this.problem.Ug1m(firstNode, secondNode);
+                this.problem.CreateEdgeConstraint(firstNode, secondNode);
                 this.foundOverlap = true;
             }
         }

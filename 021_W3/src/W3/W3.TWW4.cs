@@ -17,45 +17,45 @@ internal sealed class TWW4 : PWWK
 
 	private readonly UWXT sourceBounds;
 
-	private readonly FWgj direction;
+	private readonly SeriesParallelLayoutContext direction;
 
 	internal double leftOffset;
 
 	internal double rightOffset;
 
-	public TWW4(IList<UWXT.e5Mc> ports, UWXT sourceBounds, FWgj direction)
+	public TWW4(IList<UWXT.e5Mc> ports, UWXT sourceBounds, SeriesParallelLayoutContext direction)
 	{
 		this.ports = ports;
 		this.sourceBounds = sourceBounds;
 		this.direction = direction;
-		if (direction.KW78())
+		if (direction.IsOctilinear())
 		{
 			leftOffset = 0.0;
 			// With rounded corners, two radii are subtracted so the channel leaves room for both
 			// arcs.
-			rightOffset = Tzf.eWdX(ports, direction.vWgp(), horizontalLeft: true, direction, sourceBounds) - 2.0 * direction.cW7R();
+			rightOffset = Tzf.eWdX(ports, direction.GetGraph(), horizontalLeft: true, direction, sourceBounds) - 2.0 * direction.GetOctilinearSegmentOffset();
 		}
 		else
 		{
 			leftOffset = 0.0;
-			rightOffset = Tzf.eWdX(ports, direction.vWgp(), horizontalLeft: true, direction, sourceBounds);
+			rightOffset = Tzf.eWdX(ports, direction.GetGraph(), horizontalLeft: true, direction, sourceBounds);
 		}
 	}
 
 	public double lNGy(PointD sourcePoint, PointD targetPoint, Edge edge)
 	{
-		if (direction.PWg9(edge.Source))
+		if (direction.RequiresPortHandling(edge.Source))
 		{
 			return sourcePoint.Y;
 		}
-		double spacing = direction.cW77();
-		double minimumDistance = direction.YW72();
-		double radius = Math.Min(direction.cW7R(), Math.Abs(sourcePoint.X - targetPoint.X) * 0.5);
+		double spacing = direction.GetMinimumEdgeDistance();
+		double minimumDistance = direction.GetMinimumNodeToEdgeDistance();
+		double radius = Math.Min(direction.GetOctilinearSegmentOffset(), Math.Abs(sourcePoint.X - targetPoint.X) * 0.5);
 		double portDistance = Tzf.oWd2(ports, direction);
 		// The channel sits below the source bottom by the larger of the port distance and the
 		// minimum distance, plus one radius when corners are rounded.
-		double y = sourceBounds.YWXZ() + Math.Max(portDistance, minimumDistance) + (direction.KW78() ? radius : 0.0);
-		if (direction.GWga(edge.Source))
+		double y = sourceBounds.YWXZ() + Math.Max(portDistance, minimumDistance) + (direction.IsOctilinear() ? radius : 0.0);
+		if (direction.UsesDistributedPorts(edge.Source))
 		{
 			if (targetPoint.X > sourcePoint.X)
 			{
@@ -96,14 +96,14 @@ internal sealed class TWW4 : PWWK
 	public IList<PointD> iNGE(double sourceX, double targetX, double y)
 	{
 		List<PointD> list = new List<PointD>();
-		if (direction.KW78())
+		if (direction.IsOctilinear())
 		{
 			UWXT.D5MG range = sourceBounds.zW5x();
 			// The distance is measured from the target X to the near range side. The radius is
 			// limited so the arc stays outside the clearance.
 			double distance = Math.Abs(targetX - ((!(sourceX < targetX)) ? range.j5Mi() : range.E5MQ()));
-			double clearance = Math.Max(Tzf.oWd2(ports, direction), direction.YW72());
-			double radius = Math.Min(direction.cW7R(), distance - ((clearance < distance) ? clearance : 0.0));
+			double clearance = Math.Max(Tzf.oWd2(ports, direction), direction.GetMinimumNodeToEdgeDistance());
+			double radius = Math.Min(direction.GetOctilinearSegmentOffset(), distance - ((clearance < distance) ? clearance : 0.0));
 			list.Add(new PointD(targetX + ((sourceX < targetX) ? (0.0 - radius) : radius), y));
 			list.Add(new PointD(targetX, y + radius));
 		}
@@ -122,10 +122,10 @@ internal sealed class TWW4 : PWWK
 		// Picks the range side the detour leaves from: the right end unless the target lies left
 		// of center.
 		double sideX = ((sourceX <= targetX || targetX >= center) && (sourceX >= targetX || targetX >= center)) ? range.j5Mi() : range.E5MQ();
-		if (direction.fW7Y() == Placement.Implicit)
+		if (direction.GetRoutingStyle() == Placement.Implicit)
 		{
 			double minimumFirstSegmentLength = descriptor.MinimumFirstSegmentLength;
-			double minimumDistance = direction.YW72();
+			double minimumDistance = direction.GetMinimumNodeToEdgeDistance();
 			double bottom = sourceBounds.YWXZ();
 			if ((sourceX > targetX && targetX < center) || (sourceX < targetX && targetX < center))
 			{
@@ -141,8 +141,8 @@ internal sealed class TWW4 : PWWK
 		}
 		else
 		{
-			double radius = direction.cW7R();
-			double bottom = sourceBounds.YWXZ() + direction.YW72();
+			double radius = direction.GetOctilinearSegmentOffset();
+			double bottom = sourceBounds.YWXZ() + direction.GetMinimumNodeToEdgeDistance();
 			if ((sourceX > targetX && targetX < center) || (sourceX < targetX && targetX < center))
 			{
 				double bendX = sideX - descriptor.MinimumFirstSegmentLength;
@@ -186,7 +186,7 @@ internal sealed class TWW4 : PWWK
 	public bool VNG1(double sourceX, double targetX, SeriesParallelLayoutEdgeDescriptor descriptor)
 	{
 		double minimumSegmentLength = descriptor.MinimumFirstSegmentLength;
-		double radius = (direction.KW78() ? direction.cW7R() : 0.0);
+		double radius = (direction.IsOctilinear() ? direction.GetOctilinearSegmentOffset() : 0.0);
 		UWXT.D5MG range = sourceBounds.zW5x();
 		double rangeStart = range.E5MQ();
 		double rangeEnd = range.j5Mi();
@@ -208,11 +208,11 @@ internal sealed class TWW4 : PWWK
 	{
 		List<PointD> list = new List<PointD>();
 		double portDistance = Tzf.LWd7(ports, horizontalLeft: true, direction);
-		double minimumFirstSegmentLength = direction.aWgH(edge).MinimumFirstSegmentLength;
+		double minimumFirstSegmentLength = direction.GetEdgeDescriptor(edge).MinimumFirstSegmentLength;
 		if (Math.Abs(targetX - sourceX) > 0.01)
 		{
 			double bottom = sourceBounds.YWXZ();
-			if (direction.PWg9(uNGL(edge)))
+			if (direction.RequiresPortHandling(uNGL(edge)))
 			{
 				// When the source node is flagged, a single point is used at the larger of the
 				// port distance and the first segment length.

@@ -18,7 +18,7 @@ namespace W3
   internal class MonotonicEdgeRoutingStage : LayoutStageBase
   {
     private LayoutAbortController abortController;
-    private FWgj routingListener;
+    private SeriesParallelLayoutContext routingListener;
     private ILayoutAlgorithm routingAlgorithm;
 
     /// <summary>
@@ -327,11 +327,11 @@ namespace W3
 
               if (pred != node) {
                 // The trial edge from a predecessor of a predecessor is kept only if
-                // LayoutGraphAlgorithms.SXvb returns false for the graph; otherwise it is removed
+                // LayoutGraphAlgorithms.HasCycle returns false for the graph; otherwise it is removed
                 // again. Kept edges are added to predecessorEdges and are later retried from
                 // topRootNode.
                 Edge testEdge = graph.CreateEdge(pred, node, null, RelativePosition.After, null, RelativePosition.After);
-                if (LayoutGraphAlgorithms.SXvb(graph)) {
+                if (LayoutGraphAlgorithms.HasCycle(graph)) {
                   graph.Remove(testEdge);
                 }
                 else {
@@ -507,7 +507,7 @@ namespace W3
       // those were hidden during the core layout.
       IMapper<Edge, bool> edgeSelector = Mappers.FromDelegate<Edge, bool>(edge => !treeEdges.Contains(edge) || groupEdges.Contains(edge), null);
       RouteEdges(graph, edgeSelector);
-      routingListener.yWgt(edgeSelector);
+      routingListener.SetEdgeFlags(edgeSelector);
       if (bendCostFactory != null) {
         bendCostFactory.TWW2();
       }
@@ -892,12 +892,12 @@ namespace W3
       }
     }
 
-    internal FWgj GetRoutingListener()
+    internal SeriesParallelLayoutContext GetRoutingListener()
     {
       return routingListener;
     }
 
-    internal void SetRoutingListener(FWgj value)
+    internal void SetRoutingListener(SeriesParallelLayoutContext value)
     {
       routingListener = value;
     }

@@ -63,7 +63,7 @@ namespace W3
 
       public bool IsReversed(zaldaNia.Layout.Graph.Edge edge)
       {
-         return embedding.v2OG(edge);
+         return embedding.IsTemporary(edge);
       }
 
       public void SetReversed(zaldaNia.Layout.Graph.Edge edge, bool reversed)
@@ -73,22 +73,22 @@ namespace W3
 
       public I2ef GetCluster(zaldaNia.Layout.Graph.Edge edge)
       {
-         return embedding.S2OA(edge);
+         return embedding.GetFace(edge);
       }
 
       public zaldaNia.Layout.Graph.Edge GetReverseEdge(zaldaNia.Layout.Graph.Edge edge)
       {
-         return embedding.m2ON(edge);
+         return embedding.GetReverse(edge);
       }
 
       public void SetReverseEdge(zaldaNia.Layout.Graph.Edge edge, zaldaNia.Layout.Graph.Edge reverseEdge)
       {
-         embedding.g2Oy(edge, reverseEdge);
+         embedding.SetReverse(edge, reverseEdge);
       }
 
       public zaldaNia.Utils.ILinkedItemEnumerable<I2ef> GetClusters()
       {
-         return embedding.J2OL();
+         return embedding.GetFaces();
       }
 
       public void CalculateClusters()
@@ -118,9 +118,9 @@ namespace W3
       /// </summary>
       public zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> GetEdgeList(zaldaNia.Layout.Graph.Edge edge)
       {
-         if (embedding.v2OG(edge))
+         if (embedding.IsTemporary(edge))
          {
-            edge = embedding.m2ON(edge);
+            edge = embedding.GetReverse(edge);
          }
          if (!HasEdgeList(edge))
          {
@@ -138,18 +138,18 @@ namespace W3
 
       public zaldaNia.Layout.Graph.Edge GetLinkedEdge(zaldaNia.Layout.Graph.Edge edge)
       {
-         if (embedding.v2OG(edge))
+         if (embedding.IsTemporary(edge))
          {
-            edge = embedding.m2ON(edge);
+            edge = embedding.GetReverse(edge);
          }
          return GetEdgeData(edge).linkedEdge;
       }
 
       public zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> GetLinkedEdgeList(zaldaNia.Layout.Graph.Edge edge)
       {
-         if (embedding.v2OG(edge))
+         if (embedding.IsTemporary(edge))
          {
-            edge = embedding.m2ON(edge);
+            edge = embedding.GetReverse(edge);
          }
          // The edge was already redirected above, so redirecting again in GetLinkedEdge is
          // harmless.
@@ -163,9 +163,9 @@ namespace W3
 
       public zaldaNia.Layout.Graph.Edge GetSuccessorEdge(zaldaNia.Layout.Graph.Edge edge)
       {
-         if (embedding.v2OG(edge))
+         if (embedding.IsTemporary(edge))
          {
-            edge = embedding.m2ON(edge);
+            edge = embedding.GetReverse(edge);
          }
          zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> cell = GetEdgeData(edge).edgeCell;
          if (cell == null)
@@ -184,9 +184,9 @@ namespace W3
 
       public zaldaNia.Layout.Graph.Edge GetPredecessorEdge(zaldaNia.Layout.Graph.Edge edge)
       {
-         if (embedding.v2OG(edge))
+         if (embedding.IsTemporary(edge))
          {
-            edge = embedding.m2ON(edge);
+            edge = embedding.GetReverse(edge);
          }
          zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> cell = GetEdgeData(edge).edgeCell;
          if (cell == null)
@@ -208,9 +208,9 @@ namespace W3
 
       public zaldaNia.Layout.Graph.Edge GetPartnerEdge(zaldaNia.Layout.Graph.Edge edge)
       {
-         if (embedding.v2OG(edge))
+         if (embedding.IsTemporary(edge))
          {
-            edge = embedding.m2ON(edge);
+            edge = embedding.GetReverse(edge);
          }
          return GetEdgeData(edge).partnerEdge;
       }
@@ -237,10 +237,10 @@ namespace W3
       {
          // This value is overwritten on the next line, so any reverse edge already registered is
          // replaced, not reused.
-         zaldaNia.Layout.Graph.Edge reverseEdge = embedding.m2ON(edge);
+         zaldaNia.Layout.Graph.Edge reverseEdge = embedding.GetReverse(edge);
          reverseEdge = graph.CreateEdge(edge.Target, edge.Source, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
-         embedding.g2Oy(edge, reverseEdge);
-         embedding.j2Or(reverseEdge);
+         embedding.SetReverse(edge, reverseEdge);
+         embedding.MarkAsTemporary(reverseEdge);
          return reverseEdge;
       }
 
@@ -253,7 +253,7 @@ namespace W3
       {
          fgdu targetGroup = GetHierarchy().tgdL(edge.Target);
          Tgda sourceGroup = GetHierarchy().tgdL(edge.Source);
-         zaldaNia.Layout.Graph.Edge reverseEdge = embedding.m2ON(edge);
+         zaldaNia.Layout.Graph.Edge reverseEdge = embedding.GetReverse(edge);
          zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges;
          if (targetGroup == sourceGroup.JNDm())
          {
@@ -441,7 +441,7 @@ namespace W3
       /// Flags default to false, the counter to zero and the references to null; instances are
       /// created lazily on first access.
       /// </summary>
-      sealed class EdgeData : b2OX.n5fD
+      sealed class EdgeData : PlanarEmbedding.EdgeInfo
       {
 
          public EdgeData()
@@ -707,7 +707,7 @@ namespace W3
       /// </summary>
       public I2ef[] SplitCluster(I2ef cluster, zaldaNia.Layout.Graph.Edge edge)
       {
-         embedding.S2Ob.Remove(cluster);
+         embedding.faces.Remove(cluster);
          I2ef[] result = new I2ef[2];
          // Sized by the current edge count, so it must be built after any edges were added.
          bool[] visited = new bool[graph.Edges.Count];

@@ -7,7 +7,7 @@ namespace W3;
 
 internal class zWWV : LayoutStageBase
 {
-	private FWgj settings;
+	private SeriesParallelLayoutContext settings;
 
 	private GenericLabeling edgeLabeling;
 
@@ -25,12 +25,12 @@ internal class zWWV : LayoutStageBase
 		zWWZ(genericLabeling);
 	}
 
-	public FWgj mWWF()
+	public SeriesParallelLayoutContext mWWF()
 	{
 		return settings;
 	}
 
-	public void WWWf(FWgj value)
+	public void WWWf(SeriesParallelLayoutContext value)
 	{
 		settings = value;
 	}
@@ -49,9 +49,9 @@ internal class zWWV : LayoutStageBase
 	{
 		// The core layout runs first, so the labels are placed on the final edge paths.
 		ywy(graph);
-		if (mWWF() != null && mWWF().BW75())
+		if (mWWF() != null && mWWF().IsAlternativeMode())
 		{
-			IMapper<Edge, bool> selectedEdges = mWWF().QWgq();
+			IMapper<Edge, bool> selectedEdges = mWWF().GetEdgeFlags();
 			if (selectedEdges != null)
 			{
 				PlaceSelectedEdgeLabels(graph, selectedEdges);

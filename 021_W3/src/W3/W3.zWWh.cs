@@ -7,8 +7,8 @@ namespace W3;
 /// </summary>
 internal sealed class zWWh : oWWk
 {
-	public UWXT HNG5(Node node, FWgj direction)
+	public UWXT HNG5(Node node, SeriesParallelLayoutContext direction)
 	{
-		return direction.XWgT(node);
+		return direction.CreateDefaultSubtreeShape(node);
 	}
 }

@@ -84,14 +84,14 @@ namespace W3
             this.dNiK().SetWeightProvider(data.GetEmbedding().GetWeightProvider());
 
             // Every edge is registered with its twin; edges that data.Wggy reports are also passed
-            // to j2Or.
+            // to MarkAsTemporary.
             foreach (zaldaNia.Layout.Graph.Edge edge in data.GetGraph().Edges)
             {
                 zaldaNia.Layout.Graph.Edge twin = data.Bggm(edge);
-                this.dNiK().g2Oy(edge, twin);
+                this.dNiK().SetReverse(edge, twin);
                 if (data.Wggy(edge))
                 {
-                    this.dNiK().j2Or(edge);
+                    this.dNiK().MarkAsTemporary(edge);
                 }
             }
             foreach (zaldaNia.Layout.Graph.Node node in graph.Nodes)
@@ -101,7 +101,7 @@ namespace W3
                     this.dNiK().MarkCrossing(node);
                 }
             }
-            this.dNiK().I2OY();
+            this.dNiK().CalculateFaces();
             if (listener != null)
             {
                 this.dNiK().AddListener(listener);
@@ -125,7 +125,7 @@ namespace W3
             var firstChild = (fgdu)System.Linq.Enumerable.First<jgdO>(groupTree.ONDL().MNDA());
 
             var firstEdge = data.MggI(firstChild.ggdR()).First;
-            this.dNiK().W2OJ(dNiK().S2OA(firstEdge));
+            this.dNiK().SetOuterFace(dNiK().GetFace(firstEdge));
         }
 
         public PlanarizationInfo dNiK()
@@ -289,9 +289,9 @@ namespace W3
                     zaldaNia.Layout.Graph.Edge reverseEdge = owner.data.Pggr(ringEdge);
                     owner.data.yggT(reverseEdge);
                     owner.edgeGroups[reverseEdge] = groupNode;
-                    // Only the reverse edge of each ring pair is handed to j2Or, which is also
+                    // Only the reverse edge of each ring pair is handed to MarkAsTemporary, which is also
                     // called for edges that match data.Wggy in fNib.
-                    owner.data.GetEmbedding().j2Or(reverseEdge);
+                    owner.data.GetEmbedding().MarkAsTemporary(reverseEdge);
                     ringEdges.AddLast(ringEdge);
                     zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> nodeEdges = owner.data.MggI(previous);
                     // The ring edge goes after the last edge of the previous dummy and the reverse

@@ -17,7 +17,7 @@ namespace W3 {
     public override void ANSO(PlanarizationInfo layout, IMapper<Edge, EQJ[]> result, int subgraphLayouter) {
       g2VY = layout;
       c2V8 = subgraphLayouter;
-      P2V1 = layout.e2OD();
+      P2V1 = layout.GetGraph();
       z2Vu = P2V1.CreateNodeDataMap<EQJ>();
       P2V1.Context.AddItemData<EQJ>(W2ha.z2VE, z2Vu);
 
@@ -42,7 +42,7 @@ namespace W3 {
     /// <param name="mergedEdges"></param>
     public void Pg2U(tggX graph, PlanarizationInfo layout, IMapper<Edge, EQJ[]> result, YList<Edge> mergedEdges) {
       g2VY = layout;
-      P2V1 = layout.e2OD();
+      P2V1 = layout.GetGraph();
       // prepare node labels
       if (z2Vu != null) {
         P2V1.DisposeDataMap<EQJ>(z2Vu);

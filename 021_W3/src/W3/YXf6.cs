@@ -46,7 +46,7 @@ namespace W3
         /// </summary>
         public IEnumerable<IList<Edge>> oXfC(LayoutGraph g, IMapper<Edge, double> edgeLengths, Node sourceNode, Node targetNode, int numEltons)
         {
-            return new RXaT.CNAI<YList<Edge>>(
+            return new KShortestPaths.DelegateEnumerable<YList<Edge>>(
                 delegate
                 {
                     return new PathEnumerator(g, edgeLengths, sourceNode, targetNode, numEltons);

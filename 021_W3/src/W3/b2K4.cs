@@ -154,7 +154,7 @@ namespace W3
 								fullSpike.j2H1(true);
 							}
 
-							if (graph.a2ns(graph.V2fW(graph.e20x().a2O8(edge))))
+							if (graph.a2ns(graph.V2fW(graph.e20x().GetCyclicNextOutEdge(edge))))
 							{
 								fullSpike.C2HR(true);
 							}

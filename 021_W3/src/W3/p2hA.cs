@@ -272,8 +272,8 @@ namespace W3
 				// The outer edge is chosen before the tree is inserted, so the outer face can be
 				// set again after the embedding is rebuilt. An edge not touching the dummy is
 				// preferred because the dummy is removed.
-				if (embedding.z2Om() > 1) {
-					ILinkedItemEnumerable<Edge> outerEdges = embedding.f2Ow().A2eI();
+				if (embedding.FaceCount() > 1) {
+					ILinkedItemEnumerable<Edge> outerEdges = embedding.GetOuterFace().A2eI();
 					outerEdge = outerEdges.FirstOrDefault(filter.IsNotAdjacent) ?? outerEdges.First;
 				}
 				p2cM().bXAp(tree.Nodes, true);
@@ -303,11 +303,11 @@ namespace W3
 				}
 				// The embedding is rebuilt after each insertion. The outer face is then restored
 				// so later trees and the rest of the layout see the same outer boundary.
-				embedding.I2OY();
+				embedding.CalculateFaces();
 				if (outerEdge != null) {
-					embedding.W2OJ(embedding.S2OA(outerEdge));
+					embedding.SetOuterFace(embedding.GetFace(outerEdge));
 				} else {
-					embedding.W2OJ(embedding.J2OL().First);
+					embedding.SetOuterFace(embedding.GetFaces().First);
 				}
 			}
 		}
@@ -354,10 +354,10 @@ namespace W3
 			p2cM().Unhide(firstEdge);
 			embedding.g2P2(firstEdge);
 			embedding.h2O5(firstEdge);
-			embedding.I2OY();
-			embedding.W2OJ(embedding.S2OA(firstEdge));
+			embedding.CalculateFaces();
+			embedding.SetOuterFace(embedding.GetFace(firstEdge));
 			p2cM().UnhideAll();
-			Edge outerEdge = embedding.f2Ow().A2eI().First;
+			Edge outerEdge = embedding.GetOuterFace().A2eI().First;
 			IMapper<Node, int> levels = representation.GetGraph().CreateNodeDataMap<int>();
 			levels[root] = 1;
 			Node previous = null;
@@ -409,7 +409,7 @@ namespace W3
 						Node child = childEdge.Opposite(node);
 						if (childEdge != firstEdge) {
 							embedding.g2P2(childEdge);
-							embedding.AddEdgeToFace(childEdge, child, embedding.f2Ow());
+							embedding.AddEdgeToFace(childEdge, child, embedding.GetOuterFace());
 						}
 						// Consecutive children on the same level are paired across parent
 						// boundaries too, so each level is chained left to right by connector
@@ -432,10 +432,10 @@ namespace W3
 							bool isReversed = reversed.Contains(childEdge);
 							if (!isReversed) {
 								graph.ChangeEdge(childEdge, bendNode, child);
-								graph.ChangeEdge(embedding.m2ON(childEdge), child, bendNode);
+								graph.ChangeEdge(embedding.GetReverse(childEdge), child, bendNode);
 							} else {
 								graph.ChangeEdge(childEdge, child, bendNode);
-								graph.ChangeEdge(embedding.m2ON(childEdge), bendNode, child);
+								graph.ChangeEdge(embedding.GetReverse(childEdge), bendNode, child);
 							}
 							OrthogonalLayoutEdgeDescriptor descriptor = v2cP(descriptors, childEdge);
 							OrthogonalLayoutEdgeDescriptor copy = descriptor.CreateCopy();
@@ -461,8 +461,8 @@ namespace W3
 			foreach (SiblingPair pair in pairs) {
 				ConnectSiblings(pair.First, pair.Second, levels, direction);
 			}
-			embedding.I2OY();
-			embedding.W2OJ(embedding.S2OA(outerEdge));
+			embedding.CalculateFaces();
+			embedding.SetOuterFace(embedding.GetFace(outerEdge));
 			foreach (Node node in tree.Nodes) {
 				if (node == root) {
 					foreach (Edge outEdge in node.OutEdges) {
@@ -640,7 +640,7 @@ namespace W3
 		{
 			// Connectors link neighbouring siblings along the direction of the drawing. Their
 			// segment minimums are 0, so they add no spacing, and Dispose removes them all.
-			Edge connector = embedding.e2OD().CreateEdge(first, second);
+			Edge connector = embedding.GetGraph().CreateEdge(first, second);
 			embedding.g2P2(connector);
 			Edge reverse = embedding.h2O5(connector);
 			Edge firstParent = FindParentEdge(first, levels);

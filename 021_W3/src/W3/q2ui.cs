@@ -19,7 +19,7 @@ namespace W3 {
         short mode;
         LayoutGraph originalGraph;
         PlanarizationInfo expandedPlanarization;
-        b2OX originalPlanarization;
+        PlanarEmbedding originalPlanarization;
         LayoutGraph expandedGraph;
         IMapper<Node, object> nodeRepresentatives;
         IMapper<Edge, Edge> edgeCopies;
@@ -48,7 +48,7 @@ namespace W3 {
         /// from here.
         /// </summary>
         public void eNin(PlanarizationInfo planarization) {
-            originalGraph = planarization.e2OD();
+            originalGraph = planarization.GetGraph();
             originalPlanarization = planarization;
         }
         public void fNib() {
@@ -56,7 +56,7 @@ namespace W3 {
             ICursor<Node> nodeCursor;
             // Captured before any copying so the outer face of the expanded planarization can
             // later be chosen through the copy of this edge.
-            Edge firstFaceEdge = originalPlanarization.f2Ow().A2eI().First;
+            Edge firstFaceEdge = originalPlanarization.GetOuterFace().A2eI().First;
             expandedGraph = new LayoutGraph();
             SetExpandedPlanarization(new PlanarizationInfo(expandedGraph));
             nodeRepresentatives = W3.ArrayMappers.CreateNodeMapper<object>(new object[originalGraph.Nodes.Count]);
@@ -108,32 +108,32 @@ namespace W3 {
             edgeCursor = originalGraph.Create_Edge_Cursor();
             while(edgeCursor.Ok) {
                 Edge edge = edgeCursor.Current;
-                if(originalPlanarization.v2OG(edge)) {
-                    dNiK().j2Or(edgeCopies[edge]);
+                if(originalPlanarization.IsTemporary(edge)) {
+                    dNiK().MarkAsTemporary(edgeCopies[edge]);
                     }
                 else {
                     dNiK().g2P2(edgeCopies[edge]);
                     }
-                Edge reverse = originalPlanarization.m2ON(edge);
+                Edge reverse = originalPlanarization.GetReverse(edge);
                 // Reversal pairing is copied from the original planarization so each edge copy and
                 // its reverse copy stay linked.
-                dNiK().g2Oy(edgeCopies[edge], edgeCopies[reverse]);
+                dNiK().SetReverse(edgeCopies[edge], edgeCopies[reverse]);
                 edgeCursor.Next();
                 }
-            IMapper<I2ef, bool> isExpandedFace = dNiK().X2Ou<bool>();
+            IMapper<I2ef, bool> isExpandedFace = dNiK().CreateFaceMap<bool>();
             expandedGraph.Context.AddData<IMapper<I2ef, bool>>(s2VQ.H2Vi, isExpandedFace);
             // Faces are rebuilt only after every edge and its reversal are present; the face
             // lookups below depend on this.
-            dNiK().I2OY();
+            dNiK().CalculateFaces();
             Edge outerEdge = edgeCopies[firstFaceEdge];
-            dNiK().W2OJ(dNiK().S2OA(outerEdge));
-            foreach(I2ef face in dNiK().J2OL()) {
+            dNiK().SetOuterFace(dNiK().GetFace(outerEdge));
+            foreach(I2ef face in dNiK().GetFaces()) {
                 isExpandedFace[face] = false;
                 }
             foreach(Node node in originalGraph.Nodes) {
                 if(node.OutDegree > 4) {
                     Edge connector = (Edge)nodeRepresentatives[node];
-                    I2ef face = dNiK().S2OA(connector);
+                    I2ef face = dNiK().GetFace(connector);
                     // From here on a busy node's representative is a face, not an edge; Merge
                     // casts it to that face type and relies on this.
                     nodeRepresentatives[node] = face;
@@ -142,10 +142,10 @@ namespace W3 {
                 }
             // Ring faces have their boundary edges flipped between the two edge categories, with
             // the reverse edge marked opposite to the boundary edge.
-            foreach(I2ef face in dNiK().J2OL()) {
+            foreach(I2ef face in dNiK().GetFaces()) {
                 if(isExpandedFace[face]) {
                     foreach(Edge edge in face.A2eI()) {
-                        dNiK().j2Or(dNiK().m2ON(edge));
+                        dNiK().MarkAsTemporary(dNiK().GetReverse(edge));
                         dNiK().g2P2(edge);
                         }
                     }
@@ -173,7 +173,7 @@ namespace W3 {
                 Edge reference = cursor.Current;
                 backward = expandedGraph.CreateEdge(to, from, reference, RelativePosition.Before, null, RelativePosition.After);
                 }
-            dNiK().g2Oy(forward, backward);
+            dNiK().SetReverse(forward, backward);
             return backward;
             }
         /// <summary>
@@ -188,7 +188,7 @@ namespace W3 {
                     }
                 }
             foreach(Edge edge in originalGraph.Edges) {
-                Edge reverse = originalPlanarization.m2ON(edge);
+                Edge reverse = originalPlanarization.GetReverse(edge);
                 targets[edge] = sources[reverse];
                 targets[reverse] = sources[edge];
                 }

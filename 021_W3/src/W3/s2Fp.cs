@@ -11,7 +11,7 @@ namespace W3
     }
     public static void l2FF(LayoutGraph graph, OrthogonalRepresentation representation, IMapper<Edge, bool> fixedEdges, IMapper<Edge, string> edgeLabels)
     {
-      b2OX embedding = representation.e20x();
+      PlanarEmbedding embedding = representation.e20x();
       bool hideLeaves = edgeLabels != null;
       LayoutGraphHider hider = null;
       Edge referenceEdge = null;
@@ -39,7 +39,7 @@ namespace W3
               if (outEdge.Target.OutDegree == 1)
               {
                 leaves.Add(outEdge.Target);
-                Edge nextEdge = embedding.a2O8(outEdge);
+                Edge nextEdge = embedding.GetCyclicNextOutEdge(outEdge);
                 // When the next edge wraps around to the node's first out-edge, the leaf's angle
                 // goes to the first non-leaf edge instead.
                 if (nextEdge == firstEdge)
@@ -210,14 +210,14 @@ namespace W3
             representation.t2fi(neighborEdge, 1);
             representation.t2fi(leafEdge, 0);
             edgeLabels[leafEdge] = ">";
-            edgeLabels[embedding.m2ON(leafEdge)] = "<";
+            edgeLabels[embedding.GetReverse(leafEdge)] = "<";
           }
           else
           {
             representation.t2fi(neighborEdge, angle - 1);
             representation.t2fi(leafEdge, 1);
             edgeLabels[leafEdge] = string.Empty;
-            edgeLabels[embedding.m2ON(leafEdge)] = string.Empty;
+            edgeLabels[embedding.GetReverse(leafEdge)] = string.Empty;
           }
         }
         // Each chain node's out-edges are re-sorted by their positions in the captured lists, so
@@ -247,7 +247,7 @@ namespace W3
         return ;
       }
       Edge firstEdge = chain[0];
-      Edge firstNext = representation.e20x().a2O8(firstEdge);
+      Edge firstNext = representation.e20x().GetCyclicNextOutEdge(firstEdge);
       if (representation.f2fX(firstNext) == face)
       {
         // Net turns are first moved onto the corner between the first chain edge and its successor
@@ -271,7 +271,7 @@ namespace W3
       }
       Edge lastEdge = chain[chainLength - 1];
       Edge lastReverse = representation.V2fW(lastEdge);
-      Edge lastNext = representation.e20x().a2O8(lastReverse);
+      Edge lastNext = representation.e20x().GetCyclicNextOutEdge(lastReverse);
       // When the last edge's reverse is followed directly by the last edge itself, the end node
       // has no other edge in this face to shift angle to, so this step is skipped.
       if (lastNext != lastEdge)
@@ -302,7 +302,7 @@ namespace W3
       {
         Node source = chain[i].Source;
         Edge edge = chain[i];
-        Edge nextEdge = representation.e20x().a2O8(edge);
+        Edge nextEdge = representation.e20x().GetCyclicNextOutEdge(edge);
         if (representation.f2fX(nextEdge) != face)
         {
           throw new InvalidOperationException("Wrong face!");
@@ -345,7 +345,7 @@ namespace W3
           }
           else if (source.Degree == 6)
           {
-            nextEdge = representation.e20x().a2O8(nextEdge);
+            nextEdge = representation.e20x().GetCyclicNextOutEdge(nextEdge);
             if (representation.f2fX(nextEdge) != face)
             {
               throw new InvalidOperationException("Wrong face!");

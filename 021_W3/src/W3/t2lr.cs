@@ -47,11 +47,11 @@ namespace W3
             {
                 IMapper<I2ef, bool> debugBoundarySequenceSegment = this.F2lj.Context.GetData<IMapper<I2ef, bool>>(s2VQ.H2Vi);
 
-                b2OX segmentLookup = J2lw.GetPlanarInformation();
+                PlanarEmbedding segmentLookup = J2lw.GetPlanarInformation();
                 s2Fp.l2FF(this.F2lj, J2lw,
                     Mappers.FromDelegate<Edge, bool>(e => seqStrings[e].Length > 0 ||
-                    debugBoundarySequenceSegment[segmentLookup.S2OA(e)] ||
-debugBoundarySequenceSegment[segmentLookup.S2OA(segmentLookup.m2ON(e))], null),
+                    debugBoundarySequenceSegment[segmentLookup.GetFace(e)] ||
+debugBoundarySequenceSegment[segmentLookup.GetFace(segmentLookup.GetReverse(e))], null),
                     null);
             }
             J2lw.AssignShapes(seqStrings, F2lj.Edges.First, y2qw.H2qC);

@@ -870,11 +870,11 @@ namespace W3
       // that need simple paths use the other.
       if (zaldaNia.Analysis.LayoutGraphAlgorithms.IsAcyclic(graph))
       {
-        return new RXaT().RXav(graph, costDP, start, end, count);
+        return new KShortestPaths().FindPaths(graph, costDP, start, end, count);
       }
       if (!simplePaths)
       {
-        return new RXaT().RXav(graph, costDP, start, end, count);     
+        return new KShortestPaths().FindPaths(graph, costDP, start, end, count);     
       }
       return new YXf6().oXfC(graph, costDP, start, end, count);
     }

@@ -258,7 +258,7 @@ namespace W3
 								networkEdges.Add(new a2KJ(supplyEdge,2));
 								supply += 2;
 							}
-							edge = K2aO.GetPlanarInformation().a2O8(edge);
+							edge = K2aO.GetPlanarInformation().GetCyclicNextOutEdge(edge);
 						}
 						zaldaNia.Layout.Graph.Edge linkEdge = network.CreateEdge(portNodes[1],portNodes[0]);
 						networkEdges.Add(new a2KJ(linkEdge,1));
@@ -505,7 +505,7 @@ namespace W3
 								}
 								if (stairTarget != null && previous != null && firstStairEdges[previous.Target] != null)
 								{
-									zaldaNia.Layout.Graph.Node stairSource = edgeToPortNode[K2aO.GetPlanarInformation().a2O8(firstStairEdges[previous.Target])];
+									zaldaNia.Layout.Graph.Node stairSource = edgeToPortNode[K2aO.GetPlanarInformation().GetCyclicNextOutEdge(firstStairEdges[previous.Target])];
 									zaldaNia.Layout.Graph.Edge stairEdge = network.CreateEdge(stairSource,stairTarget);
 									costs[stairEdge] = bendCost;
 									networkEdges.Add(new a2KJ(stairEdge,1));

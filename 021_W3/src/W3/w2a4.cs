@@ -468,7 +468,7 @@ internal class w2a4
 		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
 		{
 			// Port nodes are created in the same order that b292 later walks. CountEdgesPerSide supplies the
-			// per-side counts, and a2O8 moves to the next edge.
+			// per-side counts, and GetCyclicNextOutEdge moves to the next edge.
 			int[] sideCounts = s29D.CountEdgesPerSide(node);
 			zaldaNia.Layout.Graph.Edge edge = z29y(node);
 			for (int side = 0; side < 4; side++)
@@ -477,7 +477,7 @@ internal class w2a4
 				{
 					zaldaNia.Layout.Graph.Node endNode = CreatePortNode(edge);
 					C29K[edge] = endNode;
-					edge = s29D.GetPlanarInformation().a2O8(edge);
+					edge = s29D.GetPlanarInformation().GetCyclicNextOutEdge(edge);
 				}
 			}
 		}
@@ -1067,7 +1067,7 @@ internal class w2a4
 
 	/// <summary>
 	/// Rebuilds edges whose end nodes ended up at the same location, when both ends pass IsDummy and
-	/// v2OG does not hold for the edge. The split edge copies direction, ports and shift from a
+	/// IsTemporary does not hold for the edge. The split edge copies direction, ports and shift from a
 	/// neighbour, and the shift is then copied along the chains on both sides.
 	/// </summary>
 	private void FixCoincidentEdges()
@@ -1076,7 +1076,7 @@ internal class w2a4
 		PlanarizationInfo structure = (PlanarizationInfo) s29D.GetPlanarInformation();
 		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
 		{
-			if (!structure.v2OG(edge) && HasCoincidentEnds(edge) && structure.IsDummy(edge.Source) && structure.IsDummy(edge.Target))
+			if (!structure.IsTemporary(edge) && HasCoincidentEnds(edge) && structure.IsDummy(edge.Source) && structure.IsDummy(edge.Target))
 			{
 				coincident.Add(edge);
 			}
@@ -1086,21 +1086,21 @@ internal class w2a4
 			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = edge.Source.xXEs(null);
 			if (cursor.Current != null)
 			{
-				if (structure.v2OG(cursor.Current))
+				if (structure.IsTemporary(cursor.Current))
 				{
 					mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
 				}
 				zaldaNia.Layout.Graph.Edge sourceEdge = cursor.Current;
-				zaldaNia.Layout.Graph.Edge sourceReverse = structure.m2ON(sourceEdge);
+				zaldaNia.Layout.Graph.Edge sourceReverse = structure.GetReverse(sourceEdge);
 				cursor = edge.Target.QXE6(null);
 				if (cursor.Current != null)
 				{
-					if (structure.v2OG(cursor.Current))
+					if (structure.IsTemporary(cursor.Current))
 					{
 						mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
 					}
 					zaldaNia.Layout.Graph.Edge targetEdge = cursor.Current;
-					zaldaNia.Layout.Graph.Edge targetReverse = structure.m2ON(targetEdge);
+					zaldaNia.Layout.Graph.Edge targetReverse = structure.GetReverse(targetEdge);
 					if (!structure.IsNormal(sourceEdge.Source) || !structure.IsNormal(targetEdge.Target))
 					{
 						if (structure.IsNormal(sourceEdge.Source) || structure.IsNormal(targetEdge.Target))
@@ -1113,7 +1113,7 @@ internal class w2a4
 							structure.RemoveCrossing(edge.Source);
 							zaldaNia.Layout.Graph.Edge splitEdge = structure.RemoveCrossing(edge.Target);
 							structure.g2P2(splitEdge);
-							zaldaNia.Layout.Graph.Edge splitReverse = structure.m2ON(splitEdge);
+							zaldaNia.Layout.Graph.Edge splitReverse = structure.GetReverse(splitEdge);
 							p29a[splitEdge] = p29a[sourceEdge];
 							p29a[splitReverse] = p29a[sourceEdge];
 							s29D.SetShape(splitEdge, s29D.GetShape(sourceEdge));
@@ -1135,12 +1135,12 @@ internal class w2a4
 								// never taken as the candidate.
 								mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(chainCursor);
 								candidate = chainCursor.Current;
-								while (structure.GetOriginalEdge(structure.m2ON(candidate)) != chain)
+								while (structure.GetOriginalEdge(structure.GetReverse(candidate)) != chain)
 								{
 									mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(chainCursor);
 									candidate = chainCursor.Current;
 								}
-								next = structure.m2ON(candidate);
+								next = structure.GetReverse(candidate);
 								p29a[next] = p29a[sourceEdge];
 								p29a[candidate] = p29a[sourceEdge];
 							}
@@ -1159,7 +1159,7 @@ internal class w2a4
 									mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(targetCursor);
 									targetCandidate = targetCursor.Current;
 								}
-								zaldaNia.Layout.Graph.Edge candidateReverse = structure.m2ON(targetCandidate);
+								zaldaNia.Layout.Graph.Edge candidateReverse = structure.GetReverse(targetCandidate);
 								p29a[targetCandidate] = p29a[sourceEdge];
 								p29a[candidateReverse] = p29a[sourceEdge];
 							}
@@ -1182,14 +1182,14 @@ internal class w2a4
 		private readonly y2pb groupData;
 		private readonly IList<w2a4.SlotGroup> groups;
 
-		internal SideSlots(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> firstEdges, zaldaNia.Layout.Graph.Edge centralEdge, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> secondEdges, y2pb grouping, b2OX structure)
+		internal SideSlots(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> firstEdges, zaldaNia.Layout.Graph.Edge centralEdge, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> secondEdges, y2pb grouping, PlanarEmbedding structure)
 		{
 			groupData = grouping;
 			groups = new List<w2a4.SlotGroup>();
 			zaldaNia.Layout.Graph.Edge groupedEdge = centralEdge;
-			if (groupedEdge != null && structure.v2OG(groupedEdge))
+			if (groupedEdge != null && structure.IsTemporary(groupedEdge))
 			{
-				groupedEdge = structure.m2ON(groupedEdge);
+				groupedEdge = structure.GetReverse(groupedEdge);
 			}
 			bool centralGrouped = false;
 			if (groupedEdge != null && grouping != null)
@@ -1330,7 +1330,7 @@ internal class w2a4
 			}
 		}
 
-		private w2a4.Slot[] CreateSlots(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, bool forceSlots, b2OX structure)
+		private w2a4.Slot[] CreateSlots(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, bool forceSlots, PlanarEmbedding structure)
 		{
 			if (groupData == null)
 			{
@@ -1339,7 +1339,7 @@ internal class w2a4
 			int extraCount = 0;
 			foreach (zaldaNia.Layout.Graph.Edge edge in edges)
 			{
-				zaldaNia.Layout.Graph.Edge groupedEdge = structure.v2OG(edge) ? structure.m2ON(edge) : edge;
+				zaldaNia.Layout.Graph.Edge groupedEdge = structure.IsTemporary(edge) ? structure.GetReverse(edge) : edge;
 				PathSegment group = groupData.e2pp(groupedEdge);
 				if (group != null && !group.IsReversed())
 				{
@@ -1356,7 +1356,7 @@ internal class w2a4
 			int index = 0;
 			foreach (zaldaNia.Layout.Graph.Edge edge in edges)
 			{
-				zaldaNia.Layout.Graph.Edge groupedEdge = structure.v2OG(edge) ? structure.m2ON(edge) : edge;
+				zaldaNia.Layout.Graph.Edge groupedEdge = structure.IsTemporary(edge) ? structure.GetReverse(edge) : edge;
 				w2a4.Slot slot = new w2a4.Slot(edge, false);
 				result[index++] = slot;
 				PathSegment group = groupData.e2pp(groupedEdge);

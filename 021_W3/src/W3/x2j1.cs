@@ -740,12 +740,12 @@ namespace W3
             // This holds the first direction character of the updated code, as its char code. It
             // throws if that shape is null or empty.
             int index = D2wd.GetShape(edge1)[0];
-            b2OX embedding = this.D2wd.GetPlanarInformation();
-            zaldaNia.Layout.Graph.Edge pred = embedding.i2OP(edge);
+            PlanarEmbedding embedding = this.D2wd.GetPlanarInformation();
+            zaldaNia.Layout.Graph.Edge pred = embedding.GetCyclicPreviousOutEdge(edge);
             string str = this.D2wd.GetShape(pred);
             if (str != null && index == (int)str[0])
                 leftMap[pred] = true;
-            zaldaNia.Layout.Graph.Edge next = embedding.a2O8(edge);
+            zaldaNia.Layout.Graph.Edge next = embedding.GetCyclicNextOutEdge(edge);
             string shapeNext = this.D2wd.GetShape(next);
             if (shapeNext != null && index == (int)shapeNext[0])
                 leftMap[next] = true;
@@ -769,9 +769,9 @@ namespace W3
             // clash with.
             if (!leftMap[edge] || edge.Source.OutDegree == 1)
                 return true;
-            b2OX embedding = this.D2wd.GetPlanarInformation();
-            zaldaNia.Layout.Graph.Edge pred = embedding.i2OP(edge);
-            zaldaNia.Layout.Graph.Edge next = embedding.a2O8(edge);
+            PlanarEmbedding embedding = this.D2wd.GetPlanarInformation();
+            zaldaNia.Layout.Graph.Edge pred = embedding.GetCyclicPreviousOutEdge(edge);
+            zaldaNia.Layout.Graph.Edge next = embedding.GetCyclicNextOutEdge(edge);
             // When pred and next are the same edge, the source has only two out-edges. One side of
             // this edge wraps around past the start of its side list, so only the other side is
             // checked.
@@ -862,11 +862,11 @@ namespace W3
                 int direction = (int)k[0];
                 if (IsLeftTurnStart(k))
                 {
-                    zaldaNia.Layout.Graph.Edge next = this.D2wd.GetPlanarInformation().a2O8(edge);
+                    zaldaNia.Layout.Graph.Edge next = this.D2wd.GetPlanarInformation().GetCyclicNextOutEdge(edge);
                     string shape = this.D2wd.GetShape(next);
                     return shape == null || shape[0] != direction;
                 }
-                zaldaNia.Layout.Graph.Edge pred = this.D2wd.GetPlanarInformation().i2OP(edge);
+                zaldaNia.Layout.Graph.Edge pred = this.D2wd.GetPlanarInformation().GetCyclicPreviousOutEdge(edge);
                 string shape1 = this.D2wd.GetShape(pred);
                 return shape1 == null || shape1[0] != direction;
             }

@@ -249,7 +249,7 @@ namespace W3
             y2qw rootDirection = C2cS(orientation);
             // Without an embedding or with no outgoing edges there is nothing to choose; the
             // caller gets the root direction and a null edge.
-            if (embedding.f2Ow() == null || node.OutDegree == 0)
+            if (embedding.GetOuterFace() == null || node.OutDegree == 0)
             {
                 flagOut[0] = true;
                 directionOut[0] = rootDirection;
@@ -373,7 +373,7 @@ namespace W3
             // all non root edges at a root have to be found
             // only if edge1 is routed in "save" direction
             // also "save" has to be found
-            b2OX order = patterns.GetPlanarInformation();
+            PlanarEmbedding order = patterns.GetPlanarInformation();
             Edge result = null;
             // Whether firstEdge itself already matched counts toward the "seen" state.
             bool seen = direction.N2qb(patterns.GetFirstDirection(firstEdge));
@@ -414,7 +414,7 @@ namespace W3
                 {
                     seen = true;
                 }
-                current = order.a2O8(current);
+                current = order.GetCyclicNextOutEdge(current);
             }
             return result;
         }
@@ -457,7 +457,7 @@ namespace W3
             {
                 // Walks the cyclic embedding from the deviating edge back to itself and collects
                 // only the edges that start in the given direction, keeping their circular order.
-                for (Edge current = embedding.a2O8(deviating); !ReferenceEquals(current, deviating); current = embedding.a2O8(current))
+                for (Edge current = embedding.GetCyclicNextOutEdge(deviating); !ReferenceEquals(current, deviating); current = embedding.GetCyclicNextOutEdge(current))
                 {
                     if (patterns.GetFirstDirection(current).N2qb(direction))
                     {
@@ -466,7 +466,7 @@ namespace W3
                 }
                 // Needs at least one aligned edge; with none, aligned.Last is read on an empty
                 // list.
-                last = embedding.a2O8(aligned.Last);
+                last = embedding.GetCyclicNextOutEdge(aligned.Last);
             }
             bool started = false;
             foreach (Edge edge in aligned)

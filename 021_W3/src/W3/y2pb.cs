@@ -742,8 +742,8 @@ namespace W3
 				if (this.representation.IsOriginal(edge.Target) && edge != edges.Last)
 				{
 					Edge t = this.representation.GetReverseEdge(edge);
-					Edge edge1 = this.compoundEdges.a2O8(t);
-					Edge edge2 = this.compoundEdges.m2ON(edge1);
+					Edge edge1 = this.compoundEdges.GetCyclicNextOutEdge(t);
+					Edge edge2 = this.compoundEdges.GetReverse(edge1);
 
 					// HashSet.Add returns false for a repeat, so a compound part seen twice marks
 					// a local bus that must have its ports swapped.
@@ -846,8 +846,8 @@ namespace W3
 				if (this.representation.IsOriginal(edge.Target) && edge != edges.Last)
 				{
 					Edge localBusEdge = this.representation.GetReverseEdge(edge);
-					Edge realLocalBusEdge = this.compoundEdges.a2O8(localBusEdge);
-					localBusEdgeTargets.Add(this.compoundEdges.m2ON(realLocalBusEdge));
+					Edge realLocalBusEdge = this.compoundEdges.GetCyclicNextOutEdge(localBusEdge);
+					localBusEdgeTargets.Add(this.compoundEdges.GetReverse(realLocalBusEdge));
 					orderIds[pos] = this.representation.GetShape(realLocalBusEdge);
 					orderIdsOrderingS[pos] = this.representation.GetAngle(this.representation.GetReverseEdge(realLocalBusEdge));
 					localBusEdgeTargetsSet.Add(edge.Target);
@@ -892,12 +892,12 @@ namespace W3
 					// use the targets recorded for the previous outer edge.
 					oldFirst = lastLocalBusEdgeTargets == null ? edges.Last : lastLocalBusEdgeTargets.Last;
 					Edge oldFirstLBusEdge = lastLocalBusEdgeTargets == null ? edges.First : lastLocalBusEdgeTargets.First;
-					oldLast = this.compoundEdges.m2ON(this.compoundEdges.i2OP(oldFirstLBusEdge));
+					oldLast = this.compoundEdges.GetReverse(this.compoundEdges.GetCyclicPreviousOutEdge(oldFirstLBusEdge));
 				}
 				else
 				{
 					Edge oldLastLBusEdge = lastLocalBusEdgeTargets == null ? edges.First : lastLocalBusEdgeTargets.First;
-					oldFirst = this.compoundEdges.m2ON(this.compoundEdges.i2OP(oldLastLBusEdge));
+					oldFirst = this.compoundEdges.GetReverse(this.compoundEdges.GetCyclicPreviousOutEdge(oldLastLBusEdge));
 					oldLast = lastLocalBusEdgeTargets == null ? edges.Last : lastLocalBusEdgeTargets.Last;
 				}
 
@@ -1061,9 +1061,9 @@ namespace W3
 					}
 				}
 
-				this.compoundEdges.T2O3();
+				this.compoundEdges.NormalizeFaces();
 				// Targets are saved only when another outer edge follows. When reversed they are
-				// mapped through m2ON and collected from the back, so they read in forward order.
+				// mapped through GetReverse and collected from the back, so they read in forward order.
 				if (count < outerBusEdges.Count - 1)
 				{
 					if (shouldBeReversed)
@@ -1072,7 +1072,7 @@ namespace W3
 						//reorganize ids
 						for (ListCell<Edge> cell = orthogonalLocalBusEdges.LastCell; cell != null; cell = cell.Previous)
 						{
-							Edge otherE = this.compoundEdges.m2ON(cell.Info);
+							Edge otherE = this.compoundEdges.GetReverse(cell.Info);
 							lastLocalBusEdgeTargets.Add(otherE);
 						}
 					}
@@ -1229,14 +1229,14 @@ namespace W3
 
 				// The part that touches the bundle's source end depends on the direction of the
 				// split edge.
-				Edge firstE = splitedEdge.Source == sourceLocalBusEdge.Source ? splitedEdge : this.compoundEdges.m2ON(splitedEdge);
+				Edge firstE = splitedEdge.Source == sourceLocalBusEdge.Source ? splitedEdge : this.compoundEdges.GetReverse(splitedEdge);
 
 				if (masterEdge == null)
 				{
 					masterEdge = firstE;
 				}
 
-				Edge lastE = splitedEdge.Source == sourceLocalBusEdge.Source ? this.compoundEdges.m2ON(splitedEdge) : splitedEdge;
+				Edge lastE = splitedEdge.Source == sourceLocalBusEdge.Source ? this.compoundEdges.GetReverse(splitedEdge) : splitedEdge;
 
 				y2cu.r2cj(sourceLocalBusEdge.Source, firstE, sourceLocalBusEdge, false);
 				y2cu.r2cj(targetLocalBusEdge.Target, lastE, t2, true);
@@ -1265,10 +1265,10 @@ namespace W3
 			this.representation.SetAngle(sourceLocalBusEdge, 0);
 			this.representation.SetAngle(masterEdge, order);
 
-			this.compoundEdges.I2OY();
+			this.compoundEdges.CalculateFaces();
 
-			zaldaNia.Layout.Graph.Node localBusNode = this.compoundEdges.S2OA(selectedEdge);
-			this.compoundEdges.W2OJ(localBusNode);
+			zaldaNia.Layout.Graph.Node localBusNode = this.compoundEdges.GetFace(selectedEdge);
+			this.compoundEdges.SetOuterFace(localBusNode);
 		}
 
 		/// <summary>
@@ -1861,7 +1861,7 @@ namespace W3
 					Edge iterationLastEdge = null;
 					while (it.Ok)
 					{
-						Edge current2 = inOrder ? it.Current : this.compoundEdges.m2ON(it.Current);
+						Edge current2 = inOrder ? it.Current : this.compoundEdges.GetReverse(it.Current);
 
 						y2qw copyOfCurrent2 = this.representation.GetFirstDirection(current2);
 						if (iterationLastEdge != null)

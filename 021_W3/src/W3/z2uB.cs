@@ -88,7 +88,7 @@ namespace W3 {
             // Edges created later may have no entry; their reverse edge is checked, and the
             // default cost is used as a last resort.
             if(cost == null && planarization != null) {
-                Edge reverse = planarization.m2ON(a);
+                Edge reverse = planarization.GetReverse(a);
                 cost = costs[reverse];
                 }
             return cost ?? defaultCost;
@@ -117,7 +117,7 @@ namespace W3 {
             for(int i = 0; i < edges.Length; i++) {
                 Edge part = edges[i];
                 costs[part] = cost;
-                Edge reverse = planarization.m2ON(part);
+                Edge reverse = planarization.GetReverse(part);
                 if(reverse != null) {
                     costs[reverse] = cost;
                     }
@@ -131,7 +131,7 @@ namespace W3 {
             // A merged edge takes the cost of its first part; the array must not be empty.
             EdgeCost cost = GetCost(edges[0]);
             costs[merged] = cost;
-            costs[planarization.m2ON(merged)] = cost;
+            costs[planarization.GetReverse(merged)] = cost;
             }
 
         public void DNiV(Edge edge, I2ef[] oldFaces, I2ef[] newFaces) {

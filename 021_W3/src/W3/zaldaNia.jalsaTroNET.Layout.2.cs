@@ -11,7 +11,7 @@ namespace W3
 	/// step with edge splits, merges and face changes. Every lookup throws until ComputeDualGraph
 	/// has run.
 	/// </summary>
-	internal class DualGraph:b2OX, B2x6
+	internal class DualGraph:PlanarEmbedding, B2x6
 	{
 		private readonly zaldaNia.Layout.Graph.LayoutGraph originalGraph;
 		private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Edge> originalEdges;
@@ -19,16 +19,16 @@ namespace W3
 		private readonly System.Collections.Generic.IDictionary<Face,zaldaNia.Layout.Graph.Node> faceNodes;
 		private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,Face> nodeFaces;
 		private bool dualGraphComputed = false;
-		private readonly b2OX embedding;
-		public DualGraph(b2OX embedding):this(embedding, (zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>) null)
+		private readonly PlanarEmbedding embedding;
+		public DualGraph(PlanarEmbedding embedding):this(embedding, (zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>) null)
 		{
 			
 		}
 		
-		public DualGraph(b2OX embedding, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> hiddenEdges):base(new zaldaNia.Layout.Graph.LayoutGraph())
+		public DualGraph(PlanarEmbedding embedding, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> hiddenEdges):base(new zaldaNia.Layout.Graph.LayoutGraph())
 		{
 			this.embedding = embedding;
-			originalGraph = this.embedding.e2OD();
+			originalGraph = this.embedding.GetGraph();
 			// Hidden edges are put back into the original graph only while the maps are built and
 			// removed again afterwards, so the dual is computed without them.
 			if (hiddenEdges != null)
@@ -39,9 +39,9 @@ namespace W3
 				}
 			}
 			faceNodes = new Myk<Face,zaldaNia.Layout.Graph.Node>();
-			originalEdges = e2OD().CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+			originalEdges = GetGraph().CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 			dualEdges = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Edge>();
-			nodeFaces = e2OD().CreateNodeDataMap<Face>();
+			nodeFaces = GetGraph().CreateNodeDataMap<Face>();
 			if (hiddenEdges != null)
 			{
 				foreach (zaldaNia.Layout.Graph.Edge edge in hiddenEdges)
@@ -113,15 +113,15 @@ namespace W3
 		/// </summary>
 		public void ComputeDualGraph()
 		{
-			zaldaNia.Layout.Graph.LayoutGraph graph = e2OD();
+			zaldaNia.Layout.Graph.LayoutGraph graph = GetGraph();
 			graph.Clear();
 			faceNodes.Clear();
-			foreach (Face face in embedding.J2OL())
+			foreach (Face face in embedding.GetFaces())
 			{
 				zaldaNia.Layout.Graph.Node node = graph.CreateNode(null, default(System.Nullable<zaldaNia.Geometry.RectD>));
 				MapFace(face, node);
 			}
-			foreach (Face face in embedding.J2OL())
+			foreach (Face face in embedding.GetFaces())
 			{
 				zaldaNia.Layout.Graph.Node source = faceNodes[face];
 				zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = face.GetEdges().GetCursor();
@@ -132,16 +132,16 @@ namespace W3
 				{
 					zaldaNia.Layout.Graph.Edge reverseDualEdge = null;
 					zaldaNia.Layout.Graph.Edge edge = cursor.Current;
-					zaldaNia.Layout.Graph.Edge reverseEdge = embedding.m2ON(edge);
+					zaldaNia.Layout.Graph.Edge reverseEdge = embedding.GetReverse(edge);
 					// The reverse dual edge is null until the face on the other side has been
 					// processed, so only the second edge of each pair links the two duals
 					// together.
 					reverseDualEdge = dualEdges[reverseEdge];
-					zaldaNia.Layout.Graph.Node target = faceNodes[embedding.S2OA(reverseEdge)];
+					zaldaNia.Layout.Graph.Node target = faceNodes[embedding.GetFace(reverseEdge)];
 					zaldaNia.Layout.Graph.Edge dualEdge = graph.CreateEdge(source, target, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 					if(reverseDualEdge != null)
 					{
-						g2Oy(reverseDualEdge, dualEdge);
+						SetReverse(reverseDualEdge, dualEdge);
 						// The reverse dual must run target-to-source of this dual edge; the check
 						// fails only when both ends disagree.
 						if(reverseDualEdge.Source != (System.Object) dualEdge.Target && reverseDualEdge.Target != (System.Object) dualEdge.Source)
@@ -156,7 +156,7 @@ namespace W3
 			// The dual must have exactly one edge per directed edge of the original graph and
 			// exactly one node per face; any mismatch means the embedding and the dual drifted
 			// apart.
-			if(!(graph.Edges.Count != originalGraph.Edges.Count?false:embedding.S2Ob.Count == faceNodes.Count))
+			if(!(graph.Edges.Count != originalGraph.Edges.Count?false:embedding.faces.Count == faceNodes.Count))
 			{
 				throw new System.Exception("Error computing dual graph!");
 			}
@@ -173,15 +173,15 @@ namespace W3
 			// The order map is sized to the original edge count; edges never reached by the dual
 			// keep order 0.
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> edgeOrder = W3.ArrayMappers.CreateEdgeMapper<int>(new int[originalGraph.Edges.Count]);
-			I2OY();
-			foreach (Face face in J2OL())
+			CalculateFaces();
+			foreach (Face face in GetFaces())
 			{
 				zaldaNia.Utils.ILinkedItemEnumerable<zaldaNia.Layout.Graph.Edge> edges = face.GetEdges();
 				int index = 0;
 				foreach (zaldaNia.Layout.Graph.Edge dualEdge in edges)
 				{
 					zaldaNia.Layout.Graph.Edge edge = originalEdges[dualEdge];
-					edgeOrder[embedding.m2ON(edge)] = index++;
+					edgeOrder[embedding.GetReverse(edge)] = index++;
 				}
 			}
 			System.Comparison<zaldaNia.Layout.Graph.Edge> comparison = (e1, e2) =>
@@ -218,20 +218,20 @@ namespace W3
 			{
 				return ;
 			}
-			zaldaNia.Layout.Graph.Edge reverseEdge = embedding.m2ON(edge);
-			Face leftFace = embedding.S2OA(edge);
+			zaldaNia.Layout.Graph.Edge reverseEdge = embedding.GetReverse(edge);
+			Face leftFace = embedding.GetFace(edge);
 			zaldaNia.Layout.Graph.Node leftNode = GetNode(leftFace);
-			Face rightFace = embedding.S2OA(reverseEdge);
+			Face rightFace = embedding.GetFace(reverseEdge);
 			zaldaNia.Layout.Graph.Node rightNode = GetNode(rightFace);
 			zaldaNia.Layout.Graph.Edge reverseDualEdge = GetDualEdge(reverseEdge);
 			zaldaNia.Layout.Graph.Edge previous = dualEdge;
 			for (int index = 0; index < replacements.Length; index++)
 			{
 				zaldaNia.Layout.Graph.Edge replacement = replacements[index];
-				zaldaNia.Layout.Graph.Edge replacementReverse = embedding.m2ON(replacement);
+				zaldaNia.Layout.Graph.Edge replacementReverse = embedding.GetReverse(replacement);
 				zaldaNia.Layout.Graph.Edge newDualEdge = x2OK.CreateEdge(leftNode, rightNode, previous, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 				zaldaNia.Layout.Graph.Edge newReverseDualEdge = x2OK.CreateEdge(rightNode, leftNode, reverseDualEdge, zaldaNia.Layout.RelativePosition.Before, null, zaldaNia.Layout.RelativePosition.Before);
-				g2Oy(newDualEdge, newReverseDualEdge);
+				SetReverse(newDualEdge, newReverseDualEdge);
 				MapEdge(replacement, newDualEdge);
 				MapEdge(replacementReverse, newReverseDualEdge);
 				previous = newDualEdge;
@@ -251,20 +251,20 @@ namespace W3
 		/// </summary>
 		public void nNih(zaldaNia.Layout.Graph.Edge[] mergedEdges, zaldaNia.Layout.Graph.Edge edge)
 		{
-			zaldaNia.Layout.Graph.Edge reverseEdge = embedding.m2ON(edge);
-			Face leftFace = embedding.S2OA(edge);
+			zaldaNia.Layout.Graph.Edge reverseEdge = embedding.GetReverse(edge);
+			Face leftFace = embedding.GetFace(edge);
 			zaldaNia.Layout.Graph.Node leftNode = GetNode(leftFace);
-			Face rightFace = embedding.S2OA(reverseEdge);
+			Face rightFace = embedding.GetFace(reverseEdge);
 			zaldaNia.Layout.Graph.Node rightNode = GetNode(rightFace);
 			zaldaNia.Layout.Graph.Edge dualEdge = x2OK.CreateEdge(leftNode, rightNode, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 			zaldaNia.Layout.Graph.Edge reverseDualEdge = x2OK.CreateEdge(rightNode, leftNode, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
-			g2Oy(dualEdge, reverseDualEdge);
+			SetReverse(dualEdge, reverseDualEdge);
 			MapEdge(edge, dualEdge);
 			MapEdge(reverseEdge, reverseDualEdge);
 			for (int index = 0; index < mergedEdges.Length; index++)
 			{
 				zaldaNia.Layout.Graph.Edge merged = mergedEdges[index];
-				zaldaNia.Layout.Graph.Edge mergedReverse = embedding.m2ON(merged);
+				zaldaNia.Layout.Graph.Edge mergedReverse = embedding.GetReverse(merged);
 				zaldaNia.Layout.Graph.Edge mergedDual = GetDualEdge(merged);
 				zaldaNia.Layout.Graph.Edge mergedReverseDual = GetDualEdge(mergedReverse);
 				dualEdges[merged] = null;
@@ -282,7 +282,7 @@ namespace W3
 		/// </summary>
 		public void DNiV(zaldaNia.Layout.Graph.Edge edge, Face[] oldFaces, Face[] newFaces)
 		{
-			zaldaNia.Layout.Graph.Edge reverseEdge = embedding.m2ON(edge);
+			zaldaNia.Layout.Graph.Edge reverseEdge = embedding.GetReverse(edge);
 			zaldaNia.Layout.Graph.Node[] oldNodes = new zaldaNia.Layout.Graph.Node[oldFaces.Length];
 			for (int index = 0; index < oldFaces.Length; index++)
 			{
@@ -305,15 +305,15 @@ namespace W3
 					{
 						// The dual of the edge runs from the face that holds it to the face of its
 						// reverse, and the reverse dual the other way round.
-						dualEdge = x2OK.CreateEdge(node, GetNode(embedding.S2OA(reverseEdge)), null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+						dualEdge = x2OK.CreateEdge(node, GetNode(embedding.GetFace(reverseEdge)), null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 					}
 					else if(faceEdge == (System.Object) reverseEdge)
 					{
-						reverseDualEdge = x2OK.CreateEdge(node, GetNode(embedding.S2OA(edge)), null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+						reverseDualEdge = x2OK.CreateEdge(node, GetNode(embedding.GetFace(edge)), null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 					}
 					else
 					{
-						zaldaNia.Layout.Graph.Edge faceEdgeReverse = embedding.m2ON(faceEdge);
+						zaldaNia.Layout.Graph.Edge faceEdgeReverse = embedding.GetReverse(faceEdge);
 						zaldaNia.Layout.Graph.Edge outgoing = GetDualEdge(faceEdge);
 						zaldaNia.Layout.Graph.Edge incoming = GetDualEdge(faceEdgeReverse);
 						x2OK.ChangeEdge(outgoing, node, outgoing.Target, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
@@ -321,7 +321,7 @@ namespace W3
 					}
 				}
 			}
-			g2Oy(dualEdge, reverseDualEdge);
+			SetReverse(dualEdge, reverseDualEdge);
 			MapEdge(edge, dualEdge);
 			MapEdge(reverseEdge, reverseDualEdge);
 			for (int index = 0; index < oldNodes.Length; index++)
@@ -353,7 +353,7 @@ namespace W3
 				zaldaNia.Layout.Graph.Node node = newNodes[index];
 				foreach (zaldaNia.Layout.Graph.Edge faceEdge in newFaces[index].GetEdges())
 				{
-					zaldaNia.Layout.Graph.Edge faceEdgeReverse = embedding.m2ON(faceEdge);
+					zaldaNia.Layout.Graph.Edge faceEdgeReverse = embedding.GetReverse(faceEdge);
 					zaldaNia.Layout.Graph.Edge outgoing = GetDualEdge(faceEdge);
 					zaldaNia.Layout.Graph.Edge incoming = GetDualEdge(faceEdgeReverse);
 					x2OK.ChangeEdge(outgoing, node, outgoing.Target, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
@@ -373,7 +373,7 @@ namespace W3
 		public override void Dispose()
 		{
 			base.Dispose();
-			zaldaNia.Layout.Graph.LayoutGraph graph = e2OD();
+			zaldaNia.Layout.Graph.LayoutGraph graph = GetGraph();
 			graph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(originalEdges);
 			graph.DisposeDataMap<Face>(nodeFaces);
 			faceNodes.Clear();
@@ -407,7 +407,7 @@ namespace W3
 		public EdgeInserter(PlanarizationInfo embedding)
 		{
 			this.embedding = embedding;
-			graph = embedding.e2OD();
+			graph = embedding.GetGraph();
 		}
 		
 		public zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> InsertEdge(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> crossedEdges, zaldaNia.Layout.Graph.Edge edge)
@@ -422,7 +422,7 @@ namespace W3
 			{
 				graph.Reinsert(edge);
 				embedding.k28t(null, edge);
-				embedding.T2O3();
+				embedding.NormalizeFaces();
 				return new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> { edge };
 			}
 			// Null crossed edges means no routing at all; an empty list means both ends already
@@ -446,20 +446,20 @@ namespace W3
 			zaldaNia.Layout.Graph.Node current = source;
 			if(_fStart != null)
 			{
-				face = embedding.S2OA(_fStart);
+				face = embedding.GetFace(_fStart);
 			}
 			else
 			{
 				zaldaNia.Layout.Graph.Edge first = crossedEdges.First;
 				// Without a start edge the first face is the side of the first crossed edge that
 				// has an edge leaving the source.
-				if(embedding.S2OA(first).HasEdgeFrom(current))
+				if(embedding.GetFace(first).HasEdgeFrom(current))
 				{
-					face = embedding.S2OA(first);
+					face = embedding.GetFace(first);
 				}
 				else
 				{
-					face = embedding.S2OA(embedding.m2ON(first));
+					face = embedding.GetFace(embedding.GetReverse(first));
 				}
 			}
 			zaldaNia.Layout.Graph.Edge[] crossings = crossedEdges.ToArray();
@@ -468,9 +468,9 @@ namespace W3
 				zaldaNia.Layout.Graph.Edge crossed = crossings[index];
 				// The crossed edge may be given in either direction; it is normalised before its
 				// crossing node is made.
-				if(embedding.v2OG(crossed))
+				if(embedding.IsTemporary(crossed))
 				{
-					crossed = embedding.m2ON(crossed);
+					crossed = embedding.GetReverse(crossed);
 				}
 				zaldaNia.Layout.Graph.Node crossing = embedding.z28p(crossed);
 				zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> inEdges = crossing.InEdges.ToYList();
@@ -482,7 +482,7 @@ namespace W3
 				{
 					start = outEdges.First;
 				}
-				else if(embedding.m2ON(crossed) == (System.Object) start)
+				else if(embedding.GetReverse(crossed) == (System.Object) start)
 				{
 					start = outEdges.Last;
 				}
@@ -490,7 +490,7 @@ namespace W3
 				{
 					stop = outEdges.First;
 				}
-				else if(embedding.m2ON(crossed) == (System.Object) stop)
+				else if(embedding.GetReverse(crossed) == (System.Object) stop)
 				{
 					stop = outEdges.Last;
 				}
@@ -511,7 +511,7 @@ namespace W3
 					{
 						break;
 					}
-					Face candidate = embedding.S2OA(inEdge);
+					Face candidate = embedding.GetFace(inEdge);
 					zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = candidate.GetEdges().GetCursor();
 					cursor.ToFirst();
 					while (cursor.Ok)
@@ -545,7 +545,7 @@ namespace W3
 		/// </summary>
 		private zaldaNia.Layout.Graph.Edge FindSuccessor(Face face, zaldaNia.Layout.Graph.Edge newEdge, zaldaNia.Layout.Graph.Edge start, zaldaNia.Layout.Graph.Edge next, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> inEdges)
 		{
-			if(next == null || embedding.S2OA(inEdges.First) != (System.Object) embedding.S2OA(inEdges.Last))
+			if(next == null || embedding.GetFace(inEdges.First) != (System.Object) embedding.GetFace(inEdges.Last))
 			{
 				return null;
 			}
@@ -565,7 +565,7 @@ namespace W3
 				}
 			}
 			bool passedNext = false;
-			zaldaNia.Layout.Graph.Edge nextReverse = embedding.m2ON(next);
+			zaldaNia.Layout.Graph.Edge nextReverse = embedding.GetReverse(next);
 			mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
 			// Walks the face cyclically until an in-edge of the crossing is reached. If the next
 			// crossed edge was passed on the way, the other in-edge is taken so the path stays on
@@ -582,7 +582,7 @@ namespace W3
 			zaldaNia.Layout.Graph.Edge found = cursor.Current;
 			if(passedNext)
 			{
-				if(found == (System.Object) inEdges.First || embedding.m2ON(found) == (System.Object) inEdges.First)
+				if(found == (System.Object) inEdges.First || embedding.GetReverse(found) == (System.Object) inEdges.First)
 				{
 					return inEdges.Last;
 				}
@@ -617,11 +617,11 @@ namespace W3
 			{
 				if(start != null)
 				{
-					commonFace = embedding.S2OA(start);
+					commonFace = embedding.GetFace(start);
 				}
 				else
 				{
-					commonFace = embedding.S2OA(stop);
+					commonFace = embedding.GetFace(stop);
 				}
 			}
 			else
@@ -637,7 +637,7 @@ namespace W3
 				{
 					if(outEdge != (System.Object) edge)
 					{
-						faces.Add(embedding.S2OA(outEdge));
+						faces.Add(embedding.GetFace(outEdge));
 					}
 				}
 				foreach (Face face in faces)
@@ -646,7 +646,7 @@ namespace W3
 					{
 						if(faceEdge.Target == (System.Object) other)
 						{
-							commonFace = embedding.S2OA(faceEdge);
+							commonFace = embedding.GetFace(faceEdge);
 						}
 					}
 				}

@@ -10,6 +10,11 @@ namespace zaldaNia.Analysis
 
   public partial class LayoutGraphAlgorithms
   {
+    /// <summary>Whether the directed graph has no cycle (a topological order exists).</summary>
+    public static bool IsAcyclic(LayoutGraph graph) => TopologicalSorting.IsAcyclic(graph, new int[graph.Nodes.Count]);
+
+    public static bool HasCycle(LayoutGraph graph) => !IsAcyclic(graph);
+
     internal partial class Intersection
     {
     }

@@ -27,10 +27,10 @@ namespace zaldaNia.Layout
     TEdge Edge(zaldaNia.Layout.Graph.Edge edge);
 
     /// <summary>The caller's item for the source node of the caller's edge.</summary>
-    TNode ANou(TEdge edge);
+    TNode Source(TEdge edge);
 
     /// <summary>The caller's item for the target node of the caller's edge.</summary>
-    TNode MNoR(TEdge edge);
+    TNode Target(TEdge edge);
 
     /// <summary>The caller's nodes.</summary>
     System.Collections.Generic.IReadOnlyList<TNode> Nodes { get; }

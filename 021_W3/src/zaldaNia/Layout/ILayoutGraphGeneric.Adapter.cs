@@ -77,9 +77,5 @@ namespace zaldaNia.Layout
       public bool IsGroupNode(zaldaNia.Layout.Graph.Node node) => inner.IsGroupNode(node);
 
       public IEnumerable<zaldaNia.Layout.Graph.Node> ChildrenOf(zaldaNia.Layout.Graph.Node node) => inner.GetChildren(node);
-
-      public zaldaNia.Layout.Graph.Node ANou(zaldaNia.Layout.Graph.Edge edge) => edge.Source;
-
-      public zaldaNia.Layout.Graph.Node MNoR(zaldaNia.Layout.Graph.Edge edge) => edge.Target;
     }
 }

@@ -154,12 +154,12 @@ namespace zaldaNia.Layout {
 				// The comparison is looked up per source node and applied to the two edges' mapped
 				// nodes. A node without a comparison treats all its edges as equal.
 				return new ItemMapping<TNode, Comparison<TEdge>>(null) {
-					MapperFunction = n => (e1, e2) => nodeComparisons[n]?.Invoke(graph.MNoR(e1), graph.MNoR(e2)) ?? 0
+					MapperFunction = n => (e1, e2) => nodeComparisons[n]?.Invoke(graph.Target(e1), graph.Target(e2)) ?? 0
 				};
 			}
 			IMapper<TNode, IComparable> nodeComparables = targetNodeComparables?.CreateMapping();
 			if (nodeComparables != null) {
-				return CreateComparisonMapping(e => nodeComparables[graph.MNoR(e)]);
+				return CreateComparisonMapping(e => nodeComparables[graph.Target(e)]);
 			}
 			return null;
 		}

@@ -10,7 +10,7 @@ namespace zaldaNia.Utils
   /// A doubly linked list whose elements are stored in <see cref="ListCell{T}"/>s, so that
   /// cells can be kept by callers and removed, moved or inserted around in constant time.
   /// </summary>
-  public class YList<T> : ILinkedItemEnumerable<T>, IReadOnlyList<T>
+  public class YList<T> : ILinkedItemEnumerable<T>, IReadOnlyList<T>, IList<T>
   {
     private ListCell<T> firstCell;
     private ListCell<T> lastCell;
@@ -453,6 +453,15 @@ namespace zaldaNia.Utils
     }
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+    // Callers hand the list on where a plain IList is taken.
+    bool ICollection<T>.IsReadOnly => false;
+
+    void ICollection<T>.Add(T item) => AddLast(item);
+
+    void IList<T>.RemoveAt(int index) => RemoveAt(index);
+
+    void ICollection<T>.CopyTo(T[] array, int arrayIndex) => ToArray().CopyTo(array, arrayIndex);
 
     public override string ToString() => "[" + string.Join(", ", this) + "]";
 

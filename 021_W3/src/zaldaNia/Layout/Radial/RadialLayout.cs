@@ -976,14 +976,14 @@ namespace zaldaNia.Layout.Radial
 		/// NodeLabelSpacing between labels. A ray label moves outward past the node for leaves and
 		/// inward for nodes that have children.
 		/// </summary>
-		private void PlaceNodeLabels(zaldaNia.Layout.Graph.LayoutGraph graph, W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
+		private void PlaceNodeLabels(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
 		{
 			if (!lW6t()) {
 				return;
 			}
 			W3.FXwh direction;
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.Next) {
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.iWsU item=cell.Info;
 					if (item is W3.RWBo) {
 						zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
@@ -1275,7 +1275,7 @@ namespace zaldaNia.Layout.Radial
 		/// each other. Each round assigns sectors from the current radii and then recomputes the
 		/// radii from those sectors.
 		/// </summary>
-		private void AssignCoordinates(zaldaNia.Layout.Graph.LayoutGraph graph, W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
+		private void AssignCoordinates(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
 		{
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems=graph.CreateNodeDataMap<W3.RWBo>();
 			
@@ -1300,29 +1300,29 @@ namespace zaldaNia.Layout.Radial
 		/// Pushes Dendrogram circles outward so that consecutive circles are at least the average
 		/// spacing of the outermost radius apart. Radii only grow here, never shrink.
 		/// </summary>
-		private void SpreadDendrogramCircles(W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, LabelInfo> labelInfos)
+		private void SpreadDendrogramCircles(W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, LabelInfo> labelInfos)
 		{
 			// This divides by zero when there is only one layer; the resulting infinite value is
 			// only used when a previous layer exists.
-			double averageDistance=layers[layers.Length - 1].XWZS() / (layers.Length - 1);
+			double averageDistance=layers[layers.Length - 1].GetRadius() / (layers.Length - 1);
 			
-			W3.TWZQ previousLayer=null;
+			W3.RadialCircle previousLayer=null;
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
-				W3.TWZQ layer=layers[layerIndex];
-				double radius=layer.XWZS();
+				W3.RadialCircle layer=layers[layerIndex];
+				double radius=layer.GetRadius();
 				if (previousLayer!=null) {
 					double labelSpace=GetLabelSpace(layers, labelInfos, layerIndex);
 					
 					double minimumDistance=System.Math.Max(MinimumLayerDistance,LayerSpacing);
 					
-					double requiredDistance=layer.dWZj() + previousLayer.dWZj() + System.Math.Max(dNio(), labelSpace);
+					double requiredDistance=layer.GetRingOffset() + previousLayer.GetRingOffset() + System.Math.Max(dNio(), labelSpace);
 					
 					double distance=System.Math.Max(minimumDistance,requiredDistance);
 					
-					double previousRadius=previousLayer.XWZS();
+					double previousRadius=previousLayer.GetRadius();
 					
 					if (previousRadius + System.Math.Max(distance,averageDistance) > radius) {
-						layer.wWZD(RoundRadius(previousRadius + System.Math.Max(distance,averageDistance)));
+						layer.SetRadius(RoundRadius(previousRadius + System.Math.Max(distance,averageDistance)));
 					}
 				}
 				previousLayer=layer;
@@ -1334,7 +1334,7 @@ namespace zaldaNia.Layout.Radial
 		/// the child's sector end. Among such candidates the nearest one in the same component is
 		/// preferred.
 		/// </summary>
-		private void AssignBundleParents(zaldaNia.Layout.Graph.LayoutGraph graph, W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems)
+		private void AssignBundleParents(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems)
 		{
 			if (bundlingEnabled) {
 				System.Collections.Generic.Dictionary<int,zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>> nodesByLayer=new System.Collections.Generic.Dictionary<int,zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>>();
@@ -1343,7 +1343,7 @@ namespace zaldaNia.Layout.Radial
 
 				int maximumLayer=int.MinValue;
 				for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
-					for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.Next) {
+					for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 						W3.iWsU item=cell.Info;
 						if (item is W3.RWBo) {
 							zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
@@ -1412,18 +1412,18 @@ namespace zaldaNia.Layout.Radial
 		/// attaching to parents needs every dummy list filled, and untangling needs the finished
 		/// tree.
 		/// </summary>
-		private void BuildSectorTree(zaldaNia.Layout.Graph.LayoutGraph graph, W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies)
+		private void BuildSectorTree(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies)
 		{
-			W3.iWsU root=layers[0].qWZJ().Info;
+			W3.iWsU root=layers[0].GetFirstCell().Info;
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
-				W3.TWZQ layer=layers[layerIndex];
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.qWZJ(); cell!=null; cell=cell.Next) {
+				W3.RadialCircle layer=layers[layerIndex];
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.iWsU item=cell.Info;
 					if (item is W3.RWBo) {
 						W3.RWBo nodeItem=(W3.RWBo)item;
 						nodeItem.fWsc=xW68(graph, nodeItem.OWBG());
 						nodeItems[nodeItem.OWBG()]=nodeItem;
-						layer.YWZw(System.Math.Max(layer.dWZj(), nodeItem.fWsc / 2d));
+						layer.SetRingOffset(System.Math.Max(layer.GetRingOffset(), nodeItem.fWsc / 2d));
 					}  else if (item is W3.KWsD) {
 						W3.KWsD dummy=(W3.KWsD)item;
 						zaldaNia.Utils.YList<W3.iWsU> dummies=edgeDummies[dummy.gWsj()];
@@ -1464,10 +1464,10 @@ namespace zaldaNia.Layout.Radial
 		/// it, or the root when there is none. If that parent lies more than one layer up, the
 		/// edge's dummies are threaded between them so each tree step spans exactly one layer.
 		/// </summary>
-		private void AttachToParents(W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies, W3.iWsU root)
+		private void AttachToParents(W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies, W3.iWsU root)
 		{
 			for (int layerIndex=1; layerIndex < layers.Length; layerIndex++) {
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.Next) {
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.iWsU item=cell.Info;
 					if (item is W3.RWBo) {
 						W3.RWBo nodeItem=(W3.RWBo)item;
@@ -1551,16 +1551,16 @@ namespace zaldaNia.Layout.Radial
 		/// position nearest the midpoint. Children below the split go to previous and the rest to
 		/// current.
 		/// </summary>
-		private void UntangleChildren(W3.TWZQ[] layers)
+		private void UntangleChildren(W3.RadialCircle[] layers)
 		{
-			layers[0].qWZJ().Info.DWs9();
+			layers[0].GetFirstCell().Info.DWs9();
 			for (int layerIndex=1; layerIndex < layers.Length; layerIndex++) {
-				W3.TWZQ layer = layers[layerIndex];
+				W3.RadialCircle layer = layers[layerIndex];
 				zaldaNia.Utils.ListCell<W3.iWsU> previousCell=null;
 				W3.iWsU previous=null;
 				int previousFirst=-1;
 				int previousLast=-1;
-				zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.qWZJ();
+				zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.GetFirstCell();
 				while(cell!=null) {
 					W3.iWsU current=cell.Info;
 					if (!current.CWsa()) {
@@ -1706,23 +1706,23 @@ namespace zaldaNia.Layout.Radial
 		/// bottom-up pass must finish before the top-down pass, because the second pass reads the
 		/// aWsk totals that the first pass fills in.
 		/// </summary>
-		private void AssignSectors(W3.TWZQ[] layers)
+		private void AssignSectors(W3.RadialCircle[] layers)
 		{
 			ResetSectorData(layers);
-			W3.iWsU root=layers[0].qWZJ().Info;
+			W3.iWsU root=layers[0].GetFirstCell().Info;
 			root.uWst=0.0d;
 			root.MWsq=6.283185307179586d;
 			root.oWsV=6.283185307179586d;
 			for (int layerIndex=layers.Length - 1; layerIndex > 0; layerIndex--) {
-				double radius=layers[layerIndex].XWZS();
-				double nextRadius=layerIndex < layers.Length - 1 ? layers[layerIndex + 1].XWZS() : radius;
+				double radius=layers[layerIndex].GetRadius();
+				double nextRadius=layerIndex < layers.Length - 1 ? layers[layerIndex + 1].GetRadius() : radius;
 
 				double maximumAngle=MaximumChildSectorAngle / 180d * 3.141592653589793d;
 
 				// Reduces the child sector limit by the angle a chord of maximumAngle subtends
 				// when seen from the parent's inner radius.
 				double limitedAngle=maximumAngle - 2d * System.Math.Asin(radius / nextRadius * System.Math.Sin(maximumAngle / 2d));
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.Next) {
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.iWsU item=cell.Info;
 					item.hWsh=item.fWsc / radius;
 					item.oWsV=item.hWsh;
@@ -1760,14 +1760,14 @@ namespace zaldaNia.Layout.Radial
 					if (item.eWsZ!=null) {
 						// Adds this item's arc length on its own circle to the parent's required
 						// child width, which is consumed when the parent's children are laid out.
-						item.eWsZ.aWsk+=layers[layerIndex].XWZS() * item.hWsh;
+						item.eWsZ.aWsk+=layers[layerIndex].GetRadius() * item.hWsh;
 					}
 				}
 			}
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
-				double radius=layers[layerIndex].XWZS();
-				double nextRadius=layerIndex < layers.Length - 1 ? layers[layerIndex + 1].XWZS() : radius;
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.Next) {
+				double radius=layers[layerIndex].GetRadius();
+				double nextRadius=layerIndex < layers.Length - 1 ? layers[layerIndex + 1].GetRadius() : radius;
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.iWsU parent=cell.Info;
 					if (parent.CWsa()) {
 						double requiredAngle=parent.aWsk / nextRadius;
@@ -1873,10 +1873,10 @@ namespace zaldaNia.Layout.Radial
 			return MinimumSectorDistance > 0d && LayeringStrategy==RadialLayeringStrategy.Dendrogram;
 		}
 
-		private void ResetSectorData(W3.TWZQ[] layers)
+		private void ResetSectorData(W3.RadialCircle[] layers)
 		{
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.Next) {
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					cell.Info.kWsH();
 				}
 			}
@@ -1889,24 +1889,24 @@ namespace zaldaNia.Layout.Radial
 		/// children fit their sector. The order is significant: layer i+1's preliminary radius is
 		/// written here and then read back as the starting value on the next pass.
 		/// </summary>
-		private void AssignRadii(W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
+		private void AssignRadii(W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
 		{
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
-				double radius=layers[layerIndex].XWZS();
+				double radius=layers[layerIndex].GetRadius();
 				if (layerIndex > 0) {
 					double labelSpace=GetLabelSpace(layers, labelInfos, layerIndex);
 					double distance=System.Math.Max(MinimumLayerDistance, LayerSpacing);
-					distance=System.Math.Max(distance,layers[layerIndex - 1].dWZj() + layers[layerIndex].dWZj() + System.Math.Max(dNio(), labelSpace));
-					radius=System.Math.Max(radius,layers[layerIndex - 1].XWZS() + distance);
+					distance=System.Math.Max(distance,layers[layerIndex - 1].GetRingOffset() + layers[layerIndex].GetRingOffset() + System.Math.Max(dNio(), labelSpace));
+					radius=System.Math.Max(radius,layers[layerIndex - 1].GetRadius() + distance);
 				}
 				radius=RoundRadius(radius);
-				layers[layerIndex].wWZD(radius);
+				layers[layerIndex].SetRadius(radius);
 				if (layerIndex < layers.Length - 1) {
 					// The 0.0001 nudge together with rounding makes the first guess for the next
 					// radius at least one LayerSpacing step beyond this one whenever spacing is
 					// positive.
 					double nextRadius=RoundRadius(radius + 0.0001d);
-					for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.Next) {
+					for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 						W3.iWsU parent=cell.Info;
 						if (parent.CWsa()) {
 							double childWidth=0d;
@@ -1931,7 +1931,7 @@ namespace zaldaNia.Layout.Radial
 							}
 						}
 					}
-					layers[layerIndex + 1].wWZD(nextRadius);
+					layers[layerIndex + 1].SetRadius(nextRadius);
 				}
 			}
 		}
@@ -1941,7 +1941,7 @@ namespace zaldaNia.Layout.Radial
 		/// layerIndex. The outermost layer gets none because its labels point outward into free
 		/// space. Layer 1 also adds the center layer's label extent.
 		/// </summary>
-		private double GetLabelSpace(W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos, int layerIndex)
+		private double GetLabelSpace(W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos, int layerIndex)
 		{
 			double labelSpace=0d;
 			if (lW6t() && layerIndex!=layers.Length - 1) {
@@ -1953,10 +1953,10 @@ namespace zaldaNia.Layout.Radial
 			return labelSpace;
 		}
 
-		private double GetMaximumLabelExtent(W3.TWZQ layer, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
+		private double GetMaximumLabelExtent(W3.RadialCircle layer, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
 		{
 			double maximumExtent=0d;
-			for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.qWZJ(); cell!=null; cell=cell.Next) {
+			for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.GetFirstCell(); cell!=null; cell=cell.Next) {
 				W3.iWsU item=cell.Info;
 				if (item is W3.RWBo) {
 					zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
@@ -2037,12 +2037,12 @@ namespace zaldaNia.Layout.Radial
 			return angle + (System.Math.Sin(remainingAngle) - parentRadius * factor * angle) / (System.Math.Cos(remainingAngle) / 2d + factor * parentRadius);
 		}
 		
-		private void PlaceNodesAndEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies)
+		private void PlaceNodesAndEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies)
 		{
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, NodePlacementResult> placementResults=graph.Context.GetItemData<NodePlacementResult>(NodePlacementResultDataKey);
 			
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].qWZJ(); cell!=null; cell=cell.Next) {
+				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.iWsU item=cell.Info;
 					if (item is W3.RWBo) {
 						PlaceNode(layers, (W3.RWBo)item, placementResults);
@@ -2061,11 +2061,11 @@ namespace zaldaNia.Layout.Radial
 		/// Places the node centre at its angle on its layer's circle. Angle 0 points along +Y and
 		/// angles increase toward +X, as J5cx computes.
 		/// </summary>
-		private void PlaceNode(W3.TWZQ[] layers, W3.RWBo nodeItem, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,NodePlacementResult> placementResults)
+		private void PlaceNode(W3.RadialCircle[] layers, W3.RWBo nodeItem, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,NodePlacementResult> placementResults)
 		{
 			zaldaNia.Layout.Graph.Node node=nodeItem.OWBG();
 
-			double radius=layers[nodeItem.iWsF].XWZS();
+			double radius=layers[nodeItem.iWsF].GetRadius();
 
 			double angle=nodeItem.GWsn();
 
@@ -2095,21 +2095,21 @@ namespace zaldaNia.Layout.Radial
 		/// if that lies within its share of the free range; otherwise it goes to whichever end
 		/// deviates less.
 		/// </summary>
-		private void PlaceDummy(W3.TWZQ[] layers, zaldaNia.Utils.ListCell<W3.iWsU> dummyCell)
+		private void PlaceDummy(W3.RadialCircle[] layers, zaldaNia.Utils.ListCell<W3.iWsU> dummyCell)
 		{
 			W3.KWsD dummy=(W3.KWsD)dummyCell.Info;
 
 			dummy.OWsJ(layers);
-			W3.TWZQ layer=layers[dummy.iWsF];
+			W3.RadialCircle layer=layers[dummy.iWsF];
 
-			double radius=layers[dummy.iWsF].XWZS();
+			double radius=layers[dummy.iWsF].GetRadius();
 
 			zaldaNia.Utils.ListCell<W3.iWsU> predecessorCell=null;
 
 			zaldaNia.Utils.ListCell<W3.iWsU> successorCell=null;
 			int dummyCount=1;
 
-			zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.DWZU(dummyCell);
+			zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.GetCyclicPredecessor(dummyCell);
 			while(cell!=null && cell!=dummyCell){
 				W3.iWsU item=cell.Info;
 				if (item.MWsq > 0d) {
@@ -2120,9 +2120,9 @@ namespace zaldaNia.Layout.Radial
 					((W3.KWsD)item).OWsJ(layers);
 				}
 				dummyCount++;
-				cell=layer.DWZU(cell);
+				cell=layer.GetCyclicPredecessor(cell);
 			}
-			cell=layer.TWZv(dummyCell);
+			cell=layer.GetCyclicSuccessor(dummyCell);
 			while(cell!=null && cell!=dummyCell){
 				W3.iWsU item=cell.Info;
 				if (item.MWsq > 0d) {
@@ -2133,7 +2133,7 @@ namespace zaldaNia.Layout.Radial
 					((W3.KWsD)item).OWsJ(layers);
 				}
 				dummyCount++;
-				cell=layer.TWZv(cell);
+				cell=layer.GetCyclicSuccessor(cell);
 			}
 			W3.iWsU predecessor=predecessorCell.Info;
 
@@ -2170,8 +2170,8 @@ namespace zaldaNia.Layout.Radial
 			if (dummyCount > 1 && freeAngle < edgeSpacing * (dummyCount - 1)) {
 				edgeSpacing=freeAngle / (dummyCount - 1);
 			}
-			zaldaNia.Utils.ListCell<W3.iWsU> forwardCell=layer.TWZv(predecessorCell);
-			zaldaNia.Utils.ListCell<W3.iWsU> backwardCell=layer.DWZU(successorCell);
+			zaldaNia.Utils.ListCell<W3.iWsU> forwardCell=layer.GetCyclicSuccessor(predecessorCell);
+			zaldaNia.Utils.ListCell<W3.iWsU> backwardCell=layer.GetCyclicPredecessor(successorCell);
 			while(dummyCount > 0) {
 				W3.KWsD forwardDummy=(W3.KWsD)forwardCell.Info;
 
@@ -2210,7 +2210,7 @@ namespace zaldaNia.Layout.Radial
 					freeAngle-=RadialLayout.X5c3.K5cY(rangeStart, nextStart, true);
 					rangeStart=nextStart;
 					dummyCount--;
-					forwardCell=layer.TWZv(forwardCell);
+					forwardCell=layer.GetCyclicSuccessor(forwardCell);
 				}  else {
 					double forwardDeviationToLimit=RadialLayout.X5c3.K5cY(forwardLimit, forwardAngle, true);
 
@@ -2239,7 +2239,7 @@ namespace zaldaNia.Layout.Radial
 						freeAngle-=RadialLayout.X5c3.K5cY(nextEnd, rangeEnd, true);
 						rangeEnd=nextEnd;
 						dummyCount--;
-						backwardCell=layer.DWZU(backwardCell);
+						backwardCell=layer.GetCyclicPredecessor(backwardCell);
 					}  else {
 						double backwardDeviationToLimit=RadialLayout.X5c3.K5cY(backwardAngle, backwardLimit, true);
 
@@ -2262,7 +2262,7 @@ namespace zaldaNia.Layout.Radial
 							freeAngle-=RadialLayout.X5c3.K5cY(rangeStart, nextStart, true);
 							rangeStart=nextStart;
 							dummyCount--;
-							forwardCell=layer.TWZv(forwardCell);
+							forwardCell=layer.GetCyclicSuccessor(forwardCell);
 						}  else {
 							backwardDummy.uWst=backwardPosition - 5.0E-5;
 							backwardDummy.MWsq=0.0001d;
@@ -2272,14 +2272,14 @@ namespace zaldaNia.Layout.Radial
 							freeAngle-=RadialLayout.X5c3.K5cY(nextEnd, rangeEnd, true);
 							rangeEnd=nextEnd;
 							dummyCount--;
-							backwardCell=layer.DWZU(backwardCell);
+							backwardCell=layer.GetCyclicPredecessor(backwardCell);
 						}
 					}
 				}
 			}
 		}
 
-		private void RouteEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.TWZQ[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies)
+		private void RouteEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies)
 		{
 			zaldaNia.Layout.Graph.LayoutAbortController abortController=graph.Context.LayoutAbortController;
 			int checkCountdown=50;

@@ -99,9 +99,9 @@ namespace zaldaNia.Layout.Router
       EdgeRouterScope GetScope(TEdge edge)
       {
         EdgeRouterScope scope = EWG3(edgeSet, edge);
-        TNode source = graph.ANou(edge);
+        TNode source = graph.Source(edge);
         scope = Combine(EWG3(nodeSet, source), scope);
-        TNode target = graph.MNoR(edge);
+        TNode target = graph.Target(edge);
         scope = Combine(EWG3(nodeSet, target), scope);
         if (edgeScopes != null)
         {

@@ -116,7 +116,7 @@ namespace zaldaNia.Layout.Router
       {
         // This reads the node set for both endpoints without a null check, unlike
         // EdgeRouterScopeData.
-        if ((edgeSet == null || !edgeSet[edge]) && (nodeSet == null || (!nodeSet[graph.ANou(edge)] && !nodeSet[graph.MNoR(edge)])))
+        if ((edgeSet == null || !edgeSet[edge]) && (nodeSet == null || (!nodeSet[graph.Source(edge)] && !nodeSet[graph.Target(edge)])))
         {
           return LWGo().Invoke();
         }

@@ -274,7 +274,7 @@ namespace zaldaNia.Layout.SeriesParallel
 
         internal bool aW2p(LayoutGraph graph)
         {
-            W3.FWgj context = new W3.FWgj(graph, this);
+            W3.SeriesParallelLayoutContext context = new W3.SeriesParallelLayoutContext(graph, this);
             W3.lWdJ reducer = new W3.lWdJ(graph, context);
 
             var graphContext = new W3.uUh(graph);
@@ -289,7 +289,7 @@ namespace zaldaNia.Layout.SeriesParallel
             reducer.WWda(graph);
             reducer.TWW2();
 
-            context.GWgU();
+            context.Cleanup();
             return result;
         }
 
@@ -399,11 +399,11 @@ namespace zaldaNia.Layout.SeriesParallel
                 }
             }
 
-            var context = new W3.FWgj(graph, this);
+            var context = new W3.SeriesParallelLayoutContext(graph, this);
             GetNonSeriesParallelRoutingStage().hW2a(context);
             GetNonSeriesParallelLabelingStage().WWWf(context);
 
-            W3.lWdJ reducer = context.YW7m();
+            W3.lWdJ reducer = context.GetDecomposition();
 
             var decomposition = new LayoutGraph();
             // If the graph is not series-parallel, the registered graph context and the reducer's
@@ -468,7 +468,7 @@ namespace zaldaNia.Layout.SeriesParallel
                 }
 
 
-                context.GWgU();
+                context.Cleanup();
                 nodeLayouters = null;
 
                 // Only the entry and exit nodes created above are removed here. Their edges go
@@ -489,9 +489,9 @@ namespace zaldaNia.Layout.SeriesParallel
         /// Helper nodes are removed only after the routes have been merged into the stored edges,
         /// because their removal also deletes the helper edges that carried those routes.
         /// </summary>
-        private static void RemoveHelperNodes(LayoutGraph graph, W3.FWgj context)
+        private static void RemoveHelperNodes(LayoutGraph graph, W3.SeriesParallelLayoutContext context)
         {
-            var helperNodes = context.kWgf();
+            var helperNodes = context.GetNodeData();
             var nodesToRemove = new YList<Node>();
             foreach (Node node in graph.Nodes)
             {
@@ -507,18 +507,18 @@ namespace zaldaNia.Layout.SeriesParallel
             }
         }
 
-        private void LayoutDecomposition(Node root, W3.FWgj context)
+        private void LayoutDecomposition(Node root, W3.SeriesParallelLayoutContext context)
         {
             Node[] order = GetLayoutOrder(root);
 
-            W3.lWdJ splitNodes = context.YW7m();
+            W3.lWdJ splitNodes = context.GetDecomposition();
             splitNodes.EWdC();
 
             SortOutEdges(context);
 
             splitNodes.eWd4();
 
-            foreach (Edge edge in context.vWgp().Edges)
+            foreach (Edge edge in context.GetGraph().Edges)
             {
 
                 edge.nXXc();
@@ -529,7 +529,7 @@ namespace zaldaNia.Layout.SeriesParallel
                 Node node = order[i];
                 PrepareChildren(node, context);
                 W3.UWXT result = LayoutNode(node, context);
-                context.jWgv(node, result);
+                context.SetNodeShape(node, result);
                 FinishChildren(node, context);
             }
 
@@ -544,11 +544,11 @@ namespace zaldaNia.Layout.SeriesParallel
                     // A non-root node is reached through a single incoming tree edge, and its
                     // source is the parent whose offset is inherited.
                     Node pre = nd.YX3r.Source;
-                    W3.UWXT parentInfo = context.XWgT(pre);
+                    W3.UWXT parentInfo = context.CreateDefaultSubtreeShape(pre);
                     dx = parentInfo.dWX6();
                     dy = parentInfo.qWX4();
                 }
-                W3.UWXT result = context.XWgT(nd);
+                W3.UWXT result = context.CreateDefaultSubtreeShape(nd);
 
                 result.QWXB(result.dWX6() + dx);
                 result.kWXz(result.qWX4() + dy);
@@ -557,22 +557,22 @@ namespace zaldaNia.Layout.SeriesParallel
             }
         }
 
-        private static void SortOutEdges(W3.FWgj context)
+        private static void SortOutEdges(W3.SeriesParallelLayoutContext context)
         {
-            LayoutGraph decomposition = context.vWgp();
+            LayoutGraph decomposition = context.GetGraph();
             foreach (Node node in decomposition.Nodes)
             {
-                Comparison<Edge> comparison = context.tWgb(node);
+                Comparison<Edge> comparison = context.GetOutEdgeComparison(node);
                 if (comparison != null)
                 {
                     // The comparison is applied to the edges mapped from the decomposition edges,
                     // so the user's comparison sees edges of the original graph.
-                    node.SortOutEdges((o1, o2) => comparison(context.NWgw(o1), context.NWgw(o2)));
+                    node.SortOutEdges((o1, o2) => comparison(context.ResolveEdge(o1), context.ResolveEdge(o2)));
                 }
             }
         }
 
-        private void PlaceLabels(LayoutGraph graph, W3.FWgj context)
+        private void PlaceLabels(LayoutGraph graph, W3.SeriesParallelLayoutContext context)
         {
             PlaceNodeLabels(graph, graph.Nodes);
             PlaceEdgeLabels(graph, context);
@@ -605,7 +605,7 @@ namespace zaldaNia.Layout.SeriesParallel
         }
 
 
-        private void PlaceEdgeLabels(LayoutGraph graph, W3.FWgj context)
+        private void PlaceEdgeLabels(LayoutGraph graph, W3.SeriesParallelLayoutContext context)
         {
             IMapper<Edge, W3.EQJ[]> labelMap = graph.Context.GetItemData(W3.IQZ.jiJ);
             if (labelMap != null)
@@ -637,7 +637,7 @@ namespace zaldaNia.Layout.SeriesParallel
                             }
                             // Each edge label is passed on after it is placed, so the later steps
                             // see its final location.
-                            context.aWgs().WOs(graph, label);
+                            context.GetLayoutHelper().WOs(graph, label);
                         }
                     }
                 }
@@ -649,12 +649,12 @@ namespace zaldaNia.Layout.SeriesParallel
         /// FinishChildren later subtracts the values the parent assigned, so the child is left with
         /// values relative to its parent.
         /// </summary>
-        private void PrepareChildren(Node node, W3.FWgj context)
+        private void PrepareChildren(Node node, W3.SeriesParallelLayoutContext context)
         {
             for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
             {
                 Node child = edge.Target;
-                W3.UWXT childInfo = context.XWgT(child);
+                W3.UWXT childInfo = context.CreateDefaultSubtreeShape(child);
                 // Children with no recorded layout result are skipped.
                 if (childInfo != null)
                 {
@@ -664,12 +664,12 @@ namespace zaldaNia.Layout.SeriesParallel
             }
         }
 
-        private void FinishChildren(Node node, W3.FWgj context)
+        private void FinishChildren(Node node, W3.SeriesParallelLayoutContext context)
         {
             for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
             {
                 Node child = edge.Target;
-                W3.UWXT childInfo = context.XWgT(child);
+                W3.UWXT childInfo = context.CreateDefaultSubtreeShape(child);
                 if (childInfo != null)
                 {
                     childInfo.QWXB(childInfo.aW5L() - childInfo.dWX6());
@@ -678,13 +678,13 @@ namespace zaldaNia.Layout.SeriesParallel
             }
         }
 
-        private void ApplyOffset(Node decompositionNode, double dx, double dy, W3.FWgj context)
+        private void ApplyOffset(Node decompositionNode, double dx, double dy, W3.SeriesParallelLayoutContext context)
         {
-            W3.UWXT layoutInfo = context.XWgT(decompositionNode);
+            W3.UWXT layoutInfo = context.CreateDefaultSubtreeShape(decompositionNode);
             layoutInfo.BWXq(dx, dy);
 
-            IMapper<Edge, W3.EQJ[]> mapper = context.vWgp().Context.GetItemData(W3.IQZ.jiJ);
-            var nodesMap = context.kWgf();
+            IMapper<Edge, W3.EQJ[]> mapper = context.GetGraph().Context.GetItemData(W3.IQZ.jiJ);
+            var nodesMap = context.GetNodeData();
             foreach (Node node in layoutInfo.OW5W())
             {
                 // Only nodes recorded as helpers are processed. Their incoming and outgoing routes
@@ -741,12 +741,12 @@ namespace zaldaNia.Layout.SeriesParallel
             }
         }
 
-        private W3.UWXT LayoutNode(Node node, W3.FWgj context)
+        private W3.UWXT LayoutNode(Node node, W3.SeriesParallelLayoutContext context)
         {
             // The abort controller is checked once per decomposition node, so a long layout can be
             // stopped between nodes.
             abortController.Check();
-            W3.oWWk layouter = GetNodeLayouter(node, context.YW7m());
+            W3.oWWk layouter = GetNodeLayouter(node, context.GetDecomposition());
             return layouter.HNG5(node, context);
         }
 

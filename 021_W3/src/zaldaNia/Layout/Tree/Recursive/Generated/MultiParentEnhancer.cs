@@ -9,7 +9,7 @@ using zaldaNia.Layout.Tree;
 using zaldaNia.Utils;
 using SubtreeShape = zaldaNia.Layout.Tree.TreeLayout.SubtreeShape;
 
-using static zaldaNia.Layout.Graph.LayoutGraphAlgorithms;
+using static zaldaNia.Analysis.LayoutGraphAlgorithms;
 
 namespace zaldaNia.Layout.Tree.Recursive.Generated
 {
