@@ -11,7 +11,10 @@ internal static partial class BlockExportHelper
         public double GetMaxY() => MaxY;
         public double GetWidth() => MaxX - MinX;
         public double GetHeight() => MaxY - MinY;
-    }
+    
+        /// <summary>The box as the assistant tools write it into their JSON answers.</summary>
+        public object ToSerializable() => new { minX = MinX, minY = MinY, maxX = MaxX, maxY = MaxY };
+}
 
     private sealed partial class Entity2
     {
@@ -24,4 +27,8 @@ internal static partial class BlockExportHelper
         public int StartIndex = -1;
         public int EndIndex = -1;
     }
+
+    /// <summary>A context on the open project's working database.</summary>
+    internal static jalnenex.workingdb.WorkingDbModel CreateContext() =>
+        new jalnenex.workingdb.WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
 }

@@ -18,4 +18,31 @@ internal static partial class GridLabelCatalog
             yield return (bounds.GetMinX(), bounds.GetMinY() - gap - step * stepY, StringLookup.LookupString(735299503));
         }
     }
+
+    /// <summary>Boxes that overlap or touch are merged into their union until none do, so the model content reads as a few areas.</summary>
+    public static List<BlockExportHelper.BoundingBox> MergeOverlapping(List<BlockExportHelper.BoundingBox> boxes)
+    {
+        var merged = new List<BlockExportHelper.BoundingBox>(boxes);
+        bool changed = true;
+        while (changed)
+        {
+            changed = false;
+            for (int i = 0; i < merged.Count && !changed; i++)
+            {
+                for (int j = i + 1; j < merged.Count; j++)
+                {
+                    var a = merged[i];
+                    var b = merged[j];
+                    if (a.GetMinX() <= b.GetMaxX() && b.GetMinX() <= a.GetMaxX() && a.GetMinY() <= b.GetMaxY() && b.GetMinY() <= a.GetMaxY())
+                    {
+                        merged[i] = new BlockExportHelper.BoundingBox(Math.Min(a.GetMinX(), b.GetMinX()), Math.Min(a.GetMinY(), b.GetMinY()), Math.Max(a.GetMaxX(), b.GetMaxX()), Math.Max(a.GetMaxY(), b.GetMaxY()));
+                        merged.RemoveAt(j);
+                        changed = true;
+                        break;
+                    }
+                }
+            }
+        }
+        return merged;
+    }
 }

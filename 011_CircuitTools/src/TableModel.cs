@@ -203,4 +203,7 @@ internal static class TableModel
             this.frame = frame;
         }
     }
+
+    /// <summary>The title a report table is listed under: its report type.</summary>
+    internal static string ReportTitle(string reportType) => reportType;
 }
