@@ -1,8 +1,11 @@
-// Stand-in for Telerik UI for WPF: the tree list view (a grid that raises cell-edit and drop
-// events) and the multi-column combo box, on WPF's DataGrid and ComboBox.
+// Stand-in for Telerik UI for WPF: the tree list view (a grid that lists a tree depth-first and
+// raises cell-edit and drop events) and the multi-column combo box, on WPF's DataGrid and ComboBox.
 using System.Collections;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using Telerik.Windows.Controls.GridView;
@@ -17,11 +20,66 @@ namespace Telerik.Windows.Controls
     public class RadTreeListView : RadGridView
     {
         private Point? dragStart;
+        private IEnumerable roots;
+        private IEnumerable rows;
+        private readonly List<INotifyCollectionChanged> watched = new();
 
         public RadTreeListView()
         {
             AllowDrop = true;
         }
+
+        /// <summary>The first definition's ItemsSource binding names the property that holds an item's children.</summary>
+        public ObservableCollection<TreeListViewTableDefinition> ChildTableDefinitions { get; } = new();
+
+        /// <summary>
+        /// Given roots and a child definition, the grid lists every item depth-first, and lists
+        /// them again when any child collection changes.
+        /// </summary>
+        protected override void OnItemsSourceChanged(IEnumerable oldValue, IEnumerable newValue)
+        {
+            base.OnItemsSourceChanged(oldValue, newValue);
+            if (!ReferenceEquals(newValue, rows) && ChildPath != null)
+            {
+                roots = newValue;
+                ListRows();
+            }
+        }
+
+        private string ChildPath => (ChildTableDefinitions.FirstOrDefault()?.ItemsSource as Binding)?.Path?.Path;
+
+        private void ListRows()
+        {
+            foreach (var collection in watched)
+            {
+                collection.CollectionChanged -= OnChildrenChanged;
+            }
+            watched.Clear();
+            var list = new List<object>();
+            AddRows(roots, list);
+            rows = new ObservableCollection<object>(list);
+            SetCurrentValue(ItemsSourceProperty, rows);
+        }
+
+        private void AddRows(IEnumerable items, List<object> list)
+        {
+            if (items == null)
+            {
+                return;
+            }
+            if (items is INotifyCollectionChanged changing)
+            {
+                changing.CollectionChanged += OnChildrenChanged;
+                watched.Add(changing);
+            }
+            foreach (object item in items)
+            {
+                list.Add(item);
+                AddRows(item?.GetType().GetProperty(ChildPath)?.GetValue(item) as IEnumerable, list);
+            }
+        }
+
+        private void OnChildrenChanged(object sender, NotifyCollectionChangedEventArgs e) => ListRows();
 
         public new event EventHandler<GridViewBeginningEditRoutedEventArgs> BeginningEdit;
 
@@ -102,6 +160,12 @@ namespace Telerik.Windows.Controls
             }
             return element as DataGridRow;
         }
+    }
+
+    /// <summary>Names, through its ItemsSource binding, the property that holds a tree list item's children.</summary>
+    public class TreeListViewTableDefinition
+    {
+        public BindingBase ItemsSource { get; set; }
     }
 
     /// <summary>A combo box whose SelectionChanged hands the added and removed items.</summary>
