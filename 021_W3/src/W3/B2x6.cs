@@ -15,8 +15,8 @@ namespace W3
         /// <summary>
         /// The candidate start and target port arrays are passed separately for a single edge.
         /// </summary>
-        void DNiV(Edge edge, I2ef[] newCandidateStartPorts, I2ef[] newCandidateTargetPorts);
+        void DNiV(Edge edge, Face[] newCandidateStartPorts, Face[] newCandidateTargetPorts);
 
-        void TNip(Edge edge, I2ef[] newCandidateStartPorts, I2ef[] newCandidateTargetPorts);
+        void TNip(Edge edge, Face[] newCandidateStartPorts, Face[] newCandidateTargetPorts);
     }
 }

@@ -166,13 +166,13 @@ namespace W3
         /// Called after an edge is inserted: only the twin's direction is updated so that it
         /// mirrors the edge, and the face arguments are ignored.
         /// </summary>
-        public void DNiV(Edge edge, I2ef[] oldFaces, I2ef[] newFaces)
+        public void DNiV(Edge edge, Face[] oldFaces, Face[] newFaces)
         {
             int direction = edgeDirections[edge];
             edgeDirections[embedding.GetReverse(edge)] = ReverseDirection(direction);
         }
 
-        public void TNip(Edge edge, I2ef[] oldFaces, I2ef[] newFaces)
+        public void TNip(Edge edge, Face[] oldFaces, Face[] newFaces)
         {
         }
 
@@ -367,9 +367,9 @@ namespace W3
         private IMapper<Node, int> nodeLayers;
         private PlanarizationInfo baseEmbedding;
         private LayoutGraph originalGraph;
-        private IMapper<I2ef, IList<Node>> faceNodes;
-        private IMapper<I2ef, int> faceMinLayers;
-        private IMapper<I2ef, Node> faceNode;
+        private IMapper<Face, IList<Node>> faceNodes;
+        private IMapper<Face, int> faceMinLayers;
+        private IMapper<Face, Node> faceNode;
         private IMapper<Edge, Edge> originalEdges;
         private IMapper<Node, string> nodeLabels;
         private SpanningTreeData treeData;
@@ -431,12 +431,12 @@ namespace W3
             layerCount = ComputeLayers(nodeLayers, additionalEdges);
             faceMinLayers = baseEmbedding.CreateFaceMap<int>();
 
-            foreach (I2ef face in baseEmbedding.GetFaces())
+            foreach (Face face in baseEmbedding.GetFaces())
             {
                 int minLayer = Int32.MaxValue;
                 int maxLayer = 0;
 
-                foreach (Edge edge in face.A2eI())
+                foreach (Edge edge in face.GetEdges())
                 {
                     Node source = edge.Source;
                     Node target = edge.Target;
@@ -480,7 +480,7 @@ namespace W3
                 }
             }
 
-            foreach (I2ef face in baseEmbedding.GetFaces())
+            foreach (Face face in baseEmbedding.GetFaces())
             {
                 if (!(face.Equals(baseEmbedding.GetOuterFace())))
                 {
@@ -509,8 +509,8 @@ namespace W3
             {
                 Edge reverseEdge = baseEmbedding.GetReverse(edge);
 
-                I2ef face = baseEmbedding.GetFace(edge);
-                I2ef reverseFace = baseEmbedding.GetFace(reverseEdge);
+                Face face = baseEmbedding.GetFace(edge);
+                Face reverseFace = baseEmbedding.GetFace(reverseEdge);
 
                 // Faces without their own list fall back to the outer chains, with the left chain
                 // on the edge side and the right chain on the twin side.
@@ -566,12 +566,12 @@ namespace W3
             additionalEdges.Remove(initialEdge);
         }
 
-        protected void SetFaceNode(I2ef face, Node node)
+        protected void SetFaceNode(Face face, Node node)
         {
             faceNode[face] = node;
         }
 
-        protected Node GetFaceNode(I2ef face)
+        protected Node GetFaceNode(Face face)
         {
             return faceNode[face];
         }
@@ -622,7 +622,7 @@ namespace W3
             return nodeLabels[node];
         }
 
-        protected internal int GetFaceMinLayer(I2ef face)
+        protected internal int GetFaceMinLayer(Face face)
         {
             return faceMinLayers[face];
         }
@@ -632,12 +632,12 @@ namespace W3
             return nodeLayers[node];
         }
 
-        private IList<Node> GetFaceNodes(I2ef face)
+        private IList<Node> GetFaceNodes(Face face)
         {
             return faceNodes[face];
         }
 
-        private void SetFaceNodes(I2ef face, IList<Node> nodes)
+        private void SetFaceNodes(Face face, IList<Node> nodes)
         {
             faceNodes[face] = nodes;
         }
@@ -648,7 +648,7 @@ namespace W3
         /// </summary>
         protected internal IList<Node> GetNodeList(Edge edge)
         {
-            I2ef faceline = baseEmbedding.GetFace(edge);
+            Face faceline = baseEmbedding.GetFace(edge);
             IList<Node> list = GetFaceNodes(faceline);
             if (list == null)
             {
@@ -815,7 +815,7 @@ namespace W3
 
             foreach (Edge outEdge in edge.Source.OutEdges)
             {
-                I2ef faceline = embedding.GetFace(outEdge);
+                Face faceline = embedding.GetFace(outEdge);
                 IList<Node> list = faceGraph.GetNodeList(outEdge);
                 // Connect only to face chains that contain a node for startLayer; index converts
                 // the layer into a position in the chain.
@@ -839,7 +839,7 @@ namespace W3
 
             foreach (Edge outEdge in edge.Target.OutEdges)
             {
-                I2ef faceline = embedding.GetFace(outEdge);
+                Face faceline = embedding.GetFace(outEdge);
                 IList<Node> list = faceGraph.GetNodeList(outEdge);
                 if ((faceGraph.GetFaceMinLayer(faceline) <= endLayer) && (faceGraph.GetFaceMinLayer(faceline) + list.Count > endLayer))
                 {

@@ -140,7 +140,7 @@ namespace W3
                 // The adapter's first edge is captured before routing, which may add cycle edges,
                 // so the same edge can be passed back afterwards; the first cycle edge is used
                 // only when there was none.
-                Edge first = layoutGraphAdapter.GetOuterFace()?.A2eI().First;
+                Edge first = layoutGraphAdapter.GetOuterFace()?.GetEdges().First;
                 foreach (CyclePart deployment in cycleParts)
                 {
                     foreach (var node in deployment.Nodes)

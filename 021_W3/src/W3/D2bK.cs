@@ -522,7 +522,7 @@ internal class D2bK : M2Fz, k2hL
         }
         // The embedding is rebuilt, and then the face of the first outer edge is made the outer
         // face again.
-        edge = embedding.GetOuterFace().A2eI().First;
+        edge = embedding.GetOuterFace().GetEdges().First;
         embedding.CalculateFaces();
         embedding.SetOuterFace(embedding.GetFace(edge));
     }
@@ -601,11 +601,11 @@ internal class D2bK : M2Fz, k2hL
         AssignTreeShapes(f2aP, K2aO, bends, handled);
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> indices = W3.ArrayMappers.CreateEdgeMapper(new int[f2aP.Edges.Count]);
         PlanarEmbedding embedding = K2aO.GetPlanarInformation();
-        foreach (I2ef face in embedding.GetFaces())
+        foreach (Face face in embedding.GetFaces())
         {
             // Faces of up to 30 edges are always processed, and larger ones only while time
             // remains.
-            if (face.Q2Md() <= 30 || P2bb(f2aP))
+            if (face.GetEdgeCount() <= 30 || P2bb(f2aP))
             {
                 zaldaNia.Layout.Graph.Edge start = FindStartEdge(face, embedding);
                 if (IsSameFaceOnBothSides(start, embedding))
@@ -615,7 +615,7 @@ internal class D2bK : M2Fz, k2hL
                     zaldaNia.Layout.Graph.Edge current = NextInFace(start, embedding);
                     // Walking the face stops two edges short, so the start edge and its
                     // predecessor are never reshaped.
-                    for (int i = 0; i < face.Q2Md() - 2; i++)
+                    for (int i = 0; i < face.GetEdgeCount() - 2; i++)
                     {
                         int angle = K2aO.GetAngle(current);
                         zaldaNia.Layout.Graph.Edge next = embedding.GetCyclicNextOutEdge(current);
@@ -717,17 +717,17 @@ internal class D2bK : M2Fz, k2hL
                     }
                 }
                 // Small faces and the outer face are not balanced.
-                if (face.Q2Md() <= 4 || face == embedding.GetOuterFace())
+                if (face.GetEdgeCount() <= 4 || face == embedding.GetOuterFace())
                 {
                     continue;
                 }
-                System.Collections.Generic.IList<I2ef> neighborFaces = new System.Collections.Generic.List<I2ef>();
-                System.Collections.Generic.IDictionary<I2ef, System.Collections.Generic.List<Turn>> turnsByFace = new Myk<I2ef, System.Collections.Generic.List<Turn>>();
+                System.Collections.Generic.IList<Face> neighborFaces = new System.Collections.Generic.List<Face>();
+                System.Collections.Generic.IDictionary<Face, System.Collections.Generic.List<Turn>> turnsByFace = new Myk<Face, System.Collections.Generic.List<Turn>>();
                 System.Collections.Generic.IList<Turn> turnList = new System.Collections.Generic.List<Turn>();
                 zaldaNia.Layout.Graph.Edge edge = start;
                 int position = 0;
                 int index = 0;
-                for (int j = 0; j < face.Q2Md(); j++)
+                for (int j = 0; j < face.GetEdgeCount(); j++)
                 {
                     if (j > 0)
                     {
@@ -735,7 +735,7 @@ internal class D2bK : M2Fz, k2hL
                     }
                     Turn sourceTurn = new Turn(edge, position, index++, K2aO, atSource: true);
                     turnList.Add(sourceTurn);
-                    I2ef oppositeFace = embedding.GetFace(embedding.GetReverse(edge));
+                    Face oppositeFace = embedding.GetFace(embedding.GetReverse(edge));
                     System.Collections.Generic.List<Turn> faceTurns = turnsByFace[oppositeFace];
                     if (faceTurns == null)
                     {
@@ -750,7 +750,7 @@ internal class D2bK : M2Fz, k2hL
                     edge = NextInFace(edge, embedding);
                 }
                 Turn[] turns = System.Linq.Enumerable.ToArray(turnList);
-                foreach (I2ef neighbor in neighborFaces)
+                foreach (Face neighbor in neighborFaces)
                 {
                     if (neighbor == face)
                     {
@@ -983,10 +983,10 @@ internal class D2bK : M2Fz, k2hL
         return embedding.GetCyclicNextOutEdge(embedding.GetReverse(edge));
     }
 
-    private static zaldaNia.Layout.Graph.Edge FindStartEdge(I2ef face, PlanarEmbedding embedding)
+    private static zaldaNia.Layout.Graph.Edge FindStartEdge(Face face, PlanarEmbedding embedding)
     {
-        zaldaNia.Layout.Graph.Edge result = face.A2eI().First;
-        foreach (zaldaNia.Layout.Graph.Edge edge in face.A2eI())
+        zaldaNia.Layout.Graph.Edge result = face.GetEdges().First;
+        foreach (zaldaNia.Layout.Graph.Edge edge in face.GetEdges())
         {
             if (IsSameFaceOnBothSides(edge, embedding))
             {
@@ -1033,7 +1033,7 @@ internal class D2bK : M2Fz, k2hL
         B2aG = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
         v2aQ = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Node> nodeVertices = f2aP.CreateNodeDataMap<zaldaNia.Layout.Graph.Node>();
-        zaldaNia.Utils.IMapper<I2ef, zaldaNia.Layout.Graph.Node> faceVertices = K2aO.CreateFaceMap<zaldaNia.Layout.Graph.Node>();
+        zaldaNia.Utils.IMapper<Face, zaldaNia.Layout.Graph.Node> faceVertices = K2aO.CreateFaceMap<zaldaNia.Layout.Graph.Node>();
         k2aw = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
         s2aj = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
         zaldaNia.Layout.Graph.Node source = network.CreateNode();
@@ -1068,24 +1068,24 @@ internal class D2bK : M2Fz, k2hL
             }
         }
         int faceIndex = 0;
-        foreach (I2ef face in K2aO.Faces())
+        foreach (Face face in K2aO.Faces())
         {
             zaldaNia.Layout.Graph.Node faceVertex = network.CreateNode();
             nodeLabelMap[faceVertex] = "F(" + faceIndex++ + ")";
             // An inner face with fewer than four edges is given 4 - count units of supply. This
             // per-face rule skips the outer face, which is handled separately below.
-            if (face.A2eI().Count < 4 && K2aO.GetOuterFace() != face)
+            if (face.GetEdges().Count < 4 && K2aO.GetOuterFace() != face)
             {
                 zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source, faceVertex);
                 edgeWeightMap[supplyEdge] = r2aT;
-                constraintList.Add(new a2KJ(supplyEdge, 4 - face.A2eI().Count));
-                totalSupply += 4 - face.A2eI().Count;
+                constraintList.Add(new a2KJ(supplyEdge, 4 - face.GetEdges().Count));
+                totalSupply += 4 - face.GetEdges().Count;
             }
-            if (face.A2eI().Count > 4 && K2aO.GetOuterFace() != face)
+            if (face.GetEdges().Count > 4 && K2aO.GetOuterFace() != face)
             {
                 zaldaNia.Layout.Graph.Edge demandEdge = network.CreateEdge(faceVertex, sink);
                 edgeWeightMap[demandEdge] = r2aT;
-                constraintList.Add(new a2KJ(demandEdge, face.A2eI().Count - 4));
+                constraintList.Add(new a2KJ(demandEdge, face.GetEdges().Count - 4));
             }
             // The outer face always drains count + 4 units to the sink, whatever its size. For
             // example, an outer face bounded by 6 edges takes 10.
@@ -1093,14 +1093,14 @@ internal class D2bK : M2Fz, k2hL
             {
                 zaldaNia.Layout.Graph.Edge outerEdge = network.CreateEdge(faceVertex, sink);
                 edgeWeightMap[outerEdge] = r2aT;
-                constraintList.Add(new a2KJ(outerEdge, face.A2eI().Count + 4));
+                constraintList.Add(new a2KJ(outerEdge, face.GetEdges().Count + 4));
             }
             faceVertices[face] = faceVertex;
         }
-        foreach (I2ef face in K2aO.Faces())
+        foreach (Face face in K2aO.Faces())
         {
             zaldaNia.Layout.Graph.Node faceVertex = faceVertices[face];
-            foreach (zaldaNia.Layout.Graph.Edge faceEdge in face.A2eI())
+            foreach (zaldaNia.Layout.Graph.Edge faceEdge in face.GetEdges())
             {
                 zaldaNia.Layout.Graph.Node nodeVertex = nodeVertices[faceEdge.Source];
                 // Angle arcs are only created for sources with at most four outgoing edges. For a
@@ -1121,7 +1121,7 @@ internal class D2bK : M2Fz, k2hL
                     }
                     N2ai[faceEdge] = angleEdge;
                 }
-                I2ef oppositeFace = K2aO.GetFace(K2aO.GetReverseEdge(faceEdge));
+                Face oppositeFace = K2aO.GetFace(K2aO.GetReverseEdge(faceEdge));
                 zaldaNia.Layout.Graph.Node target = faceVertices[oppositeFace];
                 zaldaNia.Layout.Graph.Edge bendEdge = network.CreateEdge(faceVertex, target);
                 edgeWeightMap[bendEdge] = GetEdgeCost(faceEdge);
@@ -1150,7 +1150,7 @@ internal class D2bK : M2Fz, k2hL
                 // one unit to the node vertex. This lets an angle shrink to 0 when the node has
                 // more than four edges.
                 zaldaNia.Layout.Graph.Node angleVertex = network.CreateNode();
-                I2ef face = K2aO.GetFace(cursor.Current);
+                Face face = K2aO.GetFace(cursor.Current);
                 nodeLabelMap[angleVertex] = "H(" + node + "," + nodeLabelMap[faceVertices[face]] + ")";
                 angleVertices[cursor.Current] = angleVertex;
                 zaldaNia.Layout.Graph.Edge angleEdge = network.CreateEdge(angleVertex, nodeVertex);
@@ -1175,8 +1175,8 @@ internal class D2bK : M2Fz, k2hL
                 mXNt.QXNq(cursor);
                 previous = current;
                 current = cursor.Current;
-                I2ef currentFace = K2aO.GetFace(current);
-                I2ef previousFace = K2aO.GetFace(previous);
+                Face currentFace = K2aO.GetFace(current);
+                Face previousFace = K2aO.GetFace(previous);
                 zaldaNia.Layout.Graph.Node leftVertex = network.CreateNode();
                 zaldaNia.Layout.Graph.Node rightVertex = network.CreateNode();
                 nodeLabelMap[leftVertex] = "NC-L (" + previous.Target + "," + node + ")";

@@ -94,11 +94,11 @@ namespace W3
 			fourthMarks[edge2] = flag9;
 		}
 
-		public void DNiV(Edge edge, I2ef[] first, I2ef[] second)
+		public void DNiV(Edge edge, Face[] first, Face[] second)
 		{
 		}
 
-		public void TNip(Edge edge, I2ef[] first, I2ef[] second)
+		public void TNip(Edge edge, Face[] first, Face[] second)
 		{
 		}
 	}

@@ -146,7 +146,7 @@ namespace W3
                 // The cut edge is read after the two insertions, so it is the edge that was last
                 // in the list before.
                 Edge cutEdge = cell.Last;
-                I2ef place = owner.GggL(cutEdge);
+                Face place = owner.GggL(cutEdge);
                 UpdateTreePlaces(place, selfEdge);
             }
         }
@@ -190,7 +190,7 @@ namespace W3
                 //consider the artificial nodes that have been introduced for a drawing keeping the tree structure
                 if (qgX5() && state != 0)
                 {
-                    I2ef place = pathFollower.wg7n(currentEdge.Source);
+                    Face place = pathFollower.wg7n(currentEdge.Source);
                     UpdateTreePlaces(place, newEdge); // after new edges have been returned
                 }
             }
@@ -615,7 +615,7 @@ namespace W3
             Edge out_ = null;
             // Returns the first edge of the node's tree place that starts at the source, or null
             // if none does; callers use the result without a null check.
-            foreach (Edge edge in pathFollower.wg7n(node).A2eI())
+            foreach (Edge edge in pathFollower.wg7n(node).GetEdges())
             {
                 if (edge.Source == source)
                 {
@@ -627,9 +627,9 @@ namespace W3
             return out_;
         }
 
-        private void UpdateTreePlaces(I2ef place, Edge newEdge)
+        private void UpdateTreePlaces(Face place, Edge newEdge)
         {
-            I2ef[] edges;
+            Face[] edges;
             Node targetNode = newEdge.Target;
             // Target nodes that pass gg7X have their places updated differently, and only they get
             // the target node passed in.

@@ -167,15 +167,15 @@ namespace W3
 				optimizer.b2eh(remainingTime);
 			}
 			abortController.Check();
-			I2ef largestFace = null;
+			Face largestFace = null;
 			// Ties keep the earlier face, because only a strictly larger edge count replaces it.
-			foreach (I2ef face in planarInformation.GetFaces())
+			foreach (Face face in planarInformation.GetFaces())
 			{
 				if (largestFace == null)
 				{
 					largestFace = face;
 				}
-				else if (largestFace.A2eI().Count < face.A2eI().Count)
+				else if (largestFace.GetEdges().Count < face.GetEdges().Count)
 				{
 					largestFace = face;
 				}

@@ -1172,12 +1172,12 @@ namespace W3
 				m1.CalculateFaces();
 				if (m1.GetFaces().Count == 0)
 					return true;
-				W3.I2ef cs = null;
+				W3.Face cs = null;
 				int wh = 0;
-				for (System.Collections.Generic.IEnumerator <W3.I2ef> e = m1.GetFaces().GetEnumerator(); e.MoveNext(); )
+				for (System.Collections.Generic.IEnumerator <W3.Face> e = m1.GetFaces().GetEnumerator(); e.MoveNext(); )
 				{
-					W3.I2ef fc = e.Current;
-					int m2 = fc.A2eI().Count;
+					W3.Face fc = e.Current;
+					int m2 = fc.GetEdges().Count;
 					if (m2 <= wh)
 						continue ;
 					wh = m2;
@@ -1224,7 +1224,7 @@ namespace W3
 			bool un = TryEmbedAll(gmlObject);
 			ApplyEmbedding();
 			gmlObject.CalculateFaces();
-			I2ef mv_0 = gmlObject.GetFaces().First;
+			Face mv_0 = gmlObject.GetFaces().First;
 			gmlObject.SetOuterFace(mv_0);
 			return un;
 		}
@@ -1264,10 +1264,10 @@ namespace W3
 			// Keyed by node index; a node that is the source of no face edge keeps the key 0 and
 			// sorts last.
 			int[] lc = new int[o2rC.Nodes.Count];
-			foreach (I2ef fc in m1.GetFaces())
+			foreach (Face fc in m1.GetFaces())
 			{
-				int c2_ = fc.A2eI().Count;
-				for (System.Collections.Generic.IEnumerator <zaldaNia.Layout.Graph.Edge> e = fc.A2eI().GetEnumerator(); e.MoveNext(); )
+				int c2_ = fc.GetEdges().Count;
+				for (System.Collections.Generic.IEnumerator <zaldaNia.Layout.Graph.Edge> e = fc.GetEdges().GetEnumerator(); e.MoveNext(); )
 				{
 					zaldaNia.Layout.Graph.Edge ec = e.Current;
 					lc[ec.Source.Index] = System.Math.Max(lc[ec.Source.Index], c2_);

@@ -432,9 +432,9 @@ namespace W3
         internal static readonly ValueDataKey<OrientationStage> TreeToolPreferredPlacementOrientationDataKey = new ValueDataKey<OrientationStage>("zaldaNia.Layout.Orthogonal.General.GenericTreeTool.PreferredPlacementOrientationDataKey");
         internal static readonly NodeDataKey<EQJ> LabelManagerEdgeLabelRefDataKey = new NodeDataKey<EQJ>("zaldaNia.Layout.Orthogonal.General.LabelManager.EdgeLabelRefDataKey", null);
         /// <summary>
-        /// Graph-wide mapper from I2ef to bool.
+        /// Graph-wide mapper from Face to bool.
         /// </summary>
-        internal static readonly ValueDataKey<IMapper<I2ef, bool>> NodeSplitterCompanionNodeFacesDataKey = new ValueDataKey<IMapper<I2ef, bool>>("zaldaNia.Layout.Orthogonal.General.NodeSplitterCompanion.NodeFacesDataKey");
+        internal static readonly ValueDataKey<IMapper<Face, bool>> NodeSplitterCompanionNodeFacesDataKey = new ValueDataKey<IMapper<Face, bool>>("zaldaNia.Layout.Orthogonal.General.NodeSplitterCompanion.NodeFacesDataKey");
         internal static readonly EdgeDataKey<bool> FlipTransformationGroupBorderDataKey = new EdgeDataKey<bool>("zaldaNia.Layout.Orthogonal.Kandinsky.FlipTransformationHelper.GroupBorderDataKey", false);
         /// <summary>
         /// Integer border marker per node, defaulting to 0.
@@ -452,10 +452,10 @@ namespace W3
         internal static readonly EdgeDataKey<bool> OrthogonalIncrementalEdgeDataKey = new EdgeDataKey<bool>("zaldaNia.Layout.Orthogonal.OrthogonalLayout.IncrementalEdgeDataKey", false);
         internal static readonly NodeDataKey<bool> OrthogonalIncrementalNodesDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Orthogonal.OrthogonalLayout.IncrementalNodesDataKey", false);
         /// <summary>
-        /// Graph-wide mapper from I2ef to an int array, paired with the per-node nullable size
+        /// Graph-wide mapper from Face to an int array, paired with the per-node nullable size
         /// below.
         /// </summary>
-        internal static readonly ValueDataKey<IMapper<I2ef, int[]>> FixedSizeNodeSplitterFaceSizeDataKey = new ValueDataKey<IMapper<I2ef, int[]>>("zaldaNia.Layout.Orthogonal.Ring.FixedSizeNodeSplitter.FaceSizeDataKey");
+        internal static readonly ValueDataKey<IMapper<Face, int[]>> FixedSizeNodeSplitterFaceSizeDataKey = new ValueDataKey<IMapper<Face, int[]>>("zaldaNia.Layout.Orthogonal.Ring.FixedSizeNodeSplitter.FaceSizeDataKey");
         internal static readonly NodeDataKey<SizeD?> FixedSizeNodeSplitterNodeSizeDataKey = new NodeDataKey<SizeD?>("zaldaNia.Layout.Orthogonal.Ring.FixedSizeNodeSplitter.NodeSizeDataKey", null);
         internal static readonly NodeDataKey<bool> ClearAreaAreaGroupNodeDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Partial.ClearAreaLayout.AreaGroupNodeDataKey", false);
         internal static readonly NodeDataKey<bool> ClearAreaAreaNodesDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Partial.ClearAreaLayout.AreaNodesDataKey", false);

@@ -183,10 +183,10 @@ namespace W3
 				{
 					continue;
 				}
-				I2ef obj = graphData.GetFace(graphData.GetReverse(edge3));
-				I2ef obj2 = graphData.GetFace(matchedEdge);
+				Face obj = graphData.GetFace(graphData.GetReverse(edge3));
+				Face obj2 = graphData.GetFace(matchedEdge);
 				// An edge is only created when exactly two matching edges were found in total and
-				// both resolve to the same I2ef object.
+				// both resolve to the same Face object.
 				if (num2 == 2 && (object)obj2 == (object)obj)
 				{
 					// The new edge is marked, returned to the caller, given 0 through i2Tq and

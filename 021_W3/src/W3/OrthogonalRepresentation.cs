@@ -65,15 +65,15 @@ namespace W3
 
         public void SetReverseEdge(Edge edge, Edge reverse) => planarInfo.SetReverse(edge, reverse);
 
-        public ILinkedItemEnumerable<I2ef> Faces() => planarInfo.GetFaces();
+        public ILinkedItemEnumerable<Face> Faces() => planarInfo.GetFaces();
 
-        public I2ef GetOuterFace() => planarInfo.GetOuterFace();
+        public Face GetOuterFace() => planarInfo.GetOuterFace();
 
-        public void SetOuterFace(I2ef face) => planarInfo.SetOuterFace(face);
+        public void SetOuterFace(Face face) => planarInfo.SetOuterFace(face);
 
         public int FaceCount() => planarInfo.FaceCount();
 
-        public I2ef GetFace(Edge edge) => planarInfo.GetFace(edge);
+        public Face GetFace(Edge edge) => planarInfo.GetFace(edge);
 
         public void UpdateFaces() => planarInfo.NormalizeFaces();
 
@@ -112,9 +112,9 @@ namespace W3
 
         public void InitFaces() => planarInfo.CalculateFaces();
 
-        public IMapper<I2ef, T> CreateFaceMap<T>() => planarInfo.CreateFaceMap<T>();
+        public IMapper<Face, T> CreateFaceMap<T>() => planarInfo.CreateFaceMap<T>();
 
-        public void DisposeFaceMap<T>(IMapper<I2ef, T> map) => planarInfo.DisposeFaceMap(map);
+        public void DisposeFaceMap<T>(IMapper<Face, T> map) => planarInfo.DisposeFaceMap(map);
 
         public bool IsPlanar() => planarInfo.IsConsistent();
 
@@ -254,18 +254,18 @@ namespace W3
         {
             bool[] processedFaces = new bool[FaceCount()];
             Edge[] entryEdges = new Edge[FaceCount()];
-            IMapper<I2ef, int> faceIndex = CreateFaceMap<int>();
+            IMapper<Face, int> faceIndex = CreateFaceMap<int>();
             int i = 0;
-            foreach (I2ef face in Faces())
+            foreach (Face face in Faces())
             {
                 faceIndex[face] = i;
                 entryEdges[i] = null;
                 processedFaces[i] = false;
                 i++;
             }
-            ICursor<I2ef> faceCursor = Faces().GetCursor();
+            ICursor<Face> faceCursor = Faces().GetCursor();
             Edge edge = GetReverseEdge(startEdge);
-            I2ef currentFace = GetFace(edge);
+            Face currentFace = GetFace(edge);
             // Seeds startEdge itself with startDirection; all other shapes follow from it through
             // angles and patterns.
             SetShape(GetReverseEdge(edge), startDirection.ToString());
@@ -289,7 +289,7 @@ namespace W3
                 // first direction is flipped to give the incoming direction.
                 y2qw direction = y2qw.v2qU(GetShape(GetReverseEdge(current))[0]);
                 direction = direction.p2q0();
-                ICursor<Edge> edgeCursor = currentFace.A2eI().GetCursor();
+                ICursor<Edge> edgeCursor = currentFace.GetEdges().GetCursor();
                 while (edgeCursor.Current != current)
                 {
                     edgeCursor.Next();
@@ -328,7 +328,7 @@ namespace W3
                         shape = shapeDirection.ToString();
                     }
                     SetShape(current, shape);
-                    I2ef neighborFace = GetFace(GetReverseEdge(current));
+                    Face neighborFace = GetFace(GetReverseEdge(current));
                     // Records the twin as the entry edge of the neighbouring face, so that face
                     // can start from a shape already fixed here.
                     entryEdges[faceIndex[neighborFace]] = GetReverseEdge(current);
@@ -842,9 +842,9 @@ namespace W3
             {
                 throw new Exception("No outer face defined !");
             }
-            I2ef outerFace = GetOuterFace();
+            Face outerFace = GetOuterFace();
             bool flag = false;
-            foreach (I2ef face in Faces())
+            foreach (Face face in Faces())
             {
                 if (outerFace == face)
                 {
@@ -1029,11 +1029,11 @@ namespace W3
         public void CheckFaceAngles()
         {
             CheckSimpleShapes();
-            foreach (I2ef face in Faces())
+            foreach (Face face in Faces())
             {
                 int num = 0;
                 int num2 = 0;
-                foreach (Edge edge in face.A2eI())
+                foreach (Edge edge in face.GetEdges())
                 {
                     num += GetAngle(edge);
                     num2++;
@@ -1141,10 +1141,10 @@ namespace W3
                     }
                 }
             }
-            foreach (I2ef face in planarInfo.GetFaces())
+            foreach (Face face in planarInfo.GetFaces())
             {
                 Edge edge4 = null;
-                ICursor<Edge> iCursor = face.A2eI().GetCursor();
+                ICursor<Edge> iCursor = face.GetEdges().GetCursor();
                 while (iCursor.Ok)
                 {
                     edge4 = iCursor.Current;

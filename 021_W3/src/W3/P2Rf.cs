@@ -213,11 +213,11 @@ namespace W3
 						
 						// The face list is copied first, because trying out an edge below changes
 						// the faces of the embedding while the loop runs.
-						for (IEnumerator it = new YList<I2ef>((IEnumerable<I2ef>) embedding.GetFaces()).GetEnumerator(); it.MoveNext(); )
+						for (IEnumerator it = new YList<Face>((IEnumerable<Face>) embedding.GetFaces()).GetEnumerator(); it.MoveNext(); )
 						{
-							I2ef face = (I2ef) it.Current;
+							Face face = (Face) it.Current;
 							Edge newStart = null;
-							for (IEnumerator it2 = face.A2eI().GetEnumerator(); it2.MoveNext(); )
+							for (IEnumerator it2 = face.GetEdges().GetEnumerator(); it2.MoveNext(); )
 							{
 								Edge actual = (Edge) it2.Current;
 								// Only a face edge whose target already belongs to the embedding
@@ -763,10 +763,10 @@ namespace W3
 			}
 			
 			structureTopology.CalculateFaces();
-			foreach (I2ef face in structureTopology.GetFaces())
+			foreach (Face face in structureTopology.GetFaces())
 			{
 				YList<j2MV> listOfStrNodes = new YList<j2MV>();
-				for (IEnumerator edgeIter = face.A2eI().GetEnumerator(); edgeIter.MoveNext(); )
+				for (IEnumerator edgeIter = face.GetEdges().GetEnumerator(); edgeIter.MoveNext(); )
 				{
 					Edge edge = (Edge) edgeIter.Current;
 					listOfStrNodes.Add(extToLocationMap[edge.Source]);
@@ -916,7 +916,7 @@ namespace W3
 			{
 				embedding.CalculateFaces();
 				
-				Edge dedge = structureTopology.GetOuterFace().A2eI().First;
+				Edge dedge = structureTopology.GetOuterFace().GetEdges().First;
 				embedding.SetOuterFace(embedding.GetFace(reconnedClusterEdge[dedge]));
 			}
 			

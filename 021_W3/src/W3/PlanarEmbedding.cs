@@ -23,12 +23,12 @@ namespace W3 {
     /// <summary>
     /// The internal data structure for the faces.
     /// </summary>
-    public YList<I2ef> faces;
+    public YList<Face> faces;
     
     /// <summary>
     /// The outer face.
     /// </summary>
-    protected I2ef outerFace;
+    protected Face outerFace;
     private readonly IMapper<Edge, EdgeInfo> edgeInfos;
     private readonly r2xF faceSuccessor;
     
@@ -40,7 +40,7 @@ namespace W3 {
       this.faceSuccessor = new FaceSuccessor(this);
       this.graph = graph;
       this.edgeInfos = graph.CreateEdgeDataMap<EdgeInfo>();
-      this.faces = new YList<I2ef>();
+      this.faces = new YList<Face>();
     }
     
     /// <summary>
@@ -81,15 +81,15 @@ namespace W3 {
     /// <summary>
     /// This method returns all faces.
     /// </summary>
-    public ILinkedItemEnumerable<I2ef> GetFaces(){
+    public ILinkedItemEnumerable<Face> GetFaces(){
       return this.faces;
     }
     
-    public I2ef GetOuterFace(){
+    public Face GetOuterFace(){
       return this.outerFace;
     }
     
-    public void SetOuterFace(I2ef face){
+    public void SetOuterFace(Face face){
       this.outerFace = face;
     }
     
@@ -105,14 +105,14 @@ namespace W3 {
     /// </summary>
     /// <param name="edge">the edge to find the face of</param>
     /// <returns>the face</returns>
-    public I2ef GetFace(Edge edge){
+    public Face GetFace(Edge edge){
       return this.GetInfo(edge).GetFace();
     }
     
     /// <summary>
     /// Stores the face for a given edge.
     /// </summary>
-    public void SetFace(Edge edge, I2ef face){
+    public void SetFace(Edge edge, Face face){
       this.GetInfo(edge).SetFace(face);
     }
     
@@ -130,7 +130,7 @@ namespace W3 {
     }
     
     public void CalculateFaces(r2xF successor){
-      this.faces = new YList<I2ef>();
+      this.faces = new YList<Face>();
       // With no edges the face list stays empty and the outer face is left unchanged.
       if (this.graph.Edges.Count == 0) {
         return;
@@ -146,12 +146,12 @@ namespace W3 {
       this.SetOuterFace(null);
     }
     
-    public I2ef CreateFace(Edge edge, r2xF successor, bool[] visited){
-      I2ef face = new I2ef();
+    public Face CreateFace(Edge edge, r2xF successor, bool[] visited){
+      Face face = new Face();
       Edge first = edge;
       bool open = true;
       while (open){
-        face.T2e6(edge);
+        face.Append(edge);
         this.GetInfo(edge).SetFace(face);
         visited[edge.Index] = true;
         Edge next = successor.qNSu(edge);
@@ -174,7 +174,7 @@ namespace W3 {
     /// <summary>
     /// Creates a new face mapper. It can be used to map information for a whole face.
     /// </summary>
-    public IMapper<I2ef, TValue> CreateFaceMap<TValue>(){
+    public IMapper<Face, TValue> CreateFaceMap<TValue>(){
       return new q2Mi<TValue>();
     }
     
@@ -182,7 +182,7 @@ namespace W3 {
     /// Disposes a generated mapper.
     /// A dispose method is useful to free memory if the mapper is not needed anymore.
     /// </summary>
-    public void DisposeFaceMap<TValue>(IMapper<I2ef, TValue> map){
+    public void DisposeFaceMap<TValue>(IMapper<Face, TValue> map){
       ((q2Mi<TValue>)map).m2MD();
     }
     
@@ -217,8 +217,8 @@ namespace W3 {
       for (int i = 0; i < graph.Edges.Count; i++) {
         seen[i] = false;
       }
-      foreach (I2ef face in this.GetFaces()){
-        foreach (Edge edge in face.A2eI()){
+      foreach (Face face in this.GetFaces()){
+        foreach (Edge edge in face.GetEdges()){
           if (seen[edge.Index]) {
             return false;
           }
@@ -232,9 +232,9 @@ namespace W3 {
       }
       Edge[] pair;
       F2xf cursor;
-      foreach (I2ef face in this.GetFaces()){
+      foreach (Face face in this.GetFaces()){
         pair = new Edge[2];
-        cursor = face.x2es();
+        cursor = face.GetEdgePairCursor();
         while (cursor.Ok){
           cursor.HNi4(pair);
           // Consecutive edges in a face must connect end to start.
@@ -244,8 +244,8 @@ namespace W3 {
           cursor.Next();
         }
       }
-      foreach (I2ef face in this.GetFaces()){
-        foreach (Edge edge in face.A2eI()){
+      foreach (Face face in this.GetFaces()){
+        foreach (Edge edge in face.GetEdges()){
           if ((object) this.GetFace(edge) != (object) face) {
             return false;
           }
@@ -255,8 +255,8 @@ namespace W3 {
       Edge current;
       Edge next;
       Edge reverse;
-      foreach (I2ef face in this.GetFaces()){
-        edgeCursor = face.A2eI().GetCursor();
+      foreach (Face face in this.GetFaces()){
+        edgeCursor = face.GetEdges().GetCursor();
         while (edgeCursor.Ok){
           current = edgeCursor.Current;
           mXNt.SXNh<Edge>(edgeCursor);
@@ -300,9 +300,9 @@ namespace W3 {
       if (this.GetOuterFace() == null) {
         return false;
       }
-      I2ef outer = this.GetOuterFace();
+      Face outer = this.GetOuterFace();
       bool found = false;
-      foreach (I2ef face in this.GetFaces()){
+      foreach (Face face in this.GetFaces()){
         if ((object) outer == (object) face) {
           found = true;
         }
@@ -313,7 +313,7 @@ namespace W3 {
     public override string ToString(){
       System.Text.StringBuilder builder = new System.Text.StringBuilder();
       builder.Append("Facelist:\n");
-      foreach (I2ef face in this.GetFaces()){
+      foreach (Face face in this.GetFaces()){
         builder.Append("Face :");
         if ((object) face == (object) this.outerFace) {
           builder.Append("  --> Outer-Face <---");
@@ -371,9 +371,9 @@ namespace W3 {
     /// </summary>
     public void PrintFaces(){
       Nm0.Qms("SHOWING FACES");
-      foreach (I2ef face in this.GetFaces()){
+      foreach (Face face in this.GetFaces()){
         string prefix = "Face: ";
-        I2ef current = face;
+        Face current = face;
         string text;
         if (face == null) {
           text = null;
@@ -419,7 +419,7 @@ namespace W3 {
     public class EdgeInfo{
       private Edge reverseEdge;
       private bool temporary;
-      private I2ef face;
+      private Face face;
       internal void SetReverseEdge(Edge edge){
         this.reverseEdge = edge;
       }
@@ -440,11 +440,11 @@ namespace W3 {
         this.temporary = temporary;
       }
       
-      internal I2ef GetFace(){
+      internal Face GetFace(){
         return this.face;
       }
       
-      internal void SetFace(I2ef face){
+      internal void SetFace(Face face){
         this.face = face;
       }
       

@@ -111,10 +111,10 @@ namespace W3
       /// <summary>
       /// Passing null for start and stop makes SplitFace find them by walking the face boundary.
       /// </summary>
-      public I2ef[] SplitFace(I2ef face, Edge edge) => this.SplitFace(face, edge, null, null);
+      public Face[] SplitFace(Face face, Edge edge) => this.SplitFace(face, edge, null, null);
 
-      public I2ef[] SplitFace(
-        I2ef face,
+      public Face[] SplitFace(
+        Face face,
         Edge edge,
         Edge start,
         Edge stop)
@@ -134,7 +134,7 @@ namespace W3
         // The old face is removed from the face set before the walk. The two new faces replace it,
         // and it is reported only as an old face.
         this.faces.Remove(face);
-        ICursor<Edge> cursor = face.A2eI().GetCursor();
+        ICursor<Edge> cursor = face.GetEdges().GetCursor();
         if (start == null)
         {
           // Without start, the walk stops at the first boundary edge that ends at the new edge's
@@ -152,9 +152,9 @@ namespace W3
           stop = cursor.Current;
         }
         Edge reverse = this.h2O5(edge);
-        I2ef[] result = new I2ef[2];
-        I2ef firstFace = new I2ef();
-        I2ef secondFace = new I2ef();
+        Face[] result = new Face[2];
+        Face firstFace = new Face();
+        Face secondFace = new Face();
         Edge firstEdge;
         Edge secondEdge;
         // Picks which direction of the new edge closes which side. If start already ends at the
@@ -181,24 +181,24 @@ namespace W3
         while (cursor.Ok && cursor.Current != stop)
         {
           this.GetEdgeInfo(cursor.Current).Y5fn(firstFace);
-          firstFace.T2e6(cursor.Current);
+          firstFace.Append(cursor.Current);
           mXNt.QXNq<Edge>(cursor);
         }
         this.GetEdgeInfo(stop).Y5fn(firstFace);
-        firstFace.T2e6(stop);
-        firstFace.T2e6(firstEdge);
+        firstFace.Append(stop);
+        firstFace.Append(firstEdge);
         this.faces.Add(firstFace);
         result[0] = firstFace;
         mXNt.QXNq<Edge>(cursor);
         while (cursor.Ok && cursor.Current != start)
         {
           this.GetEdgeInfo(cursor.Current).Y5fn(secondFace);
-          secondFace.T2e6(cursor.Current);
+          secondFace.Append(cursor.Current);
           mXNt.QXNq<Edge>(cursor);
         }
         this.GetEdgeInfo(start).Y5fn(secondFace);
-        secondFace.T2e6(start);
-        secondFace.T2e6(secondEdge);
+        secondFace.Append(start);
+        secondFace.Append(secondEdge);
         this.faces.Add(secondFace);
         result[1] = secondFace;
         // If the split face was the designated one, the role passes to the new face with more
@@ -209,8 +209,8 @@ namespace W3
         // its closing boundary edge, which keeps the embedding consistent with the new faces.
         this.x2OK.ChangeEdge(firstEdge, firstEdge.Source, firstEdge.Target, this.GetReverse(stop), RelativePosition.After, null, RelativePosition.Before);
         this.x2OK.ChangeEdge(secondEdge, secondEdge.Source, secondEdge.Target, this.GetReverse(start), RelativePosition.After, null, RelativePosition.Before);
-        I2ef[] oldFaces = new I2ef[1]{ face };
-        I2ef[] newFaces = new I2ef[2]
+        Face[] oldFaces = new Face[1]{ face };
+        Face[] newFaces = new Face[2]
         {
           firstFace,
           secondFace
@@ -234,7 +234,7 @@ namespace W3
       /// Compares faces by the number of boundary edges only. When the counts are equal, the second
       /// face is returned.
       /// </summary>
-      private static I2ef GetLargerFace(I2ef first, I2ef second) => first.A2eI().Count <= second.A2eI().Count ? second : first;
+      private static Face GetLargerFace(Face first, Face second) => first.GetEdges().Count <= second.GetEdges().Count ? second : first;
 
       /// <summary>
       /// Inserts an edge whose target hangs off the embedding. With no neighbor given and a source
@@ -252,7 +252,7 @@ namespace W3
             {
               if (candidate == null)
                 candidate = outEdge;
-              if (this.GetFace(outEdge).A2eI().Count == 1)
+              if (this.GetFace(outEdge).GetEdges().Count == 1)
                 candidate = outEdge;
             }
           }
@@ -264,30 +264,30 @@ namespace W3
         {
           // The reverse edge alone bounds a new face. The forward edge is spliced into the
           // neighbor's face, or gets its own new face when there is no neighbor.
-          I2ef newFace = new I2ef();
+          Face newFace = new Face();
           Edge reverse = this.h2O5(edge);
-          newFace.T2e6(reverse);
+          newFace.Append(reverse);
           this.faces.Add(newFace);
           this.GetEdgeInfo(reverse).Y5fn(newFace);
           if (neighbor != null)
           {
-            I2ef neighborFace = this.GetFace(neighbor);
-            neighborFace.v2eC(neighbor, edge, neighbor);
+            Face neighborFace = this.GetFace(neighbor);
+            neighborFace.Replace(neighbor, edge, neighbor);
             this.GetEdgeInfo(edge).Y5fn(neighborFace);
-            I2ef[] oldFaces = new I2ef[1]{ neighborFace };
-            I2ef[] newFaces = new I2ef[2]{ newFace, neighborFace };
+            Face[] oldFaces = new Face[1]{ neighborFace };
+            Face[] newFaces = new Face[2]{ newFace, neighborFace };
             this.FireEdgeInserted(edge, oldFaces, newFaces);
           }
           else
           {
-            I2ef otherFace = new I2ef();
+            Face otherFace = new Face();
             this.faces.Add(otherFace);
             this.GetEdgeInfo(edge).Y5fn(otherFace);
-            otherFace.T2e6(edge);
+            otherFace.Append(edge);
             // With no neighbor no existing face changes, so listeners get an empty old-face array
             // and two new faces.
-            I2ef[] oldFaces = new I2ef[0];
-            I2ef[] newFaces = new I2ef[2]{ newFace, otherFace };
+            Face[] oldFaces = new Face[0];
+            Face[] newFaces = new Face[2]{ newFace, otherFace };
             this.FireEdgeInserted(edge, oldFaces, newFaces);
           }
         }
@@ -298,11 +298,11 @@ namespace W3
       /// where the edge attaches at its source and target; null lets the first edge of the endpoint
       /// be used. The start face and stop face are consumed and reported as old faces.
       /// </summary>
-      public I2ef InsertBridgeEdge(Edge edge, Edge start, Edge stop)
+      public Face InsertBridgeEdge(Edge edge, Edge start, Edge stop)
       {
-        I2ef face = new I2ef();
-        I2ef startFace = null;
-        I2ef stopFace = null;
+        Face face = new Face();
+        Face startFace = null;
+        Face stopFace = null;
         ICursor<Edge> startCursor = null;
         ICursor<Edge> stopCursor = null;
         Node source = edge.Source;
@@ -314,14 +314,14 @@ namespace W3
           // just the two directions.
           if (source.Degree == 2)
           {
-            face.T2e6(reverse);
+            face.Append(reverse);
             this.GetEdgeInfo(reverse).Y5fn(face);
-            face.T2e6(edge);
+            face.Append(edge);
             this.GetEdgeInfo(edge).Y5fn(face);
           }
           else
           {
-            face.T2e6(reverse);
+            face.Append(reverse);
             this.GetEdgeInfo(reverse).Y5fn(face);
             Edge first = source.aX3P;
             // The endpoint's first edge must be some other edge; otherwise there is no existing
@@ -330,22 +330,22 @@ namespace W3
               throw new Exception("Bridge Face failed !");
             startFace = this.GetFace(first);
             this.faces.Remove(startFace);
-            startCursor = startFace.A2eI().GetCursor();
+            startCursor = startFace.GetEdges().GetCursor();
             while (startCursor.Ok && startCursor.Current != first)
               mXNt.QXNq<Edge>(startCursor);
             Edge current = startCursor.Current;
-            face.T2e6(current);
+            face.Append(current);
             this.GetEdgeInfo(current).Y5fn(face);
             mXNt.QXNq<Edge>(startCursor);
             // Copies the start face's whole cycle, beginning at its first edge, until the walk
             // returns to that same edge.
             while (startCursor.Ok && startCursor.Current != current)
             {
-              face.T2e6(startCursor.Current);
+              face.Append(startCursor.Current);
               this.GetEdgeInfo(startCursor.Current).Y5fn(face);
               mXNt.QXNq<Edge>(startCursor);
             }
-            face.T2e6(edge);
+            face.Append(edge);
             this.GetEdgeInfo(edge).Y5fn(face);
             if (this.GetOuterFace() == startFace)
               this.SetOuterFace(face);
@@ -353,11 +353,11 @@ namespace W3
         }
         else
         {
-          face.T2e6(reverse);
+          face.Append(reverse);
           this.GetEdgeInfo(reverse).Y5fn(face);
           startFace = this.GetFace(start);
           this.faces.Remove(startFace);
-          startCursor = startFace.A2eI().GetCursor();
+          startCursor = startFace.GetEdges().GetCursor();
           while (startCursor.Ok && startCursor.Current != start)
             mXNt.QXNq<Edge>(startCursor);
           mXNt.QXNq<Edge>(startCursor);
@@ -366,13 +366,13 @@ namespace W3
           while (startCursor.Ok && startCursor.Current != start)
           {
             Edge current = startCursor.Current;
-            face.T2e6(current);
+            face.Append(current);
             this.GetEdgeInfo(current).Y5fn(face);
             mXNt.QXNq<Edge>(startCursor);
           }
-          face.T2e6(start);
+          face.Append(start);
           this.GetEdgeInfo(start).Y5fn(face);
-          face.T2e6(edge);
+          face.Append(edge);
           this.GetEdgeInfo(edge).Y5fn(face);
           if (this.GetOuterFace() == startFace)
             this.SetOuterFace(face);
@@ -387,16 +387,16 @@ namespace W3
               throw new Exception("Error in bridge Face !");
             stopFace = this.GetFace(first);
             this.faces.Remove(stopFace);
-            stopCursor = stopFace.A2eI().GetCursor();
+            stopCursor = stopFace.GetEdges().GetCursor();
             while (stopCursor.Ok && stopCursor.Current != first)
               mXNt.QXNq<Edge>(stopCursor);
             Edge current = stopCursor.Current;
-            face.T2e6(current);
+            face.Append(current);
             this.GetEdgeInfo(current).Y5fn(face);
             mXNt.QXNq<Edge>(stopCursor);
             while (stopCursor.Ok && stopCursor.Current != current)
             {
-              face.T2e6(stopCursor.Current);
+              face.Append(stopCursor.Current);
               this.GetEdgeInfo(stopCursor.Current).Y5fn(face);
               mXNt.QXNq<Edge>(stopCursor);
             }
@@ -408,18 +408,18 @@ namespace W3
         {
           stopFace = this.GetFace(stop);
           this.faces.Remove(stopFace);
-          stopCursor = stopFace.A2eI().GetCursor();
+          stopCursor = stopFace.GetEdges().GetCursor();
           while (stopCursor.Ok && stopCursor.Current != stop)
             mXNt.QXNq<Edge>(stopCursor);
           mXNt.QXNq<Edge>(stopCursor);
           while (stopCursor.Ok && stopCursor.Current != stop)
           {
             Edge current = stopCursor.Current;
-            face.T2e6(current);
+            face.Append(current);
             this.GetEdgeInfo(current).Y5fn(face);
             mXNt.QXNq<Edge>(stopCursor);
           }
-          face.T2e6(stop);
+          face.Append(stop);
           this.GetEdgeInfo(stop).Y5fn(face);
         }
         this.faces.Add(face);
@@ -436,16 +436,16 @@ namespace W3
           Edge reversed = this.GetReverse(edge);
           this.x2OK.ChangeEdge(reversed, reversed.Source, reversed.Target, this.GetReverse(stop), RelativePosition.After, null, RelativePosition.Before);
         }
-        I2ef[] newFaces = new I2ef[1]{ face };
+        Face[] newFaces = new Face[1]{ face };
         // Only faces actually consumed are reported as old, so the array holds zero to two
         // entries.
-        List<I2ef> faceList = new List<I2ef>(2);
+        List<Face> faceList = new List<Face>(2);
         if (startFace != null)
           faceList.Add(startFace);
         if (stopFace != null)
           faceList.Add(stopFace);
-        I2ef[] oldFaces = new I2ef[faceList.Count];
-        vu.si<I2ef>(faceList, oldFaces);
+        Face[] oldFaces = new Face[faceList.Count];
+        vu.si<Face>(faceList, oldFaces);
         if (this.GetEdgeInfo(edge).IsOriginal())
         {
           ListCell<Edge> cell = this.splitEdgeCells[edge];
@@ -459,7 +459,7 @@ namespace W3
         return face;
       }
 
-      public I2ef InsertBridgeEdge(Edge edge) => this.InsertBridgeEdge(edge, null, null);
+      public Face InsertBridgeEdge(Edge edge) => this.InsertBridgeEdge(edge, null, null);
 
       /// <summary>
       /// Removes an edge and its reverse. If the two lie in different faces, the faces merge into
@@ -471,17 +471,17 @@ namespace W3
         Edge reverse = this.GetReverse(edge);
         if (this.GetFace(edge) != this.GetFace(reverse))
         {
-          I2ef face = this.GetFace(edge);
-          I2ef reverseFace = this.GetFace(reverse);
-          I2ef mergedFace = new I2ef();
-          I2ef[] oldFaces = new I2ef[2]
+          Face face = this.GetFace(edge);
+          Face reverseFace = this.GetFace(reverse);
+          Face mergedFace = new Face();
+          Face[] oldFaces = new Face[2]
           {
             face,
             reverseFace
           };
-          I2ef[] newFaces = new I2ef[1]{ mergedFace };
-          ILinkedItemEnumerable<Edge> edges = face.A2eI();
-          ICursor<Edge> cursor = reverseFace.A2eI().GetCursor();
+          Face[] newFaces = new Face[1]{ mergedFace };
+          ILinkedItemEnumerable<Edge> edges = face.GetEdges();
+          ICursor<Edge> cursor = reverseFace.GetEdges().GetCursor();
           this.faces.Remove(face);
           this.faces.Remove(reverseFace);
           // Walks the first face and, at the removed edge, splices in the other face's cycle from
@@ -491,7 +491,7 @@ namespace W3
           {
             if (current != edge)
             {
-              mergedFace.T2e6(current);
+              mergedFace.Append(current);
               this.GetEdgeInfo(current).Y5fn(mergedFace);
               continue;
             }
@@ -502,7 +502,7 @@ namespace W3
             mXNt.QXNq<Edge>(cursor);
             while (cursor.Current != reverse)
             {
-              mergedFace.T2e6(cursor.Current);
+              mergedFace.Append(cursor.Current);
               this.GetEdgeInfo(cursor.Current).Y5fn(mergedFace);
               mXNt.QXNq<Edge>(cursor);
             }
@@ -516,36 +516,36 @@ namespace W3
         }
         else
         {
-          I2ef face = this.GetFace(edge);
-          I2ef firstFace = new I2ef();
-          I2ef secondFace = new I2ef();
-          I2ef[] oldFaces = new I2ef[1]{ face };
-          I2ef[] newFaces = new I2ef[2]{ firstFace, secondFace };
+          Face face = this.GetFace(edge);
+          Face firstFace = new Face();
+          Face secondFace = new Face();
+          Face[] oldFaces = new Face[1]{ face };
+          Face[] newFaces = new Face[2]{ firstFace, secondFace };
           this.faces.Remove(face);
-          ICursor<Edge> cursor = face.A2eI().GetCursor();
+          ICursor<Edge> cursor = face.GetEdges().GetCursor();
           while (cursor.Current != edge)
             mXNt.QXNq<Edge>(cursor);
           mXNt.QXNq<Edge>(cursor);
           while (cursor.Current != reverse)
           {
-            firstFace.T2e6(cursor.Current);
+            firstFace.Append(cursor.Current);
             this.GetEdgeInfo(cursor.Current).Y5fn(firstFace);
             mXNt.QXNq<Edge>(cursor);
           }
           mXNt.QXNq<Edge>(cursor);
           while (cursor.Current != edge)
           {
-            secondFace.T2e6(cursor.Current);
+            secondFace.Append(cursor.Current);
             this.GetEdgeInfo(cursor.Current).Y5fn(secondFace);
             mXNt.QXNq<Edge>(cursor);
           }
-          if (firstFace.A2eI().Count > 0)
+          if (firstFace.GetEdges().Count > 0)
           {
             if (face == this.GetOuterFace())
               this.SetOuterFace(firstFace);
             this.faces.Add(firstFace);
           }
-          if (secondFace.A2eI().Count > 0)
+          if (secondFace.GetEdges().Count > 0)
           {
             if (face == this.GetOuterFace())
               this.SetOuterFace(secondFace);
@@ -553,7 +553,7 @@ namespace W3
           }
           // When both parts are empty the edge pair was the entire face, so the designated face
           // becomes the first remaining face.
-          if (firstFace.A2eI().Count == 0 && secondFace.A2eI().Count == 0)
+          if (firstFace.GetEdges().Count == 0 && secondFace.GetEdges().Count == 0)
             this.SetOuterFace(this.GetFaces().First);
           this.HideEdge(edge);
           this.HideEdge(reverse);
@@ -565,13 +565,13 @@ namespace W3
       /// Adds both directions to one face, with the order chosen so that the direction arriving at
       /// node comes first.
       /// </summary>
-      public void AddEdgeToFace(Edge edge, Node node, I2ef face)
+      public void AddEdgeToFace(Edge edge, Node node, Face face)
       {
         Edge reverse = this.h2O5(edge);
         if (edge.Target.Equals((object) node))
-          face.T2eB(edge, reverse);
+          face.InsertPair(edge, reverse);
         else
-          face.T2eB(reverse, edge);
+          face.InsertPair(reverse, edge);
         this.GetEdgeInfo(edge).Y5fn(face);
         this.GetEdgeInfo(reverse).Y5fn(face);
       }
@@ -604,14 +604,14 @@ namespace W3
         // Recovery info must be updated while the edge is still present, because
         // UpdateRecoveryInfo reads its original flag and path.
         this.UpdateRecoveryInfo(edge, segments, u2en.u2eK);
-        I2ef face = this.GetFace(edge);
-        I2ef reverseFace = this.GetFace(reverse);
+        Face face = this.GetFace(edge);
+        Face reverseFace = this.GetFace(reverse);
         this.GetEdgeInfo(firstSegment).Y5fn(face);
         this.GetEdgeInfo(secondSegment).Y5fn(face);
         this.GetEdgeInfo(firstReverseSegment).Y5fn(reverseFace);
         this.GetEdgeInfo(secondReverseSegment).Y5fn(reverseFace);
-        face.v2eC(edge, firstSegment, secondSegment);
-        reverseFace.v2eC(reverse, firstReverseSegment, secondReverseSegment);
+        face.Replace(edge, firstSegment, secondSegment);
+        reverseFace.Replace(reverse, firstReverseSegment, secondReverseSegment);
         // Pairs each forward segment with the reverse segment running between the same two nodes:
         // first with secondReverse, second with firstReverse.
         this.SetReverse(firstSegment, secondReverseSegment);
@@ -633,8 +633,8 @@ namespace W3
         Edge reverse = this.GetReverse(edge);
         Node source = edge.Source;
         Node target = edge.Target;
-        I2ef face = this.GetFace(edge);
-        I2ef reverseFace = this.GetFace(reverse);
+        Face face = this.GetFace(edge);
+        Face reverseFace = this.GetFace(reverse);
         Node[] dummies = new Node[count];
         Node[] pathNodes = new Node[count + 2];
         bool reversed = this.IsTemporary(edge);
@@ -688,8 +688,8 @@ namespace W3
           this.GetEdgeInfo(reverseSegment).Y5fn(reverseFace);
           this.GetEdgeInfo(reverseSegment).p5fT(!reversed);
         }
-        face.g2e4(edge, segments);
-        reverseFace.g2e4(reverse, reverseSegments);
+        face.Replace(edge, segments);
+        reverseFace.Replace(reverse, reverseSegments);
         return segments;
       }
 
@@ -751,11 +751,11 @@ namespace W3
         // segments. Otherwise the face structure cannot be rewritten and the method throws.
         if (reverseIn.Source != mergedReverse.Source || reverseOut.Target != mergedReverse.Target)
           throw new Exception("Reverse Edge Restauration failed!");
-        I2ef face = this.GetFace(inEdge);
-        face.D2ez(inEdge, outEdge, merged);
+        Face face = this.GetFace(inEdge);
+        face.ReplaceSuccessor(inEdge, outEdge, merged);
         this.GetEdgeInfo(merged).Y5fn(face);
-        I2ef reverseFace = this.GetFace(reverseIn);
-        reverseFace.D2ez(reverseIn, reverseOut, mergedReverse);
+        Face reverseFace = this.GetFace(reverseIn);
+        reverseFace.ReplaceSuccessor(reverseIn, reverseOut, mergedReverse);
         this.GetEdgeInfo(mergedReverse).Y5fn(reverseFace);
         // Hiding the node also hides all four segments attached to it.
         this.HideNode(node);
@@ -794,13 +794,13 @@ namespace W3
           this.listeners[index].nNih(segments, edge);
       }
 
-      protected void FireEdgeInserted(Edge edge, I2ef[] oldFaces, I2ef[] newFaces)
+      protected void FireEdgeInserted(Edge edge, Face[] oldFaces, Face[] newFaces)
       {
         for (int index = 0; index < this.listeners.Count; ++index)
           this.listeners[index].DNiV(edge, oldFaces, newFaces);
       }
 
-      protected void FireEdgeRemoved(Edge edge, I2ef[] oldFaces, I2ef[] newFaces)
+      protected void FireEdgeRemoved(Edge edge, Face[] oldFaces, Face[] newFaces)
       {
         for (int index = 0; index < this.listeners.Count; ++index)
           this.listeners[index].TNip(edge, oldFaces, newFaces);

@@ -59,7 +59,7 @@ namespace W3 {
             if (reference == null) {
               reference = outEdge;
             }
-            else if (this.graphData.GetFace(outEdge).A2eI().Count == 1) {
+            else if (this.graphData.GetFace(outEdge).GetEdges().Count == 1) {
               reference = outEdge;
             }
           }

@@ -60,7 +60,7 @@ namespace W3
 		{
 			// Taken from the original embedding before anything is built, so the same edge's copy
 			// can later pick the outer face of the working embedding.
-			Edge firstEdge = this.originalEmbedding.GetOuterFace().A2eI().First;
+			Edge firstEdge = this.originalEmbedding.GetOuterFace().GetEdges().First;
 			this.modifiedGraph = new LayoutGraph();
 			this.SetModifiedEmbedding(new PlanarizationInfo(this.modifiedGraph));
 			this.nodeMap = W3.ArrayMappers.CreateNodeMapper<object>(new object[this.originalGraph.Nodes.Count]);
@@ -146,18 +146,18 @@ namespace W3
 			}
 			// Per-face star flags and star sizes are published in the graph context under their
 			// keys so the layout stage can read them.
-			IMapper<I2ef, bool> starFlags = this.dNiK().CreateFaceMap<bool>();
-			this.modifiedGraph.Context.AddData<IMapper<I2ef, bool>>(s2VQ.H2Vi, starFlags);
-			IMapper<I2ef, int[]> starSizes = this.dNiK().CreateFaceMap<int[]>();
+			IMapper<Face, bool> starFlags = this.dNiK().CreateFaceMap<bool>();
+			this.modifiedGraph.Context.AddData<IMapper<Face, bool>>(s2VQ.H2Vi, starFlags);
+			IMapper<Face, int[]> starSizes = this.dNiK().CreateFaceMap<int[]>();
 			this.nodeSizeMap = this.dNiK().GetGraph().CreateNodeDataMap<SizeD?>();
 			this.modifiedGraph.Context.AddItemData<SizeD?>(U21C.x2lA, this.nodeSizeMap);
-			this.modifiedGraph.Context.AddData<IMapper<I2ef, int[]>>(U21C.n2lE, starSizes);
+			this.modifiedGraph.Context.AddData<IMapper<Face, int[]>>(U21C.n2lE, starSizes);
 			// Faces of the working embedding must be computed before GetFace and GetFaces below can be
 			// used.
 			this.dNiK().CalculateFaces();
 			Edge firstCopy = this.edgeMap[firstEdge];
 			this.dNiK().SetOuterFace(this.dNiK().GetFace(firstCopy));
-			foreach (I2ef face in this.dNiK().GetFaces())
+			foreach (Face face in this.dNiK().GetFaces())
 			{
 				starFlags[face] = false;
 			}
@@ -172,7 +172,7 @@ namespace W3
 						// Only nodes that IsNormal reports as included are given a face or a size;
 						// other star nodes keep the ring edge in nodeMap.
 						Edge ringEdge = (Edge)this.nodeMap[original];
-						I2ef face = this.dNiK().GetFace(ringEdge);
+						Face face = this.dNiK().GetFace(ringEdge);
 						this.nodeMap[original] = face;
 						starFlags[face] = true;
 						double width = original.Layout.Width;
@@ -194,12 +194,12 @@ namespace W3
 			}
 			// Second pass over the faces: for every face flagged as a star face, each edge's
 			// reverse is marked with MarkAsTemporary and the edge itself passed to g2P2.
-			foreach (I2ef face in this.dNiK().GetFaces())
+			foreach (Face face in this.dNiK().GetFaces())
 			{
 				bool isNotStar = !starFlags[face];
 				if (!isNotStar)
 				{
-					foreach (Edge edge in face.A2eI())
+					foreach (Edge edge in face.GetEdges())
 					{
 						this.dNiK().MarkAsTemporary(this.dNiK().GetReverse(edge));
 						this.dNiK().g2P2(edge);
@@ -306,7 +306,7 @@ namespace W3
 				bool isStar = original.OutDegree > this.maxOutDegree;
 				if (isStar)
 				{
-					foreach (Edge ringEdge in ((I2ef)this.nodeMap[original]).A2eI())
+					foreach (Edge ringEdge in ((Face)this.nodeMap[original]).GetEdges())
 					{
 						points.Add(ringEdge.Source.Layout.Center);
 					}
@@ -362,7 +362,7 @@ namespace W3
 					bool isStar = original.OutDegree > this.maxOutDegree;
 					if (isStar)
 					{
-						foreach (Edge ringEdge in ((I2ef)this.nodeMap[original]).A2eI())
+						foreach (Edge ringEdge in ((Face)this.nodeMap[original]).GetEdges())
 						{
 							PointD center = ringEdge.Source.Layout.Center;
 							// Collects coordinates of ring nodes lying on the box border, so the
@@ -916,7 +916,7 @@ namespace W3
 
         internal static readonly NodeDataKey<SizeD?> x2lA = bXdP.cX7X;
 
-		internal static readonly ValueDataKey<IMapper<I2ef, int[]>> n2lE = bXdP.qX77;
+		internal static readonly ValueDataKey<IMapper<Face, int[]>> n2lE = bXdP.qX77;
 
 		internal sealed class EdgeComparer : IComparer<Edge>
 		{

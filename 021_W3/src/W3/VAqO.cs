@@ -636,7 +636,7 @@ namespace W3
 			comparer.Ranks[cursor.Current] = 2.0;
 			source.SortOutEdges(comparer.Compare);
 			PlanarizationInfo obj = (PlanarizationInfo)c.GetPlanarInformation();
-			Edge first = obj.GetOuterFace().A2eI().First;
+			Edge first = obj.GetOuterFace().GetEdges().First;
 			// The embedding is rebuilt after the out-edges are re-sorted, starting from the face
 			// that held the first edge of the old face.
 			obj.CalculateFaces();
@@ -727,9 +727,9 @@ namespace W3
 				edge = firstEdge;
 			}
 			PlanarizationInfo obj = (PlanarizationInfo)b.GetPlanarInformation();
-			I2ef face = obj.GetFace(edge);
+			Face face = obj.GetFace(edge);
 			Edge edge2 = obj.GetCyclicPreviousOutEdge(edge);
-			I2ef reverseFace = obj.GetFace(edge2);
+			Face reverseFace = obj.GetFace(edge2);
 			// An edge whose counterpart is marked is never flipped.
 			if (c == null || !c[edge2])
 			{
@@ -760,13 +760,13 @@ namespace W3
 			return null;
 		}
 
-		private static bool ContainsMarkedEdge(I2ef a, IMapper<Edge, bool> b)
+		private static bool ContainsMarkedEdge(Face a, IMapper<Edge, bool> b)
 		{
 			if (b == null)
 			{
 				return false;
 			}
-			foreach (Edge item in a.A2eI())
+			foreach (Edge item in a.GetEdges())
 			{
 				if (b[item])
 				{
@@ -791,9 +791,9 @@ namespace W3
 			return num;
 		}
 
-		private static int GetFaceSize(I2ef a)
+		private static int GetFaceSize(Face a)
 		{
-			return a.A2eI().Count;
+			return a.GetEdges().Count;
 		}
 	}
 	internal sealed class BinaryHeap
@@ -1059,7 +1059,7 @@ namespace W3
 			obj2.T2se(obj.D29O());
 			obj2.A2su(GetMaximumDuration());
 			IMapper<Node, zaldaNia.Geometry.PointD> mapper = obj.D29O().GetGraph().CreateNodeDataMap<zaldaNia.Geometry.PointD>();
-			YList<I2ef> yList = obj.Y29o();
+			YList<Face> yList = obj.Y29o();
 			// Only the b2K4 compactor is given the face list.
 			if (compactor is b2K4)
 			{

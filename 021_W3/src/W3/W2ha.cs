@@ -921,11 +921,11 @@ namespace W3
 			this.U2Vl[oldestStub] = joinedLabels;
 		}
 
-		public void DNiV(Edge edge, I2ef[] stubs0, I2ef[] stubs1)
+		public void DNiV(Edge edge, Face[] stubs0, Face[] stubs1)
 		{
 		}
 
-		public void TNip(Edge edge, I2ef[] stubs0, I2ef[] stubs1)
+		public void TNip(Edge edge, Face[] stubs0, Face[] stubs1)
 		{
 		}
 

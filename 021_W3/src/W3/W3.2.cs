@@ -108,10 +108,10 @@ namespace W3
 		/// <summary>
 		/// Nothing is done here, for either array.
 		/// </summary>
-		public void DNiV(Edge edge, I2ef[] first, I2ef[] second)
+		public void DNiV(Edge edge, Face[] first, Face[] second)
 		{
 		}
-		public void TNip(Edge edge, I2ef[] first, I2ef[] second)
+		public void TNip(Edge edge, Face[] first, Face[] second)
 		{
 		}
 	}

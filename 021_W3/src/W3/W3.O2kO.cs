@@ -1324,7 +1324,7 @@ namespace W3
                     {
 
                         // capture current edge direction
-                        Edge e = routingData.GetOuterFace().A2eI().First;
+                        Edge e = routingData.GetOuterFace().GetEdges().First;
                         y2qw desiredOrientation =
                             y2cu.C2cS((LayoutOrientation)A2cF());
 

@@ -19,8 +19,8 @@ namespace W3
 
     private readonly IMapper<Edge, Edge> structureToOriginalEdgeMap;
     private readonly IMapper<Edge, Edge> originalToStructureEdgeMap;
-    private readonly IDictionary<I2ef, Node> cluster2NodeMap;
-    private readonly IMapper<Node, I2ef> node2ClusterMap;
+    private readonly IDictionary<Face, Node> cluster2NodeMap;
+    private readonly IMapper<Node, Face> node2ClusterMap;
     private readonly IMapper<Edge, int?> structureEdgeWeights;
 
     public Tg7J(tggX data)
@@ -34,8 +34,8 @@ namespace W3
       // set up correspondence maps between structure and original graph
       structureToOriginalEdgeMap = structureGraph.CreateEdgeDataMap<Edge>();
       originalToStructureEdgeMap = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
-      cluster2NodeMap = new Myk<I2ef, Node>();
-      node2ClusterMap = structureGraph.CreateNodeDataMap<I2ef>();
+      cluster2NodeMap = new Myk<Face, Node>();
+      node2ClusterMap = structureGraph.CreateNodeDataMap<Face>();
       structureEdgeWeights = structureGraph.CreateEdgeDataMap<int?>();
     }
 
@@ -74,7 +74,7 @@ namespace W3
     /// Returns the node in the structure graph that corresponds to the cluster
     /// <paramref name="c"/> of the original graph.
     /// </summary>
-    public Node GetNodeForCluster(I2ef c)
+    public Node GetNodeForCluster(Face c)
     {
       return cluster2NodeMap[c];
     }
@@ -83,7 +83,7 @@ namespace W3
     /// Returns the cluster of the original graph that corresponds to the node <paramref name="n"/>
     /// of the structure graph.
     /// </summary>
-    public I2ef GetClusterForNode(Node n)
+    public Face GetClusterForNode(Node n)
     {
       return node2ClusterMap[n];
     }
@@ -115,7 +115,7 @@ namespace W3
     /// Sets up the correspondence maps between the clusters of the original graph
     /// and the nodes of the structure graph.
     /// </summary>
-    protected void SetCorrespondingClusterToNode(I2ef c, Node n)
+    protected void SetCorrespondingClusterToNode(Face c, Node n)
     {
       cluster2NodeMap[c] = n;
       node2ClusterMap[n] = c;
@@ -137,19 +137,19 @@ namespace W3
       PlanarizationInfo cp = data.GetEmbedding();
       // All cluster nodes must exist before the second pass, because an edge may point to a
       // cluster that comes later in the order.
-      foreach (I2ef c in data.GetClusters())
+      foreach (Face c in data.GetClusters())
       {
         // create a node in the structure graph
         Node node = structureGraph.CreateNode((Node) null, null);
         SetCorrespondingClusterToNode(c, node);
       }
-      foreach (I2ef c in data.GetClusters())
+      foreach (Face c in data.GetClusters())
       {
         // the corresponding node in the structure graph
         Node csn = GetNodeForCluster(c);
         
         // create edges in the structure graph for all edges of the cluster
-        foreach (Edge e in c.A2eI())
+        foreach (Edge e in c.GetEdges())
         {
           // the reverse edge in the original graph
           Edge ic = data.GetReverseEdge(e);

@@ -71,7 +71,7 @@ namespace W3
          embedding.p2Oo(edge, reversed);
       }
 
-      public I2ef GetCluster(zaldaNia.Layout.Graph.Edge edge)
+      public Face GetCluster(zaldaNia.Layout.Graph.Edge edge)
       {
          return embedding.GetFace(edge);
       }
@@ -86,7 +86,7 @@ namespace W3
          embedding.SetReverse(edge, reverseEdge);
       }
 
-      public zaldaNia.Utils.ILinkedItemEnumerable<I2ef> GetClusters()
+      public zaldaNia.Utils.ILinkedItemEnumerable<Face> GetClusters()
       {
          return embedding.GetFaces();
       }
@@ -705,10 +705,10 @@ namespace W3
       /// from its reverse. Both traces share one visited array, so an edge claimed by the first is
       /// not taken again by the second.
       /// </summary>
-      public I2ef[] SplitCluster(I2ef cluster, zaldaNia.Layout.Graph.Edge edge)
+      public Face[] SplitCluster(Face cluster, zaldaNia.Layout.Graph.Edge edge)
       {
          embedding.faces.Remove(cluster);
-         I2ef[] result = new I2ef[2];
+         Face[] result = new Face[2];
          // Sized by the current edge count, so it must be built after any edges were added.
          bool[] visited = new bool[graph.Edges.Count];
          result[0] = embedding.w2Ol(edge, nextEdgeProvider, visited);
@@ -721,7 +721,7 @@ namespace W3
       /// the node: firstEdge is the reverse of the entry right after startEdge, and secondEdge is
       /// the entry two further on. The neighbouring cluster is then rewired around them.
       /// </summary>
-      public I2ef[] SplitClusterAt(I2ef cluster, zaldaNia.Layout.Graph.Edge edge, zaldaNia.Layout.Graph.Node node)
+      public Face[] SplitClusterAt(Face cluster, zaldaNia.Layout.Graph.Edge edge, zaldaNia.Layout.Graph.Node node)
       {
          zaldaNia.Layout.Graph.Edge startEdge = edge;
          // The walk must leave from the node, so an edge that ends at the node is swapped for its
@@ -737,10 +737,10 @@ namespace W3
          cell = nonChildEdges.hR5(nonChildEdges.hR5(cell));
          zaldaNia.Layout.Graph.Edge secondEdge = cell.Info;
          zaldaNia.Layout.Graph.Edge connectingEdge = null;
-         I2ef otherCluster;
+         Face otherCluster;
          // If no cluster edge runs from secondEdge's target to firstEdge's source, the loop ends
          // holding the last edge it visited, and that edge is used.
-         foreach (zaldaNia.Layout.Graph.Edge clusterEdge in cluster.A2eI())
+         foreach (zaldaNia.Layout.Graph.Edge clusterEdge in cluster.GetEdges())
          {
             connectingEdge = clusterEdge;
             if (connectingEdge.Source == secondEdge.Target && connectingEdge.Target == firstEdge.Source)
@@ -750,7 +750,7 @@ namespace W3
          }
          connectingEdge = GetReverseEdge(connectingEdge);
          otherCluster = GetCluster(connectingEdge);
-         otherCluster.v2eC(connectingEdge, firstEdge, secondEdge);
+         otherCluster.Replace(connectingEdge, firstEdge, secondEdge);
          embedding.J2OE(firstEdge, otherCluster);
          embedding.J2OE(secondEdge, otherCluster);
          return SplitCluster(cluster, edge);

@@ -164,7 +164,7 @@ namespace W3
 		{
 			foreach (Edge edge in hg79.Ugg4(node))
 			{
-				I2ef element = hg79.GggL(edge);
+				Face element = hg79.GggL(edge);
 				Node first = Eg7U(element);
 				Edge other = hg79.wgg8(edge);
 				// Uses the twin when needed so that second is always taken from an edge that does
@@ -173,7 +173,7 @@ namespace W3
 				{
 					other = hg79.Bggm(other);
 				}
-				I2ef otherElement = hg79.GggL(other);
+				Face otherElement = hg79.GggL(other);
 				Node second = Eg7U(otherElement);
 				if (type == 3)
 				{
@@ -214,10 +214,10 @@ namespace W3
 		/// removed first, then one forward and one backward edge are created for each original edge
 		/// pair.
 		/// </summary>
-		public void UgXB(I2ef element, I2ef[] parts)
+		public void UgXB(Face element, Face[] parts)
 		{
 			Node node = Eg7U(element);
-			foreach (Edge edge in element.A2eI())
+			foreach (Edge edge in element.GetEdges())
 			{
 				Edge twin = hg79.Bggm(edge);
 				Edge copy = jg7v(edge);
@@ -234,19 +234,19 @@ namespace W3
 			Kg7t.Remove(node);
 			for (int i = 0; i < parts.Length; i++)
 			{
-				I2ef part = parts[i];
+				Face part = parts[i];
 				Node partNode = Kg7t.CreateNode(null, null);
 				Sg7b(part, partNode);
 			}
 			bool[] handled = new bool[ag7c.Edges.Count];
 			for (int i = 0; i < parts.Length; i++)
 			{
-				I2ef part = parts[i];
+				Face part = parts[i];
 				Node partNode = Eg7U(part);
-				foreach (Edge edge in part.A2eI())
+				foreach (Edge edge in part.GetEdges())
 				{
 					Edge twin = hg79.Bggm(edge);
-					I2ef neighbor = hg79.GggL(twin);
+					Face neighbor = hg79.GggL(twin);
 					Node neighborNode = Eg7U(neighbor);
 					// The handled flags are set for both an edge and its twin, so a pair reached
 					// again from the neighbouring part does not create duplicate copies.

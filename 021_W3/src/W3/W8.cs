@@ -333,11 +333,11 @@ namespace W3
                 map[edge] = map[sources[0]];
             }
 
-            public void DNiV(zaldaNia.Layout.Graph.Edge edge, I2ef[] first, I2ef[] second)
+            public void DNiV(zaldaNia.Layout.Graph.Edge edge, Face[] first, Face[] second)
             {
             }
 
-            public void TNip(zaldaNia.Layout.Graph.Edge edge, I2ef[] first, I2ef[] second)
+            public void TNip(zaldaNia.Layout.Graph.Edge edge, Face[] first, Face[] second)
             {
             }
 
@@ -364,11 +364,11 @@ namespace W3
                 map[edge] = map[sources[0]];
             }
 
-            public void DNiV(zaldaNia.Layout.Graph.Edge edge, I2ef[] first, I2ef[] second)
+            public void DNiV(zaldaNia.Layout.Graph.Edge edge, Face[] first, Face[] second)
             {
             }
 
-            public void TNip(zaldaNia.Layout.Graph.Edge edge, I2ef[] first, I2ef[] second)
+            public void TNip(zaldaNia.Layout.Graph.Edge edge, Face[] first, Face[] second)
             {
             }
 

@@ -17,10 +17,10 @@ namespace W3
 		private B2nZ graph;
 		private J267 firstConstraints;
 		private J267 secondConstraints;
-		private YList<I2ef> excludedNodes;
+		private YList<Face> excludedNodes;
 		private HRQ randomizer;
 
-		public void j2bL(YList<I2ef> nodes)
+		public void j2bL(YList<Face> nodes)
 		{
 			excludedNodes = nodes;
 		}
@@ -40,7 +40,7 @@ namespace W3
 			graph = (B2nZ)topology;
 			firstConstraints = first;
 			secondConstraints = second;
-			foreach (I2ef node in graph.V2fg())
+			foreach (Face node in graph.V2fg())
 			{
 				// A null exclusion list means every node of the graph is processed.
 				if (excludedNodes == null)
@@ -54,9 +54,9 @@ namespace W3
 			}
 		}
 
-		private void ProcessNode(I2ef node)
+		private void ProcessNode(Face node)
 		{
-			YList<Q2n4> spikes = CreateSpikes(node);
+			YList<Corner> spikes = CreateSpikes(node);
 			YList<SpikeStyle> styles = new YList<SpikeStyle>();
 			_ = styles.Add(new Style0001(this));
 			_ = styles.Add(new Style1000(this));
@@ -85,10 +85,10 @@ namespace W3
 		}
 
 		// Returns the edges of the node as spikes.
-		private YList<Q2n4> CreateSpikes(I2ef node)
+		private YList<Corner> CreateSpikes(Face node)
 		{
-			YList<Q2n4> spikes = new YList<Q2n4>();
-			foreach (Edge edge in node.A2eI())
+			YList<Corner> spikes = new YList<Corner>();
+			foreach (Edge edge in node.GetEdges())
 			{
 				// Edges for which o2fD returns 2 produce no spike at all. Only the values 1, 3 and
 				// 4 are turned into spikes below.
@@ -135,28 +135,28 @@ namespace W3
 				switch (graph.o2fD(edge))
 				{
 					case 1:
-						// The third constructor argument is the spike type that k2Hg returns
+						// The third constructor argument is the spike type that GetCornerType returns
 						// elsewhere: 0 is empty and 1 is full.
-						Q2n4 emptySpike = new Q2n4(nodePath, edgePath, 0, graph.d2ft(edge), nodeKind);
+						Corner emptySpike = new Corner(nodePath, edgePath, 0, graph.d2ft(edge), nodeKind);
 						_ = spikes.Add(emptySpike);
 						break;
 					case 3:
-						Q2n4 fullSpike = new Q2n4(nodePath, edgePath, 1, graph.d2ft(edge), nodeKind);
+						Corner fullSpike = new Corner(nodePath, edgePath, 1, graph.d2ft(edge), nodeKind);
 
 						// set node flags for colored spike ambiguity
 						if (graph.G2fG(source))
 						{
 							// The two flags are set only when the source passes G2fG. They are
-							// later read through K2Hu and W2HY when Style1001 chooses which
+							// later read through IsProcessed and IsFixed when Style1001 chooses which
 							// variant to dispatch to.
 							if (graph.a2ns(graph.V2fW(edge)))
 							{
-								fullSpike.j2H1(true);
+								fullSpike.SetProcessed(true);
 							}
 
 							if (graph.a2ns(graph.V2fW(graph.e20x().GetCyclicNextOutEdge(edge))))
 							{
-								fullSpike.C2HR(true);
+								fullSpike.SetFixed(true);
 							}
 						}
 
@@ -166,9 +166,9 @@ namespace W3
 						// self loop: split into 2 spikes
 						y2qw reverseDirection = graph.d2ft(edge).s2qV();
 
-						Q2n4 backSpike = new Q2n4(edgePath, nodePath, 1, reverseDirection, nodeKind);
+						Corner backSpike = new Corner(edgePath, nodePath, 1, reverseDirection, nodeKind);
 						_ = spikes.Add(backSpike);
-						Q2n4 forthSpike = new Q2n4(nodePath, edgePath, 1, graph.d2ft(edge), nodeKind);
+						Corner forthSpike = new Corner(nodePath, edgePath, 1, graph.d2ft(edge), nodeKind);
 
 						_ = spikes.Add(forthSpike);
 						break;
@@ -182,14 +182,14 @@ namespace W3
 
 		// This method tries to find an area in which we insert dummy nodes.
 		// If there are multiple areas a random one will be taken.
-		private Area FindArea(YList<Q2n4> spikes)
+		private Area FindArea(YList<Corner> spikes)
 		{
 			YList<Area> areas = new YList<Area>();
 			int state = 0;
 			Area firstArea = null;
-			Q2n4 current = null;
+			Corner current = null;
 
-			Q2n4 previous = null;
+			Corner previous = null;
 			// The list is rotated by one entry on each pass, popping the head and appending it.
 			// The loop stops once the head is again the first area found, which means one full
 			// cycle after that area. If no area is ever found, the loop never ends.
@@ -208,7 +208,7 @@ namespace W3
 				_ = spikes.Pop();
 				spikes.Add(current);
 
-				if (current.x2H5() == 2)
+				if (current.GetIndex() == 2)
 				{
 					// self loops terminate an area
 					state = 0;
@@ -228,7 +228,7 @@ namespace W3
 					_ = areas.Add(selfLoopArea);
 				}
 
-				if (current.k2Hg() == 0)
+				if (current.GetCornerType() == 0)
 				{
 					if (state == 2 || state == 4 || state == 5)
 					{
@@ -249,23 +249,23 @@ namespace W3
 					}
 				}
 
-				if (current.k2Hg() == 1 && state == 4)
+				if (current.GetCornerType() == 1 && state == 4)
 				{
 					state = 5;
 				}
-				else if (current.k2Hg() == 1 && state == 3)
+				else if (current.GetCornerType() == 1 && state == 3)
 				{
 					state = 4;
 				}
-				else if (current.k2Hg() == 1 && state == 2)
+				else if (current.GetCornerType() == 1 && state == 2)
 				{
 					state = 3;
 				}
-				else if (current.k2Hg() == 1 && state == 1)
+				else if (current.GetCornerType() == 1 && state == 1)
 				{
 					state = 2;
 				}
-				else if (current.k2Hg() == 0)
+				else if (current.GetCornerType() == 0)
 				{
 					state = 1;
 				}
@@ -282,7 +282,7 @@ namespace W3
 
 		// For each spike, add dummy spikes such that everything looks symmetric again.
 		// Returns the new ordering of the spike list.
-		internal YList<Q2n4> A2b2(Area area, YList<Q2n4> spikes)
+		internal YList<Corner> A2b2(Area area, YList<Corner> spikes)
 		{
 			// The rotation below puts the area's first spike at the tail of the list, so it is
 			// taken last. The outer loop then walks forward and stops once that spike has been
@@ -290,10 +290,10 @@ namespace W3
 			int state = area.State;
 
 			// first spike of the area
-			Q2n4 current = area.FirstSpike;
+			Corner current = area.FirstSpike;
 
 			// spike before the first spike of the area
-			Q2n4 previous = area.PreviousSpike;
+			Corner previous = area.PreviousSpike;
 
 			// rotate until the first spike of the area is the last one
 			while (spikes.Last != current)
@@ -301,7 +301,7 @@ namespace W3
 				spikes.Add(spikes.Pop());
 			}
 
-			Q2n4 firstSpike = current;
+			Corner firstSpike = current;
 
 			r2be firstPath = null;
 			r2be lastPath = null;
@@ -313,13 +313,13 @@ namespace W3
 			if (state != 0)
 			{
 				// create dummy point next to the previous spike
-				path.l2bM(previous.j2Hm().c2bO());
+				path.l2bM(previous.GetFirst().c2bO());
 			}
 
-			path.l2bM(current.k2HE().c2bO());
+			path.l2bM(current.GetSecond().c2bO());
 
 			// the new ordering of the spikes
-			YList<Q2n4> result = new YList<Q2n4>();
+			YList<Corner> result = new YList<Corner>();
 			int spikeType = -1;
 
 			current = null;
@@ -340,32 +340,32 @@ namespace W3
 					current = spikes.First;
 					_ = spikes.Pop();
 
-					pathStart ??= current.k2HE();
+					pathStart ??= current.GetSecond();
 
 					// self loops break the area
-					if (current.x2H5() == 2)
+					if (current.GetIndex() == 2)
 					{
 						state = -1;
 						break;
 					}
 
 					previousState = state;
-					if (state == 0 && current.k2Hg() == 0)
+					if (state == 0 && current.GetCornerType() == 0)
 					{
 						state = 1;
 					}
-					else if (state == 1 && current.k2Hg() == 1)
+					else if (state == 1 && current.GetCornerType() == 1)
 					{
-						path.l2bM(current.k2HE().c2bO());
+						path.l2bM(current.GetSecond().c2bO());
 						state = 2;
 					}
-					else if (state == 2 && current.k2Hg() == 1)
+					else if (state == 2 && current.GetCornerType() == 1)
 					{
 						state = 3;
 					}
-					else if (state == 3 && current.k2Hg() == 0)
+					else if (state == 3 && current.GetCornerType() == 0)
 					{
-						path.l2bM(current.k2HE().c2bO());
+						path.l2bM(current.GetSecond().c2bO());
 						state = 0;
 					}
 				} while (previousState != state);
@@ -383,13 +383,13 @@ namespace W3
 				else
 				{
 					// path to next spike is on previous path -> add new spike
-					Q2n4 newSpike = new Q2n4(lastPath, path, spikeType, direction, 2);
+					Corner newSpike = new Corner(lastPath, path, spikeType, direction, 2);
 					result.Add(newSpike);
 
 					// When the run started at a different spike than the one it ended on, the path
 					// carries more than one spike, so symmetry links are needed to keep the
 					// opposite sides equal in length.
-					if (pathStart != current.k2HE())
+					if (pathStart != current.GetSecond())
 					{
 						// there are at least two spikes on this path ->
 						// create symmetry link spikes
@@ -407,10 +407,10 @@ namespace W3
 					// self loop terminates the area
 
 					// mark path-end-position
-					path.l2bM(current.k2HE().c2bO());
+					path.l2bM(current.GetSecond().c2bO());
 					// the spike which belongs to the edge between the nodes
-					direction = current.m2HN();
-					spikeType = current.k2Hg();
+					direction = current.GetDirection();
+					spikeType = current.GetCornerType();
 				}
 				else if (state == 0 || state == 1)
 				{
@@ -421,55 +421,55 @@ namespace W3
 				else if (state == 2)
 				{
 					// mark path-start-position
-					path.l2bM(previous.j2Hm().c2bO());
+					path.l2bM(previous.GetFirst().c2bO());
 					// mark path-end-position
-					path.l2bM(current.k2HE().c2bO());
+					path.l2bM(current.GetSecond().c2bO());
 					// the spike which belongs to the edge between the nodes
-					direction = current.m2HN();
+					direction = current.GetDirection();
 					// New spike is between two full spikes, so this spike is empty
 					spikeType = 0;
 				}
 				else if (state == 3)
 				{
 					// mark start point of new path
-					path.l2bM(current.j2Hm().c2bO());
+					path.l2bM(current.GetFirst().c2bO());
 					// determine next spike
-					Q2n4 next = spikes.First;
+					Corner next = spikes.First;
 					_ = spikes.Pop();
 					// In state 3, the spike after the run decides the shape. An empty spike ends
 					// the new path right away. A full spike first emits an extra full link spike
 					// in the reversed direction and then starts a second path.
-					if (next.k2Hg() == 0)
+					if (next.GetCornerType() == 0)
 					{
 						// is empty so mark end of path
-						path.l2bM(next.k2HE().c2bO());
+						path.l2bM(next.GetSecond().c2bO());
 						spikeType = 1;
 
 						// this spike will be used for next iteration.
-						direction = next.m2HN();
+						direction = next.GetDirection();
 						current = next;
 					}
 					else
 					{
 						// is full so we have to create a full spike
 						spikeType = 1;
-						direction = current.m2HN();
+						direction = current.GetDirection();
 
 						// this will be the link symmetry spike after that.
 						y2qw linkDirection = direction.s2qV();
-						result.Add(new Q2n4(lastPath, path, 1, linkDirection, 2));
+						result.Add(new Corner(lastPath, path, 1, linkDirection, 2));
 						lastPath = path;
 
 						// for the next path restart
 						path = new r2be();
 						// current position is also the end of this path
-						path.l2bM(current.k2HE().c2bO());
+						path.l2bM(current.GetSecond().c2bO());
 
 						// determine next spike
-						Q2n4 following = spikes.First;
+						Corner following = spikes.First;
 						_ = spikes.Pop();
 						// end of new path reached
-						path.l2bM(following.k2HE().c2bO());
+						path.l2bM(following.GetSecond().c2bO());
 						// this spike will be used for the next iteration.
 						current = following;
 					}
@@ -477,7 +477,7 @@ namespace W3
 			}
 
 			// add last point of path
-			result.Add(new Q2n4(lastPath, firstPath, spikeType, direction, 2));
+			result.Add(new Corner(lastPath, firstPath, spikeType, direction, 2));
 			// create symmetry link spikes
 			AddSymmetryLinks(direction, lastPath, firstPathStart);
 
@@ -519,7 +519,7 @@ namespace W3
 			}
 		}
 
-		private void ApplyStyles(YList<Q2n4> spikes, YList<SpikeStyle> styles, bool handleSelfLoops)
+		private void ApplyStyles(YList<Corner> spikes, YList<SpikeStyle> styles, bool handleSelfLoops)
 		{
 			bool hasRandomizer = o2bA() != null;
 			if (handleSelfLoops)
@@ -542,27 +542,27 @@ namespace W3
 			// address attractor square case
 			if (spikes.Count == 4)
 			{
-				Q2n4[] square = new Q2n4[] { spikes[0], spikes[1], spikes[2], spikes[3] };
-				if (square[0].k2Hg() == 0 && square[1].k2Hg() == 0 && square[2].k2Hg() == 0 && square[3].k2Hg() == 0)
+				Corner[] square = new Corner[] { spikes[0], spikes[1], spikes[2], spikes[3] };
+				if (square[0].GetCornerType() == 0 && square[1].GetCornerType() == 0 && square[2].GetCornerType() == 0 && square[3].GetCornerType() == 0)
 				{
 					int index;
 					for (index = 0; index < 4; index++)
 					{
-						if (square[index].m2HN().N2qb(y2qw.H2qC))
+						if (square[index].GetDirection().N2qb(y2qw.H2qC))
 						{
 							break;
 						}
 					}
 
-					r2be.E2bP(secondConstraints, square[(index + 1) % 4].k2HE(), square[index].j2Hm(), 1);
-					r2be.E2bP(firstConstraints, square[(index + 3) % 4].j2Hm(), square[index].k2HE(), 1);
+					r2be.E2bP(secondConstraints, square[(index + 1) % 4].GetSecond(), square[index].GetFirst(), 1);
+					r2be.E2bP(firstConstraints, square[(index + 3) % 4].GetFirst(), square[index].GetSecond(), 1);
 				}
 			}
 		}
 
 		// sort the spikes in a node (delivers only one cyclic ordering)
 		// using the given stylings
-		private void SortRandomized(YList<Q2n4> spikes, YList<SpikeStyle> styleList)
+		private void SortRandomized(YList<Corner> spikes, YList<SpikeStyle> styleList)
 		{
 			SpikeStyle[] styles = new SpikeStyle[styleList.Count];
 			int count = 0;
@@ -632,7 +632,7 @@ namespace W3
 
 		// sort the spikes in a node (delivers only one cyclic ordering)
 		// using the given stylings
-		private void SortSequential(YList<Q2n4> spikes, YList<SpikeStyle> styles)
+		private void SortSequential(YList<Corner> spikes, YList<SpikeStyle> styles)
 		{
 			int rotations = 0;
 			int limit = spikes.Count;
@@ -668,13 +668,13 @@ namespace W3
 
 		// applies the cheapest matching styles until no style matches any more;
 		// self loops may break up areas
-		private void ApplyCheapestStyles(YList<Q2n4> spikes, YList<SpikeStyle> styles)
+		private void ApplyCheapestStyles(YList<Corner> spikes, YList<SpikeStyle> styles)
 		{
 			IList<StyleMatch> matches = new List<StyleMatch>();
 
 			// On each round, matches are collected from every rotation and all ties at the lowest
 			// cost are resolved. Resolve skips any match with a spike that an earlier resolve this
-			// round marked as used through U2HM. The loop stops when no style finds any match.
+			// round marked as used through Active. The loop stops when no style finds any match.
 			do
 			{
 				matches.Clear();
@@ -715,7 +715,7 @@ namespace W3
 		/// This returns the cell returned by nmi, or the list's last cell when nmi yields null,
 		/// which wraps the list around.
 		/// </summary>
-		internal static ListCell<Q2n4> c2bN(ListCell<Q2n4> cell, YList<Q2n4> list)
+		internal static ListCell<Corner> c2bN(ListCell<Corner> cell, YList<Corner> list)
 		{
 			return cell.Previous ?? list.LastCell;
 		}
@@ -726,35 +726,35 @@ namespace W3
 
 		internal sealed class Area
 		{
-			internal Area(Q2n4 firstSpike, Q2n4 previousSpike, int state)
+			internal Area(Corner firstSpike, Corner previousSpike, int state)
 			{
 				this.firstSpike = firstSpike;
 				this.previousSpike = previousSpike;
 				this.state = state;
 			}
 
-			public Q2n4 FirstSpike => firstSpike;
+			public Corner FirstSpike => firstSpike;
 
-			public Q2n4 PreviousSpike => previousSpike;
+			public Corner PreviousSpike => previousSpike;
 
 			public int State => state;
 
-			private readonly Q2n4 firstSpike;
+			private readonly Corner firstSpike;
 
-			private readonly Q2n4 previousSpike;
+			private readonly Corner previousSpike;
 
 			private readonly int state;
 		}
 
 		internal abstract class SpikeStyle
 		{
-			public abstract bool Apply(YList<Q2n4> spikes);
+			public abstract bool Apply(YList<Corner> spikes);
 
-			internal virtual void Resolve(StyleMatch match, YList<Q2n4> spikes)
+			internal virtual void Resolve(StyleMatch match, YList<Corner> spikes)
 			{
 			}
 
-			internal virtual bool Matches(Q2n4 first, Q2n4 second, Q2n4 third)
+			internal virtual bool Matches(Corner first, Corner second, Corner third)
 			{
 				return false;
 			}
@@ -764,12 +764,12 @@ namespace W3
 			/// cell, so first, second and third are the three spikes read after that cell through
 			/// nmi.
 			/// </summary>
-			internal StyleMatch CreateMatch(ListCell<Q2n4> cell, Q2n4 first, Q2n4 second, Q2n4 third)
+			internal StyleMatch CreateMatch(ListCell<Corner> cell, Corner first, Corner second, Corner third)
 			{
 				return Matches(first, second, third) ? new StyleMatch(cell.Info, first, second, third, cell, this) : (StyleMatch)null;
 			}
 
-			internal IList<StyleMatch> FindMatches(YList<Q2n4> spikes)
+			internal IList<StyleMatch> FindMatches(YList<Corner> spikes)
 			{
 				IList<StyleMatch> matches = new List<StyleMatch>();
 
@@ -779,11 +779,11 @@ namespace W3
 				// three cells would run out of cells to read.
 				while (index < spikes.Count)
 				{
-					ListCell<Q2n4> firstCell = spikes.LastCell.Previous;
-					Q2n4 first = firstCell.Info;
-					ListCell<Q2n4> secondCell = firstCell.Previous;
-					Q2n4 second = secondCell.Info;
-					Q2n4 third = secondCell.Previous.Info;
+					ListCell<Corner> firstCell = spikes.LastCell.Previous;
+					Corner first = firstCell.Info;
+					ListCell<Corner> secondCell = firstCell.Previous;
+					Corner second = secondCell.Info;
+					Corner third = secondCell.Previous.Info;
 
 					StyleMatch match = CreateMatch(spikes.LastCell, first, second, third);
 					if (match != null)
@@ -791,7 +791,7 @@ namespace W3
 						matches.Add(match);
 					}
 
-					ListCell<Q2n4> lastCell = spikes.LastCell;
+					ListCell<Corner> lastCell = spikes.LastCell;
 					spikes.RemoveCell(lastCell);
 					spikes.AddFirstCell(lastCell);
 					index++;
@@ -804,15 +804,15 @@ namespace W3
 		// data type to see which style applies on which spikes.
 		internal sealed class StyleMatch
 		{
-			internal readonly Q2n4 Anchor;
-			internal readonly Q2n4 First;
-			internal readonly Q2n4 Second;
+			internal readonly Corner Anchor;
+			internal readonly Corner First;
+			internal readonly Corner Second;
 			private readonly SpikeStyle style;
-			internal readonly Q2n4 Third;
-			internal readonly ListCell<Q2n4> Cell;
+			internal readonly Corner Third;
+			internal readonly ListCell<Corner> Cell;
 			internal readonly double Cost;
 
-			internal StyleMatch(Q2n4 anchor, Q2n4 first, Q2n4 second, Q2n4 third, ListCell<Q2n4> cell, SpikeStyle style)
+			internal StyleMatch(Corner anchor, Corner first, Corner second, Corner third, ListCell<Corner> cell, SpikeStyle style)
 			{
 				Anchor = anchor;
 				First = first;
@@ -820,14 +820,14 @@ namespace W3
 				Third = third;
 				Cell = cell;
 				this.style = style;
-				// The cost is the sum of the g2Hd values of the first two spikes, and the cheapest
+				// The cost is the sum of the GetWeight values of the first two spikes, and the cheapest
 				// matches are resolved first.
-				Cost = first.g2Hd() + second.g2Hd();
+				Cost = first.GetWeight() + second.GetWeight();
 			}
 
-			internal void Resolve(YList<Q2n4> spikes)
+			internal void Resolve(YList<Corner> spikes)
 			{
-				if (Anchor.U2HM && First.U2HM && Second.U2HM && Third.U2HM)
+				if (Anchor.Active && First.Active && Second.Active && Third.Active)
 				{
 					style.Resolve(this, spikes);
 				}
@@ -836,56 +836,56 @@ namespace W3
 
 		internal class Style101 : SpikeStyle
 		{
-			internal override void Resolve(StyleMatch match, YList<Q2n4> spikes)
+			internal override void Resolve(StyleMatch match, YList<Corner> spikes)
 			{
-				// The anchor takes the second spike's g2Hd value as its d2nz argument, while the
-				// merged spike carries the combined cost of the outer two. For example, g2Hd
+				// The anchor takes the second spike's GetWeight value as its AddWeight argument, while the
+				// merged spike carries the combined cost of the outer two. For example, GetWeight
 				// values of 2 for first, 3 for second and 1 for third give the anchor 3 and the
 				// merged spike 3.
-				match.Anchor.d2nz(match.Second.g2Hd());
-				double cost = match.First.g2Hd() + match.Third.g2Hd();
-				Q2n4 merged = new Q2n4(match.Third.j2Hm(), match.First.k2HE(), 1, match.First.m2HN(), 2, cost);
+				match.Anchor.AddWeight(match.Second.GetWeight());
+				double cost = match.First.GetWeight() + match.Third.GetWeight();
+				Corner merged = new Corner(match.Third.GetFirst(), match.First.GetSecond(), 1, match.First.GetDirection(), 2, cost);
 
-				ListCell<Q2n4> firstCell = c2bN(match.Cell, spikes);
+				ListCell<Corner> firstCell = c2bN(match.Cell, spikes);
 				firstCell.Info = merged;
 
-				ListCell<Q2n4> secondCell = c2bN(firstCell, spikes);
+				ListCell<Corner> secondCell = c2bN(firstCell, spikes);
 				spikes.RemoveCell(secondCell);
 
 				// The merged spike replaces the first cell, and the next two cells are removed, so
 				// three spikes become one.
 				spikes.RemoveCell(c2bN(secondCell, spikes));
-				match.First.U2HM = false;
-				match.Second.U2HM = false;
-				match.Third.U2HM = false;
+				match.First.Active = false;
+				match.Second.Active = false;
+				match.Third.Active = false;
 
-				r2be thirdStart = match.Third.j2Hm();
-				r2be thirdEnd = match.Third.k2HE();
-				r2be secondEnd = match.Second.k2HE();
-				r2be firstEnd = match.First.k2HE();
+				r2be thirdStart = match.Third.GetFirst();
+				r2be thirdEnd = match.Third.GetSecond();
+				r2be secondEnd = match.Second.GetSecond();
+				r2be firstEnd = match.First.GetSecond();
 
 				// The third spike's direction decides which constraint set each link goes into and
 				// in which argument order. Every branch ties the end of third with the end of
 				// first, and the end of second with the start of third.
-				if (match.Third.m2HN().N2qb(y2qw.y2kd))
+				if (match.Third.GetDirection().N2qb(y2qw.y2kd))
 				{
 					r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
 					r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 				}
-				else if (match.Third.m2HN().N2qb(y2qw.R2q4))
+				else if (match.Third.GetDirection().N2qb(y2qw.R2q4))
 				{
 					r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
 					r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 				}
-				else if (match.Third.m2HN().N2qb(y2qw.K2qz))
+				else if (match.Third.GetDirection().N2qb(y2qw.K2qz))
 				{
 					r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
 					r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 				}
-				else if (match.Third.m2HN().N2qb(y2qw.H2qC))
+				else if (match.Third.GetDirection().N2qb(y2qw.H2qC))
 				{
 					r2be.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
@@ -893,25 +893,25 @@ namespace W3
 				}
 			}
 
-			internal override bool Matches(Q2n4 first, Q2n4 second, Q2n4 third)
+			internal override bool Matches(Corner first, Corner second, Corner third)
 			{
-				return third.k2Hg() == 1 && second.k2Hg() == 0 && first.k2Hg() == 1;
+				return third.GetCornerType() == 1 && second.GetCornerType() == 0 && first.GetCornerType() == 1;
 			}
 
-			public override bool Apply(YList<Q2n4> spikes)
+			public override bool Apply(YList<Corner> spikes)
 			{
 				if (spikes.Count < 4)
 				{
 					return false;
 				}
 
-				ListCell<Q2n4> lastCell = spikes.LastCell;
-				Q2n4 last = lastCell.Info;
-				ListCell<Q2n4> firstCell = lastCell.Previous;
-				Q2n4 first = firstCell.Info;
-				ListCell<Q2n4> secondCell = firstCell.Previous;
-				Q2n4 second = secondCell.Info;
-				Q2n4 third = secondCell.Previous.Info;
+				ListCell<Corner> lastCell = spikes.LastCell;
+				Corner last = lastCell.Info;
+				ListCell<Corner> firstCell = lastCell.Previous;
+				Corner first = firstCell.Info;
+				ListCell<Corner> secondCell = firstCell.Previous;
+				Corner second = secondCell.Info;
+				Corner third = secondCell.Previous.Info;
 
 				if (Matches(first, second, third))
 				{
@@ -920,34 +920,34 @@ namespace W3
 					_ = spikes.PopLast();
 					_ = spikes.PopLast();
 
-					Q2n4 merged = new Q2n4(third.j2Hm(), first.k2HE(), 1, first.m2HN(), 2);
+					Corner merged = new Corner(third.GetFirst(), first.GetSecond(), 1, first.GetDirection(), 2);
 					spikes.Add(merged);
 					spikes.Add(last);
 
-					r2be thirdStart = third.j2Hm();
-					r2be thirdEnd = third.k2HE();
-					r2be secondEnd = second.k2HE();
-					r2be firstEnd = first.k2HE();
+					r2be thirdStart = third.GetFirst();
+					r2be thirdEnd = third.GetSecond();
+					r2be secondEnd = second.GetSecond();
+					r2be firstEnd = first.GetSecond();
 
-					if (third.m2HN().N2qb(y2qw.y2kd))
+					if (third.GetDirection().N2qb(y2qw.y2kd))
 					{
 						r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
 						r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 					}
-					else if (third.m2HN().N2qb(y2qw.R2q4))
+					else if (third.GetDirection().N2qb(y2qw.R2q4))
 					{
 						r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
 						r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 					}
-					else if (third.m2HN().N2qb(y2qw.K2qz))
+					else if (third.GetDirection().N2qb(y2qw.K2qz))
 					{
 						r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
 						r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 					}
-					else if (third.m2HN().N2qb(y2qw.H2qC))
+					else if (third.GetDirection().N2qb(y2qw.H2qC))
 					{
 						r2be.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
@@ -975,49 +975,49 @@ namespace W3
 
 		internal class Style100 : SpikeStyle
 		{
-			internal override void Resolve(StyleMatch match, YList<Q2n4> spikes)
+			internal override void Resolve(StyleMatch match, YList<Corner> spikes)
 			{
-				match.Anchor.d2nz(match.Second.g2Hd());
+				match.Anchor.AddWeight(match.Second.GetWeight());
 				// The cost is clamped at zero. For example, a third value of 1 and a first value
 				// of 3 give 0, not -2.
-				double cost = Math.Max(0.0, match.Third.g2Hd() - match.First.g2Hd());
-				Q2n4 merged = new Q2n4(match.Third.j2Hm(), match.First.k2HE(), 0, match.First.m2HN(), 2, cost);
+				double cost = Math.Max(0.0, match.Third.GetWeight() - match.First.GetWeight());
+				Corner merged = new Corner(match.Third.GetFirst(), match.First.GetSecond(), 0, match.First.GetDirection(), 2, cost);
 
-				ListCell<Q2n4> firstCell = c2bN(match.Cell, spikes);
+				ListCell<Corner> firstCell = c2bN(match.Cell, spikes);
 				firstCell.Info = merged;
 
-				ListCell<Q2n4> secondCell = c2bN(firstCell, spikes);
+				ListCell<Corner> secondCell = c2bN(firstCell, spikes);
 				spikes.RemoveCell(secondCell);
 
 				spikes.RemoveCell(c2bN(secondCell, spikes));
-				match.First.U2HM = false;
-				match.Second.U2HM = false;
-				match.Third.U2HM = false;
+				match.First.Active = false;
+				match.Second.Active = false;
+				match.Third.Active = false;
 
-				r2be thirdStart = match.Third.j2Hm();
-				r2be thirdEnd = match.Third.k2HE();
-				r2be secondEnd = match.Second.k2HE();
-				r2be firstEnd = match.First.k2HE();
+				r2be thirdStart = match.Third.GetFirst();
+				r2be thirdEnd = match.Third.GetSecond();
+				r2be secondEnd = match.Second.GetSecond();
+				r2be firstEnd = match.First.GetSecond();
 
-				if (match.Third.m2HN().N2qb(y2qw.y2kd))
+				if (match.Third.GetDirection().N2qb(y2qw.y2kd))
 				{
 					r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
 					r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 				}
-				else if (match.Third.m2HN().N2qb(y2qw.R2q4))
+				else if (match.Third.GetDirection().N2qb(y2qw.R2q4))
 				{
 					r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
 					r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 				}
-				else if (match.Third.m2HN().N2qb(y2qw.K2qz))
+				else if (match.Third.GetDirection().N2qb(y2qw.K2qz))
 				{
 					r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
 					r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 				}
-				else if (match.Third.m2HN().N2qb(y2qw.H2qC))
+				else if (match.Third.GetDirection().N2qb(y2qw.H2qC))
 				{
 					r2be.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
@@ -1025,25 +1025,25 @@ namespace W3
 				}
 			}
 
-			internal override bool Matches(Q2n4 first, Q2n4 second, Q2n4 third)
+			internal override bool Matches(Corner first, Corner second, Corner third)
 			{
-				return third.k2Hg() == 0 && second.k2Hg() == 0 && first.k2Hg() == 1;
+				return third.GetCornerType() == 0 && second.GetCornerType() == 0 && first.GetCornerType() == 1;
 			}
 
-			public override bool Apply(YList<Q2n4> spikes)
+			public override bool Apply(YList<Corner> spikes)
 			{
 				if (spikes.Count < 4)
 				{
 					return false;
 				}
 
-				ListCell<Q2n4> lastCell = spikes.LastCell;
-				Q2n4 last = lastCell.Info;
-				ListCell<Q2n4> firstCell = lastCell.Previous;
-				Q2n4 first = firstCell.Info;
-				ListCell<Q2n4> secondCell = firstCell.Previous;
-				Q2n4 second = secondCell.Info;
-				Q2n4 third = secondCell.Previous.Info;
+				ListCell<Corner> lastCell = spikes.LastCell;
+				Corner last = lastCell.Info;
+				ListCell<Corner> firstCell = lastCell.Previous;
+				Corner first = firstCell.Info;
+				ListCell<Corner> secondCell = firstCell.Previous;
+				Corner second = secondCell.Info;
+				Corner third = secondCell.Previous.Info;
 
 				if (Matches(first, second, third))
 				{
@@ -1052,34 +1052,34 @@ namespace W3
 					_ = spikes.PopLast();
 					_ = spikes.PopLast();
 
-					Q2n4 merged = new Q2n4(third.j2Hm(), first.k2HE(), 0, first.m2HN(), 2);
+					Corner merged = new Corner(third.GetFirst(), first.GetSecond(), 0, first.GetDirection(), 2);
 					spikes.Add(merged);
 					spikes.Add(last);
 
-					r2be thirdStart = third.j2Hm();
-					r2be thirdEnd = third.k2HE();
-					r2be secondEnd = second.k2HE();
-					r2be firstEnd = first.k2HE();
+					r2be thirdStart = third.GetFirst();
+					r2be thirdEnd = third.GetSecond();
+					r2be secondEnd = second.GetSecond();
+					r2be firstEnd = first.GetSecond();
 
-					if (third.m2HN().N2qb(y2qw.y2kd))
+					if (third.GetDirection().N2qb(y2qw.y2kd))
 					{
 						r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
 						r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 					}
-					else if (third.m2HN().N2qb(y2qw.R2q4))
+					else if (third.GetDirection().N2qb(y2qw.R2q4))
 					{
 						r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
 						r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 					}
-					else if (third.m2HN().N2qb(y2qw.K2qz))
+					else if (third.GetDirection().N2qb(y2qw.K2qz))
 					{
 						r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
 						r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 					}
-					else if (third.m2HN().N2qb(y2qw.H2qC))
+					else if (third.GetDirection().N2qb(y2qw.H2qC))
 					{
 						r2be.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
@@ -1107,48 +1107,48 @@ namespace W3
 
 		internal class Style001 : SpikeStyle
 		{
-			internal override void Resolve(StyleMatch match, YList<Q2n4> spikes)
+			internal override void Resolve(StyleMatch match, YList<Corner> spikes)
 			{
 				// The second value is negated here, unlike in Style101 and Style100.
-				match.Anchor.d2nz(-match.Second.g2Hd());
-				double cost = match.First.g2Hd() + match.Third.g2Hd();
-				Q2n4 merged = new Q2n4(match.Third.j2Hm(), match.First.k2HE(), 0, match.First.m2HN(), 2, cost);
+				match.Anchor.AddWeight(-match.Second.GetWeight());
+				double cost = match.First.GetWeight() + match.Third.GetWeight();
+				Corner merged = new Corner(match.Third.GetFirst(), match.First.GetSecond(), 0, match.First.GetDirection(), 2, cost);
 
-				ListCell<Q2n4> firstCell = c2bN(match.Cell, spikes);
+				ListCell<Corner> firstCell = c2bN(match.Cell, spikes);
 				firstCell.Info = merged;
 
-				ListCell<Q2n4> secondCell = c2bN(firstCell, spikes);
+				ListCell<Corner> secondCell = c2bN(firstCell, spikes);
 				spikes.RemoveCell(secondCell);
 
 				spikes.RemoveCell(c2bN(secondCell, spikes));
-				match.First.U2HM = false;
-				match.Second.U2HM = false;
-				match.Third.U2HM = false;
+				match.First.Active = false;
+				match.Second.Active = false;
+				match.Third.Active = false;
 
-				r2be thirdStart = match.Third.j2Hm();
-				r2be thirdEnd = match.Third.k2HE();
-				r2be firstEnd = match.First.k2HE();
-				r2be secondEnd = match.Second.k2HE();
+				r2be thirdStart = match.Third.GetFirst();
+				r2be thirdEnd = match.Third.GetSecond();
+				r2be firstEnd = match.First.GetSecond();
+				r2be secondEnd = match.Second.GetSecond();
 
-				if (match.Third.m2HN().N2qb(y2qw.y2kd))
+				if (match.Third.GetDirection().N2qb(y2qw.y2kd))
 				{
 					r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 
 					r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 				}
-				else if (match.Third.m2HN().N2qb(y2qw.R2q4))
+				else if (match.Third.GetDirection().N2qb(y2qw.R2q4))
 				{
 					r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 
 					r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 				}
-				else if (match.Third.m2HN().N2qb(y2qw.K2qz))
+				else if (match.Third.GetDirection().N2qb(y2qw.K2qz))
 				{
 					r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 
 					r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 				}
-				else if (match.Third.m2HN().N2qb(y2qw.H2qC))
+				else if (match.Third.GetDirection().N2qb(y2qw.H2qC))
 				{
 					r2be.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
 
@@ -1156,61 +1156,61 @@ namespace W3
 				}
 			}
 
-			internal override bool Matches(Q2n4 first, Q2n4 second, Q2n4 third)
+			internal override bool Matches(Corner first, Corner second, Corner third)
 			{
-				return third.k2Hg() == 1 && second.k2Hg() == 0 && first.k2Hg() == 0;
+				return third.GetCornerType() == 1 && second.GetCornerType() == 0 && first.GetCornerType() == 0;
 			}
 
-			public override bool Apply(YList<Q2n4> spikes)
+			public override bool Apply(YList<Corner> spikes)
 			{
 				if (spikes.Count < 4)
 				{
 					return false;
 				}
 
-				ListCell<Q2n4> lastCell = spikes.LastCell;
-				Q2n4 last = lastCell.Info;
-				ListCell<Q2n4> firstCell = lastCell.Previous;
-				Q2n4 first = firstCell.Info;
-				ListCell<Q2n4> secondCell = firstCell.Previous;
-				Q2n4 second = secondCell.Info;
-				Q2n4 third = secondCell.Previous.Info;
+				ListCell<Corner> lastCell = spikes.LastCell;
+				Corner last = lastCell.Info;
+				ListCell<Corner> firstCell = lastCell.Previous;
+				Corner first = firstCell.Info;
+				ListCell<Corner> secondCell = firstCell.Previous;
+				Corner second = secondCell.Info;
+				Corner third = secondCell.Previous.Info;
 
-				if (third.k2Hg() == 1 && second.k2Hg() == 0 && first.k2Hg() == 0)
+				if (third.GetCornerType() == 1 && second.GetCornerType() == 0 && first.GetCornerType() == 0)
 				{
 					_ = spikes.PopLast();
 					_ = spikes.PopLast();
 					_ = spikes.PopLast();
 					_ = spikes.PopLast();
 
-					Q2n4 merged = new Q2n4(third.j2Hm(), first.k2HE(), 0, first.m2HN(), 2);
+					Corner merged = new Corner(third.GetFirst(), first.GetSecond(), 0, first.GetDirection(), 2);
 					spikes.Add(merged);
 					spikes.Add(last);
 
-					r2be thirdStart = third.j2Hm();
-					r2be thirdEnd = third.k2HE();
-					r2be firstEnd = first.k2HE();
-					r2be secondEnd = second.k2HE();
+					r2be thirdStart = third.GetFirst();
+					r2be thirdEnd = third.GetSecond();
+					r2be firstEnd = first.GetSecond();
+					r2be secondEnd = second.GetSecond();
 
-					if (third.m2HN().N2qb(y2qw.y2kd))
+					if (third.GetDirection().N2qb(y2qw.y2kd))
 					{
 						r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 
 						r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 					}
-					else if (third.m2HN().N2qb(y2qw.R2q4))
+					else if (third.GetDirection().N2qb(y2qw.R2q4))
 					{
 						r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 
 						r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 					}
-					else if (third.m2HN().N2qb(y2qw.K2qz))
+					else if (third.GetDirection().N2qb(y2qw.K2qz))
 					{
 						r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 
 						r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 					}
-					else if (third.m2HN().N2qb(y2qw.H2qC))
+					else if (third.GetDirection().N2qb(y2qw.H2qC))
 					{
 						r2be.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
 
@@ -1238,51 +1238,51 @@ namespace W3
 
 		internal class Style1000 : SpikeStyle
 		{
-			public override bool Apply(YList<Q2n4> spikes)
+			public override bool Apply(YList<Corner> spikes)
 			{
 				if (spikes.Count < 4)
 				{
 					return false;
 				}
 
-				ListCell<Q2n4> lastCell = spikes.LastCell;
-				Q2n4 last = lastCell.Info;
-				ListCell<Q2n4> firstCell = lastCell.Previous;
-				Q2n4 first = firstCell.Info;
-				ListCell<Q2n4> secondCell = firstCell.Previous;
-				Q2n4 second = secondCell.Info;
-				Q2n4 third = secondCell.Previous.Info;
+				ListCell<Corner> lastCell = spikes.LastCell;
+				Corner last = lastCell.Info;
+				ListCell<Corner> firstCell = lastCell.Previous;
+				Corner first = firstCell.Info;
+				ListCell<Corner> secondCell = firstCell.Previous;
+				Corner second = secondCell.Info;
+				Corner third = secondCell.Previous.Info;
 
 				// This matches a full self-loop spike followed by two empty spikes and an empty
 				// last spike. All four are popped, the middle three are replaced by one merged
 				// empty spike, and the last spike is put back.
-				if (third.k2Hg() == 1 && second.k2Hg() == 0 && first.k2Hg() == 0 && last.k2Hg() == 0 && third.x2H5() == 2 && second.x2H5() == 1 && first.x2H5() == 1)
+				if (third.GetCornerType() == 1 && second.GetCornerType() == 0 && first.GetCornerType() == 0 && last.GetCornerType() == 0 && third.GetIndex() == 2 && second.GetIndex() == 1 && first.GetIndex() == 1)
 				{
 					_ = spikes.PopLast();
 					_ = spikes.PopLast();
 					_ = spikes.PopLast();
 					_ = spikes.PopLast();
 
-					Q2n4 merged = new Q2n4(third.j2Hm(), first.k2HE(), 0, first.m2HN(), 2); // get rid of self loops
+					Corner merged = new Corner(third.GetFirst(), first.GetSecond(), 0, first.GetDirection(), 2); // get rid of self loops
 					spikes.Add(merged);
 					spikes.Add(last);
 
-					r2be thirdStart = third.j2Hm();
-					r2be lastEnd = last.k2HE();
+					r2be thirdStart = third.GetFirst();
+					r2be lastEnd = last.GetSecond();
 
-					if (third.m2HN().N2qb(y2qw.y2kd))
+					if (third.GetDirection().N2qb(y2qw.y2kd))
 					{
 						r2be.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (third.m2HN().N2qb(y2qw.R2q4))
+					else if (third.GetDirection().N2qb(y2qw.R2q4))
 					{
 						r2be.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (third.m2HN().N2qb(y2qw.K2qz))
+					else if (third.GetDirection().N2qb(y2qw.K2qz))
 					{
 						r2be.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (third.m2HN().N2qb(y2qw.H2qC))
+					else if (third.GetDirection().N2qb(y2qw.H2qC))
 					{
 						r2be.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
@@ -1303,49 +1303,49 @@ namespace W3
 
 		internal class Style0001 : SpikeStyle
 		{
-			public override bool Apply(YList<Q2n4> spikes)
+			public override bool Apply(YList<Corner> spikes)
 			{
 				if (spikes.Count < 4)
 				{
 					return false;
 				}
 
-				ListCell<Q2n4> lastCell = spikes.LastCell;
-				Q2n4 last = lastCell.Info;
-				ListCell<Q2n4> firstCell = lastCell.Previous;
-				Q2n4 first = firstCell.Info;
-				ListCell<Q2n4> secondCell = firstCell.Previous;
-				Q2n4 second = secondCell.Info;
-				Q2n4 third = secondCell.Previous.Info;
+				ListCell<Corner> lastCell = spikes.LastCell;
+				Corner last = lastCell.Info;
+				ListCell<Corner> firstCell = lastCell.Previous;
+				Corner first = firstCell.Info;
+				ListCell<Corner> secondCell = firstCell.Previous;
+				Corner second = secondCell.Info;
+				Corner third = secondCell.Previous.Info;
 
 				// This is the mirror of Style1000: the last spike is the full self loop. Only
 				// three spikes are popped, and the merged spike ends at the last spike's end, so
 				// the last spike itself is dropped.
-				if (third.k2Hg() == 0 && second.k2Hg() == 0 && first.k2Hg() == 0 && last.k2Hg() == 1 && last.x2H5() == 2 && second.x2H5() == 1 && first.x2H5() == 1)
+				if (third.GetCornerType() == 0 && second.GetCornerType() == 0 && first.GetCornerType() == 0 && last.GetCornerType() == 1 && last.GetIndex() == 2 && second.GetIndex() == 1 && first.GetIndex() == 1)
 				{
 					_ = spikes.PopLast();
 					_ = spikes.PopLast();
 					_ = spikes.PopLast();
 
-					Q2n4 merged = new Q2n4(third.k2HE(), last.k2HE(), 0, last.m2HN(), 2); // get rid of self loop
+					Corner merged = new Corner(third.GetSecond(), last.GetSecond(), 0, last.GetDirection(), 2); // get rid of self loop
 					spikes.Add(merged);
 
-					r2be thirdStart = third.j2Hm();
-					r2be lastEnd = last.k2HE();
+					r2be thirdStart = third.GetFirst();
+					r2be lastEnd = last.GetSecond();
 
-					if (first.m2HN().N2qb(y2qw.y2kd))
+					if (first.GetDirection().N2qb(y2qw.y2kd))
 					{
 						r2be.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (first.m2HN().N2qb(y2qw.R2q4))
+					else if (first.GetDirection().N2qb(y2qw.R2q4))
 					{
 						r2be.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.m2HN().N2qb(y2qw.K2qz))
+					else if (first.GetDirection().N2qb(y2qw.K2qz))
 					{
 						r2be.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.m2HN().N2qb(y2qw.H2qC))
+					else if (first.GetDirection().N2qb(y2qw.H2qC))
 					{
 						r2be.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
@@ -1366,7 +1366,7 @@ namespace W3
 
 		internal class Style1001 : SpikeStyle
 		{
-			public override bool Apply(YList<Q2n4> spikes)
+			public override bool Apply(YList<Corner> spikes)
 			{
 				// At least six spikes are required, even though only four are inspected.
 				if (spikes.Count < 6)
@@ -1374,27 +1374,27 @@ namespace W3
 					return false;
 				}
 
-				ListCell<Q2n4> lastCell = spikes.LastCell;
-				Q2n4 last = lastCell.Info;
-				ListCell<Q2n4> firstCell = lastCell.Previous;
-				Q2n4 first = firstCell.Info;
-				ListCell<Q2n4> secondCell = firstCell.Previous;
-				Q2n4 second = secondCell.Info;
-				Q2n4 third = secondCell.Previous.Info;
+				ListCell<Corner> lastCell = spikes.LastCell;
+				Corner last = lastCell.Info;
+				ListCell<Corner> firstCell = lastCell.Previous;
+				Corner first = firstCell.Info;
+				ListCell<Corner> secondCell = firstCell.Previous;
+				Corner second = secondCell.Info;
+				Corner third = secondCell.Previous.Info;
 
-				if (third.k2Hg() != 1 || second.k2Hg() != 0 || first.k2Hg() != 0 || last.k2Hg() != 1 || third.x2H5() != 2 || second.x2H5() != 1 || first.x2H5() != 1 || last.x2H5() != 2)
+				if (third.GetCornerType() != 1 || second.GetCornerType() != 0 || first.GetCornerType() != 0 || last.GetCornerType() != 1 || third.GetIndex() != 2 || second.GetIndex() != 1 || first.GetIndex() != 1 || last.GetIndex() != 2)
 				{
 					return false;
 				}
 
-				if (last.K2Hu())
+				if (last.IsProcessed())
 				{
 					return lastStyle.Apply(spikes);
 				}
 
-				// K2Hu and W2HY read the flags that CreateSpikes set from the two edge endpoints.
+				// IsProcessed and IsFixed read the flags that CreateSpikes set from the two edge endpoints.
 				// If neither is set, there is no way to pick a side, and the dispatch throws.
-				return third.W2HY() ? firstStyle.Apply(spikes) : throw new Exception("Cannot dispatch 1001 rule in KanCompactor !");
+				return third.IsFixed() ? firstStyle.Apply(spikes) : throw new Exception("Cannot dispatch 1001 rule in KanCompactor !");
 			}
 
 			public Style1001(b2K4 owner)
@@ -1411,46 +1411,46 @@ namespace W3
 
 		internal class Style1001Last : SpikeStyle
 		{
-			public override bool Apply(YList<Q2n4> spikes)
+			public override bool Apply(YList<Corner> spikes)
 			{
 				if (spikes.Count < 4)
 				{
 					return false;
 				}
 
-				ListCell<Q2n4> lastCell = spikes.LastCell;
-				Q2n4 last = lastCell.Info;
-				ListCell<Q2n4> firstCell = lastCell.Previous;
-				Q2n4 first = firstCell.Info;
-				ListCell<Q2n4> secondCell = firstCell.Previous;
-				Q2n4 second = secondCell.Info;
-				Q2n4 third = secondCell.Previous.Info;
+				ListCell<Corner> lastCell = spikes.LastCell;
+				Corner last = lastCell.Info;
+				ListCell<Corner> firstCell = lastCell.Previous;
+				Corner first = firstCell.Info;
+				ListCell<Corner> secondCell = firstCell.Previous;
+				Corner second = secondCell.Info;
+				Corner third = secondCell.Previous.Info;
 
-				if (third.k2Hg() == 1 && second.k2Hg() == 0 && first.k2Hg() == 0 && last.k2Hg() == 1 && third.x2H5() == 2 && second.x2H5() == 1 && first.x2H5() == 1 && last.x2H5() == 2)
+				if (third.GetCornerType() == 1 && second.GetCornerType() == 0 && first.GetCornerType() == 0 && last.GetCornerType() == 1 && third.GetIndex() == 2 && second.GetIndex() == 1 && first.GetIndex() == 1 && last.GetIndex() == 2)
 				{
 					_ = spikes.PopLast();
 					_ = spikes.PopLast();
 					_ = spikes.PopLast();
 
-					Q2n4 merged = new Q2n4(third.k2HE(), last.k2HE(), 0, last.m2HN(), 2);
+					Corner merged = new Corner(third.GetSecond(), last.GetSecond(), 0, last.GetDirection(), 2);
 					spikes.Add(merged);
 
-					r2be thirdStart = third.j2Hm();
-					r2be lastEnd = last.k2HE();
+					r2be thirdStart = third.GetFirst();
+					r2be lastEnd = last.GetSecond();
 
-					if (first.m2HN().N2qb(y2qw.y2kd))
+					if (first.GetDirection().N2qb(y2qw.y2kd))
 					{
 						r2be.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (first.m2HN().N2qb(y2qw.R2q4))
+					else if (first.GetDirection().N2qb(y2qw.R2q4))
 					{
 						r2be.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.m2HN().N2qb(y2qw.K2qz))
+					else if (first.GetDirection().N2qb(y2qw.K2qz))
 					{
 						r2be.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.m2HN().N2qb(y2qw.H2qC))
+					else if (first.GetDirection().N2qb(y2qw.H2qC))
 					{
 						r2be.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
@@ -1471,48 +1471,48 @@ namespace W3
 
 		internal class Style1001First : SpikeStyle
 		{
-			public override bool Apply(YList<Q2n4> spikes)
+			public override bool Apply(YList<Corner> spikes)
 			{
 				if (spikes.Count < 4)
 				{
 					return false;
 				}
 
-				ListCell<Q2n4> lastCell = spikes.LastCell;
-				Q2n4 last = lastCell.Info;
-				ListCell<Q2n4> firstCell = lastCell.Previous;
-				Q2n4 first = firstCell.Info;
-				ListCell<Q2n4> secondCell = firstCell.Previous;
-				Q2n4 second = secondCell.Info;
-				Q2n4 third = secondCell.Previous.Info;
+				ListCell<Corner> lastCell = spikes.LastCell;
+				Corner last = lastCell.Info;
+				ListCell<Corner> firstCell = lastCell.Previous;
+				Corner first = firstCell.Info;
+				ListCell<Corner> secondCell = firstCell.Previous;
+				Corner second = secondCell.Info;
+				Corner third = secondCell.Previous.Info;
 
-				if (third.k2Hg() == 1 && second.k2Hg() == 0 && first.k2Hg() == 0 && last.k2Hg() == 1 && third.x2H5() == 2 && second.x2H5() == 1 && first.x2H5() == 1 && last.x2H5() == 2)
+				if (third.GetCornerType() == 1 && second.GetCornerType() == 0 && first.GetCornerType() == 0 && last.GetCornerType() == 1 && third.GetIndex() == 2 && second.GetIndex() == 1 && first.GetIndex() == 1 && last.GetIndex() == 2)
 				{
 					_ = spikes.PopLast();
 					_ = spikes.PopLast();
 					_ = spikes.PopLast();
 					_ = spikes.PopLast();
 
-					Q2n4 merged = new Q2n4(third.j2Hm(), first.k2HE(), 0, first.m2HN(), 2);
+					Corner merged = new Corner(third.GetFirst(), first.GetSecond(), 0, first.GetDirection(), 2);
 					spikes.Add(merged);
 					spikes.Add(last);
 
-					r2be thirdStart = third.j2Hm();
-					r2be lastEnd = last.k2HE();
+					r2be thirdStart = third.GetFirst();
+					r2be lastEnd = last.GetSecond();
 
-					if (first.m2HN().N2qb(y2qw.y2kd))
+					if (first.GetDirection().N2qb(y2qw.y2kd))
 					{
 						r2be.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.m2HN().N2qb(y2qw.R2q4))
+					else if (first.GetDirection().N2qb(y2qw.R2q4))
 					{
 						r2be.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (first.m2HN().N2qb(y2qw.K2qz))
+					else if (first.GetDirection().N2qb(y2qw.K2qz))
 					{
 						r2be.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (first.m2HN().N2qb(y2qw.H2qC))
+					else if (first.GetDirection().N2qb(y2qw.H2qC))
 					{
 						r2be.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}

@@ -273,7 +273,7 @@ namespace W3
 				// set again after the embedding is rebuilt. An edge not touching the dummy is
 				// preferred because the dummy is removed.
 				if (embedding.FaceCount() > 1) {
-					ILinkedItemEnumerable<Edge> outerEdges = embedding.GetOuterFace().A2eI();
+					ILinkedItemEnumerable<Edge> outerEdges = embedding.GetOuterFace().GetEdges();
 					outerEdge = outerEdges.FirstOrDefault(filter.IsNotAdjacent) ?? outerEdges.First;
 				}
 				p2cM().bXAp(tree.Nodes, true);
@@ -357,7 +357,7 @@ namespace W3
 			embedding.CalculateFaces();
 			embedding.SetOuterFace(embedding.GetFace(firstEdge));
 			p2cM().UnhideAll();
-			Edge outerEdge = embedding.GetOuterFace().A2eI().First;
+			Edge outerEdge = embedding.GetOuterFace().GetEdges().First;
 			IMapper<Node, int> levels = representation.GetGraph().CreateNodeDataMap<int>();
 			levels[root] = 1;
 			Node previous = null;
@@ -523,7 +523,7 @@ namespace W3
 
 		private void InsertSubstructure(LayoutGraph graph, TreeSubstructure tree, Edge refEdge, y2qw direction, bool straightStart)
 		{
-			I2ef face = refEdge != null ? representation.GetFace(refEdge) : representation.GetFace(tree.DummyNode.YX3r);
+			Face face = refEdge != null ? representation.GetFace(refEdge) : representation.GetFace(tree.DummyNode.YX3r);
 			Node root = tree.Root;
 			Node previous = null;
 			IMapper<Edge, OrthogonalLayoutEdgeDescriptor> descriptors = graph.Context.GetItemData(OrthogonalLayout.EdgeDescriptorDataKey);

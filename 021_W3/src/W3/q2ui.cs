@@ -56,7 +56,7 @@ namespace W3 {
             ICursor<Node> nodeCursor;
             // Captured before any copying so the outer face of the expanded planarization can
             // later be chosen through the copy of this edge.
-            Edge firstFaceEdge = originalPlanarization.GetOuterFace().A2eI().First;
+            Edge firstFaceEdge = originalPlanarization.GetOuterFace().GetEdges().First;
             expandedGraph = new LayoutGraph();
             SetExpandedPlanarization(new PlanarizationInfo(expandedGraph));
             nodeRepresentatives = W3.ArrayMappers.CreateNodeMapper<object>(new object[originalGraph.Nodes.Count]);
@@ -120,20 +120,20 @@ namespace W3 {
                 dNiK().SetReverse(edgeCopies[edge], edgeCopies[reverse]);
                 edgeCursor.Next();
                 }
-            IMapper<I2ef, bool> isExpandedFace = dNiK().CreateFaceMap<bool>();
-            expandedGraph.Context.AddData<IMapper<I2ef, bool>>(s2VQ.H2Vi, isExpandedFace);
+            IMapper<Face, bool> isExpandedFace = dNiK().CreateFaceMap<bool>();
+            expandedGraph.Context.AddData<IMapper<Face, bool>>(s2VQ.H2Vi, isExpandedFace);
             // Faces are rebuilt only after every edge and its reversal are present; the face
             // lookups below depend on this.
             dNiK().CalculateFaces();
             Edge outerEdge = edgeCopies[firstFaceEdge];
             dNiK().SetOuterFace(dNiK().GetFace(outerEdge));
-            foreach(I2ef face in dNiK().GetFaces()) {
+            foreach(Face face in dNiK().GetFaces()) {
                 isExpandedFace[face] = false;
                 }
             foreach(Node node in originalGraph.Nodes) {
                 if(node.OutDegree > 4) {
                     Edge connector = (Edge)nodeRepresentatives[node];
-                    I2ef face = dNiK().GetFace(connector);
+                    Face face = dNiK().GetFace(connector);
                     // From here on a busy node's representative is a face, not an edge; Merge
                     // casts it to that face type and relies on this.
                     nodeRepresentatives[node] = face;
@@ -142,9 +142,9 @@ namespace W3 {
                 }
             // Ring faces have their boundary edges flipped between the two edge categories, with
             // the reverse edge marked opposite to the boundary edge.
-            foreach(I2ef face in dNiK().GetFaces()) {
+            foreach(Face face in dNiK().GetFaces()) {
                 if(isExpandedFace[face]) {
-                    foreach(Edge edge in face.A2eI()) {
+                    foreach(Edge edge in face.GetEdges()) {
                         dNiK().MarkAsTemporary(dNiK().GetReverse(edge));
                         dNiK().g2P2(edge);
                         }
@@ -211,7 +211,7 @@ namespace W3 {
             foreach(Node node in originalGraph.Nodes) {
                 YList<PointD> points = new YList<PointD>();
                 if(node.OutDegree > 4) {
-                    foreach(Edge edge in ((I2ef)nodeRepresentatives[node]).A2eI()) {
+                    foreach(Edge edge in ((Face)nodeRepresentatives[node]).GetEdges()) {
                         points.Add(edge.Source.Layout.Center);
                         }
                     }
@@ -250,7 +250,7 @@ namespace W3 {
                     YList<int> leftYs = new YList<int>();
                     YList<int> rightYs = new YList<int>();
                     if(node.OutDegree > 4) {
-                        foreach(Edge edge in ((I2ef)nodeRepresentatives[node]).A2eI()) {
+                        foreach(Edge edge in ((Face)nodeRepresentatives[node]).GetEdges()) {
                             PointD center = edge.Source.Layout.Center;
                             // Only ring copies lying strictly inside a side of the bounding box
                             // vote for the center; corner copies are skipped.

@@ -1,13 +1,51 @@
-// Missing from the first commit; written from its callers and subclasses.
+// Missing from the first commit; written from its callers (the orthogonal compaction's corner
+// rules b2K4 and c2Bj, and Corner): a path of segments (B2Ba) that corners join. Paths grow by
+// taking the segments of other paths, and a path's length is a corner's default weight.
 namespace W3
 {
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
-  using zaldaNia.Layout.Graph;
+  using System.Collections.Generic;
   using zaldaNia.Utils;
 
-  internal partial class r2be
+  internal sealed partial class r2be
   {
+    private readonly YList<B2Ba> segments = new YList<B2Ba>();
+
+    internal r2be()
+    {
+    }
+
+    internal r2be(B2Ba segment)
+    {
+      segments.Add(segment);
+    }
+
+    internal IEnumerable<B2Ba> c2bO() => segments;
+
+    internal void l2bM(IEnumerable<B2Ba> more) => segments.AddAll(more);
+
+    internal double A2bx() => segments.Count;
+
+    /// <summary>
+    /// Keeps every segment of <paramref name="to"/> at least <paramref name="distance"/> after
+    /// every segment of <paramref name="from"/>, for the segments on the constraints' axis.
+    /// </summary>
+    internal static void E2bP(J267 constraints, r2be from, r2be to, int distance)
+    {
+      foreach (B2Ba axisSegment in constraints.c26O())
+      {
+        short axis = axisSegment.Q2BI();
+        foreach (B2Ba first in from.segments)
+        {
+          foreach (B2Ba second in to.segments)
+          {
+            if (first.Q2BI() == axis && second.Q2BI() == axis && first != second)
+            {
+              constraints.f261(first, second, distance);
+            }
+          }
+        }
+        return;
+      }
+    }
   }
 }

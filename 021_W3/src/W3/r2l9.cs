@@ -65,17 +65,17 @@ namespace W3
                 lwg.P2fh(dp, 1);
                 lwg.i2fF(dp, 1d);
             }
-            IMapper<I2ef, bool> indexToBoundary = g.Context.GetData<IMapper<I2ef, bool>>(s2VQ.H2Vi);
+            IMapper<Face, bool> indexToBoundary = g.Context.GetData<IMapper<Face, bool>>(s2VQ.H2Vi);
             if (boundaryMode == 1)
             {
-                foreach (I2ef seq in lwg.V2fg())
+                foreach (Face seq in lwg.V2fg())
                 {
                     if (indexToBoundary[seq])
                     {
                         // Slots are filled by M2qc on edges where o2fD is 1; a slot nobody writes
                         // stays null and is passed on to o2ky as is.
                         Node[] nodes = new Node[4];
-                        foreach (Edge e in seq.A2eI())
+                        foreach (Edge e in seq.GetEdges())
                         {
                             if (lwg.o2fD(e) == 1)
                             {

@@ -66,10 +66,10 @@ namespace W3
           representation.j20O(representation.f2fX(referenceEdge));
         }
       }
-      foreach (I2ef face in representation.V2fg())
+      foreach (Face face in representation.V2fg())
       {
         Edge startEdge = null;
-        ILinkedItemEnumerable<Edge> faceEdges = face.A2eI();
+        ILinkedItemEnumerable<Edge> faceEdges = face.GetEdges();
         int degreeFourCount = 0;
         int degreeSixCount = 0;
         int edgeCount = 0;
@@ -103,8 +103,8 @@ namespace W3
           Edge[] chain = new Edge[edgeCount];
           int chainLength = 0;
           int directionChange = 0;
-          I2ef chainFace = null;
-          ICursor<Edge> cursor = face.A2eI().GetCursor();
+          Face chainFace = null;
+          ICursor<Edge> cursor = face.GetEdges().GetCursor();
           if (startEdge != null)
           {
             while (cursor.Current != startEdge)
@@ -120,7 +120,7 @@ namespace W3
           {
             Edge current = cursor.Current;
             int degree = current.Source.Degree;
-            I2ef oppositeFace = representation.f2fX(representation.V2fW(current));
+            Face oppositeFace = representation.f2fX(representation.V2fW(current));
             bool isFixed = IsFixed(current, fixedEdges);
             int angleDelta = representation.o2fD(current) - 2;
             bool isSharp = angleDelta < -1 || angleDelta > 1;
@@ -240,7 +240,7 @@ namespace W3
         representation.j20O(representation.f2fX(referenceEdge));
       }
     }
-    private static void StraightenChain(OrthogonalRepresentation representation, Edge[] chain, int chainLength, int directionChange, I2ef face)
+    private static void StraightenChain(OrthogonalRepresentation representation, Edge[] chain, int chainLength, int directionChange, Face face)
     {
       if (chainLength <= 1)
       {
@@ -381,15 +381,15 @@ namespace W3
     /// </summary>
     private static Edge FindReferenceEdge(OrthogonalRepresentation representation)
     {
-      I2ef outerFace = representation.K20P();
-      foreach (Edge edge in outerFace.A2eI())
+      Face outerFace = representation.K20P();
+      foreach (Edge edge in outerFace.GetEdges())
       {
         if (edge.Source.Degree != 2 && edge.Target.Degree != 2)
         {
           return edge;
         }
       }
-      return outerFace.A2eI().First;
+      return outerFace.GetEdges().First;
     }
     private static YList<Edge> GetNonLeafOutEdges(Node node)
     {

@@ -414,7 +414,7 @@ namespace W3
 			{
 				descriptors = map;
 			}
-			public void DNiV(zaldaNia.Layout.Graph.Edge edge, I2ef[] first, I2ef[] second)
+			public void DNiV(zaldaNia.Layout.Graph.Edge edge, Face[] first, Face[] second)
 			{
 			}
 			/// <summary>
@@ -459,7 +459,7 @@ namespace W3
 			public void nNih(zaldaNia.Layout.Graph.Edge[] parts, zaldaNia.Layout.Graph.Edge edge)
 			{
 			}
-			public void TNip(zaldaNia.Layout.Graph.Edge edge, I2ef[] first, I2ef[] second)
+			public void TNip(zaldaNia.Layout.Graph.Edge edge, Face[] first, Face[] second)
 			{
 			}
 		}

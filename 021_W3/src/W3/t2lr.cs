@@ -45,7 +45,7 @@ namespace W3
 
             if (F2li())
             {
-                IMapper<I2ef, bool> debugBoundarySequenceSegment = this.F2lj.Context.GetData<IMapper<I2ef, bool>>(s2VQ.H2Vi);
+                IMapper<Face, bool> debugBoundarySequenceSegment = this.F2lj.Context.GetData<IMapper<Face, bool>>(s2VQ.H2Vi);
 
                 PlanarEmbedding segmentLookup = J2lw.GetPlanarInformation();
                 s2Fp.l2FF(this.F2lj, J2lw,
@@ -76,8 +76,8 @@ debugBoundarySequenceSegment[segmentLookup.GetFace(segmentLookup.GetReverse(e))]
             sequenceEdges = this.F2lj.CreateEdgeDataMap<Edge>();
             IMapper<Node, Node> originalToNewNodeMapping = this.F2lj.CreateNodeDataMap<Node>();
 
-            IMapper<I2ef, Node> seqToNodeMap = J2lw.CreateFaceMap<Node>();
-            IMapper<I2ef, bool> isSequenceSegment = this.F2lj.Context.GetData<IMapper<I2ef, bool>>(s2VQ.H2Vi);
+            IMapper<Face, Node> seqToNodeMap = J2lw.CreateFaceMap<Node>();
+            IMapper<Face, bool> isSequenceSegment = this.F2lj.Context.GetData<IMapper<Face, bool>>(s2VQ.H2Vi);
             foreach (Node u in this.F2lj.Nodes)
             {
                 // Nodes with fewer than four incoming edges get a supply node whose tie from the
@@ -92,24 +92,24 @@ debugBoundarySequenceSegment[segmentLookup.GetFace(segmentLookup.GetReverse(e))]
                     originalToNewNodeMapping[u] = sn;
                 }
             }
-            foreach (I2ef r in J2lw.Faces())
+            foreach (Face r in J2lw.Faces())
             {
                 Node sn = graph.CreateNode();
                 graphNodeWeight[sn] = ZeroWeight;
                 // Sequences with fewer than four edges draw the shortfall from the top node; the
                 // sequence returned by GetOuterFace is excluded here and handled separately below.
-                if (r.A2eI().Count < 4 && J2lw.GetOuterFace() != r)
+                if (r.GetEdges().Count < 4 && J2lw.GetOuterFace() != r)
                 {
                     Edge se = graph.CreateEdge(segmentsTopNode, sn);
                     graphLabelTieWeight[se] = ZeroWeight;
-                    graphLabelTieMinLength[se] = 4 - r.A2eI().Count;
+                    graphLabelTieMinLength[se] = 4 - r.GetEdges().Count;
                 }
-                if (r.A2eI().Count > 4 &&
+                if (r.GetEdges().Count > 4 &&
                 J2lw.GetOuterFace() != r)
                 {
                     Edge ts = graph.CreateEdge(sn, segmentsBottomNode);
                     graphLabelTieWeight[ts] = ZeroWeight;
-                    graphLabelTieMinLength[ts] = r.A2eI().Count - 4;
+                    graphLabelTieMinLength[ts] = r.GetEdges().Count - 4;
                 }
                 // The GetOuterFace sequence always drains its edge count plus four into the bottom node,
                 // so 6 edges give a minimum of 10.
@@ -117,16 +117,16 @@ debugBoundarySequenceSegment[segmentLookup.GetFace(segmentLookup.GetReverse(e))]
                 {
                     Edge ts = graph.CreateEdge(sn, segmentsBottomNode);
                     graphLabelTieWeight[ts] = ZeroWeight;
-                    graphLabelTieMinLength[ts] = r.A2eI().Count + 4;
+                    graphLabelTieMinLength[ts] = r.GetEdges().Count + 4;
                 }
                 seqToNodeMap[r] = sn;
             }
-            foreach (I2ef r in J2lw.Faces())
+            foreach (Face r in J2lw.Faces())
             {
                 Node sn2 = seqToNodeMap[r];
-                foreach (Edge e2 in r.A2eI())
+                foreach (Edge e2 in r.GetEdges())
                 {
-                    I2ef rn = J2lw.GetFace(J2lw.GetReverseEdge(e2));
+                    Face rn = J2lw.GetFace(J2lw.GetReverseEdge(e2));
                     Node rn2 = seqToNodeMap[rn];
                     Edge te = graph.CreateEdge(sn2, rn2);
                     graphLabelTieWeight[te] = UnitWeight;

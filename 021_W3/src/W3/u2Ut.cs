@@ -165,7 +165,7 @@ namespace W3
 			// Maps each original edge to the network node its angle flow leaves from; filled first
 			// for special nodes, then stair nodes, then the vertex node as a fallback.
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Node> edgeToPortNode = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
-			zaldaNia.Utils.IMapper<I2ef,zaldaNia.Layout.Graph.Node> faceNodes = K2aO.CreateFaceMap<zaldaNia.Layout.Graph.Node>();
+			zaldaNia.Utils.IMapper<Face,zaldaNia.Layout.Graph.Node> faceNodes = K2aO.CreateFaceMap<zaldaNia.Layout.Graph.Node>();
 			k2aw = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 			s2aj = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 			zaldaNia.Layout.Graph.Node source = network.CreateNode();
@@ -335,39 +335,39 @@ namespace W3
 				}
 			}
 			int faceIndex = 0;
-			foreach (I2ef face in K2aO.Faces())
+			foreach (Face face in K2aO.Faces())
 			{
 				zaldaNia.Layout.Graph.Node faceNode = network.CreateNode();
 				nodeNames[faceNode] = "F(" + faceIndex++ + ")";
 				// An inner face of k edges needs 4 - k net angle units; the outer face always
 				// demands k + 4.
-				if (face.A2eI().Count < 4 && !(K2aO.GetOuterFace() == face))
+				if (face.GetEdges().Count < 4 && !(K2aO.GetOuterFace() == face))
 				{
 					zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source,faceNode);
 					costs[supplyEdge] = D2bK.r2aT;
-					networkEdges.Add(new a2KJ(supplyEdge,4 - face.A2eI().Count));
-					supply += 4 - face.A2eI().Count;
+					networkEdges.Add(new a2KJ(supplyEdge,4 - face.GetEdges().Count));
+					supply += 4 - face.GetEdges().Count;
 				}
-				if (face.A2eI().Count > 4 && !(K2aO.GetOuterFace() == face))
+				if (face.GetEdges().Count > 4 && !(K2aO.GetOuterFace() == face))
 				{
 					zaldaNia.Layout.Graph.Edge demandEdge = network.CreateEdge(faceNode,sink);
 					costs[demandEdge] = D2bK.r2aT;
-					networkEdges.Add(new a2KJ(demandEdge,face.A2eI().Count - 4));
+					networkEdges.Add(new a2KJ(demandEdge,face.GetEdges().Count - 4));
 				}
 				if (K2aO.GetOuterFace() == face)
 				{
 					zaldaNia.Layout.Graph.Edge outerDemandEdge = network.CreateEdge(faceNode,sink);
 					costs[outerDemandEdge] = D2bK.r2aT;
-					networkEdges.Add(new a2KJ(outerDemandEdge,face.A2eI().Count + 4));
+					networkEdges.Add(new a2KJ(outerDemandEdge,face.GetEdges().Count + 4));
 				}
 				faceNodes[face] = faceNode;
 			}
-			foreach (I2ef face in K2aO.Faces())
+			foreach (Face face in K2aO.Faces())
 			{
 				zaldaNia.Layout.Graph.Node faceNode = faceNodes[face];
-				foreach (zaldaNia.Layout.Graph.Edge faceEdge in face.A2eI())
+				foreach (zaldaNia.Layout.Graph.Edge faceEdge in face.GetEdges())
 				{
-					I2ef oppositeFace = K2aO.GetFace(K2aO.GetReverseEdge(faceEdge));
+					Face oppositeFace = K2aO.GetFace(K2aO.GetReverseEdge(faceEdge));
 					zaldaNia.Layout.Graph.Node oppositeFaceNode = faceNodes[oppositeFace];
 					// Flow on a dual edge from a face to its neighbour across faceEdge is a bend
 					// on that edge, costed by I2U4 and uncapped.
@@ -407,7 +407,7 @@ namespace W3
 							zaldaNia.Layout.Graph.Edge outEdge = cursor.Current;
 							zaldaNia.Layout.Graph.Node helperNode = network.CreateNode();
 							zaldaNia.Layout.Graph.Node portNode = edgeToPortNode[outEdge];
-							I2ef face = K2aO.GetFace(outEdge);
+							Face face = K2aO.GetFace(outEdge);
 							nodeNames[helperNode] = "H(" + node.Index + "," + nodeNames[faceNodes[face]] + ")";
 							edgeToHelperNode[outEdge] = helperNode;
 							zaldaNia.Layout.Graph.Edge helperEdge = network.CreateEdge(helperNode,portNode);
@@ -431,8 +431,8 @@ namespace W3
 							mXNt.QXNq(cursor);
 							previous = current;
 							current = cursor.Current;
-							I2ef currentFace = K2aO.GetFace(current);
-							I2ef previousFace = K2aO.GetFace(previous);
+							Face currentFace = K2aO.GetFace(current);
+							Face previousFace = K2aO.GetFace(previous);
 							zaldaNia.Layout.Graph.Node leftNode = network.CreateNode();
 							zaldaNia.Layout.Graph.Node rightNode = network.CreateNode();
 							artificialNodes.Add(leftNode);

@@ -20,7 +20,7 @@ internal class w2a4
 	protected G2HK v29j;
 	protected zaldaNia.Layout.Graph.LayoutGraph N29w;
 	protected B2nZ x29J;
-	protected zaldaNia.Utils.YList<I2ef> R29v;
+	protected zaldaNia.Utils.YList<Face> R29v;
 	protected int g29U;
 	private readonly y2pb groupingData;
 	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, w2a4.A56R> S29H;
@@ -104,7 +104,7 @@ internal class w2a4
 		return x29J;
 	}
 
-	public zaldaNia.Utils.YList<I2ef> Y29o()
+	public zaldaNia.Utils.YList<Face> Y29o()
 	{
 		return R29v;
 	}
@@ -120,7 +120,7 @@ internal class w2a4
 
 		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge> nodeEdges = f29S.CreateNodeDataMap<zaldaNia.Layout.Graph.Edge>();
 
-		zaldaNia.Layout.Graph.Edge firstEdge = s29D.GetOuterFace().A2eI().First;
+		zaldaNia.Layout.Graph.Edge firstEdge = s29D.GetOuterFace().GetEdges().First;
 		double boundaryLength = 30;
 		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 
@@ -232,14 +232,14 @@ internal class w2a4
 		zaldaNia.Layout.Graph.Edge firstStructureEdge = edgeMap[firstEdge];
 		// The face next to the first edge's structure edge is passed to SetOuterFace.
 		x29J.SetOuterFace(x29J.GetFace(firstStructureEdge));
-		R29v = new zaldaNia.Utils.YList<I2ef>();
+		R29v = new zaldaNia.Utils.YList<Face>();
 
 		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
 		{
 			if (v29j.xNSq(node))
 			{
 				zaldaNia.Layout.Graph.Edge border = nodeEdges[node];
-				I2ef face = x29J.GetFace(border);
+				Face face = x29J.GetFace(border);
 				R29v.Add(face);
 			}
 		}
@@ -534,9 +534,9 @@ internal class w2a4
 	/// </summary>
 	private void AssignTurns()
 	{
-		foreach (I2ef face in x29J.Faces())
+		foreach (Face face in x29J.Faces())
 		{
-			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = face.A2eI().GetCursor();
+			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = face.GetEdges().GetCursor();
 			zaldaNia.Layout.Graph.Edge previous = cursor.Current;
 			cursor.Next();
 			zaldaNia.Layout.Graph.Edge start = cursor.Current;

@@ -1129,10 +1129,10 @@ namespace W3
 
 			// selectedEdge must lie outside this bundle. If the first entry is inside, the first
 			// outside entry replaces it, and if there is none, the first entry is kept.
-			Edge selectedEdge = this.representation.GetOuterFace().A2eI().First;
+			Edge selectedEdge = this.representation.GetOuterFace().GetEdges().First;
 			if (localBusEdges.Contains(selectedEdge))
 			{
-				foreach (var edge in this.representation.GetOuterFace().A2eI())
+				foreach (var edge in this.representation.GetOuterFace().GetEdges())
 				{
 					if (!localBusEdges.Contains(edge))
 					{
@@ -2322,11 +2322,11 @@ namespace W3
 			}
 		}
 
-		public void DNiV(Edge edge, I2ef[] before, I2ef[] after)
+		public void DNiV(Edge edge, Face[] before, Face[] after)
 		{
 		}
 
-		public void TNip(Edge edge, I2ef[] before, I2ef[] after)
+		public void TNip(Edge edge, Face[] before, Face[] after)
 		{
 		}
 

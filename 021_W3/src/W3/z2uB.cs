@@ -134,10 +134,10 @@ namespace W3 {
             costs[planarization.GetReverse(merged)] = cost;
             }
 
-        public void DNiV(Edge edge, I2ef[] oldFaces, I2ef[] newFaces) {
+        public void DNiV(Edge edge, Face[] oldFaces, Face[] newFaces) {
             }
 
-        public void TNip(Edge edge, I2ef[] oldFaces, I2ef[] newFaces) {
+        public void TNip(Edge edge, Face[] oldFaces, Face[] newFaces) {
             }
 
         sealed class EdgeCost {

@@ -14,6 +14,6 @@ namespace W3
     /// <summary>The key behind x2lA.</summary>
     internal static readonly NodeDataKey<SizeD?> cX7X = new NodeDataKey<SizeD?>("bXdP.cX7X");
     /// <summary>The key behind n2lE.</summary>
-    internal static readonly ValueDataKey<IMapper<I2ef, int[]>> qX77 = new ValueDataKey<IMapper<I2ef, int[]>>("bXdP.qX77");
+    internal static readonly ValueDataKey<IMapper<Face, int[]>> qX77 = new ValueDataKey<IMapper<Face, int[]>>("bXdP.qX77");
   }
 }
