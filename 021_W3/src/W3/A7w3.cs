@@ -60,10 +60,10 @@ namespace W3
     internal S7Zb(LayoutGrid.Column column, Node groupNode, HierarchicalLayoutLayer layer, HierarchicalLayoutNodeType type, InsetsD insets)
         : base(null, column)
     {
-      s78V(CreateInsets(insets, type));
+      PortConstraint = CreateInsets(insets, type);
       AssociatedNode = GroupNode = groupNode;
       Type = type;
-      h78t(layer);
+      setLayer(layer);
     }
 
     private static InsetsD? CreateInsets(InsetsD insets, HierarchicalLayoutNodeType type)
@@ -89,7 +89,7 @@ namespace W3
     internal Q7Z9([CanBeNull] HierarchicalLayoutNodeDescriptor descriptor, LayoutGrid.Column column, IncrementalNodeHint hint, InsetsD? insets) : base(descriptor, column)
     {
       IncrementalHint = hint;
-      s78V(insets);
+      PortConstraint = insets;
       Type = HierarchicalLayoutNodeType.Regular;
     }
 
@@ -212,7 +212,7 @@ namespace W3
     internal static i7Z0 b7Z6(LayoutGrid.Column column, Node groupNode, HierarchicalLayoutLayer layer, Edge edge)
     {
       n7Zf proxy = new n7Zf(edge, column) { Type = HierarchicalLayoutNodeType.ProxyForEdgeAtGroup, AssociatedNode = groupNode, GroupNode = groupNode };
-      proxy.h78t(layer);
+      proxy.setLayer(layer);
       return proxy;
     }
   }

@@ -66,8 +66,8 @@ namespace W3
 		}
 
 		private HashSet<Edge> CollectRootEdges(LayoutGraph layoutGraph) {
-			rootNode = KXF5.HXFM(layoutGraph);
-			YList<Edge> edges = KXF5.fXFO(layoutGraph, rootNode);
+			rootNode = TreeAlgorithms.GetRoot(layoutGraph);
+			YList<Edge> edges = TreeAlgorithms.GetTreeEdges(layoutGraph, rootNode);
 			rootEdges = new HashSet<Edge>(edges);
 			return rootEdges;
 		}
@@ -86,7 +86,7 @@ namespace W3
 				EdgeBundleDescriptor bundleDescriptor = GetBundleDescriptor(layoutGraph, currentEdge);
 				// Existing bends and port offsets are cleared so the new bends start from both
 				// node centres.
-				currentEdge.nXXc();
+				currentEdge.ClearBends();
 				currentEdge.SourcePortOffset = new PointD(0, 0);
 				currentEdge.TargetPortOffset = new PointD(0, 0);
 				List<PointD> pts = Interpolate(CalculateContour(currentEdge, edgeBundling.BundlingStrength, bundleDescriptor.ConsiderDirection));

@@ -308,7 +308,7 @@ namespace W3
 					var controlPoints = GetControlPoints(edge, edgeBundling.BundlingStrength, descriptor.ConsiderDirection);
 					// The old bends are cleared first so the new curve replaces the route rather
 					// than adding to it.
-					edge.nXXc();
+					edge.ClearBends();
 					var points = CreateCurvePoints(controlPoints);
 					// The first and last curve points are skipped because they lie at the edge
 					// ends.

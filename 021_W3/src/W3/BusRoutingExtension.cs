@@ -243,13 +243,13 @@ namespace W3
         {
           PointD[] path;
           // Edges that cannot give a path are reported as disconnected right away.
-          if (hWph.fWp6(edge, 0.000001))
+          if (OrthogonalPathHelper.IsOrthogonalPath(edge, 0.000001))
           {
             path = rXAg.JXAN(edge);
           }
           else if (zaldaNia.Layout.Router.EdgeRouter.gWPT(edge, graph))
           {
-            path = hWph.TWpV(edge, AW3H.DW3I, null, null);
+            path = OrthogonalPathHelper.Orthogonalize(edge, AW3H.DW3I, null, null);
           }
           else
           {
@@ -610,7 +610,7 @@ namespace W3
       System.Collections.Generic.IList<PointD[]> paths = new System.Collections.Generic.List<PointD[]>();
       foreach (Edge edge in edges)
       {
-        if (hWph.fWp6(edge, 0.000001))
+        if (OrthogonalPathHelper.IsOrthogonalPath(edge, 0.000001))
         {
           RectD sourceBounds = GetEnlargedBounds(edge.Source);
           RectD targetBounds = GetEnlargedBounds(edge.Target);
@@ -619,7 +619,7 @@ namespace W3
         }
         else if (zaldaNia.Layout.Router.EdgeRouter.gWPT(edge, graph))
         {
-          PointD[] path = hWph.TWpV(edge, AW3H.DW3I, null, null);
+          PointD[] path = OrthogonalPathHelper.Orthogonalize(edge, AW3H.DW3I, null, null);
           RectD sourceBounds = GetEnlargedBounds(edge.Source);
           RectD targetBounds = GetEnlargedBounds(edge.Target);
           PointD[] clippedPath = MDz.Wju(path, sourceBounds, targetBounds);

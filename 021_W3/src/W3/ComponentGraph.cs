@@ -543,7 +543,7 @@ namespace W3
         void PrepareRoot()
         {
             DetermineRoot();
-            KXF5.fXFO(GetReducedGraph(), GetRoot());
+            TreeAlgorithms.GetTreeEdges(GetReducedGraph(), GetRoot());
         }
         internal void ActivateAllComponents()
         {

@@ -541,7 +541,7 @@ internal class D2bK : M2Fz, k2hL
             }
             return;
         }
-        zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] components = KXF5.zXFA(graph, zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Edge, bool>(candidate => !embedding.IsTemporary(candidate)));
+        zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] components = TreeAlgorithms.GetUndirectedSubtrees(graph, zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Edge, bool>(candidate => !embedding.IsTemporary(candidate)));
         foreach (zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> component in components)
         {
             // Components with fewer than 5 nodes are left to the flow result.

@@ -408,7 +408,7 @@ namespace W3 {
             var layout = node.Layout;
             var nodeDistance = GetNodeDistance(graph, node);
             var context = layoutContext.GetNodeContext(node);
-            var insets = context.T78h();
+            var insets = context.PortConstraint;
             var pointD = support.S7Yf(node, graph, context);
             var offsetX = pointD.X;
             var offsetY = pointD.Y;
@@ -537,7 +537,7 @@ namespace W3 {
                 // nXXc is called before the new bends are added, and each point is then appended
                 // after the last. The points are moved back out of the shifted frame as they go
                 // in.
-                edge.nXXc();
+                edge.ClearBends();
                 var loopType = edgeInfo.uycE;
                 var candidateOffset1 = edgeInfo.oycN.SourcePortOffset;
                 var candidateOffset2 = edgeInfo.oycN.TargetPortOffset;

@@ -1667,7 +1667,7 @@ namespace W3 {
         W3e<JXCJ> path = edgePaths[e];
         // The previous bends are dropped and the path is rebuilt with one bend per cell center,
         // from the source end to the target end.
-        e.nXXc();
+        e.ClearBends();
         for (int i = 0; i < path.S3H(); i++) {
           PointD cntr = path.G39(i).nXCv;
           e.AddBend(cntr.X, cntr.Y, null, RelativePosition.After);

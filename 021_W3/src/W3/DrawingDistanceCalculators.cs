@@ -176,10 +176,10 @@ namespace W3 {
                 predLine.AddValueOffset(predLayout.X);
             }
             // T78h is read through .Value, so both node contexts must supply insets here.
-            InsetsD? succInsets = succContext.T78h();
+            InsetsD? succInsets = succContext.PortConstraint;
             double minValue = succLayout.X - succInsets.Value.Left;
             succLine.SetMinValue(succLayout.Y - succInsets.Value.Top, succLayout.Y + succLayout.Height + succInsets.Value.Bottom, minValue);
-            InsetsD? predInsets = predContext.T78h();
+            InsetsD? predInsets = predContext.PortConstraint;
             double maxValue = predLayout.X + predLayout.Width + predInsets.Value.Right;
             predLine.SetMaxValue(predLayout.Y - predInsets.Value.Top, predLayout.Y + predLayout.Height + predInsets.Value.Bottom, maxValue);
             // Both lines are stretched to a common vertical span so that GetDistanceTo compares

@@ -775,7 +775,7 @@ namespace W3
 
         private void AssignParents()
         {
-            rootNode = KXF5.HXFM(oX8m);
+            rootNode = TreeAlgorithms.GetRoot(oX8m);
             foreach (var edge in oX8m.Edges)
             {
                 Node parent = edge.Source;

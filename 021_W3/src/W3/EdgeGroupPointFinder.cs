@@ -687,7 +687,7 @@ namespace W3 {
 			foreach (var current2 in layoutGraph.Edges) {
 				if (!routingData.IsHierarchicalEdge(current2)) {
 					foreach (var current3 in rXAg.eXAM(rXAg.JXAN(current2))) {
-						if (hWph.RWps(current3, 1E-06)) {
+						if (OrthogonalPathHelper.IsOrthogonal(current3, 1E-06)) {
 							var firstEndPoint = current3.FirstEndPoint;
 							var secondEndPoint = current3.SecondEndPoint;
 							var num4 = Math.Min(firstEndPoint.X, secondEndPoint.X);

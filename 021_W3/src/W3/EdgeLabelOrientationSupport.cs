@@ -65,7 +65,7 @@ namespace W3
         /// </summary>
         public void ReplaceStrategy([NotNull] LayoutGraph graph)
         {
-            IMapper<Edge, EQJ[]> itemData = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+            IMapper<Edge, EQJ[]> itemData = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
             if (itemData == null)
                 return;
             foreach (Edge edge in graph.Edges)
@@ -92,7 +92,7 @@ namespace W3
         /// </summary>
         public void RestoreStrategy([NotNull] LayoutGraph graph)
         {
-            IMapper<Edge, EQJ[]> itemData = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+            IMapper<Edge, EQJ[]> itemData = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
             if (itemData == null)
                 return;
             foreach (Edge edge in graph.Edges)

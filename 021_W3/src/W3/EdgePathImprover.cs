@@ -100,7 +100,7 @@ namespace W3 {
 			if (candidates != null) {
 				EdgePortCandidates portCandidates = candidates[edge];
 				if (portCandidates != null) {
-					foreach (LayoutPortCandidate candidate in portCandidates.IoN) {
+					foreach (LayoutPortCandidate candidate in portCandidates.portCandidates) {
 						if (candidate.IsConcrete) {
 							return false;
 						}

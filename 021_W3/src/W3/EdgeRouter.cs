@@ -199,7 +199,7 @@ namespace W3 {
 
 		/// <inheritdoc />
 		protected override void ApplyLayoutImpl([NotNull] LayoutGraph graph) {
-			ywy(graph);
+			ApplyCoreLayout(graph);
 			if(graph.Edges.Count>0) {
 				foreach(var edge in graph.Edges) {
 					// Both ends of every edge are handled before routing, including edges that are
@@ -410,7 +410,7 @@ namespace W3 {
 				var edgeCandidates = mapper[edge];
 				candidates = edgeCandidates==null
 					? null
-					: ((IEnumerable<LayoutPortCandidate>) edgeCandidates.IoN).ToList();
+					: ((IEnumerable<LayoutPortCandidate>) edgeCandidates.portCandidates).ToList();
 			}
 			var sourceNode = edge.Source;
 			var targetNode = edge.Target;

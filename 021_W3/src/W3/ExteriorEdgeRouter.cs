@@ -572,7 +572,7 @@ namespace W3
 			PointD sourceArcPoint = GetArcPoint(sourceCenter, radiusOffset, forward, sourceAngle);
 			PointD targetCenter = edge.Target.Layout.Center;
 			PointD targetArcPoint = GetArcPoint(targetCenter, radiusOffset, !forward, targetAngle);
-			edge.nXXc();
+			edge.ClearBends();
 			edge.AddBend(sourceArcPoint.X, sourceArcPoint.Y, null, RelativePosition.After);
 			AddArcBends(curveOffset, sourceArcPoint, targetArcPoint, edge, forward);
 			edge.AddBend(targetArcPoint.X, targetArcPoint.Y, null, RelativePosition.After);

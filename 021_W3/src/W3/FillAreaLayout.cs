@@ -807,7 +807,7 @@ namespace W3
             {
                 edgeData[edge] = new N5qb(edge.Source, edge.Target);
             }
-            ywy(graph);
+            ApplyCoreLayout(graph);
             foreach (zaldaNia.Layout.Graph.Edge edge in graph.Edges)
             {
                 N5qb data = edgeData[edge];

@@ -389,7 +389,7 @@ namespace W3
                 // nXXc is applied to each routed edge before its saved port offsets are put back.
                 foreach (Edge edge in this.routedEdges)
                 {
-                    edge.nXXc();
+                    edge.ClearBends();
                     edge.SourcePortOffset = this.sourcePortOffsets[edge];
                     edge.TargetPortOffset = this.targetPortOffsets[edge];
                 }

@@ -73,7 +73,7 @@ namespace W3
                 this.HideGroupContents(graph);
                 try
                 {
-                    ywy(graph);
+                    ApplyCoreLayout(graph);
                 }
                 finally
                 {

@@ -61,7 +61,7 @@ namespace W3 {
 				return null;
 			}
 			return new EdgePortCandidates(
-				portCandidates.IoN.Select(cand => ConvertCandidate(cand, edge, source)).ToList());
+				portCandidates.portCandidates.Select(cand => ConvertCandidate(cand, edge, source)).ToList());
 		}
 		/// <summary>
 		/// Only FixedFromSketch candidates change; all other types come back as the same instance.

@@ -392,7 +392,7 @@ namespace W3
 
       zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, List<EQJ>> labelMap = currentGraph.CreateEdgeDataMap<List<EQJ>>();
       zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, EQJ[]> inputLabelMap =
-        currentGraph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+        currentGraph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
       hOh hider = null;
       if (inputLabelMap != null)
       {
@@ -501,9 +501,9 @@ namespace W3
       boundingEdges.K2KA(fixGroupNodes ? 2 : 3);
       coreLayouter.X2ZD(boundingEdges);
 
-      coreLayouter.N2Z8(currentGraph.Context.GetItemData<EQJ[]>(IQZ.TiT) != null);
+      coreLayouter.N2Z8(currentGraph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey) != null);
       coreLayouter.d2ZR(currentGraph.Context.GetItemData<EQJ[]>(
-                          IQZ.jiJ) != null);
+                          LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey) != null);
 
       Xg2v edgeLabelEmbedder = new Xg2v(labelMap);
       coreLayouter.P2ZU(edgeLabelEmbedder);

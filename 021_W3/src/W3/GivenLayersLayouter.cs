@@ -1011,12 +1011,12 @@ namespace W3
 
         private static e7ou GetCandidatesDirection(EdgePortCandidates candidates, bool isSource)
         {
-            if (candidates == null || Y7L.E7o<LayoutPortCandidate>(candidates.IoN))
+            if (candidates == null || Y7L.E7o<LayoutPortCandidate>(candidates.portCandidates))
             {
                 return e7ou.P7ox;
             }
             PortSides? side = null;
-            foreach (var candidate in candidates.IoN)
+            foreach (var candidate in candidates.portCandidates)
             {
                 // Mixed or unrecognized candidates give the neutral direction.
                 if (!candidate.IsOnTopSide && !candidate.IsOnBottomSide)

@@ -444,7 +444,7 @@ namespace W3
 
       // In a tree, leaves get score 0 and so qualify for the circle even after the minimum is
       // reached.
-      bool isTree = KXF5.aXF3(workGraph, false);
+      bool isTree = TreeAlgorithms.IsTree(workGraph, false);
       for (int i = 0; i < nodes.Length; i++)
       {
         Node node = nodes[i];

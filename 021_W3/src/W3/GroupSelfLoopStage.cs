@@ -53,7 +53,7 @@ namespace W3
             }
 
             // This pass runs while the collected loops are hidden.
-            this.ywy(graph);
+            this.ApplyCoreLayout(graph);
             if (selfLoops.Count > 0)
             {
                 // The loops must be visible again before the router can give them paths.
@@ -75,7 +75,7 @@ namespace W3
                 {
                     var labelsToPlace = zaldaNia.Utils.Mappers.CreateMapper<EdgeLabel, bool>();
                     var labelCandidates = new Dictionary<EdgeLabel, EQJ>();
-                    var candidatesMap = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+                    var candidatesMap = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
                     foreach (var selfLoop in selfLoops)
                     {
                         // Labels are matched to candidates by position, so label i of a loop takes

@@ -1490,7 +1490,7 @@ namespace W3
 
 		internal static InsetsD? GetGroupInsets(HierarchicalLayoutNodeContext nodeContext, HierarchicalLayoutContext context)
 		{
-			return context.GetNodeContext(nodeContext.GroupNode).T78h();
+			return context.GetNodeContext(nodeContext.GroupNode).PortConstraint;
 		}
 
 		public double MinimumDistance

@@ -30,8 +30,8 @@ internal sealed class HierarchicDrawingDistanceCalculator : zaldaNia.Layout.Hier
         var rightOffset = c7Sz.Y7Dd(second, graph, flag, context, true);
         var leftContext = context.GetNodeContext(left); 
         var rightContext = context.GetNodeContext(right); 
-        var leftBox = leftContext.T78h();
-        var rightBox = rightContext.T78h();
+        var leftBox = leftContext.PortConstraint;
+        var rightBox = rightContext.PortConstraint;
         return (leftContext.Type == zaldaNia.Layout.Hierarchical.HierarchicalLayoutNodeType.Bend && rightContext.Type == zaldaNia.Layout.Hierarchical.HierarchicalLayoutNodeType.Bend ? this.edgeToEdgeDistance : this.nodeToEdgeDistance) + Math.Max(leftBox.Value.Right - (right.Layout.Width / 2) - rightOffset, rightBox.Value.Left - (left.Layout.Width / 2) + leftOffset);
     }
     public double GetMinimumDistance(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Hierarchical.HierarchicalLayoutLayer layer, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context, zaldaNia.Layout.Graph.Node left, zaldaNia.Layout.Graph.Node right) {
@@ -42,13 +42,13 @@ internal sealed class HierarchicDrawingDistanceCalculator : zaldaNia.Layout.Hier
         }
         else {
             if (left == null) {
-                var rightBoxOnly = context.GetNodeContext(right).T78h();
+                var rightBoxOnly = context.GetNodeContext(right).PortConstraint;
                 var rightInsetsOnly = rightBoxOnly.Value;
                 return rightInsetsOnly.Left;
             }
             else {
                 if (right == null) {
-                    var leftBoxOnly = context.GetNodeContext(left).T78h();
+                    var leftBoxOnly = context.GetNodeContext(left).PortConstraint;
                     var leftInsetsOnly = leftBoxOnly.Value;
                     return leftInsetsOnly.Right;
                 }
@@ -80,7 +80,7 @@ internal sealed class HierarchicDrawingDistanceCalculator : zaldaNia.Layout.Hier
                             // Unknown node types are treated like regular nodes and use their
                             // right inset.
                             default:
-                                var leftBox = leftContext.T78h();
+                                var leftBox = leftContext.PortConstraint;
                                 var leftInsets = leftBox.Value;
                                 leftInset = leftInsets.Right;
                                 leftKind = 0;
@@ -91,7 +91,7 @@ internal sealed class HierarchicDrawingDistanceCalculator : zaldaNia.Layout.Hier
                             case zaldaNia.Layout.Hierarchical.HierarchicalLayoutNodeType.GroupEnd:
                                 // A group end border takes its right inset from the group node,
                                 // not from itself.
-                                var leftGroupBox = context.GetNodeContext(leftContext.GroupNode).T78h();
+                                var leftGroupBox = context.GetNodeContext(leftContext.GroupNode).PortConstraint;
                                 var leftGroupInsets = leftGroupBox.Value;
                                 leftInset = leftGroupInsets.Right;
                                 leftKind = 5;
@@ -164,7 +164,7 @@ internal sealed class HierarchicDrawingDistanceCalculator : zaldaNia.Layout.Hier
                         switch (rightType) {
                             case zaldaNia.Layout.Hierarchical.HierarchicalLayoutNodeType.Regular:
                             default:
-                                var rightBox = rightContext.T78h();
+                                var rightBox = rightContext.PortConstraint;
                                 var rightInsets = rightBox.Value;
                                 rightInset = rightInsets.Left;
                                 rightKind = 0;
@@ -172,7 +172,7 @@ internal sealed class HierarchicDrawingDistanceCalculator : zaldaNia.Layout.Hier
                             case zaldaNia.Layout.Hierarchical.HierarchicalLayoutNodeType.GroupBegin:
                                 // Mirrors the left side: a group begin on the right uses the
                                 // group's left inset.
-                                var rightGroupBox = context.GetNodeContext(rightContext.GroupNode).T78h();
+                                var rightGroupBox = context.GetNodeContext(rightContext.GroupNode).PortConstraint;
                                 var rightGroupInsets = rightGroupBox.Value;
                                 rightInset = rightGroupInsets.Left;
                                 rightKind = 5;

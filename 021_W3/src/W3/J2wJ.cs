@@ -196,9 +196,9 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             return;
         }
 
-        // When aXF3 holds, the cheap path in HandleTrivialGraph handles the graph and all later
+        // When TreeAlgorithms.IsTree holds, the cheap path in HandleTrivialGraph handles the graph and all later
         // phases are skipped.
-        if (KXF5.aXF3(layoutGraph, false))
+        if (TreeAlgorithms.IsTree(layoutGraph, false))
         {
             HandleTrivialGraph(layoutGraph, edgeInfo);
             embeddingGuard.q2Pv();

@@ -115,14 +115,14 @@ static bool UsesSlantedGroupRouting(HierarchicalLayoutContext context,Edge edge)
 /// edges from the source through the source group chain. Port offsets are copied only at the real
 /// endpoints, and inner ports become bends.
 /// </summary>
-internal void v7yZ(LayoutGraph graph){var points=new List<PointD>(50);for(var groupCell=sourceGroups.FirstCell;groupCell!=null;groupCell=groupCell.Next){var group=groupCell.Info;for(var edgeCell=group.Edges.FirstCell;edgeCell!=null;edgeCell=edgeCell.Next){var edge=edgeCell.Info;if(!graph.Contains(edge)){graph.Reinsert(edge);edge.nXXc();}
+internal void v7yZ(LayoutGraph graph){var points=new List<PointD>(50);for(var groupCell=sourceGroups.FirstCell;groupCell!=null;groupCell=groupCell.Next){var group=groupCell.Info;for(var edgeCell=group.Edges.FirstCell;edgeCell!=null;edgeCell=edgeCell.Next){var edge=edgeCell.Info;if(!graph.Contains(edge)){graph.Reinsert(edge);edge.ClearBends();}
 var segment=edge.Source.cXEz(group.GroupNode);points.Clear();while(segment!=null){var current=segment;if(segment.Source==edge.Source){edge.SourcePortOffset=current.SourcePortOffset;}else{var sourcePort=segment.SourcePortLocation;points.Add(sourcePort);}
 foreach(var bend in current.Bends){points.Add(bend.Location);}if(segment.Target==edge.Target){edge.TargetPortOffset=current.TargetPortOffset;}else{var targetPort=segment.TargetPortLocation;points.Add(targetPort);}
 segment=NextSourceGroupSegment(segment.Target,edge);}
 // Consecutive equal points are skipped so that no zero-length bends are added.
 var last=edge.SourcePortLocation;for(int pi=0;pi<points.Count;pi++){var point=points[pi];if(!last.Equals(point)){edge.AddBend(point.X,point.Y,null,RelativePosition.After);}
 last=point;}}}
-for(var groupCell=targetGroups.FirstCell;groupCell!=null;groupCell=groupCell.Next){var group=groupCell.Info;for(var edgeCell=group.Edges.FirstCell;edgeCell!=null;edgeCell=edgeCell.Next){var edge=edgeCell.Info;if(!graph.Contains(edge)){graph.Reinsert(edge);edge.nXXc();}
+for(var groupCell=targetGroups.FirstCell;groupCell!=null;groupCell=groupCell.Next){var group=groupCell.Info;for(var edgeCell=group.Edges.FirstCell;edgeCell!=null;edgeCell=edgeCell.Next){var edge=edgeCell.Info;if(!graph.Contains(edge)){graph.Reinsert(edge);edge.ClearBends();}
 // The target side is walked backward from the target. Its points are collected in reverse, so they
 // are appended from the end of the list.
 var segment=group.GroupNode.cXEz(edge.Target);points.Clear();while(segment!=null){var current=segment;if(segment.Target==edge.Target){edge.TargetPortOffset=current.TargetPortOffset;}else{var targetPort=segment.TargetPortLocation;points.Add(targetPort);}

@@ -382,9 +382,9 @@ namespace W3 {
 									sourcePoint = edge.SourcePortLocation;
 									HierarchicalLayoutNodeContext sourceContext = this.context.GetNodeContext(edge.Source);
 									if (upper && IsRegular(sourceContext)) {
-										minY = sourcePoint.Y + offset - this.GetMinimumSegmentLength(this.context, edge, true) - sourceContext.T78h().Value.Top;
+										minY = sourcePoint.Y + offset - this.GetMinimumSegmentLength(this.context, edge, true) - sourceContext.PortConstraint.Value.Top;
 									} else if (!upper && IsRegular(sourceContext)) {
-										maxY = sourcePoint.Y + this.GetMinimumSegmentLength(this.context, edge, true) + sourceContext.T78h().Value.Bottom;
+										maxY = sourcePoint.Y + this.GetMinimumSegmentLength(this.context, edge, true) + sourceContext.PortConstraint.Value.Bottom;
 									}
 								}
 								PointD targetPoint;
@@ -400,9 +400,9 @@ namespace W3 {
 									targetPoint = edge.TargetPortLocation;
 									HierarchicalLayoutNodeContext targetContext = this.context.GetNodeContext(edge.Target);
 									if (upper && IsRegular(targetContext)) {
-										minY = Math.Min(minY, targetPoint.Y + offset - this.GetMinimumSegmentLength(this.context, edge, false) - targetContext.T78h().Value.Top);
+										minY = Math.Min(minY, targetPoint.Y + offset - this.GetMinimumSegmentLength(this.context, edge, false) - targetContext.PortConstraint.Value.Top);
 									} else if (!upper && IsRegular(targetContext)) {
-										maxY = Math.Max(maxY, targetPoint.Y + this.GetMinimumSegmentLength(this.context, edge, false) + targetContext.T78h().Value.Bottom);
+										maxY = Math.Max(maxY, targetPoint.Y + this.GetMinimumSegmentLength(this.context, edge, false) + targetContext.PortConstraint.Value.Bottom);
 									}
 								}
 								double distance = this.r7b3(graph, this.context, edge);
@@ -504,7 +504,7 @@ namespace W3 {
 			for (int i = 0; i < edges.Count; i++) {
 				Edge edge = edges[i];
 				// Clears the existing bends before the new ones are appended below.
-				edge.nXXc();
+				edge.ClearBends();
 				double distance = this.r7b3(graph, layoutContext, edge);
 				double firstSegmentLength = (edge.Source == first) ? this.GetMinimumSegmentLength(layoutContext, edge, true) : this.GetMinimumSegmentLength(layoutContext, edge, false);
 				double lastSegmentLength = (edge.Source == first) ? this.GetMinimumSegmentLength(layoutContext, edge, false) : this.GetMinimumSegmentLength(layoutContext, edge, true);
@@ -871,7 +871,7 @@ namespace W3 {
 									// orientation.
 									double startY = downward ? (segment.Rynv - (segment.mynZ - segment.Jynw)) : (segment.Rynv + (segment.mynZ - segment.Jynw));
 									double endY = downward ? (segment.Rynv - (segment.fynJ - segment.Cyns)) : (segment.Rynv + (segment.fynJ - segment.Cyns));
-									edge.nXXc();
+									edge.ClearBends();
 									bool leftToRight = sourceX < targetX;
 									double sourceSideY = leftToRight ? startY : endY;
 									double targetSideY = leftToRight ? endY : startY;

@@ -83,7 +83,7 @@ namespace W3
                 {
                     StoreLabelPositions(graph);
                 }
-                ywy(graph);
+                ApplyCoreLayout(graph);
                 RestoreLabelPositions(graph);
                 DisposeLabelPositions(graph);
             }

@@ -192,7 +192,7 @@ namespace W3
                 YList<MutablePoint> bends = entry.hX63();
                 // Existing bends are removed first, so each edge ends up with exactly the bends
                 // collected in this run, in the order they were added.
-                edge.nXXc();
+                edge.ClearBends();
                 for (ListCell<MutablePoint> cell = bends.FirstCell; cell != null; cell = cell.Next)
                 {
                     MutablePoint point = cell.Info;
@@ -216,7 +216,7 @@ namespace W3
             // Bends from any earlier run are cleared before the proxies change the layer order.
             foreach (Edge item in graph.Edges)
             {
-                item.nXXc();
+                item.ClearBends();
             }
 
             sideProxies.Clear();
@@ -318,7 +318,7 @@ namespace W3
                                 continue;
                             }
 
-                            sameLayerEdge.nXXc();
+                            sameLayerEdge.ClearBends();
                             // Edges whose port is on the top or bottom, or matches the third
                             // excluded check, need no side proxy and are left alone.
                             if (candidate != null && !candidate.IsOnTopSide && !candidate.IsOnBottomSide && !candidate.IsOnAllSides)
@@ -1558,7 +1558,7 @@ namespace W3
                                     // shared horizontal segment may lie.
                                     if (centerX == targetLocation.X)
                                     {
-                                        targetBound = Math.Min(targetBound, upperBound - GetMinimumSegmentLength(context, targetEdge, false) - targetContext.T78h().Value.Top);
+                                        targetBound = Math.Min(targetBound, upperBound - GetMinimumSegmentLength(context, targetEdge, false) - targetContext.PortConstraint.Value.Top);
                                         targetLimit = Math.Min(targetBound, upperBound);
                                     }
 
@@ -1584,7 +1584,7 @@ namespace W3
                                 if (IsRegularOrGroupProxy(sourceContext))
                                 {
                                     double lowerBound = GetLowerBound(channel, sourceContext, sourceLocation.Y);
-                                    sourceBound = Math.Max(sourceBound, lowerBound + GetMinimumSegmentLength(context, inEdge, true) + sourceContext.T78h().Value.Bottom);
+                                    sourceBound = Math.Max(sourceBound, lowerBound + GetMinimumSegmentLength(context, inEdge, true) + sourceContext.PortConstraint.Value.Bottom);
                                     sourceLimit = Math.Max(sourceBound, lowerBound);
                                 }
                             }
@@ -1659,7 +1659,7 @@ namespace W3
                                     if (sourceLocation.X == sourceCenter.X && IsRegularOrGroupProxy(sourceContext))
                                     {
                                         double lowerBound = GetLowerBound(channel, sourceContext, sourceLocation.Y);
-                                        sourceBound = Math.Max(sourceBound, lowerBound + GetMinimumSegmentLength(context, sourceEdge, true) + sourceContext.T78h().Value.Bottom);
+                                        sourceBound = Math.Max(sourceBound, lowerBound + GetMinimumSegmentLength(context, sourceEdge, true) + sourceContext.PortConstraint.Value.Bottom);
                                         sourceLimit = Math.Max(sourceBound, lowerBound);
                                     }
                                 }
@@ -1685,7 +1685,7 @@ namespace W3
                                 if (IsRegularOrGroupProxy(targetContext))
                                 {
                                     double upperBound = GetUpperBound(channel, targetContext, targetLocation.Y + offset);
-                                    targetBound = Math.Min(targetBound, upperBound - GetMinimumSegmentLength(context, outEdge, false) - targetContext.T78h().Value.Top);
+                                    targetBound = Math.Min(targetBound, upperBound - GetMinimumSegmentLength(context, outEdge, false) - targetContext.PortConstraint.Value.Top);
                                     targetLimit = Math.Min(targetBound, upperBound);
                                 }
                             }
@@ -2004,7 +2004,7 @@ namespace W3
                                 {
                                     if (center.X == targetLocation.X)
                                     {
-                                        targetBound = Math.Min(targetBound, upperBound - GetMinimumSegmentLength(context, outEdge, false) - targetContext.T78h().Value.Top);
+                                        targetBound = Math.Min(targetBound, upperBound - GetMinimumSegmentLength(context, outEdge, false) - targetContext.PortConstraint.Value.Top);
                                         targetLimit = Math.Min(targetBound, upperBound);
                                     }
 
@@ -2029,7 +2029,7 @@ namespace W3
                                 if (IsRegularOrGroupProxy(sourceContext))
                                 {
                                     double lowerBound = GetLowerBound(channel, sourceContext, sourceLocation.Y);
-                                    sourceBound = Math.Max(sourceBound, lowerBound + GetMinimumSegmentLength(context, inEdge, true) + sourceContext.T78h().Value.Bottom);
+                                    sourceBound = Math.Max(sourceBound, lowerBound + GetMinimumSegmentLength(context, inEdge, true) + sourceContext.PortConstraint.Value.Bottom);
                                     sourceLimit = Math.Max(sourceBound, lowerBound);
                                 }
                             }
@@ -2225,7 +2225,7 @@ namespace W3
                                 if (sourceLocation.X == center.X && IsRegularOrGroupProxy(sourceContext))
                                 {
                                     double lowerBound = GetLowerBound(channel, sourceContext, sourceLocation.Y);
-                                    sourceBound = Math.Max(sourceBound, lowerBound + GetMinimumSegmentLength(context, inEdge, true) + sourceContext.T78h().Value.Bottom);
+                                    sourceBound = Math.Max(sourceBound, lowerBound + GetMinimumSegmentLength(context, inEdge, true) + sourceContext.PortConstraint.Value.Bottom);
                                     sourceLimit = Math.Max(sourceBound, lowerBound);
                                 }
                             }
@@ -2247,7 +2247,7 @@ namespace W3
                                 }
                                 else if (IsRegularOrGroupProxy(targetContext))
                                 {
-                                    targetBound = Math.Min(targetBound, upperBound - GetMinimumSegmentLength(context, outEdge, false) - targetContext.T78h().Value.Top);
+                                    targetBound = Math.Min(targetBound, upperBound - GetMinimumSegmentLength(context, outEdge, false) - targetContext.PortConstraint.Value.Top);
                                     // Unlike the other group cases, the limit here is the minimum
                                     // of earlier limits, not of the current bound.
                                     targetLimit = Math.Min(targetLimit, upperBound);
@@ -2548,8 +2548,8 @@ namespace W3
                 double sourceY;
                 double firstSegmentLength = GetMinimumSegmentLength(context, sourceEdge, true);
                 double lastSegmentLength = GetMinimumSegmentLength(context, targetEdge, false);
-                InsetsD? targetInsets = targetContext.T78h();
-                InsetsD? sourceInsets = sourceContext.T78h();
+                InsetsD? targetInsets = targetContext.PortConstraint;
+                InsetsD? sourceInsets = sourceContext.PortConstraint;
                 if (IsRegularOrGroupProxy(sourceContext))
                 {
                     sourceX = sourceLocation.X;
@@ -2704,7 +2704,7 @@ namespace W3
         {
             if (descriptor != null)
             {
-                InsetsD? insets = context.GetNodeContext(edge.Source).T78h();
+                InsetsD? insets = context.GetNodeContext(edge.Source).PortConstraint;
                 double segmentLength = GetMinimumSegmentLength(context, edge, true);
                 if (nodeContext.Type == HierarchicalLayoutNodeType.SideProxy)
                 {
@@ -2735,7 +2735,7 @@ namespace W3
         {
             if (descriptor != null)
             {
-                InsetsD? insets = context.GetNodeContext(edge.Target).T78h();
+                InsetsD? insets = context.GetNodeContext(edge.Target).PortConstraint;
                 double segmentLength = GetMinimumSegmentLength(context, edge, false);
                 if (nodeContext.Type == HierarchicalLayoutNodeType.SideProxy)
                 {
@@ -2867,7 +2867,7 @@ namespace W3
                 double lowerBound = GetLowerBound(channel, firstSourceContext, start.Y);
                 // fynV includes the minimum first segment and the bottom inset, and hynk only
                 // keeps the segment below the node itself.
-                result.fynV = lowerBound + GetMinimumSegmentLength(context, firstEdge, true) + firstSourceContext.T78h().Value.Bottom;
+                result.fynV = lowerBound + GetMinimumSegmentLength(context, firstEdge, true) + firstSourceContext.PortConstraint.Value.Bottom;
                 result.hynk = lowerBound;
             }
             else if (firstSourceContext.Type == HierarchicalLayoutNodeType.Bend)
@@ -2881,7 +2881,7 @@ namespace W3
                     PointD sourceLocation = previousEdge.SourcePortLocation;
                     HierarchicalLayoutNodeContext originalSourceContext = context.GetNodeContext(originalEdge.Source);
                     double lowerBound2 = GetLowerBound(channel, originalSourceContext, sourceLocation.Y);
-                    result.fynV = lowerBound2 + GetMinimumSegmentLength(context, originalEdge, true) + originalSourceContext.T78h().Value.Bottom;
+                    result.fynV = lowerBound2 + GetMinimumSegmentLength(context, originalEdge, true) + originalSourceContext.PortConstraint.Value.Bottom;
                     result.hynk = lowerBound2;
                 }
             }
@@ -2890,7 +2890,7 @@ namespace W3
             if (IsRegularOrGroupProxy(lastTargetContext))
             {
                 double upperBound = GetUpperBound(channel, lastTargetContext, end.Y + offset);
-                result.Dynp = upperBound - GetMinimumSegmentLength(context, lastEdge, false) - lastTargetContext.T78h().Value.Top;
+                result.Dynp = upperBound - GetMinimumSegmentLength(context, lastEdge, false) - lastTargetContext.PortConstraint.Value.Top;
                 result.Mynh = upperBound;
             }
 
@@ -3374,7 +3374,7 @@ namespace W3
                     {
                         if (fromSketchMode)
                         {
-                            double required = boundEdge.SourcePortLocation.Y + GetMinimumSegmentLength(context, boundEdge, true) + context.GetNodeContext(boundEdge.Source).T78h().Value.Bottom;
+                            double required = boundEdge.SourcePortLocation.Y + GetMinimumSegmentLength(context, boundEdge, true) + context.GetNodeContext(boundEdge.Source).PortConstraint.Value.Bottom;
                             double proportional = (boundEdge.SourcePortLocation.Y + targetTop) * 0.4;
                             bundleMinY = Math.Max(bundleMinY, Math.Min(required, proportional));
                         }
@@ -3382,7 +3382,7 @@ namespace W3
                         {
                             double previous = bundleMinY;
                             PointD sourceLocation = boundEdge.SourcePortLocation;
-                            bundleMinY = Math.Max(previous, sourceLocation.Y + GetMinimumSegmentLength(context, boundEdge, true) + context.GetNodeContext(boundEdge.Source).T78h().Value.Bottom);
+                            bundleMinY = Math.Max(previous, sourceLocation.Y + GetMinimumSegmentLength(context, boundEdge, true) + context.GetNodeContext(boundEdge.Source).PortConstraint.Value.Bottom);
                         }
                     }
                     else
@@ -3398,7 +3398,7 @@ namespace W3
                     {
                         if (fromSketchMode)
                         {
-                            double required = chainEnd.TargetPortLocation.Y + offset - GetMinimumSegmentLength(context, boundEdge, false) - context.GetNodeContext(boundEdge.Target).T78h().Value.Top;
+                            double required = chainEnd.TargetPortLocation.Y + offset - GetMinimumSegmentLength(context, boundEdge, false) - context.GetNodeContext(boundEdge.Target).PortConstraint.Value.Top;
                             double proportional = (chainEnd.TargetPortLocation.Y + sourceBottom) * 0.6;
                             bundleMaxY = Math.Min(bundleMaxY, Math.Max(required, proportional));
                         }
@@ -3406,7 +3406,7 @@ namespace W3
                         {
                             double previous = bundleMaxY;
                             PointD targetLocation = chainEnd.TargetPortLocation;
-                            bundleMaxY = Math.Min(previous, targetLocation.Y + offset - GetMinimumSegmentLength(context, boundEdge, false) - context.GetNodeContext(boundEdge.Target).T78h().Value.Top);
+                            bundleMaxY = Math.Min(previous, targetLocation.Y + offset - GetMinimumSegmentLength(context, boundEdge, false) - context.GetNodeContext(boundEdge.Target).PortConstraint.Value.Top);
                         }
                     }
                     else
@@ -3792,7 +3792,7 @@ namespace W3
 
             double distance = k77c();
             sameLayerRouter.Q7b7(graph, context, border, node, nodeContext, offset, isTop);
-            InsetsD? insets = nodeContext.T78h();
+            InsetsD? insets = nodeContext.PortConstraint;
             bool isGroupBegin = nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin;
             bool isGroupEnd = nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd;
             bool noSpacing = layerHelper.P7fI(node, nodeContext);

@@ -381,7 +381,7 @@ namespace W3
 			IMapper<Edge, EQJ[]> portData;
 			if (J2Zu())
 			{
-				portData = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+				portData = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 				if (portData != null)
 				{
 					if (o2Zt() != null)
@@ -517,7 +517,7 @@ namespace W3
 				embedding = R2Z4.dNiK();
 				if (isExtended)
 				{
-					IMapper<Edge, EQJ[]> extendedPortData = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+					IMapper<Edge, EQJ[]> extendedPortData = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 					if (extendedPortData != null)
 					{
 						((Xg2v)Q2Zz).Pg2U(auxiliaryData, embedding, extendedPortData, originalEdges);

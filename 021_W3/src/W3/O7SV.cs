@@ -141,7 +141,7 @@ namespace W3
                         double centerX = start + width / 2.0;
                         rectangle.SetCenter(centerX, 0.0);
                         bool atTop = part.eyS5();
-                        InsetsD? insets = nodeContext.T78h();
+                        InsetsD? insets = nodeContext.PortConstraint;
                         // The preferred centre lies just outside the node's insets; insets must be
                         // set here or Value throws.
                         double preferredY = atTop ? (-insets.Value.Top - item.Height * 0.5) : (height + insets.Value.Bottom + item.Height * 0.5);
@@ -259,7 +259,7 @@ namespace W3
 
         protected EQJ[] A7SI(LayoutGraph graph, Node node)
         {
-            IMapper<Node, EQJ[]> itemData = graph.Context.GetItemData<EQJ[]>(IQZ.TiT);
+            IMapper<Node, EQJ[]> itemData = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey);
             if (itemData != null)
             {
                 return itemData[node];

@@ -71,7 +71,7 @@ namespace W3
                 this.edgeDirections = new i34<jytJ, Direction>();
                 if (d7hF.NodeLabelPlacement != NodeLabelPlacement.Consider)
                 {
-                    this.labelOffsets = graph.Context.bXmP(IQZ.TiT, true)!;
+                    this.labelOffsets = graph.Context.bXmP(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey, true)!;
                 }
 
                 CollectConnectingEdges(graph);
@@ -259,7 +259,7 @@ namespace W3
                 RestoreToken layerConstraintsToken = graph.Context.HideItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
                 using (graph.Context.PushLayer())
                 {
-                    this.ywy(graph);
+                    this.ApplyCoreLayout(graph);
                 }
 
                 layerConstraintsToken.Restore();
@@ -310,7 +310,7 @@ namespace W3
             {
                 // With no subcomponent descriptors, or none in use, this stage just runs the
                 // wrapped layout.
-                this.ywy(graph);
+                this.ApplyCoreLayout(graph);
             }
             
             // The map is created before the check above, so it is released on both paths.
@@ -1045,7 +1045,7 @@ namespace W3
                 if (sourceDummy != null && targetDummy != null)
                 {
                     edge.SourcePortLocation = sourceDummy.YX3r.SourcePortLocation;
-                    edge.nXXc();
+                    edge.ClearBends();
                     O7ki.AppendBends(edge, sourceDummy.YX3r);
                     O7ki.AppendBends(edge, sourceDummy.aX3P);
                     O7ki.AppendBends(edge, targetDummy.aX3P);
@@ -1057,7 +1057,7 @@ namespace W3
                     Edge inEdge = dummy.YX3r;
                     Edge outEdge = dummy.aX3P;
                     edge.SourcePortLocation = inEdge.SourcePortLocation;
-                    edge.nXXc();
+                    edge.ClearBends();
                     O7ki.AppendBends(edge, inEdge);
                     O7ki.AppendBends(edge, outEdge);
                     edge.TargetPortLocation = outEdge.TargetPortLocation;
@@ -1925,7 +1925,7 @@ namespace W3
             }
 
             Direction direction = O7ki.ToDirection(d7hF.LayoutOrientation);
-            foreach (LayoutPortCandidate candidate in candidates.IoN)
+            foreach (LayoutPortCandidate candidate in candidates.portCandidates)
             {
                 if (candidate.IsOnAnySide(direction))
                 {

@@ -140,7 +140,7 @@ namespace W3
             // Without a grid, the core layout runs on the graph as it is.
             if ((layoutGrid = rXAg.oXAo(graph)) == null) {
                 // no grid descriptor? just invoke core layout without messing with anything
-                ywy(graph);
+                ApplyCoreLayout(graph);
                 return;
             }
             // A group with fixed contents or bounds cannot be fitted to rows and columns, so it is
@@ -181,7 +181,7 @@ namespace W3
                 // An empty graph skips the core layout, but rows and columns still get positions
                 // and sizes for the write-back.
                 if (graph.Nodes.Count > 0) {
-                    ywy(graph);
+                    ApplyCoreLayout(graph);
                 }
                 else {
                     ArrangeMinimumGrid(layoutGrid);

@@ -645,10 +645,10 @@ namespace W3
                     PointD targetPortLocation = secondEdge.TargetPortLocation;
                     mergedEdge.SourcePortLocation = sourcePortLocation;
                     mergedEdge.TargetPortLocation = targetPortLocation;
-                    mergedEdge.nXXc();
+                    mergedEdge.ClearBends();
                     reverseMerged.SourcePortLocation = targetPortLocation;
                     reverseMerged.TargetPortLocation = sourcePortLocation;
-                    reverseMerged.nXXc();
+                    reverseMerged.ClearBends();
                 }
                 else
                 {
@@ -673,10 +673,10 @@ namespace W3
                     PointD targetPortLocation2 = firstEdge.TargetPortLocation;
                     mergedEdge.SourcePortLocation = sourcePortLocation2;
                     mergedEdge.TargetPortLocation = targetPortLocation2;
-                    mergedEdge.nXXc();
+                    mergedEdge.ClearBends();
                     reverseMerged.SourcePortLocation = targetPortLocation2;
                     reverseMerged.TargetPortLocation = sourcePortLocation2;
-                    reverseMerged.nXXc();
+                    reverseMerged.ClearBends();
                 }
             }
             // Faces are rebuilt once after all merges rather than per node.
@@ -742,7 +742,7 @@ namespace W3
         {
             target.SourcePortLocation = source.TargetPortLocation;
             target.TargetPortLocation = source.SourcePortLocation;
-            target.nXXc();
+            target.ClearBends();
             foreach (Bend current in System.Linq.Enumerable.Reverse((System.Collections.Generic.IEnumerable<Bend>)source.Bends))
             {
                 target.AddBend(current.X, current.Y, null, RelativePosition.After);
@@ -755,7 +755,7 @@ namespace W3
         /// </summary>
         private static void CombineBends(Edge target, Edge first, Edge second, PointD center)
         {
-            target.nXXc();
+            target.ClearBends();
             foreach (Bend current in first.Bends)
             {
                 target.AddBend(current.X, current.Y, null, RelativePosition.After);

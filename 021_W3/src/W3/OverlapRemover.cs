@@ -234,7 +234,7 @@ namespace W3
 
 		protected override void ApplyLayoutImpl([NotNull] LayoutGraph graph)
 		{
-			ywy(graph);
+			ApplyCoreLayout(graph);
 			if (graph.Nodes.Count > 0)
 			{
 				RemoveOverlaps(graph);

@@ -295,12 +295,12 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 		{
 			return list;
 		}
-		IMapper<Edge, EQJ[]> existingData = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+		IMapper<Edge, EQJ[]> existingData = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 		if (router.nWOh)
 		{
 			// Label data for the new parts is looked up in labelData first and falls back to the
 			// data that was registered before.
-			graph.Context.AddItemData<EQJ[]>(IQZ.jiJ, new DataGetter<Edge, EQJ[]>((Edge edge) => labelData[edge] ?? (existingData == null ? null : existingData[edge])), null);
+			graph.Context.AddItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey, new DataGetter<Edge, EQJ[]>((Edge edge) => labelData[edge] ?? (existingData == null ? null : existingData[edge])), null);
 		}
 		foreach (SplitEdge item3 in list)
 		{
@@ -645,7 +645,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 		double num2 = bendCost + num;
 		List<LayoutPortCandidate> list = new List<LayoutPortCandidate>(3);
 		// A diagonal segment gets a single free-side candidate at no cost.
-		if (hWph.hWpZ(segment, 1E-06))
+		if (OrthogonalPathHelper.IsHorizontal(segment, 1E-06))
 		{
 			if (segment.DeltaX > 0.0 == reverse)
 			{
@@ -658,7 +658,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			list.Add(LayoutPortCandidate.CreateFixed(PortSides.Top, PointD.Origin, num2));
 			list.Add(LayoutPortCandidate.CreateFixed(PortSides.Bottom, PointD.Origin, num2));
 		}
-		else if (hWph.XWp0(segment, 1E-06))
+		else if (OrthogonalPathHelper.IsVertical(segment, 1E-06))
 		{
 			if (segment.DeltaY > 0.0 == reverse)
 			{

@@ -104,7 +104,7 @@ namespace W3
         protected override void ApplyLayoutImpl(LayoutGraph lg)
         {
             // The core layout runs first; the rearrangement only corrects its result.
-            ywy(lg);
+            ApplyCoreLayout(lg);
 
 
             // Remaining budget is the maximum duration minus the time elapsed since the start.

@@ -911,7 +911,7 @@ namespace W3
           {
             // Existing bends are presumably cleared first; otherwise the new bend list would mix
             // with the old one.
-            edge.nXXc();
+            edge.ClearBends();
             foreach (Edge segment in path)
             {
               foreach (Bend bend in segment.Bends)

@@ -133,7 +133,7 @@ internal sealed class PortCandidateAssignment
     /// </summary>
     internal static zaldaNia.Layout.EdgePortCandidates MergeEdgeCandidates(IEnumerable<zaldaNia.Layout.EdgePortCandidates> candidateSets)
     {
-        return new zaldaNia.Layout.EdgePortCandidates(CollectDistinct(candidateSets.Select((Func<zaldaNia.Layout.EdgePortCandidates, List<zaldaNia.Layout.LayoutPortCandidate>>)((zaldaNia.Layout.EdgePortCandidates candidates) => candidates.IoN))));
+        return new zaldaNia.Layout.EdgePortCandidates(CollectDistinct(candidateSets.Select((Func<zaldaNia.Layout.EdgePortCandidates, List<zaldaNia.Layout.LayoutPortCandidate>>)((zaldaNia.Layout.EdgePortCandidates candidates) => candidates.portCandidates))));
     }
 
     internal static zaldaNia.Layout.NodePortCandidates MergeNodeCandidates(IEnumerable<zaldaNia.Layout.NodePortCandidates> candidateSets)

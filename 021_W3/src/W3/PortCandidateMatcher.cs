@@ -147,7 +147,7 @@ namespace W3 {
 
       var cachedNodeCandidates = new Dictionary<LayoutPortCandidate, Node>();
 
-      foreach (var bestMatchEntry in SelectBestMatchingCandidates(edge, isSource, nodeCandidates?.HTB, edgeCandidates?.IoN, match => CostCalculator(edge, isSource, match))) {
+      foreach (var bestMatchEntry in SelectBestMatchingCandidates(edge, isSource, nodeCandidates?.HTB, edgeCandidates?.portCandidates, match => CostCalculator(edge, isSource, match))) {
         // Clamped to [0, PortCapacityOfHub] so a negative cost cannot favor an edge and no cost
         // reaches the capacity threshold CommitMatch uses to reject fallbacks.
         var cost = Math.Max(0, Math.Min(bestMatchEntry.Cost(), PortCapacityOfHub));

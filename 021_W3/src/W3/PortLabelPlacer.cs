@@ -1278,7 +1278,7 @@ namespace W3
 				this.nodeMargins = new InsetsD?(InsetsD.Empty);
 				this.context = context;
 				this.marginMap = graph.Context.GetItemData<InsetsD?>(LayoutKeys.NodeMarginDataKey);
-				this.nodeLabelMap = graph.Context.GetItemData<EQJ[]>(IQZ.TiT);
+				this.nodeLabelMap = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey);
 			}
 
 			internal void Clear()
@@ -1598,7 +1598,7 @@ namespace W3
 					// Without port candidates the side is refused.
 					return false;
 				}
-				foreach (LayoutPortCandidate candidate in portCandidates.IoN)
+				foreach (LayoutPortCandidate candidate in portCandidates.portCandidates)
 				{
 					PortSides sideForFlow = candidate.GetSideForFlow(new Direction?(HierarchicalLayout.DIR_DOWN));
 					if (!candidate.IsConcrete && (sideForFlow & side) != PortSides.None)

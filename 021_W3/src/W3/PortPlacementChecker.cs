@@ -90,9 +90,9 @@ namespace W3
       LayoutPortCandidate matchingEdgeCandidate = null;
       // Check first whether the edge has constraints.
       EdgePortCandidates edgeCandidates = getEdgeCandidates(edge, isSource);
-      if (edgeCandidates != null && !Y7L.E7o(edgeCandidates.IoN))
+      if (edgeCandidates != null && !Y7L.E7o(edgeCandidates.portCandidates))
       {
-        matchingEdgeCandidate = getMatchingPortCandidate(portSide, edgeCandidates.IoN, portOffset);
+        matchingEdgeCandidate = getMatchingPortCandidate(portSide, edgeCandidates.portCandidates, portOffset);
         // If no matching candidate is found return false
         if (matchingEdgeCandidate == null)
         {

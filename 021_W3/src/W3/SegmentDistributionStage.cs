@@ -130,7 +130,7 @@ namespace W3 {
         /// <seealso cref="LayoutStageBase.ApplyLayoutImpl"/>
         protected override void ApplyLayoutImpl([NotNull] LayoutGraph graph) {
             layoutGraph = graph;
-            ywy(graph);
+            ApplyCoreLayout(graph);
             if(graph.Edges.Count == 0) {
                 return;
             }
@@ -940,7 +940,7 @@ namespace W3 {
                     return false;
                 }
 
-                foreach(LayoutPortCandidate candidate in edgeCandidates.IoN) {
+                foreach(LayoutPortCandidate candidate in edgeCandidates.portCandidates) {
                     // found a fixed port candidate
                     if(candidate.IsConcrete) {
                         NodeLayout nodeLayout;

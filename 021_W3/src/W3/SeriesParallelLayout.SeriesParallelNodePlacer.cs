@@ -26,7 +26,7 @@ namespace W3
 		}
 		internal void PlaceEdgeLabels(UWXT shape, SeriesParallelLayoutContext context, IList<UWXT.e5Mc> incomingInfos, IList<UWXT.e5Mc> outgoingInfos)
 		{
-			IMapper<Edge, EQJ[]> labelData = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+			IMapper<Edge, EQJ[]> labelData = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			// A node without label data or without edges leaves the shape unchanged.
 			if (labelData == null || node.Degree == 0)
 			{
@@ -343,7 +343,7 @@ namespace W3
 		internal void AddNodeLabelBounds(UWXT shape)
 		{
 			NodeLayout layout = node.Layout;
-			IMapper<Node, EQJ[]> nodeLabelData = graph.Context.GetItemData<EQJ[]>(IQZ.TiT);
+			IMapper<Node, EQJ[]> nodeLabelData = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey);
 			if (nodeLabelData == null)
 			{
 				return;

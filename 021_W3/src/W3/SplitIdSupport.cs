@@ -188,7 +188,7 @@ namespace W3
                 // Cost 0 makes the stored offset the preferred port.
                 EdgePortCandidates edgePortCandidates = new EdgePortCandidates().AddFixedCandidate(portSides, sourceOffset, 0.0, null);
                 sourceCandidates[edge] = edgePortCandidates;
-                candidates.Add(edgePortCandidates.IoN[0]);
+                candidates.Add(edgePortCandidates.portCandidates[0]);
               }
               else
               {
@@ -204,7 +204,7 @@ namespace W3
                 PortSides portSides2 = GetPortSide(target, targetOffset.Value);
                 EdgePortCandidates edgePortCandidates2 = new EdgePortCandidates().AddFixedCandidate(portSides2, targetOffset, 0.0, null);
                 targetCandidates[edge] = edgePortCandidates2;
-                candidates.Add(edgePortCandidates2.IoN[0]);
+                candidates.Add(edgePortCandidates2.portCandidates[0]);
               }
               else
               {

@@ -426,7 +426,7 @@ namespace W3
             removedEdges = new YList<Edge>();
             // The data stored under this key, if any, is copied to each replacement edge so later
             // steps still find it.
-            IMapper<Edge, EQJ[]> mapper3 = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+            IMapper<Edge, EQJ[]> mapper3 = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
             int j = 0;
             for (int num2 = array2.Length; j < num2; j++)
             {
@@ -763,7 +763,7 @@ namespace W3
             {
                 // Existing bends are cleared first so the rebuilt route is not appended to the old
                 // one.
-                item.nXXc();
+                item.ClearBends();
                 EdgeTrace trace = edgeTraces[item];
                 this.AppendTraceBends(item, trace.SourceTrace);
                 this.AppendTraceBends(item, trace.OriginalTrace);

@@ -420,7 +420,7 @@ namespace W3
 					IEnumerable<Bend> bends = this.edgeMap[edge].Bends;
 					// nXXc is called before new points are added; the bend list read from the
 					// working copy is used afterwards.
-					edge.nXXc();
+					edge.ClearBends();
 					bool sourceIsStar = endNode.OutDegree > this.maxOutDegree;
 					if (sourceIsStar)
 					{

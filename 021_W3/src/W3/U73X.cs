@@ -120,7 +120,7 @@ internal sealed class U73X
     busNodeToBundle_ = new i34<Node, BusBundle>();
     nodeToElement_ = zaldaNia.Utils.Mappers.CreateMapper<Node, BusElement>();
 
-    var edgeGroupsDp = layoutGraph_.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+    var edgeGroupsDp = layoutGraph_.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
     var placeBeforeBusDp = layoutGraph_.Context.GetItemData<bool>(GridComponentDescriptor.PlaceBeforeBusDataKey);
     layoutGraph_.Context.AddData<U73X>(StateDataKey, this);
 

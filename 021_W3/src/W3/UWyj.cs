@@ -1331,7 +1331,7 @@ namespace W3
                 }
                 else if (CheckOctilinearSegments(edge, true))
                 {
-                    path = hWph.TWpV(edge, AW3H.DW3I, default(double?));
+                    path = OrthogonalPathHelper.Orthogonalize(edge, AW3H.DW3I, default(double?));
                 }
                 else
                 {

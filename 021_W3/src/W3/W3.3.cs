@@ -669,9 +669,9 @@ namespace W3 {
             // A mixed graph is never treated as a whole tree; it falls through to the mixed
             // collection instead.
             if (allUndirected) {
-                result = KXF5.aXF3(graph, false);
+                result = TreeAlgorithms.IsTree(graph, false);
             } else if (!mixed) {
-                result = KXF5.aXF3(graph, true);
+                result = TreeAlgorithms.IsTree(graph, true);
             }
 
             return result;
@@ -687,7 +687,7 @@ namespace W3 {
             // The non-short-circuit OR is equivalent here, because both operands are plain
             // booleans.
             if (allUndirected | directed) {
-                foreach (YList<Node> treeNodes in KXF5.cXFN(graph, !allUndirected)) {
+                foreach (YList<Node> treeNodes in TreeAlgorithms.GetSubtrees(graph, !allUndirected)) {
                     if (treeNodes.Count >= minimumSize) {
                         trees.Add(new Tuple<YList<Node>, bool>(treeNodes, directed));
                     }
@@ -840,7 +840,7 @@ namespace W3 {
         public Node GetRoot(LayoutGraph graph, SubgraphLayoutBase layout) {
             // With a connection to the rest of the graph, the root is the copy of the connector
             // node; otherwise it is chosen by the tree utility.
-            return agSg != null ? layout.GetCopyNode(connectorNode) : KXF5.HXFM(graph);
+            return agSg != null ? layout.GetCopyNode(connectorNode) : TreeAlgorithms.GetRoot(graph);
         }
 
         protected override HashSet<Node> aNDK() {

@@ -198,7 +198,7 @@ namespace W3
                 // dummies, routing marks or label data are set up.
                 if (D2tW())
                 {
-                    LayoutEntireGraph(graph, KXF5.HXFM(graph));
+                    LayoutEntireGraph(graph, TreeAlgorithms.GetRoot(graph));
                     return true;
                 }
             }
@@ -210,11 +210,11 @@ namespace W3
             }
             if (considerNodeLabels)
             {
-                nodeCandidates = graph.Context.GetItemData<EQJ[]>(IQZ.TiT);
+                nodeCandidates = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey);
             }
             if (considerEdgeLabels)
             {
-                edgeCandidates = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+                edgeCandidates = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
             }
             // The previous routing-mark provider is kept so that IsRoutingMarked can still answer
             // for ordinary edges and Dispose can put it back.
@@ -1516,7 +1516,7 @@ namespace W3
                     // The edge's bends are cleared by nXXc before the stored bends are added.
                     edge.SourcePortOffset = edgeLayoutData.lX5Y;
                     edge.TargetPortOffset = edgeLayoutData.bX51;
-                    edge.nXXc();
+                    edge.ClearBends();
                     for (int k = 0; k < edgeLayoutData.BX5l.Length; k++)
                     {
                         PointD bend = edgeLayoutData.BX5l[k];

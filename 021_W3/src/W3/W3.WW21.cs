@@ -249,7 +249,7 @@ namespace W3
         NodeLabelPlacement = NodeLabelPlacement.Ignore,
         EdgeLabelPlacement = EdgeLabelPlacement.Ignore
       }.aW2p(graph)) {
-        ywy(graph);
+        ApplyCoreLayout(graph);
         return;
       }
 
@@ -290,7 +290,7 @@ namespace W3
         reversedEdgeMap[edge] = true;
       }
 
-      IMapper<Edge, EQJ[]> edgeLabels = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+      IMapper<Edge, EQJ[]> edgeLabels = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
       DMn labelBackup = new DMn();
       // The labels of reversed edges are inverted only if label data exists and at least one edge
       // was reversed. The backup is taken first so the label state can be restored at the end.
@@ -304,7 +304,7 @@ namespace W3
 
         // Overlays the label data. Reversed edges get the inverted labels and all others keep the
         // captured original mapper. That mapper is put back after the core layout.
-        graph.Context.AddItemData<EQJ[]>(IQZ.jiJ,
+        graph.Context.AddItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey,
           new DataGetter<Edge, EQJ[]>(edge => reversedEdgeMap[edge] ? invertedLabels[edge] : edgeLabels[edge]),
           (DataSetter<Edge, EQJ[]>) null);
       }
@@ -373,7 +373,7 @@ namespace W3
         }
       }
 
-      YList<Node> componentNodes = KXF5.TXFu(graph, true);
+      YList<Node> componentNodes = TreeAlgorithms.GetLeaves(graph, true);
       // show all edges again
       graphHider2.UnhideAll();
       ISet<Edge> treeEdges = new HashSet<Edge>(sourceEdges);
@@ -465,7 +465,7 @@ namespace W3
 
       }
 
-      ywy(graph);
+      ApplyCoreLayout(graph);
 
       // The hidden non-tree edges must be shown again before the layers and labels are restored
       // and before they are rerouted.
@@ -476,7 +476,7 @@ namespace W3
         }
         // restore old labels, if any
         if (edgeLabels != null) {
-          graph.Context.AddItemData<EQJ[]>(IQZ.jiJ, edgeLabels);
+          graph.Context.AddItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey, edgeLabels);
           labelBackup.qO0(graph);
         }
       }

@@ -286,7 +286,7 @@ namespace W3 {
       internal EdgeSourceRoute(Lf4.B5lp transform, Edge edge, D0e cursor)
         : base(cursor) {
         this.edge = edge;
-        this.edge.nXXc();
+        this.edge.ClearBends();
         sourcePoint = Lf4.x0m(transform, edge.SourcePortLocation);
         RoutingBound bound = new RoutingBound();
         bound.AddPoint(new PointD(sourcePoint.X, sourcePoint.Y));

@@ -48,7 +48,7 @@ internal class zWWV : LayoutStageBase
 	protected override void ApplyLayoutImpl(LayoutGraph graph)
 	{
 		// The core layout runs first, so the labels are placed on the final edge paths.
-		ywy(graph);
+		ApplyCoreLayout(graph);
 		if (mWWF() != null && mWWF().IsAlternativeMode())
 		{
 			IMapper<Edge, bool> selectedEdges = mWWF().GetEdgeFlags();

@@ -83,5 +83,23 @@ namespace W3
 
     /// <summary>Sorts the elements stably with the comparer.</summary>
     public void C3T(IComparer<T> comparer) => C3T(comparer.Compare);
+
+    public int f3b() => Count;
+
+    public T[] p3v() => ToArray();
+
+    public bool X3S(T item) => Contains(item);
+
+    public int p3G(T item) => IndexOf(item);
+
+    public void P3c(int index, T item) => Insert(index, item);
+
+    /// <summary>Removes the element at the index and returns it.</summary>
+    public T d3O(int index)
+    {
+      T old = this[index];
+      RemoveAt(index);
+      return old;
+    }
   }
 }

@@ -47,7 +47,7 @@ namespace W3 {
                     // The evaluator shares the movable-node map, so SetMovableNodes must keep both
                     // in step.
                     moveEvaluator.u7Dh = movableNodes; 
-                    var propagate = KXF5.aXF3(graph, false); 
+                    var propagate = TreeAlgorithms.IsTree(graph, false); 
                     if (propagate) { 
                         PropagateTypes(); 
                     } 

@@ -76,18 +76,18 @@ namespace W3
         {
             // The graph must be a tree; reversed edges are recorded so they can be turned back
             // after layout.
-            if (!KXF5.aXF3(graph, false)) {
+            if (!TreeAlgorithms.IsTree(graph, false)) {
                 throw new System.ArgumentException("Graph is not a tree");
             }
 
             // A root chosen through the node data key wins; otherwise one is computed.
-            Node root = l4T.P4U(graph, YFL) ?? KXF5.HXFM(graph);
+            Node root = l4T.P4U(graph, YFL) ?? TreeAlgorithms.GetRoot(graph);
             var mediator = eFy as Ns1;
             if (mediator != null) {
                 mediator.ksM(root);
             }
 
-            var reversedEdges = KXF5.fXFO(graph, root);
+            var reversedEdges = TreeAlgorithms.GetTreeEdges(graph, root);
             tree = graph;
             rootedTree = new UsS(graph, root);
             foreach (Edge edge in graph.Edges) {

@@ -57,7 +57,7 @@ namespace W3
       if (zaldaNia.Layout.Router.EdgeRouter.gWPT(edge, graph))
       {
         DW8T = new List<double>();
-        var points = hWph.TWpV(edge, Epsilon, Epsilon, DW8T);
+        var points = OrthogonalPathHelper.Orthogonalize(edge, Epsilon, Epsilon, DW8T);
         InitializeSegments(rXAg.eXAM(points).ToArray(), searchConfiguration);
       }
       else
@@ -65,7 +65,7 @@ namespace W3
         IList<LineSegment> list = new List<LineSegment>();
         foreach (var segment in rXAg.eXAM(rXAg.JXAN(edge)))
         {
-          if (hWph.RWps(segment, Epsilon) && segment.Length() > Epsilon)
+          if (OrthogonalPathHelper.IsOrthogonal(segment, Epsilon) && segment.Length() > Epsilon)
           {
             list.Add(segment);
           }
@@ -125,7 +125,7 @@ namespace W3
           LineSegment[] splitSegments = SplitAtCellBorder(remainingPath, lastCell, lineDir, nullCell);
           double fixedLocation, locs, locs2;
           zaldaNia.Layout.Router.Interval range;
-          if (hWph.hWpZ(remainingPath, Epsilon))
+          if (OrthogonalPathHelper.IsHorizontal(remainingPath, Epsilon))
           {
             fixedLocation = remainingPath.FirstEndPoint.Y;
             locs2 = splitSegments[0].FirstEndPoint.X;
@@ -796,11 +796,11 @@ namespace W3
 
     static double GetSegmentLength(LineSegment seg)
     {
-      if (hWph.hWpZ(seg, Epsilon))
+      if (OrthogonalPathHelper.IsHorizontal(seg, Epsilon))
       {
         return System.Math.Abs(seg.DeltaX);
       }
-      if (hWph.XWp0(seg, Epsilon))
+      if (OrthogonalPathHelper.IsVertical(seg, Epsilon))
       {
         return System.Math.Abs(seg.DeltaY);
       }

@@ -72,7 +72,7 @@ namespace W3 {
       Node root = WXS6();
       // Edges are reversed so that the tree points away from the root. Subtree walks and first
       // in-edges depend on this. The reversed edges are turned back at the end.
-      YList<Edge> reversedEdges = KXF5.fXFO(graph, root);
+      YList<Edge> reversedEdges = TreeAlgorithms.GetTreeEdges(graph, root);
 
       // compute the order in which the nodes are moved
       YList<Node> nodes = LinkedItemEnumerableExtensions.ToYList(graph.Nodes);
@@ -632,7 +632,7 @@ namespace W3 {
 
     private YList<Node> GetSubtree(Node subtreeRoot) {
       var subtree = new YList<Node>(subtreeRoot);
-      KXF5.eXFr(subtreeRoot, subtree);
+      TreeAlgorithms.CollectSubtreeNodes(subtreeRoot, subtree);
       return subtree;
     }
 
@@ -668,7 +668,7 @@ namespace W3 {
     /// <returns>Returns the root node.
     /// </returns>
     public Node WXS6() {
-      return KXF5.HXFM(layoutGraph);
+      return TreeAlgorithms.GetRoot(layoutGraph);
     }
 
     internal sealed class Plane : IPlaneObject {

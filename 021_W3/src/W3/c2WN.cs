@@ -83,7 +83,7 @@ namespace W3
                 }
             }
             // Grouping and candidates must be set before the core layout runs here.
-            ywy(c);
+            ApplyCoreLayout(c);
         }
 
         private static void AdjustPath(Edge edge, bool flag, bool flag2)

@@ -82,7 +82,7 @@ namespace W3
 
         private static InsetsD? GetInsets(Node node, HierarchicalLayoutContext layoutContext)
         {
-            return layoutContext.GetNodeContext(node).T78h();
+            return layoutContext.GetNodeContext(node).PortConstraint;
         }
 
         private static double GetMinimumDistance(Node node1, Node node2, HierarchicalLayoutContext layoutContext, z7Lu core)

@@ -92,7 +92,7 @@ namespace W3 {
         return false;
       }
 
-      if (KXF5.aXF3(graph, true)) {
+      if (TreeAlgorithms.IsTree(graph, true)) {
         return true;
       }
 
@@ -101,7 +101,7 @@ namespace W3 {
       foreach (Edge item in graph.Edges) {
         graph.ReverseEdge(item);
       }
-      bool result = KXF5.aXF3(graph, true);
+      bool result = TreeAlgorithms.IsTree(graph, true);
       foreach (Edge item in graph.Edges) {
         graph.ReverseEdge(item);
       }
@@ -149,7 +149,7 @@ namespace W3 {
           }
         }
       }
-      bool isTree = KXF5.aXF3(graph, true);
+      bool isTree = TreeAlgorithms.IsTree(graph, true);
       hider.UnhideAll();
 
       return isTree;
@@ -299,7 +299,7 @@ namespace W3 {
     private YList<Node> GetBottomUpOrder(LayoutGraph graph, bool reversed) {
       LayoutGraphHider hider = new LayoutGraphHider(graph);
       multiPageLayout.LgqI(graph, hider);
-      Node root = KXF5.HXFM(graph);
+      Node root = TreeAlgorithms.GetRoot(graph);
       YList<Node> stack = new YList<Node>();
       stack.Add(root);
       YList<Node> order = new YList<Node>();
@@ -518,7 +518,7 @@ namespace W3 {
 
         YList<Node> ancestors = GetAncestors(largestNode, ancestorCount, reversed);
         LayoutGraph layoutGraph = CreateSubgraphWithAncestors(graph, subtree, ancestors, false);
-        Node firstNode = KXF5.HXFM(layoutGraph);
+        Node firstNode = TreeAlgorithms.GetRoot(layoutGraph);
         Node currentNode = firstNode;
         foreach (Node crossgraphParent in ancestors) {
           multiPageLayout.NgtV(currentNode, crossgraphParent);
@@ -578,7 +578,7 @@ namespace W3 {
             layoutGraph = CreateSubgraph(graph, subtree, false);
             if (proxyReference != null) {
               graph.Remove(proxyReference);
-              currentNode = KXF5.HXFM(layoutGraph);
+              currentNode = TreeAlgorithms.GetRoot(layoutGraph);
               multiPageLayout.NgtV(currentNode, largestNode);
               proxyReference = multiPageLayout.Ogt0(graph, currentNode);
               AddProxyEdge(graph, proxyReference, largestNode, currentNode, reversed);
@@ -668,7 +668,7 @@ namespace W3 {
 
       YList<Node> ancestors = GetAncestors(forkNode, multiPageLayout.AdditionalParentCount, reversed);
       LayoutGraph layoutGraph = CreateSubgraphWithAncestors(graph, subtree, ancestors, false);
-      Node firstNode = KXF5.HXFM(layoutGraph);
+      Node firstNode = TreeAlgorithms.GetRoot(layoutGraph);
       Node currentNode = firstNode;
       foreach (Node crossgraphParent in ancestors) {
         multiPageLayout.NgtV(currentNode, crossgraphParent);
@@ -740,7 +740,7 @@ namespace W3 {
         }
 
         LayoutGraph layoutGraph = CreateSubgraph(graph, subtree, forceUndirected: false);
-        Node root = KXF5.HXFM(layoutGraph);
+        Node root = TreeAlgorithms.GetRoot(layoutGraph);
         Edge edge = GetParentEdge(node, reversed);
         HgtY edgeInfo = context.wgk9(edge);
         Edge pseudoEdge = context.pgkj(edgeInfo.Hgtl());

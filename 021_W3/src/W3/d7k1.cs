@@ -177,7 +177,7 @@ namespace W3 {
                     }
                 }
             } else {
-                foreach (LayoutPortCandidate portCandidate in edgePortCandidates.IoN) {
+                foreach (LayoutPortCandidate portCandidate in edgePortCandidates.portCandidates) {
                     if (portCandidate.IsOnSide(side)) {
                         return true;
                     }
@@ -255,7 +255,7 @@ namespace W3 {
                 PortSides[] sides = restriction.GetSides(atSource);
                 for (int j = 0; j < sides.Length; j++) {
                     PortSides side = sides[j];
-                    foreach (LayoutPortCandidate layoutPortCandidate in existingCandidates.IoN) {
+                    foreach (LayoutPortCandidate layoutPortCandidate in existingCandidates.portCandidates) {
                         // An edge candidate with Side Any is turned into one candidate per allowed
                         // side. A fixed one keeps its offset, and a free one becomes a free
                         // candidate on that side.

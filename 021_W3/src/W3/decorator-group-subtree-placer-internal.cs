@@ -90,8 +90,8 @@ namespace W3
 		/// stay at MaxValue and MinValue and the returned rectangle has a negative size.
 		/// </summary>
 		RectD CalculateContentBounds(LayoutGraph graph,Node localRoot,TreeLayout.SubtreeShape shape,bool includeChildSubtrees) {
-			IMapper<Node, EQJ[]> nodeLabels = graph.Context.GetItemData<EQJ[]>(W3.IQZ.TiT);
-			IMapper<Edge, EQJ[]> edgeLabels = graph.Context.GetItemData<EQJ[]>(W3.IQZ.jiJ);
+			IMapper<Node, EQJ[]> nodeLabels = graph.Context.GetItemData<EQJ[]>(W3.LayoutDataKeys.TranslatorNodeLabelLayoutDataKey);
+			IMapper<Edge, EQJ[]> edgeLabels = graph.Context.GetItemData<EQJ[]>(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			double minX = double.MaxValue;
 			double maxX = double.MinValue;
 			double minY = double.MaxValue;

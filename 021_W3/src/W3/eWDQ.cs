@@ -98,7 +98,7 @@ namespace W3
 			gWS3 routingStyle = edgeRouter.iNGF;
 			dWRh obstacleManager = edgeRouter.iNGF.WWSP;
 			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.LW9S();
-			IMapper<Edge, EQJ[]> labelMap = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+			IMapper<Edge, EQJ[]> labelMap = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			YList<q5DH> labelGroups = new YList<q5DH>();
 			PathSearchContext pathSearchContext = new PathSearchContext(graphReader, graphReader.bW93);
 			labelSupport.xOf(graph);
@@ -271,7 +271,7 @@ namespace W3
 					}
 				}
 			}
-			IMapper<NodeLabel, bool> ignoredLabels = graph.Context.GetItemData<bool>(IQZ.ziv);
+			IMapper<NodeLabel, bool> ignoredLabels = graph.Context.GetItemData<bool>(zaldaNia.Layout.LayoutKeys.PlaceNodeLabelsDataKey);
 			IMapper<Node, InsetsD?> nodeMargins = graph.Context.GetItemData<InsetsD?>(LayoutKeys.NodeMarginDataKey);
 			for (int n = 0; n < nodes.Length; n++)
 			{
@@ -497,7 +497,7 @@ namespace W3
 		internal static void cWDT(PathSearchConfiguration configuration, hOh labelSupport)
 		{
 			LayoutGraph layoutGraph = configuration.Graph;
-			IMapper<Edge, EQJ[]> labelMap = layoutGraph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+			IMapper<Edge, EQJ[]> labelMap = layoutGraph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.LW9S();
 			foreach (Edge edge in layoutGraph.Edges)
 			{

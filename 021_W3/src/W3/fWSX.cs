@@ -76,8 +76,8 @@ namespace W3
           LineSegment[] newPath = ExtendAccessAndExitEdge(edge, edge.Source == mergeGroup.hWMt(), mergeGroup.TWMp().Layout.Center);
           // A first segment that is neither horizontal nor vertical is split into an L-shape so
           // that later steps only see axis-parallel first segments.
-          if (!hWph.hWpZ(newPath[0], 1.0E-06) &&
-              !hWph.XWp0(newPath[0], 1.0E-06))
+          if (!OrthogonalPathHelper.IsHorizontal(newPath[0], 1.0E-06) &&
+              !OrthogonalPathHelper.IsVertical(newPath[0], 1.0E-06))
           {
             ReplaceLastSegmentWithLShape(newPath);
           }
@@ -92,7 +92,7 @@ namespace W3
         var infos = new List<EdgeInfo>(edgesToMerge.Count);
         foreach (var edgeToMerge in edgesToMerge)
         {
-          infos.Add(new EdgeInfo(edgeToMerge, hWph.dWpp(edgeToMerge, 0)));
+          infos.Add(new EdgeInfo(edgeToMerge, OrthogonalPathHelper.GetSegments(edgeToMerge, 0)));
         }
         // Starts at segment 0 and recurses outward; each level only keeps edges that still share
         // side and position with a partner, so alignment stops where the group splits.
@@ -235,7 +235,7 @@ namespace W3
     /// </summary>
     private static LineSegment[] ExtendAccessAndExitEdge(Edge edge, bool isAccess, PointD endPoint)
     {
-      var path = hWph.dWpp(edge, 0);
+      var path = OrthogonalPathHelper.GetSegments(edge, 0);
       IList<LineSegment> cutPath = new List<LineSegment>();
       bool arrived = false;
       for (int i = 0; i < path.Length; i++)
@@ -317,7 +317,7 @@ namespace W3
         double connectionY;
         // With a vertical successor the bend takes its X and the old start's Y; otherwise the old
         // start's X and the successor's Y.
-        if (hWph.XWp0(newPredecessorSegment, 1.0E-06))
+        if (OrthogonalPathHelper.IsVertical(newPredecessorSegment, 1.0E-06))
         {
           connectionX = newPredecessorSegment.FirstEndPoint.X;
           connectionY = oldLastSegment.FirstEndPoint.Y;
@@ -363,8 +363,8 @@ namespace W3
         for (int i = 0; i < cutPath.Length; i++)
         {
           LineSegment segment = cutPath[i];
-          bool isHorizontal = hWph.hWpZ(segment, 1.0E-06);
-          if (isHorizontal || hWph.XWp0(segment, 1.0E-06))
+          bool isHorizontal = OrthogonalPathHelper.IsHorizontal(segment, 1.0E-06);
+          if (isHorizontal || OrthogonalPathHelper.IsVertical(segment, 1.0E-06))
           {
             Sides[i] = isHorizontal ? Side.top : Side.right;
             Positions[i] = isHorizontal ? segment.FirstEndPoint.Y : segment.FirstEndPoint.X;

@@ -156,9 +156,9 @@ namespace W3
 
     internal void mWtZ()
     {
-      // When fHb() is false, or both IQZ.jiJ and IQZ.TiT data are already present, routing runs
+      // When fHb() is false, or both LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey and LayoutDataKeys.TranslatorNodeLabelLayoutDataKey data are already present, routing runs
       // directly without the grid-based core.
-      if (!fHb() || (Tb5.Context.GetItemData(IQZ.jiJ) != null && Tb5.Context.GetItemData(IQZ.TiT) != null)) {
+      if (!fHb() || (Tb5.Context.GetItemData(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey) != null && Tb5.Context.GetItemData(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey) != null)) {
         qNob();
         return;
       }
@@ -173,18 +173,18 @@ namespace W3
       // Give some additional edge label placement hints to pack them tightly to the edge
       bool tempCentralEdgeLabelPlacement = remainOnGrid 
         && !router.VWO8() 
-        && Tb5.Context.GetItemData(IQZ.LiU) == null;
+        && Tb5.Context.GetItemData(zaldaNia.Layout.LayoutKeys.PlaceEdgeLabelsDataKey) == null;
  
       if (tempCentralEdgeLabelPlacement)
       {
-        Tb5.Context.AddItemData(IQZ.LiU,  
+        Tb5.Context.AddItemData(zaldaNia.Layout.LayoutKeys.PlaceEdgeLabelsDataKey,  
           new DataGetter<EdgeLabel, bool>(IsRoutedEdgeLabel));
       }
       core.ApplyLayout(Tb5);
 
       if (tempCentralEdgeLabelPlacement)
       {
-        Tb5.Context.Remove(IQZ.LiU);
+        Tb5.Context.Remove(zaldaNia.Layout.LayoutKeys.PlaceEdgeLabelsDataKey);
       }
     }
 

@@ -353,7 +353,7 @@ namespace W3 {
        
         private static bool HasPortCandidates(Edge edge, zaldaNia.Utils.IMapper<Edge, EdgePortCandidates> spcData) {
             return spcData != null && spcData[edge] != null
-                                   && spcData[edge].IoN.Any();
+                                   && spcData[edge].portCandidates.Any();
         }
         
         private static bool HasNodePortCandidates(Node node, zaldaNia.Utils.IMapper<Node, NodePortCandidates> npc) {

@@ -1038,8 +1038,8 @@ namespace W3 {
 		/// Prepares the algorithm. The prepare step collects all node mappers required for obstacle calculation.
 		/// </summary>
 		protected internal virtual void Prepare() {
-			nodeLabels = Tb5.Context.GetItemData<EQJ[]>(IQZ.TiT);
-			xbA = Tb5.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+			nodeLabels = Tb5.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey);
+			xbA = Tb5.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 
 			obY = rXAg.oXAo(Tb5);
 		}
@@ -1487,7 +1487,7 @@ namespace W3 {
 			IMapper<Edge, object> idPsPort, IMapper<Edge, object> idPePort) {
 			EdgePortCandidates oS = flagS ? this.GetSourcePortCandidates(edge) : this.GetTargetPortCandidates(edge);
 			if(oS != null) {
-				foreach(LayoutPortCandidate cand in oS.IoN) {
+				foreach(LayoutPortCandidate cand in oS.portCandidates) {
 					if(PortSides.Any != cand.Side) {
 						return false;
 					}

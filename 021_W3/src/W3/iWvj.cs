@@ -7,7 +7,7 @@ namespace W3
 {
 	/// <summary>
 	/// Registers node labels as obstacles enlarged by 3 per side. A label is skipped when flagged
-	/// in the IQZ.ziv data, and group labels are skipped when that option is set.
+	/// in the zaldaNia.Layout.LayoutKeys.PlaceNodeLabelsDataKey data, and group labels are skipped when that option is set.
 	/// </summary>
 	internal sealed class iWvj : eWSS
 	{
@@ -21,7 +21,7 @@ namespace W3
 				IMapper<NodeLabel, double> itemData = configuration.Graph.Context.GetItemData<double>(zaldaNia.Layout.Router.EdgeRouter.NodeLabelCrossingCostFactorDataKey);
 				bool flag = configuration.EdgeRouter.NodeLabelPlacement == EdgeRouterNodeLabelPlacement.IgnoreGroupLabels;
 				LayoutGraph graph = configuration.Graph;
-				IMapper<NodeLabel, bool> itemData2 = graph.Context.GetItemData<bool>(IQZ.ziv);
+				IMapper<NodeLabel, bool> itemData2 = graph.Context.GetItemData<bool>(zaldaNia.Layout.LayoutKeys.PlaceNodeLabelsDataKey);
 				foreach (Node node in graph.Nodes)
 				{
 					if (flag && graph.IsGroupNode(node))

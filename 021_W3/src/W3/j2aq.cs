@@ -48,7 +48,7 @@ namespace W3
                     if (isGroupNode[node])
                         continue;
                     RectD enlargedBounds = Kwt.ywh(a, node);
-                    IMapper<Node, EQJ[]> ports = a.Context.GetItemData<EQJ[]>(IQZ.TiT);
+                    IMapper<Node, EQJ[]> ports = a.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey);
                     if (ports != null && ports[node] != null)
                     {
                         foreach (EQJ port in ports[node])
@@ -105,7 +105,7 @@ namespace W3
                 // Ports are placed relative to the inner box's center, so their obstacles line up
                 // with where the node's own center sits once the inset is removed.
                 yList.Add(innerBounds.GetEnlarged(Kwt.Iwk(a, b)));
-                IMapper<Node, EQJ[]> itemData = a.Context.GetItemData<EQJ[]>(IQZ.TiT);
+                IMapper<Node, EQJ[]> itemData = a.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey);
                 if (itemData != null && itemData[b] != null)
                 {
                     EQJ[] array = itemData[b];
@@ -135,7 +135,7 @@ namespace W3
 
         private static bool IsActive(LayoutGraph a)
         {
-            return a.Context.GetItemData<EQJ[]>(IQZ.TiT) != null || Kwt.Twq(a);
+            return a.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey) != null || Kwt.Twq(a);
         }
 
         private static PointD GetCenter(RectD a)

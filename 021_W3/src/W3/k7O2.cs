@@ -228,11 +228,11 @@ namespace W3
 							Q7Z9 nodeContext = layoutContext.GetNodeContext(node) as Q7Z9;
 							if (nodeContext != null)
 							{
-								InsetsD insetsD = nodeContext.T78h().Value;
+								InsetsD insetsD = nodeContext.PortConstraint.Value;
 								// Group nodes are widened by 15 on the left and right only,
-								// leaving top and bottom insets alone; T78h must already hold a
+								// leaving top and bottom insets alone; PortConstraint must already hold a
 								// value or .Value throws.
-								nodeContext.s78V(new InsetsD?(new InsetsD(insetsD.Left + 15.0, insetsD.Top, insetsD.Right + 15.0, insetsD.Bottom)));
+								nodeContext.PortConstraint = new InsetsD?(new InsetsD(insetsD.Left + 15.0, insetsD.Top, insetsD.Right + 15.0, insetsD.Bottom));
 							}
 						}
 					}

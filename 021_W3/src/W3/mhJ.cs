@@ -154,7 +154,7 @@ namespace W3 {
                     route.u53w();
                 }
                 else {
-                    edge.nXXc();
+                    edge.ClearBends();
                     D0e childShape = D07(child);
                     double rootX = shape.I0G();
                     double rootY = shape.s0Q();
@@ -169,7 +169,7 @@ namespace W3 {
         }
 
         private static bool HasNonEmptyEdgeLabels(Node node, LayoutGraph graph) {
-            IMapper<Edge, EQJ[]> labelMap = graph.Context.GetItemData(IQZ.jiJ);
+            IMapper<Edge, EQJ[]> labelMap = graph.Context.GetItemData(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
             if (labelMap == null) {
                 return false;
             }
@@ -672,8 +672,8 @@ namespace W3 {
         internal sealed class Q51i {
             internal Q51i(LayoutGraph graph) {
                 C51S = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
-                m51D = KXF5.HXFM(graph);
-                KXF5.YXFS(graph, C51S);
+                m51D = TreeAlgorithms.GetRoot(graph);
+                TreeAlgorithms.GetSubtreeDepths(graph, C51S);
             }
 
             internal IMapper<Node, int> C51S;

@@ -93,9 +93,9 @@ namespace W3
 			if (D2tW()) {
 				// When the whole graph is one tree, all nodes and edges form a single substructure
 				// rooted at the computed root, and nothing is hidden apart from non-root nodes.
-				TreeSubstructure whole = new TreeSubstructure(KXF5.HXFM(graph), graph.Nodes.ToYList(), graph.Edges.ToYList());
+				TreeSubstructure whole = new TreeSubstructure(TreeAlgorithms.GetRoot(graph), graph.Nodes.ToYList(), graph.Edges.ToYList());
 				substructures.Add(whole);
-				YList<Edge> reversed = KXF5.fXFO(graph, whole.Root);
+				YList<Edge> reversed = TreeAlgorithms.GetTreeEdges(graph, whole.Root);
 				System.Collections.Generic.HashSet<Edge> reversedSet = new System.Collections.Generic.HashSet<Edge>();
 				foreach (Edge edge in reversed) {
 					rXAg.sXAP(graph, edge);

@@ -291,7 +291,7 @@ namespace W3 {
             dNiK().RestoreOriginalEdges();
             if(mode == 1) {
                 foreach(Edge edge in originalGraph.Edges) {
-                    edge.nXXc();
+                    edge.ClearBends();
                     if(edge.Source.OutDegree > 4) {
                         PointD sourceCenter = sourceCopies[edge].Layout.Center;
                         // The ring copy's center becomes the first bend, so the edge starts at the

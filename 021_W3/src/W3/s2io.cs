@@ -367,8 +367,8 @@ namespace W3
 			{
 				finisher.O2V5(G2SS().w2Fi());
 			}
-			// Enables the core option only when an EQJ array is registered under IQZ.jiJ.
-			core.d2ZR(graph.Context.GetItemData<EQJ[]>(IQZ.jiJ) != null);
+			// Enables the core option only when an EQJ array is registered under LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey.
+			core.d2ZR(graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey) != null);
 			core.N2Z8(M2iv());
 			// E2I2 runs after all stages are set, and before ApplyLayout.
 			core.E2I2();

@@ -35,7 +35,7 @@ namespace W3
         internal void J7fw(HierarchicalLayoutContext context)
         {
             //the edge labeling has stored its information at the edges
-            IMapper<Edge, EQJ[]> accessor1 = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+            IMapper<Edge, EQJ[]> accessor1 = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 
             IMapper<Node, InsetsD?> insetsAccessor = graph.Context.GetItemData<InsetsD?>(zaldaNia.Layout.LayoutKeys.NodeMarginDataKey);
             YList<IPlaneObject> objects = new YList<IPlaneObject>();

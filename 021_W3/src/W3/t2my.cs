@@ -484,11 +484,11 @@ namespace W3
 			}
 			if (portCandidates.xo5() == 1)
 			{
-				return nmw.lmv<LayoutPortCandidate>(portCandidates.IoN);
+				return nmw.lmv<LayoutPortCandidate>(portCandidates.portCandidates);
 			}
 			PortSides side = GetPortSide(edge, sourceEdgeEnd);
 			List<LayoutPortCandidate> list = new List<LayoutPortCandidate>(portCandidates.xo5());
-			foreach (LayoutPortCandidate item in portCandidates.IoN)
+			foreach (LayoutPortCandidate item in portCandidates.portCandidates)
 			{
 				if (item.Side == side)
 				{
@@ -498,7 +498,7 @@ namespace W3
 			// If no candidate matches the current side, all candidates are considered.
 			if (Y7L.E7o<LayoutPortCandidate>(list))
 			{
-				list = portCandidates.IoN;
+				list = portCandidates.portCandidates;
 			}
 			LayoutPortCandidate layoutPortCandidate = null;
 			foreach (LayoutPortCandidate candidate in list)

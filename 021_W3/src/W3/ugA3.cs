@@ -73,7 +73,7 @@ namespace W3
 		{
 			t0 = tYZ.wYB();
 
-			ywy(graph);
+			ApplyCoreLayout(graph);
 
 			// The leaf pass is skipped when the run was aborted or the first core run used up the
 			// time limit.
@@ -91,7 +91,7 @@ namespace W3
 			if (addTouchingLeaves(graph))
 			{
 				// invoke reconfigured CoreLayout again
-				ywy(graph);
+				ApplyCoreLayout(graph);
 			}
 		}
 

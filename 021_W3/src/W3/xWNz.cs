@@ -1526,7 +1526,7 @@ internal sealed class xWNz
                     // In the second pass, segments of near-zero length are treated as blockers in
                     // every direction. Their orientation is undefined, so the parallel test below
                     // could not decide whether they block the sweep.
-                    if (!owner.considerOnlyOwnBoundingBox && hWph.wWpC(ls.FirstEndPoint, ls.SecondEndPoint, AW3H.DW3I))
+                    if (!owner.considerOnlyOwnBoundingBox && OrthogonalPathHelper.AreAligned(ls.FirstEndPoint, ls.SecondEndPoint, AW3H.DW3I))
                     {
                         // degenerated segment: block its surrounding
                         this.AddObstacle(inflatePath(ls, owner.gridSpacing));

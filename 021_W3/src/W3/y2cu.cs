@@ -227,7 +227,7 @@ namespace W3
 
         protected bool x2cr(LayoutGraph graph, IList<Substructure> substructures)
         {
-            if (substructures.Count != 1 || !KXF5.aXF3(graph, false))
+            if (substructures.Count != 1 || !TreeAlgorithms.IsTree(graph, false))
             {
                 return false;
             }

@@ -267,7 +267,7 @@ namespace W3
 
 								// nXXc is called before the port locations are set, so the ports
 								// assigned below are not changed by it.
-								e.nXXc();
+								e.ClearBends();
 
 								// An edge running the opposite way takes the master's X ends
 								// swapped, so all copies cover the same horizontal span.
@@ -298,7 +298,7 @@ namespace W3
 									graph.Reinsert(e);
 								}
 
-								e.nXXc();
+								e.ClearBends();
 								
 								if (e.Source == masterEdge.Source)
 								{
@@ -474,7 +474,7 @@ namespace W3
 		{
 			// When no label map is registered, both partitions stay empty and the reordering below
 			// is skipped.
-			IMapper<Edge, EQJ[]> labelModelMap = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+			IMapper<Edge, EQJ[]> labelModelMap = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			YList<Edge> edgesWithLabels = new YList<Edge>();
 			YList<Edge> edgesWithoutLabels = new YList<Edge>();
 			if (labelModelMap != null)
@@ -2208,7 +2208,7 @@ namespace W3
 
 		public void f2FO(zaldaNia.Layout.Graph.LayoutGraph graph)
 		{
-			IMapper<Edge, EQJ[]> labelModelMap = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+			IMapper<Edge, EQJ[]> labelModelMap = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			// labelLocations is never null after construction, so only a missing label map stops
 			// this method.
 			if (labelModelMap == null || labelLocations == null)

@@ -837,7 +837,7 @@ namespace W3
         /// <returns>A map with mappings of edges and label arrays or <see langword="null"/>.</returns>
         protected IMapper<Edge, EQJ[]> x7Lt(LayoutGraph graph)
         {
-            return graph.Context.GetItemData(IQZ.jiJ);
+            return graph.Context.GetItemData(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
         }
 
         /// <summary>

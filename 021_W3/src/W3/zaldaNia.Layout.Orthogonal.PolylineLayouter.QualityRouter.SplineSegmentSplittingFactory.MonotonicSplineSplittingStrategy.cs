@@ -224,7 +224,7 @@ namespace W3
 			// For a horizontal segment, the endpoint shows which side border it crosses; otherwise
 			// the top or bottom border is tested. Directions point into the cell for the first
 			// segment and out of it for the last.
-			if (hWph.hWpZ(ls, 1e-6))
+			if (OrthogonalPathHelper.IsHorizontal(ls, 1e-6))
 			{
 				if (px < left + 1e-6)
 				{
@@ -276,7 +276,7 @@ namespace W3
 				}
 				if (zaldaNia.Layout.Router.EdgeRouter.gWPT(e, graph))
 				{
-					PointD[] points = hWph.TWpV(e, 1e-6, 1e-6, null);
+					PointD[] points = OrthogonalPathHelper.Orthogonalize(e, 1e-6, 1e-6, null);
 					pendingEntries.Add(new EdgeSegmentsEntry(e, rXAg.eXAM(points).ToArray(), 0));
 				}
 				else
@@ -288,7 +288,7 @@ namespace W3
 					for (int m = 0; m < rXAg.GXAl(points); ++m)
 					{
 						LineSegment ls = rXAg.lXA1(points, m);
-						if (hWph.RWps(ls, 1e-6))
+						if (OrthogonalPathHelper.IsOrthogonal(ls, 1e-6))
 						{
 							pendingEntries.Add(new EdgeSegmentsEntry(e, new LineSegment[] { ls }, m));
 						}

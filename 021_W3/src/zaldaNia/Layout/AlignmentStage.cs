@@ -148,7 +148,7 @@ namespace zaldaNia.Layout {
                 return;
             }
             // The wrapped layout runs first, so the alignment below always works on its result.
-            ywy(graph);
+            ApplyCoreLayout(graph);
 
             // The grid stage is prepared before alignment and finished after it, so the finish
             // step also runs when alignment is skipped.

@@ -68,7 +68,7 @@ namespace zaldaNia.Layout
 						// used so the sequence is only enumerated as far as needed.
 						if (!path.Any())
 						{
-							edge.nXXc();
+							edge.ClearBends();
 						}
 						else
 						{
@@ -78,7 +78,7 @@ namespace zaldaNia.Layout
 				}
 			}
 			// Runs after all coordinates are assigned.
-			ywy(graph);
+			ApplyCoreLayout(graph);
 		}
 		/// <summary>
 		/// Gets the data key providing the actual location of the nodes

@@ -42,7 +42,7 @@ namespace zaldaNia.Layout
             if (nodePolicies == null && edgePolicies == null && nodeLabelPolicies == null && edgeLabelPolicies == null)
             {
                 // no policies available => nothing to be done here
-                ywy(graph);
+                ApplyCoreLayout(graph);
                 return;
             }
             
@@ -51,7 +51,7 @@ namespace zaldaNia.Layout
             var referencesBefore = GetReferences(graph, nodePolicies, edgePolicies, nodeLabelPolicies, edgeLabelPolicies);
             var point = CalculateAnchorPoint(referencesBefore);
             
-            ywy(graph);
+            ApplyCoreLayout(graph);
 
             var referencesAfter = GetReferences(graph, nodePolicies, edgePolicies, nodeLabelPolicies, edgeLabelPolicies);
             var pointAfter = CalculateAnchorPoint(referencesAfter);

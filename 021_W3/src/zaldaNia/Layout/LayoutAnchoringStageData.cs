@@ -97,7 +97,7 @@ namespace zaldaNia.Layout
         internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
         {
             Uip(layoutDataGraph, LayoutAnchoringStage.NodeAnchoringPolicyDataKey, _nodeAnchoringPolicies);
-            Lif(layoutDataGraph, LayoutAnchoringStage.EdgeAnchoringPolicyDataKey, _edgeAnchoringPolicies);
+            LoadData(layoutDataGraph, LayoutAnchoringStage.EdgeAnchoringPolicyDataKey, _edgeAnchoringPolicies);
             aiI(layoutDataGraph, LayoutAnchoringStage.NodeLabelAnchoringPolicyDataKey, _nodeLabelAnchoringPolicies);
             zis(layoutDataGraph, LayoutAnchoringStage.EdgeLabelAnchoringPolicyDataKey, _edgeLabelAnchoringPolicies);
         }

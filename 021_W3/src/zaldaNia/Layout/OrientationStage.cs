@@ -260,7 +260,7 @@ namespace zaldaNia.Layout
 			PrepareOrientationChange(graph);
 			if (CoreLayout != null)
 			{
-				ywy(graph);
+				ApplyCoreLayout(graph);
 			}
 			CompleteOrientationChange(graph);
 
@@ -782,7 +782,7 @@ namespace zaldaNia.Layout
 			// A new candidate list is built, so the original candidates stay untouched for the
 			// restore.
 			return new EdgePortCandidates(
-				edgePortCandidates.IoN.Select(lpc => PrepareLayoutPortCandidate(lpc)).ToList());
+				edgePortCandidates.portCandidates.Select(lpc => PrepareLayoutPortCandidate(lpc)).ToList());
 		}
 
 		private LayoutPortCandidate PrepareLayoutPortCandidate(LayoutPortCandidate oldPortCandidate)
@@ -892,7 +892,7 @@ namespace zaldaNia.Layout
 		private void ConvertEdgeLabels(LayoutGraph graph, bool convert)
 		{
 			IMapper<zaldaNia.Layout.Graph.Edge, W3.EQJ[]> mapper =
-				graph.Context.GetItemData<W3.EQJ[]>(W3.IQZ.jiJ);
+				graph.Context.GetItemData<W3.EQJ[]>(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			if (mapper != null)
 			{
 				foreach (zaldaNia.Layout.Graph.Edge e in graph.Edges)
@@ -919,7 +919,7 @@ namespace zaldaNia.Layout
 		private void ConvertNodeLabels(LayoutGraph graph, bool convert)
 		{
 			IMapper<zaldaNia.Layout.Graph.Node, W3.EQJ[]> mapper =
-				graph.Context.GetItemData<W3.EQJ[]>(W3.IQZ.TiT);
+				graph.Context.GetItemData<W3.EQJ[]>(W3.LayoutDataKeys.TranslatorNodeLabelLayoutDataKey);
 			if (mapper != null)
 			{
 				foreach (zaldaNia.Layout.Graph.Node n in graph.Nodes)

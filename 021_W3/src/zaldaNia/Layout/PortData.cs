@@ -120,15 +120,15 @@ namespace zaldaNia.Layout
         {
             // Passes the backing fields, not the properties, so a mapping that was never read or
             // set stays null here instead of being created empty.
-            Lif(layoutDataGraph, EdgePortCandidates.SourcePortCandidatesDataKey, sourcePortCandidates);
-            Lif(layoutDataGraph, EdgePortCandidates.TargetPortCandidatesDataKey, targetPortCandidates);
+            LoadData(layoutDataGraph, EdgePortCandidates.SourcePortCandidatesDataKey, sourcePortCandidates);
+            LoadData(layoutDataGraph, EdgePortCandidates.TargetPortCandidatesDataKey, targetPortCandidates);
             // Node candidates are keyed by node, so they go through the node-side registration
             // while the edge mappings below use the edge-side one.
             Uip(layoutDataGraph, zaldaNia.Layout.NodePortCandidates.NodePortCandidatesDataKey, nodePortCandidates);
-            Lif(layoutDataGraph, LayoutKeys.SourcePortGroupIdDataKey, sourcePortGroupIds);
-            Lif(layoutDataGraph, LayoutKeys.TargetPortGroupIdDataKey, targetPortGroupIds);
-            Lif(layoutDataGraph, LayoutKeys.SourcePortAlignmentIdDataKey, sourcePortAlignmentIds);
-            Lif(layoutDataGraph, LayoutKeys.TargetPortAlignmentIdDataKey, targetPortAlignmentIds);
+            LoadData(layoutDataGraph, LayoutKeys.SourcePortGroupIdDataKey, sourcePortGroupIds);
+            LoadData(layoutDataGraph, LayoutKeys.TargetPortGroupIdDataKey, targetPortGroupIds);
+            LoadData(layoutDataGraph, LayoutKeys.SourcePortAlignmentIdDataKey, sourcePortAlignmentIds);
+            LoadData(layoutDataGraph, LayoutKeys.TargetPortAlignmentIdDataKey, targetPortAlignmentIds);
         }
     }
 }

@@ -148,7 +148,7 @@ namespace zaldaNia.Layout.Grouping
                     bool flag2 = set.Contains(edge.Target);
                     if (flag || flag2)
                     {
-                        edge.nXXc();
+                        edge.ClearBends();
                         if (flag)
                         {
                             edge.SourcePortOffset = PointD.Origin;

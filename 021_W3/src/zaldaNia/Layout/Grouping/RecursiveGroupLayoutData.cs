@@ -102,8 +102,8 @@ namespace zaldaNia.Layout.Grouping
       Uip(layoutDataGraph, LayoutKeys.NodeMarginDataKey, mNodeMargins);
       // Split ids go through a different registration than node settings because they are keyed by
       // edge and hold arbitrary objects.
-      Lif(layoutDataGraph, RecursiveGroupLayout.SourceSplitIdDataKey, mSourceSplitIds);
-      Lif(layoutDataGraph, RecursiveGroupLayout.TargetSplitIdDataKey, mTargetSplitIds);
+      LoadData(layoutDataGraph, RecursiveGroupLayout.SourceSplitIdDataKey, mSourceSplitIds);
+      LoadData(layoutDataGraph, RecursiveGroupLayout.TargetSplitIdDataKey, mTargetSplitIds);
       // The grid and port data are passed on only if they were ever accessed or set.
       mGridData?.Apply(layoutDataGraph);
       mPorts?.Apply(layoutDataGraph);

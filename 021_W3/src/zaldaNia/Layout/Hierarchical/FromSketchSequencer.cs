@@ -756,7 +756,7 @@ namespace zaldaNia.Layout.Hierarchical
                         Node node = n.Info;
                         // Every node's stored layer is reset to its original layer after the
                         // temporary contexts.
-                        layoutContext.GetNodeContext(node).h78t(layer);
+                        layoutContext.GetNodeContext(node).setLayer(layer);
                     }
                 }
 

@@ -1073,7 +1073,7 @@ namespace zaldaNia.Layout.Hierarchical
         edge.Target.Layout.SetCenter(node.aX3P.Target.Layout.Center.X, node.aX3P.Target.Layout.Center.Y);
       }
       this.layoutGraph.Reinsert(edge);
-      edge.nXXc();
+      edge.ClearBends();
 
       var yx = node.YX3r;
       edge.SourcePortOffset = yx.SourcePortOffset;
@@ -1259,9 +1259,9 @@ namespace zaldaNia.Layout.Hierarchical
     {
       List<LayoutPortCandidate> list = null;
       List<LayoutPortCandidate> list2 = null;
-      if (candidates != null && !CollectionUtils.E7o<LayoutPortCandidate>(candidates.IoN))
+      if (candidates != null && !CollectionUtils.E7o<LayoutPortCandidate>(candidates.portCandidates))
       {
-        foreach (LayoutPortCandidate e in candidates.IoN)
+        foreach (LayoutPortCandidate e in candidates.portCandidates)
         {
           if (e.IsConcrete)
           {

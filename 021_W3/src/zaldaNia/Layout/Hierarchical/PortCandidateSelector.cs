@@ -208,13 +208,13 @@ namespace zaldaNia.Layout.Hierarchical
                 return true;
             }
 
-            PortSides singleResult = W3.nmw.lmv<LayoutPortCandidate>(epc.IoN).Side;
+            PortSides singleResult = W3.nmw.lmv<LayoutPortCandidate>(epc.portCandidates).Side;
 
             if (!IsSingleSide(singleResult))
             {
                 return false;
             }
-            foreach (LayoutPortCandidate element in epc.IoN)
+            foreach (LayoutPortCandidate element in epc.portCandidates)
             {
                 if (singleResult != element.Side)
                 {
@@ -235,7 +235,7 @@ namespace zaldaNia.Layout.Hierarchical
                 return true;
             }
             int count = 0;
-            foreach (LayoutPortCandidate candidate in epc.IoN)
+            foreach (LayoutPortCandidate candidate in epc.portCandidates)
             {
                 if ((necessarySides & candidate.Side) != 0)
                 {
@@ -1491,7 +1491,7 @@ namespace zaldaNia.Layout.Hierarchical
             List<W3.QU3.q5ya> result = W3.QU3.yUR(
                 edge, atSource, pcs != null ? pcs.HTB : null,
                 epc != null
-                    ? epc.IoN
+                    ? epc.portCandidates
                     : null,
                 match =>
                 {
@@ -1513,7 +1513,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             if (epc != null)
             {
-                foreach (LayoutPortCandidate candidate in epc.IoN)
+                foreach (LayoutPortCandidate candidate in epc.portCandidates)
                 {
                     if (IsCompatible(candidate, selectedCandidate,
                         otherSideThanNodeTakes))
@@ -2444,7 +2444,7 @@ namespace zaldaNia.Layout.Hierarchical
 
                 double diffX1 = 0.0;
                 int consider1 = 0;
-                foreach (LayoutPortCandidate element in first.IoN)
+                foreach (LayoutPortCandidate element in first.portCandidates)
                 {
                     LayoutPortCandidate candidate1 = element;
                     consider1++;
@@ -2454,7 +2454,7 @@ namespace zaldaNia.Layout.Hierarchical
                 diffX1 /= consider1;
                 double diffX2 = 0.0;
                 int consider2 = 0;
-                foreach (LayoutPortCandidate element in second.IoN)
+                foreach (LayoutPortCandidate element in second.portCandidates)
                 {
                     LayoutPortCandidate candidate2 = element;
                     consider2++;

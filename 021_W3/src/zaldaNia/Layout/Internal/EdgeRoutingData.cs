@@ -84,12 +84,12 @@ namespace zaldaNia.Layout.Internal {
 			foreach(Edge edge in graph.Edges) {
 				EdgePortCandidates pc = sourcePortCandidates != null ? sourcePortCandidates[edge] : null;
 				if(pc != null) {
-					sourcePortMap[edge] = pc.IoN;
+					sourcePortMap[edge] = pc.portCandidates;
 					portCandidatesModified = true;				
 				}
 				pc = targetPortCandidates != null ? targetPortCandidates[edge] : null;
 				if(pc != null) {
-					targetPortMap[edge] = pc.IoN;
+					targetPortMap[edge] = pc.portCandidates;
 					portCandidatesModified = true;
 				}
 				// A node is reached once per incident edge; RegisterNodePortCandidates keeps only

@@ -296,7 +296,7 @@ namespace zaldaNia.Layout.Labeling
 		{
 			// Runs before the scope is resolved, so this step always executes even when no label
 			// ends up being placed.
-			ywy(graph);
+			ApplyCoreLayout(graph);
 
 			// setup scope
 			IMapper<NodeLabel, bool> shouldPlaceNodeLabels = graph.Context.GetItemData<bool>(LayoutKeys.PlaceNodeLabelsDataKey);

@@ -296,8 +296,8 @@ namespace zaldaNia.Layout.Labeling
 			
 			// The fields are passed as they are, so mappings never read or assigned are still null
 			// here.
-			Lif(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIds);
-			Lif(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIds);
+			LoadData(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIds);
+			LoadData(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIds);
 
 			zis(layoutDataGraph, GenericLabeling.EdgeLabelCandidatesDataKey, edgeLabelCandidates);
 			aiI(layoutDataGraph, GenericLabeling.NodeLabelCandidatesDataKey, nodeLabelCandidates);

@@ -736,14 +736,14 @@ namespace zaldaNia.Layout.Orthogonal
                 {
                     // Whether that label data is present in the context is checked only in strict
                     // mode; the relaxed modes always pass false.
-                    orthogonalLayout.d2ZR(graph.Context.GetItemData<EQJ[]>(IQZ.jiJ) != null);
+                    orthogonalLayout.d2ZR(graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey) != null);
                 }
                 else
                 {
                     orthogonalLayout.d2ZR(false);
                 }
 
-                orthogonalLayout.N2Z8(graph.Context.GetItemData<EQJ[]>(IQZ.TiT) != null && LayoutMode == OrthogonalLayoutMode.Strict);
+                orthogonalLayout.N2Z8(graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey) != null && LayoutMode == OrthogonalLayoutMode.Strict);
                 orthogonalLayout.E2I2();
                 orthogonalLayout.ApplyLayout(graph);
 

@@ -1530,7 +1530,7 @@ namespace zaldaNia.Layout.Partial
 
       protected override void ApplyLayoutImpl(LayoutGraph graph)
       {
-        ywy(graph);
+        ApplyCoreLayout(graph);
         foreach (Edge edge in graph.Edges)
         {
           x2Wg.N5qb info = edgeInfos[edge];

@@ -524,7 +524,7 @@ namespace zaldaNia.Layout.Radial
 			
 			// Sketch mode uses a tree layout as the initial sketch unless given layers fix the
 			// layering.
-			bool fromSketch=W3.KXF5.aXF3(graph, true);
+			bool fromSketch=W3.TreeAlgorithms.IsTree(graph, true);
 			if (fromSketch && !hasLayerIds) {
 				ApplyTreeLayout(graph);
 				
@@ -1172,14 +1172,14 @@ namespace zaldaNia.Layout.Radial
 			try{
 				switch(this.CenterNodesPolicy){
 				case CenterNodesPolicy.Directed:
-				center=W3.KXF5.HXFM(graph);
+				center=W3.TreeAlgorithms.GetRoot(graph);
 				break;
 				case CenterNodesPolicy.Centrality:
-				center=W3.KXF5.TXFR(graph);
+				center=W3.TreeAlgorithms.GetCenterRoot(graph);
 				break;
 				case CenterNodesPolicy.WeightedCentrality:
 				default:
-				center=W3.KXF5.PXFx(graph, null);
+				center=W3.TreeAlgorithms.GetCenter(graph, null);
 				break;
 				}
 			}

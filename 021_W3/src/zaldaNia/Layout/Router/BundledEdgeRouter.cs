@@ -76,7 +76,7 @@ namespace zaldaNia.Layout.Router {
         * @param graph the input graph; can be modified during layout calculation
         */
         protected override void ApplyLayoutImpl([NotNull] LayoutGraph graph) {
-            ywy(graph);
+            ApplyCoreLayout(graph);
 
             // A strength or quality of zero leaves the core layout's routes unchanged.
             if(EdgeBundling.BundlingStrength == 0 || EdgeBundling.BundlingQuality == 0) {
@@ -195,7 +195,7 @@ namespace zaldaNia.Layout.Router {
                 double minTargetDistance = double.MaxValue;
                 // The bends are rebuilt from the simplified path. A point is added only when it is
                 // closer to the target than every earlier point, which drops any backtracking.
-                edge.nXXc();
+                edge.ClearBends();
                 for(int j = 0; j < pathPoints.Count; j++) {
                     MutablePoint p = pathPoints[j];
                     double d = PointD.Distance(p.X, p.Y, targetX, targetY);

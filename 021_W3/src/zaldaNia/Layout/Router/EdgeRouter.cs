@@ -364,12 +364,12 @@ namespace zaldaNia.Layout.Router
 
         internal static bool IsRoughlyOrthogonal(Edge edge)
         {
-            return W3.hWph.fWp6(edge, 1.000001);
+            return W3.OrthogonalPathHelper.IsOrthogonalPath(edge, 1.000001);
         }
 
         private static bool AreRoughlyAligned(PointD first, PointD second)
         {
-            return W3.hWph.wWpC(first, second, 1.000001);
+            return W3.OrthogonalPathHelper.AreAligned(first, second, 1.000001);
         }
 
         private static double ComputeAngle(W3.FXwh first, W3.FXwh second)
@@ -414,7 +414,7 @@ namespace zaldaNia.Layout.Router
             LineSegment previous = null;
             foreach (var segment in W3.rXAg.eXAM(points)) {
                 // A zero-length segment, or one that fails the check, disqualifies the whole path.
-                if (!W3.hWph.RWps(segment, 1e-06) || segment.DeltaX == 0.0 && segment.DeltaY == 0.0) {
+                if (!W3.OrthogonalPathHelper.IsOrthogonal(segment, 1e-06) || segment.DeltaX == 0.0 && segment.DeltaY == 0.0) {
                     result = false;
                     break;
                 }
@@ -422,8 +422,8 @@ namespace zaldaNia.Layout.Router
                 if (previous != null) {
                     // Consecutive segments must alternate between the two axes. The pair is
                     // accepted in either order.
-                    if (!W3.hWph.hWpZ(previous, 1e-06) || !W3.hWph.XWp0(segment, 1e-06)) {
-                        if (!W3.hWph.XWp0(previous, 1e-06) || !W3.hWph.hWpZ(segment, 1e-06)) {
+                    if (!W3.OrthogonalPathHelper.IsHorizontal(previous, 1e-06) || !W3.OrthogonalPathHelper.IsVertical(segment, 1e-06)) {
+                        if (!W3.OrthogonalPathHelper.IsVertical(previous, 1e-06) || !W3.OrthogonalPathHelper.IsHorizontal(segment, 1e-06)) {
                             result = false;
                             break;
                         }
@@ -446,7 +446,7 @@ namespace zaldaNia.Layout.Router
             // The first segment decides the axis. Every point must then share that segment's X
             // coordinate if it is vertical, or its Y coordinate otherwise, or the path is not
             // treated as folded.
-            var vertical = W3.hWph.XWp0(W3.rXAg.lXA1(points, 0), EPSILON);
+            var vertical = W3.OrthogonalPathHelper.IsVertical(W3.rXAg.lXA1(points, 0), EPSILON);
             var first = points[0];
             foreach (var point in points) {
                 if (vertical && Math.Abs(point.X - first.X) > EPSILON || !vertical && Math.Abs(point.Y - first.Y) > EPSILON) {
@@ -506,8 +506,8 @@ namespace zaldaNia.Layout.Router
         {
             // Paths with fewer than two points are rejected, and so are paths whose first or last
             // segment fails the alignment check.
-            if (points.Length < 2 || !W3.hWph.wWpC(points[0], points[1], EPSILON) ||
-                !W3.hWph.wWpC(points[points.Length - 2], points[points.Length - 1], EPSILON)) {
+            if (points.Length < 2 || !W3.OrthogonalPathHelper.AreAligned(points[0], points[1], EPSILON) ||
+                !W3.OrthogonalPathHelper.AreAligned(points[points.Length - 2], points[points.Length - 1], EPSILON)) {
                 return false;
             }
 
@@ -922,7 +922,7 @@ namespace zaldaNia.Layout.Router
                 return;
             }
 
-            placeEdgeLabelsMapper = context.GetItemData<bool>(W3.IQZ.LiU);
+            placeEdgeLabelsMapper = context.GetItemData<bool>(zaldaNia.Layout.LayoutKeys.PlaceEdgeLabelsDataKey);
             if (placeEdgeLabelsMapper != null) {
                 // This mapping is removed again in the finally block below.
                 context.AddItemData<bool>(W3.xW8V.JW80, placeEdgeLabelsMapper);
@@ -1007,7 +1007,7 @@ namespace zaldaNia.Layout.Router
             var routing = new RoutingAlgorithm(this);
             // The label pipeline is used only when no fixed-port data is present and labels are
             // integrated.
-            if (graph.Context.GetItemData<W3.EQJ[]>(W3.IQZ.jiJ) == null && IsIntegratedEdgeLabeling()) {
+            if (graph.Context.GetItemData<W3.EQJ[]>(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey) == null && IsIntegratedEdgeLabeling()) {
                 var selection = new LabelSelection();
                 var pipeline = new W3.IQZ();
                 pipeline.Ui8(true);
@@ -1024,14 +1024,14 @@ namespace zaldaNia.Layout.Router
                     }
                 }
 
-                selection.EdgeLabelSelection = graph.Context.GetItemData<bool>(W3.IQZ.LiU);
-                graph.Context.AddItemData<bool>(W3.IQZ.LiU, selection.IsEdgeLabelSelected, null);
+                selection.EdgeLabelSelection = graph.Context.GetItemData<bool>(zaldaNia.Layout.LayoutKeys.PlaceEdgeLabelsDataKey);
+                graph.Context.AddItemData<bool>(zaldaNia.Layout.LayoutKeys.PlaceEdgeLabelsDataKey, selection.IsEdgeLabelSelected, null);
                 // The previous selections are put back by RoutingAlgorithm after routing, or
                 // removed if none existed.
                 routing.PreviousEdgeLabelSelection = selection.EdgeLabelSelection;
                 routing.RestoreEdgeLabelSelection = true;
-                selection.NodeLabelSelection = graph.Context.GetItemData<bool>(W3.IQZ.ziv);
-                graph.Context.AddItemData<bool>(W3.IQZ.ziv, selection.IsNodeLabelSelected, null);
+                selection.NodeLabelSelection = graph.Context.GetItemData<bool>(zaldaNia.Layout.LayoutKeys.PlaceNodeLabelsDataKey);
+                graph.Context.AddItemData<bool>(zaldaNia.Layout.LayoutKeys.PlaceNodeLabelsDataKey, selection.IsNodeLabelSelected, null);
                 routing.PreviousNodeLabelSelection = selection.NodeLabelSelection;
                 routing.RestoreNodeLabelSelection = true;
                 return pipeline;
@@ -1463,7 +1463,7 @@ namespace zaldaNia.Layout.Router
             partition = CreatePartition(GetDecomposition());
             FirePartitionStarted(partition);
 
-            var fixedPorts = graph.Context.GetItemData<W3.EQJ[]>(W3.IQZ.jiJ);
+            var fixedPorts = graph.Context.GetItemData<W3.EQJ[]>(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
             // Ports are stored only in pipeline mode.
             var storedPorts = pipelineMode ? zaldaNia.Utils.Mappers.CreateEdgeMapper<W3.EQJ[]>() : null;
             var edgeLabelDataList = W3.fWwz.rWJd(graph, this, routingData, storedPorts);
@@ -1513,7 +1513,7 @@ namespace zaldaNia.Layout.Router
 
             // Labels get a separate pass only in pipeline mode, with integrated labels and
             // fixed-port data present.
-            var separateLabelPass = pipelineMode && IsIntegratedEdgeLabeling() && graph.Context.GetItemData<W3.EQJ[]>(W3.IQZ.jiJ) != null;
+            var separateLabelPass = pipelineMode && IsIntegratedEdgeLabeling() && graph.Context.GetItemData<W3.EQJ[]>(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey) != null;
 
             W3.hOh labelState = null;
             if (separateLabelPass) {
@@ -1660,10 +1660,10 @@ namespace zaldaNia.Layout.Router
                 // was none.
                 if (pipelineMode) {
                     if (fixedPorts != null) {
-                        graph.Context.AddItemData<W3.EQJ[]>(W3.IQZ.jiJ, fixedPorts);
+                        graph.Context.AddItemData<W3.EQJ[]>(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey, fixedPorts);
                     }
                     else {
-                        graph.Context.Remove<W3.EQJ[]>(W3.IQZ.jiJ);
+                        graph.Context.Remove<W3.EQJ[]>(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
                     }
                 }
 
@@ -1697,7 +1697,7 @@ namespace zaldaNia.Layout.Router
             // This only affects edges that fail the exact check but pass the loose check with
             // factor 1.000001. Their original points are saved so that RestorePaths can put them
             // back after routing.
-            if (!W3.hWph.fWp6(edge, EPSILON) && IsRoughlyOrthogonal(edge)) {
+            if (!W3.OrthogonalPathHelper.IsOrthogonalPath(edge, EPSILON) && IsRoughlyOrthogonal(edge)) {
                 var points = W3.rXAg.rXA5(edge);
                 originalPaths[edge] = new YList<PointD>(points);
 
@@ -1708,7 +1708,7 @@ namespace zaldaNia.Layout.Router
                     var point2 = cell.Next.Info;
                     // A corner point is inserted after each slightly diagonal pair, so that both
                     // resulting pieces are axis-parallel.
-                    if (!W3.hWph.wWpC(point1, point2, EPSILON) && AreRoughlyAligned(point1, point2)) {
+                    if (!W3.OrthogonalPathHelper.AreAligned(point1, point2, EPSILON) && AreRoughlyAligned(point1, point2)) {
                         var corner = GetCornerPoint(point1, point2);
                         points.mRL(cell.Next, corner);
                     }
@@ -2442,8 +2442,8 @@ namespace zaldaNia.Layout.Router
                     // horizontal, or likewise for vertical, and their bounds overlap within 1e-6.
                     // The first edge is preferred for rerouting, and nothing is picked if either
                     // edge is already marked.
-                    if (W3.hWph.hWpZ(segment1.Segment, 1e-06) == W3.hWph.hWpZ(segment2.Segment, 1e-06) ||
-                        W3.hWph.XWp0(segment1.Segment, 1e-06) == W3.hWph.XWp0(segment2.Segment, 1e-06)) {
+                    if (W3.OrthogonalPathHelper.IsHorizontal(segment1.Segment, 1e-06) == W3.OrthogonalPathHelper.IsHorizontal(segment2.Segment, 1e-06) ||
+                        W3.OrthogonalPathHelper.IsVertical(segment1.Segment, 1e-06) == W3.OrthogonalPathHelper.IsVertical(segment2.Segment, 1e-06)) {
                         var bounds = segment1.Segment.Bounds;
                         var enlargedBounds = new RectD(bounds.X - 1e-06, bounds.Y - 1e-06, bounds.Width + 2.0*1e-06,
                             bounds.Height + 2.0*1e-06);
@@ -2554,19 +2554,19 @@ namespace zaldaNia.Layout.Router
                 finally {
                     if (RestoreNodeLabelSelection) {
                         if (PreviousNodeLabelSelection != null) {
-                            graph.Context.AddItemData<bool>(W3.IQZ.ziv, PreviousNodeLabelSelection);
+                            graph.Context.AddItemData<bool>(zaldaNia.Layout.LayoutKeys.PlaceNodeLabelsDataKey, PreviousNodeLabelSelection);
                         }
                         else {
-                            graph.Context.Remove<bool>(W3.IQZ.ziv);
+                            graph.Context.Remove<bool>(zaldaNia.Layout.LayoutKeys.PlaceNodeLabelsDataKey);
                         }
                     }
 
                     if (RestoreEdgeLabelSelection) {
                         if (PreviousEdgeLabelSelection != null) {
-                            graph.Context.AddItemData<bool>(W3.IQZ.LiU, PreviousEdgeLabelSelection);
+                            graph.Context.AddItemData<bool>(zaldaNia.Layout.LayoutKeys.PlaceEdgeLabelsDataKey, PreviousEdgeLabelSelection);
                         }
                         else {
-                            graph.Context.Remove<bool>(W3.IQZ.LiU);
+                            graph.Context.Remove<bool>(zaldaNia.Layout.LayoutKeys.PlaceEdgeLabelsDataKey);
                         }
                     }
                 }

@@ -247,12 +247,12 @@ namespace zaldaNia.Layout.Router
 		/// </summary>
 		internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
 		{
-			Lif(layoutDataGraph, EdgeRouter.EdgeDescriptorDataKey, edgeDescriptors);
+			LoadData(layoutDataGraph, EdgeRouter.EdgeDescriptorDataKey, edgeDescriptors);
 			aiI(layoutDataGraph, EdgeRouter.NodeLabelCrossingCostFactorDataKey, nodeLabelCrossingCostFactors);
 			zis(layoutDataGraph, EdgeRouter.EdgeLabelCrossingCostFactorDataKey, edgeLabelCrossingCostFactors);
 			Uip(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
-			Lif(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIds);
-			Lif(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIds);
+			LoadData(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIds);
+			LoadData(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIds);
 			zis(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, edgeLabelPreferredPlacements);
 			// The sub-data objects are forwarded only if they were created. Null means nothing is
 			// registered for them.

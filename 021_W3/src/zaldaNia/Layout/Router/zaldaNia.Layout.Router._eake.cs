@@ -60,7 +60,7 @@ namespace zaldaNia.Layout.Router {
             edgeDescriptors = descriptors;
         }
         protected override void ApplyLayoutImpl([zaldaNia.Annotations.NotNull] LayoutGraph graph) {
-            ywy(graph);
+            ApplyCoreLayout(graph);
             YList<Edge> edgesToRoute = new YList<Edge>();
             IMapper<Edge, bool> routedEdges = graph.CreateEdgeDataMap<bool>();
             LayoutGraphHider hider = new LayoutGraphHider(graph);
@@ -68,7 +68,7 @@ namespace zaldaNia.Layout.Router {
             foreach (Edge edge in graph.Edges) {
                 // Edges that fail this check are hidden for the whole run and come back only
                 // through UnhideAll at the end.
-                if (!hWph.fWp6(edge, 1e-06)) {
+                if (!OrthogonalPathHelper.IsOrthogonalPath(edge, 1e-06)) {
                     hider.Hide(edge);
                 } else if (IsInScope(edge, scope)) {
                     edgesToRoute.Add(edge);

@@ -443,7 +443,7 @@ namespace zaldaNia.Layout.SeriesParallel
 
             try
             {
-                Node root = W3.KXF5.HXFM(decomposition);
+                Node root = W3.TreeAlgorithms.GetRoot(decomposition);
                 reducer.NWdV(decomposition, root);
 
                 LayoutDecomposition(root, context);
@@ -521,7 +521,7 @@ namespace zaldaNia.Layout.SeriesParallel
             foreach (Edge edge in context.GetGraph().Edges)
             {
 
-                edge.nXXc();
+                edge.ClearBends();
             }
             // first, place the children
             for (int i = 0; i <= order.Length - 1; i++)
@@ -580,7 +580,7 @@ namespace zaldaNia.Layout.SeriesParallel
 
         private void PlaceNodeLabels(LayoutGraph graph, ILinkedItemEnumerable<Node> nodes)
         {
-            IMapper<Node, W3.EQJ[]> mapper = graph.Context.GetItemData(W3.IQZ.TiT);
+            IMapper<Node, W3.EQJ[]> mapper = graph.Context.GetItemData(W3.LayoutDataKeys.TranslatorNodeLabelLayoutDataKey);
             if (mapper != null)
             {
                 foreach (Node node in nodes)
@@ -607,7 +607,7 @@ namespace zaldaNia.Layout.SeriesParallel
 
         private void PlaceEdgeLabels(LayoutGraph graph, W3.SeriesParallelLayoutContext context)
         {
-            IMapper<Edge, W3.EQJ[]> labelMap = graph.Context.GetItemData(W3.IQZ.jiJ);
+            IMapper<Edge, W3.EQJ[]> labelMap = graph.Context.GetItemData(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
             if (labelMap != null)
             {
                 foreach (Edge edge in graph.Edges)
@@ -683,7 +683,7 @@ namespace zaldaNia.Layout.SeriesParallel
             W3.UWXT layoutInfo = context.CreateDefaultSubtreeShape(decompositionNode);
             layoutInfo.BWXq(dx, dy);
 
-            IMapper<Edge, W3.EQJ[]> mapper = context.GetGraph().Context.GetItemData(W3.IQZ.jiJ);
+            IMapper<Edge, W3.EQJ[]> mapper = context.GetGraph().Context.GetItemData(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
             var nodesMap = context.GetNodeData();
             foreach (Node node in layoutInfo.OW5W())
             {
@@ -1064,7 +1064,7 @@ namespace zaldaNia.Layout.SeriesParallel
                 IMapper<Node, W3.rWdy> nodeConfigMap = graph.Context.GetItemData(W3.FW27.BW2Y);
                 YList<Node> tmp = new YList<Node>();
                 HashSet<Node> set = new HashSet<Node>();
-                foreach (Node node in W3.KXF5.TXFu(graph, true))
+                foreach (Node node in W3.TreeAlgorithms.GetLeaves(graph, true))
                 {
                     Node source = node.YX3r.Source;
                     W3.rWdy nodeConfig = nodeConfigMap[source];

@@ -154,7 +154,7 @@ namespace zaldaNia.Layout.Tree {
           SubtreeShape shape = QuerySubtreeShape(targetNode);
           // The edge is reset before the grid is computed, so the bends added below are the only
           // ones it carries.
-          edge.nXXc();
+          edge.ClearBends();
           RectD bounds = shape.Bounds;
           // Boxes are padded by the spacing so neighbouring grid cells keep their distance. In
           // vertical arrangement width and height are swapped, so the same grid routine lays the
@@ -245,7 +245,7 @@ namespace zaldaNia.Layout.Tree {
             }
           }
 
-          edge.nXXc();
+          edge.ClearBends();
           // A centred root sends edges that leave the first layer along a hub line: down to the
           // grid top, across to the hub, down to the child's row, then over to the connector.
           // Edges already on the hub or going to the first layer take the two-bend route.

@@ -86,7 +86,7 @@ namespace zaldaNia.Layout.Tree
                 //move node down and shift left side
                 //determine its borders and move it right
                 var child = childStemEdge.Target;
-                childStemEdge.nXXc();
+                childStemEdge.ClearBends();
                 var childSubtreeShape = subtreeShapeProvider[child];
 
                 //move down

@@ -423,7 +423,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			// The graph must be a tree at this point. The tree reduction stage in the stage stack
 			// turns non-tree input into one beforehand.
-			if (!W3.KXF5.aXF3(graph, false))
+			if (!W3.TreeAlgorithms.IsTree(graph, false))
 			{
 				throw new System.ArgumentException("Graph is not a tree");
 			}
@@ -437,7 +437,7 @@ namespace zaldaNia.Layout.Tree
 			zaldaNia.Layout.Graph.Node root = DetermineRoot(graph);
 			// The edges that were reversed to point away from the root are kept here. They are
 			// reversed back near the end so the input edge directions are preserved.
-			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> reversed = W3.KXF5.fXFO(graph, root);
+			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> reversed = W3.TreeAlgorithms.GetTreeEdges(graph, root);
 			if (UsesIntegratedEdgeLabels())
 			{
 				reversedEdges = graph.CreateEdgeDataMap<bool>();
@@ -660,13 +660,13 @@ namespace zaldaNia.Layout.Tree
 				switch (this.RootSelectionPolicy)
 				{
 				case zaldaNia.Layout.Tree.RootSelectionPolicy.DirectedRoot:
-					return W3.KXF5.HXFM(graph);
+					return W3.TreeAlgorithms.GetRoot(graph);
 				case zaldaNia.Layout.Tree.RootSelectionPolicy.WeightedCenterRoot:
-					return W3.KXF5.PXFx(graph, null);
+					return W3.TreeAlgorithms.GetCenter(graph, null);
 				case zaldaNia.Layout.Tree.RootSelectionPolicy.CenterRoot:
-					return W3.KXF5.TXFR(graph);
+					return W3.TreeAlgorithms.GetCenterRoot(graph);
 				}
-				return W3.KXF5.HXFM(graph);
+				return W3.TreeAlgorithms.GetRoot(graph);
 			}
 			return result;
 		}

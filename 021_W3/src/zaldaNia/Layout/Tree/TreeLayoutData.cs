@@ -333,9 +333,9 @@ namespace zaldaNia.Layout.Tree
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.zis(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, mEdgeLabelPreferredPlacements);
       // Read through the property, which has no lazy default, so it may pass null.
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.iS2(layoutDataGraph, CompactSubtreePlacer.StrategyMementoDataKey, CompactSubtreePlacerStrategyMementos);
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Lif(layoutDataGraph, TreeLayout.CriticalEdgeDataKey, mCriticalEdgePriorities);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, TreeLayout.CriticalEdgeDataKey, mCriticalEdgePriorities);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.uik(layoutDataGraph, TreeReductionStage.NonTreeEdgesDataKey, mNonTreeEdges);
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Lif(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, mEdgeBundleDescriptors);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, mEdgeBundleDescriptors);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Uip(layoutDataGraph, TreeLayout.MultiParentDescriptorDataKey, mMultiParentDescriptors);
       // Port data is forwarded only when it was created or assigned.
       mPortData?.Apply(layoutDataGraph);
