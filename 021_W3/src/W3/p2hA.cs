@@ -93,9 +93,9 @@ namespace W3
 			if (D2tW()) {
 				// When the whole graph is one tree, all nodes and edges form a single substructure
 				// rooted at the computed root, and nothing is hidden apart from non-root nodes.
-				TreeSubstructure whole = new TreeSubstructure(KXF5.HXFM(graph), graph.Nodes.ToYList(), graph.Edges.ToYList());
+				TreeSubstructure whole = new TreeSubstructure(TreeAlgorithms.GetRoot(graph), graph.Nodes.ToYList(), graph.Edges.ToYList());
 				substructures.Add(whole);
-				YList<Edge> reversed = KXF5.fXFO(graph, whole.Root);
+				YList<Edge> reversed = TreeAlgorithms.GetTreeEdges(graph, whole.Root);
 				System.Collections.Generic.HashSet<Edge> reversedSet = new System.Collections.Generic.HashSet<Edge>();
 				foreach (Edge edge in reversed) {
 					rXAg.sXAP(graph, edge);
@@ -273,7 +273,7 @@ namespace W3
 				// set again after the embedding is rebuilt. An edge not touching the dummy is
 				// preferred because the dummy is removed.
 				if (embedding.FaceCount() > 1) {
-					ILinkedItemEnumerable<Edge> outerEdges = embedding.GetOuterFace().A2eI();
+					ILinkedItemEnumerable<Edge> outerEdges = embedding.GetOuterFace().GetEdges();
 					outerEdge = outerEdges.FirstOrDefault(filter.IsNotAdjacent) ?? outerEdges.First;
 				}
 				p2cM().bXAp(tree.Nodes, true);
@@ -357,7 +357,7 @@ namespace W3
 			embedding.CalculateFaces();
 			embedding.SetOuterFace(embedding.GetFace(firstEdge));
 			p2cM().UnhideAll();
-			Edge outerEdge = embedding.GetOuterFace().A2eI().First;
+			Edge outerEdge = embedding.GetOuterFace().GetEdges().First;
 			IMapper<Node, int> levels = representation.GetGraph().CreateNodeDataMap<int>();
 			levels[root] = 1;
 			Node previous = null;
@@ -523,7 +523,7 @@ namespace W3
 
 		private void InsertSubstructure(LayoutGraph graph, TreeSubstructure tree, Edge refEdge, y2qw direction, bool straightStart)
 		{
-			I2ef face = refEdge != null ? representation.GetFace(refEdge) : representation.GetFace(tree.DummyNode.YX3r);
+			Face face = refEdge != null ? representation.GetFace(refEdge) : representation.GetFace(tree.DummyNode.YX3r);
 			Node root = tree.Root;
 			Node previous = null;
 			IMapper<Edge, OrthogonalLayoutEdgeDescriptor> descriptors = graph.Context.GetItemData(OrthogonalLayout.EdgeDescriptorDataKey);

@@ -267,7 +267,7 @@ namespace W3
 
 								// nXXc is called before the port locations are set, so the ports
 								// assigned below are not changed by it.
-								e.nXXc();
+								e.ClearBends();
 
 								// An edge running the opposite way takes the master's X ends
 								// swapped, so all copies cover the same horizontal span.
@@ -298,7 +298,7 @@ namespace W3
 									graph.Reinsert(e);
 								}
 
-								e.nXXc();
+								e.ClearBends();
 								
 								if (e.Source == masterEdge.Source)
 								{
@@ -474,7 +474,7 @@ namespace W3
 		{
 			// When no label map is registered, both partitions stay empty and the reordering below
 			// is skipped.
-			IMapper<Edge, EQJ[]> labelModelMap = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+			IMapper<Edge, EQJ[]> labelModelMap = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			YList<Edge> edgesWithLabels = new YList<Edge>();
 			YList<Edge> edgesWithoutLabels = new YList<Edge>();
 			if (labelModelMap != null)
@@ -1129,10 +1129,10 @@ namespace W3
 
 			// selectedEdge must lie outside this bundle. If the first entry is inside, the first
 			// outside entry replaces it, and if there is none, the first entry is kept.
-			Edge selectedEdge = this.representation.GetOuterFace().A2eI().First;
+			Edge selectedEdge = this.representation.GetOuterFace().GetEdges().First;
 			if (localBusEdges.Contains(selectedEdge))
 			{
-				foreach (var edge in this.representation.GetOuterFace().A2eI())
+				foreach (var edge in this.representation.GetOuterFace().GetEdges())
 				{
 					if (!localBusEdges.Contains(edge))
 					{
@@ -2208,7 +2208,7 @@ namespace W3
 
 		public void f2FO(zaldaNia.Layout.Graph.LayoutGraph graph)
 		{
-			IMapper<Edge, EQJ[]> labelModelMap = graph.Context.GetItemData<EQJ[]>(IQZ.jiJ);
+			IMapper<Edge, EQJ[]> labelModelMap = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			// labelLocations is never null after construction, so only a missing label map stops
 			// this method.
 			if (labelModelMap == null || labelLocations == null)
@@ -2322,11 +2322,11 @@ namespace W3
 			}
 		}
 
-		public void DNiV(Edge edge, I2ef[] before, I2ef[] after)
+		public void DNiV(Edge edge, Face[] before, Face[] after)
 		{
 		}
 
-		public void TNip(Edge edge, I2ef[] before, I2ef[] after)
+		public void TNip(Edge edge, Face[] before, Face[] after)
 		{
 		}
 
