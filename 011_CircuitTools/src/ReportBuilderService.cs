@@ -20,7 +20,7 @@ internal sealed class ReportBuilderService
     /// </summary>
     internal static async Task<List<ReportWorksheet>> GenerateDeviceBomReportAsync(List<string> keys, Guid id, bool isDraft, string caption)
     {
-        return await ReportGeneration.iqx<DeviceReportQueryOptions, DeviceReportFormattingOptions>(
+        return await ReportGeneration.RunSingleWorksheetReportAsync<DeviceReportQueryOptions, DeviceReportFormattingOptions>(
             StringLookup.LookupString(735340745),
             StringLookup.LookupString(735340753),
             () => new DeviceReportQueryOptions
