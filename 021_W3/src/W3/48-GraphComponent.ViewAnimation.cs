@@ -201,11 +201,11 @@ namespace W3 {
       this.ApplyMatch(currentEdge, portData, sourceMatch, true);
       this.ApplyMatch(currentEdge, portData, targetMatch, false);
       // Every member of a group receives the same source match as this edge.
-      SWMa group = this.Configuration.LW9S().GetBorderedNetwork(currentEdge);
+      SWMa group = this.Configuration.GetLayoutDataProvider().GetBorderedNetwork(currentEdge);
       if (group == null || group.kWMF())
         return;
       foreach (zaldaNia.Layout.Graph.Edge member in group.aWMq()) {
-        this.Configuration.xW9i(member).NWqw = sourceMatch;
+        this.Configuration.GetPortCandidateInfo(member).NWqw = sourceMatch;
       }
     }
 

@@ -903,7 +903,7 @@ namespace W3
 		/// </summary>
 		private void DetermineGroupEntrance()
 		{
-			SWMa edgeGroup = this.configuration.LW9S().GetBorderedNetwork(this.context.CurrentEdge);
+			SWMa edgeGroup = this.configuration.GetLayoutDataProvider().GetBorderedNetwork(this.context.CurrentEdge);
 			if (edgeGroup != null && !edgeGroup.kWMF())
 			{
 				if (edgeGroup.KWM4() != null)

@@ -533,7 +533,7 @@ namespace W3
 				}
 			}
 			if (anyBezierFitting) {
-				using (layoutGraph.Context.vXmm(LayoutKeys.RouteEdgesDataKey, edgeIdMap))
+				using (layoutGraph.Context.MapItemData(LayoutKeys.RouteEdgesDataKey, edgeIdMap))
 					curveFitting.ApplyLayout(layoutGraph);
 			}
 		}

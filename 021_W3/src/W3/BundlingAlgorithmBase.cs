@@ -291,7 +291,7 @@ namespace W3
 			{
 				// The selection is registered only while the stage runs and is released when the
 				// using block ends.
-				using (graph.Context.vXmm<bool>(LayoutKeys.RouteEdgesDataKey, selection))
+				using (graph.Context.MapItemData<bool>(LayoutKeys.RouteEdgesDataKey, selection))
 				{
 					stage.ApplyLayout(graph);
 				}

@@ -18,10 +18,10 @@ namespace W3
     protected internal override void Initialize(PathSearchConfiguration configuration)
     {
       base.Initialize(configuration);
-      busStructure = configuration.LW9S().GetExistingPorts();
+      busStructure = configuration.GetLayoutDataProvider().GetExistingPorts();
       if (busStructure != null)
       {
-        gWS3 partition = configuration.lW9D();
+        gWS3 partition = configuration.GetRouterPartition();
         busSourceCells = new List<PartitionCell>();
         cellToBusNode = new Myk<PartitionCell, Node>();
         System.Collections.Generic.HashSet<PartitionCell> visitedCells = new System.Collections.Generic.HashSet<PartitionCell>();

@@ -38,7 +38,7 @@ namespace W3
       {
         var fromSource = currentRequest.eWcv();
         var specialNode = currentRequest.GetMergeInfo();
-        var groupCells = Configuration.lW9D().JWSu(specialNode.fWuZ());
+        var groupCells = Configuration.GetRouterPartition().JWSu(specialNode.fWuZ());
         this.groupNodeCells = new HashSet<PartitionCell>(groupCells);
         if (fromSource)
         {

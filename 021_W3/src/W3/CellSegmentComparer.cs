@@ -734,7 +734,7 @@ namespace W3
 
       IMapper<Edge, bool> cycleEdges = graph.CreateEdgeDataMap<bool>();
 
-      YXHS.FXHj(graph, cycleEdges, Mappers.FromDelegate<Edge, double>(edge => weights[edge]));
+      FeedbackEdgeSet.FindCycleEdgesGreedy(graph, cycleEdges, Mappers.FromDelegate<Edge, double>(edge => weights[edge]));
 
       Node[] nodes = graph.Collect_All_Nodes();
       int half = graph.Nodes.Count / 2;
@@ -792,7 +792,7 @@ namespace W3
       half = graph.Nodes.Count / 2;
       removals = new List<CellSegmentComparer.EdgePairRemoval>();
 
-      while ((cycle = YXHS.YXHv(graph, true)).Count != 0)
+      while ((cycle = FeedbackEdgeSet.FindCycle(graph, true)).Count != 0)
       {
         if (cycle.Count == 1)
         {

@@ -254,7 +254,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       if (crossingLane.Item is zaldaNia.Layout.Graph.Edge)
       {
         var other = (zaldaNia.Layout.Graph.Edge)crossingLane.Item;
-        var edgeMap = Configuration.LW9S();
+        var edgeMap = Configuration.GetLayoutDataProvider();
         // Two graph edges count as the same when the edge map gives both the same value.
         return edgeMap.TWwX(currentEdge) == edgeMap.TWwX(other);
       }

@@ -150,7 +150,7 @@ namespace W3
             base.Initialize(configuration);
             // All grouping work below is skipped when the routing data reports grouping off, and
             // edgeToGroup then stays null.
-            edgeGroupingEnabled = configuration.LW9S().HasBorderedNetworks();
+            edgeGroupingEnabled = configuration.GetLayoutDataProvider().HasBorderedNetworks();
             if (edgeGroupingEnabled)
             {
                 // init lookups
@@ -182,7 +182,7 @@ namespace W3
         {
             LayoutGraph graph = Configuration.Graph;
             Myk<EdgeGroup, EdgeGroup> groups = new Myk<EdgeGroup, EdgeGroup>();
-            zaldaNia.Layout.Internal.EdgeRoutingData routingData = Configuration.LW9S();
+            zaldaNia.Layout.Internal.EdgeRoutingData routingData = Configuration.GetLayoutDataProvider();
             foreach (Edge edge in graph.Edges)
             {
                 SWMa groupingEdgeDescriptor = routingData.GetBorderedNetwork(edge);

@@ -37,7 +37,7 @@ namespace W3
 			foreach (zaldaNia.Layout.Graph.Edge edge in graph.Edges)
 			{
 				// Edges that the configuration's IsHierarchicalEdge check selects add no label obstacles.
-				if (configuration.LW9S().IsHierarchicalEdge(edge))
+				if (configuration.GetLayoutDataProvider().IsHierarchicalEdge(edge))
 				{
 					continue;
 				}

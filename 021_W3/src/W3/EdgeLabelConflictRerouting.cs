@@ -156,7 +156,7 @@ namespace W3
                     // RouteEdgesDataKey temporarily marks only the non-fixed edges for routing.
                     // The returned restorer must run after all rerouting so the caller's data
                     // comes back.
-                    XE4<Edge, bool> routeEdgesRestorer = graph.Context.kXmN<bool>(LayoutKeys.RouteEdgesDataKey, edge => !edgesWithInvalidLabels.Contains(edge));
+                    CompositeMapper<Edge, bool> routeEdgesRestorer = graph.Context.MapItemData<bool>(LayoutKeys.RouteEdgesDataKey, edge => !edgesWithInvalidLabels.Contains(edge));
                     rerouter.nWOh = true;
                     // Non-fixed edges are reset to their stored descriptor path before routing.
                     // The rerouter then starts from that path, not from the result of an earlier

@@ -131,7 +131,7 @@ namespace W3
 
 		private bool HasSourceLabelObstacleDataPath(IList<object> sourceObstacles)
 		{
-			zaldaNia.Layout.Internal.EdgeRoutingData settings = Configuration.LW9S();
+			zaldaNia.Layout.Internal.EdgeRoutingData settings = Configuration.GetLayoutDataProvider();
 			zaldaNia.Layout.Graph.Edge edge = Context.CurrentEdge;
 			object sourceKey = settings.TWwX(edge);
 			// A key equal to the edge itself means the edge has no group, so grouping never

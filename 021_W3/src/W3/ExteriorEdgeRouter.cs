@@ -461,7 +461,7 @@ namespace W3
 			// Zero maximum error asks for an exact fit through the generated bends.
 			curveFittingStage.MaximumError = 0.0;
 			CurveFittingStage curveFittingStage2 = curveFittingStage;
-			using (layoutGraph.Context.kXmN<bool>(LayoutKeys.RouteEdgesDataKey, new DataGetter<Edge, bool>(edges.Contains)))
+			using (layoutGraph.Context.MapItemData<bool>(LayoutKeys.RouteEdgesDataKey, new DataGetter<Edge, bool>(edges.Contains)))
 			{
 				curveFittingStage2.ApplyLayout(layoutGraph);
 			}

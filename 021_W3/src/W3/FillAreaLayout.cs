@@ -429,14 +429,14 @@ namespace zaldaNia.Layout.Partial
 
         public virtual void ApplyLayout(Graph.LayoutGraph graph)
         {
-            W3.gXdA state = new W3.gXdA();
-            state.KXd3(W3.Roe.jo8(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement));
+            W3.RestoreTokenCore state = new W3.RestoreTokenCore();
+            state.AddToken(W3.Roe.jo8(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement));
             // An abort timer is attached only for a finite stop duration. The unlimited value
             // would make no sense as a timeout.
             if (StopDuration < global::System.TimeSpan.MaxValue)
             {
                 Layout.Graph.LayoutAbortController controller = graph.Context.LayoutAbortController;
-                state.MXdE(controller.xXNI(StopDuration));
+                state.AddToken(controller.xXNI(StopDuration));
             }
             // The core step runs at the innermost position of the layout stage stack. Stages such
             // as the labeling stage therefore wrap around it.
@@ -773,8 +773,8 @@ namespace zaldaNia.Layout.Partial
             // These calls pass the backing fields, not the properties, so a collection that was
             // never accessed is passed as null rather than as an empty one.
             LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Ciq(layoutDataGraph, FillAreaLayout.FixedNodeDataKey, fixedNodes);
-            LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Uip(layoutDataGraph, FillAreaLayout.ComponentIdDataKey, componentIds);
-            LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Uip(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
+            LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, FillAreaLayout.ComponentIdDataKey, componentIds);
+            LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
             // Grid data is registered only when it has been created.
             layoutGridData?.Apply(layoutDataGraph);
         }

@@ -375,7 +375,7 @@ namespace W3
             router.DefaultEdgeDescriptor.EdgeRouterCosts.PortViolationCost = 0;
 
             // Only the edges in routedEdges are routed, while the key is set in the using block.
-            using (graph.Context.kXmN<bool>(LayoutKeys.RouteEdgesDataKey, new DataGetter<Edge, bool>(this.IsRoutedEdge)))
+            using (graph.Context.MapItemData<bool>(LayoutKeys.RouteEdgesDataKey, new DataGetter<Edge, bool>(this.IsRoutedEdge)))
             {
                 router.ApplyLayout(graph);
             }

@@ -183,7 +183,7 @@ namespace W3
             }
             else if (this.GetEdgeRoutingMode() == U76i.W76D)
             {
-                using (graph.Context.vXmm<bool>(LayoutKeys.RouteEdgesDataKey, mapper))
+                using (graph.Context.MapItemData<bool>(LayoutKeys.RouteEdgesDataKey, mapper))
                 {
                     this.EdgeRoutingAlgorithm.ApplyLayout(graph);
                 }

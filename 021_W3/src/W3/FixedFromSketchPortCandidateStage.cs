@@ -30,7 +30,7 @@ namespace W3 {
 		/// adds nothing to the token.
 		/// </summary>
 		internal static RestoreToken ReplaceFixedFromSketchCandidates(LayoutGraph layoutGraph) {
-			var restorer = new gXdA();
+			var restorer = new RestoreTokenCore();
 			var sourcePortCandidatesBefore = layoutGraph.Context.GetItemData(EdgePortCandidates.SourcePortCandidatesDataKey);
 			if (sourcePortCandidatesBefore != null) {
 				var map = new Myk<Edge, EdgePortCandidates>();
@@ -39,8 +39,8 @@ namespace W3 {
 				foreach (var edge in layoutGraph.Edges) {
 					map[edge] = ConvertPortCandidates(sourcePortCandidatesBefore?[edge], edge, true);
 				}
-				var rt = layoutGraph.Context.vXmm(EdgePortCandidates.SourcePortCandidatesDataKey, map);
-				restorer.KXd3(rt);
+				var rt = layoutGraph.Context.MapItemData(EdgePortCandidates.SourcePortCandidatesDataKey, map);
+				restorer.AddToken(rt);
 			}
 			var targetPortCandidatesBefore = layoutGraph.Context.GetItemData(EdgePortCandidates.TargetPortCandidatesDataKey);
 			if (targetPortCandidatesBefore != null) {
@@ -48,8 +48,8 @@ namespace W3 {
 				foreach (var edge in layoutGraph.Edges) {
 					map[edge] = ConvertPortCandidates(targetPortCandidatesBefore?[edge], edge, false);
 				}
-				var rt = layoutGraph.Context.vXmm(EdgePortCandidates.TargetPortCandidatesDataKey, map);
-				restorer.KXd3(rt);
+				var rt = layoutGraph.Context.MapItemData(EdgePortCandidates.TargetPortCandidatesDataKey, map);
+				restorer.AddToken(rt);
 			}
 			return restorer;
 		}

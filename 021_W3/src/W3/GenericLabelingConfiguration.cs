@@ -27,8 +27,8 @@ namespace W3 {
 		/// </summary>
 		internal static RestoreToken ConfigureGenericLabeling(LayoutStageStack stageStack,
 			LayoutGraph graph, NodeLabelPlacement nlp, EdgeLabelPlacement elp) {
-			var restorer = new gXdA();
-			restorer.KXd3(EnableGenericLabeling(stageStack, graph, nlp == NodeLabelPlacement.Generic, elp == EdgeLabelPlacement.Generic));
+			var restorer = new RestoreTokenCore();
+			restorer.AddToken(EnableGenericLabeling(stageStack, graph, nlp == NodeLabelPlacement.Generic, elp == EdgeLabelPlacement.Generic));
 			if (elp == EdgeLabelPlacement.Integrated) {
 				if (stageStack.Get<zaldaNia.Layout.Router.ParallelEdgeRouter>()?.Enabled == true) {
 					RestrictEdgeLabelingToRoutedMultiEdges(graph, restorer);
@@ -64,7 +64,7 @@ namespace W3 {
 			var context = graph.Context;
 			// Pushes a fresh context layer so the constant mappers added below can be removed
 			// again through the token.
-			var restorer = new gXdA(context.PushLayer(null));
+			var restorer = new RestoreTokenCore(context.PushLayer(null));
 			var plb = context.GetItemData(LayoutKeys.PlaceNodeLabelsDataKey);
 			var plbe = context.GetItemData(LayoutKeys.PlaceEdgeLabelsDataKey);
 			// Data supplied by the caller for either key takes precedence, and then neither
@@ -73,22 +73,22 @@ namespace W3 {
 				context.AddItemData(LayoutKeys.PlaceNodeLabelsDataKey, Mappers.FromConstant<NodeLabel, bool>(nodeLabelPlacementGeneric));
 				context.AddItemData(LayoutKeys.PlaceEdgeLabelsDataKey, Mappers.FromConstant<EdgeLabel, bool>(edgeLabelPlacementGeneric));
 			}
-			restorer.MXdE(() => generic.Enabled = enabled);
+			restorer.AddAction(() => generic.Enabled = enabled);
 			return restorer;
 		}
 		/// <summary>
 		/// Edge labels are placed only where the router result marks the owner edge as routed.
 		/// </summary>
-		private static void RestrictEdgeLabelingToRoutedMultiEdges(LayoutGraph graph, gXdA restorer) {
+		private static void RestrictEdgeLabelingToRoutedMultiEdges(LayoutGraph graph, RestoreTokenCore restorer) {
 			var placeEdgeLabelsFallback = graph.Context.GetItemData(zaldaNia.Layout.Router.ParallelEdgeRouter.RoutedMultiEdgesResultDataKey);
 			if (placeEdgeLabelsFallback == null) {
 				// Without a router result, every edge maps to false, so no edge labels get placed;
 				// the temporary mapping is removed again through the token.
 				placeEdgeLabelsFallback = new DictionaryMapper<Edge, bool>(false);
 				graph.Context.AddItemData(zaldaNia.Layout.Router.ParallelEdgeRouter.RoutedMultiEdgesResultDataKey, placeEdgeLabelsFallback);
-				restorer.MXdE(() => graph.Context.Remove(zaldaNia.Layout.Router.ParallelEdgeRouter.RoutedMultiEdgesResultDataKey));
+				restorer.AddAction(() => graph.Context.Remove(zaldaNia.Layout.Router.ParallelEdgeRouter.RoutedMultiEdgesResultDataKey));
 			}
-			restorer.KXd3(graph.Context.UXml(LayoutKeys.PlaceEdgeLabelsDataKey, (el) => placeEdgeLabelsFallback[el.Owner]));
+			restorer.AddToken(graph.Context.UXml(LayoutKeys.PlaceEdgeLabelsDataKey, (el) => placeEdgeLabelsFallback[el.Owner]));
 		}
 	}
 }

@@ -965,7 +965,7 @@ namespace W3
             // ApplyStitchedColumns then restores it instead of removing it.
             if (b.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.ColumnDataKey) != null)
             {
-              this.columnDataRestoreToken = b.Context.FXm5<LayoutGrid.Column>(HierarchicalLayoutCore.ColumnDataKey,
+              this.columnDataRestoreToken = b.Context.MapItemData<LayoutGrid.Column>(HierarchicalLayoutCore.ColumnDataKey,
                 columnBackupMap1);
             }
             else

@@ -8,9 +8,9 @@ namespace W3
   using zaldaNia.Utils;
   using System.Collections.Generic;
 
-  internal abstract partial class I35<T1, T2>
+  /// <summary>A mapper that stands in for a key's data until it is restored.</summary>
+  internal abstract partial class I35<T1, T2> : RestoreToken, IMapper<T1, T2>
   {
-    public abstract void Restore();
     public abstract T2 this[T1 key] { get; set; }
   }
 }

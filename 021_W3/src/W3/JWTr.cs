@@ -101,7 +101,7 @@ namespace W3
             {
                 return 0;
             }
-            if (Configuration.LW9S().eWwW(Context.CurrentEdge))
+            if (Configuration.GetLayoutDataProvider().eWwW(Context.CurrentEdge))
             {
                 return 0;
             }
@@ -137,7 +137,7 @@ namespace W3
                 return;
             }
             PathSearchContext pathSearchContext = Context;
-            if (Configuration.LW9S().eWwW(pathSearchContext.CurrentEdge))
+            if (Configuration.GetLayoutDataProvider().eWwW(pathSearchContext.CurrentEdge))
             {
                 return;
             }

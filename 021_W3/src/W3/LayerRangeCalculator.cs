@@ -70,7 +70,7 @@ namespace W3
             .AssignLayers(graph, context);
             hider.bXAp(scopeNodes, true);
             IMapper<Edge, double?> edgeOrientations = graph.Context.GetItemData<double?>(PartialLayout.EdgeOrientationDataKey);
-            gXdA reversals = new gXdA();
+            RestoreTokenCore reversals = new RestoreTokenCore();
             using (IEnumerator<Edge> enumerator = graph.Edges.GetEnumerator())
             {
                 while (enumerator.MoveNext())
@@ -88,11 +88,11 @@ namespace W3
                         graph.ReverseEdge(reversedEdge);
                         // Each reversal is recorded so Restore can return the edge to its
                         // direction.
-                        reversals.MXdE((Action)(() => graph.ReverseEdge(reversedEdge)));
+                        reversals.AddAction((Action)(() => graph.ReverseEdge(reversedEdge)));
                     }
                 }
             }
-            reversals.KXd3(graph.Context.FXm5<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey, scope));
+            reversals.AddToken(graph.Context.MapItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey, scope));
             new ConstraintIncrementalLayerAssigner(new WeightedLayerAssigner(null)).AssignLayers(graph, context);
             // Undoes the reversals once layering is done, so callers see the original edge
             // directions.

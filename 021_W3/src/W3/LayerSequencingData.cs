@@ -19,7 +19,7 @@ namespace W3
 			}
 		}
 
-		public gXdA RestorePoint
+		public RestoreTokenCore RestorePoint
 		{
 			get
 			{
@@ -284,7 +284,7 @@ namespace W3
 
 		public readonly YList<Node>[] Layers;
 
-		private readonly gXdA restorePoint = new gXdA();
+		private readonly RestoreTokenCore restorePoint = new RestoreTokenCore();
 
 		public readonly int[] LayerIndices;
 

@@ -22,7 +22,7 @@ namespace W3
     protected internal override void Initialize(PathSearchConfiguration configuration)
     {
       base.Initialize(configuration);
-      var edgeDataProvider = configuration.LW9S();
+      var edgeDataProvider = configuration.GetLayoutDataProvider();
       isEnabled = edgeDataProvider.HasBorderedNetworks();
       if (isEnabled)
       {
@@ -45,7 +45,7 @@ namespace W3
         return;
       }
 
-      var edgeDataProvider = Configuration.LW9S();
+      var edgeDataProvider = Configuration.GetLayoutDataProvider();
       var currentHyperEdge = edgeDataProvider.GetBorderedNetwork(Context.CurrentEdge);
       if (currentHyperEdge == null || !currentHyperEdge.kWMF())
       {
@@ -143,7 +143,7 @@ namespace W3
       var sharedPortCandidates = new List<IList<LayoutPortCandidate>>();
       foreach (var edge in hyperEdge.aWMq())
       {
-        var candidateProvider = context.xW9i(edge);
+        var candidateProvider = context.GetPortCandidateInfo(edge);
         var sourceSide = edge.Source == hyperEdge.TWMp() || edge.Source == hyperEdge.hWMt();
         var portCandidates = candidateProvider.LWq8(sourceSide);
 
@@ -327,7 +327,7 @@ namespace W3
         return;
       }
 
-      var edgeDataProvider = Configuration.LW9S();
+      var edgeDataProvider = Configuration.GetLayoutDataProvider();
 
       var processedOwners = new HashSet<SWMa>();
       foreach (var edge in Context.Edges)
@@ -404,7 +404,7 @@ namespace W3
     private IList<LayoutPortCandidate> GetRelaxedPortCandidates(Edge edge, Direction? ownerEnterDirection)
     {
       IList<LayoutPortCandidate> relaxedCandidatesForEdge = new List<LayoutPortCandidate>();
-      var bandConstraint = Configuration.LW9S().GetEdgeDescriptor(edge).EdgeRouterCosts.BendCost;
+      var bandConstraint = Configuration.GetLayoutDataProvider().GetEdgeDescriptor(edge).EdgeRouterCosts.BendCost;
 
       switch (ownerEnterDirection)
       {

@@ -20,7 +20,7 @@ namespace W3
         {
             base.PreparePartition(configuration, partition);
             LayoutGraph graph = configuration.Graph;
-            zaldaNia.Layout.Internal.EdgeRoutingData data = configuration.LW9S();
+            zaldaNia.Layout.Internal.EdgeRoutingData data = configuration.GetLayoutDataProvider();
             IMapper<Node, NodePortCandidates> nodePortCandidates = graph.Context.GetItemData(NodePortCandidates.NodePortCandidatesDataKey);
             // Without node port candidates or edge-level data, no edge can have candidates to
             // check.

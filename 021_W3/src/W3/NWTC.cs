@@ -37,7 +37,7 @@ namespace W3
             {
                 foreach (zaldaNia.Layout.Graph.Node current in layoutGraph.Nodes)
                 {
-                    if (!configuration.LW9S().IsFakeGroupNode(current))
+                    if (!configuration.GetLayoutDataProvider().IsFakeGroupNode(current))
                     {
                         RectD rectD = current.Layout.Bounds;
                         InsetsD e = Kwt.Iwk(layoutGraph, current);

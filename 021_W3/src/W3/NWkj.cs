@@ -38,7 +38,7 @@ namespace W3
         internal NWkj(PathSearchConfiguration configuration)
         {
             searchConfiguration = configuration;
-            partition = configuration.lW9D();
+            partition = configuration.GetRouterPartition();
             crossedObstacles = new Myk<PartitionCell, ISet<object>>();
             cellComponents = new Myk<PartitionCell, object>();
         }
@@ -970,7 +970,7 @@ namespace W3
             var array = new double[3];
             var flag = false;
             var obstacles = partition.GetObstacles(partitionCell);
-            YWje partitionGrid = searchConfiguration.LW9S();
+            YWje partitionGrid = searchConfiguration.GetLayoutDataProvider();
             foreach (var routingObstacle in obstacles)
             {
                 var data = routingObstacle.Data;

@@ -150,7 +150,7 @@ namespace W3 {
             if (graph != null) {
                 // Temporarily replaces the graph's Kgev data with the mapping; the returned action
                 // reinstates the previous data.
-                var restoreAction = graph.Context.FXm5<VgRu>(OrganicLayout.Kgev, zaldaNia.Utils.Mappers.FromDelegate<Node, VgRu>(key => constraintOgmlMapping[key], null));
+                var restoreAction = graph.Context.MapItemData<VgRu>(OrganicLayout.Kgev, zaldaNia.Utils.Mappers.FromDelegate<Node, VgRu>(key => constraintOgmlMapping[key], null));
                 _scopeDisposeAction = () => restoreAction.Restore();
             }
         }

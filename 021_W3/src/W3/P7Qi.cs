@@ -555,7 +555,7 @@ namespace W3
                      // Breaks each cycle in the constraint graph, one at a time. The loop ends
                      // when the cycle search returns an empty list, which means the graph is
                      // acyclic and the layering below can run.
-                     while ((cycle = YXHS.YXHv(graph, true)).tRP != 0)
+                     while ((cycle = FeedbackEdgeSet.FindCycle(graph, true)).tRP != 0)
                      {
                         // Picks the edge of lowest kind in the cycle. Kinds run from 0, the source
                         // and sink edges, up to 3, marker and explicit constraints, so the weakest

@@ -108,7 +108,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	protected internal override void InitializeCurrentEdge()
 	{
 		Edge currentEdge = base.Context.CurrentEdge;
-		zaldaNia.Layout.Internal.EdgeRoutingData helper = base.Configuration.LW9S();
+		zaldaNia.Layout.Internal.EdgeRoutingData helper = base.Configuration.GetLayoutDataProvider();
 		object group = helper.TWwX(currentEdge);
 		suspendedEntries = null;
 		if (group != currentEdge)

@@ -366,7 +366,7 @@ namespace W3
 			{
 				// A single request is used as is. Several requests are combined into one result
 				// for the edge.
-				PathSearchResult path2 = (list.Count == 1) ? list[0].FoundPath : PathSearchResult.RWtg(oWPy, a, this.configuration.lW9D());
+				PathSearchResult path2 = (list.Count == 1) ? list[0].FoundPath : PathSearchResult.RWtg(oWPy, a, this.configuration.GetRouterPartition());
 				this.SetResult(a, currentEdge, path2);
 			}
 			else
@@ -395,7 +395,7 @@ namespace W3
 				this.GetExtensions()[num7].FinalizeCurrentEdge();
 			}
 			this.expansionCounts[0] = this.edgeExpansionCount;
-			this.configuration.kW9w?.Add(new Tuple<Edge, int>(currentEdge, this.edgeExpansionCount));
+			this.configuration.edgeIndices?.Add(new Tuple<Edge, int>(currentEdge, this.edgeExpansionCount));
 		}
 
 		private static bool AnyRequestExhausted(IList<PathSearchRequest> a)

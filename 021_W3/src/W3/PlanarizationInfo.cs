@@ -60,9 +60,9 @@ namespace W3
       public override void Dispose()
       {
         base.Dispose();
-        x2OK.DisposeDataMap<YList<Edge>>(this.edgePaths);
-        x2OK.DisposeDataMap<Edge>(this.segmentToEdge);
-        x2OK.DisposeDataMap<NodeInfo>(this.nodeInfos);
+        this.graph.DisposeDataMap<YList<Edge>>(this.edgePaths);
+        this.graph.DisposeDataMap<Edge>(this.segmentToEdge);
+        this.graph.DisposeDataMap<NodeInfo>(this.nodeInfos);
         this.weightProvider = null;
         // The split list is cleared and its cell map dropped after the data maps are released. Any
         // later call that reads splitEdgeCells fails.
@@ -100,7 +100,7 @@ namespace W3
       public int CountCrossings()
       {
         int count = 0;
-        foreach (Node node in this.x2OK.Nodes)
+        foreach (Node node in this.graph.Nodes)
         {
           if (this.IsCrossing(node))
             ++count;
@@ -207,8 +207,8 @@ namespace W3
           this.SetOuterFace(PlanarizationInfo.GetLargerFace(firstFace, secondFace));
         // Reorders the adjacency of both directions so that each sits right after the reverse of
         // its closing boundary edge, which keeps the embedding consistent with the new faces.
-        this.x2OK.ChangeEdge(firstEdge, firstEdge.Source, firstEdge.Target, this.GetReverse(stop), RelativePosition.After, null, RelativePosition.Before);
-        this.x2OK.ChangeEdge(secondEdge, secondEdge.Source, secondEdge.Target, this.GetReverse(start), RelativePosition.After, null, RelativePosition.Before);
+        this.graph.ChangeEdge(firstEdge, firstEdge.Source, firstEdge.Target, this.GetReverse(stop), RelativePosition.After, null, RelativePosition.Before);
+        this.graph.ChangeEdge(secondEdge, secondEdge.Source, secondEdge.Target, this.GetReverse(start), RelativePosition.After, null, RelativePosition.Before);
         Face[] oldFaces = new Face[1]{ face };
         Face[] newFaces = new Face[2]
         {
@@ -430,11 +430,11 @@ namespace W3
         // Adjacency is adjusted only for endpoints given explicitly. Default attachment leaves the
         // adjacency order as it is.
         if (start != null)
-          this.x2OK.ChangeEdge(edge, edge.Source, edge.Target, this.GetReverse(start), RelativePosition.After, null, RelativePosition.Before);
+          this.graph.ChangeEdge(edge, edge.Source, edge.Target, this.GetReverse(start), RelativePosition.After, null, RelativePosition.Before);
         if (stop != null)
         {
           Edge reversed = this.GetReverse(edge);
-          this.x2OK.ChangeEdge(reversed, reversed.Source, reversed.Target, this.GetReverse(stop), RelativePosition.After, null, RelativePosition.Before);
+          this.graph.ChangeEdge(reversed, reversed.Source, reversed.Target, this.GetReverse(stop), RelativePosition.After, null, RelativePosition.Before);
         }
         Face[] newFaces = new Face[1]{ face };
         // Only faces actually consumed are reported as old, so the array holds zero to two
@@ -586,17 +586,17 @@ namespace W3
         Edge reverse = this.GetReverse(edge);
         Node source = edge.Source;
         Node target = edge.Target;
-        Node dummy = this.x2OK.CreateNode((Node) null, (RectD?) null);
+        Node dummy = this.graph.CreateNode((Node) null, (RectD?) null);
         this.MarkDummy(dummy);
         // The new segments are placed next to the original edge in each endpoint's adjacency, so
         // the embedding order around source and target is kept.
-        Edge firstSegment = this.x2OK.CreateEdge(source, dummy, edge, RelativePosition.Before, null, RelativePosition.After);
+        Edge firstSegment = this.graph.CreateEdge(source, dummy, edge, RelativePosition.Before, null, RelativePosition.After);
         this.GetEdgeInfo(firstSegment).p5fT(false);
-        Edge secondSegment = this.x2OK.CreateEdge(dummy, target, null, RelativePosition.After, edge, RelativePosition.Before);
+        Edge secondSegment = this.graph.CreateEdge(dummy, target, null, RelativePosition.After, edge, RelativePosition.Before);
         this.GetEdgeInfo(secondSegment).p5fT(false);
-        Edge firstReverseSegment = this.x2OK.CreateEdge(target, dummy, reverse, RelativePosition.Before, null, RelativePosition.After);
+        Edge firstReverseSegment = this.graph.CreateEdge(target, dummy, reverse, RelativePosition.Before, null, RelativePosition.After);
         this.GetEdgeInfo(firstReverseSegment).p5fT(true);
-        Edge secondReverseSegment = this.x2OK.CreateEdge(dummy, source, null, RelativePosition.After, reverse, RelativePosition.Before);
+        Edge secondReverseSegment = this.graph.CreateEdge(dummy, source, null, RelativePosition.After, reverse, RelativePosition.Before);
         this.GetEdgeInfo(secondReverseSegment).p5fT(true);
         YList<Edge> segments = new YList<Edge>();
         segments.Add(firstSegment);
@@ -642,29 +642,29 @@ namespace W3
         pathNodes[count + 1] = target;
         for (int i = 0; i < count; ++i)
         {
-          dummies[i] = this.x2OK.CreateNode((Node) null, (RectD?) null);
+          dummies[i] = this.graph.CreateNode((Node) null, (RectD?) null);
           pathNodes[i + 1] = dummies[i];
           this.MarkDummy(dummies[i]);
         }
         YList<Edge> segments = new YList<Edge>();
         YList<Edge> reverseSegments = new YList<Edge>();
-        Edge firstSegment = this.x2OK.CreateEdge(source, dummies[0], edge, RelativePosition.Before, null, RelativePosition.After);
+        Edge firstSegment = this.graph.CreateEdge(source, dummies[0], edge, RelativePosition.Before, null, RelativePosition.After);
         segments.AddLast(firstSegment);
-        Edge firstReverseSegment = this.x2OK.CreateEdge(dummies[0], source, null, RelativePosition.After, reverse, RelativePosition.Before);
+        Edge firstReverseSegment = this.graph.CreateEdge(dummies[0], source, null, RelativePosition.After, reverse, RelativePosition.Before);
         // Reverse segments are added at the front, so that list runs from target back to source.
         reverseSegments.AddFirst(firstReverseSegment);
         this.SetReverse(firstSegment, firstReverseSegment);
         for (int i = 1; i < count; ++i)
         {
-          Edge segment = this.x2OK.CreateEdge(pathNodes[i], pathNodes[i + 1], null, RelativePosition.After, null, RelativePosition.After);
-          Edge reverseSegment = this.x2OK.CreateEdge(pathNodes[i + 1], pathNodes[i], null, RelativePosition.After, null, RelativePosition.After);
+          Edge segment = this.graph.CreateEdge(pathNodes[i], pathNodes[i + 1], null, RelativePosition.After, null, RelativePosition.After);
+          Edge reverseSegment = this.graph.CreateEdge(pathNodes[i + 1], pathNodes[i], null, RelativePosition.After, null, RelativePosition.After);
           segments.AddLast(segment);
           reverseSegments.AddFirst(reverseSegment);
           this.SetReverse(segment, reverseSegment);
         }
-        Edge lastSegment = this.x2OK.CreateEdge(dummies[count - 1], target, null, RelativePosition.After, edge, RelativePosition.Before);
+        Edge lastSegment = this.graph.CreateEdge(dummies[count - 1], target, null, RelativePosition.After, edge, RelativePosition.Before);
         segments.AddLast(lastSegment);
-        Edge lastReverseSegment = this.x2OK.CreateEdge(target, dummies[count - 1], reverse, RelativePosition.Before, null, RelativePosition.After);
+        Edge lastReverseSegment = this.graph.CreateEdge(target, dummies[count - 1], reverse, RelativePosition.Before, null, RelativePosition.After);
         reverseSegments.AddFirst(lastReverseSegment);
         this.SetReverse(lastSegment, lastReverseSegment);
         // If the edge is itself a reverse direction, the chain is recorded on its reverse. This
@@ -745,7 +745,7 @@ namespace W3
           merged = original;
         }
         else
-          merged = this.x2OK.CreateEdge(inEdge.Source, outEdge.Target, null, RelativePosition.After, null, RelativePosition.After);
+          merged = this.graph.CreateEdge(inEdge.Source, outEdge.Target, null, RelativePosition.After, null, RelativePosition.After);
         Edge mergedReverse = this.h2O5(merged);
         // The merged reverse direction must run exactly between the endpoints of the two reverse
         // segments. Otherwise the face structure cannot be rewritten and the method throws.
@@ -932,7 +932,7 @@ namespace W3
         this.splitEdges.Clear();
         this.splitEdgeCells = zaldaNia.Utils.Mappers.CreateMapper<Edge, ListCell<Edge>>();
         // After restoration, all crossing and dummy nodes are hidden along with their segments.
-        foreach (Node node in this.x2OK.Nodes)
+        foreach (Node node in this.graph.Nodes)
         {
           if (this.IsCrossing(node) || this.IsDummy(node))
             this.HideNode(node);
@@ -997,23 +997,23 @@ namespace W3
       private void HideEdge(Edge edge)
       {
         if (this.GetEdgeInfo(edge).IsOriginal())
-          this.x2OK.Remove(edge);
+          this.graph.Remove(edge);
         else
-          this.x2OK.Remove(edge);
+          this.graph.Remove(edge);
       }
 
       private void ReinsertEdge(Edge edge)
       {
         if (!this.GetEdgeInfo(edge).IsOriginal())
           throw new Exception("Tried to reinsert non-original edge !");
-        this.x2OK.Reinsert(edge);
+        this.graph.Reinsert(edge);
       }
 
       private void HideNode(Node node)
       {
         foreach (Edge edge in node.Edges)
           this.HideEdge(edge);
-        this.x2OK.Remove(node);
+        this.graph.Remove(node);
       }
 
       /// <summary>
@@ -1024,7 +1024,7 @@ namespace W3
       /// </summary>
       public void CheckConsistency()
       {
-        bool[] covered = new bool[this.x2OK.Edges.Count];
+        bool[] covered = new bool[this.graph.Edges.Count];
         foreach (Edge edge in this.splitEdges)
         {
           YList<Edge> path = this.edgePaths[edge];
@@ -1043,7 +1043,7 @@ namespace W3
             covered[segment.Index] = true;
           }
         }
-        foreach (Edge edge in this.x2OK.Edges)
+        foreach (Edge edge in this.graph.Edges)
         {
           if (!this.IsTemporary(edge) && !this.GetEdgeInfo(edge).IsOriginal() && !covered[edge.Index])
             throw new Exception("Edge " + edge?.ToString() + " is contained in no path");

@@ -123,7 +123,7 @@ namespace W3
             {
                 // The route-edges map is registered only for the duration of the fitting stage and
                 // released by the using block.
-                using (lg.Context.vXmm(LayoutKeys.RouteEdgesDataKey, routingDataMap))
+                using (lg.Context.MapItemData(LayoutKeys.RouteEdgesDataKey, routingDataMap))
                 {
                     fittingStage.ApplyLayout(lg);
                 }

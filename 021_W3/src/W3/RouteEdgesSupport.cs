@@ -8,7 +8,7 @@ namespace W3
     internal sealed class RouteEdgesSupport
     {
         private readonly LayoutGraph graph;
-        private XE4<Edge, bool> routeEdgesData;
+        private CompositeMapper<Edge, bool> routeEdgesData;
         private UWyj configuration;
 
         [global::System.Runtime.CompilerServices.SpecialName]
@@ -59,7 +59,7 @@ namespace W3
             }), null);
             // This replaces the key's data in the context; the returned handle is what Restore
             // undoes.
-            this.routeEdgesData = this.graph.Context.vXmm<bool>(key, mapper);
+            this.routeEdgesData = this.graph.Context.MapItemData<bool>(key, mapper);
             if (configuration != null)
             {
                 this.configuration = configuration;
@@ -69,7 +69,7 @@ namespace W3
                     // The first registration is undone before the custom mapper is registered, so
                     // only one registration needs to be restored later.
                     this.routeEdgesData.Restore();
-                    this.routeEdgesData = this.graph.Context.vXmm<bool>(key, customMapper);
+                    this.routeEdgesData = this.graph.Context.MapItemData<bool>(key, customMapper);
                 }
             }
         }

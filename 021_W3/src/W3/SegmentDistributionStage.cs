@@ -979,7 +979,7 @@ namespace W3 {
             }
             
             IMapper<Edge, bool> cycleEdges = graph.CreateEdgeDataMap<bool>();
-            YXHS.FXHj(graph, cycleEdges, null);
+            FeedbackEdgeSet.FindCycleEdgesGreedy(graph, cycleEdges, null);
             foreach(Edge edge in graph.Edges) {
                 // loop may modify edge collection
                 if(graph.Contains(edge) && cycleEdges[edge]) {

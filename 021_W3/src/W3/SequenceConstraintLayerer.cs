@@ -417,7 +417,7 @@ namespace W3
             Mappers.FromDelegate<Edge, int>(edge => (int)Math.Ceiling(feedbackValues[edge]), null));
         } else if (!LayoutGraphAlgorithms.IsAcyclic(graph)) {
           IMapper<Edge, bool> isRevEdge = graph.CreateEdgeDataMap<bool>();
-          YXHS.FXHj(graph, isRevEdge, feedbackValues);
+          FeedbackEdgeSet.FindCycleEdgesGreedy(graph, isRevEdge, feedbackValues);
           foreach (Edge edge in graph.Edges) {
             if (isRevEdge[edge]) {
               graph.Remove(edge);

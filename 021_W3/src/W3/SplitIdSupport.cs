@@ -418,7 +418,7 @@ namespace W3
       SplitIdSupport.SourceSplitIdGetter getter = new SplitIdSupport.SourceSplitIdGetter();
       getter.overrides = zaldaNia.Utils.Mappers.CreateMapper<Edge, object>();
       getter.original = graph.Context.GetItemData<object>(RecursiveGroupLayout.SourceSplitIdDataKey);
-      sourceSplitIdOverride = graph.Context.kXmN<object>(RecursiveGroupLayout.SourceSplitIdDataKey, new DataGetter<Edge, object>(getter.Get));
+      sourceSplitIdOverride = graph.Context.MapItemData<object>(RecursiveGroupLayout.SourceSplitIdDataKey, new DataGetter<Edge, object>(getter.Get));
       return getter.overrides;
     }
 
@@ -427,7 +427,7 @@ namespace W3
       SplitIdSupport.TargetSplitIdGetter getter = new SplitIdSupport.TargetSplitIdGetter();
       getter.overrides = zaldaNia.Utils.Mappers.CreateMapper<Edge, object>();
       getter.original = graph.Context.GetItemData<object>(RecursiveGroupLayout.TargetSplitIdDataKey);
-      targetSplitIdOverride = graph.Context.kXmN<object>(RecursiveGroupLayout.TargetSplitIdDataKey, new DataGetter<Edge, object>(getter.Get));
+      targetSplitIdOverride = graph.Context.MapItemData<object>(RecursiveGroupLayout.TargetSplitIdDataKey, new DataGetter<Edge, object>(getter.Get));
       return getter.overrides;
     }
 
@@ -438,12 +438,12 @@ namespace W3
       getter.portCandidates = graph.Context.GetItemData<EdgePortCandidates>(EdgePortCandidates.TargetPortCandidatesDataKey);
       if (getter.portCandidates != null)
       {
-        targetPortCandidatesOverride = graph.Context.kXmN<EdgePortCandidates>(EdgePortCandidates.TargetPortCandidatesDataKey, new DataGetter<Edge, EdgePortCandidates>(getter.GetPortCandidates));
+        targetPortCandidatesOverride = graph.Context.MapItemData<EdgePortCandidates>(EdgePortCandidates.TargetPortCandidatesDataKey, new DataGetter<Edge, EdgePortCandidates>(getter.GetPortCandidates));
       }
       getter.groupIds = graph.Context.GetItemData<object>(LayoutKeys.TargetEdgeGroupIdDataKey);
       if (getter.groupIds != null)
       {
-        targetGroupIdOverride = graph.Context.kXmN<object>(LayoutKeys.TargetEdgeGroupIdDataKey, new DataGetter<Edge, object>(getter.GetGroupId));
+        targetGroupIdOverride = graph.Context.MapItemData<object>(LayoutKeys.TargetEdgeGroupIdDataKey, new DataGetter<Edge, object>(getter.GetGroupId));
       }
     }
 

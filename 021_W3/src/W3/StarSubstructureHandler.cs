@@ -148,7 +148,7 @@ namespace W3
         closure.Margins = graph.Context.GetItemData<InsetsD?>(LayoutKeys.NodeMarginDataKey);
         // Nodes without a margin get an empty one for this run, and the previous margin data is
         // put back right after the disk layout.
-        XE4<Node, InsetsD?> marginData = graph.Context.IXm7<InsetsD?>(LayoutKeys.NodeMarginDataKey, new DataGetter<Node, InsetsD?>(closure.GetMargin));
+        CompositeMapper<Node, InsetsD?> marginData = graph.Context.MapItemData<InsetsD?>(LayoutKeys.NodeMarginDataKey, new DataGetter<Node, InsetsD?>(closure.GetMargin));
         diskLayout.ApplyLayout(graph);
         marginData.Restore();
         foreach (Edge edge in graph.Edges)

@@ -128,7 +128,7 @@ namespace W3
                 }
                 // After the reversal, directedness is reported as 0 for undirected edges and 1 for
                 // all others, so no negative value is left for the handlers.
-                graph.Context.kXmN<double?>(LayoutKeys.EdgeDirectednessDataKey, new DataGetter<Edge, double?>(edge => directedness[edge].GetValueOrDefault() == 0 ? 0 : 1));
+                graph.Context.MapItemData<double?>(LayoutKeys.EdgeDirectednessDataKey, new DataGetter<Edge, double?>(edge => directedness[edge].GetValueOrDefault() == 0 ? 0 : 1));
                 if (reversedEdges.Count != 0)
                 {
                     IMapper<Edge, object> sourceGroupIds = graph.Context.GetItemData<object>(OrganicLayout.SubstructureSourceGroupIdDataKey);
@@ -137,7 +137,7 @@ namespace W3
                     // stays with the same end node after the edge is turned around.
                     if (sourceGroupIds != null || targetGroupIds != null)
                     {
-                        graph.Context.kXmN<object>(OrganicLayout.SubstructureSourceGroupIdDataKey, new DataGetter<Edge, object>(edge =>
+                        graph.Context.MapItemData<object>(OrganicLayout.SubstructureSourceGroupIdDataKey, new DataGetter<Edge, object>(edge =>
                         {
                             if (!reversed[edge])
                             {
@@ -145,7 +145,7 @@ namespace W3
                             }
                             return targetGroupIds?[edge];
                         }));
-                        graph.Context.kXmN<object>(OrganicLayout.SubstructureTargetGroupIdDataKey, new DataGetter<Edge, object>(edge =>
+                        graph.Context.MapItemData<object>(OrganicLayout.SubstructureTargetGroupIdDataKey, new DataGetter<Edge, object>(edge =>
                         {
                             if (!reversed[edge])
                             {

@@ -369,7 +369,7 @@ namespace W3 {
                 }
                 return LayoutGraphAlgorithms.IsAcyclic(graph);
             } else {
-                return YXHS.YXHv(graph, false).tRP == 0;
+                return FeedbackEdgeSet.FindCycle(graph, false).tRP == 0;
             }
         }
 

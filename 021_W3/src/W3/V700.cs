@@ -177,7 +177,7 @@ namespace W3
 				e2tMapper[edge] = t;
 			}
 			IMapper<Edge,bool> edgeIsNonTreeEdgeMapper = zaldaNia.Utils.Mappers.CreateMapper<Edge,bool>();
-			YXHS.rXHT(structureGraph, edgeIsNonTreeEdgeMapper, e2tMapper);
+			FeedbackEdgeSet.FindCycleEdgesByCosts(structureGraph, edgeIsNonTreeEdgeMapper, e2tMapper);
 			YList<Edge> nonTreeEdges = new YList<Edge>();
 			foreach (Edge edge in countedEdges)
 			{

@@ -276,7 +276,7 @@ namespace W3
       IMapper<Edge, bool> edgesToReverse = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
       // The edges marked here are reversed in place and collected, so that RestoreReversedEdges
       // can turn them back after the core layout.
-      YXHS.FXHj(graph, edgesToReverse, null);
+      FeedbackEdgeSet.FindCycleEdgesGreedy(graph, edgesToReverse, null);
       foreach (Edge edge in graph.Edges) {
         if (edgesToReverse[edge]) {
           graph.ReverseEdge(edge);
@@ -887,7 +887,7 @@ namespace W3
     {
       // The edge selection is registered only for the duration of the routing call and is released
       // by the using block.
-      using (graph.Context.vXmm<bool>(LayoutKeys.RouteEdgesDataKey, srcTreeEdges)) {
+      using (graph.Context.MapItemData<bool>(LayoutKeys.RouteEdgesDataKey, srcTreeEdges)) {
         RoutingAlgorithm.ApplyLayout(graph);
       }
     }

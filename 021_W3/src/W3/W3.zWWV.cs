@@ -84,7 +84,7 @@ internal class zWWV : LayoutStageBase
 		{
 			// The label selection is registered only for the labeler call and removed when the
 			// using block ends.
-			using (graph.Context.MXmR<bool>(LayoutKeys.PlaceEdgeLabelsDataKey, labelSelection))
+			using (graph.Context.MapItemData<bool>(LayoutKeys.PlaceEdgeLabelsDataKey, labelSelection))
 			{
 				SWWI().ApplyLayout(graph);
 			}

@@ -88,7 +88,7 @@ namespace W3
       fixedPath = false;
 
       var requests = vWxp();
-      edgeCellInfos = HWxz(cellPath, requests, searchConfiguration.xW9i(edge), cellInfos);
+      edgeCellInfos = HWxz(cellPath, requests, searchConfiguration.GetPortCandidateInfo(edge), cellInfos);
 
       MW8n = CreateSegmentInfos(IW8e());
 
@@ -105,7 +105,7 @@ namespace W3
     {
       MW8n = new List<tW1R>();
 
-      gWS3 cells = searchConfiguration.lW9D();
+      gWS3 cells = searchConfiguration.GetRouterPartition();
       int i = 0;
       foreach (LineSegment line in segments)
       {
@@ -199,7 +199,7 @@ namespace W3
 
     internal oWPy vWxp()
     {
-      return configuration.LW9S().GetRouteProcess(XW8u(), configuration.lW9D());
+      return configuration.GetLayoutDataProvider().GetRouteProcess(XW8u(), configuration.GetRouterPartition());
     }
 
     /// <summary>
@@ -718,7 +718,7 @@ namespace W3
 
     internal IEnumerable<IPoint> nW8Y()
     {
-      return configuration.LW9S().GetEdgeDescriptor(XW8u()).IntermediateRoutingPoints;
+      return configuration.GetLayoutDataProvider().GetEdgeDescriptor(XW8u()).IntermediateRoutingPoints;
     }
 
     /// <summary>

@@ -22,8 +22,8 @@ internal sealed class GridCellAssigner
         }
         // The row and column indices are handed in as the layer and sequence data for the layout
         // run below.
-        var layerIndexData = graph.Context.FXm5(GivenLayersAssigner.LayerIndexDataKey, rowIndices);
-        var sequenceIndexData = graph.Context.FXm5(HierarchicalLayout.SequenceIndexResultDataKey, columnIndices);
+        var layerIndexData = graph.Context.MapItemData(GivenLayersAssigner.LayerIndexDataKey, rowIndices);
+        var sequenceIndexData = graph.Context.MapItemData(HierarchicalLayout.SequenceIndexResultDataKey, columnIndices);
         new HierarchicalLayout
         {
             FromScratchLayeringStrategy = LayeringStrategy.UserDefined,
@@ -293,7 +293,7 @@ internal sealed class GridCellAssigner
 
     private void FillByLayering(Node[][] grid, Node[] nodes, LayoutGraph graph)
     {
-        XE4<Node, int?> layerIndices = graph.Context.FXm5<int?>(HierarchicalLayout.LayerIndexResultDataKey, null);
+        CompositeMapper<Node, int?> layerIndices = graph.Context.MapItemData<int?>(HierarchicalLayout.LayerIndexResultDataKey, (IMapper<Node, int?>) null);
         var layout = new HierarchicalLayout();
         // Graphs with more than 1000 edges use Bfs layering instead of HierarchicalOptimal, which
         // keeps this step within the time budget.

@@ -97,7 +97,7 @@ namespace W3
 			vWar graphReader = edgeRouter.iWOR();
 			gWS3 routingStyle = edgeRouter.iNGF;
 			dWRh obstacleManager = edgeRouter.iNGF.WWSP;
-			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.LW9S();
+			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.GetLayoutDataProvider();
 			IMapper<Edge, EQJ[]> labelMap = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			YList<q5DH> labelGroups = new YList<q5DH>();
 			PathSearchContext pathSearchContext = new PathSearchContext(graphReader, graphReader.bW93);
@@ -498,7 +498,7 @@ namespace W3
 		{
 			LayoutGraph layoutGraph = configuration.Graph;
 			IMapper<Edge, EQJ[]> labelMap = layoutGraph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
-			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.LW9S();
+			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.GetLayoutDataProvider();
 			foreach (Edge edge in layoutGraph.Edges)
 			{
 				if (he_finder.IsHierarchicalEdge(edge))

@@ -38,7 +38,7 @@ namespace W3
 
     protected internal override void InitializeCurrentEdge()
     {
-      zaldaNia.Layout.Internal.EdgeRoutingData mergeGroupProvider = Configuration.LW9S();
+      zaldaNia.Layout.Internal.EdgeRoutingData mergeGroupProvider = Configuration.GetLayoutDataProvider();
       if (!mergeGroupProvider.HasBorderedNetworks())
       {
         return;

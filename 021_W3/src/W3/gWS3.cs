@@ -72,7 +72,7 @@ namespace W3
     internal virtual RectD nNim(LayoutGraph graph, IList<RoutingObstacle> obstacles)
     {
       var edges = new List<Edge>();
-      zaldaNia.Layout.Internal.EdgeRoutingData mergeGroupProvider = currentConfiguration.LW9S();
+      zaldaNia.Layout.Internal.EdgeRoutingData mergeGroupProvider = currentConfiguration.GetLayoutDataProvider();
       foreach (Edge edge in graph.Edges)
       {
         // Edges for which IsHierarchicalEdge holds are left out of the bounds; their space is covered by the
@@ -103,7 +103,7 @@ namespace W3
 
       double margin = edgeRouter.MinimumNodeToEdgeDistance;
 
-      zaldaNia.Layout.Internal.EdgeRoutingData mergeGroupProvider = currentConfiguration.LW9S();
+      zaldaNia.Layout.Internal.EdgeRoutingData mergeGroupProvider = currentConfiguration.GetLayoutDataProvider();
       foreach (Edge edge in layoutGraph.Edges)
       {
         if (mergeGroupProvider.IsHierarchicalEdge(edge))
@@ -201,7 +201,7 @@ namespace W3
         }
       }
       WWSP.hNGj(this);
-      currentConfiguration.LW9S().tWwl();
+      currentConfiguration.GetLayoutDataProvider().tWwl();
       currentConfiguration = null;
       obstacleMap.Clear();
       allObstacles.Clear();

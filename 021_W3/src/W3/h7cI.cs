@@ -62,7 +62,7 @@ namespace W3
       var rfsi = new LayerSequencingData(graph, comparers, rgi, layoutContext, initialOrder, layerNodeIDs, initialOrientations, orientations, sources, targets);
       // The restore token is handed to the graph info so the helper nodes are removed again when
       // it is restored.
-      rfsi.RestorePoint.KXd3(restoreToken);
+      rfsi.RestorePoint.AddToken(restoreToken);
       return rfsi;
     }
 

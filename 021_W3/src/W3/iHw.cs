@@ -1211,10 +1211,10 @@ namespace W3 {
 
 			if(h.Edges.Count > 0) {
 				// Cycles in the order constraints are broken by removing the edges chosen by
-				// YXHS.FXHj, weighted by group size, before the topological sort.
+				// FeedbackEdgeSet.FindCycleEdgesGreedy, weighted by group size, before the topological sort.
 				if(!LayoutGraphAlgorithms.IsAcyclic(h)) {
 					IMapper<Edge, bool> partitions = h.CreateEdgeDataMap<bool>();
-					YXHS.FXHj(h, partitions, j);
+					FeedbackEdgeSet.FindCycleEdgesGreedy(h, partitions, j);
 					foreach(Edge n0 in h.Edges) {
 						if(partitions[n0]){
 							h.Remove(n0);

@@ -49,9 +49,9 @@ namespace W3
       var savedSelectedSourceCandidate = graph.CreateEdgeDataMap<LayoutPortCandidate>();
       // The selected candidate keys are replaced for the core run; the tokens bring back the
       // caller's data afterwards.
-      var sourceCandidateRevertToken = graph.Context.vXmm<LayoutPortCandidate>(b7t4, savedSelectedSourceCandidate);
+      var sourceCandidateRevertToken = graph.Context.MapItemData<LayoutPortCandidate>(b7t4, savedSelectedSourceCandidate);
       var savedSelectedTargetCandidate = graph.CreateEdgeDataMap<LayoutPortCandidate>();
-      var targetCandidateRevertToken = graph.Context.vXmm<LayoutPortCandidate>(h7tz, savedSelectedTargetCandidate);
+      var targetCandidateRevertToken = graph.Context.MapItemData<LayoutPortCandidate>(h7tz, savedSelectedTargetCandidate);
 
       foreach (var e in graph.Edges)
       {

@@ -254,7 +254,7 @@ namespace W3
 			IMapper<Edge, bool> routeEdgesMap = graph.CreateEdgeDataMap<bool>();
 			// The route-edges marking is swapped in temporarily and restored by restorer after
 			// routing.
-			XE4<Edge, bool> restorer = graph.Context.vXmm<bool>(LayoutKeys.RouteEdgesDataKey, routeEdgesMap);
+			CompositeMapper<Edge, bool> restorer = graph.Context.MapItemData<bool>(LayoutKeys.RouteEdgesDataKey, routeEdgesMap);
 			IMapper<Edge, EdgePortCandidates> sourceCandidateMap = graph.CreateEdgeDataMap<EdgePortCandidates>();
 			graph.Context.AddItemData(EdgePortCandidates.SourcePortCandidatesDataKey, sourceCandidateMap);
 			IMapper<Edge, EdgePortCandidates> targetCandidateMap = graph.CreateEdgeDataMap<EdgePortCandidates>();

@@ -18,5 +18,8 @@ namespace W3
     public virtual void cNit(PlanarizationInfo layoutData) { }
     protected virtual void lNS2() { }
     protected virtual void tNSW(YList<Edge>leadingEdges,YList<Edge>trailingEdges,IMapper<Node,Edge>predecessorEdges,IMapper<Node,Edge>successorEdges,int[]ranks) { }
+    /// <summary>The planarization that cNit hands in, and its graph.</summary>
+    protected PlanarizationInfo I2Ml;
+    protected LayoutGraph C2Mu;
   }
 }

@@ -291,7 +291,7 @@ namespace W3
                     var hider = new zaldaNia.Layout.Graph.LayoutGraphHider(graph);
 
                     YList<zaldaNia.Layout.Graph.Edge> cycle;
-                    while ((cycle = YXHS.YXHv(graph, true)).Count != 0)
+                    while ((cycle = FeedbackEdgeSet.FindCycle(graph, true)).Count != 0)
                     {
                         foreach (var edge in cycle)
                         {

@@ -265,7 +265,7 @@ namespace W3
 			base.PreparePartition(context, grid);
 			LayoutGraph graph = context.Graph;
 			cellEntries = new Myk<PartitionCell, IList<EdgeSegmentsEntry>>();
-			zaldaNia.Layout.Internal.EdgeRoutingData fixedCrossHintOracle = context.LW9S();
+			zaldaNia.Layout.Internal.EdgeRoutingData fixedCrossHintOracle = context.GetLayoutDataProvider();
 			pendingEntries = new List<EdgeSegmentsEntry>();
 			foreach (zaldaNia.Layout.Graph.Edge e in graph.Edges)
 			{

@@ -229,8 +229,8 @@ namespace W3
 			{
 				zaldaNia.Layout.Graph.Edge replacement = replacements[index];
 				zaldaNia.Layout.Graph.Edge replacementReverse = embedding.GetReverse(replacement);
-				zaldaNia.Layout.Graph.Edge newDualEdge = x2OK.CreateEdge(leftNode, rightNode, previous, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
-				zaldaNia.Layout.Graph.Edge newReverseDualEdge = x2OK.CreateEdge(rightNode, leftNode, reverseDualEdge, zaldaNia.Layout.RelativePosition.Before, null, zaldaNia.Layout.RelativePosition.Before);
+				zaldaNia.Layout.Graph.Edge newDualEdge = this.graph.CreateEdge(leftNode, rightNode, previous, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+				zaldaNia.Layout.Graph.Edge newReverseDualEdge = this.graph.CreateEdge(rightNode, leftNode, reverseDualEdge, zaldaNia.Layout.RelativePosition.Before, null, zaldaNia.Layout.RelativePosition.Before);
 				SetReverse(newDualEdge, newReverseDualEdge);
 				MapEdge(replacement, newDualEdge);
 				MapEdge(replacementReverse, newReverseDualEdge);
@@ -240,8 +240,8 @@ namespace W3
 			// returns a removed edge.
 			dualEdges[edge] = null;
 			dualEdges[reverseEdge] = null;
-			x2OK.Remove(dualEdge);
-			x2OK.Remove(reverseDualEdge);
+			this.graph.Remove(dualEdge);
+			this.graph.Remove(reverseDualEdge);
 			OnChanged();
 		}
 		
@@ -256,8 +256,8 @@ namespace W3
 			zaldaNia.Layout.Graph.Node leftNode = GetNode(leftFace);
 			Face rightFace = embedding.GetFace(reverseEdge);
 			zaldaNia.Layout.Graph.Node rightNode = GetNode(rightFace);
-			zaldaNia.Layout.Graph.Edge dualEdge = x2OK.CreateEdge(leftNode, rightNode, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
-			zaldaNia.Layout.Graph.Edge reverseDualEdge = x2OK.CreateEdge(rightNode, leftNode, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+			zaldaNia.Layout.Graph.Edge dualEdge = this.graph.CreateEdge(leftNode, rightNode, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+			zaldaNia.Layout.Graph.Edge reverseDualEdge = this.graph.CreateEdge(rightNode, leftNode, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 			SetReverse(dualEdge, reverseDualEdge);
 			MapEdge(edge, dualEdge);
 			MapEdge(reverseEdge, reverseDualEdge);
@@ -269,8 +269,8 @@ namespace W3
 				zaldaNia.Layout.Graph.Edge mergedReverseDual = GetDualEdge(mergedReverse);
 				dualEdges[merged] = null;
 				dualEdges[mergedReverse] = null;
-				x2OK.Remove(mergedDual);
-				x2OK.Remove(mergedReverseDual);
+				this.graph.Remove(mergedDual);
+				this.graph.Remove(mergedReverseDual);
 			}
 			OnChanged();
 		}
@@ -291,7 +291,7 @@ namespace W3
 			zaldaNia.Layout.Graph.Node[] newNodes = new zaldaNia.Layout.Graph.Node[newFaces.Length];
 			for (int index = 0; index < newFaces.Length; index++)
 			{
-				newNodes[index] = x2OK.CreateNode(null, default(System.Nullable<zaldaNia.Geometry.RectD>));
+				newNodes[index] = this.graph.CreateNode(null, default(System.Nullable<zaldaNia.Geometry.RectD>));
 				MapFace(newFaces[index], newNodes[index]);
 			}
 			zaldaNia.Layout.Graph.Edge dualEdge = null;
@@ -305,19 +305,19 @@ namespace W3
 					{
 						// The dual of the edge runs from the face that holds it to the face of its
 						// reverse, and the reverse dual the other way round.
-						dualEdge = x2OK.CreateEdge(node, GetNode(embedding.GetFace(reverseEdge)), null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+						dualEdge = this.graph.CreateEdge(node, GetNode(embedding.GetFace(reverseEdge)), null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 					}
 					else if(faceEdge == (System.Object) reverseEdge)
 					{
-						reverseDualEdge = x2OK.CreateEdge(node, GetNode(embedding.GetFace(edge)), null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+						reverseDualEdge = this.graph.CreateEdge(node, GetNode(embedding.GetFace(edge)), null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 					}
 					else
 					{
 						zaldaNia.Layout.Graph.Edge faceEdgeReverse = embedding.GetReverse(faceEdge);
 						zaldaNia.Layout.Graph.Edge outgoing = GetDualEdge(faceEdge);
 						zaldaNia.Layout.Graph.Edge incoming = GetDualEdge(faceEdgeReverse);
-						x2OK.ChangeEdge(outgoing, node, outgoing.Target, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
-						x2OK.ChangeEdge(incoming, incoming.Source, node, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+						this.graph.ChangeEdge(outgoing, node, outgoing.Target, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+						this.graph.ChangeEdge(incoming, incoming.Source, node, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 					}
 				}
 			}
@@ -326,7 +326,7 @@ namespace W3
 			MapEdge(reverseEdge, reverseDualEdge);
 			for (int index = 0; index < oldNodes.Length; index++)
 			{
-				x2OK.Remove(oldNodes[index]);
+				this.graph.Remove(oldNodes[index]);
 			}
 			OnChanged();
 		}
@@ -345,7 +345,7 @@ namespace W3
 			zaldaNia.Layout.Graph.Node[] newNodes = new zaldaNia.Layout.Graph.Node[newFaces.Length];
 			for (int index = 0; index < newFaces.Length; index++)
 			{
-				newNodes[index] = x2OK.CreateNode(null, default(System.Nullable<zaldaNia.Geometry.RectD>));
+				newNodes[index] = this.graph.CreateNode(null, default(System.Nullable<zaldaNia.Geometry.RectD>));
 				MapFace(newFaces[index], newNodes[index]);
 			}
 			for (int index = 0; index < newFaces.Length; index++)
@@ -356,13 +356,13 @@ namespace W3
 					zaldaNia.Layout.Graph.Edge faceEdgeReverse = embedding.GetReverse(faceEdge);
 					zaldaNia.Layout.Graph.Edge outgoing = GetDualEdge(faceEdge);
 					zaldaNia.Layout.Graph.Edge incoming = GetDualEdge(faceEdgeReverse);
-					x2OK.ChangeEdge(outgoing, node, outgoing.Target, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
-					x2OK.ChangeEdge(incoming, incoming.Source, node, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+					this.graph.ChangeEdge(outgoing, node, outgoing.Target, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+					this.graph.ChangeEdge(incoming, incoming.Source, node, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 				}
 			}
 			for (int index = 0; index < oldNodes.Length; index++)
 			{
-				x2OK.Remove(oldNodes[index]);
+				this.graph.Remove(oldNodes[index]);
 			}
 			OnChanged();
 		}

@@ -56,7 +56,7 @@ namespace zaldaNia.Layout {
         /// they are still null.
         /// </summary>
         internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph) {
-            Uip(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
+            LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
             layoutGridData?.Apply(layoutDataGraph);
             KiB<IPoint, IPoint>(layoutDataGraph, AlignmentStage.SnapOffsetDataKey, snapOffsets, NXDj.XXDJ);
         }

@@ -88,7 +88,7 @@ namespace zaldaNia.Layout
     {
       Lif<EdgePortCandidates>(layoutDataGraph, EdgePortCandidates.SourcePortCandidatesDataKey, sourceCandidates);
       Lif<EdgePortCandidates>(layoutDataGraph, EdgePortCandidates.TargetPortCandidatesDataKey, targetCandidates);
-      Uip<NodePortCandidates>(layoutDataGraph, zaldaNia.Layout.NodePortCandidates.NodePortCandidatesDataKey, nodeCandidates);
+      LoadData<NodePortCandidates>(layoutDataGraph, zaldaNia.Layout.NodePortCandidates.NodePortCandidatesDataKey, nodeCandidates);
       Lif<object>(layoutDataGraph, LayoutKeys.SourcePortGroupIdDataKey, sourceGroupIds);
       Lif<object>(layoutDataGraph, LayoutKeys.TargetPortGroupIdDataKey, targetGroupIds);
     }

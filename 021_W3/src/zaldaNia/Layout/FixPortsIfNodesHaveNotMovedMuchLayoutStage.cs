@@ -38,7 +38,7 @@ namespace zaldaNia.Layout {
         _oldTargetPorts[edge] = edge.TargetPortOffset;
       }
 
-      ApplyLayoutCore(graph);
+      ApplyCoreLayout(graph);
 
       FixUnchangedPorts(graph);
 

@@ -166,7 +166,7 @@ namespace zaldaNia.Layout
         // skips the restore and leaves entities hidden.
         RemoveSubgraphEntities(graph);
 
-        ApplyLayoutCore(graph);
+        ApplyCoreLayout(graph);
 
         ReinsertSubgraphEntities(graph);
       }

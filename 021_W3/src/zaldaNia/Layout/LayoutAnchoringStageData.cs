@@ -96,7 +96,7 @@ namespace zaldaNia.Layout
         /// </summary>
         internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
         {
-            Uip(layoutDataGraph, LayoutAnchoringStage.NodeAnchoringPolicyDataKey, _nodeAnchoringPolicies);
+            LoadData(layoutDataGraph, LayoutAnchoringStage.NodeAnchoringPolicyDataKey, _nodeAnchoringPolicies);
             LoadData(layoutDataGraph, LayoutAnchoringStage.EdgeAnchoringPolicyDataKey, _edgeAnchoringPolicies);
             aiI(layoutDataGraph, LayoutAnchoringStage.NodeLabelAnchoringPolicyDataKey, _nodeLabelAnchoringPolicies);
             zis(layoutDataGraph, LayoutAnchoringStage.EdgeLabelAnchoringPolicyDataKey, _edgeLabelAnchoringPolicies);

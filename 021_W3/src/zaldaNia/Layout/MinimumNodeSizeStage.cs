@@ -57,7 +57,7 @@ namespace zaldaNia.Layout
       }
 
       // apply the core layout
-      ApplyLayoutCore(graph);
+      ApplyCoreLayout(graph);
       // Only nodes that were enlarged are restored, so nodes already at or above both minimums
       // keep whatever size the core layout gave them.
       foreach (var node in nodesToConvert)

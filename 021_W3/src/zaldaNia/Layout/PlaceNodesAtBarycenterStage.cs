@@ -79,7 +79,7 @@ namespace zaldaNia.Layout {
       // and port as the core layout set it.
       IMapper<Node, bool> calcBarycenter = graph.Context.GetItemData(AffectedNodesDataKey);
       if (calcBarycenter == null) {
-        ApplyLayoutCore(graph);
+        ApplyCoreLayout(graph);
         return;
       }
 
@@ -95,7 +95,7 @@ namespace zaldaNia.Layout {
         }
       }
 
-      ApplyLayoutCore(graph);
+      ApplyCoreLayout(graph);
       // Bounds are taken before unhiding, so the fallback point is the top-left corner of the
       // laid-out visible nodes only. For example, visible nodes spanning (10,20) to (300,400) give
       // the fallback (10,20).

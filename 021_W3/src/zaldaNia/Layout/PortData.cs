@@ -124,7 +124,7 @@ namespace zaldaNia.Layout
             LoadData(layoutDataGraph, EdgePortCandidates.TargetPortCandidatesDataKey, targetPortCandidates);
             // Node candidates are keyed by node, so they go through the node-side registration
             // while the edge mappings below use the edge-side one.
-            Uip(layoutDataGraph, zaldaNia.Layout.NodePortCandidates.NodePortCandidatesDataKey, nodePortCandidates);
+            LoadData(layoutDataGraph, zaldaNia.Layout.NodePortCandidates.NodePortCandidatesDataKey, nodePortCandidates);
             LoadData(layoutDataGraph, LayoutKeys.SourcePortGroupIdDataKey, sourcePortGroupIds);
             LoadData(layoutDataGraph, LayoutKeys.TargetPortGroupIdDataKey, targetPortGroupIds);
             LoadData(layoutDataGraph, LayoutKeys.SourcePortAlignmentIdDataKey, sourcePortAlignmentIds);

@@ -46,7 +46,7 @@ namespace zaldaNia.Layout
         {
             // The core layout runs first so that bends are cleaned on the paths it produced, not
             // on the input paths.
-            ApplyLayoutCore(graph);
+            ApplyCoreLayout(graph);
 
             foreach (Edge edge in graph.Edges)
             {

@@ -105,7 +105,7 @@ namespace zaldaNia.Layout
         /// <param name="graph">the graph the algorithm is applied to.</param>
         protected override void ApplyLayoutImpl([NotNull] LayoutGraph graph)
         {
-            ApplyLayoutCore(graph);
+            ApplyCoreLayout(graph);
 
             // Fewer than two nodes cannot overlap, so only the core layout is applied.
             if (graph.Nodes.Count < 2)

@@ -177,7 +177,7 @@ namespace zaldaNia.Layout
             // the core layout, restoring the original direction.
             reverseAffectedEdges(graph);
 
-            ApplyLayoutCore(graph);
+            ApplyCoreLayout(graph);
 
             reverseAffectedEdges(graph);
             // The swapped registrations are removed and the captured originals put back, so

@@ -151,7 +151,7 @@ namespace zaldaNia.Layout.Graph
   /// A mapper that stands in the context for a key while another mapper or getter is used;
   /// restoring it brings the key's former mapper back.
   /// </summary>
-  internal sealed class CompositeMapper<K, V> : RestoreToken, IMapper<K, V>
+  internal sealed class CompositeMapper<K, V> : W3.I35<K, V>
   {
     private readonly Action restore;
     private readonly DataGetter<K, V> getter;
@@ -169,7 +169,7 @@ namespace zaldaNia.Layout.Graph
       this.mapper = mapper ?? new DictionaryMapper<K, V>();
     }
 
-    public V this[K key]
+    public override V this[K key]
     {
       get { return getter != null ? getter(key) : mapper[key]; }
       set

@@ -55,8 +55,8 @@ namespace zaldaNia.Layout.Circular
     /// </summary>
     internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
-      Uip<InsetsD?>(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
-      Uip<object>(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypes);
+      LoadData<InsetsD?>(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
+      LoadData<object>(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypes);
       ports?.Apply(layoutDataGraph);
     }
 

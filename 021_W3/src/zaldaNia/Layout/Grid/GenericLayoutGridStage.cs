@@ -94,7 +94,7 @@ namespace zaldaNia.Layout.Grid
       LayoutGrid grid = graph.GetLayoutGrid();
       if (grid == null)
       {
-        ApplyLayoutCore(graph);
+        ApplyCoreLayout(graph);
         return;
       }
       // The grid data stays hidden while the parts are laid out, so the core layout never sees the
@@ -159,7 +159,7 @@ namespace zaldaNia.Layout.Grid
         // its own cell descriptors, and for single-cell parts it hides them.
         SyntheticLayoutGrid subGrid = GetSubGrid(graph, cellDescriptors, grid);
         newGrid[i] = subGrid;
-        ApplyLayoutCore(graph);
+        ApplyCoreLayout(graph);
         // A part inside one cell is laid out without a grid, so its cell size is measured
         // afterwards from the resulting bounds.
         if (newGrid[i].RequiresSimulatedLayout())

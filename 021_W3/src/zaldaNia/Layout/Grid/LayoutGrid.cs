@@ -624,7 +624,7 @@ namespace zaldaNia.Layout.Grid {
           var dynamicDesc = grid!.CreateDynamicCellDescriptor();
           // The returned token undoes this overlay; while it is active, nodes tied to another grid
           // read null and nodes with foreign cells read the shared dynamic descriptor.
-          return g.Context.IXm7<CellDescriptor>(LayoutGridCellDescriptorDataKey, node => {
+          return g.Context.MapItemData<CellDescriptor>(LayoutGridCellDescriptorDataKey, node => {
             if (wrongGridNodes.Contains(node)) {
               // nodes with wrong grid get no descriptor
               return null;

@@ -294,7 +294,7 @@ namespace zaldaNia.Layout.Grouping
       if (!ContainsGroup(graph))
       {
         // no groups indicated, delegate to core
-        ApplyLayoutCore(graph);
+        ApplyCoreLayout(graph);
         return;
       }
 

@@ -98,8 +98,8 @@ namespace zaldaNia.Layout.Grouping
     /// </summary>
     internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
-      Uip(layoutDataGraph, RecursiveGroupLayout.GroupNodeLayoutDataKey, mGroupNodeLayouts);
-      Uip(layoutDataGraph, LayoutKeys.NodeMarginDataKey, mNodeMargins);
+      LoadData(layoutDataGraph, RecursiveGroupLayout.GroupNodeLayoutDataKey, mGroupNodeLayouts);
+      LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, mNodeMargins);
       // Split ids go through a different registration than node settings because they are keyed by
       // edge and hold arbitrary objects.
       LoadData(layoutDataGraph, RecursiveGroupLayout.SourceSplitIdDataKey, mSourceSplitIds);

@@ -704,7 +704,7 @@ namespace zaldaNia.Layout.Hierarchical
             // Each round removes edges picked by the helper; with priorities, each pick loses the
             // smallest priority in the round and only edges reaching 0 are removed, so low
             // priority edges go first.
-            while ((outEdges = YXHS.YXHv(g, true)).tRP != 0)
+            while ((outEdges = FeedbackEdgeSet.FindCycle(g, true)).tRP != 0)
             {
                 int currentPrio;
                 if (differentPriorities)

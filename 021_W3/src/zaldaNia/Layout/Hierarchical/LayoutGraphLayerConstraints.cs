@@ -28,8 +28,8 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 // Registers this instance as the source of the layer constraint data on the graph
                 // context; the returned handle is what Restore later calls.
-                W3.XE4<Node, W3.m7wo> nodeLayerConstraints
-                    = graph.Context.FXm5(
+                zaldaNia.Layout.Graph.CompositeMapper<Node, W3.m7wo> nodeLayerConstraints
+                    = graph.Context.MapItemData(
                         W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey,
                         Mappers.FromDelegate<Node, W3.m7wo>(GetNodeLayerConstraint, null));
 

@@ -21,13 +21,13 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 // Nodes and edges are registered under separate keys; Restore publishes both so
                 // the two never drift apart.
-                W3.XE4<Node, W3.m7wo> nodeSequenceConstraints
-                    = graph.Context.FXm5(
+                zaldaNia.Layout.Graph.CompositeMapper<Node, W3.m7wo> nodeSequenceConstraints
+                    = graph.Context.MapItemData(
                         W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey,
                         Mappers.FromDelegate<Node, W3.m7wo>(GetNodeSequenceConstraint, null));
 
-                W3.XE4<Edge, W3.m7wo>
-                    edgeSequenceConstraints = graph.Context.vXmm(
+                zaldaNia.Layout.Graph.CompositeMapper<Edge, W3.m7wo>
+                    edgeSequenceConstraints = graph.Context.MapItemData(
                         W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey,
                         Mappers.FromDelegate<Edge, W3.m7wo>(GetEdgeSequenceConstraint, null));
 

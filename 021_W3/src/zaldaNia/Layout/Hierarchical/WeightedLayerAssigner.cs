@@ -183,11 +183,11 @@ namespace zaldaNia.Layout.Hierarchical
       // Graphs with more than 500 edges use a different routine from smaller ones.
       if (graph.Edges.Count > 500)
       {
-        YXHS.FXHj(graph, new yGraphWideCollector(forwardsMarkiert), edgeWeightMap);
+        FeedbackEdgeSet.FindCycleEdgesGreedy(graph, new yGraphWideCollector(forwardsMarkiert), edgeWeightMap);
       }
       else
       {
-        YXHS.rXHT(graph, new yGraphWideCollector(forwardsMarkiert), edgeWeightMap);
+        FeedbackEdgeSet.FindCycleEdgesByCosts(graph, new yGraphWideCollector(forwardsMarkiert), edgeWeightMap);
       }
 
       // All hidden edges must be restored before the reversal loop, so that parallel edges and
@@ -213,7 +213,7 @@ namespace zaldaNia.Layout.Hierarchical
       // The flag array is sized to the edge count at this moment.
       IMapper<Edge, bool> isForward = W3.ArrayMappers.CreateEdgeMapper<bool>(new bool[graph.Edges.Count]);
 
-      YXHS.zXHw(graph, isForward);
+      FeedbackEdgeSet.FindCycleEdgesByNodeOrder(graph, isForward);
 
       foreach (Edge edge in graph.Edges)
       {

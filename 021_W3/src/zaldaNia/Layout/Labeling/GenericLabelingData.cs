@@ -305,7 +305,7 @@ namespace zaldaNia.Layout.Labeling
 			zis(layoutDataGraph, GenericLabeling.EdgeLabelingCostsDataKey, edgeLabelingCosts);
 			aiI(layoutDataGraph, GenericLabeling.NodeLabelingCostsDataKey, nodeLabelingCosts);
 
-			Uip(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
+			LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
 
 			zis(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, edgeLabelPreferredPlacements);
 

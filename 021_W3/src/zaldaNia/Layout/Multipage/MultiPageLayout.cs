@@ -1893,7 +1893,7 @@ namespace zaldaNia.Layout.Multipage
         eastNode.Layout.SetSize(30, boundingRectangle.Height);
         eastNode.Layout.SetLocation(boundingRectangle.X + boundingRectangle.Width, boundingRectangle.Y);
 
-        using (graph.Context.vXmm(LayoutKeys.RouteEdgesDataKey, selectedEdgesDP))
+        using (graph.Context.MapItemData(LayoutKeys.RouteEdgesDataKey, selectedEdgesDP))
         {
           edgeRouter.ApplyLayout(graph);
         }

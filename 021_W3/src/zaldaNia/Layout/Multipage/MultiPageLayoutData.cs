@@ -49,7 +49,7 @@ namespace zaldaNia.Layout.Multipage {
                 Mappers.FromDelegate<TEdgeLabel, object>(label => label));
             // A cluster mapping that was never read is passed on as null, which the context treats
             // as no clusters.
-            Uip<object>(layoutDataGraph, MultiPageLayout.NodeClusterIdDataKey,
+            LoadData<object>(layoutDataGraph, MultiPageLayout.NodeClusterIdDataKey,
                 nodeClusterIds);
             Lif<object>(layoutDataGraph, MultiPageLayout.MultiEdgeConnectorIdDataKey,
                 multiEdgeConnectorIds);

@@ -393,7 +393,7 @@ namespace zaldaNia.Layout.Organic
               vgRf(node, W3.Kwt.ywh(graph, node), graph);
             }
           }
-          marginToken = graph.Context.IXm7<InsetsD?>(LayoutKeys.NodeMarginDataKey, node => InsetsD.Empty);
+          marginToken = graph.Context.MapItemData<InsetsD?>(LayoutKeys.NodeMarginDataKey, node => InsetsD.Empty);
         }
       }
       
@@ -731,13 +731,13 @@ namespace zaldaNia.Layout.Organic
       {
         return RestoreToken.gX1u(null);
       }
-      W3.gXdA restorer = new W3.gXdA();
+      W3.RestoreTokenCore restorer = new W3.RestoreTokenCore();
       double originalSpacing = componentLayout.ComponentSpacing;
       ComponentArrangementStyle originalStyle = componentLayout.Style;
       BasicNodeLabelPlacement originalNodeLabelPlacement = componentLayout.NodeLabelPlacement;
       BasicEdgeLabelPlacement originalEdgeLabelPlacement = componentLayout.EdgeLabelPlacement;
       bool originalFromSketchMode = componentLayout.FromSketchMode;
-      restorer.MXdE(() =>
+      restorer.AddAction(() =>
       {
         componentLayout.ComponentSpacing = originalSpacing;
         componentLayout.Style = originalStyle;
@@ -755,7 +755,7 @@ namespace zaldaNia.Layout.Organic
           spacing = DefaultMinimumNodeDistance;
         }
         // All fixed nodes share one component id, so they stay together in one component.
-        restorer.KXd3(graph.Context.IXm7<IComparable>(ComponentLayout.ComponentIdDataKey, node => !scope.qgOm(node) ? "fixed" : null));
+        restorer.AddToken(graph.Context.MapItemData<IComparable>(ComponentLayout.ComponentIdDataKey, node => !scope.qgOm(node) ? "fixed" : null));
       }
       else
       {
@@ -780,21 +780,21 @@ namespace zaldaNia.Layout.Organic
     /// </summary>
     private RestoreToken ConfigureLabeling([NotNull] LayoutGraph graph, W3.lgP9 scope)
     {
-      W3.gXdA restorer = new W3.gXdA();
+      W3.RestoreTokenCore restorer = new W3.RestoreTokenCore();
       if (!scope.WgOl())
       {
         if (NodeLabelPlacement == NodeLabelPlacement.Generic && graph.Context.GetItemData(LayoutKeys.PlaceNodeLabelsDataKey)== null)
         {
           graph.Context.AddItemData(LayoutKeys.PlaceNodeLabelsDataKey, Mappers.FromDelegate<NodeLabel, bool>(label => scope.AgON(label.Owner)));
-          restorer.MXdE(() => graph.Context.Remove(LayoutKeys.PlaceNodeLabelsDataKey));
+          restorer.AddAction(() => graph.Context.Remove(LayoutKeys.PlaceNodeLabelsDataKey));
         }
         if (EdgeLabelPlacement == EdgeLabelPlacement.Generic && graph.Context.GetItemData(LayoutKeys.PlaceEdgeLabelsDataKey)== null)
         {
           graph.Context.AddItemData(LayoutKeys.PlaceEdgeLabelsDataKey, Mappers.FromDelegate<EdgeLabel, bool>(label => scope.VgOL(label.Owner)));
-          restorer.MXdE(() => graph.Context.Remove(LayoutKeys.PlaceEdgeLabelsDataKey));
+          restorer.AddAction(() => graph.Context.Remove(LayoutKeys.PlaceEdgeLabelsDataKey));
         }
       }
-      restorer.KXd3(W3.Roe.VoP(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement));
+      restorer.AddToken(W3.Roe.VoP(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement));
       return restorer;
     }
     
@@ -806,11 +806,11 @@ namespace zaldaNia.Layout.Organic
     public virtual void ApplyLayout([NotNull] LayoutGraph graph)
     {
       layoutGrid = W3.rXAg.oXAo(graph);
-      W3.gXdA restorer = new W3.gXdA();
+      W3.RestoreTokenCore restorer = new W3.RestoreTokenCore();
       // The pushed context layer keeps the data added below apart from the caller's data.
-      restorer.KXd3(graph.Context.PushLayer(null));
+      restorer.AddToken(graph.Context.PushLayer(null));
       W3.lgP9 scope = W3.lgP9.JgPc(graph, CalculateScopeDistance());
-      restorer.MXdE(scope.Dispose);
+      restorer.AddAction(scope.Dispose);
       // This must run before any node moves, because it records the centre of a fixed node before
       // the layout.
       AnchorFixedNodes(graph, scope, restorer);
@@ -821,10 +821,10 @@ namespace zaldaNia.Layout.Organic
       {
         ny5j clustering = new ny5j(this, graph);
         clustering.hy5w(scope);
-        restorer.MXdE(clustering.ry5T);
+        restorer.AddAction(clustering.ry5T);
       }
       // This must come after clustering, because the component settings depend on the scope.
-      restorer.KXd3(ConfigureComponentLayout(graph, scope));
+      restorer.AddToken(ConfigureComponentLayout(graph, scope));
       // Only edges in scope are routed as parallel edges, unless the caller supplied their own
       // selection.
       if (ParallelEdgeRouter.Enabled && graph.Context.GetItemData(ParallelEdgeRouter.AffectedEdgesDataKey)== null)
@@ -839,11 +839,11 @@ namespace zaldaNia.Layout.Organic
         graph.Context.AddItemData(SelfLoopRouter.SelfLoopScopeDataKey, selfLoopScope);
       }
       graph.Context.AddData(W3.lgP9.IgOi, scope);
-      restorer.MXdE(() => graph.Context.Remove(W3.lgP9.IgOi));
+      restorer.AddAction(() => graph.Context.Remove(W3.lgP9.IgOi));
       try
       {
         bool componentLayoutEnabled = ComponentLayout.Enabled;
-        restorer.MXdE(() => ComponentLayout.Enabled = componentLayoutEnabled);
+        restorer.AddAction(() => ComponentLayout.Enabled = componentLayoutEnabled);
         // With a layout grid, component packing is switched off, because moving components would
         // break the grid positions. The caller's enabled flag is restored afterwards.
         ComponentLayout.Enabled = componentLayoutEnabled && layoutGrid == null;
@@ -851,9 +851,9 @@ namespace zaldaNia.Layout.Organic
         if (StopDuration < TimeSpan.MaxValue)
         {
           LayoutAbortController abortController = graph.Context.LayoutAbortController;
-          restorer.MXdE(abortController.xXNI(StopDuration));
+          restorer.AddToken(abortController.xXNI(StopDuration));
         }
-        restorer.KXd3(ConfigureLabeling(graph, scope));
+        restorer.AddToken(ConfigureLabeling(graph, scope));
         // The core layout is wrapped in all configured stages. ApplyLayoutCore runs innermost.
         LayoutStageStack.LinkCoreLayouts(LayoutStages.Stack, ApplyLayoutCore).
           ApplyLayout(graph);
@@ -879,7 +879,7 @@ namespace zaldaNia.Layout.Organic
     /// node is used. After the layout, the whole drawing and the grid are shifted so that this
     /// node's centre is where it was. This keeps fixed parts from drifting.
     /// </summary>
-    private void AnchorFixedNodes(LayoutGraph graph, W3.lgP9 scope, W3.gXdA restorer)
+    private void AnchorFixedNodes(LayoutGraph graph, W3.lgP9 scope, W3.RestoreTokenCore restorer)
     {
       Node anchor = null;
       PointD? anchorCenter = null;
@@ -897,7 +897,7 @@ namespace zaldaNia.Layout.Organic
       }
       if (anchor != null)
       {
-        restorer.MXdE(() =>
+        restorer.AddAction(() =>
         {
           double dx = anchorCenter.Value.X - anchor.Layout.CenterX;
           double dy = anchorCenter.Value.Y - anchor.Layout.CenterY;
@@ -916,11 +916,11 @@ namespace zaldaNia.Layout.Organic
     /// relative to the centre of its first child. dy5k later rebuilds the group bounds from these
     /// values after the child has moved. Groups that GgO2 rejects are searched further down.
     /// </summary>
-    private void RecordGroupOffsets(LayoutGraph graph, W3.lgP9 scope, W3.gXdA restorer)
+    private void RecordGroupOffsets(LayoutGraph graph, W3.lgP9 scope, W3.RestoreTokenCore restorer)
     {
       groupOffsets = graph.CreateNodeDataMap<RectD>();
       groupReferenceNodes = graph.CreateNodeDataMap<Node>();
-      restorer.MXdE(() =>
+      restorer.AddAction(() =>
       {
         graph.DisposeDataMap(groupOffsets);
         graph.DisposeDataMap(groupReferenceNodes);
@@ -1185,7 +1185,7 @@ namespace zaldaNia.Layout.Organic
     /// </summary>
     protected void ApplyLayoutCore([NotNull] LayoutGraph graph)
     {
-      W3.gXdA restorer = new W3.gXdA();
+      W3.RestoreTokenCore restorer = new W3.RestoreTokenCore();
       W3.RgEy labelHandler = EdgeLabelPlacement == EdgeLabelPlacement.Integrated ? new W3.RgEy() : null;
       if (labelHandler != null)
       {
@@ -1195,10 +1195,10 @@ namespace zaldaNia.Layout.Organic
       if (scope == null)
       {
         scope = W3.lgP9.JgPc(graph, CalculateScopeDistance());
-        restorer.MXdE(scope.Dispose);
+        restorer.AddAction(scope.Dispose);
         RecordGroupOffsets(graph, scope, restorer);
         graph.Context.AddData(W3.lgP9.IgOi, scope);
-        restorer.MXdE(() => graph.Context.Remove(W3.lgP9.IgOi));
+        restorer.AddAction(() => graph.Context.Remove(W3.lgP9.IgOi));
       }
       // Structure info is cached per run, so it is cleared before each new graph.
       structureInfo = null;

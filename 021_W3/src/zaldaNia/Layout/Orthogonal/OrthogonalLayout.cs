@@ -427,10 +427,10 @@ namespace zaldaNia.Layout.Orthogonal
             }
             else if (hasOrientations || HasEdgeGroups(graph))
             {
-                gXdA restorer = new gXdA();
+                RestoreTokenCore restorer = new RestoreTokenCore();
                 if (hasOrientations)
                 {
-                    restorer.KXd3(graph.Context.vXmm<bool>(W3.m2ms.i2EB,
+                    restorer.AddToken(graph.Context.MapItemData<bool>(W3.m2ms.i2EB,
                         Mappers.FromDelegate<Edge, bool>(e => !(GetOrientation(orientations, e) == 0), null)));
                     // Edges with a negative orientation are reversed for the duration of the
                     // layout. Their preferred label placements are saved first, so the action
@@ -441,8 +441,8 @@ namespace zaldaNia.Layout.Orthogonal
                     {
                         Dictionary<EQJ, EdgeLabelPreferredPlacement> labelPlacements = new Dictionary<EQJ, EdgeLabelPreferredPlacement>();
                         W3.m2ms.m2A5(graph, reversedEdges, labelPlacements);
-                        restorer.KXd3(W3.m2ms.d2AL(graph, reversedEdges));
-                        restorer.MXdE(() => W3.m2ms.K2AN(graph, reversedEdges, labelPlacements));
+                        restorer.AddToken(W3.m2ms.d2AL(graph, reversedEdges));
+                        restorer.AddAction(() => W3.m2ms.K2AN(graph, reversedEdges, labelPlacements));
                     }
                 }
                 m2ms edgeGroupLayout = new m2ms();
@@ -822,14 +822,14 @@ namespace zaldaNia.Layout.Orthogonal
             ComponentLayout.GridSpacing = GridSpacing;
             ComponentLayout.ComponentSpacing = 0;
 
-            gXdA restorer = new gXdA();
-            restorer.KXd3(Roe.VoP(LayoutStages, graph, nodeLabelPlacement, edgeLabelPlacement));
+            RestoreTokenCore restorer = new RestoreTokenCore();
+            restorer.AddToken(Roe.VoP(LayoutStages, graph, nodeLabelPlacement, edgeLabelPlacement));
             // A time limit is registered with the abort controller only for a finite duration.
             // TimeSpan.MaxValue means the layout has no limit.
             if (StopDuration < TimeSpan.MaxValue)
             {
                 LayoutAbortController abortController = graph.Context.LayoutAbortController;
-                restorer.MXdE(abortController.xXNI(StopDuration));
+                restorer.AddToken(abortController.xXNI(StopDuration));
             }
 
             // The stage stack wraps ApplyLayoutCore, so every configured stage runs around the

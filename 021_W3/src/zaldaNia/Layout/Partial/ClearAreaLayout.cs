@@ -469,13 +469,13 @@ namespace zaldaNia.Layout.Partial
     /// <inheritdoc/>
     public virtual void ApplyLayout(LayoutGraph graph)
     {
-      gXdA sx = new gXdA();
-      sx.KXd3(Roe.dox(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement));
+      RestoreTokenCore sx = new RestoreTokenCore();
+      sx.AddToken(Roe.dox(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement));
 
       // The abort timer is only armed for a finite duration.
       if(StopDuration < TimeSpan.MaxValue) {
         var layoutAbortController = graph.Context.LayoutAbortController;
-        sx.MXdE(layoutAbortController.xXNI(StopDuration));
+        sx.AddToken(layoutAbortController.xXNI(StopDuration));
       }          
 
       LayoutStageStack.LinkCoreLayouts(LayoutStages.Stack, ApplyLayoutCore).ApplyLayout(graph);
@@ -495,8 +495,8 @@ namespace zaldaNia.Layout.Partial
       if (expandedNode != null)
       {
         var expNodeTempGroupDescriptorMapper = CreateTemporaryGroupDescriptors(graph);
-        var descriptorScope = graph.Context.FXm5(TemporaryGroupInsertionStage.TemporaryGroupDescriptorDataKey, expNodeTempGroupDescriptorMapper);
-        var areaNodesScope = graph.Context.IXm7(ClearAreaLayout.AreaNodesDataKey, new DataGetter<Node, bool>(IsExpandedNode));
+        var descriptorScope = graph.Context.MapItemData(TemporaryGroupInsertionStage.TemporaryGroupDescriptorDataKey, expNodeTempGroupDescriptorMapper);
+        var areaNodesScope = graph.Context.MapItemData(ClearAreaLayout.AreaNodesDataKey, new DataGetter<Node, bool>(IsExpandedNode));
         TemporaryGroupInsertionStage temporaryGroupInsertionStage = new TemporaryGroupInsertionStage(core);
         temporaryGroupInsertionStage.ApplyLayout(graph);
         areaNodesScope.Restore();

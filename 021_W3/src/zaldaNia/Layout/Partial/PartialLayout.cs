@@ -373,7 +373,7 @@ namespace zaldaNia.Layout.Partial
                 return;
             }
 
-            ApplyLayoutCore(graph);
+            base.ApplyCoreLayout(graph);
         }
 
 

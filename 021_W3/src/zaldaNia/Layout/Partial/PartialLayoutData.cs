@@ -103,8 +103,8 @@ namespace zaldaNia.Layout.Partial
       // orientation
       Oiz<double, double?>(layoutDataGraph, PartialLayout.EdgeOrientationDataKey, _orientation, orientation => (double?) orientation);
 
-      Uip<object>(layoutDataGraph, PartialLayout.ComponentIdDataKey, _componentIds);
-      Uip<InsetsD?>(layoutDataGraph, LayoutKeys.NodeMarginDataKey, _nodeMargins);
+      LoadData<object>(layoutDataGraph, PartialLayout.ComponentIdDataKey, _componentIds);
+      LoadData<InsetsD?>(layoutDataGraph, LayoutKeys.NodeMarginDataKey, _nodeMargins);
 
       _layoutGridData?.Apply(layoutDataGraph);
 

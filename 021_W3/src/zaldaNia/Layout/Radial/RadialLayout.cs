@@ -855,7 +855,7 @@ namespace zaldaNia.Layout.Radial
 					}
 				}
 			}
-			return graph.Context.vXmm<bool>(zaldaNia.Layout.Router.ParallelEdgeRouter.AffectedEdgesDataKey, unbundledEdges);
+			return graph.Context.MapItemData<bool>(zaldaNia.Layout.Router.ParallelEdgeRouter.AffectedEdgesDataKey, unbundledEdges);
 		}
 
 		private bool NeedsNodeEnlargement(zaldaNia.Layout.Graph.LayoutGraph graph)
@@ -1252,7 +1252,7 @@ namespace zaldaNia.Layout.Radial
 			if (!hasLayerIds && LayeringStrategy==RadialLayeringStrategy.Dendrogram) {
 				zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,bool> cycleEdges=W3.ArrayMappers.CreateEdgeMapper<bool>(new bool[graph.Edges.Count]);
 				
-				W3.YXHS.zXHw(graph, cycleEdges);
+				W3.FeedbackEdgeSet.FindCycleEdgesByNodeOrder(graph, cycleEdges);
 				System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Edge> reversedSet=new System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Edge>(reversedEdges);
 				
 				foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {

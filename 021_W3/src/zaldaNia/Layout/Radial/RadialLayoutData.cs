@@ -110,10 +110,10 @@ namespace zaldaNia.Layout.Radial
 			// The shared result mapper is cleared first, so placements from an earlier run never
 			// linger for nodes the current run does not write.
 			iS2<RadialLayout.NodePlacementResult>(layoutDataGraph, RadialLayout.NodePlacementResultDataKey, NodePlacementsResult);
-			Uip<InsetsD?>(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
+			LoadData<InsetsD?>(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
 			Lif<EdgeBundleDescriptor>(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, edgeBundleDescriptors);
-			Uip<int>(layoutDataGraph, RadialLayout.LayerIdDataKey, layerIds);
-			Uip<object>(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypes);
+			LoadData<int>(layoutDataGraph, RadialLayout.LayerIdDataKey, layerIds);
+			LoadData<object>(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypes);
 			// The property is used here, not the field, so a child order object always exists, and
 			// its comparison is built from the current graph.
 			dS1(layoutDataGraph, RadialLayout.OutEdgeComparisonDataKey, ChildOrder.dx4<TNodeLabel, TEdgeLabel>(layoutDataGraph));

@@ -227,7 +227,7 @@ namespace zaldaNia.Layout.Router {
             if(flag) {
                 // Curve fitting is limited to edges whose descriptor requests Bezier fitting,
                 // through the route-edges key. It is skipped entirely when there are none.
-                using (graph.Context.vXmm<bool>(LayoutKeys.RouteEdgesDataKey, map)) {
+                using (graph.Context.MapItemData<bool>(LayoutKeys.RouteEdgesDataKey, map)) {
                     curveFittingStage.ApplyLayout(graph);
                 }
             }

@@ -142,7 +142,7 @@ namespace zaldaNia.Layout.Router
         layoutGridData.Apply(layoutDataGraph);
       }
       // A node with no margin set maps to null rather than to zero insets.
-      Uip<InsetsD?>(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
+      LoadData<InsetsD?>(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
       zis<EdgeLabelPreferredPlacement>(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, edgeLabelPreferredPlacements);
 
       Lif<object>(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIds);

@@ -944,7 +944,7 @@ namespace zaldaNia.Layout.Router
                             var specifiedPlacementData =
                                 context.GetItemData<bool>(LayoutKeys.PlaceEdgeLabelsDataKey) != null ||
                                 context.GetItemData<bool>(LayoutKeys.PlaceNodeLabelsDataKey) != null;
-                            var saveLabelPlacementState = new W3.gXdA();
+                            var saveLabelPlacementState = new W3.RestoreTokenCore();
                             // If the caller gave no placement data, temporary mappings are
                             // installed. Node labels are either all placed or none are, and edge
                             // labels are placed only when their owner is marked for routing. The
@@ -957,8 +957,8 @@ namespace zaldaNia.Layout.Router
                                 IMapper<EdgeLabel, bool> placeEdgeLabels = IsGenericEdgeLabeling()
                                     ? Mappers.FromDelegate<EdgeLabel, bool>(label => routeEdges[label.Owner], null)
                                     : Mappers.FromConstant<EdgeLabel, bool>(false);
-                                saveLabelPlacementState.KXd3(context.MXmR(LayoutKeys.PlaceEdgeLabelsDataKey, placeEdgeLabels));
-                                saveLabelPlacementState.KXd3(context.oXmY(LayoutKeys.PlaceNodeLabelsDataKey, placeNodeLabels));
+                                saveLabelPlacementState.AddToken(context.MapItemData(LayoutKeys.PlaceEdgeLabelsDataKey, placeEdgeLabels));
+                                saveLabelPlacementState.AddToken(context.MapItemData(LayoutKeys.PlaceNodeLabelsDataKey, placeNodeLabels));
                             }
 
                             GenericLabeling.ApplyLayout(graph);
@@ -1345,7 +1345,7 @@ namespace zaldaNia.Layout.Router
                 routeEdges[edge] = true;
             }
 
-            using (graph.Context.vXmm(LayoutKeys.RouteEdgesDataKey, routeEdges)) {
+            using (graph.Context.MapItemData(LayoutKeys.RouteEdgesDataKey, routeEdges)) {
                 router.ApplyLayout(graph);
                 mapToGrid.ApplyLayout(graph);
             }
@@ -1476,7 +1476,7 @@ namespace zaldaNia.Layout.Router
                 var groupingView = LayoutGraphGrouping.CreateReadOnlyView(graph);
                 var preparationConfiguration = new PathSearchConfiguration(graph, groupingView, this);
 
-                preparationConfiguration.VW9Q(start);
+                preparationConfiguration.SetStartTime(start);
 
                 partition.RWSY(preparationConfiguration);
                 pathSearch = GetPathSearch();
@@ -1500,7 +1500,7 @@ namespace zaldaNia.Layout.Router
             var view = LayoutGraphGrouping.CreateReadOnlyView(graph);
             var configuration = new PathSearchConfiguration(graph, view, this);
 
-            configuration.VW9Q(start);
+            configuration.SetStartTime(start);
 
             partition.RWSY(configuration);
 
@@ -1638,7 +1638,7 @@ namespace zaldaNia.Layout.Router
                     octilinearStage.OWUm = GetRemainingTime();
 
                     W3.fWwz.EWJA(routingData, edgeLabelDataList);
-                    using (graph.Context.vXmm(LayoutKeys.RouteEdgesDataKey, octilinearEdges)) {
+                    using (graph.Context.MapItemData(LayoutKeys.RouteEdgesDataKey, octilinearEdges)) {
                         octilinearStage.ApplyLayout(graph);
                     }
                 }
@@ -1911,7 +1911,7 @@ namespace zaldaNia.Layout.Router
 
         private int EstimateMinimumBends(Edge edge, PathSearchContext context)
         {
-            var portData = context.Configuration.xW9i(edge);
+            var portData = context.Configuration.GetPortCandidateInfo(edge);
             var sourceIntervals = new List<OrthogonalInterval>();
             var sourceDirections = new List<Direction>();
             var sourceLayout = edge.Source.Layout;
@@ -2127,7 +2127,7 @@ namespace zaldaNia.Layout.Router
         private void ReleasePorts(Edge edge, PathSearchContext context)
         {
             var result = context.GetPathSearchResults().AWac(edge);
-            var portData = context.Configuration.xW9i(edge);
+            var portData = context.Configuration.GetPortCandidateInfo(edge);
             portData.nWqG(result, true);
             portData.nWqG(result, false);
         }

@@ -250,7 +250,7 @@ namespace zaldaNia.Layout.Router
 			LoadData(layoutDataGraph, EdgeRouter.EdgeDescriptorDataKey, edgeDescriptors);
 			aiI(layoutDataGraph, EdgeRouter.NodeLabelCrossingCostFactorDataKey, nodeLabelCrossingCostFactors);
 			zis(layoutDataGraph, EdgeRouter.EdgeLabelCrossingCostFactorDataKey, edgeLabelCrossingCostFactors);
-			Uip(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
+			LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
 			LoadData(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIds);
 			LoadData(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIds);
 			zis(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, edgeLabelPreferredPlacements);

@@ -68,7 +68,7 @@ namespace zaldaNia.Layout.Router
                 insideCanConvertCore = false;
                 // The core layout runs first so node sizes and positions are final before port
                 // offsets are derived from them.
-                ApplyLayoutCore(graph);
+                ApplyCoreLayout(graph);
 
                 if (graph.Edges.Count > 0)
                 {

@@ -170,7 +170,7 @@ ports=value;
         /// </summary>
         internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph){
 Lif<SeriesParallelLayoutEdgeDescriptor>(layoutDataGraph,zaldaNia.Layout.SeriesParallel.SeriesParallelLayout.EdgeDescriptorDataKey,edgeDescriptors);
-Uip<ISeriesParallelLayoutPortAssigner>(layoutDataGraph,zaldaNia.Layout.SeriesParallel.SeriesParallelLayout.PortAssignerDataKey,portAssigners);
+LoadData<ISeriesParallelLayoutPortAssigner>(layoutDataGraph,zaldaNia.Layout.SeriesParallel.SeriesParallelLayout.PortAssignerDataKey,portAssigners);
 // Accessing ChildOrder creates it, so an out-edge comparison entry is always produced. The context
 // falls back to the default comparer for nodes without one.
 dS1(layoutDataGraph,zaldaNia.Layout.SeriesParallel.SeriesParallelLayout.OutEdgeComparisonDataKey,ChildOrder.dx4<TNodeLabel,TEdgeLabel>(layoutDataGraph));

@@ -318,25 +318,25 @@ namespace zaldaNia.Layout.Tree
     /// </summary>
     internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Uip<ISubtreePlacer>(layoutDataGraph, TreeLayout.SubtreePlacerDataKey, mSubtreePlacers);
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Uip<ITreeLayoutPortAssigner>(layoutDataGraph, TreeLayout.PortAssignerDataKey, mPortAssigners);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData<ISubtreePlacer>(layoutDataGraph, TreeLayout.SubtreePlacerDataKey, mSubtreePlacers);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData<ITreeLayoutPortAssigner>(layoutDataGraph, TreeLayout.PortAssignerDataKey, mPortAssigners);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Ciq(layoutDataGraph, TreeLayout.SelectedRootDataKey, mTreeRoot);
       // This is the one entry built through the property; the order data is first turned into a
       // comparison for the given graph.
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.dS1(layoutDataGraph, TreeLayout.OutEdgeComparisonDataKey, ChildOrder.dx4<TNodeLabel, TEdgeLabel>(layoutDataGraph));
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Uip(layoutDataGraph, LayoutKeys.NodeMarginDataKey, mNodeMargins);
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Uip(layoutDataGraph, LayoutKeys.NodeTypeDataKey, mNodeTypes);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, mNodeMargins);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, LayoutKeys.NodeTypeDataKey, mNodeTypes);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Ciq(layoutDataGraph, AssistantSubtreePlacer.AssistantNodeDataKey, mAssistantNodes);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Ciq(layoutDataGraph, SingleSplitSubtreePlacer.PrimaryNodesDataKey, mSingleSplitSubtreePlacerPrimaryNodes);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Ciq(layoutDataGraph, LeftRightSubtreePlacer.LeftRightDataKey, mLeftRightSubtreePlacerLeftNodes);
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Uip(layoutDataGraph, MultiLayerSubtreePlacer.LayerIndexDataKey, mMultiLayerSubtreePlacerLayerIndices);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, MultiLayerSubtreePlacer.LayerIndexDataKey, mMultiLayerSubtreePlacerLayerIndices);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.zis(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, mEdgeLabelPreferredPlacements);
       // Read through the property, which has no lazy default, so it may pass null.
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.iS2(layoutDataGraph, CompactSubtreePlacer.StrategyMementoDataKey, CompactSubtreePlacerStrategyMementos);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, TreeLayout.CriticalEdgeDataKey, mCriticalEdgePriorities);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.uik(layoutDataGraph, TreeReductionStage.NonTreeEdgesDataKey, mNonTreeEdges);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, mEdgeBundleDescriptors);
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Uip(layoutDataGraph, TreeLayout.MultiParentDescriptorDataKey, mMultiParentDescriptors);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, TreeLayout.MultiParentDescriptorDataKey, mMultiParentDescriptors);
       // Port data is forwarded only when it was created or assigned.
       mPortData?.Apply(layoutDataGraph);
     }

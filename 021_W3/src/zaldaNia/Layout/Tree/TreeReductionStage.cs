@@ -295,7 +295,7 @@ namespace zaldaNia.Layout.Tree
       {
         if (!useEdgeBundling)
         {
-          using (graph.Context.GetScopedData(LayoutKeys.RouteEdgesDataKey, nonTreeEdgeMap))
+          using (graph.Context.MapItemData(LayoutKeys.RouteEdgesDataKey, nonTreeEdgeMap))
           {
               NonTreeEdgeRouter.ApplyLayout(graph);
           }
@@ -322,7 +322,7 @@ namespace zaldaNia.Layout.Tree
             }
           }
           
-          using (graph.Context.GetScopedData(LayoutKeys.RouteEdgesDataKey, routeEdges))
+          using (graph.Context.MapItemData(LayoutKeys.RouteEdgesDataKey, routeEdges))
           {
             // The router may be null here because bundling alone can handle every edge.
             NonTreeEdgeRouter?.ApplyLayout(graph);
@@ -360,7 +360,7 @@ namespace zaldaNia.Layout.Tree
       }
       if (hasEdgeLabelsToPlace)
       {
-        using (graph.Context.GetScopedData(LayoutKeys.PlaceEdgeLabelsDataKey, nonTreeEdgeLabelMap))
+        using (graph.Context.MapItemData(LayoutKeys.PlaceEdgeLabelsDataKey, nonTreeEdgeLabelMap))
         {
           NonTreeEdgeLabeling.ApplyLayout(graph);
           
