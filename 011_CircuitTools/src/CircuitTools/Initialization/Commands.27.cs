@@ -128,7 +128,7 @@ namespace CircuitTools.Initialization
           LayoutCache.UpdateDrawingIds(context.Drawings.Local.Select<Drawing, Guid>(d => d.DrawingId).ToList<Guid>());
           EmptyState.GetDrawingId(drawingPath);
           if (!string.IsNullOrEmpty(drawingPath) && File.Exists(drawingPath))
-            DeviceDataService.jjp(drawingPath);
+            DeviceDataService.AddFireCADArchivReferenceToCurrentProsa(drawingPath);
           await ProjectDocumentHandler.SetupProjectDocumentAsync(CoreApplication.DocumentManager.MdiActiveDocument);
           // The selection is read again after the document handler runs, and a missing selection
           // only logs a warning and skips the entity rebuild.

@@ -57,7 +57,7 @@ namespace CircuitTools.Initialization
             ctx = new(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName));
             try
             {
-                jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(ctx, Data.TimeoutType.Standard);
+                jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(ctx, jalnenex.Data.TimeoutType.Standard);
                 ctx.Drawings.Load();
                 var drawing = ctx.Drawings.FirstOrDefault(it => it.DrawingId == zalrora.UI.ProjectTree.SelectedProjectTreeDrawing);
                 if (drawing == null)
@@ -219,7 +219,7 @@ namespace CircuitTools.Initialization
                     // Only opened if the file still exists. Drawings with no entity rows skip
                     // duplication entirely and are opened as plain file copies.
                     if(!string.IsNullOrEmpty(Dialog.FileName) && File.Exists(Dialog.FileName))
-                        DeviceDataService.OpenDocument(Dialog.FileName);
+                        DeviceDataService.AddFireCADArchivReferenceToCurrentProsa(Dialog.FileName);
 
                     // Runs on the active document, which is expected to be the copy just opened.
                     await ProjectDocumentHandler.ClearLocalTemporaryData(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument);
