@@ -31,6 +31,10 @@ using zalrora.Helpers;
 using zalrora.UI;
 using Exception = System.Exception;
 using jalnenex.Data;
+using DefaultBlockDefinition = jalnenex.MessagePack.Models.DefaultBlockDefinition;
+using DeviceDetail = jalnenex.MessagePack.Models.DeviceDetail;
+using TemplateFile = jalnenex.MessagePack.Models.TemplateFile;
+using ProjectInfo = jalnenex.MessagePack.Models.ProjectInfo;
 
 #pragma warning disable 1591
 
@@ -163,7 +167,7 @@ namespace CircuitTools.Initialization
                 // so the provider request does not wait for the UI thread that is itself blocked
                 // here. A failure comes back as the original exception because
                 // GetAwaiter().GetResult() does not wrap it in an AggregateException.
-                List<QuoteProviderInfo> providers = Task.Run(() => quoteApiService.GetQuoteProvidersAsync(license)).GetAwaiter().GetResult();
+                List<QuoteProviderInfo> providers = Task.Run(() => quoteApiService.GetProvidersAsync(license)).GetAwaiter().GetResult();
                 List<string> licensedQuoteFeatureCodes = LicenseStatusHelper.GetLicensedQuoteFeatureCodes();
                 // Only providers whose feature codes appear in the license are kept. An empty list
                 // after filtering is reported on its own below, apart from a failed request.
