@@ -13,7 +13,7 @@ using zalrora.UI.Events;
 using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 /// <summary>The circuit topology jobs the palettes start.</summary>
-internal static class CircuitTools2
+internal static partial class CircuitTools2
 {
     private static WorkingDbModel OpenWorkingDb() =>
         new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
