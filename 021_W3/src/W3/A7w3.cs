@@ -288,7 +288,7 @@ namespace W3
         SourcePortCandidates = context.SourcePortCandidates,
         SourcePortAlignment = context.SourcePortAlignment
       };
-      result.z7xC(context.Y7xB());
+      result.LastSourcePortPosition = context.LastSourcePortPosition;
       result.SourcePortGroup = context.SourcePortGroup;
       result.SourceGroup = context.SourceGroup;
       return result;
@@ -305,7 +305,7 @@ namespace W3
         TargetPortCandidates = context.TargetPortCandidates,
         TargetPortAlignment = context.TargetPortAlignment
       };
-      result.E78d(context.h7xz());
+      result.LastTargetPortPosition = context.LastTargetPortPosition;
       result.TargetPortGroup = context.TargetPortGroup;
       result.TargetGroup = context.TargetGroup;
       return result;
@@ -319,7 +319,7 @@ namespace W3
         SourcePortCandidates = context.SourcePortCandidates,
         SourcePortAlignment = context.SourcePortAlignment
       };
-      result.z7xC(context.Y7xB());
+      result.LastSourcePortPosition = context.LastSourcePortPosition;
       result.SourcePortGroup = context.SourcePortGroup;
       result.SourceGroup = context.SourceGroup;
       return result;
@@ -333,7 +333,7 @@ namespace W3
         TargetPortCandidates = context.TargetPortCandidates,
         TargetPortAlignment = context.TargetPortAlignment
       };
-      result.E78d(context.h7xz());
+      result.LastTargetPortPosition = context.LastTargetPortPosition;
       result.TargetPortGroup = context.TargetPortGroup;
       result.TargetGroup = context.TargetGroup;
       return result;
@@ -351,7 +351,7 @@ namespace W3
         SourcePortCandidates = context.TargetPortCandidates,
         SourcePortAlignment = context.TargetPortAlignment
       };
-      result.z7xC(context.h7xz());
+      result.LastSourcePortPosition = context.LastTargetPortPosition;
       result.SourcePortGroup = context.TargetPortGroup;
       result.SourceGroup = context.TargetGroup;
       result.g7xs(!context.Reversed);
@@ -369,7 +369,7 @@ namespace W3
         TargetPortCandidates = context.SourcePortCandidates,
         TargetPortAlignment = context.SourcePortAlignment
       };
-      result.E78d(context.Y7xB());
+      result.LastTargetPortPosition = context.LastSourcePortPosition;
       result.TargetPortGroup = context.SourcePortGroup;
       result.TargetGroup = context.SourceGroup;
       result.g7xs(!context.Reversed);
@@ -396,19 +396,19 @@ namespace W3
         LayoutPortCandidate sourceCandidate = SelectedSourcePortCandidate;
         EdgePortCandidates candidates = SourcePortCandidates;
         var alignment = SourcePortAlignment;
-        int sourceValue = Y7xB();
+        int sourceValue = LastSourcePortPosition;
         var portGroup = SourcePortGroup;
         var group = SourceGroup;
         SelectedSourcePortCandidate = SelectedTargetPortCandidate;
         SourcePortCandidates = TargetPortCandidates;
         SourcePortAlignment = TargetPortAlignment;
-        z7xC(h7xz());
+        LastSourcePortPosition = LastTargetPortPosition;
         SourcePortGroup = TargetPortGroup;
         SourceGroup = TargetGroup;
         SelectedTargetPortCandidate = sourceCandidate;
         TargetPortCandidates = candidates;
         TargetPortAlignment = alignment;
-        E78d(sourceValue);
+        LastTargetPortPosition = sourceValue;
         TargetPortGroup = portGroup;
         TargetGroup = group;
       }

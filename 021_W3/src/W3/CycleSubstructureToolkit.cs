@@ -251,14 +251,14 @@ namespace W3
                 foreach (Edge cyclicEdge in currentArrant)
                 {
                     Node nextNode = cyclicEdge.Opposite(currentNode);
-                    adapter.g2P2(cyclicEdge);
+                    adapter.MarkOriginal(cyclicEdge);
                     if (connection != null)
                     {
                         adapter.AddEdgeToFace(cyclicEdge, nextNode, edgeTransformer.GetFace(connection));
                     }
                     else
                     {
-                        adapter.h2O5(cyclicEdge);
+                        adapter.CreateReverseEdge(cyclicEdge);
                     }
                     // Edges that point against the walk are reversed, so every side's direction is
                     // set in walking order.

@@ -95,14 +95,14 @@ namespace W3
 			startTime = tYZ.wYB();
 			// The graph's abort controller is read once and is consulted before every optional
 			// phase.
-			abortController = layoutData.H20e().Context.LayoutAbortController;
+			abortController = layoutData.GetGraph().Context.LayoutAbortController;
 			timer.F11();
 			SetConstructionTime(0);
 			SetPreprocessingTime(0);
 			SetSolvingTime(0);
 			SetImprovementTime(0);
 			LayoutCandidate best = ComputeCandidate(null);
-			if (H2si() && CanContinue(layoutData.H20e()))
+			if (H2si() && CanContinue(layoutData.GetGraph()))
 			{
 				// A fixed seed makes the restarts give the same result on every run for the same
 				// input.
@@ -120,7 +120,7 @@ namespace W3
 					}
 				}
 			}
-			foreach (Node node in layoutData.H20e().Nodes)
+			foreach (Node node in layoutData.GetGraph().Nodes)
 			{
 				locations[node] = best.GetLocation(node);
 			}
@@ -165,7 +165,7 @@ namespace W3
 			}
 			// When the budget is exhausted, z2Ck replaces the configured solver so that
 			// coordinates still get assigned.
-			if (CanContinue(layoutData.H20e()))
+			if (CanContinue(layoutData.GetGraph()))
 			{
 				solver.vNiU(layoutData, horizontal, vertical);
 			}
@@ -176,7 +176,7 @@ namespace W3
 			SetSolvingTime(P2s9() + (int)timer.f1l());
 			timer.F11();
 			// Mode 3 turns improvement off.
-			if (y2sr() != 3 && CanContinue(layoutData.H20e()))
+			if (y2sr() != 3 && CanContinue(layoutData.GetGraph()))
 			{
 				c2B3 improver = new c2B3();
 				if (C2sl() == long.MaxValue)
@@ -196,7 +196,7 @@ namespace W3
 			}
 			// The candidate copies coordinates first, because r26y drops the node-to-segment map
 			// it reads from.
-			LayoutCandidate candidate = new LayoutCandidate(horizontal, vertical, layoutData.H20e());
+			LayoutCandidate candidate = new LayoutCandidate(horizontal, vertical, layoutData.GetGraph());
 			vertical.r26y();
 			horizontal.r26y();
 			return candidate;

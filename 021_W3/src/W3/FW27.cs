@@ -64,12 +64,12 @@ namespace W3
             foreach (Node grnode in list)
             {
                 YList<Node> nodesToKeepAwake = decompositionStuff.QWdn(grnode, iGraphGrouping);
-                hiderStuff.bXAp(nodesToKeepAwake, true);
+                hiderStuff.UnhideNodes(nodesToKeepAwake, true);
 
                 YList<Node> nodesToHideEdgesOf = decompositionStuff.cWdU(grnode);
                 if (nodesToHideEdgesOf != null)
                 {
-                    hiderStuff.bXAp(nodesToHideEdgesOf, true);
+                    hiderStuff.UnhideNodes(nodesToHideEdgesOf, true);
                     if (nodesToHideEdgesOf.Count == 2)
                     {
                         //if we only keep two nodes awake for the embeddings and they're both connected

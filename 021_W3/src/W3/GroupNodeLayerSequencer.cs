@@ -277,8 +277,8 @@ namespace W3
                 {
                     // Missing edge contexts fall back to zero for the port values taken over from
                     // the helper edges.
-                    replacement.EdgeContext.z7xC(sourceContext?.Y7xB() ?? 0);
-                    replacement.EdgeContext.E78d(targetContext?.h7xz() ?? 0);
+                    replacement.EdgeContext.LastSourcePortPosition = sourceContext?.LastSourcePortPosition ?? 0;
+                    replacement.EdgeContext.LastTargetPortPosition = targetContext?.LastTargetPortPosition ?? 0;
                 }
 
                 // The helper edge of the replacement is removed after its port values have been
@@ -361,7 +361,7 @@ namespace W3
                 HierarchicalLayoutEdgeContext helperContext = layoutContext.GetEdgeContext(helperEdge);
                 // Every grouped edge gets the port value the helper edge received during
                 // sequencing, so the bundled edges share one port; zero is used without a context.
-                int portValue = (IsTargetGroup() ? helperContext?.h7xz() : helperContext?.Y7xB()) ?? 0;
+                int portValue = (IsTargetGroup() ? helperContext?.LastTargetPortPosition : helperContext?.LastSourcePortPosition) ?? 0;
                 foreach (Edge edge in edges)
                 {
                     HierarchicalLayoutEdgeContext edgeContext = layoutContext.GetEdgeContext(edge);
@@ -369,11 +369,11 @@ namespace W3
                     {
                         if (edge.Source == node)
                         {
-                            edgeContext.z7xC(portValue);
+                            edgeContext.LastSourcePortPosition = portValue;
                         }
                         else
                         {
-                            edgeContext.E78d(portValue);
+                            edgeContext.LastTargetPortPosition = portValue;
                         }
                     }
                 }

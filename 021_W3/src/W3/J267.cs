@@ -55,7 +55,7 @@ namespace W3
 		/// </summary>
 		public void r26y()
 		{
-			layoutData.H20e().DisposeDataMap<B2Ba>(segmentOfNode);
+			layoutData.GetGraph().DisposeDataMap<B2Ba>(segmentOfNode);
 			SetStructureGraph(null);
 			segments = null;
 			segmentsById = null;
@@ -173,7 +173,7 @@ namespace W3
 
 		private void CreateSegments(int dimension, OrthogonalRepresentation data)
 		{
-			LayoutGraph graph = data.H20e();
+			LayoutGraph graph = data.GetGraph();
 			y2qw forward;
 			y2qw backward;
 			short orientation;
@@ -247,7 +247,7 @@ namespace W3
 
 		private void CreateDistanceConstraints(int dimension, OrthogonalRepresentation data)
 		{
-			LayoutGraph graph = data.H20e();
+			LayoutGraph graph = data.GetGraph();
 			y2qw forward;
 			y2qw backward;
 			// All old constraints are cleared first, so calling this again rebuilds them instead
@@ -277,13 +277,13 @@ namespace W3
 				{
 					B2Ba first = null;
 					B2Ba second = null;
-					if (data.d2ft(edge).N2qb(forward))
+					if (data.GetFirstDirection(edge).N2qb(forward))
 					{
 						first = W26N(edge.Source);
 						second = W26N(edge.Target);
 					}
 					// If an edge matches both directions, the backward orientation wins.
-					if (data.d2ft(edge).N2qb(backward))
+					if (data.GetFirstDirection(edge).N2qb(backward))
 					{
 						first = W26N(edge.Target);
 						second = W26N(edge.Source);
@@ -378,7 +378,7 @@ namespace W3
 			// chain edge per direction.
 			foreach (Edge edge in node.OutEdges)
 			{
-				if (data.d2ft(edge).N2qb(direction))
+				if (data.GetFirstDirection(edge).N2qb(direction))
 				{
 					return edge;
 				}

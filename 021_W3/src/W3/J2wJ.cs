@@ -458,7 +458,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         // type.
         foreach (Edge item in graph.Collect_All_Edges())
         {
-            Edge edge = p28S.h2O5(item);
+            Edge edge = p28S.CreateReverseEdge(item);
             int i = info.y2Tt(item);
             info.i2Tq(edge, F2Tn.t2Tp(i));
         }

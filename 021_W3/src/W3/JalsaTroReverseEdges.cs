@@ -135,7 +135,7 @@ namespace W3
 				{
 					return b;
 				}
-				return data.h2O5(a);
+				return data.CreateReverseEdge(a);
 			}
 			return null;
 		}

@@ -70,15 +70,15 @@ namespace W3
 		public static int p26k(OrthogonalRepresentation data, J267 horizontal, J267 vertical)
 		{
 			int total = 0;
-			foreach (Edge edge in data.H20e().Edges)
+			foreach (Edge edge in data.GetGraph().Edges)
 			{
-				if (data.d2ft(edge).N2qb(y2qw.R2q4))
+				if (data.GetFirstDirection(edge).N2qb(y2qw.R2q4))
 				{
 					B2Ba source = horizontal.W26N(edge.Source);
 					B2Ba target = horizontal.W26N(edge.Target);
 					total += target.a2CE() - source.a2CE();
 				}
-				if (data.d2ft(edge).N2qb(y2qw.K2qz))
+				if (data.GetFirstDirection(edge).N2qb(y2qw.K2qz))
 				{
 					B2Ba source = vertical.W26N(edge.Source);
 					B2Ba target = vertical.W26N(edge.Target);

@@ -68,7 +68,7 @@ namespace W3
                 MaximumNodeSize = 30
             }
             .AssignLayers(graph, context);
-            hider.bXAp(scopeNodes, true);
+            hider.UnhideNodes(scopeNodes, true);
             IMapper<Edge, double?> edgeOrientations = graph.Context.GetItemData<double?>(PartialLayout.EdgeOrientationDataKey);
             RestoreTokenCore reversals = new RestoreTokenCore();
             using (IEnumerator<Edge> enumerator = graph.Edges.GetEnumerator())

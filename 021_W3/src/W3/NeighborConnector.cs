@@ -195,7 +195,7 @@ namespace W3
 					connectorMarks[edge4] = true;
 					yList.Add(edge4);
 					edgeData.i2Tq(edge4, 0);
-					graphData.g2P2(edge4);
+					graphData.MarkOriginal(edge4);
 					Edge reverseEdge = graphData.GetReverse(edge3);
 					graphData.w289(obj2, edge4, edge2, reverseEdge);
 				}

@@ -973,7 +973,7 @@ namespace W3
 				else if (CanConnect(previous, chain, representation, excludedNodes))
 				{
 					Edge newEdge=CreateConnectingEdge(previous, chain, representation);
-					embedding.g2P2(newEdge);
+					embedding.MarkOriginal(newEdge);
 					result.Add(newEdge);
 				}
 				previous=chain;
@@ -983,7 +983,7 @@ namespace W3
 			if (CanConnect(previous, first, representation, excludedNodes))
 			{
 				Edge closingEdge=CreateConnectingEdge(previous, first, representation);
-				embedding.g2P2(closingEdge);
+				embedding.MarkOriginal(closingEdge);
 				result.Add(closingEdge);
 			}
 			return result;

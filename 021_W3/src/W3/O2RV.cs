@@ -18,7 +18,7 @@ namespace W3
 			cursor.ToLast();
 			while (cursor.Ok)
 			{
-				planarInformation.h2O5(cursor.Current);
+				planarInformation.CreateReverseEdge(cursor.Current);
 				cursor.Previous();
 			}
 			planarInformation.CalculateFaces();

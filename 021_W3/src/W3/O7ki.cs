@@ -173,13 +173,13 @@ namespace W3
                         YList<Node>? outDummies = component.GetOutgoingNodes();
                         if (outDummies != null && outDummies.Count != 0)
                         {
-                            hider.bXAp(outDummies, true);
+                            hider.UnhideNodes(outDummies, true);
                         }
 
                         YList<Node>? inDummies = component.GetIncomingNodes();
                         if (inDummies != null && inDummies.Count != 0)
                         {
-                            hider.bXAp(inDummies, true);
+                            hider.UnhideNodes(inDummies, true);
                         }
 
                         // RouteOuterEdges installs and then removes its own router descriptor map

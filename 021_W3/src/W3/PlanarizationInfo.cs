@@ -151,7 +151,7 @@ namespace W3
             mXNt.QXNq<Edge>(cursor);
           stop = cursor.Current;
         }
-        Edge reverse = this.h2O5(edge);
+        Edge reverse = this.CreateReverseEdge(edge);
         Face[] result = new Face[2];
         Face firstFace = new Face();
         Face secondFace = new Face();
@@ -265,7 +265,7 @@ namespace W3
           // The reverse edge alone bounds a new face. The forward edge is spliced into the
           // neighbor's face, or gets its own new face when there is no neighbor.
           Face newFace = new Face();
-          Edge reverse = this.h2O5(edge);
+          Edge reverse = this.CreateReverseEdge(edge);
           newFace.Append(reverse);
           this.faces.Add(newFace);
           this.GetEdgeInfo(reverse).Y5fn(newFace);
@@ -307,7 +307,7 @@ namespace W3
         ICursor<Edge> stopCursor = null;
         Node source = edge.Source;
         Node target = edge.Target;
-        Edge reverse = this.h2O5(edge);
+        Edge reverse = this.CreateReverseEdge(edge);
         if (start == null)
         {
           // A source of degree 2 has only this edge and its reverse, so the new face starts out as
@@ -567,7 +567,7 @@ namespace W3
       /// </summary>
       public void AddEdgeToFace(Edge edge, Node node, Face face)
       {
-        Edge reverse = this.h2O5(edge);
+        Edge reverse = this.CreateReverseEdge(edge);
         if (edge.Target.Equals((object) node))
           face.InsertPair(edge, reverse);
         else
@@ -746,7 +746,7 @@ namespace W3
         }
         else
           merged = this.graph.CreateEdge(inEdge.Source, outEdge.Target, null, RelativePosition.After, null, RelativePosition.After);
-        Edge mergedReverse = this.h2O5(merged);
+        Edge mergedReverse = this.CreateReverseEdge(merged);
         // The merged reverse direction must run exactly between the endpoints of the two reverse
         // segments. Otherwise the face structure cannot be rewritten and the method throws.
         if (reverseIn.Source != mergedReverse.Source || reverseOut.Target != mergedReverse.Target)

@@ -184,8 +184,8 @@ namespace W3
 					// The lookup uses indices of the original graph's edges against arrays indexed
 					// by the expanded graph. This relies on CopyEdge creating the copies in the
 					// same order as the original edges.
-					edgeContext.z7xC(GetSourceOrientationId(original));
-					edgeContext.E78d(GetTargetOrientationId(original));
+					edgeContext.LastSourcePortPosition = GetSourceOrientationId(original);
+					edgeContext.LastTargetPortPosition = GetTargetOrientationId(original);
 				}
 			}
 		}

@@ -14,7 +14,7 @@ namespace W3
 		/// <summary>
 		/// Copy constructor.
 		/// </summary>
-		internal PortAwareEdgeContext(Edge edge, HierarchicalLayoutEdgeContext context):this(context.EdgeDescriptor,context.Thickness,context.SourcePortGroup,context.TargetPortGroup,context.SourcePortAlignment,context.TargetPortAlignment,context.Y7xB(),context.h7xz(),context.CrossingCost,context.CriticalEdgePriority,edge,false)
+		internal PortAwareEdgeContext(Edge edge, HierarchicalLayoutEdgeContext context):this(context.EdgeDescriptor,context.Thickness,context.SourcePortGroup,context.TargetPortGroup,context.SourcePortAlignment,context.TargetPortAlignment,context.LastSourcePortPosition,context.LastTargetPortPosition,context.CrossingCost,context.CriticalEdgePriority,edge,false)
 		{
 			// Reversed is copied directly instead of going through ANj4, so the ports taken from
 			// the given context are not swapped a second time.
@@ -46,8 +46,8 @@ namespace W3
 			CriticalEdgePriority = criticalEdgePriority;
 			SourcePortAlignment = sourcePortAlignment;
 			TargetPortAlignment = targetPortAlignment;
-			z7xC(sourcePortIndex);
-			E78d(targetPortIndex);
+			LastSourcePortPosition = sourcePortIndex;
+			LastTargetPortPosition = targetPortIndex;
 			this.needsNonNaturalPortAssignment = needsNonNaturalPortAssignment;
 		}
 
@@ -82,8 +82,8 @@ namespace W3
 			CriticalEdgePriority = criticalEdgePriority;
 			SourcePortAlignment = sourcePortAlignment;
 			TargetPortAlignment = targetPortAlignment;
-			z7xC(sourcePortIndex);
-			E78d(targetPortIndex);
+			LastSourcePortPosition = sourcePortIndex;
+			LastTargetPortPosition = targetPortIndex;
 			SourcePortCandidates = sourcePortCandidates;
 			TargetPortCandidates = targetPortCandidates;
 			SelectedSourcePortCandidate = selectedSourcePortCandidate;
@@ -191,7 +191,7 @@ namespace W3
 			LayoutPortCandidate selectedSourcePortCandidate = SelectedSourcePortCandidate;
 			EdgePortCandidates sourcePortCandidates = SourcePortCandidates;
 			object sourcePortAlignment = SourcePortAlignment;
-			int port = Y7xB();
+			int port = LastSourcePortPosition;
 			object sourcePortGroup = SourcePortGroup;
 			object sourceGroup = SourceGroup;
 
@@ -200,13 +200,13 @@ namespace W3
 			SelectedSourcePortCandidate = SelectedTargetPortCandidate;
 			SourcePortCandidates = TargetPortCandidates;
 			SourcePortAlignment = TargetPortAlignment;
-			z7xC(h7xz());
+			LastSourcePortPosition = LastTargetPortPosition;
 			SourcePortGroup = TargetPortGroup;
 
 			SelectedTargetPortCandidate = selectedSourcePortCandidate;
 			TargetPortCandidates = sourcePortCandidates;
 			TargetPortAlignment = sourcePortAlignment;
-			E78d(port);
+			LastTargetPortPosition = port;
 			TargetPortGroup=sourcePortGroup;
 
 			//switch groups

@@ -90,11 +90,11 @@ namespace W3
 					bool isSource = edge.Source == node;
 					// Any nonzero port type code at the node means the edge is fixed and the whole
 					// node is skipped in AssignPorts.
-					if ((isSource && edgeContext.Y7xB() != 0) || (!isSource && edgeContext.h7xz() != 0))
+					if ((isSource && edgeContext.LastSourcePortPosition != 0) || (!isSource && edgeContext.LastTargetPortPosition != 0))
 					{
 						return true;
 					}
-					if (edge.SelfLoop && edgeContext.h7xz() != 0)
+					if (edge.SelfLoop && edgeContext.LastTargetPortPosition != 0)
 					{
 						return true;
 					}

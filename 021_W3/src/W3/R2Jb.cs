@@ -88,7 +88,7 @@ C2Mu.DisposeDataMap<Edge>(predecessorEdges);C2Mu.DisposeDataMap<Edge>(successorE
 layoutData.CalculateFaces();layoutData.SetOuterFace(layoutData.GetFace(Y2Mx));if(j2Jp()){z2Jt(ranks);}S2MR=true;}
 protected override void lNS2(){
 // The direction of each copy is stored reversed (1 becomes 2, 2 becomes 1), while 0 stays 0.
-foreach(Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(C2Mu.Edges)){Edge copy=I2Ml.h2O5(edge);switch(edgeDirections.y2Tt(edge)){
+foreach(Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(C2Mu.Edges)){Edge copy=I2Ml.CreateReverseEdge(edge);switch(edgeDirections.y2Tt(edge)){
 case 1:edgeDirections.i2Tq(copy,2);break;case 2:edgeDirections.i2Tq(copy,1);break;case 0:edgeDirections.i2Tq(copy,0);break;}}}
 /// <summary>
 /// Builds, for each node, the edge order predecessor, leading, successor, trailing, and picks its
@@ -165,7 +165,7 @@ previous=order.First;
 // A link is added only where a node has no predecessor edge and one of the two ends would
 // otherwise be a source or sink too early.
 foreach(Node node in order.Skip(1)){if(predecessorEdges[node]==null){if(noOutgoing[previous.Index]||noIncoming[node.Index]){
-Edge connection=C2Mu.CreateEdge(previous,node,null,RelativePosition.After,null,RelativePosition.After);I2Ml.g2P2(connection);predecessorEdges[node]=connection;successorEdges[previous]=connection;
+Edge connection=C2Mu.CreateEdge(previous,node,null,RelativePosition.After,null,RelativePosition.After);I2Ml.MarkOriginal(connection);predecessorEdges[node]=connection;successorEdges[previous]=connection;
 // Every added link points upward (direction 1) and is kept so callers can find it later.
 edgeDirections.i2Tq(connection,1);addedEdges.Add(connection);}}previous=node;}}
 public void z2Jt(int[]ranks){int nodeCount=C2Mu.Nodes.Count;

@@ -138,7 +138,7 @@ namespace W3
 				}
 				else
 				{
-					this.dNiK().g2P2(this.edgeMap[edge]);
+					this.dNiK().MarkOriginal(this.edgeMap[edge]);
 				}
 				Edge reverse = this.originalEmbedding.GetReverse(edge);
 				this.dNiK().SetReverse(this.edgeMap[edge], this.edgeMap[reverse]);
@@ -193,7 +193,7 @@ namespace W3
 				}
 			}
 			// Second pass over the faces: for every face flagged as a star face, each edge's
-			// reverse is marked with MarkAsTemporary and the edge itself passed to g2P2.
+			// reverse is marked with MarkAsTemporary and the edge itself passed to MarkOriginal.
 			foreach (Face face in this.dNiK().GetFaces())
 			{
 				bool isNotStar = !starFlags[face];
@@ -202,7 +202,7 @@ namespace W3
 					foreach (Edge edge in face.GetEdges())
 					{
 						this.dNiK().MarkAsTemporary(this.dNiK().GetReverse(edge));
-						this.dNiK().g2P2(edge);
+						this.dNiK().MarkOriginal(edge);
 					}
 				}
 			}

@@ -128,7 +128,7 @@ internal class V2jg
     public void x2jN(OrthogonalRepresentation value)
     {
       this.context = value;
-      this.graph = value.H20e();
+      this.graph = value.GetGraph();
     }
     [SpecialName]
     public void x2jm(F2Tn value)
@@ -140,7 +140,7 @@ internal class V2jg
       // Labelled edges that fail R2f1 are passed to E20W before any grouping.
       foreach (Edge edge in this.graph.Collect_All_Edges())
       {
-        if (!this.context.R2f1(edge) && this.context.Q2fj(edge) != null)
+        if (!this.context.R2f1(edge) && this.context.GetShape(edge) != null)
           this.context.E20W(edge);
       }
       foreach (Node node in this.graph.Nodes)
@@ -166,7 +166,7 @@ internal class V2jg
             {
               foreach (Edge outEdge in node.OutEdges)
               {
-                if (this.context.Q2fj(outEdge) != null)
+                if (this.context.GetShape(outEdge) != null)
                 {
                   if (startEdge == null)
                     startEdge = outEdge;
@@ -239,10 +239,10 @@ internal class V2jg
       while (cursor.Current != first)
       {
         Edge current = cursor.Current;
-        string label = this.context.Q2fj(current);
+        string label = this.context.GetShape(current);
         if (label != null)
         {
-          if (!this.context.Q2fj(groupStart).Equals(label))
+          if (!this.context.GetShape(groupStart).Equals(label))
           {
             if (lastLabelled != groupStart)
               boundaries.Add(lastLabelled);
@@ -277,8 +277,8 @@ internal class V2jg
 
     private int CountSteps(Edge from, Edge to, Edge startEdge)
     {
-      y2qw fromSide = this.context.d2ft(from);
-      y2qw toSide = this.context.d2ft(to);
+      y2qw fromSide = this.context.GetFirstDirection(from);
+      y2qw toSide = this.context.GetFirstDirection(to);
       int steps = -1;
       while (fromSide != toSide)
       {

@@ -1310,7 +1310,7 @@ namespace W3
                     Edge edge = entry.Dummy.YX3r;
                     if (edge.Source == entry.Root)
                     {
-                        routingData.g2P2(edge);
+                        routingData.MarkOriginal(edge);
                     }
 
                     // which orientation is the replaced subtree currently on?

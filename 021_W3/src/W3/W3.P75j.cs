@@ -103,7 +103,7 @@ namespace W3 {
         // representative's direction applies to all of them, and the port slot it received during
         // sequencing is copied onto each restored edge.
         bool incoming = representative.InDegree > 0;
-        int portSlot = incoming ? edgeContext.Y7xB() : edgeContext.h7xz();
+        int portSlot = incoming ? edgeContext.LastSourcePortPosition : edgeContext.LastTargetPortPosition;
         foreach (Node node in nodes) {
           if (node != representative) {
             // Nodes are unhidden before their edge context is read, because the edge has to be
@@ -115,9 +115,9 @@ namespace W3 {
             order.InsertAfter(node, representativeCell);
             HierarchicalLayoutEdgeContext nodeEdgeContext = context.GetEdgeContext(node.Edges.First);
             if (incoming) {
-              nodeEdgeContext.z7xC(portSlot);
+              nodeEdgeContext.LastSourcePortPosition = portSlot;
             } else {
-              nodeEdgeContext.E78d(portSlot);
+              nodeEdgeContext.LastTargetPortPosition = portSlot;
             }
           }
         }

@@ -49,7 +49,7 @@ namespace W3
 		public void vNiU(OrthogonalRepresentation layoutGraph, J267 horizontalGraph, J267 verticalGraph)
 		{
 			startTime = tYZ.wYB();
-			abortController = layoutGraph.H20e().Context.LayoutAbortController;
+			abortController = layoutGraph.GetGraph().Context.LayoutAbortController;
 			K269 counter = new K269(horizontalGraph, verticalGraph);
 			counter.E26h(layoutGraph);
 			// Starts at Int32.MaxValue so that the first count always counts as an improvement.
@@ -60,7 +60,7 @@ namespace W3
 			bool improved = true;
 			// Stops as soon as one pass does not lower the count below the count of the pass
 			// before it, or when the run is aborted or out of time.
-			while (improved && ShouldContinue(layoutGraph.H20e())) {
+			while (improved && ShouldContinue(layoutGraph.GetGraph())) {
 				improved = false;
 				switch (current) {
 				case 0:

@@ -21,7 +21,7 @@ namespace W3
 		
 		public void R2BJ()
 		{
-			foreach (Face component in layoutGraph.V2fg()) {
+			foreach (Face component in layoutGraph.Faces()) {
 				OptimizeChain(CreateChain(component));
 			}
 		}
@@ -50,11 +50,11 @@ namespace W3
 			YList<Corner> chain = new YList<Corner>();
 			foreach (Edge edge in component.GetEdges()) {
 				// Edges of kind 2 add no segment to the chain.
-				if ((layoutGraph.o2fD(edge) == 2)) {
+				if ((layoutGraph.GetAngle(edge) == 2)) {
 					continue;
 				}
 				J267 sourceGraph, targetGraph;
-				if (layoutGraph.d2ft(edge) == y2qw.H2qC || layoutGraph.d2ft(edge) == y2qw.K2qz) {
+				if (layoutGraph.GetFirstDirection(edge) == y2qw.H2qC || layoutGraph.GetFirstDirection(edge) == y2qw.K2qz) {
 					sourceGraph = verticalGraph;
 					targetGraph = horizontalGraph;
 				} else {
@@ -66,22 +66,22 @@ namespace W3
 				r2be target = new r2be(bound);
 				r2be start = new r2be(sourceGraph.W26N(source));
 				Corner segment;
-				int kind = layoutGraph.o2fD(edge);
+				int kind = layoutGraph.GetAngle(edge);
 				switch (kind) {
 				case 1:
-					segment = new Corner(start, target, 0, layoutGraph.d2ft(edge), 2);
+					segment = new Corner(start, target, 0, layoutGraph.GetFirstDirection(edge), 2);
 					chain.Add(segment);
 					break;
 				case 3:
-					segment = new Corner(start, target, 1, layoutGraph.d2ft(edge), 2);
+					segment = new Corner(start, target, 1, layoutGraph.GetFirstDirection(edge), 2);
 					chain.Add(segment);
 					break;
 				// Kind 4 adds two segments: the reverse segment first, then the forward one.
 				case 4:
-					y2qw opposite = layoutGraph.d2ft(edge).s2qV();
+					y2qw opposite = layoutGraph.GetFirstDirection(edge).s2qV();
 					segment = new Corner(target, start, 1, opposite, 2);
 					chain.Add(segment);
-					segment = new Corner(start, target, 1, layoutGraph.d2ft(edge), 2);
+					segment = new Corner(start, target, 1, layoutGraph.GetFirstDirection(edge), 2);
 					chain.Add(segment);
 					break;
 				}

@@ -845,7 +845,7 @@ namespace W3 {
                 if (yList.Count == 0) {
                     return;
                 }
-                owner.hider.bXAp(yList, true);
+                owner.hider.UnhideNodes(yList, true);
                 HierarchicalLayoutLayer hLayer = isNextStep ? LowerOpenLayerCandidate : HigherOpenLayerCandidate;
                 foreach (Node current in yList) {
                     // hLayer is non-null here because Tg4b filled any missing candidate with a
@@ -876,7 +876,7 @@ namespace W3 {
                 if (yList.Count == 0) {
                     return;
                 }
-                owner.hider.bXAp(yList, true);
+                owner.hider.UnhideNodes(yList, true);
                 HierarchicalLayoutLayer current = layers[NodeContext.Layer];
                 foreach (Node current2 in yList) { 
                     current.Add(current2);

@@ -141,29 +141,29 @@ namespace W3
           foreach (var inEdge in dummy.InEdges)
           {
             var sourceLoopInfo = layoutContext.GetEdgeContext(inEdge);
-            var flippedWeight = sourceLoopInfo?.Y7xB() ?? 0;
+            var flippedWeight = sourceLoopInfo?.LastSourcePortPosition ?? 0;
             // A helper edge that touches the loop's source updates one weight of the loop; a
             // helper edge at the other end updates the other weight.
             if (inEdge.Source == loop.Source)
             {
-              loopInfo.z7xC(flippedWeight);
+              loopInfo.LastSourcePortPosition = flippedWeight;
             }
             else
             {
-              loopInfo.E78d(flippedWeight);
+              loopInfo.LastTargetPortPosition = flippedWeight;
             }
           }
           foreach (var outEdge in dummy.OutEdges)
           {
             var targetLoopInfo = layoutContext.GetEdgeContext(outEdge);
-            var flippedWeight = targetLoopInfo?.h7xz() ?? 0;
+            var flippedWeight = targetLoopInfo?.LastTargetPortPosition ?? 0;
             if (outEdge.Target == loop.Source)
             {
-              loopInfo.z7xC(flippedWeight);
+              loopInfo.LastSourcePortPosition = flippedWeight;
             }
             else
             {
-              loopInfo.E78d(flippedWeight);
+              loopInfo.LastTargetPortPosition = flippedWeight;
             }
           }
         }

@@ -136,7 +136,7 @@ namespace W3
                 while (substructure.Count != 0)
                 {
                     var currentChunk = TakeChunk(substructure, columns);
-                    hider.bXAp(currentChunk, true);
+                    hider.UnhideNodes(currentChunk, true);
 
                     //calculate the radius of the current chunk
                     ymin = agS5.SgSA(graph, currentChunk);

@@ -126,7 +126,7 @@ namespace W3
 				}
 				// Unhiding only this tree's nodes lets CollectSubstructure walk every reachable
 				// node, which is then exactly this tree plus its root.
-				hider.bXAp(nodes, true);
+				hider.UnhideNodes(nodes, true);
 				TreeSubstructure tree = CollectSubstructure(root);
 				substructures.Add(tree);
 				hider.HideAll();
@@ -276,7 +276,7 @@ namespace W3
 					ILinkedItemEnumerable<Edge> outerEdges = embedding.GetOuterFace().GetEdges();
 					outerEdge = outerEdges.FirstOrDefault(filter.IsNotAdjacent) ?? outerEdges.First;
 				}
-				p2cM().bXAp(tree.Nodes, true);
+				p2cM().UnhideNodes(tree.Nodes, true);
 				InsertSubstructure(graph, tree, referenceEdge, direction, flags[0]);
 				if (filter.DummyNode != null) {
 					graph.Remove(filter.DummyNode);
@@ -352,8 +352,8 @@ namespace W3
 				p2cM().Unhide(firstEdge.Target, false);
 			}
 			p2cM().Unhide(firstEdge);
-			embedding.g2P2(firstEdge);
-			embedding.h2O5(firstEdge);
+			embedding.MarkOriginal(firstEdge);
+			embedding.CreateReverseEdge(firstEdge);
 			embedding.CalculateFaces();
 			embedding.SetOuterFace(embedding.GetFace(firstEdge));
 			p2cM().UnhideAll();
@@ -408,7 +408,7 @@ namespace W3
 					foreach (Edge childEdge in children) {
 						Node child = childEdge.Opposite(node);
 						if (childEdge != firstEdge) {
-							embedding.g2P2(childEdge);
+							embedding.MarkOriginal(childEdge);
 							embedding.AddEdgeToFace(childEdge, child, embedding.GetOuterFace());
 						}
 						// Consecutive children on the same level are paired across parent
@@ -591,7 +591,7 @@ namespace W3
 							}
 						}
 						levels[child] = childLevel;
-						embedding.g2P2(childEdge);
+						embedding.MarkOriginal(childEdge);
 						embedding.AddEdgeToFace(childEdge, child, face);
 						if (previous != null && levels[previous] == childLevel) {
 							ConnectSiblings(previous, child, levels, direction);
@@ -618,7 +618,7 @@ namespace W3
 			embedding.W28K(bendNode);
 			tree.BendNodes.Add(bendNode);
 			Edge edge = graph.CreateEdge(node, bendNode);
-			embedding.g2P2(edge);
+			embedding.MarkOriginal(edge);
 			embedding.AddEdgeToFace(edge, bendNode, refEdge == null ? representation.GetOuterFace() : representation.GetFace(refEdge));
 			if (refEdge != null && node == tree.Root) {
 				r2cj(node, edge, refEdge, false);
@@ -641,8 +641,8 @@ namespace W3
 			// Connectors link neighbouring siblings along the direction of the drawing. Their
 			// segment minimums are 0, so they add no spacing, and Dispose removes them all.
 			Edge connector = embedding.GetGraph().CreateEdge(first, second);
-			embedding.g2P2(connector);
-			Edge reverse = embedding.h2O5(connector);
+			embedding.MarkOriginal(connector);
+			Edge reverse = embedding.CreateReverseEdge(connector);
 			Edge firstParent = FindParentEdge(first, levels);
 			r2cj(first, connector, firstParent, false);
 			Edge secondParent = FindParentEdge(second, levels);

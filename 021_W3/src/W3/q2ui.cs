@@ -112,7 +112,7 @@ namespace W3 {
                     dNiK().MarkAsTemporary(edgeCopies[edge]);
                     }
                 else {
-                    dNiK().g2P2(edgeCopies[edge]);
+                    dNiK().MarkOriginal(edgeCopies[edge]);
                     }
                 Edge reverse = originalPlanarization.GetReverse(edge);
                 // Reversal pairing is copied from the original planarization so each edge copy and
@@ -146,7 +146,7 @@ namespace W3 {
                 if(isExpandedFace[face]) {
                     foreach(Edge edge in face.GetEdges()) {
                         dNiK().MarkAsTemporary(dNiK().GetReverse(edge));
-                        dNiK().g2P2(edge);
+                        dNiK().MarkOriginal(edge);
                         }
                     }
                 }

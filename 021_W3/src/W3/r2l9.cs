@@ -20,7 +20,7 @@ namespace W3
         public void eNiT(OrthogonalRepresentation lwg)
         {
             this.lwg = lwg;
-            this.g = lwg.H20e();
+            this.g = lwg.GetGraph();
         }
         public void ENiv(int dd)
         {
@@ -60,7 +60,7 @@ namespace W3
             {
                 if (!lwg.R2f1(e)) { lwg.E20W(e); }
             }
-            foreach (Edge dp in lwg.H20e().Edges)
+            foreach (Edge dp in lwg.GetGraph().Edges)
             {
                 lwg.P2fh(dp, 1);
                 lwg.i2fF(dp, 1d);
@@ -68,7 +68,7 @@ namespace W3
             IMapper<Face, bool> indexToBoundary = g.Context.GetData<IMapper<Face, bool>>(s2VQ.H2Vi);
             if (boundaryMode == 1)
             {
-                foreach (Face seq in lwg.V2fg())
+                foreach (Face seq in lwg.Faces())
                 {
                     if (indexToBoundary[seq])
                     {
@@ -77,9 +77,9 @@ namespace W3
                         Node[] nodes = new Node[4];
                         foreach (Edge e in seq.GetEdges())
                         {
-                            if (lwg.o2fD(e) == 1)
+                            if (lwg.GetAngle(e) == 1)
                             {
-                                nodes[lwg.d2ft(e).M2qc()] = e.Source;
+                                nodes[lwg.GetFirstDirection(e).M2qc()] = e.Source;
                             }
                         }
                         o2ky co = new o2ky(nodes[1], nodes[0], 2, 1, y2qw.R2q4);

@@ -11,7 +11,7 @@ namespace W3
     }
     public static void l2FF(LayoutGraph graph, OrthogonalRepresentation representation, IMapper<Edge, bool> fixedEdges, IMapper<Edge, string> edgeLabels)
     {
-      PlanarEmbedding embedding = representation.e20x();
+      PlanarEmbedding embedding = representation.GetPlanarInformation();
       bool hideLeaves = edgeLabels != null;
       LayoutGraphHider hider = null;
       Edge referenceEdge = null;
@@ -44,11 +44,11 @@ namespace W3
                 // goes to the first non-leaf edge instead.
                 if (nextEdge == firstEdge)
                 {
-                  representation.t2fi(firstChainEdge, representation.o2fD(firstChainEdge) + representation.o2fD(outEdge));
+                  representation.SetAngle(firstChainEdge, representation.GetAngle(firstChainEdge) + representation.GetAngle(outEdge));
                 }
                 else
                 {
-                  representation.t2fi(nextEdge, representation.o2fD(nextEdge) + representation.o2fD(outEdge));
+                  representation.SetAngle(nextEdge, representation.GetAngle(nextEdge) + representation.GetAngle(outEdge));
                 }
               }
               else if (firstChainEdge == null)
@@ -63,10 +63,10 @@ namespace W3
         {
           hider.HideNodes(leaves);
           representation.B2fN();
-          representation.j20O(representation.f2fX(referenceEdge));
+          representation.j20O(representation.GetFace(referenceEdge));
         }
       }
-      foreach (Face face in representation.V2fg())
+      foreach (Face face in representation.Faces())
       {
         Edge startEdge = null;
         ILinkedItemEnumerable<Edge> faceEdges = face.GetEdges();
@@ -114,15 +114,15 @@ namespace W3
           }
           mXNt.SXNh<Edge>(cursor);
           Edge previousEdge = cursor.Current;
-          chainFace = representation.f2fX(representation.V2fW(previousEdge));
+          chainFace = representation.GetFace(representation.GetReverseEdge(previousEdge));
           mXNt.QXNq<Edge>(cursor);
           for (int i = 0; i < edgeCount; i++)
           {
             Edge current = cursor.Current;
             int degree = current.Source.Degree;
-            Face oppositeFace = representation.f2fX(representation.V2fW(current));
+            Face oppositeFace = representation.GetFace(representation.GetReverseEdge(current));
             bool isFixed = IsFixed(current, fixedEdges);
-            int angleDelta = representation.o2fD(current) - 2;
+            int angleDelta = representation.GetAngle(current) - 2;
             bool isSharp = angleDelta < -1 || angleDelta > 1;
             // The non-short-circuit | evaluates both sides, but the result is the same as ||: a
             // different opposite face, a fixed edge or a sharp angle each end the current chain.
@@ -174,10 +174,10 @@ namespace W3
           Edge lastOutEdge = node.lX39;
           // A degree-4 node whose first and last out-edges lie in the same face gets right angles
           // on both.
-          if (representation.f2fX(firstOutEdge) == representation.f2fX(lastOutEdge))
+          if (representation.GetFace(firstOutEdge) == representation.GetFace(lastOutEdge))
           {
-            representation.t2fi(firstOutEdge, 2);
-            representation.t2fi(lastOutEdge, 2);
+            representation.SetAngle(firstOutEdge, 2);
+            representation.SetAngle(lastOutEdge, 2);
           }
         }
       }
@@ -202,20 +202,20 @@ namespace W3
           ListCell<Edge> insertionCell = FindInsertionCell(representation, outEdges);
           outEdges.InsertBefore(leafEdge, insertionCell);
           Edge neighborEdge = insertionCell.Info;
-          int angle = representation.o2fD(neighborEdge);
+          int angle = representation.GetAngle(neighborEdge);
           // A neighbour with angle 1 has nothing to give up: the leaf gets angle 0 and is given
           // the paired ">"/"<" labels on its two directions.
           if (angle == 1)
           {
-            representation.t2fi(neighborEdge, 1);
-            representation.t2fi(leafEdge, 0);
+            representation.SetAngle(neighborEdge, 1);
+            representation.SetAngle(leafEdge, 0);
             edgeLabels[leafEdge] = ">";
             edgeLabels[embedding.GetReverse(leafEdge)] = "<";
           }
           else
           {
-            representation.t2fi(neighborEdge, angle - 1);
-            representation.t2fi(leafEdge, 1);
+            representation.SetAngle(neighborEdge, angle - 1);
+            representation.SetAngle(leafEdge, 1);
             edgeLabels[leafEdge] = string.Empty;
             edgeLabels[embedding.GetReverse(leafEdge)] = string.Empty;
           }
@@ -237,7 +237,7 @@ namespace W3
         // Faces are rebuilt again after the unhidden leaves change the embedding, and the outer
         // face is reset from the reference edge.
         representation.B2fN();
-        representation.j20O(representation.f2fX(referenceEdge));
+        representation.j20O(representation.GetFace(referenceEdge));
       }
     }
     private static void StraightenChain(OrthogonalRepresentation representation, Edge[] chain, int chainLength, int directionChange, Face face)
@@ -247,22 +247,22 @@ namespace W3
         return ;
       }
       Edge firstEdge = chain[0];
-      Edge firstNext = representation.e20x().GetCyclicNextOutEdge(firstEdge);
-      if (representation.f2fX(firstNext) == face)
+      Edge firstNext = representation.GetPlanarInformation().GetCyclicNextOutEdge(firstEdge);
+      if (representation.GetFace(firstNext) == face)
       {
         // Net turns are first moved onto the corner between the first chain edge and its successor
         // in the face, keeping each angle in the range 1..3.
-        while (directionChange < 0 && representation.o2fD(firstEdge) > 1 && representation.o2fD(firstNext) < 3)
+        while (directionChange < 0 && representation.GetAngle(firstEdge) > 1 && representation.GetAngle(firstNext) < 3)
         {
           directionChange++;
-          representation.t2fi(firstEdge, representation.o2fD(firstEdge) - 1);
-          representation.t2fi(firstNext, representation.o2fD(firstNext) + 1);
+          representation.SetAngle(firstEdge, representation.GetAngle(firstEdge) - 1);
+          representation.SetAngle(firstNext, representation.GetAngle(firstNext) + 1);
         }
-        while (directionChange > 0 && representation.o2fD(firstNext) > 1 && representation.o2fD(firstEdge) < 3)
+        while (directionChange > 0 && representation.GetAngle(firstNext) > 1 && representation.GetAngle(firstEdge) < 3)
         {
           directionChange--;
-          representation.t2fi(firstEdge, representation.o2fD(firstEdge) + 1);
-          representation.t2fi(firstNext, representation.o2fD(firstNext) - 1);
+          representation.SetAngle(firstEdge, representation.GetAngle(firstEdge) + 1);
+          representation.SetAngle(firstNext, representation.GetAngle(firstNext) - 1);
         }
       }
       else
@@ -270,25 +270,25 @@ namespace W3
         throw new InvalidOperationException("Wrong face");
       }
       Edge lastEdge = chain[chainLength - 1];
-      Edge lastReverse = representation.V2fW(lastEdge);
-      Edge lastNext = representation.e20x().GetCyclicNextOutEdge(lastReverse);
+      Edge lastReverse = representation.GetReverseEdge(lastEdge);
+      Edge lastNext = representation.GetPlanarInformation().GetCyclicNextOutEdge(lastReverse);
       // When the last edge's reverse is followed directly by the last edge itself, the end node
       // has no other edge in this face to shift angle to, so this step is skipped.
       if (lastNext != lastEdge)
       {
-        if (representation.f2fX(lastReverse) == face)
+        if (representation.GetFace(lastReverse) == face)
         {
-          while (directionChange < 0 && representation.o2fD(lastNext) > 1 && representation.o2fD(lastReverse) < 3)
+          while (directionChange < 0 && representation.GetAngle(lastNext) > 1 && representation.GetAngle(lastReverse) < 3)
           {
             directionChange++;
-            representation.t2fi(lastNext, representation.o2fD(lastNext) - 1);
-            representation.t2fi(lastReverse, representation.o2fD(lastReverse) + 1);
+            representation.SetAngle(lastNext, representation.GetAngle(lastNext) - 1);
+            representation.SetAngle(lastReverse, representation.GetAngle(lastReverse) + 1);
           }
-          while (directionChange > 0 && representation.o2fD(lastReverse) > 1 && representation.o2fD(lastNext) < 3)
+          while (directionChange > 0 && representation.GetAngle(lastReverse) > 1 && representation.GetAngle(lastNext) < 3)
           {
             directionChange--;
-            representation.t2fi(lastNext, representation.o2fD(lastNext) + 1);
-            representation.t2fi(lastReverse, representation.o2fD(lastReverse) - 1);
+            representation.SetAngle(lastNext, representation.GetAngle(lastNext) + 1);
+            representation.SetAngle(lastReverse, representation.GetAngle(lastReverse) - 1);
           }
         }
         else
@@ -302,12 +302,12 @@ namespace W3
       {
         Node source = chain[i].Source;
         Edge edge = chain[i];
-        Edge nextEdge = representation.e20x().GetCyclicNextOutEdge(edge);
-        if (representation.f2fX(nextEdge) != face)
+        Edge nextEdge = representation.GetPlanarInformation().GetCyclicNextOutEdge(edge);
+        if (representation.GetFace(nextEdge) != face)
         {
           throw new InvalidOperationException("Wrong face!");
         }
-        int angle = representation.o2fD(edge);
+        int angle = representation.GetAngle(edge);
         int targetAngle;
         if (directionChange < 0)
         {
@@ -335,26 +335,26 @@ namespace W3
         int difference = targetAngle - angle;
         if (difference != 0)
         {
-          int nextAngle = representation.o2fD(nextEdge);
+          int nextAngle = representation.GetAngle(nextEdge);
           // The change is offset on the next edge around the same node, so the angle sum around
           // the node stays the same; the new value must remain in 1..3.
           if (nextAngle - difference >= 1 && nextAngle - difference < 4)
           {
-            representation.t2fi(nextEdge, nextAngle - difference);
-            representation.t2fi(edge, angle + difference);
+            representation.SetAngle(nextEdge, nextAngle - difference);
+            representation.SetAngle(edge, angle + difference);
           }
           else if (source.Degree == 6)
           {
-            nextEdge = representation.e20x().GetCyclicNextOutEdge(nextEdge);
-            if (representation.f2fX(nextEdge) != face)
+            nextEdge = representation.GetPlanarInformation().GetCyclicNextOutEdge(nextEdge);
+            if (representation.GetFace(nextEdge) != face)
             {
               throw new InvalidOperationException("Wrong face!");
             }
-            nextAngle = representation.o2fD(nextEdge);
+            nextAngle = representation.GetAngle(nextEdge);
             if (nextAngle - difference >= 1 && nextAngle - difference < 4)
             {
-              representation.t2fi(nextEdge, nextAngle - difference);
-              representation.t2fi(edge, angle + difference);
+              representation.SetAngle(nextEdge, nextAngle - difference);
+              representation.SetAngle(edge, angle + difference);
             }
             else
             {
@@ -431,7 +431,7 @@ namespace W3
       for (ListCell<Edge> listCell2 = outEdges.FirstCell; listCell2 != null; listCell2 = listCell2.Next)
       {
         Edge info = listCell2.Info;
-        int num = representation.o2fD(info);
+        int num = representation.GetAngle(info);
         if (num >= 2)
         {
           return listCell2;

@@ -1112,7 +1112,7 @@ internal class w2a4
 							}
 							structure.RemoveCrossing(edge.Source);
 							zaldaNia.Layout.Graph.Edge splitEdge = structure.RemoveCrossing(edge.Target);
-							structure.g2P2(splitEdge);
+							structure.MarkOriginal(splitEdge);
 							zaldaNia.Layout.Graph.Edge splitReverse = structure.GetReverse(splitEdge);
 							p29a[splitEdge] = p29a[sourceEdge];
 							p29a[splitReverse] = p29a[sourceEdge];

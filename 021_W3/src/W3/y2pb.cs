@@ -858,7 +858,7 @@ namespace W3
 
 			bool reversed = false;
 
-			// The swapper works on compound edges, and each outer bus edge is expanded by g2P2
+			// The swapper works on compound edges, and each outer bus edge is passed to MarkOriginal
 			// before it is handed over.
 			x2eo edgeSwapper = new x2eo(this.compoundEdges);
 
@@ -872,7 +872,7 @@ namespace W3
 
 			foreach (Edge outerBusEdge in outerBusEdges)
 			{
-				this.compoundEdges.g2P2(outerBusEdge);
+				this.compoundEdges.MarkOriginal(outerBusEdge);
 
 				// Outer edges that start away from GetSource are walked backwards. The target list is
 				// reversed whenever that direction flips between consecutive outer edges.
@@ -1224,8 +1224,8 @@ namespace W3
 			foreach (var splitedEdge in splitedEdges)
 			{
 				graph.Reinsert(splitedEdge);
-				this.compoundEdges.g2P2(splitedEdge);
-				this.compoundEdges.h2O5(splitedEdge);
+				this.compoundEdges.MarkOriginal(splitedEdge);
+				this.compoundEdges.CreateReverseEdge(splitedEdge);
 
 				// The part that touches the bundle's source end depends on the direction of the
 				// split edge.

@@ -16,8 +16,8 @@ namespace W3
 		public void eNiT(OrthogonalRepresentation data)
 		{
 			routingData = data;
-			cells = data.H20e().CreateNodeDataMap<z2Uw.GridCell>();
-			foreach (zaldaNia.Layout.Graph.Node node in data.H20e().Nodes)
+			cells = data.GetGraph().CreateNodeDataMap<z2Uw.GridCell>();
+			foreach (zaldaNia.Layout.Graph.Node node in data.GetGraph().Nodes)
 			{
 				if (data.J2fP(node))
 				{
@@ -100,7 +100,7 @@ namespace W3
 
 		public void Dispose()
 		{
-			routingData.H20e().DisposeDataMap<z2Uw.GridCell>(cells);
+			routingData.GetGraph().DisposeDataMap<z2Uw.GridCell>(cells);
 		}
 
 		private sealed class GridCell

@@ -841,11 +841,11 @@ namespace zaldaNia.Layout.Hierarchical
 	        YList<Node> nodeStack = new YList<Node>();
 	        if (isInEdge)
 	        {
-	            nodeStack.AddAll(node.Predecessors);
+	            nodeStack.AddAll(node.UX3p);
 	        }
 	        else
 	        {
-	            nodeStack.AddAll(node.Successors);
+	            nodeStack.AddAll(node.nX3k);
 	        }
 	        while (nodeStack.Count != 0) 
 	        {
@@ -855,11 +855,11 @@ namespace zaldaNia.Layout.Hierarchical
 	            {
 	                if (isInEdge) 
 	                {
-	                    nodeStack.AddAll(neighbour.Predecessors);
+	                    nodeStack.AddAll(neighbour.UX3p);
 	                }
 	                else
 	                {
-	                    nodeStack.AddAll(neighbour.Successors);
+	                    nodeStack.AddAll(neighbour.nX3k);
 	                }
 	            }
 	            else

@@ -269,7 +269,7 @@ namespace zaldaNia.Layout.Tree
 				if (parent.OutDegree > 0)
 				{
 					PointD location = parent.Layout.TopLeft;
-					foreach (Node child in parent.Successors)
+					foreach (Node child in parent.nX3k)
 					{
 						PointD childLocation = locationMapper[child];
 						child.Layout.SetLocation(location.X + childLocation.X, location.Y + childLocation.Y);
@@ -530,7 +530,7 @@ namespace zaldaNia.Layout.Tree
 				{
 					if (parent.OutDegree > 0)
 					{
-						YList<Node> children = new YList<Node>(parent.Successors);
+						YList<Node> children = new YList<Node>(parent.nX3k);
 						SortNodesOrDoNothing(children);
 
 						RectD rectangle = GetInnerRectangle(parent, isTree);
@@ -641,7 +641,7 @@ namespace zaldaNia.Layout.Tree
 				{
 					if (parent.OutDegree > 0)
 					{
-						YList<Node> children = new YList<Node>(parent.Successors);
+						YList<Node> children = new YList<Node>(parent.nX3k);
 						RectD rectangle = GetInnerRectangle(parent, isTree);
 						Squarify(parent, children, rectangle, AspectRatio);
 					}
