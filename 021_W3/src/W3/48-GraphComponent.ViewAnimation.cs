@@ -186,12 +186,12 @@ namespace W3 {
 
     protected internal override void FinalizeCurrentEdge() {
       base.FinalizeCurrentEdge();
-      SWtm pathResults = this.Context.KW9C();
+      SWtm pathResults = this.Context.GetPathSearchResults();
       zaldaNia.Layout.Graph.Edge currentEdge = this.Context.CurrentEdge;
       zaldaNia.Layout.Router.PathSearchResult pathSearchResult = pathResults.nWt1(currentEdge);
       if (pathSearchResult == null)
         return;
-      cWq2 portData = this.Context.RW9H(currentEdge).GetPortCandidateInfo();
+      cWq2 portData = this.Context.GetAdjacencyHandler(currentEdge).GetPortCandidateInfo();
       System.Collections.Generic.IList<QU3.q5ya> sourceMatches = portData.WWq1(pathSearchResult, true);
       System.Collections.Generic.IList<QU3.q5ya> targetMatches = portData.WWq1(pathSearchResult, false);
       QU3.q5ya sourceMatch = PortCandidatePathSearchExtension.ChooseBestMatch(sourceMatches);
@@ -231,7 +231,7 @@ namespace W3 {
       // Uses T5yh when it is fixed, otherwise C5yp.
       zaldaNia.Layout.LayoutPortCandidate candidate = chosenMatch.T5yh != null && chosenMatch.T5yh.IsConcrete ? chosenMatch.T5yh : chosenMatch.C5yp;
       zaldaNia.Geometry.PointD pointD = portData.vWqr(candidate, atSource);
-      YWxq edgePath = this.Context.KW9C().WWtA(edge);
+      YWxq edgePath = this.Context.GetPathSearchResults().WWtA(edge);
       if (atSource)
         edgePath.fW88(new System.Nullable<zaldaNia.Geometry.PointD>(pointD));
       else

@@ -134,7 +134,7 @@ namespace W3
 				this.crossingCostCache = zaldaNia.Utils.Mappers.CreateMapper<PartitionCell, double?>();
 			}
 			this.costs = this.context.CurrentEdgeDescriptor.EdgeRouterCosts;
-			oWPy requests = context.RW9H(context.CurrentEdge);
+			oWPy requests = context.GetAdjacencyHandler(context.CurrentEdge);
 			PrepareRequests(requests);
 			IList<PathSearchRequest> requestList = requests.gWPL();
 			Direction? direction = null;
@@ -702,7 +702,7 @@ namespace W3
 			W3e<CellEntrance> entrances;
 			if (this.usePortCandidates)
 			{
-				oWPy requests = context.RW9H(context.CurrentEdge);
+				oWPy requests = context.GetAdjacencyHandler(context.CurrentEdge);
 				this.ApplyPortLocation(context, requests.yWPm().GetPortCandidateInfo(), true);
 				this.ApplyPortLocation(context, requests.GWPA().GetPortCandidateInfo(), false);
 			}
@@ -730,8 +730,8 @@ namespace W3
 		private void ApplyPortLocation(PathSearchContext context, cWq2 pcInfo, bool atSource)
 		{
 			Edge currentEdge = context.CurrentEdge;
-			PathSearchResult pathSearchResult = context.KW9C().nWt1(currentEdge);
-			YWxq edgeLayout = context.KW9C().WWtA(currentEdge);
+			PathSearchResult pathSearchResult = context.GetPathSearchResults().nWt1(currentEdge);
+			YWxq edgeLayout = context.GetPathSearchResults().WWtA(currentEdge);
 			CellEntrance entrance = pathSearchResult.GetEntrance(atSource ? 0 : (pathSearchResult.CellEntranceCount - 1));
 			PartitionCell cell;
 			if (atSource)
@@ -915,7 +915,7 @@ namespace W3
 				{
 					if (edge != this.context.CurrentEdge)
 					{
-						PathSearchResult path = this.context.KW9C().nWt1(edge);
+						PathSearchResult path = this.context.GetPathSearchResults().nWt1(edge);
 						if (path != null && path.CellEntranceCount > 2)
 						{
 							this.groupEntrance = this.CreateSharedEntrance(path, path.GetEntrance(1));

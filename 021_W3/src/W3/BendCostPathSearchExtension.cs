@@ -54,7 +54,7 @@ namespace W3
 		protected internal override void Initialize(PathSearchConfiguration configuration)
 		{
 			base.Initialize(configuration);
-			obstacleTester = configuration.EdgeRouter.rWOQ;
+			obstacleTester = configuration.EdgeRouter.Grid;
 		}
 
 		protected internal override void InitializeCurrentPathRequest()

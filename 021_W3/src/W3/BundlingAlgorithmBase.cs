@@ -535,7 +535,7 @@ namespace W3
 				between = FXwh.yXJd(second, first);
 				start = second;
 			}
-			var bisector = start.kXwp(between / 2 + GeometryUtilities.gXD0(angle));
+			var bisector = start.kXwp(between / 2 + GeometryUtilities.ToRadians(angle));
 			bisector.mXwV();
 			return bisector;
 		}

@@ -247,7 +247,7 @@ namespace W3
           {
             path = rXAg.JXAN(edge);
           }
-          else if (zaldaNia.Layout.Router.EdgeRouter.gWPT(edge, graph))
+          else if (zaldaNia.Layout.Router.EdgeRouter.IsOctilinearEdge(edge, graph))
           {
             path = OrthogonalPathHelper.Orthogonalize(edge, AW3H.DW3I, null, null);
           }
@@ -597,7 +597,7 @@ namespace W3
       foreach (Edge edge in bus.TWAz())
       {
         if (!data.IsHierarchicalEdge(edge)
-          && zaldaNia.Layout.Router.EdgeRouter.gWPT(edge, graph))
+          && zaldaNia.Layout.Router.EdgeRouter.IsOctilinearEdge(edge, graph))
         {
           result.Add(edge);
         }
@@ -617,7 +617,7 @@ namespace W3
           PointD[] clippedPath = MDz.Wju(rXAg.JXAN(edge), sourceBounds, targetBounds);
           paths.Add(clippedPath);
         }
-        else if (zaldaNia.Layout.Router.EdgeRouter.gWPT(edge, graph))
+        else if (zaldaNia.Layout.Router.EdgeRouter.IsOctilinearEdge(edge, graph))
         {
           PointD[] path = OrthogonalPathHelper.Orthogonalize(edge, AW3H.DW3I, null, null);
           RectD sourceBounds = GetEnlargedBounds(edge.Source);

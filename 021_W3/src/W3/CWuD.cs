@@ -402,7 +402,7 @@ namespace W3
 
     internal static void TWu9(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData group, IMapper<LayoutEdge, sWuI> edgeToSpecialNode, bool addGroupsAsObstacles)
     {
-      var routerData = edgeRouter.iNGF;
+      var routerData = edgeRouter.CurrentPartition;
       var obstacleContext = routerData.WWSP;
       foreach (var edge in graph.Edges)
       {

@@ -38,7 +38,7 @@ namespace W3
       // Every layout setting is copied onto a fresh CompactDiskLayout on each call, so changes
       // made between calls take effect.
       compactDiskLayout.FromSketchMode = this.YXin();
-      compactDiskLayout.HXOs(GeometryUtilities.gXD0(this.cXiT()));
+      compactDiskLayout.HXOs(GeometryUtilities.ToRadians(this.cXiT()));
       compactDiskLayout.wXOI(false);
       compactDiskLayout.ApplyLayoutCore(layoutGraph);
       // The component is recorded only after ApplyLayoutCore, because ComponentInfo reads its

@@ -575,16 +575,16 @@ namespace W3 {
         }
 
         /// <summary>
-        /// The placer limits scale with the value from rXN6: below 10 everything is 0, below 100
+        /// The placer limits scale with the value from timeBudgetLeftMillies: below 10 everything is 0, below 100
         /// the limits are 100/20/1000, and otherwise they are unlimited.
         /// </summary>
         private P7Qi CreatePlacer(S7Yt support, zaldaNia.Layout.Graph.LayoutAbortController abortController) {
             var placer = new P7Qi(support, abortController);
-            if (abortController.rXN6() < 10L) {
+            if (abortController.timeBudgetLeftMillies() < 10L) {
                 placer.M7i4(0);
                 placer.M7SW(0);
                 placer.l7S7(0);
-            } else if (abortController.rXN6() < 100L) {
+            } else if (abortController.timeBudgetLeftMillies() < 100L) {
                 placer.M7i4(100);
                 placer.M7SW(20);
                 placer.l7S7(1000);

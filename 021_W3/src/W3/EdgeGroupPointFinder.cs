@@ -280,7 +280,7 @@ namespace W3 {
 
 		internal void AddNodeObstacle([NotNull] Node node, [CanBeNull] dWRh obstacleHandler) {
 			var bounds = node.Layout.Bounds;
-			var userObstacle = this.router.iNGF.kWSM(bounds, node);
+			var userObstacle = this.router.CurrentPartition.kWSM(bounds, node);
 			if (obstacleHandler != null) {
 				obstacleHandler.sWey(userObstacle, 0);
 			}

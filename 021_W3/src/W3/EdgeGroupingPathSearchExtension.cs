@@ -272,7 +272,7 @@ namespace W3
                         {
                             continue;
                         }
-                        YWxq edgeInfo = Context.KW9C().WWtA(edge);
+                        YWxq edgeInfo = Context.GetPathSearchResults().WWtA(edge);
                         if (edgeInfo != null && edgeInfo.wW8D != null)
                         {
                             W3e<CellEntrance> entrances = edgeInfo.wW8D.sWtX();
@@ -423,14 +423,14 @@ namespace W3
         /// </summary>
         private void DistributeSharedStartSegments(IList<EdgeGroupingPathSearchExtension.EdgeGroup> groups)
         {
-            fWp4 routerSettings = Configuration.EdgeRouter.rWOQ;
+            fWp4 routerSettings = Configuration.EdgeRouter.Grid;
             foreach (EdgeGroupingPathSearchExtension.EdgeGroup group in groups) {
                 List<EdgePath> remaining = new List<EdgePath>(group.Edges.Count);
                 for (int i = 0; i < group.Edges.Count; i++) {
                     Edge edge = group.Edges[i];
                     PathSearchResult result = Context.GetPathSearchResults().AWac(edge);
                     if (result == null) {
-                        result = Context.KW9C().nWt1(edge);
+                        result = Context.GetPathSearchResults().nWt1(edge);
                     }
                     if (result != null) {
                         remaining.Add(new EdgePath(edge, result));
@@ -448,7 +448,7 @@ namespace W3
                         if (firstEntrance == null) {
                             firstEntrance = entrance;
                             handled.Add(path);
-                            edgeInfos.Add(Context.KW9C().WWtA(path.Edge));
+                            edgeInfos.Add(Context.GetPathSearchResults().WWtA(path.Edge));
                         } else {
                             // Unequal entrances still match when they lie in the same cell, enter
                             // from the same direction, and, when a direction is set, have the same
@@ -471,7 +471,7 @@ namespace W3
                                     }
                                 }
                             }
-                            edgeInfos.Add(Context.KW9C().WWtA(path.Edge));
+                            edgeInfos.Add(Context.GetPathSearchResults().WWtA(path.Edge));
                             handled.Add(path);
                         }
                     }
@@ -575,7 +575,7 @@ namespace W3
         /// </summary>
         private EdgeCellInfo FindEdgeCellInfo(Edge edge, PathSearchResult result, CellEntrance entrance)
         {
-            YWxq edgeInfo = Context.KW9C().WWtA(edge);
+            YWxq edgeInfo = Context.GetPathSearchResults().WWtA(edge);
             EdgeCellInfo cellInfo = edgeInfo.PW82(entrance);
             if (cellInfo != null)
             {

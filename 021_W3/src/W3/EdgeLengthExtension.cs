@@ -31,7 +31,7 @@ namespace W3
 		protected internal override void Initialize(zaldaNia.Layout.Router.PathSearchConfiguration configuration)
 		{
 			base.Initialize(configuration);
-			helper = configuration.EdgeRouter.rWOQ;
+			helper = configuration.EdgeRouter.Grid;
 			targetSegments = new W3e<zaldaNia.Layout.Router.OrthogonalInterval>();
 		}
 

@@ -407,7 +407,7 @@ namespace W3
 					continue;
 				}
 				int maximumRank = GetMaximumRank(bundle, edgeIndex, outList, inList);
-				double preferredStep = GeometryUtilities.gXD0(descriptor.PreferredAngle);
+				double preferredStep = GeometryUtilities.ToRadians(descriptor.PreferredAngle);
 				double step;
 				bool outStartsAtZero;
 				bool inStartsAtZero;

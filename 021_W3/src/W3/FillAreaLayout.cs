@@ -436,7 +436,7 @@ namespace zaldaNia.Layout.Partial
             if (StopDuration < global::System.TimeSpan.MaxValue)
             {
                 Layout.Graph.LayoutAbortController controller = graph.Context.LayoutAbortController;
-                state.AddToken(controller.xXNI(StopDuration));
+                state.AddAction(controller.registerStopTime(StopDuration));
             }
             // The core step runs at the innermost position of the layout stage stack. Stages such
             // as the labeling stage therefore wrap around it.

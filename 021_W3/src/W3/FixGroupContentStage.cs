@@ -133,7 +133,7 @@ namespace W3
             else if (rXAg.DXAO(filter.Graph))
             {
                 LayoutGraphGrouping grouping2 = LayoutGraphGrouping.ReplaceGrouping(filter.Graph, new Func<Node,bool>(filter.IsUnaffectedGroup), new Func<Node,Node>(filter.Graph.GetParent));
-                this.restoreToken = zaldaNia.Layout.Graph.RestoreToken.gX1u(new Action(grouping2.Restore));
+                this.restoreToken = zaldaNia.Layout.Graph.RestoreToken.Create(new Action(grouping2.Restore));
             }
         }
 

@@ -209,7 +209,7 @@ namespace W3
         // The start angle follows the first circle node's direction from the center, so the circle
         // keeps the existing rotation.
         double startAngle = System.Math.Atan2(node.Layout.CenterY - centerY, node.Layout.CenterX - centerX);
-        aXiv(GeometryUtilities.YXDI(startAngle));
+        aXiv(GeometryUtilities.ToDegrees(startAngle));
         radius = base.gNjP(WXim(), minimumNodeLayerDistance);
       }
       else
@@ -259,7 +259,7 @@ namespace W3
       InsertBridgingNodes();
       Node firstNode = WXim().First;
       double heuristicStartAngle = System.Math.Atan2(firstNode.Layout.CenterY, firstNode.Layout.CenterX);
-      aXiv(GeometryUtilities.YXDI(heuristicStartAngle));
+      aXiv(GeometryUtilities.ToDegrees(heuristicStartAngle));
       radius = base.gNjP(WXim(), radius);
       return radius;
     }
@@ -334,7 +334,7 @@ namespace W3
       double radius2 = TXir()/2.0;
       CollectOuterNodes(radius, radius2);
       Node node = WXim().First;
-      double startAngle = GeometryUtilities.YXDI(System.Math.Atan2(node.Layout.CenterY, node.Layout.CenterX));
+      double startAngle = GeometryUtilities.ToDegrees(System.Math.Atan2(node.Layout.CenterY, node.Layout.CenterX));
       if (MNwk())
       {
         aXiv(startAngle);

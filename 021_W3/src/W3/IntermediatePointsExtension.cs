@@ -114,8 +114,8 @@ sealed class IntermediatePointsExtension : PathSearchExtension
     {
       Edge[] edges = graph.Collect_All_Edges();
       Myk<object, RoutingObstacle> obstaclesToBeRouted = new Myk<object, RoutingObstacle>();
-      dWRh pathSearchConfiguration = edgeRouter.iNGF.WWSP;
-      gWS3 context = edgeRouter.iNGF;
+      dWRh pathSearchConfiguration = edgeRouter.CurrentPartition.WWSP;
+      gWS3 context = edgeRouter.CurrentPartition;
       // Every intermediate point obstacle gets the same cost, read once before the loop.
       double obstacleCost = context.MWS1();
       IList<LayoutPortCandidate> intermediatePortCandidates = CreateIntermediatePortCandidates();

@@ -1087,7 +1087,7 @@ namespace W3
             P7Qi channel = new P7Qi(snapper, abortController);
             // The time budget is split evenly across layers unless it is unlimited. For example,
             // 1000 ms over 4 layers gives each channel 250 ms.
-            TimeSpan maximumDuration = abortController.FXNs();
+            TimeSpan maximumDuration = abortController.timeToStopTime();
             if (maximumDuration == TimeSpan.MaxValue)
             {
                 channel.F7i6(maximumDuration);
@@ -1099,7 +1099,7 @@ namespace W3
 
             // With less than 10 of the remaining measure left, all three channel limits are set to
             // 0. Otherwise they are unlimited.
-            if (abortController.rXN6() < 10L)
+            if (abortController.timeBudgetLeftMillies() < 10L)
             {
                 channel.M7i4(0);
                 channel.M7SW(0);

@@ -90,7 +90,7 @@ namespace W3
             }
             else
             {
-              var info = Context.KW9C().WWtA(e);
+              var info = Context.GetPathSearchResults().WWtA(e);
               if (info != null)
               {
                 optimizedResult = info.wW8D;
@@ -241,7 +241,7 @@ namespace W3
 
     private void UnifyEntrances(PathSearchContext context, SWMa ownerEdge)
     {
-      var portCalculatorConfiguration = Configuration.EdgeRouter.rWOQ;
+      var portCalculatorConfiguration = Configuration.EdgeRouter.Grid;
 
       var portOptimizationInfoList = new List<PortOptimizationInfo>(context.Edges.Count);
 
@@ -249,7 +249,7 @@ namespace W3
       foreach (var memberEdge in ownerEdge.aWMq())
       {
         var result = context.GetPathSearchResults().AWac(memberEdge);
-        result ??= context.KW9C().nWt1(memberEdge);
+        result ??= context.GetPathSearchResults().nWt1(memberEdge);
         if (result != null)
         {
           portOptimizationInfoList.Add(new PortOptimizationInfo(memberEdge, result));
@@ -274,7 +274,7 @@ namespace W3
           {
             nextEntrance = entrance;
             selectedPortOptimizationInfo.Add(info);
-            infos.Add(context.KW9C().WWtA(info.Edge));
+            infos.Add(context.GetPathSearchResults().WWtA(info.Edge));
           }
           else
           {
@@ -290,7 +290,7 @@ namespace W3
               }
             }
 
-            infos.Add(context.KW9C().WWtA(info.Edge));
+            infos.Add(context.GetPathSearchResults().WWtA(info.Edge));
             selectedPortOptimizationInfo.Add(info);
           }
         }
@@ -366,7 +366,7 @@ namespace W3
           var sourceSide = memberEdge.Source == currentHyperEdge.TWMp();
           var candidates = GetRelaxedPortCandidates(memberEdge, ownerDirection);
 
-          var edgeCandidates = Context.RW9H(memberEdge);
+          var edgeCandidates = Context.GetAdjacencyHandler(memberEdge);
           if (sourceSide)
           {
             edgeCandidates.SetTargetPortCandidates(candidates);
@@ -1047,7 +1047,7 @@ namespace W3
         return;
       }
 
-      var layoutPortPolicy = edgeRouter.iNGF.WWSP;
+      var layoutPortPolicy = edgeRouter.CurrentPartition.WWSP;
       var commonNode = hyperEdge.hWMt();
 
       var edgesInHE = hyperEdge.aWMq();

@@ -172,7 +172,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			{
 				continue;
 			}
-			nW59 nW = router.BWPp(item);
+			nW59 nW = router.GetBus(item);
 			List<int> list2 = ((nW != null) ? nW.LWyd() : null);
 			if (list2 == null || vu.yR(list2))
 			{
@@ -306,7 +306,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 		{
 			if (router.uWOx())
 			{
-				nW59 nW2 = router.BWPp(item3.OriginalEdge);
+				nW59 nW2 = router.GetBus(item3.OriginalEdge);
 				if (router.nWOh)
 				{
 					if (existingData != null && existingData[item3.OriginalEdge] != null)
@@ -336,7 +336,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			{
 				EdgePart part = item3.Parts[j];
 				Edge partEdge = part.Edge;
-				nW59 nW3 = router.BWPp(item3.OriginalEdge);
+				nW59 nW3 = router.GetBus(item3.OriginalEdge);
 				if (previous != null)
 				{
 					if (!helper.IsHierarchicalEdge(previous.Edge) && helper.IsHierarchicalEdge(partEdge))

@@ -168,10 +168,10 @@ namespace W3
 		internal void SetResult(PathSearchContext a, Edge b, PathSearchResult c)
 		{
 			this.edgeToResult[b] = c;
-			a.KW9C().UWtY(b, c);
+			a.GetPathSearchResults().UWtY(b, c);
 			if (c == null)
 			{
-				a.RW9H(b).YWPN();
+				a.GetAdjacencyHandler(b).YWPN();
 			}
 		}
 
@@ -188,7 +188,7 @@ namespace W3
 			EdgeRouterEdgeDescriptor currentEdgeDescriptor = a.CurrentEdgeDescriptor;
 			EdgeRouterCosts edgeRouterCosts = currentEdgeDescriptor.EdgeRouterCosts;
 			double num = 0.0;
-			oWPy oWPy = a.RW9H(currentEdge);
+			oWPy oWPy = a.GetAdjacencyHandler(currentEdge);
 			IList<PathSearchRequest> list = oWPy.gWPL();
 			EdgeRouterCosts[] array = new EdgeRouterCosts[list.Count];
 			for (int i = 0; i < list.Count; i++)
@@ -506,7 +506,7 @@ namespace W3
 			{
 				this.GetExtensions()[j].FinalizeEdges();
 			}
-			SWtm edgeCellInfoStore = a.KW9C();
+			SWtm edgeCellInfoStore = a.GetPathSearchResults();
 			// Only routed edges register their cell infos in the cells. Extensions see the
 			// finished store only after every edge is done.
 			foreach (Edge current2 in a.Edges)
@@ -516,7 +516,7 @@ namespace W3
 					YWxq cellPathInfo = edgeCellInfoStore.WWtA(current2);
 					if (cellPathInfo != null)
 					{
-						oWPy pathSearchRequest = a.RW9H(current2);
+						oWPy pathSearchRequest = a.GetAdjacencyHandler(current2);
 						for (int k = 0; k < pathSearchRequest.gWPL().Count; k++)
 						{
 							pathSearchRequest.gWPL()[k].BWc9(current2.Graph);

@@ -181,7 +181,7 @@ namespace W3
 			{// Reduce size of first and last sector if they get to big if space is available
 				// The cap passes 5.0 through the same conversion that is used for
 				// PreferredRootSectorAngle.
-				double maxWidth = GeometryUtilities.gXD0(5.0);
+				double maxWidth = GeometryUtilities.ToRadians(5.0);
 				if (sectorAngleToUse>maxWidth)
 				{
 					// The excess of the inner gaps moves to the two outer gaps, half each, so the
@@ -261,7 +261,7 @@ namespace W3
 				// Without a parent, the preferred root sector is centred on 3π/2 and expressed
 				// relative to the given angle.
 				double desiredStart = 3*System.Math.PI/2;
-				double desiredAngle = GeometryUtilities.gXD0(radialLayout.PreferredRootSectorAngle);
+				double desiredAngle = GeometryUtilities.ToRadians(radialLayout.PreferredRootSectorAngle);
 				bl1.SetValue(0,double.MaxValue,desiredStart-desiredAngle/2-angle);
 				bl2.SetValue(0,double.MaxValue,desiredStart+desiredAngle/2-angle);
 				return new UuO(bl1,bl2);
@@ -286,7 +286,7 @@ namespace W3
 			if (root == null)
 			{
 				double start = 3*System.Math.PI/2;
-				double desiredAngle = GeometryUtilities.gXD0(radialLayout.PreferredRootSectorAngle);
+				double desiredAngle = GeometryUtilities.ToRadians(radialLayout.PreferredRootSectorAngle);
 				double lower = start - desiredAngle/2-angle;
 				double higher = start + desiredAngle/2-angle;
 				return new UuO(lower,higher);

@@ -458,7 +458,7 @@ namespace W3
 			this.channel = channel;
 			this.configuration = configuration;
 			this.vertical = channel.hW19();
-			this.routingGrid = configuration.EdgeRouter.rWOQ;
+			this.routingGrid = configuration.EdgeRouter.Grid;
 			this.identityMapping = new SegmentLocationAssigner.OrderMapping(this);
 			this.swappedMapping = new SegmentLocationAssigner.SwappedOrderMapping(this);
 			this.abortController = configuration.Graph.Context.LayoutAbortController;
@@ -1264,7 +1264,7 @@ namespace W3
 		public static void PushBorderSegments(EW1P channel, PathSearchConfiguration configuration)
 		{
 			bool vertical = channel.hW19();
-			fWp4 grid = configuration.EdgeRouter.rWOQ;
+			fWp4 grid = configuration.EdgeRouter.Grid;
 			int count = channel.KW1r();
 			// Segments of the first kind are handled from the back and pushed up toward the
 			// channel's far border. Each one stops its edge distance short of the placed segments

@@ -362,7 +362,7 @@ namespace W3
 		internal virtual double CalculateRadius(YList<Node> a, double b)
 		{
 			Node[] array = a.ToArray();
-			double a2 = GeometryUtilities.gXD0(360.0 / (double)array.Length);
+			double a2 = GeometryUtilities.ToRadians(360.0 / (double)array.Length);
 			CalculateNodeSpacings(a);
 			double num = GetTotalSpacing() / (double)array.Length;
 			// Starting radius is the circumference equal to the summed spacings, e.g. spacings
@@ -384,7 +384,7 @@ namespace W3
 
 		private bool TryPlaceNodes(Node[] a, double b, double c)
 		{
-			double num = GeometryUtilities.gXD0(GetInitialAngle());
+			double num = GeometryUtilities.ToRadians(GetInitialAngle());
 			if (nodeSpacings.Length != 0)
 			{
 				// Stepping back half the first node's arc puts the first node's centre exactly on
@@ -422,8 +422,8 @@ namespace W3
 
 		internal virtual void PlaceNodesOnFixedRadius(ILinkedItemEnumerable<Node> a, double b)
 		{
-			double a2 = GeometryUtilities.gXD0(360.0 / (double)a.Count);
-			double num = GeometryUtilities.gXD0(GetInitialAngle());
+			double a2 = GeometryUtilities.ToRadians(360.0 / (double)a.Count);
+			double num = GeometryUtilities.ToRadians(GetInitialAngle());
 			using (IEnumerator<Node> enumerator = a.GetEnumerator())
 			{
 				while (enumerator.MoveNext())

@@ -465,7 +465,7 @@ namespace W3
       LayoutAbortController layoutAbortController = this.graph.Context.LayoutAbortController;
       // Post-processing is skipped when the layout has been stopped or less than 50 units of its
       // time budget are left.
-      if (layoutAbortController.Check() || layoutAbortController.rXN6() < 50L)
+      if (layoutAbortController.Check() || layoutAbortController.timeBudgetLeftMillies() < 50L)
       {
         return;
       }

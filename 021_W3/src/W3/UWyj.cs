@@ -273,7 +273,7 @@ namespace W3
             {
                 shortStopDuration = false;
             }
-            fWp4 grid = router.rWOQ;
+            fWp4 grid = router.Grid;
             if (grid != null)
             {
                 gridSpacing = grid.hWF1();

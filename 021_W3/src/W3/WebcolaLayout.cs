@@ -29,7 +29,7 @@ namespace W3 {
         internal NodeTypeSequencingSupport(LayoutGraph graph, HierarchicalLayoutContext context, YList<Node>[] layers, int[] positions, U7Oa constraintSupport, int[] indicesA, int[] indicesB, double[] values, TimeSpan maximumDuration, LayoutAbortController abortController) 
         { 
             int edgeCount = graph.Edges.Count; 
-            var remainingTime = abortController.FXNs(); 
+            var remainingTime = abortController.timeToStopTime(); 
             var availableTime = remainingTime < maximumDuration ? remainingTime : maximumDuration; 
             // The budget collapses to zero only when less than half a second is available and the
             // graph has at least 100 edges; in that case every later IsWithinLimits check fails

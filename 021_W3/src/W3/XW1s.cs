@@ -808,7 +808,7 @@ namespace W3
                     {
                         if (fallback == null)
                         {
-                            fallback = new vWiJ(channels, Configuration.EdgeRouter.rWOQ);
+                            fallback = new vWiJ(channels, Configuration.EdgeRouter.Grid);
                         }
                         fallback.JWiH(slot);
                     }

@@ -54,7 +54,7 @@ namespace W3
       fixedPath = true;
       edgeCellInfos = NoEdgeCellInfos;
       LayoutGraph graph = searchConfiguration.Graph;
-      if (zaldaNia.Layout.Router.EdgeRouter.gWPT(edge, graph))
+      if (zaldaNia.Layout.Router.EdgeRouter.IsOctilinearEdge(edge, graph))
       {
         DW8T = new List<double>();
         var points = OrthogonalPathHelper.Orthogonalize(edge, Epsilon, Epsilon, DW8T);

@@ -484,7 +484,7 @@ namespace W3
             }
 
             abortController = graph.Context.LayoutAbortController;
-            TimeSpan remainingTime = abortController.FXNs();
+            TimeSpan remainingTime = abortController.timeToStopTime();
             // The budget is the smaller of the abort controller's remaining time and the
             // configured maximum.
             availableMilliseconds = ((remainingTime < maximumDuration) ? remainingTime.TotalMilliseconds : maximumDuration.TotalMilliseconds);

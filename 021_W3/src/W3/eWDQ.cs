@@ -95,8 +95,8 @@ namespace W3
 			LayoutGraph graph = configuration.Graph;
 			zaldaNia.Layout.Router.EdgeRouter edgeRouter = configuration.EdgeRouter;
 			vWar graphReader = edgeRouter.iWOR();
-			gWS3 routingStyle = edgeRouter.iNGF;
-			dWRh obstacleManager = edgeRouter.iNGF.WWSP;
+			gWS3 routingStyle = edgeRouter.CurrentPartition;
+			dWRh obstacleManager = edgeRouter.CurrentPartition.WWSP;
 			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.GetLayoutDataProvider();
 			IMapper<Edge, EQJ[]> labelMap = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			YList<q5DH> labelGroups = new YList<q5DH>();
@@ -229,7 +229,7 @@ namespace W3
 						offsetFactor = 0.0;
 					}
 					PathSearchRequest to = requestChain.gWPL()[requestIndex];
-					q5DH labelGroup = CreateLabelGroup(graph, partitions[k], segment, labelSupport, distance, offsetFactor, edgeRouter.rWOQ, reversed);
+					q5DH labelGroup = CreateLabelGroup(graph, partitions[k], segment, labelSupport, distance, offsetFactor, edgeRouter.Grid, reversed);
 					labelGroup.V5Df = to;
 					labelGroup.o5D0 = requestChain;
 					labelGroup.c5DI = CalculateSearchBounds(to, segmentsPerRequest[requestIndex], new RectD(labelGroup.V5D9(), labelGroup.V5Db()));
@@ -353,7 +353,7 @@ namespace W3
 				}
 				nodeBoundsMap[groupNode] = endBounds;
 			}
-			fWp4 grid = edgeRouter.rWOQ;
+			fWp4 grid = edgeRouter.Grid;
 			LabelGroupPartialLayout partialLayout = new LabelGroupPartialLayout(nodeBoundsMap, grid, labelGroupMap);
 			IMapper<Node, bool> previousScope = graph.Context.GetItemData<bool>(PartialLayout.NodeScopeDataKey);
 			DataGetter<Node, bool> isLabelGroupNode = candidate => labelGroupMap[candidate] != null;

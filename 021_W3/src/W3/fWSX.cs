@@ -98,7 +98,7 @@ namespace W3
         // side and position with a partner, so alignment stops where the group splits.
         Compute(infos, 0);
         {
-          var edgeInfo = Context.KW9C();
+          var edgeInfo = Context.GetPathSearchResults();
           for (int i = 0; i < infos.Count; i++)
           {
             EdgeInfo info = infos[i];

@@ -237,7 +237,7 @@ namespace W3
     public void OnCellCreated(PartitionCell cell)
     {
       // Each cell gets its data with the largest minimum edge distance before extensions see it.
-      cell.SetAttachedData(new oW3Z(cell, maxEdgeDistance, currentConfiguration.EdgeRouter.rWOQ));
+      cell.SetAttachedData(new oW3Z(cell, maxEdgeDistance, currentConfiguration.EdgeRouter.Grid));
       for (int i = extensions.Count - 1; i >= 0; i--)
       {
         extensions[i].OnCellCreated(cell);

@@ -116,7 +116,7 @@ namespace W3
         }
       }
       // The graph is changed only when the token is restored, not here.
-      return RestoreToken.gX1u(() => 
+      return RestoreToken.Create(() => 
         RestoreSelfloops(graph, dummies, pairs, layoutContext));
     }
 

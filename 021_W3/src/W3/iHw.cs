@@ -1001,7 +1001,7 @@ namespace W3 {
 		}
 
 		private long GetRemainingTime() {
-			return abortController.Check() == true ? 0 : Math.Max(0, abortController.rXN6());
+			return abortController.Check() == true ? 0 : Math.Max(0, abortController.timeBudgetLeftMillies());
 		}
 
 		private bool HasTimeLeft() {

@@ -16,7 +16,7 @@ internal sealed class xWNz
         this.edgeLabelOffsetLowerBound = edgeLabelOffsetLowerBound;
         this.gridSpacing = gridSpacing;
         this.maximumNumberOfLaneCandidates = maximumNumberOfLaneCandidates;
-        var config = edgeRouter.rWOQ;
+        var config = edgeRouter.Grid;
         if (config != null)
         {
             this.originalEdgeLabelDirection = new zaldaNia.Geometry.PointD(config.GWFA(), config.bWF3());

@@ -274,7 +274,7 @@ namespace W3
 				{
 					continue;
 				}
-				if (zaldaNia.Layout.Router.EdgeRouter.gWPT(e, graph))
+				if (zaldaNia.Layout.Router.EdgeRouter.IsOctilinearEdge(e, graph))
 				{
 					PointD[] points = OrthogonalPathHelper.Orthogonalize(e, 1e-6, 1e-6, null);
 					pendingEntries.Add(new EdgeSegmentsEntry(e, rXAg.eXAM(points).ToArray(), 0));

@@ -454,7 +454,7 @@ namespace zaldaNia.Layout.Hierarchical
             IReadOnlyList<HierarchicalLayoutLayer> layers = layoutContext.Layers;
             this.graph = graph;
             this.abortController = graph.Context.LayoutAbortController;
-            System.TimeSpan remainingTime = this.abortController.FXNs();
+            System.TimeSpan remainingTime = this.abortController.timeToStopTime();
             // The time budget is the smaller of the abort controller's remaining time and
             // StopDuration. GetRoundCount and GetPatience read it.
             this.maxDurationMillis = remainingTime < this.stopDuration ? remainingTime.TotalMilliseconds : this.stopDuration.TotalMilliseconds;

@@ -938,7 +938,7 @@ namespace zaldaNia.Layout.Hierarchical
                 (e1, e2) => W3.IEnumerableExtensions.Compare(inEdgeMap[e1], inEdgeMap[e2]),
                 (e1, e2) => W3.IEnumerableExtensions.Compare(outEdgeMap[e1], outEdgeMap[e2])
             };
-            return RestoreToken.gX1u(() =>
+            return RestoreToken.Create(() =>
             {
                 graph.DisposeDataMap(inEdgeMap);
                 graph.DisposeDataMap(outEdgeMap);

@@ -724,12 +724,12 @@ namespace zaldaNia.Layout.Organic
       if (!ComponentLayout.Enabled && UseExtendedMode(graph, scope))
       {
         componentsHandledInternally = true;
-        return RestoreToken.gX1u(null);
+        return RestoreToken.Create(null);
       }
       componentsHandledInternally = false;
       if (!ReferenceEquals(componentLayout, defaultComponentLayout))
       {
-        return RestoreToken.gX1u(null);
+        return RestoreToken.Create(null);
       }
       W3.RestoreTokenCore restorer = new W3.RestoreTokenCore();
       double originalSpacing = componentLayout.ComponentSpacing;
@@ -851,7 +851,7 @@ namespace zaldaNia.Layout.Organic
         if (StopDuration < TimeSpan.MaxValue)
         {
           LayoutAbortController abortController = graph.Context.LayoutAbortController;
-          restorer.AddToken(abortController.xXNI(StopDuration));
+          restorer.AddAction(abortController.registerStopTime(StopDuration));
         }
         restorer.AddToken(ConfigureLabeling(graph, scope));
         // The core layout is wrapped in all configured stages. ApplyLayoutCore runs innermost.

@@ -829,7 +829,7 @@ namespace zaldaNia.Layout.Orthogonal
             if (StopDuration < TimeSpan.MaxValue)
             {
                 LayoutAbortController abortController = graph.Context.LayoutAbortController;
-                restorer.AddToken(abortController.xXNI(StopDuration));
+                restorer.AddAction(abortController.registerStopTime(StopDuration));
             }
 
             // The stage stack wraps ApplyLayoutCore, so every configured stage runs around the

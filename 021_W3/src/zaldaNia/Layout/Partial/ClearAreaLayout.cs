@@ -475,7 +475,7 @@ namespace zaldaNia.Layout.Partial
       // The abort timer is only armed for a finite duration.
       if(StopDuration < TimeSpan.MaxValue) {
         var layoutAbortController = graph.Context.LayoutAbortController;
-        sx.AddToken(layoutAbortController.xXNI(StopDuration));
+        sx.AddAction(layoutAbortController.registerStopTime(StopDuration));
       }          
 
       LayoutStageStack.LinkCoreLayouts(LayoutStages.Stack, ApplyLayoutCore).ApplyLayout(graph);

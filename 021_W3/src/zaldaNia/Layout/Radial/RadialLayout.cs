@@ -2073,7 +2073,7 @@ namespace zaldaNia.Layout.Radial
 			node.Layout.SetCenter(center.X, center.Y);
 			nodeItem.FWsI=angle;
 			if (placementResults!=null) {
-				NodePlacementResult result=new NodePlacementResult(){CircleIndex=nodeItem.iWsF, Radius=radius, CenterOffset=center, SectorStart=ToSectorStartDegrees(nodeItem.uWst + nodeItem.MWsq),SectorSize=zaldaNia.Geometry.GeometryUtilities.YXDI(nodeItem.MWsq)};
+				NodePlacementResult result=new NodePlacementResult(){CircleIndex=nodeItem.iWsF, Radius=radius, CenterOffset=center, SectorStart=ToSectorStartDegrees(nodeItem.uWst + nodeItem.MWsq),SectorSize=zaldaNia.Geometry.GeometryUtilities.ToDegrees(nodeItem.MWsq)};
 				placementResults[node]=result;
 			}
 		}
@@ -2085,7 +2085,7 @@ namespace zaldaNia.Layout.Radial
 		/// </summary>
 		private static double ToSectorStartDegrees(double angle)
 		{
-			return (360d - (zaldaNia.Geometry.GeometryUtilities.YXDI(angle) - 90d)) % 360d;
+			return (360d - (zaldaNia.Geometry.GeometryUtilities.ToDegrees(angle) - 90d)) % 360d;
 		}
 
 		/// <summary>

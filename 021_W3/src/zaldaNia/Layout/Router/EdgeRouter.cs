@@ -970,7 +970,7 @@ namespace zaldaNia.Layout.Router
                     // The abort controller gets a time limit only when the run is limited, and the
                     // limit is removed again after mWtZ.
                     if (timeSpan != TimeSpan.MaxValue) {
-                        abortController.xXNI(timeSpan);
+                        abortController.registerStopTime(timeSpan);
                     }
 
                     routingStage.mWtZ();
@@ -1080,7 +1080,7 @@ namespace zaldaNia.Layout.Router
                 foreach (var block in sortedBlocks) {
                     // A token that restores nothing, so the using block below is the same whether
                     // or not a per-block limit was installed.
-                    var restoreToken = RestoreToken.gX1u(null);
+                    var restoreToken = RestoreToken.Create(null);
                     if (routingTimeLimit != TimeSpan.MaxValue) {
                         // The remaining time is shared among blocks by their share of the edges
                         // hidden above, rounded down to whole milliseconds. For example, with
@@ -1088,7 +1088,7 @@ namespace zaldaNia.Layout.Router
                         // floor(10000 * 5 / 20) = 2500 ms.
                         var timeLimitPerBlock = TimeSpan.FromMilliseconds(Math.Floor(
                             routingTimeLimit.TotalMilliseconds * ((double) block.TWAz().Count / edgesCount)));
-                        restoreToken = RestoreToken.gX1u(abortController.xXNI(timeLimitPerBlock));
+                        restoreToken = RestoreToken.Create(abortController.registerStopTime(timeLimitPerBlock));
                     }
 
                     using (restoreToken) {
@@ -1584,7 +1584,7 @@ namespace zaldaNia.Layout.Router
                     }
 
                     pathSearch.JNiu(searchContext);
-                    var results = searchContext.KW9C();
+                    var results = searchContext.GetPathSearchResults();
 
                     foreach (var edge in edgeGroup) {
                         var result = results.nWt1(edge);
@@ -1607,7 +1607,7 @@ namespace zaldaNia.Layout.Router
                 model.IW16(configuration);
 
                 if (successfullyCalculatedEdges.tRP != 0) {
-                    model.qNob(successfullyCalculatedEdges, searchContext.KW9C());
+                    model.qNob(successfullyCalculatedEdges, searchContext.GetPathSearchResults());
                 }
 
                 // With up to 20 edges, half of them may be rerouted. Above 20 edges the ratio is
@@ -2135,7 +2135,7 @@ namespace zaldaNia.Layout.Router
         private void RerouteEdges(YList<Edge> edges, PathSearchContext context, PathSearchConfiguration configuration)
         {
             var graph = configuration.Graph;
-            var results = context.KW9C();
+            var results = context.GetPathSearchResults();
             // This is switched back off at the end of the method.
             context.SetMarked(true);
             IMapper<object, List<W3.oW3Z.j5oE>> selections = graph.Context.GetData<IMapper<object, List<W3.oW3Z.j5oE>>>(SelectionDataKey);
@@ -2153,7 +2153,7 @@ namespace zaldaNia.Layout.Router
 
                 // Remove all paths
                 foreach (var edge in edgeGroup) {
-                    var key = context.RW9H(edge);
+                    var key = context.GetAdjacencyHandler(edge);
                     ReleasePorts(edge, context);
                     context.GetPathSearchResults().kWa9(context, edge, null);
                     var selection = selections[key];
@@ -2170,7 +2170,7 @@ namespace zaldaNia.Layout.Router
                 // Check for success and undo the routing if needed.
                 var failed = false;
                 foreach (var edge in edgeGroup) {
-                    var key = context.RW9H(edge);
+                    var key = context.GetAdjacencyHandler(edge);
                     if (selections[key] == null) {
                         failed = true;
                         break;
@@ -2182,7 +2182,7 @@ namespace zaldaNia.Layout.Router
                 if (failed) {
                     // restore old routing
                     foreach (var edge in edgeGroup) {
-                        var key = context.RW9H(edge);
+                        var key = context.GetAdjacencyHandler(edge);
                         var selection = previousSelections[key];
                         selections[key] = selection;
                         for (var i = 0; i < selection.Count; i++) {

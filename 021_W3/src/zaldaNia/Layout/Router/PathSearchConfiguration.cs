@@ -73,7 +73,7 @@ namespace zaldaNia.Layout.Router
 		{
 			get
 			{
-				return this.EdgeRouter.iNGF ;
+				return this.EdgeRouter.CurrentPartition ;
 			}
 		}
 
@@ -83,7 +83,7 @@ namespace zaldaNia.Layout.Router
 		[System.Runtime.CompilerServices.SpecialName]
 		internal gWS3 GetRouterPartition()
 		{
-			return this.EdgeRouter.iNGF ;
+			return this.EdgeRouter.CurrentPartition ;
 		}
 
 		/// <summary>

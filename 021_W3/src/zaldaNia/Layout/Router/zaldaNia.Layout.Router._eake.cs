@@ -100,12 +100,12 @@ namespace zaldaNia.Layout.Router {
             }
             router.UWOl(descriptorMap);
             // RWSY must run before the search, and pWSR after it, on the same cached path search.
-            router.iNGF.RWSY(configuration);
+            router.CurrentPartition.RWSY(configuration);
             SWtm paths = CreatePaths(graph, configuration);
             LayoutAbortController abortController = graph.Context.LayoutAbortController;
             abortController.Check();
             new HWtG{jWth=OWUm}.aWtS(edgesToRoute, paths, configuration, qWUL);
-            router.iNGF.pWSR();
+            router.CurrentPartition.pWSR();
             // Hiding unrouted edges restricts the bend removal below to the edges routed here.
             foreach (Edge edge in graph.Edges) {
                 if (!routedEdges[edge]) {
@@ -129,7 +129,7 @@ namespace zaldaNia.Layout.Router {
         private SWtm CreatePaths (LayoutGraph graph,PathSearchConfiguration configuration) {
             SWtm paths = new SWtm(configuration);
             foreach (Edge edge in graph.Edges) {
-                if (EdgeRouter.gWPT(edge, graph)) {
+                if (EdgeRouter.IsOctilinearEdge(edge, graph)) {
                     YWxq path = new YWxq(edge, configuration);
                     // Paths with no points are never registered, so WWtA returns null for them in
                     // GroupSharedPoints.
@@ -241,7 +241,7 @@ namespace zaldaNia.Layout.Router {
                     // The base search is preferred. A new one with both extensions is built only
                     // when the base has none, and it is then cached.
                     if (pathSearch == null) {
-                        pathSearch = base.iNGF;
+                        pathSearch = base.CurrentPartition;
                     }
                     if (pathSearch == null) {
                         dWRh context = new dWRh();

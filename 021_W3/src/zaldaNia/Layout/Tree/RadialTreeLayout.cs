@@ -1278,7 +1278,7 @@ namespace zaldaNia.Layout.Tree
 				hullSlope = (current.Y - previous.Y) / (current.X - previous.X);
 				apexSlope = (previous.Y - centerY) / (previous.X - apexX);
 			}
-			return -zaldaNia.Geometry.GeometryUtilities.YXDI(System.Math.Atan(apexSlope));
+			return -zaldaNia.Geometry.GeometryUtilities.ToDegrees(System.Math.Atan(apexSlope));
 		}
 		private double GetLowerAngle([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node node, double scale)
 		{
@@ -1312,7 +1312,7 @@ namespace zaldaNia.Layout.Tree
 			}
 			// Upper angles are returned negated and lower angles positive, so both measure the
 			// wedge on one side of the ray as positive degrees.
-			return zaldaNia.Geometry.GeometryUtilities.YXDI(System.Math.Atan(apexSlope));
+			return zaldaNia.Geometry.GeometryUtilities.ToDegrees(System.Math.Atan(apexSlope));
 		}
 		/// <summary>
 		/// Filter the roots with at least two children according to the presence of the data provider.
@@ -1751,7 +1751,7 @@ namespace zaldaNia.Layout.Tree
 				// The half angle between the directions (1, -s) and (1, s) is the label wedge on
 				// each side of the edge.
 				double maxSlope = System.Math.Max(maxPositiveSlope, maxNegativeSlope);
-				double halfAngle = zaldaNia.Geometry.GeometryUtilities.YXDI(W3.FXwh.yXJd(new W3.FXwh(1d, -maxSlope), new W3.FXwh(1d, maxSlope))) / 2d;
+				double halfAngle = zaldaNia.Geometry.GeometryUtilities.ToDegrees(W3.FXwh.yXJd(new W3.FXwh(1d, -maxSlope), new W3.FXwh(1d, maxSlope))) / 2d;
 				labelInfo.LowerAngle = halfAngle;
 				labelInfo.UpperAngle = halfAngle;
 			}
@@ -2066,7 +2066,7 @@ namespace zaldaNia.Layout.Tree
 					// moves by its own lower half, so the ray through its center lies inside its
 					// own wedge. Children are laid out clockwise from startAngle, and each one
 					// uses up GetTotalAngle() degrees.
-					double angle = zaldaNia.Geometry.GeometryUtilities.gXD0(startAngle - usedAngle - (info.LowerAngle + info.ExtraAngle));
+					double angle = zaldaNia.Geometry.GeometryUtilities.ToRadians(startAngle - usedAngle - (info.LowerAngle + info.ExtraAngle));
 					isInner = !isInner;
 					usedAngle += info.GetTotalAngle();
 					double sin = System.Math.Sin(angle);
