@@ -473,7 +473,7 @@ namespace W3
         {
             zaldaNia.Utils.YList<EQJ> oldLabels = labelSet.allLabels;
             labelSet = new EdgeLabelGroup.LabelSet( this, !labelSet.upward );
-            for( zaldaNia.Utils.ListCell<EQJ> cell = oldLabels.FirstCell; cell != null; cell = cell.Next( ) )
+            for( zaldaNia.Utils.ListCell<EQJ> cell = oldLabels.FirstCell; cell != null; cell = cell.Next )
             {
                 EQJ label = cell.Info;
                 labelSet.Add( label );
@@ -614,7 +614,7 @@ namespace W3
             // the set is rebuilt in the same order with the same orientation.
             zaldaNia.Utils.YList<EQJ> oldLabels = labelSet.allLabels;
             labelSet = new EdgeLabelGroup.LabelSet( this, labelSet.upward );
-            for( zaldaNia.Utils.ListCell<EQJ> cell = oldLabels.FirstCell; cell != null; cell = cell.Next( ) )
+            for( zaldaNia.Utils.ListCell<EQJ> cell = oldLabels.FirstCell; cell != null; cell = cell.Next )
             {
                 EQJ label = cell.Info;
                 labelSet.Add( label );

@@ -39,16 +39,16 @@ namespace W3 {
             var q = heap.Insert(new Priority(cost, counter++), entrance);
             // Keeps the handle so that Remove, UpdateCost and GetCost can work without searching
             // the heap.
-            entrance.yW1X = q;
+            entrance.Entry = q;
         }
 
         public bool Empty => heap.Empty;
 
-        public bool Contains(CellEntrance entrance) => entrance.yW1X != null;
+        public bool Contains(CellEntrance entrance) => entrance.Entry != null;
 
         public void Remove(CellEntrance entrance) {
-            heap.Remove(entrance.yW1X);
-            entrance.yW1X = null;
+            heap.Remove(entrance.Entry);
+            entrance.Entry = null;
         }
 
         public CellEntrance Pop() {
@@ -56,7 +56,7 @@ namespace W3 {
             heap.Remove(q);
             var c = q.Value;
             // Clears the handle so that Contains reports false once the entrance is popped.
-            c.yW1X = null;
+            c.Entry = null;
             return c;
         }
 
@@ -65,7 +65,7 @@ namespace W3 {
         public void UpdateCost(CellEntrance entrance, double cost) {
             // A new counter value is given on every update, so the updated entrance wins ties like
             // a fresh insert. The entrance must still be queued, because yW1X must not be null.
-            heap.ChangeKey(entrance.yW1X, new Priority(cost, counter++));
+            heap.ChangeKey(entrance.Entry, new Priority(cost, counter++));
         }
 
         public void Clear() {
@@ -73,14 +73,14 @@ namespace W3 {
             // reach the node at index Count. The handles are cleared before the array is wiped.
             for (var i = 0; i < heap.Count(); i++) {
                 var g = heap.Get(i).Value;
-                g.yW1X = null;
+                g.Entry = null;
                 g.DWYp(false);
             }
 
             heap.Clear();
         }
 
-        public double GetCost(CellEntrance entrance) => entrance.yW1X.Key.Cost;
+        public double GetCost(CellEntrance entrance) => entrance.Entry.Key.Cost;
 
         public void Reset() {
             Clear();

@@ -128,9 +128,9 @@ namespace W3 {
             // The additional intervals come from the entrance recorded in BW1m, the last entrance
             // whose incoming step was not straight; they list intervals this route already
             // occupies in the source and next cell.
-            if (dWJD() && entrance.BW1m != null) {
-                additionalSourceIntervals = (W3e<OrthogonalInterval>) entrance.BW1m.Data[entrance.Cell];
-                additionalTargetIntervals = (W3e<OrthogonalInterval>) entrance.BW1m.Data[nextCell];
+            if (dWJD() && entrance.Source != null) {
+                additionalSourceIntervals = (W3e<OrthogonalInterval>) entrance.Source.Data[entrance.Cell];
+                additionalTargetIntervals = (W3e<OrthogonalInterval>) entrance.Source.Data[nextCell];
             }
             PartitionCell sourceCell = entrance.Cell;            
             // The routing type of the first crossing interval decides which cost tables are
@@ -237,7 +237,7 @@ namespace W3 {
             EdgeCellInfo subCellInfo = entrance.PreviousEdgeCellInfo;
             while (subCellInfo != null) {
                 Sh.SWw(sourceBorderIntervalCosts, 0d);
-                this.CalculateCellIntervalCosts(subCellInfo.Cell, additionalSpaceIntervals, entrance.CW1E, null, sourceBorderIntervalCosts);
+                this.CalculateCellIntervalCosts(subCellInfo.Cell, additionalSpaceIntervals, entrance.Intervals, null, sourceBorderIntervalCosts);
                 // Subtracting the enter interval's cost charges only the extra penalty a narrower
                 // interval would add in that cell: a candidate that is blocked where the enter
                 // interval is free gains minDistanceCost, and equal states add zero.
@@ -307,26 +307,26 @@ namespace W3 {
                 if (type == RoutingType.Straight || type == RoutingType.StraightBending) {
                     // Straight and StraightBending steps keep the reference to the previous anchor
                     // entrance and only extend the occupied intervals of the cell just crossed.
-                    entrance.BW1m = entrance.PreviousEntrance.BW1m;
-                    entrance.CW1E = this.CalcAdditionalIntervals(entrance.PreviousEdgeCellInfo, entrance.BW1m);
+                    entrance.Source = entrance.PreviousEntrance.Source;
+                    entrance.Intervals = this.CalcAdditionalIntervals(entrance.PreviousEdgeCellInfo, entrance.Source);
                 } else {
                     // Other step types become a new anchor: the anchor's map is copied, then
                     // filled with the intervals recorded since the previous anchor, so later
                     // lookups by cell see the whole route.
-                    CellEntrance lastStraightRouteIncompatibleEntrance = entrance.PreviousEntrance.BW1m;
+                    CellEntrance lastStraightRouteIncompatibleEntrance = entrance.PreviousEntrance.Source;
                     if (lastStraightRouteIncompatibleEntrance != null) {
                         entrance.Data = new Myk<object, object>((IDictionary<object, object>) lastStraightRouteIncompatibleEntrance.Data);
                     } else {
                         entrance.Data = new Myk<object, object>();
                     }
-                    entrance.BW1m = entrance;
+                    entrance.Source = entrance;
                     // The walk stops at the previous anchor or at the first entrance that has no
                     // previous cell info.
                     for (CellEntrance current = entrance.PreviousEntrance; current != lastStraightRouteIncompatibleEntrance && current.PreviousEdgeCellInfo != null; current = current.PreviousEntrance) {
-                        entrance.Data[current.PreviousEdgeCellInfo.Cell] = current.CW1E;
+                        entrance.Data[current.PreviousEdgeCellInfo.Cell] = current.Intervals;
                     }
-                    entrance.CW1E = this.CalcAdditionalIntervals(entrance.PreviousEdgeCellInfo, lastStraightRouteIncompatibleEntrance);
-                    entrance.Data[entrance.PreviousEdgeCellInfo.Cell] = entrance.CW1E;
+                    entrance.Intervals = this.CalcAdditionalIntervals(entrance.PreviousEdgeCellInfo, lastStraightRouteIncompatibleEntrance);
+                    entrance.Data[entrance.PreviousEdgeCellInfo.Cell] = entrance.Intervals;
                 }                
             }
             return 0;
@@ -369,8 +369,8 @@ namespace W3 {
                         // Clearing the per-entrance maps and lists once all edges are finished
                         // drops references held by stored path results.
                         cellEntrance.Data = null;
-                        cellEntrance.CW1E = null;
-                        cellEntrance.BW1m = null;
+                        cellEntrance.Intervals = null;
+                        cellEntrance.Source = null;
                     }
                 }
             }

@@ -1244,7 +1244,7 @@ namespace zaldaNia.Layout
       var removedPoints = new YList<PointD>();
       PointD? alignedPoint = null;
       var found = false;
-      for (var cell = path.LastCell; cell != null; cell = cell.Previous())
+      for (var cell = path.LastCell; cell != null; cell = cell.Previous)
       {
         var point = cell.Info;
         if (found)

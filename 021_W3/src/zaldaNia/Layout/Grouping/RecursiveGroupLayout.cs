@@ -376,7 +376,7 @@ namespace zaldaNia.Layout.Grouping
       var abortController = graph.Context.LayoutAbortController;
       // Walks the descendants in reverse, so every nested group is laid out and resized before the
       // group that contains it. For example, with root -> A -> B, B is handled before A.
-      for (ListCell<Node> n = bottomUpStack.LastCell; n != null; n = n.Previous())
+      for (ListCell<Node> n = bottomUpStack.LastCell; n != null; n = n.Previous)
       {
         Node node = n.Info;
         if (IsGroup(node, inputGrouping) && IsGroupLayout(node))

@@ -8,7 +8,7 @@ namespace zaldaNia.Layout.Hierarchical
   using zaldaNia.Utils;
   using W3;
 
-  public partial class HashedSet<T>
+  public partial class HashedSet<T> : System.Collections.Generic.HashSet<T>
   {
   }
 }

@@ -1168,7 +1168,7 @@ namespace zaldaNia.Layout.Hierarchical
         // Recursive layering works on a grouping built from the current parents, or from the
         // parent overrides when custom grouping is in use. That grouping is restored in the
         // finally block below.
-        if (recursiveGroupLayering && groupingSupport.HasGroups())
+        if (recursiveGroupLayering && groupingSupport.HasGroups)
         {
           var hider = new LayoutGraphHider(graph);
           LayoutGraphGrouping grouping;
@@ -1979,7 +1979,7 @@ namespace zaldaNia.Layout.Hierarchical
       groupingSupport.ShowGroupNodes();
       // Without real nesting this is a plain flat layering; group nodes must be hidden again
       // before it runs.
-      if (!groupingSupport.HasGroups() || GraphUtilities.IsGroupingTrivial(graph))
+      if (!groupingSupport.HasGroups || GraphUtilities.IsGroupingTrivial(graph))
       {
         groupingSupport.HideGroupNodes();
         LayerNodes(graph, nodeHints, edgeHints, layoutContext, incrementalLayerAssigner, incrementalNodes, groupingSupport);
@@ -2219,7 +2219,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
 
       List<Node> dummyNodes = null;
-      if (redirectGroupEdges && groupingSupport != null && groupingSupport.HasGroups())
+      if (redirectGroupEdges && groupingSupport != null && groupingSupport.HasGroups)
       {
         // Only the constraint assigner uses hub nodes for group-to-group edges. These nodes are
         // layered like incremental nodes and removed afterwards.
@@ -2291,7 +2291,7 @@ namespace zaldaNia.Layout.Hierarchical
       GridSupport.NormalizeLayers(graph, layoutContext, grid);
       ReinsertIncrementalItems(incrementalLayerAssigner, graph, layoutContext, hiddenItems, incrementalNodes, layerIncrementalNodes);
 
-      if (redirectGroupEdges && groupingSupport != null && groupingSupport.HasGroups())
+      if (redirectGroupEdges && groupingSupport != null && groupingSupport.HasGroups)
       {
         groupingSupport.ShowGroupNodes();
         RestoreGroupEdges(graph, addedEdges, removedEdges);
@@ -2461,7 +2461,7 @@ namespace zaldaNia.Layout.Hierarchical
     private HashedSet<Node> CollectDescendants(GroupingSupport groupingSupport, Node groupNode)
     {
       // Returns null when there are no groups; callers must check before using the result.
-      if (!groupingSupport.HasGroups())
+      if (!groupingSupport.HasGroups)
       {
         return null;
       }

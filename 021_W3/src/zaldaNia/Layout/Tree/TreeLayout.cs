@@ -1671,7 +1671,7 @@ namespace zaldaNia.Layout.Tree
 				return;
 
 			RemoveEdgeBendsDataProvider removeBends = RemoveEdgeBendsDataProvider.GetInstance(graph);
-			for (ListCell<Edge> pLE = reversedEdges.FirstCell; pLE != null; pLE = pLE.Next())
+			for (ListCell<Edge> pLE = reversedEdges.FirstCell; pLE != null; pLE = pLE.Next)
 			{
 				var edge = pLE.Info;
 				// Group ids are read before the reversal because the source and target ends swap.
