@@ -169,8 +169,8 @@ namespace W3
           firstEdge = reverse;
           secondEdge = edge;
         }
-        this.GetEdgeInfo(firstEdge).Y5fn(firstFace);
-        this.GetEdgeInfo(secondEdge).Y5fn(secondFace);
+        this.GetEdgeInfo(firstEdge).SetFace(firstFace);
+        this.GetEdgeInfo(secondEdge).SetFace(secondFace);
         // Edges strictly after start up to and including stop form the first face, which is closed
         // by firstEdge. The remaining edges, from after stop around to start, form the second
         // face, closed by secondEdge.
@@ -180,11 +180,11 @@ namespace W3
         mXNt.QXNq<Edge>(cursor);
         while (cursor.Ok && cursor.Current != stop)
         {
-          this.GetEdgeInfo(cursor.Current).Y5fn(firstFace);
+          this.GetEdgeInfo(cursor.Current).SetFace(firstFace);
           firstFace.Append(cursor.Current);
           mXNt.QXNq<Edge>(cursor);
         }
-        this.GetEdgeInfo(stop).Y5fn(firstFace);
+        this.GetEdgeInfo(stop).SetFace(firstFace);
         firstFace.Append(stop);
         firstFace.Append(firstEdge);
         this.faces.Add(firstFace);
@@ -192,11 +192,11 @@ namespace W3
         mXNt.QXNq<Edge>(cursor);
         while (cursor.Ok && cursor.Current != start)
         {
-          this.GetEdgeInfo(cursor.Current).Y5fn(secondFace);
+          this.GetEdgeInfo(cursor.Current).SetFace(secondFace);
           secondFace.Append(cursor.Current);
           mXNt.QXNq<Edge>(cursor);
         }
-        this.GetEdgeInfo(start).Y5fn(secondFace);
+        this.GetEdgeInfo(start).SetFace(secondFace);
         secondFace.Append(start);
         secondFace.Append(secondEdge);
         this.faces.Add(secondFace);
@@ -268,12 +268,12 @@ namespace W3
           Edge reverse = this.CreateReverseEdge(edge);
           newFace.Append(reverse);
           this.faces.Add(newFace);
-          this.GetEdgeInfo(reverse).Y5fn(newFace);
+          this.GetEdgeInfo(reverse).SetFace(newFace);
           if (neighbor != null)
           {
             Face neighborFace = this.GetFace(neighbor);
             neighborFace.Replace(neighbor, edge, neighbor);
-            this.GetEdgeInfo(edge).Y5fn(neighborFace);
+            this.GetEdgeInfo(edge).SetFace(neighborFace);
             Face[] oldFaces = new Face[1]{ neighborFace };
             Face[] newFaces = new Face[2]{ newFace, neighborFace };
             this.FireEdgeInserted(edge, oldFaces, newFaces);
@@ -282,7 +282,7 @@ namespace W3
           {
             Face otherFace = new Face();
             this.faces.Add(otherFace);
-            this.GetEdgeInfo(edge).Y5fn(otherFace);
+            this.GetEdgeInfo(edge).SetFace(otherFace);
             otherFace.Append(edge);
             // With no neighbor no existing face changes, so listeners get an empty old-face array
             // and two new faces.
@@ -315,14 +315,14 @@ namespace W3
           if (source.Degree == 2)
           {
             face.Append(reverse);
-            this.GetEdgeInfo(reverse).Y5fn(face);
+            this.GetEdgeInfo(reverse).SetFace(face);
             face.Append(edge);
-            this.GetEdgeInfo(edge).Y5fn(face);
+            this.GetEdgeInfo(edge).SetFace(face);
           }
           else
           {
             face.Append(reverse);
-            this.GetEdgeInfo(reverse).Y5fn(face);
+            this.GetEdgeInfo(reverse).SetFace(face);
             Edge first = source.aX3P;
             // The endpoint's first edge must be some other edge; otherwise there is no existing
             // face to attach to.
@@ -335,18 +335,18 @@ namespace W3
               mXNt.QXNq<Edge>(startCursor);
             Edge current = startCursor.Current;
             face.Append(current);
-            this.GetEdgeInfo(current).Y5fn(face);
+            this.GetEdgeInfo(current).SetFace(face);
             mXNt.QXNq<Edge>(startCursor);
             // Copies the start face's whole cycle, beginning at its first edge, until the walk
             // returns to that same edge.
             while (startCursor.Ok && startCursor.Current != current)
             {
               face.Append(startCursor.Current);
-              this.GetEdgeInfo(startCursor.Current).Y5fn(face);
+              this.GetEdgeInfo(startCursor.Current).SetFace(face);
               mXNt.QXNq<Edge>(startCursor);
             }
             face.Append(edge);
-            this.GetEdgeInfo(edge).Y5fn(face);
+            this.GetEdgeInfo(edge).SetFace(face);
             if (this.GetOuterFace() == startFace)
               this.SetOuterFace(face);
           }
@@ -354,7 +354,7 @@ namespace W3
         else
         {
           face.Append(reverse);
-          this.GetEdgeInfo(reverse).Y5fn(face);
+          this.GetEdgeInfo(reverse).SetFace(face);
           startFace = this.GetFace(start);
           this.faces.Remove(startFace);
           startCursor = startFace.GetEdges().GetCursor();
@@ -367,13 +367,13 @@ namespace W3
           {
             Edge current = startCursor.Current;
             face.Append(current);
-            this.GetEdgeInfo(current).Y5fn(face);
+            this.GetEdgeInfo(current).SetFace(face);
             mXNt.QXNq<Edge>(startCursor);
           }
           face.Append(start);
-          this.GetEdgeInfo(start).Y5fn(face);
+          this.GetEdgeInfo(start).SetFace(face);
           face.Append(edge);
-          this.GetEdgeInfo(edge).Y5fn(face);
+          this.GetEdgeInfo(edge).SetFace(face);
           if (this.GetOuterFace() == startFace)
             this.SetOuterFace(face);
         }
@@ -392,12 +392,12 @@ namespace W3
               mXNt.QXNq<Edge>(stopCursor);
             Edge current = stopCursor.Current;
             face.Append(current);
-            this.GetEdgeInfo(current).Y5fn(face);
+            this.GetEdgeInfo(current).SetFace(face);
             mXNt.QXNq<Edge>(stopCursor);
             while (stopCursor.Ok && stopCursor.Current != current)
             {
               face.Append(stopCursor.Current);
-              this.GetEdgeInfo(stopCursor.Current).Y5fn(face);
+              this.GetEdgeInfo(stopCursor.Current).SetFace(face);
               mXNt.QXNq<Edge>(stopCursor);
             }
             if (this.GetOuterFace() == stopFace)
@@ -416,11 +416,11 @@ namespace W3
           {
             Edge current = stopCursor.Current;
             face.Append(current);
-            this.GetEdgeInfo(current).Y5fn(face);
+            this.GetEdgeInfo(current).SetFace(face);
             mXNt.QXNq<Edge>(stopCursor);
           }
           face.Append(stop);
-          this.GetEdgeInfo(stop).Y5fn(face);
+          this.GetEdgeInfo(stop).SetFace(face);
         }
         this.faces.Add(face);
         // The designated-face check is repeated after the face is registered. Both the start and
@@ -492,7 +492,7 @@ namespace W3
             if (current != edge)
             {
               mergedFace.Append(current);
-              this.GetEdgeInfo(current).Y5fn(mergedFace);
+              this.GetEdgeInfo(current).SetFace(mergedFace);
               continue;
             }
             // These walks have no Ok guard. The reverse must be on the other face, or the loop
@@ -503,7 +503,7 @@ namespace W3
             while (cursor.Current != reverse)
             {
               mergedFace.Append(cursor.Current);
-              this.GetEdgeInfo(cursor.Current).Y5fn(mergedFace);
+              this.GetEdgeInfo(cursor.Current).SetFace(mergedFace);
               mXNt.QXNq<Edge>(cursor);
             }
           }
@@ -529,14 +529,14 @@ namespace W3
           while (cursor.Current != reverse)
           {
             firstFace.Append(cursor.Current);
-            this.GetEdgeInfo(cursor.Current).Y5fn(firstFace);
+            this.GetEdgeInfo(cursor.Current).SetFace(firstFace);
             mXNt.QXNq<Edge>(cursor);
           }
           mXNt.QXNq<Edge>(cursor);
           while (cursor.Current != edge)
           {
             secondFace.Append(cursor.Current);
-            this.GetEdgeInfo(cursor.Current).Y5fn(secondFace);
+            this.GetEdgeInfo(cursor.Current).SetFace(secondFace);
             mXNt.QXNq<Edge>(cursor);
           }
           if (firstFace.GetEdges().Count > 0)
@@ -572,8 +572,8 @@ namespace W3
           face.InsertPair(edge, reverse);
         else
           face.InsertPair(reverse, edge);
-        this.GetEdgeInfo(edge).Y5fn(face);
-        this.GetEdgeInfo(reverse).Y5fn(face);
+        this.GetEdgeInfo(edge).SetFace(face);
+        this.GetEdgeInfo(reverse).SetFace(face);
       }
 
       /// <summary>
@@ -606,10 +606,10 @@ namespace W3
         this.UpdateRecoveryInfo(edge, segments, u2en.u2eK);
         Face face = this.GetFace(edge);
         Face reverseFace = this.GetFace(reverse);
-        this.GetEdgeInfo(firstSegment).Y5fn(face);
-        this.GetEdgeInfo(secondSegment).Y5fn(face);
-        this.GetEdgeInfo(firstReverseSegment).Y5fn(reverseFace);
-        this.GetEdgeInfo(secondReverseSegment).Y5fn(reverseFace);
+        this.GetEdgeInfo(firstSegment).SetFace(face);
+        this.GetEdgeInfo(secondSegment).SetFace(face);
+        this.GetEdgeInfo(firstReverseSegment).SetFace(reverseFace);
+        this.GetEdgeInfo(secondReverseSegment).SetFace(reverseFace);
         face.Replace(edge, firstSegment, secondSegment);
         reverseFace.Replace(reverse, firstReverseSegment, secondReverseSegment);
         // Pairs each forward segment with the reverse segment running between the same two nodes:
@@ -678,14 +678,14 @@ namespace W3
         this.HideEdge(reverse);
         foreach (Edge segment in segments)
         {
-          this.GetEdgeInfo(segment).Y5fn(face);
+          this.GetEdgeInfo(segment).SetFace(face);
           // Segments inherit the direction flag of the edge they replace. Forward segments take
           // the edge's flag and reverse segments take its negation.
           this.GetEdgeInfo(segment).p5fT(reversed);
         }
         foreach (Edge reverseSegment in reverseSegments)
         {
-          this.GetEdgeInfo(reverseSegment).Y5fn(reverseFace);
+          this.GetEdgeInfo(reverseSegment).SetFace(reverseFace);
           this.GetEdgeInfo(reverseSegment).p5fT(!reversed);
         }
         face.Replace(edge, segments);
@@ -753,10 +753,10 @@ namespace W3
           throw new Exception("Reverse Edge Restauration failed!");
         Face face = this.GetFace(inEdge);
         face.ReplaceSuccessor(inEdge, outEdge, merged);
-        this.GetEdgeInfo(merged).Y5fn(face);
+        this.GetEdgeInfo(merged).SetFace(face);
         Face reverseFace = this.GetFace(reverseIn);
         reverseFace.ReplaceSuccessor(reverseIn, reverseOut, mergedReverse);
-        this.GetEdgeInfo(mergedReverse).Y5fn(reverseFace);
+        this.GetEdgeInfo(mergedReverse).SetFace(reverseFace);
         // Hiding the node also hides all four segments attached to it.
         this.HideNode(node);
         YList<Edge> segments = new YList<Edge>();

@@ -2612,6 +2612,11 @@ namespace zaldaNia.Layout.Tree
 					MaxY = Math.Max(MaxY, maxY);
 				}
 			}
+
+			/// <summary>Set when a placer gives the connection to the parent its own target points.</summary>
+			internal bool HasCustomParentConnectorCoords { get; private set; }
+
+			internal void SetCustomParentConnectorCoords(bool value) => HasCustomParentConnectorCoords = value;
 		}
 
 		/// <summary>
