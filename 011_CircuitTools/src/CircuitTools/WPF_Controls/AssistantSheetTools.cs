@@ -83,7 +83,7 @@ namespace CircuitTools.WPF_Controls
                 return new HashSet<string>();
             }
 
-            using (WorkingDbModel model = BlockExportHelper.aakm())
+            using (WorkingDbModel model = BlockExportHelper.CreateContext())
             {
                 return model.EntitiesTables.AsNoTracking()
                     .Where(entity => entity.DrawingId == drawingId && entity.IsErased != true)
@@ -978,7 +978,7 @@ namespace CircuitTools.WPF_Controls
             // transaction have been released.
             using (document.LockDocument())
             {
-                return ExcludedNames.lak(database);
+                return ExcludedNames.RefreshSheetIndex(database);
             }
         }
 
@@ -1163,12 +1163,12 @@ namespace CircuitTools.WPF_Controls
                         // The entity is scaled about its own top-left corner first and then moved
                         // so that corner lands on the placement point; the scaling has to come
                         // first, or the displacement would be scaled too.
-                        Matrix3d transform = Matrix3d.Displacement(new Vector3d(placement.acae() - extents.GetMinX(), placement.rqz() - extents.GetMaxY(), 0d)) *
+                        Matrix3d transform = Matrix3d.Displacement(new Vector3d(placement.X - extents.GetMinX(), placement.Y - extents.GetMaxY(), 0d)) *
                             Matrix3d.Scaling(scale, new Point3d(extents.GetMinX(), extents.GetMaxY(), 0d));
                         ez.eaz(entity, transform, scale);
                         transaction.Commit();
                     }
-                    obstacles.Add(placement.acaf());
+                    obstacles.Add(placement.Bounds);
                     placedSheets.Add(currentSheet);
                 }
             }
