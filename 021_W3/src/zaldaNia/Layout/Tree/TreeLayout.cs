@@ -1671,7 +1671,7 @@ namespace zaldaNia.Layout.Tree
 				return;
 
 			RemoveEdgeBendsDataProvider removeBends = RemoveEdgeBendsDataProvider.GetInstance(graph);
-			for (ListCell<Edge> pLE = reversedEdges.FirstCell; pLE != null; pLE = pLE.Next())
+			for (ListCell<Edge> pLE = reversedEdges.FirstCell; pLE != null; pLE = pLE.Next)
 			{
 				var edge = pLE.Info;
 				// Group ids are read before the reversal because the source and target ends swap.
@@ -2612,6 +2612,11 @@ namespace zaldaNia.Layout.Tree
 					MaxY = Math.Max(MaxY, maxY);
 				}
 			}
+
+			/// <summary>Set when a placer gives the connection to the parent its own target points.</summary>
+			internal bool HasCustomParentConnectorCoords { get; private set; }
+
+			internal void SetCustomParentConnectorCoords(bool value) => HasCustomParentConnectorCoords = value;
 		}
 
 		/// <summary>
