@@ -147,7 +147,7 @@ namespace zaldaNia.Layout.Multipage
             Node graphNode = context.Xgkr(null);
             SizeD size = GetDefaultNodeSize(context, representedNodeId, MultiPageNodeType.Connector);
             graphNode.Layout.SetSize(size.Width, size.Height);
-            CopyNodeLabels(context.tgkD(representedNodeId), graphNode, context, true);
+            CopyNodeLabels(context.GetPageNode(representedNodeId), graphNode, context, true);
             return graphNode;
         }
 
@@ -167,7 +167,7 @@ namespace zaldaNia.Layout.Multipage
             Node graphNode = context.Xgkr(origNodeId);
             SizeD size = GetDefaultNodeSize(context, origNodeId, MultiPageNodeType.Proxy);
             graphNode.Layout.SetSize(size.Width, size.Height);
-            CopyNodeLabels(context.tgkD(origNodeId), graphNode, context, true);
+            CopyNodeLabels(context.GetPageNode(origNodeId), graphNode, context, true);
             return graphNode;
         }
 
@@ -180,7 +180,7 @@ namespace zaldaNia.Layout.Multipage
             Node pageNode = context.GetPageNode(referencingCopyId);
             if (pageNode == null)
             {
-                pageNode = context.tgkD(referencingCopyId);
+                pageNode = context.GetPageNode(referencingCopyId);
             }
 
             // Direction follows the referencing node: if it has outgoing edges the edge runs

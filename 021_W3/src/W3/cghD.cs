@@ -49,7 +49,7 @@ namespace W3 {
       }
       MultiPageLayoutContext layoutContext = multiPageLayout.CgtH();
       foreach (Node node in graph.Nodes) {
-        if (layoutContext.mgka(node).ighL() == MultiPageNodeType.Group) {
+        if (layoutContext.GetNodeInfo(node).GetNodeType() == MultiPageNodeType.Group) {
           hider.Hide(node);
         }
       }
@@ -194,12 +194,12 @@ namespace W3 {
           Node targetConnector = multiPageLayout.lgtt(graph, new YList<Edge>(edge), edge.Target);
           Node sourceConnector = multiPageLayout.lgtt(graph, new YList<Edge>(edge), edge.Source);
 
-          ighW targetInfo = context.mgka(targetConnector);
-          ighW sourceInfo = context.mgka(sourceConnector);
-          multiPageLayout.egtk(targetInfo, sourceInfo.kghA());
-          multiPageLayout.egtk(sourceInfo, targetInfo.kghA());
+          zaldaNia.Layout.Multipage.MultiPageNodeInfo targetInfo = context.GetNodeInfo(targetConnector);
+          zaldaNia.Layout.Multipage.MultiPageNodeInfo sourceInfo = context.GetNodeInfo(sourceConnector);
+          multiPageLayout.egtk(targetInfo, sourceInfo.GetNodeId());
+          multiPageLayout.egtk(sourceInfo, targetInfo.GetNodeId());
 
-          HgtY edgeInfo = context.wgk9(edge);
+          HgtY edgeInfo = context.GetEdgeInfo(edge);
           Edge representedEdge = context.pgkj(edgeInfo.Hgtl());
 
           multiPageLayout.jgtc(graph, edge.Source, targetConnector, representedEdge, reversed);
@@ -212,7 +212,7 @@ namespace W3 {
     private void FixConnectorEdgeDirections() {
       foreach (LayoutGraph graph in pageGraphs) {
         foreach (Edge item in graph.Edges) {
-          HgtY edgeInfo = context.wgk9(item);
+          HgtY edgeInfo = context.GetEdgeInfo(item);
           if (edgeInfo.ggtM() == MultiPageEdgeType.Connector) {
             Edge representedEdge = edgeInfo.PgtR();
             // A connector edge is reversed when it runs against the direction of the edge it
@@ -324,7 +324,7 @@ namespace W3 {
       if (IsGroupingEnabled()) {
         for (Node parent = grouping.GetParent(node); parent != null; parent = grouping.GetParent(parent)) {
           object nodeId = context.GetNodeId(parent);
-          Node groupNode = context.tgkD(nodeId) ?? context.mgka(parent).ggh7();
+          Node groupNode = context.GetPageNode(nodeId) ?? context.GetNodeInfo(parent).ggh7();
           if (ignoreGroups == null || !ignoreGroups.Contains(groupNode)) {
             InsetsD value = multiPageLayout.wgqs(context.GetNodeId(groupNode)).Value;
             top += value.Top;
@@ -346,7 +346,7 @@ namespace W3 {
       if (node != null && IsGroupingEnabled()) {
         for (Node parent = grouping.GetParent(node); parent != null; parent = grouping.GetParent(parent)) {
           object nodeId = context.GetNodeId(parent);
-          Node item = context.tgkD(nodeId) ?? context.mgka(parent).ggh7();
+          Node item = context.GetPageNode(nodeId) ?? context.GetNodeInfo(parent).ggh7();
           hashSet.Add(item);
         }
       }
@@ -531,8 +531,8 @@ namespace W3 {
           // With at most two nodes, the proxy goes on the new page, and the ancestors are always
           // trimmed afterwards.
           if (subtree.Count <= 2) {
-            ighW nodeInfo = context.mgka(largestNode);
-            if (nodeInfo.ighL() == MultiPageNodeType.Normal) {
+            zaldaNia.Layout.Multipage.MultiPageNodeInfo nodeInfo = context.GetNodeInfo(largestNode);
+            if (nodeInfo.GetNodeType() == MultiPageNodeType.Normal) {
               multiPageLayout.xgt9(currentNode, nodeInfo);
               multiPageLayout.NgtV(largestNode, currentNode);
             }
@@ -742,7 +742,7 @@ namespace W3 {
         LayoutGraph layoutGraph = CreateSubgraph(graph, subtree, forceUndirected: false);
         Node root = TreeAlgorithms.GetRoot(layoutGraph);
         Edge edge = GetParentEdge(node, reversed);
-        HgtY edgeInfo = context.wgk9(edge);
+        HgtY edgeInfo = context.GetEdgeInfo(edge);
         Edge pseudoEdge = context.pgkj(edgeInfo.Hgtl());
         Node parent = GetParent(node, reversed);
         Node referenceNode = multiPageLayout.lgtt(layoutGraph, new YList<Edge>(edge), parent);
@@ -760,10 +760,10 @@ namespace W3 {
           // The orientation is flipped because this connector stands in for a child, not for the
           // parent.
           multiPageLayout.jgtc(graph, connector, parent, pseudoEdge, !reversed);
-          ighW connectorInfo = context.mgka(connector);
-          ighW fittingParentStub = context.mgka(referenceNode);
-          multiPageLayout.egtk(fittingParentStub, connectorInfo.kghA());
-          multiPageLayout.egtk(connectorInfo, fittingParentStub.kghA());
+          zaldaNia.Layout.Multipage.MultiPageNodeInfo connectorInfo = context.GetNodeInfo(connector);
+          zaldaNia.Layout.Multipage.MultiPageNodeInfo fittingParentStub = context.GetNodeInfo(referenceNode);
+          multiPageLayout.egtk(fittingParentStub, connectorInfo.GetNodeId());
+          multiPageLayout.egtk(connectorInfo, fittingParentStub.GetNodeId());
           foreach (Node subtreeNode in subtree) {
             graph.Remove(subtreeNode);
           }

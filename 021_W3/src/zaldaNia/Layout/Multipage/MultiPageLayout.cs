@@ -301,40 +301,40 @@ namespace zaldaNia.Layout.Multipage
       }
     }
 
-    internal void xgt9(Node node, ighW data)
+    internal void xgt9(Node node, MultiPageNodeInfo data)
     {
-      data.Sgh1 = node;
-      layoutContext.Fgkb(node, data);
+      data.LayoutNode = node;
+      layoutContext.SetNodeInfo(node, data);
       // The node is mapped to its original id so the context can resolve the page node from that
       // id.
-      layoutContext.igki(node, data.kghA());
+      layoutContext.SetPageNode(node, data.GetNodeId());
     }
 
     internal Edge jgtc(LayoutGraph graph, Node source, Node target, Edge originalEdge, bool atTarget)
     {
       // The factory and the context both read the current graph from Wgkk, so it is set before any
       // element is created.
-      layoutContext.Wgkk = graph;
+      layoutContext.ResultGraph = graph;
       object edgeId = layoutContext.GetEdgeId(originalEdge);
       Edge edge = ElementFactory.CreateConnectorEdge(layoutContext, source, target, edgeId, atTarget);
-      layoutContext.zgkK(edge, new HgtY(edge, edge, edgeId, layoutContext));
-      layoutContext.EgkS(edge, edge);
+      layoutContext.SetEdgeInfo(edge, new HgtY(edge, edge, edgeId, layoutContext));
+      layoutContext.SetPageEdge(edge, edge);
       return edge;
     }
 
     internal Node lgtt(LayoutGraph graph, YList<Edge> edges, Node opposite)
     {
-      layoutContext.Wgkk = graph;
-      ighW data = layoutContext.mgka(opposite);
+      layoutContext.ResultGraph = graph;
+      MultiPageNodeInfo data = layoutContext.GetNodeInfo(opposite);
       // An original node is referenced by its own id; any other node is referenced by the id of
       // the original it stands for.
-      object id = data.ighL() == MultiPageNodeType.Original ? data.kghA() : data.Mghe;
+      object id = data.GetNodeType() == MultiPageNodeType.Original ? data.GetNodeId() : data.RepresentedNodeId;
       Node node = ElementFactory.CreateConnectorNode(layoutContext, GetEdgeIds(edges), id);
       // The key is built from the first edge of the group; all edges in the list share one
       // connector.
       ConnectorKey key = new ConnectorKey(this, edges.First);
-      layoutContext.Fgkb(node, new ighW(node, node, key, id, layoutContext));
-      layoutContext.igki(node, node);
+      layoutContext.SetNodeInfo(node, new MultiPageNodeInfo(node, node, key, id, layoutContext));
+      layoutContext.SetPageNode(node, node);
       return node;
     }
 
@@ -349,34 +349,34 @@ namespace zaldaNia.Layout.Multipage
       return ids;
     }
 
-    internal void egtk(ighW data, object reference)
+    internal void egtk(MultiPageNodeInfo data, object reference)
     {
-      data.rghl = reference;
+      data.ReferencingNodeId = reference;
     }
 
     private Node CreateProxyNode(LayoutGraph graph, Node original)
     {
-      layoutContext.Wgkk = graph;
-      ighW originalData = layoutContext.mgka(original);
-      Node proxy = ElementFactory.CreateProxyNode(layoutContext, originalData.Mghe);
-      object id = originalData.ighL() == MultiPageNodeType.Original ? originalData.kghA() : originalData.Mghe;
+      layoutContext.ResultGraph = graph;
+      MultiPageNodeInfo originalData = layoutContext.GetNodeInfo(original);
+      Node proxy = ElementFactory.CreateProxyNode(layoutContext, originalData.RepresentedNodeId);
+      object id = originalData.GetNodeType() == MultiPageNodeType.Original ? originalData.GetNodeId() : originalData.RepresentedNodeId;
       // The proxy inherits the cluster of the node it represents, so strict cluster separation
       // treats them as one.
-      ighW data = new ighW(proxy, proxy, null, id, MultiPageNodeType.Proxy, originalData.Yghg, layoutContext);
-      layoutContext.Fgkb(proxy, data);
-      layoutContext.igki(proxy, proxy);
+      MultiPageNodeInfo data = new MultiPageNodeInfo(proxy, proxy, null, id, MultiPageNodeType.Proxy, originalData.LabelClusterId, layoutContext);
+      layoutContext.SetNodeInfo(proxy, data);
+      layoutContext.SetPageNode(proxy, proxy);
       return proxy;
     }
 
     internal void NgtV(Node proxy, Node original)
     {
-      ighW originalData = layoutContext.mgka(original);
-      object id = originalData.ighL() == MultiPageNodeType.Original ? originalData.kghA() : originalData.Mghe;
+      MultiPageNodeInfo originalData = layoutContext.GetNodeInfo(original);
+      object id = originalData.GetNodeType() == MultiPageNodeType.Original ? originalData.GetNodeId() : originalData.RepresentedNodeId;
       // Same as CreateProxyNode, but for a proxy that already exists; its reference is set to the
       // original's id.
-      ighW data = new ighW(proxy, proxy, id, id, MultiPageNodeType.Proxy, originalData.Yghg, layoutContext);
-      layoutContext.Fgkb(proxy, data);
-      layoutContext.igki(proxy, proxy);
+      MultiPageNodeInfo data = new MultiPageNodeInfo(proxy, proxy, id, id, MultiPageNodeType.Proxy, originalData.LabelClusterId, layoutContext);
+      layoutContext.SetNodeInfo(proxy, data);
+      layoutContext.SetPageNode(proxy, proxy);
     }
 
     private Node CreateGroupNode(LayoutGraph graph, Node original)
@@ -385,42 +385,42 @@ namespace zaldaNia.Layout.Multipage
       // their children.
       Node groupNode = graph.CreateGroupNode(null, new RectD(0, 0, 30, 30));
       object id = layoutContext.GetNodeId(original);
-      layoutContext.Fgkb(groupNode, new ighW(groupNode, groupNode, id, layoutContext));
-      layoutContext.igki(groupNode, groupNode);
+      layoutContext.SetNodeInfo(groupNode, new MultiPageNodeInfo(groupNode, groupNode, id, layoutContext));
+      layoutContext.SetPageNode(groupNode, groupNode);
       return groupNode;
     }
 
     internal Edge TgtF(LayoutGraph graph, Node source, Node target, Node proxy)
     {
-      layoutContext.Wgkk = graph;
+      layoutContext.ResultGraph = graph;
       object proxyId = layoutContext.GetNodeId(proxy);
       Edge edge = ElementFactory.CreateProxyReferenceEdge(layoutContext, source, target, proxyId);
-      layoutContext.zgkK(edge, new HgtY(edge, edge, MultiPageEdgeType.ProxyReference, layoutContext));
-      layoutContext.EgkS(edge, edge);
+      layoutContext.SetEdgeInfo(edge, new HgtY(edge, edge, MultiPageEdgeType.ProxyReference, layoutContext));
+      layoutContext.SetPageEdge(edge, edge);
       return edge;
     }
 
     private Edge CreateProxyEdge(LayoutGraph graph, Node source, Node target, Edge originalEdge, Node original)
     {
-      layoutContext.Wgkk = graph;
-      HgtY edgeData = layoutContext.wgk9(originalEdge);
+      layoutContext.ResultGraph = graph;
+      HgtY edgeData = layoutContext.GetEdgeInfo(originalEdge);
       object originalId = layoutContext.GetNodeId(original);
       Edge edge = ElementFactory.CreateProxyEdge(layoutContext, source, target, edgeData.Hgtl(), originalId);
-      layoutContext.zgkK(edge, new HgtY(edge, edgeData));
-      layoutContext.EgkS(edge, edge);
+      layoutContext.SetEdgeInfo(edge, new HgtY(edge, edgeData));
+      layoutContext.SetPageEdge(edge, edge);
       return edge;
     }
 
     internal Node Ogt0(LayoutGraph graph, Node proxy)
     {
-      layoutContext.Wgkk = graph;
+      layoutContext.ResultGraph = graph;
       object proxyId = layoutContext.GetNodeId(proxy);
       Node node = ElementFactory.CreateProxyReferenceNode(layoutContext, proxyId);
-      layoutContext.Fgkb(node, new ighW(node, node, proxyId, MultiPageNodeType.ProxyReference, layoutContext));
-      layoutContext.igki(node, node);
+      layoutContext.SetNodeInfo(node, new MultiPageNodeInfo(node, node, proxyId, MultiPageNodeType.ProxyReference, layoutContext));
+      layoutContext.SetPageNode(node, node);
       // The proxy points to its reference node, so merging can find and remove the reference with
       // the proxy.
-      layoutContext.mgka(proxy).rghl = node;
+      layoutContext.GetNodeInfo(proxy).ReferencingNodeId = node;
       return node;
     }
 
@@ -444,10 +444,10 @@ namespace zaldaNia.Layout.Multipage
         // The new label is linked to the source label, and the label data is copied so both labels
         // resolve to the same original id.
         newLabel.vX5u(label);
-        VgtG labelData = context.cgkv(label);
+        VgtG labelData = context.GetEdgeLabelInfo(label);
         if (labelData != null)
         {
-          context.mgkH(newLabel, new VgtG(labelData));
+          context.SetEdgeLabelInfo(newLabel, new VgtG(labelData));
         }
       }
     }
@@ -551,17 +551,17 @@ namespace zaldaNia.Layout.Multipage
             // construct mappings between nodes and labels
             foreach (Node node in g.Nodes)
             {
-              ighW data = layoutContext.mgka(node);
+              MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
               // A fresh copy gets new nodes, so the id-to-node mapping is pointed at them.
-              layoutContext.igki(data.Sgh1, data.kghA());
+              layoutContext.SetPageNode(data.LayoutNode, data.GetNodeId());
               // update graph information in MultiPageLayoutContext
-              data.XghR = i;
+              data.PageIndex = i;
             }
 
             foreach (Edge edge in g.Edges)
             {
-              HgtY data = layoutContext.wgk9(edge);
-              layoutContext.EgkS(data.Hgt8, data.Hgtl());
+              HgtY data = layoutContext.GetEdgeInfo(edge);
+              layoutContext.SetPageEdge(data.Hgt8, data.Hgtl());
             }
           }
           else
@@ -569,7 +569,7 @@ namespace zaldaNia.Layout.Multipage
             newGraphList.Add(g);
             foreach (Node node in g.Nodes)
             {
-              layoutContext.mgka(node).XghR = i;
+              layoutContext.GetNodeInfo(node).PageIndex = i;
             }
           }
         }
@@ -578,19 +578,19 @@ namespace zaldaNia.Layout.Multipage
           newGraphList.Add(g);
           foreach (Node node in g.Nodes)
           {
-            layoutContext.mgka(node).XghR = i;
+            layoutContext.GetNodeInfo(node).PageIndex = i;
           }
         }
 
         // determine edge type within MultiPageLayoutContext
         foreach (Edge edge in g.Edges)
         {
-          HgtY data = layoutContext.wgk9(edge);
-          ighW sourceData = layoutContext.mgka(edge.Source);
-          ighW targetData = layoutContext.mgka(edge.Target);
+          HgtY data = layoutContext.GetEdgeInfo(edge);
+          MultiPageNodeInfo sourceData = layoutContext.GetNodeInfo(edge.Source);
+          MultiPageNodeInfo targetData = layoutContext.GetNodeInfo(edge.Target);
           // An edge touching a proxy becomes a proxy edge unless it is a connector or proxy
           // reference edge, which keep their type.
-          if (sourceData.ighL() == MultiPageNodeType.Proxy || targetData.ighL() == MultiPageNodeType.Proxy)
+          if (sourceData.GetNodeType() == MultiPageNodeType.Proxy || targetData.GetNodeType() == MultiPageNodeType.Proxy)
           {
             if (data.ggtM() != MultiPageEdgeType.Connector && data.ggtM() != MultiPageEdgeType.ProxyReference)
             {
@@ -673,16 +673,16 @@ namespace zaldaNia.Layout.Multipage
         // A snapshot is iterated because JoinConnectors removes nodes from g.
         foreach (Node node in g.Nodes.ToYList())
         {
-          ighW data = layoutContext.mgka(node);
-          if (data.ighL() == MultiPageNodeType.Connector)
+          MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
+          if (data.GetNodeType() == MultiPageNodeType.Connector)
           {
-            Node opposite = layoutContext.GetPageNode(data.rghl);
+            Node opposite = layoutContext.GetPageNode(data.ReferencingNodeId);
             // The partner was seen earlier on this same page, so both ends of the cross-page link
             // are here.
             if (connectorPages[opposite] == i + 1)
             {
               // the opposite connector is in the same page - replace both connectors by edges
-              layoutContext.Wgkk = g;
+              layoutContext.ResultGraph = g;
               if (JoinConnectors(opposite, node, layoutContext))
               {
                 modifiedGraphs.Add(g);
@@ -717,7 +717,7 @@ namespace zaldaNia.Layout.Multipage
     {
       // Replaces both connectors by direct edges and reroutes only those edges inside a page-sized
       // box centered on the rest of the layout.
-      LayoutGraph graph = context.Wgkk;
+      LayoutGraph graph = context.ResultGraph;
       YList<Edge> newEdges = FuseConnectors(connector1, connector2, graph, true);
 
       HashSet<Edge> currentEdges = new HashSet<Edge>(newEdges);
@@ -729,7 +729,7 @@ namespace zaldaNia.Layout.Multipage
       // (900, 800).
       RectD pageBounds = new RectD(clusterCenter.X - maximumPageSize.Width * 0.5, clusterCenter.Y - maximumPageSize.Height * 0.5, maximumPageSize.Width, maximumPageSize.Height);
       IMapper<Edge, bool> selectedEdges = Mappers.FromDelegate<Edge, bool>(edge => currentEdges.Contains(edge), null);
-      layoutContext.Wgkk = graph;
+      layoutContext.ResultGraph = graph;
       RouteEdges(graph, selectedEdges, pageBounds);
       return true;
     }
@@ -750,11 +750,11 @@ namespace zaldaNia.Layout.Multipage
           break;
         }
 
-        ighW data = layoutContext.mgka(node);
-        if (data.ighL() != MultiPageNodeType.Group)
+        MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
+        if (data.GetNodeType() != MultiPageNodeType.Group)
         {
           nodeCount++;
-          if (data.ighL() == MultiPageNodeType.ProxyReference)
+          if (data.GetNodeType() == MultiPageNodeType.ProxyReference)
           {
             proxyReferenceCount++;
           }
@@ -866,7 +866,7 @@ namespace zaldaNia.Layout.Multipage
     {
       foreach (Node node in graph.Nodes)
       {
-        layoutContext.Fgkb(node, null);
+        layoutContext.SetNodeInfo(node, null);
         foreach (NodeLabel label in node.Labels)
         {
           layoutContext.ggkn(label, null);
@@ -875,10 +875,10 @@ namespace zaldaNia.Layout.Multipage
 
       foreach (Edge edge in graph.Edges)
       {
-        layoutContext.zgkK(edge, null);
+        layoutContext.SetEdgeInfo(edge, null);
         foreach (EdgeLabel label in edge.Labels)
         {
-          layoutContext.mgkH(label, null);
+          layoutContext.SetEdgeLabelInfo(label, null);
         }
       }
 
@@ -1081,12 +1081,12 @@ namespace zaldaNia.Layout.Multipage
       List<LayoutGraph> neighbors = new List<LayoutGraph>();
       foreach (Node node in graph.Nodes)
       {
-        ighW data = layoutContext.mgka(node);
+        MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
         // A node with no reference yields null and is skipped.
-        Node referenced = layoutContext.GetPageNode(data.rghl);
+        Node referenced = layoutContext.GetPageNode(data.ReferencingNodeId);
 
         if (referenced == null) continue;
-        if (!connectorsOnly || data.ighL() == MultiPageNodeType.Connector)
+        if (!connectorsOnly || data.GetNodeType() == MultiPageNodeType.Connector)
         {
           LayoutGraph neighbor = referenced.Graph;
           if (neighbor != graph)
@@ -1126,8 +1126,8 @@ namespace zaldaNia.Layout.Multipage
       List<LayoutGraph> createdPages = new List<LayoutGraph>();
       foreach (Node node in inputGraph.Nodes)
       {
-        ighW data = layoutContext.mgka(node);
-        if (data.ighL() != MultiPageNodeType.Group)
+        MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
+        if (data.GetNodeType() != MultiPageNodeType.Group)
         {
           LayoutGraph page = CopyNode(node, copier);
           CreateConnectors(page);
@@ -1137,14 +1137,14 @@ namespace zaldaNia.Layout.Multipage
           {
             // Pages with a cluster are kept apart until the cluster loop below; pages without one
             // go straight into pageGraphs.
-            if (data.fgh8 != null)
+            if (data.ClusterId != null)
             {
-              if (!clusterPages.ContainsKey(data.fgh8))
+              if (!clusterPages.ContainsKey(data.ClusterId))
               {
-                clusterPages[data.fgh8] = new List<LayoutGraph>();
-                clusterIds.Add(data.fgh8);
+                clusterPages[data.ClusterId] = new List<LayoutGraph>();
+                clusterIds.Add(data.ClusterId);
               }
-              clusterPages[data.fgh8].Add(page);
+              clusterPages[data.ClusterId].Add(page);
             }
             else
             {
@@ -1157,10 +1157,10 @@ namespace zaldaNia.Layout.Multipage
           {
             // The page changes shape, so its cached bounds are no longer valid.
             boundsCache.Remove(page);
-            Node original = layoutContext.GetPageNode(data.kghA());
+            Node original = layoutContext.GetPageNode(data.GetNodeId());
             // The original node is set to level 0; proxies created by splitting get higher levels,
             // and merging keeps the lowest.
-            layoutContext.mgka(original).hghx = 0;
+            layoutContext.GetNodeInfo(original).Rank = 0;
             Node proxy = ExtractNode(page, original);
             List<LayoutGraph> parts = new List<LayoutGraph>();
             vu.jO(parts, SplitByConnectors(proxy.Graph, original, layoutContext.GetNodeId(proxy)));
@@ -1168,20 +1168,20 @@ namespace zaldaNia.Layout.Multipage
             Ygqb(page);
             // Both the extracted part and the original page may still be too large; each is split
             // until it fits.
-            vu.jO(parts, SplitRecursively(page, data.kghA()));
-            if (data.fgh8 != null)
+            vu.jO(parts, SplitRecursively(page, data.GetNodeId()));
+            if (data.ClusterId != null)
             {
-              LayoutGraph originalPage = layoutContext.GetPageNode(data.kghA()).Graph;
+              LayoutGraph originalPage = layoutContext.GetPageNode(data.GetNodeId()).Graph;
               createdPages.Add(originalPage);
               // The page that holds the original node goes with its cluster, not with the
               // uncluster parts.
               parts.Remove(originalPage);
-              if (!clusterPages.ContainsKey(data.fgh8))
+              if (!clusterPages.ContainsKey(data.ClusterId))
               {
-                clusterPages[data.fgh8] = new List<LayoutGraph>();
-                clusterIds.Add(data.fgh8);
+                clusterPages[data.ClusterId] = new List<LayoutGraph>();
+                clusterIds.Add(data.ClusterId);
               }
-              clusterPages[data.fgh8].Add(originalPage);
+              clusterPages[data.ClusterId].Add(originalPage);
             }
 
             if (HasTimeLeft())
@@ -1283,9 +1283,9 @@ namespace zaldaNia.Layout.Multipage
       else
       {
         proxyReference = null;
-        ighW originalData = layoutContext.mgka(original);
+        MultiPageNodeInfo originalData = layoutContext.GetNodeInfo(original);
         // Without a proxy reference node, the proxy refers straight to the original's id.
-        layoutContext.mgka(proxy).rghl = originalData.kghA();
+        layoutContext.GetNodeInfo(proxy).ReferencingNodeId = originalData.GetNodeId();
       }
 
       foreach (var node in otherNodes)
@@ -1333,10 +1333,10 @@ namespace zaldaNia.Layout.Multipage
       YList<Node> connectors = new YList<Node>();
       foreach (Node node in graph.Nodes)
       {
-        ighW data = layoutContext.mgka(node);
-        if (data.ighL() == MultiPageNodeType.Connector)
+        MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
+        if (data.GetNodeType() == MultiPageNodeType.Connector)
         {
-          connectors.Add(data.Sgh1);
+          connectors.Add(data.LayoutNode);
         }
       }
 
@@ -1351,8 +1351,8 @@ namespace zaldaNia.Layout.Multipage
       else
       {
         proxyReference = null;
-        ighW originalData = layoutContext.mgka(original);
-        layoutContext.mgka(proxy).rghl = originalData.kghA();
+        MultiPageNodeInfo originalData = layoutContext.GetNodeInfo(original);
+        layoutContext.GetNodeInfo(proxy).ReferencingNodeId = originalData.GetNodeId();
       }
 
       var parts = SplitAlternately(connectors);
@@ -1403,8 +1403,8 @@ namespace zaldaNia.Layout.Multipage
       YList<Node> movableNodes = new YList<Node>();
       foreach (Node node in graph.Nodes)
       {
-        ighW data = layoutContext.mgka(node);
-        if (data.ighL() == MultiPageNodeType.Connector || data.ighL() == MultiPageNodeType.ProxyReference)
+        MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
+        if (data.GetNodeType() == MultiPageNodeType.Connector || data.GetNodeType() == MultiPageNodeType.ProxyReference)
         {
           movableNodes.Add(node);
         }
@@ -1420,12 +1420,12 @@ namespace zaldaNia.Layout.Multipage
       else
       {
         proxyReference = null;
-        layoutContext.mgka(proxy).rghl = originalId;
+        layoutContext.GetNodeInfo(proxy).ReferencingNodeId = originalId;
       }
 
-      int level = layoutContext.mgka(pageNode).hghx;
+      int level = layoutContext.GetNodeInfo(pageNode).Rank;
       // Each proxy is one level deeper than the node it stands for.
-      layoutContext.mgka(proxy).hghx = level + 1;
+      layoutContext.GetNodeInfo(proxy).Rank = level + 1;
 
       var parts = SplitAlternately(movableNodes);
       parts[0].Add(pageNode);
@@ -1473,19 +1473,19 @@ namespace zaldaNia.Layout.Multipage
       {
         foreach (Node node in graphs[i].Nodes)
         {
-          ighW data = layoutContext.mgka(node);
-          if (data.ighL() == MultiPageNodeType.Connector)
+          MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
+          if (data.GetNodeType() == MultiPageNodeType.Connector)
           {
-            Node partner = connectors[data.yghM];
+            Node partner = connectors[data.ConnectorId];
             if (partner != null)
             {
-              ighW partnerData = layoutContext.mgka(partner);
-              partnerData.rghl = data.kghA();
-              data.rghl = partnerData.kghA();
+              MultiPageNodeInfo partnerData = layoutContext.GetNodeInfo(partner);
+              partnerData.ReferencingNodeId = data.GetNodeId();
+              data.ReferencingNodeId = partnerData.GetNodeId();
             }
             else
             {
-              connectors[data.yghM] = data.Sgh1;
+              connectors[data.ConnectorId] = data.LayoutNode;
             }
           }
         }
@@ -1589,14 +1589,14 @@ namespace zaldaNia.Layout.Multipage
       // the connectors are responsible for the edges between different graphs, so they are used to calculate the weight
       foreach (Node node in graph.Nodes)
       {
-        ighW data = layoutContext.mgka(node);
-        if (data.ighL() == MultiPageNodeType.Connector || data.ighL() == MultiPageNodeType.Proxy)
+        MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
+        if (data.GetNodeType() == MultiPageNodeType.Connector || data.GetNodeType() == MultiPageNodeType.Proxy)
         {
           weight += node.Degree;
         }
-        else if (data.ighL() == MultiPageNodeType.ProxyReference)
+        else if (data.GetNodeType() == MultiPageNodeType.ProxyReference)
         {
-          Node referenced = layoutContext.GetPageNode(data.rghl);
+          Node referenced = layoutContext.GetPageNode(data.ReferencingNodeId);
           weight += referenced.Degree;
         }
       }
@@ -1668,14 +1668,14 @@ namespace zaldaNia.Layout.Multipage
           HashSet<Node> graphNodes = new HashSet<Node>();
           foreach (Node node in graph.Nodes)
           {
-            ighW data = layoutContext.mgka(node);
-            if (data.ighL() == MultiPageNodeType.Connector)
+            MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
+            if (data.GetNodeType() == MultiPageNodeType.Connector)
             {
-              Node opposite = layoutContext.GetPageNode(data.rghl);
+              Node opposite = layoutContext.GetPageNode(data.ReferencingNodeId);
               neighbors.Add(opposite.Graph);
             }
 
-            graphNodes.Add(data.Sgh1);
+            graphNodes.Add(data.LayoutNode);
           }
 
           foreach (LayoutGraph neighbor in neighbors)
@@ -1687,7 +1687,7 @@ namespace zaldaNia.Layout.Multipage
             YList<Node> obsoleteNodes = new YList<Node>();
             YList<Edge> changedEdges = new YList<Edge>();
             LayoutGraph merged = MergeTwo(neighbor, graph, graphNodes, changedEdges, obsoleteNodes);
-            layoutContext.Wgkk = merged;
+            layoutContext.ResultGraph = merged;
             RerouteChangedEdges(changedEdges, merged, graphNodes);
             ApplyIncrementalLayout(merged, Mappers.FromDelegate<Node, bool>(item => graphNodes.Contains(item), null));
             // The merge is kept only if it fits a page and the moved nodes stay at least 5 units
@@ -1757,14 +1757,14 @@ namespace zaldaNia.Layout.Multipage
     {
       foreach (Node node in graph.Nodes)
       {
-        ighW nodeData = layoutContext.mgka(node);
-        layoutContext.igki(nodeData.Sgh1, nodeData.ighu);
+        MultiPageNodeInfo nodeData = layoutContext.GetNodeInfo(node);
+        layoutContext.SetPageNode(nodeData.LayoutNode, nodeData.NodeId);
       }
 
       foreach (Edge edge in graph.Edges)
       {
-        HgtY edgeData = layoutContext.wgk9(edge);
-        layoutContext.EgkS(edgeData.Hgt8, edgeData.Hgtl());
+        HgtY edgeData = layoutContext.GetEdgeInfo(edge);
+        layoutContext.SetPageEdge(edgeData.Hgt8, edgeData.Hgtl());
       }
     }
 
@@ -1959,13 +1959,13 @@ namespace zaldaNia.Layout.Multipage
       // only original and proxy nodes have a cluster
       foreach (Node node in graph.Nodes)
       {
-        ighW data = layoutContext.mgka(node);
-        MultiPageNodeType type = data.ighL();
+        MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
+        MultiPageNodeType type = data.GetNodeType();
         if (type == MultiPageNodeType.Original || type == MultiPageNodeType.Proxy)
         {
-          if (data.Yghg != null)
+          if (data.LabelClusterId != null)
           {
-            return data.Yghg;
+            return data.LabelClusterId;
           }
         }
       }
@@ -2190,16 +2190,16 @@ namespace zaldaNia.Layout.Multipage
         Edge newEdge = edge.Target == connector2
           ? graph.CreateEdge(neighbor2, neighbor1)
           : graph.CreateEdge(neighbor1, neighbor2);
-        object edgeId = layoutContext.wgk9(edge).MgtP;
-        layoutContext.zgkK(newEdge, new HgtY(newEdge, edgeId, MultiPageEdgeType.Connector, layoutContext));
+        object edgeId = layoutContext.GetEdgeInfo(edge).MgtP;
+        layoutContext.SetEdgeInfo(newEdge, new HgtY(newEdge, edgeId, MultiPageEdgeType.Connector, layoutContext));
         if (mapToOriginal)
         {
-          layoutContext.EgkS(newEdge, edgeId);
+          layoutContext.SetPageEdge(newEdge, edgeId);
         }
 
         newEdges.Add(newEdge);
 
-        layoutContext.Wgkk = graph;
+        layoutContext.ResultGraph = graph;
         YgtI(edge, newEdge, layoutContext);
       }
 
@@ -2239,24 +2239,24 @@ namespace zaldaNia.Layout.Multipage
       for (int i = 0; i < nodes.Length; i++)
       {
         Node node = nodes[i];
-        ighW data = layoutContext.mgka(node);
-        nodesById[data.kghA()] = node;
-        if (data.ighL() == MultiPageNodeType.Proxy || data.ighL() == MultiPageNodeType.Original)
+        MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
+        nodesById[data.GetNodeId()] = node;
+        if (data.GetNodeType() == MultiPageNodeType.Proxy || data.GetNodeType() == MultiPageNodeType.Original)
         {
-          if (representatives.ContainsKey(data.Mghe))
+          if (representatives.ContainsKey(data.RepresentedNodeId))
           {
-            representatives[data.Mghe].Add(node);
+            representatives[data.RepresentedNodeId].Add(node);
           }
           else
           {
-            representatives[data.Mghe] = new YList<Node>(node);
-            originalIds.Add(data.Mghe);
+            representatives[data.RepresentedNodeId] = new YList<Node>(node);
+            originalIds.Add(data.RepresentedNodeId);
           }
         }
-        else if (data.ighL() == MultiPageNodeType.Connector)
+        else if (data.GetNodeType() == MultiPageNodeType.Connector)
         {
           // connector nodes have a mapping to their edge - detect edge duplicates
-          object connectorId = data.yghM;
+          object connectorId = data.ConnectorId;
           Node partner = connectors[connectorId];
           if (partner != null)
           {
@@ -2281,17 +2281,17 @@ namespace zaldaNia.Layout.Multipage
         // others are folded into it.
         if (sameNodes.Count >= 2)
         {
-          ighW best = layoutContext.mgka(sameNodes.First);
+          MultiPageNodeInfo best = layoutContext.GetNodeInfo(sameNodes.First);
           foreach (Node node in sameNodes)
           {
-            ighW data = layoutContext.mgka(node);
-            if (data.hghx < best.hghx)
+            MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
+            if (data.Rank < best.Rank)
             {
               best = data;
             }
           }
 
-          Node kept = best.Sgh1;
+          Node kept = best.LayoutNode;
           foreach (Node other in sameNodes)
           {
             if (other != kept)
@@ -2325,12 +2325,12 @@ namespace zaldaNia.Layout.Multipage
               // now we can remove the node
               result.Remove(other);
 
-              ighW removedData = layoutContext.mgka(other);
+              MultiPageNodeInfo removedData = layoutContext.GetNodeInfo(other);
               // Without proxy reference nodes a proxy refers to an original id, not to a reference
               // node, so nothing more is removed.
-              if (UseProxyReferenceNodes || removedData.ighL() != MultiPageNodeType.Proxy)
+              if (UseProxyReferenceNodes || removedData.GetNodeType() != MultiPageNodeType.Proxy)
               {
-                Node reference = nodesById[removedData.rghl];
+                Node reference = nodesById[removedData.ReferencingNodeId];
                 if (reference != null)
                 {
                   result.Remove(reference);
@@ -2339,7 +2339,7 @@ namespace zaldaNia.Layout.Multipage
                 {
                   // A reference on another page cannot be removed here; the caller removes it once
                   // the merge is accepted.
-                  obsoleteNodes.Add(layoutContext.GetPageNode(removedData.rghl));
+                  obsoleteNodes.Add(layoutContext.GetPageNode(removedData.ReferencingNodeId));
                 }
               }
             }
@@ -2360,7 +2360,7 @@ namespace zaldaNia.Layout.Multipage
 
       foreach (Node node in graph.Nodes)
       {
-        if (layoutContext.mgka(node).ighL() == MultiPageNodeType.Group)
+        if (layoutContext.GetNodeInfo(node).GetNodeType() == MultiPageNodeType.Group)
         {
           hider.Hide(node);
         }
@@ -2387,19 +2387,19 @@ namespace zaldaNia.Layout.Multipage
       while (pending.Count != 0)
       {
         Node node = pending.Pop();
-        ighW data = layoutContext.mgka(node);
+        MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
         if (GroupingPolicy == MultiPageGroupingPolicy.AllNodes ||
-            data.ighL() == MultiPageNodeType.Original ||
-            data.ighL() == MultiPageNodeType.Group)
+            data.GetNodeType() == MultiPageNodeType.Original ||
+            data.GetNodeType() == MultiPageNodeType.Group)
         {
-          object parent = (data.Mghe == null) ? null : parentIds[data.Mghe];
+          object parent = (data.RepresentedNodeId == null) ? null : parentIds[data.RepresentedNodeId];
           if (parent != null)
           {
             Node container = containers[parent];
             if (container == null)
             {
               // create a new container for this parent
-              container = CreateGroupNode(graph, layoutContext.tgkD(parent));
+              container = CreateGroupNode(graph, layoutContext.GetPageNode(parent));
               clusters.Add(parent);
               containers[parent] = container;
               padding[container] = groupPaddings[parent];
@@ -2457,15 +2457,15 @@ namespace zaldaNia.Layout.Multipage
       Myk<object, Node> targetNodes = new Myk<object, Node>();
       foreach (Node node in target.Nodes)
       {
-        ighW data = layoutContext.mgka(node);
-        targetNodes[data.kghA()] = data.Sgh1;
+        MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
+        targetNodes[data.GetNodeId()] = data.LayoutNode;
       }
 
       IMapper<Node, InsetsD?> padding = source.Context.GetItemData(LayoutKeys.GroupNodePaddingDataKey);
       foreach (Node node in source.Nodes)
       {
-        ighW data = layoutContext.mgka(node);
-        Node targetNode = targetNodes[data.kghA()];
+        MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
+        Node targetNode = targetNodes[data.GetNodeId()];
         bool group = source.IsGroupNode(node);
         target.SetIsGroupNode(targetNode, group);
         if (group && (padding != null))
@@ -2476,8 +2476,8 @@ namespace zaldaNia.Layout.Multipage
         Node parent = source.GetParent(node);
         if (parent != null)
         {
-          ighW parentData = layoutContext.mgka(parent);
-          Node targetParent = targetNodes[parentData.kghA()];
+          MultiPageNodeInfo parentData = layoutContext.GetNodeInfo(parent);
+          Node targetParent = targetNodes[parentData.GetNodeId()];
           target.SetParent(targetNode, targetParent);
         }
       }
@@ -2523,8 +2523,8 @@ namespace zaldaNia.Layout.Multipage
 
       foreach (Node node in graph.Nodes)
       {
-        ighW nodeData = layoutContext.mgka(node);
-        Node layoutNode = layoutContext.tgkD(nodeData.kghA());
+        MultiPageNodeInfo nodeData = layoutContext.GetNodeInfo(node);
+        Node layoutNode = layoutContext.GetPageNode(nodeData.GetNodeId());
         if (layoutNode != null)
         {
           YList<ConnectorKey> equivalentList = new YList<ConnectorKey>();
@@ -2554,7 +2554,7 @@ namespace zaldaNia.Layout.Multipage
             Node connectorNode = lgtt(graph, connectors, neighbor);
             foreach (Edge connectorEdge in connectors)
             {
-              jgtc(graph, connectorNode, nodeData.Sgh1, connectorEdge, connectorEdge.Target == layoutNode);
+              jgtc(graph, connectorNode, nodeData.LayoutNode, connectorEdge, connectorEdge.Target == layoutNode);
             }
           }
         }
@@ -2569,17 +2569,17 @@ namespace zaldaNia.Layout.Multipage
       Myk<LayoutGraph, int> connections = new Myk<LayoutGraph, int>();
       foreach (Node node in graph.Nodes)
       {
-        ighW data = layoutContext.mgka(node);
-        Node referenced = layoutContext.GetPageNode(data.rghl);
+        MultiPageNodeInfo data = layoutContext.GetNodeInfo(node);
+        Node referenced = layoutContext.GetPageNode(data.ReferencingNodeId);
         if (referenced != null)
         {
           LayoutGraph neighborGraph = referenced.Graph;
           int count = connections.ContainsKey(neighborGraph) ? connections[neighborGraph] : 0;
-          if (data.ighL() == MultiPageNodeType.Connector || data.ighL() == MultiPageNodeType.Proxy)
+          if (data.GetNodeType() == MultiPageNodeType.Connector || data.GetNodeType() == MultiPageNodeType.Proxy)
           {
             count += node.Degree;
           }
-          else if (data.ighL() == MultiPageNodeType.ProxyReference)
+          else if (data.GetNodeType() == MultiPageNodeType.ProxyReference)
           {
             count += referenced.Degree;
           }
@@ -2652,7 +2652,7 @@ namespace zaldaNia.Layout.Multipage
         object item = layout.layoutContext.pgkj(id);
         if (item == null)
         {
-          item = layout.layoutContext.tgkD(id);
+          item = layout.layoutContext.GetPageNode(id);
         }
 
         if (item == null)
@@ -2689,9 +2689,9 @@ namespace zaldaNia.Layout.Multipage
       {
         object id = GetId(item);
         // Ids that map to another original id are followed once before lookup.
-        if (layout.layoutContext.RgkQ(id) != null)
+        if (layout.layoutContext.GetRepresentedId(id) != null)
         {
-          id = layout.layoutContext.RgkQ(id);
+          id = layout.layoutContext.GetRepresentedId(id);
         }
 
         if (ResolveItem(id) is TItem original)
@@ -3236,11 +3236,11 @@ namespace zaldaNia.Layout.Multipage
           markedNodes.Add(node);
         }
 
-        ighW data = layout.layoutContext.mgka(original);
-        layout.layoutContext.Fgkb(node, new ighW(node, data));
+        MultiPageNodeInfo data = layout.layoutContext.GetNodeInfo(original);
+        layout.layoutContext.SetNodeInfo(node, new MultiPageNodeInfo(node, data));
         if (mapToOriginal)
         {
-          layout.layoutContext.igki(node, data.kghA());
+          layout.layoutContext.SetPageNode(node, data.GetNodeId());
         }
 
         return node;
@@ -3257,8 +3257,8 @@ namespace zaldaNia.Layout.Multipage
       protected override EdgeLabel HNTj(Edge edge, EdgeLabel original)
       {
         EdgeLabel edgeLabel = base.HNTj(edge, original);
-        VgtG data = layout.layoutContext.cgkv(original);
-        layout.layoutContext.mgkH(edgeLabel, new VgtG(data));
+        VgtG data = layout.layoutContext.GetEdgeLabelInfo(original);
+        layout.layoutContext.SetEdgeLabelInfo(edgeLabel, new VgtG(data));
         return edgeLabel;
       }
 
@@ -3268,11 +3268,11 @@ namespace zaldaNia.Layout.Multipage
       public override Edge ONTG(LayoutGraph graph, Node source, Node target, Edge original)
       {
         Edge edge = base.ONTG(graph, source, target, original);
-        HgtY data = layout.layoutContext.wgk9(original);
-        layout.layoutContext.zgkK(edge, new HgtY(edge, data));
+        HgtY data = layout.layoutContext.GetEdgeInfo(original);
+        layout.layoutContext.SetEdgeInfo(edge, new HgtY(edge, data));
         if (mapToOriginal)
         {
-          layout.layoutContext.EgkS(edge, data.Hgtl());
+          layout.layoutContext.SetPageEdge(edge, data.Hgtl());
         }
 
         return edge;
