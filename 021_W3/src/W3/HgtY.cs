@@ -68,7 +68,7 @@ namespace W3
         /// </summary>
         public zaldaNia.Layout.Graph.Edge GetRepresentedEdge()
         {
-            return context.pgkj(representedEdgeId);
+            return context.GetEdge(representedEdgeId);
         }
 
         public MultiPageEdgeType GetEdgeType()
@@ -134,7 +134,7 @@ namespace zaldaNia.Layout.Multipage
                 context.AgkO(connector, opposite, origEdgeId) :
                 context.AgkO(opposite, connector, origEdgeId);
             MultiPageLayout.YgtI(
-                context.pgkj(origEdgeId), result, context);
+                context.GetEdge(origEdgeId), result, context);
             return result;
         }
 
@@ -203,7 +203,7 @@ namespace zaldaNia.Layout.Multipage
             Edge origEdge = context.GetPageEdge(replacingEdgeId);
             if (origEdge == null)
             {
-                origEdge = context.pgkj(replacingEdgeId);
+                origEdge = context.GetEdge(replacingEdgeId);
             }
 
             // The proxy edge keeps the original direction: if opposite was the original target,

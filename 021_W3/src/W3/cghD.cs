@@ -199,8 +199,8 @@ namespace W3 {
           multiPageLayout.egtk(targetInfo, sourceInfo.GetNodeId());
           multiPageLayout.egtk(sourceInfo, targetInfo.GetNodeId());
 
-          HgtY edgeInfo = context.GetEdgeInfo(edge);
-          Edge representedEdge = context.pgkj(edgeInfo.Hgtl());
+          MultiPageEdgeInfo edgeInfo = context.GetEdgeInfo(edge);
+          Edge representedEdge = context.GetEdge(edgeInfo.GetId());
 
           multiPageLayout.jgtc(graph, edge.Source, targetConnector, representedEdge, reversed);
           multiPageLayout.jgtc(graph, edge.Target, sourceConnector, representedEdge, reversed);
@@ -212,9 +212,9 @@ namespace W3 {
     private void FixConnectorEdgeDirections() {
       foreach (LayoutGraph graph in pageGraphs) {
         foreach (Edge item in graph.Edges) {
-          HgtY edgeInfo = context.GetEdgeInfo(item);
-          if (edgeInfo.ggtM() == MultiPageEdgeType.Connector) {
-            Edge representedEdge = edgeInfo.PgtR();
+          MultiPageEdgeInfo edgeInfo = context.GetEdgeInfo(item);
+          if (edgeInfo.GetEdgeType() == MultiPageEdgeType.Connector) {
+            Edge representedEdge = edgeInfo.GetRepresentedEdge();
             // A connector edge is reversed when it runs against the direction of the edge it
             // represents.
             if (representedEdge.Source == item.Target || representedEdge.Target == item.Source) {
@@ -742,8 +742,8 @@ namespace W3 {
         LayoutGraph layoutGraph = CreateSubgraph(graph, subtree, forceUndirected: false);
         Node root = TreeAlgorithms.GetRoot(layoutGraph);
         Edge edge = GetParentEdge(node, reversed);
-        HgtY edgeInfo = context.GetEdgeInfo(edge);
-        Edge pseudoEdge = context.pgkj(edgeInfo.Hgtl());
+        MultiPageEdgeInfo edgeInfo = context.GetEdgeInfo(edge);
+        Edge pseudoEdge = context.GetEdge(edgeInfo.GetId());
         Node parent = GetParent(node, reversed);
         Node referenceNode = multiPageLayout.lgtt(layoutGraph, new YList<Edge>(edge), parent);
         multiPageLayout.jgtc(layoutGraph, referenceNode, root, pseudoEdge, reversed);

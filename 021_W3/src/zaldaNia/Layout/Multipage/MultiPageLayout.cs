@@ -317,7 +317,7 @@ namespace zaldaNia.Layout.Multipage
       layoutContext.ResultGraph = graph;
       object edgeId = layoutContext.GetEdgeId(originalEdge);
       Edge edge = ElementFactory.CreateConnectorEdge(layoutContext, source, target, edgeId, atTarget);
-      layoutContext.SetEdgeInfo(edge, new HgtY(edge, edge, edgeId, layoutContext));
+      layoutContext.SetEdgeInfo(edge, new MultiPageEdgeInfo(edge, edge, edgeId, layoutContext));
       layoutContext.SetPageEdge(edge, edge);
       return edge;
     }
@@ -395,7 +395,7 @@ namespace zaldaNia.Layout.Multipage
       layoutContext.ResultGraph = graph;
       object proxyId = layoutContext.GetNodeId(proxy);
       Edge edge = ElementFactory.CreateProxyReferenceEdge(layoutContext, source, target, proxyId);
-      layoutContext.SetEdgeInfo(edge, new HgtY(edge, edge, MultiPageEdgeType.ProxyReference, layoutContext));
+      layoutContext.SetEdgeInfo(edge, new MultiPageEdgeInfo(edge, edge, MultiPageEdgeType.ProxyReference, layoutContext));
       layoutContext.SetPageEdge(edge, edge);
       return edge;
     }
@@ -403,10 +403,10 @@ namespace zaldaNia.Layout.Multipage
     private Edge CreateProxyEdge(LayoutGraph graph, Node source, Node target, Edge originalEdge, Node original)
     {
       layoutContext.ResultGraph = graph;
-      HgtY edgeData = layoutContext.GetEdgeInfo(originalEdge);
+      MultiPageEdgeInfo edgeData = layoutContext.GetEdgeInfo(originalEdge);
       object originalId = layoutContext.GetNodeId(original);
-      Edge edge = ElementFactory.CreateProxyEdge(layoutContext, source, target, edgeData.Hgtl(), originalId);
-      layoutContext.SetEdgeInfo(edge, new HgtY(edge, edgeData));
+      Edge edge = ElementFactory.CreateProxyEdge(layoutContext, source, target, edgeData.GetId(), originalId);
+      layoutContext.SetEdgeInfo(edge, new MultiPageEdgeInfo(edge, edgeData));
       layoutContext.SetPageEdge(edge, edge);
       return edge;
     }
@@ -560,8 +560,8 @@ namespace zaldaNia.Layout.Multipage
 
             foreach (Edge edge in g.Edges)
             {
-              HgtY data = layoutContext.GetEdgeInfo(edge);
-              layoutContext.SetPageEdge(data.Hgt8, data.Hgtl());
+              MultiPageEdgeInfo data = layoutContext.GetEdgeInfo(edge);
+              layoutContext.SetPageEdge(data.edge, data.GetId());
             }
           }
           else
@@ -585,14 +585,14 @@ namespace zaldaNia.Layout.Multipage
         // determine edge type within MultiPageLayoutContext
         foreach (Edge edge in g.Edges)
         {
-          HgtY data = layoutContext.GetEdgeInfo(edge);
+          MultiPageEdgeInfo data = layoutContext.GetEdgeInfo(edge);
           MultiPageNodeInfo sourceData = layoutContext.GetNodeInfo(edge.Source);
           MultiPageNodeInfo targetData = layoutContext.GetNodeInfo(edge.Target);
           // An edge touching a proxy becomes a proxy edge unless it is a connector or proxy
           // reference edge, which keep their type.
           if (sourceData.GetNodeType() == MultiPageNodeType.Proxy || targetData.GetNodeType() == MultiPageNodeType.Proxy)
           {
-            if (data.ggtM() != MultiPageEdgeType.Connector && data.ggtM() != MultiPageEdgeType.ProxyReference)
+            if (data.GetEdgeType() != MultiPageEdgeType.Connector && data.GetEdgeType() != MultiPageEdgeType.ProxyReference)
             {
               data.SgtO = MultiPageEdgeType.Proxy;
             }
@@ -1763,8 +1763,8 @@ namespace zaldaNia.Layout.Multipage
 
       foreach (Edge edge in graph.Edges)
       {
-        HgtY edgeData = layoutContext.GetEdgeInfo(edge);
-        layoutContext.SetPageEdge(edgeData.Hgt8, edgeData.Hgtl());
+        MultiPageEdgeInfo edgeData = layoutContext.GetEdgeInfo(edge);
+        layoutContext.SetPageEdge(edgeData.edge, edgeData.GetId());
       }
     }
 
@@ -2191,7 +2191,7 @@ namespace zaldaNia.Layout.Multipage
           ? graph.CreateEdge(neighbor2, neighbor1)
           : graph.CreateEdge(neighbor1, neighbor2);
         object edgeId = layoutContext.GetEdgeInfo(edge).MgtP;
-        layoutContext.SetEdgeInfo(newEdge, new HgtY(newEdge, edgeId, MultiPageEdgeType.Connector, layoutContext));
+        layoutContext.SetEdgeInfo(newEdge, new MultiPageEdgeInfo(newEdge, edgeId, MultiPageEdgeType.Connector, layoutContext));
         if (mapToOriginal)
         {
           layoutContext.SetPageEdge(newEdge, edgeId);
@@ -2649,7 +2649,7 @@ namespace zaldaNia.Layout.Multipage
       {
         // An id is tried as an edge, a node, a node label and an edge label in turn; the first hit
         // wins.
-        object item = layout.layoutContext.pgkj(id);
+        object item = layout.layoutContext.GetEdge(id);
         if (item == null)
         {
           item = layout.layoutContext.GetPageNode(id);
@@ -3268,11 +3268,11 @@ namespace zaldaNia.Layout.Multipage
       public override Edge ONTG(LayoutGraph graph, Node source, Node target, Edge original)
       {
         Edge edge = base.ONTG(graph, source, target, original);
-        HgtY data = layout.layoutContext.GetEdgeInfo(original);
-        layout.layoutContext.SetEdgeInfo(edge, new HgtY(edge, data));
+        MultiPageEdgeInfo data = layout.layoutContext.GetEdgeInfo(original);
+        layout.layoutContext.SetEdgeInfo(edge, new MultiPageEdgeInfo(edge, data));
         if (mapToOriginal)
         {
-          layout.layoutContext.SetPageEdge(edge, data.Hgtl());
+          layout.layoutContext.SetPageEdge(edge, data.GetId());
         }
 
         return edge;

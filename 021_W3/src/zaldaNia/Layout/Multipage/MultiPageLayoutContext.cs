@@ -12,7 +12,7 @@ namespace zaldaNia.Layout.Multipage {
         /// here by the public getters.
         /// </summary>
         readonly IMapper<Node, MultiPageNodeInfo> nodeInfos;
-        readonly IMapper<Edge, W3.HgtY> edgeInfos;
+        readonly IMapper<Edge, W3.MultiPageEdgeInfo> edgeInfos;
         readonly W3.Myk<NodeLabel, MultiPageNodeLabelInfo> nodeLabelInfos;
         readonly W3.Myk<EdgeLabel, W3.VgtG> edgeLabelInfos;
         readonly W3.Myk<object, Node> nodesById;
@@ -58,7 +58,7 @@ namespace zaldaNia.Layout.Multipage {
             }
             // Edge tables are filled only after all nodes are known, using the same id rules as
             // the nodes.
-            edgeInfos = zaldaNia.Utils.Mappers.CreateMapper<Edge, W3.HgtY>();
+            edgeInfos = zaldaNia.Utils.Mappers.CreateMapper<Edge, W3.MultiPageEdgeInfo>();
             edgeLabelInfos = new W3.Myk<EdgeLabel, W3.VgtG>();
             edgesById = new W3.Myk<object, Edge>();
             edgeLabelsById = new W3.Myk<object, EdgeLabel>();
@@ -68,7 +68,7 @@ namespace zaldaNia.Layout.Multipage {
                 var edgeId = edgeIds[edge];
                 edgesById[edgeId] = edge;
                 // Every input edge starts out as a Regular edge that carries its own id.
-                SetEdgeInfo(edge, new W3.HgtY(edge, edgeId, MultiPageEdgeType.Regular, this));
+                SetEdgeInfo(edge, new W3.MultiPageEdgeInfo(edge, edgeId, MultiPageEdgeType.Regular, this));
                 foreach (var label in edge.Labels) {
                     var labelId = edgeLabelIds[label];
                     edgeLabelsById[labelId] = label;
@@ -198,7 +198,7 @@ namespace zaldaNia.Layout.Multipage {
                 edgeLabelInfos[label] = info;
             }
         }
-        internal void SetEdgeInfo(Edge edge, W3.HgtY info) {
+        internal void SetEdgeInfo(Edge edge, W3.MultiPageEdgeInfo info) {
             if (edgeInfos != null) {
                 edgeInfos[edge] = info;
             }
@@ -213,7 +213,7 @@ namespace zaldaNia.Layout.Multipage {
             return nodeInfos == null ? null : nodeInfos[node];
         }
         [CanBeNull]
-        internal W3.HgtY GetEdgeInfo([NotNull] Edge edge) {
+        internal W3.MultiPageEdgeInfo GetEdgeInfo([NotNull] Edge edge) {
             return edgeInfos == null ? null : edgeInfos[edge];
         }
         /// <summary>
@@ -231,7 +231,7 @@ namespace zaldaNia.Layout.Multipage {
         public object GetEdgeId([NotNull] Edge edge) {
             var info = GetEdgeInfo(edge);
             // Returns null for edges that have no info record.
-            return info == null ? null : info.Hgtl();
+            return info == null ? null : info.GetId();
         }
         /// <summary>
         ///   Gets the type of the edge.
@@ -242,7 +242,7 @@ namespace zaldaNia.Layout.Multipage {
         public MultiPageEdgeType? GetEdgeType([NotNull] Edge edge) {
             var info = GetEdgeInfo(edge);
             // Null means the edge has no info record, not that it has a default type.
-            return info == null ? (MultiPageEdgeType?)null : info.ggtM();
+            return info == null ? (MultiPageEdgeType?)null : info.GetEdgeType();
         }
         /// <summary>
         ///   Gets the represented item for a given edge, which might be the page edge of an inter-page link.
@@ -258,7 +258,7 @@ namespace zaldaNia.Layout.Multipage {
         [CanBeNull]              
         public Edge GetRepresentedEdge([NotNull] Edge edge) {
             var info = GetEdgeInfo(edge);
-            return info == null ? null : info.PgtR();
+            return info == null ? null : info.GetRepresentedEdge();
         }
         /// <summary>
         ///   Gets the id of the node in the input graph for a given node.
