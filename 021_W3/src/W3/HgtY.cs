@@ -68,7 +68,7 @@ namespace W3
         /// </summary>
         public zaldaNia.Layout.Graph.Edge GetRepresentedEdge()
         {
-            return context.pgkj(representedEdgeId);
+            return context.GetEdge(representedEdgeId);
         }
 
         public MultiPageEdgeType GetEdgeType()
@@ -134,7 +134,7 @@ namespace zaldaNia.Layout.Multipage
                 context.AgkO(connector, opposite, origEdgeId) :
                 context.AgkO(opposite, connector, origEdgeId);
             MultiPageLayout.YgtI(
-                context.pgkj(origEdgeId), result, context);
+                context.GetEdge(origEdgeId), result, context);
             return result;
         }
 
@@ -147,7 +147,7 @@ namespace zaldaNia.Layout.Multipage
             Node graphNode = context.Xgkr(null);
             SizeD size = GetDefaultNodeSize(context, representedNodeId, MultiPageNodeType.Connector);
             graphNode.Layout.SetSize(size.Width, size.Height);
-            CopyNodeLabels(context.tgkD(representedNodeId), graphNode, context, true);
+            CopyNodeLabels(context.GetPageNode(representedNodeId), graphNode, context, true);
             return graphNode;
         }
 
@@ -167,7 +167,7 @@ namespace zaldaNia.Layout.Multipage
             Node graphNode = context.Xgkr(origNodeId);
             SizeD size = GetDefaultNodeSize(context, origNodeId, MultiPageNodeType.Proxy);
             graphNode.Layout.SetSize(size.Width, size.Height);
-            CopyNodeLabels(context.tgkD(origNodeId), graphNode, context, true);
+            CopyNodeLabels(context.GetPageNode(origNodeId), graphNode, context, true);
             return graphNode;
         }
 
@@ -180,7 +180,7 @@ namespace zaldaNia.Layout.Multipage
             Node pageNode = context.GetPageNode(referencingCopyId);
             if (pageNode == null)
             {
-                pageNode = context.tgkD(referencingCopyId);
+                pageNode = context.GetPageNode(referencingCopyId);
             }
 
             // Direction follows the referencing node: if it has outgoing edges the edge runs
@@ -203,7 +203,7 @@ namespace zaldaNia.Layout.Multipage
             Edge origEdge = context.GetPageEdge(replacingEdgeId);
             if (origEdge == null)
             {
-                origEdge = context.pgkj(replacingEdgeId);
+                origEdge = context.GetEdge(replacingEdgeId);
             }
 
             // The proxy edge keeps the original direction: if opposite was the original target,

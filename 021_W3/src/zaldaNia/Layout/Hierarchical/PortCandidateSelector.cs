@@ -835,8 +835,8 @@ namespace zaldaNia.Layout.Hierarchical
 
             W3.EdgeOrderComparers tool = W3.EdgeOrderComparers.CreateFromLayers(graph, context, layer, new int[graph.Nodes.Count],
                 new sbyte[graph.Edges.Count], new int[graph.Edges.Count],
-                edge => context.GetEdgeContext(edge)?.Y7xB() ?? 0, new sbyte[graph.Edges.Count], new int[graph.Edges.Count],
-                edge => context.GetEdgeContext(edge)?.h7xz() ?? 0, W3.bg4L.bg4A, W3.G7ZO.t7Zr, W3.UgCC.dgC4);
+                edge => context.GetEdgeContext(edge)?.LastSourcePortPosition ?? 0, new sbyte[graph.Edges.Count], new int[graph.Edges.Count],
+                edge => context.GetEdgeContext(edge)?.LastTargetPortPosition ?? 0, W3.bg4L.bg4A, W3.G7ZO.t7Zr, W3.UgCC.dgC4);
 
             foreach (Node helperNode
                 in sameLayerData.HelperNodes)
@@ -938,7 +938,7 @@ namespace zaldaNia.Layout.Hierarchical
                 (e1, e2) => W3.IEnumerableExtensions.Compare(inEdgeMap[e1], inEdgeMap[e2]),
                 (e1, e2) => W3.IEnumerableExtensions.Compare(outEdgeMap[e1], outEdgeMap[e2])
             };
-            return RestoreToken.gX1u(() =>
+            return RestoreToken.Create(() =>
             {
                 graph.DisposeDataMap(inEdgeMap);
                 graph.DisposeDataMap(outEdgeMap);
