@@ -9,6 +9,7 @@ using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace Program.Tests.CircuitToolsTests;
 
+[Collection("AutoCAD documents")] // the stand-in's document manager is one per process
 public class AssistantSheetToolsTests
 {
     /// <summary>
