@@ -65,7 +65,7 @@ internal sealed partial class DeviceDataService
     {
         Document document = CoreApplication.DocumentManager.Cast<Document>()
             .FirstOrDefault(d => string.Equals(d.Name, path, StringComparison.OrdinalIgnoreCase))
-            ?? CoreApplication.DocumentManager.Open(path, false, null);
+            ?? CoreApplication.DocumentManager.Open(path, false);
         if (document != null)
             CoreApplication.DocumentManager.MdiActiveDocument = document;
     }

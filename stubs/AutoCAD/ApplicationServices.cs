@@ -82,6 +82,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Document Add(string templateFileName) => Adopt(new Database(true, false), NextName());
 
         public Document Open(string fileName) => Open(fileName, false, null);
+        public Document Open(string fileName, bool forReadOnly) => Open(fileName, forReadOnly, null);
 
         public Document Open(string fileName, bool forReadOnly, string password)
         {

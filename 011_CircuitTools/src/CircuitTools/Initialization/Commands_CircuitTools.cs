@@ -40,7 +40,7 @@ public partial class Commands
         try {
             var document = CoreApplication.DocumentManager.Cast<Document>()
                                .FirstOrDefault(d => string.Equals(d.Name, drawingPath, StringComparison.OrdinalIgnoreCase))
-                           ?? CoreApplication.DocumentManager.Open(drawingPath, false, null);
+                           ?? CoreApplication.DocumentManager.Open(drawingPath, false);
             // Open can fail for a locked or damaged drawing; the error is only logged so project
             // creation still reports success.
             if (document != null) CoreApplication.DocumentManager.MdiActiveDocument = document;
