@@ -34,7 +34,7 @@ namespace W3
             this.grid = grid;
             // Requires a non-empty list, and every obstacle must have a cell at segmentIndex. The
             // orientation is taken from the first one.
-            this.horizontal = obstacles[0].QW8g(segmentIndex).zWf0();
+            this.horizontal = obstacles[0].QW8g(segmentIndex).IsVertical();
         }
 
         internal YList<BundleSpine> CreateSubSpines()
@@ -165,7 +165,7 @@ namespace W3
             List<YWxq> otherDirection = new List<YWxq>(this.obstacles.Count);
             foreach (YWxq obstacle in this.obstacles)
             {
-                Direction? obstacleDirection = obstacle.QW8g(this.segmentIndex).lNix();
+                Direction? obstacleDirection = obstacle.QW8g(this.segmentIndex).GetDirection();
                 Direction? firstDirection = direction;
                 if (!firstDirection.HasValue)
                 {
@@ -202,7 +202,7 @@ namespace W3
                 YWxq obstacle = obstacles[i];
                 // Consecutive obstacles with the same interval share one candidate; sorting makes
                 // equal intervals adjacent.
-                if (current != null && current.interval.HasSameRange(obstacle.QW8g(this.segmentIndex).uWfK(), 1E-06))
+                if (current != null && current.interval.HasSameRange(obstacle.QW8g(this.segmentIndex).GetLocationRange(), 1E-06))
                 {
                     current.Add(obstacle);
                 }
@@ -341,9 +341,9 @@ namespace W3
 
         private int CompareObstacles(YWxq first, YWxq second)
         {
-            zaldaNia.Layout.Router.Interval firstInterval = first.QW8g(this.segmentIndex).uWfK();
+            zaldaNia.Layout.Router.Interval firstInterval = first.QW8g(this.segmentIndex).GetLocationRange();
             double firstMinimum = firstInterval.Minimum;
-            zaldaNia.Layout.Router.Interval secondInterval = second.QW8g(this.segmentIndex).uWfK();
+            zaldaNia.Layout.Router.Interval secondInterval = second.QW8g(this.segmentIndex).GetLocationRange();
             double secondMinimum = secondInterval.Minimum;
             if (firstMinimum < secondMinimum)
             {
@@ -428,7 +428,7 @@ namespace W3
                 this.obstacleSet = new HashSet<YWxq>();
                 this.obstacles.Add(obstacle);
                 this.obstacleSet.Add(obstacle);
-                this.interval = obstacle.QW8g(this.spine.segmentIndex).uWfK();
+                this.interval = obstacle.QW8g(this.spine.segmentIndex).GetLocationRange();
                 spine.intervals.Add(this.interval);
             }
 
@@ -491,12 +491,12 @@ namespace W3
                 {
                     YWxq obstacle = cursor.Next();
                     EdgeSegmentCell cell = obstacle.QW8g(this.spine.segmentIndex);
-                    zaldaNia.Layout.Router.Interval cellInterval = cell.uWfK();
+                    zaldaNia.Layout.Router.Interval cellInterval = cell.GetLocationRange();
                     // Zero-size cells are skipped to avoid dividing by zero, but they still count
                     // in the average below.
                     if (cellInterval.Size != 0)
                     {
-                        aW5H alignment = cell.MWf9();
+                        aW5H alignment = cell.GetAuxiliaryInfo();
                         if (alignment == aW5H.SW5K)
                         {
                             // Distance from the candidate interval to the aligned end, relative to

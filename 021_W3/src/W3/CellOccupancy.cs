@@ -678,7 +678,7 @@ namespace W3
 
 			internal SegmentEntry(EdgeCellSegment segment, fWp4 grid)
 			{
-				Range = Snap(segment.uWfK(), grid, segment.zWf0());
+				Range = Snap(segment.GetLocationRange(), grid, segment.IsVertical());
 				Count = 1;
 			}
 
@@ -740,10 +740,10 @@ namespace W3
 				for (int i = 0; i < segments.Length; i++)
 				{
 					EdgeCellSegment segment = segments[i];
-					YList<SegmentEntry> list = (segment.zWf0() ? owner.GetHorizontalSegments() : owner.GetVerticalSegments());
+					YList<SegmentEntry> list = (segment.IsVertical() ? owner.GetHorizontalSegments() : owner.GetVerticalSegments());
 					AddSegment(segment, list);
-					zaldaNia.Layout.Router.Interval range = segment.uWfK();
-					if (segment.zWf0())
+					zaldaNia.Layout.Router.Interval range = segment.GetLocationRange();
+					if (segment.IsVertical())
 					{
 						owner.UpdateExtent(0, range.Minimum + owner.minimumDistance, false);
 						owner.UpdateExtent(2, range.Maximum - owner.minimumDistance, false);
@@ -753,7 +753,7 @@ namespace W3
 						owner.UpdateExtent(1, range.Minimum + owner.minimumDistance, false);
 						owner.UpdateExtent(3, range.Maximum - owner.minimumDistance, false);
 					}
-					if (segment.zWf0())
+					if (segment.IsVertical())
 					{
 						owner.InvalidateBlocked(true);
 					}
@@ -766,7 +766,7 @@ namespace W3
 
 			private void AddSegment(EdgeCellSegment segment, YList<SegmentEntry> list)
 			{
-				object group = segment.FNi8();
+				object group = segment.GetAdjustmentInfo();
 				if (group != null)
 				{
 					for (ListCell<SegmentEntry> listCell = list.FirstCell; listCell != null; listCell = listCell.Next)
@@ -810,7 +810,7 @@ namespace W3
 						entry.Count--;
 						if (entry.Count == 0)
 						{
-							if (segment.zWf0())
+							if (segment.IsVertical())
 							{
 								owner.horizontalSegments.RemoveCell(listCell);
 								owner.InvalidateBlocked(true);

@@ -13,7 +13,7 @@ namespace W3
   ///   The local orders of all cells are calculated in advance such that the
   ///   number of crossings between the segments is kept small.
   /// </summary>
-  internal sealed class CellSegmentComparer : IComparer<sWfX>
+  internal sealed class CellSegmentComparer : IComparer<EdgeSegmentCell>
   {
     private readonly YList<EW1P> cells;
 
@@ -43,12 +43,12 @@ namespace W3
     /// <summary>
     ///   Compares consecutive <see cref="Edge" />s in a given cell.
     /// </summary>
-    public int Compare(sWfX first, sWfX second)
+    public int Compare(EdgeSegmentCell first, EdgeSegmentCell second)
     {
       // Grouped segments are looked up by their group key, which is the same key AddFixedOrder
       // stores.
-      sWfX firstKey = first.FNi8() != null ? first.FNi8().KWFa() : first;
-      sWfX secondKey = second.FNi8() != null ? second.FNi8().KWFa() : second;
+      EdgeSegmentCell firstKey = first.GetAdjustmentInfo() != null ? first.GetAdjustmentInfo().KWFa() : first;
+      EdgeSegmentCell secondKey = second.GetAdjustmentInfo() != null ? second.GetAdjustmentInfo().KWFa() : second;
       var pair = new CellSegmentComparer.SegmentPair(firstKey, secondKey);
 
       // Fixed orders from the cell computation come before the global order. A reversed pair
@@ -65,13 +65,13 @@ namespace W3
         return -fixedOrders[reversePair];
       }
 
-      bool firstForward = first.zWf0() ? first.lNix() == Direction.Up : Direction.Right == first.lNix();
-      bool secondForward = second.zWf0() ? second.lNix() == Direction.Up : Direction.Right == second.lNix();
+      bool firstForward = first.IsVertical() ? first.GetDirection() == Direction.Up : Direction.Right == first.GetDirection();
+      bool secondForward = second.IsVertical() ? second.GetDirection() == Direction.Up : Direction.Right == second.GetDirection();
 
       // Each segment's direction picks which side of its edge to read, as in
       // EdgeOrderGraph.AddOrder.
-      int firstOrder = firstForward ? forwardOrder[first.hWfE().Index] : backwardOrder[first.hWfE().Index];
-      int secondOrder = secondForward ? forwardOrder[second.hWfE().Index] : backwardOrder[second.hWfE().Index];
+      int firstOrder = firstForward ? forwardOrder[first.GetEdge().Index] : backwardOrder[first.GetEdge().Index];
+      int secondOrder = secondForward ? forwardOrder[second.GetEdge().Index] : backwardOrder[second.GetEdge().Index];
       return firstOrder - secondOrder;
     }
 
@@ -103,7 +103,7 @@ namespace W3
     /// </summary>
     private void CalculateCellOrders(EW1P cell, CellSegmentComparer.EdgeOrderGraph orderGraph)
     {
-      W3e<sWfX> segments = cell.WW1o();
+      W3e<EdgeSegmentCell> segments = cell.WW1o();
       CellSegmentComparer.NeighborInfo[] neighbors = new CellSegmentComparer.NeighborInfo[segments.S3H()];
       CellSegmentComparer.EdgeCellInfo[] cellInfos = CreateEdgeCellInfos(cell);
 
@@ -116,25 +116,25 @@ namespace W3
 
       for (int i = 0; i < segments.S3H(); i++)
       {
-        sWfX segment = segments.G39(i);
+        EdgeSegmentCell segment = segments.G39(i);
         CellSegmentComparer.NeighborInfo segmentNeighbors = neighbors[i];
-        Edge edge = segment.hWfE();
-        zaldaNia.Layout.Router.Interval interval = segment.uWfK();
+        Edge edge = segment.GetEdge();
+        zaldaNia.Layout.Router.Interval interval = segment.GetLocationRange();
         CellSegmentComparer.EdgeCellInfo info = cellInfos[i];
 
         for (int j = i + 1; j < segments.S3H(); j++)
         {
           var order = 0;
-          sWfX other = segments.G39(j);
+          EdgeSegmentCell other = segments.G39(j);
 
-          if (segment.FNi8() != null && (object)segment.FNi8() == (object)other.FNi8())
+          if (segment.GetAdjustmentInfo() != null && (object)segment.GetAdjustmentInfo() == (object)other.GetAdjustmentInfo())
           {
             continue;
           }
 
           CellSegmentComparer.NeighborInfo otherNeighbors = neighbors[j];
-          Edge otherEdge = other.hWfE();
-          zaldaNia.Layout.Router.Interval otherInterval = other.uWfK();
+          Edge otherEdge = other.GetEdge();
+          zaldaNia.Layout.Router.Interval otherInterval = other.GetLocationRange();
           CellSegmentComparer.EdgeCellInfo otherInfo = cellInfos[j];
           var isFixed = false;
 
@@ -222,7 +222,7 @@ namespace W3
             }
 
             // Covered bends win over near bends and fix the order. Near bends only weight the
-            // graph, and the centres, then the MWf9 values, are used only when both sums are 0.
+            // graph, and the centres, then the GetAuxiliaryInfo values, are used only when both sums are 0.
             if (coveredOrder != 0)
             {
               order += coveredOrder;
@@ -243,7 +243,7 @@ namespace W3
               else
               {
                 // Both values are cast to sbyte so that the subtraction stays signed.
-                order += (sbyte)segment.MWf9() - (sbyte)other.MWf9();
+                order += (sbyte)segment.GetAuxiliaryInfo() - (sbyte)other.GetAuxiliaryInfo();
               }
             }
           }
@@ -288,7 +288,7 @@ namespace W3
           {
             // Representatives with the same direction can be ordered globally; with opposite
             // directions only the local order is kept.
-            if (info.Representative.lNix() == otherInfo.Representative.lNix())
+            if (info.Representative.GetDirection() == otherInfo.Representative.GetDirection())
             {
               orderGraph.AddOrder(segment, other, order);
             }
@@ -305,18 +305,18 @@ namespace W3
               // The order is passed on to the segments that follow the representatives in their
               // routes, with its sign taken from the kWlk representative's direction (negative for
               // right or down).
-              sWfX nextSegment = edgeRoutes.WWtA(edge).TW8X(info.Representative);
-              sWfX otherNextSegment = edgeRoutes.WWtA(otherEdge).TW8X(otherInfo.Representative);
+              EdgeSegmentCell nextSegment = edgeRoutes.WWtA(edge).TW8X(info.Representative);
+              EdgeSegmentCell otherNextSegment = edgeRoutes.WWtA(otherEdge).TW8X(otherInfo.Representative);
 
               if (info.Type == uWlc.kWlk)
               {
-                Direction direction = info.Representative.lNix();
+                Direction direction = info.Representative.GetDirection();
                 int weight = direction == Direction.Right || direction == Direction.Down ? -System.Math.Abs(order) : System.Math.Abs(order);
                 orderGraph.AddOrder(nextSegment, otherNextSegment, weight);
               }
               else
               {
-                Direction otherDirection = otherInfo.Representative.lNix();
+                Direction otherDirection = otherInfo.Representative.GetDirection();
                 int otherWeight = otherDirection == Direction.Right || otherDirection == Direction.Down ? -System.Math.Abs(order) : System.Math.Abs(order);
                 // Source and target are swapped here so the weight is read from the other edge's
                 // point of view.
@@ -347,24 +347,24 @@ namespace W3
       }
     }
 
-    private bool IsCovered(zaldaNia.Layout.Router.Interval interval, sWfX segment)
+    private bool IsCovered(zaldaNia.Layout.Router.Interval interval, EdgeSegmentCell segment)
     {
-      if (segment.dWfJ() == null)
+      if (segment.GetMinExtension() == null)
       {
         return false;
       }
 
-      // The names max and min are swapped: they hold the dWfJ bounds widened by 1 plus 1e-6, and
+      // The names max and min are swapped: they hold the GetMinExtension bounds widened by 1 plus 1e-6, and
       // the interval counts as covered only when it lies strictly inside that band.
-      double max = segment.dWfJ().Minimum - 1.0 - 1E-06;
-      double min = segment.dWfJ().Maximum + 1.0 + 1E-06;
+      double max = segment.GetMinExtension().Minimum - 1.0 - 1E-06;
+      double min = segment.GetMinExtension().Maximum + 1.0 + 1E-06;
       return max < interval.Minimum && interval.Maximum < min;
     }
 
-    private bool IsNear(zaldaNia.Layout.Router.Interval interval, sWfX segment)
+    private bool IsNear(zaldaNia.Layout.Router.Interval interval, EdgeSegmentCell segment)
     {
       // A distance of up to 1 still counts as near, matching the 1.0 margin in IsCovered.
-      return interval.DistanceTo(segment.KWfU()) <= 1.0;
+      return interval.DistanceTo(segment.GetMaxExtension()) <= 1.0;
     }
 
     /// <summary>
@@ -374,12 +374,12 @@ namespace W3
     /// <param name="first"> the source <see cref="Edge" />. </param>
     /// <param name="second"> the target <see cref="Edge" />. </param>
     /// <param name="order"> the integer with the represents the local order. </param>
-    private void AddFixedOrder(sWfX first, sWfX second, int order, List<CellSegmentComparer.SegmentPair> fixedPairs)
+    private void AddFixedOrder(EdgeSegmentCell first, EdgeSegmentCell second, int order, List<CellSegmentComparer.SegmentPair> fixedPairs)
     {
-      sWfX firstKey = first.FNi8() != null ? first.FNi8().KWFa() : first;
-      sWfX secondKey = second.FNi8() != null ? second.FNi8().KWFa() : second;
+      EdgeSegmentCell firstKey = first.GetAdjustmentInfo() != null ? first.GetAdjustmentInfo().KWFa() : first;
+      EdgeSegmentCell secondKey = second.GetAdjustmentInfo() != null ? second.GetAdjustmentInfo().KWFa() : second;
 
-      // Segments that share the same FNi8 group have the same key, and no order is stored between
+      // Segments that share the same GetAdjustmentInfo group have the same key, and no order is stored between
       // them.
       if ((object)firstKey == (object)secondKey)
       {
@@ -392,22 +392,22 @@ namespace W3
       fixedPairs.Add(order < 0 ? new CellSegmentComparer.SegmentPair(firstKey, secondKey) : new CellSegmentComparer.SegmentPair(secondKey, firstKey));
     }
 
-    private void ReorderSegments(W3e<sWfX> segments, List<CellSegmentComparer.SegmentPair> fixedPairs)
+    private void ReorderSegments(W3e<EdgeSegmentCell> segments, List<CellSegmentComparer.SegmentPair> fixedPairs)
     {
       LayoutGraph graph = LayoutGraph.CreateStructureGraph();
       IMapper<Edge, int> weights = graph.CreateEdgeDataMap<int>();
-      var orderedSegments = new W3e<sWfX>();
-      HashSet<sWfX> handled = cgB.y7y<sWfX>(segments.S3H());
-      IMapper<Node, sWfX> nodeToSegment = graph.CreateNodeDataMap<sWfX>();
-      var segmentToNode = new Myk<sWfX, Node>();
+      var orderedSegments = new W3e<EdgeSegmentCell>();
+      HashSet<EdgeSegmentCell> handled = cgB.y7y<EdgeSegmentCell>(segments.S3H());
+      IMapper<Node, EdgeSegmentCell> nodeToSegment = graph.CreateNodeDataMap<EdgeSegmentCell>();
+      var segmentToNode = new Myk<EdgeSegmentCell, Node>();
       Node[] nodes;
       int[] order;
-      W3e<sWfX> result;
+      W3e<EdgeSegmentCell> result;
 
       for (int index = 0; index < fixedPairs.Count; index++)
       {
         CellSegmentComparer.SegmentPair pair = fixedPairs[index];
-        sWfX first = pair.First;
+        EdgeSegmentCell first = pair.First;
         Node source;
         Node target;
         Edge edge;
@@ -422,7 +422,7 @@ namespace W3
           orderedSegments.K3x(first);
         }
 
-        sWfX second = pair.Second;
+        EdgeSegmentCell second = pair.Second;
 
         if (handled.Add(second))
         {
@@ -441,7 +441,7 @@ namespace W3
 
       nodes = graph.Collect_All_Nodes();
       order = CalculateNodeOrder(graph, nodes, weights);
-      var segmentOrder = new Myk<sWfX, int>();
+      var segmentOrder = new Myk<EdgeSegmentCell, int>();
 
       for (int x = 0; x < nodes.Length; x++)
       {
@@ -452,17 +452,17 @@ namespace W3
       // positions.
       orderedSegments.C3T((segment1, segment2) => segmentOrder[segment2] - segmentOrder[segment1]);
 
-      result = new W3e<sWfX>(orderedSegments.S3H());
+      result = new W3e<EdgeSegmentCell>(orderedSegments.S3H());
 
       for (int y = 0; y < orderedSegments.S3H(); y++)
       {
-        sWfX segment = orderedSegments.G39(y);
+        EdgeSegmentCell segment = orderedSegments.G39(y);
 
         // A grouped segment is replaced by all its group members, kept together in the group's
         // order.
-        if (segment.FNi8() != null)
+        if (segment.GetAdjustmentInfo() != null)
         {
-          foreach (sWfX member in segment.FNi8().KWFK())
+          foreach (EdgeSegmentCell member in segment.GetAdjustmentInfo().KWFK())
           {
             handled.Add(member);
             result.K3x(member);
@@ -478,7 +478,7 @@ namespace W3
       // they keep their places among the others.
       for (int index = 0; index < segments.S3H(); index++)
       {
-        sWfX segment = segments.G39(index);
+        EdgeSegmentCell segment = segments.G39(index);
 
         if (handled.Add(segment))
         {
@@ -497,15 +497,15 @@ namespace W3
     /// </summary>
     private CellSegmentComparer.EdgeCellInfo[] CreateEdgeCellInfos(EW1P cell)
     {
-      W3e<sWfX> segments = cell.WW1o();
+      W3e<EdgeSegmentCell> segments = cell.WW1o();
       CellSegmentComparer.EdgeCellInfo[] result = new CellSegmentComparer.EdgeCellInfo[segments.S3H()];
 
       IDictionary<Edge, CellSegmentComparer.EdgeCellInfo> infos = new Dictionary<Edge, CellSegmentComparer.EdgeCellInfo>();
 
       for (int index = 0; index < segments.S3H(); index++)
       {
-        sWfX segment = segments.G39(index);
-        Edge edge = segment.hWfE();
+        EdgeSegmentCell segment = segments.G39(index);
+        Edge edge = segment.GetEdge();
         CellSegmentComparer.EdgeCellInfo info;
 
         if (infos.ContainsKey(edge))
@@ -527,44 +527,44 @@ namespace W3
       return result;
     }
 
-    private CellSegmentComparer.NeighborInfo CreateNeighborInfo(sWfX segment)
+    private CellSegmentComparer.NeighborInfo CreateNeighborInfo(EdgeSegmentCell segment)
     {
-      YWxq route = edgeRoutes.WWtA(segment.hWfE());
-      sWfX previous = route.aW87(segment);
-      sWfX next = route.TW8X(segment);
+      YWxq route = edgeRoutes.WWtA(segment.GetEdge());
+      EdgeSegmentCell previous = route.aW87(segment);
+      EdgeSegmentCell next = route.TW8X(segment);
       return new CellSegmentComparer.NeighborInfo(previous, segment, next);
     }
 
-    private zaldaNia.Layout.Router.Interval GetLeadingPart(sWfX segment)
+    private zaldaNia.Layout.Router.Interval GetLeadingPart(EdgeSegmentCell segment)
     {
-      if (segment.dWfJ() != null)
+      if (segment.GetMinExtension() != null)
       {
-        // The leading part lies before dWfJ in travel terms, and which end that is depends on
-        // zWf0. Without dWfJ the whole KWfU is used.
-        if (!segment.zWf0())
+        // The leading part lies before GetMinExtension in travel terms, and which end that is depends on
+        // IsVertical. Without GetMinExtension the whole GetMaxExtension is used.
+        if (!segment.IsVertical())
         {
-          return new zaldaNia.Layout.Router.Interval(segment.KWfU().Minimum, segment.dWfJ().Minimum);
+          return new zaldaNia.Layout.Router.Interval(segment.GetMaxExtension().Minimum, segment.GetMinExtension().Minimum);
         }
 
-        return new zaldaNia.Layout.Router.Interval(segment.dWfJ().Maximum, segment.KWfU().Maximum);
+        return new zaldaNia.Layout.Router.Interval(segment.GetMinExtension().Maximum, segment.GetMaxExtension().Maximum);
       }
 
-      return segment.KWfU();
+      return segment.GetMaxExtension();
     }
 
-    private zaldaNia.Layout.Router.Interval GetTrailingPart(sWfX segment)
+    private zaldaNia.Layout.Router.Interval GetTrailingPart(EdgeSegmentCell segment)
     {
-      if (segment.dWfJ() != null)
+      if (segment.GetMinExtension() != null)
       {
-        if (!segment.zWf0())
+        if (!segment.IsVertical())
         {
-          return new zaldaNia.Layout.Router.Interval(segment.dWfJ().Maximum, segment.KWfU().Maximum);
+          return new zaldaNia.Layout.Router.Interval(segment.GetMinExtension().Maximum, segment.GetMaxExtension().Maximum);
         }
 
-        return new zaldaNia.Layout.Router.Interval(segment.KWfU().Minimum, segment.dWfJ().Minimum);
+        return new zaldaNia.Layout.Router.Interval(segment.GetMaxExtension().Minimum, segment.GetMinExtension().Minimum);
       }
 
-      return segment.KWfU();
+      return segment.GetMaxExtension();
     }
 
     private int CompareCenters(zaldaNia.Layout.Router.Interval first, zaldaNia.Layout.Router.Interval second)
@@ -974,18 +974,18 @@ namespace W3
         Weights = Graph.CreateEdgeDataMap<int>();
       }
 
-      internal void AddOrder(sWfX first, sWfX second, int order)
+      internal void AddOrder(EdgeSegmentCell first, EdgeSegmentCell second, int order)
       {
-        bool firstForward = first.lNix() == Direction.Up || Direction.Right == first.lNix();
-        bool secondForward = second.lNix() == Direction.Up || Direction.Right == second.lNix();
+        bool firstForward = first.GetDirection() == Direction.Up || Direction.Right == first.GetDirection();
+        bool secondForward = second.GetDirection() == Direction.Up || Direction.Right == second.GetDirection();
         // Nodes 0..m-1 are the forward (up or right) side of each layout edge and nodes m..2m-1
         // the backward side, where m is the edge count. Each order is written to both sides with
         // opposite sign, which keeps the two halves mirror images of each other.
-        int firstIndex = first.hWfE().Index + (firstForward ? 0 : nodeCount / 2);
-        int secondIndex = second.hWfE().Index + (secondForward ? 0 : nodeCount / 2);
+        int firstIndex = first.GetEdge().Index + (firstForward ? 0 : nodeCount / 2);
+        int secondIndex = second.GetEdge().Index + (secondForward ? 0 : nodeCount / 2);
         AddWeight(firstIndex, secondIndex, order);
-        int firstMirrorIndex = first.hWfE().Index + (firstForward ? nodeCount / 2 : 0);
-        int secondMirrorIndex = second.hWfE().Index + (secondForward ? nodeCount / 2 : 0);
+        int firstMirrorIndex = first.GetEdge().Index + (firstForward ? nodeCount / 2 : 0);
+        int secondMirrorIndex = second.GetEdge().Index + (secondForward ? nodeCount / 2 : 0);
         AddWeight(firstMirrorIndex, secondMirrorIndex, -order);
       }
 
@@ -1112,7 +1112,7 @@ namespace W3
       private readonly int left;
       private readonly int right;
 
-      internal NeighborInfo(sWfX previous, sWfX segment, sWfX next)
+      internal NeighborInfo(EdgeSegmentCell previous, EdgeSegmentCell segment, EdgeSegmentCell next)
       {
         int orientation = GetOrientation(segment);
         var side = 1;
@@ -1130,9 +1130,9 @@ namespace W3
         left = factor * sign;
       }
 
-      private int GetOrientation(sWfX segment)
+      private int GetOrientation(EdgeSegmentCell segment)
       {
-        Direction direction = segment.lNix();
+        Direction direction = segment.GetDirection();
 
         if (Direction.Right == direction || direction == Direction.Up)
         {
@@ -1142,7 +1142,7 @@ namespace W3
         return -1;
       }
 
-      private sWfX SelectNeighbor(int factor, sWfX previous, sWfX next)
+      private EdgeSegmentCell SelectNeighbor(int factor, EdgeSegmentCell previous, EdgeSegmentCell next)
       {
         if (factor <= 0)
         {
@@ -1157,14 +1157,14 @@ namespace W3
         return first * second;
       }
 
-      private int GetDirectionSign(sWfX segment)
+      private int GetDirectionSign(EdgeSegmentCell segment)
       {
         if (segment == null)
         {
           return 0;
         }
 
-        Direction direction = segment.lNix();
+        Direction direction = segment.GetDirection();
 
         if (Direction.Left == direction || direction == Direction.Up)
         {
@@ -1180,10 +1180,10 @@ namespace W3
 
     private sealed class SegmentPair
     {
-      internal readonly sWfX First;
-      internal readonly sWfX Second;
+      internal readonly EdgeSegmentCell First;
+      internal readonly EdgeSegmentCell Second;
 
-      public SegmentPair(sWfX first, sWfX second)
+      public SegmentPair(EdgeSegmentCell first, EdgeSegmentCell second)
       {
         First = first;
         Second = second;
@@ -1219,17 +1219,17 @@ namespace W3
       internal uWlc Type;
 
       //the segment that represents the edge within the cell
-      internal sWfX Representative;
+      internal EdgeSegmentCell Representative;
 
-      public EdgeCellInfo(sWfX segment)
+      public EdgeCellInfo(EdgeSegmentCell segment)
       {
         Type = uWlc.PWlt;
         Representative = segment;
       }
 
-      public void AddSegment(sWfX segment)
+      public void AddSegment(EdgeSegmentCell segment)
       {
-        if (Representative.lNix() == segment.lNix())
+        if (Representative.GetDirection() == segment.GetDirection())
         {
           // JWlq marks segments of one edge that share a direction, and kWlk marks opposite
           // directions. If later segments differ, the last one decides.
@@ -1240,8 +1240,8 @@ namespace W3
           Type = uWlc.kWlk;
         }
 
-        // The representative is the segment with the smallest yWfZ.
-        if (segment.yWfZ() < Representative.yWfZ())
+        // The representative is the segment with the smallest GetSegmentIndex.
+        if (segment.GetSegmentIndex() < Representative.GetSegmentIndex())
         {
           Representative = segment;
         }

@@ -478,7 +478,7 @@ namespace W3
 
 		public SegmentLocationAssigner.PlacementResult OptimizeOrder()
 		{
-			W3e<sWfX> segments = this.channel.WW1o();
+			W3e<EdgeSegmentCell> segments = this.channel.WW1o();
 			SegmentLocationAssigner.PlacementResult best = this.ComputePlacement(false);
 			bool improved = true;
 			// Hill climbing: each round tries the candidates in list order, keeps the first move
@@ -528,7 +528,7 @@ namespace W3
 						from = candidate.OtherIndex;
 						to = candidate.OtherTargetIndex;
 					}
-					sWfX moved = segments.d3O(from);
+					EdgeSegmentCell moved = segments.d3O(from);
 					segments.v3w(to, moved);
 					SegmentLocationAssigner.PlacementResult result = this.ComputePlacement(false);
 					if (result.IsBetterThan(best))
@@ -539,7 +539,7 @@ namespace W3
 					}
 					// Undoes the trial move so the next candidate is tried against the order that
 					// produced best.
-					sWfX restored = segments.d3O(to);
+					EdgeSegmentCell restored = segments.d3O(to);
 					segments.v3w(from, restored);
 					candidate = next < candidates.S3H() ? candidates.G39(next++) : null;
 					while (candidate != null && !candidate.HasMove())
@@ -651,7 +651,7 @@ namespace W3
 			// The search for an earlier slot starts at the first already placed segment at or
 			// beyond this segment's range maximum, because every slot after that one forces this
 			// segment out of its range.
-			zaldaNia.Layout.Router.Interval range = this.channel.WW1G(index).uWfK();
+			zaldaNia.Layout.Router.Interval range = this.channel.WW1G(index).GetLocationRange();
 			int start = index;
 			for (int j = 0; j < index; j++)
 			{
@@ -748,14 +748,14 @@ namespace W3
 		private int PlaceSegment(int position, SegmentLocationAssigner.SegmentPlacement[] placements, bool store, bool trial, fWp4 activeGrid, bool useEdgeDistances, bool useMinimumDistance, SegmentLocationAssigner.OrderMapping mapping)
 		{
 			int segmentIndex = mapping.SegmentAt(position);
-			sWfX segment = this.channel.WW1G(segmentIndex);
+			EdgeSegmentCell segment = this.channel.WW1G(segmentIndex);
 			bool isFixed = SegmentLocationAssigner.IsFixed(segment);
 			SegmentLocationAssigner.PlacementFlags flags = isFixed ? SegmentLocationAssigner.PlacementFlags.Fixed : 0;
 			// The spacing each segment needs: its own edge distance, or the flat 2.5 when only
 			// minimum spacing is enforced, or 0 at the order-only tier.
 			double distance = useEdgeDistances ? this.minimumDistances[segmentIndex] : (useMinimumDistance ? 2.5 : 0.0);
-			double minimum = segment.uWfK().Minimum;
-			double maximum = segment.uWfK().Maximum;
+			double minimum = segment.GetLocationRange().Minimum;
+			double maximum = segment.GetLocationRange().Maximum;
 			// The first segment has no predecessor; double.MinValue lets every comparison below
 			// pass.
 			double previous = (position > 0) ? (trial ? placements[position - 1].TrialLocation : placements[position - 1].Location) : double.MinValue;
@@ -877,18 +877,18 @@ namespace W3
 			zaldaNia.Layout.Router.Interval[] extents = new zaldaNia.Layout.Router.Interval[this.channel.KW1r()];
 			for (int i = 0; i < this.channel.KW1r(); i++)
 			{
-				sWfX segment = this.channel.WW1G(i);
-				zaldaNia.Layout.Router.Interval extent = segment.KWfU();
+				EdgeSegmentCell segment = this.channel.WW1G(i);
+				zaldaNia.Layout.Router.Interval extent = segment.GetMaxExtension();
 				extents[i] = extent;
 				Node node = this.conflictGraph.GetNode(i);
 				for (int j = 0; j < i; j++)
 				{
 					// Two segments conflict when their extents along the channel come within 2.5
-					// of each other. Pairs where both report SWfp are skipped, so two of those may
+					// of each other. Pairs where both report IsFixed are skipped, so two of those may
 					// share a location.
 					if (extent.DistanceTo(extents[j]) < 2.5)
 					{
-						if (!segment.SWfp() || !this.channel.WW1G(j).SWfp())
+						if (!segment.IsFixed() || !this.channel.WW1G(j).IsFixed())
 						{
 							Node other = this.conflictGraph.GetNode(j);
 							this.conflictGraph.AddEdge(other, node);
@@ -924,7 +924,7 @@ namespace W3
 					}
 					else
 					{
-						zaldaNia.Layout.Router.Interval range = this.channel.WW1G(i).uWfK();
+						zaldaNia.Layout.Router.Interval range = this.channel.WW1G(i).GetLocationRange();
 						lower[i] = range.Minimum;
 						upper[i] = range.Maximum;
 						width = upper[i] - lower[i];
@@ -933,21 +933,21 @@ namespace W3
 				slack[i] = Math.Max(0.0, width);
 			}
 			this.abortController.Check();
-			RWAL<int, sWfX>.C5Pf[] entries = new RWAL<int, sWfX>.C5Pf[this.channel.KW1r()];
-			RWAL<int, sWfX> queue = this.CreateQueue(slack, entries);
+			RWAL<int, EdgeSegmentCell>.C5Pf[] entries = new RWAL<int, EdgeSegmentCell>.C5Pf[this.channel.KW1r()];
+			RWAL<int, EdgeSegmentCell> queue = this.CreateQueue(slack, entries);
 			// Segments are fixed in order of least slack first, so the most constrained ones are
 			// placed before the looser ones narrow them further. Once a segment is placed, the
 			// bounds of the others are tightened and their queue keys updated.
 			while (!queue.Empty)
 			{
-				RWAL<int, sWfX>.C5Pf entry = queue.TWAr();
+				RWAL<int, EdgeSegmentCell>.C5Pf entry = queue.TWAr();
 				queue.uWAR(entry);
 				int index = entry.q5Od();
 				entries[index] = null;
 				double preferred = this.ComputePreferredLocation(index, lower, upper, slack);
-				sWfX segment = this.channel.WW1G(index);
+				EdgeSegmentCell segment = this.channel.WW1G(index);
 				double location = this.AdjustLocation(index, preferred, lower, upper, placement);
-				zaldaNia.Layout.Router.Interval segmentRange = segment.uWfK();
+				zaldaNia.Layout.Router.Interval segmentRange = segment.GetLocationRange();
 				// When the adjusted location leaves the segment's own range by more than 1e-6, the
 				// segment is put at the range center instead.
 				if (segmentRange.Minimum > location + 1E-06 || segmentRange.Maximum + 1E-06 < location)
@@ -1011,13 +1011,13 @@ namespace W3
 			this.minimumDistances = new double[this.channel.KW1r()];
 			for (int i = 0; i < this.channel.KW1r(); i++)
 			{
-				this.minimumDistances[i] = this.channel.WW1G(i).SWfm();
+				this.minimumDistances[i] = this.channel.WW1G(i).GetWeight();
 			}
 		}
 
-		private static bool IsFixed(sWfX segment)
+		private static bool IsFixed(EdgeSegmentCell segment)
 		{
-			return segment.SWfp() || segment.dWfY();
+			return segment.IsFixed() || segment.IsPreFixed();
 		}
 
 		private double[] GetLowerBounds(SegmentLocationAssigner.PlacementResult placement)
@@ -1048,7 +1048,7 @@ namespace W3
 				{
 					// Fixed segments keep their full range maximum; the neighbour bounds do not
 					// constrain them.
-					bounds[i] = this.channel.WW1G(i).uWfK().Maximum;
+					bounds[i] = this.channel.WW1G(i).GetLocationRange().Maximum;
 				}
 				else
 				{
@@ -1058,7 +1058,7 @@ namespace W3
 						bound = bounds[i + 1];
 						bound = this.ApplySuccessorDistances(i, bound, bounds, placement);
 					}
-					bound = Math.Min(bound, this.channel.WW1G(i).uWfK().Maximum);
+					bound = Math.Min(bound, this.channel.WW1G(i).GetLocationRange().Maximum);
 					if (segmentPlacement.RespectsGrid())
 					{
 						// Snaps downward to the nearest grid line at or before the bound so the
@@ -1077,7 +1077,7 @@ namespace W3
 				SegmentLocationAssigner.SegmentPlacement segmentPlacement = placement.Placements[i];
 				if (segmentPlacement.IsFixed())
 				{
-					bounds[i] = this.channel.WW1G(i).uWfK().Minimum;
+					bounds[i] = this.channel.WW1G(i).GetLocationRange().Minimum;
 				}
 				else
 				{
@@ -1087,7 +1087,7 @@ namespace W3
 						bound = bounds[i - 1];
 						bound = this.ApplyPredecessorDistances(i, bound, bounds, placement);
 					}
-					bound = Math.Max(bound, this.channel.WW1G(i).uWfK().Minimum);
+					bound = Math.Max(bound, this.channel.WW1G(i).GetLocationRange().Minimum);
 					if (segmentPlacement.RespectsGrid())
 					{
 						bound = this.routingGrid.qWFy(bound, new zaldaNia.Layout.Router.Interval(bound, double.MaxValue), this.vertical);
@@ -1140,11 +1140,11 @@ namespace W3
 			return bound;
 		}
 
-		private RWAL<int, sWfX> CreateQueue(double[] slack, RWAL<int, sWfX>.C5Pf[] entries)
+		private RWAL<int, EdgeSegmentCell> CreateQueue(double[] slack, RWAL<int, EdgeSegmentCell>.C5Pf[] entries)
 		{
 			SegmentLocationAssigner.SlackComparer comparer = new SegmentLocationAssigner.SlackComparer();
 			comparer.Slack = slack;
-			RWAL<int, sWfX> queue = new RWAL<int, sWfX>(this.channel.KW1r(), IEnumerableExtensions.CreateComparer<int>(new Comparison<int>(comparer.Compare)));
+			RWAL<int, EdgeSegmentCell> queue = new RWAL<int, EdgeSegmentCell>(this.channel.KW1r(), IEnumerableExtensions.CreateComparer<int>(new Comparison<int>(comparer.Compare)));
 			for (int i = 0; i < this.channel.KW1r(); i++)
 			{
 				entries[i] = queue.lWAE(i, this.channel.WW1G(i));
@@ -1271,20 +1271,20 @@ namespace W3
 			// after it whose extents touch it.
 			for (int i = count - 1; i >= 0; i--)
 			{
-				sWfX segment = channel.WW1G(i);
-				if (segment.MWf9() == aW5H.WW5b)
+				EdgeSegmentCell segment = channel.WW1G(i);
+				if (segment.GetAuxiliaryInfo() == aW5H.WW5b)
 				{
-					double limit = segment.uWfK().Maximum;
+					double limit = segment.GetLocationRange().Maximum;
 					double distance = SegmentLocationAssigner.GetMinimumEdgeDistance(segment, configuration);
 					for (int j = i + 1; j < count; j++)
 					{
-						sWfX other = channel.WW1G(j);
+						EdgeSegmentCell other = channel.WW1G(j);
 						double otherDistance = SegmentLocationAssigner.GetMinimumEdgeDistance(other, configuration);
 						double required = Math.Max(distance, otherDistance);
 						// Only segments whose extents overlap or touch (distance exactly 0) limit
 						// the push here. The mirrored pass below uses the spacing distance
 						// instead.
-						if (segment.KWfU().DistanceTo(other.KWfU()) == 0.0)
+						if (segment.GetMaxExtension().DistanceTo(other.GetMaxExtension()) == 0.0)
 						{
 							limit = Math.Min(limit, channel.cW1w(other) - required);
 						}
@@ -1305,17 +1305,17 @@ namespace W3
 			// toward the channel's start.
 			for (int k = 0; k < count; k++)
 			{
-				sWfX segment = channel.WW1G(k);
-				if (segment.MWf9() == aW5H.SW5K)
+				EdgeSegmentCell segment = channel.WW1G(k);
+				if (segment.GetAuxiliaryInfo() == aW5H.SW5K)
 				{
-					double limit = segment.uWfK().Minimum;
+					double limit = segment.GetLocationRange().Minimum;
 					double distance = SegmentLocationAssigner.GetMinimumEdgeDistance(segment, configuration);
 					for (int l = k - 1; l >= 0; l--)
 					{
-						sWfX other = channel.WW1G(l);
+						EdgeSegmentCell other = channel.WW1G(l);
 						double otherDistance = SegmentLocationAssigner.GetMinimumEdgeDistance(other, configuration);
 						double required = Math.Max(distance, otherDistance);
-						if (segment.KWfU().DistanceTo(other.KWfU()) < required)
+						if (segment.GetMaxExtension().DistanceTo(other.GetMaxExtension()) < required)
 						{
 							limit = Math.Max(limit, channel.cW1w(other) + required);
 						}
@@ -1330,14 +1330,14 @@ namespace W3
 			}
 		}
 
-		private static double GetMinimumEdgeDistance(sWfX segment, PathSearchConfiguration configuration)
+		private static double GetMinimumEdgeDistance(EdgeSegmentCell segment, PathSearchConfiguration configuration)
 		{
 			zaldaNia.Layout.Router.EdgeRouter edgeRouter = configuration.EdgeRouter;
-			if (segment.hWfE() == null)
+			if (segment.GetEdge() == null)
 			{
-				return SegmentLocationAssigner.GetGroupEdgeDistance(segment.FNi8(), configuration);
+				return SegmentLocationAssigner.GetGroupEdgeDistance(segment.GetAdjustmentInfo(), configuration);
 			}
-			return edgeRouter.GetEdgeDescriptor(segment.hWfE()).MinimumEdgeDistance;
+			return edgeRouter.GetEdgeDescriptor(segment.GetEdge()).MinimumEdgeDistance;
 		}
 
 		/// <summary>
@@ -1357,15 +1357,15 @@ namespace W3
 			while (!vu.yR<aWFJ>(pending))
 			{
 				aWFJ current = vu.HM<aWFJ>(pending);
-				foreach (sWfX member in current.KWFK())
+				foreach (EdgeSegmentCell member in current.KWFK())
 				{
-					if (member.hWfE() != null)
+					if (member.GetEdge() != null)
 					{
-						distance = Math.Max(distance, edgeRouter.GetEdgeDescriptor(member.hWfE()).MinimumEdgeDistance);
+						distance = Math.Max(distance, edgeRouter.GetEdgeDescriptor(member.GetEdge()).MinimumEdgeDistance);
 					}
-					else if (member.FNi8() != null && !ReferenceEquals(member.FNi8(), current))
+					else if (member.GetAdjustmentInfo() != null && !ReferenceEquals(member.GetAdjustmentInfo(), current))
 					{
-						pending.Add(member.FNi8());
+						pending.Add(member.GetAdjustmentInfo());
 					}
 				}
 			}

@@ -11,44 +11,44 @@ namespace W3{
     /// </summary>
     internal sealed class Channel{
         private bool visited;
-        private readonly W3e<sWfX> segments = null!;
-        private readonly Myk<sWfX, double> segmentOffsets = null!;
+        private readonly W3e<EdgeSegmentCell> segments = null!;
+        private readonly Myk<EdgeSegmentCell, double> segmentOffsets = null!;
         private readonly W3e<aWFJ> entries = null!;
         internal double maxSegmentWeight;
         private zaldaNia.Layout.Router.Interval? widthInterval;
         private zaldaNia.Layout.Router.Interval? lengthInterval;
         private readonly bool vertical;
 
-        public Channel(sWfX segment){
-            maxSegmentWeight = segment.SWfm();
-            segments = new W3e<sWfX>();
-            segmentOffsets = new Myk<sWfX, double>();
+        public Channel(EdgeSegmentCell segment){
+            maxSegmentWeight = segment.GetWeight();
+            segments = new W3e<EdgeSegmentCell>();
+            segmentOffsets = new Myk<EdgeSegmentCell, double>();
             // Must be read before AddSegment runs, because AddSegment compares the new segment's
             // orientation against IsVertical().
-            vertical = segment.zWf0();
+            vertical = segment.IsVertical();
             AddSegment(segment);
             // Created after AddSegment, which touches only segments and the intervals, so the
             // constructor never reads entries before this line.
             entries = new W3e<aWFJ>();
         }
 
-        public void AddSegment(sWfX segment){
-            if (segment.zWf0() != IsVertical()){
+        public void AddSegment(EdgeSegmentCell segment){
+            if (segment.IsVertical() != IsVertical()){
                 throw new ArgumentException("segment is not " + (IsVertical()
                     ? "vertical!"
                     : "horizontal!"));
             }
 
             segments.K3x(segment);
-            maxSegmentWeight = Math.Max(maxSegmentWeight, segment.SWfm());
+            maxSegmentWeight = Math.Max(maxSegmentWeight, segment.GetWeight());
             // Width and length intervals are always set together, so a null width interval means
             // no segment has been added yet and the first segment seeds both.
             if (GetWidthInterval() != null){
-                SetWidthInterval(zaldaNia.Layout.Router.Interval.CalculateUnion(GetWidthInterval()!, segment.uWfK()));
-                SetLengthInterval(zaldaNia.Layout.Router.Interval.CalculateUnion(GetLengthInterval()!, segment.KWfU()));
+                SetWidthInterval(zaldaNia.Layout.Router.Interval.CalculateUnion(GetWidthInterval()!, segment.GetLocationRange()));
+                SetLengthInterval(zaldaNia.Layout.Router.Interval.CalculateUnion(GetLengthInterval()!, segment.GetMaxExtension()));
             } else{
-                SetWidthInterval(segment.uWfK());
-                SetLengthInterval(segment.KWfU());
+                SetWidthInterval(segment.GetLocationRange());
+                SetLengthInterval(segment.GetMaxExtension());
             }
         }
 
@@ -76,11 +76,11 @@ namespace W3{
             return vertical;
         }
 
-        internal W3e<sWfX> GetSegments(){
+        internal W3e<EdgeSegmentCell> GetSegments(){
             return segments;
         }
 
-        public sWfX GetSegment(int index){
+        public EdgeSegmentCell GetSegment(int index){
             return segments.G39(index);
         }
 
@@ -107,11 +107,11 @@ namespace W3{
         /// <summary>
         /// The indexer is expected to fail for a segment with no offset set yet.
         /// </summary>
-        public double GetSegmentOffset(sWfX segment){
+        public double GetSegmentOffset(EdgeSegmentCell segment){
             return segmentOffsets[segment];
         }
 
-        public void SetSegmentOffset(sWfX segment, double offset){
+        public void SetSegmentOffset(EdgeSegmentCell segment, double offset){
             segmentOffsets[segment] = offset;
         }
 

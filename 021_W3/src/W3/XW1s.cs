@@ -12,13 +12,13 @@ namespace W3
     /// </summary>
     internal class XW1s
     {
-        private readonly Myk<sWfX, EW1P> channelToSlotMap;
+        private readonly Myk<EdgeSegmentCell, EW1P> channelToSlotMap;
 
         private LayoutAbortController iterationAbortChecker;
 
         public XW1s()
         {
-            channelToSlotMap = new Myk<sWfX, EW1P>();
+            channelToSlotMap = new Myk<EdgeSegmentCell, EW1P>();
         }
 
         /// <summary>
@@ -140,11 +140,11 @@ namespace W3
         {
             for (ListCell<EW1P> es = slots.FirstCell; es != null; es = es.Next)
             {
-                W3e<sWfX> segments = es.Info.WW1o();
+                W3e<EdgeSegmentCell> segments = es.Info.WW1o();
                 for (var s = 0; s < segments.S3H(); s++)
                 {
-                    sWfX edgeRouterSegment = segments.G39(s);
-                    edgeRouterSegment.RWfy(null);
+                    EdgeSegmentCell edgeRouterSegment = segments.G39(s);
+                    edgeRouterSegment.SetBundle(null);
                 }
             }
         }
@@ -165,17 +165,17 @@ namespace W3
         }
 
         /// Checks that the segments before and after the given segment do not point in opposite directions.
-        private static bool IsNotTurningBack(sWfX segment, YWxq edgeRouterEdge)
+        private static bool IsNotTurningBack(EdgeSegmentCell segment, YWxq edgeRouterEdge)
         {
             // A missing edge structure counts as not turning back, so the check passes and only
             // the later extent test can reject the segment.
-            sWfX previous = edgeRouterEdge == null ? null : edgeRouterEdge.TW8X(segment);
-            sWfX next = edgeRouterEdge == null ? null : edgeRouterEdge.aW87(segment);
+            EdgeSegmentCell previous = edgeRouterEdge == null ? null : edgeRouterEdge.TW8X(segment);
+            EdgeSegmentCell next = edgeRouterEdge == null ? null : edgeRouterEdge.aW87(segment);
             if (previous != null && next != null)
             {
                 // Previous and next pointing in opposite directions form a U-turn; splitting such
                 // a segment is not attempted.
-                if (previous.lNix().Equals(KPz.MO2(next.lNix())))
+                if (previous.GetDirection().Equals(KPz.MO2(next.GetDirection())))
                 {
                     return false;
                 }
@@ -184,25 +184,25 @@ namespace W3
         }
 
         /// Checks whether the segment may be moved, i.e. it is neither fixed nor part of a merged segment.
-        private static bool IsMovable(sWfX segment)
+        private static bool IsMovable(EdgeSegmentCell segment)
         {
-            // A segment is movable only if all three tests fail: the yWfD flag, the mWf8 flag and
-            // a non-null OWf5 each block moving.
-            return !segment.yWfD() && !segment.mWf8 && segment.OWf5() == null;
+            // A segment is movable only if all three tests fail: the IsMarked flag, the blocked flag and
+            // a non-null GetBundle each block moving.
+            return !segment.IsMarked() && !segment.blocked && segment.GetBundle() == null;
         }
 
         /// Splits neighbouring segments of one slot that lie on the same coordinate and overlap.
         private bool ResolveOverlappingSegments(EW1P slot, SWtm channels)
         {
             var changed = false;
-            W3e<sWfX> segments = slot.WW1o();
-            sWfX previous = null;
+            W3e<EdgeSegmentCell> segments = slot.WW1o();
+            EdgeSegmentCell previous = null;
             for (var s = 0; s < segments.S3H(); s++)
             {
-                sWfX current = segments.G39(s);
+                EdgeSegmentCell current = segments.G39(s);
                 // Only adjacent pairs in slot order are compared; previous always advances, so
                 // each segment is tested against its direct predecessor only.
-                if (previous != null && previous.hWfE() != null && current.hWfE() != null
+                if (previous != null && previous.GetEdge() != null && current.GetEdge() != null
                     && (IsMovable(previous) || IsMovable(current))
                     && AreInDifferentGroups(previous, current) && HaveSameCoordinate(previous, current, slot))
                 {
@@ -224,8 +224,8 @@ namespace W3
                                 // On equal minima current counts as first; first is the segment
                                 // whose extent starts lower, second the one that ends higher.
                                 bool previousFirst = previousExtent.Minimum < currentExtent.Minimum;
-                                sWfX first = previousFirst ? previous : current;
-                                sWfX second = previousFirst ? current : previous;
+                                EdgeSegmentCell first = previousFirst ? previous : current;
+                                EdgeSegmentCell second = previousFirst ? current : previous;
                                 zaldaNia.Layout.Router.Interval firstFree = GetFreeIntervalBefore(overlap, first);
                                 zaldaNia.Layout.Router.Interval secondFree = GetFreeIntervalAfter(overlap, second);
                                 // The first segment escapes below the overlap, which is towards
@@ -245,16 +245,16 @@ namespace W3
                                         // interval is moved; ties favour the first segment.
                                         moveFirst = firstFree.Size >= secondFree.Size;
                                     }
-                                    sWfX moved = moveFirst ? first : second;
+                                    EdgeSegmentCell moved = moveFirst ? first : second;
                                     bool movedForward = IsForward(moved);
                                     // moveFirst XOR previousFirst is true exactly when the moved
                                     // segment is current, so its own edge structure is chosen.
                                     YWxq movedEdge = moveFirst ^ previousFirst ? currentEdge : previousEdge;
                                     int neighborIndex = (moveFirst ? firstTowardsPredecessor : secondTowardsPredecessor)
-                                        ? moved.yWfZ() - 1
-                                        : moved.yWfZ() + 1;
+                                        ? moved.GetSegmentIndex() - 1
+                                        : moved.GetSegmentIndex() + 1;
                                     zaldaNia.Layout.Router.Interval freeInterval = moveFirst ? firstFree : secondFree;
-                                    sWfX neighbor = movedEdge.QW8g(neighborIndex);
+                                    EdgeSegmentCell neighbor = movedEdge.QW8g(neighborIndex);
                                     bool neighborForward = IsForward(neighbor);
                                     // keepIndex decides whether the shifted segment takes the
                                     // moved segment's index or goes two positions after it; it
@@ -277,83 +277,83 @@ namespace W3
         }
 
         /// Gets the free part of the segment's range behind the given overlap.
-        private static zaldaNia.Layout.Router.Interval GetFreeIntervalAfter(zaldaNia.Layout.Router.Interval overlap, sWfX segment)
+        private static zaldaNia.Layout.Router.Interval GetFreeIntervalAfter(zaldaNia.Layout.Router.Interval overlap, EdgeSegmentCell segment)
         {
             zaldaNia.Layout.Router.Interval result = null;
             // Without a bend range the free part reaches from the overlap end to the end of the
             // coordinate range.
-            if (segment.dWfJ() == null)
+            if (segment.GetMinExtension() == null)
             {
-                result = new zaldaNia.Layout.Router.Interval(overlap.Maximum, segment.KWfU().Maximum);
+                result = new zaldaNia.Layout.Router.Interval(overlap.Maximum, segment.GetMaxExtension().Maximum);
             }
-            else if (overlap.Maximum < segment.dWfJ().Minimum)
+            else if (overlap.Maximum < segment.GetMinExtension().Minimum)
             {
-                result = zaldaNia.Layout.Router.Interval.CalculateBridge(segment.dWfJ(), overlap);
+                result = zaldaNia.Layout.Router.Interval.CalculateBridge(segment.GetMinExtension(), overlap);
             }
             return result;
         }
 
         /// Gets the free part of the segment's range before the given overlap.
-        private static zaldaNia.Layout.Router.Interval GetFreeIntervalBefore(zaldaNia.Layout.Router.Interval overlap, sWfX segment)
+        private static zaldaNia.Layout.Router.Interval GetFreeIntervalBefore(zaldaNia.Layout.Router.Interval overlap, EdgeSegmentCell segment)
         {
             zaldaNia.Layout.Router.Interval result = null;
-            if (segment.dWfJ() == null)
+            if (segment.GetMinExtension() == null)
             {
-                result = new zaldaNia.Layout.Router.Interval(segment.KWfU().Minimum, overlap.Minimum);
+                result = new zaldaNia.Layout.Router.Interval(segment.GetMaxExtension().Minimum, overlap.Minimum);
             }
-            else if (segment.dWfJ().Maximum < overlap.Minimum)
+            else if (segment.GetMinExtension().Maximum < overlap.Minimum)
             {
-                result = zaldaNia.Layout.Router.Interval.CalculateBridge(segment.dWfJ(), overlap);
+                result = zaldaNia.Layout.Router.Interval.CalculateBridge(segment.GetMinExtension(), overlap);
             }
             return result;
         }
 
         /// Checks whether both segments are placed on (nearly) the same coordinate in the slot.
-        private static bool HaveSameCoordinate(sWfX one, sWfX two, EW1P slot)
+        private static bool HaveSameCoordinate(EdgeSegmentCell one, EdgeSegmentCell two, EW1P slot)
         {
             // Coordinates closer than one unit count as the same position in the slot.
             return System.Math.Abs(slot.cW1w(one) - slot.cW1w(two)) < 1;
         }
 
         /// Checks whether the segments do not belong to the same group.
-        private static bool AreInDifferentGroups(sWfX one, sWfX two)
+        private static bool AreInDifferentGroups(EdgeSegmentCell one, EdgeSegmentCell two)
         {
             // Ungrouped segments always count as different; grouped segments only if the groups
             // are different objects.
-            return one.FNi8() == null || !ReferenceEquals(one.FNi8(), two.FNi8());
+            return one.GetAdjustmentInfo() == null || !ReferenceEquals(one.GetAdjustmentInfo(), two.GetAdjustmentInfo());
         }
 
         /// Splits the moved segment by inserting a connecting segment and a shifted segment into its edge (or the edges of its group).
-        private void SplitSegment(sWfX moved, sWfX neighbor, bool atMinimum, bool keepIndex, zaldaNia.Layout.Router.Interval freeInterval, zaldaNia.Layout.Router.Interval overlap, SWtm channels)
+        private void SplitSegment(EdgeSegmentCell moved, EdgeSegmentCell neighbor, bool atMinimum, bool keepIndex, zaldaNia.Layout.Router.Interval freeInterval, zaldaNia.Layout.Router.Interval overlap, SWtm channels)
         {
-            int movedIndex = moved.yWfZ();
-            int neighborIndex = neighbor.yWfZ();
+            int movedIndex = moved.GetSegmentIndex();
+            int neighborIndex = neighbor.GetSegmentIndex();
             // The group is taken from whichever of the two segments comes earlier in the edge
             // path.
-            aWFJ group = movedIndex < neighborIndex ? moved.FNi8() : neighbor.FNi8();
-            sWfX connector, shifted;
+            aWFJ group = movedIndex < neighborIndex ? moved.GetAdjustmentInfo() : neighbor.GetAdjustmentInfo();
+            EdgeSegmentCell connector, shifted;
             zaldaNia.Layout.Router.Interval range;
             double movedCoordinate, neighborCoordinate;
             if (group == null)
             {
                 // Single edge: insert one connector and one shifted segment and collapse the bend
                 // ranges of moved and neighbour to a single point.
-                YWxq edgeRouterEdge = channels.WWtA(moved.hWfE());
+                YWxq edgeRouterEdge = channels.WWtA(moved.GetEdge());
                 connector = CreateConnectorSegment(moved, neighbor, atMinimum, freeInterval);
                 shifted = CreateShiftedSegment(moved, neighbor, keepIndex, freeInterval, overlap);
-                range = moved.dWfJ();
+                range = moved.GetMinExtension();
                 if (range != null)
                 {
                     // Pins the moved segment to the range end facing away from the inserted
                     // segments so the connector can attach there.
                     movedCoordinate = keepIndex ^ IsForward(moved) ? range.Minimum : range.Maximum;
-                    moved.bWfi(new zaldaNia.Layout.Router.Interval(movedCoordinate, movedCoordinate));
+                    moved.SetMinExtension(new zaldaNia.Layout.Router.Interval(movedCoordinate, movedCoordinate));
                 }
-                range = neighbor.dWfJ();
+                range = neighbor.GetMinExtension();
                 if (range != null)
                 {
                     neighborCoordinate = atMinimum ? range.Maximum : range.Minimum;
-                    neighbor.bWfi(new zaldaNia.Layout.Router.Interval(neighborCoordinate, neighborCoordinate));
+                    neighbor.SetMinExtension(new zaldaNia.Layout.Router.Interval(neighborCoordinate, neighborCoordinate));
                 }
                 // Inserted after building both new segments, because their indices derive from the
                 // moved segment's index before insertion.
@@ -362,41 +362,41 @@ namespace W3
             }
             // Grouped case: each member edge is split the same way at the same indices so the
             // group stays parallel.
-            IList<sWfX> connectors = new List<sWfX>(group.KWFK().Count);
+            IList<EdgeSegmentCell> connectors = new List<EdgeSegmentCell>(group.KWFK().Count);
             aWFJ connectorGroup = new aWFJ(freeInterval, connectors);
-            List<sWfX> shiftedSegments = new List<sWfX>(group.KWFK().Count);
+            List<EdgeSegmentCell> shiftedSegments = new List<EdgeSegmentCell>(group.KWFK().Count);
             aWFJ shiftedGroup = new aWFJ(null, shiftedSegments);
             // minimum and maximum collect the union of all shifted ranges; they stay at the
             // sentinels if no member has both segments.
             double minimum = double.MaxValue;
             double maximum = double.MinValue;
-            foreach (sWfX member in group.KWFK())
+            foreach (EdgeSegmentCell member in group.KWFK())
             {
-                Edge edge = member.hWfE();
+                Edge edge = member.GetEdge();
                 YWxq edgeRouterEdge = channels.WWtA(edge);
-                sWfX movedMember = edgeRouterEdge.QW8g(movedIndex);
-                sWfX neighborMember = edgeRouterEdge.QW8g(neighborIndex);
+                EdgeSegmentCell movedMember = edgeRouterEdge.QW8g(movedIndex);
+                EdgeSegmentCell neighborMember = edgeRouterEdge.QW8g(neighborIndex);
                 // Members whose path is too short to hold both indices are skipped and not split.
                 if (movedMember != null && neighborMember != null)
                 {
-                    sWfX memberConnector = CreateConnectorSegment(movedMember, neighborMember, atMinimum, freeInterval);
+                    EdgeSegmentCell memberConnector = CreateConnectorSegment(movedMember, neighborMember, atMinimum, freeInterval);
                     memberConnector.mNiM(connectorGroup);
                     connectors.Add(memberConnector);
-                    sWfX memberShifted = CreateShiftedSegment(movedMember, neighborMember, keepIndex, freeInterval, overlap);
+                    EdgeSegmentCell memberShifted = CreateShiftedSegment(movedMember, neighborMember, keepIndex, freeInterval, overlap);
                     shiftedSegments.Add(memberShifted);
-                    minimum = System.Math.Min(minimum, memberShifted.uWfK().Minimum);
-                    maximum = System.Math.Max(maximum, memberShifted.uWfK().Maximum);
-                    zaldaNia.Layout.Router.Interval memberRange = movedMember.dWfJ();
+                    minimum = System.Math.Min(minimum, memberShifted.GetLocationRange().Minimum);
+                    maximum = System.Math.Max(maximum, memberShifted.GetLocationRange().Maximum);
+                    zaldaNia.Layout.Router.Interval memberRange = movedMember.GetMinExtension();
                     if (memberRange != null)
                     {
                         double coordinate = keepIndex ^ IsForward(movedMember) ? memberRange.Minimum : memberRange.Maximum;
-                        movedMember.bWfi(new zaldaNia.Layout.Router.Interval(coordinate, coordinate));
+                        movedMember.SetMinExtension(new zaldaNia.Layout.Router.Interval(coordinate, coordinate));
                     }
-                    memberRange = neighborMember.dWfJ();
+                    memberRange = neighborMember.GetMinExtension();
                     if (memberRange != null)
                     {
                         double coordinate = atMinimum ? memberRange.Maximum : memberRange.Minimum;
-                        neighborMember.bWfi(new zaldaNia.Layout.Router.Interval(coordinate, coordinate));
+                        neighborMember.SetMinExtension(new zaldaNia.Layout.Router.Interval(coordinate, coordinate));
                     }
                     edgeRouterEdge.OW83(memberConnector, memberShifted);
                 }
@@ -413,30 +413,30 @@ namespace W3
         }
 
         /// Creates the segment that continues the moved segment behind the inserted connector.
-        private sWfX CreateShiftedSegment(sWfX moved, sWfX neighbor, bool keepIndex, zaldaNia.Layout.Router.Interval freeInterval, zaldaNia.Layout.Router.Interval overlap)
+        private EdgeSegmentCell CreateShiftedSegment(EdgeSegmentCell moved, EdgeSegmentCell neighbor, bool keepIndex, zaldaNia.Layout.Router.Interval freeInterval, zaldaNia.Layout.Router.Interval overlap)
         {
             // Coordinate range shrinks one unit on each side inside the neighbour's, so the
             // shifted segment keeps off the neighbour's bounds.
-            zaldaNia.Layout.Router.Interval coordinateRange = new zaldaNia.Layout.Router.Interval(neighbor.KWfU().Minimum + 1, neighbor.KWfU().Maximum - 1);
-            // Index moved.yWfZ() + 2 places it behind the connector at moved.yWfZ() + 1.
-            int index = keepIndex ? moved.yWfZ() : moved.yWfZ() + 2;
-            return new sWfX(moved.hWfE(), index, moved.lNix(), coordinateRange, overlap,
+            zaldaNia.Layout.Router.Interval coordinateRange = new zaldaNia.Layout.Router.Interval(neighbor.GetMaxExtension().Minimum + 1, neighbor.GetMaxExtension().Maximum - 1);
+            // Index moved.GetSegmentIndex() + 2 places it behind the connector at moved.GetSegmentIndex() + 1.
+            int index = keepIndex ? moved.GetSegmentIndex() : moved.GetSegmentIndex() + 2;
+            return new EdgeSegmentCell(moved.GetEdge(), index, moved.GetDirection(), coordinateRange, overlap,
                 zaldaNia.Layout.Router.Interval.CalculateUnion(freeInterval, overlap), (IList<tW1R>) null);
         }
 
         /// Creates the segment that connects the moved segment with the shifted segment.
-        private sWfX CreateConnectorSegment(sWfX moved, sWfX neighbor, bool atMinimum, zaldaNia.Layout.Router.Interval freeInterval)
+        private EdgeSegmentCell CreateConnectorSegment(EdgeSegmentCell moved, EdgeSegmentCell neighbor, bool atMinimum, zaldaNia.Layout.Router.Interval freeInterval)
         {
             // The connector sits on the neighbour's minimum or maximum coordinate, fixed to a
             // single point.
             zaldaNia.Layout.Router.Interval position = atMinimum
-                ? new zaldaNia.Layout.Router.Interval(neighbor.KWfU().Minimum, neighbor.KWfU().Minimum)
-                : new zaldaNia.Layout.Router.Interval(neighbor.KWfU().Maximum, neighbor.KWfU().Maximum);
-            return new sWfX(moved.hWfE(), moved.yWfZ() + 1, neighbor.lNix(), freeInterval, position, neighbor.KWfU(), (IList<tW1R>) null);
+                ? new zaldaNia.Layout.Router.Interval(neighbor.GetMaxExtension().Minimum, neighbor.GetMaxExtension().Minimum)
+                : new zaldaNia.Layout.Router.Interval(neighbor.GetMaxExtension().Maximum, neighbor.GetMaxExtension().Maximum);
+            return new EdgeSegmentCell(moved.GetEdge(), moved.GetSegmentIndex() + 1, neighbor.GetDirection(), freeInterval, position, neighbor.GetMaxExtension(), (IList<tW1R>) null);
         }
 
         /// Checks whether the segment (and all segments of its group) can be moved into the free interval.
-        private bool CanMove(sWfX segment, zaldaNia.Layout.Router.Interval freeInterval, bool towardsPredecessor, SWtm channels)
+        private bool CanMove(EdgeSegmentCell segment, zaldaNia.Layout.Router.Interval freeInterval, bool towardsPredecessor, SWtm channels)
         {
             // No free interval means there is nowhere to move; immovable segments are rejected
             // before any group test.
@@ -444,27 +444,27 @@ namespace W3
             {
                 return false;
             }
-            if (segment.FNi8() == null)
+            if (segment.GetAdjustmentInfo() == null)
             {
                 return true;
             }
             Direction? direction = null;
             // For a group, every member must have a neighbour at the same index pointing the same
             // way, else the split would diverge between members.
-            int neighborIndex = towardsPredecessor ? segment.yWfZ() - 1 : segment.yWfZ() + 1;
+            int neighborIndex = towardsPredecessor ? segment.GetSegmentIndex() - 1 : segment.GetSegmentIndex() + 1;
             // The first segment of a path has no predecessor to bend into.
             if (neighborIndex < 0)
             {
                 return false;
             }
-            foreach (sWfX member in segment.FNi8().KWFK())
+            foreach (EdgeSegmentCell member in segment.GetAdjustmentInfo().KWFK())
             {
-                YWxq edgeRouterEdge = channels.WWtA(member.hWfE());
+                YWxq edgeRouterEdge = channels.WWtA(member.GetEdge());
                 if (edgeRouterEdge.gW85() <= neighborIndex)
                 {
                     return false;
                 }
-                Direction memberDirection = edgeRouterEdge.QW8g(neighborIndex).lNix();
+                Direction memberDirection = edgeRouterEdge.QW8g(neighborIndex).GetDirection();
                 if (!direction.HasValue)
                 {
                     direction = memberDirection;
@@ -478,28 +478,28 @@ namespace W3
         }
 
         /// Gets the edge structure the segment belongs to; for a group segment the one of its first member.
-        private YWxq GetEdgeRouterEdge(sWfX segment, SWtm channels)
+        private YWxq GetEdgeRouterEdge(EdgeSegmentCell segment, SWtm channels)
         {
             // Merged group segments have no edge of their own; the first member's edge structure
             // stands in for the whole group.
-            if (segment.hWfE() == null)
+            if (segment.GetEdge() == null)
             {
-                sWfX member = segment.FNi8().KWFK()[0];
+                EdgeSegmentCell member = segment.GetAdjustmentInfo().KWFK()[0];
                 return GetEdgeRouterEdge(member, channels);
             }
-            return channels.WWtA(segment.hWfE());
+            return channels.WWtA(segment.GetEdge());
         }
 
         /// Checks whether the segment points to the right or downwards.
-        private bool IsForward(sWfX segment)
+        private bool IsForward(EdgeSegmentCell segment)
         {
-            return segment.lNix() == Direction.Right || segment.lNix() == Direction.Down;
+            return segment.GetDirection() == Direction.Right || segment.GetDirection() == Direction.Down;
         }
 
         /// Computes the extent of the segment between the coordinates of its preceding and following segments.
-        private zaldaNia.Layout.Router.Interval GetExtent(sWfX segment, YWxq edgeRouterEdge)
+        private zaldaNia.Layout.Router.Interval GetExtent(EdgeSegmentCell segment, YWxq edgeRouterEdge)
         {
-            int index = segment.yWfZ();
+            int index = segment.GetSegmentIndex();
             double start, end;
             // At the path ends the extent reaches the end of the coordinate range in the direction
             // of travel.
@@ -507,25 +507,25 @@ namespace W3
             {
                 if (IsForward(segment))
                 {
-                    start = segment.KWfU().Minimum;
+                    start = segment.GetMaxExtension().Minimum;
                 }
                 else
                 {
-                    start = segment.KWfU().Maximum;
+                    start = segment.GetMaxExtension().Maximum;
                 }
             }
             else
             {
-                sWfX previous = edgeRouterEdge.QW8g(index - 1);
+                EdgeSegmentCell previous = edgeRouterEdge.QW8g(index - 1);
                 // Neighbours absorbed into a merged or group segment are looked up by their lead,
                 // because only leads are mapped to slots.
-                if (previous.OWf5() != null)
+                if (previous.GetBundle() != null)
                 {
-                    previous = previous.OWf5().KWFa();
+                    previous = previous.GetBundle().KWFa();
                 }
-                else if (previous.FNi8() != null)
+                else if (previous.GetAdjustmentInfo() != null)
                 {
-                    previous = previous.FNi8().KWFa();
+                    previous = previous.GetAdjustmentInfo().KWFa();
                 }
                 EW1P previousSlot = channelToSlotMap[previous];
                 // A neighbour without a slot gives no extent, and the caller then skips the pair.
@@ -535,36 +535,36 @@ namespace W3
                 }
                 // Occupied slots keep the segment's own stored coordinate; others use the offset
                 // the slot assigned.
-                start = previousSlot.nW1D() ? previous.PWfk() : previousSlot.cW1w(previous);
+                start = previousSlot.nW1D() ? previous.GetLocation() : previousSlot.cW1w(previous);
             }
             if (index == edgeRouterEdge.gW85() - 1)
             {
                 if (IsForward(segment))
                 {
-                    end = segment.KWfU().Maximum;
+                    end = segment.GetMaxExtension().Maximum;
                 }
                 else
                 {
-                    end = segment.KWfU().Minimum;
+                    end = segment.GetMaxExtension().Minimum;
                 }
             }
             else
             {
-                sWfX next = edgeRouterEdge.QW8g(index + 1);
-                if (next.OWf5() != null)
+                EdgeSegmentCell next = edgeRouterEdge.QW8g(index + 1);
+                if (next.GetBundle() != null)
                 {
-                    next = next.OWf5().KWFa();
+                    next = next.GetBundle().KWFa();
                 }
-                else if (next.FNi8() != null)
+                else if (next.GetAdjustmentInfo() != null)
                 {
-                    next = next.FNi8().KWFa();
+                    next = next.GetAdjustmentInfo().KWFa();
                 }
                 EW1P nextSlot = channelToSlotMap[next];
                 if (nextSlot == null)
                 {
                     return null;
                 }
-                end = nextSlot.nW1D() ? next.PWfk() : nextSlot.cW1w(next);
+                end = nextSlot.nW1D() ? next.GetLocation() : nextSlot.cW1w(next);
             }
             return new zaldaNia.Layout.Router.Interval(start, end);
         }
@@ -582,12 +582,12 @@ namespace W3
                 {
                     for (var i = 0; i < channel.gW85(); i++)
                     {
-                        sWfX es = channel.QW8g(i);
-                        EdgeRouterEdgeDescriptor edgeDescriptor = Configuration.EdgeRouter.GetEdgeDescriptor(es.hWfE());
+                        EdgeSegmentCell es = channel.QW8g(i);
+                        EdgeRouterEdgeDescriptor edgeDescriptor = Configuration.EdgeRouter.GetEdgeDescriptor(es.GetEdge());
                         // Each segment starts with its edge's minimum distance;
                         // MakePrimarySegments later raises group leads to the largest member
                         // value.
-                        es.DWfA(edgeDescriptor.MinimumEdgeDistance);
+                        es.SetWeight(edgeDescriptor.MinimumEdgeDistance);
                     }
                 }
             }
@@ -596,24 +596,24 @@ namespace W3
         /// <summary>
         /// Creates the comparator that orders the segments of a slot.
         /// </summary>
-        protected Comparison<sWfX> CreateSegmentComparator(YList<EW1P> slots, SWtm channels, PathSearchConfiguration config)
+        protected Comparison<EdgeSegmentCell> CreateSegmentComparator(YList<EW1P> slots, SWtm channels, PathSearchConfiguration config)
         {
             return new qWIc(slots, channels, config).Compare;
         }
 
-        private static bool AreClose(sWfX one, sWfX two)
+        private static bool AreClose(EdgeSegmentCell one, EdgeSegmentCell two)
         {
             // Close means the coordinate ranges touch and the segment ranges are nearer than the
             // larger of the two minimum distances.
-            return one.KWfU().Intersects(two.KWfU(), 0) && one.uWfK().DistanceTo(two.uWfK()) < System.Math.Max(one.SWfm(), two.SWfm());
+            return one.GetMaxExtension().Intersects(two.GetMaxExtension(), 0) && one.GetLocationRange().DistanceTo(two.GetLocationRange()) < System.Math.Max(one.GetWeight(), two.GetWeight());
         }
 
-        private static bool IsCloseToSlot(EW1P slot, sWfX es)
+        private static bool IsCloseToSlot(EW1P slot, EdgeSegmentCell es)
         {
-            W3e<sWfX> edgeRouterSegments = slot.WW1o();
+            W3e<EdgeSegmentCell> edgeRouterSegments = slot.WW1o();
             for (var i = 0; i < edgeRouterSegments.S3H(); i++)
             {
-                sWfX segment = edgeRouterSegments.G39(i);
+                EdgeSegmentCell segment = edgeRouterSegments.G39(i);
                 if (AreClose(es, segment))
                 {
                     return true;
@@ -625,20 +625,20 @@ namespace W3
         /// <summary>
         /// Groups all segments of the one channel into bundles/slots.
         /// </summary>
-        private YList<EW1P> CreateSlot(IList<sWfX> rawChannel)
+        private YList<EW1P> CreateSlot(IList<EdgeSegmentCell> rawChannel)
         {
             // Sorting by range start lets the sweep below retire slots that end before the current
             // segment begins.
-            cgB.P7W<sWfX>(rawChannel, SegmentRangeComparator);
+            cgB.P7W<EdgeSegmentCell>(rawChannel, SegmentRangeComparator);
             // slots that cannot overlap with any further segment
             YList<EW1P> preSlots = new YList<EW1P>();
             // those are the bundles
             YList<EW1P> processedSlots = new YList<EW1P>();
             // e is the curent segment to approach the slot for
-            foreach (sWfX e in rawChannel)
+            foreach (EdgeSegmentCell e in rawChannel)
             {
-                zaldaNia.Layout.Router.Interval segmentRange = e.uWfK();
-                zaldaNia.Layout.Router.Interval coordinateRange = e.KWfU();
+                zaldaNia.Layout.Router.Interval segmentRange = e.GetLocationRange();
+                zaldaNia.Layout.Router.Interval coordinateRange = e.GetMaxExtension();
                 // slot, matchedSlot, sci are pointer to bundles/slots
                 EW1P slot = null;
                 ListCell<EW1P> matchedSlot = null;
@@ -646,7 +646,7 @@ namespace W3
                 while (sci != null)
                 {
                     EW1P cmp = sci.Info;
-                    double edgeminXMaxSO = System.Math.Max(cmp.WW1f, e.SWfm());
+                    double edgeminXMaxSO = System.Math.Max(cmp.WW1f, e.GetWeight());
                     // Slots are kept ordered by coordinate range minimum, so every later slot also
                     // starts behind this segment's range.
                     if (cmp.kW1H().Minimum > coordinateRange.Maximum)
@@ -730,14 +730,14 @@ namespace W3
             foreach (EW1P s in preSlots)
             {
                 var occupied = true;
-                W3e<sWfX> segments = s.WW1o();
+                W3e<EdgeSegmentCell> segments = s.WW1o();
                 for (var i = 0; i < segments.S3H(); ++i)
                 {
-                    sWfX segment = segments.G39(i);
+                    EdgeSegmentCell segment = segments.G39(i);
                     channelToSlotMap[segment] = s;
-                    if (!segment.yWfD())
+                    if (!segment.IsMarked())
                     {
-                        // A slot is occupied only if every segment in it has the yWfD flag;
+                        // A slot is occupied only if every segment in it has the IsMarked flag;
                         // occupied slots are skipped by bend computation.
                         occupied = false;
                     }
@@ -754,8 +754,8 @@ namespace W3
         /// <returns>The horizontal slots followed by the vertical slots.</returns>
         private YList<EW1P> CreateSlots(SWtm channels)
         {
-            List<sWfX> horizontalSorting = new List<sWfX>();
-            List<sWfX> verticalSorting = new List<sWfX>();
+            List<EdgeSegmentCell> horizontalSorting = new List<EdgeSegmentCell>();
+            List<EdgeSegmentCell> verticalSorting = new List<EdgeSegmentCell>();
             foreach (Edge e in Graph.Edges)
             {
                 YWxq channel = channels.WWtA(e);
@@ -763,8 +763,8 @@ namespace W3
                 {
                     for (var i = 0; i < channel.gW85(); i++)
                     {
-                        sWfX es = channel.QW8g(i);
-                        if (es.zWf0())
+                        EdgeSegmentCell es = channel.QW8g(i);
+                        if (es.IsVertical())
                         {
                             verticalSorting.Add(es);
                         }
@@ -788,7 +788,7 @@ namespace W3
         /// </summary>
         private void ComputeSegmentBends(YList<EW1P> slots, SWtm channels)
         {
-            Comparison<sWfX> comparator = null;
+            Comparison<EdgeSegmentCell> comparator = null;
             // The comparator is built only with time left; otherwise every slot goes to the
             // fallback and it stays null.
             if (!iterationAbortChecker.Check() && Configuration.RemainingTime > TimeSpan.Zero)
@@ -821,7 +821,7 @@ namespace W3
         }
 
         /// Performs the bend computation.
-        private void ComputeSegmentBends(EW1P slot, Comparison<sWfX> comparator1)
+        private void ComputeSegmentBends(EW1P slot, Comparison<EdgeSegmentCell> comparator1)
         {
             var segments = slot.WW1o();
             SortSegments(segments, comparator1);
@@ -846,18 +846,18 @@ namespace W3
         }
 
         /// Sorts the segments according to their coordinate.
-        protected void SortSegments(W3e<sWfX> segments, Comparison<sWfX> comparator)
+        protected void SortSegments(W3e<EdgeSegmentCell> segments, Comparison<EdgeSegmentCell> comparator)
         {
-            var sortedList = new YList<sWfX>();
-            using (List<sWfX>.Enumerator enumerator = segments.L3U())
+            var sortedList = new YList<EdgeSegmentCell>();
+            using (List<EdgeSegmentCell>.Enumerator enumerator = segments.L3U())
             {
                 while (enumerator.MoveNext())
                 {
-                    sWfX edgeRouterSegment = enumerator.Current;
-                    ListCell<sWfX> successor = null;
+                    EdgeSegmentCell edgeRouterSegment = enumerator.Current;
+                    ListCell<EdgeSegmentCell> successor = null;
                     // Insertion sort scanning backwards from the end; equal elements keep input
                     // order, so the sort is stable.
-                    for (ListCell<sWfX> pred = sortedList.LastCell; pred != null; pred = pred.Previous)
+                    for (ListCell<EdgeSegmentCell> pred = sortedList.LastCell; pred != null; pred = pred.Previous)
                     {
                         var c = comparator.Invoke(edgeRouterSegment, pred.Info);
                         if (c > 0)
@@ -881,7 +881,7 @@ namespace W3
                 }
             }
             segments.k3i();
-            for (ListCell<sWfX> c = sortedList.FirstCell; c != null; c = c.Next)
+            for (ListCell<EdgeSegmentCell> c = sortedList.FirstCell; c != null; c = c.Next)
             {
                 segments.K3x(c.Imj);
             }
@@ -904,25 +904,25 @@ namespace W3
         /// </summary>
         private void MakePrimarySegments(EW1P slot)
         {
-            W3e<sWfX> segments = slot.WW1o();
+            W3e<EdgeSegmentCell> segments = slot.WW1o();
             List<aWFJ> groups = new List<aWFJ>();
             Myk<aWFJ, aWFJ> groupMap = new Myk<aWFJ, aWFJ>();
-            sWfX lastFixed = null;
-            List<sWfX> fixedSegments = new List<sWfX>();
+            EdgeSegmentCell lastFixed = null;
+            List<EdgeSegmentCell> fixedSegments = new List<EdgeSegmentCell>();
             for (var s = 0; s < segments.S3H(); s++)
             {
-                sWfX segment = segments.G39(s);
-                aWFJ group = segment.FNi8();
+                EdgeSegmentCell segment = segments.G39(s);
+                aWFJ group = segment.GetAdjustmentInfo();
                 if (group != null && !groupMap.ContainsKey(group))
                 {
                     groupMap[group] = group;
                     groups.Add(group);
                 }
-                if (segment.SWfp())
+                if (segment.IsFixed())
                 {
                     // Fixed segments with coordinates at least 1e-06 apart start a new run; runs
                     // on the same coordinate are grouped together.
-                    if (lastFixed != null && System.Math.Abs(segment.PWfk() - lastFixed.PWfk()) >= 1e-06)
+                    if (lastFixed != null && System.Math.Abs(segment.GetLocation() - lastFixed.GetLocation()) >= 1e-06)
                     {
                         GroupFixedSegments(fixedSegments, groups, groupMap);
                         fixedSegments.Clear();
@@ -935,20 +935,20 @@ namespace W3
             fixedSegments.Clear();
             foreach (aWFJ group in groups)
             {
-                double distance = group.KWFa().SWfm();
-                foreach (sWfX member in group.KWFK())
+                double distance = group.KWFa().GetWeight();
+                foreach (EdgeSegmentCell member in group.KWFK())
                 {
-                    distance = System.Math.Max(distance, member.SWfm());
+                    distance = System.Math.Max(distance, member.GetWeight());
                 }
-                group.KWFa().DWfA(distance);
+                group.KWFa().SetWeight(distance);
             }
             for (var g = 0; g < groups.Count; g++)
             {
                 aWFJ group = groups[g];
                 var index = 0;
-                IList<sWfX> members = group.KWFK();
-                sWfX lead;
-                foreach (sWfX member in members)
+                IList<EdgeSegmentCell> members = group.KWFK();
+                EdgeSegmentCell lead;
+                foreach (EdgeSegmentCell member in members)
                 {
                     // Negative lookups count as zero; the lead takes the average position of its
                     // members, e.g. positions 2 and 6 give 4.
@@ -960,7 +960,7 @@ namespace W3
                 // The lead is inserted before the members are removed, so the averaged index
                 // refers to the list with members present.
                 segments.v3w(index, lead);
-                foreach (sWfX member in members)
+                foreach (EdgeSegmentCell member in members)
                 {
                     segments.z3r(member);
                 }
@@ -969,24 +969,24 @@ namespace W3
         }
 
         /// Groups fixed segments on the same coordinate whose ranges overlap.
-        private static void GroupFixedSegments(List<sWfX> fixedSegments, List<aWFJ> groups, Myk<aWFJ, aWFJ> groupMap)
+        private static void GroupFixedSegments(List<EdgeSegmentCell> fixedSegments, List<aWFJ> groups, Myk<aWFJ, aWFJ> groupMap)
         {
             if (fixedSegments.Count > 1)
             {
                 // Taken before sorting, so the merged group range is that of the first fixed
                 // segment in input order.
-                zaldaNia.Layout.Router.Interval range = fixedSegments[0].uWfK();
-                cgB.P7W<sWfX>(fixedSegments, SegmentLowerBoundComparator);
-                List<sWfX> overlapping = new List<sWfX>();
+                zaldaNia.Layout.Router.Interval range = fixedSegments[0].GetLocationRange();
+                cgB.P7W<EdgeSegmentCell>(fixedSegments, SegmentLowerBoundComparator);
+                List<EdgeSegmentCell> overlapping = new List<EdgeSegmentCell>();
                 double minimum = double.MaxValue;
                 double maximum = double.MinValue;
-                foreach (sWfX segment in fixedSegments)
+                foreach (EdgeSegmentCell segment in fixedSegments)
                 {
-                    if (segment.dWfJ() != null)
+                    if (segment.GetMinExtension() != null)
                     {
                         // A bend range starting more than 1e-06 past the current maximum starts a
                         // new overlapping run.
-                        if (segment.dWfJ().Minimum - maximum > 1e-06)
+                        if (segment.GetMinExtension().Minimum - maximum > 1e-06)
                         {
                             if (overlapping.Count > 1)
                             {
@@ -994,17 +994,17 @@ namespace W3
                             }
                             overlapping.Clear();
                             overlapping.Add(segment);
-                            minimum = segment.dWfJ().Minimum;
-                            maximum = segment.dWfJ().Maximum;
+                            minimum = segment.GetMinExtension().Minimum;
+                            maximum = segment.GetMinExtension().Maximum;
                         }
                         else
                         {
                             overlapping.Add(segment);
-                            minimum = System.Math.Min(minimum, segment.dWfJ().Minimum);
-                            maximum = System.Math.Max(maximum, segment.dWfJ().Maximum);
+                            minimum = System.Math.Min(minimum, segment.GetMinExtension().Minimum);
+                            maximum = System.Math.Max(maximum, segment.GetMinExtension().Maximum);
                         }
                     }
-                    else if (segment.KWfU().Minimum - maximum > 1e-06)
+                    else if (segment.GetMaxExtension().Minimum - maximum > 1e-06)
                     {
                         if (overlapping.Count > 1)
                         {
@@ -1014,7 +1014,7 @@ namespace W3
                         minimum = double.MaxValue;
                         maximum = double.MinValue;
                     }
-                    else if (segment.KWfU().Minimum - minimum > 1e-06 && maximum - segment.KWfU().Maximum > 1e-06)
+                    else if (segment.GetMaxExtension().Minimum - minimum > 1e-06 && maximum - segment.GetMaxExtension().Maximum > 1e-06)
                     {
                         overlapping.Add(segment);
                     }
@@ -1027,14 +1027,14 @@ namespace W3
         }
 
         /// Merges the segments and the groups they belong to into one new group.
-        private static void MergeIntoGroup(IList<sWfX> segments, IList<aWFJ> groups, Myk<aWFJ, aWFJ> groupMap, zaldaNia.Layout.Router.Interval range)
+        private static void MergeIntoGroup(IList<EdgeSegmentCell> segments, IList<aWFJ> groups, Myk<aWFJ, aWFJ> groupMap, zaldaNia.Layout.Router.Interval range)
         {
-            aWFJ merged = new aWFJ(range, new YList<sWfX>());
+            aWFJ merged = new aWFJ(range, new YList<EdgeSegmentCell>());
             groupMap[merged] = merged;
             groups.Add(merged);
-            foreach (sWfX segment in segments)
+            foreach (EdgeSegmentCell segment in segments)
             {
-                aWFJ group = segment.FNi8();
+                aWFJ group = segment.GetAdjustmentInfo();
                 if (group != null)
                 {
                     // A group is absorbed only while it still maps to itself, so a group already
@@ -1043,9 +1043,9 @@ namespace W3
                     {
                         groupMap[group] = merged;
                         groups.Remove(group);
-                        foreach (sWfX member in group.KWFK())
+                        foreach (EdgeSegmentCell member in group.KWFK())
                         {
-                            member.RWfy(merged);
+                            member.SetBundle(merged);
                             merged.KWFK().Add(member);
                         }
                     }
@@ -1053,21 +1053,21 @@ namespace W3
                 else
                 {
                     merged.KWFK().Add(segment);
-                    segment.RWfy(merged);
+                    segment.SetBundle(merged);
                 }
             }
             // An empty merge is withdrawn and its map entry nulled so it is not treated as a live
             // group.
-            if (Y7L.E7o<sWfX>(merged.KWFK()))
+            if (Y7L.E7o<EdgeSegmentCell>(merged.KWFK()))
             {
                 groups.Remove(merged);
                 groupMap[merged] = null;
                 return;
             }
             merged.wWFv();
-            sWfX lead = merged.KWFa();
+            EdgeSegmentCell lead = merged.KWFa();
             // The lead of a merged group is placed at the centre of its segment range.
-            lead.hWfh(lead.uWfK().Center);
+            lead.SetLocation(lead.GetLocationRange().Center);
         }
 
         /// <summary>
@@ -1100,15 +1100,15 @@ namespace W3
         /// <param name="slot">The slot.</param>
         private void RedistributeBends(EW1P slot)
         {
-            W3e<sWfX> segments = slot.WW1o();
+            W3e<EdgeSegmentCell> segments = slot.WW1o();
             for (var s = 0; s < segments.S3H(); s++)
             {
-                sWfX segment = segments.G39(s);
+                EdgeSegmentCell segment = segments.G39(s);
                 // Fixed segments keep their coordinate; only the others take the slot's offset.
-                if (!segment.SWfp())
+                if (!segment.IsFixed())
                 {
                     double coordinate = slot.cW1w(segment);
-                    segment.hWfh(coordinate);
+                    segment.SetLocation(coordinate);
                 }
             }
         }
@@ -1119,22 +1119,22 @@ namespace W3
         /// <param name="slot">The slot.</param>
         private void PropagateBends(EW1P slot)
         {
-            W3e<sWfX> segments = slot.WW1o();
+            W3e<EdgeSegmentCell> segments = slot.WW1o();
             for (int j = 0, groupCount = slot.eW1Q(); j < groupCount; j++)
             {
                 aWFJ edgeRouterSegmentGroup = slot.NW1S(j);
-                sWfX lead = edgeRouterSegmentGroup.KWFa();
+                EdgeSegmentCell lead = edgeRouterSegmentGroup.KWFa();
                 var index = segments.p3G(lead);
                 if (index > -1)
                 {
                     // The lead is replaced in place by its members, each taking the lead's
                     // coordinate unless fixed.
                     segments.d3O(index);
-                    foreach (sWfX segment in edgeRouterSegmentGroup.KWFK())
+                    foreach (EdgeSegmentCell segment in edgeRouterSegmentGroup.KWFK())
                     {
-                        if (!segment.SWfp())
+                        if (!segment.IsFixed())
                         {
-                            segment.hWfh(lead.PWfk());
+                            segment.SetLocation(lead.GetLocation());
                         }
                         segments.v3w(index++, segment);
                     }
@@ -1145,17 +1145,17 @@ namespace W3
         /// <summary>
         /// Orders segments by the start of their range.
         /// </summary>
-        private static readonly Comparison<sWfX> SegmentRangeComparator =
-          (o1, o2) => W3.IEnumerableExtensions.Compare(o1.uWfK().Minimum, o2.uWfK().Minimum);
+        private static readonly Comparison<EdgeSegmentCell> SegmentRangeComparator =
+          (o1, o2) => W3.IEnumerableExtensions.Compare(o1.GetLocationRange().Minimum, o2.GetLocationRange().Minimum);
 
         /// <summary>
         /// Orders segments by the lower bound of their bend position.
         /// </summary>
-        private static readonly Comparison<sWfX> SegmentLowerBoundComparator = (o1, o2) =>
+        private static readonly Comparison<EdgeSegmentCell> SegmentLowerBoundComparator = (o1, o2) =>
         {
             // Segments without a bend range sort by the maximum of their coordinate range.
-            double first = o1.dWfJ() != null ? o1.dWfJ().Minimum : o1.KWfU().Maximum;
-            double second = o2.dWfJ() != null ? o2.dWfJ().Minimum : o2.KWfU().Maximum;
+            double first = o1.GetMinExtension() != null ? o1.GetMinExtension().Minimum : o1.GetMaxExtension().Maximum;
+            double second = o2.GetMinExtension() != null ? o2.GetMinExtension().Minimum : o2.GetMaxExtension().Maximum;
             return W3.IEnumerableExtensions.Compare(first, second);
         };
     }

@@ -16,7 +16,7 @@ namespace W3
 
     internal PathSearchResult wW8D;
     private readonly zaldaNia.Layout.Router.PathSearchConfiguration configuration;
-    private sWfX[] pathSegments;
+    private EdgeSegmentCell[] pathSegments;
     private readonly Myk<CellEntrance, EdgeCellInfo> cellInfos;
 
     internal PartitionCell[] zW8j;
@@ -71,10 +71,10 @@ namespace W3
           }
         }
 
-        pathSegments = new sWfX[list.Count];
+        pathSegments = new EdgeSegmentCell[list.Count];
         for (int i = 0; i < list.Count; i++)
         {
-          pathSegments[i] = new sWfX(edge, i, list[i]); 
+          pathSegments[i] = new EdgeSegmentCell(edge, i, list[i]); 
         }
       }
     }
@@ -145,7 +145,7 @@ namespace W3
           {
             tW1R segmentInfo = new tW1R(XW8u(), i, lineDir, new zaldaNia.Layout.Router.Interval(fixedLocation, fixedLocation), range, range, lastCell);
 
-            segmentInfo.hWfh(fixedLocation);
+            segmentInfo.SetLocation(fixedLocation);
             MW8n.Add(segmentInfo);
           }
           remainingPath = splitSegments[1];
@@ -158,9 +158,9 @@ namespace W3
       // points come straight from the given geometry.
       for (int i1 = 0; i1 < gW85(); i1++)
       {
-        var segmentInfo = pathSegments[i1].IWfL(0);
-        pathSegments[i1].hWfh(segmentInfo.PWfk());
-        pathSegments[i1].xWfj(true);
+        var segmentInfo = pathSegments[i1].GetBorder(0);
+        pathSegments[i1].SetLocation(segmentInfo.GetLocation());
+        pathSegments[i1].SetMarked(true);
       }
       wW8D = new PathSearchResult(XW8u(), MW8n);
     }
@@ -175,13 +175,13 @@ namespace W3
       HashSet<aWFJ> processedGroups = new HashSet<aWFJ>();
       for (int i = 0; i < pathSegments.Length; i++)
       {
-        sWfX segment = pathSegments[i];
+        EdgeSegmentCell segment = pathSegments[i];
 
-        double fixedLocation = segment.PWfk();
+        double fixedLocation = segment.GetLocation();
         zaldaNia.Layout.Router.Interval range = new zaldaNia.Layout.Router.Interval(fixedLocation, fixedLocation);
         SetSegmentRange(segment, range);
 
-        aWFJ group = segment.FNi8();
+        aWFJ group = segment.GetAdjustmentInfo();
         if (group == null || !processedGroups.Add(group))
         {
           continue;
@@ -325,7 +325,7 @@ namespace W3
     }
 
     /// <summary>
-    /// Groups consecutive tW1R entries that share a segment index into one sWfX. Their min ranges
+    /// Groups consecutive tW1R entries that share a segment index into one EdgeSegmentCell. Their min ranges
     /// and max ranges are merged by union. The input must be ordered by segment index, with indices
     /// starting at 0 and never skipping.
     /// </summary>
@@ -333,12 +333,12 @@ namespace W3
     {
       if (vu.yR(segmentInfos))
       {
-        pathSegments = new sWfX[0];
+        pathSegments = new EdgeSegmentCell[0];
         return;
       }
       // The segment count is the last info's index plus one. The three cell arrays hold one entry
       // per bend between neighbouring segments, so they have one fewer entry.
-      sWfX[] result = new sWfX[segmentInfos[segmentInfos.Count - 1].yWfZ() + 1];
+      EdgeSegmentCell[] result = new EdgeSegmentCell[segmentInfos[segmentInfos.Count - 1].GetSegmentIndex() + 1];
       zW8j = new PartitionCell[result.Length - 1];
       AW8w = new PartitionCell[result.Length - 1];
       iW8J = new PartitionCell[result.Length - 1];
@@ -351,12 +351,12 @@ namespace W3
       for (int k = 0; k < segmentInfos.Count; k++)
       {
         tW1R segmentInfo = segmentInfos[k];
-        if (fromIndex != segmentInfo.yWfZ())
+        if (fromIndex != segmentInfo.GetSegmentIndex())
         {
           if (prevSegInfo != null)
           {
-            Direction direction = segmentInfo.lNix();
-            sWfX segment = new sWfX(XW8u(), fromIndex, prevSegInfo.lNix(), prevSegInfo.uWfK(), currMinRange, currMaxRange, list);
+            Direction direction = segmentInfo.GetDirection();
+            EdgeSegmentCell segment = new EdgeSegmentCell(XW8u(), fromIndex, prevSegInfo.GetDirection(), prevSegInfo.GetLocationRange(), currMinRange, currMaxRange, list);
             list = new List<tW1R>();
             result[fromIndex] = segment;
             if (previousDirection.HasValue)
@@ -368,28 +368,28 @@ namespace W3
               {
                 if (previousDirection == Direction.Down || previousDirection == Direction.Right)
                 {
-                  segment.YWfc(aW5H.SW5K);
+                  segment.SetAuxiliaryInfo(aW5H.SW5K);
                 }
                 else
                 {
-                  segment.YWfc(aW5H.WW5b);
+                  segment.SetAuxiliaryInfo(aW5H.WW5b);
                 }
               }
             }
 
-            previousDirection = prevSegInfo.lNix();
+            previousDirection = prevSegInfo.GetDirection();
           }
           prevSegInfo = segmentInfo;
-          currMaxRange = segmentInfo.KWfU();
-          currMinRange = segmentInfo.dWfJ();
+          currMaxRange = segmentInfo.GetMaxExtension();
+          currMinRange = segmentInfo.GetMinExtension();
           ++fromIndex;
         }
         else
         {
           // A null min range leaves the accumulated one alone, so a segment keeps a min range as
           // soon as any of its parts has one.
-          currMinRange = segmentInfo.dWfJ() == null ? currMinRange : (currMinRange == null ? segmentInfo.dWfJ() : zaldaNia.Layout.Router.Interval.CalculateUnion(currMinRange, segmentInfo.dWfJ()));
-          currMaxRange = zaldaNia.Layout.Router.Interval.CalculateUnion(currMaxRange, segmentInfo.KWfU());
+          currMinRange = segmentInfo.GetMinExtension() == null ? currMinRange : (currMinRange == null ? segmentInfo.GetMinExtension() : zaldaNia.Layout.Router.Interval.CalculateUnion(currMinRange, segmentInfo.GetMinExtension()));
+          currMaxRange = zaldaNia.Layout.Router.Interval.CalculateUnion(currMaxRange, segmentInfo.GetMaxExtension());
         }
 
         list.Add(segmentInfo);
@@ -399,21 +399,21 @@ namespace W3
       // here.
       if (prevSegInfo != null)
       {
-        result[result.Length - 1] = new sWfX(XW8u(), result.Length - 1, prevSegInfo.lNix(), prevSegInfo.uWfK(), currMinRange, currMaxRange, list);
+        result[result.Length - 1] = new EdgeSegmentCell(XW8u(), result.Length - 1, prevSegInfo.GetDirection(), prevSegInfo.GetLocationRange(), currMinRange, currMaxRange, list);
       }
 
       // For each bend m, zW8j holds the first cell of the following segment. iW8J or AW8w gets the
-      // neighbouring cell on either side of the bend, depending on zWf0 of that info.
+      // neighbouring cell on either side of the bend, depending on IsVertical of that info.
       for (int m = 0; m < result.Length - 1; m++)
       {
-        sWfX segment = result[m];
-        sWfX nextSegment = result[m + 1];
-        PartitionCell beforeCell = nextSegment.IWfL(0).VW1e();
+        EdgeSegmentCell segment = result[m];
+        EdgeSegmentCell nextSegment = result[m + 1];
+        PartitionCell beforeCell = nextSegment.GetBorder(0).VW1e();
         zW8j[m] = beforeCell;
-        if (segment.eWfN() > 1)
+        if (segment.GetBorderCount() > 1)
         {
-          tW1R info = segment.IWfL(segment.eWfN() - 2);
-          if (info.zWf0())
+          tW1R info = segment.GetBorder(segment.GetBorderCount() - 2);
+          if (info.IsVertical())
           {
             iW8J[m] = info.VW1e();
           }
@@ -423,10 +423,10 @@ namespace W3
           }
         }
 
-        if (nextSegment.eWfN() > 1)
+        if (nextSegment.GetBorderCount() > 1)
         {
-          tW1R info = nextSegment.IWfL(1);
-          if (info.zWf0())
+          tW1R info = nextSegment.GetBorder(1);
+          if (info.IsVertical())
           {
             iW8J[m] = info.VW1e();
           }
@@ -456,7 +456,7 @@ namespace W3
       return value;
     }
 
-    public sWfX QW8g(int index)
+    public EdgeSegmentCell QW8g(int index)
     {
       if (index >= pathSegments.Length)
       {
@@ -465,18 +465,18 @@ namespace W3
       return pathSegments[index];
     }
 
-    public sWfX aW87(sWfX segment)
+    public EdgeSegmentCell aW87(EdgeSegmentCell segment)
     {
-      if (segment.yWfZ() <= 0)
+      if (segment.GetSegmentIndex() <= 0)
       {
         return null;
       }
-      return QW8g(segment.yWfZ() - 1);
+      return QW8g(segment.GetSegmentIndex() - 1);
     }
 
-    public sWfX TW8X(sWfX segment)
+    public EdgeSegmentCell TW8X(EdgeSegmentCell segment)
     {
-      return QW8g(segment.yWfZ() + 1);
+      return QW8g(segment.GetSegmentIndex() + 1);
     }
 
     public int gW85()
@@ -489,7 +489,7 @@ namespace W3
       StringBuilder stringBuilder = new StringBuilder();
       for (int i = 0; i < pathSegments.Length; i++)
       {
-        stringBuilder.Append(pathSegments[i].lNix());
+        stringBuilder.Append(pathSegments[i].GetDirection());
       }
       return stringBuilder.ToString();
     }
@@ -507,18 +507,18 @@ namespace W3
     public void fW88(PointD? location)
     {
       this.sourcePortLocation = location;
-      sWfX firstSegment = this.pathSegments[0];
-      firstSegment.qWf1(true);
-      if (firstSegment.SWfp())
+      EdgeSegmentCell firstSegment = this.pathSegments[0];
+      firstSegment.SetPreFixed(true);
+      if (firstSegment.IsFixed())
       {
-        if (firstSegment.zWf0() && System.Math.Abs(firstSegment.PWfk() - location.Value.X) > Epsilon || !firstSegment.zWf0() && System.Math.Abs(firstSegment.PWfk() - location.Value.Y) > Epsilon)
+        if (firstSegment.IsVertical() && System.Math.Abs(firstSegment.GetLocation() - location.Value.X) > Epsilon || !firstSegment.IsVertical() && System.Math.Abs(firstSegment.GetLocation() - location.Value.Y) > Epsilon)
         {
-          throw new ArgumentException("Port location (" + location.Value.X + ", " + location.Value.Y + ") contradict the fixed location " + firstSegment.PWfk() + " of the first segment");
+          throw new ArgumentException("Port location (" + location.Value.X + ", " + location.Value.Y + ") contradict the fixed location " + firstSegment.GetLocation() + " of the first segment");
         }
       }
       else
       {
-        firstSegment.hWfh(firstSegment.zWf0() ? location.Value.X : location.Value.Y);
+        firstSegment.SetLocation(firstSegment.IsVertical() ? location.Value.X : location.Value.Y);
       }
     }
 
@@ -533,18 +533,18 @@ namespace W3
     public void dW8r(PointD? location)
     {
       this.targetPortLocation = location;
-      sWfX lastSegment = this.pathSegments[this.gW85() - 1];
-      lastSegment.qWf1(true);
-      if (lastSegment.SWfp())
+      EdgeSegmentCell lastSegment = this.pathSegments[this.gW85() - 1];
+      lastSegment.SetPreFixed(true);
+      if (lastSegment.IsFixed())
       {
-        if (lastSegment.zWf0() && System.Math.Abs(lastSegment.PWfk() - location.Value.X) > Epsilon || !lastSegment.zWf0() && System.Math.Abs(lastSegment.PWfk() - location.Value.Y) > Epsilon)
+        if (lastSegment.IsVertical() && System.Math.Abs(lastSegment.GetLocation() - location.Value.X) > Epsilon || !lastSegment.IsVertical() && System.Math.Abs(lastSegment.GetLocation() - location.Value.Y) > Epsilon)
         {
-          throw new ArgumentException("Port location (" + location.Value.X + ", " + location.Value.Y + ") contradict the fixed location " + lastSegment.PWfk() + " of the last segment");
+          throw new ArgumentException("Port location (" + location.Value.X + ", " + location.Value.Y + ") contradict the fixed location " + lastSegment.GetLocation() + " of the last segment");
         }
       }
       else
       {
-        lastSegment.hWfh(lastSegment.zWf0() ? location.Value.X : location.Value.Y);
+        lastSegment.SetLocation(lastSegment.IsVertical() ? location.Value.X : location.Value.Y);
       }
     }
 
@@ -560,26 +560,26 @@ namespace W3
         return sourcePortLocation.Value;
       }
       RectD bounds = routedEdge.Source.Layout.Bounds;
-      sWfX firstSegment = pathSegments[0];
+      EdgeSegmentCell firstSegment = pathSegments[0];
       sWuI fixedGroup = GetFixedGroups()[0];
       bool flag = fixedGroup != null && fixedGroup.fWuZ() == routedEdge.Source;
-      Direction direction = firstSegment.lNix();
+      Direction direction = firstSegment.GetDirection();
       if ((Direction.Down == direction && !flag) || (Direction.Up == direction && flag))
       {
-        return new PointD(firstSegment.PWfk(), bounds.Y + bounds.Height);
+        return new PointD(firstSegment.GetLocation(), bounds.Y + bounds.Height);
       }
 
       if ((Direction.Up == direction && !flag) || (Direction.Down == direction && flag))
       {
-        return new PointD(firstSegment.PWfk(), bounds.Y);
+        return new PointD(firstSegment.GetLocation(), bounds.Y);
       }
 
       if ((Direction.Left == direction && !flag) || (Direction.Right == direction && flag))
       {
-        return new PointD(bounds.X, firstSegment.PWfk());
+        return new PointD(bounds.X, firstSegment.GetLocation());
       }
 
-      return new PointD(bounds.X + bounds.Width, firstSegment.PWfk());
+      return new PointD(bounds.X + bounds.Width, firstSegment.GetLocation());
     }
 
     /// <summary>
@@ -592,26 +592,26 @@ namespace W3
         return targetPortLocation.Value;
       }
       RectD bounds = routedEdge.Target.Layout.Bounds;
-      sWfX lastSegment = pathSegments[pathSegments.Length - 1];
+      EdgeSegmentCell lastSegment = pathSegments[pathSegments.Length - 1];
       sWuI fixedGroup = GetFixedGroups()[1];
       bool flag = fixedGroup != null && fixedGroup.fWuZ() == routedEdge.Target;
-      Direction direction = lastSegment.lNix();
+      Direction direction = lastSegment.GetDirection();
       if ((Direction.Down == direction && !flag) || (Direction.Up == direction && flag))
       {
-        return new PointD(lastSegment.PWfk(), bounds.Y);
+        return new PointD(lastSegment.GetLocation(), bounds.Y);
       }
 
       if ((Direction.Up == direction && !flag) || (Direction.Down == direction && flag))
       {
-        return new PointD(lastSegment.PWfk(), bounds.Y + bounds.Height);
+        return new PointD(lastSegment.GetLocation(), bounds.Y + bounds.Height);
       }
 
       if ((Direction.Left == direction && !flag) || (Direction.Right == direction && flag))
       {
-        return new PointD(bounds.X + bounds.Width, lastSegment.PWfk());
+        return new PointD(bounds.X + bounds.Width, lastSegment.GetLocation());
       }
 
-      return new PointD(bounds.X, lastSegment.PWfk());
+      return new PointD(bounds.X, lastSegment.GetLocation());
     }
 
     /// <summary>
@@ -658,21 +658,21 @@ namespace W3
       {
         throw new Exception("found segments without fixed locations!");
       }
-      sWfX firstSegment = pathSegments[0];
+      EdgeSegmentCell firstSegment = pathSegments[0];
       // Both coordinates start from the first segment's location. The axis that is wrong gets
       // overwritten by the next segment across it.
-      double x = firstSegment.PWfk();
-      double y = firstSegment.PWfk();
+      double x = firstSegment.GetLocation();
+      double y = firstSegment.GetLocation();
       for (int i = 1; i < pathSegments.Length; i++)
       {
-        sWfX segment = pathSegments[i];
-        if (segment.zWf0())
+        EdgeSegmentCell segment = pathSegments[i];
+        if (segment.IsVertical())
         {
-          x = segment.PWfk();
+          x = segment.GetLocation();
         }
         else
         {
-          y = segment.PWfk();
+          y = segment.GetLocation();
         }
         bends.Add(new PointD(x, y));
       }
@@ -683,7 +683,7 @@ namespace W3
     {
       for (int i = 0; i < pathSegments.Length; i++)
       {
-        if (!pathSegments[i].SWfp())
+        if (!pathSegments[i].IsFixed())
         {
           return false;
         }
@@ -696,11 +696,11 @@ namespace W3
     /// segment from that index on moves two places up and gets its index updated. The passed
     /// segments keep whatever indices they already had.
     /// </summary>
-    internal void OW83(sWfX first, sWfX second)
+    internal void OW83(EdgeSegmentCell first, EdgeSegmentCell second)
     {
-      bool firstBefore = first.yWfZ() < second.yWfZ();
-      int insertIndex = firstBefore ? first.yWfZ() : second.yWfZ();
-      sWfX[] result = new sWfX[pathSegments.Length + 2];
+      bool firstBefore = first.GetSegmentIndex() < second.GetSegmentIndex();
+      int insertIndex = firstBefore ? first.GetSegmentIndex() : second.GetSegmentIndex();
+      EdgeSegmentCell[] result = new EdgeSegmentCell[pathSegments.Length + 2];
       for (int i = 0; i < insertIndex; i++)
       {
         result[i] = pathSegments[i];
@@ -709,8 +709,8 @@ namespace W3
       result[insertIndex + 1] = firstBefore ? second : first;
       for (int i = insertIndex; i < pathSegments.Length; i++)
       {
-        sWfX segment = pathSegments[i];
-        segment.nWfw(i + 2);
+        EdgeSegmentCell segment = pathSegments[i];
+        segment.SetSegmentIndex(i + 2);
         result[i + 2] = segment;
       }
       pathSegments = result;
@@ -905,7 +905,7 @@ namespace W3
     /// Keeps free segments at least max(5, MinimumNodeToEdgeDistance) inside the bounds of the
     /// first fixed group found among the requests. Fixed segments are not changed.
     /// </summary>
-    void RestrictToFixedGroupCorridor(sWfX[] fixedSegments)
+    void RestrictToFixedGroupCorridor(EdgeSegmentCell[] fixedSegments)
     {
       sWuI fixedGroup = null;
       foreach (PathSearchRequest request in vWxp().gWPL())
@@ -929,17 +929,17 @@ namespace W3
 
         for (int i = 0; i < fixedSegments.Length; i++)
         {
-          sWfX segment = fixedSegments[i];
-          if (segment.SWfp())
+          EdgeSegmentCell segment = fixedSegments[i];
+          if (segment.IsFixed())
           {
             continue;
           }
 
-          zaldaNia.Layout.Router.Interval range = segment.uWfK();
+          zaldaNia.Layout.Router.Interval range = segment.GetLocationRange();
           double min = range.Minimum;
           double max = range.Maximum;
           bool rangeModified = false;
-          if (segment.zWf0())
+          if (segment.IsVertical())
           {
             // first check east-west corridor of fixed node center
             if (range.Minimum < minWest + Epsilon && range.Maximum >= minWest)
@@ -979,7 +979,7 @@ namespace W3
     /// Only the second and the second-to-last segments are restricted, because the first and last
     /// ones attach to the ports. With one segment there is nothing to restrict.
     /// </summary>
-    private void RestrictSegmentsNearEndNodes(sWfX[] segments)
+    private void RestrictSegmentsNearEndNodes(EdgeSegmentCell[] segments)
     {
       if (segments.Length <= 1)
       {
@@ -987,9 +987,9 @@ namespace W3
       }
       EdgeRouterEdgeDescriptor edgeDescriptor = configuration.EdgeRouter.GetEdgeDescriptor(XW8u());
       sWuI[] fixedGroups = GetFixedGroups();
-      sWfX secondSegment = segments[1];
+      EdgeSegmentCell secondSegment = segments[1];
       RestrictSegmentNearNode(secondSegment, XW8u().Source, fixedGroups[0], edgeDescriptor.MinimumFirstSegmentLength);
-      sWfX penultimateSegment = segments[segments.Length - 2];
+      EdgeSegmentCell penultimateSegment = segments[segments.Length - 2];
       RestrictSegmentNearNode(penultimateSegment, XW8u().Target, fixedGroups[1], edgeDescriptor.MinimumLastSegmentLength);
     }
 
@@ -998,7 +998,7 @@ namespace W3
     /// the insets is cut back to the side it starts on. For a node that is its own fixed group, the
     /// range is kept minLength inside the node's bounds instead.
     /// </summary>
-    private void RestrictSegmentNearNode(sWfX segment, Node node, sWuI fixedGroup, double minLength)
+    private void RestrictSegmentNearNode(EdgeSegmentCell segment, Node node, sWuI fixedGroup, double minLength)
     {
       RectD bounds = node.Layout.Bounds;
       InsetsD insets = Kwt.Iwk(configuration.Graph, node);
@@ -1008,7 +1008,7 @@ namespace W3
 
         zaldaNia.Layout.Router.Interval range;
         zaldaNia.Layout.Router.Interval fixedGroupRange;
-        if (segment.zWf0())
+        if (segment.IsVertical())
         {
           range = new zaldaNia.Layout.Router.Interval(bounds.X, bounds.X + bounds.Width);
           fixedGroupRange = new zaldaNia.Layout.Router.Interval(range.Minimum - minLength - insets.Left, range.Maximum + minLength + insets.Right);
@@ -1019,7 +1019,7 @@ namespace W3
           fixedGroupRange = new zaldaNia.Layout.Router.Interval(range.Minimum - minLength - insets.Top, range.Maximum + minLength + insets.Bottom);
         }
 
-        zaldaNia.Layout.Router.Interval segmentRange = segment.uWfK();
+        zaldaNia.Layout.Router.Interval segmentRange = segment.GetLocationRange();
         if (fixedGroupRange.Intersects(segmentRange, Epsilon))
         {
           // For example, with bounds 100 to 150, minLength 10 and no insets, a range of 80 to 200
@@ -1039,7 +1039,7 @@ namespace W3
       else
       {
         double x2, x3;
-        if (segment.zWf0())
+        if (segment.IsVertical())
         {
           x2 = bounds.X;
           x3 = bounds.X + bounds.Width;
@@ -1051,7 +1051,7 @@ namespace W3
         }
 
         zaldaNia.Layout.Router.Interval range2 = new zaldaNia.Layout.Router.Interval(x2 + minLength, x3 - minLength);
-        zaldaNia.Layout.Router.Interval segmentRange = segment.uWfK();
+        zaldaNia.Layout.Router.Interval segmentRange = segment.GetLocationRange();
         double newMin = segmentRange.Minimum;
         double newMax = segmentRange.Maximum;
         bool flag = false;
@@ -1079,12 +1079,12 @@ namespace W3
     /// Keeps the cell infos that enter or exit through this segment in step with its new range. Any
     /// range change should go through here rather than through aNie directly.
     /// </summary>
-    void SetSegmentRange(sWfX segment, zaldaNia.Layout.Router.Interval range)
+    void SetSegmentRange(EdgeSegmentCell segment, zaldaNia.Layout.Router.Interval range)
     {
       segment.aNie(range);
       if (this.IW8e() != null)
       {
-        int segIndex = segment.yWfZ();
+        int segIndex = segment.GetSegmentIndex();
         for (int i = 0; i < this.IW8e().Length; i++)
         {
           EdgeCellInfo edgeCellInfo = this.IW8e()[i];

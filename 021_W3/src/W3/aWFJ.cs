@@ -10,10 +10,10 @@ namespace W3
   internal partial class aWFJ
   {
     private readonly zaldaNia.Layout.Router.Interval range;
-    private readonly System.Collections.Generic.IList<sWfX> segments;
+    private readonly System.Collections.Generic.IList<EdgeSegmentCell> segments;
 
     /// <summary>A group of segments that share one free range.</summary>
-    internal aWFJ(zaldaNia.Layout.Router.Interval range, System.Collections.Generic.IList<sWfX> segments)
+    internal aWFJ(zaldaNia.Layout.Router.Interval range, System.Collections.Generic.IList<EdgeSegmentCell> segments)
     {
       this.range = range;
       this.segments = segments;
@@ -23,6 +23,6 @@ namespace W3
     internal zaldaNia.Layout.Router.Interval dWFU() => range;
 
     /// <summary>The group's segments.</summary>
-    internal System.Collections.Generic.IList<sWfX> KWFK() => segments;
+    internal System.Collections.Generic.IList<EdgeSegmentCell> KWFK() => segments;
   }
 }

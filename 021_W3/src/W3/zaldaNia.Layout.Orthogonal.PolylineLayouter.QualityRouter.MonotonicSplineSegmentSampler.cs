@@ -19,10 +19,10 @@ namespace W3
 		int segmentCount;
 		double[] minPositions;
 		double[] maxPositions;
-		sWfX[] segments;
-		sWfX[] minSortedSegments;
-		sWfX[] maxSortedSegments;
-		sWfX[] currentOrder;
+		EdgeSegmentCell[] segments;
+		EdgeSegmentCell[] minSortedSegments;
+		EdgeSegmentCell[] maxSortedSegments;
+		EdgeSegmentCell[] currentOrder;
 
 		internal MonotonicSplineSegmentSampler(SWtm context, fWp4 grid)
 		{
@@ -38,7 +38,7 @@ namespace W3
 			{
 				minPositions = new double[count];
 				maxPositions = new double[count];
-				segments = new sWfX[count];
+				segments = new EdgeSegmentCell[count];
 			}
 			// The sorted orders depend on the current group, so they are cleared and rebuilt
 			// lazily for each group.
@@ -53,7 +53,7 @@ namespace W3
 			List<aWFJ> result = new List<aWFJ>();
 			for (int i = 0; i < context.KW1r(); i++)
 			{
-				aWFJ merged = context.WW1G(i).FNi8();
+				aWFJ merged = context.WW1G(i).GetAdjustmentInfo();
 				if (merged != null && seen.Add(merged))
 				{
 					result.Add(merged);
@@ -64,23 +64,23 @@ namespace W3
 
 		private void ReplaceByRepresentatives(EW1P context, List<aWFJ> mergedSegments)
 		{
-			W3e<sWfX> map = context.WW1o();
+			W3e<EdgeSegmentCell> map = context.WW1o();
 			for (int i = 0; i < mergedSegments.Count; i++)
 			{
 				aWFJ merged = mergedSegments[i];
 				int index = 0;
-				IList<sWfX> parts = merged.KWFK();
+				IList<EdgeSegmentCell> parts = merged.KWFK();
 
-				foreach (sWfX part in parts)
+				foreach (EdgeSegmentCell part in parts)
 				{
 					// The representative is inserted at the average position of its parts; a
 					// missing part (index -1) counts as 0 instead of reducing the sum.
 					index += Math.Max(0, map.p3G(part));
 				}
 				index /= parts.Count;
-				sWfX representative = merged.KWFa();
+				EdgeSegmentCell representative = merged.KWFa();
 				map.v3w(index, representative);
-				foreach (sWfX part in parts)
+				foreach (EdgeSegmentCell part in parts)
 				{
 					map.z3r(part);
 				}
@@ -93,18 +93,18 @@ namespace W3
 
 		private void RestoreOriginalSegments(EW1P context)
 		{
-			W3e<sWfX> map = context.WW1o();
+			W3e<EdgeSegmentCell> map = context.WW1o();
 			for (int i = 0, count = context.eW1Q(); i < count; ++i)
 			{
 				aWFJ merged = context.NW1S(i);
-				sWfX representative = merged.KWFa();
+				EdgeSegmentCell representative = merged.KWFa();
 				int index = map.p3G(representative);
 				if (index > -1)
 				{
 					map.d3O(index);
-					foreach (sWfX part in merged.KWFK())
+					foreach (EdgeSegmentCell part in merged.KWFK())
 					{
-						if (!part.SWfp())
+						if (!part.IsFixed())
 						{
 							//path only for the non ignored segments
 							context.IW1J(part, context.cW1w(representative));
@@ -125,13 +125,13 @@ namespace W3
 			context.WW1o().C3T(comparer.Compare);
 
 			//groups segments with overlapping ranges
-			YList<YList<sWfX>> groups = new YList<YList<sWfX>>();
-			YList<sWfX> group = new YList<sWfX>();
+			YList<YList<EdgeSegmentCell>> groups = new YList<YList<EdgeSegmentCell>>();
+			YList<EdgeSegmentCell> group = new YList<EdgeSegmentCell>();
 			zaldaNia.Layout.Router.Interval intervalOld = null;
 			for (int i = 0; i < context.KW1r(); i++)
 			{
-				sWfX segment = context.WW1G(i);
-				zaldaNia.Layout.Router.Interval intervalNew = segment.uWfK();
+				EdgeSegmentCell segment = context.WW1G(i);
+				zaldaNia.Layout.Router.Interval intervalNew = segment.GetLocationRange();
 				if (intervalOld == null)
 				{
 					intervalOld = intervalNew;
@@ -148,7 +148,7 @@ namespace W3
 					else
 					{
 						groups.Add(group);
-						group = new YList<sWfX>();
+						group = new YList<EdgeSegmentCell>();
 						intervalOld = intervalNew;
 					}
 				}
@@ -159,9 +159,9 @@ namespace W3
 			// Grouping above sorts with IWIr false; inside groups the comparer is switched to IWIr
 			// true before sorting each group.
 			comparer.IWIr = true;
-			foreach (YList<sWfX> segmentGroup in groups)
+			foreach (YList<EdgeSegmentCell> segmentGroup in groups)
 			{
-				cgB.Jgz<sWfX>(segmentGroup, comparer);
+				cgB.Jgz<EdgeSegmentCell>(segmentGroup, comparer);
 				LockGroup(context, segmentGroup);
 			}
 			// This must run after every group is locked, because it reads the positions assigned
@@ -171,7 +171,7 @@ namespace W3
 
 		//The constraints of the segments may be identical which leads to equally distributed segments which are locked
 		//one by one from lowest to highest.
-		private void LockGroup(EW1P context, YList<sWfX> segList)
+		private void LockGroup(EW1P context, YList<EdgeSegmentCell> segList)
 		{
 			if (segList.Count == 1)
 			{
@@ -185,11 +185,11 @@ namespace W3
 			// at the lowest double.
 			double maxC = double.Epsilon;
 			int i = 0;
-			foreach (sWfX seg in segList)
+			foreach (EdgeSegmentCell seg in segList)
 			{
 
-				minC = Math.Min(minC, seg.uWfK().Minimum);
-				maxC = Math.Max(maxC, seg.uWfK().Maximum);
+				minC = Math.Min(minC, seg.GetLocationRange().Minimum);
+				maxC = Math.Max(maxC, seg.GetLocationRange().Maximum);
 				segments[i++] = seg;
 			}
 			zaldaNia.Layout.Router.Interval border = new zaldaNia.Layout.Router.Interval(minC, maxC);
@@ -255,22 +255,22 @@ namespace W3
 
 			for (i = 0; i < segmentCount; i++)
 			{
-				sWfX curr = currentOrder[i];
-				if (curr.SWfp())
+				EdgeSegmentCell curr = currentOrder[i];
+				if (curr.IsFixed())
 				{
-					context.IW1J(curr, curr.PWfk());
+					context.IW1J(curr, curr.GetLocation());
 				}
 				else
 				{
 					// A null destination takes the midpoint of the minimum and maximum solutions
 					// for each index.
 					double m = destination == null ? (minPositions[i] + maxPositions[i]) * 0.5 : destination[i];
-					if (grid != null && !curr.SWfp())
+					if (grid != null && !curr.IsFixed())
 					{
-						int lanes = grid.MWFd(curr.uWfK(), curr.zWf0(), 2);
+						int lanes = grid.MWFd(curr.GetLocationRange(), curr.IsVertical(), 2);
 						if (lanes >= 0)
 						{
-							m = grid.tWFN(m, curr.uWfK(), curr.zWf0(), lanes);
+							m = grid.tWFN(m, curr.GetLocationRange(), curr.IsVertical(), lanes);
 						}
 					}
 					context.IW1J(curr, m);
@@ -281,24 +281,24 @@ namespace W3
 		}
 
 		//Locks a single segment at the middle of its constraint. Ignored segments are locked at their desired position.
-		private void LockSingle(EW1P context, YList<sWfX> segList)
+		private void LockSingle(EW1P context, YList<EdgeSegmentCell> segList)
 		{
-			sWfX seg = segList.First;
-			if (seg.SWfp())
+			EdgeSegmentCell seg = segList.First;
+			if (seg.IsFixed())
 			{
-				context.IW1J(seg, seg.PWfk());
+				context.IW1J(seg, seg.GetLocation());
 				return;
 			}
 
-			zaldaNia.Layout.Router.Interval range = seg.uWfK();
+			zaldaNia.Layout.Router.Interval range = seg.GetLocationRange();
 			double position = range.Center;
 
 			if (grid != null)
 			{
-				int lanes = grid.MWFd(range, seg.zWf0(), 2);
+				int lanes = grid.MWFd(range, seg.IsVertical(), 2);
 				if (lanes >= 0)
 				{
-					position = grid.tWFN(position, range, seg.zWf0(), lanes);
+					position = grid.tWFN(position, range, seg.IsVertical(), lanes);
 				}
 			}
 			context.IW1J(seg, position);
@@ -379,7 +379,7 @@ namespace W3
 		{
 			if (minimum && minSortedSegments == null)
 			{
-				minSortedSegments = new sWfX[segmentCount];
+				minSortedSegments = new EdgeSegmentCell[segmentCount];
 				Array.Copy(segments, 0, minSortedSegments, 0, segmentCount);
 				// The comparer's mode and IWIr flag are changed only for this sort and then set
 				// back, because other sorts rely on its default state.
@@ -391,7 +391,7 @@ namespace W3
 			}
 			else if (!minimum && maxSortedSegments == null)
 			{
-				maxSortedSegments = new sWfX[segmentCount];
+				maxSortedSegments = new EdgeSegmentCell[segmentCount];
 				Array.Copy(segments, 0, maxSortedSegments, 0, segmentCount);
 				comparer.UWIo = wWJu.KWJx;
 				comparer.IWIr = false;
@@ -422,10 +422,10 @@ namespace W3
 		//Segments are placed starting at the minimum of the first segment's range.
 		private int PackAscending(double[] arr, double factor, bool check)
 		{
-			arr[0] = currentOrder[0].uWfK().Minimum;
+			arr[0] = currentOrder[0].GetLocationRange().Minimum;
 			for (int i = 1; i < segmentCount; i++)
 			{
-				sWfX segment = currentOrder[i];
+				EdgeSegmentCell segment = currentOrder[i];
 
 				// Flooring keeps distances whole; with a minimum distance of 10 and a factor of
 				// 0.8 the gap is 8.
@@ -434,14 +434,14 @@ namespace W3
 				{
 					return 3;
 				}
-				double position = Math.Max(arr[i - 1] + delta, segment.uWfK().Minimum);
-				if (position > segment.uWfK().Maximum)
+				double position = Math.Max(arr[i - 1] + delta, segment.GetLocationRange().Minimum);
+				if (position > segment.GetLocationRange().Maximum)
 				{
 					if (check)
 					{
 						return 0;
 					}
-					position = segment.uWfK().Maximum;
+					position = segment.GetLocationRange().Maximum;
 				}
 				arr[i] = position;
 			}
@@ -455,34 +455,34 @@ namespace W3
 		private int PackDescending(double[] arr, double factor, bool check)
 		{
 			int last = segmentCount - 1;
-			arr[last] = currentOrder[last].uWfK().Maximum;
+			arr[last] = currentOrder[last].GetLocationRange().Maximum;
 			for (int i = last - 1; i >= 0; i--)
 			{
-				sWfX segment = currentOrder[i];
+				EdgeSegmentCell segment = currentOrder[i];
 				double delta = Math.Floor(GetMinDistance(segment, currentOrder[i + 1]) * factor);
 				if (check && delta < 1)
 				{
 					return 3;
 				}
-				double position = Math.Min(arr[i + 1] - delta, segment.uWfK().Maximum);
-				if (position < segment.uWfK().Minimum)
+				double position = Math.Min(arr[i + 1] - delta, segment.GetLocationRange().Maximum);
+				if (position < segment.GetLocationRange().Minimum)
 				{
 					if (check)
 					{
 						return 0;
 					}
-					position = segment.uWfK().Minimum;
+					position = segment.GetLocationRange().Minimum;
 				}
 				arr[i] = position;
 			}
 			return factor != 1.0 ? 1 : 2;
 		}
 		//Returns the minimum distance required between 2 segments.
-		private double GetMinDistance(sWfX first, sWfX second)
+		private double GetMinDistance(EdgeSegmentCell first, EdgeSegmentCell second)
 		{
 			// The required gap is the larger of the two segments' own distances, raised to the
 			// grid spacing when a grid is present.
-			return Math.Max(grid != null ? grid.hWF1() : 0.0, Math.Max(first.SWfm(), second.SWfm()));
+			return Math.Max(grid != null ? grid.hWF1() : 0.0, Math.Max(first.GetWeight(), second.GetWeight()));
 		}
 		//Returns the number of violations in ascending or descending direction.
 		private int CountViolations(double[] arr, bool ascending)

@@ -1137,7 +1137,7 @@ namespace zaldaNia.Layout.Hierarchical
         }
         // Group nodes stay hidden for most of the run. Each step that needs them shows them and
         // hides them again before returning.
-        groupingSupport.HideGroupNodes();
+        groupingSupport.HideGroups();
 
         selfLoopRouter.Initialize(graph);
         if (containsBackLoopSelfLoops)
@@ -1160,7 +1160,7 @@ namespace zaldaNia.Layout.Hierarchical
         // right after layering.
         if (stopDuration != TimeSpan.MaxValue)
         {
-          restoreLayeringDuration = abortController.ApplyStopDuration(ScaleDuration(stopDuration, 0.2));
+          restoreLayeringDuration = abortController.registerStopTime(ScaleDuration(stopDuration, 0.2));
         }
 
         /* Assign layers to nodes */
@@ -1189,10 +1189,10 @@ namespace zaldaNia.Layout.Hierarchical
             // while the hider runs so their constraints are hidden as well.
             if (grid != null)
             {
-              groupingSupport.ShowGroupNodes();
+              groupingSupport.UnhideGroups();
               cellDescriptors = graph.Context.WrapNodeData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey, true);
               GridSupport.HideGridConstraints(graph, grid, hider, cellDescriptors);
-              groupingSupport.HideGroupNodes();
+              groupingSupport.HideGroups();
             }
 
             AssignLayersRecursively(graph, layoutContext, nodeHints, edgeHints, incrementalLayerAssigner, incrementalNodes, groupingSupport, layeringSupport);
@@ -1213,7 +1213,7 @@ namespace zaldaNia.Layout.Hierarchical
             // Puts back the group sizes that were shrunk to 1x1 before layering.
             if (IsCompactComponentArrangement())
             {
-              groupingSupport.ShowGroupNodes();
+              groupingSupport.UnhideGroups();
               foreach (var node in graph.Nodes)
               {
                 if (originalGroupSizes[node].HasValue)
@@ -1222,7 +1222,7 @@ namespace zaldaNia.Layout.Hierarchical
                   node.Layout.SetSize(size.Width, size.Height);
                 }
               }
-              groupingSupport.HideGroupNodes();
+              groupingSupport.HideGroups();
             }
             else if (hierarchicalLayout.GroupLayeringPolicy == GroupLayeringPolicy.RecursiveCompact)
             {
@@ -1235,10 +1235,10 @@ namespace zaldaNia.Layout.Hierarchical
             // visible, matching how they were hidden.
             if (grid != null)
             {
-              groupingSupport.ShowGroupNodes();
+              groupingSupport.UnhideGroups();
               hider.UnhideAll();
               cellDescriptors.Restore();
-              groupingSupport.HideGroupNodes();
+              groupingSupport.HideGroups();
             }
           }
           finally
@@ -1264,7 +1264,7 @@ namespace zaldaNia.Layout.Hierarchical
         restoreLayeringDuration?.Invoke();
 
         GridSupport.NormalizeLayers(graph, layoutContext, grid);
-        groupingSupport.UpdateLayers(layoutContext);
+        groupingSupport.UpdateGroupLayers(layoutContext);
         if (postProcessLayering)
         {
           PostProcessLayering(graph, layoutContext, groupingSupport, layeringSupport, fromSketch, nodeHints, grid);
@@ -1279,7 +1279,7 @@ namespace zaldaNia.Layout.Hierarchical
             && !keepLayeringForGroupsWithSwimlanes)
         {
           groupingSupport.CompactLayers(layoutContext);
-          groupingSupport.UpdateLayers(layoutContext);
+          groupingSupport.UpdateGroupLayers(layoutContext);
         }
 
         nodeAggregation?.ExpandAggregates(graph, groupingSupport, layeringOnly);
@@ -1326,15 +1326,15 @@ namespace zaldaNia.Layout.Hierarchical
         SelectPortCandidatesAfterLayering(activePortCandidateSelector, graph, layoutContext);
         edgeSegmentSupport.InsertAfter(layoutContext);
         LayerConstraintSupport.Finish(graph, layoutContext);
-        groupingSupport.UpdateLayers(layoutContext);
+        groupingSupport.UpdateGroupLayers(layoutContext);
         coordinateSupport.Prepare(graph, layoutContext);
         groupingSupport.CollectGroupLayers();
         groupingSupport.AssignGroupLayers();
-        groupingSupport.UpdateLayers(layoutContext);
+        groupingSupport.UpdateGroupLayers(layoutContext);
         componentSupport.Initialize(graph);
         busSupport.Prepare(graph, layoutContext);
         groupingSupport.SetLayeringSupport(layeringSupport);
-        groupingSupport.RebuildLayerStructure(layoutContext);
+        groupingSupport.RebuildStructure(layoutContext);
         groupingSupport.PrepareGroupBorders(layoutContext);
         groupingSupport.PrepareSequenceConstraints(layoutContext);
         groupingSupport.PrepareGroupSequence(layoutContext);
@@ -1346,7 +1346,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
           DateTime sequencingStart = Clock.Now();
           TimeSpan sequencerDuration = GetStopDuration(sequencer);
-          var sequencingScope = new RestoreScope();
+          var sequencingScope = new RestoreTokenCore();
           // Sequencing gets 40% of what remains, capped first by the sequencer's own stop
           // duration. Example: stop 10 s, 3 s used, sequencer limit 5 s gives min(7, 5) × 0.4 = 2
           // s.
@@ -1357,7 +1357,7 @@ namespace zaldaNia.Layout.Hierarchical
           }
           if (stopDuration != TimeSpan.MaxValue)
           {
-            sequencingScope.Add(abortController.ApplyStopDuration(ScaleDuration(remainingDuration, 0.4)));
+            sequencingScope.AddAction(abortController.registerStopTime(ScaleDuration(remainingDuration, 0.4)));
           }
 
           groupSupport.BeforeSequencing(graph, layoutContext);
@@ -1417,7 +1417,7 @@ namespace zaldaNia.Layout.Hierarchical
           // Fixed nodes and constraints are reapplied after sequencing, because the sequencer may
           // have ignored them.
           ReorderFixedNodes(layoutContext);
-          groupingSupport.NormalizeSequence(layoutContext);
+          groupingSupport.SortLayersByGroups(layoutContext);
           gridSupport.SortNodesByColumn(graph, layoutContext);
           if (sequenceConstraintSupport != null)
           {
@@ -1432,9 +1432,9 @@ namespace zaldaNia.Layout.Hierarchical
             groupingSupport.SetIncrementalNodes(incrementalNodes);
             groupingSupport.ResetSequence();
             ReinsertHiddenElements(hiddenElements, incrementalNodes, graph, layoutContext);
-            groupingSupport.UpdateLayers(layoutContext);
-            groupingSupport.RebuildLayerStructure(layoutContext);
-            groupingSupport.NormalizeSequence(layoutContext);
+            groupingSupport.UpdateGroupLayers(layoutContext);
+            groupingSupport.RebuildStructure(layoutContext);
+            groupingSupport.SortLayersByGroups(layoutContext);
           }
 
           layeringSupport.PrepareSequencing(layoutContext);
@@ -1461,14 +1461,14 @@ namespace zaldaNia.Layout.Hierarchical
           layeringSupport.AfterSequencing(layoutContext);
 
           //re-assign port candidates after final sequence was created.
-          var portSelectionScope = new RestoreScope();
+          var portSelectionScope = new RestoreTokenCore();
           // Port selection gets half of the sequencing remainder, but at least 30% of the total.
           // Example: stop 10 s with 7 s remaining gives max(3.5 s, 3 s) = 3.5 s.
           if (activePortCandidateSelector is PortCandidateSelector && stopDuration != TimeSpan.MaxValue)
           {
             TimeSpan remainingShare = ScaleDuration(remainingDuration, 0.5);
             TimeSpan minimumShare = ScaleDuration(stopDuration, 0.3);
-            portSelectionScope.Add(abortController.ApplyStopDuration(remainingShare > minimumShare ? remainingShare : minimumShare));
+            portSelectionScope.AddAction(abortController.registerStopTime(remainingShare > minimumShare ? remainingShare : minimumShare));
           }
           if (activePortCandidateSelector != null)
           {
@@ -1485,7 +1485,7 @@ namespace zaldaNia.Layout.Hierarchical
         // Inserting label layers can shift nodes, so fixed nodes, column order and sequence
         // constraints are enforced again. They are enforced once more after group compaction
         // below.
-        groupingSupport.NormalizeSequence(layoutContext);
+        groupingSupport.SortLayersByGroups(layoutContext);
         var labelLayers = labelSupport.InsertLabelLayers(graph, layoutContext, groupingSupport, layeringSupport);
         groupingSupport.AfterLabelLayers(layoutContext);
         ReorderFixedNodes(layoutContext);
@@ -1529,11 +1529,11 @@ namespace zaldaNia.Layout.Hierarchical
         }
         nodeLabelSizeSupport.ConsiderNodeLabels(graph, layoutContext, considerNodeLabelsForSelfLoops, false);
 
-        var selfLoopScope = new RestoreScope();
+        var selfLoopScope = new RestoreTokenCore();
         if (stopDuration != TimeSpan.MaxValue)
         {
           // Self-loop routing may use all of the time that is left.
-          selfLoopScope.Add(abortController.ApplyStopDuration(stopDuration - Clock.ElapsedSince(startTime)));
+          selfLoopScope.AddAction(abortController.registerStopTime(stopDuration - Clock.ElapsedSince(startTime)));
         }
         selfLoopRouter.RouteSelfLoops(graph, layoutContext);
         selfLoopScope.Restore();
@@ -1552,13 +1552,13 @@ namespace zaldaNia.Layout.Hierarchical
           distanceCalculator.Initialize(graph, layoutContext);
           graph.Context.Remove<double>(MinimumDistanceDataKey);
 
-          var coordinatesScope = new RestoreScope();
+          var coordinatesScope = new RestoreTokenCore();
           if (stopDuration != TimeSpan.MaxValue)
           {
             // Coordinates get 70% of the time that is left, but at least 30% of the total.
             TimeSpan remainingShare = ScaleDuration(stopDuration - Clock.ElapsedSince(startTime), 0.7);
             TimeSpan minimumShare = ScaleDuration(stopDuration, 0.3);
-            coordinatesScope.Add(abortController.ApplyStopDuration(remainingShare > minimumShare ? remainingShare : minimumShare));
+            coordinatesScope.AddAction(abortController.registerStopTime(remainingShare > minimumShare ? remainingShare : minimumShare));
           }
           // The calculator is disposed even if coordinate assignment throws.
           try
@@ -1578,14 +1578,14 @@ namespace zaldaNia.Layout.Hierarchical
         if (!layeringOnly && !sequencingOnly)
         {
           nodeLabelSizeSupport.ConsiderNodeLabels(graph, layoutContext, considerNodeLabelsForRouting, considerNodeLabelsForRoutingOnly);
-          var optimizationScope = new RestoreScope();
+          var optimizationScope = new RestoreTokenCore();
           if (stopDuration != TimeSpan.MaxValue)
           {
             // Optimization may use all remaining time, but never less than 20% of the total. Even
             // a run that is already late gets a final budget.
             TimeSpan remaining = stopDuration - Clock.ElapsedSince(startTime);
             TimeSpan minimumShare = ScaleDuration(stopDuration, 0.2);
-            optimizationScope.Add(abortController.ApplyStopDuration(remaining > minimumShare ? remaining : minimumShare));
+            optimizationScope.AddAction(abortController.registerStopTime(remaining > minimumShare ? remaining : minimumShare));
           }
           coordinateSupport.Optimize(graph, layoutContext);
           optimizationScope.Restore();
@@ -1621,7 +1621,7 @@ namespace zaldaNia.Layout.Hierarchical
         edgeReverser.RestoreReversedEdges(graph, layoutContext);
         edgeLabelSupport.RemoveLabelNodes(graph, layoutContext);
         assistantNodeSupport.Finish(graph);
-        groupingSupport.ShowGroupNodes();
+        groupingSupport.UnhideGroups();
         groupingSupport.RemoveBorderNodes(layoutContext);
         layeringSupport.RestoreEdgeData(edgeLabelInfos);
         // Undo the temporary reversal used to break cycles, so the edges point the way the caller
@@ -1645,10 +1645,10 @@ namespace zaldaNia.Layout.Hierarchical
         graph.Context.Remove<bool>(RecursiveEdgesDataKey);
         groupSupport.AfterLayout(layoutContext);
 
-        var finishScope = new RestoreScope();
+        var finishScope = new RestoreTokenCore();
         if (stopDuration != TimeSpan.MaxValue)
         {
-          finishScope.Add(abortController.ApplyStopDuration(stopDuration - Clock.ElapsedSince(startTime)));
+          finishScope.AddAction(abortController.registerStopTime(stopDuration - Clock.ElapsedSince(startTime)));
         }
         nodeLayoutManager.FinalizeLayout();
         finishScope.Restore();
@@ -1976,12 +1976,12 @@ namespace zaldaNia.Layout.Hierarchical
       ILayerAssigner incrementalLayerAssigner, IMapper<Node, bool> incrementalNodes,
       GroupingSupport groupingSupport, LayeringSupport layeringSupport)
     {
-      groupingSupport.ShowGroupNodes();
+      groupingSupport.UnhideGroups();
       // Without real nesting this is a plain flat layering; group nodes must be hidden again
       // before it runs.
       if (!groupingSupport.HasGroups || GraphUtilities.IsGroupingTrivial(graph))
       {
-        groupingSupport.HideGroupNodes();
+        groupingSupport.HideGroups();
         LayerNodes(graph, nodeHints, edgeHints, layoutContext, incrementalLayerAssigner, incrementalNodes, groupingSupport);
         return;
       }
@@ -1996,7 +1996,7 @@ namespace zaldaNia.Layout.Hierarchical
         incrementalNodes, false, propagateLayerConstraints, hierarchicalLayout.GroupAlignmentPolicy);
       groupLayerAssigner.AssignLayers(graph, layoutContext);
       hider.UnhideAll();
-      groupingSupport.HideGroupNodes();
+      groupingSupport.HideGroups();
     }
 
     private static bool IsIncrementalLayerHint(Node node, IMapper<Node, IncrementalNodeHint> nodeHints)
@@ -2024,7 +2024,7 @@ namespace zaldaNia.Layout.Hierarchical
       IMapper<Node, IncrementalNodeHint> nodeHints, LayoutGrid layoutGrid)
     {
       var layers = layoutContext.Layers;
-      groupingSupport.ShowGroupNodes();
+      groupingSupport.UnhideGroups();
       var fixedLayerNodes = graph.CreateNodeDataMap<bool>();
       MarkFixedLayerNodes(graph, fixedLayerNodes);
       bool changed = false;
@@ -2091,10 +2091,10 @@ namespace zaldaNia.Layout.Hierarchical
       }
 
       graph.DisposeDataMap(fixedLayerNodes);
-      groupingSupport.HideGroupNodes();
+      groupingSupport.HideGroups();
       if (changed)
       {
-        groupingSupport.UpdateLayers(layoutContext);
+        groupingSupport.UpdateGroupLayers(layoutContext);
       }
     }
 
@@ -2209,7 +2209,7 @@ namespace zaldaNia.Layout.Hierarchical
       var removedEdges = new YList<Edge>();
       var replacedEdges = Mappers.CreateEdgeMapper<Edge>();
       var directedness = graph.Context.GetItemData<double?>(LayoutKeys.EdgeDirectednessDataKey);
-      var restoreScope = new RestoreScope();
+      var restoreScope = new RestoreTokenCore();
       if (directedness != null)
       {
         // Replacement edges created for group redirection read the directedness of the edge they
@@ -2227,10 +2227,10 @@ namespace zaldaNia.Layout.Hierarchical
         {
           dummyNodes = new List<Node>();
         }
-        groupingSupport.ShowGroupNodes();
+        groupingSupport.UnhideGroups();
         RemoveGroupInternalEdges(graph, removedEdges, groupingSupport, null);
         RedirectGroupEdges(graph, addedEdges, removedEdges, groupingSupport, null, replacedEdges, layoutContext, dummyNodes);
-        groupingSupport.HideGroupNodes();
+        groupingSupport.HideGroups();
       }
 
       var hiddenItems = HideIncrementalItems(graph, nodeHints, edgeHints, groupingSupport, replacedEdges);
@@ -2268,13 +2268,13 @@ namespace zaldaNia.Layout.Hierarchical
         // steps see direct descendant-to-descendant edges.
         if (dummyNodes != null && dummyNodes.Count > 0)
         {
-          groupingSupport.ShowGroupNodes();
+          groupingSupport.UnhideGroups();
           RestoreGroupEdges(graph, addedEdges, removedEdges);
           addedEdges.Clear();
           removedEdges.Clear();
           RemoveNodes(graph, dummyNodes);
           RedirectGroupEdges(graph, addedEdges, removedEdges, groupingSupport, null, replacedEdges, layoutContext, null);
-          groupingSupport.HideGroupNodes();
+          groupingSupport.HideGroups();
         }
       }
       else
@@ -2293,9 +2293,9 @@ namespace zaldaNia.Layout.Hierarchical
 
       if (redirectGroupEdges && groupingSupport != null && groupingSupport.HasGroups)
       {
-        groupingSupport.ShowGroupNodes();
+        groupingSupport.UnhideGroups();
         RestoreGroupEdges(graph, addedEdges, removedEdges);
-        groupingSupport.HideGroupNodes();
+        groupingSupport.HideGroups();
       }
       restoreScope.Restore();
     }
@@ -2845,7 +2845,7 @@ namespace zaldaNia.Layout.Hierarchical
         }
       }
 
-      groupingSupport.RebuildLayerStructure(layoutContext);
+      groupingSupport.RebuildStructure(layoutContext);
       graph.DisposeDataMap(incremental);
       return hiddenElements;
     }
@@ -3323,7 +3323,7 @@ namespace zaldaNia.Layout.Hierarchical
       return TimeSpan.FromMilliseconds(Math.Floor(timeSpan.TotalMilliseconds * factor));
     }
 
-    private sealed class DescendantCollector : GroupingSupport.IDescendantVisitor
+    private sealed class DescendantCollector : GroupingSupport.INodeVisitor
     {
       private readonly Node root;
       private readonly HashedSet<Node> descendants;

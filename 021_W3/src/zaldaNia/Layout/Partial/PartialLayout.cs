@@ -356,8 +356,8 @@ namespace zaldaNia.Layout.Partial
 
             if (graph.Context.GetItemData(NodeScopeDataKey) != null || graph.Context.GetItemData(EdgeScopeDataKey) != null)
             {
-                OnLayoutStarted(TimeUtil.CurrentTimeMillis());
-                startTime = TimeUtil.Now();
+                OnLayoutStarted(Clock.CurrentMilliseconds());
+                startTime = Clock.Now();
                 originalSubgraphCompoundMap = graph.Context.GetItemData(ComponentIdDataKey);
 
                 // Must run before the orientation stage rotates coordinates, so the center is
@@ -2042,7 +2042,7 @@ namespace zaldaNia.Layout.Partial
                 return TimeSpan.MaxValue;
             }
 
-            var remaining = stopDuration - TimeUtil.ElapsedSince(startTime);
+            var remaining = stopDuration - Clock.ElapsedSince(startTime);
             // This form also lets a remaining time of exactly zero through.
             if (!(TimeSpan.Zero > remaining))
             {

@@ -51,7 +51,7 @@ namespace zaldaNia.Layout.Router
 				tW1R nextCellInfo = cellSegmentInfos[i];
 				// Only checked while no cell has been seen, so zero-size infos later in the list
 				// are treated normally.
-				if (partitionCell == null && nextCellInfo.KWfU () .Size < 1E-06)
+				if (partitionCell == null && nextCellInfo.GetMaxExtension () .Size < 1E-06)
 				{
 					partitionCell = nextCellInfo.VW1e () ;
 					cellEntrance = new CellEntrance (partitionCell) ;
@@ -63,22 +63,22 @@ namespace zaldaNia.Layout.Router
 					partitionCell = nextCellInfo.VW1e () ;
 					CellEntrance cellEntrance2 = new CellEntrance (nextCellInfo.VW1e ()) ;
 					cellEntrance2.PreviousEntrance = cellEntrance;
-					Direction direction = nextCellInfo.lNix () ;
+					Direction direction = nextCellInfo.GetDirection () ;
 					cellEntrance2.EnterDirection = direction ;
 					if (flag)
 					{
 						// Only the first added entrance uses a point from the info's range:
 						// Minimum for Right or Down, Maximum for Up or Left. Later entrances take
 						// the entered side of the cell.
-						double num2 = ((direction == Direction.Right || direction == Direction.Down) ? nextCellInfo.KWfU ().Minimum : nextCellInfo.KWfU ().Maximum) ;
-						cellEntrance2.EnterInterval = new OrthogonalInterval (nextCellInfo.uWfK () , num2, KPz.YOg (direction)) ;
+						double num2 = ((direction == Direction.Right || direction == Direction.Down) ? nextCellInfo.GetMaxExtension ().Minimum : nextCellInfo.GetMaxExtension ().Maximum) ;
+						cellEntrance2.EnterInterval = new OrthogonalInterval (nextCellInfo.GetLocationRange () , num2, KPz.YOg (direction)) ;
 						flag = false;
 					}
 					else
 					{
 						PartitionCell.y5UC location = PartitionCell.ToSide (direction) ;
 						OrthogonalInterval enterInterval = nextCellInfo.VW1e ().GetSideInterval (location) ;
-						cellEntrance2.EnterInterval = new OrthogonalInterval (nextCellInfo.uWfK () , enterInterval.Location, enterInterval.Vertical) ;
+						cellEntrance2.EnterInterval = new OrthogonalInterval (nextCellInfo.GetLocationRange () , enterInterval.Location, enterInterval.Vertical) ;
 						cellEntrance2.UWYC (cellEntrance.uWYB () || cellEntrance.EnterDirection != direction) ;
 						// The running bend count becomes the segment index of the next cell info.
 						// For example, bends of 1 then 2 give indices 0, 1 and 3.

@@ -142,7 +142,7 @@ namespace zaldaNia.Layout.Router {
             return paths;
         }
         private void GroupSharedPoints (LayoutGraph graph,SWtm paths) {
-            System.Collections.Generic.Dictionary<PointD, sWfX> pointOwners = new System.Collections.Generic.Dictionary<PointD, sWfX>();
+            System.Collections.Generic.Dictionary<PointD, EdgeSegmentCell> pointOwners = new System.Collections.Generic.Dictionary<PointD, EdgeSegmentCell>();
             foreach (Edge edge in graph.Edges) {
                 YWxq path = paths.WWtA(edge);
                 if (path != null) {
@@ -152,18 +152,18 @@ namespace zaldaNia.Layout.Router {
                     points.Next();
                     for (int index = 1; index < path.gW85() && points.HasNext; index++) {
                         PointD point = points.Next();
-                        sWfX current = path.QW8g(index);
+                        EdgeSegmentCell current = path.QW8g(index);
                         // The first path seen at a point becomes its owner. The group is created
                         // only when a second path reaches that point, and it takes the owner's
-                        // uWfK.
+                        // GetLocationRange.
                         if (pointOwners.ContainsKey(point)) {
-                            sWfX owner = pointOwners[point];
-                            aWFJ group = owner.FNi8();
+                            EdgeSegmentCell owner = pointOwners[point];
+                            aWFJ group = owner.GetAdjustmentInfo();
                             if (group == null) {
-                                List<sWfX> members = new System.Collections.Generic.List<sWfX>(5);
+                                List<EdgeSegmentCell> members = new System.Collections.Generic.List<EdgeSegmentCell>(5);
                                 members.Add(owner);
                                 members.Add(current);
-                                group = new aWFJ(owner.uWfK(), members);
+                                group = new aWFJ(owner.GetLocationRange(), members);
                                 owner.mNiM(group);
                                 current.mNiM(group);
                             } else {
@@ -197,9 +197,9 @@ namespace zaldaNia.Layout.Router {
                 // point falls outside the tolerance.
                 if(previous != null && System.Math.Abs(previous.Value.X - pointd.X) < 1e-6 && System.Math.Abs(previous.Value.Y - pointd.Y) < 1e-6) {
                     if(p3 != null) {
-                        sWfX p4 = pointOwners[pointd];
-                        if(p4.FNi8() != null) {
-                            foreach(sWfX p5 in p4.FNi8().KWFK()) {
+                        EdgeSegmentCell p4 = pointOwners[pointd];
+                        if(p4.GetAdjustmentInfo() != null) {
+                            foreach(EdgeSegmentCell p5 in p4.GetAdjustmentInfo().KWFK()) {
                                 p5.mNiM(p3);
                                 p3.KWFK().Add(p5);
                             }
@@ -208,14 +208,14 @@ namespace zaldaNia.Layout.Router {
                             p3.KWFK().Add(p4);
                         }
                     } else {
-                        sWfX p4 = pointOwners[previous.Value];
-                        sWfX p5 = pointOwners[pointd];
-                        if(p5.FNi8() != null) {
-                            p3 = p5.FNi8();
+                        EdgeSegmentCell p4 = pointOwners[previous.Value];
+                        EdgeSegmentCell p5 = pointOwners[pointd];
+                        if(p5.GetAdjustmentInfo() != null) {
+                            p3 = p5.GetAdjustmentInfo();
                             p3.KWFK().Add(p4);
                             p4.mNiM(p3);
                         } else {
-                            p3 = new aWFJ(p4.uWfK(), new List<sWfX>(5));
+                            p3 = new aWFJ(p4.GetLocationRange(), new List<EdgeSegmentCell>(5));
                             p3.KWFK().Add(p4);
                             p3.KWFK().Add(p5);
                             p4.mNiM(p3);

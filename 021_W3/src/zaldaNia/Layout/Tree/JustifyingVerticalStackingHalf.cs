@@ -52,14 +52,14 @@ namespace zaldaNia.Layout.Tree
       // Large graphs get a 100 ms budget unless local balancing is on; otherwise the budget is 10
       // s. When time runs out the method returns early and keeps the solutions found so far.
       if( context.GetGraph().Nodes.Count > 4000 && !context.IsLocalBalancing ){
-        endTime = TimeUtil.Now().AddMilliseconds( 100 );
+        endTime = W3.Clock.Now().AddMilliseconds( 100 );
       } else {
-        endTime = TimeUtil.Now().AddMilliseconds( 10000 );
+        endTime = W3.Clock.Now().AddMilliseconds( 10000 );
       }
       // Tries widths from root width plus first child width up to the summed subtree width, one
       // unit at a time.
       for( int width = minWidth; width < currentWedgeWidth; ++width ){
-        if( TimeUtil.Now() > endTime ){
+        if( W3.Clock.Now() > endTime ){
           return;
         }
         CheckWidthAndUpdateBounds( orderedChildren, lhs, rhs, bottomMargin, height, width, halves );
