@@ -18,9 +18,9 @@ namespace W3
         [NotNull]
         private readonly HierarchicalLayoutContext context;
         [NotNull]
-        private readonly S7Yt grid;
+        private readonly GridPortSupport grid;
 
-        public A7Du([NotNull] HierarchicalLayoutContext layoutContext, [NotNull] S7Yt gridSupport)
+        public A7Du([NotNull] HierarchicalLayoutContext layoutContext, [NotNull] GridPortSupport gridSupport)
         {
             context = layoutContext;
             grid = gridSupport;
@@ -127,7 +127,7 @@ namespace W3
             {
                 return 0.0;
             }
-            if (!grid.a7Y0() || grid.V7YB(node, node.Graph) == PortAssignmentMode.Default)
+            if (!grid.IsActive() || grid.GetPortAssignmentMode(node, node.Graph) == PortAssignmentMode.Default)
             {
                 if (distribution.j7vQ() <= 0)
                 {
@@ -143,9 +143,9 @@ namespace W3
                 {
                     return 0.0;
                 }
-                double gridSpacing = grid.v7Yk();
+                double gridSpacing = grid.GetUnifiedDistance();
                 double spacing;
-                if (offsetGap < gridSpacing && grid.V7YB(node, node.Graph) == PortAssignmentMode.OnSubgrid)
+                if (offsetGap < gridSpacing && grid.GetPortAssignmentMode(node, node.Graph) == PortAssignmentMode.OnSubgrid)
                 {
                     double subSpacing;
                     // Halves the grid spacing while the half is still at least offsetGap and 0.1.
@@ -162,7 +162,7 @@ namespace W3
                     spacing = Math.Ceiling(offsetGap / gridSpacing) * gridSpacing;
                 }
                 HierarchicalLayoutNodeDescriptor nodeDescriptor = context.GetNodeContext(node).NodeDescriptor;
-                double reference = grid.s7Y4(nodeDescriptor, distribution.t7vM.k7jA());
+                double reference = grid.GetOuterPortMaximum(nodeDescriptor, distribution.t7vM.k7jA());
                 double before;
                 double after;
                 // before and after are the distances from the reference point to the nearest grid

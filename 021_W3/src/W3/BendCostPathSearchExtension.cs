@@ -617,19 +617,19 @@ namespace W3
 		{
 			if (direction == Direction.Right)
 			{
-				return cell.GetSideInterval(PartitionCell.y5UC.Y5nW);
+				return cell.GetSideInterval(PartitionCell.CellSide.Right);
 			}
 			if (direction == Direction.Left)
 			{
-				return cell.GetSideInterval(PartitionCell.y5UC.I5nd);
+				return cell.GetSideInterval(PartitionCell.CellSide.Left);
 			}
 			if (direction == Direction.Down)
 			{
-				return cell.GetSideInterval(PartitionCell.y5UC.C5U4);
+				return cell.GetSideInterval(PartitionCell.CellSide.Top);
 			}
 			if (direction == Direction.Up)
 			{
-				return cell.GetSideInterval(PartitionCell.y5UC.d5Uz);
+				return cell.GetSideInterval(PartitionCell.CellSide.Bottom);
 			}
 			throw new ArgumentException("Unknown direction: " + direction);
 		}
@@ -638,19 +638,19 @@ namespace W3
 		{
 			if (direction == Direction.Right)
 			{
-				return cell.GetSideInterval(PartitionCell.y5UC.I5nd);
+				return cell.GetSideInterval(PartitionCell.CellSide.Left);
 			}
 			if (direction == Direction.Left)
 			{
-				return cell.GetSideInterval(PartitionCell.y5UC.Y5nW);
+				return cell.GetSideInterval(PartitionCell.CellSide.Right);
 			}
 			if (direction == Direction.Down)
 			{
-				return cell.GetSideInterval(PartitionCell.y5UC.d5Uz);
+				return cell.GetSideInterval(PartitionCell.CellSide.Bottom);
 			}
 			if (direction == Direction.Up)
 			{
-				return cell.GetSideInterval(PartitionCell.y5UC.C5U4);
+				return cell.GetSideInterval(PartitionCell.CellSide.Top);
 			}
 			throw new ArgumentException("Unknown direction: " + direction);
 		}
@@ -659,11 +659,11 @@ namespace W3
 		{
 			if (direction == Direction.Right || direction == Direction.Left)
 			{
-				return cell.GetSideInterval(PartitionCell.y5UC.C5U4);
+				return cell.GetSideInterval(PartitionCell.CellSide.Top);
 			}
 			if (direction == Direction.Down || direction == Direction.Up)
 			{
-				return cell.GetSideInterval(PartitionCell.y5UC.Y5nW);
+				return cell.GetSideInterval(PartitionCell.CellSide.Right);
 			}
 			throw new ArgumentException("Unknown direction: " + direction);
 		}
@@ -995,19 +995,19 @@ namespace W3
 				{
 					if (side == PortSides.Top)
 					{
-						return owner.targetCell.GetSideInterval(PartitionCell.y5UC.C5U4);
+						return owner.targetCell.GetSideInterval(PartitionCell.CellSide.Top);
 					}
 					if (side == PortSides.Bottom)
 					{
-						return owner.targetCell.GetSideInterval(PartitionCell.y5UC.d5Uz);
+						return owner.targetCell.GetSideInterval(PartitionCell.CellSide.Bottom);
 					}
 					if (side == PortSides.Right)
 					{
-						return owner.targetCell.GetSideInterval(PartitionCell.y5UC.I5nd);
+						return owner.targetCell.GetSideInterval(PartitionCell.CellSide.Left);
 					}
 					if (side == PortSides.Left)
 					{
-						return owner.targetCell.GetSideInterval(PartitionCell.y5UC.Y5nW);
+						return owner.targetCell.GetSideInterval(PartitionCell.CellSide.Right);
 					}
 				}
 				return null;

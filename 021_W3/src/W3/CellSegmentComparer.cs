@@ -15,7 +15,7 @@ namespace W3
   /// </summary>
   internal sealed class CellSegmentComparer : IComparer<EdgeSegmentCell>
   {
-    private readonly YList<EW1P> cells;
+    private readonly YList<Channel> cells;
 
     private readonly SWtm edgeRoutes;
 
@@ -31,7 +31,7 @@ namespace W3
     private int[] inDegreeCounters;
     private lg1<Node> nodeQueue;
 
-    public CellSegmentComparer(YList<EW1P> cells, SWtm edgeRoutes, zaldaNia.Layout.Router.PathSearchConfiguration configuration)
+    public CellSegmentComparer(YList<Channel> cells, SWtm edgeRoutes, zaldaNia.Layout.Router.PathSearchConfiguration configuration)
     {
       this.cells = cells;
       this.edgeRoutes = edgeRoutes;
@@ -83,11 +83,11 @@ namespace W3
     {
       var orderGraph = new CellSegmentComparer.EdgeOrderGraph(this, configuration.Graph);
 
-      for (ListCell<EW1P> cell = cells.FirstCell; cell != null; cell = cell.Next)
+      for (ListCell<Channel> cell = cells.FirstCell; cell != null; cell = cell.Next)
       {
-        EW1P cellInfo = cell.Info;
+        Channel cellInfo = cell.Info;
 
-        if (cellInfo.nW1D())
+        if (cellInfo.IsVisited())
         {
           continue;
         }
@@ -101,9 +101,9 @@ namespace W3
     /// <summary>
     ///   Calculates the local orders of the edge segments within one cell.
     /// </summary>
-    private void CalculateCellOrders(EW1P cell, CellSegmentComparer.EdgeOrderGraph orderGraph)
+    private void CalculateCellOrders(Channel cell, CellSegmentComparer.EdgeOrderGraph orderGraph)
     {
-      W3e<EdgeSegmentCell> segments = cell.WW1o();
+      W3e<EdgeSegmentCell> segments = cell.GetSegments();
       CellSegmentComparer.NeighborInfo[] neighbors = new CellSegmentComparer.NeighborInfo[segments.S3H()];
       CellSegmentComparer.EdgeCellInfo[] cellInfos = CreateEdgeCellInfos(cell);
 
@@ -495,9 +495,9 @@ namespace W3
     ///   Determines for every <see cref="Edge" />-port within <code>cell</code>
     ///   how the segments of the same <see cref="Edge" /> are related.
     /// </summary>
-    private CellSegmentComparer.EdgeCellInfo[] CreateEdgeCellInfos(EW1P cell)
+    private CellSegmentComparer.EdgeCellInfo[] CreateEdgeCellInfos(Channel cell)
     {
-      W3e<EdgeSegmentCell> segments = cell.WW1o();
+      W3e<EdgeSegmentCell> segments = cell.GetSegments();
       CellSegmentComparer.EdgeCellInfo[] result = new CellSegmentComparer.EdgeCellInfo[segments.S3H()];
 
       IDictionary<Edge, CellSegmentComparer.EdgeCellInfo> infos = new Dictionary<Edge, CellSegmentComparer.EdgeCellInfo>();

@@ -23,7 +23,7 @@ namespace W3 {
         /// Collects the self loops among edges, decides their sides and loop type, and routes them
         /// all around node in one pass. Non-loop edges are skipped.
         /// </summary>
-        internal void j7bH(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node node, System.Collections.Generic.IEnumerable<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> sourceCandidates, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> targetCandidates, zaldaNia.Layout.BorderLine[] borders, z7Lu labelSizer, S7Yt support, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Hierarchical.IncrementalEdgeHint> hints, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, vycy> edge2EdgeInfo) {
+        internal void j7bH(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node node, System.Collections.Generic.IEnumerable<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> sourceCandidates, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> targetCandidates, zaldaNia.Layout.BorderLine[] borders, z7Lu labelSizer, GridPortSupport support, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Hierarchical.IncrementalEdgeHint> hints, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, vycy> edge2EdgeInfo) {
             int count = 0;
             foreach (var edge in edges) {
                 if (edge.SelfLoop) {
@@ -397,7 +397,7 @@ namespace W3 {
         /// Works in coordinates shifted by the support offset. Borders and the node are moved back
         /// at the end, so every offset added here is undone below with the opposite sign.
         /// </summary>
-        private void RouteSelfLoops(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node node, int count, zaldaNia.Layout.BorderLine[] borders, z7Lu labelSizer, S7Yt support) {
+        private void RouteSelfLoops(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node node, int count, zaldaNia.Layout.BorderLine[] borders, z7Lu labelSizer, GridPortSupport support) {
             // The array only grows, and it is sized to the whole pool. CopyTo needs room for every
             // pool entry, not just count.
             if (infoArray.Length < infoPool.Count) {
@@ -409,7 +409,7 @@ namespace W3 {
             var nodeDistance = GetNodeDistance(graph, node);
             var context = layoutContext.GetNodeContext(node);
             var insets = context.PortConstraint;
-            var pointD = support.S7Yf(node, graph, context);
+            var pointD = support.PlacePortAtOrigin(node, graph, context);
             var offsetX = pointD.X;
             var offsetY = pointD.Y;
             // Borders 0 and 2 run along x and borders 1 and 3 along y, so the position and value
@@ -447,7 +447,7 @@ namespace W3 {
                 if (borders != null && borders.Length > j && borders[j] != null) {
                     var border = borders[j];
                     var transformed = new zaldaNia.Layout.BorderLine(double.MinValue, double.MaxValue, 0d);
-                    var invert = support.a7Y0();
+                    var invert = support.IsActive();
                     var descriptorOffset = context.NodeDescriptor.c7Pm(layoutOrientation, mirroredOrientations);
                     double shift;
                     zaldaNia.Layout.BorderLineSegment segment;
@@ -578,7 +578,7 @@ namespace W3 {
         /// The placer limits scale with the value from timeBudgetLeftMillies: below 10 everything is 0, below 100
         /// the limits are 100/20/1000, and otherwise they are unlimited.
         /// </summary>
-        private P7Qi CreatePlacer(S7Yt support, zaldaNia.Layout.Graph.LayoutAbortController abortController) {
+        private P7Qi CreatePlacer(GridPortSupport support, zaldaNia.Layout.Graph.LayoutAbortController abortController) {
             var placer = new P7Qi(support, abortController);
             if (abortController.timeBudgetLeftMillies() < 10L) {
                 placer.M7i4(0);
@@ -601,11 +601,11 @@ namespace W3 {
         /// Reserves, for every loop, one segment per node side it passes. Each segment's fynV is
         /// set to the distance it needs from the node.
         /// </summary>
-        private void AssignSegments(zaldaNia.Layout.Graph.LayoutGraph graph, int count, zaldaNia.Layout.Graph.NodeLayout layout, P7Qi[] placers, S7Yt support, zaldaNia.Geometry.PointD anchor, z7Lu labelSizer) {
+        private void AssignSegments(zaldaNia.Layout.Graph.LayoutGraph graph, int count, zaldaNia.Layout.Graph.NodeLayout layout, P7Qi[] placers, GridPortSupport support, zaldaNia.Geometry.PointD anchor, z7Lu labelSizer) {
             // A span well beyond the node in every direction, used as the open end of segment
             // ranges. Example: a 30×20 node gives (30 + 50) · 4 = 320.
             var reach = (Math.Max(layout.Width, layout.Height) + 50d) * 4d;
-            var invert = support.a7Y0();
+            var invert = support.IsActive();
             for (var j = 0; j < count; j++) {
                 var edgeInfo = infoArray[j];
                 var edge = edgeInfo.oycN;
@@ -621,8 +621,8 @@ namespace W3 {
                 var minLength = GetMinimumOctilinearSegmentLength(graph, edgeInfo.oycN) + Math.Tan(0.39269908169872414) * thickness;
                 // Orthogonal loops use 0 for both, so cornerShift drops out of every distance
                 // below.
-                var cornerLength = octilinear ? support.i7Yh(minLength) : 0d;
-                var cornerShift = octilinear ? support.i7Yh(minLength / SquareRootOfTwo) : 0d;
+                var cornerLength = octilinear ? support.GetSmallestMultipleGreaterOrEqual(minLength) : 0d;
+                var cornerShift = octilinear ? support.GetSmallestMultipleGreaterOrEqual(minLength / SquareRootOfTwo) : 0d;
                 var edgeDistance = GetEdgeDistance(graph, edgeInfo.oycN);
                 var firstLength = GetFirstSegmentLength(graph, edgeInfo.oycN);
                 var lastLength = GetLastSegmentLength(graph, edgeInfo.oycN);
@@ -1103,11 +1103,11 @@ namespace W3 {
             return result;
         }
 
-        private zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> CreateOrthogonalPath(zaldaNia.Layout.Graph.NodeLayout layout, P7Qi[] placers, vycy info, int loopType, zaldaNia.Geometry.PointD sourceOffset, zaldaNia.Geometry.PointD targetOffset, S7Yt support, zaldaNia.Geometry.PointD anchor) {
+        private zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> CreateOrthogonalPath(zaldaNia.Layout.Graph.NodeLayout layout, P7Qi[] placers, vycy info, int loopType, zaldaNia.Geometry.PointD sourceOffset, zaldaNia.Geometry.PointD targetOffset, GridPortSupport support, zaldaNia.Geometry.PointD anchor) {
             var yList = new zaldaNia.Utils.YList<zaldaNia.Geometry.PointD>();
             var sourceSide = info.wycL;
             var targetSide = info.Hycm;
-            var invert = support.a7Y0();
+            var invert = support.IsActive();
             var topShift = invert ? layout.Height * 0.5 + anchor.Y : 0d;
             var rightShift = invert ? -layout.Width * 0.5 + anchor.X : 0d;
             var bottomShift = invert ? -layout.Height * 0.5 + anchor.Y : 0d;
@@ -1408,11 +1408,11 @@ namespace W3 {
             return 1d;
         }
 
-        private zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> CreateOctilinearPath(zaldaNia.Layout.Graph.NodeLayout layout, P7Qi[] placers, vycy info, int loopType, zaldaNia.Geometry.PointD sourceOffset, zaldaNia.Geometry.PointD targetOffset, S7Yt support, zaldaNia.Geometry.PointD anchor) {
+        private zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> CreateOctilinearPath(zaldaNia.Layout.Graph.NodeLayout layout, P7Qi[] placers, vycy info, int loopType, zaldaNia.Geometry.PointD sourceOffset, zaldaNia.Geometry.PointD targetOffset, GridPortSupport support, zaldaNia.Geometry.PointD anchor) {
             var yList = new zaldaNia.Utils.YList<zaldaNia.Geometry.PointD>();
             var right = layout.X + layout.Width;
             var bottom = layout.Y + layout.Height;
-            var invert = support.a7Y0();
+            var invert = support.IsActive();
             var topShift = invert ? layout.Height * 0.5 + anchor.Y : 0d;
             var rightShift = invert ? -layout.Width * 0.5 + anchor.X : 0d;
             var bottomShift = invert ? -layout.Height * 0.5 + anchor.Y : 0d;
@@ -2220,8 +2220,8 @@ namespace W3 {
         /// Point where a loop leaves a side, distance out from the node edge. With inversion, the
         /// shift moves the edge reference to the anchor.
         /// </summary>
-        private static zaldaNia.Geometry.PointD GetPortLocation(zaldaNia.Layout.Graph.NodeLayout layout, zaldaNia.Geometry.PointD offset, int side, double distance, S7Yt support, zaldaNia.Geometry.PointD anchor) {
-            var invert = support.a7Y0();
+        private static zaldaNia.Geometry.PointD GetPortLocation(zaldaNia.Layout.Graph.NodeLayout layout, zaldaNia.Geometry.PointD offset, int side, double distance, GridPortSupport support, zaldaNia.Geometry.PointD anchor) {
+            var invert = support.IsActive();
             double horizontalShift;
             double verticalShift;
             if (side == 0 || side == 3) {

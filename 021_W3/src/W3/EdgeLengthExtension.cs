@@ -88,10 +88,10 @@ namespace W3
 			// target cell is a possible goal.
 			if (targetSegments.q3k()) // could be empty if all port candidate sides==Any and were cleared
 			{
-				zaldaNia.Layout.Router.OrthogonalInterval leftSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.y5UC.Y5nW);
-				zaldaNia.Layout.Router.OrthogonalInterval rightSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.y5UC.I5nd);
-				zaldaNia.Layout.Router.OrthogonalInterval topSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.y5UC.C5U4);
-				zaldaNia.Layout.Router.OrthogonalInterval bottomSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.y5UC.d5Uz);
+				zaldaNia.Layout.Router.OrthogonalInterval leftSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.CellSide.Right);
+				zaldaNia.Layout.Router.OrthogonalInterval rightSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.CellSide.Left);
+				zaldaNia.Layout.Router.OrthogonalInterval topSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.CellSide.Top);
+				zaldaNia.Layout.Router.OrthogonalInterval bottomSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.CellSide.Bottom);
 				targetSegments.K3x(ApplyCornerMargin(topSegment, useNavigationCornerMargin, navigationCornerMargin));
 				targetSegments.K3x(ApplyCornerMargin(bottomSegment, useNavigationCornerMargin, navigationCornerMargin));
 				targetSegments.K3x(ApplyCornerMargin(rightSegment, useNavigationCornerMargin, navigationCornerMargin));
@@ -99,48 +99,48 @@ namespace W3
 			}
 		}
 	
-		private static zaldaNia.Layout.Router.PartitionCell.y5UC GetCellSide(LayoutPortCandidate candidate)
+		private static zaldaNia.Layout.Router.PartitionCell.CellSide GetCellSide(LayoutPortCandidate candidate)
 		{
 			if (candidate.IsOnSide(PortSides.Top))
 			{
-				return zaldaNia.Layout.Router.PartitionCell.y5UC.C5U4;
+				return zaldaNia.Layout.Router.PartitionCell.CellSide.Top;
 			}
 
 			if (candidate.IsOnSide(PortSides.Right))
 			{
-				return zaldaNia.Layout.Router.PartitionCell.y5UC.I5nd;
+				return zaldaNia.Layout.Router.PartitionCell.CellSide.Left;
 			}
 
 			if (candidate.IsOnSide(PortSides.Left))
 			{
-				return zaldaNia.Layout.Router.PartitionCell.y5UC.Y5nW;
+				return zaldaNia.Layout.Router.PartitionCell.CellSide.Right;
 			}
 
 			if (candidate.IsOnSide(PortSides.Bottom))
 			{
-				return zaldaNia.Layout.Router.PartitionCell.y5UC.d5Uz;
+				return zaldaNia.Layout.Router.PartitionCell.CellSide.Bottom;
 			}
 
 			// In-flow sides map onto fixed sides: end and start in flow become bottom and top,
 			// left and right in flow become right and left.
 			if (candidate.IsOnSide(PortSides.EndInFlow))
 			{
-				return zaldaNia.Layout.Router.PartitionCell.y5UC.d5Uz;
+				return zaldaNia.Layout.Router.PartitionCell.CellSide.Bottom;
 			}
 
 			if (candidate.IsOnSide(PortSides.StartInFlow))
 			{
-				return zaldaNia.Layout.Router.PartitionCell.y5UC.C5U4;
+				return zaldaNia.Layout.Router.PartitionCell.CellSide.Top;
 			}
 
 			if (candidate.IsOnSide(PortSides.LeftInFlow))
 			{
-				return zaldaNia.Layout.Router.PartitionCell.y5UC.I5nd;
+				return zaldaNia.Layout.Router.PartitionCell.CellSide.Left;
 			}
 
 			if (candidate.IsOnSide(PortSides.RightInFlow))
 			{
-				return zaldaNia.Layout.Router.PartitionCell.y5UC.Y5nW;
+				return zaldaNia.Layout.Router.PartitionCell.CellSide.Right;
 			}
 
 			// Reached only by a side this mapping does not cover.
@@ -339,7 +339,7 @@ namespace W3
 		{
 			// Vertical segments start on the left side of the cell and horizontal ones on the top
 			// side.
-			zaldaNia.Layout.Router.PartitionCell.y5UC start = vertical ? zaldaNia.Layout.Router.PartitionCell.y5UC.Y5nW : zaldaNia.Layout.Router.PartitionCell.y5UC.C5U4;
+			zaldaNia.Layout.Router.PartitionCell.CellSide start = vertical ? zaldaNia.Layout.Router.PartitionCell.CellSide.Right : zaldaNia.Layout.Router.PartitionCell.CellSide.Top;
 			return cell.GetSideInterval(start);
 		}
 	}

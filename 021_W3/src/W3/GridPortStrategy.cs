@@ -40,7 +40,7 @@ namespace W3
         /// Specifies the instance to use for actually computing the grid.
         /// </summary>
         [NotNull]
-        protected readonly S7Yt gridSupport;
+        protected readonly GridPortSupport gridSupport;
 
         [NotNull]
         protected readonly A7Du portDistanceHelper;
@@ -50,7 +50,7 @@ namespace W3
             [NotNull] HierarchicalLayoutContext layoutContext,
             [NotNull] O7Ob portAssignment,
             [NotNull] m7qW spcSupport,
-            [NotNull] S7Yt gridSupport)
+            [NotNull] GridPortSupport gridSupport)
         {
             this.portAssigner = portAssigner;
             this.layoutContext = layoutContext;
@@ -135,7 +135,7 @@ namespace W3
             h.Y7vn(list);
             o7v1 ret = h.A7va;
             double maxOffset = this.CalculateMaxOffset(node, nodeSide, ret);
-            S7tG g = this.gridSupport.X7YC(node, nodeSide, this.layoutContext, maxOffset, ret.I7vx());
+            S7tG g = this.gridSupport.GetInterval(node, nodeSide, this.layoutContext, maxOffset, ret.I7vx());
 
             // The distribution is recomputed against the grid, so the earlier result must be read
             // again before assigning.

@@ -32,7 +32,7 @@ namespace W3
         /// <param name="gridSupport">The grid support.</param>
         /// <param name="paSupport">The port assignment support.</param>
         public SideBlockPortAssigner([NotNull] HierarchicalLayoutPortAssigner portAssigner, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] O7Ob portAssignment,
-            [NotNull] m7qW spcSupport, [NotNull] S7Yt gridSupport, [NotNull] J7wK paSupport)
+            [NotNull] m7qW spcSupport, [NotNull] GridPortSupport gridSupport, [NotNull] J7wK paSupport)
           : base(portAssigner, layoutContext, portAssignment, spcSupport, gridSupport)
         {
             this.paSupport = paSupport;
@@ -144,7 +144,7 @@ namespace W3
             // The interval is chosen from the desired position of the distribution and its I7vx
             // value; X7vH then recomputes the distributions for that interval.
             var desiredPosition = mgzk(node, nodeSide, distribution);
-            var interval = Dgz0.X7YC(node, nodeSide, dgzp, desiredPosition, distribution.I7vx());
+            var interval = Dgz0.GetInterval(node, nodeSide, dgzp, desiredPosition, distribution.I7vx());
             thisBlockCalculator.X7vH(interval);
 
             // do the actual port assignment in both sides

@@ -8,7 +8,7 @@ using zaldaNia.Utils;
 
 namespace W3 {
 	internal class L7KC {
-		private readonly S7Yt coordinateHelper;
+		private readonly GridPortSupport coordinateHelper;
 		private readonly z7Lu labelHelper;
 		private readonly HierarchicalLayoutContext context;
 		private readonly V7Hm componentHelper;
@@ -16,7 +16,7 @@ namespace W3 {
 		private readonly YList<Edge> sameLayerEdges;
 		private double minimumEdgeDistance = 10;
 
-		public L7KC(HierarchicalLayoutContext layoutContext, S7Yt helper, z7Lu labels, V7Hm components) {
+		public L7KC(HierarchicalLayoutContext layoutContext, GridPortSupport helper, z7Lu labels, V7Hm components) {
 			coordinateHelper = helper;
 			labelHelper = labels;
 			sameLayerEdges = new YList<Edge>();
@@ -537,7 +537,7 @@ namespace W3 {
 					HierarchicalLayoutEdgeContext edgeContext = layoutContext.GetEdgeContext(edge);
 					HierarchicalLayoutEdgeDescriptor edgeDescriptor = edgeContext.EdgeDescriptor;
 					double slopedOffset = GetSlopedOffset(edgeContext);
-					double extraDistance = this.IsOrthogonal(layoutContext, edge) ? 0.0 : this.coordinateHelper.i7Yh(slopedOffset);
+					double extraDistance = this.IsOrthogonal(layoutContext, edge) ? 0.0 : this.coordinateHelper.GetSmallestMultipleGreaterOrEqual(slopedOffset);
 					P7Qi.KynP segment = router.E7Qn(edge, thickness, Math.Max(distance, firstLabelSize.Width) + extraDistance, Math.Max(distance, secondLabelSize.Width) + extraDistance, sourceY + sourceShift, true, targetY + targetShift, false, false, 0.0);
 					segment.fynV = firstSegmentLength;
 					segment.hynk = 0.0;
@@ -565,7 +565,7 @@ namespace W3 {
 					HierarchicalLayoutEdgeContext edgeContext = layoutContext.GetEdgeContext(edge);
 					HierarchicalLayoutEdgeDescriptor edgeDescriptor = edgeContext.EdgeDescriptor;
 					double slopedOffset = GetSlopedOffset(edgeContext);
-					double extraDistance = this.IsOrthogonal(layoutContext, edge) ? 0.0 : this.coordinateHelper.i7Yh(slopedOffset);
+					double extraDistance = this.IsOrthogonal(layoutContext, edge) ? 0.0 : this.coordinateHelper.GetSmallestMultipleGreaterOrEqual(slopedOffset);
 					P7Qi.KynP segment = router.E7Qn(edge, thickness, Math.Max(distance, secondLabelSize.Width) + extraDistance, Math.Max(distance, firstLabelSize.Width) + extraDistance, targetY + targetShift, true, sourceY + sourceShift, false, false, 0.0);
 					segment.fynV = firstSegmentLength;
 					segment.hynk = 0.0;
@@ -609,7 +609,7 @@ namespace W3 {
 					} else {
 						if (edge.Source == first) {
 							HierarchicalLayoutEdgeContext edgeContext = layoutContext.GetEdgeContext(edge);
-							double slopedOffset = coordinateHelper.i7Yh(GetSlopedOffset(edgeContext));
+							double slopedOffset = coordinateHelper.GetSmallestMultipleGreaterOrEqual(GetSlopedOffset(edgeContext));
 							if (G7QE.g7QY == segment.TynQ()) {
 								// When the vertical gap is at most two diagonal offsets, the edge
 								// becomes a single diagonal of gap/2 on each side of the channel.
@@ -641,7 +641,7 @@ namespace W3 {
 							}
 						} else {
 							HierarchicalLayoutEdgeContext edgeContext = layoutContext.GetEdgeContext(edge);
-							double slopedOffset = coordinateHelper.i7Yh(GetSlopedOffset(edgeContext));
+							double slopedOffset = coordinateHelper.GetSmallestMultipleGreaterOrEqual(GetSlopedOffset(edgeContext));
 							if (G7QE.g7QY != segment.TynQ()) {
 								if (targetY - sourceY <= 2 * slopedOffset) {
 									edge.AddBend(segment.Rynv + (targetY - sourceY) * 0.5, sourceY, null, RelativePosition.After);
@@ -671,10 +671,10 @@ namespace W3 {
 					}
 				}
 			}
-			if (this.coordinateHelper.a7Y0()) {
-				double gridSpacing = this.coordinateHelper.v7Yk();
-				minX = this.coordinateHelper.N7Yp(minX);
-				maxX = this.coordinateHelper.i7Yh(maxX);
+			if (this.coordinateHelper.IsActive()) {
+				double gridSpacing = this.coordinateHelper.GetUnifiedDistance();
+				minX = this.coordinateHelper.GetLargestMultipleLessOrEqual(minX);
+				maxX = this.coordinateHelper.GetSmallestMultipleGreaterOrEqual(maxX);
 				// When snapping to the grid, the width is made an even number of grid steps,
 				// presumably so the centre stays on the grid. For example, with spacing 10, minX 0
 				// and maxX 30, minX moves to -10.

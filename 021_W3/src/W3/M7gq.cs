@@ -26,7 +26,7 @@ namespace W3
 
         private readonly i7fV layerHelper;
 
-        private readonly S7Yt snapper;
+        private readonly GridPortSupport snapper;
         private readonly k7O2 slopeFilter;
         /// <summary>
         /// Set from the "DefaultEdgeRouter.fromSketchMode" option. When true, polyline bundles use
@@ -85,7 +85,7 @@ namespace W3
         /// </summary>
         private LayoutGrid.Row previousRow;
 
-        internal M7gq(L7KC sameLayerRouter, GroupingSupport groupHandler, LayoutGrid grid, S7Yt snapper, k7O2 slopeFilter, i7fV layerHelper, bool flipped)
+        internal M7gq(L7KC sameLayerRouter, GroupingSupport groupHandler, LayoutGrid grid, GridPortSupport snapper, k7O2 slopeFilter, i7fV layerHelper, bool flipped)
         {
             sideProxies = new List<Node>();
             sameLayerSideProxies = new List<Node>();
@@ -1198,7 +1198,7 @@ namespace W3
                     NodeLayout layout = node.Layout;
                     // The accumulated shift is snapped to the grid before each node is moved, so
                     // nodes stay aligned to the grid.
-                    offset = snapper.i7Yh(offset);
+                    offset = snapper.GetSmallestMultipleGreaterOrEqual(offset);
                     layout.SetLocation(layout.X, layout.Y + offset);
                     // The top outline is only needed for the first layer. Every later layer's top
                     // outline is built when that layer is the target of the channel above it.
@@ -1257,7 +1257,7 @@ namespace W3
                 groupHandler.UpdateBorderLine(channel, layer, false, offset);
                 layerHelper.E70D(channel, layer, context);
                 // The channel starts at the snapped lowest point of everything above it.
-                double channelTop = snapper.i7Yh(lowerBorder.MaxValue);
+                double channelTop = snapper.GetSmallestMultipleGreaterOrEqual(lowerBorder.MaxValue);
                 channel.V7ib(channelTop);
                 polylineEdges.Clear();
                 if (layerIndex < layers.Count - 1)
@@ -2412,7 +2412,7 @@ namespace W3
                     if (!v77b())
                     {
                         offset += extraDistance;
-                        offset = snapper.i7Yh(offset);
+                        offset = snapper.GetSmallestMultipleGreaterOrEqual(offset);
                     }
 
                     sameLayerRouter.k7b8(graph, channel, targetLayer, true, offset);
@@ -3233,7 +3233,7 @@ namespace W3
             int chainLength = targetLayer.Index - sourceLayer.Index - 1;
             double lengthDeficit = 0.0;
             double slopeDeficit = 0.0;
-            S7Yt gridSnapper = S7Yt.C7Y6(graph);
+            GridPortSupport gridSnapper = GridPortSupport.GetFromGraph(graph);
             if (polylineEdges.Count > 0)
             {
                 channel.I7Qh();
@@ -3342,9 +3342,9 @@ namespace W3
                                     YList<MutablePoint> points = GetBends(bundleEdge);
                                     // Snapped down at the source and up at the target, so the
                                     // bends stay inside the band after rounding.
-                                    double startY = gridSnapper.i7Yh((lowerY > sourceLocation.Y) ? lowerY : sourceLocation.Y);
+                                    double startY = gridSnapper.GetSmallestMultipleGreaterOrEqual((lowerY > sourceLocation.Y) ? lowerY : sourceLocation.Y);
                                     points.Add(new MutablePoint(sourceLocation.X, startY));
-                                    double endY = gridSnapper.N7Yp((upperY < targetLocation.Y + offset) ? upperY : (targetLocation.Y + offset));
+                                    double endY = gridSnapper.GetLargestMultipleLessOrEqual((upperY < targetLocation.Y + offset) ? upperY : (targetLocation.Y + offset));
                                     points.Add(new MutablePoint(targetLocation.X, endY));
                                     double width = Math.Abs(sourceLocation.X - targetLocation.X);
                                     double height = endY - startY;
@@ -3440,7 +3440,7 @@ namespace W3
                 // defaultMaxBonusDistance. For example, a length deficit of 10 and a slope deficit
                 // of 200 give 10 + 150 = 160.
                 shift = Math.Max(Math.Max(Math.Max(minimumExtraDistance, shift), missingDistance), Math.Max(lengthDeficit, lengthDeficit + slopeExcess));
-                shift = gridSnapper.i7Yh(shift);
+                shift = gridSnapper.GetSmallestMultipleGreaterOrEqual(shift);
             }
 
             // Applies the shift to polyline ends. With one or two dummy layers, the dummy nodes
@@ -3533,7 +3533,7 @@ namespace W3
         /// each edge. The stack restarts at minimumY whenever two neighbouring ports are far enough
         /// apart not to overlap.
         /// </summary>
-        private void AssignSourceBends(YList<Edge> edges, double minimumY, HierarchicalLayoutContext context, S7Yt gridSnapper)
+        private void AssignSourceBends(YList<Edge> edges, double minimumY, HierarchicalLayoutContext context, GridPortSupport gridSnapper)
         {
             double y = minimumY;
             Edge previous = null;
@@ -3548,7 +3548,7 @@ namespace W3
                 }
 
                 y += GetThickness(context, edge) * 0.5;
-                double bendY = gridSnapper.i7Yh((y > sourceLocation.Y) ? y : sourceLocation.Y);
+                double bendY = gridSnapper.GetSmallestMultipleGreaterOrEqual((y > sourceLocation.Y) ? y : sourceLocation.Y);
                 bends.Add(new MutablePoint(sourceLocation.X, bendY));
                 y += GetThickness(context, edge) * 0.5;
                 previous = edge;
@@ -3566,7 +3566,7 @@ namespace W3
             return Math.Abs(firstLocation.X - secondLocation.X) > GetThickness(context, first) + GetThickness(context, second);
         }
 
-        private void AssignTargetBends(YList<Edge> edges, double maximumY, int chainLength, double offset, HierarchicalLayoutContext context, S7Yt gridSnapper)
+        private void AssignTargetBends(YList<Edge> edges, double maximumY, int chainLength, double offset, HierarchicalLayoutContext context, GridPortSupport gridSnapper)
         {
             Edge previous = null;
             // Target bends stack so that the last edge of a touching run ends at maximumY. The run
@@ -3583,7 +3583,7 @@ namespace W3
                 }
 
                 y += GetThickness(context, edge) * 0.5;
-                double bendY = gridSnapper.N7Yp((y < targetLocation.Y + offset) ? y : (targetLocation.Y + offset));
+                double bendY = gridSnapper.GetLargestMultipleLessOrEqual((y < targetLocation.Y + offset) ? y : (targetLocation.Y + offset));
                 bends.Add(new MutablePoint(targetLocation.X, bendY));
                 y += GetThickness(context, edge) * 0.5;
                 previous = edge;

@@ -29,7 +29,7 @@ namespace W3
 
       private readonly System.Collections.Generic.List<object[]> constraints;
 
-      private readonly S7Yt grid;
+      private readonly GridPortSupport grid;
       private double defaultValue;
       private double borderDistance;
       private double maxPlacedValue;
@@ -60,7 +60,7 @@ namespace W3
 
       private int maxConstraints = 500;
 
-      public P7Qi(S7Yt grid, zaldaNia.Layout.Graph.LayoutAbortController abortController)
+      public P7Qi(GridPortSupport grid, zaldaNia.Layout.Graph.LayoutAbortController abortController)
       {
          groups = new Myk<object, zaldaNia.Utils.YList<KynP>>();
          groupList = new System.Collections.Generic.List<zaldaNia.Utils.YList<KynP>>();
@@ -1236,7 +1236,7 @@ namespace W3
             // grid before it is compared.
             double gap = -(upperEntry.Value + upperEntry.HalfWidth + upperEntry.Margin) - (lowerEntry.Value + lowerEntry.HalfWidth + lowerEntry.Margin);
 
-            gap = grid.N7Yp(gap);
+            gap = grid.GetLargestMultipleLessOrEqual(gap);
 
             result = Math.Max(result, Math.Max(distance, Math.Max(lowerEntry.Distance, upperEntry.Distance)) - gap);
             if (lower.Next != null && upper.Next != null)
@@ -1816,7 +1816,7 @@ namespace W3
                   max = Math.Max(max, current.Value + Math.Max(current.Distance, distance) + current.Margin);
                }
 
-               return grid.i7Yh(max);
+               return grid.GetSmallestMultipleGreaterOrEqual(max);
             }
 
             previous = entry;
@@ -1852,7 +1852,7 @@ namespace W3
 
          // The offset is snapped to the grid before it is applied, so shifted segments stay on the
          // grid.
-         offset = grid.i7Yh(offset);
+         offset = grid.GetSmallestMultipleGreaterOrEqual(offset);
 
          if (k7ik() != null)
          {
@@ -1910,7 +1910,7 @@ namespace W3
                   // For a bent member, the bounds shrink by the radius over √2, snapped to the
                   // grid. With a radius of 20 that is about 14.14 before snapping. The same offset
                   // also acts as a minimum margin.
-                  double bendOffset = grid.i7Yh(segment.xynI / Sqrt2);
+                  double bendOffset = grid.GetSmallestMultipleGreaterOrEqual(segment.xynI / Sqrt2);
                   if (segment.fynV > double.MinValue)
                   {
                      lowerBound = Math.Max(lowerBound, segment.fynV + bendOffset);
@@ -2138,7 +2138,7 @@ namespace W3
          // width and lower margin, snapped to the grid.
          value += segment.zynU + segment.Byn9;
 
-         value = grid.i7Yh(value);
+         value = grid.GetSmallestMultipleGreaterOrEqual(value);
 
          inserted.Info = new FrontierEntry(segment.wynD, value, 0.0, segment.zynU, segment.Uyna, segment.gync, segment.synF == G7QE.g7QY || segment.synF == G7QE.M7Q3);
          // Restores the frontier level that was covered where the segment ends. Without it,
@@ -2230,7 +2230,7 @@ namespace W3
          // Offset that a 45° bend needs along the channel: the radius plus the half width times
          // tan 22.5°, all divided by √2.
          double bendOffset = (segment.xynI + Math.Tan(Math.PI / 8) * segment.zynU) / Sqrt2;
-         bendOffset = grid.i7Yh(bendOffset);
+         bendOffset = grid.GetSmallestMultipleGreaterOrEqual(bendOffset);
 
          double span = segment.fynJ - segment.Jynw;
          // Short spans cannot take two full bends. The offset is then capped at 35 % of the span.
@@ -2380,11 +2380,11 @@ namespace W3
 
          // Only the plateau is snapped. The end value is set to match so that the falling ramp
          // starts level with it.
-         plateau = grid.i7Yh(plateau); endValue = plateau;
+         plateau = grid.GetSmallestMultipleGreaterOrEqual(plateau); endValue = plateau;
 
          zaldaNia.Utils.YList<FrontierEntry> entries = new zaldaNia.Utils.YList<FrontierEntry>();
 
-         if (grid.a7Y0() && span >= 3 * bendOffset)
+         if (grid.IsActive() && span >= 3 * bendOffset)
          {
             if (start != end)
             {
@@ -2484,7 +2484,7 @@ namespace W3
          // Forward bend: the offset is the radius over √2, snapped to the grid. The value falls
          // with slope -1 from the start.
          double bendOffset = segment.xynI / Sqrt2;
-         bendOffset = grid.i7Yh(bendOffset);
+         bendOffset = grid.GetSmallestMultipleGreaterOrEqual(bendOffset);
 
          double start = segment.wynD;
          // The first value must clear every entry attached before the start.
@@ -2600,7 +2600,7 @@ namespace W3
          double length = segment.oynj - segment.wynD;
          // The lowest value at the end: either the ceiling brought down over the whole length, or
          // the requirement at the end, whichever is higher.
-         double baseValue = grid.i7Yh(Math.Max(ceiling - length, endValue));
+         double baseValue = grid.GetSmallestMultipleGreaterOrEqual(Math.Max(ceiling - length, endValue));
 
          zaldaNia.Utils.YList<FrontierEntry> entries = new zaldaNia.Utils.YList<FrontierEntry>();
          // A segment no longer than three bend offsets is drawn as one diagonal. Its value is
@@ -2610,7 +2610,7 @@ namespace W3
          double half = length * 0.5;
          if (isShort)
          {
-            baseValue = grid.a7Y0() ? grid.i7Yh(baseValue + half) : baseValue;
+            baseValue = grid.IsActive() ? grid.GetSmallestMultipleGreaterOrEqual(baseValue + half) : baseValue;
             entries.Add(new FrontierEntry(segment.wynD, baseValue + length, -1, segment.zynU, segment.Uyna, segment.gync, false));
             segment.Rynv = baseValue + half;
             segment.mynZ = segment.wynD + half;
@@ -2624,7 +2624,7 @@ namespace W3
                middleValue = Math.Max(baseValue + bendOffset, bendValue);
             }
 
-            ceiling = grid.i7Yh(Math.Max(baseValue + bendOffset, middleValue));
+            ceiling = grid.GetSmallestMultipleGreaterOrEqual(Math.Max(baseValue + bendOffset, middleValue));
             anchor = segment.oynj - (ceiling - baseValue);
 
             // When the climb up to the first value is shorter than a bend offset, the first value
@@ -2640,7 +2640,7 @@ namespace W3
             // single diagonal.
             if (anchor - plateauStart < bendOffset)
             {
-               baseValue = grid.a7Y0() ? grid.i7Yh(baseValue + half) : baseValue;
+               baseValue = grid.IsActive() ? grid.GetSmallestMultipleGreaterOrEqual(baseValue + half) : baseValue;
                entries.Add(new FrontierEntry(segment.wynD, baseValue + length, -1, segment.zynU, segment.Uyna, segment.gync, false));
                segment.Rynv = baseValue + half;
                segment.mynZ = segment.wynD + half;
@@ -2659,21 +2659,21 @@ namespace W3
 
                }
 
-               if (grid.a7Y0())
+               if (grid.IsActive())
                {
-                  double snapped = grid.i7Yh(plateauStart);
+                  double snapped = grid.GetSmallestMultipleGreaterOrEqual(plateauStart);
                   firstValue += snapped - plateauStart; plateauStart = snapped;
                   // Snapping the anchor must leave a full bend offset to the end. Otherwise the
                   // anchor snaps the other way, and plateau and first value move up one grid step
                   // to make up for it.
-                  if (Math.Abs(grid.i7Yh(anchor) - segment.oynj) >= segment.xynI / Sqrt2)
+                  if (Math.Abs(grid.GetSmallestMultipleGreaterOrEqual(anchor) - segment.oynj) >= segment.xynI / Sqrt2)
                   {
-                     anchor = grid.i7Yh(anchor);
+                     anchor = grid.GetSmallestMultipleGreaterOrEqual(anchor);
                   }
                   else
                   {
-                     double gridSpacing = grid.v7Yk();
-                     anchor = grid.N7Yp(anchor);
+                     double gridSpacing = grid.GetUnifiedDistance();
+                     anchor = grid.GetLargestMultipleLessOrEqual(anchor);
                      plateau += gridSpacing; firstValue += gridSpacing;
                   }
 
@@ -2739,7 +2739,7 @@ namespace W3
          }
 
          double bendOffset = segment.xynI / Sqrt2;
-         bendOffset = grid.i7Yh(bendOffset);
+         bendOffset = grid.GetSmallestMultipleGreaterOrEqual(bendOffset);
 
          double start = segment.oynj;
          double firstValue = Math.Max(minValue, ValueAtSlope(current, start, segment));
@@ -2847,7 +2847,7 @@ namespace W3
          }
 
          double length = segment.oynj - segment.wynD;
-         double baseValue = grid.i7Yh(Math.Max(ceiling - length, endValue));
+         double baseValue = grid.GetSmallestMultipleGreaterOrEqual(Math.Max(ceiling - length, endValue));
 
          zaldaNia.Utils.YList<FrontierEntry> entries = new zaldaNia.Utils.YList<FrontierEntry>();
          bool isShort = length <= bendOffset * 3;
@@ -2855,7 +2855,7 @@ namespace W3
          double half = length * 0.5;
          if (isShort)
          {
-            baseValue = grid.a7Y0() ? grid.i7Yh(baseValue + half) : baseValue;
+            baseValue = grid.IsActive() ? grid.GetSmallestMultipleGreaterOrEqual(baseValue + half) : baseValue;
             entries.Add(new FrontierEntry(anchor, baseValue, 1, segment.zynU, segment.Uyna, segment.gync, true));
             segment.Rynv = baseValue + half;
             segment.mynZ = anchor + half;
@@ -2869,7 +2869,7 @@ namespace W3
                middleValue = Math.Max(firstValue + bendOffset, bendValue);
             }
 
-            double plateau = grid.i7Yh(Math.Max(baseValue + bendOffset, middleValue));
+            double plateau = grid.GetSmallestMultipleGreaterOrEqual(Math.Max(baseValue + bendOffset, middleValue));
             double plateauStart = anchor + (plateau - baseValue);
 
             double topValue = plateau, rise = firstValue - topValue;
@@ -2881,7 +2881,7 @@ namespace W3
 
             if (plateauEnd - plateauStart < bendOffset)
             {
-               baseValue = grid.a7Y0() ? grid.i7Yh(baseValue + half) : baseValue;
+               baseValue = grid.IsActive() ? grid.GetSmallestMultipleGreaterOrEqual(baseValue + half) : baseValue;
                entries.Add(new FrontierEntry(anchor, baseValue, 1, segment.zynU, segment.Uyna, segment.gync, true));
                segment.Rynv = baseValue + half;
                segment.mynZ = anchor + half;
@@ -2898,25 +2898,25 @@ namespace W3
 
                }
 
-               if (grid.a7Y0())
+               if (grid.IsActive())
                {
-                  double gridSpacing = grid.v7Yk();
+                  double gridSpacing = grid.GetUnifiedDistance();
                   // Mirror of the anchor rule in the forward case. If snapping would shorten the
                   // diagonal below one bend offset, the plateau start snaps the other way and the
                   // plateau moves up one grid step.
-                  if (Math.Abs(anchor - grid.N7Yp(plateauStart)) >= segment.xynI / Sqrt2)
+                  if (Math.Abs(anchor - grid.GetLargestMultipleLessOrEqual(plateauStart)) >= segment.xynI / Sqrt2)
                   {
-                     double snapped = grid.N7Yp(plateauStart);
+                     double snapped = grid.GetLargestMultipleLessOrEqual(plateauStart);
                      baseValue = baseValue + plateauStart - snapped; plateauStart = snapped;
                   }
                   else
                   {
-                     double snapped = grid.i7Yh(plateauStart);
+                     double snapped = grid.GetSmallestMultipleGreaterOrEqual(plateauStart);
                      baseValue += snapped - plateauStart; plateauStart = snapped;
                      plateau += gridSpacing;
                   }
 
-                  plateauEnd = grid.N7Yp(plateauEnd);
+                  plateauEnd = grid.GetLargestMultipleLessOrEqual(plateauEnd);
                }
 
                entries.Add(new FrontierEntry(anchor, baseValue, 1, segment.zynU, segment.Uyna, segment.gync, true));
@@ -2961,7 +2961,7 @@ namespace W3
                }
             }
          }
-         return grid.i7Yh(correction);
+         return grid.GetSmallestMultipleGreaterOrEqual(correction);
       }
 
       private static void MergeFrontier(zaldaNia.Utils.YList<FrontierEntry> frontier, zaldaNia.Utils.YList<FrontierEntry> entries)

@@ -264,7 +264,7 @@ namespace W3
 				this.owner = owner;
 				// Initial capacity of five entries per segment; IntList doubles the array when it
 				// fills.
-				this.buffer = new SegmentLocationAssigner.IntList(this.owner.channel.KW1r() * 5);
+				this.buffer = new SegmentLocationAssigner.IntList(this.owner.channel.SegmentCount() * 5);
 			}
 		}
 
@@ -338,8 +338,8 @@ namespace W3
 			internal SwappedOrderMapping(SegmentLocationAssigner owner) : base(owner)
 			{
 				assigner = owner;
-				segmentAt = new int[assigner.channel.KW1r()];
-				positionOf = new int[assigner.channel.KW1r()];
+				segmentAt = new int[assigner.channel.SegmentCount()];
+				positionOf = new int[assigner.channel.SegmentCount()];
 			}
 
 			public void Move(int from, int to)
@@ -348,7 +348,7 @@ namespace W3
 				// while the segments between shift by one. Positions outside the closed span
 				// between from and to map to themselves.
 				bool backwards = from > to;
-				for (int i = 0; i < assigner.channel.KW1r(); i++)
+				for (int i = 0; i < assigner.channel.SegmentCount(); i++)
 				{
 					if ((i < from && i < to) || (i > from && i > to))
 					{
@@ -431,7 +431,7 @@ namespace W3
 			}
 		}
 
-		private readonly EW1P channel;
+		private readonly Channel channel;
 
 		private SegmentLocationAssigner.ConflictGraph conflictGraph;
 
@@ -453,11 +453,11 @@ namespace W3
 
 		private bool lastAtRangeMinimum = false;
 
-		internal SegmentLocationAssigner(EW1P channel, PathSearchConfiguration configuration)
+		internal SegmentLocationAssigner(Channel channel, PathSearchConfiguration configuration)
 		{
 			this.channel = channel;
 			this.configuration = configuration;
-			this.vertical = channel.hW19();
+			this.vertical = channel.IsVertical();
 			this.routingGrid = configuration.EdgeRouter.Grid;
 			this.identityMapping = new SegmentLocationAssigner.OrderMapping(this);
 			this.swappedMapping = new SegmentLocationAssigner.SwappedOrderMapping(this);
@@ -478,7 +478,7 @@ namespace W3
 
 		public SegmentLocationAssigner.PlacementResult OptimizeOrder()
 		{
-			W3e<EdgeSegmentCell> segments = this.channel.WW1o();
+			W3e<EdgeSegmentCell> segments = this.channel.GetSegments();
 			SegmentLocationAssigner.PlacementResult best = this.ComputePlacement(false);
 			bool improved = true;
 			// Hill climbing: each round tries the candidates in list order, keeps the first move
@@ -602,11 +602,11 @@ namespace W3
 
 		private SegmentLocationAssigner.PlacementResult PlaceSegments(fWp4 grid, bool useEdgeDistances, bool useMinimumDistance)
 		{
-			SegmentLocationAssigner.SegmentPlacement[] placements = new SegmentLocationAssigner.SegmentPlacement[this.channel.KW1r()];
+			SegmentLocationAssigner.SegmentPlacement[] placements = new SegmentLocationAssigner.SegmentPlacement[this.channel.SegmentCount()];
 			int totalScore = 0;
 			bool hasInfeasible = false;
 			W3e<SegmentLocationAssigner.SwapCandidate> candidates = new W3e<SegmentLocationAssigner.SwapCandidate>();
-			for (int i = 0; i < this.channel.KW1r(); i++)
+			for (int i = 0; i < this.channel.SegmentCount(); i++)
 			{
 				this.abortController.Check();
 				// Segments are placed in channel order and each reads the location of the one
@@ -651,7 +651,7 @@ namespace W3
 			// The search for an earlier slot starts at the first already placed segment at or
 			// beyond this segment's range maximum, because every slot after that one forces this
 			// segment out of its range.
-			zaldaNia.Layout.Router.Interval range = this.channel.WW1G(index).GetLocationRange();
+			zaldaNia.Layout.Router.Interval range = this.channel.GetSegment(index).GetLocationRange();
 			int start = index;
 			for (int j = 0; j < index; j++)
 			{
@@ -748,7 +748,7 @@ namespace W3
 		private int PlaceSegment(int position, SegmentLocationAssigner.SegmentPlacement[] placements, bool store, bool trial, fWp4 activeGrid, bool useEdgeDistances, bool useMinimumDistance, SegmentLocationAssigner.OrderMapping mapping)
 		{
 			int segmentIndex = mapping.SegmentAt(position);
-			EdgeSegmentCell segment = this.channel.WW1G(segmentIndex);
+			EdgeSegmentCell segment = this.channel.GetSegment(segmentIndex);
 			bool isFixed = SegmentLocationAssigner.IsFixed(segment);
 			SegmentLocationAssigner.PlacementFlags flags = isFixed ? SegmentLocationAssigner.PlacementFlags.Fixed : 0;
 			// The spacing each segment needs: its own edge distance, or the flat 2.5 when only
@@ -873,11 +873,11 @@ namespace W3
 
 		private void BuildConflictGraph()
 		{
-			this.conflictGraph = new SegmentLocationAssigner.ConflictGraph(this.channel.KW1r());
-			zaldaNia.Layout.Router.Interval[] extents = new zaldaNia.Layout.Router.Interval[this.channel.KW1r()];
-			for (int i = 0; i < this.channel.KW1r(); i++)
+			this.conflictGraph = new SegmentLocationAssigner.ConflictGraph(this.channel.SegmentCount());
+			zaldaNia.Layout.Router.Interval[] extents = new zaldaNia.Layout.Router.Interval[this.channel.SegmentCount()];
+			for (int i = 0; i < this.channel.SegmentCount(); i++)
 			{
-				EdgeSegmentCell segment = this.channel.WW1G(i);
+				EdgeSegmentCell segment = this.channel.GetSegment(i);
 				zaldaNia.Layout.Router.Interval extent = segment.GetMaxExtension();
 				extents[i] = extent;
 				Node node = this.conflictGraph.GetNode(i);
@@ -888,7 +888,7 @@ namespace W3
 					// share a location.
 					if (extent.DistanceTo(extents[j]) < 2.5)
 					{
-						if (!segment.IsFixed() || !this.channel.WW1G(j).IsFixed())
+						if (!segment.IsFixed() || !this.channel.GetSegment(j).IsFixed())
 						{
 							Node other = this.conflictGraph.GetNode(j);
 							this.conflictGraph.AddEdge(other, node);
@@ -906,8 +906,8 @@ namespace W3
 			this.abortController.Check();
 			double[] lower = this.GetLowerBounds(placement);
 			double[] upper = this.GetUpperBounds(placement);
-			double[] slack = new double[this.channel.KW1r()];
-			for (int i = 0; i < this.channel.KW1r(); i++)
+			double[] slack = new double[this.channel.SegmentCount()];
+			for (int i = 0; i < this.channel.SegmentCount(); i++)
 			{
 				// The slack is the room each segment has between its earliest and latest allowed
 				// location.
@@ -924,7 +924,7 @@ namespace W3
 					}
 					else
 					{
-						zaldaNia.Layout.Router.Interval range = this.channel.WW1G(i).GetLocationRange();
+						zaldaNia.Layout.Router.Interval range = this.channel.GetSegment(i).GetLocationRange();
 						lower[i] = range.Minimum;
 						upper[i] = range.Maximum;
 						width = upper[i] - lower[i];
@@ -933,7 +933,7 @@ namespace W3
 				slack[i] = Math.Max(0.0, width);
 			}
 			this.abortController.Check();
-			RWAL<int, EdgeSegmentCell>.C5Pf[] entries = new RWAL<int, EdgeSegmentCell>.C5Pf[this.channel.KW1r()];
+			RWAL<int, EdgeSegmentCell>.C5Pf[] entries = new RWAL<int, EdgeSegmentCell>.C5Pf[this.channel.SegmentCount()];
 			RWAL<int, EdgeSegmentCell> queue = this.CreateQueue(slack, entries);
 			// Segments are fixed in order of least slack first, so the most constrained ones are
 			// placed before the looser ones narrow them further. Once a segment is placed, the
@@ -945,7 +945,7 @@ namespace W3
 				int index = entry.q5Od();
 				entries[index] = null;
 				double preferred = this.ComputePreferredLocation(index, lower, upper, slack);
-				EdgeSegmentCell segment = this.channel.WW1G(index);
+				EdgeSegmentCell segment = this.channel.GetSegment(index);
 				double location = this.AdjustLocation(index, preferred, lower, upper, placement);
 				zaldaNia.Layout.Router.Interval segmentRange = segment.GetLocationRange();
 				// When the adjusted location leaves the segment's own range by more than 1e-6, the
@@ -954,13 +954,13 @@ namespace W3
 				{
 					location = segmentRange.Center;
 				}
-				this.channel.IW1J(segment, location);
+				this.channel.SetSegmentOffset(segment, location);
 				lower[index] = upper[index] = location;
 				slack[index] = 0.0;
 				// The bounds are propagated into a copy and only tightenings are applied, so a
 				// later segment can never have its bounds widened.
-				double[] newUpper = new double[this.channel.KW1r()];
-				for (int j = 0; j < this.channel.KW1r(); j++)
+				double[] newUpper = new double[this.channel.SegmentCount()];
+				for (int j = 0; j < this.channel.SegmentCount(); j++)
 				{
 					newUpper[j] = upper[j];
 				}
@@ -982,15 +982,15 @@ namespace W3
 						}
 					}
 				}
-				double[] newLower = new double[this.channel.KW1r()];
-				for (int l = 0; l < this.channel.KW1r(); l++)
+				double[] newLower = new double[this.channel.SegmentCount()];
+				for (int l = 0; l < this.channel.SegmentCount(); l++)
 				{
 					newLower[l] = lower[l];
 				}
-				if (index < this.channel.KW1r() - 1)
+				if (index < this.channel.SegmentCount() - 1)
 				{
 					this.PropagateLowerBounds(newLower, index + 1, placement);
-					for (int m = index + 1; m < this.channel.KW1r(); m++)
+					for (int m = index + 1; m < this.channel.SegmentCount(); m++)
 					{
 						if (newLower[m] > lower[m])
 						{
@@ -1008,10 +1008,10 @@ namespace W3
 
 		private void InitMinimumDistances()
 		{
-			this.minimumDistances = new double[this.channel.KW1r()];
-			for (int i = 0; i < this.channel.KW1r(); i++)
+			this.minimumDistances = new double[this.channel.SegmentCount()];
+			for (int i = 0; i < this.channel.SegmentCount(); i++)
 			{
-				this.minimumDistances[i] = this.channel.WW1G(i).GetWeight();
+				this.minimumDistances[i] = this.channel.GetSegment(i).GetWeight();
 			}
 		}
 
@@ -1022,8 +1022,8 @@ namespace W3
 
 		private double[] GetLowerBounds(SegmentLocationAssigner.PlacementResult placement)
 		{
-			double[] bounds = new double[this.channel.KW1r()];
-			for (int i = 0; i < this.channel.KW1r(); i++)
+			double[] bounds = new double[this.channel.SegmentCount()];
+			for (int i = 0; i < this.channel.SegmentCount(); i++)
 			{
 				bounds[i] = placement.Placements[i].Location;
 			}
@@ -1032,7 +1032,7 @@ namespace W3
 
 		private double[] GetUpperBounds(SegmentLocationAssigner.PlacementResult placement)
 		{
-			double[] bounds = new double[this.channel.KW1r()];
+			double[] bounds = new double[this.channel.SegmentCount()];
 			// Built backwards from the last segment, because each upper bound depends on the bound
 			// of the segment after it.
 			this.PropagateUpperBounds(bounds, bounds.Length - 1, placement);
@@ -1048,17 +1048,17 @@ namespace W3
 				{
 					// Fixed segments keep their full range maximum; the neighbour bounds do not
 					// constrain them.
-					bounds[i] = this.channel.WW1G(i).GetLocationRange().Maximum;
+					bounds[i] = this.channel.GetSegment(i).GetLocationRange().Maximum;
 				}
 				else
 				{
 					double bound = 1.7976931348623157E+308;
-					if (i < this.channel.KW1r() - 1)
+					if (i < this.channel.SegmentCount() - 1)
 					{
 						bound = bounds[i + 1];
 						bound = this.ApplySuccessorDistances(i, bound, bounds, placement);
 					}
-					bound = Math.Min(bound, this.channel.WW1G(i).GetLocationRange().Maximum);
+					bound = Math.Min(bound, this.channel.GetSegment(i).GetLocationRange().Maximum);
 					if (segmentPlacement.RespectsGrid())
 					{
 						// Snaps downward to the nearest grid line at or before the bound so the
@@ -1072,12 +1072,12 @@ namespace W3
 
 		private void PropagateLowerBounds(double[] bounds, int from, SegmentLocationAssigner.PlacementResult placement)
 		{
-			for (int i = from; i < this.channel.KW1r(); i++)
+			for (int i = from; i < this.channel.SegmentCount(); i++)
 			{
 				SegmentLocationAssigner.SegmentPlacement segmentPlacement = placement.Placements[i];
 				if (segmentPlacement.IsFixed())
 				{
-					bounds[i] = this.channel.WW1G(i).GetLocationRange().Minimum;
+					bounds[i] = this.channel.GetSegment(i).GetLocationRange().Minimum;
 				}
 				else
 				{
@@ -1087,7 +1087,7 @@ namespace W3
 						bound = bounds[i - 1];
 						bound = this.ApplyPredecessorDistances(i, bound, bounds, placement);
 					}
-					bound = Math.Max(bound, this.channel.WW1G(i).GetLocationRange().Minimum);
+					bound = Math.Max(bound, this.channel.GetSegment(i).GetLocationRange().Minimum);
 					if (segmentPlacement.RespectsGrid())
 					{
 						bound = this.routingGrid.qWFy(bound, new zaldaNia.Layout.Router.Interval(bound, double.MaxValue), this.vertical);
@@ -1144,10 +1144,10 @@ namespace W3
 		{
 			SegmentLocationAssigner.SlackComparer comparer = new SegmentLocationAssigner.SlackComparer();
 			comparer.Slack = slack;
-			RWAL<int, EdgeSegmentCell> queue = new RWAL<int, EdgeSegmentCell>(this.channel.KW1r(), IEnumerableExtensions.CreateComparer<int>(new Comparison<int>(comparer.Compare)));
-			for (int i = 0; i < this.channel.KW1r(); i++)
+			RWAL<int, EdgeSegmentCell> queue = new RWAL<int, EdgeSegmentCell>(this.channel.SegmentCount(), IEnumerableExtensions.CreateComparer<int>(new Comparison<int>(comparer.Compare)));
+			for (int i = 0; i < this.channel.SegmentCount(); i++)
 			{
-				entries[i] = queue.lWAE(i, this.channel.WW1G(i));
+				entries[i] = queue.lWAE(i, this.channel.GetSegment(i));
 			}
 			return queue;
 		}
@@ -1177,7 +1177,7 @@ namespace W3
 			double end = upper[index];
 			int endIndex = index;
 			int j = index + 1;
-			for (; j < this.channel.KW1r(); j++)
+			for (; j < this.channel.SegmentCount(); j++)
 			{
 				end = upper[j];
 				endIndex = j;
@@ -1186,8 +1186,8 @@ namespace W3
 					break;
 				}
 			}
-			bool openEnd = j == this.channel.KW1r();
-			int[] depths = new int[this.channel.KW1r()];
+			bool openEnd = j == this.channel.SegmentCount();
+			int[] depths = new int[this.channel.SegmentCount()];
 			for (int k = startIndex; k <= endIndex; k++)
 			{
 				// The depth is the longest chain of conflicts from the run start. Carrying the
@@ -1261,24 +1261,24 @@ namespace W3
 			return location;
 		}
 
-		public static void PushBorderSegments(EW1P channel, PathSearchConfiguration configuration)
+		public static void PushBorderSegments(Channel channel, PathSearchConfiguration configuration)
 		{
-			bool vertical = channel.hW19();
+			bool vertical = channel.IsVertical();
 			fWp4 grid = configuration.EdgeRouter.Grid;
-			int count = channel.KW1r();
+			int count = channel.SegmentCount();
 			// Segments of the first kind are handled from the back and pushed up toward the
 			// channel's far border. Each one stops its edge distance short of the placed segments
 			// after it whose extents touch it.
 			for (int i = count - 1; i >= 0; i--)
 			{
-				EdgeSegmentCell segment = channel.WW1G(i);
+				EdgeSegmentCell segment = channel.GetSegment(i);
 				if (segment.GetAuxiliaryInfo() == aW5H.WW5b)
 				{
 					double limit = segment.GetLocationRange().Maximum;
 					double distance = SegmentLocationAssigner.GetMinimumEdgeDistance(segment, configuration);
 					for (int j = i + 1; j < count; j++)
 					{
-						EdgeSegmentCell other = channel.WW1G(j);
+						EdgeSegmentCell other = channel.GetSegment(j);
 						double otherDistance = SegmentLocationAssigner.GetMinimumEdgeDistance(other, configuration);
 						double required = Math.Max(distance, otherDistance);
 						// Only segments whose extents overlap or touch (distance exactly 0) limit
@@ -1286,10 +1286,10 @@ namespace W3
 						// instead.
 						if (segment.GetMaxExtension().DistanceTo(other.GetMaxExtension()) == 0.0)
 						{
-							limit = Math.Min(limit, channel.cW1w(other) - required);
+							limit = Math.Min(limit, channel.GetSegmentOffset(other) - required);
 						}
 					}
-					double current = channel.cW1w(segment);
+					double current = channel.GetSegmentOffset(segment);
 					// Without a grid, or for a fixed segment, the segment moves straight to the
 					// limit. Otherwise it moves to the grid line nearest the limit within the
 					// range it moves through, or stays put if no grid line lies in that range.
@@ -1297,7 +1297,7 @@ namespace W3
 					// A segment only ever moves toward the border, never back.
 					if (location > current)
 					{
-						channel.IW1J(segment, location);
+						channel.SetSegmentOffset(segment, location);
 					}
 				}
 			}
@@ -1305,26 +1305,26 @@ namespace W3
 			// toward the channel's start.
 			for (int k = 0; k < count; k++)
 			{
-				EdgeSegmentCell segment = channel.WW1G(k);
+				EdgeSegmentCell segment = channel.GetSegment(k);
 				if (segment.GetAuxiliaryInfo() == aW5H.SW5K)
 				{
 					double limit = segment.GetLocationRange().Minimum;
 					double distance = SegmentLocationAssigner.GetMinimumEdgeDistance(segment, configuration);
 					for (int l = k - 1; l >= 0; l--)
 					{
-						EdgeSegmentCell other = channel.WW1G(l);
+						EdgeSegmentCell other = channel.GetSegment(l);
 						double otherDistance = SegmentLocationAssigner.GetMinimumEdgeDistance(other, configuration);
 						double required = Math.Max(distance, otherDistance);
 						if (segment.GetMaxExtension().DistanceTo(other.GetMaxExtension()) < required)
 						{
-							limit = Math.Max(limit, channel.cW1w(other) + required);
+							limit = Math.Max(limit, channel.GetSegmentOffset(other) + required);
 						}
 					}
-					double current = channel.cW1w(segment);
+					double current = channel.GetSegmentOffset(segment);
 					double location = (grid != null && !SegmentLocationAssigner.IsFixed(segment)) ? (grid.QWpz(new zaldaNia.Layout.Router.Interval(current, limit), vertical) ? grid.qWFy(limit, new zaldaNia.Layout.Router.Interval(current, limit), vertical) : current) : limit;
 					if (location < current)
 					{
-						channel.IW1J(segment, location);
+						channel.SetSegmentOffset(segment, location);
 					}
 				}
 			}

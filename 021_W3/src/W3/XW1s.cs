@@ -12,13 +12,13 @@ namespace W3
     /// </summary>
     internal class XW1s
     {
-        private readonly Myk<EdgeSegmentCell, EW1P> channelToSlotMap;
+        private readonly Myk<EdgeSegmentCell, Channel> channelToSlotMap;
 
         private LayoutAbortController iterationAbortChecker;
 
         public XW1s()
         {
-            channelToSlotMap = new Myk<EdgeSegmentCell, EW1P>();
+            channelToSlotMap = new Myk<EdgeSegmentCell, Channel>();
         }
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace W3
             {
                 return;
             }
-            YList<EW1P> slots = null;
+            YList<Channel> slots = null;
             var resetEdgeBends = false;
             iterationAbortChecker = graph.Context.LayoutAbortController;
             // At most two passes: the second runs only when the first split segments, so the bends
@@ -136,11 +136,11 @@ namespace W3
         /// Resets the per-segment slot reference of every segment in every slot so no segment keeps
         /// pointing at a slot of an earlier pass.
         /// </summary>
-        private void ClearReferences(YList<EW1P> slots)
+        private void ClearReferences(YList<Channel> slots)
         {
-            for (ListCell<EW1P> es = slots.FirstCell; es != null; es = es.Next)
+            for (ListCell<Channel> es = slots.FirstCell; es != null; es = es.Next)
             {
-                W3e<EdgeSegmentCell> segments = es.Info.WW1o();
+                W3e<EdgeSegmentCell> segments = es.Info.GetSegments();
                 for (var s = 0; s < segments.S3H(); s++)
                 {
                     EdgeSegmentCell edgeRouterSegment = segments.G39(s);
@@ -153,12 +153,12 @@ namespace W3
         /// Splits overlapping neighbouring segments in all slots.
         /// </summary>
         /// <returns><c>true</c> if at least one segment was split.</returns>
-        private bool ResolveOverlappingSegments(YList<EW1P> slots, SWtm channels)
+        private bool ResolveOverlappingSegments(YList<Channel> slots, SWtm channels)
         {
             var changed = false;
-            for (ListCell<EW1P> cell = slots.FirstCell; cell != null; cell = cell.Next)
+            for (ListCell<Channel> cell = slots.FirstCell; cell != null; cell = cell.Next)
             {
-                EW1P slot = cell.Info;
+                Channel slot = cell.Info;
                 changed |= ResolveOverlappingSegments(slot, channels);
             }
             return changed;
@@ -192,10 +192,10 @@ namespace W3
         }
 
         /// Splits neighbouring segments of one slot that lie on the same coordinate and overlap.
-        private bool ResolveOverlappingSegments(EW1P slot, SWtm channels)
+        private bool ResolveOverlappingSegments(Channel slot, SWtm channels)
         {
             var changed = false;
-            W3e<EdgeSegmentCell> segments = slot.WW1o();
+            W3e<EdgeSegmentCell> segments = slot.GetSegments();
             EdgeSegmentCell previous = null;
             for (var s = 0; s < segments.S3H(); s++)
             {
@@ -309,10 +309,10 @@ namespace W3
         }
 
         /// Checks whether both segments are placed on (nearly) the same coordinate in the slot.
-        private static bool HaveSameCoordinate(EdgeSegmentCell one, EdgeSegmentCell two, EW1P slot)
+        private static bool HaveSameCoordinate(EdgeSegmentCell one, EdgeSegmentCell two, Channel slot)
         {
             // Coordinates closer than one unit count as the same position in the slot.
-            return System.Math.Abs(slot.cW1w(one) - slot.cW1w(two)) < 1;
+            return System.Math.Abs(slot.GetSegmentOffset(one) - slot.GetSegmentOffset(two)) < 1;
         }
 
         /// Checks whether the segments do not belong to the same group.
@@ -527,7 +527,7 @@ namespace W3
                 {
                     previous = previous.GetAdjustmentInfo().KWFa();
                 }
-                EW1P previousSlot = channelToSlotMap[previous];
+                Channel previousSlot = channelToSlotMap[previous];
                 // A neighbour without a slot gives no extent, and the caller then skips the pair.
                 if (previousSlot == null)
                 {
@@ -535,7 +535,7 @@ namespace W3
                 }
                 // Occupied slots keep the segment's own stored coordinate; others use the offset
                 // the slot assigned.
-                start = previousSlot.nW1D() ? previous.GetLocation() : previousSlot.cW1w(previous);
+                start = previousSlot.IsVisited() ? previous.GetLocation() : previousSlot.GetSegmentOffset(previous);
             }
             if (index == edgeRouterEdge.gW85() - 1)
             {
@@ -559,12 +559,12 @@ namespace W3
                 {
                     next = next.GetAdjustmentInfo().KWFa();
                 }
-                EW1P nextSlot = channelToSlotMap[next];
+                Channel nextSlot = channelToSlotMap[next];
                 if (nextSlot == null)
                 {
                     return null;
                 }
-                end = nextSlot.nW1D() ? next.GetLocation() : nextSlot.cW1w(next);
+                end = nextSlot.IsVisited() ? next.GetLocation() : nextSlot.GetSegmentOffset(next);
             }
             return new zaldaNia.Layout.Router.Interval(start, end);
         }
@@ -596,7 +596,7 @@ namespace W3
         /// <summary>
         /// Creates the comparator that orders the segments of a slot.
         /// </summary>
-        protected Comparison<EdgeSegmentCell> CreateSegmentComparator(YList<EW1P> slots, SWtm channels, PathSearchConfiguration config)
+        protected Comparison<EdgeSegmentCell> CreateSegmentComparator(YList<Channel> slots, SWtm channels, PathSearchConfiguration config)
         {
             return new qWIc(slots, channels, config).Compare;
         }
@@ -608,9 +608,9 @@ namespace W3
             return one.GetMaxExtension().Intersects(two.GetMaxExtension(), 0) && one.GetLocationRange().DistanceTo(two.GetLocationRange()) < System.Math.Max(one.GetWeight(), two.GetWeight());
         }
 
-        private static bool IsCloseToSlot(EW1P slot, EdgeSegmentCell es)
+        private static bool IsCloseToSlot(Channel slot, EdgeSegmentCell es)
         {
-            W3e<EdgeSegmentCell> edgeRouterSegments = slot.WW1o();
+            W3e<EdgeSegmentCell> edgeRouterSegments = slot.GetSegments();
             for (var i = 0; i < edgeRouterSegments.S3H(); i++)
             {
                 EdgeSegmentCell segment = edgeRouterSegments.G39(i);
@@ -625,39 +625,39 @@ namespace W3
         /// <summary>
         /// Groups all segments of the one channel into bundles/slots.
         /// </summary>
-        private YList<EW1P> CreateSlot(IList<EdgeSegmentCell> rawChannel)
+        private YList<Channel> CreateSlot(IList<EdgeSegmentCell> rawChannel)
         {
             // Sorting by range start lets the sweep below retire slots that end before the current
             // segment begins.
             cgB.P7W<EdgeSegmentCell>(rawChannel, SegmentRangeComparator);
             // slots that cannot overlap with any further segment
-            YList<EW1P> preSlots = new YList<EW1P>();
+            YList<Channel> preSlots = new YList<Channel>();
             // those are the bundles
-            YList<EW1P> processedSlots = new YList<EW1P>();
+            YList<Channel> processedSlots = new YList<Channel>();
             // e is the curent segment to approach the slot for
             foreach (EdgeSegmentCell e in rawChannel)
             {
                 zaldaNia.Layout.Router.Interval segmentRange = e.GetLocationRange();
                 zaldaNia.Layout.Router.Interval coordinateRange = e.GetMaxExtension();
                 // slot, matchedSlot, sci are pointer to bundles/slots
-                EW1P slot = null;
-                ListCell<EW1P> matchedSlot = null;
-                ListCell<EW1P> sci = processedSlots.FirstCell;
+                Channel slot = null;
+                ListCell<Channel> matchedSlot = null;
+                ListCell<Channel> sci = processedSlots.FirstCell;
                 while (sci != null)
                 {
-                    EW1P cmp = sci.Info;
-                    double edgeminXMaxSO = System.Math.Max(cmp.WW1f, e.GetWeight());
+                    Channel cmp = sci.Info;
+                    double edgeminXMaxSO = System.Math.Max(cmp.maxSegmentWeight, e.GetWeight());
                     // Slots are kept ordered by coordinate range minimum, so every later slot also
                     // starts behind this segment's range.
-                    if (cmp.kW1H().Minimum > coordinateRange.Maximum)
+                    if (cmp.GetLengthInterval().Minimum > coordinateRange.Maximum)
                     {
                         // there all Slots in partitionSlots *after* s cannot ever overlap with e because segments of them end even later
                         break;
                     }
                     // this slot cannot ever overlap with any further segment known so far
-                    if (cmp.oW1v().Maximum + edgeminXMaxSO < segmentRange.Minimum)
+                    if (cmp.GetWidthInterval().Maximum + edgeminXMaxSO < segmentRange.Minimum)
                     {
-                        ListCell<EW1P> cmp2 = sci;
+                        ListCell<Channel> cmp2 = sci;
                         // sci is the cursor and stays there
                         sci = sci.Next;
                         preSlots.Add(processedSlots.RemoveCell(cmp2));
@@ -665,7 +665,7 @@ namespace W3
                     //bundle check
                     // is this a bundle if e is added to it?
                     // the end coordinates of segment e and and some segment of cmp->slot overlap
-                    else if (cmp.kW1H().Intersects(coordinateRange, 0) && IsCloseToSlot(cmp, e))
+                    else if (cmp.GetLengthInterval().Intersects(coordinateRange, 0) && IsCloseToSlot(cmp, e))
                     {
                         // A segment matching several slots merges them all into one new slot
                         // placed at the first match's position.
@@ -677,19 +677,19 @@ namespace W3
                         else
                         {
                             // we have to get scj as well scj gets removed
-                            ListCell<EW1P> scj = sci.Next;
-                            EW1P del;
+                            ListCell<Channel> scj = sci.Next;
+                            Channel del;
                             // if this is the second match, instantiate the slot that collects all matching slots
                             if (slot == null)
                             {
-                                slot = new EW1P(e);
+                                slot = new Channel(e);
                                 // also, this new s gets placed at location of first matching bundle!
-                                EW1P temp = matchedSlot.Info;
+                                Channel temp = matchedSlot.Info;
                                 matchedSlot.Info = slot;
-                                slot.vW1T(temp);
+                                slot.Merge(temp);
                             }
                             del = processedSlots.RemoveCell(sci);
-                            slot.vW1T(del);
+                            slot.Merge(del);
                             // scj was read before removal because the removed cell's successor
                             // link is no longer usable.
                             sci = scj;
@@ -706,7 +706,7 @@ namespace W3
                 if (matchedSlot == null)
                 {
                     // need a new bundle and cannot merge
-                    EW1P newSlot = new EW1P(e);
+                    Channel newSlot = new Channel(e);
                     // sci is the cursor of the current bundle
                     if (sci == null)
                     {
@@ -720,17 +720,17 @@ namespace W3
                 else if (slot == null)
                 {
                     // adding to existing bundle
-                    matchedSlot.Info.gW1O(e);
+                    matchedSlot.Info.AddSegment(e);
                 }
             }
 
             // Retired and remaining slots are joined; the map and occupied flag are then set for
             // all of them.
             preSlots.Splice(processedSlots);
-            foreach (EW1P s in preSlots)
+            foreach (Channel s in preSlots)
             {
                 var occupied = true;
-                W3e<EdgeSegmentCell> segments = s.WW1o();
+                W3e<EdgeSegmentCell> segments = s.GetSegments();
                 for (var i = 0; i < segments.S3H(); ++i)
                 {
                     EdgeSegmentCell segment = segments.G39(i);
@@ -742,7 +742,7 @@ namespace W3
                         occupied = false;
                     }
                 }
-                s.bW1j(occupied);
+                s.SetVisited(occupied);
             }
             return preSlots;
         }
@@ -752,7 +752,7 @@ namespace W3
         /// </summary>
         /// <param name="channels">The channels structure.</param>
         /// <returns>The horizontal slots followed by the vertical slots.</returns>
-        private YList<EW1P> CreateSlots(SWtm channels)
+        private YList<Channel> CreateSlots(SWtm channels)
         {
             List<EdgeSegmentCell> horizontalSorting = new List<EdgeSegmentCell>();
             List<EdgeSegmentCell> verticalSorting = new List<EdgeSegmentCell>();
@@ -776,8 +776,8 @@ namespace W3
                 }
             }
 
-            YList<EW1P> resultH = CreateSlot(horizontalSorting);
-            YList<EW1P> resultV = CreateSlot(verticalSorting);
+            YList<Channel> resultH = CreateSlot(horizontalSorting);
+            YList<Channel> resultV = CreateSlot(verticalSorting);
             // Horizontal slots come first, vertical slots follow in the same list.
             resultH.Splice(resultV);
             return resultH;
@@ -786,7 +786,7 @@ namespace W3
         /// <summary>
         /// Computes the segment bends of all slots that are not occupied.
         /// </summary>
-        private void ComputeSegmentBends(YList<EW1P> slots, SWtm channels)
+        private void ComputeSegmentBends(YList<Channel> slots, SWtm channels)
         {
             Comparison<EdgeSegmentCell> comparator = null;
             // The comparator is built only with time left; otherwise every slot goes to the
@@ -796,15 +796,15 @@ namespace W3
                 comparator = CreateSegmentComparator(slots, channels, Configuration);
             }
             vWiJ fallback = null;
-            for (ListCell<EW1P> cell = slots.FirstCell; cell != null; cell = cell.Next)
+            for (ListCell<Channel> cell = slots.FirstCell; cell != null; cell = cell.Next)
             {
-                EW1P slot = cell.Info;
-                if (!slot.nW1D())
+                Channel slot = cell.Info;
+                if (!slot.IsVisited())
                 {
                     // Under one second remaining, slots of more than 30 segments use the fallback
                     // too, avoiding the full sort on large slots.
                     if (iterationAbortChecker.Check() || Configuration.RemainingTime == TimeSpan.Zero
-                        || Configuration.RemainingTime.TotalMilliseconds < 1000 && slot.KW1r() > 30)
+                        || Configuration.RemainingTime.TotalMilliseconds < 1000 && slot.SegmentCount() > 30)
                     {
                         if (fallback == null)
                         {
@@ -821,9 +821,9 @@ namespace W3
         }
 
         /// Performs the bend computation.
-        private void ComputeSegmentBends(EW1P slot, Comparison<EdgeSegmentCell> comparator1)
+        private void ComputeSegmentBends(Channel slot, Comparison<EdgeSegmentCell> comparator1)
         {
-            var segments = slot.WW1o();
+            var segments = slot.GetSegments();
             SortSegments(segments, comparator1);
             MakePrimarySegments(slot);
             // Post-processing and normalisation need more than 100 ms left; index propagation
@@ -890,9 +890,9 @@ namespace W3
         /// <summary>
         /// Redistributes and propagates the bends of all slots.
         /// </summary>
-        private void ApplySlotBends(YList<EW1P> slots)
+        private void ApplySlotBends(YList<Channel> slots)
         {
-            foreach (EW1P slot in slots)
+            foreach (Channel slot in slots)
             {
                 RedistributeBends(slot);
                 PropagateBends(slot);
@@ -902,9 +902,9 @@ namespace W3
         /// <summary>
         /// Merges groups and overlapping fixed segments of the slot into single primary segments.
         /// </summary>
-        private void MakePrimarySegments(EW1P slot)
+        private void MakePrimarySegments(Channel slot)
         {
-            W3e<EdgeSegmentCell> segments = slot.WW1o();
+            W3e<EdgeSegmentCell> segments = slot.GetSegments();
             List<aWFJ> groups = new List<aWFJ>();
             Myk<aWFJ, aWFJ> groupMap = new Myk<aWFJ, aWFJ>();
             EdgeSegmentCell lastFixed = null;
@@ -964,7 +964,7 @@ namespace W3
                 {
                     segments.z3r(member);
                 }
-                slot.NW1i(group);
+                slot.AddEntry(group);
             }
         }
 
@@ -1073,7 +1073,7 @@ namespace W3
         /// <summary>
         /// Post-processes the segment positions of the slot.
         /// </summary>
-        protected void PostProcessChannel(EW1P slot)
+        protected void PostProcessChannel(Channel slot)
         {
             new eW05(slot, Configuration).LW0y();
         }
@@ -1081,7 +1081,7 @@ namespace W3
         /// <summary>
         /// Propagates the computed indices of the slot's segments.
         /// </summary>
-        protected void PropagateIndices(EW1P slot)
+        protected void PropagateIndices(Channel slot)
         {
             new eW05(slot, Configuration).zW0l();
         }
@@ -1089,7 +1089,7 @@ namespace W3
         /// <summary>
         /// Normalizes the segment positions of the slot.
         /// </summary>
-        protected void NormalizeChannel(EW1P slot)
+        protected void NormalizeChannel(Channel slot)
         {
             eW05.vW0Q(slot, Configuration);
         }
@@ -1098,16 +1098,16 @@ namespace W3
         /// Redistributes the bends by applying the slot's offset to the bends.
         /// </summary>
         /// <param name="slot">The slot.</param>
-        private void RedistributeBends(EW1P slot)
+        private void RedistributeBends(Channel slot)
         {
-            W3e<EdgeSegmentCell> segments = slot.WW1o();
+            W3e<EdgeSegmentCell> segments = slot.GetSegments();
             for (var s = 0; s < segments.S3H(); s++)
             {
                 EdgeSegmentCell segment = segments.G39(s);
                 // Fixed segments keep their coordinate; only the others take the slot's offset.
                 if (!segment.IsFixed())
                 {
-                    double coordinate = slot.cW1w(segment);
+                    double coordinate = slot.GetSegmentOffset(segment);
                     segment.SetLocation(coordinate);
                 }
             }
@@ -1117,12 +1117,12 @@ namespace W3
         /// Propagates the bend coordinates of each group lead to the group's members.
         /// </summary>
         /// <param name="slot">The slot.</param>
-        private void PropagateBends(EW1P slot)
+        private void PropagateBends(Channel slot)
         {
-            W3e<EdgeSegmentCell> segments = slot.WW1o();
-            for (int j = 0, groupCount = slot.eW1Q(); j < groupCount; j++)
+            W3e<EdgeSegmentCell> segments = slot.GetSegments();
+            for (int j = 0, groupCount = slot.EntryCount(); j < groupCount; j++)
             {
-                aWFJ edgeRouterSegmentGroup = slot.NW1S(j);
+                aWFJ edgeRouterSegmentGroup = slot.GetEntry(j);
                 EdgeSegmentCell lead = edgeRouterSegmentGroup.KWFa();
                 var index = segments.p3G(lead);
                 if (index > -1)

@@ -968,7 +968,7 @@ namespace W3
 			bool turnsBack = KPz.MO2(sourceDirection) == direction;
 			bool continuesOverlapping = sourceDirection == direction && enterInterval.Intersects(enterInterval2, 0.0);
 			bool continuesShifted = sourceDirection == direction && !enterInterval.Intersects(enterInterval2, 0.0);
-			PartitionCell.y5UC side = PartitionCell.ToSide(KPz.lOd(sourceDirection));
+			PartitionCell.CellSide side = PartitionCell.ToSide(KPz.lOd(sourceDirection));
 			zaldaNia.Layout.Router.Interval range = current.Cell.GetSideInterval(side).Range;
 			zaldaNia.Layout.Router.Interval range2 = enterInterval.Range;
 			zaldaNia.Layout.Router.Interval cornerInterval = changesOrientation ? zaldaNia.Layout.Router.Interval.CalculateUnion(enterInterval2.Range, enterInterval.Location) : range;

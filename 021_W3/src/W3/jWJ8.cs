@@ -378,7 +378,7 @@ namespace W3 {
 
         private OrthogonalInterval GetExitBufferInterval(PartitionCell cell, Boolean vertical)
         {
-            PartitionCell.y5UC exitOrientation = vertical ? PartitionCell.y5UC.cWbd : PartitionCell.y5UC.IWbj;
+            PartitionCell.CellSide exitOrientation = vertical ? PartitionCell.CellSide.cWbd : PartitionCell.CellSide.IWbj;
             return cell.GetSideInterval(exitOrientation);
         }
 

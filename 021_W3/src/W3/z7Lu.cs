@@ -37,7 +37,7 @@ namespace W3
         // Our parent filter
         private readonly hOh parentFilter;
 
-        private readonly S7Yt raggedLineCalculator;
+        private readonly GridPortSupport raggedLineCalculator;
 
         // During the label placement algorithm we have to keep track of arrow labels along
         // node by node basis since their position must be adjusted before the regular bbox-calculator
@@ -62,7 +62,7 @@ namespace W3
 
         private Myk<EQJ, Edge> labelToEdge;
 
-        internal z7Lu(LayoutGraph graph, hOh filter, S7Yt raggedLineCalculator, k7O2 eventHandler, i7fV centerLabelStorage, double labelGap, double edgeGap, bool centerPlacementDeterminesBendPositions)
+        internal z7Lu(LayoutGraph graph, hOh filter, GridPortSupport raggedLineCalculator, k7O2 eventHandler, i7fV centerLabelStorage, double labelGap, double edgeGap, bool centerPlacementDeterminesBendPositions)
         {
             this.parentFilter = filter;
             this.raggedLineCalculator = raggedLineCalculator;
@@ -2268,7 +2268,7 @@ namespace W3
                     var isProxySource = sctx.Type == HierarchicalLayoutNodeType.SameLayerSideProxy
                         ? e.Source == sctx.AssociatedNode
                         : e.Source == source;
-                    var sls = this.raggedLineCalculator.i7Yh(this.GetOctilinearOffset(context, e));
+                    var sls = this.raggedLineCalculator.GetSmallestMultipleGreaterOrEqual(this.GetOctilinearOffset(context, e));
                     if (isProxySource)
                     {
                         var dims = this.B7mA(graph, e, t7QL.q7Qm, new double[2], true, true, context);

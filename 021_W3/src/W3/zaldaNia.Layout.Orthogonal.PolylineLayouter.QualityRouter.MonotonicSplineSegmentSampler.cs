@@ -47,13 +47,13 @@ namespace W3
 			currentOrder = segments;
 		}
 
-		private List<aWFJ> CollectMergedSegments(EW1P context)
+		private List<aWFJ> CollectMergedSegments(Channel context)
 		{
 			HashSet<aWFJ> seen = new HashSet<aWFJ>();
 			List<aWFJ> result = new List<aWFJ>();
-			for (int i = 0; i < context.KW1r(); i++)
+			for (int i = 0; i < context.SegmentCount(); i++)
 			{
-				aWFJ merged = context.WW1G(i).GetAdjustmentInfo();
+				aWFJ merged = context.GetSegment(i).GetAdjustmentInfo();
 				if (merged != null && seen.Add(merged))
 				{
 					result.Add(merged);
@@ -62,9 +62,9 @@ namespace W3
 			return result;
 		}
 
-		private void ReplaceByRepresentatives(EW1P context, List<aWFJ> mergedSegments)
+		private void ReplaceByRepresentatives(Channel context, List<aWFJ> mergedSegments)
 		{
-			W3e<EdgeSegmentCell> map = context.WW1o();
+			W3e<EdgeSegmentCell> map = context.GetSegments();
 			for (int i = 0; i < mergedSegments.Count; i++)
 			{
 				aWFJ merged = mergedSegments[i];
@@ -86,17 +86,17 @@ namespace W3
 				}
 				// The merged segment is recorded so RestoreOriginalSegments can swap the
 				// representative back for its parts after locking.
-				context.NW1i(merged);
+				context.AddEntry(merged);
 			}
 		}
 
 
-		private void RestoreOriginalSegments(EW1P context)
+		private void RestoreOriginalSegments(Channel context)
 		{
-			W3e<EdgeSegmentCell> map = context.WW1o();
-			for (int i = 0, count = context.eW1Q(); i < count; ++i)
+			W3e<EdgeSegmentCell> map = context.GetSegments();
+			for (int i = 0, count = context.EntryCount(); i < count; ++i)
 			{
-				aWFJ merged = context.NW1S(i);
+				aWFJ merged = context.GetEntry(i);
 				EdgeSegmentCell representative = merged.KWFa();
 				int index = map.p3G(representative);
 				if (index > -1)
@@ -107,7 +107,7 @@ namespace W3
 						if (!part.IsFixed())
 						{
 							//path only for the non ignored segments
-							context.IW1J(part, context.cW1w(representative));
+							context.SetSegmentOffset(part, context.GetSegmentOffset(representative));
 						}
 						map.v3w(index++, part);
 					}
@@ -115,22 +115,22 @@ namespace W3
 			}
 		}
 
-		internal void Apply(EW1P context)
+		internal void Apply(Channel context)
 		{
 			List<aWFJ> mergedSegments = CollectMergedSegments(context);
 			ReplaceByRepresentatives(context, mergedSegments);
 			comparer.tWIR(context);
 			comparer.IWIr = false;
 			//Sorts the segments by their minimal vertical or horizontal position
-			context.WW1o().C3T(comparer.Compare);
+			context.GetSegments().C3T(comparer.Compare);
 
 			//groups segments with overlapping ranges
 			YList<YList<EdgeSegmentCell>> groups = new YList<YList<EdgeSegmentCell>>();
 			YList<EdgeSegmentCell> group = new YList<EdgeSegmentCell>();
 			zaldaNia.Layout.Router.Interval intervalOld = null;
-			for (int i = 0; i < context.KW1r(); i++)
+			for (int i = 0; i < context.SegmentCount(); i++)
 			{
-				EdgeSegmentCell segment = context.WW1G(i);
+				EdgeSegmentCell segment = context.GetSegment(i);
 				zaldaNia.Layout.Router.Interval intervalNew = segment.GetLocationRange();
 				if (intervalOld == null)
 				{
@@ -171,7 +171,7 @@ namespace W3
 
 		//The constraints of the segments may be identical which leads to equally distributed segments which are locked
 		//one by one from lowest to highest.
-		private void LockGroup(EW1P context, YList<EdgeSegmentCell> segList)
+		private void LockGroup(Channel context, YList<EdgeSegmentCell> segList)
 		{
 			if (segList.Count == 1)
 			{
@@ -258,7 +258,7 @@ namespace W3
 				EdgeSegmentCell curr = currentOrder[i];
 				if (curr.IsFixed())
 				{
-					context.IW1J(curr, curr.GetLocation());
+					context.SetSegmentOffset(curr, curr.GetLocation());
 				}
 				else
 				{
@@ -273,7 +273,7 @@ namespace W3
 							m = grid.tWFN(m, curr.GetLocationRange(), curr.IsVertical(), lanes);
 						}
 					}
-					context.IW1J(curr, m);
+					context.SetSegmentOffset(curr, m);
 				}
 			}
 			// This resets the order so the next group starts from the unsorted segments.
@@ -281,12 +281,12 @@ namespace W3
 		}
 
 		//Locks a single segment at the middle of its constraint. Ignored segments are locked at their desired position.
-		private void LockSingle(EW1P context, YList<EdgeSegmentCell> segList)
+		private void LockSingle(Channel context, YList<EdgeSegmentCell> segList)
 		{
 			EdgeSegmentCell seg = segList.First;
 			if (seg.IsFixed())
 			{
-				context.IW1J(seg, seg.GetLocation());
+				context.SetSegmentOffset(seg, seg.GetLocation());
 				return;
 			}
 
@@ -301,7 +301,7 @@ namespace W3
 					position = grid.tWFN(position, range, seg.IsVertical(), lanes);
 				}
 			}
-			context.IW1J(seg, position);
+			context.SetSegmentOffset(seg, position);
 		}
 
 		/**

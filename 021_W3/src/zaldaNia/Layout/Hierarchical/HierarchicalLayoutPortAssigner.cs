@@ -15,7 +15,7 @@ namespace zaldaNia.Layout.Hierarchical
 	{
 		private H7ao selfLoopHandler;
 
-		private S7Yt layoutSettings;
+		private GridPortSupport layoutSettings;
 
 		internal LayoutOrientation orientation;
 
@@ -46,7 +46,7 @@ namespace zaldaNia.Layout.Hierarchical
 			selfLoopHandler = handler;
 		}
 
-		internal void SetLayoutSettings(S7Yt settings)
+		internal void SetLayoutSettings(GridPortSupport settings)
 		{
 			layoutSettings = settings;
 		}
@@ -750,7 +750,7 @@ namespace zaldaNia.Layout.Hierarchical
 				snp.P7ts(selfLoopPorts);
 			}
 			O7Ob distributor;
-			if (!layoutSettings.a7Y0())
+			if (!layoutSettings.IsActive())
 			{
 				distributor = new a7Ze(layoutContext, selfLoopHandler);
 			}

@@ -2006,11 +2006,11 @@ namespace zaldaNia.Layout.Router
             }
         }
 
-        private OrthogonalInterval CreateInterval(PartitionCell.y5UC side, NodeLayout layout)
+        private OrthogonalInterval CreateInterval(PartitionCell.CellSide side, NodeLayout layout)
         {
             // These two side values produce intervals that run along Y at the node's left or right
             // X coordinate. The other two run along X.
-            var vertical = side == PartitionCell.y5UC.I5nd || side == PartitionCell.y5UC.Y5nW;
+            var vertical = side == PartitionCell.CellSide.Left || side == PartitionCell.CellSide.Right;
 
             var minimum = vertical ? layout.Y : layout.X;
             var maximum = vertical ? layout.Y + layout.Height : layout.X + layout.Width;
@@ -2018,17 +2018,17 @@ namespace zaldaNia.Layout.Router
             return CreateInterval(side, layout, minimum, maximum);
         }
 
-        private OrthogonalInterval CreateInterval(PartitionCell.y5UC side, NodeLayout layout, double minimum, double maximum)
+        private OrthogonalInterval CreateInterval(PartitionCell.CellSide side, NodeLayout layout, double minimum, double maximum)
         {
-            var vertical = side == PartitionCell.y5UC.I5nd || side == PartitionCell.y5UC.Y5nW;
+            var vertical = side == PartitionCell.CellSide.Left || side == PartitionCell.CellSide.Right;
             double location;
-            if (side == PartitionCell.y5UC.I5nd) {
+            if (side == PartitionCell.CellSide.Left) {
                 location = layout.X;
             }
-            else if (side == PartitionCell.y5UC.Y5nW) {
+            else if (side == PartitionCell.CellSide.Right) {
                 location = layout.X + layout.Width;
             }
-            else if (side == PartitionCell.y5UC.FGQ) {
+            else if (side == PartitionCell.CellSide.Top) {
                 location = layout.Y;
             }
             else {

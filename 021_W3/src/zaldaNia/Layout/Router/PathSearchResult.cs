@@ -76,7 +76,7 @@ namespace zaldaNia.Layout.Router
 					}
 					else
 					{
-						PartitionCell.y5UC location = PartitionCell.ToSide (direction) ;
+						PartitionCell.CellSide location = PartitionCell.ToSide (direction) ;
 						OrthogonalInterval enterInterval = nextCellInfo.VW1e ().GetSideInterval (location) ;
 						cellEntrance2.EnterInterval = new OrthogonalInterval (nextCellInfo.GetLocationRange () , enterInterval.Location, enterInterval.Vertical) ;
 						cellEntrance2.UWYC (cellEntrance.uWYB () || cellEntrance.EnterDirection != direction) ;
@@ -322,8 +322,8 @@ namespace zaldaNia.Layout.Router
 				flag3 = cell.MaxY <= targetCell.MinY + 1E-06;
 			}
 			direction = (flag ? enterDirection.Value : (flag2 ? KPz.lOd (enterDirection.Value) : (flag3 ? KPz.BOW (enterDirection.Value) : KPz.MO2 (enterDirection.Value)))) ;
-			PartitionCell.y5UC location = PartitionCell.ToSideOfMappedDirection (direction) ;
-			PartitionCell.y5UC location2 = PartitionCell.ToSide (direction) ;
+			PartitionCell.CellSide location = PartitionCell.ToSideOfMappedDirection (direction) ;
+			PartitionCell.CellSide location2 = PartitionCell.ToSide (direction) ;
 			OrthogonalInterval orthogonalInterval = cell.GetSideInterval (location) ;
 			OrthogonalInterval orthogonalInterval2 = targetCell.GetSideInterval (location2) ;
 			// When exit and entry lie on the same axis, the exit range is narrowed to the range
