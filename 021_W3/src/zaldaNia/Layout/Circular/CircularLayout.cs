@@ -980,9 +980,9 @@ namespace zaldaNia.Layout.Circular
             {
                 // Takes a perpendicular when the direction has an x part. A purely vertical
                 // direction is rotated by -90° instead, so the text does not end up upright.
-                if(orthogonalCenter.X != 0)
+                if(orthogonalCenter.GetX() != 0)
                 {
-                    labelUpVector = Vector2D.GetOrthogonal(orthogonalCenter);
+                    labelUpVector = Vector2D.Perpendicular(orthogonalCenter);
                 }
                 else
                 {
@@ -997,7 +997,7 @@ namespace zaldaNia.Layout.Circular
             foreach(var label in node.Labels)
             {
                 OrientedRectangle labelBox = new OrientedRectangle(label.Layout);
-                GeometryUtil.SetUpVector(labelBox, labelUpVector.X, labelUpVector.Y);
+                GeometryUtil.SetUpVector(labelBox, labelUpVector.GetX(), labelUpVector.GetY());
 
                 if(!centered)
                 {
@@ -1121,9 +1121,9 @@ namespace zaldaNia.Layout.Circular
             PointD positionNode2 = circleOrdering.Current.Layout.Center;
             circleOrdering.Next();
             PointD positionNode3 = circleOrdering.Current.Layout.Center;
-            Vector2D perpendicularBisector1 = Vector2D.GetOrthogonal(new Vector2D(positionNode1, positionNode2));
+            Vector2D perpendicularBisector1 = Vector2D.Perpendicular(new Vector2D(positionNode1, positionNode2));
             PointD midpointBisector2 = PointD.MidPoint(positionNode2, positionNode3);
-            Vector2D perpendicularBisector2 = Vector2D.GetOrthogonal(new Vector2D(positionNode2, positionNode3));
+            Vector2D perpendicularBisector2 = Vector2D.Perpendicular(new Vector2D(positionNode2, positionNode3));
             // The circumcenter of the first three nodes is where the perpendicular bisectors of
             // 1–2 and 2–3 meet.
             return GeometryUtil.IntersectLines(PointD.MidPoint(positionNode1, positionNode2), perpendicularBisector1, midpointBisector2, perpendicularBisector2);
@@ -2571,7 +2571,7 @@ namespace zaldaNia.Layout.Circular
                     CubicCurve curve = negativeSide
                         ? CreateCurve(fromCenter, toCenter, fromRadius, toRadius, gap, direction, normal, secondSideCount, maxNodeSize)
                         : CreateCurve(fromCenter, toCenter, fromRadius, toRadius, gap, direction, oppositeNormal, firstSideCount, maxNodeSize);
-                    PointD exitPoint = fromCenter.MoveBy(direction.X * (fromRadius + gap * 0.3), direction.Y * (fromRadius + gap * 0.3));
+                    PointD exitPoint = fromCenter.MoveBy(direction.GetX() * (fromRadius + gap * 0.3), direction.GetY() * (fromRadius + gap * 0.3));
                     PointD curvePoint = curve.GetPoint(straightness);
                     Vector2D outward = new Vector2D(toPort, toCenter);
                     outward.Normalize();
@@ -2696,7 +2696,7 @@ namespace zaldaNia.Layout.Circular
         /// </summary>
         private double GetRelativeAngle(PointD center, Vector2D direction, PointD point)
         {
-            double angle = Math.Atan2(point.Y - center.Y, point.X - center.X) - Math.Atan2(direction.Y, direction.X);
+            double angle = Math.Atan2(point.Y - center.Y, point.X - center.X) - Math.Atan2(direction.GetY(), direction.GetX());
             if(angle < -Math.PI)
             {
                 angle += 2 * Math.PI;
@@ -2711,12 +2711,12 @@ namespace zaldaNia.Layout.Circular
         private CubicCurve CreateCurve(PointD fromCenter, PointD toCenter, double fromRadius, double toRadius, double gap,
             Vector2D direction, Vector2D normal, int edgeCount, double maxNodeSize)
         {
-            PointD start = fromCenter.MoveBy(direction.X * (fromRadius + gap * 0.5), direction.Y * (fromRadius + gap * 0.5));
-            PointD control1 = fromCenter.MoveBy(direction.X * (fromRadius + gap * 0.7), direction.Y * (fromRadius + gap * 0.7));
+            PointD start = fromCenter.MoveBy(direction.GetX() * (fromRadius + gap * 0.5), direction.GetY() * (fromRadius + gap * 0.5));
+            PointD control1 = fromCenter.MoveBy(direction.GetX() * (fromRadius + gap * 0.7), direction.GetY() * (fromRadius + gap * 0.7));
             // The curve ends to the side of the target circle, beyond its radius, the largest node
             // and 10 units per edge on that side.
-            PointD end = toCenter.MoveBy(normal.X * (toRadius + maxNodeSize + 10 * edgeCount), normal.Y * (toRadius + maxNodeSize + 10 * edgeCount));
-            PointD control2 = end.MoveBy(-direction.X * toRadius, -direction.Y * toRadius);
+            PointD end = toCenter.MoveBy(normal.GetX() * (toRadius + maxNodeSize + 10 * edgeCount), normal.GetY() * (toRadius + maxNodeSize + 10 * edgeCount));
+            PointD control2 = end.MoveBy(-direction.GetX() * toRadius, -direction.GetY() * toRadius);
             return new CubicCurve(start, control1, control2, end);
         }
 

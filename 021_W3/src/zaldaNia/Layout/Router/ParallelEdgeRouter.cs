@@ -543,7 +543,7 @@ namespace zaldaNia.Layout.Router
 
             YList<PointD> points = new YList<PointD>();
             Vector2D firstSegment = new Vector2D(leadingPathWithoutDoubleEntries[1], leadingPathWithoutDoubleEntries[0]);
-            Vector2D firstNormal = Vector2D.Orthogonal(firstSegment);
+            Vector2D firstNormal = Vector2D.Perpendicular(firstSegment);
             firstNormal.Scale(edgeDistance);
             PointD startParallelLeadingPath = Vector2D.Translate(leadingPathWithoutDoubleEntries[1], firstNormal);
             PointD? additionalStartPoint = null;
@@ -572,7 +572,7 @@ namespace zaldaNia.Layout.Router
                 if (size > 2)
                 {
                     // node is bended check for edge end collision
-                    Vector2D secondNormal = Vector2D.Orthogonal(new Vector2D(leadingPathWithoutDoubleEntries[2], leadingPathWithoutDoubleEntries[1]));
+                    Vector2D secondNormal = Vector2D.Perpendicular(new Vector2D(leadingPathWithoutDoubleEntries[2], leadingPathWithoutDoubleEntries[1]));
                     secondNormal.Scale(edgeDistance);
                     PointD? intersection = GeometryUtilities.GetLineLineIntersection(
                         Vector2D.Translate(leadingPathWithoutDoubleEntries[1], firstNormal),
@@ -611,7 +611,7 @@ namespace zaldaNia.Layout.Router
             var pSecondPoint = startParallelLeadingPath;
             for (dp = 1; dp < size - 1; dp++)
             {
-                Vector2D normal = Vector2D.Orthogonal(new Vector2D(leadingPathWithoutDoubleEntries[dp + 1], leadingPathWithoutDoubleEntries[dp]));
+                Vector2D normal = Vector2D.Perpendicular(new Vector2D(leadingPathWithoutDoubleEntries[dp + 1], leadingPathWithoutDoubleEntries[dp]));
                 normal.Scale(edgeDistance);
                 var pDiffParalA = Vector2D.Translate(leadingPathWithoutDoubleEntries[dp], normal);
                 var pDiffParalB = Vector2D.Translate(leadingPathWithoutDoubleEntries[dp + 1], normal);
@@ -629,7 +629,7 @@ namespace zaldaNia.Layout.Router
             }
 
             Vector2D targetEdgeEnd = new Vector2D(leadingPathWithoutDoubleEntries[size - 1], leadingPathWithoutDoubleEntries[size - 2]);
-            Vector2D lastNormal = Vector2D.Orthogonal(targetEdgeEnd);
+            Vector2D lastNormal = Vector2D.Perpendicular(targetEdgeEnd);
             lastNormal.Scale(edgeDistance);
             PointD endPortLocation;
             if (joinEnds)
@@ -653,7 +653,7 @@ namespace zaldaNia.Layout.Router
                 if (size > 2)
                 {
                     // node is bended check for edge end collision
-                    Vector2D previousNormal = Vector2D.Orthogonal(new Vector2D(leadingPathWithoutDoubleEntries[size - 2], leadingPathWithoutDoubleEntries[size - 3]));
+                    Vector2D previousNormal = Vector2D.Perpendicular(new Vector2D(leadingPathWithoutDoubleEntries[size - 2], leadingPathWithoutDoubleEntries[size - 3]));
                     previousNormal.Scale(edgeDistance);
                     PointD? intersect = GeometryUtilities.GetLineLineIntersection(
                         Vector2D.Translate(leadingPathWithoutDoubleEntries[size - 2], previousNormal),
@@ -880,7 +880,7 @@ namespace zaldaNia.Layout.Router
         private static double CalculateBorderDistance(ProjectionPoint boundsA, ProjectionPoint boundsB)
         {
             // pin down one parameter for line equation
-            ProjectionPoint originLine = new ProjectionPoint(0, 0, Vector2D.Orthogonal(boundsA.Orientation));
+            ProjectionPoint originLine = new ProjectionPoint(0, 0, Vector2D.Perpendicular(boundsA.Orientation));
 
             // calculate intersections to origin line
             PointD? inPoint = ProjectionPoint.Intersect(boundsA, originLine);
