@@ -10,5 +10,25 @@ namespace zaldaNia.Layout.Grouping
 
   public partial class Pair
   {
+    public Pair(object first, object second)
+    {
+      First = first;
+      Second = second;
+    }
+
+    public object First { get; }
+
+    public object Second { get; }
+
+    /// <summary>Two pairs are equal when both of their members are equal, in order.</summary>
+    public override bool Equals(object obj)
+    {
+      return obj is Pair other && Equals(First, other.First) && Equals(Second, other.Second);
+    }
+
+    public override int GetHashCode()
+    {
+      return System.HashCode.Combine(First, Second);
+    }
   }
 }
