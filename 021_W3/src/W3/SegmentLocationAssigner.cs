@@ -264,7 +264,7 @@ namespace W3
 				this.owner = owner;
 				// Initial capacity of five entries per segment; IntList doubles the array when it
 				// fills.
-				this.buffer = new SegmentLocationAssigner.IntList(this.owner.channel.KW1r() * 5);
+				this.buffer = new SegmentLocationAssigner.IntList(this.owner.channel.SegmentCount() * 5);
 			}
 		}
 
@@ -338,8 +338,8 @@ namespace W3
 			internal SwappedOrderMapping(SegmentLocationAssigner owner) : base(owner)
 			{
 				assigner = owner;
-				segmentAt = new int[assigner.channel.KW1r()];
-				positionOf = new int[assigner.channel.KW1r()];
+				segmentAt = new int[assigner.channel.SegmentCount()];
+				positionOf = new int[assigner.channel.SegmentCount()];
 			}
 
 			public void Move(int from, int to)
@@ -348,7 +348,7 @@ namespace W3
 				// while the segments between shift by one. Positions outside the closed span
 				// between from and to map to themselves.
 				bool backwards = from > to;
-				for (int i = 0; i < assigner.channel.KW1r(); i++)
+				for (int i = 0; i < assigner.channel.SegmentCount(); i++)
 				{
 					if ((i < from && i < to) || (i > from && i > to))
 					{
@@ -431,7 +431,7 @@ namespace W3
 			}
 		}
 
-		private readonly EW1P channel;
+		private readonly Channel channel;
 
 		private SegmentLocationAssigner.ConflictGraph conflictGraph;
 
@@ -453,11 +453,11 @@ namespace W3
 
 		private bool lastAtRangeMinimum = false;
 
-		internal SegmentLocationAssigner(EW1P channel, PathSearchConfiguration configuration)
+		internal SegmentLocationAssigner(Channel channel, PathSearchConfiguration configuration)
 		{
 			this.channel = channel;
 			this.configuration = configuration;
-			this.vertical = channel.hW19();
+			this.vertical = channel.IsVertical();
 			this.routingGrid = configuration.EdgeRouter.Grid;
 			this.identityMapping = new SegmentLocationAssigner.OrderMapping(this);
 			this.swappedMapping = new SegmentLocationAssigner.SwappedOrderMapping(this);
@@ -478,7 +478,7 @@ namespace W3
 
 		public SegmentLocationAssigner.PlacementResult OptimizeOrder()
 		{
-			W3e<sWfX> segments = this.channel.WW1o();
+			W3e<EdgeSegmentCell> segments = this.channel.GetSegments();
 			SegmentLocationAssigner.PlacementResult best = this.ComputePlacement(false);
 			bool improved = true;
 			// Hill climbing: each round tries the candidates in list order, keeps the first move
@@ -528,7 +528,7 @@ namespace W3
 						from = candidate.OtherIndex;
 						to = candidate.OtherTargetIndex;
 					}
-					sWfX moved = segments.d3O(from);
+					EdgeSegmentCell moved = segments.d3O(from);
 					segments.v3w(to, moved);
 					SegmentLocationAssigner.PlacementResult result = this.ComputePlacement(false);
 					if (result.IsBetterThan(best))
@@ -539,7 +539,7 @@ namespace W3
 					}
 					// Undoes the trial move so the next candidate is tried against the order that
 					// produced best.
-					sWfX restored = segments.d3O(to);
+					EdgeSegmentCell restored = segments.d3O(to);
 					segments.v3w(from, restored);
 					candidate = next < candidates.S3H() ? candidates.G39(next++) : null;
 					while (candidate != null && !candidate.HasMove())
@@ -602,11 +602,11 @@ namespace W3
 
 		private SegmentLocationAssigner.PlacementResult PlaceSegments(fWp4 grid, bool useEdgeDistances, bool useMinimumDistance)
 		{
-			SegmentLocationAssigner.SegmentPlacement[] placements = new SegmentLocationAssigner.SegmentPlacement[this.channel.KW1r()];
+			SegmentLocationAssigner.SegmentPlacement[] placements = new SegmentLocationAssigner.SegmentPlacement[this.channel.SegmentCount()];
 			int totalScore = 0;
 			bool hasInfeasible = false;
 			W3e<SegmentLocationAssigner.SwapCandidate> candidates = new W3e<SegmentLocationAssigner.SwapCandidate>();
-			for (int i = 0; i < this.channel.KW1r(); i++)
+			for (int i = 0; i < this.channel.SegmentCount(); i++)
 			{
 				this.abortController.Check();
 				// Segments are placed in channel order and each reads the location of the one
@@ -651,7 +651,7 @@ namespace W3
 			// The search for an earlier slot starts at the first already placed segment at or
 			// beyond this segment's range maximum, because every slot after that one forces this
 			// segment out of its range.
-			zaldaNia.Layout.Router.Interval range = this.channel.WW1G(index).uWfK();
+			zaldaNia.Layout.Router.Interval range = this.channel.GetSegment(index).GetLocationRange();
 			int start = index;
 			for (int j = 0; j < index; j++)
 			{
@@ -748,14 +748,14 @@ namespace W3
 		private int PlaceSegment(int position, SegmentLocationAssigner.SegmentPlacement[] placements, bool store, bool trial, fWp4 activeGrid, bool useEdgeDistances, bool useMinimumDistance, SegmentLocationAssigner.OrderMapping mapping)
 		{
 			int segmentIndex = mapping.SegmentAt(position);
-			sWfX segment = this.channel.WW1G(segmentIndex);
+			EdgeSegmentCell segment = this.channel.GetSegment(segmentIndex);
 			bool isFixed = SegmentLocationAssigner.IsFixed(segment);
 			SegmentLocationAssigner.PlacementFlags flags = isFixed ? SegmentLocationAssigner.PlacementFlags.Fixed : 0;
 			// The spacing each segment needs: its own edge distance, or the flat 2.5 when only
 			// minimum spacing is enforced, or 0 at the order-only tier.
 			double distance = useEdgeDistances ? this.minimumDistances[segmentIndex] : (useMinimumDistance ? 2.5 : 0.0);
-			double minimum = segment.uWfK().Minimum;
-			double maximum = segment.uWfK().Maximum;
+			double minimum = segment.GetLocationRange().Minimum;
+			double maximum = segment.GetLocationRange().Maximum;
 			// The first segment has no predecessor; double.MinValue lets every comparison below
 			// pass.
 			double previous = (position > 0) ? (trial ? placements[position - 1].TrialLocation : placements[position - 1].Location) : double.MinValue;
@@ -873,22 +873,22 @@ namespace W3
 
 		private void BuildConflictGraph()
 		{
-			this.conflictGraph = new SegmentLocationAssigner.ConflictGraph(this.channel.KW1r());
-			zaldaNia.Layout.Router.Interval[] extents = new zaldaNia.Layout.Router.Interval[this.channel.KW1r()];
-			for (int i = 0; i < this.channel.KW1r(); i++)
+			this.conflictGraph = new SegmentLocationAssigner.ConflictGraph(this.channel.SegmentCount());
+			zaldaNia.Layout.Router.Interval[] extents = new zaldaNia.Layout.Router.Interval[this.channel.SegmentCount()];
+			for (int i = 0; i < this.channel.SegmentCount(); i++)
 			{
-				sWfX segment = this.channel.WW1G(i);
-				zaldaNia.Layout.Router.Interval extent = segment.KWfU();
+				EdgeSegmentCell segment = this.channel.GetSegment(i);
+				zaldaNia.Layout.Router.Interval extent = segment.GetMaxExtension();
 				extents[i] = extent;
 				Node node = this.conflictGraph.GetNode(i);
 				for (int j = 0; j < i; j++)
 				{
 					// Two segments conflict when their extents along the channel come within 2.5
-					// of each other. Pairs where both report SWfp are skipped, so two of those may
+					// of each other. Pairs where both report IsFixed are skipped, so two of those may
 					// share a location.
 					if (extent.DistanceTo(extents[j]) < 2.5)
 					{
-						if (!segment.SWfp() || !this.channel.WW1G(j).SWfp())
+						if (!segment.IsFixed() || !this.channel.GetSegment(j).IsFixed())
 						{
 							Node other = this.conflictGraph.GetNode(j);
 							this.conflictGraph.AddEdge(other, node);
@@ -906,8 +906,8 @@ namespace W3
 			this.abortController.Check();
 			double[] lower = this.GetLowerBounds(placement);
 			double[] upper = this.GetUpperBounds(placement);
-			double[] slack = new double[this.channel.KW1r()];
-			for (int i = 0; i < this.channel.KW1r(); i++)
+			double[] slack = new double[this.channel.SegmentCount()];
+			for (int i = 0; i < this.channel.SegmentCount(); i++)
 			{
 				// The slack is the room each segment has between its earliest and latest allowed
 				// location.
@@ -924,7 +924,7 @@ namespace W3
 					}
 					else
 					{
-						zaldaNia.Layout.Router.Interval range = this.channel.WW1G(i).uWfK();
+						zaldaNia.Layout.Router.Interval range = this.channel.GetSegment(i).GetLocationRange();
 						lower[i] = range.Minimum;
 						upper[i] = range.Maximum;
 						width = upper[i] - lower[i];
@@ -933,34 +933,34 @@ namespace W3
 				slack[i] = Math.Max(0.0, width);
 			}
 			this.abortController.Check();
-			RWAL<int, sWfX>.C5Pf[] entries = new RWAL<int, sWfX>.C5Pf[this.channel.KW1r()];
-			RWAL<int, sWfX> queue = this.CreateQueue(slack, entries);
+			RWAL<int, EdgeSegmentCell>.C5Pf[] entries = new RWAL<int, EdgeSegmentCell>.C5Pf[this.channel.SegmentCount()];
+			RWAL<int, EdgeSegmentCell> queue = this.CreateQueue(slack, entries);
 			// Segments are fixed in order of least slack first, so the most constrained ones are
 			// placed before the looser ones narrow them further. Once a segment is placed, the
 			// bounds of the others are tightened and their queue keys updated.
 			while (!queue.Empty)
 			{
-				RWAL<int, sWfX>.C5Pf entry = queue.TWAr();
+				RWAL<int, EdgeSegmentCell>.C5Pf entry = queue.TWAr();
 				queue.uWAR(entry);
 				int index = entry.q5Od();
 				entries[index] = null;
 				double preferred = this.ComputePreferredLocation(index, lower, upper, slack);
-				sWfX segment = this.channel.WW1G(index);
+				EdgeSegmentCell segment = this.channel.GetSegment(index);
 				double location = this.AdjustLocation(index, preferred, lower, upper, placement);
-				zaldaNia.Layout.Router.Interval segmentRange = segment.uWfK();
+				zaldaNia.Layout.Router.Interval segmentRange = segment.GetLocationRange();
 				// When the adjusted location leaves the segment's own range by more than 1e-6, the
 				// segment is put at the range center instead.
 				if (segmentRange.Minimum > location + 1E-06 || segmentRange.Maximum + 1E-06 < location)
 				{
 					location = segmentRange.Center;
 				}
-				this.channel.IW1J(segment, location);
+				this.channel.SetSegmentOffset(segment, location);
 				lower[index] = upper[index] = location;
 				slack[index] = 0.0;
 				// The bounds are propagated into a copy and only tightenings are applied, so a
 				// later segment can never have its bounds widened.
-				double[] newUpper = new double[this.channel.KW1r()];
-				for (int j = 0; j < this.channel.KW1r(); j++)
+				double[] newUpper = new double[this.channel.SegmentCount()];
+				for (int j = 0; j < this.channel.SegmentCount(); j++)
 				{
 					newUpper[j] = upper[j];
 				}
@@ -982,15 +982,15 @@ namespace W3
 						}
 					}
 				}
-				double[] newLower = new double[this.channel.KW1r()];
-				for (int l = 0; l < this.channel.KW1r(); l++)
+				double[] newLower = new double[this.channel.SegmentCount()];
+				for (int l = 0; l < this.channel.SegmentCount(); l++)
 				{
 					newLower[l] = lower[l];
 				}
-				if (index < this.channel.KW1r() - 1)
+				if (index < this.channel.SegmentCount() - 1)
 				{
 					this.PropagateLowerBounds(newLower, index + 1, placement);
-					for (int m = index + 1; m < this.channel.KW1r(); m++)
+					for (int m = index + 1; m < this.channel.SegmentCount(); m++)
 					{
 						if (newLower[m] > lower[m])
 						{
@@ -1008,22 +1008,22 @@ namespace W3
 
 		private void InitMinimumDistances()
 		{
-			this.minimumDistances = new double[this.channel.KW1r()];
-			for (int i = 0; i < this.channel.KW1r(); i++)
+			this.minimumDistances = new double[this.channel.SegmentCount()];
+			for (int i = 0; i < this.channel.SegmentCount(); i++)
 			{
-				this.minimumDistances[i] = this.channel.WW1G(i).SWfm();
+				this.minimumDistances[i] = this.channel.GetSegment(i).GetWeight();
 			}
 		}
 
-		private static bool IsFixed(sWfX segment)
+		private static bool IsFixed(EdgeSegmentCell segment)
 		{
-			return segment.SWfp() || segment.dWfY();
+			return segment.IsFixed() || segment.IsPreFixed();
 		}
 
 		private double[] GetLowerBounds(SegmentLocationAssigner.PlacementResult placement)
 		{
-			double[] bounds = new double[this.channel.KW1r()];
-			for (int i = 0; i < this.channel.KW1r(); i++)
+			double[] bounds = new double[this.channel.SegmentCount()];
+			for (int i = 0; i < this.channel.SegmentCount(); i++)
 			{
 				bounds[i] = placement.Placements[i].Location;
 			}
@@ -1032,7 +1032,7 @@ namespace W3
 
 		private double[] GetUpperBounds(SegmentLocationAssigner.PlacementResult placement)
 		{
-			double[] bounds = new double[this.channel.KW1r()];
+			double[] bounds = new double[this.channel.SegmentCount()];
 			// Built backwards from the last segment, because each upper bound depends on the bound
 			// of the segment after it.
 			this.PropagateUpperBounds(bounds, bounds.Length - 1, placement);
@@ -1048,17 +1048,17 @@ namespace W3
 				{
 					// Fixed segments keep their full range maximum; the neighbour bounds do not
 					// constrain them.
-					bounds[i] = this.channel.WW1G(i).uWfK().Maximum;
+					bounds[i] = this.channel.GetSegment(i).GetLocationRange().Maximum;
 				}
 				else
 				{
 					double bound = 1.7976931348623157E+308;
-					if (i < this.channel.KW1r() - 1)
+					if (i < this.channel.SegmentCount() - 1)
 					{
 						bound = bounds[i + 1];
 						bound = this.ApplySuccessorDistances(i, bound, bounds, placement);
 					}
-					bound = Math.Min(bound, this.channel.WW1G(i).uWfK().Maximum);
+					bound = Math.Min(bound, this.channel.GetSegment(i).GetLocationRange().Maximum);
 					if (segmentPlacement.RespectsGrid())
 					{
 						// Snaps downward to the nearest grid line at or before the bound so the
@@ -1072,12 +1072,12 @@ namespace W3
 
 		private void PropagateLowerBounds(double[] bounds, int from, SegmentLocationAssigner.PlacementResult placement)
 		{
-			for (int i = from; i < this.channel.KW1r(); i++)
+			for (int i = from; i < this.channel.SegmentCount(); i++)
 			{
 				SegmentLocationAssigner.SegmentPlacement segmentPlacement = placement.Placements[i];
 				if (segmentPlacement.IsFixed())
 				{
-					bounds[i] = this.channel.WW1G(i).uWfK().Minimum;
+					bounds[i] = this.channel.GetSegment(i).GetLocationRange().Minimum;
 				}
 				else
 				{
@@ -1087,7 +1087,7 @@ namespace W3
 						bound = bounds[i - 1];
 						bound = this.ApplyPredecessorDistances(i, bound, bounds, placement);
 					}
-					bound = Math.Max(bound, this.channel.WW1G(i).uWfK().Minimum);
+					bound = Math.Max(bound, this.channel.GetSegment(i).GetLocationRange().Minimum);
 					if (segmentPlacement.RespectsGrid())
 					{
 						bound = this.routingGrid.qWFy(bound, new zaldaNia.Layout.Router.Interval(bound, double.MaxValue), this.vertical);
@@ -1140,14 +1140,14 @@ namespace W3
 			return bound;
 		}
 
-		private RWAL<int, sWfX> CreateQueue(double[] slack, RWAL<int, sWfX>.C5Pf[] entries)
+		private RWAL<int, EdgeSegmentCell> CreateQueue(double[] slack, RWAL<int, EdgeSegmentCell>.C5Pf[] entries)
 		{
 			SegmentLocationAssigner.SlackComparer comparer = new SegmentLocationAssigner.SlackComparer();
 			comparer.Slack = slack;
-			RWAL<int, sWfX> queue = new RWAL<int, sWfX>(this.channel.KW1r(), IEnumerableExtensions.CreateComparer<int>(new Comparison<int>(comparer.Compare)));
-			for (int i = 0; i < this.channel.KW1r(); i++)
+			RWAL<int, EdgeSegmentCell> queue = new RWAL<int, EdgeSegmentCell>(this.channel.SegmentCount(), IEnumerableExtensions.CreateComparer<int>(new Comparison<int>(comparer.Compare)));
+			for (int i = 0; i < this.channel.SegmentCount(); i++)
 			{
-				entries[i] = queue.lWAE(i, this.channel.WW1G(i));
+				entries[i] = queue.lWAE(i, this.channel.GetSegment(i));
 			}
 			return queue;
 		}
@@ -1177,7 +1177,7 @@ namespace W3
 			double end = upper[index];
 			int endIndex = index;
 			int j = index + 1;
-			for (; j < this.channel.KW1r(); j++)
+			for (; j < this.channel.SegmentCount(); j++)
 			{
 				end = upper[j];
 				endIndex = j;
@@ -1186,8 +1186,8 @@ namespace W3
 					break;
 				}
 			}
-			bool openEnd = j == this.channel.KW1r();
-			int[] depths = new int[this.channel.KW1r()];
+			bool openEnd = j == this.channel.SegmentCount();
+			int[] depths = new int[this.channel.SegmentCount()];
 			for (int k = startIndex; k <= endIndex; k++)
 			{
 				// The depth is the longest chain of conflicts from the run start. Carrying the
@@ -1261,35 +1261,35 @@ namespace W3
 			return location;
 		}
 
-		public static void PushBorderSegments(EW1P channel, PathSearchConfiguration configuration)
+		public static void PushBorderSegments(Channel channel, PathSearchConfiguration configuration)
 		{
-			bool vertical = channel.hW19();
+			bool vertical = channel.IsVertical();
 			fWp4 grid = configuration.EdgeRouter.Grid;
-			int count = channel.KW1r();
+			int count = channel.SegmentCount();
 			// Segments of the first kind are handled from the back and pushed up toward the
 			// channel's far border. Each one stops its edge distance short of the placed segments
 			// after it whose extents touch it.
 			for (int i = count - 1; i >= 0; i--)
 			{
-				sWfX segment = channel.WW1G(i);
-				if (segment.MWf9() == aW5H.WW5b)
+				EdgeSegmentCell segment = channel.GetSegment(i);
+				if (segment.GetAuxiliaryInfo() == aW5H.WW5b)
 				{
-					double limit = segment.uWfK().Maximum;
+					double limit = segment.GetLocationRange().Maximum;
 					double distance = SegmentLocationAssigner.GetMinimumEdgeDistance(segment, configuration);
 					for (int j = i + 1; j < count; j++)
 					{
-						sWfX other = channel.WW1G(j);
+						EdgeSegmentCell other = channel.GetSegment(j);
 						double otherDistance = SegmentLocationAssigner.GetMinimumEdgeDistance(other, configuration);
 						double required = Math.Max(distance, otherDistance);
 						// Only segments whose extents overlap or touch (distance exactly 0) limit
 						// the push here. The mirrored pass below uses the spacing distance
 						// instead.
-						if (segment.KWfU().DistanceTo(other.KWfU()) == 0.0)
+						if (segment.GetMaxExtension().DistanceTo(other.GetMaxExtension()) == 0.0)
 						{
-							limit = Math.Min(limit, channel.cW1w(other) - required);
+							limit = Math.Min(limit, channel.GetSegmentOffset(other) - required);
 						}
 					}
-					double current = channel.cW1w(segment);
+					double current = channel.GetSegmentOffset(segment);
 					// Without a grid, or for a fixed segment, the segment moves straight to the
 					// limit. Otherwise it moves to the grid line nearest the limit within the
 					// range it moves through, or stays put if no grid line lies in that range.
@@ -1297,7 +1297,7 @@ namespace W3
 					// A segment only ever moves toward the border, never back.
 					if (location > current)
 					{
-						channel.IW1J(segment, location);
+						channel.SetSegmentOffset(segment, location);
 					}
 				}
 			}
@@ -1305,39 +1305,39 @@ namespace W3
 			// toward the channel's start.
 			for (int k = 0; k < count; k++)
 			{
-				sWfX segment = channel.WW1G(k);
-				if (segment.MWf9() == aW5H.SW5K)
+				EdgeSegmentCell segment = channel.GetSegment(k);
+				if (segment.GetAuxiliaryInfo() == aW5H.SW5K)
 				{
-					double limit = segment.uWfK().Minimum;
+					double limit = segment.GetLocationRange().Minimum;
 					double distance = SegmentLocationAssigner.GetMinimumEdgeDistance(segment, configuration);
 					for (int l = k - 1; l >= 0; l--)
 					{
-						sWfX other = channel.WW1G(l);
+						EdgeSegmentCell other = channel.GetSegment(l);
 						double otherDistance = SegmentLocationAssigner.GetMinimumEdgeDistance(other, configuration);
 						double required = Math.Max(distance, otherDistance);
-						if (segment.KWfU().DistanceTo(other.KWfU()) < required)
+						if (segment.GetMaxExtension().DistanceTo(other.GetMaxExtension()) < required)
 						{
-							limit = Math.Max(limit, channel.cW1w(other) + required);
+							limit = Math.Max(limit, channel.GetSegmentOffset(other) + required);
 						}
 					}
-					double current = channel.cW1w(segment);
+					double current = channel.GetSegmentOffset(segment);
 					double location = (grid != null && !SegmentLocationAssigner.IsFixed(segment)) ? (grid.QWpz(new zaldaNia.Layout.Router.Interval(current, limit), vertical) ? grid.qWFy(limit, new zaldaNia.Layout.Router.Interval(current, limit), vertical) : current) : limit;
 					if (location < current)
 					{
-						channel.IW1J(segment, location);
+						channel.SetSegmentOffset(segment, location);
 					}
 				}
 			}
 		}
 
-		private static double GetMinimumEdgeDistance(sWfX segment, PathSearchConfiguration configuration)
+		private static double GetMinimumEdgeDistance(EdgeSegmentCell segment, PathSearchConfiguration configuration)
 		{
 			zaldaNia.Layout.Router.EdgeRouter edgeRouter = configuration.EdgeRouter;
-			if (segment.hWfE() == null)
+			if (segment.GetEdge() == null)
 			{
-				return SegmentLocationAssigner.GetGroupEdgeDistance(segment.FNi8(), configuration);
+				return SegmentLocationAssigner.GetGroupEdgeDistance(segment.GetAdjustmentInfo(), configuration);
 			}
-			return edgeRouter.GetEdgeDescriptor(segment.hWfE()).MinimumEdgeDistance;
+			return edgeRouter.GetEdgeDescriptor(segment.GetEdge()).MinimumEdgeDistance;
 		}
 
 		/// <summary>
@@ -1357,15 +1357,15 @@ namespace W3
 			while (!vu.yR<aWFJ>(pending))
 			{
 				aWFJ current = vu.HM<aWFJ>(pending);
-				foreach (sWfX member in current.KWFK())
+				foreach (EdgeSegmentCell member in current.KWFK())
 				{
-					if (member.hWfE() != null)
+					if (member.GetEdge() != null)
 					{
-						distance = Math.Max(distance, edgeRouter.GetEdgeDescriptor(member.hWfE()).MinimumEdgeDistance);
+						distance = Math.Max(distance, edgeRouter.GetEdgeDescriptor(member.GetEdge()).MinimumEdgeDistance);
 					}
-					else if (member.FNi8() != null && !ReferenceEquals(member.FNi8(), current))
+					else if (member.GetAdjustmentInfo() != null && !ReferenceEquals(member.GetAdjustmentInfo(), current))
 					{
-						pending.Add(member.FNi8());
+						pending.Add(member.GetAdjustmentInfo());
 					}
 				}
 			}
