@@ -7,7 +7,16 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class RWBo
+  internal partial class RWBo : iWsU
   {
+    private readonly Node node;
+
+    internal RWBo(int circle, int position, Node node) : base(circle, position)
+    {
+      this.node = node;
+    }
+
+    /// <summary>The node the item stands for.</summary>
+    internal Node OWBG() => node;
   }
 }

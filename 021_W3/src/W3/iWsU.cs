@@ -28,5 +28,41 @@ namespace W3
     internal double fWsc;
     internal double aWsk;
     internal double DWsp;
+
+    /// <summary>Items linked to this one that are not its tree children (edge chains off the tree).</summary>
+    internal readonly YList<iWsU> linked = new YList<iWsU>();
+
+    internal iWsU(int circle, int position)
+    {
+      iWsF = circle;
+      nWs0 = position;
+      xWss = new YList<iWsU>();
+    }
+
+    /// <summary>Adds a tree child.</summary>
+    internal void nWsK(iWsU child) => xWss.Add(child);
+
+    /// <summary>Links an item that hangs from this one outside the tree.</summary>
+    internal void yWsb(iWsU item) => linked.Add(item);
+
+    /// <summary>Whether the item has tree children.</summary>
+    internal bool CWsa() => xWss.Count > 0;
+
+    /// <summary>Orders the children by their position on their layer.</summary>
+    internal void DWs9() => xWss.Sort((first, second) => first.nWs0.CompareTo(second.nWs0));
+
+    /// <summary>The angle of the middle of the item's sector.</summary>
+    internal double GWsn() => uWst + MWsq / 2d;
+
+    /// <summary>Clears the sector data before the sectors are assigned anew.</summary>
+    internal void kWsH()
+    {
+      MWsq = 0d;
+      oWsV = 0d;
+      uWst = 0d;
+      hWsh = 0d;
+      aWsk = 0d;
+      DWsp = 0d;
+    }
   }
 }

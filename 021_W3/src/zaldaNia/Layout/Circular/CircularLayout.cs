@@ -321,7 +321,7 @@ namespace zaldaNia.Layout.Circular
         /// <summary>
         /// Writes the id of the circle each node is assigned to.
         /// </summary>
-        private void AssignNodesToBicircles(LayoutGraph a, PGraphSupport partitionSupport)
+        private void AssignNodesToBicircles(LayoutGraph a, ComponentGraph partitionSupport)
         {
             IMapper<Node, int?> circleIdResults = a.Context.GetItemData<int?>(CircleIdResultDataKey);
             if(circleIdResults != null)
@@ -329,18 +329,18 @@ namespace zaldaNia.Layout.Circular
                 var cycleId = 0;
                 if(partitionSupport != null)
                 {
-                    partitionSupport.CalculateBcclist();
-                    foreach(var n in partitionSupport.Tree.Nodes)
+                    partitionSupport.ActivateAllComponents();
+                    foreach(var n in partitionSupport.GetReducedGraph().Nodes)
                     {
-                        partitionSupport.EnterPartitionGroup(n);
+                        partitionSupport.ActivateComponent(n);
                         foreach(var node in a.Nodes)
                         {
                             circleIdResults[node] = cycleId;
                         }
                         cycleId++;
-                        partitionSupport.ExitPartitionGroup(n);
+                        partitionSupport.DeactivateComponent(n);
                     }
-                    partitionSupport.EndEvents();
+                    partitionSupport.DeactivateAllComponents();
                     return;
                 }
                 foreach(var node in a.Nodes)
@@ -878,7 +878,7 @@ namespace zaldaNia.Layout.Circular
             return segmentsIntersectCallback.Overlaps;
         }
 
-        private bool IsLabelCentered(Node node, PGraphSupport pGraphSupport)
+        private bool IsLabelCentered(Node node, ComponentGraph pGraphSupport)
         {
             // Decides whether a node's labels are stacked on the node center instead of placed
             // radially. In Horizontal mode, and for any partition style other than Cycle, labels
@@ -908,17 +908,17 @@ namespace zaldaNia.Layout.Circular
                         return true;
                     }
 
-                    Node cutNode = pGraphSupport.GetPartitionCutNode(node);
+                    Node cutNode = pGraphSupport.GetRepresentative(node);
                     // A ray-like label is only centered when the node's circle has more than one
                     // node or the connecting node has more than two edges.
-                    return pGraphSupport.GetNodesByPartition(cutNode).Count > 1 || cutNode.Degree > 2;
+                    return pGraphSupport.GetComponentNodes(cutNode).Count > 1 || cutNode.Degree > 2;
                 }
             }
             return true;
         }
 
         private void PlaceNodeLabels(LayoutGraph graph, IMapper<Node, LabelData> node2UserData,
-            PGraphSupport pGraphSupport, PortInformationVisitor portInfoVisitor)
+            ComponentGraph pGraphSupport, PortInformationVisitor portInfoVisitor)
         {
             foreach(var node in graph.Nodes)
             {
@@ -929,7 +929,7 @@ namespace zaldaNia.Layout.Circular
 
                 if(pGraphSupport != null)
                 {
-                    Node cutNode = pGraphSupport.GetPartitionCutNode(node);
+                    Node cutNode = pGraphSupport.GetRepresentative(node);
                     // Reads the cut node's position after the partitions are in their final place,
                     // so labels point away from the current parent position.
                     node2UserData[node].ParentCenter = cutNode.Layout.Center;
@@ -1063,36 +1063,36 @@ namespace zaldaNia.Layout.Circular
         /// support every node counts as a leaf. In a partition with several nodes, a node counts
         /// only when it is not a connector to an adjacent partition.
         /// </summary>
-        private bool EdgesOfNodeOnCircle(Node node, PGraphSupport pGraphSupport)
+        private bool EdgesOfNodeOnCircle(Node node, ComponentGraph pGraphSupport)
         {
             if(pGraphSupport == null)
             {
                 return true;
             }
 
-            Node cutNode = pGraphSupport.GetPartitionCutNode(node);
+            Node cutNode = pGraphSupport.GetRepresentative(node);
 
-            if(pGraphSupport.GetNodesByPartition(cutNode).Count > 1)
+            if(pGraphSupport.GetComponentNodes(cutNode).Count > 1)
             {
-                HashSet<Node> onCircle = new HashSet<Node>(pGraphSupport.GetAdjacentNodesOfPartition(cutNode));
+                HashSet<Node> onCircle = new HashSet<Node>(pGraphSupport.GetConnectorNodes(cutNode));
                 return !onCircle.Contains(node);
             }
             return cutNode.OutDegree == 0 || node.GetNeighbors().Count == 1;
         }
 
-        private bool ConsiderLeafConnectionPerpendicular(Node node, PGraphSupport pGraphSupport)
+        private bool ConsiderLeafConnectionPerpendicular(Node node, ComponentGraph pGraphSupport)
         {
             // RayLikeLeaves never uses the at-node placement.
             if(this.NodeLabelPlacement == RadialNodeLabelPlacement.RayLikeLeaves || pGraphSupport == null)
             {
                 return false;
             }
-            Node cutNode = pGraphSupport.GetPartitionCutNode(node);
+            Node cutNode = pGraphSupport.GetRepresentative(node);
             if(PartitionDescriptor.Style == PartitionStyle.Cycle)
             {
                 // For Cycle style this only holds for a single-node partition whose connecting
                 // node has exactly two edges.
-                return pGraphSupport.GetNodesByPartition(cutNode).Count < 2 && cutNode.Degree == 2;
+                return pGraphSupport.GetComponentNodes(cutNode).Count < 2 && cutNode.Degree == 2;
             }
             return node.InDegree == 1 && node.OutDegree == 1;
         }
@@ -1141,10 +1141,10 @@ namespace zaldaNia.Layout.Circular
                 e.ResetPath(true);
             }
 
-            PGraphSupport pGraphSupport = new PGraphSupport(this.currentGraph);
+            ComponentGraph pGraphSupport = new ComponentGraph(this.currentGraph);
             IMapper<Node, BundleCycleInfo> node2BundleInfo = considerBusses ? zaldaNia.Utils.Mappers.CreateMapper<Node, BundleCycleInfo>() : null;
 
-            pGraphSupport.SetPartitioningPolicy(PartitioningPolicy);
+            pGraphSupport.Create(PartitioningPolicy);
 
             // Circle ids are written before the partitions are laid out. This assumes the
             // partition tree nodes are enumerated in a stable order.
@@ -1163,8 +1163,8 @@ namespace zaldaNia.Layout.Circular
 
             // The partition with the most nodes is the root of the backbone tree and the reference
             // for rotation.
-            Node cutNode = pGraphSupport.GetMaximumPartitionCutNode();
-            IMapper<Edge, double> incomingEdge2Angles = pGraphSupport.Tree.CreateEdgeDataMap<double>();
+            Node cutNode = pGraphSupport.GetRoot();
+            IMapper<Edge, double> incomingEdge2Angles = pGraphSupport.GetReducedGraph().CreateEdgeDataMap<double>();
 
             if(this.FromSketchMode)
             {
@@ -1177,16 +1177,16 @@ namespace zaldaNia.Layout.Circular
             if(type2Nodes != null)
             {
                 IMapper<Node, object> newNodeTypeMap = zaldaNia.Utils.Mappers.CreateMapper<Node, object>();
-                foreach(var node in pGraphSupport.Nodes)
+                foreach(var node in pGraphSupport.GetReducedNodes())
                 {
-                    YList<Node> cutNodes = pGraphSupport.GetAdjacentNodesOfPartition(node);
+                    YList<Node> cutNodes = pGraphSupport.GetConnectorNodes(node);
                     newNodeTypeMap[node] = ExtractNodeType(cutNodes, type2Nodes);
                 }
-                pGraphSupport.Tree.Context.AddItemData<object>(LayoutKeys.NodeTypeDataKey, newNodeTypeMap);
+                pGraphSupport.GetReducedGraph().Context.AddItemData<object>(LayoutKeys.NodeTypeDataKey, newNodeTypeMap);
             }
-            IMapper<Node, YList<Node>> rootNode2CircleOrdering = pGraphSupport.Tree.CreateNodeDataMap<YList<Node>>();
+            IMapper<Node, YList<Node>> rootNode2CircleOrdering = pGraphSupport.GetReducedGraph().CreateNodeDataMap<YList<Node>>();
 
-            pGraphSupport.CalculateBcclist();
+            pGraphSupport.ActivateAllComponents();
 
             List<OuterEdgeRouter.CircleDescription> node2Description = null;
             IMapper<Node, OuterEdgeRouter.CircleDescription> node2DescDataMap = null;
@@ -1194,22 +1194,22 @@ namespace zaldaNia.Layout.Circular
 
             if(!HasNoExteriorEdges(this.currentGraph))
             {
-                node2Description = new List<OuterEdgeRouter.CircleDescription>(pGraphSupport.Nodes.Count);
-                node2DescDataMap = pGraphSupport.Tree.CreateNodeDataMap<OuterEdgeRouter.CircleDescription>();
+                node2Description = new List<OuterEdgeRouter.CircleDescription>(pGraphSupport.GetReducedNodes().Count);
+                node2DescDataMap = pGraphSupport.GetReducedGraph().CreateNodeDataMap<OuterEdgeRouter.CircleDescription>();
                 outerEdgeRouter = new OuterEdgeRouter(this.currentGraph, this.EdgeRoutingPolicy, exteriorEdgeDescriptor);
             }
 
-            foreach(var root in pGraphSupport.Nodes)
+            foreach(var root in pGraphSupport.GetReducedNodes())
             {
                 // Inside this group, currentGraph temporarily holds only the nodes of this
                 // partition, which is why Nodes.Count is checked per partition.
-                pGraphSupport.EnterPartitionGroup(root);
+                pGraphSupport.ActivateComponent(root);
                 if(this.currentGraph.Nodes.Count > 1 || (this.currentGraph.Nodes.Count == 1 && PartitionDescriptor.Style == PartitionStyle.CompactDisk))
                 {
                     MultiCycleLayout multiCycleLayout = PartitionLayout as MultiCycleLayout;
                     if(multiCycleLayout != null)
                     {
-                        multiCycleLayout.ConsiderCircleTreeRoots(pGraphSupport.GetAdjacentNodesOfPartition(root));
+                        multiCycleLayout.ConsiderCircleTreeRoots(pGraphSupport.GetConnectorNodes(root));
                     }
 
                     if(FromSketchMode)
@@ -1306,17 +1306,17 @@ namespace zaldaNia.Layout.Circular
                     root.Layout.SetSize(1, 1);
                 }
 
-                pGraphSupport.ExitPartitionGroup(root);
+                pGraphSupport.DeactivateComponent(root);
             }
 
-            pGraphSupport.EndEvents();
+            pGraphSupport.DeactivateAllComponents();
 
-            IMapper<Node, double?> incomingAngle = pGraphSupport.Tree.CreateNodeDataMap<double?>();
-            IMapper<Edge, double?> outBoundAngle = pGraphSupport.Tree.CreateEdgeDataMap<double?>();
+            IMapper<Node, double?> incomingAngle = pGraphSupport.GetReducedGraph().CreateNodeDataMap<double?>();
+            IMapper<Edge, double?> outBoundAngle = pGraphSupport.GetReducedGraph().CreateEdgeDataMap<double?>();
 
             // calculate the angles between the child and the parent partition nodes
             CalculateChildParentPartitionNodeIncludingAngle(pGraphSupport, outBoundAngle, incomingAngle);
-            SortOuterOnCircleNodes(pGraphSupport.Tree, outBoundAngle, incomingEdge2Angles, cutNode);
+            SortOuterOnCircleNodes(pGraphSupport.GetReducedGraph(), outBoundAngle, incomingEdge2Angles, cutNode);
             // The root rotation in degrees is needed later to turn the sketch back.
             double rootRotation = RotateRootPartition(pGraphSupport, cutNode, outBoundAngle, incomingEdge2Angles);
 
@@ -1335,18 +1335,18 @@ namespace zaldaNia.Layout.Circular
             if(considerBusses)
             {
                 bundleableEdges = currentGraph.CreateEdgeDataMap<bool>();
-                foreach(var node in pGraphSupport.Nodes)
+                foreach(var node in pGraphSupport.GetReducedNodes())
                 {
-                    foreach(var edge in pGraphSupport.GetEdgesInPartition(node))
+                    foreach(var edge in pGraphSupport.GetInternalEdges(node))
                     {
                         bundleableEdges[edge] = true;
                     }
                 }
                 // A connection between two partitions can only be bundled when it stands for
                 // exactly one original edge.
-                foreach(var treeEdge in pGraphSupport.Edges)
+                foreach(var treeEdge in pGraphSupport.GetReducedEdges())
                 {
-                    YList<Edge> edges = pGraphSupport.GetEdgesByPartition(treeEdge);
+                    YList<Edge> edges = pGraphSupport.GetComponentEdges(treeEdge);
                     if(edges.Count == 1)
                     {
                         bundleableEdges[edges.First] = true;
@@ -1362,7 +1362,7 @@ namespace zaldaNia.Layout.Circular
             if(EdgeDescriptor.BetweenCirclesRoutingStyle != RoutingStyle.Straight)
             {
                 // reserve space for the curves between the circles
-                foreach(var node in pGraphSupport.Nodes)
+                foreach(var node in pGraphSupport.GetReducedNodes())
                 {
                     double width = node.Layout.Width;
                     double height = node.Layout.Height;
@@ -1370,7 +1370,7 @@ namespace zaldaNia.Layout.Circular
                     int edgeCount = 0;
                     foreach(var edge in node.Edges)
                     {
-                        edgeCount += pGraphSupport.GetEdgesByPartition(edge).Count;
+                        edgeCount += pGraphSupport.GetComponentEdges(edge).Count;
                     }
                     PointD center = node.Layout.Center;
                     node.Layout.SetSize(width + maxNodeSize + 10 * edgeCount, height + maxNodeSize + 10 * edgeCount);
@@ -1378,30 +1378,30 @@ namespace zaldaNia.Layout.Circular
                 }
             }
 
-            backboneLayout.ApplyLayoutCore(pGraphSupport.Tree);
+            backboneLayout.ApplyLayoutCore(pGraphSupport.GetReducedGraph());
             RotatePartitions(pGraphSupport, cutNode, incomingAngle);
 
             // Turns the rotation of the root partition back and rotates the whole drawing about
             // the root's center, so the result keeps the sketch orientation.
             if(FromSketchMode && rootRotation != 0)
             {
-                RectD rootBounds = SketchBounds(currentGraph, pGraphSupport.GetNodesByPartition(cutNode).ToArray());
+                RectD rootBounds = SketchBounds(currentGraph, pGraphSupport.GetComponentNodes(cutNode).ToArray());
                 double centerX = GeometryUtil.GetCenterX(rootBounds);
                 double centerY = GeometryUtil.GetCenterY(rootBounds);
                 if(centerX != 0 || centerY != 0)
                 {
                     LayoutTool.MoveNodes(currentGraph, currentGraph.Nodes, -centerX, -centerY);
-                    LayoutTool.MoveNodes(pGraphSupport.Tree, pGraphSupport.Tree.Nodes, -centerX, -centerY);
+                    LayoutTool.MoveNodes(pGraphSupport.GetReducedGraph(), pGraphSupport.GetReducedGraph().Nodes, -centerX, -centerY);
                 }
                 RotationStage rotation = new RotationStage();
                 rotation.SetRotationCenter(RotationCenterPolicy.Origin);
                 rotation.SetAngle(-rootRotation);
                 rotation.ApplyLayout(currentGraph);
-                rotation.ApplyLayout(pGraphSupport.Tree);
+                rotation.ApplyLayout(pGraphSupport.GetReducedGraph());
                 if(centerX != 0 || centerY != 0)
                 {
                     LayoutTool.MoveNodes(currentGraph, currentGraph.Nodes, centerX, centerY);
-                    LayoutTool.MoveNodes(pGraphSupport.Tree, pGraphSupport.Tree.Nodes, centerX, centerY);
+                    LayoutTool.MoveNodes(pGraphSupport.GetReducedGraph(), pGraphSupport.GetReducedGraph().Nodes, centerX, centerY);
                 }
             }
 
@@ -1410,9 +1410,9 @@ namespace zaldaNia.Layout.Circular
             if(ConsiderMarginInformation(this.currentGraph))
             {
                 RevertNodeSizes();
-                foreach(var node in pGraphSupport.Nodes)
+                foreach(var node in pGraphSupport.GetReducedNodes())
                 {
-                    YList<Node> circleNodes = pGraphSupport.GetNodesByPartition(node);
+                    YList<Node> circleNodes = pGraphSupport.GetComponentNodes(node);
                     if(circleNodes.Count > 1)
                     {
                         YList<Node> minMaxLocator = rootNode2CircleOrdering[node] != null
@@ -1427,13 +1427,13 @@ namespace zaldaNia.Layout.Circular
                 FixLabelArea(pGraphSupport, node2DescDataMap);
             }
 
-            pGraphSupport.Tree.DisposeDataMap<YList<Node>>(rootNode2CircleOrdering);
+            pGraphSupport.GetReducedGraph().DisposeDataMap<YList<Node>>(rootNode2CircleOrdering);
 
             // transform relative positions in absolute ones
-            foreach(var root in pGraphSupport.Nodes)
+            foreach(var root in pGraphSupport.GetReducedNodes())
             {
                 PointD rootPos = root.Layout.Center;
-                foreach(var n in pGraphSupport.GetNodesByPartition(root))
+                foreach(var n in pGraphSupport.GetComponentNodes(root))
                 {
                     n.Layout.SetCenter(rootPos.X + n.Layout.CenterX, rootPos.Y + n.Layout.CenterY);
                 }
@@ -1458,23 +1458,23 @@ namespace zaldaNia.Layout.Circular
                 }
 
                 // copy node locations as reference coordinates
-                IMapper<Node, PointD> node2LocationCopy = pGraphSupport.Tree.CreateNodeDataMap<PointD>();
-                foreach(var node in pGraphSupport.Nodes)
+                IMapper<Node, PointD> node2LocationCopy = pGraphSupport.GetReducedGraph().CreateNodeDataMap<PointD>();
+                foreach(var node in pGraphSupport.GetReducedNodes())
                 {
                     node2LocationCopy[node] = node.Layout.Center;
                 }
 
-                IMapper<Node, int> node2LevelIndexHolder = pGraphSupport.Tree.CreateNodeDataMap<int>();
-                pGraphSupport.Tree.Context.AddItemData<int>(ColumnarEdgeRouter.NodeLevelDataKey, node2LevelIndexHolder);
+                IMapper<Node, int> node2LevelIndexHolder = pGraphSupport.GetReducedGraph().CreateNodeDataMap<int>();
+                pGraphSupport.GetReducedGraph().Context.AddItemData<int>(ColumnarEdgeRouter.NodeLevelDataKey, node2LevelIndexHolder);
 
                 IMapper<Node, YList<object>> node2ChildLabels =
-                    pGraphSupport.Tree.CreateNodeDataMap<YList<object>>();
-                pGraphSupport.Tree.Context.AddItemData<YList<object>>(ColumnarEdgeRouter.ReducedLabelBoundsDataKey,
+                    pGraphSupport.GetReducedGraph().CreateNodeDataMap<YList<object>>();
+                pGraphSupport.GetReducedGraph().Context.AddItemData<YList<object>>(ColumnarEdgeRouter.ReducedLabelBoundsDataKey,
                     node2ChildLabels);
 
-                foreach(var node in pGraphSupport.Nodes)
+                foreach(var node in pGraphSupport.GetReducedNodes())
                 {
-                    YList<Node> cutNodes = pGraphSupport.GetNodesByPartition(node);
+                    YList<Node> cutNodes = pGraphSupport.GetComponentNodes(node);
                     bool excludedSingleNode = cutNodes.Count == 1 && portInfoVisitor.IsExcluded(cutNodes.First);
                     if(roStar || cutNodes.Count > 1 || excludedSingleNode || IsRadialNodeLabelPlacement() ||
                             this.EdgeDescriptor.InCircleRoutingStyle == RoutingStyle.Curved)
@@ -1494,12 +1494,12 @@ namespace zaldaNia.Layout.Circular
                 }
 
                 IMapper<Edge, YList<ColumnarEdgeRouter.EdgeSegment>> edge2Segments =
-                    pGraphSupport.Tree.CreateEdgeDataMap<YList<ColumnarEdgeRouter.EdgeSegment>>();
-                pGraphSupport.Tree.Context.AddItemData<YList<ColumnarEdgeRouter.EdgeSegment>>(ColumnarEdgeRouter.EdgeSegmentsDataKey, edge2Segments);
+                    pGraphSupport.GetReducedGraph().CreateEdgeDataMap<YList<ColumnarEdgeRouter.EdgeSegment>>();
+                pGraphSupport.GetReducedGraph().Context.AddItemData<YList<ColumnarEdgeRouter.EdgeSegment>>(ColumnarEdgeRouter.EdgeSegmentsDataKey, edge2Segments);
 
-                foreach(var e in pGraphSupport.Edges)
+                foreach(var e in pGraphSupport.GetReducedEdges())
                 {
-                    YList<Edge> edges = pGraphSupport.GetEdgesByPartition(e);
+                    YList<Edge> edges = pGraphSupport.GetComponentEdges(e);
                     if(edges != null && edges.Count != 0)
                     {
                         // Pop removes the first edge from the list returned by
@@ -1509,8 +1509,8 @@ namespace zaldaNia.Layout.Circular
 
                         // Picks the end of the original edge that lies in the tree edge's source
                         // partition, whatever the edge's own direction.
-                        Node sourceNode = e.Source == pGraphSupport.GetPartitionCutNode(anchorEdge.Source) ? anchorEdge.Source : anchorEdge.Target;
-                        Node targetNode = e.Target == pGraphSupport.GetPartitionCutNode(anchorEdge.Target) ? anchorEdge.Target : anchorEdge.Source;
+                        Node sourceNode = e.Source == pGraphSupport.GetRepresentative(anchorEdge.Source) ? anchorEdge.Source : anchorEdge.Target;
+                        Node targetNode = e.Target == pGraphSupport.GetRepresentative(anchorEdge.Target) ? anchorEdge.Target : anchorEdge.Source;
 
                         e.SourcePortLocation = sourceNode.Layout.Center;
                         e.TargetPortLocation = targetNode.Layout.Center;
@@ -1518,8 +1518,8 @@ namespace zaldaNia.Layout.Circular
                         YList<ColumnarEdgeRouter.EdgeSegment> points = new YList<ColumnarEdgeRouter.EdgeSegment>();
                         foreach(var herEdge in edges)
                         {
-                            Node innerSourceNode = e.Source == pGraphSupport.GetPartitionCutNode(herEdge.Source) ? herEdge.Source : herEdge.Target;
-                            Node innerTargetNode = e.Target == pGraphSupport.GetPartitionCutNode(herEdge.Target) ? herEdge.Target : herEdge.Source;
+                            Node innerSourceNode = e.Source == pGraphSupport.GetRepresentative(herEdge.Source) ? herEdge.Source : herEdge.Target;
+                            Node innerTargetNode = e.Target == pGraphSupport.GetRepresentative(herEdge.Target) ? herEdge.Target : herEdge.Source;
 
                             points.Add(new ColumnarEdgeRouter.EdgeSegment(e, innerSourceNode.Layout.Center,
                                     innerTargetNode.Layout.Center));
@@ -1535,7 +1535,7 @@ namespace zaldaNia.Layout.Circular
                         YList<LabelInfo> infoHolderOnNode = node2LabelList[node];
                         if(infoHolderOnNode != null)
                         {
-                            Node parent = pGraphSupport.GetPartitionCutNode(node);
+                            Node parent = pGraphSupport.GetRepresentative(node);
                             PointD parentPos = parent.Layout.Center;
                             foreach(var info in infoHolderOnNode)
                             {
@@ -1551,13 +1551,13 @@ namespace zaldaNia.Layout.Circular
                 }
 
                 // The columnar router is run twice in a row.
-                ConfigureColumnarRouter(pGraphSupport.Tree, backboneLayout);
-                foreach(var root in pGraphSupport.Nodes)
+                ConfigureColumnarRouter(pGraphSupport.GetReducedGraph(), backboneLayout);
+                foreach(var root in pGraphSupport.GetReducedNodes())
                 {
                     PointD originalPosition = node2LocationCopy[root];
                     double deltaX = root.Layout.CenterX - originalPosition.X;
                     double deltaY = root.Layout.CenterY - originalPosition.Y;
-                    foreach(var partitionNode in pGraphSupport.GetNodesByPartition(root))
+                    foreach(var partitionNode in pGraphSupport.GetComponentNodes(root))
                     {
                         partitionNode.Layout.SetCenter(deltaX + partitionNode.Layout.CenterX,
                             deltaY + partitionNode.Layout.CenterY);
@@ -1568,13 +1568,13 @@ namespace zaldaNia.Layout.Circular
                     RevertNodeSizes();
                 }
 
-                pGraphSupport.Tree.DisposeDataMap<PointD>(node2LocationCopy);
-                pGraphSupport.Tree.Context.Remove<int>(ColumnarEdgeRouter.NodeLevelDataKey);
-                pGraphSupport.Tree.DisposeDataMap<int>(node2LevelIndexHolder);
-                pGraphSupport.Tree.Context.Remove<YList<object>>(ColumnarEdgeRouter.ReducedLabelBoundsDataKey);
-                pGraphSupport.Tree.DisposeDataMap<YList<object>>(node2ChildLabels);
-                pGraphSupport.Tree.Context.Remove<YList<ColumnarEdgeRouter.EdgeSegment>>(ColumnarEdgeRouter.EdgeSegmentsDataKey);
-                pGraphSupport.Tree.DisposeDataMap<YList<ColumnarEdgeRouter.EdgeSegment>>(edge2Segments);
+                pGraphSupport.GetReducedGraph().DisposeDataMap<PointD>(node2LocationCopy);
+                pGraphSupport.GetReducedGraph().Context.Remove<int>(ColumnarEdgeRouter.NodeLevelDataKey);
+                pGraphSupport.GetReducedGraph().DisposeDataMap<int>(node2LevelIndexHolder);
+                pGraphSupport.GetReducedGraph().Context.Remove<YList<object>>(ColumnarEdgeRouter.ReducedLabelBoundsDataKey);
+                pGraphSupport.GetReducedGraph().DisposeDataMap<YList<object>>(node2ChildLabels);
+                pGraphSupport.GetReducedGraph().Context.Remove<YList<ColumnarEdgeRouter.EdgeSegment>>(ColumnarEdgeRouter.EdgeSegmentsDataKey);
+                pGraphSupport.GetReducedGraph().DisposeDataMap<YList<ColumnarEdgeRouter.EdgeSegment>>(edge2Segments);
             }
 
             HashSet<Edge> ignoreEdges = null;
@@ -1594,7 +1594,7 @@ namespace zaldaNia.Layout.Circular
                     outerEdgeRouter.RouteExteriorEdges(angleDescr, center, ignoreEdges);
                 }
 
-                pGraphSupport.Tree.DisposeDataMap<OuterEdgeRouter.CircleDescription>(node2DescDataMap);
+                pGraphSupport.GetReducedGraph().DisposeDataMap<OuterEdgeRouter.CircleDescription>(node2DescDataMap);
             }
 
             if(IsRadialNodeLabelPlacement())
@@ -1617,13 +1617,13 @@ namespace zaldaNia.Layout.Circular
             {
                 // The partition groups are entered again, so bundling works on one partition at a
                 // time within its own coordinate space.
-                pGraphSupport.CalculateBcclist();
+                pGraphSupport.ActivateAllComponents();
 
-                foreach(var node in pGraphSupport.Nodes)
+                foreach(var node in pGraphSupport.GetReducedNodes())
                 {
-                    pGraphSupport.EnterPartitionGroup(node);
+                    pGraphSupport.ActivateComponent(node);
 
-                    var nodesOfPartition = pGraphSupport.GetNodesByPartition(node);
+                    var nodesOfPartition = pGraphSupport.GetComponentNodes(node);
                     if(nodesOfPartition.Count != 0)
                     {
                         Node firstNode = nodesOfPartition[0];
@@ -1652,22 +1652,22 @@ namespace zaldaNia.Layout.Circular
                         }
                     }
 
-                    pGraphSupport.ExitPartitionGroup(node);
+                    pGraphSupport.DeactivateComponent(node);
                 }
 
-                pGraphSupport.EndEvents();
+                pGraphSupport.DeactivateAllComponents();
 
                 // Bundles the edges between partitions. Only edges marked as bundleable above take
                 // part.
-                new PartitionEdgeBundler(pGraphSupport, bundleableEdges).ApplyLayout(pGraphSupport.Tree);
+                new PartitionEdgeBundler(pGraphSupport, bundleableEdges).ApplyLayout(pGraphSupport.GetReducedGraph());
             }
             else if(IsCurvedRoutingRequested())
             {
                 RouteCurvedEdges(currentGraph, pGraphSupport, ignoreEdges);
             }
-            if(pGraphSupport.Tree.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey) != null)
+            if(pGraphSupport.GetReducedGraph().Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey) != null)
             {
-                pGraphSupport.Tree.Context.Remove<object>(LayoutKeys.NodeTypeDataKey);
+                pGraphSupport.GetReducedGraph().Context.Remove<object>(LayoutKeys.NodeTypeDataKey);
             }
             if(bundleableEdges != null)
             {
@@ -1753,14 +1753,14 @@ namespace zaldaNia.Layout.Circular
         /// several nodes, nodes inside the convex hull get centered labels, and connector nodes are
         /// always centered.
         /// </summary>
-        private void PlaceNodeLabel(PGraphSupport a, IMapper<Node, LabelData> b)
+        private void PlaceNodeLabel(ComponentGraph a, IMapper<Node, LabelData> b)
         {
-            foreach(var partitionNode in a.Nodes)
+            foreach(var partitionNode in a.GetReducedNodes())
             {
-                HashSet<Node> connectorNodes = new HashSet<Node>(a.GetAdjacentNodesOfPartition(partitionNode));
+                HashSet<Node> connectorNodes = new HashSet<Node>(a.GetConnectorNodes(partitionNode));
                 if(this.NodeLabelPlacement != RadialNodeLabelPlacement.Horizontal)
                 {
-                    YList<Node> nodes = a.GetNodesByPartition(partitionNode);
+                    YList<Node> nodes = a.GetComponentNodes(partitionNode);
                     // The hull points are compared by exact position, so a node counts as on the
                     // hull only when its center is exactly a hull point.
                     HashSet<PointD> hull = nodes.Count != 0 ? ConfigureConvexHull(nodes) : new HashSet<PointD>();
@@ -1809,7 +1809,7 @@ namespace zaldaNia.Layout.Circular
         /// Grows a partition node to a square that covers all its nodes' corners, outer labels and
         /// exterior edge room, without moving its center.
         /// </summary>
-        private void ResizePartitionNode(Node partitionNode, PGraphSupport pGraphSupport,
+        private void ResizePartitionNode(Node partitionNode, ComponentGraph pGraphSupport,
             IMapper<Node, OuterEdgeRouter.CircleDescription> descriptions, IMapper<Node, LabelData> node2UserData)
         {
             PointD center = partitionNode.Layout.Center;
@@ -1817,7 +1817,7 @@ namespace zaldaNia.Layout.Circular
             OuterEdgeRouter.CircleDescription description;
             double requiredSize;
             double height;
-            foreach(var node in pGraphSupport.GetNodesByPartition(partitionNode))
+            foreach(var node in pGraphSupport.GetComponentNodes(partitionNode))
             {
                 radius = Math.Max(radius, MaximumCornerDistance(node.Layout.Bounds, center));
             }
@@ -1825,7 +1825,7 @@ namespace zaldaNia.Layout.Circular
             {
                 double outerLabelWidth = 0;
                 double innerLabelWidth = 0;
-                foreach(var node in pGraphSupport.GetNodesByPartition(partitionNode))
+                foreach(var node in pGraphSupport.GetComponentNodes(partitionNode))
                 {
                     LabelData data = node2UserData[node];
                     if(data != null)
@@ -1852,7 +1852,7 @@ namespace zaldaNia.Layout.Circular
                 double maxNodeSize = GetMaximumNodeSize(partitionNode, pGraphSupport);
                 foreach(var edge in partitionNode.Edges)
                 {
-                    edgeCount += pGraphSupport.GetEdgesByPartition(edge).Count;
+                    edgeCount += pGraphSupport.GetComponentEdges(edge).Count;
                 }
                 // Room for curved edges inside the circle: half the largest node size plus 10 per
                 // edge.
@@ -1880,7 +1880,7 @@ namespace zaldaNia.Layout.Circular
         /// </summary>
         private void ConfigureNode2LabelListMapWithMarginInformation(
             IMapper<Node, YList<LabelInfo>> node2LabelList, bool setSelfSize, IMapper<Node, LabelData> node2UserDataHolder,
-            PGraphSupport pGraphSupport)
+            ComponentGraph pGraphSupport)
         {
             foreach(var node in this.currentGraph.Nodes)
             {
@@ -1925,7 +1925,7 @@ namespace zaldaNia.Layout.Circular
 
                         if(pGraphSupport != null && !centered)
                         {
-                            parentCenter = pGraphSupport.GetPartitionCutNode(node).Layout.Center;
+                            parentCenter = pGraphSupport.GetRepresentative(node).Layout.Center;
 
                             atNode = !nodeIsLeaf &&
                                      ConsiderLeafConnectionPerpendicular(node, pGraphSupport);
@@ -2028,14 +2028,14 @@ namespace zaldaNia.Layout.Circular
             }
         }
 
-        private void FixLabelArea(PGraphSupport a,
+        private void FixLabelArea(ComponentGraph a,
             IMapper<Node, OuterEdgeRouter.CircleDescription> b)
         {
-            foreach(var aNode in a.Nodes)
+            foreach(var aNode in a.GetReducedNodes())
             {
                 PointD treeRootCenter = aNode.Layout.Center;
 
-                var nodeSetAtRoot = a.GetNodesByPartition(aNode);
+                var nodeSetAtRoot = a.GetComponentNodes(aNode);
                 if(nodeSetAtRoot.Count != 0)
                 {
                     OuterEdgeRouter.CircleDescription description = b == null ? null : b[aNode];
@@ -2129,14 +2129,14 @@ namespace zaldaNia.Layout.Circular
         /// <summary>
         /// Derives the angles of the partition tree edges from the sketch.
         /// </summary>
-        private void CalculateSketchAngles(PGraphSupport pGraphSupport, IMapper<Edge, double> incomingEdge2Angles)
+        private void CalculateSketchAngles(ComponentGraph pGraphSupport, IMapper<Edge, double> incomingEdge2Angles)
         {
             // Indexed by partition tree node index. An empty partition takes the average of its
             // neighbors' centers. If it has no neighbors, count is 0 and the division gives NaN.
-            PointD?[] partitionCenters = new PointD?[pGraphSupport.Nodes.Count];
-            foreach(var node in pGraphSupport.Nodes)
+            PointD?[] partitionCenters = new PointD?[pGraphSupport.GetReducedNodes().Count];
+            foreach(var node in pGraphSupport.GetReducedNodes())
             {
-                YList<Node> nodes = pGraphSupport.GetNodesByPartition(node);
+                YList<Node> nodes = pGraphSupport.GetComponentNodes(node);
                 if(!partitionCenters[node.Index].HasValue)
                 {
                     if(nodes.Count > 0)
@@ -2153,7 +2153,7 @@ namespace zaldaNia.Layout.Circular
                             Node neighbor = edge.Opposite(node);
                             if(!partitionCenters[neighbor.Index].HasValue)
                             {
-                                partitionCenters[neighbor.Index] = CalculateAveragePosition(pGraphSupport.GetNodesByPartition(neighbor));
+                                partitionCenters[neighbor.Index] = CalculateAveragePosition(pGraphSupport.GetComponentNodes(neighbor));
                             }
                             x += partitionCenters[neighbor.Index].Value.X;
                             y += partitionCenters[neighbor.Index].Value.Y;
@@ -2166,7 +2166,7 @@ namespace zaldaNia.Layout.Circular
                 }
             }
 
-            foreach(var node in pGraphSupport.Nodes)
+            foreach(var node in pGraphSupport.GetReducedNodes())
             {
                 double centerX = partitionCenters[node.Index].Value.X;
                 double centerY = partitionCenters[node.Index].Value.Y;
@@ -2213,10 +2213,10 @@ namespace zaldaNia.Layout.Circular
         /// Rotates the root partition so that the largest angular gap between its children is centered.
         /// </summary>
         /// <returns>The applied rotation in degrees.</returns>
-        private double RotateRootPartition(PGraphSupport pGraphSupport, Node root, IMapper<Edge, double?> outAngles,
+        private double RotateRootPartition(ComponentGraph pGraphSupport, Node root, IMapper<Edge, double?> outAngles,
             IMapper<Edge, double> inAngles)
         {
-            if(pGraphSupport.GetNodesByPartition(root).Count > 1)
+            if(pGraphSupport.GetComponentNodes(root).Count > 1)
             {
                 double previousAngle = 0;
                 double largestGap = 0;
@@ -2258,11 +2258,11 @@ namespace zaldaNia.Layout.Circular
             return 0;
         }
 
-        private void RotatePartitions(PGraphSupport pGraphSupport, Node root, IMapper<Node, double?> partitionAngles)
+        private void RotatePartitions(ComponentGraph pGraphSupport, Node root, IMapper<Node, double?> partitionAngles)
         {
             PartitionRotator rotator = new PartitionRotator(this, pGraphSupport, partitionAngles);
             rotator.SetDirected(true);
-            rotator.Start(pGraphSupport.Tree, root);
+            rotator.Start(pGraphSupport.GetReducedGraph(), root);
         }
 
         /// <summary>
@@ -2270,10 +2270,10 @@ namespace zaldaNia.Layout.Circular
         /// positions are still relative to the partition. Partitions with at most one node are not
         /// changed.
         /// </summary>
-        private void RotatePartition(PGraphSupport pGraphSupport, Node partitionNode, double angle)
+        private void RotatePartition(ComponentGraph pGraphSupport, Node partitionNode, double angle)
         {
             angle = GeometryUtilities.ToRadians(angle);
-            YList<Node> nodes = pGraphSupport.GetNodesByPartition(partitionNode);
+            YList<Node> nodes = pGraphSupport.GetComponentNodes(partitionNode);
             if(nodes.Count <= 1)
             {
                 return;
@@ -2290,31 +2290,31 @@ namespace zaldaNia.Layout.Circular
             }
         }
 
-        private void CalculateChildParentPartitionNodeIncludingAngle(PGraphSupport pGraphSupport,
+        private void CalculateChildParentPartitionNodeIncludingAngle(ComponentGraph pGraphSupport,
             IMapper<Edge, double?> outAngle,
             IMapper<Node, double?> partitionAngles)
         {
             // Maps each original node index to the index of its partition tree node.
             int[] areaHolder = new int[currentGraph.Nodes.Count];
             Node top;
-            foreach(var node in pGraphSupport.Nodes)
+            foreach(var node in pGraphSupport.GetReducedNodes())
             {
-                foreach(var partitionNode in pGraphSupport.GetNodesByPartition(node))
+                foreach(var partitionNode in pGraphSupport.GetComponentNodes(node))
                 {
                     areaHolder[partitionNode.Index] = node.Index;
                 }
             }
 
-            top = pGraphSupport.GetMaximumPartitionCutNode();
+            top = pGraphSupport.GetRoot();
             StartAngleCalculation(pGraphSupport, top, areaHolder, outAngle, partitionAngles);
         }
 
-        internal void StartAngleCalculation(PGraphSupport pGraphSupport, Node root, int[] areaHolder,
+        internal void StartAngleCalculation(ComponentGraph pGraphSupport, Node root, int[] areaHolder,
             IMapper<Edge, double?> outAngle, IMapper<Node, double?> partitionAngles)
         {
             AngleCalculator calculator = new AngleCalculator(partitionAngles, pGraphSupport, areaHolder, outAngle);
             calculator.SetDirected(true);
-            calculator.Start(pGraphSupport.Tree, root);
+            calculator.Start(pGraphSupport.GetReducedGraph(), root);
         }
 
         private bool IsCurvedRoutingRequested()
@@ -2327,14 +2327,14 @@ namespace zaldaNia.Layout.Circular
                     EdgeDescriptor.OnCircleRoutingStyle != OnCircleRoutingStyle.Straight);
         }
 
-        private void RouteCurvedEdges(LayoutGraph graph, PGraphSupport pGraphSupport, HashSet<Edge> ignoreEdges)
+        private void RouteCurvedEdges(LayoutGraph graph, ComponentGraph pGraphSupport, HashSet<Edge> ignoreEdges)
         {
             HashSet<Edge> inCircleEdges = new HashSet<Edge>();
             YList<Edge> betweenCircleEdges;
-            foreach(var partitionNode in pGraphSupport.Nodes)
+            foreach(var partitionNode in pGraphSupport.GetReducedNodes())
             {
                 PointD center = partitionNode.Layout.Center;
-                YList<Edge> edges = pGraphSupport.GetEdgesInPartition(partitionNode);
+                YList<Edge> edges = pGraphSupport.GetInternalEdges(partitionNode);
                 RouteEdgesInCircle(edges, center, ignoreEdges);
                 W3.Y7L.N73<Edge, Edge>(inCircleEdges, edges);
             }
@@ -2460,16 +2460,16 @@ namespace zaldaNia.Layout.Circular
         /// Edges between two single-node partitions are left straight. Pairs are kept in either
         /// order, so A–B and B–A share one list.
         /// </summary>
-        private void RouteBetweenCircleEdges(YList<Edge> edges, PGraphSupport pGraphSupport)
+        private void RouteBetweenCircleEdges(YList<Edge> edges, ComponentGraph pGraphSupport)
         {
             List<Pair> pairs = new List<Pair>();
             LookupMap<Pair, YList<Edge>> pair2Edges = new LookupMap<Pair, YList<Edge>>();
             LookupMap<Node, double> maxNodeSizeCache;
             foreach(var edge in edges)
             {
-                Node sourcePartition = pGraphSupport.GetPartitionCutNode(edge.Source);
-                Node targetPartition = pGraphSupport.GetPartitionCutNode(edge.Target);
-                if(pGraphSupport.GetNodesByPartition(sourcePartition).Count != 1 || pGraphSupport.GetNodesByPartition(targetPartition).Count != 1)
+                Node sourcePartition = pGraphSupport.GetRepresentative(edge.Source);
+                Node targetPartition = pGraphSupport.GetRepresentative(edge.Target);
+                if(pGraphSupport.GetComponentNodes(sourcePartition).Count != 1 || pGraphSupport.GetComponentNodes(targetPartition).Count != 1)
                 {
                     Pair pair = new Pair(sourcePartition, targetPartition);
                     YList<Edge> pairEdges = pair2Edges[pair];
@@ -2504,10 +2504,10 @@ namespace zaldaNia.Layout.Circular
                     // once a later edge shows which endpoint is shared.
                     if(firstSource == null && firstTarget == null)
                     {
-                        Node sourcePartition = pGraphSupport.GetPartitionCutNode(source);
-                        Node targetPartition = pGraphSupport.GetPartitionCutNode(target);
-                        int sourceCount = pGraphSupport.GetNodesByPartition(sourcePartition).Count;
-                        int targetCount = pGraphSupport.GetNodesByPartition(targetPartition).Count;
+                        Node sourcePartition = pGraphSupport.GetRepresentative(source);
+                        Node targetPartition = pGraphSupport.GetRepresentative(target);
+                        int sourceCount = pGraphSupport.GetComponentNodes(sourcePartition).Count;
+                        int targetCount = pGraphSupport.GetComponentNodes(targetPartition).Count;
                         if(sourceCount > 1 && targetCount > 1)
                         {
                             firstSource = source;
@@ -2528,14 +2528,14 @@ namespace zaldaNia.Layout.Circular
                     {
                         if(firstTarget != target)
                         {
-                            fromPartition = pGraphSupport.GetPartitionCutNode(firstSource);
-                            toPartition = pGraphSupport.GetPartitionCutNode(firstTarget);
+                            fromPartition = pGraphSupport.GetRepresentative(firstSource);
+                            toPartition = pGraphSupport.GetRepresentative(firstTarget);
                         }
                     }
                     else if(firstSource != target)
                     {
-                        fromPartition = pGraphSupport.GetPartitionCutNode(firstTarget);
-                        toPartition = pGraphSupport.GetPartitionCutNode(firstSource);
+                        fromPartition = pGraphSupport.GetRepresentative(firstTarget);
+                        toPartition = pGraphSupport.GetRepresentative(firstSource);
                     }
                 }
                 // No direction could be derived, so the pair order is used.
@@ -2556,7 +2556,7 @@ namespace zaldaNia.Layout.Circular
                 Vector2D normal = direction.Rotate(-Math.PI * 0.5);
                 foreach(var edge in pairEdges)
                 {
-                    bool reversed = pGraphSupport.GetPartitionCutNode(edge.Source) != fromPartition;
+                    bool reversed = pGraphSupport.GetRepresentative(edge.Source) != fromPartition;
                     PointD fromPort = reversed ? edge.TargetPortLocation : edge.SourcePortLocation;
                     PointD toPort = reversed ? edge.SourcePortLocation : edge.TargetPortLocation;
                     double relativeAngle = GetRelativeAngle(toCenter, direction, toPort);
@@ -2607,9 +2607,9 @@ namespace zaldaNia.Layout.Circular
             }
         }
 
-        private double GetPartitionRadius(Node partitionNode, PGraphSupport pGraphSupport)
+        private double GetPartitionRadius(Node partitionNode, ComponentGraph pGraphSupport)
         {
-            YList<Node> nodes = pGraphSupport.GetNodesByPartition(partitionNode);
+            YList<Node> nodes = pGraphSupport.GetComponentNodes(partitionNode);
             if(nodes.Count == 0)
             {
                 return 0;
@@ -2630,7 +2630,7 @@ namespace zaldaNia.Layout.Circular
             return Math.Max((maxX - minX) * 0.5, (maxY - minY) * 0.5);
         }
 
-        private double GetCachedMaximumNodeSize(Node partitionNode, LookupMap<Node, double> cache, PGraphSupport pGraphSupport)
+        private double GetCachedMaximumNodeSize(Node partitionNode, LookupMap<Node, double> cache, ComponentGraph pGraphSupport)
         {
             if(!cache.ContainsKey(partitionNode))
             {
@@ -2641,10 +2641,10 @@ namespace zaldaNia.Layout.Circular
             return cache[partitionNode];
         }
 
-        private double GetMaximumNodeSize(Node partitionNode, PGraphSupport pGraphSupport)
+        private double GetMaximumNodeSize(Node partitionNode, ComponentGraph pGraphSupport)
         {
             double maxSize = 0;
-            foreach(var node in pGraphSupport.GetNodesByPartition(partitionNode))
+            foreach(var node in pGraphSupport.GetComponentNodes(partitionNode))
             {
                 NodeLayout layout = node.Layout;
                 maxSize = Math.Max(maxSize, Math.Max(layout.Width, layout.Height));
@@ -2653,13 +2653,13 @@ namespace zaldaNia.Layout.Circular
         }
 
         private int CountEdgesOnSide(YList<Edge> edges, Node partitionNode, PointD center, Vector2D direction,
-            PGraphSupport pGraphSupport, bool firstSide)
+            ComponentGraph pGraphSupport, bool firstSide)
         {
             int firstSideCount = 0;
             int secondSideCount = 0;
             foreach(var edge in edges)
             {
-                if(pGraphSupport.GetPartitionCutNode(edge.Target) != partitionNode)
+                if(pGraphSupport.GetRepresentative(edge.Target) != partitionNode)
                 {
                     PointD sourcePort = edge.SourcePortLocation;
                     if(GetRelativeAngle(center, direction, sourcePort) < 0)
@@ -3101,11 +3101,11 @@ namespace zaldaNia.Layout.Circular
         /// </summary>
         private sealed class PartitionRotator : DepthFirstTraversal
         {
-            private readonly PGraphSupport partitionSupport;
+            private readonly ComponentGraph partitionSupport;
             private readonly IMapper<Node, double?> partitionAngles;
             private readonly CircularLayout layout;
 
-            public PartitionRotator(CircularLayout circularLayout, PGraphSupport partitionSupport, IMapper<Node, double?> partitionAngles)
+            public PartitionRotator(CircularLayout circularLayout, ComponentGraph partitionSupport, IMapper<Node, double?> partitionAngles)
             {
                 layout = circularLayout;
                 this.partitionSupport = partitionSupport;
@@ -3135,11 +3135,11 @@ namespace zaldaNia.Layout.Circular
         private sealed class AngleCalculator : DepthFirstTraversal
         {
             private readonly IMapper<Node, double?> nodeAngles;
-            private readonly PGraphSupport partitionSupport;
+            private readonly ComponentGraph partitionSupport;
             private readonly int[] partitionIndices;
             private readonly IMapper<Edge, double?> edgeAngles;
 
-            public AngleCalculator(IMapper<Node, double?> nodeAngles, PGraphSupport partitionSupport, int[] partitionIndices, IMapper<Edge, double?> edgeAngles)
+            public AngleCalculator(IMapper<Node, double?> nodeAngles, ComponentGraph partitionSupport, int[] partitionIndices, IMapper<Edge, double?> edgeAngles)
             {
                 this.nodeAngles = nodeAngles;
                 this.partitionSupport = partitionSupport;
@@ -3155,8 +3155,8 @@ namespace zaldaNia.Layout.Circular
             {
                 int sourceIndex = edge.Source.Index;
                 double parentAngle = nodeAngles[edge.Source].GetValueOrDefault();
-                YList<Edge> edges = partitionSupport.GetEdgesByPartition(edge);
-                int numberOfNodesInsideCircle = partitionSupport.GetNodesByPartition(edge.Target).Count;
+                YList<Edge> edges = partitionSupport.GetComponentEdges(edge);
+                int numberOfNodesInsideCircle = partitionSupport.GetComponentNodes(edge.Target).Count;
                 // When every node of a circle with more than five nodes connects to the parent,
                 // one edge is dropped. This keeps the sum from cancelling out toward zero.
                 if(numberOfNodesInsideCircle > 5 && edges.Count == numberOfNodesInsideCircle)

@@ -1,5 +1,6 @@
 namespace zaldaNia.Layout.Radial
 {
+	using zaldaNia.Geometry;
 	/// <summary>
 	/// 	<para>
 	/// Implements the 'Radial' layout style.

@@ -1,0 +1,60 @@
+// Missing from the first commit; written from its callers.
+namespace W3
+{
+  using System;
+  using zaldaNia.Layout.Graph;
+
+  /// <summary>A bend of an edge that crosses a circle between its end nodes' circles.</summary>
+  internal partial class KWsD : iWsU
+  {
+    private readonly Edge edge;
+
+    internal KWsD(int circle, int position, Edge edge) : base(circle, position)
+    {
+      this.edge = edge;
+    }
+
+    /// <summary>The edge the bend belongs to.</summary>
+    internal Edge gWsj() => edge;
+
+    private double preferredAngle;
+
+    /// <summary>The angle the bend would take on a straight line between its edge's end items.</summary>
+    internal double kWsw() => preferredAngle;
+
+    /// <summary>
+    /// Computes <see cref="kWsw"/>: the end items' angles interpolated by the radii of the circles,
+    /// so the bends of one edge run evenly from its upper to its lower end.
+    /// </summary>
+    internal void OWsJ(RadialCircle[] layers)
+    {
+      iWsU upper = eWsZ;
+      while (upper is KWsD)
+      {
+        upper = upper.eWsZ;
+      }
+      iWsU lower = this;
+      while (lower is KWsD)
+      {
+        iWsU next = lower.xWss.Count > 0 ? lower.xWss.First : lower.linked.Count > 0 ? lower.linked.First : null;
+        if (next == null)
+        {
+          break;
+        }
+        lower = next;
+      }
+      if (upper == null || lower is KWsD)
+      {
+        preferredAngle = upper != null ? upper.GWsn() : GWsn();
+        return;
+      }
+      double upperRadius = layers[upper.iWsF].GetRadius();
+      double lowerRadius = layers[lower.iWsF].GetRadius();
+      double ratio = lowerRadius > upperRadius ? (layers[iWsF].GetRadius() - upperRadius) / (lowerRadius - upperRadius) : 0.5;
+      double difference = lower.GWsn() - upper.GWsn();
+      difference -= 2 * Math.PI * Math.Round(difference / (2 * Math.PI));
+      double angle = (upper.GWsn() + difference * ratio) % (2 * Math.PI);
+      preferredAngle = angle < 0 ? angle + 2 * Math.PI : angle;
+    }
+  }
+}

@@ -1,0 +1,11 @@
+// Missing from the first commit; written from its callers.
+namespace W3
+{
+  /// <summary>The single item of the center circle, when no node stands in the center.</summary>
+  internal partial class aWsS : iWsU
+  {
+    internal aWsS() : base(0, 0)
+    {
+    }
+  }
+}
