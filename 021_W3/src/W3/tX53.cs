@@ -7,7 +7,11 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
+  /// <summary>The stored path of an edge: its port offsets (relative to the node centers) and its bends.</summary>
   internal partial class tX53
   {
+    internal PointD lX5Y;
+    internal PointD bX51;
+    internal PointD[] BX5l = System.Array.Empty<PointD>();
   }
 }

@@ -86,11 +86,11 @@ namespace zaldaNia.Layout
     /// </summary>
     internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
-      Lif<EdgePortCandidates>(layoutDataGraph, EdgePortCandidates.SourcePortCandidatesDataKey, sourceCandidates);
-      Lif<EdgePortCandidates>(layoutDataGraph, EdgePortCandidates.TargetPortCandidatesDataKey, targetCandidates);
+      LoadData<EdgePortCandidates>(layoutDataGraph, EdgePortCandidates.SourcePortCandidatesDataKey, sourceCandidates);
+      LoadData<EdgePortCandidates>(layoutDataGraph, EdgePortCandidates.TargetPortCandidatesDataKey, targetCandidates);
       LoadData<NodePortCandidates>(layoutDataGraph, zaldaNia.Layout.NodePortCandidates.NodePortCandidatesDataKey, nodeCandidates);
-      Lif<object>(layoutDataGraph, LayoutKeys.SourcePortGroupIdDataKey, sourceGroupIds);
-      Lif<object>(layoutDataGraph, LayoutKeys.TargetPortGroupIdDataKey, targetGroupIds);
+      LoadData<object>(layoutDataGraph, LayoutKeys.SourcePortGroupIdDataKey, sourceGroupIds);
+      LoadData<object>(layoutDataGraph, LayoutKeys.TargetPortGroupIdDataKey, targetGroupIds);
     }
   }
 }

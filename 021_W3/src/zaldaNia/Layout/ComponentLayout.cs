@@ -238,7 +238,7 @@ namespace zaldaNia.Layout
     {
       // Without grouping, or with no group nodes present, plain connectivity is enough and no
       // temporary edges are needed.
-      if (!ConsiderGrouping || !LayoutGraphUtilities.ContainsGroupNodes(graph))
+      if (!ConsiderGrouping || !LayoutGraphHelper.IsGrouped(graph))
         return GraphConnectivity.GetConnectedComponents(graph, compNumber).Length;
 
       // When grouping is considered, each child gets a temporary edge to its parent. This puts a
@@ -337,7 +337,7 @@ namespace zaldaNia.Layout
 
         // Time shares are computed only when the abort controller has a finite deadline.
         // TimeSpan.MaxValue stands for no limit.
-        bool aggregateTimerShares = (abortController.GetRemainingTime() != TimeSpan.MaxValue);
+        bool aggregateTimerShares = (abortController.timeToStopTime() != TimeSpan.MaxValue);
 
         DictionaryMapper<SubgraphComponent, double> timeSharesNew = aggregateTimerShares ? GetTimerSharePerComponent(ccs) : null;
 
@@ -345,12 +345,12 @@ namespace zaldaNia.Layout
         foreach (SubgraphComponent scc in ccs)
         {
           //terminate if necessary
-          abortController.CheckAbortNow();
+          abortController.checkAbortTime();
           //don't exceed deadline defined by time shares
           ScopedLayoutTimeConstraint scopedTimeConstraint = new ScopedLayoutTimeConstraint();
           if (aggregateTimerShares)
           {
-            TimeSpan remainingTime = abortController.GetRemainingTime();
+            TimeSpan remainingTime = abortController.timeToStopTime();
             // Each component gets the fraction timeSharesNew[scc] of the time that is still left,
             // not of the original budget. Time a component leaves unused therefore stays available
             // to the following components.
@@ -555,7 +555,7 @@ namespace zaldaNia.Layout
         HashSet<Edge> edges = new HashSet<Edge>(interEdges);
         // The router sees the whole graph, but the proxy marks only the inter-component edges as
         // ones to route. The proxy is removed again when the using block ends.
-        using (graph.Context.AddItemDataProxy(LayoutKeys.RouteEdgesDataKey, new DataGetter<Edge, bool>(edges.Contains)))
+        using (graph.Context.MapItemData(LayoutKeys.RouteEdgesDataKey, new DataGetter<Edge, bool>(edges.Contains)))
         {
           interEdgeRouter.ApplyLayout(graph);
         }
@@ -1295,7 +1295,7 @@ namespace zaldaNia.Layout
       }
       foreach (Edge e in componentEdges)
       {
-        foreach (PointD p in LayoutGraphUtilities.GetPathPoints(e))
+        foreach (PointD p in LayoutGraphHelper.GetPointsInclPorts(e))
         {
           MINX = Math.Min(MINX, (long)Math.Floor(p.X / gridSpacingx));
           MAXX = Math.Max(MAXX, (long)Math.Floor(p.X / gridSpacingx));
@@ -1341,7 +1341,7 @@ namespace zaldaNia.Layout
       }
       foreach (Edge e in componentEdges)
       {
-        foreach (LineSegment line in LayoutGraphUtilities.GetLineSegments(LayoutGraphUtilities.GetPathPoints(e)))
+        foreach (LineSegment line in LayoutGraphHelper.GetSegments(LayoutGraphHelper.GetPointsInclPorts(e)))
         {
           AddLinesGSTTO(fill, line.FirstEndPoint.X, line.FirstEndPoint.Y, line.SecondEndPoint.X, line.SecondEndPoint.Y,
               gridSpacingx, gridSpacingy);

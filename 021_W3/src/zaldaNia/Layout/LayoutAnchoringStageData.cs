@@ -25,7 +25,7 @@ namespace zaldaNia.Layout
                 if (_nodeAnchoringPolicies == null)
                 {
                     var mapping = new ItemMapping<TNode, LayoutAnchoringPolicy>(LayoutAnchoringPolicy.None);
-                    mapping.xLN(LayoutAnchoringPolicy.None);
+                    mapping.DefaultValue = LayoutAnchoringPolicy.None;
                     _nodeAnchoringPolicies = mapping;
                 }
                 return _nodeAnchoringPolicies;
@@ -45,7 +45,7 @@ namespace zaldaNia.Layout
                 if (_edgeAnchoringPolicies == null)
                 {
                     var mapping = new ItemMapping<TEdge, LayoutAnchoringPolicy>(LayoutAnchoringPolicy.None);
-                    mapping.xLN(LayoutAnchoringPolicy.None);
+                    mapping.DefaultValue = LayoutAnchoringPolicy.None;
                     _edgeAnchoringPolicies = mapping;
                 }
                 return _edgeAnchoringPolicies;
@@ -63,7 +63,7 @@ namespace zaldaNia.Layout
                 if (_nodeLabelAnchoringPolicies == null)
                 {
                     var mapping = new ItemMapping<TNodeLabel, LayoutAnchoringPolicy>(LayoutAnchoringPolicy.None);
-                    mapping.xLN(LayoutAnchoringPolicy.None);
+                    mapping.DefaultValue = LayoutAnchoringPolicy.None;
                     _nodeLabelAnchoringPolicies = mapping;
                 }
                 return _nodeLabelAnchoringPolicies;
@@ -82,7 +82,7 @@ namespace zaldaNia.Layout
                 if (_edgeLabelAnchoringPolicies == null)
                 {
                     var mapping = new ItemMapping<TEdgeLabel, LayoutAnchoringPolicy>(LayoutAnchoringPolicy.None);
-                    mapping.xLN(LayoutAnchoringPolicy.None);
+                    mapping.DefaultValue = LayoutAnchoringPolicy.None;
                     _edgeLabelAnchoringPolicies = mapping;
                 }
                 return _edgeLabelAnchoringPolicies;
@@ -98,8 +98,8 @@ namespace zaldaNia.Layout
         {
             LoadData(layoutDataGraph, LayoutAnchoringStage.NodeAnchoringPolicyDataKey, _nodeAnchoringPolicies);
             LoadData(layoutDataGraph, LayoutAnchoringStage.EdgeAnchoringPolicyDataKey, _edgeAnchoringPolicies);
-            aiI(layoutDataGraph, LayoutAnchoringStage.NodeLabelAnchoringPolicyDataKey, _nodeLabelAnchoringPolicies);
-            zis(layoutDataGraph, LayoutAnchoringStage.EdgeLabelAnchoringPolicyDataKey, _edgeLabelAnchoringPolicies);
+            LoadData(layoutDataGraph, LayoutAnchoringStage.NodeLabelAnchoringPolicyDataKey, _nodeLabelAnchoringPolicies);
+            LoadData(layoutDataGraph, LayoutAnchoringStage.EdgeLabelAnchoringPolicyDataKey, _edgeLabelAnchoringPolicies);
         }
     }
 }

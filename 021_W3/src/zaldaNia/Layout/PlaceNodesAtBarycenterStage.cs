@@ -118,7 +118,7 @@ namespace zaldaNia.Layout {
       }
 
       // A flat graph has no groups, so no group view is built and no node is clamped to a group.
-      LayoutGraphGrouping groupView = ConsiderGrouping && !LayoutGraphUtilities.IsFlat(graph)
+      LayoutGraphGrouping groupView = ConsiderGrouping && !LayoutGraphHelper.IsFlat(graph)
           ? LayoutGraphGrouping.CreateReadOnlyView(graph)
           : null;
       // Group nodes are centered first, children before parents, so the clamping below and the

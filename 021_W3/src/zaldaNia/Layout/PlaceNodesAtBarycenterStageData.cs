@@ -16,8 +16,8 @@ namespace zaldaNia.Layout {
     internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph) {
       // Sizes are turned into new SizeD values before they reach the layout, so it does not keep
       // references to the caller's size objects.
-      ApplyData(layoutDataGraph, PlaceNodesAtBarycenterStage.AffectedNodesDataKey, _affectedNodes);
-      ApplyMapping(layoutDataGraph, PlaceNodesAtBarycenterStage.AffectedNodesSizeDataKey, _affectedNodesSizes, AffectedNodesSizesToCore);
+      LoadData(layoutDataGraph, PlaceNodesAtBarycenterStage.AffectedNodesDataKey, _affectedNodes);
+      LoadData(layoutDataGraph, PlaceNodesAtBarycenterStage.AffectedNodesSizeDataKey, _affectedNodesSizes, AffectedNodesSizesToCore);
     }
 
     private static ISize AffectedNodesSizesToCore(ISize s) {

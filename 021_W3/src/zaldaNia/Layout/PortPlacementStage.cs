@@ -401,7 +401,7 @@ namespace zaldaNia.Layout
         graph.Remove(edge);
         removedEdges.Add(edge);
 
-        var path = EdgePointUtilities.GetPathPoints(edge);
+        var path = LayoutGraphHelper.GetPointsInclPorts(edge);
         var firstNode = graph.CreateNode(RectD.FromCenter(path[1], new SizeD(1, 1)));
         var lastNode = graph.CreateNode(RectD.FromCenter(path[path.Length - 2], new SizeD(1, 1)));
         createdNodes.Add(firstNode);
@@ -1016,7 +1016,7 @@ namespace zaldaNia.Layout
       var backup = new DisposableGroup(graph.Context.HideItemData<object>(LayoutKeys.SourceEdgeGroupIdDataKey));
       backup.Add(graph.Context.HideItemData<object>(LayoutKeys.TargetEdgeGroupIdDataKey));
       backup.Add(graph.Context.HideItemData<NodePortCandidates>(NodePortCandidates.NodePortCandidatesDataKey));
-      backup.Add(graph.Context.ReplaceItemData<bool>(LayoutKeys.RouteEdgesDataKey, context.RouteEdgesMap));
+      backup.Add(graph.Context.MapItemData<bool>(LayoutKeys.RouteEdgesDataKey, context.RouteEdgesMap));
       using (backup)
       {
         edgeRouter.ApplyLayout(graph);
@@ -1034,8 +1034,8 @@ namespace zaldaNia.Layout
         var reverseData = context.GetReverseData(reverseEdge);
         var atSource = reverseData.IsAtSource();
         var originalEdge = reverseData.GetOriginalEdge();
-        var originalPoints = EdgePointUtilities.GetBendList(originalEdge);
-        var reversePoints = EdgePointUtilities.GetBendList(reverseEdge);
+        var originalPoints = LayoutGraphHelper.GetBendLocations(originalEdge);
+        var reversePoints = LayoutGraphHelper.GetBendLocations(reverseEdge);
         var side = context.GetSideForCandidates(graph, reverseEdge, atSource);
 
         if (atSource)
@@ -1051,7 +1051,7 @@ namespace zaldaNia.Layout
           {
             originalPoints.Insert(0, point);
           }
-          EdgePointUtilities.SetBends(originalEdge, originalPoints.ToArray());
+          LayoutGraphHelper.SetBends(originalEdge, originalPoints.ToArray());
           // The new port is taken from the reverse edge, where the router placed it, because only
           // that edge was routed against the candidate.
           originalEdge.SourcePortLocation = reverseEdge.SourcePortLocation;
@@ -1063,7 +1063,7 @@ namespace zaldaNia.Layout
           var portLocation = originalEdge.TargetPortLocation;
           MergePaths(reverseEdge.SourcePortLocation, originalPoints, reversePoints, portLocation, side, false);
           originalPoints.AddAll(reversePoints);
-          EdgePointUtilities.SetBends(originalEdge, originalPoints.ToArray());
+          LayoutGraphHelper.SetBends(originalEdge, originalPoints.ToArray());
           originalEdge.TargetPortLocation = reverseEdge.TargetPortLocation;
         }
         graph.Remove(reverseEdge);
@@ -2207,10 +2207,10 @@ namespace zaldaNia.Layout
         {
           // The border point becomes the first or last bend. The port itself stays inside the
           // node, and the visible segment starts at the border.
-          EdgePointUtilities.SetBends(edge, new[] { location }.Concat(EdgePointUtilities.GetBends(edge)));
+          LayoutGraphHelper.SetBends(edge, new[] { location }.Concat(LayoutGraphHelper.GetBendLocations(edge)));
           return;
         }
-        EdgePointUtilities.SetBends(edge, EdgePointUtilities.GetBends(edge).Concat(new[] { location }));
+        LayoutGraphHelper.SetBends(edge, LayoutGraphHelper.GetBendLocations(edge).Concat(new[] { location }));
       }
     }
 

@@ -129,7 +129,7 @@ namespace zaldaNia.Layout
 
         private void applyTopologyPreserving(LayoutGraph graph)
         {
-            Node[] nodes = graph.NodesArray;
+            Node[] nodes = graph.Nodes.ToArray();
             double[] xs = new double[nodes.Length];
             double[] ys = new double[nodes.Length];
             double[] ws = new double[nodes.Length];

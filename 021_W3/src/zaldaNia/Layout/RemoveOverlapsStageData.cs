@@ -42,8 +42,8 @@ namespace zaldaNia.Layout
         {
             // The fields are passed directly, so properties never read stay unregistered rather
             // than registering empty defaults.
-            AddItemData(layoutDataGraph, RemoveOverlapsStage.FixedNodeDataKey, fixedNodes);
-            AddItemData(layoutDataGraph, RemoveOverlapsStage.MinimumDistanceDataKey, minimumNodeDistances);
+            LoadData(layoutDataGraph, RemoveOverlapsStage.FixedNodeDataKey, fixedNodes);
+            LoadData(layoutDataGraph, RemoveOverlapsStage.MinimumDistanceDataKey, minimumNodeDistances);
         }
     }
 }

@@ -164,7 +164,7 @@ namespace zaldaNia.Layout {
             {
                 // The provider is created on first use only, so ResetProperties restores it only
                 // if some temporary group requested a recursive layout.
-                _recursiveGroupLayouts = graph.Context.GetDataProvider<ILayoutAlgorithm>(RecursiveGroupLayout.GroupNodeLayoutDataKey, true);
+                _recursiveGroupLayouts = graph.Context.GetItemMapper<ILayoutAlgorithm>(RecursiveGroupLayout.GroupNodeLayoutDataKey, true);
             }
             _recursiveGroupLayouts[node] = recursiveGroupLayout;
         }
@@ -184,9 +184,9 @@ namespace zaldaNia.Layout {
         private void BackupProperties([NotNull] LayoutGraph graph) 
         {
             _originalGrouping = LayoutGraphGrouping.CopyGrouping(graph);
-            _paddingBackup = graph.Context.GetDataProvider<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey, true);
-            _minimumSizeBackup = graph.Context.GetDataProvider<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey, true);
-            _marginsBackup = graph.Context.GetDataProvider<InsetsD?>(LayoutKeys.NodeMarginDataKey, true);
+            _paddingBackup = graph.Context.GetItemMapper<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey, true);
+            _minimumSizeBackup = graph.Context.GetItemMapper<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey, true);
+            _marginsBackup = graph.Context.GetItemMapper<InsetsD?>(LayoutKeys.NodeMarginDataKey, true);
         }
 
         private void ResetProperties() 

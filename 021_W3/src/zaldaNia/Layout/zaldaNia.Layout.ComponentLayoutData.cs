@@ -68,13 +68,13 @@ namespace zaldaNia.Layout
     /// </summary>
     internal override void Apply(GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
-      Register(layoutDataGraph, ComponentLayout.AffectedComponentsDataKey, affectedComponents);
-      Register(layoutDataGraph, ComponentLayout.ComponentIdDataKey, componentIds);
+      LoadData(layoutDataGraph, ComponentLayout.AffectedComponentsDataKey, affectedComponents);
+      LoadData(layoutDataGraph, ComponentLayout.ComponentIdDataKey, componentIds);
       // Margins and node types use the shared LayoutKeys rather than ComponentLayout keys, so
       // other stages reading those keys see the same data.
-      Register(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
-      Register(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypes);
-      Register(layoutDataGraph, ComponentLayout.ComponentLayoutDataKey, componentLayouts);
+      LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
+      LoadData(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypes);
+      LoadData(layoutDataGraph, ComponentLayout.ComponentLayoutDataKey, componentLayouts);
     }
   }
 }

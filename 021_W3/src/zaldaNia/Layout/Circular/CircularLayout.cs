@@ -712,7 +712,7 @@ namespace zaldaNia.Layout.Circular
                         else
                         {
                             RectD ownerBounds = owner.Layout.GetBounds();
-                            if(!GeometryUtil.Contains(nodeBounds, ownerBounds))
+                            if(!nodeBounds.Contains(ownerBounds))
                             {
                                 LabelInfo surrogate = new LabelInfo(null, node, ownerBounds);
                                 ownerBoundsRawList.Add(surrogate);
@@ -997,7 +997,7 @@ namespace zaldaNia.Layout.Circular
             foreach(var label in node.Labels)
             {
                 OrientedRectangle labelBox = new OrientedRectangle(label.Layout);
-                GeometryUtil.SetUpVector(labelBox, labelUpVector.GetX(), labelUpVector.GetY());
+                labelBox.SetUpVector(labelUpVector.GetX(), labelUpVector.GetY());
 
                 if(!centered)
                 {
@@ -1386,12 +1386,12 @@ namespace zaldaNia.Layout.Circular
             if(FromSketchMode && rootRotation != 0)
             {
                 RectD rootBounds = SketchBounds(currentGraph, pGraphSupport.GetComponentNodes(cutNode).ToArray());
-                double centerX = GeometryUtil.GetCenterX(rootBounds);
-                double centerY = GeometryUtil.GetCenterY(rootBounds);
+                double centerX = rootBounds.GetCenterX();
+                double centerY = rootBounds.GetCenterY();
                 if(centerX != 0 || centerY != 0)
                 {
-                    LayoutTool.MoveNodes(currentGraph, currentGraph.Nodes, -centerX, -centerY);
-                    LayoutTool.MoveNodes(pGraphSupport.GetReducedGraph(), pGraphSupport.GetReducedGraph().Nodes, -centerX, -centerY);
+                    LayoutGraphUtil.MoveNodes(currentGraph, currentGraph.Nodes, -centerX, -centerY);
+                    LayoutGraphUtil.MoveNodes(pGraphSupport.GetReducedGraph(), pGraphSupport.GetReducedGraph().Nodes, -centerX, -centerY);
                 }
                 RotationStage rotation = new RotationStage();
                 rotation.SetRotationCenter(RotationCenterPolicy.Origin);
@@ -1400,8 +1400,8 @@ namespace zaldaNia.Layout.Circular
                 rotation.ApplyLayout(pGraphSupport.GetReducedGraph());
                 if(centerX != 0 || centerY != 0)
                 {
-                    LayoutTool.MoveNodes(currentGraph, currentGraph.Nodes, centerX, centerY);
-                    LayoutTool.MoveNodes(pGraphSupport.GetReducedGraph(), pGraphSupport.GetReducedGraph().Nodes, centerX, centerY);
+                    LayoutGraphUtil.MoveNodes(currentGraph, currentGraph.Nodes, centerX, centerY);
+                    LayoutGraphUtil.MoveNodes(pGraphSupport.GetReducedGraph(), pGraphSupport.GetReducedGraph().Nodes, centerX, centerY);
                 }
             }
 
@@ -1689,24 +1689,24 @@ namespace zaldaNia.Layout.Circular
         {
             if(IsCompactDiskStyle())
             {
-                RectD boundingBox = LayoutTool.GetBoundingBox(b);
+                RectD boundingBox = LayoutGraphUtilities.GetBounds(a, b, Enumerable.Empty<Edge>());
                 RectD patch = GetSquareBounds(a, b,
                         new RectD(0, 0, Math.Floor(boundingBox.Width), Math.Floor(boundingBox.Height)));
                 return new RectD(patch.X, patch.Y, patch.Width, patch.Height);
             }
 
-            return LayoutTool.GetBoundingBox(b);
+            return LayoutGraphUtilities.GetBounds(a, b, Enumerable.Empty<Edge>());
         }
 
         private RectD GetPartitionLayoutBounds(LayoutGraph a)
         {
             if(IsCompactDiskStyle())
             {
-                RectD boundingBox = LayoutTool.GetBoundingBox(a, false, false, false);
+                RectD boundingBox = LayoutGraphUtilities.GetBounds(a, a.Nodes, a.Edges);
                 return GetSquareBounds(a, a.Nodes, boundingBox);
             }
 
-            return LayoutTool.GetBoundingBox(a, false, false, false);
+            return LayoutGraphUtilities.GetBounds(a, a.Nodes, a.Edges);
         }
 
         /// <summary>
@@ -1719,7 +1719,7 @@ namespace zaldaNia.Layout.Circular
         {
             if(IsCompactDiskStyle())
             {
-                PointD localCenter = new PointD(GeometryUtil.GetCenterX(c), GeometryUtil.GetCenterY(c));
+                PointD localCenter = new PointD(c.GetCenterX(), c.GetCenterY());
                 double left = 0;
                 double right = 0;
                 double larger;
@@ -1745,7 +1745,7 @@ namespace zaldaNia.Layout.Circular
                 return new RectD(0, 0, Math.Floor(larger), Math.Floor(larger));
             }
 
-            return LayoutTool.GetBoundingBox(a, false, false, false);
+            return LayoutGraphUtilities.GetBounds(a, a.Nodes, a.Edges);
         }
 
         /// <summary>
@@ -2405,11 +2405,11 @@ namespace zaldaNia.Layout.Circular
                             middleAngle += Math.PI;
                         }
                         PointD bend = new PointD(Math.Cos(middleAngle) * radius + center.X, Math.Sin(middleAngle) * radius + center.Y);
-                        edge.ClearPoints();
+                        edge.ClearBends();
                         // The same bend is added twice so that the curve through the control
                         // points passes over the arc.
-                        edge.AddPoint(bend.X, bend.Y, null, RelativePosition.After);
-                        edge.AddPoint(bend.X, bend.Y, null, RelativePosition.After);
+                        edge.AddBend(bend.X, bend.Y, null, RelativePosition.After);
+                        edge.AddBend(bend.X, bend.Y, null, RelativePosition.After);
                     }
                     else if(neighbors && EdgeDescriptor.OnCircleRoutingStyle == OnCircleRoutingStyle.Curved ||
                             !neighbors && EdgeDescriptor.InCircleRoutingStyle == RoutingStyle.Curved)
@@ -2434,9 +2434,9 @@ namespace zaldaNia.Layout.Circular
                         double p2y = sourcePort.Y + (center.Y - sourcePort.Y) * colinearity;
                         double c2x = targetPort.X + (center.X - targetPort.X) * colinearity;
                         double c2y = targetPort.Y + (center.Y - targetPort.Y) * colinearity;
-                        edge.ClearPoints();
-                        edge.AddPoint(p2x, p2y, null, RelativePosition.After);
-                        edge.AddPoint(c2x, c2y, null, RelativePosition.After);
+                        edge.ClearBends();
+                        edge.AddBend(p2x, p2y, null, RelativePosition.After);
+                        edge.AddBend(c2x, c2y, null, RelativePosition.After);
                     }
                     if(!EdgeDescriptor.CreateControlPoints)
                     {
@@ -2571,7 +2571,7 @@ namespace zaldaNia.Layout.Circular
                     CubicCurve curve = negativeSide
                         ? CreateCurve(fromCenter, toCenter, fromRadius, toRadius, gap, direction, normal, secondSideCount, maxNodeSize)
                         : CreateCurve(fromCenter, toCenter, fromRadius, toRadius, gap, direction, oppositeNormal, firstSideCount, maxNodeSize);
-                    PointD exitPoint = fromCenter.MoveBy(direction.GetX() * (fromRadius + gap * 0.3), direction.GetY() * (fromRadius + gap * 0.3));
+                    PointD exitPoint = fromCenter.CXw3(direction.GetX() * (fromRadius + gap * 0.3), direction.GetY() * (fromRadius + gap * 0.3));
                     PointD curvePoint = curve.GetPoint(straightness);
                     Vector2D outward = new Vector2D(toPort, toCenter);
                     outward.Normalize();
@@ -2585,7 +2585,7 @@ namespace zaldaNia.Layout.Circular
                     PointD[] points = intersection.HasValue
                         ? new[] {exitPoint, intersection.Value, curvePoint, controlPoint, approachPoint}
                         : new[] {exitPoint, curvePoint, controlPoint, approachPoint};
-                    edge.ClearPoints();
+                    edge.ClearBends();
                     IEnumerable<PointD> orderedPoints;
                     if(!reversed)
                     {
@@ -2597,7 +2597,7 @@ namespace zaldaNia.Layout.Circular
                     }
                     foreach(var point in orderedPoints)
                     {
-                        edge.AddPoint(point.X, point.Y, null, RelativePosition.After);
+                        edge.AddBend(point.X, point.Y, null, RelativePosition.After);
                     }
                     if(!EdgeDescriptor.CreateControlPoints)
                     {
@@ -2711,12 +2711,12 @@ namespace zaldaNia.Layout.Circular
         private CubicCurve CreateCurve(PointD fromCenter, PointD toCenter, double fromRadius, double toRadius, double gap,
             Vector2D direction, Vector2D normal, int edgeCount, double maxNodeSize)
         {
-            PointD start = fromCenter.MoveBy(direction.GetX() * (fromRadius + gap * 0.5), direction.GetY() * (fromRadius + gap * 0.5));
-            PointD control1 = fromCenter.MoveBy(direction.GetX() * (fromRadius + gap * 0.7), direction.GetY() * (fromRadius + gap * 0.7));
+            PointD start = fromCenter.CXw3(direction.GetX() * (fromRadius + gap * 0.5), direction.GetY() * (fromRadius + gap * 0.5));
+            PointD control1 = fromCenter.CXw3(direction.GetX() * (fromRadius + gap * 0.7), direction.GetY() * (fromRadius + gap * 0.7));
             // The curve ends to the side of the target circle, beyond its radius, the largest node
             // and 10 units per edge on that side.
-            PointD end = toCenter.MoveBy(normal.GetX() * (toRadius + maxNodeSize + 10 * edgeCount), normal.GetY() * (toRadius + maxNodeSize + 10 * edgeCount));
-            PointD control2 = end.MoveBy(-direction.GetX() * toRadius, -direction.GetY() * toRadius);
+            PointD end = toCenter.CXw3(normal.GetX() * (toRadius + maxNodeSize + 10 * edgeCount), normal.GetY() * (toRadius + maxNodeSize + 10 * edgeCount));
+            PointD control2 = end.CXw3(-direction.GetX() * toRadius, -direction.GetY() * toRadius);
             return new CubicCurve(start, control1, control2, end);
         }
 
@@ -2945,13 +2945,13 @@ namespace zaldaNia.Layout.Circular
                 {
                     if(this.nodeInCircle[surrogateA.Node] || this.nodeInCircle[surrogateB.Node])
                     {
-                        if(GeometryUtil.Intersects(surrogateA.Rect, surrogateB.Rect))
+                        if(surrogateA.Rect.Intersects(surrogateB.Rect))
                         {
                             this.Overlaps = true;
                         }
                         else
                         {
-                            double distance = GeometryUtil.Distance(surrogateA.Rect, surrogateB.Rect);
+                            double distance = surrogateA.Rect.DistanceTo(surrogateB.Rect);
                             if(surrogateA.IsNode && surrogateB.IsNode)
                             {
                                 if(distance < this.nodeDistanceThreshold)

@@ -203,16 +203,16 @@ namespace zaldaNia.Layout.Circular
       AddResultData<int?>(dataHolder, CircularLayout.CircleIdResultDataKey, CircleIdsResult);
       // Private fields are passed instead of the properties so that mappings never touched stay
       // null and are not registered, whereas reading a property would create an empty mapping.
-      AddNodeData<object>(dataHolder, CircularLayout.PartitionDataKey, _partitions);
-      AddNodeData<InsetsD?>(dataHolder, LayoutKeys.NodeMarginDataKey, _nodeMargins);
-      AddNodeData<object>(dataHolder, LayoutKeys.NodeTypeDataKey, _nodeTypes);
-      AddEdgeData<EdgeBundleDescriptor>(dataHolder, EdgeBundling.EdgeBundleDescriptorDataKey, _edgeBundleDescriptors);
+      LoadData<object>(dataHolder, CircularLayout.PartitionDataKey, _partitions);
+      LoadData<InsetsD?>(dataHolder, LayoutKeys.NodeMarginDataKey, _nodeMargins);
+      LoadData<object>(dataHolder, LayoutKeys.NodeTypeDataKey, _nodeTypes);
+      LoadData<EdgeBundleDescriptor>(dataHolder, EdgeBundling.EdgeBundleDescriptorDataKey, _edgeBundleDescriptors);
       // NodeComparison has no lazy default, so a null comparison reaches the provider unchanged.
       AddComparison(dataHolder, CircularLayout.NodeComparisonDataKey, NodeComparison);
-      AddEdgeCollection(dataHolder, CircularLayout.ExteriorEdgesDataKey, _exteriorEdges);
+      LoadData(dataHolder, CircularLayout.ExteriorEdgesDataKey, _exteriorEdges);
       // The provider expects nullable values, so each double is widened to double? here; unset
       // edges keep the default of 0.0.
-      AddConvertedEdgeData<double, double?>(dataHolder, LayoutKeys.EdgeDirectednessDataKey, _edgeDirectedness, (double dir) => dir);
+      LoadData<double, double?>(dataHolder, LayoutKeys.EdgeDirectednessDataKey, _edgeDirectedness, (double dir) => dir);
       // Port data is applied only when Ports was read or assigned, since the getter creates it
       // lazily.
       if (_ports != null)

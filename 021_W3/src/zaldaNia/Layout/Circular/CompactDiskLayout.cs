@@ -870,8 +870,8 @@ namespace zaldaNia.Layout.Circular
 			ICursor<Node> nextCursor = nodes.GetCursor();
 			// previous starts at the last node and next at the second, so every node sees its
 			// cyclic neighbours; with one node all three cursors point to the same node.
-			CursorUtil.ToLast(previousCursor);
-			CursorUtil.CyclicNext(nextCursor);
+			previousCursor.ToLast();
+			W3.CursorExtensions.CyclicNext(nextCursor);
 			double[] nodeSpaces = new double[nodes.Count];
 			double[] spacesBefore = new double[nodes.Count];
 			double[] spacesAfter = new double[nodes.Count];
@@ -890,9 +890,9 @@ namespace zaldaNia.Layout.Circular
 				spacesAfter[index] = spaceAfter;
 				usedSpace += spaceBefore + nodeSpace + spaceAfter;
 				index++;
-				CursorUtil.CyclicNext(previousCursor);
+				W3.CursorExtensions.CyclicNext(previousCursor);
 				currentCursor.Next();
-				CursorUtil.CyclicNext(nextCursor);
+				W3.CursorExtensions.CyclicNext(nextCursor);
 			}
 			// Free circumference shared evenly among all nodes and turned into an angle; for r =
 			// 100 with 400 used by 4 nodes the gap is (628.3 - 400) / 4 / 100, about 0.57 rad.
@@ -934,7 +934,7 @@ namespace zaldaNia.Layout.Circular
 			ICursor<Node> cursor = layer.vertices.GetCursor();
 			if (fromEnd)
 			{
-				CursorUtil.ToLast(cursor);
+				cursor.ToLast();
 			}
 			while (cursor.Ok)
 			{
@@ -1419,7 +1419,7 @@ namespace zaldaNia.Layout.Circular
 				double angleSum = 0;
 				ICursor<Node> iterator = vertices.GetCursor();
 				ICursor<Node> offsetIterator = vertices.GetCursor();
-				CursorUtil.CyclicNext(offsetIterator);
+				W3.CursorExtensions.CyclicNext(offsetIterator);
 				while (iterator.Ok)
 				{
 					Node v0 = iterator.Current;
@@ -1427,7 +1427,7 @@ namespace zaldaNia.Layout.Circular
 					angleSum += ring.ComputeMinDistanceRelativeToRadius(v0);
 					angleSum += layoutAlgorithm.CalculateDistanceBetweenNodes(v0, v1, ring.radius);
 					iterator.Next();
-					CursorUtil.CyclicNext(offsetIterator);
+					W3.CursorExtensions.CyclicNext(offsetIterator);
 				}
 				return angleSum;
 			}

@@ -91,7 +91,7 @@ namespace zaldaNia.Layout.Graph
             {
                 throw new ArgumentException("At least two points required!");
             }
-            edge.EdgeData.BendList.Clear();
+            edge.ClearBends();
             edge.SourcePortLocation = pointArray[0].ToPointD();
             edge.TargetPortLocation = pointArray[pointArray.Length - 1].ToPointD();
             for (int i = 1; i < pointArray.Length - 1; i++)
@@ -107,7 +107,7 @@ namespace zaldaNia.Layout.Graph
             {
                 throw new ArgumentException("At least two points required!");
             }
-            edge.EdgeData.BendList.Clear();
+            edge.ClearBends();
             edge.SourcePortLocation = pointArray[0];
             edge.TargetPortLocation = pointArray[pointArray.Length - 1];
             for (int i = 1; i < pointArray.Length - 1; i++)
@@ -273,6 +273,13 @@ namespace zaldaNia.Layout.Graph
         /// <see cref="LayoutGraphGrouping.IsFlat"/>
         internal static bool IsFlat([NotNull] this LayoutGraph graph) {
       return LayoutGraphGrouping.IsFlat(graph);
+    }
+
+        /// <summary>
+        /// Gets the node's margins from <see cref="LayoutKeys.NodeMarginDataKey"/>; none when unset.
+        /// </summary>
+        internal static InsetsD GetMargins([NotNull] this LayoutGraph graph, [NotNull] Node node) {
+      return graph.Context.GetItemData(LayoutKeys.NodeMarginDataKey)?[node] ?? InsetsD.Empty;
     }
 
         /// <summary>

@@ -185,7 +185,7 @@ namespace zaldaNia.Layout.Grid
         PointD newBounds = GetUpdatedBounds(subGrid);
         // Shifts the part so the origin of its sub grid lands on the matching original cell.
         // Example: sub column at x 40 and original column at x 300 give dx = 260.
-        LayoutGraphUtilities.MoveNodes(graph, graph.Nodes, newBounds.X - oldBounds.X, newBounds.Y - oldBounds.Y);
+        W3.LayoutGraphUtil.MoveNodes(graph, graph.Nodes, newBounds.X - oldBounds.X, newBounds.Y - oldBounds.Y);
       }
       // Restore order matters. The parts, the split groups and the grouping all come back before
       // the group layout runs, so group bounds are computed over the complete hierarchy.
@@ -270,7 +270,7 @@ namespace zaldaNia.Layout.Grid
       }
       // The route-edges binding lasts only for this routing call. Only the edges marked true are
       // rerouted.
-      using (graph.Context.Bind(LayoutKeys.RouteEdgesDataKey, splittedEdges))
+      using (graph.Context.MapItemData(LayoutKeys.RouteEdgesDataKey, splittedEdges))
       {
         if (InterEdgeRouter == null)
         {
@@ -290,7 +290,7 @@ namespace zaldaNia.Layout.Grid
     private YList<Node> CollectMultiCellGroups(LayoutGraph graph, IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors)
     {
       var result = new YList<Node>();
-      if (graph.HasGroups())
+      if (graph.IsGrouped())
       {
         var view = LayoutGraphGrouping.CreateReadOnlyView(graph);
         YList<Node> nodes = new YList<Node>();
@@ -360,7 +360,7 @@ namespace zaldaNia.Layout.Grid
     private YList<Node> CollectSpanningCells(LayoutGraph graph, IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors)
     {
       var result = new YList<Node>();
-      if (graph.HasGroups())
+      if (graph.IsGrouped())
       {
         IMapper<Node, Node> predefinedGrouping = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
         var view = LayoutGraphGrouping.CreateReadOnlyView(graph);
@@ -705,7 +705,7 @@ namespace zaldaNia.Layout.Grid
     private static object[] ConfigureContractedGraphPreserve(LayoutGraph graph, LayoutGrid grid, IMapper<Node, object> restorer)
     {
       YList<Edge> hiders = new YList<Edge>();
-      if (graph.HasGroups())
+      if (graph.IsGrouped())
       {
         LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
         foreach (var node in graph.Nodes)

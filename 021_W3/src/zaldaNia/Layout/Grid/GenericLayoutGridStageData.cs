@@ -57,7 +57,7 @@ namespace zaldaNia.Layout.Grid
 			layoutGridData?.Apply(layoutDataGraph);
 			// Passes the raw field, which stays null unless the property was read or set, so an
 			// unused edge set is handed on as null.
-			uik(layoutDataGraph, GenericLayoutGridStage.SplitEdgesDataKey, splitEdges);
+			LoadData(layoutDataGraph, GenericLayoutGridStage.SplitEdgesDataKey, splitEdges);
 		}
 	}
 }

@@ -102,14 +102,14 @@ namespace zaldaNia.Layout.Grid
             // read when no descriptor mapping was assigned or lazily created by the getter.
             if (layoutGridCellDescriptorsCore != null)
             {
-                AddItems(layoutDataGraph, LayoutGrid.LayoutGridCellDescriptorDataKey, layoutGridCellDescriptorsCore.HL7());
+                LoadData(layoutDataGraph, LayoutGrid.LayoutGridCellDescriptorDataKey, layoutGridCellDescriptorsCore.CreateMapping());
             }
             else
             {
                 // The backing fields are read, not the properties, so that an index mapping never
                 // touched stays null instead of being created by the getter.
-                var rowIndices = rowIndicesCore?.HL7();
-                var columnIndices = columnIndicesCore?.HL7();
+                var rowIndices = rowIndicesCore?.CreateMapping();
+                var columnIndices = columnIndicesCore?.CreateMapping();
 
                 // With neither index mapping defined, no cell descriptor data is registered, so
                 // the layout runs without grid constraints.
@@ -134,7 +134,7 @@ namespace zaldaNia.Layout.Grid
                 // fresh grid is sized from the indices alone.
                 var grid = CreateGrid(layoutDataGraph.SNoY(), rowIndices, columnIndices, gridCore);
 
-                AddItems(layoutDataGraph, LayoutGrid.LayoutGridCellDescriptorDataKey, new LayoutGridCellDescriptorMapper(grid, rowIndices, columnIndices));
+                LoadData(layoutDataGraph, LayoutGrid.LayoutGridCellDescriptorDataKey, new LayoutGridCellDescriptorMapper(grid, rowIndices, columnIndices));
             }
 
         }

@@ -260,10 +260,10 @@ namespace zaldaNia.Layout.Grouping
     /// </summary>
     private int CompareNodesByRadius(Node a, Node b)
     {
-      int radiusCmp = Comparisons.Compare(radiusDP[a], radiusDP[b]);
+      int radiusCmp = Comparer<double>.Default.Compare(radiusDP[a], radiusDP[b]);
       if (radiusCmp == 0)
       {
-        return Comparisons.Compare(GetSubtreeHeight(a), GetSubtreeHeight(b));
+        return Comparer<double>.Default.Compare(GetSubtreeHeight(a), GetSubtreeHeight(b));
       }
 
       return radiusCmp;
@@ -910,7 +910,7 @@ namespace zaldaNia.Layout.Grouping
       source.Layout.SetCenter(center.X, center.Y);
       AssignChildLocationsIteratively(source, radius, leaves, arcsByNodeMap, totalAngle);
       //larger nodes first
-      innerNodes.Sort((o1, o2) => Comparisons.Compare(Math.Min(o2.Layout.Width, o2.Layout.Height), Math.Min(o1.Layout.Width, o1.Layout.Height)));
+      innerNodes.Sort((o1, o2) => Comparer<double>.Default.Compare(Math.Min(o2.Layout.Width, o2.Layout.Height), Math.Min(o1.Layout.Width, o1.Layout.Height)));
       double minimumDistance = 5.0;
       double previousSize = radius * 2.0;
       foreach (Node innerNode in innerNodes)
@@ -1014,7 +1014,7 @@ namespace zaldaNia.Layout.Grouping
     private void PlaceLabelsStacked(Node node, NodeLabel[] labels)
     {
       List<NodeLabel> sortedLabels = new List<NodeLabel>(Arrays.AsList(labels));
-      Sort(sortedLabels, (l1, l2) => Comparisons.Compare(l1.Width, l2.Width));
+      Sort(sortedLabels, (l1, l2) => Comparer<double>.Default.Compare(l1.Width, l2.Width));
       // Starting at -spacing means n labels add only n - 1 spacings, e.g. heights 10 and 12 with
       // spacing 4 give 26.
       double stackHeight = -nodeLabelSpacing;
@@ -1045,7 +1045,7 @@ namespace zaldaNia.Layout.Grouping
         offset += 0.5 * height;
         Vector2D shift = new Vector2D(up);
         shift.Scale(offset);
-        PointD labelCenter = center.Translate(shift.GetX(), shift.GetY());
+        PointD labelCenter = center.CXw3(shift.GetX(), shift.GetY());
         OrientedRectangles.SetUpVector(rect, up.GetX(), up.GetY());
         rect.Center = labelCenter;
         label.Layout = rect;
@@ -1059,7 +1059,7 @@ namespace zaldaNia.Layout.Grouping
     private void PlaceLabelsRadially(Node node, NodeLabel[] labels)
     {
       List<NodeLabel> sortedLabels = new List<NodeLabel>(Arrays.AsList(labels));
-      Sort(sortedLabels, (l1, l2) => Comparisons.Compare(l1.Width, l2.Width));
+      Sort(sortedLabels, (l1, l2) => Comparer<double>.Default.Compare(l1.Width, l2.Width));
       double angleStep = GetLabelAngleStep(sortedLabels.Count);
       // The labels are spread symmetrically around the assigned angle; with an even count the
       // start is shifted by half a step, so no label lies exactly on that angle.
@@ -1079,9 +1079,9 @@ namespace zaldaNia.Layout.Grouping
         double dy = distance * Math.Sin(angle);
         PointD anchor = new PointD(center.X + dx, center.Y + dy);
         Vector2D direction = Vector2D.Normalize(new Vector2D(center, anchor));
-        anchor = anchor.Translate(label.Layout.Width * Math.Cos(angle), label.Layout.Width * Math.Sin(angle));
+        anchor = anchor.CXw3(label.Layout.Width * Math.Cos(angle), label.Layout.Width * Math.Sin(angle));
         direction.Scale(layout.Height / 2.0);
-        PointD corner = anchor.Translate(direction.GetX(), direction.GetY());
+        PointD corner = anchor.CXw3(direction.GetX(), direction.GetY());
         direction.Orthogonalize();
         direction.Scale(-1.0);
         OrientedRectangle rect = OrientedRectangles.Create(corner, layout.GetSize(), direction);
@@ -1386,13 +1386,13 @@ namespace zaldaNia.Layout.Grouping
           angle -= Math.PI / 2.0;
         }
 
-        p = nodeCenter.Translate(0.5 * usedRadius * Math.Cos(angle), 0.5 * usedRadius * Math.Sin(angle));
+        p = nodeCenter.CXw3(0.5 * usedRadius * Math.Cos(angle), 0.5 * usedRadius * Math.Sin(angle));
       }
       else
       {
         //use the position relative to the parent
         angle = Math.PI + assignedAngleDP[node] + ComputeAngle(nodeCenter, parent.Layout.Center, CalculatePointFromEndOfEdge(parent, endOfEdgeIsSource, false));
-        p = nodeCenter.Translate(usedRadius * Math.Cos(angle), usedRadius * Math.Sin(angle));
+        p = nodeCenter.CXw3(usedRadius * Math.Cos(angle), usedRadius * Math.Sin(angle));
       }
 
       return p;
@@ -1661,11 +1661,11 @@ namespace zaldaNia.Layout.Grouping
         }
 
         PointD secondCenter = second.Layout.Center;
-        PointD reference = center.Translate(direction.GetX(), direction.GetY());
+        PointD reference = center.CXw3(direction.GetX(), direction.GetY());
         double firstAngle = NormalizeAngle(ComputeAngle(center, reference, firstCenter));
         double secondAngle = ComputeAngle(center, reference, secondCenter);
         secondAngle = NormalizeAngle(secondAngle);
-        return Comparisons.Compare(firstAngle, secondAngle);
+        return Comparer<double>.Default.Compare(firstAngle, secondAngle);
       }
     }
   }

@@ -69,19 +69,20 @@ namespace zaldaNia.Layout.Grouping
       {
         if (parentOverlapRatios == null)
         {
-          // The mapping is built with 0 and then given a default of 0.2 by SetDefaultValue, so
+          // The mapping is built with 0 and then given a default of 0.2, so
           // nodes without an entry get 0.2 rather than 0.
           var mapping = new ItemMapping<TNode, double>(0d);
-          mapping.SetDefaultValue(0.2);
+          mapping.DefaultValue = 0.2;
           parentOverlapRatios = mapping;
         }
         return parentOverlapRatios;
       }
       set
       {
-        // Setting a mapping passes it through InlineDataMap with 0.2, so the 0.2 fallback for
-        // unmapped nodes matches the one applied by the lazy getter.
-        parentOverlapRatios = value.InlineDataMap(0.2);
+        // Setting a mapping gives it the default 0.2, so the 0.2 fallback for unmapped nodes
+        // matches the one applied by the lazy getter.
+        value.DefaultValue = 0.2;
+        parentOverlapRatios = value;
       }
     }
 
@@ -141,10 +142,10 @@ namespace zaldaNia.Layout.Grouping
     {
       // Stores read the backing fields rather than the getters, so a mapping that was never
       // accessed is passed as null and the lazy defaults are never created here.
-      StoreMapping<InsetsD?>(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
-      StoreItems(layoutDataGraph, RadialGroupLayout.CollapsedSubtreeRootsDataKey, collapsedSubtreeRoots);
-      StoreMapping<double>(layoutDataGraph, RadialGroupLayout.ParentOverlapRatioDataKey, parentOverlapRatios);
-      StoreObjectMapping<EdgeBundleDescriptor>(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, edgeBundleDescriptors);
+      LoadData<InsetsD?>(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
+      LoadData(layoutDataGraph, RadialGroupLayout.CollapsedSubtreeRootsDataKey, collapsedSubtreeRoots);
+      LoadData<double>(layoutDataGraph, RadialGroupLayout.ParentOverlapRatioDataKey, parentOverlapRatios);
+      LoadData<EdgeBundleDescriptor>(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, edgeBundleDescriptors);
       // Ports that were never accessed or assigned are skipped by the null check, so no port data
       // is stored for them.
       ports?.Apply(layoutDataGraph);

@@ -276,7 +276,7 @@ namespace zaldaNia.Layout.Grouping
 
     private static bool ContainsGroup(LayoutGraph g)
     {
-      return LayoutGraphUtils.ContainsGrouping(g) && g.Nodes.Any(g.IsGroupNode);
+      return LayoutGraphHelper.IsGrouped(g) && g.Nodes.Any(g.IsGroupNode);
     }
 
     /// <summary> 
@@ -381,7 +381,7 @@ namespace zaldaNia.Layout.Grouping
         Node node = n.Info;
         if (IsGroup(node, inputGrouping) && IsGroupLayout(node))
         {
-          abortController.ThrowExceptionIfCancelled();
+          abortController.checkAbortTime();
 
           ILayoutAlgorithm a = GetDescriptor(node);
 
@@ -445,7 +445,7 @@ namespace zaldaNia.Layout.Grouping
 
       if (defaultLayoutAlgorithm != null)
       {
-        abortController.ThrowExceptionIfCancelled();
+        abortController.checkAbortTime();
         AdjustPortCandidates(inputGrouping, boundaryEdges);
         if (FromSketchMode)
         {
@@ -536,7 +536,7 @@ namespace zaldaNia.Layout.Grouping
 
         // The router is limited to the inter-edges through RouteEdgesDataKey, and the data is
         // removed again when the using block ends.
-        using (graph.Context.Set(LayoutKeys.RouteEdgesDataKey, constraints))
+        using (graph.Context.MapItemData(LayoutKeys.RouteEdgesDataKey, constraints))
         {
           router.ApplyLayout(graph);
         }
@@ -1635,7 +1635,7 @@ namespace zaldaNia.Layout.Grouping
           // This undoes the shift applied in AdjustPortCandidates. The port and the bends go back
           // to coordinates relative to the original inner end.
           PointD offset = GetNetParentOffset(graphGrouping, originalSource, graphGrouping.GetParent(e.Source));
-          PointD[] p1 = SubstractFromPoints(LayoutGraphUtils.GetBendPoints(e), offset);
+          PointD[] p1 = SubstractFromPoints(LayoutGraphHelper.GetBendsAsPointArray(e), offset);
           SubstituteNodeForNode(e, originalSource, e.Target);
           e.SourcePortLocation = new PointD(p.X - offset.X, p.Y - offset.Y);
           AdjustTransferredEdgesInXRange(e, true, p1);
@@ -1647,7 +1647,7 @@ namespace zaldaNia.Layout.Grouping
         }
         else
         {
-          AdjustTransferredEdgesInXRange(e, true, SubstractFromPoints(LayoutGraphUtils.GetBendPoints(e), null));
+          AdjustTransferredEdgesInXRange(e, true, SubstractFromPoints(LayoutGraphHelper.GetBendsAsPointArray(e), null));
         }
       }
 
@@ -1659,7 +1659,7 @@ namespace zaldaNia.Layout.Grouping
           PointD p = e.TargetPortLocation;
           PointD offset = GetNetParentOffset(graphGrouping, originalTarget,
                                              graphGrouping.GetParent(e.Target));
-          PointD[] p1 = SubstractFromPoints(LayoutGraphUtils.GetBendPoints(e), offset);
+          PointD[] p1 = SubstractFromPoints(LayoutGraphHelper.GetBendsAsPointArray(e), offset);
 
           SubstituteNodeForNode(e, e.Source, originalTarget);
           e.TargetPortLocation = new PointD(p.X - offset.X, p.Y - offset.Y);
@@ -1671,7 +1671,7 @@ namespace zaldaNia.Layout.Grouping
         }
         else
         {
-          AdjustTransferredEdgesInXRange(e, false, SubstractFromPoints(LayoutGraphUtils.GetBendPoints(e), null));
+          AdjustTransferredEdgesInXRange(e, false, SubstractFromPoints(LayoutGraphHelper.GetBendsAsPointArray(e), null));
         }
       }
     }

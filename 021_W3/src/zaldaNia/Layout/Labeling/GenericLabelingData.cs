@@ -299,18 +299,18 @@ namespace zaldaNia.Layout.Labeling
 			LoadData(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIds);
 			LoadData(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIds);
 
-			zis(layoutDataGraph, GenericLabeling.EdgeLabelCandidatesDataKey, edgeLabelCandidates);
-			aiI(layoutDataGraph, GenericLabeling.NodeLabelCandidatesDataKey, nodeLabelCandidates);
+			LoadData(layoutDataGraph, GenericLabeling.EdgeLabelCandidatesDataKey, edgeLabelCandidates);
+			LoadData(layoutDataGraph, GenericLabeling.NodeLabelCandidatesDataKey, nodeLabelCandidates);
 
-			zis(layoutDataGraph, GenericLabeling.EdgeLabelingCostsDataKey, edgeLabelingCosts);
-			aiI(layoutDataGraph, GenericLabeling.NodeLabelingCostsDataKey, nodeLabelingCosts);
+			LoadData(layoutDataGraph, GenericLabeling.EdgeLabelingCostsDataKey, edgeLabelingCosts);
+			LoadData(layoutDataGraph, GenericLabeling.NodeLabelingCostsDataKey, nodeLabelingCosts);
 
 			LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
 
-			zis(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, edgeLabelPreferredPlacements);
+			LoadData(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, edgeLabelPreferredPlacements);
 
-			aiI(layoutDataGraph, GenericLabeling.NodeLabelCandidateProcessorDataKey, nodeLabelCandidateProcessors);
-			zis(layoutDataGraph, GenericLabeling.EdgeLabelCandidateProcessorDataKey, edgeLabelCandidateProcessors);
+			LoadData(layoutDataGraph, GenericLabeling.NodeLabelCandidateProcessorDataKey, nodeLabelCandidateProcessors);
+			LoadData(layoutDataGraph, GenericLabeling.EdgeLabelCandidateProcessorDataKey, edgeLabelCandidateProcessors);
 
 			((DictionaryMapper<TNodeLabel, LabelCandidate>) NodeLabelCandidatesResult).Clear();
 			// The result mapper is emptied before being registered, so after a run it holds only

@@ -100,7 +100,7 @@ namespace zaldaNia.Layout.Organic
       // after this method returns.
       var result = new ItemCollection<TNode>();
       operations.Add(
-          (domain, factory) => factory.DGd(result.BNH(domain), new XgRQ.syXz(size.Width, size.Height)));
+          (domain, factory) => factory.DGd(result.FilterDomain(domain), new XgRQ.syXz(size.Width, size.Height)));
       return result;
     }
 
@@ -115,7 +115,7 @@ namespace zaldaNia.Layout.Organic
     {
       var result = new ItemCollection<TNode>();
       operations.Add(
-          (domain, factory) => factory.DGd(result.BNH(domain),
+          (domain, factory) => factory.DGd(result.FilterDomain(domain),
               new XgRQ.Wy57(rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height)));
       return result;
     }
@@ -152,7 +152,7 @@ namespace zaldaNia.Layout.Organic
       operations.Add(
           (domain, factory) =>
           {
-            factory.DGd(result.BNH(domain), new XgRQ.Gy5P(axis));
+            factory.DGd(result.FilterDomain(domain), new XgRQ.Gy5P(axis));
           });
       return result;
     }
@@ -174,8 +174,8 @@ namespace zaldaNia.Layout.Organic
       var result = new SeparationConstraint();
       operations.Add(
           (domain, factory) =>
-              factory.xG2(result.FirstSet.BNH(domain), new XgRQ.jyXo(axis, minimumDistance),
-                  result.SecondSet.BNH(domain)));
+              factory.xG2(result.FirstSet.FilterDomain(domain), new XgRQ.jyXo(axis, minimumDistance),
+                  result.SecondSet.FilterDomain(domain)));
       return result;
     }
 
@@ -191,7 +191,7 @@ namespace zaldaNia.Layout.Organic
       var result = new ItemCollection<TNode>();
       operations.Add(
           (domain, factory) =>
-              factory.DGd(result.BNH(domain), new XgRQ.ryXw(axis, range)));
+              factory.DGd(result.FilterDomain(domain), new XgRQ.ryXw(axis, range)));
       return result;
     }
 
@@ -211,7 +211,7 @@ namespace zaldaNia.Layout.Organic
           delegate (IReadOnlyList<TNode> domain, AgRi<TNode> factory)
           {
             // The mapping is read when the layout runs, so values set after this call are used.
-            var comparableMapping = comparables.HL7();
+            var comparableMapping = comparables.CreateMapping();
             var optimizedNodes = domain.ToArray();
             // Nodes without a value sort last under Comparer, which the loop below depends on.
             Sh.EV<TNode, TNode>(optimizedNodes, new Comparer(comparableMapping));
@@ -245,7 +245,7 @@ namespace zaldaNia.Layout.Organic
       var result = new ItemCollection<TNode>();
       operations.Add(
           (domain, factory) =>
-              factory.DGd(result.BNH(domain), new XgRQ.GyXc(axis, distance)));
+              factory.DGd(result.FilterDomain(domain), new XgRQ.GyXc(axis, distance)));
       return result;
     }
 
@@ -261,7 +261,7 @@ namespace zaldaNia.Layout.Organic
       var result = new ItemCollection<TNode>();
       operations.Add(
           (domain, factory) =>
-              factory.DGd(result.BNH(domain), new XgRQ.cyXp(regularPlacement, aspectRatio)));
+              factory.DGd(result.FilterDomain(domain), new XgRQ.cyXp(regularPlacement, aspectRatio)));
       return result;
     }
 
@@ -275,7 +275,7 @@ namespace zaldaNia.Layout.Organic
     {
       var result = new ItemCollection<TNode>();
       operations.Add(
-          (domain, factory) => factory.DGd(result.BNH(domain), new XgRQ.tyX6(aspectRatio)));
+          (domain, factory) => factory.DGd(result.FilterDomain(domain), new XgRQ.tyX6(aspectRatio)));
       return result;
     }
 

@@ -493,7 +493,7 @@ namespace zaldaNia.Layout.Organic
     private void InitializeLayoutStages()
     {
       LayoutStages.Append(new PortPlacementStage(null));
-      LayoutStages.zwm();
+      LayoutStages.EnableDefaults();
       ComponentLayout.Style = ComponentArrangementStyle.PackedCircle;
       GenericLabeling labeling = LayoutStages.Get<GenericLabeling>();
       labeling.Enabled = true;

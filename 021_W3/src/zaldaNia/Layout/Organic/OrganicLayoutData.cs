@@ -230,17 +230,17 @@ namespace zaldaNia.Layout.Organic
       {
         if (nodeStress == null)
         {
-          // The constructor value is 0.0, but SetDefaultValue overrides it so that unmapped nodes
+          // The constructor value is 0.0, but the default set below overrides it so that unmapped nodes
           // get the documented stress of 1.0.
           var mapping = new ItemMapping<TNode, double>(0.0);
-          mapping.SetDefaultValue(1.0);
+          mapping.DefaultValue = 1.0;
           nodeStress = mapping;
         }
         return nodeStress;
       }
       // An assigned mapping is also forced to default to 1.0, so a caller's own default never
       // reaches the layout.
-      set { nodeStress = value.WithDefaultValue(1.0); }
+      set { value.DefaultValue = 1.0; nodeStress = value; }
     }
 
     /// <summary>
@@ -304,26 +304,26 @@ namespace zaldaNia.Layout.Organic
     /// </summary>
     internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
-      AddEdgeMapping(layoutDataGraph, OrganicLayout.PreferredEdgeLengthDataKey, preferredEdgeLengths);
-      AddEdgeMapping(layoutDataGraph, OrganicLayout.MinimumEdgeLengthDataKey, minimumEdgeLengths);
+      LoadData(layoutDataGraph, OrganicLayout.PreferredEdgeLengthDataKey, preferredEdgeLengths);
+      LoadData(layoutDataGraph, OrganicLayout.MinimumEdgeLengthDataKey, minimumEdgeLengths);
       // The orientation mapping is registered as double? values, which is the type the layout
       // graph expects under this key.
-      AddConvertedEdgeMapping(layoutDataGraph, OrganicLayout.EdgeOrientationDataKey,
+      LoadData(layoutDataGraph, OrganicLayout.EdgeOrientationDataKey,
         edgeOrientation, orientation => (double?) orientation);
-      AddNodeMapping(layoutDataGraph, RemoveOverlapsStage.MinimumDistanceDataKey, minimumNodeDistances);
+      LoadData(layoutDataGraph, RemoveOverlapsStage.MinimumDistanceDataKey, minimumNodeDistances);
       AddNodeCollection(layoutDataGraph, OrganicLayout.OverlappingNodesDataKey, overlappingNodes);
 
-      AddNodeMapping(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
-      AddNodeMapping(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypes);
+      LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
+      LoadData(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypes);
 
-      AddNodeMapping(layoutDataGraph, OrganicLayout.NodeInertiaDataKey, nodeInertia);
-      AddNodeMapping(layoutDataGraph, OrganicLayout.NodeStressDataKey, nodeStress);
-      AddNodeMapping(layoutDataGraph, OrganicLayout.ClusterIdDataKey, clusterIds);
+      LoadData(layoutDataGraph, OrganicLayout.NodeInertiaDataKey, nodeInertia);
+      LoadData(layoutDataGraph, OrganicLayout.NodeStressDataKey, nodeStress);
+      LoadData(layoutDataGraph, OrganicLayout.ClusterIdDataKey, clusterIds);
       
-      AddConvertedEdgeMapping(layoutDataGraph, LayoutKeys.EdgeDirectednessDataKey,
+      LoadData(layoutDataGraph, LayoutKeys.EdgeDirectednessDataKey,
         edgeDirectedness, dir => (double?) dir);
-      AddEdgeMapping(layoutDataGraph, OrganicLayout.SubstructureSourceGroupIdDataKey, substructureSourceGroupIds);
-      AddEdgeMapping(layoutDataGraph, OrganicLayout.SubstructureTargetGroupIdDataKey, substructureTargetGroupIds);
+      LoadData(layoutDataGraph, OrganicLayout.SubstructureSourceGroupIdDataKey, substructureSourceGroupIds);
+      LoadData(layoutDataGraph, OrganicLayout.SubstructureTargetGroupIdDataKey, substructureTargetGroupIds);
 
       ((DictionaryMapper<TNode, double>) ZCoordinatesResult).Clear();
       // The result mapper is cleared first so z-coordinates from an earlier run never mix with

@@ -63,8 +63,8 @@ namespace zaldaNia.Layout.Organic
         internal void Apply<TEdge, TNodeLabel, TEdgeLabel>(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutData)
             where TEdge : class where TNodeLabel : class where TEdgeLabel : class
         {
-            IMapper<TNode, bool> selectedNodes = nodes?.HNn();
-            IMapper<TNode, OrganicScope?> scopes = scopeModes?.HL7();
+            IMapper<TNode, bool> selectedNodes = nodes?.CreateMapping();
+            IMapper<TNode, OrganicScope?> scopes = scopeModes?.CreateMapping();
             // When neither nodes nor scope modes were ever set, every node is Affected.
             if (selectedNodes == null && scopes == null)
             {
@@ -94,7 +94,7 @@ namespace zaldaNia.Layout.Organic
             }
 
             LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.iS2<GroupNodeHandlingPolicy>(layoutData,
-                OrganicLayout.GroupNodeHandlingPolicyDataKey, groupNodeHandlingPolicies?.HL7());
+                OrganicLayout.GroupNodeHandlingPolicyDataKey, groupNodeHandlingPolicies?.CreateMapping());
         }
     }
 }

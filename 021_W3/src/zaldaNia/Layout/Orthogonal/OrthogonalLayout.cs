@@ -273,7 +273,7 @@ namespace zaldaNia.Layout.Orthogonal
             {
                 RouteCorrectionPolicy = RouteCorrectionPolicy.LocalOrthogonal,
             });
-            LayoutStages.zwm();
+            LayoutStages.EnableDefaults();
 
             GenericLabeling labeling = LayoutStages.Get<GenericLabeling>();
             labeling.Enabled = true;
@@ -307,14 +307,14 @@ namespace zaldaNia.Layout.Orthogonal
         internal OrientationStage e2Y0
         {
             get { return LayoutStages.Get<OrientationStage>(); }
-            set { LayoutStages.VwY<OrientationStage>(value); }
+            set { LayoutStages.ReplaceOrRemove<OrientationStage>(value); }
         }
 
         [NotNull]
         public ComponentLayout ComponentLayout
         {
             get { return LayoutStages.Get<ComponentLayout>(); }
-            internal set { LayoutStages.VwY<ComponentLayout>(value); }
+            internal set { LayoutStages.ReplaceOrRemove<ComponentLayout>(value); }
         }
 
         private IQZ GetLabelingStage()

@@ -88,7 +88,7 @@ namespace zaldaNia.Layout.Orthogonal
 					// the constructor default of 0, so an edge with no entry counts as one
 					// crossing.
 					edgeCrossingCostsField = new ItemMapping<TEdge,double>(0.0);
-					edgeCrossingCostsField.SetFallbackValue(1);
+					edgeCrossingCostsField.DefaultValue = 1;
 				}
 				return edgeCrossingCostsField;
 			}
@@ -119,7 +119,7 @@ namespace zaldaNia.Layout.Orthogonal
 					// The fallback is 1, not 0, so an edge the mapping does not cover still costs
 					// one unit per bend.
 					edgeBendCostsField = new ItemMapping<TEdge,double>(0.0);
-					edgeBendCostsField.SetFallbackValue(1);
+					edgeBendCostsField.DefaultValue = 1;
 				}
 				return edgeBendCostsField;
 			}
@@ -234,17 +234,17 @@ namespace zaldaNia.Layout.Orthogonal
 		{
 			// Each mapping is passed as its backing field, not through its property, so a property
 			// that was never read or set adds no key to the graph.
-			MapEdgeDataIfNotNull(layoutDataGraph, OrthogonalLayout.EdgeDescriptorDataKey, edgeDescriptorsField);
-			MapNodeDataIfNotNull(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMarginsField);
-			MapNodeDataIfNotNull(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypesField);
+			LoadData(layoutDataGraph, OrthogonalLayout.EdgeDescriptorDataKey, edgeDescriptorsField);
+			LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMarginsField);
+			LoadData(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypesField);
 			// The conversion lambda only widens double to double?, because the key expects
 			// nullable values.
-			MapEdgeDataIfNotNull<double, double?>(layoutDataGraph, OrthogonalLayout.EdgeOrientationDataKey, edgeOrientationField, orientation => orientation);
-			MapEdgeDataIfNotNull<double, double?>(layoutDataGraph, LayoutKeys.EdgeDirectednessDataKey, edgeDirectednessField, dir => dir);
-			MapEdgeDataIfNotNull(layoutDataGraph, OrthogonalLayout.EdgeCrossingCostDataKey, edgeCrossingCostsField);
-			MapEdgeDataIfNotNull(layoutDataGraph, OrthogonalLayout.EdgeBendCostDataKey, edgeBendCostsField);
-			MapEdgeDataIfNotNull(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIdsField);
-			MapEdgeDataIfNotNull(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIdsField);
+			LoadData<double, double?>(layoutDataGraph, OrthogonalLayout.EdgeOrientationDataKey, edgeOrientationField, orientation => orientation);
+			LoadData<double, double?>(layoutDataGraph, LayoutKeys.EdgeDirectednessDataKey, edgeDirectednessField, dir => dir);
+			LoadData(layoutDataGraph, OrthogonalLayout.EdgeCrossingCostDataKey, edgeCrossingCostsField);
+			LoadData(layoutDataGraph, OrthogonalLayout.EdgeBendCostDataKey, edgeBendCostsField);
+			LoadData(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIdsField);
+			LoadData(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIdsField);
 			// placement
 			MapLabelDataIfNotNull(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, edgeLabelPreferredPlacementsField);
 			// ports

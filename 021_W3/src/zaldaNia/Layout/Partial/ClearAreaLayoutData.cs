@@ -145,40 +145,40 @@ namespace zaldaNia.Layout.Partial
         internal override void Apply([NotNull] zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
         {
             // expanded node
-            AddCollectionDataProvider(layoutDataGraph, ClearAreaLayout.ExpandedNodeDataKey, expandedNode);
+            LoadData(layoutDataGraph, ClearAreaLayout.ExpandedNodeDataKey, expandedNode);
             // The original bounds are optional; when unset, no data is registered under that key
             // rather than an empty or default rectangle.
             if (expandedNodeOriginalBounds != null) {
                 // The bounds are converted to a RectD value when this runs, so later changes to
                 // the given rectangle are not seen by the layout.
-                AddItemData(layoutDataGraph, ClearAreaLayout.ExpandedNodeOriginalBoundsDataKey, expandedNodeOriginalBounds.ToRectD());
+                LoadData(layoutDataGraph, ClearAreaLayout.ExpandedNodeOriginalBoundsDataKey, expandedNodeOriginalBounds.ToRectD());
             }
 
             // Each edge path is handed over as PointD values through the conversion delegate, so
             // the layout never works with the IPoint instances that were set here.
-            AddMappingDataProvider(layoutDataGraph, ClearAreaLayout.ExpandedNodeOriginalEdgePathDataKey, expandedNodeOriginalEdgePaths, new Func<IEnumerable<IPoint>, IEnumerable<PointD>>(PointConversions.ToPointDs));
+            LoadData(layoutDataGraph, ClearAreaLayout.ExpandedNodeOriginalEdgePathDataKey, expandedNodeOriginalEdgePaths, new Func<IEnumerable<IPoint>, IEnumerable<PointD>>(PointConversions.ToPointDs));
 
             // group node
-            AddCollectionDataProvider(layoutDataGraph, ClearAreaLayout.AreaGroupNodeDataKey, areaGroupNode);
+            LoadData(layoutDataGraph, ClearAreaLayout.AreaGroupNodeDataKey, areaGroupNode);
 
             // area nodes
-            AddCollectionDataProvider(layoutDataGraph, ClearAreaLayout.AreaNodesDataKey, areaNodes);
+            LoadData(layoutDataGraph, ClearAreaLayout.AreaNodesDataKey, areaNodes);
 
             // Component ids are plain objects, so any key type works; nodes that map to equal ids
             // belong to the same component.
-            AddMappingDataProvider(layoutDataGraph, ClearAreaLayout.ComponentIdDataKey, componentIds);
+            LoadData(layoutDataGraph, ClearAreaLayout.ComponentIdDataKey, componentIds);
 
             // The margins are nullable, so a node may have no margin at all, which is different
             // from a margin of zero.
-            AddMappingDataProvider(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
+            LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
 
             // The grid data and port data only register their own keys when they were accessed or
             // assigned; an untouched property leaves its field null and adds nothing.
             if (layoutGridData != null) layoutGridData.Apply(layoutDataGraph);
             // Edge group ids are added through the edge-specific provider, unlike the node
             // mappings above, because they are keyed by edges.
-            AddEdgeMappingDataProvider(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIds);
-            AddEdgeMappingDataProvider(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIds);
+            LoadData(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIds);
+            LoadData(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIds);
             if (ports != null) ports.Apply(layoutDataGraph);
         }
     }

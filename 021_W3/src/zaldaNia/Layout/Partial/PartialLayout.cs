@@ -86,7 +86,7 @@ namespace zaldaNia.Layout.Partial
         /// </summary>
         public PartialLayout([CanBeNull] ILayoutAlgorithm coreLayout = null) : base(coreLayout)
         {
-            originalFixedGroupMapper = HashMappers.Create<Node, bool>();
+            originalFixedGroupMapper = Mappers.CreateMapper<Node, bool>();
             SubgraphPlacement = SubgraphPlacement.Barycenter;
             ComponentAssignmentStrategy = ComponentAssignmentStrategy.Single;
             LayoutOrientation = PartialLayoutOrientation.None;
@@ -365,7 +365,7 @@ namespace zaldaNia.Layout.Partial
                 var center = GetCenterOfOriginalLayout(graph);
 
                 AdaptEdgesOrientations(graph);
-                LayoutStageStack.Apply(new OrientationStage(null, zaldaNia.Layout.LayoutOrientation.TopToBottom)
+                LayoutStageStack.ApplyStage(new OrientationStage(null, zaldaNia.Layout.LayoutOrientation.TopToBottom)
                 { Orientation = orientation, MirroredOrientations = MirroredOrientations.None },
                     graph, ApplyPartialLayout);
 
@@ -631,7 +631,7 @@ namespace zaldaNia.Layout.Partial
         /// </summary>
         private void SetFixedAndPartialSubgraphs(LayoutGraph graph)
         {
-            var containsFixedNodes = HashMappers.CreateNodeMapper<bool>();
+            var containsFixedNodes = Mappers.CreateMapper<Node, bool>();
             MarkGroupsContainingFixedNodes(containsFixedNodes);
 
             // Component ids take precedence over the strategy. Partial non-group nodes with the
@@ -706,8 +706,8 @@ namespace zaldaNia.Layout.Partial
                 hider.UnhideAll();
             }
 
-            subgraphNodeMap = HashMappers.Create<Node, PartialSubgraph>();
-            subgraphCompoundMap = HashMappers.Create<Node, YList<object>>();
+            subgraphNodeMap = Mappers.CreateMapper<Node, PartialSubgraph>();
+            subgraphCompoundMap = Mappers.CreateMapper<Node, YList<object>>();
 
             for (int i = 0; i < subgraphs.Length; i++)
             {
@@ -853,7 +853,7 @@ namespace zaldaNia.Layout.Partial
             bool keepPositions = UseCriticalPhaseConditions();
             for (int i = 0; i < subgraphs.Length; i++)
             {
-                abortController.ThrowIfStopped();
+                abortController.checkAbortTime();
                 var subgraph = subgraphs[i];
                 PointD? center = keepPositions ? subgraph.GetCenter() : (PointD?) null;
                 hider.UnhideNodes(subgraph.GetAllNodes(), true);
@@ -1248,7 +1248,7 @@ namespace zaldaNia.Layout.Partial
                 foreach (var groupNode in fixedGroupNodes)
                 {
                     var groupBounds = groupNode.Layout.Bounds;
-                    if (!ReferenceEquals(groupNode, parent) && !RectUtil.Contains(groupBounds, nodeBounds) && !RectUtil.Contains(nodeBounds, groupBounds))
+                    if (!ReferenceEquals(groupNode, parent) && !groupBounds.Contains(nodeBounds) && !nodeBounds.Contains(groupBounds))
                     {
                         var obstacle = new RectD(groupBounds.X - minimumNodeDistance, groupBounds.Y - minimumNodeDistance,
                             groupBounds.Width + 2 * minimumNodeDistance, groupBounds.Height + 2 * minimumNodeDistance);
@@ -1472,7 +1472,7 @@ namespace zaldaNia.Layout.Partial
         /// </summary>
         private void EstimateGroupSizes(LayoutGraph graph)
         {
-            groupContentBounds = HashMappers.Create<Node, RectD?>();
+            groupContentBounds = Mappers.CreateMapper<Node, RectD?>();
             foreach (var node in Enumerable.Reverse<Node>(grouping.GetDescendants(grouping.Root)))
             {
                 if (originalFixedGroupMapper[node])
@@ -1489,7 +1489,7 @@ namespace zaldaNia.Layout.Partial
         private void PlaceAllSubgraphs(LayoutGraph graph)
         {
             var abortController = graph.Context.LayoutAbortController;
-            abortController.ThrowIfStopped();
+            abortController.checkAbortTime();
             ISet<LayoutGraphItem> placed = new HashSet<LayoutGraphItem>(nodesToLayout);
             foreach (var edge in graph.Edges)
             {
@@ -1784,8 +1784,8 @@ namespace zaldaNia.Layout.Partial
             clearAreaLayout.ClearAreaStrategy = ClearAreaStrategy.PreserveShapes;
             clearAreaLayout.Spacing = MinimumNodeDistance;
             clearAreaLayout.EdgeRoutingStyle = routingContext.GetRoutingStyle();
-            var areaNodesOverride = graph.Context.OverrideNodeData<bool>(ClearAreaLayout.AreaNodesDataKey, new DataGetter<Node, bool>(subgraph.Contains));
-            var componentIdOverride = graph.Context.OverrideNodeMapper<object>(ClearAreaLayout.ComponentIdDataKey, clearAreaComponentIds);
+            var areaNodesOverride = graph.Context.MapItemData<bool>(ClearAreaLayout.AreaNodesDataKey, new DataGetter<Node, bool>(subgraph.Contains));
+            var componentIdOverride = graph.Context.MapItemData<object>(ClearAreaLayout.ComponentIdDataKey, clearAreaComponentIds);
             var hider = new LayoutGraphHider(graph);
             foreach (var edge in graph.Edges)
             {
@@ -1839,7 +1839,7 @@ namespace zaldaNia.Layout.Partial
                 {
                     hider.ShowOnly(component, true);
                     var dendrogram = ClusteringUtil.ComputeDendrogram(graph,
-                        (n1, n2) => RectUtil.Distance(n1.Layout.Bounds, n2.Layout.Bounds),
+                        (n1, n2) => n1.Layout.Bounds.DistanceTo(n2.Layout.Bounds),
                         HierarchicalClusteringLinkage.Average);
                     var queue = new YList<Node>(dendrogram.Root);
                     while (queue.Count != 0)
@@ -1969,7 +1969,7 @@ namespace zaldaNia.Layout.Partial
                 var subgraph = subgraphsToPlace[i];
                 hider.UnhideNodes(subgraph.GetAllNodes(), true);
                 PlaceSubgraphAndRoute(graph, subgraph, placed);
-                abortController.ThrowIfStopped();
+                abortController.checkAbortTime();
             }
 
             hider.UnhideAll();
@@ -2278,7 +2278,7 @@ namespace zaldaNia.Layout.Partial
                 }
             }
 
-            subgraph.MoveCenterTo(new PointD(RectUtil.GetCenterX(bounds), RectUtil.GetCenterY(bounds)));
+            subgraph.MoveCenterTo(new PointD(bounds.GetCenterX(), bounds.GetCenterY()));
             subgraph.UpdateBounds();
         }
 
@@ -2289,7 +2289,7 @@ namespace zaldaNia.Layout.Partial
         /// </summary>
         private void MarkGroupsContainingFixedNodes(IMapper<Node, bool> containsFixedNodes)
         {
-            var isFixed = HashMappers.Create<Node, bool>();
+            var isFixed = Mappers.CreateMapper<Node, bool>();
             foreach (var node in nodesToLayout)
             {
                 isFixed[node] = true;
@@ -2363,7 +2363,7 @@ namespace zaldaNia.Layout.Partial
         private LayoutGraph ConstrainSubgraphComponentMapper(LayoutGraph graph, IMapper<Node, Node> originalLayoutMappedNodes, YList<Node> pseudoNodes)
         {
             var constraintGraph = LayoutGraph.CreateStructureGraph();
-            var originalGroupNodeMap = HashMappers.Create<Node, Node>(); // maps a group node to the pseudo node of its content
+            var originalGroupNodeMap = Mappers.CreateMapper<Node, Node>(); // maps a group node to the pseudo node of its content
             fixedGroupNodes = new YList<Node>();
             foreach (var node in graph.Nodes)
             {
@@ -2489,7 +2489,7 @@ namespace zaldaNia.Layout.Partial
 
         private void SortSubgraphs(LayoutGraph graph)
         {
-            var mapper = HashMappers.Create<Node, int>();
+            var mapper = Mappers.CreateMapper<Node, int>();
             var numberOfSubgraphs = subgraphs.Length;
             var maxCrCount = 0;
 
@@ -2504,7 +2504,7 @@ namespace zaldaNia.Layout.Partial
                 mapper[node] = crossingNumber;
             }
 
-            var groupIndices = HashMappers.CreateNodeMapper<int>();
+            var groupIndices = Mappers.CreateMapper<Node, int>();
             int maxGroupIndex = AssignGroupIndices(grouping, groupIndices, mapper);
 
             for (int i = 0; i < numberOfSubgraphs; i++)
@@ -2523,7 +2523,7 @@ namespace zaldaNia.Layout.Partial
                 mapper[node] = calculatedMapperEntityPosition;
             }
 
-            var constraintNodes = HashMappers.Create<Node, Node>();
+            var constraintNodes = Mappers.CreateMapper<Node, Node>();
             var pseudoNodes = new YList<Node>();
 
             // The constraint graph fixes which subgraphs may come out of the queue first; the
@@ -2611,7 +2611,7 @@ namespace zaldaNia.Layout.Partial
             var width = centerArea.Width;
             var height = centerArea.Height;
 
-            if (!RectUtil.Contains(centerArea, x, y))
+            if (!centerArea.Contains(new PointD(x, y)))
             {
                 if (x <= left)
                 {
@@ -2820,7 +2820,7 @@ namespace zaldaNia.Layout.Partial
                 bounds[i] = neighbors[i].Layout.Bounds;
             }
 
-            var distanceSums = HashMappers.Create<Node, double>();
+            var distanceSums = Mappers.CreateMapper<Node, double>();
             for (int i = 0; i < neighbors.Length; i++)
             {
                 var neighbor = neighbors[i];
@@ -2830,7 +2830,7 @@ namespace zaldaNia.Layout.Partial
                 {
                     if (j != i)
                     {
-                        sum += RectUtil.Distance(neighborBounds, bounds[j]);
+                        sum += neighborBounds.DistanceTo(bounds[j]);
                     }
                 }
 
@@ -3075,7 +3075,7 @@ namespace zaldaNia.Layout.Partial
                 routeEdges[edge] = true;
             }
 
-            using (graph.Context.OverrideEdgeMapper<bool>(LayoutKeys.RouteEdgesDataKey, routeEdges))
+            using (graph.Context.MapItemData<bool>(LayoutKeys.RouteEdgesDataKey, routeEdges))
             {
                 routingContext.SetMaximumDuration(GetRemainingDuration(graph.Context.LayoutAbortController));
                 edgeRouter.Configure(routingContext);
@@ -3283,7 +3283,7 @@ namespace zaldaNia.Layout.Partial
                 this.constraintGraph = constraintGraph;
                 this.constraintNodes = constraintNodes;
                 entries = new YList<Node>();
-                priorities = HashMappers.Create<Node, int>();
+                priorities = Mappers.CreateMapper<Node, int>();
                 this.pseudoNodes = pseudoNodes;
                 var ranks = new int[constraintGraph.Nodes.Count];
                 // A cycle would leave some entries blocked forever, and Peek would then find no
@@ -3391,7 +3391,7 @@ namespace zaldaNia.Layout.Partial
             public void Clear()
             {
                 entries.Clear();
-                priorities = HashMappers.Create<Node, int>();
+                priorities = Mappers.CreateMapper<Node, int>();
             }
 
             public int GetPriority(Node node)

@@ -130,7 +130,7 @@ namespace zaldaNia.Layout.Router
                 // Group node labels are always left out here, whatever NodeLabelPlacement is set
                 // to.
                 te3.SetConsiderGroupNodeLabels(false);
-                te3.CoreLayout = LayoutStageStack.Create(a.Run, null);
+                te3.CoreLayout = LayoutStageStack.CreateStage(a.Run, null);
                 te3.ApplyLayout(graph);
             } else {
                 a.router.Route();

@@ -248,12 +248,12 @@ namespace zaldaNia.Layout.Router
 		internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
 		{
 			LoadData(layoutDataGraph, EdgeRouter.EdgeDescriptorDataKey, edgeDescriptors);
-			aiI(layoutDataGraph, EdgeRouter.NodeLabelCrossingCostFactorDataKey, nodeLabelCrossingCostFactors);
-			zis(layoutDataGraph, EdgeRouter.EdgeLabelCrossingCostFactorDataKey, edgeLabelCrossingCostFactors);
+			LoadData(layoutDataGraph, EdgeRouter.NodeLabelCrossingCostFactorDataKey, nodeLabelCrossingCostFactors);
+			LoadData(layoutDataGraph, EdgeRouter.EdgeLabelCrossingCostFactorDataKey, edgeLabelCrossingCostFactors);
 			LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
 			LoadData(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIds);
 			LoadData(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIds);
-			zis(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, edgeLabelPreferredPlacements);
+			LoadData(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, edgeLabelPreferredPlacements);
 			// The sub-data objects are forwarded only if they were created. Null means nothing is
 			// registered for them.
 			buses?.oNC(layoutDataGraph, EdgeRouter.BusDescriptorDataKey);

@@ -84,10 +84,10 @@ namespace zaldaNia.Layout.Router
     /// </summary>
     internal IMapper<TEdge, EdgeRouterScope> tWGE(zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> graph)
     {
-      IMapper<TEdge, bool> edgeSet = JWGu?.HNn();
-      IMapper<TNode, bool> nodeSet = xWGR?.HNn();
-      IMapper<TEdge, EdgeRouterScope> edgeScopes = edgeMapping?.HL7();
-      IMapper<TNode, EdgeRouterScope> nodeScopes = incidentNodeMapping?.HL7();
+      IMapper<TEdge, bool> edgeSet = JWGu?.CreateMapping();
+      IMapper<TNode, bool> nodeSet = xWGR?.CreateMapping();
+      IMapper<TEdge, EdgeRouterScope> edgeScopes = edgeMapping?.CreateMapping();
+      IMapper<TNode, EdgeRouterScope> nodeScopes = incidentNodeMapping?.CreateMapping();
       // The nulls here come only from the lazily created backing fields, so reading a public
       // property once turns its source on, even if it stays empty.
       if (edgeSet == null && nodeSet == null && edgeScopes == null && nodeScopes == null)
@@ -142,7 +142,7 @@ namespace zaldaNia.Layout.Router
 
     internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph)
     {
-      gS7(layoutDataGraph,EdgeRouter.ScopeDataKey,tWGE(layoutDataGraph));
+      LoadData(layoutDataGraph,EdgeRouter.ScopeDataKey,tWGE(layoutDataGraph));
     }
 
     /// <summary>

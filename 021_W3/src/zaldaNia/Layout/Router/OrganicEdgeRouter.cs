@@ -223,7 +223,7 @@ namespace zaldaNia.Layout.Router
 			if (layoutGraph.Nodes.Count < 2) {
 				return newNodes;
 			}
-			Node[] nodesArray = layoutGraph.ToNodeArray();
+			Node[] nodesArray = layoutGraph.Nodes.ToArray();
 			// sort
 			ArrayUtils.Sort(nodesArray, (o1, o2) => {
 				PointD p1 = o1.Layout.Center;
@@ -363,7 +363,7 @@ namespace zaldaNia.Layout.Router
 		private void InitObstacles(LayoutGraph layout) {
 			bends = new YList<CreateBend>();
 			freeBends = new YList<CreateBend>();
-			nodesBB = LayoutGraphUtilities.GetBoundingBox(layout, false, false, false);
+			nodesBB = LayoutGraphUtilities.GetBounds(layout, layout.Nodes, layout.Edges);
 			random = new RandomGenerator(42L);
 			int n = 1 + layout.Nodes.Count;
 			// Grid columns and rows are chosen so that cell count is about the node count plus one
@@ -410,7 +410,7 @@ namespace zaldaNia.Layout.Router
 		/// </summary>
 		void ResizeObstaclesAccordingToDensity() {
 			for (int i = 0; i < obstacles.Count; i++) {
-				cancelable.CheckCanceled();
+				cancelable.checkAbortTime();
 				obstacle ei = obstacles[i];
 				for (int j = i + 1; j < obstacles.Count; j++) {
 					obstacle ej = obstacles[j];
@@ -669,7 +669,7 @@ namespace zaldaNia.Layout.Router
 				// minimum distance). For example, a minimum distance of 10 stops once the step is
 				// no longer above 10.
 				while (mySave*(1 << maxMl) > val && maxMl >= 0) {
-					cancelable.CheckCanceled();
+					cancelable.checkAbortTime();
 					if (!firstIteration) {
 						minimumNodeDistance = mySave*(1 << maxMl);
 						setForceParameters(minimumNodeDistance);

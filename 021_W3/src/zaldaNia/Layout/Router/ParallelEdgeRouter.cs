@@ -140,7 +140,7 @@ namespace zaldaNia.Layout.Router
 
         private static bool IsEffectivelySelfLoopRoute(PointD[] points)
         {
-            return points.Length == 2 && EdgePathUtilities.GetSegment(points, 0).Length() < 1e-3;
+            return points.Length == 2 && LayoutGraphHelper.GetSegment(points, 0).Length() < 1e-3;
         }
 
         private int CalculateNumberOfEdgesInParallelBundle(Edge e, YList parallelEdges)
@@ -271,7 +271,7 @@ namespace zaldaNia.Layout.Router
                             {
                                 // we have  an edge with bends
                                 // start of first segment
-                                Vector2D firstOrientation = EdgePathUtilities.GetSegment(path, 0).ToVector();
+                                Vector2D firstOrientation = LayoutGraphHelper.GetSegment(path, 0).ToVector();
                                 YList<ProjectionPoint> sourceBorder = GetBoundaryPoints(leadingEdge.Source.Layout.Bounds, firstOrientation);
                                 ProjectionPoint firstLine = new ProjectionPoint(leadingEdge.SourcePortLocation, firstOrientation);
                                 double sourceEndVl = CalculateBorderDistance(sourceBorder.First, sourceBorder.Last);
@@ -290,7 +290,7 @@ namespace zaldaNia.Layout.Router
                                 }
 
                                 // end of last segment 
-                                Vector2D lastOrientation = EdgePathUtilities.GetSegment(path, path.Length - 2).ToVector();
+                                Vector2D lastOrientation = LayoutGraphHelper.GetSegment(path, path.Length - 2).ToVector();
                                 YList<ProjectionPoint> targetBorder = GetBoundaryPoints(leadingEdge.Target.Layout.Bounds, lastOrientation);
                                 ProjectionPoint lastLine = new ProjectionPoint(leadingEdge.TargetPortLocation, lastOrientation);
                                 // The target side is only checked while some room is left, because
@@ -359,12 +359,12 @@ namespace zaldaNia.Layout.Router
 
                 foreach (Edge currEdge in bundle)
                 {
-                    var path = PathProjector.ProjectPath(EdgePathUtilities.GetPath(currEdge), sourceBounds, targetBounds);
+                    var path = PathProjector.ProjectPath(LayoutGraphHelper.GetPath(currEdge), sourceBounds, targetBounds);
                     // This keeps a projection that degenerates to a single point from replacing
                     // the path.
                     if (path.Length > 1)
                     {
-                        EdgePathUtilities.SetPath(currEdge, path);
+                        LayoutGraphHelper.SetPath(currEdge, path);
                     }
                 }
             }
@@ -507,7 +507,7 @@ namespace zaldaNia.Layout.Router
             double relJoinDistance = 0d
             )
         {
-            var leadingEdgePath = EdgePathUtilities.GetPath(leadingEdge);
+            var leadingEdgePath = LayoutGraphHelper.GetPath(leadingEdge);
             int size = leadingEdgePath.Count;
             PointD[] leadingPathWithoutDoubleEntries = new PointD[size];
             int dp = 0;
@@ -687,14 +687,14 @@ namespace zaldaNia.Layout.Router
             // other way gets them reversed and its ports swapped.
             if (leadingEdge.Source.Equals(edge.Source))
             {
-                EdgePathUtilities.SetBends(edge, points);
+                LayoutGraphHelper.SetBends(edge, points);
                 edge.SourcePortLocation = startPortLocation;
                 edge.TargetPortLocation = endPortLocation;
             }
             else
             {
                 points.Reverse();
-                EdgePathUtilities.SetBends(edge, points);
+                LayoutGraphHelper.SetBends(edge, points);
                 edge.SourcePortLocation = endPortLocation;
                 edge.TargetPortLocation = startPortLocation;
             }
@@ -702,7 +702,7 @@ namespace zaldaNia.Layout.Router
 
         private static PointD[] GetLeadingEdgePath(Edge leadingEdgePath)
         {
-            return ReducePath(EdgePathUtilities.GetPathList(leadingEdgePath));
+            return ReducePath(LayoutGraphHelper.GetPathList(leadingEdgePath));
         }
 
         private static PointD[] ReducePath(YList<PointD> source)
@@ -743,7 +743,7 @@ namespace zaldaNia.Layout.Router
 
             // A port inside the node is replaced by the node center, so that the horizontal and
             // vertical lines through it cross the whole node.
-            PointD convertedEnding = !RectUtilities.Contains(bounds, ending) ? ending : node.Layout.Center;
+            PointD convertedEnding = !bounds.Contains(ending) ? ending : node.Layout.Center;
             ProjectionPoint horizontal = new ProjectionPoint(convertedEnding, new Vector2D(1, 0));
             ProjectionPoint vertical = new ProjectionPoint(convertedEnding, new Vector2D(0, 1));
 
@@ -767,7 +767,7 @@ namespace zaldaNia.Layout.Router
                 bool sourceRoute = currEdge.Source == node;
                 PointD[] path = GetLeadingEdgePath(currEdge);
                 ProjectionPoint routeOrientation =
-                    new ProjectionPoint(sourceRoute ? EdgePathUtilities.GetSegment(path, 0) : EdgePathUtilities.GetSegment(path, path.Length - 2));
+                    new ProjectionPoint(sourceRoute ? LayoutGraphHelper.GetSegment(path, 0) : LayoutGraphHelper.GetSegment(path, path.Length - 2));
                 PointD? newEndpoint = useHorizontal
                     ? ProjectionPoint.Intersect(horizontal, routeOrientation)
                     : ProjectionPoint.Intersect(vertical, routeOrientation);

@@ -488,22 +488,22 @@ namespace zaldaNia.Layout.Router
       {
         // The arc center lies r away from the bend point on both axes, toward the inside of the
         // turn, so the arc starts and ends on the two straight legs.
-        return CreateCornerPath(CornerPosition.NORTH_EAST, p.Offset(-r, r), r,
+        return CreateCornerPath(CornerPosition.NORTH_EAST, p.CXw3(-r, r), r,
                                 forward, approxPoints);
       }
       else if (corner == CornerPosition.NORTH_WEST)
       {
-        return CreateCornerPath(CornerPosition.NORTH_WEST, p.Offset(r, r), r, forward,
+        return CreateCornerPath(CornerPosition.NORTH_WEST, p.CXw3(r, r), r, forward,
                                 approxPoints);
       }
       else if (corner == CornerPosition.SOUTH_WEST)
       {
-        return CreateCornerPath(CornerPosition.SOUTH_WEST, p.Offset(r, -r), r, forward,
+        return CreateCornerPath(CornerPosition.SOUTH_WEST, p.CXw3(r, -r), r, forward,
                                 approxPoints);
       }
       else if (corner == CornerPosition.SOUTH_EAST)
       {
-        return CreateCornerPath(CornerPosition.SOUTH_EAST, p.Offset(-r, -r), r, forward,
+        return CreateCornerPath(CornerPosition.SOUTH_EAST, p.CXw3(-r, -r), r, forward,
                                 approxPoints);
       }
 

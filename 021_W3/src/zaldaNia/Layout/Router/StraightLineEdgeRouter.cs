@@ -88,7 +88,7 @@ namespace zaldaNia.Layout.Router
                         {
                             // Bends are removed so each affected edge becomes a single straight
                             // segment between its two ports.
-                            edge.ClearOffsets();
+                            edge.ClearBends();
 
                             // Determine source and target offsets according to port candidates:
                             LayoutPortCandidate sourceCandidate = porter.GetPortCandidate(edge, true);

@@ -38,7 +38,7 @@ namespace zaldaNia.Layout.Tabular
         }
 
         [NotNull]
-        public GenericLabeling GenericLabeling => LayoutStages.FindFirst<GenericLabeling>();
+        public GenericLabeling GenericLabeling => LayoutStages.Get<GenericLabeling>();
 
         public bool ConsiderEdges { get; set; } = false;
 
@@ -105,7 +105,7 @@ namespace zaldaNia.Layout.Tabular
             // The returned token is restored at the very end, after node positions are final.
             RestoreToken token = LayoutGrid.EnsureConsistentGeometry(graph);
             _start = DateTimeProvider.Now;
-            _initialGrid = graph.GetGridInfo();
+            _initialGrid = graph.GetLayoutGrid();
             // Fixed cell assignments must be read before group node content is hidden, because
             // HideNodeLabels depends on the spanning descriptors found here.
             RetrieveNodeCells(graph);
@@ -114,7 +114,7 @@ namespace zaldaNia.Layout.Tabular
             // Restoring runs in the reverse order, so group children are placed relative to final
             // group positions before spanning groups are fitted to their cells.
             LayoutGraphHider labelHider = HideNodeLabels(graph);
-            IMapper<Node, GroupNodeInfo> groupNodeInfoMapper = IMapperTool.Create<Node, GroupNodeInfo>();
+            IMapper<Node, GroupNodeInfo> groupNodeInfoMapper = Mappers.CreateMapper<Node, GroupNodeInfo>();
             LayoutGraphHider hider = HideGroupNodes(graph, groupNodeInfoMapper);
 
             int nodeCount = graph.Nodes.Count;
@@ -216,7 +216,7 @@ namespace zaldaNia.Layout.Tabular
             IMapper<Node, LayoutGrid.CellDescriptor> prev = graph.Context.GetItemData(LayoutGrid.LayoutGridCellDescriptorDataKey);
             if (prev != null) {
                 if (_cellDescriptorMapper == null) {
-                    _cellDescriptorMapper = IMapperTool.CreateNodeMap<LayoutGrid.CellDescriptor>();
+                    _cellDescriptorMapper = Mappers.CreateMapper<Node, LayoutGrid.CellDescriptor>();
                 }
                 foreach (Node node in graph.Nodes) {
                     LayoutGrid.CellDescriptor cell = prev[node];
@@ -268,7 +268,7 @@ namespace zaldaNia.Layout.Tabular
         //hide group nodes that span cells
         private LayoutGraphHider HideNodeLabels(LayoutGraph graph)
         {
-            if (graph.HasGroupNodes()) {
+            if (graph.IsGrouped()) {
                 var hider = new LayoutGraphHider(graph);
                 var labelNodes = new YList<Node>();
                 if (_cellDescriptorMapper != null) {
@@ -309,7 +309,7 @@ namespace zaldaNia.Layout.Tabular
         //hide group node content
         private static LayoutGraphHider HideGroupNodes(LayoutGraph graph, IMapper<Node, GroupNodeInfo> groupNodeInfoMapper)
         {
-            if (graph.HasGroupNodes()) {
+            if (graph.IsGrouped()) {
                 var topLevelGroupNodeInfos = new YList<Node>(); 
                 var grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
                 foreach (Node v in graph.Nodes) {
@@ -341,7 +341,7 @@ namespace zaldaNia.Layout.Tabular
             bool[] assignedCells = new bool[gridSize];
             _nodeInCellArray = new Node[gridSize];
             _descriptorArray = new LayoutGrid.CellDescriptor[gridSize];
-            IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptorMapper = IMapperTool.CreateNodeMap<LayoutGrid.CellDescriptor>();
+            IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptorMapper = Mappers.CreateMapper<Node, LayoutGrid.CellDescriptor>();
             foreach (Node node in graph.Nodes) {
                 bool cellAssignmentFound = false;
                 if (_cellDescriptorMapper != null && !autoSizeLayoutMode) {
@@ -589,8 +589,8 @@ namespace zaldaNia.Layout.Tabular
         /// whichever is closer to square.
         /// </summary>
         private void RecalculateGrid([NotNull] LayoutGraph graph, [NotNull]LayoutGrid grid) {
-            IMapper<Node, int> rowMapper = IMapperTool.Create<Node, int>();
-            IMapper<Node, int> columnMapper = IMapperTool.Create<Node, int>();
+            IMapper<Node, int> rowMapper = Mappers.CreateMapper<Node, int>();
+            IMapper<Node, int> columnMapper = Mappers.CreateMapper<Node, int>();
             int rows = 0;
             int columns = 0;
             Node[] nodes = graph.Collect_All_Nodes();
@@ -717,7 +717,7 @@ namespace zaldaNia.Layout.Tabular
                 }
             }
             if (_cellDescriptorMapper == null) {
-                _cellDescriptorMapper = IMapperTool.CreateNodeMap<LayoutGrid.CellDescriptor>();
+                _cellDescriptorMapper = Mappers.CreateMapper<Node, LayoutGrid.CellDescriptor>();
             }
             // create new cell descriptors that point to new rows/columns
             for (int j = 0; j < rList*cList; j++) {

@@ -136,8 +136,8 @@ namespace zaldaNia.Layout.Tabular
     /// </summary>
     internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph)
     {
-      AddMapperInto(layoutDataGraph, TabularLayout.NodeDescriptorDataKey, nodeDescriptors);
-      AddMapperInto(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
+      LoadData(layoutDataGraph, TabularLayout.NodeDescriptorDataKey, nodeDescriptors);
+      LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
       
       if (layoutGridData != null) {
         layoutGridData.Apply(layoutDataGraph);
@@ -147,7 +147,7 @@ namespace zaldaNia.Layout.Tabular
       }
       
       ((DictionaryMapper<TNode, LayoutGrid.CellDescriptor>)layoutGridCellDescriptorsResult).Clear();
-      AddMapperInto(layoutDataGraph, TabularLayout.LayoutGridCellDescriptorResultDataKey, LayoutGridCellDescriptorsResult);
+      LoadData(layoutDataGraph, TabularLayout.LayoutGridCellDescriptorResultDataKey, LayoutGridCellDescriptorsResult);
     }
     #endregion
   }
