@@ -9,6 +9,7 @@ namespace W3
   using System;
   using zaldaNia.Analysis;
   using System.Collections.Generic;
+  using zaldaNia.Layout.Hierarchical;
   using zaldaNia.Layout.Hierarchical.Layering;
 
   internal partial interface IGraphLayerer

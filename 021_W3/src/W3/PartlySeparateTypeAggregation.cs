@@ -49,7 +49,7 @@ namespace W3
                         NodeAggregationInfo nodeAggregationInfo = hierarchy.rXUn(node2);
                         // Children whose info is absent or has the iXUm flag set are skipped. So
                         // are children with no immediate aggregator or a null type.
-                        if (nodeAggregationInfo != null && !nodeAggregationInfo.iXUm)
+                        if (nodeAggregationInfo != null && !nodeAggregationInfo.isVirtual)
                         {
                             Node immediateAggregator = hierarchy.jXUv(node2);
                             object nodeType = immediateAggregator == null ? null : itemData[immediateAggregator];
@@ -75,7 +75,7 @@ namespace W3
                             {
                                 Node immediateAggregator = hierarchy.jXUv(node2);
                                 if (immediateAggregator != null)
-                                    aggregationInfos[immediateAggregator].NXUg(nodeAggregationInfo);
+                                    aggregationInfos[immediateAggregator].SetParentNodeAggregation(nodeAggregationInfo);
                             }
                         }
                     }

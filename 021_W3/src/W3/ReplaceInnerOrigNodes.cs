@@ -71,7 +71,7 @@ namespace W3
 				{
 					// The flag lets the group step attach the children below this entry rather
 					// than its whole tree.
-					info.iXUm = true;
+					info.isVirtual = true;
 					zaldaNia.Analysis.NodeAggregationInfo replacement = new NodeAggregationInfo(info);
 					aggregations[node] = replacement;
 				}

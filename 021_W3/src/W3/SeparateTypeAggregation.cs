@@ -117,13 +117,13 @@ namespace W3
 					IEnumerator<zaldaNia.Layout.Graph.Node> rootEnumerator = hierarchy.aXUc(roots).GetEnumerator();
 					while (rootEnumerator.MoveNext())
 					{
-						hierarchy.rXUn(rootEnumerator.Current).NXUg(commonRoot);
+						hierarchy.rXUn(rootEnumerator.Current).SetParentNodeAggregation(commonRoot);
 					}
 					hierarchy.cXUq();
 				}
 				else
 				{
-					SeparateTypeAggregation.FindRoot(aggregations[graph.Nodes.First]).NXUg(commonRoot);
+					SeparateTypeAggregation.FindRoot(aggregations[graph.Nodes.First]).SetParentNodeAggregation(commonRoot);
 				}
 			}
 			typeFilter.YXNP();

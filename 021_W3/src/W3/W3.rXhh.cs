@@ -66,7 +66,7 @@ namespace W3
 			gXUJ aggregation = new gXUJ(graph, aggregationInfos);
 			double degree = ComputeDegreeScore(graph, settings, aggregation);
 			double connectivity = ComputeConnectivityScore(graph, aggregation, directed);
-			double weightDistance = ComputeWeightDistanceScore(graph.Context.GetItemData<double>(LayoutGraphNodeAggregation.NodeWeightDataKey), aggregation);
+			double weightDistance = ComputeWeightDistanceScore(graph.Context.GetItemData<double>(LayoutDataKeys.NodeAggregationNodeWeightDataKey), aggregation);
 			// Runs before UnhideAll so the hidden edges come back only after the aggregation
 			// helper is done with the graph.
 			aggregation.cXUq();

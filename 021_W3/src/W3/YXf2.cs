@@ -226,7 +226,7 @@ namespace W3
                 graph.DisposeDataMap(edgeNodes);
             }
 
-            IMapper<zaldaNia.Layout.Graph.Node, Boolean> topLevelNodes = graph.Context.GetItemData<Boolean>(LayoutGraphNodeAggregation.TopLevelNodesDataKey);
+            IMapper<zaldaNia.Layout.Graph.Node, Boolean> topLevelNodes = graph.Context.GetItemData<Boolean>(LayoutDataKeys.NodeAggregationTopLevelNodesDataKey);
 
             System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Node> handled = new System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Node>();
 
@@ -282,7 +282,7 @@ namespace W3
                     if (parent != null)
                     {
                         NodeAggregationInfo parentInfo = structure.GetAggregationInfo(parent);
-                        info.NXUg(parentInfo);
+                        info.SetParentNodeAggregation(parentInfo);
                     }
                 }
             }
@@ -636,7 +636,7 @@ namespace W3
             if (value != null)
             {
                 NodeAggregationInfo parentInfo = structure.GetAggregationInfo(newParent);
-                value.NXUg(parentInfo);
+                value.SetParentNodeAggregation(parentInfo);
             }
         }
 
@@ -920,7 +920,7 @@ namespace W3
                     }
                 }
             }
-            if (structure.GetAggregationInfo(node).iXUm)
+            if (structure.GetAggregationInfo(node).isVirtual)
             {
                 structure.AggregationNodes.Remove(node);
             }
@@ -991,7 +991,7 @@ namespace W3
                     zaldaNia.Layout.Graph.Node structureNode = StructureGraph.CreateNode();
                     structureNodes[node] = structureNode;
                     originalNodes[structureNode] = node;
-                    if (info.iXUm)
+                    if (info.isVirtual)
                     {
                         AggregationNodes.Add(structureNode);
                         aggregationFlags[structureNode] = true;
@@ -1034,7 +1034,7 @@ namespace W3
                                 if (parentNode == null || !StructureGraph.Contains(parentNode))
                                 {
                                     parentNode = StructureGraph.CreateNode();
-                                    if (parentInfo.iXUm)
+                                    if (parentInfo.isVirtual)
                                     {
                                         AggregationNodes.Add(parentNode);
                                         aggregationFlags[parentNode] = true;
@@ -1095,7 +1095,7 @@ namespace W3
                         foreach (zaldaNia.Layout.Graph.Edge edge in current.OutEdges)
                         {
                             zaldaNia.Layout.Graph.Node target = edge.Target;
-                            if (!aggregationInfos[target].iXUm)
+                            if (!aggregationInfos[target].isVirtual)
                             {
                                 Object type = nodeTypes[target];
                                 if (type != null)
@@ -1231,7 +1231,7 @@ namespace W3
                 aggregationInfos[node] = info;
                 // The aggregation flag is kept in step with the info, so IsAggregationNode
                 // reflects any info set later.
-                aggregationFlags[node] = info.iXUm;
+                aggregationFlags[node] = info.isVirtual;
             }
 
             public void DisposeMaps()

@@ -18,5 +18,14 @@ namespace W3
     protected internal abstract void jNDn(LayoutGraph graph);
     internal virtual void vNDc(Bgih substructure, LayoutGraph graph) { }
     internal virtual void uNDt(Bgih substructure, LayoutGraph graph, LayoutGraph targetGraph) { }
+  
+    /// <summary>
+    /// The node of the laid-out graph that the given node of the substructure stands for. The
+    /// substructure is laid out on the graph's own nodes, so it is the node itself.
+    /// </summary>
+    internal Node zgS8(Node node)
+    {
+      return node;
+    }
   }
 }

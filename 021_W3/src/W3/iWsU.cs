@@ -28,5 +28,15 @@ namespace W3
     internal double fWsc;
     internal double aWsk;
     internal double DWsp;
+  
+    /// <summary>The number of items on the item's top ring and the number of its children.</summary>
+    internal readonly int TopRingCount;
+    internal readonly int ChildCount;
+
+    internal iWsU(int topRingCount, int childCount)
+    {
+      TopRingCount = topRingCount;
+      ChildCount = childCount;
+    }
   }
 }
