@@ -1,13 +1,54 @@
 // Missing from the first commit; written from its callers and subclasses.
 namespace W3
 {
+  using System;
+  using System.Collections.Generic;
+  using System.Linq;
   using zaldaNia.Annotations;
   using zaldaNia.Geometry;
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
+  using zaldaNia.Layout.Hierarchical;
   using zaldaNia.Utils;
 
-  internal partial class i7wT<T>
+  /// <summary>The ordering constraints (layer or sequence) between items.</summary>
+  internal partial class i7wT<T> : S7E7<T, OrderingConstraint>
   {
+    /// <summary>A copy holding the same constraints.</summary>
+    public i7wT<T> B7wH()
+    {
+      var copy = new i7wT<T>();
+      s7Ee(copy, item => item);
+      return copy;
+    }
+
+    /// <summary>
+    /// Gives each of the items an element of a new store that holds the constraints among them;
+    /// the returned map leads from an item to its element.
+    /// </summary>
+    public IMapper<T, m7wo> G7wU(IEnumerable<T> items)
+    {
+      var store = new i7wT<m7wo>();
+      return S7Ex(items, () => new m7wo(store), store);
+    }
+
+    /// <summary>
+    /// Copies the constraints into a new store of new elements; <paramref name="mapped"/> is told
+    /// each item together with its new element.
+    /// </summary>
+    public i7wT<m7wo> v7wn(Action<T, m7wo> mapped)
+    {
+      var store = new i7wT<m7wo>();
+      s7Ee(store, item =>
+      {
+        var element = new m7wo(store);
+        mapped(item, element);
+        return element;
+      });
+      return store;
+    }
+
+    /// <summary>Whether any constraint is stored.</summary>
+    public bool y7Ey() => !C7Eb();
   }
 }

@@ -1781,7 +1781,7 @@ namespace zaldaNia.Layout.Hierarchical
                 {
                     // This assumes every edge in orderedEdges has a path entry. A missing entry
                     // would throw here.
-                    YList<PointD> path = new YList<PointD>(edgePathDp[edge].GetEnumerator());
+                    YList<PointD> path = new YList<PointD>(edgePathDp[edge]);
                     if (layoutContext.GetEdgeContext(edge).Reversed)
                     {
                         path.Reverse();

@@ -23,7 +23,7 @@ namespace zaldaNia.Layout.Hierarchical
 		/// </summary>
 		/// <seealso cref="LayoutGraph.Context"/>
 		[NotNull]
-		public static readonly NodeDataKey<int> LayerIndexDataKey = HierarchicalKeys.LayerIndex;
+		public static readonly NodeDataKey<int> LayerIndexDataKey = W3.LayoutDataKeys.GivenLayersLayerIndexDataKey;
 
 		/// <summary>
 		/// Maps given layer indices to consecutive ones starting at 0 and returns the layer count;
@@ -36,7 +36,7 @@ namespace zaldaNia.Layout.Hierarchical
 				return 0;
 			}
 			Node[] nodes = graph.Nodes.ToArray();
-			nodes.MergeSort(delegate(Node x, Node y)
+			ArrayHelper.Sort(nodes, delegate(Node x, Node y)
 			{
 				return layerId[x].CompareTo(layerId[y]);
 			});
@@ -75,7 +75,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 			int nLayers = NormalizeLayerId(graph, givenLayerId, layerID);
 			// Reversed edges are read from the normalized layers, so normalization must run first.
-			reversedEdges.Splice(LayerAssignmentUtils.GetReversedEdgesForLabeling(graph, layerID));
+			reversedEdges.Splice(LayerEdgeReverser.ReverseBackwardEdges(graph, layerID));
 			return nLayers;
 		}
 
@@ -91,7 +91,7 @@ namespace zaldaNia.Layout.Hierarchical
 		/// <param name="layoutContext">The actual coreLayout instance</param>
 		public virtual void AssignLayers([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
 		{
-			new LayerSegmentAssignment(this).AssignLayers(graph, layoutContext);
+			new A7w3(this).AssignLayers(graph, layoutContext);
 		}
 	}
 }

@@ -45,7 +45,7 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				// Nodes are copied first so the layer is not changed while its own nodes are being
 				// enumerated.
-				var nodes = new YList<Node>(layer.Nodes.ToEnumerable());
+				var nodes = new YList<Node>((IEnumerable<Node>) layer.Nodes);
 				// A null comparison leaves the sort to the list's default behaviour; any given
 				// comparison only pre-sorts each layer.
 				nodes.Sort(SequenceComparison);

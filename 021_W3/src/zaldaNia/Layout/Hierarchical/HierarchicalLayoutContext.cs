@@ -92,7 +92,7 @@ namespace zaldaNia.Layout.Hierarchical
             
 			for (int i = 0; i < Layers.Count; i++) 
 			{
-				Layers[i].LayerIndex = i;
+				Layers[i].index = i;
 			}
             
 			dirty = false;
@@ -107,7 +107,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
             
 			// The removed layer is marked with -1 so it no longer looks attached.
-			ListUtils.RemoveAt(layers, index).LayerIndex = -1;
+			layers.RemoveAt(index).index = -1;
 		}
 	
 		[NotNull]

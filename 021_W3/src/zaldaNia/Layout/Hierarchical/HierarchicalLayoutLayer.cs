@@ -34,7 +34,7 @@ namespace zaldaNia.Layout.Hierarchical
     /// </summary>
     public void Add([NotNull] Node node)
     {
-      HierarchicalLayoutNodeContext nodeContext = context.GetHierarchicalLayoutNodeContext(node);
+      HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
       nodeContext.setLayer(this);
       nodeContext.Position = Nodes.Count;
       Nodes.Add(node);
@@ -65,7 +65,7 @@ namespace zaldaNia.Layout.Hierarchical
         }
         else
         {
-          context.GetHierarchicalLayoutNodeContext(info).Position = index;
+          context.GetNodeContext(info).Position = index;
           ++index;
         }
       }
@@ -94,7 +94,7 @@ namespace zaldaNia.Layout.Hierarchical
       {
         Node info = listCell1.Info;
         listCell2.Info = info;
-        context.GetHierarchicalLayoutNodeContext(info).Position = index;
+        context.GetNodeContext(info).Position = index;
         listCell1 = listCell1.Next;
         listCell2 = listCell2.Next;
       }
@@ -114,8 +114,8 @@ namespace zaldaNia.Layout.Hierarchical
     {
       get
       {
-        if (context.layersChanged)
-          context.UpdateLayerIndices();
+        if (context.dirty)
+          context.PropagateLayerIndices();
         return index;
       }
     }

@@ -146,7 +146,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// <param name="priority">The priority of this constraint.</param>
         public void PlaceAtTop([NotNull] Node node, int priority = 1)
         {
-            AddConstraint(node, priority == 1 ? OrderingConstraint.P7wM : new OrderingConstraint(OrderingConstraintType.AtHead, 0, 0, priority));
+            AddConstraint(node, priority == 1 ? OrderingConstraint.AtHeadInstance : new OrderingConstraint(OrderingConstraintType.AtHead, 0, 0, priority));
         }
 
         /// <summary>
@@ -171,7 +171,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// <param name="priority">The priority of this constraint.</param>
         public void PlaceAtBottom([NotNull] Node node, int priority = 1)
         {
-            AddConstraint(node, priority == 1 ? OrderingConstraint.s7wx : new OrderingConstraint(OrderingConstraintType.AtTail, 0, 0, priority));
+            AddConstraint(node, priority == 1 ? OrderingConstraint.AtTailInstance : new OrderingConstraint(OrderingConstraintType.AtTail, 0, 0, priority));
         }
 
         /// <summary>
@@ -205,9 +205,9 @@ namespace zaldaNia.Layout.Hierarchical
             OrderingConstraint orderingConstraint;
             // Arguments equal to the shared Before constraint reuse that instance instead of
             // allocating a new one.
-            if (minimumDistance == OrderingConstraint.A7we.MinimumDistance && weight == OrderingConstraint.A7we.Weight && priority == OrderingConstraint.A7we.Priority)
+            if (minimumDistance == OrderingConstraint.BeforeInstance.MinimumDistance && weight == OrderingConstraint.BeforeInstance.Weight && priority == OrderingConstraint.BeforeInstance.Priority)
             {
-                orderingConstraint = OrderingConstraint.A7we;
+                orderingConstraint = OrderingConstraint.BeforeInstance;
             }
             else
             {
@@ -226,7 +226,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// <param name="priority">The priority of this constraint.</param>
         public void PlaceInSameLayer([NotNull] Node node1, [CanBeNull] Node node2, int priority = 1)
         {
-            AddConstraint(node1, priority == 1 ? OrderingConstraint.A7wR : new OrderingConstraint(OrderingConstraintType.Same, 0, 0, priority), node2);
+            AddConstraint(node1, priority == 1 ? OrderingConstraint.SameInstance : new OrderingConstraint(OrderingConstraintType.Same, 0, 0, priority), node2);
         }
 
         /// <summary>

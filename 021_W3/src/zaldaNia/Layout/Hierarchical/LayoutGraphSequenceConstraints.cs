@@ -147,7 +147,7 @@ namespace zaldaNia.Layout.Hierarchical
         public void PlaceAtTail([NotNull] LayoutGraphItem item)
         {
             // Head and tail reuse the shared constraint instances and have no second item.
-            AddConstraint(item, OrderingConstraint.s7wx);
+            AddConstraint(item, OrderingConstraint.AtTailInstance);
         }
 
         /// <summary>
@@ -156,7 +156,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// <param name="item">The item to place at the head of the graph</param>
         public void PlaceAtHead([NotNull] LayoutGraphItem item)
         {
-            AddConstraint(item, OrderingConstraint.P7wM);
+            AddConstraint(item, OrderingConstraint.AtHeadInstance);
         }
 
         /// <summary>
@@ -170,7 +170,7 @@ namespace zaldaNia.Layout.Hierarchical
         public void PlaceInOrder([NotNull] LayoutGraphItem firstItem, [NotNull] LayoutGraphItem secondItem)
         {
             // The first item is the source of the Before constraint and the second its target.
-            AddConstraint(firstItem, OrderingConstraint.A7we, secondItem);
+            AddConstraint(firstItem, OrderingConstraint.BeforeInstance, secondItem);
         }
 
         internal bool HasSequenceConstraints() => constraints.y7Ey();

@@ -94,7 +94,7 @@ namespace zaldaNia.Layout.Hierarchical
 		private void CollectReversedEdges(LayoutGraph graph, IMapper<Node,int> layerIds, YList<Edge> reversedEdges)
 		{
 			// Edges pointing against the computed ranking are appended to reversedEdges.
-			reversedEdges.Splice(W3.X7mh.M7m0(graph, layerIds));
+			reversedEdges.Splice(W3.LayerEdgeReverser.ReverseBackwardEdges(graph, layerIds));
 		}
 
 		private void ShiftDown(LayoutGraph graph, IMapper<Node,int> layerIds, int layerCount)
