@@ -1,59 +1,78 @@
-// Missing from the first commit; written from its callers.
-// Splits a graph's nodes into parts by the key a mapper gives each node, and shows the parts one at
-// a time by hiding the rest: SXN8 hides every part, GXNM shows only the part of one key, YXNP shows
-// the whole graph again.
+// Missing from the first commit; written from its callers and subclasses.
 namespace W3
 {
-  using System.Collections.Generic;
   using zaldaNia.Annotations;
   using zaldaNia.Geometry;
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
+  /// <summary>
+  /// Hides and shows the nodes of a graph partition by partition; a partition is the set of nodes
+  /// with the same id in the map given to the constructor.
+  /// </summary>
   internal partial class kXN1<T>
   {
-    private static readonly object NullKey = new object();
+    private readonly LayoutGraph graph;
     private readonly LayoutGraphHider hider;
-    private readonly Dictionary<object, YList<Node>> parts = new Dictionary<object, YList<Node>>();
+    private readonly System.Collections.Generic.Dictionary<object, YList<Node>> partitions =
+      new System.Collections.Generic.Dictionary<object, YList<Node>>();
 
-    internal kXN1(LayoutGraph graph, IMapper<Node, T> keys)
+    internal kXN1(LayoutGraph graph, IMapper<Node, T> partitionIds)
     {
+      this.graph = graph;
       hider = new LayoutGraphHider(graph);
+      aXNu(partitionIds);
+    }
+
+    /// <summary>Reads the partition ids anew; every node of the graph must be shown.</summary>
+    internal void aXNu(IMapper<Node, T> partitionIds)
+    {
+      partitions.Clear();
       foreach (Node node in graph.Nodes)
       {
-        object key = (object)keys[node] ?? NullKey;
-        YList<Node> part;
-        if (!parts.TryGetValue(key, out part))
+        object id = partitionIds[node];
+        if (id == null)
         {
-          part = new YList<Node>();
-          parts[key] = part;
+          continue;
         }
-        part.Add(node);
+        if (!partitions.TryGetValue(id, out YList<Node> nodes))
+        {
+          partitions[id] = nodes = new YList<Node>();
+        }
+        nodes.Add(node);
       }
     }
 
-    /// <summary>Hides all parts.</summary>
-    internal void SXN8()
-    {
-      hider.HideAll();
-    }
+    private YList<Node> NodesOf(object id) =>
+      id != null && partitions.TryGetValue(id, out YList<Node> nodes) ? nodes : new YList<Node>();
 
-    /// <summary>Shows only the part of the given key, with the edges between its nodes.</summary>
-    internal void GXNM(T key)
+    /// <summary>Hides every partition.</summary>
+    internal void SXN8() => hider.HideAll();
+
+    /// <summary>Shows every hidden node and edge again.</summary>
+    internal void YXNP() => hider.UnhideAll();
+
+    /// <summary>Shows the nodes of the partition and their edges to shown nodes.</summary>
+    internal void uXNe(object id) => hider.UnhideNodes(NodesOf(id), true);
+
+    /// <summary>Hides the nodes of the partition with their edges.</summary>
+    internal void JXNR(object id)
     {
-      YList<Node> part;
-      if (!parts.TryGetValue((object)key ?? NullKey, out part))
+      foreach (Node node in NodesOf(id))
       {
-        part = new YList<Node>();
+        if (node.Graph == graph)
+        {
+          hider.Hide(node);
+        }
       }
-      hider.ShowOnly(part, true);
     }
 
-    /// <summary>Shows the whole graph again.</summary>
-    internal void YXNP()
+    /// <summary>Shows only the nodes of the partition and the edges between them.</summary>
+    internal void GXNM(object id)
     {
       hider.UnhideAll();
+      hider.ShowOnly(NodesOf(id), true);
     }
   }
 }
