@@ -244,6 +244,21 @@ namespace W3
       points.RemoveRange(0, inside);
       points.Insert(0, exit ?? from);
     }
+
+    /// <summary>Thins sampled curve points: keeps the first and the last point and every point at
+    /// least the given distance away from the point kept before it.</summary>
+    internal static List<PointD> qjo(List<PointD> points, double minimumDistance)
+    {
+      var result = new List<PointD>();
+      for (int i = 0; i < points.Count; i++)
+      {
+        if (i == 0 || i == points.Count - 1 || points[i].DistanceTo(result[result.Count - 1]) >= minimumDistance)
+        {
+          result.Add(points[i]);
+        }
+      }
+      return result;
+    }
   }
 
   /// <summary>Sets and reads an edge's path.</summary>

@@ -16,7 +16,7 @@ namespace W3
 	/// <li>references to the predecessor or successor edge group, if any</li>
 	/// </ul>
 	/// </summary>
-	internal sealed class DependentEdgePair
+	internal class DependentEdgePair
 	{
 		// the node at which the two edges touch.
 		private readonly Node commonNode;

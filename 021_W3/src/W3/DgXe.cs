@@ -36,7 +36,7 @@ namespace W3
         public YList<Edge> RgXx()
         {
             YList<Edge> specEdges = new YList<Edge>();
-            owner.Mg7E();
+            owner.ClassifyAllOutEdges();
             Edge[] edges = layoutGraph.Collect_All_Edges();
             for (int i = 0; i < edges.Length; i++)
             {
@@ -46,7 +46,7 @@ namespace W3
                 }
             }
 
-            owner.Cg7Y();
+            owner.SortAllOutEdges();
             return specEdges;
         }
 
@@ -60,14 +60,14 @@ namespace W3
             }
 
             // Always works on the primary direction of the edge.
-            if (owner.Wggy(edge))
+            if (owner.IsReversed(edge))
             {
-                edge = owner.Bggm(edge);
+                edge = owner.GetReverseEdge(edge);
             }
             z2uB graph = owner.GetEmbedding().GetWeightProvider();
 
             // retrieve a source to target tree path
-            Edge backEdge = owner.Bggm(edge);
+            Edge backEdge = owner.GetReverseEdge(edge);
             YList<Edge> edgePath = null;
             fgdu algoAddedSrcNode, algoAddedTgtNode;
             algoAddedSrcNode = treeManager.tgdL(edge.Source);
@@ -106,15 +106,15 @@ namespace W3
                 Edge
                 currentEdge = layoutGraph.CreateEdge(algoAddedSrcNode.ggdR(), algoAddedNodeTemp.ggdR(), null,
                     RelativePosition.After, null, RelativePosition.After);
-                owner.Pggr(currentEdge);
+                owner.CreateReverseEdge(currentEdge);
                 ListCell<Edge>
                 pos = edgePath.AddLast(currentEdge);
                 owner.SetEdgeCell(currentEdge, pos);
-                owner.Aggl(currentEdge, edge);
+                owner.SetLinkedEdge(currentEdge, edge);
 
                 if (prevEdge != null)
                 {
-                    owner.uggx(prevEdge, currentEdge);
+                    owner.SetPartnerEdge(prevEdge, currentEdge);
                 }
 
                 if (algoAddedSrcNode.aND3() == algoAddedTgtNode.aND3())
@@ -140,17 +140,17 @@ namespace W3
                 Edge
                 currentEdge = layoutGraph.CreateEdge(algoAddedSrcNode.ggdR(), algoAddedTgtNode.ggdR(), null,
                     RelativePosition.After, null, RelativePosition.After);
-                owner.Pggr(currentEdge);
+                owner.CreateReverseEdge(currentEdge);
                 ListCell<Edge>
                 pos = edgePath.AddLast(currentEdge);
                 owner.SetEdgeCell(currentEdge, pos);
-                owner.Aggl(currentEdge, edge);
+                owner.SetLinkedEdge(currentEdge, edge);
 
-                owner.uggx(currentEdge, prevBackEdge);
+                owner.SetPartnerEdge(currentEdge, prevBackEdge);
 
                 if (prevEdge != null && prevBackEdge == null)
                 {
-                    owner.uggx(prevEdge, currentEdge);
+                    owner.SetPartnerEdge(prevEdge, currentEdge);
                 }
 
                 prevBackEdge = currentEdge;
@@ -160,8 +160,8 @@ namespace W3
 
             // connect the path with the edge
             // connect first changed edge with source
-            owner.lggC(edge.Source, edge, edgePath.First);
-            owner.lggC(edge.Target, backEdge, owner.Bggm(edgePath.Last));
+            owner.ReplaceNonChildEdge(edge.Source, edge, edgePath.First);
+            owner.ReplaceNonChildEdge(edge.Target, backEdge, owner.GetReverseEdge(edgePath.Last));
 
             // notify the graph about the replaced edge
             if (graph != null)

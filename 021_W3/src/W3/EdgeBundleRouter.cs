@@ -8,7 +8,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal class QX83 : CXxh
+    internal class QX83 : BundlingAlgorithmBase
     {
         private readonly double radius;
         private PointD center;
@@ -26,22 +26,22 @@ namespace W3
 
         public override void ApplyLayout([zaldaNia.Annotations.NotNull] LayoutGraph graph)
         {
-            YX8A = graph.Context.GetData<EdgeBundling>(XX8E);
-            if (YX8A == null)
+            edgeBundling = graph.Context.GetData<EdgeBundling>(BundlingDataKey);
+            if (edgeBundling == null)
             {
                 throw new InvalidOperationException("No DataProvider holding EdgeBundling instance registered");
             }
-            nX8L = graph.CreateNodeDataMap<kNdT>();
-            oX8m = graph;
-            center = dX8y(graph.Create_Node_Cursor()).Value;
+            nodeInfos = graph.CreateNodeDataMap<NodeInfo>();
+            this.graph = graph;
+            center = GetCircleCenter(graph.Create_Node_Cursor()).Value;
             positions = zaldaNia.Utils.Mappers.CreateMapper<Node, PointD>();
             int nodeCount = graph.Nodes.Count;
-            RXxf();
+            InitializeNodeInfos();
             YList<Node> leafNodes = CreateLeafNodes(sourceNodes, clusterIds);
             IDictionary<object, W3e<Node>> clusters = new L1B<object, W3e<Node>>();
             foreach (Node leaf in leafNodes)
             {
-                object clusterId = mXxZ(leaf).rNdp();
+                object clusterId = GetNodeInfo(leaf).GetIndex();
                 if (clusters[clusterId] == null)
                 {
                     clusters[clusterId] = new W3e<Node>();
@@ -51,11 +51,11 @@ namespace W3
             double[] averageDistances = ComputeAverageDistances(clusters);
             double[] offsets = ComputeOffsets(averageDistances, clusters.Count);
             rootNode = graph.CreateNode();
-            nX8L[rootNode] = new kNdT(0);
+            nodeInfos[rootNode] = new NodeInfo(0);
             positions[rootNode] = new PointD(center.X, center.Y);
             foreach (Node leaf in leafNodes)
             {
-                Node original = mXxZ(leaf).gNdh();
+                Node original = GetNodeInfo(leaf).GetOriginal();
                 double x = original.Layout.CenterX;
                 double y = original.Layout.CenterY;
                 positions[leaf] = new PointD(x, y);
@@ -71,29 +71,29 @@ namespace W3
                 Node outNode = outNodes[i];
                 Node inNode = inNodes[i];
                 Node neutralNode = neutralNodes[i];
-                kNdT inData = mXxZ(inNode);
-                kNdT outData = mXxZ(outNode);
-                outData.vNdU(inNode);
-                inData.vNdU(outNode);
-                outData.pNdn(neutralNode);
-                inData.pNdn(neutralNode);
+                NodeInfo inData = GetNodeInfo(inNode);
+                NodeInfo outData = GetNodeInfo(outNode);
+                outData.SetTwin(inNode);
+                inData.SetTwin(outNode);
+                outData.SetDummy(neutralNode);
+                inData.SetDummy(neutralNode);
             }
-            kNdT rootData = mXxZ(rootNode);
-            rootData.vNdU(rootNode);
-            rootData.pNdn(rootNode);
+            NodeInfo rootData = GetNodeInfo(rootNode);
+            rootData.SetTwin(rootNode);
+            rootData.SetDummy(rootNode);
             ApplyDummyPositions();
-            BXxC(graph, CollectEdges());
+            RouteBundledEdges(graph, CollectEdges());
             RemoveDummyNodes();
-            vXx6(graph, graph.Edges, 4d);
-            graph.DisposeDataMap<kNdT>(nX8L);
+            ApplyBezierFitting(graph, graph.Edges, 4d);
+            graph.DisposeDataMap<NodeInfo>(nodeInfos);
         }
 
         private YList<Edge> CollectEdges()
         {
             YList<Edge> edges = new YList<Edge>();
-            foreach (Edge edge in oX8m.Edges)
+            foreach (Edge edge in graph.Edges)
             {
-                if (!uXxV(edge))
+                if (!IsSourceRoot(edge))
                 {
                     edges.Add(edge);
                 }
@@ -103,20 +103,20 @@ namespace W3
 
         private void RemoveDummyNodes()
         {
-            foreach (Node node in oX8m.Nodes)
+            foreach (Node node in graph.Nodes)
             {
-                if (QXxp(node))
+                if (IsRoot(node))
                 {
-                    oX8m.Remove(node);
+                    graph.Remove(node);
                 }
             }
         }
 
         private void ApplyDummyPositions()
         {
-            foreach (Node node in oX8m.Nodes)
+            foreach (Node node in graph.Nodes)
             {
-                if (QXxp(node))
+                if (IsRoot(node))
                 {
                     PointD position = positions[node];
                     node.Layout.SetCenter(position.X, position.Y);
@@ -140,7 +140,7 @@ namespace W3
             IMapper<Node, int> clusterOf = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
             foreach (Node leaf in leafNodes)
             {
-                int clusterId = mXxZ(leaf).rNdp();
+                int clusterId = GetNodeInfo(leaf).GetIndex();
                 clusterOf[leaf] = clusterId;
             }
             for (int index = 0; index < clusterCount; index++)
@@ -171,11 +171,11 @@ namespace W3
                 int groupSize = size < groupCount ? size : size / groupCount;
                 for (int start = 0; start < size;)
                 {
-                    Node groupNode = oX8m.CreateNode();
+                    Node groupNode = graph.CreateNode();
                     levelNodes.Add(groupNode);
                     allNodes.Add(groupNode);
-                    kNdT data = new kNdT(0);
-                    nX8L[groupNode] = data;
+                    NodeInfo data = new NodeInfo(0);
+                    nodeInfos[groupNode] = data;
                     Node first = null;
                     Node last = null;
                     int end = Math.Min(start + groupSize, size);
@@ -218,7 +218,7 @@ namespace W3
 
         private void PlaceNode(Node node, Node clusterStartNode, Node clusterEndNode, double distance, sbyte direction)
         {
-            // Out helpers are turned -3 and in helpers +3 (in the unit HX85 expects) against the
+            // Out helpers are turned -3 and in helpers +3 (in the unit GetBisector expects) against the
             // neutral ones. This keeps the bundles of the three directions from lying on top of
             // each other.
             double angleOffset;
@@ -235,7 +235,7 @@ namespace W3
                 FXwh endVector;
                 PointD end = positions[clusterEndNode];
                 endVector = new FXwh(end.X, end.Y, center.X, center.Y);
-                FXwh vector = HX85(startVector, endVector, angleOffset);
+                FXwh vector = GetBisector(startVector, endVector, angleOffset);
                 vector.BXwZ(distance);
                 positions[node] = new PointD(center.X + vector.oXJ2(), center.Y + vector.TXJX());
             }
@@ -262,12 +262,12 @@ namespace W3
                 // InDegree.
                 if (direction == 0 && node.OutDegree < 1 || (direction == 1 && node.InDegree < 1) || (direction == 2 && node.OutDegree < 1))
                 {
-                    Node parent = oX8m.CreateNode();
+                    Node parent = graph.CreateNode();
                     allNodes.Add(parent);
                     levelNodes.Add(parent);
-                    kNdT data = new kNdT(0);
+                    NodeInfo data = new NodeInfo(0);
                     Connect(parent, node, direction);
-                    nX8L[parent] = data;
+                    nodeInfos[parent] = data;
                     Node next;
                     // Every node except the last is also joined to its list neighbour, so each new
                     // parent sits between two adjacent nodes of the level below.
@@ -307,37 +307,37 @@ namespace W3
         /// </summary>
         private void Connect(Node parent, Node child, sbyte direction)
         {
-            kNdT childData = mXxZ(child);
+            NodeInfo childData = GetNodeInfo(child);
             if (direction == 0)
             {
-                childData.jNdt(parent);
-                oX8m.CreateEdge(child, parent, null, RelativePosition.After, null, RelativePosition.After);
+                childData.SetFirstParent(parent);
+                graph.CreateEdge(child, parent, null, RelativePosition.After, null, RelativePosition.After);
             }
             else if (direction == 1)
             {
-                childData.FNd9(parent);
-                oX8m.CreateEdge(parent, child, null, RelativePosition.After, null, RelativePosition.After);
+                childData.SetSecondParent(parent);
+                graph.CreateEdge(parent, child, null, RelativePosition.After, null, RelativePosition.After);
             }
             else
             {
-                childData.GNdb(parent);
-                oX8m.CreateEdge(child, parent, null, RelativePosition.After, null, RelativePosition.After);
+                childData.SetParent(parent);
+                graph.CreateEdge(child, parent, null, RelativePosition.After, null, RelativePosition.After);
             }
         }
 
-        protected override PointD[] VNiP(Edge edge, double strength, bool directed)
+        protected override PointD[] GetControlPoints(Edge edge, double strength, bool directed)
         {
             // Edge ends are the leaf copies, so the original nodes are looked up before searching
             // the helper trees.
-            Node source = mXxZ(edge.Source).gNdh();
-            Node target = mXxZ(edge.Target).gNdh();
+            Node source = GetNodeInfo(edge.Source).GetOriginal();
+            Node target = GetNodeInfo(edge.Target).GetOriginal();
             sbyte direction = directed ? (sbyte)0 : (sbyte)2;
-            Node commonAncestor = xXxF(source, target, direction);
-            YList<Node> path = NXxI(source, commonAncestor, direction == 0 ? (sbyte)0 : (sbyte)2);
+            Node commonAncestor = FindCommonAncestor(source, target, direction);
+            YList<Node> path = GetPathBetween(source, commonAncestor, direction == 0 ? (sbyte)0 : (sbyte)2);
             // For directed edges the target climbs the in-tree up to the partner of the common
             // ancestor, unless the ancestor is the root or the target itself. This way the route
             // crosses from the out side to the in side only at the top.
-            YList<Node> targetPath = NXxI(target, direction == 0 && commonAncestor != rootNode && commonAncestor != target ? mXxZ(commonAncestor).oNdv() : commonAncestor, direction == 0 ? (sbyte)1 : (sbyte)2);
+            YList<Node> targetPath = GetPathBetween(target, direction == 0 && commonAncestor != rootNode && commonAncestor != target ? GetNodeInfo(commonAncestor).GetTwin() : commonAncestor, direction == 0 ? (sbyte)1 : (sbyte)2);
             var sourcePathNodes = new HashSet<Node>(path);
             var targetPathNodes = targetPath.ToArray();
             // The target branch is appended from the top down. A node is skipped when it, or its
@@ -345,7 +345,7 @@ namespace W3
             // once.
             for (int i = targetPathNodes.Length - 1; i >= 0; i--)
             {
-                if (!sourcePathNodes.Contains(targetPathNodes[i]) && !sourcePathNodes.Contains(mXxZ(targetPathNodes[i]).oNdv()))
+                if (!sourcePathNodes.Contains(targetPathNodes[i]) && !sourcePathNodes.Contains(GetNodeInfo(targetPathNodes[i]).GetTwin()))
                 {
                     path.Add(targetPathNodes[i]);
                 }
@@ -362,7 +362,7 @@ namespace W3
                 var node = path[i];
                 points.Add(node.Layout.Center);
             }
-            return bX8X(points, strength);
+            return Straighten(points, strength);
         }
 
         private YList<Node> CreateLeafNodes(YList<Node> nodes, IMapper<Node, int> clusterMapper)
@@ -370,15 +370,15 @@ namespace W3
             YList<Node> leafNodes = new YList<Node>();
             foreach (Node node in nodes)
             {
-                Node leaf = oX8m.CreateNode();
-                kNdT data = new kNdT(0);
+                Node leaf = graph.CreateNode();
+                NodeInfo data = new NodeInfo(0);
                 // The leaf records its cluster id and its original node, and the original gets the
-                // leaf back. VNiP and ApplyLayout depend on this two-way link.
-                data.uNdF(clusterMapper[node]);
-                data.QNdV(node);
-                data.vNdU(node);
-                nX8L[leaf] = data;
-                mXxZ(node).QNdV(leaf);
+                // leaf back. GetControlPoints and ApplyLayout depend on this two-way link.
+                data.SetIndex(clusterMapper[node]);
+                data.SetOriginal(node);
+                data.SetTwin(node);
+                nodeInfos[leaf] = data;
+                GetNodeInfo(node).SetOriginal(leaf);
                 leafNodes.Add(leaf);
             }
             return leafNodes;
@@ -444,7 +444,7 @@ namespace W3
         }
     }
 
-    internal class NX8j : CXxh
+    internal class NX8j : BundlingAlgorithmBase
     {
         private Node rootNode;
         private HashSet<Edge> reversedEdges;
@@ -480,7 +480,7 @@ namespace W3
 
         private YList<Edge> CollectBundledEdges(LayoutGraph graph)
         {
-            var defaultDescriptor = YX8A.DefaultBundleDescriptor;
+            var defaultDescriptor = edgeBundling.DefaultBundleDescriptor;
             var descriptors = graph.Context.GetItemData<EdgeBundleDescriptor>(EdgeBundling.EdgeBundleDescriptorDataKey);
             var edges = new YList<Edge>();
             foreach (var edge in graph.Edges)
@@ -527,8 +527,8 @@ namespace W3
 
         public override void ApplyLayout([zaldaNia.Annotations.NotNull] LayoutGraph graph)
         {
-            YX8A = originalGraph.Context.GetData<EdgeBundling>(CXxh.XX8E);
-            if (YX8A == null)
+            edgeBundling = originalGraph.Context.GetData<EdgeBundling>(BundlingDataKey);
+            if (edgeBundling == null)
             {
                 throw new InvalidOperationException("No DataProvider holding EdgeBundling instance registered");
             }
@@ -536,20 +536,20 @@ namespace W3
             // With no bundled edges the graph is left untouched, and no data map is created.
             if (bundledEdges.tRP != 0)
             {
-                oX8m = graph;
-                nX8L = oX8m.CreateNodeDataMap<CXxh.kNdT>();
-                reversedEdges = CollectReversedEdges(oX8m);
-                RXxf();
+                this.graph = graph;
+                nodeInfos = graph.CreateNodeDataMap<BundlingAlgorithmBase.NodeInfo>();
+                reversedEdges = CollectReversedEdges(graph);
+                InitializeNodeInfos();
                 // The order matters here. Parents must be known before dummy nodes are created,
                 // because the root is chosen by a null parent, and dummies must exist before they
                 // are connected.
                 AssignParents();
                 CreateDummyNodes();
                 ConnectDummyNodes();
-                BXxC(originalGraph, bundledEdges);
+                RouteBundledEdges(originalGraph, bundledEdges);
                 RemoveDummyNodes();
-                vXx6(originalGraph, bundledEdges, 4d);
-                oX8m.DisposeDataMap<CXxh.kNdT>(nX8L);
+                ApplyBezierFitting(originalGraph, bundledEdges, 4d);
+                graph.DisposeDataMap<BundlingAlgorithmBase.NodeInfo>(nodeInfos);
             }
         }
 
@@ -557,16 +557,16 @@ namespace W3
         {
             for (var i = 0; i < dummyNodes.Count; i++)
             {
-                oX8m.Remove(dummyNodes[i]);
+                graph.Remove(dummyNodes[i]);
             }
         }
 
-        protected override PointD[] VNiP(Edge edge, double strength, bool directed)
+        protected override PointD[] GetControlPoints(Edge edge, double strength, bool directed)
         {
             Node source = edge.Source;
             Node target = edge.Target;
-            Node sourceNode = mXxZ(graphCopier.vXQR(source)).gNdh();
-            Node targetNode = mXxZ(graphCopier.vXQR(target)).gNdh();
+            Node sourceNode = GetNodeInfo(graphCopier.vXQR(source)).GetOriginal();
+            Node targetNode = GetNodeInfo(graphCopier.vXQR(target)).GetOriginal();
             sbyte direction = directed ? (sbyte)0 : (sbyte)2;
             // A reversed edge runs against the tree, so a directed edge is routed through the
             // in-tree instead, and an undirected edge keeps using the neutral tree.
@@ -576,27 +576,27 @@ namespace W3
             }
             if (direction == 0)
             {
-                targetNode = mXxZ(targetNode).oNdv();
+                targetNode = GetNodeInfo(targetNode).GetTwin();
             }
             else if (direction == 1)
             {
-                sourceNode = mXxZ(sourceNode).oNdv();
+                sourceNode = GetNodeInfo(sourceNode).GetTwin();
             }
             else
             {
-                targetNode = mXxZ(targetNode).vNdH();
-                sourceNode = mXxZ(sourceNode).vNdH();
+                targetNode = GetNodeInfo(targetNode).GetDummy();
+                sourceNode = GetNodeInfo(sourceNode).GetDummy();
             }
-            Node commonAncestor = xXxF(sourceNode, targetNode, direction);
-            YList<Node> path = NXxI(sourceNode, commonAncestor, direction == 0 ? (sbyte)0 : (sbyte)2);
-            YList<Node> targetPath = NXxI(targetNode, direction == 0 && commonAncestor != rootNode ? mXxZ(commonAncestor).oNdv() : commonAncestor, direction == 0 ? (sbyte)1 : (sbyte)2);
+            Node commonAncestor = FindCommonAncestor(sourceNode, targetNode, direction);
+            YList<Node> path = GetPathBetween(sourceNode, commonAncestor, direction == 0 ? (sbyte)0 : (sbyte)2);
+            YList<Node> targetPath = GetPathBetween(targetNode, direction == 0 && commonAncestor != rootNode ? GetNodeInfo(commonAncestor).GetTwin() : commonAncestor, direction == 0 ? (sbyte)1 : (sbyte)2);
             HashSet<Node> sourcePathNodes = new HashSet<Node>(path);
             Node[] targetPathNodes = targetPath.ToArray();
             for (int i = targetPathNodes.Length - 1; i >= 0; i--)
             {
                 Node node = targetPathNodes[i];
-                kNdT data = mXxZ(node);
-                if (!sourcePathNodes.Contains(data.oNdv()))
+                NodeInfo data = GetNodeInfo(node);
+                if (!sourcePathNodes.Contains(data.GetTwin()))
                 {
                     path.Add(node);
                 }
@@ -607,7 +607,7 @@ namespace W3
             for (var i = 0; i < path.Count; i++)
             {
                 var node = path[i];
-                Node original = mXxZ(node).gNdh();
+                Node original = GetNodeInfo(node).GetOriginal();
                 var width = original.Layout.Width;
                 var height = original.Layout.Height;
                 var nodeRadius = Math.Max(width, height) / 2d;
@@ -629,7 +629,7 @@ namespace W3
                         neighbor = path[i - 1];
                         endNode = target;
                     }
-                    Node neighborOriginal = mXxZ(neighbor).gNdh();
+                    Node neighborOriginal = GetNodeInfo(neighbor).GetOriginal();
                     var neighborWidth = neighborOriginal.Layout.Width;
                     var neighborHeight = neighborOriginal.Layout.Height;
                     var neighborRadius = Math.Max(neighborWidth, neighborHeight) / 2d;
@@ -637,7 +637,7 @@ namespace W3
                     // The bend sits a quarter of the gap from the node, but always at least just
                     // outside its radius (1.01×).
                     var bendDistance = gap / 4d > nodeRadius ? gap / 4d : 1.01 * nodeRadius;
-                    bend = BX8N(node, neighbor, width, height, bendDistance);
+                    bend = GetBorderPoint(node, neighbor, width, height, bendDistance);
                     if (!IsNearBend(endNode.Layout.Center, node.Layout.Center, bend, nodeRadius))
                     {
                         if (i == 0)
@@ -697,7 +697,7 @@ namespace W3
                     var next = path[i + 1];
                     var nextCenter = next.Layout.Center;
                     var middle = new PointD((center.X + nextCenter.X) / 2d, (center.Y + nextCenter.Y) / 2d);
-                    var nextOriginal = mXxZ(next).gNdh();
+                    var nextOriginal = GetNodeInfo(next).GetOriginal();
                     var nextWidth = nextOriginal.Layout.Width;
                     var nextHeight = nextOriginal.Layout.Height;
                     var nextRadius = Math.Max(nextWidth, nextHeight) / 2d;
@@ -706,7 +706,7 @@ namespace W3
                     if (middle.DistanceTo(center) <= nodeRadius || middle.DistanceTo(center) <= nextRadius)
                     {
                         var gap = center.DistanceTo(nextCenter) - nodeRadius - nextRadius;
-                        bend = BX8N(node, next, width, height, nodeRadius + gap * 0.5);
+                        bend = GetBorderPoint(node, next, width, height, nodeRadius + gap * 0.5);
                         points.Add(bend);
                     }
                     else
@@ -716,7 +716,7 @@ namespace W3
                 }
             }
             points.Add(edge.Target.Layout.Center);
-            return bX8X(points, strength);
+            return Straighten(points, strength);
         }
 
         private void CreateDummyNodes()
@@ -724,50 +724,50 @@ namespace W3
             dummyNodes = new YList<Node>();
             // Each real tree node gets out, in and neutral copies offset by 10 on the diagonal.
             // The parentless node gets a single root that plays all three roles.
-            foreach (var node in oX8m.HXLR())
+            foreach (var node in graph.Collect_All_Nodes())
             {
                 var x = node.Layout.CenterX;
                 var y = node.Layout.CenterY;
-                var data = mXxZ(node);
-                if (data.JNdq() != null)
+                var data = GetNodeInfo(node);
+                if (data.GetChild() != null)
                 {
-                    var outNode = oX8m.CreateNode();
-                    var inNode = oX8m.CreateNode();
-                    var neutralNode = oX8m.CreateNode();
+                    var outNode = graph.CreateNode();
+                    var inNode = graph.CreateNode();
+                    var neutralNode = graph.CreateNode();
                     dummyNodes.Add(outNode);
                     dummyNodes.Add(inNode);
                     dummyNodes.Add(neutralNode);
-                    var outData = new kNdT(0);
-                    outData.vNdU(inNode);
-                    outData.pNdn(neutralNode);
-                    outData.QNdV(node);
-                    data.QNdV(outNode);
-                    var inData = new kNdT(0);
-                    inData.vNdU(outNode);
-                    inData.pNdn(neutralNode);
-                    inData.QNdV(node);
-                    var neutralData = new kNdT(0);
-                    neutralData.vNdU(neutralNode);
-                    neutralData.pNdn(neutralNode);
-                    neutralData.QNdV(node);
-                    zXxs(outNode, outData);
-                    zXxs(inNode, inData);
-                    zXxs(neutralNode, neutralData);
+                    var outData = new NodeInfo(0);
+                    outData.SetTwin(inNode);
+                    outData.SetDummy(neutralNode);
+                    outData.SetOriginal(node);
+                    data.SetOriginal(outNode);
+                    var inData = new NodeInfo(0);
+                    inData.SetTwin(outNode);
+                    inData.SetDummy(neutralNode);
+                    inData.SetOriginal(node);
+                    var neutralData = new NodeInfo(0);
+                    neutralData.SetTwin(neutralNode);
+                    neutralData.SetDummy(neutralNode);
+                    neutralData.SetOriginal(node);
+                    SetNodeInfo(outNode, outData);
+                    SetNodeInfo(inNode, inData);
+                    SetNodeInfo(neutralNode, neutralData);
                     var offset = 10d;
-                    neutralNode.Layout.VX1L(x, y);
-                    outNode.Layout.VX1L(x - offset, y - offset);
-                    inNode.Layout.VX1L(x + offset, y + offset);
+                    neutralNode.Layout.SetCenter(x, y);
+                    outNode.Layout.SetCenter(x - offset, y - offset);
+                    inNode.Layout.SetCenter(x + offset, y + offset);
                 }
                 else
                 {
-                    rootNode = oX8m.CreateNode();
+                    rootNode = graph.CreateNode();
                     dummyNodes.Add(rootNode);
-                    var rootData = new kNdT(0);
-                    rootData.vNdU(rootNode);
-                    rootData.pNdn(rootNode);
-                    rootData.QNdV(node);
-                    data.QNdV(rootNode);
-                    zXxs(rootNode, rootData);
+                    var rootData = new NodeInfo(0);
+                    rootData.SetTwin(rootNode);
+                    rootData.SetDummy(rootNode);
+                    rootData.SetOriginal(node);
+                    data.SetOriginal(rootNode);
+                    SetNodeInfo(rootNode, rootData);
                     rootNode.Layout.SetCenter(x, y);
                 }
             }
@@ -775,49 +775,49 @@ namespace W3
 
         private void AssignParents()
         {
-            rootNode = TreeAlgorithms.GetRoot(oX8m);
-            foreach (var edge in oX8m.Edges)
+            rootNode = TreeAlgorithms.GetRoot(graph);
+            foreach (var edge in graph.Edges)
             {
                 Node parent = edge.Source;
                 Node child = edge.Target;
-                mXxZ(child).BNdk(parent);
+                GetNodeInfo(child).SetChild(parent);
             }
             // The root's parent is cleared explicitly, in case any edge pointed into it.
-            mXxZ(rootNode).BNdk(null);
+            GetNodeInfo(rootNode).SetChild(null);
         }
 
         private void ConnectDummyNodes()
         {
-            foreach (var node in oX8m.Nodes)
+            foreach (var node in graph.Nodes)
             {
-                if (!QXxp(node))
+                if (!IsRoot(node))
                 {
-                    kNdT data = mXxZ(node);
-                    Node parent = data.JNdq();
+                    NodeInfo data = GetNodeInfo(node);
+                    Node parent = data.GetChild();
                     if (parent != null)
                     {
-                        var parentDummy = mXxZ(parent).gNdh();
-                        var parentData = mXxZ(parentDummy);
-                        Node parentIn = parentData.oNdv();
-                        Node parentNeutral = parentData.vNdH();
-                        var dummy = data.gNdh();
-                        var dummyData = mXxZ(dummy);
-                        Node dummyIn = dummyData.oNdv();
-                        Node dummyNeutral = dummyData.vNdH();
-                        dummyData.jNdt(parentDummy);
-                        mXxZ(dummyIn).FNd9(parentIn);
-                        mXxZ(dummyNeutral).GNdb(parentNeutral);
+                        var parentDummy = GetNodeInfo(parent).GetOriginal();
+                        var parentData = GetNodeInfo(parentDummy);
+                        Node parentIn = parentData.GetTwin();
+                        Node parentNeutral = parentData.GetDummy();
+                        var dummy = data.GetOriginal();
+                        var dummyData = GetNodeInfo(dummy);
+                        Node dummyIn = dummyData.GetTwin();
+                        Node dummyNeutral = dummyData.GetDummy();
+                        dummyData.SetFirstParent(parentDummy);
+                        GetNodeInfo(dummyIn).SetSecondParent(parentIn);
+                        GetNodeInfo(dummyNeutral).SetParent(parentNeutral);
                         // The out edge goes child→parent, the in edge parent→child, and the
                         // neutral edge child→parent. These match the orientations that Connect
                         // uses in the circular router.
-                        oX8m.CreateEdge(dummy, parentDummy, null, RelativePosition.After, null, RelativePosition.After);
-                        oX8m.CreateEdge(parentIn, dummyIn, null, RelativePosition.After, null, RelativePosition.After);
-                        oX8m.CreateEdge(dummyNeutral, parentNeutral, null, RelativePosition.After, null, RelativePosition.After);
+                        graph.CreateEdge(dummy, parentDummy, null, RelativePosition.After, null, RelativePosition.After);
+                        graph.CreateEdge(parentIn, dummyIn, null, RelativePosition.After, null, RelativePosition.After);
+                        graph.CreateEdge(dummyNeutral, parentNeutral, null, RelativePosition.After, null, RelativePosition.After);
                     }
                 }
             }
         }
 
-        internal static readonly EdgeDataKey<bool> KX8b = zaldaNia.Layout.Tree.RadialTreeLayout.DfO;
+        internal static readonly EdgeDataKey<bool> KX8b = zaldaNia.Layout.Tree.RadialTreeLayout.ReversedEdgesDataKey;
     }
 }

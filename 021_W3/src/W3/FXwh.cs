@@ -93,5 +93,10 @@ namespace W3
     internal FXwh(PointD point) : this(point.X, point.Y)
     {
     }
+
+    /// <summary>The vector from (fromX, fromY) to (toX, toY), as the two-point constructor.</summary>
+    internal FXwh(double toX, double toY, double fromX, double fromY) : this(toX - fromX, toY - fromY)
+    {
+    }
   }
 }

@@ -445,14 +445,14 @@ namespace W3
       grid = new tggX(currentGraph, groupHierarchy);
       foreach (zaldaNia.Layout.Graph.Edge edge in grid.GetGraph().Edges)
       {
-        grid.wggG(edge);
+        grid.MarkFixed(edge);
       }
 
       // split edges between a group node and its content
       SplitGroupEdges(labelMap, clonesMap);
       foreach (zaldaNia.Layout.Graph.Edge edge in rgWP.NgWr(grid.GetGraph(), grid.GetHierarchy()))
       {
-        grid.Aggw(edge);
+        grid.MarkInserted(edge);
       }
 
       vg2I.Ig2Z(grid, labelMap, clonesMap);
@@ -526,7 +526,7 @@ namespace W3
       // through the grid's chain of split edges.
       k245();
 
-      grid.lgg5();
+      grid.DisposeDataMaps();
       new RemoveCollinearBendsStage().ApplyLayout(currentGraph);
 
       // Restoring the caller's descriptor map, or removing the key when there was none, undoes the
@@ -574,7 +574,7 @@ namespace W3
     {
       foreach (zaldaNia.Layout.Graph.Edge edge in currentGraph.Edges)
       {
-        zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> chain = grid.Qggk(edge);
+        zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> chain = grid.GetEdgeChain(edge);
         if (chain != null)
         {
           // Each split chain has one dummy node at the target of its first edge; removing it also
@@ -629,7 +629,7 @@ namespace W3
 
             // The grid records the two halves for the original edge before it leaves the graph, so
             // the original can be restored with their joined path.
-            grid.Fggt(edge, newEdges);
+            grid.SetEdgeChain(edge, newEdges);
             currentGraph.Remove(edge);
           }
           else if (groupPart == targetPart)
@@ -651,7 +651,7 @@ namespace W3
             DistributeLabels(edge, newEdges, edgeLabels, false);
             DistributeDescriptors(edge, newEdges, edgeDescriptors);
 
-            grid.Fggt(edge, newEdges);
+            grid.SetEdgeChain(edge, newEdges);
             currentGraph.Remove(edge);
           }
         }

@@ -131,8 +131,8 @@ namespace W3
         private void RouteSelfLoop(Edge selfEdge)
         {
             Node node = selfEdge.Source;
-            Edge inEdge = owner.Pggr(selfEdge);
-            YList<Edge> cell = owner.MggI(node);
+            Edge inEdge = owner.CreateReverseEdge(selfEdge);
+            YList<Edge> cell = owner.GetNonChildEdges(node);
 
             // Both AddFirst calls put the edge from Pggr in front of the self loop, so the list
             // starts with that edge followed by the loop.
@@ -146,7 +146,7 @@ namespace W3
                 // The cut edge is read after the two insertions, so it is the edge that was last
                 // in the list before.
                 Edge cutEdge = cell.Last;
-                Face place = owner.GggL(cutEdge);
+                Face place = owner.GetCluster(cutEdge);
                 UpdateTreePlaces(place, selfEdge);
             }
         }
@@ -207,7 +207,7 @@ namespace W3
             Edge edge = FindOutEdge(nonTreeEdge.Source, currentEdge.Target);
 
             // swaps newEdge with one of its outEdge neighbors
-            owner.hggB(nonTreeEdge.Source, edge, routedEdge);
+            owner.InsertNonChildEdgeBefore(nonTreeEdge.Source, edge, routedEdge);
 
             // create new List for newEdge
             routedEdgeList = new YList<Edge>();
@@ -216,7 +216,7 @@ namespace W3
             //store cell in edge
             owner.SetEdgeCell(routedEdge, cell);
             // set tree edge info
-            owner.Aggl(routedEdge, nonTreeEdge);
+            owner.SetLinkedEdge(routedEdge, nonTreeEdge);
 
             //ST 0 edges are not required for drawing purposes
             return null;
@@ -227,13 +227,13 @@ namespace W3
         {
             // FinishRoute expects a segment created by an earlier StartRoute or split step,
             // because it reads the reverse edge of the routed edge.
-            reverseEdge = owner.Pggr(routedEdge);
+            reverseEdge = owner.CreateReverseEdge(routedEdge);
 
             // takes the corresponding edge from the node's inEdge list
             Edge inEdge = FindOutEdge(nonTreeEdge.Target, currentEdge.Source);
 
             // swaps part with edge of current path
-            owner.hggB(nonTreeEdge.Target, inEdge, reverseEdge);
+            owner.InsertNonChildEdgeBefore(nonTreeEdge.Target, inEdge, reverseEdge);
             // Stores the collected segment list under the connector edge, so the full routed path
             // can be read back from it later.
             owner.SetEdgeList(nonTreeEdge, routedEdgeList);
@@ -248,7 +248,7 @@ namespace W3
             // redirect the routed edge to the split node
             layoutGraph.ChangeEdge(routedEdge, routedEdge.Source, node, null, RelativePosition.After, null, RelativePosition.After);
 
-            reverseEdge = owner.Pggr(routedEdge);
+            reverseEdge = owner.CreateReverseEdge(routedEdge);
 
             // retrieve the matching edge
             Edge matchingEdge = null;
@@ -257,32 +257,32 @@ namespace W3
             matchingEdge = FindOutEdgeAround(node, reverseEdge);
 
             // swaps the reverse edge with one of the matching neighbors
-            owner.Ug72(node, matchingEdge, reverseEdge);
+            owner.InsertChildEdgeAfter(node, matchingEdge, reverseEdge);
 
             // create the remaining part of the edge
             Edge edge = routedEdge;
             routedEdge = layoutGraph.CreateEdge(node, nonTreeEdge.Target, null, RelativePosition.After, null, RelativePosition.After);
 
             // the remaining edge of the current input edge
-            Edge back = owner.wgg8(matchingEdge);
+            Edge back = owner.GetPartnerEdge(matchingEdge);
             // The edge linked to the matching edge may point into the split node; its reverse is
             // used so the swap at the split node always works on an edge leaving the node.
             if (back.Source != node)
             {
-                back = owner.Bggm(back);
+                back = owner.GetReverseEdge(back);
             }
 
             // swaps remaining part of edge with matching edge
-            owner.bgg6(node, back, routedEdge);
+            owner.InsertNonChildEdgeAfter(node, back, routedEdge);
 
             // export new split path
-            owner.uggx(edge, routedEdge);
+            owner.SetPartnerEdge(edge, routedEdge);
 
             // add the new edge to the list
             ListCell<Edge> cell = routedEdgeList.AddLast(routedEdge);
             //store cell in edge
             owner.SetEdgeCell(routedEdge, cell);
-            owner.Aggl(routedEdge, nonTreeEdge);
+            owner.SetLinkedEdge(routedEdge, nonTreeEdge);
 
             // The finished segment is returned so its tree places can be updated, while the new
             // remaining segment becomes the routed edge.
@@ -297,22 +297,22 @@ namespace W3
             // redirect the routed edge to the split node
             layoutGraph.ChangeEdge(routedEdge, routedEdge.Source, node, null, RelativePosition.After, null, RelativePosition.After);
 
-            reverseEdge = owner.Pggr(routedEdge);
+            reverseEdge = owner.CreateReverseEdge(routedEdge);
 
             // retrieve the matching edge
             Edge matchingEdge = FindOutEdge(node, currentEdge.Target);
 
             // retrieve the neighbor edge
-            Edge neighborEdge = owner.wgg8(matchingEdge);
+            Edge neighborEdge = owner.GetPartnerEdge(matchingEdge);
 
             // use the direction that starts at the split node
             if (neighborEdge.Source != node)
             {
-                neighborEdge = owner.Bggm(neighborEdge);
+                neighborEdge = owner.GetReverseEdge(neighborEdge);
             }
 
             // swap edge with split edge to create non tree edge path
-            owner.bgg6(node, neighborEdge, reverseEdge);
+            owner.InsertNonChildEdgeAfter(node, neighborEdge, reverseEdge);
 
             //  create edge corresponding to the remaining path following part
             Edge edge = routedEdge;
@@ -320,16 +320,16 @@ namespace W3
             routedEdge = layoutGraph.CreateEdge(node, nonTreeEdge.Target, null, RelativePosition.After, null, RelativePosition.After);
 
             // swaps the edge to keep the tree structure
-            owner.Ug72(node, matchingEdge, routedEdge);
+            owner.InsertChildEdgeAfter(node, matchingEdge, routedEdge);
 
             // add the new edge to the list
             ListCell<Edge> cell = routedEdgeList.AddLast(routedEdge);
             //store cell in edge
             owner.SetEdgeCell(routedEdge, cell);
             // set tree edge info
-            owner.Aggl(routedEdge, nonTreeEdge);
+            owner.SetLinkedEdge(routedEdge, nonTreeEdge);
             // export path
-            owner.uggx(routedEdge, edge);
+            owner.SetPartnerEdge(routedEdge, edge);
 
             // As in RouteIntoSplitNode, the completed segment goes back to the caller and the
             // fresh segment stays as the routed edge for the next step.
@@ -341,7 +341,7 @@ namespace W3
         {
             // retrieve the tree edge that has to be split
             Edge edge = pathFollower.Dg52(currentEdge);
-            Edge backEdge = owner.Bggm(edge);
+            Edge backEdge = owner.GetReverseEdge(edge);
             Edge splitToFirst = null;
             Edge splitToSecond = null;
             Edge firstToSplit = null;
@@ -374,27 +374,27 @@ namespace W3
             if (firstTreeNode == secondTreeNode.JNDm())
             {
                 splitNode = layoutGraph.CreateNode();
-                owner.eg77(splitNode);
+                owner.MarkActive(splitNode);
                 fgdu splitTreeNode = treeManager.Igdg(firstTreeNode, splitNode);
                 firstTreeNode.vgdt(splitTreeNode);
                 // Which direction to replace depends on which of the edge and its back edge is the
                 // primary one. The new edges are created in that same direction, so their origin
                 // paths keep a consistent orientation.
-                if (!owner.Wggy(backEdge))
+                if (!owner.IsReversed(backEdge))
                 {
-                    Edge prevEdge = owner.PggM(backEdge);
-                    Edge linkedEdge = owner.wgg8(backEdge);
-                    Edge originalEdge = owner.xggu(backEdge);
+                    Edge prevEdge = owner.GetPredecessorEdge(backEdge);
+                    Edge linkedEdge = owner.GetPartnerEdge(backEdge);
+                    Edge originalEdge = owner.GetLinkedEdge(backEdge);
                     YList<Edge> originalPath = owner.GetEdgeList(originalEdge);
-                    owner.Cggh(originalEdge);
+                    owner.MarkDeleted(originalEdge);
                     firstToSplit = layoutGraph.CreateEdge(firstNode, splitNode, null, RelativePosition.After, null,
                         RelativePosition.After);
-                    splitToFirst = owner.Pggr(firstToSplit);
+                    splitToFirst = owner.CreateReverseEdge(firstToSplit);
                     splitToSecond = layoutGraph.CreateEdge(splitNode, secondNode, null, RelativePosition.After, null,
                         RelativePosition.After);
-                    secondToSplit = owner.Pggr(splitToSecond);
-                    owner.Aggl(firstToSplit, originalEdge);
-                    owner.Aggl(splitToSecond, originalEdge);
+                    secondToSplit = owner.CreateReverseEdge(splitToSecond);
+                    owner.SetLinkedEdge(firstToSplit, originalEdge);
+                    owner.SetLinkedEdge(splitToSecond, originalEdge);
                     // Both new halves go in before the removed edge, in path order, and every list
                     // cell is stored so later splits can insert relative to it.
                     ListCell<Edge> cell = originalPath.InsertBefore(firstToSplit, owner.GetEdgeCell(backEdge));
@@ -402,64 +402,64 @@ namespace W3
                     cell = originalPath.InsertBefore(splitToSecond, owner.GetEdgeCell(backEdge));
                     owner.SetEdgeCell(splitToSecond, cell);
                     originalPath.Remove(backEdge);
-                    owner.uggx(firstToSplit, linkedEdge);
+                    owner.SetPartnerEdge(firstToSplit, linkedEdge);
                     // The predecessor is relinked only when it already had a link, so a path start
                     // without a link is not given one.
-                    if (prevEdge != null && owner.wgg8(prevEdge) != null)
+                    if (prevEdge != null && owner.GetPartnerEdge(prevEdge) != null)
                     {
-                        owner.uggx(prevEdge, splitToSecond);
+                        owner.SetPartnerEdge(prevEdge, splitToSecond);
                     }
                 }
                 else
                 {
-                    Edge nextEdge = owner.Ngge(edge);
-                    Edge linkedEdge = owner.wgg8(edge);
-                    Edge originalEdge = owner.xggu(edge);
+                    Edge nextEdge = owner.GetSuccessorEdge(edge);
+                    Edge linkedEdge = owner.GetPartnerEdge(edge);
+                    Edge originalEdge = owner.GetLinkedEdge(edge);
                     YList<Edge> originalPath = owner.GetEdgeList(originalEdge);
-                    owner.Cggh(originalEdge);
+                    owner.MarkDeleted(originalEdge);
                     splitToFirst = layoutGraph.CreateEdge(splitNode, firstNode, null, RelativePosition.After, null,
                         RelativePosition.After);
-                    firstToSplit = owner.Pggr(splitToFirst);
+                    firstToSplit = owner.CreateReverseEdge(splitToFirst);
                     secondToSplit = layoutGraph.CreateEdge(secondNode, splitNode, null, RelativePosition.After, null,
                         RelativePosition.After);
-                    splitToSecond = owner.Pggr(secondToSplit);
-                    owner.Aggl(splitToFirst, originalEdge);
-                    owner.Aggl(secondToSplit, originalEdge);
+                    splitToSecond = owner.CreateReverseEdge(secondToSplit);
+                    owner.SetLinkedEdge(splitToFirst, originalEdge);
+                    owner.SetLinkedEdge(secondToSplit, originalEdge);
                     ListCell<Edge> cell = originalPath.InsertBefore(secondToSplit, owner.GetEdgeCell(edge));
                     owner.SetEdgeCell(secondToSplit, cell);
                     cell = originalPath.InsertBefore(splitToFirst, owner.GetEdgeCell(edge));
                     owner.SetEdgeCell(splitToFirst, cell);
                     originalPath.Remove(edge);
-                    owner.uggx(splitToFirst, linkedEdge);
-                    if (nextEdge != null && owner.wgg8(nextEdge) != null)
+                    owner.SetPartnerEdge(splitToFirst, linkedEdge);
+                    if (nextEdge != null && owner.GetPartnerEdge(nextEdge) != null)
                     {
-                        owner.uggx(nextEdge, secondToSplit);
+                        owner.SetPartnerEdge(nextEdge, secondToSplit);
                     }
                 }
 
-                owner.Cg7g(firstNode, backEdge, firstToSplit);
-                owner.MggI(splitNode).Add(splitToFirst);
-                owner.lggC(secondNode, edge, secondToSplit);
-                owner.MggI(splitNode).Add(splitToSecond);
+                owner.ReplaceChildEdge(firstNode, backEdge, firstToSplit);
+                owner.GetNonChildEdges(splitNode).Add(splitToFirst);
+                owner.ReplaceNonChildEdge(secondNode, edge, secondToSplit);
+                owner.GetNonChildEdges(splitNode).Add(splitToSecond);
                 RemoveEdge(backEdge);
                 RemoveEdge(edge);
             }
             else
             {
                 splitNode = layoutGraph.CreateNode();
-                owner.eg77(splitNode);
+                owner.MarkActive(splitNode);
                 fgdu parentTreeNode = (fgdu)firstTreeNode.JNDm();
                 fgdu splitTreeNode = treeManager.Igdg(parentTreeNode, splitNode);
                 parentTreeNode.vgdt(splitTreeNode);
-                if (!owner.Wggy(backEdge))
+                if (!owner.IsReversed(backEdge))
                 {
                     firstToSplit = layoutGraph.CreateEdge(firstNode, splitNode, null, RelativePosition.After, null,
                         RelativePosition.After);
-                    splitToFirst = owner.Pggr(firstToSplit);
+                    splitToFirst = owner.CreateReverseEdge(firstToSplit);
                     splitToSecond = layoutGraph.CreateEdge(splitNode, secondNode, null, RelativePosition.After, null,
                         RelativePosition.After);
-                    secondToSplit = owner.Pggr(splitToSecond);
-                    Edge originalEdge = owner.xggu(backEdge);
+                    secondToSplit = owner.CreateReverseEdge(splitToSecond);
+                    Edge originalEdge = owner.GetLinkedEdge(backEdge);
                     // A null original edge means this tree edge was never split before. It then
                     // becomes the origin of a new two-edge path made of its halves.
                     if (originalEdge == null)
@@ -470,33 +470,33 @@ namespace W3
                         owner.SetEdgeCell(firstToSplit, cell);
                         cell = path.AddLast(splitToSecond);
                         owner.SetEdgeCell(splitToSecond, cell);
-                        owner.Aggl(firstToSplit, backEdge);
-                        owner.Aggl(splitToSecond, backEdge);
-                        owner.Cggh(backEdge);
+                        owner.SetLinkedEdge(firstToSplit, backEdge);
+                        owner.SetLinkedEdge(splitToSecond, backEdge);
+                        owner.MarkDeleted(backEdge);
                     }
                     else
                     {
-                        owner.Cggh(originalEdge);
+                        owner.MarkDeleted(originalEdge);
                         YList<Edge> originalPath = owner.GetEdgeList(originalEdge);
-                        Edge prevEdge = owner.PggM(backEdge);
-                        Edge nextEdge = owner.Ngge(backEdge);
+                        Edge prevEdge = owner.GetPredecessorEdge(backEdge);
+                        Edge nextEdge = owner.GetSuccessorEdge(backEdge);
                         ListCell<Edge> cell = originalPath.InsertBefore(firstToSplit, owner.GetEdgeCell(backEdge));
                         owner.SetEdgeCell(firstToSplit, cell);
                         cell = originalPath.InsertBefore(splitToSecond, owner.GetEdgeCell(backEdge));
                         owner.SetEdgeCell(splitToSecond, cell);
                         originalPath.Remove(backEdge);
-                        owner.Aggl(firstToSplit, originalEdge);
-                        owner.Aggl(splitToSecond, originalEdge);
+                        owner.SetLinkedEdge(firstToSplit, originalEdge);
+                        owner.SetLinkedEdge(splitToSecond, originalEdge);
                         // Relinks only neighbors that pointed at the edge being removed, so no
                         // link is left pointing at a deleted edge.
-                        if (prevEdge != null && owner.wgg8(prevEdge) == backEdge)
+                        if (prevEdge != null && owner.GetPartnerEdge(prevEdge) == backEdge)
                         {
-                            owner.uggx(prevEdge, splitToSecond);
+                            owner.SetPartnerEdge(prevEdge, splitToSecond);
                         }
 
-                        if (nextEdge != null && owner.wgg8(nextEdge) == backEdge)
+                        if (nextEdge != null && owner.GetPartnerEdge(nextEdge) == backEdge)
                         {
-                            owner.uggx(nextEdge, firstToSplit);
+                            owner.SetPartnerEdge(nextEdge, firstToSplit);
                         }
                     }
                 }
@@ -504,11 +504,11 @@ namespace W3
                 {
                     secondToSplit = layoutGraph.CreateEdge(secondNode, splitNode, null, RelativePosition.After, null,
                         RelativePosition.After);
-                    splitToSecond = owner.Pggr(secondToSplit);
+                    splitToSecond = owner.CreateReverseEdge(secondToSplit);
                     splitToFirst = layoutGraph.CreateEdge(splitNode, firstNode, null, RelativePosition.After, null,
                         RelativePosition.After);
-                    firstToSplit = owner.Pggr(splitToFirst);
-                    Edge originalEdge = owner.xggu(edge);
+                    firstToSplit = owner.CreateReverseEdge(splitToFirst);
+                    Edge originalEdge = owner.GetLinkedEdge(edge);
                     if (originalEdge == null)
                     {
                         YList<Edge> path = new YList<Edge>();
@@ -517,73 +517,73 @@ namespace W3
                         owner.SetEdgeCell(secondToSplit, cell);
                         cell = path.AddLast(splitToFirst);
                         owner.SetEdgeCell(splitToFirst, cell);
-                        owner.Aggl(secondToSplit, edge);
-                        owner.Aggl(splitToFirst, edge);
-                        owner.Cggh(edge);
+                        owner.SetLinkedEdge(secondToSplit, edge);
+                        owner.SetLinkedEdge(splitToFirst, edge);
+                        owner.MarkDeleted(edge);
                     }
                     else
                     {
-                        owner.Cggh(originalEdge);
+                        owner.MarkDeleted(originalEdge);
                         YList<Edge> originalPath = owner.GetEdgeList(originalEdge);
-                        Edge prevEdge = owner.PggM(edge);
-                        Edge nextEdge = owner.Ngge(edge);
+                        Edge prevEdge = owner.GetPredecessorEdge(edge);
+                        Edge nextEdge = owner.GetSuccessorEdge(edge);
                         ListCell<Edge> cell = originalPath.InsertBefore(secondToSplit, owner.GetEdgeCell(edge));
                         owner.SetEdgeCell(secondToSplit, cell);
                         cell = originalPath.InsertBefore(splitToFirst, owner.GetEdgeCell(edge));
                         owner.SetEdgeCell(splitToFirst, cell);
                         originalPath.Remove(edge);
-                        owner.Aggl(secondToSplit, originalEdge);
-                        owner.Aggl(splitToFirst, originalEdge);
-                        if (prevEdge != null && owner.wgg8(prevEdge) == edge)
+                        owner.SetLinkedEdge(secondToSplit, originalEdge);
+                        owner.SetLinkedEdge(splitToFirst, originalEdge);
+                        if (prevEdge != null && owner.GetPartnerEdge(prevEdge) == edge)
                         {
-                            owner.uggx(prevEdge, splitToFirst);
+                            owner.SetPartnerEdge(prevEdge, splitToFirst);
                         }
 
-                        if (nextEdge != null && owner.wgg8(nextEdge) == edge)
+                        if (nextEdge != null && owner.GetPartnerEdge(nextEdge) == edge)
                         {
-                            owner.uggx(nextEdge, secondToSplit);
+                            owner.SetPartnerEdge(nextEdge, secondToSplit);
                         }
                     }
                 }
 
-                owner.lggC(firstNode, backEdge, firstToSplit);
-                owner.MggI(splitNode).Add(splitToFirst);
-                owner.lggC(secondNode, edge, secondToSplit);
-                owner.MggI(splitNode).Add(splitToSecond);
+                owner.ReplaceNonChildEdge(firstNode, backEdge, firstToSplit);
+                owner.GetNonChildEdges(splitNode).Add(splitToFirst);
+                owner.ReplaceNonChildEdge(secondNode, edge, secondToSplit);
+                owner.GetNonChildEdges(splitNode).Add(splitToSecond);
                 RemoveEdge(backEdge);
                 RemoveEdge(edge);
             }
 
             // Run after the tree edge is replaced: the connector's routed segment is redirected
             // into the new split node, then a new segment continues from there to the target.
-            owner.Cggh(nonTreeEdge);
+            owner.MarkDeleted(nonTreeEdge);
             layoutGraph.ChangeEdge(routedEdge, routedEdge.Source, splitNode, null, RelativePosition.After, null,
                 RelativePosition.After);
             Edge oldRoutedEdge = routedEdge;
-            Edge oldReverseEdge = owner.Pggr(oldRoutedEdge);
+            Edge oldReverseEdge = owner.CreateReverseEdge(oldRoutedEdge);
             // The swapped flag decides which split half each segment is placed next to, so the
             // connector enters and leaves the split node on opposite sides of the tree path.
             if (swapped)
             {
-                owner.bgg6(splitNode, splitToFirst, oldReverseEdge);
+                owner.InsertNonChildEdgeAfter(splitNode, splitToFirst, oldReverseEdge);
             }
             else
             {
-                owner.bgg6(splitNode, splitToSecond, oldReverseEdge);
+                owner.InsertNonChildEdgeAfter(splitNode, splitToSecond, oldReverseEdge);
             }
 
             routedEdge = layoutGraph.CreateEdge(splitNode, nonTreeEdge.Target, null, RelativePosition.After, null,
                 RelativePosition.After);
             if (swapped)
             {
-                owner.bgg6(splitNode, splitToSecond, routedEdge);
+                owner.InsertNonChildEdgeAfter(splitNode, splitToSecond, routedEdge);
             }
             else
             {
-                owner.bgg6(splitNode, splitToFirst, routedEdge);
+                owner.InsertNonChildEdgeAfter(splitNode, splitToFirst, routedEdge);
             }
 
-            owner.Aggl(routedEdge, nonTreeEdge);
+            owner.SetLinkedEdge(routedEdge, nonTreeEdge);
             ListCell<Edge> routedCell = routedEdgeList.AddLast(routedEdge);
             owner.SetEdgeCell(routedEdge, routedCell);
             // The segment that now ends at the split node is returned, and the new segment from
@@ -597,10 +597,10 @@ namespace W3
         /// <returns>The tree edge at node <paramref name="node"/>.</returns>
         private Edge FindOutEdgeAround(Node node, Edge edge)
         {
-            Edge out_ = owner.Dggo(edge);
+            Edge out_ = owner.GetNextFaceEdge(edge);
             while (out_.Source != node)
             {
-                out_ = owner.Dggo(out_);
+                out_ = owner.GetNextFaceEdge(out_);
             }
 
             return out_;
@@ -633,13 +633,13 @@ namespace W3
             Node targetNode = newEdge.Target;
             // Target nodes that pass gg7X have their places updated differently, and only they get
             // the target node passed in.
-            if (owner.gg7X(targetNode))
+            if (owner.IsActive(targetNode))
             {
-                edges = owner.zg7u(place, newEdge, targetNode);
+                edges = owner.SplitClusterAt(place, newEdge, targetNode);
             }
             else
             {
-                edges = owner.Cg7l(place, newEdge);
+                edges = owner.SplitCluster(place, newEdge);
             }
 
             // let the path follower store the modified tree places.
@@ -649,7 +649,7 @@ namespace W3
         private void RemoveEdge(Edge edge)
         {
             // Both branches remove the edge, so nggQ decides nothing here.
-            if (owner.nggQ(edge))
+            if (owner.IsInserted(edge))
             {
                 layoutGraph.Remove(edge);
             }

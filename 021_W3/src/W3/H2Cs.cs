@@ -99,7 +99,7 @@ namespace W3
 
         // Only edges the grid reports for the group node are collected, so their count depends on
         // the grid set by g2CB before routing.
-        foreach (zaldaNia.Layout.Graph.Edge edge in parent.routingGrid.Bg7m(groupNode))
+        foreach (zaldaNia.Layout.Graph.Edge edge in parent.routingGrid.GetSavedEdges(groupNode))
         {
           Edges.Add(edge);
         }

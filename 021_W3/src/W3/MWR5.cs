@@ -30,7 +30,7 @@ namespace W3
         entrancesToBeAppended = new List<CellEntrance>();
         foreach (var hyperEdge in edgeDataProvider.BorderedNetworks())
         {
-          if (hyperEdge.kWMF())
+          if (hyperEdge.HasGroupNode())
           {
             InitializeOptimizedHyperEdge(configuration, edgeDataProvider, hyperEdge);
           }
@@ -47,7 +47,7 @@ namespace W3
 
       var edgeDataProvider = Configuration.GetLayoutDataProvider();
       var currentHyperEdge = edgeDataProvider.GetBorderedNetwork(Context.CurrentEdge);
-      if (currentHyperEdge == null || !currentHyperEdge.kWMF())
+      if (currentHyperEdge == null || !currentHyperEdge.HasGroupNode())
       {
         this.currentHyperEdge = null;
         return;
@@ -67,12 +67,12 @@ namespace W3
 
         if (this.currentHyperEdge != null)
         {
-          if (this.currentHyperEdge.qWMc())
+          if (this.currentHyperEdge.IsResourceFlow())
           {
             return;
           }
 
-          foreach (var e in currentHyperEdge.aWMq())
+          foreach (var e in currentHyperEdge.GetEdges())
           {
             if (edgeDataProvider.IsHierarchicalEdge(e))
             {
@@ -84,9 +84,9 @@ namespace W3
             }
 
             PathSearchResult optimizedResult = null;
-            if (currentHyperEdge.DWMB(e) != null)
+            if (currentHyperEdge.GetSearchResult(e) != null)
             {
-              optimizedResult = currentHyperEdge.DWMB(e);
+              optimizedResult = currentHyperEdge.GetSearchResult(e);
             }
             else
             {
@@ -99,7 +99,7 @@ namespace W3
 
             // Only paths of members that start at the common node give entrances. Costs are reset
             // to zero so the next members reuse the trunk for free.
-            if (optimizedResult != null && ReferenceEquals(e.Source, currentHyperEdge.hWMt()))
+            if (optimizedResult != null && ReferenceEquals(e.Source, currentHyperEdge.GetCommonNode()))
             {
               var entrances = optimizedResult.sWtX();
               for (var i = 0; i < entrances.S3H(); i++)
@@ -135,16 +135,16 @@ namespace W3
 
     private static void InitializeOptimizedHyperEdge(PathSearchConfiguration context, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider, SWMa hyperEdge)
     {
-      var representativeEdge = hyperEdge.wWMI();
+      var representativeEdge = hyperEdge.GetPartnerEdge();
       // The representative edge first gets one Any-side candidate. If any member allows a free
       // side, this is replaced by the largest qualifying list after the descending sort.
       edgeDataProvider.MapPortCandidates(representativeEdge, CreateSinglePortCandidates(), false);
 
       var sharedPortCandidates = new List<IList<LayoutPortCandidate>>();
-      foreach (var edge in hyperEdge.aWMq())
+      foreach (var edge in hyperEdge.GetEdges())
       {
         var candidateProvider = context.GetPortCandidateInfo(edge);
-        var sourceSide = edge.Source == hyperEdge.TWMp() || edge.Source == hyperEdge.hWMt();
+        var sourceSide = edge.Source == hyperEdge.GetGroupNode() || edge.Source == hyperEdge.GetCommonNode();
         var portCandidates = candidateProvider.LWq8(sourceSide);
 
         if (FitDoesSidesConstraint(portCandidates))
@@ -203,12 +203,12 @@ namespace W3
       if (isProperSelfLoop)
       {
         var context = Context;
-        if (!ReferenceEquals(currentHyperEdge.TWMp(), context.CurrentRequest.Source.Data))
+        if (!ReferenceEquals(currentHyperEdge.GetGroupNode(), context.CurrentRequest.Source.Data))
         {
           return;
         }
         var directGroupContentEdgeRouting = context.CurrentRequest.Descriptor.DirectGroupContentEdgeRouting;
-        if (!currentHyperEdge.sWMs() && directGroupContentEdgeRouting)
+        if (!currentHyperEdge.IsReturnEdge() && directGroupContentEdgeRouting)
         {
           return;
         }
@@ -246,7 +246,7 @@ namespace W3
       var portOptimizationInfoList = new List<PortOptimizationInfo>(context.Edges.Count);
 
       // pick up results for member edges
-      foreach (var memberEdge in ownerEdge.aWMq())
+      foreach (var memberEdge in ownerEdge.GetEdges())
       {
         var result = context.GetPathSearchResults().AWac(memberEdge);
         result ??= context.GetPathSearchResults().nWt1(memberEdge);
@@ -333,7 +333,7 @@ namespace W3
       foreach (var edge in Context.Edges)
       {
         var ownerEdge = edgeDataProvider.GetBorderedNetwork(edge);
-        if (ownerEdge != null && ownerEdge.kWMF() && !ownerEdge.qWMc() && processedOwners.Add(ownerEdge))
+        if (ownerEdge != null && ownerEdge.HasGroupNode() && !ownerEdge.IsResourceFlow() && processedOwners.Add(ownerEdge))
         {
           UnifyEntrances(Context, ownerEdge);
         }
@@ -354,16 +354,16 @@ namespace W3
         return;
       }
 
-      if (ReferenceEquals(currentHyperEdge.wWMI(), currentEdge))
+      if (ReferenceEquals(currentHyperEdge.GetPartnerEdge(), currentEdge))
       {
         // The direction in which the trunk enters its last cell sets the preferred side for every
         // member. The two perpendicular sides are allowed at bend cost.
         var ownerDirection = pathSearchResult.GetEntrance(pathSearchResult.CellEntranceCount - 1).EnterDirection;
 
         // relaxed port candidates for member edges
-        foreach (var memberEdge in currentHyperEdge.aWMq())
+        foreach (var memberEdge in currentHyperEdge.GetEdges())
         {
-          var sourceSide = memberEdge.Source == currentHyperEdge.TWMp();
+          var sourceSide = memberEdge.Source == currentHyperEdge.GetGroupNode();
           var candidates = GetRelaxedPortCandidates(memberEdge, ownerDirection);
 
           var edgeCandidates = Context.GetAdjacencyHandler(memberEdge);
@@ -584,7 +584,7 @@ namespace W3
           }
           else
           {
-            if (GetsTargetPort(GetRepresentativeEdge(hyperEdge), hyperEdge.hWMt()))
+            if (GetsTargetPort(GetRepresentativeEdge(hyperEdge), hyperEdge.GetCommonNode()))
             {
               RevertOptimizedEdges(hyperEdge, edgeDataProvider);
             }
@@ -596,14 +596,14 @@ namespace W3
 
     private static Edge GetRepresentativeEdge(SWMa hyperEdge)
     {
-      foreach (var member in hyperEdge.aWMq())
+      foreach (var member in hyperEdge.GetEdges())
       {
         if (!member.SelfLoop)
         {
           return member;
         }
       }
-      return hyperEdge.aWMq().First;
+      return hyperEdge.GetEdges().First;
     }
 
     private static bool AreEdgesShort(YList<Edge> ownerList, LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider)
@@ -632,7 +632,7 @@ namespace W3
     private static void RevertOptimizedEdges(SWMa hyperEdge, zaldaNia.Layout.Internal.EdgeRoutingData optimizationDataProvider)
     {
       // swap min lengths and remove HE from edge data maps
-      foreach (var member in hyperEdge.aWMq())
+      foreach (var member in hyperEdge.GetEdges())
       {
         // The copy receives swapped minimum lengths and reversed routing points, because the
         // member is reversed relative to the hyperedge.
@@ -645,11 +645,11 @@ namespace W3
     private static void RevertEdgeOwnerships(Edge edge, SWMa hyperEdge, EdgeRouterEdgeDescriptor descriptor, zaldaNia.Layout.Internal.EdgeRoutingData dropbox)
     {
       dropbox.FWjs(edge);
-      hyperEdge.CWMV(edge);
+      hyperEdge.SwapEndpoints(edge);
       var owner = dropbox.GetSecondaryBorderedNetwork(edge);
       if (owner != null)
       {
-        owner.CWMV(edge);
+        owner.SwapEndpoints(edge);
       }
 
       var optimizedEdgeDescriptor = dropbox.GetEdgeDescriptor(edge);
@@ -664,14 +664,14 @@ namespace W3
     /// </summary>
     private static bool IsOptimizableHyperEdge(SWMa candidateHE, zaldaNia.Layout.Internal.EdgeRoutingData optimizationDataProvider, LayoutGraph graph, IMapper<Edge, sWuI> edgeOwnershipProvider)
     {
-      if (candidateHE.sWMs())
+      if (candidateHE.IsReturnEdge())
       {
         return true;
       }
-      var common = candidateHE.hWMt();
+      var common = candidateHE.GetCommonNode();
       if (graph.IsGroupNode(common))
       {
-        foreach (var ownerEdge in candidateHE.aWMq())
+        foreach (var ownerEdge in candidateHE.GetEdges())
         {
           if (IsOrthogonalConnection(ownerEdge, common, common.Layout.Bounds,
             optimizationDataProvider))
@@ -683,7 +683,7 @@ namespace W3
 
       var haveCommonSource = GetsSourcePort(GetRepresentativeEdge(candidateHE), common);
       var set = new HashSet<Node>();
-      foreach (var edge in candidateHE.aWMq())
+      foreach (var edge in candidateHE.GetEdges())
       {
         if (edgeOwnershipProvider != null && edgeOwnershipProvider[edge] != null)
         {
@@ -1017,7 +1017,7 @@ namespace W3
       if (containsAnyArc)
       {
         var hyperEdge = new SWMa(ownerNode, sharedEdges, isSelfloop, withRegularEdges, otherNode, edgeOptimizationDatabase);
-        edgeOptimizationDatabase.aWjB(hyperEdge);
+        edgeOptimizationDatabase.IdentifyBorder(hyperEdge);
         return hyperEdge;
       }
 
@@ -1027,7 +1027,7 @@ namespace W3
     private static YList<Edge> CollectTransparentEdges(SWMa hyperEdge, zaldaNia.Layout.Internal.EdgeRoutingData edgeOptimizationDatabase)
     {
       var transparentEdgesInHE = new YList<Edge>();
-      foreach (var edge in hyperEdge.aWMq())
+      foreach (var edge in hyperEdge.GetEdges())
       {
         if (!edgeOptimizationDatabase.IsHierarchicalEdge(edge))
         {
@@ -1042,26 +1042,26 @@ namespace W3
         SWMa hyperEdge, hWxA hyperEdgeMediator, IMapper<Edge, sWuI> owneredges)
     {
       var transparentEdgesInHE = CollectTransparentEdges(hyperEdge, edgeOptimizationDatabase);
-      if (transparentEdgesInHE.Count == hyperEdge.aWMq().Count)
+      if (transparentEdgesInHE.Count == hyperEdge.GetEdges().Count)
       {
         return;
       }
 
       var layoutPortPolicy = edgeRouter.CurrentPartition.WWSP;
-      var commonNode = hyperEdge.hWMt();
+      var commonNode = hyperEdge.GetCommonNode();
 
-      var edgesInHE = hyperEdge.aWMq();
+      var edgesInHE = hyperEdge.GetEdges();
       var largestMinLength = 0.0;
       foreach (var edge in edgesInHE)
       {
         if (edgeOptimizationDatabase.IsHierarchicalEdge(edge))
         {
           var edgeRouterDescriptor = edgeOptimizationDatabase.GetEdgeDescriptor(edge);
-          if (hyperEdge.LWMk(edge))
+          if (hyperEdge.UsesSource(edge))
           {
             largestMinLength = Math.Max(largestMinLength, edgeRouterDescriptor.MinimumFirstSegmentLength);
           }
-          if (hyperEdge.xWMh(edge))
+          if (hyperEdge.UsesTarget(edge))
           {
             largestMinLength = Math.Max(largestMinLength, edgeRouterDescriptor.MinimumLastSegmentLength);
           }
@@ -1149,7 +1149,7 @@ namespace W3
       var newCommonNode = edgeOptimizationDatabase.AddFakeNode(resultPoint);
 
       hyperEdgeMediator.kWx1(newCommonNode, layoutPortPolicy);
-      hyperEdge.iWM0(newCommonNode);
+      hyperEdge.SetGroupNode(newCommonNode);
       var totalExtension = GetFirstSegmentLength(optimizedPoints);
       var onePortCandidateListOnly = new YList<LayoutPortCandidate> {LayoutPortCandidate.CreateFixed(newDirectionMapping, PointD.Origin, 0, 1)};
       foreach (var edge in edgesInHE)
@@ -1161,7 +1161,7 @@ namespace W3
         var edgeDescriptor = edgeOptimizationDatabase.GetEdgeDescriptor(edge);
         var newDescriptor = edgeDescriptor.CreateCopy();
 
-        if (hyperEdge.LWMk(edge))
+        if (hyperEdge.UsesSource(edge))
         {
           graph.ChangeEdge(edge, newCommonNode, edge.Target, null, RelativePosition.After,
             null,
@@ -1179,7 +1179,7 @@ namespace W3
             edgeOptimizationDatabase.MapPortCandidates(edge, onePortCandidateListOnly, true);
           }
 
-          if (hyperEdge.xWMh(edge))
+          if (hyperEdge.UsesTarget(edge))
           {
             graph.ChangeEdge(edge, edge.Source, newCommonNode, null, RelativePosition.After,
               null,
@@ -1241,13 +1241,13 @@ namespace W3
         rXAg.jXAL(optimizedHyperEdge, oldBends);
       }
 
-      hyperEdge.SWMZ(optimizedHyperEdge);
+      hyperEdge.SetPartnerEdge(optimizedHyperEdge);
       edgeOptimizationDatabase.VWwN(optimizedHyperEdge, hyperEdge);
       if (transparentEdgesInHE.tRP == 0)
       {
         var descriptor = edgeRouter.GetEdgeDescriptor(edgesInHE.First).CreateCopy();
         descriptor.MinimumFirstSegmentLength = largestMinLength;
-        descriptor.DirectGroupContentEdgeRouting = hyperEdge.sWMs();
+        descriptor.DirectGroupContentEdgeRouting = hyperEdge.IsReturnEdge();
         // A fixed bend cost of 10 and a first/last segment cost of half that, 5, keep the trunk
         // straight-leaning no matter what the members' costs are.
         const double bendCost = 10.0;
@@ -1266,12 +1266,12 @@ namespace W3
         }
         edgeOptimizationDatabase.MapEdgeDescriptor(optimizedHyperEdge, descriptor);
 
-        if (hyperEdge.sWMs())
+        if (hyperEdge.IsReturnEdge())
         {
           // After a self-loop bundle is collapsed, ownership moves from the members to the trunk,
           // so the group owner is recorded only once.
           owneredges[optimizedHyperEdge] = new sWuI(commonNode);
-          foreach (var edge in hyperEdge.aWMq())
+          foreach (var edge in hyperEdge.GetEdges())
           {
             owneredges[edge] = null;
           }
@@ -1362,7 +1362,7 @@ namespace W3
     private static RectD? GetCommonOwnerBorder(SWMa hyperEdge, LayoutGraph graph,
         IMapper<Edge, sWuI> edgeOwnershipProvider)
     {
-      if (hyperEdge.sWMs() || edgeOwnershipProvider == null)
+      if (hyperEdge.IsReturnEdge() || edgeOwnershipProvider == null)
       {
         return null;
       }
@@ -1375,7 +1375,7 @@ namespace W3
       var minX = double.MaxValue;
       var maxY = double.MinValue;
       var minY = double.MaxValue;
-      foreach (var member in hyperEdge.aWMq())
+      foreach (var member in hyperEdge.GetEdges())
       {
         var edgeOwner = edgeOwnershipProvider[member];
         if (edgeOwner == null) continue;
@@ -1400,7 +1400,7 @@ namespace W3
 
     private static void PreserveNodeRelativeInformation(zaldaNia.Layout.Internal.EdgeRoutingData edgeOptimizationDatabase, SWMa hyperEdge, IList<IPoint> optimizedPoints)
     {
-      var it = hyperEdge.aWMq().tR3();
+      var it = hyperEdge.GetEdges().tR3();
       while (it.Ok)
       {
         var edge = it.Current;
@@ -1412,7 +1412,7 @@ namespace W3
           {
             var pathPoints = OrientPoints(edge, hyperEdge, points);
             var intermediateRoutingPoints = new List<IPoint>();
-            if (ReferenceEquals(edge.Source, hyperEdge.hWMt()))
+            if (ReferenceEquals(edge.Source, hyperEdge.GetCommonNode()))
             {
               // The first optimizedPoints.Count oriented points now belong to the trunk. Only the
               // rest stay as this member's routing points, restored to the member's own direction
@@ -1443,7 +1443,7 @@ namespace W3
     private static IList<IPoint> CollectCommonPoints(SWMa hyperEdge, IPointSource pointSource)
     {
       var points = new List<IPoint>();
-      foreach (var edge in hyperEdge.aWMq())
+      foreach (var edge in hyperEdge.GetEdges())
       {
         if (pointSource.IsApplicable(edge))
         {
@@ -1523,7 +1523,7 @@ namespace W3
     private static IPoint[] OrientPoints(Edge edge, SWMa ownerEdge, IList<IPoint> points)
     {
       var newPoints = new IPoint[points.Count];
-      var isSourceSide = ownerEdge.LWMk(edge);
+      var isSourceSide = ownerEdge.UsesSource(edge);
       var i = isSourceSide ? 0 : points.Count - 1;
       foreach (var point in points)
       {
@@ -1556,14 +1556,14 @@ namespace W3
 
       foreach (var edge1 in edgeOptimizationController.BorderedNetworks())
       {
-        if (!edge1.kWMF())
+        if (!edge1.HasGroupNode())
         {
           continue;
         }
 
-        var commonNode = edge1.hWMt();
-        var otherCommonNode = edge1.TWMp();
-        var hyperEdge = edge1.wWMI();
+        var commonNode = edge1.GetCommonNode();
+        var otherCommonNode = edge1.GetGroupNode();
+        var hyperEdge = edge1.GetPartnerEdge();
         var points = rXAg.rXA5(hyperEdge);
         foreach (var edge in otherCommonNode.Edges.Ymm())
         {

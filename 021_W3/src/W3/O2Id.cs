@@ -1167,7 +1167,7 @@ namespace W3
 			}
 			// Nodes are fixed when the representation marks them, or when the planarizer of type
 			// OgWK reports them.
-			return T2ZO() is OgWK && ((OgWK) T2ZO()).ogWh().fg7N(node);
+			return T2ZO() is OgWK && ((OgWK) T2ZO()).ogWh().IsFinished(node);
 		}
 		
 		private int GetExtraLength(Edge edge, OrthogonalRepresentation representation)

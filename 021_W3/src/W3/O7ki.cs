@@ -101,7 +101,7 @@ namespace W3
                                 componentsByAnchor[anchor][1] = subcomponent;
                             }
 
-                            if (!subcomponent.h7qU())
+                            if (!subcomponent.IsAlwaysIntegrated())
                             {
                                 // A component placed after its anchor conflicts with a Before
                                 // constraint from a component node to the anchor. One placed
@@ -122,7 +122,7 @@ namespace W3
                             // again before N7qS runs.
                             if (subcomponent.GetReferenceNode() != null)
                             {
-                                subcomponent.N7qS(graph);
+                                subcomponent.UpdateContentBounds(graph);
                             }
                         }
                         else
@@ -195,15 +195,15 @@ namespace W3
 
                         // The layer alignment is read from the proxy node l7qE, or from the
                         // default descriptor when the proxy has none.
-                        double layerAlignment = GetLayerAlignment(component.l7qE(), nodeDescriptors);
+                        double layerAlignment = GetLayerAlignment(component.GetLayoutReferenceNode(), nodeDescriptors);
                         component.PrepareReferenceNode(graph, d7hF.LayoutOrientation, layerAlignment);
                         if (labelOffsets != null)
                         {
-                            StoreLabelOffsets(component.l7qE());
+                            StoreLabelOffsets(component.GetLayoutReferenceNode());
                         }
 
                         hider.UnhideAll();
-                        component.R7qD(graph);
+                        component.RedirectEdgesToReferenceNode(graph);
                     }
                 }
 
@@ -295,9 +295,9 @@ namespace W3
                     SubcomponentInfo component = subcomponents[i];
                     // These three calls run only after UnhideAll, when all component nodes are
                     // back in the graph.
-                    component.U7qj(graph);
-                    component.Q7qw(graph);
-                    component.r7qH(graph);
+                    component.MoveContent(graph);
+                    component.RedirectEdgesToOriginalNodes(graph);
+                    component.RemoveLabelCandidates(graph);
                 }
 
                 // Connecting edges are rebuilt from their routed pieces only after the components
@@ -325,27 +325,27 @@ namespace W3
         private bool? IsPlacedAfterAnchor(SubcomponentInfo subcomponent)
         {
             LayoutOrientation orientation = d7hF.LayoutOrientation;
-            if (subcomponent.k7qx() == PortSides.Left)
+            if (subcomponent.GetExternalPorts() == PortSides.Left)
             {
                 return orientation != LayoutOrientation.TopToBottom;
             }
 
-            if (subcomponent.k7qx() == PortSides.Right)
+            if (subcomponent.GetExternalPorts() == PortSides.Right)
             {
                 return orientation == LayoutOrientation.TopToBottom;
             }
 
-            if (subcomponent.k7qx() == PortSides.Top)
+            if (subcomponent.GetExternalPorts() == PortSides.Top)
             {
                 return orientation == LayoutOrientation.LeftToRight;
             }
 
-            if (subcomponent.k7qx() == PortSides.Bottom)
+            if (subcomponent.GetExternalPorts() == PortSides.Bottom)
             {
                 return orientation != LayoutOrientation.LeftToRight;
             }
 
-            throw new InvalidOperationException("Unexpected component side: " + subcomponent.k7qx());
+            throw new InvalidOperationException("Unexpected component side: " + subcomponent.GetExternalPorts());
         }
 
         private void ShowSubcomponentWithAnchor(LayoutGraphHider hider, SubcomponentInfo subcomponent)
@@ -410,7 +410,7 @@ namespace W3
         /// </summary>
         private bool CanIntegrate(LayoutGraph graph, SubcomponentInfo subcomponent, i34<Node, SubcomponentInfo[]?> componentsByAnchor)
         {
-            if (subcomponent.h7qU())
+            if (subcomponent.IsAlwaysIntegrated())
             {
                 return true;
             }
@@ -475,7 +475,7 @@ namespace W3
                     return false;
                 }
 
-                if (existing[0]!.k7qx() == subcomponent.k7qx())
+                if (existing[0]!.GetExternalPorts() == subcomponent.GetExternalPorts())
                 {
                     return false;
                 }
@@ -519,12 +519,12 @@ namespace W3
                 PointD[] points = edge.tXXq();
                 // An edge leaving or entering the anchor on any side other than the component's
                 // side would cross the attached component, so integration is refused.
-                if (edge.Source == anchor && this.HasPortOnOtherSide(edge, anchorLayout, points, subcomponent.k7qx(), true))
+                if (edge.Source == anchor && this.HasPortOnOtherSide(edge, anchorLayout, points, subcomponent.GetExternalPorts(), true))
                 {
                     return false;
                 }
 
-                if (edge.Target == anchor && this.HasPortOnOtherSide(edge, anchorLayout, points, subcomponent.k7qx(), false))
+                if (edge.Target == anchor && this.HasPortOnOtherSide(edge, anchorLayout, points, subcomponent.GetExternalPorts(), false))
                 {
                     return false;
                 }
@@ -706,13 +706,13 @@ namespace W3
                 SubcomponentInfo? sourceComponent = connection.Wyt9();
                 if (sourceComponent != null)
                 {
-                    source = sourceComponent.l7qE()!;
+                    source = sourceComponent.GetLayoutReferenceNode()!;
                 }
 
                 SubcomponentInfo? targetComponent = connection.tytq();
                 if (targetComponent != null)
                 {
-                    target = targetComponent.l7qE()!;
+                    target = targetComponent.GetLayoutReferenceNode()!;
                 }
 
                 graph.ChangeEdge(connection.Jytb(), source, target);
@@ -728,7 +728,7 @@ namespace W3
                 foreach (SubcomponentInfo subcomponent in subcomponents)
                 {
                     IncrementalNodeHint hint = hints[subcomponent.GetNodes().First];
-                    proxyHints[subcomponent.l7qE()!] = hint;
+                    proxyHints[subcomponent.GetLayoutReferenceNode()!] = hint;
                 }
             }
 
@@ -741,7 +741,7 @@ namespace W3
                 {
                     foreach (Node node in subcomponent.GetNodes())
                     {
-                        Node proxy = subcomponent.l7qE()!;
+                        Node proxy = subcomponent.GetLayoutReferenceNode()!;
                         if (proxy != null)
                         {
                             // Every component node is tied to its proxy in a writable copy of the
@@ -776,7 +776,7 @@ namespace W3
                 for (int i = 0; i < subcomponents.Length; i++)
                 {
                     SubcomponentInfo subcomponent = subcomponents[i];
-                    int? layer = this.layerIndices[subcomponent.l7qE()!];
+                    int? layer = this.layerIndices[subcomponent.GetLayoutReferenceNode()!];
                     foreach (Node node in subcomponent.GetNodes())
                     {
                         this.layerIndices[node] = layer;
@@ -808,7 +808,7 @@ namespace W3
         {
             if (!constraints.IsEmpty)
             {
-                foreach (SubcomponentInfo subcomponent in subcomponents.Where(subcomponent => !subcomponent.L7qK()))
+                foreach (SubcomponentInfo subcomponent in subcomponents.Where(subcomponent => !subcomponent.IsMarked()))
                 {
                     if (subcomponent.GetReferenceNode() != null)
                     {
@@ -821,7 +821,7 @@ namespace W3
                     {
                         foreach (Node node in subcomponent.GetNodes())
                         {
-                            constraints.m7Gl(node, subcomponent.l7qE()!);
+                            constraints.m7Gl(node, subcomponent.GetLayoutReferenceNode()!);
                         }
                     }
                 }
@@ -868,9 +868,9 @@ namespace W3
                     }
                 }
 
-                if (graph.Contains(subcomponent.l7qE()!))
+                if (graph.Contains(subcomponent.GetLayoutReferenceNode()!))
                 {
-                    graph.Remove(subcomponent.l7qE()!);
+                    graph.Remove(subcomponent.GetLayoutReferenceNode()!);
                 }
             }
 
@@ -1896,7 +1896,7 @@ namespace W3
         {
             if (connection.Wyt9() != null)
             {
-                return this.layerIndices![connection.Wyt9()!.l7qE()!].GetValueOrDefault();
+                return this.layerIndices![connection.Wyt9()!.GetLayoutReferenceNode()!].GetValueOrDefault();
             }
 
             return this.layerIndices![connection.tytU()].GetValueOrDefault();
@@ -1906,7 +1906,7 @@ namespace W3
         {
             if (connection.tytq() != null)
             {
-                return this.layerIndices![connection.tytq()!.l7qE()!].GetValueOrDefault();
+                return this.layerIndices![connection.tytq()!.GetLayoutReferenceNode()!].GetValueOrDefault();
             }
 
             return this.layerIndices![connection.gytH()].GetValueOrDefault();
@@ -2346,26 +2346,26 @@ namespace W3
 
                 if (level != null && level != RootMarker && grouping != null)
                 {
-                    grouping.SetParent(subcomponent.l7qE()!, (Node) level);
+                    grouping.SetParent(subcomponent.GetLayoutReferenceNode()!, (Node) level);
                 }
 
                 // This is a reference comparison with the shared EmptyCell instance, which marks
                 // "no fixed cell".
                 if (cell != EmptyCell && cellDescriptors != null)
                 {
-                    cellDescriptors[subcomponent.l7qE()!] = cell;
+                    cellDescriptors[subcomponent.GetLayoutReferenceNode()!] = cell;
                 }
 
                 if (givenLayerIndices != null)
                 {
                     // The given layer of the first node is copied to the proxy.
                     int layerIndex = givenLayerIndices[nodes.First!];
-                    givenLayerIndices[subcomponent.l7qE()!] = layerIndex;
+                    givenLayerIndices[subcomponent.GetLayoutReferenceNode()!] = layerIndex;
                 }
 
                 if (proxyNodeData != null)
                 {
-                    proxyNodeData[subcomponent.l7qE()!] = new a7q4(nodes);
+                    proxyNodeData[subcomponent.GetLayoutReferenceNode()!] = new a7q4(nodes);
                 }
             }
 
@@ -2480,7 +2480,7 @@ namespace W3
                 // Each connection is checked from both ends. An edge between two subcomponents is
                 // tested for each of them, and PreventsAnchoring rejects it, because the far node
                 // is itself inside a subcomponent.
-                if (sourceComponent != null && !rejected.JYr(sourceComponent) && !sourceComponent.y7qT())
+                if (sourceComponent != null && !rejected.JYr(sourceComponent) && !sourceComponent.IsIsolated())
                 {
                     if (this.PreventsAnchoring(sourceComponent, target, source, connection, constraints))
                     {
@@ -2507,7 +2507,7 @@ namespace W3
                     }
                 }
 
-                if (targetComponent != null && !rejected.JYr(targetComponent) && !targetComponent.y7qT())
+                if (targetComponent != null && !rejected.JYr(targetComponent) && !targetComponent.IsIsolated())
                 {
                     if (this.PreventsAnchoring(targetComponent, source, target, connection, constraints))
                     {
@@ -2545,7 +2545,7 @@ namespace W3
                 {
                     SubcomponentInfo subcomponent = subcomponents[i];
                     Node anchor = anchors[subcomponent];
-                    if (!rejected.JYr(subcomponent) && anchor != null && !subcomponent.h7qU())
+                    if (!rejected.JYr(subcomponent) && anchor != null && !subcomponent.IsAlwaysIntegrated())
                     {
                         LayoutGrid.CellDescriptor?
                             anchorCell = cells[anchor];
@@ -2570,7 +2570,7 @@ namespace W3
                 {
                     Node?
                         anchor = anchors[subcomponent];
-                    if (!rejected.JYr(subcomponent) && anchor != null && !subcomponent.h7qU() && this.IsOutsideAnchorRange(subcomponent, anchor, hints))
+                    if (!rejected.JYr(subcomponent) && anchor != null && !subcomponent.IsAlwaysIntegrated() && this.IsOutsideAnchorRange(subcomponent, anchor, hints))
                     {
                         rejected.hYP(subcomponent);
                     }
@@ -2613,7 +2613,7 @@ namespace W3
 
                         this.integrationInfos[i] = new Jyqe();
                         this.integrationInfos[i].fyqx = anchor;
-                        this.integrationInfos[i].oyq8 = subcomponent.l7qE();
+                        this.integrationInfos[i].oyq8 = subcomponent.GetLayoutReferenceNode();
                     }
                 }
             }
@@ -2673,7 +2673,7 @@ namespace W3
             }
 
             ownComponent = this.q7hu(node);
-            return !ownComponent!.h7qU() && this.SharesGroupWithOtherComponent(this.subcomponentOfNode, ownComponent, connection);
+            return !ownComponent!.IsAlwaysIntegrated() && this.SharesGroupWithOtherComponent(this.subcomponentOfNode, ownComponent, connection);
         }
 
         /// <summary>
@@ -2780,7 +2780,7 @@ namespace W3
                 return false;
             }
 
-            if (subcomponent.h7qU())
+            if (subcomponent.IsAlwaysIntegrated())
             {
                 return false;
             }
@@ -2798,22 +2798,22 @@ namespace W3
             // flips with orientation in the same way as in IsPlacedAfterAnchor.
             if (d7hF.LayoutOrientation == LayoutOrientation.TopToBottom)
             {
-                expectedBefore = subcomponent.k7qx() == PortSides.Left;
+                expectedBefore = subcomponent.GetExternalPorts() == PortSides.Left;
                 actualBefore = SSU.lSp(bounds) < anchor.Layout.CenterX;
             }
             else if (d7hF.LayoutOrientation == LayoutOrientation.BottomToTop)
             {
-                expectedBefore = subcomponent.k7qx() == PortSides.Right;
+                expectedBefore = subcomponent.GetExternalPorts() == PortSides.Right;
                 actualBefore = SSU.lSp(bounds) > anchor.Layout.CenterX;
             }
             else if (d7hF.LayoutOrientation == LayoutOrientation.LeftToRight)
             {
-                expectedBefore = subcomponent.k7qx() == PortSides.Bottom;
+                expectedBefore = subcomponent.GetExternalPorts() == PortSides.Bottom;
                 actualBefore = SSU.tSF(bounds) > anchor.Layout.CenterY;
             }
             else
             {
-                expectedBefore = subcomponent.k7qx() == PortSides.Top;
+                expectedBefore = subcomponent.GetExternalPorts() == PortSides.Top;
                 actualBefore = SSU.tSF(bounds) < anchor.Layout.CenterY;
             }
 
@@ -2825,13 +2825,13 @@ namespace W3
             double gapStart, gapEnd;
             if (horizontal)
             {
-                bool onLeft = subcomponent.k7qx() == PortSides.Left;
+                bool onLeft = subcomponent.GetExternalPorts() == PortSides.Left;
                 gapStart = onLeft ? bounds.X : anchor.Layout.X + anchor.Layout.Width;
                 gapEnd = onLeft ? anchor.Layout.X : SSU.ySh(bounds);
             }
             else
             {
-                bool onTop = subcomponent.k7qx() == PortSides.Top;
+                bool onTop = subcomponent.GetExternalPorts() == PortSides.Top;
                 gapStart = onTop ? bounds.Y : anchor.Layout.Y + anchor.Layout.Height;
                 gapEnd = onTop ? anchor.Layout.Y : SSU.TSV(bounds);
             }
@@ -2842,7 +2842,7 @@ namespace W3
             // match, so two missing layers also count as equal.
             foreach (Node node in graph.Nodes)
             {
-                if (this.subcomponentOfNode![node] != subcomponent && node != subcomponent.l7qE() && !IsIncremental(node, hints) &&
+                if (this.subcomponentOfNode![node] != subcomponent && node != subcomponent.GetLayoutReferenceNode() && !IsIncremental(node, hints) &&
                     (this.grouping == null || !this.grouping.IsGroupNode(node)))
                 {
                     int? nodeLayer = this.layerIndices![node], expectedLayer = anchorLayer;
@@ -3079,9 +3079,9 @@ namespace W3
                     SubcomponentInfo? first = null, second = null;
                     // A slot counts only if it is still anchored to this anchor and h7qU is false.
                     // When only the second slot is valid it is passed as the first.
-                    bool firstValid = components[0] != null && components[0]!.GetReferenceNode() == anchor && !components[0]!.h7qU();
+                    bool firstValid = components[0] != null && components[0]!.GetReferenceNode() == anchor && !components[0]!.IsAlwaysIntegrated();
                     bool
-                        secondValid = components[1] != null && components[1]!.GetReferenceNode() == anchor && !components[1]!.h7qU();
+                        secondValid = components[1] != null && components[1]!.GetReferenceNode() == anchor && !components[1]!.IsAlwaysIntegrated();
                     if (firstValid)
                     {
                         first = components[0];
@@ -3116,14 +3116,14 @@ namespace W3
                     }
 
                     ShowSubcomponentWithAnchor(hider, subcomponent);
-                    subcomponent.U7qi(graph);
+                    subcomponent.PlaceLabelCandidates(graph);
                     if (labelOffsets != null)
                     {
                         StoreLabelOffsets(subcomponent.GetReferenceNode()!);
                     }
 
                     hider.UnhideAll();
-                    graph.Remove(subcomponent.l7qE()!);
+                    graph.Remove(subcomponent.GetLayoutReferenceNode()!);
                 }
 
                 if (anchorOfFirstNode != null)
@@ -3141,7 +3141,7 @@ namespace W3
         {
             for (int i = 0; i < this.integrationInfos!.Length; i++)
             {
-                if (this.integrationInfos[i] != null && this.integrationInfos[i]!.oyq8 == subcomponent.l7qE())
+                if (this.integrationInfos[i] != null && this.integrationInfos[i]!.oyq8 == subcomponent.GetLayoutReferenceNode())
                 {
                     this.DiscardAnchor(graph, subcomponent, i);
                     return;
@@ -3155,7 +3155,7 @@ namespace W3
         /// </summary>
         private void DiscardAnchor(LayoutGraph graph, SubcomponentInfo subcomponent, int index)
         {
-            subcomponent.g7qG(graph);
+            subcomponent.RestoreOriginalLocations(graph);
             subcomponent.SetLayoutReferenceNode(null);
             subcomponent.SetOverwriteRouting(null);
             this.integrationInfos![index] = null;

@@ -1,4 +1,5 @@
-// Missing from the first commit; written from its callers and subclasses.
+// Missing from the first commit: the other version's name of DependentEdgePair (same constructor
+// and members), which its callers reach through this subclass.
 namespace W3
 {
   using zaldaNia.Annotations;
@@ -7,7 +8,11 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class SWMa
+  internal partial class SWMa : DependentEdgePair
   {
+    internal SWMa(Node start, YList<Edge> edges, bool returnEdge, bool resourceFlow, object subgraph, zaldaNia.Layout.Internal.EdgeRoutingData router)
+      : base(start, edges, returnEdge, resourceFlow, subgraph, router)
+    {
+    }
   }
 }

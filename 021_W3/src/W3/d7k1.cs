@@ -25,7 +25,7 @@ namespace W3 {
         /// Removes candidates from <paramref name="sourceCandidates"/> and <paramref name="targetCandidates"/>
         /// if they interfere with the allowed port sides.
         /// </summary>
-        internal void n7ku(Node node, j7qN sourceCandidates, j7qN targetCandidates, IMapper<Node, int?> layering) {
+        internal void n7ku(Node node, SubcomponentInfo sourceCandidates, SubcomponentInfo targetCandidates, IMapper<Node, int?> layering) {
             int degree = sourceCandidates.w7qP().Count;
             int degree2 = targetCandidates == null ? 0 : targetCandidates.w7qP().Count;
             // When every edge at the node already owns a source or target candidate, there is
@@ -47,7 +47,7 @@ namespace W3 {
             // port side restrictions per edge
             i34<Edge, PortSideRestriction> restrictions = new i34<Edge, PortSideRestriction>(edges.S3H());
 
-            W3e<j7qN> candidates = new W3e<j7qN>();
+            W3e<SubcomponentInfo> candidates = new W3e<SubcomponentInfo>();
             candidates.K3x(sourceCandidates);
             if (targetCandidates != null) {
                 candidates.K3x(targetCandidates);
@@ -186,15 +186,15 @@ namespace W3 {
             return false;
         }
 
-        private bool AssignSelfLoopCandidates(Edge edge, W3e<j7qN> candidates, PortSideRestriction restriction, IMapper<Node, int?> layering) {
+        private bool AssignSelfLoopCandidates(Edge edge, W3e<SubcomponentInfo> candidates, PortSideRestriction restriction, IMapper<Node, int?> layering) {
             if (!restriction.HasAny(false)) {
                 for (int i = 0; i < candidates.S3H(); i++) {
-                    j7qN candidate = candidates.G39(i);
+                    SubcomponentInfo candidate = candidates.G39(i);
                     // No in side is left for the self loop. If some candidate's side is near a
                     // remaining out side and could serve as an in side, it is dropped and handed
                     // to the context. Returning false then restarts the outer loop with one fewer
                     // candidate.
-                    if (restriction.HasSideNear(candidate.k7qx(), true) && IsSideAllowed(edge, candidate.k7qx(), false, layering)) {
+                    if (restriction.HasSideNear(candidate.GetExternalPorts(), true) && IsSideAllowed(edge, candidate.GetExternalPorts(), false, layering)) {
                         candidates.d3O(i);
                         context.U7hH(graph, candidate);
                         return false;
@@ -204,18 +204,18 @@ namespace W3 {
             return AssignCandidates(edge, candidates, restriction, false);
         }
 
-        private bool AssignCandidates(Edge edge, W3e<j7qN> candidates, PortSideRestriction restriction, bool atSource) {
+        private bool AssignCandidates(Edge edge, W3e<SubcomponentInfo> candidates, PortSideRestriction restriction, bool atSource) {
             // The candidate of the edge's other end node is left alone, so it never restricts this
             // end. Self loops have no opposite end, so every candidate applies to them.
-            j7qN oppositeCandidate = edge.SelfLoop ? null : context.q7hu(atSource ? edge.Target : edge.Source);
+            SubcomponentInfo oppositeCandidate = edge.SelfLoop ? null : context.q7hu(atSource ? edge.Target : edge.Source);
             for (int i = 0; i < candidates.S3H(); i++) {
-                j7qN candidate = candidates.G39(i);
+                SubcomponentInfo candidate = candidates.G39(i);
                 if (candidate != oppositeCandidate) {
                     // Each other candidate takes its side from this end. When that leaves no side,
                     // the candidate that emptied it is removed from the list and passed to the
                     // context. Returning false makes the caller rebuild every restriction from
                     // scratch.
-                    restriction.Remove(candidate.k7qx(), atSource);
+                    restriction.Remove(candidate.GetExternalPorts(), atSource);
                     if (!restriction.HasAny(atSource)) {
                         context.U7hH(graph, candidate);
                         candidates.d3O(i);

@@ -46,7 +46,7 @@ namespace W3
       SWMa mergeGroup = mergeGroupProvider.GetBorderedNetwork(Context.CurrentEdge);
       // A null group means the edge is not merged; groups for which qWMc holds are skipped as
       // well.
-      if (mergeGroup == null || mergeGroup.qWMc())
+      if (mergeGroup == null || mergeGroup.IsResourceFlow())
       {
         return;
       }
@@ -57,7 +57,7 @@ namespace W3
         return;
       }
       var edgesToMerge = new YList<Edge>();
-      foreach (Edge edge in mergeGroup.aWMq())
+      foreach (Edge edge in mergeGroup.GetEdges())
       {
         if (
           !mergeGroupProvider.IsHierarchicalEdge(edge) &&
@@ -66,14 +66,14 @@ namespace W3
           )
         {
           edgesToMerge.Add(edge);
-          if (!mergeGroup.kWMF())
+          if (!mergeGroup.HasGroupNode())
           {
             continue;
           }
           // The path is cut at the group's node center: for the access side it keeps the part from
           // the center onward, for the exit side it is reversed so that both start at the shared
           // node.
-          LineSegment[] newPath = ExtendAccessAndExitEdge(edge, edge.Source == mergeGroup.hWMt(), mergeGroup.TWMp().Layout.Center);
+          LineSegment[] newPath = ExtendAccessAndExitEdge(edge, edge.Source == mergeGroup.GetCommonNode(), mergeGroup.GetGroupNode().Layout.Center);
           // A first segment that is neither horizontal nor vertical is split into an L-shape so
           // that later steps only see axis-parallel first segments.
           if (!OrthogonalPathHelper.IsHorizontal(newPath[0], 1.0E-06) &&
@@ -82,7 +82,7 @@ namespace W3
             ReplaceLastSegmentWithLShape(newPath);
           }
           YWxq groupAccessInfo = new EdgeInfo(edge, newPath).CreateAccessInfo(Configuration);
-          mergeGroup.yWM6(edge, groupAccessInfo.wW8D);
+          mergeGroup.SetSearchResult(edge, groupAccessInfo.wW8D);
         }
       }
       // A single matching edge has nothing to align with, so access infos are only recomputed for

@@ -9,5 +9,19 @@ namespace W3
 
   internal partial class fXGZ
   {
+    private LayoutGraph originalGraph;
+    private IMapper<Node, Node> copiedNodes;
+
+    /// <summary>The graph that was copied.</summary>
+    internal LayoutGraph iXQx()
+    {
+      return originalGraph;
+    }
+
+    /// <summary>The copy of the given node of the original graph.</summary>
+    internal Node vXQR(Node original)
+    {
+      return copiedNodes[original];
+    }
   }
 }

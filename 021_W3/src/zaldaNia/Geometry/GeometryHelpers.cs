@@ -203,5 +203,20 @@ namespace W3
       double t = lengthSquared > 0 ? Math.Max(0, Math.Min(1, ((p.X - s1.X) * dx + (p.Y - s1.Y) * dy) / lengthSquared)) : 0;
       return PointD.Distance(p, new PointD(s1.X + t * dx, s1.Y + t * dy));
     }
+
+    /// <summary>The point where the line through the first point along the first direction meets
+    /// the line through the second point along the second direction; null for parallel lines.</summary>
+    internal static PointD? sDl(PointD first, FXwh firstDirection, PointD second, FXwh secondDirection)
+    {
+      double dx1 = firstDirection.oXJ2(), dy1 = firstDirection.TXJX();
+      double dx2 = secondDirection.oXJ2(), dy2 = secondDirection.TXJX();
+      double denominator = dx1 * dy2 - dy1 * dx2;
+      if (Math.Abs(denominator) < Constants.Epsilon)
+      {
+        return null;
+      }
+      double t = ((second.X - first.X) * dy2 - (second.Y - first.Y) * dx2) / denominator;
+      return new PointD(first.X + t * dx1, first.Y + t * dy1);
+    }
   }
 }
