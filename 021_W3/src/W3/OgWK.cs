@@ -122,7 +122,7 @@ namespace W3 {
       // label paths can be looked up by original edge at the end.
       Edge[] origEdges = layout.GetGraph().cXLe();
 
-      orthogonalGraph.qg7e(layout);
+      orthogonalGraph.SetEmbedding(layout);
 
       // Each bXNF call between steps gives the abort controller a chance to stop the run before
       // the next step starts.
@@ -151,7 +151,7 @@ namespace W3 {
       qgXo.OgXG(orthogonalGraph);
       abortController.Check();
 
-      orthogonalGraph.Mg7E();
+      orthogonalGraph.ClassifyAllOutEdges();
       abortController.Check();
 
       // compaction
@@ -168,7 +168,7 @@ namespace W3 {
         routeImprover.IgXn(regularEdges);
       }
 
-      orthogonalGraph.Cg7Y();
+      orthogonalGraph.SortAllOutEdges();
 
       // put the label subpaths back into the graph
       vg2I.gg26(orthogonalGraph, sortedEdges);
@@ -210,7 +210,7 @@ namespace W3 {
       }
       YList<Edge> ret = new YList<Edge>();
       foreach (Edge edge in g) {
-        if (!orthogonalGraph.bggS(edge)) {
+        if (!orthogonalGraph.IsDeleted(edge)) {
           ret.Add(edge);
         }
       }
@@ -254,16 +254,16 @@ namespace W3 {
     }
 
     void ValidateSubgraphLayout() {
-      // If the check passes, Cg7Y undoes the Mg7E call above and the current result is kept.
-      orthogonalGraph.Mg7E();
+      // If the check passes, SortAllOutEdges undoes the ClassifyAllOutEdges call above and the current result is kept.
+      orthogonalGraph.ClassifyAllOutEdges();
       if (rgWP.lgWG(graph, decomposition)) {
-        orthogonalGraph.Cg7Y();
+        orthogonalGraph.SortAllOutEdges();
         return;
       }
       // Edges created by the failed attempt are removed before the set-aside edges are reinserted,
       // so the retry starts from the input graph.
       foreach (Edge edge in graph.Collect_All_Edges()) {
-        if (orthogonalGraph.Wggy(edge)) {
+        if (orthogonalGraph.IsReversed(edge)) {
           graph.Remove(edge);
         }
       }

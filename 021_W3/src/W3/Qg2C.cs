@@ -36,10 +36,10 @@ namespace W3 {
         // Edges flagged by the layout are marked in the orthogonal graph and linked to their
         // original edges.
         if (layout.IsTemporary(edge)) {
-          graph.UggN(edge, true);
+          graph.SetReversed(edge, true);
           layout.p2Oo(edge, false);
           Edge origEdge = layout.GetReverse(edge);
-          graph.jggA(edge, origEdge);
+          graph.SetReverseEdge(edge, origEdge);
         }
       }
 

@@ -60,7 +60,7 @@ namespace W3
         private DgN6 constraintProvider;
         private W3e<yy2M> nodePairs;
 
-        private readonly rXxS solverQueue;
+        private readonly BlockManager solverQueue;
 
         private bool allowOverlaps;
 
@@ -100,7 +100,7 @@ namespace W3
             chains = new List<YList<Node>>();
             shapeContext = new ShapeContext(this);
             nodePairs = new W3e<yy2M>();
-            solverQueue = new rXxS(graph.Nodes.Count * 2);
+            solverQueue = new BlockManager(graph.Nodes.Count * 2);
             nodeSizes = sizes;
             nodeBounds = bounds;
         }

@@ -56,7 +56,7 @@ namespace W3
         {
           graph.Reinsert(baseEdge);
         }
-        zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> newEdges = routingGrid.Qggk(baseEdge);
+        zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> newEdges = routingGrid.GetEdgeChain(baseEdge);
         if (newEdges != null)
         {
           // For a split edge, the paths of both halves are joined in order, so the dummy node
@@ -79,7 +79,7 @@ namespace W3
     private void AddPathPoints(zaldaNia.Layout.Graph.Edge renamedEdge, System.Collections.Generic.List<zaldaNia.Geometry.PointD> path)
     {
       zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> newEdges = null;
-      zaldaNia.Layout.Graph.Edge originalEdge = routingGrid.wgga(renamedEdge);
+      zaldaNia.Layout.Graph.Edge originalEdge = routingGrid.GetSingleEdge(renamedEdge);
       if (originalEdge != null)
       {
         newEdges = routingGrid.GetEdgeList(originalEdge);
@@ -119,7 +119,7 @@ namespace W3
 
     private bool IsExcludedEdge(zaldaNia.Layout.Graph.Edge edge)
     {
-      return routingGrid.bggS(edge);
+      return routingGrid.IsDeleted(edge);
     }
 
     #region Nested Types
@@ -147,7 +147,7 @@ namespace W3
         double minY = double.MaxValue;
         double maxY = double.MinValue;
 
-        foreach (zaldaNia.Layout.Graph.Edge edge in parent.routingGrid.Bg7m(node))
+        foreach (zaldaNia.Layout.Graph.Edge edge in parent.routingGrid.GetSavedEdges(node))
         {
           foreach (zaldaNia.Layout.Graph.Bend bend in edge.Bends)
           {

@@ -109,7 +109,7 @@ namespace W3
             AddNode(node);
         }
 
-        internal void rXuo(rXxS variableBlockManager = null)
+        internal void rXuo(BlockManager variableBlockManager = null)
         {
             // A fixed seed makes the random axis choice in tXuK reproducible from run to run.
             random = new LEF(32342L);
@@ -275,7 +275,7 @@ namespace W3
             return freeNodes;
         }
 
-        private void LayoutGroup(TXuR group, rXxS variableBlockManager = null)
+        private void LayoutGroup(TXuR group, BlockManager variableBlockManager = null)
         {
             var children = group.tNwv();
 
@@ -314,7 +314,7 @@ namespace W3
                 }
 
                 var fixedPositionConstraint = CreateFixedPositionConstraint(group);
-                var constraints = new W3e<qXeW>();
+                var constraints = new W3e<Constraint>();
                 AddGridConstraints(constraints, children, group);
                 var groupConstraints = CollectConstraints(children, group);
 
@@ -327,23 +327,23 @@ namespace W3
                 constraints.w3P(fixedPositionConstraints);
                 var variables = CollectVariables(constraints, children);
                 SortByPriority(constraints);
-                var solver = new oXeH(variables, constraints, abortController, 5, variableBlockManager);
-                solver.sXep(new SolverCallback(this, children, solver, groupConstraints));
-                solver.KXeK();
+                var solver = new Solver(variables, constraints, abortController, 5, variableBlockManager);
+                solver.SetSatisfyListener(new SolverCallback(this, children, solver, groupConstraints));
+                solver.Solve();
                 // Fixed-position constraints tie each fixed child to the heavy originX/originY
                 // variables. The solver may still move the origin a little, so the whole result is
                 // shifted back by the origin's solved value. Example: if originX ends at 3 and a
                 // fixed node's x at 103, the node's center becomes 100, its requested position.
                 // With no fixed children the offset is 0.
-                var offsetX = !fixedPositionConstraints.q3k() ? -fixedPositionConstraint.originX.RXMc() : 0.0;
-                var offsetY = !fixedPositionConstraints.q3k() ? -fixedPositionConstraint.originY.RXMc() : 0.0;
+                var offsetX = !fixedPositionConstraints.q3k() ? -fixedPositionConstraint.originX.GetPosition() : 0.0;
+                var offsetY = !fixedPositionConstraints.q3k() ? -fixedPositionConstraint.originY.GetPosition() : 0.0;
 
                 for (int i = 0; i < children.S3H(); i++)
                 {
                     var child = children.G39(i);
                     var info = GetInfo(child);
-                    info.centerX = info.xVariable.RXMc() + offsetX;
-                    info.centerY = info.yVariable.RXMc() + offsetY;
+                    info.centerX = info.xVariable.GetPosition() + offsetX;
+                    info.centerY = info.yVariable.GetPosition() + offsetY;
                 }
 
                 if (!ReferenceEquals(group, root) && adjustGroupBounds)
@@ -388,7 +388,7 @@ namespace W3
             return new FixedPositionConstraint(this, fixedNodes);
         }
 
-        private void AddGridConstraints(W3e<qXeW> constraints, W3e<TXuR> nodes, TXuR group)
+        private void AddGridConstraints(W3e<Constraint> constraints, W3e<TXuR> nodes, TXuR group)
         {
             if (!ReferenceEquals(group, root) || gridConstraint == null)
             {
@@ -467,23 +467,23 @@ namespace W3
             return result;
         }
 
-        private W3e<lXMi> CollectVariables(W3e<qXeW> constraints, W3e<TXuR> nodes)
+        private W3e<Variable> CollectVariables(W3e<Constraint> constraints, W3e<TXuR> nodes)
         {
-            var seen = new HashSet<lXMi>();
-            var variables = new W3e<lXMi>();
+            var seen = new HashSet<Variable>();
+            var variables = new W3e<Variable>();
 
             for (int i = 0; i < constraints.S3H(); i++)
             {
                 var constraint = constraints.G39(i);
 
-                if (seen.Add(constraint.XXex()))
+                if (seen.Add(constraint.GetLeft()))
                 {
-                    variables.K3x(constraint.XXex());
+                    variables.K3x(constraint.GetLeft());
                 }
 
-                if (seen.Add(constraint.oXeP()))
+                if (seen.Add(constraint.GetRight()))
                 {
-                    variables.K3x(constraint.oXeP());
+                    variables.K3x(constraint.GetRight());
                 }
             }
 
@@ -506,19 +506,19 @@ namespace W3
             return variables;
         }
 
-        private void SortByPriority(W3e<qXeW> constraints)
+        private void SortByPriority(W3e<Constraint> constraints)
         {
-            var fixedPositions = new W3e<qXeW>();
-            var bounds = new W3e<qXeW>();
-            var others = new W3e<qXeW>();
-            var overlaps = new W3e<qXeW>();
-            var separations = new W3e<qXeW>();
+            var fixedPositions = new W3e<Constraint>();
+            var bounds = new W3e<Constraint>();
+            var others = new W3e<Constraint>();
+            var overlaps = new W3e<Constraint>();
+            var separations = new W3e<Constraint>();
 
             for (int i = 0; i < constraints.S3H(); i++)
             {
                 var constraint = constraints.G39(i);
 
-                switch (constraint.OXeA())
+                switch (constraint.GetPriority())
                 {
                     case DP5.PPN:
                         fixedPositions.K3x(constraint);
@@ -578,9 +578,9 @@ namespace W3
             return collector.GetPairs();
         }
 
-        internal W3e<qXeW> tXuK(W3e<TXuR[]> pairs)
+        internal W3e<Constraint> tXuK(W3e<TXuR[]> pairs)
         {
-            var constraints = new W3e<qXeW>();
+            var constraints = new W3e<Constraint>();
 
             for (int i = 0; i < pairs.S3H(); i++)
             {
@@ -588,14 +588,14 @@ namespace W3
                 var secondNode = pairs.G39(i)[1];
                 var first = nodeInfoMap[firstNode];
                 var second = nodeInfoMap[secondNode];
-                var firstTop = first.yVariable.RXMc() - first.TopExtent();
-                var firstBottom = first.yVariable.RXMc() + first.BottomExtent();
-                var firstLeft = first.xVariable.RXMc() - first.LeftExtent();
-                var firstRight = first.xVariable.RXMc() + first.RightExtent();
-                var secondTop = second.yVariable.RXMc() - second.TopExtent();
-                var secondBottom = second.yVariable.RXMc() + second.BottomExtent();
-                var secondLeft = second.xVariable.RXMc() - second.LeftExtent();
-                var secondRight = second.xVariable.RXMc() + second.RightExtent();
+                var firstTop = first.yVariable.GetPosition() - first.TopExtent();
+                var firstBottom = first.yVariable.GetPosition() + first.BottomExtent();
+                var firstLeft = first.xVariable.GetPosition() - first.LeftExtent();
+                var firstRight = first.xVariable.GetPosition() + first.RightExtent();
+                var secondTop = second.yVariable.GetPosition() - second.TopExtent();
+                var secondBottom = second.yVariable.GetPosition() + second.BottomExtent();
+                var secondLeft = second.xVariable.GetPosition() - second.LeftExtent();
+                var secondRight = second.xVariable.GetPosition() + second.RightExtent();
                 var secondAboveOverlap = secondBottom - firstTop;
                 var firstAboveOverlap = firstBottom - secondTop;
                 var secondLeftOverlap = secondRight - firstLeft;
@@ -645,7 +645,7 @@ namespace W3
             return constraints;
         }
 
-        private void AddNonOverlapConstraint(W3e<qXeW> constraints, NodeInfo first, NodeInfo second, bool firstAbove, bool firstLeft, bool horizontal, double distanceX, double distanceY)
+        private void AddNonOverlapConstraint(W3e<Constraint> constraints, NodeInfo first, NodeInfo second, bool firstAbove, bool firstLeft, bool horizontal, double distanceX, double distanceY)
         {
             var firstVariable = horizontal ? first.xVariable : first.yVariable;
             var secondVariable = horizontal ? second.xVariable : second.yVariable;
@@ -679,11 +679,11 @@ namespace W3
             }
         }
 
-        private bool TryAddConstraint(NodeInfo first, NodeInfo second, PendingSeparation pending, W3e<qXeW> constraints, bool horizontal)
+        private bool TryAddConstraint(NodeInfo first, NodeInfo second, PendingSeparation pending, W3e<Constraint> constraints, bool horizontal)
         {
             var firstVariable = horizontal ? first.xVariable : first.yVariable;
             var secondVariable = horizontal ? second.xVariable : second.yVariable;
-            var outgoing = firstVariable.KXMq();
+            var outgoing = firstVariable.GetInConstraints();
 
             for (int i = 0; i < outgoing.S3H(); i++)
             {
@@ -691,19 +691,19 @@ namespace W3
 
                 // Both directions are checked. An existing edge first→second or second→first of
                 // type cPY counts as already separating the pair.
-                if (existing.UXeY() == NP3.cPY && ReferenceEquals(existing.XXex(), secondVariable))
+                if (existing.GetData() == NP3.cPY && ReferenceEquals(existing.GetLeft(), secondVariable))
                 {
                     return false;
                 }
             }
 
-            var incoming = firstVariable.IXMh();
+            var incoming = firstVariable.GetOutConstraints();
 
             for (int j = 0; j < incoming.S3H(); j++)
             {
                 var existing = incoming.G39(j);
 
-                if (existing.UXeY() == NP3.cPY && ReferenceEquals(existing.oXeP(), secondVariable))
+                if (existing.GetData() == NP3.cPY && ReferenceEquals(existing.GetRight(), secondVariable))
                 {
                     return false;
                 }
@@ -852,8 +852,8 @@ namespace W3
                 {
                     // Row i spans from delimiter i to delimiter i+1, so its height is the
                     // difference between the two.
-                    var top = rowVariables[row.Index].RXMc();
-                    var bottom = rowVariables[row.Index + 1].RXMc();
+                    var top = rowVariables[row.Index].GetPosition();
+                    var bottom = rowVariables[row.Index + 1].GetPosition();
                     row.Position = top;
                     row.Height = bottom - top;
                 }
@@ -866,8 +866,8 @@ namespace W3
 
             foreach (var column in columns)
             {
-                var left = columnVariables[column.Index].RXMc();
-                var right = columnVariables[column.Index + 1].RXMc();
+                var left = columnVariables[column.Index].GetPosition();
+                var right = columnVariables[column.Index + 1].GetPosition();
                 column.Position = left;
                 column.Width = right - left;
             }
@@ -1401,8 +1401,8 @@ namespace W3
             internal bool hasOverlappingContent;
             internal readonly TXuR node;
             internal readonly W3e<yyze> constraints;
-            internal lXMi xVariable;
-            internal lXMi yVariable;
+            internal Variable xVariable;
+            internal Variable yVariable;
             internal bool horizontalOverlapStart;
             internal bool horizontalOverlapEnd;
             internal bool verticalOverlapStart;
@@ -1453,8 +1453,8 @@ namespace W3
                 boundsWidth = bounds.Width;
                 boundsHeight = bounds.Height;
                 parent = node.cNwn();
-                xVariable = new lXMi(weight, centerX);
-                yVariable = new lXMi(weight, centerY);
+                xVariable = new Variable(weight, centerX);
+                yVariable = new Variable(weight, centerY);
                 isFixed = node.pNwK();
             }
 
@@ -1496,7 +1496,7 @@ namespace W3
                 this.nodes = nodes;
             }
 
-            public override W3e<qXeW> ENDR()
+            public override W3e<Constraint> ENDR()
             {
                 if (orientation == ConstraintOrientation.Horizontal)
                 {
@@ -1511,9 +1511,9 @@ namespace W3
                 throw new ArgumentException("The type is not correctly defined");
             }
 
-            private W3e<qXeW> CreateConstraints(W3e<TXuR> targets, ConstraintOrientation axis)
+            private W3e<Constraint> CreateConstraints(W3e<TXuR> targets, ConstraintOrientation axis)
             {
-                var result = new W3e<qXeW>();
+                var result = new W3e<Constraint>();
                 var referenceInfo = owner.GetInfo(reference);
 
                 for (int i = 0; i < targets.S3H(); i++)
@@ -1526,15 +1526,15 @@ namespace W3
                     var offset = offsets[i];
 
                     // A negative offset is expressed by swapping reference and target and negating
-                    // the gap, so the gap handed to KXe7 is never negative. Offsets are read by
+                    // the gap, so the gap handed to Constraint.Create is never negative. Offsets are read by
                     // index, so offsets must hold at least as many entries as targets.
                     if (offset >= 0d)
                     {
-                        result.K3x(qXeW.KXe7(referenceVariable, offset, targetVariable, true));
+                        result.K3x(Constraint.Create(referenceVariable, offset, targetVariable, true));
                     }
                     else
                     {
-                        result.K3x(qXeW.KXe7(targetVariable, -offset, referenceVariable, true));
+                        result.K3x(Constraint.Create(targetVariable, -offset, referenceVariable, true));
                     }
                 }
 
@@ -1570,9 +1570,9 @@ namespace W3
                 this.minimumGap = minimumGap;
             }
 
-            public override W3e<qXeW> ENDR()
+            public override W3e<Constraint> ENDR()
             {
-                var result = new W3e<qXeW>();
+                var result = new W3e<Constraint>();
                 // The nodes are sorted in place by their trailing edge, so the stored list itself
                 // is reordered before neighbouring pairs are chained.
                 nodes.C3T(new Comparison<TXuR>(CompareByEnd));
@@ -1615,13 +1615,13 @@ namespace W3
                     // constraints added. With a smaller factor only the separation below remains.
                     if (owner.distanceFactor == 1d)
                     {
-                        var helper = new lXMi(0d, 0d);
-                        result.K3x(qXeW.KXe7(previousVariable, distance, helper, true));
-                        result.K3x(qXeW.kXeg(currentVariable, 0d, helper));
+                        var helper = new Variable(0d, 0d);
+                        result.K3x(Constraint.Create(previousVariable, distance, helper, true));
+                        result.K3x(Constraint.Create(currentVariable, 0d, helper));
                     }
 
-                    var separation = qXeW.kXeg(previousVariable, distance, currentVariable);
-                    separation.cXeE(DP5.OPE);
+                    var separation = Constraint.Create(previousVariable, distance, currentVariable);
+                    separation.SetPriority(DP5.OPE);
                     result.K3x(separation);
                 }
 
@@ -1719,18 +1719,18 @@ namespace W3
                 this.strict = strict;
             }
 
-            public override W3e<qXeW> ENDR()
+            public override W3e<Constraint> ENDR()
             {
                 var firstInfo = owner.GetInfo(first);
                 var secondInfo = owner.GetInfo(second);
                 var middleInfo = owner.GetInfo(middle);
-                var result = new W3e<qXeW>();
+                var result = new W3e<Constraint>();
                 // The middle node's center must lie at least half its size beyond the first node
                 // and before the second node, on both axes.
-                result.K3x(qXeW.KXe7(firstInfo.xVariable, middleInfo.width / 2d, middleInfo.xVariable, strict));
-                result.K3x(qXeW.KXe7(firstInfo.yVariable, middleInfo.height / 2d, middleInfo.yVariable, strict));
-                result.K3x(qXeW.KXe7(middleInfo.xVariable, middleInfo.width / 2d, secondInfo.xVariable, strict));
-                result.K3x(qXeW.KXe7(middleInfo.yVariable, middleInfo.height / 2d, secondInfo.yVariable, strict));
+                result.K3x(Constraint.Create(firstInfo.xVariable, middleInfo.width / 2d, middleInfo.xVariable, strict));
+                result.K3x(Constraint.Create(firstInfo.yVariable, middleInfo.height / 2d, middleInfo.yVariable, strict));
+                result.K3x(Constraint.Create(middleInfo.xVariable, middleInfo.width / 2d, secondInfo.xVariable, strict));
+                result.K3x(Constraint.Create(middleInfo.yVariable, middleInfo.height / 2d, secondInfo.yVariable, strict));
 
                 return result;
             }
@@ -1764,9 +1764,9 @@ namespace W3
                 this.absoluteDistance = absoluteDistance;
             }
 
-            public override W3e<qXeW> ENDR()
+            public override W3e<Constraint> ENDR()
             {
-                var result = new W3e<qXeW>();
+                var result = new W3e<Constraint>();
 
                 if (firstNodes.S3H() == 1 || secondNodes.S3H() == 1)
                 {
@@ -1785,7 +1785,7 @@ namespace W3
                 }
                 else
                 {
-                    var midline = new lXMi(0d, 0d);
+                    var midline = new Variable(0d, 0d);
 
                     for (int j = 0; j < firstNodes.S3H(); j++)
                     {
@@ -1803,7 +1803,7 @@ namespace W3
                 return result;
             }
 
-            private qXeW CreateSingleConstraint(lXMi singleVariable, double singleExtent, TXuR other, bool singleFirst)
+            private Constraint CreateSingleConstraint(Variable singleVariable, double singleExtent, TXuR other, bool singleFirst)
             {
                 var otherInfo = owner.GetInfo(other);
                 // With an absolute distance, the value is used as the center gap as given.
@@ -1815,13 +1815,13 @@ namespace W3
                                    : otherVariable;
 
                 var target = singleFirst ? otherVariable : singleVariable;
-                var constraint = qXeW.kXeg(source, gap, target);
-                constraint.cXeE(priority);
+                var constraint = Constraint.Create(source, gap, target);
+                constraint.SetPriority(priority);
 
                 return constraint;
             }
 
-            private qXeW CreateMidlineConstraint(lXMi midline, TXuR node, bool before)
+            private Constraint CreateMidlineConstraint(Variable midline, TXuR node, bool before)
             {
                 var info = owner.GetInfo(node);
                 // Each side keeps half the distance plus its own extent from the shared midline,
@@ -1833,8 +1833,8 @@ namespace W3
                                    : midline;
 
                 var target = before ? midline : variable;
-                var constraint = qXeW.kXeg(source, gap, target);
-                constraint.cXeE(priority);
+                var constraint = Constraint.Create(source, gap, target);
+                constraint.SetPriority(priority);
 
                 return constraint;
             }
@@ -1896,9 +1896,9 @@ namespace W3
                 this.distance = distance;
             }
 
-            public override W3e<qXeW> ENDR()
+            public override W3e<Constraint> ENDR()
             {
-                var result = new W3e<qXeW>();
+                var result = new W3e<Constraint>();
                 var horizontal = orientation == ConstraintOrientation.Horizontal;
                 double sourceOffset;
                 double targetOffset;
@@ -1930,7 +1930,7 @@ namespace W3
                 // The gap between the two sibling ancestors is adjusted so the distance holds
                 // between the original nodes. Example: the source 15 right of its ancestor's
                 // content center and the target 5 left of its own give 15 + distance + 5.
-                result.K3x(qXeW.kXeg(sourceVariable, sourceOffset + distance + targetOffset, targetVariable));
+                result.K3x(Constraint.Create(sourceVariable, sourceOffset + distance + targetOffset, targetVariable));
 
                 return result;
             }
@@ -2067,7 +2067,7 @@ namespace W3
                 range = double.NaN;
             }
 
-            public override W3e<qXeW> ENDR()
+            public override W3e<Constraint> ENDR()
             {
                 // NaN marks "no range given", which means exact alignment. Any number, including
                 // 0, selects the range form.
@@ -2079,9 +2079,9 @@ namespace W3
                 return CreateRangeAlignment();
             }
 
-            private W3e<qXeW> CreateExactAlignment()
+            private W3e<Constraint> CreateExactAlignment()
             {
-                var result = new W3e<qXeW>();
+                var result = new W3e<Constraint>();
 
                 if (nodes.q3k())
                 {
@@ -2101,17 +2101,17 @@ namespace W3
                 return result;
             }
 
-            private W3e<qXeW> CreateRangeAlignment()
+            private W3e<Constraint> CreateRangeAlignment()
             {
-                var result = new W3e<qXeW>();
+                var result = new W3e<Constraint>();
 
                 if (nodes.q3k())
                 {
                     return result;
                 }
 
-                var lower = new lXMi(0d, 0d);
-                var upper = new lXMi(0d, 0d);
+                var lower = new Variable(0d, 0d);
+                var upper = new Variable(0d, 0d);
                 var first = nodes.G39(0);
 
                 // A horizontal alignment puts nodes on one row, so it works on y; a vertical
@@ -2121,8 +2121,8 @@ namespace W3
                 // The window borders lie half the range on each side of the first node. The other
                 // nodes are kept between the two borders. Example: range 40 with the first node at
                 // y = 100 gives lower ≤ 80 and upper ≥ 120.
-                result.K3x(qXeW.KXe7(lower, range / 2d, firstVariable, true));
-                result.K3x(qXeW.KXe7(firstVariable, range / 2d, upper, true));
+                result.K3x(Constraint.Create(lower, range / 2d, firstVariable, true));
+                result.K3x(Constraint.Create(firstVariable, range / 2d, upper, true));
 
                 for (int i = 1; i < nodes.S3H(); i++)
                 {
@@ -2134,29 +2134,29 @@ namespace W3
                 return result;
             }
 
-            private qXeW Align(TXuR first, TXuR second)
+            private Constraint Align(TXuR first, TXuR second)
             {
                 var firstVariable = orientation == ConstraintOrientation.Horizontal ? owner.GetInfo(first).yVariable : owner.GetInfo(first).xVariable;
                 var secondVariable = orientation == ConstraintOrientation.Horizontal ? owner.GetInfo(second).yVariable : owner.GetInfo(second).xVariable;
 
-                return qXeW.KXe7(firstVariable, 0d, secondVariable, true);
+                return Constraint.Create(firstVariable, 0d, secondVariable, true);
             }
 
-            private qXeW Bound(TXuR node, bool lowerBound, lXMi lower, lXMi upper)
+            private Constraint Bound(TXuR node, bool lowerBound, Variable lower, Variable upper)
             {
                 var variable = orientation == ConstraintOrientation.Horizontal ? owner.GetInfo(node).yVariable : owner.GetInfo(node).xVariable;
 
                 if (lowerBound)
                 {
-                    var constraint = qXeW.kXeg(lower, 0d, variable);
-                    constraint.cXeE(DP5.uPL);
+                    var constraint = Constraint.Create(lower, 0d, variable);
+                    constraint.SetPriority(DP5.uPL);
 
                     return constraint;
                 }
                 else
                 {
-                    var constraint = qXeW.kXeg(variable, 0d, upper);
-                    constraint.cXeE(DP5.uPL);
+                    var constraint = Constraint.Create(variable, 0d, upper);
+                    constraint.SetPriority(DP5.uPL);
 
                     return constraint;
                 }
@@ -2195,16 +2195,16 @@ namespace W3
 
             internal BandConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation, double position, double size, DP5 priority) : this(owner, nodes, orientation, size, true, position, priority) {}
 
-            public override W3e<qXeW> ENDR()
+            public override W3e<Constraint> ENDR()
             {
-                var result = new W3e<qXeW>();
+                var result = new W3e<Constraint>();
                 // With a fixed position both band borders get weight 1000000, so the band stays at
                 // the requested position. Without one the weight is 0 and the band floats freely.
-                var start = new lXMi(fixedPosition ? 1000000d : 0d, position);
-                var end = new lXMi(fixedPosition ? 1000000d : 0d, position);
+                var start = new Variable(fixedPosition ? 1000000d : 0d, position);
+                var end = new Variable(fixedPosition ? 1000000d : 0d, position);
                 // Together with the border constraints, the node bounds lie within start..end, and
                 // the band spans size from start to end.
-                result.K3x(qXeW.KXe7(start, size, end, true));
+                result.K3x(Constraint.Create(start, size, end, true));
 
                 for (int i = 0; i < nodes.S3H(); i++)
                 {
@@ -2214,12 +2214,12 @@ namespace W3
                     // leading and trailing sides use the top and bottom extents.
                     var variable = orientation == ConstraintOrientation.Horizontal ? info.yVariable : info.xVariable;
                     var leadingExtent = orientation == ConstraintOrientation.Horizontal ? info.TopExtent() : info.LeftExtent();
-                    var leading = qXeW.kXeg(start, leadingExtent, variable);
-                    leading.cXeE(priority);
+                    var leading = Constraint.Create(start, leadingExtent, variable);
+                    leading.SetPriority(priority);
                     result.K3x(leading);
                     var trailingExtent = orientation == ConstraintOrientation.Horizontal ? info.BottomExtent() : info.RightExtent();
-                    var trailing = qXeW.kXeg(variable, trailingExtent, end);
-                    trailing.cXeE(priority);
+                    var trailing = Constraint.Create(variable, trailingExtent, end);
+                    trailing.SetPriority(priority);
                     result.K3x(trailing);
                 }
 
@@ -2250,9 +2250,9 @@ namespace W3
                 this.orientation = orientation;
             }
 
-            public override W3e<qXeW> ENDR()
+            public override W3e<Constraint> ENDR()
             {
-                var result = new W3e<qXeW>();
+                var result = new W3e<Constraint>();
 
                 for (int i = 0; i < nodes.S3H() - 1; i++)
                 {
@@ -2264,7 +2264,7 @@ namespace W3
                 return result;
             }
 
-            private qXeW CreateOrder(TXuR first, TXuR second)
+            private Constraint CreateOrder(TXuR first, TXuR second)
             {
                 var firstInfo = owner.GetInfo(first);
                 var firstVariable = orientation == ConstraintOrientation.Horizontal ? firstInfo.xVariable : firstInfo.yVariable;
@@ -2276,7 +2276,7 @@ namespace W3
                 // distance. Example: right extent 20 and left extent 15 give 35.
                 var distance = firstExtent + secondExtent;
 
-                return qXeW.kXeg(firstVariable, distance, secondVariable);
+                return Constraint.Create(firstVariable, distance, secondVariable);
             }
 
             public override void mNTa() {}
@@ -2290,8 +2290,8 @@ namespace W3
         private class FixedPositionConstraint : yyze
         {
             internal readonly W3e<TXuR> nodes;
-            internal readonly lXMi originX;
-            internal readonly lXMi originY;
+            internal readonly Variable originX;
+            internal readonly Variable originY;
             private readonly VXuM owner;
 
             internal FixedPositionConstraint(VXuM owner, W3e<TXuR> nodes) : base(owner)
@@ -2301,32 +2301,32 @@ namespace W3
                 // A weight of 1000000 makes the origin far stiffer than any node variable, so
                 // moving it costs the solver much more than moving nodes. The origin stays close
                 // to 0, and fixed children keep their absolute coordinates relative to it.
-                originX = new lXMi(1000000d, 0d);
-                originY = new lXMi(1000000d, 0d);
+                originX = new Variable(1000000d, 0d);
+                originY = new Variable(1000000d, 0d);
             }
 
-            public override W3e<qXeW> ENDR()
+            public override W3e<Constraint> ENDR()
             {
-                var result = new W3e<qXeW>();
+                var result = new W3e<Constraint>();
 
                 for (int i = 0; i < nodes.S3H(); i++)
                 {
                     var node = nodes.G39(i);
                     var info = owner.GetInfo(node);
 
-                    // The gap passed to KXe7 is kept non-negative by swapping the operand order
+                    // The gap passed to Constraint.Create is kept non-negative by swapping the operand order
                     // for negative coordinates. Example: centerX = -40 gives x + 40 = origin,
                     // while centerX = 40 gives origin + 40 = x.
                     var horizontal = info.centerX < 0d
-                                   ? qXeW.KXe7(info.xVariable, -info.centerX, originX, true)
-                                   : qXeW.KXe7(originX, info.centerX, info.xVariable, true);
+                                   ? Constraint.Create(info.xVariable, -info.centerX, originX, true)
+                                   : Constraint.Create(originX, info.centerX, info.xVariable, true);
 
                     var vertical = info.centerY < 0d
-                                ? qXeW.KXe7(info.yVariable, -info.centerY, originY, true)
-                                : qXeW.KXe7(originY, info.centerY, info.yVariable, true);
+                                ? Constraint.Create(info.yVariable, -info.centerY, originY, true)
+                                : Constraint.Create(originY, info.centerY, info.yVariable, true);
 
-                    horizontal.cXeE(DP5.PPN);
-                    vertical.cXeE(DP5.PPN);
+                    horizontal.SetPriority(DP5.PPN);
+                    vertical.SetPriority(DP5.PPN);
                     result.K3x(horizontal);
                     result.K3x(vertical);
                 }
@@ -2349,12 +2349,12 @@ namespace W3
             internal readonly IMapper<TXuR, LayoutGrid.CellDescriptor> cellMapper;
             internal readonly W3e<TXuR> rowDelimiters;
             internal readonly W3e<TXuR> columnDelimiters;
-            internal lXMi[] rowVariables;
-            internal lXMi[] columnVariables;
-            internal lXMi rowCenter;
-            internal lXMi columnCenter;
+            internal Variable[] rowVariables;
+            internal Variable[] columnVariables;
+            internal Variable rowCenter;
+            internal Variable columnCenter;
             internal readonly bool createsDelimiters;
-            private W3e<qXeW> constraints;
+            private W3e<Constraint> constraints;
             private readonly VXuM owner;
 
             internal GridConstraint(VXuM owner, W3e<TXuR> rowDelimiters, W3e<TXuR> columnDelimiters, LayoutGrid grid, IMapper<TXuR, LayoutGrid.CellDescriptor> cellMapper) : base(owner)
@@ -2374,22 +2374,22 @@ namespace W3
                 createsDelimiters = true;
             }
 
-            public override W3e<qXeW> ENDR()
+            public override W3e<Constraint> ENDR()
             {
-                SetConstraints(new W3e<qXeW>());
+                SetConstraints(new W3e<Constraint>());
 
                 if (createsDelimiters)
                 {
                     var rowCount = grid.GetRows().Count;
                     var columnCount = grid.GetColumns().Count;
 
-                    SetConstraints(new W3e<qXeW>());
+                    SetConstraints(new W3e<Constraint>());
                     // There is one delimiter more than rows. Delimiter i is the top of row i, and
                     // delimiter i+1 is its bottom.
-                    rowVariables = new lXMi[rowCount + 1];
-                    columnVariables = new lXMi[columnCount + 1];
-                    rowCenter = new lXMi(0d, 0d);
-                    columnCenter = new lXMi(0d, 0d);
+                    rowVariables = new Variable[rowCount + 1];
+                    columnVariables = new Variable[columnCount + 1];
+                    rowCenter = new Variable(0d, 0d);
+                    columnCenter = new Variable(0d, 0d);
 
                     var totalHeight = AddRowConstraints(grid);
                     var totalWidth = AddColumnConstraints(grid);
@@ -2404,14 +2404,14 @@ namespace W3
                     return GetConstraints();
                 }
 
-                rowVariables = new lXMi[rowDelimiters.S3H()];
+                rowVariables = new Variable[rowDelimiters.S3H()];
 
                 for (int j = 0; j < rowDelimiters.S3H(); j++)
                 {
                     rowVariables[j] = owner.GetInfo(rowDelimiters.G39(j)).yVariable;
                 }
 
-                columnVariables = new lXMi[columnDelimiters.S3H()];
+                columnVariables = new Variable[columnDelimiters.S3H()];
 
                 for (int k = 0; k < columnDelimiters.S3H(); k++)
                 {
@@ -2433,7 +2433,7 @@ namespace W3
                 {
                     // Only the first delimiter is given weight 1 here. All inner delimiters get
                     // weight 0, and CenterRows gives the last one weight 1 as well.
-                    rowVariables[0] = new lXMi(1d, 0d);
+                    rowVariables[0] = new Variable(1d, 0d);
                 }
 
                 double total = 0d;
@@ -2450,11 +2450,11 @@ namespace W3
 
                     if (createsDelimiters)
                     {
-                        rowVariables[index + 1] = new lXMi(0d, 0d);
+                        rowVariables[index + 1] = new Variable(0d, 0d);
                     }
 
-                    var constraint = qXeW.kXeg(rowVariables[index], height, rowVariables[index + 1]);
-                    constraint.cXeE(DP5.uPL);
+                    var constraint = Constraint.Create(rowVariables[index], height, rowVariables[index + 1]);
+                    constraint.SetPriority(DP5.uPL);
                     GetConstraints().K3x(constraint);
                 }
 
@@ -2467,7 +2467,7 @@ namespace W3
 
                 if (createsDelimiters)
                 {
-                    columnVariables[0] = new lXMi(1d, 0d);
+                    columnVariables[0] = new Variable(1d, 0d);
                 }
 
                 double total = 0d;
@@ -2482,11 +2482,11 @@ namespace W3
 
                     if (createsDelimiters)
                     {
-                        columnVariables[index + 1] = new lXMi(0d, 0d);
+                        columnVariables[index + 1] = new Variable(0d, 0d);
                     }
 
-                    var constraint = qXeW.kXeg(columnVariables[index], width, columnVariables[index + 1]);
-                    constraint.cXeE(DP5.uPL);
+                    var constraint = Constraint.Create(columnVariables[index], width, columnVariables[index + 1]);
+                    constraint.SetPriority(DP5.uPL);
                     GetConstraints().K3x(constraint);
                 }
 
@@ -2592,54 +2592,54 @@ namespace W3
                     // added to the node's own extents.
                     var top = rowVariables[firstRow.Index];
                     var bottom = rowVariables[lastRow.Index + 1];
-                    GetConstraints().K3x(qXeW.kXeg(top, firstRow.TopPadding + info.TopExtent(), info.yVariable));
-                    GetConstraints().K3x(qXeW.kXeg(info.yVariable, lastRow.BottomPadding + info.BottomExtent(), bottom));
+                    GetConstraints().K3x(Constraint.Create(top, firstRow.TopPadding + info.TopExtent(), info.yVariable));
+                    GetConstraints().K3x(Constraint.Create(info.yVariable, lastRow.BottomPadding + info.BottomExtent(), bottom));
                     var columnRange = GetColumnRange(descriptor);
                     var firstColumn = columnRange[0];
                     var lastColumn = columnRange[1];
                     var left = columnVariables[firstColumn.Index];
                     var right = columnVariables[lastColumn.Index + 1];
-                    GetConstraints().K3x(qXeW.kXeg(left, firstColumn.LeftPadding + info.LeftExtent(), info.xVariable));
-                    GetConstraints().K3x(qXeW.kXeg(info.xVariable, lastColumn.RightPadding + info.RightExtent(), right));
+                    GetConstraints().K3x(Constraint.Create(left, firstColumn.LeftPadding + info.LeftExtent(), info.xVariable));
+                    GetConstraints().K3x(Constraint.Create(info.xVariable, lastColumn.RightPadding + info.RightExtent(), right));
                 }
             }
 
             private void CenterRows(double halfHeight)
             {
-                rowCenter.qXMH(halfHeight);
+                rowCenter.SetDesiredPosition(halfHeight);
                 // Both outer delimiters and the center start at half the total height. The
                 // constraints below then force half the height on each side of the center.
-                rowVariables[0].qXMH(halfHeight);
-                rowVariables[rowVariables.Length - 1].qXMH(halfHeight);
-                rowVariables[rowVariables.Length - 1].dXMa(1d);
-                var upper = qXeW.kXeg(rowVariables[0], halfHeight, rowCenter);
-                upper.cXeE(DP5.uPL);
-                var lower = qXeW.kXeg(rowCenter, halfHeight, rowVariables[rowVariables.Length - 1]);
-                lower.cXeE(DP5.uPL);
+                rowVariables[0].SetDesiredPosition(halfHeight);
+                rowVariables[rowVariables.Length - 1].SetDesiredPosition(halfHeight);
+                rowVariables[rowVariables.Length - 1].SetWeight(1d);
+                var upper = Constraint.Create(rowVariables[0], halfHeight, rowCenter);
+                upper.SetPriority(DP5.uPL);
+                var lower = Constraint.Create(rowCenter, halfHeight, rowVariables[rowVariables.Length - 1]);
+                lower.SetPriority(DP5.uPL);
                 GetConstraints().K3x(upper);
                 GetConstraints().K3x(lower);
             }
 
             private void CenterColumns(double halfWidth)
             {
-                columnCenter.qXMH(halfWidth);
-                columnVariables[0].qXMH(halfWidth);
-                columnVariables[columnVariables.Length - 1].qXMH(halfWidth);
-                columnVariables[columnVariables.Length - 1].dXMa(1d);
-                var leftHalf = qXeW.kXeg(columnVariables[0], halfWidth, columnCenter);
-                leftHalf.cXeE(DP5.uPL);
-                var rightHalf = qXeW.kXeg(columnCenter, halfWidth, columnVariables[columnVariables.Length - 1]);
-                rightHalf.cXeE(DP5.uPL);
+                columnCenter.SetDesiredPosition(halfWidth);
+                columnVariables[0].SetDesiredPosition(halfWidth);
+                columnVariables[columnVariables.Length - 1].SetDesiredPosition(halfWidth);
+                columnVariables[columnVariables.Length - 1].SetWeight(1d);
+                var leftHalf = Constraint.Create(columnVariables[0], halfWidth, columnCenter);
+                leftHalf.SetPriority(DP5.uPL);
+                var rightHalf = Constraint.Create(columnCenter, halfWidth, columnVariables[columnVariables.Length - 1]);
+                rightHalf.SetPriority(DP5.uPL);
                 GetConstraints().K3x(leftHalf);
                 GetConstraints().K3x(rightHalf);
             }
 
-            internal W3e<qXeW> GetConstraints()
+            internal W3e<Constraint> GetConstraints()
             {
                 return constraints;
             }
 
-            internal void SetConstraints(W3e<qXeW> value)
+            internal void SetConstraints(W3e<Constraint> value)
             {
                 constraints = value;
             }
@@ -2654,14 +2654,14 @@ namespace W3
                 // Between solver rounds the center and both outer delimiters are reset to the
                 // midpoint of the current outer values. This recentring applies only to delimiters
                 // this constraint created itself.
-                var rowMiddle = (rowVariables[0].RXMc() + rowVariables[rowVariables.Length - 1].RXMc()) / 2d;
-                rowCenter.qXMH(rowMiddle);
-                rowVariables[0].qXMH(rowMiddle);
-                rowVariables[rowVariables.Length - 1].qXMH(rowMiddle);
-                var columnMiddle = (columnVariables[0].RXMc() + columnVariables[columnVariables.Length - 1].RXMc()) / 2d;
-                columnCenter.qXMH(columnMiddle);
-                columnVariables[0].qXMH(columnMiddle);
-                columnVariables[columnVariables.Length - 1].qXMH(columnMiddle);
+                var rowMiddle = (rowVariables[0].GetPosition() + rowVariables[rowVariables.Length - 1].GetPosition()) / 2d;
+                rowCenter.SetDesiredPosition(rowMiddle);
+                rowVariables[0].SetDesiredPosition(rowMiddle);
+                rowVariables[rowVariables.Length - 1].SetDesiredPosition(rowMiddle);
+                var columnMiddle = (columnVariables[0].GetPosition() + columnVariables[columnVariables.Length - 1].GetPosition()) / 2d;
+                columnCenter.SetDesiredPosition(columnMiddle);
+                columnVariables[0].SetDesiredPosition(columnMiddle);
+                columnVariables[columnVariables.Length - 1].SetDesiredPosition(columnMiddle);
             }
 
             internal override NP3 JNT9()
@@ -2687,7 +2687,7 @@ namespace W3
                 this.distance = distance;
             }
 
-            public override W3e<qXeW> ENDR()
+            public override W3e<Constraint> ENDR()
             {
                 return CreateConstraints();
             }
@@ -2699,11 +2699,11 @@ namespace W3
                 return NP3.cPY;
             }
 
-            private W3e<qXeW> CreateConstraints()
+            private W3e<Constraint> CreateConstraints()
             {
-                var result = new W3e<qXeW>(4);
-                var start = new lXMi(0d, 0d);
-                var end = new lXMi(0d, 0d);
+                var result = new W3e<Constraint>(4);
+                var start = new Variable(0d, 0d);
+                var end = new Variable(0d, 0d);
                 var nodeInfo = owner.GetInfo(node);
                 var nodeVariable = orientation == ConstraintOrientation.Horizontal ? nodeInfo.xVariable : nodeInfo.yVariable;
                 var otherInfo = owner.GetInfo(otherNode);
@@ -2717,16 +2717,16 @@ namespace W3
                                : nodeInfo.TopExtent()
                                + otherInfo.BottomExtent()) + distance;
 
-                result.K3x(qXeW.KXe7(start, leadingDistance, nodeVariable, true));
+                result.K3x(Constraint.Create(start, leadingDistance, nodeVariable, true));
 
                 var trailingDistance = (orientation == ConstraintOrientation.Horizontal
                                 ? nodeInfo.RightExtent() + otherInfo.LeftExtent()
                                 : nodeInfo.BottomExtent()
                                 + otherInfo.TopExtent()) + distance;
 
-                result.K3x(qXeW.KXe7(nodeVariable, trailingDistance, end, true));
-                result.K3x(qXeW.kXeg(start, 0d, otherVariable));
-                result.K3x(qXeW.kXeg(otherVariable, 0d, end));
+                result.K3x(Constraint.Create(nodeVariable, trailingDistance, end, true));
+                result.K3x(Constraint.Create(start, 0d, otherVariable));
+                result.K3x(Constraint.Create(otherVariable, 0d, end));
 
                 return result;
             }
@@ -2734,12 +2734,12 @@ namespace W3
 
         private sealed class PendingSeparation
         {
-            private readonly lXMi source;
-            private readonly lXMi target;
+            private readonly Variable source;
+            private readonly Variable target;
             private readonly double distance;
             private readonly NP3 type;
 
-            internal PendingSeparation(lXMi source, double distance, lXMi target, NP3 type)
+            internal PendingSeparation(Variable source, double distance, Variable target, NP3 type)
             {
                 this.source = source;
                 this.distance = distance;
@@ -2747,10 +2747,10 @@ namespace W3
                 this.type = type;
             }
 
-            public qXeW Create()
+            public Constraint Create()
             {
-                var constraint = qXeW.uXe2(source, distance, target, type);
-                constraint.cXeE(DP5.JPA);
+                var constraint = Constraint.Create(source, distance, target, type);
+                constraint.SetPriority(DP5.JPA);
 
                 return constraint;
             }
@@ -2895,7 +2895,7 @@ namespace W3
 
                 // The margin and the node extents are both scaled by the factor around the node's
                 // current solved center, so a factor below 1 shrinks the area that must stay free.
-                return new RectD(info.xVariable.RXMc() - (info.LeftExtent() + marginX) * factor, info.yVariable.RXMc() - (info.TopExtent() + marginY) * factor, width + marginX * 2d * factor, height + marginY * 2d * factor);
+                return new RectD(info.xVariable.GetPosition() - (info.LeftExtent() + marginX) * factor, info.yVariable.GetPosition() - (info.TopExtent() + marginY) * factor, width + marginX * 2d * factor, height + marginY * 2d * factor);
             }
 
             public virtual bool RequiresSeparation()
@@ -2947,7 +2947,7 @@ namespace W3
         {
             internal TXuR jyzo;
             private readonly VXuM owner;
-            public abstract W3e<qXeW> ENDR();
+            public abstract W3e<Constraint> ENDR();
             public abstract void mNTa();
             internal abstract NP3 JNT9();
 
@@ -3106,14 +3106,14 @@ namespace W3
             }
         }
 
-        private sealed class SolverCallback : oXeH.oyza
+        private sealed class SolverCallback : Solver.ISatisfyListener
         {
             private readonly W3e<TXuR> nodes;
-            private readonly oXeH solver;
+            private readonly Solver solver;
             private readonly W3e<yyze> constraints;
             private readonly VXuM owner;
 
-            internal SolverCallback(VXuM owner, W3e<TXuR> nodes, oXeH solver, W3e<yyze> constraints)
+            internal SolverCallback(VXuM owner, W3e<TXuR> nodes, Solver solver, W3e<yyze> constraints)
             {
                 this.owner = owner;
                 this.nodes = nodes;
@@ -3125,12 +3125,12 @@ namespace W3
             /// Overlap constraints are recomputed from the current positions in each solver round,
             /// because every round moves the nodes.
             /// </summary>
-            public void SNTt()
+            public void OnSatisfied()
             {
                 if (!owner.allowOverlaps)
                 {
                     var pairs = owner.SXuH(nodes);
-                    solver.BXeq(owner.tXuK(pairs));
+                    solver.AddConstraints(owner.tXuK(pairs));
                 }
 
                 for (int i = 0; i < constraints.S3H(); i++)
@@ -3138,7 +3138,7 @@ namespace W3
                     constraints.G39(i).mNTa();
                 }
 
-                solver.qXe9();
+                solver.ResetUnsatisfiableConstraints();
             }
         }
 

@@ -30,14 +30,14 @@ namespace W3
 
 		public void IgXn(YList<Edge> edges)
 		{
-			// Sorting first means edges with higher KggF values are handled before lower ones.
+			// Sorting first means edges with higher GetCounter values are handled before lower ones.
 			SortEdges(edges);
 			foreach (Edge edge in edges)
 			{
-				// Stored in a field because JoinEdgesAt passes it to PggV after a join.
+				// Stored in a field because JoinEdgesAt passes it to MarkHandled after a join.
 				currentEdge = edge;
-				// Skips edges that FggJ flags and edges whose KggF value is below one.
-				if (!context.FggJ(currentEdge) && context.KggF(currentEdge) >= 1)
+				// Skips edges that IsHandled flags and edges whose GetCounter value is below one.
+				if (!context.IsHandled(currentEdge) && context.GetCounter(currentEdge) >= 1)
 				{
 					YList<Edge> sequence = context.GetEdgeList(currentEdge);
 					if (sequence != null && Gg7f.vg7Z(context, currentEdge))
@@ -58,12 +58,12 @@ namespace W3
 		}
 
 		/// <summary>
-		/// Removes the edge and its twin. An endpoint that gg7X reports is then merged with its
+		/// Removes the edge and its twin. An endpoint that IsActive reports is then merged with its
 		/// remaining pair of edges.
 		/// </summary>
 		public void zgXK(Edge edge)
 		{
-			Edge twin = context.Bggm(edge);
+			Edge twin = context.GetReverseEdge(edge);
 			Node source = edge.Source;
 			Node target = edge.Target;
 			Tgda sourceElement = tree.tgdL(source);
@@ -72,11 +72,11 @@ namespace W3
 			// replace diagonal edges by rectangular join or replace both edges
 			if (sourceElement == targetElement.JNDm())
 			{
-				context.Qg7d(source, edge);
-				context.Yggs(target, twin);
+				context.RemoveChildEdge(source, edge);
+				context.RemoveNonChildEdge(target, twin);
 				graph.Remove(edge);
 				graph.Remove(twin);
-				if (context.gg7X(target))
+				if (context.IsActive(target))
 				{
 					JoinEdgesAt(target);
 				}
@@ -84,11 +84,11 @@ namespace W3
 			// replace diagonal edges by rectangular join or replace both edges
 			else if (targetElement == sourceElement.JNDm())
 			{
-				context.Qg7d(target, twin);
-				context.Yggs(source, edge);
+				context.RemoveChildEdge(target, twin);
+				context.RemoveNonChildEdge(source, edge);
 				graph.Remove(edge);
 				graph.Remove(twin);
-				if (context.gg7X(source))
+				if (context.IsActive(source))
 				{
 					JoinEdgesAt(source);
 				}
@@ -96,17 +96,17 @@ namespace W3
 			// replace both edges
 			else
 			{
-				context.Yggs(target, twin);
-				context.Yggs(source, edge);
-				// Both edges are removed only after Yggs has been called for both endpoints, so
+				context.RemoveNonChildEdge(target, twin);
+				context.RemoveNonChildEdge(source, edge);
+				// Both edges are removed only after RemoveNonChildEdge has been called for both endpoints, so
 				// each call still finds its edge in the graph.
 				graph.Remove(edge);
 				graph.Remove(twin);
-				if (context.gg7X(source))
+				if (context.IsActive(source))
 				{
 					JoinEdgesAt(source);
 				}
-				if (context.gg7X(target))
+				if (context.IsActive(target))
 				{
 					JoinEdgesAt(target);
 				}
@@ -122,27 +122,27 @@ namespace W3
 			if (node.OutDegree == 2)
 			{
 				Edge first;
-				Edge second = context.MggI(node).First;
+				Edge second = context.GetNonChildEdges(node).First;
 				Edge secondTwin;
-				// Ordering step: whichever outgoing edge MggI lists first, this ensures first
+				// Ordering step: whichever outgoing edge GetNonChildEdges lists first, this ensures first
 				// comes before second in the sequence.
-				if (context.Wggy(second))
+				if (context.IsReversed(second))
 				{
-					first = context.Bggm(second);
-					second = context.PggM(first);
-					secondTwin = context.Bggm(second);
+					first = context.GetReverseEdge(second);
+					second = context.GetSuccessorEdge(first);
+					secondTwin = context.GetReverseEdge(second);
 				}
 				else
 				{
-					secondTwin = context.Bggm(second);
-					first = context.Ngge(second);
+					secondTwin = context.GetReverseEdge(second);
+					first = context.GetPredecessorEdge(second);
 				}
 
 				Edge joined;
 				Edge joinedTwin;
-				Edge original = context.xggu(first);
-				YList<Edge> sequence = context.KggR(first);
-				context.PggV(original);
+				Edge original = context.GetLinkedEdge(first);
+				YList<Edge> sequence = context.GetLinkedEdgeList(first);
+				context.MarkHandled(original);
 
 				Node joinedSource;
 				Node joinedTarget;
@@ -150,11 +150,11 @@ namespace W3
 				Tgda targetElement;
 				fgdu nodeElement;
 				// With only two edges left in the sequence, the original edge is reinserted
-				// instead of creating a new one. A twin is made with Pggr only when none exists.
+				// instead of creating a new one. A twin is made with CreateReverseEdge only when none exists.
 				if (sequence.Count == 2)
 				{
 					joined = original;
-					joinedTwin = context.Bggm(joined);
+					joinedTwin = context.GetReverseEdge(joined);
 					graph.Reinsert(joined);
 					if (joinedTwin != null)
 					{
@@ -162,18 +162,18 @@ namespace W3
 					}
 					else
 					{
-						joinedTwin = context.Pggr(joined);
+						joinedTwin = context.CreateReverseEdge(joined);
 					}
-					context.yggU(joined, false);
+					context.SetHasEdgeList(joined, false);
 				}
 				else
 				{
-					Edge previous = context.Ngge(first);
-					Edge next = context.PggM(second);
+					Edge previous = context.GetPredecessorEdge(first);
+					Edge next = context.GetSuccessorEdge(second);
 
 					// create new diagonal edge
 					joined = graph.CreateEdge(first.Source, second.Target, null, RelativePosition.After, null, RelativePosition.After);
-					joinedTwin = context.Pggr(joined);
+					joinedTwin = context.CreateReverseEdge(joined);
 
 					// replace old diagonal edges in sequence
 					ListCell<Edge> cell = sequence.InsertBefore(joined, context.GetEdgeCell(first));
@@ -181,32 +181,32 @@ namespace W3
 					sequence.Remove(first);
 					sequence.Remove(second);
 
-					// Any wgg8 link on a neighbouring edge that pointed at first or second is
+					// Any GetPartnerEdge link on a neighbouring edge that pointed at first or second is
 					// redirected to the joined edge.
 					if (previous != null)
 					{
-						if (context.wgg8(first) == previous)
+						if (context.GetPartnerEdge(first) == previous)
 						{
-							context.uggx(joined, previous);
+							context.SetPartnerEdge(joined, previous);
 						}
-						if (context.wgg8(previous) == first)
+						if (context.GetPartnerEdge(previous) == first)
 						{
-							context.uggx(previous, joined);
+							context.SetPartnerEdge(previous, joined);
 						}
 					}
 					if (next != null)
 					{
-						if (context.wgg8(second) == next)
+						if (context.GetPartnerEdge(second) == next)
 						{
-							context.uggx(joined, next);
+							context.SetPartnerEdge(joined, next);
 						}
-						if (context.wgg8(next) == second)
+						if (context.GetPartnerEdge(next) == second)
 						{
-							context.uggx(next, joined);
+							context.SetPartnerEdge(next, joined);
 						}
 					}
 
-					context.Aggl(joined, original);
+					context.SetLinkedEdge(joined, original);
 				}
 
 				joinedSource = joined.Source;
@@ -216,23 +216,23 @@ namespace W3
 
 				if (targetElement == sourceElement.JNDm())
 				{
-					context.lggC(joinedSource, first, joined);
-					context.Cg7g(joinedTarget, secondTwin, joinedTwin);
+					context.ReplaceNonChildEdge(joinedSource, first, joined);
+					context.ReplaceChildEdge(joinedTarget, secondTwin, joinedTwin);
 				}
 				else if (sourceElement == targetElement.JNDm())
 				{
-					context.Cg7g(joinedSource, first, joined);
-					context.lggC(joinedTarget, secondTwin, joinedTwin);
+					context.ReplaceChildEdge(joinedSource, first, joined);
+					context.ReplaceNonChildEdge(joinedTarget, secondTwin, joinedTwin);
 				}
 				else
 				{
-					context.lggC(joinedSource, first, joined);
-					context.lggC(joinedTarget, secondTwin, joinedTwin);
+					context.ReplaceNonChildEdge(joinedSource, first, joined);
+					context.ReplaceNonChildEdge(joinedTarget, secondTwin, joinedTwin);
 				}
 
 				// The node is taken out of the tree before it is removed from the graph, while
 				// tgdL can still resolve it.
-				context.PggV(currentEdge);
+				context.MarkHandled(currentEdge);
 				nodeElement = tree.tgdL(node);
 				tree.tgdQ(nodeElement);
 				graph.Remove(node);
@@ -245,11 +245,11 @@ namespace W3
 		}
 
 		/// <summary>
-		/// Compares with the arguments swapped, which gives descending order by KggF.
+		/// Compares with the arguments swapped, which gives descending order by GetCounter.
 		/// </summary>
 		private int CompareEdges(Edge first, Edge second)
 		{
-			return W3.IEnumerableExtensions.Compare(context.KggF(second), context.KggF(first));
+			return W3.IEnumerableExtensions.Compare(context.GetCounter(second), context.GetCounter(first));
 		}
 	}
 }

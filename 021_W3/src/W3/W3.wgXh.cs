@@ -15,15 +15,15 @@ namespace W3
 		private readonly IMapper<Edge, EdgeData> edgeData;
 
 		/// <summary>
-		/// Jg7a is called after the edge data map exists and before the source and sink nodes are
+		/// CreateStructureGraph is called after the edge data map exists and before the source and sink nodes are
 		/// added.
 		/// </summary>
 		public wgXh(tggX context) : base(context)
 		{
-			edgeData = Kg7t.CreateEdgeDataMap<EdgeData>();
-			Jg7a();
-			source = Kg7t.CreateNode(null, null);
-			sink = Kg7t.CreateNode(null, null);
+			edgeData = structureGraph.CreateEdgeDataMap<EdgeData>();
+			CreateStructureGraph();
+			source = structureGraph.CreateNode(null, null);
+			sink = structureGraph.CreateNode(null, null);
 			temporaryEdges = new YList<Edge>();
 		}
 
@@ -34,9 +34,9 @@ namespace W3
 		public override void Dispose()
 		{
 			RemoveTemporaryEdges();
-			Kg7t.Remove(source);
-			Kg7t.Remove(sink);
-			Kg7t.DisposeDataMap(edgeData);
+			structureGraph.Remove(source);
+			structureGraph.Remove(sink);
+			structureGraph.DisposeDataMap(edgeData);
 			base.Dispose();
 		}
 
@@ -50,7 +50,7 @@ namespace W3
 			ConnectTerminals(start, end);
 
 			// initialize costs of edges
-			return tXqq.YXq4(Kg7t, source, sink, true, GetEdgeCosts(Kg7t));
+			return tXqq.YXq4(structureGraph, source, sink, true, GetEdgeCosts(structureGraph));
 		}
 
 		public double ggXF(Node start, Node end, YList<Edge> edges, YList<Edge> path)
@@ -61,18 +61,18 @@ namespace W3
 			ConnectTerminals(start, end);
 
 			// initialize costs of edges
-			double[] costs = tXqq.WXkm(Kg7t);
+			double[] costs = tXqq.WXkm(structureGraph);
 
 			// set zero costs for specified edges
 			foreach (Edge edge in edges)
 			{
-				Edge copy = jg7v(edge);
+				Edge copy = GetStructureEdge(edge);
 				costs[copy.Index] = 0;
 			}
 
-			// Sized by node count because the predecessor entries are indexed per node of Kg7t.
-			Edge[] predecessors = new Edge[Kg7t.Nodes.Count];
-			double result = tXqq.EXqC(Kg7t, source, sink, true, costs, predecessors);
+			// Sized by node count because the predecessor entries are indexed per node of structureGraph.
+			Edge[] predecessors = new Edge[structureGraph.Nodes.Count];
+			double result = tXqq.EXqC(structureGraph, source, sink, true, costs, predecessors);
 
 			// return edges on shortest path
 			path.AddAll(tXqq.uXk3(source, sink, predecessors));
@@ -84,7 +84,7 @@ namespace W3
 		{
 			// The sequence is read before temporary edges are removed and terminals are
 			// reconnected.
-			YList<Edge> sequence = hg79.GetEdgeList(edge);
+			YList<Edge> sequence = data.GetEdgeList(edge);
 
 			RemoveTemporaryEdges();
 
@@ -92,17 +92,17 @@ namespace W3
 			ConnectTerminals(edge.Source, edge.Target);
 
 			// initialize costs of edges
-			double[] costs = GetEdgeCosts(Kg7t);
+			double[] costs = GetEdgeCosts(structureGraph);
 
 			// set zero costs for specified edges
 			foreach (Edge sequenceEdge in sequence)
 			{
-				Edge copy = jg7v(sequenceEdge);
+				Edge copy = GetStructureEdge(sequenceEdge);
 				costs[copy.Index] = 0;
 			}
 
-			Edge[] predecessors = new Edge[Kg7t.Nodes.Count];
-			double result = tXqq.EXqC(Kg7t, source, sink, true, costs, predecessors);
+			Edge[] predecessors = new Edge[structureGraph.Nodes.Count];
+			double result = tXqq.EXqC(structureGraph, source, sink, true, costs, predecessors);
 
 			// return edges on shortest path
 			path.AddAll(tXqq.uXk3(source, sink, predecessors));
@@ -114,7 +114,7 @@ namespace W3
 			double[] costs = new double[graph.Edges.Count];
 			foreach (Edge edge in graph.Edges)
 			{
-				int cost = ug7H(edge);
+				int cost = GetWeight(edge);
 				costs[edge.Index] = cost;
 			}
 			return costs;
@@ -128,22 +128,22 @@ namespace W3
 		/// </summary>
 		private void ConnectTerminals(Node start, Node end)
 		{
-			foreach (Edge edge in hg79.MggI(start))
+			foreach (Edge edge in data.GetNonChildEdges(start))
 			{
-				Node node = Eg7U(hg79.GggL(edge));
-				Edge created = Kg7t.CreateEdge(source, node, null, RelativePosition.After, null, RelativePosition.After);
+				Node node = GetNodeForCluster(data.GetCluster(edge));
+				Edge created = structureGraph.CreateEdge(source, node, null, RelativePosition.After, null, RelativePosition.After);
 				QgX4(created, 0);
 				AddTemporaryEdge(created);
 			}
-			foreach (Edge edge in hg79.MggI(end))
+			foreach (Edge edge in data.GetNonChildEdges(end))
 			{
-				Node node = Eg7U(hg79.GggL(edge));
-				Edge created = Kg7t.CreateEdge(node, sink, null, RelativePosition.After, null, RelativePosition.After);
+				Node node = GetNodeForCluster(data.GetCluster(edge));
+				Edge created = structureGraph.CreateEdge(node, sink, null, RelativePosition.After, null, RelativePosition.After);
 				QgX4(created, 1);
 				AddTemporaryEdge(created);
 			}
-			jgdO startElement = Mg7q.tgdL(start);
-			jgdO endElement = Mg7q.tgdL(end);
+			jgdO startElement = hierarchy.tgdL(start);
+			jgdO endElement = hierarchy.tgdL(end);
 			jgdO ancestor = Rgdw.SgdU(startElement, endElement);
 			// Climbing starts at the parent, so the start and end elements are never bypassed
 			// themselves. When a parent is already the common ancestor, nothing is added on that
@@ -162,29 +162,29 @@ namespace W3
 
 		public void wgXZ(Node node, int type)
 		{
-			foreach (Edge edge in hg79.Ugg4(node))
+			foreach (Edge edge in data.GetChildEdges(node))
 			{
-				Face element = hg79.GggL(edge);
-				Node first = Eg7U(element);
-				Edge other = hg79.wgg8(edge);
+				Face element = data.GetCluster(edge);
+				Node first = GetNodeForCluster(element);
+				Edge other = data.GetPartnerEdge(edge);
 				// Uses the twin when needed so that second is always taken from an edge that does
 				// not leave this node.
 				if (other.Source == node)
 				{
-					other = hg79.Bggm(other);
+					other = data.GetReverseEdge(other);
 				}
-				Face otherElement = hg79.GggL(other);
-				Node second = Eg7U(otherElement);
+				Face otherElement = data.GetCluster(other);
+				Node second = GetNodeForCluster(otherElement);
 				if (type == 3)
 				{
-					Edge created = Kg7t.CreateEdge(first, second, null, RelativePosition.After, null, RelativePosition.After);
+					Edge created = structureGraph.CreateEdge(first, second, null, RelativePosition.After, null, RelativePosition.After);
 					mg5d(created, node);
 					QgX4(created, 3);
 					AddTemporaryEdge(created);
 				}
 				else
 				{
-					Edge created = Kg7t.CreateEdge(second, first, null, RelativePosition.After, null, RelativePosition.After);
+					Edge created = structureGraph.CreateEdge(second, first, null, RelativePosition.After, null, RelativePosition.After);
 					mg5d(created, node);
 					QgX4(created, 4);
 					AddTemporaryEdge(created);
@@ -196,9 +196,9 @@ namespace W3
 		{
 			foreach (Edge edge in temporaryEdges)
 			{
-				if (Kg7t.Contains(edge))
+				if (structureGraph.Contains(edge))
 				{
-					Kg7t.Remove(edge);
+					structureGraph.Remove(edge);
 				}
 			}
 			temporaryEdges.Clear();
@@ -216,47 +216,47 @@ namespace W3
 		/// </summary>
 		public void UgXB(Face element, Face[] parts)
 		{
-			Node node = Eg7U(element);
+			Node node = GetNodeForCluster(element);
 			foreach (Edge edge in element.GetEdges())
 			{
-				Edge twin = hg79.Bggm(edge);
-				Edge copy = jg7v(edge);
-				Edge twinCopy = jg7v(twin);
-				if (Kg7t.Contains(copy))
+				Edge twin = data.GetReverseEdge(edge);
+				Edge copy = GetStructureEdge(edge);
+				Edge twinCopy = GetStructureEdge(twin);
+				if (structureGraph.Contains(copy))
 				{
-					Kg7t.Remove(copy);
+					structureGraph.Remove(copy);
 				}
-				if (Kg7t.Contains(twinCopy))
+				if (structureGraph.Contains(twinCopy))
 				{
-					Kg7t.Remove(twinCopy);
+					structureGraph.Remove(twinCopy);
 				}
 			}
-			Kg7t.Remove(node);
+			structureGraph.Remove(node);
 			for (int i = 0; i < parts.Length; i++)
 			{
 				Face part = parts[i];
-				Node partNode = Kg7t.CreateNode(null, null);
-				Sg7b(part, partNode);
+				Node partNode = structureGraph.CreateNode(null, null);
+				SetCorrespondingClusterToNode(part, partNode);
 			}
-			bool[] handled = new bool[ag7c.Edges.Count];
+			bool[] handled = new bool[originalGraph.Edges.Count];
 			for (int i = 0; i < parts.Length; i++)
 			{
 				Face part = parts[i];
-				Node partNode = Eg7U(part);
+				Node partNode = GetNodeForCluster(part);
 				foreach (Edge edge in part.GetEdges())
 				{
-					Edge twin = hg79.Bggm(edge);
-					Face neighbor = hg79.GggL(twin);
-					Node neighborNode = Eg7U(neighbor);
+					Edge twin = data.GetReverseEdge(edge);
+					Face neighbor = data.GetCluster(twin);
+					Node neighborNode = GetNodeForCluster(neighbor);
 					// The handled flags are set for both an edge and its twin, so a pair reached
 					// again from the neighbouring part does not create duplicate copies.
 					if (!handled[edge.Index])
 					{
-						Edge forward = Kg7t.CreateEdge(partNode, neighborNode, null, RelativePosition.After, null, RelativePosition.After);
-						yg7K(edge, forward);
+						Edge forward = structureGraph.CreateEdge(partNode, neighborNode, null, RelativePosition.After, null, RelativePosition.After);
+						SetCorrespondingEdges(edge, forward);
 						handled[edge.Index] = true;
-						Edge backward = Kg7t.CreateEdge(neighborNode, partNode, null, RelativePosition.After, null, RelativePosition.After);
-						yg7K(twin, backward);
+						Edge backward = structureGraph.CreateEdge(neighborNode, partNode, null, RelativePosition.After, null, RelativePosition.After);
+						SetCorrespondingEdges(twin, backward);
 						handled[twin.Index] = true;
 					}
 				}
@@ -270,8 +270,8 @@ namespace W3
 
 		public int mgXz(Edge edge)
 		{
-			// An edge that Eg7T maps to something reports type 2, ignoring any stored type.
-			if (Eg7T(edge) != null)
+			// An edge that GetOriginalEdge maps to something reports type 2, ignoring any stored type.
+			if (GetOriginalEdge(edge) != null)
 			{
 				return 2;
 			}
@@ -290,7 +290,7 @@ namespace W3
 
 		public Edge Dg52(Edge edge)
 		{
-			return Eg7T(edge);
+			return GetOriginalEdge(edge);
 		}
 
 		/// <summary>

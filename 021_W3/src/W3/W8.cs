@@ -76,27 +76,27 @@ namespace W3
         public void fNib()
         {
             vg2I.gg26(data, reroutedEdges);
-            data.Mg7E();
+            data.ClassifyAllOutEdges();
             bgWN.qgWm(new GroupNodeSplitter(this), groupTree);
-            data.Cg7Y();
+            data.SortAllOutEdges();
             this.SetRouter(new PlanarizationInfo(data.GetGraph()));
 
             this.dNiK().SetWeightProvider(data.GetEmbedding().GetWeightProvider());
 
-            // Every edge is registered with its twin; edges that data.Wggy reports are also passed
+            // Every edge is registered with its twin; edges that data.IsReversed reports are also passed
             // to MarkAsTemporary.
             foreach (zaldaNia.Layout.Graph.Edge edge in data.GetGraph().Edges)
             {
-                zaldaNia.Layout.Graph.Edge twin = data.Bggm(edge);
+                zaldaNia.Layout.Graph.Edge twin = data.GetReverseEdge(edge);
                 this.dNiK().SetReverse(edge, twin);
-                if (data.Wggy(edge))
+                if (data.IsReversed(edge))
                 {
                     this.dNiK().MarkAsTemporary(edge);
                 }
             }
             foreach (zaldaNia.Layout.Graph.Node node in graph.Nodes)
             {
-                if (data.fg7N(node) || data.gg7X(node))
+                if (data.IsFinished(node) || data.IsActive(node))
                 {
                     this.dNiK().MarkCrossing(node);
                 }
@@ -124,7 +124,7 @@ namespace W3
             // this throws if the root has no children or that node has no edges.
             var firstChild = (fgdu)System.Linq.Enumerable.First<jgdO>(groupTree.ONDL().MNDA());
 
-            var firstEdge = data.MggI(firstChild.ggdR()).First;
+            var firstEdge = data.GetNonChildEdges(firstChild.ggdR()).First;
             this.dNiK().SetOuterFace(dNiK().GetFace(firstEdge));
         }
 
@@ -195,7 +195,7 @@ namespace W3
                     return;
                 }
                 var groupNode = ((fgdu) (node)).ggdR();
-                var groupEdges = owner.data.Ugg4(groupNode);
+                var groupEdges = owner.data.GetChildEdges(groupNode);
                 // A group that no rerouted edge passes through stays in the graph unchanged.
                 if (groupEdges.Count == 0)
                 {
@@ -213,25 +213,25 @@ namespace W3
                     // Each group edge is paired by data with a twin running the opposite way; both
                     // ends at the group node are re-pointed to one dummy so the pair stays
                     // consistent.
-                    edgeTwin = owner.data.Bggm(edge);
+                    edgeTwin = owner.data.GetReverseEdge(edge);
                     // The partner edge on the far side of the group is normalised so that "other"
                     // leaves the group and "otherTwin" enters it, whichever way the stored partner
                     // points.
-                    other = owner.data.wgg8(edge);
+                    other = owner.data.GetPartnerEdge(edge);
                     if (other.Target == groupNode)
                     {
                         otherTwin = other;
-                        other = owner.data.Bggm(other);
+                        other = owner.data.GetReverseEdge(other);
                     }
                     else
                     {
-                        otherTwin = owner.data.Bggm(other);
+                        otherTwin = owner.data.GetReverseEdge(other);
                     }
                     // One dummy per group edge replaces the group node at the point where that
                     // edge and its partner pass through, so the path keeps its connectivity once
                     // the group node is removed.
                     var dummy = owner.graph.CreateNode(null, default(zaldaNia.Geometry.RectD?));
-                    owner.data.tg7y(dummy);
+                    owner.data.MarkFinished(dummy);
                     // The outgoing edge and its partner are moved to start at the dummy and the
                     // two twins to end at it, so the dummy has two in and two out edges with the
                     // original ends kept.
@@ -245,7 +245,7 @@ namespace W3
                                            zaldaNia.Layout.RelativePosition.After);
                     // The dummy's edge list is seeded with the two outgoing edges; the ring edges
                     // are later inserted before the first and after the last of them.
-                    zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> dummyEdges = owner.data.MggI(dummy);
+                    zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> dummyEdges = owner.data.GetNonChildEdges(dummy);
                     dummyEdges.AddLast(edge);
                     dummyEdges.AddLast(other);
                     dummyNodes.AddLast(dummy);
@@ -284,27 +284,27 @@ namespace W3
                     {
                         owner.edgeMargins[ringEdge] = margin;
                     }
-                    owner.data.yggT(ringEdge);
+                    owner.data.MarkFixed(ringEdge);
                     owner.edgeGroups[ringEdge] = groupNode;
-                    zaldaNia.Layout.Graph.Edge reverseEdge = owner.data.Pggr(ringEdge);
-                    owner.data.yggT(reverseEdge);
+                    zaldaNia.Layout.Graph.Edge reverseEdge = owner.data.CreateReverseEdge(ringEdge);
+                    owner.data.MarkFixed(reverseEdge);
                     owner.edgeGroups[reverseEdge] = groupNode;
                     // Only the reverse edge of each ring pair is handed to MarkAsTemporary, which is also
-                    // called for edges that match data.Wggy in fNib.
+                    // called for edges that match data.IsReversed in fNib.
                     owner.data.GetEmbedding().MarkAsTemporary(reverseEdge);
                     ringEdges.AddLast(ringEdge);
-                    zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> nodeEdges = owner.data.MggI(previous);
+                    zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> nodeEdges = owner.data.GetNonChildEdges(previous);
                     // The ring edge goes after the last edge of the previous dummy and the reverse
                     // edge before the first edge of the current one, which keeps the stored edge
                     // order around each dummy.
-                    owner.data.bgg6(previous, nodeEdges.Last, ringEdge);
-                    nodeEdges = owner.data.MggI(current);
-                    owner.data.bgg6(current, nodeEdges.First, reverseEdge);
+                    owner.data.InsertNonChildEdgeAfter(previous, nodeEdges.Last, ringEdge);
+                    nodeEdges = owner.data.GetNonChildEdges(current);
+                    owner.data.InsertNonChildEdgeAfter(current, nodeEdges.First, reverseEdge);
                     previous = current;
                 }
                 // The ring edges are stored against the group node before it is removed, so the
                 // node can be restored from them afterwards.
-                owner.data.xg7L(groupNode, ringEdges);
+                owner.data.SetSavedEdges(groupNode, ringEdges);
                 // Removing the group node must come last; padding, margin and edge lookups above
                 // still read data keyed by it.
                 owner.graph.Remove(groupNode);

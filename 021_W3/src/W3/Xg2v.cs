@@ -5,7 +5,7 @@ using zaldaNia.Layout.Orthogonal;
 using zaldaNia.Utils;
 
 namespace W3 {
-  internal class Xg2v : f2Kf {
+  internal class Xg2v : W2ha {
     public Xg2v(IMapper<Edge, List<EQJ>> edge2Labels) {
       U2Vl = edge2Labels;
     }
@@ -15,14 +15,14 @@ namespace W3 {
     /// itself to the layout.
     /// </summary>
     public override void ANSO(PlanarizationInfo layout, IMapper<Edge, EQJ[]> result, int subgraphLayouter) {
-      g2VY = layout;
-      c2V8 = subgraphLayouter;
-      P2V1 = layout.GetGraph();
-      z2Vu = P2V1.CreateNodeDataMap<EQJ>();
-      P2V1.Context.AddItemData<EQJ>(W2ha.z2VE, z2Vu);
+      OwnerField = layout;
+      OffsetField = subgraphLayouter;
+      graph = layout.GetGraph();
+      LabelPerNodeDp = graph.CreateNodeDataMap<EQJ>();
+      graph.Context.AddItemData<EQJ>(W2ha.z2VE, LabelPerNodeDp);
 
       // collect the labels of all edges
-      foreach (Edge edge in P2V1.Edges) {
+      foreach (Edge edge in graph.Edges) {
         List<EQJ> labels = U2Vl[edge];
         if (labels != null && labels.Count > 0) {
           Y7L.N73(Y2VO, labels);
@@ -30,7 +30,7 @@ namespace W3 {
       }
 
       layout.AddListener(this);
-      E2VP = J2hc();
+      AlgorithmField = CreateLabelAlgorithm();
     }
 
     /// <summary>
@@ -41,14 +41,14 @@ namespace W3 {
     /// <param name="result"></param>
     /// <param name="mergedEdges"></param>
     public void Pg2U(tggX graph, PlanarizationInfo layout, IMapper<Edge, EQJ[]> result, YList<Edge> mergedEdges) {
-      g2VY = layout;
-      P2V1 = layout.GetGraph();
+      OwnerField = layout;
+      this.graph = layout.GetGraph();
       // prepare node labels
-      if (z2Vu != null) {
-        P2V1.DisposeDataMap<EQJ>(z2Vu);
+      if (LabelPerNodeDp != null) {
+        this.graph.DisposeDataMap<EQJ>(LabelPerNodeDp);
       }
-      z2Vu = P2V1.CreateNodeDataMap<EQJ>();
-      P2V1.Context.AddItemData<EQJ>(W2ha.z2VE, z2Vu);
+      LabelPerNodeDp = this.graph.CreateNodeDataMap<EQJ>();
+      this.graph.Context.AddItemData<EQJ>(W2ha.z2VE, LabelPerNodeDp);
 
       foreach (Edge edge in mergedEdges) {
         List<EQJ> labels = U2Vl[edge];
@@ -58,7 +58,7 @@ namespace W3 {
           if (labelPath != null) {
             // Masked pieces are removed first, so that labels are only put on edges that stay in
             // the graph.
-            if (graph.Lggj(edge)) {
+            if (graph.IsInserted(edge)) {
               // in this case, there may be masked edges in the labelPath
               xg2n(labelPath, graph);
             }
@@ -73,12 +73,12 @@ namespace W3 {
     /// Removes all masked parts of the edge path.
     /// </summary>
     private void xg2n(YList<Edge> p, tggX graph) {
-      // QRE removes the item at the cursor, and the cursor then moves on with Next.
+      // RemoveAt removes the item at the cursor, and the cursor then moves on with Next.
       ICursor<Edge> pathCursor = p.GetCursor();
       while (pathCursor.Ok) {
         Edge mergedEdge = pathCursor.Current;
-        if (graph.bggS(mergedEdge)) {
-          p.QRE(pathCursor);
+        if (graph.IsDeleted(mergedEdge)) {
+          p.RemoveAt(pathCursor);
         }
         pathCursor.Next();
       }

@@ -7,7 +7,34 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
+  /// <summary>
+  /// A distance constraint of the orthogonal compaction: the target lies at the distance from the
+  /// source in the direction, with the constraint's kind (as the compaction reads it).
+  /// </summary>
   internal partial class o2ky
   {
+    private readonly Node source;
+    private readonly Node target;
+    private readonly int kind;
+    private readonly y2qw direction;
+
+    internal o2ky(Node source, Node target, int distance, int kind, y2qw direction)
+    {
+      this.source = source;
+      this.target = target;
+      Distance = distance;
+      this.kind = kind;
+      this.direction = direction;
+    }
+
+    internal int Distance { get; }
+
+    internal Node O2kN() => source;
+
+    internal Node V2km() => target;
+
+    internal int y2k3() => kind;
+
+    internal y2qw v2kl() => direction;
   }
 }

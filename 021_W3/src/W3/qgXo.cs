@@ -29,7 +29,7 @@ namespace W3
 
         public void LgXQ()
         {
-            owner.Mg7E();
+            owner.ClassifyAllOutEdges();
             bgWN.LgWY(new TreeNodeVisitor(this), treeManager);
         }
 
@@ -40,10 +40,10 @@ namespace W3
         /// </summary>
         public void fgXi(Node node)
         {
-            YList<Edge> preiterationList = owner.Ugg4(node);
+            YList<Edge> preiterationList = owner.GetChildEdges(node);
             YList<Edge> adders = new YList<Edge>();
             Edge currentEdge = preiterationList.First;
-            Edge backMapper = owner.Dggo(currentEdge);
+            Edge backMapper = owner.GetNextFaceEdge(currentEdge);
             adders.AddFirst(currentEdge);
             // The walk ends only when it gets back to the start edge, so the neighbor sequence
             // must form a cycle through it.
@@ -51,7 +51,7 @@ namespace W3
             {
                 if (backMapper.Target == node)
                 {
-                    backMapper = owner.Bggm(backMapper);
+                    backMapper = owner.GetReverseEdge(backMapper);
                 }
                 else
                 {
@@ -60,26 +60,26 @@ namespace W3
                         adders.AddFirst(backMapper);
                     }
 
-                    backMapper = owner.Dggo(backMapper);
+                    backMapper = owner.GetNextFaceEdge(backMapper);
                 }
             }
 
-            owner.Jggz(node, adders);
+            owner.SetChildEdges(node, adders);
         }
 
         public void sgXS(Node node1)
         {
-            YList<Edge> preits = owner.Ugg4(node1);
-            YList<Edge> outs = owner.MggI(node1);
+            YList<Edge> preits = owner.GetChildEdges(node1);
+            YList<Edge> outs = owner.GetNonChildEdges(node1);
             YList<Edge> correctOuts = new YList<Edge>();
             // Out edges linked to the pre-iteration edges are moved to the front, in reverse
             // order, and the other out edges follow in their old order.
             foreach (Edge pres in preits)
             {
-                Edge outEdge = owner.wgg8(pres);
+                Edge outEdge = owner.GetPartnerEdge(pres);
                 if (node1 == outEdge.Target)
                 {
-                    outEdge = owner.Bggm(outEdge);
+                    outEdge = owner.GetReverseEdge(outEdge);
                 } // get reverse...
 
                 correctOuts.AddFirst(outEdge);
@@ -87,7 +87,7 @@ namespace W3
             }
 
             correctOuts.AddAll((IEnumerable<Edge>)outs);
-            owner.cggZ(node1, correctOuts);
+            owner.SetNonChildEdges(node1, correctOuts);
         }
 
         private sealed class TreeNodeVisitor : ygdr
@@ -100,25 +100,25 @@ namespace W3
                 treeNode = (fgdu)node;
                 Node
                 node2 = treeNode.ggdR();
-                // The node for which ONDL is true is skipped entirely and is never passed to tg71.
+                // The node for which ONDL is true is skipped entirely and is never passed to SortOutEdges.
                 if (treeNode.ONDL())
                 {
                     return;
                 }
 
                 YList<Edge>
-                Ts = sorter.owner.Ugg4(node2);
-                // Leaves and nodes without pre-iteration edges are only passed to tg71, without
+                Ts = sorter.owner.GetChildEdges(node2);
+                // Leaves and nodes without pre-iteration edges are only passed to SortOutEdges, without
                 // sorting.
                 if (treeNode.nNDE() || Ts.Count == 0)
                 {
-                    sorter.owner.tg71(node2);
+                    sorter.owner.SortOutEdges(node2);
                     return;
                 }
 
                 sorter.fgXi(node2);
                 sorter.sgXS(node2);
-                sorter.owner.tg71(node2);
+                sorter.owner.SortOutEdges(node2);
             }
 
             internal TreeNodeVisitor(qgXo sorter)

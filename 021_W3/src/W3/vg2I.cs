@@ -37,8 +37,8 @@ namespace W3 {
           Edge ee = lG.CreateEdge(s, t, null, RelativePosition.After, null, RelativePosition.After);
           // The new edge inherits the labels and descriptor of the edge it replaces, and that edge
           // is then removed.
-          g.jggD(ee);
-          g.aggb(e, ee);
+          g.MarkInserted(ee);
+          g.SetSingleEdge(e, ee);
 
           if (edge2Labels != null) {
             edge2Labels[ee] = edge2Labels[e];
@@ -62,22 +62,22 @@ namespace W3 {
     /// </summary>
     public static void gg26(tggX graph, YList<Edge> mergedEdges) {
       foreach (Edge origEdge in mergedEdges) {
-        YList<Edge> labelPath = graph.Qggk(origEdge);
+        YList<Edge> labelPath = graph.GetEdgeChain(origEdge);
 
         if (labelPath != null) { // there is a label path
           // fix endings
           Edge n1 = labelPath.Last;
-          Edge m1 = graph.wgga(n1);
+          Edge m1 = graph.GetSingleEdge(n1);
           if (m1 != null) {
             kg2B(graph, graph.GetEdgeList(m1), n1.Source, n1.Target);
           }
           n1 = labelPath.First;
-          m1 = graph.wgga(n1);
+          m1 = graph.GetSingleEdge(n1);
           if (m1 != null) {
             kg2B(graph, graph.GetEdgeList(m1), n1.Source, n1.Target);
           }
         } else { // there was no path
-          Edge e2 = graph.wgga(origEdge);
+          Edge e2 = graph.GetSingleEdge(origEdge);
           if (e2 != null) {
             kg2B(graph, graph.GetEdgeList(e2), origEdge.Source, origEdge.Target);
           }
@@ -87,19 +87,19 @@ namespace W3 {
 
     /// <summary>
     /// Edges before the first edge leaving s, and from the first edge leaving t onward, are passed
-    /// to cggi. The edges between them are kept. If s never occurs, every edge is passed.
+    /// to MarkDeleted. The edges between them are kept. If s never occurs, every edge is passed.
     /// </summary>
     private static void kg2B(tggX g, YList<Edge> l, Node s, Node t) {
       ICursor<Edge> cur = l.GetCursor();
       while (cur.Ok && cur.Current.Source != s) {
-        g.cggi(cur.Current);
+        g.MarkDeleted(cur.Current);
         cur.Next();
       }
       while (cur.Ok && cur.Current.Source != t) {
         cur.Next();
       }
       while (cur.Ok) {
-        g.cggi(cur.Current);
+        g.MarkDeleted(cur.Current);
         cur.Next();
       }
     }
