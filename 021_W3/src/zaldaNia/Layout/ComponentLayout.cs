@@ -239,7 +239,7 @@ namespace zaldaNia.Layout
       // Without grouping, or with no group nodes present, plain connectivity is enough and no
       // temporary edges are needed.
       if (!ConsiderGrouping || !LayoutGraphHelper.IsGrouped(graph))
-        return GraphConnectivity.GetConnectedComponents(graph, compNumber).Length;
+        return W3.GraphConnectivity.FindConnectedComponents(graph, compNumber).Length;
 
       // When grouping is considered, each child gets a temporary edge to its parent. This puts a
       // group node and its content into the same connected component. All temporary edges are
@@ -251,7 +251,7 @@ namespace zaldaNia.Layout
         if (parent != null)
           temporaryEdges.Push(graph.CreateEdge(node, parent, null, RelativePosition.After, null, RelativePosition.After));
       }
-      YList<Node>[] connectedComponents = GraphConnectivity.GetConnectedComponents(graph, compNumber);
+      YList<Node>[] connectedComponents = W3.GraphConnectivity.FindConnectedComponents(graph, compNumber);
       while (temporaryEdges.Count > 0)
       {
         graph.Remove(temporaryEdges.Pop());
@@ -398,7 +398,7 @@ namespace zaldaNia.Layout
             {
               Node first = currentGraph.Nodes.FirstOrDefault();
               PointD center = first.Layout.Center;
-              GraphManager.ScreenManager.Move(currentGraph, currentGraph.Nodes, -center.X, -center.Y);
+              W3.LayoutGraphUtil.MoveNodes(currentGraph, currentGraph.Nodes, -center.X, -center.Y);
             }
           }
 
@@ -606,7 +606,7 @@ namespace zaldaNia.Layout
     /// <see cref="EdgeLabelPlacement"/>
     protected virtual RectD CalculateComponentBounds([NotNull] LayoutGraph graph)
     {
-      return GraphManager.ScreenManager.CalcBoundingBox(graph, graph.Nodes, graph.Edges, 
+      return W3.LayoutGraphUtil.GetBounds(graph, graph.Nodes, graph.Edges, 
         ConsiderNodeLabels(), ConsiderEdgeLabels(), true);
     }
 
@@ -867,7 +867,7 @@ namespace zaldaNia.Layout
       PointD translation = CalculateTranslationOffset(graph);
       if (!(translation.X == 0 && translation.Y == 0))
       {
-        GraphManager.ScreenManager.Move(graph, graph.Nodes, translation.X, translation.Y);
+        W3.LayoutGraphUtil.MoveNodes(graph, graph.Nodes, translation.X, translation.Y);
       }
     }
 
@@ -985,7 +985,7 @@ namespace zaldaNia.Layout
       // Components of mixed type share the ColorNotFound category.
       if (graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey) == null) return null;
       List<object> colorList = new List<object>();
-      IMapper<object, int> categoryFrequencyMap = Mappers.CreateHashMapper<object, int>();
+      IMapper<object, int> categoryFrequencyMap = Mappers.CreateMapper<object, int>();
       foreach (ArrangementBox r in rects)
       {
         object category = r.GetCategory();
@@ -999,7 +999,7 @@ namespace zaldaNia.Layout
       if (colorList.Count < 2) return null;
       // order types by descending number of components of that type
       ListHelper.Sort(colorList, (o1, o2) => -categoryFrequencyMap[o1].CompareTo(categoryFrequencyMap[o2]));
-      IMapper<object, int> colorRank = Mappers.CreateHashMapper<object, int>();
+      IMapper<object, int> colorRank = Mappers.CreateMapper<object, int>();
       int rank = 1;
       foreach (object c in colorList)
       {
@@ -1249,7 +1249,7 @@ namespace zaldaNia.Layout
           }
         }
 
-        IEnumerable<PointD> points = GraphManager.ScreenManager.CalculateGraphSkeleton(graph, componentNodes, componentEdges, labelBounds, true);
+        IEnumerable<PointD> points = W3.LayoutGraphUtil.GetConvexHull(graph, componentNodes, componentEdges, labelBounds, true);
 
         // overwrite graph elements by components skeleton
         graph = new LayoutGraph();
@@ -1278,7 +1278,7 @@ namespace zaldaNia.Layout
       foreach (Node n in componentNodes)
       {
         NodeLayout layout = n.Layout;
-        InsetsD insets = InsetsHelper.GetInsets(graph, n);
+        InsetsD insets = LayoutGraphHelper.GetMargins(graph, n);
         // Each node is grown by its largest inset plus half the component spacing. Two components
         // packed next to each other therefore keep at least the full spacing between them.
         double allInsets = Math.Max(Math.Max(insets.Left, insets.Right), Math.Max(insets.Top, insets.Bottom)) + halfSpacing;
@@ -1330,7 +1330,7 @@ namespace zaldaNia.Layout
       foreach (Node n in componentNodes)
       {
         NodeLayout layout = n.Layout;
-        InsetsD insets = InsetsHelper.GetInsets(graph, n);
+        InsetsD insets = LayoutGraphHelper.GetMargins(graph, n);
         double allInsets = Math.Max(Math.Max(insets.Left, insets.Right), Math.Max(insets.Top, insets.Bottom)) + halfSpacing;
         tmpRect.SetShape(layout.X - allInsets, layout.Y - allInsets, layout.Width + allInsets * 2, layout.Height + allInsets * 2);
 
@@ -1776,7 +1776,7 @@ namespace zaldaNia.Layout
     /// </para>
     /// </remarks>
     [NotNull]
-    public static readonly NodeDataKey<ILayoutAlgorithm> ComponentLayoutDataKey = InternalLayoutKeys.ComponentLayoutDataKey;
+    public static readonly NodeDataKey<ILayoutAlgorithm> ComponentLayoutDataKey = W3.LayoutDataKeys.ComponentLayoutComponentLayoutDataKey;
 
     /// <summary>
     /// Provides a data key for retrieving a mapper that identifies a node to belong to
@@ -1793,7 +1793,7 @@ namespace zaldaNia.Layout
     /// </para>
     /// </remarks>
     [NotNull]
-    public static readonly NodeDataKey<IComparable> ComponentIdDataKey = InternalLayoutKeys.ComponentIdDataKey;
+    public static readonly NodeDataKey<IComparable> ComponentIdDataKey = W3.LayoutDataKeys.ComponentLayoutComponentIdDataKey;
 
     /// <summary>
     /// Provides a data key for retrieving a mapper that indicates whether the
@@ -1806,7 +1806,7 @@ namespace zaldaNia.Layout
     /// </para>
     /// </remarks>
     [NotNull]
-    public static readonly NodeDataKey<bool> AffectedComponentsDataKey = InternalLayoutKeys.AffectedComponentsDataKey;
+    public static readonly NodeDataKey<bool> AffectedComponentsDataKey = W3.LayoutDataKeys.ComponentLayoutAffectedComponentsDataKey;
 
     /// <summary>
     /// Represents a connected component of the graph.

@@ -131,7 +131,7 @@ namespace zaldaNia.Layout
                 // 1) get the current bends of the graph
                 if (affectedEdges == null || affectedEdges[edge])
                 {
-                    var bends = EdgePathHelper.GetPath(edge);
+                    var bends = LayoutGraphHelper.GetPath(edge);
                     // A path of only source and target has no bends to smooth.
                     if (bends.Count > 2)
                     {
@@ -170,7 +170,7 @@ namespace zaldaNia.Layout
                             }
 
                             // finally assign the path back to the graph
-                            EdgePathHelper.SetPath(edge, newBends);
+                            LayoutGraphHelper.SetPath(edge, newBends);
                         }
                     }
                 }

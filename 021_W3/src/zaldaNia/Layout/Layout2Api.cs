@@ -103,25 +103,25 @@ namespace zaldaNia.Layout
     /// Dictionary scope DataProvider key that defines a subset of nodes to be processed by the incremental layout algorithm.
     /// </summary>
     [NotNull]
-    public static readonly NodeDataKey<bool> SubgraphNodesDataKey = SubgraphDataKeys.Nodes;
+    public static readonly NodeDataKey<bool> SubgraphNodesDataKey = W3.LayoutDataKeys.SubgraphNodesDataKey;
 
     /// <summary>
     /// Dictionary scope DataProvider key that defines a subset of edges to be processed by the incremental layout algorithm.
     /// </summary>
     [NotNull]
-    public static readonly EdgeDataKey<bool> SubgraphEdgesDataKey = SubgraphDataKeys.Edges;
+    public static readonly EdgeDataKey<bool> SubgraphEdgesDataKey = W3.LayoutDataKeys.SubgraphEdgesDataKey;
 
     /// <summary>
     /// Dictionary scope DataProvider key that defines a subset of node labels to be processed by the incremental layout algorithm.
     /// </summary>
     [NotNull]
-    public static readonly NodeLabelDataKey<bool> SubgraphNodeLabelsDataKey = SubgraphDataKeys.NodeLabels;
+    public static readonly NodeLabelDataKey<bool> SubgraphNodeLabelsDataKey = W3.LayoutDataKeys.SubgraphNodeLabelsDataKey;
 
     /// <summary>
     /// Dictionary scope DataProvider key that defines a subset of edge labels to be processed by the incremental layout algorithm.
     /// </summary>
     [NotNull]
-    public static readonly EdgeLabelDataKey<bool> SubgraphEdgeLabelsDataKey = SubgraphDataKeys.EdgeLabels;
+    public static readonly EdgeLabelDataKey<bool> SubgraphEdgeLabelsDataKey = W3.LayoutDataKeys.SubgraphEdgeLabelsDataKey;
 
     /// <summary>
     /// Removed edges and nodes are kept on stacks so they are reinserted in the reverse order of

@@ -183,9 +183,9 @@ namespace zaldaNia.Layout
 		public static EdgeScopeData<Node, Edge, NodeLabel, EdgeLabel, bool> CreateLayoutData([NotNull] this SelfLoopRouter algorithm, [NotNull] LayoutGraph graph)
 		{
 			// The scope data is bound to SelfLoopRouter.SelfLoopScopeDataKey, the key this router
-			// is tied to here. Both delegates ignore the edge they are given and return a constant
+			// is tied to here. Both delegates return a constant
 			// for every edge, true from the first and false from the second.
-			return new EdgeScopeData<Node, Edge, NodeLabel, EdgeLabel, bool>(SelfLoopRouter.SelfLoopScopeDataKey, (Edge e) => true, (Edge e) => false);
+			return new EdgeScopeData<Node, Edge, NodeLabel, EdgeLabel, bool>(SelfLoopRouter.SelfLoopScopeDataKey, () => true, () => false);
 		}
 
 		/// <summary>
@@ -345,7 +345,7 @@ namespace zaldaNia.Layout
 			// The scope data is bound to BendSubstitutionStage.AffectedEdgesDataKey. As with the
 			// other edge scope factories, both delegates return a constant for every edge and
 			// never look at the edge.
-			return new EdgeScopeData<Node, Edge, NodeLabel, EdgeLabel, bool>(BendSubstitutionStage.AffectedEdgesDataKey, (Edge e) => true, (Edge e) => false);
+			return new EdgeScopeData<Node, Edge, NodeLabel, EdgeLabel, bool>(BendSubstitutionStage.AffectedEdgesDataKey, () => true, () => false);
 		}
 
 		/// <summary>
@@ -364,7 +364,7 @@ namespace zaldaNia.Layout
 			// The scope data uses the shared LayoutKeys.RouteEdgesDataKey, the same key used by
 			// the curve fitting and curve routing factories below. Data made by any of these three
 			// factories is therefore stored under one key.
-			return new EdgeScopeData<Node, Edge, NodeLabel, EdgeLabel, bool>(LayoutKeys.RouteEdgesDataKey, (Edge e) => true, (Edge e) => false);
+			return new EdgeScopeData<Node, Edge, NodeLabel, EdgeLabel, bool>(LayoutKeys.RouteEdgesDataKey, () => true, () => false);
 		}
 
 		/// <summary>
@@ -382,7 +382,7 @@ namespace zaldaNia.Layout
 		{
 			// The scope data uses the same LayoutKeys.RouteEdgesDataKey as the octilinear and
 			// curve routing factories, with the same constant true and false delegates.
-			return new EdgeScopeData<Node, Edge, NodeLabel, EdgeLabel, bool>(LayoutKeys.RouteEdgesDataKey, (Edge e) => true, (Edge e) => false);
+			return new EdgeScopeData<Node, Edge, NodeLabel, EdgeLabel, bool>(LayoutKeys.RouteEdgesDataKey, () => true, () => false);
 		}
 
 		/// <summary>
@@ -400,7 +400,7 @@ namespace zaldaNia.Layout
 		{
 			// The scope data uses the shared LayoutKeys.RouteEdgesDataKey, the same key and the
 			// same constant delegates as the two factories above.
-			return new EdgeScopeData<Node, Edge, NodeLabel, EdgeLabel, bool>(LayoutKeys.RouteEdgesDataKey, (Edge e) => true, (Edge e) => false);
+			return new EdgeScopeData<Node, Edge, NodeLabel, EdgeLabel, bool>(LayoutKeys.RouteEdgesDataKey, () => true, () => false);
 		}
 
 		/// <summary>

@@ -245,7 +245,7 @@ namespace zaldaNia.Layout
 			LayoutGrid layoutGrid = W3.rXAg.oXAo(graph);
 			if (layoutGrid != null)
 			{
-				layoutGrid.w7z0(this);
+				layoutGrid.RevertOrientationTransformation(this);
 			}
 
 			// Both tables live only for one run. They are created fresh here and cleared after
@@ -269,7 +269,7 @@ namespace zaldaNia.Layout
 
 			if (layoutGrid != null)
 			{
-				layoutGrid.f7zf(this);
+				layoutGrid.ApplyOrientationTransformation(this);
 			}
 
 			// Restore the previous binding, or remove the key if none existed, so the context ends

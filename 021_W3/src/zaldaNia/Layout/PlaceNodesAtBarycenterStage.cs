@@ -125,7 +125,7 @@ namespace zaldaNia.Layout {
       // barycenters of the non-group nodes see their final positions.
       if (groupView != null) {
         // Set node centers regardless of chained dependencies.
-        SetGroupNodeCenterForGroup(groupView.Root, groupView, new GroupInterEdges(groupView), calcBarycenter, barycenterInfTop);
+        SetGroupNodeCenterForGroup(groupView.Root, groupView, new Partial.GroupBoundaryEdges(groupView), calcBarycenter, barycenterInfTop);
         // update group nodes
         UpdateGroupNodeGeometries(groupView, calcBarycenter);
       }
@@ -276,7 +276,7 @@ namespace zaldaNia.Layout {
     /// </summary>
     private static int SetGroupNodeCenterForGroup(Node group,
                                                   LayoutGraphGrouping groupView,
-                                                  GroupInterEdges interEdges,
+                                                  Partial.GroupBoundaryEdges interEdges,
                                                   IMapper<Node, bool> movableNode,
                                                   PointD fallback) {
       double centerXOfGroup = 0.0;

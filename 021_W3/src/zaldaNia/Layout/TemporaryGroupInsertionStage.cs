@@ -32,18 +32,18 @@ namespace zaldaNia.Layout {
         /// Key to mark nodes that were temporarily inserted by this stage.
         /// </summary>
         [NotNull] 
-        public static readonly NodeDataKey<bool> InsertedGroupNodeDataKey = InternalLayoutKeys.InsertedGroupNodeDataKey;
+        public static readonly NodeDataKey<bool> InsertedGroupNodeDataKey = W3.LayoutDataKeys.InsertedGroupNodeDataKey;
 
         /// <summary>
         /// Key to assign nodes to temporary groups.
         /// </summary>
         [NotNull]
-        public static readonly NodeDataKey<TemporaryGroupDescriptor> TemporaryGroupDescriptorDataKey = InternalLayoutKeys.TemporaryGroupDescriptorDataKey;
+        public static readonly NodeDataKey<TemporaryGroupDescriptor> TemporaryGroupDescriptorDataKey = W3.LayoutDataKeys.TemporaryGroupDescriptorDataKey;
 
-        private IMapperW<Node, InsetsD?> _paddingBackup;
-        private IMapperW<Node, SizeD?> _minimumSizeBackup;
-        private IMapperW<Node, InsetsD?> _marginsBackup;
-        private IMapperW<Node, ILayoutAlgorithm> _recursiveGroupLayouts;
+        private DelegatingMapper<Node, InsetsD?> _paddingBackup;
+        private DelegatingMapper<Node, SizeD?> _minimumSizeBackup;
+        private DelegatingMapper<Node, InsetsD?> _marginsBackup;
+        private DelegatingMapper<Node, ILayoutAlgorithm> _recursiveGroupLayouts;
 
         private LayoutGraphGrouping _originalGrouping;
 
@@ -79,7 +79,7 @@ namespace zaldaNia.Layout {
             // Backups must be taken before any group node is inserted, so that Restore later
             // returns padding, sizes, margins and grouping to their state before this stage ran.
             BackupProperties(graph);
-            var datamap = InternalUtils.CreateNodeMap<bool>();
+            var datamap = Mappers.CreateMapper<Node, bool>();
             graph.Context.AddItemData(InsertedGroupNodeDataKey, datamap);
 
             // create new original group nodes
@@ -123,7 +123,7 @@ namespace zaldaNia.Layout {
                     _originalGrouping.SetParent(original, originalStructureGraphGroupNode);
                 }
 
-                topNodes.AddAll(currentNode.Successors);
+                topNodes.AddAll(currentNode.OutEdges.Select(e => e.Target));
             }
 
             // Recursive group layouts are attached only after every inserted node exists, because

@@ -7,6 +7,7 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Tree;
 using zaldaNia.Utils;
 using W3;
+using Pair = zaldaNia.Layout.Grouping.Pair;
 
 namespace zaldaNia.Layout.Circular
 {
@@ -412,8 +413,8 @@ namespace zaldaNia.Layout.Circular
             // here is put back after the layout finishes.
             if(considerBusses)
             {
-                edgeBundlingBackup = graph.Context.GetData<EdgeBundling>(EdgeBundlingKeys.EdgeBundlingDataKey);
-                graph.Context.AddData<EdgeBundling>(EdgeBundlingKeys.EdgeBundlingDataKey, EdgeBundling);
+                edgeBundlingBackup = graph.Context.GetData<EdgeBundling>(W3.LayoutDataKeys.CircularBundleEdgeBundlingDataKey);
+                graph.Context.AddData<EdgeBundling>(W3.LayoutDataKeys.CircularBundleEdgeBundlingDataKey, EdgeBundling);
             }
 
             PortInformationVisitor portVisitor = new PortInformationVisitor(this);
@@ -556,11 +557,11 @@ namespace zaldaNia.Layout.Circular
             // restore the replaced bundling configuration
             if(considerBusses)
             {
-                graph.Context.Remove<EdgeBundling>(EdgeBundlingKeys.EdgeBundlingDataKey);
+                graph.Context.Remove<EdgeBundling>(W3.LayoutDataKeys.CircularBundleEdgeBundlingDataKey);
             }
             if(edgeBundlingBackup != null)
             {
-                graph.Context.AddData<EdgeBundling>(EdgeBundlingKeys.EdgeBundlingDataKey, edgeBundlingBackup);
+                graph.Context.AddData<EdgeBundling>(W3.LayoutDataKeys.CircularBundleEdgeBundlingDataKey, edgeBundlingBackup);
             }
 
             graph.DisposeDataMap<SizeD>(nodeSizeMap);
@@ -1077,7 +1078,7 @@ namespace zaldaNia.Layout.Circular
                 HashSet<Node> onCircle = new HashSet<Node>(pGraphSupport.GetConnectorNodes(cutNode));
                 return !onCircle.Contains(node);
             }
-            return cutNode.OutDegree == 0 || node.GetNeighbors().Count == 1;
+            return cutNode.OutDegree == 0 || node.Edges.Select(e => e.Opposite(node)).Distinct().Count() == 1;
         }
 
         private bool ConsiderLeafConnectionPerpendicular(Node node, ComponentGraph pGraphSupport)
@@ -1223,7 +1224,7 @@ namespace zaldaNia.Layout.Circular
                             // Converts the sketch direction of the tree edge leading into this
                             // partition into the opposite direction. For example, π/3 becomes
                             // 2π/3.
-                            double angle = SanitizeAngle(incomingEdge2Angles[root.FirstInEdge]);
+                            double angle = SanitizeAngle(incomingEdge2Angles[root.InEdges.First]);
                             if(angle > 0)
                             {
                                 angle = Math.PI - angle;
@@ -1359,7 +1360,7 @@ namespace zaldaNia.Layout.Circular
             // Each partition node is enlarged by its largest node plus 10 units per edge leaving
             // it, so curved connections between circles have room. For example, with maximum node
             // size 30 and 3 edges it grows by 60 in each direction.
-            if(EdgeDescriptor.BetweenCirclesRoutingStyle != RoutingStyle.Straight)
+            if(EdgeDescriptor.BetweenCirclesRoutingStyle != RoutingStyle.StraightLine)
             {
                 // reserve space for the curves between the circles
                 foreach(var node in pGraphSupport.GetReducedNodes())
@@ -2170,7 +2171,7 @@ namespace zaldaNia.Layout.Circular
             {
                 double centerX = partitionCenters[node.Index].Value.X;
                 double centerY = partitionCenters[node.Index].Value.Y;
-                for(Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
+                foreach(Edge edge in node.OutEdges)
                 {
                     PointD? parentCenter;
                     // The root has no parent, so π is used as its reference direction.
@@ -2180,7 +2181,7 @@ namespace zaldaNia.Layout.Circular
                     }
                     else
                     {
-                        parentCenter = partitionCenters[node.FirstInEdge.Source.Index];
+                        parentCenter = partitionCenters[node.InEdges.First.Source.Index];
                     }
 
                     double parentAngle = !parentCenter.HasValue
@@ -2324,7 +2325,7 @@ namespace zaldaNia.Layout.Circular
             return PartitionDescriptor.Style == PartitionStyle.Cycle &&
                    (EdgeDescriptor.InCircleRoutingStyle == RoutingStyle.Curved ||
                     EdgeDescriptor.BetweenCirclesRoutingStyle == RoutingStyle.Curved ||
-                    EdgeDescriptor.OnCircleRoutingStyle != OnCircleRoutingStyle.Straight);
+                    EdgeDescriptor.OnCircleRoutingStyle != OnCircleRoutingStyle.StraightLine);
         }
 
         private void RouteCurvedEdges(LayoutGraph graph, ComponentGraph pGraphSupport, HashSet<Edge> ignoreEdges)
@@ -2448,11 +2449,11 @@ namespace zaldaNia.Layout.Circular
 
         private void ApproximateCurve(Edge edge)
         {
-            YList<PointD> points = EdgePathUtil.GetPoints(edge);
+            YList<PointD> points = LayoutGraphHelper.GetPath(edge);
             if(points.Count > 2)
             {
                 YList<PointD> approximation = CurveApproximation.Approximate(points);
-                EdgePathUtil.SetPoints(edge, approximation);
+                LayoutGraphHelper.SetPath(edge, approximation);
             }
         }
 
@@ -2887,24 +2888,24 @@ namespace zaldaNia.Layout.Circular
         /// Key for the output of this layout, indicating to which circle a node belongs.
         /// </summary>
         [NotNull]
-        public static readonly NodeDataKey<int?> CircleIdResultDataKey = RadialBCTreeHelper.CircleIdDataKey;
+        public static readonly NodeDataKey<int?> CircleIdResultDataKey = W3.LayoutDataKeys.CircularCircleIdResultDataKey;
 
         /// <summary>
         /// Input key that assigns partition ids to the nodes.
         /// </summary>
         [NotNull]
-        public static readonly NodeDataKey<object> PartitionDataKey = RadialBCTreeHelper.PartitionIdDataKey;
+        public static readonly NodeDataKey<object> PartitionDataKey = W3.LayoutDataKeys.CircularPartitionDataKey;
 
         /// <summary>
         /// Input key that marks the edges that are routed as exterior edges.
         /// </summary>
         [NotNull]
-        public static readonly EdgeDataKey<bool> ExteriorEdgesDataKey = RadialBCTreeHelper.ExteriorEdgesDataKey;
+        public static readonly EdgeDataKey<bool> ExteriorEdgesDataKey = W3.LayoutDataKeys.CircularExteriorEdgesDataKey;
 
         [NotNull]
         private static readonly EdgeDataKey<bool> BundledEdgesDataKey = PartitionEdgeBundler.AffectedEdgesDataKey;
 
-        internal static readonly ValueDataKey<Comparison<Node>> NodeComparisonDataKey = RadialBCTreeHelper.NodeComparisonDataKey;
+        internal static readonly ValueDataKey<Comparison<Node>> NodeComparisonDataKey = W3.LayoutDataKeys.CircularNodeComparisonDataKey;
 
         /// <summary>
         /// Used to give label-protected nodes room for their labels at any rotation.

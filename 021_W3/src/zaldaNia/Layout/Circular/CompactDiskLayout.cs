@@ -1026,7 +1026,7 @@ namespace zaldaNia.Layout.Circular
 				}
 				return set1.index - set2.index;
 			}));
-			queue.AddAll(Arrays.AsList(vertexSets));
+			queue.AddAll(vertexSets);
 			// The center ring radius is half the largest node diameter, enough for a single node
 			// at the center.
 			var centerRing = new CenterRing(this, maxDistToCenter / 2);

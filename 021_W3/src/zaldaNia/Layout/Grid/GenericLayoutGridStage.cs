@@ -719,7 +719,7 @@ namespace zaldaNia.Layout.Grid
           }
         }
       }
-      var structureComponents = GraphConnectivity.FindConnectedComponents(graph, null);
+      var structureComponents = W3.GraphConnectivity.FindConnectedComponents(graph, null);
       foreach (var dynamicEdge in hiders)
       {
         graph.Remove(dynamicEdge);
@@ -825,7 +825,7 @@ namespace zaldaNia.Layout.Grid
       bool changed = false;
       result.Clear();
       // now join the clusters of each component
-      var coreComponents = GraphConnectivity.FindConnectedComponents(structureGraph, null);
+      var coreComponents = W3.GraphConnectivity.FindConnectedComponents(structureGraph, null);
       for (int index = 0; index < coreComponents.Length; index++)
       {
         Cluster joinedAggregate = null;
@@ -1091,12 +1091,12 @@ namespace zaldaNia.Layout.Grid
     /// if <see cref="SplitMultiCellComponents"/> is <c>false</c>.
     /// </summary>
     [NotNull]
-    public static readonly EdgeDataKey<bool> SplitEdgesDataKey = GridDataKeys.SplitEdges;
+    public static readonly EdgeDataKey<bool> SplitEdgesDataKey = W3.LayoutDataKeys.LayoutGridSplitEdgesDataKey;
     /// <summary>
     /// A data key that is filled with the information whether an edge is routed as an inter-edge.
     /// </summary>
     [NotNull]
-    public static readonly EdgeDataKey<bool> InterEdgesDataKey = GridDataKeys.InterEdges;
+    public static readonly EdgeDataKey<bool> InterEdgesDataKey = W3.LayoutDataKeys.LayoutGridInterEdgesDataKey;
 
     private BasicNodeLabelPlacement nodeLabelPlacement = BasicNodeLabelPlacement.Consider;
     private BasicEdgeLabelPlacement edgeLabelPlacement = BasicEdgeLabelPlacement.Consider;

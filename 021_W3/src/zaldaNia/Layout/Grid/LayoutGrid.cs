@@ -372,13 +372,13 @@ namespace zaldaNia.Layout.Grid {
       bool swapDirections = orientationStage.Orientation == LayoutOrientation.LeftToRight ||
                             orientationStage.Orientation == LayoutOrientation.RightToLeft;
       foreach (Column column in GetColumns()) {
-        PointD p = orientationStage.lvL(createColumnPoint(column, swapDirections));
+        PointD p = orientationStage.ConvertPointToTTB(createColumnPoint(column, swapDirections));
         // Unlike ApplyOrientationTransformation, the result is always read from X for columns and
         // Y for rows, with no swap.
         column.Position = p.X;
       }
       foreach (Row row in GetRows()) {
-        PointD p = orientationStage.lvL(createRowPoint(row, swapDirections));
+        PointD p = orientationStage.ConvertPointToTTB(createRowPoint(row, swapDirections));
         row.Position = p.Y;
       }
     }
@@ -391,13 +391,13 @@ namespace zaldaNia.Layout.Grid {
       bool swapDirections = orientationStage.Orientation == LayoutOrientation.LeftToRight ||
                             orientationStage.Orientation == LayoutOrientation.RightToLeft;
       foreach (Column column in GetColumns()) {
-        PointD p = orientationStage.avN(createColumnPoint(column, swapDirections));
+        PointD p = orientationStage.TransformPointFromTTB(createColumnPoint(column, swapDirections));
         // When axes are swapped the transformed column position comes out on the y axis and must
         // be read from there.
         column.Position = swapDirections ? p.Y : p.X;
       }
       foreach (Row row in GetRows()) {
-        PointD p = orientationStage.avN(createRowPoint(row, swapDirections));
+        PointD p = orientationStage.TransformPointFromTTB(createRowPoint(row, swapDirections));
         row.Position = swapDirections ? p.X : p.Y;
       }
     }

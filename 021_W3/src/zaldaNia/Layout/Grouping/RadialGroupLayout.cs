@@ -5,6 +5,7 @@ using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Router;
 using zaldaNia.Utils;
+using Vector2D = W3.Vector2D;
 
 namespace zaldaNia.Layout.Grouping
 {
@@ -1013,7 +1014,7 @@ namespace zaldaNia.Layout.Grouping
     /// </summary>
     private void PlaceLabelsStacked(Node node, NodeLabel[] labels)
     {
-      List<NodeLabel> sortedLabels = new List<NodeLabel>(Arrays.AsList(labels));
+      List<NodeLabel> sortedLabels = new List<NodeLabel>(labels);
       Sort(sortedLabels, (l1, l2) => Comparer<double>.Default.Compare(l1.Width, l2.Width));
       // Starting at -spacing means n labels add only n - 1 spacings, e.g. heights 10 and 12 with
       // spacing 4 give 26.
@@ -1058,7 +1059,7 @@ namespace zaldaNia.Layout.Grouping
     /// </summary>
     private void PlaceLabelsRadially(Node node, NodeLabel[] labels)
     {
-      List<NodeLabel> sortedLabels = new List<NodeLabel>(Arrays.AsList(labels));
+      List<NodeLabel> sortedLabels = new List<NodeLabel>(labels);
       Sort(sortedLabels, (l1, l2) => Comparer<double>.Default.Compare(l1.Width, l2.Width));
       double angleStep = GetLabelAngleStep(sortedLabels.Count);
       // The labels are spread symmetrically around the assigned angle; with an even count the

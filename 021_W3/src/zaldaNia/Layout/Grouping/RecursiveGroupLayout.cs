@@ -237,13 +237,13 @@ namespace zaldaNia.Layout.Grouping
         if (candidates != null)
         {
           sourcePortCandidatesMap[e] = candidates;
-          interEdgeOwnerSourcePortCandidatesMap[e] = new YList<LayoutPortCandidate>(candidates.PortCandidates);
+          interEdgeOwnerSourcePortCandidatesMap[e] = new YList<LayoutPortCandidate>(candidates.Candidates);
         }
         candidates = GetEdgePortCandidates(e, false, targetCandidateProvider);
         if (candidates != null)
         {
           targetPortCandidatesMap[e] = candidates;
-          interEdgeOwnerTargetPortCandidatesMap[e] = new YList<LayoutPortCandidate>(candidates.PortCandidates);
+          interEdgeOwnerTargetPortCandidatesMap[e] = new YList<LayoutPortCandidate>(candidates.Candidates);
         }
       }
       layout.Context.AddItemData(EdgePortCandidates.SourcePortCandidatesDataKey, sourcePortCandidatesMap);
@@ -258,7 +258,7 @@ namespace zaldaNia.Layout.Grouping
         var epc1 = candidateProvider[edge];
         if (epc1 != null)
         {
-          return new EdgePortCandidates(epc1.PortCandidates.Select(candidate => candidate.Copy(edge, source)).ToList());
+          return new EdgePortCandidates(epc1.Candidates.Select(candidate => candidate.Copy(edge, source)).ToList());
         }
         return null;
       }
@@ -311,7 +311,7 @@ namespace zaldaNia.Layout.Grouping
       multiStageLayout = new MultiStageLayout(graph, inputGrouping);
       multiStageLayout.DetermineSplitInformation();
 
-      var boundaryEdges = new GroupBoundaryEdges(inputGrouping);
+      var boundaryEdges = new Partial.GroupBoundaryEdges(inputGrouping);
 
       multiStageLayout.CleanupDummyEdgeBends();
 
@@ -556,7 +556,7 @@ namespace zaldaNia.Layout.Grouping
     /// Moves every child of n by (dx, dy). A group's content then gets the group's own displacement
     /// since its layout, if one was recorded, or else the inherited (dx, dy).
     /// </summary>
-    private void RestorePositionsTraverse(LayoutGraphGrouping inputGrouping, GroupBoundaryEdges boundaryEdges, Node n, double dx, double dy)
+    private void RestorePositionsTraverse(LayoutGraphGrouping inputGrouping, Partial.GroupBoundaryEdges boundaryEdges, Node n, double dx, double dy)
     {
       foreach (var child in inputGrouping.GetChildren(n))
       {
@@ -591,7 +591,7 @@ namespace zaldaNia.Layout.Grouping
         if (IsGroup(child, inputGrouping))
         {
           // move interedges if they have already been inserted
-          foreach (Edge e in boundaryEdges.InEdges(child))
+          foreach (Edge e in boundaryEdges.GetIncomingEdges(child))
           {
             if (!edgesAlreadyShifted[e])
             {
@@ -605,7 +605,7 @@ namespace zaldaNia.Layout.Grouping
             }
           }
 
-          foreach (Edge e in boundaryEdges.OutEdges(child))
+          foreach (Edge e in boundaryEdges.GetOutgoingEdges(child))
           {
             if (!edgesAlreadyShifted[e])
             {
@@ -774,7 +774,7 @@ namespace zaldaNia.Layout.Grouping
       if (candidate.IsConcrete)
       {
         PointD newLocation = candidate.Offset + offset;
-        result.Add(LayoutPortCandidate.CreateFixed(candidate.Side, newLocation, candidate.Cost, nodeLocation: null));
+        result.Add(LayoutPortCandidate.CreateFixed(candidate.Side, newLocation, candidate.Cost));
       }
       else
       {
@@ -1024,7 +1024,7 @@ namespace zaldaNia.Layout.Grouping
         }
 
         PointD newLocation = new PointD(position, -y) + offset;
-        candidates.Add(LayoutPortCandidate.CreateFixed(PortSides.Top, newLocation, localCost, nodeLocation: null));
+        candidates.Add(LayoutPortCandidate.CreateFixed(PortSides.Top, newLocation, localCost));
       }
 
       if (holder != null)
@@ -1085,7 +1085,7 @@ namespace zaldaNia.Layout.Grouping
         }
 
         PointD newLocation = new PointD(position, y) + offset;
-        candidates.Add(LayoutPortCandidate.CreateFixed(PortSides.Bottom, newLocation, localCost, nodeLocation: null));
+        candidates.Add(LayoutPortCandidate.CreateFixed(PortSides.Bottom, newLocation, localCost));
       }
       if (holder != null)
       {
@@ -1144,7 +1144,7 @@ namespace zaldaNia.Layout.Grouping
         }
 
         PointD newLocation = new PointD(-x, position) + offset;
-        candidates.Add(LayoutPortCandidate.CreateFixed(PortSides.Left, newLocation, localCost, nodeLocation: null));
+        candidates.Add(LayoutPortCandidate.CreateFixed(PortSides.Left, newLocation, localCost));
       }
       if (holder != null)
       {
@@ -1203,7 +1203,7 @@ namespace zaldaNia.Layout.Grouping
         }
 
         PointD newLocation = new PointD(x, position) + offset;
-        candidates.Add(LayoutPortCandidate.CreateFixed(PortSides.Right, newLocation, localCost, nodeLocation: null));
+        candidates.Add(LayoutPortCandidate.CreateFixed(PortSides.Right, newLocation, localCost));
       }
       if (holder != null)
       {
@@ -1251,23 +1251,23 @@ namespace zaldaNia.Layout.Grouping
       {
         double xPosition = (-y) + (shift * (i + 1));
         PointD point = new PointD(xPosition, -x);
-        result.AddFixedCandidate(PortSides.Top, point, 0, nodeLocation: null);
+        result.AddFixedCandidate(PortSides.Top, point, 0);
         point = new PointD(xPosition, x);
-        result.AddFixedCandidate(PortSides.Bottom, point, 0, nodeLocation: null);
+        result.AddFixedCandidate(PortSides.Bottom, point, 0);
       }
       shift = l.Height / (size + 1.0);
       for (int i = 0; i < size; ++i)
       {
         double yPosition = (-x) + (shift * (i + 1));
         PointD point = new PointD(-y, yPosition);
-        result.AddFixedCandidate(PortSides.Left, point, 0, nodeLocation: null);
+        result.AddFixedCandidate(PortSides.Left, point, 0);
         point = new PointD(y, yPosition);
-        result.AddFixedCandidate(PortSides.Right, point, 0, nodeLocation: null);
+        result.AddFixedCandidate(PortSides.Right, point, 0);
       }
       return result;
     }
 
-    private void AdjustPortCandidates(LayoutGraphGrouping inputGrouping, GroupBoundaryEdges boundaryEdges)
+    private void AdjustPortCandidates(LayoutGraphGrouping inputGrouping, Partial.GroupBoundaryEdges boundaryEdges)
     {
       YList<Node> interEdgeSources = new YList<Node>();
       var handledOutEdges = new HashSet<Edge>();
@@ -1288,7 +1288,7 @@ namespace zaldaNia.Layout.Grouping
 
           interEdgeSources.Add(node);
 
-          foreach (Edge incoming in boundaryEdges.InEdges(node))
+          foreach (Edge incoming in boundaryEdges.GetIncomingEdges(node))
           {
             handledInEdges.Add(incoming);
             if (incoming.Target != node)
@@ -1315,7 +1315,7 @@ namespace zaldaNia.Layout.Grouping
                   if (epc != null)
                   {
                     targetPortCandidatesMap[incoming] = epc;
-                    additionalCandidatesForProblem.AddAll(epc.PortCandidates);
+                    additionalCandidatesForProblem.AddAll(epc.Candidates);
                   }
                   else
                   {
@@ -1355,7 +1355,7 @@ namespace zaldaNia.Layout.Grouping
                     if (epc != null)
                     {
                       targetPortCandidatesMap[incoming] = epc;
-                      additionalCandidatesForProblem.AddAll(epc.PortCandidates);
+                      additionalCandidatesForProblem.AddAll(epc.Candidates);
                     }
                     else
                     {
@@ -1373,7 +1373,7 @@ namespace zaldaNia.Layout.Grouping
             }
           }
 
-          foreach (Edge outgoing in boundaryEdges.OutEdges(node))
+          foreach (Edge outgoing in boundaryEdges.GetOutgoingEdges(node))
           {
             handledOutEdges.Add(outgoing);
             if (outgoing.Source != node)
@@ -1393,7 +1393,7 @@ namespace zaldaNia.Layout.Grouping
                   if (epc != null)
                   {
                     sourcePortCandidatesMap[outgoing] = epc;
-                    additionalCandidatesForProblem.AddAll(epc.PortCandidates);
+                    additionalCandidatesForProblem.AddAll(epc.Candidates);
                   }
                   else
                   {
@@ -1425,7 +1425,7 @@ namespace zaldaNia.Layout.Grouping
                     if (epc != null)
                     {
                       sourcePortCandidatesMap[outgoing] = epc;
-                      additionalCandidatesForProblem.AddAll(epc.PortCandidates);
+                      additionalCandidatesForProblem.AddAll(epc.Candidates);
                     }
                     else
                     {
@@ -1533,7 +1533,7 @@ namespace zaldaNia.Layout.Grouping
       }
       else
       {
-        pcal = new List<LayoutPortCandidate>(epc.PortCandidates);
+        pcal = new List<LayoutPortCandidate>(epc.Candidates);
       }
 
       if (pcal.Count > 0)

@@ -787,7 +787,7 @@ namespace zaldaNia.Layout.Internal {
 			routeProcesses.Clear();
 		}
 
-		private static readonly ValueDataKey<OrientationStage> OrientationStageDataKey = OrientationStage.BvS;
+		private static readonly ValueDataKey<OrientationStage> OrientationStageDataKey = OrientationStage.OrientationStageKey;
 
 		private static readonly double SQRT_TWO = Math.Sqrt(2);
 

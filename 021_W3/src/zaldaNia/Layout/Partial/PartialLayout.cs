@@ -19,21 +19,21 @@ namespace zaldaNia.Layout.Partial
         // Specifies whether this partial layout algorithm takes the scope of each node into account when calculating
         // the solution.
         [NotNull]
-        public static readonly NodeDataKey<bool> NodeScopeDataKey = CommonDataKeys.NodeScopeDataKey;
+        public static readonly NodeDataKey<bool> NodeScopeDataKey = W3.LayoutDataKeys.PartialNodeScopeDataKey;
 
         // Specifies a preferred orientation of each edge.
         [NotNull]
-        public static readonly EdgeDataKey<double?> EdgeOrientationDataKey = CommonDataKeys.EdgeOrientationDataKey;
+        public static readonly EdgeDataKey<double?> EdgeOrientationDataKey = W3.LayoutDataKeys.PartialEdgeOrientationDataKey;
 
         // Specifies that this partial layout algorithm should take the scope of each edge into account when
         // calculating the solution.
         [NotNull]
-        public static readonly EdgeDataKey<bool> EdgeScopeDataKey = CommonDataKeys.EdgeScopeDataKey;
+        public static readonly EdgeDataKey<bool> EdgeScopeDataKey = W3.LayoutDataKeys.PartialEdgeScopeDataKey;
 
         // Specifies the components of the partial layout. Nodes that have the same
         // component id will be placed in the same component by the partial layout algorithm.
         [NotNull]
-        public static readonly NodeDataKey<object> ComponentIdDataKey = CommonDataKeys.ComponentIdDataKey;
+        public static readonly NodeDataKey<object> ComponentIdDataKey = W3.LayoutDataKeys.PartialComponentIdDataKey;
 
         private static readonly InsetsD NullInsets = new InsetsD(0, 0, 0, 0);
 
@@ -1559,8 +1559,8 @@ namespace zaldaNia.Layout.Partial
                 var subgraph = subgraphs[i];
                 if (IsTopLevel(subgraph) && !subgraph.ContainsFixedElements() && !IsOrientationRespected(subgraph, graph))
                 {
-                    CollectionUtil.RemoveAll(placed, subgraph.GetAllNodes());
-                    CollectionUtil.RemoveAll(placed, subgraph.GetInterEdges());
+                    placed.ExceptWith(subgraph.GetAllNodes());
+                    placed.ExceptWith(subgraph.GetInterEdges());
                     var hider = new LayoutGraphHider(graph);
                     var descendants = subgraph.IsGroup() ? grouping.GetDescendants(subgraph.GetRepresentative()) : null;
                     if (descendants != null && descendants.Count > 0)
@@ -1581,7 +1581,7 @@ namespace zaldaNia.Layout.Partial
                         if (dx != 0 || dy != 0)
                         {
                             var group = subgraph.GetRepresentative();
-                            GraphLayoutUtil.TranslateNodes(graph, descendants, dx, dy);
+                            W3.LayoutGraphUtil.MoveNodes(graph, descendants, dx, dy);
                             var incomingEdges = groupBoundaryEdges.GetIncomingEdges(group);
                             var outgoingEdges = groupBoundaryEdges.GetOutgoingEdges(group);
                             if (RouteInterEdgesImmediately)
@@ -1596,8 +1596,8 @@ namespace zaldaNia.Layout.Partial
                             {
                                 // Without immediate routing, the group's boundary edges are marked
                                 // unplaced again, because their old routes no longer fit.
-                                CollectionUtil.RemoveAll(placed, incomingEdges);
-                                CollectionUtil.RemoveAll(placed, outgoingEdges);
+                                placed.ExceptWith(incomingEdges);
+                                placed.ExceptWith(outgoingEdges);
                             }
                         }
                     }
@@ -2532,7 +2532,7 @@ namespace zaldaNia.Layout.Partial
             for (int i = 0; i < numberOfSubgraphs; i++)
             {
                 var node = subgraphs[i].GetRepresentative();
-                queue.Add(node, mapper[node]);
+                queue.Insert(node, mapper[node]);
             }
 
             var processed = new HashSet<PartialSubgraph>();
@@ -2543,9 +2543,9 @@ namespace zaldaNia.Layout.Partial
             var sortedSubgraphs = new PartialSubgraph[numberOfSubgraphs];
 
             var j = 0;
-            while (!queue.Empty)
+            while (!queue.IsEmpty())
             {
-                var node = queue.Remove();
+                var node = queue.RemoveFirst();
                 var nodeSubgraph = subgraphNodeMap[node];
                 sortedSubgraphs[j] = nodeSubgraph;
                 ++j;
@@ -2580,7 +2580,7 @@ namespace zaldaNia.Layout.Partial
                         // Recomputed with the same formula as the initial priority, so updated
                         // entries stay comparable to untouched ones.
                         var updatedCrIndex = updatedGroupIndex * 2 * maxCrCount + updatedCrCount;
-                        queue.Update(updatedNode, updatedCrIndex);
+                        queue.UpdatePriority(updatedNode, updatedCrIndex);
                     }
                 }
             }
@@ -3156,7 +3156,7 @@ namespace zaldaNia.Layout.Partial
                 {
                     var dx = -(current.X - original.X);
                     var dy = -(current.Y - original.Y);
-                    GraphLayoutUtil.TranslateNodes(graph, graph.Nodes, dx, dy);
+                    W3.LayoutGraphUtil.MoveNodes(graph, graph.Nodes, dx, dy);
                 }
             }
         }
@@ -3299,9 +3299,9 @@ namespace zaldaNia.Layout.Partial
                 pseudoNodes.Sort((o1, o2) => W3.IEnumerableExtensions.Compare(ranks[o1.Index], ranks[o2.Index]));
             }
 
-            public bool Empty
+            public bool IsEmpty()
             {
-                get { return entries.Count == 0; }
+                return entries.Count == 0;
             }
 
             public bool Contains(Node node)
@@ -3309,7 +3309,7 @@ namespace zaldaNia.Layout.Partial
                 return entries.Contains(node);
             }
 
-            public void Add(Node node, int priority)
+            public void Insert(Node node, int priority)
             {
                 entries.Add(node);
                 priorities[node] = priority;
@@ -3372,7 +3372,7 @@ namespace zaldaNia.Layout.Partial
                 }
             }
 
-            public Node Remove()
+            public Node RemoveFirst()
             {
                 var node = Peek;
                 entries.Remove(node);
@@ -3383,7 +3383,7 @@ namespace zaldaNia.Layout.Partial
                 return node;
             }
 
-            public void Update(Node node, int priority)
+            public void UpdatePriority(Node node, int priority)
             {
                 priorities[node] = priority;
             }

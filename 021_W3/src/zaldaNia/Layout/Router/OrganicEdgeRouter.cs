@@ -5,6 +5,7 @@ using zaldaNia.Annotations;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
+using Vector2d = W3.Vector2D;
 
 namespace zaldaNia.Layout.Router
 {
@@ -118,7 +119,7 @@ namespace zaldaNia.Layout.Router
 
 					// A route that turns sharper than 90 degrees at any point is discarded and
 					// left straight.
-					if (HasNonPlanarSegments(PathHelper.GetPoints(edge))) {
+					if (HasNonPlanarSegments(LayoutGraphHelper.GetPointsInclPorts(edge))) {
 						edge.ResetPath(true);
 					}
 				}
@@ -290,7 +291,7 @@ namespace zaldaNia.Layout.Router
 			labelNode.Layout.SetCenter(nodePos.X, nodePos.Y);
 			foreach (Node parent in nodes) {
 				foreach (Edge edge in parent.Edges) {
-					PointD[] points = PathHelper.GetPoints(edge);
+					PointD[] points = LayoutGraphHelper.GetPointsInclPorts(edge);
 					Edge newEdge;
 					// An edge between two nodes of the same group is copied once for each of them,
 					// since it is reached from both ends.
@@ -299,7 +300,7 @@ namespace zaldaNia.Layout.Router
 					} else {
 						newEdge = layoutGraph.CreateEdge(edge.Source, labelNode, null, RelativePosition.After, null, RelativePosition.After);
 					}
-					PathHelper.SetPoints(newEdge, points);
+					LayoutGraphHelper.SetPointsInclPorts(newEdge, points);
 					edgesToHiddenEdges[newEdge] = edge;
 					hider.Hide(edge);
 				}
@@ -321,10 +322,10 @@ namespace zaldaNia.Layout.Router
 
 			foreach (Node newNode in substituteNodes) {
 				foreach (Edge newEdge in newNode.Edges) {
-					PointD[] points = PathHelper.GetPoints(newEdge);
+					PointD[] points = LayoutGraphHelper.GetPointsInclPorts(newEdge);
 
 					var originalEdge = edgesToHiddenEdges[newEdge];
-					PathHelper.SetPoints(originalEdge, points);
+					LayoutGraphHelper.SetPointsInclPorts(originalEdge, points);
 				}
 				// remove the helper node
 				layoutGraph.Remove(newNode);

@@ -28,7 +28,7 @@ public sealed class OrganicEdgeRouterData<TNode, TEdge, TNodeLabel, TEdgeLabel> 
 			if (edgeScopeData == null) {
 				// Created lazily on first read and then cached, so every later read returns the
 				// same instance. By default all edges are routed and the fallback value is false.
-				edgeScopeData = (scope = new EdgeScopeData<TNode, TEdge, TNodeLabel, TEdgeLabel, bool>(LayoutKeys.RouteEdgesDataKey, (TEdge e) => true, (TEdge e) => false));
+				edgeScopeData = (scope = new EdgeScopeData<TNode, TEdge, TNodeLabel, TEdgeLabel, bool>(LayoutKeys.RouteEdgesDataKey, () => true, () => false));
 			}
 			return edgeScopeData;
 		}

@@ -29,7 +29,7 @@ namespace zaldaNia.Layout.Router
         /// whose value with respect to the key is <c>true</c>.
         /// </remarks>
         [NotNull]
-        public static readonly EdgeDataKey<bool> AffectedEdgesDataKey = PEdgeRouterDataKeys.AffectedEdgesDataKey;
+        public static readonly EdgeDataKey<bool> AffectedEdgesDataKey = W3.LayoutDataKeys.ParallelEdgeRouterAffectedEdgesDataKey;
 
         /// <summary>
         /// The edge data key used to obtain the <see cref="Edge"/> which is the leading edge of its group.
@@ -39,7 +39,7 @@ namespace zaldaNia.Layout.Router
         /// leading edge of that bundle.
         /// </remarks>
         [NotNull]
-        public static readonly EdgeDataKey<bool> LeadingEdgeDataKey = PEdgeRouterDataKeys.LeadingEdgeDataKey;
+        public static readonly EdgeDataKey<bool> LeadingEdgeDataKey = W3.LayoutDataKeys.ParallelEdgeRouterLeadingEdgeDataKey;
 
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace zaldaNia.Layout.Router
         /// </summary>
         [NotNull]
         public static readonly EdgeDataKey<bool> RoutedMultiEdgesResultDataKey =
-            PEdgeRouterDataKeys.RoutedMultiEdgesResultDataKey;
+            W3.LayoutDataKeys.RoutedParallelEdgesResultDataKey;
 
         [NotNull]
         private readonly YList bendRoutingList;

@@ -50,7 +50,7 @@ namespace zaldaNia.Layout.Router
     /// If data is registered for this key, only self-loops for which it delivers <c>true</c> are routed. Otherwise, all self-loops are routed.
     /// </remarks>
     [NotNull]
-    public static readonly EdgeDataKey<bool> SelfLoopScopeDataKey = GraphFactory.SELFLOOP_SCOPE_DP_KEY;
+    public static readonly EdgeDataKey<bool> SelfLoopScopeDataKey = W3.LayoutDataKeys.SelfLoopScopeDataKey;
 
     protected override void ApplyLayoutImpl([NotNull] LayoutGraph graph)
     {
@@ -306,7 +306,7 @@ namespace zaldaNia.Layout.Router
                 path.Splice(CreateCornerPath(corners[3], approxDist, CornerPosition.SOUTH_WEST,
                                              false, m_cornerApproximationPoints));
                 path.Add(corners[4]);
-                LayoutGraphAdapter.SetPath(edge, path);
+                LayoutGraphHelper.SetPath(edge, path);
               }
               else
               {
@@ -325,7 +325,7 @@ namespace zaldaNia.Layout.Router
                                     nodeTop + startY + dist));
                 PointD corner2 = new PointD(nodeLeft, nodeTop + startY + dist);
                 path.Add(corner2);
-                LayoutGraphAdapter.SetPath(edge, path);
+                LayoutGraphHelper.SetPath(edge, path);
               }
             }
           }
@@ -352,7 +352,7 @@ namespace zaldaNia.Layout.Router
                 path.Splice(CreateCornerPath(corners[3], approxDist, CornerPosition.SOUTH_EAST,
                                              true, m_cornerApproximationPoints));
                 path.Add(corners[4]);
-                LayoutGraphAdapter.SetPath(edge, path);
+                LayoutGraphHelper.SetPath(edge, path);
               }
               else
               {
@@ -369,7 +369,7 @@ namespace zaldaNia.Layout.Router
                                     nodeTop + startY + dist));
                 PointD corner2 = new PointD(nodeRight, nodeTop + startY + dist);
                 path.Add(corner2);
-                LayoutGraphAdapter.SetPath(edge, path);
+                LayoutGraphHelper.SetPath(edge, path);
               }
             }
           }
@@ -397,7 +397,7 @@ namespace zaldaNia.Layout.Router
                 path.Splice(CreateCornerPath(corners[3], approxDist, CornerPosition.NORTH_WEST,
                                              true, m_cornerApproximationPoints));
                 path.Add(corners[4]);
-                LayoutGraphAdapter.SetPath(edge, path);
+                LayoutGraphHelper.SetPath(edge, path);
               }
               else
               {
@@ -415,7 +415,7 @@ namespace zaldaNia.Layout.Router
                 PointD corner2 = new PointD(nodeLeft, nodeBottom - startY - dist);
                 path.Add(corner2);
 
-                LayoutGraphAdapter.SetPath(edge, path);
+                LayoutGraphHelper.SetPath(edge, path);
               }
             }
           }
@@ -443,7 +443,7 @@ namespace zaldaNia.Layout.Router
                 path.Splice(CreateCornerPath(corners[3], approxDist, CornerPosition.NORTH_EAST,
                                              false, m_cornerApproximationPoints));
                 path.Add(corners[4]);
-                LayoutGraphAdapter.SetPath(edge, path);
+                LayoutGraphHelper.SetPath(edge, path);
               }
               else
               {
@@ -462,7 +462,7 @@ namespace zaldaNia.Layout.Router
                 PointD corner2 = new PointD(nodeRight, nodeBottom - startY - dist);
                 path.Add(corner2);
 
-                LayoutGraphAdapter.SetPath(edge, path);
+                LayoutGraphHelper.SetPath(edge, path);
               }
             }
           }
@@ -605,7 +605,7 @@ namespace zaldaNia.Layout.Router
     {
       // A crossing is only sought when the segment leaves the box: it must start inside and end
       // outside.
-      if ((! RectangleUtil.Contains(box, from)) || (RectangleUtil.Contains(box, to)))
+      if ((! box.Contains(from)) || (box.Contains(to)))
       {
         return null;
       }

@@ -104,7 +104,7 @@ namespace zaldaNia.Layout.Tabular
             }
             // The returned token is restored at the very end, after node positions are final.
             RestoreToken token = LayoutGrid.EnsureConsistentGeometry(graph);
-            _start = DateTimeProvider.Now;
+            _start = DateTime.Now;
             _initialGrid = graph.GetLayoutGrid();
             // Fixed cell assignments must be read before group node content is hidden, because
             // HideNodeLabels depends on the spanning descriptors found here.
@@ -236,7 +236,7 @@ namespace zaldaNia.Layout.Tabular
             if (_stopDuration == TimeSpan.MaxValue) {
                 return TimeSpan.MaxValue;
             }
-            return _stopDuration - (DateTimeProvider.Now - _start);
+            return _stopDuration - (DateTime.Now - _start);
         }
 
         //re-add hidden nodes and fit them to the bounds of their cells
@@ -594,7 +594,7 @@ namespace zaldaNia.Layout.Tabular
             int rows = 0;
             int columns = 0;
             Node[] nodes = graph.Collect_All_Nodes();
-            HashMap<int, Node> indexMap = new HashMap<int, Node>();
+            YDictionary<int, Node> indexMap = new YDictionary<int, Node>();
             // sort nodes by y coordinate
             ArraySorter.Sort(nodes, new Comparison<Node>(new YCoordinateComparer().Compare));
             List<List<Node>> rowList = new List<List<Node>>();
@@ -823,11 +823,11 @@ namespace zaldaNia.Layout.Tabular
         }
 
         [NotNull]
-        public static readonly NodeDataKey<TabularLayoutNodeDescriptor> NodeDescriptorDataKey = GridInfo.NodeDescriptorDataKey;
+        public static readonly NodeDataKey<TabularLayoutNodeDescriptor> NodeDescriptorDataKey = W3.LayoutDataKeys.TabularNodeDescriptorDataKey;
         [NotNull]
-        internal static readonly ValueDataKey<Comparison<Node>> NodeComparisonKey = GridInfo.NodeComparisonKey;
+        internal static readonly ValueDataKey<Comparison<Node>> NodeComparisonKey = W3.LayoutDataKeys.TabularFreeNodeComparisonDataKey;
         [NotNull]
-        public static readonly NodeDataKey<LayoutGrid.CellDescriptor> LayoutGridCellDescriptorResultDataKey = GridInfo.LayoutGridCellDescriptorResultKey;
+        public static readonly NodeDataKey<LayoutGrid.CellDescriptor> LayoutGridCellDescriptorResultDataKey = W3.LayoutDataKeys.TabularLayoutGridCellDescriptorResultDataKey;
 
         private TimeSpan _stopDuration = TimeSpan.MaxValue;
 
