@@ -115,4 +115,54 @@ internal sealed partial class LayoutCache
         CurrentProjectCache()?.ConduitIdGen?.InvalidateAll();
         RegenerateEntities(null, null, items, regenerate, skipLock);
     }
+
+    /// <summary>
+    /// The attribute pass of the device blocks named by handle and of the devices on the given
+    /// circuits: their cached labels are dropped and the blocks opened again, so the host redraws
+    /// their attributes.
+    /// </summary>
+    internal static void UpdateBlockAttributes(List<Guid> circuitIds, List<string> handles, JalnenexProgressDialog progress, bool regenerate, bool skipLock)
+    {
+        List<string> all = new List<string>(handles ?? new List<string>());
+        if (circuitIds != null && circuitIds.Count > 0)
+        {
+            using (WorkingDbModel workingDb = OpenWorkingDb())
+            {
+                all.AddRange(workingDb.CircuitDevices.AsNoTracking()
+                    .Where(cd => cd.DrawingId == CurrentId && circuitIds.Contains(cd.CircuitId))
+                    .Select(cd => cd.EntityHandle)
+                    .ToList());
+            }
+        }
+        CurrentProjectCache()?.DeviceLabels?.InvalidateAll();
+        RegenerateEntities(null, all.Distinct(), null, regenerate, skipLock);
+    }
+
+    /// <summary>
+    /// The attribute pass of every device block of the active drawing, or of the devices in
+    /// deviceIds; handleMap, when given, names blocks by handle. cacheRolled tells that the caller
+    /// has just dropped the cached labels.
+    /// </summary>
+    internal static void UpdateBlockAttributes(bool regenerate, Dictionary<string, ObjectId> handleMap, bool cacheRolled, JalnenexProgressDialog progress, ISet<Guid> deviceIds)
+    {
+        if (!cacheRolled)
+            CurrentProjectCache()?.DeviceLabels?.InvalidateAll();
+        List<EntitiesTable> entities;
+        using (WorkingDbModel workingDb = OpenWorkingDb())
+        {
+            entities = workingDb.EntitiesTables.AsNoTracking()
+                .Where(e => e.DrawingId == CurrentId && e.IsErased != true && e.IsMissing != true)
+                .ToList();
+        }
+        List<ObjectId> ids = new List<ObjectId>();
+        List<string> handles = new List<string>();
+        foreach (EntitiesTable entity in entities.Where(e => deviceIds == null || deviceIds.Contains(e.DeviceId)))
+        {
+            if (handleMap != null && entity.EntityHandle != null && handleMap.TryGetValue(entity.EntityHandle, out ObjectId id))
+                ids.Add(id);
+            else
+                handles.Add(entity.EntityHandle);
+        }
+        RegenerateEntities(null, handles, ids, regenerate, false);
+    }
 }

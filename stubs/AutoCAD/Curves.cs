@@ -325,6 +325,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) =>
             _v.Insert(index, new Vertex { P = pt, Bulge = bulge, StartWidth = startWidth, EndWidth = endWidth });
         public Point3d GetPoint3dAt(int index) => To3d(_v[index].P);
+        public double GetStartWidthAt(int index) => _v[index].StartWidth;
+        /// <summary>The width every segment shares at both ends; setting it gives every vertex that width.</summary>
+        public double ConstantWidth
+        {
+            get => _v.Count == 0 || _v.All(x => x.StartWidth == _v[0].StartWidth && x.EndWidth == _v[0].StartWidth) ? (_v.Count == 0 ? 0 : _v[0].StartWidth) : 0;
+            set { foreach (var x in _v) { x.StartWidth = value; x.EndWidth = value; } }
+        }
         private int SegmentCount => _v.Count < 2 ? 0 : _closed ? _v.Count : _v.Count - 1;
 
         private Point3d To3d(Point2d p) => new Point3d(p.X, p.Y, Elevation).TransformBy(Ecs);
