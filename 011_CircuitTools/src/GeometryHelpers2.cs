@@ -93,4 +93,33 @@ internal sealed class GeometryHelpers2
             }
         }
     }
+
+    /// <summary>Key of the record that leaves a wire path out of the 3D (elevation) length calculation.</summary>
+    internal const string Exclude3DCalculationKey = "EXCLUDE_3D_CALCULATION";
+
+    /// <summary>
+    /// Marks the path as left out of the 3D length calculation when exclude is set or the entity
+    /// given by sourceId (an end device) is left out; called once per end device.
+    /// </summary>
+    internal static void SetExclude3DCalculation(Autodesk.AutoCAD.DatabaseServices.Transaction transaction, Autodesk.AutoCAD.DatabaseServices.ObjectId sourceId, ref Autodesk.AutoCAD.DatabaseServices.Polyline path, bool exclude)
+    {
+        bool excluded = exclude || IsExcludedFrom3DCalculation(transaction, transaction.GetObject(sourceId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead, true, true))
+            || IsExcludedFrom3DCalculation(transaction, path);
+        path.CreateExtensionDictionary();
+        var dictionary = (Autodesk.AutoCAD.DatabaseServices.DBDictionary)transaction.GetObject(path.ExtensionDictionary, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite);
+        var record = new Autodesk.AutoCAD.DatabaseServices.Xrecord { Data = new Autodesk.AutoCAD.DatabaseServices.ResultBuffer(new Autodesk.AutoCAD.DatabaseServices.TypedValue((int)Autodesk.AutoCAD.DatabaseServices.DxfCode.Bool, excluded)) };
+        dictionary.SetAt(Exclude3DCalculationKey, record);
+        transaction.AddNewlyCreatedDBObject(record, true);
+    }
+
+    private static bool IsExcludedFrom3DCalculation(Autodesk.AutoCAD.DatabaseServices.Transaction transaction, Autodesk.AutoCAD.DatabaseServices.DBObject owner)
+    {
+        if (owner == null || owner.ExtensionDictionary.IsNull || owner.ExtensionDictionary.IsErased)
+            return false;
+        var dictionary = (Autodesk.AutoCAD.DatabaseServices.DBDictionary)transaction.GetObject(owner.ExtensionDictionary, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+        if (!dictionary.Contains(Exclude3DCalculationKey))
+            return false;
+        var record = (Autodesk.AutoCAD.DatabaseServices.Xrecord)transaction.GetObject(dictionary.GetAt(Exclude3DCalculationKey), Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+        return record.Data?.AsArray().FirstOrDefault().Value is true;
+    }
 }

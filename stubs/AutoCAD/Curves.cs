@@ -326,6 +326,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _v.Insert(index, new Vertex { P = pt, Bulge = bulge, StartWidth = startWidth, EndWidth = endWidth });
         public Point3d GetPoint3dAt(int index) => To3d(_v[index].P);
         public double GetStartWidthAt(int index) => _v[index].StartWidth;
+        public Point2d GetPoint2dAt(int index) => _v[index].P;
+        public double GetBulgeAt(int index) => _v[index].Bulge;
         /// <summary>The width every segment shares at both ends; setting it gives every vertex that width.</summary>
         public double ConstantWidth
         {

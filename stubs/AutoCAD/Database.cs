@@ -165,6 +165,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void SaveAs(string fileName, bool bBakAndRename, DwgVersion version, object security) => SaveAs(fileName, version);
 
+        /// <summary>Defines (or redefines) the named block in this drawing from the source drawing's model space.</summary>
+        public ObjectId Insert(string blockName, Database dataBase, bool preserveSourceDatabase)
+        {
+            var table = (BlockTable)BlockTableId.Slot.Object;
+            BlockTableRecord block;
+            if (table.Has(blockName)) { block = (BlockTableRecord)table[blockName].Slot.Object; foreach (var e in block.Entities().ToList()) e.Erase(); }
+            else { block = new BlockTableRecord { Name = blockName }; table.Add(block); }
+            foreach (var e in dataBase.ModelSpaceRecord.Entities()) block.AppendEntity((Entity)e.Clone());
+            return block.ObjectId;
+        }
+
         /// <summary>Copies objects (and what they own) under a new owner, recording the pairs.</summary>
         public void DeepCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, bool deferXlation)
         {

@@ -23,5 +23,15 @@ namespace CircuitTools
 				tr.AddNewlyCreatedDBObject(attribute, true);
 			}
 		}
+
+		/// <summary>
+		/// Gives a newly placed block reference the device data its block definition carries (the
+		/// device it was loaded for), so later runs can match the reference with ReadDeviceData.
+		/// </summary>
+		internal static void SetDeviceId(ref BlockTableRecord blockDefinition, Transaction tr, ref BlockReference blockReference)
+		{
+			if (PatternCache.TryGetDeviceId(PatternCache.ReadDeviceData(blockDefinition, tr), out System.Guid deviceId))
+				PatternCache.WriteDeviceData(blockReference, tr, deviceId);
+		}
 	}
 }

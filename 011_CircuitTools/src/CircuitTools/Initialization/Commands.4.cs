@@ -64,7 +64,7 @@ namespace CircuitTools.Initialization
                 // Every device row, with both block definitions, is loaded into memory first and
                 // filtered on the client side afterwards, so the filter is not turned into a SQL
                 // query.
-                devices = wdb.DeviceTables.Include(x=>x.DefaultBlockDefinition_BlockId).Include(x=>x.DefaultBlockDefinition_RiserBlockId).ToList().Where(x=>deviceIds.Contains(x.Id)).ToList();
+                devices = wdb.DeviceTables.Include(x=>x.DefaultBlockDefinition_BlockId).Include(x=>x.DefaultBlockDefinition_RiserBlockId).ToList().Where(x=>deviceIds.Contains(x.DeviceId)).ToList();
             }
             finally
             {
@@ -77,7 +77,7 @@ namespace CircuitTools.Initialization
                     // If an entity's device is not among the loaded devices, null is passed on by
                     // reference; it is an error only if the code later uses device.DefaultScale or
                     // device.DefaultLayer.
-                    var device = devices.FirstOrDefault(x => x.Id == item.DeviceId);
+                    var device = devices.FirstOrDefault(x => x.DeviceId == item.DeviceId);
                     var blockId = PatternCache.LoadBlockData(ref db, tr, ref device, out var ext, false, null, false, true, db, null);
                     if (blockId != ObjectId.Null)
                     {

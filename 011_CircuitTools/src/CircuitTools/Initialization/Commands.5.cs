@@ -106,7 +106,7 @@ namespace CircuitTools.Initialization
                                 .Include(d => d.DefaultBlockDefinition_BlockId)
                                 .Include(d => d.DefaultBlockDefinition_RiserBlockId)
                                 .ToList()
-                                .Where(d => deviceIds.Contains(d.Id))
+                                .Where(d => deviceIds.Contains(d.DeviceId))
                                 .ToList();
                         }
                         finally
@@ -126,7 +126,7 @@ namespace CircuitTools.Initialization
                             // reference in the drawing, so they are left out.
                             foreach (EntitiesTable item in entityList.Where(x => x.EntityHandle != null && x.DeviceId != Guid.Empty))
                             {
-                                DeviceTable deviceTable = deviceList.FirstOrDefault(x => x.Id == item.DeviceId);
+                                DeviceTable deviceTable = deviceList.FirstOrDefault(x => x.DeviceId == item.DeviceId);
 
                                 // This returns the block definition for the device, creating it
                                 // and its layer if needed. A null id means the device could not be
