@@ -49,8 +49,8 @@ namespace W3
 
             // The algorithm runs on a copy so that the caller's graph stays unchanged. Only the
             // cluster ids are written back at the end.
-            jX1R copier = new jX1R(graph);
-            LayoutGraph workingGraph = copier.KX1j();
+            StructureGraphCopy copier = new StructureGraphCopy(graph);
+            LayoutGraph workingGraph = copier.GetGraph();
             // The copy shares the caller's abort controller, so cancelling the layout also stops
             // the clustering.
             workingGraph.Context.LayoutAbortController = graph.Context.LayoutAbortController;
@@ -61,19 +61,19 @@ namespace W3
             if (edgeCosts != null)
             {
                 workingCosts = workingGraph.CreateEdgeDataMap<double>();
-                copier.KX1r<Edge, double>(workingGraph.Edges, edgeCosts, workingCosts);
+                copier.CopyDataFromOriginal<Edge, double>(workingGraph.Edges, edgeCosts, workingCosts);
             }
 
             IMapper<Node, int> clusterIds = workingGraph.CreateNodeDataMap<int>();
             // The working ids start from the caller's current values, so existing entries in
             // resultClusters act as initial cluster ids.
-            copier.KX1r<Node, int>(workingGraph.Nodes, resultClusters, clusterIds);
+            copier.CopyDataFromOriginal<Node, int>(workingGraph.Nodes, resultClusters, clusterIds);
 
-            YXHd algorithm = new YXHd();
-            int result = algorithm.NXHA(workingGraph, clusterIds, minGroupCount, maxGroupCount, directed, workingCosts);
+            EdgeBetweennessClustering algorithm = new EdgeBetweennessClustering();
+            int result = algorithm.Cluster(workingGraph, clusterIds, minGroupCount, maxGroupCount, directed, workingCosts);
 
             // copy the mapping back to the original graph
-            copier.aX1Q<Node, int>(graph.Nodes, clusterIds, resultClusters);
+            copier.CopyDataFromCopy<Node, int>(graph.Nodes, clusterIds, resultClusters);
             return result;
         }
 
@@ -112,20 +112,20 @@ namespace W3
                 throw new ArgumentException("maxGroupCount (" + maxGroupCount + ") must be greater than 0");
             }
 
-            jX1R copier = new jX1R(graph);
-            LayoutGraph workingGraph = copier.KX1j();
+            StructureGraphCopy copier = new StructureGraphCopy(graph);
+            LayoutGraph workingGraph = copier.GetGraph();
             workingGraph.Context.LayoutAbortController = graph.Context.LayoutAbortController;
 
             IMapper<Node, int> clusterIds = workingGraph.CreateNodeDataMap<int>();
             // The initial ids must be copied before the edge filter below, because that filter
             // compares them.
-            copier.KX1r<Node, int>(workingGraph.Nodes, resultClusters, clusterIds);
+            copier.CopyDataFromOriginal<Node, int>(workingGraph.Nodes, resultClusters, clusterIds);
 
             LayoutGraphHider hider = new LayoutGraphHider(workingGraph);
             // Self-loops are hidden only on the working copy. They join a node to itself, so they
             // cannot link two clusters.
             hider.HideEdges(from edge in workingGraph.Edges where edge.SelfLoop select edge);
-            hider.zXAt();
+            hider.HideMultiEdges();
             // Edges whose end nodes start in different clusters are hidden, so those clusters can
             // never be joined through them.
             if (separateInitialClusters)
@@ -139,16 +139,16 @@ namespace W3
                 }
             }
 
-            JXKP algorithm = new JXKP();
+            DivisiveEdgeClustering algorithm = new DivisiveEdgeClustering();
             // A threshold outside [0, 1] falls back to 0.5. For example, 1.2 or -0.1 both become
             // 0.5.
-            algorithm.pXKS(threshold < 0d || threshold > 1d ? 0.5 : threshold);
-            algorithm.PXKH(minGroupCount);
-            algorithm.LXKU(maxGroupCount);
-            int result = algorithm.lXKp(workingGraph, clusterIds);
+            algorithm.ConfigureForRatio(threshold < 0d || threshold > 1d ? 0.5 : threshold);
+            algorithm.SetMinClusterCount(minGroupCount);
+            algorithm.SetMaxClusterCount(maxGroupCount);
+            int result = algorithm.Cluster(workingGraph, clusterIds);
 
             // copy the mapping back to the original graph
-            copier.aX1Q<Node, int>(graph.Nodes, clusterIds, resultClusters);
+            copier.CopyDataFromCopy<Node, int>(graph.Nodes, clusterIds, resultClusters);
             return result;
         }
 
@@ -167,12 +167,12 @@ namespace W3
         {
             // When this check passes, the whole graph is handled in one pass. Otherwise each
             // connected component is handled on its own below.
-            if (bXbk.TXbF(graph))
+            if (GraphConnectivity.IsConnected(graph))
             {
                 return AssignBiconnectedComponents(graph, resultClusters);
             }
-            jX1R copier = new jX1R(graph);
-            LayoutGraph workingGraph = copier.KX1j();
+            StructureGraphCopy copier = new StructureGraphCopy(graph);
+            LayoutGraph workingGraph = copier.GetGraph();
 
             IMapper<Node, int> nodeComponentsMapper = workingGraph.CreateNodeDataMap<int>();
             IMapper<Node, int> connectedComponentsMapper = workingGraph.CreateNodeDataMap<int>();
@@ -209,7 +209,7 @@ namespace W3
             // The partition must be restored before the ids are copied back, so that every node of
             // the working graph is visible again.
             partition.YXNP();
-            copier.aX1Q<Node, int>(graph.Nodes, nodeComponentsMapper, resultClusters);
+            copier.CopyDataFromCopy<Node, int>(graph.Nodes, nodeComponentsMapper, resultClusters);
             return result;
         }
 
@@ -295,7 +295,7 @@ namespace W3
         /// <returns>the number of found clusters</returns>
         public static int LabelPropagation([NotNull] LayoutGraph graph, [NotNull] IMapper<Node, int> finalLabel, [CanBeNull] IMapper<Node, int> initialLabel = null, [CanBeNull] IMapper<Node, double> nodeWeight = null, [CanBeNull] IMapper<Edge, double> edgeWeight = null, [CanBeNull] IMapper<Edge, double?> edgeDirectedness = null)
         {
-            return rXac.nXah(graph, initialLabel, nodeWeight, edgeWeight, edgeDirectedness, finalLabel, 100);
+            return LabelPropagationClustering.Cluster(graph, initialLabel, nodeWeight, edgeWeight, edgeDirectedness, finalLabel, 100);
         }
 
         /// <summary>
@@ -307,7 +307,7 @@ namespace W3
         /// <returns>the number of found communities</returns>
         public static int DetectCommunities([NotNull] LayoutGraph graph, [NotNull] IMapper<Node, int> communityIndex, [CanBeNull] IMapper<Edge, double> edgeWeights = null)
         {
-            return new SXa6().MXaC(graph, communityIndex, edgeWeights, null);
+            return new LouvainModularityClustering().Cluster(graph, communityIndex, edgeWeights, null);
         }
 
         /// <summary>
@@ -424,7 +424,7 @@ namespace W3
 
             //compare the actual total value with the probable theoretical value
             double index = 0;
-            YList<Node>[] communityLists = SXa6.fXa4(graph, tmpNodeClusterIds, max);
+            YList<Node>[] communityLists = LouvainModularityClustering.GetClusters(graph, tmpNodeClusterIds, max);
             for (int ccIndex = 0; ccIndex < communityLists.Length; ccIndex++)
             {
                 int cl = ccIndex;
@@ -594,7 +594,7 @@ namespace W3
         public static double ComputeCoefficients([NotNull] LayoutGraph graph,
             [NotNull] IMapper<Node, double> resultCoefficients, bool selfLoopRemoval)
         {
-            return xXHE.gXHY(graph, resultCoefficients, selfLoopRemoval, null);
+            return ClusteringCoefficient.ComputeAverage(graph, resultCoefficients, selfLoopRemoval, null);
         }
 
         /// <summary>
@@ -818,7 +818,7 @@ namespace W3
                 }
                 if (numberOfClusters == 1)
                 {
-                    foreach (Node node in dendrogram.JXvM())
+                    foreach (Node node in dendrogram.GetNodes())
                     {
                         Node originalNode = dendrogram.GetOriginalNode(node);
                         if (originalNode != null)
@@ -834,8 +834,8 @@ namespace W3
                 // returned.
                 while (clusterCount < numberOfClusters)
                 {
-                    dendrogram.EXvu(dendrogram.bXvl());
-                    YList<Node>[] clusters = dendrogram.HXv8();
+                    dendrogram.Remove(dendrogram.GetLastNode());
+                    YList<Node>[] clusters = dendrogram.GetNodesPartition();
                     clusterCount = clusters.Length;
                     // Ids are written only once the target is reached, so the intermediate cuts
                     // leave the caller's map untouched.
@@ -870,16 +870,16 @@ namespace W3
                 {
                     distanceLevel = 0;
                 }
-                foreach (Node node in dendrogram.JXvM())
+                foreach (Node node in dendrogram.GetNodes())
                 {
                     // Every subtree whose dissimilarity exceeds the level is cut. The remaining
                     // subtrees become the clusters.
                     if (dendrogram.GetDissimilarityValue(node) > distanceLevel)
                     {
-                        dendrogram.EXvu(node);
+                        dendrogram.Remove(node);
                     }
                 }
-                YList<Node>[] clusters = dendrogram.HXv8();
+                YList<Node>[] clusters = dendrogram.GetNodesPartition();
                 for (int i = 0; i < clusters.Length; i++)
                 {
                     foreach (Node node in clusters[i])
@@ -963,13 +963,13 @@ namespace W3
                     initialClusters.Add(currentCluster);
 
                     clusterMap[i] = currentCluster;
-                    Node part = tree.oXvR();
-                    tree.CXvE(part, i);
-                    tree.sXvY(part, dendrogramHeights[i]);
-                    tree.qXv3(part, n);
+                    Node part = tree.CreateNode();
+                    tree.SetLevel(part, i);
+                    tree.SetDissimilarityValue(part, dendrogramHeights[i]);
+                    tree.SetOriginalNode(part, n);
 
                     YList<Node>[] originalNodes = new YList<Node>[1] { new YList<Node>(n) };
-                    tree.LXv1(part, originalNodes);
+                    tree.SetClusterNodes(part, originalNodes);
                     clusterTreeChildren[currentCluster] = part;
                 }
 
@@ -1028,18 +1028,18 @@ namespace W3
 
                     Node oldCluster1 = clusterTreeChildren[t1];
                     Node oldCluster2 = clusterTreeChildren[t2];
-                    Node newCluster = tree.oXvR();
-                    tree.sXvY(newCluster, mindist);
-                    tree.CXvE(newCluster, maxIndex);
-                    tree.rXve(newCluster, oldCluster1);
-                    tree.rXve(newCluster, oldCluster2);
+                    Node newCluster = tree.CreateNode();
+                    tree.SetDissimilarityValue(newCluster, mindist);
+                    tree.SetLevel(newCluster, maxIndex);
+                    tree.CreateEdge(newCluster, oldCluster1);
+                    tree.CreateEdge(newCluster, oldCluster2);
 
                     YList<Node>[] desc = new YList<Node>[2];
                     desc[0] = t1.nodes;
                     desc[1] = t2.nodes;
                     clusterTreeChildren[mergetwoclusters] = newCluster;
 
-                    tree.LXv1(newCluster, desc);
+                    tree.SetClusterNodes(newCluster, desc);
 
                     // Update distance matrix (create new row and column for the new cluster, remove information of old cluster.)
                     for (int i = 0; i < distanceMatrixCopy.Length; i++)
@@ -1120,7 +1120,7 @@ namespace W3
                     }
                 }
                 // The last node created is the final merge, which holds every leaf.
-                tree.FXvA(tree.RXvx()[tree.NodeCount - 1]);
+                tree.SetRoot(tree.GetNodes()[tree.NodeCount - 1]);
                 return tree;
             }
 

@@ -11,7 +11,7 @@ namespace W3
 		private int[] flow;
 		private int edgeCount;
 		private int nodeCount;
-		private V2Hb queue;
+		private BinaryHeap queue;
 		private System.Collections.Generic.List<zaldaNia.Layout.Graph.Node> settledNodes;
 		private zaldaNia.Layout.Graph.Edge[] previousEdges;
 		private zaldaNia.Layout.Graph.Edge[] nextEdges;
@@ -26,14 +26,14 @@ namespace W3
 		public int XNSc(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node source, zaldaNia.Layout.Graph.Node sink, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> costs, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flowResult, int flowValue, System.Collections.Generic.List<a2KJ> groups, System.Collections.Generic.List<System.Collections.Generic.List<a2KJ>> groupSets, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> successors, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> predecessors)
 		{
 			// A predecessor link that is not an edge aborts this solver, and the same inputs are
-			// handed to I296 instead.
+			// handed to SimpleMinCostFlowSolver instead.
 			try
 			{
 				return Solve(graph, source, sink, costs, flowResult, flowValue, groups, groupSets, successors, predecessors);
 			}
 			catch (I2U7.UnknownPredecessorException)
 			{
-				I296 fallback = new I296();
+				SimpleMinCostFlowSolver fallback = new SimpleMinCostFlowSolver();
 				return fallback.XNSc(graph, source, sink, costs, flowResult, flowValue, groups, groupSets, successors, predecessors);
 			}
 		}
@@ -58,7 +58,7 @@ namespace W3
 			costMap = costs;
 			edgeGroups = new a2KJ[edgeCount];
 			settledNodes = new System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>(graph.Nodes.Count);
-			queue = new V2Hb(nodeCount);
+			queue = new BinaryHeap(nodeCount);
 			abortController = this.graph.Context.LayoutAbortController;
 			int totalCost, conflicts;
 			for (int groupIndex = 0; groupIndex < groups.Count; groupIndex++)
@@ -325,7 +325,7 @@ namespace W3
 		/// </summary>
 		private void FindShortestPath(zaldaNia.Layout.Graph.Node start, zaldaNia.Layout.Graph.Node target, int[] costs, int[] forwardCapacities, int[] backwardCapacities, object[] predecessors)
 		{
-			queue.O2Hc();
+			queue.Clear();
 			zaldaNia.Layout.Graph.Node node;
 			zaldaNia.Layout.Graph.Edge edge;
 			int nodeIndex, neighborIndex, edgeIndex, distance, checkCounter, targetDistance;
@@ -336,7 +336,7 @@ namespace W3
 			}
 			settledNodes.Clear();
 			distances[start.Index] = 0;
-			queue.w2H9(0, queueItems[start.Index]);
+			queue.Insert(0, queueItems[start.Index]);
 			checkCounter = 50;
 			while (!queue.Empty)
 			{
@@ -346,8 +346,8 @@ namespace W3
 					abortController.Check();
 					checkCounter = 50;
 				}
-				V2UK item = queue.W2HV();
-				queue.P2Hk(item);
+				V2UK item = queue.Peek();
+				queue.Remove(item);
 				node = item.Node;
 				nodeIndex = item.NodeIndex;
 				settledNodes.Add(node);
@@ -370,11 +370,11 @@ namespace W3
 						{
 							if (distances[neighborIndex] == int.MaxValue)
 							{
-								queue.w2H9(distance, queueItems[neighborIndex]);
+								queue.Insert(distance, queueItems[neighborIndex]);
 							}
 							else
 							{
-								queue.b2Hh(queueItems[neighborIndex], distance);
+								queue.UpdateKey(queueItems[neighborIndex], distance);
 							}
 							distances[neighborIndex] = distance;
 							predecessors[neighborIndex] = edge;
@@ -394,11 +394,11 @@ namespace W3
 						{
 							if (distances[neighborIndex] == int.MaxValue)
 							{
-								queue.w2H9(distance, queueItems[neighborIndex]);
+								queue.Insert(distance, queueItems[neighborIndex]);
 							}
 							else
 							{
-								queue.b2Hh(queueItems[neighborIndex], distance);
+								queue.UpdateKey(queueItems[neighborIndex], distance);
 							}
 							distances[neighborIndex] = distance;
 							predecessors[neighborIndex] = edge;

@@ -98,5 +98,12 @@ namespace W3
     {
       return nodes[random.Next(nodes.Count)];
     }
+  
+    /// <summary>The lists that VNSM's steps hand on in a subclass: the nodes updated by the last
+    /// step (X2rE) and the selection of least degree (K2r3).</summary>
+    protected List<Node> X2rE = new List<Node>();
+    protected List<Node> K2r3 = new List<Node>();
+    /// <summary>Shuffles nodes and edges where ties are broken at random.</summary>
+    protected readonly HRQ e2rY = new HRQ(0);
   }
 }

@@ -1,4 +1,6 @@
 // Missing from the first commit; written from its callers and subclasses.
+// A node ordering of least degree first (a2rg, whose members its subclass uses) that also knows
+// which edges point upward: K2U2 is 1 for an upward edge.
 namespace W3
 {
   using zaldaNia.Annotations;
@@ -6,15 +8,10 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
-  using System;
   using System.Collections.Generic;
-  using System.Runtime.CompilerServices;
 
-  internal abstract partial class o2v4
+  internal abstract partial class o2v4 : a2rg
   {
-    protected abstract void TNSx();
-    protected abstract void dNS8(List<Node>candidates,List<Node>result);
-    public abstract void FNSP(List<Node>remaining,List<Node>candidates,List<Node>neighbors,YList<Node>order);
-    public abstract void VNSM(YList<Node>order);
+    protected IMapper<Edge, int> K2U2;
   }
 }
