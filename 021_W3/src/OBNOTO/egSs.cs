@@ -34,7 +34,7 @@ namespace OBNOTO
 			base.MinimumLayerDistance = 2.0 * maxHalfSize + Math.Max(extraLayerDistance, nodeDistance);
 			// The center-nodes flag is taken from the context value for the duration of the base
 			// layout only; disposing the scope restores it.
-			using (graph.Context.MapItemData<bool>(CenterNodesDataKey, graph.Context.GetItemData<bool>(GgQI.UgQZ)))
+			using (graph.Context.MapItemData<bool>(CenterNodesDataKey, graph.Context.GetItemData<bool>(W3.GgQI.UgQZ)))
 			{
 				base.ApplyLayout(graph);
 			}

@@ -17,7 +17,7 @@ namespace W3
       var stage = new CurveRoutingStage(null) { EdgeLabelPlacement = BasicEdgeLabelPlacement.Ignore, NodeLabelPlacement = BasicNodeLabelPlacement.Ignore };
       // Only edges in the given set are marked for routing; the pushed data is undone when the
       // using block ends, even if routing throws.
-      using (graph.Context.PushItemData(LayoutKeys.RouteEdgesDataKey, new DataGetter<Edge, bool>(edgesToBeRouted.Contains)))
+      using (graph.Context.MapItemData(LayoutKeys.RouteEdgesDataKey, new DataGetter<Edge, bool>(edgesToBeRouted.Contains)))
       {
         stage.ApplyLayout(graph);
       }

@@ -226,7 +226,7 @@ namespace W3
         {
              // The data provider exists only while the labeler runs. The using block removes it
              // again afterwards.
-             using (graph.Context.UXml<bool>(LayoutKeys.PlaceEdgeLabelsDataKey, IsLabelToPlace))
+             using (graph.Context.MapItemData<bool>(LayoutKeys.PlaceEdgeLabelsDataKey, IsLabelToPlace))
              {
                  (preconfiguredLabelerOrNull ?? CreateLabeling(router)).ApplyLayout(graph);
              }

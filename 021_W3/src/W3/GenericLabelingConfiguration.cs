@@ -88,7 +88,7 @@ namespace W3 {
 				graph.Context.AddItemData(zaldaNia.Layout.Router.ParallelEdgeRouter.RoutedMultiEdgesResultDataKey, placeEdgeLabelsFallback);
 				restorer.AddAction(() => graph.Context.Remove(zaldaNia.Layout.Router.ParallelEdgeRouter.RoutedMultiEdgesResultDataKey));
 			}
-			restorer.AddToken(graph.Context.UXml(LayoutKeys.PlaceEdgeLabelsDataKey, (el) => placeEdgeLabelsFallback[el.Owner]));
+			restorer.AddToken(graph.Context.MapItemData(LayoutKeys.PlaceEdgeLabelsDataKey, (el) => placeEdgeLabelsFallback[el.Owner]));
 		}
 	}
 }

@@ -450,7 +450,7 @@ namespace W3 {
                                 // Only the first grouping that reaches a node sets its parent, so
                                 // each info ends up with a single parent.
                                 if (child.ParentNodeAggregation == null) {
-                                    child.NXUg(aggregation);
+                                    child.SetParentNodeAggregation(aggregation);
                                 }
                                 current[node] = aggregation;
                             }
@@ -463,7 +463,7 @@ namespace W3 {
                     foreach (Node node in layoutGraph.Nodes) {
                         NodeAggregationInfo info = current[node];
                         if (info.ParentNodeAggregation == null) {
-                            info.NXUg(root);
+                            info.SetParentNodeAggregation(root);
                         }
                     }
                 }
@@ -540,7 +540,7 @@ namespace W3 {
                 IMapper<Edge, double> weights = graph.CreateEdgeDataMap<double>();
                 // Parallel edges are folded into one representative whose weight is the sum, and
                 // the rest are hidden during clustering. A missing or zero weight counts as 1.
-                IMapper<Edge, YList<Edge>> parallelEdges = zXcL.UXcA(graph, true);
+                IMapper<Edge, YList<Edge>> parallelEdges = ParallelEdges.GetParallelEdgeMap(graph, true);
 
                 foreach (Edge edge in graph.Edges) {
                     if (parallelEdges != null) {

@@ -203,7 +203,7 @@ namespace W3
         }
         else if (nodeAggregationInfo.ParentNodeAggregation == null)
         {
-          nodeAggregationInfo.NXUg(root);
+          nodeAggregationInfo.SetParentNodeAggregation(root);
         }
       }
 

@@ -130,7 +130,7 @@ namespace W3 {
 			// Only movable builders are written back; fixed nodes keep their original layout.
 			for (int i = 0; i < GetMovableNodeBuilders().Count; i++) {
 				NodeInfo nodeBuilder = GetMovableNodeBuilders()[i];
-				nodeBuilder.GetNode().Layout.VX1L(nodeBuilder.GetCenterX(),nodeBuilder.GetCenterY());
+				nodeBuilder.GetNode().Layout.SetCenter(nodeBuilder.GetCenterX(),nodeBuilder.GetCenterY());
 			}
 		}
 

@@ -81,7 +81,7 @@ namespace W3
 				if (overlap.Width != 0 && overlap.Height != 0)
 				{
 					bool horizontal;
-					if (owner.GetHorizontalOverlapCriterion() == HorizontalOverlapCriterion.LessOverlap)
+					if (owner.GetHorizontalOverlapCriterion() == HorizontalOverlapCriterion.IntersectionBox)
 					{
 						horizontal = overlap.Width < overlap.Height;
 					}

@@ -66,7 +66,7 @@ namespace W3
 					// When that root is flagged, it is not attached as a whole: each child's chain
 					// is walked up to just below the root and those tops are attached to the group
 					// instead.
-					if (root.iXUm)
+					if (root.isVirtual)
 					{
 						HashSet<zaldaNia.Analysis.NodeAggregationInfo> visited = new HashSet<zaldaNia.Analysis.NodeAggregationInfo>();
 						IEnumerator<Node> childEnumerator = children.GetEnumerator();
@@ -82,7 +82,7 @@ namespace W3
 							}
 							if (visited.Add(info))
 							{
-								info.NXUg(groupInfo);
+								info.SetParentNodeAggregation(groupInfo);
 							}
 						}
 					}
@@ -90,7 +90,7 @@ namespace W3
 					{
 						// Otherwise the whole tree built for the children hangs below the group's
 						// aggregation.
-						root.NXUg(groupInfo);
+						root.SetParentNodeAggregation(groupInfo);
 					}
 				}
 			}

@@ -25,7 +25,7 @@ namespace zaldaNia.Layout.Internal
     {
       // Normalizes so that w is always positive; the comparers and Orientation rely on this to
       // read signs without flipping. A zero w is negated and so stays zero.
-      if (_w.Signum() > 0)
+      if (_w.Sign() > 0)
       {
         x = _x;
         y = _y;

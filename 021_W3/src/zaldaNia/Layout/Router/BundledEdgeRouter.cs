@@ -211,7 +211,7 @@ namespace zaldaNia.Layout.Router {
 
             ApplyCurveFitting(graph, bundles);
 
-            hiderStage.jXAV(hiderStage.HiddenEdges);
+            hiderStage.UnhideEdges(hiderStage.HiddenEdges);
         }
 
         private void ApplyCurveFitting(LayoutGraph graph, IMapper<Edge, EdgeBundleDescriptor> bundles) {
