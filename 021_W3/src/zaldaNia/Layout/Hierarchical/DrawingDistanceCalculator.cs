@@ -396,8 +396,8 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 return false;
             }
-            Node otherAdjacent = left.FirstInNode;
-            return otherAdjacent == right.FirstInNode
+            Node otherAdjacent = left.GX3D;
+            return otherAdjacent == right.GX3D
                 && otherAdjacent.OutDegree == 2
                 && otherAdjacent.InDegree == 1
                 && IsGroupNodeType(otherAdjacent, layoutContext);
@@ -413,8 +413,8 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 return false;
             }
-            Node otherAdjacent = left.FirstOutNode;
-            return otherAdjacent == right.FirstOutNode
+            Node otherAdjacent = left.TX3G;
+            return otherAdjacent == right.TX3G
                 && otherAdjacent.InDegree == 2
                 && otherAdjacent.OutDegree == 1
                 && IsGroupNodeType(otherAdjacent, layoutContext);

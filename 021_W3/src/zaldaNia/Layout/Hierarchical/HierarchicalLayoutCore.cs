@@ -1049,7 +1049,7 @@ namespace zaldaNia.Layout.Hierarchical
       itemFactory.SetBusSupport(busSupport);
       itemFactory.SetSelfLoopRouter(selfLoopRouter);
       itemFactory.SetComponentSupport(componentSupport);
-      itemFactory.SetGroupingSupport(groupingSupport);
+      itemFactory.SetStripeDescriptor(groupingSupport);
 
       object selfLoopLabelsOption = GetAlgorithmProperty("HierarchicLayouter.considerNodeLabelsForSelfloops");
       // Node labels count for self-loops and for drawing unless these properties are set to
@@ -1184,13 +1184,13 @@ namespace zaldaNia.Layout.Hierarchical
 
           try
           {
-            RestorableMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = null;
+            DelegatingMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = null;
             // Grid constraints are hidden during recursive layering. Group nodes are shown only
             // while the hider runs so their constraints are hidden as well.
             if (grid != null)
             {
               groupingSupport.UnhideGroups();
-              cellDescriptors = graph.Context.WrapNodeData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey, true);
+              cellDescriptors = graph.Context.GetItemMapper<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey, true);
               GridSupport.HideGridConstraints(graph, grid, hider, cellDescriptors);
               groupingSupport.HideGroups();
             }

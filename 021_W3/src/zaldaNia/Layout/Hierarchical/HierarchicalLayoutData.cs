@@ -353,7 +353,7 @@ namespace zaldaNia.Layout.Hierarchical
                 // The constructor value 0 is replaced by a default of 1, so edges without an entry
                 // count as directed. The setter wraps assigned mappings the same way, so a default
                 // of 1 also holds for mappings supplied by callers.
-                mapping.SetDefaultValue(1);
+                mapping.DefaultValue = 1;
                 _directedness = mapping;
             }
             return _directedness; }
@@ -402,7 +402,7 @@ namespace zaldaNia.Layout.Hierarchical
                     var mapping = new ItemMapping<TEdge, double>(0);
                     // The default of 1 matches the documented crossing cost. The setter applies it
                     // to assigned mappings as well.
-                    mapping.SetDefaultValue(1);
+                    mapping.DefaultValue = 1;
                     _edgeCrossingCosts = mapping;
                 }
                 return _edgeCrossingCosts;
@@ -425,7 +425,7 @@ namespace zaldaNia.Layout.Hierarchical
                     var mapping = new ItemMapping<TNode, double>(0);
                     // Group border crossing costs fall back to 5 for group nodes without an entry.
                     // This holds both for the lazily created mapping and for assigned ones.
-                    mapping.SetDefaultValue(5);
+                    mapping.DefaultValue = 5;
                     _groupBorderCrossingCosts = mapping;
                 }
                 return _groupBorderCrossingCosts;
@@ -486,12 +486,12 @@ namespace zaldaNia.Layout.Hierarchical
         internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
         {
             // Caller points are converted to PointD paths before the algorithm sees them.
-            AddConvertedEdgeData<IEnumerable<IPoint>, IEnumerable<PointD>>(layoutDataGraph, HierarchicalLayout.AlternativeEdgePathDataKey, _alternativeEdgePaths, edgePath => edgePath.ToPointD());
+            LoadData<IEnumerable<IPoint>, IEnumerable<PointD>>(layoutDataGraph, HierarchicalLayout.AlternativeEdgePathDataKey, _alternativeEdgePaths, edgePath => edgePath.ToPointD());
             // Bounds are passed on as RectD values.
-            AddConvertedNodeData<IRectangle, IRectangle>(layoutDataGraph, HierarchicalLayout.AlternativeGroupBoundsDataKey, _alternativeGroupBounds, bounds => bounds.ToRectD());
-            AddNodeCollection(layoutDataGraph, HierarchicalLayout.FolderNodesDataKey, _folderNodes);
-            AddEdgeData(layoutDataGraph, HierarchicalLayout.CriticalEdgePriorityDataKey, _criticalEdgePriorities);
-            AddNodeData(layoutDataGraph, HierarchicalLayout.GroupBorderCrossingCostDataKey, _groupBorderCrossingCosts);
+            LoadData<IRectangle, IRectangle>(layoutDataGraph, HierarchicalLayout.AlternativeGroupBoundsDataKey, _alternativeGroupBounds, bounds => bounds.ToRectD());
+            LoadData(layoutDataGraph, HierarchicalLayout.FolderNodesDataKey, _folderNodes);
+            LoadData(layoutDataGraph, HierarchicalLayout.CriticalEdgePriorityDataKey, _criticalEdgePriorities);
+            LoadData(layoutDataGraph, HierarchicalLayout.GroupBorderCrossingCostDataKey, _groupBorderCrossingCosts);
 
             var edgeDescriptorsMapper = _edgeDescriptors;
             var nodeDescriptorsMapper = _nodeDescriptors;
@@ -500,12 +500,12 @@ namespace zaldaNia.Layout.Hierarchical
             var sourceGroupIdsMapper = _sourceGroupIds;
             var targetGroupIdsMapper = _targetGroupIds;
 
-            AddEdgeData(layoutDataGraph, HierarchicalLayout.EdgeDescriptorDataKey, edgeDescriptorsMapper);
-            AddNodeData(layoutDataGraph, HierarchicalLayout.NodeDescriptorDataKey, nodeDescriptorsMapper);
-            AddNodeData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMarginsMapper);
-            AddNodeData(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypesMapper);
-            AddEdgeData(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIdsMapper);
-            AddEdgeData(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIdsMapper);
+            LoadData(layoutDataGraph, HierarchicalLayout.EdgeDescriptorDataKey, edgeDescriptorsMapper);
+            LoadData(layoutDataGraph, HierarchicalLayout.NodeDescriptorDataKey, nodeDescriptorsMapper);
+            LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMarginsMapper);
+            LoadData(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypesMapper);
+            LoadData(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIdsMapper);
+            LoadData(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIdsMapper);
 
             // Port data is forwarded only if the Ports property was read or set.
             if (_ports != null)
@@ -522,13 +522,13 @@ namespace zaldaNia.Layout.Hierarchical
                 ItemMapping<TEdge, double> consideringCriticalEdgesCrossingCosts = new ItemMapping<TEdge, double>(0);
                 consideringCriticalEdgesCrossingCosts.Mapper =
                   new DictionaryMapper<TEdge, double>(0);
-                IMapper<TEdge, double> prioritiesMap = _criticalEdgePriorities.ToMapper();
+                IMapper<TEdge, double> prioritiesMap = _criticalEdgePriorities.CreateMapping();
                 // With no crossing cost mapping, every edge counts as cost 1.0, the documented
                 // default.
-                IMapper<TEdge, double> edgeCrossingMap = _edgeCrossingCosts?.ToMapper();
+                IMapper<TEdge, double> edgeCrossingMap = _edgeCrossingCosts?.CreateMapping();
                 // Only edges present in the layout graph at this call get an entry. Any other edge
                 // reads the dictionary default of 0.
-                foreach (TEdge edge in layoutDataGraph.GetEdges())
+                foreach (TEdge edge in layoutDataGraph.Edges)
                 {
                     double priority = prioritiesMap[edge];
                     double crossingCost = edgeCrossingMap?[edge] ?? 1.0;
@@ -537,12 +537,12 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 // This replaces the registration of EdgeCrossingCosts, so the two paths never both
                 // register this key.
-                AddEdgeData(layoutDataGraph, HierarchicalLayout.EdgeCrossingCostDataKey, consideringCriticalEdgesCrossingCosts);
+                LoadData(layoutDataGraph, HierarchicalLayout.EdgeCrossingCostDataKey, consideringCriticalEdgesCrossingCosts);
             }
             else
             {
                 // add the mappings only to the data provider if we really get some crossing cost information
-                AddEdgeData(layoutDataGraph, HierarchicalLayout.EdgeCrossingCostDataKey, _edgeCrossingCosts);
+                LoadData(layoutDataGraph, HierarchicalLayout.EdgeCrossingCostDataKey, _edgeCrossingCosts);
             }
 
             // Layer constraints are forwarded only if the LayerConstraints property was read or
@@ -561,21 +561,21 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 // A node in the collection gets LayerIncrementally and every other node gets None.
                 // The delegate is evaluated when the algorithm looks a node up.
-                IMapper<TNode, bool> incrementalNodesMapper = _incrementalNodes.ToMapper();
+                IMapper<TNode, bool> incrementalNodesMapper = _incrementalNodes.CreateMapping();
                 IMapper<TNode, IncrementalNodeHint> incrementalNodeHintMapper =
                     Mappers.FromDelegate<TNode, IncrementalNodeHint>(
                         node => incrementalNodesMapper[node] ? IncrementalNodeHint.LayerIncrementally : IncrementalNodeHint.None, null);
-                AddNodeMapper(layoutDataGraph, HierarchicalLayout.IncrementalNodeHintsDataKey, incrementalNodeHintMapper);
+                LoadData(layoutDataGraph, HierarchicalLayout.IncrementalNodeHintsDataKey, incrementalNodeHintMapper);
             }
             if (_incrementalEdges != null)
             {
                 // An edge in the collection gets SequenceIncrementally and every other edge gets
                 // None.
-                IMapper<TEdge, bool> incrementalEdgesMapper = _incrementalEdges.ToMapper();
+                IMapper<TEdge, bool> incrementalEdgesMapper = _incrementalEdges.CreateMapping();
                 IMapper<TEdge, IncrementalEdgeHint> incrementalEdgeHintMapper =
                     Mappers.FromDelegate<TEdge, IncrementalEdgeHint>(
                         edge => incrementalEdgesMapper[edge] ? IncrementalEdgeHint.SequenceIncrementally : IncrementalEdgeHint.None, null);
-                AddEdgeMapper(layoutDataGraph, HierarchicalLayout.IncrementalEdgeHintsDataKey, incrementalEdgeHintMapper);
+                LoadData(layoutDataGraph, HierarchicalLayout.IncrementalEdgeHintsDataKey, incrementalEdgeHintMapper);
             }
             if (_subcomponents != null)
             {
@@ -587,28 +587,28 @@ namespace zaldaNia.Layout.Hierarchical
             }
             // Read through the property rather than the field, so this key is registered even when
             // no node was added.
-            AddNodeCollection(layoutDataGraph, GridComponentDescriptor.PlaceBeforeBusDataKey, NodesBeforeBus);
+            LoadData(layoutDataGraph, GridComponentDescriptor.PlaceBeforeBusDataKey, NodesBeforeBus);
             // Also read through the property. Nodes without an entry get a root offset of 0.
-            AddNodeData(layoutDataGraph, GridComponentDescriptor.RootOffsetDataKey, GridComponentRootOffsets);
+            LoadData(layoutDataGraph, GridComponentDescriptor.RootOffsetDataKey, GridComponentRootOffsets);
             ((DictionaryMapper<TNode, int?>) layerIndicesResultMapper).Clear();
-            AddNodeMapper(layoutDataGraph, HierarchicalLayout.LayerIndexResultDataKey, LayerIndicesResult);
+            LoadData(layoutDataGraph, HierarchicalLayout.LayerIndexResultDataKey, LayerIndicesResult);
             ((DictionaryMapper<TNode, int?>) sequenceIndicesResultMapper).Clear();
-            AddNodeMapper(layoutDataGraph, HierarchicalLayout.SequenceIndexResultDataKey, SequenceIndicesResult);
+            LoadData(layoutDataGraph, HierarchicalLayout.SequenceIndexResultDataKey, SequenceIndicesResult);
             // Grid data is forwarded only if the LayoutGridData property was read or set.
             if (_layoutGridData != null)
             {
                 _layoutGridData.Apply(layoutDataGraph);
             }
-            AddNodeCollection(layoutDataGraph, BfsLayerAssigner.CoreNodesDataKey, _bfsLayerAssignerCoreNodes);
-            AddNodeData(layoutDataGraph, GivenLayersAssigner.LayerIndexDataKey, _givenLayerIndices);
+            LoadData(layoutDataGraph, BfsLayerAssigner.CoreNodesDataKey, _bfsLayerAssignerCoreNodes);
+            LoadData(layoutDataGraph, GivenLayersAssigner.LayerIndexDataKey, _givenLayerIndices);
             // Directedness values are widened to nullable doubles. The identity lambda only
             // changes the type.
-            AddConvertedEdgeData<double, double?>(layoutDataGraph, LayoutKeys.EdgeDirectednessDataKey, _directedness, dir => dir);
-            AddEdgeData(layoutDataGraph, HierarchicalLayout.EdgeThicknessDataKey, _edgeThickness);
-            AddEdgeLabelData(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, _edgeLabelPreferredPlacements);
-            AddNodeCollection(layoutDataGraph, HierarchicalLayout.UniformPortAssignmentGroupsDataKey, _uniformPortAssignmentGroups);
-            AddNodeCollection(layoutDataGraph, HierarchicalLayout.TabularGroupsDataKey, _tabularGroups);
-            AddNodeComparisons(layoutDataGraph, HierarchicalLayout.TabularGroupChildComparisonDataKey, _tabularGroupChildComparisons);
+            LoadData<double, double?>(layoutDataGraph, LayoutKeys.EdgeDirectednessDataKey, _directedness, dir => dir);
+            LoadData(layoutDataGraph, HierarchicalLayout.EdgeThicknessDataKey, _edgeThickness);
+            LoadData(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, _edgeLabelPreferredPlacements);
+            LoadData(layoutDataGraph, HierarchicalLayout.UniformPortAssignmentGroupsDataKey, _uniformPortAssignmentGroups);
+            LoadData(layoutDataGraph, HierarchicalLayout.TabularGroupsDataKey, _tabularGroups);
+            LoadDataNodeLocaltoOrig(layoutDataGraph, HierarchicalLayout.TabularGroupChildComparisonDataKey, _tabularGroupChildComparisons);
         }
     }
 }

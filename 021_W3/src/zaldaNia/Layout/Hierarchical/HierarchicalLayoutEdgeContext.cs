@@ -256,5 +256,11 @@ namespace zaldaNia.Layout.Hierarchical
     /// Internal setter equivalent to the Reversed property setter.
     /// </summary>
     internal void SetReversed(bool reversed) => this.reversed = reversed;
+
+    /// <summary>
+    /// Turns the context to the given direction; contexts that keep per-end data (ports, groups)
+    /// override it to swap that data too. Here only the flag is set.
+    /// </summary>
+    internal virtual void ANj4(bool reversed) => this.reversed = reversed;
   }
 }

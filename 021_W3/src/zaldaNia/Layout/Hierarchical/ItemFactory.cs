@@ -17,11 +17,11 @@ namespace zaldaNia.Layout.Hierarchical
     private readonly IMapper<Edge, HierarchicalLayoutEdgeContext> edgeContexts;
     private readonly IMapper<Edge, int> sourcePortSpreads = Mappers.FromConstant<Edge, int>(0);
     private readonly IMapper<Edge, int> targetPortSpreads = Mappers.FromConstant<Edge, int>(0);
-    private SwimLaneDescriptor swimLaneDescriptor;
+    private W3.BendNodeHelper swimLaneDescriptor;
     private Profile profile;
     private CrossingMinimizationStage crossingMinimization;
     private RoutingStageBase routingStage;
-    private StripeDescriptor stripeDescriptor;
+    private W3.GroupingSupport stripeDescriptor;
     private readonly IMapper<Edge, LayoutPortCandidate> sourcePortCandidateMap;
     private readonly IMapper<Edge, LayoutPortCandidate> targetPortCandidateMap;
     private readonly IMapper<Edge, EdgePortCandidates> sourcePortCandidatesMap;
@@ -109,7 +109,7 @@ namespace zaldaNia.Layout.Hierarchical
       splineData = splineSupport;
     }
 
-    internal void SetSwimLaneDescriptor([CanBeNull] SwimLaneDescriptor descriptor)
+    internal void SetSwimLaneDescriptor([CanBeNull] W3.BendNodeHelper descriptor)
     {
       swimLaneDescriptor = descriptor;
     }
@@ -119,7 +119,7 @@ namespace zaldaNia.Layout.Hierarchical
       profile = value;
     }
 
-    internal void SetStripeDescriptor([CanBeNull] StripeDescriptor descriptor)
+    internal void SetStripeDescriptor([CanBeNull] W3.GroupingSupport descriptor)
     {
       stripeDescriptor = descriptor;
     }
@@ -196,7 +196,7 @@ namespace zaldaNia.Layout.Hierarchical
       for (var n = layer.Nodes.FirstCell; n != null; n = n.Next)
       {
         var node = n.Info;
-        swimLaneDescriptor.u7mC(layoutGraph, node);
+        swimLaneDescriptor.RemoveBendNode(layoutGraph, node);
       }
     }
 
@@ -275,7 +275,7 @@ namespace zaldaNia.Layout.Hierarchical
       if (nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd)
       {
         Node groupNode = nodeContext.GroupNode;
-        LayoutGrid.Column groupColumn = nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin ? stripeDescriptor.J7lH(groupNode) : stripeDescriptor.u7lK(groupNode);
+        LayoutGrid.Column groupColumn = nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin ? stripeDescriptor.GetFirstColumn(groupNode) : stripeDescriptor.GetLastColumn(groupNode);
 
         return CreateBendNode(edge, layer, groupColumn, false);
       }
@@ -297,7 +297,7 @@ namespace zaldaNia.Layout.Hierarchical
       Node result;
       if (sourceIsBend && targetIsBend)
       {
-        var column = SwimLaneDescriptor.u7A2(nodeContext.AssociatedEdge, layoutGraph, context);
+        var column = W3.BendNodeHelper.GetPreferredColumn(nodeContext.AssociatedEdge, layoutGraph, context);
         result = CreateBendNodeForEdge(layer, nodeContext.AssociatedEdge, column);
         var target = edge.Target;
         // The edge is re-attached to the new node at its old position in the source's edge order,
@@ -319,7 +319,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
       else if (sourceIsBend)
       {
-        var column2 = SwimLaneDescriptor.u7A2(nodeContext.AssociatedEdge, layoutGraph, context);
+        var column2 = W3.BendNodeHelper.GetPreferredColumn(nodeContext.AssociatedEdge, layoutGraph, context);
         result = CreateBendNodeForEdge(layer, nodeContext.AssociatedEdge, column2);
         var source = edge.Source;
         // Mirrors the target case: the edge keeps its slot at its target, its source moves to the
@@ -337,7 +337,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
       else if (targetIsBend)
       {
-        var column3 = SwimLaneDescriptor.u7A2(nodeContext2.AssociatedEdge, layoutGraph, context);
+        var column3 = W3.BendNodeHelper.GetPreferredColumn(nodeContext2.AssociatedEdge, layoutGraph, context);
         result = CreateBendNodeForEdge(layer, nodeContext2.AssociatedEdge, column3);
         var target = edge.Target;
         Edge successor = edge.Previous;
@@ -365,7 +365,7 @@ namespace zaldaNia.Layout.Hierarchical
         }
         else
         {
-          var column4 = SwimLaneDescriptor.u7A2(edge, layoutGraph, context);
+          var column4 = W3.BendNodeHelper.GetPreferredColumn(edge, layoutGraph, context);
           result = CreateBendNodeForEdge(layer, edge, column4);
           // The first half is moved to sit right after the original edge at the source, so the
           // source's edge order is kept once the original is removed. The sourceEnd and targetEnd
@@ -449,7 +449,7 @@ namespace zaldaNia.Layout.Hierarchical
       // returning.
       var factory = context.ItemFactory;
       context.ItemFactory = this;
-      var edges = this.swimLaneDescriptor.M7AW(layoutGraph, edge, context,
+      var edges = this.swimLaneDescriptor.ReplaceLongEdge(layoutGraph, edge, context,
                                               true);
       var layers = context.Layers;
       {
@@ -780,18 +780,18 @@ namespace zaldaNia.Layout.Hierarchical
       {
         if (sourceEnd)
         {
-          subEdgeContext = HelperEdgeContext.T7sg(oldEdge, oldEdgeContext);
+          subEdgeContext = W3.E7ZC.T7sg(oldEdge, oldEdgeContext);
           subEdge.SourcePortOffset = oldEdge.TargetPortOffset;
         }
         else if (targetEnd)
         {
-          subEdgeContext = HelperEdgeContext.r7s7(oldEdge, oldEdgeContext);
+          subEdgeContext = W3.E7ZC.r7s7(oldEdge, oldEdgeContext);
           subEdge.TargetPortOffset = oldEdge.SourcePortOffset;
         }
         else
         {
-          var ctx = HelperEdgeContext.H7Z4(oldEdge, oldEdgeContext);
-          ctx.g7xs(true);
+          var ctx = W3.E7ZC.H7Z4(oldEdge, oldEdgeContext);
+          ctx.SetReversed(true);
           subEdgeContext = ctx;
         }
       }
@@ -799,12 +799,12 @@ namespace zaldaNia.Layout.Hierarchical
       {
         if (sourceEnd)
         {
-          subEdgeContext = HelperEdgeContext.v7sW(oldEdge, oldEdgeContext);
+          subEdgeContext = W3.E7ZC.v7sW(oldEdge, oldEdgeContext);
           subEdge.SourcePortOffset = oldEdge.SourcePortOffset;
         }
         else if (targetEnd)
         {
-          subEdgeContext = HelperEdgeContext.V7s2(oldEdge, oldEdgeContext);
+          subEdgeContext = W3.E7ZC.V7s2(oldEdge, oldEdgeContext);
           subEdge.TargetPortOffset = oldEdge.TargetPortOffset;
         }
         else
@@ -814,17 +814,17 @@ namespace zaldaNia.Layout.Hierarchical
       }
       else if (sourceEnd)
       {
-        subEdgeContext = HelperEdgeContext.U7Zz(oldEdge, oldEdgeContext);
+        subEdgeContext = W3.E7ZC.U7Zz(oldEdge, oldEdgeContext);
         subEdge.SourcePortOffset = oldEdge.SourcePortOffset;
       }
       else if (targetEnd)
       {
-        subEdgeContext = HelperEdgeContext.S7sd(oldEdge, oldEdgeContext);
+        subEdgeContext = W3.E7ZC.S7sd(oldEdge, oldEdgeContext);
         subEdge.TargetPortOffset = oldEdge.TargetPortOffset;
       }
       else
       {
-        subEdgeContext = HelperEdgeContext.H7Z4(oldEdge, oldEdgeContext);
+        subEdgeContext = W3.E7ZC.H7Z4(oldEdge, oldEdgeContext);
       }
       edgeContexts[subEdge] = subEdgeContext;
       return subEdge;
@@ -885,7 +885,7 @@ namespace zaldaNia.Layout.Hierarchical
         proxyEdge.SourcePortOffset = edge.SourcePortOffset;
         edge.SourcePortOffset = PointD.Origin;
         layoutGraph.ChangeEdge(edge, proxy, edge.Target);
-        proxyEdgeContext = HelperEdgeContext.U7Zz(edge, context.GetEdgeContext(edge));
+        proxyEdgeContext = W3.E7ZC.U7Zz(edge, context.GetEdgeContext(edge));
       }
       else
       {
@@ -893,7 +893,7 @@ namespace zaldaNia.Layout.Hierarchical
         proxyEdge.TargetPortOffset = edge.TargetPortOffset;
         edge.TargetPortOffset = PointD.Origin;
         layoutGraph.ChangeEdge(edge, edge.Source, proxy);
-        proxyEdgeContext = HelperEdgeContext.S7sd(edge, context.GetEdgeContext(edge));
+        proxyEdgeContext = W3.E7ZC.S7sd(edge, context.GetEdgeContext(edge));
       }
       edgeContexts[proxyEdge] = proxyEdgeContext;
       CreateSameLayerProxyNodeContext(atSource, proxy, edge, toProxy);
@@ -1035,7 +1035,7 @@ namespace zaldaNia.Layout.Hierarchical
 
       var firstEdge = layoutGraph.CreateEdge(edge.Source, node);
       firstEdge.SourcePortOffset = edge.SourcePortOffset;
-      HierarchicalLayoutEdgeContext edgeContext2 = HelperEdgeContext.U7Zz(edge, edgeContext1);
+      HierarchicalLayoutEdgeContext edgeContext2 = W3.E7ZC.U7Zz(edge, edgeContext1);
       if (labelCandidates != null)
       {
         labelCandidates[firstEdge] = labels1.ToArray();
@@ -1044,7 +1044,7 @@ namespace zaldaNia.Layout.Hierarchical
       
       var secondEdge = layoutGraph.CreateEdge(node, edge.Target);
       secondEdge.TargetPortOffset = edge.TargetPortOffset;
-      edgeContext2 = HelperEdgeContext.S7sd(edge, edgeContext1);
+      edgeContext2 = W3.E7ZC.S7sd(edge, edgeContext1);
       if (labelCandidates != null)
       {
         labelCandidates[secondEdge] = labels2.ToArray();
@@ -1403,8 +1403,8 @@ namespace zaldaNia.Layout.Hierarchical
       {
         column = nodeColumns[node];
       }
-      var column3 = stripeDescriptor.J7lH(groupNode);
-      var column4 = stripeDescriptor.u7lK(groupNode);
+      var column3 = stripeDescriptor.GetFirstColumn(groupNode);
+      var column4 = stripeDescriptor.GetLastColumn(groupNode);
       if (column3 != null && column4 != null)
       {
         if (column != null)
@@ -1544,10 +1544,10 @@ namespace zaldaNia.Layout.Hierarchical
       switch (type)
       {
         case HierarchicalLayoutNodeType.GroupBegin:
-          column = stripeDescriptor.J7lH(groupNode);
+          column = stripeDescriptor.GetFirstColumn(groupNode);
           break;
         case HierarchicalLayoutNodeType.GroupEnd:
-          column = stripeDescriptor.u7lK(groupNode);
+          column = stripeDescriptor.GetLastColumn(groupNode);
           break;
       }
       HierarchicalLayoutNodeContext borderContext = new GroupNodeContext(column, groupNode, layer, type,

@@ -253,7 +253,7 @@ where TNode : class
 		{
 			return;
 		}
-		int nodeCount = layoutData.SNoY().Count;
+		int nodeCount = layoutData.Nodes.Count;
 		i7wT<TNode> effectiveConstraints = constraints;
 		IMapper<TNode, m7wo> constraintMapping;
 		// Grouping needs both a mapping and at least one node; otherwise the stored constraints
@@ -264,7 +264,7 @@ where TNode : class
 			// constraints in the user's store.
 			effectiveConstraints = constraints.B7wH();
 			IMapper<TNode, IComparable> comparables = nodeComparables.HL7();
-			TNode[] sortedNodes = layoutData.SNoY().ToArray();
+			TNode[] sortedNodes = layoutData.Nodes.ToArray();
 			// Sorting by comparable puts equal values next to each other, so each run of equal
 			// values forms one group in a single pass.
 			Sh.EV<TNode, TNode>(sortedNodes, new ComparableComparer(comparables));
@@ -309,7 +309,7 @@ where TNode : class
 		}
 		// The mapping covers exactly the nodes the layout data provides, taken from the grouped
 		// copy when grouping ran.
-		constraintMapping = effectiveConstraints.G7wU(layoutData.SNoY());
+		constraintMapping = effectiveConstraints.G7wU(layoutData.Nodes);
 		LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.iS2(layoutData, W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey, constraintMapping);
 	}
 }

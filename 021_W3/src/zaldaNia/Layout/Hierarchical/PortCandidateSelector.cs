@@ -306,9 +306,9 @@ namespace zaldaNia.Layout.Hierarchical
         /// For helper edges of same-layer edges between neighbouring positions, flow-side ports
         /// cost 0.5; otherwise ports on the side facing the other end cost 1 and all others 0.
         /// </summary>
-        private double GetMatchCost(W3.QU3.q5ya match, Edge edge, bool atSource, HierarchicalLayoutContext context)
+        private double GetMatchCost(W3.PortCandidateMatcher.CandidateMatch match, Edge edge, bool atSource, HierarchicalLayoutContext context)
         {
-            LayoutPortCandidate candidate = match.O5yc();
+            LayoutPortCandidate candidate = match.CreateCandidate();
             if (IsSameLayerHelperEdge(edge, context))
             {
                 Edge orgEdge = context.GetEdgeContext(edge).AssociatedEdge;
@@ -438,14 +438,14 @@ namespace zaldaNia.Layout.Hierarchical
             // The cost function returns null to reject matches incompatible with the preselection,
             // and records every offered match per edge so the action can tell whether an edge had
             // several options.
-            Func<Edge, bool, W3.QU3.q5ya, double?> costFunction = (edge, atSource, match) =>
+            Func<Edge, bool, W3.PortCandidateMatcher.CandidateMatch, double?> costFunction = (edge, atSource, match) =>
             {
                 HierarchicalLayoutEdgeContext edgeContext = layoutContext.GetEdgeContext(edge);
                 LayoutPortCandidate selectedCandidate =
                     atSource ? edgeContext.SelectedSourcePortCandidate : edgeContext.SelectedTargetPortCandidate;
 
-                LayoutPortCandidate candidate = match.O5yc();
-                if (selectedCandidate != null && !W3.QU3.NUG(selectedCandidate, candidate))
+                LayoutPortCandidate candidate = match.CreateCandidate();
+                if (selectedCandidate != null && !W3.PortCandidateMatcher.MatchCandidateCompatible(selectedCandidate, candidate))
                 {
                     return null;
                 }
@@ -453,22 +453,22 @@ namespace zaldaNia.Layout.Hierarchical
                 EdgePortCandidates epc;
                 if (edgeEpc.TryGetValue(edge, out epc))
                 {
-                    epc.JoX(match.O5yc());
+                    epc.JoX(match.CreateCandidate());
                 }
                 else
                 {
-                    edgeEpc[edge] = new EdgePortCandidates(match.O5yc());
+                    edgeEpc[edge] = new EdgePortCandidates(match.CreateCandidate());
                 }
 
                 // A match weight counts six per unit, so it outweighs the 0 to 5 base port costs
                 // except back loops with their 6 × BackLoopCost term.
-                return 6 * match.J5yF()
+                return 6 * match.Cost()
                        + this.GetPortCost(candidate, edge, layoutContext, atSource);
             };
 
-            W3.QU3 matcher = new W3.QU3();
-            matcher.wUv = costFunction;
-            matcher.WUH = edgeMissing;
+            W3.PortCandidateMatcher matcher = new W3.PortCandidateMatcher();
+            matcher.CostCalculator = costFunction;
+            matcher.ExcludedEdges = edgeMissing;
 
             NodePortCandidates pcs = GetNodePortCandidates(node, graph);
 
@@ -479,14 +479,14 @@ namespace zaldaNia.Layout.Hierarchical
 
             List<LayoutPortCandidate> assignments = new List<LayoutPortCandidate>();
 
-            Action<Edge, bool, W3.QU3.q5ya> action = (edge, atSource, match) =>
+            Action<Edge, bool, W3.PortCandidateMatcher.CandidateMatch> action = (edge, atSource, match) =>
             {
                 LayoutPortCandidate selectedCandidate =
                     atSource
                         ? layoutContext.GetEdgeContext(edge).SelectedSourcePortCandidate
                         : layoutContext.GetEdgeContext(edge).SelectedTargetPortCandidate;
                 LayoutPortCandidate commonCandidate =
-                    W3.QU3.GUj(match.O5yc(),
+                    W3.PortCandidateMatcher.CreateCompatibleCandidate(match.CreateCandidate(),
                         selectedCandidate);
                 assignments.Add(commonCandidate);
 
@@ -526,7 +526,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
             };
 
-            matcher.QUY(node, pcs, sourcePCs, targetPCs, action);
+            matcher.ComputeMatching(node, pcs, sourcePCs, targetPCs, action);
 
             // Stored assignments are used later only if every edge not marked as missing received
             // a candidate; otherwise the node falls back to optimization.
@@ -1025,7 +1025,7 @@ namespace zaldaNia.Layout.Hierarchical
             int candidatesLossCount = 0;
             foreach (Edge edge in node.Edges)
             {
-                List<W3.QU3.q5ya> cands = GetMatches(node, layoutContext, edge);
+                List<W3.PortCandidateMatcher.CandidateMatch> cands = GetMatches(node, layoutContext, edge);
                 candidatesCount += cands.Count;
                 candidatesLossCount += Math.Max(0, cands.Count - 1);
             }
@@ -1173,13 +1173,13 @@ namespace zaldaNia.Layout.Hierarchical
         {
             foreach (Edge edge in inEdges)
             {
-                List<W3.QU3.q5ya> matches = GetMatches(edge.Target, context, edge);
+                List<W3.PortCandidateMatcher.CandidateMatch> matches = GetMatches(edge.Target, context, edge);
                 LayoutPortCandidate selectedCandidate = context.GetEdgeContext(edge).SelectedTargetPortCandidate;
 
                 if (matches != null && matches.Count > 0)
                 {
                     LayoutPortCandidate portCandidate =
-                        W3.QU3.GUj(W3.Y7L.k7u<W3.QU3.q5ya>(matches).Next().O5yc(),
+                        W3.PortCandidateMatcher.CreateCompatibleCandidate(W3.Y7L.k7u<W3.PortCandidateMatcher.CandidateMatch>(matches).Next().CreateCandidate(),
                             selectedCandidate);
 
                     ApplyCandidate(edge, portCandidate, false, context);
@@ -1192,13 +1192,13 @@ namespace zaldaNia.Layout.Hierarchical
 
             foreach (Edge edge in outEdges)
             {
-                List<W3.QU3.q5ya> matches = GetMatches(edge.Source, context, edge);
+                List<W3.PortCandidateMatcher.CandidateMatch> matches = GetMatches(edge.Source, context, edge);
                 LayoutPortCandidate selectedCandidate = context.GetEdgeContext(edge).SelectedSourcePortCandidate;
 
                 if (matches != null && matches.Count > 0)
                 {
                     LayoutPortCandidate portCandidate =
-                        W3.QU3.GUj(W3.Y7L.k7u<W3.QU3.q5ya>(matches).Next().O5yc(),
+                        W3.PortCandidateMatcher.CreateCompatibleCandidate(W3.Y7L.k7u<W3.PortCandidateMatcher.CandidateMatch>(matches).Next().CreateCandidate(),
                             selectedCandidate);
 
                     ApplyCandidate(edge, portCandidate, true, context);
@@ -1245,7 +1245,7 @@ namespace zaldaNia.Layout.Hierarchical
             Array.Copy(inEdges, 0, allEdges, 0, inEdges.Length);
             Array.Copy(outEdges, 0, allEdges, inEdges.Length, outEdges.Length);
             IMapper<Edge, double> costModel = localGraph.CreateEdgeDataMap<double>();
-            IMapper<Edge, W3.QU3.q5ya> matchDP = localGraph.CreateEdgeDataMap<W3.QU3.q5ya>();
+            IMapper<Edge, W3.PortCandidateMatcher.CandidateMatch> matchDP = localGraph.CreateEdgeDataMap<W3.PortCandidateMatcher.CandidateMatch>();
 
             Edge[] portCandidatesEdges = new Edge[allEdges.Length];
             IMapper<Node, LayoutPortCandidate> candidateDP = localGraph.CreateNodeDataMap<LayoutPortCandidate>();
@@ -1272,7 +1272,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             Edge[][] edgePortCandidateNodes = new Edge[allEdges.Length][];
             Node[] edgeNodes = new Node[allEdges.Length];
-            List<W3.QU3.q5ya>[] filteredMatches = new List<W3.QU3.q5ya>[allEdges.Length];
+            List<W3.PortCandidateMatcher.CandidateMatch>[] filteredMatches = new List<W3.PortCandidateMatcher.CandidateMatch>[allEdges.Length];
             Node[][] candidateNodes = new Node[allEdges.Length][];
             for (int j = 0; j < allEdges.Length; j++)
             {
@@ -1287,20 +1287,20 @@ namespace zaldaNia.Layout.Hierarchical
                 candidateNodes[j] = new Node[filteredMatches[j].Count];
 
                 int i = 0;
-                foreach (W3.QU3.q5ya match in filteredMatches[j])
+                foreach (W3.PortCandidateMatcher.CandidateMatch match in filteredMatches[j])
                 {
                     // yet unknown candidate, needs new node
-                    if (match.T5yh == null)
+                    if (match.NodeCandidate == null)
                     {
                         Node candidateNode = localGraph.CreateNode();
-                        candidateDP[candidateNode] = match.C5yp;
+                        candidateDP[candidateNode] = match.EdgeCandidate;
                         candidateNodes[j][i++] = candidateNode;
                         portCandidateNodes.Add(candidateNode);
                     }
                     // known candidate, can reuse node
                     else
                     {
-                        Node candidateNode = toNodes[match.T5yh];
+                        Node candidateNode = toNodes[match.NodeCandidate];
                         candidateNodes[j][i++] = candidateNode;
                     }
 
@@ -1325,7 +1325,7 @@ namespace zaldaNia.Layout.Hierarchical
                 Edge edge = allEdges[i];
                 bool atSource = edge.Source == node;
 
-                List<W3.QU3.q5ya> matches = filteredMatches[i];
+                List<W3.PortCandidateMatcher.CandidateMatch> matches = filteredMatches[i];
                 Node origin = localGraph.CreateNode();
                 origin.Tag = edge;
                 edgeNodes[i] = origin;
@@ -1335,14 +1335,14 @@ namespace zaldaNia.Layout.Hierarchical
 
                 for (int j = 0; j < matches.Count; j++)
                 {
-                    W3.QU3.q5ya match = matches[j];
+                    W3.PortCandidateMatcher.CandidateMatch match = matches[j];
 
                     Node candidate = candidateNodes[i][j];
 
                     Edge candEdge = localGraph.CreateEdge(candidate, origin);
                     // The match weight counts 5 per unit here while the pre-layering cost function
                     // uses 6, so the two phases do not share a scale.
-                    double cost = match.J5yF() * 5 + GetMatchCost(match, edge, atSource, layoutContext);
+                    double cost = match.Cost() * 5 + GetMatchCost(match, edge, atSource, layoutContext);
                     costModel[candEdge] = cost;
                     matchDP[candEdge] = match;
                     candEdge.Tag = match;
@@ -1405,7 +1405,7 @@ namespace zaldaNia.Layout.Hierarchical
                 foreach (Edge outEdge in edgeNodes[i].InEdges)
                 {
                     LayoutPortCandidate portCandidate =
-                        W3.QU3.GUj(matchDP[outEdge].O5yc(), candidate);
+                        W3.PortCandidateMatcher.CreateCompatibleCandidate(matchDP[outEdge].CreateCandidate(), candidate);
                     cA[outEdge.Index] = portCandidate;
                 }
             }
@@ -1462,7 +1462,7 @@ namespace zaldaNia.Layout.Hierarchical
             return otherSideThanNodeTakes;
         }
 
-        private static List<W3.QU3.q5ya> GetMatches(Node node,
+        private static List<W3.PortCandidateMatcher.CandidateMatch> GetMatches(Node node,
             HierarchicalLayoutContext context, Edge edge)
         {
             bool atSource = edge.Source == node;
@@ -1478,7 +1478,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// candidates alone, node candidates alone, the preselected candidate, then a free
         /// candidate on the allowed sides, so the result is never empty.
         /// </summary>
-        private static List<W3.QU3.q5ya> FilterMatches(Edge edge, bool atSource,
+        private static List<W3.PortCandidateMatcher.CandidateMatch> FilterMatches(Edge edge, bool atSource,
             HierarchicalLayoutEdgeContext edgeContext, NodePortCandidates pcs,
             PortSides otherSideThanNodeTakes)
         {
@@ -1488,19 +1488,19 @@ namespace zaldaNia.Layout.Hierarchical
             EdgePortCandidates epc =
                 atSource ? edgeContext.SourcePortCandidates : edgeContext.TargetPortCandidates;
 
-            List<W3.QU3.q5ya> result = W3.QU3.yUR(
+            List<W3.PortCandidateMatcher.CandidateMatch> result = W3.PortCandidateMatcher.SelectBestMatchingCandidates(
                 edge, atSource, pcs != null ? pcs.HTB : null,
                 epc != null
                     ? epc.portCandidates
                     : null,
                 match =>
                 {
-                    if (!IsCompatible(match.O5yc(), selectedCandidate, otherSideThanNodeTakes))
+                    if (!IsCompatible(match.CreateCandidate(), selectedCandidate, otherSideThanNodeTakes))
                     {
                         return null;
                     }
 
-                    return match.J5yF();
+                    return match.Cost();
                 }, false);
 
             if (result.Count > 0)
@@ -1509,7 +1509,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
 
             // compute matches that require bend
-            List<W3.QU3.q5ya> innerEdgeMatches = new List<W3.QU3.q5ya>();
+            List<W3.PortCandidateMatcher.CandidateMatch> innerEdgeMatches = new List<W3.PortCandidateMatcher.CandidateMatch>();
 
             if (epc != null)
             {
@@ -1518,7 +1518,7 @@ namespace zaldaNia.Layout.Hierarchical
                     if (IsCompatible(candidate, selectedCandidate,
                         otherSideThanNodeTakes))
                     {
-                        innerEdgeMatches.Add(new W3.QU3.q5ya(null, candidate));
+                        innerEdgeMatches.Add(new W3.PortCandidateMatcher.CandidateMatch(null, candidate));
                     }
                 }
             }
@@ -1535,7 +1535,7 @@ namespace zaldaNia.Layout.Hierarchical
                     if (IsCompatible(candidate, selectedCandidate,
                         otherSideThanNodeTakes))
                     {
-                        innerEdgeMatches.Add(new W3.QU3.q5ya(candidate, null));
+                        innerEdgeMatches.Add(new W3.PortCandidateMatcher.CandidateMatch(candidate, null));
                     }
                 }
             }
@@ -1547,7 +1547,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             if (selectedCandidate != null && selectedCandidate.IsOnSide(otherSideThanNodeTakes))
             {
-                innerEdgeMatches.Add(new W3.QU3.q5ya(null, selectedCandidate));
+                innerEdgeMatches.Add(new W3.PortCandidateMatcher.CandidateMatch(null, selectedCandidate));
             }
 
             if (innerEdgeMatches.Count > 0)
@@ -1556,7 +1556,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
 
             LayoutPortCandidate freeCandidate = LayoutPortCandidate.CreateFree(otherSideThanNodeTakes);
-            innerEdgeMatches.Add(new W3.QU3.q5ya(null, freeCandidate));
+            innerEdgeMatches.Add(new W3.PortCandidateMatcher.CandidateMatch(null, freeCandidate));
 
             return innerEdgeMatches;
         }
@@ -1565,7 +1565,7 @@ namespace zaldaNia.Layout.Hierarchical
             LayoutPortCandidate selectedCandidate, PortSides otherSideThanNodeTakes)
         {
             return candidate.IsOnSide(otherSideThanNodeTakes) && (selectedCandidate == null ||
-                                                                  W3.QU3.NUG(
+                                                                  W3.PortCandidateMatcher.MatchCandidateCompatible(
                                                                       selectedCandidate, candidate));
         }
 

@@ -169,7 +169,7 @@ namespace zaldaNia.Layout.Hierarchical {
       }
 
       // The count covers both nodes and edges because constraints may relate either kind.
-      int count = data.SNoY().Count + data.wNo1().Count;
+      int count = data.Nodes.Count + data.Edges.Count;
       i7wT<TItem> myConstraints = constraintStore;
       if (itemComparableMapping != null && count > 0) {
         // The ranking constraints are added to the result of B7wH on the store rather than to the
@@ -178,10 +178,10 @@ namespace zaldaNia.Layout.Hierarchical {
         IMapper<TItem, IComparable> itemComparables = itemComparableMapping.HL7();
         TItem[] ret = new TItem[count];
         int i = 0;
-        foreach (TNode node in data.SNoY()) {
+        foreach (TNode node in data.Nodes) {
           ret[i++] = node;
         }
-        foreach (TEdge edge in data.wNo1()) {
+        foreach (TEdge edge in data.Edges) {
           ret[i++] = edge;
         }
         // Sorting puts items without a comparable after all items that have one, so the loop below
@@ -217,7 +217,7 @@ namespace zaldaNia.Layout.Hierarchical {
       }
       // Constraints are resolved over all nodes and edges together, then exposed as separate node
       // and edge mappers.
-      var constraints = myConstraints.G7wU(data.SNoY().Concat<TItem>(data.wNo1().Cast<TItem>()));
+      var constraints = myConstraints.G7wU(data.Nodes.Concat<TItem>(data.Edges.Cast<TItem>()));
       IMapper<TNode, m7wo> nodeMapper = Mappers.FromDelegate<TNode, m7wo>((TNode key) => constraints[key], null);
       IMapper<TEdge, m7wo> edgeMapper = Mappers.FromDelegate<TEdge, m7wo>((TEdge key) => constraints[key], null);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.iS2(data, W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey, nodeMapper);

@@ -2886,13 +2886,13 @@ namespace zaldaNia.Layout.Multipage
     /// </summary>
     private sealed class MergeQueue
     {
-      private readonly PA4<Edge> edgeQueue;
+      private readonly MappedPriorityQueue<Edge> edgeQueue;
       private readonly LayoutGraph metaGraph;
       private readonly bool removeFullPages;
       private IMapper<Node, LayoutGraph> nodeToGraph;
       private IMapper<Node, int> nodeWeights;
       private IMapper<Node, object> nodeClusters;
-      private readonly PA4<Node> nodeQueue;
+      private readonly MappedPriorityQueue<Node> nodeQueue;
       private Node currentNode;
       private IMapper<Edge, int> edgeWeights;
       private readonly int neighborhoodSize;
@@ -2901,9 +2901,9 @@ namespace zaldaNia.Layout.Multipage
       internal MergeQueue(MultiPageLayout layout, YList<LayoutGraph> graphs, bool removeFullPages, int neighborhoodSize)
       {
         this.layout = layout;
-        IMapper<Edge, bNA<Edge>.pXIM> edgeCells = zaldaNia.Utils.Mappers.CreateMapper<Edge, bNA<Edge>.pXIM>();
+        IMapper<Edge, OXn<Edge>.CXI2> edgeCells = zaldaNia.Utils.Mappers.CreateMapper<Edge, OXn<Edge>.CXI2>();
         // Edge queue capacity is the square of the page count, enough for one edge per pair.
-        edgeQueue = new PA4<Edge>(graphs.Count * graphs.Count, edgeCells);
+        edgeQueue = new MappedPriorityQueue<Edge>(graphs.Count * graphs.Count, edgeCells);
         this.removeFullPages = removeFullPages;
         metaGraph = CreateMetaGraph(graphs);
         this.neighborhoodSize = neighborhoodSize;
@@ -2912,14 +2912,14 @@ namespace zaldaNia.Layout.Multipage
         if (layout.expandNeighborhoods)
         {
           // compute number of connections for greedy selection
-          IMapper<Node, bNA<Node>.pXIM> nodeCells = zaldaNia.Utils.Mappers.CreateMapper<Node, bNA<Node>.pXIM>();
-          nodeQueue = new PA4<Node>(metaGraph.Nodes.Count, nodeCells);
+          IMapper<Node, OXn<Node>.CXI2> nodeCells = zaldaNia.Utils.Mappers.CreateMapper<Node, OXn<Node>.CXI2>();
+          nodeQueue = new MappedPriorityQueue<Node>(metaGraph.Nodes.Count, nodeCells);
           foreach (Node node in metaGraph.Nodes)
           {
-            nodeQueue.LEd(node, node.Degree);
+            nodeQueue.Add(node, node.Degree);
           }
 
-          currentNode = nodeQueue.rEL();
+          currentNode = nodeQueue.RemoveMin();
         }
       }
 
@@ -2989,22 +2989,22 @@ namespace zaldaNia.Layout.Multipage
           {
             RemoveNode(node);
           }
-          else if (nodeQueue.bEm(node))
+          else if (nodeQueue.Contains(node))
           {
-            nodeQueue.iEy(node, node.Degree);
+            nodeQueue.ChangePriority(node, node.Degree);
           }
         }
       }
 
       public void SetCost(Edge edge, int cost)
       {
-        if (edgeQueue.bEm(edge))
+        if (edgeQueue.Contains(edge))
         {
-          edgeQueue.iEy(edge, cost);
+          edgeQueue.ChangePriority(edge, cost);
         }
         else
         {
-          edgeQueue.LEd(edge, cost);
+          edgeQueue.Add(edge, cost);
         }
       }
 
@@ -3017,21 +3017,21 @@ namespace zaldaNia.Layout.Multipage
 
         if (!layout.expandNeighborhoods)
         {
-          return new Candidate(edgeQueue.rEL(), nodeToGraph);
+          return new Candidate(edgeQueue.RemoveMin(), nodeToGraph);
         }
 
         // Nodes that were contracted away or have no links left are dropped until a usable one is
         // found.
         while (!metaGraph.Contains(currentNode) || currentNode.Degree == 0)
         {
-          if (nodeQueue.bEm(currentNode))
+          if (nodeQueue.Contains(currentNode))
           {
             // remove nodes without connections
             metaGraph.Remove(currentNode);
-            nodeQueue.rE1(currentNode);
+            nodeQueue.Remove(currentNode);
           }
 
-          currentNode = nodeQueue.rEL();
+          currentNode = nodeQueue.RemoveMin();
         }
 
         YList<Node> nodes = new YList<Node>();
@@ -3058,7 +3058,7 @@ namespace zaldaNia.Layout.Multipage
               nodes.Add(edge.Source);
               nodeSet.Add(edge.Source);
               added.Add(edge.Source);
-              edgeQueue.rE1(edge);
+              edgeQueue.Remove(edge);
               // edge already contributed - remove it for future computations
               metaGraph.Remove(edge);
             }
@@ -3069,7 +3069,7 @@ namespace zaldaNia.Layout.Multipage
               nodes.Add(edge.Target);
               nodeSet.Add(edge.Target);
               added.Add(edge.Target);
-              edgeQueue.rE1(edge);
+              edgeQueue.Remove(edge);
               // edge already contributed - remove it for future computations
               metaGraph.Remove(edge);
             }
@@ -3156,12 +3156,12 @@ namespace zaldaNia.Layout.Multipage
       {
         foreach (Edge edge in node.Edges)
         {
-          edgeQueue.rE1(edge);
+          edgeQueue.Remove(edge);
         }
 
-        if (layout.expandNeighborhoods && nodeQueue.bEm(node))
+        if (layout.expandNeighborhoods && nodeQueue.Contains(node))
         {
-          nodeQueue.rE1(node);
+          nodeQueue.Remove(node);
         }
 
         metaGraph.Remove(node);
@@ -3169,9 +3169,9 @@ namespace zaldaNia.Layout.Multipage
 
       private int CompareCosts(Edge first, Edge second)
       {
-        int firstCost = edgeQueue.mE3(first);
+        int firstCost = (int) edgeQueue.GetPriority(first);
         // The order is by descending cost value as returned by the edge queue.
-        return W3.IEnumerableExtensions.Compare(edgeQueue.mE3(second), firstCost);
+        return W3.IEnumerableExtensions.Compare((int) edgeQueue.GetPriority(second), firstCost);
       }
     }
 

@@ -103,7 +103,7 @@ namespace zaldaNia.Layout.Tree
           resList.Add( e.Target );
         }
       } else {
-        var cursor = localRoot.GetOutEdgeCursor( null );
+        var cursor = localRoot.QXE6( null );
         while( cursor.Ok ){
           var edge = cursor.Current;
           if( !isPrimaryNodeMapper[edge.Target] ){
@@ -136,7 +136,7 @@ namespace zaldaNia.Layout.Tree
           resList.Add( e.Target );
         }
       } else {
-        var cursor = localRoot.GetOutEdgeCursor( null );
+        var cursor = localRoot.QXE6( null );
         while( cursor.Ok ){
           var edge = cursor.Current;
           if( isPrimaryNodeMapper[edge.Target] ){
@@ -211,14 +211,14 @@ namespace zaldaNia.Layout.Tree
         var fastRhs = evaluatedInstance.GetNodesRhs( currentRoot, graph );
 
         foreach( var node in fastLhs ){
-          var edge = currentRoot.FindOutEdgeTo( node );
+          var edge = currentRoot.cXEz( node );
 
           // Only the source changes, and each edge keeps its target, so PostProcess can give the
           // children back to the root.
           graph.ChangeEdge( edge, leftWedge, edge.Target );
         }
         foreach( var node in fastRhs ){
-          var edge = currentRoot.FindOutEdgeTo( node );
+          var edge = currentRoot.cXEz( node );
 
           graph.ChangeEdge( edge, rightWedge, edge.Target );
         }

@@ -270,7 +270,7 @@ namespace zaldaNia.Layout.Tree
                         foreach (Node node in localRoot.nX3k)
                         {
                             TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(node);
-                            TreeLayout.SubtreeShape.NodeLayout nodeShape = subtreeShape.GetNodeLayout();
+                            TreeLayout.SubtreeShape.CoreBox nodeShape = subtreeShape.GetCoreBox();
 
                             double distance;
                             if (topToBottom)
@@ -321,7 +321,7 @@ namespace zaldaNia.Layout.Tree
                                 double verticalAlignmentOffset = 0;
                                 if (IsValidVerticalAlignment())
                                 {
-                                    TreeLayout.SubtreeShape.NodeLayout nodeShape = subtreeShape.GetNodeLayout();
+                                    TreeLayout.SubtreeShape.CoreBox nodeShape = subtreeShape.GetCoreBox();
                                     verticalAlignmentOffset = nodeShape.Height * verticalAlignment + (nodeShape.MinY - subtreeShape.MinY);
                                 }
                                 // This moves the child so that its top border touches the line,
@@ -336,7 +336,7 @@ namespace zaldaNia.Layout.Tree
                                 double verticalAlignmentOffset = 0;
                                 if (IsValidVerticalAlignment())
                                 {
-                                    TreeLayout.SubtreeShape.NodeLayout nodeShape = subtreeShape.GetNodeLayout();
+                                    TreeLayout.SubtreeShape.CoreBox nodeShape = subtreeShape.GetCoreBox();
                                     verticalAlignmentOffset = nodeShape.Height * verticalAlignment + (subtreeShape.MaxY - nodeShape.MaxY);
                                 }
 
@@ -401,13 +401,13 @@ namespace zaldaNia.Layout.Tree
                             // calculate target edge layout
                             CalculateTargetEdgeLayout(null, subtreeShape, outEdge);
 
-                            outEdge = flipRoutingDirection ? outEdge.Pred : outEdge.Succ;
+                            outEdge = flipRoutingDirection ? outEdge.Previous : outEdge.Next;
                             currentChild++;
 
                         }
 
                         // align horizontally
-                        TreeLayout.SubtreeShape.NodeBounds localRootShape = resultSubtreeShape.GetNodeBounds();
+                        TreeLayout.SubtreeShape.ExtendedBox localRootShape = resultSubtreeShape.GetExtendedBox();
 
                         double horizontalMin = double.MaxValue;
                         double horizontalMax = double.MinValue;
@@ -421,11 +421,11 @@ namespace zaldaNia.Layout.Tree
                         {
                             TreeLayout.SubtreeShape shape = GetSubtreeShape(n);
 
-                            TreeLayout.SubtreeShape.NodeBounds nodeBounds = shape.GetNodeBounds();
+                            TreeLayout.SubtreeShape.ExtendedBox nodeBounds = shape.GetExtendedBox();
                             horizontalMin = Math.Min(horizontalMin, nodeBounds.MinX);
                             horizontalMax = Math.Max(horizontalMax, nodeBounds.MaxX);
 
-                            TreeLayout.SubtreeShape.NodeLayout nodeShape = shape.GetNodeLayout();
+                            TreeLayout.SubtreeShape.CoreBox nodeShape = shape.GetCoreBox();
                             childrenHorizontalMin = Math.Min(childrenHorizontalMin, nodeShape.MinX);
                             childrenHorizontalMax = Math.Max(childrenHorizontalMax, nodeShape.MaxX);
 
@@ -555,7 +555,7 @@ namespace zaldaNia.Layout.Tree
                                     double portY = (resultSubtreeShape.MinX + resultSubtreeShape.MaxX) * 0.5 + outEdge.SourcePortOffset.X;
                                     double forkCoordinate = hubForkCoordinates[currentChild];
                                     maxPortOffsetFromCenter = Math.Max(maxPortOffsetFromCenter, Math.Abs(portY - forkCoordinate));
-                                    outEdge = flipRoutingDirection ? outEdge.Pred : outEdge.Succ;
+                                    outEdge = flipRoutingDirection ? outEdge.Previous : outEdge.Next;
                                     currentChild++;
                                 }
                             }
@@ -661,7 +661,7 @@ namespace zaldaNia.Layout.Tree
                         foreach (Node node in localRoot.nX3k)
                         {
                             TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(node);
-                            TreeLayout.SubtreeShape.NodeLayout nodeShape = subtreeShape.GetNodeLayout();
+                            TreeLayout.SubtreeShape.CoreBox nodeShape = subtreeShape.GetCoreBox();
 
                             double distance;
                             if (!rightToLeft)
@@ -709,7 +709,7 @@ namespace zaldaNia.Layout.Tree
                                 double horizontalAlignmentOffset = 0;
                                 if (IsValidVerticalAlignment())
                                 {
-                                    TreeLayout.SubtreeShape.NodeLayout nodeShape = subtreeShape.GetNodeLayout();
+                                    TreeLayout.SubtreeShape.CoreBox nodeShape = subtreeShape.GetCoreBox();
                                     horizontalAlignmentOffset = nodeShape.Width * verticalAlignment + (subtreeShape.MaxX - nodeShape.MaxX);
                                 }
                                 subtreeShape.Move(subtreeShape.GetBorderLine(Side.Right).GetDistanceTo(horizontalBorderLine)
@@ -720,7 +720,7 @@ namespace zaldaNia.Layout.Tree
                                 double horizontalAlignmentOffset = 0;
                                 if (IsValidVerticalAlignment())
                                 {
-                                    TreeLayout.SubtreeShape.NodeLayout nodeShape = subtreeShape.GetNodeLayout();
+                                    TreeLayout.SubtreeShape.CoreBox nodeShape = subtreeShape.GetCoreBox();
                                     horizontalAlignmentOffset = nodeShape.Width * verticalAlignment + (nodeShape.MinX - subtreeShape.MinX);
                                 }
                                 subtreeShape.Move(-horizontalBorderLine.GetDistanceTo(subtreeShape.GetBorderLine(Side.Left))
@@ -779,13 +779,13 @@ namespace zaldaNia.Layout.Tree
 
                             // calculate target edge layout
                             CalculateTargetEdgeLayout(null, subtreeShape, outEdge);
-                            outEdge = flipRoutingDirection ? outEdge.Pred : outEdge.Succ;
+                            outEdge = flipRoutingDirection ? outEdge.Previous : outEdge.Next;
 
                             currentChild++;
                         }
 
                         // align vertically
-                        TreeLayout.SubtreeShape.NodeBounds localRootShape = resultSubtreeShape.GetNodeBounds();
+                        TreeLayout.SubtreeShape.ExtendedBox localRootShape = resultSubtreeShape.GetExtendedBox();
 
                         double verticalMin = double.MaxValue;
                         double verticalMax = double.MinValue;
@@ -798,11 +798,11 @@ namespace zaldaNia.Layout.Tree
                         {
                             TreeLayout.SubtreeShape shape = GetSubtreeShape(n);
 
-                            TreeLayout.SubtreeShape.NodeBounds nodeBounds = shape.GetNodeBounds();
+                            TreeLayout.SubtreeShape.ExtendedBox nodeBounds = shape.GetExtendedBox();
                             verticalMin = Math.Min(verticalMin, nodeBounds.MinY);
                             verticalMax = Math.Max(verticalMax, nodeBounds.MaxY);
 
-                            TreeLayout.SubtreeShape.NodeLayout nodeShape = shape.GetNodeLayout();
+                            TreeLayout.SubtreeShape.CoreBox nodeShape = shape.GetCoreBox();
                             childrenVerticalMin = Math.Min(childrenVerticalMin, nodeShape.MinY);
                             childrenVerticalMax = Math.Max(childrenVerticalMax, nodeShape.MaxY);
 
@@ -910,7 +910,7 @@ namespace zaldaNia.Layout.Tree
                                     double portX = outEdge.SourcePortLocation.Y;
                                     double forkCoordinate = hubForkCoordinates[currentChild];
                                     maxPortOffsetFromCenter = Math.Max(maxPortOffsetFromCenter, Math.Abs(portX - forkCoordinate));
-                                    outEdge = flipRoutingDirection ? outEdge.Pred : outEdge.Succ;
+                                    outEdge = flipRoutingDirection ? outEdge.Previous : outEdge.Next;
                                     currentChild++;
                                 }
                             }
@@ -1012,7 +1012,7 @@ namespace zaldaNia.Layout.Tree
                     // The edge's segments are added to the result shape, so later placement of the
                     // parents keeps nodes off these routes.
                     resultSubtreeShape.AddEdgeSegments(graph, inEdge);
-                    inEdge = flipRoutingDirection ? inEdge.Pred : inEdge.Succ;
+                    inEdge = flipRoutingDirection ? inEdge.Previous : inEdge.Next;
                 }
             }
 
@@ -1855,7 +1855,7 @@ namespace zaldaNia.Layout.Tree
         /// </summary>
         public void DetermineChildConnectors([NotNull] Node localRoot, [NotNull] IMapper<Node, ParentConnectorDirection> connectorMap)
         {
-            for (Edge e = localRoot.aX3P; e != null; e = e.Succ)
+            for (Edge e = localRoot.aX3P; e != null; e = e.Next)
             {
                 Node child = e.Target;
                 // The cast maps the orientation to a connector direction by its numeric value.

@@ -55,7 +55,7 @@ namespace zaldaNia.Layout.Tree
     /// remaining children are placed by the secondary placer.
     /// </summary>
     [NotNull]
-    public static readonly NodeDataKey<bool> PrimaryNodesDataKey = TreeLayoutKeys.PrimaryNodesDataKey;
+    public static readonly NodeDataKey<bool> PrimaryNodesDataKey = W3.LayoutDataKeys.SingleSplitPrimaryNodesDataKey;
 
     /// <summary>Delegates to the corresponding impl class.</summary>
     void ISubtreePlacer.DetermineChildConnectors( Node localRoot, IMapper<Node, ParentConnectorDirection> connectorMap ){

@@ -32,36 +32,36 @@ namespace zaldaNia.Layout.Tree
 	public class TreeLayout : ILayoutAlgorithm
 	{
 	    [NotNull]
-	    public static readonly NodeDataKey<ISubtreePlacer> SubtreePlacerDataKey = TreeLayoutKeys.SubtreePlacerDataKey;
+	    public static readonly NodeDataKey<ISubtreePlacer> SubtreePlacerDataKey = W3.LayoutDataKeys.TreeSubtreePlacerDataKey;
 
 	    [NotNull]
-	    public static readonly NodeDataKey<ITreeLayoutPortAssigner> PortAssignerDataKey = TreeLayoutKeys.PortAssignerDataKey;
+	    public static readonly NodeDataKey<ITreeLayoutPortAssigner> PortAssignerDataKey = W3.LayoutDataKeys.TreePortAssignerDataKey;
 
 	    [NotNull]
-	    public static readonly NodeDataKey<Comparison<Edge>> OutEdgeComparisonDataKey = TreeLayoutKeys.OutEdgeComparisonDataKey;
+	    public static readonly NodeDataKey<Comparison<Edge>> OutEdgeComparisonDataKey = W3.LayoutDataKeys.TreeOutEdgeComparisonDataKey;
 
 		[NotNull]
-		public static readonly EdgeDataKey<double> CriticalEdgeDataKey = TreeLayoutKeys.CriticalEdgeDataKey;
+		public static readonly EdgeDataKey<double> CriticalEdgeDataKey = W3.LayoutDataKeys.TreeCriticalEdgeDataKey;
 
 		[NotNull]
-		public static readonly NodeDataKey<MultiParentDescriptor> MultiParentDescriptorDataKey = TreeLayoutKeys.MultiParentDescriptorDataKey;
+		public static readonly NodeDataKey<MultiParentDescriptor> MultiParentDescriptorDataKey = W3.LayoutDataKeys.TreeMultiParentDescriptorDataKey;
 
 		[NotNull]
-		public static readonly NodeDataKey<bool> SelectedRootDataKey = TreeLayoutKeys.SelectedRootDataKey;
+		public static readonly NodeDataKey<bool> SelectedRootDataKey = W3.LayoutDataKeys.TreeSelectedRootDataKey;
 
 	    [NotNull]
-	    private static readonly ValueDataKey<OrientationStage> OrientationStageDataKey = OrientationStage.InstanceDataKey;
+	    private static readonly ValueDataKey<OrientationStage> OrientationStageDataKey = OrientationStage.OrientationStageKey;
 
 		private IMapper<Node, SubtreeShape> m_nodeTreeInfo;
 		private IMapper<Node, ParentConnectorDirection> m_parentDirectionMapper;
 		private readonly IMapper<Node, SubtreeShape> m_nodeTreeInfoMapper;
 		private readonly IMapper<Node, SubtreeShape> m_subtreeShapeMapper;
-		private RestorableMapper<Node, ISubtreePlacer> m_subtreePlacerData;
+		private DelegatingMapper<Node, ISubtreePlacer> m_subtreePlacerData;
 		private IMapper<Node, ISubtreePlacer> m_spMap;
-		private RestorableMapper<Node, ITreeLayoutPortAssigner> m_portAssignmentMapper;
-		private RestorableMapper<Node, Comparison<Edge>> m_edgeComparatorMapper;
-		private RestorableMapper<Edge, object> m_sourceGroupIdDataMap;
-		private RestorableMapper<Edge, object> m_targetGroupIdDataMap;
+		private DelegatingMapper<Node, ITreeLayoutPortAssigner> m_portAssignmentMapper;
+		private DelegatingMapper<Node, Comparison<Edge>> m_edgeComparatorMapper;
+		private DelegatingMapper<Edge, object> m_sourceGroupIdDataMap;
+		private DelegatingMapper<Edge, object> m_targetGroupIdDataMap;
 		private IMapper<Node, ISubtreePlacer> m_layouterMapper;
 		internal LayerPaddingData.Context m_layerPaddingContext;
 		private ISubtreePlacer m_defaultSubtreePlacer;
@@ -120,10 +120,10 @@ namespace zaldaNia.Layout.Tree
 				{
 					RouteCorrectionPolicy = RouteCorrectionPolicy.MovePorts
 				});
-			LayoutStages.AddDefaultStages();
+			LayoutStages.EnableDefaults();
 
 
-            GenericLabeling labeling = LayoutStages.Obtain<GenericLabeling>();
+            GenericLabeling labeling = LayoutStages.GetRequired<GenericLabeling>();
 
             labeling.Enabled = true;
             labeling.FillEmptyScope = false;
@@ -206,31 +206,31 @@ namespace zaldaNia.Layout.Tree
 		[NotNull]
 		internal OrientationStage OrientationStage
 		{
-			get { return LayoutStages.Obtain<OrientationStage>(); }
+			get { return LayoutStages.GetRequired<OrientationStage>(); }
 		}
 
 		[NotNull]
 		public ComponentLayout ComponentLayout
 		{
-			get { return LayoutStages.Obtain<ComponentLayout>(); }
+			get { return LayoutStages.GetRequired<ComponentLayout>(); }
 		}
 
 		[NotNull]
 		public SelfLoopRouter SelfLoopRouter
 		{
-			get { return LayoutStages.Obtain<SelfLoopRouter>(); }
+			get { return LayoutStages.GetRequired<SelfLoopRouter>(); }
 		}
 
 		[NotNull]
 		public ParallelEdgeRouter ParallelEdgeRouter
 		{
-			get { return LayoutStages.Obtain<ParallelEdgeRouter>(); }
+			get { return LayoutStages.GetRequired<ParallelEdgeRouter>(); }
 		}
 
 		[NotNull]
 		public TreeReductionStage TreeReductionStage
 		{
-			get { return LayoutStages.Obtain<TreeReductionStage>(); }
+			get { return LayoutStages.GetRequired<TreeReductionStage>(); }
 		}
 
 	    [System.Runtime.CompilerServices.SpecialName]
@@ -535,8 +535,8 @@ namespace zaldaNia.Layout.Tree
 			IMapper<Node, ISubtreePlacerProcessor> processors = graph.CreateNodeDataMap<ISubtreePlacerProcessor>();
 			m_groupNodePaddingDataProvider = graph.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
 			m_spMap = graph.Context.GetItemData<ISubtreePlacer>(SubtreePlacerDataKey);
-			m_sourceGroupIdDataMap = graph.Context.ObtainEdgeItemData<object>(LayoutKeys.SourcePortGroupIdDataKey, true);
-			m_targetGroupIdDataMap = graph.Context.ObtainEdgeItemData<object>(LayoutKeys.TargetPortGroupIdDataKey, true);
+			m_sourceGroupIdDataMap = graph.Context.GetItemMapper<object>(LayoutKeys.SourcePortGroupIdDataKey, true);
+			m_targetGroupIdDataMap = graph.Context.GetItemMapper<object>(LayoutKeys.TargetPortGroupIdDataKey, true);
 			IMapper<Edge, object> sourceEdgeGroupIds = graph.Context.GetItemData<object>(LayoutKeys.SourceEdgeGroupIdDataKey);
 			IMapper<Edge, object> targetEdgeGroupIds = graph.Context.GetItemData<object>(LayoutKeys.TargetEdgeGroupIdDataKey);
 			foreach (Edge edge in graph.Edges)
@@ -592,9 +592,9 @@ namespace zaldaNia.Layout.Tree
 						hider.HideNodes(groupNodes);
 					}
 				}
-				m_subtreePlacerData = graph.Context.ObtainNodeItemData<ISubtreePlacer>(SubtreePlacerDataKey, true);
-				m_portAssignmentMapper = graph.Context.ObtainNodeItemData<ITreeLayoutPortAssigner>(PortAssignerDataKey, true);
-				m_edgeComparatorMapper = graph.Context.ObtainNodeItemData<Comparison<Edge>>(OutEdgeComparisonDataKey, true);
+				m_subtreePlacerData = graph.Context.GetItemMapper<ISubtreePlacer>(SubtreePlacerDataKey, true);
+				m_portAssignmentMapper = graph.Context.GetItemMapper<ITreeLayoutPortAssigner>(PortAssignerDataKey, true);
+				m_edgeComparatorMapper = graph.Context.GetItemMapper<Comparison<Edge>>(OutEdgeComparisonDataKey, true);
 				m_layouterMapper = NodeMappers.CreateHashMapper<Node, ISubtreePlacer>();
 				m_layoutData = graph.CreateNodeDataMap<CompactSubtreePlacer.LayoutData>();
 				graph.Context.AddData<TreeLayout>(CompactSubtreePlacer.TreeLayoutDataKey, this);
@@ -790,7 +790,7 @@ namespace zaldaNia.Layout.Tree
 					}
 				}
 			}
-			Comparison<Edge> comparison = graph.Context.ObtainNodeItemData<Comparison<Edge>>(OutEdgeComparisonDataKey, true)?[graph.Nodes.First];
+			Comparison<Edge> comparison = graph.Context.GetItemData(OutEdgeComparisonDataKey)?[graph.Nodes.First];
 			if (comparison == null)
 			{
 				comparison = TreeRootUtil.CreateDefaultOutEdgeComparison();
@@ -911,7 +911,7 @@ namespace zaldaNia.Layout.Tree
                 }
                 if (placer is LevelAlignedSubtreePlacer)
                 {
-                    MatrixMath.Matrix labelingPlacement = ((LevelAlignedSubtreePlacer)placer).TransformationMatrix;
+                    MatrixMath.Matrix labelingPlacement = MatrixMath.Matrix.FromTransform(((LevelAlignedSubtreePlacer)placer).Transformation);
                     topsAndBottoms.ApplyPadding(node, this, labelingPlacement, topEdgeOffsetMapper[node], bottomEdgeOffsetMapper[node]);
                 }
             }
@@ -1125,7 +1125,7 @@ namespace zaldaNia.Layout.Tree
 		        Node node = postOrderTraversalPass.PopLast();
 		        // Pop-last with push order makes this a depth-first walk. Children get their
 		        // processors after their parent.
-		        postOrderTraversalPass.AddAll(node.Children);
+		        postOrderTraversalPass.AddAll(node.nX3k);
 		        coreLayouters[node] = CreateHierarchyLayouter(node, graph, coreLayouters);
 		    }
 		}
@@ -1146,7 +1146,7 @@ namespace zaldaNia.Layout.Tree
 	            {
 	                layouterData.Reset();
 	            }
-	            nodesToVisit.AddAll(n.Children);
+	            nodesToVisit.AddAll(n.nX3k);
 	        }
 	    }
 
@@ -1362,7 +1362,7 @@ namespace zaldaNia.Layout.Tree
 			// fixed in the first pass of LayoutTree.
 			var subtreeShape = spAlgorithm.PlaceSubtree(m_nodeTreeInfoMapper, m_subtreeShapeMapper, graph, localRoot, m_parentDirectionMapper[localRoot]);
 
-			foreach (Node child in localRoot.Children)
+			foreach (Node child in localRoot.nX3k)
 			{
 				SubtreeShape childShape = GetSubtreeShape(child);
 				// The core box grows by the children's core boxes, which hold node bounds only and
@@ -1906,8 +1906,8 @@ namespace zaldaNia.Layout.Tree
 											NodeLayout layout = node.Layout;
 											proxy.SetLocation(proxy.GetX() + layout.X + layout.Width * 0.5, proxy.GetY() + layout.Y + layout.Height * 0.5);
 										}
-										RectangleExtensions.IncludePoint(bounds, proxy.GetX(), proxy.GetY());
-										RectangleExtensions.IncludePoint(bounds, proxy.GetX() + proxy.Width, proxy.GetY() + proxy.Height);
+										RectangleExtensions.Add(bounds, proxy.GetX(), proxy.GetY());
+										RectangleExtensions.Add(bounds, proxy.GetX() + proxy.Width, proxy.GetY() + proxy.Height);
 									}
 								}
 							}
@@ -1944,20 +1944,20 @@ namespace zaldaNia.Layout.Tree
 											switch (orientation)
 											{
 												case LayoutOrientation.TopToBottom:
-													RectangleExtensions.IncludePoint(bounds, -cx - hw, cy - hh);
-													RectangleExtensions.IncludePoint(bounds, -cx + hw, cy + hh);
+													RectangleExtensions.Add(bounds, -cx - hw, cy - hh);
+													RectangleExtensions.Add(bounds, -cx + hw, cy + hh);
 													break;
 												case LayoutOrientation.BottomToTop:
-													RectangleExtensions.IncludePoint(bounds, cx - hw, -cy - hh);
-													RectangleExtensions.IncludePoint(bounds, cx + hw, -cy + hh);
+													RectangleExtensions.Add(bounds, cx - hw, -cy - hh);
+													RectangleExtensions.Add(bounds, cx + hw, -cy + hh);
 													break;
 												case LayoutOrientation.LeftToRight:
-													RectangleExtensions.IncludePoint(bounds, cy - hh, cx - hw);
-													RectangleExtensions.IncludePoint(bounds, cy + hh, cx + hw);
+													RectangleExtensions.Add(bounds, cy - hh, cx - hw);
+													RectangleExtensions.Add(bounds, cy + hh, cx + hw);
 													break;
 												case LayoutOrientation.RightToLeft:
-													RectangleExtensions.IncludePoint(bounds, -cy - hh, -cx - hw);
-													RectangleExtensions.IncludePoint(bounds, -cy + hh, -cx + hw);
+													RectangleExtensions.Add(bounds, -cy - hh, -cx - hw);
+													RectangleExtensions.Add(bounds, -cy + hh, -cx + hw);
 													break;
 											}
 										}
@@ -1966,20 +1966,20 @@ namespace zaldaNia.Layout.Tree
 											switch (orientation)
 											{
 												case LayoutOrientation.TopToBottom:
-													RectangleExtensions.IncludePoint(bounds, cx - hw, cy - hh);
-													RectangleExtensions.IncludePoint(bounds, cx + hw, cy + hh);
+													RectangleExtensions.Add(bounds, cx - hw, cy - hh);
+													RectangleExtensions.Add(bounds, cx + hw, cy + hh);
 													break;
 												case LayoutOrientation.BottomToTop:
-													RectangleExtensions.IncludePoint(bounds, -cx - hw, -cy - hh);
-													RectangleExtensions.IncludePoint(bounds, -cx + hw, -cy + hh);
+													RectangleExtensions.Add(bounds, -cx - hw, -cy - hh);
+													RectangleExtensions.Add(bounds, -cx + hw, -cy + hh);
 													break;
 												case LayoutOrientation.LeftToRight:
-													RectangleExtensions.IncludePoint(bounds, -cy - hh, cx - hw);
-													RectangleExtensions.IncludePoint(bounds, -cy + hh, cx + hw);
+													RectangleExtensions.Add(bounds, -cy - hh, cx - hw);
+													RectangleExtensions.Add(bounds, -cy + hh, cx + hw);
 													break;
 												case LayoutOrientation.RightToLeft:
-													RectangleExtensions.IncludePoint(bounds, cy - hh, -cx - hw);
-													RectangleExtensions.IncludePoint(bounds, cy + hh, -cx + hw);
+													RectangleExtensions.Add(bounds, cy - hh, -cx - hw);
+													RectangleExtensions.Add(bounds, cy + hh, -cx + hw);
 													break;
 											}
 										}
