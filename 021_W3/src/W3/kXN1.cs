@@ -1,7 +1,6 @@
 // Missing from the first commit; written from its callers and subclasses.
 namespace W3
 {
-  using System.Collections.Generic;
   using zaldaNia.Annotations;
   using zaldaNia.Geometry;
   using zaldaNia.Layout;
@@ -9,45 +8,71 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>
-  /// Shows one part of a partitioned graph at a time: the nodes of the other parts are hidden
-  /// together with their edges, and everything comes back on <see cref="YXNP"/>.
+  /// Hides and shows the nodes of a graph partition by partition; a partition is the set of nodes
+  /// with the same id in the map given to the constructor.
   /// </summary>
   internal partial class kXN1<T>
   {
     private readonly LayoutGraph graph;
-    private readonly IMapper<Node, T> partition;
     private readonly LayoutGraphHider hider;
+    private readonly System.Collections.Generic.Dictionary<object, YList<Node>> partitions =
+      new System.Collections.Generic.Dictionary<object, YList<Node>>();
 
-    public kXN1([NotNull] LayoutGraph graph, [NotNull] IMapper<Node, T> partition)
+    internal kXN1(LayoutGraph graph, IMapper<Node, T> partitionIds)
     {
       this.graph = graph;
-      this.partition = partition;
       hider = new LayoutGraphHider(graph);
+      aXNu(partitionIds);
     }
 
-    /// <summary>Hides every node, so that no part is shown.</summary>
-    public void SXN8()
+    /// <summary>Reads the partition ids anew; every node of the graph must be shown.</summary>
+    internal void aXNu(IMapper<Node, T> partitionIds)
     {
-      foreach (Node node in new List<Node>(graph.Nodes))
+      partitions.Clear();
+      foreach (Node node in graph.Nodes)
       {
-        hider.Hide(node);
+        object id = partitionIds[node];
+        if (id == null)
+        {
+          continue;
+        }
+        if (!partitions.TryGetValue(id, out YList<Node> nodes))
+        {
+          partitions[id] = nodes = new YList<Node>();
+        }
+        nodes.Add(node);
       }
     }
 
-    /// <summary>Shows exactly the nodes whose part is <paramref name="part"/>.</summary>
-    public void GXNM(T part)
+    private YList<Node> NodesOf(object id) =>
+      id != null && partitions.TryGetValue(id, out YList<Node> nodes) ? nodes : new YList<Node>();
+
+    /// <summary>Hides every partition.</summary>
+    internal void SXN8() => hider.HideAll();
+
+    /// <summary>Shows every hidden node and edge again.</summary>
+    internal void YXNP() => hider.UnhideAll();
+
+    /// <summary>Shows the nodes of the partition and their edges to shown nodes.</summary>
+    internal void uXNe(object id) => hider.UnhideNodes(NodesOf(id), true);
+
+    /// <summary>Hides the nodes of the partition with their edges.</summary>
+    internal void JXNR(object id)
     {
-      hider.UnhideAll();
-      foreach (Node node in new List<Node>(graph.Nodes))
+      foreach (Node node in NodesOf(id))
       {
-        if (!EqualityComparer<T>.Default.Equals(partition[node], part))
+        if (node.Graph == graph)
         {
           hider.Hide(node);
         }
       }
     }
 
-    /// <summary>Shows the whole graph again.</summary>
-    public void YXNP() => hider.UnhideAll();
+    /// <summary>Shows only the nodes of the partition and the edges between them.</summary>
+    internal void GXNM(object id)
+    {
+      hider.UnhideAll();
+      hider.ShowOnly(NodesOf(id), true);
+    }
   }
 }
