@@ -738,5 +738,21 @@ namespace zaldaNia.Layout
 			mapping.SetConstant(value);
 			return mapping;
 		}
+
+		/// <summary>
+		/// Sets the value that items without a mapped value get and returns the mapping.
+		/// </summary>
+		/// <param name="mapping">The mapping to configure.</param>
+		/// <param name="defaultValue">The value for items without a mapped value.</param>
+		/// <returns>The given mapping.</returns>
+		internal static ItemMapping<TItem, TValue> WithDefault<TItem, TValue>(ItemMapping<TItem, TValue> mapping, TValue defaultValue)
+		{
+			// Like WithConstant, the mapping is changed in place.
+			if (mapping != null)
+			{
+				mapping.DefaultValue = defaultValue;
+			}
+			return mapping;
+		}
 	}
 }

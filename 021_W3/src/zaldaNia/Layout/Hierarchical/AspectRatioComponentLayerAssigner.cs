@@ -121,7 +121,7 @@ namespace zaldaNia.Layout.Hierarchical
       var layererIdMapper = graph.CreateNodeDataMap<int>();
 
       // Calculating the partition.
-      var partitionCellIds = ConnectedComponents.FindComponents(graph, layererIdMapper);
+      var partitionCellIds = GraphConnectivity.FindConnectedComponents(graph, layererIdMapper);
       var count = partitionCellIds.Length;
 
       // Layer the partitions according to the single components layerer.
@@ -150,20 +150,20 @@ namespace zaldaNia.Layout.Hierarchical
           }
         }
 
-        var nodeComparator = new NodeComparator<int>(graph, layererIdMapper);
+        var nodeComparator = new PartitionHider<int>(graph, layererIdMapper);
         for (int i = 0; i < count; i++)
         {
           ComponentCell cell = cellDatas[i];
           // Target priorities are set per component so the single layerer sees only the current
           // component's ordering.
-          nodeComparator.DefineTargetPriorities(cell.Id);
+          nodeComparator.ShowPartition(cell.Id);
           // Each component is layered into its own empty context; the layers are merged into the
           // shared context later.
           cell.LayoutContext = new HierarchicalLayoutContext(layoutContext, new YList<HierarchicalLayoutLayer>());
 
           singleLayerer.AssignLayers(graph, cell.LayoutContext);
         }
-        nodeComparator.Dispose();
+        nodeComparator.UnhideAll();
 
         // Largest components are placed first, because later, smaller ones fit into the gaps more
         // easily.
@@ -425,7 +425,7 @@ namespace zaldaNia.Layout.Hierarchical
         // There is one row per possible layer, plus one extra, so placing a cell one layer past
         // the current range stays inside the array.
         int k = outer.graph.Nodes.Count + 1;
-        childSizes = ArrayHelper.CreateJagged<double>(k, 2);
+        childSizes = ArrayHelper.CreateJaggedArray<double>(k, 2);
         foreach (var child in grouping.GetChildren(node))
         {
           // Nodes belonging to a wholly contained component are skipped here and added later by
@@ -700,7 +700,7 @@ namespace zaldaNia.Layout.Hierarchical
         // layers afterwards are not seen.
         if (needsCalc)
         {
-          layerDistancArrayOnRight = ArrayHelper.CreateJagged<double>(localLayout.Layers.Count, 2);
+          layerDistancArrayOnRight = ArrayHelper.CreateJaggedArray<double>(localLayout.Layers.Count, 2);
           for (int i = 0; i < localLayout.Layers.Count; i++)
           {
             HierarchicalLayoutLayer layer = localLayout.Layers[i];

@@ -703,7 +703,7 @@ namespace zaldaNia.Layout.Hierarchical
         }
         else
         {
-          removed.RemoveAtCursor(cursor);
+          removed.RemoveAt(cursor);
         }
         cursor.Next();
       }
@@ -2331,7 +2331,7 @@ namespace zaldaNia.Layout.Hierarchical
       {
         var groupDescendants = groupingSupport.GetDescendants(groupNode);
         // A snapshot is taken because the loop removes edges from the node.
-        foreach (var edge in groupNode.InEdges.Snapshot())
+        foreach (var edge in groupNode.InEdges.ToYList())
         {
           var source = edge.Source;
           // Self-loops at the group stay in place.
@@ -2367,7 +2367,7 @@ namespace zaldaNia.Layout.Hierarchical
           }
         }
 
-        foreach (var edge in groupNode.OutEdges.Snapshot())
+        foreach (var edge in groupNode.OutEdges.ToYList())
         {
           var target = edge.Target;
           if (target != groupNode)

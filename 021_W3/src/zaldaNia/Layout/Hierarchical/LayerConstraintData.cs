@@ -310,6 +310,6 @@ where TNode : class
 		// The mapping covers exactly the nodes the layout data provides, taken from the grouped
 		// copy when grouping ran.
 		constraintMapping = effectiveConstraints.G7wU(layoutData.Nodes);
-		LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.iS2(layoutData, W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey, constraintMapping);
+		LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutData, W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey, constraintMapping);
 	}
 }

@@ -220,8 +220,8 @@ namespace zaldaNia.Layout.Hierarchical {
       var constraints = myConstraints.G7wU(data.Nodes.Concat<TItem>(data.Edges.Cast<TItem>()));
       IMapper<TNode, m7wo> nodeMapper = Mappers.FromDelegate<TNode, m7wo>((TNode key) => constraints[key], null);
       IMapper<TEdge, m7wo> edgeMapper = Mappers.FromDelegate<TEdge, m7wo>((TEdge key) => constraints[key], null);
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.iS2(data, W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey, nodeMapper);
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.gS7(data, W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey, edgeMapper);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(data, W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey, nodeMapper);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(data, W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey, edgeMapper);
     }
   }
 }

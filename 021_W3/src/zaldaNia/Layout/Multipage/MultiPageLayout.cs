@@ -81,7 +81,7 @@ namespace zaldaNia.Layout.Multipage
     private Myk<LayoutGraph, HashSet<object>> graphClusters;
     private HashSet<LayoutGraph> modifiedGraphs;
     private Myk<LayoutGraph, RectD> boundsCache;
-    private MAa<object, object> parentIds;
+    private DictionaryMapper<object, object> parentIds;
     private Myk<object, InsetsD?> groupPaddings;
     private int additionalParentCount;
     private readonly GenericLabeling genericLabeling;
@@ -1522,7 +1522,7 @@ namespace zaldaNia.Layout.Multipage
       // check for group nodes
       if (GroupingPolicy != MultiPageGroupingPolicy.Never && HasGroupNodes(inputGraph))
       {
-        parentIds = new MAa<object, object>();
+        parentIds = new DictionaryMapper<object, object>();
         groupPaddings = new Myk<object, InsetsD?>();
         graphClusters = new Myk<LayoutGraph, HashSet<object>>();
 

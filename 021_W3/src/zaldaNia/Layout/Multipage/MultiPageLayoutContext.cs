@@ -17,24 +17,24 @@ namespace zaldaNia.Layout.Multipage {
         readonly W3.Myk<EdgeLabel, W3.VgtG> edgeLabelInfos;
         readonly W3.Myk<object, Node> nodesById;
         readonly W3.Myk<object, NodeLabel> nodeLabelsById;
-        readonly W3.MAa<object, Node> pageNodesById;
-        readonly W3.MAa<object, Edge> pageEdgesById;
+        readonly DictionaryMapper<object, Node> pageNodesById;
+        readonly DictionaryMapper<object, Edge> pageEdgesById;
         readonly W3.Myk<object, Edge> edgesById;
         readonly W3.Myk<object, EdgeLabel> edgeLabelsById;
-        readonly W3.MAa<object, object> representedIds;
+        readonly DictionaryMapper<object, object> representedIds;
         private LayoutGraph resultGraph;
         /// <summary>
         /// Builds the lookup tables for the input graph before any page graph exists; ResultGraph
         /// must be set before CreateNode or CreateEdge is called.
         /// </summary>
         internal MultiPageLayoutContext(LayoutGraph graph) {
-            representedIds = new W3.MAa<object, object>();
+            representedIds = new DictionaryMapper<object, object>();
             nodeInfos = zaldaNia.Utils.Mappers.CreateMapper<Node, MultiPageNodeInfo>();
             nodeLabelInfos = new W3.Myk<NodeLabel, MultiPageNodeLabelInfo>();
             nodesById = new W3.Myk<object, Node>();
             nodeLabelsById = new W3.Myk<object, NodeLabel>();
-            pageNodesById = new W3.MAa<object, Node>();
-            pageEdgesById = new W3.MAa<object, Edge>();
+            pageNodesById = new DictionaryMapper<object, Node>();
+            pageEdgesById = new DictionaryMapper<object, Edge>();
             // Node and label id data are indexed without a null check, so they must be registered
             // on the graph; the cluster ids may be absent.
             var nodeIds = graph.Context.GetItemData<object>(MultiPageLayout.NodeIdDataKey);

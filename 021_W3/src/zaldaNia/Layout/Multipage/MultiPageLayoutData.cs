@@ -39,19 +39,19 @@ namespace zaldaNia.Layout.Multipage {
         /// objects.
         /// </summary>
         internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph) {
-            iS2<object>(layoutDataGraph, MultiPageLayout.NodeIdDataKey,
+            LoadData<object>(layoutDataGraph, MultiPageLayout.NodeIdDataKey,
                 Mappers.FromDelegate<TNode, object>(node => node));
-            gS7<object>(layoutDataGraph, MultiPageLayout.EdgeIdDataKey,
+            LoadData<object>(layoutDataGraph, MultiPageLayout.EdgeIdDataKey,
                 Mappers.FromDelegate<TEdge, object>(edge => edge));
-            QS5<object>(layoutDataGraph, MultiPageLayout.NodeLabelIdDataKey,
+            LoadData<object>(layoutDataGraph, MultiPageLayout.NodeLabelIdDataKey,
                 Mappers.FromDelegate<TNodeLabel, object>(label => label));
-            zSN<object>(layoutDataGraph, MultiPageLayout.EdgeLabelIdDataKey,
+            LoadData<object>(layoutDataGraph, MultiPageLayout.EdgeLabelIdDataKey,
                 Mappers.FromDelegate<TEdgeLabel, object>(label => label));
             // A cluster mapping that was never read is passed on as null, which the context treats
             // as no clusters.
             LoadData<object>(layoutDataGraph, MultiPageLayout.NodeClusterIdDataKey,
                 nodeClusterIds);
-            Lif<object>(layoutDataGraph, MultiPageLayout.MultiEdgeConnectorIdDataKey,
+            LoadData<object>(layoutDataGraph, MultiPageLayout.MultiEdgeConnectorIdDataKey,
                 multiEdgeConnectorIds);
         }
         /// <summary>

@@ -169,14 +169,14 @@ ports=value;
         /// property and is always created. Port data is forwarded only when it exists.
         /// </summary>
         internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph){
-Lif<SeriesParallelLayoutEdgeDescriptor>(layoutDataGraph,zaldaNia.Layout.SeriesParallel.SeriesParallelLayout.EdgeDescriptorDataKey,edgeDescriptors);
+LoadData<SeriesParallelLayoutEdgeDescriptor>(layoutDataGraph,zaldaNia.Layout.SeriesParallel.SeriesParallelLayout.EdgeDescriptorDataKey,edgeDescriptors);
 LoadData<ISeriesParallelLayoutPortAssigner>(layoutDataGraph,zaldaNia.Layout.SeriesParallel.SeriesParallelLayout.PortAssignerDataKey,portAssigners);
 // Accessing ChildOrder creates it, so an out-edge comparison entry is always produced. The context
 // falls back to the default comparer for nodes without one.
-dS1(layoutDataGraph,zaldaNia.Layout.SeriesParallel.SeriesParallelLayout.OutEdgeComparisonDataKey,ChildOrder.dx4<TNodeLabel,TEdgeLabel>(layoutDataGraph));
-Lif<object>(layoutDataGraph,LayoutKeys.SourceEdgeGroupIdDataKey,sourceGroupIds);
-Lif<object>(layoutDataGraph,LayoutKeys.TargetEdgeGroupIdDataKey,targetGroupIds);
-zis<EdgeLabelPreferredPlacement>(layoutDataGraph,EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey,edgeLabelPreferredPlacements);
+LoadDataEdgeLocaltoOrig(layoutDataGraph,zaldaNia.Layout.SeriesParallel.SeriesParallelLayout.OutEdgeComparisonDataKey,ChildOrder.GetOutEdgeComparisons<TNodeLabel,TEdgeLabel>(layoutDataGraph));
+LoadData<object>(layoutDataGraph,LayoutKeys.SourceEdgeGroupIdDataKey,sourceGroupIds);
+LoadData<object>(layoutDataGraph,LayoutKeys.TargetEdgeGroupIdDataKey,targetGroupIds);
+LoadData<EdgeLabelPreferredPlacement>(layoutDataGraph,EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey,edgeLabelPreferredPlacements);
 if(ports!=null){
 ports.Apply(layoutDataGraph);
 }

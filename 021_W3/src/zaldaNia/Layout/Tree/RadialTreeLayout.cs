@@ -1474,7 +1474,7 @@ namespace zaldaNia.Layout.Tree
 				double maxWidth = 0d;
 				for (int i = 0; i < labels.Length; i++)
 				{
-					zaldaNia.Geometry.SizeD size = labels[i].eXYN();
+					zaldaNia.Geometry.SizeD size = labels[i].GetLabelSize();
 					totalHeight += size.Height;
 					if (i > 0)
 					{
@@ -1649,7 +1649,7 @@ namespace zaldaNia.Layout.Tree
 					zaldaNia.Layout.Graph.EdgeLabel label = labels[j];
 					if (!handledLabels.Contains(label))
 					{
-						zaldaNia.Layout.EdgeLabelPreferredPlacement preferredPlacement = label.wX5n();
+						zaldaNia.Layout.EdgeLabelPreferredPlacement preferredPlacement = label.PreferredPlacement;
 						zaldaNia.Layout.LabelAlongEdgePlacements placementAlongEdge = preferredPlacement.PlacementAlongEdge;
 						if (placementAlongEdge == 0 || (placementAlongEdge & placements[i]) != 0)
 						{
@@ -1685,7 +1685,7 @@ namespace zaldaNia.Layout.Tree
 					{
 						leftDistance += edgeLabelSpacing;
 					}
-					zaldaNia.Geometry.SizeD size = leftLabels[k].cX58();
+					zaldaNia.Geometry.SizeD size = leftLabels[k].Size;
 					zaldaNia.Geometry.PointD offset = new zaldaNia.Geometry.PointD(radius + leftDistance + size.Width * 0.5, -size.Height * 0.5);
 					labelInfo.SetOffset(leftIndices[k], offset);
 					labelPoints.Add(new zaldaNia.Geometry.PointD(-(radius + leftDistance), -size.Height));
@@ -1698,7 +1698,7 @@ namespace zaldaNia.Layout.Tree
 					{
 						rightDistance += edgeLabelSpacing;
 					}
-					zaldaNia.Geometry.SizeD size = rightLabels[k].cX58();
+					zaldaNia.Geometry.SizeD size = rightLabels[k].Size;
 					zaldaNia.Geometry.PointD offset = new zaldaNia.Geometry.PointD(radius + rightDistance + size.Width * 0.5, size.Height * 0.5);
 					labelInfo.SetOffset(rightIndices[k], offset);
 					labelPoints.Add(new zaldaNia.Geometry.PointD(-(radius + rightDistance), size.Height));
@@ -1714,7 +1714,7 @@ namespace zaldaNia.Layout.Tree
 					{
 						distance += edgeLabelSpacing;
 					}
-					zaldaNia.Geometry.SizeD size = centeredLabels[k].cX58();
+					zaldaNia.Geometry.SizeD size = centeredLabels[k].Size;
 					zaldaNia.Geometry.PointD offset = new zaldaNia.Geometry.PointD(radius + distance + size.Width * 0.5, 0d);
 					labelInfo.SetOffset(centeredIndices[k], offset);
 					double halfHeight = size.Height * 0.5;

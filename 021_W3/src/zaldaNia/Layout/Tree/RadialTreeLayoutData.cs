@@ -103,18 +103,18 @@ namespace zaldaNia.Layout.Tree
     /// touched creates no object here.
     /// </summary>
     internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph) {
-      AddData(layoutDataGraph, RadialTreeLayout.InterleavedNodesDataKey, interleavedNodes);
-      AddData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
-      AddData(layoutDataGraph, RadialTreeLayout.SelectedRootDataKey, treeRoot);
-      AddData(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, edgeLabelPreferredPlacements);
+      LoadData(layoutDataGraph, RadialTreeLayout.InterleavedNodesDataKey, interleavedNodes);
+      LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
+      LoadData(layoutDataGraph, RadialTreeLayout.SelectedRootDataKey, treeRoot);
+      LoadData(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, edgeLabelPreferredPlacements);
       // The comparison mapping is built against this graph, so it is only created when a child
       // order was set.
       if (childOrder != null) {
-        AddData(layoutDataGraph, RadialTreeLayout.OutEdgeComparisonDataKey, childOrder.CreateComparisonMapping(layoutDataGraph));
+        LoadDataEdgeLocaltoOrig(layoutDataGraph, RadialTreeLayout.OutEdgeComparisonDataKey, childOrder.GetOutEdgeComparisons(layoutDataGraph));
       }
-      AddData(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypes);
-      AddData(layoutDataGraph, TreeReductionStage.NonTreeEdgesDataKey, nonTreeEdges);
-      AddData(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, edgeBundleDescriptors);
+      LoadData(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypes);
+      LoadData(layoutDataGraph, TreeReductionStage.NonTreeEdgesDataKey, nonTreeEdges);
+      LoadData(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, edgeBundleDescriptors);
       // Port data registers its own keys; when Ports was never read or set, nothing is added for
       // ports.
       ports?.Apply(layoutDataGraph);

@@ -546,7 +546,7 @@ namespace zaldaNia.Layout.Tree
                             currentChild = 0;
                             double maxPortOffsetFromCenter = 0;
                             {
-                                Edge outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().lX39 : resultSubtreeShape.GetRoot().aX3P;
+                                outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().lX39 : resultSubtreeShape.GetRoot().aX3P;
                                 while (outEdge != null)
                                 {
                                     // This is a horizontal coordinate: the centre of the root
@@ -902,7 +902,7 @@ namespace zaldaNia.Layout.Tree
                             currentChild = 0;
                             double maxPortOffsetFromCenter = 0;
                             {
-                                Edge outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().lX39 : resultSubtreeShape.GetRoot().aX3P;
+                                outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().lX39 : resultSubtreeShape.GetRoot().aX3P;
                                 while (outEdge != null)
                                 {
                                     // This is the vertical port coordinate, which is compared with
@@ -1683,7 +1683,7 @@ namespace zaldaNia.Layout.Tree
         /// </summary>
         protected virtual void CalculateTargetEdgeLayout([CanBeNull] NodeLayout rootLayout, [NotNull] TreeLayout.SubtreeShape childShape, [NotNull] Edge edge)
         {
-            edge.ClearBendPath();
+            edge.ClearBends();
         }
 
         /// <summary>
@@ -1715,7 +1715,7 @@ namespace zaldaNia.Layout.Tree
                 return;
             }
 
-            edge.ClearBendPath();
+            edge.ClearBends();
 
             if (edgeRoutingStyle == SingleLayerSubtreePlacerRoutingStyle.Orthogonal || edgeRoutingStyle == SingleLayerSubtreePlacerRoutingStyle.Polyline)
             {

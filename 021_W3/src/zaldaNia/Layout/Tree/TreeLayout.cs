@@ -2564,6 +2564,10 @@ namespace zaldaNia.Layout.Tree
 
 				public double MaxY { get; private set; }
 
+				internal double CenterX { get { return (MinX + MaxX) * 0.5; } }
+
+				internal double CenterY { get { return (MinY + MaxY) * 0.5; } }
+
 				public void Set(double minX, double maxX, double minY, double maxY)
 				{
 					MinX = minX;

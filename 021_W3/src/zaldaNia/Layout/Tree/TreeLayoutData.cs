@@ -320,21 +320,21 @@ namespace zaldaNia.Layout.Tree
     {
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData<ISubtreePlacer>(layoutDataGraph, TreeLayout.SubtreePlacerDataKey, mSubtreePlacers);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData<ITreeLayoutPortAssigner>(layoutDataGraph, TreeLayout.PortAssignerDataKey, mPortAssigners);
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Ciq(layoutDataGraph, TreeLayout.SelectedRootDataKey, mTreeRoot);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, TreeLayout.SelectedRootDataKey, mTreeRoot);
       // This is the one entry built through the property; the order data is first turned into a
       // comparison for the given graph.
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.dS1(layoutDataGraph, TreeLayout.OutEdgeComparisonDataKey, ChildOrder.dx4<TNodeLabel, TEdgeLabel>(layoutDataGraph));
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadDataEdgeLocaltoOrig(layoutDataGraph, TreeLayout.OutEdgeComparisonDataKey, ChildOrder.GetOutEdgeComparisons<TNodeLabel, TEdgeLabel>(layoutDataGraph));
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, mNodeMargins);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, LayoutKeys.NodeTypeDataKey, mNodeTypes);
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Ciq(layoutDataGraph, AssistantSubtreePlacer.AssistantNodeDataKey, mAssistantNodes);
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Ciq(layoutDataGraph, SingleSplitSubtreePlacer.PrimaryNodesDataKey, mSingleSplitSubtreePlacerPrimaryNodes);
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Ciq(layoutDataGraph, LeftRightSubtreePlacer.LeftRightDataKey, mLeftRightSubtreePlacerLeftNodes);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, AssistantSubtreePlacer.AssistantNodeDataKey, mAssistantNodes);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, SingleSplitSubtreePlacer.PrimaryNodesDataKey, mSingleSplitSubtreePlacerPrimaryNodes);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, LeftRightSubtreePlacer.LeftRightDataKey, mLeftRightSubtreePlacerLeftNodes);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, MultiLayerSubtreePlacer.LayerIndexDataKey, mMultiLayerSubtreePlacerLayerIndices);
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.zis(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, mEdgeLabelPreferredPlacements);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, mEdgeLabelPreferredPlacements);
       // Read through the property, which has no lazy default, so it may pass null.
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.iS2(layoutDataGraph, CompactSubtreePlacer.StrategyMementoDataKey, CompactSubtreePlacerStrategyMementos);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, CompactSubtreePlacer.StrategyMementoDataKey, CompactSubtreePlacerStrategyMementos);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, TreeLayout.CriticalEdgeDataKey, mCriticalEdgePriorities);
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.uik(layoutDataGraph, TreeReductionStage.NonTreeEdgesDataKey, mNonTreeEdges);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, TreeReductionStage.NonTreeEdgesDataKey, mNonTreeEdges);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, mEdgeBundleDescriptors);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, TreeLayout.MultiParentDescriptorDataKey, mMultiParentDescriptors);
       // Port data is forwarded only when it was created or assigned.

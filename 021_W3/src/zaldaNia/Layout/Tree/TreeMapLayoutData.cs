@@ -51,13 +51,13 @@ namespace zaldaNia.Layout.Tree
 
 		internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
 		{
-			Register(layoutDataGraph, TreeMapLayout.NodeWeightDataKey, _weightMap);
+			LoadData(layoutDataGraph, TreeMapLayout.NodeWeightDataKey, _weightMap);
 			Comparison<TNode> nodeComparator = ChildNodeComparison;
 			// The comparison is only registered when set, so otherwise the layout falls back to
 			// ordering by descending subtree weight.
 			if (nodeComparator != null)
 			{
-				Register(layoutDataGraph, TreeMapLayout.ChildNodeComparisonDataKey, nodeComparator);
+				LoadNodeLocaltoOrig(layoutDataGraph, TreeMapLayout.ChildNodeComparisonDataKey, nodeComparator);
 			}
 		}
 	}

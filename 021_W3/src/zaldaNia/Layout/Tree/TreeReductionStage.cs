@@ -36,13 +36,13 @@ namespace zaldaNia.Layout.Tree
     /// <summary>
     /// Identifies the edges that should be treated as non-tree edges.
     /// </summary>
-    [NotNull] public static readonly EdgeDataKey<bool> NonTreeEdgesDataKey = GraphDataKeys.NonTreeEdgeDpKey;
+    [NotNull] public static readonly EdgeDataKey<bool> NonTreeEdgesDataKey = W3.LayoutDataKeys.TreeReductionNonTreeEdgesDataKey;
 
     /// <summary>
     /// Identifies an edge data provider whose values indicate whether the edge has been treated as a non-tree edge
     /// and has been routed by the <see cref="NonTreeEdgeRouter"/>.
     /// </summary>
-    [NotNull] public static readonly EdgeDataKey<bool> NonTreeEdgesResultDataKey = GraphDataKeys.NonTreeResultEdgeDpKey;
+    [NotNull] public static readonly EdgeDataKey<bool> NonTreeEdgesResultDataKey = W3.LayoutDataKeys.TreeReductionNonTreeEdgesResultDataKey;
 
     private bool _independentComponents;
     private bool _allowMultiParent;
@@ -447,7 +447,7 @@ namespace zaldaNia.Layout.Tree
         List<Edge> treeEdges = GraphConnectivity.MaximumSpanningTree(graph,
             Mappers.FromDelegate<Edge, double>(e => IsForbiddenParentOfGroup(e, isGroupMap) ? 1 : 10, null));
 
-        YList<Edge> selectedEdges = graph.Edges.AsYList();
+        YList<Edge> selectedEdges = graph.Edges.ToYList();
         selectedEdges.RemoveAll(treeEdges);
 
         bool checkLevelOfGroups = true;
@@ -476,7 +476,7 @@ namespace zaldaNia.Layout.Tree
       else
       {
         YList<Edge> treeEdges = GraphConnectivity.DetermineSpanningTree(graph);
-        YList<Edge> nonTreeEdges = graph.Edges.AsYList();
+        YList<Edge> nonTreeEdges = graph.Edges.ToYList();
         nonTreeEdges.RemoveAll(treeEdges);
         return nonTreeEdges;
       }

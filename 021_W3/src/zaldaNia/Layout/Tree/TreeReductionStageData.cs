@@ -84,14 +84,14 @@ namespace zaldaNia.Layout.Tree
     /// </summary>
     internal override void Apply([NotNull] zaldaNia.Layout.GraphAdapterImp246Generic<TNode,TEdge,TNodeLabel,TEdgeLabel> layoutDataGraph)
     {
-      MergeInto(layoutDataGraph, TreeReductionStage.NonTreeEdgesDataKey, _nonTreeEdges);
-      MergeInto(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, _edgeBundleDescriptors);
+      LoadData(layoutDataGraph, TreeReductionStage.NonTreeEdgesDataKey, _nonTreeEdges);
+      LoadData(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, _edgeBundleDescriptors);
 
       // make sure the result collection does not contain stale data
       NonTreeEdgesResult.Clear();
       // The acceptor writes into NonTreeEdgesResult, so the stage's result marks show up in that
       // collection.
-      MergeInto(layoutDataGraph, TreeReductionStage.NonTreeEdgesResultDataKey, new CollectionResultAcceptor<TEdge>(NonTreeEdgesResult));
+      LoadData(layoutDataGraph, TreeReductionStage.NonTreeEdgesResultDataKey, new CollectionMapper<TEdge>(NonTreeEdgesResult));
     }
   }
 }
