@@ -25,15 +25,15 @@ namespace W3
         private IMapper<Node, NodePortCandidates>? nodePortCandidates;
         internal HierarchicalLayout d7hF;
         private LayoutGraphGrouping? grouping;
-        private Xuh<Node, EQJ[]>? labelOffsets;
-        private Xuh<Node, LayoutGrid.CellDescriptor>? cellDescriptors;
-        internal Xuh<Edge, EdgePortCandidates>? U7hZ;
-        internal Xuh<Edge, EdgePortCandidates>? H7hs;
-        private Xuh<Edge, object?>? sourceEdgeGroupIds;
-        private Xuh<Edge, object?>? targetEdgeGroupIds;
-        private Xuh<Edge, object?>? sourcePortGroupIds;
-        private Xuh<Edge, object?>? targetPortGroupIds;
-        private Xuh<Edge, HierarchicalLayoutEdgeDescriptor?>? edgeDescriptors;
+        private DelegatingMapper<Node, EQJ[]>? labelOffsets;
+        private DelegatingMapper<Node, LayoutGrid.CellDescriptor>? cellDescriptors;
+        internal DelegatingMapper<Edge, EdgePortCandidates>? U7hZ;
+        internal DelegatingMapper<Edge, EdgePortCandidates>? H7hs;
+        private DelegatingMapper<Edge, object?>? sourceEdgeGroupIds;
+        private DelegatingMapper<Edge, object?>? targetEdgeGroupIds;
+        private DelegatingMapper<Edge, object?>? sourcePortGroupIds;
+        private DelegatingMapper<Edge, object?>? targetPortGroupIds;
+        private DelegatingMapper<Edge, HierarchicalLayoutEdgeDescriptor?>? edgeDescriptors;
         private I35<Node, int>? givenLayerIndices;
         private IMapper<Node, int?>? layerIndices;
         private IMapper<Node, int[]>? layerSpans;
@@ -71,7 +71,7 @@ namespace W3
                 this.edgeDirections = new i34<jytJ, Direction>();
                 if (d7hF.NodeLabelPlacement != NodeLabelPlacement.Consider)
                 {
-                    this.labelOffsets = graph.Context.bXmP(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey, true)!;
+                    this.labelOffsets = graph.Context.GetItemMapper(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey, true)!;
                 }
 
                 CollectConnectingEdges(graph);
@@ -724,7 +724,7 @@ namespace W3
             // The replaced hint data is restored after layering.
             if (d7hF.FromSketchMode && hints != null)
             {
-                proxyHints = graph.Context.bXmP(HierarchicalLayout.IncrementalNodeHintsDataKey, true)!;
+                proxyHints = graph.Context.GetItemMapper(HierarchicalLayout.IncrementalNodeHintsDataKey, true)!;
                 foreach (SubcomponentInfo subcomponent in subcomponents)
                 {
                     IncrementalNodeHint hint = hints[subcomponent.GetNodes().First];
@@ -830,14 +830,14 @@ namespace W3
 
         private void ReplaceEdgeData(LayoutGraph graph)
         {
-            this.U7hZ = graph.Context.PXmr(EdgePortCandidates.SourcePortCandidatesDataKey, true);
-            this.H7hs = graph.Context.PXmr(EdgePortCandidates.TargetPortCandidatesDataKey, true);
+            this.U7hZ = graph.Context.GetItemMapper(EdgePortCandidates.SourcePortCandidatesDataKey, true);
+            this.H7hs = graph.Context.GetItemMapper(EdgePortCandidates.TargetPortCandidatesDataKey, true);
             this.nodePortCandidates = graph.Context.GetItemData(NodePortCandidates.NodePortCandidatesDataKey);
-            this.sourceEdgeGroupIds = graph.Context.PXmr(LayoutKeys.SourceEdgeGroupIdDataKey, false);
-            this.targetEdgeGroupIds = graph.Context.PXmr(LayoutKeys.TargetEdgeGroupIdDataKey, false);
-            this.sourcePortGroupIds = graph.Context.PXmr(LayoutKeys.SourcePortGroupIdDataKey, false);
-            this.targetPortGroupIds = graph.Context.PXmr(LayoutKeys.TargetPortGroupIdDataKey, false);
-            this.edgeDescriptors = graph.Context.PXmr(HierarchicalLayout.EdgeDescriptorDataKey, true);
+            this.sourceEdgeGroupIds = graph.Context.GetItemMapper(LayoutKeys.SourceEdgeGroupIdDataKey, false);
+            this.targetEdgeGroupIds = graph.Context.GetItemMapper(LayoutKeys.TargetEdgeGroupIdDataKey, false);
+            this.sourcePortGroupIds = graph.Context.GetItemMapper(LayoutKeys.SourcePortGroupIdDataKey, false);
+            this.targetPortGroupIds = graph.Context.GetItemMapper(LayoutKeys.TargetPortGroupIdDataKey, false);
+            this.edgeDescriptors = graph.Context.GetItemMapper(HierarchicalLayout.EdgeDescriptorDataKey, true);
         }
 
         /// <summary>
@@ -1425,7 +1425,7 @@ namespace W3
         /// </summary>
         private object? GetGroupId(Edge edge, bool atSource)
         {
-            Xuh<Edge, object?>? edgeGroupIds = atSource ? this.sourceEdgeGroupIds : this.targetEdgeGroupIds;
+            DelegatingMapper<Edge, object?>? edgeGroupIds = atSource ? this.sourceEdgeGroupIds : this.targetEdgeGroupIds;
             if (edgeGroupIds != null)
             {
                 object? edgeGroupId = edgeGroupIds[edge];
@@ -1435,7 +1435,7 @@ namespace W3
                 }
             }
 
-            Xuh<Edge, object?>? portGroupIds = atSource ? this.sourcePortGroupIds : this.targetPortGroupIds;
+            DelegatingMapper<Edge, object?>? portGroupIds = atSource ? this.sourcePortGroupIds : this.targetPortGroupIds;
             if (portGroupIds != null)
             {
                 object? portGroupId = portGroupIds[edge];
@@ -1992,7 +1992,7 @@ namespace W3
 
         internal EdgePortCandidates? x7hm(Edge edge, bool atSource)
         {
-            Xuh<Edge, EdgePortCandidates>? candidates = atSource ? this.U7hZ : this.H7hs;
+            DelegatingMapper<Edge, EdgePortCandidates>? candidates = atSource ? this.U7hZ : this.H7hs;
             if (candidates != null)
             {
                 return candidates[edge];
@@ -2044,7 +2044,7 @@ namespace W3
                 connection.KytI = candidate;
             }
 
-            Xuh<Edge, EdgePortCandidates>? portCandidates = isOutgoing ? this.U7hZ : this.H7hs;
+            DelegatingMapper<Edge, EdgePortCandidates>? portCandidates = isOutgoing ? this.U7hZ : this.H7hs;
             if (info != null && info.Candidate != null)
             {
                 if (info.Candidate.IsConcrete)
@@ -2264,7 +2264,7 @@ namespace W3
 
             if (rXAg.oXAo(graph) != null)
             {
-                this.cellDescriptors = graph.Context.bXmP(LayoutGrid.LayoutGridCellDescriptorDataKey, false);
+                this.cellDescriptors = graph.Context.GetItemMapper(LayoutGrid.LayoutGridCellDescriptorDataKey, false);
             }
 
             if (graph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) != null ||
@@ -2277,7 +2277,7 @@ namespace W3
                 graph.Context.AddItemData(B7ht, this.proxyNodeData);
             }
 
-            this.givenLayerIndices = graph.Context.bXmP(GivenLayersAssigner.LayerIndexDataKey, false);
+            this.givenLayerIndices = graph.Context.GetItemMapper(GivenLayersAssigner.LayerIndexDataKey, false);
             SubcomponentInfo[] subcomponents = new SubcomponentInfo[descriptors.Count];
             for (int i = 0; i < descriptors.Count; i++)
             {

@@ -121,7 +121,7 @@ namespace W3
 
         private I35<Edge, object> RegisterMapper(LayoutGraph c, EdgeDataKey<object> dataKey)
         {
-            Xuh<Edge, object> item = c.Context.PXmr<object>(dataKey, true);
+            DelegatingMapper<Edge, object> item = c.Context.GetItemMapper<object>(dataKey, true);
             // Recorded so K2WE can restore every mapper replaced during layout.
             registeredMappers.Add(item);
             return item;

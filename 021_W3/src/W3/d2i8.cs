@@ -18,7 +18,7 @@ namespace W3
 		internal override bool TNSJ()
 		{
 			bool result = base.TNSJ();
-			r2iO = new int[L2i3.Length];
+			r2iO = new int[nodes.Length];
 			for (int index = 0; index < r2iO.Length; index++)
 			{
 				r2iO[index] = - 1;
@@ -84,10 +84,10 @@ namespace W3
 			int lastSide = 0;
 			T2r4 anchor = current;
 			int anchorSide = 0;
-			D2iY[0].b2ov();
-			D2iY[1].b2ov();
-			D2i1.b2ov();
-			D2i1.K2oH(startEdge);
+			nodeEdges[0].b2ov();
+			nodeEdges[1].b2ov();
+			nodeDummyEdges.b2ov();
+			nodeDummyEdges.K2oH(startEdge);
 			int side = 0;
 			bool reached = false;
 			bool touched = false;
@@ -218,7 +218,7 @@ namespace W3
 												component.J2oN(created);
 											}
 											edge = created;
-											D2iY[dir].K2oH(created);
+											nodeEdges[dir].K2oH(created);
 											if (reached)
 											{
 												if (dir == 1 && !closed[0])
@@ -272,17 +272,17 @@ namespace W3
 						}
 						current.s2Gt();
 					}
-					D2i1.l2o9(D2iY[chosen]);
+					nodeDummyEdges.l2o9(nodeEdges[chosen]);
 					if (!reached)
 					{
-						D2i1.b2oh(D2iY[chosen ^ 1]);
+						nodeDummyEdges.b2oh(nodeEdges[chosen ^ 1]);
 					}
 					// Reaching a separator that carries targetId ends the search; every pending
-					// edge collected in D2i1 is attached to it before the list is cleared.
+					// edge collected in nodeDummyEdges is attached to it before the list is cleared.
 					if (separator.dNSQ() == targetId)
 					{
 						done = true;
-						K2oJ.u50U cursor = D2i1.T2on();
+						K2oJ.u50U cursor = nodeDummyEdges.T2on();
 						while (cursor.Q50K())
 						{
 							K2oY pending = (K2oY) cursor.A50n();
@@ -291,13 +291,13 @@ namespace W3
 						}
 						if (separatorSide == 0)
 						{
-							separator.x2od().H2oc(D2i1);
+							separator.x2od().H2oc(nodeDummyEdges);
 						}
 						else
 						{
-							separator.x2od().B2ot(D2i1);
+							separator.x2od().B2ot(nodeDummyEdges);
 						}
-						D2i1.b2ov();
+						nodeDummyEdges.b2ov();
 					}
 					else
 					{
@@ -309,8 +309,8 @@ namespace W3
 						current = separator.ONSS();
 						hits = 0;
 					}
-					D2iY[0].b2ov();
-					D2iY[1].b2ov();
+					nodeEdges[0].b2ov();
+					nodeEdges[1].b2ov();
 				}
 			}
 			return done;
@@ -321,10 +321,10 @@ namespace W3
 		/// </summary>
 		public override bool oNiB(PlanarizationInfo graph)
 		{
-			o2iu = new H2ir();
+			edgeOrder = new H2ir();
 			if (base.oNiB(graph))
 			{
-				o2iu = new I2ie(graph);
+				edgeOrder = new I2ie(graph);
 				return base.oNiB(graph);
 			}
 			return false;
@@ -335,12 +335,12 @@ namespace W3
 		/// </summary>
 		internal override void uNSH(zaldaNia.Layout.Graph.LayoutGraph graph)
 		{
-			t2iE = graph;
-			o2iu = new H2ir();
+			inputGraph = graph;
+			edgeOrder = new H2ir();
 			PlanarizationInfo copy = new PlanarizationInfo(graph);
 			if (base.oNiB(copy))
 			{
-				o2iu = new I2ie(copy);
+				edgeOrder = new I2ie(copy);
 				TNSJ();
 			}
 			else
