@@ -8,11 +8,11 @@ namespace W3 {
             this.algorithm = algorithm;
         }
         private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> CreateGroupNodeFilter(zaldaNia.Layout.Graph.LayoutGraph graph) {
-            lgP9 data = graph.Context.GetData<lgP9>(lgP9.IgOi);
-            if (data == null || !data.agOR()) {
+            OrganicScopeData data = graph.Context.GetData<OrganicScopeData>(OrganicScopeData.DataKey);
+            if (data == null || !data.HasFixedBoundsGroups) {
                 return zaldaNia.Utils.Mappers.FromConstant<zaldaNia.Layout.Graph.Node, bool>(true);
             }
-            return zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Node, bool>(new zaldaNia.Utils.DataGetter<zaldaNia.Layout.Graph.Node, bool>(n => data.VgOg(n)), null);
+            return zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Node, bool>(new zaldaNia.Utils.DataGetter<zaldaNia.Layout.Graph.Node, bool>(n => data.IsFixedBoundsGroup(n)), null);
         }
         public void zNDZ(cgjK state, ggvt graphData) {
             zaldaNia.Layout.Graph.LayoutGraph graph = graphData.YgUY();
@@ -335,12 +335,12 @@ namespace W3 {
         }
     }
     /// <summary>
-    /// Applies per-node inertia and stress before the simulation runs. It does nothing when no lgP9
+    /// Applies per-node inertia and stress before the simulation runs. It does nothing when no OrganicScopeData
     /// data was given.
     /// </summary>
     internal sealed class NodeMobilityHandler : QgUc {
-        private readonly lgP9 data;
-        internal NodeMobilityHandler(lgP9 data) {
+        private readonly OrganicScopeData data;
+        internal NodeMobilityHandler(OrganicScopeData data) {
             this.data = data;
         }
         public void zNDZ(cgjK state, ggvt graphData) {
@@ -354,7 +354,7 @@ namespace W3 {
                     ggvt.JyAo nodeData = graphData.Egvf(node);
                     // Nodes rejected by agO7 are pinned: inertia is set to 1, stress to 0, and
                     // they are excluded from the movable count.
-                    if (!data.agO7(node)) {
+                    if (!data.IsIncluded(node)) {
                         nodeData.NyE8(1d);
                         nodeData.AyE1(0d);
                         movableCount--;
@@ -363,10 +363,10 @@ namespace W3 {
                         nodeData.NyE8(inertia);
                         double stress = stresses == null ? 1d : System.Math.Min(1d, System.Math.Max(0d, stresses[node]));
                         nodeData.AyE1(stress);
-                    } else if (data.JgOX(node)) {
+                    } else if (data.IsInNeighborhood(node)) {
                         // The factor scales both values by its square. For example, factor 2
                         // divides the current stress by 4 and sets inertia to 0.75.
-                        int factor = data.NgOy(node);
+                        int factor = data.GetNodeOrder(node);
                         nodeData.AyE1(nodeData.WyEY() / (factor * factor));
                         nodeData.NyE8(1d - 1d / (factor * factor));
                     }

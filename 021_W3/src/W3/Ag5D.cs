@@ -62,7 +62,7 @@ namespace W3
 		private double groupAttraction;
 		private double groupSpring;
 		private int[] representatives;
-		internal lgP9 sgND;
+		internal OrganicScopeData sgND;
 		internal RgLJ QgNj;
 		private bool skipDepthCentering;
 		private bool multiThreaded;
@@ -215,7 +215,7 @@ namespace W3
 		/// <summary>
 		/// The stored placement applies only while WgOl holds. Otherwise vg5S is reported.
 		/// </summary>
-		public zg5G hgyK() => sgND.WgOl() ? initialPlacement : zg5G.vg5S;
+		public zg5G hgyK() => sgND.IsFullLayout ? initialPlacement : zg5G.vg5S;
 
 		public void wgyb(zg5G a) => initialPlacement = a;
 
@@ -275,7 +275,7 @@ namespace W3
 			bool ownsScope = sgND == null;
 			if (ownsScope)
 			{
-				sgND = lgP9.JgPc(layoutGraph, GetScopeDistance());
+				sgND = OrganicScopeData.Create(layoutGraph, GetScopeDistance());
 			}
 
 			if (QgNj != null)
@@ -492,7 +492,7 @@ namespace W3
 			parentChildEdges = new List<Edge>(500);
 			representatives = new int[layoutGraph.Nodes.Count];
 			Node root = grouping.Root;
-			bool hasFixedGroups = sgND.KgOx();
+			bool hasFixedGroups = sgND.HasFixedGroups;
 			if (hasFixedGroups && QgNj == null)
 			{
 				originalGroupLocations = new Myk<Node, PointD>();
@@ -511,7 +511,7 @@ namespace W3
 					{
 						while (parent != root)
 						{
-							if (sgND.GgO2(parent))
+							if (sgND.IsFixedContentsGroup(parent))
 							{
 								insideFixedGroup = true;
 								break;
@@ -541,7 +541,7 @@ namespace W3
 						parent = grouping.GetParent(parent);
 						while (parent != root)
 						{
-							if (sgND.GgO2(parent))
+							if (sgND.IsFixedContentsGroup(parent))
 							{
 								outermost = parent;
 							}
@@ -623,7 +623,7 @@ namespace W3
 				LydL info = nodeInfos[node.Index];
 				if (grouping.IsGroupNode(node))
 				{
-					if (QgNj == null && sgND.GgO2(node))
+					if (QgNj == null && sgND.IsFixedContentsGroup(node))
 					{
 						// The fixed group's start corner is kept so ReinsertInnerEdges can shift
 						// bends by the distance the group moved.
@@ -649,7 +649,7 @@ namespace W3
 							}
 						}
 					}
-					else if (QgNj != null && sgND.VgOg(node))
+					else if (QgNj != null && sgND.IsFixedBoundsGroup(node))
 					{
 						info.gydE(hgxz.ug8g);
 					}
@@ -844,9 +844,9 @@ namespace W3
 			int freeCount = 0;
 			// The modes differ in which nodes count as movable and which edge paths are reset.
 			// movableCount must end up equal to the number of slots filled below.
-			switch (sgND.zgO3())
+			switch (sgND.Mode)
 			{
-				case bg8c.Fg8q:
+				case ScopeMode.Neighborhood:
 					{
 						bool[] affected = new bool[layoutGraph.Nodes.Count];
 						movableCount = 0;
@@ -860,7 +860,7 @@ namespace W3
 									affected[node.Index] = true;
 								}
 
-								if (sgND.AgON(node))
+								if (sgND.IsLaidOut(node))
 								{
 									movableCount++;
 									affected[node.Index] = true;
@@ -885,7 +885,7 @@ namespace W3
 						break;
 					}
 
-				case bg8c.ag8h:
+				case ScopeMode.Partial:
 					{
 						movableCount = 0;
 						foreach (Edge edge in layoutGraph.Edges)
@@ -948,9 +948,9 @@ namespace W3
 				}
 
 				bool represented = representatives != null && representatives[node.Index] >= 0;
-				switch (sgND.zgO3())
+				switch (sgND.Mode)
 				{
-					case bg8c.Fg8q:
+					case ScopeMode.Neighborhood:
 						if (IsMovable(node))
 						{
 							info = new LydL(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, hgyK());
@@ -968,8 +968,8 @@ namespace W3
 						else
 						{
 							info = new LydL(node, 0, false, preferredEdgeLength, nodeCount, vgN7, hgyK());
-							info.NydQ = sgND.NgOy(node);
-							if (sgND.JgOX(node) && sgND.AgON(node) && !represented)
+							info.NydQ = sgND.GetNodeOrder(node);
+							if (sgND.IsInNeighborhood(node) && sgND.IsLaidOut(node) && !represented)
 							{
 								movableInfos[--movableCount] = info;
 								// Nodes that are only partly movable start cooler:
@@ -979,7 +979,7 @@ namespace W3
 						}
 
 						break;
-					case bg8c.ag8h:
+					case ScopeMode.Partial:
 						if (IsMovable(node))
 						{
 							info = new LydL(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, hgyK());
@@ -1026,7 +1026,7 @@ namespace W3
 
 				foreach (LydL info in movableInfos)
 				{
-					if (!sgND.VgOg(info.mydY))
+					if (!sgND.IsFixedBoundsGroup(info.mydY))
 					{
 						info.eydn.dgLx = true;
 					}
@@ -1051,7 +1051,7 @@ namespace W3
 
 			// Per-edge factors are computed only when lengths are given per edge or in the Fg8q
 			// mode. Otherwise the global factors are used.
-			if (layoutGraph.Context.GetItemData<double?>(OrganicLayout.PreferredEdgeLengthDataKey) != null || sgND.zgO3() == bg8c.Fg8q)
+			if (layoutGraph.Context.GetItemData<double?>(OrganicLayout.PreferredEdgeLengthDataKey) != null || sgND.Mode == ScopeMode.Neighborhood)
 			{
 				useEdgeLengths = true;
 				edgeAttractionFactors = new double[layoutGraph.Edges.Count];
@@ -1070,7 +1070,7 @@ namespace W3
 
 			// The neighbor interpolation runs only when WgOl is false; hgyK then reports vg5S as
 			// the placement.
-			if (!sgND.WgOl())
+			if (!sgND.IsFullLayout)
 			{
 				if (QgNj == null)
 				{
@@ -1179,7 +1179,7 @@ namespace W3
 			graph.DisposeDataMap<object>(nodeMap);
 		}
 		
-		private bool IsMovable(Node a) => sgND.ygO5(a) && sgND.AgON(a);
+		private bool IsMovable(Node a) => sgND.IsCore(a) && sgND.IsLaidOut(a);
 
 		private void InterpolateOrbitNeighbors()
 		{
@@ -2885,7 +2885,7 @@ namespace W3
 
 				// In this scope mode, nodes that are not fully movable have their heat scaled by 1
 				// - NydQ/6. Example: NydQ = 3 halves the heat, and NydQ = 6 stops the node.
-				if (sgND.zgO3() == bg8c.Fg8q && !linfo.jydG)
+				if (sgND.Mode == ScopeMode.Neighborhood && !linfo.jydG)
 				{
 					double factor = 1 - ((double)linfo.NydQ) / 6;
 					linfo.Hyde *= factor;
@@ -2988,7 +2988,7 @@ namespace W3
 				}
 			}
 
-			if (sgND.zgO3() == bg8c.Fg8q)
+			if (sgND.Mode == ScopeMode.Neighborhood)
 			{
 				Node source = edge.Source;
 				Node target = edge.Target;
@@ -3187,7 +3187,7 @@ namespace W3
 				{
 					// In the Fg8q scope mode, nodes that are not fully movable get no jitter,
 					// gravity or depth centering. They still feel edge forces.
-					if (algorithm.sgND.zgO3() != bg8c.Fg8q || GetInfo().jydG)
+					if (algorithm.sgND.Mode != ScopeMode.Neighborhood || GetInfo().jydG)
 					{
 						AddJitter(GetInfo(), changeForce, random);
 						algorithm.AddGravity(GetInfo(), changeForce);
@@ -3272,8 +3272,8 @@ namespace W3
 			}
 
 			public bool JNTy(Node a) {
-				lgP9 scope = algorithm.sgND;
-				return scope.VgOg(a) || !scope.agO7(a);
+				OrganicScopeData scope = algorithm.sgND;
+				return scope.IsFixedBoundsGroup(a) || !scope.IsIncluded(a);
 			}
 		}
 	}

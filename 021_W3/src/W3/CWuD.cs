@@ -415,7 +415,7 @@ namespace W3
           if (cell != null)
           {
             var cost = group.GetEdgeDescriptor(edge).EdgeRouterCosts.PortCrossingCost;
-            foreach (var path in request.gWPL())
+            foreach (var path in request.GetSubRequests())
             {
               // Only paths whose end at the group node is related by yDY to the opposite end's
               // bounds are handled here.
@@ -460,7 +460,7 @@ namespace W3
           {
             var sDict = new Myk<PathSearchRequest, LayoutPortCandidate>();
             var tDict = new Myk<PathSearchRequest, LayoutPortCandidate>();
-            var requests = request.gWPL();
+            var requests = request.GetSubRequests();
             for (var a = 0; a < requests.Count; a++)
             {
               var pathSearchRequest = requests[a];
@@ -484,7 +484,7 @@ namespace W3
               if (sourceCandidate != null)
               {
                 var copy = CreatePortObstacleRequest(key, routerData, obstacleContext, group, sourceCandidate, edge, true);
-                request.hWPY(i, copy);
+                request.InsertSubRequest(i, copy);
                 ++i;
               }
               var targetCandidate = tDict[key];
@@ -493,7 +493,7 @@ namespace W3
                 var copy = CreatePortObstacleRequest(key, routerData, obstacleContext, group, targetCandidate, edge, false);
                 // The target copy goes one position after the current index, so it follows any
                 // source copy inserted for the same request.
-                request.hWPY((i + 1), copy);
+                request.InsertSubRequest((i + 1), copy);
                 ++i;
               }
             }
@@ -508,7 +508,7 @@ namespace W3
       {
         if (structure.Source == request.Source)
         {
-          structure.ENGa(candidates);
+          structure.SetSourcePortCandidates(candidates);
         }
         else
         {
@@ -519,7 +519,7 @@ namespace W3
       {
         if (structure.Target == request.Target)
         {
-          structure.CNGc(candidates);
+          structure.SetTargetPortCandidates(candidates);
         }
         else
         {

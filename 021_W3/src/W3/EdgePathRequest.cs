@@ -16,7 +16,7 @@ namespace W3
 	/// for each of which the search for a shortest path has to start at the ending port of the path
 	/// of the previous sub-request.
 	/// </summary>
-	sealed class EdgePathRequest : PathSearchRequest
+	class EdgePathRequest : PathSearchRequest
 	{
 		/// <summary>
 		/// The list keeps the chain order, where each element starts where the one before it ends;

@@ -150,7 +150,7 @@ namespace W3
 			}
 			else
 			{
-				return data.IsTemporary(data.H284(a));
+				return data.IsTemporary(data.GetOriginalEdge(a));
 			}
 		}
 		
@@ -1274,7 +1274,7 @@ namespace W3
 				}
 			}
 			
-			edgeOrder = o2rC.HXLR();
+			edgeOrder = o2rC.Collect_All_Nodes();
 			
 			// iterate over nodeArray and order the entries for one node increasing
 			

@@ -1,13 +1,106 @@
-// Missing from the first commit; written from its callers and subclasses.
+// Missing from the first commit; written from its callers: the ordered list of embedding edges
+// around a node of the planar embedder (e2Qf), with a cursor over it.
 namespace W3
 {
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
-  using zaldaNia.Layout.Graph;
-  using zaldaNia.Utils;
+  using System.Collections.Generic;
 
   internal partial class K2oJ
   {
+    private readonly List<K2oY> edges = new List<K2oY>();
+
+    /// <summary>Removes all edges.</summary>
+    internal void b2ov()
+    {
+      edges.Clear();
+    }
+
+    /// <summary>Adds the edge at the end.</summary>
+    internal void K2oH(K2oY edge)
+    {
+      edges.Add(edge);
+    }
+
+    /// <summary>Removes the edge.</summary>
+    internal void Remove(K2oY edge)
+    {
+      edges.Remove(edge);
+    }
+
+    /// <summary>Adds the edges of the other list at the end, in their order.</summary>
+    internal void l2o9(K2oJ other)
+    {
+      edges.AddRange(other.edges.ToArray());
+    }
+
+    /// <summary>Adds the edges of the other list at the end, in their order.</summary>
+    internal void B2ot(K2oJ other)
+    {
+      l2o9(other);
+    }
+
+    /// <summary>Adds the edges of the other list at the front, in their order.</summary>
+    internal void b2oh(K2oJ other)
+    {
+      edges.InsertRange(0, other.edges.ToArray());
+    }
+
+    /// <summary>Adds the edges of the other list at the front, in their order.</summary>
+    internal void H2oc(K2oJ other)
+    {
+      b2oh(other);
+    }
+
+    /// <summary>Adds the edge at the front.</summary>
+    internal void AddFirst(K2oY edge)
+    {
+      edges.Insert(0, edge);
+    }
+
+    /// <summary>Reverses the order.</summary>
+    internal void n2oU()
+    {
+      edges.Reverse();
+    }
+
+    internal int Count => edges.Count;
+
+    internal K2oY First => edges.Count > 0 ? edges[0] : null;
+
+    internal K2oY Last => edges.Count > 0 ? edges[edges.Count - 1] : null;
+
+    /// <summary>A cursor from the first edge on.</summary>
+    internal u50U T2on()
+    {
+      return new u50U(this);
+    }
+
+    public override string ToString()
+    {
+      return "[" + string.Join(", ", edges) + "]";
+    }
+
+    /// <summary>Walks the list from the first edge on.</summary>
+    internal sealed class u50U
+    {
+      private readonly K2oJ list;
+      private int index;
+
+      internal u50U(K2oJ list)
+      {
+        this.list = list;
+      }
+
+      /// <summary>Whether another edge follows.</summary>
+      internal bool Q50K()
+      {
+        return index < list.edges.Count;
+      }
+
+      /// <summary>The next edge.</summary>
+      internal object A50n()
+      {
+        return list.edges[index++];
+      }
+    }
   }
 }

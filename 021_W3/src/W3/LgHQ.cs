@@ -71,13 +71,13 @@ namespace W3
                 return;
             }
 
-            var nodeSelectionInfo = graph.Context.GetData<lgP9>(lgP9.IgOi);
+            var nodeSelectionInfo = graph.Context.GetData<OrganicScopeData>(OrganicScopeData.DataKey);
 
             if (selectedNodesOnly)
             {
                 IMapper<zaldaNia.Layout.Graph.Node, bool> nonSelectedFilter =
                     zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Node, bool>(
-                        delegate(zaldaNia.Layout.Graph.Node n) { return !nodeSelectionInfo.AgON(n); });
+                        delegate(zaldaNia.Layout.Graph.Node n) { return !nodeSelectionInfo.IsLaidOut(n); });
 
                 // Only the non-selected nodes drive the grid here, because they must not move. The
                 // result is negated, so true means the solve failed. In that case the grid is
@@ -90,7 +90,7 @@ namespace W3
                         zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Node, bool>(delegate(
                             zaldaNia.Layout.Graph.Node node)
                         {
-                            return !readOnlyGrouping.IsGroupNode(node) && !nodeSelectionInfo.AgON(node);
+                            return !readOnlyGrouping.IsGroupNode(node) && !nodeSelectionInfo.IsLaidOut(node);
                         }), false, true, node2OrigSize);
                 }
 
@@ -477,7 +477,7 @@ namespace W3
         private static void FixOverlap
             (
             GridHelper gridHelperParam,
-            lgP9 nodeSelectionInfo,
+            OrganicScopeData nodeSelectionInfo,
             IMapper<zaldaNia.Layout.Graph.Node, System.Nullable<zaldaNia.Geometry.SizeD>> node2OrigSize
             )
         {
@@ -488,7 +488,7 @@ namespace W3
 
             foreach (zaldaNia.Layout.Graph.Node node in graph.Nodes)
             {
-                if (!readOnlyGrouping.IsGroupNode(node) && nodeSelectionInfo.AgON(node))
+                if (!readOnlyGrouping.IsGroupNode(node) && nodeSelectionInfo.IsLaidOut(node))
                 {
                     zaldaNia.Geometry.RectD newNodeBounds = GetNewBounds(node, node2OrigSize);
 

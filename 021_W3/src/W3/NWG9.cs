@@ -95,34 +95,34 @@ namespace W3
                 if (sourceObstacle != null && !data.iWwm(edge) && IsPortViolationDominant(data,edge))
                 {
                     oWPy sourceRequestData = data.GetRouteProcess(edge,partition);
-                    PathSearchRequest sourceRequest = sourceRequestData.yWPm();
+                    PathSearchRequest sourceRequest = sourceRequestData.GetFirstSubRequest();
                     // The obstacle is added to both the request and its data, and the candidate
                     // list is replaced only if the request accepts it.
                     if (sourceRequest.IsSourceOriginal())
                     {
                         sourceRequest.SetSource(sourceObstacle);
-                        sourceRequestData.rWcQ(sourceObstacle);
+                        sourceRequestData.SetSource(sourceObstacle);
                         List<LayoutPortCandidate> fixedSourceCandidates = new List<LayoutPortCandidate>(1);
                         // CreatePortObstacle returns non-null only when at least one candidate
                         // exists, so index 0 is valid. It keeps that candidate's side and cost.
                         LayoutPortCandidate firstSourceCandidate = sourceCandidates[0];
                         fixedSourceCandidates.Add(LayoutPortCandidate.CreateFixed(firstSourceCandidate.Side, PointD.Origin, firstSourceCandidate.Cost, 1));
-                        sourceRequestData.ENGa(fixedSourceCandidates);
+                        sourceRequestData.SetSourcePortCandidates(fixedSourceCandidates);
                     }
                 }
                 RoutingObstacle targetObstacle = CreatePortObstacle(graph, target, targetCandidates, portCrossingCost);
                 if (targetObstacle != null && !data.iWwm(edge) && IsPortViolationDominant(data,edge))
                 {
                     oWPy targetRequestData = data.GetRouteProcess(edge,partition);
-                    PathSearchRequest targetRequest = targetRequestData.GWPA();
+                    PathSearchRequest targetRequest = targetRequestData.GetLastSubRequest();
                     if (targetRequest.IsTargetOriginal())
                     {
                         targetRequest.SetTarget(targetObstacle);
-                        targetRequestData.MWci(targetObstacle);
+                        targetRequestData.SetTarget(targetObstacle);
                         List<LayoutPortCandidate> fixedTargetCandidates = new List<LayoutPortCandidate>(1);
                         LayoutPortCandidate firstTargetCandidate = targetCandidates[0];
                         fixedTargetCandidates.Add(LayoutPortCandidate.CreateFixed(firstTargetCandidate.Side, PointD.Origin, firstTargetCandidate.Cost, 1));
-                        targetRequestData.CNGc(fixedTargetCandidates);
+                        targetRequestData.SetTargetPortCandidates(fixedTargetCandidates);
                     }
                 }
             }

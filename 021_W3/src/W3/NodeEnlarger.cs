@@ -86,18 +86,18 @@ namespace W3
             {
                 if (first.Y < second.Y)
                 {
-                    return Direction.South;
+                    return Direction.Down;
                 }
 
-                return Direction.North;
+                return Direction.Up;
             }
 
             if (first.X < second.X)
             {
-                return Direction.East;
+                return Direction.Right;
             }
 
-            return Direction.West;
+            return Direction.Left;
         }
 
 
@@ -232,19 +232,19 @@ namespace W3
                     var direction = owner.sourceDirections[edge];
                     // An edge leaving northward sits on the top border of the padded box, so its
                     // port moves down by the top padding; the other sides follow the same pattern.
-                    if (direction.IsSameAs(Direction.North))
+                    if (direction == Direction.Up)
                     {
                         edge.SourcePortLocation = new PointD(port.X, port.Y + GetTop());
                     }
-                    else if (direction.IsSameAs(Direction.South))
+                    else if (direction == Direction.Down)
                     {
                         edge.SourcePortLocation = new PointD(port.X, port.Y - GetBottom());
                     }
-                    else if (direction.IsSameAs(Direction.West))
+                    else if (direction == Direction.Left)
                     {
                         edge.SourcePortLocation = new PointD(port.X + GetLeft(), port.Y);
                     }
-                    else if (direction.IsSameAs(Direction.East)) edge.SourcePortLocation = new PointD(port.X - GetRight(), port.Y);
+                    else if (direction == Direction.Right) edge.SourcePortLocation = new PointD(port.X - GetRight(), port.Y);
                 }
 
                 foreach (var edge2 in
@@ -252,19 +252,19 @@ namespace W3
                 {
                     var port2 = owner.targetPorts[edge2];
                     var direction2 = owner.targetDirections[edge2];
-                    if (direction2.IsSameAs(Direction.North))
+                    if (direction2 == Direction.Up)
                     {
                         edge2.TargetPortLocation = new PointD(port2.X, port2.Y + GetTop());
                     }
-                    else if (direction2.IsSameAs(Direction.South))
+                    else if (direction2 == Direction.Down)
                     {
                         edge2.TargetPortLocation = new PointD(port2.X, port2.Y - GetBottom());
                     }
-                    else if (direction2.IsSameAs(Direction.West))
+                    else if (direction2 == Direction.Left)
                     {
                         edge2.TargetPortLocation = new PointD(port2.X + GetLeft(), port2.Y);
                     }
-                    else if (direction2.IsSameAs(Direction.East))
+                    else if (direction2 == Direction.Right)
                         edge2.TargetPortLocation = new PointD(port2.X - GetRight(), port2.Y);
                 }
             }

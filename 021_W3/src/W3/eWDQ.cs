@@ -118,7 +118,7 @@ namespace W3
 				pathSearchContext.CurrentEdge = edge;
 
 				oWPy requestChain = he_finder.GetRouteProcess(edge, routingStyle);
-				int requestCount = requestChain.gWPL().Count;
+				int requestCount = requestChain.GetSubRequests().Count;
 				IList<CorridorSegment>[] segmentsPerRequest = new IList<CorridorSegment>[requestCount];
 				double[] lengthPerRequest = new double[requestCount];
 				bool reversed = he_finder.IsReversedEdge(edge);
@@ -127,7 +127,7 @@ namespace W3
 				Direction? enterDirection = null;
 				for (int i = 0; i < requestCount; i++)
 				{
-					PathSearchRequest pathSearchRequest = requestChain.gWPL()[i];
+					PathSearchRequest pathSearchRequest = requestChain.GetSubRequests()[i];
 					PathSearchResult pathSearchResult;
 					// A path already found is reused. Otherwise a new search is run just to
 					// measure the corridor.
@@ -228,7 +228,7 @@ namespace W3
 						distance = remaining;
 						offsetFactor = 0.0;
 					}
-					PathSearchRequest to = requestChain.gWPL()[requestIndex];
+					PathSearchRequest to = requestChain.GetSubRequests()[requestIndex];
 					q5DH labelGroup = CreateLabelGroup(graph, partitions[k], segment, labelSupport, distance, offsetFactor, edgeRouter.Grid, reversed);
 					labelGroup.V5Df = to;
 					labelGroup.o5D0 = requestChain;
@@ -341,8 +341,8 @@ namespace W3
 				groupNodes[labelGroup] = groupNode;
 				labelGroupMap[groupNode] = labelGroup;
 				YList<RectD> endBounds = new YList<RectD>();
-				RectD sourceBounds = labelGroup.o5D0.yWPm().Source.Bounds;
-				RectD targetBounds = labelGroup.o5D0.GWPA().Target.Bounds;
+				RectD sourceBounds = labelGroup.o5D0.GetFirstSubRequest().Source.Bounds;
+				RectD targetBounds = labelGroup.o5D0.GetLastSubRequest().Target.Bounds;
 				if (!SSU.yDY(sourceBounds, targetBounds))
 				{
 					endBounds.Add(sourceBounds);
@@ -404,7 +404,7 @@ namespace W3
 				PathSearchRequest firstRequest = labelGroup.V5Df;
 				// EWP3 splits the chain at the obstacle. firstRequest now ends at the group's
 				// entry side and secondRequest starts at its exit side.
-				PathSearchRequest secondRequest = labelGroup.o5D0.EWP3(firstRequest, obstacle);
+				PathSearchRequest secondRequest = labelGroup.o5D0.SplitSubRequest(firstRequest, obstacle);
 				// The entry port goes on the request that reaches the box and the exit port on the
 				// one that leaves it, so the route passes straight through.
 				firstRequest.SetSourcePortCandidates(CreatePortCandidates(labelGroup, true));
@@ -420,10 +420,10 @@ namespace W3
 		private static int FindSourceRequestIndex(oWPy requestChain, IList<EQJ> labels)
 		{
 			int index = 0;
-			IList<IPoint> points = requestChain.PWPE();
+			IList<IPoint> points = requestChain.GetIntermediatePoints();
 			if (points != null && !Y7L.E7o(points))
 			{
-				RectD bounds = requestChain.yWPm().Source.Bounds;
+				RectD bounds = requestChain.GetFirstSubRequest().Source.Bounds;
 				foreach (IPoint point in points)
 				{
 					// Every intermediate point closer to the source than the summed label
@@ -440,11 +440,11 @@ namespace W3
 
 		private static int FindTargetRequestIndex(oWPy requestChain, IList<EQJ> labels)
 		{
-			int index = requestChain.gWPL().Count - 1;
-			IList<IPoint> points = requestChain.PWPE();
+			int index = requestChain.GetSubRequests().Count - 1;
+			IList<IPoint> points = requestChain.GetIntermediatePoints();
 			if (points != null && !Y7L.E7o(points))
 			{
-				RectD bounds = requestChain.GWPA().Target.Bounds;
+				RectD bounds = requestChain.GetLastSubRequest().Target.Bounds;
 				for (int i = points.Count - 1; i >= 0; i--)
 				{
 					IPoint point = points[i];
