@@ -495,7 +495,7 @@ namespace W3 {
         /// ComponentLayout is disabled by default. It can be re-enabled through Stages.
         /// </summary>
         private void ConfigureStages() {
-            Stages.zwm();
+            Stages.EnableDefaults();
             Stages.Get<zaldaNia.Layout.ComponentLayout>().Enabled = false;
         }
         protected void AddDefaultModule() {

@@ -124,7 +124,7 @@ namespace W3
                                     // each start node.
                                     if (CalculateAmountOfEdgesBetween(newly, node) == possibleCliqueSize)
                                     {
-                                        newly.QRE(ncursor);
+                                        newly.RemoveAt(ncursor);
                                         YList<Node> clique = new YList<Node>(start);
                                         clique.AddAll(newly);
                                         result.Add(new Substructure(clique));

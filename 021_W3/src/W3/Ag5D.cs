@@ -112,7 +112,7 @@ namespace W3
 
 		private void Initialize()
 		{
-			AgyN.zwm();
+			AgyN.EnableDefaults();
 			AgyN.Get<GroupHidingStage>().Enabled = false;
 			AgyN.Get<SelfLoopRouter>().RoutingStyle = SelfLoopRoutingStyle.Rounded;
 		}
@@ -333,7 +333,7 @@ namespace W3
 			// The run stops when the total heat falls to finalHeat^2 per movable node. With the
 			// default factor of 1 and 100 nodes, the limit is a heat sum of 100.
 			double minHeat = mgyS() * mgyS() * movableInfos.Length;
-			layoutGraph.MXLr();
+			layoutGraph.Call_resetChanges();
 			// The grid is used only single-threaded, with more than 300 nodes, no QgNj and no
 			// grouping. cellStack and gridForce are single instance fields that concurrent jobs
 			// would share.

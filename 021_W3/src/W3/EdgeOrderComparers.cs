@@ -100,7 +100,7 @@ namespace W3 {
         /// port keep whatever value they had.
         /// </summary>
         public static EdgeOrderComparers CreateFromLayers(LayoutGraph layoutGraph, HierarchicalLayoutContext context, int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, bg4L edgeStraighteningPolicy, G7ZO selfLoopPlacement, UgCC edgeGroupingStrategy) {
-            layoutGraph.MXLr();
+            layoutGraph.Call_resetChanges();
     
             // init list cache
             Edge[] edges=new Edge[layoutGraph.Edges.Count];

@@ -48,7 +48,7 @@ namespace W3
     private void SetupChildAlgorithms()
     {
       LayoutStageStack children = E24E;
-      children.zwm();
+      children.EnableDefaults();
       k24S(false);
       E24T(false);
       Q24u = new n76w(null);
@@ -80,7 +80,7 @@ namespace W3
     public ComponentLayout Q24u
     {
       get { return E24E.Get<ComponentLayout>(); }
-      set { E24E.VwY(value); }
+      set { E24E.ReplaceOrRemove(value); }
     }
 
     /// <summary>

@@ -115,7 +115,7 @@ namespace W3 {
             // The first-segment check applies only while the entrance interval lies within the
             // source box and no side exclusion or uWYB flag applies; sourceSegmentBoundaries is
             // set whenever this condition can hold.
-            checkFirstSegmentLength = Context.CurrentRequest.IsSourceOriginal() && (minFirstSegmentLength > 0 || !InsetsD.Empty.Equals(sourceNodeInsets)) && entrance.EnterInterval != null && !this.IsSideExcluded(true) && !entrance.uWYB() && OrthogonalInterval.qWnw(sourceSegmentBoundaries.Value, entrance.EnterInterval);
+            checkFirstSegmentLength = Context.CurrentRequest.IsSourceOriginal() && (minFirstSegmentLength > 0 || !InsetsD.Empty.Equals(sourceNodeInsets)) && entrance.EnterInterval != null && !this.IsSideExcluded(true) && !entrance.IsRestricted() && OrthogonalInterval.qWnw(sourceSegmentBoundaries.Value, entrance.EnterInterval);
             base.CalculateAllCosts(entrance, nextCell, crossingIntervals, crossCellInfos, costs, auxiliaryCosts);
         }
 
@@ -235,7 +235,7 @@ namespace W3 {
             bool isVertical = !interval.Vertical;
             OrthogonalInterval enterInterval = entrance.EnterInterval;
             OrthogonalInterval segmentInterval = interval;
-            if (!entrance.uWYB() && enterInterval != null) {
+            if (!entrance.IsRestricted() && enterInterval != null) {
                 if (minFirstSegmentLength > 0 || !InsetsD.Empty.Equals(sourceNodeInsets)) {
                     if (vWar.kW9d(entrance, nextCell) == entrance.EnterDirection) {
                         if ((isVertical ? verticalFirstLastSegmentInterval : horizontalFirstLastSegmentInterval).Contains(interval.Location)) {
@@ -285,11 +285,11 @@ namespace W3 {
             if (mode != default(KWGH)) {
                 CellEntrance bendEntrance = cellEntrance.PreviousEntrance;
                 if (bendEntrance == null || bendEntrance.EnterInterval == null) {
-                    cellEntrance.UWYC(false);
+                    cellEntrance.SetRestricted(false);
                     return;
                 }
-                if (bendEntrance.uWYB()) {
-                    cellEntrance.UWYC(true);
+                if (bendEntrance.IsRestricted()) {
+                    cellEntrance.SetRestricted(true);
                     return;
                 }
                 // The flag is set as soon as the direction changes, the enter intervals stop
@@ -298,10 +298,10 @@ namespace W3 {
                     !bendEntrance.EnterInterval.Intersects(cellEntrance.EnterInterval, 0) ||
                      bendEntrance.PreviousEdgeCellInfo != null &&
                      bendEntrance.PreviousEdgeCellInfo.BendCount > 0) {
-                    cellEntrance.UWYC(true);
+                    cellEntrance.SetRestricted(true);
                     return;
                 }
-                cellEntrance.UWYC(false);
+                cellEntrance.SetRestricted(false);
             }
         }
     }

@@ -131,8 +131,8 @@ namespace zaldaNia.Layout.Multipage
             // atTarget puts the connector at the target end (connector to opposite); otherwise
             // opposite points to the connector.
             Edge result = atTarget ?
-                context.AgkO(connector, opposite, origEdgeId) :
-                context.AgkO(opposite, connector, origEdgeId);
+                context.CreateEdge(connector, opposite, origEdgeId) :
+                context.CreateEdge(opposite, connector, origEdgeId);
             MultiPageLayout.YgtI(
                 context.GetEdge(origEdgeId), result, context);
             return result;
@@ -144,7 +144,7 @@ namespace zaldaNia.Layout.Multipage
         {
             // Connector nodes are created with a null id and take their labels from the
             // represented node, growing to fit them.
-            Node graphNode = context.Xgkr(null);
+            Node graphNode = context.CreateNode(null);
             SizeD size = GetDefaultNodeSize(context, representedNodeId, MultiPageNodeType.Connector);
             graphNode.Layout.SetSize(size.Width, size.Height);
             CopyNodeLabels(context.GetPageNode(representedNodeId), graphNode, context, true);
@@ -155,7 +155,7 @@ namespace zaldaNia.Layout.Multipage
         public virtual Node CreateProxyReferenceNode(MultiPageLayoutContext context, object referringProxyId)
         {
             // Proxy reference nodes get only the default size and no labels.
-            Node graphNode = context.Xgkr(null);
+            Node graphNode = context.CreateNode(null);
             SizeD size = GetDefaultNodeSize(context, referringProxyId, MultiPageNodeType.ProxyReference);
             graphNode.Layout.SetSize(size.Width, size.Height);
             return graphNode;
@@ -164,7 +164,7 @@ namespace zaldaNia.Layout.Multipage
         /// <summary> Creates proxy nodes. </summary>
         public virtual Node CreateProxyNode(MultiPageLayoutContext context, object origNodeId)
         {
-            Node graphNode = context.Xgkr(origNodeId);
+            Node graphNode = context.CreateNode(origNodeId);
             SizeD size = GetDefaultNodeSize(context, origNodeId, MultiPageNodeType.Proxy);
             graphNode.Layout.SetSize(size.Width, size.Height);
             CopyNodeLabels(context.GetPageNode(origNodeId), graphNode, context, true);
@@ -187,10 +187,10 @@ namespace zaldaNia.Layout.Multipage
             // opposite to reference, otherwise reference to opposite.
             if (pageNode.OutDegree > 0)
             {
-                return context.AgkO(opposite, proxyReference, null);
+                return context.CreateEdge(opposite, proxyReference, null);
             }
 
-            return context.AgkO(proxyReference, opposite, null);
+            return context.CreateEdge(proxyReference, opposite, null);
         }
 
         /// <summary>
@@ -209,8 +209,8 @@ namespace zaldaNia.Layout.Multipage
             // The proxy edge keeps the original direction: if opposite was the original target,
             // the proxy is the source.
             Edge result = origEdge.Target == opposite ?
-                context.AgkO(proxyNode, opposite, replacingEdgeId) :
-                context.AgkO(opposite, proxyNode, replacingEdgeId);
+                context.CreateEdge(proxyNode, opposite, replacingEdgeId) :
+                context.CreateEdge(opposite, proxyNode, replacingEdgeId);
             MultiPageLayout.YgtI(origEdge, result, context);
             return result;
         }
@@ -284,10 +284,10 @@ namespace zaldaNia.Layout.Multipage
             NodeLabel result = W3.vQ8.rQG(targetNode, sourceLabel.Layout, sourceLabel);
             // A placement model is copied only if the source label has one; a new instance is made
             // from it instead of sharing the same object.
-            W3.Pgho labelPlacementModel = context.ggkU(sourceLabel);
+            MultiPageNodeLabelInfo labelPlacementModel = context.GetNodeLabelInfo(sourceLabel);
             if (labelPlacementModel != null)
             {
-                context.ggkn(result, new W3.Pgho(labelPlacementModel));
+                context.SetNodeLabelInfo(result, new MultiPageNodeLabelInfo(labelPlacementModel));
             }
             return result;
         }

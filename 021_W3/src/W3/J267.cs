@@ -291,7 +291,7 @@ namespace W3
 					if (first != null && second != null)
 					{
 						Edge constraintEdge = f261(first, second, data.q2fq(edge));
-						int weight = (int)data.V2fp(edge);
+						int weight = (int)data.GetWeight(edge);
 						// The weight only ever grows: the heaviest parallel edge decides it.
 						if (h26R(constraintEdge) < weight)
 						{
@@ -300,7 +300,7 @@ namespace W3
 					}
 				}
 			}
-			foreach (o2ky constraint in data.J20Q())
+			foreach (o2ky constraint in data.Items())
 			{
 				// Type-2 constraints are handled only as pairs in CreatePairedConstraints. Type-1
 				// constraints are handled only as distances here.
@@ -344,7 +344,7 @@ namespace W3
 				default:
 					return;
 			}
-			foreach (o2ky constraint in data.J20Q())
+			foreach (o2ky constraint in data.Items())
 			{
 				if (constraint.y2k3() != 1)
 				{

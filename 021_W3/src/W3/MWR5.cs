@@ -101,12 +101,12 @@ namespace W3
             // to zero so the next members reuse the trunk for free.
             if (optimizedResult != null && ReferenceEquals(e.Source, currentHyperEdge.GetCommonNode()))
             {
-              var entrances = optimizedResult.sWtX();
+              var entrances = optimizedResult.GetEntrances();
               for (var i = 0; i < entrances.S3H(); i++)
               {
                 var entrance = entrances.G39(i);
                 var cell = entrance.Cell;
-                entrance.CWY0(false);
+                entrance.SetSettled(false);
                 entrance.Costs = 0;
                 if (!IsIgnoringOccupationCell(cell, e.Target)
                     && entrance.EnterInterval != null && entrance.PreviousEntrance != null
@@ -223,7 +223,7 @@ namespace W3
           // are also appended in cells that are not both a source and a target cell.
           if (!isSourceCell && !isTargetCell || directGroupContentEdgeRouting && (!isSourceCell || !isTargetCell))
           {
-            appendedEntrance.CWY0(false);
+            appendedEntrance.SetSettled(false);
             appendedEntrance.Costs = 0;
             entrancesToBeExpanded.Add(appendedEntrance);
           }
@@ -380,12 +380,12 @@ namespace W3
       else
       {
         var directGroupContentEdgeRouting = Context.CurrentEdgeDescriptor.DirectGroupContentEdgeRouting;
-        var entrances = pathSearchResult.sWtX();
+        var entrances = pathSearchResult.GetEntrances();
         for (var i = 0; i < entrances.S3H(); i++)
         {
           var entrance = entrances.G39(i);
           var cell = entrance.Cell;
-          entrance.CWY0(false);
+          entrance.SetSettled(false);
           entrance.Costs = 0;
 
           var isSourceCell = Context.IsSourceCell(cell);
@@ -644,7 +644,7 @@ namespace W3
 
     private static void RevertEdgeOwnerships(Edge edge, SWMa hyperEdge, EdgeRouterEdgeDescriptor descriptor, zaldaNia.Layout.Internal.EdgeRoutingData dropbox)
     {
-      dropbox.FWjs(edge);
+      dropbox.ReverseBackState(edge);
       hyperEdge.SwapEndpoints(edge);
       var owner = dropbox.GetSecondaryBorderedNetwork(edge);
       if (owner != null)
@@ -1400,7 +1400,7 @@ namespace W3
 
     private static void PreserveNodeRelativeInformation(zaldaNia.Layout.Internal.EdgeRoutingData edgeOptimizationDatabase, SWMa hyperEdge, IList<IPoint> optimizedPoints)
     {
-      var it = hyperEdge.GetEdges().tR3();
+      var it = hyperEdge.GetEdges().GetCursor();
       while (it.Ok)
       {
         var edge = it.Current;

@@ -80,7 +80,7 @@ namespace W3
 		
 		private void InitializeStages()
 		{
-			Q2IO.zwm();
+			Q2IO.EnableDefaults();
 			q2Ih(false);
 			z2Ip(false);
 			p2Ia(true);
@@ -617,7 +617,7 @@ namespace W3
 			}
 			// Every non-reversed edge is normalized before segment lengths are read, so the next
 			// loops see a consistent representation.
-			foreach (Edge edge in representation.GetGraph().cXLe())
+			foreach (Edge edge in representation.GetGraph().Collect_All_Edges())
 			{
 				if (!representation.IsInsertedEdge(edge))
 				{
@@ -750,7 +750,7 @@ namespace W3
 					// embedding before the handlers restore the graph.
 					foreach (Edge edge in addedEdges)
 					{
-						embedding.E28h(edge);
+						embedding.RemoveEdge(edge);
 					}
 					if (R2Z4 != null)
 					{

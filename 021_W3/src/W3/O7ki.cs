@@ -110,8 +110,8 @@ namespace W3
                                 bool? placedAfter = this.IsPlacedAfterAnchor(subcomponent);
                                 if (placedAfter != null && !sequenceConstraints.IsEmpty && sequenceConstraints.HasConstraints(anchor))
                                 {
-                                    if (placedAfter.Value && subcomponent.GetNodes().Any(node => sequenceConstraints.g7GW(node, anchor).Any(constraint => constraint.Type == OrderingConstraintType.Before)) ||
-                                        !placedAfter.Value && subcomponent.GetNodes().Any(node => sequenceConstraints.g7GW(anchor, node).Any(constraint => constraint.Type == OrderingConstraintType.Before)))
+                                    if (placedAfter.Value && subcomponent.GetNodes().Any(node => sequenceConstraints.GetConstraintsBetween(node, anchor).Any(constraint => constraint.Type == OrderingConstraintType.Before)) ||
+                                        !placedAfter.Value && subcomponent.GetNodes().Any(node => sequenceConstraints.GetConstraintsBetween(anchor, node).Any(constraint => constraint.Type == OrderingConstraintType.Before)))
                                     {
                                         this.DiscardAnchor(graph, subcomponent, i);
                                     }
@@ -747,7 +747,7 @@ namespace W3
                             // Every component node is tied to its proxy in a writable copy of the
                             // layer constraints, so constraints on members act on the proxy. The
                             // copy is restored after the run.
-                            layerConstraints.m7Gl(node, proxy);
+                            layerConstraints.UpdateElementData(node, proxy);
                         }
                     }
                 }
@@ -814,14 +814,14 @@ namespace W3
                     {
                         foreach (Node node in subcomponent.GetNodes())
                         {
-                            constraints.m7Gl(node, subcomponent.GetReferenceNode()!);
+                            constraints.UpdateElementData(node, subcomponent.GetReferenceNode()!);
                         }
                     }
                     else
                     {
                         foreach (Node node in subcomponent.GetNodes())
                         {
-                            constraints.m7Gl(node, subcomponent.GetLayoutReferenceNode()!);
+                            constraints.UpdateElementData(node, subcomponent.GetLayoutReferenceNode()!);
                         }
                     }
                 }
@@ -2686,7 +2686,7 @@ namespace W3
         private bool HasConflictingConstraints(LayoutGraphSequenceConstraints constraints, SubcomponentInfo subcomponent, Node anchor, Node node)
         {
             sbyte anchorTypes = 0;
-            foreach (OrderingConstraint constraint in constraints.j7G7(anchor))
+            foreach (OrderingConstraint constraint in constraints.GetConstraints(anchor))
             {
                 anchorTypes |= (sbyte) constraint.Type;
             }
@@ -2695,7 +2695,7 @@ namespace W3
                 componentTypes = 0;
             foreach (Node componentNode in subcomponent.GetNodes())
             {
-                foreach (OrderingConstraint constraint in constraints.j7G7(componentNode))
+                foreach (OrderingConstraint constraint in constraints.GetConstraints(componentNode))
                 {
                     componentTypes |= (sbyte) constraint.Type;
                 }
@@ -2706,8 +2706,8 @@ namespace W3
                 return true;
             }
 
-            bool anchorFirst = constraints.g7GW(anchor, node).Any(constraint => constraint.Type == OrderingConstraintType.Before),
-                nodeFirst = constraints.g7GW(node, anchor).Any(constraint => constraint.Type == OrderingConstraintType.Before);
+            bool anchorFirst = constraints.GetConstraintsBetween(anchor, node).Any(constraint => constraint.Type == OrderingConstraintType.Before),
+                nodeFirst = constraints.GetConstraintsBetween(node, anchor).Any(constraint => constraint.Type == OrderingConstraintType.Before);
             // This uses a non-short-circuit &. Both lookups always run; the result equals && here.
             if (anchorFirst & nodeFirst)
             {

@@ -131,7 +131,7 @@ namespace W3 {
             bool inc = true;
             ICursor<Node> childrenCursor = children.GetCursor();
             while (childrenCursor.Ok) {
-              if (inc) orderIds[children.QRE(childrenCursor)] = nextId;
+              if (inc) orderIds[children.RemoveAt(childrenCursor)] = nextId;
               inc = !inc;
               childrenCursor.Next();
             }

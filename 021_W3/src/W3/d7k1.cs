@@ -151,7 +151,7 @@ namespace W3 {
 
         private bool IsSideAllowed(Edge edge, PortSides side, bool atSource, IMapper<Node, int?> layering) {
             EdgePortCandidates edgePortCandidates = context.x7hm(edge, atSource);
-            bool hasEdgeCandidates = edgePortCandidates != null && edgePortCandidates.xo5() > 0;
+            bool hasEdgeCandidates = edgePortCandidates != null && edgePortCandidates.CandidateCount() > 0;
             Node node = atSource ? edge.Source : edge.Target;
             NodePortCandidates nodePortCandidates = context.B7hA(node);
             // Without any node or edge port candidates, self loops and edges inside one layer may
@@ -230,7 +230,7 @@ namespace W3 {
             EdgePortCandidates edgePortCandidates = new EdgePortCandidates();
 
             EdgePortCandidates existingCandidates = context.x7hm(edge, atSource);
-            bool hasEdgeCandidates = existingCandidates != null && existingCandidates.xo5() > 0;
+            bool hasEdgeCandidates = existingCandidates != null && existingCandidates.CandidateCount() > 0;
             NodePortCandidates nodePortCandidates = context.B7hA(node);
             if (nodePortCandidates == null && !hasEdgeCandidates) {
                 PortSides[] sides = restriction.GetSides(atSource);
@@ -244,11 +244,11 @@ namespace W3 {
                     PortSides side = sides[j];
                     foreach (LayoutPortCandidate layoutPortCandidate in nodePortCandidates.HTB) {
                         if (layoutPortCandidate.Side != PortSides.Any && layoutPortCandidate.Capacity >= node.Degree && IsOnSide(layoutPortCandidate, side)) {
-                            edgePortCandidates.JoX(layoutPortCandidate);
+                            edgePortCandidates.AddCandidate(layoutPortCandidate);
                         }
                     }
                 }
-                if (edgePortCandidates.xo5() == 0) {
+                if (edgePortCandidates.CandidateCount() == 0) {
                     throw new InvalidOperationException("Should not happen!");
                 }
             } else {
@@ -261,7 +261,7 @@ namespace W3 {
                         // candidate on that side.
                         if (layoutPortCandidate.Side != PortSides.Any) {
                             if (IsOnSide(layoutPortCandidate, side)) {
-                                edgePortCandidates.JoX(layoutPortCandidate);
+                                edgePortCandidates.AddCandidate(layoutPortCandidate);
                             }
                         } else {
                             if (layoutPortCandidate.IsConcrete) {
@@ -276,7 +276,7 @@ namespace W3 {
 
             // Nothing is stored when no side survived, so any candidates the context already holds
             // for this end stay in place.
-            if (edgePortCandidates.xo5() > 0) {
+            if (edgePortCandidates.CandidateCount() > 0) {
                 (atSource ? context.U7hZ : context.H7hs)[edge] = edgePortCandidates;
             }
         }

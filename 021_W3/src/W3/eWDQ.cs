@@ -258,7 +258,7 @@ namespace W3
 						}
 					}
 				}
-				else if (edgeRouter.uWOx())
+				else if (edgeRouter.IsEdgeLabelConsidered())
 				{
 					foreach (EdgeLabel edgeLabel in edge.Labels)
 					{
@@ -291,7 +291,7 @@ namespace W3
 						obstacleNodes.Add(CreateObstacleNode(he_finder, x, y, width, height));
 					}
 				}
-				if (edgeRouter.jWOM())
+				if (edgeRouter.IsNodeLabelConsidered())
 				{
 					foreach (NodeLabel nodeLabel in node.Labels)
 					{
@@ -921,7 +921,7 @@ namespace W3
 			{
 				return segments;
 			}
-			W3e<CellEntrance> cellEntrances = result.sWtX();
+			W3e<CellEntrance> cellEntrances = result.GetEntrances();
 			Direction? direction = null;
 			OrthogonalInterval orthogonalInterval = null;
 			// This backward pass narrows each entrance interval to its overlap with the next one

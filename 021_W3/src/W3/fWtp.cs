@@ -164,15 +164,15 @@ namespace W3
       }
 
       var core = new IQZ();
-      bool remainOnGrid = router.uWOx();
+      bool remainOnGrid = router.IsEdgeLabelConsidered();
       core.Ui8(remainOnGrid);
       core.diy(remainOnGrid);
-      core.sie(router.jWOM());
+      core.sie(router.IsNodeLabelConsidered());
       core.di7(false);
       core.CoreLayout = new CoreStage(this);
       // Give some additional edge label placement hints to pack them tightly to the edge
       bool tempCentralEdgeLabelPlacement = remainOnGrid 
-        && !router.VWO8() 
+        && !router.IsIntegratedEdgeLabeling() 
         && Tb5.Context.GetItemData(zaldaNia.Layout.LayoutKeys.PlaceEdgeLabelsDataKey) == null;
  
       if (tempCentralEdgeLabelPlacement)
@@ -213,7 +213,7 @@ namespace W3
         {
           this.router.MinimumNodeToEdgeDistance -= 3;
         }
-        if (this.router.uWOx()) {
+        if (this.router.IsEdgeLabelConsidered()) {
           this.dKJ();
           this.cKT(Tb5.Edges.ToYList());
         }
@@ -366,7 +366,7 @@ namespace W3
     }
 
     protected override bool rNoJ(Edge aEdge) {
-      return router.CWPO(aEdge);
+      return router.IsAffected(aEdge);
     }
 
     protected override CurveConnectionStyle ONoT(Edge aEdge, bool aSource) {

@@ -201,7 +201,7 @@ namespace W3
         }
       }
       WWSP.hNGj(this);
-      currentConfiguration.GetLayoutDataProvider().tWwl();
+      currentConfiguration.GetLayoutDataProvider().ClearRouteProcesses();
       currentConfiguration = null;
       obstacleMap.Clear();
       allObstacles.Clear();

@@ -534,7 +534,7 @@ namespace W3
           startNode = layer.First;
         }
 
-        for(var cell = layer.FirstCell; cell != null; cell = cell.nmQ())
+        for(var cell = layer.FirstCell; cell != null; cell = cell.Next)
         {
           var node = cell.Info;
           nodeArray[node.Index] = cell;
@@ -568,7 +568,7 @@ namespace W3
       IComparer<Edge> normalOutEdgeComparer = swimlaneDescriptor.o7jZ(new EdgeOrderComparers.UnknownSideNeutralComparer(gi.PrimaryFlags), false, random);
       var normalInEdgeComparer = new EdgeOrderComparers.UnknownSideNeutralComparer(gi.SecondaryFlags);
       // Edges are sorted before the strategy starts, because it reads the edge order at each node.
-      graph.wXL8(normalInEdgeComparer.Compare, normalOutEdgeComparer.Compare, gi.EdgeBuffer);
+      graph.PerformSortEdges(normalInEdgeComparer.Compare, normalOutEdgeComparer.Compare, gi.EdgeBuffer);
 
       var strategy = crossMinStrategyFactory(nodeArray, layerArray);
       strategy.CXHp(false);
@@ -614,7 +614,7 @@ namespace W3
       }
       // The keys are cast to int before comparing, so two keys with the same whole part compare as
       // equal.
-      graph.wXL8(
+      graph.PerformSortEdges(
           (e, f) => W3.IEnumerableExtensions.Compare((int)gi.NodeWeights[e.Source.Index], (int)gi.NodeWeights[f.Source.Index]),
           (e, f) => W3.IEnumerableExtensions.Compare((int)gi.NodeWeights[e.Target.Index], (int)gi.NodeWeights[f.Target.Index]),
           gi.EdgeBuffer);

@@ -1691,7 +1691,7 @@ namespace W3 {
 						// the way from pt1 towards pt2. The point is also recorded as a forced
 						// bend so later straightening keeps it.
 						if(d1 >= t && d1 > (d2 * l)) {
-							PointD? before = start.Previous.Previous.nmi() == null ? (PointD?) null : start.Previous.Previous.nmi().Info;
+							PointD? before = start.Previous.Previous.Previous == null ? (PointD?) null : start.Previous.Previous.Previous.Info;
 							// When smoothing is on and the neighbouring segments are parallel, the
 							// split is skipped so the pair can still become one double-bend curve.
 							if(!smooth || before == null || !AreParallel(before.Value, pt2, pt1, pt)) {
@@ -1795,7 +1795,7 @@ namespace W3 {
 				// shortened list and the indices stay in step with edgeSegments.
 				cell2 = cell1.Next;
 				cell3 = cell2.Next;
-				cell4 = cell3?.nmQ();
+				cell4 = cell3?.Next;
 				first++;
 				second++;
 			}

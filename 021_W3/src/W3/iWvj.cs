@@ -15,7 +15,7 @@ namespace W3
 		public override void PreparePartition(PathSearchConfiguration configuration, gWS3 obstaclePartition)
 		{
 			base.PreparePartition(configuration, obstaclePartition);
-			VWvT = configuration.EdgeRouter.jWOM();
+			VWvT = configuration.EdgeRouter.IsNodeLabelConsidered();
 			if (VWvT)
 			{
 				IMapper<NodeLabel, double> itemData = configuration.Graph.Context.GetItemData<double>(zaldaNia.Layout.Router.EdgeRouter.NodeLabelCrossingCostFactorDataKey);

@@ -181,7 +181,7 @@ namespace W3 {
             // The first pass adds straight-route exceptions only for straight intervals and only
             // when the entrance is not flagged by uWYB; the second pass ORs in the general
             // exceptions for all intervals.
-            if (!entrance.uWYB() && exceptionData.JWqP(true)) {
+            if (!entrance.IsRestricted() && exceptionData.JWqP(true)) {
                 for (int i = 0; i < crossingIntervals.Length; i++) {
                     if (crossCellInfos[i].Type == RoutingType.Straight) {
                         IList<QU3.q5ya> exceptionList = exceptionData.bWq3(exceptionData.mWql(entrance.Cell, nextCell, crossingIntervals[i], true));
@@ -363,7 +363,7 @@ namespace W3 {
             foreach (zaldaNia.Layout.Graph.Edge edge in Context.Edges) {
                 PathSearchResult result = this.Context.GetPathSearchResults().AWac(edge);
                 if (result != null) {
-                    W3e<CellEntrance> entrances = result.sWtX();
+                    W3e<CellEntrance> entrances = result.GetEntrances();
                     for (int i = 0; i < entrances.S3H(); i++) {
                         CellEntrance cellEntrance = entrances.G39(i);
                         // Clearing the per-entrance maps and lists once all edges are finished

@@ -261,7 +261,7 @@ namespace W3
 		}
 		private static bool IsExemptEntrance(CellEntrance entrance)
 		{
-			return !entrance.uWYB();
+			return !entrance.IsRestricted();
 		}
 		/// <summary>
 		/// An axis that is not restricted allows both directions. On a restricted axis, a direction
