@@ -321,5 +321,12 @@ namespace W3
       edge.SourcePortLocation = points[0];
       edge.TargetPortLocation = points[points.Length - 1];
     }
+
+    /// <summary>The last segment of the edge's path.</summary>
+    internal static LineSegment iXAe(Edge edge)
+    {
+      PointD[] points = JXAN(edge);
+      return new LineSegment(points[points.Length - 2], points[points.Length - 1]);
+    }
   }
 }

@@ -231,6 +231,29 @@ namespace W3 {
     * Sets the preferred direction for inserting a node at the source of path.
     */
         public void SetDirectionEdge(Edge edge) { directionEdge = edge; }
+
+        // As a bus of parallel edges: the slot range and the master edge at each end, as the
+        // orthogonal compaction measured them, and how many edges changed their port order.
+        private double sourceMin, sourceMax, targetMin, targetMax;
+        private Edge sourceMaster, targetMaster;
+        private int changedPortOrderCount;
+
+        internal void X2pN(double value) { sourceMin = value; }
+        internal void x2pA(double value) { sourceMax = value; }
+        internal void a2Vc(Edge edge) { sourceMaster = edge; }
+        internal void f2pY(double value) { targetMin = value; }
+        internal void n2pu(double value) { targetMax = value; }
+        internal void F2Vk(Edge edge) { targetMaster = edge; }
+        internal double d2py() { return sourceMin; }
+        internal double B2pm() { return sourceMax; }
+        internal double Q2p3() { return targetMin; }
+        internal double c2pl() { return targetMax; }
+        internal Edge R2V9() { return sourceMaster; }
+        internal Edge E2Vq() { return targetMaster; }
+        internal void T2Vp(int count) { changedPortOrderCount = count; }
+
+        /// <summary>The edge the bus was created with, which keeps its straight shape.</summary>
+        internal Edge R2pM() { return subPath.First; }
     }
 
     /// <summary>

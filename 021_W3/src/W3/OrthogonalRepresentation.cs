@@ -106,7 +106,7 @@ namespace W3
                 int angle = y2qw.q2qv(GetFirstDirectionIndex(current) - previousDirection).X2qa();
                 SetAngle(current, angle);
                 previous = current;
-                cursor.QXNq();
+                cursor.CyclicNext();
             } while (cursor.Current != first);
         }
 
@@ -297,7 +297,7 @@ namespace W3
                 edge = current;
                 do
                 {
-                    edgeCursor.QXNq();
+                    edgeCursor.CyclicNext();
                     current = edgeCursor.Current;
                     y2qw shapeDirection = direction;
                     shapeDirection = shapeDirection.p2q0();
@@ -866,7 +866,7 @@ namespace W3
                 ICursor<Edge> iCursor = node3.QXE6(null);
                 Edge edge3 = iCursor.Current;
                 Edge edge4 = null;
-                iCursor.QXNq();
+                iCursor.CyclicNext();
                 Edge edge5 = iCursor.Current;
                 int num6 = GetFirstDirectionIndex(edge5);
                 ISet<string> set = null;
@@ -962,7 +962,7 @@ namespace W3
                             }
                         }
                     }
-                    iCursor.QXNq();
+                    iCursor.CyclicNext();
                     edge5 = iCursor.Current;
                     num6 = num7;
                 }
@@ -1165,7 +1165,7 @@ namespace W3
                 // was scanned.
                 if (iCursor.Ok)
                 {
-                    iCursor.QXNq();
+                    iCursor.CyclicNext();
                 }
                 else
                 {
@@ -1187,7 +1187,7 @@ namespace W3
                             array[edge6.Index] = true;
                         }
                     }
-                    iCursor.QXNq();
+                    iCursor.CyclicNext();
                 }
             }
             return array;

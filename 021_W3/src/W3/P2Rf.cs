@@ -375,7 +375,7 @@ namespace W3
 			{
 				Edge edge = (Edge) edgeIt.Current;
 				// Runs on every edge before its geometry is read below.
-				edge.dXXt();
+				edge.UpdatePath();
 			}
 			
 			H2xZ orthogonalConverter = o2Mw.p2Ma;

@@ -24,7 +24,7 @@ namespace W3
 		{
 			// orderProvider has to be set through eNiT before this is called, or the call fails on
 			// null.
-			return orderProvider.J2fP(node);
+			return orderProvider.IsOriginal(node);
 		}
 
 		public int bNSk(Node node)

@@ -39,7 +39,7 @@ internal class S715
 
 	internal int c710;
 
-	internal Y7oI[] l71I;
+	internal ScoredList[] l71I;
 
 	private float averageWeight;
 
@@ -161,7 +161,7 @@ internal class S715
 		if (P71q != null && u71k != null && P71q.Index <= layerIndex && u71k.Index >= layerIndex)
 		{
 			bool hasProxies = false;
-			Y7oI y7oI = i71j(layerIndex);
+			ScoredList y7oI = i71j(layerIndex);
 			YList<Node> leftProxies = null;
 			YList<Node> rightProxies = null;
 			int firstPosition = context.GetNodeContext((Node)y7oI.First).Position;
@@ -241,31 +241,31 @@ internal class S715
 	}
 
 	/// <summary>
-	/// Sets each layer list's J7oZ to the tallest entry in it. Children are measured first, so
+	/// Sets each layer list's Score to the tallest entry in it. Children are measured first, so
 	/// their values are final before they are read.
 	/// </summary>
 	internal void x71m(HierarchicalLayoutLayer layer, LayoutGraph graph)
 	{
 		int index = layer.Index;
-		Y7oI y7oI = i71j(index);
-		y7oI.J7oZ = 0.0;
+		ScoredList y7oI = i71j(index);
+		y7oI.Score = 0.0;
 		for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.Next)
 		{
 			if (listCell.Info is Node)
 			{
-				y7oI.J7oZ = Math.Max(y7oI.J7oZ, ((Node)listCell.Imj).Layout.Height);
+				y7oI.Score = Math.Max(y7oI.Score, ((Node)listCell.Info).Layout.Height);
 				continue;
 			}
 			S715 child = (S715)listCell.Info;
 			child.x71m(layer, graph);
-			Y7oI childLayer = child.i71j(index);
+			ScoredList childLayer = child.i71j(index);
 			NodeLayout layout = ((Node)childLayer.First).Layout;
 			// The first and last entries of a child's list are stretched to the child's height, so
 			// both ends of the child match its tallest content.
-			layout.SetSize(layout.Width, childLayer.J7oZ);
+			layout.SetSize(layout.Width, childLayer.Score);
 			NodeLayout layout2 = ((Node)childLayer.Last).Layout;
-			layout2.SetSize(layout2.Width, childLayer.J7oZ);
-			y7oI.J7oZ = Math.Max(y7oI.J7oZ, childLayer.J7oZ);
+			layout2.SetSize(layout2.Width, childLayer.Score);
+			y7oI.Score = Math.Max(y7oI.Score, childLayer.Score);
 		}
 	}
 
@@ -277,7 +277,7 @@ internal class S715
 	{
 		if (P71q.Index <= layerIndex && u71k.Index >= layerIndex)
 		{
-			Y7oI y7oI = i71j(layerIndex);
+			ScoredList y7oI = i71j(layerIndex);
 			int position = 0;
 			for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.Next)
 			{
@@ -311,7 +311,7 @@ internal class S715
 			i34<S715, Node> clusterNodes = new i34<S715, Node>();
 			for (int i = index; i <= lastIndex; i++)
 			{
-				Y7oI y7oI = i71j(i);
+				ScoredList y7oI = i71j(i);
 				Node previousNode = null;
 				S715 previousCluster = null;
 				for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.Next)
@@ -398,7 +398,7 @@ internal class S715
 		i34<S715, Node> clusterNodes = new i34<S715, Node>();
 		for (int i = index; i <= lastIndex; i++)
 		{
-			Y7oI y7oI = i71j(i);
+			ScoredList y7oI = i71j(i);
 			Node previousNode = null;
 			for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.Next)
 			{
@@ -909,10 +909,10 @@ internal class S715
 		{
 			int index = P71q.Index;
 			int index2 = u71k.Index;
-			l71I = new Y7oI[index2 - index + 1];
+			l71I = new ScoredList[index2 - index + 1];
 			for (int i = index; i <= index2; i++)
 			{
-				l71I[i - index] = new Y7oI();
+				l71I[i - index] = new ScoredList();
 			}
 		}
 	}
@@ -930,10 +930,10 @@ internal class S715
 		}
 		int index = P71q.Index;
 		int index2 = u71k.Index;
-		l71I = new Y7oI[index2 - index + 1];
+		l71I = new ScoredList[index2 - index + 1];
 		for (int i = index; i <= index2; i++)
 		{
-			l71I[i - index] = new Y7oI();
+			l71I[i - index] = new ScoredList();
 		}
 		foreach (object item in members)
 		{
@@ -1028,7 +1028,7 @@ internal class S715
 	/// Precondition: P71q is set, the lists exist, and layerIndex lies within the span. Otherwise
 	/// the array index is out of range.
 	/// </summary>
-	internal Y7oI i71j(int layerIndex)
+	internal ScoredList i71j(int layerIndex)
 	{
 		return l71I[layerIndex - P71q.Index];
 	}
@@ -1228,7 +1228,7 @@ internal class S715
 		HierarchicalLayoutContext context = n7l3.context;
 		LayoutGraph graph = n7l3.graph;
 		bool useInsets = Kwt.Twq(graph);
-		Y7oI y7oI = i71j(layer.Index);
+		ScoredList y7oI = i71j(layer.Index);
 		Node beginNode = null;
 		YList<P7Qi.KynP> childBounds = new YList<P7Qi.KynP>();
 		ListCell<object> listCell = y7oI.FirstCell;

@@ -483,7 +483,7 @@ namespace W3
                         edge7.SourcePortOffset = PointD.Origin;
                         // This runs after the bends and ports are copied, so it sees the finished
                         // path.
-                        edge7.dXXt();
+                        edge7.UpdatePath();
                     }
                 }
                 else if (newTarget != null)
@@ -510,7 +510,7 @@ namespace W3
                         }
                         edge7.SourcePortLocation = edge6.SourcePortLocation;
                         edge7.TargetPortOffset = PointD.Origin;
-                        edge7.dXXt();
+                        edge7.UpdatePath();
                     }
                 }
                 trace4 = edgeTraces[edge6];

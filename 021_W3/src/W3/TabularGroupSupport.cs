@@ -611,7 +611,7 @@ namespace W3
 
     private static YList<object> GetSortedChildren(S715 a, Comparison<Node> b, HierarchicalLayoutContext c)
     {
-      YList<object> yList = a.l71I[0].Ymm<object>();
+      YList<object> yList = a.l71I[0].ToYList<object>();
       var comparer = new ChildComparer(c, b);
       yList.Sort(comparer);
       return yList;

@@ -49,7 +49,7 @@ namespace W3
         /// <summary>
         /// Core layout algorithm that chooses the placements of the labels among their candidates.
         /// </summary>
-        internal abstract void ONjT(LayoutGraph p0, ygZc[] p1);
+        internal abstract void ONjT(LayoutGraph p0, LabelVariable[] p1);
 
         private bool postProcessing;
 
@@ -164,7 +164,7 @@ namespace W3
         {
             try
             {
-                ygZc[] candidateItems = CreateCandidateItems(graph, fixedNodeLabelMap, fixedEdgeLabelMap);
+                LabelVariable[] candidateItems = CreateCandidateItems(graph, fixedNodeLabelMap, fixedEdgeLabelMap);
                 // The core algorithm is skipped entirely when every label is fixed.
                 if (HasCandidates(candidateItems))
                 {
@@ -187,11 +187,11 @@ namespace W3
             }
         }
 
-        private static bool HasCandidates(ygZc[] candidateItems)
+        private static bool HasCandidates(LabelVariable[] candidateItems)
         {
             for (int i = 0; i < candidateItems.Length; i++)
             {
-                if (!candidateItems[i].TgZF())
+                if (!candidateItems[i].IsSolved())
                 {
                     return true;
                 }
@@ -250,7 +250,7 @@ namespace W3
             {
                 return true;
             }
-            return modelCandidates.All(candidate => SSU.yDY(nodeBounds, candidate.Gg08()));
+            return modelCandidates.All(candidate => SSU.yDY(nodeBounds, candidate.BoundingBox));
         }
 
         internal static NodeLabelCandidates Ag0a(LayoutGraph g, NodeLabel lp)
@@ -275,11 +275,11 @@ namespace W3
             return g.Context.GetItemData(GenericLabeling.NodeLabelCandidateProcessorDataKey)?[lp];
         }
 
-        private ygZc[] CreateCandidateItems(LayoutGraph graph, IMapper<NodeLabel, bool> fixedNodeLabelMap, IMapper<EdgeLabel, bool> fixedEdgeLabelMap)
+        private LabelVariable[] CreateCandidateItems(LayoutGraph graph, IMapper<NodeLabel, bool> fixedNodeLabelMap, IMapper<EdgeLabel, bool> fixedEdgeLabelMap)
         {
             // The array holds node labels first and then edge labels, in graph order. The index
             // cix is each item's position, so it must match CountItems.
-            ygZc[] candidateItems = new ygZc[CountItems(graph)];
+            LabelVariable[] candidateItems = new LabelVariable[CountItems(graph)];
             int cix = 0;
 
             foreach (var node in graph.Nodes)
@@ -287,7 +287,7 @@ namespace W3
                 var nodeLabels = node.Labels.ToArray();
                 for (var l = 0; l < nodeLabels.Length; l++)
                 {
-                    Ags2 nl = new Ags2(cix, nodeLabels[l], AgIg());
+                    NodeLabelVariable nl = new NodeLabelVariable(cix, nodeLabels[l], AgIg());
                     candidateItems[cix] = nl;
                     var layout = nodeLabels[l].Layout;
                     // A label is fixed, keeping its current layout as its single candidate, in any
@@ -295,11 +295,11 @@ namespace W3
                     // inside the node while relabeling of interior labels is off; the selection
                     // key maps it to false; or it has no positive size.
                     var fixedLabel = !wgIu() || (!GgI5() && wg0b(node, nodeLabels[l])) || (fixedNodeLabelMap != null && !fixedNodeLabelMap[nodeLabels[l]]) || layout.Width <= 0 || layout.Height <= 0;
-                    nl.ogZf(fixedLabel);
+                    nl.setSolved(fixedLabel);
                     NodeLabelCandidates candidates = Ag0a(graph, nodeLabels[l]);
                     var nodeCandidates = Tg6H.gg6K(graph, node, nodeLabels[l], candidates, fixedLabel);
-                    nl.sgZt(nodeCandidates);
-                    ugIk[nl.lgsy] = nodeCandidates;
+                    nl.SetCandidates(nodeCandidates);
+                    ugIk[nl.Label] = nodeCandidates;
                     cix++;
                 }
             }
@@ -313,13 +313,13 @@ namespace W3
                 var edgeLabels = edge.Labels.ToArray();
                 for (var l = 0; l < edgeLabels.Length; l++)
                 {
-                    cgZG el = new cgZG(cix, edgeLabels[l], ugId());
+                    EdgeLabelVariable el = new EdgeLabelVariable(cix, edgeLabels[l], ugId());
                     candidateItems[cix] = el;
                     var layout = edgeLabels[l].Layout;
                     // This is the same rule as for node labels, except that there is no
                     // interior-label test.
                     var fixedLabel = !zgIM() || (fixedEdgeLabelMap != null && !fixedEdgeLabelMap[edgeLabels[l]]) || layout.Width <= 0 || layout.Height <= 0;
-                    el.ogZf(fixedLabel);
+                    el.setSolved(fixedLabel);
                     EdgeLabelCandidates candidates = Bg09(graph, edgeLabels[l]);
                     // End costs are gathered only when edge labels are being placed. Otherwise the
                     // shared map stays empty for the generic candidate builder.
@@ -329,8 +329,8 @@ namespace W3
                     }
                     var edgeCandidates = MergeCandidates(graph, edge, edgeLabels[l], candidates, fixedLabel, qgIJ(), edgeEndCosts);
 
-                    XgIh[el.NgZJ] = edgeCandidates;
-                    el.sgZt(edgeCandidates);
+                    XgIh[el.label] = edgeCandidates;
+                    el.SetCandidates(edgeCandidates);
                     cix++;
                 }
             }
@@ -503,7 +503,7 @@ namespace W3
             return numberOfSelfLoops;
         }
 
-        private void UpdateCandidates(LayoutGraph graph, ygZc[] candidateItems)
+        private void UpdateCandidates(LayoutGraph graph, LabelVariable[] candidateItems)
         {
             //candidates that overlap nodes or edges are marked
             IMapper<LabelCandidate, bool> overlappingCandidates = zaldaNia.Utils.Mappers.CreateMapper<LabelCandidate, bool>();
@@ -520,7 +520,7 @@ namespace W3
             }
         }
 
-        private void ReduceCandidates(ygZc item, IMapper<LabelCandidate, bool> overlappingCandidates)
+        private void ReduceCandidates(LabelVariable item, IMapper<LabelCandidate, bool> overlappingCandidates)
         {
             List<ListCell<LabelCandidate>> fullyOverlappingCandidates = new List<ListCell<LabelCandidate>>();
             List<ListCell<LabelCandidate>> otherCandidates = new List<ListCell<LabelCandidate>>();
@@ -529,7 +529,7 @@ namespace W3
             // first and then non-overlapping ones are thinned too, always leaving at least 10
             // candidates where the item had that many.
             bool reduceOverlappingCandidates = VgIY() >= 0.5;
-            foreach (ListCell<LabelCandidate> cell in item.jgZh().ListCells)
+            foreach (ListCell<LabelCandidate> cell in item.GetCandidates().ListCells)
             {
                 if (overlappingCandidates[cell.Info])
                 {
@@ -563,7 +563,7 @@ namespace W3
                 // returned cell is unlinked from the item's candidate list.
                 foreach (ListCell<LabelCandidate> cell in SelectCandidates(fullyOverlappingCandidates, overlapCandidateReduction))
                 {
-                    item.jgZh().RemoveCell(cell);
+                    item.GetCandidates().RemoveCell(cell);
                 }
             }
             else
@@ -573,11 +573,11 @@ namespace W3
                     // Overlapping candidates are removed only while more than 10 candidates
                     // remain. This leaves every label, including one with only overlapping
                     // candidates, a minimum choice for the core algorithm.
-                    if (item.jgZh().Count <= 10)
+                    if (item.GetCandidates().Count <= 10)
                     {
                         return;
                     }
-                    item.jgZh().RemoveCell(cell);
+                    item.GetCandidates().RemoveCell(cell);
                 }
                 // Here the level lies in [0, 0.5), so the factor lies in [0, 1). For example, a
                 // level of 0.25 gives 0.5, which removes about half of the non-overlapping
@@ -592,8 +592,8 @@ namespace W3
                 // 10-candidate floor.
                 foreach (var cell in SelectCandidates(remainingCandidates, reduction))
                 {
-                    item.jgZh().RemoveCell(cell);
-                    if (item.jgZh().Count <= 10)
+                    item.GetCandidates().RemoveCell(cell);
+                    if (item.GetCandidates().Count <= 10)
                     {
                         return;
                     }
@@ -626,7 +626,7 @@ namespace W3
             return reducedCandidates;
         }
 
-        private void MarkNodeOverlaps(LayoutGraph graph, ygZc[] candidateItems, IMapper<LabelCandidate, bool> overlappingCandidates)
+        private void MarkNodeOverlaps(LayoutGraph graph, LabelVariable[] candidateItems, IMapper<LabelCandidate, bool> overlappingCandidates)
         {
             YList<IPlaneObject> planeObjects = new YList<IPlaneObject>();
 
@@ -635,11 +635,11 @@ namespace W3
                 planeObjects.Add(new NodeObject(node.Layout.Bounds, node));
             }
 
-            foreach (ygZc candidateItem in candidateItems)
+            foreach (LabelVariable candidateItem in candidateItems)
             {
-                if (!candidateItem.TgZF())
+                if (!candidateItem.IsSolved())
                 {
-                    foreach (LabelCandidate lc in candidateItem.jgZh())
+                    foreach (LabelCandidate lc in candidateItem.GetCandidates())
                     {
                         // Zero-size candidates cannot overlap anything and are left out of the
                         // sweep.
@@ -658,14 +658,14 @@ namespace W3
             UXaO.eXao<IPlaneObject>(planeObjects, new NodeOverlapHandler(graph, overlappingCandidates));
         }
 
-        private void MarkEdgeOverlaps(LayoutGraph graph, ygZc[] candidateItems, IMapper<LabelCandidate, bool> fullyOverlappingCandidates)
+        private void MarkEdgeOverlaps(LayoutGraph graph, LabelVariable[] candidateItems, IMapper<LabelCandidate, bool> fullyOverlappingCandidates)
         {
             YList<IPlaneObject> planeObjects = new YList<IPlaneObject>();
-            foreach (ygZc candidateItem in candidateItems)
+            foreach (LabelVariable candidateItem in candidateItems)
             {
-                if (!candidateItem.TgZF())
+                if (!candidateItem.IsSolved())
                 {
-                    foreach (LabelCandidate candidate in candidateItem.jgZh())
+                    foreach (LabelCandidate candidate in candidateItem.GetCandidates())
                     {
                         if (candidate.Layout.Width > 0 && candidate.Layout.Height > 0)
                         {
@@ -682,7 +682,7 @@ namespace W3
 
             foreach (Edge edge in graph.Edges)
             {
-                foreach (LineSegment segment in rXAg.eXAM(edge.tXXq()))
+                foreach (LineSegment segment in rXAg.eXAM(edge.CalculatePathPoints()))
                 {
                     planeObjects.Add(new EdgeSegmentObject(segment, edge));
                 }
@@ -739,7 +739,7 @@ namespace W3
         protected Mgpf SgIq;
         private IMapper<Edge, double[]> edgeEndCosts;
 
-        private void StoreCandidates(ygZc[] candidateItems)
+        private void StoreCandidates(LabelVariable[] candidateItems)
         {
             // Candidates are collected only when collection was enabled through kgIb. The same
             // list is cleared and reused between runs.
@@ -755,9 +755,9 @@ namespace W3
             {
                 TgI9.Clear();
             }
-            foreach (ygZc item in candidateItems)
+            foreach (LabelVariable item in candidateItems)
             {
-                YList<LabelCandidate> candidates = item.jgZh();
+                YList<LabelCandidate> candidates = item.GetCandidates();
                 foreach (LabelCandidate candidate in candidates)
                 {
                     TgI9.Add(candidate);
@@ -836,13 +836,13 @@ namespace W3
                     return;
                 }
 
-                if (lc.wg01() is Ags2 nl)
+                if (lc.wg01() is NodeLabelVariable nl)
                 {
                     // if the candidate lies inside a group node that contains the labeled node, it is no overlap
                     if (grouping.IsGroupNode(node))
                     {
                         NodeLayout ny = node.Layout;
-                        RectD bounds = lc.Gg08();
+                        RectD bounds = lc.BoundingBox;
 
                         Node parent = nl.jgsg();
                         while (parent != null)
@@ -866,11 +866,11 @@ namespace W3
                 {
                     // For edge labels, a group node is allowed when it is an ancestor of either
                     // end node and fully contains the candidate.
-                    if (lc.wg01() is cgZG el && grouping != null && grouping.IsGroupNode(node))
+                    if (lc.wg01() is EdgeLabelVariable el && grouping != null && grouping.IsGroupNode(node))
                     {
-                        Edge edge = el.VgZQ();
+                        Edge edge = el.Edge;
                         NodeLayout ny = node.Layout;
-                        RectD bounds = lc.Gg08();
+                        RectD bounds = lc.BoundingBox;
                         Node parent = grouping.GetParent(edge.Source);
                         while (parent != null)
                         {
@@ -972,7 +972,7 @@ namespace W3
                 {
                     if (lc.Yg0R())
                     {
-                        Edge labelEdge = ((cgZG)lc.wg01()).VgZQ();
+                        Edge labelEdge = ((EdgeLabelVariable)lc.wg01()).Edge;
                         Edge adjacentEdge = edge.GetEdge();
                         //if the edges belong to the same source group, they are indistinguishable
                         IMapper<Edge, object> sourceEdgeGroupIdDataMap = graph.Context.GetItemData(LayoutKeys.SourceEdgeGroupIdDataKey);
@@ -992,7 +992,7 @@ namespace W3
                 }
 
                 // A label is allowed to touch the edge it belongs to.
-                if (lc.Yg0R() && ((cgZG)lc.wg01()).VgZQ() == edge.GetEdge())
+                if (lc.Yg0R() && ((EdgeLabelVariable)lc.wg01()).Edge == edge.GetEdge())
                 {
                     return; //don't avoid to touch the own edge
                 }

@@ -107,7 +107,7 @@ namespace W3
                 int edgeIndex = edge.Index;
                 if (jWyw(edge) == null)
                 {
-                    edgeInfos[edge] = new nW59(router.GetEdgeDescriptor(edge), router.LWPP(edge), affectedEdges[edge]);
+                    edgeInfos[edge] = new nW59(router.GetEdgeDescriptor(edge), router.GetScope(edge), affectedEdges[edge]);
                 }
                 nW59 info = jWyw(edge);
                 CreateSegments(edge);
@@ -259,10 +259,10 @@ namespace W3
         private bool Initialize(LayoutGraph graph, IMapper<Edge, bool> affectedEdges)
         {
             // Edge and node labels are only treated as obstacles when the router reports so.
-            skipEdgeLabels = !router.uWOx();
-            skipNodeLabels = !router.jWOM();
+            skipEdgeLabels = !router.IsEdgeLabelConsidered();
+            skipNodeLabels = !router.IsNodeLabelConsidered();
             skipPathChecks = false;
-            relocateLabels = router.VWO8();
+            relocateLabels = router.IsIntegratedEdgeLabeling();
             // Under one second of stop duration, end segments that are not orthogonal are repaired
             // in place by CheckPorts rather than rerouted.
             if (router.StopDuration.TotalMilliseconds < 1000.0)
@@ -288,7 +288,7 @@ namespace W3
             {
                 if (affectedEdges[edge])
                 {
-                    EdgeRouterScope scope = router.LWPP(edge);
+                    EdgeRouterScope scope = router.GetScope(edge);
                     if (scope == EdgeRouterScope.PathAsNeeded || scope == EdgeRouterScope.SegmentsAsNeeded)
                     {
                         hasPartialScope = true;
@@ -660,7 +660,7 @@ namespace W3
                         List<int> invalidSegments = info.LWyd();
                         if (invalidSegments != null && !vu.yR<int>(invalidSegments))
                         {
-                            int lastIndex = edge.xXXC() - 1;
+                            int lastIndex = edge.SegmentCount - 1;
                             int? first = null;
                             int? last = null;
                             foreach (int index in invalidSegments)

@@ -258,7 +258,7 @@ namespace W3
 				{
 					// If the provider returns several rectangles for a node, all of them become
 					// obstacles, but only the cell of the last one is remembered for that node.
-					obstacleCells[node] = obstacles.AddLast(new zXwX<RectD>(bounds, bounds));
+					obstacleCells[node] = obstacles.AddLast(new NodeMap<RectD>(bounds, bounds));
 				}
 				if (B2V7(node) != null)
 				{
@@ -387,7 +387,7 @@ namespace W3
 				EQJ label = B2V7(node);
 				PointD center = GetLocation(label, node.Layout.TopLeft, GetBendStub(node));
 				label.DQa.Center = center;
-				this.RouterField.z2fo(node);
+				this.RouterField.SetBend(node);
 			}
 
 			this.graph.DisposeDataMap<double>(coordinates);
@@ -454,7 +454,7 @@ namespace W3
 				// Degenerate areas, meaning zero width or zero height, are not added as obstacles.
 				if (area.HasValue && area.Value.Height > 0d && area.Value.Width > 0d)
 				{
-					obstacles.Add(new zXwX<RectD>(area.Value, area.Value));
+					obstacles.Add(new NodeMap<RectD>(area.Value, area.Value));
 				}
 			}
 		}
@@ -526,7 +526,7 @@ namespace W3
 
 		private void MoveLabelNode(Node node, EQJ label, RectD newBounds, YList<IPlaneObject> obstacles, IMapper<Node, ListCell<IPlaneObject>> obstacleCells)
 		{
-			obstacleCells[node] = obstacles.AddLast(new zXwX<RectD>(newBounds, newBounds));
+			obstacleCells[node] = obstacles.AddLast(new NodeMap<RectD>(newBounds, newBounds));
 			// The center is stored from the old top left, before the node is moved, and
 			// MoveLabelNode moves the node afterwards. The final centers are recomputed again in
 			// the loop at the end of m2hF.

@@ -135,13 +135,13 @@ internal class V2jg
     {
       this.portInfo = value;
     }
-    public void f2j7(IMapper<Node, YList<D2nH>> result)
+    public void f2j7(IMapper<Node, YList<NodeAngle>> result)
     {
       // Labelled edges that fail R2f1 are passed to E20W before any grouping.
       foreach (Edge edge in this.graph.Collect_All_Edges())
       {
-        if (!this.context.R2f1(edge) && this.context.GetShape(edge) != null)
-          this.context.E20W(edge);
+        if (!this.context.IsInsertedEdge(edge) && this.context.GetShape(edge) != null)
+          this.context.UpdateReverseShape(edge);
       }
       foreach (Node node in this.graph.Nodes)
       {
@@ -175,13 +175,13 @@ internal class V2jg
             }
           }
         }
-        YList<D2nH> groups = new YList<D2nH>();
+        YList<NodeAngle> groups = new YList<NodeAngle>();
         if (startEdge != null)
         {
           ICursor<Edge> edges = node.QXE6(null);
           this.MoveTo(edges, startEdge);
           YList<Edge> boundaries = this.CollectBoundaries(edges);
-          D2nH group;
+          NodeAngle group;
           Edge previousBoundary = boundaries.First;
           // Repositioning at the start edge lets the group walk below step from boundary to
           // boundary in the same cyclic order.
@@ -190,30 +190,30 @@ internal class V2jg
           // adjacent groups share their boundary edge.
           foreach (Edge boundary in (IEnumerable<Edge>) boundaries.Skip<Edge>(1))
           {
-            group = new D2nH();
-            group.j2nK(edges.Current);
+            group = new NodeAngle();
+            group.AddEdge(edges.Current);
             do
             {
               mXNt.QXNq<Edge>(edges);
-              group.j2nK(edges.Current);
+              group.AddEdge(edges.Current);
             }
             while (edges.Current != boundary);
             // Each side change from the previous boundary's side to this one adds one step, minus
             // one overall. So the same side gives -1, the next side 0, and two sides on gives 1.
             int steps = this.CountSteps(previousBoundary, boundary, startEdge);
-            group.p2np(steps);
+            group.SetAngle(steps);
             if (this.context.G2fG(node))
             {
               // On G2fG nodes, groups whose boundaries lie on adjacent sides get weight 500 and
               // all others 0. On any other node every group gets 5000.
               if (steps == 0)
-                group.T2nt(new int?(500));
+                group.SetCost(new int?(500));
               else
-                group.T2nt(new int?(0));
+                group.SetCost(new int?(0));
             }
             else
             {
-              group.T2nt(new int?(5000));
+              group.SetCost(new int?(5000));
             }
             groups.Add(group);
             previousBoundary = boundary;

@@ -203,7 +203,7 @@ namespace W3
                 }
                 zaldaNia.Layout.Graph.Edge edgeTwin, edge, other, otherTwin;
                 var dummyNodes = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>();
-                zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = groupEdges.tR3();
+                zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = groupEdges.GetCursor();
                 // Edges are walked from last to first, so dummyNodes ends up in reverse order of
                 // groupEdges; the ring below is built in that order.
                 cursor.ToLast();

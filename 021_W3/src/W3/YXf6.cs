@@ -253,7 +253,7 @@ namespace W3
             /// Keeps the paths found.
             private readonly List<Edge>[] paths;
             /// Candidate paths ordered by their length.
-            private readonly GXM2 candidates;
+            private readonly Heap candidates;
             private readonly tNu5 shortestPaths;
             private readonly PathPrefixTree prefixTree;
 
@@ -271,7 +271,7 @@ namespace W3
                 foundPaths = 0;
                 paths = new List<Edge>[maxPaths];
                 Current = null;
-                candidates = new GXM2();
+                candidates = new Heap();
                 prefixTree = new PathPrefixTree(copiedSource);
                 shortestPaths = new tNu5(copy);
             }
@@ -411,7 +411,7 @@ namespace W3
                         if (prefixTree.Insert(rootNodes, copiedEdgeLengths))
                         {
                             double length = prefixTree.LastLength();
-                            candidates.oXMN(length, rootNodes);
+                            candidates.Insert(length, rootNodes);
                         }
                     }
                 }
@@ -422,7 +422,7 @@ namespace W3
                 }
                 // The next result is taken from the candidate queue, which is ordered by length,
                 // not from the spur searches of this round alone.
-                paths[foundPaths] = (List<Edge>)candidates.HXML().tyzs();
+                paths[foundPaths] = (List<Edge>)candidates.ExtractMin().GetValue();
                 Current = ToOriginalEdges(paths[foundPaths]);
                 foundPaths++;
             }
@@ -450,7 +450,7 @@ namespace W3
             private readonly double[] distances;
             private readonly Edge[] incomingEdges;
             private readonly int[] reachedIndex;
-            private readonly GXM2.Fyzc[] heapItems;
+            private readonly Heap.HeapItem[] heapItems;
             private readonly int[] forbiddenNodes;
             private readonly int[] forbiddenEdges;
 
@@ -469,7 +469,7 @@ namespace W3
                 distances = new double[numNodes];
                 incomingEdges = new Edge[numNodes];
                 reachedIndex = new int[numNodes];
-                heapItems = new GXM2.Fyzc[numNodes];
+                heapItems = new Heap.HeapItem[numNodes];
                 forbiddenNodes = new int[numNodes];
                 forbiddenEdges = new int[numEdges];
             }
@@ -491,13 +491,13 @@ namespace W3
                 /* increase the visit counter by one (allows efficient 're-initialization' ) */
                 visitIndex++;
                 
-                GXM2 queue = new GXM2();
+                Heap queue = new Heap();
                 distances[startNode.Index] = 0;
                 // The end node is reset so that a stale distance from an earlier run cannot look
                 // like a path; ReconstructPath tests for MaxValue.
                 distances[endNode.Index] = double.MaxValue;
 
-                heapItems[0] = queue.oXMN(0, startNode);
+                heapItems[0] = queue.Insert(0, startNode);
                 
                 Node currentNode;
                 int currentNodeIndex;
@@ -510,7 +510,7 @@ namespace W3
 
                 while (!queue.Empty)
                 {
-                    currentNode = (Node)queue.HXML().tyzs();
+                    currentNode = (Node)queue.ExtractMin().GetValue();
                     currentNodeIndex = currentNode.Index;
                     if (currentNodeIndex == endNode.Index)
                     {
@@ -542,7 +542,7 @@ namespace W3
                             // ==> add it as new candidate
                 
                             distances[targetNodeIndex] = distances[currentNodeIndex] + distance;
-                            heapItems[targetNodeIndex] = queue.oXMN(distances[targetNodeIndex], targetNode);
+                            heapItems[targetNodeIndex] = queue.Insert(distances[targetNodeIndex], targetNode);
                             reachedIndex[targetNodeIndex] = visitIndex;
                             incomingEdges[targetNodeIndex] = edge;
                         } else if (reachedIndex[targetNodeIndex] == visitIndex && distances[currentNodeIndex]
@@ -555,7 +555,7 @@ namespace W3
                              */
                 
                             distances[targetNodeIndex] = distances[currentNodeIndex] + distance;
-                            queue.RXMg(heapItems[targetNodeIndex], distances[targetNodeIndex]);
+                            queue.DecreaseKey(heapItems[targetNodeIndex], distances[targetNodeIndex]);
                             incomingEdges[targetNodeIndex] = edge;
                         }
                     }

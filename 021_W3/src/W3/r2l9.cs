@@ -58,12 +58,12 @@ namespace W3
         {
             foreach (Edge e in g.Collect_All_Edges())
             {
-                if (!lwg.R2f1(e)) { lwg.E20W(e); }
+                if (!lwg.IsInsertedEdge(e)) { lwg.UpdateReverseShape(e); }
             }
             foreach (Edge dp in lwg.GetGraph().Edges)
             {
                 lwg.P2fh(dp, 1);
-                lwg.i2fF(dp, 1d);
+                lwg.SetWeight(dp, 1d);
             }
             IMapper<Face, bool> indexToBoundary = g.Context.GetData<IMapper<Face, bool>>(s2VQ.H2Vi);
             if (boundaryMode == 1)
@@ -83,9 +83,9 @@ namespace W3
                             }
                         }
                         o2ky co = new o2ky(nodes[1], nodes[0], 2, 1, y2qw.R2q4);
-                        lwg.R2f4(co);
+                        lwg.AddItem(co);
                         o2ky wl = new o2ky(nodes[2], nodes[1], 2, 1, y2qw.K2qz);
-                        lwg.R2f4(wl);
+                        lwg.AddItem(wl);
                     }
                 }
             }

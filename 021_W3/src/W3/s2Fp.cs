@@ -62,8 +62,8 @@ namespace W3
         if (leaves.tRP != 0)
         {
           hider.HideNodes(leaves);
-          representation.B2fN();
-          representation.j20O(representation.GetFace(referenceEdge));
+          representation.InitFaces();
+          representation.SetOuterFace(representation.GetFace(referenceEdge));
         }
       }
       foreach (Face face in representation.Faces())
@@ -236,8 +236,8 @@ namespace W3
         }
         // Faces are rebuilt again after the unhidden leaves change the embedding, and the outer
         // face is reset from the reference edge.
-        representation.B2fN();
-        representation.j20O(representation.GetFace(referenceEdge));
+        representation.InitFaces();
+        representation.SetOuterFace(representation.GetFace(referenceEdge));
       }
     }
     private static void StraightenChain(OrthogonalRepresentation representation, Edge[] chain, int chainLength, int directionChange, Face face)
@@ -381,7 +381,7 @@ namespace W3
     /// </summary>
     private static Edge FindReferenceEdge(OrthogonalRepresentation representation)
     {
-      Face outerFace = representation.K20P();
+      Face outerFace = representation.GetOuterFace();
       foreach (Edge edge in outerFace.GetEdges())
       {
         if (edge.Source.Degree != 2 && edge.Target.Degree != 2)

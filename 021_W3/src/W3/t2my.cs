@@ -417,7 +417,7 @@ namespace W3
 		}
 		private static void InitializeSegmentLengths(h2Lk extendedEdge, Edge edge)
 		{
-			PointD[] path = edge.tXXq();
+			PointD[] path = edge.CalculatePathPoints();
 			if (path.Length != 0)
 			{
 				extendedEdge.SetFirstSegmentLength(rXAg.lXA1(path, 0).Length());

@@ -199,7 +199,7 @@ namespace W3
         /// </summary>
         private static double AStarSearch(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node start, zaldaNia.Layout.Graph.Node t, bool directed, double[] cost, double[] heuristicCost, double[] dist, zaldaNia.Layout.Graph.Edge[] pred)
         {
-            K5H queue = new K5H(graph);
+            SortedPriorityQueue queue = new SortedPriorityQueue(graph.Nodes.Count);
             int nodeCount = graph.Nodes.Count;
             // An empty graph has no start index to seed, so it returns before touching the arrays.
             if (nodeCount == 0)
@@ -212,10 +212,10 @@ namespace W3
                 dist[index] = double.PositiveInfinity;
             }
             dist[start.Index] = 0d;
-            queue.O5K(start, 0d);
+            queue.Add(start, 0d);
             while (!queue.Empty)
             {
-                zaldaNia.Layout.Graph.Node node = queue.a5c();
+                zaldaNia.Layout.Graph.Node node = queue.RemoveFirst();
                 if (t != null)
                 {
                     // The first pop of t is final, because every node left in the queue has an
@@ -240,19 +240,19 @@ namespace W3
                     {
                         dist[targetIndex] = newDist;
                         double heuristic = (heuristicCost != null) ? heuristicCost[targetIndex] : 0d;
-                        queue.O5K(target, newDist + heuristic);
+                        queue.Add(target, newDist + heuristic);
                     }
                     else if (newDist < dist[targetIndex])
                     {
                         dist[targetIndex] = newDist;
                         double heuristic = (heuristicCost != null) ? heuristicCost[targetIndex] : 0d;
-                        if (queue.n5t(target))
+                        if (queue.Contains(target))
                         {
-                            queue.D5b(target, newDist + heuristic);
+                            queue.DecreasePriority(target, newDist + heuristic);
                         }
                         else
                         {
-                            queue.O5K(target, newDist + heuristic);
+                            queue.Add(target, newDist + heuristic);
                         }
                     }
                     else
@@ -279,19 +279,19 @@ namespace W3
                         {
                             dist[sourceIndex] = newDist;
                             double heuristic = (heuristicCost != null) ? heuristicCost[sourceIndex] : 0d;
-                            queue.O5K(source, newDist + heuristic);
+                            queue.Add(source, newDist + heuristic);
                         }
                         else if (newDist < dist[sourceIndex])
                         {
                             dist[sourceIndex] = newDist;
                             double heuristic = (heuristicCost != null) ? heuristicCost[sourceIndex] : 0d;
-                            if (queue.n5t(source))
+                            if (queue.Contains(source))
                             {
-                                queue.D5b(source, newDist + heuristic);
+                                queue.DecreasePriority(source, newDist + heuristic);
                             }
                             else
                             {
-                                queue.O5K(source, newDist + heuristic);
+                                queue.Add(source, newDist + heuristic);
                             }
                         }
                         else
@@ -369,10 +369,10 @@ namespace W3
             ends[1] = sink;
             double[][] dists = Sh.yWq<double>(2, graph.Nodes.Count);
             zaldaNia.Layout.Graph.Edge[][] preds = Sh.yWq<zaldaNia.Layout.Graph.Edge>(2, graph.Nodes.Count);
-            K5H[] queues = new K5H [2]; queues[0] = new K5H(graph);
-            queues[1] = new K5H(graph);
-            queues[0].O5K(ends[0], 0d);
-            queues[1].O5K(ends[1], 0d);
+            SortedPriorityQueue[] queues = new SortedPriorityQueue [2]; queues[0] = new SortedPriorityQueue(graph.Nodes.Count);
+            queues[1] = new SortedPriorityQueue(graph.Nodes.Count);
+            queues[0].Add(ends[0], 0d);
+            queues[1].Add(ends[1], 0d);
             // With source == sink the best length 0 is already valid, so no candidate has to be
             // found first.
             bool noCandidate = source != sink;
@@ -383,7 +383,7 @@ namespace W3
                 {
                     if (!queues[side].Empty)
                     {
-                        zaldaNia.Layout.Graph.Node node = queues[side].a5c();
+                        zaldaNia.Layout.Graph.Node node = queues[side].RemoveFirst();
                         int nodeIndex = node.Index;
                         // The node lies on a known candidate path, either because it is the other
                         // end or because the other side has reached it.
@@ -392,7 +392,7 @@ namespace W3
                             // The other side must have settled the node, i.e. it is no longer in
                             // that queue, and the candidate must be the best one. Only then is no
                             // shorter meeting point possible.
-                            if (!queues[1 - side].n5t(node) && dists[0][nodeIndex] + dists[1][nodeIndex] == bestLength)
+                            if (!queues[1 - side].Contains(node) && dists[0][nodeIndex] + dists[1][nodeIndex] == bestLength)
                             {
                                 zaldaNia.Layout.Graph.Node current = node;
                                 int currentIndex = current.Index;
@@ -460,14 +460,14 @@ namespace W3
                             if (preds[side][oppositeIndex] == null && opposite != ends[side])
                             {
                                 dists[side][oppositeIndex] = newDist;
-                                queues[side].O5K(opposite, newDist);
+                                queues[side].Add(opposite, newDist);
                             }
                             else if (newDist < dists[side][oppositeIndex])
                             {
                                 // The decrease assumes the node is still in this side's queue.
                                 // With non-negative costs a settled node never gets a shorter
                                 // distance, so this holds.
-                                queues[side].D5b(opposite, newDist);
+                                queues[side].DecreasePriority(opposite, newDist);
                                 dists[side][oppositeIndex] = newDist;
                             }
                             else

@@ -33,7 +33,7 @@ namespace W3
 			I2U4 = value;
 		}
 
-		public void N2UI(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,zaldaNia.Utils.YList<D2nH>> value)
+		public void N2UI(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,zaldaNia.Utils.YList<NodeAngle>> value)
 		{
 			m2UC = value;
 		}
@@ -89,7 +89,7 @@ namespace W3
 			bool hasStairs = false;
 			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
 			{
-				zaldaNia.Utils.YList<D2nH> stairs = m2UC == null ? null : m2UC[node];
+				zaldaNia.Utils.YList<NodeAngle> stairs = m2UC == null ? null : m2UC[node];
 				if (stairs != null && stairs.tRP != 0)
 				{
 					hasStairs = true;
@@ -129,21 +129,21 @@ namespace W3
 		/// True when the node has stairs, unless it has exactly one stair of kind 3 whose sequence
 		/// starts and ends on the same edge.
 		/// </summary>
-		private static bool HasRelevantStairs(zaldaNia.Layout.Graph.Node node,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,zaldaNia.Utils.YList<D2nH>> stairMap)
+		private static bool HasRelevantStairs(zaldaNia.Layout.Graph.Node node,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,zaldaNia.Utils.YList<NodeAngle>> stairMap)
 		{
-			zaldaNia.Utils.YList<D2nH> stairs = stairMap == null ? null : stairMap[node];
+			zaldaNia.Utils.YList<NodeAngle> stairs = stairMap == null ? null : stairMap[node];
 			if (stairs == null || stairs.tRP == 0)
 			{
 				return false;
 			}
 			if (stairs.Count == 1)
 			{
-				D2nH stair = stairs[0];
-				if (stair.d2nV() != 3)
+				NodeAngle stair = stairs[0];
+				if (stair.GetAngle() != 3)
 				{
 					return true;
 				}
-				zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> sequence = stair.a2na();
+				zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> sequence = stair.GetEdges();
 				zaldaNia.Layout.Graph.Edge first = sequence.First;
 				zaldaNia.Layout.Graph.Edge last = sequence.Last;
 				return first != last;
@@ -184,17 +184,17 @@ namespace W3
 				{
 					if (bendEdges[edge])
 					{
-						zaldaNia.Utils.YList<D2nH> stairs = m2UC[edge.Target];
+						zaldaNia.Utils.YList<NodeAngle> stairs = m2UC[edge.Target];
 						zaldaNia.Layout.Graph.Edge reverse = K2aO.GetReverseEdge(edge);
-						foreach (D2nH stair in stairs)
+						foreach (NodeAngle stair in stairs)
 						{
-							if (stair.a2na().First == reverse)
+							if (stair.GetEdges().First == reverse)
 							{
-								if (stair.d2nV() == 0)
+								if (stair.GetAngle() == 0)
 								{
 									stairSides[edge] = 1;
 								}
-								else if (stair.d2nV() == 2)
+								else if (stair.GetAngle() == 2)
 								{
 									stairSides[edge] = 2;
 								}
@@ -215,11 +215,11 @@ namespace W3
 				{
 					zaldaNia.Layout.Graph.Edge lastEdge = null;
 					zaldaNia.Layout.Graph.Edge firstEdge = null;
-					foreach (D2nH stair in m2UC[node])
+					foreach (NodeAngle stair in m2UC[node])
 					{
-						if (stair.d2nV() == 0)
+						if (stair.GetAngle() == 0)
 						{
-							zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> sequence = stair.a2na();
+							zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> sequence = stair.GetEdges();
 							firstEdge = sequence.First;
 							lastEdge = sequence.Last;
 						}
@@ -277,19 +277,19 @@ namespace W3
 					int balance = 4 - node.InDegree;
 					if (m2UC != null)
 					{
-						foreach (D2nH stair in m2UC[node])
+						foreach (NodeAngle stair in m2UC[node])
 						{
 							zaldaNia.Layout.Graph.Node stairNode = network.CreateNode();
 							zaldaNia.Layout.Graph.Edge inEdge = network.CreateEdge(stairNode,vertexNode);
-							costs[inEdge] = stair.M2nc().GetValueOrDefault();
+							costs[inEdge] = stair.GetCost().GetValueOrDefault();
 							networkEdges.Add(new a2KJ(inEdge,node.InDegree));
 							zaldaNia.Layout.Graph.Edge outEdge = network.CreateEdge(vertexNode,stairNode);
-							costs[outEdge] = stair.M2nc().GetValueOrDefault();
+							costs[outEdge] = stair.GetCost().GetValueOrDefault();
 							networkEdges.Add(new a2KJ(outEdge,3));
 							// The difference between a stair's two counts is its supply (when
 							// positive) or demand (when negative), and it is taken off the
 							// vertex's own balance to keep the totals equal.
-							int excess = stair.d2nV() - stair.k2n9();
+							int excess = stair.GetAngle() - stair.GetInnerEdgeCount();
 							balance -= excess;
 							if (excess > 0)
 							{
@@ -306,7 +306,7 @@ namespace W3
 							}
 							// The first edge of a stair sequence keeps its earlier port; the rest
 							// share the stair node.
-							foreach (zaldaNia.Layout.Graph.Edge stairEdge in System.Linq.Enumerable.Skip(stair.a2na(),1))
+							foreach (zaldaNia.Layout.Graph.Edge stairEdge in System.Linq.Enumerable.Skip(stair.GetEdges(),1))
 							{
 								edgeToPortNode[stairEdge] = stairNode;
 							}
@@ -527,17 +527,17 @@ namespace W3
 			{
 				if (K2aO.IsBend(node))
 				{
-					zaldaNia.Utils.YList<D2nH> stairs = m2UC[node];
+					zaldaNia.Utils.YList<NodeAngle> stairs = m2UC[node];
 					// Starts near int.MaxValue / 2, so when there is no kind-2 stair the stair
 					// edges cost enough to be avoided without overflowing when summed.
 					int verticalCost = 1073741823;
-					foreach (D2nH stair in stairs)
+					foreach (NodeAngle stair in stairs)
 					{
-						int cost = stair.M2nc().Value;
-						zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> sequence = stair.a2na();
+						int cost = stair.GetCost().Value;
+						zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> sequence = stair.GetEdges();
 						zaldaNia.Layout.Graph.Edge portEdge = N2ai[sequence[1]];
 						costs[portEdge] = cost;
-						if (stair.d2nV() == 2)
+						if (stair.GetAngle() == 2)
 						{
 							verticalCost = cost;
 						}
@@ -672,7 +672,7 @@ namespace W3
 
 		protected static readonly System.Nullable<int> o2UB = 2;
 
-		protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,zaldaNia.Utils.YList<D2nH>> m2UC;
+		protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,zaldaNia.Utils.YList<NodeAngle>> m2UC;
 
 		protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> I2U4;
 

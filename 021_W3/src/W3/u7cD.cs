@@ -239,7 +239,7 @@ namespace W3 {
                     // Info must go back to null so that this cell counts as free again for the
                     // next pass.
                     edgeCells[edgeindex].Info = null;
-                    for (var edgePointer2 = edgeCells[edgeindex].Next; edgePointer2 != null; edgePointer2 = edgePointer2.nmQ()) {
+                    for (var edgePointer2 = edgeCells[edgeindex].Next; edgePointer2 != null; edgePointer2 = edgePointer2.Next) {
                         crossings += GetCrossingCost(edgePointer2.Info, edge, layerer.LayoutContext);
                     }
                 } else {
@@ -256,14 +256,14 @@ namespace W3 {
 
                         // crossings with already inserted edges
                         var hasTargetYLayer = false;
-                        for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.nmi()) {
+                        for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.Previous) {
                             var edge2 = edgePointer.Info;
                             // Once one earlier edge ends above w, all edges before it also cross,
                             // so the flag stays set for the rest of the walk.
                             hasTargetYLayer = hasTargetYLayer || layerer.SequenceIndices[edge2.Target.iX30()] < w;
                             if (hasTargetYLayer
-                                || !(layerer.SecondaryFlags[edge2.BXXZ()] == -2 || layerer.SecondaryFlags[edge2.BXXZ()] >= targetYPortCandidateYPosOrDefault)
-                                || !(layerer.SecondaryValues[edge2.BXXZ()] == 0 || layerer.SecondaryValues[edge2.BXXZ()] >= fromSourcePortCandidateYPosOrDefault)
+                                || !(layerer.SecondaryFlags[edge2.Index] == -2 || layerer.SecondaryFlags[edge2.Index] >= targetYPortCandidateYPosOrDefault)
+                                || !(layerer.SecondaryValues[edge2.Index] == 0 || layerer.SecondaryValues[edge2.Index] >= fromSourcePortCandidateYPosOrDefault)
                                 || (layerer.GroupInfo.GetTargetOrientationId(edge2) != 0 && layerer.GroupInfo.GetTargetOrientationId(edge2) < edgeTargetPortCandidateBox)) {
                                 crossings += GetCrossingCost(edge2, edge, layerer.LayoutContext);
                             }
@@ -295,14 +295,14 @@ namespace W3 {
                         var hasTargetYLayer = false;
                         // Only edges before this one in the list can cross it here; the inner test
                         // then drops pairs whose source side keeps them apart.
-                        for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.nmi()) {
+                        for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.Previous) {
                             var edge2 = edgePointer.Info;
                             hasTargetYLayer = hasTargetYLayer || layerer.SequenceIndices[edge2.Target.iX30()] < w;
                             if (hasTargetYLayer
-                                || !(layerer.SecondaryFlags[edge2.BXXZ()] == -2 || layerer.SecondaryFlags[edge2.BXXZ()] >= targetYPortCandidateYPosOrDefault)
+                                || !(layerer.SecondaryFlags[edge2.Index] == -2 || layerer.SecondaryFlags[edge2.Index] >= targetYPortCandidateYPosOrDefault)
                                 || (layerer.GroupInfo.GetTargetOrientationId(edge2) != 0 && layerer.GroupInfo.GetTargetOrientationId(edge2) < edgeTargetPortCandidateBox)) {
                                 if (layerer.SequenceIndices[edge2.Source.iX30()] > u
-                                    || !(sourceYPortCandidateYPosOrDefault == -2 || layerer.PrimaryFlags[edge2.BXXZ()] <= sourceYPortCandidateYPosOrDefault)
+                                    || !(sourceYPortCandidateYPosOrDefault == -2 || layerer.PrimaryFlags[edge2.Index] <= sourceYPortCandidateYPosOrDefault)
                                     || (edgeSourcePortCandidateBox != 0 && layerer.GroupInfo.GetSourceOrientationId(edge2) > edgeSourcePortCandidateBox)) {
                                     crossings += GetCrossingCost(edge2, edge, layerer.LayoutContext);
                                 }
@@ -412,7 +412,7 @@ namespace W3 {
 
                     vSameLayerEdges.RemoveCell(edgeCells[edgeindex]);
                     edgeCells[edgeindex].Info = null;
-                    for (var edgePointer2 = edgeCells[edgeindex].Next; edgePointer2 != null; edgePointer2 = edgePointer2.nmQ()) {
+                    for (var edgePointer2 = edgeCells[edgeindex].Next; edgePointer2 != null; edgePointer2 = edgePointer2.Next) {
                         crossings += GetCrossingCost(edgePointer2.Info, edge, layerer.LayoutContext);
                     }
                 } else {
@@ -427,12 +427,12 @@ namespace W3 {
 
                         // crossings with already inserted edges
                         var hasSourceYLayer = false;
-                        for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.nmi()) {
+                        for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.Previous) {
                             var edge2 = edgePointer.Info;
                             hasSourceYLayer = hasSourceYLayer || layerer.SequenceIndices[edge2.Source.iX30()] < u2;
                             if (hasSourceYLayer
-                                || !(layerer.PrimaryFlags[edge2.BXXZ()] == -2 || layerer.PrimaryFlags[edge2.BXXZ()] >= sourceYPortCandidateYPosOrDefault)
-                                || !(layerer.PrimaryValues[edge2.BXXZ()] == 0 || layerer.PrimaryValues[edge2.BXXZ()] >= fromTargetPortCandidateYPosOrDefault)
+                                || !(layerer.PrimaryFlags[edge2.Index] == -2 || layerer.PrimaryFlags[edge2.Index] >= sourceYPortCandidateYPosOrDefault)
+                                || !(layerer.PrimaryValues[edge2.Index] == 0 || layerer.PrimaryValues[edge2.Index] >= fromTargetPortCandidateYPosOrDefault)
                                 || (layerer.GroupInfo.GetSourceOrientationId(edge2) != 0 && layerer.GroupInfo.GetSourceOrientationId(edge2) < edgeTargetPortCandidateBox)) {
                                 crossings += GetCrossingCost(edge2, edge, layerer.LayoutContext);
                             }
@@ -458,14 +458,14 @@ namespace W3 {
                         // die eingehenden default>Y-Ports alle zusammen liegen! also hier zählen, dann cost abziehen.
                         // check all edges which might cross 'edge' till
                         var hasSourceYLayer = false;
-                        for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.nmi()) {
+                        for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.Previous) {
                             var edge2 = edgePointer.Info;
                             hasSourceYLayer = hasSourceYLayer || layerer.SequenceIndices[edge2.Source.iX30()] < u2;
                             if (hasSourceYLayer
-                                || !(layerer.PrimaryFlags[edge2.BXXZ()] == -2 || layerer.PrimaryFlags[edge2.BXXZ()] >= sourceYPortCandidateYPosOrDefault)
+                                || !(layerer.PrimaryFlags[edge2.Index] == -2 || layerer.PrimaryFlags[edge2.Index] >= sourceYPortCandidateYPosOrDefault)
                                 || (layerer.GroupInfo.GetSourceOrientationId(edge2) != 0 && layerer.GroupInfo.GetSourceOrientationId(edge2) < edgeTargetPortCandidateBox)) {
                                 if (layerer.SequenceIndices[edge2.Target.iX30()] > u
-                                    || !(targetYPortCandidateYPosOrDefault == -2 || layerer.SecondaryFlags[edge2.BXXZ()] <= targetYPortCandidateYPosOrDefault)
+                                    || !(targetYPortCandidateYPosOrDefault == -2 || layerer.SecondaryFlags[edge2.Index] <= targetYPortCandidateYPosOrDefault)
                                     || (edgeSourcePortCandidateBox != 0 && layerer.GroupInfo.GetTargetOrientationId(edge2) > edgeSourcePortCandidateBox)) {
                                     crossings += GetCrossingCost(edge2, edge, layerer.LayoutContext);
                                 }

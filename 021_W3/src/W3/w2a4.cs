@@ -19,7 +19,7 @@ internal class w2a4
 	protected OrthogonalRepresentation s29D;
 	protected G2HK v29j;
 	protected zaldaNia.Layout.Graph.LayoutGraph N29w;
-	protected B2nZ x29J;
+	protected MarkableRepresentation x29J;
 	protected zaldaNia.Utils.YList<Face> R29v;
 	protected int g29U;
 	private readonly y2pb groupingData;
@@ -99,7 +99,7 @@ internal class w2a4
 		fixCoincidentNodes = enabled;
 	}
 
-	public B2nZ D29O()
+	public MarkableRepresentation D29O()
 	{
 		return x29J;
 	}
@@ -125,7 +125,7 @@ internal class w2a4
 		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 
 		N29w = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
-		x29J = new B2nZ(N29w);
+		x29J = new MarkableRepresentation(N29w);
 
 		S29H = f29S.CreateNodeDataMap<w2a4.A56R>();
 		CreateStructureNodes();
@@ -177,7 +177,7 @@ internal class w2a4
 						zaldaNia.Layout.Graph.Edge structureEdge = N29w.CreateEdge(sourceNode, targetNode, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 						if (flags[edge.Index])
 						{
-							x29J.b2n6(structureEdge);
+							x29J.MarkEdge(structureEdge);
 						}
 						x29J.SetShape(structureEdge, s29D.GetShape(edge));
 						x29J.SetWeight(structureEdge, 1.0);
@@ -191,8 +191,8 @@ internal class w2a4
 						{
 							x29J.SetFirstValue(structureEdge, 1);
 						}
-						x29J.g2ff(structureEdge, s29D.GetSecondValue(edge));
-						x29J.P2f6(structureEdge, s29D.GetThirdValue(edge));
+						x29J.SetSecondValue(structureEdge, s29D.GetSecondValue(edge));
+						x29J.SetThirdValue(structureEdge, s29D.GetThirdValue(edge));
 						edgeMap[edge] = structureEdge;
 						mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
 						edge = cursor.Current;
@@ -224,7 +224,7 @@ internal class w2a4
 			if (edge.Target.Index < edge.Source.Index)
 			{
 				zaldaNia.Layout.Graph.Edge reverse = s29D.GetReverseEdge(edge);
-				x29J.P2f2(edgeMap[edge], edgeMap[reverse]);
+				x29J.SetReverseEdge(edgeMap[edge], edgeMap[reverse]);
 			}
 		}
 		x29J.UpdateFaces();
@@ -247,7 +247,7 @@ internal class w2a4
 		// Edges between two IsBend nodes with no set minimum length may shrink to zero.
 		foreach (zaldaNia.Layout.Graph.Edge structureEdge in N29w.Edges)
 		{
-			if (x29J.IsBend(structureEdge.Source) && x29J.IsBend(structureEdge.Target) && !x29J.i2fk(structureEdge))
+			if (x29J.IsBend(structureEdge.Source) && x29J.IsBend(structureEdge.Target) && !x29J.IsEdgeMarked(structureEdge))
 			{
 				x29J.SetFirstValue(structureEdge, 0);
 			}
@@ -331,7 +331,7 @@ internal class w2a4
 				}
 				if (s29D.IsBend(node))
 				{
-					x29J.z2fo(structureNode);
+					x29J.SetBend(structureNode);
 				}
 				if (s29D.IsOriginal(node))
 				{
@@ -459,7 +459,7 @@ internal class w2a4
 		x29J.SetShape(backwardEdge, backward.ToString());
 		x29J.SetWeight(backwardEdge, length);
 		x29J.SetFirstValue(backwardEdge, minLength);
-		x29J.P2f2(forwardEdge, backwardEdge);
+		x29J.SetReverseEdge(forwardEdge, backwardEdge);
 		return backwardEdge;
 	}
 
@@ -1255,7 +1255,7 @@ internal class w2a4
 			return secondSlots;
 		}
 
-		internal void ApplyGroupDistances(zaldaNia.Layout.Graph.Node node, int gridSize, B2nZ network, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap)
+		internal void ApplyGroupDistances(zaldaNia.Layout.Graph.Node node, int gridSize, MarkableRepresentation network, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap)
 		{
 			foreach (w2a4.SlotGroup slotGroup in groups)
 			{

@@ -39,7 +39,7 @@ namespace W3
         /// <param name="graph">The graph to process.</param>
         /// <param name="labels">The set of <see cref="T:zaldaNia.Layout.Labeling.LabelCandidate" /> instances
         /// that should be modified.</param>
-        internal override void ONjT(LayoutGraph graph, ygZc[] labels)
+        internal override void ONjT(LayoutGraph graph, LabelVariable[] labels)
         {
             // An empty label array returns before any field is set, so rg6D, bg6j and the maps
             // keep whatever they held before.
@@ -61,18 +61,18 @@ namespace W3
             // or removed here is reflected in the nodes created by CNjS.
             Hg6S?.ModifyCandidates(graph, ugIk, XgIh);
 
-            // The overlap detector is created only when at least one label is neither fixed (TgZF)
-            // nor marked by zgZd on its descriptor. When SgIq stays null, the registration methods
+            // The overlap detector is created only when at least one label is neither fixed (IsSolved)
+            // nor marked by IsCustomPreferenceOnly on its costs. When SgIq stays null, the registration methods
             // below still set the intersection flags on candidates but create no conflict edges.
-            bool needsOverlapDetection = Enumerable.Any(labels, label => !label.TgZF() && !label.ANjn().zgZd());
+            bool needsOverlapDetection = Enumerable.Any(labels, label => !label.IsSolved() && !label.GetCosts().IsCustomPreferenceOnly());
             SgIq = needsOverlapDetection ? new Mgpf(labels, graph, wg0K()) : null;
             // CNjS must run before weighting, because bg04 and the weight callbacks can read the
             // IntersectsNode, IntersectsEdge and similar flags that overlap collection sets.
             CNjS(labels);
 
-            foreach (ygZc item in labels)
+            foreach (LabelVariable item in labels)
             {
-                foreach (LabelCandidate candidate in item.jgZh())
+                foreach (LabelCandidate candidate in item.GetCandidates())
                 {
                     // Base weights are computed for every candidate first. The per-label callbacks
                     // and ModifyWeights below then adjust these values, so this order must be
@@ -81,21 +81,21 @@ namespace W3
                 }
             }
 
-            foreach (ygZc item in labels)
+            foreach (LabelVariable item in labels)
             {
-                cgZG edgeLabelItem = item as cgZG;
+                EdgeLabelVariable edgeLabelItem = item as EdgeLabelVariable;
                 if (edgeLabelItem != null)
                 {
-                    EdgeLabel edgeLabel = edgeLabelItem.NgZJ;
-                    Tg0U.Qg0c(graph, edgeLabel)?.Invoke(edgeLabelItem.jgZh(), edgeLabel);
+                    EdgeLabel edgeLabel = edgeLabelItem.label;
+                    Tg0U.Qg0c(graph, edgeLabel)?.Invoke(edgeLabelItem.GetCandidates(), edgeLabel);
                 }
                 else
                 {
-                    Ags2 nodeLabelItem = item as Ags2;
+                    NodeLabelVariable nodeLabelItem = item as NodeLabelVariable;
                     if (nodeLabelItem != null)
                     {
-                        NodeLabel nodeLabel = nodeLabelItem.lgsy;
-                        Tg0U.dg0q(graph, nodeLabel)?.Invoke(nodeLabelItem.jgZh(), nodeLabel);
+                        NodeLabel nodeLabel = nodeLabelItem.Label;
+                        Tg0U.dg0q(graph, nodeLabel)?.Invoke(nodeLabelItem.GetCandidates(), nodeLabel);
                     }
                 }
             }
@@ -121,7 +121,7 @@ namespace W3
                     // ApplySelection index componentLabels, not the full labels array.
                     components[i].zy8g();
                     components[i].Jy82();
-                    ygZc[] componentLabels = components[i].My87();
+                    LabelVariable[] componentLabels = components[i].My87();
                     YList<Node> selectedNodes = HNjD(componentLabels);
                     ApplySelection(componentLabels, selectedNodes);
                 }
@@ -141,7 +141,7 @@ namespace W3
         /// Returns the chosen conflict-graph nodes, at most one per label is expected by
         /// ApplySelection, which overwrites the label's selection for each node it visits.
         /// </summary>
-        protected abstract YList<Node> HNjD(ygZc[] labels);
+        protected abstract YList<Node> HNjD(LabelVariable[] labels);
 
         /// <summary>
         /// The graph for which to decide on placements.
@@ -283,7 +283,7 @@ namespace W3
         {
             private readonly YList<Node> nodes;
             private readonly YList<Edge> edges;
-            private readonly YList<ygZc> labels;
+            private readonly YList<LabelVariable> labels;
             private readonly wg62 algorithm;
 
             public Xyx4(wg62 algorithm)
@@ -291,7 +291,7 @@ namespace W3
                 this.algorithm = algorithm;
                 nodes = new YList<Node>();
                 edges = new YList<Edge>();
-                labels = new YList<ygZc>();
+                labels = new YList<LabelVariable>();
             }
 
             public void byxz(Node node)
@@ -304,14 +304,14 @@ namespace W3
                 edges.Add(edge);
             }
 
-            public void ky8W(ygZc label)
+            public void ky8W(LabelVariable label)
             {
                 labels.Add(label);
             }
 
             public override string ToString()
             {
-                ygZc[] labelArray = My87();
+                LabelVariable[] labelArray = My87();
                 System.Text.StringBuilder builder = new System.Text.StringBuilder();
                 for (int i = 0; i < labelArray.Length; i++)
                 {
@@ -325,11 +325,11 @@ namespace W3
             /// Copies the labels in insertion order. This order defines the indices that Jy82
             /// writes into Qg6T.
             /// </summary>
-            public ygZc[] My87()
+            public LabelVariable[] My87()
             {
-                ygZc[] result = new ygZc[labels.Count];
+                LabelVariable[] result = new LabelVariable[labels.Count];
                 int index = 0;
-                foreach (ygZc label in labels)
+                foreach (LabelVariable label in labels)
                 {
                     result[index++] = label;
                 }
@@ -344,9 +344,9 @@ namespace W3
             public void Jy82()
             {
                 int index = 0;
-                foreach (ygZc label in labels)
+                foreach (LabelVariable label in labels)
                 {
-                    foreach (LabelCandidate candidate in label.jgZh())
+                    foreach (LabelCandidate candidate in label.GetCandidates())
                     {
                         Node node = algorithm.tg6J[candidate];
                         algorithm.Qg6T[node] = index;
@@ -383,7 +383,7 @@ namespace W3
         /// Builds a fresh conflict graph and its data maps, creates one node per candidate, and
         /// then collects overlaps, which may add conflict edges.
         /// </summary>
-        internal virtual void CNjS(ygZc[] labels)
+        internal virtual void CNjS(LabelVariable[] labels)
         {
             bg6j = LayoutGraph.CreateStructureGraph();
             Ag6G = bg6j.CreateEdgeDataMap<double>();
@@ -394,17 +394,17 @@ namespace W3
             Gg6m();
         }
 
-        private void RemoveExcludedCandidates(ygZc[] labels)
+        private void RemoveExcludedCandidates(LabelVariable[] labels)
         {
-            foreach (ygZc label in labels)
+            foreach (LabelVariable label in labels)
             {
                 // Fixed labels keep all of their candidates.
-                if (!label.TgZF())
+                if (!label.IsSolved())
                 {
                     // The cells are copied to a list first so that iterating them is unaffected by
                     // changes to the graph. Only the conflict node is removed here; the candidate
                     // stays in the label's list.
-                    foreach (ListCell<LabelCandidate> cell in label.jgZh().ListCells.ToList<ListCell<LabelCandidate>>())
+                    foreach (ListCell<LabelCandidate> cell in label.GetCandidates().ListCells.ToList<ListCell<LabelCandidate>>())
                     {
                         LabelCandidate labelCandidate = cell.Info;
                         if (double.IsNegativeInfinity(labelCandidate.Weight))
@@ -423,14 +423,14 @@ namespace W3
         /// best one. For example, with isolated weights 0.4 and 0.7 and conflicting weights 0.6 and
         /// 0.9, only the 0.7 and 0.9 candidates survive.
         /// </summary>
-        private void RemoveDominatedCandidates(ygZc[] labels)
+        private void RemoveDominatedCandidates(LabelVariable[] labels)
         {
             for (int i = 0; i < labels.Length; i++)
             {
-                ygZc label = labels[i];
-                if (!label.TgZF())
+                LabelVariable label = labels[i];
+                if (!label.IsSolved())
                 {
-                    YList<LabelCandidate> candidates = label.jgZh();
+                    YList<LabelCandidate> candidates = label.GetCandidates();
                     List<ListCell<LabelCandidate>> removedCells = new List<ListCell<LabelCandidate>>();
                     // The start value of -1 lets the first isolated candidate always win, as long
                     // as weights are at least -1. Ties keep the earlier candidate, because the
@@ -501,7 +501,7 @@ namespace W3
         /// so that the connected components group whole labels. The anchors are removed again
         /// before returning.
         /// </summary>
-        private Xyx4[] SplitIntoComponents(ygZc[] labels)
+        private Xyx4[] SplitIntoComponents(LabelVariable[] labels)
         {
             IMapper<Node, bool> isAnchor = bg6j.CreateNodeDataMap<bool>();
             Node[] anchors = new Node[labels.Length];
@@ -557,7 +557,7 @@ namespace W3
             bg6j.DisposeDataMap(isAnchor);
             for (int i = 0; i < labels.Length; i++)
             {
-                ygZc label = labels[i];
+                LabelVariable label = labels[i];
                 int component = componentOfLabel[i];
                 components[component].ky8W(label);
             }
@@ -574,7 +574,7 @@ namespace W3
         /// Chosen candidates are written to the fixed label items and, when present, to the result
         /// data keys of the layout graph. After that, every label that is not fixed runs ENjv.
         /// </summary>
-        private void ApplySelection(ygZc[] labels, YList<Node> selectedNodes)
+        private void ApplySelection(LabelVariable[] labels, YList<Node> selectedNodes)
         {
             IMapper<NodeLabel, LabelCandidate> nodeLabelResults = rg6D.Context.GetItemData<LabelCandidate>(GenericLabeling.NodeLabelCandidateResultDataKey);
             IMapper<EdgeLabel, LabelCandidate> edgeLabelResults = rg6D.Context.GetItemData<LabelCandidate>(GenericLabeling.EdgeLabelCandidateResultDataKey);
@@ -582,21 +582,21 @@ namespace W3
             {
                 // Qg6T holds an index into the labels array that was passed in, which is the
                 // component's own array when components are used.
-                ygZc label = labels[Qg6T[node]];
-                if (!label.TgZF())
+                LabelVariable label = labels[Qg6T[node]];
+                if (!label.IsSolved())
                 {
                     LabelCandidate candidate = Mg6w[node];
-                    label.nNjU(candidate);
-                    label.ogZf(true);
-                    if (nodeLabelResults != null && label is Ags2 nodeLabelItem)
+                    label.SelectCandidate(candidate);
+                    label.setSolved(true);
+                    if (nodeLabelResults != null && label is NodeLabelVariable nodeLabelItem)
                     {
-                        nodeLabelResults[nodeLabelItem.lgsy] = candidate;
+                        nodeLabelResults[nodeLabelItem.Label] = candidate;
                     }
                     else
                     {
-                        if (edgeLabelResults != null && label is cgZG edgeLabelItem)
+                        if (edgeLabelResults != null && label is EdgeLabelVariable edgeLabelItem)
                         {
-                            edgeLabelResults[edgeLabelItem.NgZJ] = candidate;
+                            edgeLabelResults[edgeLabelItem.label] = candidate;
                         }
                     }
                 }
@@ -604,18 +604,18 @@ namespace W3
 
             for (int i = 0; i < labels.Length; i++)
             {
-                if (!labels[i].TgZF())
+                if (!labels[i].IsSolved())
                 {
-                    labels[i].ENjv();
+                    labels[i].SelectOriginalPlacement();
                 }
             }
         }
 
-        internal void Hg6L(ygZc[] labels)
+        internal void Hg6L(LabelVariable[] labels)
         {
             for (int i = 0; i < labels.Length; i++)
             {
-                YList<LabelCandidate> candidates = labels[i].jgZh();
+                YList<LabelCandidate> candidates = labels[i].GetCandidates();
                 if (candidates != null)
                 {
                     foreach (LabelCandidate labelCandidate in candidates)
@@ -754,14 +754,14 @@ namespace W3
                 // they never get conflicts or intersection flags.
                 if (labelCandidate.Layout.Width > 0.0 && labelCandidate.Layout.Height > 0.0)
                 {
-                    cgZG edgeLabelItem = labelCandidate.wg01() as cgZG;
+                    EdgeLabelVariable edgeLabelItem = labelCandidate.wg01() as EdgeLabelVariable;
                     if (edgeLabelItem != null)
                     {
-                        Edge edge2 = edgeLabelItem.VgZQ();
+                        Edge edge2 = edgeLabelItem.Edge;
                         // With an ambiguous-placement cost, the candidate also carries bounds
                         // enlarged by its distance to the edge path. Sy8o uses these to register
                         // nearby nodes and segments that do not touch the real bounds.
-                        if (edgeLabelItem.ANjn().AmbiguousPlacementCost > 0.0)
+                        if (edgeLabelItem.GetCosts().AmbiguousPlacementCost > 0.0)
                         {
                             double num7 = DistanceToPath(labelCandidate, edge2);
                             OrientedRectangle enlargedBounds = EnlargeBounds(labelCandidate.Layout, num7);
@@ -774,11 +774,11 @@ namespace W3
                     }
                     else
                     {
-                        Ags2 nodeLabelItem = labelCandidate.wg01() as Ags2;
+                        NodeLabelVariable nodeLabelItem = labelCandidate.wg01() as NodeLabelVariable;
                         if (nodeLabelItem != null)
                         {
                             Node node3 = nodeLabelItem.jgsg();
-                            if (nodeLabelItem.ANjn().AmbiguousPlacementCost > 0.0)
+                            if (nodeLabelItem.GetCosts().AmbiguousPlacementCost > 0.0)
                             {
                                 OrientedRectangle enlargedBounds2 = EnlargeBounds(labelCandidate.Layout, SSU.BSH(node3.Layout.Bounds, labelCandidate.Layout));
                                 yList.Add(new Qy8m(node3, labelCandidate, FgZv.rgZH, enlargedBounds2));
@@ -901,9 +901,9 @@ namespace W3
                 SgIq.FgFy(labelCandidate, node, nodeBox);
             }
             else
-            if (labelCandidate.wg01() is cgZG edgeLabelItem)
+            if (labelCandidate.wg01() is EdgeLabelVariable edgeLabelItem)
             {
-                Edge edge = edgeLabelItem.VgZQ();
+                Edge edge = edgeLabelItem.Edge;
                 // The box is shrunk by 0.001 so that an edge path merely touching the group border
                 // does not count as passing through it.
                 if (!IntersectsPath(Enlarge(nodeBox, -0.001), edge))
@@ -935,9 +935,9 @@ namespace W3
                 SgIq.YgFN(labelCandidate, orientedBounds, nodeBox);
             }
             else
-            if (labelCandidate.wg01() is cgZG edgeLabelItem)
+            if (labelCandidate.wg01() is EdgeLabelVariable edgeLabelItem)
             {
-                Edge edge = edgeLabelItem.VgZQ();
+                Edge edge = edgeLabelItem.Edge;
                 if (!IntersectsPath(Enlarge(nodeBox, -0.001), edge))
                 {
                     SgIq.YgFN(labelCandidate, orientedBounds, nodeBox);
@@ -971,9 +971,9 @@ namespace W3
         /// <param name="edge">The potentially overlapping edge.</param>
         internal void Ig6x([NotNull] LabelCandidate labelCandidate, object _, [NotNull] Edge edge, [NotNull] LineSegment eSegment)
         {
-            if (labelCandidate.wg01() is cgZG edgeLabelItem)
+            if (labelCandidate.wg01() is EdgeLabelVariable edgeLabelItem)
             {
-                Edge ownerEdge = edgeLabelItem.VgZQ();
+                Edge ownerEdge = edgeLabelItem.Edge;
                 if (ownerEdge == edge)
                 {
                     labelCandidate.IntersectsOwner = true;
@@ -1105,7 +1105,7 @@ namespace W3
             private readonly OrientedRectangle orientedBounds;
 
             internal Qy8m(object owner, RectD bounds, FgZv feature)
-                : this(owner, new zXwX<RectD>(bounds, bounds), feature)
+                : this(owner, new NodeMap<RectD>(bounds, bounds), feature)
             {
             }
 
@@ -1121,7 +1121,7 @@ namespace W3
             {
                 this.owner = owner;
                 this.candidate = candidate;
-                planeObject = new zXwX<RectD>(candidate.Gg08(), candidate.Gg08());
+                planeObject = new NodeMap<RectD>(candidate.BoundingBox, candidate.BoundingBox);
                 this.feature = feature;
             }
 
@@ -1166,7 +1166,7 @@ namespace W3
             public Qy8m(object owner, LabelCandidate candidate, FgZv feature, OrientedRectangle orientedBounds) : this(owner, candidate, feature)
             {
                 this.orientedBounds = orientedBounds;
-                planeObject = new zXwX<RectD>(orientedBounds.Bounds, orientedBounds.Bounds);
+                planeObject = new NodeMap<RectD>(orientedBounds.Bounds, orientedBounds.Bounds);
             }
         }
 

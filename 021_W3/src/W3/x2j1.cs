@@ -143,7 +143,7 @@ namespace W3
             V2jg portAssigner = new V2jg();
             portAssigner.x2jN(D2wd);
             portAssigner.x2jm(sideAssignment);
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Utils.YList<D2nH>> nodeData = p2jz.CreateNodeDataMap<zaldaNia.Utils.YList<D2nH>>();
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Utils.YList<NodeAngle>> nodeData = p2jz.CreateNodeDataMap<zaldaNia.Utils.YList<NodeAngle>>();
             portAssigner.f2j7(nodeData);
             u2Ut solver = new u2Ut();
             solver.G2au(x2jK());
@@ -188,7 +188,7 @@ namespace W3
             p2jz.DisposeDataMap<string>(edgeLabels);
             p2jz.DisposeDataMap<int>(edgeWeights);
             p2jz.DisposeDataMap<bool>(bendFlags);
-            p2jz.DisposeDataMap<zaldaNia.Utils.YList<D2nH>>(nodeData);
+            p2jz.DisposeDataMap<zaldaNia.Utils.YList<NodeAngle>>(nodeData);
         }
 
         private bool IsRoutedEdge(

@@ -928,7 +928,7 @@ namespace W3
                             factor = distance / (length * length);
                             break;
                         default:
-                            factor = rgbs.egb6(distance / length, GetExponent()) / distance;
+                            factor = MathUtil.Pow(distance / length, GetExponent()) / distance;
                             break;
                     }
 
@@ -1017,7 +1017,7 @@ namespace W3
                     {
                         // The push uses distance + minDistance, so it is at least minDistance
                         // raised to the exponent and corrects the order quickly.
-                        var force = rgbs.egb6(distance + minDistance, GetExponent());
+                        var force = MathUtil.Pow(distance + minDistance, GetExponent());
                         return isNext ? -force : force;
                     }
 
@@ -1031,7 +1031,7 @@ namespace W3
                             factor = minDistance * minDistance / (distance * distance * distance);
                             break;
                         default:
-                            factor = rgbs.egb6(minDistance / distance, GetExponent()) / distance;
+                            factor = MathUtil.Pow(minDistance / distance, GetExponent()) / distance;
                             break;
                     }
 
@@ -1120,7 +1120,7 @@ namespace W3
                     var distance = Math.Abs(delta);
                     if (isViolated)
                     {
-                        var force = rgbs.egb6(distance + radius + padding, GetExponent());
+                        var force = MathUtil.Pow(distance + radius + padding, GetExponent());
                         return isNext ? -force : force;
                     }
 
@@ -1138,7 +1138,7 @@ namespace W3
                             factor = padding * padding / (freeDistance * freeDistance * distance);
                             break;
                         default:
-                            factor = rgbs.egb6(padding / freeDistance, GetExponent()) / distance;
+                            factor = MathUtil.Pow(padding / freeDistance, GetExponent()) / distance;
                             break;
                     }
 
@@ -1636,7 +1636,7 @@ namespace W3
                                     default:
                                         // The pull toward each child grows with distance relative
                                         // to the group radius.
-                                        factor = rgbs.egb6(distance / radius, GetExponent()) / distance;
+                                        factor = MathUtil.Pow(distance / radius, GetExponent()) / distance;
                                         break;
                                 }
 
@@ -1877,7 +1877,7 @@ namespace W3
                             factor = overflow * overflow / (halfSize * halfSize * distance);
                             break;
                         default:
-                            factor = rgbs.egb6(overflow / halfSize, GetExponent()) / distance;
+                            factor = MathUtil.Pow(overflow / halfSize, GetExponent()) / distance;
                             break;
                     }
 
@@ -1972,7 +1972,7 @@ namespace W3
                             factor = spacing * spacing / (freeDistance * freeDistance * distance);
                             break;
                         default:
-                            factor = rgbs.egb6(spacing / freeDistance, GetExponent()) / distance;
+                            factor = MathUtil.Pow(spacing / freeDistance, GetExponent()) / distance;
                             break;
                     }
 
@@ -2186,7 +2186,7 @@ namespace W3
                             // The default branch raises distance / length to GetExponent(), not to
                             // edgeExponent, so cross-cell and inter-group edges with an exponent
                             // of 3 or more use the base exponent here.
-                            factor = rgbs.egb6(distance / length, GetExponent()) / distance;
+                            factor = MathUtil.Pow(distance / length, GetExponent()) / distance;
                             break;
                     }
 

@@ -976,11 +976,11 @@ namespace W3
 
 						if (wasLastLocalBus)
 						{
-							bus.l2VU();
+							bus.EnableUseLastSegment();
 						}
 						else
 						{
-							bus.w2Vn();
+							bus.EnableAdjustAfterFirstLayout();
 						}
 					}
 					else
@@ -1183,7 +1183,7 @@ namespace W3
 						orderedNumbers[g] = orientation.ToString();
 					}
 				}
-				bus.Y2VT();
+				bus.EnableAdjustAfterSecondLayout();
 				this.representation.SetShape(sourceLocalBusEdge, newN);
 				this.representation.UpdateReverseShape(sourceLocalBusEdge);
 			}
@@ -1848,7 +1848,7 @@ namespace W3
 					PointD? lastTarget = null;
 					bool skip = true;
 
-					var it = this.compoundEdges.GetSegments(current).tR3();
+					var it = this.compoundEdges.GetSegments(current).GetCursor();
 					// The direction is flipped by XOR for edges that start away from GetSource, so all
 					// backs are read from the same side.
 					bool inOrder = forward ^ current.Source != bus.GetSource();
@@ -2300,7 +2300,7 @@ namespace W3
 				{
 					// Every split piece inherits the bus and is added to it.
 					edgeToBus[newEdges[i]] = bus;
-					bus.G2VJ(newEdges[i]);
+					bus.AddSubPathEdge(newEdges[i]);
 				}
 			}
 		}
@@ -2316,7 +2316,7 @@ namespace W3
 				if (bus != null && edgeToBus[newEdge] == null)
 				{
 					edgeToBus[newEdge] = bus;
-					bus.G2VJ(newEdge);
+					bus.AddSubPathEdge(newEdge);
 					return;
 				}
 			}

@@ -588,10 +588,10 @@ namespace W3
                             array[count++] = edge3;
                         }
                     }
-                    GXM2 otherEdges = new GXM2();
+                    Heap otherEdges = new Heap();
                     foreach (Edge edge4 in array)
                     {
-                        otherEdges.oXMN(sidetrackCosts[edge4], edge4);
+                        otherEdges.Insert(sidetrackCosts[edge4], edge4);
                     }
                     heaps[nodeIndex].OtherEdges = otherEdges;
                 }
@@ -695,7 +695,7 @@ namespace W3
             internal Candidate nextCandidate;
             internal IMapper<Node, Edge> treeEdges;
             internal IMapper<Node, double> distances;
-            internal GXM2 queue;
+            internal Heap queue;
             internal Candidate[] visited;
             internal int visitedCount;
             internal YList<Edge> current;
@@ -826,8 +826,8 @@ namespace W3
                             nextCandidate.Position = -1;
                             nextCandidate.Heap = owner.heaps[source.Index];
                             nextCandidate.Previous = null;
-                            queue = new GXM2();
-                            queue.oXMN(nextCandidate.Cost, nextCandidate.Clone());
+                            queue = new Heap();
+                            queue.Insert(nextCandidate.Cost, nextCandidate.Clone());
                         }
                     }
                     pathCount++;
@@ -841,7 +841,7 @@ namespace W3
                 // maxPaths paths in total. Without a queue, only the tree path is ever produced.
                 if (queue != null && !queue.Empty && ++pathCount <= maxPaths)
                 {
-                    Candidate candidate = (Candidate)queue.lXMP().tyzs();
+                    Candidate candidate = (Candidate)queue.GetMin().GetValue();
                     YList<Edge> sidetracks = new YList<Edge>();
                     Edge edge;
                     if (candidate.Position == -1)
@@ -850,7 +850,7 @@ namespace W3
                     }
                     else
                     {
-                        edge = (Edge)candidate.Heap.OtherEdges.bXM8(candidate.Position).tyzs();
+                        edge = (Edge)candidate.Heap.OtherEdges.GetItem(candidate.Position).GetValue();
                     }
                     sidetracks.Push(edge);
                     // This walks the predecessor chain and collects the sidetrack edges that lie
@@ -868,7 +868,7 @@ namespace W3
                                 }
                                 else
                                 {
-                                    edge = (Edge)previous.Heap.OtherEdges.bXM8(previous.Position).tyzs();
+                                    edge = (Edge)previous.Heap.OtherEdges.GetItem(previous.Position).GetValue();
                                 }
                                 sidetracks.Push(edge);
                             }
@@ -895,7 +895,7 @@ namespace W3
                     }
                     // The candidate just taken becomes the predecessor of all candidates derived
                     // below. It is kept in visited so that the chain stays reachable.
-                    visited[visitedCount++] = (nextCandidate.Previous = (Candidate)queue.HXML().tyzs());
+                    visited[visitedCount++] = (nextCandidate.Previous = (Candidate)queue.ExtractMin().GetValue());
                     int position = nextCandidate.Previous.Position;
                     HeapNode heap = nextCandidate.Previous.Heap;
                     double cost = nextCandidate.Previous.Cost;
@@ -910,26 +910,26 @@ namespace W3
                             // When the chosen sidetrack is replaced by a heap child, the path cost
                             // changes only by the difference of the two sidetrack costs.
                             nextCandidate.Cost = cost + owner.sidetrackCosts[nextCandidate.Heap.SidetrackEdge] - owner.sidetrackCosts[removed];
-                            queue.oXMN(nextCandidate.Cost, nextCandidate.Clone());
+                            queue.Insert(nextCandidate.Cost, nextCandidate.Clone());
                         }
                         if (heap.Right != null)
                         {
                             nextCandidate.Heap = heap.Right;
                             nextCandidate.Cost = cost + owner.sidetrackCosts[nextCandidate.Heap.SidetrackEdge] - owner.sidetrackCosts[removed];
-                            queue.oXMN(nextCandidate.Cost, nextCandidate.Clone());
+                            queue.Insert(nextCandidate.Cost, nextCandidate.Clone());
                         }
                         if (heap.OtherCount > 0)
                         {
                             nextCandidate.Position = 0;
                             nextCandidate.Heap = heap;
-                            Edge edge3 = (Edge)nextCandidate.Heap.OtherEdges.bXM8(0).tyzs();
+                            Edge edge3 = (Edge)nextCandidate.Heap.OtherEdges.GetItem(0).GetValue();
                             nextCandidate.Cost = cost + owner.sidetrackCosts[edge3] - owner.sidetrackCosts[removed];
-                            queue.oXMN(nextCandidate.Cost, nextCandidate.Clone());
+                            queue.Insert(nextCandidate.Cost, nextCandidate.Clone());
                         }
                     }
                     else
                     {
-                        removed = (Edge)heap.OtherEdges.bXM8(position).tyzs();
+                        removed = (Edge)heap.OtherEdges.GetItem(position).GetValue();
                         nextCandidate.Heap = heap;
                         // The other edges of a heap node are addressed as an implicit binary heap.
                         // The children of a position p are 2p+1 and 2p+2; for example, p = 1 has
@@ -938,15 +938,15 @@ namespace W3
                         if (heap.OtherCount > child)
                         {
                             nextCandidate.Position = child;
-                            Edge edge4 = (Edge)nextCandidate.Heap.OtherEdges.bXM8(child).tyzs();
+                            Edge edge4 = (Edge)nextCandidate.Heap.OtherEdges.GetItem(child).GetValue();
                             nextCandidate.Cost = cost + owner.sidetrackCosts[edge4] - owner.sidetrackCosts[removed];
-                            queue.oXMN(nextCandidate.Cost, nextCandidate.Clone());
+                            queue.Insert(nextCandidate.Cost, nextCandidate.Clone());
                             if (heap.OtherCount > (child = child + 1))
                             {
                                 nextCandidate.Position = child;
-                                Edge edge5 = (Edge)nextCandidate.Heap.OtherEdges.bXM8(child).tyzs();
+                                Edge edge5 = (Edge)nextCandidate.Heap.OtherEdges.GetItem(child).GetValue();
                                 nextCandidate.Cost = cost + owner.sidetrackCosts[edge5] - owner.sidetrackCosts[removed];
-                                queue.oXMN(nextCandidate.Cost, nextCandidate.Clone());
+                                queue.Insert(nextCandidate.Cost, nextCandidate.Clone());
                             }
                         }
                     }
@@ -958,7 +958,7 @@ namespace W3
                         nextCandidate.Position = -1;
                         nextCandidate.Heap = owner.heaps[removed.Target.Index];
                         nextCandidate.Cost = cost + owner.sidetrackCosts[nextCandidate.Heap.SidetrackEdge];
-                        queue.oXMN(nextCandidate.Cost, nextCandidate.Clone());
+                        queue.Insert(nextCandidate.Cost, nextCandidate.Clone());
                     }
                 }
             }
@@ -974,7 +974,7 @@ namespace W3
             internal HeapNode Right;
             internal int Rank;
             internal Edge SidetrackEdge;
-            internal GXM2 OtherEdges;
+            internal Heap OtherEdges;
             internal int OtherCount;
             internal int NodeIndex;
 

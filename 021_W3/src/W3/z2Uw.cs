@@ -19,11 +19,11 @@ namespace W3
 			cells = data.GetGraph().CreateNodeDataMap<z2Uw.GridCell>();
 			foreach (zaldaNia.Layout.Graph.Node node in data.GetGraph().Nodes)
 			{
-				if (data.J2fP(node))
+				if (data.IsOriginal(node))
 				{
 					int column = 0;
 					int row = 0;
-					int[] sideCounts = data.s2fb(node);
+					int[] sideCounts = data.CountEdgesPerSide(node);
 					// A node with at most one item on every side stays in cell (0, 0).
 					if (sideCounts[0] > 1 || sideCounts[1] > 1 || sideCounts[2] > 1 || sideCounts[3] > 1)
 					{
@@ -55,7 +55,7 @@ namespace W3
 
 		public bool xNSq(zaldaNia.Layout.Graph.Node node)
 		{
-			return routingData.J2fP(node);
+			return routingData.IsOriginal(node);
 		}
 
 		public int bNSk(zaldaNia.Layout.Graph.Node node)

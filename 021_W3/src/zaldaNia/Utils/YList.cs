@@ -527,5 +527,19 @@ namespace zaldaNia.Utils
         return item;
       }
     }
+
+    /// <summary>The cells from first to last; the current cell may be removed while walking.</summary>
+    public IEnumerable<ListCell<T>> ListCells
+    {
+      get
+      {
+        for (ListCell<T> cell = firstCell; cell != null;)
+        {
+          ListCell<T> next = cell.next;
+          yield return cell;
+          cell = next;
+        }
+      }
+    }
   }
 }

@@ -7,7 +7,7 @@ namespace zaldaNia.Layout.Labeling {
     /// <para>A candidate represents a particular position and orientation as well as additional characteristics
     /// that are taken into account by the decision making.</para>
     /// </summary>
-    public class LabelCandidate : IPlaneObject {
+    public partial class LabelCandidate : IPlaneObject {
         private RectD? m_obb0;
 
         private double m_weight0;
