@@ -246,7 +246,7 @@ namespace W3
 								// The trial edge and its reverse are reinserted and then removed,
 								// which takes both out of the graph once the embedding has dropped
 								// them. The next face then sees an unchanged graph.
-								embedding.E28h(newEmbEdge);
+								embedding.RemoveEdge(newEmbEdge);
 								graph.Reinsert(newEmbEdge);
 								graph.Remove(newEmbEdge);
 								graph.Reinsert(embedding.GetReverse(newEmbEdge));
@@ -262,7 +262,7 @@ namespace W3
 						// The chosen connection is committed here, so the costs seen by later
 						// nodes include this node's saved edges.
 						edgeCostProvider.P2ea(newEmbEdgeList);
-						embedding.E28h(newEmbEdge2);
+						embedding.RemoveEdge(newEmbEdge2);
 						
 						graph.Reinsert(newEmbEdge2);
 						graph.Remove(newEmbEdge2);
@@ -308,7 +308,7 @@ namespace W3
 			
 			// The outer face is set only when the embedding does not already have one, using the
 			// face of the first graph edge. This needs at least one edge in the graph.
-			if (!embedding.f2On())
+			if (!embedding.HasValidOuterFace())
 			{
 				embedding.SetOuterFace(embedding.GetFace(graph.Edges.First));
 			}

@@ -37,7 +37,7 @@ namespace W3 {
         // original edges.
         if (layout.IsTemporary(edge)) {
           graph.SetReversed(edge, true);
-          layout.p2Oo(edge, false);
+          layout.SetTemporary(edge, false);
           Edge origEdge = layout.GetReverse(edge);
           graph.SetReverseEdge(edge, origEdge);
         }

@@ -460,7 +460,7 @@ namespace W3
                 var stc_horizontalVectorOfLength1 = FXwh.UXw4(v);
                 stc_horizontalVectorOfLength1.mXwV();
                 PointD stc_translatedPos;
-                var placement = a.GetPreferredPlacement();
+                var placement = a.PreferredPlacement;
                 // Placement near the source: the offset is capped so the label does not move
                 // further out on longer edges.
                 if (placement.Jro() || placement.jri())
@@ -498,7 +498,7 @@ namespace W3
                 var stc_translatedPos2 = FXwh.RXwI(stc_translatedPos, stc_horizontalVectorOfLength1);
 
                 // (3) create the rotated label layout
-                var stc_finalLabelDef = SSU.hD2(0, 0, a.cX58().Width, a.cX58().Height, stc_upTmp.oXJ2(), stc_upTmp.TXJX());
+                var stc_finalLabelDef = SSU.hD2(0, 0, a.Size.Width, a.Size.Height, stc_upTmp.oXJ2(), stc_upTmp.TXJX());
                 // The label is built at the origin with the rotated up vector, then moved so its
                 // center is the computed point.
                 stc_finalLabelDef.Center = stc_translatedPos2;

@@ -18,7 +18,7 @@ namespace W3
         private bool preFixed;
         private readonly Direction direction;
         private readonly SegmentKey key;
-        private aWFJ adjustmentInfo;
+        private SegmentBundle adjustmentInfo;
         private zaldaNia.Layout.Router.Interval minExtension;
         private readonly zaldaNia.Layout.Router.Interval maxExtension;
         private zaldaNia.Layout.Router.Interval locationRange;
@@ -238,18 +238,18 @@ namespace W3
             key.Index = i;
         }
 
-        public virtual aWFJ GetAdjustmentInfo()
+        public virtual SegmentBundle GetAdjustmentInfo()
         {
             return adjustmentInfo;
         }
 
-        public virtual void SetAdjustmentInfo(aWFJ
+        public virtual void SetAdjustmentInfo(SegmentBundle
             segAdjInfo)
         {
             adjustmentInfo = segAdjInfo;
             // Setting adjustment info replaces the location range with the one it supplies,
             // discarding any range set earlier.
-            StoreLocationRange(segAdjInfo.dWFU());
+            StoreLocationRange(segAdjInfo.GetInterval());
         }
 
         private class SegmentKey

@@ -257,12 +257,12 @@ namespace W3
         {
             // Candidates registered per label in the graph context take precedence over the
             // label's own model.
-            return g.Context.GetItemData(GenericLabeling.NodeLabelCandidatesDataKey)?[lp] ?? lp.dXYe();
+            return g.Context.GetItemData(GenericLabeling.NodeLabelCandidatesDataKey)?[lp] ?? lp.GetCandidates();
         }
 
         internal static EdgeLabelCandidates Bg09(LayoutGraph graph, EdgeLabel edgeLabel)
         {
-            return graph.Context.GetItemData(GenericLabeling.EdgeLabelCandidatesDataKey)?[edgeLabel] ?? edgeLabel.oX5D();
+            return graph.Context.GetItemData(GenericLabeling.EdgeLabelCandidatesDataKey)?[edgeLabel] ?? edgeLabel.Candidates;
         }
 
         internal static GenericLabeling.EdgeLabelCandidateProcessor Qg0c(LayoutGraph g, EdgeLabel lp)

@@ -730,7 +730,7 @@ namespace W3
 			{
 				// find end label assigned to this stub
 				Node node = stubs[i].Target;
-				this.OwnerField.W28K(node);
+				this.OwnerField.MarkDummy(node);
 				EQJ label = labels[i];
 				this.LabelPerNodeDp[node] = label;
 				SizeD size = GetLabelSize(label, e);

@@ -13,7 +13,7 @@ namespace W3{
         private bool visited;
         private readonly W3e<EdgeSegmentCell> segments = null!;
         private readonly Myk<EdgeSegmentCell, double> segmentOffsets = null!;
-        private readonly W3e<aWFJ> entries = null!;
+        private readonly W3e<SegmentBundle> entries = null!;
         internal double maxSegmentWeight;
         private zaldaNia.Layout.Router.Interval? widthInterval;
         private zaldaNia.Layout.Router.Interval? lengthInterval;
@@ -29,7 +29,7 @@ namespace W3{
             AddSegment(segment);
             // Created after AddSegment, which touches only segments and the intervals, so the
             // constructor never reads entries before this line.
-            entries = new W3e<aWFJ>();
+            entries = new W3e<SegmentBundle>();
         }
 
         public void AddSegment(EdgeSegmentCell segment){
@@ -88,11 +88,11 @@ namespace W3{
             return entries.S3H();
         }
 
-        public void AddEntry(aWFJ entry){
+        public void AddEntry(SegmentBundle entry){
             entries.K3x(entry);
         }
 
-        public aWFJ GetEntry(int index){
+        public SegmentBundle GetEntry(int index){
             return entries.G39(index);
         }
 

@@ -489,7 +489,7 @@ namespace W3
         private void LayoutInOrientation(LayoutGraph graph, SubstructureInfo entry, TreeLayout tree, LayoutOrientation originalOrientation, LayoutOrientation newOrientation, Myk<EQJ, PointD> candidateLocationsBeforeReplacement, bool reinstantiateNodeLabels)
         {
             // run tree layout
-            OrientationStage stage = CreateOrientationStage(tree.FBd, originalOrientation, newOrientation);
+            OrientationStage stage = CreateOrientationStage(tree.OrientationStage, originalOrientation, newOrientation);
 
             // The stage is present in the context only while this one layout runs.
             graph.Context.AddData<OrientationStage>(orientationStageKey, stage);
@@ -555,7 +555,7 @@ namespace W3
             {
                 // Edge geometry is recorded after the reversal is undone, so it matches the edges'
                 // real direction.
-                entryData.SetEdgeLayout(e, e.auxData.DX5y());
+                entryData.SetEdgeLayout(e, e.auxData.CreateSnapshot());
 
                 // as above, the labeling of the respective tree substructure may be changed to such an
                 // extent that conflict-free edge labeling cannot be guaranteed anymore.
@@ -620,7 +620,7 @@ namespace W3
         private OrientationStage CreateOrientationStage(OrientationStage oldStage, LayoutOrientation newOrientation, LayoutOrientation lo)
         {
             var stage = new OrientationStage(null, lo);
-            bool mirrored = oldStage.VTz(newOrientation);
+            bool mirrored = oldStage.IsMirrored(newOrientation);
             if (useOriginalOrientation ^ mirrored)
             {
                 if (lo == LayoutOrientation.TopToBottom)
@@ -673,7 +673,7 @@ namespace W3
                         : A2cF());
 
             tree.LayoutOrientation = lo;
-            OrientationStage oldStage = tree.FBd;
+            OrientationStage oldStage = tree.OrientationStage;
             graph.Context.AddData<OrientationStage>(orientationStageKey, CreateOrientationStage(oldStage, lo, MapOrientation(lo)));
 
             // A shared orientation stage wraps the tree layout when one is given. Its core layout
@@ -1205,7 +1205,7 @@ namespace W3
                 // Bend positions include the end points as computed from the stored node layouts.
                 // For edges leaving the root, the first point is skipped on the flow axis only, so
                 // the root's port does not widen the margin on the side facing the dummy.
-                PointD[] bendPositions = MDz.Hjl(edge.auxData.DX5y(), sourceLayout, targetLayout, 0);
+                PointD[] bendPositions = MDz.Hjl(edge.auxData.CreateSnapshot(), sourceLayout, targetLayout, 0);
                 bool skipSourceHard = false;
                 bool skipSourceRelaxed = false;
 
@@ -1510,16 +1510,16 @@ namespace W3
             }
             foreach (Edge edge in entry.Edges)
             {
-                tX53 edgeLayoutData = nsd.GetEdgeLayout(edge);
+                EdgePathSnapshot edgeLayoutData = nsd.GetEdgeLayout(edge);
                 if (edgeLayoutData != null)
                 {
                     // The edge's bends are cleared by nXXc before the stored bends are added.
-                    edge.SourcePortOffset = edgeLayoutData.lX5Y;
-                    edge.TargetPortOffset = edgeLayoutData.bX51;
+                    edge.SourcePortOffset = edgeLayoutData.sourcePortOffset;
+                    edge.TargetPortOffset = edgeLayoutData.targetPortOffset;
                     edge.ClearBends();
-                    for (int k = 0; k < edgeLayoutData.BX5l.Length; k++)
+                    for (int k = 0; k < edgeLayoutData.bendLocations.Length; k++)
                     {
-                        PointD bend = edgeLayoutData.BX5l[k];
+                        PointD bend = edgeLayoutData.bendLocations[k];
                         edge.AddBend(bend.X, bend.Y);
                     }
                 }
@@ -1701,7 +1701,7 @@ namespace W3
                 nodeLabelRects = new i34<Node, OrientedRectangle[]>(numNodes);
                 nodeLayouts = new i34<Node, NodeLayout>(numNodes);
                 edgeLabelRects = new i34<Edge, OrientedRectangle[]>(numEdges);
-                edgeLayouts = new i34<Edge, tX53>(numEdges);
+                edgeLayouts = new i34<Edge, EdgePathSnapshot>(numEdges);
             }
 
             public PointD RootAnchor
@@ -1741,7 +1741,7 @@ namespace W3
                 nodeLayouts[node] = nl;
             }
 
-            public void SetEdgeLayout(Edge edge, tX53 el)
+            public void SetEdgeLayout(Edge edge, EdgePathSnapshot el)
             {
                 edgeLayouts[edge] = el;
             }
@@ -1751,7 +1751,7 @@ namespace W3
                 return nodeLayouts[node];
             }
 
-            public tX53 GetEdgeLayout(Edge edge)
+            public EdgePathSnapshot GetEdgeLayout(Edge edge)
             {
                 return edgeLayouts[edge];
             }
@@ -1760,7 +1760,7 @@ namespace W3
             private readonly i34<Edge, OrientedRectangle[]> edgeLabelRects;
             private readonly i34<Node, NodeLayout> nodeLayouts;
 
-            private readonly i34<Edge, tX53> edgeLayouts;
+            private readonly i34<Edge, EdgePathSnapshot> edgeLayouts;
 
             private PointD rootAnchor;
         }

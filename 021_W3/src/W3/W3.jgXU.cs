@@ -129,13 +129,13 @@ namespace W3
 				if (context.IsReversed(second))
 				{
 					first = context.GetReverseEdge(second);
-					second = context.GetSuccessorEdge(first);
+					second = context.GetPredecessorEdge(first);
 					secondTwin = context.GetReverseEdge(second);
 				}
 				else
 				{
 					secondTwin = context.GetReverseEdge(second);
-					first = context.GetPredecessorEdge(second);
+					first = context.GetSuccessorEdge(second);
 				}
 
 				Edge joined;
@@ -168,8 +168,8 @@ namespace W3
 				}
 				else
 				{
-					Edge previous = context.GetPredecessorEdge(first);
-					Edge next = context.GetSuccessorEdge(second);
+					Edge previous = context.GetSuccessorEdge(first);
+					Edge next = context.GetPredecessorEdge(second);
 
 					// create new diagonal edge
 					joined = graph.CreateEdge(first.Source, second.Target, null, RelativePosition.After, null, RelativePosition.After);

@@ -68,7 +68,7 @@ namespace W3
 
       public void SetReversed(zaldaNia.Layout.Graph.Edge edge, bool reversed)
       {
-         embedding.p2Oo(edge, reversed);
+         embedding.SetTemporary(edge, reversed);
       }
 
       public Face GetCluster(zaldaNia.Layout.Graph.Edge edge)
@@ -93,7 +93,7 @@ namespace W3
 
       public void CalculateClusters()
       {
-         embedding.q2O1(nextEdgeProvider);
+         embedding.CalculateFaces(nextEdgeProvider);
       }
 
       public void SetEdgeList(zaldaNia.Layout.Graph.Edge edge, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> list)
@@ -711,8 +711,8 @@ namespace W3
          Face[] result = new Face[2];
          // Sized by the current edge count, so it must be built after any edges were added.
          bool[] visited = new bool[graph.Edges.Count];
-         result[0] = embedding.w2Ol(edge, nextEdgeProvider, visited);
-         result[1] = embedding.w2Ol(GetReverseEdge(edge), nextEdgeProvider, visited);
+         result[0] = embedding.CreateFace(edge, nextEdgeProvider, visited);
+         result[1] = embedding.CreateFace(GetReverseEdge(edge), nextEdgeProvider, visited);
          return result;
       }
 
@@ -751,8 +751,8 @@ namespace W3
          connectingEdge = GetReverseEdge(connectingEdge);
          otherCluster = GetCluster(connectingEdge);
          otherCluster.Replace(connectingEdge, firstEdge, secondEdge);
-         embedding.J2OE(firstEdge, otherCluster);
-         embedding.J2OE(secondEdge, otherCluster);
+         embedding.SetFace(firstEdge, otherCluster);
+         embedding.SetFace(secondEdge, otherCluster);
          return SplitCluster(cluster, edge);
       }
    }

@@ -330,7 +330,7 @@ namespace W3
             int neighborIndex = neighbor.GetSegmentIndex();
             // The group is taken from whichever of the two segments comes earlier in the edge
             // path.
-            aWFJ group = movedIndex < neighborIndex ? moved.GetAdjustmentInfo() : neighbor.GetAdjustmentInfo();
+            SegmentBundle group = movedIndex < neighborIndex ? moved.GetAdjustmentInfo() : neighbor.GetAdjustmentInfo();
             EdgeSegmentCell connector, shifted;
             zaldaNia.Layout.Router.Interval range;
             double movedCoordinate, neighborCoordinate;
@@ -363,9 +363,9 @@ namespace W3
             // Grouped case: each member edge is split the same way at the same indices so the
             // group stays parallel.
             IList<EdgeSegmentCell> connectors = new List<EdgeSegmentCell>(group.KWFK().Count);
-            aWFJ connectorGroup = new aWFJ(freeInterval, connectors);
+            SegmentBundle connectorGroup = new SegmentBundle(freeInterval, connectors);
             List<EdgeSegmentCell> shiftedSegments = new List<EdgeSegmentCell>(group.KWFK().Count);
-            aWFJ shiftedGroup = new aWFJ(null, shiftedSegments);
+            SegmentBundle shiftedGroup = new SegmentBundle(null, shiftedSegments);
             // minimum and maximum collect the union of all shifted ranges; they stay at the
             // sentinels if no member has both segments.
             double minimum = double.MaxValue;
@@ -401,15 +401,15 @@ namespace W3
                     edgeRouterEdge.OW83(memberConnector, memberShifted);
                 }
             }
-            connectorGroup.wWFv();
+            connectorGroup.CreateRepresentative();
             // The shifted group gets the union range collected above; it was created with a null
             // range because that union is only known now.
-            shiftedGroup.HWFT(new zaldaNia.Layout.Router.Interval(minimum, maximum));
+            shiftedGroup.UpdateInterval(new zaldaNia.Layout.Router.Interval(minimum, maximum));
             for (var i = 0; i < shiftedSegments.Count; i++)
             {
                 shiftedSegments[i].mNiM(shiftedGroup);
             }
-            shiftedGroup.wWFv();
+            shiftedGroup.CreateRepresentative();
         }
 
         /// Creates the segment that continues the moved segment behind the inserted connector.
@@ -521,11 +521,11 @@ namespace W3
                 // because only leads are mapped to slots.
                 if (previous.GetBundle() != null)
                 {
-                    previous = previous.GetBundle().KWFa();
+                    previous = previous.GetBundle().GetRepresentative();
                 }
                 else if (previous.GetAdjustmentInfo() != null)
                 {
-                    previous = previous.GetAdjustmentInfo().KWFa();
+                    previous = previous.GetAdjustmentInfo().GetRepresentative();
                 }
                 Channel previousSlot = channelToSlotMap[previous];
                 // A neighbour without a slot gives no extent, and the caller then skips the pair.
@@ -553,11 +553,11 @@ namespace W3
                 EdgeSegmentCell next = edgeRouterEdge.QW8g(index + 1);
                 if (next.GetBundle() != null)
                 {
-                    next = next.GetBundle().KWFa();
+                    next = next.GetBundle().GetRepresentative();
                 }
                 else if (next.GetAdjustmentInfo() != null)
                 {
-                    next = next.GetAdjustmentInfo().KWFa();
+                    next = next.GetAdjustmentInfo().GetRepresentative();
                 }
                 Channel nextSlot = channelToSlotMap[next];
                 if (nextSlot == null)
@@ -883,7 +883,7 @@ namespace W3
             segments.k3i();
             for (ListCell<EdgeSegmentCell> c = sortedList.FirstCell; c != null; c = c.Next)
             {
-                segments.K3x(c.Imj);
+                segments.K3x(c.Info);
             }
         }
 
@@ -905,14 +905,14 @@ namespace W3
         private void MakePrimarySegments(Channel slot)
         {
             W3e<EdgeSegmentCell> segments = slot.GetSegments();
-            List<aWFJ> groups = new List<aWFJ>();
-            Myk<aWFJ, aWFJ> groupMap = new Myk<aWFJ, aWFJ>();
+            List<SegmentBundle> groups = new List<SegmentBundle>();
+            Myk<SegmentBundle, SegmentBundle> groupMap = new Myk<SegmentBundle, SegmentBundle>();
             EdgeSegmentCell lastFixed = null;
             List<EdgeSegmentCell> fixedSegments = new List<EdgeSegmentCell>();
             for (var s = 0; s < segments.S3H(); s++)
             {
                 EdgeSegmentCell segment = segments.G39(s);
-                aWFJ group = segment.GetAdjustmentInfo();
+                SegmentBundle group = segment.GetAdjustmentInfo();
                 if (group != null && !groupMap.ContainsKey(group))
                 {
                     groupMap[group] = group;
@@ -933,18 +933,18 @@ namespace W3
             }
             GroupFixedSegments(fixedSegments, groups, groupMap);
             fixedSegments.Clear();
-            foreach (aWFJ group in groups)
+            foreach (SegmentBundle group in groups)
             {
-                double distance = group.KWFa().GetWeight();
+                double distance = group.GetRepresentative().GetWeight();
                 foreach (EdgeSegmentCell member in group.KWFK())
                 {
                     distance = System.Math.Max(distance, member.GetWeight());
                 }
-                group.KWFa().SetWeight(distance);
+                group.GetRepresentative().SetWeight(distance);
             }
             for (var g = 0; g < groups.Count; g++)
             {
-                aWFJ group = groups[g];
+                SegmentBundle group = groups[g];
                 var index = 0;
                 IList<EdgeSegmentCell> members = group.KWFK();
                 EdgeSegmentCell lead;
@@ -955,7 +955,7 @@ namespace W3
                     index += System.Math.Max(0, segments.p3G(member));
                 }
                 index /= members.Count;
-                lead = group.KWFa();
+                lead = group.GetRepresentative();
                 channelToSlotMap[lead] = slot;
                 // The lead is inserted before the members are removed, so the averaged index
                 // refers to the list with members present.
@@ -969,7 +969,7 @@ namespace W3
         }
 
         /// Groups fixed segments on the same coordinate whose ranges overlap.
-        private static void GroupFixedSegments(List<EdgeSegmentCell> fixedSegments, List<aWFJ> groups, Myk<aWFJ, aWFJ> groupMap)
+        private static void GroupFixedSegments(List<EdgeSegmentCell> fixedSegments, List<SegmentBundle> groups, Myk<SegmentBundle, SegmentBundle> groupMap)
         {
             if (fixedSegments.Count > 1)
             {
@@ -1027,14 +1027,14 @@ namespace W3
         }
 
         /// Merges the segments and the groups they belong to into one new group.
-        private static void MergeIntoGroup(IList<EdgeSegmentCell> segments, IList<aWFJ> groups, Myk<aWFJ, aWFJ> groupMap, zaldaNia.Layout.Router.Interval range)
+        private static void MergeIntoGroup(IList<EdgeSegmentCell> segments, IList<SegmentBundle> groups, Myk<SegmentBundle, SegmentBundle> groupMap, zaldaNia.Layout.Router.Interval range)
         {
-            aWFJ merged = new aWFJ(range, new YList<EdgeSegmentCell>());
+            SegmentBundle merged = new SegmentBundle(range, new YList<EdgeSegmentCell>());
             groupMap[merged] = merged;
             groups.Add(merged);
             foreach (EdgeSegmentCell segment in segments)
             {
-                aWFJ group = segment.GetAdjustmentInfo();
+                SegmentBundle group = segment.GetAdjustmentInfo();
                 if (group != null)
                 {
                     // A group is absorbed only while it still maps to itself, so a group already
@@ -1064,8 +1064,8 @@ namespace W3
                 groupMap[merged] = null;
                 return;
             }
-            merged.wWFv();
-            EdgeSegmentCell lead = merged.KWFa();
+            merged.CreateRepresentative();
+            EdgeSegmentCell lead = merged.GetRepresentative();
             // The lead of a merged group is placed at the centre of its segment range.
             lead.SetLocation(lead.GetLocationRange().Center);
         }
@@ -1122,8 +1122,8 @@ namespace W3
             W3e<EdgeSegmentCell> segments = slot.GetSegments();
             for (int j = 0, groupCount = slot.EntryCount(); j < groupCount; j++)
             {
-                aWFJ edgeRouterSegmentGroup = slot.GetEntry(j);
-                EdgeSegmentCell lead = edgeRouterSegmentGroup.KWFa();
+                SegmentBundle edgeRouterSegmentGroup = slot.GetEntry(j);
+                EdgeSegmentCell lead = edgeRouterSegmentGroup.GetRepresentative();
                 var index = segments.p3G(lead);
                 if (index > -1)
                 {

@@ -172,7 +172,7 @@ namespace W3
     internal void cWxV()
     {
       // Enforce common range on dependent segments.
-      HashSet<aWFJ> processedGroups = new HashSet<aWFJ>();
+      HashSet<SegmentBundle> processedGroups = new HashSet<SegmentBundle>();
       for (int i = 0; i < pathSegments.Length; i++)
       {
         EdgeSegmentCell segment = pathSegments[i];
@@ -181,14 +181,14 @@ namespace W3
         zaldaNia.Layout.Router.Interval range = new zaldaNia.Layout.Router.Interval(fixedLocation, fixedLocation);
         SetSegmentRange(segment, range);
 
-        aWFJ group = segment.GetAdjustmentInfo();
+        SegmentBundle group = segment.GetAdjustmentInfo();
         if (group == null || !processedGroups.Add(group))
         {
           continue;
         }
 
-        group.HWFT(range);
-        SetSegmentRange(group.KWFa(), range);
+        group.UpdateInterval(range);
+        SetSegmentRange(group.GetRepresentative(), range);
       }
 
       for (int i = 0; i < IW8e().Length; i++)

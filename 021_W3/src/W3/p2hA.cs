@@ -615,7 +615,7 @@ namespace W3
 			// The bend node is 1 by 1 in size and is recorded on the tree, so RestoreEdgePaths can
 			// later fold it back into the edge routes and remove it.
 			Node bendNode = graph.CreateNode(1, 1);
-			embedding.W28K(bendNode);
+			embedding.MarkDummy(bendNode);
 			tree.BendNodes.Add(bendNode);
 			Edge edge = graph.CreateEdge(node, bendNode);
 			embedding.MarkOriginal(edge);
