@@ -120,7 +120,7 @@ namespace W3 {
 
       // The original edges are captured before any step below replaces or splits them, so the
       // label paths can be looked up by original edge at the end.
-      Edge[] origEdges = layout.GetGraph().cXLe();
+      Edge[] origEdges = layout.GetGraph().Collect_All_Edges();
 
       orthogonalGraph.SetEmbedding(layout);
 

@@ -389,7 +389,7 @@ namespace W3
                            // Adds at most one overlap edge per pair, whatever its direction. A
                            // duplicate would only inflate the edge count that is compared against
                            // the cap.
-                           if (overlapGraph != null && !overlapGraph.lXLl(overlapNodes[from.nyn6], overlapNodes[to.nyn6], true) && !overlapGraph.lXLl(overlapNodes[to.nyn6], overlapNodes[from.nyn6], true))
+                           if (overlapGraph != null && !overlapGraph.IsConnected(overlapNodes[from.nyn6], overlapNodes[to.nyn6], true) && !overlapGraph.IsConnected(overlapNodes[to.nyn6], overlapNodes[from.nyn6], true))
                            {
                               overlapGraph.CreateEdge(overlapNodes[from.nyn6], overlapNodes[to.nyn6]);
                            }

@@ -156,7 +156,7 @@ namespace W3 {
             // runs that have cell descriptors in sJF.
             if (isTentative && sJF != null) {
                 W3e<f5XU> suggestedPortDir = rJN(gJp.x7zk().Count, gJp.a7zh().Count, orientation);
-                y3p.u30<TXuR, f5XU>(graph, suggestedPortDir);
+                vu.jO<TXuR>(graph, suggestedPortDir);
             }
 
             var graphManager = new VXuM(graph, wJc);

@@ -180,7 +180,7 @@ internal class S715
 					// find no proxies leave it untouched.
 					if (!hasProxies)
 					{
-						r7lx.NYW();
+						r7lx.Clear();
 						leftProxies = new YList<Node>();
 						rightProxies = new YList<Node>();
 					}
@@ -973,7 +973,7 @@ internal class S715
 		WeightComparer weightComparer = new WeightComparer();
 		weightComparer.Weights = weights;
 		ComputeWeights(layerIndex, weightComparer.Weights, relevantNodes, downward);
-		n7l3.graph.MXLr();
+		n7l3.graph.Call_resetChanges();
 		Comparison<object> comparison = weightComparer.Compare;
 		System.Collections.Generic.IComparer<object> comparer = W3.IEnumerableExtensions.CreateComparer(comparison);
 		SortLayer(layerIndex, comparer, context);

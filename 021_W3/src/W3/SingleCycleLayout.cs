@@ -206,7 +206,7 @@ namespace W3
 		{
 			if (HasNodeComparison())
 			{
-				return new ComparisonNodeSequencer(GetGraph().Context.GetData<Comparison<Node>>(CircularLayout.oXP6));
+				return new ComparisonNodeSequencer(GetGraph().Context.GetData<Comparison<Node>>(CircularLayout.NodeComparisonDataKey));
 			}
 			if (predefinedNodeOrder != null)
 			{
@@ -229,7 +229,7 @@ namespace W3
 
 		private bool HasNodeComparison()
 		{
-			return GetGraph().Context.GetData<Comparison<Node>>(CircularLayout.oXP6) != null;
+			return GetGraph().Context.GetData<Comparison<Node>>(CircularLayout.NodeComparisonDataKey) != null;
 		}
 
 		internal YList<Node> GetNodeOrder()
@@ -517,7 +517,7 @@ namespace W3
 					// The angle offset is subtracted before normalising so the sorted order starts
 					// at that rotation rather than at the positive x axis.
 					double num = Math.Atan2(node.Layout.CenterY - y, node.Layout.CenterX - x) - layout.angleOffset;
-					num = CircularLayout.eXPq(num);
+					num = CircularLayout.SanitizeAngle(num);
 					angles[node] = num;
 				}
 				yList.Sort((n1, n2) => W3.IEnumerableExtensions.Compare(angles[n1], angles[n2]));

@@ -17,7 +17,7 @@ internal sealed class U73X
 {
   private readonly LayoutGraph layoutGraph_;
   private readonly HierarchicalLayoutContext hierarchicalLayoutContext_;
-  private readonly X7mh busDescriptorProvider_;
+  private readonly LayerEdgeReverser busDescriptorProvider_;
   private readonly bool incremental_;
   private YList<Edge> reversedEdges_;
   private IMapper<Edge, EQJ[]> busPortGroupDataProvider_;
@@ -41,7 +41,7 @@ internal sealed class U73X
   private readonly double nodeScalingFactor_ = 1d;
   private readonly double maximumNodeSize_ = double.MaxValue;
 
-  internal U73X(LayoutGraph layoutGraph, HierarchicalLayoutContext hlContext, X7mh busDescriptorProvider,
+  internal U73X(LayoutGraph layoutGraph, HierarchicalLayoutContext hlContext, LayerEdgeReverser busDescriptorProvider,
     bool incremental, ILayerAssigner layerAssigner)
   {
     layoutGraph_ = layoutGraph;
@@ -218,7 +218,7 @@ internal sealed class U73X
 
           reversedEdges_.Add(edge);
           // The same call is made again for these edges in restructureBusInstances.
-          busDescriptorProvider_.u7mp(layoutGraph_, layoutContext, edge);
+          busDescriptorProvider_.ReverseEdge(layoutGraph_, layoutContext, edge);
           if (egs != null)
           {
             if (reversedEdgeGroups_ == null)
@@ -2137,7 +2137,7 @@ internal sealed class U73X
     {
       foreach (Edge edge in reversedEdges_)
       {
-        busDescriptorProvider_.u7mp(layoutGraph_, hierarchicalLayoutContext_, edge);
+        busDescriptorProvider_.ReverseEdge(layoutGraph_, hierarchicalLayoutContext_, edge);
       }
     }
   }

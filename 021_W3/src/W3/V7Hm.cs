@@ -49,7 +49,7 @@ namespace W3
         private IMapper<Edge, int>
             routingTypes;
 
-        private X7mh edgeReverser;
+        private LayerEdgeReverser edgeReverser;
 
         /// <summary>
         /// Maps a bend node to the group it should be placed after within its layer. Only sideways
@@ -95,7 +95,7 @@ namespace W3
                 LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
                 IMapper<Node, bool> folderNodes = graph.Context.GetItemData<bool>(HierarchicalLayout.FolderNodesDataKey);
                 bool useColumns = graph.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.ColumnDataKey) != null;
-                edgeReverser = new X7mh();
+                edgeReverser = new LayerEdgeReverser();
                 hider = new LayoutGraphHider(graph);
                 bendNodes = new YList<Node>();
                 reversedEdges = new YList<Edge>();
@@ -117,7 +117,7 @@ namespace W3
                     {
                         // Upward variants are reversed first, so they can be routed like the
                         // downward variants. The edge is remembered so G7H9 can reverse it back.
-                        edgeReverser.u7mp(graph, context, edge);
+                        edgeReverser.ReverseEdge(graph, context, edge);
                         reversedEdges.Add(edge);
                         RouteWithPortBends(context, grouping, edge);
                     }
@@ -125,7 +125,7 @@ namespace W3
                         RouteAcrossGroups(edge, context, grouping, folderNodes, useColumns);
                     else if (type == l7KM.P7K8)
                     {
-                        edgeReverser.u7mp(graph, context, edge);
+                        edgeReverser.ReverseEdge(graph, context, edge);
                         reversedEdges.Add(edge);
                         RouteAcrossGroups(edge, context, grouping, folderNodes, useColumns);
                     }
@@ -1757,7 +1757,7 @@ namespace W3
             if (reversedEdges != null)
                 foreach (Edge reversedEdge in reversedEdges)
                     if (context.GetEdgeContext(reversedEdge).Reversed)
-                        edgeReverser.u7mp(graph, context, reversedEdge);
+                        edgeReverser.ReverseEdge(graph, context, reversedEdge);
             reversedEdges = null;
             recursiveEdgeSet = null;
             recursiveEdges = null;

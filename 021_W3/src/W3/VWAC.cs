@@ -289,7 +289,7 @@ namespace W3
       }
       // A bus whose pieces fall apart into more than one component cannot carry connections
       // between them, so building stops here with an exception.
-      if (!bXbk.TXbF(busGraph))
+      if (!GraphConnectivity.IsConnected(busGraph))
       {
         throw new InvalidOperationException("Bus graph is not connected!");
       }

@@ -976,7 +976,7 @@ namespace W3
 
             for (var info = GetInfo(reference); info == null && !knownNodes.q3k(); info = GetInfo(reference))
             {
-                reference = y3p.N3F(knownNodes);
+                reference = vu.HM(knownNodes);
             }
 
             if (!IsUnknown(reference) && !IsEmpty(knownNodes))

@@ -809,7 +809,7 @@ namespace W3
 					// lines up with the offsets array.
 					for (int i = 1; i <= tail; i++)
 					{
-						y3p.N3F(wrappedNodes);
+						vu.HM(wrappedNodes);
 					}
 
 					layout.fXu0(this.owner.cXlM(pivot), wrappedNodes, offsets, this.orientation);

@@ -453,9 +453,9 @@ internal sealed class BoundsFitStage : QgUc {
 		// A box with zero width or height is tested by its two corner points, apparently to avoid
 		// the degenerate case in the rectangle containment test.
 		if (b.Height == 0 || b.Width == 0) {
-			return SSU.qSf(a, b.X, b.Y) && SSU.qSf(a, b.X + b.Width, b.Y + b.Height);
+			return SSU.SDE(a, b.X, b.Y) && SSU.SDE(a, b.X + b.Width, b.Y + b.Height);
 		}else {
-			return SSU.JS0(a, b);
+			return a.Contains(b);
 		}
 	}
 	

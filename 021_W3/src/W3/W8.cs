@@ -1332,7 +1332,7 @@ namespace W3
                 group.lgWx(owner.graph);
                 // The result starts true and turns false as soon as one group fails the check;
                 // checking goes on through the rest of the tree.
-                if (!bXbk.TXbF(owner.graph))
+                if (!GraphConnectivity.IsConnected(owner.graph))
                 {
                     result = false;
                 }

@@ -362,15 +362,15 @@ namespace W3
             }
             // Grouped case: each member edge is split the same way at the same indices so the
             // group stays parallel.
-            IList<EdgeSegmentCell> connectors = new List<EdgeSegmentCell>(group.KWFK().Count);
+            IList<EdgeSegmentCell> connectors = new List<EdgeSegmentCell>(group.GetMembers().Count);
             SegmentBundle connectorGroup = new SegmentBundle(freeInterval, connectors);
-            List<EdgeSegmentCell> shiftedSegments = new List<EdgeSegmentCell>(group.KWFK().Count);
+            List<EdgeSegmentCell> shiftedSegments = new List<EdgeSegmentCell>(group.GetMembers().Count);
             SegmentBundle shiftedGroup = new SegmentBundle(null, shiftedSegments);
             // minimum and maximum collect the union of all shifted ranges; they stay at the
             // sentinels if no member has both segments.
             double minimum = double.MaxValue;
             double maximum = double.MinValue;
-            foreach (EdgeSegmentCell member in group.KWFK())
+            foreach (EdgeSegmentCell member in group.GetMembers())
             {
                 Edge edge = member.GetEdge();
                 YWxq edgeRouterEdge = channels.WWtA(edge);
@@ -457,7 +457,7 @@ namespace W3
             {
                 return false;
             }
-            foreach (EdgeSegmentCell member in segment.GetAdjustmentInfo().KWFK())
+            foreach (EdgeSegmentCell member in segment.GetAdjustmentInfo().GetMembers())
             {
                 YWxq edgeRouterEdge = channels.WWtA(member.GetEdge());
                 if (edgeRouterEdge.gW85() <= neighborIndex)
@@ -484,7 +484,7 @@ namespace W3
             // stands in for the whole group.
             if (segment.GetEdge() == null)
             {
-                EdgeSegmentCell member = segment.GetAdjustmentInfo().KWFK()[0];
+                EdgeSegmentCell member = segment.GetAdjustmentInfo().GetMembers()[0];
                 return GetEdgeRouterEdge(member, channels);
             }
             return channels.WWtA(segment.GetEdge());
@@ -936,7 +936,7 @@ namespace W3
             foreach (SegmentBundle group in groups)
             {
                 double distance = group.GetRepresentative().GetWeight();
-                foreach (EdgeSegmentCell member in group.KWFK())
+                foreach (EdgeSegmentCell member in group.GetMembers())
                 {
                     distance = System.Math.Max(distance, member.GetWeight());
                 }
@@ -946,7 +946,7 @@ namespace W3
             {
                 SegmentBundle group = groups[g];
                 var index = 0;
-                IList<EdgeSegmentCell> members = group.KWFK();
+                IList<EdgeSegmentCell> members = group.GetMembers();
                 EdgeSegmentCell lead;
                 foreach (EdgeSegmentCell member in members)
                 {
@@ -1043,22 +1043,22 @@ namespace W3
                     {
                         groupMap[group] = merged;
                         groups.Remove(group);
-                        foreach (EdgeSegmentCell member in group.KWFK())
+                        foreach (EdgeSegmentCell member in group.GetMembers())
                         {
                             member.SetBundle(merged);
-                            merged.KWFK().Add(member);
+                            merged.GetMembers().Add(member);
                         }
                     }
                 }
                 else
                 {
-                    merged.KWFK().Add(segment);
+                    merged.GetMembers().Add(segment);
                     segment.SetBundle(merged);
                 }
             }
             // An empty merge is withdrawn and its map entry nulled so it is not treated as a live
             // group.
-            if (Y7L.E7o<EdgeSegmentCell>(merged.KWFK()))
+            if (Y7L.E7o<EdgeSegmentCell>(merged.GetMembers()))
             {
                 groups.Remove(merged);
                 groupMap[merged] = null;
@@ -1130,7 +1130,7 @@ namespace W3
                     // The lead is replaced in place by its members, each taking the lead's
                     // coordinate unless fixed.
                     segments.d3O(index);
-                    foreach (EdgeSegmentCell segment in edgeRouterSegmentGroup.KWFK())
+                    foreach (EdgeSegmentCell segment in edgeRouterSegmentGroup.GetMembers())
                     {
                         if (!segment.IsFixed())
                         {

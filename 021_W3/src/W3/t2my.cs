@@ -331,7 +331,7 @@ namespace W3
 			{
 				GenericLabeling genericLabeling = new GenericLabeling();
 				genericLabeling.Scope = LabelingScope.EdgeLabels;
-				using (graph.Context.UXml<bool>(LayoutKeys.PlaceEdgeLabelsDataKey, new DataGetter<EdgeLabel, bool>(labelsToRestrict.Contains)))
+				using (graph.Context.MapItemData<bool>(LayoutKeys.PlaceEdgeLabelsDataKey, new DataGetter<EdgeLabel, bool>(labelsToRestrict.Contains)))
 				{
 					genericLabeling.ApplyLayout(graph);
 				}
@@ -478,16 +478,16 @@ namespace W3
 		private LayoutPortCandidate SelectPortCandidate(EdgePortCandidates portCandidates, Edge edge, bool sourceEdgeEnd)
 		{
 			// No candidates gives null, which leaves the end unconstrained.
-			if (portCandidates == null || portCandidates.xo5() == 0)
+			if (portCandidates == null || portCandidates.CandidateCount() == 0)
 			{
 				return null;
 			}
-			if (portCandidates.xo5() == 1)
+			if (portCandidates.CandidateCount() == 1)
 			{
 				return nmw.lmv<LayoutPortCandidate>(portCandidates.portCandidates);
 			}
 			PortSides side = GetPortSide(edge, sourceEdgeEnd);
-			List<LayoutPortCandidate> list = new List<LayoutPortCandidate>(portCandidates.xo5());
+			List<LayoutPortCandidate> list = new List<LayoutPortCandidate>(portCandidates.CandidateCount());
 			foreach (LayoutPortCandidate item in portCandidates.portCandidates)
 			{
 				if (item.Side == side)

@@ -627,7 +627,7 @@ namespace W3
                     }
                 }
             }
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> affected = bXbk.HXb4(graph, s, directed, nonTreeEdges);
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> affected = GraphConnectivity.FindReachableNodes(graph, s, directed, nonTreeEdges);
             bool[] done = new bool[graph.Nodes.Count];
             // Nodes still flagged in the queue were improved during the final pass, so a negative
             // cycle affects them. Each one seeds a depth-first walk that rewires pred on affected

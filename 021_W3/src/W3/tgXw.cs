@@ -49,7 +49,7 @@ namespace W3
                     // The reduced graph for this tree node is ordered with the hider active; the
                     // hidden edges are brought back before the structure is restored, so each step
                     // sees a consistent graph.
-                    aHider.zXAt();
+                    aHider.HideMultiEdges();
                     tmp.Clear();
 
                     // sort the lists
@@ -63,7 +63,7 @@ namespace W3
                         tmpCursor.Previous();
                     }
 
-                    aHider.jXAV(aHider.HiddenEdges);
+                    aHider.UnhideEdges(aHider.HiddenEdges);
                     structure.ig2x(treeObj);
                 }
             }

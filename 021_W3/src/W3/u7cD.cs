@@ -75,7 +75,7 @@ namespace W3 {
         public double d7cj() {
             // The counts below read each node's edge lists in order, so the edges must be sorted
             // with the current comparisons before any counting starts.
-            layerer.Graph.wXL8(firstEdgeComparison, secondEdgeComparison, layerer.EdgeBuffer);
+            layerer.Graph.PerformSortEdges(firstEdgeComparison, secondEdgeComparison, layerer.EdgeBuffer);
             var crossings = 0.0d;
             // The loop runs over neighbouring layer pairs from the bottom up; with fewer than two
             // layers it adds nothing.

@@ -455,7 +455,7 @@ namespace W3
 
                     // If the constraint graph still cannot be ordered, lines are spread uniformly
                     // starting at the first rigid node's near side.
-                    if (!bXbk.TXbF(constraintGraph))
+                    if (!GraphConnectivity.IsConnected(constraintGraph))
                     {
                         var firstNode = rigidNodes.First;
                         PlaceLinesUniformly(comparer.Vertical, comparer.Vertical ? firstNode.xyEJ() : firstNode.NyES());
