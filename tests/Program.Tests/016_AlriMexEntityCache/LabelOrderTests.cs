@@ -3,6 +3,13 @@ using Xunit;
 
 namespace Program.Tests.EntityCache;
 
+// The label settings are static and the project settings push into them, so this runs alone.
+[CollectionDefinition("Label settings", DisableParallelization = true)]
+public class LabelSettingsCollection
+{
+}
+
+[Collection("Label settings")]
 public class LabelOrderTests
 {
     [Fact]
