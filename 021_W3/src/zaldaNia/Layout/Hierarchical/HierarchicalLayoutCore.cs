@@ -703,7 +703,7 @@ namespace zaldaNia.Layout.Hierarchical
         }
         else
         {
-          removed.RemoveAtCursor(cursor);
+          removed.RemoveAt(cursor);
         }
         cursor.Next();
       }
@@ -1049,7 +1049,7 @@ namespace zaldaNia.Layout.Hierarchical
       itemFactory.SetBusSupport(busSupport);
       itemFactory.SetSelfLoopRouter(selfLoopRouter);
       itemFactory.SetComponentSupport(componentSupport);
-      itemFactory.SetGroupingSupport(groupingSupport);
+      itemFactory.SetStripeDescriptor(groupingSupport);
 
       object selfLoopLabelsOption = GetAlgorithmProperty("HierarchicLayouter.considerNodeLabelsForSelfloops");
       // Node labels count for self-loops and for drawing unless these properties are set to
@@ -1184,13 +1184,13 @@ namespace zaldaNia.Layout.Hierarchical
 
           try
           {
-            RestorableMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = null;
+            DelegatingMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = null;
             // Grid constraints are hidden during recursive layering. Group nodes are shown only
             // while the hider runs so their constraints are hidden as well.
             if (grid != null)
             {
               groupingSupport.UnhideGroups();
-              cellDescriptors = graph.Context.WrapNodeData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey, true);
+              cellDescriptors = graph.Context.GetItemMapper<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey, true);
               GridSupport.HideGridConstraints(graph, grid, hider, cellDescriptors);
               groupingSupport.HideGroups();
             }
@@ -2331,7 +2331,7 @@ namespace zaldaNia.Layout.Hierarchical
       {
         var groupDescendants = groupingSupport.GetDescendants(groupNode);
         // A snapshot is taken because the loop removes edges from the node.
-        foreach (var edge in groupNode.InEdges.Snapshot())
+        foreach (var edge in groupNode.InEdges.ToYList())
         {
           var source = edge.Source;
           // Self-loops at the group stay in place.
@@ -2367,7 +2367,7 @@ namespace zaldaNia.Layout.Hierarchical
           }
         }
 
-        foreach (var edge in groupNode.OutEdges.Snapshot())
+        foreach (var edge in groupNode.OutEdges.ToYList())
         {
           var target = edge.Target;
           if (target != groupNode)
