@@ -39,7 +39,7 @@ namespace zaldaNia.Layout
         /// considered when mapping edges to new bend locations.
         /// </summary>
         [NotNull]
-        public static readonly EdgeDataKey<bool> DefaultAffectedEdgesDataKey = InternalDataKeys.AffectedEdgesDataKey;
+        public static readonly EdgeDataKey<bool> DefaultAffectedEdgesDataKey = W3.LayoutDataKeys.CurveFittingDefaultAffectedEdgesDataKey;
         /// <summary>
         /// Distance bound for the fit; must be non-negative. The square of this value also decides
         /// whether reparameterizing is tried before splitting.

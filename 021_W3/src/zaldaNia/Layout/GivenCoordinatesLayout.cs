@@ -72,7 +72,7 @@ namespace zaldaNia.Layout
 						}
 						else
 						{
-							rXAg.YXAm(edge, path);
+							rXAg.YXAm(edge, path.ToArray());
 						}
 					}
 				}

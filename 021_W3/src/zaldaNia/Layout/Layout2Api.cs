@@ -87,10 +87,10 @@ namespace zaldaNia.Layout
 
       // Each key gets a collection built from the filter result, so a node is in the subgraph
       // exactly when the filter yields it; with no node filter every node is yielded.
-      Install(layoutDataGraph, SubgraphLayoutStage.SubgraphNodesDataKey, new ItemCollection<TNode> { Source = filter.Nodes });
-      Install(layoutDataGraph, SubgraphLayoutStage.SubgraphEdgesDataKey, new ItemCollection<TEdge> { Source = filter.Edges });
-      Install(layoutDataGraph, SubgraphLayoutStage.SubgraphNodeLabelsDataKey, new ItemCollection<TNodeLabel> { Source = filter.NodeLabels });
-      Install(layoutDataGraph, SubgraphLayoutStage.SubgraphEdgeLabelsDataKey, new ItemCollection<TEdgeLabel> { Source = filter.EdgeLabels });
+      LoadData(layoutDataGraph, SubgraphLayoutStage.SubgraphNodesDataKey, new ItemCollection<TNode> { Source = filter.Nodes });
+      LoadData(layoutDataGraph, SubgraphLayoutStage.SubgraphEdgesDataKey, new ItemCollection<TEdge> { Source = filter.Edges });
+      LoadData(layoutDataGraph, SubgraphLayoutStage.SubgraphNodeLabelsDataKey, new ItemCollection<TNodeLabel> { Source = filter.NodeLabels });
+      LoadData(layoutDataGraph, SubgraphLayoutStage.SubgraphEdgeLabelsDataKey, new ItemCollection<TEdgeLabel> { Source = filter.EdgeLabels });
     }
   }
 

@@ -345,7 +345,7 @@ namespace zaldaNia.Layout
 			// The scope data is bound to BendSubstitutionStage.AffectedEdgesDataKey. As with the
 			// other edge scope factories, both delegates return a constant for every edge and
 			// never look at the edge.
-			return new EdgeScopeData<Node, Edge, NodeLabel, EdgeLabel, bool>(BendSubstitutionStage.AffectedEdgesDataKey, () => true, () => false);
+			return new EdgeScopeData<Node, Edge, NodeLabel, EdgeLabel, bool>(W3.LayoutDataKeys.BendSubstitutionAffectedEdgesDataKey, () => true, () => false);
 		}
 
 		/// <summary>
@@ -735,7 +735,7 @@ namespace zaldaNia.Layout
 		{
 			// The given mapping is changed in place and the same instance is returned, not a copy,
 			// so calls can be chained. The constant applies to every item of the mapping.
-			mapping.SetConstant(value);
+			mapping.Constant = value;
 			return mapping;
 		}
 

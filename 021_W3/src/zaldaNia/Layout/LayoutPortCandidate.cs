@@ -310,7 +310,7 @@ namespace zaldaNia.Layout
         internal static IEnumerable<LayoutPortCandidate> Target([NotNull] Edge e)
         {
             // Returns null when the context has no candidate data or when the edge has no entry.
-            EdgePortCandidates data = e.Graph.Context.GetItemData<EdgePortCandidates>(EdgePortCandidates.TargetPortCandidatesDataKey);
+            var data = e.Graph.Context.GetItemData<EdgePortCandidates>(EdgePortCandidates.TargetPortCandidatesDataKey);
             return data?[e]?.Candidates;
         }
 
@@ -320,7 +320,7 @@ namespace zaldaNia.Layout
         [CanBeNull]
         internal static IEnumerable<LayoutPortCandidate> Source([NotNull] Edge e)
         {
-            EdgePortCandidates data = e.Graph.Context.GetItemData<EdgePortCandidates>(EdgePortCandidates.SourcePortCandidatesDataKey);
+            var data = e.Graph.Context.GetItemData<EdgePortCandidates>(EdgePortCandidates.SourcePortCandidatesDataKey);
             return data?[e]?.Candidates;
         }
 

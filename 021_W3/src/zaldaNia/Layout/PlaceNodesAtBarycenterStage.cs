@@ -100,7 +100,7 @@ namespace zaldaNia.Layout {
       // laid-out visible nodes only. For example, visible nodes spanning (10,20) to (300,400) give
       // the fallback (10,20).
       RectD nodeBounds = GraphBoundsUtilities.GetNodeBounds(graph.Nodes);
-      PointD barycenterInfTop = new PointD(nodeBounds.GetMinX(), nodeBounds.GetMinY());
+      PointD barycenterInfTop = new PointD(nodeBounds.X, nodeBounds.Y);
 
       // Sizes can only be restored and centers set after unhiding, because hidden nodes are not
       // part of the graph.

@@ -510,8 +510,8 @@ namespace zaldaNia.Layout
     /// </summary>
     private PortGroupState ResolvePortGroups(Node node, StageContext context)
     {
-      var groupStrengths = new DictionaryMapper<object, ConstraintStrength>();
-      var groupRepresentatives = new DictionaryMapper<object, PortGroupRepresentative>();
+      var groupStrengths = new Dictionary<object, ConstraintStrength>();
+      var groupRepresentatives = new Dictionary<object, PortGroupRepresentative>();
       var nodePortCandidates = context.NodePortCandidatesMap?[node];
 
       foreach (var edge in node.InEdges)
@@ -638,8 +638,8 @@ namespace zaldaNia.Layout
     /// be the group's representative.
     /// </summary>
     private bool AddToPortGroup(Edge edge, PortSides side, PointD offset, PointD? sketchOffset, EdgePortCandidates edgePortCandidates,
-      NodePortCandidates nodePortCandidates, object groupId, DictionaryMapper<object, ConstraintStrength> groupStrengths,
-      DictionaryMapper<object, PortGroupRepresentative> groupRepresentatives)
+      NodePortCandidates nodePortCandidates, object groupId, Dictionary<object, ConstraintStrength> groupStrengths,
+      Dictionary<object, PortGroupRepresentative> groupRepresentatives)
     {
       if (groupId != null)
       {
@@ -841,7 +841,7 @@ namespace zaldaNia.Layout
     private static List<List<Edge>> CreatePortConstraintGroups([NotNull] StageContext context, [NotNull] Node node)
     {
       var outgoingEdgeGroups = new List<List<Edge>>();
-      var portConstraintGroupMap = new DictionaryMapper<object, List<Edge>>();
+      var portConstraintGroupMap = new Dictionary<object, List<Edge>>();
 
       //add the groups to a list
       if (context.SourcePortGroupIdsMap != null)
@@ -939,7 +939,7 @@ namespace zaldaNia.Layout
         {
           // Edges between overlapping nodes, and self-loops, have no usable segment outside the
           // group node, so they are fully rerouted. This happens only if an end node was modified.
-          if (edge.SelfLoop || GeometryUtilities.Intersects(edge.Source.Layout.Bounds, edge.Target.Layout.Bounds))
+          if (edge.SelfLoop || edge.Source.Layout.Bounds.Intersects(edge.Target.Layout.Bounds))
           {
             if (context.ModifiedNodes[edge.Source] || context.ModifiedNodes[edge.Target])
             {
@@ -1283,7 +1283,7 @@ namespace zaldaNia.Layout
       {
         var point = bend.Location;
 
-        if (GeometryUtilities.Contains(groupBounds, point))
+        if (groupBounds.Contains(point))
         {
           insidePoints.Add(point);
         }
@@ -1519,8 +1519,8 @@ namespace zaldaNia.Layout
       private readonly IMapper<Edge, Edge> reverseEdgeMap;
       private readonly IMapper<Edge, LayoutPortCandidate> sourceCandidateMap;
       private readonly IMapper<Edge, LayoutPortCandidate> targetCandidateMap;
-      private readonly ItemDataBackup<Edge, object> sourcePortGroupIdsBackup;
-      private readonly ItemDataBackup<Edge, object> targetPortGroupIdsBackup;
+      private readonly DelegatingMapper<Edge, object> sourcePortGroupIdsBackup;
+      private readonly DelegatingMapper<Edge, object> targetPortGroupIdsBackup;
       internal readonly IMapper<Edge, PointD?> SourceSketchOffsets;
       internal readonly IMapper<Edge, PointD?> TargetSketchOffsets;
       private readonly LayoutGraphGrouping groupingData;
@@ -1574,8 +1574,8 @@ namespace zaldaNia.Layout
 
         // After the backup, the port group ids are only read and extended through these backups.
         // Restore puts the originals back.
-        sourcePortGroupIdsBackup = graph.Context.BackupItemData<object>(LayoutKeys.SourcePortGroupIdDataKey, false);
-        targetPortGroupIdsBackup = graph.Context.BackupItemData<object>(LayoutKeys.TargetPortGroupIdDataKey, false);
+        sourcePortGroupIdsBackup = graph.Context.GetItemMapper<object>(LayoutKeys.SourcePortGroupIdDataKey, false);
+        targetPortGroupIdsBackup = graph.Context.GetItemMapper<object>(LayoutKeys.TargetPortGroupIdDataKey, false);
 
         newNodes = new YList<Node>();
         newEdges = new YList<Edge>();

@@ -113,7 +113,7 @@ namespace zaldaNia.Layout
                         // bends reach setEdgePath.
                         points.Pop();
                         points.PopLast();
-                        GraphHelper.setEdgePath(edge, points);
+                        LayoutGraphHelper.SetBends(edge, points);
                     }
                 }
             }

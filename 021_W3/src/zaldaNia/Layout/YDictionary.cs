@@ -7,7 +7,13 @@ namespace zaldaNia.Layout
   using zaldaNia.Utils;
   using W3;
 
-  public partial class YDictionary<T1, T2>
+  /// <summary>A dictionary whose indexer gives the value type's default for a missing key.</summary>
+  public partial class YDictionary<T1, T2> : System.Collections.Generic.Dictionary<T1, T2>
   {
+    public new T2 this[T1 key]
+    {
+      get => TryGetValue(key, out T2 value) ? value : default;
+      set => base[key] = value;
+    }
   }
 }

@@ -18,7 +18,7 @@ namespace zaldaNia.Layout.Circular
     public class CircularLayout : ILayoutAlgorithm
     {
         private LayoutGraph currentGraph;
-        private readonly BackboneTreeLayout backboneLayout;
+        private readonly TargetAngleRadialTreeLayout backboneLayout;
         private IMapper<Node, SizeD> nodeSizeMap;
         private bool considerBusses;
         private CircularLayoutExteriorEdgeDescriptor exteriorEdgeDescriptor;
@@ -55,7 +55,7 @@ namespace zaldaNia.Layout.Circular
             ExteriorEdgeDescriptor = new CircularLayoutExteriorEdgeDescriptor();
             EdgeDescriptor = new CircularLayoutEdgeDescriptor();
             PartitionLayout = new SingleCycleLayout();
-            backboneLayout = new BackboneTreeLayout();
+            backboneLayout = new TargetAngleRadialTreeLayout();
 
             NewIntegratedLayoutStages();
         }
@@ -226,8 +226,8 @@ namespace zaldaNia.Layout.Circular
         /// </summary>
         public double MaximumDeviationAngle
         {
-            get { return backboneLayout.MaximumDeviationAngle; }
-            set { backboneLayout.MaximumDeviationAngle = value; }
+            get { return backboneLayout.GetAngleTolerance(); }
+            set { backboneLayout.SetAngleTolerance(value); }
         }
 
         /// <summary>
@@ -454,10 +454,10 @@ namespace zaldaNia.Layout.Circular
                 PartitionLayout.ApplyLayout(graph);
 
                 // save the node ordering on the circle
-                YList<Node> circleOrdering = PartitionLayout.CircleOrdering;
+                YList<Node> circleOrdering = PartitionLayout.GetNodeOrder();
 
                 // get the radius of the circle
-                double circleRadius = PartitionLayout.CalculateCurrentRadius();
+                double circleRadius = PartitionLayout.GetRadius();
 
                 // The center is derived from up to three nodes of the ordering. With two or more
                 // nodes this is never null, and this branch is only reached with at least two
@@ -1017,7 +1017,7 @@ namespace zaldaNia.Layout.Circular
                     {
                         orthogonalCenter.Scale(spacing);
 
-                        center = Vector2D.Add(node.Layout.Center, orthogonalCenter);
+                        center = Vector2D.Translate(node.Layout.Center, orthogonalCenter);
                     }
                 }
 
@@ -1031,7 +1031,7 @@ namespace zaldaNia.Layout.Circular
                 else
                 {
                     nodeSpaceShift.Scale(shift);
-                    labelBox.Center = Vector2D.Add(center, nodeSpaceShift);
+                    labelBox.Center = Vector2D.Translate(center, nodeSpaceShift);
                 }
 
                 pos -= labelBox.Height;
@@ -1217,7 +1217,7 @@ namespace zaldaNia.Layout.Circular
                     {
                         if(root == cutNode)
                         {
-                            PartitionLayout.FirstNodeAngle = 0;
+                            PartitionLayout.SetAngleOffset(0);
                         }
                         else
                         {
@@ -1233,7 +1233,7 @@ namespace zaldaNia.Layout.Circular
                             {
                                 angle = -Math.PI - angle;
                             }
-                            PartitionLayout.FirstNodeAngle = angle;
+                            PartitionLayout.SetAngleOffset(angle);
                         }
                     }
 
@@ -1264,7 +1264,7 @@ namespace zaldaNia.Layout.Circular
 
                     root.Layout.SetSize(partitionLayoutBounds.Width, partitionLayoutBounds.Height);
 
-                    rootNode2CircleOrdering[root] = PartitionLayout.CircleOrdering;
+                    rootNode2CircleOrdering[root] = PartitionLayout.GetNodeOrder();
 
                     if(!HasNoExteriorEdges(this.currentGraph))
                     {
@@ -1274,7 +1274,7 @@ namespace zaldaNia.Layout.Circular
                         {
                             node2Description.Add(circleDescription);
                             node2DescDataMap[root] = circleDescription;
-                            circleDescription.SetRadius(PartitionLayout.CalculateCurrentRadius());
+                            circleDescription.SetRadius(PartitionLayout.GetRadius());
                             double requiredSize = circleDescription.GetRequiredSize();
                             // Grows the node to a square when exterior edges need more room than
                             // the circle itself.
@@ -1321,10 +1321,10 @@ namespace zaldaNia.Layout.Circular
             // The root rotation in degrees is needed later to turn the sketch back.
             double rootRotation = RotateRootPartition(pGraphSupport, cutNode, outBoundAngle, incomingEdge2Angles);
 
-            backboneLayout.SetPartitionAngles(outBoundAngle, incomingAngle);
+            backboneLayout.SetTargetAngles(outBoundAngle, incomingAngle);
             if(FromSketchMode)
             {
-                backboneLayout.SetSketchAngles(incomingEdge2Angles);
+                backboneLayout.SetChildOrderingValues(incomingEdge2Angles);
             }
             // The backbone is laid out on the partition tree, whose nodes have no real labels, so
             // label handling is turned off there.
@@ -2116,7 +2116,7 @@ namespace zaldaNia.Layout.Circular
             return type;
         }
 
-        private void ConfigureColumnarRouter(LayoutGraph graph, BackboneTreeLayout backbone)
+        private void ConfigureColumnarRouter(LayoutGraph graph, TargetAngleRadialTreeLayout backbone)
         {
             ColumnarEdgeRouter rz = new ColumnarEdgeRouter();
 
@@ -2569,7 +2569,7 @@ namespace zaldaNia.Layout.Circular
                     int secondSideCount = CountEdgesOnSide(pairEdges, toPartition, toCenter, direction, pGraphSupport, false);
                     Vector2D oppositeNormal = new Vector2D(normal);
                     oppositeNormal.Scale(-1);
-                    CubicCurve curve = negativeSide
+                    zxA curve = negativeSide
                         ? CreateCurve(fromCenter, toCenter, fromRadius, toRadius, gap, direction, normal, secondSideCount, maxNodeSize)
                         : CreateCurve(fromCenter, toCenter, fromRadius, toRadius, gap, direction, oppositeNormal, firstSideCount, maxNodeSize);
                     PointD exitPoint = fromCenter.CXw3(direction.GetX() * (fromRadius + gap * 0.3), direction.GetY() * (fromRadius + gap * 0.3));
@@ -2577,12 +2577,12 @@ namespace zaldaNia.Layout.Circular
                     Vector2D outward = new Vector2D(toPort, toCenter);
                     outward.Normalize();
                     outward.Scale(0.1 * fromPort.DistanceTo(toPort));
-                    PointD approachPoint = Vector2D.Add(toPort, outward);
+                    PointD approachPoint = Vector2D.Translate(toPort, outward);
                     Vector2D approachDirection = new Vector2D(approachPoint, fromPort);
                     approachDirection.Normalize();
                     approachDirection.Scale(Math.Min(0.6, Math.Max(0.3, straightness)) * toPort.DistanceTo(exitPoint));
-                    PointD controlPoint = Vector2D.Add(curve.GetPoint(straightness), approachDirection);
-                    PointD? intersection = GeometryUtil.IntersectLines(curve.GetControlPoint(0), normal, curvePoint, approachDirection);
+                    PointD controlPoint = Vector2D.Translate(curve.GetPoint(straightness), approachDirection);
+                    PointD? intersection = GeometryUtil.IntersectLines(curve.GxE(0), normal, curvePoint, approachDirection);
                     PointD[] points = intersection.HasValue
                         ? new[] {exitPoint, intersection.Value, curvePoint, controlPoint, approachPoint}
                         : new[] {exitPoint, curvePoint, controlPoint, approachPoint};
@@ -2709,7 +2709,7 @@ namespace zaldaNia.Layout.Circular
             return angle;
         }
 
-        private CubicCurve CreateCurve(PointD fromCenter, PointD toCenter, double fromRadius, double toRadius, double gap,
+        private zxA CreateCurve(PointD fromCenter, PointD toCenter, double fromRadius, double toRadius, double gap,
             Vector2D direction, Vector2D normal, int edgeCount, double maxNodeSize)
         {
             PointD start = fromCenter.CXw3(direction.GetX() * (fromRadius + gap * 0.5), direction.GetY() * (fromRadius + gap * 0.5));
@@ -2718,7 +2718,7 @@ namespace zaldaNia.Layout.Circular
             // and 10 units per edge on that side.
             PointD end = toCenter.CXw3(normal.GetX() * (toRadius + maxNodeSize + 10 * edgeCount), normal.GetY() * (toRadius + maxNodeSize + 10 * edgeCount));
             PointD control2 = end.CXw3(-direction.GetX() * toRadius, -direction.GetY() * toRadius);
-            return new CubicCurve(start, control1, control2, end);
+            return new zxA(start, control1, control2, end);
         }
 
         public virtual void ApplyLayout([NotNull] LayoutGraph graph)

@@ -208,7 +208,7 @@ namespace zaldaNia.Layout.Circular
       LoadData<object>(dataHolder, LayoutKeys.NodeTypeDataKey, _nodeTypes);
       LoadData<EdgeBundleDescriptor>(dataHolder, EdgeBundling.EdgeBundleDescriptorDataKey, _edgeBundleDescriptors);
       // NodeComparison has no lazy default, so a null comparison reaches the provider unchanged.
-      AddComparison(dataHolder, CircularLayout.NodeComparisonDataKey, NodeComparison);
+      LoadNodeLocaltoOrig(dataHolder, CircularLayout.NodeComparisonDataKey, NodeComparison);
       LoadData(dataHolder, CircularLayout.ExteriorEdgesDataKey, _exteriorEdges);
       // The provider expects nullable values, so each double is widened to double? here; unset
       // edges keep the default of 0.0.

@@ -8,7 +8,8 @@ namespace zaldaNia.Layout.Circular
   using zaldaNia.Utils;
   using W3;
 
-  public partial class Sequence<T>
+  /// <summary>An ordered list of items (rings, layers) built up front to back.</summary>
+  public partial class Sequence<T> : System.Collections.Generic.List<T>
   {
   }
 }

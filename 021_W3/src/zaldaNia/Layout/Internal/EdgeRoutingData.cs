@@ -7,6 +7,7 @@ using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Router;
 using zaldaNia.Utils;
+using EdgeRouter = zaldaNia.Layout.Router.EdgeRouter;
 namespace zaldaNia.Layout.Internal {
 	
 	/// <summary>

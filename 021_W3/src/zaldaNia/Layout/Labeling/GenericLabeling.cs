@@ -374,14 +374,14 @@ namespace zaldaNia.Layout.Labeling
 		/// </summary>
 		[NotNull]
 		public static readonly EdgeLabelDataKey<EdgeLabelCandidateProcessor> EdgeLabelCandidateProcessorDataKey =
-			bXdP.aX2a;
+			W3.LayoutDataKeys.LabelingEdgeLabelCandidateProcessorDataKey;
 
 		/// <summary>
 		/// Data key used to register an <see cref="NodeLabelCandidateProcessor"/>.
 		/// </summary>
 		[NotNull]
 		public static readonly NodeLabelDataKey<NodeLabelCandidateProcessor> NodeLabelCandidateProcessorDataKey =
-			bXdP.tX2q;
+			W3.LayoutDataKeys.LabelingNodeLabelCandidateProcessorDataKey;
 
 		/// <summary>
 		/// Data key to register individual costs for an edge label, i.e. for an <see cref="EdgeLabel"/>.

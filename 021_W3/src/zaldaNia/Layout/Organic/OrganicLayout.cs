@@ -770,7 +770,7 @@ namespace zaldaNia.Layout.Organic
       // The spacing is never below DefaultMinimumNodeDistance.
       componentLayout.ComponentSpacing = Math.Max(spacing, minimumNodeDistance);
       componentLayout.NodeLabelPlacement = NodeLabelPlacement == NodeLabelPlacement.Consider ? BasicNodeLabelPlacement.Consider : BasicNodeLabelPlacement.Ignore;
-      componentLayout.EdgeLabelPlacement = EdgeLabelPlacement == EdgeLabelPlacement.Integrated ? BasicEdgeLabelPlacement.Integrated : BasicEdgeLabelPlacement.Generic;
+      componentLayout.EdgeLabelPlacement = EdgeLabelPlacement == EdgeLabelPlacement.Integrated ? BasicEdgeLabelPlacement.Consider : BasicEdgeLabelPlacement.Ignore;
       return restorer;
     }
     

@@ -311,7 +311,7 @@ namespace zaldaNia.Layout.Organic
       LoadData(layoutDataGraph, OrganicLayout.EdgeOrientationDataKey,
         edgeOrientation, orientation => (double?) orientation);
       LoadData(layoutDataGraph, RemoveOverlapsStage.MinimumDistanceDataKey, minimumNodeDistances);
-      AddNodeCollection(layoutDataGraph, OrganicLayout.OverlappingNodesDataKey, overlappingNodes);
+      LoadData(layoutDataGraph, OrganicLayout.OverlappingNodesDataKey, overlappingNodes);
 
       LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
       LoadData(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypes);
@@ -335,7 +335,7 @@ namespace zaldaNia.Layout.Organic
       constraints?.Apply(layoutDataGraph);
       scope?.Apply(layoutDataGraph);
 
-      AddEdgeLabelMapping(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey,
+      LoadData(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey,
         edgeLabelPreferredPlacements);
       ports?.Apply(layoutDataGraph);
     }

@@ -246,7 +246,7 @@ namespace zaldaNia.Layout.Orthogonal
 			LoadData(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIdsField);
 			LoadData(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIdsField);
 			// placement
-			MapLabelDataIfNotNull(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, edgeLabelPreferredPlacementsField);
+			LoadData(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, edgeLabelPreferredPlacementsField);
 			// ports
 			if (portsField != null) 
 			{

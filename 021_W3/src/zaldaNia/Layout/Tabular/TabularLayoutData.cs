@@ -143,7 +143,7 @@ namespace zaldaNia.Layout.Tabular
         layoutGridData.Apply(layoutDataGraph);
       }
       if (FreeNodeComparison != null) {
-        AddComparisonInto(layoutDataGraph,TabularLayout.sortedFreeNodesDataKey,FreeNodeComparison);
+        LoadNodeLocaltoOrig(layoutDataGraph,TabularLayout.NodeComparisonKey,FreeNodeComparison);
       }
       
       ((DictionaryMapper<TNode, LayoutGrid.CellDescriptor>)layoutGridCellDescriptorsResult).Clear();
