@@ -259,6 +259,12 @@ namespace W3
       }
       return result;
     }
+
+    /// <summary>The bounds of the whole graph: all nodes and edge paths, with labels and margins where asked.</summary>
+    internal static RectD Wjm(LayoutGraph graph, bool includeNodeLabels, bool includeEdgeLabels, bool includeMargins)
+    {
+      return LayoutGraphUtilities.GetBounds(graph, graph.Nodes, graph.Edges, includeNodeLabels, includeEdgeLabels, includeMargins);
+    }
   }
 
   /// <summary>Sets and reads an edge's path.</summary>

@@ -1,5 +1,6 @@
 using zaldaNia.Layout;
 using zaldaNia.Layout.Router;
+using Interval = zaldaNia.Layout.Router.Interval;
 
 namespace W3
 {

@@ -51,7 +51,7 @@ namespace W3 {
         private static LayoutPortCandidate CreateBackLoopCandidate(HierarchicalLayoutEdgeContext edgeContext, bool source, Edge edge, double directedness) {
             // The source of a positively directed edge leaves from the south, and its target
             // enters from the north. Negative directedness swaps the two sides.
-            var portSides = source == directedness > 0 ? PortSides.South : PortSides.North;
+            var portSides = source == directedness > 0 ? PortSides.Bottom : PortSides.Top;
 
             LayoutPortCandidate layoutPortCandidate = source ? edgeContext.SelectedSourcePortCandidate : edgeContext.SelectedTargetPortCandidate;
             if (layoutPortCandidate == null) {

@@ -218,5 +218,13 @@ namespace W3
       double t = ((second.X - first.X) * dy2 - (second.Y - first.Y) * dx2) / denominator;
       return new PointD(first.X + t * dx1, first.Y + t * dy1);
     }
+
+    /// <summary>A copy of the oriented rectangle moved by (dx, dy).</summary>
+    internal static OrientedRectangle tDX(IOrientedRectangle r, double dx, double dy)
+    {
+      var moved = new OrientedRectangle(r);
+      moved.MoveBy(dx, dy);
+      return moved;
+    }
   }
 }
