@@ -540,5 +540,10 @@ namespace W3 {
                low![node.Index!] = Math.Min(low![node.Index!], low![target.Index!]);
             }
     }
+
+    /// <summary>A spanning tree (a forest for a disconnected graph) of the largest total weight.</summary>
+    internal static System.Collections.Generic.List<Edge> MaximumSpanningTree([NotNull] LayoutGraph graph, [NotNull] IMapper<Edge, double> weights) {
+      return SpanningTrees.MinimumSpanningTree(graph, Mappers.FromDelegate<Edge, double>(edge => -weights[edge], null));
+    }
   }
 }

@@ -10,7 +10,7 @@ namespace zaldaNia.Utils
     {
     }
 
-    public void ShowPartition(T part) => GXNM(part);
+    public void ShowPartition(object part) => GXNM(part);
 
     public void ShowAll() => YXNP();
 

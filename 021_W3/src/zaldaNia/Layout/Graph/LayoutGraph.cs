@@ -1258,5 +1258,11 @@ namespace zaldaNia.Layout.Graph
       // none.
       return LayoutGraphUtilities.GetBounds(this, nodes ?? nodeList, edges ?? edgeList, includeNodeLabels, includeEdgeLabels, includeMargins);
     }
+
+    /// <summary>
+    /// Checks the abort conditions of the layout running on this graph; throws when the run was
+    /// cancelled or its cancel time has passed.
+    /// </summary>
+    internal void MXLr() => Context.LayoutAbortController.checkAbortTime();
   }
 }

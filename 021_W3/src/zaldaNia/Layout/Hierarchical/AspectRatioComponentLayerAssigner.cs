@@ -100,6 +100,10 @@ namespace zaldaNia.Layout.Hierarchical
     [NotNull]
     internal static readonly ValueDataKey<ComponentGroupingInfo> GroupingInfoKey = HierarchicalDataKeys.ComponentGroupingInfoKey;
 
+    /// <summary>The key under which the hierarchical layout hands its grouping support to this assigner.</summary>
+    [NotNull]
+    internal static readonly ValueDataKey<W3.GroupingSupport> GroupingSupportDataKey = W3.LayoutDataKeys.AspectRatioGroupingSupportDataKey;
+
     private bool IsCircleComponentLayout(LayoutGraph graph)
     {
       ComponentGroupingInfo data = graph.Context.GetData(GroupingInfoKey);

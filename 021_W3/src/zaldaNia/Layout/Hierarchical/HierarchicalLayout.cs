@@ -618,7 +618,7 @@ namespace zaldaNia.Layout.Hierarchical
 		/// <param name="graph">The graph.</param>
 		protected internal void ApplyLayoutCore([NotNull] LayoutGraph graph)
 		{
-			layoutGrid = LayoutGridSupport.GetLayoutGrid(graph);
+			layoutGrid = graph.GetLayoutGrid();
 			// Grid indices must be settled before the core lays out.
 			AssignGridSequenceIndices(graph);
 
@@ -635,12 +635,12 @@ namespace zaldaNia.Layout.Hierarchical
 			IMapper<Edge, HierarchicalLayoutEdgeDescriptor> newEdgeDescriptors = CreateNormalizedDescriptorMapper(graph, oldedgeDescriptors);
 			// Edges with no descriptor get DefaultEdgeDescriptor; the normalized map is preferred
 			// when it exists.
-			graph.Context.AddItemMapping(EdgeDescriptorDataKey, edge => {
+			graph.Context.AddItemData(EdgeDescriptorDataKey, edge => {
 				var descriptor = (newEdgeDescriptors ?? oldedgeDescriptors)?[edge];
 				return descriptor ?? DefaultEdgeDescriptor;
 			});
 			IMapper<Node, HierarchicalLayoutNodeDescriptor> oldnodeDescriptors = graph.Context.GetItemData<HierarchicalLayoutNodeDescriptor>(NodeDescriptorDataKey);
-			graph.Context.AddItemMapping(NodeDescriptorDataKey, node => (oldnodeDescriptors != null ? oldnodeDescriptors[node] : null) ?? DefaultNodeDescriptor);
+			graph.Context.AddItemData(NodeDescriptorDataKey, node => (oldnodeDescriptors != null ? oldnodeDescriptors[node] : null) ?? DefaultNodeDescriptor);
 			// Outside sketch mode, incremental hints and alternative bounds and paths are hidden,
 			// and an extra layer is pushed that the finally block pops first.
 			if (!FromSketchMode)
@@ -676,7 +676,7 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				return null;
 			}
-			IMapper<Edge, HierarchicalLayoutEdgeDescriptor> normalizedDescriptorMapper = zaldaNia.Utils.Mappers.Create<HierarchicalLayoutEdgeDescriptor>();
+			IMapper<Edge, HierarchicalLayoutEdgeDescriptor> normalizedDescriptorMapper = zaldaNia.Utils.Mappers.CreateEdgeMapper<HierarchicalLayoutEdgeDescriptor>();
 			bool normalizedExists = false;
 
 			foreach (Edge edge in graph.Edges)

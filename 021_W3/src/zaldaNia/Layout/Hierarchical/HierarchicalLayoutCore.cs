@@ -66,7 +66,7 @@ namespace zaldaNia.Layout.Hierarchical
     internal bool redirectGroupEdges = true;
     private IHierarchicalLayoutPortAssigner portAssigner = new HierarchicalLayoutPortAssigner();
     private IDrawingDistanceCalculator drawingDistanceCalculator = new DrawingDistanceCalculator();
-    private readonly EdgeReverser edgeReverser = new EdgeReverser();
+    private readonly W3.LayerEdgeReverser edgeReverser = new W3.LayerEdgeReverser();
     private ILayerAssigner fromScratchLayerAssigner = new MultiComponentLayerAssigner(new WeightedLayerAssigner(null));
     private ISequencer fromScratchSequencer = new DefaultSequencer();
     private ILayerAssigner fixedElementsLayerAssigner = new FromSketchLayerAssigner();
@@ -284,7 +284,7 @@ namespace zaldaNia.Layout.Hierarchical
     internal void DoLayout([NotNull] LayoutGraph graph, HierarchicalLayout hierarchical)
     {
       hierarchicalLayout = hierarchical;
-      grid = hierarchical.gridInternal;
+      grid = hierarchical.layoutGrid;
       Prepare(graph, hierarchical);
       // From-sketch mode uses the assigner and sequencer that respect fixed elements; neither is
       // wrapped here.
@@ -297,7 +297,7 @@ namespace zaldaNia.Layout.Hierarchical
       {
         ILayerAssigner assigner = FromScratchLayerAssigner;
         var containsGridRelevantConstraints = LayoutGrid.ContainsGridConstraints(graph, grid)
-                                              || graph.Context.GetItemData<ConstraintData>(HierarchicalLayout.InternalLayerConstraintsDataKey) != null;
+                                              || graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) != null;
         var multipleDirectedEdges = ContainsMultipleDirectedEdges(graph);
         // Grid or layer constraints and mixed edge directedness can only be honoured by a
         // ConstraintIncrementalLayerAssigner. The configured assigner is therefore wrapped as its
@@ -1275,7 +1275,7 @@ namespace zaldaNia.Layout.Hierarchical
         // swimlane option does not ask to keep the layering, because compaction could violate such
         // constraints.
         if (!(LayoutGrid.ContainsGridConstraints(graph, grid)
-              || graph.Context.GetItemData<ConstraintData>(HierarchicalLayout.InternalLayerConstraintsDataKey) != null)
+              || graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) != null)
             && !keepLayeringForGroupsWithSwimlanes)
         {
           groupingSupport.CompactLayers(layoutContext);
@@ -1318,7 +1318,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
           EdgeGroupingHelper.GroupEdges(graph, layoutContext);
         }
-        edgeReverser.ProcessReversedEdges(graph, layoutContext);
+        edgeReverser.ReverseEdges(graph, layoutContext);
         layeringSupport.PrepareEdges(layoutContext, edgeLabelInfos, edgeHints);
         edgeGroupingSupport.Prepare(graph, layoutContext, edgeLabelInfos, edgeHints, layeringSupport);
         groupingSupport.AssignEdgeGroups(layoutContext);
@@ -1618,11 +1618,11 @@ namespace zaldaNia.Layout.Hierarchical
         graph.Context.AddItemData<bool>(RecursiveEdgesDataKey, recursiveEdges);
         ReduceBendCount(graph);
         edgeGroupingSupport.Finish(graph, layoutContext, gridSpacing);
-        edgeReverser.RestoreReversedEdges(graph, layoutContext);
+        edgeReverser.RestoreEdges(graph, layoutContext);
         edgeLabelSupport.RemoveLabelNodes(graph, layoutContext);
         assistantNodeSupport.Finish(graph);
         groupingSupport.UnhideGroups();
-        groupingSupport.RemoveBorderNodes(layoutContext);
+        groupingSupport.RemoveGroupBorderNodes(layoutContext);
         layeringSupport.RestoreEdgeData(edgeLabelInfos);
         // Undo the temporary reversal used to break cycles, so the edges point the way the caller
         // defined them.
@@ -2185,7 +2185,7 @@ namespace zaldaNia.Layout.Hierarchical
 
     private static void MarkFixedLayerNodes(LayoutGraph graph, IMapper<Node, bool> fixedLayerNodes)
     {
-      var constraints = graph.Context.GetItemData<ConstraintData>(HierarchicalLayout.InternalLayerConstraintsDataKey);
+      var constraints = graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
       if (constraints == null)
       {
         return;
@@ -2194,7 +2194,7 @@ namespace zaldaNia.Layout.Hierarchical
       foreach (var node in graph.Nodes)
       {
         var constraint = constraints[node];
-        if (constraint != null && constraint.HasConstraints())
+        if (constraint != null && constraint.H7wi())
         {
           fixedLayerNodes[node] = true;
         }
@@ -2633,8 +2633,8 @@ namespace zaldaNia.Layout.Hierarchical
 
     private ISequenceConstraintSupport CreateSequenceConstraintSupport(LayoutGraph graph, EdgeGroupingSupport edgeGroupingSupport)
     {
-      var nodeConstraints = graph.Context.GetItemData<ConstraintData>(HierarchicalLayout.InternalNodeSequenceConstraintsDataKey);
-      var edgeConstraints = graph.Context.GetItemData<ConstraintData>(HierarchicalLayout.InternalEdgeSequenceConstraintsDataKey);
+      var nodeConstraints = graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+      var edgeConstraints = graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
       if ((nodeConstraints == null || graph.Nodes.All(node => nodeConstraints[node] == null))
           && (edgeConstraints == null || graph.Edges.All(edge => edgeConstraints[edge] == null)))
       {
@@ -2657,7 +2657,7 @@ namespace zaldaNia.Layout.Hierarchical
         compactLayers = !defaultCoordinateAssigner.SeparateLayers;
       }
 
-      var coordinateSupport = new CoordinateSupport(componentSupport, groupingSupport, hierarchicalLayout.gridInternal,
+      var coordinateSupport = new CoordinateSupport(componentSupport, groupingSupport, hierarchicalLayout.layoutGrid,
         gridSpacing, nodeLayoutManager, groupSupport, compactLayers);
       coordinateSupport.Configure(algorithmProperties, hierarchicalLayout);
       return coordinateSupport;

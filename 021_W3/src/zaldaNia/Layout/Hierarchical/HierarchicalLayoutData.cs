@@ -486,7 +486,7 @@ namespace zaldaNia.Layout.Hierarchical
         internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
         {
             // Caller points are converted to PointD paths before the algorithm sees them.
-            LoadData<IEnumerable<IPoint>, IEnumerable<PointD>>(layoutDataGraph, HierarchicalLayout.AlternativeEdgePathDataKey, _alternativeEdgePaths, edgePath => edgePath.ToPointD());
+            LoadData<IEnumerable<IPoint>, IEnumerable<PointD>>(layoutDataGraph, HierarchicalLayout.AlternativeEdgePathDataKey, _alternativeEdgePaths, edgePath => edgePath.Select(point => point.ToPointD()));
             // Bounds are passed on as RectD values.
             LoadData<IRectangle, IRectangle>(layoutDataGraph, HierarchicalLayout.AlternativeGroupBoundsDataKey, _alternativeGroupBounds, bounds => bounds.ToRectD());
             LoadData(layoutDataGraph, HierarchicalLayout.FolderNodesDataKey, _folderNodes);
@@ -549,7 +549,7 @@ namespace zaldaNia.Layout.Hierarchical
             // set.
             if (_layerConstraints != null)
             {
-                _layerConstraints.Apply(layoutDataGraph);
+                _layerConstraints.ApplyTo(layoutDataGraph);
             }
 
             // Sequence constraints are forwarded under the same rule.

@@ -12,7 +12,7 @@ namespace zaldaNia.Layout.Hierarchical
   {
     internal readonly LayoutGraph layoutGraph;
     private readonly HierarchicalLayoutContext context;
-    private readonly EdgeReverser reverser;
+    private readonly W3.LayerEdgeReverser reverser;
     private readonly IMapper<Node, HierarchicalLayoutNodeContext> nodeContexts;
     private readonly IMapper<Edge, HierarchicalLayoutEdgeContext> edgeContexts;
     private readonly IMapper<Edge, int> sourcePortSpreads = Mappers.FromConstant<Edge, int>(0);
@@ -64,15 +64,15 @@ namespace zaldaNia.Layout.Hierarchical
     /// These keep the port offsets that a side proxy clears from an edge, so the proxy's destroy
     /// method can put them back.
     /// </summary>
-    private readonly Mapper<Edge, PointD> sourcePortOffsets = new Mapper<Edge, PointD>();
-    private readonly Mapper<Edge, PointD> targetPortOffsets = new Mapper<Edge, PointD>();
+    private readonly DictionaryMapper<Edge, PointD> sourcePortOffsets = new DictionaryMapper<Edge, PointD>();
+    private readonly DictionaryMapper<Edge, PointD> targetPortOffsets = new DictionaryMapper<Edge, PointD>();
 
     /// <summary>
     /// Reads the per-item data from the graph context once here. Any of these mappers may be null
     /// when the data is not registered, and the create methods check for that before using them.
     /// </summary>
     internal ItemFactory(LayoutGraph graph, HierarchicalLayoutContext layoutContext,
-        EdgeReverser edgeReverser, IMapper<Node, HierarchicalLayoutNodeContext> nodeMap,
+        W3.LayerEdgeReverser edgeReverser, IMapper<Node, HierarchicalLayoutNodeContext> nodeMap,
         IMapper<Edge, HierarchicalLayoutEdgeContext> edgeMap,
         IMapper<Node, HierarchicalLayoutNodeDescriptor> nldProvider,
         IMapper<Edge, HierarchicalLayoutEdgeDescriptor> eldProvider,
@@ -86,8 +86,8 @@ namespace zaldaNia.Layout.Hierarchical
       reverser = edgeReverser;
       edgeContexts = edgeMap;
       nodeContexts = nodeMap;
-      sourcePortCandidateMap = graph.Context.GetItemData<LayoutPortCandidate>(PortCandidateDataKeys.b7t4);
-      targetPortCandidateMap = graph.Context.GetItemData<LayoutPortCandidate>(PortCandidateDataKeys.h7tz);
+      sourcePortCandidateMap = graph.Context.GetItemData<LayoutPortCandidate>(W3.bXdP.SX2j);
+      targetPortCandidateMap = graph.Context.GetItemData<LayoutPortCandidate>(W3.bXdP.VX2w);
       sourcePortCandidatesMap = graph.Context.GetItemData<EdgePortCandidates>(EdgePortCandidates.SourcePortCandidatesDataKey);
       targetPortCandidatesMap = graph.Context.GetItemData<EdgePortCandidates>(EdgePortCandidates.TargetPortCandidatesDataKey);
       sourceEdgeGroupIds = graph.Context.GetItemData<object>(LayoutKeys.SourceEdgeGroupIdDataKey);
@@ -428,7 +428,7 @@ namespace zaldaNia.Layout.Hierarchical
       if (diff < 0)
       {
         //edge on reverse layer direction => invert
-        this.reverser.u7mp(layoutGraph, context, edge);
+        this.reverser.ReverseEdge(layoutGraph, context, edge);
         diff = -diff;
       }
 
@@ -483,13 +483,13 @@ namespace zaldaNia.Layout.Hierarchical
 
     internal static void RegisterSameLayerEdge(Edge edge, HierarchicalLayoutNodeContext ctx)
     {
-      var groupProxyContext = ctx as ProxyForEdgeAtGroupContext;
+      var groupProxyContext = ctx as W3.i7Z0;
       if (groupProxyContext != null)
       {
         groupProxyContext.M7ZI(edge);
         return;
       }
-      var sameLayerProxyContext = ctx as SameLayerProxyNodeContext;
+      var sameLayerProxyContext = ctx as W3.l7ZT;
       if (sameLayerProxyContext != null)
       {
         sameLayerProxyContext.K7Zv(edge);
@@ -567,17 +567,17 @@ namespace zaldaNia.Layout.Hierarchical
         {
           // Bends are added at the front of the bend list, so the corner point added second lies
           // closer to the source port.
-          target.NXXB.First.DXyb(proxyNode.Layout.CenterX, target.SourcePortLocation.Y);
+          target.InsertBend(proxyNode.Layout.CenterX, target.SourcePortLocation.Y, target.PathPoints.First);
         }
         else if (proxyNode.Layout.CenterX < target.SourcePortLocation.X)
         {
-          target.NXXB.First.DXyb(proxyNode.Layout.CenterX, target.SourcePortLocation.Y + d2);
-          target.NXXB.First.DXyb(proxyNode.Layout.CenterX + d2, target.SourcePortLocation.Y);
+          target.InsertBend(proxyNode.Layout.CenterX, target.SourcePortLocation.Y + d2, target.PathPoints.First);
+          target.InsertBend(proxyNode.Layout.CenterX + d2, target.SourcePortLocation.Y, target.PathPoints.First);
         }
         else
         {
-          target.NXXB.First.DXyb(proxyNode.Layout.CenterX, target.SourcePortLocation.Y + d2);
-          target.NXXB.First.DXyb(proxyNode.Layout.CenterX - d2, target.SourcePortLocation.Y);
+          target.InsertBend(proxyNode.Layout.CenterX, target.SourcePortLocation.Y + d2, target.PathPoints.First);
+          target.InsertBend(proxyNode.Layout.CenterX - d2, target.SourcePortLocation.Y, target.PathPoints.First);
         }
       }
       else
@@ -670,7 +670,7 @@ namespace zaldaNia.Layout.Hierarchical
       var associatedEdge = ctx.AssociatedEdge;
       if (associatedEdge.Source == targetNode)
       {
-        associatedEdge.NXXB.First.DXyb(proxyNode.Layout.CenterX, associatedEdge.SourcePortLocation.Y);
+        associatedEdge.InsertBend(proxyNode.Layout.CenterX, associatedEdge.SourcePortLocation.Y, associatedEdge.PathPoints.First);
       }
       else
       {
@@ -723,7 +723,7 @@ namespace zaldaNia.Layout.Hierarchical
     internal Node CreateDistanceNode([NotNull] HierarchicalLayoutLayer layer, RectD bounds, [NotNull] Edge[] edges)
     {
       var node = layoutGraph.CreateNode(bounds.Width, bounds.Height);
-      node.Layout.qX1N(bounds.X, bounds.Y);
+      node.Layout.SetLocation(bounds.X, bounds.Y);
       CreateDistanceNodeContext(node, bounds.X, bounds.Y, edges);
       layer.Add(node);
       return node;
@@ -735,7 +735,7 @@ namespace zaldaNia.Layout.Hierarchical
     /// </summary>
     internal void DestroyDistanceNode([NotNull] Node distanceNode)
     {
-      var ctx = (DistanceNodeContext)nodeContexts[distanceNode];
+      var ctx = (W3.I7ZU)nodeContexts[distanceNode];
       var layer = context.Layers[ctx.Layer];
       var layout = distanceNode.Layout;
       var dx = layout.X - ctx.r7ZK;
@@ -753,7 +753,7 @@ namespace zaldaNia.Layout.Hierarchical
 
     internal HierarchicalLayoutNodeContext CreateDistanceNodeContext(Node distanceNode, double x, double y, Edge[] edges)
     {
-      HierarchicalLayoutNodeContext ctx = new DistanceNodeContext(
+      HierarchicalLayoutNodeContext ctx = new W3.I7ZU(
                  x,
                  y,
                  edges,
@@ -918,10 +918,10 @@ namespace zaldaNia.Layout.Hierarchical
         var portLocation = edge.TargetPortLocation;
         proxyEdge.AddBend(portLocation.X, portLocation.Y);
         originalEdge.SourcePortOffset = edge.SourcePortOffset;
-        var firstBend = originalEdge.NXXB.First;
+        var firstBend = originalEdge.PathPoints.First;
         foreach (var bend in proxyEdge.Bends)
         {
-          firstBend.DXyb(bend.X, bend.Y);
+          originalEdge.InsertBend(bend.X, bend.Y, firstBend);
         }
         layoutGraph.ChangeEdge(edge = originalEdge, source, originalEdge.Target);
         layoutGraph.Remove(proxy);
@@ -968,7 +968,7 @@ namespace zaldaNia.Layout.Hierarchical
       Node proxiedNode)
     {
       var oppositeContext = this.context.GetNodeContext(atSource ? edge.Target : edge.Source);
-      HierarchicalLayoutNodeContext nodeContext = new SameLayerProxyNodeContext(atSource, edge, proxiedNode, oppositeContext.Column);
+      HierarchicalLayoutNodeContext nodeContext = new W3.l7ZT(atSource, edge, proxiedNode, oppositeContext.Column);
       this.nodeContexts[proxy] = nodeContext;
       return nodeContext;
     }
@@ -992,7 +992,7 @@ namespace zaldaNia.Layout.Hierarchical
 
     internal HierarchicalLayoutNodeContext CreateSameLayerSwitchProxyNodeContext(Node node, Edge edge)
     {
-      HierarchicalLayoutNodeContext ctx = new SameLayerSwitchProxyNodeContext(edge, context.GetNodeContext(edge.Source).Column);
+      HierarchicalLayoutNodeContext ctx = new W3.n7Zf(edge, context.GetNodeContext(edge.Source).Column);
       nodeContexts[node] = ctx;
       return ctx;
     }
@@ -1103,7 +1103,7 @@ namespace zaldaNia.Layout.Hierarchical
       // margins.
       var incrementalNodeHint = g != null ? g[node] : IncrementalNodeHint.None;
       var insets = GetNodeMargin(node);
-      HierarchicalLayoutNodeContext nodeContext = new NormalNodeContext(nodeDescriptor,
+      HierarchicalLayoutNodeContext nodeContext = new W3.Q7Z9(nodeDescriptor,
                                                                         column,
                                                                         incrementalNodeHint,
                                                                         insets);
@@ -1259,7 +1259,7 @@ namespace zaldaNia.Layout.Hierarchical
     {
       List<LayoutPortCandidate> list = null;
       List<LayoutPortCandidate> list2 = null;
-      if (candidates != null && !CollectionUtils.E7o<LayoutPortCandidate>(candidates.portCandidates))
+      if (candidates != null && !W3.Y7L.E7o<LayoutPortCandidate>(candidates.portCandidates))
       {
         foreach (LayoutPortCandidate e in candidates.portCandidates)
         {
@@ -1429,7 +1429,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
       Node node2 = layoutGraph.CreateNode();
       node2.Layout.SetSize(0d, 0d);
-      var proxyContext = ProxyForEdgeAtGroupContext.b7Z6(column, groupNode, layer, edge);
+      var proxyContext = W3.i7Z0.b7Z6(column, groupNode, layer, edge);
       if (directContentConnector)
       {
         proxyContext.Type = HierarchicalLayoutNodeType.ProxyForContentEdgeAtGroup;
@@ -1505,7 +1505,7 @@ namespace zaldaNia.Layout.Hierarchical
       [NotNull] Edge edge,
       LayoutGrid.Column column)
     {
-      HierarchicalLayoutNodeContext bendContext = new RecursiveBendNodeContext(edge, column);
+      HierarchicalLayoutNodeContext bendContext = new W3.e7Zk(edge, column);
       nodeContexts[node] = bendContext;
       return bendContext;
     }
@@ -1550,7 +1550,7 @@ namespace zaldaNia.Layout.Hierarchical
           column = stripeDescriptor.GetLastColumn(groupNode);
           break;
       }
-      HierarchicalLayoutNodeContext borderContext = new GroupNodeContext(column, groupNode, layer, type,
+      HierarchicalLayoutNodeContext borderContext = new W3.S7Zb(column, groupNode, layer, type,
                                                               GetNodeMargin(groupNode));
       nodeContexts[node] = borderContext;
       stripeDescriptor.GetGroupData(groupNode).r71y(node);

@@ -263,7 +263,7 @@ where TNode : class
 			// Group edges go into a copy so repeated ApplyTo calls do not pile up generated
 			// constraints in the user's store.
 			effectiveConstraints = constraints.B7wH();
-			IMapper<TNode, IComparable> comparables = nodeComparables.HL7();
+			IMapper<TNode, IComparable> comparables = nodeComparables.CreateMapping();
 			TNode[] sortedNodes = layoutData.Nodes.ToArray();
 			// Sorting by comparable puts equal values next to each other, so each run of equal
 			// values forms one group in a single pass.

@@ -175,7 +175,7 @@ namespace zaldaNia.Layout.Hierarchical {
         // The ranking constraints are added to the result of B7wH on the store rather than to the
         // store itself, so repeated calls do not pile up ranking constraints in the stored set.
         myConstraints = constraintStore.B7wH();
-        IMapper<TItem, IComparable> itemComparables = itemComparableMapping.HL7();
+        IMapper<TItem, IComparable> itemComparables = itemComparableMapping.CreateMapping();
         TItem[] ret = new TItem[count];
         int i = 0;
         foreach (TNode node in data.Nodes) {

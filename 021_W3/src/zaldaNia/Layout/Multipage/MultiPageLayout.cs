@@ -594,7 +594,7 @@ namespace zaldaNia.Layout.Multipage
           {
             if (data.GetEdgeType() != MultiPageEdgeType.Connector && data.GetEdgeType() != MultiPageEdgeType.ProxyReference)
             {
-              data.SgtO = MultiPageEdgeType.Proxy;
+              data.edgeType = MultiPageEdgeType.Proxy;
             }
           }
         }
@@ -869,7 +869,7 @@ namespace zaldaNia.Layout.Multipage
         layoutContext.SetNodeInfo(node, null);
         foreach (NodeLabel label in node.Labels)
         {
-          layoutContext.ggkn(label, null);
+          layoutContext.SetNodeLabelInfo(label, null);
         }
       }
 
@@ -1743,7 +1743,7 @@ namespace zaldaNia.Layout.Multipage
       }
       if (reroute)
       {
-        RectD bounds = MDz.Wjm(graph, false, false, false);
+        RectD bounds = graph.GetBounds();
         RouteEdges(graph, selectedEdges, bounds);
       }
     }
@@ -1822,7 +1822,7 @@ namespace zaldaNia.Layout.Multipage
         ComponentAssignmentStrategy = ComponentAssignmentStrategy.Connected,
         EdgeRoutingStyle = zaldaNia.Layout.Partial.RoutingStyle.Automatic
       };
-      OrientationStage orientationStage = OrientationStage.hT4(CoreLayout);
+      OrientationStage orientationStage = OrientationStage.SearchOrientationStage(CoreLayout);
       // With no orientation stage found, -1 is passed as the orientation value.
       partialLayout.LayoutOrientation = orientationStage == null
         ? (PartialLayoutOrientation) (-1)
@@ -1867,7 +1867,7 @@ namespace zaldaNia.Layout.Multipage
       bool orthogonal = MDz.NjW(graph, fixedEdges, .51);
       if (orthogonal || MDz.Ij2(graph, fixedEdges, .51))
       {
-        EdgeRouter edgeRouter = new EdgeRouter();
+        zaldaNia.Layout.Router.EdgeRouter edgeRouter = new zaldaNia.Layout.Router.EdgeRouter();
         edgeRouter.NodeLabelPlacement = EdgeRouterNodeLabelPlacement.IgnoreGroupLabels;
 
         if (orthogonal)
@@ -2190,7 +2190,7 @@ namespace zaldaNia.Layout.Multipage
         Edge newEdge = edge.Target == connector2
           ? graph.CreateEdge(neighbor2, neighbor1)
           : graph.CreateEdge(neighbor1, neighbor2);
-        object edgeId = layoutContext.GetEdgeInfo(edge).MgtP;
+        object edgeId = layoutContext.GetEdgeInfo(edge).GetId();
         layoutContext.SetEdgeInfo(newEdge, new MultiPageEdgeInfo(newEdge, edgeId, MultiPageEdgeType.Connector, layoutContext));
         if (mapToOriginal)
         {
@@ -2657,12 +2657,12 @@ namespace zaldaNia.Layout.Multipage
 
         if (item == null)
         {
-          item = layout.layoutContext.agkw(id);
+          item = layout.layoutContext.GetNodeLabel(id);
         }
 
         if (item == null)
         {
-          item = layout.layoutContext.ugkJ(id);
+          item = layout.layoutContext.GetEdgeLabel(id);
         }
 
         return item;
@@ -3249,8 +3249,8 @@ namespace zaldaNia.Layout.Multipage
       protected override NodeLabel YNTD(Node node, NodeLabel original)
       {
         NodeLabel nodeLabel = base.YNTD(node, original);
-        Pgho data = layout.layoutContext.ggkU(original);
-        layout.layoutContext.ggkn(nodeLabel, new Pgho(data));
+        MultiPageNodeLabelInfo data = layout.layoutContext.GetNodeLabelInfo(original);
+        layout.layoutContext.SetNodeLabelInfo(nodeLabel, new MultiPageNodeLabelInfo(data));
         return nodeLabel;
       }
 
@@ -3287,7 +3287,7 @@ namespace zaldaNia.Layout.Multipage
         copy.Context.LayoutAbortController = source.Context.LayoutAbortController;
         // All data providers are copied except the ids and grouping keys, wrapped so they read
         // through to the originals.
-        source.Context.jXmv(new DataCopier(copy, layout));
+        source.Context.ExecuteVisitor(new DataCopier(copy, layout));
 
         // the copy is not grouped
         LayoutGraphGrouping.HideGrouping(copy);

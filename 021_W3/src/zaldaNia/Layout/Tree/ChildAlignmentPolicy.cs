@@ -10,6 +10,9 @@ namespace zaldaNia.Layout.Tree
 
   public enum ChildAlignmentPolicy
   {
-    
+    Compact,
+    Disk,
+    SameCenter,
+    Smart
   }
 }

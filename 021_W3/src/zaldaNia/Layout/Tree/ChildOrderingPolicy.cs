@@ -10,6 +10,8 @@ namespace zaldaNia.Layout.Tree
 
   public enum ChildOrderingPolicy
   {
-    FromSketch
+    FromSketch,
+    Compact,
+    Symmetric
   }
 }

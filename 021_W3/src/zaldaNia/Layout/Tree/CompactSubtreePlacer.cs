@@ -163,7 +163,7 @@ namespace zaldaNia.Layout.Tree
                     graph,
                     currentRoot
                 );
-            treeLayout.I6e(currentRoot, preProcessor);
+            treeLayout.SetLayoutData(currentRoot, preProcessor);
             return preProcessor;
         }
 

@@ -10,6 +10,8 @@ namespace zaldaNia.Layout.Tree
 
   public enum RootSelectionPolicy
   {
-    
+    DirectedRoot,
+    WeightedCenterRoot,
+    CenterRoot
   }
 }

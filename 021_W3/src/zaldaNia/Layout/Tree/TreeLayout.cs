@@ -78,7 +78,7 @@ namespace zaldaNia.Layout.Tree
 		private MultiParentSupport m_multiParentSupport;
 		private HashSet<Node> m_originalNodes;
 		private bool m_nodeMargins;
-		private IMapper<Node, CompactSubtreePlacer.LayoutData> m_layoutData;
+		private IMapper<Node, CompactSubtreePlacer.w53p> m_layoutData;
 		private IMapper<Edge, LabelProxy[]> m_edgeLabelProxies;
 		private IMapper<Node, LabelProxy[]> m_nodeLabelProxies;
 		private IMapper<Node, InsetsD?> m_nodeMarginProvider;
@@ -142,17 +142,17 @@ namespace zaldaNia.Layout.Tree
 		}
 
         /// <summary>
-        /// Returns the (optional) instance of <see cref="CompactSubtreePlacer.LayoutData"/> that was assigned to the given node.
+        /// Returns the (optional) instance of <see cref="CompactSubtreePlacer.w53p"/> that was assigned to the given node.
         /// </summary>
-        internal CompactSubtreePlacer.LayoutData GetLayoutData(Node cNode) {
+        internal CompactSubtreePlacer.w53p GetLayoutData(Node cNode) {
             // Null when the map is not set, as is the case outside ApplyLayoutCore.
             return m_layoutData == null ? null : m_layoutData[cNode];
         }
 
         /// <summary>
-        /// Sets the (optional) instance of <see cref="CompactSubtreePlacer.LayoutData"/> that was used at the given node.
+        /// Sets the (optional) instance of <see cref="CompactSubtreePlacer.w53p"/> that was used at the given node.
         /// </summary>
-        internal void SetLayoutData(Node cNode, CompactSubtreePlacer.LayoutData layoutData) {
+        internal void SetLayoutData(Node cNode, CompactSubtreePlacer.w53p layoutData) {
             if (m_layoutData != null) {
                 m_layoutData[cNode] = layoutData;
             }
@@ -315,7 +315,7 @@ namespace zaldaNia.Layout.Tree
 
 			LayoutGraphHider hider = null;
 		    LayoutGraphGrouping hierachy = LayoutGraphGrouping.CreateReadOnlyView(graph);
-		    if (groupingSupported && GraphUtil.IsGrouped(graph))
+		    if (groupingSupported && LayoutGraphGrouping.IsGrouped(graph))
 			{
 				hider = new LayoutGraphHider(graph);
 				HashSet<Node> groupLeafs = new HashSet<Node>();
@@ -335,7 +335,7 @@ namespace zaldaNia.Layout.Tree
 
 			// The check has to run while nested groups are hidden, and the hider is undone
 			// afterwards so that the caller sees the graph unchanged.
-			bool result = TreeUtil.IsTree(graph, false);
+			bool result = W3.TreeAlgorithms.IsTree(graph, false);
 			if (hider != null)
 				hider.UnhideAll();
 
@@ -509,7 +509,7 @@ namespace zaldaNia.Layout.Tree
 
 			m_abortController = graph.Context.LayoutAbortController;
 			CollectOriginalNodes(graph);
-			bool grouped = GraphUtil.IsGrouped(graph) && m_groupingSupported;
+			bool grouped = LayoutGraphGrouping.IsGrouped(graph) && m_groupingSupported;
 			m_groupHierarchy = null;
 			YList<Node> groupNodes = null;
 			LayoutGraphHider hider = null;
@@ -595,9 +595,9 @@ namespace zaldaNia.Layout.Tree
 				m_subtreePlacerData = graph.Context.GetItemMapper<ISubtreePlacer>(SubtreePlacerDataKey, true);
 				m_portAssignmentMapper = graph.Context.GetItemMapper<ITreeLayoutPortAssigner>(PortAssignerDataKey, true);
 				m_edgeComparatorMapper = graph.Context.GetItemMapper<Comparison<Edge>>(OutEdgeComparisonDataKey, true);
-				m_layouterMapper = NodeMappers.CreateHashMapper<Node, ISubtreePlacer>();
-				m_layoutData = graph.CreateNodeDataMap<CompactSubtreePlacer.LayoutData>();
-				graph.Context.AddData<TreeLayout>(CompactSubtreePlacer.TreeLayoutDataKey, this);
+				m_layouterMapper = Mappers.CreateMapper<Node, ISubtreePlacer>();
+				m_layoutData = graph.CreateNodeDataMap<CompactSubtreePlacer.w53p>();
+				graph.Context.AddData<TreeLayout>(CompactSubtreePlacer.ltY, this);
 				m_nodeLabelProxies = graph.Context.GetItemData<LabelProxy[]>(LabelProxyStage.NodeLabelProxiesDataKey);
 				m_edgeLabelProxies = graph.Context.GetItemData<LabelProxy[]>(LabelProxyStage.EdgeLabelProxiesDataKey);
 				m_nodeMargins = NodeMarginUtil.HasNodeMargins(graph);
@@ -606,7 +606,7 @@ namespace zaldaNia.Layout.Tree
 					m_nodeMarginProvider = graph.Context.GetItemData<InsetsD?>(LayoutKeys.NodeMarginDataKey);
 				}
 
-				Node root = TreeUtil.GetRoot(graph);
+				Node root = W3.TreeAlgorithms.GetRoot(graph);
 				if (m_nodeTypeComparer != null)
 				{
 					m_nodeTypeComparer.Initialize(root);
@@ -692,7 +692,7 @@ namespace zaldaNia.Layout.Tree
 				m_portAssignmentMapper.Restore();
 				m_portAssignmentMapper = null;
 				graph.DisposeDataMap(processors);
-				graph.Context.Remove<TreeLayout>(CompactSubtreePlacer.TreeLayoutDataKey);
+				graph.Context.Remove<TreeLayout>(CompactSubtreePlacer.ltY);
 				graph.DisposeDataMap(m_layoutData);
 				m_subtreePlacerData.Restore();
 				m_subtreePlacerData = null;
@@ -819,8 +819,8 @@ namespace zaldaNia.Layout.Tree
 		        return;
 		    IMapper<Node, SizeD?> minimumGroupNodeSizes = graph.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
 
-			IMapper<Node, double> topEdgeOffsetMapper = NodeMappers.FromIndexArray<double>(new double[graph.Nodes.Count]);
-			IMapper<Node, double> bottomEdgeOffsetMapper = NodeMappers.FromIndexArray<double>(new double[graph.Nodes.Count]);
+			IMapper<Node, double> topEdgeOffsetMapper = Mappers.FromNodeArray<double>(new double[graph.Nodes.Count]);
+			IMapper<Node, double> bottomEdgeOffsetMapper = Mappers.FromNodeArray<double>(new double[graph.Nodes.Count]);
 
 			foreach (var node in groupNodes)
 			{
@@ -928,10 +928,10 @@ namespace zaldaNia.Layout.Tree
 		[NotNull]
 		private IMapper<Node, int> BuildIndexToNode([NotNull] LayoutGraph graph, [NotNull] Node root)
 		{
-			IMapper<Node, int> bfsOrder = NodeMappers.FromIndexArray<int>(new int[graph.Nodes.Count]);
+			IMapper<Node, int> bfsOrder = Mappers.FromNodeArray<int>(new int[graph.Nodes.Count]);
 			// BFS runs undirected, so a depth layer is found even when an edge has not yet been
 			// reversed. The layer index serves as the depth for FindCCA.
-			YList<Node>[] bfs = GraphTraversal.Bfs(graph, new YList<Node>(root), null, TraversalDirection.Undirected, 0);
+			YList<Node>[] bfs = W3.UXnY.OXn1(graph, new YList<Node>(root), null, TraversalDirection.Undirected, 0);
 			for (int nodeBfsIndex = 0; nodeBfsIndex < bfs.Length; nodeBfsIndex++)
 			{
 				foreach (Node node in bfs[nodeBfsIndex])
@@ -1083,7 +1083,7 @@ namespace zaldaNia.Layout.Tree
 				ISubtreePlacer placer = GetSubtreePlacer(node);
 				if (placer is CompactSubtreePlacer)//Check inner placer
 				{
-					placer = ((CompactSubtreePlacer)placer).GetEffectivePlacer(node, node.Graph);
+					placer = ((CompactSubtreePlacer)placer).wtL(node, node.Graph);
 				}
 				if (placer is IFromSketchSubtreePlacer)
 				{
@@ -1141,7 +1141,7 @@ namespace zaldaNia.Layout.Tree
 	        while (nodesToVisit.Count > 0)
 	        {
 	            Node n = nodesToVisit.PopLast();
-	            CompactSubtreePlacer.LayoutData layouterData = GetLayoutData(n);
+	            CompactSubtreePlacer.w53p layouterData = GetLayoutData(n);
 	            if (layouterData != null)
 	            {
 	                layouterData.Reset();
@@ -1572,12 +1572,13 @@ namespace zaldaNia.Layout.Tree
 				}
 			}
 			int cur = 0;
-			while (!ListUtil.IsEmpty(leafs))
+			while (leafs.Count > 0)
 			{
-				var leaf = ListUtil.RemoveLast(leafs);
+				var leaf = leafs[leafs.Count - 1];
+				leafs.RemoveAt(leafs.Count - 1);
 				if (leaf != root)
 				{
-					var parent = leaf.FirstInEdge.Source;
+					var parent = leaf.YX3r.Source;
 					if (--outDeg[parent.Index] == 0)
 					{
 						leafs.Add(parent);
@@ -1608,7 +1609,7 @@ namespace zaldaNia.Layout.Tree
 			if (considerMultipleParents)
 			{
 				hider = new LayoutGraphHider(graph);
-				dataMap = NodeMappers.CreateHashMapper<Node, Node>();
+				dataMap = Mappers.CreateMapper<Node, Node>();
 				// Pseudo-roots are found with the multi-parent members hidden. The root and edge
 				// direction are then computed on the remaining tree.
 				MultiParentSupport.IdentifyPseudoRoots(graph, hider, dataMap, hierarchyToUse);
@@ -1617,13 +1618,13 @@ namespace zaldaNia.Layout.Tree
 			// retrieve root of tree
 			Node root = TreeRootUtil.GetSelectedRoot(graph, SelectedRootDataKey);
 			if (root == null)
-				root = TreeUtil.GetRoot(graph);
+				root = W3.TreeAlgorithms.GetRoot(graph);
 
 			YList<Edge> reverseableEdges = TreeUtil.GetEdgesAgainstDirection(graph, root);
 
 			if (considerMultipleParents)
 			{
-				IMapper<Node, int> breadthFirstPosInNodes = NodeMappers.CreateHashMapper<Node, int>();
+				IMapper<Node, int> breadthFirstPosInNodes = Mappers.CreateMapper<Node, int>();
 				int idx = 0;
 				foreach (var node in TreeTraversal.BreadthFirstOrder(graph))
 				{
@@ -1882,7 +1883,7 @@ namespace zaldaNia.Layout.Tree
 
 			public override RectD CalculateBounds(LayoutGraph graph, Node groupNode, IReadOnlyList<Node> children)
 			{
-				var bounds = new MutableRectangle(BoundsUtil.CalculateBounds(graph, graph.Nodes, graph.Edges, false, false, true));
+				var bounds = new MutableRectangle(graph.GetBounds(graph.Nodes, graph.Edges, false, false, true));
 				if (m_treeLayout.ConsiderLabels())
 				{
 					IMapper<Node, LabelProxy[]> nodeLabels = graph.Context.GetItemData<LabelProxy[]>(LabelProxyStage.NodeLabelProxiesDataKey);
@@ -2457,7 +2458,7 @@ namespace zaldaNia.Layout.Tree
 
 			public override string ToString()
 			{
-				IList<BorderLine> borderLines = m_borderLines == null ? null : ArrayUtil.AsList(m_borderLines);
+				IList<BorderLine> borderLines = m_borderLines == null ? null : new List<BorderLine>(m_borderLines);
 				string borderLinesText = borderLines == null ? null : borderLines.ToString();
 				return "SubtreeShape{x=" + originX.ToString() + ", y=" + originY.ToString() + ", dx=" + DX.ToString() +
 					", dy=" + DY.ToString() + ", borderLines=" + borderLinesText + "}";

@@ -166,7 +166,7 @@ namespace zaldaNia.Layout.Tree
 				return;
 			}
 
-			bool isTree = GraphTopologyUtils.IsTree(graph, true);
+			bool isTree = W3.TreeAlgorithms.IsTree(graph, true);
 			// A non-tree graph is turned into a tree: its edges are hidden, and temporary edges
 			// from groups to their children and from an artificial root to each top-level node are
 			// added. Cleanup undoes every one of these steps.
@@ -180,7 +180,7 @@ namespace zaldaNia.Layout.Tree
 			// The preorder sequence has to be walked in reverse to get subtree weights bottom-up;
 			// summing in preorder reads children before they have been written.
 			CalculateSubtreeWeights(nodes);
-			locationMapper = Maps.OrdinaryMapper<Node, PointD>();
+			locationMapper = Mappers.CreateMapper<Node, PointD>();
 			IComparer<Node> comparator;
 			Comparison<Node> comp = graph.Context.GetData(ChildNodeComparisonDataKey);
 			if (comp == null)
@@ -189,7 +189,7 @@ namespace zaldaNia.Layout.Tree
 			}
 			else
 			{
-				comparator = ListSorter.AsComparer(comp);
+				comparator = Comparer<Node>.Create(comp);
 			}
 			childNodeComparator = comparator;
 
@@ -215,7 +215,7 @@ namespace zaldaNia.Layout.Tree
 			// every pass because the loop has no fixed bound.
 			while (haloRequired || spacing > 1)
 			{
-				lac.ThrowExceptionIfCancelled();
+				lac.checkAbortTime();
 				double extractedThisIsntHereName = (spacing > 1.1) ? spacing : 1.1;
 				width *= extractedThisIsntHereName;
 				height *= extractedThisIsntHereName;
@@ -327,12 +327,12 @@ namespace zaldaNia.Layout.Tree
 				else
 				{
 					// Let's take the only root node
-					root = GraphTopologyUtils.GetSingleRootNode(graph);
+					root = W3.TreeAlgorithms.GetRoot(graph);
 				}
 			}
 			else
 			{
-				root = GraphTopologyUtils.GetSingleRootNode(graph);
+				root = W3.TreeAlgorithms.GetRoot(graph);
 			}
 			// The root defines the whole drawing area, so the tiling starts from the preferred
 			// size.
@@ -523,7 +523,7 @@ namespace zaldaNia.Layout.Tree
 		void SliceAndDiceLayout(LayoutGraph graph, Node root, bool isTree)
 		{
 			IMapper<Node, int> nodeDepths = graph.CreateNodeDataMap<int>();
-			foreach (YList<Node> traversalPath in GraphTopologyUtils.Traverse(graph, new YList<Node>(root), nodeDepths,
+			foreach (YList<Node> traversalPath in W3.UXnY.OXn1(graph, new YList<Node>(root), nodeDepths,
 			                                                                  TraversalDirection.Undirected, 0))
 			{
 				foreach (Node parent in traversalPath)
@@ -634,7 +634,7 @@ namespace zaldaNia.Layout.Tree
 
 		void SquarifiedLayout(LayoutGraph graph, Node root, bool isTree)
 		{
-			foreach (YList<Node> traversalPath in GraphTopologyUtils.Traverse(graph, new YList<Node>(root), null,
+			foreach (YList<Node> traversalPath in W3.UXnY.OXn1(graph, new YList<Node>(root), null,
 			                                                                  TraversalDirection.Undirected, 0))
 			{
 				foreach (Node parent in traversalPath)

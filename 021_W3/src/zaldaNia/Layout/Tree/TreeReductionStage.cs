@@ -95,10 +95,10 @@ namespace zaldaNia.Layout.Tree
       YList<Edge> dummies = new YList<Edge>();
       // Only grouped, disconnected graphs need dummies; for any other graph the result is an empty
       // list.
-      if (GroupingSupport.IsGrouped(graph) && !GraphChecks.IsConnected(graph))
+      if (LayoutGraphGrouping.IsGrouped(graph) && !W3.GraphConnectivity.IsConnected(graph))
       {
         IMapper<Node, int> componentIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
-        int componentCount = GraphChecks.ConnectedComponents(graph, componentIds).Length;
+        int componentCount = W3.GraphConnectivity.FindConnectedComponents(graph, componentIds).Length;
         Node[] representatives = new Node[componentCount];
         PartitionHider<int> partitionHider = new PartitionHider<int>(graph, componentIds);
         for (int i = 0; i < componentCount; i++)
@@ -130,7 +130,7 @@ namespace zaldaNia.Layout.Tree
       }
       // Uses the tree root when the component is a tree, otherwise the first node, which keeps the
       // dummy edges on the root side.
-      Node representative = TreeAnalysis.IsTree(graph, false) ? TreeAnalysis.GetRoot(graph) : graph.Nodes.First;
+      Node representative = W3.TreeAlgorithms.IsTree(graph, false) ? W3.TreeAlgorithms.GetRoot(graph) : graph.Nodes.First;
       // The hider may have hidden edges for multi-parent preparation; they must be back before the
       // next component is shown.
       hider.UnhideAll();
@@ -193,7 +193,7 @@ namespace zaldaNia.Layout.Tree
 
       // The remaining graph counts as a forest of independent components when it is not a single
       // tree. Edge bundling is skipped in that case.
-      _independentComponents = !TreeAnalysis.IsTree(graph, false);
+      _independentComponents = !W3.TreeAlgorithms.IsTree(graph, false);
 
       // Self-loops are removed for good here and are not reinserted later by this method.
       foreach (Edge edge in selfLoops)
@@ -216,7 +216,7 @@ namespace zaldaNia.Layout.Tree
         }
       }
 
-      SpanningTreeCore(graph);
+      ApplyCoreLayout(graph);
 
       // re-insert the removed non-tree edges after running the core layout algorithm
       hider.UnhideEdges(treeEdges);
@@ -257,7 +257,7 @@ namespace zaldaNia.Layout.Tree
     private static YList<Node> GetSelfLoopSuppliers([NotNull] LayoutGraph graph)
     {
       YList<Node> selfLoopSuppliers = new YList<Node>();
-      if (GroupingSupport.IsGrouped(graph))
+      if (LayoutGraphGrouping.IsGrouped(graph))
       {
         foreach (Node groupNode in graph.Nodes)
         {
@@ -444,7 +444,7 @@ namespace zaldaNia.Layout.Tree
         TreeGroupingSupport.PrepareGraph(graph, hider, isGroupMap, grouping);
 
         // Weights 10 and 1 make the spanning tree prefer edges that do not touch a group.
-        List<Edge> treeEdges = GraphConnectivity.MaximumSpanningTree(graph,
+        List<Edge> treeEdges = W3.GraphConnectivity.MaximumSpanningTree(graph,
             Mappers.FromDelegate<Edge, double>(e => IsForbiddenParentOfGroup(e, isGroupMap) ? 1 : 10, null));
 
         YList<Edge> selectedEdges = graph.Edges.ToYList();
@@ -475,7 +475,7 @@ namespace zaldaNia.Layout.Tree
       }
       else
       {
-        YList<Edge> treeEdges = GraphConnectivity.DetermineSpanningTree(graph);
+        YList<Edge> treeEdges = W3.SpanningTrees.SpanningTree(graph);
         YList<Edge> nonTreeEdges = graph.Edges.ToYList();
         nonTreeEdges.RemoveAll(treeEdges);
         return nonTreeEdges;
