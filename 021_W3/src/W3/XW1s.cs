@@ -330,7 +330,7 @@ namespace W3
             int neighborIndex = neighbor.GetSegmentIndex();
             // The group is taken from whichever of the two segments comes earlier in the edge
             // path.
-            aWFJ group = movedIndex < neighborIndex ? moved.GetAdjustmentInfo() : neighbor.GetAdjustmentInfo();
+            SegmentBundle group = movedIndex < neighborIndex ? moved.GetAdjustmentInfo() : neighbor.GetAdjustmentInfo();
             EdgeSegmentCell connector, shifted;
             zaldaNia.Layout.Router.Interval range;
             double movedCoordinate, neighborCoordinate;
@@ -362,15 +362,15 @@ namespace W3
             }
             // Grouped case: each member edge is split the same way at the same indices so the
             // group stays parallel.
-            IList<EdgeSegmentCell> connectors = new List<EdgeSegmentCell>(group.KWFK().Count);
-            aWFJ connectorGroup = new aWFJ(freeInterval, connectors);
-            List<EdgeSegmentCell> shiftedSegments = new List<EdgeSegmentCell>(group.KWFK().Count);
-            aWFJ shiftedGroup = new aWFJ(null, shiftedSegments);
+            IList<EdgeSegmentCell> connectors = new List<EdgeSegmentCell>(group.GetMembers().Count);
+            SegmentBundle connectorGroup = new SegmentBundle(freeInterval, connectors);
+            List<EdgeSegmentCell> shiftedSegments = new List<EdgeSegmentCell>(group.GetMembers().Count);
+            SegmentBundle shiftedGroup = new SegmentBundle(null, shiftedSegments);
             // minimum and maximum collect the union of all shifted ranges; they stay at the
             // sentinels if no member has both segments.
             double minimum = double.MaxValue;
             double maximum = double.MinValue;
-            foreach (EdgeSegmentCell member in group.KWFK())
+            foreach (EdgeSegmentCell member in group.GetMembers())
             {
                 Edge edge = member.GetEdge();
                 YWxq edgeRouterEdge = channels.WWtA(edge);
@@ -401,15 +401,15 @@ namespace W3
                     edgeRouterEdge.OW83(memberConnector, memberShifted);
                 }
             }
-            connectorGroup.wWFv();
+            connectorGroup.CreateRepresentative();
             // The shifted group gets the union range collected above; it was created with a null
             // range because that union is only known now.
-            shiftedGroup.HWFT(new zaldaNia.Layout.Router.Interval(minimum, maximum));
+            shiftedGroup.UpdateInterval(new zaldaNia.Layout.Router.Interval(minimum, maximum));
             for (var i = 0; i < shiftedSegments.Count; i++)
             {
                 shiftedSegments[i].mNiM(shiftedGroup);
             }
-            shiftedGroup.wWFv();
+            shiftedGroup.CreateRepresentative();
         }
 
         /// Creates the segment that continues the moved segment behind the inserted connector.
@@ -457,7 +457,7 @@ namespace W3
             {
                 return false;
             }
-            foreach (EdgeSegmentCell member in segment.GetAdjustmentInfo().KWFK())
+            foreach (EdgeSegmentCell member in segment.GetAdjustmentInfo().GetMembers())
             {
                 YWxq edgeRouterEdge = channels.WWtA(member.GetEdge());
                 if (edgeRouterEdge.gW85() <= neighborIndex)
@@ -484,7 +484,7 @@ namespace W3
             // stands in for the whole group.
             if (segment.GetEdge() == null)
             {
-                EdgeSegmentCell member = segment.GetAdjustmentInfo().KWFK()[0];
+                EdgeSegmentCell member = segment.GetAdjustmentInfo().GetMembers()[0];
                 return GetEdgeRouterEdge(member, channels);
             }
             return channels.WWtA(segment.GetEdge());
@@ -521,11 +521,11 @@ namespace W3
                 // because only leads are mapped to slots.
                 if (previous.GetBundle() != null)
                 {
-                    previous = previous.GetBundle().KWFa();
+                    previous = previous.GetBundle().GetRepresentative();
                 }
                 else if (previous.GetAdjustmentInfo() != null)
                 {
-                    previous = previous.GetAdjustmentInfo().KWFa();
+                    previous = previous.GetAdjustmentInfo().GetRepresentative();
                 }
                 Channel previousSlot = channelToSlotMap[previous];
                 // A neighbour without a slot gives no extent, and the caller then skips the pair.
@@ -553,11 +553,11 @@ namespace W3
                 EdgeSegmentCell next = edgeRouterEdge.QW8g(index + 1);
                 if (next.GetBundle() != null)
                 {
-                    next = next.GetBundle().KWFa();
+                    next = next.GetBundle().GetRepresentative();
                 }
                 else if (next.GetAdjustmentInfo() != null)
                 {
-                    next = next.GetAdjustmentInfo().KWFa();
+                    next = next.GetAdjustmentInfo().GetRepresentative();
                 }
                 Channel nextSlot = channelToSlotMap[next];
                 if (nextSlot == null)
@@ -883,7 +883,7 @@ namespace W3
             segments.k3i();
             for (ListCell<EdgeSegmentCell> c = sortedList.FirstCell; c != null; c = c.Next)
             {
-                segments.K3x(c.Imj);
+                segments.K3x(c.Info);
             }
         }
 
@@ -905,14 +905,14 @@ namespace W3
         private void MakePrimarySegments(Channel slot)
         {
             W3e<EdgeSegmentCell> segments = slot.GetSegments();
-            List<aWFJ> groups = new List<aWFJ>();
-            Myk<aWFJ, aWFJ> groupMap = new Myk<aWFJ, aWFJ>();
+            List<SegmentBundle> groups = new List<SegmentBundle>();
+            Myk<SegmentBundle, SegmentBundle> groupMap = new Myk<SegmentBundle, SegmentBundle>();
             EdgeSegmentCell lastFixed = null;
             List<EdgeSegmentCell> fixedSegments = new List<EdgeSegmentCell>();
             for (var s = 0; s < segments.S3H(); s++)
             {
                 EdgeSegmentCell segment = segments.G39(s);
-                aWFJ group = segment.GetAdjustmentInfo();
+                SegmentBundle group = segment.GetAdjustmentInfo();
                 if (group != null && !groupMap.ContainsKey(group))
                 {
                     groupMap[group] = group;
@@ -933,20 +933,20 @@ namespace W3
             }
             GroupFixedSegments(fixedSegments, groups, groupMap);
             fixedSegments.Clear();
-            foreach (aWFJ group in groups)
+            foreach (SegmentBundle group in groups)
             {
-                double distance = group.KWFa().GetWeight();
-                foreach (EdgeSegmentCell member in group.KWFK())
+                double distance = group.GetRepresentative().GetWeight();
+                foreach (EdgeSegmentCell member in group.GetMembers())
                 {
                     distance = System.Math.Max(distance, member.GetWeight());
                 }
-                group.KWFa().SetWeight(distance);
+                group.GetRepresentative().SetWeight(distance);
             }
             for (var g = 0; g < groups.Count; g++)
             {
-                aWFJ group = groups[g];
+                SegmentBundle group = groups[g];
                 var index = 0;
-                IList<EdgeSegmentCell> members = group.KWFK();
+                IList<EdgeSegmentCell> members = group.GetMembers();
                 EdgeSegmentCell lead;
                 foreach (EdgeSegmentCell member in members)
                 {
@@ -955,7 +955,7 @@ namespace W3
                     index += System.Math.Max(0, segments.p3G(member));
                 }
                 index /= members.Count;
-                lead = group.KWFa();
+                lead = group.GetRepresentative();
                 channelToSlotMap[lead] = slot;
                 // The lead is inserted before the members are removed, so the averaged index
                 // refers to the list with members present.
@@ -969,7 +969,7 @@ namespace W3
         }
 
         /// Groups fixed segments on the same coordinate whose ranges overlap.
-        private static void GroupFixedSegments(List<EdgeSegmentCell> fixedSegments, List<aWFJ> groups, Myk<aWFJ, aWFJ> groupMap)
+        private static void GroupFixedSegments(List<EdgeSegmentCell> fixedSegments, List<SegmentBundle> groups, Myk<SegmentBundle, SegmentBundle> groupMap)
         {
             if (fixedSegments.Count > 1)
             {
@@ -1027,14 +1027,14 @@ namespace W3
         }
 
         /// Merges the segments and the groups they belong to into one new group.
-        private static void MergeIntoGroup(IList<EdgeSegmentCell> segments, IList<aWFJ> groups, Myk<aWFJ, aWFJ> groupMap, zaldaNia.Layout.Router.Interval range)
+        private static void MergeIntoGroup(IList<EdgeSegmentCell> segments, IList<SegmentBundle> groups, Myk<SegmentBundle, SegmentBundle> groupMap, zaldaNia.Layout.Router.Interval range)
         {
-            aWFJ merged = new aWFJ(range, new YList<EdgeSegmentCell>());
+            SegmentBundle merged = new SegmentBundle(range, new YList<EdgeSegmentCell>());
             groupMap[merged] = merged;
             groups.Add(merged);
             foreach (EdgeSegmentCell segment in segments)
             {
-                aWFJ group = segment.GetAdjustmentInfo();
+                SegmentBundle group = segment.GetAdjustmentInfo();
                 if (group != null)
                 {
                     // A group is absorbed only while it still maps to itself, so a group already
@@ -1043,29 +1043,29 @@ namespace W3
                     {
                         groupMap[group] = merged;
                         groups.Remove(group);
-                        foreach (EdgeSegmentCell member in group.KWFK())
+                        foreach (EdgeSegmentCell member in group.GetMembers())
                         {
                             member.SetBundle(merged);
-                            merged.KWFK().Add(member);
+                            merged.GetMembers().Add(member);
                         }
                     }
                 }
                 else
                 {
-                    merged.KWFK().Add(segment);
+                    merged.GetMembers().Add(segment);
                     segment.SetBundle(merged);
                 }
             }
             // An empty merge is withdrawn and its map entry nulled so it is not treated as a live
             // group.
-            if (Y7L.E7o<EdgeSegmentCell>(merged.KWFK()))
+            if (Y7L.E7o<EdgeSegmentCell>(merged.GetMembers()))
             {
                 groups.Remove(merged);
                 groupMap[merged] = null;
                 return;
             }
-            merged.wWFv();
-            EdgeSegmentCell lead = merged.KWFa();
+            merged.CreateRepresentative();
+            EdgeSegmentCell lead = merged.GetRepresentative();
             // The lead of a merged group is placed at the centre of its segment range.
             lead.SetLocation(lead.GetLocationRange().Center);
         }
@@ -1122,15 +1122,15 @@ namespace W3
             W3e<EdgeSegmentCell> segments = slot.GetSegments();
             for (int j = 0, groupCount = slot.EntryCount(); j < groupCount; j++)
             {
-                aWFJ edgeRouterSegmentGroup = slot.GetEntry(j);
-                EdgeSegmentCell lead = edgeRouterSegmentGroup.KWFa();
+                SegmentBundle edgeRouterSegmentGroup = slot.GetEntry(j);
+                EdgeSegmentCell lead = edgeRouterSegmentGroup.GetRepresentative();
                 var index = segments.p3G(lead);
                 if (index > -1)
                 {
                     // The lead is replaced in place by its members, each taking the lead's
                     // coordinate unless fixed.
                     segments.d3O(index);
-                    foreach (EdgeSegmentCell segment in edgeRouterSegmentGroup.KWFK())
+                    foreach (EdgeSegmentCell segment in edgeRouterSegmentGroup.GetMembers())
                     {
                         if (!segment.IsFixed())
                         {
