@@ -7,7 +7,24 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
+  /// <summary>
+  /// What the multi-page layout keeps for an edge label: the id of the original label (the edge
+  /// label counterpart of MultiPageNodeLabelInfo).
+  /// </summary>
   internal partial class VgtG
   {
+    private readonly object labelId;
+
+    internal VgtG(object labelId)
+    {
+      this.labelId = labelId;
+    }
+
+    internal VgtG(VgtG other) : this(other.IgtQ())
+    {
+    }
+
+    /// <summary>The id of the original label.</summary>
+    internal object IgtQ() => labelId;
   }
 }

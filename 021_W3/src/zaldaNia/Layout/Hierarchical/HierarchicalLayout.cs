@@ -596,15 +596,15 @@ namespace zaldaNia.Layout.Hierarchical
 			// The preferred placement stage needs this instance while the stack runs.
 			LayoutStages.Get<PreferredPlacementStage>().layouter = this;
 
-			AbortedImpl result = new AbortedImpl();
+			W3.RestoreTokenCore result = new W3.RestoreTokenCore();
 			// MaxValue means no limit, so no timeout is started.
 			if (StopDuration < TimeSpan.MaxValue)
 			{
 				LayoutAbortController controller = graph.Context.LayoutAbortController;
-				result.AbortTime = controller.StartTimeOut(StopDuration);
+				result.AddAction(controller.registerStopTime(StopDuration));
 			}
 
-			result.MainResult = LayoutStages.SetupMainStack(graph, NodeLabelPlacement, EdgeLabelPlacement);
+			result.AddToken(W3.GenericLabelingConfiguration.ConfigureGenericLabeling(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement));
 
 			LayoutStageStack.LinkCoreLayouts(this.LayoutStages.Stack, ApplyLayoutCore).ApplyLayout(graph);
 			// Undoes what was set up for this run, including the timeout and the main stack

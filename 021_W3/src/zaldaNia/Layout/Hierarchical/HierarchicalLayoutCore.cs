@@ -826,8 +826,8 @@ namespace zaldaNia.Layout.Hierarchical
         nodeLayoutManager.Initialize(defaultDistanceCalculator);
       }
 
-      IRestorableMapper<Node, IncrementalNodeHint> nodeHints = null;
-      IRestorableMapper<Edge, IncrementalEdgeHint> edgeHints = null;
+      DelegatingMapper<Node, IncrementalNodeHint> nodeHints = null;
+      DelegatingMapper<Edge, IncrementalEdgeHint> edgeHints = null;
       var originalNodeHints = graph.Context.GetItemData<IncrementalNodeHint>(HierarchicalLayout.IncrementalNodeHintsDataKey);
       var originalEdgeHints = graph.Context.GetItemData<IncrementalEdgeHint>(HierarchicalLayout.IncrementalEdgeHintsDataKey);
 
@@ -836,7 +836,7 @@ namespace zaldaNia.Layout.Hierarchical
       // caller's data.
       if (originalNodeHints != null || originalEdgeHints != null)
       {
-        nodeHints = graph.Context.WrapNodeData<IncrementalNodeHint>(HierarchicalLayout.IncrementalNodeHintsDataKey, true);
+        nodeHints = graph.Context.GetItemMapper<IncrementalNodeHint>(HierarchicalLayout.IncrementalNodeHintsDataKey, true);
         // With this property set, nodes marked for incremental layering keep their layer and are
         // only placed incrementally within it.
         if (true.Equals(GetAlgorithmProperty("HierarchicLayouter.replaceLayerHints")) && originalNodeHints != null)
@@ -848,7 +848,7 @@ namespace zaldaNia.Layout.Hierarchical
           }
         }
 
-        edgeHints = graph.Context.WrapEdgeData<IncrementalEdgeHint>(HierarchicalLayout.IncrementalEdgeHintsDataKey, true);
+        edgeHints = graph.Context.GetItemMapper<IncrementalEdgeHint>(HierarchicalLayout.IncrementalEdgeHintsDataKey, true);
       }
       else
       {
@@ -858,8 +858,8 @@ namespace zaldaNia.Layout.Hierarchical
         // installed so that later code can use non-null hints.
         if (ContainsAlternativeBounds(graph, alternativeGroupBounds) || fromSketch && (ContainsGridComponents(graph) || ContainsTabularGroupOrdering(graph)))
         {
-          nodeHints = graph.Context.ReplaceNodeData<IncrementalNodeHint>(HierarchicalLayout.IncrementalNodeHintsDataKey, new DictionaryMapper<Node, IncrementalNodeHint>(IncrementalNodeHint.None));
-          edgeHints = graph.Context.ReplaceEdgeData<IncrementalEdgeHint>(HierarchicalLayout.IncrementalEdgeHintsDataKey, new DictionaryMapper<Edge, IncrementalEdgeHint>(IncrementalEdgeHint.None));
+          nodeHints = graph.Context.GetItemMapper<IncrementalNodeHint>(HierarchicalLayout.IncrementalNodeHintsDataKey, true);
+          edgeHints = graph.Context.GetItemMapper<IncrementalEdgeHint>(HierarchicalLayout.IncrementalEdgeHintsDataKey, true);
         }
       }
 
@@ -980,8 +980,8 @@ namespace zaldaNia.Layout.Hierarchical
       {
         defaultPortAssigner.SetSelfLoopRouter(selfLoopRouter);
         defaultPortAssigner.SetGridSpacing(gridSpacing);
-        defaultPortAssigner.InternalLayoutOrientation = orientation;
-        defaultPortAssigner.InternalMirroredOrientations = mirroredOrientations;
+        defaultPortAssigner.orientation = orientation;
+        defaultPortAssigner.mirroring = mirroredOrientations;
       }
 
       #region Find port candidates
@@ -2214,7 +2214,7 @@ namespace zaldaNia.Layout.Hierarchical
       {
         // Replacement edges created for group redirection read the directedness of the edge they
         // replace. The override is undone at the end of this method.
-        restoreScope.AddRestorable(graph.Context.OverrideEdgeData<double?>(LayoutKeys.EdgeDirectednessDataKey,
+        restoreScope.AddToken(graph.Context.MapItemData<double?>(LayoutKeys.EdgeDirectednessDataKey,
           new DataGetter<Edge, double?>(edge => directedness[replacedEdges[edge] ?? edge])));
       }
 

@@ -254,7 +254,7 @@ namespace zaldaNia.Layout.SeriesParallel
 
             LayoutStages.Append(serStage);
 
-            LayoutStages.zwm();
+            LayoutStages.EnableDefaults();
             // configure the generic labeling
             var labeling = LayoutStages.Get<zaldaNia.Layout.Labeling.GenericLabeling>();
             labeling.Enabled = true;
@@ -321,7 +321,7 @@ namespace zaldaNia.Layout.SeriesParallel
         {
             // The stage configuration is changed for this run and restored after the layout
             // finishes. An exception in between skips the restore.
-            var restoreToken = W3.Roe.VoP(LayoutStages, graph, nodeLabelPlacement, edgeLabelPlacement);
+            var restoreToken = W3.GenericLabelingConfiguration.ConfigureGenericLabeling(LayoutStages, graph, nodeLabelPlacement, edgeLabelPlacement);
 
             LayoutStageStack.LinkCoreLayouts(LayoutStages.Stack, ApplyLayoutCore).ApplyLayout(graph);
 

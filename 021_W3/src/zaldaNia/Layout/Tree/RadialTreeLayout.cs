@@ -51,7 +51,7 @@ namespace zaldaNia.Layout.Tree
 		private void ConfigureLayoutStages()
 		{
 			this.LayoutStages.Append(new PortPlacementStage(null));
-			this.LayoutStages.zwm();
+			this.LayoutStages.EnableDefaults();
 			// Disconnected trees are arranged as packed circles by the component stage.
 			this.LayoutStages.Get<zaldaNia.Layout.ComponentLayout>().Style = zaldaNia.Layout.ComponentArrangementStyle.PackedCircle;
 			zaldaNia.Layout.Labeling.GenericLabeling labeling = this.LayoutStages.Get<zaldaNia.Layout.Labeling.GenericLabeling>();
@@ -119,7 +119,7 @@ namespace zaldaNia.Layout.Tree
 
 		internal void SetGroupHidingStage(zaldaNia.Layout.Grouping.GroupHidingStage stage)
 		{
-			LayoutStages.VwY(stage);
+			LayoutStages.Replace(stage);
 		}
 
 		public zaldaNia.Layout.Tree.ChildOrderingPolicy ChildOrderingPolicy
@@ -406,7 +406,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			// The restore token undoes preparation that depends on the label settings. It is
 			// restored only after the whole stage chain has finished.
-			zaldaNia.Layout.Graph.RestoreToken restoreToken = W3.Roe.uoO(LayoutStages, graph, this.NodeLabelPlacement, this.EdgeLabelPlacement);
+			zaldaNia.Layout.Graph.RestoreToken restoreToken = W3.GenericLabelingConfiguration.ConfigureGenericLabeling(LayoutStages, graph, this.NodeLabelPlacement, this.EdgeLabelPlacement);
 			zaldaNia.Layout.LayoutStageStack.LinkCoreLayouts(LayoutStages.Stack, new System.Action<zaldaNia.Layout.Graph.LayoutGraph>(ApplyLayoutCore)).ApplyLayout(graph);
 			if (restoreToken == null)
 			{
