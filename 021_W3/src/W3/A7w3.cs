@@ -354,7 +354,7 @@ namespace W3
       result.LastSourcePortPosition = context.LastTargetPortPosition;
       result.SourcePortGroup = context.TargetPortGroup;
       result.SourceGroup = context.TargetGroup;
-      result.g7xs(!context.Reversed);
+      result.SetReversed(!context.Reversed);
       return result;
     }
 
@@ -372,7 +372,7 @@ namespace W3
       result.LastTargetPortPosition = context.LastSourcePortPosition;
       result.TargetPortGroup = context.SourcePortGroup;
       result.TargetGroup = context.SourceGroup;
-      result.g7xs(!context.Reversed);
+      result.SetReversed(!context.Reversed);
       return result;
     }
 

@@ -36,7 +36,7 @@ namespace W3
       this.hasSpecialGroupNode = currentRequest.wWcH();
       if (this.hasSpecialGroupNode)
       {
-        var fromSource = currentRequest.eWcv();
+        var fromSource = currentRequest.IsMergedAtSource();
         var specialNode = currentRequest.GetMergeInfo();
         var groupCells = Configuration.GetRouterPartition().JWSu(specialNode.fWuZ());
         this.groupNodeCells = new HashSet<PartitionCell>(groupCells);
@@ -60,7 +60,7 @@ namespace W3
           {
             // A fixed exit side narrows the candidate, so only neighbours lying in that direction
             // are accepted.
-            candidate = candidate?.gjK(specialNode.nWRd().Value);
+            candidate = candidate?.WithSide(specialNode.nWRd().Value);
           }
           for (var a = 0; a < groupCells.Count; a++)
           {
@@ -657,12 +657,12 @@ namespace W3
           var side = GetBorderSide(groupBounds, groupInfo, candidate, fromSourceToTarget).Value;
           if (candidate.IsOnSide(side))
           {
-            insideGroupNodeCandidates.Add(candidate.gjK(side));
+            insideGroupNodeCandidates.Add(candidate.WithSide(side));
           }
           else
           {
             var allowedPorts = GetAllowedSides(side);
-            insideGroupNodeCandidates.Add(candidate.gjK(candidate.Side & allowedPorts));
+            insideGroupNodeCandidates.Add(candidate.WithSide(candidate.Side & allowedPorts));
           }
           needsEdgeChange = true;
         }

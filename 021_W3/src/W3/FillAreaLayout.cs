@@ -641,7 +641,7 @@ namespace zaldaNia.Layout.Partial
             Graph.Node closest = null;
             foreach (Graph.Node node in graph.Nodes)
             {
-                double distance = W3.SSU.gS4(innerArea, node.Layout.Bounds);
+                double distance = innerArea.DistanceTo(node.Layout.Bounds);
                 // If any node already touches the inner area, the distance is zero and nothing is
                 // moved.
                 if (distance == 0)
@@ -877,7 +877,7 @@ namespace W3
                 // The tolerance of 2 is passed to the collinearity test. When the middle point is
                 // dropped, previous stays as the anchor, so a long straight run collapses to just
                 // its two ends.
-                if (zaldaNia.Geometry.GeometryUtilities.lXDV(previous, middle, point, 2))
+                if (zaldaNia.Geometry.GeometryUtilities.AreCollinear(previous, middle, point, 2))
                 {
                     points.RemoveCell(middleCell);
                 }

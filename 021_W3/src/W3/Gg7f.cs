@@ -190,7 +190,7 @@ namespace W3
                 //consider the artificial nodes that have been introduced for a drawing keeping the tree structure
                 if (qgX5() && state != 0)
                 {
-                    Face place = pathFollower.wg7n(currentEdge.Source);
+                    Face place = pathFollower.GetClusterForNode(currentEdge.Source);
                     UpdateTreePlaces(place, newEdge); // after new edges have been returned
                 }
             }
@@ -615,7 +615,7 @@ namespace W3
             Edge out_ = null;
             // Returns the first edge of the node's tree place that starts at the source, or null
             // if none does; callers use the result without a null check.
-            foreach (Edge edge in pathFollower.wg7n(node).GetEdges())
+            foreach (Edge edge in pathFollower.GetClusterForNode(node).GetEdges())
             {
                 if (edge.Source == source)
                 {

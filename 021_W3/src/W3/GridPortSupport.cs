@@ -88,7 +88,7 @@ namespace W3
             // made, so callers can undo it.
             if (IsActive())
             {
-                var orientation = context.NodeDescriptor.GetPortOffsetOrientation(layoutOrientation, mirroredOrientations);
+                var orientation = context.NodeDescriptor.GetTransformedGridReference(layoutOrientation, mirroredOrientations);
                 var nodeLayout = node.Layout;
                 var oldX = nodeLayout.X;
                 var oldY = nodeLayout.Y;
@@ -211,7 +211,7 @@ namespace W3
 
         internal static GridPortSupport GetFromGraph(LayoutGraph graph)
         {
-            return graph.Context.GetData<GridPortSupport>(HierarchicalLayoutCore.GridPortSupportDataKey);
+            return graph.Context.GetData<GridPortSupport>(LayoutDataKeys.CoreGridSupportDataKey);
         }
 
         internal PortAssignmentMode GetPortAssignmentMode(Node node, LayoutGraph graph)
@@ -312,7 +312,7 @@ namespace W3
         internal PointD GetPortOffset(HierarchicalLayoutNodeDescriptor nld)
         {
             // With no descriptor the offset is zero, so the grid has no shift.
-            return nld?.GetPortOffsetOrientation(layoutOrientation, mirroredOrientations) ?? PointD.Origin;
+            return nld?.GetTransformedGridReference(layoutOrientation, mirroredOrientations) ?? PointD.Origin;
         }
     }
 }

@@ -322,7 +322,7 @@ namespace W3
 			if (!this.HasGroups)
 			{
 				this.groupHidingStage = new GroupHidingStage(null);
-				this.groupHidingStage.H76e(this.graph);
+				this.groupHidingStage.HideGroups(this.graph);
 				return;
 			}
 			this.groupHider = new LayoutGraphHider(this.graph);
@@ -342,7 +342,7 @@ namespace W3
 		{
 			if (!this.HasGroups)
 			{
-				this.groupHidingStage.I76M();
+				this.groupHidingStage.RestoreGroups();
 				return;
 			}
 			if (this.groupHider != null)

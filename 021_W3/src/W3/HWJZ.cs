@@ -218,7 +218,7 @@ namespace W3 {
 
         private bool IsSideExcluded(bool source) {
             PathSearchRequest request = Context.CurrentRequest;
-            if ((source && request.eWcv()) || (!source && request.IsMergedAtTarget())) {
+            if ((source && request.IsMergedAtSource()) || (!source && request.IsMergedAtTarget())) {
                 return true;
             }
             return false;

@@ -20,8 +20,8 @@ namespace W3
 		/// <param name="layoutContext">The context.</param>
 		public void ReverseEdges(LayoutGraph graph, HierarchicalLayoutContext layoutContext) {
 			foreach (Edge e in graph.Edges) {
-				int sourceLayer = layoutContext.c7eQ(e.Source).Layer;
-				int targetLayer = layoutContext.c7eQ(e.Target).Layer;
+				int sourceLayer = layoutContext.GetNodeContext(e.Source).Layer;
+				int targetLayer = layoutContext.GetNodeContext(e.Target).Layer;
 				// Only edges from a higher to a lower layer are reversed. Edges within one layer
 				// keep their direction.
 				if (sourceLayer > targetLayer) {

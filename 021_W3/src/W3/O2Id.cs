@@ -362,7 +362,7 @@ namespace W3
 			// current layout is only moved to the origin.
 			if (graph.Edges.Count == 0 && !HasSubstructures())
 			{
-				graph.Create_Node_Cursor().Current.Layout.VX1L(0.0, 0.0);
+				graph.Create_Node_Cursor().Current.Layout.SetCenter(0.0, 0.0);
 				return;
 			}
 			zaldaNia.Utils.YList<Edge> originalEdges = LinkedItemEnumerableExtensions.ToYList<Edge>(graph.Edges);

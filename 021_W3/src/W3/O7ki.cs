@@ -516,7 +516,7 @@ namespace W3
                 // The extreme starts at the opposite infinity. An edge without points or labels
                 // therefore never fails the limit test.
                 double extreme = before ? double.MinValue : double.MaxValue;
-                PointD[] points = edge.tXXq();
+                PointD[] points = edge.CalculatePathPoints();
                 // An edge leaving or entering the anchor on any side other than the component's
                 // side would cross the attached component, so integration is refused.
                 if (edge.Source == anchor && this.HasPortOnOtherSide(edge, anchorLayout, points, subcomponent.GetExternalPorts(), true))
@@ -2186,7 +2186,7 @@ namespace W3
             }
 
             RestoreToken descriptorToken = graph.Context.HideItemData(HierarchicalLayout.SubcomponentDescriptorDataKey);
-            subcomponent.descriptor.q7k2(subcomponent.GetReferenceNode());
+            subcomponent.descriptor.SetConnectorNode(subcomponent.GetReferenceNode());
             RestoreToken firstConstraintToken = graph.Context.HideItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
             RestoreToken secondConstraintToken = graph.Context.HideItemData(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
             RestoreToken thirdConstraintToken = graph.Context.HideItemData(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
@@ -2202,7 +2202,7 @@ namespace W3
             }
 
             descriptorToken.Restore();
-            subcomponent.descriptor.q7k2(null);
+            subcomponent.descriptor.SetConnectorNode(null);
             if (cellToken != null)
             {
                 cellToken.Dispose();

@@ -324,7 +324,7 @@ namespace W3 {
       if (IsGroupingEnabled()) {
         for (Node parent = grouping.GetParent(node); parent != null; parent = grouping.GetParent(parent)) {
           object nodeId = context.GetNodeId(parent);
-          Node groupNode = context.GetPageNode(nodeId) ?? context.GetNodeInfo(parent).ggh7();
+          Node groupNode = context.GetPageNode(nodeId) ?? context.GetNodeInfo(parent).LayoutNode;
           if (ignoreGroups == null || !ignoreGroups.Contains(groupNode)) {
             InsetsD value = multiPageLayout.wgqs(context.GetNodeId(groupNode)).Value;
             top += value.Top;
@@ -346,7 +346,7 @@ namespace W3 {
       if (node != null && IsGroupingEnabled()) {
         for (Node parent = grouping.GetParent(node); parent != null; parent = grouping.GetParent(parent)) {
           object nodeId = context.GetNodeId(parent);
-          Node item = context.GetPageNode(nodeId) ?? context.GetNodeInfo(parent).ggh7();
+          Node item = context.GetPageNode(nodeId) ?? context.GetNodeInfo(parent).LayoutNode;
           hashSet.Add(item);
         }
       }

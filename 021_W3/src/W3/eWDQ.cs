@@ -429,7 +429,7 @@ namespace W3
 					// Every intermediate point closer to the source than the summed label
 					// diagonals plus 10 moves the group one request later, so labels are not
 					// squeezed into the first short leg.
-					if (SSU.gS4(bounds, new RectD(point.X, point.Y, 1.0, 1.0)) < SumDiagonals(labels) + 10.0)
+					if (bounds.DistanceTo(new RectD(point.X, point.Y, 1.0, 1.0)) < SumDiagonals(labels) + 10.0)
 					{
 						index++;
 					}
@@ -450,7 +450,7 @@ namespace W3
 					IPoint point = points[i];
 					// This mirrors FindSourceRequestIndex: each point near the target moves the
 					// group one request earlier.
-					if (SSU.gS4(bounds, new RectD(point.X, point.Y, 1.0, 1.0)) < SumDiagonals(labels) + 10.0)
+					if (bounds.DistanceTo(new RectD(point.X, point.Y, 1.0, 1.0)) < SumDiagonals(labels) + 10.0)
 					{
 						index--;
 					}

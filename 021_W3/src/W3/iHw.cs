@@ -2571,7 +2571,7 @@ namespace W3 {
 
 		private static bool IsOutside(PointD p, i5A6 v) {
 			RectD r = v.d5E5;
-			return !RectD.rXwJ(r.X - 0.001, r.Y - 0.001, r.Width + 0.002, r.Height + 0.002, p.X, p.Y);
+			return !W3.SSU.dDA(r.X - 0.001, r.Y - 0.001, r.Width + 0.002, r.Height + 0.002, p.X, p.Y);
 		}
 
 		private void ConnectOverlapping(YList<SweepObject> cur, SweepObject so) {
@@ -2601,7 +2601,7 @@ namespace W3 {
 			double nh, double ie, double je, double aB, double cB, double dB, double eB, double fB) {
 			// Returns 0 for crossing segments; otherwise the smallest endpoint-to-segment
 			// distance, which is the true distance between two segments that do not cross.
-			if(GeometryUtilities.VXDn(nh, ie, je, aB, cB, dB, eB, fB)) {
+			if(GeometryUtilities.LinesIntersect(nh, ie, je, aB, cB, dB, eB, fB)) {
 				return 0;
 			}
 			PointD bE = new PointD(nh, ie);
@@ -2755,14 +2755,14 @@ namespace W3 {
 					if(kR.Equals(Direction.Down)) {
 						return xG ? (afZ < aj) : (afZ > aj);
 					}
-				} else if(aq.qrV()) {
+				} else if(aq.IsAbsoluteWithLeftAbove()) {
 					if(eKa(b)) {
 						return xG ? (afZ > aj) : (afZ < aj);
 					}
 					if(xK9(b)) {
 						return xG ? (xc > xg) : (xc < xg);
 					}
-				} else if(aq.wrF()) {
+				} else if(aq.IsAbsoluteWithRightAbove()) {
 					if(eKa(b)) {
 						return xG ? (afZ > aj) : (afZ < aj);
 					}
@@ -2828,7 +2828,7 @@ namespace W3 {
 			}
 			if(pT.IsRelativeToEdgeFlow()) {
 				p5.SideReference = LabelSideReferences.RelativeToEdgeFlow;
-			} else if(pT.qrV()) {
+			} else if(pT.IsAbsoluteWithLeftAbove()) {
 				p5.SideReference = LabelSideReferences.AbsoluteWithLeftAbove;
 			} else {
 				p5.SideReference = LabelSideReferences.AbsoluteWithRightAbove;

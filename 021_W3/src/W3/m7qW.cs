@@ -40,7 +40,7 @@ namespace W3
       {
         return false;
       }
-      var edgeContext = layoutContext.g7ei(edge);
+      var edgeContext = layoutContext.GetEdgeContext(edge);
       var candidate = isForSource ? edgeContext.SelectedSourcePortCandidate : edgeContext.SelectedTargetPortCandidate;
       // The candidate counts only when it is set and fjt returns true.
       return candidate != null && candidate.IsConcrete;

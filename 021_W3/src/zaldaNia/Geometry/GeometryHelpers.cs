@@ -218,5 +218,23 @@ namespace W3
       double t = ((second.X - first.X) * dy2 - (second.Y - first.Y) * dx2) / denominator;
       return new PointD(first.X + t * dx1, first.Y + t * dy1);
     }
+
+    /// <summary>A copy of the oriented rectangle moved by the given amounts.</summary>
+    internal static OrientedRectangle tDX(IOrientedRectangle rectangle, double dx, double dy)
+    {
+      var moved = new OrientedRectangle(rectangle);
+      moved.MoveBy(dx, dy);
+      return moved;
+    }
+
+    /// <summary>Sets the result to the union of the two rectangles (an empty one adds nothing).</summary>
+    internal static void mDu(IRectangle first, IRectangle second, MutableRectangle result)
+    {
+      RectD union = new RectD(first.X, first.Y, first.Width, first.Height) + new RectD(second.X, second.Y, second.Width, second.Height);
+      result.X = union.X;
+      result.Y = union.Y;
+      result.Width = union.Width;
+      result.Height = union.Height;
+    }
   }
 }
