@@ -1679,7 +1679,7 @@ namespace W3
         private bool IsRecursiveEdge(Edge edge, LayoutGraphGrouping grouping, HierarchicalLayoutContext context,
             IMapper<Node, bool> folderNodes, U73X excludedEdges)
         {
-            if (excludedEdges.e73u(edge)) return false;
+            if (excludedEdges.isBusEdge(edge)) return false;
             if (context.GetEdgeContext(edge).EdgeDescriptor.RecursiveEdgePolicy == RecursiveEdgePolicy.Off ||
                 GroupingSupport.IsDirectContentEdge(edge, groupLayers, context))
                 return false;

@@ -185,7 +185,7 @@ namespace W3
 					// total.
 					if (!double.IsNaN(num4))
 					{
-						double num5 = FXwh.PXJW(num3, -num4);
+						double num5 = Vector2D.AddAngles(num3, -num4);
 						// Folds the angular difference into the range 0..pi so a drawn edge close
 						// to the target in either turning sense costs little; e.g. 3*pi/2 becomes
 						// pi/2.
@@ -271,14 +271,14 @@ namespace W3
 						// angle runs on to the next measured edge.
 						if (!c[array2[1]])
 						{
-							double num4 = FXwh.PXJW(array[array2[1].Index], -array[array2[0].Index]);
+							double num4 = Vector2D.AddAngles(array[array2[1].Index], -array[array2[0].Index]);
 							// Two consecutive edges with the same direction are resolved by their
 							// port offsets, giving either -1 or a full turn of 3.
 							if (num4 == 0.0)
 							{
-								FXwh offset = new FXwh(array2[0].SourcePortOffset);
-								FXwh offset2 = new FXwh(array2[1].SourcePortOffset);
-								p = FXwh.TXw6(offset, offset2) ? (-1) : 3;
+								Vector2D offset = new Vector2D(array2[0].SourcePortOffset);
+								Vector2D offset2 = new Vector2D(array2[1].SourcePortOffset);
+								p = Vector2D.IsClockwise(offset, offset2) ? (-1) : 3;
 							}
 							else
 							{

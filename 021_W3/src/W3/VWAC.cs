@@ -28,7 +28,7 @@ namespace W3
     /// <summary>
     /// Collection of edges that have been created for representing bus edges in the bus layout graph.
     /// </summary>
-    private List<EWE4> busStructureEdgeInfos;
+    private List<BusEdgeSegment> busStructureEdgeInfos;
     /// <summary>
     /// Mapping for coordinates along the x axis in the bus layout graph.
     /// </summary>
@@ -232,7 +232,7 @@ namespace W3
       busGraph = LayoutGraph.CreateStructureGraph();
       xCoordinates = busGraph.CreateNodeDataMap<double>();
       yCoordinates = busGraph.CreateNodeDataMap<double>();
-      busStructureEdgeInfos = new List<EWE4>();
+      busStructureEdgeInfos = new List<BusEdgeSegment>();
 
       // the map is used to ensure that we don't create nodes with the same coordinates, thus creating loops 
       // which we want to avoid
@@ -277,7 +277,7 @@ namespace W3
           Node busNode = busGrid.AddFakeNode(PointD.Origin);
 
           LineSegment originalLineSegment = GetOriginalSegment(relevantBusLineSegment, originalSegmentMapping);
-          EWE4 busStructureNodeInfo = new EWE4(busStructureEdge, relevantBusLineSegment, busNode, originalLineSegment);
+          BusEdgeSegment busStructureNodeInfo = new BusEdgeSegment(busStructureEdge, relevantBusLineSegment, busNode, originalLineSegment);
           busStructureEdgeInfos.Add(busStructureNodeInfo);
           // The covering rectangle is one unit thick across the segment; a horizontal segment from
           // (10,5) to (30,5) gives a 20 by 1 rectangle at (10,4.5), centered at (20,5).
@@ -621,7 +621,7 @@ namespace W3
     /// Getter for the property which defines which edges go via bus routing.
     /// </summary>
     /// <returns></returns>
-    internal List<EWE4> dWEE()
+    internal List<BusEdgeSegment> dWEE()
     {
       return busStructureEdgeInfos;
     }
@@ -731,9 +731,9 @@ namespace W3
     /// <param name="graph">the graph to be routed</param>
     internal void aWEl(LayoutGraph graph)
     {
-      foreach (EWE4 edge in dWEE())
+      foreach (BusEdgeSegment edge in dWEE())
       {
-        graph.Remove(edge.iW37());
+        graph.Remove(edge.Corner);
       }
     }
 
@@ -747,16 +747,16 @@ namespace W3
       // its connecting edges, so that a connection can later enter the bus exactly at its port.
       edgeToBusNodeMapping = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();
 
-      foreach (EWE4 busStructureEdgeInfo in dWEE())
+      foreach (BusEdgeSegment busStructureEdgeInfo in dWEE())
       {
-        Node busNode = busStructureEdgeInfo.iW37();
-        bool horizontal = busStructureEdgeInfo.KW3X();
+        Node busNode = busStructureEdgeInfo.Corner;
+        bool horizontal = busStructureEdgeInfo.HorizontalSegment;
 
         // First the bend points and ports of the connecting edges are adjusted to the bus
         // orientation; the port locations read below depend on this.
         foreach (Edge busRelevantEdge in busNode.OutEdges)
         {
-          if (orthogonalBusDescriptorModuleContext.eWwW(busRelevantEdge))
+          if (orthogonalBusDescriptorModuleContext.IsHierarchicalEdge(busRelevantEdge))
           {
             AdjustBusEdge(busRelevantEdge, busNode, horizontal);
           }
@@ -768,12 +768,12 @@ namespace W3
           return horizontal ? W3.IEnumerableExtensions.Compare(location1.X, location2.X) : W3.IEnumerableExtensions.Compare(location1.Y, location2.Y);
         });
 
-        Node source = busStructureEdgeInfo.eW32().Source;
-        Node target = busStructureEdgeInfo.eW32().Target;
+        Node source = busStructureEdgeInfo.Edge.Source;
+        Node target = busStructureEdgeInfo.Edge.Target;
 
         // The original edge is dropped and rebuilt as a chain of shorter edges that runs through
         // the same end points.
-        busGraph.Remove(busStructureEdgeInfo.eW32());
+        busGraph.Remove(busStructureEdgeInfo.Edge);
 
         // Nodes are keyed by their coordinate along the bus axis, so ports at the same position,
         // or at an end node's position, share one node instead of creating duplicates.
@@ -786,7 +786,7 @@ namespace W3
 
         foreach (Edge busRelevantEdge in busNode.OutEdges)
         {
-          if (orthogonalBusDescriptorModuleContext.eWwW(busRelevantEdge))
+          if (orthogonalBusDescriptorModuleContext.IsHierarchicalEdge(busRelevantEdge))
           {
             PointD portLocation = busRelevantEdge.SourcePortLocation;
             double distance = horizontal ? portLocation.X : portLocation.Y;
@@ -832,7 +832,7 @@ namespace W3
       // fixed bus structure - create the bus structure excatly by the polyline
       if (lWEU().BusPoints != null)
       {
-        lWEU().cWE0(lWEU().BusPoints);
+        lWEU().SetComputedBusPoints(lWEU().BusPoints);
         return;
       }
 
@@ -898,7 +898,7 @@ namespace W3
       RemoveCollinearPoints(points);
       RemoveSymmetricPoints(points);
 
-      lWEU().cWE0(points.ToArray());
+      lWEU().SetComputedBusPoints(points.ToArray());
     }
 
     /// <summary>

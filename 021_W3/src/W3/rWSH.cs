@@ -60,7 +60,7 @@ namespace W3
     protected internal override double CalculateStartEntranceCost(CellEntrance entrance)
     {
       // Edges for which eWwW holds never pay group costs.
-      if (!enabled || Configuration.GetLayoutDataProvider().eWwW(Context.CurrentEdge))
+      if (!enabled || Configuration.GetLayoutDataProvider().IsHierarchicalEdge(Context.CurrentEdge))
       {
         return 0f;
       }

@@ -174,7 +174,7 @@ debugBoundarySequenceSegment[segmentLookup.GetFace(segmentLookup.GetReverse(e))]
             IMapper<Edge, int> segmentSequence = graph.CreateEdgeDataMap<int>();
             t2uW segmentOrder = new t2uW();
 
-            segmentOrder.B2u2(graph, null,
+            segmentOrder.GetMinCost(graph, null,
             graphLabelTieMinLength, graphLabelTieWeight, graphNodeWeight, segmentSequence, null);
 
             foreach (Edge e in this.F2lj.Edges)

@@ -1265,9 +1265,9 @@ namespace W3
         /// </summary>
         private bool IsOnReversedSide(EQJ ec, Edge realEdge, bool reversed, U73X portAssignment, HierarchicalLayoutContext context)
         {
-            if (portAssignment.E73l(ec))
+            if (portAssignment.isBusEdgeGroup(ec))
             {
-                var isSourceSide = portAssignment.C73R(ec);
+                var isSourceSide = portAssignment.isReversedEdgeGroup(ec);
                 if (isSourceSide != reversed)
                 {
                     return !reversed;
