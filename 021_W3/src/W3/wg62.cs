@@ -644,7 +644,7 @@ namespace W3
             foreach (Node node in graph.Nodes)
             {
                 RectD rectD = node.Layout.Bounds;
-                yList.Add(new Qy8m(node, rectD, FgZv.YgZD));
+                yList.Add(new Qy8m(node, rectD, FgZv.mgZU));
                 InsetsD insetsD = Kwt.Iwk(graph, node);
                 // The margin rectangle is the node's bounds grown by its insets on each side. For
                 // example, bounds of (10,10,20,20) with insets of 5 on every side give
@@ -660,7 +660,7 @@ namespace W3
             {
                 foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
                 {
-                    yList.Add(new Qy8m(edge, segment, FgZv.EdgeSegment));
+                    yList.Add(new Qy8m(edge, segment, FgZv.PgZn));
                 }
             }
 
@@ -1206,7 +1206,7 @@ namespace W3
                 if (labelItem != null)
                 {
                     LabelCandidate labelCandidate = labelItem.wy8u();
-                    if (otherItem.py81() == FgZv.YgZD)
+                    if (otherItem.py81() == FgZv.mgZU)
                     {
                         // A node that owns the label counts only as an owner intersection. Only
                         // foreign nodes are registered as conflicts or as near-overlaps through
