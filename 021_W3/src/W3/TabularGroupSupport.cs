@@ -441,8 +441,8 @@ namespace W3
         }
       }
       this.groupSupport.UnhideGroups();
-      this.groupSupport.P7lo(a);
-      this.groupSupport.A7lS(a);
+      this.groupSupport.UpdateGroupLayers(a);
+      this.groupSupport.RebuildStructure(a);
       this.RestoreLayerIndices();
       this.layerConstraints?.Restore();
     }

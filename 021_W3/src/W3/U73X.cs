@@ -909,7 +909,7 @@ internal sealed class U73X
       return;
     }
 
-    stateStorage_.P7lo(layoutContext);
+    stateStorage_.UpdateGroupLayers(layoutContext);
     hider_.UnhideAll();
     if (storedEdges_ != null)
     {
@@ -987,8 +987,8 @@ internal sealed class U73X
       }
     }
 
-    stateStorage_.P7lo(layoutContext);
-    stateStorage_.A7lS(layoutContext);
+    stateStorage_.UpdateGroupLayers(layoutContext);
+    stateStorage_.RebuildStructure(layoutContext);
     stateStorage_.ApplyGroupOrder(layoutContext);
   }
 
@@ -1764,7 +1764,7 @@ internal sealed class U73X
       ++index;
     }
 
-    stateStorage_.A7lS(layoutContext);
+    stateStorage_.RebuildStructure(layoutContext);
     stateStorage_.ApplyGroupOrder(layoutContext);
   }
 
