@@ -676,7 +676,7 @@ namespace W3
                             {
                                 var currentEdgeLayer = layers[currentNodeContext.Layer];
                                 var type = currentEdgeLayer.Type;
-                                if (type == HierarchicalLayoutLayerType.Normal
+                                if (type == HierarchicalLayoutLayerType.Regular
                                     || type == HierarchicalLayoutLayerType.Label
                                     || createNodeForLayer.Contains(currentEdgeLayer))
                                 {
@@ -745,7 +745,7 @@ namespace W3
                         {
                             var currentBend = edgeEdge.Target;
                             var type = layers[currentNodeContext.Layer].Type;
-                            if (type == HierarchicalLayoutLayerType.Normal
+                            if (type == HierarchicalLayoutLayerType.Regular
                                 || type == HierarchicalLayoutLayerType.Label)
                             {
                                 node2labels[sum++] = currentBend;
