@@ -844,7 +844,7 @@ namespace W3
                         NodeLayout ny = node.Layout;
                         RectD bounds = lc.BoundingBox;
 
-                        Node parent = nl.jgsg();
+                        Node parent = nl.Node;
                         while (parent != null)
                         {
                             if (parent == node)

@@ -777,7 +777,7 @@ namespace W3
                         NodeLabelVariable nodeLabelItem = labelCandidate.wg01() as NodeLabelVariable;
                         if (nodeLabelItem != null)
                         {
-                            Node node3 = nodeLabelItem.jgsg();
+                            Node node3 = nodeLabelItem.Node;
                             if (nodeLabelItem.GetCosts().AmbiguousPlacementCost > 0.0)
                             {
                                 OrientedRectangle enlargedBounds2 = EnlargeBounds(labelCandidate.Layout, SSU.BSH(node3.Layout.Bounds, labelCandidate.Layout));
