@@ -591,13 +591,13 @@ namespace W3
         // The new segments are placed next to the original edge in each endpoint's adjacency, so
         // the embedding order around source and target is kept.
         Edge firstSegment = this.graph.CreateEdge(source, dummy, edge, RelativePosition.Before, null, RelativePosition.After);
-        this.GetEdgeInfo(firstSegment).p5fT(false);
+        this.GetEdgeInfo(firstSegment).SetTemporary(false);
         Edge secondSegment = this.graph.CreateEdge(dummy, target, null, RelativePosition.After, edge, RelativePosition.Before);
-        this.GetEdgeInfo(secondSegment).p5fT(false);
+        this.GetEdgeInfo(secondSegment).SetTemporary(false);
         Edge firstReverseSegment = this.graph.CreateEdge(target, dummy, reverse, RelativePosition.Before, null, RelativePosition.After);
-        this.GetEdgeInfo(firstReverseSegment).p5fT(true);
+        this.GetEdgeInfo(firstReverseSegment).SetTemporary(true);
         Edge secondReverseSegment = this.graph.CreateEdge(dummy, source, null, RelativePosition.After, reverse, RelativePosition.Before);
-        this.GetEdgeInfo(secondReverseSegment).p5fT(true);
+        this.GetEdgeInfo(secondReverseSegment).SetTemporary(true);
         YList<Edge> segments = new YList<Edge>();
         segments.Add(firstSegment);
         segments.Add(secondSegment);
@@ -681,12 +681,12 @@ namespace W3
           this.GetEdgeInfo(segment).SetFace(face);
           // Segments inherit the direction flag of the edge they replace. Forward segments take
           // the edge's flag and reverse segments take its negation.
-          this.GetEdgeInfo(segment).p5fT(reversed);
+          this.GetEdgeInfo(segment).SetTemporary(reversed);
         }
         foreach (Edge reverseSegment in reverseSegments)
         {
           this.GetEdgeInfo(reverseSegment).SetFace(reverseFace);
-          this.GetEdgeInfo(reverseSegment).p5fT(!reversed);
+          this.GetEdgeInfo(reverseSegment).SetTemporary(!reversed);
         }
         face.Replace(edge, segments);
         reverseFace.Replace(reverse, reverseSegments);

@@ -463,7 +463,7 @@ namespace W3
                 var placement = a.PreferredPlacement;
                 // Placement near the source: the offset is capped so the label does not move
                 // further out on longer edges.
-                if (placement.Jro() || placement.jri())
+                if (placement.AllowsSource() || placement.AllowsSourcePort())
                 {
                     var translationAtEdge = localPosition.Y * Math.Min(1, stc_labelLengthNormalized);
 
@@ -473,7 +473,7 @@ namespace W3
                     //(1)
                     stc_translatedPos = FXwh.RXwI(source, v);
                 }
-                else if (placement.FrJ())
+                else if (placement.AllowsCenter())
                 {
                     // Center placement scales uncapped, keeping the label at the same relative
                     // position along the edge.

@@ -381,7 +381,7 @@ namespace W3
           {
             // Each descendant is tied to its representative's layer, so the whole group stays in
             // one layer.
-            this.layerConstraints.m7Gl(node, array[i].Representative);
+            this.layerConstraints.PlaceInSameLayer(node, array[i].Representative);
           }
         }
       }

@@ -541,5 +541,14 @@ namespace zaldaNia.Utils
         }
       }
     }
+
+    /// <summary>Inserts the items, in their order, starting at the index.</summary>
+    public void AddAll(int index, [NotNull] IEnumerable<T> items)
+    {
+      foreach (T item in items)
+      {
+        Insert(index++, item);
+      }
+    }
   }
 }
