@@ -381,7 +381,7 @@ namespace W3
           {
             // Each descendant is tied to its representative's layer, so the whole group stays in
             // one layer.
-            this.layerConstraints.m7Gl(node, array[i].Representative);
+            this.layerConstraints.PlaceInSameLayer(node, array[i].Representative);
           }
         }
       }
@@ -441,8 +441,8 @@ namespace W3
         }
       }
       this.groupSupport.UnhideGroups();
-      this.groupSupport.P7lo(a);
-      this.groupSupport.A7lS(a);
+      this.groupSupport.UpdateGroupLayers(a);
+      this.groupSupport.RebuildStructure(a);
       this.RestoreLayerIndices();
       this.layerConstraints?.Restore();
     }
