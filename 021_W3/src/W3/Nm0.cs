@@ -1,0 +1,21 @@
+// Missing from the first commit; written from its callers: the debug output that PlanarEmbedding's
+// and PlanarizationInfo's print methods write to.
+namespace W3
+{
+  using System.Diagnostics;
+
+  internal static class Nm0
+  {
+    /// <summary>Writes a line of debug output.</summary>
+    internal static void Qms(string text)
+    {
+      Debug.WriteLine(text);
+    }
+
+    /// <summary>Writes a line of debug output at the given level.</summary>
+    internal static void amZ(int level, string text)
+    {
+      Debug.WriteLine(text);
+    }
+  }
+}
