@@ -1267,7 +1267,7 @@ namespace W3
 
 			this.compoundEdges.CalculateFaces();
 
-			zaldaNia.Layout.Graph.Node localBusNode = this.compoundEdges.GetFace(selectedEdge);
+			Face localBusNode = this.compoundEdges.GetFace(selectedEdge);
 			this.compoundEdges.SetOuterFace(localBusNode);
 		}
 
