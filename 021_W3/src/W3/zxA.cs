@@ -148,5 +148,8 @@ namespace W3
         Math.Min(a0.DistanceToSegment(b0, b1), a1.DistanceToSegment(b0, b1)),
         Math.Min(b0.DistanceToSegment(a0, a1), b1.DistanceToSegment(a0, a1)));
     }
+
+    /// <summary>The point of the curve at the parameter t in [0, 1].</summary>
+    internal PointD GetPoint(double t) => PointAt(t);
   }
 }

@@ -1085,7 +1085,7 @@ namespace zaldaNia.Layout.Circular
 				set.AddNode(node);
 				nodeToSet[node] = set;
 			}
-			ListSorting.Sort(set.vertices, NodeOrder);
+			set.vertices.Sort(NodeOrder);
 			return new[] { set };
 		}
 

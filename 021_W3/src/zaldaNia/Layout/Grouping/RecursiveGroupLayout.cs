@@ -528,7 +528,7 @@ namespace zaldaNia.Layout.Grouping
       }
       else
       {
-        IMapper<Edge, bool> constraints = Maps.FromHashMap<bool>();
+        IMapper<Edge, bool> constraints = Mappers.CreateMapper<Edge, bool>();
         foreach (Edge interEdge in interEdges)
         {
           constraints[interEdge] = true;
@@ -863,13 +863,13 @@ namespace zaldaNia.Layout.Grouping
     private void ProcessPoint(RectD rect, PointD[] points, SidePointsHolder holder)
     {
       int shiftedIndex = 0;
-      var line = LayoutGraphUtils.GetLine(points, shiftedIndex);
+      var line = LayoutGraphHelper.GetSegment(points, shiftedIndex);
 
       while (shiftedIndex < (points.Length - 1)
-          && GeomUtils.Contains(rect, line.FirstEndPoint)
-          && GeomUtils.Contains(rect, line.SecondEndPoint))
+          && rect.Contains(line.FirstEndPoint)
+          && rect.Contains(line.SecondEndPoint))
       {
-        line = LayoutGraphUtils.GetLine(points, ++shiftedIndex);
+        line = LayoutGraphHelper.GetSegment(points, ++shiftedIndex);
       }
       // The loop stops at the last segment, so when rect contains the whole path, the final
       // segment is still used.
@@ -880,7 +880,7 @@ namespace zaldaNia.Layout.Grouping
       PointD relevant = line.FirstEndPoint;
       PointD lowerLeftPoint = rect.GetTopLeft();
       PointD midPoint = new PointD(lowerLeftPoint.X + rect.Width * 0.5, lowerLeftPoint.Y + rect.Height * 0.5);
-      if (GeomUtils.Contains(rect, relevant))
+      if (rect.Contains(relevant))
       {
         var line1 = new LineSegment(lowerLeftPoint, new PointD(lowerLeftPoint.X + rect.Width, lowerLeftPoint.Y));
         var intersec = LineSegment.GetIntersection(line, line1, 1e-08);
@@ -1452,7 +1452,7 @@ namespace zaldaNia.Layout.Grouping
             {
               if (alreadySeenCandidates.Add(new PortCandidateIdentity(candidate)))
               {
-                npc.AddCandidate(candidate);
+                npc.hTI(candidate);
               }
             }
             nodePortCandidatesMap[node] = npc;
@@ -1488,7 +1488,7 @@ namespace zaldaNia.Layout.Grouping
               if (candidates == null || candidates.Count == 0) continue;
               foreach (var candidate in candidates)
               {
-                candidateList.AddCandidate(candidate);
+                candidateList.hTI(candidate);
               }
             }
           }
@@ -1501,7 +1501,7 @@ namespace zaldaNia.Layout.Grouping
               if (candidates == null || candidates.Count == 0) continue;
               foreach (var candidate in candidates)
               {
-                candidateList.AddCandidate(candidate);
+                candidateList.hTI(candidate);
               }
             }
           }
@@ -1540,7 +1540,7 @@ namespace zaldaNia.Layout.Grouping
       {
         double halfWidth = node.Layout.Width * 0.5;
         double halfHeight = node.Layout.Height * 0.5;
-        foreach (var lpc in npc.CandidatesList)
+        foreach (var lpc in npc.HTB)
         {
           // Only the node candidates that lie exactly on the right or bottom edge, by offset, are
           // added to the edge.
