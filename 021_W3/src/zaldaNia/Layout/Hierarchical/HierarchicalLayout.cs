@@ -653,12 +653,12 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 			try
 			{
-				Core.LayoutSubgraph(graph);
+				Core.DoActualLayout(graph);
 			}
 			finally
 			{
 				// Runs even when layout throws so both pushed layers are popped in reverse order.
-				Core.LayoutFinished(graph, this);
+				Core.Finish(graph, this);
 				if (!FromSketchMode)
 				{
 					graph.Context.PopLayer();

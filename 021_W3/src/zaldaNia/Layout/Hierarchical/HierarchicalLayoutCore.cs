@@ -72,7 +72,7 @@ namespace zaldaNia.Layout.Hierarchical
     private ILayerAssigner fixedElementsLayerAssigner = new FromSketchLayerAssigner();
     private ISequencer fixedElementsSequencer = new FromSketchSequencer();
     private ICoordinateAssigner coordinateAssigner = new CoordinateAssigner();
-    private readonly PropertyMap<object, object> algorithmProperties = new PropertyMap<object, object>();
+    private readonly HashMap<object, object> algorithmProperties = new HashMap<object, object>();
 
     public HierarchicalLayoutCore()
     {
