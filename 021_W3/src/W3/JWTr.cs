@@ -207,9 +207,9 @@ namespace W3
             cWq2 layoutDescriptor = Context.CurrentRequest.GetPortCandidateInfo();
             bool flag = false;
             // A port constraint along this step for which t5y0 is true removes the corner penalty.
-            foreach (QU3.q5ya obj in layoutDescriptor.mWql(entrance.Cell, exitCell, enterInterval, false))
+            foreach (PortCandidateMatcher.CandidateMatch obj in layoutDescriptor.mWql(entrance.Cell, exitCell, enterInterval, false))
             {
-                if (obj.t5y0())
+                if (obj.IsFixed())
                 {
                     flag = true;
                     break;

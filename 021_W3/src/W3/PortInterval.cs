@@ -1,4 +1,5 @@
-// Missing from the first commit; written from its callers and subclasses.
+// Missing from the first commit: the other version's name of the port interval S7tG (start, end
+// and the two end flags that S7tG counts as bound ends), which its callers reach through this subclass.
 namespace W3
 {
   using zaldaNia.Annotations;
@@ -7,7 +8,11 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class PortInterval
+  internal partial class PortInterval : S7tG
   {
+    internal PortInterval(double start, double end, bool excludesStart, bool excludesEnd)
+      : base(start, end, excludesStart, excludesEnd)
+    {
+    }
   }
 }

@@ -66,13 +66,13 @@ namespace W3
 				value.Remove(result);
 			}
 		}
-		internal void eWv9(PathSearchResult result, QU3.q5ya chosenMatch, bool source)
+		internal void eWv9(PathSearchResult result, PortCandidateMatcher.CandidateMatch chosenMatch, bool source)
 		{
-			if (chosenMatch == null || chosenMatch.T5yh == null)
+			if (chosenMatch == null || chosenMatch.NodeCandidate == null)
 			{
 				return;
 			}
-			LayoutPortCandidate t5yh = chosenMatch.T5yh;
+			LayoutPortCandidate t5yh = chosenMatch.NodeCandidate;
 			// Adds the result to the usage list of the chosen candidate, creating the list on
 			// first use.
 			List<PathSearchResult> list = portUsages[t5yh];

@@ -19,20 +19,20 @@ namespace W3
     /// Shared read-only empty results; adding to them throws.
     /// </summary>
     public static readonly IList<LayoutPortCandidate> gWqJ = new List<LayoutPortCandidate>().AsReadOnly();
-    public static readonly IList<QU3.q5ya> KWqT = new List<QU3.q5ya>().AsReadOnly();
+    public static readonly IList<PortCandidateMatcher.CandidateMatch> KWqT = new List<PortCandidateMatcher.CandidateMatch>().AsReadOnly();
 
     private RectD sourceBounds;
     private RectD targetBounds;
-    private IList<QU3.q5ya> sourceMatches;
-    private IList<QU3.q5ya> sourceMatchesWithSubPath;
-    private IList<QU3.q5ya> targetMatches;
-    private IList<QU3.q5ya> targetMatchesWithSubPath;
+    private IList<PortCandidateMatcher.CandidateMatch> sourceMatches;
+    private IList<PortCandidateMatcher.CandidateMatch> sourceMatchesWithSubPath;
+    private IList<PortCandidateMatcher.CandidateMatch> targetMatches;
+    private IList<PortCandidateMatcher.CandidateMatch> targetMatchesWithSubPath;
     private IList<LayoutPortCandidate> sourceCandidates;
     private IList<LayoutPortCandidate> targetCandidates;
     private aWvn sourceProvider;
     private aWvn targetProvider;
-    private IMapper<QU3.q5ya, double> targetPenalties;
-    private QU3.q5ya fixedSourceMatch;
+    private IMapper<PortCandidateMatcher.CandidateMatch, double> targetPenalties;
+    private PortCandidateMatcher.CandidateMatch fixedSourceMatch;
 
     internal cWq2(Edge edge, zaldaNia.Layout.Internal.EdgeRoutingData candidateData)
     {
@@ -130,22 +130,22 @@ namespace W3
     }
 
     //Builds the matches of one end from its port candidate provider, leaving out matches whose fixed target candidate the provider rejects
-    private IList<QU3.q5ya> CreateProviderMatches(bool source, IList<LayoutPortCandidate> candidates, aWvn provider)
+    private IList<PortCandidateMatcher.CandidateMatch> CreateProviderMatches(bool source, IList<LayoutPortCandidate> candidates, aWvn provider)
     {
       List<LayoutPortCandidate> providerCandidates = provider.BWvH();
       if (providerCandidates.Count == 0)
       {
         providerCandidates = provider.rWvc().HTB;
       }
-      List<QU3.q5ya> allMatches = QU3.yUR(null, source, providerCandidates, candidates, (QU3.q5ya match) => new double?(match.J5yF()), true);
-      List<QU3.q5ya> filteredMatches = new List<QU3.q5ya>();
-      foreach (QU3.q5ya match in allMatches)
+      List<PortCandidateMatcher.CandidateMatch> allMatches = PortCandidateMatcher.SelectBestMatchingCandidates(null, source, providerCandidates, candidates, (PortCandidateMatcher.CandidateMatch match) => new double?(match.Cost()), true);
+      List<PortCandidateMatcher.CandidateMatch> filteredMatches = new List<PortCandidateMatcher.CandidateMatch>();
+      foreach (PortCandidateMatcher.CandidateMatch match in allMatches)
       {
         // Only matches whose first candidate is present and fails IsConcrete while the second one
         // passes IsConcrete are offered to the provider for rejection; all others are kept as they are.
-        if (match.T5yh?.IsConcrete == false && match.C5yp.IsConcrete)
+        if (match.NodeCandidate?.IsConcrete == false && match.EdgeCandidate.IsConcrete)
         {
-          PointD offset = match.C5yp.Offset;
+          PointD offset = match.EdgeCandidate.Offset;
           if (provider.QWvb(offset))
           {
             continue;
@@ -172,7 +172,7 @@ namespace W3
         // after NWqw changes.
         if (this.NWqw != null)
         {
-          this.sourceMatches = new List<QU3.q5ya>();
+          this.sourceMatches = new List<PortCandidateMatcher.CandidateMatch>();
           this.sourceMatches.Add(this.NWqw);
         }
         else if (this.sourceProvider != null)
@@ -182,7 +182,7 @@ namespace W3
         else
         {
           //Convert each candidate to a match without a sub path
-          this.sourceMatches = Enumerable.ToList<QU3.q5ya>(Enumerable.Select<LayoutPortCandidate, QU3.q5ya>(this.sourceCandidates, (LayoutPortCandidate candidate) => new QU3.q5ya((LayoutPortCandidate)null, candidate)));
+          this.sourceMatches = Enumerable.ToList<PortCandidateMatcher.CandidateMatch>(Enumerable.Select<LayoutPortCandidate, PortCandidateMatcher.CandidateMatch>(this.sourceCandidates, (LayoutPortCandidate candidate) => new PortCandidateMatcher.CandidateMatch((LayoutPortCandidate)null, candidate)));
         }
         this.sourceMatchesWithSubPath = this.bWq3(this.sourceMatches);
       }
@@ -202,7 +202,7 @@ namespace W3
         else
         {
           //Convert each candidate to a match without a sub path
-          this.targetMatches = Enumerable.ToList<QU3.q5ya>(Enumerable.Select<LayoutPortCandidate, QU3.q5ya>(this.targetCandidates, (LayoutPortCandidate candidate) => new QU3.q5ya((LayoutPortCandidate)null, candidate)));
+          this.targetMatches = Enumerable.ToList<PortCandidateMatcher.CandidateMatch>(Enumerable.Select<LayoutPortCandidate, PortCandidateMatcher.CandidateMatch>(this.targetCandidates, (LayoutPortCandidate candidate) => new PortCandidateMatcher.CandidateMatch((LayoutPortCandidate)null, candidate)));
         }
         this.targetMatchesWithSubPath = this.bWq3(this.targetMatches);
         // Penalties are only computed for the target end; iWqE is therefore only valid for target
@@ -218,16 +218,16 @@ namespace W3
     }
     
     //Returns the matches that have a sub path
-    public IList<QU3.q5ya> bWq3(IList<QU3.q5ya> matches)
+    public IList<PortCandidateMatcher.CandidateMatch> bWq3(IList<PortCandidateMatcher.CandidateMatch> matches)
     {
       if (matches == null)
       {
         return cWq2.KWqT;
       }
-      List<QU3.q5ya> result = new List<QU3.q5ya>(matches.Count);
-      foreach (QU3.q5ya match in matches)
+      List<PortCandidateMatcher.CandidateMatch> result = new List<PortCandidateMatcher.CandidateMatch>(matches.Count);
+      foreach (PortCandidateMatcher.CandidateMatch match in matches)
       {
-        if (match.t5y0())
+        if (match.IsFixed())
         {
           result.Add(match);
         }
@@ -263,28 +263,28 @@ namespace W3
     }
 
     //Stores the penalty of each target match relative to the minimum penalty
-    private void CalculateTargetPenalties(IList<QU3.q5ya> matches)
+    private void CalculateTargetPenalties(IList<PortCandidateMatcher.CandidateMatch> matches)
     {
-      this.targetPenalties = zaldaNia.Utils.Mappers.CreateMapper<QU3.q5ya, double>();
+      this.targetPenalties = zaldaNia.Utils.Mappers.CreateMapper<PortCandidateMatcher.CandidateMatch, double>();
 
       //Find the minimum penalty
       double minimum = double.MaxValue;
-      foreach (QU3.q5ya match in matches)
+      foreach (PortCandidateMatcher.CandidateMatch match in matches)
       {
-        if (match.J5yF() < minimum)
+        if (match.Cost() < minimum)
         {
-          minimum = match.J5yF();
+          minimum = match.Cost();
         }
       }
-      foreach (QU3.q5ya match in matches)
+      foreach (PortCandidateMatcher.CandidateMatch match in matches)
       {
         // Each penalty becomes its distance from the cheapest match, so the cheapest is 0;
         // penalties 3, 5 and 8 become 0, 2 and 5.
-        this.targetPenalties[match] = match.J5yF() - minimum;
+        this.targetPenalties[match] = match.Cost() - minimum;
       }
     }
 
-    internal QU3.q5ya NWqw
+    internal PortCandidateMatcher.CandidateMatch NWqw
     {
       get
       {
@@ -297,12 +297,12 @@ namespace W3
     }
 
     //Returns the normalized penalty of a target match
-    public double iWqE(QU3.q5ya match)
+    public double iWqE(PortCandidateMatcher.CandidateMatch match)
     {
       return this.targetPenalties[match];
     }
 
-    public IList<QU3.q5ya> KWqe(bool source)
+    public IList<PortCandidateMatcher.CandidateMatch> KWqe(bool source)
     {
       if (!source)
       {
@@ -313,19 +313,19 @@ namespace W3
 
     public bool xWqM(bool source)
     {
-      IList<QU3.q5ya> matches = source ? this.sourceMatches : this.targetMatches;
+      IList<PortCandidateMatcher.CandidateMatch> matches = source ? this.sourceMatches : this.targetMatches;
       return matches != null && matches.Count > 0;
     }
 
     //Returns the candidates of the source or target matches
     public IList<LayoutPortCandidate> TWqx(bool source)
     {
-      IList<QU3.q5ya> matches = source ? this.sourceMatches : this.targetMatches;
+      IList<PortCandidateMatcher.CandidateMatch> matches = source ? this.sourceMatches : this.targetMatches;
       if (matches == null)
       {
         return null;
       }
-      return matches.Select((QU3.q5ya m) => m.O5yc()).ToList<LayoutPortCandidate>();
+      return matches.Select((PortCandidateMatcher.CandidateMatch m) => m.CreateCandidate()).ToList<LayoutPortCandidate>();
     }
 
     public IList<LayoutPortCandidate> LWq8(bool source)
@@ -340,18 +340,18 @@ namespace W3
     //Checks whether there are source/target matches with a sub path
     public bool JWqP(bool source)
     {
-      IList<QU3.q5ya> matches = source ? this.sourceMatchesWithSubPath : this.targetMatchesWithSubPath;
+      IList<PortCandidateMatcher.CandidateMatch> matches = source ? this.sourceMatchesWithSubPath : this.targetMatchesWithSubPath;
       return matches != null && matches.Count > 0;
     }
         
     public IList<LayoutPortCandidate> gWqO(bool source)
     {
-      IList<QU3.q5ya> matches = source ? this.sourceMatchesWithSubPath : this.targetMatchesWithSubPath;
+      IList<PortCandidateMatcher.CandidateMatch> matches = source ? this.sourceMatchesWithSubPath : this.targetMatchesWithSubPath;
       if (matches == null)
       {
         return null;
       }
-      return matches.Select((QU3.q5ya m) => m.O5yc()).ToList<LayoutPortCandidate>();
+      return matches.Select((PortCandidateMatcher.CandidateMatch m) => m.CreateCandidate()).ToList<LayoutPortCandidate>();
     }
         
     //Absolute location of a candidate at the source or target node
@@ -360,7 +360,7 @@ namespace W3
       return GetAbsoluteLocation(candidate, (source ? this.sourceBounds : this.targetBounds));
     }    
         
-    public void XWqo(PathSearchResult path, QU3.q5ya chosenMatch, bool source)
+    public void XWqo(PathSearchResult path, PortCandidateMatcher.CandidateMatch chosenMatch, bool source)
     {
       aWvn provider = source ? this.sourceProvider : this.targetProvider;
       // Without a provider at this end the chosen match is not passed on to anything.
@@ -409,13 +409,13 @@ namespace W3
 
     internal bool cWqu(OrthogonalInterval interval, bool source)
     {
-      IList<QU3.q5ya> matches = source ? this.sourceMatches : this.targetMatches;
+      IList<PortCandidateMatcher.CandidateMatch> matches = source ? this.sourceMatches : this.targetMatches;
       if (matches == null)
       {
         return true;
       }
       // Whenever there are no matches at this end, any interval is accepted.
-      if (Y7L.E7o<QU3.q5ya>(matches))
+      if (Y7L.E7o<PortCandidateMatcher.CandidateMatch>(matches))
       {
         return true;
       }
@@ -465,11 +465,11 @@ namespace W3
       }
       if (side != null)
       {
-        foreach (QU3.q5ya match in matches)
+        foreach (PortCandidateMatcher.CandidateMatch match in matches)
         {
-          if ((match.W5yZ() & side.Value) != 0)
+          if ((match.Sides() & side.Value) != 0)
           {
-            if (!match.t5y0())
+            if (!match.IsFixed())
             {
               // A match without a sub path only needs the interval to overlap the node range, with
               // 1.0 passed to Intersects as the tolerance.
@@ -480,7 +480,7 @@ namespace W3
             }
             else
             {
-              LayoutPortCandidate candidate = (match.T5yh?.IsConcrete ?? false) ? match.T5yh : match.C5yp;
+              LayoutPortCandidate candidate = (match.NodeCandidate?.IsConcrete ?? false) ? match.NodeCandidate : match.EdgeCandidate;
               PointD location = this.vWqr(candidate, source);
               double coordinate = interval.Vertical ? location.Y : location.X;
               // A match with a sub path needs its absolute candidate location to lie inside the
@@ -508,7 +508,7 @@ namespace W3
     }
 
     //Selects the matches for the beginning or the end of the computed path
-    public IList<QU3.q5ya> WWq1(PathSearchResult path, bool source)
+    public IList<PortCandidateMatcher.CandidateMatch> WWq1(PathSearchResult path, bool source)
     {
       int entranceCount = path.CellEntranceCount;
 
@@ -520,30 +520,30 @@ namespace W3
     }
 
     //Selects the matches that fit the transition between the two cells
-    public IList<QU3.q5ya> mWql(PartitionCell fromCell, PartitionCell toCell, OrthogonalInterval interval, bool source)
+    public IList<PortCandidateMatcher.CandidateMatch> mWql(PartitionCell fromCell, PartitionCell toCell, OrthogonalInterval interval, bool source)
     {
-      IList<QU3.q5ya> matches = source ? this.sourceMatches : this.targetMatches;
+      IList<PortCandidateMatcher.CandidateMatch> matches = source ? this.sourceMatches : this.targetMatches;
       if (matches == null)
       {
         return cWq2.KWqT;
       }
       // If E7o holds for the matches, the list is returned as it is, without filtering by cells.
-      if (Y7L.E7o<QU3.q5ya>(matches))
+      if (Y7L.E7o<PortCandidateMatcher.CandidateMatch>(matches))
       {
         return matches;
       }
       //Keep the matches whose side lies between the two cells
-      List<QU3.q5ya> adjacentMatches = matches.Where(m => AreAdjacent(source ? fromCell : toCell, source ? toCell : fromCell, m.W5yZ())).ToList<QU3.q5ya>();
+      List<PortCandidateMatcher.CandidateMatch> adjacentMatches = matches.Where(m => AreAdjacent(source ? fromCell : toCell, source ? toCell : fromCell, m.Sides())).ToList<PortCandidateMatcher.CandidateMatch>();
       if (adjacentMatches.Count == 0)
       {
         return cWq2.KWqT;
       }
-      List<QU3.q5ya> result = new List<QU3.q5ya>(adjacentMatches.Count); 
+      List<PortCandidateMatcher.CandidateMatch> result = new List<PortCandidateMatcher.CandidateMatch>(adjacentMatches.Count); 
 
       zaldaNia.Layout.Router.Interval range = interval.Range;
-      foreach (QU3.q5ya match in adjacentMatches)
+      foreach (PortCandidateMatcher.CandidateMatch match in adjacentMatches)
       {
-        if (!match.t5y0())
+        if (!match.IsFixed())
         {
           result.Add(match);
         }
@@ -551,7 +551,7 @@ namespace W3
         {
           // The first candidate is preferred when it is present and IsConcrete holds for it, otherwise
           // the second candidate decides the location.
-          LayoutPortCandidate candidate = (match.T5yh?.IsConcrete ?? false) ? match.T5yh : match.C5yp;
+          LayoutPortCandidate candidate = (match.NodeCandidate?.IsConcrete ?? false) ? match.NodeCandidate : match.EdgeCandidate;
           PointD location = this.vWqr(candidate, source);
           double coordinate = interval.Vertical ? location.Y : location.X;
           RectD bounds = source ? this.sourceBounds : this.targetBounds;
@@ -578,7 +578,7 @@ namespace W3
           }
         }
       }
-      return cgB.K7X<QU3.q5ya>(result);
+      return cgB.K7X<PortCandidateMatcher.CandidateMatch>(result);
     }
   }
 }

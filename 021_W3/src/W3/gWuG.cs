@@ -1,7 +1,7 @@
 namespace W3
 {
   using System.Collections.Generic;
-  using static W3.QU3;
+  using static W3.PortCandidateMatcher;
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Layout.Router;
@@ -20,8 +20,8 @@ namespace W3
       foreach (Edge edge in graph.Edges)
       {
         cWq2 edgeInfo = configuration.GetPortCandidateInfo(edge);
-        IList<q5ya> matches = edgeInfo.KWqe(true);
-        IList<q5ya> matches2 = edgeInfo.KWqe(false);
+        IList<CandidateMatch> matches = edgeInfo.KWqe(true);
+        IList<CandidateMatch> matches2 = edgeInfo.KWqe(false);
         // Weight is the sum over both ends, each end scoring 0, 1 or 3, so it ranges from 0 to 6.
         int weight = GetPortWeight(matches) + GetPortWeight(matches2);
         edgeWeights[edge] = weight;
@@ -42,21 +42,21 @@ namespace W3
       }
       return 1;
     }
-    private static int GetPortWeight(IList<q5ya> matches)
+    private static int GetPortWeight(IList<CandidateMatch> matches)
     {
       // An end with no candidates scores 0, the same as one that allows any side.
-      if (matches == null || Y7L.E7o<q5ya>(matches))
+      if (matches == null || Y7L.E7o<CandidateMatch>(matches))
       {
         return 0;
       }
       bool hasWeakMatch = false;
-      foreach (q5ya current in matches)
+      foreach (CandidateMatch current in matches)
       {
-        if (current.W5yZ() == PortSides.Any)
+        if (current.Sides() == PortSides.Any)
         {
           return 0;
         }
-        if (!current.t5y0())
+        if (!current.IsFixed())
         {
           hasWeakMatch = true;
         }
