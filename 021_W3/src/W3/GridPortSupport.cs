@@ -25,9 +25,9 @@ namespace W3
             unifiedDistance = ud;
             this.layoutOrientation = layoutOrientation;
             this.mirroredOrientations = mirroredOrientations;
-            oldSizes = Mapper.FromKeysToValues<Node, SizeD>();
-            oldPortOffset = Mapper.FromKeysToValues<Node, PointD>();
-            bendSizeDeltas = Mapper.FromKeysToValues<Node, double>();
+            oldSizes = zaldaNia.Utils.Mappers.CreateMapper<Node, SizeD>();
+            oldPortOffset = zaldaNia.Utils.Mappers.CreateMapper<Node, PointD>();
+            bendSizeDeltas = zaldaNia.Utils.Mappers.CreateMapper<Node, double>();
         }
 
         internal double GetUnifiedDistance()

@@ -210,7 +210,7 @@ namespace W3
 	        {
 	            minNodeDistance = Math.Max(agS5.VgSL(layout),
 	                agS5.hgS3(layout, layoutGraph, subgraphNodes, true));
-	            fgiC = layout.StarSubstructureStyle == StarSubstructureStyle.CircularNested;
+	            fgiC = layout.StarSubstructureStyle == zaldaNia.Layout.Organic.StarSubstructureStyle.CircularNested;
 	        }
 
 	        private Node GetCenterNode()

@@ -186,9 +186,10 @@ namespace zaldaNia.Layout.Graph
 
   /// <summary>
   /// A mapper that reads and writes through the key's former mapper, or through its own storage
-  /// when the key had none; restoring it brings the former mapper back.
+  /// when the key had none; restoring it brings the former mapper back. It is a scoped mapper (I35),
+  /// as the callers that keep it as one expect.
   /// </summary>
-  internal sealed class DelegatingMapper<K, V> : RestoreToken, IMapper<K, V>
+  internal sealed class DelegatingMapper<K, V> : W3.I35<K, V>
   {
     private readonly IMapper<K, V> target;
     private readonly Action memento;
@@ -199,7 +200,7 @@ namespace zaldaNia.Layout.Graph
       this.memento = memento;
     }
 
-    public V this[K key]
+    public override V this[K key]
     {
       get { return target[key]; }
       set { target[key] = value; }
