@@ -102,5 +102,17 @@ namespace jalnenex.projectdb
             return builder.ConnectionString;
         }
 
+        /// <summary>
+        /// The circuit layers of one drawing: each circuit with a device on the drawing, by its id
+        /// as text, to the circuit's default layer (circuits without one are left out).
+        /// </summary>
+        public static Dictionary<string, string> RetrieveTemplateExtra(WorkingDbModel workingDb, Guid drawingId) =>
+            workingDb.CircuitDevices
+                .Where(cd => cd.DrawingId == drawingId && cd.Circuit.DefaultLayer != null && cd.Circuit.DefaultLayer != "")
+                .Select(cd => new { cd.CircuitId, cd.Circuit.DefaultLayer })
+                .Distinct()
+                .AsEnumerable()
+                .GroupBy(c => Convert.ToString(c.CircuitId))
+                .ToDictionary(g => g.Key, g => g.First().DefaultLayer);
     }
 }
