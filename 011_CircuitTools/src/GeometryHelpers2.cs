@@ -94,6 +94,22 @@ internal sealed class GeometryHelpers2
         }
     }
 
+    /// <summary>
+    /// Extents of a block reference from its definition's entities placed by the reference's
+    /// transform (attribute definitions as in GetBlockAllEntitiesExtents), so a reference not yet
+    /// in the drawing gets its extents too; a definition with no geometry leaves them as given.
+    /// </summary>
+    internal static void AdjustExtents(ref Autodesk.AutoCAD.DatabaseServices.BlockReference reference, Autodesk.AutoCAD.DatabaseServices.Transaction transaction, ref Autodesk.AutoCAD.DatabaseServices.Extents3d extents, bool includeAttributeDefinitions, bool unusedFlag1, bool unusedFlag2)
+    {
+        var block = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)transaction.GetObject(reference.BlockTableRecord, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+        var definitionExtents = new Autodesk.AutoCAD.DatabaseServices.Extents3d();
+        GetBlockAllEntitiesExtents(transaction, ref block, ref definitionExtents, includeAttributeDefinitions, unusedFlag1, unusedFlag2);
+        if (definitionExtents == new Autodesk.AutoCAD.DatabaseServices.Extents3d())
+            return;
+        definitionExtents.TransformBy(reference.BlockTransform);
+        extents = definitionExtents;
+    }
+
     /// <summary>Key of the record that leaves a wire path out of the 3D (elevation) length calculation.</summary>
     internal const string Exclude3DCalculationKey = "EXCLUDE_3D_CALCULATION";
 

@@ -67,6 +67,16 @@ internal sealed partial class LayoutCache
         }
     }
 
+    /// <summary>
+    /// Blocks newly placed in the active drawing: kept among the tracked objects and opened for
+    /// write so the host draws them with their current labels (in the caller's lock when skipLock).
+    /// </summary>
+    internal static void ProcessEntities(List<ObjectId> entities, bool skipLock, bool regenerate, jalnenex.Dialogs.JalnenexProgressDialog progress)
+    {
+        _trackedObjectIds.AddRange(entities.Where(id => !_trackedObjectIds.Contains(id)));
+        RegenerateEntities(null, null, entities, regenerate, skipLock);
+    }
+
     internal sealed class NumericSettings
     {
         private Guid _id;

@@ -13,4 +13,7 @@ public enum AlignmentMode
     Center = 0,
     [Description("Origin")]
     Origin = 1,
+    /// <summary>Center's name where a replacement's extents centre is put on the original's.</summary>
+    [Description("Center")]
+    EntityCenterToEntityCenter = Center,
 }

@@ -13,4 +13,10 @@ public enum BlockRotationMode
     Auto = 0,
     [Description("None")]
     None = 1,
+    /// <summary>Auto's name where a replacement keeps the original's rotation.</summary>
+    [Description("Auto")]
+    SameAsOriginal = Auto,
+    /// <summary>None's name where a replacement is set to no rotation.</summary>
+    [Description("None")]
+    SetToZero = None,
 }
