@@ -676,7 +676,7 @@ namespace W3
                             {
                                 var currentEdgeLayer = layers[currentNodeContext.Layer];
                                 var type = currentEdgeLayer.Type;
-                                if (type == HierarchicalLayoutLayerType.Normal
+                                if (type == HierarchicalLayoutLayerType.Regular
                                     || type == HierarchicalLayoutLayerType.Label
                                     || createNodeForLayer.Contains(currentEdgeLayer))
                                 {
@@ -745,7 +745,7 @@ namespace W3
                         {
                             var currentBend = edgeEdge.Target;
                             var type = layers[currentNodeContext.Layer].Type;
-                            if (type == HierarchicalLayoutLayerType.Normal
+                            if (type == HierarchicalLayoutLayerType.Regular
                                 || type == HierarchicalLayoutLayerType.Label)
                             {
                                 node2labels[sum++] = currentBend;
@@ -1265,9 +1265,9 @@ namespace W3
         /// </summary>
         private bool IsOnReversedSide(EQJ ec, Edge realEdge, bool reversed, U73X portAssignment, HierarchicalLayoutContext context)
         {
-            if (portAssignment.E73l(ec))
+            if (portAssignment.isBusEdgeGroup(ec))
             {
-                var isSourceSide = portAssignment.C73R(ec);
+                var isSourceSide = portAssignment.isReversedEdgeGroup(ec);
                 if (isSourceSide != reversed)
                 {
                     return !reversed;

@@ -596,15 +596,15 @@ namespace zaldaNia.Layout.Hierarchical
 			// The preferred placement stage needs this instance while the stack runs.
 			LayoutStages.Get<PreferredPlacementStage>().layouter = this;
 
-			AbortedImpl result = new AbortedImpl();
+			W3.RestoreTokenCore result = new W3.RestoreTokenCore();
 			// MaxValue means no limit, so no timeout is started.
 			if (StopDuration < TimeSpan.MaxValue)
 			{
 				LayoutAbortController controller = graph.Context.LayoutAbortController;
-				result.AbortTime = controller.StartTimeOut(StopDuration);
+				result.AddAction(controller.registerStopTime(StopDuration));
 			}
 
-			result.MainResult = LayoutStages.SetupMainStack(graph, NodeLabelPlacement, EdgeLabelPlacement);
+			result.AddToken(W3.GenericLabelingConfiguration.ConfigureGenericLabeling(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement));
 
 			LayoutStageStack.LinkCoreLayouts(this.LayoutStages.Stack, ApplyLayoutCore).ApplyLayout(graph);
 			// Undoes what was set up for this run, including the timeout and the main stack
@@ -618,7 +618,7 @@ namespace zaldaNia.Layout.Hierarchical
 		/// <param name="graph">The graph.</param>
 		protected internal void ApplyLayoutCore([NotNull] LayoutGraph graph)
 		{
-			layoutGrid = LayoutGridSupport.GetLayoutGrid(graph);
+			layoutGrid = graph.GetLayoutGrid();
 			// Grid indices must be settled before the core lays out.
 			AssignGridSequenceIndices(graph);
 
@@ -635,12 +635,12 @@ namespace zaldaNia.Layout.Hierarchical
 			IMapper<Edge, HierarchicalLayoutEdgeDescriptor> newEdgeDescriptors = CreateNormalizedDescriptorMapper(graph, oldedgeDescriptors);
 			// Edges with no descriptor get DefaultEdgeDescriptor; the normalized map is preferred
 			// when it exists.
-			graph.Context.AddItemMapping(EdgeDescriptorDataKey, edge => {
+			graph.Context.AddItemData(EdgeDescriptorDataKey, edge => {
 				var descriptor = (newEdgeDescriptors ?? oldedgeDescriptors)?[edge];
 				return descriptor ?? DefaultEdgeDescriptor;
 			});
 			IMapper<Node, HierarchicalLayoutNodeDescriptor> oldnodeDescriptors = graph.Context.GetItemData<HierarchicalLayoutNodeDescriptor>(NodeDescriptorDataKey);
-			graph.Context.AddItemMapping(NodeDescriptorDataKey, node => (oldnodeDescriptors != null ? oldnodeDescriptors[node] : null) ?? DefaultNodeDescriptor);
+			graph.Context.AddItemData(NodeDescriptorDataKey, node => (oldnodeDescriptors != null ? oldnodeDescriptors[node] : null) ?? DefaultNodeDescriptor);
 			// Outside sketch mode, incremental hints and alternative bounds and paths are hidden,
 			// and an extra layer is pushed that the finally block pops first.
 			if (!FromSketchMode)
@@ -676,7 +676,7 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				return null;
 			}
-			IMapper<Edge, HierarchicalLayoutEdgeDescriptor> normalizedDescriptorMapper = zaldaNia.Utils.Mappers.Create<HierarchicalLayoutEdgeDescriptor>();
+			IMapper<Edge, HierarchicalLayoutEdgeDescriptor> normalizedDescriptorMapper = zaldaNia.Utils.Mappers.CreateEdgeMapper<HierarchicalLayoutEdgeDescriptor>();
 			bool normalizedExists = false;
 
 			foreach (Edge edge in graph.Edges)
