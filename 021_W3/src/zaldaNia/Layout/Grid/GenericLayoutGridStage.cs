@@ -142,11 +142,11 @@ namespace zaldaNia.Layout.Grid
       // -1 marks a column that no part reached. ConfigureColumnSizes then falls back to the
       // column's MinimumWidth. Any real width is at least 0, so Math.Max replaces the marker as
       // soon as a part covers the column.
-      ArrayDefaults.Fill(columnWidthMaximum, -1);
+      Array.Fill(columnWidthMaximum, -1);
       double[] rowHeightMaximum = new double[grid.GetRows().Count];
       // -1 marks a row that no part reached. ConfigureRowSizes then falls back to the row's
       // MinimumHeight.
-      ArrayDefaults.Fill(rowHeightMaximum, -1);
+      Array.Fill(rowHeightMaximum, -1);
 
       var newGrid = new SyntheticLayoutGrid[coreGraphs.Length];
       for (int i = 0; i < coreGraphs.Length; i++)
@@ -451,7 +451,7 @@ namespace zaldaNia.Layout.Grid
       {
         LayoutGrid.Column subColumn = o1;
         LayoutGrid.Column column = o2;
-        return NumberHelper.Sign(subColumn.Index, column.Index);
+        return Math.Sign(subColumn.Index - column.Index);
       });
       double x = 0;
       foreach (var column in columns)
@@ -494,7 +494,7 @@ namespace zaldaNia.Layout.Grid
       {
         LayoutGrid.Row subRow = o1;
         LayoutGrid.Row row = o2;
-        return NumberHelper.Sign(subRow.Index, row.Index);
+        return Math.Sign(subRow.Index - row.Index);
       });
       double y = 0;
       foreach (var row in rows)

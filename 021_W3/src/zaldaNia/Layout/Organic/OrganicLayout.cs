@@ -69,7 +69,7 @@ namespace zaldaNia.Layout.Organic
       /// Nodes with a cluster id are moved under a new cluster group node. Nodes without one (-1)
       /// keep their old parent.
       /// </summary>
-      public void hy5w(W3.lgP9 scope)
+      public void hy5w(W3.OrganicScopeData scope)
       {
         YList<Node> affectedNodes = new YList<Node>();
         YList<Node> topLevelGroups = new YList<Node>();
@@ -81,7 +81,7 @@ namespace zaldaNia.Layout.Organic
         foreach (Node node in graph.Nodes)
         {
           clusterIds[node] = -1;
-          if (scope.AgON(node))
+          if (scope.IsLaidOut(node))
           {
             affectedNodes.Add(node);
           }
@@ -165,7 +165,7 @@ namespace zaldaNia.Layout.Organic
           // Cluster groups start at 1×1 and are marked as groups in scope.
           clusterNodes[i].Layout.SetSize(1, 1);
           isGroup[clusterNodes[i]] = true;
-          scope.fgPC(clusterNodes[i], true, true);
+          scope.SetIncluded(clusterNodes[i], true, true);
         }
         graph.Context.AddItemData(egMx, clusterNodeMarks);
         foreach (Node node in affectedNodes)
@@ -718,7 +718,7 @@ namespace zaldaNia.Layout.Organic
     /// layout the user replaced is left untouched. The default one is set up here and restored
     /// afterwards.
     /// </summary>
-    private RestoreToken ConfigureComponentLayout([NotNull] LayoutGraph graph, W3.lgP9 scope)
+    private RestoreToken ConfigureComponentLayout([NotNull] LayoutGraph graph, W3.OrganicScopeData scope)
     {
       ComponentLayout componentLayout = LayoutStages.Get<ComponentLayout>();
       if (!ComponentLayout.Enabled && UseExtendedMode(graph, scope))
@@ -746,7 +746,7 @@ namespace zaldaNia.Layout.Organic
         componentLayout.FromSketchMode = originalFromSketchMode;
       });
       double spacing = originalSpacing;
-      if (!scope.WgOl())
+      if (!scope.IsFullLayout)
       {
         componentLayout.FromSketchMode = true;
         componentLayout.Style = ComponentArrangementStyle.Rows;
@@ -778,19 +778,19 @@ namespace zaldaNia.Layout.Organic
     /// With a partial scope, only labels of items in scope are placed, unless the caller supplied
     /// their own selection.
     /// </summary>
-    private RestoreToken ConfigureLabeling([NotNull] LayoutGraph graph, W3.lgP9 scope)
+    private RestoreToken ConfigureLabeling([NotNull] LayoutGraph graph, W3.OrganicScopeData scope)
     {
       W3.RestoreTokenCore restorer = new W3.RestoreTokenCore();
-      if (!scope.WgOl())
+      if (!scope.IsFullLayout)
       {
         if (NodeLabelPlacement == NodeLabelPlacement.Generic && graph.Context.GetItemData(LayoutKeys.PlaceNodeLabelsDataKey)== null)
         {
-          graph.Context.AddItemData(LayoutKeys.PlaceNodeLabelsDataKey, Mappers.FromDelegate<NodeLabel, bool>(label => scope.AgON(label.Owner)));
+          graph.Context.AddItemData(LayoutKeys.PlaceNodeLabelsDataKey, Mappers.FromDelegate<NodeLabel, bool>(label => scope.IsLaidOut(label.Owner)));
           restorer.AddAction(() => graph.Context.Remove(LayoutKeys.PlaceNodeLabelsDataKey));
         }
         if (EdgeLabelPlacement == EdgeLabelPlacement.Generic && graph.Context.GetItemData(LayoutKeys.PlaceEdgeLabelsDataKey)== null)
         {
-          graph.Context.AddItemData(LayoutKeys.PlaceEdgeLabelsDataKey, Mappers.FromDelegate<EdgeLabel, bool>(label => scope.VgOL(label.Owner)));
+          graph.Context.AddItemData(LayoutKeys.PlaceEdgeLabelsDataKey, Mappers.FromDelegate<EdgeLabel, bool>(label => scope.IsEdgeIncluded(label.Owner)));
           restorer.AddAction(() => graph.Context.Remove(LayoutKeys.PlaceEdgeLabelsDataKey));
         }
       }
@@ -809,7 +809,7 @@ namespace zaldaNia.Layout.Organic
       W3.RestoreTokenCore restorer = new W3.RestoreTokenCore();
       // The pushed context layer keeps the data added below apart from the caller's data.
       restorer.AddToken(graph.Context.PushLayer(null));
-      W3.lgP9 scope = W3.lgP9.JgPc(graph, CalculateScopeDistance());
+      W3.OrganicScopeData scope = W3.OrganicScopeData.Create(graph, CalculateScopeDistance());
       restorer.AddAction(scope.Dispose);
       // This must run before any node moves, because it records the centre of a fixed node before
       // the layout.
@@ -829,17 +829,17 @@ namespace zaldaNia.Layout.Organic
       // selection.
       if (ParallelEdgeRouter.Enabled && graph.Context.GetItemData(ParallelEdgeRouter.AffectedEdgesDataKey)== null)
       {
-        graph.Context.AddItemData(ParallelEdgeRouter.AffectedEdgesDataKey, Mappers.FromDelegate<Edge, bool>(edge => scope.VgOL(edge)));
+        graph.Context.AddItemData(ParallelEdgeRouter.AffectedEdgesDataKey, Mappers.FromDelegate<Edge, bool>(edge => scope.IsEdgeIncluded(edge)));
       }
       if (SelfLoopRouter.Enabled && graph.Context.GetItemData(SelfLoopRouter.SelfLoopScopeDataKey) == null)
       {
         // For a self-loop at a group node, the loop is in scope unless the group itself is fixed.
         // At a normal node, it is in scope when the node is affected.
-        IMapper<Edge, bool> selfLoopScope = Mappers.FromDelegate<Edge, bool>(edge => graph.IsGroupNode(edge.Source) ? !scope.WgOd(edge.Source) : scope.AgON(edge.Source));
+        IMapper<Edge, bool> selfLoopScope = Mappers.FromDelegate<Edge, bool>(edge => graph.IsGroupNode(edge.Source) ? !scope.WgOd(edge.Source) : scope.IsLaidOut(edge.Source));
         graph.Context.AddItemData(SelfLoopRouter.SelfLoopScopeDataKey, selfLoopScope);
       }
-      graph.Context.AddData(W3.lgP9.IgOi, scope);
-      restorer.AddAction(() => graph.Context.Remove(W3.lgP9.IgOi));
+      graph.Context.AddData(W3.OrganicScopeData.DataKey, scope);
+      restorer.AddAction(() => graph.Context.Remove(W3.OrganicScopeData.DataKey));
       try
       {
         bool componentLayoutEnabled = ComponentLayout.Enabled;
@@ -879,7 +879,7 @@ namespace zaldaNia.Layout.Organic
     /// node is used. After the layout, the whole drawing and the grid are shifted so that this
     /// node's centre is where it was. This keeps fixed parts from drifting.
     /// </summary>
-    private void AnchorFixedNodes(LayoutGraph graph, W3.lgP9 scope, W3.RestoreTokenCore restorer)
+    private void AnchorFixedNodes(LayoutGraph graph, W3.OrganicScopeData scope, W3.RestoreTokenCore restorer)
     {
       Node anchor = null;
       PointD? anchorCenter = null;
@@ -916,7 +916,7 @@ namespace zaldaNia.Layout.Organic
     /// relative to the centre of its first child. dy5k later rebuilds the group bounds from these
     /// values after the child has moved. Groups that GgO2 rejects are searched further down.
     /// </summary>
-    private void RecordGroupOffsets(LayoutGraph graph, W3.lgP9 scope, W3.RestoreTokenCore restorer)
+    private void RecordGroupOffsets(LayoutGraph graph, W3.OrganicScopeData scope, W3.RestoreTokenCore restorer)
     {
       groupOffsets = graph.CreateNodeDataMap<RectD>();
       groupReferenceNodes = graph.CreateNodeDataMap<Node>();
@@ -930,7 +930,7 @@ namespace zaldaNia.Layout.Organic
       while (queue.tRP != 0)
       {
         Node node = queue.Pop();
-        if (grouping.IsGroupNode(node) && scope.GgO2(node))
+        if (grouping.IsGroupNode(node) && scope.IsFixedContentsGroup(node))
         {
           foreach (Node descendant in grouping.GetDescendants(node))
           {
@@ -962,7 +962,7 @@ namespace zaldaNia.Layout.Organic
     /// mode. A shape constraint or a stop duration under 100 ms rules it out, before the grid and
     /// scope checks are looked at.
     /// </summary>
-    private bool UseExtendedMode(LayoutGraph graph, W3.lgP9 scope)
+    private bool UseExtendedMode(LayoutGraph graph, W3.OrganicScopeData scope)
     {
       // The mappers are cached here as a side effect. Later steps read minimumEdgeLengths and
       // edgeOrientations from these fields.
@@ -986,7 +986,7 @@ namespace zaldaNia.Layout.Organic
       {
         return true;
       }
-      if (scope.agOR() && scope.KgOx())
+      if (scope.agOR() && scope.HasFixedGroups)
       {
         return true;
       }
@@ -1191,14 +1191,14 @@ namespace zaldaNia.Layout.Organic
       {
         labelHandler.QgEN(graph, DefaultPreferredEdgeLength);
       }
-      W3.lgP9 scope = graph.Context.GetData(W3.lgP9.IgOi);
+      W3.OrganicScopeData scope = graph.Context.GetData(W3.OrganicScopeData.DataKey);
       if (scope == null)
       {
-        scope = W3.lgP9.JgPc(graph, CalculateScopeDistance());
+        scope = W3.OrganicScopeData.Create(graph, CalculateScopeDistance());
         restorer.AddAction(scope.Dispose);
         RecordGroupOffsets(graph, scope, restorer);
-        graph.Context.AddData(W3.lgP9.IgOi, scope);
-        restorer.AddAction(() => graph.Context.Remove(W3.lgP9.IgOi));
+        graph.Context.AddData(W3.OrganicScopeData.DataKey, scope);
+        restorer.AddAction(() => graph.Context.Remove(W3.OrganicScopeData.DataKey));
       }
       // Structure info is cached per run, so it is cleared before each new graph.
       structureInfo = null;
@@ -1245,7 +1245,7 @@ namespace zaldaNia.Layout.Organic
         }
       }
       CalculateInitialPlacement(graph);
-      if (extendedMode && scope.WgOl() && componentsHandledInternally)
+      if (extendedMode && scope.IsFullLayout && componentsHandledInternally)
       {
         new W3.EgNq(GetStructureInfo(graph)).ApplyLayout(graph);
       }
@@ -1275,7 +1275,7 @@ namespace zaldaNia.Layout.Organic
             }
             // Groups selected by the scope are laid out group by group. FixedBoundsCalculator
             // keeps each group's current rectangle.
-            if (scope.KgOx() && !W3.rXAg.jXAr(graph))
+            if (scope.HasFixedGroups && !W3.rXAg.jXAr(graph))
             {
               BeginRecursiveGroupLayout(graph);
               new RecursiveGroupLayout(constraintLayout, null)
@@ -1340,7 +1340,7 @@ namespace zaldaNia.Layout.Organic
           substructures.ogGO(marks);
           graph.Context.AddItemData(W3.Sg8X.Eg83, marks);
         }
-        if (!scope.WgOl())
+        if (!scope.IsFullLayout)
         {
           // With a partial scope, nodes that may not move are marked fixed for the overlap stages.
           graph.Context.AddItemData(RemoveOverlapsStage.FixedNodeDataKey, node => !IsMovable(scope, node));
@@ -1355,7 +1355,7 @@ namespace zaldaNia.Layout.Organic
         {
           // A low quality ratio, a partial scope or no time left chooses the lighter remover
           // instead of RemoveOverlapsStage.
-          if (qualityTimeRatio < 0.7 || !scope.WgOl() || remainingTime <= TimeSpan.Zero)
+          if (qualityTimeRatio < 0.7 || !scope.IsFullLayout || remainingTime <= TimeSpan.Zero)
           {
             W3.lgP5 overlapRemover = new W3.lgP5(null);
             overlapRemover.mgPD(false);
@@ -1381,19 +1381,19 @@ namespace zaldaNia.Layout.Organic
           {
             // Edges in scope lose their bends, because the nodes they connect may have moved.
             // Self-loops keep their paths.
-            if (!edge.SelfLoop && scope.VgOL(edge))
+            if (!edge.SelfLoop && scope.IsEdgeIncluded(edge))
             {
               edge.ResetPath(true);
             }
           }
         }
-        else if (qualityTimeRatio >= 0.7 && scope.WgOl() && remainingTime > TimeSpan.Zero)
+        else if (qualityTimeRatio >= 0.7 && scope.IsFullLayout && remainingTime > TimeSpan.Zero)
         {
           RemoveOverlapsStage removeOverlaps = new RemoveOverlapsStage {OverlapRemovalPolicy = OverlapRemovalPolicy.PreserveRelativeLocations, MinimumNodeDistance = minimumNodeDistance, StopDuration = remainingTime};
           overlapStage.CoreLayout = removeOverlaps;
           overlapStage.ApplyLayout(graph);
         }
-        else if (scope.WgOl())
+        else if (scope.IsFullLayout)
         {
           overlapStage.CoreLayout = new RemoveOverlapsStage()
           {
@@ -1413,7 +1413,7 @@ namespace zaldaNia.Layout.Organic
         }
         // The temporary overlap data is removed again, so that later stages and the caller do not
         // see it.
-        if (!scope.WgOl())
+        if (!scope.IsFullLayout)
         {
           graph.Context.Remove(RemoveOverlapsStage.FixedNodeDataKey);
           graph.Context.Remove(W3.PgEi.pgEt);
@@ -1506,7 +1506,7 @@ namespace zaldaNia.Layout.Organic
       return Math.Min(remainingMillis, 200);
     }
     
-    private void ApplyGroupSubstructureLayout(LayoutGraph graph, W3.kgGu substructures, W3.lgP9 scope, double timeLimit)
+    private void ApplyGroupSubstructureLayout(LayoutGraph graph, W3.kgGu substructures, W3.OrganicScopeData scope, double timeLimit)
     {
       // Only the first substructure set of type BgrD is used. Without one, nothing happens.
       W3.JgO6 groupSubstructures = substructures.hgGe().FirstOrDefault(obj => obj is W3.BgrD);
@@ -1522,7 +1522,7 @@ namespace zaldaNia.Layout.Organic
           {
             structureIds[node] = structure;
             // Nodes outside the affected scope are kept fixed.
-            fixedNodes[node] = !scope.AgON(node);
+            fixedNodes[node] = !scope.IsLaidOut(node);
           }
         }
         graph.Context.AddItemData(W3.Mg9o.WgcN, structureIds);
@@ -1536,9 +1536,9 @@ namespace zaldaNia.Layout.Organic
       }
     }
     
-    private bool ShouldEnforceMinimumEdgeLengths(W3.lgP9 scope)
+    private bool ShouldEnforceMinimumEdgeLengths(W3.OrganicScopeData scope)
     {
-      return extendedMode && scope.WgOl() && minimumEdgeLengths != null;
+      return extendedMode && scope.IsFullLayout && minimumEdgeLengths != null;
     }
     
     /// <summary>
@@ -1579,12 +1579,12 @@ namespace zaldaNia.Layout.Organic
     /// <summary>
     /// A node is movable only if agO7 holds, and it is also affected or VgOg holds.
     /// </summary>
-    private static bool IsMovable(W3.lgP9 scope, Node node)
+    private static bool IsMovable(W3.OrganicScopeData scope, Node node)
     {
-      return scope.agO7(node) && (scope.AgON(node) || scope.VgOg(node));
+      return scope.IsIncluded(node) && (scope.IsLaidOut(node) || scope.IsFixedBoundsGroup(node));
     }
     
-    private bool ShouldUseOrientationLayout(W3.LgEp initialLayout, W3.lgP9 scope)
+    private bool ShouldUseOrientationLayout(W3.LgEp initialLayout, W3.OrganicScopeData scope)
     {
       // The orientation layout is used only in extended mode, with orientations given, a complete
       // scope and xgOO false.
@@ -1592,7 +1592,7 @@ namespace zaldaNia.Layout.Organic
       {
         return false;
       }
-      return scope.WgOl() && !scope.xgOO();
+      return scope.IsFullLayout && !scope.xgOO();
     }
     
     private void ApplyEdgeOrientationLayout(LayoutGraph graph)
@@ -1682,7 +1682,7 @@ namespace zaldaNia.Layout.Organic
     /// Extended mode never uses the constraint layout. Otherwise a grid, a shape constraint, or
     /// scope flags HgOo or agOR select it. KgOx selects it only as decided by overlap avoidance.
     /// </summary>
-    private bool UseConstraintLayout(W3.lgP9 scope)
+    private bool UseConstraintLayout(W3.OrganicScopeData scope)
     {
       if (extendedMode)
       {
@@ -1705,7 +1705,7 @@ namespace zaldaNia.Layout.Organic
       {
         return true;
       }
-      if (scope.KgOx())
+      if (scope.HasFixedGroups)
       {
         return false;
       }
@@ -1727,12 +1727,12 @@ namespace zaldaNia.Layout.Organic
     /// The force model depends on the case: a grid, a flat graph, or groups. Group compactness
     /// applies only when the scope does not restrict groups.
     /// </summary>
-    private W3.ForceDirectedLayoutCore CreateConstraintLayout(LayoutGraph graph, W3.lgP9 scope)
+    private W3.ForceDirectedLayoutCore CreateConstraintLayout(LayoutGraph graph, W3.OrganicScopeData scope)
     {
       W3.ForceDirectedLayoutCore layout = new W3.ForceDirectedLayoutCore(false);
       layout.Stages.DisableAll();
       layout.rgTa(AllowMultiThreading);
-      if (!scope.WgOl())
+      if (!scope.IsFullLayout)
       {
         layout.AddModule(new W3.rgTg(scope));
       }
@@ -1741,7 +1741,7 @@ namespace zaldaNia.Layout.Organic
       {
         bool hasGroups = !W3.rXAg.jXAr(graph);
         forces = new W3.xgHH(hasGroups);
-        if (!scope.KgOx() && !scope.agOR() && hasGroups)
+        if (!scope.HasFixedGroups && !scope.agOR() && hasGroups)
         {
           ((W3.igUT) forces).FgUn(groupNodeCompactness);
         }
@@ -1757,7 +1757,7 @@ namespace zaldaNia.Layout.Organic
         {
           layout.QgTL(new W3.ogJB());
         }
-        else if (!scope.KgOx())
+        else if (!scope.HasFixedGroups)
         {
           ((W3.igUT) forces).FgUn(groupNodeCompactness);
         }
@@ -1817,9 +1817,9 @@ namespace zaldaNia.Layout.Organic
       return W3.tYZ.YY6(startTime) > stopDuration;
     }
     
-    private W3.LgEp CreateInitialLayout(W3.lgP9 scope)
+    private W3.LgEp CreateInitialLayout(W3.OrganicScopeData scope)
     {
-      if (!scope.WgOl())
+      if (!scope.IsFullLayout)
       {
         return null;
       }
@@ -1832,11 +1832,11 @@ namespace zaldaNia.Layout.Organic
     /// A node counts as fixed if WgOd holds for it or it is outside the affected scope. With
     /// includeSpecialScopes, all nodes count as fixed under the agOR or KgOx scopes.
     /// </summary>
-    private static IMapper<Node, bool> CreateFixedNodePredicate(W3.lgP9 scope, bool includeSpecialScopes)
+    private static IMapper<Node, bool> CreateFixedNodePredicate(W3.OrganicScopeData scope, bool includeSpecialScopes)
     {
       return Mappers.FromDelegate<Node, bool>(n => scope.WgOd(n)
-                                                  || !scope.AgON(n)
-                                                  || (includeSpecialScopes && (scope.agOR() || scope.KgOx())));
+                                                  || !scope.IsLaidOut(n)
+                                                  || (includeSpecialScopes && (scope.agOR() || scope.HasFixedGroups)));
     }
     
     /// <summary>
@@ -1845,7 +1845,7 @@ namespace zaldaNia.Layout.Organic
     /// </summary>
     protected void CalculateInitialPlacement([NotNull] LayoutGraph graph)
     {
-      W3.lgP9 scope = graph.Context.GetData(W3.lgP9.IgOi);
+      W3.OrganicScopeData scope = graph.Context.GetData(W3.OrganicScopeData.DataKey);
       bool isFlat = W3.rXAg.jXAr(graph);
       bool hasGrid = layoutGrid != null;
       W3.LgEp initialLayout = CreateInitialLayout(scope);
@@ -1857,7 +1857,7 @@ namespace zaldaNia.Layout.Organic
       }
       if (initialLayout != null)
       {
-        if (isFlat || (!scope.agOR() && !scope.KgOx()))
+        if (isFlat || (!scope.agOR() && !scope.HasFixedGroups))
         {
           IMapper<Node, bool> fixedGroups = CreateFixedNodePredicate(scope, true);
           // For reproducible runs, movable non-empty groups start at their minimum size, or 1×1 if
@@ -1923,11 +1923,11 @@ namespace zaldaNia.Layout.Organic
       }
     }
     
-    private void ConfigureSubstructureLayout(W3.Ag5D layout, LayoutGraph graph, IMapper<Node, bool> fixedGroups, W3.kgGu substructures, W3.lgP9 scope)
+    private void ConfigureSubstructureLayout(W3.Ag5D layout, LayoutGraph graph, IMapper<Node, bool> fixedGroups, W3.kgGu substructures, W3.OrganicScopeData scope)
     {
       if (extendedMode)
       {
-        W3.RgLJ structureHandler = new W3.RgLJ(graph, initialCenters, nodeSizes, nodeBoundsWithLabels, Mappers.FromDelegate<Node, bool>(scope.GgO2));
+        W3.RgLJ structureHandler = new W3.RgLJ(graph, initialCenters, nodeSizes, nodeBoundsWithLabels, Mappers.FromDelegate<Node, bool>(scope.IsFixedContentsGroup));
         structureHandler.SgLU(ChainRecognition);
         structureHandler.WgLv(CircleRecognition);
         structureHandler.QgLT(minimumEdgeLengths);
@@ -2095,10 +2095,10 @@ namespace zaldaNia.Layout.Organic
     /// <summary>
     /// The new node is added to the scope. The parameters c and d are unused.
     /// </summary>
-    internal static Node ngee(LayoutGraph graph, W3.lgP9 scope, bool c = true, bool d = true)
+    internal static Node ngee(LayoutGraph graph, W3.OrganicScopeData scope, bool c = true, bool d = true)
     {
       Node node = graph.CreateNode();
-      scope.fgPC(node, true, true);
+      scope.SetIncluded(node, true, true);
       return node;
     }
     

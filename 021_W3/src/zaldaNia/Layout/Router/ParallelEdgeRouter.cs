@@ -126,7 +126,7 @@ namespace zaldaNia.Layout.Router
             var edgeSets = FindAndHideMultiEdges(graph);
 
             // step 2: perform layout using core layout algorithm
-            RunCoreLayout(graph);
+            ApplyCoreLayout(graph);
             // Aborting here leaves the hidden edges out of the graph, because they are only
             // reinserted afterwards.
             graph.Context.LayoutAbortController.Check();
@@ -702,7 +702,7 @@ namespace zaldaNia.Layout.Router
 
         private static PointD[] GetLeadingEdgePath(Edge leadingEdgePath)
         {
-            return ReducePath(LayoutGraphHelper.GetPathList(leadingEdgePath));
+            return ReducePath(LayoutGraphHelper.GetPath(leadingEdgePath));
         }
 
         private static PointD[] ReducePath(YList<PointD> source)
@@ -715,7 +715,7 @@ namespace zaldaNia.Layout.Router
                 var b = a.Next;
                 PointD pB = b.Info;
 
-                for (var c = b.GetNext(); c != null; c = c.GetNext())
+                for (var c = b.Next; c != null; c = c.Next)
                 {
                     PointD pC = c.Info;
                     // The middle point b is removed when it lies on the line through a and c
