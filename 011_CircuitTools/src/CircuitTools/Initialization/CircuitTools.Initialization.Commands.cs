@@ -20,6 +20,7 @@ using Autodesk.AutoCAD.Runtime;
 using AlriMex;
 using SytaRa.Logging;
 using SytaRa.RegistrySettings;
+using SytaRa.Strings;
 using Exception = System.Exception;
 using jalnenex.Data;
 
