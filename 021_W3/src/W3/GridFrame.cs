@@ -179,7 +179,7 @@ namespace W3
                 return;
             }
             RectD gridBounds = rectD.Value;
-            YList<LayoutGrid.Row> rows = grid.Rows;
+            YList<LayoutGrid.Row> rows = new YList<LayoutGrid.Row>(grid.Rows);
             // One boundary node per row gap plus one for the bottom edge, so n rows give n + 1
             // nodes.
             hFrameNodes = new Node[rows.Count + 1];
@@ -209,7 +209,7 @@ namespace W3
             double bottom = gridBounds.Y + gridBounds.Height - prevRow.BottomPadding;
             hFrameNodes[i] = CreateFrameNode(gridBounds.X, bottom, gridBounds.Width, bottomPadding);
 
-            YList<LayoutGrid.Column> columns = grid.Columns;
+            YList<LayoutGrid.Column> columns = new YList<LayoutGrid.Column>(grid.Columns);
             vFrameNodes = new Node[columns.Count + 1];
             int j = 0;
             LayoutGrid.Column prevColumn = null;

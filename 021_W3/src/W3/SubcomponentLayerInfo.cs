@@ -50,7 +50,7 @@ namespace W3 {
                     {
                         groupNodes = zaldaNia.Utils.Mappers.CreateMapper<Node, YList<Node>>();
                     }
-                    groupNodes[node] = wrapper.GetNodes();
+                    groupNodes[node] = new YList<Node>(wrapper.GetNodes());
                 }
             }
 
@@ -81,7 +81,7 @@ namespace W3 {
                         }
                         else
                         {
-                            labelNodes[owningNode] = decoyNode.GetNodes();
+                            labelNodes[owningNode] = new YList<Node>(decoyNode.GetNodes());
                         }
                     }
                 }

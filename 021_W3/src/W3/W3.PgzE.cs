@@ -101,7 +101,7 @@ namespace W3 {
             if (edgePortCandidates == null || Y7L.E7o<LayoutPortCandidate>(edgePortCandidates.portCandidates)) {
                 return false;
             }
-            return edgePortCandidates.xo5() != 1 || !nmw.lmv<LayoutPortCandidate>(edgePortCandidates.portCandidates).IsOnAnySide(HierarchicalLayout.DIR_DOWN);
+            return edgePortCandidates.CandidateCount() != 1 || !nmw.lmv<LayoutPortCandidate>(edgePortCandidates.portCandidates).IsOnAnySide(HierarchicalLayout.DIR_DOWN);
         }
 
         private static double GetDirectedness(Edge edge, HierarchicalLayoutContext layoutContext, IMapper<Edge, double?> edgeDirectedness) {

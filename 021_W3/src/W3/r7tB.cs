@@ -95,7 +95,7 @@ namespace W3
       {
         var portCandidatesSource = sourceCandidates[edge];
         // A candidate is picked here only when the edge has exactly one candidate.
-        if (portCandidatesSource != null && portCandidatesSource.xo5() == 1)
+        if (portCandidatesSource != null && portCandidatesSource.CandidateCount() == 1)
         {
           //suppress automated port location change - callers should consider the options if they don't want our algo's output
 
@@ -110,7 +110,7 @@ namespace W3
       else if (!isSource && targetCandidates != null)
       {
         var portCandidatesTarget = targetCandidates[edge];
-        if (portCandidatesTarget != null && portCandidatesTarget.xo5() == 1)
+        if (portCandidatesTarget != null && portCandidatesTarget.CandidateCount() == 1)
         {
           //suppress automated port location change - callers should consider the options if they don't want our algo's output
 

@@ -87,7 +87,7 @@ namespace W3
 			}
 			result.Add(edge.TargetPortLocation);
 
-			rXAg.YXAm(edge, result);
+			rXAg.YXAm(edge, result.ToArray());
 		}
 
 		private static void AddCornerPoints(PointD previous, PointD corner, PointD next, List<PointD> result, double offset)

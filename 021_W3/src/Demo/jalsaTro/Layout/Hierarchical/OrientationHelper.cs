@@ -175,7 +175,7 @@ namespace Demo.jalsaTro.Layout.Hierarchical
 
     private static bool IsMirrored(LayoutOrientation orientation, MirroredOrientations mirroredOrientations)
     {
-      return OrientationUtil.IsMirrored(orientation, mirroredOrientations);
+      return new OrientationStage { MirroredOrientations = mirroredOrientations }.IsMirrored(orientation);
     }
   }
 
