@@ -210,14 +210,14 @@ namespace W3 {
 
     private static bool IsPositiveTurn(NodeInfo p1, NodeInfo p2, NodeInfo p3)
     {
-      return GeometryUtilities.VXDq(p1.GetCenter(), p2.GetCenter(), p3.GetCenter()) > 0;
+      return GeometryUtilities.Orientation(p1.GetCenter(), p2.GetCenter(), p3.GetCenter()) > 0;
     }
 
     private static bool IsPositiveTurnToEdge(NodeInfo point, Edge edge, OverlapRemovalGraph data)
     {
       NodeInfo sourcePoint = data.GetNodeBuilder(edge.Source);
       NodeInfo targetPoint = data.GetNodeBuilder(edge.Target);
-      return GeometryUtilities.VXDq(point.GetCenter(), sourcePoint.GetCenter(), targetPoint.GetCenter()) > 0;
+      return GeometryUtilities.Orientation(point.GetCenter(), sourcePoint.GetCenter(), targetPoint.GetCenter()) > 0;
     }
 
     private static int ComparePositions(NodeInfo p1, NodeInfo p2)

@@ -613,9 +613,9 @@ namespace W3
 
             height = PointD.Distance(orthCorner, labelCorner);
 
-            // A distance under 0.001 is snapped to 0. Any other distance is multiplied by the VXDq
+            // A distance under 0.001 is snapped to 0. Any other distance is multiplied by the orientation
             // result for these three points.
-            height = height < 0.001 ? 0 : height * VXDq(sourcePoint, targetPoint, labelCorner);
+            height = height < 0.001 ? 0 : height * Orientation(sourcePoint, targetPoint, labelCorner);
 
             return orthCorner;
         }

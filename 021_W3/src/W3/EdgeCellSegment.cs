@@ -16,7 +16,7 @@ namespace W3
 		/// <summary>
 		/// Create a new instance.
 		/// </summary>
-		public EdgeCellSegment(object owner, int orig, Direction dir, Interval range, Interval startEntranceRange, Interval entranceRange, PartitionCell cell) : base(owner, orig, dir, range, startEntranceRange, entranceRange)
+		public EdgeCellSegment(object owner, int orig, Direction dir, zaldaNia.Layout.Router.Interval range, zaldaNia.Layout.Router.Interval startEntranceRange, zaldaNia.Layout.Router.Interval entranceRange, PartitionCell cell) : base(owner, orig, dir, range, startEntranceRange, entranceRange)
 		{
 			this.cell = cell;
 		}

@@ -476,7 +476,7 @@ namespace W3
         private static YList<Node> FindIndependentSet(LayoutGraph graph, IMapper<Node, int> cliqueMapper)
         {
             YList<Node> list = new YList<Node>();
-            aAG selectionHeap = new aAG(graph);
+            NodeBucketQueue selectionHeap = new NodeBucketQueue(graph);
             foreach (Node node in graph.Nodes)
             {
                 selectionHeap.Add(node, node.Degree + cliqueMapper[node]);

@@ -98,5 +98,8 @@ namespace W3
     internal FXwh(double toX, double toY, double fromX, double fromY) : this(toX - fromX, toY - fromY)
     {
     }
+
+    /// <summary>The scalar product of the two vectors.</summary>
+    internal static double aXwz(FXwh v1, FXwh v2) => v1.x * v2.x + v1.y * v2.y;
   }
 }

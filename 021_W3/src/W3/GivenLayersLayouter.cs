@@ -448,7 +448,7 @@ namespace W3
                 }
             }
             hider.UnhideAll();
-            aNm queue = new aAG(constraintGraph);
+            aNm queue = new NodeBucketQueue(constraintGraph);
             foreach (var isolated in isolatedNodes)
             {
                 var members = originalNodes[isolated];

@@ -416,7 +416,7 @@ namespace W3
       groupCycles = cycles;
 
       settledNodes = new List<Node>(layoutGraph.Nodes.Count);
-      queue = new aAG(layoutGraph);
+      queue = new NodeBucketQueue(layoutGraph);
       for (int groupIndex = 0; groupIndex < groups.Count; groupIndex++)
       {
         a2KJ group = groups[groupIndex];

@@ -298,5 +298,28 @@ namespace W3
 				return priority;
 			}
 		}
+
+		/// <summary>The smallest priority that a queued node has; empty front buckets are discarded.</summary>
+		public int UAj()
+		{
+			while (this.buckets.First.tRP == 0)
+			{
+				this.buckets.Pop();
+			}
+			return ((Bucket) this.buckets.First).GetPriority();
+		}
+
+		/// <summary>Takes the node out of the queue, so it no longer counts.</summary>
+		public void sAD(Node node)
+		{
+			Remove(node);
+			this.count--;
+		}
+
+		/// <summary>Raises the node's priority to the value, as IncreaseTo does.</summary>
+		public void CAi(Node node, int priority)
+		{
+			IncreaseTo(node, priority);
+		}
 	}
 }

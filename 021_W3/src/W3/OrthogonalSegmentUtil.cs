@@ -569,7 +569,7 @@ namespace W3 {
       }
 
       void RemoveDanglingNodes() {
-        aAG queue = new aAG(graph);
+        NodeBucketQueue queue = new NodeBucketQueue(graph);
         foreach (Node aNode in graph.Nodes) {
           // Fixed points are never queued, so they are never pruned.
           if (!fixedPoints.Contains(RoundPoint(aNode.Layout.Center))) queue.Add(aNode, aNode.Degree);

@@ -90,10 +90,10 @@ namespace W3 {
             IMapper<Edge, object> firstGroups = zaldaNia.Utils.Mappers.CreateMapper<Edge, object>();
             IMapper<Edge, object> secondGroups = zaldaNia.Utils.Mappers.CreateMapper<Edge, object>();
             
-            var outForwardQueue = new W3.aAG(a);
-            var inForwardQueue = new W3.aAG(a);
-            var outBackwardQueue = new W3.aAG(a);
-            var inBackwardQueue = new W3.aAG(a);
+            var outForwardQueue = new W3.NodeBucketQueue(a);
+            var inForwardQueue = new W3.NodeBucketQueue(a);
+            var outBackwardQueue = new W3.NodeBucketQueue(a);
+            var inBackwardQueue = new W3.NodeBucketQueue(a);
 
             // We are using an alternating approach between source and target ports
             var sourcePortGroupIds = a.Context.GetItemData(LayoutKeys.SourcePortGroupIdDataKey);
