@@ -699,7 +699,7 @@ namespace W3 {
 							list.Add(new Area(new RectD(num4 - num, num6 - num, num5 - num4 + 2 * num, num7 - num6 + 2 * num), false));
 						}
 					}
-					if (this.router.uWOx()) {
+					if (this.router.IsEdgeLabelConsidered()) {
 						foreach (var current4 in current2.Labels) {
 							var bounds3 = xW8V.TW8p(current4, num);
 							// Edge labels count as hard obstacles.

@@ -1,6 +1,7 @@
 #region Using directives
 
 using System.Collections.Generic;
+using zaldaNia.Geometry;
 using zaldaNia.Layout;
 using zaldaNia.Layout.Router;
 
@@ -24,7 +25,7 @@ namespace W3
 			base.PreparePartition(configuration, partitionGrid);
 
 			var router = configuration.EdgeRouter;
-			labelCrossingEnabled = router.uWOx();
+			labelCrossingEnabled = router.IsEdgeLabelConsidered();
 			if (!labelCrossingEnabled)
 			{
 				// no need to do label crossing calculations

@@ -40,7 +40,7 @@ namespace W3
         private bool IsMirrored(LayoutGraph a)
         {
             OrientationStage orientationStage = GetOrientationStage(a);
-            return orientationStage != null && orientationStage.VTz(orientationStage.Orientation);
+            return orientationStage != null && orientationStage.IsMirrored(orientationStage.Orientation);
         }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace W3
                 if (data != null)
                     return data;
             }
-            return OrientationStage.OTC(a);
+            return OrientationStage.GetInstalledStage(a);
         }
 
         /// <summary>

@@ -448,10 +448,10 @@ namespace W3
       /// </summary>
       LayoutGrid CreateInnerGrid([NotNull] LayoutGraph a, LayoutGrid b)
       {
-        OrientationStage orientationStage = OrientationStage.OTC(a);
+        OrientationStage orientationStage = OrientationStage.GetInstalledStage(a);
         // If no OrientationStage is found, TopToBottom is used and the columns are not reverted.
         this.orientation = orientationStage != null ? orientationStage.Orientation : LayoutOrientation.TopToBottom;
-        this.revertsColumns = orientationStage != null && orientationStage.VTz(orientationStage.Orientation);
+        this.revertsColumns = orientationStage != null && orientationStage.IsMirrored(orientationStage.Orientation);
 
         // The mappings are created again on every run. Their values are rows or columns depending
         // on the orientation, which is why they are typed as IComparable and cast on read.

@@ -413,7 +413,7 @@ namespace W3
             var orientationStage = GetOrientationStage(graph);
             // Without an orientation stage, the grid is treated as top-to-bottom and not mirrored.
             orientation = orientationStage?.Orientation ?? LayoutOrientation.TopToBottom;
-            mirrored = orientationStage != null && orientationStage.VTz(orientationStage.Orientation);
+            mirrored = orientationStage != null && orientationStage.IsMirrored(orientationStage.Orientation);
             rowMapping = new Myk<IComparable, IComparable>();
             columnMapping = new Myk<IComparable, IComparable>();
             var descriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);

@@ -304,7 +304,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 		}
 		foreach (SplitEdge item3 in list)
 		{
-			if (router.uWOx())
+			if (router.IsEdgeLabelConsidered())
 			{
 				nW59 nW2 = router.GetBus(item3.OriginalEdge);
 				if (router.nWOh)
@@ -318,7 +318,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 						}
 					}
 				}
-				else if (router.uWOx())
+				else if (router.IsEdgeLabelConsidered())
 				{
 					EdgeLabel[] array4 = item3.OriginalEdge.Labels.ToArray();
 					if (array4.Length != 0)
