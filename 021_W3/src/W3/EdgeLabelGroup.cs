@@ -16,7 +16,7 @@ namespace W3
             this.node = node;
             atSource = selfLoopSource;
             labelSupport = z7Lu.Y7LP( graph );
-            zaldaNia.Layout.Hierarchical.HierarchicalLayoutEdgeContext edgeContext = context.g7ei( @edge );
+            zaldaNia.Layout.Hierarchical.HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext( @edge );
             direction = GetDirection( @edge, edgeContext, selfLoopSource );
             labelSet = new EdgeLabelGroup.LabelSet( this, direction == zaldaNia.Layout.Direction.Up );
             arrangementCache = new EdgeLabelGroup.ArrangementCache( this, edgeContext );

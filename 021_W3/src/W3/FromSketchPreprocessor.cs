@@ -562,7 +562,7 @@ namespace W3
                 public void AddSequenceConstraint(Node first, Node second)
                 {
 
-                    this.sequenceConstraints.P7o4(first, OrderingConstraint.A7we, second);
+                    this.sequenceConstraints.PlaceInOrder(first, second);
                 }
 
                 public void Restore()

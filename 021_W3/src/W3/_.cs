@@ -92,7 +92,7 @@ namespace W3
         [NotNull]
         public static PortChunk CreateForEdge([NotNull] Edge edge, [NotNull] HierarchicalLayoutContext layoutContext, double portGap)
         {
-            double thickness = layoutContext.g7ei(edge).Thickness;
+            double thickness = layoutContext.GetEdgeContext(edge).Thickness;
             return CreateForEdge(edge, thickness, portGap);
         }
 
@@ -127,7 +127,7 @@ namespace W3
             int edgeCount = edges.Count;
             // Example: edges of thickness 1, 2 and 3 give a chunk of 3 ports with total thickness
             // 6; gaps are not included.
-            double totalThickness = edges.Sum(edge => layoutContext.g7ei(edge).Thickness);
+            double totalThickness = edges.Sum(edge => layoutContext.GetEdgeContext(edge).Thickness);
             return new PortChunk(edges, edgeCount, totalThickness);
         }
 
