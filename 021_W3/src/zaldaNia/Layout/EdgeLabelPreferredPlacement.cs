@@ -554,5 +554,17 @@ namespace zaldaNia.Layout
             return (SideReference &
                     LabelSideReferences.AbsoluteWithRightAbove) != 0;
         }
+
+        /// <summary>Whether the label's place depends on the edge's source end (at the source or its port).</summary>
+        internal bool IsSourceDependent()
+        {
+            return (PlacementAlongEdge & (LabelAlongEdgePlacements.AtSource | LabelAlongEdgePlacements.AtSourcePort)) != 0;
+        }
+
+        /// <summary>Whether the label's place depends on the edge's target end (at the target or its port).</summary>
+        internal bool IsTargetDependent()
+        {
+            return (PlacementAlongEdge & (LabelAlongEdgePlacements.AtTarget | LabelAlongEdgePlacements.AtTargetPort)) != 0;
+        }
     }
 }

@@ -1,6 +1,7 @@
 // Missing from the first commit; written from its callers and subclasses.
 namespace zaldaNia.Layout.Hierarchical
 {
+  using System.Collections.Generic;
   using zaldaNia.Annotations;
   using zaldaNia.Geometry;
   using zaldaNia.Layout;
@@ -8,7 +9,26 @@ namespace zaldaNia.Layout.Hierarchical
   using zaldaNia.Utils;
   using W3;
 
+  /// <summary>Edge grouping of a run; the plain support leaves edges ungrouped.</summary>
   public partial class EdgeGroupingSupport
   {
+    private GridSupport gridSupport;
+
+    internal void SetGridSupport(GridSupport support) => gridSupport = support;
+
+    internal void Prepare(LayoutGraph graph, HierarchicalLayoutContext layoutContext, IMapper<Edge, EdgeLabelInfo[]> edgeLabelInfos,
+      IMapper<Edge, IncrementalEdgeHint> edgeHints, LayeringSupport layeringSupport)
+    {
+    }
+
+    internal void Apply(LayoutGraph graph)
+    {
+    }
+
+    internal void Finish(LayoutGraph graph, HierarchicalLayoutContext layoutContext, GridSpacingInfo gridSpacing)
+    {
+    }
+
+    internal void Dispose() => gridSupport = null;
   }
 }

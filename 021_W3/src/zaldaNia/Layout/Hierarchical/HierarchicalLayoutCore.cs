@@ -870,7 +870,7 @@ namespace zaldaNia.Layout.Hierarchical
       var columns = gridSupport.Initialize(graph);
       nodeLayoutManager.SetGridSupport(gridSupport);
 
-      var edgeLabelInfos = graph.Context.WrapEdgeData<EdgeLabelInfo[]>(EdgeLabelKeys.EdgeLabelInfoDataKey, false);
+      var edgeLabelInfos = graph.Context.GetItemMapper<EdgeLabelInfo[]>(EdgeLabelKeys.EdgeLabelInfoDataKey, false);
 
       var edgeSegmentSupport = new EdgeSegmentSupport(graph);
       edgeSegmentSupport.Prepare();
@@ -963,6 +963,7 @@ namespace zaldaNia.Layout.Hierarchical
         containsUniformPortGroups = ContainsUniformPortAssignmentGroups(graph, groupingSupport);
         defaultCoordinateAssigner.InternalLayoutOrientation = orientation;
         defaultCoordinateAssigner.InternalMirroredOrientations = mirroredOrientations;
+        defaultCoordinateAssigner.MinimumLayerDistance = hierarchicalLayout.MinimumLayerDistance;
       }
 
       var distanceCalculator = this.DrawingDistanceCalculator;
@@ -1540,7 +1541,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         /* Assign coordinates */
         graph.Context.AddItemData<CoordinateAssigner.SegmentInfo>(zaldaNia.Layout.Hierarchical.CoordinateAssigner.SegmentInfoDataKey,
-          Mappers.CreateDataMapper<CoordinateAssigner.SegmentInfo>());
+          Mappers.CreateEdgeMapper<CoordinateAssigner.SegmentInfo>());
         activeCoordinateAssigner.AssignLayerCoordinates(graph, layoutContext);
         coordinateSupport.AfterLayerCoordinates(graph, layoutContext);
         nodeLabelSizeSupport.ConsiderNodeLabels(graph, layoutContext, considerNodeLabelsForDrawing, considerNodeLabelsForDrawing);

@@ -14,5 +14,6 @@ namespace zaldaNia.Layout.Hierarchical
   {
     void Initialize(LayoutGraph graph, HierarchicalLayoutContext layoutContext);
     void Dispose(LayoutGraph graph, HierarchicalLayoutContext layoutContext);
+    double GetMinimumDistance(LayoutGraph graph, HierarchicalLayoutLayer layer, HierarchicalLayoutContext layoutContext, Node left, Node right);
   }
 }

@@ -1,6 +1,7 @@
 // Missing from the first commit; written from its callers and subclasses.
 namespace zaldaNia.Layout.Hierarchical
 {
+  using System.Collections.Generic;
   using zaldaNia.Annotations;
   using zaldaNia.Geometry;
   using zaldaNia.Layout;
@@ -8,7 +9,15 @@ namespace zaldaNia.Layout.Hierarchical
   using zaldaNia.Utils;
   using W3;
 
+  /// <summary>Node label handling around a run; the plain support leaves the labels as they are.</summary>
   public partial class NodeLabelSupport
   {
+    internal void Prepare(LayoutGraph graph)
+    {
+    }
+
+    internal void Restore(LayoutGraph graph)
+    {
+    }
   }
 }

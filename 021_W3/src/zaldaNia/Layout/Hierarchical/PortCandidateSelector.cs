@@ -2466,5 +2466,23 @@ namespace zaldaNia.Layout.Hierarchical
                 return (int)(100 * (diffX1 - diffX2));
             }
         }
+
+        // The core's names for the annealing settings: cool-down rounds are Anneal's rounds,
+        // the inner-rounds multiplier its round length factor.
+        internal int GetCoolDownRounds() => MaxStructureIterations;
+
+        internal void SetCoolDownRounds(int value) => MaxStructureIterations = value;
+
+        internal int GetInnerRoundsMultiplier() => MaxEdgeOrderIterations;
+
+        internal void SetInnerRoundsMultiplier(int value) => MaxEdgeOrderIterations = value;
+
+        internal long GetMaximalDuration() => MaxDuration;
+
+        internal void SetMaximalDuration(long value) => MaxDuration = value;
+
+        private double borderToPortGapRatio;
+
+        internal void SetBorderToPortGapRatio(double value) => borderToPortGapRatio = value;
     }
 }
