@@ -3939,5 +3939,34 @@ namespace W3
 			Node target = edge.Target;
 			return this.IsDescendant(source, groupNode) && this.IsDescendant(target, groupNode);
 		}
+
+		// The names the hierarchical core calls these steps by.
+		internal void PrepareGroupSizes(IMapper<Node, IncrementalNodeHint> hints) => this.ApplyAlternativeGroupBounds(hints);
+
+		internal void RestoreGroupSizes() => this.RestoreOriginalBounds();
+
+		internal void MarkGroupEdges(HierarchicalLayoutContext context, IMapper<Edge, bool> sourceContentEdges, IMapper<Edge, bool> targetContentEdges)
+			=> this.CreateGroupProxies(context, sourceContentEdges, targetContentEdges);
+
+		internal IMapper<Node, bool> MarkNodesInsideGroups(LayoutGraph graph, HierarchicalLayoutContext context, IMapper<Node, IRectangle> alternativeBounds, IMapper<Node, int> node2Category)
+			=> this.GetAlternativeNodes(graph, context, alternativeBounds, node2Category);
+
+		internal void AfterSequencing(HierarchicalLayoutContext context) => this.FinishSequencing();
+
+		internal void SetMinimumGroupDistance(double distance) => this.MinimumDistance = distance;
+
+		internal void RestoreEdges(HierarchicalLayoutContext context) => this.RestoreEdgeReconnections();
+
+		internal void Dispose() => this.Cleanup();
+
+		/// <summary>An edge between nodes of different groups.</summary>
+		internal bool IsInterGroupEdge(Edge edge) => this.GetParent(edge.Source) != this.GetParent(edge.Target);
+
+		/// <summary>The first and last layer of a group (null for a node that is no group).</summary>
+		internal GroupLayerRange GetLayerRange(Node groupNode)
+		{
+			S715 group = this.GetGroupData(groupNode);
+			return group == null ? null : new GroupLayerRange(group.P71q, group.u71k);
+		}
 	}
 }

@@ -196,7 +196,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 // With existing layers only nodes flagged for layout are placed; without that flag
                 // nothing is done.
-                isNodeToLayout = graph.Context.GetItemData(HierarchicalLayoutCore.IncrementalNodesDataKey);
+                isNodeToLayout = incrementalNodes ?? graph.Context.GetItemData(HierarchicalLayoutCore.IncrementalNodesDataKey);
                 if (isNodeToLayout != null)
                 {
                     foreach (Node n in graph.Nodes)
@@ -1826,5 +1826,10 @@ namespace zaldaNia.Layout.Hierarchical
                 return Constraint.Priority;
             }
         }
+
+        private IMapper<Node, bool> incrementalNodes;
+
+        /// <summary>The nodes to place into existing layers; when not set, the core's incremental-node data is read.</summary>
+        internal void SetIncrementalNodes(IMapper<Node, bool> nodes) => incrementalNodes = nodes;
     }
 }

@@ -1535,5 +1535,10 @@ namespace zaldaNia.Layout.Hierarchical
                 }
             }
         }
+
+        private bool reduceDoubleCrossings = true;
+
+        /// <summary>Set by the core from its ReduceDoubleCrossings property (off when port groups are present).</summary>
+        internal void SetReduceDoubleCrossings(bool value) => reduceDoubleCrossings = value;
     }
 }
