@@ -349,13 +349,13 @@ namespace zaldaNia.Layout.Partial
                     borderLines = null;
                     return;
                 }
-                global::System.Collections.Generic.List<W3.QWBc.z5cH> rectangles = new global::System.Collections.Generic.List<W3.QWBc.z5cH>();
-                rectangles.Add(W3.QWBc.z5cH.B5cb(value.Value));
+                global::System.Collections.Generic.List<W3.BorderLineUtil.Blocker> rectangles = new global::System.Collections.Generic.List<W3.BorderLineUtil.Blocker>();
+                rectangles.Add(W3.BorderLineUtil.Blocker.FromRectangle(value.Value));
                 borderLines = new BorderLine[4];
-                borderLines[0] = W3.QWBc.lWBp(rectangles, Direction.Up, true);
-                borderLines[1] = W3.QWBc.lWBp(rectangles, Direction.Right, true);
-                borderLines[2] = W3.QWBc.lWBp(rectangles, Direction.Down, true);
-                borderLines[3] = W3.QWBc.lWBp(rectangles, Direction.Left, true);
+                borderLines[0] = W3.BorderLineUtil.CreateSteppedBorderLine(rectangles, Direction.Up, true);
+                borderLines[1] = W3.BorderLineUtil.CreateSteppedBorderLine(rectangles, Direction.Right, true);
+                borderLines[2] = W3.BorderLineUtil.CreateSteppedBorderLine(rectangles, Direction.Down, true);
+                borderLines[3] = W3.BorderLineUtil.CreateSteppedBorderLine(rectangles, Direction.Left, true);
             }
         }
 

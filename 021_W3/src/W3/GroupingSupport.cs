@@ -456,15 +456,15 @@ namespace W3
 							}
 							else
 							{
-								group.n7ly.FXw8(x, node.Layout.Y);
+								group.n7ly.Add(x, node.Layout.Y);
 							}
 							if (nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin && group.D7lA == layer)
 							{
-								group.n7ly.FXw8(x, node.Layout.Y - group.T7lN);
+								group.n7ly.Add(x, node.Layout.Y - group.T7lN);
 							}
 							if (nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin && group.I7lE == layer)
 							{
-								group.n7ly.FXw8(x, node.Layout.Y + group.S7lL);
+								group.n7ly.Add(x, node.Layout.Y + group.S7lL);
 							}
 						}
 					}
@@ -2145,8 +2145,8 @@ namespace W3
 				// Created proxies reserve half the proxy width on each side, so neighbors keep
 				// their distance.
 				double halfWidth = proxySize.Value.Width * 0.5;
-				IMapper<Node, double> leftDistances = this.graph.Context.GetItemData<double>(mgzr.Vgzo);
-				IMapper<Node, double> rightDistances = this.graph.Context.GetItemData<double>(mgzr.ogzG);
+				IMapper<Node, double> leftDistances = this.graph.Context.GetItemData<double>(bXdP.kXWv);
+				IMapper<Node, double> rightDistances = this.graph.Context.GetItemData<double>(bXdP.CXWn);
 				foreach (Node proxy in createdProxies)
 				{
 					leftDistances[proxy] = halfWidth;
@@ -2306,8 +2306,8 @@ namespace W3
 			}
 			IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
 			this.edgeReconnections.Clear();
-			IMapper<Node, double> leftDistances = this.graph.Context.GetItemData<double>(mgzr.Vgzo);
-			IMapper<Node, double> rightDistances = this.graph.Context.GetItemData<double>(mgzr.ogzG);
+			IMapper<Node, double> leftDistances = this.graph.Context.GetItemData<double>(bXdP.kXWv);
+			IMapper<Node, double> rightDistances = this.graph.Context.GetItemData<double>(bXdP.CXWn);
 			YList<Edge> reinsertedEdges = new YList<Edge>();
 			foreach (Edge edge in this.hiddenSideEdges)
 			{

@@ -1444,5 +1444,9 @@ namespace W3
             }
         }
 
+
+        public void g2ff(Edge edge, int value) => SetThirdValue(edge, value);
+
+        public void P2f6(Edge edge, int value) => SetSecondValue(edge, value);
     }
 }

@@ -124,28 +124,28 @@ namespace W3 {
         public double Mgv4() {
             // Uses the live node count of the graph rather than the cached nodeCount, so the two
             // may differ until IgvV runs.
-            return rgbs.Rgb4(YgUY().Nodes.Count, totalCharge, squaredChargeSum);
+            return MathUtil.StandardDeviation(YgUY().Nodes.Count, totalCharge, squaredChargeSum);
         }
 
         ///<summary>
         ///	Returns a statistic of the node x-coordinates.
         ///	</summary>
         public double WgUd() {
-            return rgbs.Rgb4(YgUY().Nodes.Count, coordinateSums.OgKH(), squaredCoordinateSums.OgKH());
+            return MathUtil.StandardDeviation(YgUY().Nodes.Count, coordinateSums.OgKH(), squaredCoordinateSums.OgKH());
         }
 
         ///<summary>
         ///	Returns a statistic of the node y-coordinates.
         ///	</summary>
         public double fgU2() {
-            return rgbs.Rgb4(YgUY().Nodes.Count, coordinateSums.EgKa(), squaredCoordinateSums.EgKa());
+            return MathUtil.StandardDeviation(YgUY().Nodes.Count, coordinateSums.EgKa(), squaredCoordinateSums.EgKa());
         }
 
         ///<summary>
         ///	Returns a statistic of the node z-coordinates.
         ///	</summary>
         public double lgU7() {
-            return rgbs.Rgb4(YgUY().Nodes.Count, coordinateSums.BgKt(), squaredCoordinateSums.BgKt());
+            return MathUtil.StandardDeviation(YgUY().Nodes.Count, coordinateSums.BgKt(), squaredCoordinateSums.BgKt());
         }
 
         /// <summary>
