@@ -187,7 +187,7 @@ namespace W3
         {
           var source = edge.Source;
           var target = edge.Target;
-          var edgeGroup = group.DWjZ(edge);
+          var edgeGroup = group.GetEdgeEndpoint(edge);
           if (grouping.IsGroupNode(source) && !HasMatchingCandidate(graph, edgeGroup, edge, true) && !HasRoutingPointOutside(source, descriptor))
           {
             var sourceDescendants = descendantsCache[source];

@@ -32,7 +32,7 @@ namespace W3
 		/// Additionally edge-specific routing settings may be specified.
 		/// </summary>
 		public EdgePathRequest(Edge edge, RoutingObstacle source, RoutingObstacle target, zaldaNia.Layout.Internal.EdgeRoutingData settings)
-			: base(edge, source, target, settings, settings.GetEdgeDescriptor(edge), settings.DWjZ(edge))
+			: base(edge, source, target, settings, settings.GetEdgeDescriptor(edge), settings.GetEdgeEndpoint(edge))
 		{
 			this.subRequestSet = new HashSet<PathSearchRequest>();
 			IList<IPoint> intermediatePoints = this.Descriptor.IntermediateRoutingPoints != null ? this.Descriptor.IntermediateRoutingPoints.ToList() : null;

@@ -718,7 +718,7 @@ namespace W3
     private static bool IsOrthogonalConnection(Edge edge, Node node, RectD border,
         zaldaNia.Layout.Internal.EdgeRoutingData optimizationDataProvider)
     {
-      var candidateProvider = optimizationDataProvider.DWjZ(edge);
+      var candidateProvider = optimizationDataProvider.GetEdgeEndpoint(edge);
       var sourceSide = GetsSourcePort(edge, node);
       var portCandidates = candidateProvider.gWqO(sourceSide);
 

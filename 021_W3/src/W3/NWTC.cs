@@ -89,13 +89,13 @@ namespace W3
             }
             if (freeCellNodes != null)
             {
-                newCell.SetContextData<IList<zaldaNia.Layout.Graph.Node>>(PartitionCell.vWaY, freeCellNodes);
+                newCell.SetContextData<IList<zaldaNia.Layout.Graph.Node>>(PartitionCell.NodesInNodeToEdgeDistanceKey, freeCellNodes);
             }
             else
             {
                 // An empty list is stored instead of nothing, so readers never find the entry
                 // missing on a finalized cell.
-                newCell.SetContextData<IList<zaldaNia.Layout.Graph.Node>>(PartitionCell.vWaY, YList<zaldaNia.Layout.Graph.Node>.EmptyList);
+                newCell.SetContextData<IList<zaldaNia.Layout.Graph.Node>>(PartitionCell.NodesInNodeToEdgeDistanceKey, YList<zaldaNia.Layout.Graph.Node>.EmptyList);
             }
         }
 
@@ -104,7 +104,7 @@ namespace W3
         /// </summary>
         public override void OnCellUnlocked(PartitionCell cell)
         {
-            cell.RemoveContextData<IList<zaldaNia.Layout.Graph.Node>>(PartitionCell.vWaY);
+            cell.RemoveContextData<IList<zaldaNia.Layout.Graph.Node>>(PartitionCell.NodesInNodeToEdgeDistanceKey);
         }
     }
 }
