@@ -1,6 +1,9 @@
 // Missing from the first commit; written from its callers and subclasses.
+// A group box of RgLJ: the nodes AguB are kept between a start corner (PguF) and an end corner
+// (uguf) that the constraint solver moves; ugu4/fguz are the box size, jgR7/XgRX its left/top.
 namespace W3
 {
+  using System;
   using zaldaNia.Annotations;
   using zaldaNia.Geometry;
   using zaldaNia.Layout;
@@ -9,5 +12,147 @@ namespace W3
 
   internal partial class DguK
   {
+    private readonly Node owner;
+    private readonly LayoutGraph graph;
+    private readonly Qy7L start;
+    private readonly Qy7L end;
+    internal readonly YList<Node> AguB;
+    internal Qy7L sgu6;
+    internal double jgR7;
+    internal double XgRX;
+    internal double ugu4;
+    internal double fguz;
+    internal bool FgRy;
+    internal readonly bool VgR5;
+
+    public DguK(Node owner, LayoutGraph graph, YList<Node> nodes, double x, double y, double width, double height, bool fixedSize)
+      : this(graph, nodes, width, height)
+    {
+      this.owner = owner;
+      FgRy = fixedSize;
+      VgR5 = true;
+      sgu6 = new Qy7L(this, new RectD(x, y, width, height));
+      dgub(x, y, width, height);
+    }
+
+    public DguK(LayoutGraph graph, YList<Node> nodes, double width, double height)
+    {
+      this.graph = graph;
+      AguB = nodes;
+      ugu4 = width;
+      fguz = height;
+      start = new Qy7L(this, new RectD(0, 0, 0, 0));
+      end = new Qy7L(this, new RectD(width, height, 0, 0));
+    }
+
+    internal Qy7L PguF() => start;
+
+    internal Qy7L uguf() => end;
+
+    internal Node rguc() => owner;
+
+    /// <summary>Places the box: the corners at its top left and bottom right.</summary>
+    internal void dgub(double x, double y, double width, double height)
+    {
+      jgR7 = x;
+      XgRX = y;
+      ugu4 = width;
+      fguz = height;
+      start.dy7N = new RectD(x, y, 0, 0);
+      end.dy7N = new RectD(x + width, y + height, 0, 0);
+      if (sgu6 != null)
+      {
+        sgu6.dy7N = new RectD(x, y, width, height);
+      }
+    }
+
+    /// <summary>Reads the box's bounds back from its corners after the solver moved them.</summary>
+    internal void Dgua(Ag5D.LydL[] infos)
+    {
+      jgR7 = start.dy7N.X;
+      XgRX = start.dy7N.Y;
+      if (!FgRy)
+      {
+        ugu4 = Math.Max(0, end.dy7N.X - jgR7);
+        fguz = Math.Max(0, end.dy7N.Y - XgRX);
+      }
+    }
+
+    /// <summary>A box without a place of its own wraps its nodes' current bounds.</summary>
+    internal void ugu9(Ag5D.LydL[] infos)
+    {
+      RectD content = ContentBounds(infos);
+      if (content.Width >= 0)
+      {
+        dgub(content.X, content.Y, Math.Max(ugu4, content.Width), Math.Max(fguz, content.Height));
+      }
+    }
+
+    /// <summary>A placed box moves its nodes inside it, each by at most the temperature.</summary>
+    internal void kgut(Ag5D.LydL[] infos, double temperature)
+    {
+      foreach (Node node in AguB)
+      {
+        Ag5D.LydL info = infos[node.Index];
+        double minX = jgR7 + info.RydP / 2, maxX = jgR7 + Math.Max(ugu4 - info.RydP / 2, info.RydP / 2);
+        double minY = XgRX + info.VydO / 2, maxY = XgRX + Math.Max(fguz - info.VydO / 2, info.VydO / 2);
+        info.AydM += Math.Clamp(Math.Clamp(info.AydM, minX, maxX) - info.AydM, -temperature, temperature);
+        info.bydx += Math.Clamp(Math.Clamp(info.bydx, minY, maxY) - info.bydx, -temperature, temperature);
+      }
+    }
+
+    /// <summary>Before a step, the corners of an unplaced box are set around its nodes.</summary>
+    internal void SguI(Ag5D.LydL[] infos, double temperature)
+    {
+      ugu9(infos);
+    }
+
+    /// <summary>
+    /// True when a fixed-size box can be released: the solver succeeded and its nodes fit in the
+    /// box widened by the spacing factor.
+    /// </summary>
+    internal bool wguk(double spacingFactor, bool solverResult, Ag5D.LydL[] infos)
+    {
+      if (!solverResult)
+      {
+        return false;
+      }
+      RectD content = ContentBounds(infos);
+      return content.Width <= ugu4 * Math.Max(1, spacingFactor) && content.Height <= fguz * Math.Max(1, spacingFactor);
+    }
+
+    private RectD ContentBounds(Ag5D.LydL[] infos)
+    {
+      double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
+      foreach (Node node in AguB)
+      {
+        Ag5D.LydL info = infos[node.Index];
+        minX = Math.Min(minX, info.AydM - info.RydP / 2);
+        minY = Math.Min(minY, info.bydx - info.VydO / 2);
+        maxX = Math.Max(maxX, info.AydM + info.RydP / 2);
+        maxY = Math.Max(maxY, info.bydx + info.VydO / 2);
+      }
+      return minX > maxX ? new RectD(0, 0, -1, -1) : new RectD(minX, minY, maxX - minX, maxY - minY);
+    }
+
+    /// <summary>A shape of the box for the solver: a corner, or the placed box area.</summary>
+    internal class Qy7L : XXu5
+    {
+      internal RectD dy7N;
+
+      internal Qy7L(DguK box, RectD bounds) : base(box)
+      {
+        dy7N = bounds;
+      }
+
+      public override RectD CNwD() => dy7N;
+
+      public override void CNwj(RectD bounds)
+      {
+        dy7N = bounds;
+      }
+
+      public override bool MNw8() => false;
+    }
   }
 }

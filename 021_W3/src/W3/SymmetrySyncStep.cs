@@ -788,12 +788,12 @@ namespace W3
                 bool flag2 = targetContour != null ? targetContour.I2DY() : false;
                 if (flag || flag2)
                 {
-                    symSinkNodeAlg.i2Tq(edge, 1);
+                    symSinkNodeAlg.SetDirection(edge, 1);
                     weightMap[edge] = 0.0;
                 }
                 else
                 {
-                    symSinkNodeAlg.i2Tq(edge, 0);
+                    symSinkNodeAlg.SetDirection(edge, 0);
                 }
                 // removedBendsEdgeMap is based only on the target contour.
                 if (targetContour != null && targetContour.X2DN())
@@ -819,7 +819,7 @@ namespace W3
             {
                 foreach (Edge item2 in sortedEdges)
                 {
-                    if (!backTrace[item2.Index] && symSinkNodeAlg.y2Tt(item2) != 0)
+                    if (!backTrace[item2.Index] && symSinkNodeAlg.GetDirection(item2) != 0)
                     {
                         this.PropagateBackTrace(item2.Source, trace, backTrace, symSinkNodeAlg);
                     }
@@ -828,9 +828,9 @@ namespace W3
                 {
                     // An edge is promoted only if it was both visited and still in trace. Branches
                     // that led to no marked edge were cleared from trace during the back-trace.
-                    if (backTrace[item3.Index] && trace[item3.Index] && symSinkNodeAlg.y2Tt(item3) == 0)
+                    if (backTrace[item3.Index] && trace[item3.Index] && symSinkNodeAlg.GetDirection(item3) == 0)
                     {
-                        symSinkNodeAlg.i2Tq(item3, 1);
+                        symSinkNodeAlg.SetDirection(item3, 1);
                     }
                 }
             }
@@ -852,9 +852,9 @@ namespace W3
                 foreach (Edge item4 in edges)
                 {
                     first = item4;
-                    if (symSinkNodeAlg.y2Tt(first) == 0)
+                    if (symSinkNodeAlg.GetDirection(first) == 0)
                     {
-                        symSinkNodeAlg.i2Tq(first, 1);
+                        symSinkNodeAlg.SetDirection(first, 1);
                         prohibitedMap[first] = true;
                     }
                 }
@@ -877,7 +877,7 @@ namespace W3
                     // The bitwise OR makes sure the recursive call always runs, even when result
                     // is already true.
                     result = (this.PropagateBackTrace(edge.Opposite(node), trace, backTrace, symSinkNodeAlg) | result);
-                    if (symSinkNodeAlg.y2Tt(edge) != 0)
+                    if (symSinkNodeAlg.GetDirection(edge) != 0)
                     {
                         result = true;
                     }
@@ -887,7 +887,7 @@ namespace W3
             {
                 foreach (Edge item in node.Edges)
                 {
-                    if (symSinkNodeAlg.y2Tt(item) == 0)
+                    if (symSinkNodeAlg.GetDirection(item) == 0)
                     {
                         trace[item.Index] = false;
                     }

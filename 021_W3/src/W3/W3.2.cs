@@ -145,8 +145,8 @@ internal class V2jg
       }
       foreach (Node node in this.graph.Nodes)
       {
-        Edge firstCandidate = this.portInfo.A2Tc(node);
-        Edge secondCandidate = this.portInfo.G2T9(node);
+        Edge firstCandidate = this.portInfo.GetFirstOutgoing(node);
+        Edge secondCandidate = this.portInfo.GetFirstIncoming(node);
         Edge startEdge = (Edge) null;
         // The start edge is taken from A2Tc, then G2T9, then on G2fG nodes the first labelled
         // out-edge. Without one, the node gets an empty group list.

@@ -196,25 +196,25 @@ namespace W3
         {
             // An edge counts as routed only when it is not ignored and its side from y2Tt is not
             // 0. In the shown code, 1 is the top side and 2 the bottom side.
-            return !ignoredEdges[what] && sideAssignment.y2Tt(what) != 0;
+            return !ignoredEdges[what] && sideAssignment.GetDirection(what) != 0;
         }
 
         private bool IsTopEdge(
           zaldaNia.Layout.Graph.Edge what)
         {
-            return sideAssignment.y2Tt(what) == 1;
+            return sideAssignment.GetDirection(what) == 1;
         }
 
         private bool IsBottomEdge(
           zaldaNia.Layout.Graph.Edge what)
         {
-            return sideAssignment.y2Tt(what) == 2;
+            return sideAssignment.GetDirection(what) == 2;
         }
 
         private bool IsTopOrBottomEdge(
           zaldaNia.Layout.Graph.Edge what)
         {
-            return sideAssignment.y2Tt(what) == 1 || sideAssignment.y2Tt(what) == 2;
+            return sideAssignment.GetDirection(what) == 1 || sideAssignment.GetDirection(what) == 2;
         }
 
         private bool IsPriorityEdge(
@@ -302,7 +302,7 @@ namespace W3
             {
                 if (!D2wd.IsOriginal(node))
                 {
-                    zaldaNia.Layout.Graph.Edge firstTopEdge = sideAssignment.A2Tc(node);
+                    zaldaNia.Layout.Graph.Edge firstTopEdge = sideAssignment.GetFirstOutgoing(node);
                     if (firstTopEdge != null)
                     {
                         // The top centre is the top edge with the largest network weight, and it
@@ -400,7 +400,7 @@ namespace W3
                             mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(shapeCursor);
                         }
                     }
-                    zaldaNia.Layout.Graph.Edge firstBottomEdge = sideAssignment.G2T9(node);
+                    zaldaNia.Layout.Graph.Edge firstBottomEdge = sideAssignment.GetFirstIncoming(node);
                     if (firstBottomEdge != null)
                     {
                         // This mirrors the top side with the turn directions swapped. Here a tied
@@ -494,7 +494,7 @@ namespace W3
             }
             foreach (zaldaNia.Layout.Graph.Node node in p2jz.Nodes)
             {
-                zaldaNia.Layout.Graph.Edge firstEdge = sideAssignment.A2Tc(node);
+                zaldaNia.Layout.Graph.Edge firstEdge = sideAssignment.GetFirstOutgoing(node);
                 // A crossing must have exactly four incident edges in cyclic order, or the method
                 // throws. If the second edge is on top, the pair that passes straight through
                 // depends on whether that edge is priority. Otherwise only the first and third
@@ -777,8 +777,8 @@ namespace W3
             // checked.
             if ((object)pred == (object)next)
             {
-                zaldaNia.Layout.Graph.Edge firstBottomEdge = this.sideAssignment.G2T9(edge.Source);
-                zaldaNia.Layout.Graph.Edge firstTopEdge = this.sideAssignment.A2Tc(edge.Source);
+                zaldaNia.Layout.Graph.Edge firstBottomEdge = this.sideAssignment.GetFirstIncoming(edge.Source);
+                zaldaNia.Layout.Graph.Edge firstTopEdge = this.sideAssignment.GetFirstOutgoing(edge.Source);
                 return (object)firstBottomEdge == (object)edge || (object)firstTopEdge == (object)edge ? this.NeighborsAllowShortening(str, (zaldaNia.Layout.Graph.Edge)null, next, leftMap) : this.NeighborsAllowShortening(str, pred, (zaldaNia.Layout.Graph.Edge)null, leftMap);
             }
             return this.NeighborsAllowShortening(str, pred, next, leftMap);
