@@ -22,5 +22,8 @@ namespace W3
 
     /// <summary>The next int in [0, bound).</summary>
     public int PNoX(int bound) => random.Next(bound);
+
+    /// <summary>A random boolean, each value with probability one half.</summary>
+    public bool NEs() => random.Next(2) == 1;
   }
 }

@@ -218,7 +218,7 @@ namespace W3 {
     }
 
     void CopyEdgeDescriptors(Edge e, YList<Edge> edgeList) {
-      IMapper<Edge, OrthogonalLayoutEdgeDescriptor> eldp = graph.Context.GetItemData<OrthogonalLayoutEdgeDescriptor>(o23Y.d2Yx);
+      IMapper<Edge, OrthogonalLayoutEdgeDescriptor> eldp = graph.Context.GetItemData<OrthogonalLayoutEdgeDescriptor>(zaldaNia.Layout.Orthogonal.OrthogonalLayout.EdgeDescriptorDataKey);
       OrthogonalLayoutEdgeDescriptor o = eldp[e];
       YList<Edge> l = GetUnmaskedEdges(edgeList);
       // Each unmasked piece gets its own copy of the descriptor. Only the first piece keeps the

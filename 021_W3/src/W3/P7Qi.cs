@@ -644,7 +644,7 @@ namespace W3
                      // that case only the constraint layering orders the segments.
                      if (overlapGraph != null && overlapGraph.Edges.Count < s7iC())
                      {
-                        System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>[] layering = jXax.KXa8(overlapGraph);
+                        System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>[] layering = IndependentSets.PartitionIntoIndependentSets(overlapGraph);
                         // Spreads overlapping segments inside their layer by at most 0.2 in total.
                         // For example, 4 overlap layers give a step of 0.05 and offsets of 0,
                         // 0.05, 0.1 and 0.15. That stays below the integer gap between constraint

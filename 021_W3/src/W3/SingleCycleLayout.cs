@@ -222,9 +222,9 @@ namespace W3
 			}
 			if (HasNodeTypes())
 			{
-				return new mXGS();
+				return new NodeTypeDecomposition();
 			}
-			return new CXGv();
+			return new EarDecomposition();
 		}
 
 		private bool HasNodeComparison()
@@ -417,7 +417,7 @@ namespace W3
 		{
 			NodeLayout layout = a.Layout;
 			NodeLayout layout2 = b.Layout;
-			return SSU.SSz(layout.X, layout.Y, layout.Width, layout.Height, layout2.X, layout2.Y, layout2.Width, layout2.Height, false);
+			return RectangleGeometry.GetRectangleDistance(layout.X, layout.Y, layout.Width, layout.Height, layout2.X, layout2.Y, layout2.Width, layout2.Height, false);
 		}
 
 		internal virtual void PlaceNodesOnFixedRadius(ILinkedItemEnumerable<Node> a, double b)
@@ -628,7 +628,7 @@ namespace W3
 				int maxIter = ((!(quality <= 0.2)) ? 100 : 20);
 				// Ten clusters are requested.
 				int num = 10;
-				bXa7.bXaR(graph, clusterIds, mapper, distanceMetric, num, maxIter, new PointD?[num]);
+				ClusteringAlgorithms.KMeansClustering(graph, clusterIds, mapper, distanceMetric, num, maxIter, new PointD?[num]);
 				clusters = new L1B<object, List<Node>>();
 				foreach (Node node in graph.Nodes)
 				{

@@ -1977,7 +1977,7 @@ internal sealed class U73X
       return;
     }
     IMapper<Node, Node> busEdgeDataMap = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Node>();
-    layoutGraph_.Context.AddItemData<Node>(CoordinateAssigner.C7gT, busEdgeDataMap);
+    layoutGraph_.Context.AddItemData<Node>(LayoutDataKeys.CoordinateAssignerNodeToAlignWithDataKey, busEdgeDataMap);
     var itemFactory = layoutContext.ItemFactory;
 
     foreach (BusBundle capsule in busBundles_)
@@ -2161,7 +2161,7 @@ internal sealed class U73X
       return;
     }
 
-    layoutGraph_.Context.Remove<Node>(CoordinateAssigner.C7gT);
+    layoutGraph_.Context.Remove<Node>(LayoutDataKeys.CoordinateAssignerNodeToAlignWithDataKey);
 
     grouping_?.Restore();
     grouping_ = null;

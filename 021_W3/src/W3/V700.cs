@@ -7,9 +7,9 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-	internal sealed class V700 : ILayerAssigner
+	internal sealed class V700 : zaldaNia.Layout.Hierarchical.ILayerAssigner
 	{
-		private ILayerAssigner separateComponentsAssigner;
+		private zaldaNia.Layout.Hierarchical.ILayerAssigner separateComponentsAssigner;
 
 		public V700()
 		{
@@ -19,9 +19,9 @@ namespace W3
 		internal void i70I(IDictionary<object,object> data)
 		{
 			object inner;
-			if ((inner = data["IncrementalLayerer.separateComponentsLayerer"]) is ILayerAssigner)
+			if ((inner = data["IncrementalLayerer.separateComponentsLayerer"]) is zaldaNia.Layout.Hierarchical.ILayerAssigner)
 			{
-				I70s((ILayerAssigner)inner);
+				I70s((zaldaNia.Layout.Hierarchical.ILayerAssigner)inner);
 			}
 		}
 
@@ -251,18 +251,18 @@ namespace W3
 				componentLabelToConnectedGraphSkipper.GXNM(componentIndex);
 				HierarchicalLayoutContext subLayoutContext = new HierarchicalLayoutContext(layoutContext, new YList<HierarchicalLayoutLayer>());
 				separateComponentsAssigner.AssignLayers(graph, subLayoutContext);
-				MultiComponentLayerAssigner.L7Q7(subLayoutContext, layoutContext, LayerMergingPolicy.AddRightTopAligned);
+				MultiComponentLayerAssigner.MergeLayers(subLayoutContext, layoutContext, LayerMergingPolicy.AddRightTopAligned);
 			}
 			componentLabelToConnectedGraphSkipper.YXNP();
 			graph.DisposeDataMap(nodeToComponentMapping);
 		}
 
-        public ILayerAssigner R70Z()
+        public zaldaNia.Layout.Hierarchical.ILayerAssigner R70Z()
         {
             return separateComponentsAssigner;
         }
 
-        public void I70s(ILayerAssigner value)
+        public void I70s(zaldaNia.Layout.Hierarchical.ILayerAssigner value)
         {
             if (value == null)
             {

@@ -313,7 +313,7 @@ namespace W3 {
                 foreach(Edge edge in originalGraph.Edges) {
                     edge.SourcePortLocation = sourceCopies[edge].Layout.Center;
                     edge.TargetPortLocation = targetCopies[edge].Layout.Center;
-                    rXAg.EXAE(edge, rXAg.SXAA(edgeCopies[edge]));
+                    edge.SetBends(edgeCopies[edge].GetBendLocations());
                     }
                 }
             originalGraph.DisposeDataMap<YList<PointD>>(centers);

@@ -446,7 +446,7 @@ namespace W3
 			IMapper<Edge, int> flowResultData,
 			IMapper<Node, int> height)
 		{
-			int supply = mXcx.aXcr(graph, s, t, uData, flowResultData);
+			int supply = FlowAlgorithms.MaxFlow(graph, s, t, uData, flowResultData);
 			IMapper<Node, int> bData = graph.CreateNodeDataMap<int>();
 			bData[s] =  supply;
 			bData[t] = -supply;

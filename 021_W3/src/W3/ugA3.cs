@@ -153,7 +153,7 @@ namespace W3
 					degree[parentNode.Index] < starSubstructureSize)
 				{
 					var bounds = leafNode.Layout.Bounds;
-					var nodeDistance = SSU.gS4(bounds, parentNode.Layout.Bounds);
+					var nodeDistance = RectangleGeometry.GetEuclideanDistance(bounds, parentNode.Layout.Bounds);
 					if (isApplicable(leafNode, parentNode, nodeDistance, grouping, griddedLayoutData))
 					{
 						var origin = new PointD(bounds.X + bounds.Width * 0.5, bounds.Y + bounds.Height * 0.5);

@@ -1305,27 +1305,27 @@ internal class w2a4
 				{
 					int firstDistance = (int)(Math.Min(Math.Floor(Math.Abs(group.c2pl()) / gridSize), Math.Floor(Math.Abs(group.B2pm()) / gridSize)));
 					int secondDistance = (int)(Math.Min(Math.Floor(Math.Abs(group.Q2p3()) / gridSize), Math.Floor(Math.Abs(group.d2py()) / gridSize)));
-					network.A2f0(group.R2V9(), secondDistance);
-					network.N2fZ(group.R2V9(), firstDistance);
+					network.SetThirdValue(group.R2V9(), secondDistance);
+					network.SetFourthValue(group.R2V9(), firstDistance);
 					zaldaNia.Layout.Graph.Edge reverse = network.GetReverseEdge(group.R2V9());
-					network.A2f0(reverse, secondDistance);
-					network.N2fZ(reverse, firstDistance);
+					network.SetThirdValue(reverse, secondDistance);
+					network.SetFourthValue(reverse, firstDistance);
 					if (group.E2Vq() != reverse)
 					{
-						network.A2f0(group.E2Vq(), secondDistance);
-						network.N2fZ(group.E2Vq(), firstDistance);
+						network.SetThirdValue(group.E2Vq(), secondDistance);
+						network.SetFourthValue(group.E2Vq(), firstDistance);
 						zaldaNia.Layout.Graph.Edge otherReverse = network.GetReverseEdge(group.E2Vq());
-						network.A2f0(otherReverse, secondDistance);
-						network.N2fZ(otherReverse, firstDistance);
+						network.SetThirdValue(otherReverse, secondDistance);
+						network.SetFourthValue(otherReverse, firstDistance);
 					}
 				}
 				else
 				{
-					network.A2f0(master, lowerCount);
-					network.N2fZ(master, upperCount);
+					network.SetThirdValue(master, lowerCount);
+					network.SetFourthValue(master, upperCount);
 					zaldaNia.Layout.Graph.Edge masterReverse = network.GetReverseEdge(master);
-					network.A2f0(masterReverse, lowerCount);
-					network.N2fZ(masterReverse, upperCount);
+					network.SetThirdValue(masterReverse, lowerCount);
+					network.SetFourthValue(masterReverse, upperCount);
 				}
 			}
 		}
