@@ -238,6 +238,10 @@ internal sealed partial class CircuitReportBuilder
     private int index;
     private string text;
     private ObjectId objectId;
+
+    public ObjectId ID { get => objectId; set => objectId = value; }
+    public string TagName { get => text; set => text = value; }
+    public int SortOrder { get => index; set => index = value; }
   }
 
   private sealed partial class LevelNodeD : CircuitReportBuilder.ILevelNode

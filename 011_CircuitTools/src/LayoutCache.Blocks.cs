@@ -85,4 +85,8 @@ internal sealed partial class LayoutCache
         if (regenerate)
             document.Editor.Regen();
     }
+
+    /// <summary>The device blocks' statuses before the tag sync: the block status pass.</summary>
+    internal static void SortCirBlocks(bool markActive, JalnenexProgressDialog progress, bool regenerate, bool skipLock)
+        => InsertBlocks(markActive, progress, regenerate, skipLock);
 }

@@ -165,4 +165,8 @@ internal sealed partial class LayoutCache
         }
         RegenerateEntities(null, handles, ids, regenerate, false);
     }
+
+    /// <summary>The device tags and descriptions onto the device blocks: the attribute pass.</summary>
+    internal static void SyncDevTagAndDevExplanation(bool regenerate, Dictionary<string, ObjectId> handleMap, bool cacheRolled, JalnenexProgressDialog progress, ISet<Guid> deviceIds)
+        => UpdateBlockAttributes(regenerate, handleMap, cacheRolled, progress, deviceIds);
 }

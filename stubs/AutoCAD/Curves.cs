@@ -461,6 +461,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override bool Closed { get => _closed; set => _closed = value; }
         public int Degree { get; set; } = 3;
         public SplineType Type { get; set; }
+        public int NumFitPoints => Type == SplineType.FitPoints ? _points.Count : 0;
+        public Point3d GetFitPointAt(int index) => _points[index];
+        public int NumControlPoints => Type == SplineType.ControlPoints ? _points.Count : 0;
+        public Point3d GetControlPointAt(int index) => _points[index];
         internal override List<Seg> Segments()
         {
             var list = new List<Seg>(); var n = _points.Count;
