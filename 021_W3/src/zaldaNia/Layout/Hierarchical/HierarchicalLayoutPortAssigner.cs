@@ -1241,5 +1241,10 @@ namespace zaldaNia.Layout.Hierarchical
 
 			internal ListCell<Edge> FirstOutCell { get; set; }
 		}
+
+		private GridSpacingInfo gridSpacing;
+
+		/// <summary>The grid spacing of the run, handed in by the core.</summary>
+		internal void SetGridSpacing(GridSpacingInfo spacing) => gridSpacing = spacing;
 	}
 }
