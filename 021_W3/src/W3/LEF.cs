@@ -22,5 +22,8 @@ namespace W3
 
     /// <summary>The next int in [0, bound).</summary>
     public int PNoX(int bound) => random.Next(bound);
+
+    /// <summary>The next float in [0, 1).</summary>
+    public float yEZ() => (float)random.NextDouble();
   }
 }

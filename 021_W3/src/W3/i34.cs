@@ -32,5 +32,8 @@ namespace W3
       Remove(key);
       return value;
     }
+
+    /// <summary>The number of keys held.</summary>
+    public int fY5() => Count;
   }
 }
