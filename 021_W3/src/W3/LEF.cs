@@ -25,5 +25,8 @@ namespace W3
 
     /// <summary>A random boolean, each value with probability one half.</summary>
     public bool NEs() => random.Next(2) == 1;
+
+    /// <summary>The next float in [0, 1).</summary>
+    public float yEZ() => (float)random.NextDouble();
   }
 }
