@@ -77,7 +77,7 @@ namespace OBNOTO
 
 		public virtual double XNjg()
 		{
-			return layouter.vgvy();
+			return layouter.DistanceParameter;
 		}
 
 		public virtual double sNj7()

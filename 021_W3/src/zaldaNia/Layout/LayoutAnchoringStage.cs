@@ -166,7 +166,7 @@ namespace zaldaNia.Layout
             MutableRectangle result = new MutableRectangle();
             foreach (EdgePathPoint point in edge.PathPoints)
             {
-                RectangleExtensions.FXw8(result, point.X, point.Y);
+                result.Add(point.X, point.Y);
             }
             return result.ToRectD();
         }

@@ -31,7 +31,7 @@ namespace zaldaNia.Layout
                 return _nodeAnchoringPolicies;
             }
             // Assigned mappings are also given None as the default.
-            set { _nodeAnchoringPolicies = LayoutExtensions.gSw<TNode, LayoutAnchoringPolicy>(value, LayoutAnchoringPolicy.None); }
+            set { _nodeAnchoringPolicies = LayoutExtensions.WithDefault<TNode, LayoutAnchoringPolicy>(value, LayoutAnchoringPolicy.None); }
         }
 
 
@@ -50,7 +50,7 @@ namespace zaldaNia.Layout
                 }
                 return _edgeAnchoringPolicies;
             }
-            set { _edgeAnchoringPolicies = LayoutExtensions.gSw<TEdge, LayoutAnchoringPolicy>(value, LayoutAnchoringPolicy.None); }
+            set { _edgeAnchoringPolicies = LayoutExtensions.WithDefault<TEdge, LayoutAnchoringPolicy>(value, LayoutAnchoringPolicy.None); }
         }
 
         private ItemMapping<TNodeLabel, LayoutAnchoringPolicy> _nodeLabelAnchoringPolicies;
@@ -68,7 +68,7 @@ namespace zaldaNia.Layout
                 }
                 return _nodeLabelAnchoringPolicies;
             }
-            set { _nodeLabelAnchoringPolicies = LayoutExtensions.gSw<TNodeLabel, LayoutAnchoringPolicy>(value, LayoutAnchoringPolicy.None); }
+            set { _nodeLabelAnchoringPolicies = LayoutExtensions.WithDefault<TNodeLabel, LayoutAnchoringPolicy>(value, LayoutAnchoringPolicy.None); }
         }
 
 
@@ -87,7 +87,7 @@ namespace zaldaNia.Layout
                 }
                 return _edgeLabelAnchoringPolicies;
             }
-            set { _edgeLabelAnchoringPolicies = LayoutExtensions.gSw<TEdgeLabel, LayoutAnchoringPolicy>(value, LayoutAnchoringPolicy.None); }
+            set { _edgeLabelAnchoringPolicies = LayoutExtensions.WithDefault<TEdgeLabel, LayoutAnchoringPolicy>(value, LayoutAnchoringPolicy.None); }
         }
 
         /// <summary>

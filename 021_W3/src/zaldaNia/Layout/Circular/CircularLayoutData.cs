@@ -200,7 +200,7 @@ namespace zaldaNia.Layout.Circular
       ((DictionaryMapper<TNode, int?>) CircleIdsResult).Clear();
       // The result mapper is cleared just above and then registered as a result, so each run
       // refills it from scratch and entries from an earlier layout never linger.
-      AddResultData<int?>(dataHolder, CircularLayout.CircleIdResultDataKey, CircleIdsResult);
+      LoadData<int?>(dataHolder, CircularLayout.CircleIdResultDataKey, CircleIdsResult);
       // Private fields are passed instead of the properties so that mappings never touched stay
       // null and are not registered, whereas reading a property would create an empty mapping.
       LoadData<object>(dataHolder, CircularLayout.PartitionDataKey, _partitions);

@@ -134,7 +134,7 @@ namespace zaldaNia.Layout.Grouping
             }
 
             this.hider.UnhideAll();
-            LayoutGraph graph = this.hider.AXA0;
+            LayoutGraph graph = this.hider.Graph;
             // Group bounds are recomputed only after all group nodes are back in the graph.
             groupLayout.ApplyLayout(graph);
             this.hider = null;

@@ -154,7 +154,7 @@ namespace zaldaNia.Layout.Grouping
       var comparison = ChildNodeComparison;
       if (comparison != null)
       {
-        StoreComparison(layoutDataGraph, RadialGroupLayout.TreeLayoutNodeComparatorDataKey, comparison);
+        LoadNodeLocaltoOrig(layoutDataGraph, RadialGroupLayout.GroupNodeComparer, comparison);
       }
     }
   }

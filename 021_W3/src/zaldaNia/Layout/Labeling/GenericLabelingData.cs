@@ -315,10 +315,10 @@ namespace zaldaNia.Layout.Labeling
 			((DictionaryMapper<TNodeLabel, LabelCandidate>) NodeLabelCandidatesResult).Clear();
 			// The result mapper is emptied before being registered, so after a run it holds only
 			// candidates chosen in that run.
-			QS5(layoutDataGraph, GenericLabeling.NodeLabelCandidateResultDataKey, NodeLabelCandidatesResult);
+			LoadData(layoutDataGraph, GenericLabeling.NodeLabelCandidateResultDataKey, NodeLabelCandidatesResult);
 
 			((DictionaryMapper<TEdgeLabel, LabelCandidate>) EdgeLabelCandidatesResult).Clear();
-			zSN(layoutDataGraph, GenericLabeling.EdgeLabelCandidateResultDataKey, EdgeLabelCandidatesResult);
+			LoadData(layoutDataGraph, GenericLabeling.EdgeLabelCandidateResultDataKey, EdgeLabelCandidatesResult);
 		}
 	}
 }

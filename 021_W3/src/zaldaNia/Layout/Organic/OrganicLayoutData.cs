@@ -328,11 +328,11 @@ namespace zaldaNia.Layout.Organic
       ((DictionaryMapper<TNode, double>) ZCoordinatesResult).Clear();
       // The result mapper is cleared first so z-coordinates from an earlier run never mix with
       // this run's output.
-      AddNodeOutputMapping(layoutDataGraph, OrganicLayout.ZCoordinateResultDataKey, ZCoordinatesResult);
+      LoadData(layoutDataGraph, OrganicLayout.ZCoordinateResultDataKey, ZCoordinatesResult);
       
       // Each sub-data object adds its own keys, and only if it was ever created.
       layoutGridData?.Apply(layoutDataGraph);
-      constraints?.Apply(layoutDataGraph);
+      constraints?.FreezeConstraints(layoutDataGraph);
       scope?.Apply(layoutDataGraph);
 
       LoadData(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey,

@@ -94,7 +94,7 @@ namespace zaldaNia.Layout.Orthogonal
 			}
 			// A mapping assigned from outside is passed through Given with 1, so crossing costs
 			// default to 1 whether the mapping came from the getter or the setter.
-			set { edgeCrossingCostsField = LayoutExtensions.Given(value, 1); }
+			set { edgeCrossingCostsField = LayoutExtensions.WithDefault(value, 1); }
 		}
 
 		private ItemMapping<TEdge,double> edgeBendCostsField;
@@ -125,7 +125,7 @@ namespace zaldaNia.Layout.Orthogonal
 			}
 			// Assigned mappings are given the same fallback of 1 through Given as the lazily
 			// created one.
-			set { edgeBendCostsField = LayoutExtensions.Given(value, 1); }
+			set { edgeBendCostsField = LayoutExtensions.WithDefault(value, 1); }
 		}
 
 		private ItemMapping<TEdge,object> sourceGroupIdsField;

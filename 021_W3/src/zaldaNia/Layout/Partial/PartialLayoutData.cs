@@ -101,7 +101,7 @@ namespace zaldaNia.Layout.Partial
     internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
       // orientation
-      Oiz<double, double?>(layoutDataGraph, PartialLayout.EdgeOrientationDataKey, _orientation, orientation => (double?) orientation);
+      LoadData<double, double?>(layoutDataGraph, PartialLayout.EdgeOrientationDataKey, _orientation, orientation => (double?) orientation);
 
       LoadData<object>(layoutDataGraph, PartialLayout.ComponentIdDataKey, _componentIds);
       LoadData<InsetsD?>(layoutDataGraph, LayoutKeys.NodeMarginDataKey, _nodeMargins);

@@ -109,14 +109,14 @@ namespace zaldaNia.Layout.Radial
 			((DictionaryMapper<TNode, RadialLayout.NodePlacementResult>) NodePlacementsResult).Clear();
 			// The shared result mapper is cleared first, so placements from an earlier run never
 			// linger for nodes the current run does not write.
-			iS2<RadialLayout.NodePlacementResult>(layoutDataGraph, RadialLayout.NodePlacementResultDataKey, NodePlacementsResult);
+			LoadData<RadialLayout.NodePlacementResult>(layoutDataGraph, RadialLayout.NodePlacementResultDataKey, NodePlacementsResult);
 			LoadData<InsetsD?>(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
 			LoadData<EdgeBundleDescriptor>(layoutDataGraph, EdgeBundling.EdgeBundleDescriptorDataKey, edgeBundleDescriptors);
 			LoadData<int>(layoutDataGraph, RadialLayout.LayerIdDataKey, layerIds);
 			LoadData<object>(layoutDataGraph, LayoutKeys.NodeTypeDataKey, nodeTypes);
 			// The property is used here, not the field, so a child order object always exists, and
 			// its comparison is built from the current graph.
-			dS1(layoutDataGraph, RadialLayout.OutEdgeComparisonDataKey, ChildOrder.dx4<TNodeLabel, TEdgeLabel>(layoutDataGraph));
+			LoadDataEdgeLocaltoOrig(layoutDataGraph, RadialLayout.OutEdgeComparisonDataKey, ChildOrder.GetOutEdgeComparisons<TNodeLabel, TEdgeLabel>(layoutDataGraph));
 			LoadData(layoutDataGraph, TreeReductionStage.NonTreeEdgesDataKey, nonTreeEdges);
 			// Port data registers itself only when it was set; the getter would otherwise create
 			// an empty instance.
