@@ -3968,5 +3968,30 @@ namespace W3
 			S715 group = this.GetGroupData(groupNode);
 			return group == null ? null : new GroupLayerRange(group.P71q, group.u71k);
 		}
+	
+
+		// Settings and steps the hierarchical core hands over; the grouping steps above read the
+		// uniform port groups, edge groups and sequence constraints from the graph themselves.
+		private LayeringSupport layeringSupport;
+
+		private bool minimumFirstLastSegmentLengthConsidered;
+
+		private bool uniformPortAssignment;
+
+		private H7ao selfLoopRouter;
+
+		internal void SetLayeringSupport(LayeringSupport support) => this.layeringSupport = support;
+
+		internal void SetMinimumFirstLastSegmentLengthConsidered(bool value) => this.minimumFirstLastSegmentLengthConsidered = value;
+
+		internal void PrepareUniformPortAssignment(HierarchicalLayoutContext context, bool containsUniformGroups) => this.uniformPortAssignment = containsUniformGroups;
+
+		internal void RegisterSelfLoops(HierarchicalLayoutContext context, H7ao router) => this.selfLoopRouter = router;
+
+		/// <summary>Group layers and nesting are brought up to date before edge groups are formed.</summary>
+		internal void AssignEdgeGroups(HierarchicalLayoutContext context) => this.UpdateNesting(context);
+
+		/// <summary>Group layers are brought up to date before sequence constraints are read.</summary>
+		internal void PrepareSequenceConstraints(HierarchicalLayoutContext context) => this.UpdateGroupLayers(context);
 	}
 }

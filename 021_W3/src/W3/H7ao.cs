@@ -1,13 +1,134 @@
 // Missing from the first commit; written from its callers and subclasses.
 namespace W3
 {
+  using System.Collections.Generic;
   using zaldaNia.Annotations;
   using zaldaNia.Geometry;
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
+  using zaldaNia.Layout.Hierarchical;
   using zaldaNia.Utils;
 
+  /// <summary>
+  /// The hierarchical core's self-loop router. Self-loops take no part in layering, sequencing or
+  /// coordinate assignment: they are hidden before layering and, when reinserted, each is routed
+  /// as a rectangle around the upper right corner of its node.
+  /// </summary>
   internal partial class H7ao
   {
+    private readonly LayoutOrientation orientation;
+    private readonly MirroredOrientations mirroredOrientations;
+    private readonly GridSpacingInfo gridSpacing;
+    private readonly LabelLayoutSupport labelSupport;
+    private readonly HierarchicalLayoutEdgeDescriptor defaultEdgeDescriptor;
+    private readonly YList<Edge> selfLoops = new YList<Edge>();
+    private LayoutGraphHider hider;
+    private bool routeFromScratch = true;
+
+    internal H7ao(LayoutOrientation orientation, MirroredOrientations mirroredOrientations, GridSpacingInfo gridSpacing,
+      LabelLayoutSupport labelSupport, HierarchicalLayoutEdgeDescriptor defaultEdgeDescriptor)
+    {
+      this.orientation = orientation;
+      this.mirroredOrientations = mirroredOrientations;
+      this.gridSpacing = gridSpacing;
+      this.labelSupport = labelSupport;
+      this.defaultEdgeDescriptor = defaultEdgeDescriptor;
+    }
+
+    /// <summary>When false, self-loops that already have a path keep it.</summary>
+    internal void SetRouteFromScratch(bool value) => routeFromScratch = value;
+
+    /// <summary>Collects the graph's self-loops.</summary>
+    internal void Initialize(LayoutGraph graph)
+    {
+      selfLoops.Clear();
+      foreach (Edge edge in graph.Edges)
+      {
+        if (edge.SelfLoop)
+        {
+          selfLoops.Add(edge);
+        }
+      }
+    }
+
+    internal YList<Edge> GetSelfLoops() => selfLoops;
+
+    internal void PrepareBackLoops(HierarchicalLayoutContext context, LayoutGraph graph)
+    {
+    }
+
+    /// <summary>Hides the given self-loops from the graph until <see cref="Reinsert"/>.</summary>
+    internal void HideSelfLoops(LayoutGraph graph, YList<Edge> loops, HierarchicalLayoutContext context, bool hide)
+    {
+      if (!hide || loops.Count == 0)
+      {
+        return;
+      }
+      hider = hider ?? new LayoutGraphHider(graph);
+      hider.HideEdges(loops);
+    }
+
+    internal void RegisterSelfLoops(LayoutGraph graph, YList<Edge> loops, HierarchicalLayoutContext context, bool register)
+    {
+    }
+
+    internal void BeforeLayerProcessing(LayoutGraph graph)
+    {
+    }
+
+    internal void AfterLayerProcessing(LayoutGraph graph)
+    {
+    }
+
+    internal void PreparePorts(LayoutGraph graph, HierarchicalLayoutContext context, bool considerFixedPorts)
+    {
+    }
+
+    internal void AfterPorts(LayoutGraph graph, HierarchicalLayoutContext context)
+    {
+    }
+
+    internal void RouteSelfLoops(LayoutGraph graph, HierarchicalLayoutContext context)
+    {
+    }
+
+    /// <summary>
+    /// Puts the hidden self-loops back and routes each one out of the top and back into the right
+    /// side of its node, the loops of a node nested one grid step apart.
+    /// </summary>
+    internal void Reinsert(LayoutGraph graph)
+    {
+      if (hider != null)
+      {
+        hider.UnhideAll();
+        hider = null;
+      }
+      var loopCounts = new Dictionary<Node, int>();
+      foreach (Edge edge in selfLoops)
+      {
+        if (!graph.Contains(edge) || (!routeFromScratch && edge.Bends.Count > 0))
+        {
+          continue;
+        }
+        Node node = edge.Source;
+        loopCounts.TryGetValue(node, out int index);
+        loopCounts[node] = index + 1;
+        double step = 10d * (index + 1);
+        NodeLayout layout = node.Layout;
+        double sourceX = layout.X + layout.Width - step;
+        double targetY = layout.Y + step;
+        edge.ResetPath();
+        edge.SourcePortOffset = new PointD(sourceX - layout.CenterX, layout.Y - layout.CenterY);
+        edge.TargetPortOffset = new PointD(layout.Width / 2, targetY - layout.CenterY);
+        graph.AddBend(edge, sourceX, layout.Y - step);
+        graph.AddBend(edge, layout.X + layout.Width + step, layout.Y - step);
+        graph.AddBend(edge, layout.X + layout.Width + step, targetY);
+      }
+    }
+
+    internal void Finish(LayoutGraph graph, HierarchicalLayoutContext context)
+    {
+      selfLoops.Clear();
+    }
   }
 }

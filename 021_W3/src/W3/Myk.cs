@@ -5,7 +5,7 @@ namespace W3
   /// <summary>
   /// A hashed map that is also a mapper: reading a key without an entry gives the default value.
   /// </summary>
-  internal class Myk<K, V> : Dictionary<K, V>, zaldaNia.Utils.IMapper<K, V>
+  public class Myk<K, V> : Dictionary<K, V>, zaldaNia.Utils.IMapper<K, V>
   {
     public Myk()
     {

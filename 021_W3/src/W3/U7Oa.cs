@@ -20,5 +20,7 @@ namespace W3
     void mNjC(LayoutGraph graph, HierarchicalLayoutContext context, bool incremental);
     void mNjZ(LayoutGraph graph, int[] layerIdx, int[] positions);
     void FNjB(LayoutGraph graph, HierarchicalLayoutContext context, bool incremental);
+    void QNjs(LayoutGraph graph, HierarchicalLayoutContext context);
+    void Dispose();
   }
 }

@@ -1167,6 +1167,16 @@ namespace zaldaNia.Layout.Grid {
         return HashCode.Combine(row, column);
       }
     }
+
+    /// <summary>
+    /// Tells whether the grid is used: some node of the graph has a cell descriptor of it that
+    /// fixes its cell.
+    /// </summary>
+    internal static bool IsLayoutGridFeatureUsed([NotNull] LayoutGraph graph, [CanBeNull] LayoutGrid grid) {
+      var descriptors = graph.Context.GetItemData<CellDescriptor>(LayoutGridCellDescriptorDataKey);
+      return grid != null && descriptors != null
+             && graph.Nodes.Any(node => descriptors[node] is CellDescriptor descriptor && !descriptor.IsDynamic && descriptor.LayoutGrid == grid);
+    }
   }
 
 }

@@ -12,9 +12,9 @@ namespace zaldaNia.Layout.Hierarchical
   /// <summary>Edge grouping of a run; the plain support leaves edges ungrouped.</summary>
   public partial class EdgeGroupingSupport
   {
-    private GridSupport gridSupport;
+    private LayoutGridHandler gridSupport;
 
-    internal void SetGridSupport(GridSupport support) => gridSupport = support;
+    internal void SetGridSupport(LayoutGridHandler support) => gridSupport = support;
 
     internal void Prepare(LayoutGraph graph, HierarchicalLayoutContext layoutContext, IMapper<Edge, EdgeLabelInfo[]> edgeLabelInfos,
       IMapper<Edge, IncrementalEdgeHint> edgeHints, LayeringSupport layeringSupport)

@@ -8,8 +8,8 @@ namespace zaldaNia.Layout.Hierarchical
   using zaldaNia.Utils;
   using W3;
 
-  /// <summary>A hash map whose lookup of a missing key gives the default value (callers test for null).</summary>
-  public partial class HashMap<T1, T2> : System.Collections.Generic.Dictionary<T1, T2>
+  /// <summary>A hash map whose lookup of a missing key gives the default value (callers test for null): the W3 map.</summary>
+  public partial class HashMap<T1, T2> : Myk<T1, T2>
   {
     public HashMap()
     {
@@ -17,12 +17,6 @@ namespace zaldaNia.Layout.Hierarchical
 
     public HashMap(int capacity) : base(capacity)
     {
-    }
-
-    public new T2 this[T1 key]
-    {
-      get => TryGetValue(key, out T2 value) ? value : default;
-      set => base[key] = value;
     }
   }
 }

@@ -32,7 +32,7 @@ namespace zaldaNia.Layout.Hierarchical
     internal static readonly ValueDataKey<SizeD> GroupSizeDataKey = W3.LayoutDataKeys.GroupSize;
 
     [NotNull]
-    internal static readonly ValueDataKey<ISequenceConstraintSupport> SequenceConstraintSupportDataKey = W3.LayoutDataKeys.SequenceConstraintSupport;
+    internal static readonly ValueDataKey<W3.U7Oa> SequenceConstraintSupportDataKey = W3.LayoutDataKeys.CoreConstraintSupportDataKey;
 
     [NotNull]
     internal static readonly ValueDataKey<GroupingSupport> GroupingSupportDataKey = W3.LayoutDataKeys.CoreGroupingSupportDataKey;
@@ -296,7 +296,7 @@ namespace zaldaNia.Layout.Hierarchical
       else
       {
         ILayerAssigner assigner = FromScratchLayerAssigner;
-        var containsGridRelevantConstraints = LayoutGrid.ContainsGridConstraints(graph, grid)
+        var containsGridRelevantConstraints = LayoutGrid.IsLayoutGridFeatureUsed(graph, grid)
                                               || graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) != null;
         var multipleDirectedEdges = ContainsMultipleDirectedEdges(graph);
         // Grid or layer constraints and mixed edge directedness can only be honoured by a
@@ -388,14 +388,14 @@ namespace zaldaNia.Layout.Hierarchical
     {
       // The subgraph sequencer takes over the transposition setting only when the from-scratch
       // sequencer is a DefaultSequencer. It always receives the algorithm properties.
-      var result = new SubgraphLayerSequencer();
+      var result = new d7VL();
       var defaultSequencer = FromScratchSequencer as DefaultSequencer;
       if (defaultSequencer != null)
       {
-        result.SetTransposition(defaultSequencer.Transposition);
+        result.t7VV(defaultSequencer.Transposition);
       }
 
-      result.SetAlgorithmProperties(algorithmProperties);
+      result.W7Vm(algorithmProperties);
       return result;
     }
 
@@ -523,7 +523,7 @@ namespace zaldaNia.Layout.Hierarchical
         // Collects the bends that survive. The two endpoints of the path are never added here; the
         // loop looks at interior points only.
         var points = new List<PointD>(edge.Bends.Count);
-        var path = GraphUtilities.GetPath(edge);
+        var path = LayoutGraphHelper.GetPath(edge);
         double prevPrevX = path[0].X;
         double prevPrevY = path[0].Y;
         double prevX = path[1].X;
@@ -652,7 +652,7 @@ namespace zaldaNia.Layout.Hierarchical
 
       var removed = new YList<Edge>();
       YList<Edge> cycleEdges;
-      while ((cycleEdges = CycleUtilities.FindCycle(graph, true)).Count != 0)
+      while ((cycleEdges = FeedbackEdgeSet.FindCycle(graph, true)).Count != 0)
       {
         // A cycle of length one is a self-loop; it is removed without touching any priorities.
         if (cycleEdges.Count == 1)
@@ -691,7 +691,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
 
       // reinsert edges that don't create a cycle, starting with the highest priority
-      removed.Sort((o1, o2) => -NumberComparison.Compare(graphPriorities[o1], graphPriorities[o2]));
+      removed.Sort((o1, o2) => -IEnumerableExtensions.Compare(graphPriorities[o1], graphPriorities[o2]));
       var cursor = removed.GetCursor();
       while (cursor.Ok)
       {
@@ -810,10 +810,10 @@ namespace zaldaNia.Layout.Hierarchical
                                                   ?? MirroredOrientations.BottomToTop;
       bool fromSketch = hierarchicalLayout.FromSketchMode;
 
-      var orientationTransformer = new OrientationTransformer();
+      var orientationTransformer = new Demo.jalsaTro.Layout.Hierarchical.OrientationHelper();
       // All later steps compute in the top-to-bottom frame. The transform is undone in the finally
       // block so the caller sees the requested orientation even after a failure.
-      orientationTransformer.Apply(graph, orientation, mirroredOrientations);
+      orientationTransformer.Setup(graph, orientation, mirroredOrientations);
 
       var edgeContexts = graph.CreateEdgeDataMap<HierarchicalLayoutEdgeContext>();
       var nodeContexts = graph.CreateNodeDataMap<HierarchicalLayoutNodeContext>();
@@ -866,8 +866,8 @@ namespace zaldaNia.Layout.Hierarchical
       var layerHintsHelper = new LayerAssignerHintsHelper(layerAssigner);
       layerHintsHelper.Initialize(graph, nodeHints);
 
-      var gridSupport = new GridSupport();
-      var columns = gridSupport.Initialize(graph);
+      var gridSupport = new LayoutGridHandler();
+      var columns = gridSupport.RetrieveCellColumns(graph);
       nodeLayoutManager.SetGridSupport(gridSupport);
 
       var edgeLabelInfos = graph.Context.GetItemMapper<EdgeLabelInfo[]>(EdgeLabelKeys.EdgeLabelInfoDataKey, false);
@@ -979,7 +979,7 @@ namespace zaldaNia.Layout.Hierarchical
       var defaultPortAssigner = activePortAssigner as HierarchicalLayoutPortAssigner;
       if (defaultPortAssigner != null)
       {
-        defaultPortAssigner.SetSelfLoopRouter(selfLoopRouter);
+        defaultPortAssigner.SetSelfLoopHandler(selfLoopRouter);
         defaultPortAssigner.SetGridSpacing(gridSpacing);
         defaultPortAssigner.orientation = orientation;
         defaultPortAssigner.mirroring = mirroredOrientations;
@@ -1097,7 +1097,7 @@ namespace zaldaNia.Layout.Hierarchical
       graph.Context.AddItemData<bool>(IncrementalNodesDataKey, incrementalNodes);
       graph.Context.AddData<GroupingSupport>(GroupingSupportDataKey, groupingSupport);
       var sequenceConstraintSupport = CreateSequenceConstraintSupport(graph, edgeGroupingSupport);
-      graph.Context.AddData<ISequenceConstraintSupport>(SequenceConstraintSupportDataKey, sequenceConstraintSupport);
+      graph.Context.AddData<W3.U7Oa>(SequenceConstraintSupportDataKey, sequenceConstraintSupport);
 
       // Unless the original group sizes are to be kept, group sizes are prepared from the hints
       // here and restored after layering.
@@ -1128,7 +1128,7 @@ namespace zaldaNia.Layout.Hierarchical
           }
         }
 
-        groupingSupport.Initialize(graph);
+        groupingSupport.CollectAlternativePathEdges(graph);
         if (!layeringOnly && assistantNodeHandling)
         {
           if (!fromSketch || nodeHints != null)
@@ -1173,7 +1173,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
           var hider = new LayoutGraphHider(graph);
           LayoutGraphGrouping grouping;
-          if (GraphUtilities.HasCustomGrouping(graph))
+          if (LayoutGraphGrouping.IsGrouped(graph))
           {
             grouping = LayoutGraphGrouping.ReplaceGrouping(graph, new Func<Node, bool>(graph.IsGroupNode),
               new Func<Node, Node>(node => parentOverrides?[node] ?? graph.GetParent(node)));
@@ -1192,7 +1192,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
               groupingSupport.UnhideGroups();
               cellDescriptors = graph.Context.GetItemMapper<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey, true);
-              GridSupport.HideGridConstraints(graph, grid, hider, cellDescriptors);
+              LayoutGridHandler.HideGrouping(graph, grid, hider, new DataMap<Node, LayoutGrid.CellDescriptor>(cellDescriptors));
               groupingSupport.HideGroups();
             }
 
@@ -1227,7 +1227,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
             else if (hierarchicalLayout.GroupLayeringPolicy == GroupLayeringPolicy.RecursiveCompact)
             {
-              GridSupport.NormalizeLayers(graph, layoutContext, grid);
+              LayoutGridHandler.AddDynamicEdges(graph, layoutContext, grid);
               var compactor = new GroupLayerCompactor();
               compactor.Compact(graph, grid, layoutContext);
             }
@@ -1264,31 +1264,31 @@ namespace zaldaNia.Layout.Hierarchical
         // Ends the 20% layering budget before normalization and the remaining layer work.
         restoreLayeringDuration?.Invoke();
 
-        GridSupport.NormalizeLayers(graph, layoutContext, grid);
+        LayoutGridHandler.AddDynamicEdges(graph, layoutContext, grid);
         groupingSupport.UpdateGroupLayers(layoutContext);
         if (postProcessLayering)
         {
           PostProcessLayering(graph, layoutContext, groupingSupport, layeringSupport, fromSketch, nodeHints, grid);
         }
-        gridSupport.AssignRows(layoutContext);
+        gridSupport.InsertPseudoColumns(layoutContext);
 
         // Group layers are compacted only when there are no grid or layer constraints and the
         // swimlane option does not ask to keep the layering, because compaction could violate such
         // constraints.
-        if (!(LayoutGrid.ContainsGridConstraints(graph, grid)
+        if (!(LayoutGrid.IsLayoutGridFeatureUsed(graph, grid)
               || graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) != null)
             && !keepLayeringForGroupsWithSwimlanes)
         {
-          groupingSupport.CompactLayers(layoutContext);
+          groupingSupport.PrepareLayers(layoutContext);
           groupingSupport.UpdateGroupLayers(layoutContext);
         }
 
         nodeAggregation?.ExpandAggregates(graph, groupingSupport, layeringOnly);
         if (grid != null)
         {
-          GridSupport.EnforceRowLayers(graph, layoutContext);
+          LayoutGridHandler.SetupLayerIndices(graph, layoutContext);
         }
-        if (gridSupport.HasRowConstraints() && defaultCoordinateAssigner != null)
+        if (gridSupport.IsolateLayerIndicesNeeded() && defaultCoordinateAssigner != null)
         {
           defaultCoordinateAssigner.ApplyRowAlignment(graph, layoutContext);
         }
@@ -1308,9 +1308,9 @@ namespace zaldaNia.Layout.Hierarchical
         groupingSupport.MarkGroupEdges(layoutContext, markedSourceEdges, markedTargetEdges);
         groupingSupport.PrepareUniformPortAssignment(layoutContext, containsUniformPortGroups);
         nodeLayoutManager.Prepare();
-        groupingSupport.InsertBorderNodes(graph, layoutContext);
+        groupingSupport.RegisterGroups(layoutContext);
         edgeLabelSupport.InsertLabelNodes(graph, layoutContext);
-        groupingSupport.InsertGroupEdgeProxies(graph, layoutContext);
+        groupingSupport.InsertGroupConnectorLayers(layoutContext, false);
         if (containsBackLoopRouting)
         {
           BackLoopSupport.Prepare(graph, layoutContext, hierarchicalLayout.DefaultEdgeDescriptor);
@@ -1329,16 +1329,16 @@ namespace zaldaNia.Layout.Hierarchical
         LayerConstraintSupport.Finish(graph, layoutContext);
         groupingSupport.UpdateGroupLayers(layoutContext);
         coordinateSupport.Prepare(graph, layoutContext);
-        groupingSupport.CollectGroupLayers();
-        groupingSupport.AssignGroupLayers();
+        groupingSupport.UpdateGroupStarts();
+        groupingSupport.UpdateGroupEnds();
         groupingSupport.UpdateGroupLayers(layoutContext);
         componentSupport.Initialize(graph);
         busSupport.Prepare(graph, layoutContext);
         groupingSupport.SetLayeringSupport(layeringSupport);
         groupingSupport.RebuildStructure(layoutContext);
-        groupingSupport.PrepareGroupBorders(layoutContext);
+        groupingSupport.CreateGroupBorderEdges(layoutContext);
         groupingSupport.PrepareSequenceConstraints(layoutContext);
-        groupingSupport.PrepareGroupSequence(layoutContext);
+        groupingSupport.ApplyGroupOrder(layoutContext);
         groupingSupport.RegisterSelfLoops(layoutContext, selfLoopRouter);
 
         /* Sequence nodes within their layers */
@@ -1362,7 +1362,7 @@ namespace zaldaNia.Layout.Hierarchical
           }
 
           groupSupport.BeforeSequencing(graph, layoutContext);
-          groupingSupport.BeforeSequencing(graph, layoutContext);
+          groupingSupport.RemoveSideProxyEdges(graph, layoutContext);
 
           HiddenElements hiddenElements = null;
           // Incremental elements are hidden only when edge hints exist. They are sequenced again
@@ -1402,7 +1402,7 @@ namespace zaldaNia.Layout.Hierarchical
           }
           else
           {
-            effectiveSequencer = new PostProcessingSequencer(new ComponentSequencer(sequencer, false), false);
+            effectiveSequencer = new LeafNodeBundlingSequencer(new IsolatedNodeSequencer(sequencer, false), false);
           }
 
           if (reduceCrossingsForPortGroups)
@@ -1419,10 +1419,10 @@ namespace zaldaNia.Layout.Hierarchical
           // have ignored them.
           ReorderFixedNodes(layoutContext);
           groupingSupport.SortLayersByGroups(layoutContext);
-          gridSupport.SortNodesByColumn(graph, layoutContext);
+          gridSupport.IncreaseLayerRanksForColumnContraints(graph, layoutContext);
           if (sequenceConstraintSupport != null)
           {
-            sequenceConstraintSupport.Apply(graph, layoutContext);
+            sequenceConstraintSupport.QNjs(graph, layoutContext);
           }
           groupSupport.AfterSequencing(layoutContext);
 
@@ -1430,8 +1430,8 @@ namespace zaldaNia.Layout.Hierarchical
           // the subgraph sequencer can place them.
           if (hiddenElements != null)
           {
-            groupingSupport.SetIncrementalNodes(incrementalNodes);
-            groupingSupport.ResetSequence();
+            groupingSupport.SetNodeFilter(incrementalNodes);
+            groupingSupport.ResetGroupCaches();
             ReinsertHiddenElements(hiddenElements, incrementalNodes, graph, layoutContext);
             groupingSupport.UpdateGroupLayers(layoutContext);
             groupingSupport.RebuildStructure(layoutContext);
@@ -1444,13 +1444,13 @@ namespace zaldaNia.Layout.Hierarchical
           if (RequiresSubgraphSequencing(graph))
           {
             ISequencer subgraphSequencer;
-            if (!(subgraphLayerSequencer is SubgraphLayerSequencer))
+            if (!(subgraphLayerSequencer is d7VL))
             {
               subgraphSequencer = subgraphLayerSequencer;
             }
             else
             {
-              subgraphSequencer = new PostProcessingSequencer(new ComponentSequencer(subgraphLayerSequencer, true), true);
+              subgraphSequencer = new LeafNodeBundlingSequencer(new IsolatedNodeSequencer(subgraphLayerSequencer, true), true);
             }
             subgraphSequencer.SequenceNodeLayers(graph, layoutContext);
           }
@@ -1488,12 +1488,12 @@ namespace zaldaNia.Layout.Hierarchical
         // below.
         groupingSupport.SortLayersByGroups(layoutContext);
         var labelLayers = labelSupport.InsertLabelLayers(graph, layoutContext, groupingSupport, layeringSupport);
-        groupingSupport.AfterLabelLayers(layoutContext);
+        groupingSupport.AssignLabelLayerBends(layoutContext);
         ReorderFixedNodes(layoutContext);
-        gridSupport.SortNodesByColumn(graph, layoutContext);
+        gridSupport.IncreaseLayerRanksForColumnContraints(graph, layoutContext);
         if (sequenceConstraintSupport != null)
         {
-          sequenceConstraintSupport.Apply(graph, layoutContext);
+          sequenceConstraintSupport.QNjs(graph, layoutContext);
         }
         componentSupport.ClearComponentNodes(layoutContext);
         // Component nodes are cleared and reinserted only if the sequencing step created some.
@@ -1502,15 +1502,15 @@ namespace zaldaNia.Layout.Hierarchical
         {
           componentSupport.InsertComponentNodes(graph, layoutContext);
         }
-        groupingSupport.ApplyGroupCompaction(layoutContext);
+        groupingSupport.ReorderLayers(layoutContext);
         ReorderFixedNodes(layoutContext);
-        gridSupport.SortNodesByColumn(graph, layoutContext);
+        gridSupport.IncreaseLayerRanksForColumnContraints(graph, layoutContext);
         if (sequenceConstraintSupport != null)
         {
-          sequenceConstraintSupport.Apply(graph, layoutContext);
-          gridSupport.SortNodesByColumn(graph, layoutContext);
+          sequenceConstraintSupport.QNjs(graph, layoutContext);
+          gridSupport.IncreaseLayerRanksForColumnContraints(graph, layoutContext);
         }
-        groupingSupport.BeforePortAssignment(layoutContext);
+        groupingSupport.ConnectSameLayerEdgesToBorders(layoutContext);
         groupSupport.BeforePortAssignment();
 
         /* Assign ports */
@@ -1604,9 +1604,9 @@ namespace zaldaNia.Layout.Hierarchical
         {
           labelSupport.ApplyPortLabels(graph);
         }
-        groupingSupport.AfterCoordinates();
+        groupingSupport.ConnectEdgesToGroups();
         busSupport.Apply(graph, layoutContext, nodeLayoutManager);
-        groupingSupport.ApplyGroupBounds(graph);
+        groupingSupport.CalculateGroupBounds(layoutContext);
         coordinateSupport.Cleanup(graph, layoutContext);
         edgeGroupingSupport.Apply(graph);
         labelSupport.RestoreLabelNodes(graph, layoutContext);
@@ -1638,9 +1638,9 @@ namespace zaldaNia.Layout.Hierarchical
         selfLoopRouter.Finish(graph, layoutContext);
         labelSupport.Cleanup(graph, layoutContext);
         nodeLabelSupport.Restore(graph);
-        groupingSupport.RestoreGroupNodes();
+        groupingSupport.RestoreSameLayerProxies(graph);
         groupingSupport.RestoreEdges(layoutContext);
-        groupingSupport.Finish(layoutContext);
+        groupingSupport.RemoveConnectorLayers(layoutContext);
         edgeSegmentSupport.Restore();
         ReduceBendCount(graph);
         graph.Context.Remove<bool>(RecursiveEdgesDataKey);
@@ -1698,7 +1698,7 @@ namespace zaldaNia.Layout.Hierarchical
           graph.Context.Remove<bool>(SameLayerEdgeKeys.SameLayerEdgeAllowedDataKey);
         }
         graph.Context.Remove<bool>(IncrementalNodesDataKey);
-        graph.Context.Remove<ISequenceConstraintSupport>(SequenceConstraintSupportDataKey);
+        graph.Context.Remove<W3.U7Oa>(SequenceConstraintSupportDataKey);
         graph.Context.Remove<GroupingSupport>(GroupingSupportDataKey);
         graph.Context.Remove<GridSpacingInfo>(GridSpacingDataKey);
         graph.Context.Remove<double>(NodeExtensionKeys.ExtensionBeforeDataKey);
@@ -1980,7 +1980,7 @@ namespace zaldaNia.Layout.Hierarchical
       groupingSupport.UnhideGroups();
       // Without real nesting this is a plain flat layering; group nodes must be hidden again
       // before it runs.
-      if (!groupingSupport.HasGroups || GraphUtilities.IsGroupingTrivial(graph))
+      if (!groupingSupport.HasGroups || LayoutGraphGrouping.IsFlat(graph))
       {
         groupingSupport.HideGroups();
         LayerNodes(graph, nodeHints, edgeHints, layoutContext, incrementalLayerAssigner, incrementalNodes, groupingSupport);
@@ -1993,7 +1993,7 @@ namespace zaldaNia.Layout.Hierarchical
       // Layer constraints are propagated into groups unless the property is set to something other
       // than true.
       bool propagateLayerConstraints = propagateOption == null || true.Equals(propagateOption);
-      var groupLayerAssigner = new GroupLayerAssigner(this, incrementalLayerAssigner, layerAssigner, nodeHints, edgeHints,
+      var groupLayerAssigner = new RecursiveGroupLayerAssigner(this, incrementalLayerAssigner, layerAssigner, nodeHints, edgeHints,
         incrementalNodes, false, propagateLayerConstraints, hierarchicalLayout.GroupAlignmentPolicy);
       groupLayerAssigner.AssignLayers(graph, layoutContext);
       hider.UnhideAll();
@@ -2029,7 +2029,7 @@ namespace zaldaNia.Layout.Hierarchical
       var fixedLayerNodes = graph.CreateNodeDataMap<bool>();
       MarkFixedLayerNodes(graph, fixedLayerNodes);
       bool changed = false;
-      bool containsGridConstraints = LayoutGrid.ContainsGridConstraints(graph, layoutGrid);
+      bool containsGridConstraints = LayoutGrid.IsLayoutGridFeatureUsed(graph, layoutGrid);
       foreach (var node in graph.Nodes)
       {
         if (groupingSupport.IsGroupNode(node) || fixedLayerNodes[node])
@@ -2116,13 +2116,13 @@ namespace zaldaNia.Layout.Hierarchical
       int minMaxRow = int.MaxValue;
       foreach (var layerNode in layer.Nodes)
       {
-        var range = GridRowRange.Create(layerNode, graph);
-        maxMinRow = Math.Max(maxMinRow, range.MinRowIndex());
-        minMaxRow = Math.Min(minMaxRow, range.MaxRowIndex());
+        var range = RowColumn.GetRowColumn(layerNode, graph);
+        maxMinRow = Math.Max(maxMinRow, range.GetMinRow());
+        minMaxRow = Math.Min(minMaxRow, range.GetMaxRow());
       }
 
-      var nodeRange = GridRowRange.Create(node, graph);
-      return nodeRange.MinRowIndex() <= maxMinRow && !(nodeRange.MaxRowIndex() < minMaxRow);
+      var nodeRange = RowColumn.GetRowColumn(node, graph);
+      return nodeRange.GetMinRow() <= maxMinRow && !(nodeRange.GetMaxRow() < minMaxRow);
     }
 
     private static int FindPreferredGroupLayer(Node node, GroupLayerRange range, HierarchicalLayoutContext layoutContext, GroupingSupport groupingSupport)
@@ -2289,7 +2289,7 @@ namespace zaldaNia.Layout.Hierarchical
 
       // Layers are normalized before incremental items are added, so their layers are computed
       // against consecutive indices.
-      GridSupport.NormalizeLayers(graph, layoutContext, grid);
+      LayoutGridHandler.AddDynamicEdges(graph, layoutContext, grid);
       ReinsertIncrementalItems(incrementalLayerAssigner, graph, layoutContext, hiddenItems, incrementalNodes, layerIncrementalNodes);
 
       if (redirectGroupEdges && groupingSupport != null && groupingSupport.HasGroups)
@@ -2478,9 +2478,9 @@ namespace zaldaNia.Layout.Hierarchical
       {
         return defaultSequencer.StopDuration;
       }
-      if (sequencer is SubgraphLayerSequencer subgraphLayerSequencer)
+      if (sequencer is d7VL subgraphLayerSequencer)
       {
-        return subgraphLayerSequencer.GetStopDuration();
+        return subgraphLayerSequencer.l7VB();
       }
       return TimeSpan.MaxValue;
     }
@@ -2497,11 +2497,11 @@ namespace zaldaNia.Layout.Hierarchical
           Edge replacement;
           if (fromOtherNode)
           {
-            replacement = layoutContext.ItemFactory.CreateGroupDummyEdge(otherNode, node, originalEdge);
+            replacement = layoutContext.ItemFactory.CreateHelperEdge(otherNode, node, originalEdge, false, false);
           }
           else
           {
-            replacement = layoutContext.ItemFactory.CreateGroupDummyEdge(node, otherNode, originalEdge);
+            replacement = layoutContext.ItemFactory.CreateHelperEdge(node, otherNode, originalEdge, false, false);
           }
           addedEdges.Add(replacement);
           replacedEdges[replacement] = originalEdge;
@@ -2559,12 +2559,12 @@ namespace zaldaNia.Layout.Hierarchical
       return false;
     }
 
-    internal SelfLoopRouter CreateSelfLoopRouter(GridSpacingInfo gridSpacing, LabelLayoutSupport labelSupport)
+    internal H7ao CreateSelfLoopRouter(GridSpacingInfo gridSpacing, LabelLayoutSupport labelSupport)
     {
       LayoutOrientation orientation = hierarchicalLayout.LayoutOrientation;
       MirroredOrientations mirroredOrientations = hierarchicalLayout.LayoutStages.Get<OrientationStage>()?.MirroredOrientations
                                                   ?? MirroredOrientations.BottomToTop;
-      var router = new SelfLoopRouter(orientation, mirroredOrientations, gridSpacing, labelSupport, hierarchicalLayout.DefaultEdgeDescriptor);
+      var router = new H7ao(orientation, mirroredOrientations, gridSpacing, labelSupport, hierarchicalLayout.DefaultEdgeDescriptor);
       bool routeNonIncrementalSelfLoopsFromScratch = true.Equals(GetAlgorithmProperty("y.layout.hierarchic.incremental.routeNonIncrementalSelfloopsFromScratch"));
       bool fromSketch = hierarchicalLayout.FromSketchMode;
       router.SetRouteFromScratch(!fromSketch || routeNonIncrementalSelfLoopsFromScratch);
@@ -2632,7 +2632,7 @@ namespace zaldaNia.Layout.Hierarchical
         labelToLabelDistance, labelToElementDistance, useLayerCompression);
     }
 
-    private ISequenceConstraintSupport CreateSequenceConstraintSupport(LayoutGraph graph, EdgeGroupingSupport edgeGroupingSupport)
+    private W3.U7Oa CreateSequenceConstraintSupport(LayoutGraph graph, EdgeGroupingSupport edgeGroupingSupport)
     {
       var nodeConstraints = graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
       var edgeConstraints = graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
@@ -2644,8 +2644,8 @@ namespace zaldaNia.Layout.Hierarchical
 
       bool keepInterGroupConstraints = true.Equals(GetAlgorithmProperty("HierarchicLayouter.keepInterGroupConstraints"));
       bool useShortestPathSuccessors = true.Equals(GetAlgorithmProperty("HierarchicLayouter.useAllPairShortestPathBasedSuccessorCalculation"));
-      return new SequenceConstraintSupport(true.Equals(GetAlgorithmProperty("GraphBasedSequenceConstraintSupport.noFastUpdates")),
-        keepInterGroupConstraints, useShortestPathSuccessors, edgeGroupingSupport);
+      return new W3.SequenceConstraintLayerer(true.Equals(GetAlgorithmProperty("GraphBasedSequenceConstraintSupport.noFastUpdates")),
+        keepInterGroupConstraints, useShortestPathSuccessors, null);
     }
 
     private ICoordinateSupport CreateCoordinateSupport(GridComponentSupport componentSupport, GroupingSupport groupingSupport,
@@ -2803,7 +2803,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
 
       // Group support may spread the marks further before anything is removed.
-      groupingSupport.PropagateIncrementalMarks(layoutContext, incremental);
+      groupingSupport.MarkBorderNodesToIgnore(layoutContext, incremental);
 
       var interGroupEdgeEndpoints = new HashedSet<Node>();
       foreach (var edge in graph.Edges)

@@ -48,6 +48,10 @@ namespace zaldaNia.Layout.Hierarchical
     /// </summary>
     private static readonly double Sqrt2 = Math.Sqrt(2);
     private readonly EdgeCrossingOptimizationStageData splineData;
+    private W3.ICoordinateSupport coordinateSupport;
+    private BusSupport busSupport;
+    private W3.H7ao selfLoopRouter;
+    private GridComponentSupport componentSupport;
     /// <summary>
     /// Comparers are created lazily on first use and then kept, so every later split in this
     /// factory sorts edges in the same order.
@@ -122,6 +126,29 @@ namespace zaldaNia.Layout.Hierarchical
     internal void SetStripeDescriptor([CanBeNull] W3.GroupingSupport descriptor)
     {
       stripeDescriptor = descriptor;
+    }
+
+    internal void SetCoordinateSupport(W3.ICoordinateSupport support)
+    {
+      coordinateSupport = support;
+    }
+
+    internal void SetBusSupport(BusSupport support)
+    {
+      busSupport = support;
+    }
+
+    internal void SetSelfLoopRouter(W3.H7ao router)
+    {
+      selfLoopRouter = router;
+    }
+
+    /// <summary>The self-loop router of the run.</summary>
+    internal W3.H7ao C7Oh() => selfLoopRouter;
+
+    internal void SetComponentSupport(GridComponentSupport support)
+    {
+      componentSupport = support;
     }
 
     internal void SetCrossingMinimization(CrossingMinimizationStage stage)

@@ -4,6 +4,7 @@ using zaldaNia.Analysis;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Grid;
 using zaldaNia.Utils;
+using W3;
 
 namespace zaldaNia.Layout.Hierarchical
 {
@@ -119,7 +120,7 @@ namespace zaldaNia.Layout.Hierarchical
                     ++layerNodesCount;
                 }
                 // Sort the nodes of current layer with respect to the associated column indices.
-                Arrays.Sort(nodesBuffer, 0, layerNodesCount, (o1, o2) => colIndices[o1.Index].CompareTo(colIndices[o2.Index]));
+                ArrayHelper.Sort(nodesBuffer, 0, layerNodesCount, (o1, o2) => colIndices[o1.Index].CompareTo(colIndices[o2.Index]));
                 // Update order of nodes in current layer.
                 layerNodesCount = 0;
                 // The layer list keeps its cells and only their contents are replaced, so the
@@ -356,7 +357,7 @@ namespace zaldaNia.Layout.Hierarchical
             IMapper<Node, LayoutGrid.Column> columns = graph.Context.GetItemData<LayoutGrid.Column>(HierarchicalLayoutCore.ColumnDataKey);
             if (columns != null)
             {
-                if (LayoutGraphUtil.IsGrouped(graph))
+                if (LayoutGraphHelper.IsGrouped(graph))
                 {
                     // Nodes without a column of their own take the column of their nearest
                     // ancestor group that has one; nodes that have a column keep it.
@@ -488,7 +489,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 return colComp;
             };
-            Arrays.Sort(topologicalOrdering, comp);
+            ArrayHelper.Sort(topologicalOrdering, comp);
             int newLayerIndex = 0;
             HierarchicalLayoutLayer newLayer = context.InsertLayer(HierarchicalLayoutLayerType.Regular, newLayerIndex);
             for (int i = 0; i < topologicalOrdering.Length; ++i)
@@ -512,7 +513,7 @@ namespace zaldaNia.Layout.Hierarchical
             LayoutGraph graph,
             HierarchicalLayoutContext context)
         {
-            LayoutGrid columns = LayoutGraphUtil.GetLayoutGrid(graph);
+            LayoutGrid columns = LayoutGraphHelper.GetLayoutGrid(graph);
             if (columns == null)
             {
                 return;
@@ -564,7 +565,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             // Walking the helpers in topological order, each layer takes the row of the nearest
             // row boundary before it, or null if no boundary comes before it.
-            YList<Node> topologyOrder = TopologicalSorting.Sort(structureGraph);
+            YList<Node> topologyOrder = TopologicalSorting.SortTopologically(structureGraph);
             LayoutGrid.Row lastRow = null;
             foreach (Node n in topologyOrder)
             {
@@ -590,7 +591,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// <param name="cellDescriptors">the cell descriptors of the nodes</param>
         internal static void HideGrouping(LayoutGraph graph, LayoutGrid grid, LayoutGraphHider hider, DataMap<Node, LayoutGrid.CellDescriptor> cellDescriptors)
         {
-            if (grid != null && LayoutGraphUtil.IsGrouped(graph))
+            if (grid != null && LayoutGraphHelper.IsGrouped(graph))
             {
                 LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
                 YList<Node> invisibleGroups = new YList<Node>();

@@ -19,9 +19,9 @@ namespace zaldaNia.Layout.Hierarchical
     private readonly HierarchicalLayoutContext layoutContext;
     private readonly Dictionary<Node, SizeD> originalSizes = new Dictionary<Node, SizeD>();
     private DrawingDistanceCalculator distanceCalculator;
-    private GridSupport gridSupport;
+    private LayoutGridHandler gridSupport;
     private LabelLayoutSupport labelSupport;
-    private SelfLoopRouter selfLoopRouter;
+    private H7ao selfLoopRouter;
 
     internal NodeLayoutManager(LayoutGraph graph, HierarchicalLayoutContext layoutContext)
     {
@@ -31,11 +31,11 @@ namespace zaldaNia.Layout.Hierarchical
 
     internal void Initialize(DrawingDistanceCalculator calculator) => distanceCalculator = calculator;
 
-    internal void SetGridSupport(GridSupport support) => gridSupport = support;
+    internal void SetGridSupport(LayoutGridHandler support) => gridSupport = support;
 
     internal void SetLabelSupport(LabelLayoutSupport support) => labelSupport = support;
 
-    internal void SetSelfLoopRouter(SelfLoopRouter router) => selfLoopRouter = router;
+    internal void SetSelfLoopRouter(H7ao router) => selfLoopRouter = router;
 
     internal void Prepare()
     {
