@@ -53,6 +53,20 @@ namespace W3
 
     internal YList<Edge> GetSelfLoops() => selfLoops;
 
+    /// <summary>Takes a self-loop met while the layers are built out of the graph until <see cref="Reinsert"/>.</summary>
+    internal void H7aD(LayoutGraph graph, Edge edge)
+    {
+      if (!selfLoops.Contains(edge))
+      {
+        selfLoops.Add(edge);
+      }
+      if (graph.Contains(edge))
+      {
+        hider = hider ?? new LayoutGraphHider(graph);
+        hider.Hide(edge);
+      }
+    }
+
     internal void PrepareBackLoops(HierarchicalLayoutContext context, LayoutGraph graph)
     {
     }

@@ -17,6 +17,7 @@ namespace W3
   {
     Comparison<Node> qNj6(LayoutGraph graph, YList<Node>[] permutation, int[] oldIndices, bool isPreinitialized);
     bool XNjI(LayoutGraph graph, Node layerNode);
+    bool XNjI(LayoutGraph graph, Node a, Node b);
     void mNjC(LayoutGraph graph, HierarchicalLayoutContext context, bool incremental);
     void mNjZ(LayoutGraph graph, int[] layerIdx, int[] positions);
     void FNjB(LayoutGraph graph, HierarchicalLayoutContext context, bool incremental);

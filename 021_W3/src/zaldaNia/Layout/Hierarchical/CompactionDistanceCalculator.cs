@@ -8,7 +8,19 @@ namespace zaldaNia.Layout.Hierarchical
   using zaldaNia.Utils;
   using W3;
 
+  /// <summary>
+  /// The gap that compaction asks for; the plain calculator asks for none (0).
+  /// </summary>
   public partial class CompactionDistanceCalculator
   {
+    internal void Initialize(LayoutGraph graph, HierarchicalLayoutContext layoutContext)
+    {
+    }
+
+    internal void Dispose(LayoutGraph graph, HierarchicalLayoutContext layoutContext)
+    {
+    }
+
+    internal double GetMinimumDistance(LayoutGraph graph, HierarchicalLayoutLayer layer, HierarchicalLayoutContext layoutContext, [CanBeNull] Node left, [CanBeNull] Node right) => 0;
   }
 }

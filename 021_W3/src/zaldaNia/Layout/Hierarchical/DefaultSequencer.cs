@@ -449,7 +449,7 @@ namespace zaldaNia.Layout.Hierarchical
             this.groupingSupport = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
             this.sequenceConstraints = graph.Context.GetData<W3.U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
             this.layerPostProcessor = W3.V7Hm.s7Hp(graph);
-            this.fixedOrderHandler = W3.U73X.K7YX(graph);
+            this.fixedOrderHandler = W3.U73X.getFrom(graph);
             this.swapRestriction = W3.i7fV.V70Y(graph);
             IReadOnlyList<HierarchicalLayoutLayer> layers = layoutContext.Layers;
             this.graph = graph;
@@ -465,9 +465,9 @@ namespace zaldaNia.Layout.Hierarchical
             SortByTendency(this.data);
             if (this.sequenceConstraints != null)
             {
-                graph.Context.AddData<IReadOnlyList<HierarchicalLayoutLayer>>(W3.J7Eq.M7E6, layers);
+                graph.Context.AddData<IReadOnlyList<HierarchicalLayoutLayer>>(W3.SequenceConstraintLayerer.LayersKey, layers);
                 this.sequenceConstraints.mNjC(graph, layoutContext, false);
-                graph.Context.Remove<IReadOnlyList<HierarchicalLayoutLayer>>(W3.J7Eq.M7E6);
+                graph.Context.Remove<IReadOnlyList<HierarchicalLayoutLayer>>(W3.SequenceConstraintLayerer.LayersKey);
                 this.sequenceConstraints.mNjZ(graph, this.data.ConstraintIndices, this.data.SecondaryConstraintIndices);
                 this.data.SortLayers(this.sequenceConstraints.qNj6(graph, this.data.Layers, this.data.SequenceIndices, false));
             }
@@ -485,7 +485,7 @@ namespace zaldaNia.Layout.Hierarchical
                 W3.HRQ random = new W3.HRQ(666L);
                 W3.h7cI.k7t7(this.data, null, this.CreateCellMover, this.costTracker, this.sequenceConstraints, this.columnComparison, true, true);
                 this.groupingSupport.SortLayers(this.data.Layers, this.data.SequenceIndices, true);
-                this.fixedOrderHandler?.a73P(this.data.Layers, this.data.SequenceIndices);
+                this.fixedOrderHandler?.PrepareOrdering(this.data.Layers, this.data.SequenceIndices);
                 this.swapRestriction?.C708(this.data.Layers, this.data.SequenceIndices);
                 int[] bestPositions = new int[this.data.SequenceIndices.Length];
                 int[] bestEdgeData = new int[this.data.GroupInfo.OrientationIds.Length];
@@ -635,7 +635,7 @@ namespace zaldaNia.Layout.Hierarchical
                             this.startLayerMode = StartLayerMode.Designated;
                         }
                         this.groupingSupport.SortLayers(this.data.Layers, this.data.SequenceIndices, true);
-                        this.fixedOrderHandler?.a73P(this.data.Layers, this.data.SequenceIndices);
+                        this.fixedOrderHandler?.PrepareOrdering(this.data.Layers, this.data.SequenceIndices);
                         this.swapRestriction?.C708(this.data.Layers, this.data.SequenceIndices);
                         W3.Y7te score = this.RunSweeps(random, layoutContext);
                         if (score.P7t8(best))
@@ -656,7 +656,7 @@ namespace zaldaNia.Layout.Hierarchical
                     this.data.RestoreSequence(bestPositions, bestEdgeData);
                 }
                 this.SortChains();
-                this.fixedOrderHandler?.a73P(this.data.Layers, this.data.SequenceIndices);
+                this.fixedOrderHandler?.PrepareOrdering(this.data.Layers, this.data.SequenceIndices);
                 this.layerPostProcessor?.F7HZ(layoutContext, this.data.SequenceIndices, this.data.Layers, null);
                 for (int layer = 0; layer < this.data.Layers.Length; ++layer)
                 {
@@ -692,7 +692,7 @@ namespace zaldaNia.Layout.Hierarchical
                 {
                     if (this.sequenceConstraints != null)
                     {
-                        this.fixedOrderHandler.a73P(this.data.Layers, this.data.SequenceIndices);
+                        this.fixedOrderHandler.PrepareOrdering(this.data.Layers, this.data.SequenceIndices);
                     }
                     else if (this.costTracker != null && this.costTracker.n7jw())
                     {
@@ -700,7 +700,7 @@ namespace zaldaNia.Layout.Hierarchical
                         {
                             if (this.costTracker.j7jJ(layer))
                             {
-                                this.fixedOrderHandler.i73O(this.data.Layers[layer], this.data.SequenceIndices, layer);
+                                this.fixedOrderHandler.PrepareGroupOrdering(this.data.Layers[layer], this.data.SequenceIndices, layer);
                             }
                         }
                     }
@@ -843,7 +843,7 @@ namespace zaldaNia.Layout.Hierarchical
                 // changes them.
                 if (this.groupingSupport != null && this.groupingSupport.HasGroups)
                 {
-                    this.groupingSupport.Q7ub(layers, columns, this.layerColumnLimits);
+                    this.groupingSupport.AdjustPositionsForGroups(layers, columns, this.layerColumnLimits);
                 }
                 return true;
             }
@@ -905,7 +905,7 @@ namespace zaldaNia.Layout.Hierarchical
             return best;
         }
 
-        private W3.Y7te Sweep(StartLayerMode mode, W3.LEF random, HierarchicalLayoutContext context)
+        private W3.Y7te Sweep(StartLayerMode mode, W3.HRQ random, HierarchicalLayoutContext context)
         {
             this.graph.MXLr();
             int startLayer;
@@ -1023,7 +1023,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
             this.costTracker.S7jT(layerIndex, W3.T7jM.a7j8, true);
             this.layerPostProcessor?.c7HF(nodes, this.data.SequenceIndices, context);
-            this.fixedOrderHandler?.i73O(nodes, this.data.SequenceIndices, layerIndex);
+            this.fixedOrderHandler?.PrepareGroupOrdering(nodes, this.data.SequenceIndices, layerIndex);
             this.swapRestriction?.a70G(nodes, this.data.SequenceIndices, layerIndex);
             if (this.Transposition)
             {
@@ -1090,7 +1090,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
             this.costTracker.S7jT(layerIndex, W3.T7jM.y7jP, true);
             this.layerPostProcessor?.c7HF(nodes, this.data.SequenceIndices, context);
-            this.fixedOrderHandler?.i73O(nodes, this.data.SequenceIndices, layerIndex);
+            this.fixedOrderHandler?.PrepareGroupOrdering(nodes, this.data.SequenceIndices, layerIndex);
             this.swapRestriction?.a70G(nodes, this.data.SequenceIndices, layerIndex);
             if (this.Transposition)
             {

@@ -2472,6 +2472,24 @@ namespace zaldaNia.Layout.Hierarchical
       return descendants;
     }
 
+    /// <summary>
+    /// The length of the diagonal end segment of an octilinear edge (its minimum octilinear
+    /// segment length); other edges have none.
+    /// </summary>
+    internal static double GetEdgeConnectionOffset(HierarchicalLayoutEdgeContext edgeContext)
+    {
+      var descriptor = edgeContext?.EdgeDescriptor;
+      return descriptor != null && descriptor.RoutingStyleDescriptor.DefaultRoutingStyle == RoutingStyle.Octilinear
+        ? descriptor.MinimumOctilinearSegmentLength
+        : 0d;
+    }
+
+    /// <summary>
+    /// The extra room that compaction keeps beside a proxy of an edge at a group border; the plain
+    /// core keeps none.
+    /// </summary>
+    internal static double GetCompactionOffset(Node node, HierarchicalLayoutNodeContext nodeContext, HierarchicalLayoutContext layoutContext) => 0d;
+
     private static TimeSpan GetStopDuration(ISequencer sequencer)
     {
       if (sequencer is DefaultSequencer defaultSequencer)

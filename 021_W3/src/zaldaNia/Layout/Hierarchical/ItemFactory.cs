@@ -19,8 +19,7 @@ namespace zaldaNia.Layout.Hierarchical
     private readonly IMapper<Edge, int> targetPortSpreads = Mappers.FromConstant<Edge, int>(0);
     private W3.BendNodeHelper swimLaneDescriptor;
     private Profile profile;
-    private CrossingMinimizationStage crossingMinimization;
-    private RoutingStageBase routingStage;
+    private W3.L7KC crossingMinimization;
     private W3.GroupingSupport stripeDescriptor;
     private readonly IMapper<Edge, LayoutPortCandidate> sourcePortCandidateMap;
     private readonly IMapper<Edge, LayoutPortCandidate> targetPortCandidateMap;
@@ -151,19 +150,9 @@ namespace zaldaNia.Layout.Hierarchical
       componentSupport = support;
     }
 
-    internal void SetCrossingMinimization(CrossingMinimizationStage stage)
+    internal void SetCrossingMinimization(W3.L7KC stage)
     {
       crossingMinimization = stage;
-    }
-
-    internal void SetRoutingStage([CanBeNull] RoutingStageBase stage)
-    {
-      routingStage = stage;
-    }
-
-    internal RoutingStageBase GetRoutingStage()
-    {
-      return routingStage;
     }
 
     /// <summary>
@@ -443,7 +432,7 @@ namespace zaldaNia.Layout.Hierarchical
       if (source == target)
       {
         // Ignore self-loops
-        routingStage.H7aD(layoutGraph, edge);
+        selfLoopRouter.H7aD(layoutGraph, edge);
         return null;
       }
 
