@@ -57,12 +57,12 @@ namespace W3
         : (int) Math.Floor(MaximumSearchDistance/GridSize);
       if (rectBoundRestrictions != null)
       {
-        maxIter = Math.Min(maxIter, rectBoundRestrictions.r2LT());
+        maxIter = Math.Min(maxIter, rectBoundRestrictions.GetMaxGridRadius());
       }
       return maxIter;
     }
 
-    static int GetMaxSegmentDistance(YList<s2LE>[] segments, int centerX, int centerY)
+    static int GetMaxSegmentDistance(YList<RoutingTrack>[] segments, int centerX, int centerY)
     {
       int result = int.MaxValue;
       if (segments[0].tRP != 0 || segments[1].tRP != 0)
@@ -71,10 +71,10 @@ namespace W3
         double maxDy = 0.0;
         for (int i = 0; i < segments.Length; i++)
         {
-          foreach (s2LE lineSegment in segments[i])
+          foreach (RoutingTrack lineSegment in segments[i])
           {
-            PointD first = lineSegment.O2Lu();
-            PointD second = lineSegment.H2Le();
+            PointD first = lineSegment.GetStart();
+            PointD second = lineSegment.GetEnd();
             maxDx = Math.Max(maxDx, Math.Abs(centerX - first.X));
             maxDx = Math.Max(maxDx, Math.Abs(centerX - second.X));
             maxDy = Math.Max(maxDy, Math.Abs(centerY - first.Y));
@@ -88,7 +88,7 @@ namespace W3
 
     private bool IsGroupNode(Node node) => grouping != null && grouping.IsGroupNode(node);
 
-    internal bool Place(LayoutGraph graph, ISet<LayoutGraphItem> selection, q2y6 component, F2LD restrictions, bool forceAdjust)
+    internal bool Place(LayoutGraph graph, ISet<LayoutGraphItem> selection, NodeComponent component, F2LD restrictions, bool forceAdjust)
     {
       // With every item kind ignored, no grid can be built, and placement is treated as a success.
       if (IgnoreEdges && IgnoreLabels && IgnoreNodes)
@@ -98,11 +98,11 @@ namespace W3
 
       startTime = tYZ.wYB();
       abortController = graph.Context.LayoutAbortController;
-      if (rXAg.DXAO(graph))
+      if (LayoutGraphGrouping.IsGrouped(graph))
       {
         grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
       }
-      PlacementGroup moving = new PlacementGroup(this, component.s2NE(), component.s2NE(), false, selection);
+      PlacementGroup moving = new PlacementGroup(this, component.GetNodes(), component.GetNodes(), false, selection);
       YList<Node> obstacleNodes = new YList<Node>();
       foreach (Node node in graph.Nodes)
       {
@@ -114,11 +114,11 @@ namespace W3
         }
       }
       PlacementGroup obstacles = new PlacementGroup(this, obstacleNodes, obstacleNodes, true, selection);
-      rNj<s2LE> segments = component.d2NS();
+      rNj<RoutingTrack> segments = component.GetTracks();
       bool placed;
       if (segments != null && !Y7L.P7O(segments))
       {
-        SnapCandidate candidate = PlaceOnLines(moving, obstacles, restrictions, segments, component.p2Nx());
+        SnapCandidate candidate = PlaceOnLines(moving, obstacles, restrictions, segments, component.IsDirected());
         if (candidate != null)
         {
           placed = true;
@@ -136,13 +136,13 @@ namespace W3
       {
         placed = PlaceFree(moving, obstacles, restrictions);
       }
-      // If nothing fits inside the bounds, the search is retried with k2La cleared and the flag is
+      // If nothing fits inside the bounds, the search is retried with RestrictToArea cleared and the flag is
       // restored afterward. The same flag also gates MoveIntoBounds.
-      if (!placed && restrictions.R2Lq)
+      if (!placed && restrictions.AllowPartialFit)
       {
-        restrictions.k2La = false;
+        restrictions.RestrictToArea = false;
         placed = PlaceFree(moving, obstacles, restrictions);
-        restrictions.k2La = true;
+        restrictions.RestrictToArea = true;
       }
       // A non-strict bounds area is enforced after placement by shifting the group, even when
       // forceAdjust is set and no spot was found.
@@ -154,7 +154,7 @@ namespace W3
       grouping = null;
       if (placed)
       {
-        component.H2NX();
+        component.UpdateBounds();
       }
       return placed;
     }
@@ -169,18 +169,18 @@ namespace W3
       // aligned once. A single-segment candidate aligns only one axis.
       if (candidate.Segments.tRP != 0)
       {
-        foreach (s2LE gridSegment in candidate.Segments)
+        foreach (RoutingTrack gridSegment in candidate.Segments)
         {
-          // P2LP maps the grid segment back to its source segment in world coordinates, which is
+          // GetParent maps the grid segment back to its source segment in world coordinates, which is
           // why center is compared in world units.
-          s2LE segment = gridSegment.P2LP();
-          if (segment.O2Lu().X == segment.H2Le().X)
+          RoutingTrack segment = gridSegment.GetParent();
+          if (segment.GetStart().X == segment.GetEnd().X)
           {
-            group.Move(segment.O2Lu().X - center.X, 0.0);
+            group.Move(segment.GetStart().X - center.X, 0.0);
           }
           else
           {
-            group.Move(0.0, segment.O2Lu().Y - center.Y);
+            group.Move(0.0, segment.GetStart().Y - center.Y);
           }
         }
       }
@@ -188,11 +188,11 @@ namespace W3
 
     void MoveIntoBounds(PlacementGroup group, F2LD restrictions)
     {
-      if (restrictions == null || !restrictions.e2Ln.HasValue || !restrictions.k2La || restrictions.G2LK)
+      if (restrictions == null || !restrictions.AreaBounds.HasValue || !restrictions.RestrictToArea || restrictions.Enabled)
       {
         return;
       }
-      RectD area = restrictions.e2Ln.Value;
+      RectD area = restrictions.AreaBounds.Value;
       PointD areaCenter = new PointD(area.X + 0.5*area.Width, area.Y + 0.5*area.Height);
       RectD bounds = group.Bounds;
       PointD center = new PointD(bounds.X + 0.5*bounds.Width, bounds.Y + 0.5*bounds.Height);
@@ -266,7 +266,7 @@ namespace W3
       PlacementGroup group,
       PlacementGroup obstacles,
       F2LD restrictions,
-      rNj<s2LE> segments,
+      rNj<RoutingTrack> segments,
       bool preferredOnly)
     {
       RectD bounds = group.Bounds;
@@ -285,8 +285,8 @@ namespace W3
       {
         // Restrictions are converted to grid units here, so this must run after GridSize is final
         // and before any restriction check.
-        restrictions.T2Lj(bounds, GridSize);
-        if (!restrictions.G2LK && restrictions.R2LJ())
+        restrictions.Initialize(bounds, GridSize);
+        if (!restrictions.Enabled && restrictions.DoesNotFit())
         {
           return null;
         }
@@ -303,7 +303,7 @@ namespace W3
       int centerY = (int) Math.Floor(center.Y/GridSize);
       int step = (int) Math.Max(1.0, Math.Ceiling(SearchStep/GridSize));
       int maxSteps = GetMaxSearchSteps(restrictions);
-      YList<s2LE>[] gridSegments = CollectSegments(maxSteps, segments, centerX, centerY);
+      YList<RoutingTrack>[] gridSegments = CollectSegments(maxSteps, segments, centerX, centerY);
       // Searching past the farthest segment endpoint cannot meet any line, so the radius is capped
       // there.
       maxSteps = Math.Min(maxSteps, GetMaxSegmentDistance(gridSegments, centerX, centerY));
@@ -311,7 +311,7 @@ namespace W3
       // Best effort (keep the least-overlapping offset) is used only without strict bounds, and
       // only for small grids or auto grid size, because counting overlap cell by cell costs more
       // on large grids.
-      bool useBestEffort = ((restrictions == null || !restrictions.G2LK) && (groupGrid.Width*groupGrid.Height < 150 || AutoGridSize));
+      bool useBestEffort = ((restrictions == null || !restrictions.Enabled) && (groupGrid.Width*groupGrid.Height < 150 || AutoGridSize));
       SnapCandidate candidate = groupGrid.FindLinePosition(obstacleGrid, centerX, centerY, step, maxSteps, useBestEffort, restrictions, gridSegments[0], intersections, preferredOnly);
       if (candidate != null)
       {
@@ -326,26 +326,26 @@ namespace W3
       return candidate;
     }
 
-    YList<s2LE>[] CollectSegments(int maxSteps, rNj<s2LE> segments, int centerX, int centerY)
+    YList<RoutingTrack>[] CollectSegments(int maxSteps, rNj<RoutingTrack> segments, int centerX, int centerY)
     {
-      YList<s2LE>[] result = new YList<s2LE>[2]
+      YList<RoutingTrack>[] result = new YList<RoutingTrack>[2]
       {
-        new YList<s2LE>(),
-        new YList<s2LE>()
+        new YList<RoutingTrack>(),
+        new YList<RoutingTrack>()
       };
       int horizontalCount = 0;
       int verticalCount = 0;
-      foreach (s2LE segment in segments)
+      foreach (RoutingTrack segment in segments)
       {
         bool accepted = false;
-        if (segment.O2Lu().X == segment.H2Le().X)
+        if (segment.GetStart().X == segment.GetEnd().X)
         {
           ++verticalCount;
           // At most 99 vertical and 99 horizontal segments are kept. This bounds the pairwise
           // intersection search.
           accepted = (verticalCount < 100);
         }
-        else if (segment.O2Lu().Y == segment.H2Le().Y)
+        else if (segment.GetStart().Y == segment.GetEnd().Y)
         {
           ++horizontalCount;
           accepted = (horizontalCount < 100);
@@ -360,11 +360,11 @@ namespace W3
         {
           continue;
         }
-        s2LE gridSegment = ToGridSegment(segment, GridSize);
-        double minX = Math.Min(gridSegment.O2Lu().X, gridSegment.H2Le().X);
-        double maxX = Math.Max(gridSegment.O2Lu().X, gridSegment.H2Le().X);
-        double minY = Math.Min(gridSegment.O2Lu().Y, gridSegment.H2Le().Y);
-        double maxY = Math.Max(gridSegment.O2Lu().Y, gridSegment.H2Le().Y);
+        RoutingTrack gridSegment = ToGridSegment(segment, GridSize);
+        double minX = Math.Min(gridSegment.GetStart().X, gridSegment.GetEnd().X);
+        double maxX = Math.Max(gridSegment.GetStart().X, gridSegment.GetEnd().X);
+        double minY = Math.Min(gridSegment.GetStart().Y, gridSegment.GetEnd().Y);
+        double maxY = Math.Max(gridSegment.GetStart().Y, gridSegment.GetEnd().Y);
         // result[0] holds the segments reachable within the search radius, used for snapping along
         // lines. result[1] holds those within LineSnapDistance, used for crossing candidates.
         if (maxSteps < int.MaxValue)
@@ -389,7 +389,7 @@ namespace W3
       return result;
     }
 
-    YList<SnapCandidate> FindIntersections(YList<s2LE> segments)
+    YList<SnapCandidate> FindIntersections(YList<RoutingTrack> segments)
     {
       IntersectionCollector collector = new IntersectionCollector();
       UXaO.eXao(segments, collector);
@@ -408,8 +408,8 @@ namespace W3
       GridSize = Math.Max(GridSize, GetMinimumGridSize(group, obstacles));
       if (restrictions != null)
       {
-        restrictions.T2Lj(bounds, GridSize);
-        if (!restrictions.G2LK && restrictions.R2LJ())
+        restrictions.Initialize(bounds, GridSize);
+        if (!restrictions.Enabled && restrictions.DoesNotFit())
         {
           return false;
         }
@@ -427,15 +427,15 @@ namespace W3
         int centerY = (int) Math.Floor(center.Y/GridSize);
         int step = (int) Math.Max(1.0, Math.Ceiling(SearchStep/GridSize));
         int maxSteps = GetMaxSearchSteps(restrictions);
-        bool useBestEffort = ((restrictions == null || !restrictions.G2LK) && (groupGrid.Width*groupGrid.Height < 150 ||
+        bool useBestEffort = ((restrictions == null || !restrictions.Enabled) && (groupGrid.Width*groupGrid.Height < 150 ||
           AutoGridSize));
         // The pre-search position is saved so the fallback search can start again from the same
         // spot after a failed strict search.
         PointD origin = new PointD(groupGrid.X, groupGrid.Y);
         placed = groupGrid.FindFreePosition(obstacleGrid, centerX, centerY, step, maxSteps, restrictions, useBestEffort);
         // In strict mode the bounds also filter obstacles. When that fails, the search is repeated
-        // over all obstacles with no step limit, and the bounds check is turned off by k2La.
-        if (!placed && restrictions != null && restrictions.G2LK)
+        // over all obstacles with no step limit, and the bounds check is turned off by RestrictToArea.
+        if (!placed && restrictions != null && restrictions.Enabled)
         {
           groupGrid.X = (int) origin.X;
           groupGrid.OffsetX = 0;
@@ -444,9 +444,9 @@ namespace W3
           maxSteps = GetMaxSearchSteps(null);
           obstacleItems = CollectObstacles(null, obstacles);
           obstacleGrid = CreateGrid(obstacleItems, 0.0);
-          restrictions.k2La = false;
+          restrictions.RestrictToArea = false;
           placed = groupGrid.FindFreePosition(obstacleGrid, centerX, centerY, step, maxSteps, restrictions, false);
-          restrictions.k2La = true;
+          restrictions.RestrictToArea = true;
         }
         if (groupGrid.GetOffsetX() != 0 || groupGrid.GetOffsetY() != 0)
         {
@@ -460,18 +460,18 @@ namespace W3
       return placed;
     }
 
-    internal static s2LE ToGridSegment(
-      s2LE segment,
+    internal static RoutingTrack ToGridSegment(
+      RoutingTrack segment,
       double cellSize)
     {
       // The default weight 100 is never used for a null segment, because the next line
       // dereferences it anyway.
-      int weight = segment != null ? segment.r2L3() : 100;
-      PointD first = segment.O2Lu();
-      PointD second = segment.H2Le();
+      int weight = segment != null ? segment.GetPriority() : 100;
+      PointD first = segment.GetStart();
+      PointD second = segment.GetEnd();
       PointD endPoint = new PointD(ToInt(Math.Floor(first.X/cellSize)), ToInt(Math.Floor(first.Y/cellSize)));
       PointD endPoint2 = new PointD(ToInt(Math.Floor(second.X/cellSize)), ToInt(Math.Floor(second.Y/cellSize)));
-      return new s2LE(endPoint, endPoint2, weight, segment);
+      return new RoutingTrack(endPoint, endPoint2, weight, segment);
     }
 
     /// <summary>
@@ -502,7 +502,7 @@ namespace W3
       YList<PlacementItem> result = new YList<PlacementItem>();
       // Only obstacles touching the restricted area are rasterised, which keeps the obstacle grid
       // small.
-      RectD? area = rectBoundRestrictions?.e2Ln;
+      RectD? area = rectBoundRestrictions?.AreaBounds;
       foreach (PlacementItem item in group.Items)
       {
         if (!IgnoreLabels && item.IsLabel)
@@ -811,19 +811,19 @@ namespace W3
 
       internal readonly int Weight;
 
-      internal readonly YList<s2LE> Segments;
+      internal readonly YList<RoutingTrack> Segments;
 
       SnapCandidate(PointD location, int weight)
       {
         X = (int) location.X;
         Y = (int) location.Y;
         Weight = weight;
-        Segments = new YList<s2LE>();
+        Segments = new YList<RoutingTrack>();
       }
 
-      internal SnapCandidate(PointD location, int weight, s2LE segment) : this(location, weight) => Segments.Add(segment);
+      internal SnapCandidate(PointD location, int weight, RoutingTrack segment) : this(location, weight) => Segments.Add(segment);
 
-      internal SnapCandidate(PointD location, int weight, s2LE first, s2LE second) : this(location, weight)
+      internal SnapCandidate(PointD location, int weight, RoutingTrack first, RoutingTrack second) : this(location, weight)
       {
         Segments.Add(first);
         Segments.Add(second);
@@ -888,10 +888,10 @@ namespace W3
         object first,
         object second)
       {
-        s2LE firstSegment = (s2LE) first;
-        s2LE secondSegment = (s2LE) second;
-        int weight = firstSegment.r2L3() + secondSegment.r2L3();
-        PointD? intersection = LineSegment.GetIntersection(firstSegment.I2L1(), secondSegment.I2L1(), 1E-08);
+        RoutingTrack firstSegment = (RoutingTrack) first;
+        RoutingTrack secondSegment = (RoutingTrack) second;
+        int weight = firstSegment.GetPriority() + secondSegment.GetPriority();
+        PointD? intersection = LineSegment.GetIntersection(firstSegment.GetSegment(), secondSegment.GetSegment(), 1E-08);
         if (intersection.HasValue)
         {
           Intersections.Add(new SnapCandidate(intersection.Value, weight, firstSegment, secondSegment));
@@ -1202,7 +1202,7 @@ namespace W3
         int maxSteps,
         bool useBestEffort,
         F2LD restrictions,
-        YList<s2LE> segments,
+        YList<RoutingTrack> segments,
         YList<SnapCandidate> intersections,
         bool preferredOnly)
       {
@@ -1327,7 +1327,7 @@ namespace W3
         OccupancyGrid obstacles,
         int radius,
         F2LD restrictions,
-        YList<s2LE> segments,
+        YList<RoutingTrack> segments,
         bool useBestEffort,
         bool preferredOnly)
       {
@@ -1335,16 +1335,16 @@ namespace W3
         int gridCenterY = Y + Height/2;
         if (radius == 0)
         {
-          foreach (s2LE segment in segments)
+          foreach (RoutingTrack segment in segments)
           {
-            if (!preferredOnly || segment.V2Lx())
+            if (!preferredOnly || segment.IsHorizontal())
             {
               PointD center = new PointD(gridCenterX, gridCenterY);
               // At radius 0 the only candidate is the center itself, accepted when it lies on a
               // segment.
-              if (segment.I2L1().Contains(center, 1E-08) && TryOffset(obstacles, 0, 0, restrictions, useBestEffort))
+              if (segment.GetSegment().Contains(center, 1E-08) && TryOffset(obstacles, 0, 0, restrictions, useBestEffort))
               {
-                return new SnapCandidate(center, segment.r2L3(), segment);
+                return new SnapCandidate(center, segment.GetPriority(), segment);
               }
             }
           }
@@ -1352,20 +1352,20 @@ namespace W3
         }
         PointD gridCenter = new PointD(gridCenterX, gridCenterY);
         YList<SnapCandidate> candidates = new YList<SnapCandidate>();
-        foreach (s2LE segment in segments)
+        foreach (RoutingTrack segment in segments)
         {
-          if (preferredOnly && !segment.V2Lx())
+          if (preferredOnly && !segment.IsHorizontal())
           {
             continue;
           }
           PointD[] points;
-          if (segment.O2Lu().X == segment.H2Le().X)
+          if (segment.GetStart().X == segment.GetEnd().X)
           {
-            points = IntersectCircleWithVertical(gridCenter, radius, segment.O2Lu().X);
+            points = IntersectCircleWithVertical(gridCenter, radius, segment.GetStart().X);
           }
           else
           {
-            points = IntersectCircleWithHorizontal(gridCenter, radius, segment.O2Lu().Y);
+            points = IntersectCircleWithHorizontal(gridCenter, radius, segment.GetStart().Y);
           }
           if (points == null)
           {
@@ -1373,9 +1373,9 @@ namespace W3
           }
           for (int i = 0; i < points.Length; i++)
           {
-            if (segment.I2L1().Contains(points[i], 1E-08))
+            if (segment.GetSegment().Contains(points[i], 1E-08))
             {
-              int weight = segment.r2L3();
+              int weight = segment.GetPriority();
               candidates.Add(new SnapCandidate(points[i], weight, segment));
             }
           }
@@ -1459,7 +1459,7 @@ namespace W3
       {
         // Restrictions are tested at the grid center after the offset, in grid units.
         PointD point = new PointD(dx + X + Width*0.5, dy + Y + Height*0.5);
-        if (restrictions != null && !restrictions.E2Lv(point))
+        if (restrictions != null && !restrictions.IsAllowed(point))
         {
           return false;
         }

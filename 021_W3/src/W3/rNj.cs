@@ -1,13 +1,15 @@
 // Missing from the first commit; written from its callers and subclasses.
 namespace W3
 {
+  using System.Collections.Generic;
   using zaldaNia.Annotations;
   using zaldaNia.Geometry;
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class rNj<T>
+  /// <summary>A sorted set (TreeSet implements it); its callers enumerate it in order.</summary>
+  internal partial interface rNj<T> : IEnumerable<T>
   {
   }
 }
