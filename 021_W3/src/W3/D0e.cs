@@ -6,8 +6,166 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
+  using zaldaNia.Layout.Tree;
+  using System.Collections.Generic;
 
+  /// <summary>
+  /// A subtree shape seen through a placer's matrix: a working copy in the placer's frame that
+  /// w0f writes back into the original.
+  /// </summary>
   internal partial class D0e
   {
+    private readonly Lf4.B5lp matrix;
+    private readonly TreeLayout.SubtreeShape original;
+    private readonly TreeLayout.SubtreeShape shape;
+
+    internal D0e(Lf4.B5lp matrix, TreeLayout.SubtreeShape original)
+    {
+      this.matrix = matrix;
+      this.original = original;
+      shape = original.CreateTransformedCopy(matrix.z5l6());
+    }
+
+    internal Lf4.B5lp II8()
+    {
+      return matrix;
+    }
+
+    internal TreeLayout.SubtreeShape B0F()
+    {
+      return original;
+    }
+
+    /// <summary>Writes the working copy back into the original shape.</summary>
+    internal void w0f()
+    {
+      shape.CopyTransformed(original, matrix);
+    }
+
+    internal void n0n()
+    {
+      shape.UpdateConnectorShape();
+    }
+
+    internal double I0G()
+    {
+      return shape.ConnectorX;
+    }
+
+    internal double s0Q()
+    {
+      return shape.ConnectorY;
+    }
+
+    internal double c0J()
+    {
+      return shape.MinX;
+    }
+
+    internal double d0T()
+    {
+      return shape.MinY;
+    }
+
+    internal double k0w()
+    {
+      return shape.MaxX;
+    }
+
+    internal double s0i()
+    {
+      return shape.MaxY;
+    }
+
+    internal RectD GetCoreBounds()
+    {
+      return shape.CoreBounds;
+    }
+
+    internal void a0V(double dx)
+    {
+      shape.Move(dx, 0);
+    }
+
+    internal void b0q(double dy)
+    {
+      shape.Move(0, dy);
+    }
+
+    /// <summary>Adds a target point, which becomes the connector.</summary>
+    internal void F0M(double x, double y)
+    {
+      shape.AddTargetPoint(x, y);
+    }
+
+    internal void q0x(double x1, double y1, double x2, double y2)
+    {
+      shape.AddLineSegment(x1, y1, x2, y2);
+    }
+
+    internal BorderLine E0P(Side side)
+    {
+      return shape.GetBorderLine(side);
+    }
+
+    /// <summary>
+    /// Moves the shape sideways until its left border keeps the spacing to the given line (to
+    /// the right when they overlap).
+    /// </summary>
+    internal void O0s(BorderLine line, double spacing)
+    {
+      double distance = line.GetDistanceTo(E0P(Side.Left));
+      // Lines that share no stretch give MaxValue: nothing to keep clear of.
+      if (distance != double.MaxValue)
+      {
+        a0V(spacing - distance);
+      }
+    }
+
+    /// <summary>
+    /// Moves the shape up or down until its top border keeps the spacing to the given line; with
+    /// ignoreNegative an overlap leaves it where it is.
+    /// </summary>
+    internal void m04(BorderLine line, double spacing, bool ignoreNegative)
+    {
+      double distance = line.GetDistanceTo(E0P(Side.Top));
+      if (distance == double.MaxValue)
+      {
+        return;
+      }
+      distance -= spacing;
+      if (!ignoreNegative || distance >= 0)
+      {
+        b0q(-distance);
+      }
+    }
+
+    /// <summary>Merges the right border into the given line (keeping the larger values).</summary>
+    internal void VI7(BorderLine target)
+    {
+      target.MergeWithMax(E0P(Side.Right));
+    }
+
+    /// <summary>Merges the bottom border into the given line (keeping the larger values).</summary>
+    internal void XIX(BorderLine target)
+    {
+      target.MergeWithMax(E0P(Side.Bottom));
+    }
+
+    /// <summary>Merges the other shape into this one; both originals are updated.</summary>
+    internal void G09(D0e other)
+    {
+      shape.MergeWith(other.shape);
+      w0f();
+      other.w0f();
+    }
+
+    internal void gIY(IList<D0e> others)
+    {
+      foreach (D0e other in others)
+      {
+        G09(other);
+      }
+    }
   }
 }

@@ -7,13 +7,95 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class D9n
+  /// <summary>
+  /// An edge route drawn by moving a shape's connector (the cursor) through bounds: each move
+  /// changes one coordinate, so every step is axis-parallel.
+  /// </summary>
+  internal partial class D9n : BoundedRoute
   {
-    internal partial class d53i
+    protected D9n(D0e cursor) : base(cursor)
     {
     }
-    internal partial class g53U
+
+    internal void s9H(i53A bound)
     {
+      AddBound(bound);
+    }
+
+    internal void a9h(int index, bool withMargin)
+    {
+      MoveToMaxX(index, withMargin);
+    }
+
+    internal void E9F(int index, bool withMargin)
+    {
+      MoveToMinX(index, withMargin);
+    }
+
+    internal void h96(int index, bool withMargin)
+    {
+      MoveToMaxY(index, withMargin);
+    }
+
+    internal void s9I(int index, bool withMargin)
+    {
+      MoveToMinY(index, withMargin);
+    }
+
+    internal void A9p(int index)
+    {
+      MoveToMinX(index);
+    }
+
+    internal void N90(int index)
+    {
+      MoveToMinY(index);
+    }
+
+    /// <summary>A bound spanned by one point.</summary>
+    internal partial class i53A : RoutingBound
+    {
+      internal i53A(PointD point) : base(point)
+      {
+      }
+    }
+
+    /// <summary>
+    /// The route of an edge into a child's connector; it opens with the edge's source port (in
+    /// the placer's frame) as bound 0.
+    /// </summary>
+    internal partial class d53i : D9n
+    {
+      private readonly Edge edge;
+      private readonly PointD sourcePoint;
+
+      internal d53i(Lf4.B5lp matrix, Edge edge, D0e cursor) : base(cursor)
+      {
+        this.edge = edge;
+        edge.ClearBends();
+        sourcePoint = Lf4.x0m(matrix, edge.SourcePortLocation);
+        AddBound(new i53A(sourcePoint));
+      }
+
+      /// <summary>Ends at the source port and writes the route to the edge as bends.</summary>
+      internal void u53w()
+      {
+        cursor.F0M(sourcePoint.X, sourcePoint.Y);
+        cursor.w0f();
+        cursor.B0F().AppendTargetPoints(edge);
+        cursor.n0n();
+        cursor.w0f();
+      }
+    }
+
+    /// <summary>A route around two shapes: bound 0 is the first shape, bound 1 the second.</summary>
+    internal partial class g53U : D9n
+    {
+      internal g53U(D0e first, D0e second) : base(second)
+      {
+        AddBound(new RoutingBound(new PointD(first.c0J(), first.d0T()), new PointD(first.k0w(), first.s0i())));
+        AddBound(new RoutingBound(new PointD(second.c0J(), second.d0T()), new PointD(second.k0w(), second.s0i())));
+      }
     }
   }
 }

@@ -33,5 +33,264 @@ namespace W3
     internal partial class A5um
     {
     }
+
+    /// <summary>The matrix that turns or mirrors the placer's own frame into the layout's.</summary>
+    internal B5lp V03;
+
+    /// <summary>The graph, the shape providers and the shapes of the subtree being placed.</summary>
+    internal LayoutGraph S0Y;
+    internal IList<D0e> M0R;
+    internal IMapper<Node, TreeLayout.SubtreeShape> nodeShapeProvider;
+    internal IMapper<Node, TreeLayout.SubtreeShape> subtreeShapeProvider;
+
+    protected Lf4(B5lp modificationMatrix)
+    {
+      // No matrix means no turn or mirror.
+      V03 = modificationMatrix ?? B5lp.X5lC;
+    }
+
+    internal B5lp j01
+    {
+      get { return V03; }
+      set { V03 = value; }
+    }
+
+    /// <summary>The node's own shape in the placer's frame.</summary>
+    internal D0e L0g(Node node)
+    {
+      return new D0e(V03, nodeShapeProvider[node]);
+    }
+
+    /// <summary>The placed subtree's shape in the placer's frame; it is recorded in M0R.</summary>
+    internal D0e D07(Node node)
+    {
+      D0e shape = new D0e(V03, subtreeShapeProvider[node]);
+      M0R.Add(shape);
+      return shape;
+    }
+
+    internal D9n.d53i P0W(Edge edge, D0e shape)
+    {
+      return new D9n.d53i(V03, edge, shape);
+    }
+
+    internal D9n.g53U e02(Node node, D0e shape)
+    {
+      return new D9n.g53U(L0g(node), shape);
+    }
+
+    /// <summary>
+    /// The port candidate of the root's in-edge, its side turned back into the placer's frame; a
+    /// root without in-edge or candidate may connect on any side.
+    /// </summary>
+    internal LayoutPortCandidate z0X(Node localRoot)
+    {
+      Edge edge = localRoot.YX3r;
+      LayoutPortCandidate candidate = edge == null ? null : uUh.tUF(edge);
+      if (candidate == null)
+      {
+        return LayoutPortCandidate.CreateFree(PortSides.Any);
+      }
+      if (candidate.IsOnAnySide())
+      {
+        return candidate;
+      }
+      A5um direction = candidate.IsOnSide(PortSides.Top) ? A5um.o5u8 : candidate.IsOnSide(PortSides.Right) ? A5um.z5uP : candidate.IsOnSide(PortSides.Bottom) ? A5um.C5uO : A5um.r5ur;
+      A5um side = direction.C5u3(V03.z5l6());
+      if (side.Equals(A5um.o5u8))
+      {
+        return LayoutPortCandidate.CreateFree(PortSides.Top);
+      }
+      if (side.Equals(A5um.z5uP))
+      {
+        return LayoutPortCandidate.CreateFree(PortSides.Right);
+      }
+      return LayoutPortCandidate.CreateFree(side.Equals(A5um.C5uO) ? PortSides.Bottom : PortSides.Left);
+    }
+
+    /// <summary>A layout point in the frame of the given matrix (through its inverse).</summary>
+    internal static PointD x0m(B5lp matrix, PointD point)
+    {
+      A5um transformed = A5um.i5uM(point.X, point.Y).C5u3(matrix.z5l6());
+      return new PointD(transformed.I5uE(0), transformed.I5uE(1));
+    }
+
+    /// <summary>
+    /// A turn or mirror as a matrix for row vectors (v * M); the inverse of each is its transpose.
+    /// </summary>
+    internal partial class B5lp : MatrixMath.Matrix
+    {
+      internal static readonly B5lp X5lC = new B5lp(1, 0, 0, 1);
+
+      internal B5lp(double m00, double m01, double m10, double m11) : base(m00, m01, m10, m11)
+      {
+      }
+
+      internal B5lp z5l6()
+      {
+        return new B5lp(Get(0, 0), Get(1, 0), Get(0, 1), Get(1, 1));
+      }
+
+      internal static B5lp r5lf(SubtreeTransform transform)
+      {
+        MatrixMath.Matrix m = MatrixMath.Matrix.FromTransform(transform);
+        return new B5lp(m.Get(0, 0), m.Get(0, 1), m.Get(1, 0), m.Get(1, 1));
+      }
+    }
+
+    /// <summary>
+    /// Where a subtree's root goes in relation to its children's shapes, in the placer's frame.
+    /// </summary>
+    internal partial class e5lw
+    {
+      private enum Kind
+      {
+        Center, CenterOfChildren, CenterOfPorts, Trailing, CriticalEdge
+      }
+
+      internal static readonly e5lw Q5lk = new e5lw(Kind.Center);
+      internal static readonly e5lw k5lh = new e5lw(Kind.CriticalEdge);
+      private static readonly e5lw CenterOfChildren = new e5lw(Kind.CenterOfChildren);
+      private static readonly e5lw CenterOfPorts = new e5lw(Kind.CenterOfPorts);
+      private static readonly e5lw Trailing = new e5lw(Kind.Trailing);
+
+      private readonly Kind kind;
+
+      private e5lw(Kind kind)
+      {
+        this.kind = kind;
+      }
+
+      internal static e5lw X5lJ(SubtreeRootAlignment alignment)
+      {
+        switch (alignment)
+        {
+          case SubtreeRootAlignment.CenterOfChildren:
+            return CenterOfChildren;
+          case SubtreeRootAlignment.CenterOfPorts:
+            return CenterOfPorts;
+          case SubtreeRootAlignment.Trailing:
+            return Trailing;
+          default:
+            return Q5lk;
+        }
+      }
+
+      /// <summary>Moves the root shape sideways to its place over the children's shapes.</summary>
+      internal void V5lv(D0e rootShape, IList<D0e> shapes, double spacing)
+      {
+        if (shapes.Count == 0)
+        {
+          return;
+        }
+        RectD rootBox = rootShape.GetCoreBounds();
+        double minX = double.MaxValue;
+        double maxX = double.MinValue;
+        foreach (D0e shape in shapes)
+        {
+          RectD box = kind == Kind.CenterOfChildren ? shape.GetCoreBounds() : new RectD(shape.c0J(), 0, shape.k0w() - shape.c0J(), 0);
+          minX = Math.Min(minX, box.X);
+          maxX = Math.Max(maxX, box.X + box.Width);
+        }
+        switch (kind)
+        {
+          case Kind.CenterOfPorts:
+            rootShape.a0V((shapes[0].I0G() + shapes[shapes.Count - 1].I0G()) * 0.5 - (rootBox.X + rootBox.Width * 0.5));
+            break;
+          case Kind.Trailing:
+            rootShape.a0V(maxX + spacing - rootBox.X);
+            break;
+          case Kind.CriticalEdge:
+            Node root = rootShape.B0F().GetRoot();
+            Node child = TreeLayout.GetCriticalOutEdge(root, root.Graph).Target;
+            foreach (D0e shape in shapes)
+            {
+              if (shape.B0F().GetRoot() == child)
+              {
+                RectD childBox = shape.GetCoreBounds();
+                rootShape.a0V(childBox.X + childBox.Width * 0.5 - (rootBox.X + rootBox.Width * 0.5));
+              }
+            }
+            break;
+          default:
+            rootShape.a0V((minX + maxX) * 0.5 - (rootBox.X + rootBox.Width * 0.5));
+            break;
+        }
+      }
+
+      /// <summary>
+      /// Aligns the root; with alignPorts the root then moves so that the source port of the child
+      /// edge whose connector is nearest lies straight over that child's connector.
+      /// </summary>
+      internal void y5lU(D0e rootShape, IList<D0e> shapes, double spacing, bool alignPorts, LayoutGraph graph)
+      {
+        V5lv(rootShape, shapes, spacing);
+        if (!alignPorts || kind == Kind.Trailing || shapes.Count == 0)
+        {
+          return;
+        }
+        rootShape.w0f();
+        double best = double.MaxValue;
+        double delta = 0;
+        foreach (D0e shape in shapes)
+        {
+          double portX = x0m(rootShape.II8(), shape.B0F().GetRoot().YX3r.SourcePortLocation).X;
+          if (Math.Abs(shape.I0G() - portX) < best)
+          {
+            best = Math.Abs(shape.I0G() - portX);
+            delta = shape.I0G() - portX;
+          }
+        }
+        rootShape.a0V(delta);
+      }
+    }
+
+    /// <summary>A 2D row vector; the four unit directions use screen coordinates (y down).</summary>
+    internal partial class A5um
+    {
+      internal static readonly A5um o5u8 = new A5um(0, -1);
+      internal static readonly A5um z5uP = new A5um(1, 0);
+      internal static readonly A5um C5uO = new A5um(0, 1);
+      internal static readonly A5um r5ur = new A5um(-1, 0);
+
+      private readonly double x;
+      private readonly double y;
+
+      private A5um(double x, double y)
+      {
+        this.x = x;
+        this.y = y;
+      }
+
+      internal static A5um i5uM(double x, double y)
+      {
+        return new A5um(x, y);
+      }
+
+      internal double I5uE(int index)
+      {
+        return index == 0 ? x : y;
+      }
+
+      internal A5um C5u3(B5lp matrix)
+      {
+        return new A5um(x * matrix.Get(0, 0) + y * matrix.Get(1, 0), x * matrix.Get(0, 1) + y * matrix.Get(1, 1));
+      }
+
+      public override bool Equals(object obj)
+      {
+        return obj is A5um other && other.x == x && other.y == y;
+      }
+
+      public override int GetHashCode()
+      {
+        return x.GetHashCode() * 31 + y.GetHashCode();
+      }
+
+      public override string ToString()
+      {
+        return "(" + x + ", " + y + ")";
+      }
+    }
   }
 }
