@@ -3,30 +3,30 @@ using zaldaNia.Geometry;
 using zaldaNia.Utils;
 
 namespace W3 {
-    internal class RTH : pwF {
+    internal class RTH : AlignmentCore {
         public RTH() {
         }
 
         /// <summary>
         /// Only-ports mode applies only to a tentative run without a grouping.
         /// </summary>
-        protected override void vNoP(zaldaNia.Layout.Graph.LayoutGraph graph) {
-            LayoutNodes(graph, IJV, tTd && HJt == null);
-            if (gJp != null) {
-                JJ5();
+        protected override void ComputeLayoutInternal(zaldaNia.Layout.Graph.LayoutGraph graph) {
+            LayoutNodes(graph, considerGrid, intraCompBAMode && groupLayoutHelper == null);
+            if (grid != null) {
+                ApplyGridResult();
             }
         }
 
         void LayoutNodes(zaldaNia.Layout.Graph.LayoutGraph graph, bool isTentative, bool onlyPorts) {
-            if (HJt == null) {
+            if (groupLayoutHelper == null) {
                 LayoutChildren(null, null, graph.Nodes, isTentative, onlyPorts);
                 return;
             }
 
             // Groups are laid out first, then the accumulated group shifts are pushed down to
             // their descendants in a separate top-down pass.
-            LayoutChildren(HJt, HJt.Root, HJt.GetChildren(HJt.Root), isTentative, onlyPorts);
-            ApplyGroupOffsets(HJt.Root, HJt.GetChildren(HJt.Root));
+            LayoutChildren(groupLayoutHelper, groupLayoutHelper.Root, groupLayoutHelper.GetChildren(groupLayoutHelper.Root), isTentative, onlyPorts);
+            ApplyGroupOffsets(groupLayoutHelper.Root, groupLayoutHelper.GetChildren(groupLayoutHelper.Root));
         }
 
         /// <summary>
@@ -51,16 +51,16 @@ namespace W3 {
             if (virtualRoot != null) {
                 // The group itself becomes a node of this level's graph and each child is linked
                 // to it, so the children are laid out inside the group's bounds.
-                rootNode = new VirtualRootNode(xJ9, virtualRoot);
+                rootNode = new VirtualRootNode(this.graph, virtualRoot);
                 graph.K3x(rootNode);
             }
 
-            W3e<t5Xb> childNodes = new W3e<t5Xb>(children.Count);
+            W3e<NodeConstraint> childNodes = new W3e<NodeConstraint>(children.Count);
             foreach (var child in children) {
                 // A child with no parent in the grouping, or any child when there is no grouping,
                 // gets -1.
                 int parentId = grouping != null && grouping.GetParent(child) != null ? grouping.GetParent(child).Index : -1;
-                var node = EJn(xJ9, child, parentId);
+                var node = CreateNode(this.graph, child, parentId);
                 graph.K3x(node);
                 childNodes.K3x(node);
                 if (rootNode != null) {
@@ -71,23 +71,23 @@ namespace W3 {
             PlaceNodes(childNodes, graph, isTentative, onlyPorts);
         }
 
-        void PlaceNodes(W3e<t5Xb> sourceNodes, W3e<TXuR> graph, bool isTentative, bool onlyPorts) {
+        void PlaceNodes(W3e<NodeConstraint> sourceNodes, W3e<TXuR> graph, bool isTentative, bool onlyPorts) {
             // When only ports are handled, or the policy is not SnapXY, one pass with the
             // configured policy is enough.
-            if (onlyPorts || xTW != zaldaNia.Layout.AlignmentPolicy.SnapXY) {
-                var portAssignment = AlignNodes(sourceNodes, xTW);
+            if (onlyPorts || policyPolicyPolicy != zaldaNia.Layout.AlignmentPolicy.SnapXY) {
+                var portAssignment = AlignNodes(sourceNodes, policyPolicyPolicy);
 
-                var graphManager = CreateGraphManager(graph, xTW, isTentative, portAssignment.QX4e, portAssignment.eX4M, onlyPorts);
+                var graphManager = CreateGraphManager(graph, policyPolicyPolicy, isTentative, portAssignment.QX4e, portAssignment.eX4M, onlyPorts);
 
-                if (wJc.Check()) {
+                if (abortController.Check()) {
                     return;
                 }
 
                 graphManager.rXuo(null);
-                FJ7(portAssignment, portAssignment);
+                FilterLines(portAssignment, portAssignment);
             } else {
                 // SnapXY runs separate Y and X passes, each on its own copy of the graph and with
-                // its own alignment, and both results go to FJ7 at the end.
+                // its own alignment, and both results go to FilterLines at the end.
                 var snapYAssignment = AlignNodes(sourceNodes, zaldaNia.Layout.AlignmentPolicy.SnapY);
 
                 VXuM snapYManager = CreateGraphManager(
@@ -98,8 +98,8 @@ namespace W3 {
                         snapYAssignment.eX4M,
                         false);
 
-                // Stops before solving if wJc.Check() is true, which also leaves the X pass unrun.
-                if (wJc.Check()) {
+                // Stops before solving if abortController.Check() is true, which also leaves the X pass unrun.
+                if (abortController.Check()) {
                     return;
                 }
 
@@ -115,26 +115,26 @@ namespace W3 {
                         snapXAssignment.eX4M,
                         false);
 
-                if (wJc.Check()) {
+                if (abortController.Check()) {
                     return;
                 }
 
                 snapXManager.rXuo(null);
 
-                FJ7(snapYAssignment, snapXAssignment);
+                FilterLines(snapYAssignment, snapXAssignment);
             }
         }
 
         /// <summary>
-        /// Calls HJt.HasChildren, so this is only valid when a grouping exists.
+        /// Calls groupLayoutHelper.HasChildren, so this is only valid when a grouping exists.
         /// </summary>
         W3e<GMH.hX4S> GetChildlessNodes(W3e<GMH.hX4S> nodeInfos) {
             // collect all nodes with no children
             W3e<GMH.hX4S> childless = new W3e<GMH.hX4S>();
             for (int i = 0; i < nodeInfos.S3H(); i++) {
                 GMH.hX4S nodeInfo = nodeInfos.G39(i);
-                t5Xb node = (t5Xb)nodeInfo.KNJL();
-                if (!HJt.HasChildren(node.lXlZ())) {
+                NodeConstraint node = (NodeConstraint)nodeInfo.KNJL();
+                if (!groupLayoutHelper.HasChildren(node.lXlZ())) {
                     childless.K3x(nodeInfo);
                 }
             }
@@ -142,45 +142,45 @@ namespace W3 {
             return childless;
         }
 
-        GMH.eX4R AlignNodes(W3e<t5Xb> sourceNodeInfos, zaldaNia.Layout.AlignmentPolicy policy) {
-            W3e<GMH.hX4S> nodeInfos = uJy(sourceNodeInfos);
-            // Only childless nodes are snapped; group nodes keep their coordinates, while vw6
+        GMH.eX4R AlignNodes(W3e<NodeConstraint> sourceNodeInfos, zaldaNia.Layout.AlignmentPolicy policy) {
+            W3e<GMH.hX4S> nodeInfos = GenerateSourceTargetLines(sourceNodeInfos);
+            // Only childless nodes are snapped; group nodes keep their coordinates, while GenerateLines
             // still receives every node.
             bTv.YTU(GetChildlessNodes(nodeInfos), policy);
-            return vw6(policy, nodeInfos);
+            return GenerateLines(policy, nodeInfos);
         }
 
         VXuM CreateGraphManager(W3e<TXuR> graph, zaldaNia.Layout.AlignmentPolicy orientation, bool isTentative, W3e<GMH.cX4E> layers, W3e<GMH.cX4E> otherLayers,
             bool onlyPorts) {
-            // Port-direction hints and the extra constraints from QJm are added only for tentative
-            // runs that have cell descriptors in sJF.
-            if (isTentative && sJF != null) {
-                W3e<f5XU> suggestedPortDir = rJN(gJp.x7zk().Count, gJp.a7zh().Count, orientation);
+            // Port-direction hints and the extra constraints from CreateGridConstraints are added only for tentative
+            // runs that have cell descriptors in cellInfo.
+            if (isTentative && cellInfo != null) {
+                W3e<GridLineConstraint> suggestedPortDir = CreateGridConstraints(grid.Rows.Count, grid.Columns.Count, orientation);
                 vu.jO<TXuR>(graph, suggestedPortDir);
             }
 
-            var graphManager = new VXuM(graph, wJc);
+            var graphManager = new VXuM(graph, abortController);
             graphManager.CXRw(true);
 
-            if (isTentative && sJF != null) {
-                QJm(graphManager, otherLayers, layers, orientation, onlyPorts);
+            if (isTentative && cellInfo != null) {
+                CreateGridConstraints(graphManager, otherLayers, layers, orientation, onlyPorts);
             }
 
-            kJM(graphManager, otherLayers, layers);
-            oJ8(graphManager, otherLayers, layers);
+            ApplyEdgeDistanceConstraints(graphManager, otherLayers, layers);
+            RestrictOuterLines(graphManager, otherLayers, layers);
 
-            // zJL gets the orientation and runs in normal mode; lJe replaces it when only ports
+            // CreateInterConstraints gets the orientation and runs in normal mode; FixBacklines replaces it when only ports
             // are handled.
             if (!onlyPorts) {
-                zJL(graphManager, otherLayers, layers, orientation);
+                CreateInterConstraints(graphManager, otherLayers, layers, orientation);
             } else {
-                lJe(graphManager, otherLayers, layers);
+                FixBacklines(graphManager, otherLayers, layers);
             }
 
             return graphManager;
         }
 
-        protected override void jNoo(VXuM graphManager, zaldaNia.Layout.ConstraintOrientation orientation, GMH.hX4S nodeInfo, TXuR node) {
+        protected override void CreateIntraConstraints(VXuM graphManager, zaldaNia.Layout.ConstraintOrientation orientation, GMH.hX4S nodeInfo, TXuR node) {
             W3e<TXuR> sourceNodes = new W3e<TXuR>();
             sourceNodes.K3x(node);
             W3e<TXuR> targets = new W3e<TXuR>();
@@ -192,37 +192,37 @@ namespace W3 {
                 targets.K3x(edge);
             }
 
-            graphManager.kXuZ<TXuR, TXuR>(sourceNodes, targets, orientation, xJC);
+            graphManager.kXuZ<TXuR, TXuR>(sourceNodes, targets, orientation, minimumNodeDistance);
         }
 
         void ApplyGroupOffsets(zaldaNia.Layout.Graph.Node virtualRoot, ILinkedItemEnumerable<zaldaNia.Layout.Graph.Node> children) {
             // The root carries no offset of its own; a group's shift moves each direct child's
             // center and is added to that child's own shift, so a grandchild ends up shifted by
             // the sum along its path.
-            if (virtualRoot != HJt.Root) {
-                double dx = BJh[virtualRoot.Index];
-                double dy = tJk[virtualRoot.Index];
+            if (virtualRoot != groupLayoutHelper.Root) {
+                double dx = xoffsets[virtualRoot.Index];
+                double dy = yoffsets[virtualRoot.Index];
                 foreach (var childNode in children) {
                     var center = childNode.Layout.Center;
                     childNode.Layout.SetCenter(center.X + dx, center.Y + dy);
-                    BJh[childNode.Index] += dx;
-                    tJk[childNode.Index] += dy;
+                    xoffsets[childNode.Index] += dx;
+                    yoffsets[childNode.Index] += dy;
                 }
             }
 
             foreach (var child in children) {
-                if (HJt.IsGroupNode(child)) {
-                    ApplyGroupOffsets(child, HJt.GetChildren(child));
+                if (groupLayoutHelper.IsGroupNode(child)) {
+                    ApplyGroupOffsets(child, groupLayoutHelper.GetChildren(child));
                 }
             }
         }
 
-        protected override zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor INor(GMH.cX4E nodeLayer) {
+        protected override zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor GetCellLocation(GMH.cX4E nodeLayer) {
             for (int i = 0; i < nodeLayer.hX43.S3H(); i++) {
                 GMH.hX4S nodeInfo = (GMH.hX4S)nodeLayer.hX43.G39(i);
-                var n = ((t5Xb)nodeInfo.KNJL()).lXlZ();
-                // sJF may be null, and then no layer has a cell.
-                var cellDesc = sJF?[n];
+                var n = ((NodeConstraint)nodeInfo.KNJL()).lXlZ();
+                // cellInfo may be null, and then no layer has a cell.
+                var cellDesc = cellInfo?[n];
                 // The first fixed (non-dynamic) cell descriptor among the layer's nodes decides
                 // the cell; dynamic ones are skipped.
                 if (cellDesc != null && !cellDesc.IsDynamic) {
@@ -233,7 +233,7 @@ namespace W3 {
             return null;
         }
 
-        protected override bool UNoO(GMH.cX4E nodeLayer) {
+        protected override bool IsHorizontalAlignmentCompGroup(GMH.cX4E nodeLayer) {
             return true;
         }
 

@@ -148,7 +148,7 @@ internal class V2jg
         Edge firstCandidate = this.portInfo.GetFirstOutgoing(node);
         Edge secondCandidate = this.portInfo.GetFirstIncoming(node);
         Edge startEdge = (Edge) null;
-        // The start edge is taken from A2Tc, then G2T9, then on G2fG nodes the first labelled
+        // The start edge is taken from A2Tc, then G2T9, then on dummy nodes the first shaped
         // out-edge. Without one, the node gets an empty group list.
         if (firstCandidate != null)
         {
@@ -162,7 +162,7 @@ internal class V2jg
           }
           else
           {
-            if (this.context.G2fG(node))
+            if (this.context.IsDummy(node))
             {
               foreach (Edge outEdge in node.OutEdges)
               {
@@ -202,9 +202,9 @@ internal class V2jg
             // one overall. So the same side gives -1, the next side 0, and two sides on gives 1.
             int steps = this.CountSteps(previousBoundary, boundary, startEdge);
             group.SetAngle(steps);
-            if (this.context.G2fG(node))
+            if (this.context.IsDummy(node))
             {
-              // On G2fG nodes, groups whose boundaries lie on adjacent sides get weight 500 and
+              // On dummy nodes, groups whose boundaries lie on adjacent sides get weight 500 and
               // all others 0. On any other node every group gets 5000.
               if (steps == 0)
                 group.SetCost(new int?(500));

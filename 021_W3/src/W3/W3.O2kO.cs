@@ -1333,7 +1333,7 @@ namespace W3
                         if (desiredOrientation != subtreeOrientation)
                         {
                             Node bypassAnchor = edge.Opposite(entry.Dummy);
-                            if (graphView.V2fQ(bypassAnchor))
+                            if (graphView.IsOriginal(bypassAnchor))
                             {
                                 string string2 = graphView.GetShape(edge);
                                 y2qw subtreeOrientation2 = y2qw.v2qU(string2[string2.Length - 1]);

@@ -1,3 +1,5 @@
+// rgKi, the vector of the other version's force code, is this file's Point3D.
+global using rgKi = W3.Point3D;
 using OBNOTO;
 namespace W3 {
 using System;
@@ -113,6 +115,23 @@ internal sealed class Point3D {
 	public override string ToString() {
 		return "Point3D{x=" + x + ", y=" + y + ", z=" + z + "}";
 	}
+
+	// The force code of the other version names this vector rgKi (see the global alias above) and
+	// calls its members by these names.
+	public double OgKH() => GetX();
+	public double EgKa() => GetY();
+	public double BgKt() => GetZ();
+	public void YgKK(double value) => SetX(value);
+	public void XgK9(double value) => SetY(value);
+	public void HgKq(double value) => SetZ(value);
+	public void TgKU(double x, double y, double z) => Set(x, y, z);
+	public void VgKJ(double dx, double dy, double dz) => Add(dx, dy, dz);
+	public void ggKw(Point3D other) => Add(other);
+	public void GgKj(Point3D other, Point3D result) => Subtract(other, result);
+	public void NgKS() => Reset();
+	public double ogKD() => GetLength();
+	public void egKT(double factor) => Scale(factor);
+	public void RgKv() => Normalize();
 }
 
 internal sealed class ForceApplier {

@@ -51,7 +51,7 @@ namespace W3
             dm = value;
         }
         /// <summary>
-        /// Resets every edge through P2fh and i2fF, adds two constraints per boundary sequence when
+        /// Resets every edge through SetAngle and SetWeight, adds two constraints per boundary sequence when
         /// boundaryMode is 1, runs the selected strategy, then scales the result by g2lz.
         /// </summary>
         public void vNiU()
@@ -62,7 +62,7 @@ namespace W3
             }
             foreach (Edge dp in lwg.GetGraph().Edges)
             {
-                lwg.P2fh(dp, 1);
+                lwg.SetAngle(dp, 1);
                 lwg.SetWeight(dp, 1d);
             }
             IMapper<Face, bool> indexToBoundary = g.Context.GetData<IMapper<Face, bool>>(s2VQ.H2Vi);

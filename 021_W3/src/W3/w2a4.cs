@@ -327,7 +327,7 @@ internal class w2a4
 				zaldaNia.Layout.Graph.Node structureNode = N29w.CreateNode();
 				if (s29D.IsCrossing(node))
 				{
-					x29J.P2fx(structureNode);
+					x29J.SetOriginal(structureNode);
 				}
 				if (s29D.IsBend(node))
 				{
@@ -335,7 +335,7 @@ internal class w2a4
 				}
 				if (s29D.IsOriginal(node))
 				{
-					x29J.P2fx(structureNode);
+					x29J.SetOriginal(structureNode);
 				}
 				S29H[node] = new w2a4.c56S(structureNode);
 
@@ -344,16 +344,16 @@ internal class w2a4
 			{
 				w2a4.X56x corners = new w2a4.X56x();
 				zaldaNia.Layout.Graph.Node firstCorner = N29w.CreateNode();
-				x29J.W2nC(firstCorner);
+				x29J.SetSpecialNode(firstCorner);
 				corners.c568(firstCorner);
 				zaldaNia.Layout.Graph.Node secondCorner = N29w.CreateNode();
-				x29J.W2nC(secondCorner);
+				x29J.SetSpecialNode(secondCorner);
 				corners.T56r(secondCorner);
 				zaldaNia.Layout.Graph.Node thirdCorner = N29w.CreateNode();
-				x29J.W2nC(thirdCorner);
+				x29J.SetSpecialNode(thirdCorner);
 				corners.V56O(thirdCorner);
 				zaldaNia.Layout.Graph.Node fourthCorner = N29w.CreateNode();
-				x29J.W2nC(fourthCorner);
+				x29J.SetSpecialNode(fourthCorner);
 				corners.i56P(fourthCorner);
 				S29H[node] = corners;
 			}
@@ -504,7 +504,7 @@ internal class w2a4
 		else
 		{
 			portNode = N29w.CreateNode();
-			x29J.i2fO(portNode);
+			x29J.SetCrossing(portNode);
 		}
 		return portNode;
 	}

@@ -655,8 +655,8 @@ namespace W3
 				}
 			}
 
-			// L205 runs once, after every bus has been processed.
-			representation.L205();
+			// The faces are recalculated once, after every bus has been processed.
+			representation.InitFaces();
 		}
 
 		/// <summary>
