@@ -12,7 +12,7 @@ using jalnenex.Data;
 /// <summary>
 /// Builds report worksheets through the shared report generation pipeline.
 /// </summary>
-internal sealed class ReportBuilderService
+internal sealed partial class ReportBuilderService
 {
     /// <summary>
     /// keys limits the report to those entity handles; id picks the selection class. isDraft is

@@ -153,6 +153,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>No DXF writer either: the file is left empty, as for SaveAs.</summary>
         public void DxfOut(string fileName, int precision, DwgVersion dwgVersion) => SaveAs(fileName, dwgVersion);
 
+        /// <summary>No DXF reader either: reading names the drawing and starts it empty, as ReadDwgFile.</summary>
+        public void DxfIn(string fileName, string logFilename) => ReadDwgFile(fileName, FileOpenMode.OpenForReadAndAllShare, true, null);
+
         /// <summary>A new database holding a copy of the block's entities in its model space.</summary>
         public Database Wblock(ObjectId blockId)
         {

@@ -1562,6 +1562,9 @@ namespace zalrora.UI
 			PanelSummary = 11,
 			SpeakerSummary = 12,
 			PTPSummary = 13,
+			// Names the export commands open the window under: the same filters as Bom and BatteryCalc.
+			ExportBomCsv = Bom,
+			ExportBatteryCalculations = BatteryCalc,
 		}
 	}
 }
