@@ -765,5 +765,9 @@ namespace W3 {
             graphHandlers.RemoveAt(index);
         }
         public static readonly zaldaNia.Layout.Graph.EdgeDataKey<System.Nullable<double>> PreferredEdgeLengthDataKey = zaldaNia.Layout.Organic.OrganicLayout.PreferredEdgeLengthDataKey;
+        /// <summary>Whether the run is deterministic (the state's fixed seed), so elapsed time is no measure of progress.</summary>
+        internal bool igvm() {
+            return PrimaryStateOption;
+        }
     }
 }

@@ -8,7 +8,7 @@ namespace W3
 	/// <summary>
 	/// Defines a circular curve segment that intends to swap the directions of edges that cross the mantle between their attachment points.
 	/// </summary>
-	internal class CircularCurveSegment : XWZG
+	internal class CircularCurveSegment : SegmentedEdgeRouterBase
 	{
 		/// <summary>
 		/// When this is true, the curve fill factor is derived from the geometry; when false, a
@@ -54,7 +54,7 @@ namespace W3
 		/// Adds the intermediate points between from and to; the end points themselves are never
 		/// added. Nothing is added when the angular difference is below 1e-4.
 		/// </summary>
-		protected override void MNiO(YList<PointD> points, RadialLayout.X5c3 @from, RadialLayout.X5c3 to, bool fromCwFree, bool toCwFree)
+		protected override void AddSegmentPoints(YList<PointD> points, RadialLayout.X5c3 @from, RadialLayout.X5c3 to, bool fromCwFree, bool toCwFree)
 		{
 			bool sameArc = @from.V5c1(to);
 			double radDelta = to.q5cP - @from.q5cP;
@@ -65,7 +65,7 @@ namespace W3
 			var lineLength = (Math.Abs(radDelta) + (from.q5cP + radDelta/2) * Math.Abs(angleDelta));
 			// At least one intermediate point is always produced. The count grows with the
 			// approximate path length: the radial difference plus the arc at the mid radius.
-			int changeCount = Math.Max(1, (int)Math.Floor(lineLength / rWZl()));
+			int changeCount = Math.Max(1, (int)Math.Floor(lineLength / ArcSegmentLength));
 
 			double x = 0;
 

@@ -43,6 +43,9 @@ namespace W3
 
     /// <summary>Adds all items to the end of the list.</summary>
     internal static void jO<T>(YList<T> target, IEnumerable<T> items) => target.AddAll(items);
+
+    /// <summary>A HasNext/Next iterator over the list.</summary>
+    internal static aNN<T> O8<T>(IList<T> items) => new EnumerableExtensions.ListIterator<T>(items);
   }
 
   /// <summary>Queries on collections.</summary>

@@ -59,7 +59,7 @@ namespace W3
 			{
 				// if the existing edges are orthogonal or octilinear, keep that routing style
 				data.J2dg(orthogonal ? zaldaNia.Layout.Partial.RoutingStyle.Orthogonal : zaldaNia.Layout.Partial.RoutingStyle.Octilinear);
-				return new D2LW();
+				return new PartialEdgeRouter();
 			}
 
 			// Otherwise straight-line routing is most appropriate.
@@ -76,7 +76,7 @@ namespace W3
 		/// provides true.</param>
 		internal static bool IsOrthogonal(zaldaNia.Layout.Graph.LayoutGraph graph, IMapper<Edge, bool> scope)
 		{
-			return MDz.NjW(graph, scope, 1e-4);
+			return LayoutGraphUtil.IsOrthogonal(graph, scope, 1e-4);
 		}
 
 		internal static bool IsOctilinear(zaldaNia.Layout.Graph.LayoutGraph graph, IMapper<Edge, bool> scope)

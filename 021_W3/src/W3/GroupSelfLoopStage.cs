@@ -94,9 +94,9 @@ namespace W3
                         }
                     }
 
-                    var labeling = new MgfY();
+                    var labeling = new AnnealingLabelingSolver();
                     // A zero duration is passed to the labeling before it runs.
-                    labeling.agfQ(TimeSpan.Zero);
+                    labeling.SetStopDuration(TimeSpan.Zero);
                     // No node label is selected; only the labels of the collected self-loops are
                     // marked.
                     labeling.Wg0n(graph, Mappers.FromConstant<NodeLabel, bool>(false), labelsToPlace);

@@ -9,5 +9,10 @@ namespace W3
 
   internal partial class ICanonicMultiStageLayout
   {
+    /// <summary>The spacing between layers that subscribers take over.</summary>
+    public double LayerDistance { get; set; }
+
+    /// <summary>The spacing between clusters that subscribers take over.</summary>
+    public double ClusterDistance { get; set; }
   }
 }

@@ -37,7 +37,7 @@ namespace W3 {
 
         internal abstract int GetIndex();
 
-        internal abstract p2Gx GetReplacement();
+        internal abstract AuxNode GetReplacement();
 
         internal AuxNode() {
             Edges = new AuxEdgeList();

@@ -56,7 +56,7 @@ namespace W3
 		public MultilevelForceLayout()
 		{
 			squaredEdgeLength = preferredEdgeLength * preferredEdgeLength;
-			LayoutStages.zwm();
+			LayoutStages.EnableDefaults();
 		}
 		/// <summary>
 		/// Whether the node placement may run on several threads.
@@ -253,7 +253,7 @@ namespace W3
 				{
 					// Copy the loop variable so each task captures its own index.
 					int nodeIndex = i;
-					tasks.Add(N3A.n3E(new Action(() => PlaceNode(nodeIndex))));
+					tasks.Add(ActionToken.Create(new Action(() => PlaceNode(nodeIndex))));
 				}
 				// Fewer than 10 tasks run on the default executor, since spreading so little work
 				// over threads does not pay off.
@@ -473,7 +473,7 @@ namespace W3
 			for (int h = 0; h < count; ++h)
 			{
 				NodeTask task = new NodeTask(this, orderedNodes[h], level);
-				tasks.Add(N3A.n3E(new Action(() => CalculateDisplacement(finestLevel, task))));
+				tasks.Add(ActionToken.Create(new Action(() => CalculateDisplacement(finestLevel, task))));
 			}
 			if (tasks.Count < 10)
 			{

@@ -387,8 +387,8 @@ namespace W3
                         }
                     }
 
-                    var labeling = new MgfY();
-                    labeling.agfQ(TimeSpan.Zero);
+                    var labeling = new AnnealingLabelingSolver();
+                    labeling.SetStopDuration(TimeSpan.Zero);
                     // A zero duration is set first; node labels are all excluded, so only the loop
                     // labels are placed.
                     labeling.Wg0n(graph, Mappers.FromConstant<NodeLabel, bool>(false), mapper3);

@@ -75,8 +75,8 @@ namespace W3
         // is put back afterwards.
         graph.Context.AddItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey, fixableEdgeDescriptorMap);
 
-        sourcePortCandidatesHandler = graph.Context.PXmr(EdgePortCandidates.SourcePortCandidatesDataKey, true);
-        targetPortCandidatesHandler = graph.Context.PXmr(EdgePortCandidates.TargetPortCandidatesDataKey, true);
+        sourcePortCandidatesHandler = graph.Context.GetItemMapper(EdgePortCandidates.SourcePortCandidatesDataKey, true);
+        targetPortCandidatesHandler = graph.Context.GetItemMapper(EdgePortCandidates.TargetPortCandidatesDataKey, true);
         var edgesToRoute = graph.Context.GetItemData(LayoutKeys.RouteEdgesDataKey);
 
         foreach (var edge in graph.Edges)
@@ -118,16 +118,16 @@ namespace W3
           if (edgesToRoute[edge] && vertical && GetVerticalDistance(edge) >= minSegmentLength)
           {
             var topToBottom = edge.Source.Layout.CenterY < edge.Target.Layout.CenterY;
-            if (!zaldaNia.Layout.Partial.PartialLayout.V25F(edge, sourcePortCandidatesMap)
-                && !zaldaNia.Layout.Partial.PartialLayout.K250(edge.Source, nodePortCandidatesMap))
+            if (!zaldaNia.Layout.Partial.PartialLayout.HasEdgePortConstraint(edge, sourcePortCandidatesMap)
+                && !zaldaNia.Layout.Partial.PartialLayout.HasNodePortConstraint(edge.Source, nodePortCandidatesMap))
             {
-              var preferredSide = topToBottom ? PortSides.South : PortSides.North;
+              var preferredSide = topToBottom ? PortSides.Bottom : PortSides.Top;
               sourcePortCandidatesHandler[edge] = new EdgePortCandidates().AddFreeCandidate(preferredSide);
             }
-            if (!zaldaNia.Layout.Partial.PartialLayout.V25F(edge, targetPortCandidatesMap)
-                && !zaldaNia.Layout.Partial.PartialLayout.K250(edge.Target, nodePortCandidatesMap))
+            if (!zaldaNia.Layout.Partial.PartialLayout.HasEdgePortConstraint(edge, targetPortCandidatesMap)
+                && !zaldaNia.Layout.Partial.PartialLayout.HasNodePortConstraint(edge.Target, nodePortCandidatesMap))
             {
-              var preferredSide = topToBottom ? PortSides.North : PortSides.South;
+              var preferredSide = topToBottom ? PortSides.Top : PortSides.Bottom;
               targetPortCandidatesHandler[edge] = new EdgePortCandidates().AddFreeCandidate(preferredSide);
             }
           }

@@ -28,10 +28,10 @@ namespace W3
       // Iterates over all edges.
       foreach (Edge edge in graph.Edges)
       {
-        EdgeRoutingInfo ed = edgeData.jWyw(edge);
+        nW59 ed = edgeData.jWyw(edge);
         // A port violation cost of zero or less means violations are accepted, so those edges are
         // not checked.
-        if (ed.WasAffected && !(ed.labelingEdgeDescriptor.EdgeRouterCosts.PortViolationCost <= 0))
+        if (ed.PW56() && !(ed.qWyY.EdgeRouterCosts.PortViolationCost <= 0))
         {
           PointD[] route = rXAg.JXAN(edge);
           // Should the edge be rerouted?
@@ -41,7 +41,7 @@ namespace W3
           if (!b1 || !b2)
           {
             // only delay edge if route part segments are permitted
-            if (ed.HasSegments())
+            if (ed.SW5s())
             {
               UWyj.J5xs[] routeParts = edgeData.qWNy(edge);
               // Delay routing of source part?
@@ -61,7 +61,7 @@ namespace W3
             {
               // Without segments the whole edge has to be rerouted; this is only reached for
               // affected edges, so the setter does not throw.
-              ed.RerouteEdge = true;
+              ed.pW54(true);
             }
           }
         }

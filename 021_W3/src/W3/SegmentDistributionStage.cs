@@ -144,7 +144,7 @@ namespace W3 {
             // Constraints are gathered a second time with the graph mirrored right to left, into
             // the same matrix. Both passes add their votes to the same counters, so a pair's final
             // sign reflects both sides.
-            LayoutStageStack.xwu(new OrientationStage(null, LayoutOrientation.RightToLeft), graph, g => CollectOrderConstraints(g, constraints));
+            LayoutStageStack.ApplyStage(new OrientationStage(null, LayoutOrientation.RightToLeft), graph, g => CollectOrderConstraints(g, constraints));
             abortController.Check();
             // The segment order must be computed before any distribution, because CompareSegments
             // reads upwardOrder and downwardOrder while the placer sorts intervals.
@@ -159,7 +159,7 @@ namespace W3 {
             originalOrientation = false;
             // The second distribution pass runs on the mirrored graph. It places segments against
             // the node sides that were to their right in the first pass.
-            LayoutStageStack.xwu(orientation, graph, DistributeSegments);
+            LayoutStageStack.ApplyStage(orientation, graph, DistributeSegments);
         }
         #endregion
 

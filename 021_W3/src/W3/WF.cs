@@ -350,4 +350,15 @@ namespace W3
 			return nested;
 		}
 	}
+
+	/// <summary>A group of constraints kept in a nested collection (the shell's constructor, from its callers here).</summary>
+	internal partial class VgRu
+	{
+		private readonly ConstraintCollection<VgRu> collection;
+
+		internal VgRu(ConstraintCollection<VgRu> collection)
+		{
+			this.collection = collection;
+		}
+	}
 }
