@@ -56,7 +56,7 @@ namespace W3
       double bestCost = Double.MaxValue;
 
       // Fixed seed makes the chosen order repeatable for the same input.
-      var random = new DeterministicRandom(7L);
+      var random = new HRQ(7L);
       var freeNode = Mappers.FromNodeArray(new bool[structureGraph.Nodes.Count]);
       var fixedNodes = new List<Node>();
       var freeNodes = new List<Node>();
@@ -79,7 +79,7 @@ namespace W3
       var freeNodesArr = freeNodes.ToArray();
 
       // sort free nodes by their position
-      Arrays.Sort(freeNodesArr, (n1, n2) =>
+      Array.Sort(freeNodesArr, (n1, n2) =>
       {
         SortPosition i1 = sortPosition[n1];
         SortPosition i2 = sortPosition[n2];
@@ -160,9 +160,9 @@ namespace W3
     /// <summary>
     /// Shuffles fixedNodes in place, so each call changes the shared array.
     /// </summary>
-    private static Node[] MergeShuffle(Node[] fixedNodes, Node[] freeNodes, DeterministicRandom random)
+    private static Node[] MergeShuffle(Node[] fixedNodes, Node[] freeNodes, HRQ random)
     {
-      random.Shuffle(fixedNodes);
+      random.HRJ(fixedNodes);
       Node[] output = new Node[fixedNodes.Length + freeNodes.Length];
       int fixedIndex = 0;
       int freeIndex = 0;
@@ -172,7 +172,7 @@ namespace W3
         int remaining = fixedNodes.Length - fixedIndex + freeNodes.Length - freeIndex;
         // Picking a fixed node with probability remaining fixed / remaining total gives every
         // interleaving the same chance; e.g. 2 fixed, 3 free: first pick is fixed with chance 2/5.
-        if (random.NextInt(remaining) < fixedNodes.Length - fixedIndex)
+        if (random.PNoX(remaining) < fixedNodes.Length - fixedIndex)
         {
           output[i] = fixedNodes[fixedIndex++];
         }
@@ -190,7 +190,7 @@ namespace W3
     private static void AddSwimlaneEdgesAndTraversalCosts(LayoutGraph structureGraph, IMapper<Edge, int> edgeWeights, LayoutGraph graph, IMapper<Node, SortPosition> node2Swimlane, IMapper<Node, SortPosition> sortPosition, SwimlaneStructure graphType)
     {
       // One structure node per distinct swimlane; nodes with no swimlane are ignored.
-      IDictionary<SortPosition, Node> swimlaneNodes = new HashMap<SortPosition, Node>();
+      IDictionary<SortPosition, Node> swimlaneNodes = new Dictionary<SortPosition, Node>();
       foreach (Node node in graph.Nodes)
       {
         SortPosition swimlane = node2Swimlane[node];
@@ -203,7 +203,7 @@ namespace W3
       }
       // Upper-triangle matrix of the single structure edge for each swimlane pair, so repeated
       // connections add weight instead of parallel edges.
-      Edge[][] movement = Arrays.CreateMatrix<Edge>(structureGraph.Nodes.Count, structureGraph.Nodes.Count);
+      Edge[][] movement = ArrayHelper.CreateJaggedArray<Edge>(structureGraph.Nodes.Count, structureGraph.Nodes.Count);
       if (graphType == SwimlaneStructure.Grouping || graphType == SwimlaneStructure.All)
       {
         AddGroupSiblingEdges(graph, structureGraph, node2Swimlane, swimlaneNodes, edgeWeights, movement);
@@ -250,7 +250,7 @@ namespace W3
 
     private static void AddGroupSiblingEdges(LayoutGraph graph, LayoutGraph structureGraph, IMapper<Node, SortPosition> node2Swimlane, IDictionary<SortPosition, Node> swimlaneNodes, IMapper<Edge, int> edgeWeights, Edge[][] movement)
     {
-      if (!GroupingSupport.IsGrouped(graph))
+      if (!LayoutGraphHelper.IsGrouped(graph))
       {
         return; // no groups in graph -> no group structure
       }

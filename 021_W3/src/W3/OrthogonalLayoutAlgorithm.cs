@@ -64,7 +64,7 @@ namespace W3
         {
             // Group hiding and self-loop routing start disabled; parallel edge routing follows the
             // core's setting.
-            this.LayoutStages.zwm();
+            this.LayoutStages.EnableDefaults();
             this.SetGroupHidingEnabled(false);
             this.SetSelfLoopRoutingEnabled(false);
             this.SetParallelEdgeRoutingEnabled(this.core.h24J());
@@ -299,7 +299,7 @@ namespace W3
             // With no edges only the first node is moved to the origin; no routing is needed.
             if (graph.Edges.Count == 0)
             {
-                graph.Create_Node_Cursor().Current.Layout.VX1L(0, 0);
+                graph.Create_Node_Cursor().Current.Layout.SetLocation(0, 0);
             }
             else if (graph.Nodes.Count == 1)
             {

@@ -90,5 +90,14 @@ namespace W3
     {
       return list.PopLast();
     }
+
+    /// <summary>Removes all <paramref name="items"/> from <paramref name="target"/>.</summary>
+    internal static void g71<T>(ICollection<T> target, IEnumerable<T> items)
+    {
+      foreach (T item in items.ToList())
+      {
+        target.Remove(item);
+      }
+    }
   }
 }

@@ -9,6 +9,7 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 using zaldaNia.Geometry;
 using zaldaNia.Annotations;
+using W3;
 
 namespace zaldaNia.Layout
 {
@@ -200,7 +201,7 @@ namespace zaldaNia.Layout
                 CoreLayout.ApplyLayout(graph);
             }
 
-            var bbox = InternalLayoutUtilities.GetBoundingBox(graph, false, false, false);
+            var bbox = MDz.Wjm(graph, false, false, false);
             // An empty or degenerate layout, with zero width or height, is left unchanged.
             if (bbox.Width <= 0 || bbox.Height <= 0)
             {
@@ -229,12 +230,12 @@ namespace zaldaNia.Layout
                     break;
                 case ETransformationMode.TRANSLATE:
                     // A null AffectedNodes moves every node.
-                    InternalLayoutUtilities.MoveNodes(graph, AffectedNodes ?? graph.Nodes, TranslationX, TranslationY);
+                    MDz.fj5(graph, AffectedNodes ?? graph.Nodes, TranslationX, TranslationY);
                     break;
             }
 
             // recursively call each group node layout.
-            if (GroupingUtilities.IsGrouped(graph))
+            if (LayoutGraphHelper.IsGrouped(graph))
             {
                 var groupLayout = new RecursiveGroupLayout(null, null);
                 groupLayout.ApplyLayout(graph);

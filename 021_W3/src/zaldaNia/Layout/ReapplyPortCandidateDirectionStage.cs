@@ -48,7 +48,7 @@ namespace zaldaNia.Layout {
     private void SetDirectionsFromDataProvider(LayoutGraph graph) {
       var sourcePortCandidatesDataProvider = graph.Context.GetItemData(EdgePortCandidates.SourcePortCandidatesDataKey);
       if (sourcePortCandidatesDataProvider != null) {
-        var edgePortCandidates = new Mapper<Edge, EdgePortCandidates>();
+        var edgePortCandidates = new zaldaNia.Utils.DictionaryMapper<Edge, EdgePortCandidates>();
         foreach (var edge in graph.Edges) {
           // Edges without candidates get null in the copy too, so they stay without candidates.
           edgePortCandidates[edge] = GetUndirectedEdgePortCandidates(sourcePortCandidatesDataProvider[edge]);
@@ -58,7 +58,7 @@ namespace zaldaNia.Layout {
 
       var targetPortCandidatesDataProvider = graph.Context.GetItemData(EdgePortCandidates.TargetPortCandidatesDataKey);
       if (targetPortCandidatesDataProvider != null) {
-        var edgePortCandidates = new Mapper<Edge, EdgePortCandidates>();
+        var edgePortCandidates = new zaldaNia.Utils.DictionaryMapper<Edge, EdgePortCandidates>();
         foreach (var edge in graph.Edges) {
           edgePortCandidates[edge] = GetUndirectedEdgePortCandidates(targetPortCandidatesDataProvider[edge]);
         }
@@ -67,7 +67,7 @@ namespace zaldaNia.Layout {
 
       var nodePortCandidatesDataProvider = graph.Context.GetItemData(NodePortCandidates.NodePortCandidatesDataKey);
       if (nodePortCandidatesDataProvider != null) {
-        var nodePortCandidates = new Mapper<Node, NodePortCandidates>();
+        var nodePortCandidates = new zaldaNia.Utils.DictionaryMapper<Node, NodePortCandidates>();
         foreach (var node in graph.Nodes) {
           nodePortCandidates[node] = GetUndirectedNodePortCandidates(nodePortCandidatesDataProvider[node]);
         }
@@ -95,7 +95,7 @@ namespace zaldaNia.Layout {
       }
       NodePortCandidates undirectedCandidates = new NodePortCandidates();
       foreach (LayoutPortCandidate candidate in nodePortCandidates.Candidates) {
-        undirectedCandidates.AddCandidate(GetUndirectedPortCandidate(candidate));
+        undirectedCandidates.hTI(GetUndirectedPortCandidate(candidate));
       }
       return undirectedCandidates;
     }

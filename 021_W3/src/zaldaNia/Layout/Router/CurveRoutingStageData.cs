@@ -136,17 +136,17 @@ namespace zaldaNia.Layout.Router
       }
       // Mappings are registered under their keys in a fixed order; source and target group ids go
       // last, each under its own key.
-      Lif<CurveRoutingEdgeDescriptor>(layoutDataGraph, CurveRoutingStage.EdgeDescriptorDataKey, edgeDescriptors);
+      LoadData<CurveRoutingEdgeDescriptor>(layoutDataGraph, CurveRoutingStage.EdgeDescriptorDataKey, edgeDescriptors);
       if (layoutGridData != null)
       {
         layoutGridData.Apply(layoutDataGraph);
       }
       // A node with no margin set maps to null rather than to zero insets.
       LoadData<InsetsD?>(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
-      zis<EdgeLabelPreferredPlacement>(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, edgeLabelPreferredPlacements);
+      LoadData<EdgeLabelPreferredPlacement>(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, edgeLabelPreferredPlacements);
 
-      Lif<object>(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIds);
-      Lif<object>(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIds);
+      LoadData<object>(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGroupIds);
+      LoadData<object>(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGroupIds);
     }
   }
 }

@@ -56,12 +56,12 @@ namespace zaldaNia.Layout.Router
     /// </summary>
     internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph)
     {
-      uik(layoutDataGraph, ParallelEdgeRouter.AffectedEdgesDataKey, affectedEdges);
-      uik(layoutDataGraph, ParallelEdgeRouter.LeadingEdgeDataKey, leadingEdges);
+      LoadData(layoutDataGraph, ParallelEdgeRouter.AffectedEdgesDataKey, affectedEdges);
+      LoadData(layoutDataGraph, ParallelEdgeRouter.LeadingEdgeDataKey, leadingEdges);
 
       // Cleared before being re-registered so a repeated run holds only the edges of that run.
       RoutedMultiEdgesResult.Clear();
-      gS7<bool>(layoutDataGraph, ParallelEdgeRouter.RoutedMultiEdgesResultDataKey, new r5gB<TEdge>(RoutedMultiEdgesResult));
+      LoadData(layoutDataGraph, ParallelEdgeRouter.RoutedMultiEdgesResultDataKey, new CollectionMapper<TEdge>(RoutedMultiEdgesResult));
     }
   }
 }

@@ -16,11 +16,11 @@ namespace zaldaNia.Layout.Router.Polyline {
 			// Only self-loops are penalized. Any other edge returns 0.
 			if ( curRequest.Source != curRequest.Target )
 				return 0D;
-			YNodeView layoutView = curRequest.GetNodeView();
+			PathSearchRequest layoutView = curRequest;
 			if ( layoutView != null )
 			{
-				IList<LayoutPortCandidate> sidesSource = layoutView.GetEffectiveCandidates(true);
-				IList<LayoutPortCandidate> sidesTarget = layoutView.GetEffectiveCandidates(false);
+				ICollection<LayoutPortCandidate> sidesSource = layoutView.SourcePortCandidates;
+				ICollection<LayoutPortCandidate> sidesTarget = layoutView.TargetPortCandidates;
 				// The penalty applies only when the source candidates leave the side open and at
 				// least one target candidate fixes a side.
 				if (!this.SIDES_VALID(sidesSource) && this.SIDES_VALID(sidesTarget))
@@ -61,10 +61,10 @@ namespace zaldaNia.Layout.Router.Polyline {
       }
     }
 
-		private bool SIDES_VALID(IList<LayoutPortCandidate> candidates) {
+		private bool SIDES_VALID(ICollection<LayoutPortCandidate> candidates) {
 			// A null or empty list means no side restriction. A list containing only Any
 			// candidates means the same.
-			if (candidates == null || CollectionsPortable.IsEmpty(candidates))
+			if (candidates == null || candidates.Count == 0)
 				return false;
 			IEnumerator<LayoutPortCandidate> i = candidates.GetEnumerator();
 			while (i.MoveNext()) {
