@@ -616,5 +616,7 @@ namespace W3
         internal static readonly ValueDataKey<GridSpacingInfo> GridSpacing = new ValueDataKey<GridSpacingInfo>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.GridSpacingDataKey");
         internal static readonly EdgeDataKey<bool> RecursiveEdges = new EdgeDataKey<bool>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.RecursiveEdgesDataKey", false);
         internal static readonly ValueDataKey<double> MinimumDistance = new ValueDataKey<double>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.MinimumDistanceDataKey");
+
+        internal static readonly ValueDataKey<ComponentGroupingInfo> ComponentGroupingInfoKey = new ValueDataKey<ComponentGroupingInfo>("zaldaNia.Layout.Hierarchical.AspectRatioComponentLayerer.ComponentGroupingInfoKey");
     }
 }

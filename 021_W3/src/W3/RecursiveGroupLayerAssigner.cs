@@ -14,11 +14,11 @@ using zaldaNia.Layout.Hierarchical;
 
 namespace W3
 {
-  internal sealed class RecursiveGroupLayerAssigner : ILayerAssigner
+  internal sealed class RecursiveGroupLayerAssigner : zaldaNia.Layout.Hierarchical.ILayerAssigner
   {
  private readonly HierarchicalLayoutCore core;
- private readonly ILayerAssigner layerAssigner;
- private readonly ILayerAssigner incrementalLayerAssigner;
+ private readonly zaldaNia.Layout.Hierarchical.ILayerAssigner layerAssigner;
+ private readonly zaldaNia.Layout.Hierarchical.ILayerAssigner incrementalLayerAssigner;
  private readonly IMapper<Node,IncrementalNodeHint> nodeHints;
  private readonly IMapper<Edge,IncrementalEdgeHint> edgeHints;
  private readonly IMapper<Node,bool> incrementalGroupHints;
@@ -28,8 +28,8 @@ namespace W3
  private ItemMap<Edge,Node> formerTargets;
  private ItemMap<Edge,Node> formerSources;
 
-    internal RecursiveGroupLayerAssigner(HierarchicalLayoutCore core, ILayerAssigner incrementalRemainingLayerAssigner,
-        ILayerAssigner remainingLayerAssigner, IMapper<Node, IncrementalNodeHint> incrementalRemainingNodeHints,
+    internal RecursiveGroupLayerAssigner(HierarchicalLayoutCore core, zaldaNia.Layout.Hierarchical.ILayerAssigner incrementalRemainingLayerAssigner,
+        zaldaNia.Layout.Hierarchical.ILayerAssigner remainingLayerAssigner, IMapper<Node, IncrementalNodeHint> incrementalRemainingNodeHints,
         IMapper<Edge, IncrementalEdgeHint> incrementalRemainingEdgeHints,
         IMapper<Node, bool> incrementalRemainingGroupHints, bool openGroup, bool integratedGroupConstraints,
         GroupAlignmentPolicy alignment) {

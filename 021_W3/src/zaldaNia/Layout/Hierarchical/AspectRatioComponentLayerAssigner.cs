@@ -98,7 +98,7 @@ namespace zaldaNia.Layout.Hierarchical
     }
 
     [NotNull]
-    internal static readonly ValueDataKey<ComponentGroupingInfo> GroupingInfoKey = HierarchicalDataKeys.ComponentGroupingInfoKey;
+    internal static readonly ValueDataKey<ComponentGroupingInfo> GroupingInfoKey = W3.LayoutDataKeys.ComponentGroupingInfoKey;
 
     /// <summary>The key under which the hierarchical layout hands its grouping support to this assigner.</summary>
     [NotNull]

@@ -859,14 +859,14 @@ namespace zaldaNia.Layout.Hierarchical
                 return;
             }
 
-            M7GB sourceInfo = M7GB.c7GC(rEdge.Source, graph);
-            M7GB targetInfo = M7GB.c7GC(rEdge.Target, graph);
+            RowColumn sourceInfo = RowColumn.GetRowColumn(rEdge.Source, graph);
+            RowColumn targetInfo = RowColumn.GetRowColumn(rEdge.Target, graph);
             // When row ranges do not overlap, the row order alone fixes the direction; the edge
             // points from the node in the earlier rows.
-            if (sourceInfo.b7Qd() > targetInfo.e7G4() || targetInfo.b7Qd() > sourceInfo.e7G4())
+            if (sourceInfo.GetMinRow() > targetInfo.GetMaxRow() || targetInfo.GetMinRow() > sourceInfo.GetMaxRow())
             {
                 Edge dummyEdge;
-                if (sourceInfo.b7Qd() > targetInfo.e7G4())
+                if (sourceInfo.GetMinRow() > targetInfo.GetMaxRow())
                 {
                     // reverse direction
                     dummyEdge = layerGraph.CreateEdge(target, source);
@@ -1198,7 +1198,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
             }
             // Helper nodes receive no index here and are thus left out of the final layering.
-            GivenLayersAssigner.d7EW(graph, layerIndexForCopy, layerIndex);
+            GivenLayersAssigner.NormalizeLayerId(graph, layerIndexForCopy, layerIndex);
 
             graph.DisposeDataMap(layerIndexForCopy);
             layerGraph.DisposeDataMap(tempLayerIndex);
@@ -1407,10 +1407,10 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 s7oA position = assignment[n];
                 Node representative = GetRepresentative(n);
-                M7GB memberInfo = M7GB.c7GC(n, graph);
+                RowColumn memberInfo = RowColumn.GetRowColumn(n, graph);
                 // Row indexes are taken as direct indexes into the row node array; rowNodes[first
                 // row] is the boundary above the node and rowNodes[last row + 1] the one below.
-                Node rowNode = rowNodes[memberInfo.b7Qd()];
+                Node rowNode = rowNodes[memberInfo.GetMinRow()];
                 // create a direct connection between the row node and the representative
                 if (rowNode != representative)
                 {
@@ -1418,7 +1418,7 @@ namespace zaldaNia.Layout.Hierarchical
                     int minLength;
                     // Nodes in the first row may sit in the same layer as the top node; inner row
                     // nodes need a distance of 1 from their boundary.
-                    if (memberInfo.b7Qd() == 0)
+                    if (memberInfo.GetMinRow() == 0)
                     {
                         minLength = 0;
                         outerRowEdges.Add(topEdge);
@@ -1430,12 +1430,12 @@ namespace zaldaNia.Layout.Hierarchical
                     minimumLengths[topEdge] = minLength;
                     edgeWeights[topEdge] = 0;
                 }
-                Node nextRowNode = rowNodes[memberInfo.e7G4() + 1];
+                Node nextRowNode = rowNodes[memberInfo.GetMaxRow() + 1];
                 if (nextRowNode != representative)
                 {
                     Edge bottomEdge = layerGraph.CreateEdge(representative, nextRowNode);
                     int minLength;
-                    if (memberInfo.e7G4() == rowNodes.Length - 2)
+                    if (memberInfo.GetMaxRow() == rowNodes.Length - 2)
                     {
                         minLength = 0;
                         outerRowEdges.Add(bottomEdge);
@@ -1450,7 +1450,7 @@ namespace zaldaNia.Layout.Hierarchical
 
                 if (layerConstraints != null)
                 {
-                    IEnumerable<Tuple<OrderingConstraint, Node>> constraints = layerConstraints.S7G5(n);
+                    IEnumerable<Tuple<OrderingConstraint, Node>> constraints = layerConstraints.GetConstraintsWithTargets(n);
                     if (constraints != null)
                     {
                         OrderingConstraint head = null;
@@ -1473,11 +1473,11 @@ namespace zaldaNia.Layout.Hierarchical
                                         // realized.
                                         if (assignment[otherNode] == default(s7oA) || position == default(s7oA))
                                         {
-                                            M7GB otherInfo = M7GB.c7GC(otherNode, graph);
+                                            RowColumn otherInfo = RowColumn.GetRowColumn(otherNode, graph);
                                             if (consType == OrderingConstraintType.Same)
                                             {
-                                                int firstCommonRow = Math.Max(memberInfo.b7Qd(), otherInfo.b7Qd());
-                                                int lastCommonRow = Math.Min(memberInfo.e7G4(), otherInfo.e7G4());
+                                                int firstCommonRow = Math.Max(memberInfo.GetMinRow(), otherInfo.GetMinRow());
+                                                int lastCommonRow = Math.Min(memberInfo.GetMaxRow(), otherInfo.GetMaxRow());
                                                 // A "same" constraint is only kept when the nodes'
                                                 // row ranges overlap; otherwise they can never share
                                                 // a layer.
@@ -1487,7 +1487,7 @@ namespace zaldaNia.Layout.Hierarchical
                                                     outList.Add(new OrderingConstraintPair(n, constraint, otherNode));
                                                 }
                                             }
-                                            else if (otherInfo.b7Qd() <= memberInfo.e7G4())
+                                            else if (otherInfo.GetMinRow() <= memberInfo.GetMaxRow())
                                             {
                                                 inList.Add(new OrderingConstraintPair(n, constraint, otherNode));
                                                 dummyEdgeWeight += constraint.Weight;
@@ -1516,7 +1516,7 @@ namespace zaldaNia.Layout.Hierarchical
                                             break;
                                         }
                                     }
-                                    if (memberInfo.b7Qd() == 0)
+                                    if (memberInfo.GetMinRow() == 0)
                                     {
                                         // first row
                                         if (head == null)
@@ -1549,7 +1549,7 @@ namespace zaldaNia.Layout.Hierarchical
                                             break;
                                         }
                                     }
-                                    if (memberInfo.e7G4() == rows - 1)
+                                    if (memberInfo.GetMaxRow() == rows - 1)
                                     {
                                         // last row
                                         if (tail == null)

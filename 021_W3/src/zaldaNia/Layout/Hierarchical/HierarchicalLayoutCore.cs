@@ -78,6 +78,9 @@ namespace zaldaNia.Layout.Hierarchical
     {
     }
 
+    /// <summary>Whether layer substructures may be formed; BFS layering turns them off.</summary>
+    internal bool AllowLayerSubstructures { get; set; } = true;
+
     /// <summary>
     /// The instance responsible for choosing the actual node coordinates and edge paths.
     /// </summary>

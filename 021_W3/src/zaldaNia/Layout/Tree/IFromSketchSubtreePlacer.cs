@@ -9,7 +9,7 @@ namespace zaldaNia.Layout.Tree
   using W3;
   using System;
 
-  public partial interface IFromSketchSubtreePlacer
+  public partial interface IFromSketchSubtreePlacer : ISubtreePlacer
   {
     Comparison<Graph.Edge> CreateFromSketchComparison();
   }
