@@ -33,7 +33,7 @@ namespace OBNOTO
 		{
 			// The base call runs the duplicate check before the preparation step is registered.
 			base.WNiG(layouter);
-			layouter.AddModule(new cymr());
+			layouter.AddInitializer(new cymr());
 		}
 	}
 }

@@ -11,7 +11,7 @@ namespace OBNOTO
 
 		private readonly bgD4 rectangleInfluence;
 
-		private readonly zgJn ovalInfluence;
+		private readonly EllipticBoundaryForce ovalInfluence;
 
 		private readonly UgjG circleInfluence;
 
@@ -19,7 +19,7 @@ namespace OBNOTO
 		{
 			aspectRatioInfluence = new igD2(1.0);
 			rectangleInfluence = new bgD4(0.0, 0.0, 500.0, 500.0, 50.0);
-			ovalInfluence = new zgJn();
+			ovalInfluence = new EllipticBoundaryForce();
 			circleInfluence = new UgjG();
 		}
 
@@ -27,8 +27,8 @@ namespace OBNOTO
 		{
 			aspectRatioInfluence.AgDX(ratio);
 			// Only one bound is active at a time; each setter replaces the previous one.
-			ggbl influence = new ggbl(aspectRatioInfluence, ggbl.ggbJ, 0.0, 1000.0);
-			influence.ugbS(0.1);
+			WeightedCalculator influence = new WeightedCalculator(aspectRatioInfluence, WeightedCalculator.Constant, 0.0, 1000.0);
+			influence.SetFactor(0.1);
 			activeInfluence = influence;
 		}
 
@@ -44,8 +44,8 @@ namespace OBNOTO
 			// the requested area.
 			rectangleInfluence.AgDz(x - margin, y - margin, width + 2.0 * margin, height + 2.0 * margin);
 			rectangleInfluence.ogj2(margin);
-			ggbl influence = new ggbl(rectangleInfluence, ggbl.VgbU, 0.0, 1.0);
-			influence.ugbS(1.0);
+			WeightedCalculator influence = new WeightedCalculator(rectangleInfluence, WeightedCalculator.Linear, 0.0, 1.0);
+			influence.SetFactor(1.0);
 			activeInfluence = influence;
 		}
 
@@ -60,8 +60,8 @@ namespace OBNOTO
 			circleInfluence.kgjT(new rgKi(centerX, centerY, 0.0));
 			circleInfluence.egjj(radius + margin);
 			circleInfluence.Ygji(margin);
-			ggbl influence = new ggbl(circleInfluence, ggbl.VgbU, 0.0, 1.0);
-			influence.ugbS(1.0);
+			WeightedCalculator influence = new WeightedCalculator(circleInfluence, WeightedCalculator.Linear, 0.0, 1.0);
+			influence.SetFactor(1.0);
 			activeInfluence = influence;
 		}
 
@@ -86,14 +86,14 @@ namespace OBNOTO
 				throw new ArgumentException("width and height must be > 0");
 			}
 			double margin = Math.Max(10.0, Math.Min(50.0, Math.Min(width / 3.0, height / 3.0)));
-			ovalInfluence.XgJb(margin);
-			ovalInfluence.EgJf(new rgKi(x + width * 0.5, y + height * 0.5, 0.0));
+			ovalInfluence.SetMargin(margin);
+			ovalInfluence.SetCenter(new rgKi(x + width * 0.5, y + height * 0.5, 0.0));
 			// Unlike the rectangle and circle, the oval shrinks inward by the margin, so the soft
 			// band lies inside the requested bounds.
-			ovalInfluence.dgJt(width * 0.5 - margin);
-			ovalInfluence.PgJV(height * 0.5 - margin);
-			ggbl influence = new ggbl(ovalInfluence, ggbl.VgbU, 0.0, 1.0);
-			influence.ugbS(1.0);
+			ovalInfluence.SetHorizontalRadius(width * 0.5 - margin);
+			ovalInfluence.SetVerticalRadius(height * 0.5 - margin);
+			WeightedCalculator influence = new WeightedCalculator(ovalInfluence, WeightedCalculator.Linear, 0.0, 1.0);
+			influence.SetFactor(1.0);
 			activeInfluence = influence;
 		}
 	}

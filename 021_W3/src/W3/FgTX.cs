@@ -9,5 +9,12 @@ namespace W3
 
   internal partial class ForceDirectedLayoutCore
   {
+    // Whether the force calculation may run on several threads; the simulator here runs on one.
+    private bool multiThreadingAllowed;
+
+    internal void rgTa(bool allowed)
+    {
+      multiThreadingAllowed = allowed;
+    }
   }
 }

@@ -31,7 +31,7 @@ namespace W3
         /// Ordering can be switched off entirely; with FromSketch the ordering values replace the
         /// base ordering.
         /// </summary>
-        internal override void TNGg(Node a)
+        internal override void SortChildren(Node a)
         {
             if (IsChildOrderingSkipped())
             {
@@ -43,7 +43,7 @@ namespace W3
                 return;
             }
 
-            base.TNGg(a);
+            base.SortChildren(a);
         }
         /// <summary>
         /// Sorts by descending value: a larger ordering value puts the edge earlier.
@@ -101,7 +101,7 @@ namespace W3
             {
                 foreach (Node child in node.nX3k)
                 {
-                    mFJ(child).t51z = radius;
+                    GetNodeInfo(child).Distance = radius;
                 }
                 if (ArrangeChildSectors(node, childEdges, sectorAngle) < sectorEnd)
                 {
@@ -116,26 +116,26 @@ namespace W3
         /// that fails, it widens the sector in 10° steps, then the tolerance, ending once the
         /// tolerance passes 360°.
         /// </summary>
-        internal override void KNG2(Node a)
+        internal override void CalculateChildSectors(Node a)
         {
             if (!HasTargetAngles(a))
             {
-                base.KNG2(a);
+                base.CalculateChildSectors(a);
                 return;
             }
             YList<Edge> childEdges = a.OutEdges.ToYList<Edge>();
-            double growthFactor = jf8();
+            double growthFactor = GetCompactnessTolerance();
             // The radii are saved first because CalculateMaximumRadius overwrites them while
             // probing.
             IMapper<Node, double> originalRadii = zaldaNia.Utils.Mappers.CreateMapper<Node, Double>();
             foreach (Node child in a.nX3k)
             {
-                originalRadii[child] = mFJ(child).t51z;
+                originalRadii[child] = GetNodeInfo(child).Distance;
             }
             double maximumRadius = CalculateMaximumRadius(a, childEdges);
             foreach (Node child in a.nX3k)
             {
-                mFJ(child).t51z = originalRadii[child];
+                GetNodeInfo(child).Distance = originalRadii[child];
             }
             double previousDeviation = Double.MaxValue;
             double tolerance = angleTolerance;
@@ -153,13 +153,13 @@ namespace W3
                     {
                         Node child = edge.Target;
                         double targetAngle = edgeTargetAngles[edge].GetValueOrDefault();
-                        s51I info = mFJ(child);
-                        double childAngle = angle + info.F514 + info.i51C;
+                        RadialTreeLayout.NodeInfo info = GetNodeInfo(child);
+                        double childAngle = angle + info.ExtraAngle + info.LowerAngle;
                         if (maximumDeviation < Math.Abs(childAngle - targetAngle))
                         {
                             maximumDeviation = Math.Abs(childAngle - targetAngle);
                         }
-                        angle += info.z51Z();
+                        angle += info.GetTotalAngle();
                     }
                     if (maximumDeviation <= tolerance)
                     {
@@ -177,9 +177,9 @@ namespace W3
                 {
                     foreach (Node child in a.nX3k)
                     {
-                        double newRadius = mFJ(child).t51z * (1 + growthFactor);
+                        double newRadius = GetNodeInfo(child).Distance * (1 + growthFactor);
                         currentRadius = Math.Max(currentRadius, newRadius);
-                        mFJ(child).t51z = newRadius;
+                        GetNodeInfo(child).Distance = newRadius;
                     }
                 }
                 else
@@ -187,7 +187,7 @@ namespace W3
                     currentRadius = MinimumEdgeLength;
                     foreach (Node child in a.nX3k)
                     {
-                        mFJ(child).t51z = originalRadii[child];
+                        GetNodeInfo(child).Distance = originalRadii[child];
                     }
                     // The sector is widened only while the children overflow it; otherwise the
                     // tolerance is relaxed.
@@ -213,33 +213,33 @@ namespace W3
             double sectorStart = (360 - sectorAngle) / 2;
             double sectorEnd = sectorStart + sectorAngle;
             double current = sectorStart;
-            WFk(node, 1);
+            CalculateTotalChildAngle(node, 1);
             ListCell<Edge> lastGapCell = null;
-            s51I lastGapInfo = null;
+            RadialTreeLayout.NodeInfo lastGapInfo = null;
             for (ListCell<Edge> cell = childEdges.FirstCell; cell != null; cell = cell.Next)
             {
                 Edge edge = cell.Info;
                 Node child = edge.Target;
-                s51I info = mFJ(child);
+                RadialTreeLayout.NodeInfo info = GetNodeInfo(child);
                 double targetAngle = edgeTargetAngles[edge].GetValueOrDefault();
-                double gap = targetAngle - (current + info.i51C);
+                double gap = targetAngle - (current + info.LowerAngle);
                 // A child that would run past the sector end is pulled back so that it ends at the
                 // sector end.
-                if (gap >= 0 && targetAngle + info.z51B >= sectorEnd)
+                if (gap >= 0 && targetAngle + info.UpperAngle >= sectorEnd)
                 {
-                    if (current + info.z51Z() <= sectorEnd)
+                    if (current + info.GetTotalAngle() <= sectorEnd)
                     {
-                        gap = sectorEnd - current - info.z51Z();
+                        gap = sectorEnd - current - info.GetTotalAngle();
                     }
                     else
                     {
-                        gap = 2 * (sectorEnd - (targetAngle + info.z51B));
+                        gap = 2 * (sectorEnd - (targetAngle + info.UpperAngle));
                     }
                 }
-                info.F514 = 0;
+                info.ExtraAngle = 0;
                 if (gap >= 0)
                 {
-                    info.F514 = gap;
+                    info.ExtraAngle = gap;
                     lastGapCell = cell;
                     lastGapInfo = info;
                 }
@@ -247,29 +247,29 @@ namespace W3
                 {
                     // A child before its target may move back by at most half its extent; the
                     // space comes from the gaps of earlier children, newest first.
-                    if (-gap > info.z51B + info.i51C)
+                    if (-gap > info.UpperAngle + info.LowerAngle)
                     {
-                        gap = (info.z51B + info.i51C) / 2;
+                        gap = (info.UpperAngle + info.LowerAngle) / 2;
                     }
                     else
                     {
                         gap /= -2;
                     }
                     current -= gap;
-                    if (current <= sectorEnd && current + info.z51Z() > sectorEnd)
+                    if (current <= sectorEnd && current + info.GetTotalAngle() > sectorEnd)
                     {
                         current += gap;
-                        gap = current + info.z51Z() - sectorEnd;
+                        gap = current + info.GetTotalAngle() - sectorEnd;
                         current -= gap;
                     }
-                    while (lastGapCell != null && gap > lastGapInfo.F514)
+                    while (lastGapCell != null && gap > lastGapInfo.ExtraAngle)
                     {
-                        gap -= lastGapInfo.F514;
-                        lastGapInfo.F514 = 0;
+                        gap -= lastGapInfo.ExtraAngle;
+                        lastGapInfo.ExtraAngle = 0;
                         lastGapCell = lastGapCell.Previous;
                         if (lastGapCell != null)
                         {
-                            lastGapInfo = mFJ(lastGapCell.Info.Target);
+                            lastGapInfo = GetNodeInfo(lastGapCell.Info.Target);
                         }
                         else
                         {
@@ -280,14 +280,14 @@ namespace W3
                     // position forward again.
                     if (lastGapCell != null)
                     {
-                        lastGapInfo.F514 -= gap;
+                        lastGapInfo.ExtraAngle -= gap;
                     }
                     else
                     {
                         current += gap;
                     }
                 }
-                current += info.z51Z();
+                current += info.GetTotalAngle();
             }
             return current;
         }

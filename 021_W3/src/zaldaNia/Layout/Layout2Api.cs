@@ -238,7 +238,7 @@ namespace zaldaNia.Layout
               {
                 if (!subgraphNodeLabelsEnumerable[label])
                 {
-                  node.RemoveLabel(label);
+                  node.WX3Y(label);
                   portNodeLabels.Add(label);
                   nodeLabelOwningNodes.Add(label, node);
                 }
@@ -259,7 +259,7 @@ namespace zaldaNia.Layout
 
       foreach (var nodeLabel in portNodeLabels)
       {
-        nodeLabelOwningNodes[nodeLabel].AddLabel(nodeLabel);
+        nodeLabelOwningNodes[nodeLabel].UX33(nodeLabel);
       }
 
       // Pop returns edges in reverse removal order, undoing the removal sequence step by step.
@@ -270,7 +270,7 @@ namespace zaldaNia.Layout
 
       foreach (var edgeLabel in portEdgeLabels)
       {
-        edgeLabelOwningEdges[edgeLabel].AddLabel(edgeLabel);
+        edgeLabelOwningEdges[edgeLabel].InsertLabel(edgeLabel);
       }
 
       // cleanup

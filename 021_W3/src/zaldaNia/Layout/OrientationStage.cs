@@ -120,9 +120,9 @@ namespace zaldaNia.Layout
 			{
 				layoutStageStack = ((W3.Ag5D) ila).AgyN;
 			}
-			else if (ila is W3.LgEp)
+			else if (ila is W3.MultilevelForceLayout)
 			{
-				layoutStageStack = ((W3.LgEp) ila).lg3A;
+				layoutStageStack = ((W3.MultilevelForceLayout) ila).LayoutStages;
 			}
 			else if (ila is W3.ForceDirectedLayoutCore)
 			{

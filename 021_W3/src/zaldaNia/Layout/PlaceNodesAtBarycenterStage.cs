@@ -62,12 +62,12 @@ namespace zaldaNia.Layout {
     /// barycenter of its neighbors.
     /// </summary>
     [NotNull]
-    public static readonly NodeDataKey<bool> AffectedNodesDataKey = BarycenterStageDataKeys.AffectedNodes;
+    public static readonly NodeDataKey<bool> AffectedNodesDataKey = W3.LayoutDataKeys.BarycenterAffectedNodesDataKey;
     /// <summary>
     /// The dp key to restore node sizes if set.
     /// </summary>
     [NotNull]
-    public static readonly NodeDataKey<ISize> AffectedNodesSizeDataKey = BarycenterStageDataKeys.AffectedNodesSize;
+    public static readonly NodeDataKey<ISize> AffectedNodesSizeDataKey = W3.LayoutDataKeys.BarycenterAffectedNodesSizeDataKey;
 
     /// <summary>
     /// Runs the <see cref="CoreLayout"/> to obtain a valid layout and then moves all nodes that have been
@@ -99,7 +99,7 @@ namespace zaldaNia.Layout {
       // Bounds are taken before unhiding, so the fallback point is the top-left corner of the
       // laid-out visible nodes only. For example, visible nodes spanning (10,20) to (300,400) give
       // the fallback (10,20).
-      RectD nodeBounds = GraphBoundsUtilities.GetNodeBounds(graph.Nodes);
+      RectD nodeBounds = W3.LayoutGraphUtil.GetNodeBounds(graph.Nodes);
       PointD barycenterInfTop = new PointD(nodeBounds.X, nodeBounds.Y);
 
       // Sizes can only be restored and centers set after unhiding, because hidden nodes are not
@@ -134,7 +134,7 @@ namespace zaldaNia.Layout {
       // fixed neighbors come out first if the queue removes the smallest priority. For example,
       // with 10 nodes, a node with 3 fixed neighbors gets 7 and one with none gets 10.
       int upperBound = graph.Nodes.Count;
-      NodePriorityQueue queue = new ArrayNodePriorityQueue(graph);
+      NodePriorityQueue queue = new NodePriorityQueue(graph);
       foreach (Node node in nodesToBeHidden) {
         // Affected group nodes already have their centers from the group pass and are not queued
         // again.
@@ -150,7 +150,7 @@ namespace zaldaNia.Layout {
       }
 
       while (!queue.Empty) {
-        Node node = queue.Remove();
+        Node node = queue.RemoveMin();
         PointD? barycenter = GetBarycenter(node, queue, groupView);
         // A node with no placed neighbor and no parent group falls back to the top-left corner of
         // the core layout.
@@ -160,7 +160,7 @@ namespace zaldaNia.Layout {
           // Each placed node counts as one more fixed neighbor for the unplaced nodes around it,
           // so their priority drops by one.
           if (queue.Contains(neighbor) && calcBarycenter[neighbor]) {
-            queue.SetPriority(neighbor, queue.GetPriority(neighbor) - 1);
+            queue.ChangePriority(neighbor, queue.GetPriority(neighbor) - 1);
           }
         }
       }

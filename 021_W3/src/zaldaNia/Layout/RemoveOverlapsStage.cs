@@ -90,14 +90,14 @@ namespace zaldaNia.Layout
         /// </para>
         /// </remarks>
         [NotNull]
-        public static readonly NodeDataKey<double> MinimumDistanceDataKey = LayoutCore.RemoveOverlapsMinimalNodeDistancesDpKey;
+        public static readonly NodeDataKey<double> MinimumDistanceDataKey = W3.LayoutDataKeys.RemoveOverlapsMinimumDistanceDataKey;
 
         /// <summary>
         /// Node data key to be used with <see cref="M:zaldaNia.Layout.ILayoutStage.AddNodeData(zaldaNia.Layout.NodeDataKey,zaldaNia.Utils.IDataProvider)" /> to mark a node as fixed,
         /// i.e. to prevent the node from moving during remove overlaps.
         /// </summary>
         [NotNull]
-        public static readonly NodeDataKey<bool> FixedNodeDataKey = LayoutCore.RemoveOverlapsFixedNodesDpKey;
+        public static readonly NodeDataKey<bool> FixedNodeDataKey = W3.LayoutDataKeys.RemoveOverlapsFixedNodeDataKey;
 
         /// <summary>
         /// Applies the layout to the specified graph.
@@ -115,9 +115,9 @@ namespace zaldaNia.Layout
             switch (OverlapRemovalPolicy)
             {
                 case OverlapRemovalPolicy.PreserveRelativeLocations:
-                    var trs = new OverlapRemovalStage(null);
-                    trs.StopDuration = StopDuration;
-                    trs.MinimumNodeDistance = MinimumNodeDistance;
+                    var trs = new W3.OverlapRemovalStage(null);
+                    trs.SetMaximumDuration(StopDuration);
+                    trs.SetMinimumDistance(MinimumNodeDistance);
                     trs.ApplyLayout(graph);
                     return;
             }

@@ -104,5 +104,22 @@ namespace zaldaNia.Utils {
 				set { }
 			}
 		}
+
+		/// <summary>
+		/// Registers with the layout data graph which value each item has under the key: the value
+		/// of the first collection that holds it. With no entries nothing is registered.
+		/// </summary>
+		internal void Install<TEdge, TNodeLabel, TEdgeLabel>([NotNull] zaldaNia.Layout.GraphAdapterImp246Generic<TItem, TEdge, TNodeLabel, TEdgeLabel> graph, [NotNull] NodeDataKey<TValue> key) {
+			if (collection.Count == 0) {
+				return;
+			}
+			List<KeyValuePair<TValue, IMapper<TItem, bool>>> list = new List<KeyValuePair<TValue, IMapper<TItem, bool>>>();
+			foreach (Tuple tuple in collection) {
+				if (tuple.ItemCollectionMapping.CreateMapping() is IMapper<TItem, bool> mapper) {
+					list.Add(new KeyValuePair<TValue, IMapper<TItem, bool>>(tuple.CollectionKey, mapper));
+				}
+			}
+			graph.AddItemData(key, new CollectionInverseMapping<TItem, TValue>(list));
+		}
 	}
 }

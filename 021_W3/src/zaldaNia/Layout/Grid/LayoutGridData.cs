@@ -132,7 +132,7 @@ namespace zaldaNia.Layout.Grid
 
                 // Passes the backing field so a Grid that was never assigned gives null and a
                 // fresh grid is sized from the indices alone.
-                var grid = CreateGrid(layoutDataGraph.SNoY(), rowIndices, columnIndices, gridCore);
+                var grid = CreateGrid(layoutDataGraph.Nodes, rowIndices, columnIndices, gridCore);
 
                 LoadData(layoutDataGraph, LayoutGrid.LayoutGridCellDescriptorDataKey, new LayoutGridCellDescriptorMapper(grid, rowIndices, columnIndices));
             }

@@ -195,7 +195,7 @@ namespace zaldaNia.Layout.Grouping
                 return bounds;
             }
 
-            LayoutGrid grid = graph.Context.GetData<i34<Node, LayoutGrid>>(RecursiveGroupLayout.i74W)?[groupNode];
+            LayoutGrid grid = graph.Context.GetData(RecursiveGroupLayout.GridMapperDataKey)?[groupNode];
             if (grid == null)
             {
                 return bounds;

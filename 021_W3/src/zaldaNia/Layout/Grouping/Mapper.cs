@@ -8,7 +8,15 @@ namespace zaldaNia.Layout.Grouping
   using zaldaNia.Utils;
   using W3;
 
+  /// <summary>A map from items to values; an item without a value gives the default.</summary>
   public partial class Mapper<T1, T2>
   {
+    private readonly System.Collections.Generic.Dictionary<T1, T2> values = new System.Collections.Generic.Dictionary<T1, T2>();
+
+    public T2 this[T1 key]
+    {
+      get { return values.TryGetValue(key, out T2 value) ? value : default(T2); }
+      set { values[key] = value; }
+    }
   }
 }

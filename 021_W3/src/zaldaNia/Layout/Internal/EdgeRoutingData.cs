@@ -257,7 +257,7 @@ namespace zaldaNia.Layout.Internal {
 				IPoint nextBend= cell.Next.Info;
 				if(IsDiagonal(bend, nextBend)) {
 					// add an intermediate point
-					bends.mRL(cell.Next, EdgeRouter.UWPz(bend, nextBend));
+					bends.mRL(cell.Next, EdgeRouter.GetCornerPoint(bend, nextBend));
 					changed = true;
 				}
 			}
@@ -664,7 +664,7 @@ namespace zaldaNia.Layout.Internal {
 				borderedNetworksList = new List<SWMa>();
 			}
 			borderedNetworksList.Add(network);
-			foreach(zaldaNia.Layout.Graph.Edge edge in network.aWMq()) {
+			foreach(zaldaNia.Layout.Graph.Edge edge in network.GetEdges()) {
 				if(borderedNetworks[edge] == null) {
 					SetBorderedNetwork(edge, network);
 				} else {

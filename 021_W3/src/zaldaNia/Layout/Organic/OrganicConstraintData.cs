@@ -23,7 +23,7 @@ namespace zaldaNia.Layout.Organic
     /// Each call to an Add method only records an operation here; nothing is built until
     /// FreezeConstraints runs, so nodes added to a returned collection afterwards still count.
     /// </summary>
-    private readonly List<Action<IReadOnlyList<TNode>, AgRi<TNode>>> operations = new List<Action<IReadOnlyList<TNode>, AgRi<TNode>>>();
+    private readonly List<Action<IReadOnlyList<TNode>, ConstraintCollection<TNode>>> operations = new List<Action<IReadOnlyList<TNode>, ConstraintCollection<TNode>>>();
 
     /// <summary>
     /// Freezes all constraints.
@@ -43,9 +43,9 @@ namespace zaldaNia.Layout.Organic
 
       // A single factory collects the output of every operation, so all constraints end up in one
       // shared set.
-      var factory = new AgRi<TNode>();
+      var factory = new ConstraintCollection<TNode>();
 
-      var domain = specification.SNoY();
+      var domain = specification.Nodes;
       // Operations run in the order the Add methods were called.
       foreach (var operation in operations)
       {
@@ -55,7 +55,7 @@ namespace zaldaNia.Layout.Organic
       }
       // The domain is queried again here rather than reusing the local list, so the mapper covers
       // exactly the nodes the specification reports at this point.
-      var constraints = factory.HgRD(specification.SNoY());
+      var constraints = factory.CreateMapper(specification.Nodes);
 
       // The lookup is lazy: a node is resolved in the frozen constraints only when the layout asks
       // for it.
@@ -64,7 +64,7 @@ namespace zaldaNia.Layout.Organic
 
       // The mapper is registered under the organic layout's key, where the layout looks for
       // constraints.
-      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.iS2<ConstraintNode>(specification, OrganicLayout.Kgev, constraintMapper);
+      LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData<ConstraintNode>(specification, OrganicLayout.Kgev, constraintMapper);
     }
 
     #region Public API
@@ -82,7 +82,7 @@ namespace zaldaNia.Layout.Organic
         // A pair with either node outside the domain is dropped silently instead of failing.
         if (domain.Contains(node1) && domain.Contains(node2))
         {
-          factory.coC(node1, new XgRQ.vy5M(minimumDistance), node2);
+          factory.coC(node1, new LayoutConstraint.NodeDistanceConstraint(minimumDistance), node2);
         }
       });
     }
@@ -100,7 +100,7 @@ namespace zaldaNia.Layout.Organic
       // after this method returns.
       var result = new ItemCollection<TNode>();
       operations.Add(
-          (domain, factory) => factory.DGd(result.FilterDomain(domain), new XgRQ.syXz(size.Width, size.Height)));
+          (domain, factory) => factory.DGd(result.FilterDomain(domain), new LayoutConstraint.SizeConstraint(size.Width, size.Height)));
       return result;
     }
 
@@ -116,7 +116,7 @@ namespace zaldaNia.Layout.Organic
       var result = new ItemCollection<TNode>();
       operations.Add(
           (domain, factory) => factory.DGd(result.FilterDomain(domain),
-              new XgRQ.Wy57(rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height)));
+              new LayoutConstraint.BoundsConstraint(rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height)));
       return result;
     }
 
@@ -135,7 +135,7 @@ namespace zaldaNia.Layout.Organic
         // skipped.
         if (domain.Contains(node1) && domain.Contains(node2))
         {
-          factory.coC(node1, new XgRQ.oy53(distance, axis), node2);
+          factory.coC(node1, new LayoutConstraint.OrientedNodeDistanceConstraint(distance, axis), node2);
         }
       });
     }
@@ -152,7 +152,7 @@ namespace zaldaNia.Layout.Organic
       operations.Add(
           (domain, factory) =>
           {
-            factory.DGd(result.FilterDomain(domain), new XgRQ.Gy5P(axis));
+            factory.DGd(result.FilterDomain(domain), new LayoutConstraint.SequenceConstraint(axis));
           });
       return result;
     }
@@ -174,7 +174,7 @@ namespace zaldaNia.Layout.Organic
       var result = new SeparationConstraint();
       operations.Add(
           (domain, factory) =>
-              factory.xG2(result.FirstSet.FilterDomain(domain), new XgRQ.jyXo(axis, minimumDistance),
+              factory.xG2(result.FirstSet.FilterDomain(domain), new LayoutConstraint.SeparationConstraint(axis, minimumDistance),
                   result.SecondSet.FilterDomain(domain)));
       return result;
     }
@@ -191,7 +191,7 @@ namespace zaldaNia.Layout.Organic
       var result = new ItemCollection<TNode>();
       operations.Add(
           (domain, factory) =>
-              factory.DGd(result.FilterDomain(domain), new XgRQ.ryXw(axis, range)));
+              factory.DGd(result.FilterDomain(domain), new LayoutConstraint.AlignmentConstraint(axis, range)));
       return result;
     }
 
@@ -208,7 +208,7 @@ namespace zaldaNia.Layout.Organic
     {
       var comparables = new ItemMapping<TNode, IComparable>();
       operations.Add(
-          delegate (IReadOnlyList<TNode> domain, AgRi<TNode> factory)
+          delegate (IReadOnlyList<TNode> domain, ConstraintCollection<TNode> factory)
           {
             // The mapping is read when the layout runs, so values set after this call are used.
             var comparableMapping = comparables.CreateMapping();
@@ -228,7 +228,7 @@ namespace zaldaNia.Layout.Organic
               orderedNodes.Add(node);
             }
             // The constraint gets only the ordered prefix; unmapped nodes are left unconstrained.
-            factory.DGd(orderedNodes, new XgRQ.uyXK(axis));
+            factory.DGd(orderedNodes, new LayoutConstraint.OrderConstraint(axis));
           });
       return comparables;
     }
@@ -245,7 +245,7 @@ namespace zaldaNia.Layout.Organic
       var result = new ItemCollection<TNode>();
       operations.Add(
           (domain, factory) =>
-              factory.DGd(result.FilterDomain(domain), new XgRQ.GyXc(axis, distance)));
+              factory.DGd(result.FilterDomain(domain), new LayoutConstraint.DistributionConstraint(axis, distance)));
       return result;
     }
 
@@ -261,7 +261,7 @@ namespace zaldaNia.Layout.Organic
       var result = new ItemCollection<TNode>();
       operations.Add(
           (domain, factory) =>
-              factory.DGd(result.FilterDomain(domain), new XgRQ.cyXp(regularPlacement, aspectRatio)));
+              factory.DGd(result.FilterDomain(domain), new LayoutConstraint.FlaggedValueConstraint(regularPlacement, aspectRatio)));
       return result;
     }
 
@@ -275,7 +275,7 @@ namespace zaldaNia.Layout.Organic
     {
       var result = new ItemCollection<TNode>();
       operations.Add(
-          (domain, factory) => factory.DGd(result.FilterDomain(domain), new XgRQ.tyX6(aspectRatio)));
+          (domain, factory) => factory.DGd(result.FilterDomain(domain), new LayoutConstraint.ValueConstraint(aspectRatio)));
       return result;
     }
 

@@ -77,7 +77,7 @@ namespace zaldaNia.Layout.Organic
         IMapper<Node, int> clusterIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
         IMapper<Node, Node> parents = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Node>();
         LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
-        W3.oXNU groupEdges = new W3.oXNU(grouping);
+        zaldaNia.Layout.Partial.GroupBoundaryEdges groupEdges = new zaldaNia.Layout.Partial.GroupBoundaryEdges(grouping);
         foreach (Node node in graph.Nodes)
         {
           clusterIds[node] = -1;
@@ -98,7 +98,7 @@ namespace zaldaNia.Layout.Organic
         // connected for clustering. The copies are removed afterwards.
         foreach (Node group in topLevelGroups)
         {
-          foreach (Edge edge in groupEdges.YXNH(group))
+          foreach (Edge edge in groupEdges.GetIncomingEdges(group))
           {
             if (!ReferenceEquals(edge.Target, group))
             {
@@ -108,10 +108,10 @@ namespace zaldaNia.Layout.Organic
         }
         // A fresh view is used, so the edges added above are part of the grouping edges seen here.
         LayoutGraphGrouping currentGrouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
-        W3.oXNU currentGroupEdges = new W3.oXNU(currentGrouping);
+        zaldaNia.Layout.Partial.GroupBoundaryEdges currentGroupEdges = new zaldaNia.Layout.Partial.GroupBoundaryEdges(currentGrouping);
         foreach (Node group in topLevelGroups)
         {
-          foreach (Edge edge in currentGroupEdges.jXNK(group))
+          foreach (Edge edge in currentGroupEdges.GetOutgoingEdges(group))
           {
             if (!ReferenceEquals(edge.Source, group))
             {
@@ -126,7 +126,7 @@ namespace zaldaNia.Layout.Organic
         }
         // Self-loops are hidden so that they do not affect clustering.
         hider.HideEdges(graph.Edges.Where(obj => obj.SelfLoop));
-        hider.zXAt();
+        hider.HideMultiEdges();
         int clusterCount = AssignClusterIds(graph, clusterIds);
         // -1 means no cluster ids were given, so the chosen policy computes them. Policy None
         // reaching this point is an error.
@@ -135,13 +135,13 @@ namespace zaldaNia.Layout.Organic
           switch (policy)
           {
           case ClusteringPolicy.EdgeBetweenness:
-            clusterCount = W3.bXa7.TXa5(graph, clusterIds, qualityTimeRatio, 0, Int32.MaxValue);
+            clusterCount = W3.ClusteringAlgorithms.EdgeBetweennessClustering(graph, clusterIds, false, 0, Int32.MaxValue, null);
             break;
           case ClusteringPolicy.LabelPropagation:
-            clusterCount = W3.bXa7.DXaL(graph, clusterIds);
+            clusterCount = W3.ClusteringAlgorithms.LabelPropagation(graph, clusterIds);
             break;
           case ClusteringPolicy.LouvainModularity:
-            clusterCount = W3.bXa7.aXam(graph, clusterIds);
+            clusterCount = W3.ClusteringAlgorithms.DetectCommunities(graph, clusterIds);
             break;
           case ClusteringPolicy.None:
           default:
@@ -500,7 +500,7 @@ namespace zaldaNia.Layout.Organic
       labeling.FillEmptyScope = false;
       LayoutStages.Get<GroupHidingStage>().Enabled = false;
       LayoutStages.Get<SelfLoopRouter>().RoutingStyle = SelfLoopRoutingStyle.Rounded;
-      LayoutStages.Append(new W3.zgxH(this));
+      LayoutStages.Append(new W3.OrientedLayoutGridStage(this));
       defaultComponentLayout = LayoutStages.Get<ComponentLayout>();
     }
         
@@ -518,7 +518,7 @@ namespace zaldaNia.Layout.Organic
     {
       if (structureInfo == null)
       {
-        structureInfo = W3.Kg1r.fg1o(graph).hg1k(graph);
+        structureInfo = W3.OrganicConstraintContext.FromGraph(graph).CreateTranslatorContext(graph);
       }
       return structureInfo;
     }
@@ -762,7 +762,7 @@ namespace zaldaNia.Layout.Organic
         componentLayout.FromSketchMode = false;
         ShapeConstraint constraint = shapeConstraint;
         // Rows are used unless one of the two circle-style constraints is set.
-        if (!(constraint is ShapeConstraint.nyNu || constraint is ShapeConstraint.vyNO))
+        if (!(constraint is ShapeConstraint.CircularConstraint || constraint is ShapeConstraint.EllipticalConstraint))
         {
           componentLayout.Style = ComponentArrangementStyle.Rows;
         }
@@ -794,7 +794,7 @@ namespace zaldaNia.Layout.Organic
           restorer.AddAction(() => graph.Context.Remove(LayoutKeys.PlaceEdgeLabelsDataKey));
         }
       }
-      restorer.AddToken(W3.Roe.VoP(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement));
+      restorer.AddToken(W3.GenericLabelingConfiguration.ConfigureGenericLabeling(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement));
       return restorer;
     }
     
@@ -835,7 +835,7 @@ namespace zaldaNia.Layout.Organic
       {
         // For a self-loop at a group node, the loop is in scope unless the group itself is fixed.
         // At a normal node, it is in scope when the node is affected.
-        IMapper<Edge, bool> selfLoopScope = Mappers.FromDelegate<Edge, bool>(edge => graph.IsGroupNode(edge.Source) ? !scope.WgOd(edge.Source) : scope.IsLaidOut(edge.Source));
+        IMapper<Edge, bool> selfLoopScope = Mappers.FromDelegate<Edge, bool>(edge => graph.IsGroupNode(edge.Source) ? !scope.HasFixingPolicy(edge.Source) : scope.IsLaidOut(edge.Source));
         graph.Context.AddItemData(SelfLoopRouter.SelfLoopScopeDataKey, selfLoopScope);
       }
       graph.Context.AddData(W3.OrganicScopeData.DataKey, scope);
@@ -986,7 +986,7 @@ namespace zaldaNia.Layout.Organic
       {
         return true;
       }
-      if (scope.agOR() && scope.HasFixedGroups)
+      if (scope.HasFixedBoundsGroups && scope.HasFixedGroups)
       {
         return true;
       }
@@ -1014,13 +1014,13 @@ namespace zaldaNia.Layout.Organic
       // it back.
       if (edgeOrientations != null)
       {
-        IMapper<Edge, double?> previous = graph.Context.GetItemData(W3.hX1n.QXlW);
+        IMapper<Edge, double?> previous = graph.Context.GetItemData(LayoutKeys.EdgeDirectednessDataKey);
         if (previous != null)
         {
           previousDirectionData = previous;
         }
         directionDataReplaced = true;
-        graph.Context.AddItemData(W3.hX1n.QXlW, edgeOrientations);
+        graph.Context.AddItemData(LayoutKeys.EdgeDirectednessDataKey, edgeOrientations);
       }
       StoreInitialCenters(graph);
     }
@@ -1213,7 +1213,7 @@ namespace zaldaNia.Layout.Organic
       // startTime.
       StartTimer();
       bool isFlat = W3.rXAg.jXAr(graph);
-      W3.kgGu substructures = new W3.kgGu(this);
+      W3.SubstructureHandler substructures = new W3.SubstructureHandler(this);
       if (labelHandler != null)
       {
         labelHandler.NgEA(graph, scope, originalNodeSizes);
@@ -1231,14 +1231,14 @@ namespace zaldaNia.Layout.Organic
           }
         }
       }
-      substructures.kgGM(graph);
+      substructures.Prepare(graph);
       if (extendedMode)
       {
         ApplyMinimumEdgeLengths(graph);
         foreach (Node node in graph.Nodes)
         {
           // Sizes are taken again after substructure handling for the nodes it changed.
-          if (substructures.bgGo(node))
+          if (substructures.IsInSubstructure(node))
           {
             nodeSizes[node] = new SizeD(node.Layout.Width, node.Layout.Height);
           }
@@ -1261,7 +1261,7 @@ namespace zaldaNia.Layout.Organic
             shapeConstraint.PreProcess(constraintLayout, graph);
             // Parallel edges lose their bends, so that the router can redo them after the nodes
             // have moved.
-            constraintLayout.tgTt(false);
+            constraintLayout.ResetEdgePaths = false;
             IMapper<Edge, bool> parallelEdges = graph.Context.GetItemData(ParallelEdgeRouter.AffectedEdgesDataKey);
             if (parallelEdges != null)
             {
@@ -1329,16 +1329,16 @@ namespace zaldaNia.Layout.Organic
         }.ApplyLayout(graph);
         EndRecursiveGroupLayout(graph);
       }
-      substructures.ngGP();
+      substructures.ProcessSubstructures();
       // Overlap removal runs only when overlaps are not allowed. In extended mode it also needs
       // the substructures to request it.
       if (ShouldRemoveOverlaps(substructures))
       {
-        if (substructures.XgGi())
+        if (substructures.HasHandlers())
         {
           IMapper<Node, bool> marks = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
-          substructures.ogGO(marks);
-          graph.Context.AddItemData(W3.Sg8X.Eg83, marks);
+          substructures.ProcessMarkedNodes(marks);
+          graph.Context.AddItemData(W3.OverlapRemovalStage.AffectedNodesDataKey, marks);
         }
         if (!scope.IsFullLayout)
         {
@@ -1348,20 +1348,20 @@ namespace zaldaNia.Layout.Organic
         }
         TimeSpan remainingTime = GetRemainingTime();
         W3.ugA3 overlapStage = new W3.ugA3(this);
-        overlapStage.DgAM(Math.Max(minimumNodeDistance, defaultPreferredEdgeLength));
-        overlapStage.tgAP(remainingTime);
-        graph.Context.AddItemData(W3.ugA3.dgAr, degreeOneNodes);
+        overlapStage.LeafNodeOffset = (Math.Max(minimumNodeDistance, defaultPreferredEdgeLength));
+        overlapStage.Timeout = remainingTime;
+        graph.Context.AddItemData(W3.ugA3.LeafNodeKey, degreeOneNodes);
         if (!isFlat)
         {
           // A low quality ratio, a partial scope or no time left chooses the lighter remover
           // instead of RemoveOverlapsStage.
           if (qualityTimeRatio < 0.7 || !scope.IsFullLayout || remainingTime <= TimeSpan.Zero)
           {
-            W3.lgP5 overlapRemover = new W3.lgP5(null);
-            overlapRemover.mgPD(false);
-            overlapRemover.pgP8(HorizontalOverlapCriterion.LessMovement);
-            overlapRemover.BgPr(minimumNodeDistance);
-            overlapRemover.lgPQ(false);
+            W3.OverlapRemover overlapRemover = new W3.OverlapRemover(null);
+            overlapRemover.SetSimpleMode(false);
+            overlapRemover.SetHorizontalOverlapCriterion(HorizontalOverlapCriterion.LessMovement);
+            overlapRemover.SetMinimumDistance(minimumNodeDistance);
+            overlapRemover.SetBalanced(false);
             overlapStage.CoreLayout = overlapRemover;
           }
           else
@@ -1403,11 +1403,11 @@ namespace zaldaNia.Layout.Organic
         }
         else
         {
-          W3.lgP5 overlapRemover = new W3.lgP5(null);
-          overlapRemover.mgPD(false);
-          overlapRemover.pgP8(HorizontalOverlapCriterion.LessMovement);
-          overlapRemover.BgPr(minimumNodeDistance);
-          overlapRemover.lgPQ(false);
+          W3.OverlapRemover overlapRemover = new W3.OverlapRemover(null);
+          overlapRemover.SetSimpleMode(false);
+          overlapRemover.SetHorizontalOverlapCriterion(HorizontalOverlapCriterion.LessMovement);
+          overlapRemover.SetMinimumDistance(minimumNodeDistance);
+          overlapRemover.SetBalanced(false);
           overlapStage.CoreLayout = overlapRemover;
           W3.PgEi.CgES(overlapStage, minimumNodeDistance, stopDuration, scope.zgO3(), startTime).ApplyLayout(graph);
         }
@@ -1418,13 +1418,13 @@ namespace zaldaNia.Layout.Organic
           graph.Context.Remove(RemoveOverlapsStage.FixedNodeDataKey);
           graph.Context.Remove(W3.PgEi.pgEt);
         }
-        if (substructures.XgGi())
+        if (substructures.HasHandlers())
         {
-          graph.Context.Remove(W3.Sg8X.Eg83);
+          graph.Context.Remove(W3.OverlapRemovalStage.AffectedNodesDataKey);
         }
-        graph.Context.Remove(W3.ugA3.dgAr);
+        graph.Context.Remove(W3.ugA3.LeafNodeKey);
       }
-      substructures.CgGr();
+      substructures.FinishSubstructures();
       if (labelHandler != null)
       {
         labelHandler.pgEe(graph, substructures);
@@ -1439,17 +1439,17 @@ namespace zaldaNia.Layout.Organic
         }
         // Nodes are snapped to the grid. The minimum edge lengths are enforced afterwards, so the
         // snapping cannot shorten them.
-        W3.LgHQ.cgHS(graph, scope.ygOA(), boundsCalculator, originalNodeSizes, extendedMode);
+        W3.LgHQ.cgHS(graph, !scope.IsFullLayout, boundsCalculator, originalNodeSizes, extendedMode);
         if (ShouldEnforceMinimumEdgeLengths(scope))
         {
-          W3.OglG edgeLengthEnforcer = new W3.OglG();
-          edgeLengthEnforcer.oglQ(graph, minimumEdgeLengths);
+          W3.GridEdgeLengthExpander edgeLengthEnforcer = new W3.GridEdgeLengthExpander();
+          edgeLengthEnforcer.Expand(graph, minimumEdgeLengths);
         }
       }
       // The order matters: context data is restored, then substructures, then node sizes. Label
       // handling runs last, so it sees the original node sizes.
       RestoreExtendedModeData(graph);
-      substructures.ugGG(graph);
+      substructures.Restore(graph);
       RestoreNodeSizes(graph);
       if (labelHandler != null)
       {
@@ -1506,10 +1506,10 @@ namespace zaldaNia.Layout.Organic
       return Math.Min(remainingMillis, 200);
     }
     
-    private void ApplyGroupSubstructureLayout(LayoutGraph graph, W3.kgGu substructures, W3.OrganicScopeData scope, double timeLimit)
+    private void ApplyGroupSubstructureLayout(LayoutGraph graph, W3.SubstructureHandler substructures, W3.OrganicScopeData scope, double timeLimit)
     {
       // Only the first substructure set of type BgrD is used. Without one, nothing happens.
-      W3.JgO6 groupSubstructures = substructures.hgGe().FirstOrDefault(obj => obj is W3.BgrD);
+      W3.JgO6 groupSubstructures = substructures.GetHandlers().FirstOrDefault(obj => obj is W3.BgrD);
       if (groupSubstructures != null)
       {
         graph.Context.PushLayer(null);
@@ -1571,9 +1571,9 @@ namespace zaldaNia.Layout.Organic
       graph.Context.AddItemData(PreferredEdgeLengthDataKey, lengths);
     }
     
-    private bool ShouldRemoveOverlaps(W3.kgGu substructures)
+    private bool ShouldRemoveOverlaps(W3.SubstructureHandler substructures)
     {
-      return !AllowNodeOverlaps && (!extendedMode || substructures.CgG8());
+      return !AllowNodeOverlaps && (!extendedMode || substructures.ContainsIginSubstructure());
     }
     
     /// <summary>
@@ -1584,15 +1584,15 @@ namespace zaldaNia.Layout.Organic
       return scope.IsIncluded(node) && (scope.IsLaidOut(node) || scope.IsFixedBoundsGroup(node));
     }
     
-    private bool ShouldUseOrientationLayout(W3.LgEp initialLayout, W3.OrganicScopeData scope)
+    private bool ShouldUseOrientationLayout(W3.MultilevelForceLayout initialLayout, W3.OrganicScopeData scope)
     {
       // The orientation layout is used only in extended mode, with orientations given, a complete
-      // scope and xgOO false.
+      // scope and no node with excluded edges.
       if (!extendedMode || initialLayout == null || edgeOrientations == null)
       {
         return false;
       }
-      return scope.IsFullLayout && !scope.xgOO();
+      return scope.IsFullLayout && !scope.HasNodeWithExcludedEdges();
     }
     
     private void ApplyEdgeOrientationLayout(LayoutGraph graph)
@@ -1653,12 +1653,12 @@ namespace zaldaNia.Layout.Organic
           directionDataReplaced= false;
           if (previousDirectionData != null)
           {
-            graph.Context.AddItemData(W3.hX1n.QXlW, previousDirectionData);
+            graph.Context.AddItemData(LayoutKeys.EdgeDirectednessDataKey, previousDirectionData);
             previousDirectionData = null;
           }
           else
           {
-            graph.Context.Remove(W3.hX1n.QXlW);
+            graph.Context.Remove(LayoutKeys.EdgeDirectednessDataKey);
           }
         }
         if (minimumEdgeLengths != null)
@@ -1680,7 +1680,7 @@ namespace zaldaNia.Layout.Organic
     
     /// <summary>
     /// Extended mode never uses the constraint layout. Otherwise a grid, a shape constraint, or
-    /// scope flags HgOo or agOR select it. KgOx selects it only as decided by overlap avoidance.
+    /// inertia or fixed-bounds groups select it. Fixed groups select it only as decided by overlap avoidance.
     /// </summary>
     private bool UseConstraintLayout(W3.OrganicScopeData scope)
     {
@@ -1688,7 +1688,7 @@ namespace zaldaNia.Layout.Organic
       {
         return false;
       }
-      if (scope.HgOo())
+      if (scope.UsesInertia)
       {
         return true;
       }
@@ -1701,7 +1701,7 @@ namespace zaldaNia.Layout.Organic
       {
         return true;
       }
-      if (scope.agOR())
+      if (scope.HasFixedBoundsGroups)
       {
         return true;
       }
@@ -1712,14 +1712,14 @@ namespace zaldaNia.Layout.Organic
       return AvoidNodeEdgeOverlap;
     }
     
-    private W3.ggbl CreateNodeEdgeOverlapForce()
+    private W3.WeightedCalculator CreateNodeEdgeOverlapForce()
     {
-      W3.bgJu distanceForce = new W3.bgJu();
-      distanceForce.AgJe(true);
-      distanceForce.bgJ8(preferredMinimumNodeToEdgeDistance);
-      W3.ggbl force = new W3.ggbl(distanceForce, W3.ggbl.ggbJ, 0, 50);
-      force.dgbr(W3.ggbl.ggbJ);
-      force.ugbS(0);
+      W3.EdgeRepulsionForce distanceForce = new W3.EdgeRepulsionForce();
+      distanceForce.SetBoxFilterEnabled(true);
+      distanceForce.SetEdgeDistance(preferredMinimumNodeToEdgeDistance);
+      W3.WeightedCalculator force = new W3.WeightedCalculator(distanceForce, W3.WeightedCalculator.Constant, 0, 50);
+      force.SetTimeModel(W3.WeightedCalculator.Constant);
+      force.SetFactor(0);
       return force;
     }
     
@@ -1736,73 +1736,73 @@ namespace zaldaNia.Layout.Organic
       {
         layout.AddModule(new W3.rgTg(scope));
       }
-      W3.tgjs forces;
+      W3.QualityConfigurator forces;
       if (layoutGrid != null)
       {
         bool hasGroups = !W3.rXAg.jXAr(graph);
         forces = new W3.xgHH(hasGroups);
-        if (!scope.HasFixedGroups && !scope.agOR() && hasGroups)
+        if (!scope.HasFixedGroups && !scope.HasFixedBoundsGroups && hasGroups)
         {
           ((W3.igUT) forces).FgUn(groupNodeCompactness);
         }
       }
       else if (W3.rXAg.jXAr(graph))
       {
-        forces = new W3.tgjs();
+        forces = new W3.QualityConfigurator();
       }
       else
       {
         forces = new W3.sgUb();
-        if (scope.agOR())
+        if (scope.HasFixedBoundsGroups)
         {
-          layout.QgTL(new W3.ogJB());
+          layout.AddModule(new W3.ogJB());
         }
         else if (!scope.HasFixedGroups)
         {
           ((W3.igUT) forces).FgUn(groupNodeCompactness);
         }
       }
-      forces.bgwi(compactnessFactor);
-      layout.QgTL(forces);
-      layout.AgvX(DefaultPreferredEdgeLength);
-      layout.UgvN(DefaultPreferredEdgeLength);
-      layout.lgvA(Deterministic);
-      W3.ngw9 schedule = (W3.ngw9) layout.TerminationCriterion;
+      forces.SetQuality(compactnessFactor);
+      layout.AddModule(forces);
+      layout.LengthParameter = DefaultPreferredEdgeLength;
+      layout.DistanceParameter = DefaultPreferredEdgeLength;
+      layout.PrimaryStateOption = Deterministic;
+      W3.ConvergenceMonitor schedule = (W3.ConvergenceMonitor) layout.TerminationCriterion;
       if (stopDuration < TimeSpan.MaxValue)
       {
         // The schedule gets 80% of the quality share of the stop duration. For 30 s and a ratio of
         // 0.6, that is floor(30000 × 0.6 × 0.8) = 14400 ms.
-        schedule.Vgws(TimeSpan.FromMilliseconds(Math.Floor(stopDuration.TotalMilliseconds * QualityTimeRatio * 0.8)));
+        schedule.SetMaximumDuration(TimeSpan.FromMilliseconds(Math.Floor(stopDuration.TotalMilliseconds * QualityTimeRatio * 0.8)));
       }
       else 
       {
-        schedule.Vgws(TimeSpan.MaxValue);
+        schedule.SetMaximumDuration(TimeSpan.MaxValue);
       }
       double ratio = qualityTimeRatio;
       if (AvoidNodeEdgeOverlap)
       {
         // Both schedule values fall linearly with the ratio. At 0.6 they are 0.258 and 0.126, or
         // 0.249 and 0.123 without overlap avoidance.
-        schedule.Dgwk(0.6 - (0.57 * ratio));
-        schedule.ggwp(0.3 - (0.29 * ratio));
-        forces.KgwO(forces.ogjC() * 10);
+        schedule.SetFirstThreshold(0.6 - (0.57 * ratio));
+        schedule.SetSecondThreshold(0.3 - (0.29 * ratio));
+        forces.SetEffortValue(forces.GetEffortValue() * 10);
       }
       else
       {
-        schedule.Dgwk(0.6 - (0.585 * ratio));
-        schedule.ggwp(0.3 - (0.295 * ratio));
+        schedule.SetFirstThreshold(0.6 - (0.585 * ratio));
+        schedule.SetSecondThreshold(0.3 - (0.295 * ratio));
       }
       if (Create3DLayout)
       {
         // A 3D layout sets this force weight to zero.
-        forces.KgwO(0);
+        forces.SetEffortValue(0);
       }
-      shapeConstraint.WNiG(layout);
+      shapeConstraint.Configure(layout);
       if (AvoidNodeEdgeOverlap)
       {
-        W3.ggbl overlapForce = CreateNodeEdgeOverlapForce();
-        overlapForce.ugbS(forces.Wgjz());
-        layout.DgTi(overlapForce);
+        W3.WeightedCalculator overlapForce = CreateNodeEdgeOverlapForce();
+        overlapForce.SetFactor(forces.GetSpacingValue());
+        layout.AddForce(overlapForce);
       }
       return layout;
     }
@@ -1817,26 +1817,26 @@ namespace zaldaNia.Layout.Organic
       return W3.tYZ.YY6(startTime) > stopDuration;
     }
     
-    private W3.LgEp CreateInitialLayout(W3.OrganicScopeData scope)
+    private W3.MultilevelForceLayout CreateInitialLayout(W3.OrganicScopeData scope)
     {
       if (!scope.IsFullLayout)
       {
         return null;
       }
-      W3.LgEp initialLayout = new W3.LgEp();
-      initialLayout.mg3t(Deterministic);
+      W3.MultilevelForceLayout initialLayout = new W3.MultilevelForceLayout();
+      initialLayout.SetDeterministic(Deterministic);
       return initialLayout;
     }
     
     /// <summary>
-    /// A node counts as fixed if WgOd holds for it or it is outside the affected scope. With
-    /// includeSpecialScopes, all nodes count as fixed under the agOR or KgOx scopes.
+    /// A node counts as fixed if it is a group with a fixing policy or it is outside the affected scope. With
+    /// includeSpecialScopes, all nodes count as fixed when there are fixed groups.
     /// </summary>
     private static IMapper<Node, bool> CreateFixedNodePredicate(W3.OrganicScopeData scope, bool includeSpecialScopes)
     {
-      return Mappers.FromDelegate<Node, bool>(n => scope.WgOd(n)
+      return Mappers.FromDelegate<Node, bool>(n => scope.HasFixingPolicy(n)
                                                   || !scope.IsLaidOut(n)
-                                                  || (includeSpecialScopes && (scope.agOR() || scope.HasFixedGroups)));
+                                                  || (includeSpecialScopes && (scope.HasFixedBoundsGroups || scope.HasFixedGroups)));
     }
     
     /// <summary>
@@ -1848,7 +1848,7 @@ namespace zaldaNia.Layout.Organic
       W3.OrganicScopeData scope = graph.Context.GetData(W3.OrganicScopeData.DataKey);
       bool isFlat = W3.rXAg.jXAr(graph);
       bool hasGrid = layoutGrid != null;
-      W3.LgEp initialLayout = CreateInitialLayout(scope);
+      W3.MultilevelForceLayout initialLayout = CreateInitialLayout(scope);
       if (ShouldUseOrientationLayout(initialLayout, scope))
       {
         savedEdgeOrientations = graph.Context.GetItemData(EdgeOrientationDataKey);
@@ -1857,7 +1857,7 @@ namespace zaldaNia.Layout.Organic
       }
       if (initialLayout != null)
       {
-        if (isFlat || (!scope.agOR() && !scope.HasFixedGroups))
+        if (isFlat || (!scope.HasFixedBoundsGroups && !scope.HasFixedGroups))
         {
           IMapper<Node, bool> fixedGroups = CreateFixedNodePredicate(scope, true);
           // For reproducible runs, movable non-empty groups start at their minimum size, or 1×1 if
@@ -1897,33 +1897,33 @@ namespace zaldaNia.Layout.Organic
       }
     }
     
-    private void ConfigureInitialLayout(W3.LgEp initialLayout)
+    private void ConfigureInitialLayout(W3.MultilevelForceLayout initialLayout)
     {
-      initialLayout.lg3A.DisableAll();
-      initialLayout.Jg3S.Enabled = true;
-      initialLayout.lg3A.Prepend(new W3.Fg8o());
-      initialLayout.xg3b(qualityTimeRatio > 0);
-      initialLayout.Pg38((int) defaultPreferredEdgeLength);
-      initialLayout.mg3t(Deterministic);
-      initialLayout.Qg3F(FgeS());
-      initialLayout.Eg33(AllowMultiThreading);
+      initialLayout.LayoutStages.DisableAll();
+      initialLayout.ComponentLayout.Enabled = true;
+      initialLayout.LayoutStages.Prepend(new W3.Fg8o());
+      initialLayout.SetIntersectionPlacement(qualityTimeRatio > 0);
+      initialLayout.SetPreferredEdgeLength((int) defaultPreferredEdgeLength);
+      initialLayout.SetDeterministic(Deterministic);
+      initialLayout.SetConsiderNodeSizes(FgeS());
+      initialLayout.SetMultiThreadingAllowed(AllowMultiThreading);
       // The iteration counts grow with the quality ratio. At 0.6 they are 2 + 4 = 6 and 8 + 13 =
       // 21. At or below 0.1 another formula is used: 0.05 gives 2 + 14 = 16 and 25 + 46 = 71.
       if (qualityTimeRatio > 0.1)
       {
-        initialLayout.dg3e((2) + (int) (qualityTimeRatio * 8));
-        initialLayout.cg3l((8) + (int) (qualityTimeRatio * 22));
-        initialLayout.zg3r((15));
+        initialLayout.SetRefinementRounds((2) + (int) (qualityTimeRatio * 8));
+        initialLayout.SetFinalRounds((8) + (int) (qualityTimeRatio * 22));
+        initialLayout.SetInitialHeat((15));
       }
       else 
       {
-        initialLayout.dg3e((2) + (int) (28 * qualityTimeRatio / 0.1));
-        initialLayout.cg3l((25) + (int) (92 * qualityTimeRatio / 0.1));
-        initialLayout.zg3r((15));
+        initialLayout.SetRefinementRounds((2) + (int) (28 * qualityTimeRatio / 0.1));
+        initialLayout.SetFinalRounds((25) + (int) (92 * qualityTimeRatio / 0.1));
+        initialLayout.SetInitialHeat((15));
       }
     }
     
-    private void ConfigureSubstructureLayout(W3.Ag5D layout, LayoutGraph graph, IMapper<Node, bool> fixedGroups, W3.kgGu substructures, W3.OrganicScopeData scope)
+    private void ConfigureSubstructureLayout(W3.Ag5D layout, LayoutGraph graph, IMapper<Node, bool> fixedGroups, W3.SubstructureHandler substructures, W3.OrganicScopeData scope)
     {
       if (extendedMode)
       {

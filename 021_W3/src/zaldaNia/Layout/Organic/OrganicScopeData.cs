@@ -68,7 +68,7 @@ namespace zaldaNia.Layout.Organic
             // When neither nodes nor scope modes were ever set, every node is Affected.
             if (selectedNodes == null && scopes == null)
             {
-                LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.iS2<OrganicScope>(layoutData, OrganicLayout.ScopeDataKey,
+                LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData<OrganicScope>(layoutData, OrganicLayout.ScopeDataKey,
                     Mappers.FromConstant<TNode, OrganicScope>(OrganicScope.Affected));
             }
             else
@@ -90,10 +90,10 @@ namespace zaldaNia.Layout.Organic
 
                     return OrganicScope.Affected;
                 }, null);
-                LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.iS2<OrganicScope>(layoutData, OrganicLayout.ScopeDataKey, scopeMapper);
+                LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData<OrganicScope>(layoutData, OrganicLayout.ScopeDataKey, scopeMapper);
             }
 
-            LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.iS2<GroupNodeHandlingPolicy>(layoutData,
+            LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData<GroupNodeHandlingPolicy>(layoutData,
                 OrganicLayout.GroupNodeHandlingPolicyDataKey, groupNodeHandlingPolicies?.CreateMapping());
         }
     }

@@ -44,7 +44,7 @@ namespace zaldaNia.Layout.Organic
             }
 
             mgDh restriction = new mgDh();
-            context.DgTi(restriction);
+            context.AddForce(restriction);
             return restriction;
         }
 
@@ -129,7 +129,7 @@ namespace zaldaNia.Layout.Organic
                 this.y = y;
                 width = w;
                 height = h;
-                cage = new VgbN(new RectD(x, y, w, h));
+                cage = new BoundsFitStage(new RectD(x, y, w, h));
             }
 
             internal override void Configure(ForceDirectedLayoutCore context)
@@ -143,14 +143,14 @@ namespace zaldaNia.Layout.Organic
             /// </summary>
             internal override void PreProcess(W3.ForceDirectedLayoutCore context, zaldaNia.Layout.Graph.LayoutGraph graph)
             {
-                context.ggTD(cage);
-                context.DgTw(cage);
+                context.AddStartHandler(cage);
+                context.AddFinishHandler(cage);
             }
 
             internal override void PostProcess(W3.ForceDirectedLayoutCore context, zaldaNia.Layout.Graph.LayoutGraph graph)
             {
-                context.WgTj(cage);
-                context.NgTJ(cage);
+                context.RemoveStartHandler(cage);
+                context.RemoveFinishHandler(cage);
             }
 
             public override string ToString()
@@ -178,8 +178,8 @@ namespace zaldaNia.Layout.Organic
                 centerY = y;
                 // The cage is the circle's bounding square. For example, centre (0,0) with r = 5
                 // gives the rectangle (-5,-5,10,10).
-                boundsCage = new VgbN(new RectD(x - r, y - r, r * 2.0, r * 2.0));
-                circleCage = new ogJS(x, y, r, r);
+                boundsCage = new BoundsFitStage(new RectD(x - r, y - r, r * 2.0, r * 2.0));
+                circleCage = new EllipseConfinementStage(x, y, r, r);
             }
 
             internal override void Configure(ForceDirectedLayoutCore context)
@@ -189,14 +189,14 @@ namespace zaldaNia.Layout.Organic
 
             internal override void PreProcess(W3.ForceDirectedLayoutCore context, zaldaNia.Layout.Graph.LayoutGraph graph)
             {
-                context.ggTD(boundsCage);
-                context.DgTw(circleCage);
+                context.AddStartHandler(boundsCage);
+                context.AddFinishHandler(circleCage);
             }
 
             internal override void PostProcess(W3.ForceDirectedLayoutCore context, zaldaNia.Layout.Graph.LayoutGraph graph)
             {
-                context.WgTj(boundsCage);
-                context.NgTJ(circleCage);
+                context.RemoveStartHandler(boundsCage);
+                context.RemoveFinishHandler(circleCage);
             }
 
             public override string ToString()
@@ -227,10 +227,10 @@ namespace zaldaNia.Layout.Organic
                 this.y = y;
                 width = w;
                 height = h;
-                boundsCage = new VgbN(new RectD(x, y, w, h));
+                boundsCage = new BoundsFitStage(new RectD(x, y, w, h));
                 // The ellipse is centred in the rectangle and uses half the width and height as
                 // its radii.
-                ellipseCage = new ogJS(x + w * 0.5, y + h * 0.5, w * 0.5, h * 0.5);
+                ellipseCage = new EllipseConfinementStage(x + w * 0.5, y + h * 0.5, w * 0.5, h * 0.5);
             }
 
             internal override void Configure(ForceDirectedLayoutCore context)
@@ -240,14 +240,14 @@ namespace zaldaNia.Layout.Organic
 
             internal override void PreProcess(W3.ForceDirectedLayoutCore context, zaldaNia.Layout.Graph.LayoutGraph graph)
             {
-                context.ggTD(boundsCage);
-                context.DgTw(ellipseCage);
+                context.AddStartHandler(boundsCage);
+                context.AddFinishHandler(ellipseCage);
             }
 
             internal override void PostProcess(W3.ForceDirectedLayoutCore context, zaldaNia.Layout.Graph.LayoutGraph graph)
             {
-                context.WgTj(boundsCage);
-                context.NgTJ(ellipseCage);
+                context.RemoveStartHandler(boundsCage);
+                context.RemoveFinishHandler(ellipseCage);
             }
 
             public override string ToString()

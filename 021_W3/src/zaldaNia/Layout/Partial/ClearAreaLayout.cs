@@ -144,20 +144,20 @@ namespace zaldaNia.Layout.Partial
     {
       if (style == RoutingStyle.Automatic)
       {
-        return new t2my.e5pW();
+        return new t2my.AutomaticRoutingAlgorithm();
       }
       // Octilinear and orthogonal styles both use the same router.
       if (style == RoutingStyle.Octilinear || style == RoutingStyle.Orthogonal)
       {
-        return new t2my.W5Vz();
+        return new t2my.EdgeRouterAlgorithm();
       }
       if (style == RoutingStyle.StraightLine)
       {
-        return new t2my.E5pX();
+        return new t2my.StraightLineAlgorithm();
       }
       if (style == RoutingStyle.Organic)
       {
-        return new j2Xa();
+        return new OrganicEdgeRouterAdapter();
       }
       // An unlisted style throws instead of falling back to a default router.
       throw new InvalidOperationException("Invalid edge routing style: " + style);
@@ -246,13 +246,13 @@ namespace zaldaNia.Layout.Partial
           return;
         }
 
-        List<QWBc.z5cH> outlineQuadTree = new List<QWBc.z5cH>();
-        outlineQuadTree.Add(QWBc.z5cH.B5cb(value.Value));
+        List<BorderLineUtil.Blocker> outlineQuadTree = new List<BorderLineUtil.Blocker>();
+        outlineQuadTree.Add(BorderLineUtil.Blocker.FromRectangle(value.Value));
         areaOutline = new BorderLine[4];
-        areaOutline[(int) Direction.Up] = QWBc.lWBp(outlineQuadTree, Direction.Up, true);
-        areaOutline[(int) Direction.Right] = QWBc.lWBp(outlineQuadTree, Direction.Right, true);
-        areaOutline[(int) Direction.Down] = QWBc.lWBp(outlineQuadTree, Direction.Down, true);
-        areaOutline[(int) Direction.Left] = QWBc.lWBp(outlineQuadTree, Direction.Left, true);
+        areaOutline[(int) Direction.Up] = BorderLineUtil.CreateSteppedBorderLine(outlineQuadTree, Direction.Up, true);
+        areaOutline[(int) Direction.Right] = BorderLineUtil.CreateSteppedBorderLine(outlineQuadTree, Direction.Right, true);
+        areaOutline[(int) Direction.Down] = BorderLineUtil.CreateSteppedBorderLine(outlineQuadTree, Direction.Down, true);
+        areaOutline[(int) Direction.Left] = BorderLineUtil.CreateSteppedBorderLine(outlineQuadTree, Direction.Left, true);
       }
     }
 
@@ -310,7 +310,7 @@ namespace zaldaNia.Layout.Partial
         [NotNull] IEnumerable<Node> areaNodes,
         [NotNull] IEnumerable<Edge> areaEdges)
     {
-      List<QWBc.z5cH> outlineQuadTree = new List<QWBc.z5cH>();
+      List<BorderLineUtil.Blocker> outlineQuadTree = new List<BorderLineUtil.Blocker>();
       foreach (Edge edge in areaEdges)
       {
         if (xWCV())
@@ -318,7 +318,7 @@ namespace zaldaNia.Layout.Partial
           foreach (EdgeLabel edgeLabel in edge.Labels)
           {
             IOrientedRectangle labelLayout = edgeLabel.Layout;
-            outlineQuadTree.Add(QWBc.z5cH.N5ca(labelLayout));
+            outlineQuadTree.Add(BorderLineUtil.Blocker.FromOrientedRectangle(labelLayout));
           }
         }
         foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
@@ -326,35 +326,35 @@ namespace zaldaNia.Layout.Partial
           // Degenerate segments under 0.0001 in length are skipped and never become outline parts.
           if (segment.Length() > 0.0001)
           {
-            outlineQuadTree.Add(QWBc.z5cH.b5c9(segment));
+            outlineQuadTree.Add(BorderLineUtil.Blocker.FromSegment(segment));
           }
         }
       }
       foreach (Node node in areaNodes)
       {
-        outlineQuadTree.Add(QWBc.z5cH.B5cb(Kwt.ywh(graph, node)));
+        outlineQuadTree.Add(BorderLineUtil.Blocker.FromRectangle(Kwt.ywh(graph, node)));
         if (oWCF())
         {
           foreach (NodeLabel nodeLabel in node.Labels)
           {
             IOrientedRectangle labelLayout = nodeLabel.Layout;
-            outlineQuadTree.Add(QWBc.z5cH.N5ca(labelLayout));
+            outlineQuadTree.Add(BorderLineUtil.Blocker.FromOrientedRectangle(labelLayout));
           }
         }
       }
       BorderLine[] result = new BorderLine[4];
-      result[(int)Direction.Up] = QWBc.lWBp(outlineQuadTree, Direction.Up, true);
+      result[(int)Direction.Up] = BorderLineUtil.CreateSteppedBorderLine(outlineQuadTree, Direction.Up, true);
       // Each border is pushed outward by Spacing and extended by Spacing along its length. Top and
       // left offsets are negative because they face the lower coordinates.
       result[(int) Direction.Up].AddValueOffset(-Spacing);
       result[(int) Direction.Up].Enlarge(Spacing, Spacing, false);
-      result[(int)Direction.Right] = QWBc.lWBp(outlineQuadTree, Direction.Right, true);
+      result[(int)Direction.Right] = BorderLineUtil.CreateSteppedBorderLine(outlineQuadTree, Direction.Right, true);
       result[(int) Direction.Right].AddValueOffset(Spacing);
       result[(int) Direction.Right].Enlarge(Spacing, Spacing, true);
-      result[(int)Direction.Down] = QWBc.lWBp(outlineQuadTree, Direction.Down, true);
+      result[(int)Direction.Down] = BorderLineUtil.CreateSteppedBorderLine(outlineQuadTree, Direction.Down, true);
       result[(int) Direction.Down].AddValueOffset(Spacing);
       result[(int) Direction.Down].Enlarge(Spacing, Spacing, true);
-      result[(int)Direction.Left] = QWBc.lWBp(outlineQuadTree, Direction.Left, true);
+      result[(int)Direction.Left] = BorderLineUtil.CreateSteppedBorderLine(outlineQuadTree, Direction.Left, true);
       result[(int) Direction.Left].AddValueOffset(-Spacing);
       result[(int) Direction.Left].Enlarge(Spacing, Spacing, false);
       return result;
@@ -470,7 +470,7 @@ namespace zaldaNia.Layout.Partial
     public virtual void ApplyLayout(LayoutGraph graph)
     {
       RestoreTokenCore sx = new RestoreTokenCore();
-      sx.AddToken(Roe.dox(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement));
+      sx.AddToken(GenericLabelingConfiguration.ConfigureGenericLabeling(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement));
 
       // The abort timer is only armed for a finite duration.
       if(StopDuration < TimeSpan.MaxValue) {
@@ -552,13 +552,13 @@ namespace zaldaNia.Layout.Partial
         List<h2Lk> descriptors = new List<h2Lk>();
         foreach (Edge e in nodesEdges)
         {
-          descriptors.Add(router.m2mx(e));
+          descriptors.Add(router.GetExtendedEdgeInfo(e));
         }
         // When area nodes were unhidden, routing is not limited to the area rectangle.
         RectD? routingArea = areaHidden ? null : this.Area;
-        router.S2mE(descriptors, this, routingArea, MonotonicPathRestrictions.None);
+        router.RouteEdges(descriptors, this, routingArea, MonotonicPathRestrictions.None);
       }
-      router.D2mR();
+      router.Release();
       // The router is dropped after every run, so EnsureRouter creates a new one the next time.
       router = null;
       areaOutline = areaOutlineLines;
@@ -614,7 +614,7 @@ namespace zaldaNia.Layout.Partial
         {
           for (int i = 0; i < ownRouteEdgesDescriptors.Count; i++)
           {
-            if (movedEdges.Contains(ownRouteEdgesDescriptors[i].V2Lh()))
+            if (movedEdges.Contains(ownRouteEdgesDescriptors[i].GetEdge()))
             {
               ownRouteEdgesDescriptors.RemoveAt(i--);
             }
@@ -627,7 +627,7 @@ namespace zaldaNia.Layout.Partial
       }
       if (!vu.yR(ownRouteEdgesDescriptors))
       {
-        router.S2mE(ownRouteEdgesDescriptors, this, null, MonotonicPathRestrictions.None);
+        router.RouteEdges(ownRouteEdgesDescriptors, this, null, MonotonicPathRestrictions.None);
       }
       if (expandedNodeGroup != null)
       {
@@ -657,8 +657,8 @@ namespace zaldaNia.Layout.Partial
       // This is the bend right next to the port. The first segment's direction decides whether the
       // port sits on a horizontal or a vertical side.
       PointD neighbor = atSource ? path.FirstCell.Next.Info : path.LastCell.Previous.Info;
-      bool horizontal = i2Wc.G2gP(portLocation, neighbor);
-      bool vertical = i2Wc.J2gO(portLocation, neighbor);
+      bool horizontal = ClearAreaAlgorithm.IsHorizontal(portLocation, neighbor);
+      bool vertical = ClearAreaAlgorithm.IsVertical(portLocation, neighbor);
       if (!horizontal && !vertical)
       {
         return false;
@@ -922,20 +922,20 @@ namespace zaldaNia.Layout.Partial
           }
           if (originalPath != null)
           {
-            rXAg.YXAm(crossingEdge, originalPath);
+            rXAg.YXAm(crossingEdge, System.Linq.Enumerable.ToArray(originalPath));
           }
         }
         originalGroupPadding = layoutGraph.Context.GetItemData(LayoutKeys.GroupNodePaddingDataKey);
         // The non-short-circuit & still evaluates and assigns the strategy check even when no
         // padding mapper exists.
-        if ((originalGroupPadding != null) & (useDefaultGroupNodePadding = layoutAlgorithm is i2Wc))
+        if ((originalGroupPadding != null) & (useDefaultGroupNodePadding = layoutAlgorithm is ClearAreaAlgorithm))
         {
           layoutGraph.Context.AddItemData(LayoutKeys.GroupNodePaddingDataKey, new DataGetter<Node, InsetsD?>(GetGroupPadding), (DataSetter<Node, InsetsD?>) null);
           reGroupPaddingNeeded = true;
         }
         // For an expanded node the area is derived from the node itself, not from the outline of
         // inner edges.
-        Area = i2Wc.R22c(expandedNode, layoutGraph, oWCF());
+        Area = ClearAreaAlgorithm.GetBoundsWithLabels(expandedNode, layoutGraph, oWCF());
       }
       else
       {
@@ -963,7 +963,7 @@ namespace zaldaNia.Layout.Partial
       EnsureRouter(layoutGraph);
       foreach (Edge crossingEdge in crossingEdges)
       {
-        h2Lk descriptor = router.h2mM(crossingEdge);
+        h2Lk descriptor = router.CreateExtendedEdge(crossingEdge);
         if (FixPorts)
         {
           bool fixSourcePort = true;
@@ -996,11 +996,11 @@ namespace zaldaNia.Layout.Partial
           }
           if (fixSourcePort)
           {
-            descriptor.j2LF(router.G2mr(crossingEdge, true));
+            descriptor.SetSourcePortCandidateOverride(router.GetPortCandidate(crossingEdge, true));
           }
           if (fixTargetPort)
           {
-            descriptor.N2Lf(router.G2mr(crossingEdge, false));
+            descriptor.SetTargetPortCandidateOverride(router.GetPortCandidate(crossingEdge, false));
           }
         }
         ownRouteEdgesDescriptors.Add(descriptor);
@@ -1051,7 +1051,7 @@ namespace zaldaNia.Layout.Partial
       if (strategy == ClearAreaStrategy.Global || strategy == ClearAreaStrategy.PreserveShapes
           || strategy == ClearAreaStrategy.PreserveShapesUniform)
       {
-        return new i2Wc(this, strategy);
+        return new ClearAreaAlgorithm(this, strategy);
       }
       if (strategy == ClearAreaStrategy.LocalIndividual || strategy == ClearAreaStrategy.LocalUniform)
       {
@@ -1060,7 +1060,7 @@ namespace zaldaNia.Layout.Partial
         if (grid != null && layoutGraph.Context.GetItemData(AreaNodesDataKey) != null)
         {
           //use adjusted strategy for interactive use on a uniform grid
-          return new i2Wc(this, ClearAreaStrategy.PreserveShapes);
+          return new ClearAreaAlgorithm(this, ClearAreaStrategy.PreserveShapes);
         }
 
         return new v279(this);
@@ -1139,7 +1139,7 @@ namespace zaldaNia.Layout.Partial
     {
       if (layoutOrientation == PartialLayoutOrientation.AutoDetect)
       {
-        mOb detected = MDz.jjd(pLayoutGraph, null);
+        mOb detected = LayoutGraphUtil.GetMainEdgeDirection(pLayoutGraph, null);
         if (detected == mOb.xOa)
         {
           return zaldaNia.Layout.LayoutOrientation.BottomToTop;
@@ -1186,13 +1186,13 @@ namespace zaldaNia.Layout.Partial
       }
       foreach (Edge edge in layoutGraph.Edges)
       {
-        if (i2Wc.x2Wp(edge, layoutGraph))
+        if (ClearAreaAlgorithm.IsOctilinear(edge, layoutGraph))
         {
           RectD sourceBounds = edge.Source.Layout.Bounds;
           RectD targetBounds = edge.Target.Layout.Bounds;
           foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
           {
-            if (i2Wc.c2Wk(segment))
+            if (ClearAreaAlgorithm.IsOrthogonal(segment))
             {
               planeObjectsOverlappingAnyInteriorPath.Add(new PlaneItem(segment, edge, sourceBounds, targetBounds));
             }
@@ -1248,12 +1248,12 @@ namespace zaldaNia.Layout.Partial
             // rerouted as soon as one of its segments touches the area.
             if (segment.Intersects(area.Value))
             {
-              descriptors.Add(router.m2mx(e));
+              descriptors.Add(router.GetExtendedEdgeInfo(e));
               break;
             }
           }
         }
-        router.S2mE(descriptors, this, Area, DWCb(QWCv()));
+        router.RouteEdges(descriptors, this, Area, DWCb(QWCv()));
       }
       if (xWCV())
       {
@@ -1323,7 +1323,7 @@ namespace zaldaNia.Layout.Partial
         nodeForMovingLabels = pLayoutGraph.CreateNode();
         nodeForMovingLabels.Layout.Bounds = bounds.Value;
       }
-      t2my.i2m1(pLayoutGraph, edgeLabels);
+      t2my.PlaceEdgeLabels(pLayoutGraph, edgeLabels);
       if (nodeForMovingLabels != null)
       {
         pLayoutGraph.Remove(nodeForMovingLabels);

@@ -59,8 +59,8 @@ namespace zaldaNia.Layout.Partial
         private Node referenceNode;
         private readonly SubgraphPlacer localLayout;
         private double graphicsFuzziness;
-        private EdgeRouterAdapter edgeRouter;
-        private EdgeRoutingContext routingContext;
+        private s27M edgeRouter;
+        private EWzB routingContext;
         private PointD? originalPosition;
         private IMapper<Node, object> clearAreaComponentIds;
         private IMapper<Node, object> originalSubgraphCompoundMap;
@@ -204,9 +204,9 @@ namespace zaldaNia.Layout.Partial
             {
                 return edgeRouter == null
                            ? null
-                           : edgeRouter.GetRouter();
+                           : edgeRouter.XNiS();
             }
-            set { edgeRouter = new CustomEdgeRouterAdapter(value); }
+            set { edgeRouter = new tWzs(value); }
         }
 
         public RoutingStyle EdgeRoutingStyle
@@ -287,29 +287,29 @@ namespace zaldaNia.Layout.Partial
                                     (nodeScope == null || (!nodeScope[edge.Source] && !nodeScope[edge.Target])) &&
                                     (edgeScope == null || !edgeScope[edge]), null);
 
-                        var direction = GraphLayoutUtil.GetMajorDirection(graph, edgeFilter);
+                        var direction = W3.LayoutGraphUtil.GetMainEdgeDirection(graph, edgeFilter);
                         // The mapping is inverted on purpose: a fixed drawing going down maps to
                         // BottomToTop with an upward preference. It is kept as written, since the
                         // orientation stage and the placement below depend on this pairing.
-                        if (direction == MajorDirection.VerticalDown)
+                        if (direction == W3.mOb.xOa)
                         {
                             areNorthEastSouthWestOrientationsUsed = true;
                             orientation = zaldaNia.Layout.LayoutOrientation.BottomToTop;
                             preferredOrientation = Direction.Up;
                         }
-                        else if (direction == MajorDirection.HorizontalRight)
+                        else if (direction == W3.mOb.GOq)
                         {
                             areNorthEastSouthWestOrientationsUsed = true;
                             orientation = zaldaNia.Layout.LayoutOrientation.LeftToRight;
                             preferredOrientation = Direction.Right;
                         }
-                        else if (direction == MajorDirection.HorizontalLeft)
+                        else if (direction == W3.mOb.mOc)
                         {
                             areNorthEastSouthWestOrientationsUsed = true;
                             orientation = zaldaNia.Layout.LayoutOrientation.RightToLeft;
                             preferredOrientation = Direction.Left;
                         }
-                        else if (direction == MajorDirection.VerticalUp)
+                        else if (direction == W3.mOb.jOb)
                         {
                             areNorthEastSouthWestOrientationsUsed = true;
                             orientation = zaldaNia.Layout.LayoutOrientation.TopToBottom;
@@ -497,7 +497,7 @@ namespace zaldaNia.Layout.Partial
         {
             grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
             groupBoundaryEdges = new GroupBoundaryEdges(grouping);
-            routingContext = new EdgeRoutingContext(graph, edgeRoutingStyle, areNorthEastSouthWestOrientationsUsed);
+            routingContext = new EWzB(graph, edgeRoutingStyle, areNorthEastSouthWestOrientationsUsed);
 
             // create some helper mappings
             PrepareComponents(graph);
@@ -785,21 +785,21 @@ namespace zaldaNia.Layout.Partial
         }
 
 
-        private static EdgeRouterAdapter CreateEdgeRouter(RoutingStyle style)
+        private static s27M CreateEdgeRouter(RoutingStyle style)
         {
             if (style == RoutingStyle.Octilinear || style == RoutingStyle.Orthogonal)
             {
-                return new OrthogonalEdgeRouterAdapter();
+                return new t2my.EdgeRouterAlgorithm();
             }
 
             if (style == RoutingStyle.StraightLine)
             {
-                return new StraightLineEdgeRouterAdapter();
+                return new t2my.StraightLineAlgorithm();
             }
 
             if (style == RoutingStyle.Automatic)
             {
-                return new AutomaticEdgeRouterAdapter();
+                return new t2my.AutomaticRoutingAlgorithm();
             }
 
             if (style == RoutingStyle.Organic)
@@ -807,11 +807,11 @@ namespace zaldaNia.Layout.Partial
                 return new OrganicEdgeRouterAdapter();
             }
 
-            return new DefaultEdgeRouterAdapter();
+            return new EdgeRouterSelector();
         }
 
 
-        private static CoreLayoutConfigurator CreateCoreLayoutConfigurator(ILayoutAlgorithm coreLayout)
+        private static o27e CreateCoreLayoutConfigurator(ILayoutAlgorithm coreLayout)
         {
             if (coreLayout is HierarchicalLayout hierarchicalLayout)
             {
@@ -820,15 +820,15 @@ namespace zaldaNia.Layout.Partial
 
             if (coreLayout is OrganicLayout organicLayout)
             {
-                return new OrganicCoreLayoutConfigurator(organicLayout);
+                return new X2mc(organicLayout);
             }
 
             if (coreLayout is OrthogonalLayout orthogonalLayout)
             {
-                return new OrthogonalCoreLayoutConfigurator(orthogonalLayout);
+                return new GridSpacingConfigurator(orthogonalLayout);
             }
 
-            return new DefaultCoreLayoutConfigurator();
+            return new EmptyLayoutConfigurator();
         }
 
 
@@ -846,7 +846,7 @@ namespace zaldaNia.Layout.Partial
 
             // The configurator is recreated on each run, so core layout settings follow the
             // current distance and fuzziness values.
-            CreateCoreLayoutConfigurator(CoreLayout).Configure(new DistanceSettings(minimumNodeDistance, graphicsFuzziness));
+            CreateCoreLayoutConfigurator(CoreLayout).WNiG(new WWzV(minimumNodeDistance, graphicsFuzziness));
             var hider = new LayoutGraphHider(graph);
             hider.HideAll();
             var abortController = graph.Context.LayoutAbortController;
@@ -1783,7 +1783,7 @@ namespace zaldaNia.Layout.Partial
             var clearAreaLayout = new ClearAreaLayout();
             clearAreaLayout.ClearAreaStrategy = ClearAreaStrategy.PreserveShapes;
             clearAreaLayout.Spacing = MinimumNodeDistance;
-            clearAreaLayout.EdgeRoutingStyle = routingContext.GetRoutingStyle();
+            clearAreaLayout.EdgeRoutingStyle = routingContext.s2d2();
             var areaNodesOverride = graph.Context.MapItemData<bool>(ClearAreaLayout.AreaNodesDataKey, new DataGetter<Node, bool>(subgraph.Contains));
             var componentIdOverride = graph.Context.MapItemData<object>(ClearAreaLayout.ComponentIdDataKey, clearAreaComponentIds);
             var hider = new LayoutGraphHider(graph);
@@ -3077,8 +3077,8 @@ namespace zaldaNia.Layout.Partial
 
             using (graph.Context.MapItemData<bool>(LayoutKeys.RouteEdgesDataKey, routeEdges))
             {
-                routingContext.SetMaximumDuration(GetRemainingDuration(graph.Context.LayoutAbortController));
-                edgeRouter.Configure(routingContext);
+                routingContext.s2dL(GetRemainingDuration(graph.Context.LayoutAbortController));
+                edgeRouter.WNiG(routingContext);
                 edgeRouter.RouteEdges(routingContext);
             }
 

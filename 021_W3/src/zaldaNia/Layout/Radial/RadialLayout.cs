@@ -345,7 +345,7 @@ namespace zaldaNia.Layout.Radial
 			hierarchicalLayout.DefaultEdgeDescriptor.RoutingStyleDescriptor=new zaldaNia.Layout.Hierarchical.RoutingStyleDescriptor(zaldaNia.Layout.Hierarchical.RoutingStyle.Polyline, false);
 
 			// The index order of these routers is relied on by GetEdgeRouter.
-			edgeRouters = new W3.tWZc[]{new W3.TWBn(), new W3.RWZq(), new W3.nWZt(), new W3.YWBD(1d), new W3.YWBD(), new W3.tWBi(), new W3.SWZ9()};
+			edgeRouters = new W3.tWZc[]{new W3.ArcEdgeRouter(), new W3.EmptyArcPoints(), new W3.PolylineEdgeRouter(), new W3.DetourEdgeRouter(), new W3.ArcEdgeRouter(), new W3.CircularArcPoints(), new W3.EmptyArcPoints()};
 			ConfigureLayoutStages();
 		}
 
@@ -442,9 +442,9 @@ namespace zaldaNia.Layout.Radial
 		/// </remarks>
 		public virtual void ApplyLayout([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph)
 		{
-			// The restore token undoes the label configuration that W3.Roe.sor applies to the
+			// The restore token undoes the label configuration that the generic labeling configuration applies to the
 			// stages, and it may be null.
-			zaldaNia.Layout.Graph.RestoreToken restoreToken=W3.Roe.sor(LayoutStages, graph, this.NodeLabelPlacement, this.EdgeLabelPlacement);
+			zaldaNia.Layout.Graph.RestoreToken restoreToken=W3.GenericLabelingConfiguration.ConfigureGenericLabeling(LayoutStages, graph, this.NodeLabelPlacement, this.EdgeLabelPlacement);
 			
 			LayoutStageStack.LinkCoreLayouts(LayoutStages.Stack, new System.Action<zaldaNia.Layout.Graph.LayoutGraph>(ApplyLayoutCore)).ApplyLayout(graph);
 			
@@ -488,9 +488,9 @@ namespace zaldaNia.Layout.Radial
 			bundlingEnabled=CountBundledEdges(graph, this.EdgeBundling) > 1;
 			componentIds=zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
 			if (bundlingEnabled) {
-				previousBundling=graph.Context.GetData<EdgeBundling>(W3.RWZC.GWsO);
+				previousBundling=graph.Context.GetData<EdgeBundling>(W3.RadialEdgeBundler.EdgeBundlingDataKey);
 				
-				graph.Context.AddData<EdgeBundling>(W3.RWZC.GWsO, this.EdgeBundling);
+				graph.Context.AddData<EdgeBundling>(W3.RadialEdgeBundler.EdgeBundlingDataKey, this.EdgeBundling);
 				
 				if (ParallelEdgeRouter.Enabled) {
 					parallelEdgesToken=RestrictParallelEdgeRouting(graph);
@@ -521,7 +521,7 @@ namespace zaldaNia.Layout.Radial
 			
 			hierarchicalLayout.FromScratchLayeringStrategy=layering;
 			
-			W3.dWZk sequencer;
+			W3.CircleCollectingSequencer sequencer;
 			
 			// Sketch mode uses a tree layout as the initial sketch unless given layers fix the
 			// layering.
@@ -529,14 +529,14 @@ namespace zaldaNia.Layout.Radial
 			if (fromSketch && !hasLayerIds) {
 				ApplyTreeLayout(graph);
 				
-				sequencer=new W3.dWZk(hierarchicalLayout.Core.FixedElementsSequencer);
+				sequencer=new W3.CircleCollectingSequencer(hierarchicalLayout.Core.FixedElementsSequencer);
 				
 				hierarchicalLayout.Core.FixedElementsSequencer=sequencer;
 				
 				hierarchicalLayout.FromSketchMode=true;
 			}  else {
 				AddSequenceConstraints(graph);
-				sequencer=new W3.dWZk(hierarchicalLayout.Core.FromScratchSequencer);
+				sequencer=new W3.CircleCollectingSequencer(hierarchicalLayout.Core.FromScratchSequencer);
 				
 				hierarchicalLayout.Core.FromScratchSequencer=sequencer;
 				
@@ -550,13 +550,13 @@ namespace zaldaNia.Layout.Radial
 			
 			// The coordinates come from the sequencer's layers rather than from the hierarchical
 			// result, which only supplies layering and order.
-			AssignCoordinates(graph, sequencer.kWZI(), labelInfos);
+			AssignCoordinates(graph, sequencer.Circles, labelInfos);
 			
 			RestoreNodeSizes(graph, originalSizes);
 			graph.DisposeDataMap<zaldaNia.Geometry.SizeD>(originalSizes);
 			
-			PlaceNodeLabels(graph, sequencer.kWZI(), labelInfos);
-			sequencer.SWZh();
+			PlaceNodeLabels(graph, sequencer.Circles, labelInfos);
+			sequencer.ResetCircles();
 			
 			// Edges reversed for layering are turned back in reverse order of reversal, after
 			// routing, so that their paths follow the user's direction.
@@ -590,7 +590,7 @@ namespace zaldaNia.Layout.Radial
 						hider.Hide(edge);
 					}
 				}
-				W3.RWZC bundler=new W3.RWZC();
+				W3.RadialEdgeBundler bundler=new W3.RadialEdgeBundler();
 				
 				bundler.ApplyLayout(graph);
 				hider.UnhideAll();
@@ -611,20 +611,20 @@ namespace zaldaNia.Layout.Radial
 			
 			subcomponentToken.Restore();
 			if (bundlingEnabled) {
-				graph.Context.Remove<EdgeBundling>(W3.RWZC.GWsO);
+				graph.Context.Remove<EdgeBundling>(W3.RadialEdgeBundler.EdgeBundlingDataKey);
 			}
 
 			// A bundling configuration present before this run is reinstated.
 			if (previousBundling!=null) {
-				graph.Context.AddData<EdgeBundling>(W3.RWZC.GWsO, previousBundling);
+				graph.Context.AddData<EdgeBundling>(W3.RadialEdgeBundler.EdgeBundlingDataKey, previousBundling);
 			}
 			
 			// Puts back the sequencer that was wrapped earlier, so repeated runs do not stack
 			// wrappers.
 			if (fromSketch && !hasLayerIds) {
-				hierarchicalLayout.Core.FixedElementsSequencer=sequencer.lWZf();
+				hierarchicalLayout.Core.FixedElementsSequencer=sequencer.CoreSequencer;
 			}  else {
-				hierarchicalLayout.Core.FromScratchSequencer=sequencer.lWZf();
+				hierarchicalLayout.Core.FromScratchSequencer=sequencer.CoreSequencer;
 			}
 		}
 
@@ -688,7 +688,7 @@ namespace zaldaNia.Layout.Radial
 					foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
 						zaldaNia.Utils.ILinkedItemEnumerable<zaldaNia.Layout.Graph.Bend> bends=edge.Bends;
 						if (bends.Count > 0) {
-							W3.rXAg.YXAm(edge, System.Linq.Enumerable.Select<zaldaNia.Layout.Graph.Bend,zaldaNia.Geometry.PointD>((System.Collections.Generic.IEnumerable<zaldaNia.Layout.Graph.Bend>)bends, bend => bend.Location));
+							W3.rXAg.YXAm(edge, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select<zaldaNia.Layout.Graph.Bend,zaldaNia.Geometry.PointD>((System.Collections.Generic.IEnumerable<zaldaNia.Layout.Graph.Bend>)bends, bend => bend.Location)));
 						}
 					}
 					new CurveFittingStage(null)
@@ -2313,12 +2313,12 @@ namespace zaldaNia.Layout.Radial
 				bool sameLayer=sourceItem.iWsF==targetItem.iWsF;
 				W3.tWZc router=GetEdgeRouter(sameLayer, EdgeRoutingStyle);
 
-				if (router is W3.dWZm) {
-					((W3.dWZm)router).SWZY(ArcRoutingFlag);
+				if (router is W3.PolarEdgeRouterBase) {
+					((W3.PolarEdgeRouterBase)router).ConsiderRingOffsets = ArcRoutingFlag;
 
-					((W3.dWZm)router).iWZu(arcRoutingDistance);
+					((W3.PolarEdgeRouterBase)router).ArcSegmentLength = arcRoutingDistance;
 
-					((W3.dWZm)router).XWZM(minimumBendAngle);
+					((W3.PolarEdgeRouterBase)router).MinimalBendAngle = minimumBendAngle;
 				}
 				System.Collections.Generic.IList<zaldaNia.Geometry.PointD> points=router.VNiP(path, layers);
 				if (!W3.Y7L.E7o<zaldaNia.Geometry.PointD>(points)) {
