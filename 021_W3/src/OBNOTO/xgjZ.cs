@@ -7,21 +7,21 @@ namespace OBNOTO
 {
 	internal abstract class xgjZ : JgH6
 	{
-		protected abstract IMapper<Node, List<ggbl>> GNjL(LayoutGraph graph);
+		protected abstract IMapper<Node, List<WeightedCalculator>> GNjL(LayoutGraph graph);
 
-		protected override IList<ggbl> ENjN(ggvt.JyAo nodeState, cgjK context)
+		protected override IList<WeightedCalculator> ENjN(ggvt.JyAo nodeState, cgjK context)
 		{
 			LayoutGraph graph = context.aNDC().YgUY();
-			IMapper<Node, List<ggbl>> mapper = GNjL(graph);
+			IMapper<Node, List<WeightedCalculator>> mapper = GNjL(graph);
 			if (mapper == null)
 			{
 				// A missing map or missing entry yields the shared empty list rather than null.
-				return YList<ggbl>.EmptyList;
+				return YList<WeightedCalculator>.EmptyList;
 			}
-			List<ggbl> list = mapper[nodeState.yyEe()];
+			List<WeightedCalculator> list = mapper[nodeState.yyEe()];
 			if (list == null)
 			{
-				return YList<ggbl>.EmptyList;
+				return YList<WeightedCalculator>.EmptyList;
 			}
 			return list;
 		}

@@ -262,5 +262,15 @@ namespace W3
         {
             return "X: " + GetX() + " Y: " + GetY();
         }
+
+        /// <summary>
+        /// The remainder of value divided by divisor, taken in [0, divisor); for example -1 and 3
+        /// give 2.
+        /// </summary>
+        public static double PositiveRemainder(double value, double divisor)
+        {
+            double remainder = value % divisor;
+            return remainder < 0 ? remainder + divisor : remainder;
+        }
     }
 }

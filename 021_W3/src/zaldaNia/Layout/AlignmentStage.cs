@@ -51,7 +51,7 @@ namespace zaldaNia.Layout {
 
         private bool addedSecondaryIndexData;
 
-        private readonly wT7 gridStage;
+        private readonly GroupAlignmentStage gridStage;
 
         /// <summary>
         /// Gets and sets the size of each grid cell.
@@ -59,12 +59,12 @@ namespace zaldaNia.Layout {
         /// <exception cref="ArgumentException">when set to a negative value</exception>
         public double GridSpacing {
             // Zero is accepted; only negative values are rejected.
-            get => gridStage.OTX();
+            get => gridStage.GetLineSpacing();
             set {
                 if (value < 0) {
                     throw new ArgumentException("Grid Spacing cannot be negative");
                 }
-                gridStage.UT5(value);
+                gridStage.SetLineSpacing(value);
             }
         }
 
@@ -72,8 +72,8 @@ namespace zaldaNia.Layout {
         /// Gets and sets whether to prevent streching of node labels of nodes in different columns and rows.
         /// </summary>
         public bool SeparateStripes {
-            get => gridStage.QJP();
-            set => gridStage.xJo(value);
+            get => gridStage.GetIntraCompBAMode();
+            set => gridStage.SetIntraCompBAMode(value);
         }
 
         /// <summary>
@@ -84,13 +84,13 @@ namespace zaldaNia.Layout {
         /// and preferred placement.
         /// </remarks>
         public BasicNodeLabelPlacement NodeLabelPlacement {
-            get => gridStage.nJQ() ? BasicNodeLabelPlacement.Consider : BasicNodeLabelPlacement.Ignore;
-            set => gridStage.SJG(value == BasicNodeLabelPlacement.Consider);
+            get => gridStage.GetConsiderNodeLabels() ? BasicNodeLabelPlacement.Consider : BasicNodeLabelPlacement.Ignore;
+            set => gridStage.SetConsiderNodeLabels(value == BasicNodeLabelPlacement.Consider);
         }
 
-        internal bool IsConsiderNodeLabels() => gridStage.nJQ();
+        internal bool IsConsiderNodeLabels() => gridStage.GetConsiderNodeLabels();
 
-        internal void SetConsiderNodeLabels(bool consider) => gridStage.SJG(consider);
+        internal void SetConsiderNodeLabels(bool consider) => gridStage.SetConsiderNodeLabels(consider);
 
         /// <summary>
         /// Gets and sets the minimum distance
@@ -98,8 +98,8 @@ namespace zaldaNia.Layout {
         /// performing the alignment.
         /// </summary>
         public double MinimumNodeDistance {
-            get => gridStage.VJi();
-            set => gridStage.HJS(value);
+            get => gridStage.GetMinimumNodeDistance();
+            set => gridStage.SetMinimumNodeDistance(value);
         }
 
         /// <summary>
@@ -107,8 +107,8 @@ namespace zaldaNia.Layout {
         /// You can choose to snap nodes to grid columns, rows or both.
         /// </summary>
         public AlignmentPolicy AlignmentPolicy {
-            get => gridStage.wJj();
-            set => gridStage.zJw(value);
+            get => gridStage.GetAlignmentPolicy();
+            set => gridStage.SetAlignmentPolicy(value);
         }
 
         /// <summary>
@@ -116,24 +116,24 @@ namespace zaldaNia.Layout {
         /// within which node placements may be snapped.
         /// </summary>
         public double SnapDistance {
-            get => gridStage.UJT();
-            set => gridStage.nJv(value);
+            get => gridStage.GetSnapDistance();
+            set => gridStage.SetSnapDistance(value);
         }
 
         /// <summary>
         /// This is passed straight to the grid stage and is not copied onto the alignment helper in
         /// Configure.
         /// </summary>
-        internal void SetAdditionalOption(bool enabled) => gridStage.YJb(enabled);
+        internal void SetAdditionalOption(bool enabled) => gridStage.KeepOriginalEdgePorts(enabled);
 
-        internal bool GetAdditionalOption() => gridStage.XJK();
+        internal bool GetAdditionalOption() => gridStage.KeepOriginalEdgePorts();
 
         /// <summary>
         /// Constructor for the layout stage.
         /// </summary>
         /// <param name="coreLayout">The core layout algorithm to use.</param>
         public AlignmentStage([CanBeNull] ILayoutAlgorithm coreLayout = null) : base(coreLayout) {
-            gridStage = new wT7();
+            gridStage = new GroupAlignmentStage();
         }
 
         /// <summary>
@@ -152,25 +152,25 @@ namespace zaldaNia.Layout {
 
             // The grid stage is prepared before alignment and finished after it, so the finish
             // step also runs when alignment is skipped.
-            gridStage.jwZ(graph);
+            gridStage.CollectNeededItems(graph);
 
             // Alignment is skipped when the graph check fails; only then do the index data and
             // temporary keys stay untouched.
             if (ShouldAlign(graph)) {
                 var rTHHelper = new RTH();
-                rTHHelper.jwZ(graph);
+                rTHHelper.CollectNeededItems(graph);
 
                 // Settings are copied onto the helper, and any missing index data is added, before
                 // the helper runs.
                 Configure(rTHHelper, graph);
-                rTHHelper.Owf(graph);
+                rTHHelper.ApplyLayout(graph);
 
                 // run post processor
                 TransferIndexData(graph);
                 // remove temporary data
                 RemoveTemporaryData(graph);
             }
-            gridStage.Owf(graph);
+            gridStage.ApplyLayout(graph);
         }
 
         /// <summary>
@@ -223,11 +223,11 @@ namespace zaldaNia.Layout {
         }
 
         private void Configure(RTH a, LayoutGraph b) {
-            a.HJS(MinimumNodeDistance);
-            a.xJo(SeparateStripes);
-            a.zJw(AlignmentPolicy);
-            a.SJG(IsConsiderNodeLabels());
-            a.nJv(SnapDistance);
+            a.SetMinimumNodeDistance(MinimumNodeDistance);
+            a.SetIntraCompBAMode(SeparateStripes);
+            a.SetAlignmentPolicy(AlignmentPolicy);
+            a.SetConsiderNodeLabels(IsConsiderNodeLabels());
+            a.SetSnapDistance(SnapDistance);
 
             // Index data supplied by the caller is reused and flagged as not added, so cleanup
             // never removes data the stage did not create.
@@ -251,9 +251,9 @@ namespace zaldaNia.Layout {
 
         private void TransferIndexData(LayoutGraph a) {
             var maej_ = a.Context.GetItemData(PrimaryIndexDataKey);
-            CopyToArray(maej_, gridStage.EJZ, a);
+            CopyToArray(maej_, gridStage.vertexToColumn, a);
             var secondaryMapper = a.Context.GetItemData(SecondaryIndexDataKey);
-            CopyToArray(secondaryMapper, gridStage.QJs, a);
+            CopyToArray(secondaryMapper, gridStage.vertexToRow, a);
         }
 
         /// <summary>

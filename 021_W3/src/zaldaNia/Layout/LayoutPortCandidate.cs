@@ -611,6 +611,16 @@ namespace zaldaNia.Layout
         }
 
         /// <summary>
+        /// The candidate for the given end of the given edge. Candidates cannot change, so the copy
+        /// is this instance.
+        /// </summary>
+        [NotNull]
+        internal LayoutPortCandidate Copy(Edge edge, bool source)
+        {
+            return this;
+        }
+
+        /// <summary>
         /// Converts this candidate instance into a String.
         /// </summary>
         /// <returns> a string version of this candidates</returns>

@@ -955,7 +955,7 @@ namespace zaldaNia.Layout
               // Takes the part of the path that lies outside both the group node and the other
               // end's node. The first such point is where the edge crosses the group border. The
               // reverse edge is routed only inside the group, up to that point.
-              var points = PathUtilities.GetPointsOutside(edge.Path.GetPoints(), groupLayout, edge.Target.Layout, 0);
+              var points = PathUtilities.GetPointsOutside(W3.rXAg.rXA5(edge), groupLayout, edge.Target.Layout, 0);
               PointD? firstPoint = points.Length == 0 ? default(PointD?) : points[0];
               // If no point lies outside, the edge is rerouted whole, and a reverse edge created
               // earlier for its other end is removed, so one route is not merged into another.
@@ -975,7 +975,7 @@ namespace zaldaNia.Layout
                    && (context.TargetPortCandidateExists(edge) || context.MapTargetPortToGroup(edge))
                    && !context.NeedsRouting(edge))
           {
-            var points = PathUtilities.GetPointsOutside(edge.Path.GetPoints(), edge.Source.Layout, groupLayout, 0);
+            var points = PathUtilities.GetPointsOutside(W3.rXAg.rXA5(edge), edge.Source.Layout, groupLayout, 0);
             PointD? lastPoint = points.Length == 0 ? default(PointD?) : points[points.Length - 1];
             if (!lastPoint.HasValue)
             {
@@ -1298,7 +1298,7 @@ namespace zaldaNia.Layout
       // Half the node-to-node distance, divided by sqrt(2). Example: nodes 40 apart give 40 * 0.5
       // / 1.414, about 14.1. A result at or below 0.001 (touching or overlapping nodes) makes
       // TryCreateGroupNode mark the edge for routing instead of shrinking the group.
-      return GeometryUtilities.GetDistance(nodeLayout.X, nodeLayout.Y, nodeLayout.Width, nodeLayout.Height,
+      return W3.RectangleGeometry.GetRectangleDistance(nodeLayout.X, nodeLayout.Y, nodeLayout.Width, nodeLayout.Height,
         otherLayout.X, otherLayout.Y, otherLayout.Width, otherLayout.Height, false) * 0.5 / SQRT_2;
     }
 

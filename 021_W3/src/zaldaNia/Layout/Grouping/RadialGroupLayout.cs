@@ -281,7 +281,7 @@ namespace zaldaNia.Layout.Grouping
     /// </summary>
     public virtual void ApplyLayout([NotNull] LayoutGraph graph)
     {
-      RestoreToken restoreToken = StageConfiguration.ConfigureLabelStages(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement);
+      RestoreToken restoreToken = W3.GenericLabelingConfiguration.ConfigureGenericLabeling(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement);
       LayoutStageStack.LinkCoreLayouts(LayoutStages.Stack, ApplyLayoutCore).ApplyLayout(graph);
       restoreToken?.Restore();
     }
@@ -970,7 +970,7 @@ namespace zaldaNia.Layout.Grouping
     internal static void Sort<T>([NotNull] IList<T> list, [NotNull] Comparison<T> comparator)
       where T : class
     {
-      ListSorting.Sort(list, comparator);
+      W3.CollectionUtils.Sort(list, comparator);
       YList<T> temp = new YList<T>();
       bool mode = false;
       for (int i = 0; i < list.Count; ++i)
@@ -1047,7 +1047,7 @@ namespace zaldaNia.Layout.Grouping
         Vector2D shift = new Vector2D(up);
         shift.Scale(offset);
         PointD labelCenter = center.CXw3(shift.GetX(), shift.GetY());
-        OrientedRectangles.SetUpVector(rect, up.GetX(), up.GetY());
+        rect.SetUpVector(up.GetX(), up.GetY());
         rect.Center = labelCenter;
         label.Layout = rect;
         offset += 0.5 * height + nodeLabelSpacing;
@@ -1079,13 +1079,13 @@ namespace zaldaNia.Layout.Grouping
         double dx = distance * Math.Cos(angle);
         double dy = distance * Math.Sin(angle);
         PointD anchor = new PointD(center.X + dx, center.Y + dy);
-        Vector2D direction = Vector2D.Normalize(new Vector2D(center, anchor));
+        Vector2D direction = Vector2D.Normalized(new Vector2D(center, anchor));
         anchor = anchor.CXw3(label.Layout.Width * Math.Cos(angle), label.Layout.Width * Math.Sin(angle));
         direction.Scale(layout.Height / 2.0);
         PointD corner = anchor.CXw3(direction.GetX(), direction.GetY());
-        direction.Orthogonalize();
+        direction = Vector2D.Perpendicular(direction);
         direction.Scale(-1.0);
-        OrientedRectangle rect = OrientedRectangles.Create(corner, layout.GetSize(), direction);
+        OrientedRectangle rect = new OrientedRectangle(corner.X, corner.Y, layout.Width, layout.Height, direction.GetX(), direction.GetY());
         label.Layout = rect;
         angle += angleStep;
       }
@@ -1188,7 +1188,7 @@ namespace zaldaNia.Layout.Grouping
           YList<PointD> segmentPoints = new YList<PointD>();
           if (!aborted && partiallyBundled && list.Count > 0)
           {
-            List<PointD> newPoints = EdgeBundleCurves.ToPolyline(EdgeBundleCurves.CreateBundledCurve(list, bundlingStrength), false);
+            List<PointD> newPoints = W3.BundlingAlgorithmBase.CreateCurvePoints(W3.BundlingAlgorithmBase.Straighten(list, bundlingStrength));
             segmentPoints.AddAll(newPoints);
           }
           else
@@ -1289,7 +1289,7 @@ namespace zaldaNia.Layout.Grouping
       }
 
       Node parent = u;
-      FastHashSet<Node> tempSet = new FastHashSet<Node>();
+      HashSet<Node> tempSet = new HashSet<Node>();
       while (parent != null)
       {
         parent = grouping.GetParent(parent);

@@ -437,13 +437,13 @@ namespace zaldaNia.Layout.Partial
         internal void ApplyPartialLayout([NotNull] LayoutGraph graph)
         {
             LayoutGraphGrouping replacedGrouping = null;
-            if (GroupingSupport.IsGrouped(graph))
+            if (!LayoutGraphGrouping.IsFlat(graph))
             {
                 replacedGrouping = LayoutGraphGrouping.ReplaceGrouping(graph, graph.IsGroupNode, graph.GetParent);
             }
 
             Prepare(graph);
-            if (!EnumerableUtil.IsEmpty(outerPartialEdges))
+            if (!W3.Y7L.E7o(outerPartialEdges))
             {
                 var hider = new LayoutGraphHider(graph);
                 hider.HideNodes(componentNodes);
@@ -664,7 +664,7 @@ namespace zaldaNia.Layout.Partial
                     }
                 }
 
-                subgraphs = SetUpSubgraphs(ComponentUtil.GetConnectedComponents(graph, null), graph, containsFixedNodes);
+                subgraphs = SetUpSubgraphs(W3.GraphConnectivity.FindConnectedComponents(graph, null), graph, containsFixedNodes);
                 // The auxiliary edges are removed before unhiding, so the graph regains its
                 // original edge set.
                 foreach (var edge in auxiliaryEdges)
@@ -692,7 +692,7 @@ namespace zaldaNia.Layout.Partial
                 HideIntraComponentPartialEdges(graph, hider, grouping, groupBoundaryEdges);
                 HideEdgesCrossingClusterBorders(graph, hider);
                 hider.HideNodes(nodesToLayout);
-                subgraphs = SetUpSubgraphs(ComponentUtil.GetConnectedComponents(graph, null), graph, containsFixedNodes);
+                subgraphs = SetUpSubgraphs(W3.GraphConnectivity.FindConnectedComponents(graph, null), graph, containsFixedNodes);
                 hider.UnhideAll();
             }
             else if (ComponentAssignmentStrategy == ComponentAssignmentStrategy.Clustering)
@@ -857,7 +857,7 @@ namespace zaldaNia.Layout.Partial
                 var subgraph = subgraphs[i];
                 PointD? center = keepPositions ? subgraph.GetCenter() : (PointD?) null;
                 hider.UnhideNodes(subgraph.GetAllNodes(), true);
-                LayoutExtensions.ApplyLayoutAlgorithm(graph, CoreLayout, null);
+                LayoutExtensions.ApplyLayout(graph, CoreLayout, null);
                 subgraph.UpdateBounds();
                 if (center.HasValue)
                 {
@@ -1819,7 +1819,7 @@ namespace zaldaNia.Layout.Partial
                 }
             }
 
-            if (HashSetUtil.IsEmpty(nodesToLayoutSet))
+            if (W3.Y7L.E7o(nodesToLayoutSet))
             {
                 return;
             }
@@ -1838,7 +1838,7 @@ namespace zaldaNia.Layout.Partial
                 else if (component.Count <= 50)
                 {
                     hider.ShowOnly(component, true);
-                    var dendrogram = ClusteringUtil.ComputeDendrogram(graph,
+                    var dendrogram = W3.ClusteringAlgorithms.HierarchicalClustering(graph,
                         (n1, n2) => n1.Layout.Bounds.DistanceTo(n2.Layout.Bounds),
                         HierarchicalClusteringLinkage.Average);
                     var queue = new YList<Node>(dendrogram.Root);
@@ -2707,7 +2707,7 @@ namespace zaldaNia.Layout.Partial
                 return null;
             }
 
-            var best = ListUtil.First(edgeCandidates.Candidates);
+            var best = edgeCandidates.Candidates.First();
             var bestCost = best.Cost;
             foreach (var candidate in edgeCandidates.Candidates)
             {
@@ -2837,7 +2837,7 @@ namespace zaldaNia.Layout.Partial
                 distanceSums[neighbor] = sum;
             }
 
-            ArraySorter.Sort(neighbors, (o1, o2) => W3.IEnumerableExtensions.Compare(distanceSums[o1], distanceSums[o2]));
+            W3.CollectionUtils.Sort(neighbors, (o1, o2) => W3.IEnumerableExtensions.Compare(distanceSums[o1], distanceSums[o2]));
 
             var subgraphBounds = subgraph.GetBounds();
             for (int i = 0; i < Math.Min(2, neighbors.Length); i++)
@@ -3174,9 +3174,9 @@ namespace zaldaNia.Layout.Partial
             }
 
             var clusterIds = graph.CreateNodeDataMap<int>();
-            ClusteringUtil.ComputeClusters(graph, clusterIds, false, 1, graph.Nodes.Count, null);
+            W3.ClusteringAlgorithms.EdgeBetweennessClustering(graph, clusterIds, false, 1, graph.Nodes.Count, null);
             var sortedNodes = nodes.ToArray();
-            ArraySorter.Sort(sortedNodes, (x, y) => W3.IEnumerableExtensions.Compare(clusterIds[x], clusterIds[y]));
+            W3.CollectionUtils.Sort(sortedNodes, (x, y) => W3.IEnumerableExtensions.Compare(clusterIds[x], clusterIds[y]));
 
             var currentId = clusterIds[sortedNodes[0]];
             var clusterIndex = 0;
@@ -3293,7 +3293,7 @@ namespace zaldaNia.Layout.Partial
                     throw new Exception("Found cycle in constraint graph!");
                 }
 
-                TopologicalOrder.ComputeRanks(constraintGraph, ranks);
+                W3.TopologicalSorting.AssignTopologicalOrder(constraintGraph, ranks);
                 // Pseudo nodes are kept in topological rank order so that Peek visits them in
                 // dependency order and each one is removed once its predecessors are gone.
                 pseudoNodes.Sort((o1, o2) => W3.IEnumerableExtensions.Compare(ranks[o1.Index], ranks[o2.Index]));
@@ -3319,7 +3319,7 @@ namespace zaldaNia.Layout.Partial
             {
                 get
                 {
-                    if (Empty)
+                    if (IsEmpty())
                     {
                         return null;
                     }
