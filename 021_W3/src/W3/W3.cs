@@ -133,6 +133,14 @@ namespace W3
                 return collection.Contains(item);
             }
         }
+
+        /// <summary>Removes the element at the index and returns it.</summary>
+        public static T Extract<T>(IList<T> list, int index)
+        {
+            T item = list[index];
+            list.RemoveAt(index);
+            return item;
+        }
     }
 
     /// <summary>

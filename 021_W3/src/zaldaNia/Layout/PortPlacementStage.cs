@@ -354,10 +354,10 @@ namespace zaldaNia.Layout
     {
       using (FindPerNodeEdgesCandidates(context, node, out var sourceCandidatesMap, out var targetCandidatesMap, out var groupedEdgesMap))
       {
-        var optimizer = new PortCandidateOptimizer();
-        optimizer.IgnoredEdges = groupedEdgesMap;
+        var optimizer = new W3.PortCandidateMatcher();
+        optimizer.ExcludedEdges = groupedEdgesMap;
         var nodePortCandidates = context.NodePortCandidatesMap?[node];
-        optimizer.AssignPorts(node, nodePortCandidates, sourceCandidatesMap, targetCandidatesMap, MapEdgeCallback);
+        optimizer.ComputeMatching(node, nodePortCandidates, sourceCandidatesMap, targetCandidatesMap, MapEdgeCallback);
 
         // give each edge that did not get a candidate from the optimization a specific candidate
         foreach (var edge in node.Edges)
@@ -373,9 +373,9 @@ namespace zaldaNia.Layout
         }
       }
 
-      void MapEdgeCallback(Edge edge, bool atSource, PortCandidateOptimizer.Match match)
+      void MapEdgeCallback(Edge edge, bool atSource, W3.PortCandidateMatcher.CandidateMatch match)
       {
-        var portCandidate = match.GetCandidate();
+        var portCandidate = match.CreateCandidate();
         context.MapEdge(edge, atSource, portCandidate);
       }
     }

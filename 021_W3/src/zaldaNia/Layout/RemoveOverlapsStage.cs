@@ -179,12 +179,12 @@ namespace zaldaNia.Layout
             // Duration budgets under 100 ms switch to the fast mode and disable fixed node
             // handling.
             bool fastMode = StopDuration.TotalMilliseconds < 100;
-            OrganicRemoveOverlapsStage rm = new OrganicRemoveOverlapsStage(null);
-            rm.NodeOverlapsDistance = minimumNodeDistance;
-            rm.UseFastMode = fastMode;
-            rm.FixedNodesEnabled = nodeFixedMap == null && !fastMode;
-            rm.HorizontalOverlapCriterion = HorizontalOverlapCriterion;
-            OrganicRemoveOverlapsStage rmos = rm;
+            W3.OverlapRemover rm = new W3.OverlapRemover(null);
+            rm.SetMinimumDistance(minimumNodeDistance);
+            rm.SetSimpleMode(fastMode);
+            rm.SetBalanced(nodeFixedMap == null && !fastMode);
+            rm.SetHorizontalOverlapCriterion(HorizontalOverlapCriterion);
+            W3.OverlapRemover rmos = rm;
             int iterations = 10;
             do
             {

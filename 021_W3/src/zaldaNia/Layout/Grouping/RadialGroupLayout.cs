@@ -977,7 +977,7 @@ namespace zaldaNia.Layout.Grouping
       {
         if (mode)
         {
-          temp.Push(ListExtensions.Extract(list, i));
+          temp.Push(W3.ListExtensions.Extract(list, i));
           // The removal shifts the following elements down, so the index is decremented to look at
           // the element that moved into this position.
           --i;

@@ -1230,11 +1230,11 @@ namespace zaldaNia.Layout.Partial
       }
       // The previous fixed-node mapper is saved here and restored at the end, so callers see their
       // own data again afterwards.
-      IMapper<Node, bool> prevFixedNodesMapper = layoutGraph.Context.GetItemData(j7sh.z7sC);
-      layoutGraph.Context.AddItemData(j7sh.z7sC, new DataGetter<Node, bool>(nodeIsGroupMapper.IsNotAreaGroup), (DataSetter<Node, bool>) null);
+      IMapper<Node, bool> prevFixedNodesMapper = layoutGraph.Context.GetItemData(FixGroupContentStage.AffectedNodesDataKey);
+      layoutGraph.Context.AddItemData(FixGroupContentStage.AffectedNodesDataKey, new DataGetter<Node, bool>(nodeIsGroupMapper.IsNotAreaGroup), (DataSetter<Node, bool>) null);
       IMapper<Edge, x2Wg.N5qb> helperOrientationMapper = zaldaNia.Utils.Mappers.CreateEdgeMapper<x2Wg.N5qb>();
       c2WN portSideEnsurer = new c2WN(strategy, router, helperOrientationMapper);
-      new x2Wg(new j7sh(new ClearAreaLayout.o5tA(portSideEnsurer, helperOrientationMapper)), router, helperOrientationMapper, portSideEnsurer)
+      new x2Wg(new FixGroupContentStage(new ClearAreaLayout.o5tA(portSideEnsurer, helperOrientationMapper)), router, helperOrientationMapper, portSideEnsurer)
           .ApplyLayout(layoutGraph);
       if (ConsiderEdges && strategy is v279)
       {
@@ -1261,10 +1261,10 @@ namespace zaldaNia.Layout.Partial
       }
       if (prevFixedNodesMapper != null)
       {
-        layoutGraph.Context.AddItemData(j7sh.z7sC, prevFixedNodesMapper);
+        layoutGraph.Context.AddItemData(FixGroupContentStage.AffectedNodesDataKey, prevFixedNodesMapper);
         return;
       }
-      layoutGraph.Context.Remove(j7sh.z7sC);
+      layoutGraph.Context.Remove(FixGroupContentStage.AffectedNodesDataKey);
     }
 
     internal static MonotonicPathRestrictions DWCb(PartialLayoutOrientation orientation)

@@ -113,5 +113,8 @@ namespace zaldaNia.Layout.Partial
       }
       UpdateBounds();
     }
+
+    /// <summary>Whether the node belongs to the subgraph (for a group, also its descendants).</summary>
+    internal bool Contains(Node node) => allNodes.Contains(node);
   }
 }
