@@ -14,16 +14,22 @@ namespace W3
     private static readonly object DefaultType = new object();
 
     private readonly MutableRectangle rectangle;
+    private readonly object type;
 
-    internal DXFB(MutableRectangle rectangle)
+    internal DXFB(MutableRectangle rectangle) : this(rectangle, DefaultType)
+    {
+    }
+
+    internal DXFB(MutableRectangle rectangle, object type)
     {
       this.rectangle = rectangle;
+      this.type = type;
     }
 
     /// <summary>The rectangle.</summary>
     internal MutableRectangle cXF4() => rectangle;
 
     /// <summary>The rectangle's type.</summary>
-    internal object RXFC() => DefaultType;
+    internal object RXFC() => type;
   }
 }

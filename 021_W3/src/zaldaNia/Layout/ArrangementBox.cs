@@ -7,7 +7,15 @@ namespace zaldaNia.Layout
   using zaldaNia.Utils;
   using W3;
 
-  public partial class ArrangementBox
+  /// <summary>A component's box for the row arrangement, with the node category it is grouped by.</summary>
+  internal partial class ArrangementBox : DXFB
   {
+    internal ArrangementBox(MutableRectangle rectangle, object category) : base(rectangle, category)
+    {
+    }
+
+    internal MutableRectangle GetRectangle() => cXF4();
+
+    internal object GetCategory() => RXFC();
   }
 }

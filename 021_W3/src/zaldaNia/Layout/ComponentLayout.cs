@@ -347,7 +347,7 @@ namespace zaldaNia.Layout
           //terminate if necessary
           abortController.checkAbortTime();
           //don't exceed deadline defined by time shares
-          ScopedLayoutTimeConstraint scopedTimeConstraint = new ScopedLayoutTimeConstraint();
+          W3.RestoreTokenCore scopedTimeConstraint = new W3.RestoreTokenCore();
           if (aggregateTimerShares)
           {
             TimeSpan remainingTime = abortController.timeToStopTime();
@@ -357,7 +357,7 @@ namespace zaldaNia.Layout
             TimeSpan currentTimeSlot =
               TimeSpan.FromMilliseconds(Math.Floor(remainingTime.TotalMilliseconds * timeSharesNew[scc]));
             //ensure a maximum time constraint, which is less than or equal to, remainingTime
-            scopedTimeConstraint.InitScope(abortController.GetTimeConstraint(currentTimeSlot));
+            scopedTimeConstraint.AddAction(abortController.registerStopTime(currentTimeSlot));
           }
 
           //compute the center of the component before the layout
@@ -928,14 +928,14 @@ namespace zaldaNia.Layout
     {
       // This is a single row arrangement guided by the preferred aspect ratio. For example, 400 ×
       // 400 gives ratio 1.
-      Arrangement.ArrangeRows(rects, null, prefWidth / prefHeight, ArrangementOrientation.Horizontal);
+      W3.hXtp.oXtf(rects, null, prefWidth / prefHeight, W3.DXqo.NXqG);
     }
 
     private void Arrange(ArrangementBox[] rects, bool compact, BoxConstraintType constraintCriterion,
                          bool typeSeparated)
     {
-      Arrangement.ArrangeMultiRows(rects, null, prefWidth, prefHeight, compact, constraintCriterion,
-        ArrangementOrientation.Horizontal, typeSeparated);
+      W3.hXtp.VXtZ(rects, null, prefWidth, prefHeight, compact, (W3.nXcu) constraintCriterion,
+        W3.DXqo.NXqG, typeSeparated);
     }
 
     private void CalculateRowColumnLayout(LayoutGraph graph, SubgraphComponent[] components,
@@ -957,7 +957,7 @@ namespace zaldaNia.Layout
       IMapper<object, int> value = GetNodeTypeOrderMap(graph, rects);
       if (sketchModeEnabled || value != null)
       {
-        ArrayHelper.Sort(permutation, new ShortHand(components, sketchModeEnabled, value, setToRows, rects));
+        W3.ArrayHelper.Sort(permutation, new ShortHand(components, sketchModeEnabled, value, setToRows, rects));
       }
 
       double fillin = 0;
@@ -998,7 +998,7 @@ namespace zaldaNia.Layout
       }
       if (colorList.Count < 2) return null;
       // order types by descending number of components of that type
-      ListHelper.Sort(colorList, (o1, o2) => -categoryFrequencyMap[o1].CompareTo(categoryFrequencyMap[o2]));
+      W3.CollectionUtils.Sort(colorList, (o1, o2) => -categoryFrequencyMap[o1].CompareTo(categoryFrequencyMap[o2]));
       IMapper<object, int> colorRank = Mappers.CreateMapper<object, int>();
       int rank = 1;
       foreach (object c in colorList)
@@ -1068,7 +1068,7 @@ namespace zaldaNia.Layout
     // moves the registered edge label layouts of the component together with the component
     private void MoveEdgeLabelLayouts(LayoutGraph graph, SubgraphComponent component, PointD location)
     {
-      IMapper<Edge, LabelLayoutData[]> edgeLabelLayoutMap = graph.Context.GetItemData<LabelLayoutData[]>(LabelLayoutKeys.EdgeLabelModelParameters);
+      IMapper<Edge, W3.EQJ[]> edgeLabelLayoutMap = graph.Context.GetItemData<W3.EQJ[]>(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
       if (edgeLabelLayoutMap != null)
       {
         RectD bounds = component.initialBounds;
@@ -1076,12 +1076,12 @@ namespace zaldaNia.Layout
         double dy = -bounds.Y + location.Y;
         foreach (Edge edge in component.edges)
         {
-          LabelLayoutData[] labels = edgeLabelLayoutMap[edge];
+          W3.EQJ[] labels = edgeLabelLayoutMap[edge];
           if (labels != null)
           {
-            foreach (LabelLayoutData label in labels)
+            foreach (W3.EQJ label in labels)
             {
-              label.SetLocation(label.GetX() + dx, label.GetY() + dy);
+              label.mQv(label.VQt() + dx, label.iQk() + dy);
             }
           }
         }
@@ -1222,8 +1222,8 @@ namespace zaldaNia.Layout
       // the CellMap range check instead of wrapping around silently.
       long MINX = long.MaxValue, MAXX = long.MinValue, MINY = long.MaxValue, MAXY = long.MinValue;
 
-      IMapper<Node, LabelLayoutData[]> nodeLabelLayoutMap = graph.Context.GetItemData<LabelLayoutData[]>(LabelLayoutKeys.NodeLabelModelParameters);
-      IMapper<Edge, LabelLayoutData[]> edgeLabelLayoutMap = graph.Context.GetItemData<LabelLayoutData[]>(LabelLayoutKeys.EdgeLabelModelParameters);
+      IMapper<Node, W3.EQJ[]> nodeLabelLayoutMap = graph.Context.GetItemData<W3.EQJ[]>(W3.LayoutDataKeys.TranslatorNodeLabelLayoutDataKey);
+      IMapper<Edge, W3.EQJ[]> edgeLabelLayoutMap = graph.Context.GetItemData<W3.EQJ[]>(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 
       // With fillOutline the real component is replaced by a closed polygon through its skeleton
       // points, labels included. Only the cells this polygon covers, plus its filled interior,
@@ -1363,7 +1363,7 @@ namespace zaldaNia.Layout
       return fill;
     }
 
-    private static void CalculateLabelBounds(Edge edge, IMapper<Edge, LabelLayoutData[]> edgeLayoutMap, List<RectD> labelBounds)
+    private static void CalculateLabelBounds(Edge edge, IMapper<Edge, W3.EQJ[]> edgeLayoutMap, List<RectD> labelBounds)
     {
       // Once a label layout map is registered, it replaces the labels on the element, even for
       // elements that map to null.
@@ -1378,7 +1378,7 @@ namespace zaldaNia.Layout
       }
     }
 
-    private static void CalculateLabelBounds(Node node, IMapper<Node, LabelLayoutData[]> nodeLayoutMap, List<RectD> labelBounds)
+    private static void CalculateLabelBounds(Node node, IMapper<Node, W3.EQJ[]> nodeLayoutMap, List<RectD> labelBounds)
     {
       if (nodeLayoutMap != null)
       {
@@ -1391,13 +1391,13 @@ namespace zaldaNia.Layout
       }
     }
 
-    private static void AddLabelBoundsFromLabelLayout(LabelLayoutData[] paramList, List<RectD> labelBounds)
+    private static void AddLabelBoundsFromLabelLayout(W3.EQJ[] paramList, List<RectD> labelBounds)
     {
       // A null entry means the element has no registered label layouts, and nothing is added.
       if (paramList == null) return;
       foreach (var label in paramList)
       {
-        labelBounds.Add(new RectD(label.GetX(), label.GetY(), label.Width, label.Height));
+        labelBounds.Add(new RectD(label.VQt(), label.iQk(), label.Width, label.Height));
       }
     }
 
@@ -1627,7 +1627,7 @@ namespace zaldaNia.Layout
       }
 
       // sort components by descending number of occupied cells
-      ArrayHelper.Sort(packInfo, (o1, o2) => o2.Size.CompareTo(o1.Size));
+      W3.ArrayHelper.Sort(packInfo, (o1, o2) => o2.Size.CompareTo(o1.Size));
 
       CellMap positionMap = packInfo[0].FreeCell;
       int? xfill = null, yfill = null;

@@ -19,10 +19,10 @@ namespace zaldaNia.Layout.Router
 		private Direction[] cachedDirections;
 		// lazily created side occupation instance
 		private CellSideOccupation sideOccupation;
-		private tW1R[] cachedSegments;
+		private EdgeCellSegment[] cachedSegments;
 
-		private aWFJ enterChannel;
-		private aWFJ exitChannel;
+		private SegmentBundle enterChannel;
+		private SegmentBundle exitChannel;
 		private MWf2 channelPair;
 
 		internal bool warningIssued = false;
@@ -320,29 +320,29 @@ namespace zaldaNia.Layout.Router
 			}
 		}
 
-		internal aWFJ GetEnterChannel()
+		internal SegmentBundle GetEnterChannel()
 		{
 			return this.enterChannel;
 		}
 
-		internal void SetEnterChannel(aWFJ value)
+		internal void SetEnterChannel(SegmentBundle value)
 		{
 			this.enterChannel = value;
 			// Replaces only the range; location and orientation are kept. channelPair is cleared
 			// so GetChannelPair builds it again.
-			this.EnterInterval = new OrthogonalInterval(value.dWFU(), this.EnterInterval.Location, this.EnterInterval.Vertical);
+			this.EnterInterval = new OrthogonalInterval(value.GetInterval(), this.EnterInterval.Location, this.EnterInterval.Vertical);
 			this.channelPair = null;
 		}
 
-		internal aWFJ GetExitChannel()
+		internal SegmentBundle GetExitChannel()
 		{
 			return this.exitChannel;
 		}
 
-		internal void SetExitChannel(aWFJ value)
+		internal void SetExitChannel(SegmentBundle value)
 		{
 			this.exitChannel = value;
-			this.ExitInterval = new OrthogonalInterval(value.dWFU(), this.ExitInterval.Location, this.ExitInterval.Vertical);
+			this.ExitInterval = new OrthogonalInterval(value.GetInterval(), this.ExitInterval.Location, this.ExitInterval.Vertical);
 			this.channelPair = null;
 		}
 
@@ -389,7 +389,7 @@ namespace zaldaNia.Layout.Router
 
 		public Direction? ExitDirection => this.exitDirection;
 
-		internal tW1R[] GetSegments()
+		internal EdgeCellSegment[] GetSegments()
 		{
 			if (this.cachedSegments == null)
 			{
@@ -399,17 +399,17 @@ namespace zaldaNia.Layout.Router
 			return this.cachedSegments;
 		}
 
-		private tW1R[] CreateSegments()
+		private EdgeCellSegment[] CreateSegments()
 		{
 			int segmentIndex = this.enterSegmentIndex;
 			// End cells make no segments; the exit index then equals the entry index.
 			if (this.Type == RoutingType.End)
 			{
 				this.ExitSegmentIndex = segmentIndex;
-				return new tW1R[0];
+				return new EdgeCellSegment[0];
 			}
 
-			tW1R[] segments;
+			EdgeCellSegment[] segments;
 			if (this.EnterInterval.Vertical == this.ExitInterval.Vertical)
 			{
 				Interval union = Interval.CalculateUnion(this.EnterInterval.Range, this.ExitInterval.Range);
@@ -419,36 +419,36 @@ namespace zaldaNia.Layout.Router
 				Interval bridge = Interval.CalculateBridge(this.EnterInterval.Range, this.ExitInterval.Range);
 				if (this.Type == RoutingType.UTurn || this.Type == RoutingType.StraightBending)
 				{
-					segments = new tW1R[3];
-					tW1R enterSegment = new tW1R(Item, segmentIndex, EnterDirection.Value, EnterInterval.Range, new Interval(EnterInterval.Location, EnterInterval.Location), cellRange, Cell);
+					segments = new EdgeCellSegment[3];
+					EdgeCellSegment enterSegment = new EdgeCellSegment(Item, segmentIndex, EnterDirection.Value, EnterInterval.Range, new Interval(EnterInterval.Location, EnterInterval.Location), cellRange, Cell);
 					segments[0] = enterSegment;
 					segmentIndex++;
 					Direction direction = GetSidewaysDirection(EnterInterval, ExitInterval, EnterDirection.Value);
-					tW1R sidewaysSegment = new tW1R(Item, segmentIndex, direction, cellRange, bridge, union, Cell);
+					EdgeCellSegment sidewaysSegment = new EdgeCellSegment(Item, segmentIndex, direction, cellRange, bridge, union, Cell);
 					segments[1] = sidewaysSegment;
 					segmentIndex++;
-					tW1R exitSegment = new tW1R(Item, segmentIndex, ExitDirection.Value, ExitInterval.Range, new Interval(ExitInterval.Location, ExitInterval.Location), cellRange, Cell);
+					EdgeCellSegment exitSegment = new EdgeCellSegment(Item, segmentIndex, ExitDirection.Value, ExitInterval.Range, new Interval(ExitInterval.Location, ExitInterval.Location), cellRange, Cell);
 					segments[2] = exitSegment;
 				}
 				else
 				{
-					segments = new tW1R[1];
-					segments[0] = new tW1R(Item, segmentIndex, EnterDirection.Value, ExitInterval.Range, cellRange, cellRange, Cell);
+					segments = new EdgeCellSegment[1];
+					segments[0] = new EdgeCellSegment(Item, segmentIndex, EnterDirection.Value, ExitInterval.Range, cellRange, cellRange, Cell);
 				}
 			}
 			else
 			{
-				segments = new tW1R[2];
+				segments = new EdgeCellSegment[2];
 				// For an L-shape each segment reaches from its entry coordinate to the nearest
 				// point of the other range, where the bend sits.
 				Interval extent = Interval.CalculateUnion(this.ExitInterval.Range, this.EnterInterval.Location);
 				Interval span = new Interval(EnterInterval.Location, ExitInterval.Range.GetClosest(EnterInterval.Location));
-				tW1R enterSegment = new tW1R(Item, segmentIndex, EnterDirection.Value, EnterInterval.Range, span, extent, Cell);
+				EdgeCellSegment enterSegment = new EdgeCellSegment(Item, segmentIndex, EnterDirection.Value, EnterInterval.Range, span, extent, Cell);
 				segments[0] = enterSegment;
 				segmentIndex++;
 				extent = Interval.CalculateUnion(EnterInterval.Range, ExitInterval.Location);
 				span = new Interval(ExitInterval.Location, EnterInterval.Range.GetClosest(ExitInterval.Location));
-				tW1R exitSegment = new tW1R(Item, segmentIndex, ExitDirection.Value, ExitInterval.Range, span, extent, Cell);
+				EdgeCellSegment exitSegment = new EdgeCellSegment(Item, segmentIndex, ExitDirection.Value, ExitInterval.Range, span, extent, Cell);
 				segments[1] = exitSegment;
 			}
 

@@ -85,7 +85,7 @@ namespace zaldaNia.Layout.Router
         /// Reusable path search.
         /// </summary>
         [CanBeNull]
-        private W3.vWar pathSearch;
+        private W3.PathSearchEngine pathSearch;
 
         /// <summary>
         /// The cost model used during the current layout run.
@@ -679,18 +679,18 @@ namespace zaldaNia.Layout.Router
         /// </summary>
         /// <returns>the instance to use</returns>
         [NotNull]
-        internal virtual W3.vWar CreatePathSearch()
+        internal virtual W3.PathSearchEngine CreatePathSearch()
         {
-            return new W3.vWar();
+            return new W3.PathSearchEngine();
         }
 
         /// <summary>
         /// Initializes the path search algorithm.
         /// </summary>
-        internal void InitializePathSearch([NotNull] W3.vWar pathSearch)
+        internal void InitializePathSearch([NotNull] W3.PathSearchEngine pathSearch)
         {
             foreach (var extension in pathSearchExtensions) {
-                pathSearch.bWaQ(extension);
+                pathSearch.AddExtension(extension);
             }
         }
 
@@ -828,7 +828,7 @@ namespace zaldaNia.Layout.Router
         {
             if (data.PortCandidatesModified() || data.NodePortCandidatesModified()) {
                 foreach (var edge in graph.Edges) {
-                    data.DWjZ(edge);
+                    data.GetEdgeEndpoint(edge);
                 }
             }
         }
@@ -1160,7 +1160,7 @@ namespace zaldaNia.Layout.Router
                 }
             }
             finally {
-                routingData.LWjw();
+                routingData.UndoTransformation();
                 routingData = null;
             }
         }
@@ -1482,14 +1482,14 @@ namespace zaldaNia.Layout.Router
                 pathSearch = GetPathSearch();
 
                 InitializePathSearch(pathSearch);
-                pathSearch.PWaH(preparationConfiguration);
+                pathSearch.Initialize(preparationConfiguration);
 
                 W3.MWR5.zWRr(graph, this, routingData, joiningEquivalences, resolvedNodePortModel,
                     sharedEdgesWithSameSourceAndTarget);
                 W3.MWR5.mWRo(graph, groupingView, this, routingData, joiningEquivalences, sharedEdgesWithSameSourceAndTarget);
-                routingData.oWjK();
+                routingData.LinkClusters();
 
-                pathSearch.RWaK();
+                pathSearch.CleanUp();
                 partition.pWSR();
             }
 
@@ -1507,7 +1507,7 @@ namespace zaldaNia.Layout.Router
             pathSearch = GetPathSearch();
 
             InitializePathSearch(pathSearch);
-            pathSearch.PWaH(configuration);
+            pathSearch.Initialize(configuration);
             costModel = GetCostModel();
             W3.QWDF.TWD0(graph, routingData, this);
 
@@ -1583,7 +1583,7 @@ namespace zaldaNia.Layout.Router
                         searchContext.SetSecondaryMark((long) (ratio * configuration.RemainingTime.TotalMilliseconds));
                     }
 
-                    pathSearch.JNiu(searchContext);
+                    pathSearch.FindPaths(searchContext);
                     var results = searchContext.GetPathSearchResults();
 
                     foreach (var edge in edgeGroup) {
@@ -1629,12 +1629,12 @@ namespace zaldaNia.Layout.Router
 
                 //run an additional step on octilinear edges
                 if (octilinearEdges != null) {
-                    routingData.PWjx();
+                    routingData.RemapModifiedSplines();
                     var octilinearStage = new OctilinearRoutingStage(null);
                     octilinearStage.MinimumNodeToEdgeDistance = MinimumNodeToEdgeDistance*0.5;
-                    octilinearStage.FWvz(routingData.AWjC());
-                    octilinearStage.XWUd(routingData.rWj4());
-                    octilinearStage.qWUL = routingData.wWw1();
+                    octilinearStage.FWvz(routingData.GetHierarchicalEdges());
+                    octilinearStage.XWUd(routingData.GetEdgeDescriptors());
+                    octilinearStage.qWUL = routingData.GetRouteProcesses();
                     octilinearStage.OWUm = GetRemainingTime();
 
                     W3.fWwz.EWJA(routingData, edgeLabelDataList);
@@ -1668,9 +1668,9 @@ namespace zaldaNia.Layout.Router
                 }
 
                 FirePartitionFinished(partition);
-                pathSearch.RWaK();
+                pathSearch.CleanUp();
                 costModel.aW1B();
-                routingData.jWjj();
+                routingData.UnmapAll();
             }
             finally {
                 graph.Context.Remove<IMapper<object, List<W3.oW3Z.j5oE>>>(SelectionDataKey);
@@ -2165,7 +2165,7 @@ namespace zaldaNia.Layout.Router
                 }
 
                 context.SetEdges(edgeGroup);
-                GetPathSearch().JNiu(context);
+                GetPathSearch().FindPaths(context);
 
                 // Check for success and undo the routing if needed.
                 var failed = false;
@@ -2257,7 +2257,7 @@ namespace zaldaNia.Layout.Router
         /// Gets the path search algorithm instance to use.
         /// A new instance is created if there is none yet.
         /// </summary>
-        internal W3.vWar GetPathSearch()
+        internal W3.PathSearchEngine GetPathSearch()
         {
             return pathSearch ?? (pathSearch = CreatePathSearch());
         }

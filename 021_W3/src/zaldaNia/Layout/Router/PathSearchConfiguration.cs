@@ -24,7 +24,7 @@ namespace zaldaNia.Layout.Router
 		internal PathSearchConfiguration ( LayoutGraph graph , LayoutGraphGrouping grouping , EdgeRouter edgeRouter )
 		{
 			this.graph = graph ;
-			edgeIndices = graph.Context.GetData<List<Tuple<Edge,int>>> (vWar.qW95);
+			edgeIndices = graph.Context.GetData<List<Tuple<Edge,int>>> (PathSearchEngine.StatisticsKey);
 			this.grouping = grouping ;
 			this.edgeRouter = edgeRouter ;
 		}
@@ -119,12 +119,12 @@ namespace zaldaNia.Layout.Router
 
 		internal cWq2 GetPortCandidateInfo ( Edge a )
 		{
-			return GetLayoutDataProvider ().DWjZ (a) ;
+			return GetLayoutDataProvider ().GetEdgeEndpoint (a) ;
 		}
 
 		internal zaldaNia.Layout.Internal.EdgeRoutingData GetLayoutDataProvider ()
 		{
-			return this.EdgeRouter.CWOu () ;
+			return this.EdgeRouter.GetRoutingData () ;
 		}
 	}
 }

@@ -34,12 +34,12 @@ namespace zaldaNia.Layout.Router
 		private long primaryMark;
 		private long secondaryMark;
 		private bool marked;
-		private readonly vWar pathSearch;
+		private readonly PathSearchEngine pathSearch;
 		private readonly PathSearchConfiguration configuration;
 		private EdgeRouterEdgeDescriptor currentEdgeDescriptor;
 		private readonly SWtm pathSearchResults;
 
-		internal PathSearchContext ( vWar pathSearch , PathSearchConfiguration configuration )
+		internal PathSearchContext ( PathSearchEngine pathSearch , PathSearchConfiguration configuration )
 		{
 			this.pathSearch = pathSearch;
 			this.configuration = configuration;
@@ -49,7 +49,7 @@ namespace zaldaNia.Layout.Router
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
-		internal vWar GetPathSearch ()
+		internal PathSearchEngine GetPathSearch ()
 		{
 			return pathSearch;
 		}

@@ -284,13 +284,13 @@ namespace zaldaNia.Layout.Router
 				{
 					storedEntries[i].s5o3 () ;
 				}
-				a.Context.GetData<IMapper<object, List<oW3Z.j5oE>>> (EdgeRouter.tWOi) [this] = storedEntries;
+				a.Context.GetData<IMapper<object, List<oW3Z.j5oE>>> (EdgeRouter.SelectionDataKey) [this] = storedEntries;
 			}
 		}
 
 		internal void ReleaseStoredEntries ( LayoutGraph a )
 		{
-			IMapper<object, List<oW3Z.j5oE>> data = a.Context.GetData<IMapper<object, List<oW3Z.j5oE>>> (EdgeRouter.tWOi) ;
+			IMapper<object, List<oW3Z.j5oE>> data = a.Context.GetData<IMapper<object, List<oW3Z.j5oE>>> (EdgeRouter.SelectionDataKey) ;
 			// Keeps the list taken from the mapper so RegisterPath can restore it, and clears the
 			// mapper slot. storedEntries takes whatever the mapper returns, so with no slot entry
 			// the next RegisterPath re-registers from edgeCellInfos.

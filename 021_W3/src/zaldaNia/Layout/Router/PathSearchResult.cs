@@ -38,7 +38,7 @@ namespace zaldaNia.Layout.Router
 		/// in the same cell produce one entrance. A leading near-zero-size info (below 1e-6) only
 		/// sets the start cell and start entrance without adding it.
 		/// </summary>
-		internal PathSearchResult ( Edge edge , List<tW1R> cellSegmentInfos )
+		internal PathSearchResult ( Edge edge , List<EdgeCellSegment> cellSegmentInfos )
 		{
 			entrances = new W3e<CellEntrance> (cellSegmentInfos.Count);
 			cost = 0.0;
@@ -48,20 +48,20 @@ namespace zaldaNia.Layout.Router
 			bool flag = true;
 			for (int i = 0 ; i < cellSegmentInfos.Count ; i++)
 			{
-				tW1R nextCellInfo = cellSegmentInfos[i];
+				EdgeCellSegment nextCellInfo = cellSegmentInfos[i];
 				// Only checked while no cell has been seen, so zero-size infos later in the list
 				// are treated normally.
 				if (partitionCell == null && nextCellInfo.GetMaxExtension () .Size < 1E-06)
 				{
-					partitionCell = nextCellInfo.VW1e () ;
+					partitionCell = nextCellInfo.GetCell () ;
 					cellEntrance = new CellEntrance (partitionCell) ;
 					continue;
 				}
-				PartitionCell partitionCell2 = nextCellInfo.VW1e () ;
+				PartitionCell partitionCell2 = nextCellInfo.GetCell () ;
 				if (partitionCell == null || partitionCell2 != partitionCell)
 				{
-					partitionCell = nextCellInfo.VW1e () ;
-					CellEntrance cellEntrance2 = new CellEntrance (nextCellInfo.VW1e ()) ;
+					partitionCell = nextCellInfo.GetCell () ;
+					CellEntrance cellEntrance2 = new CellEntrance (nextCellInfo.GetCell ()) ;
 					cellEntrance2.PreviousEntrance = cellEntrance;
 					Direction direction = nextCellInfo.GetDirection () ;
 					cellEntrance2.EnterDirection = direction ;
@@ -77,9 +77,9 @@ namespace zaldaNia.Layout.Router
 					else
 					{
 						PartitionCell.CellSide location = PartitionCell.ToSide (direction) ;
-						OrthogonalInterval enterInterval = nextCellInfo.VW1e ().GetSideInterval (location) ;
+						OrthogonalInterval enterInterval = nextCellInfo.GetCell ().GetSideInterval (location) ;
 						cellEntrance2.EnterInterval = new OrthogonalInterval (nextCellInfo.GetLocationRange () , enterInterval.Location, enterInterval.Vertical) ;
-						cellEntrance2.UWYC (cellEntrance.uWYB () || cellEntrance.EnterDirection != direction) ;
+						cellEntrance2.SetRestricted (cellEntrance.IsRestricted () || cellEntrance.EnterDirection != direction) ;
 						// The running bend count becomes the segment index of the next cell info.
 						// For example, bends of 1 then 2 give indices 0, 1 and 3.
 						EdgeCellInfo edgeCellInfo = new EdgeCellInfo (edge, cellEntrance.Cell, cellEntrance.EnterInterval, cellEntrance2.EnterInterval, cellEntrance.EnterDirection, cellEntrance2.EnterDirection, num) ;
@@ -99,7 +99,7 @@ namespace zaldaNia.Layout.Router
 		/// </summary>
 		internal static PathSearchResult CombineResults ( oWPy adjacencyHandler , PathSearchContext context , gWS3 partition )
 		{
-			IList<PathSearchRequest> requests = adjacencyHandler.gWPL () ;
+			IList<PathSearchRequest> requests = adjacencyHandler.GetSubRequests () ;
 			if (Y7L.E7o (requests) )
 			{
 				return null;
@@ -164,7 +164,7 @@ namespace zaldaNia.Layout.Router
 							w3e.K3x (cellEntrance) ;
 							num3 = cellEntrance.PreviousEdgeCellInfo.ExitSegmentIndex;
 							num2 = cellEntrance.Costs;
-							flag = cellEntrance.uWYB () ;
+							flag = cellEntrance.IsRestricted () ;
 						}
 						edgeCellInfo = new EdgeCellInfo (adjacencyHandler, cell, cellEntrance.EnterInterval, cellEntrance2.EnterInterval, cellEntrance.EnterDirection, cellEntrance2.EnterDirection, num3) ;
 						num3 = edgeCellInfo.ExitSegmentIndex;
@@ -182,8 +182,8 @@ namespace zaldaNia.Layout.Router
 					// rebuilt with segment indices offset by num3, so indices keep counting across
 					// parts.
 					cellEntrance3.Costs = entrance.Costs + num2;
-					flag = flag || entrance.uWYB () ;
-					cellEntrance3.UWYC (flag) ;
+					flag = flag || entrance.IsRestricted () ;
+					cellEntrance3.SetRestricted (flag) ;
 					cellEntrance3.PreviousEntrance = cellEntrance;
 					if (edgeCellInfo != null)
 					{
@@ -340,7 +340,7 @@ namespace zaldaNia.Layout.Router
 			for (int i = 0 ; i < neighbors.Count ; i++)
 			{
 				partitionCell2 = neighbors[i];
-				if (direction != vWar.kW9d (previousEntrance, partitionCell2))
+				if (direction != PathSearchEngine.GetEnterDirection (previousEntrance, partitionCell2))
 				{
 					continue;
 				}
@@ -381,7 +381,7 @@ namespace zaldaNia.Layout.Router
 			cellEntrance.EnterInterval = orthogonalInterval3;
 			cellEntrance.EnterDirection = direction;
 			cellEntrance.Costs = previousEntrance.Costs + CalculateTransitionCost (context, adjacencyHandler, edgeCellInfo) ;
-			cellEntrance.UWYC (previousEntrance.uWYB () || edgeCellInfo.BendCount > 0) ;
+			cellEntrance.SetRestricted (previousEntrance.IsRestricted () || edgeCellInfo.BendCount > 0) ;
 			cellEntrance.PreviousEntrance = previousEntrance;
 			cellEntrance.PreviousEdgeCellInfo = edgeCellInfo;
 			return cellEntrance;

@@ -98,7 +98,7 @@ namespace zaldaNia.Layout.Router {
                 defaultDescriptor.PreferredOctilinearSegmentLength = PreferredOctilinearSegmentLength;
                 defaultDescriptor.MaximumOctilinearSegmentRatio = MaximumNonOrthogonalSegmentRatio;
             }
-            router.UWOl(descriptorMap);
+            router.SetRoutingData(descriptorMap);
             // RWSY must run before the search, and pWSR after it, on the same cached path search.
             router.CurrentPartition.RWSY(configuration);
             SWtm paths = CreatePaths(graph, configuration);
@@ -117,7 +117,7 @@ namespace zaldaNia.Layout.Router {
                 RemoveCollinearBendsStage bendsStage = new RemoveCollinearBendsStage();
                 bendsStage.ApplyLayout(graph);
             }
-            descriptorMap.LWjw();
+            descriptorMap.UndoTransformation();
             graph.DisposeDataMap<bool>(routedEdges);
             // Unhiding comes last, after the data map is disposed, so every hidden edge is
             // restored.
@@ -158,16 +158,16 @@ namespace zaldaNia.Layout.Router {
                         // GetLocationRange.
                         if (pointOwners.ContainsKey(point)) {
                             EdgeSegmentCell owner = pointOwners[point];
-                            aWFJ group = owner.GetAdjustmentInfo();
+                            SegmentBundle group = owner.GetAdjustmentInfo();
                             if (group == null) {
                                 List<EdgeSegmentCell> members = new System.Collections.Generic.List<EdgeSegmentCell>(5);
                                 members.Add(owner);
                                 members.Add(current);
-                                group = new aWFJ(owner.GetLocationRange(), members);
+                                group = new SegmentBundle(owner.GetLocationRange(), members);
                                 owner.mNiM(group);
                                 current.mNiM(group);
                             } else {
-                                group.KWFK().Add(current);
+                                group.GetMembers().Add(current);
                                 current.mNiM(group);
                             }
                         } else {
@@ -191,7 +191,7 @@ namespace zaldaNia.Layout.Router {
                 return (int) (p1.X + p1.Y - (p2.X + p2.Y));
             });
             PointD? previous = null;
-            aWFJ p3 = null;
+            SegmentBundle p3 = null;
             foreach(var pointd in z) {
                 // p3 holds the group of the current run of near-equal points. It is reset once a
                 // point falls outside the tolerance.
@@ -199,25 +199,25 @@ namespace zaldaNia.Layout.Router {
                     if(p3 != null) {
                         EdgeSegmentCell p4 = pointOwners[pointd];
                         if(p4.GetAdjustmentInfo() != null) {
-                            foreach(EdgeSegmentCell p5 in p4.GetAdjustmentInfo().KWFK()) {
+                            foreach(EdgeSegmentCell p5 in p4.GetAdjustmentInfo().GetMembers()) {
                                 p5.mNiM(p3);
-                                p3.KWFK().Add(p5);
+                                p3.GetMembers().Add(p5);
                             }
                         } else {
                             p4.mNiM(p3);
-                            p3.KWFK().Add(p4);
+                            p3.GetMembers().Add(p4);
                         }
                     } else {
                         EdgeSegmentCell p4 = pointOwners[previous.Value];
                         EdgeSegmentCell p5 = pointOwners[pointd];
                         if(p5.GetAdjustmentInfo() != null) {
                             p3 = p5.GetAdjustmentInfo();
-                            p3.KWFK().Add(p4);
+                            p3.GetMembers().Add(p4);
                             p4.mNiM(p3);
                         } else {
-                            p3 = new aWFJ(p4.GetLocationRange(), new List<EdgeSegmentCell>(5));
-                            p3.KWFK().Add(p4);
-                            p3.KWFK().Add(p5);
+                            p3 = new SegmentBundle(p4.GetLocationRange(), new List<EdgeSegmentCell>(5));
+                            p3.GetMembers().Add(p4);
+                            p3.GetMembers().Add(p5);
                             p4.mNiM(p3);
                             p5.mNiM(p3);
                         }

@@ -80,14 +80,14 @@ namespace zaldaNia.Layout.Tabular
 
         public virtual void ApplyLayout(LayoutGraph graph)
         {
-            var restoreTokens = new RestoreTokenCollection();
+            var restoreTokens = new W3.RestoreTokenCore();
             // set label placement of the GenericLabeling
-            restoreTokens.Add(LabelPlacementStage.SetLabelPlacement(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement));
+            restoreTokens.AddToken(W3.GenericLabelingConfiguration.ConfigureGenericLabeling(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement));
             // MaxValue means no limit, so a stop is requested only for a finite duration. The
             // abort token is restored together with the label settings after the stage stack runs.
             if (StopDuration < TimeSpan.MaxValue) {
                 LayoutAbortController lac = graph.Context.LayoutAbortController;
-                restoreTokens.AddAbortToken(lac.RequestStop(StopDuration));
+                restoreTokens.AddAction(lac.registerStopTime(StopDuration));
             }
             // The core layout runs wrapped by every stage in the stack, including the generic
             // labeling added in the constructor.
@@ -103,7 +103,7 @@ namespace zaldaNia.Layout.Tabular
                 return;
             }
             // The returned token is restored at the very end, after node positions are final.
-            RestoreToken token = LayoutGrid.EnsureConsistentGeometry(graph);
+            RestoreToken token = LayoutGrid.HandleBadCellDescriptors(graph);
             _start = DateTime.Now;
             _initialGrid = graph.GetLayoutGrid();
             // Fixed cell assignments must be read before group node content is hidden, because
@@ -150,8 +150,8 @@ namespace zaldaNia.Layout.Tabular
                 // read before the clear below.
                 LayoutGrid.Row rowTemplate = grid.GetRow(0);
                 LayoutGrid.Column columnTemplate = grid.GetColumn(0);
-                grid.Rows.Clear();
-                grid.Columns.Clear();
+                grid.GetRows().Clear();
+                grid.GetColumns().Clear();
                 while (grid.Rows.Count < columns) {
                     LayoutGrid.Row row = grid.AddRow(0,0);
                     if (rowTemplate != null) {
@@ -380,7 +380,7 @@ namespace zaldaNia.Layout.Tabular
             if (cmp == null && ConsiderEdges && autoAssignNodes.Count > 0) {
                 IMapper<Node, int> rowIndexMapper = graph.CreateNodeDataMap<int>();
                 IMapper<Node, int?> columnIndexMapper = graph.CreateNodeDataMap<int?>();
-                NodePositionAssignment.AssignNodePositions(graph, cellDescriptorMapper, rowCount, columnCount, rowIndexMapper, columnIndexMapper, RemainingStopDuration());
+                W3.GridCellAssigner.AssignCells(graph, cellDescriptorMapper, rowCount, columnCount, rowIndexMapper, columnIndexMapper, RemainingStopDuration());
                 foreach (Node node in graph.Nodes) {
                     int row = rowIndexMapper[node];
                     int? column = columnIndexMapper[node];
@@ -448,7 +448,7 @@ namespace zaldaNia.Layout.Tabular
 
         //equalize node heights of rows
         private void CalculateRowHeights([NotNull] LayoutGraph graph, [NotNull] LayoutGrid layoutGrid) {
-            YList<LayoutGrid.Row> rows = layoutGrid.Rows;
+            YList<LayoutGrid.Row> rows = layoutGrid.GetRows();
             int columnCount = layoutGrid.Columns.Count;
             foreach (LayoutGrid.Row row in rows) {
                 double maxHeight = row.MinimumHeight;
@@ -517,7 +517,7 @@ namespace zaldaNia.Layout.Tabular
 
         //equalize widths of columns
         private void CalculateColumnWidths([NotNull] LayoutGraph graph, [NotNull] LayoutGrid layoutGrid) {
-            YList<LayoutGrid.Column> columns = layoutGrid.Columns;
+            YList<LayoutGrid.Column> columns = layoutGrid.GetColumns();
             int columnCount = columns.Count;
             int rowCount = layoutGrid.Rows.Count;
             foreach (LayoutGrid.Column column in columns) {
@@ -596,7 +596,7 @@ namespace zaldaNia.Layout.Tabular
             Node[] nodes = graph.Collect_All_Nodes();
             YDictionary<int, Node> indexMap = new YDictionary<int, Node>();
             // sort nodes by y coordinate
-            ArraySorter.Sort(nodes, new Comparison<Node>(new YCoordinateComparer().Compare));
+            W3.ArrayHelper.Sort(nodes, new Comparison<Node>(new YCoordinateComparer().Compare));
             List<List<Node>> rowList = new List<List<Node>>();
             List<Node> currentRow = new List<Node>();
             rowList.Add(currentRow);
@@ -622,7 +622,7 @@ namespace zaldaNia.Layout.Tabular
             }
 
             // sort nodes by x coordinate
-            ArraySorter.Sort(nodes, new Comparison<Node>(new XCoordinateComparer().Compare));
+            W3.ArrayHelper.Sort(nodes, new Comparison<Node>(new XCoordinateComparer().Compare));
             List<List<Node>> columnList = new List<List<Node>>();
             List<Node> currentColumn = new List<Node>();
             columnList.Add(currentColumn);
@@ -670,7 +670,7 @@ namespace zaldaNia.Layout.Tabular
                     //grid with rows of equal size
                     int index = 0;
                     foreach (List<Node> row in rowList) {
-                        Sorter.MergeSort(row, new XCoordinateComparer());
+                        W3.CollectionUtils.Sort(row, new XCoordinateComparer());
                         int j = 0;
                         foreach (Node n in row) {
                             // Indices here use "rows" as the row length, while the descriptor loop
@@ -686,7 +686,7 @@ namespace zaldaNia.Layout.Tabular
                     //grid with columns of equal size
                     int index = 0;
                     foreach (List<Node> col in columnList) {
-                        Sorter.MergeSort(col, new YCoordinateComparer());
+                        W3.CollectionUtils.Sort(col, new YCoordinateComparer());
                         int j = 0;
                         foreach (Node n in col) {
                             indexMap[GetAssignmentIndex(columnList.Count, j, index)] = n;
@@ -702,8 +702,8 @@ namespace zaldaNia.Layout.Tabular
             // create new rows and columns from template row and column
             LayoutGrid.Row row2 = grid.GetRow(0);
             LayoutGrid.Column column2 = grid.GetColumn(0);
-            grid.Rows.Clear();
-            grid.Columns.Clear();
+            grid.GetRows().Clear();
+            grid.GetColumns().Clear();
             for (int j = 0; j < rList; j++) {
                 LayoutGrid.Row r = grid.AddRow(0, 0);
                 if (row2 != null) {
