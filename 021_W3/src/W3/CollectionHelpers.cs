@@ -349,5 +349,16 @@ namespace W3
       PointD[] points = JXAN(edge);
       return new LineSegment(points[points.Length - 2], points[points.Length - 1]);
     }
+
+    /// <summary>The length of the path: the sum of its segments' lengths.</summary>
+    internal static double iXAu(PointD[] path)
+    {
+      double length = 0;
+      for (int i = 1; i < path.Length; i++)
+      {
+        length += PointD.Distance(path[i - 1], path[i]);
+      }
+      return length;
+    }
   }
 }

@@ -1021,6 +1021,20 @@ return deltaX < 0 ? new PointD(-1, 0) : new PointD(1, 0);
 // (-1,1).
 return deltaX < 0 ? new PointD(-1, 1) : new PointD(1, -1);
 }
+/// <summary>
+/// Whether <paramref name="b"/> lies on the line through <paramref name="a"/> and <paramref name="c"/>
+/// within <paramref name="epsilon"/> (its distance to that line); with <paramref name="a"/> equal to
+/// <paramref name="c"/> the distance to that point counts.
+/// </summary>
+internal static bool EqualsWithEpsilon(PointD a, PointD b, PointD c, double epsilon) {
+double dx = c.X - a.X;
+double dy = c.Y - a.Y;
+double length = Math.Sqrt(dx * dx + dy * dy);
+if (length == 0) {
+return PointD.Distance(a, b) <= epsilon;
+}
+return Math.Abs(dx * (b.Y - a.Y) - dy * (b.X - a.X)) / length <= epsilon;
+}
 }
 // class GeometryUtilities
 }

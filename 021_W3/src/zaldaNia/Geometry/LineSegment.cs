@@ -477,5 +477,11 @@ namespace zaldaNia.Geometry
 		{
 			return "SP: "+startPoint.ToString() + " TP: "+endPoint.ToString();
 		}
+
+		/// <summary>The vector from the first to the second end point.</summary>
+		internal W3.Vector2D ToVector()
+		{
+			return new W3.Vector2D(SecondEndPoint, FirstEndPoint);
+		}
 	}
 }

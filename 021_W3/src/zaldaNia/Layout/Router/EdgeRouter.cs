@@ -727,8 +727,8 @@ namespace zaldaNia.Layout.Router
                 foreach (var bus in data.BorderedNetworks()) {
                     var busEdges = new YList<Edge>();
                     groupOfBus[bus] = busEdges;
-                    if (bus.kWMF()) {
-                        var backboneEdge = bus.wWMI();
+                    if (bus.HasGroupNode()) {
+                        var backboneEdge = bus.GetPartnerEdge();
                         if (data.IsHierarchicalEdge(backboneEdge)) {
                             // Backbone edges that are to be routed get single groups, and these
                             // groups come before all the others.
@@ -743,7 +743,7 @@ namespace zaldaNia.Layout.Router
                         if (bus == null) {
                             groups.Add(new YList<Edge>(edge));
                         }
-                        else if (!ReferenceEquals(bus.wWMI(), edge)) {
+                        else if (!ReferenceEquals(bus.GetPartnerEdge(), edge)) {
                             groupOfBus[bus].Add(edge);
                         }
                     }
@@ -752,7 +752,7 @@ namespace zaldaNia.Layout.Router
                 foreach (var bus in data.BorderedNetworks()) {
                     var busEdges = groupOfBus[bus];
                     if (busEdges.tRP != 0) {
-                        if (bus.kWMF()) {
+                        if (bus.HasGroupNode()) {
                             // Within a bus, edges are ordered by their number of frozen ends, from
                             // 0 to 2.
                             SortByFrozenEnds(busEdges, data);
@@ -969,14 +969,13 @@ namespace zaldaNia.Layout.Router
                     var timeSpan = GetRemainingTime();
                     // The abort controller gets a time limit only when the run is limited, and the
                     // limit is removed again after mWtZ.
+                    Action removeTimeLimit = null;
                     if (timeSpan != TimeSpan.MaxValue) {
-                        abortController.registerStopTime(timeSpan);
+                        removeTimeLimit = abortController.registerStopTime(timeSpan);
                     }
 
                     routingStage.mWtZ();
-                    if (timeSpan != TimeSpan.MaxValue) {
-                        abortController.nXNZ();
-                    }
+                    removeTimeLimit?.Invoke();
                 }
             }
             finally {
@@ -1092,7 +1091,7 @@ namespace zaldaNia.Layout.Router
                     }
 
                     using (restoreToken) {
-                        hider.jXAV(block.TWAz());
+                        hider.UnhideEdges(block.TWAz());
                         var segments = new YList<YList<LineSegment>>();
 
                         // Up to four routing variants are computed, and the cheapest one is kept.
@@ -1261,9 +1260,9 @@ namespace zaldaNia.Layout.Router
             double cost = 0;
             double backboneLength = 0;
             foreach (var segment in block.dWEE()) {
-                backboneLength += segment.UW3g().Length();
+                backboneLength += segment.Line.Length();
 
-                foreach (var edge in segment.iW37().Edges) {
+                foreach (var edge in segment.Corner.Edges) {
                     cost += edgeCosts[edge];
                 }
             }
@@ -1368,7 +1367,7 @@ namespace zaldaNia.Layout.Router
         {
             // If any segment of the block has no backbone, nothing is rerouted.
             foreach (var segment in block.dWEE()) {
-                if (segment.aW3W() == null) {
+                if (segment.getData() == null) {
                     return;
                 }
             }
@@ -1376,7 +1375,7 @@ namespace zaldaNia.Layout.Router
             var groupOfBackbone = new W3.Myk<object, BackboneGroup>();
             var uniqueBackbones = new List<BackboneGroup>();
             foreach (var segment in block.dWEE()) {
-                var backbone = segment.aW3W();
+                var backbone = segment.getData();
                 var group = groupOfBackbone[backbone];
                 if (group == null) {
                     group = new BackboneGroup();
@@ -1765,10 +1764,10 @@ namespace zaldaNia.Layout.Router
                 }
                 else {
                     if (graph.IsGroupNode(edge.Source) && W3.SSU.yDY(sourceBounds, targetBounds)) {
-                        clippedPath = W3.MDz.Wju(path, sourceBounds, sourceBounds);
+                        clippedPath = W3.LayoutGraphUtil.ClipPath(path, sourceBounds, sourceBounds);
                     }
                     else if (graph.IsGroupNode(edge.Target) && W3.SSU.yDY(targetBounds, sourceBounds)) {
-                        clippedPath = W3.MDz.Wju(path, targetBounds, targetBounds);
+                        clippedPath = W3.LayoutGraphUtil.ClipPath(path, targetBounds, targetBounds);
                     }
                     else {
                         clippedPath = path;
@@ -1804,8 +1803,8 @@ namespace zaldaNia.Layout.Router
                 foreach (var point in intermediatePoints) {
                     // If any required intermediate point no longer lies on a segment, within 1e-8,
                     // the path from before the stage is restored.
-                    if (!segments.Any(segment => segment.WXju(point.X, point.Y, 1e-08))) {
-                        W3.rXAg.KXAX(edge, originalPaths[edge]);
+                    if (!segments.Any(segment => segment.Contains(new PointD(point.X, point.Y), 1e-08))) {
+                        W3.rXAg.TXAy(edge, originalPaths[edge]);
                         break;
                     }
                 }
@@ -1904,9 +1903,9 @@ namespace zaldaNia.Layout.Router
         private bool IsBusMember(Edge edge)
         {
             var bus = routingData.GetBorderedNetwork(edge);
-            // Only bus edges that fail the qWMc check count as members, and these are never
+            // Only bus edges that fail the IsResourceFlow check count as members, and these are never
             // selected for rerouting on their own.
-            return bus != null && !bus.qWMc();
+            return bus != null && !bus.IsResourceFlow();
         }
 
         private int EstimateMinimumBends(Edge edge, PathSearchContext context)
@@ -2394,7 +2393,7 @@ namespace zaldaNia.Layout.Router
         private sealed class BackboneGroup
         {
             //segments of the same backbone
-            private readonly List<W3.EWE4> segments;
+            private readonly List<BusEdgeSegment> segments;
             //all the edges in all segments
             private readonly YList<Edge> edges;
 
@@ -2403,10 +2402,10 @@ namespace zaldaNia.Layout.Router
                 return edges.Count;
             }
 
-            internal void Add(W3.EWE4 segment)
+            internal void Add(BusEdgeSegment segment)
             {
                 segments.Add(segment);
-                edges.AddAll(segment.iW37().Edges);
+                edges.AddAll(segment.Corner.Edges);
             }
 
             internal void SetEdgesState(bool state, zaldaNia.Layout.Internal.EdgeRoutingData data)
@@ -2419,13 +2418,13 @@ namespace zaldaNia.Layout.Router
             internal void SetSegmentsState(bool state)
             {
                 foreach (var segment in segments) {
-                    segment.fW3d(state);
+                    segment.setUseAsHubSegment(state);
                 }
             }
 
             internal BackboneGroup()
             {
-                segments = new List<W3.EWE4>();
+                segments = new List<BusEdgeSegment>();
                 edges = new YList<Edge>();
             }
         }

@@ -359,12 +359,12 @@ namespace zaldaNia.Layout.Router
 
                 foreach (Edge currEdge in bundle)
                 {
-                    var path = PathProjector.ProjectPath(LayoutGraphHelper.GetPath(currEdge), sourceBounds, targetBounds);
+                    var path = LayoutGraphUtil.ClipPath(LayoutGraphHelper.GetPath(currEdge).ToArray(), sourceBounds, targetBounds);
                     // This keeps a projection that degenerates to a single point from replacing
                     // the path.
                     if (path.Length > 1)
                     {
-                        LayoutGraphHelper.SetPath(currEdge, path);
+                        LayoutGraphHelper.SetPath(currEdge, new YList<PointD>(path));
                     }
                 }
             }
