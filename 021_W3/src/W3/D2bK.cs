@@ -199,7 +199,7 @@ internal class D2bK : M2Fz, k2hL
                 }
             }
         }
-        K2aO.L205();
+        K2aO.ValidateShapes();
         f2aP.DisposeDataMap(bends);
     }
 

@@ -18,12 +18,12 @@ namespace W3
         /// <summary>
         /// Returns null after QgNC.
         /// </summary>
-        internal tgRx sgNB()
+        internal OptionalData sgNB()
         {
             return _constraints;
         }
 
-        private tgRx _constraints;
+        private OptionalData _constraints;
         /// <summary>
         /// Stays true until one of the add methods succeeds; it decides whether the layout reads
         /// the constraint data at all.
@@ -32,7 +32,7 @@ namespace W3
         internal System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Node> agL1;
         internal DgN6()
         {
-            _constraints = new tgRx();
+            _constraints = new OptionalData();
         }
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace W3
             // unchanged.
             if (distance < 0) throw new System.ArgumentException("The minimumDistance can not be negative");
             _isEmpty = false;
-            _constraints.BgRP(node1, node2, distance);
+            _constraints.AddSeparation(node1, node2, distance);
         }
 
         /// <summary>
@@ -215,9 +215,9 @@ namespace W3
             _isEmpty = false;
             // Every node that gets an aspect ratio is also added to agL1.
             addAspectRatioNodes(nodess);
-            var options = new Tg80.YyN3(bg8V.Kg8F, aspectRatio);
-            options.FyNY( changeWidth);
-            _constraints.CgR8(nodess, options);
+            var options = new Containment.UnconstrainedContainment(bg8V.Kg8F, aspectRatio);
+            options.SetFixOutputRatio( changeWidth);
+            _constraints.AddOrder(nodess, options);
         }
 
         /// <summary>
@@ -232,8 +232,8 @@ namespace W3
 
             var nodess = nodes.ToArray();
             addAspectRatioNodes(nodess);
-            Tg80 options = new Tg80.WyNA(bg8V.Wg8f, aspectRatio);
-            _constraints.CgR8(nodess, options);
+            Containment options = new Containment.CircularContainment(bg8V.Wg8f, aspectRatio);
+            _constraints.AddOrder(nodess, options);
         }
 
         /// <summary>

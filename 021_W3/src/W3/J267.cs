@@ -224,10 +224,10 @@ namespace W3
 						segmentOfNode[node] = segment;
 						// Each segment's spacing bounds are the maximum over all chain edges it
 						// contains.
-						segment.u2Cl(Math.Max(data.E2fB(edge), segment.u2C1()));
-						segment.g2Ce(Math.Max(data.c2fC(edge), segment.i2CR()));
-						segment.X2C8(Math.Max(segment.T2Cx(), data.E2fI(edge)));
-						segment.l2Cr(Math.Max(segment.H2CO(), data.A2fs(edge)));
+						segment.u2Cl(Math.Max(data.GetFirstValue(edge), segment.u2C1()));
+						segment.g2Ce(Math.Max(data.GetSecondValue(edge), segment.i2CR()));
+						segment.X2C8(Math.Max(segment.T2Cx(), data.GetThirdValue(edge)));
+						segment.l2Cr(Math.Max(segment.H2CO(), data.GetFourthValue(edge)));
 						edge = FindChainEdge(node, forward, data);
 					}
 				}
@@ -290,7 +290,7 @@ namespace W3
 					}
 					if (first != null && second != null)
 					{
-						Edge constraintEdge = f261(first, second, data.q2fq(edge));
+						Edge constraintEdge = f261(first, second, data.GetFirstValue(edge));
 						int weight = (int)data.GetWeight(edge);
 						// The weight only ever grows: the heaviest parallel edge decides it.
 						if (h26R(constraintEdge) < weight)

@@ -63,7 +63,7 @@ namespace W3
     /// <param name="orderedDomain">The set of ordered nodes.</param>
     /// <param name="similarityClass">The key under which the nodes are registered.</param>
     internal void AddOrder(
-        [NotNull] IEnumerable<Node> orderedDomain, [NotNull] Tg80 similarityClass)
+        [NotNull] IEnumerable<Node> orderedDomain, [NotNull] Containment similarityClass)
     {
       // Created on first use, so setups without order constraints never allocate it.
       if (orderData == null)
@@ -87,7 +87,7 @@ namespace W3
     }
 
     [CanBeNull]
-    internal IMapper<Node, Tg80> GetOrderMapper()
+    internal IMapper<Node, Containment> GetOrderMapper()
     {
       // Null tells callers that no order was ever set, which is different from an empty mapper.
       if (orderData == null)
@@ -111,10 +111,10 @@ namespace W3
     private sealed class OrderData
     {
       [NotNull]
-      private readonly Dictionary<Tg80, IEnumerable<Node>> nodesByKey;
+      private readonly Dictionary<Containment, IEnumerable<Node>> nodesByKey;
 
       [NotNull]
-      private readonly W3e<Tg80> keys;
+      private readonly W3e<Containment> keys;
 
       [NotNull]
       private readonly OptionalData owner;
@@ -127,13 +127,13 @@ namespace W3
       internal OrderData([NotNull] OptionalData owner)
       {
         this.owner = owner;
-        keys = new W3e<Tg80>();
+        keys = new W3e<Containment>();
         nodesByKey =
-            new Dictionary<Tg80, IEnumerable<Node>>
+            new Dictionary<Containment, IEnumerable<Node>>
             ();
       }
 
-      internal void Add(IEnumerable<Node> nodes, Tg80 key)
+      internal void Add(IEnumerable<Node> nodes, Containment key)
       {
         // The dictionary entry is overwritten, but the key is appended again, so a repeated key is
         // visited twice in CreateMapper. Both visits write the same value.
@@ -142,11 +142,11 @@ namespace W3
       }
 
       [NotNull]
-      internal IMapper<Node, Tg80> CreateMapper()
+      internal IMapper<Node, Containment> CreateMapper()
       {
         // These calls are paired around the loop that reads the owner's orientation.
         owner.bX1K();
-        var mapper = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Tg80>();
+        var mapper = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Containment>();
         for (var i = 0; i < keys.S3H(); i++)
         {
           var key = keys.G39(i);
@@ -171,25 +171,25 @@ namespace W3
         return mapper;
       }
 
-      private Tg80 Transpose(Tg80 key)
+      private Containment Transpose(Containment key)
       {
         // Only keys of this kind carry a ratio; all others are returned unchanged.
-        if (!(key is Tg80.yyNX))
+        if (!(key is Containment.RatioContainment))
         {
           return key;
         }
-        var kind = key.Rg8I();
+        var kind = key.GetMode();
         switch (kind)
         {
           case bg8V.Kg8F:
-            var first = (Tg80.YyN3) key;
+            var first = (Containment.UnconstrainedContainment) key;
             // The ratio is inverted for the swapped axes, for example 2 becomes 0.5. A ratio of 0
             // would give infinity.
-            return Tg80.xg8Z(first.AyN1(), 1.0d / first.cyNN());
+            return Containment.CreateUnconstrained(first.IsFixOutputRatio(), 1.0d / first.GetRatio());
           case bg8V.Wg8f:
-            var second = (Tg80.WyNA) key;
+            var second = (Containment.CircularContainment) key;
             // Inverted in the same way as the case above.
-            return Tg80.Tg8s(1.0d / second.cyNN());
+            return Containment.CreateCircular(1.0d / second.GetRatio());
           default:
             return key;
         }

@@ -758,7 +758,7 @@ namespace W3
 					}
 					if (J2Zf)
 					{
-						representation.y20g();
+						representation.Dispose();
 					}
 					if (!J2Zf)
 					{
@@ -781,7 +781,7 @@ namespace W3
 					{
 						Q2Zz.n2hq();
 					}
-					representation.a201();
+					representation.RemoveBendNodes();
 					if (S2Za() != null)
 					{
 						S2Za().I2th(workingGraph);

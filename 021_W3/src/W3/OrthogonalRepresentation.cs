@@ -1448,5 +1448,8 @@ namespace W3
         public void g2ff(Edge edge, int value) => SetThirdValue(edge, value);
 
         public void P2f6(Edge edge, int value) => SetSecondValue(edge, value);
+
+        /// <summary>Whether the edge belongs to the drawing rather than being inserted temporarily.</summary>
+        public bool i2fk(Edge edge) => !IsInsertedEdge(edge);
     }
 }

@@ -14,7 +14,7 @@ namespace W3
 	/// </summary>
 	internal sealed class b2K4 : F2By
 	{
-		private B2nZ graph;
+		private MarkableRepresentation graph;
 		private J267 firstConstraints;
 		private J267 secondConstraints;
 		private YList<Face> excludedNodes;
@@ -37,10 +37,10 @@ namespace W3
 
 		public void kNDd(OrthogonalRepresentation topology, J267 first, J267 second)
 		{
-			graph = (B2nZ)topology;
+			graph = (MarkableRepresentation)topology;
 			firstConstraints = first;
 			secondConstraints = second;
-			foreach (Face node in graph.V2fg())
+			foreach (Face node in graph.Faces())
 			{
 				// A null exclusion list means every node of the graph is processed.
 				if (excludedNodes == null)
@@ -92,7 +92,7 @@ namespace W3
 			{
 				// Edges for which o2fD returns 2 produce no spike at all. Only the values 1, 3 and
 				// 4 are turned into spikes below.
-				if (graph.o2fD(edge) == 2)
+				if (graph.GetAngle(edge) == 2)
 				{
 					continue;
 				}
@@ -102,7 +102,7 @@ namespace W3
 				// An edge running in direction H2qC or K2qz takes its node path from the second
 				// constraint set and its edge segment from the first; every other direction takes
 				// the opposite pairing.
-				if (graph.d2ft(edge) == y2qw.H2qC || graph.d2ft(edge) == y2qw.K2qz)
+				if (graph.GetFirstDirection(edge) == y2qw.H2qC || graph.GetFirstDirection(edge) == y2qw.K2qz)
 				{
 					nodeConstraints = secondConstraints;
 					edgeConstraints = firstConstraints;
@@ -122,39 +122,39 @@ namespace W3
 				// hold, D2nB wins and the kind is 0.
 				int nodeKind = 2;
 
-				if (graph.J2fP(source))
+				if (graph.IsCrossing(source))
 				{
 					nodeKind = 1;
 				}
 
-				if (graph.D2nB(source))
+				if (graph.IsSpecialNode(source))
 				{
 					nodeKind = 0;
 				}
 
-				switch (graph.o2fD(edge))
+				switch (graph.GetAngle(edge))
 				{
 					case 1:
 						// The third constructor argument is the spike type that GetCornerType returns
 						// elsewhere: 0 is empty and 1 is full.
-						Corner emptySpike = new Corner(nodePath, edgePath, 0, graph.d2ft(edge), nodeKind);
+						Corner emptySpike = new Corner(nodePath, edgePath, 0, graph.GetFirstDirection(edge), nodeKind);
 						_ = spikes.Add(emptySpike);
 						break;
 					case 3:
-						Corner fullSpike = new Corner(nodePath, edgePath, 1, graph.d2ft(edge), nodeKind);
+						Corner fullSpike = new Corner(nodePath, edgePath, 1, graph.GetFirstDirection(edge), nodeKind);
 
 						// set node flags for colored spike ambiguity
-						if (graph.G2fG(source))
+						if (graph.IsOriginal(source))
 						{
 							// The two flags are set only when the source passes G2fG. They are
 							// later read through IsProcessed and IsFixed when Style1001 chooses which
 							// variant to dispatch to.
-							if (graph.a2ns(graph.V2fW(edge)))
+							if (graph.IsEdgeMarked(graph.GetReverseEdge(edge)))
 							{
 								fullSpike.SetProcessed(true);
 							}
 
-							if (graph.a2ns(graph.V2fW(graph.e20x().GetCyclicNextOutEdge(edge))))
+							if (graph.IsEdgeMarked(graph.GetReverseEdge(graph.GetPlanarInformation().GetCyclicNextOutEdge(edge))))
 							{
 								fullSpike.SetFixed(true);
 							}
@@ -164,11 +164,11 @@ namespace W3
 						break;
 					case 4:
 						// self loop: split into 2 spikes
-						y2qw reverseDirection = graph.d2ft(edge).s2qV();
+						y2qw reverseDirection = graph.GetFirstDirection(edge).s2qV();
 
 						Corner backSpike = new Corner(edgePath, nodePath, 1, reverseDirection, nodeKind);
 						_ = spikes.Add(backSpike);
-						Corner forthSpike = new Corner(nodePath, edgePath, 1, graph.d2ft(edge), nodeKind);
+						Corner forthSpike = new Corner(nodePath, edgePath, 1, graph.GetFirstDirection(edge), nodeKind);
 
 						_ = spikes.Add(forthSpike);
 						break;

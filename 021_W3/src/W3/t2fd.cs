@@ -11,7 +11,7 @@ namespace W3
   using System.Runtime.CompilerServices;
   using System.Text;
 
-  internal abstract partial class OrthogonalRepresentation
+  internal partial class OrthogonalRepresentation
   {
   }
 }
