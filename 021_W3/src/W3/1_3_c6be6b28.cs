@@ -2,7 +2,7 @@ using OBNOTO;
 namespace W3 {
     internal sealed class GroupNodeForceHandler : QgUc {
         private readonly ForceDirectedLayoutCore algorithm;
-        private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Collections.Generic.List<ggbl>> nodeForces;
+        private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Collections.Generic.List<WeightedCalculator>> nodeForces;
         private GroupNodeForceHandler.NodeForceProvider groupForce;
         internal GroupNodeForceHandler(ForceDirectedLayoutCore algorithm) {
             this.algorithm = algorithm;
@@ -20,11 +20,11 @@ namespace W3 {
                 return;
             }
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Nullable<zaldaNia.Geometry.InsetsD>> paddings = graph.Context.GetItemData<System.Nullable<zaldaNia.Geometry.InsetsD>>(zaldaNia.Layout.LayoutKeys.GroupNodePaddingDataKey);
-            nodeForces = graph.CreateNodeDataMap<System.Collections.Generic.List<ggbl>>();
+            nodeForces = graph.CreateNodeDataMap<System.Collections.Generic.List<WeightedCalculator>>();
             zaldaNia.Layout.Graph.LayoutGraphGrouping grouping = zaldaNia.Layout.Graph.LayoutGraphGrouping.CreateReadOnlyView(graph);
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Collections.Generic.List<ggbl>> innerForces = graph.CreateNodeDataMap<System.Collections.Generic.List<ggbl>>();
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, ggbl> outerForces = graph.CreateNodeDataMap<ggbl>();
-            System.Collections.Generic.List<ggbl> rootForces = new System.Collections.Generic.List<ggbl>();
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Collections.Generic.List<WeightedCalculator>> innerForces = graph.CreateNodeDataMap<System.Collections.Generic.List<WeightedCalculator>>();
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, WeightedCalculator> outerForces = graph.CreateNodeDataMap<WeightedCalculator>();
+            System.Collections.Generic.List<WeightedCalculator> rootForces = new System.Collections.Generic.List<WeightedCalculator>();
             zaldaNia.Geometry.InsetsD defaultPadding = new zaldaNia.Geometry.InsetsD(5d, 5d, 5d, 5d);
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> filter = CreateGroupNodeFilter(graph);
             int groupCount = 0;
@@ -33,9 +33,9 @@ namespace W3 {
                     groupCount++;
                     zaldaNia.Geometry.InsetsD padding = defaultPadding;
                     double top, width, height, margin;
-                    ggbl innerForce;
-                    System.Collections.Generic.List<ggbl> forces;
-                    ggbl outerForce;
+                    WeightedCalculator innerForce;
+                    System.Collections.Generic.List<WeightedCalculator> forces;
+                    WeightedCalculator outerForce;
                     if (paddings != null) {
                         System.Nullable<zaldaNia.Geometry.InsetsD> nodePadding = paddings[node];
                         if (nodePadding.HasValue) {
@@ -52,16 +52,16 @@ namespace W3 {
                     // of 90x60 gives a margin of 6. A padding wider than the node makes this
                     // negative.
                     margin = System.Math.Min(width, height) / 10d;
-                    innerForce = new ggbl(new bgD4(left, top, width, height, margin), ggbl.VgbU, 0d, 1d);
-                    innerForce.ugbS(10d);
-                    forces = new System.Collections.Generic.List<ggbl>(1);
+                    innerForce = new WeightedCalculator(new bgD4(left, top, width, height, margin), WeightedCalculator.Constant, 0d, 1d);
+                    innerForce.SetFactor(10d);
+                    forces = new System.Collections.Generic.List<WeightedCalculator>(1);
                     forces.Add(innerForce);
                     innerForces[node] = forces;
                     // The outer box is the full group bounds grown by the margin on every side.
                     // This gives the boundary force a band of that width around the group.
-                    outerForce = new ggbl(new GroupNodeForceHandler.GroupBoundaryForce(node.Layout.X - margin, node.Layout.Y - margin, node.Layout.Width + 2d * margin, node.Layout.Height + 2d * margin, margin), ggbl.ggbJ, 0d, 1d);
-                    outerForce.dgbr(ggbl.fgb9);
-                    outerForce.ugbS(10d);
+                    outerForce = new WeightedCalculator(new GroupNodeForceHandler.GroupBoundaryForce(node.Layout.X - margin, node.Layout.Y - margin, node.Layout.Width + 2d * margin, node.Layout.Height + 2d * margin, margin), WeightedCalculator.Linear, 0d, 1d);
+                    outerForce.SetTimeModel(WeightedCalculator.Constant);
+                    outerForce.SetFactor(10d);
                     // Only top-level groups go into the root list. Outer forces of nested groups
                     // are attached to their nearest filtered ancestor in the next loop.
                     if (grouping.GetParent(node) == grouping.Root) {
@@ -151,15 +151,15 @@ namespace W3 {
             }
             // Disposing these maps leaves the list objects alive, because nodeForces still
             // references them.
-            graph.DisposeDataMap<System.Collections.Generic.List<ggbl>>(innerForces);
-            graph.DisposeDataMap<ggbl>(outerForces);
+            graph.DisposeDataMap<System.Collections.Generic.List<WeightedCalculator>>(innerForces);
+            graph.DisposeDataMap<WeightedCalculator>(outerForces);
         }
         /// <summary>
         /// Both fields are nulled after use, so a repeated call does nothing.
         /// </summary>
         internal void Cleanup(ggvt graphData) {
             if (nodeForces != null) {
-                graphData.YgUY().DisposeDataMap<System.Collections.Generic.List<ggbl>>(nodeForces);
+                graphData.YgUY().DisposeDataMap<System.Collections.Generic.List<WeightedCalculator>>(nodeForces);
                 nodeForces = null;
             }
             if (groupForce != null) {
@@ -172,11 +172,11 @@ namespace W3 {
         /// unchanged.
         /// </summary>
         internal class NodeForceProvider : xgjZ {
-            private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Collections.Generic.List<ggbl>> forces;
-            internal NodeForceProvider(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Collections.Generic.List<ggbl>> forces) {
+            private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Collections.Generic.List<WeightedCalculator>> forces;
+            internal NodeForceProvider(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Collections.Generic.List<WeightedCalculator>> forces) {
                 this.forces = forces;
             }
-            protected override zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Collections.Generic.List<ggbl>> GNjL(zaldaNia.Layout.Graph.LayoutGraph graph) {
+            protected override zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Collections.Generic.List<WeightedCalculator>> GNjL(zaldaNia.Layout.Graph.LayoutGraph graph) {
                 return forces;
             }
         }
@@ -389,8 +389,8 @@ namespace W3 {
         private readonly System.Collections.Generic.IList<SgU9> graphHandlers;
         private readonly System.Collections.Generic.IList<QgUc> initializers;
         private readonly System.Collections.Generic.IList<ygUt> forces;
-        private readonly egJ2 integrationStrategy;
-        private readonly Ngwv movementStrategy;
+        private readonly AdaptiveHeatController integrationStrategy;
+        private readonly MomentumForce movementStrategy;
         private readonly WgKf simulator;
         private readonly System.Collections.Generic.IList<QgUc> startHandlers;
         private readonly System.Collections.Generic.IList<QgUc> finishHandlers;
@@ -469,16 +469,16 @@ namespace W3 {
         private double lengthParameter = 50d;
         private bool primaryStateOption = true;
         /// <summary>
-        /// The optional default module is added before the qgJG initializer and the standard
+        /// The optional default module is added before the edge length initializer and the standard
         /// module, so modules are always registered in that order.
         /// </summary>
         public ForceDirectedLayoutCore(bool addDefaultModule) {
             graphHandlers = new System.Collections.Generic.List<SgU9>();
             initializers = new System.Collections.Generic.List<QgUc>();
             forces = new System.Collections.Generic.List<ygUt>();
-            integrationStrategy = new egJ2();
-            movementStrategy = new Ngwv();
-            TerminationCriterion = new ngw9();
+            integrationStrategy = new AdaptiveHeatController();
+            movementStrategy = new MomentumForce();
+            TerminationCriterion = new ConvergenceMonitor();
             simulator = new WgKf(false);
             startHandlers = new System.Collections.Generic.List<QgUc>();
             finishHandlers = new System.Collections.Generic.List<QgUc>();
@@ -487,7 +487,7 @@ namespace W3 {
             if (addDefaultModule) {
                 AddDefaultModule();
             }
-            AddInitializer(new qgJG(this));
+            AddInitializer(new EdgeLengthInitializer(this));
             AddStandardModule();
             ConfigureStages();
         }

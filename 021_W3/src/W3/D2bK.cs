@@ -199,7 +199,7 @@ internal class D2bK : M2Fz, k2hL
                 }
             }
         }
-        K2aO.ValidateShapes();
+        K2aO.InitFaces();
         f2aP.DisposeDataMap(bends);
     }
 

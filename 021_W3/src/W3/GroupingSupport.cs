@@ -2354,8 +2354,8 @@ namespace W3
 				router.H7aD(this.graph, edge);
 				reinsertedEdges.Add(edge);
 			}
-			router.C7av(this.graph, reinsertedEdges, context, false);
-			router.o7an(this.graph, reinsertedEdges, context, false);
+			router.HideSelfLoops(this.graph, reinsertedEdges, context, false);
+			router.RegisterSelfLoops(this.graph, reinsertedEdges, context, false);
 			for (int i = 0; i < layers.Count; i++)
 			{
 				HierarchicalLayoutLayer layer = layers[i];
@@ -3978,15 +3978,13 @@ namespace W3
 
 		private bool uniformPortAssignment;
 
-		private H7ao selfLoopRouter;
-
 		internal void SetLayeringSupport(LayeringSupport support) => this.layeringSupport = support;
 
 		internal void SetMinimumFirstLastSegmentLengthConsidered(bool value) => this.minimumFirstLastSegmentLengthConsidered = value;
 
 		internal void PrepareUniformPortAssignment(HierarchicalLayoutContext context, bool containsUniformGroups) => this.uniformPortAssignment = containsUniformGroups;
 
-		internal void RegisterSelfLoops(HierarchicalLayoutContext context, H7ao router) => this.selfLoopRouter = router;
+		internal void RegisterSelfLoops(HierarchicalLayoutContext context, H7ao router) => this.RouteSideEdgesToBorders(context, router);
 
 		/// <summary>Group layers and nesting are brought up to date before edge groups are formed.</summary>
 		internal void AssignEdgeGroups(HierarchicalLayoutContext context) => this.UpdateNesting(context);

@@ -279,10 +279,9 @@ namespace W3
         Adaptive = 2,
     }
 
-    internal interface ILayerAssigner
-    {
-        int AssignLayers(LayoutGraph graph, IMapper<Node, int> layers, YList<Edge> reversedEdges);
-    }
+    // An internal ILayerAssigner with IGraphLayerer's one member stood here. It repeated
+    // IGraphLayerer, and inside namespace W3 it hid the public
+    // zaldaNia.Layout.Hierarchical.ILayerAssigner that W3's layer assigners implement.
 
     internal enum LayerAlignment : sbyte
     {

@@ -9,18 +9,18 @@ namespace W3
 	/// <seealso cref="ygUt"/>
 	internal abstract class JgH6 : ygUt
 	{
-		protected abstract System.Collections.Generic.IList<ggbl> ENjN(ggvt.JyAo nodeData, cgjK context);
+		protected abstract System.Collections.Generic.IList<WeightedCalculator> ENjN(ggvt.JyAo nodeData, cgjK context);
 
-		public rgKi NNDI(ggvt.JyAo nodeData, cgjK context, rgKi force)
+		public Point3D NNDI(ggvt.JyAo nodeData, cgjK context, Point3D force)
 		{
-			IList<ggbl> forceCalculators = ENjN(nodeData, context);
+			IList<WeightedCalculator> forceCalculators = ENjN(nodeData, context);
 			// Null or empty calculator lists leave the incoming force unchanged.
-			if(forceCalculators == null || Y7L.E7o<ggbl>(forceCalculators))
+			if(forceCalculators == null || Y7L.E7o<WeightedCalculator>(forceCalculators))
 			{
 				return force;
 			}
 
-			rgKi forceBuffer = new rgKi();
+			Point3D forceBuffer = new Point3D();
 
 			for (int i = 0; i < forceCalculators.Count; i++)
 			{

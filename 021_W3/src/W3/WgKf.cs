@@ -1,13 +1,87 @@
-// Missing from the first commit; written from its callers and subclasses.
+// Missing from the first commit; written from its caller ForceDirectedLayoutCore: the simulator
+// that moves every node once per iteration along the sum of the registered forces.
 namespace W3
 {
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
+  using System.Collections.Generic;
+  using OBNOTO;
   using zaldaNia.Layout.Graph;
-  using zaldaNia.Utils;
 
   internal partial class WgKf
   {
+    private readonly bool threeDimensional;
+    private IList<ygUt> forces = new List<ygUt>();
+    private AdaptiveHeatController heatController;
+    private MomentumForce momentum;
+
+    /// <summary>Without the third dimension, movements keep every node's z coordinate.</summary>
+    internal WgKf(bool threeDimensional)
+    {
+      this.threeDimensional = threeDimensional;
+    }
+
+    internal void EgK4(IList<ygUt> forces)
+    {
+      this.forces = forces;
+    }
+
+    internal void Qgbd(AdaptiveHeatController heatController)
+    {
+      this.heatController = heatController;
+    }
+
+    internal void fgKz(MomentumForce momentum)
+    {
+      this.momentum = momentum;
+    }
+
+    /// <summary>Readies the simulator after the forces and strategies are set: the forces list is copied.</summary>
+    internal void AgK0()
+    {
+      forces = new List<ygUt>(forces);
+    }
+
+    /// <summary>
+    /// One step: every node that is not fully fixed gets the sum of the forces and the momentum
+    /// push, its heat is updated by the heat controller, and it moves by the force scaled by its
+    /// heat and by how free it is.
+    /// </summary>
+    internal void EgKI(cgjK state)
+    {
+      ggvt data = state.aNDC();
+      foreach (Node node in data.YgUY().Nodes)
+      {
+        ggvt.JyAo info = data.Egvf(node);
+        if (info.SyEx() >= 1.0)
+        {
+          continue;
+        }
+        info.gyAH();
+        foreach (ygUt force in forces)
+        {
+          info.JyAK(force.NNDI(info, state, new Point3D()));
+        }
+        if (momentum != null)
+        {
+          Point3D push = new Point3D();
+          momentum.Apply(info, state, push);
+          info.JyAK(push);
+        }
+      }
+      foreach (Node node in data.YgUY().Nodes)
+      {
+        ggvt.JyAo info = data.Egvf(node);
+        if (info.SyEx() >= 1.0)
+        {
+          continue;
+        }
+        if (heatController != null)
+        {
+          info.AyE1(heatController.ComputeHeat(info, state));
+        }
+        Point3D movement = new Point3D(info.oyEu().GetX(), info.oyEu().GetY(), threeDimensional ? info.oyEu().GetZ() : 0.0);
+        movement.Scale(info.WyEY() * (1.0 - info.SyEx()));
+        info.QyAb(movement);
+      }
+    }
   }
 }

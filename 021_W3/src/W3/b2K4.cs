@@ -144,9 +144,9 @@ namespace W3
 						Corner fullSpike = new Corner(nodePath, edgePath, 1, graph.GetFirstDirection(edge), nodeKind);
 
 						// set node flags for colored spike ambiguity
-						if (graph.IsOriginal(source))
+						if (graph.IsDummy(source))
 						{
-							// The two flags are set only when the source passes G2fG. They are
+							// The two flags are set only when the source is a dummy node. They are
 							// later read through IsProcessed and IsFixed when Style1001 chooses which
 							// variant to dispatch to.
 							if (graph.IsEdgeMarked(graph.GetReverseEdge(edge)))

@@ -1,13 +1,13 @@
-// Missing from the first commit; written from its callers and subclasses.
+// Missing from the first commit; written from its callers and subclasses: the force module that
+// ForceDirectedLayoutCore registers by default and that igUT, xgHH and the organic force setups
+// extend.
 namespace W3
 {
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
-  using zaldaNia.Layout.Graph;
-  using zaldaNia.Utils;
-
-  internal partial class tgjs
+  internal partial class tgjs : SgUa
   {
+    /// <summary>The base module registers nothing; its subclasses add their forces and stages.</summary>
+    public virtual void WNiG(ForceDirectedLayoutCore layouter)
+    {
+    }
   }
 }

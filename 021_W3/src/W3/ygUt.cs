@@ -13,6 +13,6 @@ namespace W3
 
   internal partial interface ygUt
   {
-    rgKi NNDI(ggvt.JyAo node, cgjK context, rgKi force);
+    Point3D NNDI(ggvt.JyAo node, cgjK context, Point3D force);
   }
 }
