@@ -115,7 +115,7 @@ namespace W3
 
     private double GetEdgeThickness([NotNull] Edge edge)
     {
-      return Jgz8.g7ei(edge).Thickness;
+      return Jgz8.GetEdgeContext(edge).Thickness;
     }
   }
 }

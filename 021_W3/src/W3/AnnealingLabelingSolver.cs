@@ -29,7 +29,7 @@ namespace W3
 		private Node[][] candidateNodes;
 		private Node[] selection;
 		private double[] labelCosts;
-		private ygZc[] labels;
+		private LabelVariable[] labels;
 		private bool[] selected;
 
 		private double totalCost;
@@ -79,7 +79,7 @@ namespace W3
 			return true;
 		}
 
-		internal override void CNjS(ygZc[] labels)
+		internal override void CNjS(LabelVariable[] labels)
 		{
 			base.CNjS(labels);
 			// Recorded when candidates are first set up, so later growth of the candidate graph
@@ -87,7 +87,7 @@ namespace W3
 			initialNodeCount = bg6j.Nodes.Count;
 		}
 
-		protected override YList<Node> HNjD(ygZc[] labels)
+		protected override YList<Node> HNjD(LabelVariable[] labels)
 		{
 			// A zero duration leaves no time for annealing, so the greedy selection is used
 			// instead.
@@ -173,7 +173,7 @@ namespace W3
 			candidateNodes = new Node[labels.Length][];
 
 			for (int i = 0; i < labels.Length; i++) {
-				YList<LabelCandidate> candidates = labels[i].jgZh();
+				YList<LabelCandidate> candidates = labels[i].GetCandidates();
 				candidateNodes[i] = new Node[candidates.Count];
 				int index = 0;
 				foreach (LabelCandidate candidate in candidates) {

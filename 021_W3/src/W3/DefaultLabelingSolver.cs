@@ -12,7 +12,7 @@ namespace W3
 		}
 
 		private static YList<Layout.Graph.Node> SelectGreedily(
-			ygZc[] labels,
+			LabelVariable[] labels,
 			Layout.Graph.LayoutGraph candidateGraph,
 			Layout.Graph.LayoutGraph layoutGraph,
 			IMapper<Layout.Graph.Node, int> labelIndex,
@@ -67,7 +67,7 @@ namespace W3
 			return result;
 		}
 
-		protected override YList<Layout.Graph.Node> HNjD(ygZc[] labels)
+		protected override YList<Layout.Graph.Node> HNjD(LabelVariable[] labels)
 		{
 			return SelectCandidates(labels, this);
 		}
@@ -78,7 +78,7 @@ namespace W3
 		/// <param name="labels">the labels</param>
 		/// <param name="context">the current context</param>
 		/// <returns>list of nodes which are the selected candidates</returns>
-		internal static YList<Layout.Graph.Node> SelectCandidates(ygZc[] labels, wg62 context)
+		internal static YList<Layout.Graph.Node> SelectCandidates(LabelVariable[] labels, wg62 context)
 		{
 			// The map is seeded with the candidate weights and lowered by SelectGreedily, so it is
 			// freed after selection.
@@ -96,12 +96,12 @@ namespace W3
 		internal sealed class WeightedNodeQueue : Ng0N
 		{
 			private readonly IMapper<Layout.Graph.Node, double> weights;
-			private readonly K5H heap;
+			private readonly NodePriorityQueue heap;
 
 			public WeightedNodeQueue(Layout.Graph.LayoutGraph graph, IMapper<Layout.Graph.Node, double> weights)
 			{
 				this.weights = weights;
-				heap = new K5H(graph);
+				heap = new NodePriorityQueue(graph);
 			}
 
 			public void Add(YList<Layout.Graph.Node> nodes)
@@ -116,12 +116,12 @@ namespace W3
 			{
 				// The heap pops the smallest key, so negating the weight lets higher weights come
 				// out first, e.g. weight 0.9 gives key -100.9.
-				heap.O5K(node, -100-weights[node]);
+				heap.Add(node, -100-weights[node]);
 			}
 
 			public void Remove(Layout.Graph.Node node)
 			{
-				heap.r5h(node);
+				heap.Remove(node);
 			}
 
 			public bool Empty
@@ -131,7 +131,7 @@ namespace W3
 
 			public Layout.Graph.Node tNjj()
 			{
-				return heap.a5c();
+				return heap.RemoveMin();
 			}
 
 			public void iNjw(Layout.Graph.Node node, double weight)
@@ -139,7 +139,7 @@ namespace W3
 				// The new weight is stored so later reductions build on it rather than on the
 				// original weight.
 				weights[node] = weight;
-				heap.z5a(node, -100-weight);
+				heap.ChangePriority(node, -100-weight);
 			}
 		}
 	}

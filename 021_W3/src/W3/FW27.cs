@@ -484,7 +484,7 @@ namespace W3
                 // pair0 was always written above, so this check depends on whether node2 is
                 // already a parallel node: if it is, the new series joins it; if not, a new
                 // parallel node wraps both.
-                if (!nodePairsThatHaveBeenAdded.ContainsKey(pair0) || nodeInfos[node2].dWdN() != jWdu.YWdM)
+                if (!nodePairsThatHaveBeenAdded.ContainsKey(pair0) || nodeInfos[node2].GetComponent() != jWdu.YWdM)
                 {
                     Node node1 = decomposition.CreateNode(null, null);
                     nodeInfos[node1] = new rWdy(jWdu.YWdM, s, t);

@@ -1623,7 +1623,7 @@ namespace W3
 			YList<Node> createdProxies = new YList<Node>();
 			IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
 			IMapper<Node, NodePortCandidates> nodePortCandidates = this.graph.Context.GetItemData<NodePortCandidates>(NodePortCandidates.NodePortCandidatesDataKey);
-			B7J8 portCandidateHelper = new B7J8(context, nodePortCandidates);
+			PortCandidateAssigner portCandidateHelper = new PortCandidateAssigner(context, nodePortCandidates);
 			V7Hm edgeCategories = V7Hm.s7Hp(this.graph);
 			foreach (Edge edge in this.graph.Edges)
 			{
@@ -1661,9 +1661,9 @@ namespace W3
 							{
 								candidate = null;
 							}
-							if (edgeContext.SelectedSourcePortCandidate == null && portCandidateHelper.n7JG(edge, true))
+							if (edgeContext.SelectedSourcePortCandidate == null && portCandidateHelper.HasModifiablePortCandidates(edge, true))
 							{
-								candidate = portCandidateHelper.u7JP(edge, context, true);
+								candidate = portCandidateHelper.AssignPortCandidateForEdge(edge, context, true);
 							}
 							if (candidate != null)
 							{
@@ -1742,9 +1742,9 @@ namespace W3
 										toContent = isContentEdge;
 										itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 										LayoutPortCandidate targetCandidate = edgeContext.SelectedTargetPortCandidate;
-										if (targetCandidate == null && portCandidateHelper.n7JG(edge, false))
+										if (targetCandidate == null && portCandidateHelper.HasModifiablePortCandidates(edge, false))
 										{
-											targetCandidate = portCandidateHelper.u7JP(edge, context, false);
+											targetCandidate = portCandidateHelper.AssignPortCandidateForEdge(edge, context, false);
 										}
 										if (targetCandidate == null)
 										{
@@ -1915,9 +1915,9 @@ namespace W3
 							{
 								candidate = null;
 							}
-							if (edgeContext.SelectedTargetPortCandidate == null && portCandidateHelper.n7JG(edge, false))
+							if (edgeContext.SelectedTargetPortCandidate == null && portCandidateHelper.HasModifiablePortCandidates(edge, false))
 							{
-								candidate = portCandidateHelper.u7JP(edge, context, false);
+								candidate = portCandidateHelper.AssignPortCandidateForEdge(edge, context, false);
 							}
 							if (candidate != null)
 							{
@@ -2009,9 +2009,9 @@ namespace W3
 										toContent = isContentEdge;
 										itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 										LayoutPortCandidate sourceCandidate = edgeContext.SelectedSourcePortCandidate;
-										if (sourceCandidate == null && portCandidateHelper.n7JG(edge, true))
+										if (sourceCandidate == null && portCandidateHelper.HasModifiablePortCandidates(edge, true))
 										{
-											sourceCandidate = portCandidateHelper.u7JP(edge, context, true);
+											sourceCandidate = portCandidateHelper.AssignPortCandidateForEdge(edge, context, true);
 										}
 										if (sourceCandidate == null)
 										{

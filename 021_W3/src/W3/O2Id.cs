@@ -54,7 +54,7 @@ namespace W3
 		
 		private e2tQ chainHandler;
 		
-		private U2q1 cycleHandler;
+		private CycleSubstructureToolkit cycleHandler;
 		
 		private y2pb groupingHandler;
 		
@@ -386,7 +386,7 @@ namespace W3
 				{
 					if (o2Zt() != null)
 					{
-						o2Zt().w2qe();
+						o2Zt().UnhideCycleNodes();
 					}
 					if (S2Za() != null)
 					{
@@ -417,7 +417,7 @@ namespace W3
 					}
 					if (o2Zt() != null)
 					{
-						o2Zt().z2qR();
+						o2Zt().HideCycleNodes();
 					}
 				}
 			}
@@ -466,7 +466,7 @@ namespace W3
 				}
 				if (o2Zt() != null)
 				{
-					o2Zt().P2qM(graph);
+					o2Zt().AnalyzeCycles(graph);
 				}
 			}
 			stateKeeper = new w20c();
@@ -572,7 +572,7 @@ namespace W3
 					}
 					if (o2Zt() != null)
 					{
-						Y7L.N73<Node>(excludedNodes, o2Zt().T2qO());
+						Y7L.N73<Node>(excludedNodes, o2Zt().GetConnectorNodes());
 					}
 					if (S2Za() != null)
 					{
@@ -585,7 +585,7 @@ namespace W3
 			{
 				if (o2Zt() != null)
 				{
-					o2Zt().B2q8(representation, embedding);
+					o2Zt().RouteCycles(representation, embedding);
 				}
 				if (S2Za() != null)
 				{
@@ -792,7 +792,7 @@ namespace W3
 					}
 					if (o2Zt() != null)
 					{
-						o2Zt().S2qr();
+						o2Zt().Reset();
 					}
 					if (IsGridHelperNeeded())
 					{
@@ -893,7 +893,7 @@ namespace W3
 		
 		private bool HasSubstructures()
 		{
-			if (o2Zt() != null && o2Zt().A2ql() != null && !Y7L.E7o<U2q1.o5Bg>(o2Zt().A2ql()))
+			if (o2Zt() != null && o2Zt().GetCycleParts() != null && !Y7L.E7o<CycleSubstructureToolkit.CyclePart>(o2Zt().GetCycleParts()))
 			{
 				return true;
 			}
@@ -1077,12 +1077,12 @@ namespace W3
 			chainHandler = value;
 		}
 		
-		public U2q1 o2Zt()
+		public CycleSubstructureToolkit o2Zt()
 		{
 			return cycleHandler;
 		}
 		
-		public void c2Zq(U2q1 value)
+		public void c2Zq(CycleSubstructureToolkit value)
 		{
 			cycleHandler = value;
 		}

@@ -1,13 +1,3 @@
-// Missing from the first commit; written from its callers and subclasses.
-namespace W3
-{
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
-  using zaldaNia.Layout.Graph;
-  using zaldaNia.Utils;
-
-  internal partial class rWdy
-  {
-  }
-}
+// rWdy is the other version's name of ComponentTerminals (a series-parallel component's kind and
+// its two terminal nodes); its callers are joined to it here.
+global using rWdy = W3.ComponentTerminals;

@@ -53,7 +53,7 @@ namespace zaldaNia.Layout.Hierarchical
       EdgePortCandidates candidates = forSource ? edgeContext.SourcePortCandidates : edgeContext.TargetPortCandidates;
       // Only hard spots count as fixed; an EdgePortCandidates object without any is treated the
       // same as none.
-      return candidates != null && !candidates.HardSpots.IsEmpty;
+      return candidates != null && candidates.CandidateCount() != 0;
     }
 
     private bool HasPortCandidates(Node node)
@@ -156,12 +156,12 @@ namespace zaldaNia.Layout.Hierarchical
         PointD selectedOffset = forSource ? edge.SourcePortOffset : edge.TargetPortOffset;
 
         EdgePortCandidates candidates = GetPortCandidatesForEdgeEnd(edge, forSource);
-        if (candidates != null && !candidates.HardSpots.IsEmpty)
+        if (candidates != null && candidates.CandidateCount() != 0)
         {
           ICollection<LayoutPortCandidate> assignableCandidateCollection = GetCandidatesForEdgeEnd(candidates, candidate, selectedOffset);
           // Y7L.K7e is applied to the filtered hard spots; when it holds, an already selected
           // candidate is returned unchanged and no offset is written to the edge.
-          if (Y7L.K7e(assignableCandidateCollection))
+          if (W3.Y7L.K7e(assignableCandidateCollection))
           {
             if (candidate != null)
             {
@@ -220,7 +220,7 @@ namespace zaldaNia.Layout.Hierarchical
       private ICollection<LayoutPortCandidate> GetCandidatesForEdgeEnd(EdgePortCandidates candidates, LayoutPortCandidate definedCandidate, PointD definedPoint)
       {
         ICollection<LayoutPortCandidate> toReturn = new List<LayoutPortCandidate>();
-        foreach (LayoutPortCandidate candidate in candidates.HardSpots)
+        foreach (LayoutPortCandidate candidate in candidates.portCandidates)
         {
           if (definedCandidate == null || ArePortCandidatesCompatible(candidate, definedCandidate, definedPoint))
           {
@@ -238,11 +238,11 @@ namespace zaldaNia.Layout.Hierarchical
         // are returned as they are.
         if (assignableCandidates.Count == 0)
         {
-          return candidates.HardSpots;
+          return candidates.portCandidates;
         }
         // Result order follows the sorted node list rather than the edge's list, so equal costs
         // resolve by the side and offset order of the comparer.
-        var candidateSet = new HashSet<LayoutPortCandidate>(candidates.HardSpots);
+        var candidateSet = new HashSet<LayoutPortCandidate>(candidates.portCandidates);
         foreach (CapacityBoundPortCandidate bc in assignableCandidates)
         {
           LayoutPortCandidate candidate = bc.PortCandidate;
@@ -368,7 +368,7 @@ namespace zaldaNia.Layout.Hierarchical
         EdgePortCandidates candidates = forSource ? context.SourcePortCandidates : context.TargetPortCandidates;
         // When the edge end has no hard spots of its own, every candidate of its node is used
         // instead, so node ports still take part in the selection.
-        if (candidates == null || candidates.HardSpots.IsEmpty)
+        if (candidates == null || candidates.CandidateCount() == 0)
         {
           Node node = forSource ? edge.Source : edge.Target;
           NodePortCandidates pc = GetNodePortCandidates(node, owner.nodePortCandidatesDP);
@@ -377,7 +377,7 @@ namespace zaldaNia.Layout.Hierarchical
             candidates = new EdgePortCandidates();
             foreach (LayoutPortCandidate lpc in pc.Candidates)
             {
-              candidates.AddHardSpot(lpc);
+              candidates.AddCandidate(lpc);
             }
           }
         }
