@@ -91,7 +91,7 @@ namespace W3
             // When both ends differ, the path is reversed instead of clipped.
             if (flag && flag2)
             {
-                edge.dXXt();
+                edge.ResetPath();
             }
             else if (flag)
             {
@@ -111,7 +111,7 @@ namespace W3
 
         private static void ClipPath(Edge e, RectD b, RectD c)
         {
-            PointD[] array = MDz.Wju(rXAg.JXAN(e), b, c);
+            PointD[] array = LayoutGraphUtil.ClipPath(rXAg.JXAN(e), b, c);
             // An empty clip result leaves the existing path untouched.
             if (array.Length != 0)
             {

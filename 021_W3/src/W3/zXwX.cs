@@ -1,0 +1,25 @@
+// Missing from the first commit; written from its callers (aXSe, EdgeLabelConflictRerouting): a
+// plane object that carries an item and the bounds it covers.
+namespace W3
+{
+  using zaldaNia.Geometry;
+
+  internal sealed class zXwX<T> : IPlaneObject
+  {
+    private readonly RectD bounds;
+
+    internal zXwX(T item, RectD bounds)
+    {
+      Item = item;
+      this.bounds = bounds;
+    }
+
+    /// <summary>The item that this plane object stands for.</summary>
+    internal T Item { get; }
+
+    public RectD Bounds
+    {
+      get { return bounds; }
+    }
+  }
+}
