@@ -64,7 +64,7 @@ namespace W3 {
                 valid = true;
                 // Restrictions from an aborted pass are discarded so that each pass starts from
                 // full sides for every edge.
-                restrictions.NYW();
+                restrictions.Clear();
                 // The non-short-circuit '&' still stops the loop, because valid is checked before
                 // each iteration. The first edge that fails ends the pass.
                 for (int i = 0; i < edges.S3H() & valid; i++) {

@@ -20,11 +20,11 @@ namespace W3
 		{
 			private readonly IMapper<Node, IList<RectD>> nodeBoundsMap;
 
-			private readonly fWp4 grid;
+			private readonly RoutingGrid grid;
 
 			private readonly IMapper<Node, q5DH> labelGroupMap;
 
-			public LabelGroupPartialLayout(IMapper<Node, IList<RectD>> nodeBounds, fWp4 grid, IMapper<Node, q5DH> labelGroups)
+			public LabelGroupPartialLayout(IMapper<Node, IList<RectD>> nodeBounds, RoutingGrid grid, IMapper<Node, q5DH> labelGroups)
 				: base(null)
 			{
 				this.nodeBoundsMap = nodeBounds;
@@ -32,7 +32,7 @@ namespace W3
 				this.labelGroupMap = labelGroups;
 			}
 
-			internal override RectD? GNiD(YList<Node> nodes)
+			internal override RectD? GetPlacementArea(YList<Node> nodes)
 			{
 				q5DH labelGroup = this.GetLabelGroup(nodes.First);
 				if (labelGroup != null)
@@ -42,21 +42,21 @@ namespace W3
 				return null;
 			}
 
-			internal override IList<RectD> eNij(YList<Node> nodes)
+			internal override IList<RectD> GetPlacementObstacles(YList<Node> nodes)
 			{
 				return this.nodeBoundsMap[nodes.First];
 			}
 
-			internal override double wNiw(YList<Node> nodes)
+			internal override double GetCandidateSpacing(YList<Node> nodes)
 			{
 				if (this.grid != null)
 				{
-					return this.grid.hWF1();
+					return this.grid.GetSpacing();
 				}
 				return 0.0;
 			}
 
-			internal override bool hNiJ(YList<Node> nodes)
+			internal override bool UseHorizontalCandidateLines(YList<Node> nodes)
 			{
 				q5DH labelGroup = this.GetLabelGroup(nodes.First);
 				if (labelGroup != null)
@@ -90,18 +90,18 @@ namespace W3
 		/// partial layout, and then makes each group an obstacle that its path request is split
 		/// around.
 		/// </summary>
-		internal static void bWDi(PathSearchConfiguration configuration, hOh labelSupport)
+		internal static void bWDi(PathSearchConfiguration configuration, EdgeLabelOrientationSupport labelSupport)
 		{
 			LayoutGraph graph = configuration.Graph;
 			zaldaNia.Layout.Router.EdgeRouter edgeRouter = configuration.EdgeRouter;
-			vWar graphReader = edgeRouter.iWOR();
+			vWar graphReader = edgeRouter.GetPathSearch();
 			gWS3 routingStyle = edgeRouter.CurrentPartition;
 			dWRh obstacleManager = edgeRouter.CurrentPartition.WWSP;
 			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.GetLayoutDataProvider();
 			IMapper<Edge, EQJ[]> labelMap = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			YList<q5DH> labelGroups = new YList<q5DH>();
 			PathSearchContext pathSearchContext = new PathSearchContext(graphReader, graphReader.bW93);
-			labelSupport.xOf(graph);
+			labelSupport.ReplaceStrategy(graph);
 			foreach (Edge edge in graph.Edges)
 			{
 				if (!he_finder.IsHierarchicalEdge(edge))
@@ -353,7 +353,7 @@ namespace W3
 				}
 				nodeBoundsMap[groupNode] = endBounds;
 			}
-			fWp4 grid = edgeRouter.Grid;
+			RoutingGrid grid = edgeRouter.Grid;
 			LabelGroupPartialLayout partialLayout = new LabelGroupPartialLayout(nodeBoundsMap, grid, labelGroupMap);
 			IMapper<Node, bool> previousScope = graph.Context.GetItemData<bool>(PartialLayout.NodeScopeDataKey);
 			DataGetter<Node, bool> isLabelGroupNode = candidate => labelGroupMap[candidate] != null;
@@ -494,7 +494,7 @@ namespace W3
 		/// <summary>
 		/// Passes every label of the routed edges to the label support, then finishes it with qO0.
 		/// </summary>
-		internal static void cWDT(PathSearchConfiguration configuration, hOh labelSupport)
+		internal static void cWDT(PathSearchConfiguration configuration, EdgeLabelOrientationSupport labelSupport)
 		{
 			LayoutGraph layoutGraph = configuration.Graph;
 			IMapper<Edge, EQJ[]> labelMap = layoutGraph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
@@ -508,15 +508,15 @@ namespace W3
 					{
 						for (int i = 0; i < labels.Length; i++)
 						{
-							labelSupport.WOs(layoutGraph, labels[i]);
+							labelSupport.RestoreLabelPlacement(layoutGraph, labels[i]);
 						}
 					}
 				}
 			}
-			labelSupport.qO0(layoutGraph);
+			labelSupport.RestoreStrategy(layoutGraph);
 		}
 
-		private static q5DH CreateLabelGroup(LayoutGraph graph, IList<EQJ> labels, CorridorSegment segment, hOh labelSupport, double distance, double offsetFactor, fWp4 grid, bool reversed)
+		private static q5DH CreateLabelGroup(LayoutGraph graph, IList<EQJ> labels, CorridorSegment segment, EdgeLabelOrientationSupport labelSupport, double distance, double offsetFactor, RoutingGrid grid, bool reversed)
 		{
 			Direction sourceDirection = segment.GetDirection();
 			IList<EQJ> firstSideLabels = new List<EQJ>(10);
@@ -527,7 +527,7 @@ namespace W3
 			double centeredExtent = 0.0;
 			foreach (EQJ label in labels)
 			{
-				labelSupport.bOI(graph, label, reversed ? KPz.MO2(sourceDirection) : sourceDirection);
+				labelSupport.MemorizeLabel(graph, label, reversed ? KPz.MO2(sourceDirection) : sourceDirection);
 				EdgeLabelPreferredPlacement placement = label.pQF;
 				double extent = GetCrossExtent(label, sourceDirection) + GetDistanceToEdge(label);
 				if (placement.AllowsOnEdge())
@@ -750,8 +750,8 @@ namespace W3
 					// The entry port's cross coordinate is snapped to the nearest grid value and
 					// the whole group moves by that difference. On a tie the lower value wins.
 					double portCoordinate = location.Y + height * 0.5 + entryOffset.Y;
-					double lowerGridValue = oW3Z.gWY8(portCoordinate, false, grid);
-					double upperGridValue = oW3Z.jWYO(portCoordinate, false, grid);
+					double lowerGridValue = CellOccupancy.SnapDown(portCoordinate, false, grid);
+					double upperGridValue = CellOccupancy.SnapUp(portCoordinate, false, grid);
 					if (Math.Abs(upperGridValue - portCoordinate) < Math.Abs(lowerGridValue - portCoordinate))
 					{
 						y += upperGridValue - portCoordinate;
@@ -764,8 +764,8 @@ namespace W3
 				else
 				{
 					double portCoordinate = location.X + width * 0.5 + entryOffset.X;
-					double lowerGridValue = oW3Z.gWY8(portCoordinate, true, grid);
-					double upperGridValue = oW3Z.jWYO(portCoordinate, true, grid);
+					double lowerGridValue = CellOccupancy.SnapDown(portCoordinate, true, grid);
+					double upperGridValue = CellOccupancy.SnapUp(portCoordinate, true, grid);
 					if (Math.Abs(upperGridValue - portCoordinate) < Math.Abs(lowerGridValue - portCoordinate))
 					{
 						x += upperGridValue - portCoordinate;
@@ -989,7 +989,7 @@ namespace W3
 				range2 = range;
 				cornerInterval = zaldaNia.Layout.Router.Interval.CalculateUnion(enterInterval.Range, enterInterval2.Range);
 				length = Math.Abs(enterInterval.Range.Center - enterInterval2.Range.Center);
-				Direction direction3 = EdgeCellInfo.mWMy(enterInterval, enterInterval2, sourceDirection);
+				Direction direction3 = EdgeCellInfo.GetSidewaysDirection(enterInterval, enterInterval2, sourceDirection);
 				RectD value = KPz.wO7(direction3) ? zaldaNia.Layout.Router.Interval.CalculateSpanningRectangle(range2, cornerInterval) : zaldaNia.Layout.Router.Interval.CalculateSpanningRectangle(cornerInterval, range2);
 				segments.Add(new CorridorSegment(direction3, value, length));
 			}

@@ -27,5 +27,50 @@ namespace W3
     {
       return node;
     }
+
+    /// <summary>The node of the laid-out graph that the given node stands for: the node itself.</summary>
+    internal Node XgSx(Node node)
+    {
+      return node;
+    }
+
+    private IComparer<Node> nodeComparer;
+
+    /// <summary>The order the layout keeps for the substructure's nodes, or null for none.</summary>
+    internal IComparer<Node> wgSG()
+    {
+      return nodeComparer;
+    }
+
+    internal void vgSQ(IComparer<Node> comparer)
+    {
+      nodeComparer = comparer;
+    }
+
+    /// <summary>
+    /// Lays out the substructure's nodes with this layout, the rest of the graph hidden meanwhile.
+    /// </summary>
+    internal void VgSR(Bgih substructure)
+    {
+      LayoutGraph graph = substructure.Vgis;
+      HashSet<Node> members = new HashSet<Node>(substructure.mgiZ);
+      LayoutGraphHider others = new LayoutGraphHider(graph);
+      others.HideNodes(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(graph.Nodes, node => !members.Contains(node))));
+      vNDc(substructure, graph);
+      jNDn(graph);
+      uNDt(substructure, graph, graph);
+      others.UnhideAll();
+    }
+
+    /// <summary>Orders nodes as the substructure lists them; other nodes come last.</summary>
+    internal static IComparer<Node> bgSu(Bgih substructure)
+    {
+      Dictionary<Node, int> index = new Dictionary<Node, int>();
+      foreach (Node node in substructure.mgiZ)
+      {
+        index[node] = index.Count;
+      }
+      return Comparer<Node>.Create((first, second) => (index.TryGetValue(first, out int i) ? i : int.MaxValue).CompareTo(index.TryGetValue(second, out int j) ? j : int.MaxValue));
+    }
   }
 }

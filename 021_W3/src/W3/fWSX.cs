@@ -62,7 +62,7 @@ namespace W3
         if (
           !mergeGroupProvider.IsHierarchicalEdge(edge) &&
           mergeGroupProvider.GetBorderedNetwork(edge) == mergeGroup &&
-          zaldaNia.Layout.Router.EdgeRouter.VWPv(zaldaNia.Layout.Router.EdgeRouter.OWPJ(edge), true)
+          zaldaNia.Layout.Router.EdgeRouter.IsOctilinearPath(zaldaNia.Layout.Router.EdgeRouter.GetDistinctPoints(edge), true)
           )
         {
           edgesToMerge.Add(edge);
@@ -372,7 +372,7 @@ namespace W3
           }
           else
           {
-            if (zaldaNia.Layout.Router.EdgeRouter.wWPU(segment.Slope))
+            if (zaldaNia.Layout.Router.EdgeRouter.IsMinusOne(segment.Slope))
             {
               Sides[i] = Side.bottom;
             }

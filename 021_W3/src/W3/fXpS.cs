@@ -88,7 +88,7 @@ namespace W3
                 // Edges that the filter check rejects are left out.
                 if (!edge.SelfLoop && Y7L.G7m<Edge>(filter, edge))
                 {
-                    subst.vXUi(edge);
+                    subst.AddInterstructureEdge(edge);
                 }
             }
         }

@@ -10,16 +10,16 @@ namespace W3
 {
 	    internal class agrs:egSl
 	    {
-	        private readonly gXiL circularLayout;
+	        private readonly SingleCycleLayout circularLayout;
 	        private double minNodeDistance;
 	        private Node chainCircleStart;
 	        internal agrs()
 	        {
-	            circularLayout = new gXiL();
+	            circularLayout = new SingleCycleLayout();
 	            // Component arrangement is turned off so the pattern keeps its position in the
 	            // enclosing layout.
-	            circularLayout.iXis.Enabled = false;
-	            circularLayout.gNwF(true);
+	            circularLayout.ComponentLayoutStage.Enabled = false;
+	            circularLayout.SetFromSketchMode(true);
 	        }
 
 	        [System.Runtime.CompilerServices.SpecialName]
@@ -73,15 +73,15 @@ namespace W3
 	                // The spacing has to clear the widest remaining node plus the removed start
 	                // node. Example: largest remaining margin 10, start margin 6, distance 20
 	                // gives 10 + 6 + 20 = 36.
-	                circularLayout.GXip((maxMargin + GetMargin(chainCircleStartNode)) + fgrB());
+	                circularLayout.SetMinimumRadius((maxMargin + GetMargin(chainCircleStartNode)) + fgrB());
 	            }
 	            if (wgSG() != null)
 	            {
-	                circularLayout.uXSA = layoutGraph.Nodes;
+	                circularLayout.predefinedNodeOrder = layoutGraph.Nodes;
 	            }
 
 	            // The cast truncates the distance, so 12.7 is passed on as 12.
-	            circularLayout.MXic((int) fgrB());
+	            circularLayout.SetMinimumNodeDistance((int) fgrB());
 	            circularLayout.ApplyLayout(layoutGraph);
 
 	            if (chainCircleStartNode != null)
@@ -399,7 +399,7 @@ namespace W3
 	            }
 
 
-	            compactDiskLayout.NXrf(mgoJ());
+	            compactDiskLayout.setRingLayers(mgoJ());
 	            compactDiskLayout.ApplyLayoutCore(layoutGraph);
 
 	            if (igoS())

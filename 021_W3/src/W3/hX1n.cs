@@ -7,7 +7,6 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
   using System.Collections.Generic;
-  using RgLJ;
 
   internal abstract partial class hX1n
   {

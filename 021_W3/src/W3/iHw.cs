@@ -2775,7 +2775,7 @@ namespace W3 {
 		}
 
 		private bool HasPreferredAngle(EQJ a, LineSegment b) {
-			FXwh anglePos = hOh.krX(NormalizePlacement(a.pQF), GetSegmentDirection(b));
+			FXwh anglePos = EdgeLabelOrientationSupport.TransformToSegment(NormalizePlacement(a.pQF), GetSegmentDirection(b));
 			return AreEqualDirections(anglePos, new FXwh(a.DQa.UpX, a.DQa.UpY));
 		}
 

@@ -88,10 +88,10 @@ namespace W3
             // The spacing never drops below 5, even if a smaller node distance is set.
             double subspacing = Math.Max(5.0, MgQK());
 
-            var ringLayout = new gXiL();
-            ringLayout.iXis.Enabled = false;
-            ringLayout.gNwF(true);
-            ringLayout.MXic((int)subspacing);
+            var ringLayout = new SingleCycleLayout();
+            ringLayout.ComponentLayoutStage.Enabled = false;
+            ringLayout.SetFromSketchMode(true);
+            ringLayout.SetMinimumNodeDistance((int)subspacing);
 
             //hide the center node
             var hider = new LayoutGraphHider(graph);
@@ -145,7 +145,7 @@ namespace W3
                     yOfCurrent = yOfPrevious + (radiusPrevious + ymin) * 0.5 + main;
 
                     //lay out the current chunk at the current radius
-                    ringLayout.GXip(yOfCurrent);
+                    ringLayout.SetMinimumRadius(yOfCurrent);
                     ringLayout.ApplyLayout(graph);
 
                     //hide the chunk nodes for the next layout call
@@ -156,7 +156,7 @@ namespace W3
                     radiusPrevious = ymin;
                     // The next ring starts beyond the radius the ring layout actually used, not
                     // the radius that was requested.
-                    yOfPrevious = ringLayout.EXif();
+                    yOfPrevious = ringLayout.GetRadius();
 
                     //update column count if nodes are left
                     if (substructure.Count != 0)

@@ -187,7 +187,7 @@ namespace W3
 							// The descriptor is replaced by a clone rather than edited, so the
 							// original stays intact in originalRoutingStyles and can be put back
 							// unchanged after routing.
-							RoutingStyleDescriptor routingStyleDescriptor3 = routingStyleDescriptor2.v7Kh();
+							RoutingStyleDescriptor routingStyleDescriptor3 = routingStyleDescriptor2.Copy();
 							edgeDescriptor.RoutingStyleDescriptor = routingStyleDescriptor3;
 							originalRoutingStyles[edgeDescriptor] = routingStyleDescriptor2;
 							if (IsCurved(routingStyleDescriptor2.SelfLoopRoutingStyle))
@@ -252,12 +252,10 @@ namespace W3
 		{
 			if (fHb())
 			{
-				i34<HierarchicalLayoutEdgeDescriptor, RoutingStyleDescriptor>.MXsz cursor = originalRoutingStyles.cYX();
-				while (cursor.EX62())
+				foreach (KeyValuePair<HierarchicalLayoutEdgeDescriptor, RoutingStyleDescriptor> entry in originalRoutingStyles)
 				{
-					i34<HierarchicalLayoutEdgeDescriptor, RoutingStyleDescriptor>.wX65 entry = cursor.wX67;
-					HierarchicalLayoutEdgeDescriptor descriptor = entry.xX6E;
-					RoutingStyleDescriptor routingStyleDescriptor = entry.hX63();
+					HierarchicalLayoutEdgeDescriptor descriptor = entry.Key;
+					RoutingStyleDescriptor routingStyleDescriptor = entry.Value;
 					descriptor.RoutingStyleDescriptor = routingStyleDescriptor;
 				}
 				if (distanceCalculator != null)

@@ -64,7 +64,7 @@ namespace W3
 			double num = 0.0;
 			if (flag || flag2)
 			{
-				Direction[] directions = nextEdgeCellInfo.dWM7();
+				Direction[] directions = nextEdgeCellInfo.GetDirections();
 				int startIndex = (!flag) ? 1 : 0;
 				int num2 = CountViolations(directions, startIndex);
 				// When source port directions exist, exempt entrances are not charged, which lets
@@ -80,7 +80,7 @@ namespace W3
 			}
 			else
 			{
-				Direction[] directions2 = nextEdgeCellInfo.dWM7();
+				Direction[] directions2 = nextEdgeCellInfo.GetDirections();
 				int num3 = CountViolations(directions2, 1);
 				if (num3 > 0 && (Y7L.E7o(sourceDirections) || !IsExemptEntrance(entrance)))
 				{

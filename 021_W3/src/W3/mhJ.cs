@@ -310,9 +310,9 @@ namespace W3 {
         internal static D0e aha(Node node, LayoutGraph graph, TreeLayout treeLayout, Lf4.B5lp matrix) {
             TreeLayout.SubtreeShape nodeShape = treeLayout.ModifyNodeShape(node, treeLayout.CreateDefaultSubtreeShape(node));
             if (treeLayout.ConsiderLabels()) {
-                YIG labelPlacer = new YIG(node, graph);
+                SubtreeShapePadding labelPlacer = new SubtreeShapePadding(node, graph);
                 ParentConnectorDirection direction = treeLayout.GetParentDirectionMapper()[node];
-                labelPlacer.rIQ(nodeShape, direction, 2d, 5d, treeLayout.q6x(), treeLayout.b68(), treeLayout.k6O());
+                labelPlacer.PadEdgeLabels(nodeShape, direction, 2d, 5d, treeLayout.GetLabelBoundsCollector(), treeLayout.GetEdgeLabelProxies(), treeLayout.GetReversedEdgeMap());
             }
             return new D0e(matrix, nodeShape);
         }

@@ -11,11 +11,25 @@ namespace W3
   using zaldaNia.Layout.Organic;
   using zaldaNia.Layout.Circular;
 
-  internal abstract partial class ygre
+  /// <summary>
+  /// A substructure whose nodes all hang between the same two endpoint nodes (the other
+  /// version's ParallelSubstructure).
+  /// </summary>
+  internal abstract partial class ygre : Bgih
   {
-    internal abstract egSl kNDH();
-    public abstract void OND9(LayoutGraphHider layoutGraphHider);
-    public abstract void Restore(LayoutGraphHider layoutGraphHider);
-    protected abstract void iNDU(LayoutGraphHider hider, PointD targetCenter);
+    protected readonly OrganicLayout qgrr;
+    protected readonly Node Xgro;
+    protected readonly Node TgrG;
+
+    /// <summary>The edge groups at the first and second endpoint; null while the edges are not grouped.</summary>
+    internal List<LgGy> NgrQ;
+    internal List<LgGy> bgri;
+
+    protected ygre(Node first, Node second, YList<Node> nodes, LayoutGraph graph, OrganicLayout layout) : base(nodes, graph)
+    {
+      Xgro = first;
+      TgrG = second;
+      qgrr = layout;
+    }
   }
 }

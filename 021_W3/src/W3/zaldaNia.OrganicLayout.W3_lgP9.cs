@@ -36,17 +36,17 @@ namespace W3 {
 		private OrganicScopeData(LayoutGraph layoutGraph, double margin) {
 			this.graph = layoutGraph;
 			this.margin = margin;
-			this.disposeContext = new DisposeContext();
+			this.disposeContext = new RestoreTokenCore();
 			nodeOrder = layoutGraph.CreateNodeDataMap<int>();
 			// Each map is registered for disposal right after it is created, so Dispose frees all
 			// of them together.
-			this.disposeContext.Add(() => graph.DisposeDataMap(nodeOrder));
+			this.disposeContext.AddAction(() => graph.DisposeDataMap(nodeOrder));
 			includedNodes = layoutGraph.CreateNodeDataMap<bool>();
-			this.disposeContext.Add(() => graph.DisposeDataMap(includedNodes));
+			this.disposeContext.AddAction(() => graph.DisposeDataMap(includedNodes));
 			includedEdges = layoutGraph.CreateEdgeDataMap<bool>();
-			this.disposeContext.Add(() => graph.DisposeDataMap(includedEdges));
+			this.disposeContext.AddAction(() => graph.DisposeDataMap(includedEdges));
 			includeAdjacentEdges = layoutGraph.CreateNodeDataMap<bool>();
-			disposeContext.Add(() => graph.DisposeDataMap(includeAdjacentEdges));
+			disposeContext.AddAction(() => graph.DisposeDataMap(includeAdjacentEdges));
 		}
 		// Check if organic layout can run with option normal, or if it has to modify its option.
 		private void InitializeScope() {
@@ -149,7 +149,7 @@ namespace W3 {
 		/// for all nodes v distances[v] := bfs distance to the closest node u with nodeFilter(u) == true
 		private void ComputeLimitedBfsDistances(LayoutGraph graph, IMapper<Node, int> distances, IMapper<Node, bool> nodeFilter) {
 			IMapper<Node, int> bfsDistances = Mappers.CreateFastNodeMap(graph.Nodes.Count);
-			TraversalUtils.AreaBfs(graph, new YList<Node>(graph.GetNodeEnumerator(), nodeFilter), bfsDistances, TraversalDirection.Undirected, 0);
+			UXnY.OXn1(graph, graph.Nodes.Where(node => nodeFilter[node]), bfsDistances, TraversalDirection.Undirected, 0);
 			foreach (Node node in graph.Nodes) {
 				int bfsDistance = bfsDistances[node];
 				distances[node] = -1;
@@ -162,8 +162,8 @@ namespace W3 {
 		}
 		private void ComputeDenseNeighborhoodDistances(LayoutGraph graph, IMapper<Node, int> distances, IMapper<Node, bool> nodeFilter) {
 			IMapper<Node, int> ccIds = graph.CreateNodeDataMap<int>();
-			int componentCount = ConnectedComponentDecomposer.NodeSets(graph, ccIds).Length;
-			ComponentHider<int> hider = new ComponentHider<int>(graph, ccIds);
+			int componentCount = GraphConnectivity.FindConnectedComponents(graph, ccIds).Length;
+			PartitionGraphHider<int> hider = new PartitionGraphHider<int>(graph, ccIds);
 			for (int component = 0; component < componentCount; component++) {
 				// Components are processed one at a time with the others hidden. Queueing,
 				// averaging and the quadtree pass then only see nodes of the same component.
@@ -171,7 +171,7 @@ namespace W3 {
 				ComputeBfsDistToDenseNborhoodForConnectedComponent(graph, distances, nodeFilter);
 			}
 			// The whole graph must be visible again before ccIds is disposed and later steps run.
-			hider.UnhideAll();
+			hider.ReinsertAll();
 			graph.DisposeDataMap(ccIds);
 		}
 
@@ -181,7 +181,7 @@ namespace W3 {
 		private void ComputeBfsDistToDenseNborhoodForConnectedComponent(LayoutGraph graph, IMapper<Node, int> distances, IMapper<Node, bool> nodeFilter) {
 			YList<Node> seedNodes = new YList<Node>();
 			bool foundPossibleCand = false;
-			IMapper<Node, int> numExcludedNeighbors = new NodeHashMap<int>();
+			IMapper<Node, int> numExcludedNeighbors = Mappers.CreateMapper<Node, int>();
 
 			// find all dense nodes
 			foreach (Node node in graph.Nodes) {
@@ -210,7 +210,7 @@ namespace W3 {
 				return;
 			}
 
-			AreaQueue pq = new AreaQueue(graph);
+			NodePriorityQueue pq = new NodePriorityQueue(graph);
 			IMapper<Node, PointD?> positions = graph.CreateNodeDataMap<PointD?>();
 			foreach (Node node in seedNodes) {
 				// Original seed centres are saved here and restored after the intersection pass,
@@ -220,7 +220,7 @@ namespace W3 {
 				pq.Add(node, -numExcludedNeighbors[node]);
 			}
 			while (!pq.Empty) {
-				Node current = pq.DequeueHead();
+				Node current = pq.yNre();
 				// Seeds leave the queue in order of priority, which is minus their count of
 				// non-filtered neighbours; the most connected seeds go first. Each seed moves to
 				// the mean centre of neighbours that are already placed or not seeds.
@@ -229,7 +229,7 @@ namespace W3 {
 					// Each neighbour still queued gets its priority lowered by one, so it is
 					// dequeued sooner once one of its neighbours has been positioned.
 					if (pq.Contains(neighbor)) {
-						pq.Change(neighbor, pq.GetPriority(neighbor) - 1);
+						pq.gNrR(neighbor, pq.ANrM(neighbor) - 1);
 					}
 				}
 			}
@@ -249,7 +249,7 @@ namespace W3 {
 				}
 			}
 
-			QuadTree.GetIntersecting(list, new IntersectionVisitor(this, margin, distances));
+			RectangleIntersections.FindIntersections(list, new IntersectionVisitor(this, margin, distances));
 			foreach (Node node in graph.Nodes) {
 				if (positions[node] != null) {
 					PointD center = positions[node]!.Value;
@@ -258,7 +258,7 @@ namespace W3 {
 			}
 			graph.DisposeDataMap(positions);
 		}
-		private static void AdjustPositionsWithNeighbors(Node current, IMapper<Node, bool> nodeFilter, AreaQueue queue) {
+		private static void AdjustPositionsWithNeighbors(Node current, IMapper<Node, bool> nodeFilter, NodePriorityQueue queue) {
 			double x = 0.0;
 			double y = 0.0;
 			int numDenseNeighbors = 0;
@@ -287,7 +287,7 @@ namespace W3 {
 				return;
 			}
 			groupPolicies = Mappers.CreateMapper<Node, GroupNodeHandlingPolicy>();
-			if (GroupingSupport.HasGroupNodes(graph)) {
+			if (LayoutGraphGrouping.IsGrouped(graph)) {
 				foreach (Node node in graph.Nodes) {
 					if (graph.IsGroupNode(node)) {
 						groupPolicies[node] = mapper[node];
@@ -314,7 +314,7 @@ namespace W3 {
 						group[node.Index] = IsLaidOut(node) ? 0 : -1;
 					}
 				}
-				if (GroupingSupport.HasGroupNodes(graph)) {
+				if (LayoutGraphGrouping.IsGrouped(graph)) {
 					// prepare group node info
 					bool[] groupNodeIsFixed = new bool[graph.Nodes.Count];
 					bool hasFixedContents = false;
@@ -426,7 +426,7 @@ namespace W3 {
 
 		// Determine if there is at least one fixed group node or fixed contents.
 		private void DetermineFixedGroups() {
-			if (!GroupingSupport.HasGroupNodes(graph)) {
+			if (!LayoutGraphGrouping.IsGrouped(graph)) {
 				return; // nothing to do
 			}
 			LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
@@ -529,7 +529,7 @@ namespace W3 {
 		}
 
 		// sets the data that will be removed by call to restore
-		private readonly DisposeContext disposeContext;
+		private readonly RestoreTokenCore disposeContext;
 		/// <summary>
 		/// Neighbourhood distances run from 1 to 5. IsLaidOut is true for every value of 0 or more.
 		/// </summary>
@@ -617,7 +617,7 @@ namespace W3 {
 
 			public RectD Bounds => bounds;
 		}
-		private sealed class IntersectionVisitor : QuadTree.IIntersectionVisitor {
+		private sealed class IntersectionVisitor : RectangleIntersections.IIntersectionHandler {
 			private readonly OrganicScopeData parent;
 			private readonly double stepLength;
 			private readonly IMapper<Node, int> distances;
@@ -630,7 +630,7 @@ namespace W3 {
 				this.distances = distances;
 			}
 
-			public void OnIntersection(object? item1, object? item2) {
+			public void HandleIntersection(object? item1, object? item2) {
 				NodeWrapper first = (NodeWrapper)item1!;
 				NodeWrapper second = (NodeWrapper)item2!;
 
@@ -665,7 +665,7 @@ namespace W3 {
 				// node bounds are used for the distance instead.
 				RectD p1 = first.isDense ? first.node.Layout.Bounds : first.bounds;
 				RectD p2 = second.isDense ? second.node.Layout.Bounds : second.bounds;
-				return GeometryUtil.GetDistance(p1, p2);
+				return p1.DistanceTo(p2);
 			}
 		}
 		/// <summary>

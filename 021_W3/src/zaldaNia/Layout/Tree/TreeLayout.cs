@@ -2665,5 +2665,11 @@ namespace zaldaNia.Layout.Tree
 				return m_value.GetHashCode();
 			}
 		}
+
+		/// <summary>
+		/// The tree's root and depths, computed once per layout by the first bus-style level
+		/// aligned placer that needs them.
+		/// </summary>
+		internal W3.mhJ.Q51i cBn;
 	}
 }
