@@ -167,5 +167,49 @@ namespace W3
         G09(other);
       }
     }
+  
+    /// <summary>
+    /// The distance from this shape's border on the given side to the line (for Up and Left, from
+    /// the line to the border).
+    /// </summary>
+    internal double bI2(ParentConnectorDirection direction, BorderLine line)
+    {
+      switch (direction)
+      {
+        case ParentConnectorDirection.Up:
+          return line.GetDistanceTo(E0P(Side.Top));
+        case ParentConnectorDirection.Right:
+          return E0P(Side.Right).GetDistanceTo(line);
+        case ParentConnectorDirection.Down:
+          return E0P(Side.Bottom).GetDistanceTo(line);
+        default:
+          return line.GetDistanceTo(E0P(Side.Left));
+      }
+    }
+
+    /// <summary>Moves the shape up by the distance.</summary>
+    internal void s0t(double distance)
+    {
+      b0q(-distance);
+    }
+
+    /// <summary>
+    /// Moves the shape sideways until its right border keeps the spacing to the given line (to the
+    /// left when they overlap).
+    /// </summary>
+    internal void j0Z(BorderLine line, double spacing)
+    {
+      double distance = E0P(Side.Right).GetDistanceTo(line);
+      if (distance != double.MaxValue)
+      {
+        a0V(distance - spacing);
+      }
+    }
+
+    /// <summary>Adds the rectangle to the shape's bounds.</summary>
+    internal void D08(double x, double y, double width, double height)
+    {
+      shape.AddBoundsToShape(new RectD(x, y, width, height));
+    }
   }
 }

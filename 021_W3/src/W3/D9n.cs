@@ -86,6 +86,18 @@ namespace W3
         cursor.n0n();
         cursor.w0f();
       }
+
+      /// <summary>Writes the route so far to the edge as bends, without returning to the source port.</summary>
+      internal void R53D()
+      {
+        cursor.w0f();
+        cursor.B0F().AppendTargetPoints(edge);
+      }
+
+      internal void N9k(int index)
+      {
+        MoveToMaxX(index);
+      }
     }
 
     /// <summary>A route around two shapes: bound 0 is the first shape, bound 1 the second.</summary>

@@ -62,5 +62,8 @@ namespace W3
         (items[i], items[j]) = (items[j], items[i]);
       }
     }
+
+    /// <summary>A number in [min, max).</summary>
+    internal int xRw(int min, int max) => random.Next(min, max);
   }
 }

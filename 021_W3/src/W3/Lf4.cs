@@ -292,5 +292,35 @@ namespace W3
         return "(" + x + ", " + y + ")";
       }
     }
+  
+    /// <summary>The source port of the edge (on the local root) in the placer's frame.</summary>
+    internal PointD x0d(Edge edge)
+    {
+      return x0m(V03, edge.SourcePortLocation);
+    }
+
+    /// <summary>A connector direction turned from the placer's frame into the layout's (Any and None stay).</summary>
+    internal ParentConnectorDirection s0N(ParentConnectorDirection direction)
+    {
+      A5um vector;
+      switch (direction)
+      {
+        case ParentConnectorDirection.Up: vector = A5um.o5u8; break;
+        case ParentConnectorDirection.Right: vector = A5um.z5uP; break;
+        case ParentConnectorDirection.Down: vector = A5um.C5uO; break;
+        case ParentConnectorDirection.Left: vector = A5um.r5ur; break;
+        default: return direction;
+      }
+      A5um turned = vector.C5u3(V03);
+      if (turned.Equals(A5um.o5u8))
+      {
+        return ParentConnectorDirection.Up;
+      }
+      if (turned.Equals(A5um.z5uP))
+      {
+        return ParentConnectorDirection.Right;
+      }
+      return turned.Equals(A5um.C5uO) ? ParentConnectorDirection.Down : ParentConnectorDirection.Left;
+    }
   }
 }

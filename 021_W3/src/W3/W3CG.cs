@@ -1,5 +1,11 @@
 // rgKi, the vector of the other version's force code, is this file's Point3D.
 global using rgKi = W3.Point3D;
+// ggbl, the weighted force of the same code, is this file's WeightedCalculator.
+global using ggbl = W3.WeightedCalculator;
+// egJ2 and Ngwv, the heat calculator and node mover that ForceApplier is handed, are the
+// AdaptiveHeatController and MomentumForce.
+global using egJ2 = W3.AdaptiveHeatController;
+global using Ngwv = W3.MomentumForce;
 using OBNOTO;
 namespace W3 {
 using System;
@@ -175,7 +181,7 @@ internal sealed class ForceApplier {
 					ggvt.JyAo h = b.Egvf(nodes[g]);
 					if (h.SyEx() == 1.0d) {
 						h.gyAH();
-						h.AyE1(heatCalculator.bgJg(h, a));
+						h.AyE1(heatCalculator.ComputeHeat(h, a));
 					}
 					else {
 						c.Add(new ForceApplier.ForceTask(this, h, a));
@@ -194,7 +200,7 @@ internal sealed class ForceApplier {
 				ggvt.JyAo m = b.Egvf(nodes[l]);
 				if (m.SyEx() == 1.0d) {
 					m.gyAH();
-					m.AyE1(heatCalculator.bgJg(m, a));
+					m.AyE1(heatCalculator.ComputeHeat(m, a));
 				}
 				else {
 					CalculateForces(m, a);
@@ -265,9 +271,9 @@ internal sealed class ForceApplier {
 	/// tasks.
 	/// </summary>
 	private void MoveNode(ggvt.JyAo a, cgjK b) {
-		a.AyE1(this.heatCalculator.bgJg(a, b));
+		a.AyE1(this.heatCalculator.ComputeHeat(a, b));
 		this.tempVector.Reset();
-		this.nodeMover.EgwU(a, b, this.tempVector);
+		this.nodeMover.Apply(a, b, this.tempVector);
 	}
 
 	private zaldaNia.Layout.Graph.Node[] CreateNodeOrder(ggvt a) {
@@ -914,6 +920,22 @@ internal class WeightedCalculator : ygUt {
 	public override string ToString() {
 		return "WeightedCalculator{coreCalculator=" + this.coreCalculator + ", factor=" + GetFactor() + ", model=" + this.model + ", timeModel=" + this.timeModel + "}";
 	}
+
+	// The force code of the other version names this class ggbl (see the global alias above) and
+	// uses these names. Which curve each model name stands for can't be told from the callers:
+	// ggbJ is the linear curve, VgbU (always given the range 0 to 1) the constant one, and the
+	// names used only as time models keep the constant default.
+	public static readonly IModel ggbJ = Linear;
+	public static readonly IModel VgbU = Constant;
+	public static readonly IModel hgbv = Constant;
+	public static readonly IModel VgbH = Constant;
+	public static readonly IModel Fgbq = Constant;
+	public static readonly IModel fgb9 = Constant;
+	public void ugbS(double value) => SetFactor(value);
+	public double Fgbi() => GetFactor();
+	public void dgbr(IModel timeModel) => SetTimeModel(timeModel);
+	public IModel CgbO() => GetTimeModel();
+	public ygUt cgbj() => GetCoreCalculator();
 }
 
 internal sealed class MathUtil {

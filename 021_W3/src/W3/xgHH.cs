@@ -28,25 +28,25 @@ namespace W3
             base.WNiG(pLayout);
 
             // add the layout stages
-            pLayout.mgTH(gridSupport.GetSetupHandler());
-            pLayout.AddModule(gridSupport.GetSetupStage());
-            pLayout.ggTD(gridSupport.GetPlacementStage());
+            pLayout.AddGraphHandler(gridSupport.GetSetupHandler());
+            pLayout.AddInitializer(gridSupport.GetSetupStage());
+            pLayout.AddIterationHandler(gridSupport.GetPlacementStage());
             // Grid forces are added alongside the node and edge forces supplied by this class.
-            pLayout.DgTi(new ggbl(gridSupport.GetLineSpacingForce(), ggbl.ggbJ, 0, 200));
-            pLayout.DgTi(new ggbl(gridSupport.GetLineRepulsionForce(), ggbl.ggbJ, 0, 200));
-            pLayout.DgTi(new ggbl(gridSupport.GetCellForce(), ggbl.ggbJ, 0, 200));
+            pLayout.AddForce(new ggbl(gridSupport.GetLineSpacingForce(), ggbl.ggbJ, 0, 200));
+            pLayout.AddForce(new ggbl(gridSupport.GetLineRepulsionForce(), ggbl.ggbJ, 0, 200));
+            pLayout.AddForce(new ggbl(gridSupport.GetCellForce(), ggbl.ggbJ, 0, 200));
 
             // configure group handling
             if (groupingEnabled)
             {
                 // disable group hiding stage
-                pLayout.Stages.VwA<GroupHidingStage>().Enabled = false;
+                pLayout.Stages.Get<GroupHidingStage>().Enabled = false;
 
-                pLayout.AddModule(groupSupport.GetGroupSetupStage());
-                pLayout.AgTT(groupSupport.GetGroupSizeStage());
-                pLayout.DgTw(groupSupport.GetCleanupStage());
-                pLayout.DgTi(new ggbl(groupSupport.GetParentAttractionForce(), ggbl.ggbJ, 0, 200));
-                pLayout.DgTi(new ggbl(groupSupport.GetChildAttractionForce(), ggbl.ggbJ, 0, 200));
+                pLayout.AddInitializer(groupSupport.GetGroupSetupStage());
+                pLayout.AddStartHandler(groupSupport.GetGroupSizeStage());
+                pLayout.AddFinishHandler(groupSupport.GetCleanupStage());
+                pLayout.AddForce(new ggbl(groupSupport.GetParentAttractionForce(), ggbl.ggbJ, 0, 200));
+                pLayout.AddForce(new ggbl(groupSupport.GetChildAttractionForce(), ggbl.ggbJ, 0, 200));
             }
         }
 
