@@ -88,21 +88,21 @@ namespace W3
       }
     }
 
-    /// <summary>A placed box moves its nodes inside it, each by at most the temperature.</summary>
-    internal void kgut(Ag5D.LydL[] infos, double temperature)
+    /// <summary>A placed box moves its nodes inside it (the simulation's centre sum is handed along).</summary>
+    internal void kgut(Ag5D.LydL[] infos, Ag5D.nydW centerSum)
     {
       foreach (Node node in AguB)
       {
         Ag5D.LydL info = infos[node.Index];
         double minX = jgR7 + info.RydP / 2, maxX = jgR7 + Math.Max(ugu4 - info.RydP / 2, info.RydP / 2);
         double minY = XgRX + info.VydO / 2, maxY = XgRX + Math.Max(fguz - info.VydO / 2, info.VydO / 2);
-        info.AydM += Math.Clamp(Math.Clamp(info.AydM, minX, maxX) - info.AydM, -temperature, temperature);
-        info.bydx += Math.Clamp(Math.Clamp(info.bydx, minY, maxY) - info.bydx, -temperature, temperature);
+        info.AydM = Math.Clamp(info.AydM, minX, maxX);
+        info.bydx = Math.Clamp(info.bydx, minY, maxY);
       }
     }
 
     /// <summary>Before a step, the corners of an unplaced box are set around its nodes.</summary>
-    internal void SguI(Ag5D.LydL[] infos, double temperature)
+    internal void SguI(Ag5D.LydL[] infos, Ag5D.nydW centerSum)
     {
       ugu9(infos);
     }

@@ -42,16 +42,16 @@ internal sealed class PortCandidateAssignment
 
     private void AssignCandidates(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> sourceResult, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> targetResult)
     {
-        QU3 matcher = new QU3();
+        PortCandidateMatcher matcher = new PortCandidateMatcher();
         foreach (zaldaNia.Layout.Graph.Node node in graph.Nodes)
         {
             if (node.Degree != 0)
             {
                 // Isolated nodes are skipped because they have no edge ends to match. The node's
                 // own candidates may be null when no node mapping exists.
-                matcher.QUY(node, nodeCandidates?[node], sourceEdgeCandidates, targetEdgeCandidates, (zaldaNia.Layout.Graph.Edge edge, bool atSource, QU3.q5ya match) =>
+                matcher.ComputeMatching(node, nodeCandidates?[node], sourceEdgeCandidates, targetEdgeCandidates, (zaldaNia.Layout.Graph.Edge edge, bool atSource, PortCandidateMatcher.CandidateMatch match) =>
                     {
-                        zaldaNia.Layout.LayoutPortCandidate layoutPortCandidate = match.O5yc();
+                        zaldaNia.Layout.LayoutPortCandidate layoutPortCandidate = match.CreateCandidate();
                         if (atSource)
                         {
                             // The flag turns true once any edge end at a source is matched and is

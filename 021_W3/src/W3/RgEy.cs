@@ -277,7 +277,7 @@ namespace W3
                 }
 
                 // excludes problematic nodes
-                if (b?.bgGo(edge.Source) != true && b?.bgGo(edge.Target) != true)
+                if (b?.IsInSubstructure(edge.Source) != true && b?.IsInSubstructure(edge.Target) != true)
                 {
                     foreach (var label in edge.Labels)
                     {

@@ -114,7 +114,7 @@ namespace W3
             if (straightenChains) {
                 object rootKey = new object();
                 IMapper<Node, object> chainKeys = Mappers.FromDelegate<Node, object>(
-                    node => grouping.IsGroupNode(node) || layoutData.bgGo(node) || shapes?[node] != null ? null : (grouping.GetParent(node) ?? rootKey),
+                    node => grouping.IsGroupNode(node) || layoutData.IsInSubstructure(node) || shapes?[node] != null ? null : (grouping.GetParent(node) ?? rootKey),
                     null);
                 chains = ExtendChains(grouping, FindChains(wXln, chainKeys, 1));
             }
@@ -251,7 +251,7 @@ namespace W3
                 if (shapes != null && shapes[node] != null) {
                     return false;
                 }
-                if (layoutData.bgGo(node)) {
+                if (layoutData.IsInSubstructure(node)) {
                     return false;
                 }
                 Node nodeParent = grouping.GetParent(node);
@@ -284,7 +284,7 @@ namespace W3
                         constraint.lg84(node);
                     }
                 }
-                var values = constraintByShape.AY1.VX6j();
+                var values = constraintByShape.Values.GetEnumerator();
                 try {
                     while (values.MoveNext()) {
                         shapeConstraints.K3x(values.Current);

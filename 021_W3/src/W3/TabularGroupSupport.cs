@@ -1,3 +1,5 @@
+// i7fV, the tabular groups' support in the other version's hierarchical code, is this TabularGroupSupport.
+global using i7fV = W3.TabularGroupSupport;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -864,9 +866,9 @@ namespace W3
                 // Head/tail constraints on a child would pull it out of its group's order, so they
                 // are removed before the children are chained; ToArray avoids changing the
                 // collection while it is enumerated.
-                foreach (var constraint in this.sequenceConstraints.j7G7(node7).Where(constraint => constraint.Type == OrderingConstraintType.AtTail || constraint.Type == OrderingConstraintType.AtHead).ToArray<OrderingConstraint>())
+                foreach (var constraint in this.sequenceConstraints.GetConstraints(node7).Where(constraint => constraint.Type == OrderingConstraintType.AtTail || constraint.Type == OrderingConstraintType.AtHead).ToArray<OrderingConstraint>())
                 { 
-                  this.sequenceConstraints.X7GY(node7, constraint);
+                  this.sequenceConstraints.RemoveConstraint(node7, constraint);
                 }
 
                 if (childSet == null)
@@ -876,7 +878,7 @@ namespace W3
                 // Only "before" constraints between two siblings of this group are dropped, since
                 // the comparison's order replaces them; constraints to nodes outside the group
                 // stay.
-                foreach (Tuple<OrderingConstraint, LayoutGraphItem> tuple in this.sequenceConstraints.x7oz(node7).Where(tuple => tuple.Item1.Type == OrderingConstraintType.Before && tuple.Item2 is Node other && childSet.JYr(other)).ToArray<Tuple<OrderingConstraint, LayoutGraphItem>>())
+                foreach (Tuple<OrderingConstraint, LayoutGraphItem> tuple in this.sequenceConstraints.GetConstraintsWithTargets(node7).Where(tuple => tuple.Item1.Type == OrderingConstraintType.Before && tuple.Item2 is Node other && childSet.JYr(other)).ToArray<Tuple<OrderingConstraint, LayoutGraphItem>>())
                 {
                   this.sequenceConstraints.RemoveConstraint(node7, tuple.Item1, tuple.Item2);
                 }

@@ -247,7 +247,7 @@ internal sealed class U73X
 
   private static FYu<Node> getLayeredComponents(LayoutGraph graph)
   {
-    YList<Node> layeredComponents = i7fV.o70X(graph);
+    YList<Node> layeredComponents = TabularGroupSupport.CollectTabularGroups(graph);
     if (layeredComponents.tRP == 0)
     {
       return new FYu<Node>();

@@ -70,9 +70,9 @@ namespace W3
         /// </summary>
         private static bool HasPortSideConstraints(cWq2 descriptor)
         {
-            foreach (QU3.q5ya portConstraint in descriptor.KWqe(false))
+            foreach (PortCandidateMatcher.CandidateMatch portConstraint in descriptor.KWqe(false))
             {
-                if (portConstraint != null && portConstraint.W5yZ() != PortSides.Any)
+                if (portConstraint != null && portConstraint.Sides() != PortSides.Any)
                 {
                     return true;
                 }

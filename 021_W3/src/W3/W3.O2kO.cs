@@ -218,12 +218,12 @@ namespace W3
             }
             // The previous routing-mark provider is kept so that IsRoutingMarked can still answer
             // for ordinary edges and Dispose can put it back.
-            originalRoutingMarks = graph.Context.GetItemData<bool>(m2ms.i2EB);
+            originalRoutingMarks = graph.Context.GetItemData<bool>(LayoutDataKeys.DirectedOrthogonalDirectedEdgeDataKey);
 
             dummyEdges = new HashSet<Edge>();
             // Dummy edges count as marked in addition to whatever the original provider marks.
             // This provider must be installed before any dummy edge is created.
-            graph.Context.AddItemData(m2ms.i2EB,
+            graph.Context.AddItemData(LayoutDataKeys.DirectedOrthogonalDirectedEdgeDataKey,
                                       new DataGetter<Edge, bool>(IsRoutingMarked),
                                       null);
 
@@ -1578,11 +1578,11 @@ namespace W3
 
                 if (originalRoutingMarks != null)
                 {
-                    graph.Context.AddItemData(m2ms.i2EB, originalRoutingMarks);
+                    graph.Context.AddItemData(LayoutDataKeys.DirectedOrthogonalDirectedEdgeDataKey, originalRoutingMarks);
                 }
                 else
                 {
-                    graph.Context.Remove<bool>(m2ms.i2EB);
+                    graph.Context.Remove<bool>(LayoutDataKeys.DirectedOrthogonalDirectedEdgeDataKey);
                 }
             }
 

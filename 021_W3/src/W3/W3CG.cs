@@ -6,6 +6,8 @@ global using ggbl = W3.WeightedCalculator;
 // AdaptiveHeatController and MomentumForce.
 global using egJ2 = W3.AdaptiveHeatController;
 global using Ngwv = W3.MomentumForce;
+// kgGu, the organic layout's substructure handling, is the SubstructureHandler.
+global using kgGu = W3.SubstructureHandler;
 using OBNOTO;
 namespace W3 {
 using System;

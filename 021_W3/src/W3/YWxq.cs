@@ -264,15 +264,15 @@ namespace W3
           {
             if (portCandidates != null)
             {
-              IList<QU3.q5ya> candidates = portCandidates.bWq3(portCandidates.WWq1(result, false));
+              IList<PortCandidateMatcher.CandidateMatch> candidates = portCandidates.bWq3(portCandidates.WWq1(result, false));
               if (!Y7L.E7o(candidates))
               {
                 var enterDir = entrance.EnterDirection.Value;
                 bool isVerticalEntrance = KPz.wO7(enterDir);
 
-                QU3.q5ya first = candidates[0];
-                // Uses T5yh when its IsConcrete reports true, and otherwise falls back to C5yp.
-                LayoutPortCandidate candidate = first.T5yh?.IsConcrete == true ? first.T5yh : first.C5yp;
+                PortCandidateMatcher.CandidateMatch first = candidates[0];
+                // Uses the node candidate when it is concrete, and otherwise falls back to the edge candidate.
+                LayoutPortCandidate candidate = first.NodeCandidate?.IsConcrete == true ? first.NodeCandidate : first.EdgeCandidate;
                 PointD point = portCandidates.vWqr(candidate, false);
 
                 // Collapses the enter interval to the single port coordinate across the entrance
@@ -772,7 +772,7 @@ namespace W3
           {
             // A neighbour that lies in the segment's direction from the current cell is put first,
             // so it wins when several cells contain the probe point.
-            if (curDirection.Equals(vWar.UWaz(curCell, cell)))
+            if (curDirection.Equals(PathSearchEngine.GetDirection(curCell, cell)))
             {
               ((YList<PartitionCell>)list).AddFirst(cell);
             } 
@@ -908,7 +908,7 @@ namespace W3
     void RestrictToFixedGroupCorridor(EdgeSegmentCell[] fixedSegments)
     {
       sWuI fixedGroup = null;
-      foreach (PathSearchRequest request in vWxp().gWPL())
+      foreach (PathSearchRequest request in vWxp().GetSubRequests())
       {
         fixedGroup = request.GetMergeInfo();
         if (fixedGroup != null)
@@ -1106,7 +1106,7 @@ namespace W3
     /// </summary>
     private sWuI[] GetFixedGroups()
     {
-      IList<PathSearchRequest> list = vWxp().gWPL();
+      IList<PathSearchRequest> list = vWxp().GetSubRequests();
       
       PathSearchRequest request1 = list[0];
       PathSearchRequest request2 = list[list.Count - 1];

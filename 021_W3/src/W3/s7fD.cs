@@ -44,9 +44,9 @@ namespace W3
 
             IMapper<Node, double> topMap = graph.CreateNodeDataMap<double>();
             IMapper<Node, double> bottomMap = graph.CreateNodeDataMap<double>();
-            for (int i = 0; i < graphLayout.Y70b.Length; i++)
+            for (int i = 0; i < graphLayout.tabularGroups.Length; i++)
             {
-                Node node = graphLayout.Y70b[i].uyVg;
+                Node node = graphLayout.tabularGroups[i].GroupNode;
                 NodeLayout layout = node.Layout;
                 InsetsD? value = K7nR.k7nC(graph, node, insetsAccessor, null);
                 // The margin-expanded top and bottom are pushed one more unit outward, so labels
@@ -60,7 +60,7 @@ namespace W3
             foreach (Node node in graph.Nodes)
             {
                 HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
-                if (nodeContext.Type == NodeTypes.REGULAR_NODE && graphLayout.P7fI(node, nodeContext))
+                if (nodeContext.Type == HierarchicalLayoutNodeType.Regular && graphLayout.BelongsToTabularGroup(node, nodeContext))
                 {
                     needed |= MoveLabels(node, true, accessor1, removed, topMap, bottomMap, objects);
                     needed |= MoveLabels(node, false, accessor1, removed, topMap, bottomMap, objects);
@@ -177,7 +177,7 @@ namespace W3
             }
             bool needed = false;
             //first find a suitable space to move the labels at the source port
-            Node conn = graphLayout.i7ff(node);
+            Node conn = graphLayout.GetTabularGroup(node);
 
             IEnumerable<Edge> edges = outEdges ? node.OutEdges : node.InEdges;
             foreach (Edge edge in edges)

@@ -523,7 +523,7 @@ namespace W3
 			// choice falls through to the rule at the end.
 			if (A2FD())
 			{
-				var firstEdgesOnLocalBuses = graph.Context.GetItemData<bool>(m2ms.i2EB);
+				var firstEdgesOnLocalBuses = graph.Context.GetItemData<bool>(LayoutDataKeys.DirectedOrthogonalDirectedEdgeDataKey);
 				if (firstEdgesOnLocalBuses != null)
 				{
 					ListCell<Edge> candidate = null;

@@ -262,7 +262,7 @@ namespace W3
             i7fV contextCenterLabel
         )
         {
-            return contextCenterLabel != null && contextCenterLabel.P7fI(node, nodeContext);
+            return contextCenterLabel != null && contextCenterLabel.BelongsToTabularGroup(node, nodeContext);
         }
 
         internal double z7LS()
@@ -851,7 +851,7 @@ namespace W3
                 return;
             }
 
-            if (this.labelHandler.fHb() || this.centerLabelStorage.v7f6())
+            if (this.labelHandler.fHb() || this.centerLabelStorage.HasTabularGroups())
             {
                 if (this.delayedLabelUpdates == null)
                 {
@@ -1913,7 +1913,7 @@ namespace W3
 
             // For example, needing 100 on a 60-long segment moves the start back by 20 at each
             // end.
-            if (this.centerLabelStorage != null && this.centerLabelStorage.t7fZ(edge, context) && ls.Length() < requiredSize.Width)
+            if (this.centerLabelStorage != null && this.centerLabelStorage.IsInnerTabularEdge(edge, context) && ls.Length() < requiredSize.Width)
             {
                 var difference = (requiredSize.Width - ls.Length()) * 0.5;
                 if (posH)

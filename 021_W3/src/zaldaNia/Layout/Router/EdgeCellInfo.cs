@@ -498,5 +498,8 @@ namespace zaldaNia.Layout.Router
 
 			return centerA > centerB;
 		}
+
+		/// <summary>Whether the path search reached the cell's entrance (the route's segments in this cell take it over).</summary>
+		internal bool fWMD;
 	}
 }
