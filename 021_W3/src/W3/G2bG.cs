@@ -7,10 +7,34 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
+  /// <summary>
+  /// The minimum distances kept around nodes (MinDistAroundNodes): per node, the room its ports or
+  /// labels need beyond its box, published under s2bj while the owner uses them (G2bG.Block.cs).
+  /// </summary>
   internal partial class G2bG
   {
     internal partial class B5Z6
     {
+      private readonly int top;
+      private readonly int bottom;
+      private readonly int left;
+      private readonly int right;
+
+      internal B5Z6(int top, int bottom, int left, int right)
+      {
+        this.top = top;
+        this.bottom = bottom;
+        this.left = left;
+        this.right = right;
+      }
+
+      internal int f5Z4() => top;
+
+      internal int h5sd() => bottom;
+
+      internal int M5s2() => left;
+
+      internal int j5s7() => right;
     }
   }
 }

@@ -677,13 +677,13 @@ namespace W3
                             // Stores the pair (first invalid index, lastIndex − last invalid
                             // index). For example, with invalid indices {2, 3} and lastIndex 5 the
                             // pair is (2, 2).
-                            data[1] = UuO.Xuo((object)first, (object)(lastIndex - last.Value));
+                            data[1] = new zaldaNia.Layout.Grouping.Pair(first, lastIndex - last.Value);
                         }
                         else
                         {
                             // An edge that is marked as a whole, without a segment list, gets (0,
                             // 0).
-                            data[1] = UuO.Xuo((object)0, (object)0);
+                            data[1] = new zaldaNia.Layout.Grouping.Pair(0, 0);
                         }
                     }
                 }

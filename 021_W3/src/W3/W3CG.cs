@@ -171,7 +171,7 @@ internal sealed class ForceApplier {
 		// Block mode: forces for a block of blockSize nodes are computed through a task runner,
 		// then the whole block is moved. Inside a block, every force is therefore computed against
 		// the positions from before that block moved.
-		if (a.XNiS().hgTb()) {
+		if (a.XNiS().SecondaryStateOption) {
 			List<ForceTask> c = new List<ForceApplier.ForceTask>(nodes.Length);
 			int d = 0;
 			while (d < nodes.Length) {
@@ -511,15 +511,15 @@ internal sealed class BoundsFitStage : QgUc {
 	/// </summary>
 	internal void Scale(cgjK a, ggvt b, double c, double d, double e, double g) {
 		zaldaNia.Layout.Graph.LayoutGraph n = b.YgUY();
-		rXD1 h = new rXD1();
+		AffineTransform h = new AffineTransform();
 		zaldaNia.Geometry.MutablePoint i = new zaldaNia.Geometry.MutablePoint();
-		h.SXDe(c, d);
-		h.eXDM(e, g);
-		h.SXDe(-c, -d);
+		h.Translate(c, d);
+		h.Scale(e, g);
+		h.Translate(-c, -d);
 		foreach (zaldaNia.Layout.Graph.Node l in n.Nodes) {
 			ggvt.JyAo m = b.Egvf(l);
 			i.SetLocation(m.eyE7(), m.EyE5());
-			h.IXDx(i, i);
+			h.Transform(i, i);
 			m.LyA4(i.X);
 			m.fyEd(i.Y);
 		}

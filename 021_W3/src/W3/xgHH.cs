@@ -326,7 +326,7 @@ namespace W3
                     foreach (var node in sources)
                     {
                         var edges = hiddenEdges[node];
-                        hider.jXAV(edges);
+                        hider.UnhideEdges(edges);
 
                         if (!LayoutGraphAlgorithms.IsAcyclic(graph))
                         {
