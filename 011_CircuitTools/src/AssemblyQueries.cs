@@ -3,11 +3,14 @@ using System.Collections.Generic;
 using BelveTix.Reports.Models;
 
 /// <summary>
-/// The previous report versions' entry points. This code base holds one BOM report, so they hand
-/// on to it.
+/// The previous report versions' entry points. This code base holds one BOM report and one legend
+/// report, so they hand on to them.
 /// </summary>
 internal static class AssemblyQueries
 {
     internal static List<ReportWorksheet> GenerateBomReport(string path, List<string> handles, Guid drawingId, bool saveToFile) =>
         ReportBuilderService.GenerateAndWriteBomReport(path, handles, drawingId, saveToFile);
+
+    internal static List<ReportWorksheet> ExportLegendToExcel(string path, List<string> handles, Guid drawingId, bool saveToFile) =>
+        DeviceReportBuilder.GenerateLegendReport(path, handles, drawingId, saveToFile);
 }

@@ -169,4 +169,12 @@ internal sealed partial class LayoutCache
     /// <summary>The device tags and descriptions onto the device blocks: the attribute pass.</summary>
     internal static void SyncDevTagAndDevExplanation(bool regenerate, Dictionary<string, ObjectId> handleMap, bool cacheRolled, JalnenexProgressDialog progress, ISet<Guid> deviceIds)
         => UpdateBlockAttributes(regenerate, handleMap, cacheRolled, progress, deviceIds);
+
+    /// <summary>The device-label pass after imported device data: <see cref="RefreshLabelsTask(bool, JalnenexProgressDialog, bool, bool)"/>.</summary>
+    internal static void RunSpreadsheetReport(bool regenerate, JalnenexProgressDialog progress, bool cacheRolled, bool fullRebuild)
+        => RefreshLabelsTask(regenerate, progress, cacheRolled, fullRebuild);
+
+    /// <summary>The segment-label pass after imported device data: <see cref="RefreshLabelsTask(bool, Dictionary{string, ObjectId}, bool, JalnenexProgressDialog, ISet{Guid})"/>.</summary>
+    internal static void RunSpreadsheetReport(bool regenerate, Dictionary<string, ObjectId> handleMap, bool cacheRolled, JalnenexProgressDialog progress, ISet<Guid> segmentIds)
+        => RefreshLabelsTask(regenerate, handleMap, cacheRolled, progress, segmentIds);
 }

@@ -1,6 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using AlriMex.Infrastructure.Database;
+using BelveTix.Reports.Models;
+using ClosedXML.Excel;
+using jalnenex.projectdb;
+using jalnenex.workingdb;
+using Microsoft.EntityFrameworkCore;
+
 /// <summary>
-/// Holds no members and is sealed, so it cannot be subclassed.
+/// Holds no state and is sealed, so it cannot be subclassed.
 /// </summary>
 internal sealed class ReportHelpers
 {
+    internal static readonly string[] CableLegendColumns = { "Label", "Model", "Part Number", "Manufacturer", "Conductors", "AWG", "Nominal OD", "Description", "Circuits" };
+
+    /// <summary>
+    /// The cable legend of the drawing <paramref name="drawingId"/>: one row per cable of the
+    /// circuits that hold devices of the drawing (only the devices of <paramref name="handles"/>
+    /// when given), with how many of those circuits use it; with <paramref name="saveToFile"/> it is
+    /// saved as a workbook at <paramref name="path"/>. No cable gives no worksheet.
+    /// </summary>
+    internal static List<ReportWorksheet> ExportLegendToExcel(string path, List<string> handles, Guid drawingId, bool saveToFile)
+    {
+        List<string[]> rows;
+        using (var db = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName)))
+            rows = CableLegendRows(db, handles, drawingId);
+        if (rows.Count == 0)
+            return new List<ReportWorksheet>();
+        if (saveToFile)
+        {
+            using var workbook = new XLWorkbook();
+            IXLWorksheet sheet = workbook.AddWorksheet("Cable Legend");
+            for (int c = 0; c < CableLegendColumns.Length; c++)
+                sheet.Cell(1, c + 1).Value = CableLegendColumns[c];
+            sheet.Row(1).Style.Font.Bold = true;
+            for (int r = 0; r < rows.Count; r++)
+                for (int c = 0; c < rows[r].Length; c++)
+                    sheet.Cell(r + 2, c + 1).Value = rows[r][c];
+            sheet.Columns().AdjustToContents();
+            workbook.SaveAs(path);
+        }
+        return new List<ReportWorksheet> { new ReportWorksheet { DrawingId = drawingId, GeneratedAt = DateTime.UtcNow, IsAll = handles == null || handles.Count == 0 } };
+    }
+
+    internal static List<string[]> CableLegendRows(WorkingDbModel db, List<string> handles, Guid drawingId)
+    {
+        List<Guid> circuitIds = db.CircuitDevices.AsNoTracking().Where(c => c.DrawingId == drawingId).ToList()
+            .Where(c => handles == null || handles.Count == 0 || handles.Contains(c.EntityHandle))
+            .Select(c => c.CircuitId).Distinct().ToList();
+        Dictionary<Guid, int> circuitsPerCable = db.Circuits.AsNoTracking().Where(c => circuitIds.Contains(c.CircuitId) && c.CableId != null).ToList()
+            .GroupBy(c => c.CableId.Value).ToDictionary(g => g.Key, g => g.Count());
+        List<Guid> cableIds = circuitsPerCable.Keys.ToList();
+        return db.Cables.AsNoTracking().Where(c => cableIds.Contains(c.CableId)).ToList()
+            .OrderBy(c => c.Label, StringComparer.OrdinalIgnoreCase).ThenBy(c => c.Model, StringComparer.OrdinalIgnoreCase)
+            .Select(c => new[]
+            {
+                c.Label ?? string.Empty, c.Model ?? string.Empty, c.PartNumber ?? string.Empty, c.Manufacturer ?? string.Empty,
+                c.Conductors?.ToString(CultureInfo.InvariantCulture) ?? string.Empty, c.AWG.ToString(CultureInfo.InvariantCulture),
+                c.NominalOD?.ToString(CultureInfo.InvariantCulture) ?? string.Empty, c.Description ?? string.Empty,
+                circuitsPerCable[c.CableId].ToString(CultureInfo.InvariantCulture),
+            })
+            .ToList();
+    }
 }

@@ -65,4 +65,10 @@ internal static class RevisionQueries
         }
         return failed;
     }
+
+    /// <summary>
+    /// Brings the drawings' custom properties, which the title-block fields read, up to the
+    /// project's values before a title-block report is made: the cover-sheet sync.
+    /// </summary>
+    internal static void RefreshMdOptionsBlockReferences() => SyncCoverSheets();
 }

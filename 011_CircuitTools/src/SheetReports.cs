@@ -4,7 +4,12 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Text.RegularExpressions;
 using AlriMex.ReportContract.Protocol;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using BelveTix.AutocadDrawing.Interfaces;
 using AlriMex.ReportContract.Sheets;
 using BelveTix.DependencyInjection;
 using BelveTix.Reports.Models;
@@ -67,5 +72,54 @@ internal sealed class SheetReports
         foreach (ReportColumnWidth width in sheet.ColumnWidths)
             item.ColumnWidth(width.ColumnNumber, width.Width);
         return item;
+    }
+
+    /// <summary>
+    /// Puts a rendered report into the drawing as a table at the position of the block its
+    /// worksheet names (the title block it was made for; the origin when there is none), cell for
+    /// cell, a "FIELD|Name" value as a field of the drawing's custom property Name, and records the
+    /// table as the drawing's title block. Returns the table's id; ObjectId.Null when the report has
+    /// no sheet.
+    /// </summary>
+    internal static ObjectId InsertReportInAutocadFile(ReportWorksheet report, Document document)
+    {
+        ReportSheet sheet = report?.Sheet;
+        if (sheet == null || document == null)
+            return ObjectId.Null;
+        Database database = document.Database;
+        using (document.LockDocument())
+        using (Transaction transaction = database.TransactionManager.StartTransaction())
+        {
+            Point3d position = Point3d.Origin;
+            if (long.TryParse(report.EntityHandle, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out long value)
+                && database.TryGetObjectId(new Handle(value), out ObjectId blockId) && !blockId.IsErased
+                && transaction.GetObject(blockId, OpenMode.ForRead) is BlockReference block)
+                position = block.Position;
+            int rows = Math.Max(1, sheet.Cells.Select(c => c.RowNumber).DefaultIfEmpty(1).Max());
+            int columns = Math.Max(1, sheet.Cells.Select(c => c.ColumnNumber).DefaultIfEmpty(1).Max());
+            var table = new Table { Position = position };
+            table.SetSize(rows, columns);
+            foreach (ReportColumnWidth width in sheet.ColumnWidths.Where(w => w.ColumnNumber >= 1 && w.ColumnNumber <= columns))
+                table.Columns[width.ColumnNumber - 1].Width = width.Width;
+            foreach (ReportCell cell in sheet.Cells.Where(c => c.RowNumber >= 1 && c.ColumnNumber >= 1))
+                table.Cells[cell.RowNumber - 1, cell.ColumnNumber - 1].TextString = CellText(cell.RawValue);
+            var space = (BlockTableRecord)transaction.GetObject(database.CurrentSpaceId, OpenMode.ForWrite);
+            ObjectId tableId = space.AppendEntity(table);
+            transaction.AddNewlyCreatedDBObject(table, true);
+            ServiceLocator.GetRequiredService<ITitleBlockService>().SetDrawingTitleBlockInfo(database, transaction, tableId);
+            transaction.Commit();
+            return tableId;
+        }
+    }
+
+    /// <summary>A report value as table text: "FIELD|Name" (with "|UPPER": in capitals) becomes a custom-property field.</summary>
+    internal static string CellText(string value)
+    {
+        Match field = Regex.Match(value ?? string.Empty, @"^FIELD\|([^|]+)(\|UPPER)?$");
+        if (!field.Success)
+            return value ?? string.Empty;
+        return field.Groups[2].Success
+            ? $"%<\\AcVar CustomDP.{field.Groups[1].Value} \\f \"%tc1\">%"
+            : $"%<\\AcVar CustomDP.{field.Groups[1].Value}>%";
     }
 }

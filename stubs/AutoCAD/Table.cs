@@ -41,6 +41,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Width => Columns.Sum(c => c.Width);
         public double Height => Rows.Sum(r => r.Height);
 
+        /// <summary>Gives the table that many rows and columns of empty cells.</summary>
+        public void SetSize(int numRows, int numColumns)
+        {
+            Rows = new RowsCollection(); Rows.AddRange(Enumerable.Range(0, numRows).Select(_ => new Row()));
+            Columns = new ColumnsCollection(); Columns.AddRange(Enumerable.Range(0, numColumns).Select(_ => new Column()));
+            Grid = Enumerable.Range(0, numRows).Select(_ => Enumerable.Range(0, numColumns).Select(_ => new Cell()).ToList()).ToList();
+        }
+
         /// <summary>The grid hangs down and right from its position (top-left corner).</summary>
         internal override IEnumerable<Point3d> ExtentPoints() => Rows.Count == 0 || Columns.Count == 0
             ? Array.Empty<Point3d>()
