@@ -33,4 +33,10 @@ internal static class CaseInsensitiveFlags
 
     /// <summary>Marks in the log where a long maintenance run ended.</summary>
     internal static void LogEnd(string message) => Serilog.Log.Information(message);
+
+    /// <summary>Marks in the log where the named command's run begins.</summary>
+    internal static void Start(string name) => LogStart(name);
+
+    /// <summary>Marks in the log where the named command's run ended.</summary>
+    internal static void Stop(string name) => LogEnd(name);
 }

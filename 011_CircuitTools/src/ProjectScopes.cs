@@ -58,6 +58,10 @@ internal sealed class ProjectScopes
         return result;
     }
 
+    /// <summary>The picked (or preselected) project entities of the current drawing: <see cref="SelectEntities"/>.</summary>
+    internal static PromptSelectionResult GetObjectCachedSelected(out List<LayoutCache.BlockInfo> blocks, string message, bool promptSelection, bool filterByDwgPanel)
+        => SelectEntities(out blocks, message, promptSelection, filterByDwgPanel, false);
+
     /// <summary>Selects the devices to lay out; see SelectEntities.</summary>
     internal static PromptSelectionResult SelectObjectsAsync(out List<LayoutCache.BlockInfo> blocks, string message, bool promptSelection, bool filterByDwgPanel, bool allowFiltering)
         => SelectEntities(out blocks, message, promptSelection, filterByDwgPanel, allowFiltering);

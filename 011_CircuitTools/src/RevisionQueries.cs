@@ -71,4 +71,20 @@ internal static class RevisionQueries
     /// project's values before a title-block report is made: the cover-sheet sync.
     /// </summary>
     internal static void RefreshMdOptionsBlockReferences() => SyncCoverSheets();
+
+    /// <summary>
+    /// Reloads the project cache from the working database and drops its cached labels, so the
+    /// device and segment labels are made again from the rows the validation has just written.
+    /// </summary>
+    internal static void PopulateLabelCacheFromWorkingDb()
+    {
+        if (SytaRa.DependencyInjection.ServiceLocator.GetService<AlriMex.EntityCache.Core.ICacheProvider>() is not AlriMex.EntityCache.Core.ProjectCache cache)
+            return;
+        using (var workingDb = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName)))
+            cache.InitializeAsync(workingDb).GetAwaiter().GetResult();
+        cache.DeviceLabels?.InvalidateAll();
+        cache.DeviceAddressLabels?.InvalidateAll();
+        cache.SegmentLabels?.InvalidateAll();
+        cache.WirePathLabels?.InvalidateAll();
+    }
 }

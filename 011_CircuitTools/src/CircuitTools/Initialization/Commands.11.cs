@@ -48,7 +48,7 @@ namespace CircuitTools.Initialization
                 {
                     using (var db = new jalnenex.workingdb.WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                     {
-                        Data.DatabaseTimeoutConfig.SetContextTimeout(db, Data.TimeoutType.Initialize);
+                        jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(db, jalnenex.Data.TimeoutType.Initialize);
                         // Cache invalidation must finish before the maps are rebuilt, or later
                         // steps could read stale cached data.
                         Data.CacheInvalidationHelper.InvalidateCacheAfterUpdateEverything(db);
@@ -141,7 +141,7 @@ namespace CircuitTools.Initialization
             {
                 using (var db = new jalnenex.workingdb.WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                 {
-                    Data.DatabaseTimeoutConfig.SetContextTimeout(db, Data.TimeoutType.Initialize);
+                    jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(db, jalnenex.Data.TimeoutType.Initialize);
                     Data.CacheInvalidationHelper.InvalidateCacheAfterUpdateEverything(db);
                 }
             }
@@ -198,7 +198,7 @@ namespace CircuitTools.Initialization
                 var purgeArchivedTrash = false;
                 using (var db = new jalnenex.workingdb.WorkingDbModel(jalnenex.projectdb.WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
                 {
-                    Data.DatabaseTimeoutConfig.SetContextTimeout(db, Data.TimeoutType.FullRebuild);
+                    jalnenex.Data.DatabaseTimeoutConfig.SetContextTimeout(db, jalnenex.Data.TimeoutType.FullRebuild);
                     // The preview is scoped to the current layout id. When it is empty no dialog
                     // is shown, and the decision stays null with purging enabled.
                     var archivedTrashGroups = Data.PurgePreviewHelper.BuildPreview(db, LayoutCache.CurrentId);

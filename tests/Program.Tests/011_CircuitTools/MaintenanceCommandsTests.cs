@@ -1,0 +1,108 @@
+using jalnenex.workingdb;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Xunit;
+
+namespace Program.Tests.CircuitToolsTests;
+
+public class MaintenanceCommandsTests
+{
+    private static readonly Guid Drawing = Guid.NewGuid();
+    private static readonly Guid Circuit = Guid.NewGuid();
+
+    /// <summary>
+    /// atdelete_orphans behind its dialog: the erased and missing devices are purged with their
+    /// circuit membership, except the ones the user keeps.
+    /// </summary>
+    [Fact]
+    public void Purge_deletes_erased_and_missing_devices_except_the_kept_ones()
+    {
+        using var connection = Open(out var db);
+        db.EntitiesTables.AddRange(
+            new EntitiesTable { DrawingId = Drawing, EntityHandle = "1A", DeviceId = Guid.NewGuid(), IsErased = true },
+            new EntitiesTable { DrawingId = Drawing, EntityHandle = "1B", DeviceId = Guid.NewGuid(), IsMissing = true },
+            new EntitiesTable { DrawingId = Drawing, EntityHandle = "1C", DeviceId = Guid.NewGuid() });
+        db.CircuitDevices.Add(new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = Circuit, DrawingId = Drawing, EntityHandle = "1A" });
+        db.SaveChanges();
+
+        Assert.Equal(1, LayoutCache.PurgeEntities(db, new[] { (Drawing, "1b") }));
+
+        Assert.Equal(new[] { "1B", "1C" }, db.EntitiesTables.AsNoTracking().Select(e => e.EntityHandle).OrderBy(h => h).ToArray());
+        Assert.Empty(db.CircuitDevices.AsNoTracking());
+    }
+
+    /// <summary>
+    /// atupdate_all_circuit_paths: a segment whose ends are two consecutive devices of a circuit
+    /// carries the circuit to the later device; a segment between other devices carries none, and
+    /// a path drawn by hand stays.
+    /// </summary>
+    [Fact]
+    public void Circuit_paths_follow_the_segments_between_consecutive_devices()
+    {
+        using var connection = Open(out var db);
+        var second = new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = Circuit, DrawingId = Drawing, EntityHandle = "2B", MasterSequence = 2 };
+        db.CircuitDevices.AddRange(
+            new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = Circuit, DrawingId = Drawing, EntityHandle = "2A", MasterSequence = 1 },
+            second,
+            new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = Circuit, DrawingId = Drawing, EntityHandle = "2C", MasterSequence = 3 });
+        var linking = new SegmentTable { SegmentId = Guid.NewGuid(), DrawingId = Drawing, EntityHandle = "S1", EntityHandle1 = "2B", EntityHandle2 = "2A" };
+        var skipping = new SegmentTable { SegmentId = Guid.NewGuid(), DrawingId = Drawing, EntityHandle = "S2", EntityHandle1 = "2A", EntityHandle2 = "2C" };
+        db.SegmentTables.AddRange(linking, skipping);
+        db.PreviousSegmentsTables.Add(new PreviousSegmentsTable { Id = Guid.NewGuid(), SegmentId = skipping.SegmentId, CircuitId = Circuit, IsVirtual = true });
+        db.SaveChanges();
+
+        Assert.Equal(1, LayoutCache.CircuitPathsFromSegments(db, Drawing));
+
+        var drawn = Assert.Single(db.PreviousSegmentsTables.AsNoTracking().Where(p => p.IsVirtual == false));
+        Assert.Equal((linking.SegmentId, second.CircuitDeviceId), (drawn.SegmentId, drawn.CircuitDeviceId));
+        Assert.Equal(2, db.PreviousSegmentsTables.Count());
+    }
+
+    private static SqliteConnection Open(out PathsModel db)
+    {
+        var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        db = new PathsModel(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlite(connection).Options);
+        db.Database.EnsureCreated();
+        return connection;
+    }
+
+    /// <summary>The working database with devices, circuit devices, segments and circuit paths alone.</summary>
+    private sealed class PathsModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
+    {
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            var kept = new[] { typeof(EntitiesTable), typeof(CircuitDevice), typeof(SegmentTable), typeof(PreviousSegmentsTable) };
+            foreach (var set in typeof(WorkingDbModel).GetProperties().Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>)))
+            {
+                var type = set.PropertyType.GetGenericArguments()[0];
+                if (!kept.Contains(type)) modelBuilder.Ignore(type);
+            }
+            modelBuilder.Entity<EntitiesTable>(e =>
+            {
+                e.HasKey(t => new { t.DrawingId, t.EntityHandle });
+                e.Ignore(t => t.CircuitDevices);
+                e.Ignore(t => t.PanelName);
+            });
+            modelBuilder.Entity<CircuitDevice>(e =>
+            {
+                e.HasKey(d => d.CircuitDeviceId);
+                e.Ignore(d => d.EntitiesTable);
+            });
+            modelBuilder.Entity<SegmentTable>(e =>
+            {
+                e.HasKey(s => s.SegmentId);
+                e.Ignore(s => s.LabelTables);
+                e.Ignore(s => s.PreviousSegmentsTables);
+                e.Ignore(s => s.SegmentTypes);
+                e.Ignore(s => s.SegmentCircuits);
+            });
+            modelBuilder.Entity<PreviousSegmentsTable>(e =>
+            {
+                e.HasKey(p => p.Id);
+                e.Ignore(p => p.SegmentTable);
+                e.Ignore(p => p.CircuitDevice);
+            });
+        }
+    }
+}
