@@ -36,7 +36,7 @@ namespace W3
 			LayoutGraphHider lgh = new LayoutGraphHider(layoutGraph);
 			// The rerouted edges are hidden while the parent tree and helper nodes are built so
 			// they do not act as tree edges; they are unhidden before routing.
-			for (ILinkedItemEnumerator<Edge> it = reroutedEdges.GetEnumerator(); it.MoveNext(); lgh.Hide(it.Current)) ;
+			for (IEnumerator<Edge> it = reroutedEdges.GetEnumerator(); it.MoveNext(); lgh.Hide(it.Current)) ;
 			rootEdges = CollectRootEdges(graph);
 
 			// Order matters: every original node needs data before parents are set, parents are
@@ -79,7 +79,7 @@ namespace W3
 		}
 
 		private void RouteEdges(LayoutGraph layoutGraph, YList<Edge> reroutedEdges) {
-			for (ILinkedItemEnumerator<Edge> it = reroutedEdges.GetEnumerator(); it.MoveNext(); ) {
+			for (IEnumerator<Edge> it = reroutedEdges.GetEnumerator(); it.MoveNext(); ) {
 				Edge currentEdge = it.Current;
 				if (currentEdge.SelfLoop) continue;
 
@@ -339,7 +339,7 @@ namespace W3
 		/// </summary>
 		private void CreateDummyNodes() {
 			addedNodes = new YList();
-			for (IEnumerator<zaldaNia.Layout.Graph.Node> it = graph.Collect_All_Nodes().GetEnumerator(); it.MoveNext();) {
+			for (IEnumerator<zaldaNia.Layout.Graph.Node> it = ((IEnumerable<zaldaNia.Layout.Graph.Node>)graph.Collect_All_Nodes()).GetEnumerator(); it.MoveNext();) {
 				zaldaNia.Layout.Graph.Node rrp = it.Current;
 				double cx = rrp.Layout.CenterX;
 				double cy = rrp.Layout.CenterY;
@@ -396,7 +396,7 @@ namespace W3
 		/// When a node is the target of several edges, the last edge seen sets its parent.
 		/// </summary>
 		private void AssignParents() {
-			for (ILinkedItemEnumerator<Edge> it = graph.Edges.GetEnumerator(); it.MoveNext(); ) {
+			for (IEnumerator<Edge> it = graph.Edges.GetEnumerator(); it.MoveNext(); ) {
 				Edge e = it.Current;
 				zaldaNia.Layout.Graph.Node s = e.Source;
 				zaldaNia.Layout.Graph.Node t = e.Target;
@@ -462,7 +462,7 @@ namespace W3
 			else if (seq2.Count == 1)
 				p = t;
 			else {
-				for (ILinkedItemEnumerator<zaldaNia.Layout.Graph.Node> it = seq1.GetEnumerator(); it.MoveNext();) {
+				for (IEnumerator<zaldaNia.Layout.Graph.Node> it = seq1.GetEnumerator(); it.MoveNext();) {
 					zaldaNia.Layout.Graph.Node node = it.Current;
 					if (d == oxs.bx6) {
 						// With direction, a node also matches when its up node is on the other
@@ -525,7 +525,7 @@ namespace W3
 			bool anyBezierFitting = false;
 			CurveFittingStage curveFitting = new CurveFittingStage(null);
 			curveFitting.MaximumError = maxEffort;
-			for (ILinkedItemEnumerator<Edge> it = edges.GetEnumerator(); it.MoveNext();) {
+			for (IEnumerator<Edge> it = edges.GetEnumerator(); it.MoveNext();) {
 				Edge edge = it.Current;
 				if (GetBundleDescriptor(layoutGraph, edge).BezierFitting) {
 					edgeIdMap[edge] = true;

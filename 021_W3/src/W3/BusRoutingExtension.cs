@@ -208,7 +208,7 @@ namespace W3
                 Edge edge = cursor.Current;
                 if (disconnected.Contains(edge))
                 {
-                  edges.QRE(cursor);
+                  edges.RemoveAt(cursor);
                 }
                 cursor.Next();
               }

@@ -271,7 +271,7 @@ namespace W3
                     }
                     else
                     {
-                        edgeTransformer.SetShapeDirection(orientedEdge, quarterDirections[j]);
+                        edgeTransformer.SetShape(orientedEdge, quarterDirections[j].ToString());
                     }
                     edgeTransformer.UpdateReverseShape(orientedEdge);
                     if (connection != null && cyclicEdge == cutEdge)

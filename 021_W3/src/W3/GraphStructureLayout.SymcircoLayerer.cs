@@ -401,7 +401,7 @@ namespace W3
         // Pairs that still overlap are kept; resolved pairs are removed, so an empty list ends the
         // growth loop.
         if (cursor.Current.IylA(minimumNodeLayerDistance)) continue;
-        overlaps.QRE(cursor);
+        overlaps.RemoveAt(cursor);
       }
     }
 

@@ -441,7 +441,7 @@ namespace W3
             /// <value>true.</value>
             /// <see cref="CNwj"/>
             /// <see cref="CNwD"/>
-            public override bool MNw8 => true;
+            public override bool MNw8() => true;
 
             /// <summary>
             /// Calculates the current location of this port based on the current geometry of its owner.
@@ -464,7 +464,7 @@ namespace W3
             /// Gets whether changing the cardinal location is supported.
             /// </summary>
             /// <seealso cref="CNwj"/>
-            public override bool pNwK => true;
+            public override bool pNwK() => true;
 
             /// <summary>
             /// Changes the location of this port.
@@ -501,7 +501,7 @@ namespace W3
             /// <value>true.</value>
             /// <see cref="CNwj"/>
             /// <see cref="CNwD"/>
-            public override bool MNw8 => true;
+            public override bool MNw8() => true;
 
             /// <summary>
             /// Calculates the current location of this port based on the current geometry of its owner.

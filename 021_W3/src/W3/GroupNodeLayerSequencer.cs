@@ -42,7 +42,7 @@ namespace W3
                 IList<EdgeGroup> groups = new List<EdgeGroup>();
                 foreach (Node node in layer.Nodes)
                 {
-                    if (layoutContext.GetNodeContext(node).Type == HierarchicalLayoutNodeContext.HierarchicalNodeType.NORMAL_NODE)
+                    if (layoutContext.GetNodeContext(node).Type == HierarchicalLayoutNodeType.Regular)
                     {
                         foreach (Edge edge in node.Edges)
                         {
@@ -215,7 +215,7 @@ namespace W3
             for (int i = 0; i < layoutContext.Layers.Count; i++)
             {
                 HierarchicalLayoutLayer layer = layoutContext.Layers[i];
-                if (layer.Type == HierarchicalLayoutLayerType.StandardLayer)
+                if (layer.Type == HierarchicalLayoutLayerType.Regular)
                 {
                     result.Add(layer);
                 }

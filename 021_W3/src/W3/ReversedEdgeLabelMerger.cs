@@ -17,28 +17,28 @@ namespace W3
             MergeReversedEdgeLabels();
             base.lNSz();
             // Cleared after the base step, which may have set it.
-            I2Vx = false;
+            SplittingEdges = false;
         }
 
         protected void MergeReversedEdgeLabels()
         {
-            bool[] isMarked = b2V3.ComputeKandinskyEdges();
-            foreach (zaldaNia.Layout.Graph.Edge originalEdge in P2V1.Edges)
+            bool[] isMarked = RouterField.ComputeKandinskyEdges();
+            foreach (zaldaNia.Layout.Graph.Edge originalEdge in graph.Edges)
             {
                 zaldaNia.Layout.Graph.Edge edge = originalEdge;
                 if (isMarked[edge.Index])
                 {
-                    zaldaNia.Layout.Graph.Edge edge2 = g2VY.GetCyclicNextOutEdge(b2V3.GetReverseEdge(edge));
+                    zaldaNia.Layout.Graph.Edge edge2 = OwnerField.GetCyclicNextOutEdge(RouterField.GetReverseEdge(edge));
                     // Both ends are resolved through GetReverseEdge when IsInsertedEdge holds, so labels land on the
                     // same edge whichever side of the pair is visited.
-                    if (b2V3.IsInsertedEdge(edge2))
+                    if (RouterField.IsInsertedEdge(edge2))
                     {
-                        edge2 = b2V3.GetReverseEdge(edge2);
+                        edge2 = RouterField.GetReverseEdge(edge2);
                     }
 
-                    if (b2V3.IsInsertedEdge(edge))
+                    if (RouterField.IsInsertedEdge(edge))
                     {
-                        edge = b2V3.GetReverseEdge(edge);
+                        edge = RouterField.GetReverseEdge(edge);
                     }
 
                     List<EQJ> list = U2Vl[edge];
@@ -50,7 +50,7 @@ namespace W3
                     {
                         // Whether the edge as enumerated satisfies IsInsertedEdge decides which list
                         // receives the other and is kept.
-                        if (b2V3.IsInsertedEdge(originalEdge))
+                        if (RouterField.IsInsertedEdge(originalEdge))
                         {
                             vu.jO(list2, list);
                             U2Vl[edge2] = list2;

@@ -11,6 +11,15 @@ namespace W3
   {
     internal partial class yyNX
     {
+      /// <summary>The orientation the shape keeps; the default leaves it to the nodes' spread.</summary>
+      private Rg5L orientation;
+
+      /// <summary>The width-to-height ratio the shape keeps while an orientation is set.</summary>
+      private double aspectRatio;
+
+      internal Rg5L JyNy() => orientation;
+
+      internal double cyNN() => aspectRatio;
     }
   }
 }

@@ -520,7 +520,7 @@ namespace W3 {
                 // Stars and chains are dropped from the result, since they do not benefit from a
                 // separate tree layout.
                 if (IsStar(treeNodes, cursor.Current.Item2) || IsChain(treeNodes)) {
-                    trees.QRE(cursor);
+                    trees.RemoveAt(cursor);
                 }
             }
 

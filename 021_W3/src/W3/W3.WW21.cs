@@ -133,7 +133,7 @@ namespace W3
 
             if (success) {
               spanningTreeEdges.Add(outEdge);
-              loopNodes.QRE(nodesCursor);
+              loopNodes.RemoveAt(nodesCursor);
               // On success the former tree edge is removed from the graph, not just hidden. The
               // node's other candidates are skipped because the tree edge has changed.
               graph.Remove(spanningTreeEdge);
@@ -184,7 +184,7 @@ namespace W3
             // Remove the original edge on success and remember the newly added edge
             if (success) {
               spanningTreeEdges.Add(testEdge);
-              outgoingSelfLoopPreds.QRE(edgeCursor);
+              outgoingSelfLoopPreds.RemoveAt(edgeCursor);
               graph.Remove(candidate);
               changed = true;
             }
@@ -407,7 +407,7 @@ namespace W3
             // Remove the original edge on success and remember the newly added edge
             if (success) {
               graph.Remove(candidate);
-              rootEdges.QRE(edgeCursor);
+              rootEdges.RemoveAt(edgeCursor);
               treeEdges.Add(testEdge);
               changed = true;
             }
@@ -810,7 +810,7 @@ namespace W3
         }
 
         // store all selected chain edges in the spanning tree
-        foreach (Node v in jXax.nXaP(tmpGraph)) {
+        foreach (Node v in IndependentSets.FindIndependentSet(tmpGraph)) {
           Edge edge = nodeEdgeMap[v];
           spanningTreeEdges.Add(edge);
         }

@@ -22,11 +22,11 @@ namespace W3
             }
             if (edgeCosts == null)
             {
-                LXU4.CXUz(graph, centrality, directed);
+                zaldaNia.Analysis.BetweennessCentrality.NodeBetweenness(graph, centrality, directed);
             }
             else
             {
-                LXU4.fXnd(graph, centrality, edgeCosts, directed);
+                zaldaNia.Analysis.BetweennessCentrality.WeightedNodeBetweenness(graph, centrality, edgeCosts, directed);
             }
         }
         /// <summary>
@@ -41,11 +41,11 @@ namespace W3
             }
             if (edgeCosts == null)
             {
-                LXU4.hXnW(graph, centrality, directed);
+                zaldaNia.Analysis.BetweennessCentrality.EdgeBetweenness(graph, centrality, directed);
             }
             else
             {
-                LXU4.tXn2(graph, centrality, edgeCosts, directed);
+                zaldaNia.Analysis.BetweennessCentrality.WeightedEdgeBetweenness(graph, centrality, edgeCosts, directed);
             }
         }
         public static IMapper<LayoutGraphItem, double> FXnr([NotNull] LayoutGraph graph, bool directed, [CanBeNull] IMapper<Edge, double> edgeCosts)
@@ -55,11 +55,11 @@ namespace W3
             DictionaryMapper<LayoutGraphItem, double> map = new DictionaryMapper<LayoutGraphItem, double>(0);
             if (edgeCosts == null)
             {
-                LXU4.QXng(graph, map, directed);
+                zaldaNia.Analysis.BetweennessCentrality.NodeEdgeBetweenness(graph, map, directed);
             }
             else
             {
-                LXU4.kXn7(graph, map, edgeCosts, directed);
+                zaldaNia.Analysis.BetweennessCentrality.WeightedNodeEdgeBetweenness(graph, map, edgeCosts, directed);
             }
             return map;
         }
@@ -78,11 +78,11 @@ namespace W3
         {
             if (edgeCosts == null)
             {
-                QXbc.aXbq(graph, centrality, directed);
+                GraphCentrality.CalculateUnweighted(graph, centrality, directed);
             }
             else
             {
-                QXbc.WXbt(graph, centrality, edgeCosts, directed);
+                GraphCentrality.CalculateWeighted(graph, centrality, edgeCosts, directed);
             }
         }
         /// <summary>
@@ -182,7 +182,7 @@ namespace W3
         }
         public static bool iXnT([NotNull] LayoutGraph graph, [NotNull] IMapper<Node, double> centralityMap, double epsilon = 0.001)
         {
-            return jXbg.KXb7(graph, centralityMap, epsilon);
+            return EigenvectorCentrality.Calculate(graph, centralityMap, epsilon);
         }
         /// <summary>
         /// Returns the total change reported by the page rank run. Optional inputs are registered
@@ -191,46 +191,46 @@ namespace W3
         /// </summary>
         public static double NXnv([NotNull] LayoutGraph graph, [NotNull] IMapper<Node, double> pageRank, [CanBeNull] IMapper<Node, double> initialPageRank = null, [CanBeNull] IMapper<Node, double> nodeWeight = null, [CanBeNull] IMapper<Edge, double> edgeWeight = null, [CanBeNull] IMapper<Edge, double?> edgeDirectedness = null, double damping = 0.85, double epsilon = 0.001)
         {
-            cXck pr = new cXck();
+            PageRankCalculator pr = new PageRankCalculator();
             // Damping is clamped into [0, 1], for example 1.5 becomes 1 and -0.2 becomes 0; a
             // negative epsilon is raised to 0.
             double d = Math.Max(0, Math.Min(1, damping));
-            pr.WXcB(d);
-            pr.BXtX(Math.Max(0, epsilon));
+            pr.DampingFactor = d;
+            pr.Precision = Math.Max(0, epsilon);
             if (nodeWeight != null)
             {
-                graph.Context.AddItemData(cXck.QXtN, nodeWeight);
+                graph.Context.AddItemData(PageRankCalculator.NodeWeightDataKey, nodeWeight);
             }
             if (edgeWeight != null)
             {
-                graph.Context.AddItemData(cXck.tXtL, edgeWeight);
+                graph.Context.AddItemData(PageRankCalculator.EdgeWeightDataKey, edgeWeight);
             }
             if (initialPageRank != null)
             {
-                graph.Context.AddItemData(cXck.FXty, initialPageRank);
+                graph.Context.AddItemData(PageRankCalculator.InitialRankDataKey, initialPageRank);
             }
             if (edgeDirectedness != null)
             {
-                graph.Context.AddItemData(cXck.UXtm, edgeDirectedness);
+                graph.Context.AddItemData(PageRankCalculator.EdgeDirectednessDataKey, edgeDirectedness);
             }
             // The removals below mirror the registrations above one by one; when a mapper was
             // null, no key was added, so none is removed.
-            double totalChange = pr.lXch(graph, pageRank);
+            double totalChange = pr.Calculate(graph, pageRank);
             if (nodeWeight != null)
             {
-                graph.Context.Remove<double>(cXck.QXtN);
+                graph.Context.Remove<double>(PageRankCalculator.NodeWeightDataKey);
             }
             if (edgeWeight != null)
             {
-                graph.Context.Remove<double>(cXck.tXtL);
+                graph.Context.Remove<double>(PageRankCalculator.EdgeWeightDataKey);
             }
             if (initialPageRank != null)
             {
-                graph.Context.Remove<double>(cXck.FXty);
+                graph.Context.Remove<double>(PageRankCalculator.InitialRankDataKey);
             }
             if (edgeDirectedness != null)
             {
-                graph.Context.Remove<double?>(cXck.UXtm);
+                graph.Context.Remove<double?>(PageRankCalculator.EdgeDirectednessDataKey);
             }
             return totalChange;
         }

@@ -33,7 +33,7 @@ namespace zaldaNia.Layout
         /// <c>true</c> value lets them participate in the reversing mechanism.
         /// </summary>
         [NotNull]
-        public static readonly EdgeDataKey<bool> AffectedEdgesDataKey = LayoutCore.ReverseEdgesAffectedEdgesDpKey;
+        public static readonly EdgeDataKey<bool> AffectedEdgesDataKey = W3.LayoutDataKeys.ReverseEdgesAffectedEdgesDataKey;
 
         /// <summary>
         /// Applies the layout to the specified graph.
@@ -65,14 +65,14 @@ namespace zaldaNia.Layout
             // keep theirs in maps of their own side.
             if (affectedEdgesDpKey != null)
             {
-                var sourceMap = new WeakDictionary<Edge, EdgePortCandidates>();
-                var targetMap = new WeakDictionary<Edge, EdgePortCandidates>();
-                var sgrpIdMap = new WeakDictionary<Edge, object>();
-                var tgrpIdMap = new WeakDictionary<Edge, object>();
-                var sPortGrpIdMap = new WeakDictionary<Edge, object>();
-                var tPortGrpIdMap = new WeakDictionary<Edge, object>();
-                var sPortCoupledGrpIdMap = new WeakDictionary<Edge, object>();
-                var tPortCoupledGrpIdMap = new WeakDictionary<Edge, object>();
+                var sourceMap = new WeakDictionaryMapper<Edge, EdgePortCandidates>();
+                var targetMap = new WeakDictionaryMapper<Edge, EdgePortCandidates>();
+                var sgrpIdMap = new WeakDictionaryMapper<Edge, object>();
+                var tgrpIdMap = new WeakDictionaryMapper<Edge, object>();
+                var sPortGrpIdMap = new WeakDictionaryMapper<Edge, object>();
+                var tPortGrpIdMap = new WeakDictionaryMapper<Edge, object>();
+                var sPortCoupledGrpIdMap = new WeakDictionaryMapper<Edge, object>();
+                var tPortCoupledGrpIdMap = new WeakDictionaryMapper<Edge, object>();
                 foreach (Edge edge in graph.Edges)
                 {
                     if (affectedEdgesDpKey[edge])
@@ -102,35 +102,35 @@ namespace zaldaNia.Layout
                 }
                 // A map is registered only when it received at least one value, leaving the key
                 // unregistered otherwise as before.
-                if (!sourceMap.IsEmpty())
+                if (!sourceMap.IsEmpty)
                 {
                     graph.Context.AddItemData(EdgePortCandidates.SourcePortCandidatesDataKey, sourceMap);
                 }
-                if (!targetMap.IsEmpty())
+                if (!targetMap.IsEmpty)
                 {
                     graph.Context.AddItemData(EdgePortCandidates.TargetPortCandidatesDataKey, targetMap);
                 }
-                if (!sgrpIdMap.IsEmpty())
+                if (!sgrpIdMap.IsEmpty)
                 {
                     graph.Context.AddItemData<object>(LayoutKeys.SourceEdgeGroupIdDataKey, sgrpIdMap);
                 }
-                if (!tgrpIdMap.IsEmpty())
+                if (!tgrpIdMap.IsEmpty)
                 {
                     graph.Context.AddItemData<object>(LayoutKeys.TargetEdgeGroupIdDataKey, tgrpIdMap);
                 }
-                if (!sPortGrpIdMap.IsEmpty())
+                if (!sPortGrpIdMap.IsEmpty)
                 {
                     graph.Context.AddItemData<object>(LayoutKeys.SourcePortGroupIdDataKey, sPortGrpIdMap);
                 }
-                if (!tPortGrpIdMap.IsEmpty())
+                if (!tPortGrpIdMap.IsEmpty)
                 {
                     graph.Context.AddItemData<object>(LayoutKeys.TargetPortGroupIdDataKey, tPortGrpIdMap);
                 }
-                if (!sPortCoupledGrpIdMap.IsEmpty())
+                if (!sPortCoupledGrpIdMap.IsEmpty)
                 {
                     graph.Context.AddItemData<object>(LayoutKeys.SourcePortAlignmentIdDataKey, sPortCoupledGrpIdMap);
                 }
-                if (!tPortCoupledGrpIdMap.IsEmpty())
+                if (!tPortCoupledGrpIdMap.IsEmpty)
                 {
                     graph.Context.AddItemData<object>(LayoutKeys.TargetPortAlignmentIdDataKey, tPortCoupledGrpIdMap);
                 }
@@ -265,7 +265,7 @@ namespace zaldaNia.Layout
             }
         }
 
-        private static void denyReverseMap<T>(Edge edge, [CanBeNull] IMapper<Edge, T> src, [NotNull] IDictionary<Edge, T> tgt)
+        private static void denyReverseMap<T>(Edge edge, [CanBeNull] IMapper<Edge, T> src, [NotNull] IMapper<Edge, T> tgt)
         {
             if (src == null)
             {

@@ -35,7 +35,7 @@ namespace zaldaNia.Layout
         {
             // Created on first read; the lambdas map the scope's included items to true and the
             // others to false.
-            get { return scope ?? (scope = new EdgeScopeData<TNode, TEdge, TNodeLabel, TEdgeLabel, bool>(ReverseEdgesStage.AffectedEdgesDataKey, edge => true, edge => false)); }
+            get { return scope ?? (scope = new EdgeScopeData<TNode, TEdge, TNodeLabel, TEdgeLabel, bool>(ReverseEdgesStage.AffectedEdgesDataKey, () => true, () => false)); }
         }
 
         /// <summary>
@@ -76,8 +76,8 @@ namespace zaldaNia.Layout
             {
                 scope.Apply(layoutDataGraph);
             }
-            AddItemData(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGrpIds);
-            AddItemData(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGrpIds);
+            LoadData(layoutDataGraph, LayoutKeys.SourceEdgeGroupIdDataKey, sourceGrpIds);
+            LoadData(layoutDataGraph, LayoutKeys.TargetEdgeGroupIdDataKey, targetGrpIds);
             if (ports != null)
             {
                 ports.Apply(layoutDataGraph);

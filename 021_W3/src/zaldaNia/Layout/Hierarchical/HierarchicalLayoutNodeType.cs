@@ -66,5 +66,13 @@ namespace zaldaNia.Layout.Hierarchical
         RecursiveEdgeBend,
         /// <summary>Node type alloted to all element of a GridComponentBusNode</summary>
         GridComponentBusNode,
+        /// <summary>A regular node whose position is fixed.</summary>
+        FixedRegular,
+        /// <summary>A node that stands for a port of a node.</summary>
+        NodePort,
+        /// <summary>A node that stands for a compound (group) node.</summary>
+        Compound,
+        /// <summary>A node that stands for a laid-out subgraph.</summary>
+        Subgraph,
     }
 }

@@ -161,7 +161,7 @@ namespace zaldaNia.Layout.Hierarchical
           ICollection<LayoutPortCandidate> assignableCandidateCollection = GetCandidatesForEdgeEnd(candidates, candidate, selectedOffset);
           // Y7L.K7e is applied to the filtered hard spots; when it holds, an already selected
           // candidate is returned unchanged and no offset is written to the edge.
-          if (Y7L.K7e(assignableCandidateCollection))
+          if (W3.Y7L.K7e(assignableCandidateCollection))
           {
             if (candidate != null)
             {

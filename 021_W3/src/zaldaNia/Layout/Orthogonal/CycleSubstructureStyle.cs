@@ -10,6 +10,6 @@ namespace zaldaNia.Layout.Orthogonal
 
   public enum CycleSubstructureStyle
   {
-    None, CircularNested
+    None, CircularNested, CircularWithBendsAtCorners
   }
 }
