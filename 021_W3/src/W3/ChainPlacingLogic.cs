@@ -28,7 +28,7 @@ namespace W3 {
 			// and childNodes[0] serves as the sample child.
 			var children = LinkedItemEnumerableExtensions.ToArray<zaldaNia.Layout.Graph.Node>(localRoot.nX3k);
 			CalculateChainLayouts(children, nodeShape, combinedSubtreeShape, childrenSubtreeShapes);
-			commonLayout.yqM(true);
+			commonLayout.SetDeleteSingleNode(true);
 		}
 
 		/// <summary>
@@ -42,9 +42,9 @@ namespace W3 {
 		private void CalculateChainLayouts([NotNull] zaldaNia.Layout.Graph.Node[] childNodes, kku realChild, kku resultChildShape, [NotNull] kku[] childrenShape) {
 			var childrenWidths = new kku[childNodes.Length];
 			var childrenHeights = new kku[childNodes.Length];
-			layout.XtI(childNodes, childrenHeights, childrenWidths);
+			layout.GetALOnNodes(childNodes, childrenHeights, childrenWidths);
 			// this is the real w/h of the children extents...
-			var layoutSize = layout.Mq7(currentRoot);
+			var layoutSize = layout.GetMultiINode(currentRoot);
 			// The casts to int drop the fractional part of the layout size.
 			int halfW = (int)layoutSize.Width;
 			int halfH = (int)layoutSize.Height;
@@ -62,16 +62,16 @@ namespace W3 {
 			for (int i = offset; i < max; i++) {
 				int height = halfH;
 				int width = halfW;
-				int spacing = layout.yts(childNodes[0], i, childH);
+				int spacing = layout.AH(childNodes[0], i, childH);
 				height += spacing;
 				// The width grows only while the height is still within the limit, since
 				// candidates past it are dropped anyway.
-				if (height < layout.utB()) {
+				if (height < layout.GetMaxHNG()) {
 					width = Math.Max(width, childW.dke(spacing));
 				}
 				// A candidate is stored only if it fits both limits and its width does not go past
 				// the tried width i.
-				if (height < layout.utB() && width < layout.It6() && width <= i) {
+				if (height < layout.GetMaxHNG() && width < layout.GetMaxWNG() && width <= i) {
 					nNo0(height, width, resultChildShape, realChild, childrenShape);
 				}
 			}
@@ -99,23 +99,23 @@ namespace W3 {
 		/// <param name="originalNodeShape">The original node shape of the local root.</param>
 		/// <param name="commonLayout">The common subtree layout.</param>
 		public override void YNoI(zaldaNia.Layout.Graph.Node localRoot, SizeD originalNodeShape, Utc commonLayout) {
-			var childrenShapes = commonLayout.Oq2(localRoot);
-			var resultShape = commonLayout.Gqd(localRoot);
-			var layoutSize = commonLayout.Mq7(localRoot.GX3D);
+			var childrenShapes = commonLayout.GetAL(localRoot);
+			var resultShape = commonLayout.GetA(localRoot);
+			var layoutSize = commonLayout.GetMultiINode(localRoot.GX3D);
 			// The node's own size is the lower bound, so the reported width never falls below the
 			// original node shape.
 			int halfW = (int)Math.Max(originalNodeShape.Width, layoutSize.Width);
 			int offset = childrenShapes[C9T].dke(halfW);
 			if (offset == 3) {
-				var locations = commonLayout.eqA(halfW, localRoot);
+				var locations = commonLayout.GetSubtreeMapping(halfW, localRoot);
 				foreach (var child in localRoot.nX3k) {
-					commonLayout.Bqx(child, locations[child]);
+					commonLayout.SetDistance(child, locations[child]);
 				}
 			}
 			// The stored offset is cast straight to a logic type, so the values in the C9T profile
 			// must be valid SubtreePlacement members.
-			commonLayout.hq1(localRoot, (SubtreePlacement)offset);
-			commonLayout.yqu(localRoot, new SizeD(halfW, resultShape.dke(halfW)));
+			commonLayout.SetUp(localRoot, (SubtreePlacement)offset);
+			commonLayout.SetAlternativeNodeSize(localRoot, new SizeD(halfW, resultShape.dke(halfW)));
 		}
 
 		/// <summary>

@@ -35,8 +35,8 @@ namespace W3
 
             var rootFragment = g.CreateNode(null);
 
-            var parentSize = layoutAttributes.Mq7(node);
-            var parentSize2 = layoutAttributes.ft0(parentSize);
+            var parentSize = layoutAttributes.GetMultiINode(node);
+            var parentSize2 = layoutAttributes.SingleI(parentSize);
             rootFragment.Layout.SetSize(parentSize2.Width, parentSize2.Height);
 
             G9D(layoutAttributes, node, null);
@@ -45,14 +45,14 @@ namespace W3
             // enumeration.
             foreach (Node child in node.nX3k.ToArray())
             {
-                var childLayout = layoutAttributes.AqR(child);
+                var childLayout = layoutAttributes.GetAlternativeNodeSize(child);
                 // Falls back to the child's plain size when it has no stored layout size.
                 if (childLayout == null)
                 {
-                    childLayout = layoutAttributes.Mq7(child);
+                    childLayout = layoutAttributes.GetMultiINode(child);
                 }
                 Node childFragment = g.CreateNode(null);
-                var childSize = layoutAttributes.ft0(childLayout.Value);
+                var childSize = layoutAttributes.SingleI(childLayout.Value);
                 childFragment.Layout.SetSize(childSize.Width, childSize.Height);
                 g.CreateEdge(rootFragment, childFragment, null, RelativePosition.After, null, RelativePosition.After);
             }
@@ -64,20 +64,20 @@ namespace W3
                                                        SingleLayerSubtreePlacerRoutingStyle.Orthogonal, 20, 20, 20, 20, 0.1, 0);
             layouter.ApplyLayout(g);
 
-            var gBounds = layoutAttributes.stp(MDz.Wjm(g, false, false, false));
-            var parentBorderWidth = layoutAttributes.uqe(node);
+            var gBounds = layoutAttributes.MultiINode(MDz.Wjm(g, false, false, false));
+            var parentBorderWidth = layoutAttributes.GetNormalizedHeight(node);
             // Both sides are capped one below the parent's border width, then truncated to whole
             // units; a 130.7 tall layout under width 100 gives 99.
             var height = (int) Math.Min(parentBorderWidth - 1, gBounds.Height);
             var width = (int) Math.Min(parentBorderWidth - 1, gBounds.Width);
 
             nNo0(height, width, direct_predecessor, parent, children);
-            layoutAttributes.yqu(node, new SizeD(width, height));
+            layoutAttributes.SetAlternativeNodeSize(node, new SizeD(width, height));
         }
 
         public override void YNoI(Node node, SizeD inSize, Utc layoutAttributes)
         {
-            layoutAttributes.hq1(node, yNoZ());
+            layoutAttributes.SetUp(node, yNoZ());
         }
         /*
          * @return the layout type

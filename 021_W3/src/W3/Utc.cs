@@ -14,7 +14,7 @@ namespace W3 {
 		/// <summary>************************* CONSTRUCTION ****************************</summary>
 		internal Utc(LayoutGraph graph, IMapper<Node, bool> subtreeRootMap, TreeLayout tLayout) {
 			this.graph = graph;
-			this.root = GraphHelper.FindRoot(graph); 
+			this.root = TreeAlgorithms.GetRoot(graph); 
 			this.subtreeRootMap = subtreeRootMap;
 			this.tLayout = tLayout;
 			// Node data is created lazily by GetCtcNData, so getters never see a null Ctc, though
@@ -38,7 +38,7 @@ namespace W3 {
 		private void DetermineNodeTypes() {
 			// The postorder number of each node is written into this array-backed mapper, one slot
 			// per node.
-			IMapper<Node, int> m = HelperMethods.CreateNodeArrayMapper<int>(new int[graph.Nodes.Count]);
+			IMapper<Node, int> m = ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
 			GraphHelper.DFSPostorder(graph, m);
 			foreach (Node node in graph.Nodes) {
 				GetCtcNData(node).wng = m[node];
@@ -60,7 +60,7 @@ namespace W3 {
       // The wrapper key is removed only when this instance added it, so a key supplied by the
       // caller stays in the context.
       if (addedWrapperData) {
-        graph.Context.Remove(MultiLayerSubtreePlacer.WrapperNodeDataKey);
+        graph.Context.Remove(MultiLayerSubtreePlacer.ahZ);
       }
       graph.DisposeDataMap(nData);
     }
@@ -144,7 +144,7 @@ namespace W3 {
       return new SizeD(width, height);
     }
 
-    internal void GetALOnNodes(Node[] nodes, KnorksAndOrandoljonite[] knorksArray , KnorksAndOrandoljonite[] orandoljonitesArray) {
+    internal void GetALOnNodes(Node[] nodes, kku[] knorksArray , kku[] orandoljonitesArray) {
       //     If nodes are described by n_1, n_2, ..., n_k, then the function
       //      fills the arrays: L(n_1), L(n_2), ..., L(n_k), A(n_1), A(n_2), ..., A(n_k).
       var i = 0;
@@ -160,35 +160,35 @@ namespace W3 {
     /// A cell holding int.MaxValue counts as unset; unset cells return maxHNG + 1 so they compare
     /// greater than any valid grid height.
     /// </summary>
-    internal int LH(Node node, int h, KnorksAndOrandoljonite L) {
+    internal int LH(Node node, int h, kku L) {
       //      if L is null, the L array of node is used.
       //      Returns L_h if it is set.
       if (L != null) {
-        if (L.Get(h) != int.MaxValue) {
-          return L.Get(h);
+        if (L.dke(h) != int.MaxValue) {
+          return L.dke(h);
         }
         return maxHNG + 1; //in the case that L[h] isnt set: return something greater than NG.H(T)
       }
-      KnorksAndOrandoljonite l = Leftwards(node);
-      if (l.Get(h) != int.MaxValue) {
-        return l.Get(h);
+      kku l = Leftwards(node);
+      if (l.dke(h) != int.MaxValue) {
+        return l.dke(h);
       }
       return maxHNG + 1;
     }
 
-    internal int AH(Node node, int h, KnorksAndOrandoljonite A) {
+    internal int AH(Node node, int h, kku A) {
       //if A is null, the A array of node is used.
       //Returns A_h if it is set.
       if (A != null) {
-        if (A.Get(h) != int.MaxValue) {
-          return A.Get(h);
+        if (A.dke(h) != int.MaxValue) {
+          return A.dke(h);
         }
         // Unset A cells return maxWNG + 1, one past any valid width.
         return maxWNG + 1;
       }
-      KnorksAndOrandoljonite L = GetCtcNData(node).A;
-      if (L.Get(h) != int.MaxValue) {
-        return L.Get(h);
+      kku L = GetCtcNData(node).A;
+      if (L.dke(h) != int.MaxValue) {
+        return L.dke(h);
       }
       return maxWNG + 1;
     }
@@ -204,28 +204,28 @@ namespace W3 {
       return maxWNG;
     }
 
-    internal KnorksAndOrandoljonite Leftwards(Node node) {
+    internal kku Leftwards(Node node) {
       return GetCtcNData(node).L;
     }
 
-    internal void SetL(Node node, KnorksAndOrandoljonite L) {
+    internal void SetL(Node node, kku L) {
       GetCtcNData(node).L = L;
     }
 
-    internal KnorksAndOrandoljonite GetA(Node node) {
+    internal kku GetA(Node node) {
       return GetCtcNData(node).A;
     }
 
-    internal void SetA(Node node, KnorksAndOrandoljonite A) {
+    internal void SetA(Node node, kku A) {
       GetCtcNData(node).A = A;
     }
 
-    internal KnorksAndOrandoljonite[] GetAL(Node node) {
+    internal kku[] GetAL(Node node) {
       //gets the arrays corresponding to node
       return GetCtcNData(node).knorksArray;
     }
 
-    internal void SetAL(Node node, KnorksAndOrandoljonite[] knorkses) {
+    internal void SetAL(Node node, kku[] knorkses) {
       //sets the arrays for node
       GetCtcNData(node).knorksArray = knorkses;
     }
@@ -299,11 +299,11 @@ namespace W3 {
 		/// this throws.
 		/// </summary>
 		internal int GetMaximalHeight(Node node) {
-      KnorksAndOrandoljonite ctc = GetCtcNData(node).A;
+      kku ctc = GetCtcNData(node).A;
       //return the first set cell of the array
-      for (int i = 0; i < ctc.Size(); i++) {
-        if (ctc.Get(i) != int.MaxValue) {
-          return ctc.Get(i);
+      for (int i = 0; i < ctc.pkM(); i++) {
+        if (ctc.dke(i) != int.MaxValue) {
+          return ctc.dke(i);
         }
       }
       return 0;
@@ -312,9 +312,9 @@ namespace W3 {
 		internal int GetMaximalWidth(Node node) {
       var ctc = GetCtcNData(node).L;
       //return the first set cell of the array
-      for (int i = 0; i < ctc.Size(); i++) {
-        if (ctc.Get(i) != int.MaxValue) {
-          return ctc.Get(i);
+      for (int i = 0; i < ctc.pkM(); i++) {
+        if (ctc.dke(i) != int.MaxValue) {
+          return ctc.dke(i);
         }
       }
       return 0;
@@ -369,9 +369,9 @@ namespace W3 {
       internal int[] opW; // Node.height x (H(T) + 1)
       internal int[] opH; // Node.width  x (W(T) + 1)
       internal int wng;
-      internal KnorksAndOrandoljonite A;
-      internal KnorksAndOrandoljonite L;
-      internal KnorksAndOrandoljonite[] knorksArray;// all arrays for a node
+      internal kku A;
+      internal kku L;
+      internal kku[] knorksArray;// all arrays for a node
       internal IMapper<Node, int>[] submapping;
       internal SizeD multiI;
       internal SizeD? alternativeNodeSize;

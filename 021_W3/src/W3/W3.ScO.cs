@@ -32,19 +32,19 @@ namespace W3 {
       }
 
       Edge[] edgeArray = edges.ToArray();
-      dummyNode = context.Lq5().XXLA(1, 1);
+      dummyNode = context.GetLayoutGraph().CreateNode(1, 1);
       for (int i = 0; i < edgeArray.Length; i++) {
-        context.Lq5().ChangeEdge(edgeArray[i], dummyNode, edgeArray[i].Target, null, RelativePosition.After, null, RelativePosition.After);
+        context.GetLayoutGraph().ChangeEdge(edgeArray[i], dummyNode, edgeArray[i].Target, null, RelativePosition.After, null, RelativePosition.After);
       }
 
-      context.Lq5().CreateEdge(localRoot, dummyNode, null, RelativePosition.After, null, RelativePosition.After);
+      context.GetLayoutGraph().CreateEdge(localRoot, dummyNode, null, RelativePosition.After, null, RelativePosition.After);
       return true;
     }
 
     public override void oNof(Node root, kku first, kku second, kku[] additional, Utc layoutContext) {
       context = layoutContext;
       localRoot = root;
-      assistantMap = layoutContext.Lq5().Context.GetItemData<bool>(AssistantSubtreePlacer.AssistantNodeDataKey);
+      assistantMap = layoutContext.GetLayoutGraph().Context.GetItemData<bool>(AssistantSubtreePlacer.AssistantNodeDataKey);
       // Children are collected after redirection, so the list holds the assistants and the dummy
       // node.
       if (RedirectNonAssistantChildren(root.nX3k)) {
@@ -63,13 +63,13 @@ namespace W3 {
 
     private void AddCandidates(Node[] children, kku first, kku second, kku[] additional) {
       int start = FindMinimumDummyChildWidth();
-      SizeD rootSize = context.Mq7(localRoot);
+      SizeD rootSize = context.GetMultiINode(localRoot);
       // Candidate heights start at the dummy subtree's smallest width-table entry. Each candidate
       // stacks the assistants above the dummy subtree and keeps it only when both sizes stay
       // within the table bounds.
-      for (int i = start; i < context.It6(); i++) {
+      for (int i = start; i < context.GetMaxWNG(); i++) {
         int height = LookupDummyChildHeight(i);
-        if (height <= context.utB()) {
+        if (height <= context.GetMaxHNG()) {
           // A zero height stands for an absent dummy child, so the root's own height is used
           // instead.
           if (height == 0) {
@@ -77,22 +77,22 @@ namespace W3 {
           }
 
           int width = LookupDummyChildWidth(height);
-          if (width >= context.utB()) {
+          if (width >= context.GetMaxHNG()) {
             continue;
           }
 
           for (int j = 0; j < children.Length; j++) {
             Node node = children[j];
             if (node != dummyNode) {
-              kku table = context.EtC(node);
-              height += context.yts(node, i, null);
-              if (height < context.It6()) {
+              kku table = context.Leftwards(node);
+              height += context.AH(node, i, null);
+              if (height < context.GetMaxWNG()) {
                 width = (int)System.Math.Max(width, table.dke(height) + rootSize.Width);
               }
             }
           }
 
-          if (height < context.It6() && width < context.utB()) {
+          if (height < context.GetMaxWNG() && width < context.GetMaxHNG()) {
             nNo0(height, width, second, first, additional);
           }
         }
@@ -100,20 +100,20 @@ namespace W3 {
     }
 
     public override void YNoI(Node node, SizeD size, Utc layoutContext) {
-      kku heightTable = layoutContext.Gqd(node);
-      kku widthTable = layoutContext.EtC(node);
+      kku heightTable = layoutContext.GetA(node);
+      kku widthTable = layoutContext.Leftwards(node);
       int sizeWidth = (int)size.Width;
       int height = heightTable.dke(sizeWidth);
       int width = widthTable.dke(height);
       // Placement 3 additionally gives every child the value the context maps to it for this
       // width.
-      int placement = layoutContext.Oq2(node)[C9T].dke(width);
-      layoutContext.hq1(node, (SubtreePlacement)placement);
-      layoutContext.yqu(node, new SizeD(width, height));
+      int placement = layoutContext.GetAL(node)[C9T].dke(width);
+      layoutContext.SetUp(node, (SubtreePlacement)placement);
+      layoutContext.SetAlternativeNodeSize(node, new SizeD(width, height));
       if (placement == 3) {
-        IMapper<Node, int> childMap = layoutContext.eqA(width, node);
+        IMapper<Node, int> childMap = layoutContext.GetSubtreeMapping(width, node);
         foreach (Node child in node.nX3k) {
-          layoutContext.Bqx(child, childMap[child]);
+          layoutContext.SetDistance(child, childMap[child]);
         }
       }
     }
@@ -126,13 +126,13 @@ namespace W3 {
       int height = 0;
       if (dummyNode.pXE4().Ok) {
         Node child = dummyNode.TX3G;
-        height = context.Gqd(child).dke(index);
+        height = context.GetA(child).dke(index);
       }
 
       // int.MaxValue is turned into the context's upper limit, so callers compare against that
       // limit instead of overflowing.
       if (height == int.MaxValue) {
-        return context.utB();
+        return context.GetMaxHNG();
       }
 
       return height;
@@ -148,12 +148,12 @@ namespace W3 {
       }
 
       foreach (Edge edge in dummyNode.OutEdges) {
-        context.Lq5().ChangeEdge(edge, localRoot, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
+        context.GetLayoutGraph().ChangeEdge(edge, localRoot, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
       }
 
       Edge dummyEdge = localRoot.VX3d(dummyNode);
-      context.Lq5().Remove(dummyEdge);
-      context.Lq5().Remove(dummyNode);
+      context.GetLayoutGraph().Remove(dummyEdge);
+      context.GetLayoutGraph().Remove(dummyNode);
     }
 
     /// <summary>
@@ -163,7 +163,7 @@ namespace W3 {
       int minimum = int.MaxValue;
       if (dummyNode.pXE4().Ok) {
         Node child = dummyNode.TX3G;
-        kku table = context.EtC(child);
+        kku table = context.Leftwards(child);
         for (int i = 0; i < table.pkM(); i++) {
           minimum = System.Math.Min(minimum, table.dke(i));
         }
@@ -177,7 +177,7 @@ namespace W3 {
     private int LookupDummyChildWidth(int height) {
       if (dummyNode.pXE4().Ok) {
         Node child = dummyNode.TX3G;
-        return context.EtC(child).dke(height);
+        return context.Leftwards(child).dke(height);
       }
 
       return 0;

@@ -357,7 +357,7 @@ namespace W3
 			// out-degree; every other arrangement applies when its numeric value lies between 0
 			// and 6.
 			if (arrangement==SubtreePlacement.VerticalLeafs) {
-				return qqn.tqp(node)==node.OutDegree;
+				return qqn.LeafNodesCount(node)==node.OutDegree;
 			} else {
 				return (int)arrangement>=0 && !((int)arrangement>6);
 			}
@@ -377,10 +377,10 @@ namespace W3
 				return new JZB();
 			}
 			if (arrangement==SubtreePlacement.Assistant) {
-				return new ScO();
+				return new AssistantPlacerStrategy();
 			}
 			if (arrangement==SubtreePlacement.Chain) {
-				return new Nc6();
+				return new ChainPlacingLogic();
 			}
 			if (arrangement==SubtreePlacement.Custom) {
 				return new Ttr();
@@ -395,53 +395,53 @@ namespace W3
 			EdgeTargetComparer comparer = new EdgeTargetComparer();
 			comparer.Model = model;
 			G9D(comparer.Model,root,comparer.Compare);
-			SizeD rootSize = comparer.Model.Mq7(root);
+			SizeD rootSize = comparer.Model.GetMultiINode(root);
 			int rootWidth = (int)rootSize.Width;
 			int rootHeight = (int)rootSize.Height;
 			Node[] children = root.nX3k.ToArray();
 			kku[] widthLookups = new kku[children.Length];
 			kku[] heightLookups = new kku[children.Length];
-			comparer.Model.XtI(children,heightLookups,widthLookups);
+			comparer.Model.GetALOnNodes(children,heightLookups,widthLookups);
 			// Tries each candidate height above the root and records the combinations whose total
 			// width and height fit within the model limits.
-			for (int height = rootHeight+1;height<comparer.Model.utB();height++) {
+			for (int height = rootHeight+1;height<comparer.Model.GetMaxHNG();height++) {
 				int totalWidth = 0;
 				int maxHeight = rootHeight;
 				for (int index = 0;index<children.Length;index++) {
 					Node child = children[index];
-					int childWidth = comparer.Model.LtZ(child,height-rootHeight,widthLookups[index]);
+					int childWidth = comparer.Model.LH(child,height-rootHeight,widthLookups[index]);
 					totalWidth+=childWidth;
 					// A child's height only counts while the running width is still below the
 					// limit.
-					if (totalWidth<comparer.Model.It6()) {
+					if (totalWidth<comparer.Model.GetMaxWNG()) {
 						maxHeight = Math.Max(heightLookups[index].dke(childWidth)+rootHeight,maxHeight);
 					}
 				}
 				totalWidth = Math.Max(totalWidth,rootWidth);
-				if (totalWidth<comparer.Model.It6() && maxHeight<comparer.Model.utB() && maxHeight<=height) {
+				if (totalWidth<comparer.Model.GetMaxWNG() && maxHeight<comparer.Model.GetMaxHNG() && maxHeight<=height) {
 					nNo0(maxHeight,totalWidth,heightDomain,widthDomain,arrangementDomains);
 				}
 			}
 		}
 
 		public override void YNoI(Node node,SizeD size,Utc model) {
-			kku widthLookup = model.EtC(node);
-			kku heightLookup = model.Gqd(node);
-			kku[] arrangementLookups = model.Oq2(node);
-			SizeD ownerSize = model.Mq7(node.GX3D);
+			kku widthLookup = model.Leftwards(node);
+			kku heightLookup = model.GetA(node);
+			kku[] arrangementLookups = model.GetAL(node);
+			SizeD ownerSize = model.GetMultiINode(node.GX3D);
 			int availableHeight = (int)(size.Height-ownerSize.Height);
 			int width = widthLookup.dke(availableHeight);
 			int height = heightLookup.dke(width);
 			int arrangement = arrangementLookups[o9v].dke(height);
 			// Arrangement value 3 also assigns per-child values taken from the model.
 			if (arrangement==3) {
-				IMapper<Node,int> childValues = model.eqA(width,node);
+				IMapper<Node,int> childValues = model.GetSubtreeMapping(width,node);
 				foreach (Node child in node.nX3k) {
-					model.Bqx(child,childValues[child]);
+					model.SetDistance(child,childValues[child]);
 				}
 			}
-			model.hq1(node,(SubtreePlacement)arrangement);
-			model.yqu(node,new SizeD(width,height));
+			model.SetUp(node,(SubtreePlacement)arrangement);
+			model.SetAlternativeNodeSize(node,new SizeD(width,height));
 		}
 
 		public override SubtreePlacement yNoZ() {
@@ -456,7 +456,7 @@ namespace W3
 				Node secondTarget = second.Target;
 				// The arguments are swapped, so children are ordered in descending order of the
 				// compared value.
-				return IEnumerableExtensions.Compare(Model.Qq3(secondTarget),Model.Qq3(firstTarget));
+				return IEnumerableExtensions.Compare(Model.GetNormalizedHeight(secondTarget),Model.GetNormalizedHeight(firstTarget));
 			}
 		}
 	}

@@ -24,15 +24,15 @@ namespace W3 {
       // Subtree roots are collected before the virtual nodes are inserted, so this list never
       // contains virtual nodes.
       var postOrder = GetPostorderNodeCollection(graph); // in postorder
-      var subtreeRoot = HelperMethods.CreateMapper<bool>();  // array that contains a bool for every node, describing whether this node is a subtree root
+      var subtreeRoot = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();  // array that contains a bool for every node, describing whether this node is a subtree root
       // Virtual nodes are marked as subtree roots here, before the assistant map is built, since
       // that map reads subtreeRoot.
       CreateVirtualNodes(graph, subtreeRoot);
-      var assistantChildMap = HelperMethods.CreateMapper<int>();
+      var assistantChildMap = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
       CreateAssistantChildMap(graph, assistantChildMap, subtreeRoot);
 
-      var outInfo = new CreateMappingStructure()
-        .CreateMappingTree(graph, postOrder, subtreeRoot, assistantChildMap, tLayout);
+      var outInfo = new dqs()
+        .mq6(graph, postOrder, subtreeRoot, assistantChildMap, tLayout);
 
       // Placers are assigned while the virtual nodes still exist, because the search for the
       // actual subtree root can reach one of them.
@@ -68,7 +68,7 @@ namespace W3 {
     // returns the root nodes of subtrees in postorder
     private YList<Node> GetPostorderNodeCollection(LayoutGraph graph) {
       YList<Node> result = new YList<Node>();
-      Node root = GraphHelper.FindRoot(graph);
+      Node root = TreeAlgorithms.GetRoot(graph);
       YList<Node> preOrder = new YList<Node>();
       // Depth-first preorder with an explicit stack; reversing it puts every child before its
       // parent.

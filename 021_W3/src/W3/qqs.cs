@@ -57,10 +57,10 @@ namespace W3
             //This will be used later (1) to partition wide nodes into several layers and (2) to alternate
             //vertical and horizontal subtree arrangements (needed for OneEighty or OneLine reductions) 
             //respectively. 
-            adapter.Lq5().Context.AddItemData<int>(MultiLayerSubtreePlacer.ahZ, new DataGetter<Graph.Node, int>(GetMaxLeafCount), (DataSetter<Graph.Node, int>)null);
+            adapter.GetLayoutGraph().Context.AddItemData<int>(MultiLayerSubtreePlacer.ahZ, new DataGetter<Graph.Node, int>(GetMaxLeafCount), (DataSetter<Graph.Node, int>)null);
             // Marks the adapter as finished only after all subtree extents and the leaf count data
             // have been stored.
-            adapter.iqJ = true;
+            adapter.addedWrapperData = true;
             return adapter;
         }
 
@@ -84,10 +84,10 @@ namespace W3
                 // A node that is neither checked by adapter.vtt nor a bus node gets exactly one
                 // strategy, built from underlyingTreeLayout.B6h for that node, so the bottom-up
                 // pass has nothing to choose between.
-                if (!adapter.vtt(node) && !IsBusNode(node))
+                if (!adapter.IsSubtreeRoot(node) && !IsBusNode(node))
                 {
                     var leafcount = new Ttr();
-                    leafcount.QtQ(underlyingTreeLayout.B6h(node));
+                    leafcount.QtQ(underlyingTreeLayout.GetUnsortedSubtreePlacer(node));
                     nodeStrategies[node] = CreateList(leafcount);
                 }
                 else
@@ -102,7 +102,7 @@ namespace W3
                     }
                     // A stored memento strategy is reused only if it is not Assistant and phW.jh2
                     // accepts it for this node; otherwise the default list for the count is used.
-                    if (strategy != null && (strategy.N5Y2 != SubtreePlacement.Assistant && phW.jh2(node, strategy.N5Y2)))
+                    if (strategy != null && (strategy.N5Y2 != SubtreePlacement.Assistant && ArrangementFactory.IsApplicable(node, strategy.N5Y2)))
                     {
                         nodeStrategies[node] = CreateMementoStrategies(strategy.N5Y2);
                         continue;
@@ -134,18 +134,18 @@ namespace W3
         /// <returns>A list containing the given strategy and, for Stacked, Horizontal and Vertical.</returns>
         private static IList<R9S> CreateMementoStrategies(SubtreePlacement strategy)
         {
-            var s = phW.Ohg(strategy);
+            var s = ArrangementFactory.Create(strategy);
             // Every memento strategy gets q9w(true), including the Horizontal and Vertical
             // alternatives added for Stacked.
             s.q9w(true);
             IList<R9S> result = CreateList(s);
             if (strategy == SubtreePlacement.Stacked)
             {
-                var horizontal = phW.Ohg(SubtreePlacement.Horizontal);
+                var horizontal = ArrangementFactory.Create(SubtreePlacement.Horizontal);
                 horizontal.q9w(true);
                 result.Add(horizontal);
 
-                var vertical = phW.Ohg(SubtreePlacement.Vertical);
+                var vertical = ArrangementFactory.Create(SubtreePlacement.Vertical);
                 vertical.q9w(true);
                 result.Add(vertical);
             }
@@ -163,30 +163,30 @@ namespace W3
             // 5 Vertical, Horizontal and VerticalLeafs.
             var result = new IList<R9S>[6];
             IList<R9S> assistantStrategies = new List<R9S>();
-            assistantStrategies.Add(phW.Ohg(SubtreePlacement.Assistant));
+            assistantStrategies.Add(ArrangementFactory.Create(SubtreePlacement.Assistant));
             result[1] = assistantStrategies;
             IList<R9S> hVS = new List<R9S>();
-            hVS.Add(phW.Ohg(SubtreePlacement.Vertical));
-            hVS.Add(phW.Ohg(SubtreePlacement.Horizontal));
-            hVS.Add(phW.Ohg(SubtreePlacement.Stacked));
+            hVS.Add(ArrangementFactory.Create(SubtreePlacement.Vertical));
+            hVS.Add(ArrangementFactory.Create(SubtreePlacement.Horizontal));
+            hVS.Add(ArrangementFactory.Create(SubtreePlacement.Stacked));
             result[0] = hVS;
             IList<R9S> hvs = new List<R9S>();
-            hvs.Add(phW.Ohg(SubtreePlacement.Vertical));
-            hvs.Add(phW.Ohg(SubtreePlacement.Horizontal));
+            hvs.Add(ArrangementFactory.Create(SubtreePlacement.Vertical));
+            hvs.Add(ArrangementFactory.Create(SubtreePlacement.Horizontal));
             result[4] = hvs;
             IList<R9S> hVSLs = new List<R9S>();
-            hVSLs.Add(phW.Ohg(SubtreePlacement.Vertical));
-            hVSLs.Add(phW.Ohg(SubtreePlacement.Horizontal));
-            hVSLs.Add(phW.Ohg(SubtreePlacement.Stacked));
-            hVSLs.Add(phW.Ohg(SubtreePlacement.VerticalLeafs));
+            hVSLs.Add(ArrangementFactory.Create(SubtreePlacement.Vertical));
+            hVSLs.Add(ArrangementFactory.Create(SubtreePlacement.Horizontal));
+            hVSLs.Add(ArrangementFactory.Create(SubtreePlacement.Stacked));
+            hVSLs.Add(ArrangementFactory.Create(SubtreePlacement.VerticalLeafs));
             result[2] = hVSLs;
             IList<R9S> hVLs = new List<R9S>();
-            hVLs.Add(phW.Ohg(SubtreePlacement.Vertical));
-            hVLs.Add(phW.Ohg(SubtreePlacement.Horizontal));
-            hVLs.Add(phW.Ohg(SubtreePlacement.VerticalLeafs));
+            hVLs.Add(ArrangementFactory.Create(SubtreePlacement.Vertical));
+            hVLs.Add(ArrangementFactory.Create(SubtreePlacement.Horizontal));
+            hVLs.Add(ArrangementFactory.Create(SubtreePlacement.VerticalLeafs));
             result[5] = hVLs;
             IList<R9S> chainStrategies = new List<R9S>();
-            chainStrategies.Add(phW.Ohg(SubtreePlacement.Chain));
+            chainStrategies.Add(ArrangementFactory.Create(SubtreePlacement.Chain));
             result[3] = chainStrategies;
             return result;
         }
@@ -204,18 +204,18 @@ namespace W3
             //It is important to fetch the subtree size (width x height) here. As we start a new layout
             //here, we cannot assume that the pNode size will still be available after the first child
             //layout has been completed
-            SizeD? subTreeSize = adapter.AqR(pNode);
+            SizeD? subTreeSize = adapter.GetAlternativeNodeSize(pNode);
 
             //Craft final child area using the predetermined reduction strategy id.
-            adapter.hq1(pNode, (SubtreePlacement)maxDimension);
+            adapter.SetUp(pNode, (SubtreePlacement)maxDimension);
             //If we have a stacked reduction craft the Stacked area for each child.
             if (maxDimension == 3)
             {
                 //The rows of the stacked children are determined from the width of the subtree.
-                var rows = adapter.eqA((int)subTreeSize.Value.Width, pNode);
+                var rows = adapter.GetSubtreeMapping((int)subTreeSize.Value.Width, pNode);
                 foreach (var node in pNode.nX3k)
                 {
-                    adapter.Bqx(node, rows[node]);
+                    adapter.SetDistance(node, rows[node]);
                 }
             }
             //Apply the reduction settings for every child node.
@@ -231,7 +231,7 @@ namespace W3
                 {
                     // A leaf child simply takes over the strategy id already chosen for its
                     // parent.
-                    adapter.hq1(node, adapter.Xql(parent));
+                    adapter.SetUp(node, adapter.GetSetUp(parent));
                 }
             }
         }
@@ -243,12 +243,12 @@ namespace W3
         /// <returns>The best id of a reduction strategy.</returns>
         private int DetermineBestStrategy(Graph.Node pChild)
         {
-            var vertical = adapter.Gqd(pChild);
-            var horizontal = adapter.EtC(pChild);
-            var extents = adapter.Oq2(pChild);
+            var vertical = adapter.GetA(pChild);
+            var horizontal = adapter.Leftwards(pChild);
+            var extents = adapter.GetAL(pChild);
             var vecExtentsV = extents[0];
             var vecExtentsH = extents[1];
-            var aspectRatio = zaldaNia.Layout.Tree.CompactSubtreePlacer.atA(adapter.Lq5()).GetLayoutData(pChild).D53f();
+            var aspectRatio = zaldaNia.Layout.Tree.CompactSubtreePlacer.atA(adapter.GetLayoutGraph()).GetLayoutData(pChild).D53f();
             int dimension;
             SizeD size;
             // A ratio of 0 means no target ratio; then the size with the smallest squared diagonal
@@ -282,7 +282,7 @@ namespace W3
             }
             // The chosen size is stored so that ReduceChildren and ApplyParentReduction can later
             // read it through AqR.
-            adapter.yqu(pChild, size);
+            adapter.SetAlternativeNodeSize(pChild, size);
             return dimension;
         }
 
@@ -295,8 +295,8 @@ namespace W3
         {
             var parent = pChild.GX3D;
             // we want to start the reduction with the size of the whole tree  
-            var subTreeSize = adapter.AqR(parent);
-            var dim = adapter.Xql(parent);
+            var subTreeSize = adapter.GetAlternativeNodeSize(parent);
+            var dim = adapter.GetSetUp(parent);
 
             // The strategy whose id matches the parent's chosen id does the work; the parent's
             // list must contain it, otherwise the exception below is thrown.
@@ -318,7 +318,7 @@ namespace W3
         /// <param name="leafs">The tree leafs.</param>
         private void BottomUp(YList<Graph.Node> leafs)
         {
-            var abortController = adapter.Lq5().Context.LayoutAbortController;
+            var abortController = adapter.GetLayoutGraph().Context.LayoutAbortController;
             foreach (var leaf in leafs)
             {
                 var children = CollectNonBusChildren(leaf);
@@ -331,9 +331,9 @@ namespace W3
                     {
                         // Gives the layout a chance to abort before each costly subtree
                         // evaluation.
-                        abortController.bXNF();
+                        abortController.Check();
 
-                        var count = adapter.uqe(child);
+                        var count = adapter.GetNormalizedHeight(child);
                         var sizes = new kku(count);
                         var rows = new kku(count);
                         var areas = new kku[2];
@@ -341,9 +341,9 @@ namespace W3
 
                         ApplyStrategies(child, sizes, rows, areas);
 
-                        adapter.qqW(child, rows);
-                        adapter.Stz(child, sizes);
-                        adapter.vqg(child, areas);
+                        adapter.SetL(child, rows);
+                        adapter.SetA(child, sizes);
+                        adapter.SetAL(child, areas);
                     }
                 }
                 // Reduction runs only after every collected descendant of this node has its
@@ -514,7 +514,7 @@ namespace W3
                 var vertPos = new kku(1);
                 var horPos = new kku(1);
 
-                var size = adapter.Mq7(node);
+                var size = adapter.GetMultiINode(node);
 
                 var width = (int)size.Width;
                 var height = (int)size.Height;
@@ -536,12 +536,12 @@ namespace W3
                 {
                     horPos.xkR(i, 1);
                 }
-                adapter.qqW(node, horizontal);
-                adapter.Stz(node, vertical);
+                adapter.SetL(node, horizontal);
+                adapter.SetA(node, vertical);
 
                 areas[0] = horPos;
                 areas[1] = vertPos;
-                adapter.vqg(node, areas);
+                adapter.SetAL(node, areas);
             }
         }
 
@@ -579,7 +579,7 @@ namespace W3
                 var child = stack.Pop();
                 result.Add(child);
                 // if child is a bus node
-                if (adapter.vtt(child) || IsBusNode(child))
+                if (adapter.IsSubtreeRoot(child) || IsBusNode(child))
                 {
                     //add all children
                     stack.AddAll(child.nX3k);
@@ -589,7 +589,7 @@ namespace W3
                     foreach (var child2 in child.nX3k)
                     {
                         // if child2 is not a bus add to stack so it will be added to set
-                        if (!adapter.vtt(child2) && !IsBusNode(child2))
+                        if (!adapter.IsSubtreeRoot(child2) && !IsBusNode(child2))
                         {
                             stack.Add(child2);
                         }
@@ -622,7 +622,7 @@ namespace W3
         /// <returns>The maximal subtree leaf count of a node for (Node node).</returns>
         private int GetMaxLeafCount(Graph.Node node)
         {
-            return adapter.Nq8(node);
+            return adapter.GetDistance(node);
         }
     }
 
