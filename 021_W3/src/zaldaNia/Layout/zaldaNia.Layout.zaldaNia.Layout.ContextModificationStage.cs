@@ -42,7 +42,7 @@ namespace zaldaNia.Layout
         // data present at that moment, including changes made by earlier entries.
         contextModification(graph.Context);
       }
-      ApplyCore(graph);
+      ApplyCoreLayout(graph);
       restorer.Restore();
     }
 
@@ -75,25 +75,25 @@ namespace zaldaNia.Layout
     {
       RequireNonNull(key, "key");
       // A null mapper is passed through to ReplaceNodeData as given.
-      notificationList.Add(context => restorer.Register(context.ReplaceNodeData(key, mapper)));
+      notificationList.Add(context => restorer.Register(context.MapItemData(key, mapper)));
     }
 
     public void AddReplacementMap<T>([NotNull] EdgeDataKey<T> key, [CanBeNull] IMapper<Edge, T> mapper)
     {
       RequireNonNull(key, "key");
-      notificationList.Add(context => restorer.Register(context.ReplaceEdgeData(key, mapper)));
+      notificationList.Add(context => restorer.Register(context.MapItemData(key, mapper)));
     }
 
     public void AddReplacementMap<T>([NotNull] NodeLabelDataKey<T> key, [CanBeNull] IMapper<NodeLabel, T> mapper)
     {
       RequireNonNull(key, "key");
-      notificationList.Add(context => restorer.Register(context.ReplaceNodeLabelData(key, mapper)));
+      notificationList.Add(context => restorer.Register(context.MapItemData(key, mapper)));
     }
 
     public void AddReplacementMap<T>([NotNull] EdgeLabelDataKey<T> key, [CanBeNull] IMapper<EdgeLabel, T> mapper)
     {
       RequireNonNull(key, "key");
-      notificationList.Add(context => restorer.Register(context.ReplaceEdgeLabelData(key, mapper)));
+      notificationList.Add(context => restorer.Register(context.MapItemData(key, mapper)));
     }
 
     public void AddDataKeyTransfer<T>([NotNull] NodeDataKey<T> sourceKey, [NotNull] NodeDataKey<T> targetKey)
@@ -102,7 +102,7 @@ namespace zaldaNia.Layout
       RequireNonNull(targetKey, "targetKey");
       // The source data is fetched when the stage runs, not when the transfer is added.
       notificationList.Add(context =>
-        restorer.Register(context.ReplaceNodeData(targetKey, context.GetItemData(sourceKey))));
+        restorer.Register(context.MapItemData(targetKey, context.GetItemData(sourceKey))));
     }
 
     public void AddDataKeyTransfer<T>([NotNull] EdgeDataKey<T> sourceKey, [NotNull] EdgeDataKey<T> targetKey)
@@ -110,7 +110,7 @@ namespace zaldaNia.Layout
       RequireNonNull(sourceKey, "sourceKey");
       RequireNonNull(targetKey, "targetKey");
       notificationList.Add(context =>
-        restorer.Register(context.ReplaceEdgeData(targetKey, context.GetItemData(sourceKey))));
+        restorer.Register(context.MapItemData(targetKey, context.GetItemData(sourceKey))));
     }
 
     public void AddDataKeyTransfer<T>([NotNull] NodeLabelDataKey<T> sourceKey, [NotNull] NodeLabelDataKey<T> targetKey)
@@ -118,7 +118,7 @@ namespace zaldaNia.Layout
       RequireNonNull(sourceKey, "sourceKey");
       RequireNonNull(targetKey, "targetKey");
       notificationList.Add(context =>
-        restorer.Register(context.ReplaceNodeLabelData(targetKey, context.GetItemData(sourceKey))));
+        restorer.Register(context.MapItemData(targetKey, context.GetItemData(sourceKey))));
     }
 
     public void AddDataKeyTransfer<T>([NotNull] EdgeLabelDataKey<T> sourceKey, [NotNull] EdgeLabelDataKey<T> targetKey)
@@ -126,7 +126,7 @@ namespace zaldaNia.Layout
       RequireNonNull(sourceKey, "sourceKey");
       RequireNonNull(targetKey, "targetKey");
       notificationList.Add(context =>
-        restorer.Register(context.ReplaceEdgeLabelData(targetKey, context.GetItemData(sourceKey))));
+        restorer.Register(context.MapItemData(targetKey, context.GetItemData(sourceKey))));
     }
 
     /// <summary>

@@ -9,7 +9,7 @@ namespace zaldaNia.Layout.Tree
     /// <summary>
     /// Class for a subtree placement.
     /// </summary>
-    public sealed class DoubleLayerSubtreePlacer : IFromSketchSubtreePlacer
+    public sealed class DoubleLayerSubtreePlacer : IFromSketchSubtreePlacer, ISubtreePlacer
     {
 
         private SubtreeRootAlignment rootAlignment; //  root alignment for the double layer layout
