@@ -152,8 +152,8 @@ namespace W3
             // after restoring.
             if (undoList.Count != 0)
             {
-                groupingData.P7lo(layoutContext);
-                groupingData.A7lS(layoutContext);
+                groupingData.UpdateGroupLayers(layoutContext);
+                groupingData.RebuildStructure(layoutContext);
             }
 
             layerSupport.S738(layoutContext);
@@ -167,8 +167,8 @@ namespace W3
 
             if (undoList.Count != 0)
             {
-                groupingData.P7lo(layoutContext);
-                groupingData.A7lS(layoutContext);
+                groupingData.UpdateGroupLayers(layoutContext);
+                groupingData.RebuildStructure(layoutContext);
             }
         }
 

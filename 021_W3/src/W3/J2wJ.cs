@@ -167,12 +167,12 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             throw new Exception("Forgot to set PlanarInformation!");
         }
 
-        edgeInfo.q2T0(planarInformation);
+        edgeInfo.SetEmbedding(planarInformation);
         LayoutGraph layoutGraph = planarInformation.GetGraph();
         startTime = tYZ.wYB();
         abortController = layoutGraph.Context.LayoutAbortController;
         IMapper<Edge, bool> originalEdges = layoutGraph.CreateEdgeDataMap<bool>();
-        IMapper<Edge, int> edgeWeights = edgeInfo.L2TZ();
+        IMapper<Edge, int> edgeWeights = edgeInfo.GetDirectionMapper();
         Y2PJ embeddingGuard = new Y2PJ(planarInformation);
         embeddingGuard.X2PT();
         IEnumerator<Edge> enumerator = layoutGraph.Edges.GetEnumerator();
@@ -180,7 +180,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         while (enumerator.MoveNext())
         {
             Edge current = enumerator.Current;
-            if (edgeInfo.y2Tt(current) == 0)
+            if (edgeInfo.GetDirection(current) == 0)
             {
                 freeEdges.Add(current);
             }
@@ -216,7 +216,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         {
             Node node = leafNodes.Pop();
             Edge edge = node.eX3H;
-            if (edgeInfo.y2Tt(edge) == 1)
+            if (edgeInfo.GetDirection(edge) == 1)
             {
                 hiddenNodes.Add(node);
                 Node node2 = edge.Opposite(node);
@@ -347,9 +347,9 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             Node node = (flag ? firstEdge.Target : firstEdge.Source);
             if (flag)
             {
-                edgeInfo.B2Ta(current, firstEdge);
-                Edge edge = edgeInfo.G2T9(node);
-                Edge edge2 = edgeInfo.A2Tc(node);
+                edgeInfo.SetFirstOutgoing(current, firstEdge);
+                Edge edge = edgeInfo.GetFirstIncoming(node);
+                Edge edge2 = edgeInfo.GetFirstOutgoing(node);
                 if (edge != null)
                 {
                     planarInformation.n28q(firstEdge, null, planarInformation.GetReverse(edge));
@@ -358,18 +358,18 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
                 {
                     Edge reversed = planarInformation.GetCyclicPreviousOutEdge(edge2);
                     planarInformation.n28q(firstEdge, null, planarInformation.GetReverse(reversed));
-                    edgeInfo.L2Tb(node, planarInformation.GetReverse(firstEdge));
+                    edgeInfo.SetFirstIncoming(node, planarInformation.GetReverse(firstEdge));
                 }
                 else
                 {
                     planarInformation.s28k(firstEdge);
-                    edgeInfo.L2Tb(node, planarInformation.GetReverse(firstEdge));
+                    edgeInfo.SetFirstIncoming(node, planarInformation.GetReverse(firstEdge));
                 }
             }
             else
             {
-                Edge edge3 = edgeInfo.A2Tc(node);
-                Edge edge4 = edgeInfo.G2T9(node);
+                Edge edge3 = edgeInfo.GetFirstOutgoing(node);
+                Edge edge4 = edgeInfo.GetFirstIncoming(node);
                 if (edge3 != null)
                 {
                     planarInformation.n28q(firstEdge, planarInformation.GetReverse(edge3), null);
@@ -378,20 +378,20 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
                 {
                     Edge reversed = planarInformation.GetCyclicPreviousOutEdge(edge4);
                     planarInformation.n28q(firstEdge, planarInformation.GetReverse(reversed), null);
-                    edgeInfo.B2Ta(node, firstEdge);
+                    edgeInfo.SetFirstOutgoing(node, firstEdge);
                 }
                 else
                 {
                     planarInformation.s28k(firstEdge);
-                    edgeInfo.B2Ta(node, firstEdge);
+                    edgeInfo.SetFirstOutgoing(node, firstEdge);
                 }
 
-                edgeInfo.L2Tb(current, planarInformation.GetReverse(firstEdge));
+                edgeInfo.SetFirstIncoming(current, planarInformation.GetReverse(firstEdge));
             }
 
             // A re-inserted leaf edge always gets type 2 on its GetReverse counterpart, whichever way
             // the edge points.
-            edgeInfo.i2Tq(planarInformation.GetReverse(firstEdge), 2);
+            edgeInfo.SetDirection(planarInformation.GetReverse(firstEdge), 2);
         }
     }
 
@@ -437,7 +437,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
     /// </summary>
     private static int GetSortKey(Edge edge, F2Tn info)
     {
-        int num = info.y2Tt(edge);
+        int num = info.GetDirection(edge);
         if (num == 0)
         {
             return 1;
@@ -453,14 +453,14 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
 
     private void HandleTrivialGraph(LayoutGraph graph, F2Tn info)
     {
-        PlanarizationInfo p28S = info.p2TH();
+        PlanarizationInfo p28S = info.GetEmbedding();
         // Each edge's h2O5 counterpart gets the type that t2Tp derives from the original edge's
         // type.
         foreach (Edge item in graph.Collect_All_Edges())
         {
             Edge edge = p28S.CreateReverseEdge(item);
-            int i = info.y2Tt(item);
-            info.i2Tq(edge, F2Tn.t2Tp(i));
+            int i = info.GetDirection(item);
+            info.SetDirection(edge, F2Tn.ReverseDirection(i));
         }
 
         IMapper<Edge, int> sortKeys = zaldaNia.Utils.Mappers.CreateMapper<Edge, int>();
@@ -479,12 +479,12 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
                 // and ends the scan, since sorting puts it after all the others.
                 if (sortKeys[outEdge2] == 0 && !flag)
                 {
-                    info.B2Ta(node, outEdge2);
+                    info.SetFirstOutgoing(node, outEdge2);
                     flag = true;
                 }
                 else if (sortKeys[outEdge2] == 2)
                 {
-                    info.L2Tb(node, outEdge2);
+                    info.SetFirstIncoming(node, outEdge2);
                     break;
                 }
             }
@@ -505,65 +505,65 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
                 // Edges of type 0 at the start of the cyclic order are skipped so the first typed
                 // edge fixes the reference type. The second type searched is the opposite one:
                 // type 2 looks for 1, anything else looks for 2.
-                while (cursor.Ok && info.y2Tt(cursor.Current) == 0)
+                while (cursor.Ok && info.GetDirection(cursor.Current) == 0)
                 {
                     mXNt.QXNq<Edge>(cursor);
                 }
 
                 // cursor.Current is read even after a loop stops because cursor.Ok is false, so
                 // every node except the start and end nodes is assumed to have a typed edge.
-                int num = info.y2Tt(cursor.Current);
+                int num = info.GetDirection(cursor.Current);
                 int num2 = ((num == 2) ? 1 : 2);
-                while (cursor.Ok && info.y2Tt(cursor.Current) != num2)
+                while (cursor.Ok && info.GetDirection(cursor.Current) != num2)
                 {
                     mXNt.QXNq<Edge>(cursor);
                 }
 
-                if (info.y2Tt(cursor.Current) == 2)
+                if (info.GetDirection(cursor.Current) == 2)
                 {
-                    info.L2Tb(node, cursor.Current);
+                    info.SetFirstIncoming(node, cursor.Current);
                 }
                 else
                 {
-                    info.B2Ta(node, cursor.Current);
+                    info.SetFirstOutgoing(node, cursor.Current);
                 }
 
                 // After the switch to the opposite type, the walk goes on to the next edge of the
                 // first type, so a node gets one border edge of each type.
-                while (cursor.Ok && info.y2Tt(cursor.Current) != num)
+                while (cursor.Ok && info.GetDirection(cursor.Current) != num)
                 {
                     mXNt.QXNq<Edge>(cursor);
                 }
 
-                if (info.y2Tt(cursor.Current) == 2)
+                if (info.GetDirection(cursor.Current) == 2)
                 {
-                    info.L2Tb(node, cursor.Current);
+                    info.SetFirstIncoming(node, cursor.Current);
                 }
                 else
                 {
-                    info.B2Ta(node, cursor.Current);
+                    info.SetFirstOutgoing(node, cursor.Current);
                 }
             }
 
             // The stored out-type edge is reset and then searched again cyclically from its old
             // position. It goes to the first type-1 edge that is not in originalEdges, and the
             // search stops early at any non-type-1 edge, which leaves the value null.
-            Edge edge = edgeInfo.A2Tc(node);
+            Edge edge = edgeInfo.GetFirstOutgoing(node);
             if (edge != null)
             {
-                edgeInfo.B2Ta(node, null);
+                edgeInfo.SetFirstOutgoing(node, null);
                 ICursor<Edge> outEdgeCycle = node.QXE6(edge);
                 do
                 {
                     Edge current = outEdgeCycle.Current;
-                    if (edgeInfo.y2Tt(current) != 1)
+                    if (edgeInfo.GetDirection(current) != 1)
                     {
                         break;
                     }
 
                     if (!originalEdges[current])
                     {
-                        edgeInfo.B2Ta(node, current);
+                        edgeInfo.SetFirstOutgoing(node, current);
                         break;
                     }
 
@@ -572,22 +572,22 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
                 while (outEdgeCycle.Current != edge);
             }
 
-            Edge edge2 = edgeInfo.G2T9(node);
+            Edge edge2 = edgeInfo.GetFirstIncoming(node);
             if (edge2 != null)
             {
-                edgeInfo.L2Tb(node, null);
+                edgeInfo.SetFirstIncoming(node, null);
                 ICursor<Edge> inEdgeCycle = node.QXE6(edge2);
                 do
                 {
                     Edge current2 = inEdgeCycle.Current;
-                    if (edgeInfo.y2Tt(current2) != 2)
+                    if (edgeInfo.GetDirection(current2) != 2)
                     {
                         break;
                     }
 
                     if (!originalEdges[current2])
                     {
-                        edgeInfo.L2Tb(node, current2);
+                        edgeInfo.SetFirstIncoming(node, current2);
                         break;
                     }
 
@@ -605,7 +605,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             Edge current3 = enumerator.Current;
             if (originalEdges[current3])
             {
-                edgeInfo.i2Tq(current3, 0);
+                edgeInfo.SetDirection(current3, 0);
             }
         }
     }
@@ -631,13 +631,13 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
     {
         foreach (Edge item in edges)
         {
-            edgeInfo.i2Tq(item, 0);
+            edgeInfo.SetDirection(item, 0);
             // Type 0 is also set on every edge in K28C of the item and on each of their GetReverse
             // counterparts.
             foreach (Edge current in planarInformation.K28C(item))
             {
-                edgeInfo.i2Tq(current, 0);
-                edgeInfo.i2Tq(planarInformation.GetReverse(current), 0);
+                edgeInfo.SetDirection(current, 0);
+                edgeInfo.SetDirection(planarInformation.GetReverse(current), 0);
             }
         }
 
@@ -645,7 +645,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         while (enumerator.MoveNext())
         {
             Node node = enumerator.Current;
-            Edge edge = edgeInfo.G2T9(node);
+            Edge edge = edgeInfo.GetFirstIncoming(node);
             Edge edge2 = null;
             // The scan keeps the first type-2 edge found from the stored one. If none is found,
             // the stored value becomes null.
@@ -655,7 +655,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
                 do
                 {
                     Edge current2 = inEdgeCycle.Current;
-                    if (edgeInfo.y2Tt(current2) == 2)
+                    if (edgeInfo.GetDirection(current2) == 2)
                     {
                         edge2 = current2;
                     }
@@ -665,8 +665,8 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
                 while (inEdgeCycle.Current != edge && edge2 == null);
             }
 
-            edgeInfo.L2Tb(node, edge2);
-            Edge edge3 = edgeInfo.A2Tc(node);
+            edgeInfo.SetFirstIncoming(node, edge2);
+            Edge edge3 = edgeInfo.GetFirstOutgoing(node);
             Edge edge4 = null;
             if (edge3 != null)
             {
@@ -674,7 +674,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
                 do
                 {
                     Edge current3 = outEdgeCycle.Current;
-                    if (edgeInfo.y2Tt(current3) == 1)
+                    if (edgeInfo.GetDirection(current3) == 1)
                     {
                         edge4 = current3;
                     }
@@ -684,7 +684,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
                 while (outEdgeCycle.Current != edge3 && edge4 == null);
             }
 
-            edgeInfo.B2Ta(node, edge4);
+            edgeInfo.SetFirstOutgoing(node, edge4);
         }
     }
 

@@ -74,11 +74,11 @@ namespace W3
 				Edge edge = null;
 				if (flag2)
 				{
-					edge = edgeData.G2T9(node);
+					edge = edgeData.GetFirstIncoming(node);
 				}
 				else if (flag)
 				{
-					edge = edgeData.A2Tc(node);
+					edge = edgeData.GetFirstOutgoing(node);
 				}
 				if (edge == null)
 				{
@@ -160,7 +160,7 @@ namespace W3
 				while (cursor.Ok)
 				{
 					Edge current = cursor.Current;
-					if ((edgeData.y2Tt(current) == 2 && flag) || (edgeData.y2Tt(current) == 1 && !flag))
+					if ((edgeData.GetDirection(current) == 2 && flag) || (edgeData.GetDirection(current) == 1 && !flag))
 					{
 						matchedEdge = current;
 						mXNt.SXNh<Edge>(cursor);
@@ -173,7 +173,7 @@ namespace W3
 				Edge edge3 = null;
 				foreach (Edge outEdge in node2.OutEdges)
 				{
-					if ((edgeData.y2Tt(outEdge) == 2 && flag) || (edgeData.y2Tt(outEdge) == 1 && !flag))
+					if ((edgeData.GetDirection(outEdge) == 2 && flag) || (edgeData.GetDirection(outEdge) == 1 && !flag))
 					{
 						edge3 = outEdge;
 						num2++;
@@ -194,7 +194,7 @@ namespace W3
 					Edge edge4 = layoutGraph.CreateEdge(node, node2, null, RelativePosition.After, null, RelativePosition.After);
 					connectorMarks[edge4] = true;
 					yList.Add(edge4);
-					edgeData.i2Tq(edge4, 0);
+					edgeData.SetDirection(edge4, 0);
 					graphData.MarkOriginal(edge4);
 					Edge reverseEdge = graphData.GetReverse(edge3);
 					graphData.w289(obj2, edge4, edge2, reverseEdge);

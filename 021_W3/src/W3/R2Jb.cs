@@ -88,8 +88,8 @@ C2Mu.DisposeDataMap<Edge>(predecessorEdges);C2Mu.DisposeDataMap<Edge>(successorE
 layoutData.CalculateFaces();layoutData.SetOuterFace(layoutData.GetFace(Y2Mx));if(j2Jp()){z2Jt(ranks);}S2MR=true;}
 protected override void lNS2(){
 // The direction of each copy is stored reversed (1 becomes 2, 2 becomes 1), while 0 stays 0.
-foreach(Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(C2Mu.Edges)){Edge copy=I2Ml.CreateReverseEdge(edge);switch(edgeDirections.y2Tt(edge)){
-case 1:edgeDirections.i2Tq(copy,2);break;case 2:edgeDirections.i2Tq(copy,1);break;case 0:edgeDirections.i2Tq(copy,0);break;}}}
+foreach(Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(C2Mu.Edges)){Edge copy=I2Ml.CreateReverseEdge(edge);switch(edgeDirections.GetDirection(edge)){
+case 1:edgeDirections.SetDirection(copy,2);break;case 2:edgeDirections.SetDirection(copy,1);break;case 0:edgeDirections.SetDirection(copy,0);break;}}}
 /// <summary>
 /// Builds, for each node, the edge order predecessor, leading, successor, trailing, and picks its
 /// in and out edges from that order.
@@ -149,7 +149,7 @@ if(node==edge.Source&&!inEdgeFixed){inEdge=I2Ml.GetReverse(edge);inEdgeFixed=tru
 }
 // The stored in edge is the counterpart of the one chosen, and a missing in edge is stored as
 // null.
-edgeDirections.L2Tb(node,inEdge==null?null:I2Ml.GetReverse(inEdge));edgeDirections.B2Ta(node,outEdge);
+edgeDirections.SetFirstIncoming(node,inEdge==null?null:I2Ml.GetReverse(inEdge));edgeDirections.SetFirstOutgoing(node,outEdge);
 // Out edges are sorted by their position in the built order.
 node.SortOutEdges(delegate(Edge e1,Edge e2){return IEnumerableExtensions.Compare(order.IndexOf(e1),order.IndexOf(e2));});
 }
@@ -167,7 +167,7 @@ previous=order.First;
 foreach(Node node in order.Skip(1)){if(predecessorEdges[node]==null){if(noOutgoing[previous.Index]||noIncoming[node.Index]){
 Edge connection=C2Mu.CreateEdge(previous,node,null,RelativePosition.After,null,RelativePosition.After);I2Ml.MarkOriginal(connection);predecessorEdges[node]=connection;successorEdges[previous]=connection;
 // Every added link points upward (direction 1) and is kept so callers can find it later.
-edgeDirections.i2Tq(connection,1);addedEdges.Add(connection);}}previous=node;}}
+edgeDirections.SetDirection(connection,1);addedEdges.Add(connection);}}previous=node;}}
 public void z2Jt(int[]ranks){int nodeCount=C2Mu.Nodes.Count;
 // A single node is both source and sink, so nothing is checked.
 ILinkedItemEnumerable<Node>nodes=C2Mu.Nodes;if(nodes.Count==1){return;}
@@ -176,10 +176,10 @@ foreach(Node node in nodes){
 // rank-nodeCount node may lack out edges.
 if(ranks[node.Index]!=1&&node.InDegree==0){throw new Exception("Node "+node+" is an invalid source!");}
 if(ranks[node.Index]!=nodeCount&&node.OutDegree==0){throw new Exception("Node "+node+" is an invalid sink!");}}}
-void OrientUndirectedEdges(int[]ranks){orientedEdges=new YList<Edge>();foreach(Edge edge in C2Mu.Edges){if(edgeDirections.y2Tt(edge)==0){orientedEdges.Add(edge);
+void OrientUndirectedEdges(int[]ranks){orientedEdges=new YList<Edge>();foreach(Edge edge in C2Mu.Edges){if(edgeDirections.GetDirection(edge)==0){orientedEdges.Add(edge);
 // Each undirected edge points from its lower rank to its higher rank. Equal ranks get direction 2.
-if(ranks[edge.Source.Index]<ranks[edge.Target.Index]){edgeDirections.i2Tq(edge,1);}else{edgeDirections.i2Tq(edge,2);}}}}
-int GetDirection(Edge edge){return edgeDirections.y2Tt(edge);}
+if(ranks[edge.Source.Index]<ranks[edge.Target.Index]){edgeDirections.SetDirection(edge,1);}else{edgeDirections.SetDirection(edge,2);}}}}
+int GetDirection(Edge edge){return edgeDirections.GetDirection(edge);}
 int GetWeight(Edge edge){int weight=I2Ml.v28D(edge);if(weight==1){
 // A weight of 1 on a constrained edge becomes 1000, so the ranking strongly prefers to keep it
 // short.

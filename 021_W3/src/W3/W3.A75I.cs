@@ -84,8 +84,8 @@ namespace W3 {
       }
 
       if (found) {
-        layerUpdater.P7lo(context);
-        layerUpdater.A7lS(context);
+        layerUpdater.UpdateGroupLayers(context);
+        layerUpdater.RebuildStructure(context);
       }
 
       nextSequencer.SequenceNodeLayers(graph, context);
@@ -149,8 +149,8 @@ namespace W3 {
         layer.SetNodeOrder(order);
       }
 
-      layerUpdater.P7lo(context);
-      layerUpdater.A7lS(context);
+      layerUpdater.UpdateGroupLayers(context);
+      layerUpdater.RebuildStructure(context);
     }
 
     private class IsolatedNodeKey {

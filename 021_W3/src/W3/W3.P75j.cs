@@ -49,8 +49,8 @@ namespace W3 {
       // The layer data is refreshed only when nodes were removed. This keeps it consistent with
       // the shortened layers before the wrapped sequencer runs.
       if (!vu.yR(bundles)) {
-        layerUpdater.P7lo(context);
-        layerUpdater.A7lS(context);
+        layerUpdater.UpdateGroupLayers(context);
+        layerUpdater.RebuildStructure(context);
       }
 
       nextSequencer.SequenceNodeLayers(graph, context);
@@ -61,8 +61,8 @@ namespace W3 {
 
         // The layer data is refreshed again after the hidden nodes have been added back to their
         // layers.
-        layerUpdater.P7lo(context);
-        layerUpdater.A7lS(context);
+        layerUpdater.UpdateGroupLayers(context);
+        layerUpdater.RebuildStructure(context);
       }
     }
     #endregion

@@ -434,8 +434,8 @@ namespace W3 {
                 }
             }
             // start another stage that fixes up the layout in the other layers
-            orderer.P7lo(context);
-            orderer.A7lS(context);
+            orderer.UpdateGroupLayers(context);
+            orderer.RebuildStructure(context);
             orderer.ApplyGroupOrder(context);
         }
         
@@ -455,7 +455,7 @@ namespace W3 {
             }
 
             // start another stage that fixes up the layout in the other layers
-            orderer.A7lS(context);
+            orderer.RebuildStructure(context);
             orderer.ApplyGroupOrder(context);
         }
 

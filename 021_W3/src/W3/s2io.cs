@@ -386,7 +386,7 @@ namespace W3
 			}
 			else
 			{
-				network.r2TK();
+				network.DisposeMaps();
 				graph.DisposeDataMap<bool>(edgeFlags);
 				graph.DisposeDataMap<bool>(fixedEdges);
 				graph.DisposeDataMap<bool>(markedEdges);

@@ -121,27 +121,27 @@ internal sealed class PortAlignmentCoordinator
   [CanBeNull]
   internal object? GetUnmodifiedSpecifiedSourceAlignmentCandidate([NotNull] Edge edge)
   {
-    return context.GetEdgeContextInternal(edge).SourcePortAlignment;
+    return context.GetEdgeContextNotNull(edge).SourcePortAlignment;
   }
 
   [CanBeNull]
   internal static object? GetUnmodifiedSpecifiedSourceAlignmentCandidate([NotNull] Edge edge,
                                                                          [NotNull] HierarchicalLayoutContext context)
   {
-    return context.GetEdgeContextInternal(edge).SourcePortAlignment;
+    return context.GetEdgeContextNotNull(edge).SourcePortAlignment;
   }
 
   [CanBeNull]
   internal object? GetUnmodifiedSpecifiedTargetAlignmentCandidate([NotNull] Edge edge)
   {
-    return context.GetEdgeContextInternal(edge).TargetPortAlignment;
+    return context.GetEdgeContextNotNull(edge).TargetPortAlignment;
   }
 
   [CanBeNull]
   internal static object? GetUnmodifiedSpecifiedTargetAlignmentCandidate([NotNull] Edge edge,
                                                                          [NotNull] HierarchicalLayoutContext context)
   {
-    return context.GetEdgeContextInternal(edge).TargetPortAlignment;
+    return context.GetEdgeContextNotNull(edge).TargetPortAlignment;
   }
 
   [CanBeNull]
@@ -242,7 +242,7 @@ internal sealed class PortAlignmentCoordinator
     {
       if (IsSourceDirectedTop(edge))
       {
-        var sourcePortCandidate = layoutContext.GetEdgeContextInternal(edge).SelectedSourcePortCandidate;
+        var sourcePortCandidate = layoutContext.GetEdgeContextNotNull(edge).SelectedSourcePortCandidate;
         // Without a selected candidate the source is assumed on Bottom; the current offset is then
         // fixed so later steps keep it.
         var side = sourcePortCandidate?.Side ?? PortSides.Bottom;
@@ -252,7 +252,7 @@ internal sealed class PortAlignmentCoordinator
       }
       if (IsTargetDirectedTop(edge))
       {
-        var targetPortCandidate = layoutContext.GetEdgeContextInternal(edge).SelectedTargetPortCandidate;
+        var targetPortCandidate = layoutContext.GetEdgeContextNotNull(edge).SelectedTargetPortCandidate;
         // Without a selected candidate the target is assumed on Top.
         var side = targetPortCandidate?.Side ?? PortSides.Top;
         var offset = edge.TargetPortOffset;
@@ -299,7 +299,7 @@ internal sealed class PortAlignmentCoordinator
 
     foreach (var edge in node.InEdges)
     {
-      var edgeContext = layoutContext.GetEdgeContextInternal(edge);
+      var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
       var candidate = edgeContext.SelectedTargetPortCandidate;
       var alignmentId = edgeContext.TargetPortAlignment;
       if (candidate != null && candidate.IsFixed && alignmentId != null)
@@ -317,7 +317,7 @@ internal sealed class PortAlignmentCoordinator
 
     foreach (var edge in node.OutEdges)
     {
-      var edgeContext = layoutContext.GetEdgeContextInternal(edge);
+      var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
       var candidate = edgeContext.SelectedSourcePortCandidate;
       var alignmentId = edgeContext.SourcePortAlignment;
       if (candidate != null && candidate.IsFixed && alignmentId != null)
@@ -348,7 +348,7 @@ internal sealed class PortAlignmentCoordinator
 
     foreach (var edge in node.InEdges)
     {
-      var edgeContext = layoutContext.GetEdgeContextInternal(edge);
+      var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
       var alignmentId = edgeContext.TargetPortAlignment;
       if (alignmentId == null)
       {
@@ -394,7 +394,7 @@ internal sealed class PortAlignmentCoordinator
 
     foreach (var edge in node.OutEdges)
     {
-      var edgeContext = layoutContext.GetEdgeContextInternal(edge);
+      var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
       var alignmentId = edgeContext.SourcePortAlignment;
       if (alignmentId == null)
       {
@@ -444,7 +444,7 @@ internal sealed class PortAlignmentCoordinator
       var groupedEdges = new PortAlignmentCoordinator.Membership();
       for (var edge = node.YX3r; edge != null; edge = edge.NextLinked)
       {
-        var edgeContext = layoutContext.GetEdgeContextInternal(edge);
+        var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
         if (edgeContext.TargetPortGroup != null && edgeContext.TargetPortAlignment != null)
         {
           // Two ids are group id and alignment id and can be used to compare matching groups.
@@ -461,7 +461,7 @@ internal sealed class PortAlignmentCoordinator
 
       for (var edge = node.aX3P; edge != null; edge = edge.Next)
       {
-        var edgeContext = layoutContext.GetEdgeContextInternal(edge);
+        var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
         if (edgeContext.SourcePortGroup != null && edgeContext.SourcePortAlignment != null)
         {
           // Two ids are group id and alignment id and can be used to compare matching groups.
@@ -479,7 +479,7 @@ internal sealed class PortAlignmentCoordinator
 
       for (var edge = node.YX3r; edge != null; edge = edge.NextLinked)
       {
-        var edgeContext = layoutContext.GetEdgeContextInternal(edge);
+        var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
         if (edgeContext.TargetPortGroup != null)
         {
           var newGroupAlignmentPair = groupedEdges.Find(new PortAlignmentCoordinator.GroupAlignmentPair(PortAlignmentCoordinator.Domain.GROUP,
@@ -509,7 +509,7 @@ internal sealed class PortAlignmentCoordinator
 
       for (var edge = node.aX3P; edge != null; edge = edge.Next)
       {
-        var edgeContext = layoutContext.GetEdgeContextInternal(edge);
+        var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
 
         if (edgeContext.SourcePortGroup != null)
         {
@@ -559,7 +559,7 @@ internal sealed class PortAlignmentCoordinator
     var fixedSourcePortAlignments = new Dictionary<object, PortSides>();
     foreach (var edge in node.OutEdges)
     {
-      var edgeContext = layoutContext.GetEdgeContextInternal(edge);
+      var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
       var sourcePortAlignment = edgeContext.SourcePortAlignment;
       var selectedSourcePortCandidate = edgeContext.SelectedSourcePortCandidate;
 
@@ -571,7 +571,7 @@ internal sealed class PortAlignmentCoordinator
     }
     foreach (var edge in node.InEdges)
     {
-      var edgeContext = layoutContext.GetEdgeContextInternal(edge);
+      var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
       var targetPortAlignment = edgeContext.TargetPortAlignment;
       var selectedTargetPortCandidate = edgeContext.SelectedTargetPortCandidate;
 
@@ -597,7 +597,7 @@ internal sealed class PortAlignmentCoordinator
 
     foreach (var edge in node.OutEdges)
     {
-      var edgeContext = layoutContext.GetEdgeContextInternal(edge);
+      var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
       var sourcePortAlignment = edgeContext.SourcePortAlignment;
       var selectedSourcePortCandidate = edgeContext.SelectedSourcePortCandidate;
 
@@ -633,7 +633,7 @@ internal sealed class PortAlignmentCoordinator
 
     foreach (var edge in node.InEdges)
     {
-      var edgeContext = layoutContext.GetEdgeContextInternal(edge);
+      var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
       var targetPortAlignment = edgeContext.TargetPortAlignment;
       var selectedTargetPortCandidate = edgeContext.SelectedTargetPortCandidate;
 
