@@ -152,8 +152,8 @@ namespace W3
 		static LayoutGrid.Column GetTargetColumn(Edge edge, HierarchicalLayoutContext layout) {
 			HierarchicalLayoutNodeContext sourceNodeCtx = layout.GetNodeContext(edge.Source);
 			HierarchicalLayoutNodeContext targetNodeCtx = layout.GetNodeContext(edge.Target);
-			LayoutGrid.Column.JNPU sourcePort = GetPortForNode(sourceNodeCtx, layout);
-			LayoutGrid.Column.JNPU targetPort = GetPortForNode(targetNodeCtx, layout);
+			LayoutGrid.Column.ColumnSpan sourcePort = GetPortForNode(sourceNodeCtx, layout);
+			LayoutGrid.Column.ColumnSpan targetPort = GetPortForNode(targetNodeCtx, layout);
 			if (sourcePort == null || targetPort == null) {
 				return null;
 			}
@@ -162,14 +162,14 @@ namespace W3
 			if (!HasSpaceForBends(sourcePort) && !HasSpaceForBends(targetPort)) {
 				return null;
 			}
-			return sourcePort.LNPb() >= targetPort.LNPb() ? sourceNodeCtx.Column : targetNodeCtx.Column;
+			return sourcePort.Start >= targetPort.Start ? sourceNodeCtx.Column : targetNodeCtx.Column;
 		}
 
-		static bool HasSpaceForBends(LayoutGrid.Column.JNPU port) {
-			return port.ANPH() > port.LNPb();
+		static bool HasSpaceForBends(LayoutGrid.Column.ColumnSpan port) {
+			return port.End > port.Start;
 		}
 
-		static LayoutGrid.Column.JNPU GetPortForNode(
+		static LayoutGrid.Column.ColumnSpan GetPortForNode(
 		                                             HierarchicalLayoutNodeContext nodeContext,
 		                                             HierarchicalLayoutContext layout) {
 			IReadOnlyList<HierarchicalLayoutLayer> rows = layout.Layers;
@@ -182,7 +182,7 @@ namespace W3
 			if (bandRow == null) {
 				return null;
 			}
-			return nodeContext.Column.wyfJ(bandRow);
+			return nodeContext.Column.GetSpan(bandRow);
 		}
 
 		/// <summary>

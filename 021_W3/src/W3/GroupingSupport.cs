@@ -3972,7 +3972,7 @@ namespace W3
 
 		// Settings and steps the hierarchical core hands over; the grouping steps above read the
 		// uniform port groups, edge groups and sequence constraints from the graph themselves.
-		private LayeringSupport layeringSupport;
+		private U73X layeringSupport;
 
 		private bool minimumFirstLastSegmentLengthConsidered;
 
@@ -3980,7 +3980,7 @@ namespace W3
 
 		private H7ao selfLoopRouter;
 
-		internal void SetLayeringSupport(LayeringSupport support) => this.layeringSupport = support;
+		internal void SetLayeringSupport(U73X support) => this.layeringSupport = support;
 
 		internal void SetMinimumFirstLastSegmentLengthConsidered(bool value) => this.minimumFirstLastSegmentLengthConsidered = value;
 

@@ -69,7 +69,7 @@ namespace W3 {
       // Receives the flow the solver puts on each edge of the structure graph.
       var port = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
 
-      mXcx.aXcO(context.GetGraph(), context.GetSource(), context.GetSink(), context.GetCapacities(), context.GetCosts(), port, null);
+      FlowAlgorithms.MinCostSourceSinkFlow(context.GetGraph(), context.GetSource(), context.GetSink(), context.GetCapacities(), context.GetCosts(), port, null);
 
       var result = true;
       // Each edge leaving the source leads to exactly one helper node standing for one original

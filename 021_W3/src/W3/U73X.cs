@@ -2536,4 +2536,13 @@ internal sealed class U73X
       this.Node = node;
     }
   }
+
+  /// <summary>
+  /// Ends the run: the integrator is no longer found through getFrom, even when the run stopped
+  /// before restructureBusInstances.
+  /// </summary>
+  internal void Dispose()
+  {
+    layoutGraph_.Context.Remove<U73X>(StateDataKey);
+  }
 }

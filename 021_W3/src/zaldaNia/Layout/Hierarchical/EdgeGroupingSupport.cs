@@ -16,8 +16,8 @@ namespace zaldaNia.Layout.Hierarchical
 
     internal void SetGridSupport(LayoutGridHandler support) => gridSupport = support;
 
-    internal void Prepare(LayoutGraph graph, HierarchicalLayoutContext layoutContext, IMapper<Edge, EdgeLabelInfo[]> edgeLabelInfos,
-      IMapper<Edge, IncrementalEdgeHint> edgeHints, LayeringSupport layeringSupport)
+    internal void Prepare(LayoutGraph graph, HierarchicalLayoutContext layoutContext, IMapper<Edge, EQJ[]> edgeLabelInfos,
+      IMapper<Edge, IncrementalEdgeHint> edgeHints, U73X layeringSupport)
     {
     }
 

@@ -13,15 +13,15 @@ namespace zaldaNia.Layout.Hierarchical
   public partial class EdgeLabelSupport
   {
     private readonly GroupingSupport groupingSupport;
-    private readonly IMapper<Edge, EdgeLabelInfo[]> edgeLabelInfos;
+    private readonly IMapper<Edge, EQJ[]> edgeLabelInfos;
 
-    internal EdgeLabelSupport(GroupingSupport groupingSupport, IMapper<Edge, EdgeLabelInfo[]> edgeLabelInfos)
+    internal EdgeLabelSupport(GroupingSupport groupingSupport, IMapper<Edge, EQJ[]> edgeLabelInfos)
     {
       this.groupingSupport = groupingSupport;
       this.edgeLabelInfos = edgeLabelInfos;
     }
 
-    internal void Prepare(LayoutGraph graph, HierarchicalLayoutContext layoutContext, LayeringSupport layeringSupport)
+    internal void Prepare(LayoutGraph graph, HierarchicalLayoutContext layoutContext, U73X layeringSupport)
     {
     }
 

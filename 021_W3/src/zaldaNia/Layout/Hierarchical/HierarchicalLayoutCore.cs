@@ -768,7 +768,7 @@ namespace zaldaNia.Layout.Hierarchical
     /// </summary>
     private bool IsFlowRelevant(LayoutGraph graph)
     {
-      var edgeLabelInfos = graph.Context.GetItemData<EdgeLabelInfo[]>(EdgeLabelKeys.EdgeLabelInfoDataKey);
+      var edgeLabelInfos = graph.Context.GetItemData<EQJ[]>(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
       if (edgeLabelInfos == null ||
          hierarchicalLayout.EdgeLabelPlacement != EdgeLabelPlacement.Integrated)
       {
@@ -782,7 +782,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
           foreach (var info in infos)
           {
-            EdgeLabelPreferredPlacement placement = info.PreferredPlacement;
+            EdgeLabelPreferredPlacement placement = info.pQF;
             if (placement.IsSourceDependent() || placement.IsTargetDependent())
             {
               return true;
@@ -873,7 +873,7 @@ namespace zaldaNia.Layout.Hierarchical
       var columns = gridSupport.RetrieveCellColumns(graph);
       nodeLayoutManager.SetGridSupport(gridSupport);
 
-      var edgeLabelInfos = graph.Context.GetItemMapper<EdgeLabelInfo[]>(EdgeLabelKeys.EdgeLabelInfoDataKey, false);
+      var edgeLabelInfos = graph.Context.GetItemMapper<EQJ[]>(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey, false);
 
       var edgeSegmentSupport = new EdgeSegmentSupport(graph);
       edgeSegmentSupport.Prepare();
@@ -935,12 +935,12 @@ namespace zaldaNia.Layout.Hierarchical
       LabelLayoutSupport.Attach(labelSupport, graph);
       nodeLayoutManager.SetLabelSupport(labelSupport);
 
-      var layeringSupport = new LayeringSupport(graph, layoutContext, edgeReverser, fromSketch, layerAssigner);
-      layeringSupport.Initialize(layoutContext, nodeHints, edgeHints);
+      var layeringSupport = new U73X(graph, layoutContext, edgeReverser, fromSketch, layerAssigner);
+      layeringSupport.init(layoutContext, nodeHints, edgeHints);
       LayerConstraintSupport.Prepare(graph, layoutContext);
 
       var groupingSupport = CreateGroupingSupport(graph, layoutContext, columns);
-      layeringSupport.SetGroupingSupport(groupingSupport);
+      layeringSupport.setGraphIntegratorStateStorage(groupingSupport);
       groupSupport.SetGroupingSupport(groupingSupport);
 
       var edgeLabelSupport = new EdgeLabelSupport(groupingSupport, edgeLabelInfos);
@@ -1152,7 +1152,7 @@ namespace zaldaNia.Layout.Hierarchical
         // Self-loops are taken out before layering because they do not affect layers, then
         // registered so they can be routed later.
         selfLoopRouter.HideSelfLoops(graph, selfLoopRouter.GetSelfLoops(), layoutContext, true);
-        layeringSupport.BeforeLayering();
+        layeringSupport.hideBusEdges();
         groupSupport.BeforeLayering();
         groupSupport.RegisterSelfLoops(selfLoopRouter.GetSelfLoops(), layoutContext);
         selfLoopRouter.RegisterSelfLoops(graph, selfLoopRouter.GetSelfLoops(), layoutContext, true);
@@ -1260,7 +1260,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
           graph.DisposeDataMap(parentOverrides);
         }
-        layeringSupport.AfterLayering(layoutContext);
+        layeringSupport.assignBusLayers(layoutContext);
         assistantNodeSupport.AfterLayering(graph, layoutContext);
         LayerConstraintSupport.Apply(graph, layoutContext);
         GridComponentSupport.Prepare(graph, layoutContext);
@@ -1323,7 +1323,7 @@ namespace zaldaNia.Layout.Hierarchical
           EdgeGroupingHelper.GroupEdges(graph, layoutContext);
         }
         edgeReverser.ReverseEdges(graph, layoutContext);
-        layeringSupport.PrepareEdges(layoutContext, edgeLabelInfos, edgeHints);
+        layeringSupport.dummify(layoutContext, edgeLabelInfos, edgeHints);
         edgeGroupingSupport.Prepare(graph, layoutContext, edgeLabelInfos, edgeHints, layeringSupport);
         groupingSupport.AssignEdgeGroups(layoutContext);
         edgeSegmentSupport.InsertBefore(layoutContext);
@@ -1410,11 +1410,11 @@ namespace zaldaNia.Layout.Hierarchical
 
           if (reduceCrossingsForPortGroups)
           {
-            new PortGroupSequencer(effectiveSequencer, layeringSupport).SequenceNodeLayers(graph, layoutContext);
+            new GroupNodeLayerSequencer(effectiveSequencer, layeringSupport).SequenceNodeLayers(graph, layoutContext);
           }
           else
           {
-            layeringSupport.PrepareSequencing(layoutContext);
+            layeringSupport.markBusLayers(layoutContext);
             effectiveSequencer.SequenceNodeLayers(graph, layoutContext);
           }
 
@@ -1441,7 +1441,7 @@ namespace zaldaNia.Layout.Hierarchical
             groupingSupport.SortLayersByGroups(layoutContext);
           }
 
-          layeringSupport.PrepareSequencing(layoutContext);
+          layeringSupport.markBusLayers(layoutContext);
           // Subgraph sequencing runs for custom sequencers and whenever some node is marked
           // incremental.
           if (RequiresSubgraphSequencing(graph))
@@ -1462,7 +1462,7 @@ namespace zaldaNia.Layout.Hierarchical
           groupingSupport.AfterSequencing(layoutContext);
           assistantNodeSupport.AfterSequencing(graph, layoutContext, componentSupport);
           componentNodeCount = componentSupport.InsertComponentNodes(graph, layoutContext);
-          layeringSupport.AfterSequencing(layoutContext);
+          layeringSupport.InsertBusEdgeNodes(layoutContext);
 
           //re-assign port candidates after final sequence was created.
           var portSelectionScope = new RestoreTokenCore();
@@ -1627,7 +1627,7 @@ namespace zaldaNia.Layout.Hierarchical
         assistantNodeSupport.Finish(graph);
         groupingSupport.UnhideGroups();
         groupingSupport.RemoveGroupBorderNodes(layoutContext);
-        layeringSupport.RestoreEdgeData(edgeLabelInfos);
+        layeringSupport.restructureBusInstances(edgeLabelInfos);
         // Undo the temporary reversal used to break cycles, so the edges point the way the caller
         // defined them.
         if (containsCriticalEdges && reversedEdges != null)
@@ -1978,7 +1978,7 @@ namespace zaldaNia.Layout.Hierarchical
     private void AssignLayersRecursively(LayoutGraph graph, HierarchicalLayoutContext layoutContext,
       IMapper<Node, IncrementalNodeHint> nodeHints, IMapper<Edge, IncrementalEdgeHint> edgeHints,
       ILayerAssigner incrementalLayerAssigner, IMapper<Node, bool> incrementalNodes,
-      GroupingSupport groupingSupport, LayeringSupport layeringSupport)
+      GroupingSupport groupingSupport, U73X layeringSupport)
     {
       groupingSupport.UnhideGroups();
       // Without real nesting this is a plain flat layering; group nodes must be hidden again
@@ -1991,7 +1991,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
 
       var hider = new LayoutGraphHider(graph);
-      layeringSupport.HideExcludedNodes(hider);
+      layeringSupport.hideBusNodesFromGraph(hider);
       object propagateOption = GetAlgorithmProperty("y.layout.hierarchic.incremental.HierarchicLayouter.propagateLayerConstraints");
       // Layer constraints are propagated into groups unless the property is set to something other
       // than true.
@@ -2024,7 +2024,7 @@ namespace zaldaNia.Layout.Hierarchical
     /// Moves nodes inside groups to the first or last layer of their group if this better fits their neighbors.
     /// </summary>
     private static void PostProcessLayering(LayoutGraph graph, HierarchicalLayoutContext layoutContext,
-      GroupingSupport groupingSupport, LayeringSupport layeringSupport, bool fromSketch,
+      GroupingSupport groupingSupport, U73X layeringSupport, bool fromSketch,
       IMapper<Node, IncrementalNodeHint> nodeHints, LayoutGrid layoutGrid)
     {
       var layers = layoutContext.Layers;
@@ -2052,7 +2052,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         var nodeContext = layoutContext.GetNodeContext(node);
         var groupNode = nodeContext.GroupNode;
-        if (groupNode == null || layeringSupport.IsExcluded(groupNode))
+        if (groupNode == null || layeringSupport.isBusNode(groupNode))
         {
           continue;
         }

@@ -40,7 +40,7 @@ namespace zaldaNia.Layout.Hierarchical
     private readonly IMapper<Edge, double> edgeCrossingCosts;
     private readonly IMapper<Node, double> groupBorderCrossingCosts;
     private readonly IMapper<Edge, double> criticalEdgePriorities;
-    private readonly IMapper<Edge, EdgeLabelCandidate[]> labelCandidates;
+    private readonly IMapper<Edge, W3.EQJ[]> labelCandidates;
     /// <summary>
     /// Used to turn a distance into the leg of a 45-degree step: for d = 10, each leg is 10 /
     /// 1.414..., about 7.07.
@@ -81,7 +81,7 @@ namespace zaldaNia.Layout.Hierarchical
         IMapper<Edge, HierarchicalLayoutEdgeDescriptor> eldProvider,
         IMapper<Node, LayoutGrid.Column> columnProvider,
         IMapper<Node, IncrementalNodeHint> ihProvider,
-        IMapper<Edge, EdgeLabelCandidate[]> labelMap,
+        IMapper<Edge, W3.EQJ[]> labelMap,
         EdgeCrossingOptimizationStageData splineSupport)
     {
       layoutGraph = graph;
@@ -1019,8 +1019,8 @@ namespace zaldaNia.Layout.Hierarchical
       Node node = layoutGraph.CreateNode();
       node.Layout.SetSize(0d, 0d);
 
-      var labels1 = new List<EdgeLabelCandidate>();
-      var labels2 = new List<EdgeLabelCandidate>();
+      var labels1 = new List<W3.EQJ>();
+      var labels2 = new List<W3.EQJ>();
       if (labelCandidates != null)
       {
         var edgeLabels = labelCandidates[edge];
@@ -1029,7 +1029,7 @@ namespace zaldaNia.Layout.Hierarchical
           for (int i = 0; i < edgeLabels.Length; i++)
           {
             var z = edgeLabels[i];
-            if (z.pQF.YrH())
+            if (z.pQF.AllowsTargetPort())
             {
               labels2.Add(z);
             }
