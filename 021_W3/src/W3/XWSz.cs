@@ -10,7 +10,7 @@ namespace W3
   using System.Collections.Generic;
   using zaldaNia.Layout.Router;
 
-  internal partial interface XWSz
+  internal partial interface XWSz : jWS6
   {
     void PreparePartition(PathSearchConfiguration configuration, gWS3 partition);
     void CleanUp();

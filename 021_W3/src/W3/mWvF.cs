@@ -7,8 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
+  /// <summary>How an edge takes part in routing, by its router scope (ignore, path, path as needed, segments as needed).</summary>
   internal enum mWvF
   {
-    LWv0
+    LWv0, yWvf, XWvI, qWvZ
   }
 }

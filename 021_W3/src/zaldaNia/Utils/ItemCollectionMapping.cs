@@ -67,6 +67,34 @@ namespace zaldaNia.Utils {
 			}
 		}
 
+		/// <summary>
+		/// Registers the mapping with layout data's graph: each node or edge maps to the value of the
+		/// first collection that contains it, as <see cref="BuildMappings"/> does for a data acceptor.
+		/// </summary>
+		internal void Install<tNode, tEdge, tNodeLabel, tEdgeLabel>([NotNull] zaldaNia.Layout.GraphAdapterImp246Generic<tNode, tEdge, tNodeLabel, tEdgeLabel> graph, [NotNull] DataKey<TValue> key) {
+			if (collection.Count == 0) {
+				return;
+			}
+			if (key is NodeDataKey<TValue> nodeDataKey) {
+				var list = new List<KeyValuePair<TValue, IMapper<tNode, bool>>>();
+				graph.AddItemData(nodeDataKey, new CollectionInverseMapping<tNode, TValue>(list));
+				foreach (Tuple tuple in collection) {
+					if (tuple.ItemCollectionMapping.CreateMapping() is IMapper<tNode, bool> mapper) {
+						list.Add(new KeyValuePair<TValue, IMapper<tNode, bool>>(tuple.CollectionKey, mapper));
+					}
+				}
+			}
+			if (key is EdgeDataKey<TValue> edgeDataKey) {
+				var list = new List<KeyValuePair<TValue, IMapper<tEdge, bool>>>();
+				graph.AddItemData(edgeDataKey, new CollectionInverseMapping<tEdge, TValue>(list));
+				foreach (Tuple tuple in collection) {
+					if (tuple.ItemCollectionMapping.CreateMapping() is IMapper<tEdge, bool> mapper) {
+						list.Add(new KeyValuePair<TValue, IMapper<tEdge, bool>>(tuple.CollectionKey, mapper));
+					}
+				}
+			}
+		}
+
 		private sealed class Tuple {
 			internal readonly ItemCollection<TItem> ItemCollectionMapping;
 			internal readonly TValue CollectionKey;

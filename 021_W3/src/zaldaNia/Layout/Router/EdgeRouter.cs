@@ -162,7 +162,7 @@ namespace zaldaNia.Layout.Router
         /// Internal state for grid alignment.
         /// </summary>
         [CanBeNull]
-        private W3.fWp4 grid;
+        private W3.RoutingGrid grid;
 
         /// <summary>
         /// If true, badly routed edges are routed again in additional passes.
@@ -586,7 +586,7 @@ namespace zaldaNia.Layout.Router
                 // A spacing of zero removes the grid. A positive spacing creates a grid with its
                 // origin at (0,0).
                 if (value > 0.0) {
-                    Grid = new W3.fWp4(0.0, 0.0, value);
+                    Grid = new W3.RoutingGrid(0.0, 0.0, value);
                 }
                 else {
                     Grid = null;
@@ -597,7 +597,7 @@ namespace zaldaNia.Layout.Router
         }
 
         [CanBeNull]
-        internal W3.fWp4 Grid
+        internal W3.RoutingGrid Grid
         {
             get {
                 return grid;
@@ -671,7 +671,7 @@ namespace zaldaNia.Layout.Router
         /// <param name="extension">the new partition extension</param>
         public void AddPartitionExtension([NotNull] PartitionExtension extension)
         {
-            partitionExtensions.Add(extension.TWa8());
+            partitionExtensions.Add(extension.CreateAdapter());
         }
 
         /// <summary>
@@ -1297,7 +1297,7 @@ namespace zaldaNia.Layout.Router
                     routingData.GetPortGroupId(edge, true) == null && routingData.GetPortGroupId(edge, false) == null &&
                     !descriptor.DirectGroupContentEdgeRouting) {
                     if (descriptor.IntermediateRoutingPoints == null || !descriptor.IntermediateRoutingPoints.Any()) {
-                        if (descriptor.EdgeRouterCosts.jWOZ()) {
+                        if (descriptor.EdgeRouterCosts.HasLowQualitySettings()) {
                             simpleDescriptor = descriptor;
                             simpleEdges.Add(edge);
                             continue;
@@ -1603,10 +1603,10 @@ namespace zaldaNia.Layout.Router
                 abortController.Check();
 
                 var model = GetCostModel();
-                model.IW16(configuration);
+                model.SetConfiguration(configuration);
 
                 if (successfullyCalculatedEdges.tRP != 0) {
-                    model.qNob(successfullyCalculatedEdges, searchContext.GetPathSearchResults());
+                    model.DoRouting(successfullyCalculatedEdges, searchContext.GetPathSearchResults());
                 }
 
                 // With up to 20 edges, half of them may be rerouted. Above 20 edges the ratio is
@@ -1668,7 +1668,7 @@ namespace zaldaNia.Layout.Router
 
                 FirePartitionFinished(partition);
                 pathSearch.CleanUp();
-                costModel.aW1B();
+                costModel.Cleanup();
                 routingData.UnmapAll();
             }
             finally {
@@ -1892,7 +1892,7 @@ namespace zaldaNia.Layout.Router
 
             // Edges in the same equivalence group may cross each other without it counting as a
             // fault.
-            if (routingData.TWwX(first.Edge) == routingData.TWwX(second.Edge)) {
+            if (routingData.GetOriginal(first.Edge) == routingData.GetOriginal(second.Edge)) {
                 // edges are in the same equivalence group, in this case intersections are allowed
                 return true;
             }
@@ -2197,7 +2197,7 @@ namespace zaldaNia.Layout.Router
 
             // The cost model is updated only for the groups that were rerouted successfully.
             if (reroutedEdges.tRP != 0) {
-                GetCostModel().qNob(reroutedEdges, results);
+                GetCostModel().DoRouting(reroutedEdges, results);
             }
 
             context.SetMarked(false);

@@ -256,7 +256,7 @@ namespace zaldaNia.Layout.Router
 			LoadData(layoutDataGraph, EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey, edgeLabelPreferredPlacements);
 			// The sub-data objects are forwarded only if they were created. Null means nothing is
 			// registered for them.
-			buses?.oNC(layoutDataGraph, EdgeRouter.BusDescriptorDataKey);
+			buses?.Install(layoutDataGraph, EdgeRouter.BusDescriptorDataKey);
 			scope?.Apply(layoutDataGraph);
 			ports?.Apply(layoutDataGraph);
 			layoutGridData?.Apply(layoutDataGraph);
@@ -264,7 +264,7 @@ namespace zaldaNia.Layout.Router
 			// A null comparison registers nothing, so the router keeps its own processing order.
 			if (comparison != null)
 			{
-				VS3(layoutDataGraph, EdgeRouter.aWOF, comparison);
+				LoadEdgeLocaltoOrig(layoutDataGraph, EdgeRouter.EdgeOrderDataKey, comparison);
 			}
 		}
 	}

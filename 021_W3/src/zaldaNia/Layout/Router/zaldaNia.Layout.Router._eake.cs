@@ -230,13 +230,13 @@ namespace zaldaNia.Layout.Router {
             private gWS3 pathSearch;
             public OctilinearEdgeRouter() : base(null) {
             }
-            internal override gWS3 GNGh(dWRh context) {
+            internal override gWS3 CreatePartition(dWRh context) {
                 OctilinearPathSearch search = new OctilinearPathSearch(context);
                 search.ENGD(new fWvv());
                 search.ENGD(new NWTC());
                 return search;
             }
-            internal override gWS3 iNGF {
+            internal override gWS3 CurrentPartition {
                 get {
                     // The base search is preferred. A new one with both extensions is built only
                     // when the base has none, and it is then cached.
@@ -245,7 +245,7 @@ namespace zaldaNia.Layout.Router {
                     }
                     if (pathSearch == null) {
                         dWRh context = new dWRh();
-                        pathSearch = GNGh(context);
+                        pathSearch = CreatePartition(context);
                     }
                     return pathSearch;
                 }
@@ -255,7 +255,7 @@ namespace zaldaNia.Layout.Router {
             public OctilinearPathSearch (dWRh context) : base (context) {
             }
             internal override RectD nNim (LayoutGraph graph,IList<RoutingObstacle> obstacles) {
-            	var rect = new MutableRectangle((IRectangle)MDz.SjN(graph.Nodes, graph.Edges));
+            	var rect = new MutableRectangle((IRectangle)LayoutGraphUtil.GetBounds(graph.Nodes, graph.Edges));
                 // The area is grown to cover every obstacle, so obstacles outside the graph's own
                 // bounds still lie inside the search area.
                 foreach (RoutingObstacle obstacle in obstacles) {
