@@ -95,7 +95,7 @@ namespace zaldaNia.Layout.Circular
 			LayoutStages.Append(new GroupHidingStage(null));
 			LayoutStages.Append(new ComponentLayout(null) { Enabled = false });
 			LayoutStages.Append(new GenericLabeling { Enabled = true, FillEmptyScope = false, StopDuration = TimeSpan.Zero });
-			LayoutStages.Append(new FixGroupLayoutStage() { Enabled = false });
+			LayoutStages.Append(new W3.FixGroupContentStage() { Enabled = false });
 			LayoutStages.Append(new SelfLoopRouter(null));
 			LayoutStages.Append(new ParallelEdgeRouter(null));
 		}
@@ -238,7 +238,7 @@ namespace zaldaNia.Layout.Circular
 		/// <param name="graph">The graph to be arranged.</param>
 		public virtual void ApplyLayout(LayoutGraph graph)
 		{
-			RestoreToken token = LayoutStageUtils.ConfigureNodeAndEdgeLabels(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement);
+			RestoreToken token = W3.GenericLabelingConfiguration.ConfigureGenericLabeling(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement);
 			var chainedStackLayout = LayoutStageStack.LinkCoreLayouts(LayoutStages.Stack, ApplyLayoutCore);
 			chainedStackLayout.ApplyLayout(graph);
 			if (token != null)
@@ -1229,7 +1229,7 @@ namespace zaldaNia.Layout.Circular
 
 			if (optionalInsets != null)
 			{
-				var boundsOfNode = NodeMargins.GetMarginBounds(currentGraph, node);
+				var boundsOfNode = W3.Kwt.ywh(currentGraph, node);
 				distANodeExtent = Math.Max(distANodeExtent, GetDistanceToCenterFor(center, boundsOfNode));
 			}
 

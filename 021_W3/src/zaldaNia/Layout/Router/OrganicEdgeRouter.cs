@@ -226,7 +226,7 @@ namespace zaldaNia.Layout.Router
 			}
 			Node[] nodesArray = layoutGraph.Nodes.ToArray();
 			// sort
-			ArrayUtils.Sort(nodesArray, (o1, o2) => {
+			W3.ArrayHelper.Sort(nodesArray, (o1, o2) => {
 				PointD p1 = o1.Layout.Center;
 				PointD p2 = o2.Layout.Center;
 				if (p1.X < p2.X) {
@@ -376,7 +376,7 @@ namespace zaldaNia.Layout.Router
 			gridstepX = nodesBB.Width/gridCountX;
 			gridstepY = nodesBB.Height/gridCountY;
 
-			grid = ArrayUtils.CreateJaggedArray<List<obstacle>>(gridCountY, gridCountX);
+			grid = W3.ArrayHelper.CreateJaggedArray<List<obstacle>>(gridCountY, gridCountX);
 			// Each cell list starts with room for 5 plus a quarter of the average number of nodes
 			// per cell.
 			int capacity = 5 + layout.Nodes.Count/(4*gridCountY*gridCountX);
@@ -623,7 +623,7 @@ namespace zaldaNia.Layout.Router
 						createBend.bnd = bends.AddFirst(createBend);
 						assistantTargetPoint = location;
 					}
-					end = end.Pred;
+					end = end.PreviousItem as Bend;
 				}
 			}
 			createBend = GetBend(sourceNodeCenterpoint.X, sourceNodeCenterpoint.Y);

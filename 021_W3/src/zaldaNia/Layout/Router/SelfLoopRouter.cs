@@ -41,7 +41,7 @@ namespace zaldaNia.Layout.Router
     }
 
     [NotNull]
-    private static readonly EdgeDataKey<bool> MOVED_BY_CORE_LAYOUT_DP_KEY = GraphFactory.SELFLOOP_MOVED_BY_CORE_LAYOUT_DP_KEY;
+    private static readonly EdgeDataKey<bool> MOVED_BY_CORE_LAYOUT_DP_KEY = W3.LayoutDataKeys.KeepSelfLoopLayoutDataKey;
 
     /// <summary>
     /// The edge data key that selects the self-loops to be routed.
@@ -254,7 +254,7 @@ namespace zaldaNia.Layout.Router
           double offset = 6;
           double sketchDistance = 12;
 
-          InsetsD insets = LayoutUtility.GetVisualBounds(graph, n);
+          InsetsD insets = W3.HXlV.BXlp(graph, n, true);
           // Loops clear the node's visual bounds by at least 15 on each side, so labels and
           // decorations outside the layout box are not crossed.
           double leftNodeLabelsWidth = 15 + insets.Left;
