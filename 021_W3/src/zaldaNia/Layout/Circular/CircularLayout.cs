@@ -2337,7 +2337,7 @@ namespace zaldaNia.Layout.Circular
                 PointD center = partitionNode.Layout.Center;
                 YList<Edge> edges = pGraphSupport.GetInternalEdges(partitionNode);
                 RouteEdgesInCircle(edges, center, ignoreEdges);
-                W3.Y7L.N73<Edge, Edge>(inCircleEdges, edges);
+                W3.Y7L.N73<Edge>(inCircleEdges, edges);
             }
             betweenCircleEdges = new YList<Edge>();
             foreach(var edge in graph.Edges)
@@ -2750,7 +2750,7 @@ namespace zaldaNia.Layout.Circular
 
             this.partitionIds = graph.Context.GetItemData<object>(PartitionDataKey);
 
-            RestoreScope scope = new RestoreScope();
+            W3.RestoreTokenCore scope = new W3.RestoreTokenCore();
             // With explicit partition ids, a grouped stage takes the component layout's place in
             // the stack, and the partition layout's own component step is turned off. The scope
             // puts both back after the run.
@@ -2764,14 +2764,14 @@ namespace zaldaNia.Layout.Circular
                 int index = LayoutStages.Stack.IndexOf(registeredComponentLayout);
                 LayoutStages.Stack.Insert(index, groupedStage);
                 LayoutStages.Remove(registeredComponentLayout);
-                scope.AddRestoreAction(() => LayoutStages.Stack.Insert(index, registeredComponentLayout));
-                scope.AddRestoreAction(() => LayoutStages.Remove(groupedStage));
+                scope.AddAction(() => LayoutStages.Stack.Insert(index, registeredComponentLayout));
+                scope.AddAction(() => LayoutStages.Remove(groupedStage));
                 PartitionLayout.ComponentLayoutStage.Enabled = false;
-                scope.AddRestoreAction(() => PartitionLayout.ComponentLayoutStage.Enabled = partitionComponentLayoutEnabled);
+                scope.AddAction(() => PartitionLayout.ComponentLayoutStage.Enabled = partitionComponentLayoutEnabled);
             }
 
             // Must be called before linking, so the labeling stages are configured for this run.
-            scope.AddScope(LabelingConfigurator.Configure(LayoutStages, graph, this.NodeLabelPlacement, this.EdgeLabelPlacement));
+            scope.AddToken(W3.GenericLabelingConfiguration.ConfigureGenericLabeling(LayoutStages, graph, this.NodeLabelPlacement, this.EdgeLabelPlacement));
             // perform layout
             LayoutStageStack.LinkCoreLayouts(LayoutStages.Stack, ApplyLayoutCore).ApplyLayout(graph);
 
@@ -3060,7 +3060,7 @@ namespace zaldaNia.Layout.Circular
             {
                 Edge right = arg1;
                 Edge left = arg2;
-                int compareDirected = NumberComparer.Compare(this.outAngles[right].GetValueOrDefault(), this.outAngles[left].GetValueOrDefault());
+                int compareDirected = W3.IEnumerableExtensions.Compare(this.outAngles[right].GetValueOrDefault(), this.outAngles[left].GetValueOrDefault());
                 if(compareDirected != 0)
                 {
                     return compareDirected;

@@ -1017,7 +1017,7 @@ namespace zaldaNia.Layout.Circular
 			// Sets are ordered by their summed node lengths, smaller first, then by index; the
 			// first set that fits into the free space of the current outer ring is placed,
 			// otherwise the smallest.
-			var queue = new SortedCollection<VertexSet>(W3.IEnumerableExtensions.CreateComparer<VertexSet>((set1, set2) =>
+			var queue = new W3.TreeSet<VertexSet>(W3.IEnumerableExtensions.CreateComparer<VertexSet>((set1, set2) =>
 			{
 				int result = set1.distanceSum.CompareTo(set2.distanceSum);
 				if (result != 0)
@@ -1047,7 +1047,7 @@ namespace zaldaNia.Layout.Circular
 				}
 				if (!placed)
 				{
-					VertexSet first = queue.GetFirst();
+					VertexSet first = queue.First();
 					queue.Remove(first);
 					PlaceVertexSet(first, rings);
 				}
@@ -1106,7 +1106,7 @@ namespace zaldaNia.Layout.Circular
 			}
 
 			IMapper<Node, int> layerIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
-			Bfs.ComputeLayerIds(currentGraph, new YList<Node>(startNode), layerIds, TraversalDirection.Undirected, 0);
+			W3.UXnY.OXn1(currentGraph, new YList<Node>(startNode), layerIds, TraversalDirection.Undirected, 0);
 
 			Node farthestNode = null;
 			int maxLayer = -1;
@@ -1121,8 +1121,8 @@ namespace zaldaNia.Layout.Circular
 			}
 
 			IMapper<Node, int> distances = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
-			Bfs.ComputeLayerIds(currentGraph, new YList<Node>(farthestNode), distances, TraversalDirection.Undirected, 0);
-			ListSorting.Sort(nodes, (n1, n2) => distances[n1] - distances[n2]);
+			W3.UXnY.OXn1(currentGraph, new YList<Node>(farthestNode), distances, TraversalDirection.Undirected, 0);
+			W3.CollectionUtils.Sort(nodes, (n1, n2) => distances[n1] - distances[n2]);
 		}
 
 		private VertexSet[] CreateVertexSetsWithBFSLayering()

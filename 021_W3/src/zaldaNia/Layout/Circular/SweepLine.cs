@@ -1,6 +1,7 @@
 // Missing from the first commit; written from its callers and subclasses.
 namespace zaldaNia.Layout.Circular
 {
+  using System.Collections.Generic;
   using zaldaNia.Annotations;
   using zaldaNia.Geometry;
   using zaldaNia.Layout;
@@ -8,10 +9,32 @@ namespace zaldaNia.Layout.Circular
   using zaldaNia.Utils;
   using W3;
 
+  /// <summary>
+  /// The other version's name of the plane sweep (UXaO): it reports every pair of intersecting
+  /// objects to a handler.
+  /// </summary>
   public partial class SweepLine
   {
-    internal partial class IIntersectionHandler
+    internal partial interface IIntersectionHandler
     {
+      void HandleIntersection(object first, object second);
+    }
+
+    internal static void FindIntersections<T>(IEnumerable<T> objects, IIntersectionHandler handler) where T : IPlaneObject
+    {
+      UXaO.eXao(objects, new HandlerAdapter(handler));
+    }
+
+    private sealed class HandlerAdapter : UXaO.iNAo
+    {
+      private readonly IIntersectionHandler handler;
+
+      internal HandlerAdapter(IIntersectionHandler handler)
+      {
+        this.handler = handler;
+      }
+
+      public void tNJY(object o1, object o2) => handler.HandleIntersection(o1, o2);
     }
   }
 }
