@@ -54,7 +54,7 @@ namespace W3
 		private double[] edgeAttractionFactors;
 		private double[] edgeRepulsionFactors;
 		private LayoutGraphGrouping grouping;
-		private oXNU groupEdges;
+		private zaldaNia.Layout.Partial.GroupBoundaryEdges groupEdges;
 		private IList<Edge> parentChildEdges;
 		private IList<Edge> hiddenInnerEdges;
 		private IDictionary<Node, PointD> originalGroupLocations;
@@ -488,7 +488,7 @@ namespace W3
 			}
 
 			grouping = LayoutGraphGrouping.CreateReadOnlyView(layoutGraph);
-			groupEdges = new oXNU(grouping);
+			groupEdges = new zaldaNia.Layout.Partial.GroupBoundaryEdges(grouping);
 			parentChildEdges = new List<Edge>(500);
 			representatives = new int[layoutGraph.Nodes.Count];
 			Node root = grouping.Root;
@@ -1274,7 +1274,7 @@ namespace W3
 			bool constraintsApplied = edgeTypes == null;
 			if (linfo.rydi == hgxz.ig82)
 			{
-				for (ListCell<Edge> spec = groupEdges.YXNH(linfo.mydY).FirstCell; spec != null; spec = spec.Next)
+				for (ListCell<Edge> spec = groupEdges.GetIncomingEdges(linfo.mydY).FirstCell; spec != null; spec = spec.Next)
 				{
 					Edge edge = spec.Info;
 
@@ -1319,7 +1319,7 @@ namespace W3
 					z += zd * fact;
 				}
 
-				for (ListCell<Edge> spec = groupEdges.jXNK(linfo.mydY).FirstCell; spec != null; spec = spec.Next)
+				for (ListCell<Edge> spec = groupEdges.GetOutgoingEdges(linfo.mydY).FirstCell; spec != null; spec = spec.Next)
 				{
 					Edge edge = spec.Info;
 
@@ -1868,7 +1868,7 @@ namespace W3
 			/* treat children of nodes as if they were children of the respective parent node. */
 			if (linfo.rydi == hgxz.ig82)
 			{
-				for (ListCell<Edge> spec = groupEdges.YXNH(linfo.mydY).FirstCell; spec != null; spec = spec.Next)
+				for (ListCell<Edge> spec = groupEdges.GetIncomingEdges(linfo.mydY).FirstCell; spec != null; spec = spec.Next)
 				{
 					Edge edge = spec.Info;
 
@@ -1913,7 +1913,7 @@ namespace W3
 					z += zd * fact;
 				}
 
-				for (ListCell<Edge> spec = groupEdges.jXNK(linfo.mydY).FirstCell; spec != null; spec = spec.Next)
+				for (ListCell<Edge> spec = groupEdges.GetOutgoingEdges(linfo.mydY).FirstCell; spec != null; spec = spec.Next)
 				{
 					Edge edge = spec.Info;
 

@@ -46,6 +46,15 @@ namespace W3
 
     /// <summary>A HasNext/Next iterator over the list.</summary>
     internal static aNN<T> O8<T>(IList<T> items) => new EnumerableExtensions.ListIterator<T>(items);
+
+    /// <summary>Removes each of the items from the target once.</summary>
+    internal static void hG<T>(ICollection<T> target, IEnumerable<T> items)
+    {
+      foreach (T item in items.ToList())
+      {
+        target.Remove(item);
+      }
+    }
   }
 
   /// <summary>Queries on collections.</summary>

@@ -29,7 +29,7 @@ namespace W3
             }
             AXnc systemAnalyzer = new AXnc();
             // The size is raised to at least 3 even if a smaller value is passed.
-            systemAnalyzer.aXnV(Math.Max(3, minSubstructureSize));
+            systemAnalyzer.Cardinality = Math.Max(3, minSubstructureSize);
             var result = systemAnalyzer.iNJd(graph);
             // The layer is popped before the hidden data is restored, so the caller's data is back
             // as it was.
@@ -109,10 +109,10 @@ namespace W3
               graph.Context.AddItemData<double?>(FXpU.CXp9, edgeDirectedness);
             }
 
-            AXVp chainAnalyzer = new AXVp();
+            LeafGroupAnalyzer chainAnalyzer = new LeafGroupAnalyzer();
             // Chains allow a size down to 2, unlike the other searches, which use at least 3.
-            chainAnalyzer.PXV6(Math.Max(2, minSubstructureSize));
-            chainAnalyzer.uXVI(true);
+            chainAnalyzer.SetMinimumSize(Math.Max(2, minSubstructureSize));
+            chainAnalyzer.SetIncludeCenterNode(true);
             var result = chainAnalyzer.iNJd(graph);
             graph.Context.PopLayer();
             if (nodeTypeRestore != null)
@@ -154,9 +154,9 @@ namespace W3
               graph.Context.AddItemData<double?>(FXpU.CXp9, edgeDirectedness);
             }
 
-            PXHK cycleAnalyzer = new PXHK();
+            CycleSubstructureFinder cycleAnalyzer = new CycleSubstructureFinder();
             // The size is raised to at least 3 even if a smaller value is passed.
-            cycleAnalyzer.rXH9(Math.Max(3, minSubstructureSize));
+            cycleAnalyzer.SetMinimumSize(Math.Max(3, minSubstructureSize));
             var result = cycleAnalyzer.iNJd(graph);
             // Pop and restore must stay in this order so the layer added here is removed before
             // the hidden entries come back.
@@ -202,7 +202,7 @@ namespace W3
 
             vXnU parallelAnalyzer = new vXnU();
             // The size is raised to at least 3 even if a smaller value is passed.
-            parallelAnalyzer.VXnK(Math.Max(3, minSubstructureSize));
+            parallelAnalyzer.Length = Math.Max(3, minSubstructureSize);
             var result = parallelAnalyzer.iNJd(graph);
             graph.Context.PopLayer();
             if (nodeTypeRestore != null)

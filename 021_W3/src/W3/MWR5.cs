@@ -1242,7 +1242,7 @@ namespace W3
       }
 
       hyperEdge.SetPartnerEdge(optimizedHyperEdge);
-      edgeOptimizationDatabase.VWwN(optimizedHyperEdge, hyperEdge);
+      edgeOptimizationDatabase.MapOriginal(optimizedHyperEdge, hyperEdge);
       if (transparentEdgesInHE.tRP == 0)
       {
         var descriptor = edgeRouter.GetEdgeDescriptor(edgesInHE.First).CreateCopy();
@@ -1565,7 +1565,7 @@ namespace W3
         var otherCommonNode = edge1.GetGroupNode();
         var hyperEdge = edge1.GetPartnerEdge();
         var points = rXAg.rXA5(hyperEdge);
-        foreach (var edge in otherCommonNode.Edges.Ymm())
+        foreach (var edge in otherCommonNode.Edges.ToYList())
         {
           if (edge == hyperEdge)
           {

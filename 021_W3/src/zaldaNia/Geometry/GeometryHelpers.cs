@@ -247,5 +247,13 @@ namespace W3
       double w = r.Width * rx, h = r.Height * (1 - ry);
       return new PointD(r.AnchorX + ux * h - uy * w, r.AnchorY + uy * h + ux * w);
     }
+
+    /// <summary>The shortest distance between the two rectangles; 0 when they overlap or touch.</summary>
+    internal static double WSC(RectD a, RectD b)
+    {
+      double dx = Math.Max(0, Math.Max(a.X - b.GetMaxX(), b.X - a.GetMaxX()));
+      double dy = Math.Max(0, Math.Max(a.Y - b.GetMaxY(), b.Y - a.GetMaxY()));
+      return Math.Sqrt(dx * dx + dy * dy);
+    }
   }
 }
