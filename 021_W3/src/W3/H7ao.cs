@@ -144,14 +144,5 @@ namespace W3
     {
       selfLoops.Clear();
     }
-
-    /// <summary>Adds a self-loop made after <see cref="Initialize"/> to those routed at reinsertion.</summary>
-    internal void H7aD(LayoutGraph graph, Edge edge)
-    {
-      if (!selfLoops.Contains(edge))
-      {
-        selfLoops.Add(edge);
-      }
-    }
   }
 }
