@@ -31,7 +31,7 @@ namespace W3 {
 		/// non-assistant children keeps its own.
 		/// </summary>
 		internal void SetModificationMatrix(SubtreeTransform transformation) {
-			leftRightPlacer.ph5.V03 = Lf4.B5lp.r5lf(transformation);
+			leftRightPlacer.corePlacer.V03 = Lf4.B5lp.r5lf(transformation);
 		}
 
 		/// <summary>
@@ -122,8 +122,8 @@ namespace W3 {
 			if (localRoot.OutDegree == 0) {
 				return nodeShapeProvider[localRoot];
 			}
-			X0u = nodeShapeProvider;
-			z0l = subtreeShapeProvider;
+			this.nodeShapeProvider = nodeShapeProvider;
+			this.subtreeShapeProvider = subtreeShapeProvider;
 			S0Y = graph;
 			M0R = new List<D0e>();
 			// Only the first non-assistant edge is moved; in pre-processing all non-assistant

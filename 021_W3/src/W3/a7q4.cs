@@ -1,13 +1,18 @@
-// Missing from the first commit; written from its callers and subclasses.
+// Missing from the first commit; written from its callers: the data that a subcomponent's proxy
+// node carries, the nodes of the subcomponent it stands for.
 namespace W3
 {
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
   internal partial class a7q4
   {
+    internal a7q4(YList<Node> nodes)
+    {
+      Nodes = nodes;
+    }
+
+    /// <summary>The nodes of the subcomponent that the proxy stands for.</summary>
+    internal YList<Node> Nodes { get; }
   }
 }
