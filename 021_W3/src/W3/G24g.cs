@@ -372,7 +372,7 @@ namespace W3
 
       // prepare data maps
       zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, OrthogonalLayoutEdgeDescriptor> edgeDescriptors =
-        currentGraph.Context.GetItemData<OrthogonalLayoutEdgeDescriptor>(o23Y.d2Yx);
+        currentGraph.Context.GetItemData<OrthogonalLayoutEdgeDescriptor>(bXdP.FX7d);
       zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, OrthogonalLayoutEdgeDescriptor> clonesMap =
         zaldaNia.Utils.Mappers.CreateEdgeMapper<OrthogonalLayoutEdgeDescriptor>();
 
@@ -388,7 +388,7 @@ namespace W3
       }
       // The copied map replaces the caller's entry until the end of the layout, where the original
       // is put back.
-      currentGraph.Context.AddItemData(o23Y.d2Yx, clonesMap);
+      currentGraph.Context.AddItemData(bXdP.FX7d, clonesMap);
 
       zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, List<EQJ>> labelMap = currentGraph.CreateEdgeDataMap<List<EQJ>>();
       zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, EQJ[]> inputLabelMap =
@@ -533,11 +533,11 @@ namespace W3
       // replacement made before layout.
       if (edgeDescriptors != null)
       {
-        currentGraph.Context.AddItemData(o23Y.d2Yx, edgeDescriptors);
+        currentGraph.Context.AddItemData(bXdP.FX7d, edgeDescriptors);
       }
       else
       {
-        currentGraph.Context.Remove(o23Y.d2Yx);
+        currentGraph.Context.Remove(bXdP.FX7d);
       }
       currentGraph.Context.Remove(H2HI.B2KM);
 
