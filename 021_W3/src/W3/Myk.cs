@@ -24,5 +24,10 @@ namespace W3
 
     /// <summary>Whether the map is empty.</summary>
     public bool RyI() => Count == 0;
+
+    /// <summary>A map holding the entries of the given one.</summary>
+    public Myk(IDictionary<K, V> source) : base(source)
+    {
+    }
   }
 }

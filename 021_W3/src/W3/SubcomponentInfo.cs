@@ -502,5 +502,23 @@ namespace W3
                 }
             }
         }
+
+        /// <summary>
+        /// The edges between the content and the rest of the graph: the incoming descriptors, then
+        /// the outgoing ones.
+        /// </summary>
+        internal List<O7ki.jytJ> w7qP()
+        {
+            List<O7ki.jytJ> edges = new List<O7ki.jytJ>();
+            if (incoming != null)
+            {
+                edges.AddRange(incoming);
+            }
+            if (outgoing != null)
+            {
+                edges.AddRange(outgoing);
+            }
+            return edges;
+        }
     }
 }

@@ -82,7 +82,7 @@ namespace W3
           edges.Add(edge);
         }
       }
-      MutableRectangle bounds = new MutableRectangle(MDz.SjN(graph.Nodes, edges));
+      MutableRectangle bounds = new MutableRectangle(LayoutGraphUtilities.GetBounds(graph, graph.Nodes, edges));
       foreach (RoutingObstacle obstacle in obstacles)
       {
         RectD rectD = obstacle.Bounds;

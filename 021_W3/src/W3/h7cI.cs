@@ -632,7 +632,7 @@ namespace W3
 
       if(!isEnd)
       {
-        if(nc.Type == HierarchicalLayoutNodeType.GroupBegin && contextData.a73N(nc.GroupNode))
+        if(nc.Type == HierarchicalLayoutNodeType.GroupBegin && contextData.isBusNode(nc.GroupNode))
         {
           return true;
         }
@@ -660,7 +660,7 @@ namespace W3
 
       if(!isStart)
       {
-        if(nc.Type == HierarchicalLayoutNodeType.GroupEnd && contextData.a73N(nc.GroupNode))
+        if(nc.Type == HierarchicalLayoutNodeType.GroupEnd && contextData.isBusNode(nc.GroupNode))
         {
           return true;
         }

@@ -378,7 +378,7 @@ namespace W3 {
 
         private OrthogonalInterval GetExitBufferInterval(PartitionCell cell, Boolean vertical)
         {
-            PartitionCell.CellSide exitOrientation = vertical ? PartitionCell.CellSide.cWbd : PartitionCell.CellSide.IWbj;
+            PartitionCell.CellSide exitOrientation = vertical ? PartitionCell.CellSide.Bottom : PartitionCell.CellSide.Right;
             return cell.GetSideInterval(exitOrientation);
         }
 

@@ -19,7 +19,7 @@ namespace W3
 
 		private z7Lu nodeLabelData;
 
-		private l7pw columnData;
+		private LayoutGrid columnData;
 
 		private i34<HierarchicalLayoutEdgeDescriptor, RoutingStyleDescriptor> originalRoutingStyles;
 
@@ -40,7 +40,7 @@ namespace W3
 			nodeLabelData = labelData;
 		}
 
-		internal void x7OX(l7pw columns)
+		internal void x7OX(LayoutGrid columns)
 		{
 			columnData = columns;
 		}
@@ -481,11 +481,11 @@ namespace W3
 		/// </summary>
 		protected override double[] hNoc()
 		{
-			int count = columnData.X7pH();
+			int count = columnData.Columns.Count;
 			double[] array = new double[count + 1];
 			for (int i = 0; i < count; i++)
 			{
-				LayoutGrid.Column column = columnData.x7pc(i);
+				LayoutGrid.Column column = columnData.Columns[i];
 				array[i] = column.Position;
 				if (i == count - 1)
 				{

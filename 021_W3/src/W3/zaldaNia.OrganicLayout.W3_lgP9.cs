@@ -220,7 +220,7 @@ namespace W3 {
 				pq.Add(node, -numExcludedNeighbors[node]);
 			}
 			while (!pq.Empty) {
-				Node current = pq.yNre();
+				Node current = pq.RemoveMin();
 				// Seeds leave the queue in order of priority, which is minus their count of
 				// non-filtered neighbours; the most connected seeds go first. Each seed moves to
 				// the mean centre of neighbours that are already placed or not seeds.
@@ -229,7 +229,7 @@ namespace W3 {
 					// Each neighbour still queued gets its priority lowered by one, so it is
 					// dequeued sooner once one of its neighbours has been positioned.
 					if (pq.Contains(neighbor)) {
-						pq.gNrR(neighbor, pq.ANrM(neighbor) - 1);
+						pq.ChangePriority(neighbor, pq.GetPriority(neighbor) - 1);
 					}
 				}
 			}
