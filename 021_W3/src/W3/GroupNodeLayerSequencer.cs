@@ -42,7 +42,7 @@ namespace W3
                 IList<EdgeGroup> groups = new List<EdgeGroup>();
                 foreach (Node node in layer.Nodes)
                 {
-                    if (layoutContext.GetNodeContext(node).Type == HierarchicalLayoutNodeContext.HierarchicalNodeType.NORMAL_NODE)
+                    if (layoutContext.GetNodeContext(node).Type == HierarchicalLayoutNodeType.Regular)
                     {
                         foreach (Edge edge in node.Edges)
                         {
@@ -152,8 +152,8 @@ namespace W3
             // after restoring.
             if (undoList.Count != 0)
             {
-                groupingData.P7lo(layoutContext);
-                groupingData.A7lS(layoutContext);
+                groupingData.UpdateGroupLayers(layoutContext);
+                groupingData.RebuildStructure(layoutContext);
             }
 
             layerSupport.S738(layoutContext);
@@ -167,8 +167,8 @@ namespace W3
 
             if (undoList.Count != 0)
             {
-                groupingData.P7lo(layoutContext);
-                groupingData.A7lS(layoutContext);
+                groupingData.UpdateGroupLayers(layoutContext);
+                groupingData.RebuildStructure(layoutContext);
             }
         }
 
@@ -215,7 +215,7 @@ namespace W3
             for (int i = 0; i < layoutContext.Layers.Count; i++)
             {
                 HierarchicalLayoutLayer layer = layoutContext.Layers[i];
-                if (layer.Type == HierarchicalLayoutLayerType.StandardLayer)
+                if (layer.Type == HierarchicalLayoutLayerType.Regular)
                 {
                     result.Add(layer);
                 }

@@ -94,7 +94,7 @@ namespace W3
 		{
 			LayoutGraph graph = configuration.Graph;
 			zaldaNia.Layout.Router.EdgeRouter edgeRouter = configuration.EdgeRouter;
-			vWar graphReader = edgeRouter.GetPathSearch();
+			PathSearchEngine graphReader = edgeRouter.GetPathSearch();
 			gWS3 routingStyle = edgeRouter.CurrentPartition;
 			dWRh obstacleManager = edgeRouter.CurrentPartition.WWSP;
 			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.GetLayoutDataProvider();

@@ -59,8 +59,8 @@ namespace zaldaNia.Layout.Partial
         private Node referenceNode;
         private readonly SubgraphPlacer localLayout;
         private double graphicsFuzziness;
-        private EdgeRouterAdapter edgeRouter;
-        private EdgeRoutingContext routingContext;
+        private s27M edgeRouter;
+        private EWzB routingContext;
         private PointD? originalPosition;
         private IMapper<Node, object> clearAreaComponentIds;
         private IMapper<Node, object> originalSubgraphCompoundMap;
@@ -204,9 +204,9 @@ namespace zaldaNia.Layout.Partial
             {
                 return edgeRouter == null
                            ? null
-                           : edgeRouter.GetRouter();
+                           : edgeRouter.XNiS();
             }
-            set { edgeRouter = new CustomEdgeRouterAdapter(value); }
+            set { edgeRouter = new tWzs(value); }
         }
 
         public RoutingStyle EdgeRoutingStyle
@@ -287,29 +287,29 @@ namespace zaldaNia.Layout.Partial
                                     (nodeScope == null || (!nodeScope[edge.Source] && !nodeScope[edge.Target])) &&
                                     (edgeScope == null || !edgeScope[edge]), null);
 
-                        var direction = GraphLayoutUtil.GetMajorDirection(graph, edgeFilter);
+                        var direction = W3.LayoutGraphUtil.GetMainEdgeDirection(graph, edgeFilter);
                         // The mapping is inverted on purpose: a fixed drawing going down maps to
                         // BottomToTop with an upward preference. It is kept as written, since the
                         // orientation stage and the placement below depend on this pairing.
-                        if (direction == MajorDirection.VerticalDown)
+                        if (direction == W3.mOb.xOa)
                         {
                             areNorthEastSouthWestOrientationsUsed = true;
                             orientation = zaldaNia.Layout.LayoutOrientation.BottomToTop;
                             preferredOrientation = Direction.Up;
                         }
-                        else if (direction == MajorDirection.HorizontalRight)
+                        else if (direction == W3.mOb.GOq)
                         {
                             areNorthEastSouthWestOrientationsUsed = true;
                             orientation = zaldaNia.Layout.LayoutOrientation.LeftToRight;
                             preferredOrientation = Direction.Right;
                         }
-                        else if (direction == MajorDirection.HorizontalLeft)
+                        else if (direction == W3.mOb.mOc)
                         {
                             areNorthEastSouthWestOrientationsUsed = true;
                             orientation = zaldaNia.Layout.LayoutOrientation.RightToLeft;
                             preferredOrientation = Direction.Left;
                         }
-                        else if (direction == MajorDirection.VerticalUp)
+                        else if (direction == W3.mOb.jOb)
                         {
                             areNorthEastSouthWestOrientationsUsed = true;
                             orientation = zaldaNia.Layout.LayoutOrientation.TopToBottom;
@@ -437,13 +437,13 @@ namespace zaldaNia.Layout.Partial
         internal void ApplyPartialLayout([NotNull] LayoutGraph graph)
         {
             LayoutGraphGrouping replacedGrouping = null;
-            if (GroupingSupport.IsGrouped(graph))
+            if (!LayoutGraphGrouping.IsFlat(graph))
             {
                 replacedGrouping = LayoutGraphGrouping.ReplaceGrouping(graph, graph.IsGroupNode, graph.GetParent);
             }
 
             Prepare(graph);
-            if (!EnumerableUtil.IsEmpty(outerPartialEdges))
+            if (!W3.Y7L.E7o(outerPartialEdges))
             {
                 var hider = new LayoutGraphHider(graph);
                 hider.HideNodes(componentNodes);
@@ -497,7 +497,7 @@ namespace zaldaNia.Layout.Partial
         {
             grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
             groupBoundaryEdges = new GroupBoundaryEdges(grouping);
-            routingContext = new EdgeRoutingContext(graph, edgeRoutingStyle, areNorthEastSouthWestOrientationsUsed);
+            routingContext = new EWzB(graph, edgeRoutingStyle, areNorthEastSouthWestOrientationsUsed);
 
             // create some helper mappings
             PrepareComponents(graph);
@@ -664,7 +664,7 @@ namespace zaldaNia.Layout.Partial
                     }
                 }
 
-                subgraphs = SetUpSubgraphs(ComponentUtil.GetConnectedComponents(graph, null), graph, containsFixedNodes);
+                subgraphs = SetUpSubgraphs(W3.GraphConnectivity.FindConnectedComponents(graph, null), graph, containsFixedNodes);
                 // The auxiliary edges are removed before unhiding, so the graph regains its
                 // original edge set.
                 foreach (var edge in auxiliaryEdges)
@@ -692,7 +692,7 @@ namespace zaldaNia.Layout.Partial
                 HideIntraComponentPartialEdges(graph, hider, grouping, groupBoundaryEdges);
                 HideEdgesCrossingClusterBorders(graph, hider);
                 hider.HideNodes(nodesToLayout);
-                subgraphs = SetUpSubgraphs(ComponentUtil.GetConnectedComponents(graph, null), graph, containsFixedNodes);
+                subgraphs = SetUpSubgraphs(W3.GraphConnectivity.FindConnectedComponents(graph, null), graph, containsFixedNodes);
                 hider.UnhideAll();
             }
             else if (ComponentAssignmentStrategy == ComponentAssignmentStrategy.Clustering)
@@ -785,21 +785,21 @@ namespace zaldaNia.Layout.Partial
         }
 
 
-        private static EdgeRouterAdapter CreateEdgeRouter(RoutingStyle style)
+        private static s27M CreateEdgeRouter(RoutingStyle style)
         {
             if (style == RoutingStyle.Octilinear || style == RoutingStyle.Orthogonal)
             {
-                return new OrthogonalEdgeRouterAdapter();
+                return new t2my.EdgeRouterAlgorithm();
             }
 
             if (style == RoutingStyle.StraightLine)
             {
-                return new StraightLineEdgeRouterAdapter();
+                return new t2my.StraightLineAlgorithm();
             }
 
             if (style == RoutingStyle.Automatic)
             {
-                return new AutomaticEdgeRouterAdapter();
+                return new t2my.AutomaticRoutingAlgorithm();
             }
 
             if (style == RoutingStyle.Organic)
@@ -807,11 +807,11 @@ namespace zaldaNia.Layout.Partial
                 return new OrganicEdgeRouterAdapter();
             }
 
-            return new DefaultEdgeRouterAdapter();
+            return new EdgeRouterSelector();
         }
 
 
-        private static CoreLayoutConfigurator CreateCoreLayoutConfigurator(ILayoutAlgorithm coreLayout)
+        private static o27e CreateCoreLayoutConfigurator(ILayoutAlgorithm coreLayout)
         {
             if (coreLayout is HierarchicalLayout hierarchicalLayout)
             {
@@ -820,15 +820,15 @@ namespace zaldaNia.Layout.Partial
 
             if (coreLayout is OrganicLayout organicLayout)
             {
-                return new OrganicCoreLayoutConfigurator(organicLayout);
+                return new X2mc(organicLayout);
             }
 
             if (coreLayout is OrthogonalLayout orthogonalLayout)
             {
-                return new OrthogonalCoreLayoutConfigurator(orthogonalLayout);
+                return new GridSpacingConfigurator(orthogonalLayout);
             }
 
-            return new DefaultCoreLayoutConfigurator();
+            return new EmptyLayoutConfigurator();
         }
 
 
@@ -846,7 +846,7 @@ namespace zaldaNia.Layout.Partial
 
             // The configurator is recreated on each run, so core layout settings follow the
             // current distance and fuzziness values.
-            CreateCoreLayoutConfigurator(CoreLayout).Configure(new DistanceSettings(minimumNodeDistance, graphicsFuzziness));
+            CreateCoreLayoutConfigurator(CoreLayout).WNiG(new WWzV(minimumNodeDistance, graphicsFuzziness));
             var hider = new LayoutGraphHider(graph);
             hider.HideAll();
             var abortController = graph.Context.LayoutAbortController;
@@ -857,7 +857,7 @@ namespace zaldaNia.Layout.Partial
                 var subgraph = subgraphs[i];
                 PointD? center = keepPositions ? subgraph.GetCenter() : (PointD?) null;
                 hider.UnhideNodes(subgraph.GetAllNodes(), true);
-                LayoutExtensions.ApplyLayoutAlgorithm(graph, CoreLayout, null);
+                LayoutExtensions.ApplyLayout(graph, CoreLayout, null);
                 subgraph.UpdateBounds();
                 if (center.HasValue)
                 {
@@ -1783,7 +1783,7 @@ namespace zaldaNia.Layout.Partial
             var clearAreaLayout = new ClearAreaLayout();
             clearAreaLayout.ClearAreaStrategy = ClearAreaStrategy.PreserveShapes;
             clearAreaLayout.Spacing = MinimumNodeDistance;
-            clearAreaLayout.EdgeRoutingStyle = routingContext.GetRoutingStyle();
+            clearAreaLayout.EdgeRoutingStyle = routingContext.s2d2();
             var areaNodesOverride = graph.Context.MapItemData<bool>(ClearAreaLayout.AreaNodesDataKey, new DataGetter<Node, bool>(subgraph.Contains));
             var componentIdOverride = graph.Context.MapItemData<object>(ClearAreaLayout.ComponentIdDataKey, clearAreaComponentIds);
             var hider = new LayoutGraphHider(graph);
@@ -1819,7 +1819,7 @@ namespace zaldaNia.Layout.Partial
                 }
             }
 
-            if (HashSetUtil.IsEmpty(nodesToLayoutSet))
+            if (W3.Y7L.E7o(nodesToLayoutSet))
             {
                 return;
             }
@@ -1838,7 +1838,7 @@ namespace zaldaNia.Layout.Partial
                 else if (component.Count <= 50)
                 {
                     hider.ShowOnly(component, true);
-                    var dendrogram = ClusteringUtil.ComputeDendrogram(graph,
+                    var dendrogram = W3.ClusteringAlgorithms.HierarchicalClustering(graph,
                         (n1, n2) => n1.Layout.Bounds.DistanceTo(n2.Layout.Bounds),
                         HierarchicalClusteringLinkage.Average);
                     var queue = new YList<Node>(dendrogram.Root);
@@ -2707,7 +2707,7 @@ namespace zaldaNia.Layout.Partial
                 return null;
             }
 
-            var best = ListUtil.First(edgeCandidates.Candidates);
+            var best = edgeCandidates.Candidates.First();
             var bestCost = best.Cost;
             foreach (var candidate in edgeCandidates.Candidates)
             {
@@ -2837,7 +2837,7 @@ namespace zaldaNia.Layout.Partial
                 distanceSums[neighbor] = sum;
             }
 
-            ArraySorter.Sort(neighbors, (o1, o2) => W3.IEnumerableExtensions.Compare(distanceSums[o1], distanceSums[o2]));
+            W3.CollectionUtils.Sort(neighbors, (o1, o2) => W3.IEnumerableExtensions.Compare(distanceSums[o1], distanceSums[o2]));
 
             var subgraphBounds = subgraph.GetBounds();
             for (int i = 0; i < Math.Min(2, neighbors.Length); i++)
@@ -3077,8 +3077,8 @@ namespace zaldaNia.Layout.Partial
 
             using (graph.Context.MapItemData<bool>(LayoutKeys.RouteEdgesDataKey, routeEdges))
             {
-                routingContext.SetMaximumDuration(GetRemainingDuration(graph.Context.LayoutAbortController));
-                edgeRouter.Configure(routingContext);
+                routingContext.s2dL(GetRemainingDuration(graph.Context.LayoutAbortController));
+                edgeRouter.WNiG(routingContext);
                 edgeRouter.RouteEdges(routingContext);
             }
 
@@ -3174,9 +3174,9 @@ namespace zaldaNia.Layout.Partial
             }
 
             var clusterIds = graph.CreateNodeDataMap<int>();
-            ClusteringUtil.ComputeClusters(graph, clusterIds, false, 1, graph.Nodes.Count, null);
+            W3.ClusteringAlgorithms.EdgeBetweennessClustering(graph, clusterIds, false, 1, graph.Nodes.Count, null);
             var sortedNodes = nodes.ToArray();
-            ArraySorter.Sort(sortedNodes, (x, y) => W3.IEnumerableExtensions.Compare(clusterIds[x], clusterIds[y]));
+            W3.CollectionUtils.Sort(sortedNodes, (x, y) => W3.IEnumerableExtensions.Compare(clusterIds[x], clusterIds[y]));
 
             var currentId = clusterIds[sortedNodes[0]];
             var clusterIndex = 0;
@@ -3293,7 +3293,7 @@ namespace zaldaNia.Layout.Partial
                     throw new Exception("Found cycle in constraint graph!");
                 }
 
-                TopologicalOrder.ComputeRanks(constraintGraph, ranks);
+                W3.TopologicalSorting.AssignTopologicalOrder(constraintGraph, ranks);
                 // Pseudo nodes are kept in topological rank order so that Peek visits them in
                 // dependency order and each one is removed once its predecessors are gone.
                 pseudoNodes.Sort((o1, o2) => W3.IEnumerableExtensions.Compare(ranks[o1.Index], ranks[o2.Index]));
@@ -3319,7 +3319,7 @@ namespace zaldaNia.Layout.Partial
             {
                 get
                 {
-                    if (Empty)
+                    if (IsEmpty())
                     {
                         return null;
                     }
