@@ -104,7 +104,7 @@ namespace W3
 
         // Calculates the minimum distances between source and target of each
         // edge assuming both nodes have the maximum possible size of their given bounds.
-        internal void NgEA(LayoutGraph a, lgP9 subsetHelper, IMapper<Node, SizeD?> b)
+        internal void NgEA(LayoutGraph a, OrganicScopeData subsetHelper, IMapper<Node, SizeD?> b)
         {
             // One label layout instance is reused for all edges.
             var c = CreateLabelLayout();
@@ -128,7 +128,7 @@ namespace W3
                 }
 
                 // A null subset helper means every labeled edge is measured.
-                if (subsetHelper == null || subsetHelper.VgOL(edge))
+                if (subsetHelper == null || subsetHelper.IsEdgeIncluded(edge))
                 {
                     // The temporary end nodes are diagonal-sized squares, so the real node extent
                     // is subtracted again; e.g. distance 120 with excesses 30 and 25 gives 65.
@@ -362,13 +362,13 @@ namespace W3
 
         // Places the labels of the edges in the subset whose labels have not been placed yet.
         // Labels are placed in a local coordinate system near the respective edges.
-        internal void AgEx(LayoutGraph a, lgP9 b)
+        internal void AgEx(LayoutGraph a, OrganicScopeData b)
         {
             var labelAlgo = CreateLabelLayout();
             foreach (var edge in a.Edges)
             {
                 // find edges whose labels have not been placed yet
-                if (!placedEdges[edge] && b.VgOL(edge))
+                if (!placedEdges[edge] && b.IsEdgeIncluded(edge))
                 {
                     // fix labels of that edge
                     PlaceEdgeLabels(edge, a, labelAlgo);

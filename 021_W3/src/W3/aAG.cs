@@ -4,7 +4,7 @@ namespace W3
 {
   using zaldaNia.Layout.Graph;
 
-  internal sealed class aAG
+  internal sealed class aAG : aNm
   {
     private readonly NodePriorityQueue queue;
 
@@ -30,5 +30,7 @@ namespace W3
     public void gNrR(Node node, int priority) => queue.ChangePriority(node, priority);
 
     public void sAD(Node node) => queue.Remove(node);
+
+    public void Clear() => queue.Clear();
   }
 }

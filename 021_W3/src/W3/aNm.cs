@@ -18,5 +18,6 @@ namespace W3
     Node yNre();
     void gNrR(Node node, int priority);
     int ANrM(Node node);
+    bool Contains(Node node);
   }
 }

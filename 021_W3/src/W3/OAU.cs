@@ -1,0 +1,14 @@
+// Missing from the first commit; written from its callers (P2Rf, ClearAreaAlgorithm): map lookups.
+namespace W3
+{
+  using System.Collections.Generic;
+
+  internal static class OAU
+  {
+    /// <summary>The value stored for the key, or the default (null) when the map has none.</summary>
+    internal static V EAn<K, V>(IDictionary<K, V> map, K key)
+    {
+      return map.TryGetValue(key, out V value) ? value : default;
+    }
+  }
+}
