@@ -114,11 +114,11 @@ namespace W3
 				IMapper<Edge, bool> edgeFilter = Mappers.FromConstant<Edge, bool>(true);
 				// Orthogonal wins over octilinear when both checks pass; everything else falls
 				// back to straight lines.
-				if (hWBH.FWBb(graph, edgeFilter))
+				if (EdgeRouterSelector.IsOrthogonal(graph, edgeFilter))
 				{
 					return PartialRoutingStyle.Orthogonal;
 				}
-				if (hWBH.vWBa(graph, edgeFilter))
+				if (EdgeRouterSelector.IsOctilinear(graph, edgeFilter))
 				{
 					return PartialRoutingStyle.Octilinear;
 				}
