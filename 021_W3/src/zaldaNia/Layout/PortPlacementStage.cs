@@ -354,10 +354,10 @@ namespace zaldaNia.Layout
     {
       using (FindPerNodeEdgesCandidates(context, node, out var sourceCandidatesMap, out var targetCandidatesMap, out var groupedEdgesMap))
       {
-        var optimizer = new PortCandidateOptimizer();
-        optimizer.IgnoredEdges = groupedEdgesMap;
+        var optimizer = new W3.PortCandidateMatcher();
+        optimizer.ExcludedEdges = groupedEdgesMap;
         var nodePortCandidates = context.NodePortCandidatesMap?[node];
-        optimizer.AssignPorts(node, nodePortCandidates, sourceCandidatesMap, targetCandidatesMap, MapEdgeCallback);
+        optimizer.ComputeMatching(node, nodePortCandidates, sourceCandidatesMap, targetCandidatesMap, MapEdgeCallback);
 
         // give each edge that did not get a candidate from the optimization a specific candidate
         foreach (var edge in node.Edges)
@@ -373,9 +373,9 @@ namespace zaldaNia.Layout
         }
       }
 
-      void MapEdgeCallback(Edge edge, bool atSource, PortCandidateOptimizer.Match match)
+      void MapEdgeCallback(Edge edge, bool atSource, W3.PortCandidateMatcher.CandidateMatch match)
       {
-        var portCandidate = match.GetCandidate();
+        var portCandidate = match.CreateCandidate();
         context.MapEdge(edge, atSource, portCandidate);
       }
     }
@@ -955,7 +955,7 @@ namespace zaldaNia.Layout
               // Takes the part of the path that lies outside both the group node and the other
               // end's node. The first such point is where the edge crosses the group border. The
               // reverse edge is routed only inside the group, up to that point.
-              var points = PathUtilities.GetPointsOutside(edge.Path.GetPoints(), groupLayout, edge.Target.Layout, 0);
+              var points = PathUtilities.GetPointsOutside(W3.rXAg.rXA5(edge), groupLayout, edge.Target.Layout, 0);
               PointD? firstPoint = points.Length == 0 ? default(PointD?) : points[0];
               // If no point lies outside, the edge is rerouted whole, and a reverse edge created
               // earlier for its other end is removed, so one route is not merged into another.
@@ -975,7 +975,7 @@ namespace zaldaNia.Layout
                    && (context.TargetPortCandidateExists(edge) || context.MapTargetPortToGroup(edge))
                    && !context.NeedsRouting(edge))
           {
-            var points = PathUtilities.GetPointsOutside(edge.Path.GetPoints(), edge.Source.Layout, groupLayout, 0);
+            var points = PathUtilities.GetPointsOutside(W3.rXAg.rXA5(edge), edge.Source.Layout, groupLayout, 0);
             PointD? lastPoint = points.Length == 0 ? default(PointD?) : points[points.Length - 1];
             if (!lastPoint.HasValue)
             {
@@ -1298,7 +1298,7 @@ namespace zaldaNia.Layout
       // Half the node-to-node distance, divided by sqrt(2). Example: nodes 40 apart give 40 * 0.5
       // / 1.414, about 14.1. A result at or below 0.001 (touching or overlapping nodes) makes
       // TryCreateGroupNode mark the edge for routing instead of shrinking the group.
-      return GeometryUtilities.GetDistance(nodeLayout.X, nodeLayout.Y, nodeLayout.Width, nodeLayout.Height,
+      return W3.RectangleGeometry.GetRectangleDistance(nodeLayout.X, nodeLayout.Y, nodeLayout.Width, nodeLayout.Height,
         otherLayout.X, otherLayout.Y, otherLayout.Width, otherLayout.Height, false) * 0.5 / SQRT_2;
     }
 

@@ -78,6 +78,9 @@ namespace zaldaNia.Layout.Hierarchical
     {
     }
 
+    /// <summary>Whether layer substructures may be formed; BFS layering turns them off.</summary>
+    internal bool AllowLayerSubstructures { get; set; } = true;
+
     /// <summary>
     /// The instance responsible for choosing the actual node coordinates and edge paths.
     /// </summary>
@@ -2471,6 +2474,24 @@ namespace zaldaNia.Layout.Hierarchical
       groupingSupport.VisitDescendants(groupNode, new DescendantCollector(groupNode, descendants));
       return descendants;
     }
+
+    /// <summary>
+    /// The length of the diagonal end segment of an octilinear edge (its minimum octilinear
+    /// segment length); other edges have none.
+    /// </summary>
+    internal static double GetEdgeConnectionOffset(HierarchicalLayoutEdgeContext edgeContext)
+    {
+      var descriptor = edgeContext?.EdgeDescriptor;
+      return descriptor != null && descriptor.RoutingStyleDescriptor.DefaultRoutingStyle == RoutingStyle.Octilinear
+        ? descriptor.MinimumOctilinearSegmentLength
+        : 0d;
+    }
+
+    /// <summary>
+    /// The extra room that compaction keeps beside a proxy of an edge at a group border; the plain
+    /// core keeps none.
+    /// </summary>
+    internal static double GetCompactionOffset(Node node, HierarchicalLayoutNodeContext nodeContext, HierarchicalLayoutContext layoutContext) => 0d;
 
     private static TimeSpan GetStopDuration(ISequencer sequencer)
     {
