@@ -122,6 +122,10 @@ internal sealed class ProjectScopes
         return result;
     }
 
+    /// <summary>The picked segments and devices of the current drawing by handle: <see cref="SelectACADEntitiesWithCircuitData"/>.</summary>
+    internal static PromptSelectionResult GetSelectedSegmentIdsFromAutocadDrawing(bool promptSelection, out Dictionary<string, ObjectId> entities, string message, bool unusedFlag1, bool unusedFlag2, bool allowFiltering)
+        => SelectACADEntitiesWithCircuitData(promptSelection, out entities, message, unusedFlag1, unusedFlag2, allowFiltering);
+
     /// <summary>Selects devices; see SelectACADEntitiesWithCircuitData.</summary>
     internal static PromptSelectionResult SelectPids(bool promptSelection, out Dictionary<string, ObjectId> entities, string message, bool unusedFlag1, bool unusedFlag2, bool allowFiltering)
         => SelectACADEntitiesWithCircuitData(promptSelection, out entities, message, unusedFlag1, unusedFlag2, allowFiltering);

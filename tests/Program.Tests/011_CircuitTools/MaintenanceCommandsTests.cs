@@ -58,6 +58,36 @@ public class MaintenanceCommandsTests
         Assert.Equal(2, db.PreviousSegmentsTables.Count());
     }
 
+    /// <summary>
+    /// atdelete_all_segments: every segment row of the drawing goes with its path and label rows,
+    /// and so do the other drawings' segments that carry this drawing's circuits (the consumed
+    /// ones); segments of other circuits stay.
+    /// </summary>
+    [Fact]
+    public void Removing_all_segments_takes_the_drawings_rows_and_the_consumed_ones()
+    {
+        using var connection = Open(out var db);
+        var other = Guid.NewGuid();
+        var device = new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = Circuit, DrawingId = Drawing, EntityHandle = "3A" };
+        db.CircuitDevices.Add(device);
+        var own = new SegmentTable { SegmentId = Guid.NewGuid(), DrawingId = Drawing, EntityHandle = "S1" };
+        var consumed = new SegmentTable { SegmentId = Guid.NewGuid(), DrawingId = other, EntityHandle = "S2" };
+        var foreign = new SegmentTable { SegmentId = Guid.NewGuid(), DrawingId = other, EntityHandle = "S3" };
+        db.SegmentTables.AddRange(own, consumed, foreign);
+        db.PreviousSegmentsTables.Add(new PreviousSegmentsTable { Id = Guid.NewGuid(), SegmentId = consumed.SegmentId, CircuitDeviceId = device.CircuitDeviceId, CircuitId = Circuit });
+        db.LabelTables.Add(new LabelTable { LabelId = Guid.NewGuid(), SegmentId = own.SegmentId, DrawingId = Drawing, EntityHandle = "L1" });
+        db.SaveChanges();
+
+        var (found, count) = SelectionHelpers.FindConsumedSegmentsAndItsCount(db, Drawing, SelectionHelpers.GetSegmentIds(db, null));
+        Assert.Equal(consumed.SegmentId, Assert.Single(found));
+        Assert.Equal(1, count);
+
+        Assert.Equal(2, SelectionHelpers.DeleteSegmentsFromTableAddConsumedToList(db, Drawing, found));
+        Assert.Equal(foreign.SegmentId, db.SegmentTables.AsNoTracking().Single().SegmentId);
+        Assert.Empty(db.PreviousSegmentsTables.AsNoTracking());
+        Assert.Empty(db.LabelTables.AsNoTracking());
+    }
+
     private static SqliteConnection Open(out PathsModel db)
     {
         var connection = new SqliteConnection("Data Source=:memory:");
@@ -72,7 +102,7 @@ public class MaintenanceCommandsTests
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
-            var kept = new[] { typeof(EntitiesTable), typeof(CircuitDevice), typeof(SegmentTable), typeof(PreviousSegmentsTable) };
+            var kept = new[] { typeof(EntitiesTable), typeof(CircuitDevice), typeof(SegmentTable), typeof(PreviousSegmentsTable), typeof(LabelTable) };
             foreach (var set in typeof(WorkingDbModel).GetProperties().Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>)))
             {
                 var type = set.PropertyType.GetGenericArguments()[0];
@@ -102,6 +132,11 @@ public class MaintenanceCommandsTests
                 e.HasKey(p => p.Id);
                 e.Ignore(p => p.SegmentTable);
                 e.Ignore(p => p.CircuitDevice);
+            });
+            modelBuilder.Entity<LabelTable>(e =>
+            {
+                e.HasKey(l => l.LabelId);
+                e.Ignore(l => l.SegmentTable);
             });
         }
     }
