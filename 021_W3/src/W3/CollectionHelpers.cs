@@ -43,6 +43,9 @@ namespace W3
 
     /// <summary>Adds all items to the end of the list.</summary>
     internal static void jO<T>(YList<T> target, IEnumerable<T> items) => target.AddAll(items);
+
+    /// <summary>A HasNext/Next iterator over the list.</summary>
+    internal static aNN<T> O8<T>(IList<T> items) => new EnumerableExtensions.ListIterator<T>(items);
   }
 
   /// <summary>Queries on collections.</summary>
@@ -348,6 +351,17 @@ namespace W3
     {
       PointD[] points = JXAN(edge);
       return new LineSegment(points[points.Length - 2], points[points.Length - 1]);
+    }
+
+    /// <summary>The length of the path: the sum of its segments' lengths.</summary>
+    internal static double iXAu(PointD[] path)
+    {
+      double length = 0;
+      for (int i = 1; i < path.Length; i++)
+      {
+        length += PointD.Distance(path[i - 1], path[i]);
+      }
+      return length;
     }
   }
 }

@@ -523,7 +523,7 @@ namespace W3
 			// choice falls through to the rule at the end.
 			if (A2FD())
 			{
-				var firstEdgesOnLocalBuses = graph.Context.GetItemData<bool>(m2ms.i2EB);
+				var firstEdgesOnLocalBuses = graph.Context.GetItemData<bool>(LayoutDataKeys.DirectedOrthogonalDirectedEdgeDataKey);
 				if (firstEdgesOnLocalBuses != null)
 				{
 					ListCell<Edge> candidate = null;
@@ -655,8 +655,8 @@ namespace W3
 				}
 			}
 
-			// L205 runs once, after every bus has been processed.
-			representation.L205();
+			// The faces are recalculated once, after every bus has been processed.
+			representation.InitFaces();
 		}
 
 		/// <summary>

@@ -90,14 +90,14 @@ namespace zaldaNia.Layout
         /// </para>
         /// </remarks>
         [NotNull]
-        public static readonly NodeDataKey<double> MinimumDistanceDataKey = LayoutCore.RemoveOverlapsMinimalNodeDistancesDpKey;
+        public static readonly NodeDataKey<double> MinimumDistanceDataKey = W3.LayoutDataKeys.RemoveOverlapsMinimumDistanceDataKey;
 
         /// <summary>
         /// Node data key to be used with <see cref="M:zaldaNia.Layout.ILayoutStage.AddNodeData(zaldaNia.Layout.NodeDataKey,zaldaNia.Utils.IDataProvider)" /> to mark a node as fixed,
         /// i.e. to prevent the node from moving during remove overlaps.
         /// </summary>
         [NotNull]
-        public static readonly NodeDataKey<bool> FixedNodeDataKey = LayoutCore.RemoveOverlapsFixedNodesDpKey;
+        public static readonly NodeDataKey<bool> FixedNodeDataKey = W3.LayoutDataKeys.RemoveOverlapsFixedNodeDataKey;
 
         /// <summary>
         /// Applies the layout to the specified graph.
@@ -115,9 +115,9 @@ namespace zaldaNia.Layout
             switch (OverlapRemovalPolicy)
             {
                 case OverlapRemovalPolicy.PreserveRelativeLocations:
-                    var trs = new OverlapRemovalStage(null);
-                    trs.StopDuration = StopDuration;
-                    trs.MinimumNodeDistance = MinimumNodeDistance;
+                    var trs = new W3.OverlapRemovalStage(null);
+                    trs.SetMaximumDuration(StopDuration);
+                    trs.SetMinimumDistance(MinimumNodeDistance);
                     trs.ApplyLayout(graph);
                     return;
             }
@@ -179,12 +179,12 @@ namespace zaldaNia.Layout
             // Duration budgets under 100 ms switch to the fast mode and disable fixed node
             // handling.
             bool fastMode = StopDuration.TotalMilliseconds < 100;
-            OrganicRemoveOverlapsStage rm = new OrganicRemoveOverlapsStage(null);
-            rm.NodeOverlapsDistance = minimumNodeDistance;
-            rm.UseFastMode = fastMode;
-            rm.FixedNodesEnabled = nodeFixedMap == null && !fastMode;
-            rm.HorizontalOverlapCriterion = HorizontalOverlapCriterion;
-            OrganicRemoveOverlapsStage rmos = rm;
+            W3.OverlapRemover rm = new W3.OverlapRemover(null);
+            rm.SetMinimumDistance(minimumNodeDistance);
+            rm.SetSimpleMode(fastMode);
+            rm.SetBalanced(nodeFixedMap == null && !fastMode);
+            rm.SetHorizontalOverlapCriterion(HorizontalOverlapCriterion);
+            W3.OverlapRemover rmos = rm;
             int iterations = 10;
             do
             {

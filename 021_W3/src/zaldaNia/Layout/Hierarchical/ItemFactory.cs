@@ -19,8 +19,7 @@ namespace zaldaNia.Layout.Hierarchical
     private readonly IMapper<Edge, int> targetPortSpreads = Mappers.FromConstant<Edge, int>(0);
     private W3.BendNodeHelper swimLaneDescriptor;
     private Profile profile;
-    private CrossingMinimizationStage crossingMinimization;
-    private RoutingStageBase routingStage;
+    private W3.L7KC crossingMinimization;
     private W3.GroupingSupport stripeDescriptor;
     private readonly IMapper<Edge, LayoutPortCandidate> sourcePortCandidateMap;
     private readonly IMapper<Edge, LayoutPortCandidate> targetPortCandidateMap;
@@ -48,6 +47,10 @@ namespace zaldaNia.Layout.Hierarchical
     /// </summary>
     private static readonly double Sqrt2 = Math.Sqrt(2);
     private readonly EdgeCrossingOptimizationStageData splineData;
+    private W3.ICoordinateSupport coordinateSupport;
+    private BusSupport busSupport;
+    private W3.H7ao selfLoopRouter;
+    private GridComponentSupport componentSupport;
     /// <summary>
     /// Comparers are created lazily on first use and then kept, so every later split in this
     /// factory sorts edges in the same order.
@@ -124,19 +127,32 @@ namespace zaldaNia.Layout.Hierarchical
       stripeDescriptor = descriptor;
     }
 
-    internal void SetCrossingMinimization(CrossingMinimizationStage stage)
+    internal void SetCoordinateSupport(W3.ICoordinateSupport support)
+    {
+      coordinateSupport = support;
+    }
+
+    internal void SetBusSupport(BusSupport support)
+    {
+      busSupport = support;
+    }
+
+    internal void SetSelfLoopRouter(W3.H7ao router)
+    {
+      selfLoopRouter = router;
+    }
+
+    /// <summary>The self-loop router of the run.</summary>
+    internal W3.H7ao C7Oh() => selfLoopRouter;
+
+    internal void SetComponentSupport(GridComponentSupport support)
+    {
+      componentSupport = support;
+    }
+
+    internal void SetCrossingMinimization(W3.L7KC stage)
     {
       crossingMinimization = stage;
-    }
-
-    internal void SetRoutingStage([CanBeNull] RoutingStageBase stage)
-    {
-      routingStage = stage;
-    }
-
-    internal RoutingStageBase GetRoutingStage()
-    {
-      return routingStage;
     }
 
     /// <summary>
@@ -416,7 +432,7 @@ namespace zaldaNia.Layout.Hierarchical
       if (source == target)
       {
         // Ignore self-loops
-        routingStage.H7aD(layoutGraph, edge);
+        selfLoopRouter.H7aD(layoutGraph, edge);
         return null;
       }
 
