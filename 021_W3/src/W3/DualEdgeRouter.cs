@@ -327,7 +327,7 @@ namespace W3 {
         if ((object) segment.Target != (object) edge.Target) {
           dummyNodes.Add(segment.Target);
         }
-        this.graphData.E28h(segment);
+        this.graphData.RemoveEdge(segment);
       }
       foreach (Node dummyNode in dummyNodes){
         this.graphData.RemoveCrossing(dummyNode);

@@ -352,17 +352,17 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
                 Edge edge2 = edgeInfo.GetFirstOutgoing(node);
                 if (edge != null)
                 {
-                    planarInformation.n28q(firstEdge, null, planarInformation.GetReverse(edge));
+                    planarInformation.InsertBridgeEdge(firstEdge, null, planarInformation.GetReverse(edge));
                 }
                 else if (edge2 != null)
                 {
                     Edge reversed = planarInformation.GetCyclicPreviousOutEdge(edge2);
-                    planarInformation.n28q(firstEdge, null, planarInformation.GetReverse(reversed));
+                    planarInformation.InsertBridgeEdge(firstEdge, null, planarInformation.GetReverse(reversed));
                     edgeInfo.SetFirstIncoming(node, planarInformation.GetReverse(firstEdge));
                 }
                 else
                 {
-                    planarInformation.s28k(firstEdge);
+                    planarInformation.InsertBridgeEdge(firstEdge);
                     edgeInfo.SetFirstIncoming(node, planarInformation.GetReverse(firstEdge));
                 }
             }
@@ -372,17 +372,17 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
                 Edge edge4 = edgeInfo.GetFirstIncoming(node);
                 if (edge3 != null)
                 {
-                    planarInformation.n28q(firstEdge, planarInformation.GetReverse(edge3), null);
+                    planarInformation.InsertBridgeEdge(firstEdge, planarInformation.GetReverse(edge3), null);
                 }
                 else if (edge4 != null)
                 {
                     Edge reversed = planarInformation.GetCyclicPreviousOutEdge(edge4);
-                    planarInformation.n28q(firstEdge, planarInformation.GetReverse(reversed), null);
+                    planarInformation.InsertBridgeEdge(firstEdge, planarInformation.GetReverse(reversed), null);
                     edgeInfo.SetFirstOutgoing(node, firstEdge);
                 }
                 else
                 {
-                    planarInformation.s28k(firstEdge);
+                    planarInformation.InsertBridgeEdge(firstEdge);
                     edgeInfo.SetFirstOutgoing(node, firstEdge);
                 }
 
@@ -615,7 +615,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         if (markedEdges.Count > 0)
         {
             // All flags are cleared over the edges that remain after p2PW removes the marked ones.
-            planarInformation.p2PW(markedEdges);
+            planarInformation.RemoveEdges(markedEdges);
             IEnumerator<Edge> enumerator = planarInformation.GetGraph().Edges.GetEnumerator();
             while (enumerator.MoveNext())
             {
@@ -634,7 +634,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             edgeInfo.SetDirection(item, 0);
             // Type 0 is also set on every edge in K28C of the item and on each of their GetReverse
             // counterparts.
-            foreach (Edge current in planarInformation.K28C(item))
+            foreach (Edge current in planarInformation.GetSegments(item))
             {
                 edgeInfo.SetDirection(current, 0);
                 edgeInfo.SetDirection(planarInformation.GetReverse(current), 0);
@@ -692,7 +692,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
     {
         // planarInformation is used again after Dispose, and only edges still in the graph are
         // removed.
-        planarInformation.P2Pd();
+        planarInformation.RestoreOriginalEdges();
         planarInformation.Dispose();
         LayoutGraph layoutGraph = planarInformation.GetGraph();
         if (layoutGraph != null && addedEdges != null)

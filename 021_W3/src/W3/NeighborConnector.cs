@@ -197,7 +197,7 @@ namespace W3
 					edgeData.SetDirection(edge4, 0);
 					graphData.MarkOriginal(edge4);
 					Edge reverseEdge = graphData.GetReverse(edge3);
-					graphData.w289(obj2, edge4, edge2, reverseEdge);
+					graphData.SplitFace(obj2, edge4, edge2, reverseEdge);
 				}
 			}
 			return yList;

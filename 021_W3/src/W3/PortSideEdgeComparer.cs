@@ -14,9 +14,9 @@ namespace W3
         public int Compare(Edge first, Edge second)
         {
             LayoutPortCandidate firstCandidate;
-            firstCandidate = uUh.zUp(first);
+            firstCandidate = uUh.tUF(first);
             LayoutPortCandidate secondCandidate;
-            secondCandidate = uUh.zUp(second);
+            secondCandidate = uUh.tUF(second);
             if (firstCandidate != null || secondCandidate != null)
             {
                 int firstSide;

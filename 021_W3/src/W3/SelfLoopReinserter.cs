@@ -66,7 +66,7 @@ namespace W3 {
           // The loop must be back in the graph before k28t can place it next to the reference
           // edge.
           graph.Reinsert(selfLoop);
-          this.graphData.k28t(reference, selfLoop);
+          this.graphData.InsertPendantEdge(reference, selfLoop);
           this.graphData.NormalizeFaces();
         }
       }

@@ -421,7 +421,7 @@ namespace W3
 			if(edge.Source == (System.Object) edge.Target)
 			{
 				graph.Reinsert(edge);
-				embedding.k28t(null, edge);
+				embedding.InsertPendantEdge(null, edge);
 				embedding.NormalizeFaces();
 				return new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> { edge };
 			}
@@ -472,7 +472,7 @@ namespace W3
 				{
 					crossed = embedding.GetReverse(crossed);
 				}
-				zaldaNia.Layout.Graph.Node crossing = embedding.z28p(crossed);
+				zaldaNia.Layout.Graph.Node crossing = embedding.InsertDummyNode(crossed);
 				zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> inEdges = crossing.InEdges.ToYList();
 				zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> outEdges = crossing.OutEdges.ToYList();
 				// Splitting the crossed edge removes it, so a start or stop edge that was the
@@ -500,7 +500,7 @@ namespace W3
 				// crossed edge.
 				zaldaNia.Layout.Graph.Edge next = index == crossings.Length - 1?stop:crossings[index + 1];
 				zaldaNia.Layout.Graph.Edge successor = FindSuccessor(face, newEdge, start, next, inEdges);
-				embedding.w289(face, newEdge, start, successor);
+				embedding.SplitFace(face, newEdge, start, successor);
 				start = null;
 				face = null;
 				// The next face is the one in which an in-edge of the crossing is directly
@@ -533,9 +533,9 @@ namespace W3
 			}
 			newEdge = graph.CreateEdge(current, target, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 			path.Add(newEdge);
-			embedding.w289(face, newEdge, start, stop);
+			embedding.SplitFace(face, newEdge, start, stop);
 			embedding.F28Z(edge, path.ToArray());
-			embedding.o28z(edge, path, u2en.u2eK);
+			embedding.UpdateRecoveryInfo(edge, path, u2en.u2eK);
 			return path;
 		}
 		
@@ -595,7 +595,7 @@ namespace W3
 		{
 			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> result = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
 			graph.Reinsert(edge);
-			embedding.n28q(edge, start, stop);
+			embedding.InsertBridgeEdge(edge, start, stop);
 			result.Add(edge);
 			return result;
 		}
@@ -657,7 +657,7 @@ namespace W3
 				graph.Remove(edge);
 				throw new System.Exception("No common face found !");
 			}
-			embedding.w289(commonFace, edge, start, stop);
+			embedding.SplitFace(commonFace, edge, start, stop);
 			result.Add(edge);
 			return result;
 		}

@@ -262,5 +262,11 @@ namespace zaldaNia.Layout.Hierarchical
     /// override it to swap that data too. Here only the flag is set.
     /// </summary>
     internal virtual void ANj4(bool reversed) => this.reversed = reversed;
+
+    /// <summary>1 when the edge originally left its source at the top side, else 0.</summary>
+    internal int OriginalSourceSideIsTop { get; set; }
+
+    /// <summary>1 when the edge originally entered its target at the top side, else 0.</summary>
+    internal int OriginalTargetSideIsTop { get; set; }
   }
 }

@@ -302,9 +302,9 @@ internal sealed class PortAlignmentCoordinator
       var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
       var candidate = edgeContext.SelectedTargetPortCandidate;
       var alignmentId = edgeContext.TargetPortAlignment;
-      if (candidate != null && candidate.IsFixed && alignmentId != null)
+      if (candidate != null && candidate.IsConcrete && alignmentId != null)
       {
-        if (candidate.IsRight || candidate.IsLeft)
+        if (candidate.IsOnRightSide || candidate.IsOnLeftSide)
         {
           verticalOffsets[alignmentId] = edge.TargetPortOffset.Y;
         }
@@ -320,9 +320,9 @@ internal sealed class PortAlignmentCoordinator
       var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
       var candidate = edgeContext.SelectedSourcePortCandidate;
       var alignmentId = edgeContext.SourcePortAlignment;
-      if (candidate != null && candidate.IsFixed && alignmentId != null)
+      if (candidate != null && candidate.IsConcrete && alignmentId != null)
       {
-        if (candidate.IsRight || candidate.IsLeft)
+        if (candidate.IsOnRightSide || candidate.IsOnLeftSide)
         {
           verticalOffsets[alignmentId] = edge.SourcePortOffset.Y;
         }
@@ -357,18 +357,18 @@ internal sealed class PortAlignmentCoordinator
 
       var candidate = edgeContext.SelectedTargetPortCandidate;
       // Missing and cloned candidates are handled like top/bottom ports and snapped horizontally.
-      if (candidate == null || candidate.IsTop || candidate.IsBottom || candidate.IsCloned)
+      if (candidate == null || candidate.IsOnTopSide || candidate.IsOnBottomSide || candidate.IsOnAllSides)
       {
         if (horizontalOffsets.TryGetValue(alignmentId, out var x))
         {
           // Skips an edge already fixed at the target X, which also leaves the reference port
           // itself untouched.
-          if (candidate != null && candidate.IsFixed && edge.TargetPortOffset.X == x)
+          if (candidate != null && candidate.IsConcrete && edge.TargetPortOffset.X == x)
           {
             continue;
           }
           // In-edges go to the top border unless the candidate is explicitly on the bottom.
-          var y = candidate != null && candidate.IsBottom ? bottom : top;
+          var y = candidate != null && candidate.IsOnBottomSide ? bottom : top;
           var side = candidate?.Side ?? PortSides.Top;
           var offset = new PointD(x, y);
           edge.TargetPortOffset = offset;
@@ -379,15 +379,15 @@ internal sealed class PortAlignmentCoordinator
       {
         if (verticalOffsets.TryGetValue(alignmentId, out var y))
         {
-          if (candidate.IsFixed && edge.TargetPortOffset.Y == y)
+          if (candidate.IsConcrete && edge.TargetPortOffset.Y == y)
           {
             continue;
           }
           // Left/right ports keep their side and take the shared Y on that border.
-          var x = candidate.IsLeft ? left : right;
+          var x = candidate.IsOnLeftSide ? left : right;
           var offset = new PointD(x, y);
           edge.TargetPortOffset = offset;
-          itemFactory.SetSelectedPortCandidate(edge, false, candidate.CreateWithOffset(offset));
+          itemFactory.SetSelectedPortCandidate(edge, false, candidate.WithOffset(offset));
         }
       }
     }
@@ -402,16 +402,16 @@ internal sealed class PortAlignmentCoordinator
       }
 
       var candidate = edgeContext.SelectedSourcePortCandidate;
-      if (candidate == null || candidate.IsTop || candidate.IsBottom || candidate.IsCloned)
+      if (candidate == null || candidate.IsOnTopSide || candidate.IsOnBottomSide || candidate.IsOnAllSides)
       {
         if (horizontalOffsets.TryGetValue(alignmentId, out var x))
         {
-          if (candidate != null && candidate.IsFixed && edge.SourcePortOffset.X == x)
+          if (candidate != null && candidate.IsConcrete && edge.SourcePortOffset.X == x)
           {
             continue;
           }
           // Out-edges go to the bottom border unless the candidate is explicitly on the top.
-          var y = candidate != null && candidate.IsTop ? top : bottom;
+          var y = candidate != null && candidate.IsOnTopSide ? top : bottom;
           var side = candidate?.Side ?? PortSides.Bottom;
           var offset = new PointD(x, y);
           edge.SourcePortOffset = offset;
@@ -422,14 +422,14 @@ internal sealed class PortAlignmentCoordinator
       {
         if (verticalOffsets.TryGetValue(alignmentId, out var y))
         {
-          if (candidate.IsFixed && edge.SourcePortOffset.Y == y)
+          if (candidate.IsConcrete && edge.SourcePortOffset.Y == y)
           {
             continue;
           }
-          var x = candidate.IsLeft ? left : right;
+          var x = candidate.IsOnLeftSide ? left : right;
           var offset = new PointD(x, y);
           edge.SourcePortOffset = offset;
-          itemFactory.SetSelectedPortCandidate(edge, true, candidate.CreateWithOffset(offset));
+          itemFactory.SetSelectedPortCandidate(edge, true, candidate.WithOffset(offset));
         }
       }
     }
@@ -564,7 +564,7 @@ internal sealed class PortAlignmentCoordinator
       var selectedSourcePortCandidate = edgeContext.SelectedSourcePortCandidate;
 
       if (sourcePortAlignment != null && selectedSourcePortCandidate != null &&
-          !selectedSourcePortCandidate.IsCloned && !fixedSourcePortAlignments.ContainsKey(sourcePortAlignment))
+          !selectedSourcePortCandidate.IsOnAllSides && !fixedSourcePortAlignments.ContainsKey(sourcePortAlignment))
       {
         fixedSourcePortAlignments.Add(sourcePortAlignment, selectedSourcePortCandidate.Side);
       }
@@ -576,7 +576,7 @@ internal sealed class PortAlignmentCoordinator
       var selectedTargetPortCandidate = edgeContext.SelectedTargetPortCandidate;
 
       if (targetPortAlignment != null && selectedTargetPortCandidate != null &&
-          !selectedTargetPortCandidate.IsCloned && !fixedSourcePortAlignments.ContainsKey(targetPortAlignment))
+          !selectedTargetPortCandidate.IsOnAllSides && !fixedSourcePortAlignments.ContainsKey(targetPortAlignment))
       {
         fixedSourcePortAlignments.Add(targetPortAlignment, selectedTargetPortCandidate.Side);
       }
@@ -603,9 +603,9 @@ internal sealed class PortAlignmentCoordinator
 
       if (sourcePortAlignment != null)
       {
-        if (selectedSourcePortCandidate == null || selectedSourcePortCandidate.IsCloned)
+        if (selectedSourcePortCandidate == null || selectedSourcePortCandidate.IsOnAllSides)
         {
-          var cloneWasSelected = selectedSourcePortCandidate != null && selectedSourcePortCandidate.IsFixed;
+          var cloneWasSelected = selectedSourcePortCandidate != null && selectedSourcePortCandidate.IsConcrete;
           // Only replacing a fixed clone counts as an adjustment; a missing candidate just gets a
           // free one.
           hasAdjustments |= cloneWasSelected;
@@ -624,7 +624,7 @@ internal sealed class PortAlignmentCoordinator
             neighborSide = PortSides.Right;
           }
 
-          var sourceCandidate = selectedSourcePortCandidate?.CreateDerivedPortCandidate(neighborSide) ??
+          var sourceCandidate = selectedSourcePortCandidate?.WithSide(neighborSide) ??
                                 LayoutPortCandidate.CreateFree(neighborSide);
           itemFactory.SetSelectedPortCandidate(edge, true, sourceCandidate);
         }
@@ -639,9 +639,9 @@ internal sealed class PortAlignmentCoordinator
 
       if (targetPortAlignment != null)
       {
-        if (selectedTargetPortCandidate == null || selectedTargetPortCandidate.IsCloned)
+        if (selectedTargetPortCandidate == null || selectedTargetPortCandidate.IsOnAllSides)
         {
-          var cloneWasSelected = selectedTargetPortCandidate != null && selectedTargetPortCandidate.IsFixed;
+          var cloneWasSelected = selectedTargetPortCandidate != null && selectedTargetPortCandidate.IsConcrete;
           hasAdjustments |= cloneWasSelected;
           if (!fixedSourcePortAlignments.TryGetValue(targetPortAlignment, out PortSides neighborSide) ||
               (neighborSide == PortSides.Top || neighborSide == PortSides.Bottom))
@@ -655,7 +655,7 @@ internal sealed class PortAlignmentCoordinator
             neighborSide = neighborSide == PortSides.Right ? PortSides.Left : PortSides.Right;
           }
 
-          var targetCandidate = selectedTargetPortCandidate?.CreateDerivedPortCandidate(neighborSide) ??
+          var targetCandidate = selectedTargetPortCandidate?.WithSide(neighborSide) ??
                                 LayoutPortCandidate.CreateFree(neighborSide);
           itemFactory.SetSelectedPortCandidate(edge, false, targetCandidate);
         }
