@@ -78,6 +78,9 @@ namespace zaldaNia.Layout.Hierarchical
     {
     }
 
+    /// <summary>Whether layer substructures may be formed; BFS layering turns them off.</summary>
+    internal bool AllowLayerSubstructures { get; set; } = true;
+
     /// <summary>
     /// The instance responsible for choosing the actual node coordinates and edge paths.
     /// </summary>
@@ -2472,6 +2475,24 @@ namespace zaldaNia.Layout.Hierarchical
       return descendants;
     }
 
+    /// <summary>
+    /// The length of the diagonal end segment of an octilinear edge (its minimum octilinear
+    /// segment length); other edges have none.
+    /// </summary>
+    internal static double GetEdgeConnectionOffset(HierarchicalLayoutEdgeContext edgeContext)
+    {
+      var descriptor = edgeContext?.EdgeDescriptor;
+      return descriptor != null && descriptor.RoutingStyleDescriptor.DefaultRoutingStyle == RoutingStyle.Octilinear
+        ? descriptor.MinimumOctilinearSegmentLength
+        : 0d;
+    }
+
+    /// <summary>
+    /// The extra room that compaction keeps beside a proxy of an edge at a group border; the plain
+    /// core keeps none.
+    /// </summary>
+    internal static double GetCompactionOffset(Node node, HierarchicalLayoutNodeContext nodeContext, HierarchicalLayoutContext layoutContext) => 0d;
+
     private static TimeSpan GetStopDuration(ISequencer sequencer)
     {
       if (sequencer is DefaultSequencer defaultSequencer)
@@ -3362,6 +3383,15 @@ namespace zaldaNia.Layout.Hierarchical
         LayerIncrementalEdges = new List<Edge>(120);
         SequenceIncrementalEdges = new List<Edge>(120);
       }
+    }
+
+    /// <summary>
+    /// The length of the diagonal end segment of an octilinear edge: its descriptor's minimum
+    /// octilinear segment length.
+    /// </summary>
+    internal static double GetEdgeConnectionOffset(HierarchicalLayoutEdgeContext edgeContext)
+    {
+      return edgeContext.EdgeDescriptor?.MinimumOctilinearSegmentLength ?? 0.0;
     }
   }
 }
