@@ -23,7 +23,7 @@ namespace zaldaNia.Layout.Router
 		protected internal override void Initialize(PathSearchConfiguration configuration)
 		{
 			base.Initialize(configuration);
-			this.layoutGrid = rXAg.oXAo(configuration.Graph);
+			this.layoutGrid = W3.rXAg.oXAo(configuration.Graph);
 		}
 
 		protected internal override void InitializeCurrentPathRequest()
@@ -45,7 +45,7 @@ namespace zaldaNia.Layout.Router
 			if (num > 0.0)
 			{
 				// The cost is added only when positive, so unaffected steps leave g untouched.
-				Sh.SWw(g, num);
+				W3.Sh.SWw(g, num);
 			}
 		}
 
