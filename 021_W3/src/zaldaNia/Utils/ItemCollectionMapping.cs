@@ -104,5 +104,50 @@ namespace zaldaNia.Utils {
 				set { }
 			}
 		}
+
+		/// <summary>
+		/// Registers with the layout data graph which value each item has under the key: the value
+		/// of the first collection that holds it. With no entries nothing is registered.
+		/// </summary>
+		internal void Install<TEdge, TNodeLabel, TEdgeLabel>([NotNull] zaldaNia.Layout.GraphAdapterImp246Generic<TItem, TEdge, TNodeLabel, TEdgeLabel> graph, [NotNull] NodeDataKey<TValue> key) {
+			if (collection.Count == 0) {
+				return;
+			}
+			List<KeyValuePair<TValue, IMapper<TItem, bool>>> list = new List<KeyValuePair<TValue, IMapper<TItem, bool>>>();
+			foreach (Tuple tuple in collection) {
+				if (tuple.ItemCollectionMapping.CreateMapping() is IMapper<TItem, bool> mapper) {
+					list.Add(new KeyValuePair<TValue, IMapper<TItem, bool>>(tuple.CollectionKey, mapper));
+				}
+			}
+			graph.AddItemData(key, new CollectionInverseMapping<TItem, TValue>(list));
+		}
+
+		/// <summary>
+		/// Registers the mapping with the layout data's graph under the key: each node or edge gets
+		/// the value of the first collection that contains it.
+		/// </summary>
+		internal void AddDataTo<TNode, TEdge, TNodeLabel, TEdgeLabel>([NotNull] zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> graph, [NotNull] DataKey<TValue> key) {
+			if (collection.Count == 0) {
+				return;
+			}
+			if (key is NodeDataKey<TValue> nodeDataKey) {
+				List<KeyValuePair<TValue, IMapper<TNode, bool>>> list = new List<KeyValuePair<TValue, IMapper<TNode, bool>>>();
+				foreach (Tuple tuple in collection) {
+					if (tuple.ItemCollectionMapping.CreateMapping() is IMapper<TNode, bool> mapper) {
+						list.Add(new KeyValuePair<TValue, IMapper<TNode, bool>>(tuple.CollectionKey, mapper));
+					}
+				}
+				graph.AddItemData(nodeDataKey, new CollectionInverseMapping<TNode, TValue>(list));
+			}
+			if (key is EdgeDataKey<TValue> edgeDataKey) {
+				List<KeyValuePair<TValue, IMapper<TEdge, bool>>> list = new List<KeyValuePair<TValue, IMapper<TEdge, bool>>>();
+				foreach (Tuple tuple in collection) {
+					if (tuple.ItemCollectionMapping.CreateMapping() is IMapper<TEdge, bool> mapper) {
+						list.Add(new KeyValuePair<TValue, IMapper<TEdge, bool>>(tuple.CollectionKey, mapper));
+					}
+				}
+				graph.AddItemData(edgeDataKey, new CollectionInverseMapping<TEdge, TValue>(list));
+			}
+		}
 	}
 }

@@ -235,7 +235,7 @@ namespace zaldaNia.Layout.Hierarchical
         private int[] layerColumnLimits;
         private Comparison<GraphNode> columnComparison;
         private W3.U73X fixedOrderHandler;
-        private W3.i7fV swapRestriction;
+        private W3.TabularGroupSupport swapRestriction;
         private W3.k7jr costTracker;
         private W3.GroupingSupport groupingSupport;
         private System.DateTime startTime;
@@ -402,7 +402,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             int firstIndex = first.Index;
             int secondIndex = second.Index;
-            if (this.swapRestriction != null && !this.swapRestriction.U70o(first, second))
+            if (this.swapRestriction != null && !this.swapRestriction.HaveSameColumn(first, second))
             {
                 return false;
             }
@@ -450,7 +450,7 @@ namespace zaldaNia.Layout.Hierarchical
             this.sequenceConstraints = graph.Context.GetData<W3.U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
             this.layerPostProcessor = W3.V7Hm.s7Hp(graph);
             this.fixedOrderHandler = W3.U73X.getFrom(graph);
-            this.swapRestriction = W3.i7fV.V70Y(graph);
+            this.swapRestriction = W3.TabularGroupSupport.Get(graph);
             IReadOnlyList<HierarchicalLayoutLayer> layers = layoutContext.Layers;
             this.graph = graph;
             this.abortController = graph.Context.LayoutAbortController;
@@ -486,7 +486,7 @@ namespace zaldaNia.Layout.Hierarchical
                 W3.h7cI.k7t7(this.data, null, this.CreateCellMover, this.costTracker, this.sequenceConstraints, this.columnComparison, true, true);
                 this.groupingSupport.SortLayers(this.data.Layers, this.data.SequenceIndices, true);
                 this.fixedOrderHandler?.PrepareOrdering(this.data.Layers, this.data.SequenceIndices);
-                this.swapRestriction?.C708(this.data.Layers, this.data.SequenceIndices);
+                this.swapRestriction?.SortLayers(this.data.Layers, this.data.SequenceIndices);
                 int[] bestPositions = new int[this.data.SequenceIndices.Length];
                 int[] bestEdgeData = new int[this.data.GroupInfo.OrientationIds.Length];
                 // The first sweep set is the baseline. Its order is saved at once so that later
@@ -636,7 +636,7 @@ namespace zaldaNia.Layout.Hierarchical
                         }
                         this.groupingSupport.SortLayers(this.data.Layers, this.data.SequenceIndices, true);
                         this.fixedOrderHandler?.PrepareOrdering(this.data.Layers, this.data.SequenceIndices);
-                        this.swapRestriction?.C708(this.data.Layers, this.data.SequenceIndices);
+                        this.swapRestriction?.SortLayers(this.data.Layers, this.data.SequenceIndices);
                         W3.Y7te score = this.RunSweeps(random, layoutContext);
                         if (score.P7t8(best))
                         {
@@ -712,7 +712,7 @@ namespace zaldaNia.Layout.Hierarchical
                     layers[layer].SetNodeOrder(this.data.Layers[layer]);
                 }
                 this.groupingSupport.ApplyGroupOrder(layoutContext);
-                this.swapRestriction?.w70P(layoutContext);
+                this.swapRestriction?.SortContextLayers(layoutContext);
             }
             // Releases all per-call state, so the sequencer does not keep the graph alive and can
             // be reused for another graph.
@@ -1024,7 +1024,7 @@ namespace zaldaNia.Layout.Hierarchical
             this.costTracker.S7jT(layerIndex, W3.T7jM.a7j8, true);
             this.layerPostProcessor?.c7HF(nodes, this.data.SequenceIndices, context);
             this.fixedOrderHandler?.PrepareGroupOrdering(nodes, this.data.SequenceIndices, layerIndex);
-            this.swapRestriction?.a70G(nodes, this.data.SequenceIndices, layerIndex);
+            this.swapRestriction?.SortLayer(nodes, this.data.SequenceIndices, layerIndex);
             if (this.Transposition)
             {
                 W3.h7cI.e7tg(nodes, this.data, this.data.TargetPortComparison, null);
@@ -1091,7 +1091,7 @@ namespace zaldaNia.Layout.Hierarchical
             this.costTracker.S7jT(layerIndex, W3.T7jM.y7jP, true);
             this.layerPostProcessor?.c7HF(nodes, this.data.SequenceIndices, context);
             this.fixedOrderHandler?.PrepareGroupOrdering(nodes, this.data.SequenceIndices, layerIndex);
-            this.swapRestriction?.a70G(nodes, this.data.SequenceIndices, layerIndex);
+            this.swapRestriction?.SortLayer(nodes, this.data.SequenceIndices, layerIndex);
             if (this.Transposition)
             {
                 W3.h7cI.e7tg(nodes, this.data, null, this.data.SourcePortComparison);

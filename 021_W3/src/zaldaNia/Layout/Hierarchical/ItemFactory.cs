@@ -18,7 +18,7 @@ namespace zaldaNia.Layout.Hierarchical
     private readonly IMapper<Edge, int> sourcePortSpreads = Mappers.FromConstant<Edge, int>(0);
     private readonly IMapper<Edge, int> targetPortSpreads = Mappers.FromConstant<Edge, int>(0);
     private W3.BendNodeHelper swimLaneDescriptor;
-    private Profile profile;
+    private W3.I7OM profile;
     private W3.L7KC crossingMinimization;
     private W3.GroupingSupport stripeDescriptor;
     private readonly IMapper<Edge, LayoutPortCandidate> sourcePortCandidateMap;
@@ -46,7 +46,7 @@ namespace zaldaNia.Layout.Hierarchical
     /// 1.414..., about 7.07.
     /// </summary>
     private static readonly double Sqrt2 = Math.Sqrt(2);
-    private readonly EdgeCrossingOptimizationStageData splineData;
+    private readonly W3.iHw splineData;
     private W3.ICoordinateSupport coordinateSupport;
     private BusSupport busSupport;
     private W3.H7ao selfLoopRouter;
@@ -82,7 +82,7 @@ namespace zaldaNia.Layout.Hierarchical
         IMapper<Node, LayoutGrid.Column> columnProvider,
         IMapper<Node, IncrementalNodeHint> ihProvider,
         IMapper<Edge, W3.EQJ[]> labelMap,
-        EdgeCrossingOptimizationStageData splineSupport)
+        W3.iHw splineSupport)
     {
       layoutGraph = graph;
       context = layoutContext;
@@ -117,7 +117,7 @@ namespace zaldaNia.Layout.Hierarchical
       swimLaneDescriptor = descriptor;
     }
 
-    internal void SetProfile(Profile value)
+    internal void SetProfile(W3.I7OM value)
     {
       profile = value;
     }
