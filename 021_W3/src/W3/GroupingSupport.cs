@@ -3978,8 +3978,6 @@ namespace W3
 
 		private bool uniformPortAssignment;
 
-		private H7ao selfLoopRouter;
-
 		internal void SetLayeringSupport(U73X support) => this.layeringSupport = support;
 
 		internal void SetMinimumFirstLastSegmentLengthConsidered(bool value) => this.minimumFirstLastSegmentLengthConsidered = value;

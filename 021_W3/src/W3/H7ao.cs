@@ -23,6 +23,7 @@ namespace W3
     private readonly HierarchicalLayoutEdgeDescriptor defaultEdgeDescriptor;
     private readonly YList<Edge> selfLoops = new YList<Edge>();
     private LayoutGraphHider hider;
+    private LayoutGraphHider temporaryHider;
     private bool routeFromScratch = true;
 
     internal H7ao(LayoutOrientation orientation, MirroredOrientations mirroredOrientations, GridSpacingInfo gridSpacing,
@@ -65,6 +66,26 @@ namespace W3
         hider = hider ?? new LayoutGraphHider(graph);
         hider.Hide(edge);
       }
+    }
+
+    /// <summary>Hides the self-loops still in the graph until <see cref="P7aS"/>.</summary>
+    internal void I7aj(LayoutGraph graph)
+    {
+      temporaryHider = new LayoutGraphHider(graph);
+      foreach (Edge edge in selfLoops)
+      {
+        if (graph.Contains(edge))
+        {
+          temporaryHider.Hide(edge);
+        }
+      }
+    }
+
+    /// <summary>Shows the self-loops that <see cref="I7aj"/> hid.</summary>
+    internal void P7aS(LayoutGraph graph)
+    {
+      temporaryHider?.UnhideAll();
+      temporaryHider = null;
     }
 
     internal void PrepareBackLoops(HierarchicalLayoutContext context, LayoutGraph graph)
