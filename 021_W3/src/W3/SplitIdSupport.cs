@@ -648,5 +648,19 @@ namespace W3
         return null;
       }
     }
+
+    internal bool IsSplitPart(Edge edge)
+    {
+      return originalEdges != null && originalEdges[edge] != null;
+    }
+
+    internal void ClearSplitPartBends()
+    {
+      foreach (Edge edge in splitEdges)
+      {
+        // The original edge is the first part; the created parts start without bends.
+        edge.ClearBends();
+      }
+    }
   }
 }

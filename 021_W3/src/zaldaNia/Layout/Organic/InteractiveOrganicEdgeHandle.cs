@@ -15,11 +15,11 @@ namespace zaldaNia.Layout.Organic {
 		/// Bound by Attach and cleared by Detach; while bound, reads and writes go through to the
 		/// live layout state.
 		/// </summary>
-		private W3.sgHW layout;
+		private InteractiveOrganicCore.UpdateQueue layout;
 		private Edge edge;
 		private W3.ggvt.iyAu information;
 
-		internal void Attach(W3.sgHW layout, W3.ggvt.iyAu information, Edge edge) {
+		internal void Attach(InteractiveOrganicCore.UpdateQueue layout, W3.ggvt.iyAu information, Edge edge) {
 			this.layout = layout;
 			this.edge = edge; 
 			this.information = information;

@@ -29,11 +29,11 @@ namespace zaldaNia.Layout.Organic {
 		private double centerX = Double.NaN;
 		private double centerY = Double.NaN;
 		private double centerZ = Double.NaN;
-		private W3.sgHW layout;
+		private InteractiveOrganicCore.UpdateQueue layout;
 		private Node node;
 		private W3.ggvt.JyAo information;
 
-		internal void Attach(W3.sgHW layout, W3.ggvt.JyAo information, Node node) {
+		internal void Attach(InteractiveOrganicCore.UpdateQueue layout, W3.ggvt.JyAo information, Node node) {
 			this.layout = layout;
 			this.node = node;
 			this.information = information;

@@ -2670,7 +2670,7 @@ namespace zaldaNia.Layout.Partial
         private static YList<Node> GetNearestNodes(LayoutGraph graph, PartialSubgraph subgraph)
         {
             var nearestNodes = new YList<Node>();
-            var layers = BfsUtil.GetLayers(graph, subgraph.GetAllNodes(), null, TraversalDirection.Undirected, 0);
+            var layers = W3.UXnY.OXn1(graph, subgraph.GetAllNodes(), null, TraversalDirection.Undirected, 0);
             for (var i = 1; i < layers.Length && nearestNodes.Count == 0; i++)
             {
                 foreach (var node in layers[i])
@@ -2845,10 +2845,10 @@ namespace zaldaNia.Layout.Partial
                 var neighborCenter = neighbors[i].Layout.Center;
                 if (!position.Equals(neighborCenter))
                 {
-                    var direction = new DirectionVector(position, neighborCenter);
+                    var direction = new W3.Vector2D(neighborCenter, position);
                     direction.Normalize();
-                    direction.ScaleTo(Math.Min(subgraphBounds.Width, subgraphBounds.Height));
-                    alternatives.Add(neighborCenter.Translate(direction.GetDeltaX(), direction.GetDeltaY()));
+                    direction.Scale(Math.Min(subgraphBounds.Width, subgraphBounds.Height));
+                    alternatives.Add(neighborCenter.Translate(direction.GetX(), direction.GetY()));
                 }
             }
 

@@ -116,5 +116,12 @@ namespace zaldaNia.Layout.Partial
 
     /// <summary>Whether the node belongs to the subgraph (for a group, also its descendants).</summary>
     internal bool Contains(Node node) => allNodes.Contains(node);
+
+    private SortedCandidateList<LocationCandidate> locationCandidates;
+
+    /// <summary>The places that the subgraph placer tries first, best first.</summary>
+    internal SortedCandidateList<LocationCandidate> GetLocationCandidates() => locationCandidates;
+
+    internal void SetLocationCandidates(SortedCandidateList<LocationCandidate> candidates) => locationCandidates = candidates;
   }
 }
