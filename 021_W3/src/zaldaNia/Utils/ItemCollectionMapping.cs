@@ -68,31 +68,20 @@ namespace zaldaNia.Utils {
 		}
 
 		/// <summary>
-		/// Registers the mapping with layout data's graph: each node or edge maps to the value of the
-		/// first collection that contains it, as <see cref="BuildMappings"/> does for a data acceptor.
+		/// Registers with the layout data graph which value each edge has under the key: the value of
+		/// the first collection that holds it (the edge counterpart of the node overload below).
 		/// </summary>
-		internal void Install<tNode, tEdge, tNodeLabel, tEdgeLabel>([NotNull] zaldaNia.Layout.GraphAdapterImp246Generic<tNode, tEdge, tNodeLabel, tEdgeLabel> graph, [NotNull] DataKey<TValue> key) {
+		internal void Install<TNode, TNodeLabel, TEdgeLabel>([NotNull] zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TItem, TNodeLabel, TEdgeLabel> graph, [NotNull] EdgeDataKey<TValue> key) {
 			if (collection.Count == 0) {
 				return;
 			}
-			if (key is NodeDataKey<TValue> nodeDataKey) {
-				var list = new List<KeyValuePair<TValue, IMapper<tNode, bool>>>();
-				graph.AddItemData(nodeDataKey, new CollectionInverseMapping<tNode, TValue>(list));
-				foreach (Tuple tuple in collection) {
-					if (tuple.ItemCollectionMapping.CreateMapping() is IMapper<tNode, bool> mapper) {
-						list.Add(new KeyValuePair<TValue, IMapper<tNode, bool>>(tuple.CollectionKey, mapper));
-					}
+			List<KeyValuePair<TValue, IMapper<TItem, bool>>> list = new List<KeyValuePair<TValue, IMapper<TItem, bool>>>();
+			foreach (Tuple tuple in collection) {
+				if (tuple.ItemCollectionMapping.CreateMapping() is IMapper<TItem, bool> mapper) {
+					list.Add(new KeyValuePair<TValue, IMapper<TItem, bool>>(tuple.CollectionKey, mapper));
 				}
 			}
-			if (key is EdgeDataKey<TValue> edgeDataKey) {
-				var list = new List<KeyValuePair<TValue, IMapper<tEdge, bool>>>();
-				graph.AddItemData(edgeDataKey, new CollectionInverseMapping<tEdge, TValue>(list));
-				foreach (Tuple tuple in collection) {
-					if (tuple.ItemCollectionMapping.CreateMapping() is IMapper<tEdge, bool> mapper) {
-						list.Add(new KeyValuePair<TValue, IMapper<tEdge, bool>>(tuple.CollectionKey, mapper));
-					}
-				}
-			}
+			graph.AddItemData(key, new CollectionInverseMapping<TItem, TValue>(list));
 		}
 
 		private sealed class Tuple {

@@ -1514,9 +1514,9 @@ namespace zaldaNia.Layout.Router
             // fixed-port data present.
             var separateLabelPass = pipelineMode && IsIntegratedEdgeLabeling() && graph.Context.GetItemData<W3.EQJ[]>(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey) != null;
 
-            W3.hOh labelState = null;
+            W3.EdgeLabelOrientationSupport labelState = null;
             if (separateLabelPass) {
-                labelState = new W3.hOh();
+                labelState = new W3.EdgeLabelOrientationSupport();
                 W3.eWDQ.bWDi(configuration, labelState);
             }
 
