@@ -1238,7 +1238,7 @@ namespace W3
         oldBends.Add((IPoint)newCommonNode.Layout.Center);
         // For transparent members the trunk takes the shared points plus the new node's center as
         // its path, so the existing route is kept.
-        rXAg.jXAL(optimizedHyperEdge, oldBends);
+        rXAg.YXAm(optimizedHyperEdge, oldBends.Select(point => new PointD(point.X, point.Y)).ToArray());
       }
 
       hyperEdge.SetPartnerEdge(optimizedHyperEdge);

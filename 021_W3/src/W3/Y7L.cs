@@ -99,5 +99,13 @@ namespace W3
         target.Remove(item);
       }
     }
+
+    /// <summary>Removes the last element of the list and returns it.</summary>
+    internal static T d7S<T>(IList<T> list)
+    {
+      T last = list[list.Count - 1];
+      list.RemoveAt(list.Count - 1);
+      return last;
+    }
   }
 }
