@@ -22,18 +22,28 @@ namespace W3
       graph.Context.AddItemData(s2bj, distances);
     }
 
-    /// <summary>Records the node's distances, each rounded up to a whole unit.</summary>
+    /// <summary>Widens the node by its distances, each rounded up to a whole unit, and records them.</summary>
     internal B5Z6 L2bQ(Node node, double top, double bottom, double left, double right)
     {
       B5Z6 result = new B5Z6((int)System.Math.Ceiling(top), (int)System.Math.Ceiling(bottom), (int)System.Math.Ceiling(left), (int)System.Math.Ceiling(right));
+      Widen(node, result, 1);
       distances[node] = result;
       return result;
     }
 
-    /// <summary>Takes the distance map off the graph again.</summary>
+    /// <summary>Shrinks the widened nodes back and takes the distance map off the graph again.</summary>
     internal void N2bD()
     {
+      foreach (Node node in graph.Nodes)
+        if (distances[node] != null)
+          Widen(node, distances[node], -1);
       graph.Context.Remove(s2bj);
+    }
+
+    private static void Widen(Node node, B5Z6 d, int sign)
+    {
+      NodeLayout l = node.Layout;
+      l.Bounds = new zaldaNia.Geometry.RectD(l.X - sign * d.M5s2(), l.Y - sign * d.f5Z4(), l.Width + sign * (d.M5s2() + d.j5s7()), l.Height + sign * (d.f5Z4() + d.h5sd()));
     }
   }
 }

@@ -20,11 +20,11 @@ namespace W3
 		{
 			private readonly IMapper<Node, IList<RectD>> nodeBoundsMap;
 
-			private readonly fWp4 grid;
+			private readonly RoutingGrid grid;
 
 			private readonly IMapper<Node, q5DH> labelGroupMap;
 
-			public LabelGroupPartialLayout(IMapper<Node, IList<RectD>> nodeBounds, fWp4 grid, IMapper<Node, q5DH> labelGroups)
+			public LabelGroupPartialLayout(IMapper<Node, IList<RectD>> nodeBounds, RoutingGrid grid, IMapper<Node, q5DH> labelGroups)
 				: base(null)
 			{
 				this.nodeBoundsMap = nodeBounds;
@@ -51,7 +51,7 @@ namespace W3
 			{
 				if (this.grid != null)
 				{
-					return this.grid.hWF1();
+					return this.grid.GetSpacing();
 				}
 				return 0.0;
 			}
@@ -353,7 +353,7 @@ namespace W3
 				}
 				nodeBoundsMap[groupNode] = endBounds;
 			}
-			fWp4 grid = edgeRouter.Grid;
+			RoutingGrid grid = edgeRouter.Grid;
 			LabelGroupPartialLayout partialLayout = new LabelGroupPartialLayout(nodeBoundsMap, grid, labelGroupMap);
 			IMapper<Node, bool> previousScope = graph.Context.GetItemData<bool>(PartialLayout.NodeScopeDataKey);
 			DataGetter<Node, bool> isLabelGroupNode = candidate => labelGroupMap[candidate] != null;
@@ -516,7 +516,7 @@ namespace W3
 			labelSupport.RestoreStrategy(layoutGraph);
 		}
 
-		private static q5DH CreateLabelGroup(LayoutGraph graph, IList<EQJ> labels, CorridorSegment segment, EdgeLabelOrientationSupport labelSupport, double distance, double offsetFactor, fWp4 grid, bool reversed)
+		private static q5DH CreateLabelGroup(LayoutGraph graph, IList<EQJ> labels, CorridorSegment segment, EdgeLabelOrientationSupport labelSupport, double distance, double offsetFactor, RoutingGrid grid, bool reversed)
 		{
 			Direction sourceDirection = segment.GetDirection();
 			IList<EQJ> firstSideLabels = new List<EQJ>(10);
