@@ -29,11 +29,11 @@ namespace W3
         public static void m7DR([NotNull] Node node, [NotNull] O7DV side, double nodeSize)
         {
             // Nodes already at least nodeSize along that side are left as they are.
-            if (side.K7Df() >= nodeSize)
+            if (side.NodeSize() >= nodeSize)
             {
                 return;
             }
-            if (side.k7jA())
+            if (side.IsHorizontal())
             {
                 t7De(node, nodeSize);
                 return;
@@ -162,7 +162,7 @@ namespace W3
                     spacing = Math.Ceiling(offsetGap / gridSpacing) * gridSpacing;
                 }
                 HierarchicalLayoutNodeDescriptor nodeDescriptor = context.GetNodeContext(node).NodeDescriptor;
-                double reference = grid.GetOuterPortMaximum(nodeDescriptor, distribution.t7vM.k7jA());
+                double reference = grid.GetOuterPortMaximum(nodeDescriptor, distribution.t7vM.IsHorizontal());
                 double before;
                 double after;
                 // before and after are the distances from the reference point to the nearest grid

@@ -432,7 +432,7 @@ namespace W3 {
 
     private bool HasNoInterEdges(oXNU orientedGraph, Node node)
     {
-      return orientedGraph.YXNH(node).tRP == 0 && orientedGraph.jXNK(node).tRP == 0;
+      return orientedGraph.GetIncomingEdges(node).tRP == 0 && orientedGraph.GetOutgoingEdges(node).tRP == 0;
     }
 
     protected YList<Node> CollectGroupNodes(LayoutGraphGrouping grouping, Node node)

@@ -305,8 +305,8 @@ namespace W3
 		/// </summary>
 		private void StoreRowAndColumnIndices()
 		{
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> columnToVertex = this.graph.Context.GetItemData<int>(zaldaNia.Layout.AlignmentStage.rMi);
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> rowToVertex = this.graph.Context.GetItemData<int>(zaldaNia.Layout.AlignmentStage.TMS);
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> columnToVertex = this.graph.Context.GetItemData<int>(zaldaNia.Layout.AlignmentStage.PrimaryIndexDataKey);
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> rowToVertex = this.graph.Context.GetItemData<int>(zaldaNia.Layout.AlignmentStage.SecondaryIndexDataKey);
 			if ((columnToVertex != null) || (rowToVertex != null))
 			{
 				foreach (var node in this.graph.Nodes)

@@ -188,8 +188,8 @@ namespace W3
       {
         return firstOrientation - secondOrientation;
       }
-      zaldaNia.Layout.Graph.Node firstGroup = grouping?.i7ff(firstNode);
-      zaldaNia.Layout.Graph.Node secondGroup = grouping?.i7ff(secondNode);
+      zaldaNia.Layout.Graph.Node firstGroup = grouping?.GetTabularGroup(firstNode);
+      zaldaNia.Layout.Graph.Node secondGroup = grouping?.GetTabularGroup(secondNode);
       // Different end nodes are compared only when both share a non-null group; without grouping
       // they never are.
       if (firstGroup == null || (object)firstGroup != (object)secondGroup)

@@ -306,7 +306,7 @@ namespace W3
 
 	        public void Process(Node group)
 	        {
-	            foreach (Edge edge in groupEdges.YXNH(group))
+	            foreach (Edge edge in groupEdges.GetIncomingEdges(group))
 	            {
 	                // Edges already ending at the group keep their target; only endpoints inside
 	                // the group are redirected and recorded.
@@ -319,7 +319,7 @@ namespace W3
 	                }
 	            }
 
-	            foreach (Edge edge2 in groupEdges.jXNK(group))
+	            foreach (Edge edge2 in groupEdges.GetOutgoingEdges(group))
 	            {
 	                if (edge2.Source != group)
 	                {

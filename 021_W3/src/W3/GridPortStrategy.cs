@@ -110,7 +110,7 @@ namespace W3
                 return 0.0;
             }
             var nodeSide = snp.M7tZ(side);
-            List<Edge> edges = nodeSide.l7DC(false);
+            List<Edge> edges = nodeSide.GetEdges(false);
             // A side without edges needs no offset and, below, gets no ports.
             if (edges.Count <= 0)
             {
@@ -119,13 +119,13 @@ namespace W3
             var helper = new a7qd(node, nodeSide, this.layoutContext, this.spcSupport);
             helper.Y7vn(edges);
             var distribution = helper.A7va;
-            var ratio = this.GetBorderToPortGapRatio(this.layoutContext, node, nodeSide.r7jL());
+            var ratio = this.GetBorderToPortGapRatio(this.layoutContext, node, nodeSide.Side());
             return this.portDistanceHelper.P7Dx(node, distribution, minDistance, ratio);
         }
 
         private void AssignPortsOnSide([NotNull] Node node, [NotNull] O7DV nodeSide)
         {
-            var list = nodeSide.l7DC(false);
+            var list = nodeSide.GetEdges(false);
             if (list.Count == 0)
             {
                 return;
@@ -148,7 +148,7 @@ namespace W3
         {
             // The reserved amount is subtracted only when the side is at least that long, so the
             // usable length never goes negative.
-            var num1 = nodeSide.K7Df() >= distribution.B7vr() ? nodeSide.K7Df() - distribution.B7vr() : nodeSide.K7Df();
+            var num1 = nodeSide.NodeSize() >= distribution.B7vr() ? nodeSide.NodeSize() - distribution.B7vr() : nodeSide.NodeSize();
             // Clamps the count to at least one, so an empty distribution is treated as a single
             // port.
             int num2 = Math.Max(distribution.j7vQ() - 1, 0) + 1;
@@ -161,7 +161,7 @@ namespace W3
             }
             else
             {
-                double z = this.GetBorderToPortGapRatio(this.layoutContext, node, nodeSide.r7jL());
+                double z = this.GetBorderToPortGapRatio(this.layoutContext, node, nodeSide.Side());
                 // An infinite ratio would make the formula yield infinity over infinity, so the
                 // offset falls back to half the side, as for a single port.
                 if (z == double.PositiveInfinity)

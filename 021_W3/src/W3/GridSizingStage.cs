@@ -144,7 +144,7 @@ namespace W3
         // The descriptor data is kept as it was on entry so that it can be registered again at the
         // end. The steps below replace it more than once.
         IMapper<Node, LayoutGrid.CellDescriptor> mapper1 = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
-        i7fV.S7fB(graph);
+        i7fV.AssignGridCells(graph);
         // The data is read again after the call so that later steps use whatever descriptor data
         // is registered at this point.
         IMapper<Node, LayoutGrid.CellDescriptor> mapper2 = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);

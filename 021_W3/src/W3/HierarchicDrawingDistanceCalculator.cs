@@ -242,14 +242,14 @@ internal sealed class HierarchicDrawingDistanceCalculator : zaldaNia.Layout.Hier
                             leftTabularParent = null;
                         }
                         else {
-                            leftTabularParent = tabularGroupInfo.a7f0(left, leftContext);
+                            leftTabularParent = tabularGroupInfo.GetContextTabularGroup(left, leftContext);
                         }
                         zaldaNia.Layout.Graph.Node rightTabularParent;
                         if (tabularGroupInfo == null) {
                             rightTabularParent = null;
                         }
                         else {
-                            rightTabularParent = tabularGroupInfo.a7f0(right, rightContext);
+                            rightTabularParent = tabularGroupInfo.GetContextTabularGroup(right, rightContext);
                         }
                         var sameTabularGroup = false;
                         if (leftTabularParent != null && leftTabularParent == rightTabularParent) {
@@ -547,7 +547,7 @@ internal sealed class HierarchicDrawingDistanceCalculator : zaldaNia.Layout.Hier
     /// </summary>
     public void Initialize(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context) {
         this.edgePairInfo = z7Lu.l7Lo(graph);
-        this.tabularGroupInfo = i7fV.V70Y(graph);
+        this.tabularGroupInfo = i7fV.Get(graph);
     }
     public double GetMinimumFirstSegmentLength() {
         return this.minimumFirstSegmentLength;

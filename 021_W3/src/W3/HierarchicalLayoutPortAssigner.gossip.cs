@@ -89,9 +89,9 @@ namespace W3
             var side = snp.M7tZ(sideIndex);
             // Edges of the side are read with false and those of the opposite side with true, the
             // same flags that AssignPortsOnSides uses for its two sides.
-            var sideEdges = side.l7DC(false);
+            var sideEdges = side.GetEdges(false);
             var oppositeSide = snp.M7tZ(oppositeIndex);
-            var oppositeEdges = oppositeSide.l7DC(true);
+            var oppositeEdges = oppositeSide.GetEdges(true);
 
             // calculate the blocks for the specified sides
             var sideCalculator = new BlockCalculator(node, side, dgzp, Fgzf, paSupport);
@@ -112,7 +112,7 @@ namespace W3
             var distribution = sideCalculator.A7va;
             // The required side length is derived from the distribution, the minimum distance and
             // the desired position, and is then written back to the side.
-            var desiredPosition = Egzh(dgzp, node, side.r7jL());
+            var desiredPosition = Egzh(dgzp, node, side.Side());
             var length = UgzI.P7Dx(node, distribution, minimumPortDistance, desiredPosition);
             A7Du.m7DR(node, side, length);
         }
@@ -125,8 +125,8 @@ namespace W3
         /// <param name="oppositeSide">The opposite side.</param>
         private void AssignPortsOnSides([NotNull] Node node, [NotNull] O7DV nodeSide, [NotNull] O7DV oppositeSide)
         {
-            var edges = nodeSide.l7DC(false);
-            var partnerEdges = oppositeSide.l7DC(true);
+            var edges = nodeSide.GetEdges(false);
+            var partnerEdges = oppositeSide.GetEdges(true);
 
             // calculate the block descriptors
             var thisBlockCalculator = new BlockCalculator(node, nodeSide, dgzp, Fgzf, paSupport);

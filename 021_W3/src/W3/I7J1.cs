@@ -1,4 +1,5 @@
 // Missing from the first commit; written from its callers and subclasses.
+// A layer or track at one side of a node (NodeSideCell): the edges in it, in order along the side.
 namespace W3
 {
   using zaldaNia.Annotations;
@@ -9,5 +10,26 @@ namespace W3
 
   internal partial class I7J1
   {
+    private readonly YList<Edge> edges = new YList<Edge>();
+
+    public YList<Edge> C7Je()
+    {
+      return edges;
+    }
+
+    public void B7JR()
+    {
+      edges.Clear();
+    }
+
+    public void E7Jl(Edge edge)
+    {
+      edges.Add(edge);
+    }
+
+    public void v7Ju(Edge edge)
+    {
+      edges.AddFirst(edge);
+    }
   }
 }

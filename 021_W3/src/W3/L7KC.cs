@@ -415,7 +415,7 @@ namespace W3 {
 								// apart gives 20 on each side.
 								double overhang = (labelSize.Width - Math.Abs(sourcePoint.X - targetPoint.X)) * 0.5;
 								P7Qi.KynP segment;
-								if (overhang > 0.0 && labelPolicy != null && labelPolicy.t7fZ(edge, this.context)) {
+								if (overhang > 0.0 && labelPolicy != null && labelPolicy.IsInnerTabularEdge(edge, this.context)) {
 									double xLeft;
 									double xRight;
 									if (leftToRight) {

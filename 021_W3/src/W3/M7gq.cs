@@ -1219,7 +1219,7 @@ namespace W3
                     channel.v7ih(upperBorder);
                     sameLayerRouter.W7bL(graph, channel, layer, true, offset, layerHelper);
                     groupHandler.UpdateBorderLine(channel, layer, true, offset);
-                    layerHelper.E70D(channel, layer, context);
+                    layerHelper.RegisterTabularGroups(channel, layer, context);
                     currentRow = layer.Row;
                     if (currentRow != null)
                     {
@@ -1255,7 +1255,7 @@ namespace W3
 
                 sameLayerRouter.W7bL(graph, channel, layer, false, offset, layerHelper);
                 groupHandler.UpdateBorderLine(channel, layer, false, offset);
-                layerHelper.E70D(channel, layer, context);
+                layerHelper.RegisterTabularGroups(channel, layer, context);
                 // The channel starts at the snapped lowest point of everything above it.
                 double channelTop = snapper.GetSmallestMultipleGreaterOrEqual(lowerBorder.MaxValue);
                 channel.V7ib(channelTop);
@@ -1342,7 +1342,7 @@ namespace W3
                     double minimumExtraDistance = 0.0 - lowerBorder.GetDistanceTo(targetBorder) + (IsGroupConnectorPair(layer.Type, nextLayer.Type) ? 0.0 : P77k());
                     sameLayerRouter.W7bL(graph, channel, targetLayer, true, offset, layerHelper);
                     groupHandler.UpdateBorderLine(channel, targetLayer, true, offset);
-                    layerHelper.E70D(channel, targetLayer, context);
+                    layerHelper.RegisterTabularGroups(channel, targetLayer, context);
                     bool hasPolylineEdges = false;
                     if (!hasSourceGroupLayer && !hasTargetGroupLayer)
                     {
@@ -3795,7 +3795,7 @@ namespace W3
             InsetsD? insets = nodeContext.PortConstraint;
             bool isGroupBegin = nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin;
             bool isGroupEnd = nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd;
-            bool noSpacing = layerHelper.P7fI(node, nodeContext);
+            bool noSpacing = layerHelper.BelongsToTabularGroup(node, nodeContext);
             // Group begin markers get no spacing on the right and group end markers none on the
             // left, so edges can pass close to the group border.
             double leftSpacing = ((isGroupEnd || noSpacing) ? 0.0 : distance);

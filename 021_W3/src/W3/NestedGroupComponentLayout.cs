@@ -23,7 +23,7 @@ namespace W3 {
             foreach (zaldaNia.Layout.Graph.Node node2 in descendants) {
                 // Only groups with no grouping edges get a component of their own; any other
                 // group's children stay in the component that reaches them first.
-                if (grouping.IsGroupNode(node2) && groupingEdges.YXNH(node2).tRP == 0 && groupingEdges.jXNK(node2).tRP == 0 && AssignComponent(grouping, node2, compNumber, count) > 0) {
+                if (grouping.IsGroupNode(node2) && groupingEdges.GetIncomingEdges(node2).tRP == 0 && groupingEdges.GetOutgoingEdges(node2).tRP == 0 && AssignComponent(grouping, node2, compNumber, count) > 0) {
                     count++;
                 }
             }

@@ -92,7 +92,7 @@ namespace W3
             IMapper<Edge, object> sourcePortGroupIds = graph.Context.GetItemData<object>(LayoutKeys.SourcePortGroupIdDataKey);
             IMapper<Edge, object> targetPortGroupIds = graph.Context.GetItemData<object>(LayoutKeys.TargetPortGroupIdDataKey);
             ItemFactory itemFactory = context.ItemFactory;
-            i7fV partitionData = i7fV.V70Y(graph);
+            i7fV partitionData = i7fV.Get(graph);
             // This exit comes after partitionData is read, so the leader keys are not removed on
             // this path. CreatePortGroups adds those keys only when the same data is present.
             if (sourcePortGroupIds == null && targetPortGroupIds == null) {
@@ -162,7 +162,7 @@ namespace W3
             // For a same-layer edge whose end node has partition data, the UpperSameLayerEdge flag
             // picks top or bottom. Otherwise the port goes on the side facing the opposite node,
             // and equal centers give Left.
-            if (partitionData != null && partitionData.i7ff(atSource ? edge.Source : edge.Target) != null)
+            if (partitionData != null && partitionData.GetTabularGroup(atSource ? edge.Source : edge.Target) != null)
             {
                 return LayoutPortCandidate.CreateFree((edgeContext.UpperSameLayerEdge ? PortSides.Top : PortSides.Bottom), direction, edge, atSource);
             }

@@ -112,7 +112,7 @@ namespace W3
 		{
 			hOh portLabels = z7Lu.Y7LP(graph);
 			U73X segmentData = U73X.K7YX(graph);
-			i7fV fragment = i7fV.V70Y(graph);
+			i7fV fragment = i7fV.Get(graph);
 			bool result = false;
 			this.sourceLabelGroups = zaldaNia.Utils.Mappers.CreateEdgeMapper<g7U3>();
 			this.targetLabelGroups = zaldaNia.Utils.Mappers.CreateEdgeMapper<g7U3>();
@@ -121,7 +121,7 @@ namespace W3
 				if (node.Degree != 0)
 				{
 					HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
-					bool inFragment = fragment != null && fragment.P7fI(node, nodeContext);
+					bool inFragment = fragment != null && fragment.BelongsToTabularGroup(node, nodeContext);
 					HierarchicalLayoutNodeType type = nodeContext.Type;
 					if (type == HierarchicalLayoutNodeType.General)
 					{

@@ -226,7 +226,7 @@ namespace W3
 				zaldaNia.Layout.Graph.Node group = nodeEnumerator.Current;
 				if (this.IsNonEmptyGroup(group))
 				{
-					foreach (Edge inEdge in this.groupEdges.YXNH(group))
+					foreach (Edge inEdge in this.groupEdges.GetIncomingEdges(group))
 					{
 						if (inEdge.Target != group)
 						{
@@ -255,7 +255,7 @@ namespace W3
 							}
 						}
 					}
-					foreach (Edge outEdge in this.groupEdges.jXNK(group))
+					foreach (Edge outEdge in this.groupEdges.GetOutgoingEdges(group))
 					{
 						if (outEdge.Source != group)
 						{

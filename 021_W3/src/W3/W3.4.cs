@@ -1,3 +1,6 @@
+// O7DV and NodeSide, a node side in the other versions' port code, are this NodeSideCell.
+global using O7DV = W3.NodeSideCell;
+global using NodeSide = W3.NodeSideCell;
 using System;
 using System.Collections.Generic;
 using zaldaNia.Geometry;

@@ -32,7 +32,7 @@ namespace W3 {
     }
 
     private static bool IsNotSpecial(Node node, HierarchicalLayoutNodeContext nodeContext, i7fV specialNodes) {
-      return specialNodes == null || !specialNodes.P7fI(node, nodeContext);
+      return specialNodes == null || !specialNodes.BelongsToTabularGroup(node, nodeContext);
     }
 
     private bool IsMarked(IMapper<Node, bool> markedNodes, Node node) {
@@ -43,7 +43,7 @@ namespace W3 {
     public void SequenceNodeLayers(LayoutGraph graph, HierarchicalLayoutContext context) {
       U7Oa constraints = graph.Context.GetData<U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
       GroupingSupport layerUpdater = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
-      i7fV specialNodes = i7fV.V70Y(graph);
+      i7fV specialNodes = i7fV.Get(graph);
       IMapper<Node, bool> markedNodes = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
       IMapper<Node, object> nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
       var hider = new LayoutGraphHider(graph);

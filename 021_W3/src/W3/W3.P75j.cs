@@ -36,7 +36,7 @@ namespace W3 {
     public void SequenceNodeLayers(LayoutGraph graph, HierarchicalLayoutContext context) {
       layoutContext = context;
       nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
-      specialNodes = i7fV.V70Y(graph);
+      specialNodes = i7fV.Get(graph);
       sequenceConstraints = graph.Context.GetData<U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
       groupInfo = U73X.K7YX(graph);
       markedNodes = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
@@ -259,7 +259,7 @@ namespace W3 {
         if (!IsExcluded(node)) {
           // Special nodes, nodes inside a group that a73N flags, and nodes with a sequence
           // constraint are never bundled.
-          if (specialNodes != null && specialNodes.L70x(node)) {
+          if (specialNodes != null && specialNodes.IsInSortableGroup(node)) {
             continue;
           }
 

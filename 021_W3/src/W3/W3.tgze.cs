@@ -71,10 +71,10 @@ namespace W3 {
         }
         
         protected void ApplyPortOffset([NotNull] Node node, [NotNull] O7DV nodeSide, bool flag, [NotNull] Edge edge, double position) {
-            var offset = nodeSide.x7DZ(position, flag);
+            var offset = nodeSide.GetOffset(position, flag);
             // Self-loop ports are recorded through the self-loop support and not on the edge.
             if (SelfLoopSupport.m791(edge)) {
-                SelfLoopSupport.Y79Y(node, nodeSide.r7jL(), offset);
+                SelfLoopSupport.Y79Y(node, nodeSide.Side(), offset);
             } else if (edge.Source == node) {
                 edge.SourcePortOffset = offset;
             } else {

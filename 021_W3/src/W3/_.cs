@@ -262,7 +262,7 @@ namespace W3
             this.spcSupport = spcSupport;
             // The starting interval spans from zero to the value taken from the side, so a side
             // can be built without an explicit SetInterval call.
-            interval = new S7tG(0, nodeSide.K7Df(), false, false);
+            interval = new S7tG(0, nodeSide.NodeSize(), false, false);
         }
 
         public void SetEdges([NotNull] IList<Edge> edges)

@@ -233,7 +233,7 @@ namespace W3
                 cell = previousCell.Next;
                 Node left = previousCell.Info;
                 Node right = cell.Info;
-                if (swapFilter != null && !swapFilter.U70o(left, right))
+                if (swapFilter != null && !swapFilter.HaveSameColumn(left, right))
                 {
                     continue;
                 }
@@ -264,7 +264,7 @@ namespace W3
                 cell = cell.Previous;
                 Node left = cell.Info;
                 Node right = nextCell.Info;
-                if (swapFilter != null && !swapFilter.U70o(left, right))
+                if (swapFilter != null && !swapFilter.HaveSameColumn(left, right))
                 {
                     continue;
                 }
@@ -461,7 +461,7 @@ namespace W3
             IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
             groupingSupport = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
             sequenceConstraints = graph.Context.GetData<U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
-            swapFilter = i7fV.V70Y(graph);
+            swapFilter = i7fV.Get(graph);
             layerListener = V7Hm.s7Hp(graph);
             blockHandler = U73X.K7YX(graph);
             currentContext = context;
@@ -519,7 +519,7 @@ namespace W3
                 h7cI.k7t7(layoutData, null, CreateCellMover, sameLayerCrossings, sequenceConstraints, columnComparison, false, false);
                 groupingSupport.SortLayers(layoutData.Layers, layoutData.SequenceIndices, true);
                 blockHandler?.a73P(layoutData.Layers, layoutData.SequenceIndices);
-                swapFilter?.C708(layoutData.Layers, layoutData.SequenceIndices);
+                swapFilter?.SortLayers(layoutData.Layers, layoutData.SequenceIndices);
                 int[] bestPositions = new int[layoutData.SequenceIndices.Length];
                 int[] bestGroupData = new int[layoutData.GroupInfo.OrientationIds.Length];
                 Y7te best = Sweep(random);
@@ -648,7 +648,7 @@ namespace W3
 
                             groupingSupport.SortLayers(layoutData.Layers, layoutData.SequenceIndices, true);
                             blockHandler?.a73P(layoutData.Layers, layoutData.SequenceIndices);
-                            swapFilter?.C708(layoutData.Layers, layoutData.SequenceIndices);
+                            swapFilter?.SortLayers(layoutData.Layers, layoutData.SequenceIndices);
                             current = Sweep(random);
                             // When a restart is better, the snapshot is saved so that the best
                             // order can be restored after the loop.
@@ -706,7 +706,7 @@ namespace W3
             }
 
             groupingSupport.ApplyGroupOrder(context);
-            swapFilter?.w70P(context);
+            swapFilter?.SortContextLayers(context);
             crossingCounter = null;
             layoutData = null;
         }
@@ -1160,7 +1160,7 @@ namespace W3
             sameLayerCrossings.S7jT(layerIndex, direction, true);
             layerListener?.c7HF(layer, layoutData.SequenceIndices, context);
             blockHandler?.i73O(layer, layoutData.SequenceIndices, layerIndex);
-            swapFilter?.C708(layoutData.Layers, layoutData.SequenceIndices);
+            swapFilter?.SortLayers(layoutData.Layers, layoutData.SequenceIndices);
             if (j7Vh())
             {
                 if (fromAbove)
@@ -1313,7 +1313,7 @@ namespace W3
 
             layerListener?.c7HF(layer, layoutData.SequenceIndices, context);
             blockHandler?.i73O(layer, layoutData.SequenceIndices, layerIndex);
-            swapFilter?.a70G(layer, layoutData.SequenceIndices, layerIndex);
+            swapFilter?.SortLayer(layer, layoutData.SequenceIndices, layerIndex);
             if (j7Vh())
             {
                 h7cI.e7tg(layer, layoutData, layoutData.TargetPortComparison, null);
@@ -1387,7 +1387,7 @@ namespace W3
 
             layerListener?.c7HF(layer, layoutData.SequenceIndices, context);
             blockHandler?.i73O(layer, layoutData.SequenceIndices, layerIndex);
-            swapFilter?.a70G(layer, layoutData.SequenceIndices, layerIndex);
+            swapFilter?.SortLayer(layer, layoutData.SequenceIndices, layerIndex);
             if (j7Vh())
             {
                 h7cI.e7tg(layer, layoutData, null, layoutData.SourceEdgeComparison);

@@ -1,4 +1,6 @@
 // Missing from the first commit; written from its callers and subclasses.
+// oXNU, the group boundary edges of the other version's group code, is this GroupBoundaryEdges.
+global using oXNU = zaldaNia.Layout.Partial.GroupBoundaryEdges;
 namespace zaldaNia.Layout.Partial
 {
   using zaldaNia.Annotations;

@@ -1,0 +1,16 @@
+// tWBi: the list helper whose UWBS reverses a list in place (DetourEdgeRouter turns a path around with it).
+using System.Collections.Generic;
+
+namespace W3
+{
+  internal static class tWBi
+  {
+    internal static void UWBS<T>(IList<T> list)
+    {
+      for (int i = 0, j = list.Count - 1; i < j; i++, j--)
+      {
+        (list[i], list[j]) = (list[j], list[i]);
+      }
+    }
+  }
+}
