@@ -148,4 +148,13 @@ internal sealed partial class CircuitReportBuilder
     editor.WriteMessage($"\n{found} match(es).");
     return found;
   }
+
+  /// <summary>The attribute values of an Excel file put on the drawings' blocks: <see cref="CreateModelFromExcel"/>.</summary>
+  internal static int GetFileSource(string path) => CreateModelFromExcel(path);
+
+  /// <summary>The panel layout's attribute values read from an Excel file: <see cref="CreateModelFromExcel"/>.</summary>
+  internal static int ImportFromExcel(string path) => CreateModelFromExcel(path);
+
+  /// <summary>The attribute rows written to an Excel file: <see cref="ExportExcel"/>.</summary>
+  internal static void ExportToSource(string path, List<string> blockNames, string blockName) => ExportExcel(path, blockNames, blockName);
 }

@@ -30,4 +30,10 @@ internal sealed partial class FilletPathJig
         }
         return drawn;
     }
+
+    /// <summary>The straight path between two points: <see cref="AddPolyline(Point3d, Point3d)"/>.</summary>
+    internal static Polyline CreatePath(Point3d start, Point3d end) => AddPolyline(start, end);
+
+    /// <summary>The path as it is drawn: <see cref="AddPolyline(Polyline)"/>.</summary>
+    internal static Polyline CreatePath(Polyline path) => AddPolyline(path);
 }

@@ -177,4 +177,12 @@ internal sealed partial class LayoutCache
     /// <summary>The segment-label pass after imported device data: <see cref="RefreshLabelsTask(bool, Dictionary{string, ObjectId}, bool, JalnenexProgressDialog, ISet{Guid})"/>.</summary>
     internal static void RunSpreadsheetReport(bool regenerate, Dictionary<string, ObjectId> handleMap, bool cacheRolled, JalnenexProgressDialog progress, ISet<Guid> segmentIds)
         => RefreshLabelsTask(regenerate, handleMap, cacheRolled, progress, segmentIds);
+
+    /// <summary>The device-label pass after the synced data: <see cref="RefreshLabelsTask(bool, JalnenexProgressDialog, bool, bool)"/>.</summary>
+    internal static void SyncFromSource(bool regenerate, JalnenexProgressDialog progress, bool cacheRolled, bool fullRebuild)
+        => RefreshLabelsTask(regenerate, progress, cacheRolled, fullRebuild);
+
+    /// <summary>The segment-label pass after the synced data: <see cref="RefreshLabelsTask(bool, Dictionary{string, ObjectId}, bool, JalnenexProgressDialog, ISet{Guid})"/>.</summary>
+    internal static void SyncFromSource(bool regenerate, Dictionary<string, ObjectId> handleMap, bool cacheRolled, JalnenexProgressDialog progress, ISet<Guid> segmentIds)
+        => RefreshLabelsTask(regenerate, handleMap, cacheRolled, progress, segmentIds);
 }

@@ -122,4 +122,8 @@ internal sealed class SheetReports
             ? $"%<\\AcVar CustomDP.{field.Groups[1].Value} \\f \"%tc1\">%"
             : $"%<\\AcVar CustomDP.{field.Groups[1].Value}>%";
     }
+
+    /// <summary>The worksheets written and opened: <see cref="GenerateExcelReportFile"/>.</summary>
+    internal static string GenerateAndOpenReport(List<ReportWorksheet> worksheets, bool askForPath, bool open)
+        => GenerateExcelReportFile(worksheets, askForPath, open);
 }
