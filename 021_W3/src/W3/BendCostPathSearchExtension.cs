@@ -534,7 +534,7 @@ namespace W3
 			Direction direction = entrance.EnterDirection.Value;
 			OrthogonalInterval exitSide = GetExitSide(target, direction);
 			OrthogonalInterval lateralSide = GetLateralSide(target, direction);
-			if (!obstacleTester.sWFW(exitSide) && obstacleTester.sWFW(lateralSide))
+			if (!obstacleTester.CoversGridLine(exitSide) && obstacleTester.CoversGridLine(lateralSide))
 			{
 				return 3;
 			}
@@ -555,14 +555,14 @@ namespace W3
 			OrthogonalInterval enterInterval = entrance.EnterInterval;
 			OrthogonalInterval sideOverlap = OrthogonalInterval.CalculateIntersection(enterInterval, enterSide);
 			OrthogonalInterval connection = new OrthogonalInterval(enterInterval.Location, enterSide.Location, 0.0, !enterInterval.Vertical);
-			if (obstacleTester.sWFW(sideOverlap))
+			if (obstacleTester.CoversGridLine(sideOverlap))
 			{
 				return 0;
 			}
-			bool enterSideFree = obstacleTester.sWFW(enterSide);
-			bool lateralSideFree = obstacleTester.sWFW(lateralSide);
-			bool enterIntervalFree = obstacleTester.sWFW(enterInterval);
-			bool connectionFree = obstacleTester.sWFW(connection);
+			bool enterSideFree = obstacleTester.CoversGridLine(enterSide);
+			bool lateralSideFree = obstacleTester.CoversGridLine(lateralSide);
+			bool enterIntervalFree = obstacleTester.CoversGridLine(enterInterval);
+			bool connectionFree = obstacleTester.CoversGridLine(connection);
 			if (enterIntervalFree)
 			{
 				if (lateralSideFree || !enterSideFree)
@@ -606,7 +606,7 @@ namespace W3
 			OrthogonalInterval exitSide = GetExitSide(target, direction);
 			OrthogonalInterval lateralSide = GetLateralSide(target, direction);
 			OrthogonalInterval passage = new OrthogonalInterval(entrance.EnterInterval.Location, (direction == Direction.Right || direction == Direction.Down) ? lateralSide.Maximum : lateralSide.Minimum, lateralSide.Location, lateralSide.Vertical);
-			if (!obstacleTester.sWFW(passage) && obstacleTester.sWFW(exitSide))
+			if (!obstacleTester.CoversGridLine(passage) && obstacleTester.CoversGridLine(exitSide))
 			{
 				return 2;
 			}
@@ -720,7 +720,7 @@ namespace W3
 					if (candidateInterval.Size > 0.0 && obstacleTester != null)
 					{
 						OrthogonalInterval overlap = OrthogonalInterval.CalculateIntersection(enterInterval, candidateInterval);
-						if (!obstacleTester.sWFW(overlap) && (obstacleTester.sWFW(enterInterval) || obstacleTester.sWFW(candidateInterval)))
+						if (!obstacleTester.CoversGridLine(overlap) && (obstacleTester.CoversGridLine(enterInterval) || obstacleTester.CoversGridLine(candidateInterval)))
 						{
 							return 2;
 						}
@@ -775,7 +775,7 @@ namespace W3
 				enterSide = new OrthogonalInterval(enterInterval.Maximum, candidateInterval.Location, 0.0, enterInterval.Vertical);
 				exitSide = new OrthogonalInterval(enterInterval.Minimum, candidateInterval.Location, 0.0, enterInterval.Vertical);
 			}
-			return !obstacleTester.sWFW(enterSide) && obstacleTester.sWFW(exitSide);
+			return !obstacleTester.CoversGridLine(enterSide) && obstacleTester.CoversGridLine(exitSide);
 		}
 
 		private static bool HasRestrictedSide(IList<LayoutPortCandidate> candidates)
@@ -837,7 +837,7 @@ namespace W3
 				enterSide = new OrthogonalInterval(candidateInterval.Minimum, enterInterval.Location, 0.0, candidateInterval.Vertical);
 				exitSide = new OrthogonalInterval(candidateInterval.Maximum, enterInterval.Location, 0.0, candidateInterval.Vertical);
 			}
-			return !obstacleTester.sWFW(enterSide) && obstacleTester.sWFW(exitSide);
+			return !obstacleTester.CoversGridLine(enterSide) && obstacleTester.CoversGridLine(exitSide);
 		}
 
 		/// <summary>

@@ -112,11 +112,11 @@ namespace W3
                     {
                         if (cellInfo.EnterInterval != null && cellInfo.EnterSegmentIndex == this.segmentIndex)
                         {
-                            cellInfo.vWM3(bundle);
+                            cellInfo.SetEnterChannel(bundle);
                         }
                         if (cellInfo.ExitInterval != null && cellInfo.ExitSegmentIndex == this.segmentIndex)
                         {
-                            cellInfo.gWMl(bundle);
+                            cellInfo.SetExitChannel(bundle);
                         }
                     }
                     global::System.Int32 segmentCount = obstacle.gW85();

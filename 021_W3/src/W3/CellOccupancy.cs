@@ -53,7 +53,7 @@ namespace W3
 			this.grid = grid;
 			// The spacing is rounded up to a whole number of grid steps, so that snapped positions
 			// stay apart. For example, a distance of 7 on a grid step of 5 gives 10.
-			minimumDistance = (((grid != null) ? (grid.hWF1()*Math.Ceiling(distance/grid.hWF1())) : distance));
+			minimumDistance = (((grid != null) ? (grid.GetSpacing()*Math.Ceiling(distance/grid.GetSpacing())) : distance));
 			bounds = new[] {cell.MinX, cell.MinY, cell.MaxX, cell.MaxY};
 		}
 
@@ -254,7 +254,7 @@ namespace W3
 		private bool IsPassable(OrthogonalInterval interval, YList<zaldaNia.Layout.Router.Interval> blocked, bool ignoreGrid)
 		{
 			bool horizontal = !interval.Vertical;
-			zaldaNia.Layout.Router.Interval range = ((grid != null && !ignoreGrid) ? grid.YWF5(interval.Range, horizontal) : interval.Range);
+			zaldaNia.Layout.Router.Interval range = ((grid != null && !ignoreGrid) ? grid.GetInnerInterval(interval.Range, horizontal) : interval.Range);
 			if (range == null)
 			{
 				return false;
@@ -508,7 +508,7 @@ namespace W3
 			{
 				return;
 			}
-			var snapped = ((grid != null) ? grid.YWF5(range, horizontal) : range);
+			var snapped = ((grid != null) ? grid.GetInnerInterval(range, horizontal) : range);
 			if (snapped == null)
 			{
 				blocked.Add(new zaldaNia.Layout.Router.Interval(range.Minimum - minimumDistance, range.Maximum + minimumDistance));
@@ -648,8 +648,8 @@ namespace W3
 		{
 			if (grid != null)
 			{
-				var origin = horizontal ? grid.GWFA() : grid.bWF3();
-				return Math.Ceiling((value - origin)/grid.hWF1())*grid.hWF1() + origin;
+				var origin = horizontal ? grid.GetOriginX() : grid.GetOriginY();
+				return Math.Ceiling((value - origin)/grid.GetSpacing())*grid.GetSpacing() + origin;
 			}
 			return value;
 		}
@@ -658,8 +658,8 @@ namespace W3
 		{
 			if (grid != null)
 			{
-				var origin = horizontal ? grid.GWFA() : grid.bWF3();
-				return Math.Floor((value - origin)/grid.hWF1())*grid.hWF1() + origin;
+				var origin = horizontal ? grid.GetOriginX() : grid.GetOriginY();
+				return Math.Floor((value - origin)/grid.GetSpacing())*grid.GetSpacing() + origin;
 			}
 			return value;
 		}
@@ -692,7 +692,7 @@ namespace W3
 			{
 				if (grid != null)
 				{
-					var snapped = grid.YWF5(range, horizontal);
+					var snapped = grid.GetInnerInterval(range, horizontal);
 					if (snapped != null)
 					{
 						return snapped;

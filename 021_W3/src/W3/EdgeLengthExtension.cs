@@ -174,11 +174,11 @@ namespace W3
 			{
 				zaldaNia.Layout.Router.PartitionCell startCell = entrance.Cell;
 				zaldaNia.Layout.Router.OrthogonalInterval startSegment = GetStartSegment(startCell, segmentIntervals[0].Vertical);
-				if (helper.sWFW(startSegment))
+				if (helper.CoversGridLine(startSegment))
 				{
 					// A U-turn runs out to the segment and back, so the distance is counted twice:
 					// 7 to the start segment adds 14.
-					uTurnLength += 2 * helper.VWFm(segmentIntervals[0].Location, startSegment);
+					uTurnLength += 2 * helper.GetSnapDistance(segmentIntervals[0].Location, startSegment);
 				}
 			}
 
@@ -274,9 +274,9 @@ namespace W3
 			{
 				// source is a point: create point target on nearest position possible
 				double t = target.Range.GetClosest(source.Minimum);
-				if (helper != null && helper.sWFW(target))
+				if (helper != null && helper.CoversGridLine(target))
 				{
-					t = helper.AWFL(t, target);
+					t = helper.Snap(t, target);
 				}
 				return new zaldaNia.Layout.Router.OrthogonalInterval(t, t, location, vertical);
 			}
@@ -290,9 +290,9 @@ namespace W3
 				// by projecting source bound onto target segment
 				double t = source.Minimum > target.Maximum ? source.Minimum : source.Maximum;
 				t = target.Range.GetClosest(t);
-				if (helper != null && helper.sWFW(target))
+				if (helper != null && helper.CoversGridLine(target))
 				{
-					t = helper.AWFL(t, target);
+					t = helper.Snap(t, target);
 				}
 				return new zaldaNia.Layout.Router.OrthogonalInterval(t, t, location, vertical);
 			}
@@ -304,14 +304,14 @@ namespace W3
 					// The helper may narrow the overlap; when it returns nothing and the target is
 					// one the helper handles, a single point derived from the source minimum is
 					// used.
-					zaldaNia.Layout.Router.Interval overlap2 = helper.YWF5(overlap, !vertical);
+					zaldaNia.Layout.Router.Interval overlap2 = helper.GetInnerInterval(overlap, !vertical);
 					if (overlap2 != null)
 					{
 						return new zaldaNia.Layout.Router.OrthogonalInterval(overlap2, location, vertical);
 					}
-					else if (helper.sWFW(target))
+					else if (helper.CoversGridLine(target))
 					{
-						double t = helper.AWFL(source.Minimum, target);
+						double t = helper.Snap(source.Minimum, target);
 						return new zaldaNia.Layout.Router.OrthogonalInterval(t, t, location, vertical);
 					}
 					else
@@ -328,9 +328,9 @@ namespace W3
 			// The crossing point is the source's fixed coordinate clamped into the target's range;
 			// a source at 15 against target 0 to 10 yields 10.
 			double delimitedValue = target.Range.GetClosest(source.Location);
-			if (helper != null && helper.sWFW(target))
+			if (helper != null && helper.CoversGridLine(target))
 			{
-				delimitedValue = helper.AWFL(delimitedValue, target);
+				delimitedValue = helper.Snap(delimitedValue, target);
 			}
 			return new zaldaNia.Layout.Router.OrthogonalInterval(delimitedValue, delimitedValue, target.Location, target.Vertical);
 		}

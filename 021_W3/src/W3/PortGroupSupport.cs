@@ -527,7 +527,7 @@ namespace W3
             graph.Context.AddItemData<Edge>(TargetLeaderDataKey, targetLeaders);
             Myk<GroupKey, PortGroup> groupsByKey = new Myk<GroupKey, PortGroup>();
             foreach (Node item in graph.Nodes) {
-                if (context.GetNodeContext(item).Type == HierarchicalNodeType.Regular) {
+                if (context.GetNodeContext(item).Type == HierarchicalLayoutNodeType.Regular) {
                     List<PortGroup> list = new List<PortGroup>();
                     nodePortGroups[item] = list;
                     foreach (Edge nodeEdge in item.Edges) {

@@ -111,7 +111,7 @@ namespace W3
 		private bool CollectPortLabels(LayoutGraph graph, HierarchicalLayoutContext context)
 		{
 			hOh portLabels = z7Lu.Y7LP(graph);
-			U73X segmentData = U73X.K7YX(graph);
+			U73X segmentData = U73X.getFrom(graph);
 			i7fV fragment = i7fV.Get(graph);
 			bool result = false;
 			this.sourceLabelGroups = zaldaNia.Utils.Mappers.CreateEdgeMapper<g7U3>();

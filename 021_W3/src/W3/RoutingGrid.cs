@@ -1,3 +1,5 @@
+// fWp4, the routing grid in the other version's router code, is this RoutingGrid.
+global using fWp4 = W3.RoutingGrid;
 namespace W3
 {
     using zaldaNia.Layout.Router;

@@ -842,7 +842,7 @@ namespace W3
 			fallback = Math.Max(distanced, fallback);
 			// Snaps upward to the first grid line at or after fallback. If that line lies past the
 			// range maximum, the grid flag is not set.
-			double gridLocation = activeGrid.qWFy(fallback, new zaldaNia.Layout.Router.Interval(fallback, double.MaxValue), this.vertical);
+			double gridLocation = activeGrid.Snap(fallback, new zaldaNia.Layout.Router.Interval(fallback, double.MaxValue), this.vertical);
 			if (gridLocation > maximum)
 			{
 				return this.StorePlacement(position, placements, store, trial, flags, fallback, distancedAtMinimum);
@@ -1063,7 +1063,7 @@ namespace W3
 					{
 						// Snaps downward to the nearest grid line at or before the bound so the
 						// segment stays on the grid.
-						bound = this.routingGrid.qWFy(bound, new zaldaNia.Layout.Router.Interval(-1.7976931348623157E+308, bound), this.vertical);
+						bound = this.routingGrid.Snap(bound, new zaldaNia.Layout.Router.Interval(-1.7976931348623157E+308, bound), this.vertical);
 					}
 					bounds[i] = bound;
 				}
@@ -1090,7 +1090,7 @@ namespace W3
 					bound = Math.Max(bound, this.channel.GetSegment(i).GetLocationRange().Minimum);
 					if (segmentPlacement.RespectsGrid())
 					{
-						bound = this.routingGrid.qWFy(bound, new zaldaNia.Layout.Router.Interval(bound, double.MaxValue), this.vertical);
+						bound = this.routingGrid.Snap(bound, new zaldaNia.Layout.Router.Interval(bound, double.MaxValue), this.vertical);
 					}
 					bounds[i] = bound;
 				}
@@ -1236,7 +1236,7 @@ namespace W3
 			zaldaNia.Layout.Router.Interval range = new zaldaNia.Layout.Router.Interval(lower[index], upper[index]);
 			if (segmentPlacement.RespectsGrid())
 			{
-				return this.routingGrid.qWFy(preferred, range, this.vertical);
+				return this.routingGrid.Snap(preferred, range, this.vertical);
 			}
 			double location = range.GetClosest(preferred);
 			double minimum = this.ApplyPredecessorDistances(index, location, lower, placement);
@@ -1252,10 +1252,10 @@ namespace W3
 			{
 				// Snaps to the grid only when the range holds a suitable line, as reported by a
 				// non-negative index.
-				int gridIndex = this.routingGrid.MWFd(range, this.vertical, 2);
+				int gridIndex = this.routingGrid.GetSnappingLevel(range, this.vertical, 2);
 				if (gridIndex >= 0)
 				{
-					return this.routingGrid.tWFN(location, range, this.vertical, gridIndex);
+					return this.routingGrid.Snap(location, range, this.vertical, gridIndex);
 				}
 			}
 			return location;
@@ -1293,7 +1293,7 @@ namespace W3
 					// Without a grid, or for a fixed segment, the segment moves straight to the
 					// limit. Otherwise it moves to the grid line nearest the limit within the
 					// range it moves through, or stays put if no grid line lies in that range.
-					double location = (grid != null && !SegmentLocationAssigner.IsFixed(segment)) ? (grid.QWpz(new zaldaNia.Layout.Router.Interval(current, limit), vertical) ? grid.qWFy(limit, new zaldaNia.Layout.Router.Interval(current, limit), vertical) : current) : limit;
+					double location = (grid != null && !SegmentLocationAssigner.IsFixed(segment)) ? (grid.CoversGridLine(new zaldaNia.Layout.Router.Interval(current, limit), vertical) ? grid.Snap(limit, new zaldaNia.Layout.Router.Interval(current, limit), vertical) : current) : limit;
 					// A segment only ever moves toward the border, never back.
 					if (location > current)
 					{
@@ -1321,7 +1321,7 @@ namespace W3
 						}
 					}
 					double current = channel.GetSegmentOffset(segment);
-					double location = (grid != null && !SegmentLocationAssigner.IsFixed(segment)) ? (grid.QWpz(new zaldaNia.Layout.Router.Interval(current, limit), vertical) ? grid.qWFy(limit, new zaldaNia.Layout.Router.Interval(current, limit), vertical) : current) : limit;
+					double location = (grid != null && !SegmentLocationAssigner.IsFixed(segment)) ? (grid.CoversGridLine(new zaldaNia.Layout.Router.Interval(current, limit), vertical) ? grid.Snap(limit, new zaldaNia.Layout.Router.Interval(current, limit), vertical) : current) : limit;
 					if (location < current)
 					{
 						channel.SetSegmentOffset(segment, location);

@@ -38,7 +38,7 @@ namespace W3 {
       nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
       specialNodes = i7fV.Get(graph);
       sequenceConstraints = graph.Context.GetData<U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
-      groupInfo = U73X.K7YX(graph);
+      groupInfo = U73X.getFrom(graph);
       markedNodes = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
       List<NodeBundle> bundles = CollectBundles(context);
       foreach (NodeBundle bundle in bundles) {

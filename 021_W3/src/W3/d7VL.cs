@@ -463,7 +463,7 @@ namespace W3
             sequenceConstraints = graph.Context.GetData<U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
             swapFilter = i7fV.Get(graph);
             layerListener = V7Hm.s7Hp(graph);
-            blockHandler = U73X.K7YX(graph);
+            blockHandler = U73X.getFrom(graph);
             currentContext = context;
             IMapper<Node, bool> incrementalMapper = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
             if (incrementalMapper != null)

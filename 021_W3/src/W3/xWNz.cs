@@ -19,8 +19,8 @@ internal sealed class xWNz
         var config = edgeRouter.Grid;
         if (config != null)
         {
-            this.originalEdgeLabelDirection = new zaldaNia.Geometry.PointD(config.GWFA(), config.bWF3());
-            this.angle = config.hWF1();
+            this.originalEdgeLabelDirection = new zaldaNia.Geometry.PointD(config.GetOriginX(), config.GetOriginY());
+            this.angle = config.GetSpacing();
         }
         else
         {
