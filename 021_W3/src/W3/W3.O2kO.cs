@@ -787,10 +787,10 @@ namespace W3
         private TreeLayout CreateTreeLayout(LayoutGraph graph, Node root, ISet<Edge> local)
         {
             var tree = new TreeLayout();
-            tree.AB1(true);
-            tree.MBL(false);
-            tree.nB3(false);
-            tree.eBA(false);
+            tree.SetGroupingSupported(true);
+            tree.SetComponentLayoutEnabled(false);
+            tree.SetParallelEdgeRouterEnabled(false);
+            tree.SetSelfLoopRouterEnabled(false);
 
             // The casts map true to placement value 1 and false to 0.
             tree.NodeLabelPlacement = (NodeLabelPlacement)(considerNodeLabels ? 1 : 0);

@@ -924,11 +924,12 @@ internal class WeightedCalculator : ygUt {
 	}
 
 	// The force code of the other version names this class ggbl (see the global alias above) and
-	// uses these names. Which curve each model name stands for can't be told from the callers:
-	// ggbJ is the linear curve, VgbU (always given the range 0 to 1) the constant one, and the
-	// names used only as time models keep the constant default.
-	public static readonly IModel ggbJ = Linear;
-	public static readonly IModel VgbU = Constant;
+	// uses these names. ggbJ, the model nearly every caller passes (distance forces over 0 to 50 or
+	// 0 to 200, as OrganicLayout passes Constant), is the constant curve; VgbU, given only to the
+	// circle force over 0 to 1 (as the circle bound passes Linear), is the linear one. The names
+	// used only as time models keep the constant default.
+	public static readonly IModel ggbJ = Constant;
+	public static readonly IModel VgbU = Linear;
 	public static readonly IModel hgbv = Constant;
 	public static readonly IModel VgbH = Constant;
 	public static readonly IModel Fgbq = Constant;

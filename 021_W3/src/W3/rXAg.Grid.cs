@@ -29,5 +29,14 @@ namespace W3
 
     /// <summary>Whether the graph's nodes are placed in a layout grid.</summary>
     internal static bool DXAO(LayoutGraph graph) => oXAo(graph) != null;
+
+    /// <summary>Reverses each of the given edges in the graph.</summary>
+    internal static void DXAx(LayoutGraph graph, System.Collections.Generic.IEnumerable<Edge> edges)
+    {
+      foreach (Edge edge in new System.Collections.Generic.List<Edge>(edges))
+      {
+        graph.ReverseEdge(edge);
+      }
+    }
   }
 }
