@@ -100,7 +100,7 @@ namespace zaldaNia.Layout.Grid
       // The grid data stays hidden while the parts are laid out, so the core layout never sees the
       // whole grid. It is restored as the very last step, after the original cell descriptors are
       // put back.
-      RestoreToken hiddenGridData = LayoutGrid.HideLayoutGridData(graph);
+      RestoreToken hiddenGridData = LayoutGrid.HandleBadCellDescriptors(graph);
       IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = graph.Context.GetItemData(LayoutGrid.LayoutGridCellDescriptorDataKey);
       YList<Edge> splitEdges = new YList<Edge>();
       if (!SplitMultiCellComponents)
