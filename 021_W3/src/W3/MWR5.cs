@@ -1238,11 +1238,11 @@ namespace W3
         oldBends.Add((IPoint)newCommonNode.Layout.Center);
         // For transparent members the trunk takes the shared points plus the new node's center as
         // its path, so the existing route is kept.
-        rXAg.jXAL(optimizedHyperEdge, oldBends);
+        rXAg.YXAm(optimizedHyperEdge, oldBends.Select(point => new PointD(point.X, point.Y)).ToArray());
       }
 
       hyperEdge.SetPartnerEdge(optimizedHyperEdge);
-      edgeOptimizationDatabase.VWwN(optimizedHyperEdge, hyperEdge);
+      edgeOptimizationDatabase.MapOriginal(optimizedHyperEdge, hyperEdge);
       if (transparentEdgesInHE.tRP == 0)
       {
         var descriptor = edgeRouter.GetEdgeDescriptor(edgesInHE.First).CreateCopy();
@@ -1565,7 +1565,7 @@ namespace W3
         var otherCommonNode = edge1.GetGroupNode();
         var hyperEdge = edge1.GetPartnerEdge();
         var points = rXAg.rXA5(hyperEdge);
-        foreach (var edge in otherCommonNode.Edges.Ymm())
+        foreach (var edge in otherCommonNode.Edges.ToYList())
         {
           if (edge == hyperEdge)
           {

@@ -94,13 +94,13 @@ namespace W3
 		{
 			LayoutGraph graph = configuration.Graph;
 			zaldaNia.Layout.Router.EdgeRouter edgeRouter = configuration.EdgeRouter;
-			vWar graphReader = edgeRouter.GetPathSearch();
+			PathSearchEngine graphReader = edgeRouter.GetPathSearch();
 			gWS3 routingStyle = edgeRouter.CurrentPartition;
 			dWRh obstacleManager = edgeRouter.CurrentPartition.WWSP;
 			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.GetLayoutDataProvider();
 			IMapper<Edge, EQJ[]> labelMap = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			YList<q5DH> labelGroups = new YList<q5DH>();
-			PathSearchContext pathSearchContext = new PathSearchContext(graphReader, graphReader.bW93);
+			PathSearchContext pathSearchContext = new PathSearchContext(graphReader, graphReader.configuration);
 			labelSupport.ReplaceStrategy(graph);
 			foreach (Edge edge in graph.Edges)
 			{
@@ -138,7 +138,7 @@ namespace W3
 					else
 					{
 						pathSearchContext.CurrentRequest = pathSearchRequest;
-						pathSearchResult = graphReader.fWao().SWQN(pathSearchContext, enterDirection);
+						pathSearchResult = graphReader.GetFallbackRouter().SWQN(pathSearchContext, enterDirection);
 					}
 					CellEntrance entrance = pathSearchResult.GetEntrance(pathSearchResult.CellEntranceCount - 1);
 					// The reverse of the last entrance direction is passed on as the start

@@ -18,7 +18,7 @@ namespace zaldaNia.Layout.Hierarchical
     private readonly IMapper<Edge, int> sourcePortSpreads = Mappers.FromConstant<Edge, int>(0);
     private readonly IMapper<Edge, int> targetPortSpreads = Mappers.FromConstant<Edge, int>(0);
     private W3.BendNodeHelper swimLaneDescriptor;
-    private Profile profile;
+    private W3.I7OM profile;
     private W3.L7KC crossingMinimization;
     private W3.GroupingSupport stripeDescriptor;
     private readonly IMapper<Edge, LayoutPortCandidate> sourcePortCandidateMap;
@@ -40,13 +40,13 @@ namespace zaldaNia.Layout.Hierarchical
     private readonly IMapper<Edge, double> edgeCrossingCosts;
     private readonly IMapper<Node, double> groupBorderCrossingCosts;
     private readonly IMapper<Edge, double> criticalEdgePriorities;
-    private readonly IMapper<Edge, EdgeLabelCandidate[]> labelCandidates;
+    private readonly IMapper<Edge, W3.EQJ[]> labelCandidates;
     /// <summary>
     /// Used to turn a distance into the leg of a 45-degree step: for d = 10, each leg is 10 /
     /// 1.414..., about 7.07.
     /// </summary>
     private static readonly double Sqrt2 = Math.Sqrt(2);
-    private readonly EdgeCrossingOptimizationStageData splineData;
+    private readonly W3.iHw splineData;
     private W3.ICoordinateSupport coordinateSupport;
     private BusSupport busSupport;
     private W3.H7ao selfLoopRouter;
@@ -81,8 +81,8 @@ namespace zaldaNia.Layout.Hierarchical
         IMapper<Edge, HierarchicalLayoutEdgeDescriptor> eldProvider,
         IMapper<Node, LayoutGrid.Column> columnProvider,
         IMapper<Node, IncrementalNodeHint> ihProvider,
-        IMapper<Edge, EdgeLabelCandidate[]> labelMap,
-        EdgeCrossingOptimizationStageData splineSupport)
+        IMapper<Edge, W3.EQJ[]> labelMap,
+        W3.iHw splineSupport)
     {
       layoutGraph = graph;
       context = layoutContext;
@@ -117,7 +117,7 @@ namespace zaldaNia.Layout.Hierarchical
       swimLaneDescriptor = descriptor;
     }
 
-    internal void SetProfile(Profile value)
+    internal void SetProfile(W3.I7OM value)
     {
       profile = value;
     }
@@ -1019,8 +1019,8 @@ namespace zaldaNia.Layout.Hierarchical
       Node node = layoutGraph.CreateNode();
       node.Layout.SetSize(0d, 0d);
 
-      var labels1 = new List<EdgeLabelCandidate>();
-      var labels2 = new List<EdgeLabelCandidate>();
+      var labels1 = new List<W3.EQJ>();
+      var labels2 = new List<W3.EQJ>();
       if (labelCandidates != null)
       {
         var edgeLabels = labelCandidates[edge];
@@ -1029,7 +1029,7 @@ namespace zaldaNia.Layout.Hierarchical
           for (int i = 0; i < edgeLabels.Length; i++)
           {
             var z = edgeLabels[i];
-            if (z.pQF.YrH())
+            if (z.pQF.AllowsTargetPort())
             {
               labels2.Add(z);
             }

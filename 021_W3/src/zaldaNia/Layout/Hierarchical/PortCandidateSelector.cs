@@ -203,7 +203,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// </summary>
         private static bool HasSingleSide(EdgePortCandidates epc)
         {
-            if (epc == null || epc.xo5() == 0)
+            if (epc == null || epc.CandidateCount() == 0)
             {
                 return true;
             }
@@ -230,7 +230,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// </summary>
         private static bool HasAtMostOneOnSides(PortSides necessarySides, EdgePortCandidates epc)
         {
-            if (epc == null || epc.xo5() <= 1)
+            if (epc == null || epc.CandidateCount() <= 1)
             {
                 return true;
             }
@@ -453,7 +453,7 @@ namespace zaldaNia.Layout.Hierarchical
                 EdgePortCandidates epc;
                 if (edgeEpc.TryGetValue(edge, out epc))
                 {
-                    epc.JoX(match.CreateCandidate());
+                    epc.AddCandidate(match.CreateCandidate());
                 }
                 else
                 {
@@ -559,8 +559,7 @@ namespace zaldaNia.Layout.Hierarchical
         private static void MarkPortGroupEdges(Node node, LayoutGraph graph, IMapper<Edge, bool> edgeMissing,
             IMapper<Edge, bool> moveSourceEdge)
         {
-            IMapper<Edge, Edge> portGroupMasterEdgeDP = graph.Context.GetItemData<Edge>(W3.J7v6
-                .b7Uy);
+            IMapper<Edge, Edge> portGroupMasterEdgeDP = graph.Context.GetItemData<Edge>(W3.PortGroupSupport.SourceLeaderDataKey);
             foreach (Edge edge in node.OutEdges)
             {
                 Edge masterEdge = GetMasterEdge(edge, portGroupMasterEdgeDP);
@@ -571,8 +570,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
             }
 
-            IMapper<Edge, Edge> portGroupMasterEdgeDP2 = graph.Context.GetItemData<Edge>(W3.J7v6
-                .u7UN);
+            IMapper<Edge, Edge> portGroupMasterEdgeDP2 = graph.Context.GetItemData<Edge>(W3.PortGroupSupport.TargetLeaderDataKey);
             foreach (Edge edge in node.InEdges)
             {
                 Edge masterEdge = GetMasterEdge(edge, portGroupMasterEdgeDP2);
