@@ -1495,7 +1495,7 @@ namespace zaldaNia.Layout.Router
 
             // The selection data exists only while the search runs. It is removed in the finally
             // block below.
-            graph.Context.AddData<IMapper<object, List<W3.oW3Z.j5oE>>>(SelectionDataKey, zaldaNia.Utils.Mappers.CreateMapper<object, List<W3.oW3Z.j5oE>>());
+            graph.Context.AddData<IMapper<object, List<W3.CellOccupancy.Registration>>>(SelectionDataKey, zaldaNia.Utils.Mappers.CreateMapper<object, List<W3.CellOccupancy.Registration>>());
             var view = LayoutGraphGrouping.CreateReadOnlyView(graph);
             var configuration = new PathSearchConfiguration(graph, view, this);
 
@@ -1672,7 +1672,7 @@ namespace zaldaNia.Layout.Router
                 routingData.UnmapAll();
             }
             finally {
-                graph.Context.Remove<IMapper<object, List<W3.oW3Z.j5oE>>>(SelectionDataKey);
+                graph.Context.Remove<IMapper<object, List<W3.CellOccupancy.Registration>>>(SelectionDataKey);
             }
         }
 
@@ -2137,7 +2137,7 @@ namespace zaldaNia.Layout.Router
             var results = context.GetPathSearchResults();
             // This is switched back off at the end of the method.
             context.SetMarked(true);
-            IMapper<object, List<W3.oW3Z.j5oE>> selections = graph.Context.GetData<IMapper<object, List<W3.oW3Z.j5oE>>>(SelectionDataKey);
+            IMapper<object, List<W3.CellOccupancy.Registration>> selections = graph.Context.GetData<IMapper<object, List<W3.CellOccupancy.Registration>>>(SelectionDataKey);
 
             //make changes visible to the path search context
             foreach (var edge in graph.Edges.Where(edge => results.nWt1(edge) != null)) {
@@ -2148,7 +2148,7 @@ namespace zaldaNia.Layout.Router
 
             //compute new paths
             foreach (var edgeGroup in GroupEdges(edges, routingData, true)) {
-                IMapper<W3.oWPy, List<W3.oW3Z.j5oE>> previousSelections = zaldaNia.Utils.Mappers.CreateMapper<W3.oWPy, List<W3.oW3Z.j5oE>>();
+                IMapper<W3.oWPy, List<W3.CellOccupancy.Registration>> previousSelections = zaldaNia.Utils.Mappers.CreateMapper<W3.oWPy, List<W3.CellOccupancy.Registration>>();
 
                 // Remove all paths
                 foreach (var edge in edgeGroup) {
@@ -2159,7 +2159,7 @@ namespace zaldaNia.Layout.Router
                     previousSelections[key] = selection;
                     selections[key] = null;
                     for (var i = 0; i < selection.Count; i++) {
-                        selection[i].O5o1();
+                        selection[i].Remove();
                     }
                 }
 
@@ -2185,7 +2185,7 @@ namespace zaldaNia.Layout.Router
                         var selection = previousSelections[key];
                         selections[key] = selection;
                         for (var i = 0; i < selection.Count; i++) {
-                            selection[i].s5o3();
+                            selection[i].Insert();
                         }
                     }
 
@@ -2308,7 +2308,7 @@ namespace zaldaNia.Layout.Router
         }
 
         [NotNull]
-        internal static readonly ValueDataKey<IMapper<object, List<W3.oW3Z.j5oE>>> SelectionDataKey =
+        internal static readonly ValueDataKey<IMapper<object, List<W3.CellOccupancy.Registration>>> SelectionDataKey =
             W3.bXdP.WX7v;
 
         /// <summary>

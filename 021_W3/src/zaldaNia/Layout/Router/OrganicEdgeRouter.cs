@@ -1163,6 +1163,14 @@ namespace zaldaNia.Layout.Router
 			return mapper;
 		}
 
+		/// <summary>
+		/// Runs inside the port placement stage, before its corrections: organic routes have no main
+		/// direction, so the stage corrects ports without a layout orientation.
+		/// </summary>
+		private void PreparePortPlacementStage(LayoutGraph graph) {
+			portPlacementStage.LayoutOrientation = null;
+		}
+
 		private sealed class BendSubstitutionStageImpl : BendSubstitutionStage {
 			public BendSubstitutionStageImpl() : base(1d, null) {}
 

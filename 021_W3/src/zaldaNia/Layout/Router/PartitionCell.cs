@@ -36,7 +36,7 @@ namespace zaldaNia.Layout.Router
 
     internal double[] values;
     internal object tag;
-    private oW3Z attachedData;
+    private CellOccupancy attachedData;
     private Myk<object, object> secondaryData;
     internal dWRh.S5GG partitionEntry;
 
@@ -134,12 +134,12 @@ namespace zaldaNia.Layout.Router
       contextData.Clear();
     }
 
-    internal oW3Z GetAttachedData()
+    internal CellOccupancy GetAttachedData()
     {
       return attachedData;
     }
 
-    internal void SetAttachedData(oW3Z data)
+    internal void SetAttachedData(CellOccupancy data)
     {
       attachedData = data;
     }

@@ -19,7 +19,7 @@ namespace zaldaNia.Layout.Router
 		private sWuI mergeInfo;
 		private NWhN preRoutingResult;
 		private EdgeCellInfo[] edgeCellInfos;
-		private List<oW3Z.j5oE> storedEntries;
+		private List<CellOccupancy.Registration> storedEntries;
 		private RoutingObstacle source;
 		private RoutingObstacle target;
 		private readonly EdgeRouterEdgeDescriptor descriptor;
@@ -275,22 +275,22 @@ namespace zaldaNia.Layout.Router
 				for (int i = 0 ; i < edgeCellInfos.Length ; i++)
 				{
 					EdgeCellInfo edgeCellInfo = edgeCellInfos[i];
-					edgeCellInfo.Cell.GetAttachedData () .GWYm (edgeCellInfo, this, a) ;
+					edgeCellInfo.Cell.GetAttachedData () .Add (edgeCellInfo, this, a) ;
 				}
 			}
 			else
 			{
 				for (int i = 0 ; i < storedEntries.Count ; i++)
 				{
-					storedEntries[i].s5o3 () ;
+					storedEntries[i].Insert () ;
 				}
-				a.Context.GetData<IMapper<object, List<oW3Z.j5oE>>> (EdgeRouter.SelectionDataKey) [this] = storedEntries;
+				a.Context.GetData<IMapper<object, List<CellOccupancy.Registration>>> (EdgeRouter.SelectionDataKey) [this] = storedEntries;
 			}
 		}
 
 		internal void ReleaseStoredEntries ( LayoutGraph a )
 		{
-			IMapper<object, List<oW3Z.j5oE>> data = a.Context.GetData<IMapper<object, List<oW3Z.j5oE>>> (EdgeRouter.SelectionDataKey) ;
+			IMapper<object, List<CellOccupancy.Registration>> data = a.Context.GetData<IMapper<object, List<CellOccupancy.Registration>>> (EdgeRouter.SelectionDataKey) ;
 			// Keeps the list taken from the mapper so RegisterPath can restore it, and clears the
 			// mapper slot. storedEntries takes whatever the mapper returns, so with no slot entry
 			// the next RegisterPath re-registers from edgeCellInfos.
@@ -299,7 +299,7 @@ namespace zaldaNia.Layout.Router
 			{
 				for (int i = 0 ; i < storedEntries.Count ; i++)
 				{
-					storedEntries[i].O5o1 () ;
+					storedEntries[i].Remove () ;
 				}
 				data[this] = null;
 			}
