@@ -54,20 +54,6 @@ namespace W3
 
     internal YList<Edge> GetSelfLoops() => selfLoops;
 
-    /// <summary>Takes a self-loop met while the layers are built out of the graph until <see cref="Reinsert"/>.</summary>
-    internal void H7aD(LayoutGraph graph, Edge edge)
-    {
-      if (!selfLoops.Contains(edge))
-      {
-        selfLoops.Add(edge);
-      }
-      if (graph.Contains(edge))
-      {
-        hider = hider ?? new LayoutGraphHider(graph);
-        hider.Hide(edge);
-      }
-    }
-
     /// <summary>Hides the self-loops still in the graph until <see cref="P7aS"/>.</summary>
     internal void I7aj(LayoutGraph graph)
     {

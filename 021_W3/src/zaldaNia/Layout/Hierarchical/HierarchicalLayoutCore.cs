@@ -3384,14 +3384,5 @@ namespace zaldaNia.Layout.Hierarchical
         SequenceIncrementalEdges = new List<Edge>(120);
       }
     }
-
-    /// <summary>
-    /// The length of the diagonal end segment of an octilinear edge: its descriptor's minimum
-    /// octilinear segment length.
-    /// </summary>
-    internal static double GetEdgeConnectionOffset(HierarchicalLayoutEdgeContext edgeContext)
-    {
-      return edgeContext.EdgeDescriptor?.MinimumOctilinearSegmentLength ?? 0.0;
-    }
   }
 }
