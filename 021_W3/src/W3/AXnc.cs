@@ -45,7 +45,7 @@ namespace W3
             LayoutGraphHider hider = new LayoutGraphHider(graph);
 
             cXpj(graph, hider);
-            xXHE.wXHl(graph, hider, false);
+            ClusteringCoefficient.HideSelfLoopsAndMultiEdges(graph, hider, false);
 
             // Each member of a clique of size k has at least k-1 neighbours inside it, so nodes
             // with a lower degree can never take part.

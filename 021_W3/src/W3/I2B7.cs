@@ -57,7 +57,7 @@ namespace W3
 			IMapper<Node, int> supplies = W3.ArrayMappers.CreateNodeMapper(supply);
 			IMapper<Edge, int> flow = graph.CreateEdgeDataMap<int>();
 			IMapper<Node, int> potentials = graph.CreateNodeDataMap<int>();
-			mXcx.EXc8(graph, zeros, capacities, lengths, supplies, flow, potentials);
+			FlowAlgorithms.MinCostFlowWithLowerBounds(graph, zeros, capacities, lengths, supplies, flow, potentials);
 			foreach (Node node in graph.Nodes)
 			{
 				segments.t26Y(node).P2C3(potentials[node]);
