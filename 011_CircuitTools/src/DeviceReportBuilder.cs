@@ -26,28 +26,7 @@ internal static class DeviceReportBuilder
         ReportSettings settings = SettingsHelper.CurrentProjectSettings.LegendReportSettings;
         using var db = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
         DeviceLegendReport.LoadEntities(db);
-        var queryOptions = new DeviceReportQueryOptions
-        {
-            HandlesList = handles,
-            DrawingGuid = drawingId,
-            IncludeExistingParts = settings.IncludeExistingParts,
-            IncludeAssemblyComponents = settings.IncludeAssemblyComponents,
-            PlaceAssemblyComponentsLast = settings.PlaceAssemblyComponentsLast,
-            ReportColumns = ReportBuilderService.ReportColumns(settings),
-        };
-        var formattingOptions = new DeviceReportFormattingOptions
-        {
-            AllCaps = settings.AllCaps,
-            SetPrecision = settings.SetPrecision,
-            UseShortDescription = settings.UseShortDescription,
-            RemoveEmptyColumns = settings.RemoveEmptyColumns,
-            IncludeAssemblyComponents = settings.IncludeAssemblyComponents,
-            PlaceAssemblyComponentsLast = settings.PlaceAssemblyComponentsLast,
-            ReportColumns = ReportBuilderService.ReportColumns(settings),
-            ProjectName = zalrora.Runtime.Project.CurrentProjectName,
-            SaveToFile = saveToFile,
-            OutputPath = path,
-        };
+        var (queryOptions, formattingOptions) = ReportBuilderService.DeviceReportOptions(settings, path, handles, drawingId, saveToFile);
         return new List<ReportWorksheet>
         {
             ServiceLocator.GetRequiredService<IDeviceLegendReport>().GenerateLegendWorksheet(db, queryOptions, formattingOptions)

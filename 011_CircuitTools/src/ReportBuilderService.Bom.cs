@@ -28,6 +28,16 @@ internal sealed partial class ReportBuilderService
         ReportSettings settings = SettingsHelper.CurrentProjectSettings.BOMReportSettings;
         using var db = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
         BillOfMaterialReport.LoadEntities(db);
+        var (queryOptions, formattingOptions) = DeviceReportOptions(settings, path, handles, drawingId, saveToFile);
+        return new List<ReportWorksheet>
+        {
+            ServiceLocator.GetRequiredService<IBillOfMaterialReport>().GenerateBillOfMaterialWorksheet(db, queryOptions, formattingOptions)
+        };
+    }
+
+    /// <summary>The query and formatting options of a device report from its project settings.</summary>
+    internal static (DeviceReportQueryOptions, DeviceReportFormattingOptions) DeviceReportOptions(ReportSettings settings, string path, List<string> handles, Guid drawingId, bool saveToFile)
+    {
         var queryOptions = new DeviceReportQueryOptions
         {
             HandlesList = handles,
@@ -50,10 +60,7 @@ internal sealed partial class ReportBuilderService
             SaveToFile = saveToFile,
             OutputPath = path,
         };
-        return new List<ReportWorksheet>
-        {
-            ServiceLocator.GetRequiredService<IBillOfMaterialReport>().GenerateBillOfMaterialWorksheet(db, queryOptions, formattingOptions)
-        };
+        return (queryOptions, formattingOptions);
     }
 
     /// <summary>The report's columns as the project settings list them.</summary>

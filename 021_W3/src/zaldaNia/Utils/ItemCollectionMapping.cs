@@ -75,13 +75,7 @@ namespace zaldaNia.Utils {
 			if (collection.Count == 0) {
 				return;
 			}
-			List<KeyValuePair<TValue, IMapper<TItem, bool>>> list = new List<KeyValuePair<TValue, IMapper<TItem, bool>>>();
-			foreach (Tuple tuple in collection) {
-				if (tuple.ItemCollectionMapping.CreateMapping() is IMapper<TItem, bool> mapper) {
-					list.Add(new KeyValuePair<TValue, IMapper<TItem, bool>>(tuple.CollectionKey, mapper));
-				}
-			}
-			graph.AddItemData(key, new CollectionInverseMapping<TItem, TValue>(list));
+			graph.AddItemData(key, InverseMapping<TItem>());
 		}
 
 		private sealed class Tuple {
@@ -130,13 +124,7 @@ namespace zaldaNia.Utils {
 			if (collection.Count == 0) {
 				return;
 			}
-			List<KeyValuePair<TValue, IMapper<TItem, bool>>> list = new List<KeyValuePair<TValue, IMapper<TItem, bool>>>();
-			foreach (Tuple tuple in collection) {
-				if (tuple.ItemCollectionMapping.CreateMapping() is IMapper<TItem, bool> mapper) {
-					list.Add(new KeyValuePair<TValue, IMapper<TItem, bool>>(tuple.CollectionKey, mapper));
-				}
-			}
-			graph.AddItemData(key, new CollectionInverseMapping<TItem, TValue>(list));
+			graph.AddItemData(key, InverseMapping<TItem>());
 		}
 
 		/// <summary>
@@ -148,23 +136,22 @@ namespace zaldaNia.Utils {
 				return;
 			}
 			if (key is NodeDataKey<TValue> nodeDataKey) {
-				List<KeyValuePair<TValue, IMapper<TNode, bool>>> list = new List<KeyValuePair<TValue, IMapper<TNode, bool>>>();
-				foreach (Tuple tuple in collection) {
-					if (tuple.ItemCollectionMapping.CreateMapping() is IMapper<TNode, bool> mapper) {
-						list.Add(new KeyValuePair<TValue, IMapper<TNode, bool>>(tuple.CollectionKey, mapper));
-					}
-				}
-				graph.AddItemData(nodeDataKey, new CollectionInverseMapping<TNode, TValue>(list));
+				graph.AddItemData(nodeDataKey, InverseMapping<TNode>());
 			}
 			if (key is EdgeDataKey<TValue> edgeDataKey) {
-				List<KeyValuePair<TValue, IMapper<TEdge, bool>>> list = new List<KeyValuePair<TValue, IMapper<TEdge, bool>>>();
-				foreach (Tuple tuple in collection) {
-					if (tuple.ItemCollectionMapping.CreateMapping() is IMapper<TEdge, bool> mapper) {
-						list.Add(new KeyValuePair<TValue, IMapper<TEdge, bool>>(tuple.CollectionKey, mapper));
-					}
-				}
-				graph.AddItemData(edgeDataKey, new CollectionInverseMapping<TEdge, TValue>(list));
+				graph.AddItemData(edgeDataKey, InverseMapping<TEdge>());
 			}
+		}
+
+		/// <summary>Each item's value: that of the first collection holding it.</summary>
+		private CollectionInverseMapping<T, TValue> InverseMapping<T>() {
+			List<KeyValuePair<TValue, IMapper<T, bool>>> list = new List<KeyValuePair<TValue, IMapper<T, bool>>>();
+			foreach (Tuple tuple in collection) {
+				if (tuple.ItemCollectionMapping.CreateMapping() is IMapper<T, bool> mapper) {
+					list.Add(new KeyValuePair<TValue, IMapper<T, bool>>(tuple.CollectionKey, mapper));
+				}
+			}
+			return new CollectionInverseMapping<T, TValue>(list);
 		}
 	}
 }
