@@ -443,7 +443,7 @@ namespace zaldaNia.Layout.Multipage
 
         // The new label is linked to the source label, and the label data is copied so both labels
         // resolve to the same original id.
-        newLabel.vX5u(label);
+        newLabel.CopyPositionFrom(label);
         VgtG labelData = context.GetEdgeLabelInfo(label);
         if (labelData != null)
         {
@@ -982,10 +982,10 @@ namespace zaldaNia.Layout.Multipage
     private LayoutGraph Join(LayoutGraph first, LayoutGraph second, bool horizontal)
     {
       LayoutGraph joined = new LayoutGraph();
-      var copier = new ngt2(new CopyHandler(this, true));
+      var copier = new GraphCopier(new CopyHandler(this, true));
       var firstLocation = GetLocation(first);
       MDz.fj5(first, first.Nodes, -firstLocation.X, -firstLocation.Y);
-      copier.ogt7(first, joined);
+      copier.CopyGraph(first, joined);
 
       var secondLocation = GetLocation(second);
       // add additional space for the edge connectors
@@ -1004,7 +1004,7 @@ namespace zaldaNia.Layout.Multipage
       }
 
       MDz.fj5(second, second.Nodes, offset.X - secondLocation.X, offset.Y - secondLocation.Y);
-      copier.ogt7(second, joined);
+      copier.CopyGraph(second, joined);
 
       CopyGrouping(joined, first, second);
 
@@ -1122,7 +1122,7 @@ namespace zaldaNia.Layout.Multipage
     {
       YList<object> clusterIds = new YList<object>();
       Myk<object, List<LayoutGraph>> clusterPages = new Myk<object, List<LayoutGraph>>();
-      ngt2 copier = new ngt2(new CopyHandler(this, true));
+      GraphCopier copier = new GraphCopier(new CopyHandler(this, true));
       List<LayoutGraph> createdPages = new List<LayoutGraph>();
       foreach (Node node in inputGraph.Nodes)
       {
@@ -1864,8 +1864,8 @@ namespace zaldaNia.Layout.Multipage
       [NotNull] RectD boundingRectangle)
     {
       IMapper<Edge, bool> fixedEdges = Mappers.FromDelegate<Edge, bool>(edge => !selectedEdgesDP[edge], null);
-      bool orthogonal = MDz.NjW(graph, fixedEdges, .51);
-      if (orthogonal || MDz.Ij2(graph, fixedEdges, .51))
+      bool orthogonal = LayoutGraphUtil.IsOrthogonal(graph, fixedEdges, .51);
+      if (orthogonal || LayoutGraphUtil.IsOctilinear(graph, fixedEdges, .51))
       {
         zaldaNia.Layout.Router.EdgeRouter edgeRouter = new zaldaNia.Layout.Router.EdgeRouter();
         edgeRouter.NodeLabelPlacement = EdgeRouterNodeLabelPlacement.IgnoreGroupLabels;
@@ -2130,19 +2130,19 @@ namespace zaldaNia.Layout.Multipage
 
     private LayoutGraph CopySubgraph(LayoutGraph graph, YList<Node> nodes, bool mapToOriginal)
     {
-      ngt2 copier = new ngt2(new CopyHandler(this, mapToOriginal));
-      return copier.Fgt5(graph, nodes);
+      GraphCopier copier = new GraphCopier(new CopyHandler(this, mapToOriginal));
+      return copier.CreateCopy(graph, nodes);
     }
 
     private LayoutGraph CopyForFinalization(LayoutGraph graph)
     {
-      ngt2 copier = new ngt2(new CopyHandler(this, false));
-      return copier.kgtX(graph);
+      GraphCopier copier = new GraphCopier(new CopyHandler(this, false));
+      return copier.CreateCopy(graph);
     }
 
-    private LayoutGraph CopyNode(Node node, ngt2 copier)
+    private LayoutGraph CopyNode(Node node, GraphCopier copier)
     {
-      return copier.Fgt5(node.Graph, new YList<Node> {node});
+      return copier.CreateCopy(node.Graph, new YList<Node> {node});
     }
 
     private ILinkedItemEnumerable<Node> GetNonGroupNodes(LayoutGraph graph)
@@ -2219,15 +2219,15 @@ namespace zaldaNia.Layout.Multipage
       }
 
       // Group nodes are not copied; containers are rebuilt by agqZ at the end.
-      ngt2 copier = new ngt2(new CopyHandler(this, false, markedNodes));
+      GraphCopier copier = new GraphCopier(new CopyHandler(this, false, markedNodes));
 
       LayoutGraph graph = graphs[0];
 
-      LayoutGraph result = copier.Fgt5(graph, GetNonGroupNodes(graph));
+      LayoutGraph result = copier.CreateCopy(graph, GetNonGroupNodes(graph));
       for (int graphIndex = 1; graphIndex < graphs.Count; graphIndex++)
       {
         graph = graphs[graphIndex];
-        copier.sgty(graph, GetNonGroupNodes(graph), result);
+        copier.CopyNodes(graph, GetNonGroupNodes(graph), result);
       }
 
       // construct mapping of connectors
@@ -2595,7 +2595,7 @@ namespace zaldaNia.Layout.Multipage
     {
     }
 
-    internal ngt2.VyRp lgkW(bool mapToOriginal)
+    internal GraphCopier.DefaultCopyFactory lgkW(bool mapToOriginal)
     {
       return new CopyHandler(this, mapToOriginal);
     }
@@ -3214,7 +3214,7 @@ namespace zaldaNia.Layout.Multipage
     /// Copies elements with their context data; with mapToOriginal the copies are also registered
     /// as the current page nodes for their ids.
     /// </summary>
-    private class CopyHandler : ngt2.VyRp
+    private class CopyHandler : GraphCopier.DefaultCopyFactory
     {
       private readonly bool mapToOriginal;
       private readonly HashSet<Node> markedNodes;
@@ -3227,9 +3227,9 @@ namespace zaldaNia.Layout.Multipage
         this.markedNodes = markedNodes;
       }
 
-      public override Node FNTo(LayoutGraph graph, Node original)
+      public override Node CopyNode(LayoutGraph graph, Node original)
       {
-        Node node = base.FNTo(graph, original);
+        Node node = base.CopyNode(graph, original);
         // Marked status goes with the copy, so the copy is placed by the partial layout.
         if ((markedNodes != null) && markedNodes.Contains(original))
         {
@@ -3246,17 +3246,17 @@ namespace zaldaNia.Layout.Multipage
         return node;
       }
 
-      protected override NodeLabel YNTD(Node node, NodeLabel original)
+      protected override NodeLabel CopyNodeLabel(Node node, NodeLabel original)
       {
-        NodeLabel nodeLabel = base.YNTD(node, original);
+        NodeLabel nodeLabel = base.CopyNodeLabel(node, original);
         MultiPageNodeLabelInfo data = layout.layoutContext.GetNodeLabelInfo(original);
         layout.layoutContext.SetNodeLabelInfo(nodeLabel, new MultiPageNodeLabelInfo(data));
         return nodeLabel;
       }
 
-      protected override EdgeLabel HNTj(Edge edge, EdgeLabel original)
+      protected override EdgeLabel CopyEdgeLabel(Edge edge, EdgeLabel original)
       {
-        EdgeLabel edgeLabel = base.HNTj(edge, original);
+        EdgeLabel edgeLabel = base.CopyEdgeLabel(edge, original);
         VgtG data = layout.layoutContext.GetEdgeLabelInfo(original);
         layout.layoutContext.SetEdgeLabelInfo(edgeLabel, new VgtG(data));
         return edgeLabel;
@@ -3265,9 +3265,9 @@ namespace zaldaNia.Layout.Multipage
       /// <summary>
       /// Copies an edge into the given graph <paramref name="graph"/> and stores its data.
       /// </summary>
-      public override Edge ONTG(LayoutGraph graph, Node source, Node target, Edge original)
+      public override Edge CopyEdge(LayoutGraph graph, Node source, Node target, Edge original)
       {
-        Edge edge = base.ONTG(graph, source, target, original);
+        Edge edge = base.CopyEdge(graph, source, target, original);
         MultiPageEdgeInfo data = layout.layoutContext.GetEdgeInfo(original);
         layout.layoutContext.SetEdgeInfo(edge, new MultiPageEdgeInfo(edge, data));
         if (mapToOriginal)
@@ -3278,7 +3278,7 @@ namespace zaldaNia.Layout.Multipage
         return edge;
       }
 
-      public override void iNTi(LayoutGraph source, LayoutGraph copy)
+      public override void PreCopyGraphData(LayoutGraph source, LayoutGraph copy)
       {
         // A new layer keeps the copied data apart from data added later to the copy.
         copy.Context.PushLayer();

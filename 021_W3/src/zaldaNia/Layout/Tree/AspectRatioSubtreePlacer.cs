@@ -527,7 +527,7 @@ namespace zaldaNia.Layout.Tree {
     [NotNull]
     public Comparison<Edge> CreateFromSketchComparison() {
       // The sketch comparison orders children along the axis in which they are stacked.
-      return new SingleLayerSubtreePlacer.z5uw(ChildArrangement == ChildArrangementPolicy.Vertical).Compare;
+      return new SingleLayerSubtreePlacer.PositionComparer(ChildArrangement == ChildArrangementPolicy.Vertical).Compare;
     }
 
     [NotNull]

@@ -474,7 +474,7 @@ namespace zaldaNia.Layout.Tree
 
 		public virtual void ApplyLayout(LayoutGraph graph)
 		{
-			var rt = LabelLayoutPreparation.Prepare(LayoutStages, graph, m_nodeLabelPlacement,
+			var rt = W3.GenericLabelingConfiguration.ConfigureGenericLabeling(LayoutStages, graph, m_nodeLabelPlacement,
 				m_edgeLabelPlacement);
 			LayoutStageStack.LinkCoreLayouts(LayoutStages.Stack, ApplyLayoutCore).ApplyLayout(graph);
 			
@@ -2622,6 +2622,9 @@ namespace zaldaNia.Layout.Tree
 			internal bool HasCustomParentConnectorCoords { get; private set; }
 
 			internal void SetCustomParentConnectorCoords(bool value) => HasCustomParentConnectorCoords = value;
+
+			/// <summary>Whether the connection to the parent is the plain root edge, without target points of its own.</summary>
+			internal bool IsRootEdgeSubtree() => m_targetPoints == null || m_targetPoints.Count == 0;
 		}
 
 		/// <summary>
