@@ -9,6 +9,9 @@ namespace W3
 
   internal enum gFu
   {
-    EFe
+    EFe,
+
+    /// <summary>Straight edges from parent to child, without bus bends.</summary>
+    Straight
   }
 }

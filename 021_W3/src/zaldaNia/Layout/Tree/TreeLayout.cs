@@ -82,7 +82,7 @@ namespace zaldaNia.Layout.Tree
 		private IMapper<Edge, LabelProxy[]> m_edgeLabelProxies;
 		private IMapper<Node, LabelProxy[]> m_nodeLabelProxies;
 		private IMapper<Node, InsetsD?> m_nodeMarginProvider;
-		private NodeTypeComparer m_nodeTypeComparer;
+		private Ns1 m_nodeTypeComparer;
 		private bool m_fromSketchMode;
 
 		private readonly double EDGELABEL_HORIZONTAL_MARGIN = 2;
@@ -575,7 +575,7 @@ namespace zaldaNia.Layout.Tree
 					{
 						if (nodeTypes[node] != null)
 						{
-							m_nodeTypeComparer = new NodeTypeComparer(graph, nodeTypes, null);
+							m_nodeTypeComparer = new Ns1(graph, nodeTypes, null);
 							break;
 						}
 					}
@@ -609,7 +609,7 @@ namespace zaldaNia.Layout.Tree
 				Node root = W3.TreeAlgorithms.GetRoot(graph);
 				if (m_nodeTypeComparer != null)
 				{
-					m_nodeTypeComparer.Initialize(root);
+					m_nodeTypeComparer.ksM(root);
 				}
 				if (grouped)
 				{
@@ -752,30 +752,30 @@ namespace zaldaNia.Layout.Tree
 				placer = new LevelAlignedSubtreePlacer(null) { RootAlignment = SubtreeRootAlignment.CenterOfPorts };
 			}
 
-			FastTreeEdgeStyle edgeStyle = placer.EdgeRoutingStyle == LevelAlignedSubtreePlacerRoutingStyle.Orthogonal
-				? FastTreeEdgeStyle.Orthogonal
-				: FastTreeEdgeStyle.Straight;
+			gFu edgeStyle = placer.EdgeRoutingStyle == LevelAlignedSubtreePlacerRoutingStyle.Orthogonal
+				? gFu.EFe
+				: gFu.Straight;
 			// The cast is valid because CheckGraphCompliance allows only TreeLayoutPortAssigner
 			// before this method is called.
 			var assigner = (TreeLayoutPortAssigner)(graph.Context.GetItemData<ITreeLayoutPortAssigner>(PortAssignerDataKey)?[graph.Nodes.First] ?? m_defaultPortAssigner);
-			FastTreePortStyle portStyle = assigner.Mode == PortAssignmentMode.Center
-				? FastTreePortStyle.Center
-				: FastTreePortStyle.Distributed;
+			FFM portStyle = assigner.Mode == PortAssignmentMode.Center
+				? FFM.dF8
+				: FFM.zFP;
 
-			var fastLayout = new FastTreeLayout();
+			var fastLayout = new Xpn();
 			ConfigureOutEdgeOrder(graph, fastLayout);
-			fastLayout.SetEdgeStyle(edgeStyle);
-			fastLayout.SetLayerSpacing(placer.LayerSpacing);
+			fastLayout.cp0(edgeStyle);
+			fastLayout.vpC(placer.LayerSpacing);
 			// The bus alignment splits the layer spacing between parent and child: alignment 0.3
 			// with spacing 40 gives 12 above and 28 below the bus.
-			fastLayout.SetParentBusDistance(placer.LayerSpacing * placer.BusAlignment);
-			fastLayout.SetChildBusDistance(placer.LayerSpacing * (1 - placer.BusAlignment));
-			fastLayout.SetNodeSpacing(placer.Spacing);
-			fastLayout.SetPortStyle(portStyle);
+			fastLayout.HFd(placer.LayerSpacing * placer.BusAlignment);
+			fastLayout.hFg(placer.LayerSpacing * (1 - placer.BusAlignment));
+			fastLayout.mps(placer.Spacing);
+			fastLayout.ypp(portStyle);
 			fastLayout.ApplyLayout(graph);
 		}
 
-		private static void ConfigureOutEdgeOrder(LayoutGraph graph, FastTreeLayout fastLayout)
+		private static void ConfigureOutEdgeOrder(LayoutGraph graph, Xpn fastLayout)
 		{
 			IMapper<Node, object> nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
 			bool hasNodeTypes = false;
@@ -793,14 +793,14 @@ namespace zaldaNia.Layout.Tree
 			Comparison<Edge> comparison = graph.Context.GetItemData(OutEdgeComparisonDataKey)?[graph.Nodes.First];
 			if (comparison == null)
 			{
-				comparison = TreeRootUtil.CreateDefaultOutEdgeComparison();
+				comparison = l4T.O4H();
 			}
 			if (hasNodeTypes)
 			{
-				fastLayout.OutEdgeComparer = new NodeTypeComparer(graph, nodeTypes, comparison);
+				fastLayout.eFy = new Ns1(graph, nodeTypes, comparison);
 				return;
 			}
-			fastLayout.OutEdgeComparer = ComparerUtil.FromComparison<Edge>(comparison);
+			fastLayout.eFy = Comparer<Edge>.Create(comparison);
 		}
 
 		private void CollectOriginalNodes(LayoutGraph graph)
@@ -1100,7 +1100,7 @@ namespace zaldaNia.Layout.Tree
 			{
 				// The node type comparer wraps the current comparison and is reset afterwards,
 				// because one instance is shared by all nodes.
-				m_nodeTypeComparer.Delegate = comp2;
+				m_nodeTypeComparer.rsi = comp2;
 				comp2 = m_nodeTypeComparer.Compare;
 			}
 
@@ -1108,7 +1108,7 @@ namespace zaldaNia.Layout.Tree
 				sortingCallback(comp2);
 
 			if (m_nodeTypeComparer != null)
-				m_nodeTypeComparer.Delegate = null;
+				m_nodeTypeComparer.rsi = null;
 		}
 
 		/// <summary>
@@ -1616,7 +1616,7 @@ namespace zaldaNia.Layout.Tree
 			}
 
 			// retrieve root of tree
-			Node root = TreeRootUtil.GetSelectedRoot(graph, SelectedRootDataKey);
+			Node root = l4T.P4U(graph, SelectedRootDataKey);
 			if (root == null)
 				root = W3.TreeAlgorithms.GetRoot(graph);
 
@@ -2298,7 +2298,7 @@ namespace zaldaNia.Layout.Tree
 					AddBoundsToShape(bounds);
 					return;
 				}
-				PointD[] corners = GeometryUtil.GetCorners(rectangle);
+				PointD[] corners = RectangleGeometry.GetCorners(rectangle);
 				for (int i = 0; i < corners.Length; i++)
 				{
 					PointD p1 = corners[i];
