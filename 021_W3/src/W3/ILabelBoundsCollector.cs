@@ -7,7 +7,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class ILabelBoundsCollector
+  /// <summary>Takes the boxes of the labels that the tree layout has placed.</summary>
+  internal interface ILabelBoundsCollector
   {
+    void Include([NotNull] LayoutGraph graph, [NotNull] zaldaNia.Layout.Tree.LabelProxy label);
   }
 }

@@ -409,6 +409,13 @@ namespace zaldaNia.Layout.Tree
             {
                 return owner;
             }
+
+            /// <summary>Forgets the placer and processor chosen in an earlier layout.</summary>
+            internal void Reset()
+            {
+                placer = null;
+                processor = null;
+            }
         }
 
         internal sealed class s5YW

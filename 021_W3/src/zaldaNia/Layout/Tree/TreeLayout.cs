@@ -508,6 +508,8 @@ namespace zaldaNia.Layout.Tree
 			}
 
 			m_abortController = graph.Context.LayoutAbortController;
+			// The depth information of bus-style level aligned placers is computed anew for each layout.
+			cBn = null;
 			CollectOriginalNodes(graph);
 			bool grouped = LayoutGraphGrouping.IsGrouped(graph) && m_groupingSupported;
 			m_groupHierarchy = null;
@@ -814,7 +816,7 @@ namespace zaldaNia.Layout.Tree
 
 		private void BuildGroupHierarchyLayerOffsetMapper([NotNull] LayoutGraph graph, [NotNull] YList<Node> groupNodes)
 		{
-			IMapper<Node, LayerPaddingData.NodeData> layerData = graph.Context.GetItemData<LayerPaddingData.NodeData>(LayerPaddingData.NodeDataKey);
+			IMapper<Node, mhJ.z51y> layerData = graph.Context.GetItemData(mhJ.kh9);
             if (layerData == null || m_groupNodePaddingDataProvider == null)
 		        return;
 		    IMapper<Node, SizeD?> minimumGroupNodeSizes = graph.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
@@ -825,7 +827,7 @@ namespace zaldaNia.Layout.Tree
 			foreach (var node in groupNodes)
 			{
 				var nodeGroupPadding = m_groupNodePaddingDataProvider[node];
-				var childrenInsets = NodeMarginUtil.GetGroupInsets(graph, node);
+				var childrenInsets = NodeMarginUtil.GetNodeMargins(graph, node);
 				if (!nodeGroupPadding.HasValue && InsetsD.Empty.Equals(childrenInsets))
 				{
 					if (minimumGroupNodeSizes == null || !minimumGroupNodeSizes[node].HasValue)
@@ -843,23 +845,23 @@ namespace zaldaNia.Layout.Tree
 				    var desNodeTreeInfo = layerData[desCandidate];
 					if (desNodeTreeInfo == null) continue;
 
-					if (desNodeTreeInfo.LayerIndex() >= maxLayerIdx)
+					if (desNodeTreeInfo.Y51A() >= maxLayerIdx)
 					{
 						//if a new layer has been found
-						if (desNodeTreeInfo.LayerIndex() > maxLayerIdx)
+						if (desNodeTreeInfo.Y51A() > maxLayerIdx)
 						{
-							maxLayerIdx = desNodeTreeInfo.LayerIndex();
+							maxLayerIdx = desNodeTreeInfo.Y51A();
 							bottomNodes.Clear();
 						}
 						bottomNodes.Add(desCandidate);
 
 					}
-					if (desNodeTreeInfo.LayerIndex() <= minLayerIdx)
+					if (desNodeTreeInfo.Y51A() <= minLayerIdx)
 					{
 						//if a new layer has been found
-						if (desNodeTreeInfo.LayerIndex() < minLayerIdx)
+						if (desNodeTreeInfo.Y51A() < minLayerIdx)
 						{
-							minLayerIdx = desNodeTreeInfo.LayerIndex();
+							minLayerIdx = desNodeTreeInfo.Y51A();
 							topNodes.Clear();
 						}
 						topNodes.Add(desCandidate);
@@ -911,8 +913,8 @@ namespace zaldaNia.Layout.Tree
                 }
                 if (placer is LevelAlignedSubtreePlacer)
                 {
-                    MatrixMath.Matrix labelingPlacement = MatrixMath.Matrix.FromTransform(((LevelAlignedSubtreePlacer)placer).Transformation);
-                    topsAndBottoms.ApplyPadding(node, this, labelingPlacement, topEdgeOffsetMapper[node], bottomEdgeOffsetMapper[node]);
+                    Lf4.B5lp labelingPlacement = Lf4.B5lp.r5lf(((LevelAlignedSubtreePlacer)placer).Transformation);
+                    topsAndBottoms.z51m(node, this, labelingPlacement, topEdgeOffsetMapper[node], bottomEdgeOffsetMapper[node]);
                 }
             }
 		}
@@ -1626,7 +1628,7 @@ namespace zaldaNia.Layout.Tree
 			{
 				IMapper<Node, int> breadthFirstPosInNodes = Mappers.CreateMapper<Node, int>();
 				int idx = 0;
-				foreach (var node in TreeTraversal.BreadthFirstOrder(graph))
+				foreach (var node in UXnY.OXn1(graph, new[] { root }).SelectMany(layer => layer))
 				{
 					breadthFirstPosInNodes[node] = idx++;
 				}
@@ -1991,7 +1993,7 @@ namespace zaldaNia.Layout.Tree
 					}
 				}
 
-				RectD result = AddGroupInsets(graph, groupNode, bounds.ToRectD());
+				RectD result = AddPadding(graph, groupNode, bounds.ToRectD());
 				IMapper<Node, SizeD?> minimumSizes = graph.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
 				if (minimumSizes != null)
 				{
