@@ -211,7 +211,7 @@ namespace zaldaNia.Layout.Tree
                             MinimumFirstSegmentLength = MinimumFirstSegmentLength,
                             MinimumLastSegmentLength = MinimumLastSegmentLength
                         };
-                        result.ph5.yhm(true);
+                        result.corePlacer.yhm(true);
                         return result;
                     }
                 case W3.SubtreePlacement.Chain:
