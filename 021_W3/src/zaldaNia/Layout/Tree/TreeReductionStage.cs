@@ -126,7 +126,7 @@ namespace zaldaNia.Layout.Tree
       LayoutGraphHider hider = new LayoutGraphHider(graph);
       if (AllowMultiParent)
       {
-        TreeGroupingSupport.PrepareGraph(graph, hider, null, null);
+        MultiParentSupport.IdentifyPseudoRoots(graph, hider, null, null);
       }
       // Uses the tree root when the component is a tree, otherwise the first node, which keeps the
       // dummy edges on the root side.
@@ -441,7 +441,7 @@ namespace zaldaNia.Layout.Tree
         IMapper<Node,Node> isGroupMap = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Node>();
         LayoutGraphHider hider = new LayoutGraphHider(graph);
 
-        TreeGroupingSupport.PrepareGraph(graph, hider, isGroupMap, grouping);
+        MultiParentSupport.IdentifyPseudoRoots(graph, hider, isGroupMap, grouping);
 
         // Weights 10 and 1 make the spanning tree prefer edges that do not touch a group.
         List<Edge> treeEdges = W3.GraphConnectivity.MaximumSpanningTree(graph,
