@@ -303,11 +303,11 @@ namespace zaldaNia.Layout.Tree
         else
         {
           // The caller's bundling setting is saved here and restored after the helper layout runs.
-          EdgeBundling existing = graph.Context.GetData(GenericTreeLayouter.EdgeBundlingDpKey);
+          EdgeBundling existing = graph.Context.GetData(W3.BundledSplineRouter.EdgeBundlingDataKey);
 
-          graph.Context.AddData(GenericTreeLayouter.EdgeBundlingDpKey, EdgeBundling);
-          GenericTreeLayouter helper = new GenericTreeLayouter();
-          helper.SetTreeEdgeMap(nonTreeEdgeMap);
+          graph.Context.AddData(W3.BundledSplineRouter.EdgeBundlingDataKey, EdgeBundling);
+          W3.BundledSplineRouter helper = new W3.BundledSplineRouter();
+          helper.SetReroutedEdges(nonTreeEdgeMap);
 
           helper.ApplyLayout(graph);
 
@@ -329,10 +329,10 @@ namespace zaldaNia.Layout.Tree
           }
 
           // restore the original edge bundling settings
-          graph.Context.Remove(GenericTreeLayouter.EdgeBundlingDpKey);
+          graph.Context.Remove(W3.BundledSplineRouter.EdgeBundlingDataKey);
           if (existing != null)
           {
-            graph.Context.AddData(GenericTreeLayouter.EdgeBundlingDpKey, existing);
+            graph.Context.AddData(W3.BundledSplineRouter.EdgeBundlingDataKey, existing);
           }
         }
       }
