@@ -21,5 +21,14 @@ namespace zaldaNia.Layout.Graph
       }
       return selfLoops;
     }
+
+    /// <summary>
+    /// Whether the edges of the group node cannot be tree edges: the group contains nodes (the tree
+    /// layout lays out such groups around their content) and has edges of its own.
+    /// </summary>
+    internal static bool ParentOfGroupMustBeSelfLoopSuppler([NotNull] this LayoutGraph graph, [NotNull] Node groupNode)
+    {
+      return groupNode.Degree > 0 && graph.Has_Children(groupNode);
+    }
   }
 }

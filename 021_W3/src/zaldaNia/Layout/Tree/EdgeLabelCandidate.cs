@@ -8,7 +8,10 @@ namespace zaldaNia.Layout.Tree
   using zaldaNia.Utils;
   using W3;
 
+  /// <summary>A place for an edge label, as the tree reduction stage reports the labels it has placed.</summary>
   public partial class EdgeLabelCandidate
   {
+    /// <summary>The label's box.</summary>
+    public IOrientedRectangle Box { get; set; }
   }
 }
