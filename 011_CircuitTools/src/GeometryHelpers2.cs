@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Autodesk.AutoCAD.Geometry;
 
 internal sealed class GeometryHelpers2
@@ -137,5 +139,50 @@ internal sealed class GeometryHelpers2
             return false;
         var record = (Autodesk.AutoCAD.DatabaseServices.Xrecord)transaction.GetObject(dictionary.GetAt(Exclude3DCalculationKey), Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
         return record.Data?.AsArray().FirstOrDefault().Value is true;
+    }
+
+    /// <summary>
+    /// Cuts back the end of the path that lies inside the block reference's extents (from its
+    /// definition, attribute definitions as in GetBlockAllEntitiesExtents) to where the path leaves
+    /// them, so the path meets the block's outline instead of its centre; the start is tried
+    /// first, then the end. The trimmed path is a new polyline with the same properties (its cut
+    /// segment straight); a path with no end inside, or wholly inside, is left as it is.
+    /// </summary>
+    internal static void TrimAtBlock(Autodesk.AutoCAD.DatabaseServices.Transaction transaction, Autodesk.AutoCAD.DatabaseServices.ObjectId blockId, ref Autodesk.AutoCAD.DatabaseServices.Polyline path, bool includeAttributeDefinitions)
+    {
+        if (path == null || path.NumberOfVertices < 2
+            || transaction.GetObject(blockId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead, true, true) is not Autodesk.AutoCAD.DatabaseServices.BlockReference reference)
+            return;
+        Autodesk.AutoCAD.DatabaseServices.Extents3d extents = reference.Bounds.GetValueOrDefault();
+        AdjustExtents(ref reference, transaction, ref extents, includeAttributeDefinitions, false, false);
+        bool Inside(Point2d p) => p.X >= extents.MinPoint.X && p.X <= extents.MaxPoint.X && p.Y >= extents.MinPoint.Y && p.Y <= extents.MaxPoint.Y;
+        var points = Enumerable.Range(0, path.NumberOfVertices).Select(path.GetPoint2dAt).ToList();
+        var bulges = Enumerable.Range(0, path.NumberOfVertices).Select(path.GetBulgeAt).ToList();
+        bool atEnd = !Inside(points[0]);
+        if (atEnd)
+        {
+            points.Reverse();
+            bulges = bulges.Take(bulges.Count - 1).Reverse().Select(b => -b).Append(0d).ToList();
+        }
+        int outside = points.FindIndex(p => !Inside(p));
+        if (!Inside(points[0]) || outside < 0)
+            return;
+        Point2d from = points[outside - 1], to = points[outside];
+        double Reach(double start, double delta, double min, double max) =>
+            delta > 0 ? (max - start) / delta : delta < 0 ? (min - start) / delta : double.MaxValue;
+        double t = Math.Min(Reach(from.X, to.X - from.X, extents.MinPoint.X, extents.MaxPoint.X), Reach(from.Y, to.Y - from.Y, extents.MinPoint.Y, extents.MaxPoint.Y));
+        var kept = new List<(Point2d Point, double Bulge)> { (new Point2d(from.X + t * (to.X - from.X), from.Y + t * (to.Y - from.Y)), 0d) };
+        kept.AddRange(points.Skip(outside).Zip(bulges.Skip(outside)));
+        if (atEnd)
+        {
+            var reversed = kept;
+            kept = Enumerable.Range(0, reversed.Count)
+                .Select(j => (reversed[reversed.Count - 1 - j].Point, j < reversed.Count - 1 ? -reversed[reversed.Count - 2 - j].Bulge : 0d)).ToList();
+        }
+        var trimmed = new Autodesk.AutoCAD.DatabaseServices.Polyline { Elevation = path.Elevation, Normal = path.Normal };
+        trimmed.SetPropertiesFrom(path);
+        for (int i = 0; i < kept.Count; i++)
+            trimmed.AddVertexAt(i, kept[i].Point, kept[i].Bulge, 0, 0);
+        path = trimmed;
     }
 }
