@@ -39,7 +39,7 @@ namespace W3
       return rootAlignment == MultiLayerSubtreePlacerRootAlignment.Leading;
     }
 
-    /// <summary>The placer's transformation.</summary>
+    /// <summary>The placer's transformation (turns the placer's frame, where the layers lie below the root, into graph coordinates).</summary>
     internal Lf4.B5lp V03 { get; set; }
 
     /// <summary>The distance between two layers.</summary>
@@ -67,9 +67,15 @@ namespace W3
 
     internal void DetermineChildConnectors([NotNull] Node localRoot, [NotNull] IMapper<Node, ParentConnectorDirection> connectorMap)
     {
+      // The parent lies above its children in the placer's own frame; the transformation turns
+      // that side.
+      PointD up = ToReal(0, -1);
+      ParentConnectorDirection direction = Math.Abs(up.Y) >= Math.Abs(up.X)
+        ? (up.Y < 0 ? ParentConnectorDirection.Up : ParentConnectorDirection.Down)
+        : (up.X < 0 ? ParentConnectorDirection.Left : ParentConnectorDirection.Right);
       foreach (Edge edge in localRoot.OutEdges)
       {
-        connectorMap[edge.Target] = ParentConnectorDirection.Up;
+        connectorMap[edge.Target] = direction;
       }
     }
 
@@ -105,6 +111,17 @@ namespace W3
       double firstSegment = Math.Max(minimumFirstSegmentLength, yVG * 0.5);
       double lastSegment = Math.Max(minimumLastSegmentLength, yVG * 0.5);
 
+      // The layers are placed in the placer's own frame (root above, layers downwards); with a
+      // transformation, the shapes are turned into that frame and every move is turned back.
+      bool transformed = !IsIdentity();
+      var frameShapes = new Dictionary<Node, TreeLayout.SubtreeShape>();
+      foreach (Edge edge in localRoot.OutEdges)
+      {
+        TreeLayout.SubtreeShape real = subtreeShapeProvider[edge.Target];
+        frameShapes[edge.Target] = transformed ? real.CreateTransformedCopy(V03.z5l6()) : real;
+      }
+      TreeLayout.SubtreeShape rootFrame = transformed ? rootShape.CreateTransformedCopy(V03.z5l6()) : rootShape;
+
       // The rows are laid out from y = 0 and x = 0 downwards.
       var busYs = new double[rows.Count];
       double rowTop = 0;
@@ -117,8 +134,8 @@ namespace W3
         double rowBottom = rowTop;
         foreach (Edge edge in rows[r])
         {
-          TreeLayout.SubtreeShape shape = subtreeShapeProvider[edge.Target];
-          shape.Move(x - shape.MinX, rowTop - shape.MinY);
+          TreeLayout.SubtreeShape shape = frameShapes[edge.Target];
+          Move(shape, subtreeShapeProvider[edge.Target], x - shape.MinX, rowTop - shape.MinY, transformed);
           x = shape.MaxX + horizontalDistance;
           rowBottom = Math.Max(rowBottom, shape.MaxY);
         }
@@ -145,31 +162,80 @@ namespace W3
 
       // The root stands above the first bus, its first port on the vertical bus (at the bus's
       // leading end) or centred over the widest layer.
-      PointD port = localRoot.aX3P.SourcePortLocation;
-      double rootDx = oVi || rows.Count > 1 ? busX - port.X : widest * 0.5 - localRoot.Layout.CenterX;
-      rootShape.Move(rootDx, busYs[0] - firstSegment - rootShape.MaxY);
+      PointD port = ToFrame(localRoot.aX3P.SourcePortLocation);
+      PointD center = ToFrame(localRoot.Layout.Center);
+      double rootDx = oVi || rows.Count > 1 ? busX - port.X : widest * 0.5 - center.X;
+      double rootDy = busYs[0] - firstSegment - rootFrame.MaxY;
+      Move(rootFrame, rootShape, rootDx, rootDy, transformed);
+      port = new PointD(port.X + rootDx, port.Y + rootDy);
       if (!oVi && rows.Count == 1)
       {
-        busX = localRoot.aX3P.SourcePortLocation.X;
+        busX = port.X;
       }
 
-      double rootBottom = localRoot.Layout.Y + localRoot.Layout.Height;
-      rootShape.AddLineSegment(busX, rootBottom, busX, busYs[rows.Count - 1]);
+      AddSegment(rootShape, busX, port.Y, busX, busYs[rows.Count - 1]);
       for (int r = 0; r < rows.Count; r++)
       {
         foreach (Edge edge in rows[r])
         {
-          TreeLayout.SubtreeShape shape = subtreeShapeProvider[edge.Target];
+          TreeLayout.SubtreeShape shape = frameShapes[edge.Target];
           double connectorX = shape.ConnectorX;
           edge.ClearBends();
-          edge.AddBend(busX, busYs[r], null, RelativePosition.After);
-          edge.AddBend(connectorX, busYs[r], null, RelativePosition.After);
-          rootShape.AddLineSegment(busX, busYs[r], connectorX, busYs[r]);
-          rootShape.AddLineSegment(connectorX, busYs[r], connectorX, shape.MinY);
-          rootShape.MergeWith(shape);
+          PointD busPoint = ToReal(busX, busYs[r]);
+          PointD childPoint = ToReal(connectorX, busYs[r]);
+          edge.AddBend(busPoint.X, busPoint.Y, null, RelativePosition.After);
+          edge.AddBend(childPoint.X, childPoint.Y, null, RelativePosition.After);
+          AddSegment(rootShape, busX, busYs[r], connectorX, busYs[r]);
+          AddSegment(rootShape, connectorX, busYs[r], connectorX, shape.MinY);
+          rootShape.MergeWith(subtreeShapeProvider[edge.Target]);
         }
       }
       return rootShape;
+    }
+
+    private bool IsIdentity()
+    {
+      return V03 == null || (V03.Get(0, 0) == 1 && V03.Get(0, 1) == 0 && V03.Get(1, 0) == 0 && V03.Get(1, 1) == 1);
+    }
+
+    /// <summary>A point of the placer's frame in graph coordinates.</summary>
+    private PointD ToReal(double x, double y)
+    {
+      if (IsIdentity())
+      {
+        return new PointD(x, y);
+      }
+      MatrixMath.Vector v = MatrixMath.Vector.Create(x, y).Multiply(V03);
+      return new PointD(v.Get(0), v.Get(1));
+    }
+
+    /// <summary>A point in graph coordinates in the placer's frame.</summary>
+    private PointD ToFrame(PointD point)
+    {
+      if (IsIdentity())
+      {
+        return point;
+      }
+      MatrixMath.Vector v = MatrixMath.Vector.FromPoint(point).Multiply(V03.z5l6());
+      return new PointD(v.Get(0), v.Get(1));
+    }
+
+    /// <summary>Moves a shape by a step of the placer's frame, and its real shape by the same step turned back.</summary>
+    private void Move(TreeLayout.SubtreeShape frameShape, TreeLayout.SubtreeShape realShape, double dx, double dy, bool transformed)
+    {
+      frameShape.Move(dx, dy);
+      if (transformed)
+      {
+        PointD step = ToReal(dx, dy);
+        realShape.Move(step.X, step.Y);
+      }
+    }
+
+    private void AddSegment(TreeLayout.SubtreeShape shape, double x1, double y1, double x2, double y2)
+    {
+      PointD p1 = ToReal(x1, y1);
+      PointD p2 = ToReal(x2, y2);
+      shape.AddLineSegment(p1.X, p1.Y, p2.X, p2.Y);
     }
 
     /// <summary>The out-edges of the local root grouped into layers, top layer first.</summary>
