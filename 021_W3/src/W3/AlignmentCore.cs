@@ -28,8 +28,8 @@ namespace W3
 		protected GridLineConstraint[] rowConstraints;
 		protected internal int[] vertexToColumn;
 		protected internal int[] vertexToRow;
-		protected GMH.eX4R horizontalLines;
-		protected GMH.eX4R verticalLines;
+		protected LaneAssigner.Result horizontalLines;
+		protected LaneAssigner.Result verticalLines;
 		protected bool intraCompBAMode;
 
 		protected bool keepOriginalEdgePorts;
@@ -37,11 +37,11 @@ namespace W3
 
 		protected abstract void ComputeLayoutInternal(LayoutGraph graph);
 
-		protected abstract bool IsHorizontalAlignmentCompGroup(GMH.cX4E component);
+		protected abstract bool IsHorizontalAlignmentCompGroup(LaneAssigner.Lane component);
 
-		protected abstract zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor GetCellLocation(GMH.cX4E component);
+		protected abstract zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor GetCellLocation(LaneAssigner.Lane component);
 
-		protected abstract void CreateIntraConstraints(VXuM layouter, zaldaNia.Layout.ConstraintOrientation orientation, GMH.hX4S line, TXuR constrainePartner);
+		protected abstract void CreateIntraConstraints(VXuM layouter, zaldaNia.Layout.ConstraintOrientation orientation, LaneAssigner.Item line, TXuR constrainePartner);
 
 		[System.Runtime.CompilerServices.SpecialName]
 		public bool KeepOriginalEdgePorts()
@@ -142,7 +142,7 @@ namespace W3
 				cellInfo = graph.Context.GetItemData<zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor>(zaldaNia.Layout.Grid.LayoutGrid.LayoutGridCellDescriptorDataKey);
 				if (gridNodesCellInfo == null)
 				{
-					gridNodesCellInfo = graph.Context.bXmP<zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor>(zaldaNia.Layout.Grid.LayoutGrid.LayoutGridCellDescriptorDataKey, true);
+					gridNodesCellInfo = graph.Context.GetItemMapper<zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor>(zaldaNia.Layout.Grid.LayoutGrid.LayoutGridCellDescriptorDataKey, true);
 				}
 
 				// Children inherit their group's cell before any line reads cellInfo. The writes
@@ -165,20 +165,20 @@ namespace W3
 			}
 		}
 
-		internal GMH.eX4R GenerateLines(zaldaNia.Layout.AlignmentPolicy alignmentPolicy, W3e<GMH.hX4S> lines)
+		internal LaneAssigner.Result GenerateLines(zaldaNia.Layout.AlignmentPolicy alignmentPolicy, W3e<LaneAssigner.Item> lines)
 		{
-			var baComp = new GMH(lines, snapDistance, alignmentPolicy, this.abortController);
-			GMH.eX4R baCompGroups = baComp.gMb();
+			var baComp = new LaneAssigner(lines, snapDistance, alignmentPolicy, this.abortController);
+			LaneAssigner.Result baCompGroups = baComp.AssignLanes();
 			// A policy of 0 or SnapXY records the group index of each node as its column. SnapX or
 			// SnapXY records it as its row. SnapXY does both.
 			if (alignmentPolicy == 0 || alignmentPolicy == zaldaNia.Layout.AlignmentPolicy.SnapXY)
 			{
-				ProcessVerticalBusGroups(baCompGroups.QX4e, true);
+				ProcessVerticalBusGroups(baCompGroups.yLanes, true);
 			}
 
 			if (alignmentPolicy == zaldaNia.Layout.AlignmentPolicy.SnapX || alignmentPolicy == zaldaNia.Layout.AlignmentPolicy.SnapXY)
 			{
-				ProcessVerticalBusGroups(baCompGroups.eX4M, false);
+				ProcessVerticalBusGroups(baCompGroups.xLanes, false);
 			}
 
 			return baCompGroups;
@@ -324,17 +324,17 @@ namespace W3
 			}
 		}
 
-		protected void ProcessVerticalBusGroups(W3e<GMH.cX4E> groups, bool horizontal)
+		protected void ProcessVerticalBusGroups(W3e<LaneAssigner.Lane> groups, bool horizontal)
 		{
 			for (int i = 0; i < groups.S3H(); i++)
 			{
-				GMH.cX4E group = groups.G39(i);
-				for (int j = 0; j < group.hX43.S3H(); j++)
+				LaneAssigner.Lane group = groups.G39(i);
+				for (int j = 0; j < group.members.S3H(); j++)
 				{
-					GMH.hX4S helper = (GMH.hX4S)group.hX43.G39(j);
-					if (helper.KNJL() is NodeConstraint)
+					LaneAssigner.Item helper = (LaneAssigner.Item)group.members.G39(j);
+					if (helper.GetOwner() is NodeConstraint)
 					{
-						NodeConstraint t = ((NodeConstraint)helper.KNJL());
+						NodeConstraint t = ((NodeConstraint)helper.GetOwner());
 						if (horizontal)
 						{
 							// Group i gives the column or row index for each node line it holds.
@@ -400,7 +400,7 @@ namespace W3
 			snappingNodeOffsetMapper = null;
 		}
 
-		internal void FilterLines(GMH.eX4R h, GMH.eX4R v)
+		internal void FilterLines(LaneAssigner.Result h, LaneAssigner.Result v)
 		{
 			// Each result keeps only the groups for its own direction, plus the lines that pass
 			// GX4b for that direction.
@@ -408,25 +408,25 @@ namespace W3
 			verticalLines = FilterLines(v, false);
 		}
 
-		private GMH.eX4R FilterLines(GMH.eX4R lines, bool horizontal)
+		private LaneAssigner.Result FilterLines(LaneAssigner.Result lines, bool horizontal)
 		{
-			GMH.eX4R retval;
+			LaneAssigner.Result retval;
 
 			if (horizontal)
 			{
-				retval = new GMH.eX4R(lines.QX4e, new W3e<GMH.cX4E>(), new W3e<GMH.hX4S>());
+				retval = new LaneAssigner.Result(lines.yLanes, new W3e<LaneAssigner.Lane>(), new W3e<LaneAssigner.Item>());
 			}
 			else
 			{
-				retval = new GMH.eX4R(new W3e<GMH.cX4E>(), lines.eX4M, new W3e<GMH.hX4S>());
+				retval = new LaneAssigner.Result(new W3e<LaneAssigner.Lane>(), lines.xLanes, new W3e<LaneAssigner.Item>());
 			}
-			W3e<GMH.hX4S> cs = lines.zX48;
+			W3e<LaneAssigner.Item> cs = lines.items;
 			for (int i = 0; i < cs.S3H(); i++)
 			{
-				GMH.hX4S c = cs.G39(i);
-				if (c.GX4b(horizontal))
+				LaneAssigner.Item c = cs.G39(i);
+				if (c.CanSnap(horizontal))
 				{
-					retval.zX48.K3x(c);
+					retval.items.K3x(c);
 				}
 			}
 			return retval;
@@ -460,9 +460,9 @@ namespace W3
 			}
 		}
 
-		internal W3e<GMH.hX4S> GenerateSourceTargetLines(W3e<NodeConstraint> nodes)
+		internal W3e<LaneAssigner.Item> GenerateSourceTargetLines(W3e<NodeConstraint> nodes)
 		{
-			W3e<GMH.hX4S> retval = new W3e<GMH.hX4S>();
+			W3e<LaneAssigner.Item> retval = new W3e<LaneAssigner.Item>();
 			for (int i = 0; i < nodes.S3H(); i++)
 			{
 				NodeConstraint hc = nodes.G39(i);
@@ -499,7 +499,7 @@ namespace W3
 			return retval;
 		}
 
-		internal void CreateInterConstraints(VXuM layouter, W3e<GMH.cX4E> vertical, W3e<GMH.cX4E> horizontal, zaldaNia.Layout.AlignmentPolicy folding)
+		internal void CreateInterConstraints(VXuM layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal, zaldaNia.Layout.AlignmentPolicy folding)
 		{
 			// Interleaving handles only one direction. SnapY works on horizontal groups with
 			// vertical constraints, and every other policy works on vertical groups with
@@ -511,23 +511,23 @@ namespace W3
 			bool horizontalOnly = folding == zaldaNia.Layout.AlignmentPolicy.SnapY;
 			zaldaNia.Layout.ConstraintOrientation orientation = horizontalOnly ? zaldaNia.Layout.ConstraintOrientation.Vertical : zaldaNia.Layout.ConstraintOrientation.Horizontal;
 
-			W3e<GMH.cX4E> lines = horizontalOnly ? horizontal : vertical;
-			GMH.XMV(lines, horizontalOnly);
+			W3e<LaneAssigner.Lane> lines = horizontalOnly ? horizontal : vertical;
+			LaneAssigner.ComputeOverlaps(lines, horizontalOnly);
 
 			for (int i = 0; i < lines.S3H(); i++)
 			{
-				W3e<object> helperList = lines.G39(i).hX43;
+				W3e<object> helperList = lines.G39(i).members;
 				for (int j = 0; j < helperList.S3H(); j++)
 				{
-					GMH.hX4S line = (GMH.hX4S)helperList.G39(j);
+					LaneAssigner.Item line = (LaneAssigner.Item)helperList.G39(j);
 
-					TXuR constraintPartner = line.KNJL();
+					TXuR constraintPartner = line.GetOwner();
 					CreateIntraConstraints(layouter, orientation, line, constraintPartner);
 				}
 			}
 		}
 
-		protected void CreateGridConstraints(VXuM layouter, W3e<GMH.cX4E> vertical, W3e<GMH.cX4E> horizontal, zaldaNia.Layout.AlignmentPolicy folding, bool onlyMinimumPadding)
+		protected void CreateGridConstraints(VXuM layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal, zaldaNia.Layout.AlignmentPolicy folding, bool onlyMinimumPadding)
 		{
 			if (folding == zaldaNia.Layout.AlignmentPolicy.SnapX || folding == zaldaNia.Layout.AlignmentPolicy.SnapXY)
 			{
@@ -573,7 +573,7 @@ namespace W3
 			}
 		}
 
-		private static W3e<MergeEntry> MergeBasedOnRowOrColumnIndices(GridLineConstraint[] constraints, W3e<GMH.cX4E> lines, bool horizontal, zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] cellData)
+		private static W3e<MergeEntry> MergeBasedOnRowOrColumnIndices(GridLineConstraint[] constraints, W3e<LaneAssigner.Lane> lines, bool horizontal, zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] cellData)
 		{
 			W3e<MergeEntry> mergeList = new W3e<MergeEntry>();
 			foreach (var constraint in constraints)
@@ -585,7 +585,7 @@ namespace W3
 			}
 			for (int i = 0; i < lines.S3H(); i++)
 			{
-				GMH.cX4E line = lines.G39(i);
+				LaneAssigner.Lane line = lines.G39(i);
 				zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor cell = cellData[i];
 
 				int index = horizontal ? cell.Column.Index : cell.Row.Index;
@@ -605,14 +605,14 @@ namespace W3
 							return 1;
 						}
 						// Within one cell, groups keep their order by rX4l.
-						return W3.IEnumerableExtensions.Compare(((GMH.cX4E)line1.Item).rX4l, ((GMH.cX4E)line2.Item).rX4l);
+						return W3.IEnumerableExtensions.Compare(((LaneAssigner.Lane)line1.Item).index, ((LaneAssigner.Lane)line2.Item).index);
 					}
 					return W3.IEnumerableExtensions.Compare(line1.Index, line2.Index);
 				});
 			return mergeList;
 		}
 
-		private bool Place1DConstraintsInGrid(GridLineConstraint[] constraints, W3e<GMH.cX4E> lines, VXuM layouter, bool horizontal, bool onlyMinimumPadding)
+		private bool Place1DConstraintsInGrid(GridLineConstraint[] constraints, W3e<LaneAssigner.Lane> lines, VXuM layouter, bool horizontal, bool onlyMinimumPadding)
 		{
 			// Lines without a cell take one from a neighbour (see GetCellDataPerLine). If no line
 			// has a cell at all, this direction is skipped.
@@ -637,7 +637,7 @@ namespace W3
 						{
 							break;
 						}
-						GMH.cX4E line = (GMH.cX4E)l2.Item;
+						LaneAssigner.Lane line = (LaneAssigner.Lane)l2.Item;
 
 						TXuR lineConstraint = GetConstraint(line, true);
 
@@ -658,7 +658,7 @@ namespace W3
 						{
 							break;
 						}
-						GMH.cX4E line = (GMH.cX4E)l2.Item;
+						LaneAssigner.Lane line = (LaneAssigner.Lane)l2.Item;
 
 						TXuR lineConstraint = GetConstraint(line, false);
 						double minimumPaddingVertical = GetLowerPaddingFromGridCell(l2.Cell, horizontal);
@@ -673,14 +673,14 @@ namespace W3
 			return true;
 		}
 
-		internal zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] GetCellDataPerLine(W3e<GMH.cX4E> lines)
+		internal zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] GetCellDataPerLine(W3e<LaneAssigner.Lane> lines)
 		{
 			zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] cellData = new zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[lines.S3H()];
 			zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor lastValidCellDescriptor = null;
 			zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor firstValidCellDescriptor = null;
 			for (int i = 0; i < lines.S3H(); i++)
 			{
-				GMH.cX4E line = lines.G39(i);
+				LaneAssigner.Lane line = lines.G39(i);
 				zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor descriptor = GetCellLocation(line);
 				if (firstValidCellDescriptor == null)
 				{
@@ -731,11 +731,11 @@ namespace W3
 			return cell.Row.TopPadding;
 		}
 
-		private TXuR GetConstraint(GMH.cX4E line, bool lower)
+		private TXuR GetConstraint(LaneAssigner.Lane line, bool lower)
 		{
 			// lower selects YX4Y and the upper side selects mX41. Place1DConstraintsInGrid uses
 			// the lower one before a boundary and the upper one after it.
-			return (lower ? line.YX4Y : line.mX41).KNJL();
+			return (lower ? line.farMost : line.nearMost).GetOwner();
 		}
 
 		protected static W3e<TXuR> AsList(TXuR c)
@@ -745,75 +745,75 @@ namespace W3
 			return retval;
 		}
 
-		protected void RestrictOuterLines(VXuM layouter, W3e<GMH.cX4E> vertical, W3e<GMH.cX4E> horizontal)
+		protected void RestrictOuterLines(VXuM layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal)
 		{
 			W3e<TXuR> last = null;
 			// Consecutive qualifying groups are chained, each kept at least minimumNodeDistance
 			// apart. Non-qualifying groups are skipped without breaking the chain.
 			for (int i = 0; i < vertical.S3H(); i++)
 			{
-				GMH.cX4E c = vertical.G39(i);
+				LaneAssigner.Lane c = vertical.G39(i);
 				if (IsHorizontalAlignmentCompGroup(c))
 				{
 					W3e<TXuR> constraintPartners = new W3e<TXuR>();
-					for (int j = 0; j < c.hX43.S3H(); j++)
+					for (int j = 0; j < c.members.S3H(); j++)
 					{
-						GMH.hX4S hc = (GMH.hX4S)c.hX43.G39(j);
-						constraintPartners.K3x(hc.KNJL());
+						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.G39(j);
+						constraintPartners.K3x(hc.GetOwner());
 					}
 					W3e<TXuR> end = new W3e<TXuR>();
-					end.K3x(c.mX41.KNJL());
+					end.K3x(c.nearMost.GetOwner());
 					if (last != null)
 					{
 						layouter.kXuZ(last, end, zaldaNia.Layout.ConstraintOrientation.Horizontal, minimumNodeDistance);
 					}
 					last = new W3e<TXuR>();
-					last.K3x(c.YX4Y.KNJL());
+					last.K3x(c.farMost.GetOwner());
 				}
 			}
 			W3e<TXuR> last2 = null;
 			for (int i = 0; i < horizontal.S3H(); i++)
 			{
-				GMH.cX4E c = horizontal.G39(i);
+				LaneAssigner.Lane c = horizontal.G39(i);
 				if (IsHorizontalAlignmentCompGroup(c))
 				{
 					W3e<TXuR> constraintPartners = new W3e<TXuR>();
-					for (int j = 0; j < c.hX43.S3H(); j++)
+					for (int j = 0; j < c.members.S3H(); j++)
 					{
-						GMH.hX4S hc = (GMH.hX4S)c.hX43.G39(j);
-						constraintPartners.K3x(hc.KNJL());
+						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.G39(j);
+						constraintPartners.K3x(hc.GetOwner());
 					}
 					W3e<TXuR> end = new W3e<TXuR>();
-					end.K3x(c.mX41.KNJL());
+					end.K3x(c.nearMost.GetOwner());
 					if (last2 != null)
 					{
 						layouter.kXuZ(last2, end, zaldaNia.Layout.ConstraintOrientation.Vertical, minimumNodeDistance);
 					}
 					last2 = new W3e<TXuR>();
-					last2.K3x(c.YX4Y.KNJL());
+					last2.K3x(c.farMost.GetOwner());
 				}
 			}
 		}
 
-		internal void ApplyEdgeDistanceConstraints(VXuM layouter, W3e<GMH.cX4E> h, W3e<GMH.cX4E> v)
+		internal void ApplyEdgeDistanceConstraints(VXuM layouter, W3e<LaneAssigner.Lane> h, W3e<LaneAssigner.Lane> v)
 		{
 			ApplyEdgeDistanceConstraints(layouter, h, v, null);
 		}
 
-		internal void ApplyEdgeDistanceConstraints(VXuM layouter, W3e<GMH.cX4E> h, W3e<GMH.cX4E> v, DRv edgeRouter)
+		internal void ApplyEdgeDistanceConstraints(VXuM layouter, W3e<LaneAssigner.Lane> h, W3e<LaneAssigner.Lane> v, DRv edgeRouter)
 		{
 			double pos;
 			// apply edge distance constraints for vertical bus-lines
 			for (int i = 1; i < v.S3H(); i++)
 			{
-				GMH.cX4E group1 = v.G39(i - 1);
-				GMH.cX4E group2 = v.G39(i);
+				LaneAssigner.Lane group1 = v.G39(i - 1);
+				LaneAssigner.Lane group2 = v.G39(i);
 				if (IsHorizontalAlignmentCompGroup(group1) && IsHorizontalAlignmentCompGroup(group2))
 				{
-					GMH.hX4S line1 = (GMH.hX4S)group1.hX43.G39(0);
-					GMH.hX4S line2 = (GMH.hX4S)group2.hX43.G39(0);
-					NodeConstraint c1 = (NodeConstraint)line1.KNJL();
-					NodeConstraint c2 = (NodeConstraint)line2.KNJL();
+					LaneAssigner.Item line1 = (LaneAssigner.Item)group1.members.G39(0);
+					LaneAssigner.Item line2 = (LaneAssigner.Item)group2.members.G39(0);
+					NodeConstraint c1 = (NodeConstraint)line1.GetOwner();
+					NodeConstraint c2 = (NodeConstraint)line2.GetOwner();
 					pos = 0.01;
 					if (edgeRouter != null)
 					{
@@ -825,14 +825,14 @@ namespace W3
 			// apply edge distance constraints for horizontal bus-lines
 			for (int i = 1; i < h.S3H(); i++)
 			{
-				GMH.cX4E group1 = h.G39(i - 1);
-				GMH.cX4E group2 = h.G39(i);
+				LaneAssigner.Lane group1 = h.G39(i - 1);
+				LaneAssigner.Lane group2 = h.G39(i);
 				if (IsHorizontalAlignmentCompGroup(group1) && IsHorizontalAlignmentCompGroup(group2))
 				{
-					GMH.hX4S line1 = (GMH.hX4S)group1.hX43.G39(0);
-					GMH.hX4S line2 = (GMH.hX4S)group2.hX43.G39(0);
-					NodeConstraint c1 = (NodeConstraint)line1.KNJL();
-					NodeConstraint c2 = (NodeConstraint)line2.KNJL();
+					LaneAssigner.Item line1 = (LaneAssigner.Item)group1.members.G39(0);
+					LaneAssigner.Item line2 = (LaneAssigner.Item)group2.members.G39(0);
+					NodeConstraint c1 = (NodeConstraint)line1.GetOwner();
+					NodeConstraint c2 = (NodeConstraint)line2.GetOwner();
 					pos = 0.01;
 					if (edgeRouter != null)
 					{
@@ -843,33 +843,33 @@ namespace W3
 			}
 		}
 
-		protected void FixBacklines(VXuM layouter, W3e<GMH.cX4E> vertical, W3e<GMH.cX4E> horizontal)
+		protected void FixBacklines(VXuM layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal)
 		{
 			// Each qualifying group has its members held on one line by jXRg.
 			for (int i = 0; i < vertical.S3H(); i++)
 			{
-				GMH.cX4E gc = vertical.G39(i);
+				LaneAssigner.Lane gc = vertical.G39(i);
 				if (IsHorizontalAlignmentCompGroup(gc))
 				{
 					W3e<TXuR> constraintPartners = new W3e<TXuR>();
-					for (int j = 0; j < gc.hX43.S3H(); j++)
+					for (int j = 0; j < gc.members.S3H(); j++)
 					{
-						GMH.hX4S hc = (GMH.hX4S)gc.hX43.G39(j);
-						constraintPartners.K3x(hc.KNJL());
+						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.G39(j);
+						constraintPartners.K3x(hc.GetOwner());
 					}
 					layouter.jXRg(constraintPartners, zaldaNia.Layout.ConstraintOrientation.Vertical);
 				}
 			}
 			for (int i = 0; i < horizontal.S3H(); i++)
 			{
-				GMH.cX4E gc = horizontal.G39(i);
+				LaneAssigner.Lane gc = horizontal.G39(i);
 				if (IsHorizontalAlignmentCompGroup(gc))
 				{
 					W3e<TXuR> constraintPartners = new W3e<TXuR>();
-					for (int j = 0; j < gc.hX43.S3H(); j++)
+					for (int j = 0; j < gc.members.S3H(); j++)
 					{
-						GMH.hX4S hc = (GMH.hX4S)gc.hX43.G39(j);
-						constraintPartners.K3x(hc.KNJL());
+						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.G39(j);
+						constraintPartners.K3x(hc.GetOwner());
 					}
 					layouter.jXRg(constraintPartners, zaldaNia.Layout.ConstraintOrientation.Horizontal);
 				}
@@ -998,7 +998,7 @@ namespace W3
 		{
 		}
 
-		private sealed class NodeLine : GMH.hX4S
+		private sealed class NodeLine : LaneAssigner.Item
 		{
 			private readonly NodeConstraint nodeConstraint;
 			private readonly zaldaNia.Utils.IMapper<Node, zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor> cellDescriptors;
@@ -1010,13 +1010,13 @@ namespace W3
 			}
 
 			[System.Runtime.CompilerServices.SpecialName]
-			public override TXuR KNJL()
+			public override TXuR GetOwner()
 			{
 				return nodeConstraint;
 			}
 
 			[System.Runtime.CompilerServices.SpecialName]
-			public override int[] NNJm()
+			public override int[] GetFixedLanes()
 			{
 				Node node = nodeConstraint.lXlZ();
 				zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor cell = cellDescriptors?[node];

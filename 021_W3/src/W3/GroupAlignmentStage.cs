@@ -17,7 +17,7 @@ namespace W3 {
 	/// spacing. Finally it moves the nodes by their line's offset and resizes the grid rows and
 	/// columns.
 	/// </summary>
-	internal class GroupAlignmentStage : pwF {
+	internal class GroupAlignmentStage : AlignmentCore {
 		private double lineSpacing;
 		private i34<Node, GroupAlignmentStage.GroupFrame> groupFrames;
 		internal double GetLineSpacing() {
@@ -30,127 +30,122 @@ namespace W3 {
 		/// Order matters: lines are solved first, then JJ5 runs when a grid exists. Distribution
 		/// runs only if the check after that does not stop the run.
 		/// </summary>
-		protected override void vNoP(LayoutGraph a) {
-			// Frames are rebuilt only when jJq is set, and only then are group borders created.
-			if (this.jJq) {
+		protected override void ComputeLayoutInternal(LayoutGraph a) {
+			// Frames are rebuilt only when hasGroups is set, and only then are group borders created.
+			if (this.hasGroups) {
 				groupFrames = new i34<Node, GroupAlignmentStage.GroupFrame>();
 			}
-			ArrangeLines(a, IJV, tTd);
-			if (gJp != null) {
-				JJ5();
+			ArrangeLines(a, considerGrid, intraCompBAMode);
+			if (grid != null) {
+				ApplyGridResult();
 			}
-			if (wJc.Check()) {
+			if (abortController.Check()) {
 				return;
 			}
-			DistributeLines(xJC, IJV);
+			DistributeLines(minimumNodeDistance, considerGrid);
 		}
-		private YList<Node> CollectNodes(GMH.cX4E a) {
+		private YList<Node> CollectNodes(LaneAssigner.Lane a) {
 			YList<Node> list = new YList<Node>();
-			for (int i = 0; i < a.hX43.S3H(); i = i + 1) {
-				GMH.hX4S c = (GMH.hX4S)(a.hX43.G39(i));
-				if (c.pX4p == 0) {
-					list.Add(((pwF.t5Xb)c.KNJL()).lXlZ());
+			for (int i = 0; i < a.members.S3H(); i = i + 1) {
+				LaneAssigner.Item c = (LaneAssigner.Item)(a.members.G39(i));
+				if (c.groupId == 0) {
+					list.Add(((NodeConstraint)c.GetOwner()).lXlZ());
 				}
 			}
 			return list;
 		}
-		private DRv.rXCD CreateRoutingData(GMH.eX4R a) {
-			YList<Node>[] array = new YList<Node>[a.QX4e.S3H()];
-			YList<Node>[] array2 = new YList<Node>[a.eX4M.S3H()];
-			for (int i = 0; i < a.QX4e.S3H(); i = i + 1) {
-				GMH.cX4E b = a.QX4e.G39(i);
+		private DRv.rXCD CreateRoutingData(LaneAssigner.Result a) {
+			YList<Node>[] array = new YList<Node>[a.yLanes.S3H()];
+			YList<Node>[] array2 = new YList<Node>[a.xLanes.S3H()];
+			for (int i = 0; i < a.yLanes.S3H(); i = i + 1) {
+				LaneAssigner.Lane b = a.yLanes.G39(i);
 				array[i] = CollectNodes(b);
 			}
-			for (int j = 0; j < a.eX4M.S3H(); j = j + 1) {
-				GMH.cX4E d = a.eX4M.G39(j);
+			for (int j = 0; j < a.xLanes.S3H(); j = j + 1) {
+				LaneAssigner.Lane d = a.xLanes.G39(j);
 				array2[j] = CollectNodes(d);
 			}
 			return new DRv.rXCD(array, array2);
 		}
-		private DRv CreateEdgeRouter(GMH.eX4R a) {
+		private DRv CreateEdgeRouter(LaneAssigner.Result a) {
 			DRv router = new DRv();
-			router.tRU(xJ9, CreateRoutingData(a));
+			router.tRU(graph, CreateRoutingData(a));
 			return router;
 		}
 		private void ArrangeLines(LayoutGraph a, bool b, bool c) {
 			GroupAlignmentStage.ElementSet elements;
-			GMH.eX4R assignment;
+			LaneAssigner.Result assignment;
 			DRv edgeRouter;
 			VXuM solver;
 			// A single combined pass is used unless the policy is SnapXY without c. In that case Y
 			// is solved first and X second, because the vertical borders are built from the
 			// already solved top and bottom borders.
-			if (c || xTW != AlignmentPolicy.SnapXY) {
-				elements = CreateElements(a, xTW);
-				assignment = BuildLines(elements, xTW);
-				edgeRouter = (OT2 ? CreateEdgeRouter(assignment) : null);
-				solver = CreateSolver(elements.GetAllElements(), xTW, b, assignment.QX4e, assignment.eX4M, c, edgeRouter);
-				if (wJc.Check()) {
+			if (c || policyPolicyPolicy != AlignmentPolicy.SnapXY) {
+				elements = CreateElements(a, policyPolicyPolicy);
+				assignment = BuildLines(elements, policyPolicyPolicy);
+				edgeRouter = (keepOriginalEdgePorts ? CreateEdgeRouter(assignment) : null);
+				solver = CreateSolver(elements.GetAllElements(), policyPolicyPolicy, b, assignment.yLanes, assignment.xLanes, c, edgeRouter);
+				if (abortController.Check()) {
 					return;
 				}
 				solver.rXuo(null);
 				if (edgeRouter != null) {
 					edgeRouter.Aen();
 				}
-				FJ7(assignment, assignment);
+				FilterLines(assignment, assignment);
 				return;
 			}
 			elements = CreateElements(a, AlignmentPolicy.SnapY);
-			YJ6 = BuildLines(elements, AlignmentPolicy.SnapY);
-			VXuM solver2 = CreateSolver(elements.GetHorizontalElements(), AlignmentPolicy.SnapY, b, YJ6.QX4e, YJ6.eX4M, false, null);
-			if (wJc.Check()) {
+			horizontalLines = BuildLines(elements, AlignmentPolicy.SnapY);
+			VXuM solver2 = CreateSolver(elements.GetHorizontalElements(), AlignmentPolicy.SnapY, b, horizontalLines.yLanes, horizontalLines.xLanes, false, null);
+			if (abortController.Check()) {
 				return;
 			}
 			solver2.rXuo(null);
 			// This must follow solver2.rXuo. The left and right borders take their extent from the
 			// top and bottom borders at their moved positions.
 			CreateVerticalBorders(elements);
-			GMH.eX4R assignment2 = BuildLines(elements, AlignmentPolicy.SnapX);
-			VXuM solver3 = CreateSolver(elements.GetVerticalElements(), AlignmentPolicy.SnapX, b, assignment2.QX4e, assignment2.eX4M, false, null);
-			if (wJc.Check()) {
+			LaneAssigner.Result assignment2 = BuildLines(elements, AlignmentPolicy.SnapX);
+			VXuM solver3 = CreateSolver(elements.GetVerticalElements(), AlignmentPolicy.SnapX, b, assignment2.yLanes, assignment2.xLanes, false, null);
+			if (abortController.Check()) {
 				return;
 			}
 			solver3.rXuo(null);
-			FJ7(YJ6, assignment2);
+			FilterLines(horizontalLines, assignment2);
 		}
 		private void DistributeLines(double a, bool b) {
-			i34<object, mO5.W5Wn> map = new i34<object, mO5.W5Wn>();
-			// In SnapX only pJB holds the solved elements; every other policy uses YJ6.
-			W3e<IPlaneObject> list = CreateNodeObstacles((xTW == AlignmentPolicy.SnapX) ? pJB.zX48 : YJ6.zX48, map);
-			if (HJt != null) {
-				if (xTW == AlignmentPolicy.SnapXY) {
+			i34<object, OverlapSeparator.NodeBox> map = new i34<object, OverlapSeparator.NodeBox>();
+			// In SnapX only verticalLines holds the solved elements; every other policy uses horizontalLines.
+			W3e<IPlaneObject> list = CreateNodeObstacles((policyPolicyPolicy == AlignmentPolicy.SnapX) ? verticalLines.items : horizontalLines.items, map);
+			if (groupLayoutHelper != null) {
+				if (policyPolicyPolicy == AlignmentPolicy.SnapXY) {
 					// In SnapXY every frame has all four sides, which Normalize requires.
 					// Normalizing first makes the four borders agree before they become obstacles.
-					Dictionary<i34<Node, GroupAlignmentStage.GroupFrame>.xXsZ, GroupAlignmentStage.GroupFrame>.ValueCollection.Enumerator enumerator = groupFrames.AY1.VX6j();
-					try {
-						while (enumerator.MoveNext()) {
-							enumerator.Current.Normalize();
-						}
-					} finally {
-						enumerator.Dispose();
+					foreach (GroupAlignmentStage.GroupFrame frame in groupFrames.Values) {
+						frame.Normalize();
 					}
 				}
-				if (xTW == AlignmentPolicy.SnapY || xTW == AlignmentPolicy.SnapXY) {
-					y3p.u30<IPlaneObject, mO5.W5Wn>(list, CreateBorderObstacles(YJ6.zX48, map));
+				if (policyPolicyPolicy == AlignmentPolicy.SnapY || policyPolicyPolicy == AlignmentPolicy.SnapXY) {
+					y3p.u30<IPlaneObject>(list, CreateBorderObstacles(horizontalLines.items, map));
 				}
-				if (xTW == AlignmentPolicy.SnapX || xTW == AlignmentPolicy.SnapXY) {
-					y3p.u30<IPlaneObject, mO5.W5Wn>(list, CreateBorderObstacles(pJB.zX48, map));
+				if (policyPolicyPolicy == AlignmentPolicy.SnapX || policyPolicyPolicy == AlignmentPolicy.SnapXY) {
+					y3p.u30<IPlaneObject>(list, CreateBorderObstacles(verticalLines.items, map));
 				}
 			}
-			W3e<GMH.cX4E> horizontalGroups = YJ6.QX4e;
-			W3e<GMH.cX4E> verticalGroups = pJB.eX4M;
-			W3e<mO5.x5Wi> list2 = CreateLines(horizontalGroups, true, map);
-			W3e<mO5.x5Wi> list3 = CreateLines(verticalGroups, false, map);
-			if (b && sJF != null) {
+			W3e<LaneAssigner.Lane> horizontalGroups = horizontalLines.yLanes;
+			W3e<LaneAssigner.Lane> verticalGroups = verticalLines.xLanes;
+			W3e<OverlapSeparator.ScanLine> list2 = CreateLines(horizontalGroups, true, map);
+			W3e<OverlapSeparator.ScanLine> list3 = CreateLines(verticalGroups, false, map);
+			if (b && cellInfo != null) {
 				AddGridLines(horizontalGroups, list2, true);
 				AddGridLines(verticalGroups, list3, false);
 			}
-			mO5 distributor = new mO5(xJ9, a, list, list2, list3);
+			OverlapSeparator distributor = new OverlapSeparator(graph, a, list, list2, list3);
 			// Zero keeps the distributor's own spacing.
 			if (lineSpacing != 0.0) {
-				distributor.kOy(lineSpacing);
+				distributor.SetGridSpacing(lineSpacing);
 			}
-			distributor.kON();
+			distributor.Run();
 			ApplyLineOffsets(list2);
 			ApplyLineOffsets(list3);
 			if (b) {
@@ -159,31 +154,31 @@ namespace W3 {
 		}
 		private PointD GetNodeCenter(Node a) {
 			PointD center = a.Layout.Center;
-			PointD point = this.VJU(a);
+			PointD point = this.GetSnappingOffset(a);
 			return new PointD(center.X + point.X, center.Y + point.Y);
 		}
-		private W3e<IPlaneObject> CreateNodeObstacles(W3e<GMH.hX4S> a, i34<object, mO5.W5Wn> b) {
+		private W3e<IPlaneObject> CreateNodeObstacles(W3e<LaneAssigner.Item> a, i34<object, OverlapSeparator.NodeBox> b) {
 			W3e<IPlaneObject> list = new W3e<IPlaneObject>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
-				GMH.hX4S c = a.G39(i);
-				if (c.cX4j() != aM3.mMl) {
-					Node node = ((pwF.t5Xb)c.KNJL()).lXlZ();
-					RectD rectD = this.GetEnlargedBounds(xJC, node);
+				LaneAssigner.Item c = a.G39(i);
+				if (c.GetGroupId() != aM3.mMl) {
+					Node node = ((NodeConstraint)c.GetOwner()).lXlZ();
+					RectD rectD = this.GetEnlargedBounds(minimumNodeDistance, node);
 					PointD point = GetNodeCenter(node);
-					mO5.W5Wn obstacle = new mO5.W5Wn(node, rectD, point);
-					obstacle.f5Wp = jOr.NOo;
+					OverlapSeparator.NodeBox obstacle = new OverlapSeparator.NodeBox(node, rectD, point);
+					obstacle.kind = jOr.NOo;
 					list.K3x(obstacle);
 					b[node] = obstacle;
 				}
 			}
 			return list;
 		}
-		private W3e<mO5.W5Wn> CreateBorderObstacles(W3e<GMH.hX4S> a, i34<object, mO5.W5Wn> b) {
-			W3e<mO5.W5Wn> list = new W3e<mO5.W5Wn>();
+		private W3e<OverlapSeparator.NodeBox> CreateBorderObstacles(W3e<LaneAssigner.Item> a, i34<object, OverlapSeparator.NodeBox> b) {
+			W3e<OverlapSeparator.NodeBox> list = new W3e<OverlapSeparator.NodeBox>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
-				GMH.hX4S c = a.G39(i);
-				if (c.cX4j() == aM3.mMl) {
-					GroupAlignmentStage.GroupBorder border = (GroupAlignmentStage.GroupBorder)(c.KNJL());
+				LaneAssigner.Item c = a.G39(i);
+				if (c.GetGroupId() == aM3.mMl) {
+					GroupAlignmentStage.GroupBorder border = (GroupAlignmentStage.GroupBorder)(c.GetOwner());
 					RectD bounds = border.Bounds;
 					PointD point = new PointD(bounds.X + bounds.Width * 0.5, bounds.Y + bounds.Height * 0.5);
 					Node node = border.GetGroupNode();
@@ -192,15 +187,15 @@ namespace W3 {
 					// The obstacle takes its rectangle from the group's frame, so normalized
 					// bounds are used when SnapXY ran.
 					if (border.BorderSide == Side.Right) {
-						rectangle = this.GetExtendedBorderBounds(frame.Right, xJC * 0.5);
+						rectangle = this.GetExtendedBorderBounds(frame.Right, minimumNodeDistance * 0.5);
 					} else if (border.BorderSide == Side.Bottom) {
-						rectangle = this.GetExtendedBorderBounds(frame.Bottom, xJC * 0.5);
+						rectangle = this.GetExtendedBorderBounds(frame.Bottom, minimumNodeDistance * 0.5);
 					} else if (border.BorderSide == Side.Top) {
-						rectangle = this.GetExtendedBorderBounds(frame.Top, xJC * 0.5);
+						rectangle = this.GetExtendedBorderBounds(frame.Top, minimumNodeDistance * 0.5);
 					} else {
-						rectangle = this.GetExtendedBorderBounds(frame.Left, xJC * 0.5);
+						rectangle = this.GetExtendedBorderBounds(frame.Left, minimumNodeDistance * 0.5);
 					}
-					mO5.W5Wn obstacle = new mO5.W5Wn(border.GetGroupNode(), rectangle, point);
+					OverlapSeparator.NodeBox obstacle = new OverlapSeparator.NodeBox(border.GetGroupNode(), rectangle, point);
 					this.SetBorderOrientation(obstacle, border.BorderSide);
 					list.K3x(obstacle);
 					b[c] = obstacle;
@@ -208,21 +203,21 @@ namespace W3 {
 			}
 			return list;
 		}
-		private void SetBorderOrientation(mO5.W5Wn a, Side b) {
+		private void SetBorderOrientation(OverlapSeparator.NodeBox a, Side b) {
 			if (b == Side.Left) {
-				a.f5Wp = jOr.iOQ;
+				a.kind = jOr.iOQ;
 				return;
 			}
 			if (b == Side.Right) {
-				a.f5Wp = jOr.eOS;
+				a.kind = jOr.eOS;
 				return;
 			}
 			if (b == Side.Top) {
-				a.f5Wp = jOr.FOG;
+				a.kind = jOr.FOG;
 				return;
 			}
 			if (b == Side.Bottom) {
-				a.f5Wp = jOr.nOi;
+				a.kind = jOr.nOi;
 			}
 		}
 		/// <summary>
@@ -261,27 +256,27 @@ namespace W3 {
 		/// 30).
 		/// </summary>
 		private RectD GetEnlargedBounds(double a, Node b) {
-			RectD rectD = Kwt.ywh(xJ9, b);
+			RectD rectD = Kwt.ywh(graph, b);
 			return new RectD(rectD.X - a * 0.5, rectD.Y - a * 0.5, rectD.Width + a, rectD.Height + a);
 		}
-		private W3e<mO5.x5Wi> CreateLines(W3e<GMH.cX4E> a, bool b, i34<object, mO5.W5Wn> c) {
-			W3e<mO5.x5Wi> list = new W3e<mO5.x5Wi>();
+		private W3e<OverlapSeparator.ScanLine> CreateLines(W3e<LaneAssigner.Lane> a, bool b, i34<object, OverlapSeparator.NodeBox> c) {
+			W3e<OverlapSeparator.ScanLine> list = new W3e<OverlapSeparator.ScanLine>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
-				GMH.cX4E group = a.G39(i);
+				LaneAssigner.Lane group = a.G39(i);
 				// Each line keeps its group index i, which the sort in AddGridLines compares
 				// against.
-				GroupAlignmentStage.Line line = new GroupAlignmentStage.Line(group.FX4u.HasValue && group.FX4u.GetValueOrDefault() == aM3.oM1 ? IML.xMm : IML.lMA, i, b);
-				for (int j = 0; j < group.hX43.S3H(); j = j + 1) {
-					GMH.hX4S e = (GMH.hX4S)(group.hX43.G39(j));
-					mO5.W5Wn obstacle = this.RegisterObstacle(c, line, e);
+				GroupAlignmentStage.Line line = new GroupAlignmentStage.Line(group.groupId.HasValue && group.groupId.GetValueOrDefault() == aM3.oM1 ? IML.xMm : IML.lMA, i, b);
+				for (int j = 0; j < group.members.S3H(); j = j + 1) {
+					LaneAssigner.Item e = (LaneAssigner.Item)(group.members.G39(j));
+					OverlapSeparator.NodeBox obstacle = this.RegisterObstacle(c, line, e);
 					// b marks a horizontal line, so the row-side fields are set. Otherwise the
 					// column-side fields are set.
 					if (b) {
-						obstacle.c5Wc = i;
-						obstacle.j5Wk = line;
+						obstacle.verticalIndex = i;
+						obstacle.verticalLine = line;
 					} else {
-						obstacle.b5Wq = i;
-						obstacle.Y5Wh = line;
+						obstacle.horizontalIndex = i;
+						obstacle.horizontalLine = line;
 					}
 				}
 				list.K3x(line);
@@ -293,8 +288,8 @@ namespace W3 {
 		/// distributor moves grid boundaries together with the content. Nothing is added when no
 		/// group lies in a fixed cell.
 		/// </summary>
-		private void AddGridLines(W3e<GMH.cX4E> a, W3e<mO5.x5Wi> b, bool c) {
-			CellDescriptor[] array = FJY(a);
+		private void AddGridLines(W3e<LaneAssigner.Lane> a, W3e<OverlapSeparator.ScanLine> b, bool c) {
+			CellDescriptor[] array = GetCellDataPerLine(a);
 			if (array == null) {
 				return;
 			}
@@ -303,7 +298,7 @@ namespace W3 {
 			// num), so they sort before every group line. Example: with 4 rows and the first group
 			// in row 2, the indices are -4, -3 and -2.
 			int k = c ? cellDescriptor.Row.Index : cellDescriptor.Column.Index;
-			int num = c ? gJp.Rows.Count<Row>() : gJp.Columns.Count<Column>();
+			int num = c ? grid.Rows.Count<Row>() : grid.Columns.Count<Column>();
 			for (int i = 0; i <= k; i = i + 1) {
 				b.K3x(new GroupAlignmentStage.Line(IML.sME, i - num, c));
 			}
@@ -324,7 +319,7 @@ namespace W3 {
 			// Boundaries after the last group's cell get indices past all group lines. The line
 			// added at a.S3H() closes the last occupied cell.
 			int num3 = c ? (cellDescriptor4.Row.Index + 1) : (cellDescriptor4.Column.Index + 1);
-			int num4 = c ? gJp.Rows.Count<Row>() : gJp.Columns.Count<Column>();
+			int num4 = c ? grid.Rows.Count<Row>() : grid.Columns.Count<Column>();
 			for (int l2 = num3; l2 < num4; l2 = l2 + 1) {
 				b.K3x(new GroupAlignmentStage.Line(IML.sME, a.S3H() + l2, c));
 			}
@@ -332,22 +327,22 @@ namespace W3 {
 			// At equal index a grid line sorts before a group line, so a boundary stays above or
 			// left of the group it precedes.
 			b.C3T((line1, line2) => {
-				if (line1.g5WT == line2.g5WT) {
-					if (line1.B5Wv == IML.sME && line1.B5Wv != line2.B5Wv) {
+				if (line1.index == line2.index) {
+					if (line1.orientation == IML.sME && line1.orientation != line2.orientation) {
 						return -1;
 					}
-					if (line2.B5Wv == IML.sME && line1.B5Wv != line2.B5Wv) {
+					if (line2.orientation == IML.sME && line1.orientation != line2.orientation) {
 						return 1;
 					}
 				}
-				return W3.IEnumerableExtensions.Compare(line1.g5WT, line2.g5WT);
+				return W3.IEnumerableExtensions.Compare(line1.index, line2.index);
 			});
 		}
-		private W3e<GroupAlignmentStage.Line> GetGridLines(W3e<mO5.x5Wi> a) {
+		private W3e<GroupAlignmentStage.Line> GetGridLines(W3e<OverlapSeparator.ScanLine> a) {
 			W3e<GroupAlignmentStage.Line> list = new W3e<GroupAlignmentStage.Line>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				GroupAlignmentStage.Line line = (GroupAlignmentStage.Line)(a.G39(i));
-				if (line.B5Wv == IML.sME) {
+				if (line.orientation == IML.sME) {
 					list.K3x(line);
 				}
 			}
@@ -358,17 +353,17 @@ namespace W3 {
 		/// bottom or right edge. Example: a row at 100 with height 50, with offsets 10 and 30,
 		/// becomes position 110 with height 70.
 		/// </summary>
-		private void UpdateGrid(W3e<mO5.x5Wi> a, W3e<mO5.x5Wi> b) {
-			YList<Row> yList = gJp.x7zk();
-			YList<Column> yList2 = gJp.a7zh();
+		private void UpdateGrid(W3e<OverlapSeparator.ScanLine> a, W3e<OverlapSeparator.ScanLine> b) {
+			YList<Row> yList = grid.GetRows();
+			YList<Column> yList2 = grid.GetColumns();
 			W3e<GroupAlignmentStage.Line> list = GetGridLines(a);
 			// The list is empty when no grid lines were added, and the grid is then left as it is.
 			if (!list.q3k()) {
 				foreach (Row row in yList) {
 					GroupAlignmentStage.Line a2 = list.G39(row.Index);
 					GroupAlignmentStage.Line a3 = list.G39(row.Index + 1);
-					double num = row.Position + a2.o5Ww;
-					double num2 = row.Position + row.Height + a3.o5Ww;
+					double num = row.Position + a2.separation;
+					double num2 = row.Position + row.Height + a3.separation;
 					row.Position = num;
 					row.Height = num2 - num;
 				}
@@ -380,38 +375,38 @@ namespace W3 {
 			foreach (Column column in yList2) {
 				GroupAlignmentStage.Line a4 = list2.G39(column.Index);
 				GroupAlignmentStage.Line a5 = list2.G39(column.Index + 1);
-				double num3 = column.Position + a4.o5Ww;
-				double num4 = column.Position + column.Width + a5.o5Ww;
+				double num3 = column.Position + a4.separation;
+				double num4 = column.Position + column.Width + a5.separation;
 				column.Position = num3;
 				column.Width = num4 - num3;
 			}
 		}
-		private void ApplyLineOffsets(W3e<mO5.x5Wi> a) {
+		private void ApplyLineOffsets(W3e<OverlapSeparator.ScanLine> a) {
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				GroupAlignmentStage.Line a2 = (GroupAlignmentStage.Line)(a.G39(i));
 				this.ApplyLineOffset(a2);
 			}
 		}
 		private void ApplyLineOffset(GroupAlignmentStage.Line a) {
-			double offset = a.o5Ww;
-			for (int i = 0; i < a.M5WJ.S3H(); i = i + 1) {
-				Node node = a.M5WJ.G39(i).x5Wb;
+			double offset = a.separation;
+			for (int i = 0; i < a.boxes.S3H(); i = i + 1) {
+				Node node = a.boxes.G39(i).node;
 				// A horizontal line (s5Wj) moves nodes in Y only. A vertical line moves them in X
 				// only.
-				double x = node.Layout.CenterX + ((!a.s5Wj) ? offset : 0.0);
-				double y = node.Layout.CenterY + (a.s5Wj ? offset : 0.0);
+				double x = node.Layout.CenterX + ((!a.isVertical) ? offset : 0.0);
+				double y = node.Layout.CenterY + (a.isVertical ? offset : 0.0);
 				node.Layout.SetCenter(x, y);
 			}
 		}
-		private mO5.W5Wn RegisterObstacle(i34<object, mO5.W5Wn> a, GroupAlignmentStage.Line b, GMH.hX4S c) {
-			mO5.W5Wn obstacle;
-			if (c.cX4j() == aM3.mMl) {
+		private OverlapSeparator.NodeBox RegisterObstacle(i34<object, OverlapSeparator.NodeBox> a, GroupAlignmentStage.Line b, LaneAssigner.Item c) {
+			OverlapSeparator.NodeBox obstacle;
+			if (c.GetGroupId() == aM3.mMl) {
 				obstacle = a[c];
 			} else {
-				pwF.t5Xb nodeElement = (pwF.t5Xb)(c.KNJL());
+				NodeConstraint nodeElement = (NodeConstraint)(c.GetOwner());
 				obstacle = a[nodeElement.lXlZ()];
 			}
-			b.M5WJ.K3x(obstacle);
+			b.boxes.K3x(obstacle);
 			return obstacle;
 		}
 		private void CreateVerticalBorders(GroupAlignmentStage.ElementSet a) {
@@ -435,7 +430,7 @@ namespace W3 {
 		}
 		private InsetsD GetGroupPadding(Node a) {
 			// Missing padding gives zero-thickness borders.
-			InsetsD? insetsD = xJ9.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey)?[a];
+			InsetsD? insetsD = graph.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey)?[a];
 			if (insetsD == null) {
 				return InsetsD.Empty;
 			}
@@ -449,7 +444,7 @@ namespace W3 {
 			double num2 = c.Y + c.Height;
 			double width = c.Width;
 			double height = c.Height;
-			InsetsD insetsD2 = Kwt.Iwk(xJ9, b);
+			InsetsD insetsD2 = Kwt.Iwk(graph, b);
 			if (!groupFrames.VY7(b)) {
 				groupFrames[b] = new GroupAlignmentStage.GroupFrame();
 			}
@@ -478,40 +473,40 @@ namespace W3 {
 			}
 		}
 		private bool IsNonEmptyGroup(Node a) {
-			return this.jJq && HJt.IsGroupNode(a) && HJt.HasChildren(a);
+			return this.hasGroups && groupLayoutHelper.IsGroupNode(a) && groupLayoutHelper.HasChildren(a);
 		}
 		/// <summary>
 		/// Adds separation constraints from c to its neighbours. Unrelated neighbours get the full
-		/// spacing xJC. Parent and child pairs get only 0.01, so a child can sit close to its
+		/// spacing minimumNodeDistance. Parent and child pairs get only 0.01, so a child can sit close to its
 		/// group's border. A group's own other borders get no constraint.
 		/// </summary>
-		protected override void jNoo(VXuM a, ConstraintOrientation b, GMH.hX4S c, TXuR d) {
+		protected override void CreateIntraConstraints(VXuM a, ConstraintOrientation b, LaneAssigner.Item c, TXuR d) {
 			W3e<TXuR> sources = new W3e<TXuR>();
 			sources.K3x(d);
 			W3e<TXuR> originBorders = new W3e<TXuR>();
 			W3e<TXuR> list = new W3e<TXuR>();
-			W3e<GMH.hX4S> neighbors = c.qX4a;
-			if (c.cX4j() == aM3.mMl) {
-				Node group = ((GroupAlignmentStage.GroupBorder)c.KNJL()).GetGroupNode();
+			W3e<LaneAssigner.Item> neighbors = c.overlapping;
+			if (c.GetGroupId() == aM3.mMl) {
+				Node group = ((GroupAlignmentStage.GroupBorder)c.GetOwner()).GetGroupNode();
 				for (int i = 0; i < neighbors.S3H(); i = i + 1) {
-					GMH.hX4S other = neighbors.G39(i);
-					if (other.cX4j() != aM3.mMl) {
-						HXlV nodeElement = (HXlV)(other.KNJL());
+					LaneAssigner.Item other = neighbors.G39(i);
+					if (other.GetGroupId() != aM3.mMl) {
+						HXlV nodeElement = (HXlV)(other.GetOwner());
 						Node node = nodeElement.lXlZ();
-						Node parent = HJt.GetParent(node);
+						Node parent = groupLayoutHelper.GetParent(node);
 						if (parent == group) {
 							list.K3x(nodeElement);
 						} else {
 							originBorders.K3x(nodeElement);
 						}
 					} else {
-						GroupAlignmentStage.GroupBorder border = (GroupAlignmentStage.GroupBorder)(other.KNJL());
+						GroupAlignmentStage.GroupBorder border = (GroupAlignmentStage.GroupBorder)(other.GetOwner());
 						Node node2 = border.GetGroupNode();
 						if (node2 != group) {
-							Node parent2 = HJt.GetParent(node2);
+							Node parent2 = groupLayoutHelper.GetParent(node2);
 							// Borders of a child group or of the parent group count as nested, not
 							// as unrelated.
-							if (parent2 == group || HJt.GetParent(group) == node2) {
+							if (parent2 == group || groupLayoutHelper.GetParent(group) == node2) {
 								list.K3x(border);
 							} else {
 								originBorders.K3x(border);
@@ -520,16 +515,16 @@ namespace W3 {
 					}
 				}
 			} else {
-				Node node3 = ((pwF.t5Xb)c.KNJL()).lXlZ();
+				Node node3 = ((NodeConstraint)c.GetOwner()).lXlZ();
 				for (int j = 0; j < neighbors.S3H(); j = j + 1) {
-					GMH.hX4S other2 = neighbors.G39(j);
-					if (other2.cX4j() != aM3.mMl) {
-						HXlV nodeElement2 = (HXlV)(other2.KNJL());
+					LaneAssigner.Item other2 = neighbors.G39(j);
+					if (other2.GetGroupId() != aM3.mMl) {
+						HXlV nodeElement2 = (HXlV)(other2.GetOwner());
 						originBorders.K3x(nodeElement2);
 					} else {
-						GroupAlignmentStage.GroupBorder border2 = (GroupAlignmentStage.GroupBorder)(other2.KNJL());
+						GroupAlignmentStage.GroupBorder border2 = (GroupAlignmentStage.GroupBorder)(other2.GetOwner());
 						Node group2 = border2.GetGroupNode();
-						Node parent3 = HJt.GetParent(node3);
+						Node parent3 = groupLayoutHelper.GetParent(node3);
 						if (parent3 == group2) {
 							list.K3x(border2);
 						} else {
@@ -539,7 +534,7 @@ namespace W3 {
 				}
 			}
 			if (!originBorders.q3k()) {
-				a.kXuZ<TXuR, TXuR>(sources, originBorders, b, xJC);
+				a.kXuZ<TXuR, TXuR>(sources, originBorders, b, minimumNodeDistance);
 			}
 			if (!list.q3k()) {
 				a.kXuZ<TXuR, TXuR>(sources, list, b, 0.01);
@@ -549,25 +544,25 @@ namespace W3 {
 		/// Returns the first fixed cell among the members of the group. Dynamic cells are ignored.
 		/// The result is null when no member has one or when there is no mapping.
 		/// </summary>
-		protected override CellDescriptor INor(GMH.cX4E a) {
-			for (int i = 0; i < a.hX43.S3H(); i = i + 1) {
-				GMH.hX4S c = (GMH.hX4S)(a.hX43.G39(i));
+		protected override CellDescriptor GetCellLocation(LaneAssigner.Lane a) {
+			for (int i = 0; i < a.members.S3H(); i = i + 1) {
+				LaneAssigner.Item c = (LaneAssigner.Item)(a.members.G39(i));
 				Node node = null;
-				if (a.FX4u.HasValue && a.FX4u.GetValueOrDefault() == aM3.mMl) {
-					node = ((GroupAlignmentStage.GroupBorder)c.KNJL()).GetGroupNode();
+				if (a.groupId.HasValue && a.groupId.GetValueOrDefault() == aM3.mMl) {
+					node = ((GroupAlignmentStage.GroupBorder)c.GetOwner()).GetGroupNode();
 				} else {
-					pwF.t5Xb nodeElement = (pwF.t5Xb)(c.KNJL());
+					NodeConstraint nodeElement = (NodeConstraint)(c.GetOwner());
 					node = nodeElement.lXlZ();
 				}
-				CellDescriptor cellDescriptor = sJF?[node];
+				CellDescriptor cellDescriptor = cellInfo?[node];
 				if (cellDescriptor != null && !cellDescriptor.IsDynamic) {
 					return cellDescriptor;
 				}
 			}
 			return null;
 		}
-		protected override bool UNoO(GMH.cX4E a) {
-			return a.FX4u.HasValue && a.FX4u.GetValueOrDefault() == aM3.oM1;
+		protected override bool IsHorizontalAlignmentCompGroup(LaneAssigner.Lane a) {
+			return a.groupId.HasValue && a.groupId.GetValueOrDefault() == aM3.oM1;
 		}
 		/// <summary>
 		/// Frames belong to one run and must not carry into the next.
@@ -587,7 +582,7 @@ namespace W3 {
 				// The element's rectangle is the border grown by its insets, and its center stays
 				// the border's own center.
 				RectD rectD = new RectD(bounds.X - insets.Left, bounds.Y - insets.Top, bounds.Width + insets.Left + insets.Right, bounds.Height + insets.Top + insets.Bottom);
-				list.K3x(new GroupAlignmentStage.BorderElement(rectD, x, y, border, this.sJF));
+				list.K3x(new GroupAlignmentStage.BorderElement(rectD, x, y, border, this.cellInfo));
 			}
 			return list;
 		}
@@ -595,24 +590,24 @@ namespace W3 {
 		/// Cell elements and grid constraints are added only when c is set and a cell mapping
 		/// exists. When g is set, both axes are constrained in one solver.
 		/// </summary>
-		private VXuM CreateSolver(W3e<TXuR> a, AlignmentPolicy b, bool c, W3e<GMH.cX4E> d, W3e<GMH.cX4E> e, bool g, DRv edgeRouter) {
-			if (c && sJF != null) {
-				W3e<pwF.f5XU> cells = this.rJN(gJp.x7zk().Count, gJp.a7zh().Count, b);
-				y3p.u30<TXuR, pwF.f5XU>(a, cells);
+		private VXuM CreateSolver(W3e<TXuR> a, AlignmentPolicy b, bool c, W3e<LaneAssigner.Lane> d, W3e<LaneAssigner.Lane> e, bool g, DRv edgeRouter) {
+			if (c && cellInfo != null) {
+				W3e<GridLineConstraint> cells = this.CreateGridConstraints(grid.GetRows().Count, grid.GetColumns().Count, b);
+				y3p.u30<TXuR>(a, cells);
 			}
-			VXuM solver = new VXuM(a, wJc);
+			VXuM solver = new VXuM(a, abortController);
 			solver.CXRw(false);
-			if (c && sJF != null) {
-				this.QJm(solver, e, d, b, g);
+			if (c && cellInfo != null) {
+				this.CreateGridConstraints(solver, e, d, b, g);
 			}
-			this.iJx(solver, e, d, edgeRouter);
-			this.oJ8(solver, e, d);
+			this.ApplyEdgeDistanceConstraints(solver, e, d, edgeRouter);
+			this.RestrictOuterLines(solver, e, d);
 			if (!g) {
-				this.zJL(solver, e, d, b);
+				this.CreateInterConstraints(solver, e, d, b);
 			} else {
-				this.zJL(solver, e, d, AlignmentPolicy.SnapX);
-				this.zJL(solver, e, d, AlignmentPolicy.SnapY);
-				this.lJe(solver, e, d);
+				this.CreateInterConstraints(solver, e, d, AlignmentPolicy.SnapX);
+				this.CreateInterConstraints(solver, e, d, AlignmentPolicy.SnapY);
+				this.FixBacklines(solver, e, d);
 			}
 			return solver;
 		}
@@ -623,25 +618,25 @@ namespace W3 {
 					this.AddGroupBorders(elements, i, i.Layout.Bounds, b);
 				} else {
 					// -1 marks a node with no parent, or a run where grouping is off.
-					int num = this.jJq && this.HJt.GetParent(i) != null ? this.HJt.GetParent(i).Index : -1;
-					pwF.t5Xb nodeElement = EJn(a, i, num);
+					int num = this.hasGroups && this.groupLayoutHelper.GetParent(i) != null ? this.groupLayoutHelper.GetParent(i).Index : -1;
+					NodeConstraint nodeElement = CreateNode(a, i, num);
 					elements.Nodes.K3x(nodeElement);
 				}
 			}
 			return elements;
 		}
-		private GMH.eX4R BuildLines(GroupAlignmentStage.ElementSet a, AlignmentPolicy b) {
-			W3e<GMH.hX4S> list = uJy(a.Nodes);
+		private LaneAssigner.Result BuildLines(GroupAlignmentStage.ElementSet a, AlignmentPolicy b) {
+			W3e<LaneAssigner.Item> list = GenerateSourceTargetLines(a.Nodes);
 			bTv.YTU(list, b);
 			// Vertical borders take part only in X snapping, and horizontal borders only in Y
 			// snapping.
 			if (b == AlignmentPolicy.SnapXY || b == AlignmentPolicy.SnapX) {
-				y3p.u30<GMH.hX4S, GroupAlignmentStage.BorderElement>(list, CreateBorderElements(a.VerticalBorders));
+				y3p.u30<LaneAssigner.Item>(list, CreateBorderElements(a.VerticalBorders));
 			}
 			if (b == AlignmentPolicy.SnapXY || b == AlignmentPolicy.SnapY) {
-				y3p.u30<GMH.hX4S, GroupAlignmentStage.BorderElement>(list, CreateBorderElements(a.HorizontalBorders));
+				y3p.u30<LaneAssigner.Item>(list, CreateBorderElements(a.HorizontalBorders));
 			}
-			return vw6(b, list);
+			return GenerateLines(b, list);
 		}
 		public GroupAlignmentStage() {
 			groupFrames = new i34<Node, GroupAlignmentStage.GroupFrame>();
@@ -692,21 +687,21 @@ namespace W3 {
 				this.Bounds = a;
 			}
 		}
-		private sealed class BorderElement : GMH.hX4S {
+		private sealed class BorderElement : LaneAssigner.Item {
 			private readonly GroupAlignmentStage.GroupBorder border;
 			private readonly IMapper<Node, CellDescriptor> cellDescriptors;
 			internal BorderElement(RectD a, double b, double c, GroupAlignmentStage.GroupBorder d, IMapper<Node, CellDescriptor> e) : base(a, new PointD(b, c), aM3.mMl, d.GetPolicy(), -1) {
 				this.border = d;
 				this.cellDescriptors = e;
 			}
-			public override TXuR KNJL() {
+			public override TXuR GetOwner() {
 				return this.border;
 			}
 			/// <summary>
 			/// (-1, -1) stands for a border whose group has no fixed cell.
 			/// </summary>
-			public override int[] NNJm() {
-				Node node = ((GroupAlignmentStage.GroupBorder)this.KNJL()).GetGroupNode();
+			public override int[] GetFixedLanes() {
+				Node node = ((GroupAlignmentStage.GroupBorder)this.GetOwner()).GetGroupNode();
 				CellDescriptor cellDescriptor = this.cellDescriptors?[node];
 				if (cellDescriptor == null || cellDescriptor.IsDynamic) {
 					return new int[] {
@@ -751,35 +746,35 @@ namespace W3 {
 			}
 		}
 		internal sealed class ElementSet {
-			internal W3e<pwF.t5Xb> Nodes;
+			internal W3e<NodeConstraint> Nodes;
 			internal W3e<GroupAlignmentStage.GroupBorder> VerticalBorders;
 			internal W3e<GroupAlignmentStage.GroupBorder> HorizontalBorders;
 			internal W3e<TXuR> GetHorizontalElements() {
 				W3e<TXuR> list = new W3e<TXuR>();
-				y3p.u30<TXuR, pwF.t5Xb>(list, Nodes);
-				y3p.u30<TXuR, GroupAlignmentStage.GroupBorder>(list, HorizontalBorders);
+				y3p.u30<TXuR>(list, Nodes);
+				y3p.u30<TXuR>(list, HorizontalBorders);
 				return list;
 			}
 			internal W3e<TXuR> GetVerticalElements() {
 				W3e<TXuR> list = new W3e<TXuR>();
-				y3p.u30<TXuR, pwF.t5Xb>(list, Nodes);
-				y3p.u30<TXuR, GroupAlignmentStage.GroupBorder>(list, VerticalBorders);
+				y3p.u30<TXuR>(list, Nodes);
+				y3p.u30<TXuR>(list, VerticalBorders);
 				return list;
 			}
 			public W3e<TXuR> GetAllElements() {
 				W3e<TXuR> list = new W3e<TXuR>();
-				y3p.u30<TXuR, pwF.t5Xb>(list, Nodes);
-				y3p.u30<TXuR, GroupAlignmentStage.GroupBorder>(list, HorizontalBorders);
-				y3p.u30<TXuR, GroupAlignmentStage.GroupBorder>(list, VerticalBorders);
+				y3p.u30<TXuR>(list, Nodes);
+				y3p.u30<TXuR>(list, HorizontalBorders);
+				y3p.u30<TXuR>(list, VerticalBorders);
 				return list;
 			}
 			public ElementSet() {
-				this.Nodes = new W3e<pwF.t5Xb>();
+				this.Nodes = new W3e<NodeConstraint>();
 				this.VerticalBorders = new W3e<GroupAlignmentStage.GroupBorder>();
 				this.HorizontalBorders = new W3e<GroupAlignmentStage.GroupBorder>();
 			}
 		}
-		private sealed class Line : mO5.x5Wi {
+		private sealed class Line : OverlapSeparator.ScanLine {
 			internal Line(IML a, int b, bool c) : base(c, b, a) {
 			}
 		}

@@ -1124,5 +1124,17 @@ internal static class GeometryUtil {
 		}
 		return null;
 	}
+	/// <summary>
+	/// The point where the line through a along direction b meets the line through c along
+	/// direction d; null for parallel lines.
+	/// </summary>
+	internal static PointD? IntersectLines(PointD a, Vector2D b, PointD c, Vector2D d) {
+		double denominator = b.GetX() * d.GetY() - b.GetY() * d.GetX();
+		if (Math.Abs(denominator) < 1.0E-9) {
+			return null;
+		}
+		double t = ((c.X - a.X) * d.GetY() - (c.Y - a.Y) * d.GetX()) / denominator;
+		return new PointD(a.X + t * b.GetX(), a.Y + t * b.GetY());
+	}
 }
 }

@@ -9,6 +9,7 @@ namespace W3
 
   internal enum aM3
   {
-    mMl, oM1
+    // Node lines come first: the group alignment stage takes the lines whose kind is 0 as node lines.
+    oM1, mMl
   }
 }

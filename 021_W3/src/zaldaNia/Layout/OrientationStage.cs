@@ -104,9 +104,9 @@ namespace zaldaNia.Layout
 			{
 				layoutStageStack = ((CompactDiskLayout) ila).LayoutStages;
 			}
-			else if (ila is W3.gXiL)
+			else if (ila is W3.SingleCycleLayout)
 			{
-				layoutStageStack = ((W3.gXiL) ila).vXia;
+				layoutStageStack = ((W3.SingleCycleLayout) ila).LayoutStages;
 			}
 			else if (ila is RadialGroupLayout)
 			{
@@ -136,17 +136,17 @@ namespace zaldaNia.Layout
 			{
 				layoutStageStack = ((W3.G24g) ila).E24E;
 			}
-			else if (ila is W3.m2ms)
+			else if (ila is W3.OrthogonalLayoutCore)
 			{
-				layoutStageStack = ((W3.m2ms) ila).k2AR;
+				layoutStageStack = ((W3.OrthogonalLayoutCore) ila).Workflow;
 			}
 			else if (ila is W3.O2Id)
 			{
 				layoutStageStack = ((W3.O2Id) ila).Q2IO;
 			}
-			else if (ila is W3.o23Y)
+			else if (ila is W3.OrthogonalLayoutAlgorithm)
 			{
-				layoutStageStack = ((W3.o23Y) ila).J23M;
+				layoutStageStack = ((W3.OrthogonalLayoutAlgorithm) ila).LayoutStages;
 			}
 			else if (ila is OrthogonalLayout)
 			{

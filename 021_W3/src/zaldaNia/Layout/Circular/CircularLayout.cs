@@ -86,19 +86,19 @@ namespace zaldaNia.Layout.Circular
                     break;
 
                 case PartitionStyle.Disk:
-                    MultiCycleLayout mcl = new MultiCycleLayout();
-                    mcl.AssignBicomponents(false);
+                    SgHB mcl = new SgHB();
+                    mcl.vgK1(false);
                     PartitionLayout = mcl;
                     break;
 
                 case PartitionStyle.Organic:
-                    MultiCycleLayout mco = new MultiCycleLayout();
-                    mco.AssignBicomponents(true);
+                    SgHB mco = new SgHB();
+                    mco.vgK1(true);
                     PartitionLayout = mco;
                     break;
 
                 case PartitionStyle.CompactDisk:
-                    PartitionLayout = new MultiCycleLayoutWithLabelAwareness();
+                    PartitionLayout = new CompactDiskSubLayout();
                     break;
 
                 default:
@@ -118,11 +118,11 @@ namespace zaldaNia.Layout.Circular
         }
 
         /// <summary>
-        /// Passes the node label placement to the <see cref="MultiCycleLayoutWithLabelAwareness"/>.
+        /// Passes the node label placement to the <see cref="CompactDiskSubLayout"/>.
         /// </summary>
         private void RegisterMultiCycleLayoutWithLabelAwarenessConfiguration()
         {
-            MultiCycleLayoutWithLabelAwareness layouter = PartitionLayout as MultiCycleLayoutWithLabelAwareness;
+            CompactDiskSubLayout layouter = PartitionLayout as CompactDiskSubLayout;
 
             if(layouter == null)
             {
@@ -491,9 +491,9 @@ namespace zaldaNia.Layout.Circular
                         ? new HashSet<Edge>()
                         : null;
 
-                    OuterEdgeRouter router = new OuterEdgeRouter(graph, this.EdgeRoutingPolicy,
+                    ExteriorEdgeRouter router = new ExteriorEdgeRouter(graph, this.EdgeRoutingPolicy,
                             exteriorEdgeDescriptor);
-                    router.RouteExteriorEdges(router.CreateCircleDescription(PartitionLayout), center,
+                    router.RouteBundle(router.CreateBundle(PartitionLayout), center,
                             ignoreEdges);
                 }
 
@@ -1189,15 +1189,15 @@ namespace zaldaNia.Layout.Circular
 
             pGraphSupport.ActivateAllComponents();
 
-            List<OuterEdgeRouter.CircleDescription> node2Description = null;
-            IMapper<Node, OuterEdgeRouter.CircleDescription> node2DescDataMap = null;
-            OuterEdgeRouter outerEdgeRouter = null;
+            List<ExteriorEdgeBundle> node2Description = null;
+            IMapper<Node, ExteriorEdgeBundle> node2DescDataMap = null;
+            ExteriorEdgeRouter outerEdgeRouter = null;
 
             if(!HasNoExteriorEdges(this.currentGraph))
             {
-                node2Description = new List<OuterEdgeRouter.CircleDescription>(pGraphSupport.GetReducedNodes().Count);
-                node2DescDataMap = pGraphSupport.GetReducedGraph().CreateNodeDataMap<OuterEdgeRouter.CircleDescription>();
-                outerEdgeRouter = new OuterEdgeRouter(this.currentGraph, this.EdgeRoutingPolicy, exteriorEdgeDescriptor);
+                node2Description = new List<ExteriorEdgeBundle>(pGraphSupport.GetReducedNodes().Count);
+                node2DescDataMap = pGraphSupport.GetReducedGraph().CreateNodeDataMap<ExteriorEdgeBundle>();
+                outerEdgeRouter = new ExteriorEdgeRouter(this.currentGraph, this.EdgeRoutingPolicy, exteriorEdgeDescriptor);
             }
 
             foreach(var root in pGraphSupport.GetReducedNodes())
@@ -1207,10 +1207,10 @@ namespace zaldaNia.Layout.Circular
                 pGraphSupport.ActivateComponent(root);
                 if(this.currentGraph.Nodes.Count > 1 || (this.currentGraph.Nodes.Count == 1 && PartitionDescriptor.Style == PartitionStyle.CompactDisk))
                 {
-                    MultiCycleLayout multiCycleLayout = PartitionLayout as MultiCycleLayout;
+                    SgHB multiCycleLayout = PartitionLayout as SgHB;
                     if(multiCycleLayout != null)
                     {
-                        multiCycleLayout.ConsiderCircleTreeRoots(pGraphSupport.GetConnectorNodes(root));
+                        multiCycleLayout.BgKu(pGraphSupport.GetConnectorNodes(root));
                     }
 
                     if(FromSketchMode)
@@ -1268,14 +1268,14 @@ namespace zaldaNia.Layout.Circular
 
                     if(!HasNoExteriorEdges(this.currentGraph))
                     {
-                        OuterEdgeRouter.CircleDescription circleDescription =
-                                outerEdgeRouter.CreateCircleDescription(PartitionLayout);
+                        ExteriorEdgeBundle circleDescription =
+                                outerEdgeRouter.CreateBundle(PartitionLayout);
                         if(circleDescription != null)
                         {
                             node2Description.Add(circleDescription);
                             node2DescDataMap[root] = circleDescription;
-                            circleDescription.SetRadius(PartitionLayout.GetRadius());
-                            double requiredSize = circleDescription.GetRequiredSize();
+                            circleDescription.CalculateDiameter(PartitionLayout.GetRadius());
+                            double requiredSize = circleDescription.GetDiameter();
                             // Grows the node to a square when exterior edges need more room than
                             // the circle itself.
                             if(requiredSize > partitionLayoutBounds.Width || requiredSize > partitionLayoutBounds.Height)
@@ -1394,9 +1394,7 @@ namespace zaldaNia.Layout.Circular
                     LayoutGraphUtil.MoveNodes(currentGraph, currentGraph.Nodes, -centerX, -centerY);
                     LayoutGraphUtil.MoveNodes(pGraphSupport.GetReducedGraph(), pGraphSupport.GetReducedGraph().Nodes, -centerX, -centerY);
                 }
-                RotationStage rotation = new RotationStage();
-                rotation.SetRotationCenter(RotationCenterPolicy.Origin);
-                rotation.SetAngle(-rootRotation);
+                ILayoutStage rotation = LayoutTransformations.CreateRotationStage(-rootRotation, PointD.Origin);
                 rotation.ApplyLayout(currentGraph);
                 rotation.ApplyLayout(pGraphSupport.GetReducedGraph());
                 if(centerX != 0 || centerY != 0)
@@ -1591,21 +1589,21 @@ namespace zaldaNia.Layout.Circular
                 {
                     // The circle center is computed again from the final node positions, because
                     // the description was created before the partitions were moved.
-                    PointD center = CalculateCircleCenter(new YList<Node>(angleDescr.GetNodes()).GetCursor(), currentGraph).Value;
-                    outerEdgeRouter.RouteExteriorEdges(angleDescr, center, ignoreEdges);
+                    PointD center = CalculateCircleCenter(new YList<Node>(angleDescr.GetCircleNodes()).GetCursor(), currentGraph).Value;
+                    outerEdgeRouter.RouteBundle(angleDescr, center, ignoreEdges);
                 }
 
-                pGraphSupport.GetReducedGraph().DisposeDataMap<OuterEdgeRouter.CircleDescription>(node2DescDataMap);
+                pGraphSupport.GetReducedGraph().DisposeDataMap<ExteriorEdgeBundle>(node2DescDataMap);
             }
 
             if(IsRadialNodeLabelPlacement())
             {
                 if(IsCompactDiskStyle())
                 {
-                    MultiCycleLayoutWithLabelAwareness labelAwareLayout = PartitionLayout as MultiCycleLayoutWithLabelAwareness;
+                    CompactDiskSubLayout labelAwareLayout = PartitionLayout as CompactDiskSubLayout;
                     if(labelAwareLayout != null && this.NodeLabelPlacement != RadialNodeLabelPlacement.Horizontal)
                     {
-                        labelAwareLayout.DefineCircleSpacing(nodeLabelSpacing);
+                        labelAwareLayout.ArrangeComponents(nodeLabelSpacing);
                     }
                 }
                 else
@@ -1726,7 +1724,7 @@ namespace zaldaNia.Layout.Circular
                 double larger;
                 foreach(var node in b)
                 {
-                    RectD rect = MultiCycleLayoutWithLabelAwareness.GetNodeBounds(a, node,
+                    RectD rect = CompactDiskSubLayout.GetNodeBounds(a, node,
                             IsConsiderNodeLabels() || IsRadialNodeLabelPlacement());
                     // Its third and fourth arguments are the right and bottom coordinates, not
                     // width and height, so the Width and Height below add the origin a second
@@ -1811,11 +1809,11 @@ namespace zaldaNia.Layout.Circular
         /// exterior edge room, without moving its center.
         /// </summary>
         private void ResizePartitionNode(Node partitionNode, ComponentGraph pGraphSupport,
-            IMapper<Node, OuterEdgeRouter.CircleDescription> descriptions, IMapper<Node, LabelData> node2UserData)
+            IMapper<Node, ExteriorEdgeBundle> descriptions, IMapper<Node, LabelData> node2UserData)
         {
             PointD center = partitionNode.Layout.Center;
             double radius = 0;
-            OuterEdgeRouter.CircleDescription description;
+            ExteriorEdgeBundle description;
             double requiredSize;
             double height;
             foreach(var node in pGraphSupport.GetComponentNodes(partitionNode))
@@ -1846,7 +1844,7 @@ namespace zaldaNia.Layout.Circular
                 radius += Math.Max(innerLabelWidth * 0.5, outerLabelWidth);
             }
             description = descriptions == null ? null : descriptions[partitionNode];
-            requiredSize = description == null ? 0 : description.GetRequiredSize();
+            requiredSize = description == null ? 0 : description.GetDiameter();
             if(EdgeDescriptor.InCircleRoutingStyle == RoutingStyle.Curved)
             {
                 int edgeCount = 0;
@@ -1903,7 +1901,7 @@ namespace zaldaNia.Layout.Circular
                         double maxHeight = 0;
                         double maxWidth = 0;
                         int degreeCount = 0;
-                        ListIterator<LabelInfo> ownerIterator = collectedLabelInfosList.GetIterator();
+                        W3.aNN<LabelInfo> ownerIterator = collectedLabelInfosList.hRY();
                         while(ownerIterator.HasNext)
                         {
                             LabelInfo surrogate = ownerIterator.Next();
@@ -2030,7 +2028,7 @@ namespace zaldaNia.Layout.Circular
         }
 
         private void FixLabelArea(ComponentGraph a,
-            IMapper<Node, OuterEdgeRouter.CircleDescription> b)
+            IMapper<Node, ExteriorEdgeBundle> b)
         {
             foreach(var aNode in a.GetReducedNodes())
             {
@@ -2039,7 +2037,7 @@ namespace zaldaNia.Layout.Circular
                 var nodeSetAtRoot = a.GetComponentNodes(aNode);
                 if(nodeSetAtRoot.Count != 0)
                 {
-                    OuterEdgeRouter.CircleDescription description = b == null ? null : b[aNode];
+                    ExteriorEdgeBundle description = b == null ? null : b[aNode];
                     RectD? bounds = null;
 
                     foreach(var node in nodeSetAtRoot)
@@ -2054,9 +2052,9 @@ namespace zaldaNia.Layout.Circular
                     double centerX = bounds.Value.X + bounds.Value.Width * 0.5;
                     double centerY = bounds.Value.Y + bounds.Value.Height * 0.5;
 
-                    double width = description == null ? bounds.Value.Width : Math.Max(bounds.Value.Width, description.GetRequiredSize());
+                    double width = description == null ? bounds.Value.Width : Math.Max(bounds.Value.Width, description.GetDiameter());
 
-                    double height = description == null ? bounds.Value.Height : Math.Max(bounds.Value.Height, description.GetRequiredSize());
+                    double height = description == null ? bounds.Value.Height : Math.Max(bounds.Value.Height, description.GetDiameter());
 
                     aNode.Layout.SetSize(width, height);
                     aNode.Layout.SetCenter(centerX, centerY);

@@ -12,8 +12,14 @@ namespace zaldaNia.Layout.Circular
   using System.Linq;
   using zaldaNia.Layout.Tree;
 
-  public abstract partial class DepthFirstTraversal
+  /// <summary>
+  /// The circular layout's depth-first walk over the partition tree: the traverser's edge callback
+  /// hands each edge to VisitEdge, tree edges (active) before the walk descends through them.
+  /// </summary>
+  internal abstract partial class DepthFirstTraversal : DfsTraverser
   {
     protected abstract void VisitEdge(Edge edge, Node previous, bool active);
+
+    protected override void EncounterEdge(Edge edge, Node node, bool treeEdge) => VisitEdge(edge, node, treeEdge);
   }
 }

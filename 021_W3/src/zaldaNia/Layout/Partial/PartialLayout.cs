@@ -2848,7 +2848,7 @@ namespace zaldaNia.Layout.Partial
                     var direction = new W3.Vector2D(neighborCenter, position);
                     direction.Normalize();
                     direction.Scale(Math.Min(subgraphBounds.Width, subgraphBounds.Height));
-                    alternatives.Add(neighborCenter.Translate(direction.GetX(), direction.GetY()));
+                    alternatives.Add(W3.Vector2D.Translate(neighborCenter, direction));
                 }
             }
 
