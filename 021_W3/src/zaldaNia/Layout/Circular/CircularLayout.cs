@@ -437,10 +437,10 @@ namespace zaldaNia.Layout.Circular
                     ConfigureNode2LabelListMapWithMarginInformation(node2LabelList, true, node2LabelData, null);
                 }
 
-                PartitionLayout.ConsiderBusses = considerBusses;
+                PartitionLayout.useClustering = considerBusses;
                 if(considerBusses)
                 {
-                    PartitionLayout.BusDistanceBetween = EdgeBundling.BundlingQuality;
+                    PartitionLayout.clusteringQuality = EdgeBundling.BundlingQuality;
                 }
 
                 // A non-null exclusion list is only set when exterior edges exist. It is reset to
@@ -515,7 +515,7 @@ namespace zaldaNia.Layout.Circular
                         }
                     }
 
-                    PartitionLayout.BundleEdges(PartitionLayout.BundleInfo, circleRadius);
+                    PartitionLayout.ApplyPartitionLayout(PartitionLayout.nodeSequencer, circleRadius);
 
                     hider.UnhideAll();
                 }
@@ -828,7 +828,7 @@ namespace zaldaNia.Layout.Circular
         {
             // Nodes keep the partition's full clearance from each other. Labels use at most 2
             // units of clearance.
-            var defaultClearanceMargin = PartitionLayout.DefaultClearanceMargin();
+            var defaultClearanceMargin = PartitionLayout.GetMinimumNodeDistance();
             var labelClearanceMargin = Math.Min(defaultClearanceMargin, 2);
 
             YList<IPlaneObject> allEffectedOwners = new YList<IPlaneObject>();
@@ -1055,7 +1055,7 @@ namespace zaldaNia.Layout.Circular
             {
                 tmpHalfRadius = Math.Sqrt(width * width + height * height);
             }
-            tmpHalfRadius += PartitionLayout.DefaultClearanceMargin();
+            tmpHalfRadius += PartitionLayout.GetMinimumNodeDistance();
             return tmpHalfRadius;
         }
 
@@ -1143,7 +1143,7 @@ namespace zaldaNia.Layout.Circular
             }
 
             ComponentGraph pGraphSupport = new ComponentGraph(this.currentGraph);
-            IMapper<Node, BundleCycleInfo> node2BundleInfo = considerBusses ? zaldaNia.Utils.Mappers.CreateMapper<Node, BundleCycleInfo>() : null;
+            IMapper<Node, DXG1> node2BundleInfo = considerBusses ? zaldaNia.Utils.Mappers.CreateMapper<Node, DXG1>() : null;
 
             pGraphSupport.Create(PartitioningPolicy);
 
@@ -1241,10 +1241,10 @@ namespace zaldaNia.Layout.Circular
                     double angleInDegrees = 180d / this.currentGraph.Nodes.Count;
                     PartitionLayout.SetInitialAngle(angleInDegrees);
 
-                    PartitionLayout.ConsiderBusses = considerBusses;
+                    PartitionLayout.useClustering = considerBusses;
                     if(considerBusses)
                     {
-                        PartitionLayout.BusDistanceBetween = EdgeBundling.BundlingQuality;
+                        PartitionLayout.clusteringQuality = EdgeBundling.BundlingQuality;
                     }
 
                     if(!HasNoExteriorEdges(this.currentGraph))
@@ -1255,7 +1255,7 @@ namespace zaldaNia.Layout.Circular
                     PartitionLayout.ApplyLayout(this.currentGraph);
                     if(node2BundleInfo != null)
                     {
-                        node2BundleInfo[root] = PartitionLayout.BundleInfo;
+                        node2BundleInfo[root] = PartitionLayout.nodeSequencer;
                     }
 
                     // The partition tree node takes the size of the finished circle so the
@@ -1464,11 +1464,11 @@ namespace zaldaNia.Layout.Circular
                 }
 
                 IMapper<Node, int> node2LevelIndexHolder = pGraphSupport.GetReducedGraph().CreateNodeDataMap<int>();
-                pGraphSupport.GetReducedGraph().Context.AddItemData<int>(ColumnarEdgeRouter.NodeLevelDataKey, node2LevelIndexHolder);
+                pGraphSupport.GetReducedGraph().Context.AddItemData<int>(aXSe.DXS4, node2LevelIndexHolder);
 
                 IMapper<Node, YList<object>> node2ChildLabels =
                     pGraphSupport.GetReducedGraph().CreateNodeDataMap<YList<object>>();
-                pGraphSupport.GetReducedGraph().Context.AddItemData<YList<object>>(ColumnarEdgeRouter.ReducedLabelBoundsDataKey,
+                pGraphSupport.GetReducedGraph().Context.AddItemData<YList<object>>(aXSe.JXSz,
                     node2ChildLabels);
 
                 foreach(var node in pGraphSupport.GetReducedNodes())
@@ -1492,9 +1492,9 @@ namespace zaldaNia.Layout.Circular
                     node2ChildLabels[node] = new YList<object>();
                 }
 
-                IMapper<Edge, YList<ColumnarEdgeRouter.EdgeSegment>> edge2Segments =
-                    pGraphSupport.GetReducedGraph().CreateEdgeDataMap<YList<ColumnarEdgeRouter.EdgeSegment>>();
-                pGraphSupport.GetReducedGraph().Context.AddItemData<YList<ColumnarEdgeRouter.EdgeSegment>>(ColumnarEdgeRouter.EdgeSegmentsDataKey, edge2Segments);
+                IMapper<Edge, YList<aXSe.INXF>> edge2Segments =
+                    pGraphSupport.GetReducedGraph().CreateEdgeDataMap<YList<aXSe.INXF>>();
+                pGraphSupport.GetReducedGraph().Context.AddItemData<YList<aXSe.INXF>>(aXSe.RXDd, edge2Segments);
 
                 foreach(var e in pGraphSupport.GetReducedEdges())
                 {
@@ -1514,13 +1514,13 @@ namespace zaldaNia.Layout.Circular
                         e.SourcePortLocation = sourceNode.Layout.Center;
                         e.TargetPortLocation = targetNode.Layout.Center;
 
-                        YList<ColumnarEdgeRouter.EdgeSegment> points = new YList<ColumnarEdgeRouter.EdgeSegment>();
+                        YList<aXSe.INXF> points = new YList<aXSe.INXF>();
                         foreach(var herEdge in edges)
                         {
                             Node innerSourceNode = e.Source == pGraphSupport.GetRepresentative(herEdge.Source) ? herEdge.Source : herEdge.Target;
                             Node innerTargetNode = e.Target == pGraphSupport.GetRepresentative(herEdge.Target) ? herEdge.Target : herEdge.Source;
 
-                            points.Add(new ColumnarEdgeRouter.EdgeSegment(e, innerSourceNode.Layout.Center,
+                            points.Add(new aXSe.INXF(e, innerSourceNode.Layout.Center,
                                     innerTargetNode.Layout.Center));
                         }
                         edge2Segments[e] = points;
@@ -1568,12 +1568,12 @@ namespace zaldaNia.Layout.Circular
                 }
 
                 pGraphSupport.GetReducedGraph().DisposeDataMap<PointD>(node2LocationCopy);
-                pGraphSupport.GetReducedGraph().Context.Remove<int>(ColumnarEdgeRouter.NodeLevelDataKey);
+                pGraphSupport.GetReducedGraph().Context.Remove<int>(aXSe.DXS4);
                 pGraphSupport.GetReducedGraph().DisposeDataMap<int>(node2LevelIndexHolder);
-                pGraphSupport.GetReducedGraph().Context.Remove<YList<object>>(ColumnarEdgeRouter.ReducedLabelBoundsDataKey);
+                pGraphSupport.GetReducedGraph().Context.Remove<YList<object>>(aXSe.JXSz);
                 pGraphSupport.GetReducedGraph().DisposeDataMap<YList<object>>(node2ChildLabels);
-                pGraphSupport.GetReducedGraph().Context.Remove<YList<ColumnarEdgeRouter.EdgeSegment>>(ColumnarEdgeRouter.EdgeSegmentsDataKey);
-                pGraphSupport.GetReducedGraph().DisposeDataMap<YList<ColumnarEdgeRouter.EdgeSegment>>(edge2Segments);
+                pGraphSupport.GetReducedGraph().Context.Remove<YList<aXSe.INXF>>(aXSe.RXDd);
+                pGraphSupport.GetReducedGraph().DisposeDataMap<YList<aXSe.INXF>>(edge2Segments);
             }
 
             HashSet<Edge> ignoreEdges = null;
@@ -1645,7 +1645,7 @@ namespace zaldaNia.Layout.Circular
                                 }
                             }
 
-                            PartitionLayout.BundleEdges(node2BundleInfo[node], radius);
+                            PartitionLayout.ApplyPartitionLayout(node2BundleInfo[node], radius);
 
                             graphHider.UnhideAll();
                         }
@@ -2116,10 +2116,10 @@ namespace zaldaNia.Layout.Circular
 
         private void ConfigureColumnarRouter(LayoutGraph graph, TargetAngleRadialTreeLayout backbone)
         {
-            ColumnarEdgeRouter rz = new ColumnarEdgeRouter();
+            aXSe rz = new aXSe();
 
-            rz.MinimumEdgeLength = backbone.MinimumEdgeLength;
-            rz.MinimumNodeDistance = backbone.MinimumNodeDistance;
+            rz.pXSf(backbone.MinimumEdgeLength);
+            rz.OXSZ(backbone.MinimumNodeDistance);
 
             rz.ApplyLayout(graph);
             rz.ApplyLayout(graph);
@@ -2450,7 +2450,7 @@ namespace zaldaNia.Layout.Circular
             YList<PointD> points = LayoutGraphHelper.GetPath(edge);
             if(points.Count > 2)
             {
-                YList<PointD> approximation = CurveApproximation.Approximate(points);
+                YList<PointD> approximation = W3.iHw.EK6(points);
                 LayoutGraphHelper.SetPath(edge, approximation);
             }
         }
@@ -2757,8 +2757,8 @@ namespace zaldaNia.Layout.Circular
                 // replace the component layout stage to separate the partitions first
                 ComponentLayout registeredComponentLayout = this.ComponentLayout;
                 bool partitionComponentLayoutEnabled = PartitionLayout.ComponentLayoutStage.Enabled;
-                GroupedComponentStage groupedStage = new GroupedComponentStage(registeredComponentLayout);
-                groupedStage.SetGroupSeparation(true);
+                PartitionConnectorStage groupedStage = new PartitionConnectorStage(registeredComponentLayout);
+                groupedStage.SetHidingTemporaryEdges(true);
                 int index = LayoutStages.Stack.IndexOf(registeredComponentLayout);
                 LayoutStages.Stack.Insert(index, groupedStage);
                 LayoutStages.Remove(registeredComponentLayout);
