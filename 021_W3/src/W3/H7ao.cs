@@ -151,5 +151,45 @@ namespace W3
     {
       selfLoops.Clear();
     }
+
+    /// <summary>Registers an edge that is, or has become, a self-loop, so it is routed at <see cref="Reinsert"/>.</summary>
+    internal void H7aD(LayoutGraph graph, Edge edge)
+    {
+      if (!selfLoops.Contains(edge))
+      {
+        selfLoops.Add(edge);
+      }
+    }
+
+    /// <summary>Whether the node has registered self-loops that are still in the graph.</summary>
+    internal bool f7aT(Node node)
+    {
+      foreach (Edge edge in selfLoops)
+      {
+        if (edge.Source == node && edge.Graph != null)
+        {
+          return true;
+        }
+      }
+      return false;
+    }
+
+    /// <summary>
+    /// The side partition of the node's self-loops: each leaves through the top side and enters at
+    /// the right side, as <see cref="Reinsert"/> routes them.
+    /// </summary>
+    internal n7tI F7aw(LayoutGraph graph, Node node, HierarchicalLayoutContext context)
+    {
+      n7tI ports = new n7tI(node.Layout);
+      foreach (Edge edge in selfLoops)
+      {
+        if (edge.Source == node && graph.Contains(edge))
+        {
+          ports.M7tZ(0).FirstLayer().E7Jl(edge);
+          ports.M7tZ(1).FirstLayer().E7Jl(edge);
+        }
+      }
+      return ports;
+    }
   }
 }

@@ -8,7 +8,7 @@ namespace W3
     /// Assigns ports per pair of opposite node sides, so that fixed, aligned and independent edge
     /// blocks on one side line up with their counterparts on the other side.
     /// </summary>
-    internal class SideBlockPortAssigner : cgz9
+    internal class SideBlockPortAssigner : GridPortStrategy
     {
         /// <summary>
         ///   The port assignment support.
@@ -52,7 +52,7 @@ namespace W3
         /// </summary>
         /// <param name="node">The node.</param>
         /// <param name="snp">The side node partition.</param>
-        public override void aNj9([NotNull] Node node, [NotNull] n7tI snp)
+        public override void AssignPorts([NotNull] Node node, [NotNull] n7tI snp)
         {
             // Minimum port distance is applied to both side pairs before any ports are placed, so
             // that the later interval calculation sees the adjusted side lengths.

@@ -1,16 +1,3 @@
-// Missing from the first commit; written from its callers and subclasses.
-namespace W3
-{
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
-  using zaldaNia.Layout.Graph;
-  using zaldaNia.Utils;
-
-  internal partial class J7wK
-  {
-    internal partial class PyKg
-    {
-    }
-  }
-}
+// J7wK is the other version's name of PortAlignmentCoordinator (the port alignment support of the
+// hierarchical port assigner); its callers are joined to it here.
+global using J7wK = zaldaNia.Layout.Hierarchical.Sequence.Planar.PortAlignmentCoordinator;

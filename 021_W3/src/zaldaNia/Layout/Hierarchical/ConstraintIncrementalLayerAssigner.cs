@@ -134,12 +134,12 @@ namespace zaldaNia.Layout.Hierarchical
         public virtual void AssignLayers([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
         {
             startTime = tYZ.wYB();
-            if (HierarchicalLayoutCore.m7e0(graph))
+            if (HierarchicalLayoutCore.ContainsMultipleDirectedEdges(graph))
             {
                 IMapper<Edge, double> additionalWeights = graph.Context.GetItemData(AdditionalEdgeWeightDataKey);
-                d7IJ componentAssigner = new d7IJ(X7dx());
-                componentAssigner.c7Iv(helperNodes);
-                componentAssigner.H7IU(additionalWeights);
+                W3.GivenLayersLayouter componentAssigner = new W3.GivenLayersLayouter(X7dx());
+                componentAssigner.SetIgnoredNodes(helperNodes);
+                componentAssigner.SetSplitEdgeWeights(additionalWeights);
                 bool noGrid = !HasGridData(graph);
                 // Aspect ratio and multi component assigners are given this assigner per component
                 // temporarily and restored afterwards so they keep their own configuration.
@@ -147,7 +147,7 @@ namespace zaldaNia.Layout.Hierarchical
                 {
                     ILayerAssigner singleComponentAssigner = aspectRatioAssigner.SingleComponentLayerAssigner;
                     aspectRatioAssigner.SingleComponentLayerAssigner = componentAssigner;
-                    componentAssigner.H7In(singleComponentAssigner);
+                    componentAssigner.SetSingleComponentAssigner(singleComponentAssigner);
                     X7dx().AssignLayers(graph, layoutContext);
                     aspectRatioAssigner.SingleComponentLayerAssigner = singleComponentAssigner;
                     return;
@@ -156,7 +156,7 @@ namespace zaldaNia.Layout.Hierarchical
                 {
                     ILayerAssigner singleComponentAssigner = multiComponentAssigner.SingleComponentLayerAssigner;
                     multiComponentAssigner.SingleComponentLayerAssigner = componentAssigner;
-                    componentAssigner.H7In(singleComponentAssigner);
+                    componentAssigner.SetSingleComponentAssigner(singleComponentAssigner);
                     X7dx().AssignLayers(graph, layoutContext);
                     multiComponentAssigner.SingleComponentLayerAssigner = singleComponentAssigner;
                     return;

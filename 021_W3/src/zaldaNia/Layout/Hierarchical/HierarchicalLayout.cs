@@ -42,14 +42,14 @@ namespace zaldaNia.Layout.Hierarchical
 			stageStack.Append(new ComponentLayout(null) { Enabled = false });
 			// A zero StopDuration gives the generic labeling stage no time budget of its own.
 			stageStack.Append(new GenericLabeling { Enabled = true, FillEmptyScope = false, StopDuration = TimeSpan.Zero });
-			stageStack.Append(new LabelPlacementStage { Enabled = false });
+			stageStack.Append(new W3.LabelPositionKeeperStage { Enabled = false });
 			// Orientation starts at top-to-bottom; the LayoutOrientation property reads and writes
 			// this stage directly, so it must stay in the stack.
 			stageStack.Append(new OrientationStage(null, LayoutOrientation.TopToBottom) { EdgeLabelPlacement = OrientationStageEdgeLabelPlacement.Ignore });
 			stageStack.Append(new FixNodeLayoutStage(DIR_DOWN));
 			stageStack.Append(new GroupNodeLayerer());
 			stageStack.Append(new PostProcessingStage());
-			stageStack.Prepend(new PreferredPlacementStage());
+			stageStack.Prepend(new W3.O7ki());
 			stageStack.Prepend(new OrganicVisitor());
 			mCore = new HierarchicalLayoutCore();
 			// Runs once with the field defaults (Consider, Integrated) so the label stage matches
@@ -144,8 +144,8 @@ namespace zaldaNia.Layout.Hierarchical
 		{
 			// Only two flags reach the stage: whether edge labels are Integrated and whether node
 			// labels are Consider; every other enum value maps to false.
-			LabelPlacementStage.Configure(
-				LayoutStages.Get<LabelPlacementStage>(),
+			W3.LabelPositionKeeperStage.Configure(
+				LayoutStages.Get<W3.LabelPositionKeeperStage>(),
 				this.EdgeLabelPlacement == EdgeLabelPlacement.Integrated,
 				this.NodeLabelPlacement == NodeLabelPlacement.Consider);
 		}
@@ -514,8 +514,8 @@ namespace zaldaNia.Layout.Hierarchical
 				return;
 			}
 			
-			IMapper<Node, HierarchicalLayoutUtils.GenericAdapterNodeDescriptor> columnDescriptorMapper = graph.CreateNodeDataMap<HierarchicalLayoutUtils.GenericAdapterNodeDescriptor>();
-			IDictionary<LayoutGrid.Column, HierarchicalLayoutUtils.GenericAdapterNodeDescriptor> laneMap = new Dictionary<LayoutGrid.Column, HierarchicalLayoutUtils.GenericAdapterNodeDescriptor>();
+			IMapper<Node, W3.Hbq.S53d> columnDescriptorMapper = graph.CreateNodeDataMap<W3.Hbq.S53d>();
+			IDictionary<LayoutGrid.Column, W3.Hbq.S53d> laneMap = new Dictionary<LayoutGrid.Column, W3.Hbq.S53d>();
 			YList<LayoutGrid.Column> laneList = new YList<LayoutGrid.Column>();
 			bool hasFreeLane = false;
 
@@ -524,13 +524,13 @@ namespace zaldaNia.Layout.Hierarchical
 				LayoutGrid.Column lane = laneMapper[node];
 				if (lane != null)
 				{
-					HierarchicalLayoutUtils.GenericAdapterNodeDescriptor desc;
+					W3.Hbq.S53d desc;
 					// All nodes of one lane share a single descriptor, so sorting moves the lane
 					// as a whole.
 					if (!laneMap.ContainsKey(lane))
 					{
 						laneList.Add(lane);
-						desc = new HierarchicalLayoutUtils.GenericAdapterNodeDescriptor(0, !lane.IndexFixed);
+						desc = new W3.Hbq.S53d(0, !lane.IndexFixed);
 						columnDescriptorMapper[node] = desc;
 						laneMap[lane] = desc;
 					}
@@ -567,18 +567,18 @@ namespace zaldaNia.Layout.Hierarchical
 				int @fixed = 0;
 				foreach (LayoutGrid.Column lane in laneList)
 				{
-					laneMap[lane].SequenceIndex = @fixed++;
+					laneMap[lane].r532(@fixed++);
 				}
 				// The node sort may reorder sequence indices; the results are written back as each
 				// lane's integral grid index.
-				HierarchicalLayoutUtils.DoSortNodes(graph, columnDescriptorMapper, 5, SequenceComparers.Default);
+				W3.Hbq.Hbh(graph, columnDescriptorMapper, 5, W3.jbs.wbC);
 				foreach (Node node in graph.Nodes)
 				{
 					LayoutGrid.Column lane = laneMapper[node];
 					if (lane != null)
 					{
-						HierarchicalLayoutUtils.GenericAdapterNodeDescriptor desc = columnDescriptorMapper[node];
-						lane.IntegralGridIndex = desc.SequenceIndex;
+						W3.Hbq.S53d desc = columnDescriptorMapper[node];
+						lane.SetIndex(desc.o53W());
 					}
 				}
 			}
@@ -594,7 +594,7 @@ namespace zaldaNia.Layout.Hierarchical
 		public virtual void ApplyLayout([NotNull] LayoutGraph graph)
 		{
 			// The preferred placement stage needs this instance while the stack runs.
-			LayoutStages.Get<PreferredPlacementStage>().layouter = this;
+			LayoutStages.Get<W3.O7ki>().d7hF = this;
 
 			W3.RestoreTokenCore result = new W3.RestoreTokenCore();
 			// MaxValue means no limit, so no timeout is started.

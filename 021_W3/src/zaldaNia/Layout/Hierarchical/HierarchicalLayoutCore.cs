@@ -1316,7 +1316,7 @@ namespace zaldaNia.Layout.Hierarchical
         groupingSupport.InsertGroupConnectorLayers(layoutContext, false);
         if (containsBackLoopRouting)
         {
-          BackLoopSupport.Prepare(graph, layoutContext, hierarchicalLayout.DefaultEdgeDescriptor);
+          W3.BackLoopPortAssignment.AssignBackLoopPorts(graph, layoutContext, hierarchicalLayout.DefaultEdgeDescriptor);
         }
         if (automaticEdgeGrouping)
         {

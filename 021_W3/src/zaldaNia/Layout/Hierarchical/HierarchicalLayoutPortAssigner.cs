@@ -5,6 +5,7 @@ using W3;
 using zaldaNia.Annotations;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Hierarchical.Sequence.Planar;
 using zaldaNia.Utils;
 namespace zaldaNia.Layout.Hierarchical
 {
@@ -112,11 +113,11 @@ namespace zaldaNia.Layout.Hierarchical
 			return layoutPortCandidate != null && layoutPortCandidate.IsConcrete && layoutPortCandidate.IsOnAllSides;
 		}
 
-		private static void MergeSideEdges(YList<Edge> inEdges, YList<Edge> outEdges, IComparer<Edge> inComparer, IComparer<Edge> outComparer, int[] sourceNumbers, int[] targetNumbers, sbyte[] sourceSides, sbyte[] targetSides, J7wK paSupport)
+		private static void MergeSideEdges(YList<Edge> inEdges, YList<Edge> outEdges, IComparer<Edge> inComparer, IComparer<Edge> outComparer, int[] sourceNumbers, int[] targetNumbers, sbyte[] sourceSides, sbyte[] targetSides, PortAlignmentCoordinator paSupport)
 		{
 			int skipped;
-			ListCell<Edge> inStart = SkipUntil(inEdges.FirstCell, targetSides, 0, paSupport.W7wp, out skipped);
-			ListCell<Edge> outStart = SkipUntil(outEdges.FirstCell, sourceSides, 0, paSupport.q7wV, out skipped);
+			ListCell<Edge> inStart = SkipUntil(inEdges.FirstCell, targetSides, 0, paSupport.IsTargetDirectedTop, out skipped);
+			ListCell<Edge> outStart = SkipUntil(outEdges.FirstCell, sourceSides, 0, paSupport.IsSourceDirectedTop, out skipped);
 			int inCount;
 			ListCell<Edge> inGroupsStart = SkipUntil(inStart, targetSides, 0, edge => targetNumbers[edge.Index] != 0, out inCount);
 			int outCount;
@@ -491,9 +492,9 @@ namespace zaldaNia.Layout.Hierarchical
 		}
 
 		[NotNull]
-		private static J7wK CreatePortAlignmentSupport(LayoutGraph graph, HierarchicalLayoutContext layoutContext, sbyte[] sourceSides, sbyte[] targetSides)
+		private static PortAlignmentCoordinator CreatePortAlignmentSupport(LayoutGraph graph, HierarchicalLayoutContext layoutContext, sbyte[] sourceSides, sbyte[] targetSides)
 		{
-			return new J7wK(graph, layoutContext, sourceSides, targetSides);
+			return new PortAlignmentCoordinator(graph, layoutContext, sourceSides, targetSides);
 		}
 
 		private static void CollectGroupedEdges(Node node, HierarchicalLayoutContext layoutContext, IMapper<J7v6.Tyar, SharedPort> idMapper, IMapper<Edge, SharedPort> sourceMapper, IMapper<Edge, SharedPort> targetMapper, YList<Edge> likelyOverlappingEdges)
@@ -508,11 +509,11 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 		}
 
-		private static void CollectAlignedEdges(Node node, HierarchicalLayoutContext layoutContext, J7wK paSupport, IMapper<J7wK.PyKg, SharedPort> idMapper, IMapper<Edge, SharedPort> sourceMapper, IMapper<Edge, SharedPort> targetMapper, YList<Edge> likelyOverlappingEdges)
+		private static void CollectAlignedEdges(Node node, HierarchicalLayoutContext layoutContext, PortAlignmentCoordinator paSupport, IMapper<PortAlignmentCoordinator.AlignedPort, SharedPort> idMapper, IMapper<Edge, SharedPort> sourceMapper, IMapper<Edge, SharedPort> targetMapper, YList<Edge> likelyOverlappingEdges)
 		{
 			foreach (Edge inEdge in node.InEdges)
 			{
-				J7wK.PyKg pyKg = paSupport.i7wC(inEdge);
+				PortAlignmentCoordinator.AlignedPort pyKg = paSupport.GetAlignedTargetPort(inEdge);
 				if (pyKg != null)
 				{
 					RegisterSharedPort(node, layoutContext, inEdge, pyKg, idMapper, sourceMapper, targetMapper, likelyOverlappingEdges);
@@ -520,7 +521,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 			foreach (Edge outEdge in node.OutEdges)
 			{
-				J7wK.PyKg pyKg2 = paSupport.E7wB(outEdge);
+				PortAlignmentCoordinator.AlignedPort pyKg2 = paSupport.GetAlignedSourcePort(outEdge);
 				if (pyKg2 != null)
 				{
 					RegisterSharedPort(node, layoutContext, outEdge, pyKg2, idMapper, sourceMapper, targetMapper, likelyOverlappingEdges);
@@ -743,7 +744,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 		}
 
-		private void AssignPortCoordinates([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] n7tI snp, [NotNull] n7tI selfLoopPorts, [NotNull] m7qW spcSupport, [NotNull] J7wK paSupport)
+		private void AssignPortCoordinates([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] n7tI snp, [NotNull] n7tI selfLoopPorts, [NotNull] m7qW spcSupport, [NotNull] PortAlignmentCoordinator paSupport)
 		{
 			if (selfLoopPorts != null)
 			{
@@ -758,17 +759,17 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				distributor = new t7YT(layoutContext, selfLoopHandler, layoutSettings);
 			}
-			cgz9 assigner;
-			if (!paSupport.D7w4(node) && !paSupport.k7Jd(node))
+			GridPortStrategy assigner;
+			if (!paSupport.HasAlignedPortsAtNode(node) && !paSupport.HasTopDirectedEdgeAtNode(node))
 			{
-				assigner = new cgz9(this, layoutContext, distributor, spcSupport, layoutSettings);
+				assigner = new GridPortStrategy(this, layoutContext, distributor, spcSupport, layoutSettings);
 			}
 			else
 			{
-				assigner = new N7FB(this, layoutContext, distributor, spcSupport, layoutSettings, paSupport);
-				((N7FB)assigner).R7fd(false);
+				assigner = new SideBlockPortAssigner(this, layoutContext, distributor, spcSupport, layoutSettings, paSupport);
+				((SideBlockPortAssigner)assigner).ENFORCE_STRICT_PORT_CONSTRAINT_ORDER = false;
 			}
-			assigner.aNj9(node, snp);
+			assigner.AssignPorts(node, snp);
 		}
 
 		public virtual void AssignPorts([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
@@ -809,9 +810,9 @@ namespace zaldaNia.Layout.Hierarchical
 			sbyte[] targetSides = new sbyte[num6];
 			int[] sourceNumbers = new int[num6];
 			int[] targetNumbers = new int[num6];
-			J7wK paSupport = CreatePortAlignmentSupport(graph, layoutContext, sourceSides, targetSides);
-			Func<Edge, int> func = (Edge edge) => paSupport.L7wc(edge);
-			Func<Edge, int> func2 = (Edge edge) => paSupport.P7wq(edge);
+			PortAlignmentCoordinator paSupport = CreatePortAlignmentSupport(graph, layoutContext, sourceSides, targetSides);
+			Func<Edge, int> func = (Edge edge) => paSupport.GetOriginalSourceSideIsTop(edge);
+			Func<Edge, int> func2 = (Edge edge) => paSupport.GetOriginalTargetSideIsTop(edge);
 			EdgeOrderComparers sortSupport = EdgeOrderComparers.CreateFromLayers(graph, layoutContext, layerIndices, positions, sourceSides, sourceNumbers, func, targetSides, targetNumbers, func2, bg4L.bg4A, G7ZO.t7Zr, UgCC.dgC4);
 			IComparer<Edge> comparer = sortSupport.CreateContextComparer(true, layoutContext);
 			IComparer<Edge> comparer2 = sortSupport.CreateContextComparer(false, layoutContext);
@@ -824,12 +825,12 @@ namespace zaldaNia.Layout.Hierarchical
 			IMapper<Edge, SharedPort> sourceSharedPorts = zaldaNia.Utils.Mappers.CreateMapper<Edge, SharedPort>();
 			IMapper<Edge, SharedPort> targetSharedPorts = zaldaNia.Utils.Mappers.CreateMapper<Edge, SharedPort>();
 			IMapper<J7v6.Tyar, SharedPort> groupedPorts = zaldaNia.Utils.Mappers.CreateMapper<J7v6.Tyar, SharedPort>();
-			IMapper<J7wK.PyKg, SharedPort> alignedPorts = zaldaNia.Utils.Mappers.CreateMapper<J7wK.PyKg, SharedPort>();
+			IMapper<PortAlignmentCoordinator.AlignedPort, SharedPort> alignedPorts = zaldaNia.Utils.Mappers.CreateMapper<PortAlignmentCoordinator.AlignedPort, SharedPort>();
 			for (int num7 = 0; num7 < layers.Count; num7++)
 			{
 				foreach (Node node3 in layers[num7].Nodes)
 				{
-					J7wK.V7Jg(node3, layoutContext);
+					PortAlignmentCoordinator.AlignPortsAtNode(node3, layoutContext);
 					YList<Edge> yList2 = new YList<Edge>();
 					CollectGroupedEdges(node3, layoutContext, groupedPorts, sourceSharedPorts, targetSharedPorts, yList2);
 					CollectAlignedEdges(node3, layoutContext, paSupport, alignedPorts, sourceSharedPorts, targetSharedPorts, yList2);
@@ -852,8 +853,8 @@ namespace zaldaNia.Layout.Hierarchical
 					// that are already there, and side assignment runs before numbering, so that
 					// every edge has a real side when it is numbered.
 					MergeSideEdges(yList3, yList4, comparer5, comparer6, sourceNumbers, targetNumbers, sourceSides, targetSides, paSupport);
-					ReorderUnnumberedEdges(yList3, comparer5, targetSides, targetNumbers, paSupport.W7wp);
-					ReorderUnnumberedEdges(yList4, comparer6, sourceSides, sourceNumbers, paSupport.q7wV);
+					ReorderUnnumberedEdges(yList3, comparer5, targetSides, targetNumbers, paSupport.IsTargetDirectedTop);
+					ReorderUnnumberedEdges(yList4, comparer6, sourceSides, sourceNumbers, paSupport.IsSourceDirectedTop);
 					AssignUnassignedSides(yList3, comparer5, targetSides, targetNumbers, false, layoutContext);
 					AssignUnassignedSides(yList4, comparer6, sourceSides, sourceNumbers, true, layoutContext);
 					NumberEdges(yList3, targetNumbers, targetSides);
@@ -869,7 +870,7 @@ namespace zaldaNia.Layout.Hierarchical
 				}
 			}
 			RemoveSameLayerHelpers(graph, layoutContext, helperNodes, sameLayerEdges, helperNodesOffset);
-			paSupport.u7JW(graph, layoutContext);
+			paSupport.FixPortsOfTopDirectedEdges(graph, layoutContext);
 		}
 
 		private void DistributeOutEdges(YList<Edge> edges, HierarchicalLayoutContext layoutContext, n7tI snp, sbyte[] sides)
@@ -878,9 +879,9 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				return;
 			}
-			I7J1 bottomEdges = snp.M7tZ(2).T7jX();
-			I7J1 rightEdges = snp.M7tZ(1).P7jy();
-			I7J1 leftEdges = snp.M7tZ(3).l7jg();
+			I7J1 bottomEdges = snp.M7tZ(2).FirstLayer();
+			I7J1 rightEdges = snp.M7tZ(1).FirstTrack();
+			I7J1 leftEdges = snp.M7tZ(3).SecondLayer();
 			foreach (Edge item in edges)
 			{
 				LayoutPortCandidate selectedSourcePortCandidate = layoutContext.GetEdgeContext(item).SelectedSourcePortCandidate;
@@ -921,9 +922,9 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				return;
 			}
-			I7J1 topEdges = snp.M7tZ(0).T7jX();
-			I7J1 rightEdges = snp.M7tZ(1).l7jg();
-			I7J1 leftEdges = snp.M7tZ(3).P7jy();
+			I7J1 topEdges = snp.M7tZ(0).FirstLayer();
+			I7J1 rightEdges = snp.M7tZ(1).SecondLayer();
+			I7J1 leftEdges = snp.M7tZ(3).FirstTrack();
 			foreach (Edge item in edges)
 			{
 				LayoutPortCandidate selectedTargetPortCandidate = layoutContext.GetEdgeContext(item).SelectedTargetPortCandidate;
@@ -962,7 +963,7 @@ namespace zaldaNia.Layout.Hierarchical
 
 		private static void SortSideByFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] O7DV side, [NotNull] m7qW spcSupport)
 		{
-			YList<Edge> edges = LinkedItemEnumerableExtensions.ToYList<Edge>(side.l7DC(false));
+			YList<Edge> edges = new YList<Edge>(side.GetEdges(false));
 			YList<ListCell<Edge>> fixedCells = new YList<ListCell<Edge>>();
 			double maxPosition = double.NegativeInfinity;
 			ListCell<Edge> cell = edges.FirstCell;
@@ -973,7 +974,7 @@ namespace zaldaNia.Layout.Hierarchical
 				if (spcSupport.U7q2(edge, layoutContext, atSource))
 				{
 					PointD offset = atSource ? edge.SourcePortOffset : edge.TargetPortOffset;
-					double position = side.t7D0(offset, false);
+					double position = side.DistanceToBorder(offset, false);
 					if (position < maxPosition)
 					{
 						ListCell<Edge> next = cell.Next;
@@ -982,7 +983,7 @@ namespace zaldaNia.Layout.Hierarchical
 						{
 							Edge other = fixedCell.Info.Info;
 							PointD otherOffset = other.Source == node ? other.SourcePortOffset : other.TargetPortOffset;
-							if (side.t7D0(otherOffset, false) > position)
+							if (side.DistanceToBorder(otherOffset, false) > position)
 							{
 								break;
 							}
@@ -1009,16 +1010,16 @@ namespace zaldaNia.Layout.Hierarchical
 			ReplaceSideEdges(side, edges, false);
 		}
 
-		private static void AlignPortPairs([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] n7tI snp, [NotNull] J7wK paSupport, [NotNull] m7qW spcSupport)
+		private static void AlignPortPairs([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] n7tI snp, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] m7qW spcSupport)
 		{
-			if (!paSupport.D7w4(node))
+			if (!paSupport.HasAlignedPortsAtNode(node))
 			{
 				return;
 			}
 			O7DV leftSide = snp.M7tZ(3);
 			O7DV rightSide = snp.M7tZ(1);
-			YList<Edge> leftEdges = LinkedItemEnumerableExtensions.ToYList<Edge>(leftSide.l7DC(true));
-			YList<Edge> rightEdges = LinkedItemEnumerableExtensions.ToYList<Edge>(rightSide.l7DC(false));
+			YList<Edge> leftEdges = new YList<Edge>(leftSide.GetEdges(true));
+			YList<Edge> rightEdges = new YList<Edge>(rightSide.GetEdges(false));
 			int idCount;
 			Dictionary<object, int> idToPosition = CollectIdPositions(node, leftEdges, layoutContext, paSupport, spcSupport, out idCount);
 			if (idCount == 0)
@@ -1035,7 +1036,7 @@ namespace zaldaNia.Layout.Hierarchical
 		}
 
 		[NotNull]
-		private static Dictionary<object, int> CollectIdPositions([NotNull] Node node, [NotNull] IEnumerable<Edge> edges, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] J7wK paSupport, [NotNull] m7qW spcSupport, out int count)
+		private static Dictionary<object, int> CollectIdPositions([NotNull] Node node, [NotNull] IEnumerable<Edge> edges, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] m7qW spcSupport, out int count)
 		{
 			count = 0;
 			Dictionary<object, int> idToPosition = new Dictionary<object, int>();
@@ -1043,7 +1044,7 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				if (!spcSupport.U7q2(edge, layoutContext, edge.Source == node))
 				{
-					object id = paSupport.k7wf(edge, node);
+					object id = paSupport.GetUnmodifiedSpecifiedPortCandidateAtNode(edge, node);
 					if (id != null)
 					{
 						// Dictionary.Add throws on a second id that is the same. This relies on
@@ -1056,14 +1057,14 @@ namespace zaldaNia.Layout.Hierarchical
 		}
 
 		[NotNull]
-		private static void SortByIdPosition([NotNull] Node node, [NotNull] YList<Edge> rightEdges, [NotNull] Dictionary<object, int> idToPosition, [NotNull] ListCell<Edge>[] positionToEastCell, [NotNull] J7wK paSupport)
+		private static void SortByIdPosition([NotNull] Node node, [NotNull] YList<Edge> rightEdges, [NotNull] Dictionary<object, int> idToPosition, [NotNull] ListCell<Edge>[] positionToEastCell, [NotNull] PortAlignmentCoordinator paSupport)
 		{
 			ListCell<Edge> cell = rightEdges.FirstCell;
 			int maxPosition = 0;
 			while (cell != null)
 			{
 				Edge edge = cell.Info;
-				object id = paSupport.k7wf(edge, node);
+				object id = paSupport.GetUnmodifiedSpecifiedPortCandidateAtNode(edge, node);
 				int position;
 				if (id == null || !idToPosition.TryGetValue(id, out position))
 				{
@@ -1100,28 +1101,28 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 		}
 
-		private static void StorePositions([NotNull] Node node, [NotNull] YList<Edge> edges, [NotNull] Dictionary<object, int> idToPosition, [NotNull] ListCell<Edge>[] positionToEastCell, [NotNull] J7wK paSupport)
+		private static void StorePositions([NotNull] Node node, [NotNull] YList<Edge> edges, [NotNull] Dictionary<object, int> idToPosition, [NotNull] ListCell<Edge>[] positionToEastCell, [NotNull] PortAlignmentCoordinator paSupport)
 		{
 			foreach (Edge edge in edges)
 			{
-				object id = paSupport.k7wf(edge, node);
+				object id = paSupport.GetUnmodifiedSpecifiedPortCandidateAtNode(edge, node);
 				int position;
 				if (id != null && idToPosition.TryGetValue(id, out position) && positionToEastCell[position - 1] != null)
 				{
-					paSupport.R7w9(edge, node, position);
+					paSupport.SetSourceOrTargetSideIsTop(edge, node, position);
 				}
 			}
 		}
 
-		private static void SortAgainstFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] YList<Edge> leftEdges, [NotNull] YList<Edge> rightEdges, [NotNull] O7DV leftSide, [NotNull] O7DV rightSide, [NotNull] J7wK paSupport, [NotNull] m7qW spcSupport, int idCount)
+		private static void SortAgainstFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] YList<Edge> leftEdges, [NotNull] YList<Edge> rightEdges, [NotNull] O7DV leftSide, [NotNull] O7DV rightSide, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] m7qW spcSupport, int idCount)
 		{
-			Func<Edge, double> leftPosition = (Edge edge) => leftSide.t7D0((edge.Source == node) ? edge.SourcePortOffset : edge.TargetPortOffset, true);
-			Func<Edge, double> rightPosition = (Edge edge) => rightSide.t7D0((edge.Source == node) ? edge.SourcePortOffset : edge.TargetPortOffset, false);
+			Func<Edge, double> leftPosition = (Edge edge) => leftSide.DistanceToBorder((edge.Source == node) ? edge.SourcePortOffset : edge.TargetPortOffset, true);
+			Func<Edge, double> rightPosition = (Edge edge) => rightSide.DistanceToBorder((edge.Source == node) ? edge.SourcePortOffset : edge.TargetPortOffset, false);
 			SortRelativeToFixedPorts(node, layoutContext, leftEdges, rightEdges, leftPosition, rightPosition, paSupport, spcSupport, idCount);
 			SortRelativeToFixedPorts(node, layoutContext, rightEdges, leftEdges, rightPosition, leftPosition, paSupport, spcSupport, idCount);
 		}
 
-		private static void SortRelativeToFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] YList<Edge> firstEdges, [NotNull] YList<Edge> secondEdges, [NotNull] Func<Edge, double> firstToPosition, [NotNull] Func<Edge, double> secondToPosition, [NotNull] J7wK paSupport, [NotNull] m7qW spcSupport, int idCount)
+		private static void SortRelativeToFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] YList<Edge> firstEdges, [NotNull] YList<Edge> secondEdges, [NotNull] Func<Edge, double> firstToPosition, [NotNull] Func<Edge, double> secondToPosition, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] m7qW spcSupport, int idCount)
 		{
 			double[] limits = new double[idCount];
 			double nextFixedPosition = double.PositiveInfinity;
@@ -1133,9 +1134,9 @@ namespace zaldaNia.Layout.Hierarchical
 				{
 					nextFixedPosition = firstToPosition(edge);
 				}
-				else if (paSupport.t7wh(edge, atSource))
+				else if (paSupport.IsSourceOrTargetDirectedTop(edge, atSource))
 				{
-					int position = paSupport.X7wb(edge, atSource);
+					int position = paSupport.GetOriginalSideIsTop(edge, atSource);
 					limits[position - 1] = nextFixedPosition;
 				}
 			}
@@ -1152,9 +1153,9 @@ namespace zaldaNia.Layout.Hierarchical
 					fixedCells.Add(current);
 					current = current.Next;
 				}
-				else if (paSupport.t7wh(edge, atSource))
+				else if (paSupport.IsSourceOrTargetDirectedTop(edge, atSource))
 				{
-					int position = paSupport.X7wb(edge, atSource);
+					int position = paSupport.GetOriginalSideIsTop(edge, atSource);
 					double limit = limits[position - 1];
 					if (limit <= lastFixedPosition)
 					{
@@ -1185,8 +1186,8 @@ namespace zaldaNia.Layout.Hierarchical
 
 		private static void ReplaceSideEdges([NotNull] O7DV side, [NotNull] IEnumerable<Edge> edges, bool reverse = false)
 		{
-			side.U7DF();
-			YList<Edge> sideEdges = side.T7jX().C7Je();
+			side.Reset();
+			YList<Edge> sideEdges = side.FirstLayer().C7Je();
 			IEnumerable<Edge> ordered = reverse ? Enumerable.Reverse(edges) : edges;
 			sideEdges.AddAll(ordered);
 		}

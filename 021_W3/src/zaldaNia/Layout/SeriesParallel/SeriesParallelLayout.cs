@@ -263,7 +263,7 @@ namespace zaldaNia.Layout.SeriesParallel
 
             LayoutStages.Prepend(new W3.zWWV { Enabled = true });
 
-            LayoutStages.Append(new W3.WW21 { Enabled = true});
+            LayoutStages.Append(new W3.MonotonicEdgeRoutingStage { Enabled = true });
 
             // Group hiding is disabled.
             LayoutStages.Get<zaldaNia.Layout.Grouping.GroupHidingStage>().Enabled = false;
@@ -400,7 +400,7 @@ namespace zaldaNia.Layout.SeriesParallel
             }
 
             var context = new W3.SeriesParallelLayoutContext(graph, this);
-            GetNonSeriesParallelRoutingStage().hW2a(context);
+            GetNonSeriesParallelRoutingStage().SetRoutingListener(context);
             GetNonSeriesParallelLabelingStage().WWWf(context);
 
             W3.lWdJ reducer = context.GetDecomposition();
@@ -769,14 +769,14 @@ namespace zaldaNia.Layout.SeriesParallel
         private W3.oWWk CreateNodeLayouter(Node node, W3.lWdJ reducer)
         {
             W3.oWWk layouter;
-            W3.rWdy nodeConfig = node.Graph.Context.GetItemData(W3.FW27.BW2Y)[node];
+            W3.ComponentTerminals nodeConfig = node.Graph.Context.GetItemData(W3.FW27.BW2Y)[node];
             // The kind of layouter depends on the node's configuration. Any value other than the
             // two tested here falls back to the last kind.
-            if (W3.jWdu.YWdM == nodeConfig.dWdN())
+            if (W3.jWdu.YWdM == nodeConfig.GetComponent())
             {
                 layouter = new W3.kWdP();
             }
-            else if (W3.jWdu.LWde == nodeConfig.dWdN())
+            else if (W3.jWdu.LWde == nodeConfig.GetComponent())
             {
                 layouter = new W3.GWdD();
             }
@@ -884,15 +884,15 @@ namespace zaldaNia.Layout.SeriesParallel
         }
 
         [SpecialName]
-        private W3.IQZ GetLabelStage()
+        private W3.LabelPositionKeeperStage GetLabelStage()
         {
-            return LayoutStages.Get<W3.IQZ>();
+            return LayoutStages.Get<W3.LabelPositionKeeperStage>();
         }
 
         [SpecialName]
-        private W3.WW21 GetNonSeriesParallelRoutingStage()
+        private W3.MonotonicEdgeRoutingStage GetNonSeriesParallelRoutingStage()
         {
-            return LayoutStages.Get<W3.WW21>();
+            return LayoutStages.Get<W3.MonotonicEdgeRoutingStage>();
         }
 
         [SpecialName]
@@ -961,7 +961,7 @@ namespace zaldaNia.Layout.SeriesParallel
         [NotNull]
         public ILayoutAlgorithm NonSeriesParallelEdgeRouter
         {
-            get => GetNonSeriesParallelRoutingStage().OW29();
+            get => GetNonSeriesParallelRoutingStage().RoutingAlgorithm;
 
             set
             {
@@ -969,7 +969,7 @@ namespace zaldaNia.Layout.SeriesParallel
                 {
                     throw new ArgumentException("Non-series-parallel edger router must not be null");
                 }
-                GetNonSeriesParallelRoutingStage().NW2c(value);
+                GetNonSeriesParallelRoutingStage().RoutingAlgorithm = value;
             }
         }
         #endregion
@@ -989,8 +989,8 @@ namespace zaldaNia.Layout.SeriesParallel
 
         private void UpdateLabelStage()
         {
-            W3.IQZ labelStage = GetLabelStage();
-            W3.IQZ.GQz(labelStage, XWgY(), mWgE());
+            W3.LabelPositionKeeperStage labelStage = GetLabelStage();
+            W3.LabelPositionKeeperStage.Configure(labelStage, XWgY(), mWgE());
         }
 
         #region MinimumPolylineSegmentLength
@@ -1061,16 +1061,16 @@ namespace zaldaNia.Layout.SeriesParallel
 
             private void CalculateSketchPositions(LayoutGraph graph)
             {
-                IMapper<Node, W3.rWdy> nodeConfigMap = graph.Context.GetItemData(W3.FW27.BW2Y);
+                IMapper<Node, W3.ComponentTerminals> nodeConfigMap = graph.Context.GetItemData(W3.FW27.BW2Y);
                 YList<Node> tmp = new YList<Node>();
                 HashSet<Node> set = new HashSet<Node>();
                 foreach (Node node in W3.TreeAlgorithms.GetLeaves(graph, true))
                 {
                     Node source = node.YX3r.Source;
-                    W3.rWdy nodeConfig = nodeConfigMap[source];
-                    if (nodeConfig.dWdN() == W3.jWdu.YWdM)
+                    W3.ComponentTerminals nodeConfig = nodeConfigMap[source];
+                    if (nodeConfig.GetComponent() == W3.jWdu.YWdM)
                     {
-                        Edge edge = nodeConfig.OWdm().VX3d(nodeConfig.RWdE());
+                        Edge edge = nodeConfig.GetSource().VX3d(nodeConfig.GetTarget());
                         hasSketchPosition[edge] = true;
                         // The set keeps each split node in tmp only once, even when it is reached
                         // from several nodes.
