@@ -1074,9 +1074,9 @@ namespace zaldaNia.Layout.SeriesParallel
                         hasSketchPosition[edge] = true;
                         // The set keeps each split node in tmp only once, even when it is reached
                         // from several nodes.
-                        if (set.Add(nodeConfig.OWdm()))
+                        if (set.Add(nodeConfig.GetSource()))
                         {
-                            tmp.Add(nodeConfig.OWdm());
+                            tmp.Add(nodeConfig.GetSource());
                         }
                     }
                 }
