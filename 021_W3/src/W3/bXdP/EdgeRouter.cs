@@ -24,7 +24,7 @@ namespace W3
     /// <summary>The key behind EdgeLabelCrossingCostFactorDataKey.</summary>
     internal static readonly EdgeLabelDataKey<double> MX7w = new EdgeLabelDataKey<double>("bXdP.MX7w");
     /// <summary>The key behind SelectionDataKey.</summary>
-    internal static readonly ValueDataKey<IMapper<object, List<W3.oW3Z.j5oE>>> WX7v = new ValueDataKey<IMapper<object, List<W3.oW3Z.j5oE>>>("bXdP.WX7v");
+    internal static readonly ValueDataKey<IMapper<object, List<W3.CellOccupancy.Registration>>> WX7v = new ValueDataKey<IMapper<object, List<W3.CellOccupancy.Registration>>>("bXdP.WX7v");
     /// <summary>The key behind ScopeDataKey.</summary>
     internal static readonly EdgeDataKey<EdgeRouterScope> xX7U = new EdgeDataKey<EdgeRouterScope>("bXdP.xX7U");
     /// <summary>The key behind EdgeOrderDataKey.</summary>

@@ -26,6 +26,6 @@ namespace W3
     /// <summary>The key behind SecondaryValuesKey.</summary>
     internal static readonly ValueDataKey<IList<double>> VX79 = new ValueDataKey<IList<double>>("bXdP.VX79");
     /// <summary>The key behind LayoutGridInfoKey.</summary>
-    internal static readonly ValueDataKey<SWw4.a5jK> pX7p = new ValueDataKey<SWw4.a5jK>("bXdP.pX7p");
+    internal static readonly ValueDataKey<GridCellPartitioner.CellData> pX7p = new ValueDataKey<GridCellPartitioner.CellData>("bXdP.pX7p");
   }
 }

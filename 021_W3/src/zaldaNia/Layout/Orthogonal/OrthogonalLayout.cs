@@ -412,25 +412,25 @@ namespace zaldaNia.Layout.Orthogonal
             // a graph made of one group node falls through to the other branches.
             if (rXAg.DXAO(graph) && graph.Nodes.Any(graph.IsGroupNode) && graph.Nodes.Count > 1)
             {
-                o23Y groupLayout = new o23Y();
-                groupLayout.V23h(AlignDegreeOneNodes);
-                groupLayout.a23F(IsMediumQualityLevel());
-                groupLayout.C2YE(GridSpacing);
-                groupLayout.V236(DefaultEdgeDescriptor);
-                groupLayout.q23I(IsBasicQualityLevel());
-                groupLayout.M2YL(IsRefinementQualityLevel() ? 1.0 : 0.4);
-                groupLayout.e2Y5(PreferParallelRoutes);
-                groupLayout.G23t(StopDuration);
-                groupLayout.f2Yg(e2YV());
-                groupLayout.H23z(A2Yq());
-                groupLayout.y23R(graph);
+                OrthogonalLayoutAlgorithm groupLayout = new OrthogonalLayoutAlgorithm();
+                groupLayout.SetAlignDegreeOneNodes(AlignDegreeOneNodes);
+                groupLayout.SetCoreOptionA(IsMediumQualityLevel());
+                groupLayout.SetGridSpacing(GridSpacing);
+                groupLayout.SetEdgeDescriptor(DefaultEdgeDescriptor);
+                groupLayout.SetCoreOptionB(IsBasicQualityLevel());
+                groupLayout.SetQuality(IsRefinementQualityLevel() ? 1.0 : 0.4);
+                groupLayout.SetPreferParallelRoutes(PreferParallelRoutes);
+                groupLayout.SetStopDuration(StopDuration);
+                groupLayout.SetIntegratedEdgeLabeling(e2YV());
+                groupLayout.SetIntegratedNodeLabeling(A2Yq());
+                groupLayout.ApplyLayout(graph);
             }
             else if (hasOrientations || HasEdgeGroups(graph))
             {
                 RestoreTokenCore restorer = new RestoreTokenCore();
                 if (hasOrientations)
                 {
-                    restorer.AddToken(graph.Context.MapItemData<bool>(W3.m2ms.i2EB,
+                    restorer.AddToken(graph.Context.MapItemData<bool>(W3.OrthogonalLayoutCore.DirectedDataKey,
                         Mappers.FromDelegate<Edge, bool>(e => !(GetOrientation(orientations, e) == 0), null)));
                     // Edges with a negative orientation are reversed for the duration of the
                     // layout. Their preferred label placements are saved first, so the action
@@ -440,31 +440,31 @@ namespace zaldaNia.Layout.Orthogonal
                     if (reversedEdges.Length != 0)
                     {
                         Dictionary<EQJ, EdgeLabelPreferredPlacement> labelPlacements = new Dictionary<EQJ, EdgeLabelPreferredPlacement>();
-                        W3.m2ms.m2A5(graph, reversedEdges, labelPlacements);
-                        restorer.AddToken(W3.m2ms.d2AL(graph, reversedEdges));
-                        restorer.AddAction(() => W3.m2ms.K2AN(graph, reversedEdges, labelPlacements));
+                        W3.OrthogonalLayoutCore.StoreLabelPreferredPlacements(graph, reversedEdges, labelPlacements);
+                        restorer.AddToken(W3.OrthogonalLayoutCore.ReverseEdges(graph, reversedEdges));
+                        restorer.AddAction(() => W3.OrthogonalLayoutCore.RestoreLabelPreferredPlacements(graph, reversedEdges, labelPlacements));
                     }
                 }
-                m2ms edgeGroupLayout = new m2ms();
-                edgeGroupLayout.J2AI(AlignDegreeOneNodes);
-                edgeGroupLayout.a2EH(IsMediumQualityLevel());
-                edgeGroupLayout.t2Ej(GridSpacing);
-                edgeGroupLayout.X2ET(FromSketchMode);
-                edgeGroupLayout.D2Ee(DefaultEdgeDescriptor);
-                edgeGroupLayout.d2Er(IsBasicQualityLevel());
-                edgeGroupLayout.S2A6(TreeSubstructureStyle);
-                edgeGroupLayout.E2EW(TreeSubstructureOrientation);
-                edgeGroupLayout.K2A4(TreeSubstructureSize);
-                edgeGroupLayout.v2E7(ChainSubstructureStyle);
-                edgeGroupLayout.J2Ey(ChainSubstructureSize);
-                edgeGroupLayout.c2Em(CycleSubstructureStyle);
-                edgeGroupLayout.m2E3(CycleSubstructureSize);
-                edgeGroupLayout.F2El(PreferParallelRoutes);
-                edgeGroupLayout.w2AF(StopDuration);
-                edgeGroupLayout.A2Ax = e2Y0;
-                edgeGroupLayout.F2Ei(e2YV());
-                edgeGroupLayout.O2E8(A2Yq());
-                edgeGroupLayout.J2mz(graph);
+                W3.OrthogonalLayoutCore edgeGroupLayout = new W3.OrthogonalLayoutCore();
+                edgeGroupLayout.SetOptimized(AlignDegreeOneNodes);
+                edgeGroupLayout.SetAllowsImprovedPlanarization(IsMediumQualityLevel());
+                edgeGroupLayout.SetGridSpacing(GridSpacing);
+                edgeGroupLayout.SetUsingExistingLayout(FromSketchMode);
+                edgeGroupLayout.SetDefaultEdgeDescriptor(DefaultEdgeDescriptor);
+                edgeGroupLayout.SetUsesSourceTargetConstrainedCycleDetection(IsBasicQualityLevel());
+                edgeGroupLayout.SetTreeSubstructureStyle(TreeSubstructureStyle);
+                edgeGroupLayout.SetTreeOrientation(TreeSubstructureOrientation);
+                edgeGroupLayout.SetMinimumTreeSize(TreeSubstructureSize);
+                edgeGroupLayout.SetChainSubstructureStyle(ChainSubstructureStyle);
+                edgeGroupLayout.SetMinimumChainSize(ChainSubstructureSize);
+                edgeGroupLayout.SetCycleSubstructureStyle(CycleSubstructureStyle);
+                edgeGroupLayout.SetMinimumCycleSize(CycleSubstructureSize);
+                edgeGroupLayout.SetPortAssignmentEnabled(PreferParallelRoutes);
+                edgeGroupLayout.SetTimeout(StopDuration);
+                edgeGroupLayout.OrientationLayoutStage = e2Y0;
+                edgeGroupLayout.SetIntegratedEdgeLabeling(e2YV());
+                edgeGroupLayout.SetConsiderNodeLabels(A2Yq());
+                edgeGroupLayout.ApplyLayout(graph);
 
                 // Restore runs only after the edge-group layout has finished, so the reversed
                 // edges and the added orientation data stay in place for the whole calculation.
@@ -812,8 +812,8 @@ namespace zaldaNia.Layout.Orthogonal
             {
                 selfLoopRouter.Enabled = false;
                 int selfLoopRouterIndex = LayoutStages.Stack.IndexOf(selfLoopRouter);
-                LayoutStages.Stack.Insert(selfLoopRouterIndex, new E23m(e2YV()));
-                ComponentLayout = new n76w(null);
+                LayoutStages.Stack.Insert(selfLoopRouterIndex, new GroupSelfLoopStage(e2YV()));
+                ComponentLayout = new NestedGroupComponentLayout(null);
             }
 
             // These values are set on whichever component layout is active, including the
@@ -823,7 +823,7 @@ namespace zaldaNia.Layout.Orthogonal
             ComponentLayout.ComponentSpacing = 0;
 
             RestoreTokenCore restorer = new RestoreTokenCore();
-            restorer.AddToken(Roe.VoP(LayoutStages, graph, nodeLabelPlacement, edgeLabelPlacement));
+            restorer.AddToken(GenericLabelingConfiguration.ConfigureGenericLabeling(LayoutStages, graph, nodeLabelPlacement, edgeLabelPlacement));
             // A time limit is registered with the abort controller only for a finite duration.
             // TimeSpan.MaxValue means the layout has no limit.
             if (StopDuration < TimeSpan.MaxValue)
@@ -841,7 +841,7 @@ namespace zaldaNia.Layout.Orthogonal
             {
                 ComponentLayout = originalComponentLayout;
                 selfLoopRouter.Enabled = selfLoopRouterEnabled;
-                LayoutStages.Remove(LayoutStages.Get<E23m>());
+                LayoutStages.Remove(LayoutStages.Get<GroupSelfLoopStage>());
             }
         }
 

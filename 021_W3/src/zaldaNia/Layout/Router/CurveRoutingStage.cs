@@ -121,8 +121,8 @@ namespace zaldaNia.Layout.Router
 
             // If either kind of label info is missing, the routing runs inside a LabelInfoStage as
             // its core layout, which then provides the label data for it.
-            if (graph.Context.GetItemData<LabelInfo[]>(LabelInfoStage.EdgeLabelInfosDataKey) == null
-                || graph.Context.GetItemData<LabelInfo[]>(LabelInfoStage.NodeLabelInfosDataKey) == null) {
+            if (graph.Context.GetItemData<W3.EQJ[]>(LabelInfoStage.EdgeLabelInfosDataKey) == null
+                || graph.Context.GetItemData<W3.EQJ[]>(LabelInfoStage.NodeLabelInfosDataKey) == null) {
                 var te3 = new LabelInfoStage();
                 te3.SetConsiderEdgeLabels(ConsiderEdgeLabels());
                 te3.SetConsiderEdgeLabelObstacles(ConsiderEdgeLabels());
@@ -256,7 +256,7 @@ namespace zaldaNia.Layout.Router
 				return this.descriptors[a] ?? stage.DefaultEdgeDescriptor;
 			}
 
-			protected override LabelInfo[] GetLabelInfos(zaldaNia.Layout.Graph.Node a)
+			protected override W3.EQJ[] GetLabelInfos(zaldaNia.Layout.Graph.Node a)
 			{
 				// Returning null here turns off node label handling in the base router when labels
 				// are not considered.
@@ -267,7 +267,7 @@ namespace zaldaNia.Layout.Router
 				return base.GetLabelInfos(a);
 			}
 
-			protected override LabelInfo[] GetLabelInfos(zaldaNia.Layout.Graph.Edge a)
+			protected override W3.EQJ[] GetLabelInfos(zaldaNia.Layout.Graph.Edge a)
 			{
 				if (!this.stage.ConsiderEdgeLabels())
 				{
@@ -288,6 +288,17 @@ namespace zaldaNia.Layout.Router
 			internal void Run(LayoutGraph graph)
 			{
 				router.Route();
+			}
+		}
+
+		/// <summary>
+		/// Reports a missing graph before any routing starts.
+		/// </summary>
+		private void CheckGraph(LayoutGraph graph)
+		{
+			if (graph == null)
+			{
+				throw new System.ArgumentNullException(nameof(graph));
 			}
 		}
 	}

@@ -79,7 +79,7 @@ namespace zaldaNia.Layout.Router
         /// Reusable decomposition.
         /// </summary>
         [CanBeNull]
-        private W3.dWRh decomposition;
+        private W3.ObstaclePartition decomposition;
 
         /// <summary>
         /// Reusable path search.
@@ -205,40 +205,40 @@ namespace zaldaNia.Layout.Router
         /// </summary>
         private void AddDefaultExtensions()
         {
-            pathSearchExtensions.Add(new W3.SW3A());
-            pathSearchExtensions.Add(new W3.fWwz());
+            pathSearchExtensions.Add(new W3.BusRoutingExtension());
+            pathSearchExtensions.Add(new W3.PartialRoutingExtension());
             pathSearchExtensions.Add(new W3.CWuD());
-            pathSearchExtensions.Add(new W3.QWDF());
+            pathSearchExtensions.Add(new W3.IntermediatePointsExtension());
             pathSearchExtensions.Add(new W3.fWSX());
             pathSearchExtensions.Add(new W3.qWv3());
             pathSearchExtensions.Add(new W3.VWTn());
             pathSearchExtensions.Add(new W3.rWSH());
             pathSearchExtensions.Add(new W3.aWTL());
             pathSearchExtensions.Add(new W3.wWvG());
-            pathSearchExtensions.Add(new W3.QW89());
-            pathSearchExtensions.Add(new W3.bWmc());
-            W3.gWDZ sharedExtension = new W3.gWDZ();
-            pathSearchExtensions.Add(new W3.IWm2(sharedExtension));
+            pathSearchExtensions.Add(new W3.EdgeCrossingCostExtension());
+            pathSearchExtensions.Add(new W3.EdgeGroupingPathSearchExtension());
+            W3.TargetApproachExtension sharedExtension = new W3.TargetApproachExtension();
+            pathSearchExtensions.Add(new W3.BendCostPathSearchExtension(sharedExtension));
             pathSearchExtensions.Add(new W3.kWT4());
-            pathSearchExtensions.Add(new W3.qW8Z());
-            pathSearchExtensions.Add(new W3.YWw0());
-            pathSearchExtensions.Add(new W3.xWkR());
+            pathSearchExtensions.Add(new W3.EdgeLengthExtension());
+            pathSearchExtensions.Add(new GridCellReentranceExtension());
+            pathSearchExtensions.Add(new ParallelEdgeCostsExtension());
             pathSearchExtensions.Add(new W3.MWR5());
-            pathSearchExtensions.Add(new W3.yWUA());
+            pathSearchExtensions.Add(new W3.PortCandidatePathSearchExtension());
             pathSearchExtensions.Add(new W3.JWTr());
-            pathSearchExtensions.Add(new W3.OWj5());
+            pathSearchExtensions.Add(new W3.EdgeLabelCrossingExtension());
             pathSearchExtensions.Add(new W3.jWJ8());
             pathSearchExtensions.Add(new W3.HWJZ());
             pathSearchExtensions.Add(sharedExtension);
-            pathSearchExtensions.Add(new W3.KW0C());
-            pathSearchExtensions.Add(new W3.cWbJ());
+            pathSearchExtensions.Add(new W3.NodeToEdgeDistanceBendsExtension());
+            pathSearchExtensions.Add(new Polyline.OctilinearPolylineEdgeRouterExtension());
             pathSearchExtensions.Add(new W3.NWvs());
             partitionExtensions.Add(new W3.NWTC());
             partitionExtensions.Add(new W3.fWvv());
-            partitionExtensions.Add(new W3.SWw4());
+            partitionExtensions.Add(new GridCellPartitioner());
             partitionExtensions.Add(new W3.iWvj());
-            partitionExtensions.Add(new W3.xW8V());
-            partitionExtensions.Add(new W3.hWiB());
+            partitionExtensions.Add(new W3.EdgeLabelCellDataProvider());
+            partitionExtensions.Add(new W3.MonotonicSplineSplittingStrategy());
             partitionExtensions.Add(new W3.NWG9());
         }
 
@@ -633,7 +633,7 @@ namespace zaldaNia.Layout.Router
         /// <param name="decomposition">a reusable instance</param>
         /// <returns>the instance to use</returns>
         [NotNull]
-        internal virtual W3.gWS3 CreatePartition([NotNull] W3.dWRh decomposition)
+        internal virtual W3.gWS3 CreatePartition([NotNull] W3.ObstaclePartition decomposition)
         {
             return new W3.gWS3(decomposition);
         }
@@ -925,7 +925,7 @@ namespace zaldaNia.Layout.Router
             placeEdgeLabelsMapper = context.GetItemData<bool>(zaldaNia.Layout.LayoutKeys.PlaceEdgeLabelsDataKey);
             if (placeEdgeLabelsMapper != null) {
                 // This mapping is removed again in the finally block below.
-                context.AddItemData<bool>(W3.xW8V.JW80, placeEdgeLabelsMapper);
+                context.AddItemData<bool>(W3.EdgeLabelCellDataProvider.MixedLabelDataKey, placeEdgeLabelsMapper);
             }
 
             try {
@@ -980,7 +980,7 @@ namespace zaldaNia.Layout.Router
             }
             finally {
                 if (placeEdgeLabelsMapper != null) {
-                    context.Remove<bool>(W3.xW8V.JW80);
+                    context.Remove<bool>(W3.EdgeLabelCellDataProvider.MixedLabelDataKey);
                 }
 
                 graph.DisposeDataMap(affectedEdges);
@@ -1049,7 +1049,7 @@ namespace zaldaNia.Layout.Router
             routingData = new zaldaNia.Layout.Internal.EdgeRoutingData(graph, DefaultEdgeDescriptor, affectedEdges, true);
             startTime = W3.tYZ.wYB();
             try {
-                var sortedBlocks = W3.SW3A.TW3Y(graph, routingData);
+                var sortedBlocks = W3.BusRoutingExtension.CreateBuses(graph, routingData);
 
                 //if there are no blocks, all edges are routed together
                 if (sortedBlocks.Count == 0) {
@@ -1170,7 +1170,7 @@ namespace zaldaNia.Layout.Router
         private RoutingResult RouteBlock(LayoutGraph graph, W3.VWAC block, double minimumEdgeDist, int partCount, YList<YList<LineSegment>> segments)
         {
             routingData.MapToExistingPorts(block);
-            if (!W3.SW3A.rW38(graph, routingData, this, block, minimumEdgeDist, segments)) {
+            if (!W3.BusRoutingExtension.PrepareBusRouting(graph, routingData, this, block, minimumEdgeDist, segments)) {
                 return null;
             }
 
@@ -1187,7 +1187,7 @@ namespace zaldaNia.Layout.Router
             // scale.
             var cost = ComputeBusCost(block, edgeCosts, routingData, graphBounds.Width + graphBounds.Height);
 
-            W3.SW3A.WW3j(graph, block, routingData);
+            W3.BusRoutingExtension.ApplyBusRoutes(graph, block, routingData);
 
             var paths = new List<PointD[]>();
             foreach (var edge in block.TWAz()) {
@@ -1465,7 +1465,7 @@ namespace zaldaNia.Layout.Router
             var fixedPorts = graph.Context.GetItemData<W3.EQJ[]>(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
             // Ports are stored only in pipeline mode.
             var storedPorts = pipelineMode ? zaldaNia.Utils.Mappers.CreateEdgeMapper<W3.EQJ[]>() : null;
-            var edgeLabelDataList = W3.fWwz.rWJd(graph, this, routingData, storedPorts);
+            var edgeLabelDataList = W3.PartialRoutingExtension.SplitEdges(graph, this, routingData, storedPorts);
 
             var sharedEdgesWithSameSourceAndTarget = W3.MWR5.LWRY(graph, routingData, joiningEquivalences);
             var resolvedNodePortModel = W3.MWR5.lWRO(graph, routingData);
@@ -1508,7 +1508,7 @@ namespace zaldaNia.Layout.Router
             InitializePathSearch(pathSearch);
             pathSearch.Initialize(configuration);
             costModel = GetCostModel();
-            W3.QWDF.TWD0(graph, routingData, this);
+            W3.IntermediatePointsExtension.RouteThroughIntermediatePoints(graph, routingData, this);
 
             // Labels get a separate pass only in pipeline mode, with integrated labels and
             // fixed-port data present.
@@ -1636,7 +1636,7 @@ namespace zaldaNia.Layout.Router
                     octilinearStage.qWUL = routingData.GetRouteProcesses();
                     octilinearStage.OWUm = GetRemainingTime();
 
-                    W3.fWwz.EWJA(routingData, edgeLabelDataList);
+                    W3.PartialRoutingExtension.RestoreMinimumSegmentLengths(routingData, edgeLabelDataList);
                     using (graph.Context.MapItemData(LayoutKeys.RouteEdgesDataKey, octilinearEdges)) {
                         octilinearStage.ApplyLayout(graph);
                     }
@@ -1653,7 +1653,7 @@ namespace zaldaNia.Layout.Router
 
                 ApplyPostProcessing(graph, separateLabelPass);
 
-                W3.fWwz.xWJE(graph, routingData, edgeLabelDataList);
+                W3.PartialRoutingExtension.MergeSplitEdges(graph, routingData, edgeLabelDataList);
 
                 // The fixed-port data is reset to its value before the run, or removed if there
                 // was none.
@@ -2233,10 +2233,10 @@ namespace zaldaNia.Layout.Router
             partition = value;
         }
 
-        private W3.dWRh GetDecomposition()
+        private W3.ObstaclePartition GetDecomposition()
         {
             // The decomposition is created lazily and kept until resources are released.
-            return decomposition ?? (decomposition = new W3.dWRh());
+            return decomposition ?? (decomposition = new W3.ObstaclePartition());
         }
 
         /// <summary>

@@ -38,7 +38,7 @@ namespace zaldaNia.Layout.Router
     internal object tag;
     private CellOccupancy attachedData;
     private Myk<object, object> secondaryData;
-    internal dWRh.S5GG partitionEntry;
+    internal ObstaclePartition.CellData partitionEntry;
 
     [NotNull]
     internal static readonly ValueDataKey<IList<Node>> IntersectingNodesKey = bXdP.dX7V;
@@ -59,7 +59,7 @@ namespace zaldaNia.Layout.Router
     internal static readonly ValueDataKey<IList<double>> SecondaryValuesKey = bXdP.VX79;
 
     [NotNull]
-    internal static readonly ValueDataKey<SWw4.a5jK> LayoutGridInfoKey = bXdP.pX7p;
+    internal static readonly ValueDataKey<GridCellPartitioner.CellData> LayoutGridInfoKey = bXdP.pX7p;
 
     private readonly IRouterPartition partition;
     private readonly int id;
@@ -333,7 +333,7 @@ namespace zaldaNia.Layout.Router
     {
       var layoutGridInfo = this.GetContextData(LayoutGridInfoKey);
       // Returns null when no grid info was stored for this cell.
-      return layoutGridInfo == null ? null : layoutGridInfo.b5j9;
+      return layoutGridInfo == null ? null : layoutGridInfo.Descriptor;
     }
 
     internal static CellSide ToSide(Direction direction)

@@ -21,7 +21,7 @@ namespace zaldaNia.Layout.Router
   /// </remarks>
   public abstract class PartitionExtension
   {
-    private dWRh partitionData;
+    private ObstaclePartition partitionData;
     private gWS3 partition;
     
     /// <summary>
@@ -55,7 +55,7 @@ namespace zaldaNia.Layout.Router
       // inserted.
       if (insert && partitionData != null)
       {
-        partitionData.sWey(obstacle, padding);
+        partitionData.AddObstacle(obstacle, padding);
       }
       return obstacle;
     }

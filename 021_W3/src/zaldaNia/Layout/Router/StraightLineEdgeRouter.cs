@@ -99,7 +99,7 @@ namespace zaldaNia.Layout.Router
                             {
                                 edge.SourcePortOffset = noOffset;
                             }
-                            else if (!sourceCandidate.IsDynamic())
+                            else if (sourceCandidate.IsConcrete)
                             {
                                 // static candidate
                                 edge.SourcePortOffset = GetPortOffset(sourceCandidate, edge.Source.Layout);
@@ -112,7 +112,7 @@ namespace zaldaNia.Layout.Router
                             {
                                 edge.TargetPortOffset = noOffset;
                             }
-                            else if (!targetCandidate.IsDynamic())
+                            else if (targetCandidate.IsConcrete)
                             {
                                 // static candidate
                                 edge.TargetPortOffset = GetPortOffset(targetCandidate, edge.Target.Layout);
@@ -166,6 +166,40 @@ namespace zaldaNia.Layout.Router
                 return new PointD(w, 0);
             }
             return new PointD(-w, 0);
+        }
+
+        /// <summary>
+        /// Gives each edge end the cheapest of the port candidates registered for it in the graph's
+        /// context, or null if it has none.
+        /// </summary>
+        private sealed class PortCandidateProvider
+        {
+            private readonly zaldaNia.Utils.IMapper<Edge, EdgePortCandidates> sourceCandidates;
+            private readonly zaldaNia.Utils.IMapper<Edge, EdgePortCandidates> targetCandidates;
+
+            internal PortCandidateProvider(LayoutGraph graph)
+            {
+                sourceCandidates = graph.Context.GetItemData<EdgePortCandidates>(EdgePortCandidates.SourcePortCandidatesDataKey);
+                targetCandidates = graph.Context.GetItemData<EdgePortCandidates>(EdgePortCandidates.TargetPortCandidatesDataKey);
+            }
+
+            [CanBeNull]
+            internal LayoutPortCandidate GetPortCandidate(Edge edge, bool source)
+            {
+                var candidates = (source ? sourceCandidates : targetCandidates)?[edge];
+                LayoutPortCandidate best = null;
+                if (candidates != null)
+                {
+                    foreach (var candidate in candidates.Candidates)
+                    {
+                        if (best == null || candidate.Cost < best.Cost)
+                        {
+                            best = candidate;
+                        }
+                    }
+                }
+                return best;
+            }
         }
     }
 }

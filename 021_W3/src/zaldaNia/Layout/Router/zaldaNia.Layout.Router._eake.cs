@@ -230,7 +230,7 @@ namespace zaldaNia.Layout.Router {
             private gWS3 pathSearch;
             public OctilinearEdgeRouter() : base(null) {
             }
-            internal override gWS3 CreatePartition(dWRh context) {
+            internal override gWS3 CreatePartition(ObstaclePartition context) {
                 OctilinearPathSearch search = new OctilinearPathSearch(context);
                 search.ENGD(new fWvv());
                 search.ENGD(new NWTC());
@@ -244,7 +244,7 @@ namespace zaldaNia.Layout.Router {
                         pathSearch = base.CurrentPartition;
                     }
                     if (pathSearch == null) {
-                        dWRh context = new dWRh();
+                        ObstaclePartition context = new ObstaclePartition();
                         pathSearch = CreatePartition(context);
                     }
                     return pathSearch;
@@ -252,7 +252,7 @@ namespace zaldaNia.Layout.Router {
             }
         }
         private sealed class OctilinearPathSearch : gWS3 {
-            public OctilinearPathSearch (dWRh context) : base (context) {
+            public OctilinearPathSearch (ObstaclePartition context) : base (context) {
             }
             internal override RectD nNim (LayoutGraph graph,IList<RoutingObstacle> obstacles) {
             	var rect = new MutableRectangle((IRectangle)LayoutGraphUtil.GetBounds(graph.Nodes, graph.Edges));
