@@ -561,7 +561,7 @@ namespace zaldaNia.Layout.Orthogonal
 
                 if (strict && !FromSketchMode && CycleSubstructureStyle != CycleSubstructureStyle.None)
                 {
-                    orthogonalLayout.c2Zq(new U2q1(CycleSubstructureStyle, CycleSubstructureSize));
+                    orthogonalLayout.c2Zq(new CycleSubstructureToolkit(CycleSubstructureStyle, CycleSubstructureSize));
                 }
                 else
                 {
@@ -580,7 +580,7 @@ namespace zaldaNia.Layout.Orthogonal
                 {
                     // The port stage is given the parallel-route data only when that stage was
                     // created; otherwise it runs without it.
-                    f2Kf portStage = new f2Kf();
+                    W2ha portStage = new W2ha();
                     if (parallelRoutes != null)
                     {
                         portStage.O2V5(parallelRoutes.w2Fi());
@@ -881,7 +881,7 @@ namespace zaldaNia.Layout.Orthogonal
                     // Whether the orientation stage mirrors its current orientation is passed on
                     // to the tree layout; when no orientation stage is present, the value is
                     // false.
-                    mirrored = stage.VTz(stage.Orientation);
+                    mirrored = stage.IsMirrored(stage.Orientation);
                 }
 
                 treeLayout = new O2kO(A2Yq(), e2YV(), gridSpacing, LayoutOrientation, mirrored, null, chainLayout, true);

@@ -889,7 +889,7 @@ namespace zaldaNia.Layout.Router
             }
 
             abortController = graph.Context.LayoutAbortController;
-            var restoreToken = W3.to1.zol(graph);
+            var restoreToken = zaldaNia.Layout.Grid.LayoutGrid.HandleBadCellDescriptors(graph);
             var context = graph.Context;
             scopes = context.GetItemData<EdgeRouterScope>(ScopeDataKey);
             var busSetup = new W3.gWFP(graph);
@@ -918,7 +918,7 @@ namespace zaldaNia.Layout.Router
 
                 graph.DisposeDataMap(affectedEdges);
                 busSetup.uWFo();
-                restoreToken.Restore();
+                restoreToken?.Restore();
                 return;
             }
 
@@ -995,7 +995,7 @@ namespace zaldaNia.Layout.Router
             }
 
             busSetup.uWFo();
-            restoreToken.Restore();
+            restoreToken?.Restore();
         }
 
         //
@@ -1138,7 +1138,7 @@ namespace zaldaNia.Layout.Router
                             W3.rXAg.YXAm(edge, bestResult.Paths[pathIndex++]);
                         }
 
-                        block.lWEU().cWE0(bestResult.BusPoints);
+                        block.lWEU().SetComputedBusPoints(bestResult.BusPoints);
 
                         //Commit these newly laid out edge paths
                         foreach (var edgeToFix in block.TWAz()) {
