@@ -244,7 +244,7 @@ namespace zaldaNia.Layout.Orthogonal
 
         private void UpdateLabelingStage()
         {
-            IQZ.GQz(GetLabelingStage(), e2YV(), A2Yq());
+            LabelPositionKeeperStage.Configure(GetLabelingStage(), e2YV(), A2Yq());
         }
 
         public OrthogonalLayout()
@@ -317,9 +317,9 @@ namespace zaldaNia.Layout.Orthogonal
             internal set { LayoutStages.ReplaceOrRemove<ComponentLayout>(value); }
         }
 
-        private IQZ GetLabelingStage()
+        private LabelPositionKeeperStage GetLabelingStage()
         {
-            return LayoutStages.Get<IQZ>();
+            return LayoutStages.Get<LabelPositionKeeperStage>();
         }
 
         /// <summary>
@@ -627,8 +627,8 @@ namespace zaldaNia.Layout.Orthogonal
                 {
                     if (FromSketchMode)
                     {
-                        X2nL sketchShape = new X2nL();
-                        sketchShape.w2nu(sketchEdges);
+                        AngleOrthogonalizer sketchShape = new AngleOrthogonalizer();
+                        sketchShape.SetIgnoredEdges(sketchEdges);
                         shapeStage = sketchShape;
                     }
                     else
@@ -691,15 +691,15 @@ namespace zaldaNia.Layout.Orthogonal
                 }
                 else if (LayoutMode == OrthogonalLayoutMode.Relaxed)
                 {
-                    i21K relaxedRouting = new i21K();
-                    relaxedRouting.G21c(0);
+                    H2HI relaxedRouting = new H2HI();
+                    relaxedRouting.c2K5(0);
                     if (mediumQuality)
                     {
-                        relaxedRouting.Y21k(2);
+                        relaxedRouting.K2KA(2);
                     }
                     else
                     {
-                        relaxedRouting.Y21k(3);
+                        relaxedRouting.K2KA(3);
                     }
 
                     routingStage = relaxedRouting;

@@ -119,17 +119,17 @@ namespace zaldaNia.Layout.Router
 
             a.router = new CurveRouter(this, graph);
 
-            // If either kind of label info is missing, the routing runs inside a LabelInfoStage as
+            // If either kind of label info is missing, the routing runs inside a LabelPositionKeeperStage as
             // its core layout, which then provides the label data for it.
-            if (graph.Context.GetItemData<W3.EQJ[]>(LabelInfoStage.EdgeLabelInfosDataKey) == null
-                || graph.Context.GetItemData<W3.EQJ[]>(LabelInfoStage.NodeLabelInfosDataKey) == null) {
-                var te3 = new LabelInfoStage();
-                te3.SetConsiderEdgeLabels(ConsiderEdgeLabels());
-                te3.SetConsiderEdgeLabelObstacles(ConsiderEdgeLabels());
-                te3.SetConsiderNodeLabels(ConsiderNodeLabels());
+            if (graph.Context.GetItemData<W3.EQJ[]>(W3.LabelPositionKeeperStage.EdgeLabelPositionsDataKey) == null
+                || graph.Context.GetItemData<W3.EQJ[]>(W3.LabelPositionKeeperStage.NodeLabelPositionsDataKey) == null) {
+                var te3 = new W3.LabelPositionKeeperStage();
+                te3.SetStoreEdgeLabels(ConsiderEdgeLabels());
+                te3.SetRestoreEdgeLabels(ConsiderEdgeLabels());
+                te3.SetStoreNodeLabels(ConsiderNodeLabels());
                 // Group node labels are always left out here, whatever NodeLabelPlacement is set
                 // to.
-                te3.SetConsiderGroupNodeLabels(false);
+                te3.SetRestoreNodeLabels(false);
                 te3.CoreLayout = LayoutStageStack.CreateStage(a.Run, null);
                 te3.ApplyLayout(graph);
             } else {

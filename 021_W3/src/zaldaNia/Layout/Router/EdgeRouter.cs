@@ -892,10 +892,10 @@ namespace zaldaNia.Layout.Router
             var restoreToken = zaldaNia.Layout.Grid.LayoutGrid.HandleBadCellDescriptors(graph);
             var context = graph.Context;
             scopes = context.GetItemData<EdgeRouterScope>(ScopeDataKey);
-            var busSetup = new W3.gWFP(graph);
-            busSetup.mWFQ(GetIncludeType);
-            busSetup.BWFr(GetComputedBuses() == null ? new W3.UWyj(this) : null);
-            busData = busSetup.yWFO();
+            var busSetup = new W3.RouteEdgesSupport(graph);
+            busSetup.SetEdgeModeGetter(GetIncludeType);
+            busSetup.Apply(GetComputedBuses() == null ? new W3.UWyj(this) : null);
+            busData = busSetup.GetConfiguration();
             affectedEdges = graph.CreateEdgeDataMap<bool>();
             var rerouted = false;
             var rerouteMapper = context.GetItemData<bool>(LayoutKeys.RouteEdgesDataKey);
@@ -913,11 +913,11 @@ namespace zaldaNia.Layout.Router
 
             if (!rerouted) {
                 if (IsIntegratedEdgeLabeling() && busData.EWNk) {
-                    W3.uWDd.bWD2(graph, this, null, null, null);
+                    W3.EdgeLabelConflictRerouting.PlaceEdgeLabels(graph, this, null, null, null);
                 }
 
                 graph.DisposeDataMap(affectedEdges);
-                busSetup.uWFo();
+                busSetup.Restore();
                 restoreToken?.Restore();
                 return;
             }
@@ -937,7 +937,7 @@ namespace zaldaNia.Layout.Router
                     routingStage.FWtf();
                     Route(graph);
                     if (IsIntegratedEdgeLabeling()) {
-                        W3.uWDd.xWDW(graph, this);
+                        W3.EdgeLabelConflictRerouting.Apply(graph, this);
                     }
                     else if (GenericLabeling != null) {
                         if (IsGenericNodeLabeling() || IsGenericEdgeLabeling()) {
@@ -994,7 +994,7 @@ namespace zaldaNia.Layout.Router
                 }
             }
 
-            busSetup.uWFo();
+            busSetup.Restore();
             restoreToken?.Restore();
         }
 
@@ -1008,9 +1008,9 @@ namespace zaldaNia.Layout.Router
             // integrated.
             if (graph.Context.GetItemData<W3.EQJ[]>(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey) == null && IsIntegratedEdgeLabeling()) {
                 var selection = new LabelSelection();
-                var pipeline = new W3.IQZ();
-                pipeline.Ui8(true);
-                pipeline.diy(true);
+                var pipeline = new W3.LabelPositionKeeperStage();
+                pipeline.SetStoreEdgeLabels(true);
+                pipeline.SetRestoreEdgeLabels(true);
                 pipeline.CoreLayout = routing;
                 selection.UnroutedEdgeLabels = zaldaNia.Utils.Mappers.CreateMapper<EdgeLabel, bool>();
                 foreach (var edge in graph.Edges) {
