@@ -33,7 +33,7 @@ namespace W3
     {
       base.InitializeCurrentPathRequest();
       var currentRequest = Context.CurrentRequest;
-      this.hasSpecialGroupNode = currentRequest.wWcH();
+      this.hasSpecialGroupNode = currentRequest.IsMerged();
       if (this.hasSpecialGroupNode)
       {
         var fromSource = currentRequest.IsMergedAtSource();
@@ -144,7 +144,7 @@ namespace W3
 
     private PortSides GetDirectionSide(PartitionCell from, PartitionCell to)
     {
-      var direction = vWar.UWaz(from, to);
+      var direction = PathSearchEngine.GetDirection(from, to);
       if (Direction.Up == direction)
       {
         return PortSides.Top;
@@ -172,7 +172,7 @@ namespace W3
     internal static IMapper<LayoutEdge, sWuI> nWuw(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData group)
     {
       var defaultDescriptor = edgeRouter.DefaultEdgeDescriptor;
-      if (!group.iWj9() && !defaultDescriptor.DirectGroupContentEdgeRouting)
+      if (!group.DescriptorsModified() && !defaultDescriptor.DirectGroupContentEdgeRouting)
       {
         return null;
       }
@@ -441,7 +441,7 @@ namespace W3
                   SetCandidates(path, request, CreateAnySideCandidates(targetCandidate), false);
                 }
               }
-              path.CWcK(cell);
+              path.SetMergeInfo(cell);
               var candidate = cell.bWuC;
               // Nodes with a fixed exit side get no port obstacle.
               if (addGroupsAsObstacles && candidate != null && candidate.IsConcrete && !(cell.uWu4()) && obstacleContext != null)
@@ -451,7 +451,7 @@ namespace W3
                 var rect = CreatePortObstacleBounds(node, location);
                 var portObstacle = routerData.kWSM(rect, new CWuD.T5o4());
                 portObstacle.Cost = cost;
-                obstacleContext.sWey(portObstacle, routerData.MWS1());
+                obstacleContext.AddObstacle(portObstacle, routerData.MWS1());
               }
             }
             continue;
@@ -533,7 +533,7 @@ namespace W3
     /// routes between the obstacle and the group node, and the original request is rewired to start
     /// or end at the obstacle border.
     /// </summary>
-    private static PathSearchRequest CreatePortObstacleRequest(PathSearchRequest request, gWS3 edgeRouter, dWRh edgeRouterContext, zaldaNia.Layout.Internal.EdgeRoutingData layoutGroup, LayoutPortCandidate obstacleCandidate, LayoutEdge edge, bool fromSourceToTarget)
+    private static PathSearchRequest CreatePortObstacleRequest(PathSearchRequest request, gWS3 edgeRouter, ObstaclePartition edgeRouterContext, zaldaNia.Layout.Internal.EdgeRoutingData layoutGroup, LayoutPortCandidate obstacleCandidate, LayoutEdge edge, bool fromSourceToTarget)
     {
       var obstacle = fromSourceToTarget ? request.Source : request.Target;
       var location = GetPortLocation(obstacle, obstacleCandidate);
@@ -541,7 +541,7 @@ namespace W3
       var portObstacle = edgeRouter.kWSM(rect, new CWuD.T5o4());
       var cost = layoutGroup.GetEdgeDescriptor(edge).EdgeRouterCosts.PortCrossingCost;
       portObstacle.Cost = cost;
-      edgeRouterContext.sWey(portObstacle, edgeRouter.MWS1());
+      edgeRouterContext.AddObstacle(portObstacle, edgeRouter.MWS1());
       PathSearchRequest copyRequest;
       if (fromSourceToTarget)
       {
@@ -561,7 +561,7 @@ namespace W3
       var portObstacleCandidate = CreateBorderCandidate(obstacle, obstacleCandidate);
       portObstacleNode.bWuC = portObstacleCandidate;
       portObstacleNode.YWRW(portObstacleCandidate.Side);
-      copyRequest.CWcK(portObstacleNode);
+      copyRequest.SetMergeInfo(portObstacleNode);
       if (fromSourceToTarget)
       {
         var sourceCandidates = new List<LayoutPortCandidate> { portObstacleCandidate };

@@ -171,7 +171,7 @@ internal class D2bK : M2Fz, k2hL
         // The improvement step runs only while P2bb still allows more time.
         if (fNSZ() && P2bb(f2aP))
         {
-            I2Hi.O2HS(K2aO);
+            DegreeSixNodeReducer.Apply(K2aO);
         }
         if (c2am())
         {
@@ -1241,14 +1241,14 @@ internal class D2bK : M2Fz, k2hL
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flow = network.CreateEdgeDataMap<int>();
         double result = -1.0;
         // Within the time limit the configured solver is used. Once the limit or an abort is hit,
-        // a new W29s is used instead.
+        // a new SimpleMinCostFlowSolver is used instead.
         if (P2bb(f2aP))
         {
             result = T2an.XNSc(network, terminals[0], terminals[1], edgeWeightMap, flow, totalEdgeLength, constraintList, nodeConstraintList, s2aj, k2aw);
         }
         else
         {
-            result = new W29s().XNSc(network, terminals[0], terminals[1], edgeWeightMap, flow, totalEdgeLength, constraintList, nodeConstraintList, s2aj, k2aw);
+            result = new SimpleMinCostFlowSolver().XNSc(network, terminals[0], terminals[1], edgeWeightMap, flow, totalEdgeLength, constraintList, nodeConstraintList, s2aj, k2aw);
         }
         System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(12);
         foreach (zaldaNia.Layout.Graph.Edge edge in f2aP.Edges)

@@ -204,8 +204,8 @@ namespace W3 {
 				foreach(var edge in graph.Edges) {
 					// Both ends of every edge are handled before routing, including edges that are
 					// later skipped by RouteEdgesDataKey.
-					mvI.Jv4(edge, true);
-					mvI.Jv4(edge, false);
+					FixPortsIfNodesHaveNotMovedMuchLayoutStage.NormalizeEndpoint(edge, true);
+					FixPortsIfNodesHaveNotMovedMuchLayoutStage.NormalizeEndpoint(edge, false);
 				}
 
 				routeEdges = graph.Context.GetItemData<bool>(LayoutKeys.RouteEdgesDataKey);

@@ -430,7 +430,7 @@ namespace zaldaNia.Layout.Partial
         public virtual void ApplyLayout(Graph.LayoutGraph graph)
         {
             W3.RestoreTokenCore state = new W3.RestoreTokenCore();
-            state.AddToken(W3.Roe.jo8(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement));
+            state.AddToken(W3.GenericLabelingConfiguration.ConfigureGenericLabeling(LayoutStages, graph, NodeLabelPlacement, EdgeLabelPlacement));
             // An abort timer is attached only for a finite stop duration. The unlimited value
             // would make no sense as a timeout.
             if (StopDuration < global::System.TimeSpan.MaxValue)
@@ -499,7 +499,7 @@ namespace zaldaNia.Layout.Partial
                     }
                 }
             }
-            ApplyLayoutWithGroups(graph, new W3.L2We(this));
+            ApplyLayoutWithGroups(graph, new W3.FillAreaLayoutCore(this));
             // Centering happens only when no node is pinned. Shifting the whole drawing would move
             // pinned nodes.
             if (!hasFixedNodes)
@@ -583,19 +583,19 @@ namespace zaldaNia.Layout.Partial
                     }
                 }
             }
-            // Any data already stored under z7sC is kept here. It is put back at the end, or the
+            // Any data already stored under AffectedNodesDataKey is kept here. It is put back at the end, or the
             // key is removed if there was none before.
-            zaldaNia.Utils.IMapper<Graph.Node, bool> previousData = graph.Context.GetItemData<bool>(W3.j7sh.z7sC);
-            // The data under z7sC reads true only for unmarked groups. It is read-only, since the
+            zaldaNia.Utils.IMapper<Graph.Node, bool> previousData = graph.Context.GetItemData<bool>(W3.FixGroupContentStage.AffectedNodesDataKey);
+            // The data under AffectedNodesDataKey reads true only for unmarked groups. It is read-only, since the
             // setter is null.
-            graph.Context.AddItemData<bool>(W3.j7sh.z7sC, new zaldaNia.Utils.DataGetter<Graph.Node, bool>(markedGroups.IsUnmarked), (zaldaNia.Utils.DataSetter<Graph.Node, bool>)null);
+            graph.Context.AddItemData<bool>(W3.FixGroupContentStage.AffectedNodesDataKey, new zaldaNia.Utils.DataGetter<Graph.Node, bool>(markedGroups.IsUnmarked), (zaldaNia.Utils.DataSetter<Graph.Node, bool>)null);
             W3.s27M router = ClearAreaLayout.bWCL(RoutingStyle.Automatic);
             W3.t2my partialGraph = new W3.t2my(graph, this, router);
             zaldaNia.Utils.IMapper<Graph.Edge, W3.x2Wg.N5qb> edgeData = zaldaNia.Utils.Mappers.CreateEdgeMapper<W3.x2Wg.N5qb>();
             W3.c2WN edgeRouter = new W3.c2WN(coreLayout, partialGraph, edgeData);
-            // The core layout is wrapped in three layers. x2Wg sits outermost, then j7sh, then the
+            // The core layout is wrapped in three layers. x2Wg sits outermost, then FixGroupContentStage, then the
             // inner o5tA with edgeRouter, and all of them share the same edgeData map.
-            new W3.x2Wg(new W3.j7sh(new ClearAreaLayout.o5tA(edgeRouter, edgeData)), partialGraph, edgeData, edgeRouter).ApplyLayout(graph);
+            new W3.x2Wg(new W3.FixGroupContentStage(new ClearAreaLayout.o5tA(edgeRouter, edgeData)), partialGraph, edgeData, edgeRouter).ApplyLayout(graph);
             // Edge labels are handled for the marked groups only when edge label placement is set
             // to Consider.
             if (i2dq())
@@ -604,13 +604,13 @@ namespace zaldaNia.Layout.Partial
             }
             // partialGraph is finished only after the edge label step, since that step still reads
             // the graph.
-            partialGraph.D2mR();
+            partialGraph.Release();
             if (previousData != null)
             {
-                graph.Context.AddItemData<bool>(W3.j7sh.z7sC, previousData);
+                graph.Context.AddItemData<bool>(W3.FixGroupContentStage.AffectedNodesDataKey, previousData);
                 return;
             }
-            graph.Context.Remove<bool>(W3.j7sh.z7sC);
+            graph.Context.Remove<bool>(W3.FixGroupContentStage.AffectedNodesDataKey);
         }
 
         private static bool HasFixedDescendant(Graph.Node node, Graph.LayoutGraphGrouping grouping, zaldaNia.Utils.IMapper<Graph.Node, bool> fixedNodes)
@@ -772,7 +772,7 @@ namespace zaldaNia.Layout.Partial
         {
             // These calls pass the backing fields, not the properties, so a collection that was
             // never accessed is passed as null rather than as an empty one.
-            LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.Ciq(layoutDataGraph, FillAreaLayout.FixedNodeDataKey, fixedNodes);
+            LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, FillAreaLayout.FixedNodeDataKey, fixedNodes);
             LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, FillAreaLayout.ComponentIdDataKey, componentIds);
             LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
             // Grid data is registered only when it has been created.
@@ -847,13 +847,13 @@ namespace W3
                     RemoveCollinearPoints(path);
                     rXAg.TXAy(edge, path);
                 }
-                info = partialGraph.h2mM(edge);
+                info = partialGraph.GetExtendedEdgeInfo(edge);
                 if (info != null)
                 {
                     // The two references on the edge's info are cleared once the edge path has
                     // been rebuilt.
-                    info.y2L0(null);
-                    info.d2LI(null);
+                    info.SetSourcePortCandidateOverride(null);
+                    info.SetTargetPortCandidateOverride(null);
                 }
             }
             // This runs once, after all edges have been processed.

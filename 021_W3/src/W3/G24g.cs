@@ -51,7 +51,7 @@ namespace W3
       children.EnableDefaults();
       k24S(false);
       E24T(false);
-      Q24u = new n76w(null);
+      Q24u = new NestedGroupComponentLayout(null);
       w24Q(true);
     }
 

@@ -233,7 +233,7 @@ namespace W3
         {
             if (!IsActive() || GetPortAssignmentMode(node, node.Graph) != PortAssignmentMode.OnGrid)
             {
-                return new PortInterval(reservedPortSpace, side.GetLength() - reservedPortSpace, false, false);
+                return new PortInterval(reservedPortSpace, side.NodeSize() - reservedPortSpace, false, false);
             }
 
             var nld = context.GetNodeContext(node).NodeDescriptor;
@@ -246,12 +246,12 @@ namespace W3
             double portWithoutCornerMaximum;
             if (!isHorizontal)
             {
-                var intStart = side.GetPoint(reservedPortSpace, isDirected);
+                var intStart = side.GetOffset(reservedPortSpace, isDirected);
                 portWithoutCornerMaximum = intStart.Y;
             }
             else
             {
-                var intStart = side.GetPoint(reservedPortSpace, isDirected);
+                var intStart = side.GetOffset(reservedPortSpace, isDirected);
                 portWithoutCornerMaximum = intStart.X;
             }
 
@@ -261,7 +261,7 @@ namespace W3
             var end = -start; // The "right corner"
 
             // Get the port orientation of the node. Important for nodes in horizontal layouts.
-            var orientation = side.GetOrientation();
+            var orientation = side.Side();
             var vertical = orientation == 2 || orientation == 3;
             // The end rounds the other way from the start, so both snapped bounds stay inside the
             // raw span.
@@ -275,16 +275,16 @@ namespace W3
                 GetLargestValueLessOrEqual(end, spacing);
 
             // The position coordinates
-            var posWithCorner = side.GetPosition(coordinatesWithCorner, isDirected);
-            var posEnd = side.GetPosition(coordinatesEnd, isDirected);
+            var posWithCorner = side.DistanceToBorderAt(coordinatesWithCorner, isDirected);
+            var posEnd = side.DistanceToBorderAt(coordinatesEnd, isDirected);
 
             // The first grid point falls beyond the side; one step back is tried, and if that
             // leaves the side, the side's center is used instead.
-            if (posWithCorner > side.GetLength())
+            if (posWithCorner > side.NodeSize())
             {
                 if (posWithCorner - unifiedDistance < 0)
                 {
-                    var centerPos = side.GetLength()/2;
+                    var centerPos = side.NodeSize()/2;
                     return new PortInterval(centerPos, centerPos, false, false);
                 }
                 var shiftedPos = posWithCorner - unifiedDistance;
@@ -292,7 +292,7 @@ namespace W3
             }
             // The first grid point lands in the reserved space at the end, so the interval shrinks
             // to that one point.
-            if (posWithCorner > side.GetLength() - reservedPortSpace)
+            if (posWithCorner > side.NodeSize() - reservedPortSpace)
             {
                 return new PortInterval(posWithCorner, posWithCorner, false, false);
             }

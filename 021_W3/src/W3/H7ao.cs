@@ -151,5 +151,14 @@ namespace W3
     {
       selfLoops.Clear();
     }
+
+    /// <summary>Adds a self-loop that came into the graph after <see cref="Initialize"/>.</summary>
+    internal void H7aD(LayoutGraph graph, Edge edge)
+    {
+      if (!selfLoops.Contains(edge))
+      {
+        selfLoops.Add(edge);
+      }
+    }
   }
 }

@@ -47,7 +47,7 @@ namespace W3 {
             base.InitializeCurrentEdge();
             // Registers this instance with the edge-level service for the whole edge; it is
             // removed again in CancelCurrentEdge or FinalizeCurrentEdge.
-            Context.GetPathSearchResults().GWaw(this);
+            Context.GetPathSearch().AddEntranceListener(this);
         }
 
         protected internal override void InitializeCurrentPathRequest()
@@ -80,32 +80,32 @@ namespace W3 {
             }
             // Registered per request only when the source side is checked, and removed again by
             // the matching cancel or finalize calls using the same condition.
-            Context.GetPathSearchResults().hWaU(this);
+            Context.GetPathSearch().AddIntervalProvider(this);
         }
 
         protected internal override void CancelCurrentPathRequest()
         {
             base.CancelCurrentPathRequest();
             if (hasMinFirstLastSegmentLengthCost && Context.CurrentRequest.IsSourceOriginal()) {
-                Context.GetPathSearchResults().cWan(this);
+                Context.GetPathSearch().RemoveIntervalProvider(this);
             }
         }
 
         protected internal override void CancelCurrentEdge() {
             base.CancelCurrentEdge();
-            Context.GetPathSearchResults().KWaJ(this);
+            Context.GetPathSearch().RemoveEntranceListener(this);
         }
 
         protected internal override void FinalizePath(PathSearchResult result) {
             base.FinalizePath(result);
             if (hasMinFirstLastSegmentLengthCost && Context.CurrentRequest.IsSourceOriginal()) {
-                Context.GetPathSearchResults().cWan(this);
+                Context.GetPathSearch().RemoveIntervalProvider(this);
             }
         }
 
         protected internal override void FinalizeCurrentEdge() {
             base.FinalizeCurrentEdge();
-            Context.GetPathSearchResults().KWaJ(this);
+            Context.GetPathSearch().RemoveEntranceListener(this);
         }
 
         internal override void CalculateAllCosts(CellEntrance entrance, PartitionCell nextCell, OrthogonalInterval[] crossingIntervals, EdgeCellInfo[] crossCellInfos, double[] costs, double[] auxiliaryCosts) {
@@ -237,7 +237,7 @@ namespace W3 {
             OrthogonalInterval segmentInterval = interval;
             if (!entrance.IsRestricted() && enterInterval != null) {
                 if (minFirstSegmentLength > 0 || !InsetsD.Empty.Equals(sourceNodeInsets)) {
-                    if (vWar.kW9d(entrance, nextCell) == entrance.EnterDirection) {
+                    if (PathSearchEngine.GetEnterDirection(entrance, nextCell) == entrance.EnterDirection) {
                         if ((isVertical ? verticalFirstLastSegmentInterval : horizontalFirstLastSegmentInterval).Contains(interval.Location)) {
                             // Only straight continuations not fully covered by the enter interval
                             // are split; the covered part is added as its own candidate.

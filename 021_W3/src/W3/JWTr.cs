@@ -47,7 +47,7 @@ namespace W3
                     // distance of 10 with a 20x20 target disables the check.
                     if (rectD.Width > minimumNodeCornerDistance*2.0 || rectD.Height > minimumNodeCornerDistance*2.0)
                     {
-                        ((Context.GetPathSearchResults())).hWaU(this);
+                        ((Context.GetPathSearch())).AddIntervalProvider(this);
                         targetMinY = rectD.Y + minimumNodeCornerDistance;
                         targetMaxY = rectD.Y + rectD.Height - minimumNodeCornerDistance;
                         targetMinX = rectD.X + minimumNodeCornerDistance;
@@ -63,7 +63,7 @@ namespace W3
             base.CancelCurrentPathRequest();
             if (considerTargetCorners)
             {
-                ((Context.GetPathSearchResults())).cWan(this);
+                ((Context.GetPathSearch())).RemoveIntervalProvider(this);
             }
         }
 
@@ -72,7 +72,7 @@ namespace W3
             base.FinalizePath(result);
             if (considerTargetCorners)
             {
-                ((Context.GetPathSearchResults())).cWan(this);
+                ((Context.GetPathSearch())).RemoveIntervalProvider(this);
             }
         }
 
@@ -101,7 +101,7 @@ namespace W3
             {
                 return 0;
             }
-            if (Configuration.GetLayoutDataProvider().eWwW(Context.CurrentEdge))
+            if (Configuration.GetLayoutDataProvider().IsBorderedNetworkEdge(Context.CurrentEdge))
             {
                 return 0;
             }
@@ -137,7 +137,7 @@ namespace W3
                 return;
             }
             PathSearchContext pathSearchContext = Context;
-            if (Configuration.GetLayoutDataProvider().eWwW(pathSearchContext.CurrentEdge))
+            if (Configuration.GetLayoutDataProvider().IsBorderedNetworkEdge(pathSearchContext.CurrentEdge))
             {
                 return;
             }
@@ -149,14 +149,14 @@ namespace W3
                 foreach (PartitionCell neighbor in this.Configuration.Partition.GetNeighbors(sourceCell))
                 {
                     if (!pathSearchContext.IsSourceCell(neighbor)) {
-                        OrthogonalInterval interval = vWar.LWa4(sourceCell, neighbor);
+                        OrthogonalInterval interval = PathSearchEngine.GetCommonBorder(sourceCell, neighbor);
                         if (interval.Vertical) {
                             if (source.Height > 2 * minimumNodeCornerDistance) {
                                 double min = System.Math.Max(interval.Minimum, source.Y + minimumNodeCornerDistance);
                                 double max = System.Math.Min(interval.Maximum, source.Y + source.Height - minimumNodeCornerDistance);
                                 if (min < max) {
                                     OrthogonalInterval iv = new OrthogonalInterval(min, max, interval.Location, true);
-                                    Direction direction = vWar.kW9d(entrance, neighbor);
+                                    Direction direction = PathSearchEngine.GetEnterDirection(entrance, neighbor);
                                     CellEntrance nextEntrance = new CellEntrance(neighbor);
                                     nextEntrance.PreviousEntrance = entrance;
                                     nextEntrance.EnterInterval = iv;
@@ -170,7 +170,7 @@ namespace W3
                                 double max = System.Math.Min(interval.Maximum, source.X + source.Width - minimumNodeCornerDistance);
                                 if (min < max) {
                                     OrthogonalInterval iv = new OrthogonalInterval(min, max, interval.Location, false);
-                                    Direction direction = vWar.kW9d(entrance, neighbor);
+                                    Direction direction = PathSearchEngine.GetEnterDirection(entrance, neighbor);
                                     CellEntrance nextEntrance = new CellEntrance(neighbor);
                                     nextEntrance.PreviousEntrance = entrance;
                                     nextEntrance.EnterInterval = iv;

@@ -20,9 +20,38 @@ namespace W3
   {
     protected virtual zaldaNia.Layout.Tree.ParentConnectorDirection yNo4([NotNull] zaldaNia.Layout.Graph.Node child) { return default; }
     protected virtual D0e gNoz([NotNull] zaldaNia.Layout.Graph.Node localRoot, zaldaNia.Layout.Tree.ParentConnectorDirection direction) { return default; }
-    public virtual TreeLayout.SubtreeShape PlaceSubtree([NotNull] IMapper<Node, TreeLayout.SubtreeShape> nodeShapeProvider, [NotNull] IMapper<Node, TreeLayout.SubtreeShape> subtreeShapeProvider, [NotNull] LayoutGraph graph, [NotNull] Node localRoot, ParentConnectorDirection localRootParentConnectorDirection) { return default; }
+    /// <summary>
+    /// Places the subtree in the placer's frame: the requested direction is turned back into that
+    /// frame for gNoz, and the root shape is finished before its shape is handed out.
+    /// </summary>
+    public virtual TreeLayout.SubtreeShape PlaceSubtree([NotNull] IMapper<Node, TreeLayout.SubtreeShape> nodeShapeProvider, [NotNull] IMapper<Node, TreeLayout.SubtreeShape> subtreeShapeProvider, [NotNull] LayoutGraph graph, [NotNull] Node localRoot, ParentConnectorDirection localRootParentConnectorDirection)
+    {
+      this.nodeShapeProvider = nodeShapeProvider;
+      this.subtreeShapeProvider = subtreeShapeProvider;
+      S0Y = graph;
+      M0R = new List<D0e>();
+      D0e rootShape = gNoz(localRoot, Turn(localRootParentConnectorDirection, V03.z5l6()));
+      rootShape.w0f();
+      return rootShape.B0F();
+    }
     public virtual Comparison<Edge> CreateFromSketchComparison() { return default; }
-    public virtual void DetermineChildConnectors([NotNull] Node localRoot, [NotNull] IMapper<Node, ParentConnectorDirection> connectorMap) { }
+    /// <summary>Records each child's connector direction (from yNo4) turned into the layout's frame.</summary>
+    public virtual void DetermineChildConnectors([NotNull] Node localRoot, [NotNull] IMapper<Node, ParentConnectorDirection> connectorMap)
+    {
+      S0Y = localRoot.Graph;
+      try
+      {
+        foreach (Edge edge in localRoot.OutEdges)
+        {
+          Node child = edge.Target;
+          connectorMap[child] = s0N(yNo4(child));
+        }
+      }
+      finally
+      {
+        S0Y = null;
+      }
+    }
     public virtual ISubtreePlacerProcessor CreateProcessor([NotNull] TreeLayout treeLayout, [NotNull] LayoutGraph graph, [NotNull] Node currentRoot) { return default; }
     internal partial class e5lw
     {
@@ -302,6 +331,11 @@ namespace W3
     /// <summary>A connector direction turned from the placer's frame into the layout's (Any and None stay).</summary>
     internal ParentConnectorDirection s0N(ParentConnectorDirection direction)
     {
+      return Turn(direction, V03);
+    }
+
+    private static ParentConnectorDirection Turn(ParentConnectorDirection direction, B5lp matrix)
+    {
       A5um vector;
       switch (direction)
       {
@@ -311,7 +345,7 @@ namespace W3
         case ParentConnectorDirection.Left: vector = A5um.r5ur; break;
         default: return direction;
       }
-      A5um turned = vector.C5u3(V03);
+      A5um turned = vector.C5u3(matrix);
       if (turned.Equals(A5um.o5u8))
       {
         return ParentConnectorDirection.Up;

@@ -248,7 +248,7 @@ namespace W3
       // pick up results for member edges
       foreach (var memberEdge in ownerEdge.GetEdges())
       {
-        var result = context.GetPathSearchResults().AWac(memberEdge);
+        var result = context.GetPathSearch().GetResult(memberEdge);
         result ??= context.GetPathSearchResults().nWt1(memberEdge);
         if (result != null)
         {
@@ -348,7 +348,7 @@ namespace W3
 
       var currentEdge = Context.CurrentEdge;
 
-      var pathSearchResult = Context.GetPathSearchResults().AWac(currentEdge);
+      var pathSearchResult = Context.GetPathSearch().GetResult(currentEdge);
       if (pathSearchResult == null)
       {
         return;

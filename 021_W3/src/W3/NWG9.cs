@@ -92,7 +92,7 @@ namespace W3
                 RoutingObstacle sourceObstacle = CreatePortObstacle(graph, source, sourceCandidates, portCrossingCost);
                 // Blocking happens only when violating the port would cost much more than the
                 // usual detours; see IsPortViolationDominant.
-                if (sourceObstacle != null && !data.iWwm(edge) && IsPortViolationDominant(data,edge))
+                if (sourceObstacle != null && !data.IsAlreadyFixedEdge(edge) && IsPortViolationDominant(data,edge))
                 {
                     oWPy sourceRequestData = data.GetRouteProcess(edge,partition);
                     PathSearchRequest sourceRequest = sourceRequestData.GetFirstSubRequest();
@@ -111,7 +111,7 @@ namespace W3
                     }
                 }
                 RoutingObstacle targetObstacle = CreatePortObstacle(graph, target, targetCandidates, portCrossingCost);
-                if (targetObstacle != null && !data.iWwm(edge) && IsPortViolationDominant(data,edge))
+                if (targetObstacle != null && !data.IsAlreadyFixedEdge(edge) && IsPortViolationDominant(data,edge))
                 {
                     oWPy targetRequestData = data.GetRouteProcess(edge,partition);
                     PathSearchRequest targetRequest = targetRequestData.GetLastSubRequest();

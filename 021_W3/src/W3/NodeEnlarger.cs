@@ -74,7 +74,7 @@ namespace W3
         /// </summary>
         private Direction GetDirection(Edge edge, bool atSource)
         {
-            var points = EdgePaths.GetPoints(edge);
+            var points = rXAg.rXA5(edge);
             if (!atSource)
             {
                 points.Reverse();

@@ -1,13 +1,58 @@
 // Missing from the first commit; written from its callers and subclasses.
 namespace W3
 {
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
+  using System.Collections.Generic;
   using zaldaNia.Layout.Graph;
-  using zaldaNia.Utils;
+  using zaldaNia.Layout.Router;
 
+  /// <summary>
+  /// The path search results of one routing run: the path of each edge, built from the result
+  /// the path search found for it or given fixed.
+  /// </summary>
   internal partial class SWtm
   {
+    private readonly PathSearchConfiguration configuration;
+    private readonly Dictionary<Edge, YWxq> paths = new Dictionary<Edge, YWxq>();
+    private bool segmentsSplit;
+
+    internal SWtm(PathSearchConfiguration configuration)
+    {
+      this.configuration = configuration;
+    }
+
+    /// <summary>The result behind the edge's path, found or fixed, or null.</summary>
+    internal PathSearchResult nWt1(Edge edge)
+    {
+      return WWtA(edge)?.wW8D;
+    }
+
+    /// <summary>The edge's path, or null when it has none.</summary>
+    internal YWxq WWtA(Edge edge)
+    {
+      return paths.TryGetValue(edge, out YWxq path) ? path : null;
+    }
+
+    /// <summary>Registers a given (fixed) path of the edge.</summary>
+    internal void QWtu(Edge edge, YWxq path)
+    {
+      paths[edge] = path;
+    }
+
+    /// <summary>Builds the edge's path from the result found for it; null removes the path.</summary>
+    internal void UWtY(Edge edge, PathSearchResult result)
+    {
+      if (result == null)
+      {
+        paths.Remove(edge);
+        return;
+      }
+      paths[edge] = new YWxq(edge, result, configuration);
+    }
+
+    /// <summary>Records whether the last segment routing split segments.</summary>
+    internal void WWte(bool split)
+    {
+      segmentsSplit = split;
+    }
   }
 }

@@ -68,7 +68,7 @@ namespace W3
                     {
                         // The candidate is fixed to the side and offset the port already has,
                         // keeping the adjusted end where it is.
-                        portCandidates.h2mM(edge).y2L0(CreateFixedCandidate(edge, isSource: true));
+                        portCandidates.GetExtendedEdgeInfo(edge).SetSourcePortCandidateOverride(CreateFixedCandidate(edge, isSource: true));
                         // Each adjusted end gets its own fresh object, so no two edges share an
                         // edge or port group id.
                         source[edge] = new object();
@@ -76,7 +76,7 @@ namespace W3
                     }
                     if (info.S5qc != edge.Target)
                     {
-                        portCandidates.h2mM(edge).d2LI(CreateFixedCandidate(edge, isSource: false));
+                        portCandidates.GetExtendedEdgeInfo(edge).SetTargetPortCandidateOverride(CreateFixedCandidate(edge, isSource: false));
                         target2[edge] = new object();
                         target3[edge] = new object();
                     }

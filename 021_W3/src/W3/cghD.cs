@@ -795,8 +795,8 @@ namespace W3 {
     }
 
     private LayoutGraph CreateSubgraph(LayoutGraph graph, ILinkedItemEnumerable<Node> ownNodes, bool forceUndirected) {
-      ngt2 factory = new ngt2(multiPageLayout.lgkW(forceUndirected));
-      return factory.Fgt5(graph, WithoutGroupNodes(graph, ownNodes));
+      GraphCopier factory = new GraphCopier(multiPageLayout.lgkW(forceUndirected));
+      return factory.CreateCopy(graph, WithoutGroupNodes(graph, ownNodes));
     }
 
     /// <summary>

@@ -96,7 +96,7 @@ namespace W3
 			zaldaNia.Layout.Router.EdgeRouter edgeRouter = configuration.EdgeRouter;
 			PathSearchEngine graphReader = edgeRouter.GetPathSearch();
 			gWS3 routingStyle = edgeRouter.CurrentPartition;
-			dWRh obstacleManager = edgeRouter.CurrentPartition.WWSP;
+			ObstaclePartition obstacleManager = edgeRouter.CurrentPartition.WWSP;
 			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.GetLayoutDataProvider();
 			IMapper<Edge, EQJ[]> labelMap = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			YList<q5DH> labelGroups = new YList<q5DH>();
@@ -400,7 +400,7 @@ namespace W3
 				// group at (5,5) becomes 22x12 at (4,4).
 				RectD obstacleBounds = new RectD(rectD.X - 1.0, rectD.Y - 1.0, rectD.Width + 2.0, rectD.Height + 2.0);
 				RoutingObstacle obstacle = routingStyle.kWSM(obstacleBounds, halfEdgesToExclude);
-				obstacleManager.sWey(obstacle, obstacleWeight);
+				obstacleManager.AddObstacle(obstacle, obstacleWeight);
 				PathSearchRequest firstRequest = labelGroup.V5Df;
 				// EWP3 splits the chain at the obstacle. firstRequest now ends at the group's
 				// entry side and secondRequest starts at its exit side.

@@ -19,18 +19,18 @@ namespace W3
 
     private double maxEdgeDistance;
 
-    private readonly dWRh decomposition;
+    private readonly ObstaclePartition decomposition;
     private readonly List<jWS6> extensions = new List<jWS6>();
     private readonly Myk<object, RoutingObstacle> obstacleMap = new Myk<object, RoutingObstacle>();
     private readonly List<RoutingObstacle> allObstacles = new List<RoutingObstacle>();
 
-    public gWS3([NotNull] dWRh dynamicObstacleDecomposition)
+    public gWS3([NotNull] ObstaclePartition dynamicObstacleDecomposition)
     {
       decomposition = dynamicObstacleDecomposition;
     }
 
     [NotNull]
-    protected internal dWRh WWSP
+    protected internal ObstaclePartition WWSP
     {
       get { return decomposition; }
     }
@@ -66,7 +66,7 @@ namespace W3
       RectD bounds = nNim(configuration.Graph, allObstacles);
       // Obstacles must be collected by extensions before the bounds are taken, because the bounds
       // also enclose every obstacle.
-      WWSP.hWRI(allObstacles, bounds);
+      WWSP.Init(allObstacles, bounds);
     }
 
     internal virtual RectD nNim(LayoutGraph graph, IList<RoutingObstacle> obstacles)
@@ -206,7 +206,7 @@ namespace W3
       obstacleMap.Clear();
       allObstacles.Clear();
 
-      WWSP.kWR6();
+      WWSP.Clear();
     }
 
     public void OnCellSubdivided(PartitionCell source, IList<PartitionCell> parts)
@@ -237,7 +237,7 @@ namespace W3
     public void OnCellCreated(PartitionCell cell)
     {
       // Each cell gets its data with the largest minimum edge distance before extensions see it.
-      cell.SetAttachedData(new oW3Z(cell, maxEdgeDistance, currentConfiguration.EdgeRouter.Grid));
+      cell.SetAttachedData(new CellOccupancy(cell, maxEdgeDistance, currentConfiguration.EdgeRouter.Grid));
       for (int i = extensions.Count - 1; i >= 0; i--)
       {
         extensions[i].OnCellCreated(cell);

@@ -15,5 +15,14 @@ namespace W3
     internal partial class o5kO
     {
     }
+
+    /// <summary>
+    /// Rounds a shift to the nearest multiple of the grid spacing, so nodes on the grid stay on it;
+    /// without a grid (spacing 0 or less) the shift is kept.
+    /// </summary>
+    internal static double C2g3(double delta, double gridSpacing)
+    {
+      return gridSpacing > 0 ? System.Math.Round(delta / gridSpacing) * gridSpacing : delta;
+    }
   }
 }

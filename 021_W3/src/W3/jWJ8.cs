@@ -286,10 +286,10 @@ namespace W3 {
 
         private void CalculateCellIntervalCosts(PartitionCell cell, OrthogonalInterval[] possibleFreeIntervals, W3e<OrthogonalInterval> additionalIntervals, bool[] gridExceptions, double[] freeCosts)
         {
-            oW3Z intervalData = cell.GetAttachedData();
+            CellOccupancy intervalData = cell.GetAttachedData();
             // Without occupied intervals only the grid and exceptions are checked; otherwise the
             // occupied intervals of the current route also count as blocking.
-            bool[] isFree = additionalIntervals == null || additionalIntervals.q3k() ? intervalData.mWYg(possibleFreeIntervals, gridExceptions) : intervalData.lWY7(possibleFreeIntervals, gridExceptions, additionalIntervals);
+            bool[] isFree = additionalIntervals == null || additionalIntervals.q3k() ? intervalData.ArePassable(possibleFreeIntervals, gridExceptions) : intervalData.ArePassableWith(possibleFreeIntervals, gridExceptions, additionalIntervals);
             for (int i = 0; i < possibleFreeIntervals.Length; ++i) {
                 // Each interval costs either zero or the full minDistanceCost; there is no partial
                 // scaling.
@@ -361,7 +361,7 @@ namespace W3 {
 
         protected internal override void FinalizeEdges() {
             foreach (zaldaNia.Layout.Graph.Edge edge in Context.Edges) {
-                PathSearchResult result = this.Context.GetPathSearchResults().AWac(edge);
+                PathSearchResult result = this.Context.GetPathSearch().GetResult(edge);
                 if (result != null) {
                     W3e<CellEntrance> entrances = result.GetEntrances();
                     for (int i = 0; i < entrances.S3H(); i++) {

@@ -117,5 +117,11 @@ namespace W3
     }
 
     private double Cost(Edge edge) => crossingCosts != null && edge.Index < crossingCosts.Length ? crossingCosts[edge.Index] : 1d;
+
+    /// <summary>
+    /// The out-edge order the sequencer sorts by. Same-layer edges take no extra rule here, so the
+    /// given order is used as it is.
+    /// </summary>
+    internal IComparer<Edge> o7jZ(IComparer<Edge> comparer, bool inEdges, HRQ random) => comparer;
   }
 }

@@ -9,7 +9,7 @@ namespace W3
 
   internal partial class ngt2
   {
-    internal abstract partial class VyRp
+    internal abstract partial class VyRp : GraphCopier.DefaultCopyFactory
     {
       public abstract Node FNTo(LayoutGraph graph, Node original);
       protected abstract NodeLabel YNTD(Node node, NodeLabel original);
