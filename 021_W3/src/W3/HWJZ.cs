@@ -112,10 +112,10 @@ namespace W3 {
             if (!hasMinFirstLastSegmentLengthCost) {
                 return;
             }
-            // The first-segment check applies only while the entrance interval lies within the
+            // The first-segment check applies only while the entrance interval reaches into the
             // source box and no side exclusion or uWYB flag applies; sourceSegmentBoundaries is
             // set whenever this condition can hold.
-            checkFirstSegmentLength = Context.CurrentRequest.IsSourceOriginal() && (minFirstSegmentLength > 0 || !InsetsD.Empty.Equals(sourceNodeInsets)) && entrance.EnterInterval != null && !this.IsSideExcluded(true) && !entrance.IsRestricted() && OrthogonalInterval.qWnw(sourceSegmentBoundaries.Value, entrance.EnterInterval);
+            checkFirstSegmentLength = Context.CurrentRequest.IsSourceOriginal() && (minFirstSegmentLength > 0 || !InsetsD.Empty.Equals(sourceNodeInsets)) && entrance.EnterInterval != null && !this.IsSideExcluded(true) && !entrance.IsRestricted() && OrthogonalInterval.ContainsAnyEndPoint(sourceSegmentBoundaries.Value, entrance.EnterInterval);
             base.CalculateAllCosts(entrance, nextCell, crossingIntervals, crossCellInfos, costs, auxiliaryCosts);
         }
 
