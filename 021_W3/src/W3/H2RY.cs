@@ -151,7 +151,7 @@ namespace W3
 				new d2i8().oNiB(planarInformation);
 			}
 			abortController.Check();
-			x2eb optimizer = new x2eb(planarInformation);
+			EdgeInsertionRunner optimizer = new EdgeInsertionRunner(planarInformation);
 			YList<Edge> remainingEdges = inserter.vNiq();
 			helper.q2Pv();
 			graphHelper.a2x4(planarInformation, remainingEdges);
@@ -159,12 +159,12 @@ namespace W3
 			// Computed once, so the second pass reuses the same budget instead of what remains
 			// after the first.
 			long remainingTime = z2Ru() - tYZ.RYs(startTime);
-			optimizer.P2ea(remainingEdges);
-			optimizer.b2eh(remainingTime);
+			optimizer.InsertEdges(remainingEdges);
+			optimizer.SetMaximalDuration(remainingTime);
 			if (k2RR() && c2R1(planarInformation.GetGraph()))
 			{
-				optimizer.q2ec(c2RQ(), originalEdges);
-				optimizer.b2eh(remainingTime);
+				optimizer.Reinsert(c2RQ(), originalEdges);
+				optimizer.SetMaximalDuration(remainingTime);
 			}
 			abortController.Check();
 			Face largestFace = null;

@@ -113,7 +113,7 @@ namespace W3
         /// <summary>
         /// Default style passed to the optimizer created in CreateOptimizer.
         /// </summary>
-        private YgaN style = new YgaN(false, eg9P.qg9O | eg9P.qg9r, 1, 1);
+        private YgaN style = new LevelDistanceCost(false, eg9P.qg9O | eg9P.qg9r, 1, 1);
 
         private DateTime startTime;
         #endregion
@@ -185,14 +185,14 @@ namespace W3
 
         #region Overlap removal stuff
 
-        private Kgc1 CreateOptimizer(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Geometry.RectD[] nodeBounds, List<List<zaldaNia.Layout.Graph.Node>> groups)
+        private SwapAnnealingOptimizer CreateOptimizer(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Geometry.RectD[] nodeBounds, List<List<zaldaNia.Layout.Graph.Node>> groups)
         {
             var swapValidator = CreateSwapValidator(graph, nodeBounds, groups);
 
             // create layout
-            var optimizer = new Kgc1(graph, randomSource, dg9s());
-            optimizer.Dgco(swapValidator);
-            optimizer.jgcJ(zg9f());
+            var optimizer = new SwapAnnealingOptimizer(graph, randomSource, dg9s());
+            optimizer.SwapFilter = swapValidator;
+            optimizer.MaxIterations = zg9f();
             return optimizer;
         }
 
@@ -348,13 +348,13 @@ namespace W3
                 for (var i = 0; i < groups.Count; i++)
                 {
                     var group = groups[i];
-                    // The lambda captures the loop variable i; it is only called inside egcM
+                    // The lambda captures the loop variable i; it is only called inside Optimize
                     // during this same iteration, so it sees the current step.
                     var subProcessIsAllowed = new Func<bool>(() => IsStepAllowed(i, groups.Count, abortController));
                     HideUnrelatedNodes(graph, hider, group);
                     // The full group list is passed on each pass, while the hider decides which
                     // nodes stay visible for this group.
-                    optimizer.egcM(groups, 5, 5, 5, subProcessIsAllowed);
+                    optimizer.Optimize(groups, 5, 5, 5, subProcessIsAllowed);
                     // Unhide before the next group so that hiding always starts from the complete
                     // graph.
                     hider.UnhideAll();
@@ -372,7 +372,7 @@ namespace W3
                     }
                     return true;
                 });
-                optimizer.egcM(groups, 5, 5, 5, subProcessIsAllowed2);
+                optimizer.Optimize(groups, 5, 5, 5, subProcessIsAllowed2);
             }
         }
 
@@ -499,7 +499,7 @@ namespace W3
             var mapper = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
             // Group nodes are left out, so a child that lies inside its parent does not count as
             // overlapping.
-            var planeObjects = zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList<NodeBoundsObject>(graph.Nodes.Where(n => !graph.IsGroupNode(n)).Select(n => new NodeBoundsObject(n, nodeBounds[n.Index].GetTranslated(GetCenter(n)))));
+            var planeObjects = new zaldaNia.Utils.YList<NodeBoundsObject>(graph.Nodes.Where(n => !graph.IsGroupNode(n)).Select(n => new NodeBoundsObject(n, nodeBounds[n.Index].GetTranslated(GetCenter(n)))));
             UXaO.eXao<NodeBoundsObject>(planeObjects, new OverlapMarker(mapper));
             return mapper;
         }

@@ -263,7 +263,7 @@ namespace W3
 					foreach (EdgeLabel edgeLabel in edge.Labels)
 					{
 						// Labels of edges not routed here keep their position as fixed obstacles.
-						RectD labelBounds = xW8V.TW8p(edgeLabel, 0.0);
+						RectD labelBounds = EdgeLabelCellDataProvider.GetExpandedBounds(edgeLabel, 0.0);
 						Node labelNode = he_finder.AddFakeNode(PointD.Origin);
 						obstacleNodes.Add(labelNode);
 						labelNode.Layout.SetSize(labelBounds.GetSize().Width, labelBounds.GetSize().Height);
@@ -394,7 +394,7 @@ namespace W3
 				Node groupNode = groupNodes[labelGroup];
 				labelGroup.E5DK(groupNode.Layout.TopLeft);
 				graph.Remove(groupNode);
-				xW8V.A5QK halfEdgesToExclude = xW8V.dW8F(labelGroup);
+				EdgeLabelCellDataProvider.LabelCrossingObstacle halfEdgesToExclude = EdgeLabelCellDataProvider.CreateObstacle(labelGroup);
 				RectD rectD = new RectD(labelGroup.V5D9(), labelGroup.V5Db());
 				// The obstacle is one unit larger than the group on every side. Example: a 20x10
 				// group at (5,5) becomes 22x12 at (4,4).
