@@ -206,7 +206,7 @@ namespace W3
 		/// </summary>
 		public void Dispose()
 		{
-			planarInformation.P2Pd();
+			planarInformation.RestoreOriginalEdges();
 			planarInformation.Dispose();
 		}
 
@@ -221,7 +221,7 @@ namespace W3
 				settings.k2MY(n2RJ());
 				return new W2PS(settings);
 			}
-			case K2Ot.UNUSED_e2FP:
+			case K2Ot.n2Ok:
 				return new O2RV();
 			default:
 				// Any other type yields null, which oNiB would then dereference.
