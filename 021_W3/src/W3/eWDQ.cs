@@ -96,7 +96,7 @@ namespace W3
 			zaldaNia.Layout.Router.EdgeRouter edgeRouter = configuration.EdgeRouter;
 			PathSearchEngine graphReader = edgeRouter.GetPathSearch();
 			gWS3 routingStyle = edgeRouter.CurrentPartition;
-			dWRh obstacleManager = edgeRouter.CurrentPartition.WWSP;
+			ObstaclePartition obstacleManager = edgeRouter.CurrentPartition.WWSP;
 			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.GetLayoutDataProvider();
 			IMapper<Edge, EQJ[]> labelMap = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			YList<q5DH> labelGroups = new YList<q5DH>();
@@ -263,7 +263,7 @@ namespace W3
 					foreach (EdgeLabel edgeLabel in edge.Labels)
 					{
 						// Labels of edges not routed here keep their position as fixed obstacles.
-						RectD labelBounds = xW8V.TW8p(edgeLabel, 0.0);
+						RectD labelBounds = EdgeLabelCellDataProvider.GetExpandedBounds(edgeLabel, 0.0);
 						Node labelNode = he_finder.AddFakeNode(PointD.Origin);
 						obstacleNodes.Add(labelNode);
 						labelNode.Layout.SetSize(labelBounds.GetSize().Width, labelBounds.GetSize().Height);
@@ -394,13 +394,13 @@ namespace W3
 				Node groupNode = groupNodes[labelGroup];
 				labelGroup.E5DK(groupNode.Layout.TopLeft);
 				graph.Remove(groupNode);
-				xW8V.A5QK halfEdgesToExclude = xW8V.dW8F(labelGroup);
+				EdgeLabelCellDataProvider.LabelCrossingObstacle halfEdgesToExclude = EdgeLabelCellDataProvider.CreateObstacle(labelGroup);
 				RectD rectD = new RectD(labelGroup.V5D9(), labelGroup.V5Db());
 				// The obstacle is one unit larger than the group on every side. Example: a 20x10
 				// group at (5,5) becomes 22x12 at (4,4).
 				RectD obstacleBounds = new RectD(rectD.X - 1.0, rectD.Y - 1.0, rectD.Width + 2.0, rectD.Height + 2.0);
 				RoutingObstacle obstacle = routingStyle.kWSM(obstacleBounds, halfEdgesToExclude);
-				obstacleManager.sWey(obstacle, obstacleWeight);
+				obstacleManager.AddObstacle(obstacle, obstacleWeight);
 				PathSearchRequest firstRequest = labelGroup.V5Df;
 				// EWP3 splits the chain at the obstacle. firstRequest now ends at the group's
 				// entry side and secondRequest starts at its exit side.
