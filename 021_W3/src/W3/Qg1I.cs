@@ -1,22 +1,12 @@
-// Missing from the first commit; written from its callers and subclasses.
+// Missing from the first commit; its readable twin is GridConstraintHelper, which this shell only
+// passes on to until its subclass (cgxQ) names GridConstraintHelper itself.
 namespace W3
 {
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
-  using zaldaNia.Layout.Graph;
-  using zaldaNia.Utils;
-  using System.Collections.Generic;
+  using zaldaNia.Layout.Grid;
 
-  internal abstract partial class Qg1I
+  internal abstract partial class Qg1I : GridConstraintHelper
   {
-    public abstract Qg1I.FygC JNDo(int column, int row);
-    public abstract Qg1I.lygZ mNDQ(int index);
-    public abstract Qg1I.lygZ PNDi(int index);
-    internal partial class FygC
-    {
-    }
-    internal partial class lygZ
+    internal Qg1I(LayoutGrid.Row[] rows, LayoutGrid.Column[] columns) : base(rows, columns)
     {
     }
   }

@@ -108,7 +108,7 @@ namespace W3
         internal void fgLn(kgGu layoutData) {
             gXlm(constraintProvider.sgNB());
             LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(wXln);
-            IMapper<Node, Tg80> shapes = constraintProvider.sgNB().fgRO();
+            IMapper<Node, Containment> shapes = constraintProvider.sgNB().GetOrderMapper();
             CreateShapeConstraints(layoutData, grouping, shapes);
             CollectNodePairs();
             if (straightenChains) {
@@ -244,7 +244,7 @@ namespace W3
         }
 
         // checks whether the nodes have no own shape, are not excluded and share the same parent group
-        private bool IsClusterable(YList<Node> nodes, IMapper<Node, Tg80> shapes, LayoutGraphGrouping grouping, kgGu layoutData) {
+        private bool IsClusterable(YList<Node> nodes, IMapper<Node, Containment> shapes, LayoutGraphGrouping grouping, kgGu layoutData) {
             Node parent = null;
             bool hasParent = false;
             foreach (Node node in nodes) {
@@ -266,15 +266,15 @@ namespace W3
         }
 
         /// <summary>
-        /// Nodes sharing the same Tg80 object are put into one constraint. Clustering constraints
+        /// Nodes sharing the same Containment object are put into one constraint. Clustering constraints
         /// are added after the explicit shapes, and only for clusters in which no node has a shape,
         /// none is excluded and all share one parent.
         /// </summary>
-        private void CreateShapeConstraints(kgGu layoutData, LayoutGraphGrouping grouping, IMapper<Node, Tg80> shapes) {
+        private void CreateShapeConstraints(kgGu layoutData, LayoutGraphGrouping grouping, IMapper<Node, Containment> shapes) {
             if (shapes != null) {
-                i34<Tg80, Vg8C> constraintByShape = new i34<Tg80, Vg8C>();
+                i34<Containment, Vg8C> constraintByShape = new i34<Containment, Vg8C>();
                 foreach (Node node in wXln.Nodes) {
-                    Tg80 shape = shapes[node];
+                    Containment shape = shapes[node];
                     if (shape != null) {
                         Vg8C constraint = constraintByShape[shape];
                         if (constraint == null) {
@@ -306,7 +306,7 @@ namespace W3
                 }
                 for (int i = 0; i < accepted.S3H(); i++) {
                     YList<Node> cluster = accepted.G39(i);
-                    Vg8C constraint = CreateShapeConstraint(Tg80.xg8Z(true, 1));
+                    Vg8C constraint = CreateShapeConstraint(Containment.CreateUnconstrained(true, 1));
                     foreach (Node node in cluster) {
                         constraint.lg84(node);
                     }
@@ -373,7 +373,7 @@ namespace W3
         }
 
         private void CollectNodePairs() {
-            W3e<yy2M> pairs = constraintProvider.sgNB().OgRr(wXln);
+            W3e<yy2M> pairs = constraintProvider.sgNB().GetSeparations(wXln);
             if (preferredEdgeLengths != null) {
                 foreach (Edge edge in wXln.Edges) {
                     double length = preferredEdgeLengths[edge];
@@ -427,12 +427,12 @@ namespace W3
         /// <summary>
         /// Only the three shape kinds tested here are supported. Any other kind throws.
         /// </summary>
-        private Vg8C CreateShapeConstraint(Tg80 shape) {
-            if (shape.Rg8I() == bg8V.Kg8F || shape.Rg8I() == bg8V.lg8M) {
-                return new YgEQ((Tg80.yyNX) shape, shapeContext);
+        private Vg8C CreateShapeConstraint(Containment shape) {
+            if (shape.GetMode() == bg8V.Kg8F || shape.GetMode() == bg8V.lg8M) {
+                return new YgEQ((Containment.RatioContainment) shape, shapeContext);
             }
-            if (shape.Rg8I() == bg8V.Wg8f) {
-                return new Xg8G((Tg80.yyNX) shape, shapeContext);
+            if (shape.GetMode() == bg8V.Wg8f) {
+                return new RectangularArrangement((Containment.RatioContainment) shape, shapeContext);
             }
             throw new Exception("This given type of shape is not supported");
         }
@@ -562,7 +562,7 @@ namespace W3
             xXlE(shapes);
             if (gridHandler != null) {
                 gridHandler.Pgxw(nodeShapes);
-                gridHandler.Ggl3(new GridCellFilter(wXln));
+                gridHandler.PathCost = new GridCellFilter(wXln);
                 nXli(new GridCellFilter(wXln));
             }
             RunIteration();
@@ -587,7 +587,7 @@ namespace W3
             RecordPositions(true, infos);
             UpdateTemperatures();
             if (gridHandler != null) {
-                gridHandler.rg16(false);
+                gridHandler.SolveConstraints(false);
             }
         }
 
@@ -1278,7 +1278,7 @@ namespace W3
 
         private void AssignGridCells(Ag5D.LydL[] infos) {
             gridHandler = new cgxQ(simulation, this);
-            gridHandler.vg1C();
+            gridHandler.Initialize();
             IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = wXln.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
             foreach (Node node in wXln.Nodes) {
                 if (infos[node.Index].RydS) {
@@ -1291,7 +1291,7 @@ namespace W3
                     // Only nodes with a fixed cell at the top level are registered with the grid
                     // handler. Fixed nodes are skipped.
                     if (grouping == null || grouping.GetParent(info.mydY) == grouping.Root) {
-                        ((LgxW.Uyyh) gridHandler.Qg1s(info.eydn.FgLe, info.eydn.zgLM)).cyyV(info);
+                        ((LgxW.Uyyh) gridHandler.GetCell(info.eydn.FgLe, info.eydn.zgLM)).cyyV(info);
                     }
                 }
             }
@@ -1847,7 +1847,7 @@ namespace W3
             }
 
             private bool IsIgnored(NP3 type) {
-                return type == NP3.h3z || type == NP3.k3M;
+                return type == NP3.EPl || type == NP3.cPY;
             }
 
             /// <summary>

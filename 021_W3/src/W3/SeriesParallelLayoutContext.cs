@@ -22,7 +22,7 @@ zaldaNia.Utils.IMapper<Edge,bool> edgeFlags;
 readonly zaldaNia.Layout.Graph.LayoutGraph layoutGraph;
 readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, SeriesParallelLayout.E5MW> nodeData;
 readonly zaldaNia.Utils.IMapper<Edge, SeriesParallelLayout.G5MX> edgeData;
-readonly hOh layoutHelper;
+readonly EdgeLabelOrientationSupport layoutHelper;
 readonly double scaleFactor;
 readonly zaldaNia.Utils.IMapper<Edge, PointD> edgePoints;
 readonly double minimumNodeDistance;
@@ -46,7 +46,7 @@ nodeShapes=graph.CreateNodeDataMap<UWXT>();
 nodeData=graph.CreateNodeDataMap<SeriesParallelLayout.E5MW>();
 edgeData=graph.CreateEdgeDataMap<SeriesParallelLayout.G5MX>();
 scaleFactor=2.0;
-layoutHelper=new DMn();
+layoutHelper=new EdgeLabelOrientationSupport();
 decomposition=new lWdJ(graph,this);
 defaultPortAssigner=layout.DefaultPortAssigner;
 defaultOutEdgeComparer=new wWdx();
@@ -157,7 +157,7 @@ return this.nodeData;
 public zaldaNia.Utils.IMapper<Edge, SeriesParallelLayout.G5MX> GetEdgeData(){
 return this.edgeData;
 }
-public hOh GetLayoutHelper(){
+public EdgeLabelOrientationSupport GetLayoutHelper(){
 return this.layoutHelper;
 }
 public double GetScaleFactor(){

@@ -723,7 +723,7 @@ namespace W3
         /// </summary>
         internal double bg04([NotNull] LabelCandidate candidate)
         {
-            return SgIq?.KgpZ(candidate) ?? candidate.Weight;
+            return SgIq?.GetProfit(candidate) ?? candidate.Weight;
         }
 
         /// <summary>
@@ -736,7 +736,7 @@ namespace W3
         /// </summary>
         internal bool SgIK() => DgIc;
         internal void kgIb(bool value) => DgIc = value;
-        protected Mgpf SgIq;
+        protected CandidateProfitCalculator SgIq;
         private IMapper<Edge, double[]> edgeEndCosts;
 
         private void StoreCandidates(LabelVariable[] candidateItems)

@@ -48,7 +48,7 @@ namespace W3
 
         private IMapper<Edge, nW59> edgeInfos;
 
-        private jWpE portHelper;
+        private EdgePathImprover portHelper;
 
         private IMapper<Edge, object[]> resultDataSetter;
 
@@ -90,7 +90,7 @@ namespace W3
             // Segments are stored by Edge.Index, so edge indices must run from 0 to Edges.Count −
             // 1.
             edgeSegments = new J5xs[graph.Edges.Count][];
-            portHelper = new jWpE(graph, this);
+            portHelper = new EdgePathImprover(graph, this);
             edgeInfos = graph.CreateEdgeDataMap<nW59>();
             IMapper<Edge, object[]> resultData = graph.Context.GetItemData<object[]>(yWNH);
             if (resultData != null)
@@ -273,11 +273,11 @@ namespace W3
             {
                 shortStopDuration = false;
             }
-            fWp4 grid = router.Grid;
+            RoutingGrid grid = router.Grid;
             if (grid != null)
             {
-                gridSpacing = grid.hWF1();
-                gridOrigin = new PointD(grid.GWFA(), grid.bWF3());
+                gridSpacing = grid.GetSpacing();
+                gridOrigin = new PointD(grid.GetOriginX(), grid.GetOriginY());
             }
             else
             {
@@ -310,7 +310,7 @@ namespace W3
         private void CheckBuses(LayoutGraph graph)
         {
             Myk<BusDescriptor, YList<Edge>> busEdges = new Myk<BusDescriptor, YList<Edge>>();
-            IList<BusDescriptor> buses = SW3A.AW33(graph, busEdges);
+            IList<BusDescriptor> buses = BusRoutingExtension.CollectBusDescriptors(graph, busEdges);
             if (Y7L.E7o<BusDescriptor>(buses))
             {
                 return;
@@ -1192,7 +1192,7 @@ namespace W3
             }
             // The port helper may rewrite an orthogonal edge only when it has no labels to keep in
             // place. After a rewrite the segments are rebuilt and the path is marked as changed.
-            if (SWyJ(edge) == RoutingStyle.Orthogonal && (!HandlesEdgeLabels() || edge.Labels.Count == 0) && portHelper.yWpl(edge, gridHelper))
+            if (SWyJ(edge) == RoutingStyle.Orthogonal && (!HandlesEdgeLabels() || edge.Labels.Count == 0) && portHelper.Improve(edge, gridHelper))
             {
                 CreateSegments(edge);
                 MarkPathChanged(edge);
@@ -1201,7 +1201,7 @@ namespace W3
 
         private void RepairEndSegment(Edge edge, bool atSource)
         {
-            if (portHelper.XWpO(edge, atSource))
+            if (portHelper.ImproveEndSegment(edge, atSource))
             {
                 // The end index is taken before CreateSegments, because rebuilding can change the
                 // segment count and so move the last index.
@@ -1222,7 +1222,7 @@ namespace W3
         {
             J5xs[] segments = qWNy(edge);
             J5xs endSegment = segments[atSource ? 0 : segments.Length - 1];
-            if (IsOrthogonal(endSegment) && portHelper.WWp3(edge, endSegment.k58W(), atSource))
+            if (IsOrthogonal(endSegment) && portHelper.AdjustEnd(edge, endSegment.k58W(), atSource))
             {
                 int firstSegment = atSource ? 0 : qWNy(edge).Length - 1;
                 int lastSegment = atSource ? 0 : qWNy(edge).Length - 1;
@@ -1331,7 +1331,7 @@ namespace W3
                 }
                 else if (CheckOctilinearSegments(edge, true))
                 {
-                    path = OrthogonalPathHelper.Orthogonalize(edge, AW3H.DW3I, default(double?));
+                    path = OrthogonalPathHelper.Orthogonalize(edge, TWNB, default(double?));
                 }
                 else
                 {
@@ -2130,7 +2130,7 @@ namespace W3
                 // leave its own node.
                 if (owner.NWNJ(segment) && node == edge.Source)
                 {
-                    if (!owner.portHelper.QWpT(edge, line, true) && owner.portHelper.gWpY(edge, true))
+                    if (!owner.portHelper.IsOnExitBorder(edge, line, true) && owner.portHelper.HasFreePort(edge, true))
                     {
                         return true;
                     }
@@ -2138,7 +2138,7 @@ namespace W3
                 }
                 if (owner.cWNw(segment) && node == edge.Target)
                 {
-                    if (!owner.portHelper.QWpT(edge, line, false) && owner.portHelper.gWpY(edge, false))
+                    if (!owner.portHelper.IsOnExitBorder(edge, line, false) && owner.portHelper.HasFreePort(edge, false))
                     {
                         return true;
                     }

@@ -28,7 +28,7 @@ namespace W3
 		/// A data key for the label that belongs to a label node </summary>
 		public static readonly NodeDataKey<EQJ> z2VE = bXdP.gXgp;
 
-		protected hOh AlgorithmField;
+		protected EdgeLabelOrientationSupport AlgorithmField;
 		protected PlanarizationInfo OwnerField;
 		protected zaldaNia.Layout.Graph.LayoutGraph graph;
 		/// <summary>
@@ -91,7 +91,7 @@ namespace W3
 			this.graph.Context.AddItemData<EQJ>(z2VE, this.LabelPerNodeDp);
 			this.SynthesizedEdgesMapField = zaldaNia.Utils.Mappers.CreateMapper<Edge, List<EQJ>>();
 			this.AlgorithmField = CreateLabelAlgorithm();
-			this.AlgorithmField.xOf(this.graph);
+			this.AlgorithmField.ReplaceStrategy(this.graph);
 
 			Installed = true;
 			IMapper<Node, k2DP.f504> markedNodes = this.graph.Context.GetItemData<k2DP.f504>(k2DP.M2Dt);
@@ -123,9 +123,9 @@ namespace W3
 		}
 
 		/// <returns> a new label placement algorithm. </returns>
-		protected hOh CreateLabelAlgorithm()
+		protected EdgeLabelOrientationSupport CreateLabelAlgorithm()
 		{
-			return new DMn();
+			return new EdgeLabelOrientationSupport();
 		}
 
 		public void Q2VN(IMapper<Edge, OrthogonalLayoutEdgeDescriptor> descriptors)
@@ -693,7 +693,7 @@ namespace W3
 					EQJ label = labels[i];
 					if (this.AlgorithmField != null)
 					{
-						this.AlgorithmField.bOI(this.graph, label, direction);
+						this.AlgorithmField.MemorizeLabel(this.graph, label, direction);
 					}
 					// The label extent along the edge is used: height for directions where wO7
 					// holds, width otherwise. It is floored before summing, so fractional parts
@@ -849,7 +849,7 @@ namespace W3
 			{
 				foreach (EQJ placement in this.Y2VO)
 				{
-					this.AlgorithmField.WOs(this.graph, placement);
+					this.AlgorithmField.RestoreLabelPlacement(this.graph, placement);
 				}
 			}
 		}
@@ -858,7 +858,7 @@ namespace W3
 		{
 			if (this.Installed && this.AlgorithmField != null)
 			{
-				this.AlgorithmField.qO0(this.graph);
+				this.AlgorithmField.RestoreStrategy(this.graph);
 			}
 		}
 

@@ -598,7 +598,7 @@ namespace W3
         /// </summary>
         protected Comparison<EdgeSegmentCell> CreateSegmentComparator(YList<Channel> slots, SWtm channels, PathSearchConfiguration config)
         {
-            return new qWIc(slots, channels, config).Compare;
+            return new CellSegmentComparer(slots, channels, config).Compare;
         }
 
         private static bool AreClose(EdgeSegmentCell one, EdgeSegmentCell two)
@@ -795,7 +795,7 @@ namespace W3
             {
                 comparator = CreateSegmentComparator(slots, channels, Configuration);
             }
-            vWiJ fallback = null;
+            MonotonicSplineSegmentSampler fallback = null;
             for (ListCell<Channel> cell = slots.FirstCell; cell != null; cell = cell.Next)
             {
                 Channel slot = cell.Info;
@@ -808,9 +808,9 @@ namespace W3
                     {
                         if (fallback == null)
                         {
-                            fallback = new vWiJ(channels, Configuration.EdgeRouter.Grid);
+                            fallback = new MonotonicSplineSegmentSampler(channels, Configuration.EdgeRouter.Grid);
                         }
-                        fallback.JWiH(slot);
+                        fallback.Apply(slot);
                     }
                     else
                     {
@@ -1075,7 +1075,7 @@ namespace W3
         /// </summary>
         protected void PostProcessChannel(Channel slot)
         {
-            new eW05(slot, Configuration).LW0y();
+            new SegmentLocationAssigner(slot, Configuration).OptimizeOrder();
         }
 
         /// <summary>
@@ -1083,7 +1083,7 @@ namespace W3
         /// </summary>
         protected void PropagateIndices(Channel slot)
         {
-            new eW05(slot, Configuration).zW0l();
+            new SegmentLocationAssigner(slot, Configuration).AssignLocations();
         }
 
         /// <summary>
@@ -1091,7 +1091,7 @@ namespace W3
         /// </summary>
         protected void NormalizeChannel(Channel slot)
         {
-            eW05.vW0Q(slot, Configuration);
+            SegmentLocationAssigner.PushBorderSegments(slot, Configuration);
         }
 
         /// <summary>

@@ -65,7 +65,7 @@ namespace W3
             // nor marked by IsCustomPreferenceOnly on its costs. When SgIq stays null, the registration methods
             // below still set the intersection flags on candidates but create no conflict edges.
             bool needsOverlapDetection = Enumerable.Any(labels, label => !label.IsSolved() && !label.GetCosts().IsCustomPreferenceOnly());
-            SgIq = needsOverlapDetection ? new Mgpf(labels, graph, wg0K()) : null;
+            SgIq = needsOverlapDetection ? new CandidateProfitCalculator(labels, graph, wg0K()) : null;
             // CNjS must run before weighting, because bg04 and the weight callbacks can read the
             // IntersectsNode, IntersectsEdge and similar flags that overlap collection sets.
             CNjS(labels);
@@ -849,7 +849,7 @@ namespace W3
                 return;
             }
 
-            SgIq.BgF1(candidate1, candidate2, weight);
+            SgIq.AddCandidateOverlap(candidate1, candidate2, weight);
         }
 
         /// <summary>
@@ -898,7 +898,7 @@ namespace W3
             // Check if the labelled edge crosses the group node, in which case we ignore the intersection for the overlap detection
             if (flag)
             {
-                SgIq.FgFy(labelCandidate, node, nodeBox);
+                SgIq.AddNodeOverlap(labelCandidate, node, nodeBox);
             }
             else
             if (labelCandidate.wg01() is EdgeLabelVariable edgeLabelItem)
@@ -908,7 +908,7 @@ namespace W3
                 // does not count as passing through it.
                 if (!IntersectsPath(Enlarge(nodeBox, -0.001), edge))
                 {
-                    SgIq.FgFy(labelCandidate, node, nodeBox);
+                    SgIq.AddNodeOverlap(labelCandidate, node, nodeBox);
                 }
             }
         }
@@ -932,7 +932,7 @@ namespace W3
             // Check if the labelled edge crosses the group node, in which case we ignore the intersection for the overlap detection
             if (grouping == null || !grouping.IsGroupNode(node))
             {
-                SgIq.YgFN(labelCandidate, orientedBounds, nodeBox);
+                SgIq.AddLabelOverlap(labelCandidate, orientedBounds, nodeBox);
             }
             else
             if (labelCandidate.wg01() is EdgeLabelVariable edgeLabelItem)
@@ -940,7 +940,7 @@ namespace W3
                 Edge edge = edgeLabelItem.Edge;
                 if (!IntersectsPath(Enlarge(nodeBox, -0.001), edge))
                 {
-                    SgIq.YgFN(labelCandidate, orientedBounds, nodeBox);
+                    SgIq.AddLabelOverlap(labelCandidate, orientedBounds, nodeBox);
                 }
             }
         }
@@ -1005,7 +1005,7 @@ namespace W3
                 return;
             }
 
-            SgIq.mgF3(labelCandidate, _, edge, eSegment);
+            SgIq.AddEdgeOverlap(labelCandidate, _, edge, eSegment);
         }
 
         /// <summary>
@@ -1022,7 +1022,7 @@ namespace W3
                 return;
             }
 
-            SgIq.lgFY(labelCandidate, orientedBounds, segment);
+            SgIq.AddLabelSegmentOverlap(labelCandidate, orientedBounds, segment);
         }
 
         /// <summary>
@@ -1045,7 +1045,7 @@ namespace W3
 
             RectD bounds = node.Layout.Bounds;
 
-            SgIq.IgFL(labelCandidate, node, bounds, marginRect);
+            SgIq.AddNodeHaloOverlap(labelCandidate, node, bounds, marginRect);
         }
 
         /// <summary>
@@ -1065,7 +1065,7 @@ namespace W3
                 return;
             }
 
-            SgIq.ggFm(labelCandidate, lineSegment);
+            SgIq.AddLineOverlap(labelCandidate, lineSegment);
         }
 
         /// <summary>
@@ -1077,7 +1077,7 @@ namespace W3
         /// <param name="paddingBox">The potentially overlapping padding box.</param>
         internal void Yg6r([NotNull] LabelCandidate labelCandidate, [NotNull] RectD paddingBox)
         {
-            SgIq?.YgFA(labelCandidate, paddingBox);
+            SgIq?.AddObstacleOverlap(labelCandidate, paddingBox);
         }
 
         /// <summary>
@@ -1089,7 +1089,7 @@ namespace W3
         /// <param name="layoutGridBounds">The potentially overlapping layout grid bounds.</param>
         internal void Kg6o([NotNull] LabelCandidate labelCandidate, [NotNull] RectD layoutGridBounds)
         {
-            SgIq?.cgFE(labelCandidate, layoutGridBounds);
+            SgIq?.AddPreferredAreaOverlap(labelCandidate, layoutGridBounds);
         }
 
         /// <summary>

@@ -35,7 +35,7 @@ namespace W3
         private bool centerPlacementDeterminesBendPositions;
 
         // Our parent filter
-        private readonly hOh parentFilter;
+        private readonly EdgeLabelOrientationSupport parentFilter;
 
         private readonly GridPortSupport raggedLineCalculator;
 
@@ -62,7 +62,7 @@ namespace W3
 
         private Myk<EQJ, Edge> labelToEdge;
 
-        internal z7Lu(LayoutGraph graph, hOh filter, GridPortSupport raggedLineCalculator, k7O2 eventHandler, i7fV centerLabelStorage, double labelGap, double edgeGap, bool centerPlacementDeterminesBendPositions)
+        internal z7Lu(LayoutGraph graph, EdgeLabelOrientationSupport filter, GridPortSupport raggedLineCalculator, k7O2 eventHandler, i7fV centerLabelStorage, double labelGap, double edgeGap, bool centerPlacementDeterminesBendPositions)
         {
             this.parentFilter = filter;
             this.raggedLineCalculator = raggedLineCalculator;
@@ -171,7 +171,7 @@ namespace W3
         /// <summary>
         /// Returns the parent filter associated with the given layout graph.
         /// </summary>
-        internal static hOh Y7LP(LayoutGraph graph)
+        internal static EdgeLabelOrientationSupport Y7LP(LayoutGraph graph)
         {
             return l7Lo(graph)?.parentFilter;
         }
@@ -718,7 +718,7 @@ namespace W3
             graph.Context.AddItemData(R7mP, this.nodeLabelMapping);
 
             // Same-layer edge data has to be prepared before the long edges are walked below.
-            sameLayerEdgeManager.Y7un(context);
+            sameLayerEdgeManager.UpdateGroupLayers(context);
             foreach (var edge in graph.Edges)
             {
                 var sourceNodeContext = context.GetNodeContext(edge.Source);
@@ -841,7 +841,7 @@ namespace W3
         }
 
         /// <summary>
-        /// Delegates to <see cref="hOh.WOs(LayoutGraph, EQJ)"/> or queues the given update object if this label updating should 
+        /// Delegates to <see cref="EdgeLabelOrientationSupport.RestoreLabelPlacement(LayoutGraph, EQJ)"/> or queues the given update object if this label updating should 
         /// be delayed.
         /// </summary>
         internal void J7Lq(LayoutGraph graph, EQJ elj)
@@ -862,7 +862,7 @@ namespace W3
             }
             else
             {
-                this.parentFilter.WOs(graph, elj);
+                this.parentFilter.RestoreLabelPlacement(graph, elj);
             }
         }
 
@@ -872,7 +872,7 @@ namespace W3
             {
                 foreach (var elj in this.delayedLabelUpdates)
                 {
-                    this.parentFilter.WOs(graph, elj);
+                    this.parentFilter.RestoreLabelPlacement(graph, elj);
                 }
             }
         }
@@ -908,10 +908,10 @@ namespace W3
         {
             var box = c.DQa;
 
-            var boxLine = egpb.igpa(box);
+            var boxLine = OrientedRectangleBorderLines.CreateTopBorderLine(box);
             var distance = borderLine.GetDistanceTo(boxLine) - this.labelGap;
             box.MoveBy(0, -distance);
-            var newBoxLine = egpb.Egpq(box);
+            var newBoxLine = OrientedRectangleBorderLines.CreateBottomBorderLine(box);
             borderLine.MergeWithMax(newBoxLine);
         }
 
@@ -952,7 +952,7 @@ namespace W3
                 var isReversed = this.IsOnReversedSide(ec, edge, reversed, portAssignment, context);
 
                 var dir = isReversed ? Direction.Up : Direction.Down;
-                this.parentFilter.bOI(graph, ec, dir);
+                this.parentFilter.MemorizeLabel(graph, ec, dir);
 
                 var elp = ec.pQF;
                 // The edge thickness is added to a label's distance only once, because a label can
@@ -1128,7 +1128,7 @@ namespace W3
                     var isReversed = this.IsOnReversedSide(ec, assocEdge, reversed, portAssignment, context);
 
                     var dir = isReversed ? Direction.Up : Direction.Down;
-                    this.parentFilter.bOI(graph, ec, dir);
+                    this.parentFilter.MemorizeLabel(graph, ec, dir);
 
                     var elp = ec.pQF;
                     if (!this.thicknessAdjustedLabels.JYr(ec))
@@ -2076,7 +2076,7 @@ namespace W3
                             z7Lu.y7LI(preferred, edge, context);
                         }
 
-                        this.parentFilter.bOI(graph, orderedLabels[i], sideOfEdge);
+                        this.parentFilter.MemorizeLabel(graph, orderedLabels[i], sideOfEdge);
                     }
                 }
 

@@ -255,5 +255,21 @@ namespace W3
       double dy = Math.Max(0, Math.Max(a.Y - b.GetMaxY(), b.Y - a.GetMaxY()));
       return Math.Sqrt(dx * dx + dy * dy);
     }
+
+    /// <summary>The shortest distance between the oriented rectangle and the segment; 0 when they meet.</summary>
+    internal static double gSK(IOrientedRectangle r, LineSegment segment)
+    {
+      if (ISq(r, segment, 0))
+      {
+        return 0;
+      }
+      PointD[] corners = RD5(r);
+      double best = double.PositiveInfinity;
+      for (int i = 0; i < 4; i++)
+      {
+        best = Math.Min(best, SegmentDistance(corners[i], corners[(i + 1) % 4], segment.FirstEndPoint, segment.SecondEndPoint));
+      }
+      return best;
+    }
   }
 }
