@@ -543,7 +543,7 @@ namespace W3
 			var structureTopology = new PlanarEmbedding(extendedTopology);
 			var extToLocationMap = extendedTopology.CreateNodeDataMap<j2MV>();
 			var edgSegToStrucEdge = extendedTopology.CreateEdgeDataMap<S2xr>();
-			new L2Oh().P2Op(orthogonalConverter, listOfBends, structureTopology, extToLocationMap, edgSegToStrucEdge);
+			new SweepLineArrangement().ComputePlanarGraph(orthogonalConverter, listOfBends, structureTopology, extToLocationMap, edgSegToStrucEdge);
 			
 			var structEdgeToOrigEdgeMap = extendedTopology.CreateEdgeDataMap<Edge>();
 			var realExtNodeMap = extendedTopology.CreateNodeDataMap<Node>();

@@ -203,9 +203,9 @@ namespace W3
 
             for (int s = 0; s < d.Length; s++)
             {
-                // Copies style from the laid-out copy back onto the original label; the position
-                // is kept only as a recorded transform.
-                d[s].PasteStyle(o[s]);
+                // Copies the laid-out placement back onto the original label; its final position
+                // comes from the recorded transform.
+                d[s].CopyPositionFrom(o[s]);
                 var t = new LabelTransform();
                 t.Record(o[s], n);
                 labelTransforms[d[s]] = t;

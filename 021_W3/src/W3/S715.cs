@@ -428,7 +428,7 @@ internal class S715
 				previousNode = node;
 			}
 		}
-		FXp4.jXpz(layoutGraph, null);
+		DirectedGraphUtils.EnsureReachability(layoutGraph, null);
 		foreach (Node node2 in layoutGraph.Nodes)
 		{
 			S715 cluster2 = nodeClusters[node2];

@@ -779,7 +779,7 @@ namespace W3
       return yList;
     }
 
-    internal void AddSequenceConstraints(IMapper<Node, IncrementalNodeHint> a, IMapper<Edge, IncrementalEdgeHint> b, O7Ox c)
+    internal void AddSequenceConstraints(IMapper<Node, IncrementalNodeHint> a, IMapper<Edge, IncrementalEdgeHint> b, FromSketchPreprocessor c)
     {
       IMapper<Node, Comparison<Node>> itemData = this.graph.Context.GetItemData<Comparison<Node>>(HierarchicalLayout.TabularGroupChildComparisonDataKey);
       IMapper<Node, bool> itemData2 = this.graph.Context.GetItemData<bool>(HierarchicalLayout.TabularGroupsDataKey);
@@ -835,7 +835,7 @@ namespace W3
                 if (subject.IsGroupNode(node5))
                 {
                   a[node5] = IncrementalNodeHint.IncrementalGroup;
-                  c.b7OD(node5, this.graph, subject, a);
+                  c.ProcessGroup(node5, this.graph, subject, a);
                 }
                 else
                 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Labeling;
+using zaldaNia.Utils;
 
 namespace W3
 {
@@ -41,6 +42,29 @@ namespace W3
     {
       // An upright box is anchored at its lower-left corner.
       return new LabelCandidate(new OrientedRectangle(x, y + h, w, h, 0, -1), 1);
+    }
+
+    /// <summary>
+    /// The candidates of a node label: a fixed label keeps only its current box (weight 1); a
+    /// label whose candidates give none gets the free candidates of <see cref="fg6b" />;
+    /// otherwise the given candidates are used.
+    /// </summary>
+    internal static YList<LabelCandidate> gg6K(LayoutGraph graph, Node node, NodeLabel label, NodeLabelCandidates candidates, bool fixedLabel)
+    {
+      YList<LabelCandidate> result = new YList<LabelCandidate>();
+      if (fixedLabel)
+      {
+        result.Add(new LabelCandidate(label.Layout, 1.0));
+      }
+      else if (candidates == null || Y7L.P7O<LabelCandidate>(candidates.BuildCandidates(label)))
+      {
+        result.AddAll((IEnumerable<LabelCandidate>) fg6b(graph, node, label, 4));
+      }
+      else
+      {
+        result.AddAll(candidates.BuildCandidates(label));
+      }
+      return result;
     }
   }
 }

@@ -1,13 +1,44 @@
-// Missing from the first commit; written from its callers and subclasses.
+// Missing from the first commit; written from its caller (the tree layout Xpn): a tree whose edges
+// point away from its root, with the root, the number of levels and the leaves.
 namespace W3
 {
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
+  using System.Collections.Generic;
   using zaldaNia.Layout.Graph;
-  using zaldaNia.Utils;
 
   internal partial class UsS
   {
+    private readonly Node root;
+
+    private readonly int levelCount;
+
+    internal UsS(LayoutGraph graph, Node root)
+    {
+      this.root = root;
+      if (root == null)
+      {
+        return;
+      }
+      // Breadth-first from the root: every child is one level below its parent.
+      List<Node> level = new List<Node> { root };
+      while (level.Count > 0)
+      {
+        levelCount++;
+        List<Node> next = new List<Node>();
+        foreach (Node node in level)
+        {
+          next.AddRange(node.nX3k);
+        }
+        level = next;
+      }
+    }
+
+    /// <summary>The number of levels: the depth of the deepest leaf plus one.</summary>
+    internal int WsH() => levelCount;
+
+    /// <summary>The root of the tree.</summary>
+    internal Node ksU() => root;
+
+    /// <summary>Whether the node has no children.</summary>
+    internal bool BsT(Node node) => node.OutDegree == 0;
   }
 }

@@ -104,13 +104,13 @@ namespace W3
                 detourDirections = zaldaNia.Utils.Mappers.CreateMapper<Edge, int>();
                 IMapper<Node, NodePortCandidates> portCandidates =
                     graph.Context.GetItemData<NodePortCandidates>(NodePortCandidates.NodePortCandidatesDataKey);
-                B7J8 portAssigner = new B7J8(context, portCandidates);
+                PortCandidateAssigner portAssigner = new PortCandidateAssigner(context, portCandidates);
                 // Ports are assigned before the routing branch because every branch reads the
-                // selected port candidates that K7JQ fixes.
+                // selected port candidates that AssignPortCandidatesForEdge fixes.
                 foreach (Edge edge in recursiveEdges)
                 {
                     l7KM type = S7Hq(edge);
-                    portAssigner.K7JQ(edge, context);
+                    portAssigner.AssignPortCandidatesForEdge(edge, context);
                     if (type == l7KM.x7Kr)
                         RouteWithPortBends(context, grouping, edge);
                     else if (type == l7KM.Y7Ko)

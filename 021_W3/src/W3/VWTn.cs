@@ -239,8 +239,8 @@ namespace W3
         private bool IsEndpointOfCurrentEdge(zaldaNia.Layout.Graph.Node node)
         {
             zaldaNia.Layout.Graph.Edge edge = Context.CurrentEdge;
-            // Requests for which wWcH() is true never count an ancestor as an endpoint.
-            if (!Context.CurrentRequest.wWcH()) {
+            // Merged requests never count an ancestor as an endpoint.
+            if (!Context.CurrentRequest.IsMerged()) {
                 if ((object)edge.Source == node || (object)edge.Target == node) {
                     return true;
                 }

@@ -94,7 +94,7 @@ namespace W3
 			this.AlgorithmField.ReplaceStrategy(this.graph);
 
 			Installed = true;
-			IMapper<Node, k2DP.f504> markedNodes = this.graph.Context.GetItemData<k2DP.f504>(k2DP.M2Dt);
+			IMapper<Node, k2DP.f504> markedNodes = this.graph.Context.GetItemData<k2DP.f504>(LayoutDataKeys.GroupingManagerDummyNodeGroupDataKey);
 			foreach (Edge edge in graph.Edges)
 			{
 				bool isAtMarkedNode = IsAtMarkedNode(edge, markedNodes);

@@ -27,7 +27,7 @@ namespace W3
 
     private PointD? sourcePortLocation;
     private PointD? targetPortLocation;
-    internal List<tW1R> MW8n;
+    internal List<EdgeCellSegment> MW8n;
     internal List<IPoint> cW8H;
 
     private static readonly EdgeCellInfo[] NoEdgeCellInfos = new EdgeCellInfo[0];
@@ -98,12 +98,12 @@ namespace W3
     }
 
     /// <summary>
-    /// Cuts each fixed line into one tW1R per cell it crosses. Zero-length lines are skipped, but
+    /// Cuts each fixed line into one EdgeCellSegment per cell it crosses. Zero-length lines are skipped, but
     /// the line index i only counts lines that are kept.
     /// </summary>
     void InitializeSegments(LineSegment[] segments, PathSearchConfiguration searchConfiguration)
     {
-      MW8n = new List<tW1R>();
+      MW8n = new List<EdgeCellSegment>();
 
       gWS3 cells = searchConfiguration.GetRouterPartition();
       int i = 0;
@@ -143,7 +143,7 @@ namespace W3
           // every line always yields at least one segment info.
           if (range.Size > 0 || nullCell)
           {
-            tW1R segmentInfo = new tW1R(XW8u(), i, lineDir, new zaldaNia.Layout.Router.Interval(fixedLocation, fixedLocation), range, range, lastCell);
+            EdgeCellSegment segmentInfo = new EdgeCellSegment(XW8u(), i, lineDir, new zaldaNia.Layout.Router.Interval(fixedLocation, fixedLocation), range, range, lastCell);
 
             segmentInfo.SetLocation(fixedLocation);
             MW8n.Add(segmentInfo);
@@ -307,17 +307,17 @@ namespace W3
     /// Records on each cell info the index of the segment it is entered by. The value comes from
     /// the previous cell's exit index, so segment numbering stays continuous across cells.
     /// </summary>
-    List<tW1R> CreateSegmentInfos(EdgeCellInfo[] cellInfoArray){
+    List<EdgeCellSegment> CreateSegmentInfos(EdgeCellInfo[] cellInfoArray){
       int segmentIndex = 0;
-      List<tW1R> list = new List<tW1R>();
+      List<EdgeCellSegment> list = new List<EdgeCellSegment>();
       for (int j = 0; j < cellInfoArray.Length; j++)
       {
         EdgeCellInfo cellInfo = cellInfoArray[j];
         cellInfo.EnterSegmentIndex = segmentIndex;
-        foreach (tW1R segmentInfo in cellInfo.GetSegments())
+        foreach (EdgeCellSegment segmentInfo in cellInfo.GetSegments())
         {
           list.Add(segmentInfo);
-          segmentInfo.VW1x = cellInfo.fWMD;
+          segmentInfo.Marked = cellInfo.fWMD;
         }
         segmentIndex = cellInfo.ExitSegmentIndex;
       }
@@ -325,11 +325,11 @@ namespace W3
     }
 
     /// <summary>
-    /// Groups consecutive tW1R entries that share a segment index into one EdgeSegmentCell. Their min ranges
+    /// Groups consecutive EdgeCellSegment entries that share a segment index into one EdgeSegmentCell. Their min ranges
     /// and max ranges are merged by union. The input must be ordered by segment index, with indices
     /// starting at 0 and never skipping.
     /// </summary>
-    void CreateSegments(List<tW1R> segmentInfos)
+    void CreateSegments(List<EdgeCellSegment> segmentInfos)
     {
       if (vu.yR(segmentInfos))
       {
@@ -344,20 +344,20 @@ namespace W3
       iW8J = new PartitionCell[result.Length - 1];
       Direction? previousDirection = null;
       int fromIndex = -1;
-      tW1R prevSegInfo = null;
+      EdgeCellSegment prevSegInfo = null;
       zaldaNia.Layout.Router.Interval currMinRange = null;
       zaldaNia.Layout.Router.Interval currMaxRange = null;
-      List<tW1R> list = new List<tW1R>();
+      List<EdgeCellSegment> list = new List<EdgeCellSegment>();
       for (int k = 0; k < segmentInfos.Count; k++)
       {
-        tW1R segmentInfo = segmentInfos[k];
+        EdgeCellSegment segmentInfo = segmentInfos[k];
         if (fromIndex != segmentInfo.GetSegmentIndex())
         {
           if (prevSegInfo != null)
           {
             Direction direction = segmentInfo.GetDirection();
             EdgeSegmentCell segment = new EdgeSegmentCell(XW8u(), fromIndex, prevSegInfo.GetDirection(), prevSegInfo.GetLocationRange(), currMinRange, currMaxRange, list);
-            list = new List<tW1R>();
+            list = new List<EdgeCellSegment>();
             result[fromIndex] = segment;
             if (previousDirection.HasValue)
             {
@@ -408,31 +408,31 @@ namespace W3
       {
         EdgeSegmentCell segment = result[m];
         EdgeSegmentCell nextSegment = result[m + 1];
-        PartitionCell beforeCell = nextSegment.GetBorder(0).VW1e();
+        PartitionCell beforeCell = nextSegment.GetBorder(0).GetCell();
         zW8j[m] = beforeCell;
         if (segment.GetBorderCount() > 1)
         {
-          tW1R info = segment.GetBorder(segment.GetBorderCount() - 2);
+          EdgeCellSegment info = segment.GetBorder(segment.GetBorderCount() - 2);
           if (info.IsVertical())
           {
-            iW8J[m] = info.VW1e();
+            iW8J[m] = info.GetCell();
           }
           else
           {
-            AW8w[m] = info.VW1e();
+            AW8w[m] = info.GetCell();
           }
         }
 
         if (nextSegment.GetBorderCount() > 1)
         {
-          tW1R info = nextSegment.GetBorder(1);
+          EdgeCellSegment info = nextSegment.GetBorder(1);
           if (info.IsVertical())
           {
-            iW8J[m] = info.VW1e();
+            iW8J[m] = info.GetCell();
           }
           else
           {
-            AW8w[m] = info.VW1e();
+            AW8w[m] = info.GetCell();
           }
         }
       }

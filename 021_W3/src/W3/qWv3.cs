@@ -100,7 +100,7 @@ namespace W3
 				return 0.0;
 			}
 			Node node = FindEnteredNode(previousNodes, nextNodes);
-			if (node != null && (!entrance.CWYf() || !node.Equals(Context.CurrentRequest.Target.Data)))
+			if (node != null && (!entrance.IsMarked() || !node.Equals(Context.CurrentRequest.Target.Data)))
 			{
 				if (!HasTargetPortInside(node))
 				{
@@ -120,7 +120,7 @@ namespace W3
 				// Leaving a node costs something only when it lies inside the target bounds or
 				// holds a target port, and the path has already left both the source and target
 				// cells.
-				if (!entrance.CWYf() || (!IsInTargetBounds(node2) && !HasTargetPortInside(node2)))
+				if (!entrance.IsMarked() || (!IsInTargetBounds(node2) && !HasTargetPortInside(node2)))
 				{
 					return 0.0;
 				}

@@ -95,9 +95,9 @@ namespace W3
 			}
 		}
 
-		internal class AutomaticRoutingAlgorithm : hWBH
+		internal class AutomaticRoutingAlgorithm : EdgeRouterSelector
 		{
-			protected override s27M zNii(LayoutGraph graph, EWzB configuration)
+			protected override s27M ChooseRouter(LayoutGraph graph, EWzB configuration)
 			{
 				// The routing style is chosen from the current drawing and written into the
 				// configuration before the algorithm is built.
@@ -317,9 +317,9 @@ namespace W3
 		{
 			if (!(routingAlgorithm is EdgeRouterAlgorithm))
 			{
-				if (routingAlgorithm is hWBH)
+				if (routingAlgorithm is EdgeRouterSelector)
 				{
-					return ((hWBH)routingAlgorithm).cWBK() is EdgeRouterAlgorithm;
+					return ((EdgeRouterSelector)routingAlgorithm).GetRouter() is EdgeRouterAlgorithm;
 				}
 				return false;
 			}

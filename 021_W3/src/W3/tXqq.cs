@@ -1171,19 +1171,19 @@ namespace W3
                 [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node target, bool directed,
                 [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> costDP)
         {
-            jX1R copier = new jX1R(graph);
-            zaldaNia.Layout.Graph.LayoutGraph copy = copier.KX1j();
+            StructureGraphCopy copier = new StructureGraphCopy(graph);
+            zaldaNia.Layout.Graph.LayoutGraph copy = copier.GetGraph();
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> costs = zaldaNia.Utils.Mappers.CreateEdgeMapper<double>();
-            copier.KX1r(copy.Edges, costDP, costs);
-            zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>[] paths = kXkS(copy, copier.wX18(source), copier.wX18(target), directed, costs);
+            copier.CopyDataFromOriginal(copy.Edges, costDP, costs);
+            zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>[] paths = kXkS(copy, copier.GetCopy(source), copier.GetCopy(target), directed, costs);
             if (paths == null)
       {
                 return null;       
       }
       return new List<zaldaNia.Layout.Graph.Edge>[2]
             {
-                copier.AX1D(paths[0]).ToList(),
-                copier.AX1D(paths[1]).ToList()
+                copier.GetOriginalEdges(paths[0]).ToList(),
+                copier.GetOriginalEdges(paths[1]).ToList()
             };
         }
     /// <summary>
