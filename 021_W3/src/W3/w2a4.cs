@@ -79,11 +79,11 @@ internal class w2a4
 			case 2:
 				return new z2Uw(g29U);
 			case 1:
-				return new b2KI(g29U, groupingData);
+				return new FixedSizeNodeInfo(g29U, groupingData);
 			case 4:
-				return new E29c();
+				return new UnitGridDescriptor();
 			case 0:
-				return new Q29q(g29U, groupingData);
+				return new ScaledGridDescriptor(g29U, groupingData);
 			default:
 				return null;
 		}
@@ -597,10 +597,10 @@ internal class w2a4
 
 	private void AddPortDistributionConstraints(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap)
 	{
-		// Either map may be absent. Label placement is applied only for the Q29q model.
+		// Either map may be absent. Label placement is applied only for the scaled grid model.
 		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, EQJ> nodeData = s29D.GetGraph().Context.GetItemData<EQJ>(W2ha.z2VE);
 		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, G2bG.B5Z6> insets = s29D.GetGraph().Context.GetItemData<G2bG.B5Z6>(G2bG.s2bj);
-		bool useLabelPlacement = v29j is Q29q && nodeData != null;
+		bool useLabelPlacement = v29j is ScaledGridDescriptor && nodeData != null;
 		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
 		{
 			if (v29j.xNSq(node))
