@@ -112,9 +112,9 @@ UWXT shape=nodeShapes[node];
 if(shape!=null){
 return shape;
 }
-rWdy info=node.Graph.Context.GetItemData<rWdy>(FW27.BW2Y)[node];
-if(info.dWdN()==default){
-return new UWXT(info.OWdm().VX3d(info.RWdE()));
+ComponentTerminals info=node.Graph.Context.GetItemData<ComponentTerminals>(FW27.BW2Y)[node];
+if(info.GetComponent()==default){
+return new UWXT(info.GetSource().VX3d(info.GetTarget()));
 }
 return new UWXT();
 }
