@@ -6,25 +6,25 @@ namespace W3
 	internal sealed class ComponentSet
 	{
 		// the components
-		private readonly W3e<xXMs> components;
+		private readonly W3e<Block> components;
 		
 		// the layout manager
-		private readonly rXxS manager;
+		private readonly BlockManager manager;
 		
 		// carefully creates components for the initial graph
-		internal ComponentSet(lXMi[] nodes, rXxS manager)
+		internal ComponentSet(Variable[] nodes, BlockManager manager)
 		{
 			// One component is created per node, so the set starts with exactly nodes.Length
 			// components.
-			components = new W3e<xXMs>();
+			components = new W3e<Block>();
 			this.manager = manager;
 			for (var i = 0; i < nodes.Length; i++)
 			{
-				components.K3x(xXMs.vXxX(nodes[i], components.S3H(), manager));
+				components.K3x(Block.Create(nodes[i], components.S3H(), manager));
 			}
 		}
 		
-		private xXMs GetComponent(int index)
+		private Block GetComponent(int index)
 		{
 			return components.G39(index);
 		}
@@ -34,20 +34,20 @@ namespace W3
 			// delete all virtual bends
 			DeleteVirtualBends();
 			// list for result of splitting
-			var parts = new W3e<xXMs>(2);
+			var parts = new W3e<Block>(2);
 			// The bound is re-read on every pass because splitting appends two components and
 			// removes one, so the count grows by one per split.
 			for (var i = 0; i < components.S3H(); i++)
 			{
 				// set instance variables to current components
-				var edge = components.G39(i).RXxy();
-				if (edge != null && edge.mXeN() < threshold)
+				var edge = components.G39(i).FindMinLagrangeMultiplier();
+				if (edge != null && edge.GetLagrangeMultiplier() < threshold)
 				{
 					// The component is read before splitting so that the old component can still
 					// be removed after the edge has been split.
-					var component = edge.XXex().WXMj();
+					var component = edge.GetLeft().GetBlock();
 					// split on edge
-					xXMs.vXx2(edge, parts, manager);
+					Block.Split(edge, parts, manager);
 					// add new components to list
 					AddComponent(parts.G39(0));
 					// Both parts are added before the old component is removed, because removal
@@ -63,55 +63,55 @@ namespace W3
 			}
 		}
 		
-		internal void MergeComponents(qXeW edge)
+		internal void MergeComponents(Constraint edge)
 		{
-			var source = edge.XXex();
-			var target = edge.oXeP();
-			var sourceComponent = source.WXMj();
-			var targetComponent = target.WXMj();
+			var source = edge.GetLeft();
+			var target = edge.GetRight();
+			var sourceComponent = source.GetBlock();
+			var targetComponent = target.GetBlock();
 			// Offset is the gap between the endpoints' values minus the edge's own value; the
 			// source side passes it negated because the direction is reversed.
-			var offset = target.TXMS() - source.TXMS() - edge.uXee();
+			var offset = target.GetOffset() - source.GetOffset() - edge.GetGap();
 			// On equal sizes the target component is merged into the source component.
-			if (sourceComponent.aXM6().S3H() < targetComponent.aXM6().S3H())
+			if (sourceComponent.GetVariables().S3H() < targetComponent.GetVariables().S3H())
 			{
 				// merge the smaller component into the bigger one
-				targetComponent.dXxd(sourceComponent, edge, offset);
+				targetComponent.Merge(sourceComponent, edge, offset);
 				RemoveComponent(sourceComponent);
 			}
 			else
 			{
-				sourceComponent.dXxd(targetComponent, edge, -offset);
+				sourceComponent.Merge(targetComponent, edge, -offset);
 				RemoveComponent(targetComponent);
 			}
 		}
 		
 		// add a single new component
-		internal void AddComponent(xXMs component)
+		internal void AddComponent(Block component)
 		{
 			// The stored index must equal the list position, because removal uses it to find the
 			// slot to fill.
-			component.UXMB(components.S3H());
+			component.SetId(components.S3H());
 			components.K3x(component);
 		}
 
 		// remove a component from the list of all components and the manager
-		internal void RemoveComponent(xXMs component)
+		internal void RemoveComponent(Block component)
 		{
 			// get last element in list
 			var last = GetComponent(components.S3H() - 1);
 			// move last component to the given index to fill gap in list
-			y3p.N3F<xXMs>(components);
+			y3p.N3F<Block>(components);
 			// When the removed component was already last, dropping the tail is enough; otherwise
 			// the last component moves into its slot and takes its index, so removal costs O(1)
 			// and indices stay dense.
 			if (last != component)
 			{
-				components.P3c(component.CXxR, last);
-				last.UXMB(component.CXxR);
+				components.P3c(component.id, last);
+				last.SetId(component.id);
 			}
 			// The manager may be null, in which case only the list is updated.
-			manager?.PXxj(component);
+			manager?.Release(component);
 		}
 		
 		// delete all the virtual bends in all components
@@ -119,7 +119,7 @@ namespace W3
 		{
 			for (var i = 0; i < components.S3H(); i++)
 			{
-				components.G39(i).mXx3();
+				components.G39(i).RecomputePosition();
 			}
 		}
 		
@@ -130,7 +130,7 @@ namespace W3
 			double total = 0;
 			for (var i = 0; i < components.S3H(); i++)
 			{
-				total += GetComponent(i).hXxE();
+				total += GetComponent(i).Cost();
 			}
 			return total;
 		}

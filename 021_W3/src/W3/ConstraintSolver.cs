@@ -278,7 +278,7 @@ namespace W3
 		}
 
 		private ISatisfyListener satisfyListener = new NoOpSatisfyListener();
-		internal vXxn blocks;
+		internal ComponentSet blocks;
 
 		internal Solver(W3e<Variable> variables, W3e<Constraint> constraints, BlockManager variableBlockManager = null) : this(variables, constraints, (zaldaNia.Layout.Graph.LayoutAbortController)null, variableBlockManager)
 		{
@@ -309,7 +309,7 @@ namespace W3
 
 		internal double Solve()
 		{
-			blocks = new vXxn(variables, blockManager);
+			blocks = new ComponentSet(variables, blockManager);
 			InitializeQueue();
 			Satisfy();
 			double cost = Cost();
@@ -362,7 +362,7 @@ namespace W3
 		{
 			// The -0.0001 tolerance here matches the violation threshold used by the queue and the
 			// loop below.
-			blocks.QXxK(queue, -0.0001);
+			blocks.SplitComponents(queue, -0.0001);
 			Constraint constraint = GetNextConstraint();
 			W3e<Block> splitBlocks = new W3e<Block>(2);
 			while (constraint != null && (constraint.IsEquality() || constraint.Slack() < -0.0001))
@@ -373,7 +373,7 @@ namespace W3
 				// blocks.
 				if (!leftBlock.Equals(rightBlock))
 				{
-					blocks.JXxb(constraint);
+					blocks.MergeComponents(constraint);
 				}
 				else
 				{
@@ -391,9 +391,9 @@ namespace W3
 					Constraint splitConstraint = leftBlock.SplitBetween(constraint, splitBlocks, blockManager);
 					if (splitConstraint != null)
 					{
-						blocks.xXxa(splitBlocks.G39(0));
-						blocks.xXxa(splitBlocks.G39(1));
-						blocks.JXx9(leftBlock);
+						blocks.AddComponent(splitBlocks.G39(0));
+						blocks.AddComponent(splitBlocks.G39(1));
+						blocks.RemoveComponent(leftBlock);
 						// The constraint split off becomes inactive, so it goes back into the
 						// queue to be checked again later.
 						queue.Add(splitConstraint);
@@ -414,7 +414,7 @@ namespace W3
 					}
 					else
 					{
-						blocks.JXxb(constraint);
+						blocks.MergeComponents(constraint);
 					}
 				}
 				constraint = GetNextConstraint();
@@ -460,7 +460,7 @@ namespace W3
 
 		internal double Cost()
 		{
-			return blocks.MXxt();
+			return blocks.GetTotalBendCount();
 		}
 
 		internal static int CountViolatedConstraints(Constraint[] constraints)

@@ -9,10 +9,10 @@ namespace W3
 
   internal partial class Vg8C
   {
-    internal partial class CyNk
+    internal partial interface CyNk
     {
     }
-    internal abstract partial class kyNH
+    internal abstract partial class kyNH : Vg8C
     {
       protected abstract W3e<PointD> aNDr(PointD origin, double width, double height, sbyte dir);
       protected virtual void HNDS(PointD originVector, double boundingCircleWidth) { }

@@ -16,7 +16,7 @@ namespace W3
 
         // Places a set of periphery nodes on an ellipse around a given center.
         // The ellipse itself is described by its semi-axes and is centered at the center.
-        internal YgEQ(Tg80.yyNX a, Vg8C.CyNk b) : base(a, b)
+        internal YgEQ(Containment.RatioContainment a, Vg8C.CyNk b) : base(a, b)
         {
         }
 
@@ -25,7 +25,7 @@ namespace W3
             var positions = new W3e<PointD>();
 
             // equal distance
-            if (((Tg80.YyN3)(object)KyNt).AyN1())
+            if (((Containment.UnconstrainedContainment)KyNt).IsFixOutputRatio())
             {
                 // Equal spacing divides the full circle by the node count; with an empty node list
                 // this divides by zero.

@@ -29,5 +29,27 @@ namespace W3
     {
       edges.AddLast(edge);
     }
+
+    /// <summary>The edges of the group, in the order they were added.</summary>
+    internal YList<Edge> d2KK() => edges;
+
+    /// <summary>The capacity that the edges share.</summary>
+    internal int J2KU() => capacity;
+
+    /// <summary>The edges of the group as an array.</summary>
+    internal Edge[] c2Ka() => edges.ToArray();
+
+    /// <summary>The edges of the group as an array (the pair of a two-edge group).</summary>
+    internal Edge[] f2Kh => c2Ka();
+
+    /// <summary>
+    /// The partner of an edge: the other one of the group's first two edges (the edge itself in a
+    /// one-edge group).
+    /// </summary>
+    internal Edge H2Kv(Edge edge)
+    {
+      Edge first = edges.First;
+      return !ReferenceEquals(first, edge) || edges.Count < 2 ? first : edges.ToArray()[1];
+    }
   }
 }

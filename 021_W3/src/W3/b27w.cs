@@ -11,6 +11,11 @@ namespace W3
   {
     internal partial class j5hD
     {
+      /// <summary>The bounds of the area.</summary>
+      internal RectD Bounds { get; set; }
+
+      /// <summary>The reference point of the area: its center.</summary>
+      internal PointD x5hw() => Bounds.GetCenter();
     }
   }
 }

@@ -14,10 +14,10 @@ namespace W3
 		/// Builds horizontal and vertical lines that would align the moved nodes' centers with
 		/// other nodes' centers, keeping only lines within the area.
 		/// </summary>
-		internal static rNj<s2LE> CreateCandidateLines(LayoutGraph graph, q2y6 movedNodes, b27w.j5hD area, PointD referenceLocation, bool referenceIsVertical, double additionalModelMargin)
+		internal static rNj<RoutingTrack> CreateCandidateLines(LayoutGraph graph, NodeComponent movedNodes, b27w.j5hD area, PointD referenceLocation, bool referenceIsVertical, double additionalModelMargin)
 		{
-			XuN<s2LE> lines = new XuN<s2LE>(s2LE.e2LG);
-			RectD movedBounds = MDz.Qjy(movedNodes.s2NE().ToArray());
+			TreeSet<RoutingTrack> lines = new TreeSet<RoutingTrack>(RoutingTrack.PriorityComparer);
+			RectD movedBounds = MDz.Qjy(movedNodes.GetNodes().ToArray());
 			RectD boundingBox = GetBoundsOfOtherNodes(graph, movedNodes);
 			HashSet<double> usedYOffsets = new HashSet<double>();
 			HashSet<double> usedXOffsets = new HashSet<double>();
@@ -28,11 +28,11 @@ namespace W3
 			double minY = boundingBox.Y - graph.Nodes.Count * movedBounds.Height - additionalModelMargin;
 			double maxY = SSU.TSV(boundingBox) + graph.Nodes.Count * movedBounds.Height + additionalModelMargin;
 			bool hasHorizontalLine = false;
-			foreach (Node movedNode in movedNodes.r2yC())
+			foreach (Node movedNode in movedNodes.GetNodeList())
 			{
 				foreach (Node node in graph.Nodes)
 				{
-					if (movedNodes.Y2yB(node))
+					if (movedNodes.Contains(node))
 					{
 						continue;
 					}
@@ -57,7 +57,7 @@ namespace W3
 								cost = (int)PointD.Distance(node.Layout.Center, referenceLocation);
 							}
 							hasHorizontalLine = true;
-							lines.Add(new s2LE(new PointD(minX, y), new PointD(maxX, y), cost));
+							lines.Add(new RoutingTrack(new PointD(minX, y), new PointD(maxX, y), cost));
 						}
 					}
 					double dx = node.Layout.CenterX - movedNode.Layout.CenterX;
@@ -70,7 +70,7 @@ namespace W3
 					if (x >= bounds2.X && x <= bounds2.X + bounds2.Width)
 					{
 						int distanceCost = (int)PointD.Distance(node.Layout.Center, referenceLocation);
-						lines.Add(new s2LE(new PointD(x, minY), new PointD(x, maxY), distanceCost));
+						lines.Add(new RoutingTrack(new PointD(x, minY), new PointD(x, maxY), distanceCost));
 					}
 				}
 			}
@@ -80,14 +80,14 @@ namespace W3
 			{
 				double y = area.x5hw().Y;
 				int cost = (int)Math.Abs(y - referenceLocation.Y);
-				lines.Add(new s2LE(new PointD(minX, y), new PointD(maxX, y), cost));
+				lines.Add(new RoutingTrack(new PointD(minX, y), new PointD(maxX, y), cost));
 			}
 			return lines;
 		}
 		/// <summary>
 		/// With no other nodes, the result stays built from the initial extreme values.
 		/// </summary>
-		private static RectD GetBoundsOfOtherNodes(LayoutGraph graph, q2y6 movedNodes)
+		private static RectD GetBoundsOfOtherNodes(LayoutGraph graph, NodeComponent movedNodes)
 		{
 			double minX = double.MaxValue;
 			double minY = double.MaxValue;
@@ -95,7 +95,7 @@ namespace W3
 			double maxY = double.MinValue;
 			foreach (Node item in graph.Nodes)
 			{
-				if (!movedNodes.Y2yB(item))
+				if (!movedNodes.Contains(item))
 				{
 					NodeLayout layout = item.Layout;
 					minX = Math.Min(minX, layout.X);

@@ -47,13 +47,13 @@ namespace W3
 			currentOrder = segments;
 		}
 
-		private List<aWFJ> CollectMergedSegments(Channel context)
+		private List<SegmentBundle> CollectMergedSegments(Channel context)
 		{
-			HashSet<aWFJ> seen = new HashSet<aWFJ>();
-			List<aWFJ> result = new List<aWFJ>();
+			HashSet<SegmentBundle> seen = new HashSet<SegmentBundle>();
+			List<SegmentBundle> result = new List<SegmentBundle>();
 			for (int i = 0; i < context.SegmentCount(); i++)
 			{
-				aWFJ merged = context.GetSegment(i).GetAdjustmentInfo();
+				SegmentBundle merged = context.GetSegment(i).GetAdjustmentInfo();
 				if (merged != null && seen.Add(merged))
 				{
 					result.Add(merged);
@@ -62,14 +62,14 @@ namespace W3
 			return result;
 		}
 
-		private void ReplaceByRepresentatives(Channel context, List<aWFJ> mergedSegments)
+		private void ReplaceByRepresentatives(Channel context, List<SegmentBundle> mergedSegments)
 		{
 			W3e<EdgeSegmentCell> map = context.GetSegments();
 			for (int i = 0; i < mergedSegments.Count; i++)
 			{
-				aWFJ merged = mergedSegments[i];
+				SegmentBundle merged = mergedSegments[i];
 				int index = 0;
-				IList<EdgeSegmentCell> parts = merged.KWFK();
+				IList<EdgeSegmentCell> parts = merged.GetMembers();
 
 				foreach (EdgeSegmentCell part in parts)
 				{
@@ -78,7 +78,7 @@ namespace W3
 					index += Math.Max(0, map.p3G(part));
 				}
 				index /= parts.Count;
-				EdgeSegmentCell representative = merged.KWFa();
+				EdgeSegmentCell representative = merged.GetRepresentative();
 				map.v3w(index, representative);
 				foreach (EdgeSegmentCell part in parts)
 				{
@@ -96,13 +96,13 @@ namespace W3
 			W3e<EdgeSegmentCell> map = context.GetSegments();
 			for (int i = 0, count = context.EntryCount(); i < count; ++i)
 			{
-				aWFJ merged = context.GetEntry(i);
-				EdgeSegmentCell representative = merged.KWFa();
+				SegmentBundle merged = context.GetEntry(i);
+				EdgeSegmentCell representative = merged.GetRepresentative();
 				int index = map.p3G(representative);
 				if (index > -1)
 				{
 					map.d3O(index);
-					foreach (EdgeSegmentCell part in merged.KWFK())
+					foreach (EdgeSegmentCell part in merged.GetMembers())
 					{
 						if (!part.IsFixed())
 						{
@@ -117,7 +117,7 @@ namespace W3
 
 		internal void Apply(Channel context)
 		{
-			List<aWFJ> mergedSegments = CollectMergedSegments(context);
+			List<SegmentBundle> mergedSegments = CollectMergedSegments(context);
 			ReplaceByRepresentatives(context, mergedSegments);
 			comparer.tWIR(context);
 			comparer.IWIr = false;
@@ -267,10 +267,10 @@ namespace W3
 					double m = destination == null ? (minPositions[i] + maxPositions[i]) * 0.5 : destination[i];
 					if (grid != null && !curr.IsFixed())
 					{
-						int lanes = grid.MWFd(curr.GetLocationRange(), curr.IsVertical(), 2);
+						int lanes = grid.GetSnappingLevel(curr.GetLocationRange(), curr.IsVertical(), 2);
 						if (lanes >= 0)
 						{
-							m = grid.tWFN(m, curr.GetLocationRange(), curr.IsVertical(), lanes);
+							m = grid.Snap(m, curr.GetLocationRange(), curr.IsVertical(), lanes);
 						}
 					}
 					context.SetSegmentOffset(curr, m);
@@ -295,10 +295,10 @@ namespace W3
 
 			if (grid != null)
 			{
-				int lanes = grid.MWFd(range, seg.IsVertical(), 2);
+				int lanes = grid.GetSnappingLevel(range, seg.IsVertical(), 2);
 				if (lanes >= 0)
 				{
-					position = grid.tWFN(position, range, seg.IsVertical(), lanes);
+					position = grid.Snap(position, range, seg.IsVertical(), lanes);
 				}
 			}
 			context.SetSegmentOffset(seg, position);
@@ -482,7 +482,7 @@ namespace W3
 		{
 			// The required gap is the larger of the two segments' own distances, raised to the
 			// grid spacing when a grid is present.
-			return Math.Max(grid != null ? grid.hWF1() : 0.0, Math.Max(first.GetWeight(), second.GetWeight()));
+			return Math.Max(grid != null ? grid.GetSpacing() : 0.0, Math.Max(first.GetWeight(), second.GetWeight()));
 		}
 		//Returns the number of violations in ascending or descending direction.
 		private int CountViolations(double[] arr, bool ascending)
