@@ -117,8 +117,8 @@ namespace W3 {
     }
     
     public void NormalizeFaces(){
-      w2ey dual = new w2ey(this);
-      dual.a2e1();
+      DualGraph dual = new DualGraph(this);
+      dual.TransferEmbedding();
       dual.Dispose();
     }
     

@@ -8,21 +8,21 @@ namespace W3
   /// </summary>
   internal sealed class n7tI
   {
-    private readonly O7DV[] sides;
+    private readonly NodeSideCell[] sides;
 
     public n7tI([NotNull] NodeLayout nodeLayout)
     {
       // Exactly four sides are created, indexed 0 to 3.
-      sides = new O7DV[4];
+      sides = new NodeSideCell[4];
 
       for (int i = 0; i < 4; i++)
       {
-        sides[i] = new O7DV(i, nodeLayout);
+        sides[i] = new NodeSideCell(i, nodeLayout);
       }
     }
 
     [NotNull]
-    public O7DV M7tZ(int i)
+    public NodeSideCell M7tZ(int i)
     {
       // Any index is wrapped into 0 to 3; for example -1 gives 3 and 5 gives 1.
       return sides[(i + 4) & 3];
@@ -33,7 +33,7 @@ namespace W3
       for (int i = 0; i < 4; i++)
       {
         // Copies each side from the matching side of the other node.
-        M7tZ(i).F7Dp(otherPorts.M7tZ(i));
+        M7tZ(i).AddLayersAndTracks(otherPorts.M7tZ(i));
       }
     }
   }

@@ -13,7 +13,7 @@ namespace W3
 	 */
 	internal sealed class MonotonicSplineSegmentSampler
 	{
-		readonly OWIu comparer;
+		readonly zaldaNia.Layout.Internal.InterEdgeComparer comparer;
 		readonly fWp4 grid;
 
 		int segmentCount;
@@ -26,7 +26,7 @@ namespace W3
 
 		internal MonotonicSplineSegmentSampler(SWtm context, fWp4 grid)
 		{
-			comparer = new OWIu(context);
+			comparer = new zaldaNia.Layout.Internal.InterEdgeComparer(context);
 			this.grid = grid;
 			// Preallocates room for 32 segments; larger groups grow the arrays in EnsureCapacity.
 			EnsureCapacity(32);
@@ -119,8 +119,8 @@ namespace W3
 		{
 			List<SegmentBundle> mergedSegments = CollectMergedSegments(context);
 			ReplaceByRepresentatives(context, mergedSegments);
-			comparer.tWIR(context);
-			comparer.IWIr = false;
+			comparer.AssignGroups(context);
+			comparer.CompareGroupsFirst = false;
 			//Sorts the segments by their minimal vertical or horizontal position
 			context.GetSegments().C3T(comparer.Compare);
 
@@ -156,9 +156,9 @@ namespace W3
 			}
 			groups.Add(group);
 
-			// Grouping above sorts with IWIr false; inside groups the comparer is switched to IWIr
+			// Grouping above sorts with CompareGroupsFirst false; inside groups the comparer is switched to CompareGroupsFirst
 			// true before sorting each group.
-			comparer.IWIr = true;
+			comparer.CompareGroupsFirst = true;
 			foreach (YList<EdgeSegmentCell> segmentGroup in groups)
 			{
 				cgB.Jgz<EdgeSegmentCell>(segmentGroup, comparer);
@@ -381,23 +381,23 @@ namespace W3
 			{
 				minSortedSegments = new EdgeSegmentCell[segmentCount];
 				Array.Copy(segments, 0, minSortedSegments, 0, segmentCount);
-				// The comparer's mode and IWIr flag are changed only for this sort and then set
+				// The comparer's order and CompareGroupsFirst flag are changed only for this sort and then set
 				// back, because other sorts rely on its default state.
-				comparer.UWIo = wWJu.eWJM;
-				comparer.IWIr = false;
+				comparer.Order = zaldaNia.Layout.Internal.IntervalOrder.ByMinimum;
+				comparer.CompareGroupsFirst = false;
 				Sh.dI(minSortedSegments, comparer.Compare);
-				comparer.IWIr = true;
-				comparer.UWIo = wWJu.EWJR;
+				comparer.CompareGroupsFirst = true;
+				comparer.Order = zaldaNia.Layout.Internal.IntervalOrder.ByCenter;
 			}
 			else if (!minimum && maxSortedSegments == null)
 			{
 				maxSortedSegments = new EdgeSegmentCell[segmentCount];
 				Array.Copy(segments, 0, maxSortedSegments, 0, segmentCount);
-				comparer.UWIo = wWJu.KWJx;
-				comparer.IWIr = false;
+				comparer.Order = zaldaNia.Layout.Internal.IntervalOrder.ByMaximum;
+				comparer.CompareGroupsFirst = false;
 				Sh.dI(maxSortedSegments, comparer.Compare);
-				comparer.IWIr = true;
-				comparer.UWIo = wWJu.EWJR;
+				comparer.CompareGroupsFirst = true;
+				comparer.Order = zaldaNia.Layout.Internal.IntervalOrder.ByCenter;
 			}
 		}
 

@@ -9,9 +9,9 @@ namespace zaldaNia.Layout.Internal {
 /// Orders the segments of a channel. AssignGroups must have run for the channel before sorting, or
 /// the group lookup has no entry.
 /// </summary>
-internal sealed class InterEdgeComparer : IComparer<Segment> {
- private readonly RoutingResult m_routingResult;
- private readonly IMapper<Segment, int> m_groups;
+internal sealed class InterEdgeComparer : IComparer<EdgeSegmentCell> {
+ private readonly SWtm m_routingResult;
+ private readonly IMapper<EdgeSegmentCell, int> m_groups;
 
 
  /// <summary>
@@ -24,9 +24,9 @@ internal sealed class InterEdgeComparer : IComparer<Segment> {
  internal IntervalOrder Order;
 
 
- internal InterEdgeComparer(RoutingResult routingResult) {
+ internal InterEdgeComparer(SWtm routingResult) {
   m_routingResult=routingResult;
-  m_groups=zaldaNia.Utils.Mappers.CreateMapper<Segment, int>();
+  m_groups=zaldaNia.Utils.Mappers.CreateMapper<EdgeSegmentCell, int>();
   Order=IntervalOrder.ByMinimum;
  }
 
@@ -36,17 +36,17 @@ internal sealed class InterEdgeComparer : IComparer<Segment> {
  /// from the single neighbour's direction.
  /// </summary>
  internal void AssignGroups(Channel channel) {
-  W3.FastArrayList<Segment> segments=channel.GetSegments();
-  for (int i=0; i<segments.Size(); i++) {
-   Segment segment=segments.Get(i);
+  W3e<EdgeSegmentCell> segments=channel.GetSegments();
+  for (int i=0; i<segments.S3H(); i++) {
+   EdgeSegmentCell segment=segments.G39(i);
    int group=0;
    if (segment.GetEdge()==null) {
     m_groups[segment]=group;
     continue;
    }
-   EdgeRoute route=m_routingResult.GetRoute(segment.GetEdge());
-   Segment previous=route.GetPreviousSegment(segment);
-   Segment next=route.GetNextSegment(segment);
+   YWxq route=m_routingResult.WWtA(segment.GetEdge());
+   EdgeSegmentCell previous=route.aW87(segment);
+   EdgeSegmentCell next=route.TW8X(segment);
    if (previous!=null&&next!=null) {
     if ((previous.GetDirection()==Direction.Up&&next.GetDirection()==Direction.Down)||(previous.GetDirection()==Direction.Left&&next.GetDirection()==Direction.Right)) {
      group=2;
@@ -71,7 +71,7 @@ internal sealed class InterEdgeComparer : IComparer<Segment> {
 
  }
 
- public int Compare(Segment a, Segment b) {
+ public int Compare(EdgeSegmentCell a, EdgeSegmentCell b) {
   int groupA=m_groups[a];
   int groupB=m_groups[b];
   int result;
@@ -109,9 +109,9 @@ internal sealed class InterEdgeComparer : IComparer<Segment> {
  /// <summary>
  /// An unknown Order makes all intervals compare equal.
  /// </summary>
- private int CompareIntervals(Segment a, Segment b) {
-  Interval d=a.GetLocationRange();
-  Interval d1=b.GetLocationRange();
+ private int CompareIntervals(EdgeSegmentCell a, EdgeSegmentCell b) {
+  zaldaNia.Layout.Router.Interval d=a.GetLocationRange();
+  zaldaNia.Layout.Router.Interval d1=b.GetLocationRange();
   int q1;
    if (Order==IntervalOrder.ByCenter) {
      int i = W3.IEnumerableExtensions.Compare(d.Center, d1.Center);
@@ -143,7 +143,7 @@ internal sealed class InterEdgeComparer : IComparer<Segment> {
 
  }
 
- private static double GetLength(Interval b) {
+ private static double GetLength(zaldaNia.Layout.Router.Interval b) {
    if (b == null) {
      return 0.0D;
    } else {
@@ -157,17 +157,17 @@ internal sealed class InterEdgeComparer : IComparer<Segment> {
  /// leaves the order to the caller. A missing range counts as length 0. Secondary ranges are used
  /// only when neither segment has a primary one.
  /// </summary>
- private int CompareSpans(Segment a, Segment b) {
+ private int CompareSpans(EdgeSegmentCell a, EdgeSegmentCell b) {
   int group=m_groups[a];
    if (group == 1 || group == 2) {
      double d;
      double d1;
-     if (a.GetPrimaryRange() == null && b.GetPrimaryRange() == null) {
-       d = GetLength(a.GetSecondaryRange());
-       d1 = GetLength(b.GetSecondaryRange());
+     if (a.GetMinExtension() == null && b.GetMinExtension() == null) {
+       d = GetLength(a.GetMaxExtension());
+       d1 = GetLength(b.GetMaxExtension());
      } else {
-       d = GetLength(a.GetPrimaryRange());
-       d1 = GetLength(b.GetPrimaryRange());
+       d = GetLength(a.GetMinExtension());
+       d1 = GetLength(b.GetMinExtension());
      }
 
      if (group == 1) {
