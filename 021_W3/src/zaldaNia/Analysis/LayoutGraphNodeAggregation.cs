@@ -44,17 +44,17 @@ namespace zaldaNia.Analysis
 		/// Node provider.
 		/// </summary>
 		[NotNull]
-		public static readonly NodeDataKey<bool> TopLevelNodesDataKey = Aux.TopLevelNodesDataKey;
+		public static readonly NodeDataKey<bool> TopLevelNodesDataKey = W3.LayoutDataKeys.NodeAggregationTopLevelNodesDataKey;
 		/// <summary>
 		/// Node weight provider.
 		/// </summary>
 		[NotNull]
-		public static readonly NodeDataKey<double> NodeWeightDataKey = Aux.NodeWeightDataKey;
+		public static readonly NodeDataKey<double> NodeWeightDataKey = W3.LayoutDataKeys.NodeAggregationNodeWeightDataKey;
 		/// <summary>
 		/// Edge weight provider.
 		/// </summary>
 		[NotNull]
-		public static readonly EdgeDataKey<double> EdgeWeightDataKey = Aux.EdgeWeightDataKey;
+		public static readonly EdgeDataKey<double> EdgeWeightDataKey = W3.LayoutDataKeys.NodeAggregationEdgeWeightDataKey;
 
 		/// <summary>
 		/// Instantiates a new instance of this class with default settings.
@@ -199,7 +199,7 @@ namespace zaldaNia.Analysis
 			AggregationContext context = CreateConfiguration(graph);
 			IList<Algorithm> algorithms = CreateAlgorithmsToRun(context);
 
-			if (algorithms.IsEmpty())
+			if (algorithms.Count == 0)
 			{
 				throw new InvalidOperationException("No valid aggregation algorithms added");
 			}
@@ -323,9 +323,9 @@ namespace zaldaNia.Analysis
 			List<Algorithm> result = new List<Algorithm>();
 			int i = 0;
 			// This keeps the first maximumTasksNumber algorithms in list order.
-			for (IIterator<Algorithm> it = algorithms.Iterator(); it.HasNext && i < maximumTasksNumber; i++)
+			for (IEnumerator<Algorithm> it = algorithms.GetEnumerator(); i < maximumTasksNumber && it.MoveNext(); i++)
 			{
-				result.Add(it.Next());
+				result.Add(it.Current);
 			}
 			return result;
 		}
@@ -418,7 +418,7 @@ namespace zaldaNia.Analysis
 			{
 				Node structureGraphNode = structure.CreateNode();
 				// Geometry is copied only from a non-structure graph.
-				if (!originalGraph.IsStructureGraph())
+				if (!originalGraph.IsStructureOnlyGraph)
 				{
 					structureGraphNode.Layout.SetSize(node.Layout.Width, node.Layout.Height);
 					structureGraphNode.Layout.SetLocation(node.Layout.X, node.Layout.Y);
@@ -440,7 +440,7 @@ namespace zaldaNia.Analysis
 			}
 
 			// copy parent relationships to structure
-			if (originalGraph.IsGroupingEnabled())
+			if (LayoutGraphGrouping.IsGrouped(originalGraph))
 			{
 				foreach (Node node in originalGraph.Nodes)
 				{
@@ -564,7 +564,7 @@ namespace zaldaNia.Analysis
 			{
 				// The sort uses AlgorithmTask.CompareTo, which puts the best overall rating first
 				// and null results last.
-				CollectionExtensions.Sort(bunch);
+				W3.CollectionUtils.Sort(bunch);
 				return (AlgorithmTask) bunch[0];
 			}
 
@@ -600,7 +600,7 @@ namespace zaldaNia.Analysis
 				if (bunch.allowDuplication)
 				{
 					// The copy keeps the structure-graph kind of the source graph.
-					graph = bunch.graph.IsStructureGraph() ? LayoutGraph.CreateStructureGraph() : new LayoutGraph();
+					graph = bunch.graph.IsStructureOnlyGraph ? LayoutGraph.CreateStructureGraph() : new LayoutGraph();
 					graphMapper = graph.CreateNodeDataMap<Node>();
 					CreateSuperGraphCopy(bunch.graph, graph, graphMapper);
 				}
@@ -624,7 +624,7 @@ namespace zaldaNia.Analysis
 				{
 					return -1;
 				}
-				return -MathUtil.Compare(result.GetOverallRating(), other.result.GetOverallRating());
+				return -W3.IEnumerableExtensions.Compare(result.GetOverallRating(), other.result.GetOverallRating());
 			}
 
 			/// <summary>
