@@ -41,6 +41,12 @@ namespace W3
       internal double WX4K() => KX49.Y - bounds.Y;
       internal double XX4U() => bounds.X + bounds.Width - KX49.X;
       internal double kX4H() => bounds.Y + bounds.Height - KX49.Y;
+
+      /// <summary>The row (shared y) that snapping put this line into, if any.</summary>
+      internal bX4P KX4f;
+
+      /// <summary>The column (shared x) that snapping put this line into, if any.</summary>
+      internal bX4P PX40;
     }
     internal partial class eX4R
     {
@@ -66,6 +72,71 @@ namespace W3
       internal hX4S mX41 => (hX4S)hX43.G39(0);
       /// <summary>The group's last line.</summary>
       internal hX4S YX4Y => (hX4S)hX43.G39(hX43.S3H() - 1);
+    }
+
+    /// <summary>The lines sorted by their key point's x (byX) or y, in a new list.</summary>
+    internal static W3e<hX4S> RM9(W3e<hX4S> lines, bool byX)
+    {
+      var sorted = new W3e<hX4S>(lines);
+      Sh.dI(sorted, (a, b) => byX ? a.KX49.X.CompareTo(b.KX49.X) : a.KX49.Y.CompareTo(b.KX49.Y));
+      return sorted;
+    }
+
+    /// <summary>
+    /// Lines snapped onto one row (shared y) or column (shared x): every line that joins takes the
+    /// first line's coordinate, unless its box would then overlap the box of a line already there.
+    /// </summary>
+    internal partial class bX4P
+    {
+      /// <summary>The lines of the group, in the order they joined.</summary>
+      internal readonly W3e<hX4S> OX4Q = new W3e<hX4S>();
+
+      /// <summary>
+      /// Whether the line can join: on a shared row (snapY) its x-extent, on a shared column its
+      /// y-extent, overlaps no member's.
+      /// </summary>
+      internal bool fX4o(bool snapY, hX4S line)
+      {
+        for (int i = 0; i < OX4Q.S3H(); i++)
+        {
+          hX4S other = OX4Q.G39(i);
+          bool overlaps = snapY
+              ? line.KX49.X - line.TX4n() < other.KX49.X + other.XX4U() && other.KX49.X - other.TX4n() < line.KX49.X + line.XX4U()
+              : line.KX49.Y - line.WX4K() < other.KX49.Y + other.kX4H() && other.KX49.Y - other.WX4K() < line.KX49.Y + line.kX4H();
+          if (overlaps)
+          {
+            return false;
+          }
+        }
+        return true;
+      }
+
+      /// <summary>Adds the line and snaps its key point onto the group's coordinate.</summary>
+      internal void cX4O(bool snapY, hX4S line)
+      {
+        if (!OX4Q.q3k())
+        {
+          PointD key = OX4Q.G39(0).KX49;
+          line.KX49 = snapY ? new PointD(line.KX49.X, key.Y) : new PointD(key.X, line.KX49.Y);
+        }
+        OX4Q.K3x(line);
+      }
+
+      /// <summary>A group of one aligns nothing: its line leaves it again.</summary>
+      internal void iX4G(bool snapY)
+      {
+        for (int i = 0; i < OX4Q.S3H(); i++)
+        {
+          if (snapY)
+          {
+            OX4Q.G39(i).KX4f = null;
+          }
+          else
+          {
+            OX4Q.G39(i).PX40 = null;
+          }
+        }
+      }
     }
   }
 }

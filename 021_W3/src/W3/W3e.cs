@@ -45,13 +45,8 @@ namespace W3
     /// <summary>Removes the element.</summary>
     public bool z3r(T item) => Remove(item);
 
-    /// <summary>Replaces the element at the index and returns the one that stood there.</summary>
-    public T v3w(int index, T item)
-    {
-      T old = this[index];
-      this[index] = item;
-      return old;
-    }
+    /// <summary>Inserts the element at the index; its callers remove an element and put others in its place.</summary>
+    public void v3w(int index, T item) => Insert(index, item);
 
     /// <summary>Appends all elements of the sequence.</summary>
     public bool w3P(IEnumerable<T> items)
@@ -92,7 +87,8 @@ namespace W3
 
     public int p3G(T item) => IndexOf(item);
 
-    public void P3c(int index, T item) => Insert(index, item);
+    /// <summary>Replaces the element at the index.</summary>
+    public void P3c(int index, T item) => this[index] = item;
 
     /// <summary>Removes the element at the index and returns it.</summary>
     public T d3O(int index)
