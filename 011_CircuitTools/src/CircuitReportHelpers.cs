@@ -12,7 +12,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 
-internal sealed class CircuitReportHelpers
+internal sealed partial class CircuitReportHelpers
 {
 }
 

@@ -185,4 +185,16 @@ internal sealed partial class LayoutCache
     /// <summary>The segment-label pass after the synced data: <see cref="RefreshLabelsTask(bool, Dictionary{string, ObjectId}, bool, JalnenexProgressDialog, ISet{Guid})"/>.</summary>
     internal static void SyncFromSource(bool regenerate, Dictionary<string, ObjectId> handleMap, bool cacheRolled, JalnenexProgressDialog progress, ISet<Guid> segmentIds)
         => RefreshLabelsTask(regenerate, handleMap, cacheRolled, progress, segmentIds);
+
+    /// <summary>The device-label pass after edited entity properties: <see cref="RefreshLabelsTask(bool, JalnenexProgressDialog, bool, bool)"/>.</summary>
+    internal static void RefreshEntityLabels(bool regenerate, JalnenexProgressDialog progress, bool cacheRolled, bool fullRebuild)
+        => RefreshLabelsTask(regenerate, progress, cacheRolled, fullRebuild);
+
+    /// <summary>The labels of the given circuits and entities: <see cref="RefreshLabelCommandsShared"/>.</summary>
+    internal static void RefreshEntityLabels(List<Guid> circuitIds, List<string> handles, JalnenexProgressDialog progress, bool regenerate, bool skipLock)
+        => RefreshLabelCommandsShared(circuitIds ?? new List<Guid>(), handles, progress);
+
+    /// <summary>The segment-label pass after edited entity properties: <see cref="RefreshLabelsTask(bool, Dictionary{string, ObjectId}, bool, JalnenexProgressDialog, ISet{Guid})"/>.</summary>
+    internal static void RefreshEntityTitleBlocks(bool regenerate, Dictionary<string, ObjectId> handleMap, bool cacheRolled, JalnenexProgressDialog progress, ISet<Guid> segmentIds)
+        => RefreshLabelsTask(regenerate, handleMap, cacheRolled, progress, segmentIds);
 }

@@ -12,6 +12,6 @@ internal sealed class ReportPlaceholder
 /// <summary>
 /// Empty type with no members.
 /// </summary>
-internal sealed class PointToPointReportBuilder
+internal sealed partial class PointToPointReportBuilder
 {
 }

@@ -126,4 +126,8 @@ internal sealed class SheetReports
     /// <summary>The worksheets written and opened: <see cref="GenerateExcelReportFile"/>.</summary>
     internal static string GenerateAndOpenReport(List<ReportWorksheet> worksheets, bool askForPath, bool open)
         => GenerateExcelReportFile(worksheets, askForPath, open);
+
+    /// <summary>The circuit report worksheets written and opened: <see cref="GenerateExcelReportFile"/>.</summary>
+    internal static string ShowReports(List<ReportWorksheet> worksheets, bool askForPath, bool open)
+        => GenerateExcelReportFile(worksheets, askForPath, open);
 }

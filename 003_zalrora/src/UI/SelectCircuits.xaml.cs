@@ -1565,6 +1565,9 @@ namespace zalrora.UI
 			// Names the export commands open the window under: the same filters as Bom and BatteryCalc.
 			ExportBomCsv = Bom,
 			ExportBatteryCalculations = BatteryCalc,
+			// Names the point-to-point and lump-sum report commands open the window under.
+			PointToPoint = VoltageDrop,
+			LumpSum = LumpSumVoltageDrop,
 		}
 	}
 }
