@@ -44,6 +44,9 @@ namespace zaldaNia.Layout.Tree
     {
       IMapper<Node, LabelProxy[]> nodeProxies = null;
       IMapper<Edge, LabelProxy[]> edgeProxies = null;
+      // The relative places the proxies start from: a proxy the layout has not moved (of a node or
+      // edge that was hidden during the layout) leaves its label alone.
+      var startPlaces = new System.Collections.Generic.Dictionary<LabelProxy, PointD>();
       if (ConsiderNodeLabels)
       {
         nodeProxies = Mappers.CreateMapper<Node, LabelProxy[]>();
@@ -58,6 +61,7 @@ namespace zaldaNia.Layout.Tree
             {
               RectD box = new OrientedRectangle(labels[i].Layout).Bounds;
               proxies[i] = new LabelProxy(new MutableRectangle(box.X - layout.CenterX, box.Y - layout.CenterY, box.Width, box.Height));
+              startPlaces[proxies[i]] = new PointD(proxies[i].GetX(), proxies[i].GetY());
             }
             nodeProxies[node] = proxies;
           }
@@ -77,6 +81,7 @@ namespace zaldaNia.Layout.Tree
             {
               RectD box = new OrientedRectangle(labels[i].Layout).Bounds;
               proxies[i] = new LabelProxy(new MutableRectangle(box.X - layout.X, box.Y - layout.Y, box.Width, box.Height));
+              startPlaces[proxies[i]] = new PointD(proxies[i].GetX(), proxies[i].GetY());
             }
             edgeProxies[edge] = proxies;
           }
@@ -115,7 +120,7 @@ namespace zaldaNia.Layout.Tree
           int i = 0;
           foreach (NodeLabel label in node.Labels)
           {
-            if (proxies != null && i < proxies.Length)
+            if (proxies != null && i < proxies.Length && Moved(proxies[i], startPlaces))
             {
               label.Layout = MovedOnto(label.Layout, proxies[i]);
             }
@@ -131,7 +136,7 @@ namespace zaldaNia.Layout.Tree
           int i = 0;
           foreach (EdgeLabel label in edge.Labels)
           {
-            if (proxies != null && i < proxies.Length)
+            if (proxies != null && i < proxies.Length && Moved(proxies[i], startPlaces))
             {
               label.Layout = MovedOnto(label.Layout, proxies[i]);
             }
@@ -139,6 +144,12 @@ namespace zaldaNia.Layout.Tree
           }
         }
       }
+    }
+
+    private static bool Moved(LabelProxy proxy, System.Collections.Generic.Dictionary<LabelProxy, PointD> startPlaces)
+    {
+      PointD start = startPlaces[proxy];
+      return start.X != proxy.GetX() || start.Y != proxy.GetY();
     }
 
     /// <summary>The label's rectangle with its centre moved onto the centre of the proxy's box.</summary>
