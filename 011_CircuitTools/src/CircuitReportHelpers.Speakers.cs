@@ -22,8 +22,8 @@ using ReportColumn = BelveTix.Reports.Models.ReportColumn;
 /// </summary>
 internal sealed partial class CircuitReportHelpers
 {
-    /// <summary>The columns used when the settings name none.</summary>
-    private static readonly string[] DefaultColumns = { "Part No", "Description", "BranchNo" };
+    /// <summary>The columns used when the settings name none (query name, heading).</summary>
+    private static readonly (string Query, string Name)[] DefaultColumns = { ("PartNo", "Part No"), ("Description", "Description"), ("Watts", "Watts"), ("Decibels", "Decibels") };
 
     /// <summary>One worksheet: a row per speaker of the chosen circuits (every circuit when none), under its circuit's name. No speaker gives no worksheet.</summary>
     internal static List<ReportWorksheet> CreateWorkSheets(string path, bool saveToFile, List<CircuitSelectionClass> circuits)
@@ -31,7 +31,7 @@ internal sealed partial class CircuitReportHelpers
         ReportSettings settings = SettingsHelper.CurrentProjectSettings.DbLossReportSettings ?? new ReportSettings();
         List<ReportColumn> columns = ReportBuilderService.ReportColumns(settings);
         if (columns.Count == 0)
-            columns = DefaultColumns.Select(c => new ReportColumn { QueryColumnName = c, ColumnName = c, ColumnWidth = 20 }).ToList();
+            columns = DefaultColumns.Select(c => new ReportColumn { QueryColumnName = c.Query, ColumnName = c.Name, ColumnWidth = 20 }).ToList();
         using WorkingDbModel db = PointToPointReportBuilder.OpenWorkingDb();
         var rows = new List<Dictionary<string, string>>();
         foreach (var (circuit, devices) in Speakers(db, PointToPointReportBuilder.CircuitIds(circuits), settings.IncludeChildCircuits, columns))
@@ -39,7 +39,7 @@ internal sealed partial class CircuitReportHelpers
             {
                 var row = new Dictionary<string, string> { ["Circuit"] = circuit.CircuitName };
                 foreach (ReportColumn column in columns)
-                    row[column.ColumnName] = Convert.ToString(device.GetColumnValue(column.QueryColumnName), CultureInfo.CurrentCulture) ?? string.Empty;
+                    row[column.ColumnName] = Convert.ToString(device.GetColumnValue(column.ColumnName), CultureInfo.CurrentCulture) ?? string.Empty;
                 rows.Add(row);
             }
         var grid = new List<ColumnGridColumn> { new ColumnGridColumn { ColumnName = "Circuit", ColumnWidth = 20 } };
