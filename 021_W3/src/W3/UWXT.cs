@@ -118,9 +118,10 @@ namespace W3
     }
 
     /// <summary>
-    /// Adds a node of the shape: its bounds count, it moves with the shape, and its edges become
-    /// connectors (in-edges above, out-edges below) unless they already were, in which case they now
-    /// run inside the shape.
+    /// Adds a node of the shape: its bounds count and it moves with the shape. Its in-edges that
+    /// left the shape below, and its out-edges that entered it from above, now run inside the shape
+    /// and stop being connectors; its other in-edges enter the shape from above and its other
+    /// out-edges leave it below.
     /// </summary>
     internal void PWXa(Node node, LayoutGraph graph)
     {
@@ -136,15 +137,14 @@ namespace W3
         {
           continue;
         }
-        if (RemoveConnector(sourceConnectors, edge) | RemoveConnector(sinkConnectors, edge))
-        {
-          continue;
-        }
         if (edge.Target == node)
         {
-          sourceConnectors.Add(new e5Mc(edge, true, node));
+          if (!RemoveConnector(sinkConnectors, edge))
+          {
+            sourceConnectors.Add(new e5Mc(edge, true, node));
+          }
         }
-        else
+        else if (!RemoveConnector(sourceConnectors, edge))
         {
           sinkConnectors.Add(new e5Mc(edge, false, node));
         }

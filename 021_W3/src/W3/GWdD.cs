@@ -1,0 +1,134 @@
+// Missing from the first commit; written from its callers (SeriesParallelLayout picks GWdD for a
+// series component and kWdP for a parallel one): the layouters of the composed components.
+namespace W3
+{
+  using System.Collections.Generic;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+
+  /// <summary>
+  /// Lays out a series component: its parts are stacked from its source down to its target, each
+  /// joint node between two parts, all centered on one vertical line and the minimum node distance
+  /// apart.
+  /// </summary>
+  internal sealed class GWdD : oWWk
+  {
+    public UWXT HNG5(Node node, SeriesParallelLayoutContext context)
+    {
+      LayoutGraph graph = context.GetGraph();
+      double distance = context.GetMinimumNodeDistance();
+      IMapper<Node, ComponentTerminals> terminals = node.Graph.Context.GetItemData(FW27.BW2Y);
+      ComponentTerminals info = terminals[node];
+      // The parts are put in order: each starts where the previous one ends.
+      List<Node> parts = new List<Node>();
+      for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+      {
+        parts.Add(edge.Target);
+      }
+      List<Node> ordered = new List<Node>();
+      Node start = info.GetSource();
+      while (parts.Count > 0)
+      {
+        Node next = parts.Find(part => terminals[part].GetSource() == start) ?? parts[0];
+        parts.Remove(next);
+        ordered.Add(next);
+        start = terminals[next].GetTarget();
+      }
+
+      UWXT shape = new UWXT();
+      List<UWXT> joints = new List<UWXT>();
+      List<Node> jointNodes = new List<Node>();
+      double bottom = 0;
+      for (int i = 0; i < ordered.Count; i++)
+      {
+        UWXT part = context.CreateDefaultSubtreeShape(ordered[i]);
+        kWdP.CenterOn(part, 0);
+        part.BWXq(0, (i == 0 ? 0 : bottom + distance) - part.bWXF());
+        bottom = System.Math.Max(bottom, part.YWXZ());
+        shape.aWXv(part, true);
+        if (i < ordered.Count - 1)
+        {
+          Node joint = terminals[ordered[i]].GetTarget();
+          UWXT jointShape = context.CreateNodeShape(joint);
+          jointShape.PWXa(joint, graph);
+          kWdP.CenterOn(jointShape, 0);
+          jointShape.BWXq(0, bottom + distance - jointShape.bWXF());
+          bottom = jointShape.YWXZ();
+          joints.Add(jointShape);
+          jointNodes.Add(joint);
+        }
+      }
+      // The joints join the parts only once all parts are in, so their edges to both neighbours
+      // run inside the shape.
+      for (int i = 0; i < joints.Count; i++)
+      {
+        shape.PWXa(jointNodes[i], graph);
+        shape.aWXv(joints[i], false);
+      }
+      if (node.InDegree == 0)
+      {
+        kWdP.PlaceTerminals(shape, info.GetSource(), info.GetTarget(), context);
+      }
+      return shape;
+    }
+  }
+
+  /// <summary>
+  /// Lays out a parallel component: its branches stand side by side, left to right in their order,
+  /// their tops on one line and the minimum node distance apart.
+  /// </summary>
+  internal sealed class kWdP : oWWk
+  {
+    public UWXT HNG5(Node node, SeriesParallelLayoutContext context)
+    {
+      double distance = context.GetMinimumNodeDistance();
+      UWXT shape = new UWXT();
+      double x = 0;
+      for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+      {
+        UWXT branch = context.CreateDefaultSubtreeShape(edge.Target);
+        double width = branch.CWX0() - branch.HWXk();
+        branch.BWXq(x - branch.HWXk(), -branch.bWXF());
+        x += width + distance;
+        shape.aWXv(branch, true);
+      }
+      if (node.InDegree == 0)
+      {
+        ComponentTerminals info = node.Graph.Context.GetItemData(FW27.BW2Y)[node];
+        PlaceTerminals(shape, info.GetSource(), info.GetTarget(), context);
+      }
+      return shape;
+    }
+
+    /// <summary>Moves the shape so that the center of its core (or of its bounds) lies at x.</summary>
+    internal static void CenterOn(UWXT shape, double x)
+    {
+      UWXT.D5MG core = shape.zW5x();
+      double center = core != null ? core.O5Mw() : (shape.HWXk() + shape.CWX0()) / 2;
+      shape.BWXq(x - center, 0);
+    }
+
+    /// <summary>
+    /// Places the terminals of the whole graph: its source centered above the shape and its target
+    /// centered below it, the minimum node distance away, and adds both to the shape.
+    /// </summary>
+    internal static void PlaceTerminals(UWXT shape, Node source, Node target, SeriesParallelLayoutContext context)
+    {
+      LayoutGraph graph = context.GetGraph();
+      double distance = context.GetMinimumNodeDistance();
+      double center = (shape.HWXk() + shape.CWX0()) / 2;
+      UWXT sourceShape = context.CreateNodeShape(source);
+      sourceShape.PWXa(source, graph);
+      CenterOn(sourceShape, center);
+      sourceShape.BWXq(0, shape.bWXF() - distance - sourceShape.YWXZ());
+      UWXT targetShape = context.CreateNodeShape(target);
+      targetShape.PWXa(target, graph);
+      CenterOn(targetShape, center);
+      targetShape.BWXq(0, shape.YWXZ() + distance - targetShape.bWXF());
+      shape.PWXa(source, graph);
+      shape.aWXv(sourceShape, false);
+      shape.PWXa(target, graph);
+      shape.aWXv(targetShape, false);
+    }
+  }
+}
