@@ -126,7 +126,7 @@ namespace zaldaNia.Layout.Tree
       LayoutGraphHider hider = new LayoutGraphHider(graph);
       if (AllowMultiParent)
       {
-        TreeGroupingSupport.PrepareGraph(graph, hider, null, null);
+        MultiParentSupport.IdentifyPseudoRoots(graph, hider, null, null);
       }
       // Uses the tree root when the component is a tree, otherwise the first node, which keeps the
       // dummy edges on the root side.
@@ -303,11 +303,11 @@ namespace zaldaNia.Layout.Tree
         else
         {
           // The caller's bundling setting is saved here and restored after the helper layout runs.
-          EdgeBundling existing = graph.Context.GetData(GenericTreeLayouter.EdgeBundlingDpKey);
+          EdgeBundling existing = graph.Context.GetData(W3.BundledSplineRouter.EdgeBundlingDataKey);
 
-          graph.Context.AddData(GenericTreeLayouter.EdgeBundlingDpKey, EdgeBundling);
-          GenericTreeLayouter helper = new GenericTreeLayouter();
-          helper.SetTreeEdgeMap(nonTreeEdgeMap);
+          graph.Context.AddData(W3.BundledSplineRouter.EdgeBundlingDataKey, EdgeBundling);
+          W3.BundledSplineRouter helper = new W3.BundledSplineRouter();
+          helper.SetReroutedEdges(nonTreeEdgeMap);
 
           helper.ApplyLayout(graph);
 
@@ -329,10 +329,10 @@ namespace zaldaNia.Layout.Tree
           }
 
           // restore the original edge bundling settings
-          graph.Context.Remove(GenericTreeLayouter.EdgeBundlingDpKey);
+          graph.Context.Remove(W3.BundledSplineRouter.EdgeBundlingDataKey);
           if (existing != null)
           {
-            graph.Context.AddData(GenericTreeLayouter.EdgeBundlingDpKey, existing);
+            graph.Context.AddData(W3.BundledSplineRouter.EdgeBundlingDataKey, existing);
           }
         }
       }
@@ -441,7 +441,7 @@ namespace zaldaNia.Layout.Tree
         IMapper<Node,Node> isGroupMap = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Node>();
         LayoutGraphHider hider = new LayoutGraphHider(graph);
 
-        TreeGroupingSupport.PrepareGraph(graph, hider, isGroupMap, grouping);
+        MultiParentSupport.IdentifyPseudoRoots(graph, hider, isGroupMap, grouping);
 
         // Weights 10 and 1 make the spanning tree prefer edges that do not touch a group.
         List<Edge> treeEdges = W3.GraphConnectivity.MaximumSpanningTree(graph,
