@@ -1,14 +1,9 @@
 // Missing from the first commit; written from its callers and subclasses.
 namespace zaldaNia.Analysis
 {
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
-  using zaldaNia.Layout.Graph;
-  using zaldaNia.Utils;
-  using W3;
-
+  /// <summary>A piece of work that a task executor runs.</summary>
   public partial interface IUtilTask
   {
+    void Task();
   }
 }

@@ -241,7 +241,7 @@ namespace zaldaNia.Analysis
 			IMapper<Edge, double> edgeWeightMapper = graph.Context.GetItemData(EdgeWeightDataKey);
 
 			// compute pagerank as node importance measure!
-			NodeWeighting.ComputeNodePageRankWeights(graph, nodeWeights, null, null, edgeWeightMapper, edgeDirectednessMapper, 0.85, 0.001);
+			PageRankComputation.Compute(graph, nodeWeights, null, null, edgeWeightMapper, edgeDirectednessMapper, 0.85, 0.001);
 			// compute node degree
 			if (graph.Edges.Count < 1000)
 			{

@@ -138,7 +138,7 @@ namespace zaldaNia.Analysis.Aggregation
 					IMapper<Edge, double?> itemData = graph.Context.GetItemData<double?>(LayoutKeys.EdgeDirectednessDataKey);
 					// Cluster count is bounded between 0 and the node count; the return value is
 					// the number of clusters, used below to size the array.
-					int num = GraphClustering.EdgeBetweennessClustering(graph, clusterIds, !IsUndirected(graph, itemData), 0, graph.Nodes.Count, null);
+					int num = W3.ClusteringAlgorithms.EdgeBetweennessClustering(graph, clusterIds, !IsUndirected(graph, itemData), 0, graph.Nodes.Count, null);
 					NodeAggregationInfo nodeAggregationInfo = new NodeAggregationInfo(null, true);
 					NodeAggregationInfo[] array = new NodeAggregationInfo[num];
 					for (int i = 0; i < num; i++)
@@ -149,7 +149,7 @@ namespace zaldaNia.Analysis.Aggregation
 					{
 						// Assumes cluster ids lie in the range 0 to num - 1.
 						NodeAggregationInfo nodeAggregationInfo2 = array[clusterIds[item]];
-						result[item] = new NodeAggregationInfo(nodeAggregationInfo2, isRealCluster: false);
+						result[item] = new NodeAggregationInfo(nodeAggregationInfo2, false);
 					}
 					graph.DisposeDataMap(clusterIds);
 				}
@@ -210,7 +210,7 @@ namespace zaldaNia.Analysis.Aggregation
 					IMapper<Node, int> clusterIds = graph.CreateNodeDataMap<int>();
 					IMapper<Node, double> itemData = graph.Context.GetItemData<double>(LayoutGraphNodeAggregation.NodeWeightDataKey);
 					IMapper<Edge, double> itemData2 = graph.Context.GetItemData<double>(LayoutGraphNodeAggregation.EdgeWeightDataKey);
-					int num = GraphClustering.LabelPropagation(graph, clusterIds, null, itemData, itemData2, null);
+					int num = W3.ClusteringAlgorithms.LabelPropagation(graph, clusterIds, null, itemData, itemData2, null);
 					YList<Node>[] array = GroupByCluster(graph, clusterIds, num);
 					graph.DisposeDataMap(clusterIds);
 					NodeAggregationInfo root = new NodeAggregationInfo(null, true);
@@ -220,7 +220,7 @@ namespace zaldaNia.Analysis.Aggregation
 						NodeAggregationInfo nodeAggregationInfo = new NodeAggregationInfo(root, true);
 						foreach (Node item in members)
 						{
-							result[item] = new NodeAggregationInfo(nodeAggregationInfo, isRealCluster: false);
+							result[item] = new NodeAggregationInfo(nodeAggregationInfo, false);
 						}
 					}
 				}
@@ -363,7 +363,7 @@ namespace zaldaNia.Analysis.Aggregation
 
 		private class PriorityBasedAlgorithm : INodeAggregationAlgorithm
 		{
-			internal static readonly NodeDataKey<bool> PriorityNodesDataKey = AggregationKeys.PriorityNodesDataKey;
+			internal static readonly NodeDataKey<bool> PriorityNodesDataKey = W3.LayoutDataKeys.PriorityNodesDataKey;
 
 			public bool IsApplicable(AggregationContext context)
 			{
@@ -377,17 +377,15 @@ namespace zaldaNia.Analysis.Aggregation
 					IMapper<Node, bool> itemData = graph.Context.GetItemData<bool>(PriorityNodesDataKey);
 					// The priority mapper and the result mapper are passed to the spanning tree
 					// clustering through the graph context and removed again after it finishes.
-					graph.Context.AddItemData(SpanningTreeClustering.PriorityNodesDataKey, itemData);
-					graph.Context.AddItemData(SpanningTreeClustering.AggregationInfoDataKey, result);
-					SpanningTreeClustering clustering = new SpanningTreeClustering();
-					// Clusters are built from a spanning forest that is not required to be
-					// minimal.
-					clustering.SetMinimumSpanningForest(false);
-					clustering.SetMaximumClusterSize(context.GetMaximumClusterSize());
-					clustering.SetMinimumClusterSize(context.GetMinimumClusterSize());
-					clustering.Run(graph);
-					graph.Context.Remove(SpanningTreeClustering.PriorityNodesDataKey);
-					graph.Context.Remove(SpanningTreeClustering.AggregationInfoDataKey);
+					graph.Context.AddItemData(W3.NodeAggregationCore.AggregationNodeDataKey, itemData);
+					graph.Context.AddItemData(W3.NodeAggregationCore.AggregationInfoDataKey, result);
+					W3.NodeAggregationCore clustering = new W3.NodeAggregationCore();
+					// Clusters are built from a maximum-weight spanning forest, not a minimal one.
+					clustering.SetMaximumChildCount(context.GetMaximumClusterSize());
+					clustering.SetPreferredNeighborCount(context.GetMinimumClusterSize());
+					clustering.Aggregate(graph);
+					graph.Context.Remove(W3.NodeAggregationCore.AggregationNodeDataKey);
+					graph.Context.Remove(W3.NodeAggregationCore.AggregationInfoDataKey);
 				}
 				catch (Exception)
 				{
@@ -437,7 +435,7 @@ namespace zaldaNia.Analysis.Aggregation
 						result[graph.Nodes.First] = single;
 						return true;
 					}
-					HierarchicalClusteringDendrogram hierarchicalClusteringDendrogram = GraphClustering.HierarchicalClustering(graph, (first, second) => PointD.Distance(first.Layout.Center, second.Layout.Center), HierarchicalClusteringLinkage.Average);
+					HierarchicalClusteringDendrogram hierarchicalClusteringDendrogram = W3.ClusteringAlgorithms.HierarchicalClustering(graph, (first, second) => PointD.Distance(first.Layout.Center, second.Layout.Center), HierarchicalClusteringLinkage.Average);
 					IMapper<Node, NodeAggregationInfo> iMapper = zaldaNia.Utils.Mappers.CreateMapper<Node, NodeAggregationInfo>();
 					Node root = hierarchicalClusteringDendrogram.Root;
 					NodeAggregationInfo nodeAggregationInfo = new NodeAggregationInfo(null, true);
@@ -505,7 +503,7 @@ namespace zaldaNia.Analysis.Aggregation
 					int k = Math.Min(context.GetMaximumClusterSize(), 10);
 					IMapper<Node, PointD> centers = Mappers.FromDelegate<Node, PointD>(node => node.Layout.Center, null);
 					// Runs at most 100 iterations with Euclidean distance on node centers.
-					int clusterCount = GraphClustering.KMeansClustering(graph, clusterIds, centers, KMeansDistanceMetric.Euclidean, k, 100, null);
+					int clusterCount = W3.ClusteringAlgorithms.KMeansClustering(graph, clusterIds, centers, KMeansDistanceMetric.Euclidean, k, 100, null);
 					NodeAggregationInfo root = new NodeAggregationInfo(null, true);
 					IMapper<Node, bool> topLevelNodes = graph.Context.GetItemData<bool>(LayoutGraphNodeAggregation.TopLevelNodesDataKey);
 					// With top-level nodes, each remaining node is attached to its nearest
