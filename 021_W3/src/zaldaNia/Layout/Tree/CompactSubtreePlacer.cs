@@ -211,7 +211,7 @@ namespace zaldaNia.Layout.Tree
                             MinimumFirstSegmentLength = MinimumFirstSegmentLength,
                             MinimumLastSegmentLength = MinimumLastSegmentLength
                         };
-                        result.ph5.yhm(true);
+                        result.corePlacer.yhm(true);
                         return result;
                     }
                 case W3.SubtreePlacement.Chain:
@@ -408,6 +408,13 @@ namespace zaldaNia.Layout.Tree
             internal CompactSubtreePlacer c53Z()
             {
                 return owner;
+            }
+
+            /// <summary>Forgets the placer and processor chosen in an earlier layout.</summary>
+            internal void Reset()
+            {
+                placer = null;
+                processor = null;
             }
         }
 

@@ -82,7 +82,7 @@ namespace zaldaNia.Layout.Tree
 		private IMapper<Edge, LabelProxy[]> m_edgeLabelProxies;
 		private IMapper<Node, LabelProxy[]> m_nodeLabelProxies;
 		private IMapper<Node, InsetsD?> m_nodeMarginProvider;
-		private NodeTypeComparer m_nodeTypeComparer;
+		private Ns1 m_nodeTypeComparer;
 		private bool m_fromSketchMode;
 
 		private readonly double EDGELABEL_HORIZONTAL_MARGIN = 2;
@@ -508,6 +508,8 @@ namespace zaldaNia.Layout.Tree
 			}
 
 			m_abortController = graph.Context.LayoutAbortController;
+			// The depth information of bus-style level aligned placers is computed anew for each layout.
+			cBn = null;
 			CollectOriginalNodes(graph);
 			bool grouped = LayoutGraphGrouping.IsGrouped(graph) && m_groupingSupported;
 			m_groupHierarchy = null;
@@ -575,7 +577,7 @@ namespace zaldaNia.Layout.Tree
 					{
 						if (nodeTypes[node] != null)
 						{
-							m_nodeTypeComparer = new NodeTypeComparer(graph, nodeTypes, null);
+							m_nodeTypeComparer = new Ns1(graph, nodeTypes, null);
 							break;
 						}
 					}
@@ -609,7 +611,7 @@ namespace zaldaNia.Layout.Tree
 				Node root = W3.TreeAlgorithms.GetRoot(graph);
 				if (m_nodeTypeComparer != null)
 				{
-					m_nodeTypeComparer.Initialize(root);
+					m_nodeTypeComparer.ksM(root);
 				}
 				if (grouped)
 				{
@@ -752,30 +754,30 @@ namespace zaldaNia.Layout.Tree
 				placer = new LevelAlignedSubtreePlacer(null) { RootAlignment = SubtreeRootAlignment.CenterOfPorts };
 			}
 
-			FastTreeEdgeStyle edgeStyle = placer.EdgeRoutingStyle == LevelAlignedSubtreePlacerRoutingStyle.Orthogonal
-				? FastTreeEdgeStyle.Orthogonal
-				: FastTreeEdgeStyle.Straight;
+			gFu edgeStyle = placer.EdgeRoutingStyle == LevelAlignedSubtreePlacerRoutingStyle.Orthogonal
+				? gFu.EFe
+				: gFu.Straight;
 			// The cast is valid because CheckGraphCompliance allows only TreeLayoutPortAssigner
 			// before this method is called.
 			var assigner = (TreeLayoutPortAssigner)(graph.Context.GetItemData<ITreeLayoutPortAssigner>(PortAssignerDataKey)?[graph.Nodes.First] ?? m_defaultPortAssigner);
-			FastTreePortStyle portStyle = assigner.Mode == PortAssignmentMode.Center
-				? FastTreePortStyle.Center
-				: FastTreePortStyle.Distributed;
+			FFM portStyle = assigner.Mode == PortAssignmentMode.Center
+				? FFM.dF8
+				: FFM.zFP;
 
-			var fastLayout = new FastTreeLayout();
+			var fastLayout = new Xpn();
 			ConfigureOutEdgeOrder(graph, fastLayout);
-			fastLayout.SetEdgeStyle(edgeStyle);
-			fastLayout.SetLayerSpacing(placer.LayerSpacing);
+			fastLayout.cp0(edgeStyle);
+			fastLayout.vpC(placer.LayerSpacing);
 			// The bus alignment splits the layer spacing between parent and child: alignment 0.3
 			// with spacing 40 gives 12 above and 28 below the bus.
-			fastLayout.SetParentBusDistance(placer.LayerSpacing * placer.BusAlignment);
-			fastLayout.SetChildBusDistance(placer.LayerSpacing * (1 - placer.BusAlignment));
-			fastLayout.SetNodeSpacing(placer.Spacing);
-			fastLayout.SetPortStyle(portStyle);
+			fastLayout.HFd(placer.LayerSpacing * placer.BusAlignment);
+			fastLayout.hFg(placer.LayerSpacing * (1 - placer.BusAlignment));
+			fastLayout.mps(placer.Spacing);
+			fastLayout.ypp(portStyle);
 			fastLayout.ApplyLayout(graph);
 		}
 
-		private static void ConfigureOutEdgeOrder(LayoutGraph graph, FastTreeLayout fastLayout)
+		private static void ConfigureOutEdgeOrder(LayoutGraph graph, Xpn fastLayout)
 		{
 			IMapper<Node, object> nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
 			bool hasNodeTypes = false;
@@ -793,14 +795,14 @@ namespace zaldaNia.Layout.Tree
 			Comparison<Edge> comparison = graph.Context.GetItemData(OutEdgeComparisonDataKey)?[graph.Nodes.First];
 			if (comparison == null)
 			{
-				comparison = TreeRootUtil.CreateDefaultOutEdgeComparison();
+				comparison = l4T.O4H();
 			}
 			if (hasNodeTypes)
 			{
-				fastLayout.OutEdgeComparer = new NodeTypeComparer(graph, nodeTypes, comparison);
+				fastLayout.eFy = new Ns1(graph, nodeTypes, comparison);
 				return;
 			}
-			fastLayout.OutEdgeComparer = ComparerUtil.FromComparison<Edge>(comparison);
+			fastLayout.eFy = Comparer<Edge>.Create(comparison);
 		}
 
 		private void CollectOriginalNodes(LayoutGraph graph)
@@ -814,7 +816,7 @@ namespace zaldaNia.Layout.Tree
 
 		private void BuildGroupHierarchyLayerOffsetMapper([NotNull] LayoutGraph graph, [NotNull] YList<Node> groupNodes)
 		{
-			IMapper<Node, LayerPaddingData.NodeData> layerData = graph.Context.GetItemData<LayerPaddingData.NodeData>(LayerPaddingData.NodeDataKey);
+			IMapper<Node, mhJ.z51y> layerData = graph.Context.GetItemData(mhJ.kh9);
             if (layerData == null || m_groupNodePaddingDataProvider == null)
 		        return;
 		    IMapper<Node, SizeD?> minimumGroupNodeSizes = graph.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
@@ -825,7 +827,7 @@ namespace zaldaNia.Layout.Tree
 			foreach (var node in groupNodes)
 			{
 				var nodeGroupPadding = m_groupNodePaddingDataProvider[node];
-				var childrenInsets = NodeMarginUtil.GetGroupInsets(graph, node);
+				var childrenInsets = NodeMarginUtil.GetNodeMargins(graph, node);
 				if (!nodeGroupPadding.HasValue && InsetsD.Empty.Equals(childrenInsets))
 				{
 					if (minimumGroupNodeSizes == null || !minimumGroupNodeSizes[node].HasValue)
@@ -843,23 +845,23 @@ namespace zaldaNia.Layout.Tree
 				    var desNodeTreeInfo = layerData[desCandidate];
 					if (desNodeTreeInfo == null) continue;
 
-					if (desNodeTreeInfo.LayerIndex() >= maxLayerIdx)
+					if (desNodeTreeInfo.Y51A() >= maxLayerIdx)
 					{
 						//if a new layer has been found
-						if (desNodeTreeInfo.LayerIndex() > maxLayerIdx)
+						if (desNodeTreeInfo.Y51A() > maxLayerIdx)
 						{
-							maxLayerIdx = desNodeTreeInfo.LayerIndex();
+							maxLayerIdx = desNodeTreeInfo.Y51A();
 							bottomNodes.Clear();
 						}
 						bottomNodes.Add(desCandidate);
 
 					}
-					if (desNodeTreeInfo.LayerIndex() <= minLayerIdx)
+					if (desNodeTreeInfo.Y51A() <= minLayerIdx)
 					{
 						//if a new layer has been found
-						if (desNodeTreeInfo.LayerIndex() < minLayerIdx)
+						if (desNodeTreeInfo.Y51A() < minLayerIdx)
 						{
-							minLayerIdx = desNodeTreeInfo.LayerIndex();
+							minLayerIdx = desNodeTreeInfo.Y51A();
 							topNodes.Clear();
 						}
 						topNodes.Add(desCandidate);
@@ -911,8 +913,8 @@ namespace zaldaNia.Layout.Tree
                 }
                 if (placer is LevelAlignedSubtreePlacer)
                 {
-                    MatrixMath.Matrix labelingPlacement = MatrixMath.Matrix.FromTransform(((LevelAlignedSubtreePlacer)placer).Transformation);
-                    topsAndBottoms.ApplyPadding(node, this, labelingPlacement, topEdgeOffsetMapper[node], bottomEdgeOffsetMapper[node]);
+                    Lf4.B5lp labelingPlacement = Lf4.B5lp.r5lf(((LevelAlignedSubtreePlacer)placer).Transformation);
+                    topsAndBottoms.z51m(node, this, labelingPlacement, topEdgeOffsetMapper[node], bottomEdgeOffsetMapper[node]);
                 }
             }
 		}
@@ -1100,7 +1102,7 @@ namespace zaldaNia.Layout.Tree
 			{
 				// The node type comparer wraps the current comparison and is reset afterwards,
 				// because one instance is shared by all nodes.
-				m_nodeTypeComparer.Delegate = comp2;
+				m_nodeTypeComparer.rsi = comp2;
 				comp2 = m_nodeTypeComparer.Compare;
 			}
 
@@ -1108,7 +1110,7 @@ namespace zaldaNia.Layout.Tree
 				sortingCallback(comp2);
 
 			if (m_nodeTypeComparer != null)
-				m_nodeTypeComparer.Delegate = null;
+				m_nodeTypeComparer.rsi = null;
 		}
 
 		/// <summary>
@@ -1616,7 +1618,7 @@ namespace zaldaNia.Layout.Tree
 			}
 
 			// retrieve root of tree
-			Node root = TreeRootUtil.GetSelectedRoot(graph, SelectedRootDataKey);
+			Node root = l4T.P4U(graph, SelectedRootDataKey);
 			if (root == null)
 				root = W3.TreeAlgorithms.GetRoot(graph);
 
@@ -1626,7 +1628,7 @@ namespace zaldaNia.Layout.Tree
 			{
 				IMapper<Node, int> breadthFirstPosInNodes = Mappers.CreateMapper<Node, int>();
 				int idx = 0;
-				foreach (var node in TreeTraversal.BreadthFirstOrder(graph))
+				foreach (var node in UXnY.OXn1(graph, new[] { root }).SelectMany(layer => layer))
 				{
 					breadthFirstPosInNodes[node] = idx++;
 				}
@@ -1991,7 +1993,7 @@ namespace zaldaNia.Layout.Tree
 					}
 				}
 
-				RectD result = AddGroupInsets(graph, groupNode, bounds.ToRectD());
+				RectD result = AddPadding(graph, groupNode, bounds.ToRectD());
 				IMapper<Node, SizeD?> minimumSizes = graph.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
 				if (minimumSizes != null)
 				{
@@ -2298,7 +2300,7 @@ namespace zaldaNia.Layout.Tree
 					AddBoundsToShape(bounds);
 					return;
 				}
-				PointD[] corners = GeometryUtil.GetCorners(rectangle);
+				PointD[] corners = RectangleGeometry.GetCorners(rectangle);
 				for (int i = 0; i < corners.Length; i++)
 				{
 					PointD p1 = corners[i];
