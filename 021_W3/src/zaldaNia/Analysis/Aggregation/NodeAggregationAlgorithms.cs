@@ -105,7 +105,7 @@ namespace zaldaNia.Analysis.Aggregation
 				{
 					IMapper<Node, int> nodeColoring = graph.CreateNodeDataMap<int>();
 					IMapper<Edge, double> itemData = graph.Context.GetItemData<double>(LayoutGraphNodeAggregation.EdgeWeightDataKey);
-					new LouvainModularityClustering().Run(graph, nodeColoring, itemData, result);
+					new W3.LouvainModularityClustering().Cluster(graph, nodeColoring, itemData, result);
 					graph.DisposeDataMap(nodeColoring);
 				}
 				catch (Exception)
