@@ -34,8 +34,8 @@ namespace zaldaNia.Layout.Router
 
     private readonly Myk<object, object> contextData = new Myk<object, object>();
 
-    internal double[] values;
-    internal object tag;
+    internal double[] TargetDistances;
+    internal object WorkerData;
     private CellOccupancy attachedData;
     private Myk<object, object> secondaryData;
     internal ObstaclePartition.CellData partitionEntry;
@@ -158,11 +158,11 @@ namespace zaldaNia.Layout.Router
     {
       // Cells with no value array read as 0 at any index; with an array, an index out of range
       // throws.
-      if (values == null)
+      if (TargetDistances == null)
       {
         return 0;
       }
-      return values[index];
+      return TargetDistances[index];
     }
 
     /// <summary>
