@@ -22,7 +22,7 @@ zaldaNia.Utils.IMapper<Edge,bool> edgeFlags;
 readonly zaldaNia.Layout.Graph.LayoutGraph layoutGraph;
 readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, SeriesParallelLayout.E5MW> nodeData;
 readonly zaldaNia.Utils.IMapper<Edge, SeriesParallelLayout.G5MX> edgeData;
-readonly hOh layoutHelper;
+readonly EdgeLabelOrientationSupport layoutHelper;
 readonly double scaleFactor;
 readonly zaldaNia.Utils.IMapper<Edge, PointD> edgePoints;
 readonly double minimumNodeDistance;
@@ -46,7 +46,7 @@ nodeShapes=graph.CreateNodeDataMap<UWXT>();
 nodeData=graph.CreateNodeDataMap<SeriesParallelLayout.E5MW>();
 edgeData=graph.CreateEdgeDataMap<SeriesParallelLayout.G5MX>();
 scaleFactor=2.0;
-layoutHelper=new DMn();
+layoutHelper=new EdgeLabelOrientationSupport();
 decomposition=new lWdJ(graph,this);
 defaultPortAssigner=layout.DefaultPortAssigner;
 defaultOutEdgeComparer=new wWdx();
@@ -112,9 +112,9 @@ UWXT shape=nodeShapes[node];
 if(shape!=null){
 return shape;
 }
-rWdy info=node.Graph.Context.GetItemData<rWdy>(FW27.BW2Y)[node];
-if(info.dWdN()==default){
-return new UWXT(info.OWdm().VX3d(info.RWdE()));
+ComponentTerminals info=node.Graph.Context.GetItemData<ComponentTerminals>(FW27.BW2Y)[node];
+if(info.GetComponent()==default){
+return new UWXT(info.GetSource().VX3d(info.GetTarget()));
 }
 return new UWXT();
 }
@@ -157,7 +157,7 @@ return this.nodeData;
 public zaldaNia.Utils.IMapper<Edge, SeriesParallelLayout.G5MX> GetEdgeData(){
 return this.edgeData;
 }
-public hOh GetLayoutHelper(){
+public EdgeLabelOrientationSupport GetLayoutHelper(){
 return this.layoutHelper;
 }
 public double GetScaleFactor(){
