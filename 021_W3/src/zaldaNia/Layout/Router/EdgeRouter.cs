@@ -2125,7 +2125,7 @@ namespace zaldaNia.Layout.Router
 
         private void ReleasePorts(Edge edge, PathSearchContext context)
         {
-            var result = context.GetPathSearchResults().AWac(edge);
+            var result = context.GetPathSearch().GetResult(edge);
             var portData = context.Configuration.GetPortCandidateInfo(edge);
             portData.nWqG(result, true);
             portData.nWqG(result, false);
@@ -2154,7 +2154,7 @@ namespace zaldaNia.Layout.Router
                 foreach (var edge in edgeGroup) {
                     var key = context.GetAdjacencyHandler(edge);
                     ReleasePorts(edge, context);
-                    context.GetPathSearchResults().kWa9(context, edge, null);
+                    context.GetPathSearch().SetResult(context, edge, null);
                     var selection = selections[key];
                     previousSelections[key] = selection;
                     selections[key] = null;
