@@ -77,7 +77,7 @@ namespace W3 {
             if (onlyPorts || policyPolicyPolicy != zaldaNia.Layout.AlignmentPolicy.SnapXY) {
                 var portAssignment = AlignNodes(sourceNodes, policyPolicyPolicy);
 
-                var graphManager = CreateGraphManager(graph, policyPolicyPolicy, isTentative, portAssignment.QX4e, portAssignment.eX4M, onlyPorts);
+                var graphManager = CreateGraphManager(graph, policyPolicyPolicy, isTentative, portAssignment.yLanes, portAssignment.xLanes, onlyPorts);
 
                 if (abortController.Check()) {
                     return;
@@ -94,8 +94,8 @@ namespace W3 {
                         new W3e<TXuR>(graph),
                         zaldaNia.Layout.AlignmentPolicy.SnapY,
                         isTentative,
-                        snapYAssignment.QX4e,
-                        snapYAssignment.eX4M,
+                        snapYAssignment.yLanes,
+                        snapYAssignment.xLanes,
                         false);
 
                 // Stops before solving if abortController.Check() is true, which also leaves the X pass unrun.
@@ -111,8 +111,8 @@ namespace W3 {
                         new W3e<TXuR>(graph),
                         zaldaNia.Layout.AlignmentPolicy.SnapX,
                         isTentative,
-                        snapXAssignment.QX4e,
-                        snapXAssignment.eX4M,
+                        snapXAssignment.yLanes,
+                        snapXAssignment.xLanes,
                         false);
 
                 if (abortController.Check()) {
@@ -128,12 +128,12 @@ namespace W3 {
         /// <summary>
         /// Calls groupLayoutHelper.HasChildren, so this is only valid when a grouping exists.
         /// </summary>
-        W3e<GMH.hX4S> GetChildlessNodes(W3e<GMH.hX4S> nodeInfos) {
+        W3e<LaneAssigner.Item> GetChildlessNodes(W3e<LaneAssigner.Item> nodeInfos) {
             // collect all nodes with no children
-            W3e<GMH.hX4S> childless = new W3e<GMH.hX4S>();
+            W3e<LaneAssigner.Item> childless = new W3e<LaneAssigner.Item>();
             for (int i = 0; i < nodeInfos.S3H(); i++) {
-                GMH.hX4S nodeInfo = nodeInfos.G39(i);
-                NodeConstraint node = (NodeConstraint)nodeInfo.KNJL();
+                LaneAssigner.Item nodeInfo = nodeInfos.G39(i);
+                NodeConstraint node = (NodeConstraint)nodeInfo.GetOwner();
                 if (!groupLayoutHelper.HasChildren(node.lXlZ())) {
                     childless.K3x(nodeInfo);
                 }
@@ -142,15 +142,15 @@ namespace W3 {
             return childless;
         }
 
-        GMH.eX4R AlignNodes(W3e<NodeConstraint> sourceNodeInfos, zaldaNia.Layout.AlignmentPolicy policy) {
-            W3e<GMH.hX4S> nodeInfos = GenerateSourceTargetLines(sourceNodeInfos);
+        LaneAssigner.Result AlignNodes(W3e<NodeConstraint> sourceNodeInfos, zaldaNia.Layout.AlignmentPolicy policy) {
+            W3e<LaneAssigner.Item> nodeInfos = GenerateSourceTargetLines(sourceNodeInfos);
             // Only childless nodes are snapped; group nodes keep their coordinates, while GenerateLines
             // still receives every node.
             bTv.YTU(GetChildlessNodes(nodeInfos), policy);
             return GenerateLines(policy, nodeInfos);
         }
 
-        VXuM CreateGraphManager(W3e<TXuR> graph, zaldaNia.Layout.AlignmentPolicy orientation, bool isTentative, W3e<GMH.cX4E> layers, W3e<GMH.cX4E> otherLayers,
+        VXuM CreateGraphManager(W3e<TXuR> graph, zaldaNia.Layout.AlignmentPolicy orientation, bool isTentative, W3e<LaneAssigner.Lane> layers, W3e<LaneAssigner.Lane> otherLayers,
             bool onlyPorts) {
             // Port-direction hints and the extra constraints from CreateGridConstraints are added only for tentative
             // runs that have cell descriptors in cellInfo.
@@ -180,15 +180,15 @@ namespace W3 {
             return graphManager;
         }
 
-        protected override void CreateIntraConstraints(VXuM graphManager, zaldaNia.Layout.ConstraintOrientation orientation, GMH.hX4S nodeInfo, TXuR node) {
+        protected override void CreateIntraConstraints(VXuM graphManager, zaldaNia.Layout.ConstraintOrientation orientation, LaneAssigner.Item nodeInfo, TXuR node) {
             W3e<TXuR> sourceNodes = new W3e<TXuR>();
             sourceNodes.K3x(node);
             W3e<TXuR> targets = new W3e<TXuR>();
-            W3e<GMH.hX4S> edgeInfos = nodeInfo.qX4a;
+            W3e<LaneAssigner.Item> edgeInfos = nodeInfo.overlapping;
             for (int i = 0; i < edgeInfos.S3H(); i++) {
-                // Each entry in qX4a is added as a target node of the constraint, with the given
+                // Each overlapping entry is added as a target node of the constraint, with the given
                 // node as the only source.
-                XXu5 edge = (XXu5)edgeInfos.G39(i).KNJL();
+                XXu5 edge = (XXu5)edgeInfos.G39(i).GetOwner();
                 targets.K3x(edge);
             }
 
@@ -217,10 +217,10 @@ namespace W3 {
             }
         }
 
-        protected override zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor GetCellLocation(GMH.cX4E nodeLayer) {
-            for (int i = 0; i < nodeLayer.hX43.S3H(); i++) {
-                GMH.hX4S nodeInfo = (GMH.hX4S)nodeLayer.hX43.G39(i);
-                var n = ((NodeConstraint)nodeInfo.KNJL()).lXlZ();
+        protected override zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor GetCellLocation(LaneAssigner.Lane nodeLayer) {
+            for (int i = 0; i < nodeLayer.members.S3H(); i++) {
+                LaneAssigner.Item nodeInfo = (LaneAssigner.Item)nodeLayer.members.G39(i);
+                var n = ((NodeConstraint)nodeInfo.GetOwner()).lXlZ();
                 // cellInfo may be null, and then no layer has a cell.
                 var cellDesc = cellInfo?[n];
                 // The first fixed (non-dynamic) cell descriptor among the layer's nodes decides
@@ -233,7 +233,7 @@ namespace W3 {
             return null;
         }
 
-        protected override bool IsHorizontalAlignmentCompGroup(GMH.cX4E nodeLayer) {
+        protected override bool IsHorizontalAlignmentCompGroup(LaneAssigner.Lane nodeLayer) {
             return true;
         }
 
