@@ -242,7 +242,7 @@ namespace W3
 					OrthogonalInterval enterInterval = firstEntrance.EnterInterval;
 					// The exit interval must lie on the same line as the first entrance, within a
 					// tolerance of 1E-06.
-					if (enterInterval.Vertical == exitInterval.Vertical && enterInterval.PWnQ(exitInterval) < 1E-06)
+					if (enterInterval.Vertical == exitInterval.Vertical && enterInterval.LocationDistanceTo(exitInterval) < 1E-06)
 					{
 						Direction? exitDirection = edgeCellInfo.ExitDirection;
 						Direction oppositeDirection = KPz.MO2(firstEntrance.EnterDirection.Value);

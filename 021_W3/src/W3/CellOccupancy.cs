@@ -136,9 +136,9 @@ namespace W3
 
 		private W3e<PartitionCell> FindCells(RectD area)
 		{
-			if ((cell.Partition is dWRh))
+			if ((cell.Partition is ObstaclePartition))
 			{
-				return ((dWRh) cell.Partition).xWeY(area);
+				return ((ObstaclePartition) cell.Partition).FindFinalIntersectingCells(area);
 			}
 			return new W3e<PartitionCell>((ICollection<PartitionCell>) cell.Partition.GetIntersectingCells(area));
 		}
@@ -362,7 +362,7 @@ namespace W3
 		{
 			// Registration by key is optional. Without the mapper in the graph context, the
 			// segments are still inserted, but nothing is recorded for a later lookup.
-			var map = graph.Context.GetData<IMapper<object, List<Registration>>>(zaldaNia.Layout.Router.EdgeRouter.tWOi);
+			var map = graph.Context.GetData<IMapper<object, List<Registration>>>(zaldaNia.Layout.Router.EdgeRouter.SelectionDataKey);
 			if (map == null)
 			{
 				return;
@@ -734,7 +734,7 @@ namespace W3
 				{
 					owner.SetEdgeCellInfos(new YList<EdgeCellInfo>());
 				}
-				EdgeCellSegment[] segments = GetEdgeCellInfo().TWMM();
+				EdgeCellSegment[] segments = GetEdgeCellInfo().GetSegments();
 				infoCell = owner.GetEdgeCellInfos().AddLast(GetEdgeCellInfo());
 				segmentCells = new W3e<ListCell<SegmentEntry>>(segments.Length);
 				for (int i = 0; i < segments.Length; i++)
@@ -801,7 +801,7 @@ namespace W3
 				{
 					owner.GetEdgeCellInfos().RemoveCell(infoCell);
 					infoCell = null;
-					EdgeCellSegment[] segments = GetEdgeCellInfo().TWMM();
+					EdgeCellSegment[] segments = GetEdgeCellInfo().GetSegments();
 					for (int i = 0; i < segments.Length; i++)
 					{
 						EdgeCellSegment segment = segments[i];

@@ -47,8 +47,8 @@ namespace W3
     {
       // Grouped segments are looked up by their group key, which is the same key AddFixedOrder
       // stores.
-      EdgeSegmentCell firstKey = first.GetAdjustmentInfo() != null ? first.GetAdjustmentInfo().KWFa() : first;
-      EdgeSegmentCell secondKey = second.GetAdjustmentInfo() != null ? second.GetAdjustmentInfo().KWFa() : second;
+      EdgeSegmentCell firstKey = first.GetAdjustmentInfo() != null ? first.GetAdjustmentInfo().GetRepresentative() : first;
+      EdgeSegmentCell secondKey = second.GetAdjustmentInfo() != null ? second.GetAdjustmentInfo().GetRepresentative() : second;
       var pair = new CellSegmentComparer.SegmentPair(firstKey, secondKey);
 
       // Fixed orders from the cell computation come before the global order. A reversed pair
@@ -376,8 +376,8 @@ namespace W3
     /// <param name="order"> the integer with the represents the local order. </param>
     private void AddFixedOrder(EdgeSegmentCell first, EdgeSegmentCell second, int order, List<CellSegmentComparer.SegmentPair> fixedPairs)
     {
-      EdgeSegmentCell firstKey = first.GetAdjustmentInfo() != null ? first.GetAdjustmentInfo().KWFa() : first;
-      EdgeSegmentCell secondKey = second.GetAdjustmentInfo() != null ? second.GetAdjustmentInfo().KWFa() : second;
+      EdgeSegmentCell firstKey = first.GetAdjustmentInfo() != null ? first.GetAdjustmentInfo().GetRepresentative() : first;
+      EdgeSegmentCell secondKey = second.GetAdjustmentInfo() != null ? second.GetAdjustmentInfo().GetRepresentative() : second;
 
       // Segments that share the same GetAdjustmentInfo group have the same key, and no order is stored between
       // them.
@@ -462,7 +462,7 @@ namespace W3
         // order.
         if (segment.GetAdjustmentInfo() != null)
         {
-          foreach (EdgeSegmentCell member in segment.GetAdjustmentInfo().KWFK())
+          foreach (EdgeSegmentCell member in segment.GetAdjustmentInfo().GetMembers())
           {
             handled.Add(member);
             result.K3x(member);

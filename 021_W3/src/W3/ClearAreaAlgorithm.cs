@@ -495,7 +495,7 @@ namespace W3
 				{
 					YList<PointD> path = edgePaths[edge];
 					edgePaths[edge] = rXAg.oXA7(edge);
-					rXAg.KXAX(edge, path);
+					rXAg.TXAy(edge, path);
 				}
 			}
 			bool vertical = mode == w2mq.e2mp || mode == w2mq.O2mh;
@@ -512,7 +512,7 @@ namespace W3
 				}
 				foreach (Edge edge in graph.Edges)
 				{
-					rXAg.KXAX(edge, edgePaths[edge]);
+					rXAg.TXAy(edge, edgePaths[edge]);
 				}
 			}
 			YList<Edge> crossings = useHorizontal ? horizontalCrossings : verticalCrossings;
@@ -1365,7 +1365,7 @@ namespace W3
 									{
 										foreach (Edge edge in node.OutEdges)
 										{
-											rXAg.KXAX(edge, edgePaths[edge]);
+											rXAg.TXAy(edge, edgePaths[edge]);
 										}
 									}
 								}

@@ -294,8 +294,8 @@ namespace W3
       return points.ToArray();
     }
 
-    /// <summary>Adds a bend at the end of the edge's bends.</summary>
-    internal static void sXA3(Edge edge, double x, double y) => edge.AddBend(x, y);
+    /// <summary>Adds a bend before the edge's other bends, so it becomes the first bend.</summary>
+    internal static Bend sXA3(Edge edge, double x, double y) => edge.AddBend(x, y, edge.Bends.First, zaldaNia.Layout.RelativePosition.Before);
 
     /// <summary>The first segment of the edge's path.</summary>
     internal static LineSegment RXAR(Edge edge)

@@ -7,7 +7,7 @@ namespace W3
 {
   using zaldaNia.Layout.Circular;
 
-  internal class CompactDiskSubLayout : gXiL
+  internal class CompactDiskSubLayout : SingleCycleLayout
   {
     private RadialNodeLabelPlacement nodeLabelPlacement;
 
@@ -29,17 +29,17 @@ namespace W3
         node => System.Math.Max(node.Layout.Width, node.Layout.Height), null);
     }
 
-    internal override double gNjP(YList<Node> layerList, double aspectRatio)
+    internal override double CalculateRadius(YList<Node> layerList, double aspectRatio)
     {
       CompactDiskLayout compactDiskLayout = new CompactDiskLayout();
-      LayoutGraph layoutGraph = KXi8();
-      compactDiskLayout.MinimumNodeDistance = this.UXi9();
+      LayoutGraph layoutGraph = GetGraph();
+      compactDiskLayout.MinimumNodeDistance = this.GetMinimumNodeDistance();
       compactDiskLayout.NodeLabelPlacement = this.NodeLabelPlacement;
       // Every layout setting is copied onto a fresh CompactDiskLayout on each call, so changes
       // made between calls take effect.
-      compactDiskLayout.FromSketchMode = this.YXin();
-      compactDiskLayout.HXOs(GeometryUtilities.ToRadians(this.cXiT()));
-      compactDiskLayout.wXOI(false);
+      compactDiskLayout.FromSketchMode = this.IsFromSketchMode();
+      compactDiskLayout.setStartAngle(this.GetInitialAngle());
+      compactDiskLayout.setRingLayers(false);
       compactDiskLayout.ApplyLayoutCore(layoutGraph);
       // The component is recorded only after ApplyLayoutCore, because ComponentInfo reads its
       // partitions and node count from the finished layout.
@@ -50,11 +50,11 @@ namespace W3
       this.RestoreDisconnectedNodes();
 
       // The last partition is the outer ring, which determines the radius.
-      YList<Node> nodes = compactDiskLayout.FXOz().G39(compactDiskLayout.FXOz().S3H() - 1);
-      this.GXiA(nodes);
+      YList<Node> nodes = compactDiskLayout.GetOrder()[compactDiskLayout.GetOrder().Count - 1];
+      this.SetNodeOrder(nodes);
       // The result is never smaller than the layout's own value, and CalculateRadius uses
       // aspectRatio as its lower bound.
-      return System.Math.Max(this.CalculateRadius(nodes, compactDiskLayout.vXOC(), aspectRatio), compactDiskLayout.uXrd());
+      return System.Math.Max(this.CalculateRadius(nodes, compactDiskLayout.getCenter(), aspectRatio), compactDiskLayout.GetMaxRadius());
     }
 
     internal void ArrangeComponent(ComponentInfo component, double distance)
@@ -65,7 +65,7 @@ namespace W3
       {
         return;
       }
-      LayoutGraph graph = KXi8();
+      LayoutGraph graph = GetGraph();
       if (component.nodeCount == 1)
       {
         return;
@@ -73,19 +73,19 @@ namespace W3
       // Safe to unwrap because a component with nodes always has partitions from its layout; the
       // center is the mean of partition 0.
       PointD center = component.CalculateCenter().Value;
-      YXi2 order = new YXi2(graph, distance, center, this.nodeSizes, true);
+      PositionAwareHorizontalLabelCalculator order = new PositionAwareHorizontalLabelCalculator(graph, distance, center, this.nodeSizes, true);
       YList<Node> nodesToRoot = component.OutermostPartition;
-      order.UXGr(nodesToRoot);
+      order.ApplyForLayer(nodesToRoot);
       if (this.NodeLabelPlacement == RadialNodeLabelPlacement.RayLike)
       {
         W3e<YList<Node>> partitions = component.Partitions;
         // For ray-like labels every inner ring is ordered as well; the loop stops before the last
         // partition because the outer ring was already handled.
-        order.VXi7(false);
+        order = new PositionAwareHorizontalLabelCalculator(graph, distance, center, this.nodeSizes, false);
         for (int i = 0; i < partitions.S3H() - 1; ++i)
         {
           YList<Node> componentNodes = component.GetPartition(i);
-          order.UXGr(componentNodes);
+          order.ApplyForLayer(componentNodes);
         }
       }
     }
@@ -102,7 +102,7 @@ namespace W3
 
     private double CalculateRadius(YList<Node> nodesToRoot, PointD rootCenter, double minRadius)
     {
-      LayoutGraph graph = KXi8();
+      LayoutGraph graph = GetGraph();
       // Starting at MinValue means an empty node list returns minRadius unchanged.
       double result = double.MinValue;
       foreach (Node node in nodesToRoot)
@@ -116,9 +116,9 @@ namespace W3
       return System.Math.Max(result, minRadius);
     }
 
-    internal override double INwq(Node node)
+    internal override double GetNodeDiameter(Node node)
     {
-      RectD nodeBounds = GetNodeBounds(KXi8(), node, this.ConsiderNodeLabels());
+      RectD nodeBounds = GetNodeBounds(GetGraph(), node, this.ConsiderNodeLabels());
       return
         System.Math.Sqrt(nodeBounds.Width * nodeBounds.Width + nodeBounds.Height * nodeBounds.Height);
     }
@@ -151,11 +151,11 @@ namespace W3
 
     private void RestoreDisconnectedNodes()
     {
-      YList<Node> disconnectedNodes = KXi8().Context.GetData<YList<Node>>(DisconnectedNodesKey);
+      YList<Node> disconnectedNodes = GetGraph().Context.GetData<YList<Node>>(DisconnectedNodesKey);
       if (disconnectedNodes != null)
       {
         // Does nothing when the context holds no list under this key.
-        disconnectedNodes.AddAll(WXim().tR3());
+        disconnectedNodes.AddAll(GetNodeOrder().GetCursor());
       }
     }
 
@@ -184,9 +184,9 @@ namespace W3
       }
     }
 
-    public override bool MNwk
+    public override bool IsAutomaticRadius()
     {
-      get { return true; }
+      return true;
     }
 
     private static readonly ValueDataKey<YList<Node>> DisconnectedNodesKey = bXdP.xXd6;
@@ -204,10 +204,10 @@ namespace W3
       internal ComponentInfo(CompactDiskSubLayout owner, CompactDiskLayout compactDiskLayout)
       {
         this.owner = owner;
-        this.partitions = compactDiskLayout.FXOz();
+        this.partitions = new W3e<YList<Node>>(compactDiskLayout.GetOrder());
         // Node count is read from the whole graph when the component is created, not from the
         // partitions.
-        this.nodeCount = this.owner.KXi8().Nodes.Count;
+        this.nodeCount = this.owner.GetGraph().Nodes.Count;
       }
 
       internal YList<Node> GetPartition(int index)

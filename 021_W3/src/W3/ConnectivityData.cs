@@ -869,7 +869,7 @@ namespace W3
                     crossedEdges.Add(original);
             }
 
-            x2eo inserter = new x2eo(embedding);
+            EdgeInserter inserter = new EdgeInserter(embedding);
             firstConnector = connectorEdges[path.First];
             // Step one position from the out-edge whose face the path used, and take the twin of
             // that edge as the anchor for inserting at the source; the same is done at the target.
@@ -880,7 +880,7 @@ namespace W3
             cursor = edge.Target.QXE6(lastConnector);
             mXNt.SXNh(cursor);
             Edge targetEdge = embedding.GetReverse(cursor.Current);
-            YList<Edge> insertedEdges = inserter.P2eQ(crossedEdges, sourceEdge, targetEdge, edge);
+            YList<Edge> insertedEdges = inserter.InsertEdge(crossedEdges, sourceEdge, targetEdge, edge);
             graph.DisposeDataMap(connectorEdges);
 
             // If the path left through the outer face at the source, the inserted edge becomes the

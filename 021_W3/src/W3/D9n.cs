@@ -93,11 +93,6 @@ namespace W3
         cursor.w0f();
         cursor.B0F().AppendTargetPoints(edge);
       }
-
-      internal void N9k(int index)
-      {
-        MoveToMaxX(index);
-      }
     }
 
     /// <summary>A route around two shapes: bound 0 is the first shape, bound 1 the second.</summary>
@@ -108,6 +103,16 @@ namespace W3
         AddBound(new RoutingBound(new PointD(first.c0J(), first.d0T()), new PointD(first.k0w(), first.s0i())));
         AddBound(new RoutingBound(new PointD(second.c0J(), second.d0T()), new PointD(second.k0w(), second.s0i())));
       }
+    }
+
+    internal void N9k(int index)
+    {
+      MoveToMaxX(index);
+    }
+
+    internal void l9s(int index)
+    {
+      MoveToMaxY(index);
     }
   }
 }

@@ -97,7 +97,7 @@ namespace W3 {
       this.rowsAndColumns = rowsColumns;
 
       gridGraph = CreateGridGraph(graph, rowsColumns);
-      embedding = new PlanarEmbedding(gridGraph);
+      embedding = new zaldaNia.Analysis.PlanarEmbedding(gridGraph);
       
       ComputeFaces(rowsColumns);
       ComputeEdgePaths();
@@ -303,7 +303,7 @@ namespace W3 {
       IMapper<Edge, bool> edge2Horizontal = copy.Context.GetItemData<bool>(zaldaNia_Layout_ShapeNodes_ShapeNodeLayouter_isDummyBridge);
       IMapper<Edge, W3e<Intersection>> edge2BridgeNodes = zaldaNia.Utils.Mappers.CreateMapper<Edge, W3e<Intersection>>();
       foreach (Edge e in copy.Edges) {
-        e.dXXt();
+        e.ResetPath();
       }
 
       IEnumerable<Intersection> intersections = KQm.qQA(copy, IntersectionItemTypes.Edge, copy.Edges.ToYList());
@@ -384,7 +384,7 @@ namespace W3 {
     /// <param name="index2Column"></param>
     private void CreateBoundaryNodes(LayoutGraph original, LayoutGraph copy, Node[][] matrix, int[] index2Row, int[] index2Column) {
       IMapper<Edge, bool> edge2Horizontal = original.Context.GetItemData<bool>(zaldaNia_Layout_ShapeNodes_ShapeNodeLayouter_isDummyBridge);
-      RectD bbox = MDz.SjN(copy.Nodes, copy.Edges);
+      RectD bbox = LayoutGraphUtil.GetBounds(copy.Nodes, copy.Edges);
       foreach (Node node in original.Collect_All_Nodes()) {
         if (!isDummy[node.Index]) {
           // A node with no incoming horizontal edge is the first in its row and needs a border
@@ -402,7 +402,7 @@ namespace W3 {
           }
           if (NeedsRightBoundary(node, edge2Horizontal)) {
             double yCoord = node.Layout.CenterY;
-            double xCoord = bbox.MaxX + 10.0;
+            double xCoord = bbox.GetMaxX() + 10.0;
             Node newNode = CreateDummyNode(original, xCoord, yCoord);
             int index = index2Row[node.Index];
             matrix[index + 1][matrix[index].Length - 1] = newNode;
@@ -422,7 +422,7 @@ namespace W3 {
           }
           if (NeedsBottomBoundary(node, edge2Horizontal)) {
             double xCoord = node.Layout.CenterX;
-            double yCoord = bbox.MaxY + 10.0;
+            double yCoord = bbox.GetMaxY() + 10.0;
             Node newNode = CreateDummyNode(original, xCoord, yCoord);
             int index = index2Column[node.Index];
             matrix[matrix.Length - 1][index + 1] = newNode;
@@ -439,15 +439,15 @@ namespace W3 {
       matrix[0][0] = corner;
       isDummy[corner.Index] = true;
 
-      corner = CreateDummyNode(original, bbox.MaxX + 10.0, bbox.Y - 10.0);
+      corner = CreateDummyNode(original, bbox.GetMaxX() + 10.0, bbox.Y - 10.0);
       matrix[0][maxWidthIndex] = corner;
       isDummy[corner.Index] = true;
 
-      corner = CreateDummyNode(original, bbox.X - 10.0, bbox.MaxY + 10.0);
+      corner = CreateDummyNode(original, bbox.X - 10.0, bbox.GetMaxY() + 10.0);
       matrix[maxHeightIndex][0] = corner;
       isDummy[corner.Index] = true;
 
-      corner = CreateDummyNode(original, bbox.MaxX + 10.0, bbox.MaxY + 10.0);
+      corner = CreateDummyNode(original, bbox.GetMaxX() + 10.0, bbox.GetMaxY() + 10.0);
       matrix[maxHeightIndex][maxWidthIndex] = corner;
       isDummy[corner.Index] = true;
     }
@@ -1794,7 +1794,7 @@ namespace W3 {
     private IMapper<Node, Node> copyToOriginal;
     private LayoutGraph gridGraph;
     private LayoutGraph originalGraph;
-    private PlanarEmbedding embedding;
+    private zaldaNia.Analysis.PlanarEmbedding embedding;
     private i34<IList<Dart>, JXCJ> dartToFace;
     private W3e<JXCJ> faces;
     private readonly IMapper<Edge, W3e<JXCJ>> edgePaths;

@@ -13,7 +13,7 @@ namespace W3 {
   /// </summary>
   internal class DualEdgeRouter{
     private readonly PlanarizationInfo graphData;
-    private readonly x2eo edgeInserter;
+    private readonly EdgeInserter edgeInserter;
     
     /// <summary>
     /// The heap that is used for the shortest path computation. Heap elements consist
@@ -54,7 +54,7 @@ namespace W3 {
       // dual. ComputeRoute and ComputeShortestPaths grow the arrays by doubling when the dual is
       // larger.
       int capacity = 2 * this.graphData.GetGraph().Nodes.Count;
-      this.edgeInserter = new x2eo(graphData);
+      this.edgeInserter = new EdgeInserter(graphData);
       // Sized for two entries per edge, one for each direction in the dual. It is also doubled on
       // demand.
       this.edgeLengths = new int[2 * this.graphData.GetGraph().Edges.Count];
@@ -85,7 +85,7 @@ namespace W3 {
       dual.q2eN();
       foreach (Edge edge in edges){
         YList<Edge> path = this.ComputeRoute(edge, q28G.b28i, dual, null);
-        this.edgeInserter.I2eG(path, edge);
+        this.edgeInserter.InsertEdge(path, edge);
       }
       dual.p2eL();
       dual.Dispose();
@@ -118,7 +118,7 @@ namespace W3 {
     public void RouteEdge(Edge edge){
       w2ey dual = new w2ey((PlanarEmbedding) this.graphData);
       YList<Edge> path = this.ComputeRoute(edge, q28G.b28i, dual, null);
-      this.edgeInserter.I2eG(path, edge);
+      this.edgeInserter.InsertEdge(path, edge);
       dual.Dispose();
     }
     
@@ -299,7 +299,7 @@ namespace W3 {
           if (this.graphData.GetSegments(candidate).Count - 1 > crossings) {
             this.RemoveRoute(candidate);
             path = this.ComputeRoute(candidate, q28G.b28i, dual, null);
-            this.edgeInserter.I2eG(path, candidate);
+            this.edgeInserter.InsertEdge(path, candidate);
             rerouted = true;
             // After one reroute the segments change, so the round ends and candidates are rebuilt
             // from scratch.

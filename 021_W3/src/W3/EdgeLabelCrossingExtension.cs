@@ -133,7 +133,7 @@ namespace W3
 		{
 			zaldaNia.Layout.Internal.EdgeRoutingData settings = Configuration.GetLayoutDataProvider();
 			zaldaNia.Layout.Graph.Edge edge = Context.CurrentEdge;
-			object sourceKey = settings.TWwX(edge);
+			object sourceKey = settings.GetEdgeGroupId(edge, true);
 			// A key equal to the edge itself means the edge has no group, so grouping never
 			// applies.
 			if (sourceKey != null && sourceKey != (object) edge)
@@ -149,7 +149,7 @@ namespace W3
 
 					zaldaNia.Layout.Graph.EdgeLabel label = (zaldaNia.Layout.Graph.EdgeLabel)o;
 					zaldaNia.Layout.Graph.Edge obstacleEdge = label.Owner;
-					if (settings.TWwX(obstacleEdge) != sourceKey)
+					if (settings.GetEdgeGroupId(obstacleEdge, true) != sourceKey)
 					{
 						return false;
 					}

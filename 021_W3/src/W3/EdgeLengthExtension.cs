@@ -214,7 +214,7 @@ namespace W3
 
 		private zaldaNia.Layout.Router.OrthogonalInterval GetPreviousSegment(zaldaNia.Layout.Router.CellEntrance entrance)
 		{
-			zaldaNia.Layout.Router.OrthogonalInterval previousSegment = entrance.NWYI();
+			zaldaNia.Layout.Router.OrthogonalInterval previousSegment = entrance.GetAuxiliaryInterval();
 			if (previousSegment == null)
 			{
 				previousSegment = CalculatePreviousSegment(entrance);
@@ -222,7 +222,7 @@ namespace W3
 				{
 					// The computed segment is cached on the entrance, so later calls and the
 					// recursion over previous entrances reuse it.
-					entrance.FWYZ(previousSegment);
+					entrance.SetAuxiliaryInterval(previousSegment);
 				}
 				else
 				{

@@ -378,7 +378,7 @@ namespace W3 {
 					bends.Add(newBend.Value);
 				}
 				RemoveCollinearPoints(bends);
-				rXAg.KXAX(edge, bends);
+				rXAg.TXAy(edge, bends);
 				AdjustEnd(edge, new LineSegment(atSource ? port : newBend.Value, atSource ? newBend.Value : port), atSource);
 				return true;
 			}
@@ -442,7 +442,7 @@ namespace W3 {
 					bends.Add(newBends[0].Value);
 				}
 				RemoveCollinearPoints(bends);
-				rXAg.KXAX(edge, bends);
+				rXAg.TXAy(edge, bends);
 				// The segment handed on runs from the port to the nearest new bend after collinear
 				// points were dropped.
 				AdjustEnd(edge, new LineSegment(atSource ? port : bends.Last, atSource ? bends.First : port), atSource);

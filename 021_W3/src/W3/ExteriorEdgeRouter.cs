@@ -26,7 +26,7 @@ namespace W3
 
 		private PointD circleCenter;
 
-		private gXiL circleInfo;
+		private SingleCycleLayout circleInfo;
 
 		internal ExteriorEdgeRouter(LayoutGraph graph, EdgeRoutingPolicy epolicy, CircularLayoutExteriorEdgeDescriptor desc)
 		{
@@ -203,10 +203,10 @@ namespace W3
 			return result;
 		}
 
-		internal ExteriorEdgeBundle CreateBundle(gXiL circleInfo)
+		internal ExteriorEdgeBundle CreateBundle(SingleCycleLayout circleInfo)
 		{
 			this.circleInfo = circleInfo;
-			Node[] circle = circleInfo.WXim().ToArray();
+			Node[] circle = circleInfo.GetNodeOrder().ToArray();
 			YList<Edge> edges = GetExteriorEdges(circle);
 			if (edges == null || edges.Count == 0)
 			{
@@ -224,7 +224,7 @@ namespace W3
 				passingEdges[i] = new List<int>();
 				// The largest half-size of any circle node becomes the base offset, so lanes clear
 				// the biggest node.
-				maximumRadius = Math.Max(maximumRadius, circleInfo.INwq(circle[i]) * 0.5);
+				maximumRadius = Math.Max(maximumRadius, circleInfo.GetNodeDiameter(circle[i]) * 0.5);
 			}
 			bundle.SetBaseOffset(maximumRadius);
 			Edge[] bundleEdges = bundle.GetEdges();
@@ -507,7 +507,7 @@ namespace W3
 			FXwh direction = new FXwh(center, circleCenter);
 			direction.mXwV();
 			direction.BXwZ(radius * 4.0);
-			double halfSize = circleInfo.INwq(node) * 0.5;
+			double halfSize = circleInfo.GetNodeDiameter(node) * 0.5;
 			FXwh offset = FXwh.UXw4(direction);
 			offset.BXwZ(halfSize);
 			PointD srcCenterExtLeft = ProjectToCircle(center, offset, radius);
@@ -581,7 +581,7 @@ namespace W3
 			{
 				return;
 			}
-			edge.UXX9(edge.Bends.First);
+			edge.RemoveBend(edge.Bends.First);
 			PointD firstLocation = edge.Bends.First.Location;
 			FXwh sourceDirection = new FXwh(sourceCenter, sourceArcPoint);
 			sourceDirection.mXwV();
@@ -596,7 +596,7 @@ namespace W3
 				PointD point = sourceCurve.PopLast();
 				edge.AddBend(point.X, point.Y, fiddleControlPoint, RelativePosition.After);
 			}
-			edge.UXX9(edge.Bends.Last);
+			edge.RemoveBend(edge.Bends.Last);
 			PointD lastLocation = edge.Bends.Last.Location;
 			FXwh targetDirection = new FXwh(targetCenter, targetArcPoint);
 			targetDirection.mXwV();

@@ -243,7 +243,7 @@ namespace W3
                 {
                     // Children are pushed last to first so they are popped in their original
                     // order.
-                    ICursor<Node> cursor = LinkedItemEnumerableExtensions.ToYList<Node>(grouping.GetChildren(node2)).tR3();
+                    ICursor<Node> cursor = LinkedItemEnumerableExtensions.ToYList<Node>(grouping.GetChildren(node2)).GetCursor();
                     cursor.ToLast();
                     while (cursor.Ok)
                     {

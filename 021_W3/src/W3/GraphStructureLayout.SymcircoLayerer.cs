@@ -15,7 +15,7 @@ namespace W3
   /// start of each layering call and disposed at its end, so the helpers below are valid only
   /// during gNjP or vNjO.
   /// </summary>
-  internal class SgHB : gXiL
+  internal class SgHB : SingleCycleLayout
   {
     private IMapper<Node, bool> isOnCircle;
     internal static readonly ValueDataKey<YList<Node>> hgKM = bXdP.hXgY;
@@ -43,17 +43,17 @@ namespace W3
 
     public void XgHC(ForceDirectedLayoutCore partitioner, TimeSpan timeLimit)
     {
-      ((ngw9)(object)partitioner.TerminationCriterion).Vgws(timeLimit);
+      ((ConvergenceMonitor)partitioner.TerminationCriterion).SetMaximumDuration(timeLimit);
     }
 
-    internal override double gNjP(YList<Node> selection, double minimumNodeLayerDistance)
+    internal override double CalculateRadius(YList<Node> selection, double minimumNodeLayerDistance)
     {
-      gXix(selection);
-      initialRadius = System.Math.Max(WXiQ() / (2.0 * System.Math.PI), minimumNodeLayerDistance);
+      CalculateNodeSpacings(selection);
+      initialRadius = System.Math.Max(GetTotalSpacing() / (2.0 * System.Math.PI), minimumNodeLayerDistance);
 
       if (preferredCircleNodes == null) preferredCircleNodes = new YList<Node>();
 
-      LayoutGraph graph = KXi8();
+      LayoutGraph graph = GetGraph();
       // Minimum circle size grows with the square root of the node count: 25 nodes give 4*(5-1)+1
       // = 17, 100 nodes give 37. Preferred circle nodes raise it when there are more of them.
       int count = System.Math.Max(preferredCircleNodes.Count, (int)(4.0 * (System.Math.Sqrt(graph.Nodes.Count) - 1.0) + 1.0));
@@ -64,27 +64,27 @@ namespace W3
       if (graph.Nodes.Count <= 8 || graph.Nodes.Count <= count - 1)
       {
         double centerAngle = 180.0/graph.Nodes.Count;
-        aXiv(centerAngle);
-        GXiA(orderedNodes);
-        return base.gNjP(orderedNodes, minimumNodeLayerDistance);
+        SetAngleOffset(centerAngle);
+        SetNodeOrder(orderedNodes);
+        return base.CalculateRadius(orderedNodes, minimumNodeLayerDistance);
       }
 
       isOnCircle = graph.CreateNodeDataMap<bool>();
       {
         ForceDirectedLayoutCore selectionPartitioner = new ForceDirectedLayoutCore(false);
         tgjs algorithm = new tgjs();
-        selectionPartitioner.QgTL(algorithm);
+        selectionPartitioner.AddModule(algorithm);
         selectionPartitioner.lgvA(true);
         // The time budget grows sublinearly with the number of inner nodes, with a 500 ms floor:
         // 100 inner nodes give 1000*100^0.75, about 31.6 seconds.
-        long milliseconds = (long) System.Math.Max(1000.0*System.Math.Pow(graph.Nodes.Count - WXim().Count, 0.75), 500.0);
-        ngw9 cutAssistant = new ngw9();
-        cutAssistant.Vgws(TimeSpan.FromMilliseconds(milliseconds));
-        cutAssistant.Dgwk(0.05);
-        cutAssistant.ggwp(0.03);
-        selectionPartitioner.mgv8(cutAssistant);
-        selectionPartitioner.ggTD(new yylM());
-        selectionPartitioner.ggTD(new vylx(this));
+        long milliseconds = (long) System.Math.Max(1000.0*System.Math.Pow(graph.Nodes.Count - GetNodeOrder().Count, 0.75), 500.0);
+        ConvergenceMonitor cutAssistant = new ConvergenceMonitor();
+        cutAssistant.SetMaximumDuration(TimeSpan.FromMilliseconds(milliseconds));
+        cutAssistant.SetFirstThreshold(0.05);
+        cutAssistant.SetSecondThreshold(0.03);
+        selectionPartitioner.TerminationCriterion = cutAssistant;
+        selectionPartitioner.AddIterationHandler(new yylM());
+        selectionPartitioner.AddIterationHandler(new vylx(this));
         double minNodeLayerDistance;
         if (HgKY())
         {
@@ -95,12 +95,12 @@ namespace W3
           minNodeLayerDistance = PlaceWithForces(selectionPartitioner, 
             minimumNodeLayerDistance, count, algorithm);
         }
-        // Refinement always runs after either placement and receives UXi9() as its minimum
+        // Refinement always runs after either placement and receives GetMinimumNodeDistance() as its minimum
         // distance.
         minNodeLayerDistance = RefineLayout(selectionPartitioner, minNodeLayerDistance,
-          algorithm, UXi9());
+          algorithm, GetMinimumNodeDistance());
         // Circle nodes are stored before the map is disposed, since the final circle order lives
-        // in WXim(), not in isOnCircle.
+        // in GetNodeOrder(), not in isOnCircle.
         StoreCircleNodes();
         graph.DisposeDataMap<bool>(isOnCircle);
         return minNodeLayerDistance;
@@ -109,10 +109,10 @@ namespace W3
 
     private double PlaceWithOrganicLayout()
     {
-      LayoutGraph workGraph = KXi8();
-      if (!YXin())
+      LayoutGraph workGraph = GetGraph();
+      if (!IsFromSketchMode())
       {
-        GXiA(new YList<Node>());
+        SetNodeOrder(new YList<Node>());
 
         // Edges added to connect the graph exist only for the organic run and are removed right
         // after, so the caller's graph keeps its edge set.
@@ -126,8 +126,8 @@ namespace W3
         organicLayout.Deterministic = true;
         organicLayout.pgeD(true);
         organicLayout.QualityTimeRatio = 0.50;
-        organicLayout.DefaultPreferredEdgeLength = UXi9();
-        organicLayout.DefaultMinimumNodeDistance = UXi9();
+        organicLayout.DefaultPreferredEdgeLength = GetMinimumNodeDistance();
+        organicLayout.DefaultMinimumNodeDistance = GetMinimumNodeDistance();
         organicLayout.NodeLabelPlacement = NodeLabelPlacement.Ignore;
         organicLayout.EdgeLabelPlacement = EdgeLabelPlacement.Ignore;
         organicLayout.LayoutStages.DisableAll();
@@ -140,20 +140,20 @@ namespace W3
           }
         }
 
-        if (!MNwk())
+        if (!IsAutomaticRadius())
         {
-          // Rescales so the farthest node center sits at OXiq(); the division has no guard if
+          // Rescales so the farthest node center sits at GetFixedRadius(); the division has no guard if
           // every center is at the origin.
           double density = GetMaximumCenterDistance();
           Sau scaling = new Sau();
-          scaling.Jaf(OXiq() / density);
+          scaling.Jaf(GetFixedRadius() / density);
           scaling.ApplyLayout(workGraph);
         }
       }
 
       mgDm circlePlacer = new mgDm();
       circlePlacer.cgDv(isOnCircle);
-      circlePlacer.XgDE(MNwk());
+      circlePlacer.XgDE(IsAutomaticRadius());
       // Shifts all nodes so the bounding box starts at the origin before the circle placer runs.
       RectD bounds = MDz.Qjy(workGraph.Nodes);
       PointD upperLeft = new PointD(SSU.lSp(bounds), SSU.tSF(bounds));
@@ -165,9 +165,9 @@ namespace W3
         node.Layout.Y -= yOffset;
       }
 
-      if (!YXin())
+      if (!IsFromSketchMode())
       {
-        circlePlacer.kgDr(TXir());
+        circlePlacer.kgDr(GetMaximumNodeDiameter());
         circlePlacer.pgDJ(false);
       }
       else
@@ -181,44 +181,44 @@ namespace W3
         circlePlacer.pgDJ(false);
       }
 
-      if (!MNwk())
+      if (!IsAutomaticRadius())
       {
-        circlePlacer.VgD3(OXiq());
+        circlePlacer.VgD3(GetFixedRadius());
       }
       circlePlacer.ApplyLayout(workGraph);
-      GXiA(circlePlacer.EgDG());
+      SetNodeOrder(circlePlacer.EgDG());
 
       return circlePlacer.ogDS();
     }
 
     private double PlaceWithForces(ForceDirectedLayoutCore partitioner, double minimumNodeLayerDistance, int minimumCircleSize, tgjs algorithm)
     {
-      LayoutGraph workGraph = KXi8();
+      LayoutGraph workGraph = GetGraph();
       nodeForces = workGraph.CreateNodeDataMap<double>();
 
       double radius;
-      // A center provider is used only when YXin() holds and tXSm has that type; otherwise circle
+      // A center provider is used only when IsFromSketchMode() holds and nodeSequencer has that type; otherwise circle
       // nodes are chosen from the node order.
-      gXiL.sN7V centerProvider = YXin() ? tXSm as gXiL.sN7V : null;
+      SingleCycleLayout.SketchNodeSequencer centerProvider = IsFromSketchMode() ? nodeSequencer as SingleCycleLayout.SketchNodeSequencer : null;
       if (centerProvider != null)
       {
         SelectCircleNodesAroundCenter(centerProvider);
-        Node node = WXim().First;
-        double centerX = centerProvider.SN7p().X;
-        double centerY = centerProvider.SN7p().Y;
+        Node node = GetNodeOrder().First;
+        double centerX = centerProvider.GetCenter().X;
+        double centerY = centerProvider.GetCenter().Y;
         // The start angle follows the first circle node's direction from the center, so the circle
         // keeps the existing rotation.
         double startAngle = System.Math.Atan2(node.Layout.CenterY - centerY, node.Layout.CenterX - centerX);
-        aXiv(GeometryUtilities.ToDegrees(startAngle));
-        radius = base.gNjP(WXim(), minimumNodeLayerDistance);
+        SetAngleOffset(GeometryUtilities.ToDegrees(startAngle));
+        radius = base.CalculateRadius(GetNodeOrder(), minimumNodeLayerDistance);
       }
       else
       {
         SelectCircleNodes(minimumCircleSize, workGraph.Nodes.Count);
 
-        double centerAngle = 180.0/WXim().tR3().Count;
-        aXiv(centerAngle);
-        radius = base.gNjP(WXim(), minimumNodeLayerDistance);
+        double centerAngle = 180.0/GetNodeOrder().GetCursor().Count;
+        SetAngleOffset(centerAngle);
+        radius = base.CalculateRadius(GetNodeOrder(), minimumNodeLayerDistance);
       }
 
       // Inner nodes start at the origin, so the forces push them outward from the circle center.
@@ -230,52 +230,52 @@ namespace W3
       ggbl circleHandler = new ggbl(circleForce, ggbl.VgbU, 0.0, 1.0);
       circleHandler.ugbS(1.0);
       circleHandler.dgbr(ggbl.hgbv);
-      partitioner.DgTi(circleHandler);
+      partitioner.AddForce(circleHandler);
 
       // The radius adjuster starts at the initial radius and gets a growth factor of 20 percent of
       // it.
       Iylo radiusAdjuster = new Iylo(this);
-      partitioner.AgTT(radiusAdjuster);
+      partitioner.AddStartHandler(radiusAdjuster);
       radiusAdjuster.XylD(radius);
       radiusAdjuster.xylQ(0.2*radius);
 
-      partitioner.UgvN(UXi9());
-      partitioner.AgvX(UXi9());
+      partitioner.DistanceParameter = GetMinimumNodeDistance();
+      partitioner.LengthParameter = GetMinimumNodeDistance();
       algorithm.kgwW(2.0);
 
-      partitioner.FNjR(workGraph);
+      partitioner.RunCore(workGraph);
 
       // The temporary handlers are removed again so the later refinement run starts without them.
-      partitioner.sgTv(radiusAdjuster);
-      partitioner.jgTS(circleHandler);
+      partitioner.RemoveStartHandler(radiusAdjuster);
+      partitioner.RemoveForce(circleHandler);
 
       workGraph.DisposeDataMap<double>(nodeForces);
 
       radius = GetMaximumCenterDistance();
-      // After the force run, nodes within max(TXir()/2, UXi9()) of the outermost distance join the
+      // After the force run, nodes within max(GetMaximumNodeDiameter()/2, GetMinimumNodeDistance()) of the outermost distance join the
       // circle.
-      double tolerance = System.Math.Max(TXir()/2, UXi9());
+      double tolerance = System.Math.Max(GetMaximumNodeDiameter()/2, GetMinimumNodeDistance());
       CollectOuterNodes(radius, tolerance);
       InsertBridgingNodes();
-      Node firstNode = WXim().First;
+      Node firstNode = GetNodeOrder().First;
       double heuristicStartAngle = System.Math.Atan2(firstNode.Layout.CenterY, firstNode.Layout.CenterX);
-      aXiv(GeometryUtilities.ToDegrees(heuristicStartAngle));
-      radius = base.gNjP(WXim(), radius);
+      SetAngleOffset(GeometryUtilities.ToDegrees(heuristicStartAngle));
+      radius = base.CalculateRadius(GetNodeOrder(), radius);
       return radius;
     }
 
     private double RefineLayout(ForceDirectedLayoutCore partitioner, double radius, tgjs algorithm, double minNodeLayerDistance)
     {
-      if(MNwk() && YXin())
+      if(IsAutomaticRadius() && IsFromSketchMode())
       {
-        radius = System.Math.Max(radius, WXiQ()/(2.0*System.Math.PI));
+        radius = System.Math.Max(radius, GetTotalSpacing()/(2.0*System.Math.PI));
       }
 
-      LayoutGraph graph = KXi8();
+      LayoutGraph graph = GetGraph();
 
       // The layout is shrunk back to the initial radius when forces pushed it beyond, keeping the
       // circle as tight as the first estimate.
-      if (MNwk() && radius > initialRadius)
+      if (IsAutomaticRadius() && radius > initialRadius)
       {
         double v = initialRadius / radius;
         Sau shrinkNodeLayout = new Sau();
@@ -286,41 +286,41 @@ namespace W3
       }
 
       algorithm.KgwO(3.0);
-      partitioner.AgvX(minNodeLayerDistance);
-      partitioner.UgvN(minNodeLayerDistance);
+      partitioner.LengthParameter = minNodeLayerDistance;
+      partitioner.DistanceParameter = minNodeLayerDistance;
 
-      ggbl distanceHandler = new ggbl(new bgJu(), ggbl.ggbJ, 0.0, System.Math.Max(minNodeLayerDistance, TXir()));
+      ggbl distanceHandler = new ggbl(new bgJu(), ggbl.ggbJ, 0.0, System.Math.Max(minNodeLayerDistance, GetMaximumNodeDiameter()));
       ((bgJu) distanceHandler.cgbj()).bgJ8(minNodeLayerDistance);
       distanceHandler.ugbS(0.25);
       distanceHandler.dgbr(ggbl.fgb9);
-      partitioner.DgTi(distanceHandler);
+      partitioner.AddForce(distanceHandler);
 
       circleForce = new UgjG();
       // The circle force aims half a spacing inside the radius, so nodes on the circle keep their
       // full size inside the final ring.
-      double publicValueRadiusV = System.Math.Max(minNodeLayerDistance/2, TXir()/2);
+      double publicValueRadiusV = System.Math.Max(minNodeLayerDistance/2, GetMaximumNodeDiameter()/2);
       circleForce.egjj(radius - publicValueRadiusV);
-      circleForce.Ygji(System.Math.Max(minNodeLayerDistance/2, TXir()/2));
+      circleForce.Ygji(System.Math.Max(minNodeLayerDistance/2, GetMaximumNodeDiameter()/2));
       ggbl circleHandler = new ggbl(circleForce, ggbl.VgbU, 0.0, 1.0);
-      partitioner.DgTi(circleHandler);
+      partitioner.AddForce(circleHandler);
       circleHandler.ugbS(1.0);
 
       long milliseconds;
-      if (MNwk() && !HgKY())
+      if (IsAutomaticRadius() && !HgKY())
       {
         // The time budget comes from the partitioner's own setting in this case; otherwise it is
         // computed from the number of inner nodes. It is never below 200 ms.
-        milliseconds = (long) partitioner.egv2().XNj2().TotalMilliseconds;
+        milliseconds = (long) ((ConvergenceMonitor)partitioner.TerminationCriterion).GetMaximumDuration().TotalMilliseconds;
       }
       else
       {
-        milliseconds = (long) (1000.0 * System.Math.Pow(graph.Nodes.Count - WXim().Count, 0.75));
+        milliseconds = (long) (1000.0 * System.Math.Pow(graph.Nodes.Count - GetNodeOrder().Count, 0.75));
       }
       XgHC(partitioner, TimeSpan.FromMilliseconds(System.Math.Max(200, milliseconds)));
 
-      partitioner.FNjR(graph);
+      partitioner.RunCore(graph);
 
-      if (MNwk())
+      if (IsAutomaticRadius())
       {
         RemoveOverlapsStage removeOverlaps = new RemoveOverlapsStage();
         removeOverlaps.MinimumNodeDistance = minNodeLayerDistance;
@@ -331,23 +331,23 @@ namespace W3
       // inner nodes outward.
       double spoke = radius;
       radius = GetMaximumCenterDistance();
-      double radius2 = TXir()/2.0;
+      double radius2 = GetMaximumNodeDiameter()/2.0;
       CollectOuterNodes(radius, radius2);
-      Node node = WXim().First;
+      Node node = GetNodeOrder().First;
       double startAngle = GeometryUtilities.ToDegrees(System.Math.Atan2(node.Layout.CenterY, node.Layout.CenterX));
-      if (MNwk())
+      if (IsAutomaticRadius())
       {
-        aXiv(startAngle);
-        radius = base.gNjP(WXim(), radius);
+        SetAngleOffset(startAngle);
+        radius = base.CalculateRadius(GetNodeOrder(), radius);
       }
       else
       {
-        aXiv(startAngle);
-        base.vNjO(WXim(), 0.0);
+        SetAngleOffset(startAngle);
+        base.PlaceNodesOnFixedRadius(GetNodeOrder(), 0.0);
       }
 
       double maxNodeSize = 0.0;
-      foreach (Node node2 in WXim())
+      foreach (Node node2 in GetNodeOrder())
       {
         maxNodeSize = System.Math.Max(maxNodeSize, node2.Layout.Height);
         maxNodeSize = System.Math.Max(maxNodeSize, node2.Layout.Width);
@@ -357,7 +357,7 @@ namespace W3
       // exceeds the old radius: radius 300, node 40, spoke 200 gives a factor of 1.3.
       double scale = (radius - maxNodeSize) / spoke;
       if (scale > 1.0) ScaleInnerNodes(scale);
-      if (!MNwk()) return radius;
+      if (!IsAutomaticRadius()) return radius;
       {
         YList<iylm> overlaps = FindOverlaps(graph.Nodes,
           minNodeLayerDistance);
@@ -380,7 +380,7 @@ namespace W3
 
     private void ScaleAll(double factor)
     {
-      foreach (Node node in KXi8().Nodes)
+      foreach (Node node in GetGraph().Nodes)
       {
         double centerX = node.Layout.CenterX;
         // Scaling is about the origin, which is the circle center after the earlier re-centering.
@@ -423,7 +423,7 @@ namespace W3
 
     private void SelectCircleNodes(int minimumCount, int count)
     {
-      LayoutGraph workGraph = KXi8();
+      LayoutGraph workGraph = GetGraph();
       IMapper<Node, int> scores = workGraph.CreateNodeDataMap<int>();
       int num = workGraph.Nodes.Count;
       if (preferredCircleNodes != null)
@@ -507,9 +507,9 @@ namespace W3
           }
         }
 
-        GXiA(circleNodes);
+        SetNodeOrder(circleNodes);
         // Bridging runs here only while the circle has at most count nodes.
-        if (WXim().Count <= count)
+        if (GetNodeOrder().Count <= count)
         {
           InsertBridgingNodes();
         }
@@ -520,14 +520,14 @@ namespace W3
 
     private void InsertBridgingNodes()
     {
-      YList<Node> circle = WXim();
+      YList<Node> circle = GetNodeOrder();
       if (circle.Count >= nodeCount)
       {
         return;
       }
 
       YList<Node> remaining = new YList<Node>();
-      foreach (Node node in KXi8().Nodes)
+      foreach (Node node in GetGraph().Nodes)
       {
         if (!isOnCircle[node])
         {
@@ -590,7 +590,7 @@ namespace W3
 
     private void ScaleInnerNodes(double ratio)
     {
-      foreach (Node node in KXi8().Nodes)
+      foreach (Node node in GetGraph().Nodes)
       {
         if (!isOnCircle[node])
         {
@@ -604,7 +604,7 @@ namespace W3
     private double GetMaximumCenterDistance()
     {
       double d = 0.0;
-      foreach (Node node in KXi8().Nodes)
+      foreach (Node node in GetGraph().Nodes)
       {
         double x = node.Layout.CenterX;
         double y = node.Layout.CenterY;
@@ -617,7 +617,7 @@ namespace W3
     private void CollectOuterNodes(double n, double e)
     {
       YList<Node> list = new YList<Node>();
-      foreach (Node node in KXi8().Nodes)
+      foreach (Node node in GetGraph().Nodes)
       {
         double x = node.Layout.CenterX;
         double y = node.Layout.CenterY;
@@ -643,46 +643,46 @@ namespace W3
         if (a1 > a2) return 1;
         return 0;
       });
-      GXiA(list);
+      SetNodeOrder(list);
     }
 
-    internal override void vNjO(ILinkedItemEnumerable<Node> selection, double minimumNodeLayerDistance)
+    internal override void PlaceNodesOnFixedRadius(ILinkedItemEnumerable<Node> selection, double minimumNodeLayerDistance)
     {
-      var graph = KXi8();
+      var graph = GetGraph();
       isOnCircle = graph.CreateNodeDataMap<bool>();
       orderedNodes = new YList<Node>(selection);
       ForceDirectedLayoutCore selectionPartitioner = new ForceDirectedLayoutCore(false);
       tgjs algorithm = new tgjs();
-      selectionPartitioner.QgTL(algorithm);
+      selectionPartitioner.AddModule(algorithm);
       selectionPartitioner.lgvA(true);
-      selectionPartitioner.ggTD(new yylM());
-      selectionPartitioner.ggTD(new vylx(this));
+      selectionPartitioner.AddIterationHandler(new yylM());
+      selectionPartitioner.AddIterationHandler(new vylx(this));
       nodeCount = graph.Nodes.Count;
       if(!HgKY())
       { 
         SelectCircleNodes(8, nodeCount);
         // If all nodes would sit on the circle, they are placed evenly in their given order and no
         // refinement runs.
-        if (graph.Nodes.Count <= 8 || graph.Nodes.Count <= WXim().Count)
+        if (graph.Nodes.Count <= 8 || graph.Nodes.Count <= GetNodeOrder().Count)
         {
           double centerAngle = 180.0/graph.Nodes.Count;
-          aXiv(centerAngle);
-          base.vNjO(orderedNodes, 0.0);
-          GXiA(orderedNodes);
+          SetAngleOffset(centerAngle);
+          base.PlaceNodesOnFixedRadius(orderedNodes, 0.0);
+          SetNodeOrder(orderedNodes);
           return;
         }
-        double startAngle = 180.0/WXim().Count;
-        aXiv(startAngle);
-        base.vNjO(WXim(), 0.0);
+        double startAngle = 180.0/GetNodeOrder().Count;
+        SetAngleOffset(startAngle);
+        base.PlaceNodesOnFixedRadius(GetNodeOrder(), 0.0);
         igKA();
-        // The minimum spacing for refinement is OXiq()/sqrt(n): with OXiq() 300 and 100 nodes it
+        // The minimum spacing for refinement is GetFixedRadius()/sqrt(n): with GetFixedRadius() 300 and 100 nodes it
         // is 30.
-        RefineLayout(selectionPartitioner, OXiq(), algorithm, OXiq()/System.Math.Sqrt(graph.Nodes.Count));
+        RefineLayout(selectionPartitioner, GetFixedRadius(), algorithm, GetFixedRadius()/System.Math.Sqrt(graph.Nodes.Count));
       }
       else
       {
         PlaceWithOrganicLayout();
-        RefineLayout(selectionPartitioner, OXiq(), algorithm, OXiq()/System.Math.Sqrt(graph.Nodes.Count));
+        RefineLayout(selectionPartitioner, GetFixedRadius(), algorithm, GetFixedRadius()/System.Math.Sqrt(graph.Nodes.Count));
       }
 
       graph.DisposeDataMap<bool>(isOnCircle);
@@ -691,16 +691,16 @@ namespace W3
 
     private void StoreCircleNodes()
     {
-      var storedNodes = KXi8().Context.GetData(hgKM);
+      var storedNodes = GetGraph().Context.GetData(hgKM);
       if (storedNodes != null)
       {
-        storedNodes.TRX(WXim().tR3());
+        storedNodes.AddAll(GetNodeOrder().GetCursor());
       }
     }
 
     internal void igKA()
     {
-      foreach (Node node in KXi8().Nodes)
+      foreach (Node node in GetGraph().Nodes)
       {
         if (!isOnCircle[node])
         {
@@ -709,9 +709,9 @@ namespace W3
       }
     }
 
-    private void SelectCircleNodesAroundCenter(gXiL.sN7V centerProvider)
+    private void SelectCircleNodesAroundCenter(SingleCycleLayout.SketchNodeSequencer centerProvider)
     {
-      LayoutGraph graph = KXi8();
+      LayoutGraph graph = GetGraph();
       PointD center = GetCenter(graph.Nodes);
       double num1 = 0.0;
       double num2 = 0.0;
@@ -773,9 +773,9 @@ namespace W3
       centerDistance = num1/num3;
       foreach (Node node in graph.Nodes)
       {
-        // After the fit, every node within TXir() of the mean distance, or beyond it, is on the
+        // After the fit, every node within GetMaximumNodeDiameter() of the mean distance, or beyond it, is on the
         // circle.
-        if (center.DistanceTo(node.Layout.Center) >= centerDistance - TXir())
+        if (center.DistanceTo(node.Layout.Center) >= centerDistance - GetMaximumNodeDiameter())
         {
           isOnCircle[node] = true;
         }
@@ -789,14 +789,14 @@ namespace W3
         }
       }
 
-      GXiA(new YList<Node>());
-      centerProvider.sN7F(new PointD(center.X, center.Y));
+      SetNodeOrder(new YList<Node>());
+      centerProvider.SetCenter(new PointD(center.X, center.Y));
       orderedNodes = new YList<Node>(centerProvider.SNwV(graph));
       foreach (Node node in orderedNodes)
       {
         if (isOnCircle[node])
         {
-          WXim().AddLast(node);
+          GetNodeOrder().AddLast(node);
         }
       }
     }
@@ -854,7 +854,7 @@ namespace W3
         {
           // With a positive distance, a pair counts as overlapping while its gap is below it;
           // otherwise only actual intersection counts.
-          return SSU.gS4(HylE.Layout.Bounds, Fyl3.Layout.Bounds) < distance;
+          return HylE.Layout.Bounds.DistanceTo(Fyl3.Layout.Bounds) < distance;
         }
 
         return SSU.yS6(HylE.Layout.Bounds, Fyl3.Layout.Bounds);
@@ -899,7 +899,7 @@ namespace W3
       private readonly SgHB layerer;
       public void zNDZ(cgjK context, ggvt state)
       {
-        foreach (Node node in layerer.WXim())
+        foreach (Node node in layerer.GetNodeOrder())
         {
           // Gives every circle node the value 1.0 through NyE8.
           state.Egvf(node).NyE8(1.0);
@@ -955,7 +955,7 @@ namespace W3
       public void zNDZ(cgjK context, ggvt state)
       {
         LayoutGraph graph = state.YgUY();
-        YList<Node> circleNodes = layerer.WXim();
+        YList<Node> circleNodes = layerer.GetNodeOrder();
         // With no inner nodes there is nothing to average, and the division below would be by
         // zero.
         if (graph.Nodes.Count - circleNodes.Count <= 0)

@@ -138,7 +138,7 @@ namespace W3
 
         // This token is restored only after the grouping and the descriptor data have been put
         // back.
-        RestoreToken restoreToken1 = LayoutGrid.D7zB(graph);
+        RestoreToken restoreToken1 = LayoutGrid.HandleBadCellDescriptors(graph);
         this.originalGrid = a;
 
         // The descriptor data is kept as it was on entry so that it can be registered again at the
@@ -186,12 +186,12 @@ namespace W3
           {
             if (!spanningCellDefined && a.OptimizeColumnOrder)
             {
-              a.c7zF(graph);
+              a.OptimizeColumns(graph);
             }
 
             if (!spanningCellDefined && a.OptimizeRowOrder)
             {
-              a.c7zV(graph);
+              a.OptimizeRows(graph);
             }
 
             // This is only created when no node outside the marked groups has a fixed cell. In
@@ -942,8 +942,8 @@ namespace W3
             {
               // Each stitched column gets, for every row, the range of stitched indices that the
               // cell in its original column spans.
-              LayoutGrid.Column.JNPU[] columnSpans = GetColumnSpans(originalColumns[c], stitchedColumnMap, array);
-              c.Syfw(columnSpans);
+              LayoutGrid.Column.ColumnSpan[] columnSpans = GetColumnSpans(originalColumns[c], stitchedColumnMap, array);
+              c.SetSpans(columnSpans);
             }
 
             // Every non-group node with a fixed cell is pointed at the stitched column of its cell
@@ -980,12 +980,12 @@ namespace W3
       /// by the cell descriptor in that row. Rows that have no descriptor are left as default
       /// entries in the result.
       /// </summary>
-      private static LayoutGrid.Column.JNPU[] GetColumnSpans(LayoutGrid.Column a, i34<LayoutGrid.Column, LayoutGrid.Column> b, LayoutGrid.CellDescriptor[][] c)
+      private static LayoutGrid.Column.ColumnSpan[] GetColumnSpans(LayoutGrid.Column a, i34<LayoutGrid.Column, LayoutGrid.Column> b, LayoutGrid.CellDescriptor[][] c)
       {
         int num = a.Index;
         // The cell table is indexed first by column index and then by row index.
         LayoutGrid.CellDescriptor[] array = c[num];
-        LayoutGrid.Column.JNPU[] array2 = new LayoutGrid.Column.JNPU[array.Length];
+        LayoutGrid.Column.ColumnSpan[] array2 = new LayoutGrid.Column.ColumnSpan[array.Length];
         for (int i = 0; i < array.Length; i++)
         {
           LayoutGrid.CellDescriptor cellDescriptor = array[i];
@@ -1014,7 +1014,7 @@ namespace W3
 
             LayoutGrid.Column column4 = b[column];
             LayoutGrid.Column column5 = b[column2];
-            array2[i] = new LayoutGrid.Column.JNPU(column4.Index, column5.Index);
+            array2[i] = new LayoutGrid.Column.ColumnSpan(column4.Index, column5.Index);
           }
         }
 

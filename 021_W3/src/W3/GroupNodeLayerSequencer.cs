@@ -156,7 +156,7 @@ namespace W3
                 groupingData.RebuildStructure(layoutContext);
             }
 
-            layerSupport.S738(layoutContext);
+            layerSupport.markBusLayers(layoutContext);
             coreSequencer.SequenceNodeLayers(graph, layoutContext);
             // Undo runs in reverse order so that replaced edges and inserted layers are reverted
             // before the group nodes they depend on are removed.

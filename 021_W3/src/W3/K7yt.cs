@@ -7,12 +7,12 @@ using zaldaNia.Layout.Hierarchical;
 using zaldaNia.Utils;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
-namespace W3{sealed class K7yt{private YList<EdgeGroup>sourceGroups;private YList<EdgeGroup>targetGroups;private i34<Node,EdgeGroup>sourceGroupByNode;private i34<Node,EdgeGroup>targetGroupByNode;private l7pw grid;private IMapper<Edge,YList<Edge>>replacedEdges;static readonly double Sqrt2=Math.Sqrt(2);internal K7yt(){}
+namespace W3{sealed class K7yt{private YList<EdgeGroup>sourceGroups;private YList<EdgeGroup>targetGroups;private i34<Node,EdgeGroup>sourceGroupByNode;private i34<Node,EdgeGroup>targetGroupByNode;private LayoutGrid grid;private IMapper<Edge,YList<Edge>>replacedEdges;static readonly double Sqrt2=Math.Sqrt(2);internal K7yt(){}
 /// <summary>
 /// A missing hint map counts as not sequenced. One edge without SequenceIncrementally is enough to
 /// keep the whole group from marking its helper edges that way.
 /// </summary>
-internal void C7yq(l7pw value){grid=value;}static bool AllSequencedIncrementally(EdgeGroup group,IMapper<Edge,IncrementalEdgeHint>hints){if(hints==null)return false;foreach(Edge edge in group.Edges){if(hints[edge]!=IncrementalEdgeHint.SequenceIncrementally)return false;}
+internal void C7yq(LayoutGrid value){grid=value;}static bool AllSequencedIncrementally(EdgeGroup group,IMapper<Edge,IncrementalEdgeHint>hints){if(hints==null)return false;foreach(Edge edge in group.Edges){if(hints[edge]!=IncrementalEdgeHint.SequenceIncrementally)return false;}
 // Several originals can share one helper edge, so each helper keeps a list of every edge it stands
 // for.
 return true;}void AddReplacedEdge(Edge helperEdge,Edge original){YList<Edge>list=replacedEdges[helperEdge];if(list==null){list=new YList<Edge>();replacedEdges[helperEdge]=list;}
@@ -64,7 +64,7 @@ if(!Y7L.E7o<Edge>(group.PendingEdges)){openSourceGroups[group.GroupId]=group;}
 if(useGrid){int columnIndex;if(minTargetColumn!=null){columnIndex=(minTargetColumn.Index+maxTargetColumn.Index)/2;if(minSourceColumn!=null){if(columnIndex<minSourceColumn.Index){columnIndex=minSourceColumn.Index;}else if(columnIndex>maxSourceColumn.Index){columnIndex=maxSourceColumn.Index;}}}
 else if(minSourceColumn!=null){columnIndex=minSourceColumn.Index;}
 else{columnIndex=-1;}
-if(columnIndex>-1){var column=grid.x7pc(columnIndex);if(column!=null){context.GetNodeContext(groupNode).Column=column;}}}}}
+if(columnIndex>-1){var column=grid.GetColumn(columnIndex);if(column!=null){context.GetNodeContext(groupNode).Column=column;}}}}}
 layerGroups.Clear();layerGroupList.Clear();for(var nodeCell=nextLayer.Nodes.FirstCell;nodeCell!=null;nodeCell=nodeCell.Next){for(var edge=nodeCell.Info.YX3r;edge!=null;edge=edge.NextLinked){if(context.GetNodeContext(edge.Source).Layer<nextLayer.Index){if(!filterActive||!filter.E7Ht(edge)){object groupId=context.GetEdgeContext(edge).TargetGroup;if(groupId!=null){EdgeGroup group=layerGroups[groupId];if(group==null){group=new EdgeGroup(groupId);layerGroups[groupId]=group;layerGroupList.Add(group);}
 group.Edges.Add(edge);}}}}}
 // Target groups are linked to their predecessor only. Connectors between them are created lazily
@@ -99,7 +99,7 @@ if(targetSideLabels.Count>0&&helperEdge!=null){labelMap[helperEdge]=targetSideLa
 if(useGrid){int columnIndex;if(minSourceColumn!=null){columnIndex=(minSourceColumn.Index+maxSourceColumn.Index)/2;if(minTargetColumn!=null){if(columnIndex<minTargetColumn.Index){columnIndex=minTargetColumn.Index;}else if(columnIndex>maxTargetColumn.Index){columnIndex=maxTargetColumn.Index;}}}
 else if(minTargetColumn!=null){columnIndex=minTargetColumn.Index;}
 else{columnIndex=-1;}
-if(columnIndex>-1){var column=grid.x7pc(columnIndex);if(column!=null){context.GetNodeContext(groupNode).Column=column;}}}}}}
+if(columnIndex>-1){var column=grid.GetColumn(columnIndex);if(column!=null){context.GetNodeContext(groupNode).Column=column;}}}}}}
 // Originals are removed in reverse order of collection. v7yZ reinserts them later.
 for(int ri=removedEdges.Count-1;ri>=0;ri--){graph.Remove(removedEdges[ri]);}}
 /// <summary>

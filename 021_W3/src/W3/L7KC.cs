@@ -223,13 +223,13 @@ namespace W3 {
 					// height, within 0.99. That pair is treated as the horizontal channel segment.
 					// Both of its bends get the label offset and all other bends keep zero. For
 					// example, bends at Y = 40, 12, 12, 40 mark the channel at indices 1 and 2.
-					while (bend.TXA6 != null) {
-						if (Math.Abs(bend.Y - ((Bend) bend.TXA6).Y) < 0.99) {
+					while (bend.NextItem != null) {
+						if (Math.Abs(bend.Y - ((Bend) bend.NextItem).Y) < 0.99) {
 							offsets[index] = labelOffset;
 							offsets[index + 1] = labelOffset;
 							break;
 						}
-						bend = (Bend) bend.TXA6;
+						bend = (Bend) bend.NextItem;
 						index++;
 					}
 				}

@@ -54,7 +54,7 @@ namespace W3
             if (organicLayout == null) {
                 return true;
             }
-            return !graph.Context.GetData<lgP9>(lgP9.IgOi).WgOl();
+            return !graph.Context.GetData<OrganicScopeData>(OrganicScopeData.DataKey).IsFullLayout;
         }
 
         /// <summary>
@@ -116,11 +116,11 @@ namespace W3
                 // no grouping, quick exit
                 return false;
             }
-            var groupData = graph.Context.GetData<lgP9>(lgP9.IgOi);
+            var groupData = graph.Context.GetData<OrganicScopeData>(OrganicScopeData.DataKey);
             var found = false;
             foreach (var node in graph.Nodes) {
                 // A group counts only if both checks on the group data pass for it.
-                if (graph.IsGroupNode(node) && groupData.AgON(node) && groupData.WgOd(node)) {
+                if (graph.IsGroupNode(node) && groupData.IsLaidOut(node) && groupData.WgOd(node)) {
                     found = true;
                     break;
                 }
@@ -151,17 +151,17 @@ namespace W3
             }
             // Take the restore token before anything changes the grid; the finally block restores
             // it even when the core layout throws.
-            var restoreToken = LayoutGrid.D7zB(graph);
+            var restoreToken = LayoutGrid.HandleBadCellDescriptors(graph);
             grid = rXAg.oXAo(graph);
             var originalDescriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
             // Order optimization runs only with an organic core and a non-empty graph. It works on
             // the unoriented grid, so the reordered indices flow into the mapping.
             if (!SkipOrderOptimization(graph) && !graph.IsEmpty) {
                 if (layoutGrid.OptimizeColumnOrder) {
-                    layoutGrid.c7zF(graph);
+                    layoutGrid.OptimizeColumns(graph);
                 }
                 if (layoutGrid.OptimizeRowOrder) {
-                    layoutGrid.c7zV(graph);
+                    layoutGrid.OptimizeRows(graph);
                 }
             }
             // This must run before ReplaceSpanningGroups. It installs the oriented descriptors,

@@ -232,7 +232,7 @@ namespace W3
                 return;
             }
             IMapper<Node, NodePortCandidates> nodePortCandidates = graph.Context.GetItemData<NodePortCandidates>(NodePortCandidates.NodePortCandidatesDataKey);
-            B7J8 candidateProvider = new B7J8(context, nodePortCandidates);
+            PortCandidateAssigner candidateProvider = new PortCandidateAssigner(context, nodePortCandidates);
             Myk<GroupKey, YList<Edge>> edgesByKey = new Myk<GroupKey, YList<Edge>>();
             IMapper<Edge, double?> directedness = graph.Context.GetItemData<double?>(LayoutKeys.EdgeDirectednessDataKey);
             foreach (Node node in graph.Nodes)
@@ -398,16 +398,16 @@ namespace W3
         /// layer is placed relative to the span. For example, with span 2..6 and average 4, both
         /// distances are 2, and a tie gives Bottom.
         /// </summary>
-        private LayoutPortCandidate CreateGroupPortCandidate(S715 layers, Edge edge, HierarchicalLayoutContext context, B7J8 candidateProvider, int averageLayer, PortSides side)
+        private LayoutPortCandidate CreateGroupPortCandidate(S715 layers, Edge edge, HierarchicalLayoutContext context, PortCandidateAssigner candidateProvider, int averageLayer, PortSides side)
         {
             HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);
             bool atSource = edge.Source == layers.i71c;
             LayoutPortCandidate layoutPortCandidate = (atSource ? edgeContext.SelectedSourcePortCandidate : edgeContext.SelectedTargetPortCandidate);
             // When no candidate is selected, candidateProvider may supply one. A candidate for
             // which IjZ is false is returned unchanged.
-            if (layoutPortCandidate == null && candidateProvider.n7JG(edge, atSource))
+            if (layoutPortCandidate == null && candidateProvider.HasModifiablePortCandidates(edge, atSource))
             {
-                layoutPortCandidate = candidateProvider.a7JO(edge, atSource);
+                layoutPortCandidate = candidateProvider.AssignPortCandidateForEdge(edge, atSource);
             }
             if (layoutPortCandidate != null && !layoutPortCandidate.IsOnAllSides)
             {

@@ -68,11 +68,11 @@ internal class QualityConfigurator : GgS4
     public override void WNiG(ForceDirectedLayoutCore layout)
     {
         base.WNiG(layout);
-        layout.DgTi(firstCountParameter);
-        layout.DgTi(secondCountParameter);
-        layout.DgTi(thresholdParameter);
-        layout.DgTi(spacingParameter);
-        layout.DgTi(effortParameter);
+        layout.AddForce(firstCountParameter);
+        layout.AddForce(secondCountParameter);
+        layout.AddForce(thresholdParameter);
+        layout.AddForce(spacingParameter);
+        layout.AddForce(effortParameter);
     }
 
     [SpecialName]
@@ -88,13 +88,13 @@ internal class QualityConfigurator : GgS4
     }
 
     [SpecialName]
-    public ggbl.Xyu7 GetSecondCountMapping()
+    public WeightedCalculator.IModel GetSecondCountMapping()
     {
         return secondCountParameter.CgbO();
     }
 
     [SpecialName]
-    public void SetSecondCountMapping(ggbl.Xyu7 mapping)
+    public void SetSecondCountMapping(WeightedCalculator.IModel mapping)
     {
         secondCountParameter.dgbr(mapping);
     }
@@ -112,13 +112,13 @@ internal class QualityConfigurator : GgS4
     }
 
     [SpecialName]
-    public ggbl.Xyu7 GetFirstCountMapping()
+    public WeightedCalculator.IModel GetFirstCountMapping()
     {
         return firstCountParameter.CgbO();
     }
 
     [SpecialName]
-    public void SetFirstCountMapping(ggbl.Xyu7 mapping)
+    public void SetFirstCountMapping(WeightedCalculator.IModel mapping)
     {
         firstCountParameter.dgbr(mapping);
     }
@@ -136,13 +136,13 @@ internal class QualityConfigurator : GgS4
     }
 
     [SpecialName]
-    public ggbl.Xyu7 GetThresholdMapping()
+    public WeightedCalculator.IModel GetThresholdMapping()
     {
         return thresholdParameter.CgbO();
     }
 
     [SpecialName]
-    public void SetThresholdMapping(ggbl.Xyu7 mapping)
+    public void SetThresholdMapping(WeightedCalculator.IModel mapping)
     {
         thresholdParameter.dgbr(mapping);
     }
@@ -171,12 +171,12 @@ internal class QualityConfigurator : GgS4
     }
 
     [SpecialName]
-    public ggbl.Xyu7 GetSpacingMapping()
+    public WeightedCalculator.IModel GetSpacingMapping()
     {
         return spacingParameter.CgbO();
     }
 
-    public void SetSpacingMapping(ggbl.Xyu7 mapping)
+    public void SetSpacingMapping(WeightedCalculator.IModel mapping)
     {
         spacingParameter.dgbr(mapping);
     }
@@ -188,13 +188,13 @@ internal class QualityConfigurator : GgS4
     [SpecialName]
     public virtual int GetSecondCount()
     {
-        return ((MgHk)(object)secondCountParameter.cgbj()).ngHh();
+        return ((MgHk)(object)secondCountParameter.cgbj()).Type;
     }
 
     [SpecialName]
     public virtual void SetSecondCount(int count)
     {
-        ((MgHk)(object)secondCountParameter.cgbj()).wgHV(count);
+        ((MgHk)(object)secondCountParameter.cgbj()).Type = count;
     }
 
     /// <summary>
@@ -203,13 +203,13 @@ internal class QualityConfigurator : GgS4
     [SpecialName]
     public virtual int GetFirstCount()
     {
-        return ((fgHf)(object)firstCountParameter.cgbj()).DgH0();
+        return ((fgHf)(object)firstCountParameter.cgbj()).Type;
     }
 
     [SpecialName]
     public virtual void SetFirstCount(int count)
     {
-        ((fgHf)(object)firstCountParameter.cgbj()).RgHI(count);
+        ((fgHf)(object)firstCountParameter.cgbj()).Type = count;
     }
 
     /// <summary>

@@ -1344,7 +1344,7 @@ namespace W3
 		/// Takes the largest minimum edge distance among the group's members, following nested
 		/// groups. A group that refers to itself is skipped, so it is not queued again.
 		/// </summary>
-		private static double GetGroupEdgeDistance(aWFJ group, PathSearchConfiguration configuration)
+		private static double GetGroupEdgeDistance(SegmentBundle group, PathSearchConfiguration configuration)
 		{
 			if (group == null)
 			{
@@ -1352,12 +1352,12 @@ namespace W3
 			}
 			double distance = 0.0;
 			zaldaNia.Layout.Router.EdgeRouter edgeRouter = configuration.EdgeRouter;
-			List<aWFJ> pending = new List<aWFJ>();
+			List<SegmentBundle> pending = new List<SegmentBundle>();
 			pending.Add(group);
-			while (!vu.yR<aWFJ>(pending))
+			while (!vu.yR<SegmentBundle>(pending))
 			{
-				aWFJ current = vu.HM<aWFJ>(pending);
-				foreach (EdgeSegmentCell member in current.KWFK())
+				SegmentBundle current = vu.HM<SegmentBundle>(pending);
+				foreach (EdgeSegmentCell member in current.GetMembers())
 				{
 					if (member.GetEdge() != null)
 					{

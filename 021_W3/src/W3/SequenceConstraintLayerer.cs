@@ -594,7 +594,7 @@ namespace W3
           FYu<Node> visited = new FYu<Node>();
           V7Hm cstr = V7Hm.s7Hp(g);
           IReadOnlyList<HierarchicalLayoutLayer> coreLayers = g.Context.GetData(LayersKey);
-          LayoutGrid.Column.JNPU[] coreColumns = new LayoutGrid.Column.JNPU[g.Nodes.Count];
+          LayoutGrid.Column.ColumnSpan[] coreColumns = new LayoutGrid.Column.ColumnSpan[g.Nodes.Count];
           int maxColumn = -1;
           IMapper<Edge, YList<Edge>> cycleEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<Edge>>();
           i7wT<m7wo> section = null;
@@ -612,7 +612,7 @@ namespace W3
             } else {
               repr = node;
             }
-            LayoutGrid.Column.JNPU column = null;
+            LayoutGrid.Column.ColumnSpan column = null;
             if (dia != null) {
               LayoutGrid.Column hc = dia.Column;
               if (hc != null) {
@@ -620,13 +620,13 @@ namespace W3
                   LayoutGrid.Row cRow = coreLayers[dia.Layer].Row;
                   // With a grid, the column span depends on the row of the node's layer; without
                   // layers a single column index is used as the span.
-                  column = hc?.wyfJ(cRow);
-                  if (column != null && column.ANPH() > maxColumn) {
-                    maxColumn = column.ANPH();
+                  column = hc?.GetSpan(cRow);
+                  if (column != null && column.End > maxColumn) {
+                    maxColumn = column.End;
                   }
                 } else {
                   int colIdx = hc.Index;
-                  column = new LayoutGrid.Column.JNPU(colIdx, colIdx);
+                  column = new LayoutGrid.Column.ColumnSpan(colIdx, colIdx);
                   if (colIdx > maxColumn) {
                     maxColumn = colIdx;
                   }
@@ -802,8 +802,8 @@ namespace W3
                   SCAReversalInfo info2 = GetInfo(n2);
 
                   if (!flippingData || info1.layer == info2.layer) {
-                    LayoutGrid.Column.JNPU column1 = info1.original.Graph == g ? coreColumns[info1.original.Index] : null;
-                    LayoutGrid.Column.JNPU column2 = info2.original.Graph == g ? coreColumns[info2.original.Index] : null;
+                    LayoutGrid.Column.ColumnSpan column1 = info1.original.Graph == g ? coreColumns[info1.original.Index] : null;
+                    LayoutGrid.Column.ColumnSpan column2 = info2.original.Graph == g ? coreColumns[info2.original.Index] : null;
                     // Nodes in disjoint grid columns are not linked, because the column chain
                     // below already orders them.
                     if (column1 == null || column2 == null || Overlaps(column1, column2)) {
@@ -1223,9 +1223,9 @@ namespace W3
               int last = -1;
               if (coreLayers != null) {
                 LayoutGrid.Row cRow = coreLayers[dia.Layer].Row;
-                LayoutGrid.Column.JNPU column = hcol.wyfJ(cRow);
-                first = column.LNPb();
-                last = column.ANPH();
+                LayoutGrid.Column.ColumnSpan column = hcol.GetSpan(cRow);
+                first = column.Start;
+                last = column.End;
               } else {
                 first = last = hcol.Index;
               }
@@ -1435,8 +1435,8 @@ namespace W3
           return dia != null && dia.GroupNode == null && dia.Type == HierarchicalLayoutNodeType.Regular;
         }
 
-        private bool Overlaps(LayoutGrid.Column.JNPU col1, LayoutGrid.Column.JNPU col2) {
-          return !(col1.ANPH() < col2.LNPb() || col1.LNPb() > col2.ANPH());
+        private bool Overlaps(LayoutGrid.Column.ColumnSpan col1, LayoutGrid.Column.ColumnSpan col2) {
+          return !(col1.End < col2.Start || col1.Start > col2.End);
         }
         
         internal void ReleaseReachability() {

@@ -264,7 +264,7 @@ namespace W3 {
           }
 
           HierarchicalLayoutNodeContext nodeContext = layoutContext.GetNodeContext(node);
-          if (nodeContext.GroupNode != null && groupInfo != null && groupInfo.a73N(nodeContext.GroupNode)) {
+          if (nodeContext.GroupNode != null && groupInfo != null && groupInfo.isBusNode(nodeContext.GroupNode)) {
             continue;
           }
 

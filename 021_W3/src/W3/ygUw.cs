@@ -35,9 +35,9 @@ namespace W3 {
 
             // The grouping support is read from the graph context. The early return below skips
             // all fitting when that helper reports that it is not active.
-            lgP9 groupingSupport = graph.Context.GetData<lgP9>(lgP9.IgOi);
+            OrganicScopeData groupingSupport = graph.Context.GetData<OrganicScopeData>(OrganicScopeData.DataKey);
 
-            if (rXAg.jXAr(graph) || !groupingSupport.agOR()) {
+            if (rXAg.jXAr(graph) || !groupingSupport.HasFixedBoundsGroups) {
                 return;
             }
 
@@ -51,13 +51,13 @@ namespace W3 {
                 // The set makes sure each group is processed only once. Every non-group node
                 // records its nearest ancestor that the grouping support accepts, or null if there
                 // is none.
-                if (graph.IsGroupNode(node) && groupingSupport.VgOg(node)) {
+                if (graph.IsGroupNode(node) && groupingSupport.IsFixedBoundsGroup(node)) {
                     if (groupNodes.Add(node)) {
                         groupNodesToProcess.Add(node);
                     }
                 } else {
                     Node parent = graph.GetParent(node);
-                    while (parent != null && !groupingSupport.VgOg(parent)) {
+                    while (parent != null && !groupingSupport.IsFixedBoundsGroup(parent)) {
                         parent = graph.GetParent(parent);
                     }
 
@@ -82,9 +82,9 @@ namespace W3 {
                 // Unless the support says otherwise, nodes it does not accept are hidden, so the
                 // fit works only on the current group's content. The hider restores them
                 // afterwards.
-                if (!groupingSupport.WgOl()) {
+                if (!groupingSupport.IsFullLayout) {
                     foreach (Node v in graph.Nodes) {
-                        if (!groupingSupport.AgON(v)) {
+                        if (!groupingSupport.IsLaidOut(v)) {
                             hider.Hide(v);
                         }
                     }
@@ -156,8 +156,8 @@ namespace W3 {
             // After scaling, the content is shifted by the difference between the rectangle and
             // the content bounds, measured at the coordinates SSU.lSp and SSU.tSF return, whenever
             // the two rectangles differ.
-            RectD newRect = MDz.SjN(graph.Nodes, graph.Edges);
-            if (!SSU.JS0(rect, newRect)) {
+            RectD newRect = LayoutGraphUtil.GetBounds(graph.Nodes, graph.Edges);
+            if (!newRect.Equals(rect)) {
                 MDz.fj5(graph, graph.Nodes, SSU.lSp(rect) - SSU.lSp(newRect), SSU.tSF(rect) - SSU.tSF(newRect));
             }
         }

@@ -184,7 +184,7 @@ namespace W3
 			IList<EdgeSegmentsEntry> entries = cellEntries[cell];
 			if (entries != null && entries.Count > 0)
 			{
-				oW3Z routeInfoMap = cell.GetAttachedData();
+				CellOccupancy routeInfoMap = cell.GetAttachedData();
 				aNN<EdgeSegmentsEntry> iter = Y7L.k7u(entries);
 				while (iter.HasNext)
 				{
@@ -195,19 +195,19 @@ namespace W3
 					BorderCrossing r1 = GetBorderCrossing(rect, ls1, true);
 					BorderCrossing r2 = GetBorderCrossing(rect, ls2, false);
 					EdgeCellInfo info = new EdgeCellInfo(entry.Edge, cell, r1.CrossingInterval, r2.CrossingInterval, r1.CrossingDirection, r2.CrossingDirection, entry.StartIndex);
-					routeInfoMap.GWYm(info, entry.Edge, entry.Edge.Graph);
+					routeInfoMap.Add(info, entry.Edge, entry.Edge.Graph);
 				}
 			}
 		}
 
 		public override void OnCellUnlocked(PartitionCell cell)
 		{
-			if (cell.GetAttachedData().KWYQ() != null)
+			if (cell.GetAttachedData().GetRegistrations() != null)
 			{
-				W3e<oW3Z.j5oE> i2r = cell.GetAttachedData().KWYQ();
+				W3e<CellOccupancy.Registration> i2r = cell.GetAttachedData().GetRegistrations();
 				for (int i = 0; i < i2r.S3H(); i++)
 				{
-					i2r.G39(i).O5o1();
+					i2r.G39(i).Remove();
 				}
 			}
 		}

@@ -17,6 +17,73 @@ namespace zaldaNia.Analysis
 
     internal partial class Intersection
     {
+      private readonly YXvJ type;
+      private IList<PointD> points;
+
+      internal Intersection(YXvJ type, object item1, object item2)
+      {
+        this.type = type;
+        Item1 = item1;
+        Item2 = item2;
+      }
+
+      internal Intersection(YXvJ type, object item1, object item2, LineSegment segment) : this(type, item1, item2)
+      {
+        tNyB = segment;
+      }
+
+      internal Intersection(YXvJ type, Edge edge1, Edge edge2, LineSegment segment1, LineSegment segment2, int index1, int index2) : this(type, edge1, edge2, segment1)
+      {
+        rNy4 = segment2;
+        pNyz = index1;
+        kNNd = index2;
+      }
+
+      public object Item1 { get; }
+
+      public object Item2 { get; }
+
+      /// <summary>The segment of the first item that is hit.</summary>
+      internal LineSegment tNyB { get; }
+
+      /// <summary>The segment of the second edge that is hit.</summary>
+      internal LineSegment rNy4 { get; }
+
+      /// <summary>The index of the first edge's segment in its path.</summary>
+      internal int pNyz { get; }
+
+      /// <summary>The index of the second edge's segment in its path.</summary>
+      internal int kNNd { get; }
+
+      /// <summary>
+      /// Where two segments meet: the end points of each that lie on the other (two for an
+      /// overlap), else their crossing point. Only edge-edge hits carry two segments; the other
+      /// kinds give no points.
+      /// </summary>
+      public IList<PointD> IntersectionPoints
+      {
+        get
+        {
+          if (points == null)
+          {
+            points = new List<PointD>();
+            if (tNyB != null && rNy4 != null)
+            {
+              foreach (PointD p in new[] { rNy4.FirstEndPoint, rNy4.SecondEndPoint })
+              {
+                if (tNyB.Contains(p, 1e-8) && !points.Contains(p)) points.Add(p);
+              }
+              foreach (PointD p in new[] { tNyB.FirstEndPoint, tNyB.SecondEndPoint })
+              {
+                if (rNy4.Contains(p, 1e-8) && !points.Contains(p)) points.Add(p);
+              }
+              PointD? crossing = points.Count == 0 ? LineSegment.GetIntersection(tNyB, rNy4, 1e-8) : null;
+              if (crossing != null) points.Add(crossing.Value);
+            }
+          }
+          return points;
+        }
+      }
     }
 
     /// <summary>Called for each edge the depth-first search meets at <paramref name="node"/>; <paramref name="treeEdge"/> tells whether it leads to a new node.</summary>

@@ -123,7 +123,7 @@ namespace zaldaNia.Layout.Router
     private static bool EndsBeyondStart(PathSearchResult result)
     {
       CellEntrance cellEntrance = GetLastEntrance(result);
-      return !cellEntrance.uWYB();
+      return !cellEntrance.IsRestricted();
     }
 
     /// <summary>
@@ -131,7 +131,7 @@ namespace zaldaNia.Layout.Router
     /// </summary>
     private static CellEntrance GetLastEntrance(PathSearchResult result)
     {
-      W3e<CellEntrance> cellEntrances = result.sWtX();
+      W3e<CellEntrance> cellEntrances = result.GetEntrances();
       // The last entrance is the one at index CellEntranceCount - 1; an empty result would make
       // this index -1.
       return cellEntrances.G39(result.CellEntranceCount - 1);
@@ -162,7 +162,7 @@ namespace zaldaNia.Layout.Router
       Interval cellRange = GetEnterRange(entrance);
       // The penalty remains only for a non-start entrance whose range is missing or is a point
       // already recorded for this pair.
-      if (entrance.uWYB() || IsExtended(cellRange) || IsUnrecordedRange(cellRange))
+      if (entrance.IsRestricted() || IsExtended(cellRange) || IsUnrecordedRange(cellRange))
       {
         return 0;
       }

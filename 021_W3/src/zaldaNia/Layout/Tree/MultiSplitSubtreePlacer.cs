@@ -75,12 +75,12 @@ namespace zaldaNia.Layout.Tree
                     zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, object> portGroupIds = graph.Context.GetItemData<object>(LayoutKeys.SourcePortGroupIdDataKey);
                     // Edges come back ordered so that edges sharing a group id sit next to each
                     // other; the loop relies on this to open a new group only when the id changes.
-                    zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> sortedEdges = TreeLayoutPortAssigner.vCQ(root, portGroupIds);
+                    zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> sortedEdges = TreeLayoutPortAssigner.OrderInPortGroups(root, portGroupIds);
                     object lastGroupId = null;
                     zaldaNia.Layout.Graph.Node groupNode = null;
                     W3.uUh candidates = W3.uUh.nUV(graph);
                     foreach (zaldaNia.Layout.Graph.Edge edge in sortedEdges) {
-                        object groupId = TreeLayoutPortAssigner.qCi(edge, portGroupIds);
+                        object groupId = TreeLayoutPortAssigner.GetPortGroupId(edge, portGroupIds);
                         // A null id never equals the previous one, so every ungrouped edge gets a
                         // group node of its own.
                         if (groupId == null || !groupId.Equals(lastGroupId)) {
@@ -99,7 +99,7 @@ namespace zaldaNia.Layout.Tree
                             // centered ports, so their edges fan out from the middle of the branch
                             // point.
                             subtreePlacers[groupNode] = placer.childPlacer;
-                            portAssigners[groupNode] = new zaldaNia.Layout.Tree.TreeLayoutPortAssigner(zaldaNia.Layout.Tree.PortAssignmentMode.Center, 0.5);
+                            portAssigners[groupNode] = new zaldaNia.Layout.Tree.TreeLayoutPortAssigner(zaldaNia.Layout.PortAssignmentMode.Center, 0.5);
                         }
 
                         // The real edge is moved to start at the group node; its source port is
@@ -132,8 +132,8 @@ namespace zaldaNia.Layout.Tree
                         graph.ChangeEdge(edge, root, edge.Target, root.lX39, zaldaNia.Layout.RelativePosition.After, edge.NextLinked, zaldaNia.Layout.RelativePosition.Before);
                         edge.SourcePortOffset = sourceOffset;
                         W3.rXAg.sXA3(edge, center.X, center.Y);
-                        // Bends are appended from the group node back towards the root, so the
-                        // group edge's bends are walked in reverse after the branch point.
+                        // Each bend goes before the others, so the branch point comes first and
+                        // the group edge's bends, walked in reverse, end up in root-to-node order.
                         foreach (zaldaNia.Layout.Graph.Bend bend in System.Linq.Enumerable.Reverse<zaldaNia.Layout.Graph.Bend>(groupEdge.Bends)) {
                             W3.rXAg.sXA3(edge, bend.X, bend.Y);
                         }
