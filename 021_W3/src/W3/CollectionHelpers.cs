@@ -277,6 +277,24 @@ namespace W3
     {
       return LayoutGraphUtilities.GetBounds(graph, graph.Nodes, graph.Edges, includeNodeLabels, includeEdgeLabels, includeMargins);
     }
+
+    /// <summary>
+    /// The path with the part inside the source box and the part inside the target box cut off;
+    /// empty when the whole path lies inside one of the boxes.
+    /// </summary>
+    internal static PointD[] Wju(PointD[] path, RectD sourceBox, RectD targetBox)
+    {
+      var points = new List<PointD>(path);
+      if (points.TrueForAll(p => sourceBox.Contains(p)) || points.TrueForAll(p => targetBox.Contains(p)))
+      {
+        return new PointD[0];
+      }
+      ClipStart(points, sourceBox);
+      points.Reverse();
+      ClipStart(points, targetBox);
+      points.Reverse();
+      return points.ToArray();
+    }
   }
 
   /// <summary>Sets and reads an edge's path.</summary>

@@ -471,9 +471,9 @@ namespace W3 {
 			}
 		}
 		static bool IsRedundant (PointD first, PointD middle, PointD last) {
-			// Besides exact collinearity, a middle point close to the line through its neighbours
-			// also counts as redundant, with lXDV called using 6.
-			return GeometryUtilities.AreCollinear(first, middle, last) || GeometryUtilities.lXDV(first, middle, last, 6);
+			// Besides exact collinearity, a middle point that is collinear once all three points
+			// are rounded to 6 digits also counts as redundant.
+			return GeometryUtilities.AreCollinear(first, middle, last) || GeometryUtilities.AreCollinear(first, middle, last, 6);
 		}
 		static LineSegment CreatePortRay (PointD port, PortSides side) {
 			if (side == PortSides.Top) {

@@ -15,7 +15,7 @@ internal sealed class HelperStageConfigurator : GgS4
         layout.Stages.Prepend(new ygUw());
         cgJC helper = new cgJC(layout);
         layout.AddModule(helper);
-        layout.DgTw(new HelperInvoker(helper));
+        layout.AddFinishHandler(new HelperInvoker(helper));
     }
 
     private sealed class HelperInvoker : QgUc

@@ -27,7 +27,7 @@ namespace W3
             // With no candidates the label still receives a layout from the shared fallback
             // placer, so it is never left unplaced.
             if (GetCandidates().Count == 0) {
-                this.Label.Layout = FallbackStrategy.GetLayout(Label.Owner, (ISize)Label.GetSize());
+                this.Label.Layout = FallbackStrategy.GetLayout(Label.Owner, (ISize)Label.Layout.GetSize());
             } else {
                 // The first candidate is used as the original placement, so candidate order
                 // matters to the caller that builds the list.
@@ -154,14 +154,14 @@ namespace W3
         }
 
         public EdgeLabelPreferredPlacement PreferredPlacement {
-            get { return label.GetPreferredPlacementDescriptor(); }
+            get { return label.PreferredPlacement; }
         }
 
         public override void SelectOriginalPlacement() {
             // With no candidates the label gets its layout from the fallback placer, as node
             // labels do.
             if (GetCandidates().Count == 0) {
-                this.label.Layout = FallbackStrategy.GetLayout(label.Owner, (ISize)label.GetSize());
+                this.label.Layout = FallbackStrategy.GetLayout(label.Owner, (ISize)label.Layout.GetSize());
             } else {
                 this.SelectCandidate(GetCandidates().First);
             }

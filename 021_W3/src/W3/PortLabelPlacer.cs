@@ -136,7 +136,7 @@ namespace W3
 								{
 									EQJ label = labels[i];
 									EdgeLabelPreferredPlacement placement = label.pQF;
-									bool isAppliedToSegment = U73X.X7Y7(context, segmentData, edge, label);
+									bool isAppliedToSegment = U73X.isReversed(context, segmentData, edge, label);
 									// When a label applies to a segment, its start or end
 									// preference is swapped.
 									if ((placement.AllowsSource() && !isAppliedToSegment) || (placement.AllowsTarget() && isAppliedToSegment))
@@ -185,7 +185,7 @@ namespace W3
 								{
 									EQJ label = labels[i];
 									EdgeLabelPreferredPlacement placement = label.pQF;
-									bool isAppliedToSegment = U73X.X7Y7(context, segmentData, edge, label);
+									bool isAppliedToSegment = U73X.isReversed(context, segmentData, edge, label);
 									if ((placement.AllowsTarget() && !isAppliedToSegment) || (placement.AllowsSource() && isAppliedToSegment))
 									{
 										if (targetHasPortGroup || inFragment || (segmentData != null && segmentData.E73l(label)))
