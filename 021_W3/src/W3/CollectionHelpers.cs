@@ -277,6 +277,24 @@ namespace W3
     {
       return LayoutGraphUtilities.GetBounds(graph, graph.Nodes, graph.Edges, includeNodeLabels, includeEdgeLabels, includeMargins);
     }
+
+    /// <summary>
+    /// The path with the part inside the source box and the part inside the target box cut off;
+    /// empty when the whole path lies inside one of the boxes.
+    /// </summary>
+    internal static PointD[] Wju(PointD[] path, RectD sourceBox, RectD targetBox)
+    {
+      var points = new List<PointD>(path);
+      if (points.TrueForAll(p => sourceBox.Contains(p)) || points.TrueForAll(p => targetBox.Contains(p)))
+      {
+        return new PointD[0];
+      }
+      ClipStart(points, sourceBox);
+      points.Reverse();
+      ClipStart(points, targetBox);
+      points.Reverse();
+      return points.ToArray();
+    }
   }
 
   /// <summary>Sets and reads an edge's path.</summary>
@@ -294,8 +312,8 @@ namespace W3
       return points.ToArray();
     }
 
-    /// <summary>Adds a bend at the end of the edge's bends.</summary>
-    internal static void sXA3(Edge edge, double x, double y) => edge.AddBend(x, y);
+    /// <summary>Adds a bend before the edge's other bends, so it becomes the first bend.</summary>
+    internal static Bend sXA3(Edge edge, double x, double y) => edge.AddBend(x, y, edge.Bends.First, zaldaNia.Layout.RelativePosition.Before);
 
     /// <summary>The first segment of the edge's path.</summary>
     internal static LineSegment RXAR(Edge edge)
