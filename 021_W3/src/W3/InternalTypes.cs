@@ -248,7 +248,7 @@ namespace W3
         Equal = 0,
     }
 
-    internal enum BusAlignment : sbyte
+    public enum BusAlignment : sbyte
     {
         None = 0,
         Leading = 1,

@@ -297,11 +297,11 @@ namespace W3
 
         if (infos.Count > 1)
         {
-          var queue = new YList<NWFp>();
-          queue.Add(new NWFp(infos, 0, portCalculatorConfiguration));
+          var queue = new YList<BundleSpine>();
+          queue.Add(new BundleSpine(infos, 0, portCalculatorConfiguration));
           while (queue.tRP != 0)
           {
-            var list = queue.RemoveAt(0).QWFF();
+            var list = queue.RemoveAt(0).CreateSubSpines();
             if (list.Count > 0)
             {
               queue.Splice(list);

@@ -13,7 +13,7 @@ namespace W3
     /// weight and four extra ints, plus per-node type (0 original, 1 crossing, 2 bend). Edges come
     /// in reverse pairs, and most checks assume both halves of a pair are kept consistent.
     /// </summary>
-    internal abstract partial class OrthogonalRepresentation
+    internal partial class OrthogonalRepresentation
     {
         private readonly YList<o2ky> items;
         private readonly PlanarEmbedding planarInfo;

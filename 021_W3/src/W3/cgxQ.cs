@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using zaldaNia.Layout;
 namespace W3
 {
-  internal class cgxQ : Qg1I
+  internal class cgxQ : GridConstraintHelper
   {
     private readonly RgLJ.uyW4 routingData;
     private readonly RgLJ router;
@@ -13,39 +13,39 @@ namespace W3
       router = owner;
     }
 
-    public override Qg1I.FygC JNDo(int column, int row)
+    public override Cell CreateCell(int column, int row)
     {
       return new LgxW.Uyyh(column, row, routingData.QNJz(), routingData.rNTd(), routingData.mNTW());
     }
 
-    public override Qg1I.lygZ mNDQ(int index)
+    public override Separator CreateRowSeparator(int index)
     {
       return new LgxW.Yyyq(index, router.AgmI.LgxE(index));
     }
 
-    public override Qg1I.lygZ PNDi(int index)
+    public override Separator CreateColumnSeparator(int index)
     {
       return new LgxW.Yyyq(index, router.AgmI.TgxA(index));
     }
 
     public void Rgxi()
     {
-      // A single node with dgLx unset makes the whole pass fall back to rg16(false), and no
+      // A single node with dgLx unset makes the whole pass fall back to SolveConstraints(false), and no
       // waypoints are assigned.
       foreach (Ag5D.LydL node in routingData.mNTW())
       {
         if (!node.eydn.dgLx)
         {
-          rg16(false);
-          tglL();
+          SolveConstraints(false);
+          UpdateGrid();
           return;
         }
       }
 
       if (AssignUnassignedWaypoints().q3k())
       {
-        rg16(true);
-        tglL();
+        SolveConstraints(true);
+        UpdateGrid();
       }
     }
 
@@ -104,7 +104,7 @@ namespace W3
             Ag5D.LydL rowEnd = grid.TgxA(i2 + 1);
             if ((rowStart.AydM <= waypoint.AydM) && (waypoint.AydM <= rowEnd.AydM))
             {
-              ((LgxW.Uyyh)Qg1s(i, i2)).cyyV(waypoint);
+              ((LgxW.Uyyh)GetCell(i, i2)).cyyV(waypoint);
               waypoint.eydn.FgLe = i;
               waypoint.eydn.zgLM = i2;
               return true;
@@ -117,8 +117,8 @@ namespace W3
 
     internal void Pgxw(W3e<RgLJ.IyWp> points)
     {
-      int columnCount = kglm();
-      int rowCount = Xg1Z();
+      int columnCount = RowCount;
+      int rowCount = GetColumnCount();
       RgLJ.IyWp[] rowLower = new RgLJ.IyWp[rowCount + 1];
       RgLJ.IyWp[] rowUpper = new RgLJ.IyWp[rowCount + 1];
       RgLJ.IyWp[] columnLower = new RgLJ.IyWp[columnCount + 1];
@@ -170,21 +170,21 @@ namespace W3
       if (IsMonotonic(rowLower, true) && IsMonotonic(rowUpper, true) && IsMonotonic(columnLower, false) && IsMonotonic(columnUpper, false))
       {
         // The same waypoint can be the extreme of both a row and a column, or of both sides of one
-        // boundary. The set keeps it from being added to AglO twice.
+        // boundary. The set keeps it from being added to portCandidates twice.
         var processed = new System.Collections.Generic.HashSet<RgLJ.IyWp>();
         for (int i = 0; i < columnCount + 1; i++)
         {
-          var column = Jglx[i];
-          column.Ayg6 = columnUpper[i];
-          column.qygB = columnLower[i];
+          var column = rowSeparators[i];
+          column.predecessor = columnUpper[i];
+          column.successor = columnLower[i];
           AddBoundaryWaypoint(columnUpper[i], processed);
           AddBoundaryWaypoint(columnLower[i], processed);
         }
         for (int i = 0; i < rowCount + 1; i++)
         {
-          var row = ogl8[i];
-          row.Ayg6 = rowUpper[i];
-          row.qygB = rowLower[i];
+          var row = columnSeparators[i];
+          row.predecessor = rowUpper[i];
+          row.successor = rowLower[i];
           AddBoundaryWaypoint(rowUpper[i], processed);
           AddBoundaryWaypoint(rowLower[i], processed);
         }
@@ -196,7 +196,7 @@ namespace W3
       if (point != null && !processed.Contains(point))
       {
         processed.Add(point);
-        AglO.K3x(new Qg1I.Fy72(point));
+        portCandidates.K3x(new PortCandidatePlaceholder(point));
       }
     }
 
