@@ -384,7 +384,7 @@ namespace W3
         internal static readonly EdgeDataKey<double> OrganicMinimumEdgeLengthDataKey = new EdgeDataKey<double>("zaldaNia.Layout.Organic.OrganicLayout.MinimumEdgeLengthDataKey", 0d);
         internal static readonly NodeDataKey<double> OrganicNodeInertiaDataKey = new NodeDataKey<double>("zaldaNia.Layout.Organic.OrganicLayout.NodeInertiaDataKey", 0d);
         internal static readonly NodeDataKey<double> OrganicNodeStressDataKey = new NodeDataKey<double>("zaldaNia.Layout.Organic.OrganicLayout.NodeStressDataKey", 0d);
-        internal static readonly NodeDataKey<VgRu> OrganicConstraintDataKey = new NodeDataKey<VgRu>("zaldaNia.Layout.Organic.OrganicLayout.OrganicConstraintDataKey", null);
+        internal static readonly NodeDataKey<ConstraintNode> OrganicConstraintDataKey = new NodeDataKey<ConstraintNode>("zaldaNia.Layout.Organic.OrganicLayout.OrganicConstraintDataKey", null);
         internal static readonly NodeDataKey<bool> OrganicOverlappingNodesDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Organic.OrganicLayout.OverlappingNodesDataKey", false);
         /// <summary>
         /// Preferred edge length is nullable, while the minimum edge length above is plain with 0d.

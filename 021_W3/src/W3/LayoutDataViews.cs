@@ -18,9 +18,9 @@ namespace W3
     /// reached from any one node.
     /// </summary>
     [NotNull]
-    private readonly AgRi<ConstraintNode> constraints;
+    private readonly ConstraintCollection<ConstraintNode> constraints;
 
-    public ConstraintNode([NotNull] AgRi<ConstraintNode> constraints)
+    public ConstraintNode([NotNull] ConstraintCollection<ConstraintNode> constraints)
     {
       this.constraints = constraints;
     }
@@ -29,7 +29,7 @@ namespace W3
     /// Exposes the constraint set that contains this node.
     /// </summary>
     [NotNull]
-    internal AgRi<ConstraintNode> Constraints
+    internal ConstraintCollection<ConstraintNode> Constraints
     {
       get
       {

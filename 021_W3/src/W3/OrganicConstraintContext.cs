@@ -29,7 +29,7 @@ namespace W3 {
             }
             var ogmlMapping = parameters.Item1;
             var ogml = parameters.Item2;
-            var constraintOgmlMapping = new V27<Node, VgRu>();
+            var constraintOgmlMapping = new V27<Node, ConstraintNode>();
             // Copies each element and records which node maps to the copy; elements with no mapped
             // node are left out of the new mapping.
             var constraintOgml = ogml.XgRj((element, constraintElement) => {
@@ -45,10 +45,10 @@ namespace W3 {
 
         [NotNull]
         public static OrganicConstraintContext CreateEmpty(LayoutGraph layoutGraph) {
-            return new OrganicConstraintContext(layoutGraph, new AgRi<VgRu>(), new V27<Node, VgRu>());
+            return new OrganicConstraintContext(layoutGraph, new ConstraintCollection<ConstraintNode>(), new V27<Node, ConstraintNode>());
         }
 
-        public IEnumerable<System.Tuple<ICollection<Node>, XgRQ, ICollection<Node>>> GetConstraints() {
+        public IEnumerable<System.Tuple<ICollection<Node>, LayoutConstraint, ICollection<Node>>> GetConstraints() {
             // ToArray snapshots the constraints, so adding more while enumerating the result
             // cannot disturb it.
             return constraints.ODO().ToArray();
@@ -62,11 +62,11 @@ namespace W3 {
             return constraints.cD9(node);
         }
 
-        public void AddNodeConstraint([NotNull] Node node, [NotNull] XgRQ predicate) {
+        public void AddNodeConstraint([NotNull] Node node, [NotNull] LayoutConstraint predicate) {
             constraints.HDh(node, predicate);
         }
 
-	    public void AddConstraint([NotNull] XgRQ predicate) {
+	    public void AddConstraint([NotNull] LayoutConstraint predicate) {
             constraints.SDF(predicate);
 		}
 
@@ -81,52 +81,52 @@ namespace W3 {
         }
 
         public void AddSeparationConstraint([NotNull] IEnumerable<Node> nodes, double minimumDistance = 0) {
-            constraints.uDj(nodes, new XgRQ.tyX6(minimumDistance));
+            constraints.uDj(nodes, new LayoutConstraint.tyX6(minimumDistance));
         }
 
         public void AddAxisSeparationConstraint([NotNull] IEnumerable<Node> nodes, bool x, double minimumDistance = 0) {
-            constraints.uDj(nodes, new XgRQ.cyXp(x, minimumDistance));
+            constraints.uDj(nodes, new LayoutConstraint.cyXp(x, minimumDistance));
         }
 
         public void AddOrientedDistanceConstraint([NotNull] Node node1, [NotNull] Node node2, double distance, ConstraintOrientation orientation) {
-            constraints.yDS(node1, new XgRQ.oy53(distance, orientation), node2);
+            constraints.yDS(node1, new LayoutConstraint.oy53(distance, orientation), node2);
         }
 
         public void AddDistanceConstraint([NotNull] Node node1, [NotNull] Node node2, double distance) {
-            constraints.yDS(node1, new XgRQ.vy5M(distance), node2);
+            constraints.yDS(node1, new LayoutConstraint.vy5M(distance), node2);
         }
 
         public void AddOffsetConstraint([NotNull] IEnumerable<Node> nodes, double xDeltaDistance, double yDeltaDistance) {
-            constraints.uDj(nodes, new XgRQ.syXz(xDeltaDistance, yDeltaDistance));
+            constraints.uDj(nodes, new LayoutConstraint.syXz(xDeltaDistance, yDeltaDistance));
         }
 
         public void AddBoundsConstraint([NotNull] IEnumerable<Node> nodes, double xMin, double xMax, double yMin, double yMax) {
-            constraints.uDj(nodes, new XgRQ.Wy57(xMin, xMax, yMin, yMax));
+            constraints.uDj(nodes, new LayoutConstraint.Wy57(xMin, xMax, yMin, yMax));
         }
 
         public void AddOrderConstraint([NotNull] IEnumerable<Node> nodes, ConstraintOrientation orientation, double minimumDistance = 0) {
-            constraints.uDj(nodes, new XgRQ.ryXw(orientation, minimumDistance));
+            constraints.uDj(nodes, new LayoutConstraint.ryXw(orientation, minimumDistance));
         }
 
         public void AddSpacingConstraint([NotNull] IEnumerable<Node> nodes, ConstraintOrientation orientation, double distance) {
-            constraints.uDj(nodes, new XgRQ.GyXc(orientation, distance));
+            constraints.uDj(nodes, new LayoutConstraint.GyXc(orientation, distance));
         }
 
         public void AddSpacingConstraint([NotNull] IEnumerable<Node> nodes, ConstraintOrientation orientation) {
             // -1 is passed as the distance for the overload that takes none.
-            constraints.uDj(nodes, new XgRQ.GyXc(orientation, -1));
+            constraints.uDj(nodes, new LayoutConstraint.GyXc(orientation, -1));
         }
 
         public void AddAlignmentConstraint([NotNull] IEnumerable<Node> nodes, ConstraintOrientation orientation) {
-            constraints.uDj(nodes, new XgRQ.Gy5P(orientation));
+            constraints.uDj(nodes, new LayoutConstraint.Gy5P(orientation));
         }
 
         public void AddCenteringConstraint([NotNull] IEnumerable<Node> nodes, ConstraintOrientation orientation) {
-            constraints.uDj(nodes, new XgRQ.uyXK(orientation));
+            constraints.uDj(nodes, new LayoutConstraint.uyXK(orientation));
         }
 
         public void AddGroupDistanceConstraint([NotNull] IEnumerable<Node> nodes1, [NotNull] IEnumerable<Node> nodes2, ConstraintOrientation orientation, double distance) {
-            constraints.uDj(nodes1, new XgRQ.jyXo(orientation, distance), nodes2);
+            constraints.uDj(nodes1, new LayoutConstraint.jyXo(orientation, distance), nodes2);
         }
 
         internal DgN6 CreateTranslatorContext(LayoutGraph layoutGraph) {
@@ -142,39 +142,39 @@ namespace W3 {
             return layoutConstraintTranslatorContext;
         }
 
-        internal OrganicConstraintContext(LayoutGraph graph, AgRi<VgRu> constraintOgml, V27<Node, VgRu> constraintOgmlMapping) {
-            constraints = new bDM<Node, VgRu, XgRQ>(
+        internal OrganicConstraintContext(LayoutGraph graph, ConstraintCollection<ConstraintNode> constraintOgml, V27<Node, ConstraintNode> constraintOgmlMapping) {
+            constraints = new bDM<Node, ConstraintNode, LayoutConstraint>(
                 constraintOgml,
                 constraintOgmlMapping,
-                translationContext => new VgRu(constraintOgml));
+                translationContext => new ConstraintNode(constraintOgml));
             if (graph != null) {
                 // Temporarily replaces the graph's Kgev data with the mapping; the returned action
                 // reinstates the previous data.
-                var restoreAction = graph.Context.MapItemData<VgRu>(OrganicLayout.Kgev, zaldaNia.Utils.Mappers.FromDelegate<Node, VgRu>(key => constraintOgmlMapping[key], null));
+                var restoreAction = graph.Context.MapItemData<ConstraintNode>(OrganicLayout.Kgev, zaldaNia.Utils.Mappers.FromDelegate<Node, ConstraintNode>(key => constraintOgmlMapping[key], null));
                 _scopeDisposeAction = () => restoreAction.Restore();
             }
         }
 
-        private static System.Tuple<V27<Node, VgRu>, AgRi<VgRu>> CreateConstraintMapping(LayoutGraph layoutGraph) {
-            var ogmlMapping = layoutGraph.Context.GetItemData<VgRu>(OrganicLayout.Kgev);
+        private static System.Tuple<V27<Node, ConstraintNode>, ConstraintCollection<ConstraintNode>> CreateConstraintMapping(LayoutGraph layoutGraph) {
+            var ogmlMapping = layoutGraph.Context.GetItemData<ConstraintNode>(OrganicLayout.Kgev);
             // Returns null rather than an empty pair so callers can tell when no mapping was
             // registered on the graph.
             if (ogmlMapping == null) {
                 return null;
             }
-            var mapping = new V27<Node, VgRu>();
+            var mapping = new V27<Node, ConstraintNode>();
             var constraintOgml = CopyConstraintElements(layoutGraph.Nodes, ogmlMapping, mapping);
-            return new System.Tuple<V27<Node, VgRu>, AgRi<VgRu>>(mapping, constraintOgml);
+            return new System.Tuple<V27<Node, ConstraintNode>, ConstraintCollection<ConstraintNode>>(mapping, constraintOgml);
         }
 
-        private static AgRi<VgRu> CopyConstraintElements(IEnumerable<Node> layoutGraphNodes, zaldaNia.Utils.IMapper<Node, VgRu> ogmlMapping, V27<Node, VgRu> mapping) {
+        private static ConstraintCollection<ConstraintNode> CopyConstraintElements(IEnumerable<Node> layoutGraphNodes, zaldaNia.Utils.IMapper<Node, ConstraintNode> ogmlMapping, V27<Node, ConstraintNode> mapping) {
             // Falls back to an empty collection when the copy yields null, so callers never
             // receive null.
-            return bDM<Node, VgRu, XgRQ>.UD0<Node, AgRi<VgRu>>(layoutGraphNodes, ogmlMapping, mapping, element => element.KgRR()) ?? new AgRi<VgRu>();
+            return bDM<Node, ConstraintNode, LayoutConstraint>.UD0<Node, ConstraintCollection<ConstraintNode>>(layoutGraphNodes, ogmlMapping, mapping, element => element.Constraints) ?? new ConstraintCollection<ConstraintNode>();
         }
 
         private readonly System.Action _scopeDisposeAction;
-        private readonly bDM<Node, VgRu, XgRQ> constraints;
+        private readonly bDM<Node, ConstraintNode, LayoutConstraint> constraints;
     }
 	
 }

@@ -687,5 +687,11 @@ namespace W3
 				return nodes;
 			}
 		}
+
+		/// <summary>
+		/// Nodes left out of label handling; set by the circular layout when exterior edges exist and
+		/// reset after each run.
+		/// </summary>
+		internal YList<Node> NodeExclusion { get; set; }
 	}
 }

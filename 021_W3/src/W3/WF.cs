@@ -324,41 +324,30 @@ namespace W3
 
 	/// <summary>
 	/// Holds layout constraints keyed by items of type TItem; each item can own a group of type
-	/// VgRu that belongs to a nested collection.
+	/// ConstraintNode that belongs to a nested collection.
 	/// </summary>
 	internal sealed class ConstraintCollection<TItem> : Pov<TItem, LayoutConstraint> where TItem : class
 	{
-		public IMapper<TItem, VgRu> CreateMapper(IEnumerable<TItem> items)
+		public IMapper<TItem, ConstraintNode> CreateMapper(IEnumerable<TItem> items)
 		{
-			ConstraintCollection<VgRu> nested = new ConstraintCollection<VgRu>();
+			ConstraintCollection<ConstraintNode> nested = new ConstraintCollection<ConstraintNode>();
 			// One nested collection is shared by every group the factory creates, so all groups
 			// built for these items land in the same collection.
-			return this.mG3<VgRu>(items, () => new VgRu(nested), nested);
+			return this.mG3<ConstraintNode>(items, () => new ConstraintNode(nested), nested);
 		}
 
-		internal ConstraintCollection<VgRu> CreateNested(Action<TItem, VgRu> initializer)
+		internal ConstraintCollection<ConstraintNode> CreateNested(Action<TItem, ConstraintNode> initializer)
 		{
-			ConstraintCollection<VgRu> nested = new ConstraintCollection<VgRu>();
+			ConstraintCollection<ConstraintNode> nested = new ConstraintCollection<ConstraintNode>();
 			// The initializer runs after the group is built with the shared nested collection and
 			// before the group is returned, so it can fill the group in per item.
-			this.uGe<VgRu>(nested, item =>
+			this.uGe<ConstraintNode>(nested, item =>
 			{
-				VgRu group = new VgRu(nested);
+				ConstraintNode group = new ConstraintNode(nested);
 				initializer(item, group);
 				return group;
 			});
 			return nested;
-		}
-	}
-
-	/// <summary>A group of constraints kept in a nested collection (the shell's constructor, from its callers here).</summary>
-	internal partial class VgRu
-	{
-		private readonly ConstraintCollection<VgRu> collection;
-
-		internal VgRu(ConstraintCollection<VgRu> collection)
-		{
-			this.collection = collection;
 		}
 	}
 }

@@ -23,5 +23,12 @@ namespace W3
     {
       return copiedNodes[original];
     }
+
+    /// <summary>Joins a graph to the copy of it that the given mapper finds for each node.</summary>
+    internal fXGZ(LayoutGraph originalGraph, IMapper<Node, Node> copiedNodes)
+    {
+      this.originalGraph = originalGraph;
+      this.copiedNodes = copiedNodes;
+    }
   }
 }

@@ -240,7 +240,7 @@ namespace zaldaNia.Layout.Circular
         }
 
         [NotNull]
-        private SingleCycleLayout PartitionLayout
+        internal SingleCycleLayout PartitionLayout
         {
             get { return partitionLayout; }
             set { partitionLayout = value; }
@@ -1343,8 +1343,8 @@ namespace zaldaNia.Layout.Circular
                         bundleableEdges[edge] = true;
                     }
                 }
-                // A connection between two partitions can only be bundled when it stands for
-                // exactly one original edge.
+                // A connection between two partitions that stands for exactly one original edge is
+                // marked too.
                 foreach(var treeEdge in pGraphSupport.GetReducedEdges())
                 {
                     YList<Edge> edges = pGraphSupport.GetComponentEdges(treeEdge);
@@ -1656,8 +1656,8 @@ namespace zaldaNia.Layout.Circular
 
                 pGraphSupport.DeactivateAllComponents();
 
-                // Bundles the edges between partitions. Only edges marked as bundleable above take
-                // part.
+                // Bundles the edges between partitions. The edges marked above (inside a partition,
+                // or the only edge between two partitions) are left out.
                 new PartitionEdgeBundler(pGraphSupport, bundleableEdges).ApplyLayout(pGraphSupport.GetReducedGraph());
             }
             else if(IsCurvedRoutingRequested())

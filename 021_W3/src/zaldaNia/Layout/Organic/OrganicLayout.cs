@@ -41,7 +41,7 @@ namespace zaldaNia.Layout.Organic
     [NotNull]
     public static readonly NodeDataKey<OrganicScope> ScopeDataKey = W3.bXdP.fXgD;
     [NotNull]
-    internal static readonly NodeDataKey<W3.VgRu> Kgev = W3.bXdP.TXgQ;
+    internal static readonly NodeDataKey<W3.ConstraintNode> Kgev = W3.bXdP.TXgQ;
     internal static readonly ValueDataKey<bool> xgM7 = W3.bXdP.qXgx;
     internal static readonly NodeDataKey<bool> egMx = W3.bXdP.iXge;
     /// <summary>
