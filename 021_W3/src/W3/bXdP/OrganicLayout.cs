@@ -43,7 +43,7 @@ namespace W3
     /// <summary>The key behind ScopeDataKey.</summary>
     internal static readonly NodeDataKey<OrganicScope> fXgD = new NodeDataKey<OrganicScope>("bXdP.fXgD");
     /// <summary>The key behind Kgev.</summary>
-    internal static readonly NodeDataKey<W3.ConstraintNode> TXgQ = new NodeDataKey<W3.ConstraintNode>("bXdP.TXgQ");
+    internal static readonly NodeDataKey<W3.VgRu> TXgQ = new NodeDataKey<W3.VgRu>("bXdP.TXgQ");
     /// <summary>The key behind xgM7.</summary>
     internal static readonly ValueDataKey<bool> qXgx = new ValueDataKey<bool>("bXdP.qXgx");
     /// <summary>The key behind egMx.</summary>
