@@ -49,7 +49,7 @@ scaleFactor=2.0;
 layoutHelper=new EdgeLabelOrientationSupport();
 decomposition=new lWdJ(graph,this);
 defaultPortAssigner=layout.DefaultPortAssigner;
-defaultOutEdgeComparer=new wWdx();
+defaultOutEdgeComparer=Comparer<Edge>.Create(l4T.O4H());
 routingStyle=layout.EdgeRoutingStyle;
 minimumPolylineSegmentLength=layout.MinimumPolylineSegmentLength;
 minimumSlope=layout.MinimumSlope;
@@ -247,7 +247,7 @@ SeriesParallelLayoutPortAssigner assigner=GetPortAssigner(node) as SeriesParalle
 return assigner!=null&&RequiresPortHandling(assigner);
 }
 public static bool RequiresPortHandling(SeriesParallelLayoutPortAssigner assigner){
-return assigner.TWXL();
+return assigner.UsesSideModes;
 }
 public bool IsOctilinear(){
 return GetRoutingStyle()==RoutingStyle.Octilinear;

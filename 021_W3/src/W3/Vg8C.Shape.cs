@@ -9,6 +9,9 @@ namespace W3
 
   internal partial class Vg8C
   {
+    /// <summary>Hands the constraint to the solver.</summary>
+    internal abstract void ng8z(VXuM solver);
+
     /// <summary>What a shape constraint reads from the layout: a node's shape and its position data.</summary>
     internal partial interface CyNk
     {
@@ -53,6 +56,82 @@ namespace W3
           entries[i++] = new gNxy(node, angle < 0 ? angle + 2 * System.Math.PI : angle);
         }
         return entries;
+      }
+
+      /// <summary>Whether HNDS has fixed the node order; DyN9 lets the next ng8z order again.</summary>
+      private bool ordered;
+
+      internal override void lg84(Node node)
+      {
+        wgP7.Add(node);
+      }
+
+      internal virtual void DyN9()
+      {
+        ordered = false;
+      }
+
+      /// <summary>
+      /// Arranges the nodes on the shape around the center of their current positions: the half
+      /// extents of those positions give the shape's size, the longer one kept and the other taken
+      /// from the containment's ratio (width / height); every node is then held at its shape
+      /// position's offset from the first node.
+      /// </summary>
+      internal override void ng8z(VXuM solver)
+      {
+        if (wgP7.Count == 0)
+        {
+          return;
+        }
+        double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
+        foreach (Node node in wgP7)
+        {
+          Ag5D.LydL info = dgPW(node);
+          minX = System.Math.Min(minX, info.AydM);
+          maxX = System.Math.Max(maxX, info.AydM);
+          minY = System.Math.Min(minY, info.bydx);
+          maxY = System.Math.Max(maxY, info.bydx);
+        }
+        var origin = new PointD((minX + maxX) / 2, (minY + maxY) / 2);
+        double width = (maxX - minX) / 2;
+        double height = (maxY - minY) / 2;
+        sbyte dir = (sbyte)(width >= height ? 0 : 1);
+        if (fyNq > 0)
+        {
+          if (dir == 0)
+          {
+            height = width / fyNq;
+          }
+          else
+          {
+            width = height * fyNq;
+          }
+        }
+        if (!ordered)
+        {
+          HNDS(origin, 0);
+          ordered = true;
+        }
+        W3e<PointD> positions = aNDr(origin, width, height, dir);
+        PointD first = positions.G39(0);
+        var followers = new W3e<TXuR>();
+        double[] offsetsX = new double[wgP7.Count - 1];
+        double[] offsetsY = new double[wgP7.Count - 1];
+        int i = 0;
+        foreach (Node node in wgP7)
+        {
+          if (i > 0)
+          {
+            followers.K3x(IgP2(node));
+            offsetsX[i - 1] = positions.G39(i).X - first.X;
+            offsetsY[i - 1] = positions.G39(i).Y - first.Y;
+          }
+          i++;
+        }
+        if (followers.S3H() > 0)
+        {
+          solver.aXuF<TXuR>(IgP2(wgP7.First), followers, offsetsX, offsetsY);
+        }
       }
 
       /// <summary>A node with its angle around the origin.</summary>

@@ -7,8 +7,11 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class Vg8C
+  internal abstract partial class Vg8C
   {
+    /// <summary>Adds a node to the constraint.</summary>
+    internal abstract void lg84(Node node);
+
     internal partial interface CyNk
     {
     }

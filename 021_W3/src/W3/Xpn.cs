@@ -37,7 +37,7 @@ namespace W3
 
         public Xpn()
         {
-            eFy = new j4q();
+            eFy = System.Collections.Generic.Comparer<Edge>.Create(l4T.O4H());
         }
 
         [zaldaNia.Annotations.NotNull]

@@ -7,17 +7,17 @@ namespace W3
 
   internal partial class tgjs : SgUa
   {
-    /// <summary>The registered edge attraction, wrapped; set by WNiG.</summary>
+    /// <summary>The registered edge attraction, wrapped; set by WNiG (RegisterForces).</summary>
     internal ggbl SgwD;
 
-    /// <summary>The registered node repulsion, wrapped; set by WNiG.</summary>
+    /// <summary>The registered node repulsion, wrapped; set by WNiG (RegisterForces).</summary>
     internal ggbl Tgwj;
 
     /// <summary>
     /// Registers the edge attraction and the node repulsion of QNjm and bNjA. The linear model over
     /// [0, 1] with factor 1 hands each force on unchanged.
     /// </summary>
-    public virtual void WNiG(ForceDirectedLayoutCore layouter)
+    partial void RegisterForces(ForceDirectedLayoutCore layouter)
     {
       SgwD = new ggbl(QNjm(), ggbl.ggbJ, 0, 1);
       Tgwj = new ggbl(bNjA(), ggbl.ggbJ, 0, 1);

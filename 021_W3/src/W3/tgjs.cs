@@ -8,6 +8,10 @@ namespace W3
     /// <summary>The base module registers nothing; its subclasses add their forces and stages.</summary>
     public virtual void WNiG(ForceDirectedLayoutCore layouter)
     {
+      RegisterForces(layouter);
     }
+
+    /// <summary>Registers the default forces (tgjs.Forces.cs).</summary>
+    partial void RegisterForces(ForceDirectedLayoutCore layouter);
   }
 }

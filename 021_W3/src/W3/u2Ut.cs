@@ -71,7 +71,7 @@ namespace W3
 				// check.
 				if (fNSZ() && P2bb(f2aP))
 				{
-					I2Hi.O2HS(K2aO);
+					DegreeSixNodeReducer.Apply(K2aO);
 				}
 				f2aP.DisposeDataMap<string>(shapes);
 			}
