@@ -761,7 +761,7 @@ namespace W3
 			{
 				// ConsiderNodeLabels is overridden only for this bounds pass and restored
 				// afterwards.
-				bool considerLabels = AgyN.Get<IQZ>()?.LiR() ?? false;
+				bool considerLabels = AgyN.Get<LabelPositionKeeperStage>()?.GetStoreNodeLabels() ?? false;
 				IGroupBoundsCalculator calculator = CgyP ?? new GroupBoundsCalculator();
 				bool oldConsiderLabels = false;
 				if (calculator is GroupBoundsCalculator boundsCalculator)

@@ -8,7 +8,7 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Labeling;
 using zaldaNia.Layout.Router;
 using zaldaNia.Utils;
-using static W3.IQZ;
+using static W3.LabelPositionKeeperStage;
 using static W3.MgfY;
 
 namespace W3

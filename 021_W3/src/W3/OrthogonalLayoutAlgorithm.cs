@@ -10,7 +10,7 @@ using zaldaNia.Utils;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Labeling;
 using zaldaNia.Layout.Grouping;
-using static W3.IQZ;
+using static W3.LabelPositionKeeperStage;
 using static W3.MgfY;
 
 namespace W3
@@ -91,7 +91,7 @@ namespace W3
         public GroupHidingStage GroupHiding => this.LayoutStages.Get<GroupHidingStage>();
 
         [NotNull]
-        public IQZ IntegratedLabelingStage => this.LayoutStages.Get<IQZ>();
+        public LabelPositionKeeperStage IntegratedLabelingStage => this.LayoutStages.Get<LabelPositionKeeperStage>();
 
         public void SetGroupHidingEnabled(bool value)
         {
@@ -225,7 +225,7 @@ namespace W3
 
         private void UpdateLabelingStage()
         {
-            GQz(this.IntegratedLabelingStage, this.integratedEdgeLabeling, this.integratedNodeLabeling);
+            Configure(this.IntegratedLabelingStage, this.integratedEdgeLabeling, this.integratedNodeLabeling);
         }
 
         public bool GetPreferParallelRoutes()
@@ -376,7 +376,7 @@ namespace W3
                 var labelingStage = this.IntegratedLabelingStage;
                 // Loop labels are placed only when the integrated labeling stage is enabled and
                 // its own check allows it.
-                if (labelingStage != null && labelingStage.Enabled && labelingStage.ci5())
+                if (labelingStage != null && labelingStage.Enabled && labelingStage.GetStoreEdgeLabels())
                 {
                     var mapper3 = zaldaNia.Utils.Mappers.CreateMapper<EdgeLabel, bool>();
                     foreach (var edge2 in yList)

@@ -163,12 +163,12 @@ namespace W3
         return;
       }
 
-      var core = new IQZ();
+      var core = new LabelPositionKeeperStage();
       bool remainOnGrid = router.IsEdgeLabelConsidered();
-      core.Ui8(remainOnGrid);
-      core.diy(remainOnGrid);
-      core.sie(router.IsNodeLabelConsidered());
-      core.di7(false);
+      core.SetStoreEdgeLabels(remainOnGrid);
+      core.SetRestoreEdgeLabels(remainOnGrid);
+      core.SetStoreNodeLabels(router.IsNodeLabelConsidered());
+      core.SetRestoreNodeLabels(false);
       core.CoreLayout = new CoreStage(this);
       // Give some additional edge label placement hints to pack them tightly to the edge
       bool tempCentralEdgeLabelPlacement = remainOnGrid 
