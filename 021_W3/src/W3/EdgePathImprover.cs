@@ -378,7 +378,7 @@ namespace W3 {
 					bends.Add(newBend.Value);
 				}
 				RemoveCollinearPoints(bends);
-				rXAg.KXAX(edge, bends);
+				rXAg.TXAy(edge, bends);
 				AdjustEnd(edge, new LineSegment(atSource ? port : newBend.Value, atSource ? newBend.Value : port), atSource);
 				return true;
 			}
@@ -442,7 +442,7 @@ namespace W3 {
 					bends.Add(newBends[0].Value);
 				}
 				RemoveCollinearPoints(bends);
-				rXAg.KXAX(edge, bends);
+				rXAg.TXAy(edge, bends);
 				// The segment handed on runs from the port to the nearest new bend after collinear
 				// points were dropped.
 				AdjustEnd(edge, new LineSegment(atSource ? port : bends.Last, atSource ? bends.First : port), atSource);
@@ -471,9 +471,9 @@ namespace W3 {
 			}
 		}
 		static bool IsRedundant (PointD first, PointD middle, PointD last) {
-			// Besides exact collinearity, a middle point close to the line through its neighbours
-			// also counts as redundant, with lXDV called using 6.
-			return GeometryUtilities.AreCollinear(first, middle, last) || GeometryUtilities.lXDV(first, middle, last, 6);
+			// Besides exact collinearity, a middle point that is collinear once all three points
+			// are rounded to 6 digits also counts as redundant.
+			return GeometryUtilities.AreCollinear(first, middle, last) || GeometryUtilities.AreCollinear(first, middle, last, 6);
 		}
 		static LineSegment CreatePortRay (PointD port, PortSides side) {
 			if (side == PortSides.Top) {
