@@ -637,7 +637,7 @@ namespace zaldaNia.Layout.SeriesParallel
                             }
                             // Each edge label is passed on after it is placed, so the later steps
                             // see its final location.
-                            context.GetLayoutHelper().WOs(graph, label);
+                            context.GetLayoutHelper().RestoreLabelPlacement(graph, label);
                         }
                     }
                 }
