@@ -39,7 +39,7 @@ namespace W3 {
           this.AddCandidateCells(this.Context.CurrentRequest, portData, this.targetCandidates, false);
           // Registered only when target candidates exist; FinalizePath and
           // CancelCurrentPathRequest undo it under the same condition.
-          this.Context.GetPathSearchResults().hWaU(this);
+          this.Context.GetPathSearch().AddIntervalProvider(this);
         }
         else
           this.targetCandidates = (System.Collections.Generic.IList<zaldaNia.Layout.LayoutPortCandidate>) null;
@@ -69,14 +69,14 @@ namespace W3 {
       base.CancelCurrentPathRequest();
       if (!this.active || this.targetCandidates == null)
         return;
-      this.Context.GetPathSearchResults().cWan(this);
+      this.Context.GetPathSearch().RemoveIntervalProvider(this);
     }
 
     protected internal override void FinalizePath(zaldaNia.Layout.Router.PathSearchResult result) {
       base.FinalizePath(result);
       if (!this.active || this.targetCandidates == null)
         return;
-      this.Context.GetPathSearchResults().cWan(this);
+      this.Context.GetPathSearch().RemoveIntervalProvider(this);
     }
 
     internal override void CalculateAllCosts(zaldaNia.Layout.Router.CellEntrance currentEntrance, zaldaNia.Layout.Router.PartitionCell enteredCell, zaldaNia.Layout.Router.OrthogonalInterval[] enterIntervals, zaldaNia.Layout.Router.EdgeCellInfo[] lastEdgeCellInfos, double[] costs, double[] maxAllowedCosts) {
@@ -95,8 +95,8 @@ namespace W3 {
       double sourceCost = 0.0;
       if (this.inSourceArea) {
         sourceCost = this.violationCost;
-        foreach (QU3.q5ya match in this.Context.CurrentRequest.GetPortCandidateInfo().mWql(cell, enteredCell, enterInterval, true)) {
-          sourceCost = System.Math.Min(sourceCost, match.J5yF());
+        foreach (PortCandidateMatcher.CandidateMatch match in this.Context.CurrentRequest.GetPortCandidateInfo().mWql(cell, enteredCell, enterInterval, true)) {
+          sourceCost = System.Math.Min(sourceCost, match.Cost());
         }
       }
       // Stops early once the source part alone is over the limit.
@@ -111,9 +111,9 @@ namespace W3 {
       if (!this.targetRestricted || this.Context.IsTargetCell(fromCell) || !this.Context.IsTargetCell(toCell))
         return 0.0;
       cWq2 portData = this.Context.CurrentRequest.GetPortCandidateInfo();
-      System.Collections.Generic.IList<QU3.q5ya> list = portData.mWql(fromCell, toCell, interval, false);
+      System.Collections.Generic.IList<PortCandidateMatcher.CandidateMatch> list = portData.mWql(fromCell, toCell, interval, false);
       double cost = this.violationCost;
-      foreach (QU3.q5ya match in list) {
+      foreach (PortCandidateMatcher.CandidateMatch match in list) {
         cost = System.Math.Min(cost, portData.iWqE(match));
       }
       return cost;
@@ -140,8 +140,8 @@ namespace W3 {
       if (from != null) {
         if (this.sourceRestricted && this.Context.IsSourceCell(from.Cell)) {
           sourceCost = this.violationCost;
-          foreach (QU3.q5ya match in this.Context.CurrentRequest.GetPortCandidateInfo().mWql(from.Cell, entrance.Cell, entrance.EnterInterval, true)) {
-            sourceCost = System.Math.Min(sourceCost, match.J5yF());
+          foreach (PortCandidateMatcher.CandidateMatch match in this.Context.CurrentRequest.GetPortCandidateInfo().mWql(from.Cell, entrance.Cell, entrance.EnterInterval, true)) {
+            sourceCost = System.Math.Min(sourceCost, match.Cost());
           }
         }
         targetCost = this.CalculateTargetCost(from.Cell, entrance.Cell, entrance.EnterInterval);
@@ -165,12 +165,12 @@ namespace W3 {
         foreach (zaldaNia.Layout.Router.PartitionCell partitionCell in this.Configuration.Partition.GetNeighbors(cell)) {
           // With a known source node, only neighbours overlapping that node start entrances.
           if (!this.Context.IsSourceCell(partitionCell) && (node == null || partitionCell.GetIntersectingNodes().Contains(node))) {
-            zaldaNia.Layout.Router.OrthogonalInterval overlap = vWar.LWa4(cell, partitionCell);
+            zaldaNia.Layout.Router.OrthogonalInterval overlap = PathSearchEngine.GetCommonBorder(cell, partitionCell);
             foreach (zaldaNia.Layout.LayoutPortCandidate layoutPortCandidate in portData.cWqY(list, cell, partitionCell, true)) {
               zaldaNia.Geometry.PointD point = portData.vWqr(layoutPortCandidate, true);
               double coordinate = overlap.Vertical ? point.Y : point.X;
               if (overlap.Range.Contains(coordinate)) {
-                zaldaNia.Layout.Direction direction = vWar.kW9d(source, partitionCell);
+                zaldaNia.Layout.Direction direction = PathSearchEngine.GetEnterDirection(source, partitionCell);
                 zaldaNia.Layout.Router.OrthogonalInterval orthogonalInterval = new zaldaNia.Layout.Router.OrthogonalInterval(coordinate, coordinate, overlap.Location, overlap.Vertical);
                 entrances.Add(new zaldaNia.Layout.Router.CellEntrance(partitionCell) {
                   EnterDirection = new System.Nullable<zaldaNia.Layout.Direction>(direction),
@@ -192,44 +192,44 @@ namespace W3 {
       if (pathSearchResult == null)
         return;
       cWq2 portData = this.Context.GetAdjacencyHandler(currentEdge).GetPortCandidateInfo();
-      System.Collections.Generic.IList<QU3.q5ya> sourceMatches = portData.WWq1(pathSearchResult, true);
-      System.Collections.Generic.IList<QU3.q5ya> targetMatches = portData.WWq1(pathSearchResult, false);
-      QU3.q5ya sourceMatch = PortCandidatePathSearchExtension.ChooseBestMatch(sourceMatches);
-      QU3.q5ya targetMatch = PortCandidatePathSearchExtension.ChooseBestMatch(targetMatches);
+      System.Collections.Generic.IList<PortCandidateMatcher.CandidateMatch> sourceMatches = portData.WWq1(pathSearchResult, true);
+      System.Collections.Generic.IList<PortCandidateMatcher.CandidateMatch> targetMatches = portData.WWq1(pathSearchResult, false);
+      PortCandidateMatcher.CandidateMatch sourceMatch = PortCandidatePathSearchExtension.ChooseBestMatch(sourceMatches);
+      PortCandidateMatcher.CandidateMatch targetMatch = PortCandidatePathSearchExtension.ChooseBestMatch(targetMatches);
       portData.XWqo(pathSearchResult, sourceMatch, true);
       portData.XWqo(pathSearchResult, targetMatch, false);
       this.ApplyMatch(currentEdge, portData, sourceMatch, true);
       this.ApplyMatch(currentEdge, portData, targetMatch, false);
       // Every member of a group receives the same source match as this edge.
       SWMa group = this.Configuration.GetLayoutDataProvider().GetBorderedNetwork(currentEdge);
-      if (group == null || group.kWMF())
+      if (group == null || group.HasGroupNode())
         return;
-      foreach (zaldaNia.Layout.Graph.Edge member in group.aWMq()) {
+      foreach (zaldaNia.Layout.Graph.Edge member in group.GetEdges()) {
         this.Configuration.GetPortCandidateInfo(member).NWqw = sourceMatch;
       }
     }
 
     /// <summary>
-    /// Prefers matches passing t5y0, then lower cost; with equal rank the first stays.
+    /// Prefers matches that are fixed, then lower cost; with equal rank the first stays.
     /// </summary>
-    private static QU3.q5ya ChooseBestMatch(System.Collections.Generic.IList<QU3.q5ya> matches) {
+    private static PortCandidateMatcher.CandidateMatch ChooseBestMatch(System.Collections.Generic.IList<PortCandidateMatcher.CandidateMatch> matches) {
       if (matches.Count == 0)
-        return (QU3.q5ya) null;
+        return (PortCandidateMatcher.CandidateMatch) null;
       if (matches.Count == 1)
         return matches[0];
-      QU3.q5ya best = matches[0];
-      foreach (QU3.q5ya match in matches) {
-        if (match.t5y0() && !best.t5y0() || match.t5y0() == best.t5y0() && match.J5yF() < best.J5yF())
+      PortCandidateMatcher.CandidateMatch best = matches[0];
+      foreach (PortCandidateMatcher.CandidateMatch match in matches) {
+        if (match.IsFixed() && !best.IsFixed() || match.IsFixed() == best.IsFixed() && match.Cost() < best.Cost())
           best = match;
       }
       return best;
     }
 
-    private void ApplyMatch(zaldaNia.Layout.Graph.Edge edge, cWq2 portData, QU3.q5ya chosenMatch, bool atSource) {
-      if (chosenMatch == null || !chosenMatch.t5y0())
+    private void ApplyMatch(zaldaNia.Layout.Graph.Edge edge, cWq2 portData, PortCandidateMatcher.CandidateMatch chosenMatch, bool atSource) {
+      if (chosenMatch == null || !chosenMatch.IsFixed())
         return;
-      // Uses T5yh when it is fixed, otherwise C5yp.
-      zaldaNia.Layout.LayoutPortCandidate candidate = chosenMatch.T5yh != null && chosenMatch.T5yh.IsConcrete ? chosenMatch.T5yh : chosenMatch.C5yp;
+      // Uses the node candidate when it is fixed, otherwise the edge candidate.
+      zaldaNia.Layout.LayoutPortCandidate candidate = chosenMatch.NodeCandidate != null && chosenMatch.NodeCandidate.IsConcrete ? chosenMatch.NodeCandidate : chosenMatch.EdgeCandidate;
       zaldaNia.Geometry.PointD pointD = portData.vWqr(candidate, atSource);
       YWxq edgePath = this.Context.GetPathSearchResults().WWtA(edge);
       if (atSource)

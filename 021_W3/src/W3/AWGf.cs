@@ -136,7 +136,7 @@ namespace W3
 			this.costs = this.context.CurrentEdgeDescriptor.EdgeRouterCosts;
 			oWPy requests = context.GetAdjacencyHandler(context.CurrentEdge);
 			PrepareRequests(requests);
-			IList<PathSearchRequest> requestList = requests.gWPL();
+			IList<PathSearchRequest> requestList = requests.GetSubRequests();
 			Direction? direction = null;
 			for (int i = 0; i < requestList.Count; i++)
 			{
@@ -164,28 +164,28 @@ namespace W3
 					}
 				}
 			}
-			return PathSearchResult.RWtg(requests, context, this.partition);
+			return PathSearchResult.CombineResults(requests, context, this.partition);
 		}
 
 		/// <summary>
 		/// With two or more requests, a first or last request that has a value from GetMergeInfo is handed
-		/// to lWP1 or iWPl before the requests are searched in order.
+		/// to JoinWithNext or JoinWithPrevious before the requests are searched in order.
 		/// </summary>
 		private static void PrepareRequests(oWPy requests)
 		{
-			if (requests.gWPL().Count < 2)
+			if (requests.GetSubRequests().Count < 2)
 			{
 				return;
 			}
-			PathSearchRequest firstRequest = requests.yWPm();
+			PathSearchRequest firstRequest = requests.GetFirstSubRequest();
 			if (firstRequest.GetMergeInfo() != null)
 			{
-				requests.lWP1(firstRequest);
+				requests.JoinWithNext(firstRequest);
 			}
-			PathSearchRequest lastRequest = requests.GWPA();
+			PathSearchRequest lastRequest = requests.GetLastSubRequest();
 			if (lastRequest.GetMergeInfo() != null)
 			{
-				requests.iWPl(lastRequest);
+				requests.JoinWithPrevious(lastRequest);
 			}
 		}
 		
@@ -263,7 +263,7 @@ namespace W3
 			this.sourcePortCandidates = new Myk<PartitionCell, W3e<PortCandidateInfo>>();
 			this.targetPortCandidates = new Myk<PartitionCell, W3e<PortCandidateInfo>>();
 			this.targetIntervals = new W3e<OrthogonalInterval>();
-			qW8Z.MW8s(this.context, this.targetIntervals);
+			EdgeLengthExtension.CollectTargetSegments(this.context, this.targetIntervals);
 			HashSet<PartitionCell> targetNeighbors = this.DetermineTargetNeighbors();
 			// No cell can lead into the target, so no path is possible.
 			if (W3.Y7L.E7o<PartitionCell>(targetNeighbors))
@@ -289,7 +289,7 @@ namespace W3
 			while (!queue.Empty)
 			{
 				CellEntrance entrance = queue.Jyy();
-				entrance.DWYp(false);
+				entrance.SetSettled(false);
 				if (!leftCrossingCells)
 				{
 					leftCrossingCells = !this.IsCrossingCell(entrance.Cell);
@@ -302,7 +302,7 @@ namespace W3
 					{
 						this.context.GetPathSearchResults();
 					}
-					return vWar.aW9W(entrance);
+					return PathSearchEngine.CreateResult(entrance);
 				}
 				this.OnEntranceVisited(entrance, null);
 				IList<PartitionCell> neighbors = this.partition.GetNeighbors(entrance.Cell);
@@ -313,12 +313,12 @@ namespace W3
 					CellEntrance existingEntrance = bestEntrances[key];
 					// A pair whose best entrance is no longer queued has already been expanded and
 					// is settled.
-					if (existingEntrance != null && !existingEntrance.xWYV())
+					if (existingEntrance != null && !existingEntrance.IsSettled())
 					{
 						continue;
 					}
-					this.context.GetPathSearchResults().KW9N += 1;
-					this.context.GetPathSearchResults().MW9L += 1;
+					this.context.GetPathSearch().totalExpansionCount += 1;
+					this.context.GetPathSearch().edgeExpansionCount += 1;
 					visitedCount++;
 					bool isTargetNeighbor = targetNeighbors.Contains(neighbor);
 					// Skip neighbors that are source or target cells unless one encloses the
@@ -328,9 +328,9 @@ namespace W3
 					{
 						continue;
 					}
-					OrthogonalInterval interval = vWar.LWa4(entrance.Cell, neighbor);
+					OrthogonalInterval interval = PathSearchEngine.GetCommonBorder(entrance.Cell, neighbor);
 					this.ComputeCandidateIntervals(neighbor, entrance, interval);
-					Direction direction = vWar.UWaz(entrance.Cell, neighbor);
+					Direction direction = PathSearchEngine.GetDirection(entrance.Cell, neighbor);
 					for (int j = 0; j < this.candidateIntervals.Length; j++)
 					{
 						OrthogonalInterval candidateInterval = this.candidateIntervals[j];
@@ -360,8 +360,8 @@ namespace W3
 									}
 								}
 							}
-							OrthogonalInterval targetInterval = this.RestrictInterval(targetCell, neighborEntrance, vWar.LWa4(neighborEntrance.Cell, targetCell));
-							Direction enterDirection = vWar.UWaz(neighborEntrance.Cell, targetCell);
+							OrthogonalInterval targetInterval = this.RestrictInterval(targetCell, neighborEntrance, PathSearchEngine.GetCommonBorder(neighborEntrance.Cell, targetCell));
+							Direction enterDirection = PathSearchEngine.GetDirection(neighborEntrance.Cell, targetCell);
 							CellEntrance targetEntrance = CreateEntrance(targetCell, neighborEntrance, currentRequest, targetInterval, enterDirection, portLocation);
 							targetEntrance.Costs = this.CalculateCosts(targetEntrance, GetKey(neighborEntrance, targetCell));
 							finalEntrances.Add(targetEntrance);
@@ -376,19 +376,19 @@ namespace W3
 						// so it is not expanded twice.
 						if (previousBest == null || totalCosts < previousBest.Costs + previousBest.HeuristicCosts)
 						{
-							if (previousBest != null && previousBest.xWYV())
+							if (previousBest != null && previousBest.IsSettled())
 							{
 								queue.ky3(previousBest);
-								previousBest.DWYp(false);
+								previousBest.SetSettled(false);
 							}
 							queue.i5z(neighborEntrance, totalCosts);
 							bestEntrances[key] = neighborEntrance;
-							neighborEntrance.DWYp(true);
+							neighborEntrance.SetSettled(true);
 						}
 						if (this.qWiy)
 						{
 							new AWGf.VisitExtension().InitializeEdges(this.context);
-							neighborEntrance.xWYV();
+							neighborEntrance.IsSettled();
 						}
 					}
 				}
@@ -438,7 +438,7 @@ namespace W3
 			OrthogonalInterval enterInterval = entrance.EnterInterval;
 			if (enterInterval != null)
 			{
-				if (vWar.kW9d(entrance, cell).Equals(entrance.EnterDirection))
+				if (PathSearchEngine.GetEnterDirection(entrance, cell).Equals(entrance.EnterDirection))
 				{
 					zaldaNia.Layout.Router.Interval intersection = zaldaNia.Layout.Router.Interval.CalculateIntersection(enterInterval.Range, interval.Range);
 					if (intersection != null)
@@ -518,7 +518,7 @@ namespace W3
 		private void CollectIgnoredNodes(PathSearchRequest request)
 		{
 			this.ignoredNodes = new HashSet<Node>();
-			dWRh partitionGrid = this.partition.WWSP;
+			ObstaclePartition partitionGrid = this.partition.WWSP;
 			RoutingObstacle source = request.Source;
 			RoutingObstacle target = request.Target;
 			this.AddOverlappingNodes(source, target, partitionGrid.GetCoveredCells(source));
@@ -580,7 +580,7 @@ namespace W3
 				return 0.0D;
 			}
 			double usage = this.cellPairUsage[key];
-			if (usage > (double) (0) && usage * minimumEdgeDistance > vWar.LWa4(previousCell, entrance.Cell).Size)
+			if (usage > (double) (0) && usage * minimumEdgeDistance > PathSearchEngine.GetCommonBorder(previousCell, entrance.Cell).Size)
 			{
 				return minimumEdgeDistanceCost;
 			}
@@ -619,7 +619,7 @@ namespace W3
 			{
 				return 0.0D;
 			}
-			if (IWm2.AWmA(entrance, this.combinedTargetCell))
+			if (BendCostPathSearchExtension.IsTargetBehind(entrance, this.combinedTargetCell))
 			{
 				if (this.targetDirection != null)
 				{
@@ -632,7 +632,7 @@ namespace W3
 			}
 			else
 			{
-				if (!IWm2.gWmE(entrance, this.combinedTargetCell))
+				if (!BendCostPathSearchExtension.OverlapsTarget(entrance, this.combinedTargetCell))
 				{
 					if (this.targetDirection != null)
 					{
@@ -703,14 +703,14 @@ namespace W3
 			if (this.usePortCandidates)
 			{
 				oWPy requests = context.GetAdjacencyHandler(context.CurrentEdge);
-				this.ApplyPortLocation(context, requests.yWPm().GetPortCandidateInfo(), true);
-				this.ApplyPortLocation(context, requests.GWPA().GetPortCandidateInfo(), false);
+				this.ApplyPortLocation(context, requests.GetFirstSubRequest().GetPortCandidateInfo(), true);
+				this.ApplyPortLocation(context, requests.GetLastSubRequest().GetPortCandidateInfo(), false);
 			}
 			if (this.cellPairUsage == null)
 			{
 				this.cellPairUsage = zaldaNia.Utils.Mappers.CreateMapper<string, double>();
 			}
-			entrances = result.sWtX();
+			entrances = result.GetEntrances();
 			for (int i = 0; i < entrances.S3H(); i++)
 			{
 				CellEntrance entrance = entrances.G39(i);
@@ -808,7 +808,7 @@ namespace W3
 						continue;
 					}
 					// A start step in the excluded direction is skipped.
-					if (excludedDirection != null && excludedDirection.Value == vWar.UWaz(sourceCell, neighbor))
+					if (excludedDirection != null && excludedDirection.Value == PathSearchEngine.GetDirection(sourceCell, neighbor))
 					{
 						continue;
 					}
@@ -826,8 +826,8 @@ namespace W3
 							}
 						}
 					}
-					OrthogonalInterval interval = vWar.LWa4(sourceEntrance.Cell, neighbor);
-					Direction enterDirection = vWar.UWaz(sourceEntrance.Cell, neighbor);
+					OrthogonalInterval interval = PathSearchEngine.GetCommonBorder(sourceEntrance.Cell, neighbor);
+					Direction enterDirection = PathSearchEngine.GetDirection(sourceEntrance.Cell, neighbor);
 					CellEntrance neighborEntrance = CreateEntrance(neighbor, sourceEntrance, currentRequest, interval, enterDirection, portLocation);
 					neighborEntrance.HeuristicCosts = this.CalculateHeuristicCosts(neighborEntrance);
 					string key = GetKey(sourceEntrance, neighbor);
@@ -837,7 +837,7 @@ namespace W3
 						if (previousBest != null)
 						{
 							queue.ky3(previousBest);
-							previousBest.DWYp(false);
+							previousBest.SetSettled(false);
 						}
 						// With a group entrance, only the start step that matches it is queued, as
 						// a copy.
@@ -848,14 +848,14 @@ namespace W3
 								CellEntrance sharedEntrance = new CellEntrance(this.groupEntrance);
 								sharedEntrance.HeuristicCosts = this.CalculateHeuristicCosts(sharedEntrance);
 								queue.i5z(sharedEntrance, sharedEntrance.HeuristicCosts);
-								sharedEntrance.DWYp(true);
+								sharedEntrance.SetSettled(true);
 								bestEntrances[key] = sharedEntrance;
 							}
 						}
 						else
 						{
 							queue.i5z(neighborEntrance, neighborEntrance.HeuristicCosts);
-							neighborEntrance.DWYp(true);
+							neighborEntrance.SetSettled(true);
 							bestEntrances[key] = neighborEntrance;
 						}
 					}
@@ -885,7 +885,7 @@ namespace W3
 							CellEntrance sharedEntrance = new CellEntrance(this.groupEntrance);
 							sharedEntrance.HeuristicCosts = this.CalculateHeuristicCosts(sharedEntrance);
 							queue.i5z(sharedEntrance, sharedEntrance.HeuristicCosts);
-							sharedEntrance.DWYp(true);
+							sharedEntrance.SetSettled(true);
 							string key = GetKey(sourceEntrance, neighbor);
 							bestEntrances[key] = sharedEntrance;
 							return true;
@@ -904,14 +904,14 @@ namespace W3
 		private void DetermineGroupEntrance()
 		{
 			SWMa edgeGroup = this.configuration.GetLayoutDataProvider().GetBorderedNetwork(this.context.CurrentEdge);
-			if (edgeGroup != null && !edgeGroup.kWMF())
+			if (edgeGroup != null && !edgeGroup.HasGroupNode())
 			{
-				if (edgeGroup.KWM4() != null)
+				if (edgeGroup.GetIntersection() != null)
 				{
-					this.groupEntrance = edgeGroup.KWM4();
+					this.groupEntrance = edgeGroup.GetIntersection();
 					return;
 				}
-				foreach (Edge edge in edgeGroup.aWMq())
+				foreach (Edge edge in edgeGroup.GetEdges())
 				{
 					if (edge != this.context.CurrentEdge)
 					{
@@ -919,7 +919,7 @@ namespace W3
 						if (path != null && path.CellEntranceCount > 2)
 						{
 							this.groupEntrance = this.CreateSharedEntrance(path, path.GetEntrance(1));
-							edgeGroup.JWMC(this.groupEntrance);
+							edgeGroup.SetIntersection(this.groupEntrance);
 							break;
 						}
 					}
@@ -979,7 +979,7 @@ namespace W3
 						if (!this.IsCrossingCell(neighbor))
 						{
 							result.Add(neighbor);
-							directions.Add(vWar.UWaz(neighbor, targetCell));
+							directions.Add(PathSearchEngine.GetDirection(neighbor, targetCell));
 						}
 					}
 				}
@@ -990,7 +990,7 @@ namespace W3
 				{
 					PartitionCell neighbor = allNeighbors.G39(k);
 					result.Add(neighbor);
-					directions.Add(vWar.UWaz(neighbor, this.targetCellOfNeighbor[neighbor]));
+					directions.Add(PathSearchEngine.GetDirection(neighbor, this.targetCellOfNeighbor[neighbor]));
 				}
 			}
 			if (directions.Count == 1)
@@ -1022,7 +1022,7 @@ namespace W3
 			if (!Y7L.E7o<LayoutPortCandidate>(matchingCandidates))
 			{
 				W3e<LayoutPortCandidate> fixedCandidates = null;
-				OrthogonalInterval interval = vWar.LWa4(cell, neighbor);
+				OrthogonalInterval interval = PathSearchEngine.GetCommonBorder(cell, neighbor);
 				for (int i = 0; i < matchingCandidates.Count; i++)
 				{
 					LayoutPortCandidate candidate = matchingCandidates[i];
@@ -1477,7 +1477,7 @@ namespace W3
 				{
 					maxCost = Math.Max(nodeLabelCrossingCost, maxCost);
 				}
-				else if (data is xW8V.A5QK)
+				else if (data is EdgeLabelCellDataProvider.LabelCrossingObstacle)
 				{
 					maxCost = Math.Max(edgeLabelCrossingCost, maxCost);
 				}

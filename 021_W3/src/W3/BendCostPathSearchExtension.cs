@@ -14,7 +14,7 @@ namespace W3
 	/// </summary>
 	sealed class BendCostPathSearchExtension : PathSearchExtension
 	{
-		private readonly gWDZ entranceChecker;
+		private readonly TargetApproachExtension entranceChecker;
 
 		private List<CandidateInfo> candidateInfos;
 		private PartitionCell targetCell;
@@ -32,7 +32,7 @@ namespace W3
 		private double lastSegmentCost;
 		private double reducedLastSegmentCost;
 
-		internal BendCostPathSearchExtension(gWDZ entranceChecker)
+		internal BendCostPathSearchExtension(TargetApproachExtension entranceChecker)
 		{
 			this.entranceChecker = entranceChecker;
 		}
@@ -298,7 +298,7 @@ namespace W3
 			{
 				return 0.0;
 			}
-			if (entranceChecker != null && entranceChecker.pWDs(entrance))
+			if (entranceChecker != null && entranceChecker.IsLaneExpandable(entrance))
 			{
 				return 2.0 * bendCost;
 			}

@@ -25,18 +25,18 @@ namespace W3
         busSourceCells = new List<PartitionCell>();
         cellToBusNode = new Myk<PartitionCell, Node>();
         System.Collections.Generic.HashSet<PartitionCell> visitedCells = new System.Collections.Generic.HashSet<PartitionCell>();
-        foreach (EWE4 busNode in busStructure.dWEE())
+        foreach (BusEdgeSegment busNode in busStructure.dWEE())
         {
-          if (busNode.dWEz())
+          if (busNode.useAsHubSegment())
           {
-            foreach (PartitionCell cell in partition.JWSu(busNode.iW37()))
+            foreach (PartitionCell cell in partition.JWSu(busNode.Corner))
             {
               // A cell covered by several bus nodes is kept once and mapped to the first bus node
               // that reached it.
               if (visitedCells.Add(cell))
               {
                 busSourceCells.Add(cell);
-                cellToBusNode[cell] = busNode.iW37();
+                cellToBusNode[cell] = busNode.Corner;
               }
             }
           }
@@ -85,7 +85,7 @@ namespace W3
           PartitionCell neighbor = neighbors[j];
           if (!Context.IsSourceCell(neighbor))
           {
-            OrthogonalInterval commonInterval = vWar.LWa4(sourceCell, neighbor);
+            OrthogonalInterval commonInterval = PathSearchEngine.GetCommonBorder(sourceCell, neighbor);
             // Only shared borders of length 1 get an entrance; its interval collapses to the
             // border's midpoint, e.g. a border from 10 to 11 gives center 10.5.
             if (System.Math.Abs(commonInterval.Range.Size - 1) < 0.000001)
@@ -95,7 +95,7 @@ namespace W3
               CellEntrance entrance = new CellEntrance(neighbor);
               entrance.PreviousEntrance = sourceEntrance;
               entrance.EnterInterval = enterInterval;
-              entrance.EnterDirection = vWar.kW9d(sourceEntrance, neighbor);
+              entrance.EnterDirection = PathSearchEngine.GetEnterDirection(sourceEntrance, neighbor);
               entrances.Add(entrance);
             }
           }
@@ -130,7 +130,7 @@ namespace W3
         LayoutGraph graph = Configuration.Graph;
         // The first entrance of the found path tells which bus node the route really starts from;
         // the edge is then re-attached to that node.
-        PartitionCell firstCell = Context.GetPathSearchResults().AWac(Context.CurrentEdge).GetEntrance(0).Cell;
+        PartitionCell firstCell = Context.GetPathSearch().GetResult(Context.CurrentEdge).GetEntrance(0).Cell;
         Node busNode = cellToBusNode[firstCell];
         Edge edge = Context.CurrentEdge;
         if (busNode != null && !Object.ReferenceEquals(edge.Source, busNode))
@@ -388,9 +388,9 @@ namespace W3
 
     private static bool IsInsideBusNode(VWAC bus, PointD point)
     {
-      foreach (EWE4 busNode in bus.dWEE())
+      foreach (BusEdgeSegment busNode in bus.dWEE())
       {
-        if (SSU.xD3(busNode.iW37().Layout.Bounds, point))
+        if (SSU.xD3(busNode.Corner.Layout.Bounds, point))
         {
           return true;
         }
@@ -402,15 +402,15 @@ namespace W3
     {
       Intersection closest = null;
       PointD start = segment.FirstEndPoint;
-      foreach (EWE4 busNode in bus.dWEE())
+      foreach (BusEdgeSegment busNode in bus.dWEE())
       {
-        PointD? intersectionPoint = zaldaNia.Geometry.OrientedRectangleExtensions.IntersectionPoint(new zaldaNia.Geometry.OrientedRectangle(busNode.iW37().Layout.Bounds), segment.FirstEndPoint, segment.SecondEndPoint, 0.000001);
+        PointD? intersectionPoint = zaldaNia.Geometry.OrientedRectangleExtensions.IntersectionPoint(new zaldaNia.Geometry.OrientedRectangle(busNode.Corner.Layout.Bounds), segment.FirstEndPoint, segment.SecondEndPoint, 0.000001);
         if (intersectionPoint != null)
         {
           double distance = zaldaNia.Geometry.PointD.Distance(start, intersectionPoint.Value);
           if (closest == null || closest.Distance > distance)
           {
-            closest = new Intersection(busNode.iW37(), intersectionPoint.Value, distance);
+            closest = new Intersection(busNode.Corner, intersectionPoint.Value, distance);
           }
         }
       }
@@ -432,7 +432,7 @@ namespace W3
       IMapper<Edge, YList<Edge>> originalEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<Edge>>();
       // All connector edges of routed bus edges hang off this first bus node; later code only
       // looks at its edges.
-      Node firstBusNode = Y7L.k7u(bus.dWEE()).Next().iW37();
+      Node firstBusNode = Y7L.k7u(bus.dWEE()).Next().Corner;
       // Fixed edges are split before routed edges are connected so that their pieces are already
       // registered in groupEdges and can be reused by ConnectToBusNode.
       foreach (Edge fixedEdge in GetFixedEdges(bus, data, graph))

@@ -28,7 +28,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       enabled = edgeCrossingCost > 0 || adjacentEdgeCrossingCost > 0 || selfCrossingCost > 0;
       if (enabled)
       {
-        Context.GetPathSearchResults().GWaw(this);
+        Context.GetPathSearch().AddEntranceListener(this);
       }
     }
         
@@ -37,7 +37,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       base.CancelCurrentPathRequest();
       if (enabled)
       {
-        Context.GetPathSearchResults().KWaJ(this);
+        Context.GetPathSearch().RemoveEntranceListener(this);
       }
     }
         
@@ -46,7 +46,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       base.FinalizePath(path);
       if (enabled)
       {
-        Context.GetPathSearchResults().KWaJ(this);
+        Context.GetPathSearch().RemoveEntranceListener(this);
       }
     }
 
@@ -256,7 +256,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
         var other = (zaldaNia.Layout.Graph.Edge)crossingLane.Item;
         var edgeMap = Configuration.GetLayoutDataProvider();
         // Two graph edges count as the same when the edge map gives both the same value.
-        return edgeMap.TWwX(currentEdge) == edgeMap.TWwX(other);
+        return edgeMap.GetOriginal(currentEdge) == edgeMap.GetOriginal(other);
       }
 
       return false;

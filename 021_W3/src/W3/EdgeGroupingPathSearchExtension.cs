@@ -186,11 +186,11 @@ namespace W3
             foreach (Edge edge in graph.Edges)
             {
                 SWMa groupingEdgeDescriptor = routingData.GetBorderedNetwork(edge);
-                if (groupingEdgeDescriptor != null && !groupingEdgeDescriptor.kWMF())
+                if (groupingEdgeDescriptor != null && !groupingEdgeDescriptor.HasGroupNode())
                 {
                     // Grouped by source, so this is never a target group. A temporary instance is
                     // built first and swapped for the stored one when an equal group exists.
-                    EdgeGroup group = new EdgeGroup(edge.Source, groupingEdgeDescriptor.wWM9(), false);
+                    EdgeGroup group = new EdgeGroup(edge.Source, groupingEdgeDescriptor.GetSubgraph(), false);
                     if (groups.ContainsKey(group))
                     {
                         group = groups[group];
@@ -275,7 +275,7 @@ namespace W3
                         YWxq edgeInfo = Context.GetPathSearchResults().WWtA(edge);
                         if (edgeInfo != null && edgeInfo.wW8D != null)
                         {
-                            W3e<CellEntrance> entrances = edgeInfo.wW8D.sWtX();
+                            W3e<CellEntrance> entrances = edgeInfo.wW8D.GetEntrances();
                             for (int j = 0; j < entrances.S3H(); j++)
                             {
                                 CellEntrance entrance = entrances.G39(j);
@@ -376,7 +376,7 @@ namespace W3
                 for (int i = 0; i < group.Edges.Count; i++)
                 {
                     Edge edge = group.Edges[i];
-                    PathSearchResult result = Context.GetPathSearchResults().AWac(edge);
+                    PathSearchResult result = Context.GetPathSearch().GetResult(edge);
                     if (result == null || !adjustedEntrances.ContainsKey(result))
                         continue;
                     {
@@ -428,7 +428,7 @@ namespace W3
                 List<EdgePath> remaining = new List<EdgePath>(group.Edges.Count);
                 for (int i = 0; i < group.Edges.Count; i++) {
                     Edge edge = group.Edges[i];
-                    PathSearchResult result = Context.GetPathSearchResults().AWac(edge);
+                    PathSearchResult result = Context.GetPathSearch().GetResult(edge);
                     if (result == null) {
                         result = Context.GetPathSearchResults().nWt1(edge);
                     }
@@ -525,7 +525,7 @@ namespace W3
                     // entrance never lies only in the target.
                     if (!Context.IsTargetCell(entrance.Cell) || Context.IsSourceCell(entrance.Cell))
                     {
-                        entrance.CWY0(false);
+                        entrance.SetMarked(false);
                         entrances.Add(entrance);
                     }
                 }
@@ -539,7 +539,7 @@ namespace W3
         /// </summary>
         private void UpdateGroupEntrances()
         {
-            PathSearchResult result = Context.GetPathSearchResults().AWac(Context.CurrentEdge);
+            PathSearchResult result = Context.GetPathSearch().GetResult(Context.CurrentEdge);
             if (result == null)
             {
                 return;
@@ -598,7 +598,7 @@ namespace W3
         /// </summary>
         private void CollectPathEntrances(IList<CellEntrance> entrances, Myk<CellEntrance, CellEntrance> pathEntrances)
         {
-            PathSearchResult result = Context.GetPathSearchResults().AWac(Context.CurrentEdge);
+            PathSearchResult result = Context.GetPathSearch().GetResult(Context.CurrentEdge);
             if (result == null)
             {
                 return;

@@ -46,7 +46,7 @@ namespace W3
                     list.Add(new PlaneItem(node.Layout.Bounds, node, null));
                     // Node labels join the conflict search only when the rerouter reports it.
                     // Otherwise edge labels are never tested against them.
-                    if (rerouter.jWOM())
+                    if (rerouter.IsNodeLabelConsidered())
                     {
                         foreach (NodeLabel nodeLabel in node.Labels)
                         {
@@ -157,7 +157,7 @@ namespace W3
                     // The returned restorer must run after all rerouting so the caller's data
                     // comes back.
                     CompositeMapper<Edge, bool> routeEdgesRestorer = graph.Context.MapItemData<bool>(LayoutKeys.RouteEdgesDataKey, edge => !edgesWithInvalidLabels.Contains(edge));
-                    rerouter.nWOh = true;
+                    rerouter.pipelineMode = true;
                     // Non-fixed edges are reset to their stored descriptor path before routing.
                     // The rerouter then starts from that path, not from the result of an earlier
                     // pass.
@@ -455,7 +455,7 @@ namespace W3
             };
             TimeSpan rerouterTimeFactor = router.StopDuration;
             rerouter.StopDuration = rerouterTimeFactor < TimeSpan.Zero ? TimeSpan.Zero : rerouterTimeFactor;
-            rerouter.KWPf(Mappers.FromDelegate<Edge, nW59>(router.GetBus));
+            rerouter.SetComputedBuses(Mappers.FromDelegate<Edge, nW59>(router.GetBus));
             return rerouter;
         }
 

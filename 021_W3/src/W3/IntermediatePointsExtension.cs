@@ -29,7 +29,7 @@ sealed class IntermediatePointsExtension : PathSearchExtension
       base.InitializeCurrentPathRequest();
 
       previousEnterDirection = null;
-      var list = Context.gW9K().gWPL();
+      var list = Context.GetCurrentAdjacencyHandler().GetSubRequests();
       // The requests of an edge are kept in routing order, so the entry at index minus one is the
       // segment that ends where this request starts.
       int index = list.IndexOf(Context.CurrentRequest);
@@ -73,10 +73,10 @@ sealed class IntermediatePointsExtension : PathSearchExtension
 
     protected override double CalculateCosts(CellEntrance dstEntrance, PartitionCell c, [CanBeNull] OrthogonalInterval exitIval, [CanBeNull] EdgeCellInfo removed, double defaultCosts)
     {
-      oWPy prq = Context.gW9K();
+      oWPy prq = Context.GetCurrentAdjacencyHandler();
       // Costs apply only to edges that have intermediate points, and never to the target cell,
       // which may itself hold the point being routed to.
-      if (Context.IsTargetCell(c) || prq.PWPE() is null || Y7L.E7o(prq.PWPE()))
+      if (Context.IsTargetCell(c) || prq.GetIntermediatePoints() is null || Y7L.E7o(prq.GetIntermediatePoints()))
       {
         return 0;
       }
@@ -114,7 +114,7 @@ sealed class IntermediatePointsExtension : PathSearchExtension
     {
       Edge[] edges = graph.Collect_All_Edges();
       Myk<object, RoutingObstacle> obstaclesToBeRouted = new Myk<object, RoutingObstacle>();
-      dWRh pathSearchConfiguration = edgeRouter.CurrentPartition.WWSP;
+      ObstaclePartition pathSearchConfiguration = edgeRouter.CurrentPartition.WWSP;
       gWS3 context = edgeRouter.CurrentPartition;
       // Every intermediate point obstacle gets the same cost, read once before the loop.
       double obstacleCost = context.MWS1();
@@ -127,12 +127,12 @@ sealed class IntermediatePointsExtension : PathSearchExtension
         if (edgeMap.IsHierarchicalEdge(edge))
         {
           oWPy requests = edgeMap.GetRouteProcess(edge, context);
-          IList<IPoint> intermediatePoints = requests.PWPE();
+          IList<IPoint> intermediatePoints = requests.GetIntermediatePoints();
           if (intermediatePoints != null && !Y7L.E7o(intermediatePoints))
           {
             // The first query has no starting constraints as we route free from the source port.
             // For all successive queries we set constraints at both ends.
-            PathSearchRequest previousQuery = requests.gWPL()[0];
+            PathSearchRequest previousQuery = requests.GetSubRequests()[0];
             IPoint previousPoint = null;
             foreach (IPoint intermediatePoint in intermediatePoints)
             {
@@ -149,13 +149,13 @@ sealed class IntermediatePointsExtension : PathSearchExtension
               if (routingObstacle is null)
               {
                 routingObstacle = context.kWSM(new RectD(intermediatePoint.X - 0.5, intermediatePoint.Y - 0.5, 1, 1), new IntermediatePointData(intermediatePoint, requests));
-                pathSearchConfiguration.sWey(routingObstacle, obstacleCost);
+                pathSearchConfiguration.AddObstacle(routingObstacle, obstacleCost);
                 obstaclesToBeRouted[intermediatePoint] = routingObstacle;
               }
 
               // Each intermediate point splits the chain: the previous query now ends at the point
               // and the new query starts there.
-              PathSearchRequest nextQuery = requests.EWP3(previousQuery, routingObstacle);
+              PathSearchRequest nextQuery = requests.SplitSubRequest(previousQuery, routingObstacle);
               previousQuery.SetSourcePortCandidates(intermediatePortCandidates);
               nextQuery.SetTargetPortCandidates(intermediatePortCandidates);
               // Intermediate point search assumes that all cells along the search are passable without port violations.

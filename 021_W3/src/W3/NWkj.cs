@@ -515,12 +515,12 @@ namespace W3
                     // here is not kept.
                     if (hashSet.Contains(partitionCell3))
                     {
-                        if (forward && searchContext.GetPathSearchResults().hW9X(searchContext, true))
+                        if (forward && searchContext.GetPathSearch().CheckDebugStop(searchContext, true))
                         {
                             var cellEntrance2 = new CellEntrance(partitionCell3);
                             cellEntrance2.PreviousEntrance = cellEntrance;
                             cellEntrance2.EnterDirection =
-                                new zaldaNia.Layout.Direction?(vWar.kW9d(cellEntrance, cellEntrance2.Cell));
+                                new zaldaNia.Layout.Direction?(PathSearchEngine.GetEnterDirection(cellEntrance, cellEntrance2.Cell));
                         }
 
                         return true;
@@ -896,9 +896,9 @@ namespace W3
                         }
                     }
                 }
-                else if (data is xW8V.A5QK)
+                else if (data is EdgeLabelCellDataProvider.LabelCrossingObstacle)
                 {
-                    var edgeLabel = ((xW8V.A5QK) data).K5Qa();
+                    var edgeLabel = ((EdgeLabelCellDataProvider.LabelCrossingObstacle) data).GetEdgeLabel();
                     if (edgeLabel != null)
                     {
                         if (add)
@@ -918,7 +918,7 @@ namespace W3
         {
             var request = searchContext.CurrentRequest;
             var candidateSet = request.GetPortCandidateInfo();
-            var interval = vWar.LWa4(cell, neighbor);
+            var interval = PathSearchEngine.GetCommonBorder(cell, neighbor);
             return candidateSet.cWqu(interval, reverse);
         }
 
@@ -970,7 +970,7 @@ namespace W3
             var array = new double[3];
             var flag = false;
             var obstacles = partition.GetObstacles(partitionCell);
-            YWje partitionGrid = searchConfiguration.GetLayoutDataProvider();
+            zaldaNia.Layout.Internal.EdgeRoutingData partitionGrid = searchConfiguration.GetLayoutDataProvider();
             foreach (var routingObstacle in obstacles)
             {
                 var data = routingObstacle.Data;
@@ -1008,13 +1008,13 @@ namespace W3
                         continue;
                     }
 
-                    if (edgeLabelCrossingCost > 0.0 && data is xW8V.A5QK)
+                    if (edgeLabelCrossingCost > 0.0 && data is EdgeLabelCellDataProvider.LabelCrossingObstacle)
                     {
                         array[2] = edgeLabelCrossingCost;
                         flag = true;
                         if (set != null)
                         {
-                            set.Add((xW8V.A5QK) data);
+                            set.Add((EdgeLabelCellDataProvider.LabelCrossingObstacle) data);
                         }
                     }
                 }

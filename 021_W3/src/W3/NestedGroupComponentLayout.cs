@@ -11,7 +11,7 @@ namespace W3 {
         public NestedGroupComponentLayout([zaldaNia.Annotations.CanBeNull] ILayoutAlgorithm coreLayout = null) : base(coreLayout) {
             groupBoundsCalculator = new GroupBoundsCalculator();
         }
-        private int AssignComponentNumbers([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraphGrouping grouping, [zaldaNia.Annotations.NotNull] oXNU groupingEdges, [zaldaNia.Annotations.NotNull] IMapper<zaldaNia.Layout.Graph.Node, int> compNumber) {
+        private int AssignComponentNumbers([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraphGrouping grouping, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Partial.GroupBoundaryEdges groupingEdges, [zaldaNia.Annotations.NotNull] IMapper<zaldaNia.Layout.Graph.Node, int> compNumber) {
             // The descendant list is reversed so that inner groups are numbered before the groups
             // around them, and each group is laid out before its parent is sized.
             YList<zaldaNia.Layout.Graph.Node> descendants = LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Node>(grouping.GetDescendants(grouping.Root));
@@ -54,9 +54,9 @@ namespace W3 {
                 return;
             }
             zaldaNia.Layout.Graph.LayoutGraphGrouping grouping = zaldaNia.Layout.Graph.LayoutGraphGrouping.CreateReadOnlyView(graph);
-            oXNU groupingEdges = new oXNU(grouping);
-            groupBoundsCalculator.ConsiderNodeLabels = p8K();
-            groupBoundsCalculator.ConsiderEdgeLabels = Y8n();
+            zaldaNia.Layout.Partial.GroupBoundaryEdges groupingEdges = new zaldaNia.Layout.Partial.GroupBoundaryEdges(grouping);
+            groupBoundsCalculator.ConsiderNodeLabels = ConsiderNodeLabels();
+            groupBoundsCalculator.ConsiderEdgeLabels = ConsiderEdgeLabels();
             IMapper<zaldaNia.Layout.Graph.Node, int> compNumber = graph.CreateNodeDataMap<int>();
             int componentCount = AssignComponentNumbers(graph, grouping, groupingEdges, compNumber);
             zaldaNia.Layout.ComponentLayout.SubgraphComponent[] components = new zaldaNia.Layout.ComponentLayout.SubgraphComponent[componentCount];
@@ -67,18 +67,18 @@ namespace W3 {
             // Each edge goes to its source node's component. The whole graph is then emptied, so
             // that only one component is in it at a time.
             foreach (zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
-                components[compNumber[edge.Source]].Q5de.Add(edge);
+                components[compNumber[edge.Source]].edges.Add(edge);
                 graph.Remove(edge);
             }
             foreach (zaldaNia.Layout.Graph.Node node2 in graph.Nodes) {
-                components[compNumber[node2]].i5dR.Add(node2);
+                components[compNumber[node2]].nodes.Add(node2);
                 graph.Remove(node2);
             }
             for (int j = 0; j < componentCount; j++) {
-                foreach (zaldaNia.Layout.Graph.Node node3 in components[j].i5dR) {
+                foreach (zaldaNia.Layout.Graph.Node node3 in components[j].nodes) {
                     graph.Reinsert(node3);
                 }
-                foreach (zaldaNia.Layout.Graph.Edge edge2 in components[j].Q5de) {
+                foreach (zaldaNia.Layout.Graph.Edge edge2 in components[j].edges) {
                     graph.Reinsert(edge2);
                 }
                 // Only component j is in the graph here, so the core layout never sees the nodes
@@ -119,27 +119,27 @@ namespace W3 {
                     }
                     // This stores the snapped group origin together with the size of the laid-out
                     // contents, which serves as the reference point for the final move.
-                    components[j].N5dP = new RectD(x0, y0, graphBounds.Width, graphBounds.Height);
+                    components[j].initialBounds = new RectD(x0, y0, graphBounds.Width, graphBounds.Height);
                     // Resizing the group here means that when the enclosing component is laid out,
                     // it uses the group's new size.
                     parents[j].Layout.SetSize(width, height);
                 }
-                foreach (zaldaNia.Layout.Graph.Edge edge3 in components[j].Q5de) {
+                foreach (zaldaNia.Layout.Graph.Edge edge3 in components[j].edges) {
                     graph.Remove(edge3);
                 }
-                foreach (zaldaNia.Layout.Graph.Node node5 in components[j].i5dR) {
+                foreach (zaldaNia.Layout.Graph.Node node5 in components[j].nodes) {
                     graph.Remove(node5);
                 }
             }
             // All nodes are reinserted before any edge, because an edge can only go back once both
             // of its end nodes are in the graph.
             for (int k = 0; k < componentCount; k++) {
-                foreach (zaldaNia.Layout.Graph.Node node6 in components[k].i5dR) {
+                foreach (zaldaNia.Layout.Graph.Node node6 in components[k].nodes) {
                     graph.Reinsert(node6);
                 }
             }
             for (int l = 0; l < componentCount; l++) {
-                foreach (zaldaNia.Layout.Graph.Edge edge4 in components[l].Q5de) {
+                foreach (zaldaNia.Layout.Graph.Edge edge4 in components[l].edges) {
                     graph.Reinsert(edge4);
                 }
             }
@@ -154,7 +154,7 @@ namespace W3 {
             } else {
                 for (int n = componentCount - 2; n >= 0; n--) {
                     zaldaNia.Layout.Graph.Node node8 = parents[n];
-                    RectD componentBounds = components[n].N5dP;
+                    RectD componentBounds = components[n].initialBounds;
                     // The offset is snapped so that the contents keep their position relative to
                     // the grid after the move.
                     double offsetX = SnapToGrid(node8.Layout.X - componentBounds.X);

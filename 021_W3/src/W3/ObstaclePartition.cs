@@ -149,8 +149,8 @@ namespace W3
             cgB.P7W<RoutingObstacle>(obstaclesByX, (o1, o2) => IEnumerableExtensions.Compare(o1.Bounds.X, o2.Bounds.X));
             List<RoutingObstacle> obstaclesByY = new List<RoutingObstacle>(obstacles);
             cgB.P7W<RoutingObstacle>(obstaclesByY, (o1, o2) => IEnumerableExtensions.Compare(o1.Bounds.Y, o2.Bounds.Y));
-            rootCell.IWam = new CellData(rootCell, false, obstaclesByX, obstaclesByY);
-            rootCell.IWam.Node = node;
+            rootCell.partitionEntry = new CellData(rootCell, false, obstaclesByX, obstaclesByY);
+            rootCell.partitionEntry.Node = node;
             foreach (RoutingObstacle obstacle in obstacles)
             {
                 W3e<PartitionCell> cells = new W3e<PartitionCell>();
@@ -197,8 +197,8 @@ namespace W3
                 //make sure to not have dangling references to the ROI
                 foreach (PartitionCell cell in CollectLeafCells(false))
                 {
-                    cell.LWb0();
-                    cell.IWam = null;
+                    cell.ClearContextData();
+                    cell.partitionEntry = null;
                 }
                 rootCell = null;
                 hierarchyGraph.Clear();
@@ -481,7 +481,7 @@ namespace W3
             {
                 throw new ArgumentException("Number of obstacles in horizontal and vertical list have to be identical");
             }
-            Node parentNode = parent.IWam.Node;
+            Node parentNode = parent.partitionEntry.Node;
             Node node = hierarchyGraph.CreateNode();
             hierarchyGraph.CreateEdge(parentNode, node);
             PartitionCell cell = new PartitionCell(bounds, this);
@@ -507,7 +507,7 @@ namespace W3
                 }
             }
             data.Node = node;
-            cell.IWam = data;
+            cell.partitionEntry = data;
             CellData parentData = GetData(parent);
             // A child can only touch cells that touched its parent, so only those are tested.
             for (int k = 0; k < parentData.FinalNeighbors.Count; k++)
@@ -665,7 +665,7 @@ namespace W3
                                 list.Add(cell);
                             }
                         }
-                        foreach (Node node in cell.IWam.Node.nX3k)
+                        foreach (Node node in cell.partitionEntry.Node.nX3k)
                         {
                             PartitionCell child = nodeToCell[node];
                             queue.Add(child);
@@ -678,7 +678,7 @@ namespace W3
 
         private CellData GetData(PartitionCell cell)
         {
-            return cell.IWam;
+            return cell.partitionEntry;
         }
 
         /// <summary>
@@ -752,7 +752,7 @@ namespace W3
                     }
                     else if (data.IsSubdivided)
                     {
-                        foreach (Node node in cell.IWam.Node.nX3k)
+                        foreach (Node node in cell.partitionEntry.Node.nX3k)
                         {
                             PartitionCell child = nodeToCell[node];
                             queue.Add(child);
@@ -921,9 +921,9 @@ namespace W3
             CellData data = GetData(newRoot);
             data.IsSubdivided = true;
             data.Release();
-            Node newRootNode = newRoot.IWam.Node;
-            Node oldRootNode = oldRoot.IWam.Node;
-            Node cellNode = cell.IWam.Node;
+            Node newRootNode = newRoot.partitionEntry.Node;
+            Node oldRootNode = oldRoot.partitionEntry.Node;
+            Node cellNode = cell.partitionEntry.Node;
             hierarchyGraph.CreateEdge(newRootNode, oldRootNode);
             hierarchyGraph.CreateEdge(newRootNode, cellNode);
             rootCell = newRoot;
@@ -946,7 +946,7 @@ namespace W3
             {
                 Node = node
             };
-            cell.IWam = data;
+            cell.partitionEntry = data;
             return cell;
         }
 
@@ -970,7 +970,7 @@ namespace W3
                     }
                     else if (data.IsSubdivided)
                     {
-                        foreach (Node node in cell.IWam.Node.nX3k)
+                        foreach (Node node in cell.partitionEntry.Node.nX3k)
                         {
                             PartitionCell child = nodeToCell[node];
                             queue.Add(child);
@@ -1006,7 +1006,7 @@ namespace W3
             {
                 Subdivide(cell);
             }
-            foreach (Node node in cell.IWam.Node.nX3k)
+            foreach (Node node in cell.partitionEntry.Node.nX3k)
             {
                 PartitionCell child = nodeToCell[node];
                 CollectCells(child, result, subdivide);

@@ -21,9 +21,9 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	{
 		public readonly Edge Edge;
 
-		public readonly List<oW3Z.j5oE> Items;
+		public readonly List<CellOccupancy.Registration> Items;
 
-		public SuspendedEntry(Edge edge, List<oW3Z.j5oE> items)
+		public SuspendedEntry(Edge edge, List<CellOccupancy.Registration> items)
 		{
 			this.Edge = edge;
 			this.Items = items;
@@ -102,30 +102,30 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 
 	/// <summary>
 	/// Applies only when the group object differs from the current edge itself. Each other edge of
-	/// that group that fails IsHierarchicalEdge has its item list suspended with O5o1 and its mapper entry set to
+	/// that group that fails IsHierarchicalEdge has its item list suspended with Remove and its mapper entry set to
 	/// null. FinalizeCurrentEdge undoes this, so the two calls must come in pairs.
 	/// </summary>
 	protected internal override void InitializeCurrentEdge()
 	{
 		Edge currentEdge = base.Context.CurrentEdge;
 		zaldaNia.Layout.Internal.EdgeRoutingData helper = base.Configuration.GetLayoutDataProvider();
-		object group = helper.TWwX(currentEdge);
+		object group = helper.GetOriginal(currentEdge);
 		suspendedEntries = null;
 		if (group != currentEdge)
 		{
 			suspendedEntries = new List<SuspendedEntry>();
 			LayoutGraph graph = base.Configuration.Graph;
-			IMapper<object, List<oW3Z.j5oE>> data = graph.Context.GetData<IMapper<object, List<oW3Z.j5oE>>>(zaldaNia.Layout.Router.EdgeRouter.tWOi);
+			IMapper<object, List<CellOccupancy.Registration>> data = graph.Context.GetData<IMapper<object, List<CellOccupancy.Registration>>>(zaldaNia.Layout.Router.EdgeRouter.SelectionDataKey);
 			foreach (Edge edge in graph.Edges)
 			{
-				if (helper.TWwX(edge) == group && !helper.IsHierarchicalEdge(edge))
+				if (helper.GetOriginal(edge) == group && !helper.IsHierarchicalEdge(edge))
 				{
-					List<oW3Z.j5oE> list = data[edge];
+					List<CellOccupancy.Registration> list = data[edge];
 					if (list != null)
 					{
 						for (int i = 0; i < list.Count; i++)
 						{
-							list[i].O5o1();
+							list[i].Remove();
 						}
 						data[edge] = null;
 						suspendedEntries.Add(new SuspendedEntry(edge, list));
@@ -144,14 +144,14 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 		{
 			return;
 		}
-		IMapper<object, List<oW3Z.j5oE>> data = base.Context.Configuration.Graph.Context.GetData<IMapper<object, List<oW3Z.j5oE>>>(zaldaNia.Layout.Router.EdgeRouter.tWOi);
+		IMapper<object, List<CellOccupancy.Registration>> data = base.Context.Configuration.Graph.Context.GetData<IMapper<object, List<CellOccupancy.Registration>>>(zaldaNia.Layout.Router.EdgeRouter.SelectionDataKey);
 		foreach (SuspendedEntry current in suspendedEntries)
 		{
-			foreach (oW3Z.j5oE item in current.Items)
+			foreach (CellOccupancy.Registration item in current.Items)
 			{
-				// Each item gets s5o3 before the list goes back into the mapper, in reverse of the
-				// O5o1 call made when the items were suspended.
-				item.s5o3();
+				// Each item gets Insert before the list goes back into the mapper, in reverse of the
+				// Remove call made when the items were suspended.
+				item.Insert();
 			}
 			data[current.Edge] = current.Items;
 		}
@@ -296,7 +296,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			return list;
 		}
 		IMapper<Edge, EQJ[]> existingData = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
-		if (router.nWOh)
+		if (router.pipelineMode)
 		{
 			// Label data for the new parts is looked up in labelData first and falls back to the
 			// data that was registered before.
@@ -307,7 +307,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			if (router.IsEdgeLabelConsidered())
 			{
 				nW59 nW2 = router.GetBus(item3.OriginalEdge);
-				if (router.nWOh)
+				if (router.pipelineMode)
 				{
 					if (existingData != null && existingData[item3.OriginalEdge] != null)
 					{

@@ -32,7 +32,7 @@ namespace W3
 
 		private readonly List<PartitionCell> cellsWithEntranceMaps = new System.Collections.Generic.List<zaldaNia.Layout.Router.PartitionCell>();
 
-		private readonly cWmZ queue = new W3.cWmZ();
+		private readonly CellEntranceQueue queue = new CellEntranceQueue();
 
 		private InterruptionPolicy interruptionPolicy;
 
@@ -138,7 +138,7 @@ namespace W3
 			this.entranceListeners.Clear();
 			this.intervalProviders.Clear();
 			this.cellsWithEntranceMaps.Clear();
-			this.queue.MWmz();
+			this.queue.Clear();
 			this.interruptionPolicy = null;
 			this.edgeToResult = null;
 			this.candidateIntervals = null;
@@ -171,7 +171,7 @@ namespace W3
 			a.GetPathSearchResults().UWtY(b, c);
 			if (c == null)
 			{
-				a.GetAdjacencyHandler(b).YWPN();
+				a.GetAdjacencyHandler(b).Invalidate();
 			}
 		}
 
@@ -189,7 +189,7 @@ namespace W3
 			EdgeRouterCosts edgeRouterCosts = currentEdgeDescriptor.EdgeRouterCosts;
 			double num = 0.0;
 			oWPy oWPy = a.GetAdjacencyHandler(currentEdge);
-			IList<PathSearchRequest> list = oWPy.gWPL();
+			IList<PathSearchRequest> list = oWPy.GetSubRequests();
 			EdgeRouterCosts[] array = new EdgeRouterCosts[list.Count];
 			for (int i = 0; i < list.Count; i++)
 			{
@@ -245,16 +245,16 @@ namespace W3
 						{
 							current.Costs += this.CalculateStartEntranceCosts(current);
 							current.HeuristicCosts = System.Math.Max(this.CalculateBaseHeuristicCosts(current), this.CalculateExtensionHeuristicCosts(current));
-							this.queue.LWms(current, current.Costs + current.HeuristicCosts);
-							current.DWYp(true);
+							this.queue.Add(current, current.Costs + current.HeuristicCosts);
+							current.SetSettled(true);
 							this.NotifyEntranceListeners(current, a, KWGH.eWGb);
 						}
 						while (!this.queue.Empty)
 						{
 							flag3 = false;
-							CellEntrance cellEntrance = this.queue.LWmC();
+							CellEntrance cellEntrance = this.queue.Pop();
 							this.NotifyEntranceListeners(cellEntrance, a, KWGH.gWGK);
-							cellEntrance.DWYp(false);
+							cellEntrance.SetSettled(false);
 							PartitionCell cell = cellEntrance.Cell;
 							this.CheckDebugStop(a, false);
 							// A target cell ends the search only if every extension accepts the
@@ -366,7 +366,7 @@ namespace W3
 			{
 				// A single request is used as is. Several requests are combined into one result
 				// for the edge.
-				PathSearchResult path2 = (list.Count == 1) ? list[0].FoundPath : PathSearchResult.RWtg(oWPy, a, this.configuration.GetRouterPartition());
+				PathSearchResult path2 = (list.Count == 1) ? list[0].FoundPath : PathSearchResult.CombineResults(oWPy, a, this.configuration.GetRouterPartition());
 				this.SetResult(a, currentEdge, path2);
 			}
 			else
@@ -465,7 +465,7 @@ namespace W3
 				this.cellsWithEntranceMaps[i].SetSecondaryData(null);
 			}
 			this.cellsWithEntranceMaps.Clear();
-			this.queue.MWmz();
+			this.queue.Clear();
 		}
 
 		public virtual void FindPaths(PathSearchContext a)
@@ -517,9 +517,9 @@ namespace W3
 					if (cellPathInfo != null)
 					{
 						oWPy pathSearchRequest = a.GetAdjacencyHandler(current2);
-						for (int k = 0; k < pathSearchRequest.gWPL().Count; k++)
+						for (int k = 0; k < pathSearchRequest.GetSubRequests().Count; k++)
 						{
-							pathSearchRequest.gWPL()[k].BWc9(current2.Graph);
+							pathSearchRequest.GetSubRequests()[k].RegisterPath(current2.Graph);
 						}
 						PathSearchEngine.RegisterEdgeCellInfos(cellPathInfo, pathSearchRequest);
 					}
@@ -527,7 +527,7 @@ namespace W3
 			}
 			for (int l = 0; l < this.GetExtensions().Count; l++)
 			{
-				this.GetExtensions()[l].cNiR(edgeCellInfoStore);
+				this.GetExtensions()[l].OnPathSearchResults(edgeCellInfoStore);
 			}
 		}
 
@@ -535,7 +535,7 @@ namespace W3
 		{
 			foreach (EdgeCellInfo current in a.IW8e())
 			{
-				current.Cell.GetAttachedData().GWYm(current, b, a.XW8u().Graph);
+				current.Cell.GetAttachedData().Add(current, b, a.XW8u().Graph);
 			}
 		}
 
@@ -795,7 +795,7 @@ namespace W3
 					if (cellEntrance3.EnterInterval.HasSameRange(orthogonalInterval2))
 					{
 						cellEntrance4 = cellEntrance3;
-						cellEntrance4.FWYZ(null);
+						cellEntrance4.SetAuxiliaryInterval(null);
 					}
 					else
 					{
@@ -812,22 +812,22 @@ namespace W3
 				// returns a negative cost.
 				cellEntrance4.Costs = System.Math.Max(num4, a.Costs);
 				cellEntrance4.PreviousEdgeCellInfo = array3[j];
-				if (cellEntrance4.xWYV())
+				if (cellEntrance4.IsSettled())
 				{
 					double num5 = System.Math.Max(this.CalculateBaseHeuristicCosts(cellEntrance4), this.CalculateExtensionHeuristicCosts(cellEntrance4));
 					cellEntrance4.HeuristicCosts = num5;
 					double priority = num4 + num5;
-					this.queue.RWm4(cellEntrance4, priority);
+					this.queue.UpdateCost(cellEntrance4, priority);
 					this.NotifyEntranceListeners(cellEntrance4, c, KWGH.XWGa);
 				}
 				else
 				{
-					cellEntrance4.DWYp(true);
+					cellEntrance4.SetSettled(true);
 					cellEntrance4.EnterDirection = new System.Nullable<Direction>(d);
 					double num6 = System.Math.Max(this.CalculateBaseHeuristicCosts(cellEntrance4), this.CalculateExtensionHeuristicCosts(cellEntrance4));
 					cellEntrance4.HeuristicCosts = num6;
 					double priority2 = num4 + num6;
-					this.queue.LWms(cellEntrance4, priority2);
+					this.queue.Add(cellEntrance4, priority2);
 					this.RegisterEntrance(cellEntrance4, a);
 					this.NotifyEntranceListeners(cellEntrance4, c, KWGH.eWGb);
 				}
@@ -839,10 +839,10 @@ namespace W3
 					for (int num7 = 0; num7 < w3e.S3H(); num7++)
 					{
 						CellEntrance cellEntrance5 = w3e.G39(num7);
-						if (cellEntrance5 != cellEntrance4 && cellEntrance5.Costs > num4 && this.queue.OWm6(cellEntrance5))
+						if (cellEntrance5 != cellEntrance4 && cellEntrance5.Costs > num4 && this.queue.Contains(cellEntrance5))
 						{
-							this.queue.TWmB(cellEntrance5);
-							cellEntrance5.DWYp(false);
+							this.queue.Remove(cellEntrance5);
+							cellEntrance5.SetSettled(false);
 						}
 					}
 				}

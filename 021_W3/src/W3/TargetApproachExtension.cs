@@ -42,19 +42,19 @@ sealed class TargetApproachExtension : PathSearchExtension, CWS4
       }
       // Registered for every request, enabled or not, and removed on both cancel and finalize, so
       // no registration outlives its request.
-      Context.GetPathSearchResults().GWaw(this);
+      Context.GetPathSearch().AddEntranceListener(this);
     }
 
     protected internal override void CancelCurrentPathRequest()
     {
       base.CancelCurrentPathRequest();
-      Context.GetPathSearchResults().KWaJ(this);
+      Context.GetPathSearch().RemoveEntranceListener(this);
     }
 
     protected internal override void FinalizePath(PathSearchResult path)
     {
       base.FinalizePath(path);
-      Context.GetPathSearchResults().KWaJ(this);
+      Context.GetPathSearch().RemoveEntranceListener(this);
     }
 
     /// <summary>
@@ -63,7 +63,7 @@ sealed class TargetApproachExtension : PathSearchExtension, CWS4
     internal bool IsLaneExpandable([NotNull] CellEntrance candidate)
     {
       // Once a previous entrance is marked, later lanes are not expanded again.
-      bool noEntrance = candidate.PreviousEntrance is null || !candidate.PreviousEntrance.CWYf();
+      bool noEntrance = candidate.PreviousEntrance is null || !candidate.PreviousEntrance.IsMarked();
       return enabled && noEntrance && IsTargetCell(candidate.Cell) && IsEnterLocationAllowed(candidate) && IsEnterIntervalCovered(candidate);
     }
 
@@ -96,15 +96,15 @@ sealed class TargetApproachExtension : PathSearchExtension, CWS4
       if (!enabled)
       {
         // When disabled, every entrance is marked, so IsValidTargetEntrance does not restrict it.
-        dstEntrance.CWY0(true);
+        dstEntrance.SetMarked(true);
         return;
       }
       if (semaphoreStatus == KWGH.eWGb || semaphoreStatus == KWGH.XWGa)
       {
         var prev = dstEntrance.PreviousEntrance;
-        if (prev != null && prev.CWYf())
+        if (prev != null && prev.IsMarked())
         {
-          dstEntrance.CWY0(true);
+          dstEntrance.SetMarked(true);
           return;
         }
         CellEntrance entrance = dstEntrance;
@@ -112,7 +112,7 @@ sealed class TargetApproachExtension : PathSearchExtension, CWS4
         {
           // Entrances outside the target cell stay unrestricted; inside it, marking is left to the
           // checks above.
-          dstEntrance.CWY0(true);
+          dstEntrance.SetMarked(true);
         }
       }
     }
@@ -122,7 +122,7 @@ sealed class TargetApproachExtension : PathSearchExtension, CWS4
       bool validTarget = candidateEntrance.PreviousEdgeCellInfo != null;
       // When enabled, only marked entrances reach the target; every entrance also needs a lane
       // that leads into it.
-      return (!enabled || candidateEntrance.CWYf()) && validTarget;
+      return (!enabled || candidateEntrance.IsMarked()) && validTarget;
     }
 
     private bool BoundsOverlap(PathSearchRequest request)

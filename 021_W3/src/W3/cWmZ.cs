@@ -64,7 +64,7 @@ namespace W3 {
 
         public void UpdateCost(CellEntrance entrance, double cost) {
             // A new counter value is given on every update, so the updated entrance wins ties like
-            // a fresh insert. The entrance must still be queued, because yW1X must not be null.
+            // a fresh insert. The entrance must still be queued, because its Entry must not be null.
             heap.ChangeKey(entrance.Entry, new Priority(cost, counter++));
         }
 
@@ -74,7 +74,7 @@ namespace W3 {
             for (var i = 0; i < heap.Count(); i++) {
                 var g = heap.Get(i).Value;
                 g.Entry = null;
-                g.DWYp(false);
+                g.SetSettled(false);
             }
 
             heap.Clear();

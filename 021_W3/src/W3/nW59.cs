@@ -81,5 +81,17 @@ namespace W3
 
     /// <summary>Keeps the direction of a segment that stays.</summary>
     internal void jW5k(int segmentIndex, Direction direction) => keptSegments[segmentIndex] = direction;
+
+    /// <summary>Whether the label lies at a segment that is routed again (as set by PW5Z).</summary>
+    internal bool YW5I(int labelIndex) => invalidLabels.TryGetValue(labelIndex, out bool invalid) && invalid;
+
+    /// <summary>Whether the label is marked as one that must move (as set by xW5F).</summary>
+    internal bool bW5p(int labelIndex) => markedLabels.Contains(labelIndex);
+
+    /// <summary>The path the edge had before routing (as set by eW5q).</summary>
+    internal zaldaNia.Geometry.PointD[] VWyg() => originalPath;
+
+    /// <summary>The kept direction of a segment that stays, or null when the segment is routed again.</summary>
+    internal Direction? CW5h(int segmentIndex) => keptSegments.TryGetValue(segmentIndex, out Direction direction) ? direction : null;
   }
 }

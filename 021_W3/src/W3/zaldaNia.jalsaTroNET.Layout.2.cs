@@ -56,7 +56,7 @@ namespace W3
 		{
 			if((System.Object) embedding is PlanarizationInfo)
 			{
-				((PlanarizationInfo) (System.Object) embedding).T280(this);
+				((PlanarizationInfo) (System.Object) embedding).AddListener(this);
 			}
 		}
 		
@@ -64,7 +64,7 @@ namespace W3
 		{
 			if((System.Object) embedding is PlanarizationInfo)
 			{
-				((PlanarizationInfo) (System.Object) embedding).r28I(this);
+				((PlanarizationInfo) (System.Object) embedding).RemoveListener(this);
 			}
 		}
 		
@@ -534,7 +534,7 @@ namespace W3
 			newEdge = graph.CreateEdge(current, target, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 			path.Add(newEdge);
 			embedding.SplitFace(face, newEdge, start, stop);
-			embedding.F28Z(edge, path.ToArray());
+			embedding.FireEdgeSplit(edge, path.ToArray());
 			embedding.UpdateRecoveryInfo(edge, path, u2en.u2eK);
 			return path;
 		}

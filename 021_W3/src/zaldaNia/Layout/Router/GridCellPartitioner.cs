@@ -66,7 +66,7 @@ namespace zaldaNia.Layout.Router
 				// several overlap, the last one wins.
 				if (routingObstacle.Data is GridCellPartitioner.CellData)
 				{
-					cell.SetContextData<GridCellPartitioner.CellData>(PartitionCell.HWae, (GridCellPartitioner.CellData)routingObstacle.Data);
+					cell.SetContextData<GridCellPartitioner.CellData>(PartitionCell.LayoutGridInfoKey, (GridCellPartitioner.CellData)routingObstacle.Data);
 				}
 			}
 		}
@@ -74,7 +74,7 @@ namespace zaldaNia.Layout.Router
 		public override void OnCellUnlocked(PartitionCell cell)
 		{
 			// Drops the stored grid data when the cell is unlocked.
-			cell.RemoveContextData<GridCellPartitioner.CellData>(PartitionCell.HWae);
+			cell.RemoveContextData<GridCellPartitioner.CellData>(PartitionCell.LayoutGridInfoKey);
 		}
 
 		private static int CompareColumnsByPosition(LayoutGrid.Column column1, LayoutGrid.Column column2)

@@ -104,7 +104,7 @@ namespace zaldaNia.Layout.Router
 
 		private static int GetRowIndex(PartitionCell cell)
 		{
-			GridCellPartitioner.CellData cellData = cell.GetContextData<GridCellPartitioner.CellData>(PartitionCell.HWae);
+			GridCellPartitioner.CellData cellData = cell.GetContextData<GridCellPartitioner.CellData>(PartitionCell.LayoutGridInfoKey);
 			if (cellData == null)
 			{
 				return -1;
@@ -114,7 +114,7 @@ namespace zaldaNia.Layout.Router
 
 		private static int GetColumnIndex(PartitionCell cell)
 		{
-			GridCellPartitioner.CellData cellData = cell.GetContextData<GridCellPartitioner.CellData>(PartitionCell.HWae);
+			GridCellPartitioner.CellData cellData = cell.GetContextData<GridCellPartitioner.CellData>(PartitionCell.LayoutGridInfoKey);
 			if (cellData == null)
 			{
 				return -1;

@@ -66,7 +66,7 @@ namespace zaldaNia.Layout.Router
       base.FinalizeCurrentEdge();
 
       Graph.Edge current = Context.CurrentEdge;
-      PathSearchResult result = Context.GetPathSearchResults().AWac(current);
+      PathSearchResult result = Context.GetPathSearch().GetResult(current);
 
       // A path that ends at its start entrance records nothing, so a later parallel edge gets no
       // penalty from it.
