@@ -740,7 +740,7 @@ namespace W3
     {
       LayoutGraphHider hider = new LayoutGraphHider(graph);
       hider.HideEdges(graph.Edges);
-      hider.jXAV(edges);
+      hider.UnhideEdges(edges);
       foreach (Edge edge in edges)
       {
         // A self-loop with exactly two bends is hidden so its bends, which may be collinear with

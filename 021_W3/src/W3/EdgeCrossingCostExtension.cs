@@ -76,8 +76,8 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       if (removed != null && removed.Type == RoutingType.UTurn && !removed.EnterInterval.HasSameRange(removed.ExitInterval))
       {
         // Detect cycle after the U-turn we are currently evaluating. Don't cross the edge which just turned around.
-        Interval previousEnterInterval = removed.EnterInterval.Range;
-        Interval previousExitInterval = exitIval.Range;
+        zaldaNia.Layout.Router.Interval previousEnterInterval = removed.EnterInterval.Range;
+        zaldaNia.Layout.Router.Interval previousExitInterval = exitIval.Range;
         HashSet<object> ignoreItems = [];
         // The new lane's own crossed items are put in ignoreItems, so lanes found by this path
         // search are not counted again.
@@ -87,8 +87,8 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
         CellEntrance ended = dstEntrance.PreviousEntrance;
         while (foundCyclus && ended != null && lane != null)
         {
-          Interval enterInterval = previousEnterInterval;
-          Interval exitInterval = previousExitInterval;
+          zaldaNia.Layout.Router.Interval enterInterval = previousEnterInterval;
+          zaldaNia.Layout.Router.Interval exitInterval = previousExitInterval;
 
           // The walk stops after the first lane that is not straight; that lane's enter interval
           // narrows both checks.
@@ -118,9 +118,9 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       return Math.Max(crossingCount * edgeCrossingCost + selfCrossingCount * selfCrossingCost + adjacentCrossingCount * adjacentEdgeCrossingCost, 0.0);
     }
 
-    private void CountCrossings(CellEntrance ended, EdgeCellInfo lane, Interval enterInterval, Interval exitIvalPrev, bool isNewLane, HashSet<object> ignoreItems, bool final)
+    private void CountCrossings(CellEntrance ended, EdgeCellInfo lane, zaldaNia.Layout.Router.Interval enterInterval, zaldaNia.Layout.Router.Interval exitIvalPrev, bool isNewLane, HashSet<object> ignoreItems, bool final)
     {
-      YList<EdgeCellInfo> crossingLanes = ended.Cell.GetAttachedData().OWYr();
+      YList<EdgeCellInfo> crossingLanes = ended.Cell.GetAttachedData().GetEdgeCellInfos();
       if (crossingLanes != null && crossingLanes.tRP != 0)
       {
         W3e<cWe9.T5G0> crossings = new W3e<cWe9.T5G0>(crossingLanes.Count);
@@ -134,7 +134,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
           // edge in another partition cell of the same edge
           cWe9.T5G0 edgeCrossing = FindEdgeCrossing(ended, dstRequest, crossinglane.Item);
           cWe9.q5Q7 crossingType = crossinglane.uWeC().aWet(lane, edgeCrossing, enterInterval, exitIvalPrev);
-          MWf2 crossingEdgeInfo = crossinglane.UWMX();
+          MWf2 crossingEdgeInfo = crossinglane.GetChannelPair();
           // A shared lane is counted only once per cell, however many lanes refer to it.
           if (crossingEdgeInfo is null || visitedSharedLanes.Add(crossingEdgeInfo))
           {

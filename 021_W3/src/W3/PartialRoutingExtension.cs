@@ -570,7 +570,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			}
 			EdgeLabel edgeLabel = originalEdge.Labels[i];
 			IOrientedRectangle layout = edgeLabel.Layout;
-			EdgeLabel edgeLabel2 = part.Edge.XXXv(layout);
+			EdgeLabel edgeLabel2 = part.Edge.AddLabel(layout);
 			helper.SetModelParameter(edgeLabel2, helper.GetModelParameter(edgeLabel));
 			edgeLabel2.Layout = layout;
 			eQJ.DQa.SetShape(layout);
@@ -608,7 +608,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			{
 				EdgePart part = splitEdge.GetPartForSegment(info.KW5f(i));
 				IOrientedRectangle layout = edgeLabel.Layout;
-				EdgeLabel edgeLabel2 = part.Edge.XXXv(layout);
+				EdgeLabel edgeLabel2 = part.Edge.AddLabel(layout);
 				helper.SetModelParameter(edgeLabel2, helper.GetModelParameter(edgeLabel));
 				edgeLabel2.Layout = layout;
 				part.AddOriginalLabel(edgeLabel);
@@ -798,9 +798,9 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	{
 		if (!GeometryUtilities.AreCollinear(first, second, third))
 		{
-			// Points that are not exactly collinear still count as straight when lXDV with 6
+			// Points that are not exactly collinear still count as straight when AreCollinear with 6 digits
 			// accepts them.
-			return GeometryUtilities.lXDV(first, second, third, 6);
+			return GeometryUtilities.AreCollinear(first, second, third, 6);
 		}
 		return true;
 	}
