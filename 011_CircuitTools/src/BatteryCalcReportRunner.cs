@@ -25,7 +25,7 @@ internal static class BatteryCalcReportRunner
     {
         ProjectSettings project = SettingsHelper.CurrentProjectSettings;
         ReportSettings settings = project.BatteryCalcSettings;
-        using var db = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
+        using var db = BlockExportHelper.CreateContext();
         BatteryCalcReport.LoadEntities(db);
         var queryOptions = new BatteryCalcQueryOptions
         {

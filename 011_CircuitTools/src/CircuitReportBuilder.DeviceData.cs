@@ -18,14 +18,11 @@ internal sealed partial class CircuitReportBuilder
     /// <summary>The device sheet's columns; the import reads them back by these names.</summary>
     internal static readonly string[] DeviceDataColumns = { "DrawingId", "EntityHandle", "PartNo", "Description", "Label", "Group", "Elevation", "IsExisting", "ExcludeFromBOM" };
 
-    private static WorkingDbModel OpenWorkingDb() =>
-        new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
-
     /// <summary>The project's text properties, one row each (property, value), in a workbook at <paramref name="path"/>.</summary>
     internal static void ExportProjectDataTo(string path)
     {
         ProjectInfo project;
-        using (WorkingDbModel db = OpenWorkingDb())
+        using (WorkingDbModel db = BlockExportHelper.CreateContext())
             project = db.ProjectInfos.AsNoTracking().FirstOrDefault();
         using var workbook = new XLWorkbook();
         IXLWorksheet sheet = workbook.AddWorksheet("Project");
@@ -44,7 +41,7 @@ internal sealed partial class CircuitReportBuilder
     internal static void ExportAllDeviceDataTo(string path)
     {
         List<string[]> rows;
-        using (WorkingDbModel db = OpenWorkingDb())
+        using (WorkingDbModel db = BlockExportHelper.CreateContext())
             rows = DeviceDataRows(db);
         using var workbook = new XLWorkbook();
         IXLWorksheet sheet = workbook.AddWorksheet("Devices");
@@ -90,7 +87,7 @@ internal sealed partial class CircuitReportBuilder
             foreach (IXLRow row in sheet.RowsUsed().Skip(1))
                 rows.Add(header.Select((name, i) => (name, value: row.Cell(i + 1).GetString())).ToDictionary(x => x.name, x => x.value));
         }
-        using WorkingDbModel db = OpenWorkingDb();
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
         return ApplyDeviceData(db, rows);
     }
 

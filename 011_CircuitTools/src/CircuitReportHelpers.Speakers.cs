@@ -32,7 +32,7 @@ internal sealed partial class CircuitReportHelpers
         List<ReportColumn> columns = ReportBuilderService.ReportColumns(settings);
         if (columns.Count == 0)
             columns = DefaultColumns.Select(c => new ReportColumn { QueryColumnName = c.Query, ColumnName = c.Name, ColumnWidth = 20 }).ToList();
-        using WorkingDbModel db = PointToPointReportBuilder.OpenWorkingDb();
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
         var rows = new List<Dictionary<string, string>>();
         foreach (var (circuit, devices) in Speakers(db, PointToPointReportBuilder.CircuitIds(circuits), settings.IncludeChildCircuits, columns))
             foreach (SpeakerScheduleDevice device in devices)
@@ -51,7 +51,7 @@ internal sealed partial class CircuitReportHelpers
     internal static List<ReportWorksheet> CreateSummaryWorkSheets(string path, bool saveToFile)
     {
         ReportSettings settings = SettingsHelper.CurrentProjectSettings.DbLossReportSettings ?? new ReportSettings();
-        using WorkingDbModel db = PointToPointReportBuilder.OpenWorkingDb();
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
         List<Dictionary<string, string>> rows = Speakers(db, new List<Guid>(), settings.IncludeChildCircuits, ReportBuilderService.ReportColumns(settings))
             .Select(s => new Dictionary<string, string> { ["Circuit"] = s.Circuit.CircuitName, ["Speakers"] = s.Devices.Count.ToString(CultureInfo.CurrentCulture) })
             .ToList();

@@ -37,7 +37,7 @@ internal static partial class CircuitTools2
     private static void ApplyOverride(List<string> handles, string address)
     {
         List<Guid> circuitIds;
-        using (WorkingDbModel db = OpenWorkingDb())
+        using (WorkingDbModel db = BlockExportHelper.CreateContext())
         {
             circuitIds = OverrideAddresses(db, LayoutCache.CurrentId, handles, StaticRuntimeVars.CurrentCircuitId, address);
             foreach (Guid circuitId in circuitIds)

@@ -19,7 +19,7 @@ internal static partial class CircuitTools2
     internal static void Connect() => WithCurrentCircuit((doc, circuitId) =>
     {
         List<string> handles = PickDeviceHandles(doc, "\nSelect devices to connect: ");
-        using WorkingDbModel db = OpenWorkingDb();
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
         AppendDevices(db, circuitId, LayoutCache.CurrentId, handles, null);
     });
 
@@ -28,7 +28,7 @@ internal static partial class CircuitTools2
         string from = PickDeviceHandle(doc, "\nSelect the device to branch from: ");
         if (from == null) return;
         List<string> handles = PickDeviceHandles(doc, "\nSelect devices of the branch: ");
-        using WorkingDbModel db = OpenWorkingDb();
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
         CircuitDevice start = FindRow(db, circuitId, from);
         if (start == null) { doc.Editor.WriteMessage("\nThe device is not in the current circuit."); return; }
         AppendDevices(db, circuitId, LayoutCache.CurrentId, handles, start.CircuitDeviceId);
@@ -39,7 +39,7 @@ internal static partial class CircuitTools2
         string moved = PickDeviceHandle(doc, "\nSelect the device to relocate: ");
         string after = moved == null ? null : PickDeviceHandle(doc, "\nSelect the device to place it after: ");
         if (after == null) return;
-        using WorkingDbModel db = OpenWorkingDb();
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
         CircuitDevice row = FindRow(db, circuitId, moved), target = FindRow(db, circuitId, after);
         if (row == null || target == null || row.IsOrigin) { doc.Editor.WriteMessage("\nBoth devices must be in the current circuit."); return; }
         MoveAfter(db, circuitId, row, target);
@@ -50,7 +50,7 @@ internal static partial class CircuitTools2
         string member = PickDeviceHandle(doc, "\nSelect a device of the branch: ");
         string from = member == null ? null : PickDeviceHandle(doc, "\nSelect the device to branch from: ");
         if (from == null) return;
-        using WorkingDbModel db = OpenWorkingDb();
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
         CircuitDevice row = FindRow(db, circuitId, member), start = FindRow(db, circuitId, from);
         if (row?.BranchCircuitDeviceId == null || start == null) { doc.Editor.WriteMessage("\nSelect a branch device and a device of the current circuit."); return; }
         foreach (CircuitDevice cd in BranchRows(db, row))
@@ -63,7 +63,7 @@ internal static partial class CircuitTools2
         string member = PickDeviceHandle(doc, "\nSelect a device of the branch: ");
         if (member == null) return;
         List<Guid> ids;
-        using (WorkingDbModel db = OpenWorkingDb())
+        using (WorkingDbModel db = BlockExportHelper.CreateContext())
         {
             CircuitDevice row = FindRow(db, circuitId, member);
             if (row?.BranchCircuitDeviceId == null) { doc.Editor.WriteMessage("\nThe device is on no branch of the current circuit."); return; }
@@ -77,7 +77,7 @@ internal static partial class CircuitTools2
         List<string> handles = PickDeviceHandles(doc, "\nSelect devices to disconnect: ");
         Guid drawingId = LayoutCache.CurrentId;
         List<Guid> ids;
-        using (WorkingDbModel db = OpenWorkingDb())
+        using (WorkingDbModel db = BlockExportHelper.CreateContext())
             ids = db.CircuitDevices.Where(cd => cd.CircuitId == circuitId && cd.DrawingId == drawingId && !cd.IsOrigin && handles.Contains(cd.EntityHandle))
                 .Select(cd => cd.CircuitDeviceId).ToList();
         DisconnectCircuits(ids);

@@ -15,8 +15,6 @@ using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 /// <summary>The circuit topology jobs the palettes start.</summary>
 internal static partial class CircuitTools2
 {
-    private static WorkingDbModel OpenWorkingDb() =>
-        new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
 
     /// <summary>
     /// Selects, in the active drawing, the devices of the current circuit and the wire path
@@ -31,7 +29,7 @@ internal static partial class CircuitTools2
 
         Guid drawingId = LayoutCache.CurrentId;
         List<string> handles;
-        using (WorkingDbModel workingDb = OpenWorkingDb())
+        using (WorkingDbModel workingDb = BlockExportHelper.CreateContext())
         {
             handles = workingDb.CircuitDevices.AsNoTracking()
                 .Where(cd => cd.CircuitId == circuitId && cd.DrawingId == drawingId)
@@ -65,7 +63,7 @@ internal static partial class CircuitTools2
             return;
 
         List<Guid> circuitIds;
-        using (WorkingDbModel workingDb = OpenWorkingDb())
+        using (WorkingDbModel workingDb = BlockExportHelper.CreateContext())
         {
             var removed = new HashSet<Guid>(circuitDeviceIds);
             List<CircuitDevice> rows = workingDb.CircuitDevices

@@ -47,7 +47,7 @@ internal sealed partial class DeviceDataService
         if (result.Status != PromptStatus.OK && result.Status != PromptStatus.None)
             return;
         decimal? column = result.Status == PromptStatus.OK ? result.Value : null;
-        using (WorkingDbModel db = OpenWorkingDb())
+        using (WorkingDbModel db = BlockExportHelper.CreateContext())
             UpdateEntities(db, LayoutCache.CurrentId, Handles(blocks), e => e.RiserColumn = column);
         EventsHelper.RaiseControlUpdateRequiredEvent();
     }
@@ -73,7 +73,7 @@ internal sealed partial class DeviceDataService
         if (editor.ShowDialog() != true)
             return;
         string name = editor.NameTextBox.Text.Trim();
-        using (WorkingDbModel db = OpenWorkingDb())
+        using (WorkingDbModel db = BlockExportHelper.CreateContext())
             UpdateEntities(db, LayoutCache.CurrentId, Handles(blocks.Take(1)), e => e.Label = name.Length == 0 ? null : name);
         LayoutCache.RefreshLabelsTask(true, null, false, false);
         EventsHelper.RaiseControlUpdateRequiredEvent();
@@ -95,9 +95,6 @@ internal sealed partial class DeviceDataService
     }
 
     private static List<string> Handles(IEnumerable<LayoutCache.BlockInfo> blocks) => blocks.Select(b => b.ObjectId.Handle.ToString()).ToList();
-
-    private static WorkingDbModel OpenWorkingDb() =>
-        new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
 
     /// <summary>Keeps a named text setting on each block (its extension dictionary).</summary>
     private static void SetBlockSetting(List<LayoutCache.BlockInfo> blocks, string name, string value)

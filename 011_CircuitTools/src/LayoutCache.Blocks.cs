@@ -22,7 +22,7 @@ internal sealed partial class LayoutCache
         if (document == null)
             return new List<ObjectId>();
         HashSet<string> known;
-        using (WorkingDbModel workingDb = OpenWorkingDb())
+        using (WorkingDbModel workingDb = BlockExportHelper.CreateContext())
         {
             known = workingDb.EntitiesTables.AsNoTracking()
                 .Where(e => e.DrawingId == CurrentId)
@@ -71,7 +71,7 @@ internal sealed partial class LayoutCache
         if (!markActive || document == null)
             return;
         Database database = document.Database;
-        using (WorkingDbModel workingDb = OpenWorkingDb())
+        using (WorkingDbModel workingDb = BlockExportHelper.CreateContext())
         {
             foreach (EntitiesTable entity in workingDb.EntitiesTables.Where(e => e.DrawingId == CurrentId).ToList())
             {

@@ -16,9 +16,6 @@ using Microsoft.EntityFrameworkCore;
 /// </summary>
 internal sealed partial class LayoutCache
 {
-    private static WorkingDbModel OpenWorkingDb() =>
-        new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
-
     private static ProjectCache CurrentProjectCache() =>
         SytaRa.DependencyInjection.ServiceLocator.GetService<ICacheProvider>() as ProjectCache;
 
@@ -41,7 +38,7 @@ internal sealed partial class LayoutCache
             }
         }
         List<string> handles;
-        using (WorkingDbModel workingDb = OpenWorkingDb())
+        using (WorkingDbModel workingDb = BlockExportHelper.CreateContext())
         {
             handles = workingDb.EntitiesTables.AsNoTracking()
                 .Where(e => e.DrawingId == CurrentId && e.IsErased != true && e.IsMissing != true)
@@ -64,7 +61,7 @@ internal sealed partial class LayoutCache
             cache?.WirePathLabels?.InvalidateAll();
         }
         List<SegmentTable> segments;
-        using (WorkingDbModel workingDb = OpenWorkingDb())
+        using (WorkingDbModel workingDb = BlockExportHelper.CreateContext())
         {
             segments = workingDb.SegmentTables.AsNoTracking()
                 .Where(s => s.DrawingId == CurrentId && s.IsErased != true && s.IsMissing != true)
@@ -87,7 +84,7 @@ internal sealed partial class LayoutCache
     internal static void RefreshLabelCommandsShared(List<Guid> circuitIds, IEnumerable<string> handles, JalnenexProgressDialog progress)
     {
         List<string> circuitHandles;
-        using (WorkingDbModel workingDb = OpenWorkingDb())
+        using (WorkingDbModel workingDb = BlockExportHelper.CreateContext())
         {
             circuitHandles = workingDb.CircuitDevices.AsNoTracking()
                 .Where(cd => cd.DrawingId == CurrentId && circuitIds.Contains(cd.CircuitId))
@@ -126,7 +123,7 @@ internal sealed partial class LayoutCache
         List<string> all = new List<string>(handles ?? new List<string>());
         if (circuitIds != null && circuitIds.Count > 0)
         {
-            using (WorkingDbModel workingDb = OpenWorkingDb())
+            using (WorkingDbModel workingDb = BlockExportHelper.CreateContext())
             {
                 all.AddRange(workingDb.CircuitDevices.AsNoTracking()
                     .Where(cd => cd.DrawingId == CurrentId && circuitIds.Contains(cd.CircuitId))
@@ -148,7 +145,7 @@ internal sealed partial class LayoutCache
         if (!cacheRolled)
             CurrentProjectCache()?.DeviceLabels?.InvalidateAll();
         List<EntitiesTable> entities;
-        using (WorkingDbModel workingDb = OpenWorkingDb())
+        using (WorkingDbModel workingDb = BlockExportHelper.CreateContext())
         {
             entities = workingDb.EntitiesTables.AsNoTracking()
                 .Where(e => e.DrawingId == CurrentId && e.IsErased != true && e.IsMissing != true)

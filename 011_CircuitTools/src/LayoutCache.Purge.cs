@@ -20,7 +20,7 @@ internal sealed partial class LayoutCache
     /// </summary>
     internal static int SaveGeneralMtoMapAndCadTables(IReadOnlyCollection<(Guid LayoutInstanceId, string TableName)> keep)
     {
-        using WorkingDbModel workingDb = OpenWorkingDb();
+        using WorkingDbModel workingDb = BlockExportHelper.CreateContext();
         return PurgeEntities(workingDb, keep);
     }
 
@@ -61,7 +61,7 @@ internal sealed partial class LayoutCache
     /// <summary>The circuit paths of the current drawing made again from its segments: see <see cref="CircuitPathsFromSegments"/>.</summary>
     internal static int UpdateAllCircuitPathsFromEntityLines()
     {
-        using WorkingDbModel workingDb = OpenWorkingDb();
+        using WorkingDbModel workingDb = BlockExportHelper.CreateContext();
         return CircuitPathsFromSegments(workingDb, CurrentId);
     }
 

@@ -18,7 +18,7 @@ internal sealed partial class LumpSumReportRunner
     /// <summary>The lump-sum worksheets of the chosen circuits; no circuits means every circuit.</summary>
     internal static List<ReportWorksheet> CreateWorkSheets(string path, bool saveToFile, List<CircuitSelectionClass> circuits)
     {
-        using WorkingDbModel db = PointToPointReportBuilder.OpenWorkingDb();
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
         var (query, format) = PointToPointReportBuilder.LumpSumOptions(path, saveToFile, circuits);
         return CreateLumpSumLuminaryReportData(db, query, format, null, CancellationToken.None);
     }
@@ -26,7 +26,7 @@ internal sealed partial class LumpSumReportRunner
     /// <summary>The lump-sum summary worksheet of every circuit.</summary>
     internal static List<ReportWorksheet> CreateSummaryWorkSheets(string path, bool saveToFile)
     {
-        using WorkingDbModel db = PointToPointReportBuilder.OpenWorkingDb();
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
         var (query, format) = PointToPointReportBuilder.LumpSumOptions(path, saveToFile, null);
         return new List<ReportWorksheet> { CreateLumpSumLuminaryReportSingleData(db, query, format, null, CancellationToken.None) };
     }

@@ -23,7 +23,7 @@ internal sealed partial class PointToPointReportBuilder
     /// <summary>One worksheet per circuit source; no circuits means every circuit.</summary>
     internal static List<ReportWorksheet> CreateWorkSheets(string path, bool saveToFile, List<CircuitSelectionClass> circuits)
     {
-        using WorkingDbModel db = OpenWorkingDb();
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
         var (query, format) = Options(path, saveToFile, circuits);
         return ServiceLocator.GetRequiredService<IPointToPointReport>().GeneratePointToPointReports(db, query, format);
     }
@@ -31,7 +31,7 @@ internal sealed partial class PointToPointReportBuilder
     /// <summary>One summary worksheet with a row per circuit per source.</summary>
     internal static List<ReportWorksheet> CreateSummaryWorkSheets(string path, bool saveToFile)
     {
-        using WorkingDbModel db = OpenWorkingDb();
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
         var (query, format) = Options(path, saveToFile, null);
         return new List<ReportWorksheet> { ServiceLocator.GetRequiredService<IPointToPointSummaryReport>().GeneratePointToPointSummary(db, query, format) };
     }
@@ -101,7 +101,4 @@ internal sealed partial class PointToPointReportBuilder
         format.SaveToFile = saveToFile;
         format.OutputPath = path;
     }
-
-    internal static WorkingDbModel OpenWorkingDb() =>
-        new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
 }

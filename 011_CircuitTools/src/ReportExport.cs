@@ -25,7 +25,7 @@ internal sealed class ReportExport
     {
         ProjectSettings project = SettingsHelper.CurrentProjectSettings;
         ReportSettings settings = project.PanelSummarySettings ?? new ReportSettings();
-        using var db = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
+        using var db = BlockExportHelper.CreateContext();
         BelveTix.Reports.Circuit.PanelSummaryReport.LoadEntities(db);
         var queryOptions = new PanelSummaryQueryOptions
         {

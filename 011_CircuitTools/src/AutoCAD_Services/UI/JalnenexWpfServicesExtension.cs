@@ -64,9 +64,6 @@ public static class JalnenexWpfServicesExtension
         workingDb.SaveChanges();
         return rebuilt;
     }
-
-    internal static WorkingDbModel OpenWorkingDb() =>
-        new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
 }
 
 /// <summary>
@@ -103,7 +100,7 @@ public class DebugMissingSegmentsDialog : Window
     {
         var doc = Acad.DocumentManager.MdiActiveDocument;
         if (doc == null) return;
-        using var workingDb = JalnenexWpfServicesExtension.OpenWorkingDb();
+        using var workingDb = BlockExportHelper.CreateContext();
         _missing = JalnenexWpfServicesExtension.FindMissingSegments(workingDb, doc.Database, global::LayoutCache.CurrentId);
         _list.ItemsSource = _missing.Select(s => $"{s.SegmentId}  {s.EntityHandle}").ToList();
         _status.Text = $"{_missing.Count} missing segment(s)";
@@ -114,7 +111,7 @@ public class DebugMissingSegmentsDialog : Window
         var doc = Acad.DocumentManager.MdiActiveDocument;
         if (doc == null || _missing.Count == 0) return;
         using (doc.LockDocument())
-        using (var workingDb = JalnenexWpfServicesExtension.OpenWorkingDb())
+        using (var workingDb = BlockExportHelper.CreateContext())
         {
             workingDb.SegmentTables.AttachRange(_missing);
             _status.Text = $"{JalnenexWpfServicesExtension.RebuildSegments(workingDb, doc.Database, _missing)} segment(s) rebuilt";
