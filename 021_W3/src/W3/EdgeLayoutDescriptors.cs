@@ -254,6 +254,18 @@ namespace W3 {
 
         /// <summary>The edge the bus was created with, which keeps its straight shape.</summary>
         internal Edge R2pM() { return subPath.First; }
+
+        /// <summary>
+        /// Swaps the source-side and target-side data (end nodes, spacing bounds, master edges), for
+        /// when the bundle's master edge is reversed.
+        /// </summary>
+        internal void Reverse()
+        {
+            (source, target) = (target, source);
+            (sourceMin, targetMin) = (targetMin, sourceMin);
+            (sourceMax, targetMax) = (targetMax, sourceMax);
+            (sourceMaster, targetMaster) = (targetMaster, sourceMaster);
+        }
     }
 
     /// <summary>

@@ -69,9 +69,9 @@ namespace W3
                 return;
             }
             var grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
-            var cellDescriptors = graph.Context.bXmP<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey, true);
+            var cellDescriptors = graph.Context.GetItemMapper<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey, true);
             foreach (var child in grouping.GetChildren(grouping.Root)) {
-                var descriptor = cellDescriptors.Wuz(child);
+                var descriptor = cellDescriptors[child];
                 // This stores the looked-up descriptor, even a null one, so that every top-level
                 // node has an entry in the map.
                 cellDescriptors[child] = descriptor; // add mapping for nodes without cell descriptors
@@ -80,7 +80,7 @@ namespace W3
                     var groupDescriptor = descriptor;
                     var descendants = grouping.GetDescendants(child);
                     foreach (var descendant in descendants) {
-                        var descendantDescriptor = cellDescriptors.Wuz(descendant);
+                        var descendantDescriptor = cellDescriptors[descendant];
                         if (descendantDescriptor != null && !descendantDescriptor.IsDynamic) {
                             if (groupDescriptor == null || groupDescriptor.IsDynamic) {
                                 groupDescriptor = descendantDescriptor;
@@ -120,7 +120,7 @@ namespace W3
             var found = false;
             foreach (var node in graph.Nodes) {
                 // A group counts only if both checks on the group data pass for it.
-                if (graph.IsGroupNode(node) && groupData.IsLaidOut(node) && groupData.WgOd(node)) {
+                if (graph.IsGroupNode(node) && groupData.IsLaidOut(node) && groupData.HasFixingPolicy(node)) {
                     found = true;
                     break;
                 }
@@ -401,7 +401,7 @@ namespace W3
         }
 
         [NotNull]
-        private static readonly ValueDataKey<OrientationStage> OrientationStageDataKey = OrientationStage.BvS;
+        private static readonly ValueDataKey<OrientationStage> OrientationStageDataKey = OrientationStage.OrientationStageKey;
 
         private static OrientationStage GetOrientationStage(LayoutGraph graph)
         {

@@ -15,6 +15,7 @@ using LayoutKeys = zaldaNia.Layout.LayoutKeys;
 using LayoutOrientation = zaldaNia.Layout.LayoutOrientation;
 using Node = zaldaNia.Layout.Graph.Node;
 using OrthogonalLayout = zaldaNia.Layout.Orthogonal.OrthogonalLayout;
+using PortGroup = W3.p2Sz;
 namespace W3
 {
     /// <summary>
@@ -22,11 +23,11 @@ namespace W3
     /// cycle substructures, edge groups and the preferred placements of edge labels.
     /// </summary>
     /// <seealso cref='OrthogonalLayout' />
-    internal class OrthogonalLayoutCore : ILayoutAlgorithm
+    internal partial class OrthogonalLayoutCore : ILayoutAlgorithm
     {
         private bool integratedEdgeLabeling;
         private bool considerNodeLabels;
-        private IDictionary<LabelInfo, EdgeLabelPreferredPlacement> temporaryPreferredPlacementMap;
+        private IDictionary<EQJ, EdgeLabelPreferredPlacement> temporaryPreferredPlacementMap;
         private OrthogonalLayoutEdgeDescriptor defaultEdgeDescriptor;
         private bool optimizeLayout;
         private TreeSubstructureStyle treeSubstructureStyle;
@@ -49,6 +50,7 @@ namespace W3
         /// </summary>
         public OrthogonalLayoutCore()
         {
+            compactor = new b2K4();
             ConfigureDefaults();
             ConfigureLabelingStage();
         }
@@ -58,7 +60,7 @@ namespace W3
         /// </summary>
         private void ConfigureDefaults()
         {
-            layoutStageStack.ConfigureDefaultWorkflow();
+            layoutStageStack.EnableDefaults();
 
             SetParallelEdgeRouterEnabled(false);
             SetSelfLoopRouterEnabled(false);
@@ -81,7 +83,7 @@ namespace W3
         internal OrientationStage OrientationLayoutStage
         {
             get => layoutStageStack.Get<OrientationStage>();
-            set => layoutStageStack.Set<OrientationStage>(value);
+            set => layoutStageStack.ReplaceOrRemove<OrientationStage>(value);
         }
 
         /// <summary>
@@ -91,7 +93,7 @@ namespace W3
         public ComponentLayout ComponentLayout
         {
             get => layoutStageStack.Get<ComponentLayout>();
-            set => layoutStageStack.Set<ComponentLayout>(value);
+            set => layoutStageStack.ReplaceOrRemove<ComponentLayout>(value);
         }
 
         /// <summary>
@@ -474,8 +476,8 @@ namespace W3
 
         private void ConfigureLabelingStage()
         {
-            LabelingStage.Configure(
-                layoutStageStack.Get<LabelingStage>(),
+            LabelPositionKeeperStage.Configure(
+                layoutStageStack.Get<LabelPositionKeeperStage>(),
                 integratedEdgeLabeling,
                 considerNodeLabels
             );
@@ -620,8 +622,8 @@ namespace W3
               CombineOrientation(edgeConstraintApplicationOrientationStage, finalOrientationLayoutStage);
 
             var orthogonalStageCore =
-              new OrthogonalLayoutStage(orientationLayoutStage);
-            orthogonalStageCore.SetStopDuration(timeout);
+              new s2io(orientationLayoutStage);
+            orthogonalStageCore.h2iQ(timeout);
 
             // work on copies of the edge descriptors
             var temporaryEdgeDescriptorMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<OrthogonalLayoutEdgeDescriptor>();
@@ -637,14 +639,13 @@ namespace W3
             graph.Context.AddItemData(EdgeDescriptorDataKey, temporaryEdgeDescriptorMap);
 
             var originalDirectedMap = graph.Context.GetItemData(DirectedDataKey);
-            LayouterPortAssignment layouterPortAssignment =
-                (IsUsingExistingLayout() || !GetPortAssignmentEnabled()) ? null : new LayouterPortAssignment();
+            y2pb layouterPortAssignment =
+                (IsUsingExistingLayout() || !GetPortAssignmentEnabled()) ? null : new y2pb();
 
             if (layouterPortAssignment != null)
             {
-                layouterPortAssignment.SetUsePortGroups(true);
-                layouterPortAssignment.SetTemporaryEdgeDescriptors(temporaryEdgeDescriptorMap);
-                layouterPortAssignment.AssignPorts(graph);
+                layouterPortAssignment.x2FT(temporaryEdgeDescriptorMap);
+                layouterPortAssignment.E2pt(graph);
                 // The directed flags are copied into a fresh map rather than edited, so the
                 // caller's map is never written. Edges that got assigned ports are then marked
                 // undirected. The original map is put back at the end of the layout.
@@ -656,24 +657,24 @@ namespace W3
                     {
                         directedMap[edge] = originalDirectedMap[edge];
                     }
-                    foreach (var edge in layouterPortAssignment.GetAssignedEdges())
+                    foreach (var edge in layouterPortAssignment.u2FU())
                     {
                         directedMap[edge] = false;
                     }
                 }
             }
-            orthogonalStageCore.SetPortAssignment(layouterPortAssignment);
+            orthogonalStageCore.H2SD(layouterPortAssignment);
 
-            ChainLayoutCore chainStageCore = null;
+            e2tQ chainStageCore = null;
             if (!IsUsingExistingLayout() && GetChainSubstructureStyle() != ChainSubstructureStyle.None)
             {
-                chainStageCore = new ChainLayoutCore(GetChainSubstructureStyle(), GetMinimumChainSize());
-                chainStageCore.SetEdgeDescriptors(temporaryEdgeDescriptorMap);
-                chainStageCore.SetCycleSubstructureStyle(GetCycleSubstructureStyle());
-                chainStageCore.SetMinimumCycleSize(GetMinimumCycleSize());
+                chainStageCore = new e2tQ(GetChainSubstructureStyle(), GetMinimumChainSize());
+                chainStageCore.p2tC(temporaryEdgeDescriptorMap);
+                chainStageCore.p2tZ(GetCycleSubstructureStyle());
+                chainStageCore.b2t6(GetMinimumCycleSize());
             }
 
-            SubtreeLayoutCore subtreeLayout = null;
+            y2cu subtreeLayout = null;
             if (!IsUsingExistingLayout() && GetTreeSubstructureStyle() != TreeSubstructureStyle.None)
             {
                 // Ports are released before the tree check and assigned again afterwards if the
@@ -681,15 +682,14 @@ namespace W3
                 // assigned ports.
                 if (layouterPortAssignment != null)
                 {
-                    layouterPortAssignment.ReleasePorts(graph);
+                    layouterPortAssignment.K2pF(graph);
                 }
                 subtreeLayout = CreateSubtreeLayoutStage(!targetGroupsDominate, orientationLayoutStage, edgeConstraintApplicationOrientationStage, chainStageCore);
-                subtreeLayout.SetDisposeAfterLayout(false);
-                subtreeLayout.SetEdgeDescriptors(temporaryEdgeDescriptorMap);
+                subtreeLayout.m2c9(temporaryEdgeDescriptorMap);
                 // Early exit: the whole graph was laid out as a tree. Edge reversal, port groups
                 // and the orthogonal stage are skipped. The context data must still be restored
                 // here, in the same way as at the end of CoreLayout.
-                if (subtreeLayout.LayoutIfTree(graph))
+                if (subtreeLayout.UND2(graph))
                 {
                     // the whole graph was laid out as a tree
                     if (integratedEdgeLabeling)
@@ -715,7 +715,7 @@ namespace W3
                 }
                 if (layouterPortAssignment != null)
                 {
-                    layouterPortAssignment.AssignPorts(graph);
+                    layouterPortAssignment.E2pt(graph);
                 }
             }
 
@@ -724,14 +724,14 @@ namespace W3
             // in step with the reversed edges.
             if (chainStageCore != null)
             {
-                chainStageCore.DetectChains(graph);
+                chainStageCore.f2tw(graph);
             }
 
-            CycleLayoutCore cycleStageCore = null;
+            CycleSubstructureToolkit cycleStageCore = null;
             if (!IsUsingExistingLayout() && GetCycleSubstructureStyle() != CycleSubstructureStyle.None)
             {
-                cycleStageCore = new CycleLayoutCore(GetCycleSubstructureStyle(), GetMinimumCycleSize());
-                cycleStageCore.DetectCycles(graph);
+                cycleStageCore = new CycleSubstructureToolkit(GetCycleSubstructureStyle(), GetMinimumCycleSize());
+                cycleStageCore.AnalyzeCycles(graph);
             }
 
             var sourcePortGroupIds = graph.CreateEdgeDataMap<PortGroup>();
@@ -745,9 +745,9 @@ namespace W3
             {
                 if (chainStageCore != null)
                 {
-                    chainStageCore.BeforeEdgeReversal(graph);
+                    chainStageCore.p2tp(graph);
                 }
-                temporaryPreferredPlacementMap = new HashDictionary<LabelInfo, EdgeLabelPreferredPlacement>();
+                temporaryPreferredPlacementMap = new HashMap<EQJ, EdgeLabelPreferredPlacement>();
                 StoreLabelPreferredPlacements(graph, graph.Edges, temporaryPreferredPlacementMap);
                 // The reversal token undoes edge direction, swapped segment lengths and swapped
                 // group-id keys. It must be restored after the orthogonal stage has run and before
@@ -759,7 +759,7 @@ namespace W3
                     // together with the edge, or source and target ports would be swapped.
                     foreach (var edge in graph.Edges)
                     {
-                        var portInfo = layouterPortAssignment.GetPortInfo(edge);
+                        var portInfo = layouterPortAssignment.e2pp(edge);
                         if (portInfo != null)
                         {
                             portInfo.Reverse();
@@ -768,7 +768,7 @@ namespace W3
                 }
                 if (chainStageCore != null)
                 {
-                    chainStageCore.AfterEdgeReversal(graph);
+                    chainStageCore.I2tF(graph);
                 }
             }
 
@@ -778,47 +778,47 @@ namespace W3
             ConfigureDefaultPortGroups(graph, sourcePortGroupIds, targetPortGroupIds, chainStageCore);
             SeparateBundledPortGroups(graph, sourcePortGroupIds, targetPortGroupIds);
             SeparateSharedPortGroups(graph, sourcePortGroupIds, targetPortGroupIds);
-            graph.Context.AddItemData(PortGroup.SourcePortGroupDataKey, sourcePortGroupIds);
-            graph.Context.AddItemData(PortGroup.TargetPortGroupDataKey, targetPortGroupIds);
+            graph.Context.AddItemData(PortGroup.N2Dl, sourcePortGroupIds);
+            graph.Context.AddItemData(PortGroup.o2Du, targetPortGroupIds);
 
-            orthogonalStageCore.SetDefaultEdgeDescriptor(GetDefaultEdgeDescriptor());
-            orthogonalStageCore.SetOptimized(GetOptimized());
+            orthogonalStageCore.G2iD(GetDefaultEdgeDescriptor());
+            orthogonalStageCore.Q2iK(GetOptimized());
             // Labels count as present whenever the context has a label map, even if no edge has a
             // label.
-            orthogonalStageCore.SetLabelsPresent(graph.Context.GetItemData(LabelingStage.LabelsDataKey) != null);
-            orthogonalStageCore.SetEdgeLabelsPresent(graph.Context.GetItemData(LabelingStage.EdgeLabelsDataKey) != null);
-            orthogonalStageCore.SetInitialState(0);
+            orthogonalStageCore.h2iU(graph.Context.GetItemData(LabelPositionKeeperStage.NodeLabelPositionsDataKey) != null);
+            orthogonalStageCore.X2iJ(graph.Context.GetItemData(LabelPositionKeeperStage.EdgeLabelPositionsDataKey) != null);
+            orthogonalStageCore.f2is(0);
             // Planarization mode 2 is used when improved planarization is allowed and not turned
             // off by the timeout; mode 3 is used otherwise.
             if (layoutExact)
             {
-                orthogonalStageCore.SetPlanarizationMode(2);
+                orthogonalStageCore.k2Sg(2);
             }
             else
             {
-                orthogonalStageCore.SetPlanarizationMode(3);
+                orthogonalStageCore.k2Sg(3);
             }
-            orthogonalStageCore.SetSourceTargetConstrainedCycleDetection(sourceTargetConstraintsEnabled);
-            orthogonalStageCore.SetCompactionEnabled(true);
-            orthogonalStageCore.SetUseExistingLayout(IsUsingExistingLayout());
-            orthogonalStageCore.SetGridSpacing(GetGridSpacing());
-            orthogonalStageCore.SetTreeCore(subtreeLayout);
-            orthogonalStageCore.SetChainCore(chainStageCore);
-            orthogonalStageCore.SetCycleCore(cycleStageCore);
+            orthogonalStageCore.W2i9(sourceTargetConstraintsEnabled);
+            orthogonalStageCore.A2Se(true);
+            orthogonalStageCore.I2ip(IsUsingExistingLayout());
+            orthogonalStageCore.j2iq(GetGridSpacing());
+            orthogonalStageCore.C2S8(subtreeLayout);
+            orthogonalStageCore.t2Sr(chainStageCore);
+            orthogonalStageCore.h2SQ(cycleStageCore);
 
             // Prepare runs only after all cores have been handed to the orthogonal stage, and in
             // the order cycle, chain, tree.
             if (cycleStageCore != null)
             {
-                cycleStageCore.Prepare();
+                cycleStageCore.HideCycleNodes();
             }
             if (chainStageCore != null)
             {
-                chainStageCore.Prepare();
+                chainStageCore.A2tT();
             }
             if (subtreeLayout != null)
             {
-                subtreeLayout.Prepare();
+                subtreeLayout.QNDg(graph);
             }
 
             edgeConstraintApplicationOrientationStage.CoreLayout = orthogonalStageCore;
@@ -826,9 +826,9 @@ namespace W3
 
             // The port-group maps are only valid for this run. They are taken off the context and
             // then disposed, in that order, so the context never holds a disposed map.
-            graph.Context.Remove(PortGroup.SourcePortGroupDataKey);
+            graph.Context.Remove(PortGroup.N2Dl);
             graph.DisposeDataMap(sourcePortGroupIds);
-            graph.Context.Remove(PortGroup.TargetPortGroupDataKey);
+            graph.Context.Remove(PortGroup.o2Du);
             graph.DisposeDataMap(targetPortGroupIds);
 
             if (!targetGroupsDominate)
@@ -863,7 +863,7 @@ namespace W3
             // does not change restored port positions.
             if (layouterPortAssignment != null)
             {
-                layouterPortAssignment.RestorePorts(graph);
+                layouterPortAssignment.A2ph(graph);
             }
         }
 
@@ -872,13 +872,13 @@ namespace W3
         /// from the overall orientation, the preferred tree orientation and the edge-group
         /// direction.
         /// </summary>
-        private SubtreeLayoutCore CreateSubtreeLayoutStage(
+        private y2cu CreateSubtreeLayoutStage(
             bool topToBottom,
             OrientationStage orientationLayoutStage,
             OrientationStage edgeConstraintApplicationOrientationStage,
-            ChainLayoutCore chainStageCore)
+            e2tQ chainStageCore)
         {
-            SubtreeLayoutCore subtreeLayout;
+            y2cu subtreeLayout;
             LayoutOrientation guessedSubtreeOrientation;
             // With AutoDetect, the overall orientation is passed as the preferred one too. The
             // guess then depends only on the overall orientation and topToBottom.
@@ -899,11 +899,11 @@ namespace W3
 
             if (GetTreeSubstructureStyle() == TreeSubstructureStyle.Integrated)
             {
-                var integratedSubtreeLayout = new IntegratedSubtreeLayoutCore(guessedSubtreeOrientation, chainStageCore);
+                var integratedSubtreeLayout = new p2hA(guessedSubtreeOrientation, chainStageCore);
                 subtreeLayout = integratedSubtreeLayout;
                 if (chainStageCore != null)
                 {
-                    chainStageCore.SetIntegratedTreeCore(integratedSubtreeLayout);
+                    chainStageCore.C2t0(integratedSubtreeLayout);
                 }
             }
             else
@@ -911,7 +911,7 @@ namespace W3
                 // The separate tree core gets the mirroring of the combined stage, but the
                 // unrotated user orientation from GetOrientation.
                 bool orientationLayoutStageIsMirrored = orientationLayoutStage.IsMirrored(orientationLayoutStage.Orientation);
-                subtreeLayout = new SeparateSubtreeLayoutCore(
+                subtreeLayout = new O2kO(
                     GetConsiderNodeLabels(),
                     GetIntegratedEdgeLabeling(),
                     gridSize,
@@ -925,12 +925,12 @@ namespace W3
 
             // This casts the computed LayoutOrientation back to SubstructureOrientation, so the
             // guess is passed on as a fixed orientation and never as AutoDetect.
-            subtreeLayout.SetTreeOrientation((SubstructureOrientation)guessedSubtreeOrientation);
-            subtreeLayout.SetTreeSubstructureStyle(GetTreeSubstructureStyle());
-            subtreeLayout.SetMinimumTreeSize(GetMinimumTreeSize());
-            subtreeLayout.SetChainSubstructureStyle(GetChainSubstructureStyle());
-            subtreeLayout.SetMinimumChainSize(GetMinimumChainSize());
-            subtreeLayout.SetDefaultEdgeDescriptor(
+            subtreeLayout.h2cf((SubstructureOrientation)guessedSubtreeOrientation);
+            subtreeLayout.P2cV(GetTreeSubstructureStyle());
+            subtreeLayout.j2cZ(GetMinimumTreeSize());
+            subtreeLayout.m2cB(GetChainSubstructureStyle());
+            subtreeLayout.C2cz(GetMinimumChainSize());
+            subtreeLayout.u2cq(
               GetDefaultEdgeDescriptor()
             );
 
@@ -1148,9 +1148,9 @@ namespace W3
         /// placement. Labels already in the map are overwritten, so if this is called twice before
         /// restoring, the first originals are lost.
         /// </summary>
-        internal static void StoreLabelPreferredPlacements(LayoutGraph graph, IEnumerable<Edge> edges, IDictionary<LabelInfo, EdgeLabelPreferredPlacement> temporaryPreferredPlacementMap)
+        internal static void StoreLabelPreferredPlacements(LayoutGraph graph, IEnumerable<Edge> edges, IDictionary<EQJ, EdgeLabelPreferredPlacement> temporaryPreferredPlacementMap)
         {
-            var edgeLabelData = graph.Context.GetItemData(LabelingStage.EdgeLabelsDataKey);
+            var edgeLabelData = graph.Context.GetItemData(LabelPositionKeeperStage.EdgeLabelPositionsDataKey);
             foreach (var edge in edges)
             {
                 if (edgeLabelData != null)
@@ -1161,14 +1161,14 @@ namespace W3
                         for (int labelIdx = 0; labelIdx < labels.Length; ++labelIdx)
                         {
                             var label = labels[labelIdx];
-                            var prefPlace = label.PreferredPlacement;
+                            var prefPlace = label.pQF;
                             // store old policy ...
                             temporaryPreferredPlacementMap[label] = prefPlace;
 
                             // modify policy ...
                             var standardizedPlace = CreateStandardizedPreferredEdgeLabelPlacement(prefPlace);
                             var newPrefPlace = new EdgeLabelPreferredPlacement(standardizedPlace);
-                            label.PreferredPlacement = newPrefPlace;
+                            label.pQF = newPrefPlace;
 
                             // For edge-flow sides, left and right swap when the edge is reversed.
                             // A label that was on the right keeps its visual angle by folding the
@@ -1225,7 +1225,7 @@ namespace W3
 
         private static void PositionEdgeLabels(LayoutGraph graph)
         {
-            var edgeLabels = graph.Context.GetItemData(LabelingStage.EdgeLabelsDataKey);
+            var edgeLabels = graph.Context.GetItemData(LabelPositionKeeperStage.EdgeLabelPositionsDataKey);
             if (edgeLabels != null)
             {
                 var labelPositioner = new EdgeLabelPositioner();
@@ -1248,9 +1248,9 @@ namespace W3
         /// Labels that were never saved keep their current placement. The map is cleared, so the
         /// same map instance can be used again in the next run.
         /// </summary>
-        internal static void RestoreLabelPreferredPlacements(LayoutGraph graph, IEnumerable<Edge> edges, IDictionary<LabelInfo, EdgeLabelPreferredPlacement> temporaryPreferredPlacementMap)
+        internal static void RestoreLabelPreferredPlacements(LayoutGraph graph, IEnumerable<Edge> edges, IDictionary<EQJ, EdgeLabelPreferredPlacement> temporaryPreferredPlacementMap)
         {
-            var edgeLabels = graph.Context.GetItemData(LabelingStage.EdgeLabelsDataKey);
+            var edgeLabels = graph.Context.GetItemData(LabelPositionKeeperStage.EdgeLabelPositionsDataKey);
             foreach (var edge in edges)
             {
                 if (edgeLabels != null)
@@ -1260,11 +1260,11 @@ namespace W3
                     {
                         for (int labelIdx = 0; labelIdx < labels.Length; ++labelIdx)
                         {
-                            LabelInfo label = labels[labelIdx];
+                            EQJ label = labels[labelIdx];
                             if (temporaryPreferredPlacementMap.ContainsKey(label))
                             {
                                 var prefPlace = temporaryPreferredPlacementMap[label];
-                                label.PreferredPlacement = prefPlace;
+                                label.pQF = prefPlace;
                             }
                         }
                     }
@@ -1280,20 +1280,20 @@ namespace W3
         /// </summary>
         internal static RestoreToken ReverseEdges(LayoutGraph graph, IEnumerable<Edge> edges)
         {
-            var tokenList = new TokenList();
+            var tokenList = new RestoreTokenCore();
             var edgeDescriptorMap = graph.Context.GetItemData(EdgeDescriptorDataKey);
             foreach (var edge in edges)
             {
                 graph.ReverseEdge(edge);
                 // The lambda captures the loop variable. That is correct per iteration because C#
                 // foreach gives each iteration its own variable.
-                tokenList.Link(() => graph.ReverseEdge(edge));
+                tokenList.AddAction(() => graph.ReverseEdge(edge));
                 var edgeDescriptor =
                       edgeDescriptorMap != null ? edgeDescriptorMap[edge] : null;
                 if (edgeDescriptor != null)
                 {
                     ReverseEdgeDescriptor(edgeDescriptor);
-                    tokenList.Link(() => ReverseEdgeDescriptor(edgeDescriptor));
+                    tokenList.AddAction(() => ReverseEdgeDescriptor(edgeDescriptor));
                 }
             }
 
@@ -1305,28 +1305,28 @@ namespace W3
 
             if (itemData2 != null)
             {
-                tokenList.Link(graph.Context.MapItemData(LayoutKeys.SourceEdgeGroupIdDataKey, itemData2));
+                tokenList.AddToken(graph.Context.MapItemData(LayoutKeys.SourceEdgeGroupIdDataKey, itemData2));
             }
             else
             {
                 pushedLayer = true;
-                tokenList.Link(graph.Context.HideItemData(LayoutKeys.SourceEdgeGroupIdDataKey));
+                tokenList.AddToken(graph.Context.HideItemData(LayoutKeys.SourceEdgeGroupIdDataKey));
             }
 
             if (itemData1 != null)
             {
-                tokenList.Link(graph.Context.MapItemData(LayoutKeys.TargetEdgeGroupIdDataKey, itemData1));
+                tokenList.AddToken(graph.Context.MapItemData(LayoutKeys.TargetEdgeGroupIdDataKey, itemData1));
             }
             else
             {
                 pushedLayer = true;
-                tokenList.Link(graph.Context.HideItemData(LayoutKeys.TargetEdgeGroupIdDataKey));
+                tokenList.AddToken(graph.Context.HideItemData(LayoutKeys.TargetEdgeGroupIdDataKey));
             }
 
             if (pushedLayer)
             {
                 // make modifications to the context local
-                tokenList.Link(graph.Context.PushLayer(null));
+                tokenList.AddToken(graph.Context.PushLayer(null));
             }
             return tokenList;
         }
@@ -1354,16 +1354,16 @@ namespace W3
             {
                 var sourceGroup = sourcePortGroupIds[edge];
                 var targetGroup = targetPortGroupIds[edge];
-                if (!sourceGroup.IsBundled() && !targetGroup.IsBundled())
+                if (!sourceGroup.a2DE() && !targetGroup.a2DE())
                 {
                     hider.Hide(edge);
                 }
             }
 
             var ranks = new int[graph.Nodes.Count];
-            NodeOrderings.ComputeRanks(graph, ranks);
+            TopologicalSorting.AssignTopologicalOrder(graph, ranks);
 
-            IDictionary<PortGroup, PortGroup> replacements = new HashDictionary<PortGroup, PortGroup>();
+            IDictionary<PortGroup, PortGroup> replacements = new HashMap<PortGroup, PortGroup>();
             foreach (var edge in graph.Edges)
             {
                 if (ranks[edge.Source.Index] < ranks[edge.Target.Index])
@@ -1372,16 +1372,16 @@ namespace W3
                     // An indexer on a missing key here returns null, and the code relies on this.
                     // A plain Dictionary would throw at this point.
                     var replacement = replacements[sourceGroup];
-                    if (replacement == null && sourceGroup.IsBundled())
+                    if (replacement == null && sourceGroup.a2DE())
                     {
-                        replacement = new PortGroup(sourceGroup.GetKind(), sourceGroup.GetPriority(), 1, false, 1);
+                        replacement = new PortGroup(sourceGroup.C2DW(), sourceGroup.j2D7(), 1, false, 1);
                         replacements[sourceGroup] = replacement;
                     }
                     var targetGroup = targetPortGroupIds[edge];
                     replacement = replacements[targetGroup];
-                    if (replacement == null && targetGroup.IsBundled())
+                    if (replacement == null && targetGroup.a2DE())
                     {
-                        replacement = new PortGroup(targetGroup.GetKind(), targetGroup.GetPriority(), 1, false, 1);
+                        replacement = new PortGroup(targetGroup.C2DW(), targetGroup.j2D7(), 1, false, 1);
                         replacements[targetGroup] = replacement;
                     }
                 }
@@ -1403,7 +1403,7 @@ namespace W3
             {
                 var sourceGroup = sourcePortGroupIds[edge];
                 var targetGroup = targetPortGroupIds[edge];
-                if (!sourceGroup.IsShared() && !targetGroup.IsShared())
+                if (!sourceGroup.X2DN() && !targetGroup.X2DN())
                 {
                     hider.Hide(edge);
                 }
@@ -1420,23 +1420,23 @@ namespace W3
                 }
             }
 
-            IDictionary<PortGroup, PortGroup> replacements = new HashDictionary<PortGroup, PortGroup>();
+            IDictionary<PortGroup, PortGroup> replacements = new HashMap<PortGroup, PortGroup>();
             foreach (var edge in graph.Edges)
             {
                 if (!firstIncomingEdges[edge])
                 {
                     var sourceGroup = sourcePortGroupIds[edge];
                     var replacement = replacements[sourceGroup];
-                    if (replacement == null && sourceGroup.IsShared())
+                    if (replacement == null && sourceGroup.X2DN())
                     {
-                        replacement = new PortGroup(sourceGroup.GetKind(), sourceGroup.GetPriority(), sourceGroup.GetWeight(), false, 1);
+                        replacement = new PortGroup(sourceGroup.C2DW(), sourceGroup.j2D7(), sourceGroup.C2D5(), false, 1);
                         replacements[sourceGroup] = replacement;
                     }
                     var targetGroup = targetPortGroupIds[edge];
                     replacement = replacements[targetGroup];
-                    if (replacement == null && targetGroup.IsShared())
+                    if (replacement == null && targetGroup.X2DN())
                     {
-                        replacement = new PortGroup(targetGroup.GetKind(), targetGroup.GetPriority(), targetGroup.GetWeight(), false, 1);
+                        replacement = new PortGroup(targetGroup.C2DW(), targetGroup.j2D7(), targetGroup.C2D5(), false, 1);
                         replacements[targetGroup] = replacement;
                     }
                 }
@@ -1473,12 +1473,12 @@ namespace W3
 
         public static readonly EdgeDataKey<double> EdgeBendCostDataKey = OrthogonalLayout.EdgeBendCostDataKey;
 
-        public static readonly EdgeDataKey<bool> DirectedDataKey = DirectedEdgeKeys.DirectedDataKey;
+        public static readonly EdgeDataKey<bool> DirectedDataKey = LayoutDataKeys.DirectedOrthogonalDirectedEdgeDataKey;
 
         /// <summary>
         /// Assigns the default port groups to all edges and then the groups given by the edge group ids.
         /// </summary>
-        private void ConfigureDefaultPortGroups(LayoutGraph graph, IMapper<Edge, PortGroup> sourcePortGroupIds, IMapper<Edge, PortGroup> targetPortGroupIds, ChainLayoutCore chainStageCore)
+        private void ConfigureDefaultPortGroups(LayoutGraph graph, IMapper<Edge, PortGroup> sourcePortGroupIds, IMapper<Edge, PortGroup> targetPortGroupIds, e2tQ chainStageCore)
         {
             var directedMap = graph.Context.GetItemData(DirectedDataKey);
             var sourceGroupIds = graph.Context.GetItemData(LayoutKeys.SourceEdgeGroupIdDataKey);
@@ -1545,13 +1545,13 @@ namespace W3
         /// without an id are skipped. A bundle of a single edge keeps its default group. A bundle
         /// is weighted as directed if any of its edges is directed.
         /// </summary>
-        private void ConfigureDefaultPortGroupIds(LayoutGraph graph, IMapper<Edge, object> itemData, bool useSource, IMapper<Edge, bool> mapper, IMapper<Edge, PortGroup> pgIds, ChainLayoutCore chainStageCore)
+        private void ConfigureDefaultPortGroupIds(LayoutGraph graph, IMapper<Edge, object> itemData, bool useSource, IMapper<Edge, bool> mapper, IMapper<Edge, PortGroup> pgIds, e2tQ chainStageCore)
         {
             if (itemData != null)
             {
                 //find bundles
                 var bundles = new YList<YList<Edge>>();
-                IDictionary<object, YList<Edge>> nameBundles = new HashDictionary<object, YList<Edge>>();
+                IDictionary<object, YList<Edge>> nameBundles = new HashMap<object, YList<Edge>>();
 
                 foreach (var edge in graph.Edges)
                 {
@@ -1560,14 +1560,14 @@ namespace W3
                         continue;
                     }
 
-                    if (chainStageCore != null && chainStageCore.IsChainEdge(edge))
+                    if (chainStageCore != null && chainStageCore.D2tj(edge))
                     {
                         continue;
                     }
 
                     // The key pairs the id with the node, so the same id on different nodes gives
                     // separate bundles.
-                    object nodeBundleIdPair = new GroupKey(itemData[edge], useSource ? edge.Source : edge.Target);
+                    object nodeBundleIdPair = new GroupingSupport.GroupKey(itemData[edge], useSource ? edge.Source : edge.Target);
                     var bundle = nameBundles[nodeBundleIdPair];
                     if (bundle == null)
                     {
@@ -1624,7 +1624,7 @@ namespace W3
             {
                 newPreferredEdgeLabelPlacement.PlacementAlongEdge = LabelAlongEdgePlacements.AtCenter;
             }
-            else if (oldPreferredEdgeLabelPlacement.AllowsTarget() || oldPreferredEdgeLabelPlacement.IsBetweenSourceAndTarget())
+            else if (oldPreferredEdgeLabelPlacement.AllowsTarget() || oldPreferredEdgeLabelPlacement.AllowsTargetPort())
             {
                 newPreferredEdgeLabelPlacement.PlacementAlongEdge = LabelAlongEdgePlacements.AtSource;
             }

@@ -911,7 +911,7 @@ namespace W3
 			return count;
 		}
 	}
-	internal class OrthogonalLayoutCore : E2hN
+	internal partial class OrthogonalLayoutCore : E2hN
 	{
 		public static readonly NodeDataKey<int> NodeInfoKey = bXdP.MXgI;
 
@@ -1084,11 +1084,6 @@ namespace W3
 				2 => new l2Ca(), 
 				_ => null, 
 			};
-		}
-
-		public OrthogonalLayoutCore()
-		{
-			compactor = new b2K4();
 		}
 	}
 	internal sealed class EdgeGroup

@@ -31,7 +31,7 @@ namespace W3
 		private int iterationLimit = 50;
 		private y2cu preprocessor;
 		private e2tQ tracker;
-		private U2q1 monitor;
+		private CycleSubstructureToolkit monitor;
 		private y2pb postprocessor;
 		public s2io(zaldaNia.Layout.OrientationStage stage)
 		{
@@ -234,12 +234,12 @@ namespace W3
 			tracker = value;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public U2q1 G2SG()
+		public CycleSubstructureToolkit G2SG()
 		{
 			return monitor;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public void h2SQ(U2q1 value)
+		public void h2SQ(CycleSubstructureToolkit value)
 		{
 			monitor = value;
 		}
@@ -272,7 +272,7 @@ namespace W3
 			}
 			if (G2SG() != null)
 			{
-				G2SG().z2qR();
+				G2SG().HideCycleNodes();
 			}
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> nodeMarks = graph.CreateNodeDataMap<int>();
 			graph.Context.AddItemData<int>(H2HI.B2KM, nodeMarks);
@@ -403,7 +403,7 @@ namespace W3
 				G2SS().A2ph(graph);
 			}
 		}
-		private static readonly ValueDataKey<zaldaNia.Layout.OrientationStage> OrientationKey = zaldaNia.Layout.OrientationStage.BvS;
+		private static readonly ValueDataKey<zaldaNia.Layout.OrientationStage> OrientationKey = zaldaNia.Layout.OrientationStage.OrientationStageKey;
 		private sealed class DescriptorTransfer : B2x6
 		{
 			private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Orthogonal.OrthogonalLayoutEdgeDescriptor> descriptors;

@@ -818,7 +818,7 @@ namespace zaldaNia.Layout
             Append(new SubgraphLayoutStage { Enabled = false });
             Append(new ComponentLayout());
             Append(new Labeling.GenericLabeling { Enabled = false, StopDuration = TimeSpan.Zero });
-            Append(new VerticalPolylineLayout { Enabled = false });
+            Append(new W3.LabelPositionKeeperStage { Enabled = false });
             Append(new OrientationStage(null, LayoutOrientation.TopToBottom));
             Append(new Router.SelfLoopRouter());
             Append(new Router.ParallelEdgeRouter());
