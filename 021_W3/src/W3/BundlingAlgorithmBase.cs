@@ -16,7 +16,7 @@ namespace W3
 	 */
 	internal abstract class BundlingAlgorithmBase : ILayoutAlgorithm
 	{
-		internal static readonly ValueDataKey<EdgeBundling> BundlingDataKey = bXdP.cXdf;
+		internal static readonly ValueDataKey<EdgeBundling> BundlingDataKey = LayoutDataKeys.CircularBundleEdgeBundlingDataKey;
 		protected IMapper<Node, BundlingAlgorithmBase.NodeInfo> nodeInfos;
 		
 		protected LayoutGraph graph;

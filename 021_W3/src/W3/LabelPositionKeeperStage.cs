@@ -51,19 +51,19 @@ namespace W3
         
         [NotNull]
         internal static readonly EdgeDataKey<EQJ[]> EdgeLabelPositionsDataKey =
-            bXdP.AX2p;
+            LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey;
         
         [NotNull]
         internal static readonly NodeDataKey<EQJ[]> NodeLabelPositionsDataKey =
-            bXdP.DX20;
+            LayoutDataKeys.TranslatorNodeLabelLayoutDataKey;
         
         [NotNull]
         internal static readonly NodeLabelDataKey<bool> IgnoredNodeLabelsDataKey =
-            bXdP.qX2f;
+            LayoutDataKeys.TranslatorIgnoredNodeLabelsDataKey;
         
         [NotNull]
         internal static readonly EdgeLabelDataKey<bool> IgnoredEdgeLabelsDataKey =
-            bXdP.TX2F;
+            LayoutDataKeys.TranslatorIgnoredEdgeLabelsDataKey;
 
         public LabelPositionKeeperStage() : base(null)
         {

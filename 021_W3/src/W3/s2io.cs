@@ -281,14 +281,14 @@ namespace W3
 			{
 				nodeMarks[node] = 5;
 			}
-			k2DP helper = new k2DP();
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Orthogonal.OrthogonalLayoutEdgeDescriptor> descriptors = graph.Context.GetItemData<zaldaNia.Layout.Orthogonal.OrthogonalLayoutEdgeDescriptor>(m2ms.O2Eq);
-			helper.D2DO(new s2io.DescriptorTransfer(descriptors));
-			helper.J2Da(g2iV());
+			SymmetrySyncStep helper = new SymmetrySyncStep();
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Orthogonal.OrthogonalLayoutEdgeDescriptor> descriptors = graph.Context.GetItemData<zaldaNia.Layout.Orthogonal.OrthogonalLayoutEdgeDescriptor>(zaldaNia.Layout.Orthogonal.OrthogonalLayout.EdgeDescriptorDataKey);
+			helper.AddListener(new s2io.DescriptorTransfer(descriptors));
+			helper.RespectBends = g2iV();
 			sourceData = graph.Context.GetItemData<p2Sz>(p2Sz.N2Dl);
 			targetData = graph.Context.GetItemData<p2Sz>(p2Sz.o2Du);
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> nodeFlags = graph.CreateNodeDataMap<bool>();
-			helper.Y2DQ(graph, nodeFlags, sourceData, targetData, nodeMarks);
+			helper.AddDummyStructures(graph, nodeFlags, sourceData, targetData, nodeMarks);
 			O2Id core = new O2Id();
 			core.O2ZL(b2it());
 			core.J2ZE(o2iH());
@@ -315,10 +315,10 @@ namespace W3
 				simpleShape.k2ed(true);
 				simpleShape.C2R6(splitEdges);
 				shapeStep = simpleShape;
-				X2nL simpleRoute = new X2nL();
-				simpleRoute.w2nu(splitEdges);
-				simpleRoute.Y2nM(100);
-				simpleRoute.B2nP(20);
+				AngleOrthogonalizer simpleRoute = new AngleOrthogonalizer();
+				simpleRoute.SetIgnoredEdges(splitEdges);
+				simpleRoute.SetAngleCost(100);
+				simpleRoute.SetPrimaryCost(20);
 				routeStep = simpleRoute;
 			}
 			else
@@ -327,7 +327,7 @@ namespace W3
 				edgeFlags = graph.CreateEdgeDataMap<bool>();
 				fixedEdges = graph.CreateEdgeDataMap<bool>();
 				markedEdges = graph.CreateEdgeDataMap<bool>();
-				helper.p2Dv(graph, network, fixedEdges, nodeFlags, markedEdges);
+				helper.MarkSymmetricEdges(graph, network, fixedEdges, nodeFlags, markedEdges);
 				J2wJ shape = new J2wJ();
 				shape.vNSK(network);
 				shape.b2ws(fixedEdges);
@@ -336,7 +336,7 @@ namespace W3
 				shape.t2w4(edgeFlags);
 				shape.z2Jd(markedEdges);
 				shape.J2wc(c2SX());
-				shape.T2J2(helper.e2Dn());
+				shape.T2J2(helper.CreatedEdgeMap);
 				shape.j2wI(u2SN());
 				shapeStep = shape;
 				x2j1 route = new x2j1();
@@ -347,7 +347,7 @@ namespace W3
 				route.x2jV(edgeFlags);
 				route.S2jk(nodeFlags);
 				route.z2jF(markedEdges);
-				route.K2j0(helper.e2Dn());
+				route.K2j0(helper.CreatedEdgeMap);
 				route.w2jB(N2SK);
 				routeStep = route;
 			}
@@ -361,7 +361,7 @@ namespace W3
 			core.e2Zr(shapeStep);
 			core.u2ZQ(routeStep);
 			core.X2ZD(compactor);
-			f2Kf finisher = new f2Kf();
+			W2ha finisher = new W2ha();
 			core.P2ZU(finisher);
 			if (G2SS() != null)
 			{
@@ -376,7 +376,7 @@ namespace W3
 			// Post-processing uses nodeFlags, so it has to run before that map is disposed.
 			if (postProcessing)
 			{
-				helper.x2Dw(graph, nodeFlags);
+				helper.RemoveDummyStructures(graph, nodeFlags);
 			}
 			// Disposal mirrors the branch above: only maps created on the chosen path are
 			// non-null.
@@ -392,7 +392,7 @@ namespace W3
 				graph.DisposeDataMap<bool>(markedEdges);
 			}
 			graph.DisposeDataMap<bool>(nodeFlags);
-			helper.a2Dj(graph);
+			helper.DisposeMaps(graph);
 			graph.Context.Remove<int>(H2HI.B2KM);
 			graph.DisposeDataMap<int>(nodeMarks);
 			// Restores the earlier orientation, even when it was null, so a caller's setting
