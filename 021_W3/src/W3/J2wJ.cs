@@ -173,8 +173,8 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         abortController = layoutGraph.Context.LayoutAbortController;
         IMapper<Edge, bool> originalEdges = layoutGraph.CreateEdgeDataMap<bool>();
         IMapper<Edge, int> edgeWeights = edgeInfo.GetDirectionMapper();
-        Y2PJ embeddingGuard = new Y2PJ(planarInformation);
-        embeddingGuard.X2PT();
+        SelfLoopReinserter embeddingGuard = new SelfLoopReinserter(planarInformation);
+        embeddingGuard.RemoveSelfLoops();
         IEnumerator<Edge> enumerator = layoutGraph.Edges.GetEnumerator();
         YList<Edge> freeEdges = new YList<Edge>();
         while (enumerator.MoveNext())
@@ -190,7 +190,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         // and nothing else runs. Counts and phase times keep their earlier values.
         if (layoutGraph.Edges.Count == 0)
         {
-            embeddingGuard.q2Pv();
+            embeddingGuard.ReinsertSelfLoops();
             planarInformation.SetOuterFace(planarInformation.GetFaces().First);
             layoutGraph.DisposeDataMap(originalEdges);
             return;
@@ -201,7 +201,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         if (TreeAlgorithms.IsTree(layoutGraph, false))
         {
             HandleTrivialGraph(layoutGraph, edgeInfo);
-            embeddingGuard.q2Pv();
+            embeddingGuard.ReinsertSelfLoops();
             layoutGraph.DisposeDataMap(originalEdges);
             return;
         }
@@ -277,15 +277,15 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             originalEdges[planarInformation.GetReverse(item)] = true;
         }
 
-        B2x6 component = new U2w1(planarInformation, edgeFlagsB, edgeFlagsC, originalEdges, edgeFlagsA, edgeFlagsD);
-        planarInformation.T280(component);
+        B2x6 component = new EdgeMarkTransfer(planarInformation, edgeFlagsB, edgeFlagsC, originalEdges, edgeFlagsA, edgeFlagsD);
+        planarInformation.AddListener(component);
         Node endNode = solver.TNSd();
         Node startNode = solver.rNiz();
         timer.F11();
-        q2vq edgeInserter = new q2vq(planarInformation, edgeInfo, startNode, endNode);
-        edgeInserter.k2vh(edgeFlagsB);
-        edgeInserter.H2vp(originalEdges);
-        // The count is taken before the loop pops from the list. E2vk receives the same list and
+        FacePathFinder edgeInserter = new FacePathFinder(planarInformation, edgeInfo, startNode, endNode);
+        edgeInserter.ForbiddenEdges = edgeFlagsB;
+        edgeInserter.RequiredEdges = originalEdges;
+        // The count is taken before the loop pops from the list. FindPath receives the same list and
         // may change it while the loop drains it.
         SetInsertedEdgeCount(remainingEdges.Count);
         while (remainingEdges.Count > 0)
@@ -294,33 +294,33 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             // between insertions.
             abortController.Check();
             Edge e = remainingEdges.Pop();
-            edgeInserter.E2vk(e, remainingEdges, markedEdges);
+            edgeInserter.FindPath(e, remainingEdges, markedEdges);
         }
 
         U2wK(edgeInfo, originalEdges, startNode, endNode);
         // Hidden nodes have to come back before post-processing and optimization so that those
         // steps see the full graph.
         ReinsertHiddenNodes(hiddenNodes, layoutGraphHider);
-        W2wP postProcessor = new W2wP(nodeFlags, edgeInfo, edgeFlagsA);
-        postProcessor.z2wO(planarInformation);
-        embeddingGuard.q2Pv();
+        NeighborConnector postProcessor = new NeighborConnector(nodeFlags, edgeInfo, edgeFlagsA);
+        postProcessor.CollectTriples(planarInformation);
+        embeddingGuard.ReinsertSelfLoops();
         ResetEdgeTypes(solver.nNSa());
-        addedEdges = postProcessor.B2wG(planarInformation);
+        addedEdges = postProcessor.InsertConnectingEdges(planarInformation);
         // The optimizer gets whatever remains of the overall budget. With the default
         // long.MaxValue this stays close to long.MaxValue.
         long remainingTime = Y2w9() - tYZ.RYs(startTime);
-        J2PH optimizer = new J2PH(planarInformation, remainingTime);
+        DualEdgeRouter optimizer = new DualEdgeRouter(planarInformation, remainingTime);
         // Original edges cost 1. Every other edge costs its v28D value plus 10, which makes
         // original edges the cheaper ones.
-        optimizer.H2PI(Mappers.FromDelegate(new DataGetter<Edge, int>(edge => originalEdges[edge] ? 1 : planarInformation.v28D(edge) + 10), null));
-        optimizer.B2PK(directEdges);
+        optimizer.SetEdgeCosts(Mappers.FromDelegate(new DataGetter<Edge, int>(edge => originalEdges[edge] ? 1 : planarInformation.GetSecondaryWeight(edge) + 10), null));
+        optimizer.RouteEdges(directEdges);
         SetDirectEdgeCount(directEdges.Count);
         SetSecondPhaseTime((int)timer.f1l());
         timer.F11();
         // The optional improvement runs only when it is enabled and the time check passes.
         if (HasTimeLeft(layoutGraph) && postProcessingEnabled)
         {
-            optimizer.s2Ph(A2wq(), freeEdges);
+            optimizer.ReduceCrossings(A2wq(), freeEdges);
         }
 
         SetThirdPhaseTime((int)timer.f1l());
@@ -328,7 +328,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         // Marked edges are removed only after NormalizeFaces, and the component is unregistered last.
         RemoveMarkedEdges(markedEdges, originalEdges);
         layoutGraph.DisposeDataMap(originalEdges);
-        planarInformation.r28I(component);
+        planarInformation.RemoveListener(component);
     }
 
     private void ReinsertHiddenNodes(YList<Node> hiddenNodes, LayoutGraphHider hider)
@@ -341,7 +341,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         while (enumerator.MoveNext())
         {
             Node current = enumerator.Current;
-            hider.Unhide(current, setShowHidden: true);
+            hider.Unhide(current, unhideAdjacentEdges: true);
             Edge firstEdge = current.eX3H;
             bool flag = firstEdge.Source == current;
             Node node = (flag ? firstEdge.Target : firstEdge.Source);

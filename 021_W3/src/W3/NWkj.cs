@@ -427,7 +427,7 @@ namespace W3
         private bool SearchDirect(bool forward)
         {
             var path = searchContext.GetPreRoutingResult();
-            if (searchContext.CurrentRequest.wWcH())
+            if (searchContext.CurrentRequest.IsMerged())
             {
                 return true;
             }

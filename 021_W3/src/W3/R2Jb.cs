@@ -180,7 +180,7 @@ void OrientUndirectedEdges(int[]ranks){orientedEdges=new YList<Edge>();foreach(E
 // Each undirected edge points from its lower rank to its higher rank. Equal ranks get direction 2.
 if(ranks[edge.Source.Index]<ranks[edge.Target.Index]){edgeDirections.SetDirection(edge,1);}else{edgeDirections.SetDirection(edge,2);}}}}
 int GetDirection(Edge edge){return edgeDirections.GetDirection(edge);}
-int GetWeight(Edge edge){int weight=I2Ml.v28D(edge);if(weight==1){
+int GetWeight(Edge edge){int weight=I2Ml.GetSecondaryWeight(edge);if(weight==1){
 // A weight of 1 on a constrained edge becomes 1000, so the ranking strongly prefers to keep it
 // short.
 return a2TW[edge]?1000:1;}return weight;}

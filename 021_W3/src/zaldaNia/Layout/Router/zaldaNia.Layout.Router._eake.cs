@@ -104,7 +104,7 @@ namespace zaldaNia.Layout.Router {
             SWtm paths = CreatePaths(graph, configuration);
             LayoutAbortController abortController = graph.Context.LayoutAbortController;
             abortController.Check();
-            new HWtG{jWth=OWUm}.aWtS(edgesToRoute, paths, configuration, qWUL);
+            new Octilinear.OctilinearPathPostProcessingStage{maximumDuration=OWUm}.ProcessEdges(edgesToRoute, paths, configuration, qWUL);
             router.CurrentPartition.pWSR();
             // Hiding unrouted edges restricts the bend removal below to the edges routed here.
             foreach (Edge edge in graph.Edges) {

@@ -5,6 +5,8 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Router;
 using zaldaNia.Utils;
 using W3;
+using RoutedEdgePath = W3.YWxq;
+using SegmentGroup = W3.SegmentBundle;
 
 namespace zaldaNia.Layout.Router.Octilinear
 {
@@ -28,11 +30,11 @@ namespace zaldaNia.Layout.Router.Octilinear
         static readonly EdgeDataKey<int> CAPACITY_KEY = FlowDataKeys.CapacityKey;
 
         internal double GetMaximumOctilinearSegmentRatio(Edge e) {
-            return pathConfiguration.LayoutData.EdgeLayoutDescriptor(e).MaximumOctilinearSegmentRatio;
+            return pathConfiguration.GetLayoutDataProvider().GetEdgeDescriptor(e).MaximumOctilinearSegmentRatio;
         }
 
         internal double GetPreferredOctilinearSegmentLength(Edge e) {
-            return pathConfiguration.LayoutData.EdgeLayoutDescriptor(e).PreferredOctilinearSegmentLength;
+            return pathConfiguration.GetLayoutDataProvider().GetEdgeDescriptor(e).PreferredOctilinearSegmentLength;
         }
 
         /// <summary>
@@ -46,7 +48,7 @@ namespace zaldaNia.Layout.Router.Octilinear
         /// <param name="solution">The current solution.</param>
         /// <param name="configuration">the configuration used for path search</param>
         /// <param name="edge2OriginalEdgePathRequest">the original path requests of the edges</param>
-        internal void ProcessEdges(YList<Edge> edges, ISolution solution, PathSearchConfiguration configuration, DictionaryMapper<Edge, OriginalPathRequest> edge2OriginalEdgePathRequest) {
+        internal void ProcessEdges(YList<Edge> edges, SWtm solution, PathSearchConfiguration configuration, IMapper<Edge, oWPy> edge2OriginalEdgePathRequest) {
             pathConfiguration = configuration;
 
             LayoutGraph graph = configuration.Graph;
@@ -57,7 +59,7 @@ namespace zaldaNia.Layout.Router.Octilinear
             YList<IPlaneObject> descendingConverters = new YList<IPlaneObject>();
             HashSet<Edge> edgeSet = new HashSet<Edge>(edges);
             foreach (Edge edge in graph.Edges) {
-                RoutedEdgePath path = solution.GetSegmentizedPolyline(edge);
+                RoutedEdgePath path = solution.WWtA(edge);
                 if (path == null) {
                     continue;
                 }
@@ -91,7 +93,7 @@ namespace zaldaNia.Layout.Router.Octilinear
             foreach (Edge edge in edges) {
                 EdgeBendConverter bendConverter = edge2EdgeBendConverter[edge];
                 if (bendConverter != null) {
-                    AddEdgeControlPoints.SetControlPoints(edge, bendConverter.CreateBendPoints());
+                    FinalLayoutEdgeRouter.RouteEdgeConsideringPorts(edge, bendConverter.CreateBendPoints());
                 }
             }
             pathConfiguration = null;
@@ -102,14 +104,14 @@ namespace zaldaNia.Layout.Router.Octilinear
             if (HasNoDegenerateSegments(path)) {
                 return true;
             }
-            Edge edge = path.GetEdge();
-            path.SetSourcePoint(edge.SourcePortLocation);
-            path.SetTargetPoint(edge.TargetPortLocation);
+            Edge edge = path.XW8u();
+            path.fW88(edge.SourcePortLocation);
+            path.dW8r(edge.TargetPortLocation);
             return HasNoDegenerateSegments(path);
         }
 
         private static bool HasNoDegenerateSegments(RoutedEdgePath path) {
-            foreach (LineSegment segment in path.GetLineSegments()) {
+            foreach (LineSegment segment in path.zW8L()) {
                 if (segment.Length() < EPSILON) {
                     return false;
                 }
@@ -117,32 +119,28 @@ namespace zaldaNia.Layout.Router.Octilinear
             return true;
         }
         
-        private void ApplyProducedEdgePath(RoutedEdgePath path, DictionaryMapper<Edge, OriginalPathRequest> edge2OriginalEdgePathRequest) {
-            OriginalPathRequest originalRequest = null;
+        private void ApplyProducedEdgePath(RoutedEdgePath path, IMapper<Edge, oWPy> edge2OriginalEdgePathRequest) {
+            oWPy originalRequest = null;
             if (edge2OriginalEdgePathRequest != null) {
-                originalRequest = edge2OriginalEdgePathRequest[path.GetEdge()];
+                originalRequest = edge2OriginalEdgePathRequest[path.XW8u()];
             }
             if (originalRequest == null) {
                 return;
             }
-            IList<PathSearchRequest> subPaths = originalRequest.GetSubPaths();
+            IList<PathSearchRequest> subPaths = originalRequest.GetSubRequests();
             if (subPaths != null && subPaths.Count > 1) {
                 List<IPoint> newSortingPortPositions = null;
                 foreach (PathSearchRequest subPath in subPaths) {
-                    if (subPath.Source.Data is Specification.NodeAlignmentCostDataAccessor) {
-                        IPathEnd pathEnd = subPath.PathSearchEnd();
-                        IList<LayoutPortCandidate> layoutPortCandidates = pathEnd.GetPortCandidates(true);
-                        if (layoutPortCandidates != null && !W3.Y7L.P7O(layoutPortCandidates)) {
-                            PointD candidateLocation = pathEnd.GetLocation(layoutPortCandidates[0], true); // use first source port candidate
-                            if (newSortingPortPositions == null) {
-                                newSortingPortPositions = new List<IPoint>();
-                            }
-                            newSortingPortPositions.Add(candidateLocation);            
+                    // A sub-path that starts at an intermediate point contributes that point.
+                    if (subPath.Source.Data is IntermediatePointsExtension.IntermediatePointData pointData) {
+                        if (newSortingPortPositions == null) {
+                            newSortingPortPositions = new List<IPoint>();
                         }
+                        newSortingPortPositions.Add(pointData.Location);
                     }
                 }
                 if (newSortingPortPositions != null) {
-                    path.SortingPortPositions = newSortingPortPositions;
+                    path.cW8H = newSortingPortPositions;
                 }
             }
         }
@@ -163,7 +161,7 @@ namespace zaldaNia.Layout.Router.Octilinear
             // The solver result is read relative to the source node's flow value, so each
             // converter's deviation is measured from the shared zero location rather than an
             // absolute number.
-            MinimumCostFlowSolver.Solve(structureGraph, flowMap, capacities, costs, new TimeSpan?(maximumDuration), null, null, false);
+            FlowAlgorithms.MinCostFlow(structureGraph, capacities, costs, Mappers.FromConstant<Node, int>(0), structureGraph.CreateEdgeDataMap<int>(), flowMap);
             int mcfSourceFlow = flowMap[mcfSource];
             foreach (BendConverter item in bendConverters) {
                 if (item.IsFixed()) {
@@ -382,7 +380,7 @@ namespace zaldaNia.Layout.Router.Octilinear
 
         private void AddIntersectionConstraints(YList<IPlaneObject> bendConverters, LayoutGraph structureGraph,
             IMapper<Edge, int> costs, IMapper<Edge, int> capacities, IMapper<Node, int> dummyLocations) {
-            PlaneObjectIntersections.FindIntersections(bendConverters,
+            zaldaNia.Layout.Circular.SweepLine.FindIntersections(bendConverters,
                 new IntersectionHandler(this, structureGraph, costs, capacities, dummyLocations));
         }
 
@@ -395,7 +393,7 @@ namespace zaldaNia.Layout.Router.Octilinear
         }
 
         // adds constraints for each pair of intersecting bend converters
-        private sealed class IntersectionHandler : PlaneObjectIntersections.IIntersectionHandler
+        private sealed class IntersectionHandler : zaldaNia.Layout.Circular.SweepLine.IIntersectionHandler
         {
             private readonly LayoutGraph graph;
             private readonly IMapper<Edge, int> costs;
@@ -517,25 +515,25 @@ namespace zaldaNia.Layout.Router.Octilinear
             readonly OctilinearPathPostProcessingStage _outerInstance;
             internal EdgeBendConverter(OctilinearPathPostProcessingStage outerInstance, RoutedEdgePath path, bool isFixed) {
                 this._outerInstance = outerInstance;
-                LineSegment[] segments = path.GetLineSegments();
+                LineSegment[] segments = path.zW8L();
                 List<IPlaneObject> bendConverters = new List<IPlaneObject>();
 
                 // A diagonal of length L spans L / sqrt(2) on each axis; the flow used here is
                 // half the preferred length times sqrt(2). For example, a preferred length of 20
                 // gives 20 / 2 * 1.414, about 14.14.
-                double preferredTargetFlow = _outerInstance.GetPreferredOctilinearSegmentLength(path.GetEdge()) / 2.0 * SQRT_2;
+                double preferredTargetFlow = _outerInstance.GetPreferredOctilinearSegmentLength(path.XW8u()) / 2.0 * SQRT_2;
                 CornerConverter previousConverter = null;
 
                 // Only fixed edges use port insets. Each detected corner takes the next inset in
                 // turn, and a missing one counts as 0.
-                IEnumerator<double> portInsets = isFixed && path.PortInsets != null ? path.PortInsets.GetEnumerator() : EmptyEnumerator<double>.Instance;
+                IEnumerator<double> portInsets = isFixed && path.DW8T != null ? path.DW8T.GetEnumerator() : EmptyEnumerator<double>.Instance;
                 // the number of bend converters is smaller than the number of point in the polyline
                 for (int i = 0; i < segments.Length - 1; i++) {
                     LineSegment ls1 = segments[i];
                     LineSegment ls2 = segments[i + 1];
                     // A corner exists only where a horizontal segment meets a non-horizontal one;
                     // collinear successive segments create no converter.
-                    if (SegmentUtil.IsHorizontal(ls1, EPSILON) != SegmentUtil.IsHorizontal(ls2, EPSILON)) {
+                    if (OrthogonalPathHelper.IsHorizontal(ls1, EPSILON) != OrthogonalPathHelper.IsHorizontal(ls2, EPSILON)) {
                         CornerConverter convertedBendConverter;
                         if (isFixed) {
                             double insetValue = portInsets.MoveNext() ? portInsets.Current : 0;
@@ -836,8 +834,8 @@ namespace zaldaNia.Layout.Router.Octilinear
                 RoutedEdgePath path, int edgeSegmentIndex, bool isFixed) {
                 // Exactly one of the two segments is expected to be horizontal; otherwise the
                 // second segment is used for both roles.
-                LineSegment horizontalSegment = SegmentUtil.IsHorizontal(firstSegment, EPSILON) ? firstSegment : secondSegment;
-                LineSegment verticalSegment = SegmentUtil.IsVertical(firstSegment, EPSILON) ? firstSegment : secondSegment;
+                LineSegment horizontalSegment = OrthogonalPathHelper.IsHorizontal(firstSegment, EPSILON) ? firstSegment : secondSegment;
+                LineSegment verticalSegment = OrthogonalPathHelper.IsVertical(firstSegment, EPSILON) ? firstSegment : secondSegment;
 
                 // The corner point is taken from the x of the vertical segment and the y of the
                 // horizontal one, so a small misalignment of the endpoints does not matter.
@@ -852,14 +850,14 @@ namespace zaldaNia.Layout.Router.Octilinear
             
             internal CornerConverter(LineSegment firstSegment, LineSegment secondSegment, RoutedEdgePath path,
                 int edgeSegmentIndex, double startX, double startY, sbyte edgeType, bool isFixed)
-                : base(path.GetEdge(), startX, startY, edgeType) {
+                : base(path.XW8u(), startX, startY, edgeType) {
                 this.path = path;
                 this.FirstSegment = firstSegment;
                 this.SecondSegment = secondSegment;
                 this.edgeSegmentIndex = edgeSegmentIndex;
                 SetFixed(isFixed);
-                SegmentGroup firstGroup = path.GetSegmentInfo(edgeSegmentIndex).GetGroup();
-                SegmentGroup secondGroup = path.GetSegmentInfo(edgeSegmentIndex + 1).GetGroup();
+                SegmentGroup firstGroup = path.QW8g(edgeSegmentIndex).GetBundle();
+                SegmentGroup secondGroup = path.QW8g(edgeSegmentIndex + 1).GetBundle();
                 // The group used for same-group overlap is the group of the second segment only,
                 // while GetGroups returns both groups.
                 group = secondGroup;
@@ -911,7 +909,7 @@ namespace zaldaNia.Layout.Router.Octilinear
                 // source node, which is the larger of the minimum first segment length and the
                 // node distance, plus the stub inset on the side where the edge leaves.
                 if (edgeSegmentIndex == 0) {
-                    InsetsD stubStartingInset = StubUtils.GetLayoutDataInsets(pathConfiguration.Graph, GetEdge().Source);
+                    InsetsD stubStartingInset = Kwt.Iwk(pathConfiguration.Graph, GetEdge().Source);
                     
                     double minDist = Math.Max(
                         pathConfiguration.EdgeRouter.GetEdgeDescriptor(GetEdge()).MinimumFirstSegmentLength,
@@ -936,7 +934,7 @@ namespace zaldaNia.Layout.Router.Octilinear
                 // On the last segment the same rule applies at the target, using the inset on the
                 // side where the edge enters.
                 if (edgeSegmentIndex == segmentCount - 1) {
-                    InsetsD stubTargetInsets = StubUtils.GetLayoutDataInsets(pathConfiguration.Graph, GetEdge().Target);
+                    InsetsD stubTargetInsets = Kwt.Iwk(pathConfiguration.Graph, GetEdge().Target);
                     
                     double minDist = Math.Max(
                         pathConfiguration.EdgeRouter.GetEdgeDescriptor(GetEdge()).MinimumLastSegmentLength,
@@ -960,11 +958,11 @@ namespace zaldaNia.Layout.Router.Octilinear
                     foreach (IPoint fixedPoint in fixedPoints) {
                         // A fixed point on a segment caps the diagonal at the distance from the
                         // corner, so the diagonal ends before it.
-                        if (FirstSegment.ContainsPoint(fixedPoint.X, fixedPoint.Y, 1E-8)) {
+                        if (FirstSegment.Contains(fixedPoint.X, fixedPoint.Y, 1E-8)) {
                             double dist = FirstSegment.SecondEndPoint.DistanceTo(fixedPoint);
                             previousLineLength = Math.Min(previousLineLength, dist);
                         }
-                        if (SecondSegment.ContainsPoint(fixedPoint.X, fixedPoint.Y, 1E-8)) {
+                        if (SecondSegment.Contains(fixedPoint.X, fixedPoint.Y, 1E-8)) {
                             double dist = SecondSegment.FirstEndPoint.DistanceTo(fixedPoint);
                             nextLineLength = Math.Min(nextLineLength, dist);
                         }
@@ -974,8 +972,8 @@ namespace zaldaNia.Layout.Router.Octilinear
                 // avoid maximum target flow to be too large, and thus intersect a node
                 double maxTargetFlow = Math.Min(previousLineLength, nextLineLength);
                 
-                PartitionCell firstCell = path.FirstCells[edgeSegmentIndex];
-                PartitionCell lastCell = path.LastCells[edgeSegmentIndex];
+                PartitionCell firstCell = path.AW8w[edgeSegmentIndex];
+                PartitionCell lastCell = path.iW8J[edgeSegmentIndex];
 
                 // The partition cells bound the diagonal in both axes, and their sum bounds its
                 // length as well, so the diagonal stays inside the free cell.
@@ -1028,8 +1026,8 @@ namespace zaldaNia.Layout.Router.Octilinear
             
             private IEnumerable<IPoint> GetFixedBendsAndSourceAndTargetPoints(RoutedEdgePath edgePath)
             {
-                IEnumerable<IPoint> sourceTargetPoint = edgePath.GetSourceTargetPoints();
-                List<IPoint> fixedBends = edgePath.SortingPortPositions;
+                IEnumerable<IPoint> sourceTargetPoint = edgePath.nW8Y();
+                List<IPoint> fixedBends = edgePath.cW8H;
                 List<IPoint> points2 = null;
 
                 if (sourceTargetPoint != null) {
@@ -1068,7 +1066,7 @@ namespace zaldaNia.Layout.Router.Octilinear
 
                 // The bend order follows the path direction: a corner entered on a vertical
                 // segment first bends on that vertical line.
-                if (SegmentUtil.IsVertical(FirstSegment, EPSILON)) {
+                if (OrthogonalPathHelper.IsVertical(FirstSegment, EPSILON)) {
                     list.Add(new PointD(startX, y));
                     list.Add(new PointD(x, startY));
                 } else {
@@ -1105,7 +1103,7 @@ namespace zaldaNia.Layout.Router.Octilinear
                 // The preferred flow is the middle of the shared segment, clamped into the allowed
                 // range.
                 SetPreferredTargetFlow(Math.Max(minimum, Math.Min(maximum, half)));
-                if (SegmentUtil.IsHorizontal(sharedSegment, EPSILON)) {
+                if (OrthogonalPathHelper.IsHorizontal(sharedSegment, EPSILON)) {
                     double minX = Math.Min(sharedSegment.FirstEndPoint.X, sharedSegment.SecondEndPoint.X);
                     if (IsNorthward()) {
                         bounds = new RectD(minX, GetY() - maximum, length, length + range);
@@ -1159,7 +1157,7 @@ namespace zaldaNia.Layout.Router.Octilinear
                 // is negative while the flow is shorter than the segment, which moves that bend
                 // the other way.
                 double remaining = flow - sharedSegment.Length();
-                if (SegmentUtil.IsHorizontal(sharedSegment, EPSILON)) {
+                if (OrthogonalPathHelper.IsHorizontal(sharedSegment, EPSILON)) {
                     list.Add(new PointD(x, y + (IsNorthward() ? -flow : flow)));
                     list.Add(new PointD(second.GetX(), y + (IsNorthward() ? -remaining : remaining)));
                 } else {
