@@ -11,6 +11,7 @@ namespace W3
 	using zaldaNia.Layout.Partial;
 	using zaldaNia.Layout.Router;
 	using zaldaNia.Utils;
+	using RoutingStyle = zaldaNia.Layout.Partial.RoutingStyle;
 	
 	/// <summary>
 	/// Clears a region of a layout graph. Nodes, edge segments, group sides and grid lines that
@@ -67,8 +68,8 @@ namespace W3
 			AssignComponents(graph, clearAreaLayout.ComponentAssignmentStrategy, ClearAreaLayout.ComponentIdDataKey, componentMap);
 			// The router state is reset and bound to this graph before any routing data is
 			// requested from it.
-			clearAreaLayout.aWCD().m2mN(0.0d);
-			clearAreaLayout.aWCD().w2mA(graph);
+			clearAreaLayout.aWCD().SetAdditionalModelMargin(0.0d);
+			clearAreaLayout.aWCD().MakeGroupPortsFree(graph);
 			// Marks the nodes that existed before any helper node is added. Helper nodes later get
 			// the default false, which keeps them out of movement cost and lets isolated helpers
 			// be hidden during routing.
@@ -87,7 +88,7 @@ namespace W3
 			EdgeLabelProxy[] edgeLabelProxies = clearAreaLayout.xWCV() && !(clearAreaLayout.ClearAreaStrategy == ClearAreaStrategy.Global) ? CreateEdgeLabelProxies(graph) : null;
 			SplitEdge[] splitEdges = null;
 			LayoutGraphHider hider = new LayoutGraphHider(graph);
-			RoutingStyle routingStyle = clearAreaLayout.aWCD().g2mL().j2dd();
+			RoutingStyle routingStyle = clearAreaLayout.aWCD().GetRoutingConfiguration().j2dd();
 			// With straight-line routing, edges that do not lie inside a single component are
 			// hidden. This stops them from acting as obstacles or linking neighbours; their paths
 			// are reset later if their end points moved apart.
@@ -124,7 +125,7 @@ namespace W3
 					splitEdges[i].HideNonStraightEdges(graph, hider, componentMap);
 				}
 			}
-			LayoutGrid grid = clearAreaLayout.RW4A;
+			LayoutGrid grid = clearAreaLayout.grid;
 			double spacing = clearAreaLayout.Spacing;
 			gridNodes = CreateGridNodes(graph, grid, edgeInsets, spacing);
 			YList<Node> minimumSizeNodes = CreateMinimumSizeNodes(graph, grid, edgeInsets, gridNodes, spacing);
@@ -349,12 +350,12 @@ namespace W3
 			BorderLine[] borders = new BorderLine[4];
 			if (fromArea)
 			{
-				List<QWBc.z5cH> shapes = new List<QWBc.z5cH>();
+				List<BorderLineUtil.Blocker> shapes = new List<BorderLineUtil.Blocker>();
 				AddRectangle(shapes, clearAreaLayout.Area.Value);
-				borders[0] = QWBc.lWBp(shapes, Direction.Up, true);
-				borders[1] = QWBc.lWBp(shapes, Direction.Right, true);
-				borders[2] = QWBc.lWBp(shapes, Direction.Down, true);
-				borders[3] = QWBc.lWBp(shapes, Direction.Left, true);
+				borders[0] = BorderLineUtil.CreateSteppedBorderLine(shapes, Direction.Up, true);
+				borders[1] = BorderLineUtil.CreateSteppedBorderLine(shapes, Direction.Right, true);
+				borders[2] = BorderLineUtil.CreateSteppedBorderLine(shapes, Direction.Down, true);
+				borders[3] = BorderLineUtil.CreateSteppedBorderLine(shapes, Direction.Left, true);
 			}
 			else
 			{
@@ -522,26 +523,26 @@ namespace W3
 				List<h2Lk> routingData = new List<h2Lk>(crossings.Count);
 				foreach (Edge edge in crossings)
 				{
-					h2Lk data = router.h2mM(edge);
+					h2Lk data = router.GetExtendedEdgeInfo(edge);
 					bool sourceIsHelper = !isOriginal[edge.Source];
 					bool targetIsHelper = !isOriginal[edge.Target];
-					LayoutPortCandidate sourceCandidate = data.d2LV();
-					LayoutPortCandidate targetCandidate = data.T2Lp();
+					LayoutPortCandidate sourceCandidate = data.GetSourcePortCandidate();
+					LayoutPortCandidate targetCandidate = data.GetTargetPortCandidate();
 					// When a helper end node carries a port candidate flagged by IsConcrete, that end
 					// is pinned to its current offset. This keeps the router from moving the port
 					// along a group side or grid line.
 					if ((sourceIsHelper && sourceCandidate != null && sourceCandidate.IsConcrete) || (targetIsHelper && targetCandidate != null && targetCandidate.IsConcrete))
 					{
-						h2Lk copy = data.y2Lz();
+						h2Lk copy = data.CreateCopy();
 						if (sourceIsHelper && sourceCandidate != null && sourceCandidate.IsConcrete)
 						{
 							PointD sourceOffset = edge.SourcePortOffset;
-							copy.j2LF(LayoutPortCandidate.CreateFixed(sourceCandidate.Side, sourceOffset, sourceCandidate.Cost, 1, null));
+							copy.SetSourcePortCandidate(LayoutPortCandidate.CreateFixed(sourceCandidate.Side, sourceOffset, sourceCandidate.Cost, 1, null));
 						}
 						if (targetIsHelper && targetCandidate != null && targetCandidate.IsConcrete)
 						{
 							PointD targetOffset = edge.TargetPortOffset;
-							copy.N2Lf(LayoutPortCandidate.CreateFixed(targetCandidate.Side, targetOffset, targetCandidate.Cost, 1, null));
+							copy.SetTargetPortCandidate(LayoutPortCandidate.CreateFixed(targetCandidate.Side, targetOffset, targetCandidate.Cost, 1, null));
 						}
 						routingData.Add(copy);
 					}
@@ -552,7 +553,7 @@ namespace W3
 				}
 				// Routing must see real group nodes and updated grid positions, so groups are
 				// reinserted just for routing and removed again afterwards.
-				UpdateGrid(gridNodes, clearAreaLayout.RW4A, graph);
+				UpdateGrid(gridNodes, clearAreaLayout.grid, graph);
 				for (int i = 0; i < groups.Length; i++)
 				{
 					groups[i].Reinsert();
@@ -606,7 +607,7 @@ namespace W3
 			{
 				return false;
 			}
-			LayoutGrid grid = clearAreaLayout.RW4A;
+			LayoutGrid grid = clearAreaLayout.grid;
 			if (grid == null)
 			{
 				return true;
@@ -798,7 +799,7 @@ namespace W3
 					}
 				}
 			}
-			var queue = new K5H(graph);
+			var queue = new NodePriorityQueue(graph);
 			int nodeCount = graph.Nodes.Count;
 			int undecidedCount = undecided.Count;
 			// Priority counts decided neighbours, weighted by undecidedCount, minus undecided
@@ -817,12 +818,12 @@ namespace W3
 					}
 				}
 				double priority = (neighbors.Count - unassigned) * undecidedCount - unassigned;
-				queue.O5K(GetRepresentative(group), maxPriority - priority);
+				queue.Add(GetRepresentative(group), maxPriority - priority);
 			}
 			
 			while (!queue.Empty)
 			{
-				Node representative = queue.a5c();
+				Node representative = queue.RemoveMin();
 				YList<Node> group = nodeToGroup[representative];
 				RectD bounds = GetBounds(group).Value;
 				int beforeCount = 0;
@@ -839,11 +840,11 @@ namespace W3
 					{
 						afterCount++;
 					}
-					else if (queue.n5t(neighborRepresentative))
+					else if (queue.Contains(neighborRepresentative))
 					{
 						// A group adjacent to this one is about to gain a decided neighbour. Its
 						// key drops by undecidedCount, which moves it forward in the queue.
-						queue.D5b(neighborRepresentative, queue.T5k(neighborRepresentative) - undecidedCount);
+						queue.DecreasePriority(neighborRepresentative, queue.GetPriority(neighborRepresentative) - undecidedCount);
 					}
 				}
 				int balance = beforeCount - afterCount;
@@ -1048,15 +1049,15 @@ namespace W3
 				return center;
 			}
 			PointD snapped = SnapInto(center, target, clearAreaLayout.GridSpacing);
-			if (QWBc.hWBk(snapped, areaBorders))
+			if (BorderLineUtil.PointIntersects(snapped, areaBorders))
 			{
 				return snapped;
 			}
 			RectD enlarged = Enlarge(areaBounds, snapped);
-			areaBorders[0] = QWBc.VWBV(enlarged, Direction.Up);
-			areaBorders[1] = QWBc.VWBV(enlarged, Direction.Right);
-			areaBorders[2] = QWBc.VWBV(enlarged, Direction.Down);
-			areaBorders[3] = QWBc.VWBV(enlarged, Direction.Left);
+			areaBorders[0] = BorderLineUtil.CreateBoxBorderLine(enlarged, Direction.Up);
+			areaBorders[1] = BorderLineUtil.CreateBoxBorderLine(enlarged, Direction.Right);
+			areaBorders[2] = BorderLineUtil.CreateBoxBorderLine(enlarged, Direction.Down);
+			areaBorders[3] = BorderLineUtil.CreateBoxBorderLine(enlarged, Direction.Left);
 			return snapped;
 		}
 		
@@ -1144,8 +1145,8 @@ namespace W3
 			LayoutGraphHider hider = new LayoutGraphHider(graph);
 			// Group structure is hidden during detection, so components or clusters are formed
 			// among ordinary nodes only.
-			PartialLayout.P2y3(graph, hider, grouping, groupingHelper);
-			PartialLayout.n2yE(graph, hider);
+			PartialLayout.HideIntraComponentPartialEdges(graph, hider, grouping, groupingHelper);
+			PartialLayout.HideEdgesCrossingClusterBorders(graph, hider);
 			foreach (YList<Node> nodes in W3.GraphConnectivity.FindConnectedComponents(graph, null))
 			{
 				Component component = new Component(nodes);
@@ -1162,12 +1163,12 @@ namespace W3
 			LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
 			oXNU groupingHelper = new oXNU(grouping);
 			LayoutGraphHider hider = new LayoutGraphHider(graph);
-			PartialLayout.P2y3(graph, hider, grouping, groupingHelper);
-			PartialLayout.n2yE(graph, hider);
+			PartialLayout.HideIntraComponentPartialEdges(graph, hider, grouping, groupingHelper);
+			PartialLayout.HideEdgesCrossingClusterBorders(graph, hider);
 			IMapper<Node, int> clusterIds = graph.CreateNodeDataMap<int>();
 			// The cluster algorithm gets 1 as its lower bound and the node count as its upper
 			// bound for the number of clusters.
-			bXa7.vXaX(graph, clusterIds, false, 1, graph.Nodes.Count, null);
+			ClusteringAlgorithms.EdgeBetweennessClustering(graph, clusterIds, false, 1, graph.Nodes.Count, null);
 			Dictionary<int, Component> clusters = new Dictionary<int, Component>();
 			foreach (Node node in graph.Nodes)
 			{
@@ -1246,7 +1247,7 @@ namespace W3
 			{
 				if (IntersectsArea(edge, area))
 				{
-					routingData.Add(router.h2mM(edge));
+					routingData.Add(router.GetExtendedEdgeInfo(edge));
 				}
 			}
 			// The call runs only when tWC1() returned null. A non-null list is filled here but not
@@ -1263,7 +1264,7 @@ namespace W3
 			{
 				// An edge counts only when a segment hits the rectangular bounds and the precise
 				// outline test also holds.
-				if (LineSegment.BoxIntersectsSegment(area, segment.FirstEndPoint, segment.SecondEndPoint) && QWBc.qWBt(segment, areaBorders))
+				if (LineSegment.BoxIntersectsSegment(area, segment.FirstEndPoint, segment.SecondEndPoint) && BorderLineUtil.SegmentIntersects(segment, areaBorders))
 				{
 					return true;
 				}
@@ -1271,7 +1272,7 @@ namespace W3
 			foreach (EdgeLabel label in edge.Labels)
 			{
 				IOrientedRectangle labelLayout = label.Layout;
-				if (area.Intersects(labelLayout, 0.0d) && QWBc.sWBq(labelLayout, areaBorders))
+				if (area.Intersects(labelLayout, 0.0d) && BorderLineUtil.RectangleIntersects(labelLayout, areaBorders))
 				{
 					return true;
 				}
@@ -1281,7 +1282,7 @@ namespace W3
 		
 		private void RouteEdges(List<h2Lk> routingData)
 		{
-			clearAreaLayout.aWCD().S2mE(routingData, clearAreaLayout, GetAreaBounds(0.1d), GetMonotonicRestriction());
+			clearAreaLayout.aWCD().RouteEdges(routingData, clearAreaLayout, GetAreaBounds(0.1d), GetMonotonicRestriction());
 		}
 		
 		private MonotonicPathRestrictions GetMonotonicRestriction()
@@ -1314,7 +1315,7 @@ namespace W3
 			}
 			// Obstacles nearest the center on the first direction's axis are handled first.
 			obstacles.Sort(new ObstacleComparer(center, KPz.YOg(directions[0])));
-			bool straightLine = clearAreaLayout.aWCD().g2mL().j2dd() == RoutingStyle.StraightLine;
+			bool straightLine = clearAreaLayout.aWCD().GetRoutingConfiguration().j2dd() == RoutingStyle.StraightLine;
 			IMapper<Node, PointD> nodeLocations = graph.CreateNodeDataMap<PointD>();
 			IMapper<Edge, YList<PointD>> edgePaths = graph.CreateEdgeDataMap<YList<PointD>>();
 			StoreLayout(graph, nodeLocations, edgePaths, straightLine);
@@ -1495,7 +1496,7 @@ namespace W3
 					if (IsHelperEdge(edge))
 					{
 						LineSegment segment = new LineSegment(edge.SourcePortLocation, edge.TargetPortLocation);
-						if (t2my.j2mS(segment) && SSU.yS6(GetSegmentBounds(segment, GetEdgeInsets(edge)), area))
+						if (t2my.IsAxisParallel(segment) && SSU.yS6(GetSegmentBounds(segment, GetEdgeInsets(edge)), area))
 						{
 							obstacles.Add(new Obstacle(edge.Source, segment));
 						}
@@ -1521,7 +1522,7 @@ namespace W3
 						// Edges inside one component always count when they cross the outline.
 						// Other straight edges count only when neither end node is already an
 						// obstacle.
-						if ((IsInsideComponent(edge, componentMap) && QWBc.qWBt(segment, areaBorders)) || (t2my.j2mS(segment) && TouchesArea(GetSegmentBounds(segment, GetEdgeInsets(edge)), 0.1d) && !found.Contains(edge.Source) && !found.Contains(edge.Target)))
+						if ((IsInsideComponent(edge, componentMap) && BorderLineUtil.SegmentIntersects(segment, areaBorders)) || (t2my.IsAxisParallel(segment) && TouchesArea(GetSegmentBounds(segment, GetEdgeInsets(edge)), 0.1d) && !found.Contains(edge.Source) && !found.Contains(edge.Target)))
 						{
 							obstacles.Add(new Obstacle(edge.Source, segment));
 							obstacles.Add(new Obstacle(edge.Target, segment));
@@ -1561,7 +1562,7 @@ namespace W3
 					if (seen.Add(edge))
 					{
 						LineSegment segment = new LineSegment(edge.SourcePortLocation, edge.TargetPortLocation);
-						if (t2my.j2mS(segment) && SegmentTouchesArea(segment, 0.1d))
+						if (t2my.IsAxisParallel(segment) && SegmentTouchesArea(segment, 0.1d))
 						{
 							overlaps++;
 						}
@@ -1816,7 +1817,7 @@ namespace W3
 			foreach (Node node in pathNodes)
 			{
 				NodeLayout layout = node.Layout;
-				double distance = SSU.SSz(proxyLayout.X, proxyLayout.Y, proxyLayout.Width, proxyLayout.Height, layout.X, layout.Y, layout.Width, layout.Height, false);
+				double distance = RectangleGeometry.GetRectangleDistance(proxyLayout.X, proxyLayout.Y, proxyLayout.Width, proxyLayout.Height, layout.X, layout.Y, layout.Width, layout.Height, false);
 				if (distance < closestDistance)
 				{
 					closestDistance = distance;
@@ -2371,7 +2372,7 @@ namespace W3
 			HashSet<Node> componentSet = new HashSet<Node>();
 			YList<Node> component = CollectDependentNodes(start, graph, direction, componentSet, componentMap);
 			W3.Y7L.N73(componentSet, component);
-			IList<QWBc.z5cH> shapes = GetComponentShapes(component, componentSet, graph);
+			IList<BorderLineUtil.Blocker> shapes = GetComponentShapes(component, componentSet, graph);
 			BorderLine frontBorder = CreateBorderLine(shapes, direction);
 			BorderLine backBorder = CreateBorderLine(shapes, KPz.MO2(direction));
 			double gridSpacing = clearAreaLayout.GridSpacing;
@@ -2440,9 +2441,9 @@ namespace W3
 					YList<Node> dependents = CollectDependentNodes(affected, graph, direction, componentSet, componentMap);
 					component.AddAll(dependents);
 					W3.Y7L.N73(componentSet, dependents);
-					IList<QWBc.z5cH> dependentShapes = GetComponentShapes(dependents, componentSet, graph);
-					QWBc.NWBh(frontBorder, dependentShapes, direction);
-					QWBc.NWBh(backBorder, dependentShapes, KPz.MO2(direction));
+					IList<BorderLineUtil.Blocker> dependentShapes = GetComponentShapes(dependents, componentSet, graph);
+					BorderLineUtil.MergeBlockers(frontBorder, dependentShapes, direction);
+					BorderLineUtil.MergeBlockers(backBorder, dependentShapes, KPz.MO2(direction));
 				}
 				added = component.Count - previousCount;
 			}
@@ -2728,35 +2729,35 @@ namespace W3
 			return System.Math.Abs(first.Y - second.Y) > 0.5d && System.Math.Abs(first.X - second.X) < 0.5d;
 		}
 		
-		private static void AddRectangle(IList<QWBc.z5cH> shapes, RectD bounds)
+		private static void AddRectangle(IList<BorderLineUtil.Blocker> shapes, RectD bounds)
 		{
-			shapes.Add(QWBc.z5cH.B5cb(bounds));
+			shapes.Add(BorderLineUtil.Blocker.FromRectangle(bounds));
 		}
 		
-		private static void AddOrientedRectangle(IList<QWBc.z5cH> shapes, IOrientedRectangle rectangle)
+		private static void AddOrientedRectangle(IList<BorderLineUtil.Blocker> shapes, IOrientedRectangle rectangle)
 		{
-			shapes.Add(QWBc.z5cH.N5ca(rectangle));
+			shapes.Add(BorderLineUtil.Blocker.FromOrientedRectangle(rectangle));
 		}
 		
-		private static void AddSegment(IList<QWBc.z5cH> shapes, LineSegment segment, InsetsD? insets)
+		private static void AddSegment(IList<BorderLineUtil.Blocker> shapes, LineSegment segment, InsetsD? insets)
 		{
 			if (insets.HasValue && !ZeroInsets.Equals(insets))
 			{
 				RectD bounds = GetSegmentBounds(segment, insets.Value);
-				shapes.Add(QWBc.z5cH.B5cb(bounds));
+				shapes.Add(BorderLineUtil.Blocker.FromRectangle(bounds));
 				return;
 			}
-			shapes.Add(QWBc.z5cH.b5c9(segment));
+			shapes.Add(BorderLineUtil.Blocker.FromSegment(segment));
 		}
 		
-		private static void AddEdgeSegment(IList<QWBc.z5cH> shapes, PointD start, PointD end, InsetsD insets)
+		private static void AddEdgeSegment(IList<BorderLineUtil.Blocker> shapes, PointD start, PointD end, InsetsD insets)
 		{
 			AddSegment(shapes, new LineSegment(start, end), insets);
 		}
 		
-		private IList<QWBc.z5cH> CollectObstacles(ISet<Node> componentSet, BorderLine backBorder, LayoutGraph graph, Direction direction)
+		private IList<BorderLineUtil.Blocker> CollectObstacles(ISet<Node> componentSet, BorderLine backBorder, LayoutGraph graph, Direction direction)
 		{
-			List<QWBc.z5cH> shapes = new List<QWBc.z5cH>();
+			List<BorderLineUtil.Blocker> shapes = new List<BorderLineUtil.Blocker>();
 			foreach (Node node in graph.Nodes)
 			{
 				if (!componentSet.Contains(node))
@@ -2843,24 +2844,24 @@ namespace W3
 			return shapes;
 		}
 		
-		private static BorderLine CreateBorderLine(IList<QWBc.z5cH> shapes, Direction side)
+		private static BorderLine CreateBorderLine(IList<BorderLineUtil.Blocker> shapes, Direction side)
 		{
-			return QWBc.lWBp(shapes, side, true);
+			return BorderLineUtil.CreateSteppedBorderLine(shapes, side, true);
 		}
 		
-		private IList<QWBc.z5cH> GetComponentShapes(YList<Node> nodes, LayoutGraph graph)
+		private IList<BorderLineUtil.Blocker> GetComponentShapes(YList<Node> nodes, LayoutGraph graph)
 		{
 			return CollectShapes(nodes, new HashSet<Node>(nodes), graph, true);
 		}
 		
-		private IList<QWBc.z5cH> GetComponentShapes(YList<Node> nodes, ISet<Node> nodeSet, LayoutGraph graph)
+		private IList<BorderLineUtil.Blocker> GetComponentShapes(YList<Node> nodes, ISet<Node> nodeSet, LayoutGraph graph)
 		{
 			return CollectShapes(nodes, nodeSet, graph, false);
 		}
 		
-		private IList<QWBc.z5cH> CollectShapes(YList<Node> nodes, ISet<Node> nodeSet, LayoutGraph graph, bool includeLabels)
+		private IList<BorderLineUtil.Blocker> CollectShapes(YList<Node> nodes, ISet<Node> nodeSet, LayoutGraph graph, bool includeLabels)
 		{
-			List<QWBc.z5cH> shapes = new List<QWBc.z5cH>();
+			List<BorderLineUtil.Blocker> shapes = new List<BorderLineUtil.Blocker>();
 			foreach (Node node in nodes)
 			{
 				RectD bounds = GetNodeBounds(node, graph);
@@ -3349,7 +3350,7 @@ namespace W3
 						previousCenter = null;
 					}
 					PointD center = node.Layout.Center;
-					if (previousCenter.HasValue && !t2my.d2mi(previousCenter.Value, center))
+					if (previousCenter.HasValue && !t2my.IsAxisParallel(previousCenter.Value, center))
 					{
 						ClearAreaAlgorithm.MergeComponents(previous, node, components);
 					}
@@ -3364,7 +3365,7 @@ namespace W3
 					YList<Edge> edges = new YList<Edge>();
 					foreach (Edge edge in node.Edges)
 					{
-						if (!t2my.d2mi(edge.SourcePortLocation, edge.TargetPortLocation) && !ClearAreaAlgorithm.IsInsideComponent(edge, components))
+						if (!t2my.IsAxisParallel(edge.SourcePortLocation, edge.TargetPortLocation) && !ClearAreaAlgorithm.IsInsideComponent(edge, components))
 						{
 							edges.Add(edge);
 						}
@@ -3416,7 +3417,7 @@ namespace W3
 					return;
 				}
 				graph.Reinsert(OriginalEdge);
-				rXAg.YXAm(OriginalEdge, GetPathPoints());
+				rXAg.YXAm(OriginalEdge, GetPathPoints().ToArray());
 				foreach (Node node in bendNodes)
 				{
 					Component component = element2Component == null ? null : element2Component[node];

@@ -660,10 +660,10 @@ namespace zaldaNia.Layout.Partial
                 double centerX = area.X + area.Width * 0.5;
                 double centerY = area.Y + area.Height * 0.5;
                 // All nodes are shifted so that the node closest to the area moves toward the area
-                // center. The shift is adjusted by C2g3 using gridSpacing. For example, with the
+                // center. The shift is adjusted by ClearAreaAlgorithm.SnapDown using gridSpacing. For example, with the
                 // area center at 200 and the node center at 170, the unadjusted dx is 30.
-                double dx = W3.i2Wc.C2g3(centerX - center.X, gridSpacing);
-                double dy = W3.i2Wc.C2g3(centerY - center.Y, gridSpacing);
+                double dx = W3.ClearAreaAlgorithm.SnapDown(centerX - center.X, gridSpacing);
+                double dy = W3.ClearAreaAlgorithm.SnapDown(centerY - center.Y, gridSpacing);
                 if (dx != 0 || dy != 0)
                 {
                     W3.MDz.fj5(graph, graph.Nodes, dx, dy);

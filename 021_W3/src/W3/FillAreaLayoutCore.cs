@@ -37,35 +37,35 @@ namespace W3
         ///
         public void ApplyLayout(LayoutGraph graph)
         {
-            IMapper<Node, i2Wc.o5kO> nodeData = zaldaNia.Utils.Mappers.CreateMapper<Node, i2Wc.o5kO>();
+            IMapper<Node, ClearAreaAlgorithm.GroupInfo> nodeData = zaldaNia.Utils.Mappers.CreateMapper<Node, ClearAreaAlgorithm.GroupInfo>();
             this.edgeInsets = zaldaNia.Utils.Mappers.CreateMapper<Edge, InsetsD?>();
-            IMapper<Node, i2Wc.K5hm> components = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, i2Wc.K5hm>();
+            IMapper<Node, ClearAreaAlgorithm.Component> components = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, ClearAreaAlgorithm.Component>();
 
-            i2Wc.z22e(graph, layout.ComponentAssignmentStrategy, FillAreaLayout.ComponentIdDataKey, components);
-            i2Wc.o5kO[] nodeDataArray = i2Wc.O220(graph, nodeData, edgeInsets, this.layout.Spacing);
+            ClearAreaAlgorithm.AssignComponents(graph, layout.ComponentAssignmentStrategy, FillAreaLayout.ComponentIdDataKey, components);
+            ClearAreaAlgorithm.GroupInfo[] nodeDataArray = ClearAreaAlgorithm.CreateGroupInfos(graph, nodeData, edgeInsets, this.layout.Spacing);
             bool specialHandling = this.layout.i2dq();
-            i2Wc.v5k0[] specialItems = specialHandling ? i2Wc.R22k(graph) : null;
+            ClearAreaAlgorithm.EdgeLabelProxy[] specialItems = specialHandling ? ClearAreaAlgorithm.CreateEdgeLabelProxies(graph) : null;
             LayoutGraphHider hider = new LayoutGraphHider(graph);
             this.PrepareEdges(graph, hider, components);
-            i2Wc.f5kB[] componentItems = i2Wc.H22p(graph, specialItems, components);
+            ClearAreaAlgorithm.SplitEdge[] componentItems = ClearAreaAlgorithm.SplitEdges(graph, specialItems, components);
             for (int j = 0; j < componentItems.Length; j++)
             {
-                if (!i2Wc.a2Wh(componentItems[j]))
+                if (!ClearAreaAlgorithm.IsOrthogonalPath(componentItems[j]))
                 {
-                    if (i2Wc.L2WV(componentItems[j]))
+                    if (ClearAreaAlgorithm.IsOctilinearPath(componentItems[j]))
                     {
-                        componentItems[j].P5kz(components);
+                        componentItems[j].MergeBendComponents(components);
                     }
                     else
                     {
-                        componentItems[j].X5hd(graph, hider, components);
+                        componentItems[j].HideNonStraightEdges(graph, hider, components);
                     }
                 }
             }
             LayoutGrid grid = this.layout.P2dZ;
             double spacing = this.layout.Spacing;
-            Node[][] gridNodes = i2Wc.q22I(graph, grid, this.edgeInsets, spacing);
-            YList<Node> dummyNodes = i2Wc.w22s(graph, grid, this.edgeInsets, gridNodes, spacing);
+            Node[][] gridNodes = ClearAreaAlgorithm.CreateGridNodes(graph, grid, this.edgeInsets, spacing);
+            YList<Node> dummyNodes = ClearAreaAlgorithm.CreateMinimumSizeNodes(graph, grid, this.edgeInsets, gridNodes, spacing);
             List<Direction> directions = this.layout.T2dH();
             bool moved = true;
             // Runs while the last pass moved something, some direction is still untried, and
@@ -80,23 +80,23 @@ namespace W3
             {
                 graph.Remove(dummy);
             }
-            i2Wc.z22B(gridNodes, grid, graph);
-            i2Wc.q22C(gridNodes, graph);
+            ClearAreaAlgorithm.UpdateGrid(gridNodes, grid, graph);
+            ClearAreaAlgorithm.RemoveGridNodes(gridNodes, graph);
             // Hidden edges and component items are restored before RestoreEdges and the special
             // items, so those see the complete graph.
             hider.UnhideAll();
             for (int i1 = 0; i1 < componentItems.Length; i1++)
             {
-                componentItems[i1].A5hg(null);
+                componentItems[i1].Restore(null);
             }
             this.RestoreEdges(graph);
             for (int r1 = 0; specialHandling && r1 < specialItems.Length; r1++)
             {
-                specialItems[r1].t5kI(graph);
+                specialItems[r1].Apply(graph);
             }
             for (int r2 = 0; r2 < nodeDataArray.Length; r2++)
             {
-                nodeDataArray[r2].Y5kT();
+                nodeDataArray[r2].Restore();
             }
             // nodeInfos is created lazily by the first MoveNodes, so it is null if that loop never
             // ran.
@@ -110,7 +110,7 @@ namespace W3
         /// <summary>
         /// Moves nodes into the feasible area direction wise.
         /// </summary>
-        private bool MoveNodes(LayoutGraph graph, List<Direction> directions, IMapper<Node, i2Wc.o5kO> nodeData, IMapper<Node, i2Wc.K5hm> components)
+        private bool MoveNodes(LayoutGraph graph, List<Direction> directions, IMapper<Node, ClearAreaAlgorithm.GroupInfo> nodeData, IMapper<Node, ClearAreaAlgorithm.Component> components)
         {
             this.StoreNodeInfos(graph);
             IMapper<Node, PointD> bestCenters = null;
@@ -129,24 +129,24 @@ namespace W3
                 Direction direction = directions[index];
                 bool positive = Direction.Right.Equals(direction) || Direction.Down.Equals(direction);
                 // The start group is the fixed nodes plus the nodes lying entirely beyond the area
-                // on the side the direction faces, expanded by L2gn over components.
-                YList<Node> movedNodes = i2Wc.L2gn(this.GetInitialNodes(graph, direction, fixedNodes, nodeData), graph, direction, null, components);
+                // on the side the direction faces, expanded by CollectDependentNodes over components.
+                YList<Node> movedNodes = ClearAreaAlgorithm.CollectDependentNodes(this.GetInitialNodes(graph, direction, fixedNodes, nodeData), graph, direction, null, components);
                 ISet<Node> movedSet = new HashSet<Node>(movedNodes);
                 double totalOffset = 0;
                 // The moved group grows until it holds every node, or until no further node is
                 // reached by the border.
                 for (; movedNodes.Count < graph.Nodes.Count; )
                 {
-                    IList<QWBc.z5cH> obstacles = GetObstacles(graph, movedNodes, movedSet, direction);
+                    IList<BorderLineUtil.Blocker> obstacles = GetObstacles(graph, movedNodes, movedSet, direction);
                     BorderLine border = CreateBorderLine(obstacles, KPz.MO2(direction));
                     ISet<Node> restSet = new HashSet<Node>();
                     YList<Node> restNodes = GetRemainingNodes(graph, movedSet, restSet);
-                    BorderLine restBorder = QWBc.lWBp(GetObstacles(graph, restNodes, restSet, direction), direction, true);
+                    BorderLine restBorder = BorderLineUtil.CreateSteppedBorderLine(GetObstacles(graph, restNodes, restSet, direction), direction, true);
                     // Gap between the border of the moved group and the border of the rest, less
-                    // Spacing, passed through C2g3 with the grid spacing. The order of the two
+                    // Spacing, passed through SnapDown with the grid spacing. The order of the two
                     // borders depends on whether the direction is positive. Only a positive gap
                     // closes it.
-                    double distance = i2Wc.C2g3((positive ? restBorder.GetDistanceTo(border) : border.GetDistanceTo(restBorder)) - this.layout.Spacing, gridSpacing);
+                    double distance = ClearAreaAlgorithm.SnapDown((positive ? restBorder.GetDistanceTo(border) : border.GetDistanceTo(restBorder)) - this.layout.Spacing, gridSpacing);
                     if (distance > 0)
                     {
                         // Right and Down move toward smaller coordinates here, so their offset is
@@ -155,13 +155,13 @@ namespace W3
                         totalOffset += offset;
                         double dx = KPz.YOg(direction) ? offset : 0;
                         double dy = KPz.YOg(direction) ? 0 : offset;
-                        i2Wc.H2gR(movedNodes, graph, dx, dy);
+                        ClearAreaAlgorithm.MoveNodesBy(movedNodes, graph, dx, dy);
                         // The border moves with the nodes, so GetTouchedNodes measures against the
                         // shifted position.
                         border.AddValueOffset(offset);
                     }
                     YList<Node> touched = this.GetTouchedNodes(movedSet, border, graph, KPz.MO2(direction), tolerance);
-                    YList<Node> added = i2Wc.L2gn(touched, graph, direction, movedSet, components);
+                    YList<Node> added = ClearAreaAlgorithm.CollectDependentNodes(touched, graph, direction, movedSet, components);
                     movedNodes.AddAll(added);
                     Y7L.N73<Node>(movedSet, added);
                     // Nothing newly reached means the group is complete for this direction.
@@ -178,11 +178,11 @@ namespace W3
                 {
                     if (KPz.YOg(direction))
                     {
-                        i2Wc.H2gR(graph.Nodes, graph, -totalOffset, 0);
+                        ClearAreaAlgorithm.MoveNodesBy(graph.Nodes, graph, -totalOffset, 0);
                     }
                     else
                     {
-                        i2Wc.H2gR(graph.Nodes, graph, 0, -totalOffset);
+                        ClearAreaAlgorithm.MoveNodesBy(graph.Nodes, graph, 0, -totalOffset);
                     }
                     // A candidate counts only if no pair of nodes overlaps that did not already
                     // overlap when the node infos were first stored.
@@ -294,7 +294,7 @@ namespace W3
         /// kept only when the time budget is over 200 ms and their ends are not in the same
         /// component.
         /// </summary>
-        private void PrepareEdges(LayoutGraph graph, LayoutGraphHider hider, IMapper<Node, i2Wc.K5hm> components)
+        private void PrepareEdges(LayoutGraph graph, LayoutGraphHider hider, IMapper<Node, ClearAreaAlgorithm.Component> components)
         {
             TimeSpan maximumDuration = this.layout.L2dT();
             foreach (Edge edge in graph.Edges.ToYList())
@@ -329,23 +329,23 @@ namespace W3
         }
 
 
-        private bool InSameComponent(Edge edge, IMapper<Node, i2Wc.K5hm> components)
+        private bool InSameComponent(Edge edge, IMapper<Node, ClearAreaAlgorithm.Component> components)
         {
-            i2Wc.K5hm sourceComponent = components[edge.Source];
-            i2Wc.K5hm targetComponent = components[edge.Target];
+            ClearAreaAlgorithm.Component sourceComponent = components[edge.Source];
+            ClearAreaAlgorithm.Component targetComponent = components[edge.Target];
             // Ends with no component never count as being in the same component.
             return sourceComponent != null && (object)sourceComponent == (object)targetComponent;
         }
 
 
         /// <summary>
-        /// An edge counts as straight when it has no bends and the t2my.d2mi test on its two port
+        /// An edge counts as straight when it has no bends and the t2my.IsAxisParallel test on its two port
         /// locations fails.
         /// </summary>
         private bool IsStraightEdge(Edge edge)
         {
             // perform only for edges without bends
-            if (edge.Bends.Count == 0 && !t2my.d2mi(edge.SourcePortLocation, edge.TargetPortLocation))
+            if (edge.Bends.Count == 0 && !t2my.IsAxisParallel(edge.SourcePortLocation, edge.TargetPortLocation))
             {
                 return true;
             }
@@ -404,9 +404,9 @@ namespace W3
         /// With no obstacles, the border is the edge of the area opposite the direction of motion,
         /// infinite in extent. Any direction other than the four sides is rejected.
         /// </summary>
-        private BorderLine CreateBorderLine(IList<QWBc.z5cH> obstacles, Direction direction)
+        private BorderLine CreateBorderLine(IList<BorderLineUtil.Blocker> obstacles, Direction direction)
         {
-            if (Y7L.E7o<QWBc.z5cH>(obstacles))
+            if (Y7L.E7o<BorderLineUtil.Blocker>(obstacles))
             {
                 RectD area = (RectD)this.layout.Area;
                 double value;
@@ -434,7 +434,7 @@ namespace W3
             }
             else
             {
-                return QWBc.lWBp(obstacles, direction, false);
+                return BorderLineUtil.CreateSteppedBorderLine(obstacles, direction, false);
             }
         }
 
@@ -443,28 +443,28 @@ namespace W3
         /// The obstacles are node bounds, with labels when c2d9() holds, plus the bounds of every
         /// edge whose two ends are both in the set.
         /// </summary>
-        private IList<QWBc.z5cH> GetObstacles(LayoutGraph graph, YList<Node> nodes, ISet<Node> nodeSet, Direction direction)
+        private IList<BorderLineUtil.Blocker> GetObstacles(LayoutGraph graph, YList<Node> nodes, ISet<Node> nodeSet, Direction direction)
         {
             bool considerLabels = this.layout.c2d9();
-            List<QWBc.z5cH> obstacles = new List<QWBc.z5cH>(nodes.Count);
+            List<BorderLineUtil.Blocker> obstacles = new List<BorderLineUtil.Blocker>(nodes.Count);
             foreach (Node node in nodes)
             {
-                RectD bounds = i2Wc.R22c(node, graph, considerLabels).Value;
-                obstacles.Add(QWBc.z5cH.B5cb(bounds));
+                RectD bounds = ClearAreaAlgorithm.GetBoundsWithLabels(node, graph, considerLabels).Value;
+                obstacles.Add(BorderLineUtil.Blocker.FromRectangle(bounds));
             }
             foreach (Edge edge in GetInnerEdges(nodes, nodeSet))
             {
                 PointD sourceLocation = edge.SourcePortLocation;
                 PointD targetLocation = edge.TargetPortLocation;
-                RectD edgeBounds = i2Wc.D2gT(sourceLocation, targetLocation, GetEdgeInsets(edge), direction);
-                obstacles.Add(QWBc.z5cH.B5cb(edgeBounds));
+                RectD edgeBounds = ClearAreaAlgorithm.GetSegmentBox(sourceLocation, targetLocation, GetEdgeInsets(edge), direction);
+                obstacles.Add(BorderLineUtil.Blocker.FromRectangle(edgeBounds));
             }
             return obstacles;
         }
 
 
         /// <summary>
-        /// Falls back to i2gb when no insets are mapped for the edge.
+        /// Falls back to ZeroInsets when no insets are mapped for the edge.
         /// </summary>
         private InsetsD GetEdgeInsets(Edge edge)
         {
@@ -473,7 +473,7 @@ namespace W3
             {
                 return insets.Value;
             }
-            return i2Wc.i2gb;
+            return ClearAreaAlgorithm.ZeroInsets;
         }
 
 
@@ -501,7 +501,7 @@ namespace W3
         /// <summary>
         /// Returns nodes not yet moved whose near side is within tolerance of the border. The
         /// border is sampled over the node's extent widened by Spacing on both sides. Edges with
-        /// both ends unmoved can also pull their ends in through v2ge.
+        /// both ends unmoved can also pull their ends in through AddContainedEnds.
         /// </summary>
         private YList<Node> GetTouchedNodes(ISet<Node> movedSet, BorderLine border, LayoutGraph graph, Direction direction, double tolerance)
         {
@@ -512,7 +512,7 @@ namespace W3
             {
                 if (!movedSet.Contains(node) && !touchedSet.Contains(node))
                 {
-                    RectD bounds = i2Wc.R22c(node, graph, this.layout.c2d9()).Value;
+                    RectD bounds = ClearAreaAlgorithm.GetBoundsWithLabels(node, graph, this.layout.c2d9()).Value;
                     double maxX = bounds.X + bounds.Width;
                     double maxY = bounds.Y + bounds.Height;
                     if (Direction.Right.Equals(direction))
@@ -554,7 +554,7 @@ namespace W3
             {
                 if (!movedSet.Contains(edge.Source) && !movedSet.Contains(edge.Target))
                 {
-                    RectD edgeBounds = i2Wc.D2gT(edge.SourcePortLocation, edge.TargetPortLocation, GetEdgeInsets(edge), KPz.MO2(direction));
+                    RectD edgeBounds = ClearAreaAlgorithm.GetSegmentBox(edge.SourcePortLocation, edge.TargetPortLocation, GetEdgeInsets(edge), KPz.MO2(direction));
                     double maxX = edgeBounds.X + edgeBounds.Width;
                     double maxY = edgeBounds.Y + edgeBounds.Height;
                     if (Direction.Right.Equals(direction))
@@ -562,7 +562,7 @@ namespace W3
                         double limit = border.GetMaxValue(edgeBounds.Y - spacing, maxY + spacing);
                         if (edgeBounds.X < limit + tolerance)
                         {
-                            i2Wc.v2ge(edge, touched, touchedSet);
+                            ClearAreaAlgorithm.AddContainedEnds(edge, touched, touchedSet);
                         }
                     }
                     else if (Direction.Left.Equals(direction))
@@ -570,7 +570,7 @@ namespace W3
                         double limit = border.GetMinValue(edgeBounds.Y - spacing, maxY + spacing);
                         if (maxX > limit - tolerance)
                         {
-                            i2Wc.v2ge(edge, touched, touchedSet);
+                            ClearAreaAlgorithm.AddContainedEnds(edge, touched, touchedSet);
                         }
                     }
                     else if (Direction.Down.Equals(direction))
@@ -578,7 +578,7 @@ namespace W3
                         double limit = border.GetMaxValue(edgeBounds.X - spacing, maxX + spacing);
                         if (edgeBounds.Y < limit + tolerance)
                         {
-                            i2Wc.v2ge(edge, touched, touchedSet);
+                            ClearAreaAlgorithm.AddContainedEnds(edge, touched, touchedSet);
                         }
                     }
                     else if (Direction.Up.Equals(direction))
@@ -586,7 +586,7 @@ namespace W3
                         double limit = border.GetMinValue(edgeBounds.X - spacing, maxX + spacing);
                         if (maxY > limit - tolerance)
                         {
-                            i2Wc.v2ge(edge, touched, touchedSet);
+                            ClearAreaAlgorithm.AddContainedEnds(edge, touched, touchedSet);
                         }
                     }
                 }
@@ -596,7 +596,7 @@ namespace W3
 
 
         /// <summary>
-        /// Each node wider than S2gK that satisfies SSU.yS6 against the area scores the node count,
+        /// Each node wider than DummySize that satisfies SSU.yS6 against the area scores the node count,
         /// and each edge segment scores 1. So with 10 nodes and 4 edges the maximum is 104. The
         /// score is halved when the direction runs along the layout orientation.
         /// </summary>
@@ -606,8 +606,8 @@ namespace W3
             RectD? area = this.layout.Area;
             foreach (Node node in graph.Nodes)
             {
-                RectD bounds = i2Wc.R22c(node, graph, this.layout.c2d9()).Value;
-                if (bounds.Width > i2Wc.S2gK && SSU.yS6(
+                RectD bounds = ClearAreaAlgorithm.GetBoundsWithLabels(node, graph, this.layout.c2d9()).Value;
+                if (bounds.Width > ClearAreaAlgorithm.DummySize && SSU.yS6(
               (RectD)area, bounds))
                 {
                     score += graph.Nodes.Count;
@@ -657,27 +657,27 @@ namespace W3
         }
 
 
-        private YList<Node> GetInitialNodes(LayoutGraph graph, Direction direction, IMapper<Node, bool> fixedNodes, IMapper<Node, i2Wc.o5kO> nodeData)
+        private YList<Node> GetInitialNodes(LayoutGraph graph, Direction direction, IMapper<Node, bool> fixedNodes, IMapper<Node, ClearAreaAlgorithm.GroupInfo> nodeData)
         {
             RectD? area = this.layout.Area;
             YList<Node> result = new YList<Node>();
             foreach (Node node in graph.Nodes)
             {
-                // Fixed nodes, and nodes whose l5kr() node is fixed, always start in the moved
+                // Fixed nodes, and nodes whose GetGroupNode() node is fixed, always start in the moved
                 // group whatever their position.
                 if (fixedNodes != null && fixedNodes[node])
                 {
                     result.Add(node);
                     continue;
                 }
-                i2Wc.o5kO data = nodeData[node];
-                if (data != null && fixedNodes != null && fixedNodes[data.l5kr()])
+                ClearAreaAlgorithm.GroupInfo data = nodeData[node];
+                if (data != null && fixedNodes != null && fixedNodes[data.GetGroupNode()])
                 {
                     result.Add(node);
                     continue;
                 }
                 RectD areaBounds = (RectD)area;
-                RectD bounds = i2Wc.R22c(node, graph, this.layout.c2d9()).Value;
+                RectD bounds = ClearAreaAlgorithm.GetBoundsWithLabels(node, graph, this.layout.c2d9()).Value;
                 if (Direction.Right.Equals(direction) && bounds.X > areaBounds.X + areaBounds.Width)
                 {
                     result.Add(node);
