@@ -75,12 +75,12 @@ namespace W3
         private void ApplyMinimumPortDistance([NotNull] Node node, [NotNull] n7tI snp, bool first)
         {
             // The first pair uses side 0 with opposite side 2 and the second pair uses side 1 with
-            // opposite side 3, matching the pairs in aNj9.
+            // opposite side 3, matching the pairs in AssignPorts.
             var sideIndex = !first ? 1 : 0;
             var oppositeIndex = first ? 2 : 3;
             // A missing descriptor maps to -1, which means the same as any negative distance: no
             // minimum is enforced and the side stays unchanged.
-            var minimumPortDistance = dgzp.c7eQ(node).NodeDescriptor?.MinimumPortDistance ?? -1d;
+            var minimumPortDistance = layoutContext.GetNodeContext(node).NodeDescriptor?.MinimumPortDistance ?? -1d;
             if (minimumPortDistance < 0d)
             {
                 return;
@@ -94,26 +94,26 @@ namespace W3
             var oppositeEdges = oppositeSide.GetEdges(true);
 
             // calculate the blocks for the specified sides
-            var sideCalculator = new BlockCalculator(node, side, dgzp, Fgzf, paSupport);
-            var oppositeCalculator = new BlockCalculator(node, oppositeSide, dgzp, Fgzf, paSupport);
-            // Each calculator must know its partner before Y7vn runs, because the partner-aware
-            // block distribution in BlockCalculator.uNwd falls back to the single-side base
+            var sideCalculator = new BlockCalculator(node, side, layoutContext, spcSupport, paSupport);
+            var oppositeCalculator = new BlockCalculator(node, oppositeSide, layoutContext, spcSupport, paSupport);
+            // Each calculator must know its partner before SetEdges runs, because the partner-aware
+            // block distribution in BlockCalculator.CreatePortDistribution falls back to the single-side base
             // behaviour when no partner is set.
             sideCalculator.SetPartner(oppositeCalculator);
             oppositeCalculator.SetPartner(sideCalculator);
 
             sideCalculator.ENABLE_COMPLEX_BLOCK_HANDLING = ENFORCE_STRICT_PORT_CONSTRAINT_ORDER;
             oppositeCalculator.ENABLE_COMPLEX_BLOCK_HANDLING = ENFORCE_STRICT_PORT_CONSTRAINT_ORDER;
-            sideCalculator.Y7vn(sideEdges);
-            oppositeCalculator.Y7vn(oppositeEdges);
+            sideCalculator.SetEdges(sideEdges);
+            oppositeCalculator.SetEdges(oppositeEdges);
 
             // Only the first side's distribution is measured; because the blocks are built
             // jointly, it already reserves room for the partner's edges as well.
-            var distribution = sideCalculator.A7va;
+            var distribution = sideCalculator.Distribution;
             // The required side length is derived from the distribution, the minimum distance and
             // the desired position, and is then written back to the side.
-            var desiredPosition = Egzh(dgzp, node, side.Side());
-            var length = UgzI.P7Dx(node, distribution, minimumPortDistance, desiredPosition);
+            var desiredPosition = GetBorderToPortGapRatio(layoutContext, node, side.Side());
+            var length = portDistanceHelper.P7Dx(node, distribution, minimumPortDistance, desiredPosition);
             A7Du.m7DR(node, side, length);
         }
 
@@ -129,31 +129,31 @@ namespace W3
             var partnerEdges = oppositeSide.GetEdges(true);
 
             // calculate the block descriptors
-            var thisBlockCalculator = new BlockCalculator(node, nodeSide, dgzp, Fgzf, paSupport);
-            var partnerBlockCalculator = new BlockCalculator(node, oppositeSide, dgzp, Fgzf, paSupport);
+            var thisBlockCalculator = new BlockCalculator(node, nodeSide, layoutContext, spcSupport, paSupport);
+            var partnerBlockCalculator = new BlockCalculator(node, oppositeSide, layoutContext, spcSupport, paSupport);
             thisBlockCalculator.SetPartner(partnerBlockCalculator);
             partnerBlockCalculator.SetPartner(thisBlockCalculator);
 
             thisBlockCalculator.ENABLE_COMPLEX_BLOCK_HANDLING = ENFORCE_STRICT_PORT_CONSTRAINT_ORDER;
             partnerBlockCalculator.ENABLE_COMPLEX_BLOCK_HANDLING = ENFORCE_STRICT_PORT_CONSTRAINT_ORDER;
-            thisBlockCalculator.Y7vn(edges);
-            partnerBlockCalculator.Y7vn(partnerEdges);
+            thisBlockCalculator.SetEdges(edges);
+            partnerBlockCalculator.SetEdges(partnerEdges);
 
             // calculate / decide how to split the interval
-            var distribution = thisBlockCalculator.A7va;
-            // The interval is chosen from the desired position of the distribution and its I7vx
-            // value; X7vH then recomputes the distributions for that interval.
-            var desiredPosition = mgzk(node, nodeSide, distribution);
-            var interval = Dgz0.GetInterval(node, nodeSide, dgzp, desiredPosition, distribution.I7vx());
-            thisBlockCalculator.X7vH(interval);
+            var distribution = thisBlockCalculator.Distribution;
+            // The interval is chosen from the desired position of the distribution and its flag
+            // value; SetInterval then recomputes the distributions for that interval.
+            var desiredPosition = CalculateMaxOffset(node, nodeSide, distribution);
+            var interval = gridSupport.GetInterval(node, nodeSide, layoutContext, desiredPosition, distribution.GetFlag());
+            thisBlockCalculator.SetInterval(interval);
 
             // do the actual port assignment in both sides
-            distribution = thisBlockCalculator.A7va;
-            bgzF.AssignPorts(distribution, interval);
-            var partnerDistribution = partnerBlockCalculator.A7va;
+            distribution = thisBlockCalculator.Distribution;
+            portAssignment.AssignPorts(distribution, interval);
+            var partnerDistribution = partnerBlockCalculator.Distribution;
             // Both sides get the same interval, so blocks that were matched across the sides end
             // up at the same positions.
-            bgzF.AssignPorts(partnerDistribution, interval);
+            portAssignment.AssignPorts(partnerDistribution, interval);
         }
     }
 }

@@ -69,19 +69,19 @@ namespace W3
         /// <param name="edges">The edges.</param>
         /// <param name="interval">The interval.</param>
         /// <returns>The distribution of this side.</returns>
-        protected override o7v1 uNwd([NotNull] IList<Edge> edges, [NotNull] S7tG interval)
+        protected override o7v1 CreatePortDistribution([NotNull] IList<Edge> edges, [NotNull] S7tG interval)
         {
             // Without a partner there is nothing to coordinate, so the single-side distribution of
             // the base class is used.
             if (partner == null)
             {
-                return base.uNwd(edges, interval);
+                return base.CreatePortDistribution(edges, interval);
             }
 
-            var thisDistribution = new o7v1(e7v9, S7vc, false);
-            // The partner distribution is built here and handed to the partner through W7vK at the
+            var thisDistribution = new o7v1(node, nodeSide, false);
+            // The partner distribution is built here and handed to the partner through SetPortDistribution at the
             // end, so only one of the two calculators drives the joint result.
-            var partnerDistribution = new o7v1(partner.e7v9, partner.S7vc, true);
+            var partnerDistribution = new o7v1(partner.node, partner.nodeSide, true);
 
             var blocks = GetBlocks();
             // Fixed blocks whose coordinate is outside the interval are moved to the ends first,
@@ -97,21 +97,21 @@ namespace W3
                             // this distribution
                             var thickness =
                               Math.Max(
-                                block.Edges.Select(e => j7vt.GetEdgeContext(e).Thickness).DefaultIfEmpty().Max(),
-                                block.PartnerEdges.Select(e => j7vt.GetEdgeContext(e).Thickness).DefaultIfEmpty().Max());
-                            thisDistribution.O7vl(X7TI.s7T6(block.Edges, thickness, block.Descriptor.Coordinate));
-                            partnerDistribution.O7vl(X7TI.s7T6(block.PartnerEdges, thickness, block.Descriptor.Coordinate));
+                                block.Edges.Select(e => layoutContext.GetEdgeContext(e).Thickness).DefaultIfEmpty().Max(),
+                                block.PartnerEdges.Select(e => layoutContext.GetEdgeContext(e).Thickness).DefaultIfEmpty().Max());
+                            thisDistribution.AddChunk(X7TI.CreateFixed(block.Edges, thickness, block.Descriptor.Coordinate));
+                            partnerDistribution.AddChunk(X7TI.CreateFixed(block.PartnerEdges, thickness, block.Descriptor.Coordinate));
                             break;
                         }
                     case BlockType.Aligned:
                         {
                             // An aligned block reserves room for the larger total thickness of the
                             // two sides, so both sides take up the same width.
-                            var thickness = Math.Max(block.Edges.Sum(e => j7vt.GetEdgeContext(e).Thickness),
-                              block.PartnerEdges.Sum(e => j7vt.GetEdgeContext(e).Thickness));
+                            var thickness = Math.Max(block.Edges.Sum(e => layoutContext.GetEdgeContext(e).Thickness),
+                              block.PartnerEdges.Sum(e => layoutContext.GetEdgeContext(e).Thickness));
 
-                            thisDistribution.O7vl(X7TI.c7TC(block.Edges, 1, thickness));
-                            partnerDistribution.O7vl(X7TI.c7TC(block.PartnerEdges, 1, thickness));
+                            thisDistribution.AddChunk(X7TI.Create(block.Edges, 1, thickness));
+                            partnerDistribution.AddChunk(X7TI.Create(block.PartnerEdges, 1, thickness));
                             break;
                         }
                     case BlockType.Independent:
@@ -124,8 +124,8 @@ namespace W3
                             else
                             {
                                 // only distribute the independent neighbors if the adjacent block is also independent
-                                var independentBlock = block.Edges.Count(e => !paSupport.B7wF(e, e7v9));
-                                var partnerIndependent = block.PartnerEdges.Count(e => !paSupport.B7wF(e, e7v9));
+                                var independentBlock = block.Edges.Count(e => !paSupport.HasSnapTargetAtNode(e, node));
+                                var partnerIndependent = block.PartnerEdges.Count(e => !paSupport.HasSnapTargetAtNode(e, node));
                                 if (independentBlock == block.Edges.Count && partnerIndependent == block.PartnerEdges.Count)
                                 {
                                     DistributeCombined(block.Edges, block.PartnerEdges, thisDistribution, partnerDistribution);
@@ -144,7 +144,7 @@ namespace W3
 
                                     while (ctr > 0)
                                     {
-                                        if (paSupport.B7wF(block.Edges[index], e7v9))
+                                        if (paSupport.HasSnapTargetAtNode(block.Edges[index], node))
                                         {
                                             // Pairs collected so far are flushed before the run,
                                             // so the order of the blocks along the side is kept.
@@ -159,7 +159,7 @@ namespace W3
                                             // This inner loop checks no bounds; it relies on a
                                             // non-qualifying edge following the run while ctr is
                                             // positive.
-                                            while (paSupport.B7wF(block.Edges[index], e7v9))
+                                            while (paSupport.HasSnapTargetAtNode(block.Edges[index], node))
                                             {
                                                 independentBlockEdges.Add(block.Edges[index++]);
                                             }
@@ -167,7 +167,7 @@ namespace W3
                                             DistributeIndependent(independentBlockEdges, thisDistribution, partnerDistribution);
                                             independentBlockEdges = new List<Edge>();
                                         }
-                                        else if (paSupport.B7wF(block.PartnerEdges[partnerIndex], e7v9))
+                                        else if (paSupport.HasSnapTargetAtNode(block.PartnerEdges[partnerIndex], node))
                                         {
                                             if (independentBlockEdges.Count > 0)
                                             {
@@ -177,7 +177,7 @@ namespace W3
                                             }
 
                                             independentPartnerEdges.Add(block.PartnerEdges[partnerIndex++]);
-                                            while (paSupport.B7wF(block.PartnerEdges[partnerIndex], e7v9))
+                                            while (paSupport.HasSnapTargetAtNode(block.PartnerEdges[partnerIndex], node))
                                             {
                                                 independentPartnerEdges.Add(block.PartnerEdges[partnerIndex++]);
                                             }
@@ -231,7 +231,7 @@ namespace W3
             }
 
             // the other distribution is done
-            partner.W7vK(partnerDistribution);
+            partner.SetPortDistribution(partnerDistribution);
             return thisDistribution;
         }
 
@@ -246,15 +246,15 @@ namespace W3
         {
             var this_count = thisEdges.Count;
             var partner_count = partnerEdges.Count;
-            var this_sum = thisEdges.Sum(e => j7vt.GetEdgeContext(e).Thickness);
-            var partner_sum = partnerEdges.Sum(e => j7vt.GetEdgeContext(e).Thickness);
+            var this_sum = thisEdges.Sum(e => layoutContext.GetEdgeContext(e).Thickness);
+            var partner_sum = partnerEdges.Sum(e => layoutContext.GetEdgeContext(e).Thickness);
 
             // Both sides get the larger count and the larger thickness sum; for example, 2 edges
             // of sum 4 against 3 edges of sum 3 gives both sides count 3 and width 4.
             var maxCount = Math.Max(this_count, partner_count);
             var justBecause = Math.Max(this_sum, partner_sum);
-            thisDistribution.O7vl(X7TI.c7TC(thisEdges, maxCount, justBecause));
-            partnerDistribution.O7vl(X7TI.c7TC(partnerEdges, maxCount, justBecause));
+            thisDistribution.AddChunk(X7TI.Create(thisEdges, maxCount, justBecause));
+            partnerDistribution.AddChunk(X7TI.Create(partnerEdges, maxCount, justBecause));
         }
 
         /// <summary>
@@ -265,11 +265,11 @@ namespace W3
         /// <param name="partnerDistribution">The partner distribution.</param>
         private void DistributeIndependent([NotNull] List<Edge> thisEdges, [NotNull] o7v1 thisDistribution, [NotNull] o7v1 partnerDistribution)
         {
-            // The partner side receives a placeholder with the same z7vW and X7vX values, so it
+            // The partner side receives a placeholder with the same port count and thickness, so it
             // keeps the space that these one-sided edges occupy.
-            var distribution = X7TI.S7TB(thisEdges, j7vt);
-            thisDistribution.O7vl(distribution);
-            partnerDistribution.O7vl(X7TI.n7T4(distribution.z7vW(), distribution.X7vX()));
+            var distribution = X7TI.CreateForEdges(thisEdges, layoutContext);
+            thisDistribution.AddChunk(distribution);
+            partnerDistribution.AddChunk(X7TI.CreateWithoutEdges(distribution.GetPortCount(), distribution.GetThickness()));
         }
 
         /// <summary>
@@ -281,8 +281,8 @@ namespace W3
         {
             // The bounds are inclusive, so a fixed coordinate lying exactly on Start or End counts
             // as inside the interval.
-            var position = S7vc.k7DB(edge, e7v9, false);
-            return position >= s7vh.Start && position <= s7vh.End;
+            var position = nodeSide.GetPortDistance(edge, node, false);
+            return position >= interval.Start && position <= interval.End;
         }
 
         /// <summary>
@@ -308,7 +308,7 @@ namespace W3
         {
             YList<Block> blocks = new YList<Block>();
             Block currentBlock = null;
-            foreach (var edge in U7vk)
+            foreach (var edge in edges)
             {
                 var bd = GetDescriptor(edge, false);
 
@@ -343,7 +343,7 @@ namespace W3
             // processed in order; if the partner has more blocks than this side, they are appended
             // at the end.
             var blockCell = blocks.FirstCell;
-            foreach (var edge in partner.U7vk)
+            foreach (var edge in partner.edges)
             {
                 var bd = partner.GetDescriptor(edge, true);
                 if (blockCell == null)
@@ -451,17 +451,17 @@ namespace W3
         {
             // An edge is treated as being at its source end exactly when its source is this
             // calculator's node; this choice affects the fixed and alignment queries below.
-            var atSource = edge.Source == e7v9;
+            var atSource = edge.Source == node;
             // Fixed takes precedence over aligned, and any edge that is neither is independent.
-            if (b7vq.U7q2(edge, j7vt, atSource))
+            if (spcSupport.U7q2(edge, layoutContext, atSource))
             {
-                var coordinate = S7vc.k7DB(edge, e7v9, opposite);
+                var coordinate = nodeSide.GetPortDistance(edge, node, opposite);
                 return new BlockDescriptor(BlockType.Fixed, coordinate);
             }
 
-            if (paSupport.t7wh(edge, atSource))
+            if (paSupport.IsSourceOrTargetDirectedTop(edge, atSource))
             {
-                var alignment = paSupport.X7wb(edge, atSource);
+                var alignment = paSupport.GetOriginalSideIsTop(edge, atSource);
                 return new BlockDescriptor(BlockType.Aligned, alignment);
             }
 
