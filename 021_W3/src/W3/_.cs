@@ -1,8 +1,3 @@
-// o7v1, X7TI and H7vU, the port code's other names for the port distribution, the port chunk and
-// the per-side distribution, are these classes.
-global using o7v1 = W3.PortDistribution;
-global using X7TI = W3.PortChunk;
-global using H7vU = W3.SidePortDistribution;
 using System.Collections.Generic;
 using System.Linq;
 using zaldaNia.Annotations;
