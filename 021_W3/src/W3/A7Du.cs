@@ -3,6 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using zaldaNia.Annotations;
 using zaldaNia.Geometry;
+using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Hierarchical;
 using zaldaNia.Layout.Orientation;
@@ -123,23 +124,23 @@ namespace W3
             {
                 return 0.0;
             }
-            if (distribution.m7vO.Any((X7TI chunk) => chunk.E7vL()))
+            if (distribution.Chunks.Any((X7TI chunk) => chunk.IsFixed()))
             {
                 return 0.0;
             }
             if (!grid.IsActive() || grid.GetPortAssignmentMode(node, node.Graph) == PortAssignmentMode.Default)
             {
-                if (distribution.j7vQ() <= 0)
+                if (distribution.GetPortCount() <= 0)
                 {
                     return 0.0;
                 }
                 // The gaps between n ports plus gapDistance gaps at each end: 3 ports, gap 2,
                 // gapDistance 0.5 gives (2+1)*2 plus B7vr.
-                return ((double)(distribution.j7vQ() - 1) + 2.0 * gapDistance) * offsetGap + distribution.B7vr();
+                return ((double)(distribution.GetPortCount() - 1) + 2.0 * gapDistance) * offsetGap + distribution.GetTotalThickness();
             }
             else
             {
-                if (offsetGap <= 0.0 || distribution.j7vQ() == 0)
+                if (offsetGap <= 0.0 || distribution.GetPortCount() == 0)
                 {
                     return 0.0;
                 }
@@ -162,7 +163,7 @@ namespace W3
                     spacing = Math.Ceiling(offsetGap / gridSpacing) * gridSpacing;
                 }
                 HierarchicalLayoutNodeDescriptor nodeDescriptor = context.GetNodeContext(node).NodeDescriptor;
-                double reference = grid.GetOuterPortMaximum(nodeDescriptor, distribution.t7vM.IsHorizontal());
+                double reference = grid.GetOuterPortMaximum(nodeDescriptor, distribution.Side.IsHorizontal());
                 double before;
                 double after;
                 // before and after are the distances from the reference point to the nearest grid
@@ -181,23 +182,23 @@ namespace W3
                 // With an even count the ports straddle the centre, so the larger end distance is
                 // used; with an odd count one port sits nearest the centre and the smaller one is
                 // used.
-                if (distribution.j7vQ() % 2 == 0)
+                if (distribution.GetPortCount() % 2 == 0)
                 {
-                    int pairs = distribution.j7vQ() / 2 - 1;
+                    int pairs = distribution.GetPortCount() / 2 - 1;
                     span = 2.0 * (spacing * (double)pairs + Math.Max(before, after));
                 }
                 else
                 {
-                    int pairs = (distribution.j7vQ() - 1) / 2;
+                    int pairs = (distribution.GetPortCount() - 1) / 2;
                     span = 2.0 * (spacing * (double)pairs + Math.Min(before, after));
                 }
-                if (distribution.j7vQ() == 1)
+                if (distribution.GetPortCount() == 1)
                 {
                     double gap = offsetGap * gapDistance;
                     return span + 2.0 * gap;
                 }
                 // The end gaps are scaled in proportion to the span between the ports.
-                double factor = 1.0 + 2.0 * gapDistance / (double)(distribution.j7vQ() - 1);
+                double factor = 1.0 + 2.0 * gapDistance / (double)(distribution.GetPortCount() - 1);
                 return span * factor;
             }
         }

@@ -13,14 +13,14 @@ namespace W3
     {
     }
 
-    protected override void UNjK(Node node, O7DV side, List<X7TI> batch, S7tG interval, bool flag)
+    protected override void AllocateBatch(Node node, O7DV side, List<X7TI> batch, S7tG interval, bool flag)
     {
       // The number of free gaps is the chunk gap sum, plus one gap between each pair of adjacent
       // chunks, plus the interval's own gaps. For example, two chunks with 2 and 1 gaps and an
       // interval adding 1 give 2 + 1 - 1 + 1 = 3.
-      int freeBoxCount = batch.Sum(chunk => chunk.z7vW()) - 1 + interval.V7tq();
+      int freeBoxCount = batch.Sum(chunk => chunk.GetPortCount()) - 1 + interval.V7tq();
 
-      double sizeSum = batch.Sum(chunk => chunk.X7vX());
+      double sizeSum = batch.Sum(chunk => chunk.GetThickness());
 
       // Stretch only if there is enough space.
       bool doStretch = interval.I7tc() >= sizeSum - 0.001;
@@ -44,7 +44,7 @@ namespace W3
         // Each sub-interval covers the chunk's own gaps, its optional leading and trailing gaps,
         // and, when stretching, the chunk's size. Chained end to end, the sub-intervals fill the
         // interval.
-        double requiredInterval = (chunk.O7vg() + (beforeChunk ? 1 : 0) + (afterChunk ? 1 : 0)) * freeBoxSize + (doStretch ? chunk.X7vX() : 0);
+        double requiredInterval = (chunk.GetGapCount() + (beforeChunk ? 1 : 0) + (afterChunk ? 1 : 0)) * freeBoxSize + (doStretch ? chunk.GetThickness() : 0);
         double chunkEnd = chunkStart + requiredInterval;
 
         S7tG ch = new S7tG(chunkStart, chunkEnd, beforeChunk, afterChunk);
@@ -59,13 +59,13 @@ namespace W3
     {
       // A chunk without edges places nothing, but the caller has already reserved its
       // sub-interval.
-      if (chunk.W7vd.Count == 0)
+      if (chunk.Edges.Count == 0)
       {
         return;
       }
 
       // Find maximal space after each edge.
-      double afterSpace = ComputeSpacing(interval.I7tc(), chunk.X7vX(), chunk.O7vg() + interval.V7tq(), stretch);
+      double afterSpace = ComputeSpacing(interval.I7tc(), chunk.GetThickness(), chunk.GetGapCount() + interval.V7tq(), stretch);
 
       double smallStart = interval.Start;
 
@@ -75,18 +75,18 @@ namespace W3
       }
 
       // if there is only one edge we have to put it in the middle
-      if (chunk.W7vd.Count == 1)
+      if (chunk.Edges.Count == 1)
       {
-        Edge edge = chunk.W7vd.First();
+        Edge edge = chunk.Edges.First();
 
-        double beforeEdgeBox = stretch ? chunk.X7vX() : 0;
+        double beforeEdgeBox = stretch ? chunk.GetThickness() : 0;
         // A single edge takes the whole chunk size as its box, so the box midpoint becomes the
         // port position.
         PlaceEdge(node, nodeSide, flag, smallStart, beforeEdgeBox, edge);
         return;
       }
 
-      foreach (Edge edge in chunk.W7vd)
+      foreach (Edge edge in chunk.Edges)
       {
         double beforeEdgeBox = stretch ? GetEdgeThickness(edge) : 0;
 
@@ -103,7 +103,7 @@ namespace W3
       // itself.
       double edgeStart = start + boxSize / 2;
 
-      Ogzx(node, nodeSide, flag, edge, edgeStart);
+      ApplyPortOffset(node, nodeSide, flag, edge, edgeStart);
     }
 
     private static double ComputeSpacing(double intervalSize, double chunkSize, double boxCount, bool stretch)
@@ -115,7 +115,7 @@ namespace W3
 
     private double GetEdgeThickness([NotNull] Edge edge)
     {
-      return Jgz8.GetEdgeContext(edge).Thickness;
+      return LayoutContext.GetEdgeContext(edge).Thickness;
     }
   }
 }

@@ -117,8 +117,8 @@ namespace W3
                 return 0.0;
             }
             var helper = new a7qd(node, nodeSide, this.layoutContext, this.spcSupport);
-            helper.Y7vn(edges);
-            var distribution = helper.A7va;
+            helper.SetEdges(edges);
+            var distribution = helper.Distribution;
             var ratio = this.GetBorderToPortGapRatio(this.layoutContext, node, nodeSide.Side());
             return this.portDistanceHelper.P7Dx(node, distribution, minDistance, ratio);
         }
@@ -132,15 +132,15 @@ namespace W3
             }
 
             var h = new a7qd(node, nodeSide, this.layoutContext, this.spcSupport);
-            h.Y7vn(list);
-            o7v1 ret = h.A7va;
+            h.SetEdges(list);
+            o7v1 ret = h.Distribution;
             double maxOffset = this.CalculateMaxOffset(node, nodeSide, ret);
-            S7tG g = this.gridSupport.GetInterval(node, nodeSide, this.layoutContext, maxOffset, ret.I7vx());
+            S7tG g = this.gridSupport.GetInterval(node, nodeSide, this.layoutContext, maxOffset, ret.GetFlag());
 
             // The distribution is recomputed against the grid, so the earlier result must be read
             // again before assigning.
-            h.X7vH(g);
-            ret = h.A7va;
+            h.SetInterval(g);
+            ret = h.Distribution;
             this.portAssignment.AssignPorts(ret, g);
         }
 
@@ -148,10 +148,10 @@ namespace W3
         {
             // The reserved amount is subtracted only when the side is at least that long, so the
             // usable length never goes negative.
-            var num1 = nodeSide.NodeSize() >= distribution.B7vr() ? nodeSide.NodeSize() - distribution.B7vr() : nodeSide.NodeSize();
+            var num1 = nodeSide.NodeSize() >= distribution.GetTotalThickness() ? nodeSide.NodeSize() - distribution.GetTotalThickness() : nodeSide.NodeSize();
             // Clamps the count to at least one, so an empty distribution is treated as a single
             // port.
-            int num2 = Math.Max(distribution.j7vQ() - 1, 0) + 1;
+            int num2 = Math.Max(distribution.GetPortCount() - 1, 0) + 1;
             double num3;
             if (num2 <= 1)
             {
@@ -183,7 +183,7 @@ namespace W3
         {
             // Falls back to the assigner's default when the node has no descriptor or no ratio
             // set.
-            return layoutContext.c7eQ(node).NodeDescriptor?.BorderToPortGapRatio ?? this.portAssigner.DefaultBorderToPortGapRatio;
+            return layoutContext.GetNodeContext(node).NodeDescriptor?.BorderToPortGapRatio ?? this.portAssigner.DefaultBorderToPortGapRatio;
         }
 
     }

@@ -136,8 +136,9 @@ namespace W3
         loopCounts[node] = index + 1;
         double step = 10d * (index + 1);
         NodeLayout layout = node.Layout;
-        double sourceX = layout.X + layout.Width - step;
-        double targetY = layout.Y + step;
+        // Ports that the port assigner gave the loop on the top and right side are kept.
+        double sourceX = TakeSelfLoopPort(node, 0, out PointD top) ? layout.CenterX + top.X : layout.X + layout.Width - step;
+        double targetY = TakeSelfLoopPort(node, 1, out PointD right) ? layout.CenterY + right.Y : layout.Y + step;
         edge.ResetPath();
         edge.SourcePortOffset = new PointD(sourceX - layout.CenterX, layout.Y - layout.CenterY);
         edge.TargetPortOffset = new PointD(layout.Width / 2, targetY - layout.CenterY);
@@ -150,6 +151,7 @@ namespace W3
     internal void Finish(LayoutGraph graph, HierarchicalLayoutContext context)
     {
       selfLoops.Clear();
+      selfLoopPorts.Clear();
     }
 
     /// <summary>Registers an edge that is, or has become, a self-loop, so it is routed at <see cref="Reinsert"/>.</summary>
@@ -190,6 +192,31 @@ namespace W3
         }
       }
       return ports;
+    }
+
+    private readonly Dictionary<(Node, int), Queue<PointD>> selfLoopPorts = new Dictionary<(Node, int), Queue<PointD>>();
+
+    /// <summary>Whether the edge is a self-loop that this router routes; the port assigner hands its ports to <see cref="Y79Y"/>.</summary>
+    internal bool m791(Edge edge)
+    {
+      return selfLoops.Contains(edge);
+    }
+
+    /// <summary>Records a self-loop port offset that the port assigner placed on the given side of the node; <see cref="Reinsert"/> takes them in order.</summary>
+    internal void Y79Y(Node node, int side, PointD offset)
+    {
+      if (!selfLoopPorts.TryGetValue((node, side), out Queue<PointD> ports))
+      {
+        ports = new Queue<PointD>();
+        selfLoopPorts[(node, side)] = ports;
+      }
+      ports.Enqueue(offset);
+    }
+
+    private bool TakeSelfLoopPort(Node node, int side, out PointD offset)
+    {
+      offset = default;
+      return selfLoopPorts.TryGetValue((node, side), out Queue<PointD> ports) && ports.TryDequeue(out offset);
     }
   }
 }

@@ -33,29 +33,29 @@ namespace W3 {
             List<X7TI> batch = new List<X7TI>();
             double start = interval.Start;
             bool startFixed = interval.r7tT();
-            foreach (var candidate in portDistribution.m7vO) {
+            foreach (var candidate in portDistribution.Chunks) {
                 // A fixed candidate closes the current batch at its position, minus half its width
                 // when width is reserved.
-                if (candidate.E7vL()) { // Do I have a fixed port (-candidate)?
-                    var halfWidth = reserveWidth ? candidate.X7vX() / 2 : 0;
+                if (candidate.IsFixed()) { // Do I have a fixed port (-candidate)?
+                    var halfWidth = reserveWidth ? candidate.GetThickness() / 2 : 0;
                     if (batch.Count > 0) {
-                        double end = System.Math.Min(candidate.a7vy().Value - halfWidth, interval.End);
+                        double end = System.Math.Min(candidate.GetFixedWidth().Value - halfWidth, interval.End);
                         // If the reserved half width would end the interval before its start, the
                         // end falls back to the fixed position clamped to the interval. This keeps
                         // the interval non-negative.
                         if (end < start) {
-                            end = System.Math.Max(System.Math.Min(candidate.a7vy().Value, interval.End), start);
+                            end = System.Math.Max(System.Math.Min(candidate.GetFixedWidth().Value, interval.End), start);
                         }
                         
                         var subInterval = new S7tG(start, end, startFixed, true);
-                        AllocateBatch(portDistribution.A7vR, portDistribution.t7vM, batch, subInterval, portDistribution.I7vx());
+                        AllocateBatch(portDistribution.OwnerNode, portDistribution.Side, batch, subInterval, portDistribution.GetFlag());
                         batch.Clear();
                     }
                     // The next batch begins after the fixed port. For example, a port at 40 with
                     // width 10 starts it at 45, clamped to the side's end.
-                    start = System.Math.Max(candidate.a7vy().Value + halfWidth, start);
+                    start = System.Math.Max(candidate.GetFixedWidth().Value + halfWidth, start);
                     if (start > interval.End) {
-                        start = System.Math.Min(System.Math.Max(candidate.a7vy().Value, start), interval.End);
+                        start = System.Math.Min(System.Math.Max(candidate.GetFixedWidth().Value, start), interval.End);
                     }
                     // Every interval after a fixed port has a fixed start.
                     startFixed = true;
@@ -66,7 +66,7 @@ namespace W3 {
             if (batch.Count > 0) {
                 // The last batch keeps the outer interval's end and its end-fixed flag.
                 var lastInterval = new S7tG(start, interval.End, startFixed, interval.H7tH());
-                AllocateBatch(portDistribution.A7vR, portDistribution.t7vM, batch, lastInterval, portDistribution.I7vx());
+                AllocateBatch(portDistribution.OwnerNode, portDistribution.Side, batch, lastInterval, portDistribution.GetFlag());
             }
         }
         

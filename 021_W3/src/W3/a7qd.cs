@@ -22,9 +22,9 @@ namespace W3
     /// <param name="interval">the available port positions for the edges</param>
     /// <returns>List of edge with their relational port distributions</returns>
     [NotNull]
-    protected override o7v1 uNwd([NotNull] IList<Edge> edges, [NotNull] S7tG interval)
+    protected override o7v1 CreatePortDistribution([NotNull] IList<Edge> edges, [NotNull] S7tG interval)
     {
-      var result = new o7v1(e7v9, S7vc, false);
+      var result = new o7v1(node, nodeSide, false);
       var edgesFacingNext = new List<Edge>();
       var edgesFacingPrev = new List<Edge>();
       var firstPortPosition = interval.Start;
@@ -32,15 +32,15 @@ namespace W3
       {
         // Each edge is checked at the end that lies on this node, so the same rules work for both
         // edge directions.
-        var nodeForEdgeEndIsSource = (edge.Source == e7v9);
+        var nodeForEdgeEndIsSource = (edge.Source == node);
         //When the connection is restricted to a port candidate on the node side take its position also into account for the relative ports
-        if (b7vq.U7q2(edge, j7vt, nodeForEdgeEndIsSource))
+        if (spcSupport.U7q2(edge, layoutContext, nodeForEdgeEndIsSource))
         {
-          var outerEdgeEndSideCoordinate = S7vc.k7DB(edge, e7v9, false);
+          var outerEdgeEndSideCoordinate = nodeSide.GetPortDistance(edge, node, false);
           // Edges with a fixed port before the interval are placed right away, in input order.
           if (outerEdgeEndSideCoordinate < firstPortPosition)
           {
-            result.O7vl(X7TI.e7TZ(edge, j7vt, outerEdgeEndSideCoordinate));
+            result.AddChunk(X7TI.CreateForEdge(edge, layoutContext, outerEdgeEndSideCoordinate));
           } else if (outerEdgeEndSideCoordinate > interval.End)
           {
             //edges beyond the interval are appended at the end
@@ -51,10 +51,10 @@ namespace W3
             //add the previous edge deque
             if (edgesFacingNext.Count > 0)
             {
-              result.O7vl(X7TI.S7TB(edgesFacingNext, j7vt));
+              result.AddChunk(X7TI.CreateForEdges(edgesFacingNext, layoutContext));
               edgesFacingNext = new List<Edge>();
             }
-            result.O7vl(X7TI.e7TZ(edge, j7vt, outerEdgeEndSideCoordinate));
+            result.AddChunk(X7TI.CreateForEdge(edge, layoutContext, outerEdgeEndSideCoordinate));
           }
         } else
         {
@@ -65,14 +65,14 @@ namespace W3
       //add the last edges ordering deque
       if (edgesFacingNext.Count > 0)
       {
-        result.O7vl(X7TI.S7TB(edgesFacingNext, j7vt));
+        result.AddChunk(X7TI.CreateForEdges(edgesFacingNext, layoutContext));
       }
 
       //append the edges positioned beyond the interval
       foreach (var edge in edgesFacingPrev)
       {
-        var ownSideCoordinate = S7vc.k7DB(edge, e7v9, false);
-        result.O7vl(X7TI.e7TZ(edge, j7vt, ownSideCoordinate));
+        var ownSideCoordinate = nodeSide.GetPortDistance(edge, node, false);
+        result.AddChunk(X7TI.CreateForEdge(edge, layoutContext, ownSideCoordinate));
       }
 
       return result;
@@ -89,10 +89,10 @@ namespace W3
     /// <param name="oldPortDistribution">the previous port to edge assignment</param>
     /// <returns>List of edges with updated port coordinates</returns>
     [NotNull]
-    protected override o7v1 aNwW([NotNull] IList<Edge> edges, [NotNull] S7tG interval, [NotNull] o7v1 oldPortDistribution)
+    protected override o7v1 UpdatePortDistribution([NotNull] IList<Edge> edges, [NotNull] S7tG interval, [NotNull] o7v1 oldPortDistribution)
     {
-      // The old distribution is ignored, so this always gives the same result as uNwd.
-      return uNwd(edges, interval);
+      // The old distribution is ignored, so this always gives the same result as CreatePortDistribution.
+      return CreatePortDistribution(edges, interval);
     }
   }
 }

@@ -1,13 +1,3 @@
-// Missing from the first commit; written from its callers and subclasses.
-namespace W3
-{
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
-  using zaldaNia.Layout.Graph;
-  using zaldaNia.Utils;
-
-  internal partial class o7v1
-  {
-  }
-}
+// o7v1 is the other version's name of PortDistribution (_.cs: the port chunks of one node side);
+// its callers are joined to it here.
+global using o7v1 = W3.PortDistribution;
