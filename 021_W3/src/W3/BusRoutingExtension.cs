@@ -249,7 +249,7 @@ namespace W3
           }
           else if (zaldaNia.Layout.Router.EdgeRouter.IsOctilinearEdge(edge, graph))
           {
-            path = OrthogonalPathHelper.Orthogonalize(edge, AW3H.DW3I, null, null);
+            path = OrthogonalPathHelper.Orthogonalize(edge, OrthogonalSegmentUtil.Epsilon, null, null);
           }
           else
           {
@@ -573,7 +573,7 @@ namespace W3
         {
           Edge firstEdge = bus.TWAz().First;
           EdgeRouterEdgeDescriptor descriptor= data.GetEdgeDescriptor(firstEdge);
-          backbone = backboneCalculator.aWL7(graph, bus, descriptor.EdgeRouterCosts, originalSizes);
+          backbone = backboneCalculator.Calculate(graph, bus, descriptor.EdgeRouterCosts, originalSizes);
         }
         else
         {
@@ -619,15 +619,15 @@ namespace W3
         }
         else if (zaldaNia.Layout.Router.EdgeRouter.IsOctilinearEdge(edge, graph))
         {
-          PointD[] path = OrthogonalPathHelper.Orthogonalize(edge, AW3H.DW3I, null, null);
+          PointD[] path = OrthogonalPathHelper.Orthogonalize(edge, OrthogonalSegmentUtil.Epsilon, null, null);
           RectD sourceBounds = GetEnlargedBounds(edge.Source);
           RectD targetBounds = GetEnlargedBounds(edge.Target);
           PointD[] clippedPath = MDz.Wju(path, sourceBounds, targetBounds);
           paths.Add(clippedPath);
         }
       }
-      IList<LineSegment>[] segments = AW3H.DW3f(paths, 0);
-      return backboneCalculator.vWL1(segments);
+      IList<LineSegment>[] segments = OrthogonalSegmentUtil.GetMaximalSegments(paths, 0);
+      return backboneCalculator.calculateLabelPos(segments);
     }
 
     private static RectD GetEnlargedBounds(Node node)
@@ -840,7 +840,7 @@ namespace W3
           this.groupId = BusRoutingExtension.DefaultEdgeGroupId;
           return;
         }
-        this.groupId = UuO.Xuo(edge, atSource);
+        this.groupId = new zaldaNia.Layout.Grouping.Pair(edge, atSource);
       }
 
       public override bool Equals(object obj)

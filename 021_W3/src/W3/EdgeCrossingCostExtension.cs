@@ -264,7 +264,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
 
     private cWe9.T5G0 FindEdgeCrossing(CellEntrance ended, PathSearchRequest request, object crossedItem)
     {
-      var edgeCrossings = ended.VW17;
+      var edgeCrossings = ended.Items;
       if (edgeCrossings != null && !edgeCrossings.q3k())
       {
         for (int i = 0; i < edgeCrossings.S3H(); i++)
@@ -285,15 +285,15 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
     /// </summary>
     public void MNiE(CellEntrance dstEntrance, PathSearchContext context, KWGH semaphoreStatus)
     {
-      // On any status other than YWGi, the crossings stored on the lane are copied to the
+      // On any status other than gWGK (popped), the crossings stored on the lane are copied to the
       // entrance, where FindEdgeCrossing later reads them.
-      if (semaphoreStatus != KWGH.YWGi)
+      if (semaphoreStatus != KWGH.gWGK)
       {
         var lane = dstEntrance.PreviousEdgeCellInfo;
         if (dstEntrance.PreviousEntrance != null && lane != null)
         {
           // mark end lane to remember crossings
-          dstEntrance.VW17 = lane.HWMj;
+          dstEntrance.Items = lane.HWMj;
         }
       }
     }

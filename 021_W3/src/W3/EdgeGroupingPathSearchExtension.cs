@@ -266,9 +266,8 @@ namespace W3
                     for (int i = 0; i < group.Edges.Count; i++)
                     {
                         Edge edge = group.Edges[i];
-                        // Edges for which the router check returns true add no entrances to the
-                        // group.
-                        if (configuration.EdgeRouter.CWPO(edge))
+                        // Edges that are not routed in this run add no entrances to the group.
+                        if (!configuration.EdgeRouter.IsAffected(edge))
                         {
                             continue;
                         }
@@ -423,7 +422,7 @@ namespace W3
         /// </summary>
         private void DistributeSharedStartSegments(IList<EdgeGroupingPathSearchExtension.EdgeGroup> groups)
         {
-            fWp4 routerSettings = Configuration.EdgeRouter.Grid;
+            RoutingGrid routerSettings = Configuration.EdgeRouter.Grid;
             foreach (EdgeGroupingPathSearchExtension.EdgeGroup group in groups) {
                 List<EdgePath> remaining = new List<EdgePath>(group.Edges.Count);
                 for (int i = 0; i < group.Edges.Count; i++) {
@@ -478,10 +477,10 @@ namespace W3
                     // A lone path has nothing to be spread against. Work items are processed until
                     // none are left, and each item may add further ones.
                     if (edgeInfos.Count > 1) {
-                        YList<NWFp> pending = new YList<NWFp>();
-                        pending.Add(new NWFp(edgeInfos, 0, routerSettings));
+                        YList<BundleSpine> pending = new YList<BundleSpine>();
+                        pending.Add(new BundleSpine(edgeInfos, 0, routerSettings));
                         while (pending.tRP != 0) {
-                            YList<NWFp> next = pending.RemoveAt(0).QWFF();
+                            YList<BundleSpine> next = pending.RemoveAt(0).CreateSubSpines();
                             if (next.Count > 0) {
                                 pending.Splice(next);
                             }

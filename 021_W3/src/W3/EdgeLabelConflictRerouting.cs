@@ -693,7 +693,8 @@ namespace W3
 
             public bool Crosses(ThickSegment lineSegmentWThicknessWrapper)
             {
-                return GeometryUtilities.VXDn(this.minX, this.minY, this.maxX, this.maxY, lineSegmentWThicknessWrapper.minX, lineSegmentWThicknessWrapper.minY, lineSegmentWThicknessWrapper.maxX, lineSegmentWThicknessWrapper.maxY);
+                var other = lineSegmentWThicknessWrapper;
+                return RectangleGeometry.RectanglesIntersect(this.minX, this.minY, this.maxX - this.minX, this.maxY - this.minY, other.minX, other.minY, other.maxX - other.minX, other.maxY - other.minY);
             }
         }
 

@@ -475,7 +475,7 @@ namespace W3
 			{
 				return;
 			}
-			long num2 = a.IW9k();
+			long num2 = a.GetSecondaryMark();
 			for (int i = 0; i < this.GetExtensions().Count; i++)
 			{
 				this.GetExtensions()[i].InitializeEdges(a);
@@ -484,7 +484,7 @@ namespace W3
 			{
 				a.CurrentEdge = current;
 				// A per-edge limit of long.MaxValue means no limit, so no time checks are made.
-				if (a.jW9p() == 9223372036854775807L)
+				if (a.GetPrimaryMark() == 9223372036854775807L)
 				{
 					this.interruptionPolicy = new PathSearchEngine.NeverInterruptPolicy();
 				}
@@ -496,7 +496,7 @@ namespace W3
 					// ms each. The divisor num drops after each edge, so unused time passes to the
 					// later edges.
 					long num3 = num2 / (long)num;
-					DateTime deadTime = dateTime.AddMilliseconds((double)System.Math.Max(num3, a.jW9p()));
+					DateTime deadTime = dateTime.AddMilliseconds((double)System.Math.Max(num3, a.GetPrimaryMark()));
 					this.interruptionPolicy = new PathSearchEngine.TimedInterruptionPolicy(dateTime, deadTime);
 				}
 				this.FindPathsForCurrentEdge(a);

@@ -150,7 +150,7 @@ sealed class TargetApproachExtension : PathSearchExtension, CWS4
 
       // Self loops are never excluded, but BoundsOverlap returns false for them, so they are never
       // enabled.
-      return request.wWcH();
+      return request.IsMerged();
     }
 
     private bool IsTargetCell(PartitionCell c)

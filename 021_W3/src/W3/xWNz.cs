@@ -3,6 +3,7 @@ namespace W3;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using zaldaNia.Geometry;
 
 internal sealed class xWNz
 {
@@ -100,7 +101,7 @@ internal sealed class xWNz
         {
             if (!Y7L.E7o(obstacleLists[i]))
             {
-                cgB.P7W(obstacleLists[i], static (o1, o2) => -AW3H.LW3b(o1.Length(), o2.Length()));
+                cgB.P7W(obstacleLists[i], static (o1, o2) => -OrthogonalSegmentUtil.Compare(o1.Length(), o2.Length()));
                 int added = 0;
 
                 using var oit = obstacleLists[i].GetEnumerator();
@@ -259,8 +260,8 @@ internal sealed class xWNz
         var grid_y = hs[hs.Count / 2];
         var horizClasses = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
         var vertClasses = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
-        altGraphHoriz.Context.AddItemData(zaldaNia.Layout.AlignmentStage.rMi, horizClasses);
-        altGraphVert.Context.AddItemData(zaldaNia.Layout.AlignmentStage.TMS, vertClasses);
+        altGraphHoriz.Context.AddItemData(zaldaNia.Layout.AlignmentStage.PrimaryIndexDataKey, horizClasses);
+        altGraphVert.Context.AddItemData(zaldaNia.Layout.AlignmentStage.SecondaryIndexDataKey, vertClasses);
         var aligner = new zaldaNia.Layout.AlignmentStage(null) {
             AlignmentPolicy = zaldaNia.Layout.AlignmentPolicy.SnapY,
             SnapDistance = grid_y
@@ -547,7 +548,7 @@ internal sealed class xWNz
 
     private double considerAvoidPortCost(VWAC grp, KWLh edgeSegmentOuterTunnelWall)
     {
-        var portCandidatePlanner = this.edgeRouter.CWOu();
+        var portCandidatePlanner = this.edgeRouter.GetRoutingData();
 
         var edgeIndependentPortCandidateFound = false;
         double cost = 0;
@@ -855,7 +856,7 @@ internal sealed class xWNz
             {
                 // A candidate whose free rectangle does not overlap the nodes' own bounding box is
                 // flagged with the negated overlap test.
-                var considerOnlyOwnBoundingBox = !SSU.FSZ(this.boundingBoxOfNodes.Value, rect);
+                var considerOnlyOwnBoundingBox = !this.boundingBoxOfNodes.Value.Intersects(rect);
                 obstacles.Add(new KWLh(sourceObstacle, considerOnlyOwnBoundingBox, rect));
             }
         }
@@ -913,7 +914,7 @@ internal sealed class xWNz
 
     private List<KWLh> virtualMinDistanceFilter(IList<KWLh> obstacles)
     {
-        cgB.P7W(obstacles, static (b1, b2) => -AW3H.LW3b(b1.bWLf(), b2.bWLf()));
+        cgB.P7W(obstacles, static (b1, b2) => -OrthogonalSegmentUtil.Compare(b1.bWLf(), b2.bWLf()));
 
         var obsList = new List<KWLh>(obstacles.Count);
         foreach (var nextObstacle in obstacles)
@@ -1003,7 +1004,7 @@ internal sealed class xWNz
         // then by width, descending.
         return W3.IEnumerableExtensions.CreateComparer<KWLh>((b1, b2) =>
         {
-            var comp = AW3H.LW3b(nodeToDistance[b1.tWLs()], nodeToDistance[b2.tWLs()]);
+            var comp = OrthogonalSegmentUtil.Compare(nodeToDistance[b1.tWLs()], nodeToDistance[b2.tWLs()]);
             if (comp != 0)
             {
                 return comp;
@@ -1018,7 +1019,7 @@ internal sealed class xWNz
                 return -1;
             }
 
-            return -AW3H.LW3b(b1.bWLf(), b2.bWLf());
+            return -OrthogonalSegmentUtil.Compare(b1.bWLf(), b2.bWLf());
 
         });
     }
@@ -1126,9 +1127,9 @@ internal sealed class xWNz
             var boundStart = horizontalWall ? rect.Y : rect.X;
             var boundEnd = horizontalWall ? SSU.TSV(rect) : SSU.ySh(rect);
 
-            pos = AW3H.yW3p(pos, sign, angle, boundStart, boundEnd);
-            rectBegin = AW3H.BW3h(rectBegin, sign, angle, true);
-            rectEnd = AW3H.BW3h(rectEnd, sign, angle, false);
+            pos = OrthogonalSegmentUtil.SnapToGridInRange(pos, sign, angle, boundStart, boundEnd);
+            rectBegin = OrthogonalSegmentUtil.SnapToGridDirected(rectBegin, sign, angle, true);
+            rectEnd = OrthogonalSegmentUtil.SnapToGridDirected(rectEnd, sign, angle, false);
 
             if (double.IsNaN(pos) ||
                 double.IsNaN(rectBegin) ||
@@ -1372,9 +1373,9 @@ internal sealed class xWNz
             // double.MaxValue, so every lookup finds a predecessor and every open event has a
             // successor whose coordinate bounds the walk. Removing either sentinel would let the
             // successor chain end in null inside the open-event loop.
-            var sweepStatus = new ULj<SweepEntry>(W3.IEnumerableExtensions.CreateComparer<SweepEntry>(static (e1, e2) => e1.CompareTo(e2)));
-            sweepStatus.hLJ(new SweepEntry(double.MinValue, double.MinValue));
-            sweepStatus.hLJ(new SweepEntry(double.MaxValue, double.MinValue));
+            var sweepStatus = new SkipList<SweepEntry>(W3.IEnumerableExtensions.CreateComparer<SweepEntry>(static (e1, e2) => e1.CompareTo(e2)));
+            sweepStatus.Insert(new SweepEntry(double.MinValue, double.MinValue));
+            sweepStatus.Insert(new SweepEntry(double.MaxValue, double.MinValue));
             var obstacles = new HashSet<SweepEvent>();
             var abortController = graph.Context.LayoutAbortController;
             for (int i = 0, l = this.events.Count; i < l; ++i)
@@ -1383,18 +1384,18 @@ internal sealed class xWNz
                 abortController.Check();
                 var sweepEvent = this.events[i];
                 var entry = new SweepEntry(sweepEvent.min, sweepEvent.constant);
-                var oldPos = sweepStatus.iL6(entry);
+                var oldPos = sweepStatus.FindLower(entry);
                 var nextPos = oldPos;
                 if (sweepEvent.IsOpen())
                 {
                     // open event: look for free ranges in front of the obstacle
-                    while (nextPos != null && nextPos.bXZu().coordinate < sweepEvent.max)
+                    while (nextPos != null && nextPos.GetItem().coordinate < sweepEvent.max)
                     {
-                        var o = nextPos.bXZu();
+                        var o = nextPos.GetItem();
                         // Each status entry between the obstacle's min and max bounds a slice. A
                         // slice ends at the next entry or at max, whichever comes first.
-                        this.FindFreeRanges(obstacles, sweepEvent, o, Math.Min(sweepEvent.max, nextPos.qXZ1().bXZu().coordinate));
-                        nextPos = nextPos.qXZ1();
+                        this.FindFreeRanges(obstacles, sweepEvent, o, Math.Min(sweepEvent.max, nextPos.GetNext().GetItem().coordinate));
+                        nextPos = nextPos.GetNext();
                     }
                     obstacles.Add(sweepEvent);
                 }
@@ -1406,9 +1407,9 @@ internal sealed class xWNz
                     // max. The value found there is re-inserted at max so that the region after
                     // the closing obstacle keeps the constant it had before the obstacle was
                     // opened.
-                    nextPos = sweepStatus.iL6(new SweepEntry(sweepEvent.max, double.NaN));
-                    var value = nextPos.bXZu().value;
-                    var rangeToRemove = sweepStatus.TLn(oldPos, entry);
+                    nextPos = sweepStatus.FindLower(new SweepEntry(sweepEvent.max, double.NaN));
+                    var value = nextPos.GetItem().value;
+                    var rangeToRemove = sweepStatus.InsertAfter(oldPos, entry);
                     // When the old position and the max lookup resolve to the same entry, the
                     // entry just inserted for the closing range is used as the anchor instead, so
                     // the following insert is placed after it and not before it.
@@ -1417,13 +1418,13 @@ internal sealed class xWNz
                         nextPos = rangeToRemove;
                     }
 
-                    var rangeToInsert = sweepStatus.TLn(nextPos, new SweepEntry(sweepEvent.max, value));
+                    var rangeToInsert = sweepStatus.InsertAfter(nextPos, new SweepEntry(sweepEvent.max, value));
                     // Entries strictly between the removed range and the re-inserted one lie
                     // inside the closed obstacle's interval and are cut out. When the two are
                     // adjacent there is nothing in between, and nothing is removed.
-                    if (!rangeToRemove.qXZ1().Equals(rangeToInsert))
+                    if (!rangeToRemove.GetNext().Equals(rangeToInsert))
                     {
-                        sweepStatus.cLU(rangeToRemove.qXZ1(), rangeToInsert.zXZl());
+                        sweepStatus.RemoveRange(rangeToRemove.GetNext(), rangeToInsert.GetPrevious());
                     }
 
                 }
@@ -1441,12 +1442,12 @@ internal sealed class xWNz
             // the rectangle spans 60 units along the sweep axis.
             var availableSpace = sweepEvent.constant - sweepLine.value;
             var availableRange = end - start;
-            if (!(availableSpace > AW3H.DW3I))
+            if (!(availableSpace > OrthogonalSegmentUtil.Epsilon))
             {
                 return;
             }
 
-            if (!(availableRange > AW3H.DW3I))
+            if (!(availableRange > OrthogonalSegmentUtil.Epsilon))
             {
                 return;
             }
@@ -1518,7 +1519,7 @@ internal sealed class xWNz
         {
             foreach (var edge in edges)
             {
-                var points = AW3H.QW3c(rXAg.JXAN(edge));
+                var points = OrthogonalSegmentUtil.RoundPoints(rXAg.JXAN(edge));
 
                 for (int j = 1; j < points.Length; ++j)
                 {
@@ -1526,7 +1527,7 @@ internal sealed class xWNz
                     // In the second pass, segments of near-zero length are treated as blockers in
                     // every direction. Their orientation is undefined, so the parallel test below
                     // could not decide whether they block the sweep.
-                    if (!owner.considerOnlyOwnBoundingBox && OrthogonalPathHelper.AreAligned(ls.FirstEndPoint, ls.SecondEndPoint, AW3H.DW3I))
+                    if (!owner.considerOnlyOwnBoundingBox && OrthogonalPathHelper.AreAligned(ls.FirstEndPoint, ls.SecondEndPoint, OrthogonalSegmentUtil.Epsilon))
                     {
                         // degenerated segment: block its surrounding
                         this.AddObstacle(inflatePath(ls, owner.gridSpacing));
@@ -1534,8 +1535,8 @@ internal sealed class xWNz
                     }
 
                     // only segments parallel to the sweep line are obstacles
-                    if (!(this.horizontal && AW3H.UW3K(ls.FirstEndPoint.Y, ls.SecondEndPoint.Y)
-                        || !this.horizontal && AW3H.UW3K(ls.FirstEndPoint.X, ls.SecondEndPoint.X)))
+                    if (!(this.horizontal && OrthogonalSegmentUtil.AreEqual(ls.FirstEndPoint.Y, ls.SecondEndPoint.Y)
+                        || !this.horizontal && OrthogonalSegmentUtil.AreEqual(ls.FirstEndPoint.X, ls.SecondEndPoint.X)))
                     {
                         continue;
                     }
@@ -1644,9 +1645,7 @@ internal sealed class xWNz
         {
             var threshold = GetNodeThreshold();
             var repositionMode = owner.edgeRouter.NodeLabelPlacement;
-            var considerLabelBoundsForRerouting = repositionMode is
-                zaldaNia.Layout.Router.EdgeRouterNodeLabelPlacement.ConsiderLabelDimensions
-                or zaldaNia.Layout.Router.EdgeRouterNodeLabelPlacement.ConsiderLabelDimensionsAndPosition;
+            var considerLabelBoundsForRerouting = owner.edgeRouter.IsNodeLabelConsidered();
             var considerOriginalLabelPositions = repositionMode == zaldaNia.Layout.Router.EdgeRouterNodeLabelPlacement.Consider;
             var nodeMargins = graph.Context.GetItemData(zaldaNia.Layout.LayoutKeys.NodeMarginDataKey);
             foreach (var node in nodes)
@@ -1723,7 +1722,7 @@ internal sealed class xWNz
             var region = this.validRegion.Value;
             // Obstacles are clipped to the valid region. Anything outside it is dropped, so the
             // sweep never produces ranges beyond the padded bounding box.
-            if (SSU.FSZ(region, box))
+            if (region.Intersects(box))
             {
                 var newLeft = Math.Max(region.X, box.X);
                 var newTop = Math.Max(region.Y, box.Y);
@@ -1739,7 +1738,7 @@ internal sealed class xWNz
         {
             // Ranges thinner than the tolerance in either dimension are dropped. This keeps
             // degenerate slivers out of the candidate list.
-            if (space >= AW3H.DW3I && range >= AW3H.DW3I)
+            if (space >= OrthogonalSegmentUtil.Epsilon && range >= OrthogonalSegmentUtil.Epsilon)
             {
                 if (this.horizontal)
                 {
@@ -1819,7 +1818,7 @@ internal sealed class xWNz
         public int CompareTo(object arg)
         {
             var other = (SweepEvent)arg;
-            var compD = AW3H.LW3b(this.constant, other.constant);
+            var compD = OrthogonalSegmentUtil.Compare(this.constant, other.constant);
             if (compD != 0)
             {
                 return compD;

@@ -859,5 +859,12 @@ namespace zaldaNia.Layout.Internal {
 				}
 			}
 		}
+
+		/// <summary>
+		/// Brings the endpoint data of a helper edge up to date after its path or ports were set.
+		/// </summary>
+		internal void sWwd(zaldaNia.Layout.Graph.Edge edge) {
+			RemapEdges(edge);
+		}
 	}
 }

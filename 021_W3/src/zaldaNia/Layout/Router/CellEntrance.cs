@@ -19,7 +19,7 @@ namespace zaldaNia.Layout.Router
 		private double heuristicCosts;
 		internal bool Reached;
 		internal W3e<cWe9.T5G0> Items;
-		internal RWAL<cWmZ.c5Pq, CellEntrance>.C5Pf Entry;
+		internal IndexedHeap<CellEntranceQueue.Priority, CellEntrance>.HeapNode Entry;
 		private bool settled;
 		private bool restricted;
 		private OrthogonalInterval auxiliaryInterval;

@@ -501,5 +501,16 @@ namespace zaldaNia.Layout.Router
 
 		/// <summary>Whether the path search reached the cell's entrance (the route's segments in this cell take it over).</summary>
 		internal bool fWMD;
+
+		/// <summary>The edge crossings found for this lane while it was searched (EdgeCrossingCostExtension).</summary>
+		internal W3e<cWe9.T5G0> HWMj;
+
+		private cWe9 crossingTester;
+
+		/// <summary>The crossing test of new lanes against this lane, made on first use.</summary>
+		internal cWe9 uWeC()
+		{
+			return crossingTester ??= new cWe9(this);
+		}
 	}
 }
