@@ -687,20 +687,20 @@ namespace W3
 		
 		public void InsertEdges(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges)
 		{
-			J2PH inserter = new J2PH(embedding, GetMaximalDuration());
-			inserter.B2PK(edges);
+			DualEdgeRouter inserter = new DualEdgeRouter(embedding, GetMaximalDuration());
+			inserter.RouteEdges(edges);
 		}
 		
 		public int Evaluate(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges)
 		{
-			J2PH inserter = new J2PH(embedding, GetMaximalDuration());
-			return inserter.G2Pb(edges);
+			DualEdgeRouter inserter = new DualEdgeRouter(embedding, GetMaximalDuration());
+			return inserter.CountCrossings(edges);
 		}
 		
 		public void Reinsert(int mode, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges)
 		{
-			J2PH inserter = new J2PH(embedding, GetMaximalDuration());
-			inserter.s2Ph(mode, edges);
+			DualEdgeRouter inserter = new DualEdgeRouter(embedding, GetMaximalDuration());
+			inserter.ReduceCrossings(mode, edges);
 		}
 		
 		public void Reinsert(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges)
