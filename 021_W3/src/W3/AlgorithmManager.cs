@@ -8,6 +8,7 @@ namespace W3 {
   using zaldaNia.Layout.Grid;
   using zaldaNia.Layout.Organic;
   using zaldaNia.Utils;
+  using Pair = zaldaNia.Layout.Grouping.Pair;
 
   /// <summary>
   /// Base class for substructure managers.
@@ -754,13 +755,13 @@ namespace W3 {
     private bool IsReverseOrder()
     {
       // Without a boundary edge this returns true, so the order is reversed.
-      UuO endpoints = GetBoundaryEndpoints();
+      Pair endpoints = GetBoundaryEndpoints();
       if (endpoints == null)
       {
         // no boundary: order doesn't matter
         return true;
       }
-      Node otherNode = (Node)endpoints.Ouj;
+      Node otherNode = (Node)endpoints.Second;
       if (mgiZ.First == otherNode)
       {
         return true;
@@ -772,7 +773,7 @@ namespace W3 {
     /// Gets the source and target of the boundary edge
     /// </summary>
     /// <returns>source and target of the boundary edge or <code>null</code>.</returns>
-    private UuO GetBoundaryEndpoints()
+    private Pair GetBoundaryEndpoints()
     {
       if (agSg == null)
       {
@@ -784,20 +785,20 @@ namespace W3 {
       // edge.
       if (edge.Target == MgS2 || edge.Target == otherNode)
       {
-        return new UuO(edge.Source, otherNode);
+        return new Pair(edge.Source, otherNode);
       }
-      return new UuO(edge.Target, otherNode);
+      return new Pair(edge.Target, otherNode);
     }
 
     protected override void iNDU(LayoutGraphHider hider, PointD os)
     {
-      UuO endpoints = GetBoundaryEndpoints();
+      Pair endpoints = GetBoundaryEndpoints();
       if (endpoints == null)
       {
         return;
       }
-      Node v = (Node)endpoints.JuS;
-      Node w = (Node)endpoints.Ouj;
+      Node v = (Node)endpoints.First;
+      Node w = (Node)endpoints.Second;
       FXwh startVector = agS5.ogSN(os,
                   v.Layout.Center);
       // The rotation is the angle, seen from os, between the two boundary endpoints.

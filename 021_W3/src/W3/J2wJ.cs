@@ -309,18 +309,18 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         // The optimizer gets whatever remains of the overall budget. With the default
         // long.MaxValue this stays close to long.MaxValue.
         long remainingTime = Y2w9() - tYZ.RYs(startTime);
-        J2PH optimizer = new J2PH(planarInformation, remainingTime);
+        DualEdgeRouter optimizer = new DualEdgeRouter(planarInformation, remainingTime);
         // Original edges cost 1. Every other edge costs its v28D value plus 10, which makes
         // original edges the cheaper ones.
-        optimizer.H2PI(Mappers.FromDelegate(new DataGetter<Edge, int>(edge => originalEdges[edge] ? 1 : planarInformation.v28D(edge) + 10), null));
-        optimizer.B2PK(directEdges);
+        optimizer.SetEdgeCosts(Mappers.FromDelegate(new DataGetter<Edge, int>(edge => originalEdges[edge] ? 1 : planarInformation.v28D(edge) + 10), null));
+        optimizer.RouteEdges(directEdges);
         SetDirectEdgeCount(directEdges.Count);
         SetSecondPhaseTime((int)timer.f1l());
         timer.F11();
         // The optional improvement runs only when it is enabled and the time check passes.
         if (HasTimeLeft(layoutGraph) && postProcessingEnabled)
         {
-            optimizer.s2Ph(A2wq(), freeEdges);
+            optimizer.ReduceCrossings(A2wq(), freeEdges);
         }
 
         SetThirdPhaseTime((int)timer.f1l());

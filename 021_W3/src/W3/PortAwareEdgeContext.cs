@@ -2,6 +2,7 @@ using zaldaNia.Layout;
 using zaldaNia.Layout.Hierarchical;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
+using Pair = zaldaNia.Layout.Grouping.Pair;
 
 namespace W3
 {
@@ -216,15 +217,15 @@ namespace W3
 				{
 					// Ouj of a wrapper yields the group object that was wrapped. A target group
 					// that is not a wrapper becomes null here.
-					SourceGroup = (TargetGroup as UuO)?.Ouj;
-					TargetGroup = (sourceGroup as UuO)?.Ouj;
+					SourceGroup = (TargetGroup as Pair)?.Second;
+					TargetGroup = (sourceGroup as Pair)?.Second;
 					groupsWrapped = false;
 				}
 				else
 				{
 					// A null group stays null rather than being wrapped.
-					SourceGroup = TargetGroup != null ? UuO.Xuo(HierarchicalLayoutCore.r7xl, TargetGroup) : null;
-					TargetGroup = sourceGroup != null ? UuO.Xuo(HierarchicalLayoutCore.r7xl, sourceGroup) : null;
+					SourceGroup = TargetGroup != null ? new Pair(HierarchicalLayoutCore.r7xl, TargetGroup) : null;
+					TargetGroup = sourceGroup != null ? new Pair(HierarchicalLayoutCore.r7xl, sourceGroup) : null;
 					groupsWrapped = true;
 				}
 			}

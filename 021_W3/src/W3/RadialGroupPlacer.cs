@@ -7,6 +7,7 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 using IGraph = zaldaNia.Layout.Graph.LayoutGraph;
 using INode = zaldaNia.Layout.Graph.Node;
+using Pair = zaldaNia.Layout.Grouping.Pair;
 
 namespace W3
 {
@@ -143,7 +144,7 @@ namespace W3
 			// Organize an array of extents to the root, adding one extent for the root itself
 			double[] sectors = new double[children.Length + 1];
 			// The appropriate area for each node/edge-sector eg nodeArea[0] ==> edge from parent to this node
-			UuO[] nodeArea = new UuO[children.Length + 2];
+			Pair[] nodeArea = new Pair[children.Length + 2];
 			double sectorAngle = GetSectorAngle(group);
 
 			// The sector is centred on the group's own angle. For example, angle π with a sector
@@ -204,11 +205,11 @@ namespace W3
 		}
 
 		//create the best node/edge areas for each sector
-		private double CreateChildAreas(INode parent,INode[] children,UuO[] areas,double sectorAngle,double startAngle)
+		private double CreateChildAreas(INode parent,INode[] children,Pair[] areas,double sectorAngle,double startAngle)
 		{
 			BorderLine currentBorder = new BorderLine(0.0,double.MaxValue,startAngle);
 			BorderLine startBorder = currentBorder.CreateCopy(false,false);
-			areas[0]=new UuO(startBorder,startBorder);
+			areas[0]=new Pair(startBorder,startBorder);
 			double totalSpace = 0.0;
 			PointD parentCenter = parent.Layout.Center;
 			//draw an imaginary ray, that guarantees to have all places nodes and their underlying areas (hull) on each of its sides
@@ -224,12 +225,12 @@ namespace W3
 				angle += angle<previousAngle?2*System.Math.PI:0;
 				//From angle and child node, determine the outer edges of the cone made by parent node and its border to the node's center
 				//if the node is a group node the borders are propagated towards the outer most children
-				UuO borders = GetChildBorders(child,parent,angle);
-				BorderLine lowerBorder = (BorderLine)borders.JuS;
-				BorderLine higherBorder = (BorderLine)borders.Ouj;
+				Pair borders = GetChildBorders(child,parent,angle);
+				BorderLine lowerBorder = (BorderLine)borders.First;
+				BorderLine higherBorder = (BorderLine)borders.Second;
 				lowerBorder.AddValueOffset(angle);
 				higherBorder.AddValueOffset(angle);
-				areas[index+1]=new UuO(lowerBorder,higherBorder);
+				areas[index+1]=new Pair(lowerBorder,higherBorder);
 
 				// The space needed is the sum of the gaps between each child's lower border and
 				// the furthest border reached so far.
@@ -240,7 +241,7 @@ namespace W3
 			}
 			double endAngle = nodeAngles[parent]+sectorAngle/2;
 			BorderLine endBorder = new BorderLine(0.0,double.MaxValue,endAngle);
-			areas[areas.Length-1]=new UuO(endBorder,endBorder);
+			areas[areas.Length-1]=new Pair(endBorder,endBorder);
 			double endDistance = currentBorder.GetDistanceTo(endBorder);
 			totalSpace += endDistance;
 			return totalSpace;
@@ -252,7 +253,7 @@ namespace W3
 		/// <param name="parent">The parent node</param>
 		/// <param name="angle">The angle of the direction from the center of the parent to the center of the child</param>
 		/// <returns>Tuple with lower and higher border line of the child area seen from the parent</returns>
-		private UuO GetChildBorders(INode child, INode parent, double angle)
+		private Pair GetChildBorders(INode child, INode parent, double angle)
 		{
 			BorderLine bl1 = new BorderLine(0.0,double.MaxValue,double.MaxValue);
 			BorderLine bl2 = new BorderLine(0.0,double.MaxValue,double.MinValue);
@@ -264,7 +265,7 @@ namespace W3
 				double desiredAngle = GeometryUtilities.ToRadians(radialLayout.PreferredRootSectorAngle);
 				bl1.SetValue(0,double.MaxValue,desiredStart-desiredAngle/2-angle);
 				bl2.SetValue(0,double.MaxValue,desiredStart+desiredAngle/2-angle);
-				return new UuO(bl1,bl2);
+				return new Pair(bl1,bl2);
 			}
 			YList<INode> children = new YList<INode>(child);
 			if(grouping.IsGroupNode(child)&&grouping.HasChildren(child))
@@ -273,14 +274,14 @@ namespace W3
 			}
 			foreach(INode node in children)
 			{
-				UuO borders = GetNodeBorders(parent,node,angle,true);
-				bl1.MergeWithMin((BorderLine)borders.JuS);
-				bl2.MergeWithMax((BorderLine)borders.Ouj);
+				Pair borders = GetNodeBorders(parent,node,angle,true);
+				bl1.MergeWithMin((BorderLine)borders.First);
+				bl2.MergeWithMax((BorderLine)borders.Second);
 			}
-			return new UuO(bl1,bl2);
+			return new Pair(bl1,bl2);
 		}
 
-		internal UuO GetAngularBounds(INode node, INode root, double angle)
+		internal Pair GetAngularBounds(INode node, INode root, double angle)
 		{
 			double lowerEnd, higherEnd;
 			if (root == null)
@@ -289,28 +290,28 @@ namespace W3
 				double desiredAngle = GeometryUtilities.ToRadians(radialLayout.PreferredRootSectorAngle);
 				double lower = start - desiredAngle/2-angle;
 				double higher = start + desiredAngle/2-angle;
-				return new UuO(lower,higher);
+				return new Pair(lower,higher);
 			}
-			UuO bounds = GetNodeBorders(root, node, angle, false);
-			lowerEnd = (double)bounds.JuS;
-			higherEnd = (double)bounds.Ouj;
+			Pair bounds = GetNodeBorders(root, node, angle, false);
+			lowerEnd = (double)bounds.First;
+			higherEnd = (double)bounds.Second;
 			if (grouping.IsGroupNode(node) && grouping.HasChildren(node))
 			{
 				foreach (INode child in grouping.GetChildren(node))
 				{
 
-					UuO childBounds = GetAngularBounds(child, root, angle);
-					double outerLowerEnd = (double)childBounds.JuS;
-					double outerHigherEnd = (double)childBounds.Ouj;
+					Pair childBounds = GetAngularBounds(child, root, angle);
+					double outerLowerEnd = (double)childBounds.First;
+					double outerHigherEnd = (double)childBounds.Second;
 					lowerEnd = System.Math.Min(lowerEnd, outerLowerEnd);
 					higherEnd = System.Math.Max(higherEnd, outerHigherEnd);
 				}
 			}
-			return new UuO(lowerEnd, higherEnd);
+			return new Pair(lowerEnd, higherEnd);
 		}
 
 		//return border lines (off the type BorderLine) or bounds (off the type double) of a child node
-		internal UuO GetNodeBorders(INode parent, INode node, double angle, bool asBorderLines)
+		internal Pair GetNodeBorders(INode parent, INode node, double angle, bool asBorderLines)
 		{
 			BorderLine lowerBorder = new BorderLine(0.0,double.MaxValue,double.MaxValue);
 			BorderLine higherBorder = new BorderLine(0.0,double.MaxValue,double.MinValue);
@@ -355,22 +356,22 @@ namespace W3
 				foreach(NodeLabel label in node.Labels)
 				{
 					IOrientedRectangle labelLayout = label.Layout;
-					UuO labelBorders = GetLabelBorders(labelLayout,parentCenter,tangentPoints[0],tangentPoints[1],lowerAngle,higherAngle,asBorderLines);
+					Pair labelBorders = GetLabelBorders(labelLayout,parentCenter,tangentPoints[0],tangentPoints[1],lowerAngle,higherAngle,asBorderLines);
 					if(!asBorderLines)
 					{
-						lowerLabelAngle = System.Math.Min(lowerLabelAngle,(double)labelBorders.JuS);
-						higherLabelAngle = System.Math.Max(higherLabelAngle,(double)labelBorders.Ouj);
+						lowerLabelAngle = System.Math.Min(lowerLabelAngle,(double)labelBorders.First);
+						higherLabelAngle = System.Math.Max(higherLabelAngle,(double)labelBorders.Second);
 					}
 					else
 					{
-						lowerBorder.MergeWithMin((BorderLine)labelBorders.JuS);
-						higherBorder.MergeWithMax((BorderLine)labelBorders.Ouj);
+						lowerBorder.MergeWithMin((BorderLine)labelBorders.First);
+						higherBorder.MergeWithMax((BorderLine)labelBorders.Second);
 					}
 				}
 				lowerAngle = lowerLabelAngle;
 				higherAngle = higherLabelAngle;
 			}
-			return asBorderLines?new UuO(lowerBorder,higherBorder):new UuO(lowerAngle,higherAngle);
+			return asBorderLines?new Pair(lowerBorder,higherBorder):new Pair(lowerAngle,higherAngle);
 		}
 
 		private double GetNodeRadius(INode node, PointD center)
@@ -394,7 +395,7 @@ namespace W3
 			return maxLength;
 		}
 
-		private UuO GetLabelBorders(IOrientedRectangle labelLayout, PointD center, PointD lowerTangent, PointD higherTangent, double lowerAngle, double higherAngle, bool asBorderLines)
+		private Pair GetLabelBorders(IOrientedRectangle labelLayout, PointD center, PointD lowerTangent, PointD higherTangent, double lowerAngle, double higherAngle, bool asBorderLines)
 		{
 			PointD[] corners = SSU.RD5(labelLayout);
 			double minDistance = double.MaxValue;
@@ -421,13 +422,13 @@ namespace W3
 			}
 			if(!asBorderLines)
 			{
-				return new UuO(lower,higher);
+				return new Pair(lower,higher);
 			}
 			BorderLine lowerBorder = new BorderLine(0.0,double.MaxValue,double.MaxValue);
 			BorderLine higherBorder = new BorderLine(0.0,double.MaxValue,double.MinValue);
 			lowerBorder.SetValue(minDistance,maxDistance,lower);
 			higherBorder.SetValue(minDistance,maxDistance,higher);
-			return new UuO(lowerBorder,higherBorder);
+			return new Pair(lowerBorder,higherBorder);
 		}
 
 		private static PointD[] GetTangentPoints(PointD point, PointD center, double radius)
@@ -598,18 +599,18 @@ namespace W3
 			return radialLayout.A7C2;
 		}
 
-		private void PlaceChildren(INode[] children, UuO[] areas,double[] sectorWidths)
+		private void PlaceChildren(INode[] children, Pair[] areas,double[] sectorWidths)
 		{
 			for(int i=0; i<children.Length;i++)
 			{
 				INode child = children[i];
-				zaldaNia.Layout.BorderLine lowerLineNode =(BorderLine)areas[i+1].JuS;
+				zaldaNia.Layout.BorderLine lowerLineNode =(BorderLine)areas[i+1].First;
 				double minimumOverlap = double.MaxValue;
 				// The overlap is the smallest distance from any earlier area, including the start
 				// border at index 0, to this child's lower border.
 				for(int k=0;k<i+1;k++)
 				{
-					zaldaNia.Layout.BorderLine higherEdge =(BorderLine)areas[k].Ouj;
+					zaldaNia.Layout.BorderLine higherEdge =(BorderLine)areas[k].Second;
 					minimumOverlap = System.Math.Min(minimumOverlap,higherEdge.GetDistanceTo(lowerLineNode));
 				}
 				// Rotating by this offset makes the gap equal to the sector width. The stored
@@ -617,8 +618,8 @@ namespace W3
 				// position.
 				double offset = sectorWidths[i]-minimumOverlap;
 				RotateSubtree(child,offset,this.radialLayout.i7BS());
-				((BorderLine)areas[i+1].JuS).AddValueOffset(offset);
-				((BorderLine)areas[i+1].Ouj).AddValueOffset(offset);
+				((BorderLine)areas[i+1].First).AddValueOffset(offset);
+				((BorderLine)areas[i+1].Second).AddValueOffset(offset);
 			}
 		}
 
