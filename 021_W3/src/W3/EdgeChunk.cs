@@ -1,13 +1,3 @@
-// Missing from the first commit; written from its callers and subclasses.
-namespace W3
-{
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
-  using zaldaNia.Layout.Graph;
-  using zaldaNia.Utils;
-
-  internal partial class EdgeChunk
-  {
-  }
-}
+// EdgeChunk is the other version's name of PortChunk (_.cs: a run of ports on one node side);
+// GridAssigner's batches hold it under this name.
+global using EdgeChunk = W3.PortChunk;

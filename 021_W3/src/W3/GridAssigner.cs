@@ -34,18 +34,18 @@ namespace W3
             [NotNull] PortInterval interval
         )
         {
-            var node = portDistribution.Node;
+            var node = portDistribution.OwnerNode;
             if (gridSupport.GetPortAssignmentMode(node, node.Graph) == PortAssignmentMode.Default)
             {
-                new DefaultAssigner(LayoutContext, SelfLoopSupport).AssignPorts(portDistribution, interval);
+                new a7Ze(LayoutContext, SelfLoopSupport).AssignPorts(portDistribution, interval);
             }
             else
             {
-                AssignPortsInBatches(portDistribution, interval, false);
+                DistributePorts(portDistribution, interval, false);
             }
         }
 
-        protected override void AssignPortsToBatch(
+        protected override void AllocateBatch(
             [NotNull] Node node,
             [NotNull] NodeSide side,
             [NotNull] List<EdgeChunk> batch,
@@ -55,7 +55,7 @@ namespace W3
         {
             // The candidate count depends on this total, since the interval mode sizes its
             // candidate set to fit every edge of the batch.
-            var totalEdgeCount = batch.Sum(chunk => chunk.GetEdgeCount());
+            var totalEdgeCount = batch.Sum(chunk => chunk.GetPortCount());
 
             var positions = GetCandidatePositions(node, LayoutContext.GetNodeContext(node).NodeDescriptor, side, interval, isDirected, totalEdgeCount);
             // If all edges can be assigned separately: use the calculated center positions of each port candidate
@@ -74,9 +74,9 @@ namespace W3
                 {
                     // Chunks take consecutive runs of the skipped positions, so the order of
                     // chunks in the batch is kept along the side.
-                    var portGroup = subPositions.GetSub(i, chunk.GetEdgeCount());
+                    var portGroup = subPositions.GetSub(i, chunk.GetPortCount());
                     AssignPortsToChunkOnPositionGrid(node, side, chunk, portGroup, isDirected);
-                    i += chunk.GetEdgeCount();
+                    i += chunk.GetPortCount();
                 }
             }
             else
@@ -148,7 +148,7 @@ namespace W3
             var sum = 0;
             for (var i = 0; i < chunks.Count; ++i)
             {
-                var edgeCount = chunks[i].GetEdgeCount();
+                var edgeCount = chunks[i].GetPortCount();
                 var additionalRequirement = edgeCount - distribution[i];
                 // Integer division rounds down. Example: requirements 3 and 2 (posRequired 5) with
                 // 3 to hand out give 1 and 1 extra, remainders 4 and 1.
@@ -176,7 +176,7 @@ namespace W3
                 var index = 0;
                 foreach (var edge in chunk.Edges)
                 {
-                    GetPort(node, side, isDirected, edge, positions.GetPosition(index));
+                    ApplyPortOffset(node, side, isDirected, edge, positions.GetPosition(index));
                     index++;
                 }
             }
@@ -196,7 +196,7 @@ namespace W3
                         // The first remainder positions take one extra edge each.
                         currentIndex = eToE + (index < remainder ? 1 : 0);
                     }
-                    GetPort(node, side, isDirected, edge, positions.GetPosition(index));
+                    ApplyPortOffset(node, side, isDirected, edge, positions.GetPosition(index));
                     currentIndex--;
                 }
             }
@@ -220,18 +220,18 @@ namespace W3
             double portWithoutCornerMaximum;
             if (!isHorizontal)
             {
-                var intStart = side.GetPoint(interval.Start, isDirected);
+                var intStart = side.GetOffset(interval.Start, isDirected);
                 portWithoutCornerMaximum = intStart.Y;
             }
             else
             {
-                var intStart = side.GetPoint(interval.Start, isDirected);
+                var intStart = side.GetOffset(interval.Start, isDirected);
                 portWithoutCornerMaximum = intStart.X;
             }
             var start = portWithoutCornerMaximum; // The "left corner"
 
             // Get the port orientation of the node. Important for nodes in horizontal layouts.
-            var orientation = side.GetOrientation();
+            var orientation = side.Side();
             // Orientations 2 and 3 flip the rounding direction so the first port stays inside the
             // side.
             var vertical = orientation == 2 || orientation == 3;
@@ -243,7 +243,7 @@ namespace W3
                 gridSupport.GetSmallestValueGreaterOrEqual(start, spacing);
 
             // The position coordinate
-            var posWithCorner = side.GetPosition(coordinatesWithCorner, isDirected);
+            var posWithCorner = side.DistanceToBorderAt(coordinatesWithCorner, isDirected);
 
             // OnGrid uses the fixed unified spacing even when that yields fewer candidates than
             // edges; otherwise spacing is reduced until every edge fits.
@@ -265,7 +265,7 @@ namespace W3
             // candidate keeps the side usable.
             if (startPos > interval.End)
             {
-                return new CandidatePositions(interval.GetCenter(), 1, spacing);
+                return new CandidatePositions(interval.e7tD(), 1, spacing);
             }
             var count = (int) Math.Floor((interval.End - startPos)/spacing) + 1;
             if (count == 1)
@@ -274,7 +274,7 @@ namespace W3
             }
             // Leaving out an excluded start shifts the whole row by one spacing, which keeps every
             // candidate on the grid.
-            if (interval.ExcludesStart() && startPos <= interval.Start)
+            if (interval.r7tT() && startPos <= interval.Start)
             {
                 // The start point is excluded: skip it
                 count--;
@@ -285,7 +285,7 @@ namespace W3
             {
                 return new CandidatePositions(startPos, count, spacing);
             }
-            if (interval.ExcludesEnd() && startPos + spacing*(count - 1) >= interval.End)
+            if (interval.H7tH() && startPos + spacing*(count - 1) >= interval.End)
             {
                 // The end point is excluded: drop it
                 count--;
@@ -302,23 +302,23 @@ namespace W3
         )
         {
             // Only one point is available
-            if (interval.GetLength() == 0)
+            if (interval.I7tc() == 0)
             {
                 return new CandidatePositions(interval.Start, 1, 0);
             }
 
             // Minimum number of points between the boundaries. We want to make sure that each position can be assigned.
-            var distance = maxNumPoints - 1 + interval.GetExcludedEndCount();
+            var distance = maxNumPoints - 1 + interval.V7tq();
             // When the interval is tiny compared with the number of points, halving the spacing
             // would only crowd the boundaries, so an even split is used.
-            if (interval.GetLength()/distance < 0.1) // There are only a few integer points available
+            if (interval.I7tc()/distance < 0.1) // There are only a few integer points available
             {
                 // To avoid the computed position being too close to an interval boundary, distribute all positions evenly
-                var di = interval.GetLength()/distance;
+                var di = interval.I7tc()/distance;
                 // The extra step from GetExcludedEndCount in the divisor keeps excluded ends free.
                 // Example: length 0.3, 4 points, both ends excluded: di is 0.06 and points fall
                 // from Start+0.06.
-                return new CandidatePositions(interval.ExcludesStart() ? interval.Start + di : interval.Start, maxNumPoints, di);
+                return new CandidatePositions(interval.r7tT() ? interval.Start + di : interval.Start, maxNumPoints, di);
             }
 
             // Initial port distance
@@ -341,7 +341,7 @@ namespace W3
             }
 
             // Keep the excluded start point free
-            if (interval.ExcludesStart() && idealPos <= interval.Start)
+            if (interval.r7tT() && idealPos <= interval.Start)
             {
                 // The point count from CountPoints already left this excluded start out.
                 idealPos += spacing;
@@ -370,13 +370,13 @@ namespace W3
             var maxPointsUnblocked = (int) Math.Floor(intervalSize/spacing) + 1;
 
             // Check if max number of points must be adjusted to exclude the right edge of the node
-            if (interval.ExcludesEnd() && startPos + (maxPointsUnblocked - 1)*spacing >= interval.End)
+            if (interval.H7tH() && startPos + (maxPointsUnblocked - 1)*spacing >= interval.End)
             {
                 maxPointsUnblocked--;
             }
 
             // Check if max number of points must be adjusted to exclude the left edge of the node
-            if (interval.ExcludesStart() && startPos <= interval.Start)
+            if (interval.r7tT() && startPos <= interval.Start)
             {
                 maxPointsUnblocked--;
             }

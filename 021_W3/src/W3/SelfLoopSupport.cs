@@ -1,13 +1,3 @@
-// Missing from the first commit; written from its callers and subclasses.
-namespace W3
-{
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
-  using zaldaNia.Layout.Graph;
-  using zaldaNia.Utils;
-
-  internal partial class SelfLoopSupport
-  {
-  }
-}
+// SelfLoopSupport is the other version's name of H7ao (the hierarchical self-loop support that
+// keeps the ports the allocators give self-loops); GridAssigner takes it under this name.
+global using SelfLoopSupport = W3.H7ao;

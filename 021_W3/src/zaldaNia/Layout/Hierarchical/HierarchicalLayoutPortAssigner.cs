@@ -757,7 +757,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 			else
 			{
-				distributor = new t7YT(layoutContext, selfLoopHandler, layoutSettings);
+				distributor = new GridAssigner(layoutContext, selfLoopHandler, layoutSettings);
 			}
 			GridPortStrategy assigner;
 			if (!paSupport.HasAlignedPortsAtNode(node) && !paSupport.HasTopDirectedEdgeAtNode(node))
