@@ -1,62 +1,35 @@
-// Missing from the first commit; written from its callers and subclasses.
+// Missing from the first commit; written from its callers. The hierarchical core's name for k7O2,
+// the curve support that ItemFactory takes as its iHw: Prepare widens the spacing of curved edges,
+// RestoreNodeSizes (k7O2.P7OL) puts their routing styles back and FinalizeLayout (k7O2.qNob) turns
+// them into curves.
 namespace zaldaNia.Layout.Hierarchical
 {
-  using System.Collections.Generic;
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
-  using zaldaNia.Utils;
   using W3;
 
-  /// <summary>
-  /// Keeps the original node sizes of a hierarchical layout run: Prepare records them and
-  /// RestoreNodeSizes writes them back; the supports it is handed are kept for the run.
-  /// </summary>
-  public partial class NodeLayoutManager
+  internal partial class NodeLayoutManager : k7O2
   {
-    private readonly LayoutGraph graph;
-    private readonly HierarchicalLayoutContext layoutContext;
-    private readonly Dictionary<Node, SizeD> originalSizes = new Dictionary<Node, SizeD>();
-    private DrawingDistanceCalculator distanceCalculator;
-    private LayoutGridHandler gridSupport;
     private LabelLayoutSupport labelSupport;
-    private H7ao selfLoopRouter;
 
-    internal NodeLayoutManager(LayoutGraph graph, HierarchicalLayoutContext layoutContext)
+    internal NodeLayoutManager(LayoutGraph graph, HierarchicalLayoutContext layoutContext) : base(graph, layoutContext)
     {
-      this.graph = graph;
-      this.layoutContext = layoutContext;
     }
 
-    internal void Initialize(DrawingDistanceCalculator calculator) => distanceCalculator = calculator;
+    internal void Initialize(DrawingDistanceCalculator calculator) => i7O5(calculator);
 
-    internal void SetGridSupport(LayoutGridHandler support) => gridSupport = support;
+    /// <summary>The curve bounds follow the columns of the graph's layout grid.</summary>
+    internal void SetGridSupport(LayoutGridHandler support) => x7OX(Tb5.GetLayoutGrid());
 
+    /// <summary>
+    /// Kept for the run; k7O2 reads the port labels from the label support of its own version
+    /// (z7Lu, set through u7O7), which this plain label support is not.
+    /// </summary>
     internal void SetLabelSupport(LabelLayoutSupport support) => labelSupport = support;
 
-    internal void SetSelfLoopRouter(H7ao router) => selfLoopRouter = router;
+    internal void SetSelfLoopRouter(H7ao router) => H7Og(router);
 
-    internal void Prepare()
-    {
-      originalSizes.Clear();
-      foreach (var node in graph.Nodes)
-      {
-        originalSizes[node] = node.Layout.Size;
-      }
-    }
+    internal void RestoreNodeSizes() => P7OL();
 
-    internal void RestoreNodeSizes()
-    {
-      foreach (var entry in originalSizes)
-      {
-        if (graph.Contains(entry.Key))
-        {
-          entry.Key.Layout.Size = entry.Value;
-        }
-      }
-    }
-
-    internal void FinalizeLayout() => originalSizes.Clear();
+    internal void FinalizeLayout() => qNob();
   }
 }
