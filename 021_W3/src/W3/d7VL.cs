@@ -361,7 +361,7 @@ namespace W3
                     if (incrementalMapper[node])
                     {
                         list.Add(node);
-                        graph.gXLY(node);
+                        graph.Make_Subtree_Root(node);
                     }
                     else
                     {
@@ -413,7 +413,7 @@ namespace W3
             {
                 for (ListCell<Node> cell = layers[i].Nodes.FirstCell; cell != null; cell = cell.Next)
                 {
-                    if (!J7wK.z7wz(cell.Info, currentContext))
+                    if (!J7wK.HasAlignedPortsAtNodeForGraph(cell.Info, currentContext))
                     {
                         continue;
                     }
@@ -494,9 +494,9 @@ namespace W3
             {
                 // The layers are exposed in the context only for the duration of the constraint
                 // setup call, then removed again.
-                graph.Context.AddData(J7Eq.M7E6, layers);
+                graph.Context.AddData(SequenceConstraintLayerer.LayersKey, layers);
                 sequenceConstraints.mNjC(graph, context, true);
-                graph.Context.Remove<IReadOnlyList<HierarchicalLayoutLayer>>(J7Eq.M7E6);
+                graph.Context.Remove<IReadOnlyList<HierarchicalLayoutLayer>>(SequenceConstraintLayerer.LayersKey);
                 sequenceConstraints.mNjZ(graph, layoutData.ConstraintIndices, layoutData.SecondaryConstraintIndices);
                 Comparison<Node> constraintComparison = sequenceConstraints.qNj6(graph, layoutData.Layers, layoutData.SequenceIndices, false);
                 layoutData.SortLayers(constraintComparison);
@@ -518,7 +518,7 @@ namespace W3
                 HRQ random = new HRQ(666L);
                 h7cI.k7t7(layoutData, null, CreateCellMover, sameLayerCrossings, sequenceConstraints, columnComparison, false, false);
                 groupingSupport.SortLayers(layoutData.Layers, layoutData.SequenceIndices, true);
-                blockHandler?.a73P(layoutData.Layers, layoutData.SequenceIndices);
+                blockHandler?.PrepareOrdering(layoutData.Layers, layoutData.SequenceIndices);
                 swapFilter?.SortLayers(layoutData.Layers, layoutData.SequenceIndices);
                 int[] bestPositions = new int[layoutData.SequenceIndices.Length];
                 int[] bestGroupData = new int[layoutData.GroupInfo.OrientationIds.Length];
@@ -647,7 +647,7 @@ namespace W3
                             }
 
                             groupingSupport.SortLayers(layoutData.Layers, layoutData.SequenceIndices, true);
-                            blockHandler?.a73P(layoutData.Layers, layoutData.SequenceIndices);
+                            blockHandler?.PrepareOrdering(layoutData.Layers, layoutData.SequenceIndices);
                             swapFilter?.SortLayers(layoutData.Layers, layoutData.SequenceIndices);
                             current = Sweep(random);
                             // When a restart is better, the snapshot is saved so that the best
@@ -697,7 +697,7 @@ namespace W3
             layoutData.Restore();
             if (blockHandler != null && sequenceConstraints != null)
             {
-                blockHandler!.a73P(layoutData.Layers, layoutData.SequenceIndices);
+                blockHandler!.PrepareOrdering(layoutData.Layers, layoutData.SequenceIndices);
             }
 
             for (int i2 = 0; i2 < layers.Count; i2++)
@@ -794,7 +794,7 @@ namespace W3
 
                 if (groupingSupport != null && groupingSupport.HasGroups)
                 {
-                    groupingSupport.Q7ub(layers, columns, maxColumns);
+                    groupingSupport.AdjustPositionsForGroups(layers, columns, maxColumns);
                 }
 
                 return true;
@@ -1159,7 +1159,7 @@ namespace W3
             T7jM direction = (fromAbove ? T7jM.TopDown : T7jM.BottomUp);
             sameLayerCrossings.S7jT(layerIndex, direction, true);
             layerListener?.c7HF(layer, layoutData.SequenceIndices, context);
-            blockHandler?.i73O(layer, layoutData.SequenceIndices, layerIndex);
+            blockHandler?.PrepareGroupOrdering(layer, layoutData.SequenceIndices, layerIndex);
             swapFilter?.SortLayers(layoutData.Layers, layoutData.SequenceIndices);
             if (j7Vh())
             {
@@ -1312,7 +1312,7 @@ namespace W3
             }
 
             layerListener?.c7HF(layer, layoutData.SequenceIndices, context);
-            blockHandler?.i73O(layer, layoutData.SequenceIndices, layerIndex);
+            blockHandler?.PrepareGroupOrdering(layer, layoutData.SequenceIndices, layerIndex);
             swapFilter?.SortLayer(layer, layoutData.SequenceIndices, layerIndex);
             if (j7Vh())
             {
@@ -1386,7 +1386,7 @@ namespace W3
             }
 
             layerListener?.c7HF(layer, layoutData.SequenceIndices, context);
-            blockHandler?.i73O(layer, layoutData.SequenceIndices, layerIndex);
+            blockHandler?.PrepareGroupOrdering(layer, layoutData.SequenceIndices, layerIndex);
             swapFilter?.SortLayer(layer, layoutData.SequenceIndices, layerIndex);
             if (j7Vh())
             {

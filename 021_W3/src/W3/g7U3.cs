@@ -1,13 +1,3 @@
-// Missing from the first commit; written from its callers and subclasses.
-namespace W3
-{
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
-  using zaldaNia.Layout.Graph;
-  using zaldaNia.Utils;
-
-  internal partial class g7U3
-  {
-  }
-}
+// g7U3 is the other version's name of EdgeLabelGroup (the labels of one edge end arranged beside its
+// node, registered with z7Lu); its callers are joined to it here.
+global using g7U3 = W3.EdgeLabelGroup;

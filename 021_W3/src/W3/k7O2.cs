@@ -360,30 +360,30 @@ namespace W3
 				{
 					if (MatchesPort(edge, item, atSource))
 					{
-						PointD center = item.P7UJ().Layout.Center;
+						PointD center = item.GetNode().Layout.Center;
 						// The offset is added to the label center; for bottom and right the
 						// label's height or width is added as well to reach its far side.
-						if (item.x7Ua() == Side.Top)
+						if (item.GetSide() == Side.Top)
 						{
-							double val = center.Y + item.t7UF();
+							double val = center.Y + item.GetOffsetY();
 							distance = Math.Max(distance, Math.Abs(portLocation.Y - val));
 							continue;
 						}
-						if (item.x7Ua() == Side.Bottom)
+						if (item.GetSide() == Side.Bottom)
 						{
-							double val = center.Y + item.t7UF() + item.Height;
+							double val = center.Y + item.GetOffsetY() + item.Height;
 							distance = Math.Max(distance, Math.Abs(portLocation.Y - val));
 							continue;
 						}
-						if (item.x7Ua() == Side.Left)
+						if (item.GetSide() == Side.Left)
 						{
-							double val = center.X + item.T7Uq();
+							double val = center.X + item.GetOffsetX();
 							distance = Math.Max(distance, Math.Abs(portLocation.X - val));
 							continue;
 						}
-						if (item.x7Ua() == Side.Right)
+						if (item.GetSide() == Side.Right)
 						{
-							double val = center.X + item.T7Uq() + item.Width;
+							double val = center.X + item.GetOffsetX() + item.Width;
 							distance = Math.Max(distance, Math.Abs(portLocation.X - val));
 							continue;
 						}
@@ -454,7 +454,7 @@ namespace W3
 				sourcePortOffset = edge.TargetPortOffset;
 			}
 			// Port offsets are compared with a tolerance of 1e-5 instead of exact equality.
-			return label.q7UZ().DistanceTo(sourcePortOffset) < 1E-05;
+			return label.GetAnchorOffset().DistanceTo(sourcePortOffset) < 1E-05;
 		}
 
 		/// <summary>

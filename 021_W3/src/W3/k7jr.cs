@@ -98,7 +98,7 @@ namespace W3
       {
         for (int j = i + 1; j < edges.Count; j++)
         {
-          if (Interleave(edges[i], edges[j]))
+          if (Interleave(edges[i], edges[j]) && CanMove(edges[i], edges[j]))
           {
             result += Cost(edges[i]) * Cost(edges[j]);
           }
@@ -123,5 +123,27 @@ namespace W3
     /// given order is used as it is.
     /// </summary>
     internal IComparer<Edge> o7jZ(IComparer<Edge> comparer, bool inEdges, HRQ random) => comparer;
+
+    private IMapper<Node, bool> incrementalNodes;
+
+    /// <summary>
+    /// Sets the marker of the incremental nodes. From then on only crossings that touch an
+    /// incremental node are counted: the other nodes keep their relative order, so the crossings
+    /// among their edges cannot change.
+    /// </summary>
+    internal void s7jo(IMapper<Node, bool> incrementalMapper)
+    {
+      incrementalNodes = incrementalMapper;
+      for (int i = 0; i < layers.Length; i++)
+      {
+        layerCrossings[i] = CountCrossings(i);
+      }
+    }
+
+    private bool CanMove(Edge first, Edge second)
+    {
+      return incrementalNodes == null || incrementalNodes[first.Source] || incrementalNodes[first.Target]
+        || incrementalNodes[second.Source] || incrementalNodes[second.Target];
+    }
   }
 }

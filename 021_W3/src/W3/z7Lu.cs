@@ -468,7 +468,7 @@ namespace W3
                 this.nodeLabelUpdates = zaldaNia.Utils.Mappers.CreateMapper<Node, List<g7U3>>();
             }
 
-            foreach (var elj in elus.z7Ul())
+            foreach (var elj in elus.GetLabels())
             {
                 this.handledLabels[elj] = true;
             }
@@ -504,7 +504,7 @@ namespace W3
                 var lhObjects = new List<object>();
                 foreach (var elus in list)
                 {
-                    foreach (var elj in elus.z7Ul())
+                    foreach (var elj in elus.GetLabels())
                     {
                         lhObjects.Add(elj);
                     }
