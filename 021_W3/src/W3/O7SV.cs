@@ -154,10 +154,10 @@ namespace W3
                         rectangle.SetCenter(centerX, centerY);
                         // The stored position is relative to the node centre again.
                         item.F7LW(centerY - halfHeight);
-                        topBorder.MergeWithMin(egpb.igpa(rectangle));
-                        bottomBorder.MergeWithMax(egpb.Egpq(rectangle));
-                        borders.v7Zc(3, layout).MergeWithMin(egpb.wgp9(rectangle));
-                        borders.v7Zc(1, layout).MergeWithMax(egpb.ggpc(rectangle));
+                        topBorder.MergeWithMin(OrientedRectangleBorderLines.CreateTopBorderLine(rectangle));
+                        bottomBorder.MergeWithMax(OrientedRectangleBorderLines.CreateBottomBorderLine(rectangle));
+                        borders.v7Zc(3, layout).MergeWithMin(OrientedRectangleBorderLines.CreateLeftBorderLine(rectangle));
+                        borders.v7Zc(1, layout).MergeWithMax(OrientedRectangleBorderLines.CreateRightBorderLine(rectangle));
                         prev = item;
                     }
                 }
@@ -195,7 +195,7 @@ namespace W3
                 double maxY = double.Epsilon;
                 double minX = double.MaxValue;
                 double maxX = double.Epsilon;
-                foreach (var rectDPart in portStructure.z7Ul())
+                foreach (var rectDPart in portStructure.GetLabels())
                 {
                     g7SZ(borders, layout, rectDPart.VQt() + halfWidth, rectDPart.iQk() + halfHeight, rectDPart.Width, rectDPart.Height, true);
                     minY = Math.Min(minY, rectDPart.iQk());
@@ -207,16 +207,16 @@ namespace W3
                 maxY += halfHeight;
                 minX += halfWidth;
                 maxX += halfWidth;
-                PointD pointD = portStructure.q7UZ();
+                PointD pointD = portStructure.GetAnchorOffset();
                 var portX = pointD.X + halfWidth;
                 var portY = pointD.Y + halfHeight;
                 // Port label bounds grow by 15 on every side for edges the helper marks.
-                var margin = helper.fHb() && helper.tKY(HierarchicalLayout.GetOriginalEdge(portStructure.w7Uj(), context)) ? 15.0 : 0.0;
+                var margin = helper.fHb() && helper.tKY(HierarchicalLayout.GetOriginalEdge(portStructure.GetEdge(), context)) ? 15.0 : 0.0;
                 minY -= margin;
                 maxY += margin;
                 minX -= margin;
                 maxX += margin;
-                var side = portStructure.x7Ua();
+                var side = portStructure.GetSide();
                 switch (side)
                 {
                     case Side.Top:
@@ -248,11 +248,11 @@ namespace W3
             PointD center = rectangle.Center;
             if (atTop)
             {
-                double distanceTo = egpb.Egpq(rectangle).GetDistanceTo(borderLine);
+                double distanceTo = OrientedRectangleBorderLines.CreateBottomBorderLine(rectangle).GetDistanceTo(borderLine);
                 double val = center.Y + (distanceTo - distance);
                 return Math.Min(preferredY, val);
             }
-            BorderLine upperBorder = egpb.igpa(rectangle);
+            BorderLine upperBorder = OrientedRectangleBorderLines.CreateTopBorderLine(rectangle);
             double shift = borderLine.GetDistanceTo(upperBorder) - distance;
             return Math.Max(preferredY, center.Y - shift);
         }

@@ -110,7 +110,7 @@ namespace W3
 		/// </summary>
 		private bool CollectPortLabels(LayoutGraph graph, HierarchicalLayoutContext context)
 		{
-			hOh portLabels = z7Lu.Y7LP(graph);
+			EdgeLabelOrientationSupport portLabels = z7Lu.Y7LP(graph);
 			U73X segmentData = U73X.getFrom(graph);
 			i7fV fragment = i7fV.Get(graph);
 			bool result = false;
@@ -123,7 +123,7 @@ namespace W3
 					HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
 					bool inFragment = fragment != null && fragment.BelongsToTabularGroup(node, nodeContext);
 					HierarchicalLayoutNodeType type = nodeContext.Type;
-					if (type == HierarchicalLayoutNodeType.General)
+					if (type == HierarchicalLayoutNodeType.Regular)
 					{
 						foreach (Edge edge in node.OutEdges)
 						{
@@ -141,16 +141,16 @@ namespace W3
 									// preference is swapped.
 									if ((placement.AllowsSource() && !isAppliedToSegment) || (placement.AllowsTarget() && isAppliedToSegment))
 									{
-										if (sourceHasPortGroup || inFragment || (segmentData != null && segmentData.E73l(label)))
+										if (sourceHasPortGroup || inFragment || (segmentData != null && segmentData.isBusEdgeGroup(label)))
 										{
 											if (portLabels != null)
 											{
-												portLabels.zrN(label);
+												portLabels.AdjustPortLabelPlacement(label);
 												// Fragment labels are flagged only for edges that
 												// cross layers.
 												if (inFragment && nodeContext.Layer != context.GetNodeContext(edge.Target).Layer)
 												{
-													fragment.Y70m(label);
+													fragment.ProcessGroups(label);
 												}
 											}
 										}
@@ -162,12 +162,12 @@ namespace W3
 											{
 												// The first matching label creates the edge's group,
 												// and later labels on the same end join it through
-												// Y7Uu.
+												// AddLabel.
 												this.sourceLabelGroups[edge] = new g7U3(label, node, edge, graph, context, true);
 											}
 											else
 											{
-												group.Y7Uu(label);
+												group.AddLabel(label);
 											}
 										}
 									}
@@ -188,14 +188,14 @@ namespace W3
 									bool isAppliedToSegment = U73X.isReversed(context, segmentData, edge, label);
 									if ((placement.AllowsTarget() && !isAppliedToSegment) || (placement.AllowsSource() && isAppliedToSegment))
 									{
-										if (targetHasPortGroup || inFragment || (segmentData != null && segmentData.E73l(label)))
+										if (targetHasPortGroup || inFragment || (segmentData != null && segmentData.isBusEdgeGroup(label)))
 										{
 											if (portLabels != null)
 											{
-												portLabels.zrN(label);
+												portLabels.AdjustPortLabelPlacement(label);
 												if (inFragment && nodeContext.Layer != context.GetNodeContext(edge.Source).Layer)
 												{
-													fragment.Y70m(label);
+													fragment.ProcessGroups(label);
 												}
 											}
 										}
@@ -209,7 +209,7 @@ namespace W3
 											}
 											else
 											{
-												group.Y7Uu(label);
+												group.AddLabel(label);
 											}
 										}
 									}
@@ -237,12 +237,12 @@ namespace W3
 										{
 											if ((placement.AllowsSource() && !reversed) || (placement.AllowsTarget() && reversed))
 											{
-												portLabels.zrN(label);
+												portLabels.AdjustPortLabelPlacement(label);
 											}
 										}
 										else if ((placement.AllowsTarget() && !reversed) || (placement.AllowsSource() && reversed))
 										{
-											portLabels.zrN(label);
+											portLabels.AdjustPortLabelPlacement(label);
 										}
 									}
 								}
@@ -284,13 +284,13 @@ namespace W3
 		}
 
 		/// <summary>
-		/// Only General nodes are split. The map records both helper edges so the direction getters
+		/// Only regular nodes are split. The map records both helper edges so the direction getters
 		/// can find the self-loop data.
 		/// </summary>
 		private List<PortLabelPlacer.SelfLoopData> SplitSelfLoops(Node node, LayoutGraph graph, HierarchicalLayoutContext context, IMapper<Edge, PortLabelPlacer.SelfLoopData> selfLoopMap)
 		{
 			List<PortLabelPlacer.SelfLoopData> list = new List<PortLabelPlacer.SelfLoopData>();
-			if (context.GetNodeContext(node).Type != HierarchicalLayoutNodeType.General)
+			if (context.GetNodeContext(node).Type != HierarchicalLayoutNodeType.Regular)
 			{
 				return list;
 			}
@@ -469,9 +469,9 @@ namespace W3
 								this.targetLabelGroups[edge] = null;
 							}
 							bool expandInReverseDirection;
-							// Groups are expanded in reverse when the two ends differ in K7UQ and
-							// agree in direction, or agree in K7UQ and differ in direction.
-							if (representativeGroup.K7UQ() == group.K7UQ())
+							// Groups are expanded in reverse when the two ends differ in IsUpward and
+							// agree in direction, or agree in IsUpward and differ in direction.
+							if (representativeGroup.IsUpward() == group.IsUpward())
 							{
 								expandInReverseDirection = (isOut != representativeIsOut);
 							}
@@ -479,9 +479,9 @@ namespace W3
 							{
 								expandInReverseDirection = (isOut == representativeIsOut);
 							}
-							foreach (EQJ label in group.z7Ul())
+							foreach (EQJ label in group.GetLabels())
 							{
-								representativeGroup.v7UR(label, expandInReverseDirection);
+								representativeGroup.AddLabel(label, expandInReverseDirection);
 							}
 						}
 					}
@@ -519,7 +519,7 @@ namespace W3
 			YList<Edge> mergedEdges = this.MergeGroupedEdges(graph, context, node, outRepresentatives, inRepresentatives);
 			// Merging has already run before this early return, so the representative maps are
 			// still filled in for nodes that are skipped.
-			if (context.GetNodeContext(node).Type != HierarchicalLayoutNodeType.General || !this.HasLabelGroups(node, context) || PortLabelPlacer.HasFixedPortTypes(node, context))
+			if (context.GetNodeContext(node).Type != HierarchicalLayoutNodeType.Regular || !this.HasLabelGroups(node, context) || PortLabelPlacer.HasFixedPortTypes(node, context))
 			{
 				return;
 			}
@@ -545,19 +545,19 @@ namespace W3
 			{
 				g7U3 group = PortLabelPlacer.GetLabelGroup(edge, context, this.sourceLabelGroups);
 				// Groups left unplaced are collapsed.
-				if (group != null && !group.a7UB())
+				if (group != null && !group.IsRegistered())
 				{
-					group.j7UG();
-					group.n7Ur();
+					group.RemoveLabelData();
+					group.Discard();
 				}
 			}
 			foreach (Edge edge in inEdges)
 			{
 				g7U3 group = PortLabelPlacer.GetLabelGroup(edge, context, this.targetLabelGroups);
-				if (group != null && !group.a7UB())
+				if (group != null && !group.IsRegistered())
 				{
-					group.j7UG();
-					group.n7Ur();
+					group.RemoveLabelData();
+					group.Discard();
 				}
 			}
 			this.AssignFreeCandidates(node, this.sideDistributor.TopEdges, PortSides.Top, context);
@@ -685,16 +685,16 @@ namespace W3
 					g7U3 sourceGroup = PortLabelPlacer.GetLabelGroup(originalEdge, context, this.sourceLabelGroups);
 					if (sourceGroup != null)
 					{
-						Node groupNode = sourceGroup.P7UJ();
+						Node groupNode = sourceGroup.GetNode();
 						if (groupNode == firstEdge.Target)
 						{
 							this.targetLabelGroups[firstEdge] = sourceGroup;
-							sourceGroup.O7Uo(true);
+							sourceGroup.FixSides(true);
 						}
 						else if (groupNode == secondEdge.Target)
 						{
 							this.targetLabelGroups[secondEdge] = sourceGroup;
-							sourceGroup.O7Uo(true);
+							sourceGroup.FixSides(true);
 						}
 						// The original edge's entry is cleared so its group is not placed twice.
 						this.sourceLabelGroups[originalEdge] = null;
@@ -702,16 +702,16 @@ namespace W3
 					g7U3 targetGroup = PortLabelPlacer.GetLabelGroup(originalEdge, context, this.targetLabelGroups);
 					if (targetGroup != null)
 					{
-						Node groupNode = targetGroup.P7UJ();
+						Node groupNode = targetGroup.GetNode();
 						if (groupNode == firstEdge.Target)
 						{
 							this.targetLabelGroups[firstEdge] = targetGroup;
-							targetGroup.O7Uo(false);
+							targetGroup.FixSides(false);
 						}
 						else if (groupNode == secondEdge.Target)
 						{
 							this.targetLabelGroups[secondEdge] = targetGroup;
-							targetGroup.O7Uo(false);
+							targetGroup.FixSides(false);
 						}
 						this.targetLabelGroups[originalEdge] = null;
 					}
@@ -731,32 +731,32 @@ namespace W3
 					g7U3 sourceGroup = PortLabelPlacer.GetLabelGroup(originalEdge, context, this.sourceLabelGroups);
 					if (sourceGroup != null)
 					{
-						Node groupNode = sourceGroup.P7UJ();
+						Node groupNode = sourceGroup.GetNode();
 						if (groupNode == firstEdge.Source)
 						{
 							this.sourceLabelGroups[firstEdge] = sourceGroup;
-							sourceGroup.O7Uo(false);
+							sourceGroup.FixSides(false);
 						}
 						else if (groupNode == secondEdge.Source)
 						{
 							this.sourceLabelGroups[secondEdge] = sourceGroup;
-							sourceGroup.O7Uo(false);
+							sourceGroup.FixSides(false);
 						}
 						this.sourceLabelGroups[originalEdge] = null;
 					}
 					g7U3 targetGroup = PortLabelPlacer.GetLabelGroup(originalEdge, context, this.targetLabelGroups);
 					if (targetGroup != null)
 					{
-						Node groupNode = targetGroup.P7UJ();
+						Node groupNode = targetGroup.GetNode();
 						if (groupNode == firstEdge.Source)
 						{
 							this.sourceLabelGroups[firstEdge] = targetGroup;
-							targetGroup.O7Uo(true);
+							targetGroup.FixSides(true);
 						}
 						else if (groupNode == secondEdge.Source)
 						{
 							this.sourceLabelGroups[secondEdge] = targetGroup;
-							targetGroup.O7Uo(true);
+							targetGroup.FixSides(true);
 						}
 						this.targetLabelGroups[originalEdge] = null;
 					}
@@ -798,8 +798,8 @@ namespace W3
 						}
 					}
 				}
-				// Groups that fail t7Uz are treated as absent.
-				if (group != null && group.t7Uz())
+				// Groups that are no longer alive are treated as absent.
+				if (group != null && group.IsAlive())
 				{
 					return group;
 				}
@@ -907,18 +907,18 @@ namespace W3
 			{
 				g7U3 group = PortLabelPlacer.GetLabelGroup(edge, context, labelGroups);
 				span += this.GetEdgeWidth(edge, group, context);
-				// The first group may hang past the left border by its leading part (E7UU), and
-				// the last group by its trailing part (X7UH). Only the part inside counts toward
+				// The first group may hang past the left border by its leading part (GetExtentBefore), and
+				// the last group by its trailing part (GetExtentAfter). Only the part inside counts toward
 				// the node width.
 				if (group != null && edge == edges.First)
 				{
-					span -= group.E7UU();
+					span -= group.GetExtentBefore();
 				}
 				// The Count > 1 test keeps a single edge from having both its leading and trailing
 				// parts subtracted from the same group.
 				if (group != null && edges.Count > 1 && edge == edges.Last)
 				{
-					span -= group.X7UH();
+					span -= group.GetExtentAfter();
 				}
 			}
 			// Adds 3.0 between neighbouring edges. Example: three edges of widths 10, 20 and 10
@@ -952,8 +952,8 @@ namespace W3
 
 		private double GetLabelGroupWidth(Edge edge, g7U3 group, HierarchicalLayoutContext context)
 		{
-			group.N7UO(this.GetVerticalDirection(edge, context));
-			group.J7U9(Side.Top);
+			group.SetDirection(this.GetVerticalDirection(edge, context));
+			group.SetSide(Side.Top);
 			return group.Width;
 		}
 
@@ -1002,8 +1002,8 @@ namespace W3
 
 		private double GetLabelGroupHeight(Edge edge, g7U3 group, HierarchicalLayoutContext context, bool atSource, bool leftSide)
 		{
-			group.N7UO(this.GetHorizontalDirection(edge, context, atSource, leftSide));
-			group.J7U9(leftSide ? Side.Left : Side.Right);
+			group.SetDirection(this.GetHorizontalDirection(edge, context, atSource, leftSide));
+			group.SetSide(leftSide ? Side.Left : Side.Right);
 			return group.Height;
 		}
 
@@ -1517,19 +1517,19 @@ namespace W3
 								if (group != null)
 								{
 									groups.Add(group);
-									ratios[group] = group.d7U1() / group.Width;
+									ratios[group] = group.GetLabelCount() / group.Width;
 									double groupWidth = group.Width;
 									// The else-if means a group that is both first and last has
 									// only its leading overhang removed.
-									if (group.w7Uj() == verticalEdges.First)
+									if (group.GetEdge() == verticalEdges.First)
 									{
-										groupWidth -= group.E7UU();
+										groupWidth -= group.GetExtentBefore();
 									}
-									else if (group.w7Uj() == verticalEdges.Last)
+									else if (group.GetEdge() == verticalEdges.Last)
 									{
-										groupWidth -= group.X7UH();
+										groupWidth -= group.GetExtentAfter();
 									}
-									double reducibleWidth = groupWidth - PortLabelPlacer.GetThickness(group.w7Uj(), this.context);
+									double reducibleWidth = groupWidth - PortLabelPlacer.GetThickness(group.GetEdge(), this.context);
 									reducibleWidths[group] = reducibleWidth;
 								}
 							}
@@ -1542,8 +1542,8 @@ namespace W3
 							{
 								if (!keptGroups.JYr(group))
 								{
-									group.j7UG();
-									group.n7Ur();
+									group.RemoveLabelData();
+									group.Discard();
 								}
 							}
 							if (this.owner.GetHorizontalSpan(verticalEdges, labelGroups, this.context) > availableWidth)
@@ -1589,7 +1589,7 @@ namespace W3
 					{
 						// With direct group content routing and no selected candidate, only the
 						// top and bottom sides are allowed.
-						return (side & (PortSides.Bottom | PortSides.Top)) != PortSides.None;
+						return (side & (PortSides.Bottom | PortSides.Top)) != 0;
 					}
 				}
 				EdgePortCandidates portCandidates = atSource ? edgeContext.SourcePortCandidates : edgeContext.TargetPortCandidates;
@@ -1601,7 +1601,7 @@ namespace W3
 				foreach (LayoutPortCandidate candidate in portCandidates.portCandidates)
 				{
 					PortSides sideForFlow = candidate.GetSideForFlow(new Direction?(HierarchicalLayout.DIR_DOWN));
-					if (!candidate.IsConcrete && (sideForFlow & side) != PortSides.None)
+					if (!candidate.IsConcrete && (sideForFlow & side) != 0)
 					{
 						return true;
 					}
@@ -1620,28 +1620,28 @@ namespace W3
 				}
 				NodeLayout layout = node.Layout;
 				double centerX = layout.X + layout.Width * 0.5;
-				group.N7UO(this.owner.GetVerticalDirection(edge, this.context));
+				group.SetDirection(this.owner.GetVerticalDirection(edge, this.context));
 				if (atSource)
 				{
-					group.J7U9(Side.Bottom);
+					group.SetSide(Side.Bottom);
 					PointD portLocation = new PointD(centerX, layout.Y + layout.Height);
 					edge.SourcePortLocation = portLocation;
 					this.context.ItemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFixed(edge, true, PortSides.Bottom));
-					group.A7UM(centerX - group.E7UU(), portLocation.Y + this.GetLabelDistance(group));
-					group.a7Us(portLocation);
+					group.Place(centerX - group.GetExtentBefore(), portLocation.Y + this.GetLabelDistance(group));
+					group.SetAnchor(portLocation);
 				}
 				else
 				{
-					group.J7U9(Side.Top);
+					group.SetSide(Side.Top);
 					PointD portLocation = new PointD(centerX, layout.Y);
 					edge.TargetPortLocation = portLocation;
 					this.context.ItemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFixed(edge, false, PortSides.Top));
 					// Top labels are placed above the port, at the group's height plus the label
 					// distance.
-					group.A7UM(centerX - group.E7UU(), portLocation.Y - group.Height - this.GetLabelDistance(group));
-					group.a7Us(portLocation);
+					group.Place(centerX - group.GetExtentBefore(), portLocation.Y - group.Height - this.GetLabelDistance(group));
+					group.SetAnchor(portLocation);
 				}
-				group.T7U8(this.owner.labelData);
+				group.Register(this.owner.labelData);
 			}
 
 			private void PlaceSingleSideEdge(Node node, Edge edge, IMapper<Edge, g7U3> labelGroups, bool atSource, bool leftSide)
@@ -1650,8 +1650,8 @@ namespace W3
 				NodeLayout layout = node.Layout;
 				if (group != null)
 				{
-					group.N7UO(this.owner.GetHorizontalDirection(edge, this.context, atSource, leftSide));
-					group.J7U9(leftSide ? Side.Left : Side.Right);
+					group.SetDirection(this.owner.GetHorizontalDirection(edge, this.context, atSource, leftSide));
+					group.SetSide(leftSide ? Side.Left : Side.Right);
 				}
 				PointD portLocation;
 				LayoutPortCandidate candidate;
@@ -1685,17 +1685,17 @@ namespace W3
 					{
 						x = portLocation.X + this.GetLabelDistance(group);
 					}
-					// Centred side placement starts the group E7UU above the port.
-					group.A7UM(x, portLocation.Y - group.E7UU());
-					group.a7Us(portLocation);
-					group.T7U8(this.owner.labelData);
+					// Centred side placement starts the group GetExtentBefore above the port.
+					group.Place(x, portLocation.Y - group.GetExtentBefore());
+					group.SetAnchor(portLocation);
+					group.Register(this.owner.labelData);
 				}
 			}
 
 			private double GetLabelDistance(g7U3 group)
 			{
 				double distance = 0.0;
-				switch (group.x7Ua())
+				switch (group.GetSide())
 				{
 				case Side.Left:
 					distance += this.nodeMargins.Value.Left;
@@ -1751,7 +1751,7 @@ namespace W3
 					// A single edge is centred on the side when its group extends no more than
 					// half the node height above and below the port. Otherwise it goes through the
 					// general spacing path.
-					if (group == null || (group.X7UH() <= halfHeight && group.E7UU() <= halfHeight))
+					if (group == null || (group.GetExtentAfter() <= halfHeight && group.GetExtentBefore() <= halfHeight))
 					{
 						this.PlaceSingleSideEdge(node, edge, isSource ? sourceGroups : targetGroups, isSource, true);
 						return;
@@ -1773,8 +1773,8 @@ namespace W3
 						if (group != null)
 						{
 							groups.Add(group);
-							ratios[group] = group.d7U1() / group.Width;
-							double reducibleHeight = group.Height - PortLabelPlacer.GetThickness(group.w7Uj(), this.context);
+							ratios[group] = group.GetLabelCount() / group.Width;
+							double reducibleHeight = group.Height - PortLabelPlacer.GetThickness(group.GetEdge(), this.context);
 							reducibleHeights[group] = reducibleHeight;
 						}
 					}
@@ -1784,8 +1784,8 @@ namespace W3
 					{
 						if (!keptGroups.JYr(group))
 						{
-							group.j7UG();
-							group.n7Ur();
+							group.RemoveLabelData();
+							group.Discard();
 						}
 					}
 					requiredHeight = this.owner.GetVerticalSpanAtNode(node, this.LeftEdges, sourceGroups, targetGroups, this.context, true);
@@ -1809,14 +1809,14 @@ namespace W3
 					double portY = y;
 					if (hasGroup)
 					{
-						group.N7UO(this.owner.GetHorizontalDirection(edge, this.context, isSource, true));
-						group.J7U9(Side.Left);
+						group.SetDirection(this.owner.GetHorizontalDirection(edge, this.context, isSource, true));
+						group.SetSide(Side.Left);
 						// The group sits left of the border by the label distance. Its top is the
-						// running y, and the port lies E7UU below that.
-						group.A7UM(x - group.Width - this.GetLabelDistance(group), y);
+						// running y, and the port lies GetExtentBefore below that.
+						group.Place(x - group.Width - this.GetLabelDistance(group), y);
 						y += group.Height;
-						portY += group.E7UU();
-						group.T7U8(this.owner.labelData);
+						portY += group.GetExtentBefore();
+						group.Register(this.owner.labelData);
 					}
 					double halfThickness = PortLabelPlacer.GetThickness(edge, this.context) * 0.5;
 					if (!hasGroup)
@@ -1843,7 +1843,7 @@ namespace W3
 					this.context.ItemFactory.SetSelectedPortCandidate(edge, isSource, LayoutPortCandidate.CreateFixed(PortSides.Left, new PointD?(portOffset), 0.0, 1, null));
 					if (group != null)
 					{
-						group.a7Us(portLocation);
+						group.SetAnchor(portLocation);
 					}
 					y += gap;
 				}
@@ -1863,7 +1863,7 @@ namespace W3
 					bool isSource = edge.Source == node;
 					g7U3 group = PortLabelPlacer.GetLabelGroup(edge, this.context, isSource ? sourceGroups : targetGroups);
 					double halfHeight = height * 0.5;
-					if (group == null || (group.X7UH() <= halfHeight && group.E7UU() <= halfHeight))
+					if (group == null || (group.GetExtentAfter() <= halfHeight && group.GetExtentBefore() <= halfHeight))
 					{
 						this.PlaceSingleSideEdge(node, edge, isSource ? sourceGroups : targetGroups, isSource, false);
 						return;
@@ -1885,8 +1885,8 @@ namespace W3
 						if (group != null)
 						{
 							groups.Add(group);
-							ratios[group] = group.d7U1() / group.Width;
-							double reducibleHeight = group.Height - PortLabelPlacer.GetThickness(group.w7Uj(), this.context);
+							ratios[group] = group.GetLabelCount() / group.Width;
+							double reducibleHeight = group.Height - PortLabelPlacer.GetThickness(group.GetEdge(), this.context);
 							reducibleHeights[group] = reducibleHeight;
 						}
 					}
@@ -1896,8 +1896,8 @@ namespace W3
 					{
 						if (!keptGroups.JYr(group))
 						{
-							group.j7UG();
-							group.n7Ur();
+							group.RemoveLabelData();
+							group.Discard();
 						}
 					}
 					requiredHeight = this.owner.GetVerticalSpanAtNode(node, this.RightEdges, sourceGroups, targetGroups, this.context, false);
@@ -1921,12 +1921,12 @@ namespace W3
 					double portY = y;
 					if (hasGroup)
 					{
-						group.N7UO(this.owner.GetHorizontalDirection(edge, this.context, isSource, false));
-						group.J7U9(Side.Right);
-						group.A7UM(x + this.GetLabelDistance(group), y);
+						group.SetDirection(this.owner.GetHorizontalDirection(edge, this.context, isSource, false));
+						group.SetSide(Side.Right);
+						group.Place(x + this.GetLabelDistance(group), y);
 						y += group.Height;
-						portY += group.E7UU();
-						group.T7U8(this.owner.labelData);
+						portY += group.GetExtentBefore();
+						group.Register(this.owner.labelData);
 					}
 					double halfThickness = PortLabelPlacer.GetThickness(edge, this.context) * 0.5;
 					if (!hasGroup)
@@ -1951,7 +1951,7 @@ namespace W3
 					this.context.ItemFactory.SetSelectedPortCandidate(edge, isSource, LayoutPortCandidate.CreateFixed(PortSides.Right, new PointD?(portOffset), 0.0, 1, null));
 					if (group != null)
 					{
-						group.a7Us(portLocation);
+						group.SetAnchor(portLocation);
 					}
 					y += gap;
 				}
@@ -1986,20 +1986,20 @@ namespace W3
 						double trailingWidth;
 						if (group != null)
 						{
-							group.N7UO(this.owner.GetVerticalDirection(edge, this.context));
-							group.J7U9(Side.Top);
-							group.T7U8(this.owner.labelData);
+							group.SetDirection(this.owner.GetVerticalDirection(edge, this.context));
+							group.SetSide(Side.Top);
+							group.Register(this.owner.labelData);
 							if (edge == this.TopEdges.First)
 							{
-								group.A7UM(x - group.E7UU(), y - group.Height - this.GetLabelDistance(group));
+								group.Place(x - group.GetExtentBefore(), y - group.Height - this.GetLabelDistance(group));
 								portX = x;
 							}
 							else
 							{
-								group.A7UM(x, y - group.Height - this.GetLabelDistance(group));
-								portX = x + group.E7UU();
+								group.Place(x, y - group.Height - this.GetLabelDistance(group));
+								portX = x + group.GetExtentBefore();
 							}
-							trailingWidth = group.X7UH();
+							trailingWidth = group.GetExtentAfter();
 						}
 						else
 						{
@@ -2017,7 +2017,7 @@ namespace W3
 						x = portX + trailingWidth + gap + 3.0;
 						if (group != null)
 						{
-							group.a7Us(portLocation);
+							group.SetAnchor(portLocation);
 						}
 					}
 				}
@@ -2049,20 +2049,20 @@ namespace W3
 						double portX;
 						if (group != null)
 						{
-							group.N7UO(this.owner.GetVerticalDirection(edge, this.context));
-							group.J7U9(Side.Bottom);
-							group.T7U8(this.owner.labelData);
+							group.SetDirection(this.owner.GetVerticalDirection(edge, this.context));
+							group.SetSide(Side.Bottom);
+							group.Register(this.owner.labelData);
 							if (edge == this.BottomEdges.First)
 							{
-								group.A7UM(x - group.E7UU(), y + this.GetLabelDistance(group));
+								group.Place(x - group.GetExtentBefore(), y + this.GetLabelDistance(group));
 								portX = x;
 							}
 							else
 							{
-								group.A7UM(x, y + this.GetLabelDistance(group));
-								portX = x + group.E7UU();
+								group.Place(x, y + this.GetLabelDistance(group));
+								portX = x + group.GetExtentBefore();
 							}
-							trailingWidth = group.X7UH();
+							trailingWidth = group.GetExtentAfter();
 						}
 						else
 						{
@@ -2079,7 +2079,7 @@ namespace W3
 						x = portX + trailingWidth + gap + 3.0;
 						if (group != null)
 						{
-							group.a7Us(portLocation);
+							group.SetAnchor(portLocation);
 						}
 					}
 				}
