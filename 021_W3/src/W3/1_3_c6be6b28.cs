@@ -499,7 +499,7 @@ namespace W3 {
             Stages.Get<zaldaNia.Layout.ComponentLayout>().Enabled = false;
         }
         protected void AddDefaultModule() {
-            AddModule(new tgjs());
+            AddModule(new QualityConfigurator());
         }
         protected void AddStandardModule() {
             AddModule(new QgDL());

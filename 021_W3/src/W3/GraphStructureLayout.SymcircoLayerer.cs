@@ -72,9 +72,9 @@ namespace W3
       isOnCircle = graph.CreateNodeDataMap<bool>();
       {
         ForceDirectedLayoutCore selectionPartitioner = new ForceDirectedLayoutCore(false);
-        tgjs algorithm = new tgjs();
+        QualityConfigurator algorithm = new QualityConfigurator();
         selectionPartitioner.AddModule(algorithm);
-        selectionPartitioner.lgvA(true);
+        selectionPartitioner.PrimaryStateOption = true;
         // The time budget grows sublinearly with the number of inner nodes, with a 500 ms floor:
         // 100 inner nodes give 1000*100^0.75, about 31.6 seconds.
         long milliseconds = (long) System.Math.Max(1000.0*System.Math.Pow(graph.Nodes.Count - GetNodeOrder().Count, 0.75), 500.0);
@@ -191,7 +191,7 @@ namespace W3
       return circlePlacer.ogDS();
     }
 
-    private double PlaceWithForces(ForceDirectedLayoutCore partitioner, double minimumNodeLayerDistance, int minimumCircleSize, tgjs algorithm)
+    private double PlaceWithForces(ForceDirectedLayoutCore partitioner, double minimumNodeLayerDistance, int minimumCircleSize, QualityConfigurator algorithm)
     {
       LayoutGraph workGraph = GetGraph();
       nodeForces = workGraph.CreateNodeDataMap<double>();
@@ -241,7 +241,7 @@ namespace W3
 
       partitioner.DistanceParameter = GetMinimumNodeDistance();
       partitioner.LengthParameter = GetMinimumNodeDistance();
-      algorithm.kgwW(2.0);
+      algorithm.SetSecondCountValue(2.0);
 
       partitioner.RunCore(workGraph);
 
@@ -264,7 +264,7 @@ namespace W3
       return radius;
     }
 
-    private double RefineLayout(ForceDirectedLayoutCore partitioner, double radius, tgjs algorithm, double minNodeLayerDistance)
+    private double RefineLayout(ForceDirectedLayoutCore partitioner, double radius, QualityConfigurator algorithm, double minNodeLayerDistance)
     {
       if(IsAutomaticRadius() && IsFromSketchMode())
       {
@@ -285,7 +285,7 @@ namespace W3
         radius = initialRadius;
       }
 
-      algorithm.KgwO(3.0);
+      algorithm.SetFirstCountValue(3.0);
       partitioner.LengthParameter = minNodeLayerDistance;
       partitioner.DistanceParameter = minNodeLayerDistance;
 
@@ -652,9 +652,9 @@ namespace W3
       isOnCircle = graph.CreateNodeDataMap<bool>();
       orderedNodes = new YList<Node>(selection);
       ForceDirectedLayoutCore selectionPartitioner = new ForceDirectedLayoutCore(false);
-      tgjs algorithm = new tgjs();
+      QualityConfigurator algorithm = new QualityConfigurator();
       selectionPartitioner.AddModule(algorithm);
-      selectionPartitioner.lgvA(true);
+      selectionPartitioner.PrimaryStateOption = true;
       selectionPartitioner.AddIterationHandler(new yylM());
       selectionPartitioner.AddIterationHandler(new vylx(this));
       nodeCount = graph.Nodes.Count;

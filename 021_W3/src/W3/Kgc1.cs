@@ -13,7 +13,7 @@ namespace W3 {
   internal sealed class SwapAnnealingOptimizer {
     public static readonly zaldaNia.Layout.Graph.NodeDataKey<bool> MarkerKey = bXdP.yXW7;
 
-    private readonly YgaN costFunction;
+    private readonly TabularSwapScorer costFunction;
     private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
     private readonly HRQ random;
 
@@ -39,13 +39,13 @@ namespace W3 {
     private int maxIterations = 2147483647;
     private int maxRounds = 1000;
 
-    public SwapAnnealingOptimizer(zaldaNia.Layout.Graph.LayoutGraph graph, HRQ random, YgaN costFunction) {
+    public SwapAnnealingOptimizer(zaldaNia.Layout.Graph.LayoutGraph graph, HRQ random, TabularSwapScorer costFunction) {
       this.graph = graph;
       this.random = random;
       this.costFunction = costFunction;
     }
 
-    public YgaN CostFunction {
+    public TabularSwapScorer CostFunction {
       get { return costFunction; }
     }
 
@@ -58,7 +58,7 @@ namespace W3 {
      */
     private double Anneal(System.Collections.Generic.List<System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>> levels, int[] positions, System.Func<bool> isCanceled) {
       CostFunction.Prepare(graph);
-      double currentCost = CostFunction.mga3();
+      double currentCost = CostFunction.CalculateScore();
       // Each temperature gets at least two steps, and about two per node in larger graphs.
       int stepsPerTemperature = System.Math.Max(2, (int)(2 * graph.Nodes.Count));
       double temperature = 10;
@@ -73,7 +73,7 @@ namespace W3 {
           // The swap happens first so the cost can be measured; rejected swaps are undone by
           // swapping again, since a swap is its own inverse.
           Swap(first, second, positions, CostFunction);
-          double newCost = CostFunction.mga3();
+          double newCost = CostFunction.CalculateScore();
           if (SwapFilter(first, second, positions)) {
             // Zero cost cannot be beaten, so the search stops right away.
             if (newCost == 0) {
@@ -99,8 +99,8 @@ namespace W3 {
     /// The cost function takes out the pair's contribution before the move and adds it back after,
     /// so the running total stays consistent.
     /// </summary>
-    private static void Swap(zaldaNia.Layout.Graph.Node first, zaldaNia.Layout.Graph.Node second, int[] positions, YgaN cost) {
-      cost.YNjr(first, second);
+    private static void Swap(zaldaNia.Layout.Graph.Node first, zaldaNia.Layout.Graph.Node second, int[] positions, TabularSwapScorer cost) {
+      cost.BeforeSwap(first, second);
       zaldaNia.Geometry.PointD firstCenter = first.Layout.Center;
       zaldaNia.Geometry.PointD secondCenter = second.Layout.Center;
       first.Layout.Center = secondCenter;
@@ -108,7 +108,7 @@ namespace W3 {
       int position = positions[first.Index];
       positions[first.Index] = positions[second.Index];
       positions[second.Index] = position;
-      cost.UNjo(first, second);
+      cost.AfterSwap(first, second);
     }
 
     private bool Accept(double delta, double temperature, HRQ random) {
@@ -156,7 +156,7 @@ namespace W3 {
 
     private System.Collections.Generic.List<ig9l> CreateCandidates(int count) {
       System.Collections.Generic.List<ig9l> candidates = new System.Collections.Generic.List<ig9l>();
-      double cost = CostFunction.mga3();
+      double cost = CostFunction.CalculateScore();
       int[] positions = new int[graph.Nodes.Count];
       for (int i = 0; i < positions.Length; i++) {
         positions[i] = i;
@@ -283,7 +283,7 @@ namespace W3 {
     }
   }
 
-  internal class LevelDistanceCost : YgaN {
+  internal class LevelDistanceCost : TabularSwapScorer {
     private bool includeLabels;
     private zaldaNia.Geometry.RectD[] levelBounds = new zaldaNia.Geometry.RectD[0];
     private int[] levelSizes = new int[0];
@@ -386,31 +386,31 @@ namespace W3 {
       base.Prepare(a);
       penalty = 0;
       foreach (zaldaNia.Layout.Graph.Edge edge in a.Edges) {
-        if (XgaL()) {
+        if (OptimizesCrossings()) {
           penalty += GetEdgePenalty(edge);
         }
       }
       // The level penalty is added on top of the base cost and is also tracked separately, so
       // later swaps can adjust both.
-      agaj(FgaS() + penalty);
+      SetCrossingScore(GetCrossingScore() + penalty);
     }
 
-    public override void YNjr(zaldaNia.Layout.Graph.Node a, zaldaNia.Layout.Graph.Node b) {
-      base.YNjr(a, b);
-      if (XgaL()) {
+    public override void BeforeSwap(zaldaNia.Layout.Graph.Node a, zaldaNia.Layout.Graph.Node b) {
+      base.BeforeSwap(a, b);
+      if (OptimizesCrossings()) {
         // Before the move, the old penalty of the edges at these nodes is removed; UNjo adds it
         // back once the nodes have moved.
         double change = GetPenalty(a, b);
-        agaj(FgaS() - change);
+        SetCrossingScore(GetCrossingScore() - change);
         penalty -= change;
       }
     }
 
-    public override void UNjo(zaldaNia.Layout.Graph.Node a, zaldaNia.Layout.Graph.Node b) {
-      base.UNjo(a, b);
-      if (XgaL()) {
+    public override void AfterSwap(zaldaNia.Layout.Graph.Node a, zaldaNia.Layout.Graph.Node b) {
+      base.AfterSwap(a, b);
+      if (OptimizesCrossings()) {
         double change = GetPenalty(a, b);
-        agaj(FgaS() + change);
+        SetCrossingScore(GetCrossingScore() + change);
         penalty += change;
       }
     }

@@ -59,12 +59,12 @@ namespace W3
             iterationLimit = value;
         }
 
-        public YgaN dg9s()
+        public TabularSwapScorer dg9s()
         {
             return style;
         }
 
-        public void tg96(YgaN value)
+        public void tg96(TabularSwapScorer value)
         {
             style = value;
         }
@@ -113,7 +113,7 @@ namespace W3
         /// <summary>
         /// Default style passed to the optimizer created in CreateOptimizer.
         /// </summary>
-        private YgaN style = new LevelDistanceCost(false, eg9P.qg9O | eg9P.qg9r, 1, 1);
+        private TabularSwapScorer style = new LevelDistanceCost(false, eg9P.qg9O | eg9P.qg9r, 1, 1);
 
         private DateTime startTime;
         #endregion

@@ -32,7 +32,7 @@ namespace W3 {
             var constraintOgmlMapping = new V27<Node, ConstraintNode>();
             // Copies each element and records which node maps to the copy; elements with no mapped
             // node are left out of the new mapping.
-            var constraintOgml = ogml.XgRj((element, constraintElement) => {
+            var constraintOgml = ogml.CreateNested((element, constraintElement) => {
                 var ogMlNode = ogmlMapping.x2x()[element];
                 if (ogMlNode != null) {
                     constraintOgmlMapping.o2R(ogMlNode, constraintElement);
@@ -51,23 +51,23 @@ namespace W3 {
         public IEnumerable<System.Tuple<ICollection<Node>, LayoutConstraint, ICollection<Node>>> GetConstraints() {
             // ToArray snapshots the constraints, so adding more while enumerating the result
             // cannot disturb it.
-            return constraints.ODO().ToArray();
+            return constraints.GetTriples().ToArray();
         }
 
         public bool HasConstraints() {
-            return constraints.vDs();
+            return constraints.IsConstraintsFlagSet();
         }
 
         public bool IsConstrained(Node node) {
-            return constraints.cD9(node);
+            return constraints.HasConstraints(node);
         }
 
         public void AddNodeConstraint([NotNull] Node node, [NotNull] LayoutConstraint predicate) {
-            constraints.HDh(node, predicate);
+            constraints.AddConstraint(node, predicate);
         }
 
 	    public void AddConstraint([NotNull] LayoutConstraint predicate) {
-            constraints.SDF(predicate);
+            constraints.AddConstraints(new Node[0], predicate);
 		}
 
 	    public void Restore() {
@@ -81,69 +81,69 @@ namespace W3 {
         }
 
         public void AddSeparationConstraint([NotNull] IEnumerable<Node> nodes, double minimumDistance = 0) {
-            constraints.uDj(nodes, new LayoutConstraint.tyX6(minimumDistance));
+            constraints.AddConstraints(nodes, new LayoutConstraint.ValueConstraint(minimumDistance));
         }
 
         public void AddAxisSeparationConstraint([NotNull] IEnumerable<Node> nodes, bool x, double minimumDistance = 0) {
-            constraints.uDj(nodes, new LayoutConstraint.cyXp(x, minimumDistance));
+            constraints.AddConstraints(nodes, new LayoutConstraint.FlaggedValueConstraint(x, minimumDistance));
         }
 
         public void AddOrientedDistanceConstraint([NotNull] Node node1, [NotNull] Node node2, double distance, ConstraintOrientation orientation) {
-            constraints.yDS(node1, new LayoutConstraint.oy53(distance, orientation), node2);
+            constraints.AddConstraint(node1, new LayoutConstraint.OrientedNodeDistanceConstraint(distance, orientation), node2);
         }
 
         public void AddDistanceConstraint([NotNull] Node node1, [NotNull] Node node2, double distance) {
-            constraints.yDS(node1, new LayoutConstraint.vy5M(distance), node2);
+            constraints.AddConstraint(node1, new LayoutConstraint.NodeDistanceConstraint(distance), node2);
         }
 
         public void AddOffsetConstraint([NotNull] IEnumerable<Node> nodes, double xDeltaDistance, double yDeltaDistance) {
-            constraints.uDj(nodes, new LayoutConstraint.syXz(xDeltaDistance, yDeltaDistance));
+            constraints.AddConstraints(nodes, new LayoutConstraint.SizeConstraint(xDeltaDistance, yDeltaDistance));
         }
 
         public void AddBoundsConstraint([NotNull] IEnumerable<Node> nodes, double xMin, double xMax, double yMin, double yMax) {
-            constraints.uDj(nodes, new LayoutConstraint.Wy57(xMin, xMax, yMin, yMax));
+            constraints.AddConstraints(nodes, new LayoutConstraint.BoundsConstraint(xMin, yMin, xMax, yMax));
         }
 
         public void AddOrderConstraint([NotNull] IEnumerable<Node> nodes, ConstraintOrientation orientation, double minimumDistance = 0) {
-            constraints.uDj(nodes, new LayoutConstraint.ryXw(orientation, minimumDistance));
+            constraints.AddConstraints(nodes, new LayoutConstraint.AlignmentConstraint(orientation, minimumDistance));
         }
 
         public void AddSpacingConstraint([NotNull] IEnumerable<Node> nodes, ConstraintOrientation orientation, double distance) {
-            constraints.uDj(nodes, new LayoutConstraint.GyXc(orientation, distance));
+            constraints.AddConstraints(nodes, new LayoutConstraint.DistributionConstraint(orientation, distance));
         }
 
         public void AddSpacingConstraint([NotNull] IEnumerable<Node> nodes, ConstraintOrientation orientation) {
             // -1 is passed as the distance for the overload that takes none.
-            constraints.uDj(nodes, new LayoutConstraint.GyXc(orientation, -1));
+            constraints.AddConstraints(nodes, new LayoutConstraint.DistributionConstraint(orientation, -1));
         }
 
         public void AddAlignmentConstraint([NotNull] IEnumerable<Node> nodes, ConstraintOrientation orientation) {
-            constraints.uDj(nodes, new LayoutConstraint.Gy5P(orientation));
+            constraints.AddConstraints(nodes, new LayoutConstraint.OrderConstraint(orientation));
         }
 
         public void AddCenteringConstraint([NotNull] IEnumerable<Node> nodes, ConstraintOrientation orientation) {
-            constraints.uDj(nodes, new LayoutConstraint.uyXK(orientation));
+            constraints.AddConstraints(nodes, new LayoutConstraint.SequenceConstraint(orientation));
         }
 
         public void AddGroupDistanceConstraint([NotNull] IEnumerable<Node> nodes1, [NotNull] IEnumerable<Node> nodes2, ConstraintOrientation orientation, double distance) {
-            constraints.uDj(nodes1, new LayoutConstraint.jyXo(orientation, distance), nodes2);
+            constraints.AddConstraints(nodes1, new LayoutConstraint.SeparationConstraint(orientation, distance), nodes2);
         }
 
         internal DgN6 CreateTranslatorContext(LayoutGraph layoutGraph) {
             var layoutConstraintTranslatorContext = new DgN6();
             // Every stored constraint is translated in insertion order into one shared translator
             // context.
-            foreach (var t in constraints.ODO()) {
+            foreach (var t in constraints.GetTriples()) {
                 var subGraph = t.Item1;
                 var predicate = t.Item2;
                 var superGraph = t.Item3;
-                predicate.kNoy(subGraph, superGraph, layoutConstraintTranslatorContext);
+                predicate.Apply(subGraph, superGraph, layoutConstraintTranslatorContext);
             }
             return layoutConstraintTranslatorContext;
         }
 
         internal OrganicConstraintContext(LayoutGraph graph, ConstraintCollection<ConstraintNode> constraintOgml, V27<Node, ConstraintNode> constraintOgmlMapping) {
-            constraints = new bDM<Node, ConstraintNode, LayoutConstraint>(
+            constraints = new ConstraintMapper<Node, ConstraintNode, LayoutConstraint>(
                 constraintOgml,
                 constraintOgmlMapping,
                 translationContext => new ConstraintNode(constraintOgml));
@@ -170,11 +170,11 @@ namespace W3 {
         private static ConstraintCollection<ConstraintNode> CopyConstraintElements(IEnumerable<Node> layoutGraphNodes, zaldaNia.Utils.IMapper<Node, ConstraintNode> ogmlMapping, V27<Node, ConstraintNode> mapping) {
             // Falls back to an empty collection when the copy yields null, so callers never
             // receive null.
-            return bDM<Node, ConstraintNode, LayoutConstraint>.UD0<Node, ConstraintCollection<ConstraintNode>>(layoutGraphNodes, ogmlMapping, mapping, element => element.Constraints) ?? new ConstraintCollection<ConstraintNode>();
+            return ConstraintMapper<Node, ConstraintNode, LayoutConstraint>.RegisterMappings<Node, ConstraintCollection<ConstraintNode>>(layoutGraphNodes, ogmlMapping, mapping, element => element.Constraints) ?? new ConstraintCollection<ConstraintNode>();
         }
 
         private readonly System.Action _scopeDisposeAction;
-        private readonly bDM<Node, ConstraintNode, LayoutConstraint> constraints;
+        private readonly ConstraintMapper<Node, ConstraintNode, LayoutConstraint> constraints;
     }
 	
 }

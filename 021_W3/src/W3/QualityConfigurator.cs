@@ -37,7 +37,7 @@ internal class QualityConfigurator : GgS4
         effortParameter.dgbr(ggbl.hgbv);
         effortParameter.ugbS(0.0);
         // The threshold parameter is bounded to 0 to 1 and starts at 0.01.
-        thresholdParameter = new ggbl((ygUt)new egb1(), ggbl.ggbJ, 0.0, 1.0);
+        thresholdParameter = new ggbl(new RandomForceCalculator(), ggbl.ggbJ, 0.0, 1.0);
         thresholdParameter.dgbr(ggbl.Fgbq);
         thresholdParameter.ugbS(0.01);
     }

@@ -8,7 +8,7 @@ namespace W3 {
     ///	Abstract base class to represent algorithms that calculate forces between 
     ///	{@link ggvt.JyAo nodes}.
     ///	</summary>
-    internal abstract class igUT : tgjs {
+    internal abstract class igUT : QualityConfigurator {
         /// <summary>
         ///	Represents the weight that scales the forces.
         ///	</summary>

@@ -50,36 +50,36 @@ namespace W3
             }
         }
 
-        internal override ygUt QNjm()
+        internal override ygUt CreateFirstCountProvider()
         {
             return new EdgeAttractionForce(this);
         }
 
-        internal override ygUt bNjA()
+        internal override ygUt CreateSecondCountProvider()
         {
             return new NodeRepulsionForce();
         }
 
-        public override int BNjE()
+        public override int GetSecondCount()
         {
-            // The exponent is read from the repulsion force built in bNjA, so Tgwj must hold that
-            // instance.
-            return ((NodeRepulsionForce)Tgwj.cgbj()).GetExponent();
+            // The exponent is read from the repulsion force built in CreateSecondCountProvider, so
+            // secondCountParameter must hold that instance.
+            return ((NodeRepulsionForce)secondCountParameter.cgbj()).GetExponent();
         }
 
-        public override void lNj3(int nesterovOuterForce)
+        public override void SetSecondCount(int nesterovOuterForce)
         {
-            ((NodeRepulsionForce)Tgwj.cgbj()).SetExponent(nesterovOuterForce);
+            ((NodeRepulsionForce)secondCountParameter.cgbj()).SetExponent(nesterovOuterForce);
         }
 
-        public override int xNjY()
+        public override int GetFirstCount()
         {
-            return ((EdgeAttractionForce)SgwD.cgbj()).GetExponent();
+            return ((EdgeAttractionForce)firstCountParameter.cgbj()).GetExponent();
         }
 
-        public override void cNj1(int nesterovEdgeForce)
+        public override void SetFirstCount(int nesterovEdgeForce)
         {
-            ((EdgeAttractionForce)SgwD.cgbj()).SetExponent(nesterovEdgeForce);
+            ((EdgeAttractionForce)firstCountParameter.cgbj()).SetExponent(nesterovEdgeForce);
         }
 
         internal static bool IsRigid(ggvt.JyAo rigid)

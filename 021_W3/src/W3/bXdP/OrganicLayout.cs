@@ -42,8 +42,6 @@ namespace W3
     internal static readonly EdgeDataKey<double?> vXgS = new EdgeDataKey<double?>("bXdP.vXgS");
     /// <summary>The key behind ScopeDataKey.</summary>
     internal static readonly NodeDataKey<OrganicScope> fXgD = new NodeDataKey<OrganicScope>("bXdP.fXgD");
-    /// <summary>The key behind Kgev.</summary>
-    internal static readonly NodeDataKey<W3.VgRu> TXgQ = new NodeDataKey<W3.VgRu>("bXdP.TXgQ");
     /// <summary>The key behind xgM7.</summary>
     internal static readonly ValueDataKey<bool> qXgx = new ValueDataKey<bool>("bXdP.qXgx");
     /// <summary>The key behind egMx.</summary>

@@ -30,7 +30,7 @@ namespace zaldaNia.Layout.Organic {
 		private readonly W3.UgUq organicLayout;
 		private readonly OBNOTO.TgjV timeSpanStopCriterion;
 		private double compactnessFactor;
-		private readonly W3.tgjs multiscaleStopCriterion;
+		private readonly W3.QualityConfigurator multiscaleStopCriterion;
 		private ShapeConstraint shapeConstraint = Organic.ShapeConstraint.None;
 		private LayoutGraph layoutGraph;
 
@@ -44,7 +44,7 @@ namespace zaldaNia.Layout.Organic {
 			timeSpanStopCriterion = new OBNOTO.TgjV();
 			organicLayout.mgv8(timeSpanStopCriterion);
 
-			multiscaleStopCriterion = new W3.tgjs();
+			multiscaleStopCriterion = new W3.QualityConfigurator();
 			// Sets the default through the property so the threshold tuning below is applied, not
 			// just the field.
 			CompactnessFactor = 0.4;
@@ -68,16 +68,16 @@ namespace zaldaNia.Layout.Organic {
 					throw new ArgumentException("Compactness must lie within [0,1]");
 				}
 				compactnessFactor = value;
-				multiscaleStopCriterion.bgwi(value);
+				multiscaleStopCriterion.SetQuality(value);
 				// Values in [0.4, 0.5) always reset three criterion settings; values of 0.5 and
 				// above only set mgw8 to 0.05 when Rgwx() is 0; below 0.4 only bgwi is applied.
 				if (value >= 0.4) {
 					if (value < 0.5) {
-						multiscaleStopCriterion.mgw8(0.05);
-						multiscaleStopCriterion.cNj1(1);
-						multiscaleStopCriterion.lNj3(2);
-					} else if (multiscaleStopCriterion.Rgwx() == 0) {
-						multiscaleStopCriterion.mgw8(0.05);
+						multiscaleStopCriterion.SetEffortValue(0.05);
+						multiscaleStopCriterion.SetFirstCount(1);
+						multiscaleStopCriterion.SetSecondCount(2);
+					} else if (multiscaleStopCriterion.GetEffortValue() == 0) {
+						multiscaleStopCriterion.SetEffortValue(0.05);
 					}
 				}
 			}
