@@ -27,7 +27,7 @@ namespace W3 {
     protected internal IList<Bgih> substructures;
     protected IMapper<Node, object> nodeTypes;
     protected int minimumSize;
-    protected lgP9 nodeConstraints;
+    protected OrganicScopeData nodeConstraints;
     private IMapper<Node, bool> clusterNodes;
     private IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors;
     private HashSet<Node> excludedNodes;
@@ -61,7 +61,7 @@ namespace W3 {
         excludedNodes = groupNodes;
       }
       clusterNodes = graph.Context.GetItemData<bool>(OrganicLayout.egMx);
-      nodeConstraints = graph.Context.GetData<lgP9>(lgP9.IgOi);
+      nodeConstraints = graph.Context.GetData<OrganicScopeData>(OrganicScopeData.DataKey);
       cellDescriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
 
       nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
@@ -126,7 +126,7 @@ namespace W3 {
     {
       if (nodeConstraints == null) return false;
       // The node is rejected when either constraint check fails.
-      return !nodeConstraints.ygO5(node) || !nodeConstraints.AgON(node);
+      return !nodeConstraints.IsCore(node) || !nodeConstraints.IsLaidOut(node);
     }
 
     /// <summary>
@@ -136,7 +136,7 @@ namespace W3 {
     /// <returns><code>true</code> iff the node is fixed.</returns>
     protected bool IsFixedNode(Node node)
     {
-      return nodeConstraints != null && nodeConstraints.zgOW(node);
+      return nodeConstraints != null && nodeConstraints.IsInsideFixedGroup(node);
     }
 
     protected internal virtual object getSubstructureType(Node node)
@@ -392,17 +392,17 @@ namespace W3 {
         while (enumerator.MoveNext())
         {
           YList<Node> nodes = enumerator.Current;
-          defs.Add(new GgGt(nodes, graph, algorithm));
+          defs.Add(new GroupSubstructure(nodes, graph, algorithm));
         }
       }
       return defs;
     }
 
-    protected bool IsGroupSubstructure(lgP9 constraints, LayoutGraphGrouping grouping, oXNU orientedGraph, Node node)
+    protected bool IsGroupSubstructure(OrganicScopeData constraints, LayoutGraphGrouping grouping, oXNU orientedGraph, Node node)
     {
       // must be group
       // all children may not be group or fixed
-      if (grouping.IsGroupNode(node) && IsAllowedInSubstructure(node) && grouping.GetChildren(node).Count >= minimumSize && !constraints.WgOd(node) && (!IsWithoutInterEdgesScope() || HasNoInterEdges(orientedGraph, node))
+      if (grouping.IsGroupNode(node) && IsAllowedInSubstructure(node) && grouping.GetChildren(node).Count >= minimumSize && !constraints.HasFixingPolicy(node) && (!IsWithoutInterEdgesScope() || HasNoInterEdges(orientedGraph, node))
         && (!IsWithoutEdgesScope() || HasChildrenWithoutEdges(grouping, node)) && HasOnlySimpleChildren(grouping, node))
       {
         return true;
@@ -452,7 +452,7 @@ namespace W3 {
       LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
       oXNU orientedGraph = new oXNU(grouping);
       W3e<YList<Node>> groupLists = new W3e<YList<Node>>();
-      lgP9 constraints = graph.Context.GetData<lgP9>(lgP9.IgOi);
+      OrganicScopeData constraints = graph.Context.GetData<OrganicScopeData>(OrganicScopeData.DataKey);
 
       foreach (Node node in graph.Nodes)
       {

@@ -12,7 +12,7 @@ namespace W3
     /// </summary>
     internal sealed class SubstructureHandler
     {
-        private readonly List<JgO6> handlers;
+        private readonly List<SubstructureManager> handlers;
         private readonly YList<Edge> reversedEdges;
         private IMapper<Node, Bgih> nodeToSubstructure;
         private LayoutGraphGrouping grouping;
@@ -28,15 +28,15 @@ namespace W3
         /// default value, so an all-default layout gets no handlers and every other method returns
         /// early.
         /// </summary>
-        private List<JgO6> CreateHandlers(OrganicLayout layout)
+        private List<SubstructureManager> CreateHandlers(OrganicLayout layout)
         {
-            List<JgO6> result = new List<JgO6>();
+            List<SubstructureManager> result = new List<SubstructureManager>();
             // One node-to-substructure map is shared by all handlers, so a node claimed by an
             // earlier handler is visible to the later ones.
             this.nodeToSubstructure = zaldaNia.Utils.Mappers.CreateMapper<Node, Bgih>();
             if (layout.GroupSubstructureScope != default)
             {
-                result.Add(new BgrD(layout, this.nodeToSubstructure));
+                result.Add(new GroupManager(layout, this.nodeToSubstructure));
             }
             if (layout.CycleSubstructureStyle != default)
             {
@@ -44,7 +44,7 @@ namespace W3
             }
             if (layout.TreeSubstructureStyle != default)
             {
-                result.Add(new agST(layout, this.nodeToSubstructure));
+                result.Add(new TreeSubstructureHandler(layout, this.nodeToSubstructure));
             }
             if (layout.StarSubstructureStyle != default)
             {
@@ -52,7 +52,7 @@ namespace W3
             }
             if (layout.ChainSubstructureStyle != default)
             {
-                result.Add(new Fgra(layout, this.nodeToSubstructure));
+                result.Add(new ChainManager(layout, this.nodeToSubstructure));
             }
             if (layout.ParallelSubstructureStyle != default)
             {
@@ -61,7 +61,7 @@ namespace W3
             return result;
         }
 
-        internal List<JgO6> GetHandlers()
+        internal List<SubstructureManager> GetHandlers()
         {
             return this.handlers;
         }
@@ -71,7 +71,7 @@ namespace W3
         /// </summary>
         public bool HasHandlers()
         {
-            return !vu.yR<JgO6>(this.handlers);
+            return !vu.yR<SubstructureManager>(this.handlers);
         }
 
         public void Prepare(LayoutGraph graph)
@@ -84,10 +84,10 @@ namespace W3
             // those changes are dropped together.
             graph.Context.PushLayer(null);
             graph.Context.bXmP<object>(LayoutKeys.NodeTypeDataKey, false);
-            lgP9 data = graph.Context.GetData<lgP9>(lgP9.IgOi);
+            OrganicScopeData data = graph.Context.GetData<OrganicScopeData>(OrganicScopeData.DataKey);
             // Resets the path of every edge in this branch; otherwise only edges with at least one
             // affected end node get a reset path.
-            if (data.WgOl())
+            if (data.IsFullLayout)
             {
                 foreach (Edge edge in graph.Edges)
                 {
@@ -158,25 +158,25 @@ namespace W3
             }
             // Handlers prepare in creation order, while processing and finishing run in reverse
             // order.
-            foreach (JgO6 handler in this.handlers)
+            foreach (SubstructureManager handler in this.handlers)
             {
-                handler.OgOB(graph);
+                handler.Init(graph);
             }
         }
 
         /// <summary>
         /// A node is affected only when both checks on the data hold for it.
         /// </summary>
-        private static bool IsAffected(lgP9 data, Node node)
+        private static bool IsAffected(OrganicScopeData data, Node node)
         {
-            return data.AgON(node) && data.ygO5(node);
+            return data.IsLaidOut(node) && data.IsCore(node);
         }
 
         public bool ContainsIginSubstructure()
         {
             for (int i = 0; i < this.handlers.Count; i++)
             {
-                IList<Bgih> substructures = this.handlers[i].MgrE;
+                IList<Bgih> substructures = this.handlers[i].substructures;
                 for (int j = 0; j < substructures.Count; j++)
                 {
                     if (substructures[j] is igin)
@@ -196,7 +196,7 @@ namespace W3
             }
             for (int i = this.handlers.Count - 1; i >= 0; i--)
             {
-                this.handlers[i].dgr2();
+                this.handlers[i].PrepareSubstructures();
             }
         }
 
@@ -208,7 +208,7 @@ namespace W3
             }
             for (int i = this.handlers.Count - 1; i >= 0; i--)
             {
-                this.handlers[i].OgrX(marks);
+                this.handlers[i].UpdateSubstructureNodes(marks);
             }
         }
 
@@ -220,7 +220,7 @@ namespace W3
             }
             for (int i = this.handlers.Count - 1; i >= 0; i--)
             {
-                this.handlers[i].Egrg();
+                this.handlers[i].LayoutSubstructures();
             }
         }
 
@@ -240,7 +240,7 @@ namespace W3
             // goes in reverse order, so the last change made is undone first.
             for (int i = 0; i < handlers.Count; i++)
             {
-                handlers[i].lgr7();
+                handlers[i].MergeSubstructures();
             }
             for (int i = this.handlers.Count - 1; i >= 0; i--)
             {

@@ -391,22 +391,22 @@ namespace W3 {
         }
     }
 
-    internal class TreeSubstructureHandler : JgO6 {
+    internal class TreeSubstructureHandler : SubstructureManager {
         internal TreeSubstructureHandler(OrganicLayout layout, IMapper<Node, Bgih> components) : base(layout, components) {
-            SgrY = layout.TreeSubstructureSize;
+            minimumSize = layout.TreeSubstructureSize;
         }
 
-        internal override List<Bgih> kNDw(LayoutGraph graph) {
+        internal override List<Bgih> CreateSubstructureParameters(LayoutGraph graph) {
             Tuple<YList<Node>, bool>[] trees = FindTrees(graph);
             List<Bgih> components = new List<Bgih>();
             for (int index = 0; index < trees.Length; index++) {
                 YList<Node> treeNodes = trees[index].Item1;
-                double nodeDistance = OrganicLayoutHelper.GetMinimumNodeDistance(mgrm);
-                double edgeLength = OrganicLayoutHelper.GetPreferredEdgeLength(mgrm, graph, treeNodes, true);
+                double nodeDistance = OrganicLayoutHelper.GetMinimumNodeDistance(algorithm);
+                double edgeLength = OrganicLayoutHelper.GetPreferredEdgeLength(algorithm, graph, treeNodes, true);
                 Bgih component;
-                if (mgrm.TreeSubstructureStyle == TreeSubstructureStyle.RadialTree) {
+                if (algorithm.TreeSubstructureStyle == TreeSubstructureStyle.RadialTree) {
                     component = new igQs(treeNodes, graph, nodeDistance, edgeLength, true);
-                } else if (mgrm.TreeSubstructureStyle == TreeSubstructureStyle.Oriented) {
+                } else if (algorithm.TreeSubstructureStyle == TreeSubstructureStyle.Oriented) {
                     component = new SgQx(treeNodes, graph, nodeDistance, edgeLength, true);
                 } else {
                     component = new GgQI(treeNodes, graph, nodeDistance, edgeLength, true);
@@ -423,7 +423,7 @@ namespace W3 {
             YList<Tuple<YList<Node>, bool>> trees = new YList<Tuple<YList<Node>, bool>>();
             // Quick exit when the graph is too small to contain a tree of the required size, which
             // needs at least that many nodes and one edge fewer.
-            if (graph.Nodes.Count < SgrY || graph.Edges.Count < SgrY - 1) {
+            if (graph.Nodes.Count < minimumSize || graph.Edges.Count < minimumSize - 1) {
                 return new Tuple<YList<Node>, bool>[0];
             }
 
@@ -440,7 +440,7 @@ namespace W3 {
             // edge filter, so trees only form within a single group.
             hider.HideNodes(groupNodes);
             foreach (Edge edge in graph.Edges) {
-                if (grouping.GetParent(edge.Source) != grouping.GetParent(edge.Target) || !BgrW(edge.Source, edge.Target)) {
+                if (grouping.GetParent(edge.Source) != grouping.GetParent(edge.Target) || !AreInSameCell(edge.Source, edge.Target)) {
                     hider.Hide(edge);
                 }
             }
@@ -450,7 +450,7 @@ namespace W3 {
             // has hidden links to the rest of the graph.
             StoreDegrees(graph, originalDegrees);
             foreach (Node node in graph.Nodes) {
-                if (!ygOC(node)) {
+                if (!IsAllowedInSubstructure(node)) {
                     hider.Hide(node);
                 }
             }
@@ -478,7 +478,7 @@ namespace W3 {
                 // Fast path: if no remaining node has lost an edge and the whole visible graph is
                 // a tree, it is taken as a single tree.
                 if (HasOriginalDegrees(graph.Nodes, originalDegrees) && IsTree(graph, flags)) {
-                    if (graph.Nodes.Count >= SgrY) {
+                    if (graph.Nodes.Count >= minimumSize) {
                         trees.Add(new Tuple<YList<Node>, bool>(graph.Nodes.ToYList<Node>(), !allUndirected && !mixed));
                     }
                 } else {
@@ -504,7 +504,7 @@ namespace W3 {
                         }
                     }
 
-                    trees.AddAll(CollectTrees(graph, directedness, allUndirected, mixed, SgrY));
+                    trees.AddAll(CollectTrees(graph, directedness, allUndirected, mixed, minimumSize));
                     // The helper nodes are removed before the next type iteration, which also
                     // removes their edges.
                     foreach (Node helperNode in helperNodes) {

@@ -649,16 +649,16 @@ namespace W3
 	        }
 	    }
 
-	    internal class MgoB : JgO6
+	    internal class MgoB : SubstructureManager
 	    {
 	        internal MgoB(OrganicLayout layoutFactory, IMapper<Node, Bgih> nodeCellMap)
 	            : base(layoutFactory, nodeCellMap)
 	        {
 	            // The minimum bucket size is taken from the layout's cycle substructure size.
-	            SgrY = layoutFactory.CycleSubstructureSize;
+	            minimumSize = layoutFactory.CycleSubstructureSize;
 	        }
 
-	        internal override List<Bgih> kNDw(LayoutGraph layoutGraph)
+	        internal override List<Bgih> CreateSubstructureParameters(LayoutGraph layoutGraph)
 	        {
 	            LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(layoutGraph);
 	            LayoutGraphHider hider = new LayoutGraphHider(layoutGraph);
@@ -691,7 +691,7 @@ namespace W3
 	            {
 	                // Buckets with fewer parallel-endpoint edges than the configured cycle
 	                // substructure size are skipped.
-	                if (bucket1.Count >= SgrY)
+	                if (bucket1.Count >= minimumSize)
 	                {
 	                    YList<Node> triangleCandidateNodes = new YList<Node>();
 	                    int degreeNodesSum = 0;
@@ -717,7 +717,7 @@ namespace W3
 	                        {
 	                            triangleCandidateNodes.Add(node1);
 	                            degreeNodesSum += node1.Degree;
-	                            if (grouping.GetParent(node1) != cellGroup || !ygOC(node1) ||
+	                            if (grouping.GetParent(node1) != cellGroup || !IsAllowedInSubstructure(node1) ||
 	                                usedNode[node1])
 	                            {
 	                                valid = false;
@@ -727,7 +727,7 @@ namespace W3
 	                        outgoingEdgeCount[node1] = outgoingEdgeCount[node1] + 1;
 
 	                        Node node2 = edge.Target;
-	                        if (!BgrW(node1, node2))
+	                        if (!AreInSameCell(node1, node2))
 	                        {
 	                            valid = false;
 	                            break;
@@ -737,7 +737,7 @@ namespace W3
 	                        {
 	                            triangleCandidateNodes.Add(node2);
 	                            degreeNodesSum += node2.Degree;
-	                            if (grouping.GetParent(node2) != cellGroup || !ygOC(node2) ||
+	                            if (grouping.GetParent(node2) != cellGroup || !IsAllowedInSubstructure(node2) ||
 	                                usedNode[node2])
 	                            {
 	                                valid = false;
@@ -761,13 +761,13 @@ namespace W3
 	                            if (directedEdgeCount == 0 || directedEdgeCount == bucket1.Count)
 	                            {
 	                                bool possiblePattern = true;
-	                                // All candidates must give an equal sNDJ result, otherwise the
+	                                // All candidates must give an equal getSubstructureType result, otherwise the
 	                                // ring is not used.
-	                                Object nodeHashSet = sNDJ(triangleCandidateNodes.First);
+	                                Object nodeHashSet = getSubstructureType(triangleCandidateNodes.First);
 	                                foreach (Node node in triangleCandidateNodes)
 	                                {
 	                                    Object node1HashSet =
-	                                        sNDJ(node);
+	                                        getSubstructureType(node);
 	                                    if (!(nodeHashSet.Equals(node1HashSet)))
 	                                    {
 	                                        possiblePattern = false;
@@ -799,7 +799,7 @@ namespace W3
 
 	                                if (possiblePattern)
 	                                {
-	                                    bucket.Add(new igoy(triangleCandidateNodes, layoutGraph, mgrm));
+	                                    bucket.Add(new igoy(triangleCandidateNodes, layoutGraph, algorithm));
 
 	                                    foreach (Node node1 in triangleCandidateNodes)
 	                                    {

@@ -8,7 +8,7 @@ namespace W3
 {
     /// Finds paths of degree-two nodes that connect the same pair of nodes
     /// and creates parallel substructures from them.
-    internal class hgQP : JgO6
+    internal class hgQP : SubstructureManager
     {
         private LayoutGraph graph;
         private IMapper<Edge, double?> oldPreferredEdgeLengths;
@@ -18,7 +18,7 @@ namespace W3
             IMapper<Node, Bgih> map)
             : base(layout, map)
         {
-            SgrY = layout.ParallelSubstructureSize;
+            minimumSize = layout.ParallelSubstructureSize;
         }
 
         /// Restore the old preferred edge lengths.
@@ -38,22 +38,22 @@ namespace W3
             base.Restore();
         }
 
-        protected internal override object sNDJ(Node node)
+        protected internal override object getSubstructureType(Node node)
         {
             //without type separation, all nodes get the same tag
-            if (!mgrm.ParallelSubstructureTypeSeparation)
+            if (!algorithm.ParallelSubstructureTypeSeparation)
             {
                 // Every node gets the same tag, so paths that differ only in node type fall under
                 // one key and merge into one substructure.
-                return JgO6.kgry;
+                return SubstructureManager.DefaultType;
             }
             else
             {
-                return base.sNDJ(node);
+                return base.getSubstructureType(node);
             }
         }
 
-        internal override List<Bgih> kNDw(LayoutGraph graph)
+        internal override List<Bgih> CreateSubstructureParameters(LayoutGraph graph)
         {
             this.graph = graph;
 
@@ -80,7 +80,7 @@ namespace W3
             var list = new List<Bgih>();
             var nodeToPath = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, PathKey>();
             var paths = FindParallelPaths(graph, nodeToPath);
-            var substructureStyle = mgrm.ParallelSubstructureStyle;
+            var substructureStyle = algorithm.ParallelSubstructureStyle;
             for (int i = 0; i < paths.Length; i++)
             {
                 var pathNodes = paths[i];
@@ -97,7 +97,7 @@ namespace W3
                         path.End,
                         pathNodes,
                         graph,
-                        mgrm,
+                        algorithm,
                         edgeLengths);
                 }
                 else
@@ -108,7 +108,7 @@ namespace W3
                         path.End,
                         pathNodes,
                         graph,
-                        mgrm,
+                        algorithm,
                         edgeLengths,
                         radial,
                         path.IsGrouped());
@@ -133,7 +133,7 @@ namespace W3
 
             //for small substructure sizes, a neighbor of degree two that
             //already belongs to a path cannot be an end of another path
-            if (SgrY < 3 && taken != null &&
+            if (minimumSize < 3 && taken != null &&
                 (other.Degree == 2 && taken.Contains(other) ||
                 another.Degree == 2 && taken.Contains(another)))
             {
@@ -147,7 +147,7 @@ namespace W3
             Edge edge1 = node.VX3d(another);
             bool isDirected1 = edgeDirectedness != null && edgeDirectedness[edge1].GetValueOrDefault() != 0.0;
 
-            object tag = sNDJ(node);
+            object tag = getSubstructureType(node);
 
             //no directed edges: the path is undirected
             if (!isDirected0 && !isDirected1)
@@ -186,14 +186,14 @@ namespace W3
 
             //for small substructure sizes, we need to be able
             //to look up nodes that already belong to a path
-            HashSet<Node> taken = SgrY < 3 ? new HashSet<Node>() : null;
+            HashSet<Node> taken = minimumSize < 3 ? new HashSet<Node>() : null;
 
             //find parallel paths
             foreach (var node in graph.Nodes)
             {
                 // Nodes this filter rejects never join a path and never get an entry in
                 // nodeToPath.
-                if (!ygOC(node))
+                if (!IsAllowedInSubstructure(node))
                 {
                     continue;
                 }
@@ -226,7 +226,7 @@ namespace W3
                 if (path != null &&
                     parent == grouping.GetParent(first) &&
                     parent == grouping.GetParent(last) &&
-                    BgrW(node, first) && BgrW(node, last))
+                    AreInSameCell(node, first) && AreInSameCell(node, last))
                 {
                     if (paths.ContainsKey(path))
                     {
@@ -253,7 +253,7 @@ namespace W3
             {
                 // Removing the current cell while walking the list relies on the loop having
                 // already read the next cell before the removal takes effect.
-                if (paths[cell.Info].Count < SgrY)
+                if (paths[cell.Info].Count < minimumSize)
                 {
                     potentialPaths.RemoveCell(cell);
                 }
@@ -269,7 +269,7 @@ namespace W3
                 // Rebuilding the key with the common tag collects paths that share ends and
                 // direction but have different node types. For example, two tagged paths between A
                 // and B both become grouped.
-                var pathWithoutTag = new PathKey(path.Start, path.End, JgO6.kgry, path.Swapped);
+                var pathWithoutTag = new PathKey(path.Start, path.End, SubstructureManager.DefaultType, path.Swapped);
                 if (grouped.ContainsKey(pathWithoutTag))
                 {
                     grouped[pathWithoutTag].Add(path);

@@ -1508,12 +1508,12 @@ namespace zaldaNia.Layout.Organic
     
     private void ApplyGroupSubstructureLayout(LayoutGraph graph, W3.SubstructureHandler substructures, W3.OrganicScopeData scope, double timeLimit)
     {
-      // Only the first substructure set of type BgrD is used. Without one, nothing happens.
-      W3.JgO6 groupSubstructures = substructures.GetHandlers().FirstOrDefault(obj => obj is W3.BgrD);
+      // Only the first substructure set of type GroupManager is used. Without one, nothing happens.
+      W3.SubstructureManager groupSubstructures = substructures.GetHandlers().FirstOrDefault(obj => obj is W3.GroupManager);
       if (groupSubstructures != null)
       {
         graph.Context.PushLayer(null);
-        IList<W3.Bgih> structures = groupSubstructures.MgrE;
+        IList<W3.Bgih> structures = groupSubstructures.substructures;
         IMapper<Node, object> structureIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, object>();
         IMapper<Node, bool> fixedNodes = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
         foreach (W3.Bgih structure in structures)
