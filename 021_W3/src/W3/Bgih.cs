@@ -15,9 +15,49 @@ namespace W3
   internal abstract partial class Bgih
   {
     internal abstract egSl kNDH();
-    protected virtual HashSet<Node> aNDK() { return default; }
+
+    /// <summary>Collects the edges that leave the substructure into agSg and returns its node set.</summary>
+    protected virtual HashSet<Node> aNDK()
+    {
+      HashSet<Node> nodeSet = new HashSet<Node>(mgiZ);
+      foreach (Node node in mgiZ)
+      {
+        foreach (Edge edge in node.Edges)
+        {
+          if (!nodeSet.Contains(edge.Opposite(node)))
+          {
+            if (agSg == null)
+            {
+              agSg = new YList<Edge>();
+            }
+            agSg.Add(edge);
+          }
+        }
+      }
+      return nodeSet;
+    }
+
+    /// <summary>Adjusts the restored substructure to the final center of MgS2; nothing by default.</summary>
     protected virtual void iNDU(LayoutGraphHider hider, PointD center) { }
-    protected virtual RectD nNDb() { return default; }
+
+    /// <summary>
+    /// The bounds of MgS2: the square around the circle, taken from the bounding box center,
+    /// that holds every node.
+    /// </summary>
+    protected virtual RectD nNDb()
+    {
+      RectD box = LayoutGraphUtilities.GetBounds(Vgis, mgiZ, new Edge[0]);
+      double centerX = box.X + box.Width * 0.5;
+      double centerY = box.Y + box.Height * 0.5;
+      double radius = 0;
+      foreach (Node node in mgiZ)
+      {
+        double distance = PointD.Distance(centerX, centerY, node.Layout.CenterX, node.Layout.CenterY) + Math.Max(node.Layout.Width, node.Layout.Height) * 0.5;
+        radius = Math.Max(radius, distance);
+      }
+      return new RectD(centerX - radius, centerY - radius, radius * 2, radius * 2);
+    }
+
     protected internal virtual bool yNDa() { return default; }
 
     /// <summary>The group key of edges that carry no group id.</summary>
@@ -39,38 +79,118 @@ namespace W3
     /// <summary>The edges that leave the substructure, if known.</summary>
     internal YList<Edge> agSg;
 
+    /// <summary>The groups the substructure's nodes are split into (by edge group id); empty for none.</summary>
+    internal readonly List<NodeGroup> agi6 = new List<NodeGroup>();
+
     protected Bgih(YList<Node> nodes, LayoutGraph graph)
     {
       mgiZ = nodes;
       Vgis = graph;
     }
 
+    /// <summary>The inner node each outer edge had before it was moved to MgS2.</summary>
+    internal IMapper<Edge, Node> CgS7;
+
     /// <summary>
-    /// Lays the substructure out by itself with its own layout, around the centre its nodes had,
-    /// and hides its nodes so that the enclosing layout leaves them in place.
+    /// Replaces the substructure by the node MgS2 (the twin Substructure's HideSubstructure): the
+    /// outer edges are moved to MgS2, the substructure is laid out by itself, MgS2 gets its
+    /// bounds, the node positions become relative to the center of MgS2 and the nodes are hidden.
     /// </summary>
     public virtual void OND9(LayoutGraphHider hider)
     {
-      if (mgiZ.Count == 0)
+      MgS2 = Vgis.CreateNode();
+      MgS2.Layout.SetSize(1, 1);
+      if (mgiZ.Count > 0)
       {
-        return;
+        Vgis.SetParent(MgS2, Vgis.GetParent(mgiZ.First));
       }
-      RectD before = LayoutGraphUtilities.GetBounds(Vgis, mgiZ, new Edge[0]);
+      HashSet<Node> nodeSet = aNDK();
+      if (agSg != null)
+      {
+        CgS7 = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();
+        foreach (Edge edge in agSg)
+        {
+          if (nodeSet.Contains(edge.Source))
+          {
+            CgS7[edge] = edge.Source;
+            Vgis.ChangeEdge(edge, MgS2, edge.Target);
+          }
+          else
+          {
+            CgS7[edge] = edge.Target;
+            Vgis.ChangeEdge(edge, edge.Source, MgS2);
+          }
+        }
+      }
       kNDH().VgSR(this);
-      RectD after = LayoutGraphUtilities.GetBounds(Vgis, mgiZ, new Edge[0]);
-      double dx = before.X + before.Width * 0.5 - (after.X + after.Width * 0.5);
-      double dy = before.Y + before.Height * 0.5 - (after.Y + after.Height * 0.5);
+      RectD bounds = nNDb();
+      MgS2.Layout.SetSize(bounds.Width, bounds.Height);
+      MgS2.Layout.SetCenter(bounds.X + bounds.Width * 0.5, bounds.Y + bounds.Height * 0.5);
+      PointD center = MgS2.Layout.Center;
       foreach (Node node in mgiZ)
       {
-        node.Layout.SetCenter(node.Layout.CenterX + dx, node.Layout.CenterY + dy);
+        node.Layout.SetCenter(node.Layout.CenterX - center.X, node.Layout.CenterY - center.Y);
       }
       hider.HideNodes(mgiZ);
     }
 
-    /// <summary>Shows the substructure's nodes (and their edges) again.</summary>
+    /// <summary>
+    /// Shows the nodes again, moves the outer edges back, places the nodes around the final
+    /// center of MgS2, removes MgS2 and lets iNDU adjust the result.
+    /// </summary>
     public virtual void Restore(LayoutGraphHider hider)
     {
       hider.UnhideNodes(mgiZ, true);
+      if (agSg != null)
+      {
+        foreach (Edge edge in agSg)
+        {
+          if (edge.Source == MgS2)
+          {
+            Vgis.ChangeEdge(edge, CgS7[edge], edge.Target);
+          }
+          else if (edge.Target == MgS2)
+          {
+            Vgis.ChangeEdge(edge, edge.Source, CgS7[edge]);
+          }
+        }
+      }
+      PointD center = MgS2.Layout.Center;
+      foreach (Node node in mgiZ)
+      {
+        node.Layout.SetCenter(center.X + node.Layout.CenterX, center.Y + node.Layout.CenterY);
+      }
+      Vgis.Remove(MgS2);
+      iNDU(hider, center);
+    }
+
+    /// <summary>
+    /// Hooks of the substructure phases (the twin Substructure's RecoverOriginalElements,
+    /// RestoreProxyElements and PrepareProxyElements): a substructure changes nothing in them
+    /// unless it overrides them.
+    /// </summary>
+    public virtual void CNDf(LayoutGraphHider hider) { }
+
+    public virtual void RND0(LayoutGraphHider hider) { }
+
+    public virtual void LNDF(LayoutGraphHider hider) { }
+
+    /// <summary>
+    /// Whether the graph carries source or target group ids for the substructure edges
+    /// (OrganicLayout.SubstructureSourceGroupIdDataKey, SubstructureTargetGroupIdDataKey).
+    /// </summary>
+    internal bool zgip()
+    {
+      return Vgis.Context.GetItemData<object>(bXdP.fXgj) != null
+        || Vgis.Context.GetItemData<object>(bXdP.eXgw) != null;
+    }
+
+    /// <summary>The source or target group id of the edge; CgiI when it has none.</summary>
+    internal object bgiV(Edge edge, bool source)
+    {
+      IMapper<Edge, object> ids = Vgis.Context.GetItemData<object>(source ? bXdP.fXgj : bXdP.eXgw);
+      object id = ids == null ? null : ids[edge];
+      return id ?? CgiI;
     }
   }
 }

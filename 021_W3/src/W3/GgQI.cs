@@ -1,5 +1,6 @@
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
+using OBNOTO;
 
 namespace W3
 {

@@ -162,12 +162,12 @@ namespace W3 {
             // With more than one entry the cluster-based mapping is used, and node types are not
             // consulted at all.
             if (component.agi6.Count > 1) {
-                return mgQA.vgQE(component);
+                return NodeGroupComparer.CreateGroupIndices(component);
             }
 
             IMapper<Node, object> nodeTypes = component.Vgis.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
             // Null here means there is no grouping configuration for this component.
-            return nodeTypes != null ? dgQl.CgQu(component.Vgis, nodeTypes) : null;
+            return nodeTypes != null ? NodeTypeComparer.CreateTypeIndices(component.Vgis, nodeTypes) : null;
         }
     }
 
@@ -208,16 +208,16 @@ namespace W3 {
 
         internal static IComparer<Node> CreateNodeComparer(Bgih component) {
             LayoutGraph graph = component.Vgis;
-            Kgop<Node> comparer = new ygQ1();
+            Kgop<Node> comparer = new NodeSizeComparer();
             IMapper<Node, object> nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
             if (nodeTypes != null) {
-                dgQl typeComparer = new dgQl(graph, nodeTypes);
+                NodeTypeComparer typeComparer = new NodeTypeComparer(graph, nodeTypes);
                 typeComparer.Cgo0(comparer);
                 comparer = typeComparer;
             }
 
-            if (!Y7L.E7o<ygQg>(component.agi6)) {
-                mgQA clusterComparer = new mgQA(component);
+            if (!Y7L.E7o<NodeGroup>(component.agi6)) {
+                NodeGroupComparer clusterComparer = new NodeGroupComparer(component);
                 clusterComparer.Cgo0(comparer);
                 comparer = clusterComparer;
             }
@@ -407,7 +407,7 @@ namespace W3 {
                 if (algorithm.TreeSubstructureStyle == TreeSubstructureStyle.RadialTree) {
                     component = new igQs(treeNodes, graph, nodeDistance, edgeLength, true);
                 } else if (algorithm.TreeSubstructureStyle == TreeSubstructureStyle.Oriented) {
-                    component = new SgQx(treeNodes, graph, nodeDistance, edgeLength, true);
+                    component = new LevelAlignedTreeSubstructure(treeNodes, graph, nodeDistance, edgeLength, true);
                 } else {
                     component = new GgQI(treeNodes, graph, nodeDistance, edgeLength, true);
                 }
@@ -459,7 +459,7 @@ namespace W3 {
             IList<object> nodeTypes = GetNodeTypes(graph);
             kXN1<object> typeFilter = null;
             if (nodeTypes.Count > 1) {
-                typeFilter = new kXN1<object>(graph, rgr3);
+                typeFilter = new kXN1<object>(graph, this.nodeTypes);
             }
 
             // Each node type is processed separately; when there are several types, the filter
@@ -607,7 +607,7 @@ namespace W3 {
 
         private IList<object> GetNodeTypes(LayoutGraph graph) {
             List<object> types = new List<object>();
-            if (rgr3 == null) {
+            if (nodeTypes == null) {
                 // A single null type stands for the case where no type mapping exists, so the
                 // per-type loop still runs exactly once.
                 types.Add(null);
@@ -616,7 +616,7 @@ namespace W3 {
 
             HashSet<object> seen = new HashSet<object>();
             foreach (Node node in graph.Nodes) {
-                object type = rgr3[node];
+                object type = nodeTypes[node];
                 if (seen.Add(type)) {
                     types.Add(type);
                 }
@@ -879,7 +879,7 @@ namespace W3 {
             pgiy rotation = new pgiy();
             rotation.pgim(angle);
             rotation.xgi3(center);
-            rotation.ApplyLayout(this);
+            rotation.VgSR(this);
         }
     }
 }

@@ -1,16 +1,28 @@
-// Missing from the first commit; written from its callers and subclasses.
+// Missing from the first commit; written from its subclasses (igQs, GgQI,
+// LevelAlignedTreeSubstructure): the tree substructure of this version, on its readable twin
+// TreeComponentBase (W3.3.cs), whose distances and root it hands on under the names they use.
 namespace W3
 {
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
-  using System;
-  using zaldaNia.Layout.Tree;
 
-  internal abstract partial class ugSp
+  internal abstract partial class ugSp : TreeComponentBase
   {
-    internal abstract egSl kNDH();
+    protected ugSp(YList<Node> nodes, LayoutGraph graph, double nodeDistance, double edgeLength, bool rotateToConnection)
+      : base(nodes, graph, nodeDistance, edgeLength, rotateToConnection)
+    {
+    }
+
+    /// <summary>The minimum node distance.</summary>
+    internal double xgSf => minimumNodeDistance;
+
+    /// <summary>The preferred edge length.</summary>
+    internal double AgS0 => preferredEdgeLength;
+
+    /// <summary>The root in the laid-out graph, as TreeComponentBase.GetRoot picks it.</summary>
+    internal Node bgSF(LayoutGraph graph, egSl layout)
+    {
+      return agSg != null ? layout.zgS8(connectorNode) : TreeAlgorithms.GetRoot(graph);
+    }
   }
 }

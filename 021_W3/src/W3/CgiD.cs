@@ -1,0 +1,26 @@
+// Missing from the first commit; written from its caller ChainManager (AlgorithmManager.cs): the
+// straight-line chain substructure, beside ggol (rectangular) and DiskChainSubstructure (disk).
+namespace W3
+{
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+
+  internal sealed class CgiD : Bgih
+  {
+    private readonly double minNodeDistance;
+
+    internal CgiD(YList<Node> nodes, LayoutGraph graph, double distance, bool nested) : base(nodes, graph)
+    {
+      minNodeDistance = distance;
+      fgiC = nested;
+    }
+
+    /// <summary>The chain is laid out on a line with the minimum node distance between neighbours.</summary>
+    internal override egSl kNDH()
+    {
+      NgGZ line = new NgGZ();
+      line.GgGB(minNodeDistance);
+      return line;
+    }
+  }
+}

@@ -1,0 +1,47 @@
+// Missing from the first commit; written from its caller hgQP (the parallel substructures) and
+// its sibling ugoa: the straight-line form of a path between two endpoint nodes.
+namespace W3
+{
+  using System;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Layout.Organic;
+  using zaldaNia.Utils;
+
+  internal sealed class igin : ygre
+  {
+    private readonly IMapper<Edge, double?> edgeLengths;
+
+    internal igin(Node first, Node second, YList<Node> nodes, LayoutGraph graph, OrganicLayout layout, IMapper<Edge, double?> edgeLengths)
+      : base(first, second, nodes, graph, layout)
+    {
+      this.edgeLengths = edgeLengths;
+    }
+
+    /// <summary>The path is laid out on a straight line with the minimum node distance.</summary>
+    internal override egSl kNDH()
+    {
+      NgGZ line = new NgGZ();
+      line.GgGB(agS5.VgSL(qgrr));
+      return line;
+    }
+
+    /// <summary>
+    /// After the path is replaced by MgS2, the edges at MgS2 get at least the minimum node
+    /// distance, or the path's average edge length when that is larger, as ugoa does for its
+    /// handles.
+    /// </summary>
+    public override void OND9(LayoutGraphHider hider)
+    {
+      double averageDistance = agS5.hgS3(qgrr, Vgis, mgiZ, false);
+      base.OND9(hider);
+      if (edgeLengths != null)
+      {
+        double edgeDistance = Math.Max(agS5.VgSL(qgrr), averageDistance);
+        foreach (Edge edge in MgS2.Edges)
+        {
+          edgeLengths[edge] = edgeDistance;
+        }
+      }
+    }
+  }
+}
