@@ -341,7 +341,7 @@ namespace W3
             var finalLayers = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             // The node layers are passed to the shown helper, which fills finalLayers that are
             // used as layer indices below.
-            GivenLayersAssigner.d7EW(graph, nodeLayers, finalLayers);
+            GivenLayersAssigner.NormalizeLayerId(graph, nodeLayers, finalLayers);
             var insertIndex = 0;
             // Empty layers are inserted before each given layer until its final index is reached.
             // Example: given layer 0 ending at final layer 2 gets two new layers inserted at 0 and
@@ -1173,7 +1173,7 @@ namespace W3
             }
             foreach (var node in graph.Nodes)
             {
-                if (layerConstraints.j7G7(node) != null)
+                if (layerConstraints.GetConstraints(node) != null)
                 {
                     return true;
                 }
@@ -1241,14 +1241,14 @@ namespace W3
             // Nodes that come before start in this order are skipped, so only nodes from start
             // onward are examined.
             var cell = W3.TopologicalSorting.SortTopologically(graph).FirstCell;
-            for (; cell != null; cell = cell.nmQ())
+            for (; cell != null; cell = cell.NextUnchecked())
             {
                 if (cell.Info == start)
                 {
                     break;
                 }
             }
-            for (; cell != null; cell = cell.nmQ())
+            for (; cell != null; cell = cell.NextUnchecked())
             {
                 var node = cell.Info;
                 // A negative distance means the node has not been reached from start. If end is
@@ -1354,26 +1354,26 @@ namespace W3
             {
                 var position = layerPositions[node];
                 var representative = GetRepresentative(node);
-                var range = M7GB.c7GC(node, graph);
-                rowIndices[representative] = range.b7Qd();
+                var range = RowColumn.GetRowColumn(node, graph);
+                rowIndices[representative] = range.GetMinRow();
 
                 // Each representative is hung below the node of its first allowed row. The length
                 // is 0 for row 0, so the node may share the head's layer.
-                var firstRowNode = rowNodes[range.b7Qd()];
+                var firstRowNode = rowNodes[range.GetMinRow()];
                 if (firstRowNode != representative)
                 {
                     var firstRowEdge = constraintGraph.CreateEdge(firstRowNode, representative, null, RelativePosition.After, null, RelativePosition.After);
-                    minimumLengths[firstRowEdge] = range.b7Qd() == 0 ? 0 : 1;
+                    minimumLengths[firstRowEdge] = range.GetMinRow() == 0 ? 0 : 1;
                     edgeWeights[firstRowEdge] = 0;
                 }
                 // The representative is also hung above the node that follows its last allowed
                 // row. The length is 0 when the last row is the final one, so the node may share
                 // the tail's layer.
-                var lastRowNode = rowNodes[range.e7G4() + 1];
+                var lastRowNode = rowNodes[range.GetMaxRow() + 1];
                 if (lastRowNode != representative)
                 {
                     var lastRowEdge = constraintGraph.CreateEdge(representative, lastRowNode, null, RelativePosition.After, null, RelativePosition.After);
-                    minimumLengths[lastRowEdge] = range.e7G4() == rowNodes.Length - 2 ? 0 : 1;
+                    minimumLengths[lastRowEdge] = range.GetMaxRow() == rowNodes.Length - 2 ? 0 : 1;
                     edgeWeights[lastRowEdge] = 0;
                 }
                 //give a node the correct ordering constraints
@@ -1381,7 +1381,7 @@ namespace W3
                 OrderingConstraint tailConstraint = null;
                 if (layerConstraints != null)
                 {
-                    IEnumerable<Tuple<OrderingConstraint, Node>> constraints = layerConstraints.S7G5(node);
+                    IEnumerable<Tuple<OrderingConstraint, Node>> constraints = layerConstraints.GetConstraintsWithTargets(node);
                     if (constraints != null)
                     {
                         foreach (Tuple<OrderingConstraint, Node> entry in constraints)
@@ -1402,12 +1402,12 @@ namespace W3
                                         continue;
                                     }
 
-                                    var otherRange = M7GB.c7GC(other, graph);
+                                    var otherRange = RowColumn.GetRowColumn(other, graph);
                                     if (type == default(OrderingConstraintType))
                                     {
                                         //intersect
-                                        var start = Math.Max(range.b7Qd(), otherRange.b7Qd());
-                                        var end = Math.Min(range.e7G4(), otherRange.e7G4());
+                                        var start = Math.Max(range.GetMinRow(), otherRange.GetMinRow());
+                                        var end = Math.Min(range.GetMaxRow(), otherRange.GetMaxRow());
                                         if (start > end)
                                         {
                                             //unsatisfiable
@@ -1420,7 +1420,7 @@ namespace W3
                                         // A Before constraint cannot hold if the other node's
                                         // first row lies below this node's last row, so it is
                                         // dropped.
-                                        if (otherRange.b7Qd() > range.e7G4())
+                                        if (otherRange.GetMinRow() > range.GetMaxRow())
                                         {
                                             //unsatisfiable
                                             continue;
@@ -1432,7 +1432,7 @@ namespace W3
                             // An AtHead constraint is honored only for a node in row 0 with a
                             // matching layer position. When several apply, the one with the
                             // highest priority wins.
-                            if (type == OrderingConstraintType.AtHead && (position == s7oA.q7oE || position == s7oA.W7oY || position == s7oA.K7ol) && range.b7Qd() == 0)
+                            if (type == OrderingConstraintType.AtHead && (position == s7oA.q7oE || position == s7oA.W7oY || position == s7oA.K7ol) && range.GetMinRow() == 0)
                             {
                                 if (headConstraint == null)
                                 {
@@ -1443,7 +1443,7 @@ namespace W3
                                     headConstraint = constraint;
                                 }
                             }
-                            else if (type == OrderingConstraintType.AtTail && (position == s7oA.q7oE || position == s7oA.H7o1 || position == s7oA.K7ol) && range.e7G4() == rowCount - 1)
+                            else if (type == OrderingConstraintType.AtTail && (position == s7oA.q7oE || position == s7oA.H7o1 || position == s7oA.K7ol) && range.GetMaxRow() == rowCount - 1)
                             {
                                 if (tailConstraint == null)
                                 {

@@ -330,7 +330,7 @@ namespace W3
       }
       IMapper<Node, int> potentials = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
       IMapper<Node, int> supplyOverride = Mappers.FromDelegate<Node, int>(supplyProvider.GetSupply, null);
-      int result = mXcx.qXcP(graph, capacities, costs, supplyOverride, flow, potentials);
+      int result = FlowAlgorithms.MinCostFlow(graph, capacities, costs, supplyOverride, flow, potentials);
       // Hidden edges are restored even though the solver has already written flow only for the
       // edges that stayed visible.
       layoutGraphHider.UnhideAll();

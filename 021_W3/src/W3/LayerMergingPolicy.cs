@@ -9,6 +9,8 @@ namespace W3
 
   public enum LayerMergingPolicy
   {
-    AddRightTopAligned, AddAbove, AddLeftTopAligned, AddRightBottomAligned, AddLeftBottomAligned, AddRightCenterAligned, AddLeftCenterAligned, AddBelow
+    // The aligned values share GroupAlignmentPolicy's bits (Top 0x10, Bottom 0x20, Center 0x40, with
+    // 0x02 for right and 0x01 for left), since the recursive group layering casts that policy here.
+    AddRightTopAligned = 0x12, AddAbove = 0x04, AddLeftTopAligned = 0x11, AddRightBottomAligned = 0x22, AddLeftBottomAligned = 0x21, AddRightCenterAligned = 0x42, AddLeftCenterAligned = 0x41, AddBelow = 0x08
   }
 }

@@ -113,7 +113,7 @@ namespace W3
       LayoutGraphLayerConstraints patchedConstraints = LayoutGraphLayerConstraints.CreateWritableCopy(lg);
 
       foreach (Node node in lg.Nodes) {
-        IEnumerable<Tuple<OrderingConstraint,Node>> layerNeighbors = constraints.GetOrderingConstraints(node);
+        IEnumerable<Tuple<OrderingConstraint,Node>> layerNeighbors = constraints.GetConstraintsWithTargets(node);
         if (layerNeighbors != null) {
           foreach (Tuple<OrderingConstraint,Node> holder in layerNeighbors) {
             OrderingConstraint constraint = holder.Item1;
@@ -258,7 +258,7 @@ namespace W3
             // of this layer. Only groups that produce layers cause the current layer to be
             // replaced.
             if (subGroupLayers.Count > 0) {
-              MultiComponentLayerAssigner.MergeLayerings(subGroupLayering, subLayering, (LayerMergingPolicy) groupAlignment);
+              MultiComponentLayerAssigner.MergeLayers(subGroupLayering, subLayering, (LayerMergingPolicy) groupAlignment);
               hasGroupNode = true;
             } else {
               normalSubNodes.Add(n);
@@ -390,7 +390,7 @@ namespace W3
           graph.Reinsert(edge);
 
           // remove it. Per definition it should not be part of any further incremental task.
-          ListUtils.RemoveAtIndex(incrementalElements.Edges, i);
+          incrementalElements.Edges.RemoveAt(i);
         } else {
           i++;
         }

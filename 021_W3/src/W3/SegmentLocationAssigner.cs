@@ -933,16 +933,16 @@ namespace W3
 				slack[i] = Math.Max(0.0, width);
 			}
 			this.abortController.Check();
-			RWAL<int, EdgeSegmentCell>.C5Pf[] entries = new RWAL<int, EdgeSegmentCell>.C5Pf[this.channel.SegmentCount()];
-			RWAL<int, EdgeSegmentCell> queue = this.CreateQueue(slack, entries);
+			IndexedHeap<int, EdgeSegmentCell>.HeapNode[] entries = new IndexedHeap<int, EdgeSegmentCell>.HeapNode[this.channel.SegmentCount()];
+			IndexedHeap<int, EdgeSegmentCell> queue = this.CreateQueue(slack, entries);
 			// Segments are fixed in order of least slack first, so the most constrained ones are
 			// placed before the looser ones narrow them further. Once a segment is placed, the
 			// bounds of the others are tightened and their queue keys updated.
 			while (!queue.Empty)
 			{
-				RWAL<int, EdgeSegmentCell>.C5Pf entry = queue.TWAr();
-				queue.uWAR(entry);
-				int index = entry.q5Od();
+				IndexedHeap<int, EdgeSegmentCell>.HeapNode entry = queue.Min();
+				queue.Remove(entry);
+				int index = entry.GetKey();
 				entries[index] = null;
 				double preferred = this.ComputePreferredLocation(index, lower, upper, slack);
 				EdgeSegmentCell segment = this.channel.GetSegment(index);
@@ -977,7 +977,7 @@ namespace W3
 							// are not requeued.
 							if (entries[k] != null)
 							{
-								queue.TWAx(entries[k], k);
+								queue.DecreaseKey(entries[k], k);
 							}
 						}
 					}
@@ -998,7 +998,7 @@ namespace W3
 							slack[m] = upper[m] - lower[m];
 							if (entries[m] != null)
 							{
-								queue.TWAx(entries[m], m);
+								queue.DecreaseKey(entries[m], m);
 							}
 						}
 					}
@@ -1140,14 +1140,14 @@ namespace W3
 			return bound;
 		}
 
-		private RWAL<int, EdgeSegmentCell> CreateQueue(double[] slack, RWAL<int, EdgeSegmentCell>.C5Pf[] entries)
+		private IndexedHeap<int, EdgeSegmentCell> CreateQueue(double[] slack, IndexedHeap<int, EdgeSegmentCell>.HeapNode[] entries)
 		{
 			SegmentLocationAssigner.SlackComparer comparer = new SegmentLocationAssigner.SlackComparer();
 			comparer.Slack = slack;
-			RWAL<int, EdgeSegmentCell> queue = new RWAL<int, EdgeSegmentCell>(this.channel.SegmentCount(), IEnumerableExtensions.CreateComparer<int>(new Comparison<int>(comparer.Compare)));
+			IndexedHeap<int, EdgeSegmentCell> queue = new IndexedHeap<int, EdgeSegmentCell>(this.channel.SegmentCount(), IEnumerableExtensions.CreateComparer<int>(new Comparison<int>(comparer.Compare)));
 			for (int i = 0; i < this.channel.SegmentCount(); i++)
 			{
-				entries[i] = queue.lWAE(i, this.channel.GetSegment(i));
+				entries[i] = queue.Insert(i, this.channel.GetSegment(i));
 			}
 			return queue;
 		}

@@ -51,5 +51,11 @@ namespace W3
       Edge first = edges.First;
       return !ReferenceEquals(first, edge) || edges.Count < 2 ? first : edges.ToArray()[1];
     }
+
+    /// <summary>The flow the group carries so far; the solver raises it on each forward augmentation.</summary>
+    internal int V2KF;
+
+    /// <summary>The most flow the group may carry: the capacity its edges share.</summary>
+    internal int J2KV => capacity;
   }
 }

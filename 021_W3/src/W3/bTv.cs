@@ -9,7 +9,7 @@ namespace W3 {
     /// </summary>
     static class bTv {
 
-        internal static void YTU(W3e<GMH.hX4S> nodeInfos, AlignmentPolicy policy) {
+        internal static void YTU(W3e<LaneAssigner.Item> nodeInfos, AlignmentPolicy policy) {
             zaldaNia.Utils.YList<IPlaneObject> boxes = new zaldaNia.Utils.YList<IPlaneObject>();
             for (int i = 0; i < nodeInfos.S3H(); i++) {
                 boxes.Add(new NodeBox(nodeInfos.G39(i), i));
@@ -20,7 +20,7 @@ namespace W3 {
             bool[] overlapping = new bool[boxes.Count];
             OverlapMarker marker = new OverlapMarker(overlapping);
             UXaO.eXao<IPlaneObject>(boxes, marker);
-            W3e<GMH.hX4S> freeNodes = new W3e<GMH.hX4S>();
+            W3e<LaneAssigner.Item> freeNodes = new W3e<LaneAssigner.Item>();
             for (int j = 0; j < nodeInfos.S3H(); j++) {
                 bool isFree = !overlapping[j];
                 if (isFree) {
@@ -44,15 +44,15 @@ namespace W3 {
         class NodeBox : IPlaneObject {
             internal readonly RectD BoxBounds;
             internal readonly int Index;
-            internal NodeBox(GMH.hX4S nodeInfo, int index) {
+            internal NodeBox(LaneAssigner.Item nodeInfo, int index) {
                 Index = index;
-                PointD keyLocation = nodeInfo.KX49;
+                PointD keyLocation = nodeInfo.location;
                 // Each side is widened by 0.01, so boxes that only touch, or sit within 0.02 of
                 // each other, still count as overlapping and are left unsnapped.
-                double l = keyLocation.X - nodeInfo.TX4n() - 0.01;
-                double u = keyLocation.Y - nodeInfo.WX4K() - 0.01;
-                double r = keyLocation.X + nodeInfo.XX4U() + 0.01;
-                double b2 = keyLocation.Y + nodeInfo.kX4H() + 0.01;
+                double l = keyLocation.X - nodeInfo.LeftExtent() - 0.01;
+                double u = keyLocation.Y - nodeInfo.TopExtent() - 0.01;
+                double r = keyLocation.X + nodeInfo.RightExtent() + 0.01;
+                double b2 = keyLocation.Y + nodeInfo.BottomExtent() + 0.01;
                 BoxBounds = new RectD(l, u, r - l, b2 - u);
             }
 
@@ -82,33 +82,33 @@ namespace W3 {
             }
         }
 
-        static void SnapNodes(W3e<GMH.hX4S> nodeInfos, bool snapY) {
+        static void SnapNodes(W3e<LaneAssigner.Item> nodeInfos, bool snapY) {
             // Sorts along the snapped coordinate so nodes with nearly equal values are adjacent
             // and a single forward scan can group them.
-            nodeInfos = GMH.RM9(nodeInfos, !snapY);
-            GMH.bX4P group = new GMH.bX4P();
+            nodeInfos = LaneAssigner.SortItems(nodeInfos, !snapY);
+            LaneAssigner.ItemGroup group = new LaneAssigner.ItemGroup();
             double previous = -1d;
             for (int i = 0; i < nodeInfos.S3H(); i++) {
-                GMH.hX4S nodeInfo = nodeInfos.G39(i);
-                double coordinate = snapY ? nodeInfo.KX49.Y : nodeInfo.KX49.X;
+                LaneAssigner.Item nodeInfo = nodeInfos.G39(i);
+                double coordinate = snapY ? nodeInfo.location.Y : nodeInfo.location.X;
                 // A new group starts when the coordinate jumps by more than 0.01 from the previous
                 // node, or when the current group refuses the node; with gaps of 0.005 a chain
                 // such as 0, 0.005, 0.010, 0.015 still forms one group.
-                if (i > 0 && coordinate - previous > 0.01 || !group.fX4o(snapY, nodeInfo)) {
-                    // A group being closed with one member still gets iX4G called before it is
+                if (i > 0 && coordinate - previous > 0.01 || !group.Accepts(snapY, nodeInfo)) {
+                    // A group being closed with one member still gets Detach called before it is
                     // replaced; the last group open when the loop ends is not passed to it.
-                    if (group.OX4Q.S3H() == 1) {
-                        group.iX4G(snapY);
+                    if (group.members.S3H() == 1) {
+                        group.Detach(snapY);
                     }
 
-                    group = new GMH.bX4P();
+                    group = new LaneAssigner.ItemGroup();
                 }
 
-                group.cX4O(snapY, nodeInfo);
+                group.Add(snapY, nodeInfo);
                 if (snapY) {
-                    nodeInfo.KX4f = group;
+                    nodeInfo.yGroup = group;
                 } else {
-                    nodeInfo.PX40 = group;
+                    nodeInfo.xGroup = group;
                 }
 
                 previous = coordinate;

@@ -27,7 +27,7 @@ namespace zaldaNia.Analysis
 		private readonly IMapper<Edge, Dart> dartsOfCopyEdge;
 
 		// embedding information of the internal copy
-		private PlanarInformation planarInformation;
+		private W3.PlanarizationInfo planarInformation;
 
 		// darts of the outer face
 		private IList<Dart> outerFace;
@@ -85,7 +85,7 @@ namespace zaldaNia.Analysis
 		{
 			IList<Dart> result = outgoingDarts[node];
 			// A node with no entry returns a shared empty list instead of null.
-			return result ?? EmptyList<Dart>.Instance;
+			return result ?? W3.EmptyList<Dart>.Instance;
 		}
 
 		/// <summary>
@@ -114,7 +114,7 @@ namespace zaldaNia.Analysis
 		{
 			// Rotation is navigated on the internal copy's edges and then mapped back to darts.
 			// Every dart must therefore have been registered in dartsOfCopyEdge.
-			Edge e = planarInformation.GetNext(dart.GetCopyEdge());
+			Edge e = planarInformation.GetCyclicNextOutEdge(dart.GetCopyEdge());
 			return dartsOfCopyEdge[e];
 		}
 
@@ -130,7 +130,7 @@ namespace zaldaNia.Analysis
 		[NotNull]
 		public Dart GetCyclicPrevious([NotNull] Dart dart)
 		{
-			Edge e = planarInformation.GetPredecessor(dart.GetCopyEdge());
+			Edge e = planarInformation.GetCyclicPreviousOutEdge(dart.GetCopyEdge());
 			return dartsOfCopyEdge[e];
 		}
 
@@ -141,7 +141,7 @@ namespace zaldaNia.Analysis
 		/// <returns><c>true</c> if the given graph is planar</returns>
 		public static bool IsPlanar([NotNull] LayoutGraph graph)
 		{
-			return new Planarity().Planar(graph);
+			return new W3.PlanaritySimplifier().IsPlanar(graph);
 		}
 
 		private void Init(LayoutGraph graph)
@@ -150,10 +150,8 @@ namespace zaldaNia.Analysis
 			IMapper<Edge, Edge> graphOriginalEdgeMap = zaldaNia.Utils.Mappers.CreateEdgeMapper<Edge>();
 			LayoutGraph tmpGraph = CreateCopy(graph, graphOriginalNodeMap, graphOriginalEdgeMap);
 
-			planarInformation = new PlanarInformation(tmpGraph);
-			PlanarEmbedder embedder = new PlanarEmbedder();
-			embedder.SetPlanarInformation(planarInformation);
-			embedder.Embed();
+			planarInformation = new W3.PlanarizationInfo(tmpGraph);
+			new W3.PlanaritySimplifier().Simplify(planarInformation);
 
 			Create(tmpGraph, graphOriginalNodeMap, graphOriginalEdgeMap, planarInformation);
 		}
@@ -188,12 +186,12 @@ namespace zaldaNia.Analysis
 		/// <param name="graphOriginalNodeMap">map that maps copy nodes to original nodes</param>
 		/// <param name="graphOriginalEdgeMap">map that maps copy edges to original edges</param>
 		/// <param name="planarInfo">the embedding information of the copy</param>
-		private void Create(LayoutGraph graph, IMapper<Node, Node> graphOriginalNodeMap, IMapper<Edge, Edge> graphOriginalEdgeMap, PlanarInformation planarInfo)
+		private void Create(LayoutGraph graph, IMapper<Node, Node> graphOriginalNodeMap, IMapper<Edge, Edge> graphOriginalEdgeMap, W3.PlanarizationInfo planarInfo)
 		{
-			PlanarFace startFace = planarInfo.GetOuterFace();
+			W3.Face startFace = planarInfo.GetOuterFace();
 
 			// create faces
-			foreach (PlanarFace face in planarInfo.GetFaces())
+			foreach (W3.Face face in planarInfo.GetFaces())
 			{
 				IList<Dart> f = GetFaceDarts(face, graphOriginalEdgeMap, planarInfo, dartsOfCopyEdge);
 				faces.Add(f);
@@ -220,7 +218,7 @@ namespace zaldaNia.Analysis
 			}
 		}
 
-		private IList<Dart> GetFaceDarts(PlanarFace face, IMapper<Edge, Edge> graphOriginalEdgeMap, PlanarInformation planarInfo, IMapper<Edge, Dart> dartMap)
+		private IList<Dart> GetFaceDarts(W3.Face face, IMapper<Edge, Edge> graphOriginalEdgeMap, W3.PlanarizationInfo planarInfo, IMapper<Edge, Dart> dartMap)
 		{
 			List<Dart> faceDartsCWed = new List<Dart>();
 			// Each dart keeps this read-only view of its face. The view reflects darts appended
@@ -229,10 +227,10 @@ namespace zaldaNia.Analysis
 
 			foreach (Edge duplicateEdge in face.GetEdges())
 			{
-				bool orientationCorrect = planarInfo.TargetingGraphOrdering(duplicateEdge);
+				bool orientationCorrect = planarInfo.IsTemporary(duplicateEdge);
 				// Reversed copy edges are mapped back through their opposite, so that each dart
 				// refers to an original edge.
-				Edge originalEdge = graphOriginalEdgeMap[orientationCorrect ? planarInfo.OppositeEdge(duplicateEdge) : duplicateEdge];
+				Edge originalEdge = graphOriginalEdgeMap[orientationCorrect ? planarInfo.GetReverse(duplicateEdge) : duplicateEdge];
 
 				Dart dartFace = new Dart(originalEdge, orientationCorrect, result, duplicateEdge);
 

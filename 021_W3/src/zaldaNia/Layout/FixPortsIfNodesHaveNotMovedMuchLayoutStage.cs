@@ -29,8 +29,8 @@ namespace zaldaNia.Layout {
     /// </summary>
     protected override void ApplyLayoutImpl([NotNull] LayoutGraph graph) {
       // remember port settings prior to layout
-      _oldSourcePorts = Mappers.CreateHashMapper<Edge, PointD>();
-      _oldTargetPorts = Mappers.CreateHashMapper<Edge, PointD>();
+      _oldSourcePorts = Mappers.CreateMapper<Edge, PointD>();
+      _oldTargetPorts = Mappers.CreateMapper<Edge, PointD>();
       foreach (Edge edge in graph.Edges) {
         // Offsets are recorded before the core layout so FixUnchangedPorts can tell which ports
         // the layout left as they were.
@@ -53,13 +53,13 @@ namespace zaldaNia.Layout {
     /// </summary>
     private void FixUnchangedPorts([NotNull] LayoutGraph graph) {
       const double eps = 0.001;
-      IMapper<Edge, PortLocationRestorer> sourcePortCandidates = graph.Context.GetItemData(PortRestorerDataKeys.SourcePortRestorer);
-      IMapper<Edge, PortLocationRestorer> targetPortCandidates = graph.Context.GetItemData(PortRestorerDataKeys.TargetPortRestorer);
+      IMapper<Edge, W3.IPortLocationFinder> sourcePortCandidates = graph.Context.GetItemData(PortRestorerDataKeys.SourcePortRestorer);
+      IMapper<Edge, W3.IPortLocationFinder> targetPortCandidates = graph.Context.GetItemData(PortRestorerDataKeys.TargetPortRestorer);
       IMapper<Edge, EdgePortCandidates> fixedSourcePortCandidates = graph.Context.GetItemData (EdgePortCandidates.SourcePortCandidatesDataKey);
       IMapper<Edge, EdgePortCandidates> fixedTargetPortCandidates = graph.Context.GetItemData (EdgePortCandidates.TargetPortCandidatesDataKey);
       foreach (Edge edge in graph.Edges) {
         // Fix source port
-        PortLocationRestorer sourcePortRestorer = null;
+        W3.IPortLocationFinder sourcePortRestorer = null;
         // No restorer is used when a FixedFromSketch candidate kept its old offset or a
         // FixedOffset candidate matches the offset, so those fixed ports are left alone.
         if (sourcePortCandidates != null && !IsSketch(fixedSourcePortCandidates != null ? fixedSourcePortCandidates[edge]?.Candidates : null, edge.SourcePortOffset, _oldSourcePorts[edge])) {
@@ -87,7 +87,7 @@ namespace zaldaNia.Layout {
             dy /= hypot;
 
             PointD sourceLocation = source.Layout.Center;
-            PointD? newPortPoint = sourcePortRestorer.GetRestoringPoint(
+            PointD? newPortPoint = sourcePortRestorer.FindLocation(
                 source.Layout, p1x - sourceLocation.X, p1y - sourceLocation.Y, dx, dy);
             if (newPortPoint != null) {
               PointD p = newPortPoint.Value;
@@ -99,7 +99,7 @@ namespace zaldaNia.Layout {
                   (sourceLocation.X + p.X - reference.X) * dy
                   - (sourceLocation.Y + p.Y - reference.Y) * dx
                     ) > eps) {
-                  edge.MutableBends.First.SetPoint(p1.X, p1.Y);
+                  edge.Bends.First.Location = p1;
                 }
                 // Labels are saved before the port moves so RestoreLabelLayouts can bring back the
                 // positions the layout gave them.
@@ -133,7 +133,7 @@ namespace zaldaNia.Layout {
             var target = edge.Target;
             PointD targetLocation = target.Layout.Center;
 
-            var newPortPoint = sourcePortRestorer.GetRestoringPoint(
+            var newPortPoint = sourcePortRestorer.FindLocation(
                 target.Layout, p1x - targetLocation.X, p1y - targetLocation.Y, dx, dy);
             if (newPortPoint != null) {
               PointD p = newPortPoint.Value;

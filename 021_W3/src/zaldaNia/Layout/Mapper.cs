@@ -7,7 +7,18 @@ namespace zaldaNia.Layout
   using zaldaNia.Utils;
   using W3;
 
+  /// <summary>A map from items to values; an item without a value gives the default.</summary>
   public partial class Mapper<T1, T2>
   {
+    private readonly System.Collections.Generic.Dictionary<T1, T2> values = new System.Collections.Generic.Dictionary<T1, T2>();
+
+    public T2 this[T1 key]
+    {
+      get { return values.TryGetValue(key, out T2 value) ? value : default(T2); }
+      set { values[key] = value; }
+    }
+
+    /// <summary>Whether a value was stored for the item, even a null one.</summary>
+    public bool ContainsKey(T1 key) => values.ContainsKey(key);
   }
 }

@@ -3384,5 +3384,31 @@ namespace zaldaNia.Layout.Hierarchical
         SequenceIncrementalEdges = new List<Edge>(120);
       }
     }
+
+    /// <summary>
+    /// Whether the remaining graph of a recursive group layering is sized by its largest nodes.
+    /// Nothing in this version sets it, so it stays false.
+    /// </summary>
+    internal bool UseMaxSizeRemainingGraph { get; set; }
+
+    /// <summary>
+    /// The hint data of one level of a recursive group layering, to be contracted onto the group
+    /// nodes of that level and restored afterwards.
+    /// </summary>
+    internal ContractedYGraph GetContractedHintGraph(LayoutGraphCycleRemover cycleRemover, LayoutGraphRouteDefinition routeDefinition)
+    {
+      return new ContractedYGraph(cycleRemover, routeDefinition);
+    }
+
+    /// <summary>
+    /// The incremental nodes and edges that a recursive group layering takes out of one level
+    /// before it is layered and puts back afterwards.
+    /// </summary>
+    internal sealed class IncrementalElements
+    {
+      internal readonly IList<Node> Nodes = new List<Node>();
+      internal readonly IList<Edge> Edges = new List<Edge>();
+      internal readonly IList<Edge> RemainingEdges = new List<Edge>();
+    }
   }
 }
