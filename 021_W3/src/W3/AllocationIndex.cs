@@ -9,5 +9,10 @@ namespace W3
 
   internal partial class AllocationIndex
   {
+    /// <summary>A new index; the value it starts from is not kept.</summary>
+    internal static AllocationIndex Create(object value)
+    {
+      return new AllocationIndex();
+    }
   }
 }

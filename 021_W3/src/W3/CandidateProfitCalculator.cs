@@ -11,7 +11,7 @@ namespace W3
 	{
 		private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double[]> preferredDistances;
 		private readonly System.Collections.Generic.IDictionary<zaldaNia.Layout.Labeling.LabelCandidate, int> candidateIndices;
-		private readonly System.Collections.Generic.IDictionary<zaldaNia.Layout.Labeling.LabelCandidate, ygZc> candidateOwners;
+		private readonly System.Collections.Generic.IDictionary<zaldaNia.Layout.Labeling.LabelCandidate, LabelVariable> candidateOwners;
 		private readonly double[] nodeOverlaps;
 		private readonly double[] nodeHaloOverlaps;
 		private readonly double[] edgeOverlaps;
@@ -22,12 +22,12 @@ namespace W3
 		private readonly double maxCandidateArea;
 		private readonly double[] distanceScores;
 		private readonly double[] placementScores;
-		public CandidateProfitCalculator(ygZc[] labels, zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double[]> distances) 
+		public CandidateProfitCalculator(LabelVariable[] labels, zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double[]> distances) 
 		{
 			InitializeWeights(labels);
 			preferredDistances = distances;
 			candidateIndices = new Myk<zaldaNia.Layout.Labeling.LabelCandidate, int>();
-			candidateOwners = new Myk<zaldaNia.Layout.Labeling.LabelCandidate, ygZc>();
+			candidateOwners = new Myk<zaldaNia.Layout.Labeling.LabelCandidate, LabelVariable>();
 			maxCandidateArea = GetMaxCandidateArea(labels);
 			int count = IndexCandidates(labels);
 			nodeOverlaps = new double[ count];
@@ -42,9 +42,9 @@ namespace W3
 			ComputeScores(labels, graph);
 		}
 		
-		internal static double SumOfWeights(Xg69 weights) 
+		internal static double SumOfWeights(zaldaNia.Layout.Internal.LabelingCostProfile weights) 
 		{
-			return weights.sg6k() + weights.SgBL() + weights.Qg6p() + weights.IgBE() + weights.jg6s() + weights.vg6C() + weights.DgBd() + weights.RgBg() + weights.mgB5() + weights.NgBl() + weights.GgBe() + weights.MgB8();
+			return weights.NodeOverlap + weights.Reserved + weights.EdgeOverlap + weights.LabelOverlap + weights.LabelProportion + weights.DirectionViolation + weights.PreferredPlacement + weights.LabelGravity + weights.CustomPreference + weights.LayoutGridViolation + weights.ShapeCover + weights.SemanticViolation;
 		}
 		
 		internal static double Clamp01(double value) 
@@ -63,7 +63,7 @@ namespace W3
 		
 		public double GetProfit(zaldaNia.Layout.Labeling.LabelCandidate candidate) 
 		{
-			Xg69 weights = candidate.wg01().HgZI();
+			zaldaNia.Layout.Internal.LabelingCostProfile weights = candidate.wg01().HgZI();
 			double total = SumOfWeights(weights);
 			// When every weight is zero there is nothing to normalize by, so the candidate scores
 			// 0 instead of dividing by zero.
@@ -71,30 +71,30 @@ namespace W3
 			{
 				return 0;
 			}
-			double profit = candidate.Weight * weights.mgB5();
+			double profit = candidate.Weight * weights.CustomPreference;
 			int index = candidateIndices[candidate];
-			profit += placementScores[index] * weights.DgBd();
-			profit += distanceScores[index] * weights.RgBg();
-			profit += Clamp01(1 - edgeOverlaps[index]) * weights.Qg6p();
-			profit += Clamp01(1 - nodeOverlaps[index]) * weights.sg6k();
-			profit += Clamp01(1 - nodeHaloOverlaps[index]) * weights.SgBL();
-			profit += Clamp01(1 - labelOverlaps[index]) * weights.IgBE();
-			profit += Clamp01(1 - lineOverlaps[index]) * weights.NgBl();
-			profit += Clamp01(1 - obstacleOverlaps[index]) * weights.GgBe();
+			profit += placementScores[index] * weights.PreferredPlacement;
+			profit += distanceScores[index] * weights.LabelGravity;
+			profit += Clamp01(1 - edgeOverlaps[index]) * weights.EdgeOverlap;
+			profit += Clamp01(1 - nodeOverlaps[index]) * weights.NodeOverlap;
+			profit += Clamp01(1 - nodeHaloOverlaps[index]) * weights.Reserved;
+			profit += Clamp01(1 - labelOverlaps[index]) * weights.LabelOverlap;
+			profit += Clamp01(1 - lineOverlaps[index]) * weights.LayoutGridViolation;
+			profit += Clamp01(1 - obstacleOverlaps[index]) * weights.ShapeCover;
 			// Unlike the other overlaps, overlap with the preferred area raises the profit.
-			profit += Clamp01(preferredAreaOverlaps[index]) * weights.MgB8();
-			ygZc owner = candidateOwners[candidate];
+			profit += Clamp01(preferredAreaOverlaps[index]) * weights.SemanticViolation;
+			LabelVariable owner = candidateOwners[candidate];
 			// Fewer alternatives give a larger share: a label with 4 candidates contributes 0.25
 			// times its weight, one with a single candidate contributes the full weight. An owner
 			// with no candidates would divide by zero, but such a label has no candidate reaching
 			// here.
-			double share = 1d / owner.jgZh().Count;
-			profit += share * weights.vg6C();
+			double share = 1d / owner.GetCandidates().Count;
+			profit += share * weights.DirectionViolation;
 			// Area relative to the largest candidate of all labels. If every candidate has zero
 			// area, maxCandidateArea is 0 and this becomes NaN, which then fails the profit >
 			// total test and is returned as NaN divided by total.
 			share = candidate.Layout.Height * candidate.Layout.Width / maxCandidateArea;
-			profit += share * weights.jg6s();
+			profit += share * weights.LabelProportion;
 			// The negated test also sends NaN down the division path. Overlap terms are clamped,
 			// but placement, distance, weight and size terms are not, so the sum may exceed total
 			// and is capped at 1 here.
@@ -106,37 +106,37 @@ namespace W3
 			return 1;
 		}
 		
-		private static void InitializeWeights(ygZc[] labels) 
+		private static void InitializeWeights(LabelVariable[] labels) 
 		{
-			foreach (ygZc label in labels) 
+			foreach (LabelVariable label in labels) 
 			{
-				if (!label.TgZF()) 
+				if (!label.IsSolved()) 
 				{
 					// Labels that are not fixed and have no weight set yet get weights derived
-					// from their ANjn value.
-					label.MgZZ(Xg69.ig6c(label.ANjn()));
+					// from their costs.
+					label.MgZZ(zaldaNia.Layout.Internal.LabelingCostProfile.Create(label.GetCosts()));
 				}
 			}
 		}
 		
-		private double ComputeDistanceScore(ygZc label, zaldaNia.Layout.Labeling.LabelCandidate candidate) 
+		private double ComputeDistanceScore(LabelVariable label, zaldaNia.Layout.Labeling.LabelCandidate candidate) 
 		{
 			if (!candidate.Yg0R()) 
 			{
 				return 0;
 			}
-			cgZG edgeLabel = label as cgZG;
+			EdgeLabelVariable edgeLabel = label as EdgeLabelVariable;
 			if (edgeLabel is null) 
 			{
 				return 0;
 			}
 			zaldaNia.Geometry.PointD[] corners = SSU.RD5(candidate.Layout);
 			double minDistance = System.Double.MaxValue;
-			foreach (zaldaNia.Geometry.LineSegment segment in rXAg.eXAM(rXAg.JXAN(edgeLabel.VgZQ()))) 
+			foreach (zaldaNia.Geometry.LineSegment segment in rXAg.eXAM(rXAg.JXAN(edgeLabel.Edge))) 
 			{
 				for (int i = 0; i < corners.Length; i++) 
 				{
-					double distance = SSU.DSt(segment, corners[i]);
+					double distance = RectangleGeometry.GetDistance(segment, corners[i]);
 					if (distance < minDistance) 
 					{
 						minDistance = distance;
@@ -144,7 +144,7 @@ namespace W3
 				}
 			}
 			// A negative DistanceToEdge is treated as 0.
-			double preferred = System.Math.Max(0, edgeLabel.CgZS().DistanceToEdge);
+			double preferred = System.Math.Max(0, edgeLabel.PreferredPlacement.DistanceToEdge);
 			double deviation = System.Math.Abs(minDistance - preferred);
 			// Linear falloff over 100 units: a deviation of 25 from the preferred distance scores
 			// 0.75, and 100 or more scores 0.
@@ -205,19 +205,19 @@ namespace W3
 			return System.Math.Min(System.Math.Max(endDistance, centerDistance), 800);
 		}
 		
-		private double ComputePlacementScore(zaldaNia.Layout.Graph.LayoutGraph graph, ygZc label, zaldaNia.Layout.Labeling.LabelCandidate candidate) 
+		private double ComputePlacementScore(zaldaNia.Layout.Graph.LayoutGraph graph, LabelVariable label, zaldaNia.Layout.Labeling.LabelCandidate candidate) 
 		{
 			if (!candidate.Yg0R()) 
 			{
 				return 0;
 			}
-			cgZG edgeLabel = label as cgZG;
+			EdgeLabelVariable edgeLabel = label as EdgeLabelVariable;
 			if (edgeLabel is null) 
 			{
 				return 0;
 			}
-			zaldaNia.Layout.EdgeLabelPreferredPlacement placement = edgeLabel.CgZS();
-			zaldaNia.Layout.Graph.Edge edge = edgeLabel.VgZQ();
+			zaldaNia.Layout.EdgeLabelPreferredPlacement placement = edgeLabel.PreferredPlacement;
+			zaldaNia.Layout.Graph.Edge edge = edgeLabel.Edge;
 			bool hasAlongPreference = (!placement.AllowsSourcePort() || !placement.AllowsCenter() || !placement.AllowsTargetPort()) && (placement.AllowsSourcePort() || placement.AllowsCenter() || placement.AllowsTargetPort() || placement.AllowsSource() || placement.AllowsTarget());
 			bool hasSidePreference = (!placement.AllowsLeftOfEdge() || !placement.AllowsRightOfEdge() || !placement.AllowsOnEdge()) && (placement.AllowsLeftOfEdge() || placement.AllowsRightOfEdge() || placement.AllowsOnEdge());
 			if (hasAlongPreference & hasSidePreference) 
@@ -248,7 +248,7 @@ namespace W3
 			zaldaNia.Geometry.IOrientedRectangle layout = candidate.Layout;
 			if (placement.AllowsSource()) 
 			{
-				zaldaNia.Geometry.PointD[] bends = edge.tXXq();
+				zaldaNia.Geometry.PointD[] bends = zaldaNia.Layout.Graph.LayoutGraphHelper.GetBendsAsPointArray(edge);
 				zaldaNia.Geometry.PointD sourcePoint = bends.Length > 0 ? bends[0] : edge.SourcePortLocation;
 				double sourceDistance = SSU.QS9(layout, sourcePoint);
 				// A candidate within 5 units of the end point, or 10 of the end node, scores the
@@ -267,7 +267,7 @@ namespace W3
 			}
 			if (placement.AllowsTarget()) 
 			{
-				zaldaNia.Geometry.PointD[] bends = edge.tXXq();
+				zaldaNia.Geometry.PointD[] bends = zaldaNia.Layout.Graph.LayoutGraphHelper.GetBendsAsPointArray(edge);
 				zaldaNia.Geometry.PointD targetPoint = bends.Length > 0 ? bends[bends.Length - 1] : edge.TargetPortLocation;
 				double targetDistance = SSU.QS9(layout, targetPoint);
 				if (System.Math.Abs(targetDistance) <= 5) 
@@ -306,8 +306,8 @@ namespace W3
 			if (placement.AllowsCenter()) 
 			{
 				// Picks the middle segment: for 5 segments floor(2.5) = 2, the third one.
-				int middleIndex = (int)System.Math.Floor(edge.xXXC() * 0.5);
-				GXyK middleSegment = edge.NXXB[middleIndex];
+				int middleIndex = (int)System.Math.Floor(edge.SegmentCount * 0.5);
+				GXyK middleSegment = edge.Segments[middleIndex];
 				zaldaNia.Geometry.PointD center = zaldaNia.Geometry.PointD.MidPoint(middleSegment.WXyI().Location, middleSegment.iXy6().Location);
 				double centerDistance = SSU.QS9(layout, center);
 				if (centerDistance < preferredDistance) 
@@ -320,7 +320,7 @@ namespace W3
 		
 		private double ComputeSideScore(zaldaNia.Layout.Graph.Edge edge, zaldaNia.Layout.Labeling.LabelCandidate candidate, zaldaNia.Layout.EdgeLabelPreferredPlacement placement) 
 		{
-			if (edge.xXXC() > 1) 
+			if (edge.SegmentCount > 1) 
 			{
 				double score = 0;
 				// A negative DistanceToEdge uses a fixed 40-unit search radius; otherwise the
@@ -328,7 +328,7 @@ namespace W3
 				double maxDistance = placement.DistanceToEdge < 0 ? 40 : placement.DistanceToEdge + 1.02d;
 				foreach (zaldaNia.Geometry.LineSegment segment in rXAg.sXAY(edge)) 
 				{
-					if (SSU.gSK(candidate.Layout, segment) < maxDistance && OverlapsInProjection(candidate.Gg08(), segment) && IsOnPreferredSide(candidate, placement, segment)) 
+					if (SSU.gSK(candidate.Layout, segment) < maxDistance && OverlapsInProjection(candidate.BoundingBox, segment) && IsOnPreferredSide(candidate, placement, segment)) 
 					{
 						if (IsParallel(segment, candidate)) 
 						{
@@ -395,13 +395,13 @@ namespace W3
 			// is judged by the y of its first end point.
 			bool horizontal = !upward && !downward;
 			bool relativeToFlow = placement.IsRelativeToEdgeFlow();
-			bool leftInNorth = placement.qrV();
-			bool rightInNorth = placement.wrF();
+			bool leftInNorth = placement.IsAbsoluteWithLeftAbove();
+			bool rightInNorth = placement.IsAbsoluteWithRightAbove();
 			bool leftOfEdge = placement.AllowsLeftOfEdge();
 			bool rightOfEdge = placement.AllowsRightOfEdge();
 			bool onEdge = placement.AllowsOnEdge();
 			// A candidate touching the segment within the -1.02 tolerance counts as on the edge,
-			// and its score depends only on Vrb.
+			// and its score depends only on AllowsOnEdge.
 			if (SSU.ISq(w, segment, -1.02d)) 
 			{
 				return onEdge;
@@ -412,7 +412,7 @@ namespace W3
 				double centerY = center.Y;
 				// Each nested test rejects one accepting case, and reaching the inner return means
 				// all earlier ones failed. Above the line (centerY < lineY) is accepted for left
-				// with qrV, right with wrF, or flow-relative left-rightward and right-leftward;
+				// with left above, right with right above, or flow-relative left-rightward and right-leftward;
 				// below takes the mirror cases.
 				if (!(leftOfEdge & leftInNorth) || !(centerY < lineY)) 
 				{
@@ -490,13 +490,13 @@ namespace W3
 			return 0;
 		}
 		
-		private void ComputeScores(ygZc[] labels, zaldaNia.Layout.Graph.LayoutGraph graph) 
+		private void ComputeScores(LabelVariable[] labels, zaldaNia.Layout.Graph.LayoutGraph graph) 
 		{
 			for (int i = 0; i < labels.Length; i++) 
 			{
-				ygZc label = labels[i];
-				bool isFixed = label.TgZF();
-				foreach (var candidate in label.jgZh()) 
+				LabelVariable label = labels[i];
+				bool isFixed = label.IsSolved();
+				foreach (var candidate in label.GetCandidates()) 
 				{
 					int index = candidateIndices[candidate];
 					if (isFixed) 
@@ -515,13 +515,13 @@ namespace W3
 			}
 		}
 		
-		private int IndexCandidates(ygZc[] labels) 
+		private int IndexCandidates(LabelVariable[] labels) 
 		{
 			int count = 0;
 			for (int i = 0; i < labels.Length; i++) 
 			{
-				ygZc label = labels[i];
-				foreach (var candidate in label.jgZh()) 
+				LabelVariable label = labels[i];
+				foreach (var candidate in label.GetCandidates()) 
 				{
 					// Indices run over all candidates of all labels in order, and every overlap
 					// array is sized to this count. A candidate listed twice keeps its last index
@@ -619,12 +619,12 @@ namespace W3
 			}
 		}
 		
-		private double GetMaxCandidateArea(ygZc[] labels) 
+		private double GetMaxCandidateArea(LabelVariable[] labels) 
 		{
 			double maxArea = 0;
 			for (int i = 0; i < labels.Length; i++) 
 			{
-				zaldaNia.Utils.YList<zaldaNia.Layout.Labeling.LabelCandidate> candidates = labels[i].jgZh();
+				zaldaNia.Utils.YList<zaldaNia.Layout.Labeling.LabelCandidate> candidates = labels[i].GetCandidates();
 				if (candidates.tRP != 0) 
 				{
 					foreach (var candidate in candidates) 

@@ -9,5 +9,11 @@ namespace W3
 
   internal partial class EdgeLabelFallbackPlacer
   {
+    /// <summary>A box of the given size, upright and centered on the middle of the edge's path:
+    /// where a label with no candidate is put.</summary>
+    internal IOrientedRectangle GetLayout(Edge edge, ISize size)
+    {
+      return wX5t.pX50().DXyd(edge, size);
+    }
   }
 }

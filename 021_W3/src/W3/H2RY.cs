@@ -125,8 +125,8 @@ namespace W3
 			}
 			abortController = planarInformation.GetGraph().Context.LayoutAbortController;
 			abortController.Check();
-			Y2PJ helper = new Y2PJ(planarInformation);
-			helper.X2PT();
+			SelfLoopReinserter helper = new SelfLoopReinserter(planarInformation);
+			helper.RemoveSelfLoops();
 			YList<Edge> originalEdges = LinkedItemEnumerableExtensions.ToYList<Edge>(planarInformation.GetGraph().Edges);
 			J2xB graphHelper = new J2xB();
 			graphHelper.g2xC(planarInformation.GetGraph());
@@ -153,7 +153,7 @@ namespace W3
 			abortController.Check();
 			EdgeInsertionRunner optimizer = new EdgeInsertionRunner(planarInformation);
 			YList<Edge> remainingEdges = inserter.vNiq();
-			helper.q2Pv();
+			helper.ReinsertSelfLoops();
 			graphHelper.a2x4(planarInformation, remainingEdges);
 			graphHelper.r2xz();
 			// Computed once, so the second pass reuses the same budget instead of what remains

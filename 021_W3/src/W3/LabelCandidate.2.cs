@@ -23,5 +23,11 @@ namespace zaldaNia.Layout.Labeling
         {
             return owner is W3.EdgeLabelVariable;
         }
+
+        /// <summary>Whether the candidate belongs to a node label.</summary>
+        internal bool Yg0M()
+        {
+            return owner is W3.NodeLabelVariable;
+        }
     }
 }

@@ -135,6 +135,20 @@ namespace W3
         {
             this.ExplicitlyConnectedIndex = hasExplicitlyConnectedPartnerIndex;
         }
+
+        private zaldaNia.Layout.Internal.LabelingCostProfile costProfile;
+
+        /// <summary>The weights a candidate's profit is scored with; until they are set, those of
+        /// the variable's costs.</summary>
+        internal zaldaNia.Layout.Internal.LabelingCostProfile HgZI()
+        {
+            return costProfile ??= zaldaNia.Layout.Internal.LabelingCostProfile.Create(GetCosts());
+        }
+
+        internal void MgZZ(zaldaNia.Layout.Internal.LabelingCostProfile profile)
+        {
+            costProfile = profile;
+        }
     }
 
     class EdgeLabelVariable : LabelVariable

@@ -1,23 +1,36 @@
-// Missing from the first commit; written from its caller (the chain substructure in ggrJ.cs).
+// Missing from the first commit; written from its callers (PgQ6, which lays nodes out
+// "circularly", and the chain substructure in ggrJ.cs).
 namespace W3
 {
+  using System;
   using System.Collections.Generic;
   using zaldaNia.Layout.Graph;
 
-  /// <summary>Lays the nodes of a chain out on a straight horizontal line, in chain order.</summary>
+  /// <summary>
+  /// Lays the nodes out on a circle, a chain in chain order and any other nodes after it in graph
+  /// order; each node takes an arc as long as its diameter plus the gap (GgGB), and the radius
+  /// is stretched by the factor set with UgGz (1 by default).
+  /// </summary>
   internal class NgGZ : egSl
   {
     private double distance;
+    private double radiusFactor = 1;
 
-    /// <summary>The gap kept between neighbouring nodes of the chain.</summary>
+    /// <summary>The gap kept between neighbouring nodes.</summary>
     internal void GgGB(double value)
     {
       distance = value;
     }
 
+    /// <summary>The factor the radius of the circle is stretched by.</summary>
+    internal void UgGz(double value)
+    {
+      radiusFactor = value;
+    }
+
     protected internal override void jNDn(LayoutGraph graph)
     {
-      // The chain is walked from one of its ends (a node with at most one edge); a closed chain
+      // A chain is walked from one of its ends (a node with the fewest edges); a closed chain
       // starts anywhere.
       Node start = null;
       foreach (Node node in graph.Nodes)
@@ -27,12 +40,11 @@ namespace W3
           start = node;
         }
       }
-      HashSet<Node> placed = new HashSet<Node>();
-      double x = 0;
+      var order = new List<Node>();
+      var placed = new HashSet<Node>();
       for (Node node = start; node != null && placed.Add(node);)
       {
-        node.Layout.SetCenter(x + node.Layout.Width * 0.5, 0);
-        x += node.Layout.Width + distance;
+        order.Add(node);
         Node next = null;
         foreach (Edge edge in node.Edges)
         {
@@ -45,6 +57,35 @@ namespace W3
         }
         node = next;
       }
+      foreach (Node node in graph.Nodes)
+      {
+        if (placed.Add(node))
+        {
+          order.Add(node);
+        }
+      }
+      double circumference = 0;
+      foreach (Node node in order)
+      {
+        circumference += Diameter(node) + distance;
+      }
+      if (circumference <= 0)
+      {
+        return;
+      }
+      double radius = circumference / (2 * Math.PI) * radiusFactor;
+      double walked = 0;
+      foreach (Node node in order)
+      {
+        double angle = 2 * Math.PI * (walked + Diameter(node) * 0.5) / circumference;
+        node.Layout.SetCenter(radius * Math.Cos(angle), radius * Math.Sin(angle));
+        walked += Diameter(node) + distance;
+      }
+    }
+
+    private static double Diameter(Node node)
+    {
+      return Math.Sqrt(node.Layout.Width * node.Layout.Width + node.Layout.Height * node.Layout.Height);
     }
   }
 }

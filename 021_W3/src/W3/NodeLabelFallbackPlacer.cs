@@ -9,5 +9,13 @@ namespace W3
 
   internal partial class NodeLabelFallbackPlacer
   {
+    /// <summary>A box of the given size, upright and centered on the node: where a label with no
+    /// candidate is put.</summary>
+    internal IOrientedRectangle GetLayout(Node node, ISize size)
+    {
+      var box = new OrientedRectangle(0, 0, size.Width, size.Height, 0, -1);
+      box.SetCenter(node.Layout.CenterX, node.Layout.CenterY);
+      return box;
+    }
   }
 }

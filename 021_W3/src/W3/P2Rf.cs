@@ -188,11 +188,11 @@ namespace W3
 			
 			if (graph.Edges.Count > 0)
 			{
-				x2eb edgeCostProvider = new x2eb(embedding);
+				EdgeInsertionRunner edgeCostProvider = new EdgeInsertionRunner(embedding);
 				// The cost provider gets only the time still left from the overall budget. If the
 				// budget is Int64.MaxValue, the subtraction stays positive.
 				long localEndTime = (k2Rs() - tYZ.RYs(startTime));
-				edgeCostProvider.b2eh(localEndTime);
+				edgeCostProvider.SetMaximalDuration(localEndTime);
 				
 				for (IEnumerator nodeIterator = embedNodesSorted.GetEnumerator(); nodeIterator.MoveNext(); )
 				{
@@ -233,7 +233,7 @@ namespace W3
 								Edge newEmbEdge = graph.CreateEdge(newStart.Target, newNode, null, RelativePosition.After, null, RelativePosition.After);
 								embedding.InsertBridgeEdge(newEmbEdge, newStart, null);
 								
-								int actCost = edgeCostProvider.H2e9(newEmbEdgeList);
+								int actCost = edgeCostProvider.Evaluate(newEmbEdgeList);
 								
 								// Ties go to the outer face, so a node with equal cost at several
 								// faces is attached outside.
@@ -261,7 +261,7 @@ namespace W3
 						
 						// The chosen connection is committed here, so the costs seen by later
 						// nodes include this node's saved edges.
-						edgeCostProvider.P2ea(newEmbEdgeList);
+						edgeCostProvider.InsertEdges(newEmbEdgeList);
 						embedding.RemoveEdge(newEmbEdge2);
 						
 						graph.Reinsert(newEmbEdge2);
@@ -271,7 +271,7 @@ namespace W3
 					}
 				}
 				
-				edgeCostProvider.P2ea(reinsertedEdges);
+				edgeCostProvider.InsertEdges(reinsertedEdges);
 			}
 			else
 			{
