@@ -267,22 +267,22 @@ namespace W3 {
 			[NotNull] zaldaNia.Layout.Internal.EdgeRoutingData routingData,
 			double pOIDistance)
 		{
-			IList<PartitionCell>[] array = new IList<PartitionCell>[edgeGroup.aWMq().Count];
+			IList<PartitionCell>[] array = new IList<PartitionCell>[edgeGroup.GetEdges().Count];
 			var num = 0;
-			foreach (var current in edgeGroup.aWMq()) {
+			foreach (var current in edgeGroup.GetEdges()) {
 				array[num++] = this.FindPathCells(current);
 			}
 			var queryArea = this.CreateQueryArea(edgeGroup, layoutGraph, routingData, pOIDistance);
 			var list = this.CollectObstacles(edgeGroup, layoutGraph, routingData, pOIDistance, queryArea.Bounds);
-			var nonOverlappingRect = this.FindBestPoint(edgeGroup.hWMt(), array, list, queryArea);
+			var nonOverlappingRect = this.FindBestPoint(edgeGroup.GetCommonNode(), array, list, queryArea);
 			return nonOverlappingRect;
 		}
 
-		internal void AddNodeObstacle([NotNull] Node node, [CanBeNull] dWRh obstacleHandler) {
+		internal void AddNodeObstacle([NotNull] Node node, [CanBeNull] ObstaclePartition obstacleHandler) {
 			var bounds = node.Layout.Bounds;
 			var userObstacle = this.router.CurrentPartition.kWSM(bounds, node);
 			if (obstacleHandler != null) {
-				obstacleHandler.sWey(userObstacle, 0);
+				obstacleHandler.AddObstacle(userObstacle, 0);
 			}
 			// This marks the node so that grouping queries here treat it as a plain node.
 			this.obstacleNodes[node] = true;
@@ -290,15 +290,15 @@ namespace W3 {
 
 		[NotNull]
 		IList<PartitionCell> FindPathCells([NotNull] Edge edge) {
-			var configurationData = this.router.iWOR();
-			var pathSearchContext = new PathSearchContext(configurationData, configurationData.bW93) {
+			var configurationData = this.router.GetPathSearch();
+			var pathSearchContext = new PathSearchContext(configurationData, configurationData.configuration) {
 				CurrentEdge = edge
 			};
-			var pathSearch = configurationData.fWao();
+			var pathSearch = configurationData.GetFallbackRouter();
 			var previousHeuristic = pathSearch.MWGZ();
 			// The search uses its faster heuristic once routing has taken over 100 ms. The
 			// previous setting is put back afterwards so later searches are not affected.
-			pathSearch.pWGs(configurationData.bW93.EdgeRouter.StopDuration.TotalMilliseconds > 100);
+			pathSearch.pWGs(configurationData.configuration.EdgeRouter.StopDuration.TotalMilliseconds > 100);
 			var pathSearchResult = pathSearch.qWQ5(pathSearchContext);
 			pathSearch.pWGs(previousHeuristic);
 			return EdgeGroupPointFinder.GetCells(pathSearchResult);
@@ -309,7 +309,7 @@ namespace W3 {
 			if (pathSearchResult == null) {
 				return new List<PartitionCell>(0);
 			}
-			var cellEntrances = pathSearchResult.sWtX();
+			var cellEntrances = pathSearchResult.GetEntrances();
 			var list = new List<PartitionCell>(cellEntrances.S3H());
 			for (var i = 0; i < cellEntrances.S3H(); i++) {
 				var cellEntrance = cellEntrances.G39(i);
@@ -437,8 +437,8 @@ namespace W3 {
 
 		[NotNull]
 		PointD CalculateCenter([NotNull] SWMa edgeGroup, [NotNull] zaldaNia.Layout.Internal.EdgeRoutingData routingData, bool skipStart) {
-			var node = edgeGroup.hWMt();
-			var yList = edgeGroup.aWMq();
+			var node = edgeGroup.GetCommonNode();
+			var yList = edgeGroup.GetEdges();
 			var num = 0.0;
 			var num2 = 0.0;
 			var num3 = 0;
@@ -546,8 +546,8 @@ namespace W3 {
 		/// </summary>
 		static PortSides GetCommonPortSide([NotNull] SWMa edgeGroup, zaldaNia.Layout.Internal.EdgeRoutingData routingData) {
 			var portCandidateDeterminer = PortSides.Any;
-			foreach (var current in edgeGroup.aWMq()) {
-				var source = current.Source == edgeGroup.hWMt();
+			foreach (var current in edgeGroup.GetEdges()) {
+				var source = current.Source == edgeGroup.GetCommonNode();
 				var portCandidateDeterminer2 = EdgeGroupPointFinder.GetPortSide(current, source, routingData);
 				if (portCandidateDeterminer2 != portCandidateDeterminer) {
 					return portCandidateDeterminer2;
@@ -577,17 +577,17 @@ namespace W3 {
 		}
 
 		/// <summary>
-		/// The defaults are 5 when qWMc holds, else 30 for group nodes and 50 otherwise. For other
+		/// The defaults are 5 for a resource flow, else 30 for group nodes and 50 otherwise. For other
 		/// nodes the value can only shrink, down to the closest first bend or opposite node.
 		/// </summary>
 		double GetMinimumDistance([NotNull] SWMa edgeGroup, [NotNull] zaldaNia.Layout.Internal.EdgeRoutingData routingData) {
-			var node = edgeGroup.hWMt();
+			var node = edgeGroup.GetCommonNode();
 			if (this.IsGroupNode(node)) {
-				return edgeGroup.qWMc() ? 5.0 : 30.0;
+				return edgeGroup.IsResourceFlow() ? 5.0 : 30.0;
 			}
-			var num = edgeGroup.qWMc() ? 5.0 : 50.0;
+			var num = edgeGroup.IsResourceFlow() ? 5.0 : 50.0;
 			var bounds = node.Layout.Bounds;
-			foreach (var current in edgeGroup.aWMq()) {
+			foreach (var current in edgeGroup.GetEdges()) {
 				var route = routingData.GetEdgeDescriptor(current);
 				if (route.IntermediateRoutingPoints != null && route.IntermediateRoutingPoints.Any()) {
 					var iPoint = current.Source == node ? route.IntermediateRoutingPoints.First() : route.IntermediateRoutingPoints.Last();
@@ -658,7 +658,7 @@ namespace W3 {
 			[NotNull] RectD queryCallBounds)
 		{
 			var num = 1.0;
-			var node = edgeGroup.hWMt();
+			var node = edgeGroup.GetCommonNode();
 			var list = new List<Area>();
 			// The node itself blocks only when the edges leave it. The node, enlarged by 1, is
 			// hard. Its bounds and a ring of the minimum distance around them are soft, so cells
@@ -701,7 +701,7 @@ namespace W3 {
 					}
 					if (this.router.IsEdgeLabelConsidered()) {
 						foreach (var current4 in current2.Labels) {
-							var bounds3 = xW8V.TW8p(current4, num);
+							var bounds3 = EdgeLabelCellDataProvider.GetExpandedBounds(current4, num);
 							// Edge labels count as hard obstacles.
 							list.Add(new Area(bounds3, true));
 						}
@@ -724,12 +724,12 @@ namespace W3 {
 			if (!rXAg.DXAO(layoutGraph)) {
 				return false;
 			}
-			var node = edgeGroup.hWMt();
+			var node = edgeGroup.GetCommonNode();
 			if (!this.IsGroupNode(node)) {
 				return false;
 			}
 			var groupContents = new HashSet<Node>(this.GetDescendants(node));
-			foreach (var current in edgeGroup.aWMq()) {
+			foreach (var current in edgeGroup.GetEdges()) {
 				var node2 = current.Opposite(node);
 				bool flag;
 				// Nodes marked as obstacles are treated as ordinary nodes. They count as inside
@@ -834,7 +834,7 @@ namespace W3 {
 			[NotNull] zaldaNia.Layout.Internal.EdgeRoutingData routingData, 
 			double labelSpace)
 		{
-			var node = edgeGroup.hWMt();
+			var node = edgeGroup.GetCommonNode();
 			var nodeBounds = node.Layout.Bounds;
 			PointD portLocation;
 			if (this.RoutesInsideGroup(edgeGroup, routingData, layoutGraph)) {
@@ -849,8 +849,8 @@ namespace W3 {
 			var num3 = bounds.X + bounds.Width + num + 30;
 			var num4 = bounds.Y - num - 30;
 			var num5 = bounds.Y + bounds.Height + num + 30;
-			// Unless qWMc holds, the box is widened to contain the mean endpoint.
-			if (!edgeGroup.qWMc()) {
+			// Unless the group is a resource flow, the box is widened to contain the mean endpoint.
+			if (!edgeGroup.IsResourceFlow()) {
 				num2 = Math.Min(num2, portLocation.X);
 				num3 = Math.Max(num3, portLocation.X);
 				num4 = Math.Min(num4, portLocation.Y);
