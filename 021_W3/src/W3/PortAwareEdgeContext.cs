@@ -215,7 +215,7 @@ namespace W3
 			{
 				if (groupsWrapped)
 				{
-					// Ouj of a wrapper yields the group object that was wrapped. A target group
+					// Second of a wrapper yields the group object that was wrapped. A target group
 					// that is not a wrapper becomes null here.
 					SourceGroup = (TargetGroup as Pair)?.Second;
 					TargetGroup = (sourceGroup as Pair)?.Second;
