@@ -81,13 +81,13 @@ namespace W3 {
     /// </summary>
     /// <param name="edges">the edges to route</param>
     public void RouteEdges(YList<Edge> edges){
-      w2ey dual = new w2ey((PlanarEmbedding) this.graphData, edges);
-      dual.q2eN();
+      DualGraph dual = new DualGraph((PlanarEmbedding) this.graphData, edges);
+      dual.Register();
       foreach (Edge edge in edges){
         YList<Edge> path = this.ComputeRoute(edge, q28G.b28i, dual, null);
         this.edgeInserter.InsertEdge(path, edge);
       }
-      dual.p2eL();
+      dual.Unregister();
       dual.Dispose();
     }
     
@@ -98,15 +98,15 @@ namespace W3 {
     /// <param name="edges">the edges that should be routed</param>
     public int CountCrossings(YList<Edge> edges){
       int crossings = 0;
-      w2ey dual = new w2ey((PlanarEmbedding) this.graphData, edges);
-      dual.q2eN();
+      DualGraph dual = new DualGraph((PlanarEmbedding) this.graphData, edges);
+      dual.Register();
       foreach (Edge edge in edges){
         YList<Edge> path = this.ComputeRoute(edge, q28G.D28Q, dual, null);
         if (path != null) {
           crossings = crossings + path.Count;
         }
       }
-      dual.p2eL();
+      dual.Unregister();
       dual.Dispose();
       return crossings;
     }
@@ -116,7 +116,7 @@ namespace W3 {
     /// </summary>
     /// <param name="edge">the edge to route</param>
     public void RouteEdge(Edge edge){
-      w2ey dual = new w2ey((PlanarEmbedding) this.graphData);
+      DualGraph dual = new DualGraph((PlanarEmbedding) this.graphData);
       YList<Edge> path = this.ComputeRoute(edge, q28G.b28i, dual, null);
       this.edgeInserter.InsertEdge(path, edge);
       dual.Dispose();
@@ -130,7 +130,7 @@ namespace W3 {
     /// <param name="style">the output style</param>
     /// <param name="dual">the dual graph that is used</param>
     /// <param name="zeroEdges">the edges that cost nothing to cross</param>
-    protected YList<Edge> ComputeRoute(Edge edge, q28G style, w2ey dual, Edge[] zeroEdges){
+    protected YList<Edge> ComputeRoute(Edge edge, q28G style, DualGraph dual, Edge[] zeroEdges){
       this.abortController.Check();
       LayoutGraph dualGraph = dual.GetGraph();
       // Every call adds a temporary source and target to the dual and removes them before
@@ -141,11 +141,11 @@ namespace W3 {
       // The source connects to every face around the edge's source node. The route may therefore
       // leave through any face around that node.
       foreach (Edge outEdge in edge.Source.OutEdges){
-        Node faceNode = dual.x2eA(this.graphData.GetFace(outEdge));
+        Node faceNode = dual.GetNode(this.graphData.GetFace(outEdge));
         dualGraph.CreateEdge(source, faceNode, null, RelativePosition.After, null, RelativePosition.After);
       }
       foreach (Edge outEdge in edge.Target.OutEdges){
-        Node faceNode = dual.x2eA(this.graphData.GetFace(outEdge));
+        Node faceNode = dual.GetNode(this.graphData.GetFace(outEdge));
         dualGraph.CreateEdge(faceNode, target, null, RelativePosition.After, null, RelativePosition.After);
       }
       while (this.predecessors.Length < dualGraph.Nodes.Count){
@@ -162,13 +162,13 @@ namespace W3 {
       Sh.RWj(this.edgeLengths, 1);
       if (this.edgeCosts != null) {
         foreach (Edge primalEdge in this.graphData.GetGraph().Edges){
-          Edge dualEdge = dual.K2e3(primalEdge);
+          Edge dualEdge = dual.GetDualEdge(primalEdge);
           this.edgeLengths[dualEdge.Index] = this.GetEdgeCost(primalEdge);
         }
       }
       else if (this.graphData.GetGraph().Context.GetItemData<double>(OrthogonalLayout.EdgeCrossingCostDataKey) != null) {
         foreach (Edge primalEdge in this.graphData.GetGraph().Edges){
-          Edge dualEdge = dual.K2e3(primalEdge);
+          Edge dualEdge = dual.GetDualEdge(primalEdge);
           this.edgeLengths[dualEdge.Index] = this.graphData.GetSecondaryWeight(primalEdge);
         }
       }
@@ -214,7 +214,7 @@ namespace W3 {
       return this.edgeCosts[edge];
     }
     
-    private YList<Edge> ToPrimalEdges(w2ey dual, YList<Edge> dualPath){
+    private YList<Edge> ToPrimalEdges(DualGraph dual, YList<Edge> dualPath){
       YList<Edge> result = new YList<Edge>();
       if (dualPath == null) {
         return null;
@@ -230,7 +230,7 @@ namespace W3 {
       // the dual path's order.
       for (zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Edge> cell = dualPath.LastCell; cell != null; cell = cell.Previous) {
         dualEdge = cell.Info;
-        primalEdge = dual.n2eE(dualEdge);
+        primalEdge = dual.GetOriginalEdge(dualEdge);
         result.AddFirst(primalEdge);
       }
       return result;
@@ -261,8 +261,8 @@ namespace W3 {
       int rounds = 0;
       YList<Edge> path;
       int crossings = 0;
-      w2ey dual = new w2ey((PlanarEmbedding) this.graphData);
-      dual.q2eN();
+      DualGraph dual = new DualGraph((PlanarEmbedding) this.graphData);
+      dual.Register();
       while (!done && this.CanContinue(this.graphData.GetGraph())) {
         // The list is rebuilt every round because rerouting changes how many segments each edge
         // has. Edges with a single segment have no crossings left to remove.
@@ -281,7 +281,7 @@ namespace W3 {
           Edge[] zeroEdges = new Edge[2 * this.graphData.GetSegments(candidate).Count];
           int index = 0;
           foreach (Edge segment in this.graphData.GetSegments(candidate)){
-            Edge dualEdge = dual.K2e3(segment);
+            Edge dualEdge = dual.GetDualEdge(segment);
             zeroEdges[index++] = dualEdge;
             zeroEdges[index++] = dual.GetReverse(dualEdge);
           }
@@ -311,7 +311,7 @@ namespace W3 {
           done = true;
         }
       }
-      dual.p2eL();
+      dual.Unregister();
       dual.Dispose();
     }
     
