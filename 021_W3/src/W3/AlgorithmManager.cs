@@ -8,6 +8,7 @@ namespace W3 {
   using zaldaNia.Layout.Grid;
   using zaldaNia.Layout.Organic;
   using zaldaNia.Utils;
+  using Pair = zaldaNia.Layout.Grouping.Pair;
 
   /// <summary>
   /// Base class for substructure managers.
@@ -27,7 +28,7 @@ namespace W3 {
     protected internal IList<Bgih> substructures;
     protected IMapper<Node, object> nodeTypes;
     protected int minimumSize;
-    protected lgP9 nodeConstraints;
+    protected OrganicScopeData nodeConstraints;
     private IMapper<Node, bool> clusterNodes;
     private IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors;
     private HashSet<Node> excludedNodes;
@@ -61,7 +62,7 @@ namespace W3 {
         excludedNodes = groupNodes;
       }
       clusterNodes = graph.Context.GetItemData<bool>(OrganicLayout.egMx);
-      nodeConstraints = graph.Context.GetData<lgP9>(lgP9.IgOi);
+      nodeConstraints = graph.Context.GetData<OrganicScopeData>(OrganicScopeData.DataKey);
       cellDescriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
 
       nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
@@ -126,7 +127,7 @@ namespace W3 {
     {
       if (nodeConstraints == null) return false;
       // The node is rejected when either constraint check fails.
-      return !nodeConstraints.ygO5(node) || !nodeConstraints.AgON(node);
+      return !nodeConstraints.IsCore(node) || !nodeConstraints.IsLaidOut(node);
     }
 
     /// <summary>
@@ -136,7 +137,7 @@ namespace W3 {
     /// <returns><code>true</code> iff the node is fixed.</returns>
     protected bool IsFixedNode(Node node)
     {
-      return nodeConstraints != null && nodeConstraints.zgOW(node);
+      return nodeConstraints != null && nodeConstraints.IsInsideFixedGroup(node);
     }
 
     protected internal virtual object getSubstructureType(Node node)
@@ -271,11 +272,11 @@ namespace W3 {
         for (int i = 0; i < groups.Count; i++)
         {
           LgGy group = groups[i];
-          ygQg part = new ygQg(group.igGN());
+          NodeGroup part = new NodeGroup(group.igGN());
           agi6.Add(part);
           foreach (Edge edge in group.kgGA())
           {
-            part.zgQX(edge.Opposite(group.OgGm()));
+            part.AddNode(edge.Opposite(group.OgGm()));
           }
         }
       }
@@ -392,17 +393,17 @@ namespace W3 {
         while (enumerator.MoveNext())
         {
           YList<Node> nodes = enumerator.Current;
-          defs.Add(new GgGt(nodes, graph, algorithm));
+          defs.Add(new GroupSubstructure(nodes, graph, algorithm));
         }
       }
       return defs;
     }
 
-    protected bool IsGroupSubstructure(lgP9 constraints, LayoutGraphGrouping grouping, oXNU orientedGraph, Node node)
+    protected bool IsGroupSubstructure(OrganicScopeData constraints, LayoutGraphGrouping grouping, oXNU orientedGraph, Node node)
     {
       // must be group
       // all children may not be group or fixed
-      if (grouping.IsGroupNode(node) && IsAllowedInSubstructure(node) && grouping.GetChildren(node).Count >= minimumSize && !constraints.WgOd(node) && (!IsWithoutInterEdgesScope() || HasNoInterEdges(orientedGraph, node))
+      if (grouping.IsGroupNode(node) && IsAllowedInSubstructure(node) && grouping.GetChildren(node).Count >= minimumSize && !constraints.HasFixingPolicy(node) && (!IsWithoutInterEdgesScope() || HasNoInterEdges(orientedGraph, node))
         && (!IsWithoutEdgesScope() || HasChildrenWithoutEdges(grouping, node)) && HasOnlySimpleChildren(grouping, node))
       {
         return true;
@@ -452,7 +453,7 @@ namespace W3 {
       LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
       oXNU orientedGraph = new oXNU(grouping);
       W3e<YList<Node>> groupLists = new W3e<YList<Node>>();
-      lgP9 constraints = graph.Context.GetData<lgP9>(lgP9.IgOi);
+      OrganicScopeData constraints = graph.Context.GetData<OrganicScopeData>(OrganicScopeData.DataKey);
 
       foreach (Node node in graph.Nodes)
       {
@@ -754,13 +755,13 @@ namespace W3 {
     private bool IsReverseOrder()
     {
       // Without a boundary edge this returns true, so the order is reversed.
-      UuO endpoints = GetBoundaryEndpoints();
+      Pair endpoints = GetBoundaryEndpoints();
       if (endpoints == null)
       {
         // no boundary: order doesn't matter
         return true;
       }
-      Node otherNode = (Node)endpoints.Ouj;
+      Node otherNode = (Node)endpoints.Second;
       if (mgiZ.First == otherNode)
       {
         return true;
@@ -772,7 +773,7 @@ namespace W3 {
     /// Gets the source and target of the boundary edge
     /// </summary>
     /// <returns>source and target of the boundary edge or <code>null</code>.</returns>
-    private UuO GetBoundaryEndpoints()
+    private Pair GetBoundaryEndpoints()
     {
       if (agSg == null)
       {
@@ -784,20 +785,20 @@ namespace W3 {
       // edge.
       if (edge.Target == MgS2 || edge.Target == otherNode)
       {
-        return new UuO(edge.Source, otherNode);
+        return new Pair(edge.Source, otherNode);
       }
-      return new UuO(edge.Target, otherNode);
+      return new Pair(edge.Target, otherNode);
     }
 
     protected override void iNDU(LayoutGraphHider hider, PointD os)
     {
-      UuO endpoints = GetBoundaryEndpoints();
+      Pair endpoints = GetBoundaryEndpoints();
       if (endpoints == null)
       {
         return;
       }
-      Node v = (Node)endpoints.JuS;
-      Node w = (Node)endpoints.Ouj;
+      Node v = (Node)endpoints.First;
+      Node w = (Node)endpoints.Second;
       FXwh startVector = agS5.ogSN(os,
                   v.Layout.Center);
       // The rotation is the angle, seen from os, between the two boundary endpoints.
@@ -830,7 +831,7 @@ namespace W3 {
         // the comparer.
         IMapper<Node, int> nodeIndices = graph.CreateNodeDataMap<int>();
         AssignNodeIndices(nodeIndices);
-        diskLayout.vXrV(new IndexComparer(nodeIndices));
+        diskLayout.NodeOrder = new IndexComparer(nodeIndices);
 
         base.jNDn(graph);
         graph.DisposeDataMap<int>(nodeIndices);
