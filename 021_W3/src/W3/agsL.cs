@@ -116,10 +116,12 @@ namespace W3
     {
       Node ownNode = (label as NodeLabel)?.Owner;
       Edge ownEdge = (label as EdgeLabel)?.Owner;
+      // Items whose bounds miss the box's bounds cannot overlap it and are skipped.
+      RectD bounds = OrientedRectangleExtensions.GetBounds(box);
       double cost = 0;
       foreach (Node node in graph.Nodes)
       {
-        if (node != ownNode)
+        if (node != ownNode && bounds.Intersects(node.Layout.Bounds))
         {
           cost += costs.NodeOverlapCost * egBb.ogBt(box, node.Layout.Bounds);
         }
@@ -130,20 +132,23 @@ namespace W3
         {
           foreach (LineSegment segment in rXAg.sXAY(edge))
           {
-            cost += costs.EdgeOverlapCost * egBb.WgBf(box, segment);
+            if (bounds.IntersectsLine(segment.FirstEndPoint, segment.SecondEndPoint))
+            {
+              cost += costs.EdgeOverlapCost * egBb.WgBf(box, segment);
+            }
           }
         }
       }
       foreach (NodeLabel other in graph.NodeLabels)
       {
-        if (other != label)
+        if (other != label && bounds.Intersects(OrientedRectangleExtensions.GetBounds(other.Layout)))
         {
           cost += costs.LabelOverlapCost * egBb.ggBc(box, other.Layout);
         }
       }
       foreach (EdgeLabel other in graph.EdgeLabels)
       {
-        if (other != label)
+        if (other != label && bounds.Intersects(OrientedRectangleExtensions.GetBounds(other.Layout)))
         {
           cost += costs.LabelOverlapCost * egBb.ggBc(box, other.Layout);
         }
