@@ -162,12 +162,12 @@ namespace W3 {
             // With more than one entry the cluster-based mapping is used, and node types are not
             // consulted at all.
             if (component.agi6.Count > 1) {
-                return mgQA.vgQE(component);
+                return NodeGroupComparer.CreateGroupIndices(component);
             }
 
             IMapper<Node, object> nodeTypes = component.Vgis.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
             // Null here means there is no grouping configuration for this component.
-            return nodeTypes != null ? dgQl.CgQu(component.Vgis, nodeTypes) : null;
+            return nodeTypes != null ? NodeTypeComparer.CreateTypeIndices(component.Vgis, nodeTypes) : null;
         }
     }
 
@@ -208,16 +208,16 @@ namespace W3 {
 
         internal static IComparer<Node> CreateNodeComparer(Bgih component) {
             LayoutGraph graph = component.Vgis;
-            Kgop<Node> comparer = new ygQ1();
+            Kgop<Node> comparer = new NodeSizeComparer();
             IMapper<Node, object> nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
             if (nodeTypes != null) {
-                dgQl typeComparer = new dgQl(graph, nodeTypes);
+                NodeTypeComparer typeComparer = new NodeTypeComparer(graph, nodeTypes);
                 typeComparer.Cgo0(comparer);
                 comparer = typeComparer;
             }
 
-            if (!Y7L.E7o<ygQg>(component.agi6)) {
-                mgQA clusterComparer = new mgQA(component);
+            if (!Y7L.E7o<NodeGroup>(component.agi6)) {
+                NodeGroupComparer clusterComparer = new NodeGroupComparer(component);
                 clusterComparer.Cgo0(comparer);
                 comparer = clusterComparer;
             }
@@ -391,23 +391,23 @@ namespace W3 {
         }
     }
 
-    internal class TreeSubstructureHandler : JgO6 {
+    internal class TreeSubstructureHandler : SubstructureManager {
         internal TreeSubstructureHandler(OrganicLayout layout, IMapper<Node, Bgih> components) : base(layout, components) {
-            SgrY = layout.TreeSubstructureSize;
+            minimumSize = layout.TreeSubstructureSize;
         }
 
-        internal override List<Bgih> kNDw(LayoutGraph graph) {
+        internal override List<Bgih> CreateSubstructureParameters(LayoutGraph graph) {
             Tuple<YList<Node>, bool>[] trees = FindTrees(graph);
             List<Bgih> components = new List<Bgih>();
             for (int index = 0; index < trees.Length; index++) {
                 YList<Node> treeNodes = trees[index].Item1;
-                double nodeDistance = OrganicLayoutHelper.GetMinimumNodeDistance(mgrm);
-                double edgeLength = OrganicLayoutHelper.GetPreferredEdgeLength(mgrm, graph, treeNodes, true);
+                double nodeDistance = OrganicLayoutHelper.GetMinimumNodeDistance(algorithm);
+                double edgeLength = OrganicLayoutHelper.GetPreferredEdgeLength(algorithm, graph, treeNodes, true);
                 Bgih component;
-                if (mgrm.TreeSubstructureStyle == TreeSubstructureStyle.RadialTree) {
+                if (algorithm.TreeSubstructureStyle == TreeSubstructureStyle.RadialTree) {
                     component = new igQs(treeNodes, graph, nodeDistance, edgeLength, true);
-                } else if (mgrm.TreeSubstructureStyle == TreeSubstructureStyle.Oriented) {
-                    component = new SgQx(treeNodes, graph, nodeDistance, edgeLength, true);
+                } else if (algorithm.TreeSubstructureStyle == TreeSubstructureStyle.Oriented) {
+                    component = new LevelAlignedTreeSubstructure(treeNodes, graph, nodeDistance, edgeLength, true);
                 } else {
                     component = new GgQI(treeNodes, graph, nodeDistance, edgeLength, true);
                 }
@@ -423,7 +423,7 @@ namespace W3 {
             YList<Tuple<YList<Node>, bool>> trees = new YList<Tuple<YList<Node>, bool>>();
             // Quick exit when the graph is too small to contain a tree of the required size, which
             // needs at least that many nodes and one edge fewer.
-            if (graph.Nodes.Count < SgrY || graph.Edges.Count < SgrY - 1) {
+            if (graph.Nodes.Count < minimumSize || graph.Edges.Count < minimumSize - 1) {
                 return new Tuple<YList<Node>, bool>[0];
             }
 
@@ -440,7 +440,7 @@ namespace W3 {
             // edge filter, so trees only form within a single group.
             hider.HideNodes(groupNodes);
             foreach (Edge edge in graph.Edges) {
-                if (grouping.GetParent(edge.Source) != grouping.GetParent(edge.Target) || !BgrW(edge.Source, edge.Target)) {
+                if (grouping.GetParent(edge.Source) != grouping.GetParent(edge.Target) || !AreInSameCell(edge.Source, edge.Target)) {
                     hider.Hide(edge);
                 }
             }
@@ -450,7 +450,7 @@ namespace W3 {
             // has hidden links to the rest of the graph.
             StoreDegrees(graph, originalDegrees);
             foreach (Node node in graph.Nodes) {
-                if (!ygOC(node)) {
+                if (!IsAllowedInSubstructure(node)) {
                     hider.Hide(node);
                 }
             }
@@ -459,7 +459,7 @@ namespace W3 {
             IList<object> nodeTypes = GetNodeTypes(graph);
             kXN1<object> typeFilter = null;
             if (nodeTypes.Count > 1) {
-                typeFilter = new kXN1<object>(graph, rgr3);
+                typeFilter = new kXN1<object>(graph, this.nodeTypes);
             }
 
             // Each node type is processed separately; when there are several types, the filter
@@ -478,7 +478,7 @@ namespace W3 {
                 // Fast path: if no remaining node has lost an edge and the whole visible graph is
                 // a tree, it is taken as a single tree.
                 if (HasOriginalDegrees(graph.Nodes, originalDegrees) && IsTree(graph, flags)) {
-                    if (graph.Nodes.Count >= SgrY) {
+                    if (graph.Nodes.Count >= minimumSize) {
                         trees.Add(new Tuple<YList<Node>, bool>(graph.Nodes.ToYList<Node>(), !allUndirected && !mixed));
                     }
                 } else {
@@ -504,7 +504,7 @@ namespace W3 {
                         }
                     }
 
-                    trees.AddAll(CollectTrees(graph, directedness, allUndirected, mixed, SgrY));
+                    trees.AddAll(CollectTrees(graph, directedness, allUndirected, mixed, minimumSize));
                     // The helper nodes are removed before the next type iteration, which also
                     // removes their edges.
                     foreach (Node helperNode in helperNodes) {
@@ -607,7 +607,7 @@ namespace W3 {
 
         private IList<object> GetNodeTypes(LayoutGraph graph) {
             List<object> types = new List<object>();
-            if (rgr3 == null) {
+            if (nodeTypes == null) {
                 // A single null type stands for the case where no type mapping exists, so the
                 // per-type loop still runs exactly once.
                 types.Add(null);
@@ -616,7 +616,7 @@ namespace W3 {
 
             HashSet<object> seen = new HashSet<object>();
             foreach (Node node in graph.Nodes) {
-                object type = rgr3[node];
+                object type = nodeTypes[node];
                 if (seen.Add(type)) {
                     types.Add(type);
                 }
@@ -879,7 +879,7 @@ namespace W3 {
             pgiy rotation = new pgiy();
             rotation.pgim(angle);
             rotation.xgi3(center);
-            rotation.ApplyLayout(this);
+            rotation.VgSR(this);
         }
     }
 }
