@@ -13,5 +13,8 @@ namespace W3
   internal abstract partial class o2v4 : a2rg
   {
     protected IMapper<Edge, int> K2U2;
+
+    /// <summary>Sets the edge directions (K2U2).</summary>
+    public void p2vz(IMapper<Edge, int> value) => K2U2 = value;
   }
 }
