@@ -227,6 +227,52 @@ namespace zaldaNia.Layout.Graph
       /// <summary>While true, appending to an item list leaves the list unchanged.</summary>
       internal bool IsSuspended { get; set; }
     }
+
+    /// <summary>
+    /// Registers a writable mapper for the key in the current layer and returns it (callers:
+    /// SubstructureHandler, OrientedLayoutGridStage). Nodes read the key's former values until
+    /// they get their own; with writeThrough a value is also written to the former mapper, so it
+    /// outlives the layer.
+    /// </summary>
+    internal OverlayMapper<T> bXmP<T>([NotNull] NodeDataKey<T> key, bool writeThrough)
+    {
+      OverlayMapper<T> overlay = new OverlayMapper<T>(GetItemData(key), writeThrough);
+      AddItemData(key, overlay);
+      return overlay;
+    }
+
+    /// <summary>The writable mapper of bXmP.</summary>
+    internal sealed class OverlayMapper<T> : IMapper<Node, T>
+    {
+      private readonly IMapper<Node, T> former;
+      private readonly bool writeThrough;
+      private readonly Dictionary<Node, T> values = new Dictionary<Node, T>();
+
+      internal OverlayMapper([CanBeNull] IMapper<Node, T> former, bool writeThrough)
+      {
+        this.former = former;
+        this.writeThrough = writeThrough;
+      }
+
+      public T this[Node node]
+      {
+        get { return values.TryGetValue(node, out T value) ? value : Wuz(node); }
+        set
+        {
+          values[node] = value;
+          if (writeThrough && former != null)
+          {
+            former[node] = value;
+          }
+        }
+      }
+
+      /// <summary>The key's former value for the node (default when the key had no data).</summary>
+      internal T Wuz(Node node)
+      {
+        return former != null ? former[node] : default(T);
+      }
+    }
   }
 }
 

@@ -1901,7 +1901,7 @@ namespace zaldaNia.Layout.Organic
     {
       initialLayout.LayoutStages.DisableAll();
       initialLayout.ComponentLayout.Enabled = true;
-      initialLayout.LayoutStages.Prepend(new W3.Fg8o());
+      initialLayout.LayoutStages.Prepend(new W3.GroupParentEdgeStage());
       initialLayout.SetIntersectionPlacement(qualityTimeRatio > 0);
       initialLayout.SetPreferredEdgeLength((int) defaultPreferredEdgeLength);
       initialLayout.SetDeterministic(Deterministic);
