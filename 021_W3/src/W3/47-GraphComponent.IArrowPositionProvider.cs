@@ -114,13 +114,13 @@ namespace W3 {
       // Counts per direction how probe routes leave the node, indexed by the Direction value;
       // ToPortSide reads the same index as Top, Right, Bottom, Left.
       int[] directionCounts = new int[4];
-      vWar grid = this.router.iWOR();
+      PathSearchEngine grid = this.router.GetPathSearch();
       foreach (zaldaNia.Layout.Graph.Edge edge in edges) {
         bool atSource = (object) edge.Source == (object) node && groupId.Equals((object) data.GetEdgeGroupId(edge, true));
-        zaldaNia.Layout.Router.PathSearchContext context = new zaldaNia.Layout.Router.PathSearchContext(grid, grid.bW93);
+        zaldaNia.Layout.Router.PathSearchContext context = new zaldaNia.Layout.Router.PathSearchContext(grid, grid.configuration);
         context.CurrentEdge = edge;
         // A fresh context per edge keeps one probe search from carrying state into the next.
-        System.Nullable<zaldaNia.Layout.Direction> direction = PortGroupCandidateFinder.GetPathDirection(grid.fWao().qWQ5(context), atSource);
+        System.Nullable<zaldaNia.Layout.Direction> direction = PortGroupCandidateFinder.GetPathDirection(grid.GetFallbackRouter().qWQ5(context), atSource);
         if (direction.HasValue) {
           ++directionCounts[(int) direction.Value];
         }
@@ -148,7 +148,7 @@ namespace W3 {
     private static System.Nullable<zaldaNia.Layout.Direction> GetPathDirection(zaldaNia.Layout.Router.PathSearchResult result, bool atSource) {
       if (result == null)
         return new System.Nullable<zaldaNia.Layout.Direction>();
-      W3e<zaldaNia.Layout.Router.CellEntrance> entrances = result.sWtX();
+      W3e<zaldaNia.Layout.Router.CellEntrance> entrances = result.GetEntrances();
       if (atSource) {
         for (int index = 0; index < entrances.S3H(); ++index) {
           zaldaNia.Layout.Router.CellEntrance entrance = entrances.G39(index);

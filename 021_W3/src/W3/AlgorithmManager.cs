@@ -271,11 +271,11 @@ namespace W3 {
         for (int i = 0; i < groups.Count; i++)
         {
           LgGy group = groups[i];
-          ygQg part = new ygQg(group.igGN());
+          NodeGroup part = new NodeGroup(group.igGN());
           agi6.Add(part);
           foreach (Edge edge in group.kgGA())
           {
-            part.zgQX(edge.Opposite(group.OgGm()));
+            part.AddNode(edge.Opposite(group.OgGm()));
           }
         }
       }

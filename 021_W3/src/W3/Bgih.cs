@@ -72,5 +72,8 @@ namespace W3
     {
       hider.UnhideNodes(mgiZ, true);
     }
+
+    /// <summary>The groups of the substructure's nodes that are placed together, in insertion order.</summary>
+    internal readonly List<NodeGroup> agi6 = new List<NodeGroup>();
   }
 }

@@ -37,15 +37,15 @@ namespace W3
             {
                 if( selfLoopSource )
                 {
-                    zaldaNia.Layout.Hierarchical.PortCandidate sourceCandidate = context.SelectedSourcePortCandidate;
+                    zaldaNia.Layout.LayoutPortCandidate sourceCandidate = context.SelectedSourcePortCandidate;
                     if( sourceCandidate != null && sourceCandidate.IsOnTopSide )
                     {
                         return zaldaNia.Layout.Direction.Up;
                     }
                     return zaldaNia.Layout.Direction.Down;
                 }
-                zaldaNia.Layout.Hierarchical.PortCandidate targetCandidate = context.SelectedTargetPortCandidate;
-                if( targetCandidate != null && targetCandidate.njF( ) )
+                zaldaNia.Layout.LayoutPortCandidate targetCandidate = context.SelectedTargetPortCandidate;
+                if( targetCandidate != null && targetCandidate.IsOnTopSide )
                 {
                     return zaldaNia.Layout.Direction.Up;
                 }
@@ -426,7 +426,7 @@ namespace W3
         private double offsetX;
         private double offsetY;
         private bool registered;
-        private readonly hOh labelSupport;
+        private readonly EdgeLabelOrientationSupport labelSupport;
         private readonly EdgeLabelGroup.ArrangementCache arrangementCache;
         private bool sidesFixed;
         private readonly zaldaNia.Utils.IMapper<EQJ, bool> oppositeDirection;
@@ -460,7 +460,7 @@ namespace W3
             oppositeDirection[label] = opposite;
             // A label marked as opposite is registered with the direction given by KPz.MO2 instead
             // of the group's own direction.
-            labelSupport.bOI( graph, label, opposite ? KPz.MO2( direction ) : direction );
+            labelSupport.MemorizeLabel( graph, label, opposite ? KPz.MO2( direction ) : direction );
             arrangementCache.Invalidate( );
             labelSet.Add( label );
         }
@@ -607,7 +607,7 @@ namespace W3
             foreach( EQJ label in labelSet )
             {
                 bool opposite = oppositeDirection[label];
-                labelSupport.bOI( graph, label, opposite ? KPz.MO2( newDirection ) : newDirection );
+                labelSupport.MemorizeLabel( graph, label, opposite ? KPz.MO2( newDirection ) : newDirection );
             }
 
             // The side lists depend on the direction through KPz.wO7 once the sides are fixed, so
@@ -626,7 +626,7 @@ namespace W3
         {
             foreach( EQJ label in labelSet )
             {
-                labelSupport.WOs( graph, label );
+                labelSupport.RestoreLabelPlacement( graph, label );
             }
         }
 
@@ -651,7 +651,7 @@ namespace W3
         {
             foreach( EQJ label in labelSet )
             {
-                labelSupport.zrN( label );
+                labelSupport.AdjustPortLabelPlacement( label );
             }
             alive = false;
         }

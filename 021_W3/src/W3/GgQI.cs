@@ -1,3 +1,4 @@
+using OBNOTO;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 

@@ -11,6 +11,11 @@ namespace W3
   {
     internal partial class Checker
     {
+      /// <summary>Whether the graph is still acyclic, so that its edges can be ordered.</summary>
+      internal bool IsValid(LayoutGraph graph)
+      {
+        return zaldaNia.Analysis.LayoutGraphAlgorithms.IsAcyclic(graph);
+      }
     }
   }
 }

@@ -100,7 +100,7 @@ namespace W3
                 }
             }
             IMapper<Node, int> normalizedLayers = graph.CreateNodeDataMap<int>();
-            int layerCount = GivenLayersAssigner.d7EW(graph, layerIds, normalizedLayers);
+            int layerCount = GivenLayersAssigner.NormalizeLayerId(graph, layerIds, normalizedLayers);
             int oldLayerCount = layers.Count;
             // Every old layer is removed and the new count inserted; layers still refers to
             // context.Layers, so indexing it below reaches the new layers.
@@ -444,7 +444,7 @@ namespace W3
             {
                 if (userConstraints.HasConstraints(node))
                 {
-                    IEnumerable<Tuple<OrderingConstraint, Node>> nodeConstraints = userConstraints.S7G5(node);
+                    IEnumerable<Tuple<OrderingConstraint, Node>> nodeConstraints = userConstraints.GetConstraintsWithTargets(node);
                     int[] range = this.GetLayerRange(node, grouping);
                     if (range != null)
                     {
@@ -616,7 +616,7 @@ namespace W3
         {
             GroupAwareLayerReassigner.ConstraintTypeMatcher matcher = new GroupAwareLayerReassigner.ConstraintTypeMatcher();
             matcher.Type = type;
-            return userConstraints.S7G5(node).Any(new Func<Tuple<OrderingConstraint, Node>, bool>(matcher.Matches));
+            return userConstraints.GetConstraintsWithTargets(node).Any(new Func<Tuple<OrderingConstraint, Node>, bool>(matcher.Matches));
         }
         /// <summary>
         /// Keeps the current layer order of every edge between two non-group nodes. Only edges

@@ -320,6 +320,39 @@ namespace W3
       {
         return "(" + x + ", " + y + ")";
       }
+
+      /// <summary>The zero vector.</summary>
+      internal static readonly A5um E5uo = new A5um(0, 0);
+
+      /// <summary>This vector scaled by the factor.</summary>
+      internal A5um Q5u1(double factor)
+      {
+        return new A5um(x * factor, y * factor);
+      }
+
+      /// <summary>The sum of the components: negative for the up and left unit vectors.</summary>
+      internal double U5ul()
+      {
+        return x + y;
+      }
+
+      /// <summary>The unit vector of a single parent connector direction.</summary>
+      internal static A5um I5uR(ParentConnectorDirection direction)
+      {
+        switch (direction)
+        {
+          case ParentConnectorDirection.Up:
+            return o5u8;
+          case ParentConnectorDirection.Right:
+            return z5uP;
+          case ParentConnectorDirection.Down:
+            return C5uO;
+          case ParentConnectorDirection.Left:
+            return r5ur;
+          default:
+            throw new ArgumentException("Not a single direction: " + direction);
+        }
+      }
     }
   
     /// <summary>The source port of the edge (on the local root) in the placer's frame.</summary>

@@ -56,7 +56,7 @@ namespace W3
 
 		public void CollectTriples(PlanarizationInfo graphData)
 		{
-			IMapper<Node, k2DP.f504> itemData = graphData.GetGraph().Context.GetItemData<k2DP.f504>(k2DP.M2Dt);
+			IMapper<Node, k2DP.f504> itemData = graphData.GetGraph().Context.GetItemData<k2DP.f504>(LayoutDataKeys.GroupingManagerDummyNodeGroupDataKey);
 			foreach (Node node in graphData.GetGraph().Nodes)
 			{
 				if (!candidateNodes[node])
@@ -105,7 +105,7 @@ namespace W3
 					if ((graphData.IsTemporary(current) & flag2) || (!graphData.IsTemporary(current) & flag))
 					{
 						node2 = current.Target;
-						if (graphData.h28H(node3) && graphData.h28H(node2))
+						if (graphData.IsNormal(node3) && graphData.IsNormal(node2))
 						{
 							triples.Add(new NodeTriple(node, node3, node2));
 						}

@@ -154,10 +154,10 @@ namespace W3
                         rectangle.SetCenter(centerX, centerY);
                         // The stored position is relative to the node centre again.
                         item.F7LW(centerY - halfHeight);
-                        topBorder.MergeWithMin(egpb.igpa(rectangle));
-                        bottomBorder.MergeWithMax(egpb.Egpq(rectangle));
-                        borders.v7Zc(3, layout).MergeWithMin(egpb.wgp9(rectangle));
-                        borders.v7Zc(1, layout).MergeWithMax(egpb.ggpc(rectangle));
+                        topBorder.MergeWithMin(OrientedRectangleBorderLines.CreateTopBorderLine(rectangle));
+                        bottomBorder.MergeWithMax(OrientedRectangleBorderLines.CreateBottomBorderLine(rectangle));
+                        borders.v7Zc(3, layout).MergeWithMin(OrientedRectangleBorderLines.CreateLeftBorderLine(rectangle));
+                        borders.v7Zc(1, layout).MergeWithMax(OrientedRectangleBorderLines.CreateRightBorderLine(rectangle));
                         prev = item;
                     }
                 }
@@ -248,11 +248,11 @@ namespace W3
             PointD center = rectangle.Center;
             if (atTop)
             {
-                double distanceTo = egpb.Egpq(rectangle).GetDistanceTo(borderLine);
+                double distanceTo = OrientedRectangleBorderLines.CreateBottomBorderLine(rectangle).GetDistanceTo(borderLine);
                 double val = center.Y + (distanceTo - distance);
                 return Math.Min(preferredY, val);
             }
-            BorderLine upperBorder = egpb.igpa(rectangle);
+            BorderLine upperBorder = OrientedRectangleBorderLines.CreateTopBorderLine(rectangle);
             double shift = borderLine.GetDistanceTo(upperBorder) - distance;
             return Math.Max(preferredY, center.Y - shift);
         }

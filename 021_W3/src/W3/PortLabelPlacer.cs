@@ -110,7 +110,7 @@ namespace W3
 		/// </summary>
 		private bool CollectPortLabels(LayoutGraph graph, HierarchicalLayoutContext context)
 		{
-			hOh portLabels = z7Lu.Y7LP(graph);
+			EdgeLabelOrientationSupport portLabels = z7Lu.Y7LP(graph);
 			U73X segmentData = U73X.getFrom(graph);
 			i7fV fragment = i7fV.Get(graph);
 			bool result = false;
@@ -145,7 +145,7 @@ namespace W3
 										{
 											if (portLabels != null)
 											{
-												portLabels.zrN(label);
+												portLabels.AdjustPortLabelPlacement(label);
 												// Fragment labels are flagged only for edges that
 												// cross layers.
 												if (inFragment && nodeContext.Layer != context.GetNodeContext(edge.Target).Layer)
@@ -192,7 +192,7 @@ namespace W3
 										{
 											if (portLabels != null)
 											{
-												portLabels.zrN(label);
+												portLabels.AdjustPortLabelPlacement(label);
 												if (inFragment && nodeContext.Layer != context.GetNodeContext(edge.Source).Layer)
 												{
 													fragment.Y70m(label);
@@ -237,12 +237,12 @@ namespace W3
 										{
 											if ((placement.AllowsSource() && !reversed) || (placement.AllowsTarget() && reversed))
 											{
-												portLabels.zrN(label);
+												portLabels.AdjustPortLabelPlacement(label);
 											}
 										}
 										else if ((placement.AllowsTarget() && !reversed) || (placement.AllowsSource() && reversed))
 										{
-											portLabels.zrN(label);
+											portLabels.AdjustPortLabelPlacement(label);
 										}
 									}
 								}

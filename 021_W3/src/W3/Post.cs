@@ -346,7 +346,7 @@ namespace W3
 				return false;
 
 			if (height2TreeEdges != null)
-				if (height2TreeEdges[node.eX3H.Index] || height2TreeEdges[node.LastEdge.Index])
+				if (height2TreeEdges[node.eX3H.Index] || height2TreeEdges[node.aX3b.Index])
 					return false;
 			return true;
 		}
@@ -434,7 +434,7 @@ namespace W3
 
 		private void Sort(YList<yEdge> list, int layerIndex)
 		{
-			list.Sort((e1, e2) => CompareUtil.Compare(indexInLayerOfWorkGraph[GetNode(e1, layerIndex).Index], indexInLayerOfWorkGraph[GetNode(e2, layerIndex).Index]));
+			list.Sort((e1, e2) => IEnumerableExtensions.Compare(indexInLayerOfWorkGraph[GetNode(e1, layerIndex).Index], indexInLayerOfWorkGraph[GetNode(e2, layerIndex).Index]));
 		}
 
 		/// <summary>
@@ -1127,9 +1127,9 @@ namespace W3
 			{
 				if (ReferenceEquals(edge.Source, tortoise))
 				{
-					return EnumerableUtil.First(edge.PathPoints).Location.X - edge.Source.Layout.Center.X;
+					return edge.PathPoints.First().Location.X - edge.Source.Layout.Center.X;
 				}
-				return EnumerableUtil.Last(edge.PathPoints).Location.X - edge.Target.Layout.Center.X;
+				return edge.PathPoints.Last().Location.X - edge.Target.Layout.Center.X;
 			}
 
 			private YList<yEdge> CreateOffsetEdges(LayoutGraph graph, yNode middle)
@@ -1160,8 +1160,8 @@ namespace W3
 					int upper = center + i;
 					var lowerNode = nodes[lower];
 					var upperNode = nodes[upper];
-					var lowerEdge = lowerNode.GetEdge(nodes[lower + 1]);
-					var upperEdge = upperNode.GetEdge(nodes[upper - 1]);
+					var lowerEdge = lowerNode.VX3d(nodes[lower + 1]);
+					var upperEdge = upperNode.VX3d(nodes[upper - 1]);
 					int minLength = Math.Max(post.GetCreatedMinLength(lowerEdge), post.GetCreatedMinLength(upperEdge));
 					offsets[lower] = offsets[lower + 1] - minLength - offset;
 					offsets[upper] = offsets[upper - 1] + minLength + offset;
@@ -1232,7 +1232,7 @@ namespace W3
 				var before = cell.Info;
 				cell = cell.Next;
 				var after = cell.Info;
-				var edge = before.GetEdge(after);
+				var edge = before.VX3d(after);
 				post.workGraph.Remove(edge);
 				var middle = post.workGraph.CreateNode((yNode)null, (RectD?)null);
 				workNodes.InsertBefore(middle, cell);
@@ -1455,8 +1455,8 @@ namespace W3
 				bool blocked = false;
 				foreach (var node in nodes)
 				{
-					var firstEdge = first.GetEdge(node);
-					var secondEdge = second.GetEdge(node);
+					var firstEdge = first.VX3d(node);
+					var secondEdge = second.VX3d(node);
 					if (post.minLengthMap[firstEdge] != 0 || post.minLengthMap[secondEdge] != 0)
 					{
 						blocked = true;

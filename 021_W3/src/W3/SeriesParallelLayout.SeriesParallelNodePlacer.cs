@@ -64,7 +64,7 @@ namespace W3
 				{
 					EQJ label = edgeLabels[i];
 					OrientedRectangle box = label.DQa;
-					context.GetLayoutHelper().bOI(graph, label, Direction.Down);
+					context.GetLayoutHelper().MemorizeLabel(graph, label, Direction.Down);
 					// Only labels with a non-empty box that pass the placement test are placed.
 					// Empty boxes would add nothing useful to the bounds.
 					if (label.pQF.AllowsCenter() && box.Width > 0.0 && box.Height > 0.0)
@@ -111,7 +111,7 @@ namespace W3
 					{
 						EQJ label = edgeLabels[i];
 						OrientedRectangle box = label.DQa;
-						context.GetLayoutHelper().bOI(graph, label, Direction.Down);
+						context.GetLayoutHelper().MemorizeLabel(graph, label, Direction.Down);
 						EdgeLabelPreferredPlacement preferredPlacement = label.pQF;
 						if (!ShouldPlaceLabel(box, preferredPlacement, edge, atTarget))
 						{
@@ -151,7 +151,7 @@ namespace W3
 					{
 						EQJ label = edgeLabels[i];
 						OrientedRectangle box = label.DQa;
-						context.GetLayoutHelper().bOI(graph, label, Direction.Down);
+						context.GetLayoutHelper().MemorizeLabel(graph, label, Direction.Down);
 						EdgeLabelPreferredPlacement preferredPlacement = label.pQF;
 						if (ShouldPlaceLabel(box, preferredPlacement, edge, atTarget))
 						{
@@ -279,23 +279,23 @@ namespace W3
 				BorderLine labelBorder;
 				if (growsTowardsMax)
 				{
-					labelBorder = egpb.igpa(box);
+					labelBorder = OrientedRectangleBorderLines.CreateTopBorderLine(box);
 					shift = -border.GetDistanceTo(labelBorder) + spacing;
 				}
 				else
 				{
-					labelBorder = egpb.Egpq(box);
+					labelBorder = OrientedRectangleBorderLines.CreateBottomBorderLine(box);
 					shift = labelBorder.GetDistanceTo(border) - spacing;
 				}
 				label.mQv(label.VQt(), label.iQk() + shift);
 				if (growsTowardsMax)
 				{
-					border.MergeWithMax(egpb.Egpq(box));
+					border.MergeWithMax(OrientedRectangleBorderLines.CreateBottomBorderLine(box));
 					maxY = border.MaxValue;
 				}
 				else
 				{
-					border.MergeWithMin(egpb.igpa(box));
+					border.MergeWithMin(OrientedRectangleBorderLines.CreateTopBorderLine(box));
 					minY = border.MinValue;
 				}
 				previousPlacement = preferredPlacement;

@@ -193,7 +193,7 @@ namespace W3
         {
           _center = center;
           var nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
-          _typeIds = dgQl.CgQu(graph, nodeTypes);
+          _typeIds = NodeTypeComparer.CreateTypeIndices(graph, nodeTypes);
         }
 
         private int CompareTypes(Node first, Node second)

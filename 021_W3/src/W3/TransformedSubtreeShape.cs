@@ -29,7 +29,7 @@ namespace W3 {
 			// The working shape is derived from the original using z5l6() of the matrix; every
 			// move, push and merge below acts only on this copy until UpdateOriginalShape writes
 			// it back.
-			shape = originalShape.N5RP(modificationMatrix.z5l6());
+			shape = originalShape.CreateTransformedCopy(modificationMatrix.z5l6());
 		}
 		internal void AddTargetPoint(double x, double y) {
 			shape.AddTargetPoint(x, y);
@@ -52,12 +52,12 @@ namespace W3 {
 			return shape.Bounds;
 		}
 
-		internal SubtreeShape.rNel GetTargetPoints() {
-			return shape.I5Re();
+		internal SubtreeShape.CoreBox GetTargetPoints() {
+			return shape.GetCoreBox();
 		}
 
-		internal SubtreeShape.hNeT GetLineSegments() {
-			return shape.h5RM();
+		internal SubtreeShape.ExtendedBox GetLineSegments() {
+			return shape.GetExtendedBox();
 		}
 
 		internal double GetConnectorX() {
@@ -176,7 +176,7 @@ namespace W3 {
 		/// changes that the original must reflect.
 		/// </summary>
 		internal void UpdateOriginalShape() {
-			shape.N5RO(originalShape, modificationMatrix);
+			shape.CopyTransformed(originalShape, modificationMatrix);
 		}
 
 		internal Lf4.A5um PushDown(BorderLine borderLine, double spacing) {

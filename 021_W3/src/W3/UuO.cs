@@ -7,7 +7,22 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class UuO
+  /// <summary>An ordered pair of objects; equal when both members are equal.</summary>
+  internal partial class UuO : zaldaNia.Layout.Grouping.Pair
   {
+    internal UuO(object first, object second) : base(first, second)
+    {
+    }
+
+    /// <summary>The first member.</summary>
+    internal object JuS => First;
+
+    /// <summary>The second member.</summary>
+    internal object Ouj => Second;
+
+    internal static UuO Xuo(object first, object second)
+    {
+      return new UuO(first, second);
+    }
   }
 }

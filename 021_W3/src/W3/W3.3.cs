@@ -162,12 +162,12 @@ namespace W3 {
             // With more than one entry the cluster-based mapping is used, and node types are not
             // consulted at all.
             if (component.agi6.Count > 1) {
-                return mgQA.vgQE(component);
+                return NodeGroupComparer.CreateGroupIndices(component);
             }
 
             IMapper<Node, object> nodeTypes = component.Vgis.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
             // Null here means there is no grouping configuration for this component.
-            return nodeTypes != null ? dgQl.CgQu(component.Vgis, nodeTypes) : null;
+            return nodeTypes != null ? NodeTypeComparer.CreateTypeIndices(component.Vgis, nodeTypes) : null;
         }
     }
 
@@ -208,16 +208,16 @@ namespace W3 {
 
         internal static IComparer<Node> CreateNodeComparer(Bgih component) {
             LayoutGraph graph = component.Vgis;
-            Kgop<Node> comparer = new ygQ1();
+            Kgop<Node> comparer = new NodeSizeComparer();
             IMapper<Node, object> nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
             if (nodeTypes != null) {
-                dgQl typeComparer = new dgQl(graph, nodeTypes);
+                NodeTypeComparer typeComparer = new NodeTypeComparer(graph, nodeTypes);
                 typeComparer.Cgo0(comparer);
                 comparer = typeComparer;
             }
 
-            if (!Y7L.E7o<ygQg>(component.agi6)) {
-                mgQA clusterComparer = new mgQA(component);
+            if (!Y7L.E7o<NodeGroup>(component.agi6)) {
+                NodeGroupComparer clusterComparer = new NodeGroupComparer(component);
                 clusterComparer.Cgo0(comparer);
                 comparer = clusterComparer;
             }

@@ -16,7 +16,7 @@ namespace W3 {
     /// </summary>
     internal sealed class fg4G {
         private zaldaNia.Layout.Graph.LayoutGraphHider hider;
-        private readonly X7mh layoutStage;
+        private readonly LayerEdgeReverser layoutStage;
         private readonly zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext hlContext;
         private readonly GroupingSupport orderer;
         private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> reversedEdges;
@@ -29,7 +29,7 @@ namespace W3 {
         private bool hasAtTailConstraint;
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> mergeableEdges;
         private zaldaNia.Layout.Hierarchical.LayoutGraphSequenceConstraints sequenceConstraints;
-        internal fg4G(X7mh layoutStage, GroupingSupport orderer, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext hlContext
+        internal fg4G(LayerEdgeReverser layoutStage, GroupingSupport orderer, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext hlContext
             , zaldaNia.Layout.Graph.LayoutGraph graph) {
             // Null when no mergeable data is registered; IsMergeable then treats every edge as
             // mergeable.
@@ -143,7 +143,7 @@ namespace W3 {
                         // Null for nodes that are not dangling; such a node is only recorded as
                         // the partner of a dangling one.
                         OrderInfo sdNode = orderInfos[node];
-                        foreach (Tuple<OrderingConstraint, Node> con in graphLayerConstraints.S7G5(node)) {
+                        foreach (Tuple<OrderingConstraint, Node> con in graphLayerConstraints.GetConstraintsWithTargets(node)) {
                             OrderingConstraint type = con.Item1;
                             Node other = con.Item2;
                             OrderInfo soNode = null;
@@ -289,7 +289,7 @@ namespace W3 {
         
         private bool HasAbsoluteSequenceConstraint(Node node) {
             if (sequenceConstraints != null  &&  sequenceConstraints.HasConstraints(node)) {
-                return sequenceConstraints.j7G7(node).Any(constraint => {
+                return sequenceConstraints.GetConstraints(node).Any(constraint => {
                     OrderingConstraintType type = constraint.Type;
                     return type == OrderingConstraintType.AtTail || type == OrderingConstraintType.AtHead;
                 });
@@ -720,19 +720,19 @@ namespace W3 {
         /// </summary>
         private bool HasBeforeConstraint(Node node, Node nn) {
             if (sequenceConstraints != null) {
-                return sequenceConstraints.g7GW(node, nn).Any(c => c.Type == OrderingConstraintType.Before);
+                return sequenceConstraints.GetConstraintsBetween(node, nn).Any(c => c.Type == OrderingConstraintType.Before);
             }
             return false;
         }
         
         /// <summary>
-        /// Applies u7mp again to every edge that AssignToOpenLayer reversed, in the order they were
+        /// Applies ReverseEdge again to every edge that AssignToOpenLayer reversed, in the order they were
         /// reversed.
         /// </summary>
         internal void Hg4h(zaldaNia.Layout.Graph.LayoutGraph graph) {
             if (reversedEdges != null) {
                 foreach (Edge edge in reversedEdges) {
-                    layoutStage.u7mp(graph, hlContext, edge);
+                    layoutStage.ReverseEdge(graph, hlContext, edge);
                 }
             }
         }
@@ -837,7 +837,7 @@ namespace W3 {
             
             /// <summary>
             /// Shows the nodes again and puts them in the adjacent layer. An edge whose source ends
-            /// up in a lower layer than its target is handed to u7mp and recorded, so Hg4h can
+            /// up in a lower layer than its target is handed to ReverseEdge and recorded, so Hg4h can
             /// apply the same call again later.
             /// </summary>
             private void AssignToOpenLayer(zaldaNia.Layout.Graph.LayoutGraph graph, bool isNextStep) {
@@ -856,7 +856,7 @@ namespace W3 {
                     int sourceLayer = owner.hlContext.GetNodeContext(edge.Source).Layer;
                     int targetLayer = owner.hlContext.GetNodeContext(edge.Target).Layer;
                     if (sourceLayer > targetLayer) {
-                        owner.layoutStage.u7mp(graph, owner.hlContext, edge);
+                        owner.layoutStage.ReverseEdge(graph, owner.hlContext, edge);
                         if (owner.reversedEdges == null) {
                             owner.reversedEdges = new YList<Edge>();
                         }

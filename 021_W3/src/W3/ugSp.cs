@@ -9,8 +9,32 @@ namespace W3
   using System;
   using zaldaNia.Layout.Tree;
 
-  internal abstract partial class ugSp
+  /// <summary>
+  /// A tree substructure of the organic layout: its nodes are laid out as a tree with the given
+  /// node distance and edge length around the tree's root.
+  /// </summary>
+  internal abstract partial class ugSp : Bgih
   {
-    internal abstract egSl kNDH();
+    /// <summary>The minimum distance between the tree's nodes.</summary>
+    internal readonly double xgSf;
+
+    /// <summary>The preferred length of the tree's edges.</summary>
+    internal readonly double AgS0;
+
+    protected ugSp(YList<Node> nodes, LayoutGraph graph, double nodeDistance, double edgeLength, bool directed)
+      : base(nodes, graph)
+    {
+      xgSf = nodeDistance;
+      AgS0 = edgeLength;
+    }
+
+    /// <summary>
+    /// The root of the tree that the layout lays out: its single source, else its single sink,
+    /// else its centre.
+    /// </summary>
+    internal Node bgSF(LayoutGraph graph, egSl layout)
+    {
+      return TreeAlgorithms.GetRoot(graph);
+    }
   }
 }

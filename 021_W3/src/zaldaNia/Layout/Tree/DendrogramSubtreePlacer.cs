@@ -112,13 +112,13 @@ namespace zaldaNia.Layout.Tree
                 minY = Math.Min(minY, childSubtreeShape.MinY);
 
                 //also remember some x-coordinates range of tree nodes
-                var childBorder = childSubtreeShape.I5Re();
-                leftMinX = Math.Min(leftMinX, childBorder.BNeu());
-                rightMaxX = Math.Max(rightMaxX, childBorder.iNeR());
+                var childBorder = childSubtreeShape.GetCoreBox();
+                leftMinX = Math.Min(leftMinX, childBorder.MinX);
+                rightMaxX = Math.Max(rightMaxX, childBorder.MaxX);
             }
 
             //position root
-            rootChildStemEdge = TreeLayout.GetCriticalOutEdge(nodeSubtreeShape.K5Rr(), graph);
+            rootChildStemEdge = TreeLayout.GetCriticalOutEdge(nodeSubtreeShape.GetRoot(), graph);
             if (rootChildStemEdge != null)
             {
                 rootRootX = rootChildStemEdge.Target.Layout.CenterX;

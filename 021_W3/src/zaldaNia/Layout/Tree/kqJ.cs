@@ -61,7 +61,7 @@ namespace zaldaNia.Layout.Tree
 
 namespace W3
 {
-  sealed class Dko : Lf4
+  sealed class Dko : Lf4, Tree.ISubtreePlacer
   {
     public Dko ( ) : base(B5lp.X5lC) { }
 
