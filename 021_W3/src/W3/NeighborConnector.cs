@@ -56,7 +56,7 @@ namespace W3
 
 		public void CollectTriples(PlanarizationInfo graphData)
 		{
-			IMapper<Node, k2DP.f504> itemData = graphData.GetGraph().Context.GetItemData<k2DP.f504>(LayoutDataKeys.GroupingManagerDummyNodeGroupDataKey);
+			IMapper<Node, SymmetrySyncStep.ContourEdges> itemData = graphData.GetGraph().Context.GetItemData<SymmetrySyncStep.ContourEdges>(SymmetrySyncStep.ContourEdgesKey);
 			foreach (Node node in graphData.GetGraph().Nodes)
 			{
 				if (!candidateNodes[node])

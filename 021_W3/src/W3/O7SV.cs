@@ -195,7 +195,7 @@ namespace W3
                 double maxY = double.Epsilon;
                 double minX = double.MaxValue;
                 double maxX = double.Epsilon;
-                foreach (var rectDPart in portStructure.z7Ul())
+                foreach (var rectDPart in portStructure.GetLabels())
                 {
                     g7SZ(borders, layout, rectDPart.VQt() + halfWidth, rectDPart.iQk() + halfHeight, rectDPart.Width, rectDPart.Height, true);
                     minY = Math.Min(minY, rectDPart.iQk());
@@ -207,16 +207,16 @@ namespace W3
                 maxY += halfHeight;
                 minX += halfWidth;
                 maxX += halfWidth;
-                PointD pointD = portStructure.q7UZ();
+                PointD pointD = portStructure.GetAnchorOffset();
                 var portX = pointD.X + halfWidth;
                 var portY = pointD.Y + halfHeight;
                 // Port label bounds grow by 15 on every side for edges the helper marks.
-                var margin = helper.fHb() && helper.tKY(HierarchicalLayout.GetOriginalEdge(portStructure.w7Uj(), context)) ? 15.0 : 0.0;
+                var margin = helper.fHb() && helper.tKY(HierarchicalLayout.GetOriginalEdge(portStructure.GetEdge(), context)) ? 15.0 : 0.0;
                 minY -= margin;
                 maxY += margin;
                 minX -= margin;
                 maxX += margin;
-                var side = portStructure.x7Ua();
+                var side = portStructure.GetSide();
                 switch (side)
                 {
                     case Side.Top:

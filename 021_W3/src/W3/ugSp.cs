@@ -1,40 +1,28 @@
-// Missing from the first commit; written from its callers and subclasses.
+// Missing from the first commit; written from its subclasses (igQs, GgQI,
+// LevelAlignedTreeSubstructure): the tree substructure of this version, on its readable twin
+// TreeComponentBase (W3.3.cs), whose distances and root it hands on under the names they use.
 namespace W3
 {
-  using zaldaNia.Annotations;
-  using zaldaNia.Geometry;
-  using zaldaNia.Layout;
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
-  using System;
-  using zaldaNia.Layout.Tree;
 
-  /// <summary>
-  /// A tree substructure of the organic layout: its nodes are laid out as a tree with the given
-  /// node distance and edge length around the tree's root.
-  /// </summary>
-  internal abstract partial class ugSp : Bgih
+  internal abstract partial class ugSp : TreeComponentBase
   {
-    /// <summary>The minimum distance between the tree's nodes.</summary>
-    internal readonly double xgSf;
-
-    /// <summary>The preferred length of the tree's edges.</summary>
-    internal readonly double AgS0;
-
-    protected ugSp(YList<Node> nodes, LayoutGraph graph, double nodeDistance, double edgeLength, bool directed)
-      : base(nodes, graph)
+    protected ugSp(YList<Node> nodes, LayoutGraph graph, double nodeDistance, double edgeLength, bool rotateToConnection)
+      : base(nodes, graph, nodeDistance, edgeLength, rotateToConnection)
     {
-      xgSf = nodeDistance;
-      AgS0 = edgeLength;
     }
 
-    /// <summary>
-    /// The root of the tree that the layout lays out: its single source, else its single sink,
-    /// else its centre.
-    /// </summary>
+    /// <summary>The minimum node distance.</summary>
+    internal double xgSf => minimumNodeDistance;
+
+    /// <summary>The preferred edge length.</summary>
+    internal double AgS0 => preferredEdgeLength;
+
+    /// <summary>The root in the laid-out graph, as TreeComponentBase.GetRoot picks it.</summary>
     internal Node bgSF(LayoutGraph graph, egSl layout)
     {
-      return TreeAlgorithms.GetRoot(graph);
+      return agSg != null ? layout.zgS8(connectorNode) : TreeAlgorithms.GetRoot(graph);
     }
   }
 }
