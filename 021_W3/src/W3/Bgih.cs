@@ -193,7 +193,5 @@ namespace W3
       return id ?? CgiI;
     }
 
-    /// <summary>The groups of the substructure's nodes that are placed together, in insertion order.</summary>
-    internal readonly List<NodeGroup> agi6 = new List<NodeGroup>();
   }
 }
