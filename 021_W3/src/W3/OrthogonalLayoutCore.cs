@@ -678,7 +678,7 @@ namespace W3
             if (!IsUsingExistingLayout() && GetTreeSubstructureStyle() != TreeSubstructureStyle.None)
             {
                 // Ports are released before the tree check and assigned again afterwards if the
-                // graph is not a whole tree. LayoutIfTree therefore runs on the graph without the
+                // graph is not a whole tree. The tree check (UND2) therefore runs on the graph without the
                 // assigned ports.
                 if (layouterPortAssignment != null)
                 {
@@ -696,7 +696,7 @@ namespace W3
                     {
                         PositionEdgeLabels(graph);
                     }
-                    // Disposal is manual here because SetDisposeAfterLayout(false) was used. It
+                    // Disposal is manual here: the tree core does not dispose itself. It
                     // runs after PositionEdgeLabels, so labels are placed on the final tree paths.
                     subtreeLayout.Dispose(graph);
                     if (edgeDescriptorMap != null)
@@ -720,7 +720,7 @@ namespace W3
             }
 
             // Chains are detected after the tree decision and before edge reversal.
-            // BeforeEdgeReversal and AfterEdgeReversal then let the chain core keep its detection
+            // p2tp and I2tF (before and after the reversal) then let the chain core keep its detection
             // in step with the reversed edges.
             if (chainStageCore != null)
             {
@@ -806,7 +806,7 @@ namespace W3
             orthogonalStageCore.t2Sr(chainStageCore);
             orthogonalStageCore.h2SQ(cycleStageCore);
 
-            // Prepare runs only after all cores have been handed to the orthogonal stage, and in
+            // The cores hide their nodes again only after all cores have been handed to the orthogonal stage, and in
             // the order cycle, chain, tree.
             if (cycleStageCore != null)
             {
