@@ -443,7 +443,7 @@ namespace W3
         internal static readonly NodeDataKey<G2bG.B5Z6> MinDistAroundNodesMinDistDataKey = new NodeDataKey<G2bG.B5Z6>("zaldaNia.Layout.Orthogonal.Kandinsky.MinDistAroundNodes.MinDistDataKey", null);
         internal static readonly EdgeDataKey<p2Sz> MixedSourceGroupDataKey = new EdgeDataKey<p2Sz>("zaldaNia.Layout.Orthogonal.Mixed.Group.SourceGroupDataKey", null);
         internal static readonly EdgeDataKey<p2Sz> MixedTargetGroupDataKey = new EdgeDataKey<p2Sz>("zaldaNia.Layout.Orthogonal.Mixed.Group.TargetGroupDataKey", null);
-        internal static readonly NodeDataKey<k2DP.f504> GroupingManagerDummyNodeGroupDataKey = new NodeDataKey<k2DP.f504>("zaldaNia.Layout.Orthogonal.Mixed.GroupingManager.DummyNodeGroupDataKey", null);
+        internal static readonly NodeDataKey<SymmetrySyncStep.ContourEdges> GroupingManagerDummyNodeGroupDataKey = new NodeDataKey<SymmetrySyncStep.ContourEdges>("zaldaNia.Layout.Orthogonal.Mixed.GroupingManager.DummyNodeGroupDataKey", null);
         internal static readonly EdgeDataKey<bool> UpwardKandinskyFixedEdgesDataKey = new EdgeDataKey<bool>("zaldaNia.Layout.Orthogonal.Mixed.UpwardKandinskyLayouter.FixedEdgesDataKey", false);
         internal static readonly EdgeDataKey<double> OrthogonalEdgeBendCostDataKey = new EdgeDataKey<double>("zaldaNia.Layout.Orthogonal.OrthogonalLayout.EdgeBendCostDataKey", 0d);
         internal static readonly EdgeDataKey<double> OrthogonalEdgeCrossingCostDataKey = new EdgeDataKey<double>("zaldaNia.Layout.Orthogonal.OrthogonalLayout.EdgeCrossingCostDataKey", 0d);

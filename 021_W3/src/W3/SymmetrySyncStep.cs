@@ -27,7 +27,7 @@ namespace W3
         /// Registered in the graph context by AddDummyStructures and removed by
         /// RemoveDummyStructures, so other steps can look up a dummy node's group in between.
         /// </summary>
-        public static readonly NodeDataKey<ContourEdges> ContourEdgesKey = bXdP.BXgB;
+        public static readonly NodeDataKey<ContourEdges> ContourEdgesKey = LayoutDataKeys.GroupingManagerDummyNodeGroupDataKey;
 
         private IMapper<Node, ContourEdges> contourEdgesMap;
 

@@ -12,7 +12,7 @@ namespace W3
 	/// Each label is represented by a node that sits on one of the stubs. </summary>
 	internal class W2ha : B2x6
 	{
-		private static bool IsAtMarkedNode(Edge edge, IMapper<Node, k2DP.f504> markedNodes)
+		private static bool IsAtMarkedNode(Edge edge, IMapper<Node, SymmetrySyncStep.ContourEdges> markedNodes)
 		{
 			if (markedNodes != null)
 			{
@@ -94,7 +94,7 @@ namespace W3
 			this.AlgorithmField.ReplaceStrategy(this.graph);
 
 			Installed = true;
-			IMapper<Node, k2DP.f504> markedNodes = this.graph.Context.GetItemData<k2DP.f504>(LayoutDataKeys.GroupingManagerDummyNodeGroupDataKey);
+			IMapper<Node, SymmetrySyncStep.ContourEdges> markedNodes = this.graph.Context.GetItemData<SymmetrySyncStep.ContourEdges>(LayoutDataKeys.GroupingManagerDummyNodeGroupDataKey);
 			foreach (Edge edge in graph.Edges)
 			{
 				bool isAtMarkedNode = IsAtMarkedNode(edge, markedNodes);
