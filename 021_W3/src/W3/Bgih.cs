@@ -92,8 +92,8 @@ namespace W3
     internal IMapper<Edge, Node> CgS7;
 
     /// <summary>
-    /// Replaces the substructure by the node MgS2 (the twin Substructure's HideSubstructure): the
-    /// outer edges are moved to MgS2, the substructure is laid out by itself, MgS2 gets its
+    /// Replaces the substructure by the node MgS2 (the twin Substructure's HideSubstructure): MgS2
+    /// gets the shared node type, the outer edges are moved to MgS2, the substructure is laid out by itself, MgS2 gets its
     /// bounds, the node positions become relative to the center of MgS2 and the nodes are hidden.
     /// </summary>
     public virtual void OND9(LayoutGraphHider hider)
@@ -103,6 +103,26 @@ namespace W3
       if (mgiZ.Count > 0)
       {
         Vgis.SetParent(MgS2, Vgis.GetParent(mgiZ.First));
+      }
+      // MgS2 takes the node type that all typed nodes of the substructure share, if any.
+      IMapper<Node, object> nodeTypes = Vgis.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
+      if (nodeTypes != null)
+      {
+        object sharedType = null;
+        foreach (Node node in mgiZ)
+        {
+          object type = nodeTypes[node];
+          if (type != null && sharedType != null && !sharedType.Equals(type))
+          {
+            sharedType = null;
+            break;
+          }
+          sharedType = type ?? sharedType;
+        }
+        if (sharedType != null)
+        {
+          nodeTypes[MgS2] = sharedType;
+        }
       }
       HashSet<Node> nodeSet = aNDK();
       if (agSg != null)

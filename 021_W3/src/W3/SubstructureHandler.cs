@@ -220,7 +220,7 @@ namespace W3
             }
             for (int i = this.handlers.Count - 1; i >= 0; i--)
             {
-                this.handlers[i].LayoutSubstructures();
+                this.handlers[i].MergeSubstructures();
             }
         }
 
@@ -240,7 +240,7 @@ namespace W3
             // goes in reverse order, so the last change made is undone first.
             for (int i = 0; i < handlers.Count; i++)
             {
-                handlers[i].MergeSubstructures();
+                handlers[i].LayoutSubstructures();
             }
             for (int i = this.handlers.Count - 1; i >= 0; i--)
             {
