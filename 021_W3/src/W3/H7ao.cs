@@ -136,9 +136,10 @@ namespace W3
         loopCounts[node] = index + 1;
         double step = 10d * (index + 1);
         NodeLayout layout = node.Layout;
-        // Ports that the port assigner gave the loop on the top and right side are kept.
-        double sourceX = TakeSelfLoopPort(node, 0, out PointD top) ? layout.CenterX + top.X : layout.X + layout.Width - step;
-        double targetY = TakeSelfLoopPort(node, 1, out PointD right) ? layout.CenterY + right.Y : layout.Y + step;
+        // Ports that the port assigner gave the loops on the top and right side are kept; as with
+        // the default ports, inner loops take the top ports from the right and the right ports from the top.
+        double sourceX = GetSelfLoopPort(node, 0, index, out PointD top) ? layout.CenterX + top.X : layout.X + layout.Width - step;
+        double targetY = GetSelfLoopPort(node, 1, index, out PointD right) ? layout.CenterY + right.Y : layout.Y + step;
         edge.ResetPath();
         edge.SourcePortOffset = new PointD(sourceX - layout.CenterX, layout.Y - layout.CenterY);
         edge.TargetPortOffset = new PointD(layout.Width / 2, targetY - layout.CenterY);
@@ -194,7 +195,7 @@ namespace W3
       return ports;
     }
 
-    private readonly Dictionary<(Node, int), Queue<PointD>> selfLoopPorts = new Dictionary<(Node, int), Queue<PointD>>();
+    private readonly Dictionary<(Node, int), List<PointD>> selfLoopPorts = new Dictionary<(Node, int), List<PointD>>();
 
     /// <summary>Whether the edge is a self-loop that this router routes; the port assigner hands its ports to <see cref="Y79Y"/>.</summary>
     internal bool m791(Edge edge)
@@ -202,21 +203,31 @@ namespace W3
       return selfLoops.Contains(edge);
     }
 
-    /// <summary>Records a self-loop port offset that the port assigner placed on the given side of the node; <see cref="Reinsert"/> takes them in order.</summary>
+    /// <summary>Records a self-loop port offset that the port assigner placed on the given side of the node; <see cref="Reinsert"/> routes the loops through them.</summary>
     internal void Y79Y(Node node, int side, PointD offset)
     {
-      if (!selfLoopPorts.TryGetValue((node, side), out Queue<PointD> ports))
+      if (!selfLoopPorts.TryGetValue((node, side), out List<PointD> ports))
       {
-        ports = new Queue<PointD>();
+        ports = new List<PointD>();
         selfLoopPorts[(node, side)] = ports;
       }
-      ports.Enqueue(offset);
+      ports.Add(offset);
     }
 
-    private bool TakeSelfLoopPort(Node node, int side, out PointD offset)
+    /// <summary>The index-th recorded port of the side: top ports counted from the right, right ports from the top.</summary>
+    private bool GetSelfLoopPort(Node node, int side, int index, out PointD offset)
     {
       offset = default;
-      return selfLoopPorts.TryGetValue((node, side), out Queue<PointD> ports) && ports.TryDequeue(out offset);
+      if (!selfLoopPorts.TryGetValue((node, side), out List<PointD> ports) || index >= ports.Count)
+      {
+        return false;
+      }
+      if (index == 0)
+      {
+        ports.Sort((a, b) => side == 0 ? b.X.CompareTo(a.X) : a.Y.CompareTo(b.Y));
+      }
+      offset = ports[index];
+      return true;
     }
   }
 }
