@@ -59,7 +59,7 @@ namespace W3 {
 			this.node = node;
 			this.graph = graph;
 		}
-		internal void AddParentEdgeLabels(SubtreeShape shape, ParentConnectorDirection direction, double labelSpacing, double connectorSpacing, hOh orienter, IMapper<Edge, EQJ[]> edgeLabels, IMapper<Edge, bool> isForward) {
+		internal void AddParentEdgeLabels(SubtreeShape shape, ParentConnectorDirection direction, double labelSpacing, double connectorSpacing, EdgeLabelOrientationSupport orienter, IMapper<Edge, EQJ[]> edgeLabels, IMapper<Edge, bool> isForward) {
 			Edge inEdge = node.YX3r;
 			if (inEdge == null || edgeLabels == null) {
 				return;
@@ -92,7 +92,7 @@ namespace W3 {
 			YList<LabelEntry> entries = new YList<LabelEntry>();
 			for (int i = 0; i < labels.Length; i++) {
 				EQJ label = labels[i];
-				orienter.bOI(graph, label, labelDirection);
+				orienter.MemorizeLabel(graph, label, labelDirection);
 				if (label.DQa.Width > 0.0 && label.DQa.Height > 0.0) {
 					// Labels without positive width and height after orientation are skipped, but
 					// the index is still counted.
@@ -209,7 +209,7 @@ namespace W3 {
 		/// Gathers the labels of all in-edges, but orientation, the forward flag and the port side
 		/// are taken only from the edge in YX3r.
 		/// </summary>
-		internal void AddInEdgeLabels(SubtreeShape shape, ParentConnectorDirection direction, double labelSpacing, hOh orienter, bool addConnector, IMapper<Edge, EQJ[]> edgeLabels, IMapper<Edge, bool> isForward) {
+		internal void AddInEdgeLabels(SubtreeShape shape, ParentConnectorDirection direction, double labelSpacing, EdgeLabelOrientationSupport orienter, bool addConnector, IMapper<Edge, EQJ[]> edgeLabels, IMapper<Edge, bool> isForward) {
 			Edge inEdge = node.YX3r;
 			if (inEdge == null || edgeLabels == null) {
 				return;
@@ -247,7 +247,7 @@ namespace W3 {
 			YList<LabelEntry> entries = new YList<LabelEntry>();
 			for (int i = 0; i < labels.Count; i++) {
 				EQJ label = labels[i];
-				orienter.bOI(graph, label, labelDirection);
+				orienter.MemorizeLabel(graph, label, labelDirection);
 				if (label.DQa.Width > 0.0 && label.DQa.Height > 0.0) {
 					entries.Add(new LabelEntry(label, i, isForward[inEdge]));
 				}
@@ -389,16 +389,16 @@ namespace W3 {
 			if (!placement.AllowsOnEdge()) {
 				bool horizontal = direction == Direction.Left || direction == Direction.Right;
 				bool vertical = direction == Direction.Up || direction == Direction.Down;
-				if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsRightOfEdge()) || (placement.qrV() && vertical && placement.AllowsLeftOfEdge()) || (placement.wrF() && vertical && placement.AllowsLeftOfEdge())) {
+				if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsRightOfEdge()) || (placement.IsAbsoluteWithLeftAbove() && vertical && placement.AllowsLeftOfEdge()) || (placement.IsAbsoluteWithRightAbove() && vertical && placement.AllowsLeftOfEdge())) {
 					return AoL.Do3;
 				}
-				if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsLeftOfEdge()) || (placement.qrV() && vertical && placement.AllowsRightOfEdge()) || (placement.wrF() && vertical && placement.AllowsRightOfEdge())) {
+				if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsLeftOfEdge()) || (placement.IsAbsoluteWithLeftAbove() && vertical && placement.AllowsRightOfEdge()) || (placement.IsAbsoluteWithRightAbove() && vertical && placement.AllowsRightOfEdge())) {
 					return AoL.uoE;
 				}
-				if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsLeftOfEdge()) || (placement.qrV() && horizontal && placement.AllowsLeftOfEdge()) || (placement.wrF() && horizontal && placement.AllowsRightOfEdge())) {
+				if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsLeftOfEdge()) || (placement.IsAbsoluteWithLeftAbove() && horizontal && placement.AllowsLeftOfEdge()) || (placement.IsAbsoluteWithRightAbove() && horizontal && placement.AllowsRightOfEdge())) {
 					return AoL.Tom;
 				}
-				if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsRightOfEdge()) || (placement.qrV() && horizontal && placement.AllowsRightOfEdge()) || (placement.wrF() && horizontal && placement.AllowsLeftOfEdge())) {
+				if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsRightOfEdge()) || (placement.IsAbsoluteWithLeftAbove() && horizontal && placement.AllowsRightOfEdge()) || (placement.IsAbsoluteWithRightAbove() && horizontal && placement.AllowsLeftOfEdge())) {
 					return AoL.YoA;
 				}
 			}

@@ -64,7 +64,7 @@ namespace W3
 				{
 					EQJ label = edgeLabels[i];
 					OrientedRectangle box = label.DQa;
-					context.GetLayoutHelper().bOI(graph, label, Direction.Down);
+					context.GetLayoutHelper().MemorizeLabel(graph, label, Direction.Down);
 					// Only labels with a non-empty box that pass the placement test are placed.
 					// Empty boxes would add nothing useful to the bounds.
 					if (label.pQF.AllowsCenter() && box.Width > 0.0 && box.Height > 0.0)
@@ -111,7 +111,7 @@ namespace W3
 					{
 						EQJ label = edgeLabels[i];
 						OrientedRectangle box = label.DQa;
-						context.GetLayoutHelper().bOI(graph, label, Direction.Down);
+						context.GetLayoutHelper().MemorizeLabel(graph, label, Direction.Down);
 						EdgeLabelPreferredPlacement preferredPlacement = label.pQF;
 						if (!ShouldPlaceLabel(box, preferredPlacement, edge, atTarget))
 						{
@@ -151,7 +151,7 @@ namespace W3
 					{
 						EQJ label = edgeLabels[i];
 						OrientedRectangle box = label.DQa;
-						context.GetLayoutHelper().bOI(graph, label, Direction.Down);
+						context.GetLayoutHelper().MemorizeLabel(graph, label, Direction.Down);
 						EdgeLabelPreferredPlacement preferredPlacement = label.pQF;
 						if (ShouldPlaceLabel(box, preferredPlacement, edge, atTarget))
 						{
@@ -279,23 +279,23 @@ namespace W3
 				BorderLine labelBorder;
 				if (growsTowardsMax)
 				{
-					labelBorder = egpb.igpa(box);
+					labelBorder = OrientedRectangleBorderLines.CreateTopBorderLine(box);
 					shift = -border.GetDistanceTo(labelBorder) + spacing;
 				}
 				else
 				{
-					labelBorder = egpb.Egpq(box);
+					labelBorder = OrientedRectangleBorderLines.CreateBottomBorderLine(box);
 					shift = labelBorder.GetDistanceTo(border) - spacing;
 				}
 				label.mQv(label.VQt(), label.iQk() + shift);
 				if (growsTowardsMax)
 				{
-					border.MergeWithMax(egpb.Egpq(box));
+					border.MergeWithMax(OrientedRectangleBorderLines.CreateBottomBorderLine(box));
 					maxY = border.MaxValue;
 				}
 				else
 				{
-					border.MergeWithMin(egpb.igpa(box));
+					border.MergeWithMin(OrientedRectangleBorderLines.CreateTopBorderLine(box));
 					minY = border.MinValue;
 				}
 				previousPlacement = preferredPlacement;
@@ -322,19 +322,19 @@ namespace W3
 			}
 			bool horizontal = direction == Direction.Left || direction == Direction.Right;
 			bool vertical = direction == Direction.Up || direction == Direction.Down;
-			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsRightOfEdge()) || (((placement.qrV() & vertical) && placement.AllowsLeftOfEdge()) || ((placement.wrF() & vertical) && placement.AllowsLeftOfEdge())))
+			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsRightOfEdge()) || (((placement.IsAbsoluteWithLeftAbove() & vertical) && placement.AllowsLeftOfEdge()) || ((placement.IsAbsoluteWithRightAbove() & vertical) && placement.AllowsLeftOfEdge())))
 			{
 				return AoL.Do3;
 			}
-			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsLeftOfEdge()) || (((placement.qrV() & vertical) && placement.AllowsRightOfEdge()) || ((placement.wrF() & vertical) && placement.AllowsRightOfEdge())))
+			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsLeftOfEdge()) || (((placement.IsAbsoluteWithLeftAbove() & vertical) && placement.AllowsRightOfEdge()) || ((placement.IsAbsoluteWithRightAbove() & vertical) && placement.AllowsRightOfEdge())))
 			{
 				return AoL.uoE;
 			}
-			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsLeftOfEdge()) || (((placement.qrV() & horizontal) && placement.AllowsLeftOfEdge()) || ((placement.wrF() & horizontal) && placement.AllowsRightOfEdge())))
+			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsLeftOfEdge()) || (((placement.IsAbsoluteWithLeftAbove() & horizontal) && placement.AllowsLeftOfEdge()) || ((placement.IsAbsoluteWithRightAbove() & horizontal) && placement.AllowsRightOfEdge())))
 			{
 				return AoL.Tom;
 			}
-			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsRightOfEdge()) || (((placement.qrV() & horizontal) && placement.AllowsRightOfEdge()) || ((placement.wrF() & horizontal) && placement.AllowsLeftOfEdge())))
+			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsRightOfEdge()) || (((placement.IsAbsoluteWithLeftAbove() & horizontal) && placement.AllowsRightOfEdge()) || ((placement.IsAbsoluteWithRightAbove() & horizontal) && placement.AllowsLeftOfEdge())))
 			{
 				return AoL.YoA;
 			}

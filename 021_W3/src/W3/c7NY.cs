@@ -231,7 +231,7 @@ namespace W3
       {
         if (support != null)
         {
-          support.bOI(this.graph, label, direction);
+          support.MemorizeLabel(this.graph, label, direction);
           z7Lu.y7LI(label.pQF, edge, context);
         }
 
