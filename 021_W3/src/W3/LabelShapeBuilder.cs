@@ -175,7 +175,7 @@ namespace W3 {
 				label.mQv(x - layout.X, y - layout.Y);
 				OrientedRectangle labelBox = new OrientedRectangle((IOrientedRectangle)label.DQa);
 				labelBox.MoveBy(layout.X, layout.Y);
-				shape.i5Rx(labelBox);
+				shape.AddOrientedRectangle(labelBox);
 				if (isLast) {
 					double dx = 0.0;
 					double dy = 0.0;
@@ -194,7 +194,7 @@ namespace W3 {
 							break;
 					}
 					labelBox.MoveBy(dx, dy);
-					shape.i5Rx(labelBox);
+					shape.AddOrientedRectangle(labelBox);
 					endX += dx;
 					endY += dy;
 				}
@@ -315,7 +315,7 @@ namespace W3 {
 				label.mQv(x - layout.X, y - layout.Y);
 				OrientedRectangle labelBox = new OrientedRectangle((IOrientedRectangle)label.DQa);
 				labelBox.MoveBy(layout.X, layout.Y);
-				shape.i5Rx(labelBox);
+				shape.AddOrientedRectangle(labelBox);
 				if (isLast) {
 					double dx = 0.0;
 					double dy = 0.0;
@@ -334,7 +334,7 @@ namespace W3 {
 							break;
 					}
 					labelBox.MoveBy(dx, dy);
-					shape.i5Rx(labelBox);
+					shape.AddOrientedRectangle(labelBox);
 					endX += dx;
 					endY += dy;
 				}
