@@ -192,8 +192,5 @@ namespace W3
       object id = ids == null ? null : ids[edge];
       return id ?? CgiI;
     }
-
-    /// <summary>The groups of the substructure's nodes that are placed together, in insertion order.</summary>
-    internal readonly List<NodeGroup> agi6 = new List<NodeGroup>();
   }
 }

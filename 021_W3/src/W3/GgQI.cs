@@ -1,4 +1,3 @@
-using OBNOTO;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 using OBNOTO;

@@ -27,7 +27,7 @@ namespace W3 {
 			}
 
 			/// <summary>
-			/// Orders labels by placement rank, with YrH() as -1, FrJ() as 0 and the rest as 1.
+			/// Orders labels by placement rank, with AllowsTargetPort() as -1, AllowsCenter() as 0 and the rest as 1.
 			/// When reversed, the signs flip, so the order is inverted for edges that are not
 			/// forward. A null entry sorts before any label.
 			/// </summary>
@@ -382,7 +382,7 @@ namespace W3 {
 
 		/// <summary>
 		/// Maps the preferred placement and the label direction to a side alignment. EoY, the
-		/// centered case, is returned when Vrb() holds or when no rule matches.
+		/// centered case, is returned when AllowsOnEdge() holds or when no rule matches.
 		/// </summary>
 		private AoL GetAlignment(EQJ label, Direction direction) {
 			EdgeLabelPreferredPlacement placement = label.pQF;

@@ -52,7 +52,7 @@ namespace W3
                 if (span[0] != double.MaxValue && span[1] != double.MinValue)
                 {
                     RectD rowBounds = new RectD(span[0], rowY, span[1] - span[0], CellSize);
-                    rowBounds = SSU.FDe(rowBounds, area);
+                    rowBounds = RectangleGeometry.Intersection(rowBounds, area);
                     // Either dimension being positive is enough to keep the clipped rectangle.
                     if (rowBounds.Width > 0.0 || rowBounds.Height > 0.0)
                     {
@@ -184,6 +184,86 @@ namespace W3
             public abstract object KNJL { get; }
 
             public abstract RectD Bounds { get; }
+        }
+
+        /// <summary>A square cell of the grid, at its column and row.</summary>
+        private sealed class NyvC : GridPlaneObject
+        {
+            private readonly RectD bounds;
+
+            /// <summary>The cell's column.</summary>
+            internal readonly int Gyv4;
+
+            /// <summary>The cell's row.</summary>
+            internal readonly int Myvz;
+
+            internal NyvC(int column, int row, RectD bounds) : base(z7o5.G7om)
+            {
+                this.Gyv4 = column;
+                this.Myvz = row;
+                this.bounds = bounds;
+            }
+
+            public override object KNJL => this;
+
+            public override RectD Bounds => this.bounds;
+        }
+
+        /// <summary>A node, with its margins, as an obstacle.</summary>
+        private sealed class zyvk : GridPlaneObject
+        {
+            private readonly Node node;
+            private readonly RectD bounds;
+
+            internal zyvk(Node node, RectD bounds) : base(z7o5.Obstacle)
+            {
+                this.node = node;
+                this.bounds = bounds;
+            }
+
+            public override object KNJL => this.node;
+
+            public override RectD Bounds => this.bounds;
+        }
+
+        /// <summary>A node or edge label box as an obstacle, owned by its node or edge.</summary>
+        private sealed class cyvs : GridPlaneObject
+        {
+            private readonly object owner;
+            private readonly RectD bounds;
+
+            internal cyvs(RectD bounds, object owner) : base(z7o5.Obstacle)
+            {
+                this.bounds = bounds;
+                this.owner = owner;
+            }
+
+            public override object KNJL => this.owner;
+
+            public override RectD Bounds => this.bounds;
+        }
+
+        /// <summary>A segment of an edge path as an obstacle.</summary>
+        private sealed class cyvp : GridPlaneObject
+        {
+            private readonly Edge edge;
+            private readonly LineSegment segment;
+
+            internal cyvp(Edge edge, LineSegment segment) : base(z7o5.l7oL)
+            {
+                this.edge = edge;
+                this.segment = segment;
+            }
+
+            /// <summary>The segment.</summary>
+            internal LineSegment PyvF()
+            {
+                return this.segment;
+            }
+
+            public override object KNJL => this.edge;
+
+            public override RectD Bounds => this.segment.Bounds;
         }
     }
 }

@@ -211,13 +211,13 @@ namespace W3
 				int value2;
 				if (first.PlacementAlongEdge == second.PlacementAlongEdge)
 				{
-					value = (first.Vrb() ? (-1) : (!first.ur9() ? 1 : 0));
-					value2 = (second.Vrb() ? (-1) : (!second.ur9() ? 1 : 0));
+					value = (first.AllowsOnEdge() ? (-1) : (!first.AllowsLeftOfEdge() ? 1 : 0));
+					value2 = (second.AllowsOnEdge() ? (-1) : (!second.AllowsLeftOfEdge() ? 1 : 0));
 				}
 				else
 				{
-					value = (first.YrH() ? 1 : (first.FrJ() ? 0 : (-1)));
-					value2 = (second.YrH() ? 1 : (second.FrJ() ? 0 : (-1)));
+					value = (first.AllowsTargetPort() ? 1 : (first.AllowsCenter() ? 0 : (-1)));
+					value2 = (second.AllowsTargetPort() ? 1 : (second.AllowsCenter() ? 0 : (-1)));
 				}
 				return IEnumerableExtensions.Compare(value, value2);
 			});
@@ -322,19 +322,19 @@ namespace W3
 			}
 			bool horizontal = direction == Direction.Left || direction == Direction.Right;
 			bool vertical = direction == Direction.Up || direction == Direction.Down;
-			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsRightOfEdge()) || (((placement.qrV() & vertical) && placement.AllowsLeftOfEdge()) || ((placement.wrF() & vertical) && placement.AllowsLeftOfEdge())))
+			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsRightOfEdge()) || (((placement.IsAbsoluteWithLeftAbove() & vertical) && placement.AllowsLeftOfEdge()) || ((placement.IsAbsoluteWithRightAbove() & vertical) && placement.AllowsLeftOfEdge())))
 			{
 				return AoL.Do3;
 			}
-			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsLeftOfEdge()) || (((placement.qrV() & vertical) && placement.AllowsRightOfEdge()) || ((placement.wrF() & vertical) && placement.AllowsRightOfEdge())))
+			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsLeftOfEdge()) || (((placement.IsAbsoluteWithLeftAbove() & vertical) && placement.AllowsRightOfEdge()) || ((placement.IsAbsoluteWithRightAbove() & vertical) && placement.AllowsRightOfEdge())))
 			{
 				return AoL.uoE;
 			}
-			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsLeftOfEdge()) || (((placement.qrV() & horizontal) && placement.AllowsLeftOfEdge()) || ((placement.wrF() & horizontal) && placement.AllowsRightOfEdge())))
+			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsLeftOfEdge()) || (((placement.IsAbsoluteWithLeftAbove() & horizontal) && placement.AllowsLeftOfEdge()) || ((placement.IsAbsoluteWithRightAbove() & horizontal) && placement.AllowsRightOfEdge())))
 			{
 				return AoL.Tom;
 			}
-			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsRightOfEdge()) || (((placement.qrV() & horizontal) && placement.AllowsRightOfEdge()) || ((placement.wrF() & horizontal) && placement.AllowsLeftOfEdge())))
+			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsRightOfEdge()) || (((placement.IsAbsoluteWithLeftAbove() & horizontal) && placement.AllowsRightOfEdge()) || ((placement.IsAbsoluteWithRightAbove() & horizontal) && placement.AllowsLeftOfEdge())))
 			{
 				return AoL.YoA;
 			}

@@ -9,6 +9,9 @@ namespace W3
 
   internal enum z7o5
   {
-    G7om, l7oL
+    G7om, l7oL,
+
+    /// <summary>A node or label box that occupies the cells it overlaps.</summary>
+    Obstacle
   }
 }

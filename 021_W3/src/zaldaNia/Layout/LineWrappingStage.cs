@@ -171,7 +171,7 @@ namespace zaldaNia.Layout
 
 			// Wrapping only happens with fixed width, or when the drawing is wider than the target
 			// ratio asks for. Otherwise the core layout is left as it is.
-			RectD b1 = GraphHelper.GetBoundingBox(graph, false, false, false);
+			RectD b1 = LayoutGraphUtilities.GetBounds(graph, graph.Nodes, graph.Edges, false, false, false);
 			double ratio = b1.Width / b1.Height;
 
 			EventComparer cmp = new EventComparer();
@@ -438,7 +438,7 @@ namespace zaldaNia.Layout
 			foreach (Edge e in graph.Edges)
 			{
 				int blockindex = 1;
-				PointD[] pts = GraphHelper.GetPath(e);
+				PointD[] pts = W3.rXAg.JXAN(e);
 				e.ClearBends();
 				EdgeEvent[] eds = edgeEvents[e.Index];
 				PointD last = e.SourcePortLocation;
@@ -928,7 +928,7 @@ namespace zaldaNia.Layout
 
 		private void ComputeIncomingEdgeEvents(Node n, Block block, EdgeEvent[][] edgeEvents)
 		{
-			for (Edge edge = n.inEdges(); edge != null; edge = edge.inNext())
+			for (Edge edge = n.YX3r; edge != null; edge = edge.NextLinked)
 			{
 				EdgeEvent[] events = edgeEvents[edge.Index];
 				EdgeEvent lastEvent = events[events.Length - 1];
@@ -938,7 +938,7 @@ namespace zaldaNia.Layout
 
 		private void ComputeOutgoingEdgeEvents(Node n, Block block, EdgeEvent[][] edgeEvents)
 		{
-			for (Edge edge = n.outEdges(); edge != null; edge = edge.outNext())
+			for (Edge edge = n.aX3P; edge != null; edge = edge.Next)
 			{
 				EdgeEvent[] events = edgeEvents[edge.Index];
 				events[0].block = block;
@@ -965,7 +965,7 @@ namespace zaldaNia.Layout
 				MutableRectangle newBounds;
 				foreach (EdgeEvent ce in edgesinBlock)
 				{
-					YList<PointD> points = GraphHelper.GetPoints(ce.ee);
+					YList<PointD> points = W3.rXAg.rXA5(ce.ee);
 					PointD source = ce.sourcepoint;
 					// A source event's segment runs to point 1. A bend event's lane is the index
 					// of the point it starts from.
@@ -1044,12 +1044,12 @@ namespace zaldaNia.Layout
 						double y = block.OffsetY +block.NodesBounds.Y+ block.NodesBounds.Y+ block.NodesBounds.Height - (l.Y + l.Height);
 						l.SetLocation(x, y);
 						//We changed the orientation of the node - reset the port locations
-						for (Edge e = node.inEdges(); e != null; e = e.inNext())
+						for (Edge e = node.YX3r; e != null; e = e.NextLinked)
 						{
 							PointD tpo = e.TargetPortOffset;
 							e.TargetPortOffset = new PointD(-tpo.X, -tpo.Y);
 						}
-						for (Edge e = node.outEdges(); e != null; e = e.outNext())
+						for (Edge e = node.aX3P; e != null; e = e.Next)
 						{
 							PointD spo = e.SourcePortOffset;
 							e.SourcePortOffset = new PointD(-((PointD) spo).X, -((PointD) spo).Y);
