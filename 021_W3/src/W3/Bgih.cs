@@ -192,5 +192,6 @@ namespace W3
       object id = ids == null ? null : ids[edge];
       return id ?? CgiI;
     }
+
   }
 }
