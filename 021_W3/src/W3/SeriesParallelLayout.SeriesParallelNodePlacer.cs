@@ -211,13 +211,13 @@ namespace W3
 				int value2;
 				if (first.PlacementAlongEdge == second.PlacementAlongEdge)
 				{
-					value = (first.Vrb() ? (-1) : (!first.ur9() ? 1 : 0));
-					value2 = (second.Vrb() ? (-1) : (!second.ur9() ? 1 : 0));
+					value = (first.AllowsOnEdge() ? (-1) : (!first.AllowsLeftOfEdge() ? 1 : 0));
+					value2 = (second.AllowsOnEdge() ? (-1) : (!second.AllowsLeftOfEdge() ? 1 : 0));
 				}
 				else
 				{
-					value = (first.YrH() ? 1 : (first.FrJ() ? 0 : (-1)));
-					value2 = (second.YrH() ? 1 : (second.FrJ() ? 0 : (-1)));
+					value = (first.AllowsTargetPort() ? 1 : (first.AllowsCenter() ? 0 : (-1)));
+					value2 = (second.AllowsTargetPort() ? 1 : (second.AllowsCenter() ? 0 : (-1)));
 				}
 				return IEnumerableExtensions.Compare(value, value2);
 			});
