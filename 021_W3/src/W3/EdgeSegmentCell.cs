@@ -12,27 +12,27 @@ namespace W3
     /// </summary>
     internal sealed class EdgeSegmentCell : HWfr
     {
-        private readonly IList<tW1R> borders;
+        private readonly IList<EdgeCellSegment> borders;
         private double weight;
         private SegmentBundle bundle;
         internal bool blocked;
         private readonly Edge edge;
         private bool marked;
 
-        public EdgeSegmentCell(Edge edge, int enterSegmentIndex, Direction direction, zaldaNia.Layout.Router.Interval main, zaldaNia.Layout.Router.Interval interval, zaldaNia.Layout.Router.Interval cross, IList<tW1R> borders) : base(edge, enterSegmentIndex, direction, main, interval, cross)
+        public EdgeSegmentCell(Edge edge, int enterSegmentIndex, Direction direction, zaldaNia.Layout.Router.Interval main, zaldaNia.Layout.Router.Interval interval, zaldaNia.Layout.Router.Interval cross, IList<EdgeCellSegment> borders) : base(edge, enterSegmentIndex, direction, main, interval, cross)
         {
             this.edge = edge;
             this.borders = borders;
             if (borders != null)
             {
-                IEnumerator<tW1R> enumerator = borders.GetEnumerator();
+                IEnumerator<EdgeCellSegment> enumerator = borders.GetEnumerator();
                 try
                 {
                     while (enumerator.MoveNext())
                     {
-                        tW1R border = enumerator.Current;
-                        // One border with VW1x set marks the whole cell as blocked.
-                        if (!border.VW1x)
+                        EdgeCellSegment border = enumerator.Current;
+                        // One border with Marked set marks the whole cell as blocked.
+                        if (!border.Marked)
                         {
                             continue;
                         }
@@ -84,12 +84,12 @@ namespace W3
             base.aNie(interval);
             if (this.borders != null)
             {
-                IEnumerator<tW1R> enumerator = this.borders.GetEnumerator();
+                IEnumerator<EdgeCellSegment> enumerator = this.borders.GetEnumerator();
                 try
                 {
                     while (enumerator.MoveNext())
                     {
-                        tW1R border = enumerator.Current;
+                        EdgeCellSegment border = enumerator.Current;
                         border.aNie(interval);
                     }
                 }
@@ -109,7 +109,7 @@ namespace W3
             return this.borders.Count;
         }
 
-        public tW1R GetBorder(int index)
+        public EdgeCellSegment GetBorder(int index)
         {
             return this.borders[index];
         }
@@ -123,12 +123,12 @@ namespace W3
             base.mNiM(bundle);
             if (this.borders != null)
             {
-                IEnumerator<tW1R> enumerator = this.borders.GetEnumerator();
+                IEnumerator<EdgeCellSegment> enumerator = this.borders.GetEnumerator();
                 try
                 {
                     while (enumerator.MoveNext())
                     {
-                        tW1R border = enumerator.Current;
+                        EdgeCellSegment border = enumerator.Current;
                         border.mNiM(bundle);
                     }
                 }

@@ -115,7 +115,7 @@ namespace W3
                     enumerator.Dispose();
                 }
             }
-            this.SetRepresentative(new EdgeSegmentCell(null, segmentIndex, direction, this.GetInterval(), intervalMin < intervalMax ? new zaldaNia.Layout.Router.Interval(intervalMin, intervalMax) : null, new zaldaNia.Layout.Router.Interval(crossMin, crossMax), YList<tW1R>.EmptyList));
+            this.SetRepresentative(new EdgeSegmentCell(null, segmentIndex, direction, this.GetInterval(), intervalMin < intervalMax ? new zaldaNia.Layout.Router.Interval(intervalMin, intervalMax) : null, new zaldaNia.Layout.Router.Interval(crossMin, crossMax), YList<EdgeCellSegment>.EmptyList));
             this.GetRepresentative().mNiM(this);
             this.GetRepresentative().blocked = blocked;
             // The alignment is copied only when every member agrees on it.

@@ -421,7 +421,7 @@ namespace W3
             // Index moved.GetSegmentIndex() + 2 places it behind the connector at moved.GetSegmentIndex() + 1.
             int index = keepIndex ? moved.GetSegmentIndex() : moved.GetSegmentIndex() + 2;
             return new EdgeSegmentCell(moved.GetEdge(), index, moved.GetDirection(), coordinateRange, overlap,
-                zaldaNia.Layout.Router.Interval.CalculateUnion(freeInterval, overlap), (IList<tW1R>) null);
+                zaldaNia.Layout.Router.Interval.CalculateUnion(freeInterval, overlap), (IList<EdgeCellSegment>) null);
         }
 
         /// Creates the segment that connects the moved segment with the shifted segment.
@@ -432,7 +432,7 @@ namespace W3
             zaldaNia.Layout.Router.Interval position = atMinimum
                 ? new zaldaNia.Layout.Router.Interval(neighbor.GetMaxExtension().Minimum, neighbor.GetMaxExtension().Minimum)
                 : new zaldaNia.Layout.Router.Interval(neighbor.GetMaxExtension().Maximum, neighbor.GetMaxExtension().Maximum);
-            return new EdgeSegmentCell(moved.GetEdge(), moved.GetSegmentIndex() + 1, neighbor.GetDirection(), freeInterval, position, neighbor.GetMaxExtension(), (IList<tW1R>) null);
+            return new EdgeSegmentCell(moved.GetEdge(), moved.GetSegmentIndex() + 1, neighbor.GetDirection(), freeInterval, position, neighbor.GetMaxExtension(), (IList<EdgeCellSegment>) null);
         }
 
         /// Checks whether the segment (and all segments of its group) can be moved into the free interval.

@@ -2592,7 +2592,7 @@ namespace zaldaNia.Layout.Circular
                     }
                     else
                     {
-                        orderedPoints = points.Reverse();
+                        orderedPoints = Enumerable.Reverse(points);
                     }
                     foreach(var point in orderedPoints)
                     {
