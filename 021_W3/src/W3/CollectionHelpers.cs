@@ -60,8 +60,8 @@ namespace W3
   /// <summary>Queries on collections.</summary>
   internal static class nmw
   {
-    /// <summary>The least element.</summary>
-    internal static T KmJ<T>(IEnumerable<T> items) => items.Min();
+    /// <summary>The last element.</summary>
+    internal static T KmJ<T>(IEnumerable<T> items) => items.Last();
 
     /// <summary>The first element, or the default when there is none.</summary>
     internal static T lmv<T>(IEnumerable<T> items) => items.FirstOrDefault();

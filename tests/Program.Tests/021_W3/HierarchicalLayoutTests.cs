@@ -1,5 +1,6 @@
 using System.Linq;
 using Xunit;
+using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Hierarchical;
 
@@ -9,6 +10,34 @@ public class HierarchicalLayoutTests
 {
     [Fact]
     public void LayoutPutsTargetsInLaterLayersAndKeepsNodesApart()
+    {
+        var (graph, nodes, edges) = SmallGraph();
+
+        new HierarchicalLayout().ApplyLayout(graph);
+
+        AssertLayeredAndApart(nodes, edges);
+    }
+
+    [Fact]
+    public void LayoutWithTheRiserSettingsKeepsTheSameRules()
+    {
+        var (graph, nodes, edges) = SmallGraph();
+        // The settings 011's DirectHierarchicalLayouter.CreateHierarchicalLayout uses.
+        var layout = new HierarchicalLayout { LayoutOrientation = LayoutOrientation.TopToBottom };
+        layout.DefaultEdgeDescriptor.RoutingStyleDescriptor = new RoutingStyleDescriptor(RoutingStyle.Orthogonal, false);
+        layout.Core.FromScratchSequencer = new DefaultSequencer
+        {
+            WeightHeuristic = SequencerWeightHeuristic.Barycenter,
+            Transposition = true,
+            RandomizationRounds = 10
+        };
+
+        layout.ApplyLayout(graph);
+
+        AssertLayeredAndApart(nodes, edges);
+    }
+
+    private static (LayoutGraph, Node[], Edge[]) SmallGraph()
     {
         var graph = new LayoutGraph();
         var nodes = Enumerable.Range(0, 5).Select(_ =>
@@ -20,9 +49,11 @@ public class HierarchicalLayoutTests
         }).ToArray();
         var edges = new[] { (0, 1), (0, 2), (1, 3), (2, 3), (0, 4), (4, 3) }
             .Select(p => graph.CreateEdge(nodes[p.Item1], nodes[p.Item2])).ToArray();
+        return (graph, nodes, edges);
+    }
 
-        new HierarchicalLayout().ApplyLayout(graph);
-
+    private static void AssertLayeredAndApart(Node[] nodes, Edge[] edges)
+    {
         foreach (var edge in edges)
             Assert.True(edge.Target.Layout.Y >= edge.Source.Layout.Y + edge.Source.Layout.Height,
                 $"edge {edge.Source.Index}->{edge.Target.Index}");

@@ -217,7 +217,7 @@ namespace zaldaNia.Utils
       }
     }
 
-    /// <summary>Unlinks the cell from this list and returns its element.</summary>
+    /// <summary>Unlinks the cell from this list and returns its element; the cell keeps its own links, so a walk over the list may go on from it.</summary>
     public T RemoveCell([NotNull] ListCell<T> cell)
     {
       if (cell.previous != null)
@@ -236,8 +236,6 @@ namespace zaldaNia.Utils
       {
         lastCell = cell.previous;
       }
-      cell.next = null;
-      cell.previous = null;
       count--;
       return cell.info;
     }

@@ -1243,9 +1243,7 @@ namespace zaldaNia.Layout.Hierarchical
 			internal ListCell<Edge> FirstOutCell { get; set; }
 		}
 
-		private GridSpacingInfo gridSpacing;
-
-		/// <summary>The grid spacing of the run, handed in by the core.</summary>
-		internal void SetGridSpacing(GridSpacingInfo spacing) => gridSpacing = spacing;
+		/// <summary>The grid spacing of the run, handed in by the core: it becomes the grid settings that port placement reads.</summary>
+		internal void SetGridSpacing(GridSpacingInfo spacing) => layoutSettings = new GridPortSupport(spacing.GridSpacing, spacing.Orientation, spacing.MirroredOrientations);
 	}
 }
