@@ -224,8 +224,8 @@ namespace W3
 				else
 				{
 					// A null group stays null rather than being wrapped.
-					SourceGroup = TargetGroup != null ? new Pair(HierarchicalLayoutCore.r7xl, TargetGroup) : null;
-					TargetGroup = sourceGroup != null ? new Pair(HierarchicalLayoutCore.r7xl, sourceGroup) : null;
+					SourceGroup = TargetGroup != null ? new Pair(HierarchicalLayoutCore.ReversedEdgeGroupPrefix, TargetGroup) : null;
+					TargetGroup = sourceGroup != null ? new Pair(HierarchicalLayoutCore.ReversedEdgeGroupPrefix, sourceGroup) : null;
 					groupsWrapped = true;
 				}
 			}
@@ -242,7 +242,11 @@ namespace W3
 		{
 			applyPortPositions=value;
 		}
-		private readonly bool needsNonNaturalPortAssignment;
+		private void g7xs(bool value)
+		{
+			needsNonNaturalPortAssignment=value;
+		}
+		private bool needsNonNaturalPortAssignment;
 		private bool groupsWrapped = false;
 		private bool applyPortPositions = true;
 	}
