@@ -28,4 +28,33 @@ internal static class LayoutHelper
         {
         }
     }
+
+    /// <summary>
+    /// Starts a riser layout pass on <paramref name="graph"/>: the helper edges that tie its components
+    /// together are set aside, and the super exits of its complex nodes are found without them, so the
+    /// port selector never keeps a helper edge as a node's main line. The pass lasts until
+    /// <see cref="UpdateEdgeLocations"/>. The riser edges' direction and the distances are already on
+    /// the graph and the layout the caller made.
+    /// </summary>
+    internal static void ApplyLayoutPatched(LayoutGraph graph, zalrora.Settings.TreeLayoutSettings settings,
+        HashSet<Edge> riserEdges, List<Edge> helperEdges, double layerDistance, double nodeDistance, double edgeDistance)
+    {
+        var state = new LayoutState { layoutGraph = graph, isFirstPass = true, isSecondPass = settings.RiserTwoPassLayout };
+        state.visitedEdges.UnionWith(helperEdges);
+        state.orderedEdges.AddRange(GraphLayoutBuilder.AnalyzeComplexNodes(graph, false, state.visitedEdges).OrderedSuperExitEdges);
+        currentState = state;
+    }
+
+    /// <summary>
+    /// The super exits found when the pass on <paramref name="graph"/> started, or null outside such a pass.
+    /// </summary>
+    internal static HashSet<Edge> FindComplexNodeSuperExitEdges(LayoutGraph graph) =>
+        currentState != null && currentState.layoutGraph == graph ? new HashSet<Edge>(currentState.orderedEdges) : null;
+
+    /// <summary>Ends the pass on <paramref name="graph"/> once its edges have their final paths.</summary>
+    internal static void UpdateEdgeLocations(LayoutGraph graph)
+    {
+        if (currentState != null && currentState.layoutGraph == graph)
+            currentState = null;
+    }
 }

@@ -19,4 +19,8 @@ public enum LegacyLayoutType : sbyte
     Wirepath = 4,
     [Description("E - Devices are summarized by elevation with quantities shown")]
     Summary = 5,
+    /// <summary>The riser drawn as a diagram alone: level-based layout, then floor bands.</summary>
+    DiagramOnly = 6,
+    /// <summary>The flowchart riser whose edges between levels take fixed left and right sides.</summary>
+    Standard = 7,
 }

@@ -318,4 +318,7 @@ public class CircuitRiserSettings : INotifyPropertyChanged
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
+
+    /// <summary>Marks the circuit for the flowchart riser layout when the layout is given no circuits.</summary>
+    public bool FlowchartApplyLayout { get; set; }
 }

@@ -343,7 +343,8 @@ namespace W3 {
         foreach (Node node in group) {
           Edge edge = node.eX3H;
           HierarchicalLayoutEdgeContext edgeContext = layoutContext.GetEdgeContext(edge);
-          object alignment = edge.Source == node ? edgeContext.TargetPortAlignment : edgeContext.SourcePortAlignment;
+          // An edge end with no alignment groups with the others that have none.
+          object alignment = (edge.Source == node ? edgeContext.TargetPortAlignment : edgeContext.SourcePortAlignment) ?? NoNodeType;
           if (byAlignment.ContainsKey(alignment)) {
             byAlignment[alignment].Add(node);
           } else {

@@ -129,5 +129,62 @@ namespace zaldaNia.Analysis
       protected override void LeaveEdge(Edge edge, Node node) => edgeLeft?.Invoke(edge, node);
       protected override void EnterNewRoot(Node v) => nextTreeVisiting?.Invoke(v);
     }
+      /// <summary>
+    /// Numbers the connected components (edge directions ignored) into <paramref name="componentNumbers"/> and returns
+    /// the nodes of each component.
+    /// </summary>
+    public static YList<Node>[] ConnectedComponents(LayoutGraph graph, IMapper<Node, int> componentNumbers) =>
+      GraphConnectivity.FindConnectedComponents(graph, componentNumbers);
+
+    /// <summary>
+    /// The edges that lie on a cycle: with <paramref name="directed"/> the edges inside a strongly connected
+    /// component (self-loops included), else the edges of biconnected components that hold more than one edge.
+    /// </summary>
+    public static YList<Edge> FindAllCycleEdges(LayoutGraph graph, bool directed)
+    {
+      var result = new YList<Edge>();
+      if (directed)
+      {
+        var component = new DictionaryMapper<Node, int>();
+        GraphConnectivity.FindStronglyConnectedComponents(graph, component);
+        foreach (Edge edge in graph.Edges)
+        {
+          if (component[edge.Source] == component[edge.Target]) result.Add(edge);
+        }
+        return result;
+      }
+      foreach (YList<Edge> edges in GraphConnectivity.FindBiconnectedComponents(graph))
+      {
+        if (edges.Count <= 1) continue;
+        foreach (Edge edge in edges) result.Add(edge);
+      }
+      foreach (Edge edge in graph.Edges)
+      {
+        if (edge.Source == edge.Target) result.Add(edge);
+      }
+      return result;
+    }
+
+    /// <summary>
+    /// Breadth-first search from <paramref name="roots"/> along <paramref name="direction"/>; each reached node gets its
+    /// distance from the roots in <paramref name="layers"/>. Returns the nodes of each distance.
+    /// </summary>
+    public static YList<Node>[] Bfs(LayoutGraph graph, System.Collections.Generic.IEnumerable<Node> roots, IMapper<Node, int> layers, TraversalDirection direction) =>
+      UXnY.OXn1(graph, roots, layers, direction);
+
+    /// <summary>
+    /// Marks in <paramref name="cycleEdges"/> a set of edges of low total <paramref name="costs"/> whose reversal leaves
+    /// the graph acyclic.
+    /// </summary>
+    public static void FindCycleEdges(LayoutGraph graph, IMapper<Edge, bool> cycleEdges, IMapper<Edge, double> costs) =>
+      FeedbackEdgeSet.FindCycleEdges(graph, cycleEdges, costs);
+
+    /// <summary>
+    /// Ranks the nodes of a connected acyclic graph by network simplex: every edge spans at least its
+    /// <paramref name="minLength"/> ranks and the sum of weight times span is least. Returns the number of ranks.
+    /// </summary>
+    public static int SimplexRankAssignment(LayoutGraph graph, IMapper<Node, int> ranks, IMapper<Edge, int> minLength,
+      IMapper<Edge, int> weights) =>
+      SXtk.jXth(graph, ranks, weights, minLength);
   }
 }

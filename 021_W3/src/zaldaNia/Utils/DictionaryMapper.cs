@@ -62,7 +62,9 @@ namespace zaldaNia.Utils
     /// </summary>
     public DictionaryMapper([NotNull] IDictionary<K, V> dictionary, V defaultValue = default(V))
     {
-      this.dictionary = dictionary;
+      // A null literal meant as the default value of an object mapper binds to this overload: it
+      // then gets a dictionary of its own.
+      this.dictionary = dictionary ?? new Dictionary<K, V>();
       DefaultValue = defaultValue;
     }
 

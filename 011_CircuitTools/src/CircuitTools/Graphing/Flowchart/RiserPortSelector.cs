@@ -85,7 +85,7 @@ namespace CircuitTools.Graphing.Flowchart
             if (provider == null) return map;
             foreach (var kvp in provider.GetNodesByKey())
             {
-                map[kvp.Value] = kvp.Key.Key;
+                map[kvp.Value] = kvp.Key.Key();
             }
             return map;
         }
@@ -103,7 +103,7 @@ namespace CircuitTools.Graphing.Flowchart
             List<CircuitRiserSettings> riserSettings = SettingsHelper.CurrentProjectSettings.TreeLayoutSettings.CircuitRiserSettings ?? new List<CircuitRiserSettings>();
             var circuitMid = riserSettings
                 .Where(s => s != null)
-                .ToDictionary(s => s.Id, s => s.MiddleOrder);
+                .ToDictionary(s => s.CircuitId, s => s.Priority);
 
             foreach (Edge edge in graph.Edges)
             {

@@ -85,7 +85,7 @@ namespace CircuitTools.Graphing.Flowchart
             for (i = 0; i < layers; i++)
             {
                 // requests a layer to be inserted at this point, if none already exists
-                layoutContext.InsertLayer(HierarchicalLayoutLayerType.Normal, i);
+                layoutContext.InsertLayer(HierarchicalLayoutLayerType.Regular, i);
             }
 
             // fill layers with nodes
