@@ -16,6 +16,8 @@ public class HierarchicalLayoutTests
         new HierarchicalLayout().ApplyLayout(graph);
 
         AssertLayeredAndApart(nodes, edges);
+        // The root stands centred over its three children (all nodes are equally wide).
+        Assert.Equal(new[] { 1, 2, 4 }.Average(i => nodes[i].Layout.X), nodes[0].Layout.X, 1);
     }
 
     [Fact]
