@@ -221,5 +221,104 @@ internal static partial class DocumentSync
             // as its data argument.
             await Documents.ExecuteInCommandContextAsync(nog, null);
         }
+
+        /// <summary>Runs in the command context: registers the drawing's lock unless the wait was given up.</summary>
+        private Task nog(object data)
+        {
+            if (!IsCompleted)
+            {
+                lockedKeys.Add(abkg(Document));
+                IsCompleted = true;
+            }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>Gives the context up after a timeout, so a late run registers nothing.</summary>
+        internal void abkk() => IsCompleted = true;
     }
+
+    /// <summary>Makes sure the assistant holds the active drawing's lock before it reads or writes the drawing.</summary>
+    internal static Task abjy() => EnsurePolicyAsync();
+
+    internal static Task SyncAsync() => abjy();
+
+    internal static Task WaitForIdleAsync() => abjy();
+
+    internal static Task FlushPendingAsync() => abjy();
+
+    internal static Task SwitchToDocumentContextAsync() => abjy();
+
+    internal static Task<bool> EnsureDocumentActiveAsync(Document document) => IsActiveDocumentAsync(document);
+
+    /// <summary>Whether the active drawing's lock is held and no release was asked for.</summary>
+    private static bool abjz()
+    {
+        Document document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+        if (document == null || releaseRequested) return false;
+        string key = abkg(document);
+        return key == activeDocumentKey && lockedKeys.frf(key);
+    }
+
+    /// <summary>
+    /// Takes the active drawing's lock: one attempt at a time through the gate, tried again every
+    /// retryDelay until lockTimeout has passed.
+    /// </summary>
+    private static async Task<bool> nmz()
+    {
+        DateTime giveUpUtc = DateTime.UtcNow + lockTimeout;
+        while (true)
+        {
+            Document document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            if (document == null) return false;
+            var check = new DocumentCheckContext { DocumentName = document.Name };
+            if (await gate.Run(check.CheckDocumentAsync)) return true;
+            if (DateTime.UtcNow + retryDelay > giveUpUtc) return false;
+            await Task.Delay(retryDelay);
+        }
+    }
+
+    /// <summary>Releases the lock of the drawing with the given key in the command context.</summary>
+    private static async Task<bool> nmy(string documentKey, string reason)
+    {
+        var released = false;
+        Task release = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.ExecuteInCommandContextAsync(data =>
+        {
+            if (activeDocumentKey == documentKey) activeDocumentKey = null;
+            released = true;
+            return Task.CompletedTask;
+        }, null);
+        if (!await PolicyHost.fqq(release, commandTimeout, () => { }))
+        {
+            Serilog.Log.Warning(StringLookup.LookupString(735104761), reason, commandTimeout.TotalSeconds);
+        }
+        return released;
+    }
+
+    /// <summary>The key a drawing's lock is registered under: its name.</summary>
+    private static string abkg(Document document) => document.Name;
+
+    /// <summary>How many drawings are open.</summary>
+    private static int abkc() => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.Count;
+
+    /// <summary>Nonzero while the active drawing's lock is still wanted: until a release is asked for.</summary>
+    private static int abkf() => releaseRequested ? 0 : 1;
+
+    /// <summary>Lets the idle pass watch the held locks.</summary>
+    private static void abkb()
+    {
+        if (eventsRegistered) return;
+        Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle += OnIdle;
+        eventsRegistered = true;
+    }
+
+    /// <summary>No lock is held any more: the idle pass stops and no drawing counts as locked.</summary>
+    private static void abke()
+    {
+        activeDocumentKey = null;
+        if (!eventsRegistered) return;
+        Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= OnIdle;
+        eventsRegistered = false;
+    }
+
+    private static void OnIdle(object sender, EventArgs e) => RefreshDocumentLocks();
 }

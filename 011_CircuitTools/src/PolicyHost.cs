@@ -113,6 +113,43 @@ internal static partial class PolicyHost
         /// one.
         /// </summary>
         private readonly HashSet<string> _seenClosers = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>How many keys are held.</summary>
+        internal int fre()
+        {
+            lock (_sync) return _seenClosers.Count;
+        }
+
+        /// <summary>Drops the keys that are not among the open ones and returns the dropped keys.</summary>
+        internal List<string> fre(IEnumerable<string> openKeys)
+        {
+            var open = new HashSet<string>(openKeys, StringComparer.OrdinalIgnoreCase);
+            lock (_sync)
+            {
+                var removed = new List<string>();
+                foreach (string key in _seenClosers)
+                {
+                    if (!open.Contains(key)) removed.Add(key);
+                }
+                _seenClosers.ExceptWith(removed);
+                return removed;
+            }
+        }
+
+        internal bool frf(string key)
+        {
+            lock (_sync) return key != null && _seenClosers.Contains(key);
+        }
+
+        internal void Add(string key)
+        {
+            lock (_sync) _seenClosers.Add(key);
+        }
+
+        internal void aaek(string key)
+        {
+            lock (_sync) _seenClosers.Remove(key);
+        }
     }
 
     internal sealed class TimedGroupStore
@@ -146,6 +183,27 @@ internal static partial class PolicyHost
         internal ThrottleState(TimeSpan interval)
         {
             _interval = interval;
+        }
+
+        /// <summary>Starts a run when none is running and the interval since the last one has passed.</summary>
+        internal bool fvj(DateTime nowUtc)
+        {
+            lock (_sync)
+            {
+                if (_running || nowUtc < _nextRunUtc) return false;
+                _running = true;
+                return true;
+            }
+        }
+
+        /// <summary>Ends the running pass; the next may start one interval from now.</summary>
+        internal void fvj()
+        {
+            lock (_sync)
+            {
+                _running = false;
+                _nextRunUtc = DateTime.UtcNow + _interval;
+            }
         }
     }
 
@@ -232,6 +290,38 @@ internal static partial class PolicyHost
 
         private TaskCompletionSource _release;
 
+        /// <summary>Callers waiting on the attempt in flight, that attempt's own caller included.</summary>
+        internal int ful()
+        {
+            lock (_sync) return _waiters;
+        }
+
+        /// <summary>
+        /// Runs the attempt unless one is in flight, in which case the caller awaits that attempt's
+        /// result instead of starting its own.
+        /// </summary>
+        internal async Task<bool> Run(Func<Task<bool>> attempt)
+        {
+            Task<bool> current;
+            lock (_sync)
+            {
+                _current ??= attempt();
+                current = _current;
+                _waiters++;
+            }
+            try
+            {
+                return await current.ConfigureAwait(true);
+            }
+            finally
+            {
+                lock (_sync)
+                {
+                    if (--_waiters == 0 && ReferenceEquals(_current, current)) _current = null;
+                }
+            }
+        }
+
         /// <summary>
         /// One link in the chain: a holder waits on _previous, and completing _release frees the
         /// next holder.
@@ -259,4 +349,90 @@ internal static partial class PolicyHost
         {
         }
     }
+
+    internal enum LockResult
+    {
+        Free = 0,
+        AlreadyHeld = 1,
+        LimitReached = 2,
+        Stale = 3
+    }
+
+    /// <summary>How many drawings may be open while the assistant holds a drawing's lock.</summary>
+    internal static class SessionValidator
+    {
+        internal const int MaxSessions = 16;
+
+        internal static bool fvy(int sessionCount) => sessionCount > 0 && sessionCount <= MaxSessions;
+    }
+
+    /// <summary>Most rows one validation may report and save.</summary>
+    internal const int MaxRows = 10000;
+
+    private static PolicyDescriptor fqq() => new PolicyDescriptor(OperationKind.Write);
+
+    private static PolicyDescriptor fqq(bool redundantUpdate) => new PolicyDescriptor(OperationKind.Write, redundantUpdate);
+
+    private static PolicyDescriptor fqq(bool redundantUpdate, string closedSemantic, string openedSemantic, string[] stateSemantics)
+        => new PolicyDescriptor(OperationKind.Write, redundantUpdate, closedSemantic, openedSemantic, stateSemantics);
+
+    private static PolicyDescriptor fqq(string closedSemantic, string openedSemantic, string[] stateSemantics)
+        => new PolicyDescriptor(OperationKind.Custom, false, closedSemantic, openedSemantic, stateSemantics);
+
+    private static PolicyDescriptor fqr() => new PolicyDescriptor(OperationKind.Read);
+
+    private static PolicyDescriptor fqs() => new PolicyDescriptor(OperationKind.DryRun);
+
+    /// <summary>
+    /// Passes when the lock is already held; otherwise runs the acquiring attempt and throws
+    /// PolicyViolationException when it fails.
+    /// </summary>
+    internal static async Task fqq(Func<bool> isHeld, Func<Task<bool>> acquire)
+    {
+        if (isHeld()) return;
+        if (!await acquire().ConfigureAwait(true)) throw new PolicyViolationException();
+    }
+
+    /// <summary>True when the task ends within the timeout; otherwise onTimeout runs and the answer is false.</summary>
+    internal static async Task<bool> fqq(Task task, TimeSpan timeout, Action onTimeout)
+    {
+        if (await Task.WhenAny(task, Task.Delay(timeout)).ConfigureAwait(true) == task)
+        {
+            await task.ConfigureAwait(true);
+            return true;
+        }
+        onTimeout();
+        return false;
+    }
+
+    /// <summary>Whether the active document is the given one.</summary>
+    internal static bool fqq(Autodesk.AutoCAD.ApplicationServices.Document active, Autodesk.AutoCAD.ApplicationServices.Document document)
+        => active != null && document != null && (ReferenceEquals(active, document) || string.Equals(active.Name, document.Name, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// Decides whether the drawing's lock may be taken: too many open drawings stop it, a key
+    /// still registered is held already, or stale when more keys are held than drawings are open.
+    /// </summary>
+    internal static LockResult fqq(int sessionCount, KeyRegistry registry, string key)
+    {
+        if (!SessionValidator.fvy(sessionCount)) return LockResult.LimitReached;
+        if (!registry.frf(key)) return LockResult.Free;
+        return registry.fre() > sessionCount ? LockResult.Stale : LockResult.AlreadyHeld;
+    }
+
+    /// <summary>True when the handles and rows of one validation together pass the row limit.</summary>
+    internal static bool IsOverLimit(int handleCount, int itemCount) => handleCount + itemCount > MaxRows;
+
+    /// <summary>True when one of the expected handles is no longer present.</summary>
+    internal static bool HasConflicts(IEnumerable<string> expected, IEnumerable<string> present)
+    {
+        var found = new HashSet<string>(present, StringComparer.OrdinalIgnoreCase);
+        foreach (string handle in expected)
+        {
+            if (handle != null && !found.Contains(handle)) return true;
+        }
+        return false;
+    }
+
+    internal static string FormatError(string message) => System.Text.Json.JsonSerializer.Serialize(new { error = message });
 }
