@@ -23,4 +23,33 @@ internal sealed class CallbackHooks
     public CallbackHooks()
     {
     }
+
+    public CallbackHooks(Func<Task<(string, string)>> loadPair, Func<string, IDisposable> beginScope, Func<Exception, bool> exceptionFilter, Func<string> textProvider, Func<string, Task> messageSender, Func<DateTime> clock, Action<bool, string, object[]> logWriter, Action<Exception, string> errorWriter)
+    {
+        this.loadPair = loadPair;
+        this.beginScope = beginScope;
+        this.exceptionFilter = exceptionFilter;
+        this.textProvider = textProvider;
+        this.messageSender = messageSender;
+        this.clock = clock;
+        this.logWriter = logWriter;
+        this.errorWriter = errorWriter;
+    }
+
+    /// <summary>The active drawing's path and name.</summary>
+    internal Task<(string, string)> GetActiveDrawing() => loadPair();
+
+    internal IDisposable LockDocument(string drawingPath) => beginScope(drawingPath);
+
+    internal bool IsDocumentError(Exception ex) => exceptionFilter(ex);
+
+    internal string ReadPurgeNote() => textProvider();
+
+    internal Task PurgeAsync(string label) => messageSender(label);
+
+    internal DateTime UtcNow() => clock();
+
+    internal void Log(bool isWarning, string template, object[] values) => logWriter(isWarning, template, values);
+
+    internal void LogError(Exception ex, string message) => errorWriter(ex, message);
 }

@@ -1,7 +1,7 @@
 using System.Text.Encodings.Web;
 using System.Text.Json;
 
-internal static class ResourceStrings
+internal static partial class ResourceStrings
 {
     private static readonly JsonSerializerOptions DeviceSpecificGroupingValueJsonOptions = new()
     {

@@ -134,4 +134,9 @@ internal static partial class PreviewCoordinator
             return new PreviewOutcome(applying ? PreviewOutcomeKind.Interrupted : PreviewOutcomeKind.Failed, BuildMessage(ex.Message));
         }
     }
+
+    private static string BuildMessage() => "This preview is more than " + (int)ExpiryWindow.TotalMinutes + " minutes old; ask for it again.";
+
+    /// <summary>The detail as the card shows it, trimmed.</summary>
+    private static string BuildMessage(string detail) => (detail ?? string.Empty).Trim();
 }

@@ -13,4 +13,12 @@ public enum PreviewOutcomeKind
     Gone = 5,
     TooOld = 6,
     Unknown = 7,
+
+    // The names the plug-in's preview coordinator gives the same outcomes.
+    Success = Applied,
+    Cancelled = Stopped,
+    Stale = DrawingChanged,
+    NotFound = Gone,
+    Expired = TooOld,
+    Interrupted = Unknown,
 }
