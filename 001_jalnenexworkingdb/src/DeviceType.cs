@@ -118,5 +118,12 @@ namespace jalnenex.workingdb
         public virtual EntitiesTable EntitiesTable { get; set; }
         public virtual AssemblyConfiguration AssemblyConfiguration { get; set; }
         public virtual DeviceTable DeviceTable { get; set; }
+
+        /// <summary>
+        /// The other data model's creation time, which this model doesn't store: always null. Read
+        /// only as a tie-breaker after the unique DeviceTypeId, so it never decides an order.
+        /// </summary>
+        [NotMapped]
+        public DateTime? Created => null;
     }
 }

@@ -13,5 +13,13 @@ namespace jalnenex.workingdb
 
         public virtual DeviceTypeTemplateGroup DeviceTypeTemplateGroup { get; set; }
         public virtual DeviceTable DeviceTable { get; set; }
+
+        /// <summary>
+        /// The templates the device is linked to: those of its template group (the other data
+        /// model's name, read by atreplace_devices).
+        /// </summary>
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public IEnumerable<DeviceTypeTemplate> DeviceTypeTemplate =>
+            DeviceTypeTemplateGroup?.DeviceTypeTemplates ?? (IEnumerable<DeviceTypeTemplate>)System.Array.Empty<DeviceTypeTemplate>();
     }
 }

@@ -73,4 +73,18 @@ internal sealed partial class DeviceDataService
         }
         document.Editor.Regen();
     }
+
+    /// <summary>
+    /// The curves of the drawing's layouts lose the style record the path and spline commands
+    /// wrote on them (<see cref="CircuitLayout.AddStyleSetting"/>).
+    /// </summary>
+    internal static void ClearStyleInformation() => ForDrawing((transaction, blocks) =>
+    {
+        foreach (BlockTableRecord space in blocks.Where(b => b.IsLayout))
+            foreach (ObjectId id in space)
+                if (transaction.GetObject(id, OpenMode.ForRead) is Curve curve && !curve.ExtensionDictionary.IsNull
+                    && transaction.GetObject(curve.ExtensionDictionary, OpenMode.ForWrite) is DBDictionary dictionary
+                    && dictionary.Contains(CircuitLayout.StyleSettingKey))
+                    dictionary.Remove(CircuitLayout.StyleSettingKey);
+    });
 }

@@ -185,4 +185,35 @@ internal sealed class GeometryHelpers2
             trimmed.AddVertexAt(i, kept[i].Point, kept[i].Bulge, 0, 0);
         path = trimmed;
     }
+
+    /// <summary>The extents a replacement is centred by: <see cref="AdjustExtents"/>.</summary>
+    internal static void AlignToPlanarEntity(ref Autodesk.AutoCAD.DatabaseServices.BlockReference reference, Autodesk.AutoCAD.DatabaseServices.Transaction transaction, ref Autodesk.AutoCAD.DatabaseServices.Extents3d extents, bool includeAttributeDefinitions, bool unusedFlag1, bool unusedFlag2)
+        => AdjustExtents(ref reference, transaction, ref extents, includeAttributeDefinitions, unusedFlag1, unusedFlag2);
+
+    /// <summary>
+    /// The block reference given by id when one end of the path lies inside its extents (see
+    /// AdjustExtents), so the path joins it; otherwise nothing. The path itself is left as it is.
+    /// </summary>
+    internal static List<Autodesk.AutoCAD.DatabaseServices.ObjectId> PolyIntersectBrowser(Autodesk.AutoCAD.DatabaseServices.Transaction transaction, Autodesk.AutoCAD.DatabaseServices.ObjectId blockId, ref Autodesk.AutoCAD.DatabaseServices.Polyline path, bool includeAttributeDefinitions)
+        => path == null || path.NumberOfVertices < 2 ? new List<Autodesk.AutoCAD.DatabaseServices.ObjectId>()
+            : EndsInBlock(transaction, blockId, path.StartPoint, path.EndPoint, includeAttributeDefinitions);
+
+    /// <summary>A spline takes end markers while it is a curve: two or more fit or control points.</summary>
+    internal static bool CanCreateDamageMarker(Autodesk.AutoCAD.DatabaseServices.Spline spline)
+        => spline != null && spline.NumFitPoints + spline.NumControlPoints >= 2;
+
+    /// <summary>The block reference given by id when start or end lies inside its extents; otherwise nothing.</summary>
+    internal static List<Autodesk.AutoCAD.DatabaseServices.ObjectId> EndsInBlock(Autodesk.AutoCAD.DatabaseServices.Transaction transaction, Autodesk.AutoCAD.DatabaseServices.ObjectId blockId, Point3d start, Point3d end, bool includeAttributeDefinitions)
+    {
+        var found = new List<Autodesk.AutoCAD.DatabaseServices.ObjectId>();
+        if (blockId.IsNull || blockId.IsErased
+            || transaction.GetObject(blockId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead, true, true) is not Autodesk.AutoCAD.DatabaseServices.BlockReference reference)
+            return found;
+        Autodesk.AutoCAD.DatabaseServices.Extents3d extents = reference.Bounds.GetValueOrDefault();
+        AdjustExtents(ref reference, transaction, ref extents, includeAttributeDefinitions, false, false);
+        bool Inside(Point3d p) => p.X >= extents.MinPoint.X && p.X <= extents.MaxPoint.X && p.Y >= extents.MinPoint.Y && p.Y <= extents.MaxPoint.Y;
+        if (Inside(start) || Inside(end))
+            found.Add(blockId);
+        return found;
+    }
 }

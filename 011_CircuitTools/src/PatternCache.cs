@@ -133,4 +133,8 @@ internal sealed class PatternCache
         dictionary.SetAt(CircuitTools.Consts.Xrecords.CoreDataDictionaryKeyName, record);
         transaction.AddNewlyCreatedDBObject(record, true);
     }
+
+    /// <summary>The device block a replaced device gets: the same definition LoadBlockData gives.</summary>
+    internal static Autodesk.AutoCAD.DatabaseServices.ObjectId GetBlockIdForDevice(ref Autodesk.AutoCAD.DatabaseServices.Database db, Autodesk.AutoCAD.DatabaseServices.Transaction transaction, ref jalnenex.workingdb.DeviceTable device, out Autodesk.AutoCAD.DatabaseServices.Extents3d extents, bool riserBlock, string blockName, bool redefine, bool createLayer, Autodesk.AutoCAD.DatabaseServices.Database sourceDb, jalnenex.Dialogs.JalnenexProgressDialog progress)
+        => LoadBlockData(ref db, transaction, ref device, out extents, riserBlock, blockName, redefine, createLayer, sourceDb, progress);
 }

@@ -170,4 +170,36 @@ internal sealed class ProjectScopes
         var filter = blocksOnly ? new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, "INSERT") }) : null;
         return editor.GetSelection(options, filter);
     }
+
+    /// <summary>The device blocks of the active drawing that the working database holds, keyed by handle.</summary>
+    internal static Dictionary<string, ObjectId> CreateDeviceslock()
+    {
+        var devices = new Dictionary<string, ObjectId>();
+        var document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+        if (document == null)
+            return devices;
+        List<string> handles;
+        using (var workingDb = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName)))
+        {
+            handles = workingDb.EntitiesTables
+                .Where(t => t.DrawingId == LayoutCache.CurrentId && t.IsErased != true && t.EntityHandle != null)
+                .Select(t => t.EntityHandle)
+                .ToList();
+        }
+        foreach (string handle in handles)
+        {
+            if (long.TryParse(handle, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out long value)
+                && document.Database.TryGetObjectId(new Handle(value), out ObjectId id) && !id.IsErased)
+                devices[handle] = id;
+        }
+        return devices;
+    }
+
+    /// <summary>The block picked for a wire path's end: <see cref="SelectBlocks"/>.</summary>
+    internal static PromptSelectionResult SelectSingleBlockreferenceLazyInteractive(bool promptSelection, out Dictionary<string, ObjectId> blocks, string message, bool unusedFlag1, bool unusedFlag2, bool allowFiltering)
+        => SelectBlocks(promptSelection, out blocks, message, unusedFlag1, unusedFlag2, allowFiltering);
+
+    /// <summary>The block picked for a spline's end: <see cref="SelectBlocks"/>.</summary>
+    internal static PromptSelectionResult EntitySelectionHelper(bool promptSelection, out Dictionary<string, ObjectId> blocks, string message, bool unusedFlag1, bool unusedFlag2, bool allowFiltering)
+        => SelectBlocks(promptSelection, out blocks, message, unusedFlag1, unusedFlag2, allowFiltering);
 }

@@ -78,6 +78,27 @@ internal sealed class PointSequenceJig : DrawJig
         draw.Geometry.Draw(spline);
         return true;
     }
+
+    /// <summary>Runs the jig until the user ends it: each pick is added to the run.</summary>
+    internal void AddInitialPoints()
+    {
+        Editor editor = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
+        while (editor.Drag(this).Status == PromptStatus.OK)
+        {
+            points.Add(currentPoint);
+        }
+    }
+
+    /// <summary>The picked run, base point first, as a new collection.</summary>
+    internal Point3dCollection GetAllSplinePoints()
+    {
+        Point3dCollection all = new Point3dCollection();
+        foreach (Point3d point in points)
+        {
+            all.Add(point);
+        }
+        return all;
+    }
 }
 
 internal static partial class CircuitDeviceExporter

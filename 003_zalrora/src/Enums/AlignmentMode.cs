@@ -16,4 +16,7 @@ public enum AlignmentMode
     /// <summary>Center's name where a replacement's extents centre is put on the original's.</summary>
     [Description("Center")]
     EntityCenterToEntityCenter = Center,
+    /// <summary>Center's name where atreplace_devices puts a replacement's extents centre on the original's.</summary>
+    [Description("Center")]
+    Current = Center,
 }

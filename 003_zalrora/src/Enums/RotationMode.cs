@@ -15,4 +15,7 @@ public enum RotationMode
     Block = 1,
     [Description("Dynamic Property")]
     DynamicProperty = 2,
+    /// <summary>None's name where atreplace_devices places a replacement at zero rotation instead of the replaced text's.</summary>
+    [Description("None")]
+    Current = None,
 }

@@ -16,6 +16,8 @@ using zalrora;
 using SytaRa.Logging;
 using BelveTix;
 using CircuitTools.Logging;
+using amtsdata;
+using PolyJig = FilletPathJig;
 
 namespace CircuitTools.Initialization
 {
