@@ -51,4 +51,8 @@ public class ConduitTable
     [System.ComponentModel.DataAnnotations.Schema.NotMapped]
     public double? CapacityFraction { get; set; }
 
+    /// <summary>The conduit's total area as a decimal (0 when unknown), the limit the fill selections compare against.</summary>
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public decimal MaximumConductivity => (decimal)(DynTotalArea ?? 0);
+
 }

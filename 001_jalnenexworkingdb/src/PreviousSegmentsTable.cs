@@ -21,5 +21,11 @@ namespace jalnenex.workingdb
 		/// </summary>
 		virtual public SegmentTable SegmentTable { get; set; }
 		virtual public CircuitDevice CircuitDevice { get; set; }
+		/// <summary>The paired segment's handle (its start key).</summary>
+		[System.ComponentModel.DataAnnotations.Schema.NotMapped]
+		public string StartKey => SegmentTable?.Key;
+		/// <summary>The paired segment's end key.</summary>
+		[System.ComponentModel.DataAnnotations.Schema.NotMapped]
+		public string EndKey => SegmentTable?.EndKey;
 	}
 }

@@ -129,5 +129,27 @@ public class SegmentTable
     public virtual IList<PreviousSegmentsTable> PreviousSegmentsTables { get; set; }
     public virtual IList<SegmentType> SegmentTypes { get; set; }
     public virtual IList<SegmentCircuits> SegmentCircuits { get; set; }
+
+    /// <summary>The segment's own drawing handle, under the name the segment pairings match on.</summary>
+    [NotMapped]
+    public string Key => EntityHandle;
+    /// <summary>The handle of the entity at the segment's far end.</summary>
+    [NotMapped]
+    public string EndKey => EntityHandle2;
+    /// <summary>The segment's drawing handle, as the circuit pair commands read it.</summary>
+    [NotMapped]
+    public string DwgHandle => EntityHandle;
+    /// <summary>The cable area the segment carries (the segment cache's total cable area).</summary>
+    [NotMapped]
+    public decimal? LoadedHeadway => DynTotalCableArea;
+    /// <summary>
+    /// The conduit the segment's cables run in, with the cable area it allows as its total area;
+    /// null when the segment has no conduit.
+    /// </summary>
+    [NotMapped]
+    public ConduitTable PrimaryCable => ConduitId == null ? null : new ConduitTable { ConduitId = ConduitId.Value, DynTotalArea = (double?)DynAllowedCableArea };
+    /// <summary>The conduit, when the segment's cables are also counted (cable id and quantity); else null.</summary>
+    [NotMapped]
+    public ConduitTable PrimaryCableInMultiple => string.IsNullOrEmpty(DynCableIdQty) ? null : PrimaryCable;
 }
 }

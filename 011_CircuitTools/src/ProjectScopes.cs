@@ -9,7 +9,7 @@ using jalnenex.workingdb;
 /// <summary>
 /// It has no members, so two instances are equal only when identical.
 /// </summary>
-internal sealed class ProjectScopes
+internal sealed partial class ProjectScopes
 {
     /// <summary>
     /// Selects block references in the active drawing and gives one entry for each that the working

@@ -422,6 +422,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 _v[i].StartWidth *= scale; _v[i].EndWidth *= scale;
             }
         }
+
+        public void RemoveVertexAt(int index) => _v.RemoveAt(index);
     }
 
     public class Ray : Curve

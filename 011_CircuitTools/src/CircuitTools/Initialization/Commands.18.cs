@@ -19,6 +19,7 @@ using zalrora.Runtime;
 using zalrora.Settings;
 using zalrora.UI;
 using jalnenex.Data;
+using Circuit = jalnenex.workingdb.Circuit;
 
 #nullable disable
 
