@@ -62,6 +62,9 @@ internal static partial class CommandHost
                 tag = value;
             }
         }
+
+        /// <summary>Hands the answer to whoever waits for this request.</summary>
+        public void Complete(ExportRequest result) => completion.TrySetResult(result);
     }
 
     internal sealed record ExportRequest

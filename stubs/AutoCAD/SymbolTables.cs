@@ -67,6 +67,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId LinetypeObjectId { get; set; }
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
         public Transparency Transparency { get; set; }
+        /// <summary>An off layer keeps its entities but doesn't show them.</summary>
+        public bool IsOff { get; set; }
     }
 
     public class ViewTableRecord : SymbolTableRecord
