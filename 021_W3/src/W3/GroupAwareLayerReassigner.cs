@@ -64,7 +64,7 @@ namespace W3
                     }
                 }
             }
-            d7dh layerer = new d7dh();
+            K7S9 layerer = new K7S9(new ConstraintIncrementalLayerAssigner(new TopologicalLayerAssigner()));
             LayoutGraphLayerConstraints userConstraints = LayoutGraphLayerConstraints.CreateReadonlyView(graph);
             LayoutGraphLayerConstraints constraints = LayoutGraphLayerConstraints.CreateEmpty(graph);
             YList<Node> groupDummies = new YList<Node>();
@@ -79,7 +79,6 @@ namespace W3
             data.UnhideGroups();
             IMapper<Node, int> layerIds = graph.CreateNodeDataMap<int>();
             YList<Edge> reversedEdges = new YList<Edge>();
-            layerer.E7WW(true);
             ((d7OK)layerer).DNjb(graph, layerIds, reversedEdges);
             // Edges the layerer reversed are turned back to their original direction.
             foreach (Edge reversedEdge in reversedEdges)
@@ -409,17 +408,17 @@ namespace W3
                     // Dynamic cell descriptors are left free to move between columns.
                     if (cellDescriptor != null && !cellDescriptor.IsDynamic)
                     {
-                        M7GB cellRange = M7GB.c7GC(node, this.graph);
-                        if (cellRange.b7Qd() > 0)
+                        RowColumn cellRange = RowColumn.GetRowColumn(node, this.graph);
+                        if (cellRange.GetMinRow() > 0)
                         {
                             Node first = this.graph.IsGroupNode(node) ? this.groupTopDummies[node] : node;
-                            Node separator = columnDummies[cellRange.b7Qd() - 1];
+                            Node separator = columnDummies[cellRange.GetMinRow() - 1];
                             constraints.PlaceInOrder(separator, first, 1, 0, 1);
                         }
-                        if (cellRange.e7G4() < columnCount - 1)
+                        if (cellRange.GetMaxRow() < columnCount - 1)
                         {
                             Node last = this.graph.IsGroupNode(node) ? this.groupBottomDummies[node] : node;
-                            Node separator = columnDummies[cellRange.e7G4()];
+                            Node separator = columnDummies[cellRange.GetMaxRow()];
                             constraints.PlaceInOrder(last, separator, 1, 0, 1);
                         }
                     }

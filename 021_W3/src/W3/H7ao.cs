@@ -229,5 +229,78 @@ namespace W3
       offset = ports[index];
       return true;
     }
+      /// <summary>Whether the self-loop is routed anew at <see cref="Reinsert"/>; false when it keeps its sketch path.</summary>
+    internal bool e7aC(Edge edge) => routeFromScratch || edge.Bends.Count == 0;
+
+    /// <summary>
+    /// The loop type: the quarter turns from the source side to the target side (0..3). A loop that keeps
+    /// its sketch path with both ends on one side and a bend beyond the node's centre goes round the whole
+    /// node: 4 or -4 by the order of its two ends along that side (sides 0 top, 1 right, 2 bottom, 3 left).
+    /// </summary>
+    internal int c7a4(Edge edge)
+    {
+      int sourceSide = GetSideIndex(edge, true);
+      int type = 4 + GetSideIndex(edge, false) - sourceSide & 3;
+      if (type != 0 || e7aC(edge) || !GoesRoundNode(edge, sourceSide))
+      {
+        return type;
+      }
+      PointD first = edge.SourcePortOffset;
+      PointD last = edge.TargetPortOffset;
+      switch (sourceSide)
+      {
+        case 0:
+          return first.X > last.X ? 4 : -4;
+        case 1:
+          return first.Y > last.Y ? 4 : -4;
+        case 2:
+          return first.X > last.X ? -4 : 4;
+        default:
+          return first.Y > last.Y ? -4 : 4;
+      }
+    }
+
+    /// <summary>The source port of the self-loop: its side as <see cref="Reinsert"/> routes it, or as its sketch path leaves the node.</summary>
+    internal LayoutPortCandidate p79W(Edge edge)
+    {
+      PortSides[] sides = { PortSides.Top, PortSides.Right, PortSides.Bottom, PortSides.Left };
+      return LayoutPortCandidate.CreateFree(sides[GetSideIndex(edge, true)]);
+    }
+
+    /// <summary>The side index of a loop end: top (0) and right (1) when routed anew, else the node border nearest to the port.</summary>
+    private int GetSideIndex(Edge edge, bool source)
+    {
+      if (e7aC(edge))
+      {
+        return source ? 0 : 1;
+      }
+      PointD offset = source ? edge.SourcePortOffset : edge.TargetPortOffset;
+      NodeLayout layout = edge.Source.Layout;
+      double[] distances = { offset.Y + layout.Height / 2, layout.Width / 2 - offset.X, layout.Height / 2 - offset.Y, offset.X + layout.Width / 2 };
+      int side = 0;
+      for (int i = 1; i < 4; i++)
+      {
+        if (distances[i] < distances[side])
+        {
+          side = i;
+        }
+      }
+      return side;
+    }
+
+    /// <summary>Whether a bend of the sketch path lies beyond the node's centre as seen from the given side.</summary>
+    private static bool GoesRoundNode(Edge edge, int side)
+    {
+      NodeLayout layout = edge.Source.Layout;
+      foreach (Bend bend in edge.Bends)
+      {
+        PointD p = bend.Location;
+        if (side == 0 ? p.Y > layout.CenterY : side == 1 ? p.X < layout.CenterX : side == 2 ? p.Y < layout.CenterY : p.X > layout.CenterX)
+        {
+          return true;
+        }
+      }
+      return false;
+    }
   }
 }

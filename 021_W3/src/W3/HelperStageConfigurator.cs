@@ -13,23 +13,23 @@ internal sealed class HelperStageConfigurator : GgS4
         base.WNiG(layout);
         EgDW(layout, typeof(QgDL));
         layout.Stages.Prepend(new ygUw());
-        cgJC helper = new cgJC(layout);
-        layout.AddModule(helper);
+        GroupNodeForceHandler helper = new GroupNodeForceHandler(layout);
+        layout.AddInitializer(helper);
         layout.AddFinishHandler(new HelperInvoker(helper));
     }
 
     private sealed class HelperInvoker : QgUc
     {
-        private readonly cgJC helper;
+        private readonly GroupNodeForceHandler helper;
 
-        public HelperInvoker(cgJC helper)
+        public HelperInvoker(GroupNodeForceHandler helper)
         {
             this.helper = helper;
         }
 
         public void zNDZ(cgjK context, ggvt state)
         {
-            helper.vgJz(state);
+            helper.Cleanup(state);
         }
     }
 }
