@@ -45,12 +45,12 @@ namespace W3
             {
                 foreach (zaldaNia.Layout.Graph.Node child in localRoot.nX3k)
                 {
-                    D0e childShape = new D0e(j01, z0l[child]);
-                    zaldaNia.Layout.Tree.TreeLayout.SubtreeShape.hNeT bounds = childShape.C0o();
+                    D0e childShape = new D0e(j01, subtreeShapeProvider[child]);
+                    zaldaNia.Layout.Tree.TreeLayout.SubtreeShape.CoreBox bounds = childShape.C0o();
                     // Distance from the child's reference point to the line at fraction KZN of its
                     // height; the largest one pushes the shared baseline down so every child fits
                     // above it.
-                    double d = System.Math.Abs(((bounds.mNe9() + KZN * bounds.Height) - childShape.d0T()));
+                    double d = System.Math.Abs(((bounds.MinY + KZN * bounds.Height) - childShape.d0T()));
                     maxChildBaselineDist = System.Math.Max(maxChildBaselineDist, d);
                 }
             }
@@ -72,10 +72,10 @@ namespace W3
                 double alignmentOffset = 0;
                 if (HasAlignment())
                 {
-                    zaldaNia.Layout.Tree.TreeLayout.SubtreeShape.hNeT childBounds = childShape.C0o();
+                    zaldaNia.Layout.Tree.TreeLayout.SubtreeShape.CoreBox childBounds = childShape.C0o();
                     // Moves each child so that the point at fraction KZN of its bounds lies on the
                     // baseline; KZN = 0.5 aligns centers.
-                    alignmentOffset = ((childBounds.Height * KZN) + (childBounds.mNe9() - childShape.d0T()));
+                    alignmentOffset = ((childBounds.Height * KZN) + (childBounds.MinY - childShape.d0T()));
                 }
                 childShape.m04(baseline, -alignmentOffset, false);
                 double childTop = childShape.s0Q();

@@ -129,7 +129,7 @@ namespace W3 {
 					var candidate = P0W(edge, childShape);
 					candidate.s9H(top);
 					childShape.r06(mostLeftLine);
-					var tline = candidate.p9t(1);
+					var tline = candidate.GetBorderLineToMaxY(1);
 					childShape.oIu(tline);
 					var lastBorder = right.CreateCopy(false, false);
 					lastBorder.Enlarge(spacing, spacing, true);
@@ -149,7 +149,7 @@ namespace W3 {
 						var candidate = P0W(edge, childShape);
 						candidate.s9H(top);
 						childShape.r06(mostLeftLine);
-						var candidateLine = candidate.p9t(1);
+						var candidateLine = candidate.GetBorderLineToMaxY(1);
 						childShape.oIu(candidateLine);
 						var lastBorder = left.CreateCopy(false, false);
 						lastBorder.Enlarge(spacing, spacing, false);
@@ -180,7 +180,7 @@ namespace W3 {
 						// The second half is pushed below leftChildLine, so it forms a lower row
 						// beneath the first half.
 						childShape.m04(leftChildLine, 0, false);
-						var tline = candidate.n99(1);
+						var tline = candidate.GetBorderLineFromMinY(1);
 						childShape.oIu(tline);
 						var lastBorder = mostLeftChildLine.CreateCopy(false, false);
 						lastBorder.Enlarge(spacing, spacing, true);
@@ -200,7 +200,7 @@ namespace W3 {
 							var candidate = P0W(edge, childShape);
 							candidate.s9H(top);
 							childShape.m04(leftChildLine, 0, false);
-							var tline = candidate.n99(1);
+							var tline = candidate.GetBorderLineFromMinY(1);
 							childShape.oIu(tline);
 							var lastBorder = mostRightChildLine.CreateCopy(false, false);
 							lastBorder.Enlarge(spacing, spacing, false);

@@ -211,5 +211,65 @@ namespace W3
     {
       shape.AddBoundsToShape(new RectD(x, y, width, height));
     }
+
+    /// <summary>Moves the shape down until its bottom border keeps the spacing to the line (up when they overlap).</summary>
+    internal void e00(BorderLine line, double spacing)
+    {
+      double distance = E0P(Side.Bottom).GetDistanceTo(line);
+      if (distance != double.MaxValue)
+      {
+        b0q(distance - spacing);
+      }
+    }
+
+    /// <summary>Moves the shape down until its bottom border touches the line.</summary>
+    internal void r06(BorderLine line)
+    {
+      e00(line, 0);
+    }
+
+    /// <summary>Moves the shape left by the distance.</summary>
+    internal void x0h(double distance)
+    {
+      a0V(-distance);
+    }
+
+    /// <summary>Merges a horizontal line into the top (keeping the smaller values) and bottom (the larger) borders.</summary>
+    internal void AIE(BorderLine line)
+    {
+      fIm(line);
+      E0P(Side.Top).MergeWithMin(line);
+    }
+
+    /// <summary>Merges the line into the bottom border (keeping the larger values).</summary>
+    internal void fIm(BorderLine line)
+    {
+      E0P(Side.Bottom).MergeWithMax(line);
+    }
+
+    /// <summary>Merges a vertical line into the left (keeping the smaller values) and right (the larger) borders.</summary>
+    internal void oIu(BorderLine line)
+    {
+      E0P(Side.Left).MergeWithMin(line);
+      E0P(Side.Right).MergeWithMax(line);
+    }
+
+    /// <summary>Merges the left border into the given line (keeping the smaller values).</summary>
+    internal void xI5(BorderLine target)
+    {
+      target.MergeWithMin(E0P(Side.Left));
+    }
+
+    /// <summary>The box of the shape's root node.</summary>
+    internal TreeLayout.SubtreeShape.CoreBox C0o()
+    {
+      return shape.GetCoreBox();
+    }
+
+    /// <summary>The bounds of the whole shape.</summary>
+    internal RectD OI1()
+    {
+      return shape.Bounds;
+    }
   }
 }

@@ -93,6 +93,12 @@ namespace W3
         cursor.w0f();
         cursor.B0F().AppendTargetPoints(edge);
       }
+
+      /// <summary>The edge's source port in the placer's frame.</summary>
+      internal PointD V53S()
+      {
+        return sourcePoint;
+      }
     }
 
     /// <summary>A route around two shapes: bound 0 is the first shape, bound 1 the second.</summary>

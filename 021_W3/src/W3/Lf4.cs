@@ -272,6 +272,10 @@ namespace W3
         }
         rootShape.a0V(delta);
       }
+
+      /// <summary>The placers' starting alignments, replaced by their wrappers' RootAlignment at once: Center for DoubleLayerSubtreePlacer, Trailing for AlignedSubtreePlacer.</summary>
+      internal static readonly e5lw E5lK = Q5lk;
+      internal static readonly e5lw y5lc = Trailing;
     }
 
     /// <summary>A 2D row vector; the four unit directions use screen coordinates (y down).</summary>

@@ -52,7 +52,7 @@ namespace W3
         graph.Context.AddItemData<double?>(LayoutKeys.EdgeDirectednessDataKey, new DataGetter<Edge, double?>(closure.GetDirectedness), (DataSetter<Edge, double?>) null);
       }
       IMapper<Edge, double?> directednessMap = graph.Context.GetItemData<double?>(LayoutKeys.EdgeDirectednessDataKey);
-      hgiO finder = new StarSubstructureFinder(_layout.lXOR, _layout.StarSubstructureTypeSeparation);
+      hgiO finder = new StarSubstructureFinder(_layout.partitionIds, _layout.StarSubstructureTypeSeparation);
       bool separated = IsSeparatedRadial();
       List<YList<Node>> nodeSets = finder.ygir(graph, _layout.StarSubstructureSize, directednessMap, separated);
       // Flipped edges are turned back and the original directedness mapper is registered again
@@ -124,7 +124,7 @@ namespace W3
 
       public bool ConsiderNodeLabels()
       {
-        return _layout.rXPh() || _layout.BXPV();
+        return _layout.IsConsiderNodeLabels() || _layout.IsRadialNodeLabelPlacement();
       }
 
       /// <summary>
@@ -143,8 +143,8 @@ namespace W3
         NodeComparer comparer = new NodeComparer(graph, center);
         // The comparer puts the center first, then orders by type id and then by the larger of
         // width and height.
-        diskLayout.vXrV(comparer);
-        diskLayout.NXrf(true);
+        diskLayout.NodeOrder = comparer;
+        diskLayout.ExcludeCenterFromCompaction = true;
         closure.Margins = graph.Context.GetItemData<InsetsD?>(LayoutKeys.NodeMarginDataKey);
         // Nodes without a margin get an empty one for this run, and the previous margin data is
         // put back right after the disk layout.
@@ -511,8 +511,8 @@ namespace W3
     private bool IsEnabled()
     {
       StarSubstructureStyle style = _layout.StarSubstructureStyle;
-      // When lXPp() holds, only the Radial style is allowed.
-      return style != StarSubstructureStyle.None && (!_layout.lXPp() || style == StarSubstructureStyle.Radial);
+      // With a single cycle, only the Radial style is allowed.
+      return style != StarSubstructureStyle.None && (!_layout.IsSingleCycle() || style == StarSubstructureStyle.Radial);
     }
 
     private static void RouteCurved(HashSet<Edge> edges, LayoutGraph graph)

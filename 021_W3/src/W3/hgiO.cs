@@ -10,9 +10,19 @@ namespace W3
   using System;
   using System.Collections.Generic;
 
-  internal abstract partial class hgiO
+  /// <summary>The star-substructure finder: Pruning's candidate search with the node checks as overridable hooks.</summary>
+  internal abstract partial class hgiO : zaldaNia.Layout.Organic.Pruning
   {
-    internal abstract object sNDJ(Node node);
+    /// <summary>The node's group: its node type, or one shared marker for nodes without a type.</summary>
+    internal virtual object sNDJ(Node node) => base.GetGroupValueOrDefault(node);
     internal abstract bool lNDh(Node node);
+
+    internal override object GetGroupValueOrDefault(Node node) => sNDJ(node);
+
+    internal override bool IsPrunableNode(Node node) => lNDh(node);
+
+    /// <summary>The hubs' leaf groups of at least the given size, each list ending with its hub.</summary>
+    internal List<YList<Node>> ygir(LayoutGraph graph, int minimumChildCount, IMapper<Edge, double?> directedness, bool directed)
+      => DetermineSubstructureCandidates(graph, minimumChildCount, directedness, directed);
   }
 }
