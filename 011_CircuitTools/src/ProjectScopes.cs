@@ -170,4 +170,30 @@ internal sealed class ProjectScopes
         var filter = blocksOnly ? new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, "INSERT") }) : null;
         return editor.GetSelection(options, filter);
     }
+
+    /// <summary>
+    /// The device attribute leader lines (or, with <paramref name="lines"/> false, the labels) of the
+    /// active drawing's current space, keyed by handle: those of <paramref name="deviceId"/>, or all
+    /// of them for an empty id.
+    /// </summary>
+    internal static Dictionary<string, ObjectId> GetAttributeIds(System.Guid deviceId, bool lines = true)
+    {
+        var found = new Dictionary<string, ObjectId>();
+        var database = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database;
+        if (database == null)
+            return found;
+        string name = lines ? XrecordSettingType.DEVICE_ATTRIBUTE_LINE : XrecordSettingType.DEVICE_ATTRIBUTE;
+        using (var transaction = database.TransactionManager.StartTransaction())
+        {
+            foreach (ObjectId id in (BlockTableRecord)transaction.GetObject(database.CurrentSpaceId, OpenMode.ForRead))
+            {
+                DBObject entity = transaction.GetObject(id, OpenMode.ForRead);
+                if (!entity.IsErased && BelveTix.AutocadDrawing.Helpers.XRecordHelper.HasXRecordSetting(entity, database, transaction, name)
+                    && (deviceId == System.Guid.Empty || BelveTix.AutocadDrawing.Helpers.XRecordHelper.GetXRecordSetting<System.Guid[]>(entity, database, transaction, name)?.FirstOrDefault() == deviceId))
+                    found[id.Handle.ToString()] = id;
+            }
+            transaction.Commit();
+        }
+        return found;
+    }
 }

@@ -31,4 +31,10 @@ internal static class RiserReportHelpers
         if (!System.IO.File.Exists(AlriMex.Infrastructure.Database.PathHelper.WorkingProjectDataPath))
             throw new System.InvalidOperationException("The project's working database is missing: " + AlriMex.Infrastructure.Database.PathHelper.WorkingProjectDataPath);
     }
+
+    /// <summary>The current project settings are read again from the project's settings file.</summary>
+    internal static void RefreshProjectSettings()
+    {
+        zalrora.Settings.SettingsHelper.CurrentProjectSettings = zalrora.Settings.SettingsHelper.GetProjectSettings();
+    }
 }
