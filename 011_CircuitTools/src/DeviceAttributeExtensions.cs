@@ -32,6 +32,35 @@ internal static class XrecordSettingType
     internal const string DEVICE_ATTRIBUTE_LINE = "DEVICE_ATTRIBUTE_LINE";
 }
 
+internal sealed partial class ProjectScopes
+{
+    /// <summary>
+    /// The device attribute leader lines (or, with <paramref name="lines"/> false, the labels) of the
+    /// active drawing's current space, keyed by handle: those of <paramref name="deviceId"/>, or all
+    /// of them for an empty id.
+    /// </summary>
+    internal static Dictionary<string, ObjectId> GetAttributeIds(Guid deviceId, bool lines = true)
+    {
+        var found = new Dictionary<string, ObjectId>();
+        var database = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database;
+        if (database == null)
+            return found;
+        string name = lines ? XrecordSettingType.DEVICE_ATTRIBUTE_LINE : XrecordSettingType.DEVICE_ATTRIBUTE;
+        using (var transaction = database.TransactionManager.StartTransaction())
+        {
+            foreach (ObjectId id in (BlockTableRecord)transaction.GetObject(database.CurrentSpaceId, OpenMode.ForRead))
+            {
+                DBObject entity = transaction.GetObject(id, OpenMode.ForRead);
+                if (!entity.IsErased && XRecordHelper.HasXRecordSetting(entity, database, transaction, name)
+                    && (deviceId == Guid.Empty || XRecordHelper.GetXRecordSetting<Guid[]>(entity, database, transaction, name)?.FirstOrDefault() == deviceId))
+                    found[id.Handle.ToString()] = id;
+            }
+            transaction.Commit();
+        }
+        return found;
+    }
+}
+
 /// <summary>
 /// Device attribute labels: one text for each device of the list, beside that device's blocks in the
 /// current drawing, showing its quantity in the list, its circuits, its addresses or its model, and a

@@ -9,7 +9,7 @@ using jalnenex.workingdb;
 /// <summary>
 /// It has no members, so two instances are equal only when identical.
 /// </summary>
-internal sealed class ProjectScopes
+internal sealed partial class ProjectScopes
 {
     /// <summary>
     /// Selects block references in the active drawing and gives one entry for each that the working
@@ -171,29 +171,35 @@ internal sealed class ProjectScopes
         return editor.GetSelection(options, filter);
     }
 
-    /// <summary>
-    /// The device attribute leader lines (or, with <paramref name="lines"/> false, the labels) of the
-    /// active drawing's current space, keyed by handle: those of <paramref name="deviceId"/>, or all
-    /// of them for an empty id.
-    /// </summary>
-    internal static Dictionary<string, ObjectId> GetAttributeIds(System.Guid deviceId, bool lines = true)
+    /// <summary>The device blocks of the active drawing that the working database holds, keyed by handle.</summary>
+    internal static Dictionary<string, ObjectId> CreateDeviceslock()
     {
-        var found = new Dictionary<string, ObjectId>();
-        var database = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database;
-        if (database == null)
-            return found;
-        string name = lines ? XrecordSettingType.DEVICE_ATTRIBUTE_LINE : XrecordSettingType.DEVICE_ATTRIBUTE;
-        using (var transaction = database.TransactionManager.StartTransaction())
+        var devices = new Dictionary<string, ObjectId>();
+        var document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+        if (document == null)
+            return devices;
+        List<string> handles;
+        using (var workingDb = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName)))
         {
-            foreach (ObjectId id in (BlockTableRecord)transaction.GetObject(database.CurrentSpaceId, OpenMode.ForRead))
-            {
-                DBObject entity = transaction.GetObject(id, OpenMode.ForRead);
-                if (!entity.IsErased && BelveTix.AutocadDrawing.Helpers.XRecordHelper.HasXRecordSetting(entity, database, transaction, name)
-                    && (deviceId == System.Guid.Empty || BelveTix.AutocadDrawing.Helpers.XRecordHelper.GetXRecordSetting<System.Guid[]>(entity, database, transaction, name)?.FirstOrDefault() == deviceId))
-                    found[id.Handle.ToString()] = id;
-            }
-            transaction.Commit();
+            handles = workingDb.EntitiesTables
+                .Where(t => t.DrawingId == LayoutCache.CurrentId && t.IsErased != true && t.EntityHandle != null)
+                .Select(t => t.EntityHandle)
+                .ToList();
         }
-        return found;
+        foreach (string handle in handles)
+        {
+            if (long.TryParse(handle, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out long value)
+                && document.Database.TryGetObjectId(new Handle(value), out ObjectId id) && !id.IsErased)
+                devices[handle] = id;
+        }
+        return devices;
     }
+
+    /// <summary>The block picked for a wire path's end: <see cref="SelectBlocks"/>.</summary>
+    internal static PromptSelectionResult SelectSingleBlockreferenceLazyInteractive(bool promptSelection, out Dictionary<string, ObjectId> blocks, string message, bool unusedFlag1, bool unusedFlag2, bool allowFiltering)
+        => SelectBlocks(promptSelection, out blocks, message, unusedFlag1, unusedFlag2, allowFiltering);
+
+    /// <summary>The block picked for a spline's end: <see cref="SelectBlocks"/>.</summary>
+    internal static PromptSelectionResult EntitySelectionHelper(bool promptSelection, out Dictionary<string, ObjectId> blocks, string message, bool unusedFlag1, bool unusedFlag2, bool allowFiltering)
+        => SelectBlocks(promptSelection, out blocks, message, unusedFlag1, unusedFlag2, allowFiltering);
 }
