@@ -23,15 +23,13 @@ internal static partial class GraphLayoutHelper
     {
         if (graph == null || nodes == null || nodes.Count == 0)
             return false;
+        // The router shrinks each device by the clearance before it keeps wires out, so each
+        // device goes in grown by twice the clearance: wires then keep the clearance from it.
+        double clearance = Math.Min(1.0, nodes.Values.Min(n => Math.Min(n.Layout.Width, n.Layout.Height)) / 4);
         var scene = new RoutingScene();
         foreach (Node node in nodes.Values)
-        {
-            string handle = ProjectCacheLookups.TagOf(helper, node)?.Handle ?? ("node" + node.Index);
-            scene.Devices[handle] = Polygon.Rect(node.Layout.X, node.Layout.Y, node.Layout.X + node.Layout.Width, node.Layout.Y + node.Layout.Height);
-        }
-        // The clearance is kept below the smallest device so that every outline keeps its area.
-        double smallest = nodes.Values.Min(n => Math.Min(n.Layout.Width, n.Layout.Height));
-        var router = new CircuitLineRouter(scene, new RouterOptions { Clearance = Math.Min(1.0, smallest / 4) });
+            scene.Devices[HandleOf(helper, node)] = Outline(node, 2 * clearance);
+        var router = new CircuitLineRouter(scene, new RouterOptions { Clearance = clearance });
         int seconds = SettingsHelper.CurrentProjectSettings?.EdgeLayoutMaximumDuration ?? 0;
         var clock = Stopwatch.StartNew();
         LayoutGraph target = graph;
@@ -43,23 +41,32 @@ internal static partial class GraphLayoutHelper
             {
                 Start = new P(edge.Source.Layout.CenterX, edge.Source.Layout.CenterY),
                 End = new P(edge.Target.Layout.CenterX, edge.Target.Layout.CenterY),
-                SourceDeviceId = ProjectCacheLookups.TagOf(helper, edge.Source)?.Handle,
-                TargetDeviceId = ProjectCacheLookups.TagOf(helper, edge.Target)?.Handle,
+                SourceDeviceId = HandleOf(helper, edge.Source),
+                TargetDeviceId = HandleOf(helper, edge.Target),
             });
             foreach (Bend bend in edge.Bends.ToList())
                 graph.Remove(bend);
             edge.SourcePortOffset = edge.TargetPortOffset = new zaldaNia.Geometry.PointD(0, 0);
             // A leg the router can't wire is drawn straight from centre to centre.
-            if (!result.Ok || result.Wire.Count < 2)
+            if (!result.Ok)
                 continue;
             // The wire is cut back at both device outlines: its ends become the ports.
-            edge.SourcePortLocation = new zaldaNia.Geometry.PointD(result.Wire[0].X, result.Wire[0].Y);
-            edge.TargetPortLocation = new zaldaNia.Geometry.PointD(result.Wire[^1].X, result.Wire[^1].Y);
-            foreach (P corner in result.Wire.Skip(1).Take(result.Wire.Count - 2))
+            IReadOnlyList<P> wire = CircuitLineRouter.TrimToDevices(result.Points, Outline(edge.Source, 0), Outline(edge.Target, 0));
+            if (wire.Count < 2)
+                continue;
+            edge.SourcePortLocation = new zaldaNia.Geometry.PointD(wire[0].X, wire[0].Y);
+            edge.TargetPortLocation = new zaldaNia.Geometry.PointD(wire[^1].X, wire[^1].Y);
+            foreach (P corner in wire.Skip(1).Take(wire.Count - 2))
                 graph.AddBend(edge, corner.X, corner.Y);
         }
         return true;
     }
+
+    private static string HandleOf(GraphDataProviderHelper helper, Node node) => ProjectCacheLookups.TagOf(helper, node)?.Handle ?? ("node" + node.Index);
+
+    /// <summary>The node's box grown by margin on every side.</summary>
+    private static Polygon Outline(Node node, double margin)
+        => Polygon.Rect(node.Layout.X - margin, node.Layout.Y - margin, node.Layout.X + node.Layout.Width + margin, node.Layout.Y + node.Layout.Height + margin);
 
     /// <summary>The layout of the whole drawing's wire path graph: <see cref="DoLayout"/>.</summary>
     internal static bool PerformGraphLayout(ref LayoutGraph graph, ref GraphDataProviderHelper helper, Dictionary<NodeKey, Node> nodes, CancellationToken token, TimingOptions timing, Dictionary<EdgeKey, Edge> edges)

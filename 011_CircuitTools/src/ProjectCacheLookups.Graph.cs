@@ -25,11 +25,27 @@ internal static partial class ProjectCacheLookups
     /// </summary>
     internal static void CircuitsToLayoutGraphWithSpatialIndex(Dictionary<string, ObjectId> entities, out Dictionary<NodeKey, Node> nodes, out Dictionary<EdgeKey, Edge> edges, ref LayoutGraph graph, ref GraphDataProviderHelper helper, bool withSegmentEnds, bool unusedFlag)
     {
-        CreateLayoutGraph(entities, out nodes, out edges, ref graph, ref helper, withSegmentEnds, unusedFlag);
-        using WorkingDbModel workingDb = BlockExportHelper.CreateContext();
-        Guid drawingId = LayoutCache.CurrentId;
+        nodes = new Dictionary<NodeKey, Node>();
+        edges = new Dictionary<EdgeKey, Edge>();
+        List<SegmentTable> segments;
+        Dictionary<string, Guid> devices;
+        using (WorkingDbModel workingDb = BlockExportHelper.CreateContext())
+        {
+            Guid drawingId = LayoutCache.CurrentId;
+            segments = workingDb.SegmentTables.AsNoTracking().Where(s => s.DrawingId == drawingId && s.IsErased != true).ToList();
+            devices = DrawingDevices(workingDb, drawingId);
+        }
+        AddSegmentGraph(entities, segments, devices, nodes, edges, graph, helper, withSegmentEnds);
+    }
+
+    /// <summary>
+    /// The graph part of <see cref="CircuitsToLayoutGraphWithSpatialIndex"/> on rows already
+    /// loaded: the segments of the drawing and its devices' ids by handle.
+    /// </summary>
+    internal static void AddSegmentGraph(Dictionary<string, ObjectId> entities, List<SegmentTable> segments, Dictionary<string, Guid> devices, Dictionary<NodeKey, Node> nodes, Dictionary<EdgeKey, Edge> edges, LayoutGraph graph, GraphDataProviderHelper helper, bool withSegmentEnds)
+    {
+        AddDeviceNodes(entities?.Keys ?? Enumerable.Empty<string>(), devices, nodes, graph, helper);
         var named = new HashSet<string>(entities?.Keys ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
-        List<SegmentTable> segments = workingDb.SegmentTables.AsNoTracking().Where(s => s.DrawingId == drawingId && s.IsErased != true).ToList();
         var byHandle = NodesByHandle(helper, nodes);
         foreach (SegmentTable segment in segments)
         {
@@ -40,7 +56,7 @@ internal static partial class ProjectCacheLookups
                 continue;
             if (namedSegment && withSegmentEnds)
             {
-                AddDeviceNodes(new[] { segment.EntityHandle1, segment.EntityHandle2 }, nodes, graph, helper);
+                AddDeviceNodes(new[] { segment.EntityHandle1, segment.EntityHandle2 }, devices, nodes, graph, helper);
                 byHandle = NodesByHandle(helper, nodes);
             }
             if (!byHandle.TryGetValue(segment.EntityHandle1, out Node source) || !byHandle.TryGetValue(segment.EntityHandle2, out Node target))
@@ -74,7 +90,10 @@ internal static partial class ProjectCacheLookups
     {
         nodes = new Dictionary<NodeKey, Node>();
         edges = new Dictionary<EdgeKey, Edge>();
-        AddDeviceNodes(entities?.Keys ?? Enumerable.Empty<string>(), nodes, graph, helper);
+        Dictionary<string, Guid> devices;
+        using (WorkingDbModel workingDb = BlockExportHelper.CreateContext())
+            devices = DrawingDevices(workingDb, LayoutCache.CurrentId);
+        AddDeviceNodes(entities?.Keys ?? Enumerable.Empty<string>(), devices, nodes, graph, helper);
         helper.SetNodesByKey(nodes);
     }
 
@@ -86,12 +105,21 @@ internal static partial class ProjectCacheLookups
     /// </summary>
     internal static void CreateEdgesAndInitNodeEdgeTypes(Dictionary<NodeKey, Node> nodes, Dictionary<EdgeKey, Edge> edges, ref LayoutGraph graph, bool unusedFlag1, bool unusedFlag2, ref GraphDataProviderHelper helper, Guid circuitId, HashSet<Leg> existingLegs)
     {
-        using WorkingDbModel workingDb = BlockExportHelper.CreateContext();
+        List<CircuitDevice> devices;
         Guid drawingId = LayoutCache.CurrentId;
+        using (WorkingDbModel workingDb = BlockExportHelper.CreateContext())
+        {
+            devices = workingDb.CircuitDevices.AsNoTracking()
+                .Where(cd => cd.DrawingId == drawingId && !cd.IsDeleted && (circuitId == Guid.Empty || cd.CircuitId == circuitId)).ToList();
+        }
+        AddCircuitLegs(devices, drawingId, nodes, edges, graph, helper, existingLegs);
+    }
+
+    /// <summary>The legs part of <see cref="CreateEdgesAndInitNodeEdgeTypes"/> on the circuit devices already loaded.</summary>
+    internal static void AddCircuitLegs(List<CircuitDevice> devices, Guid drawingId, Dictionary<NodeKey, Node> nodes, Dictionary<EdgeKey, Edge> edges, LayoutGraph graph, GraphDataProviderHelper helper, HashSet<Leg> existingLegs)
+    {
         var byHandle = NodesByHandle(helper, nodes);
         var joined = new HashSet<Leg>(edges.Keys.Select(k => new Leg(k.EntityHandle1, k.EntityHandle2)));
-        List<CircuitDevice> devices = workingDb.CircuitDevices.AsNoTracking()
-            .Where(cd => cd.DrawingId == drawingId && !cd.IsDeleted && (circuitId == Guid.Empty || cd.CircuitId == circuitId)).ToList();
         foreach (var circuit in devices.GroupBy(cd => cd.CircuitId))
         {
             List<CircuitDevice> ordered = circuit.OrderBy(cd => cd.MasterSequence).ThenBy(cd => cd.Sequence).ToList();
@@ -133,6 +161,11 @@ internal static partial class ProjectCacheLookups
     /// <summary>The handle and device a node stands for, or null for a node not made here.</summary>
     internal static NodeTag TagOf(GraphDataProviderHelper helper, Node node) => helper.GetNodeTags()[node] as NodeTag;
 
+    /// <summary>The device ids of a drawing's entities by handle.</summary>
+    private static Dictionary<string, Guid> DrawingDevices(WorkingDbModel workingDb, Guid drawingId)
+        => workingDb.EntitiesTables.AsNoTracking().Where(e => e.DrawingId == drawingId).Select(e => new { e.EntityHandle, e.DeviceId }).ToList()
+            .GroupBy(e => e.EntityHandle, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First().DeviceId, StringComparer.OrdinalIgnoreCase);
+
     private static Dictionary<string, Node> NodesByHandle(GraphDataProviderHelper helper, Dictionary<NodeKey, Node> nodes)
     {
         var byHandle = new Dictionary<string, Node>(StringComparer.OrdinalIgnoreCase);
@@ -145,7 +178,7 @@ internal static partial class ProjectCacheLookups
     }
 
     /// <summary>Adds a node at the outline of each device of the current drawing named by handle that is not a node yet.</summary>
-    private static void AddDeviceNodes(IEnumerable<string> handles, Dictionary<NodeKey, Node> nodes, LayoutGraph graph, GraphDataProviderHelper helper)
+    private static void AddDeviceNodes(IEnumerable<string> handles, Dictionary<string, Guid> devices, Dictionary<NodeKey, Node> nodes, LayoutGraph graph, GraphDataProviderHelper helper)
     {
         var document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
         if (document == null)
@@ -154,13 +187,6 @@ internal static partial class ProjectCacheLookups
         List<string> wanted = handles.Where(h => !string.IsNullOrEmpty(h) && !present.ContainsKey(h)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         if (wanted.Count == 0)
             return;
-        Dictionary<string, Guid> devices;
-        using (WorkingDbModel workingDb = BlockExportHelper.CreateContext())
-        {
-            Guid drawingId = LayoutCache.CurrentId;
-            devices = workingDb.EntitiesTables.AsNoTracking().Where(e => e.DrawingId == drawingId && wanted.Contains(e.EntityHandle)).ToList()
-                .GroupBy(e => e.EntityHandle, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First().DeviceId, StringComparer.OrdinalIgnoreCase);
-        }
         using Transaction transaction = document.Database.TransactionManager.StartTransaction();
         foreach (string handle in wanted)
         {

@@ -129,7 +129,7 @@ namespace CircuitTools.Graphing
         {
             // clear previews record of what left before rendering the graph
             TotalAbandon = new List<string>();
-            NodeId = new DictionaryMapper<Node, object>(null);
+            NodeId = new DictionaryMapper<Node, object>(defaultValue: null);
             ShowElevationLine = new Dictionary<decimal, bool>();
             ElevationLabel = new Dictionary<decimal, string>();
             // Q Avaliable queries
@@ -138,13 +138,13 @@ namespace CircuitTools.Graphing
             NodeKeyValue = new Dictionary<NodeKey, Node>();
 
             // Edge To Cross ID
-            EdgeToCrossMap = new DictionaryMapper<Edge, object>(null);
+            EdgeToCrossMap = new DictionaryMapper<Edge, object>(defaultValue: null);
             NodePosition = new Dictionary<string, int>();
-            EdgeToSourceLabelMap = new DictionaryMapper<Edge, object>(null);
-            EdgeToTargetLabelMap = new DictionaryMapper<Edge, object>(null);
-            NodeLabelMap = new DictionaryMapper<Node, object>(null);
-            NodeElevationMap = new DictionaryMapper<Node, object>(null);
-            EdgeToCommentMap = new DictionaryMapper<Edge, object>(null);
+            EdgeToSourceLabelMap = new DictionaryMapper<Edge, object>(defaultValue: null);
+            EdgeToTargetLabelMap = new DictionaryMapper<Edge, object>(defaultValue: null);
+            NodeLabelMap = new DictionaryMapper<Node, object>(defaultValue: null);
+            NodeElevationMap = new DictionaryMapper<Node, object>(defaultValue: null);
+            EdgeToCommentMap = new DictionaryMapper<Edge, object>(defaultValue: null);
             EdgeArrowHeadMap = new DictionaryMapper<Edge, double>(0.0);
 
             // Every new instance replaces Current, so code reading Current sees only the most
