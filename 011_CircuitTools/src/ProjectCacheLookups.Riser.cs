@@ -12,6 +12,8 @@ using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Hierarchical;
 using zalrora.Settings;
+using CircuitTools.Graphing;
+using CircuitTools.Graphing.Flowchart;
 
 /// <summary>The riser diagram of the project's circuits.</summary>
 internal static partial class ProjectCacheLookups
@@ -81,8 +83,8 @@ internal static partial class ProjectCacheLookups
     }
 
     /// <summary>
-    /// Lays the boxes out top to bottom in layers, with orthogonal links and the riser's own ordering
-    /// of each layer, <see cref="LayerSequencer"/> (layout y grows downwards).
+    /// Lays the boxes out with the riser's layouter, <see cref="DirectHierarchicalLayouter"/>, on the
+    /// project's tree layout settings (layout y grows downwards).
     /// </summary>
     internal static Node[] LayOutRiser(List<RiserBox> boxes, List<(int From, int To)> links, double textHeight)
     {
@@ -96,16 +98,8 @@ internal static partial class ProjectCacheLookups
         }).ToArray();
         foreach (var (from, to) in links)
             graph.CreateEdge(nodes[from], nodes[to]);
-        var settings = SettingsHelper.CurrentProjectSettings.TreeLayoutSettings;
-        var layout = new HierarchicalLayout
-        {
-            LayoutOrientation = LayoutOrientation.TopToBottom,
-            NodeDistance = settings.RiserMinimumNodeDistance,
-            MinimumLayerDistance = settings.RiserMinimumNodeDistance,
-        };
-        layout.DefaultEdgeDescriptor.RoutingStyleDescriptor = new RoutingStyleDescriptor(RoutingStyle.Orthogonal, false);
-        layout.Core.FromScratchSequencer = new LayerSequencer();
-        layout.ApplyLayout(graph);
+        _ = new GraphDataProviderHelper(ref graph);
+        new DirectHierarchicalLayouter().ApplyLayout(graph);
         return nodes;
     }
 
