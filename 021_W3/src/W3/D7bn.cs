@@ -448,7 +448,7 @@ namespace W3 {
                     var border = borders[j];
                     var transformed = new zaldaNia.Layout.BorderLine(double.MinValue, double.MaxValue, 0d);
                     var invert = support.IsActive();
-                    var descriptorOffset = context.NodeDescriptor.c7Pm(layoutOrientation, mirroredOrientations);
+                    var descriptorOffset = context.NodeDescriptor.GetTransformedGridReference(layoutOrientation, mirroredOrientations);
                     double shift;
                     zaldaNia.Layout.BorderLineSegment segment;
                     switch (j) {
@@ -523,7 +523,7 @@ namespace W3 {
             }
 
             var nodeDescriptor = context.NodeDescriptor;
-            var origin = nodeDescriptor != null ? nodeDescriptor.c7Pm(layoutOrientation, mirroredOrientations) : zaldaNia.Geometry.PointD.Origin;
+            var origin = nodeDescriptor != null ? nodeDescriptor.GetTransformedGridReference(layoutOrientation, mirroredOrientations) : zaldaNia.Geometry.PointD.Origin;
             // All segments must be reserved before i7i5 runs, and the placers can only be queried
             // for distances after it. So the path building below must follow this order.
             AssignSegments(graph, count, layout, placers, support, origin, labelSizer);

@@ -302,5 +302,32 @@ namespace W3
       }
       return false;
     }
+
+    /// <summary>
+    /// Whether a self-loop's side and direction are decided without its sketch path: when the sketch is
+    /// not used, or the loop is to be routed anew.
+    /// </summary>
+    internal static bool R7aZ(Edge edge, bool useSketch, IMapper<Edge, IncrementalEdgeHint> hints)
+    {
+      return !useSketch || (hints != null && hints[edge] != IncrementalEdgeHint.None);
+    }
+
+    /// <summary>The layout of the node the self-loop runs round.</summary>
+    internal static NodeLayout c79y(Node node, LayoutGraph graph)
+    {
+      return node.Layout;
+    }
+
+    /// <summary>The bounds of a node layout.</summary>
+    internal static RectD F797(NodeLayout layout)
+    {
+      return layout.Bounds;
+    }
+
+    /// <summary>The edge's sketch path: its source port, bends and target port.</summary>
+    internal static PointD[] S795(Edge edge, LayoutGraph graph)
+    {
+      return rXAg.JXAN(edge);
+    }
   }
 }

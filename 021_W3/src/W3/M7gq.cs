@@ -184,12 +184,10 @@ namespace W3
         {
             edgeBends = new i34<Edge, YList<MutablePoint>>();
             RouteEdges(graph, context);
-            i34<Edge, YList<MutablePoint>>.MXsz enumerator = edgeBends.cYX();
-            while (enumerator.EX62())
+            foreach (KeyValuePair<Edge, YList<MutablePoint>> entry in edgeBends)
             {
-                i34<Edge, YList<MutablePoint>>.wX65 entry = enumerator.wX67;
-                Edge edge = entry.xX6E;
-                YList<MutablePoint> bends = entry.hX63();
+                Edge edge = entry.Key;
+                YList<MutablePoint> bends = entry.Value;
                 // Existing bends are removed first, so each edge ends up with exactly the bends
                 // collected in this run, in the order they were added.
                 edge.ClearBends();
@@ -2399,11 +2397,11 @@ namespace W3
                     // segment without a position uses the channel's fallback Y.
                     foreach (P7Qi.KynP item in channel.t7iI())
                     {
-                        c7NY labelCandidate = item.nynf;
+                        LongEdgeLabelConfiguration labelCandidate = item.nynf;
                         if (IsLabelCandidate(labelCandidate))
                         {
                             double labelY = (double.IsNaN(item.Rynv) ? channel.g7iK() : item.Rynv);
-                            labelCandidate.L7NJ(labelY);
+                            labelCandidate.MoveToY(labelY);
                         }
                     }
 
@@ -2907,7 +2905,7 @@ namespace W3
                     {
                         bool sourceIsRegular = IsRegular(source, context);
                         Node otherNode = (sourceIsRegular ? target : source);
-                        result.nynf = new c7NY(otherNode, context, start, end, sourceIsRegular, labelHelper, firstEdge);
+                        result.nynf = new LongEdgeLabelConfiguration(otherNode, context, start, end, sourceIsRegular, labelHelper, firstEdge);
                     }
                 }
             }
@@ -3187,11 +3185,11 @@ namespace W3
             return array;
         }
 
-        private static bool IsLabelCandidate(c7NY candidate)
+        private static bool IsLabelCandidate(LongEdgeLabelConfiguration candidate)
         {
             if (candidate != null)
             {
-                return candidate.R7NO();
+                return candidate.IsEnabled();
             }
 
             return false;
@@ -3209,7 +3207,7 @@ namespace W3
             double[] xCoordinates = GetSortedXCoordinates(portLocations);
             foreach (P7Qi.KynP item in channel.t7iI())
             {
-                c7NY labelCandidate = item.nynf;
+                LongEdgeLabelConfiguration labelCandidate = item.nynf;
                 if (!IsLabelCandidate(labelCandidate))
                 {
                     continue;
@@ -3217,15 +3215,15 @@ namespace W3
 
                 // A label is placed on its segment only when no port X falls inside its span, and
                 // only when no polyline edges are in this channel.
-                if (!skipLabels && labelCandidate.w7Nl(xCoordinates))
+                if (!skipLabels && labelCandidate.TryComputeLabelX(xCoordinates))
                 {
-                    item.Byn9 = labelCandidate.G7NS();
-                    item.gync = labelCandidate.o7Nj();
-                    z7Lu.V7L8(labelCandidate.v7NG(), graph, labelHelper);
+                    item.Byn9 = labelCandidate.GetAboveHeight();
+                    item.gync = labelCandidate.GetBelowHeight();
+                    z7Lu.V7L8(labelCandidate.GetNode(), graph, labelHelper);
                 }
                 else
                 {
-                    labelCandidate.l7N1();
+                    labelCandidate.Disable();
                 }
             }
 

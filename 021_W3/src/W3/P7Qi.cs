@@ -3403,7 +3403,7 @@ namespace W3
          public double Dynp;
 
          public G7QE synF;
-         internal c7NY nynf;
+         internal LongEdgeLabelConfiguration nynf;
 
          public readonly bool Iyn0;
          public double mynZ;

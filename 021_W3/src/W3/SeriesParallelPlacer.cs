@@ -13,6 +13,8 @@ namespace W3
     {
         public abstract UWXT CreateShape(Node node, SeriesParallelLayoutContext context);
 
+        UWXT oWWk.HNG5(Node node, SeriesParallelLayoutContext context) => CreateShape(node, context);
+
         /// <summary>
         /// Assigns ports for every edge of the node, sorting in-edges by the connectors of the
         /// shape above and out-edges by the connectors of the shape below so that port order
@@ -54,7 +56,7 @@ namespace W3
             // assigner the context would supply.
             if (nodeTypes.NWdK(node) || nodeTypes.HWdH(node))
             {
-                portAssigner = new SeriesParallelLayoutPortAssigner(PortAssignmentMode.Center, 0.5);
+                portAssigner = new SeriesParallelLayoutPortAssigner(zaldaNia.Layout.SeriesParallel.PortAssignmentMode.Center, 0.5);
             }
             else
             {
@@ -71,12 +73,12 @@ namespace W3
                 defaultPortAssigner = (SeriesParallelLayoutPortAssigner)portAssigner;
                 if (node.InDegree > 0)
                 {
-                    defaultPortAssigner.cWX5(above.VW5y());
+                    defaultPortAssigner.SetIncomingEdgeInfos(above.VW5y());
                 }
 
                 if (node.OutDegree > 0)
                 {
-                    defaultPortAssigner.rWXN(below.pW5X());
+                    defaultPortAssigner.SetOutgoingEdgeInfos(below.pW5X());
                 }
             }
 
@@ -87,12 +89,12 @@ namespace W3
                 defaultPortAssigner = (SeriesParallelLayoutPortAssigner)portAssigner;
                 if (node.InDegree > 0)
                 {
-                    defaultPortAssigner.cWX5(null);
+                    defaultPortAssigner.SetIncomingEdgeInfos(null);
                 }
 
                 if (node.OutDegree > 0)
                 {
-                    defaultPortAssigner.rWXN(null);
+                    defaultPortAssigner.SetOutgoingEdgeInfos(null);
                 }
             }
 

@@ -32,12 +32,12 @@ internal sealed class AWWb : PWWK
 		{
 			// With rounded corners, two radii are subtracted so the stacked channels leave room
 			// for both arcs of a bend.
-			leftOffset = Tzf.eWdX(ports, direction.GetGraph(), horizontalLeft: false, direction, targetBounds) - 2.0 * direction.GetOctilinearSegmentOffset();
+			leftOffset = SeriesParallelPlacer.CalculateRoutingDistance(ports, direction.GetGraph(), upper: false, direction, targetBounds) - 2.0 * direction.GetOctilinearSegmentOffset();
 			rightOffset = 0.0;
 		}
 		else
 		{
-			leftOffset = Tzf.eWdX(ports, direction.GetGraph(), horizontalLeft: false, direction, targetBounds);
+			leftOffset = SeriesParallelPlacer.CalculateRoutingDistance(ports, direction.GetGraph(), upper: false, direction, targetBounds);
 			rightOffset = 0.0;
 		}
 	}
@@ -53,7 +53,7 @@ internal sealed class AWWb : PWWK
 		// The radius is capped at half the horizontal gap, so two opposite arcs can never overlap.
 		// For example, a gap of 6 with a radius of 10 gives 3.
 		double radius = Math.Min(direction.GetOctilinearSegmentOffset(), Math.Abs(sourcePoint.X - targetPoint.X) * 0.5);
-		double portDistance = Tzf.pWdg(ports, direction);
+		double portDistance = SeriesParallelPlacer.GetMaxLastSegmentLength(ports, direction);
 		// The channel sits above the target top by the larger of the port distance and the minimum
 		// distance, and by one radius more when corners are rounded.
 		double y = targetBounds.bWXF() - Math.Max(portDistance, minimumDistance) - (direction.IsOctilinear() ? radius : 0.0);
@@ -106,7 +106,7 @@ internal sealed class AWWb : PWWK
 		{
 			UWXT.D5MG range = targetBounds.zW5x();
 			double distance = Math.Abs(sourceX - ((!(sourceX < targetX)) ? range.j5Mi() : range.E5MQ()));
-			double clearance = Math.Max(Tzf.pWdg(ports, direction), direction.GetMinimumNodeToEdgeDistance());
+			double clearance = Math.Max(SeriesParallelPlacer.GetMaxLastSegmentLength(ports, direction), direction.GetMinimumNodeToEdgeDistance());
 			// The radius shrinks so the arc fits between the source X and the near side of the
 			// target range, less the clearance when the clearance fits.
 			double radius = Math.Min(direction.GetOctilinearSegmentOffset(), distance - ((clearance < distance) ? clearance : 0.0));
@@ -125,7 +125,7 @@ internal sealed class AWWb : PWWK
 		List<PointD> list = new List<PointD>();
 		UWXT.D5MG range = targetBounds.zW5x();
 		double center = range.O5Mw();
-		if (direction.GetRoutingStyle() == Placement.Implicit)
+		if (direction.GetRoutingStyle() == RoutingStyle.Orthogonal)
 		{
 			double minimumLastSegmentLength = descriptor.MinimumLastSegmentLength;
 			// The detour goes around the right side when the source lies right of center,
@@ -203,7 +203,7 @@ internal sealed class AWWb : PWWK
 	public IList<PointD> tNGl(Edge edge, double sourceX, double targetX)
 	{
 		List<PointD> list = new List<PointD>();
-		double portDistance = Tzf.LWd7(ports, horizontalLeft: false, direction);
+		double portDistance = SeriesParallelPlacer.CalculatePolylineDistance(ports, upper: false, direction);
 		double minimumLastSegmentLength = direction.GetEdgeDescriptor(edge).MinimumLastSegmentLength;
 		// Near-vertical edges get no extra points, so the result is empty.
 		if (Math.Abs(targetX - sourceX) > 0.01)

@@ -33,12 +33,12 @@ internal sealed class TWW4 : PWWK
 			leftOffset = 0.0;
 			// With rounded corners, two radii are subtracted so the channel leaves room for both
 			// arcs.
-			rightOffset = Tzf.eWdX(ports, direction.GetGraph(), horizontalLeft: true, direction, sourceBounds) - 2.0 * direction.GetOctilinearSegmentOffset();
+			rightOffset = SeriesParallelPlacer.CalculateRoutingDistance(ports, direction.GetGraph(), upper: true, direction, sourceBounds) - 2.0 * direction.GetOctilinearSegmentOffset();
 		}
 		else
 		{
 			leftOffset = 0.0;
-			rightOffset = Tzf.eWdX(ports, direction.GetGraph(), horizontalLeft: true, direction, sourceBounds);
+			rightOffset = SeriesParallelPlacer.CalculateRoutingDistance(ports, direction.GetGraph(), upper: true, direction, sourceBounds);
 		}
 	}
 
@@ -51,7 +51,7 @@ internal sealed class TWW4 : PWWK
 		double spacing = direction.GetMinimumEdgeDistance();
 		double minimumDistance = direction.GetMinimumNodeToEdgeDistance();
 		double radius = Math.Min(direction.GetOctilinearSegmentOffset(), Math.Abs(sourcePoint.X - targetPoint.X) * 0.5);
-		double portDistance = Tzf.oWd2(ports, direction);
+		double portDistance = SeriesParallelPlacer.GetMaxFirstSegmentLength(ports, direction);
 		// The channel sits below the source bottom by the larger of the port distance and the
 		// minimum distance, plus one radius when corners are rounded.
 		double y = sourceBounds.YWXZ() + Math.Max(portDistance, minimumDistance) + (direction.IsOctilinear() ? radius : 0.0);
@@ -102,7 +102,7 @@ internal sealed class TWW4 : PWWK
 			// The distance is measured from the target X to the near range side. The radius is
 			// limited so the arc stays outside the clearance.
 			double distance = Math.Abs(targetX - ((!(sourceX < targetX)) ? range.j5Mi() : range.E5MQ()));
-			double clearance = Math.Max(Tzf.oWd2(ports, direction), direction.GetMinimumNodeToEdgeDistance());
+			double clearance = Math.Max(SeriesParallelPlacer.GetMaxFirstSegmentLength(ports, direction), direction.GetMinimumNodeToEdgeDistance());
 			double radius = Math.Min(direction.GetOctilinearSegmentOffset(), distance - ((clearance < distance) ? clearance : 0.0));
 			list.Add(new PointD(targetX + ((sourceX < targetX) ? (0.0 - radius) : radius), y));
 			list.Add(new PointD(targetX, y + radius));
@@ -122,7 +122,7 @@ internal sealed class TWW4 : PWWK
 		// Picks the range side the detour leaves from: the right end unless the target lies left
 		// of center.
 		double sideX = ((sourceX <= targetX || targetX >= center) && (sourceX >= targetX || targetX >= center)) ? range.j5Mi() : range.E5MQ();
-		if (direction.GetRoutingStyle() == Placement.Implicit)
+		if (direction.GetRoutingStyle() == RoutingStyle.Orthogonal)
 		{
 			double minimumFirstSegmentLength = descriptor.MinimumFirstSegmentLength;
 			double minimumDistance = direction.GetMinimumNodeToEdgeDistance();
@@ -207,7 +207,7 @@ internal sealed class TWW4 : PWWK
 	public IList<PointD> tNGl(Edge edge, double sourceX, double targetX)
 	{
 		List<PointD> list = new List<PointD>();
-		double portDistance = Tzf.LWd7(ports, horizontalLeft: true, direction);
+		double portDistance = SeriesParallelPlacer.CalculatePolylineDistance(ports, upper: true, direction);
 		double minimumFirstSegmentLength = direction.GetEdgeDescriptor(edge).MinimumFirstSegmentLength;
 		if (Math.Abs(targetX - sourceX) > 0.01)
 		{

@@ -2,6 +2,7 @@
 // SeriesParallelPlacer): extends the shape of a single node of the series-parallel layout by what
 // lies around the node, its labels (wWXr, when node labels are considered) and its margins (SWXo,
 // when the graph has node margins).
+using System.Collections.Generic;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.SeriesParallel;
@@ -35,6 +36,42 @@ namespace W3
       RectD bounds = node.Layout.Bounds;
       InsetsD margins = Kwt.Iwk(graph, node);
       shape.NWXn(bounds.X - margins.Left, bounds.Y - margins.Top, bounds.Width + margins.Left + margins.Right, bounds.Height + margins.Top + margins.Bottom);
+    }
+
+    /// <summary>
+    /// With integrated edge labels: adds the labels of the node's edges that end at the given connectors to
+    /// the shape, stacked beside the node at the edge's port (above an in-edge's target port, below an
+    /// out-edge's source port), so the neighbouring shapes keep room for them.
+    /// </summary>
+    internal void IWXl(UWXT shape, SeriesParallelLayoutContext context, IList<UWXT.e5Mc> inConnectors, IList<UWXT.e5Mc> outConnectors)
+    {
+      AddEdgeLabels(shape, inConnectors, false);
+      AddEdgeLabels(shape, outConnectors, true);
+    }
+
+    private void AddEdgeLabels(UWXT shape, IList<UWXT.e5Mc> connectors, bool atSource)
+    {
+      if (connectors == null)
+      {
+        return;
+      }
+      foreach (UWXT.e5Mc connector in connectors)
+      {
+        Edge edge = connector.G5Mt();
+        if ((atSource ? edge.Source : edge.Target) != node)
+        {
+          continue;
+        }
+        PointD port = atSource ? edge.SourcePortLocation : edge.TargetPortLocation;
+        double offset = 0;
+        foreach (EdgeLabel label in edge.Labels)
+        {
+          RectD box = new OrientedRectangle(label.Layout).Bounds;
+          double y = atSource ? port.Y + offset : port.Y - offset - box.Height;
+          shape.NWXn(port.X - box.Width / 2, y, box.Width, box.Height);
+          offset += box.Height;
+        }
+      }
     }
   }
 }
