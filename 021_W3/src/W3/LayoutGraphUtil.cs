@@ -652,5 +652,13 @@ namespace W3
 
             return GeometryUtilities.GetConvexHull(list);
         }
+
+        /// <summary>
+        /// The node's padding (<see cref="zaldaNia.Layout.LayoutKeys.GroupNodePaddingDataKey"/>); no insets where none is given.
+        /// </summary>
+        internal static InsetsD GetNodeInsets([NotNull] LayoutGraph graph, [NotNull] Node node)
+        {
+            return graph.Context.GetItemData<InsetsD?>(zaldaNia.Layout.LayoutKeys.GroupNodePaddingDataKey)?[node] ?? default(InsetsD);
+        }
     }
 }

@@ -93,5 +93,12 @@ namespace zaldaNia.Layout
         /// </summary>
         [NotNull]
         public static readonly NodeDataKey<SizeD?> MinimumGroupNodeSizeDataKey = bXdP.LXdQ;
+
+        /// <summary>
+        /// An edge data key that marks the edges whose paths are already final, so that
+        /// path clean-up stages leave them as they are.
+        /// </summary>
+        [NotNull]
+        public static readonly EdgeDataKey<bool> EdgeChecked = new EdgeDataKey<bool>("zaldaNia.Layout.LayoutKeys.EdgeChecked");
     }
 }

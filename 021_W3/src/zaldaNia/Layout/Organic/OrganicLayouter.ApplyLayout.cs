@@ -5,6 +5,7 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Router;
 using zaldaNia.Utils;
+using W3;
 
 using Math=System.Math;
 
@@ -15,7 +16,7 @@ namespace zaldaNia.Layout.Organic {
         /// style, joins a crossing vertical and horizontal segment at their crossing point.
         /// </summary>
         sealed class OctilinearVertexEdgeLayoutStage : LayoutStageBase {
-            public static readonly EdgeDataKey<EdgeRouterEdgeDescriptor> EdgeDescriptorKey = LayoutKeys.EdgeDescriptor;
+            public static readonly EdgeDataKey<EdgeRouterEdgeDescriptor> EdgeDescriptorKey = zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey;
             public static readonly EdgeDataKey<bool> EdgeCheckedKey = LayoutKeys.EdgeChecked;
 
             readonly OrganicLayouter _parent;
@@ -33,6 +34,7 @@ namespace zaldaNia.Layout.Organic {
             }
             
             IMapper<Edge, bool> checkedEdges = graphToLayout.Context.GetItemData<bool>( EdgeCheckedKey );
+            var edgeDescriptors = graphToLayout.Context.GetItemData<EdgeRouterEdgeDescriptor>( EdgeDescriptorKey );
             foreach ( Edge edge in graphToLayout.Edges ) {
               if ( checkedEdges == null || !checkedEdges[edge] ) {
                 // Each successful pass removes one detour and rewrites the path, so it repeats
@@ -42,7 +44,7 @@ namespace zaldaNia.Layout.Organic {
                 }
                 
                 // The octilinear merge runs only after detour removal has finished on this edge.
-                if ( _parent.GetEdgeDescriptor( edge ).RoutingStyle == RoutingStyle.Octilinear ) {
+                if ( edgeDescriptors?[edge]?.RoutingStyle == RoutingStyle.Octilinear ) {
                   CheckOctilinear( edge );
                 }
               }
@@ -58,12 +60,12 @@ namespace zaldaNia.Layout.Organic {
             // Checks segments i and i+2, which are separated by one segment. The bound idx <=
             // Length-4 keeps idx+3 inside the array. Paths with fewer than four points are never
             // changed.
-            PointD[] allPoints = PathUtil.GetPathPoints( edge );
+            PointD[] allPoints = edge.GetPointsInclPorts();
             for ( int idx = 0; idx <= allPoints.Length - 4; idx++ ) {
               LineSegment firstSeg = new LineSegment( allPoints[idx], allPoints[idx + 1] );
               LineSegment secondSeg = new LineSegment( allPoints[idx + 2], allPoints[idx + 3] );
-              LineSegment verticalSeg = SegmentUtil.IsVertical( firstSeg, 1.0E-06 ) ? firstSeg : SegmentUtil.IsVertical( secondSeg, 1.0E-06 ) ? secondSeg : null;
-              LineSegment horizontalSeg = SegmentUtil.IsHorizontal( firstSeg, 1.0E-06 ) ? firstSeg : SegmentUtil.IsHorizontal( secondSeg, 1.0E-06 ) ? secondSeg : null;
+              LineSegment verticalSeg = OrthogonalPathHelper.IsVertical( firstSeg, 1.0E-06 ) ? firstSeg : OrthogonalPathHelper.IsVertical( secondSeg, 1.0E-06 ) ? secondSeg : null;
+              LineSegment horizontalSeg = OrthogonalPathHelper.IsHorizontal( firstSeg, 1.0E-06 ) ? firstSeg : OrthogonalPathHelper.IsHorizontal( secondSeg, 1.0E-06 ) ? secondSeg : null;
               if ( verticalSeg != null && horizontalSeg != null ) {
                 double minY = Math.Min( verticalSeg.FirstEndPoint.Y, verticalSeg.SecondEndPoint.Y );
                 double maxY = Math.Max( verticalSeg.FirstEndPoint.Y, verticalSeg.SecondEndPoint.Y );
@@ -88,7 +90,7 @@ namespace zaldaNia.Layout.Organic {
                     newPoints.Add( allPoints[index] );
                   }
 
-                  PathUtil.SetPath( edge, newPoints );
+                  edge.SetPointsInclPorts( newPoints );
                   // Only the first match per call is merged. Later matches are left in place
                   // because the indices would no longer fit the new path.
                   return;
@@ -106,7 +108,7 @@ namespace zaldaNia.Layout.Organic {
           bool TryAlignSegments( Edge edge, LayoutGraph graphToLayout ) {
             // Make a copy of the list of points
             // apply this path.
-            PointD[] allPoints = PathUtil.GetPoints( edge ).ToArray();
+            PointD[] allPoints = edge.GetPath().ToArray();
 
             // With fewer than five points there cannot be four segments, which is the minimum
             // needed below.
@@ -180,7 +182,7 @@ namespace zaldaNia.Layout.Organic {
             }
 
             PointD[] pathPoints = path.ToArray();
-            int numSegments = PathUtil.CountSegments(pathPoints);
+            int numSegments = pathPoints.Length - 1;
             // Detour removal needs two segments with at least one segment between them, plus the
             // first and last segments. With fewer than four segments there is nothing to do.
             if ( numSegments < 4 ) {
@@ -194,7 +196,7 @@ namespace zaldaNia.Layout.Organic {
             var obstacles = new YList<IPlaneObject>();
 
             int segIdx = 1;
-            foreach (LineSegment lineSegment in PathUtil.GetSegments(pathPoints))
+            foreach (LineSegment lineSegment in pathPoints.GetSegments())
             {
               // The first segment is shortened from the source end by its minimum length plus the
               // source inset on the side it leaves. This keeps a crossing from being found within
@@ -229,10 +231,10 @@ namespace zaldaNia.Layout.Organic {
                   }
                   else
                   {
-                    var segmentCur = lineSegment.ToVector();
+                    var segmentCur = new Vector2D( lineSegment.SecondEndPoint, lineSegment.FirstEndPoint );
                     segmentCur.Normalize();
                     segmentCur.Scale( minLength );
-                    var pointCur = Vector2D.Add( lineSegment.FirstEndPoint, segmentCur );
+                    var pointCur = Vector2D.Translate( lineSegment.FirstEndPoint, segmentCur );
                     obstacles.Add( new SegmentAlignmentConstraint( pointCur, lineSegment.SecondEndPoint, segIdx ) );                    
                   }
                 }
@@ -268,13 +270,13 @@ namespace zaldaNia.Layout.Organic {
                   }
                   else
                   {
-                    var segmentCur = new Vector2D( lineSegment.FirstEndPoint, lineSegment.SecondEndPoint );
+                    var segmentCur = new Vector2D( lineSegment.SecondEndPoint, lineSegment.FirstEndPoint );
                     segmentCur.Normalize();
                     segmentCur.Scale( minLength );
                     // The normalized vector still points forward along the segment. Adding it to
                     // SecondEndPoint therefore lengthens the segment past its end instead of
                     // trimming it, unlike the first-segment case.
-                    var pointCur = Vector2D.Add(lineSegment.SecondEndPoint, segmentCur);
+                    var pointCur = Vector2D.Translate(lineSegment.SecondEndPoint, segmentCur);
                     obstacles.Add(new SegmentAlignmentConstraint( lineSegment.FirstEndPoint, pointCur, segIdx ) );
                   }
                 }
@@ -327,7 +329,7 @@ namespace zaldaNia.Layout.Organic {
                 fixPoints.Add( allPoints[idx] );
               }
 
-              PathUtil.SetPoints( edge, fixPoints );
+              edge.SetPath( fixPoints );
             }
 
             // This is true only when a second crossing pair was seen after the first. A path with
