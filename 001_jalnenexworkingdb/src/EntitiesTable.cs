@@ -179,4 +179,16 @@ public partial class EntitiesTable
     public bool ShowRatingsInBlockAttributeForTL { get; set; }
     public bool DisplayLocationInBlock { get; set; } = true;
 
+    /// <summary>
+    /// The totals the device list prints: watts and alarm current summed over the entity's device
+    /// types, the unit cost as the device's list price. No column records labour, so it stays 0.
+    /// </summary>
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public decimal? Watts => DeviceTypes.Sum(t => t.ReqWatts);
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public decimal Current => DeviceTypes.Sum(t => t.ReqdAlarmCurrent);
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public decimal UnitCost => DeviceTable?.ListPrice ?? 0m;
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public decimal Labor => 0m;
 }

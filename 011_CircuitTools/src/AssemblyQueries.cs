@@ -13,4 +13,12 @@ internal static class AssemblyQueries
 
     internal static List<ReportWorksheet> ExportLegendToExcel(string path, List<string> handles, Guid drawingId, bool saveToFile) =>
         DeviceReportBuilder.GenerateLegendReport(path, handles, drawingId, saveToFile);
+
+    /// <summary>The in-drawing BOM report of the previous version: <see cref="GenerateBomReport"/>.</summary>
+    internal static List<ReportWorksheet> GenerateReport(string path, List<string> handles, Guid drawingId, bool saveToFile) =>
+        GenerateBomReport(path, handles, drawingId, saveToFile);
+
+    /// <summary>The in-drawing legend of the previous version: <see cref="ExportLegendToExcel"/>, not saved to a file.</summary>
+    internal static List<ReportWorksheet> textLegendReport(string path, List<string> handles, Guid drawingId, bool includeLegendFileExtensionData) =>
+        ExportLegendToExcel(path, handles, drawingId, includeLegendFileExtensionData);
 }

@@ -54,4 +54,8 @@ internal static class BatteryCalcReportRunner
         };
         return ServiceLocator.GetRequiredService<IBatteryCalcReport>().GenerateBatteryCalcReports(db, queryOptions, formattingOptions);
     }
+
+    /// <summary>The in-drawing battery report: <see cref="GenerateBatteryReport"/>.</summary>
+    internal static List<ReportWorksheet> GenerateTextBatteryCalcReportWorksheets(string path, bool saveToFile, List<OriginSelectionClass> panelIds) =>
+        GenerateBatteryReport(path, saveToFile, panelIds);
 }

@@ -16,4 +16,13 @@ internal static class CircuitQueryCache
 
     internal static List<ReportWorksheet> CreateLumpSumWorkSheets(string path, bool saveToFile, List<CircuitSelectionClass> circuits) =>
         LumpSumReportRunner.CreateWorkSheets(path, saveToFile, circuits);
+
+    internal static List<ReportWorksheet> GenerateWFSpeakerSchedule(string path, bool saveToFile, List<CircuitSelectionClass> circuits) =>
+        CreateDbLossWorkSheets(path, saveToFile, circuits);
+
+    internal static List<ReportWorksheet> GenerateWFPointToPointSchedule(string path, bool saveToFile, List<CircuitSelectionClass> circuits) =>
+        CreatePointToPointWorkSheets(path, saveToFile, circuits);
+
+    internal static List<ReportWorksheet> GenerateWFLumpSumReport(string path, bool saveToFile, List<CircuitSelectionClass> circuits) =>
+        CreateLumpSumWorkSheets(path, saveToFile, circuits);
 }

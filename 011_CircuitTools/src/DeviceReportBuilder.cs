@@ -32,4 +32,8 @@ internal static class DeviceReportBuilder
             ServiceLocator.GetRequiredService<IDeviceLegendReport>().GenerateLegendWorksheet(db, queryOptions, formattingOptions)
         };
     }
+
+    /// <summary>The in-drawing legend: <see cref="GenerateLegendReport"/>, not saved to a file.</summary>
+    internal static List<ReportWorksheet> GenerateTextLegendScheduleReportWorksheets(string path, List<string> handles, Guid drawingId, bool includeLegendFileExtensionData) =>
+        GenerateLegendReport(path, handles, drawingId, includeLegendFileExtensionData);
 }

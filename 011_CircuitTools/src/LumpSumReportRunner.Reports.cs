@@ -52,4 +52,8 @@ internal sealed partial class LumpSumReportRunner
 
     private static ReportWorksheet CreateLumpSumLuminaryReportSingleData(WorkingDbModel db, LumpSumQueryOptions query, LumpSumFormattingOptions format, IProgress<ReportProgress> progress, CancellationToken cancellationToken) =>
         ServiceLocator.GetRequiredService<ILumpSumSummaryReport>().GenerateLumpSumSummary(db, query, format, progress, cancellationToken);
+
+    /// <summary>The lump-sum export: <see cref="CreateWorkSheets"/>.</summary>
+    internal static List<ReportWorksheet> GenerateWFLumpSumReportNewVersion(string path, bool saveToFile, List<CircuitSelectionClass> circuits) =>
+        CreateWorkSheets(path, saveToFile, circuits);
 }

@@ -133,4 +133,15 @@ internal sealed class PatternCache
         dictionary.SetAt(CircuitTools.Consts.Xrecords.CoreDataDictionaryKeyName, record);
         transaction.AddNewlyCreatedDBObject(record, true);
     }
+
+    /// <summary>The names of the master block definitions, as last read from the server.</summary>
+    internal static List<string> LayoutBlockNames { get; private set; } = new List<string>();
+
+    /// <summary>Reads the master block definitions' names from the server's context; none without one.</summary>
+    internal static void LoadLayout(ref jalnenex.serverdb.Data.ServerDataMdfContext context)
+    {
+        LayoutBlockNames = context == null
+            ? new List<string>()
+            : Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.AsNoTracking(context.DefaultBlockDefinitions).Select(b => b.BlockName).Where(n => n != null).ToList();
+    }
 }

@@ -101,4 +101,8 @@ internal sealed partial class PointToPointReportBuilder
         format.SaveToFile = saveToFile;
         format.OutputPath = path;
     }
+
+    /// <summary>The point-to-point export: <see cref="CreateWorkSheets"/>.</summary>
+    internal static List<ReportWorksheet> GenerateWFPointToPointScheduleNewVersion(string path, bool saveToFile, List<CircuitSelectionClass> circuits) =>
+        CreateWorkSheets(path, saveToFile, circuits);
 }

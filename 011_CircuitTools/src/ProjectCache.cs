@@ -7,6 +7,11 @@ internal static class PointCurve
 
 internal sealed class ReportPlaceholder
 {
+    /// <summary>The rounded-up length of each wire path that the reports show, by path.</summary>
+    internal static readonly System.Collections.Concurrent.ConcurrentDictionary<System.Guid, decimal> RoundUpLengthPaths = new();
+
+    /// <summary>Drops the saved rounded-up path lengths, so the reports round the lengths again.</summary>
+    internal static void resetRoundUpLengthPaths() => RoundUpLengthPaths.Clear();
 }
 
 /// <summary>

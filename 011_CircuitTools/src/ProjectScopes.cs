@@ -170,4 +170,26 @@ internal sealed class ProjectScopes
         var filter = blocksOnly ? new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, "INSERT") }) : null;
         return editor.GetSelection(options, filter);
     }
+
+    /// <summary>The picked segments (and devices) of the current drawing by handle, for a segment report: <see cref="SelectACADEntitiesWithCircuitData"/>.</summary>
+    internal static PromptSelectionResult SelectSegmentsForReport(bool promptSelection, out Dictionary<string, ObjectId> segments)
+        => SelectACADEntitiesWithCircuitData(promptSelection, out segments, "\nSelect segments: ", false, false, false);
+
+
+    /// <summary>The block definitions of the active drawing that are master block definitions (<see cref="PatternCache.LoadLayout"/>), by name.</summary>
+    internal static void GetDefaultBlockDefintions(out Dictionary<string, ObjectId> blocks)
+    {
+        blocks = new Dictionary<string, ObjectId>(System.StringComparer.OrdinalIgnoreCase);
+        var document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+        if (document == null)
+            return;
+        using (Transaction transaction = document.Database.TransactionManager.StartTransaction())
+        {
+            var table = (BlockTable)transaction.GetObject(document.Database.BlockTableId, OpenMode.ForRead);
+            foreach (string name in PatternCache.LayoutBlockNames)
+                if (table.Has(name))
+                    blocks[name] = table[name];
+            transaction.Commit();
+        }
+    }
 }

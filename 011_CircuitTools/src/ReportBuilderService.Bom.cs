@@ -75,4 +75,8 @@ internal sealed partial class ReportBuilderService
             FormatString = c.FormatString,
         })
         .ToList();
+
+    /// <summary>The in-drawing BOM report: <see cref="GenerateAndWriteBomReport"/>.</summary>
+    internal static List<ReportWorksheet> CreateBomReport(string path, List<string> handles, Guid drawingId, bool saveToFile) =>
+        GenerateAndWriteBomReport(path, handles, drawingId, saveToFile);
 }

@@ -64,4 +64,9 @@ internal sealed class ReportHelpers
             })
             .ToList();
     }
+
+
+    /// <summary>The in-drawing cable legend: <see cref="ExportLegendToExcel"/>.</summary>
+    internal static List<ReportWorksheet> CableLegendReport(string path, List<string> handles, Guid drawingId, bool saveToFile)
+        => ExportLegendToExcel(path, handles, drawingId, saveToFile);
 }

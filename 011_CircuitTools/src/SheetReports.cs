@@ -130,4 +130,12 @@ internal sealed class SheetReports
     /// <summary>The circuit report worksheets written and opened: <see cref="GenerateExcelReportFile"/>.</summary>
     internal static string ShowReports(List<ReportWorksheet> worksheets, bool askForPath, bool open)
         => GenerateExcelReportFile(worksheets, askForPath, open);
+
+    /// <summary>The BOM worksheets written and opened: <see cref="GenerateExcelReportFile"/>.</summary>
+    internal static string OpenBomReportWindow(List<ReportWorksheet> worksheets, bool askForPath, bool open)
+        => GenerateExcelReportFile(worksheets, askForPath, open);
+
+    /// <summary>The report worksheets written and opened: <see cref="GenerateExcelReportFile"/>.</summary>
+    internal static string generateReports(List<ReportWorksheet> worksheets, bool askForPath, bool open)
+        => GenerateExcelReportFile(worksheets, askForPath, open);
 }

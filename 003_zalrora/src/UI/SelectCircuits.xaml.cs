@@ -1568,6 +1568,18 @@ namespace zalrora.UI
 			// Names the point-to-point and lump-sum report commands open the window under.
 			PointToPoint = VoltageDrop,
 			LumpSum = LumpSumVoltageDrop,
+			// Names the in-drawing report and export commands open the window under.
+			BOMReport = Bom,
+			DecibelCalculations = LumpSumDbLoss,
+			DbLoss = LumpSumDbLoss,
+			Schedule = DeviceSchedule,
+			Device = DeviceSchedule,
+			CableLegend = CableAndWire,
+			BatteryCalculations = BatteryCalc,
+			LegendSchedule = Legend,
+			Speaker = SpeakerSchedule,
+			Standard = VoltageDrop,
+			TroubleshootingLumpSum = LumpSumVoltageDrop,
 		}
 	}
 }

@@ -332,7 +332,7 @@ namespace CircuitTools.Initialization
                             var allSegments = dbContext.SegmentTables.ToList();
                             // The filter runs in memory on the loaded rows, because the predicate
                             // is a method group applied after ToList.
-                            dbSegmentIds = allSegments.Where(Segment.IncludeInSegmentLabelScheduleReport).Select(seg => seg.Id).ToList();
+                            dbSegmentIds = allSegments.Where(Segment.IncludeInSegmentLabelScheduleReport).Select(seg => seg.EntityHandle).ToList();
                         }
                     }
                 }

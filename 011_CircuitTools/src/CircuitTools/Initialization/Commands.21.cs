@@ -306,7 +306,7 @@ namespace CircuitTools.Initialization
 
                     // Matching runs in memory against the local cache, comparing every entity with
                     // every selected block; unselected entities of the drawing are ignored.
-                    List<EntitiesTable> entities = db.EntitiesTables.Local.Where(t => selectedBlocks.Any(b => b.Id == t.Id)).ToList();
+                    List<EntitiesTable> entities = db.EntitiesTables.Local.Where(t => selectedBlocks.Any(b => b.Id == t.DeviceId)).ToList();
                     // Watts is nullable, and the sum skips nulls; an empty selection prints zero
                     // for every total.
                     decimal? watts = entities.Sum(t => t.Watts);
@@ -430,7 +430,7 @@ namespace CircuitTools.Initialization
             }
             // The open project is closed with its changes saved and its documents closed before
             // the wizard opens; if closing fails, no wizard is shown.
-            if (ProjectHelper.CloseProject(saveChanges: true, closeDocumentsAsWell: true))
+            if (ProjectHelper.CloseProject(true, true))
             {
                 ProjectCreationWizard projectCreationWizard = new ProjectCreationWizard();
 
@@ -438,8 +438,8 @@ namespace CircuitTools.Initialization
                 {
                     // Only the templates and devices marked active in the wizard are passed on; an
                     // empty list is passed as is.
-                    List<Guid> templateGuids = projectCreationWizard.TemplatesCollection.Where(x => x.Active).Select(x => x.TemplateGuid).ToList();
-                    List<Guid> deviceGuids = projectCreationWizard.DevicesCollection.Where(x => x.Active).Select(x => x.ArticleGuid).ToList();
+                    List<Guid> templateGuids = projectCreationWizard.TemplatesCollection.Where(x => x.IsSelected).Select(x => x.TemplateId).ToList();
+                    List<Guid> deviceGuids = projectCreationWizard.DevicesCollection.Where(x => x.IsSelected).Select(x => x.DeviceId).ToList();
 
                     CreateProjectFiles(projectCreationWizard.ProjectInfo, projectCreationWizard.ProjectPath,
                         templateGuids, deviceGuids, projectCreationWizard.SettingsTemplatePath, projectCreationWizard.SelectedDrawingPaths, ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer, projectCreationWizard.CodeRows, true);

@@ -204,7 +204,7 @@ public partial class Commands
             db.Drawings.Load();
             // Local holds every drawing loaded just above, so regions are recalculated a second
             // time, now explicitly for all project drawings by their guids.
-            LayoutCache.UpdateAllRegions(db.Drawings.Local.Select(d => d.DrawingGuid).ToList());
+            LayoutCache.UpdateAllRegions(db.Drawings.Local.Select(d => d.DrawingId).ToList());
         }
     }
 

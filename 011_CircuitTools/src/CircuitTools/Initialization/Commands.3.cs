@@ -80,11 +80,10 @@ namespace CircuitTools.Initialization
         [CommandMethod("atduplicate_project_drawing", CommandFlags.Session)] [LogCommand()]
         public async void atduplicate_project_drawing()
         {
-            // The lock is released only after the awaited duplication finishes, because the using
-            // block spans the await.
+            // The duplication (at_open_drawing) runs until its first await while the document is locked.
             using (AcadApp.DocumentManager.MdiActiveDocument.LockDocument())
             {
-                await global::atduplicate_project_drawing.duplicate_project_drawing();
+                at_open_drawing(null, false);
             }
         }
 

@@ -17,7 +17,7 @@ namespace CircuitTools
 		internal const string DrawingIdKey = "JALNENEX_DRAWING_ID";
 
 		/// <summary>The open drawing's id; a drawing without one is given a new id.</summary>
-		internal static Guid GetDrawingId(Document document)
+		internal static Guid GetDrawingId(this Document document)
 		{
 			using (document.LockDocument())
 			using (Transaction tr = document.Database.TransactionManager.StartTransaction())

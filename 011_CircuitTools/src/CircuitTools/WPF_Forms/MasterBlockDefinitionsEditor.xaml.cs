@@ -318,7 +318,7 @@ namespace CircuitTools.WPF_Forms
                 {
                     // A definition that a device still names is kept and listed for the user; only
                     // unused ones are removed.
-                    if (devices.Any(d => d.BlockName == blockDef.BlockName))
+                    if (devices.Any(d => d.BlockId == blockDef.BlockId))
                         blocksInUse.AppendLine(blockDef.BlockName);
                     else
                         toDelete.Add(blockDef);

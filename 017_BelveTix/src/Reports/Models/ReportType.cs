@@ -22,5 +22,17 @@ namespace BelveTix.Reports.Models
         SpeakerScheduleSummary = 13,
         PanelSummary = 14,
         AssistantTable = 15,
+        TerminalAdapterSchedule = 16,
+        SegmentLabelSchedule = 17,
+        OriginLoadingSchedule = 18,
+        BatteryCalcs = 19,
+        DecibelRegisterSummary = 20,
+        LegendPartsSchedule = 21,
+        CableLegend = 22,
+        WayPanelSchedule = 23,
+        CausesAndEffectSchedule = 24,
+        PanelDbLoss = 25,
+        SegmentSchedule = 26,
+        ConduitSchedule = 27,
     }
 }

@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using AlriMex.EntityCache.Core;
+using CircuitTools.Data;
+using jalnenex.workingdb;
+using zalrora.UI.Events;
+
+/// <summary>
+/// The device-insertion and address jobs of the current circuit: devices picked in the drawing
+/// join it, its devices' addresses are locked or unlocked as they stand, and its devices are
+/// numbered again without gaps.
+/// </summary>
+internal static partial class CircuitTools2
+{
+    /// <summary>The picked devices join the current circuit after its last device: <see cref="Connect"/>.</summary>
+    internal static void CircuitInsertionManager() => Connect();
+
+    /// <summary>
+    /// Every device of the circuit keeps the address it has now: its locked addresses are replaced
+    /// by one per device that has an address (the address the sequencer gives it, else the stored one).
+    /// </summary>
+    internal static void LockAllAddressesOfCircuit(Guid circuitId)
+    {
+        var cache = SytaRa.DependencyInjection.ServiceLocator.GetService<ICacheProvider>() as ProjectCache;
+        using (WorkingDbModel db = BlockExportHelper.CreateContext())
+        {
+            db.LockedAddresses.RemoveRange(db.LockedAddresses.Where(a => a.CircuitId == circuitId).ToList());
+            foreach (CircuitDevice device in db.CircuitDevices.Where(cd => cd.CircuitId == circuitId && !cd.IsOrigin && !cd.IsDeleted).ToList())
+            {
+                int? address = cache?.AddressSequencer?.GetDeviceAddress(device.CircuitDeviceId)?.Address;
+                if (address == null && int.TryParse(device.Address, NumberStyles.Integer, CultureInfo.InvariantCulture, out int stored))
+                    address = stored;
+                if (address == null)
+                    continue;
+                db.LockedAddresses.Add(new LockedAddress { Guid = Guid.NewGuid(), CircuitId = circuitId, CircuitDeviceId = device.CircuitDeviceId, Address = address.Value, TypeId = device.TypeId });
+            }
+            db.SaveChanges();
+            CacheInvalidationHelper.InvalidateCacheAfterLockedAddressChanges(db, new List<Guid> { circuitId });
+        }
+        RefreshCircuit(circuitId);
+    }
+
+    /// <summary>The circuit's locked addresses are removed, so the sequencer numbers its devices freely.</summary>
+    internal static void UnLockAllAddressesOfCircuit(Guid circuitId)
+    {
+        using (WorkingDbModel db = BlockExportHelper.CreateContext())
+        {
+            db.LockedAddresses.RemoveRange(db.LockedAddresses.Where(a => a.CircuitId == circuitId).ToList());
+            db.SaveChanges();
+            CacheInvalidationHelper.InvalidateCacheAfterLockedAddressChanges(db, new List<Guid> { circuitId });
+        }
+        RefreshCircuit(circuitId);
+    }
+
+    /// <summary>
+    /// The devices of the current circuit numbered again in their order, from 1 without gaps: the
+    /// master sequence over the whole circuit, the sequence within each branch.
+    /// </summary>
+    internal static void CircuitResequencer() => WithCurrentCircuit((doc, circuitId) =>
+    {
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
+        List<CircuitDevice> order = db.CircuitDevices.Where(cd => cd.CircuitId == circuitId && !cd.IsOrigin && cd.MasterSequence != -1)
+            .OrderBy(cd => cd.MasterSequence).ToList();
+        for (int i = 0; i < order.Count; i++)
+            order[i].MasterSequence = i + 1;
+        foreach (var branch in order.GroupBy(cd => (cd.BranchCircuitDeviceId, cd.BranchNo)))
+        {
+            int sequence = 0;
+            foreach (CircuitDevice cd in branch.OrderBy(cd => cd.Sequence).ThenBy(cd => cd.MasterSequence))
+                cd.Sequence = ++sequence;
+        }
+        db.SaveChanges();
+        doc.Editor.WriteMessage($"\n{order.Count} device(s) numbered again.");
+    });
+
+    private static void RefreshCircuit(Guid circuitId)
+    {
+        LayoutCache.RefreshLabelCommandsShared(new List<Guid> { circuitId }, null, null);
+        EventsHelper.RaiseControlUpdateRequiredEvent();
+    }
+}
