@@ -12,6 +12,17 @@ internal sealed class ReportPlaceholder
 
     /// <summary>Drops the saved rounded-up path lengths, so the reports round the lengths again.</summary>
     internal static void resetRoundUpLengthPaths() => RoundUpLengthPaths.Clear();
+
+    /// <summary>
+    /// The active drawing's text style current for new text becomes its default one, Standard,
+    /// which every drawing holds.
+    /// </summary>
+    internal static void SetDefaultTextStyle()
+    {
+        if (Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument == null)
+            return;
+        Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("TEXTSTYLE", "Standard");
+    }
 }
 
 /// <summary>
