@@ -228,5 +228,13 @@ namespace jalnenex.workingdb
         public virtual EntitiesTable EntitiesTable { get; set; }
         public virtual AssemblyConfiguration AssemblyConfiguration { get; set; }
         public virtual Drawing Drawing { get; set; }
+
+        /// <summary>
+        /// The circuits paired with this one: those that hold this circuit's origin entity as one of
+        /// their devices (a loop that starts at a device of another circuit).
+        /// </summary>
+        [NotMapped]
+        public List<Circuit> CircuitPairs =>
+            EntitiesTable?.CircuitDevices.Select(cd => cd.Circuit).Where(c => c != null && c.CircuitId != CircuitId).Distinct().ToList() ?? new List<Circuit>();
     }
 }

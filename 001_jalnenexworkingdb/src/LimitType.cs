@@ -75,4 +75,9 @@ public class LimitType
     public virtual IList<LockedAddress> LockedAddresses { get; set; } = new List<LockedAddress>();
 
     public virtual IList<SegmentType> SegmentTypes { get; set; } = new List<SegmentType>();
+
+
+    /// <summary>A limit type whose devices take addresses of their own (not passed through).</summary>
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public bool IsAllowed => PassthroughAddressing != true;
 }

@@ -68,7 +68,7 @@ namespace CircuitTools.Initialization
 
                 // Only panels and loop devices from the Kamihira manufacturer are exported.
                 // Without it, the command stops before anything is built.
-                var kamihira = context.Manufacturers.Local.FirstOrDefault(d => d.ManufacturerAbbr.Equals("KAMIHIRA", StringComparison.OrdinalIgnoreCase))?.ManufacturerGuid;
+                var kamihira = context.Manufacturers.Local.FirstOrDefault(d => d.ManufacturerName.Equals("KAMIHIRA", StringComparison.OrdinalIgnoreCase))?.ManufacturerGuid;
 
                 if (kamihira is null)
                 {
@@ -84,13 +84,13 @@ namespace CircuitTools.Initialization
 
                 var allowedLimitTypes = context.LimitTypes.Local
                     .Where(lt => lt.IsAllowed)
-                    .Select(lt => lt.LimitTypeId)
+                    .Select(lt => lt.TypeId)
                     .ToHashSet();
 
                 // Devices with no circuit, grouped per entity. resolveSourceEntries uses them as
                 // alternative export targets.
                 var nonSlcDevicesByDrawingAndEntity = context.CircuitDevices.Local
-                    .Where(cd => cd.CircuitId is null)
+                    .Where(cd => cd.CircuitId == Guid.Empty)
                     .GroupBy(cd => (cd.DrawingId, cd.EntityHandle))
                     .ToDictionary(g => g.Key, g => g.ToList());
 
@@ -244,7 +244,7 @@ namespace CircuitTools.Initialization
                                 missingInstructionStep.Add($"{panel.PanelName},{slc.Name},{circuitInstruction.DeviceTable?.PartNo ?? circuitInstruction.EntityHandle}");
                             }
 
-                            foreach (var circuitDevice in context.CircuitDevices.Local.Where(cb => cb.CircuitId == entitySlc.CircuitId).OrderBy(d => d.CircuitDeviceOrder))
+                            foreach (var circuitDevice in context.CircuitDevices.Local.Where(cb => cb.CircuitId == entitySlc.CircuitId).OrderBy(d => d.MasterSequence))
                             {
                                 // Devices without a device table are skipped and not reported.
                                 if (circuitDevice.DeviceTable is null)
@@ -327,10 +327,10 @@ namespace CircuitTools.Initialization
                                             {
 
                                                 //pnl_point_type_id_sub1
-                                                Type = subPoint,
+                                                Type = subPoint ?? 0,
 
                                                 //pnl_function_type_id_sub1
-                                                Function = subFunction,
+                                                Function = subFunction ?? 0,
 
                                                 Address = newSubAdress
                                             };
@@ -586,16 +586,16 @@ namespace CircuitTools.Initialization
                     // This runs only when the parent's entity also carries devices with no
                     // circuit, and the current circuit owns the first device in order whose limit
                     // type is unset or allowed. In that case the circuit is placed under the
-                    // non-circuit device at the parent's lowest CircuitDeviceOrder, not under the
+                    // non-circuit device at the parent's lowest MasterSequence, not under the
                     // parent entity.
                     if (nonSlcDevicesByDrawingAndEntity.TryGetValue((currentFirstParent.DrawingId.Value, currentFirstParent.EntityHandle), out var devicesAsInstruction) &&
                     currentCircuit.CircuitId == circuitDevices
-                        .OrderBy(t => t.CircuitDeviceOrder)
-                        .FirstOrDefault(t => t.DeviceTable?.LimitTypeId == null || allowedLimitTypes.Contains(t.DeviceTable.LimitTypeId.Value))?.CircuitId)
+                        .OrderBy(t => t.MasterSequence)
+                        .FirstOrDefault(t => t.TypeId == null || allowedLimitTypes.Contains(t.TypeId.Value))?.CircuitId)
                     {
                         // This throws if no non-circuit device has that order. Such an exception
                         // is not caught by the try block below and stops the command.
-                        var firstSlcOrderMatched = devicesAsInstruction.First(nsd => nsd.CircuitDeviceOrder == circuitDevices.Select(td => td.CircuitDeviceOrder).OrderBy(t => t).First());
+                        var firstSlcOrderMatched = devicesAsInstruction.First(nsd => nsd.MasterSequence == circuitDevices.Select(td => td.MasterSequence).OrderBy(t => t).First());
 
                         var instructionDeviceTable = firstSlcOrderMatched.DeviceTable;
 
@@ -609,9 +609,9 @@ namespace CircuitTools.Initialization
 
                         var deviceDo = projectCache?.ResolveEffectiveDeviceTable(firstSlcOrderMatched.DeviceTypeId, instructionDeviceTable) ?? instructionDeviceTable;
 
-                        // A device whose effective table has no loop type cannot host the loop, so
+                        // A device whose effective table has no panel model cannot host the loop, so
                         // the circuit is skipped.
-                        return deviceDo.PnlLoopTypeId is null ? null : (firstSlcOrderMatched.DrawingId, firstSlcOrderMatched.EntityHandle);
+                        return deviceDo.PnlModel is null ? null : (firstSlcOrderMatched.DrawingId, firstSlcOrderMatched.EntityHandle);
                     }
 
                     // With no non-circuit device rule to apply, the loop stays under the entity
