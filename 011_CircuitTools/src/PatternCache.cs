@@ -134,6 +134,17 @@ internal sealed class PatternCache
         transaction.AddNewlyCreatedDBObject(record, true);
     }
 
+    /// <summary>The names of the master block definitions, as last read from the server.</summary>
+    internal static List<string> LayoutBlockNames { get; private set; } = new List<string>();
+
+    /// <summary>Reads the master block definitions' names from the server's context; none without one.</summary>
+    internal static void LoadLayout(ref jalnenex.serverdb.Data.ServerDataMdfContext context)
+    {
+        LayoutBlockNames = context == null
+            ? new List<string>()
+            : Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.AsNoTracking(context.DefaultBlockDefinitions).Select(b => b.BlockName).Where(n => n != null).ToList();
+    }
+
     /// <summary>The device block a replaced device gets: the same definition LoadBlockData gives.</summary>
     internal static Autodesk.AutoCAD.DatabaseServices.ObjectId GetBlockIdForDevice(ref Autodesk.AutoCAD.DatabaseServices.Database db, Autodesk.AutoCAD.DatabaseServices.Transaction transaction, ref jalnenex.workingdb.DeviceTable device, out Autodesk.AutoCAD.DatabaseServices.Extents3d extents, bool riserBlock, string blockName, bool redefine, bool createLayer, Autodesk.AutoCAD.DatabaseServices.Database sourceDb, jalnenex.Dialogs.JalnenexProgressDialog progress)
         => LoadBlockData(ref db, transaction, ref device, out extents, riserBlock, blockName, redefine, createLayer, sourceDb, progress);
