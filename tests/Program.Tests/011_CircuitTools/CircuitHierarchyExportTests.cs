@@ -41,12 +41,7 @@ public class CircuitHierarchyExportTests
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
-            var kept = new[] { typeof(Circuit), typeof(CircuitDevice), typeof(DeviceTable) };
-            foreach (var set in typeof(WorkingDbModel).GetProperties().Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>)))
-            {
-                var type = set.PropertyType.GetGenericArguments()[0];
-                if (!kept.Contains(type)) modelBuilder.Ignore(type);
-            }
+            WorkingModelParts.KeepOnly(modelBuilder, typeof(Circuit), typeof(CircuitDevice), typeof(DeviceTable));
             modelBuilder.Entity<Circuit>().HasKey(c => c.CircuitId);
             modelBuilder.Entity<DeviceTable>().HasKey(d => d.DeviceId);
             modelBuilder.Entity<CircuitDevice>(e =>

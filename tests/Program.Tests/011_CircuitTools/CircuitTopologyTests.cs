@@ -52,11 +52,7 @@ public class CircuitTopologyTests
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
-            foreach (var set in typeof(WorkingDbModel).GetProperties().Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>)))
-            {
-                var type = set.PropertyType.GetGenericArguments()[0];
-                if (type != typeof(CircuitDevice) && type != typeof(EntitiesTable)) modelBuilder.Ignore(type);
-            }
+            WorkingModelParts.KeepOnly(modelBuilder, typeof(CircuitDevice), typeof(EntitiesTable));
             modelBuilder.Entity<CircuitDevice>(e =>
             {
                 e.HasKey(d => d.CircuitDeviceId);

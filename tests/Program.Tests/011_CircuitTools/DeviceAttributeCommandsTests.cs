@@ -62,11 +62,7 @@ public class DeviceAttributeCommandsTests
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
-            foreach (var set in typeof(WorkingDbModel).GetProperties().Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>)))
-            {
-                var type = set.PropertyType.GetGenericArguments()[0];
-                if (type != typeof(EntitiesTable)) modelBuilder.Ignore(type);
-            }
+            WorkingModelParts.KeepOnly(modelBuilder, typeof(EntitiesTable));
             modelBuilder.Entity<EntitiesTable>(e =>
             {
                 e.HasKey(t => new { t.DrawingId, t.EntityHandle });

@@ -102,12 +102,7 @@ public class MaintenanceCommandsTests
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
-            var kept = new[] { typeof(EntitiesTable), typeof(CircuitDevice), typeof(SegmentTable), typeof(PreviousSegmentsTable), typeof(LabelTable) };
-            foreach (var set in typeof(WorkingDbModel).GetProperties().Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>)))
-            {
-                var type = set.PropertyType.GetGenericArguments()[0];
-                if (!kept.Contains(type)) modelBuilder.Ignore(type);
-            }
+            WorkingModelParts.KeepOnly(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice), typeof(SegmentTable), typeof(PreviousSegmentsTable), typeof(LabelTable));
             modelBuilder.Entity<EntitiesTable>(e =>
             {
                 e.HasKey(t => new { t.DrawingId, t.EntityHandle });

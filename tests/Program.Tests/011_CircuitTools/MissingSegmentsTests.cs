@@ -74,11 +74,7 @@ public class MissingSegmentsTests
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
-            foreach (var set in typeof(WorkingDbModel).GetProperties().Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>)))
-            {
-                var type = set.PropertyType.GetGenericArguments()[0];
-                if (type != typeof(SegmentTable)) modelBuilder.Ignore(type);
-            }
+            WorkingModelParts.KeepOnly(modelBuilder, typeof(SegmentTable));
             modelBuilder.Entity<SegmentTable>(e =>
             {
                 e.HasKey(s => s.SegmentId);

@@ -40,11 +40,7 @@ public class OverrideAddressTests
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
-            foreach (var set in typeof(WorkingDbModel).GetProperties().Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>)))
-            {
-                var type = set.PropertyType.GetGenericArguments()[0];
-                if (type != typeof(CircuitDevice)) modelBuilder.Ignore(type);
-            }
+            WorkingModelParts.KeepOnly(modelBuilder, typeof(CircuitDevice));
             modelBuilder.Entity<CircuitDevice>().HasKey(d => d.CircuitDeviceId);
         }
     }

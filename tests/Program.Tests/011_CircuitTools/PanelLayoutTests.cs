@@ -41,12 +41,7 @@ public class PanelLayoutTests
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
-            var kept = new[] { typeof(EntitiesTable), typeof(Circuit), typeof(DeviceTable) };
-            foreach (var set in typeof(WorkingDbModel).GetProperties().Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>)))
-            {
-                var type = set.PropertyType.GetGenericArguments()[0];
-                if (!kept.Contains(type)) modelBuilder.Ignore(type);
-            }
+            WorkingModelParts.KeepOnly(modelBuilder, typeof(EntitiesTable), typeof(Circuit), typeof(DeviceTable));
             modelBuilder.Entity<DeviceTable>().HasKey(d => d.DeviceId);
             modelBuilder.Entity<EntitiesTable>(e =>
             {
