@@ -32,4 +32,10 @@ internal static partial class CircuitLayout
     /// <summary>The block reference given by id when the spline starts or ends inside it (its end device); otherwise nothing.</summary>
     internal static List<ObjectId> CreateDamageMarker(this Transaction transaction, ObjectId blockId, ref Spline spline)
         => GeometryHelpers2.EndsInBlock(transaction, blockId, spline.StartPoint, spline.EndPoint, false);
+
+    /// <summary>The drawing id of the entity's database: the current drawing when it is the active document's database, else Guid.Empty.</summary>
+    internal static System.Guid GetDatabaseCurrentDrawing(DBObject dbObject, Database database)
+        => database != null && database == Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database
+            ? LayoutCache.CurrentId
+            : System.Guid.Empty;
 }

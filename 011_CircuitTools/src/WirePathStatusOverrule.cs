@@ -35,7 +35,7 @@ internal sealed partial class WirePathStatusOverrule : DrawableOverrule
 
 		// Skips drawings outside the open project's layout cache.
 		if (ProjectHelper.LocalProjectFilePath == null ||
-			LayoutCache.GetDrawingIds().All(guid => DrawingContext.GetCurrentDrawingId() != guid))
+			LayoutCache.GetDrawingIds().All(guid => LayoutCache.CurrentId != guid))
 			return result;
 
 		if (!SettingsHelper.CurrentProjectSettings.ShowWirepathStatus)
@@ -70,7 +70,7 @@ internal sealed partial class WirePathStatusOverrule : DrawableOverrule
 				try
 				{
 					segInfo = XRecordHelper.GetXRecordSetting<XRecordSegmentInfo>(dbObj, database,
-						tr, DrawingChangeTracker.SegmentInfoXRecordKey);
+						tr, amtsdata.GlobalConstants.XREC_SEGMENTS);
 					tr.Commit();
 				}
 				catch
@@ -217,5 +217,46 @@ internal sealed partial class WirePathStatusOverrule : DrawableOverrule
 		}
 
 		return true;
+	}
+
+	/// <summary>Name of the layer the status markers are drawn on.</summary>
+	private const string MarkerLayerName = "JALNENEX_WIREPATH_STATUS";
+
+	/// <summary>The drawing's marker layer, made (colour index 4) when the drawing lacks it; ObjectId.Null when it can't be had.</summary>
+	private static ObjectId GetOrCreateMarkerLayer(Database database)
+	{
+		try
+		{
+			using (var tr = database.TransactionManager.StartTransaction())
+			{
+				var layers = (LayerTable)tr.GetObject(database.LayerTableId, OpenMode.ForRead);
+				if (!layers.Has(MarkerLayerName))
+				{
+					layers.UpgradeOpen();
+					var layer = new LayerTableRecord { Name = MarkerLayerName, Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 4) };
+					layers.Add(layer);
+					tr.AddNewlyCreatedDBObject(layer, true);
+				}
+
+				var id = layers[MarkerLayerName];
+				tr.Commit();
+				return id;
+			}
+		}
+		catch (Exception ex)
+		{
+			ErrorLogger.LogException(ex);
+			return ObjectId.Null;
+		}
+	}
+
+	/// <summary>The label text style of the drawing at the given height, kept per drawing until the height changes.</summary>
+	private static TextStyle GetStatusTextStyle(Database database, double height)
+	{
+		if (StatusTextStyleCache.TryGetValue(database, out var cached) && cached.Item1 == height)
+			return cached.Item2;
+		var style = new TextStyle { TextSize = height };
+		StatusTextStyleCache.AddOrUpdate(database, Tuple.Create(height, style));
+		return style;
 	}
 }

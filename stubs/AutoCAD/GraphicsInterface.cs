@@ -20,6 +20,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     {
         public string FileName { get; set; } = string.Empty;
         public string Font { get; set; } = string.Empty;
+        public double TextSize { get; set; }
     }
 
     public class SubEntityTraits
