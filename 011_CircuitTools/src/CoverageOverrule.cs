@@ -38,7 +38,7 @@ internal sealed class CoverageOverrule : Gi.DrawableOverrule
         // Coverage is skipped when no local project is open or when every coverage id is
         // Guid.Empty, including when the list is empty.
         if (ProjectHelper.LocalProjectFilePath == null ||
-            LayoutCache.GetCoverageIds().All(id => id == Guid.Empty))
+            LayoutCache.GetDrawingIds().All(id => id == Guid.Empty))
         {
             return baseResult;
         }

@@ -16,4 +16,5 @@ public enum UnitsValueEnum
     Millimeters = 4,
     Centimeters = 5,
     Meters = 6,
+    FeetAndInches = 7,
 }
