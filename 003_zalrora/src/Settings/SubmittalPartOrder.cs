@@ -75,4 +75,16 @@ public static class SubmittalPartOrder
 
         return true;
     }
+
+    /// <summary>
+    /// Positive when the first part comes before the second in default order (manufacturer, then
+    /// part number, ignoring case, null as empty), zero when they tie, negative when it comes after.
+    /// </summary>
+    public static int Precedes(string manufacturerA, string partNoA, string manufacturerB, string partNoB)
+    {
+        int byManufacturer = string.Compare(manufacturerB ?? string.Empty, manufacturerA ?? string.Empty, StringComparison.OrdinalIgnoreCase);
+        return byManufacturer != 0
+            ? byManufacturer
+            : string.Compare(partNoB ?? string.Empty, partNoA ?? string.Empty, StringComparison.OrdinalIgnoreCase);
+    }
 }

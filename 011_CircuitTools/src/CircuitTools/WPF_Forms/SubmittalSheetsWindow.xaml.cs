@@ -703,6 +703,9 @@ namespace CircuitTools.WPF_Forms
             public event PropertyChangedEventHandler? PropertyChanged;
 
             private void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+
+            /// <summary>The short name the "Add parts" search matches: the part number.</summary>
+            public string Abbreviation => PartNo;
         }
     }
 }
