@@ -25,6 +25,16 @@ internal static class SubmittalBuilder
     internal static void CreateSubmittalBook()
     {
         SubmittalSettings settings = SettingsHelper.CurrentProjectSettings.Submittal;
+        List<Part> parts;
+        using (WorkingDbModel db = BlockExportHelper.CreateContext())
+            parts = Parts(db, settings);
+        // The user includes, omits and orders the parts on the submittal sheets screen first.
+        var rows = parts.Select(p => new CircuitTools.WPF_Forms.SubmittalSheetsWindow.SheetRow
+            { DeviceId = p.DeviceId, PartNo = p.PartNo, Description = p.Description, Manufacturer = p.Manufacturer }).ToList();
+        var window = new CircuitTools.WPF_Forms.SubmittalSheetsWindow(rows, new List<CircuitTools.WPF_Forms.SubmittalSheetsWindow.SheetRow>(), settings, false);
+        if (window.ShowDialog() != true)
+            return;
+        parts = window.Rows.Where(r => r.Include).Select(r => parts.First(p => p.DeviceId == r.DeviceId)).ToList();
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
             DefaultExt = ".pdf",
@@ -34,9 +44,6 @@ internal static class SubmittalBuilder
         };
         if (dialog.ShowDialog() != true)
             return;
-        List<Part> parts;
-        using (WorkingDbModel db = BlockExportHelper.CreateContext())
-            parts = Parts(db, settings);
         File.WriteAllBytes(dialog.FileName, BuildBook(zalrora.Runtime.Project.CurrentProjectName, parts, settings, DateTime.Now));
         if (settings.OpenWhenComplete)
             Process.Start(new ProcessStartInfo(dialog.FileName) { UseShellExecute = true });

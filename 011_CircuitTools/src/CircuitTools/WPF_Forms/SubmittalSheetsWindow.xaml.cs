@@ -242,7 +242,7 @@ namespace CircuitTools.WPF_Forms
             // Commits any open edit before rows are moved, as in MoveSelected.
             PartsGrid.CommitEdit(DataGridEditingUnit.Row, exitEditingMode: true);
 
-            var sorted = SubmittalPartOrder.Apply(Rows, r => r.DeviceId, r => r.PartNo, r => r.Manufacturer, Array.Empty<string>());
+            var sorted = SubmittalPartOrder.Apply(Rows, r => r.DeviceId, r => r.Manufacturer, r => r.PartNo, Array.Empty<string>());
             // Each pass moves the row that belongs at position i into place. Positions before i
             // are already final, so after sorted.Count passes the grid matches the sorted order.
             // For example, rows [C, A, B] sorted to [A, B, C] take two effective moves.
