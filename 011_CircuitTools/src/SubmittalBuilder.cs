@@ -34,6 +34,8 @@ internal static class SubmittalBuilder
         var window = new CircuitTools.WPF_Forms.SubmittalSheetsWindow(rows, new List<CircuitTools.WPF_Forms.SubmittalSheetsWindow.SheetRow>(), settings, false);
         if (window.ShowDialog() != true)
             return;
+        // The screen edits the project's submittal settings in place; they are kept for next time.
+        SettingsHelper.SaveProjectSettings(SettingsHelper.CurrentProjectSettings);
         parts = window.Rows.Where(r => r.Include).Select(r => parts.First(p => p.DeviceId == r.DeviceId)).ToList();
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
