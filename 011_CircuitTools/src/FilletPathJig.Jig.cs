@@ -227,7 +227,6 @@ internal sealed partial class FilletPathJig
         internal void SetNormal(Vector3d normal) => _normal = normal;
         internal double GetSweepAngle() => _sweepAngle;
         internal void SetSweepAngle(double sweepAngle) => _sweepAngle = sweepAngle;
-        internal bool GetIsFrontSideArc() => _isFrontSideArc;
         internal void SetIsFrontSideArc(bool isFrontSideArc) => _isFrontSideArc = isFrontSideArc;
     }
 }
