@@ -20,6 +20,13 @@ internal static class EntityVisibilityCache
 {
     private static readonly ConcurrentDictionary<ObjectId, bool> VisibilityById = new ConcurrentDictionary<ObjectId, bool>();
     private static readonly ConcurrentDictionary<ObjectId, byte> PendingIds = new ConcurrentDictionary<ObjectId, byte>();
+
+    /// <summary>Whether the overrules draw over this object: a database object the cache holds as visible.</summary>
+    internal static bool IsTracked(Autodesk.AutoCAD.Runtime.RXObject subject)
+        => subject is DBObject dbObject && VisibilityById.TryGetValue(dbObject.ObjectId, out bool visible) && visible;
+
+    /// <summary>The connection-status overrule's name for <see cref="IsTracked"/>.</summary>
+    internal static bool tem(Autodesk.AutoCAD.Runtime.RXObject subject) => IsTracked(subject);
 }
 
 internal static partial class CircuitLabelExporter
@@ -56,7 +63,8 @@ internal static partial class CircuitLabelExporter
                 _ = (from a in model.LockedAddresses
                      where a.CircuitId == id
                      select a).ExecuteDelete();
-                RebuildCircuitAddresses(model, document, projectCache, id, false);
+                CircuitTools.Data.CacheInvalidationHelper.InvalidateCacheAfterLockedAddressChanges(model, new List<Guid> { id });
+                LayoutCache.RefreshLabelCommandsShared(new List<Guid> { id }, null, null);
             }
         }
         string displayName = circuit.DisplayName;
@@ -75,5 +83,16 @@ internal static partial class CircuitLabelExporter
             devices = deviceRows,
             message = message
         }, JsonOptions);
+    }
+
+    /// <summary>One row per device of the circuit: its handle, its address label and whether its address is locked.</summary>
+    private static List<object> BuildDeviceList(ProjectCache projectCache, IDeviceAddressLabelGenerator labelGenerator, List<CircuitDevice> devices, LabelCache labelCache, List<LockedAddress> lockedAddresses, Guid circuitId)
+    {
+        return devices.Where(d => d.CircuitId == circuitId).Select(d => (object)new
+        {
+            handle = d.EntityHandle,
+            address = labelGenerator.GenerateDeviceAddressLabel(d.CircuitDeviceId),
+            locked = lockedAddresses.Any(a => a.CircuitDeviceId == d.CircuitDeviceId)
+        }).ToList();
     }
 }
