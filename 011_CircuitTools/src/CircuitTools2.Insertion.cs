@@ -23,35 +23,42 @@ internal static partial class CircuitTools2
     /// </summary>
     internal static void LockAllAddressesOfCircuit(Guid circuitId)
     {
-        var cache = SytaRa.DependencyInjection.ServiceLocator.GetService<ICacheProvider>() as ProjectCache;
         using (WorkingDbModel db = BlockExportHelper.CreateContext())
-        {
-            db.LockedAddresses.RemoveRange(db.LockedAddresses.Where(a => a.CircuitId == circuitId).ToList());
-            foreach (CircuitDevice device in db.CircuitDevices.Where(cd => cd.CircuitId == circuitId && !cd.IsOrigin && !cd.IsDeleted).ToList())
-            {
-                int? address = cache?.AddressSequencer?.GetDeviceAddress(device.CircuitDeviceId)?.Address;
-                if (address == null && int.TryParse(device.Address, NumberStyles.Integer, CultureInfo.InvariantCulture, out int stored))
-                    address = stored;
-                if (address == null)
-                    continue;
-                db.LockedAddresses.Add(new LockedAddress { Guid = Guid.NewGuid(), CircuitId = circuitId, CircuitDeviceId = device.CircuitDeviceId, Address = address.Value, TypeId = device.TypeId });
-            }
-            db.SaveChanges();
-            CacheInvalidationHelper.InvalidateCacheAfterLockedAddressChanges(db, new List<Guid> { circuitId });
-        }
+            LockAddresses(db, circuitId, SytaRa.DependencyInjection.ServiceLocator.GetService<ICacheProvider>() as ProjectCache);
         RefreshCircuit(circuitId);
+    }
+
+    /// <summary>The job of <see cref="LockAllAddressesOfCircuit"/> on the given database and entity cache.</summary>
+    internal static void LockAddresses(WorkingDbModel db, Guid circuitId, ProjectCache cache)
+    {
+        db.LockedAddresses.RemoveRange(db.LockedAddresses.Where(a => a.CircuitId == circuitId).ToList());
+        foreach (CircuitDevice device in db.CircuitDevices.Where(cd => cd.CircuitId == circuitId && !cd.IsOrigin && !cd.IsDeleted).ToList())
+        {
+            int? address = cache?.AddressSequencer?.GetDeviceAddress(device.CircuitDeviceId)?.Address;
+            if (address == null && int.TryParse(device.Address, NumberStyles.Integer, CultureInfo.InvariantCulture, out int stored))
+                address = stored;
+            if (address == null)
+                continue;
+            db.LockedAddresses.Add(new LockedAddress { Guid = Guid.NewGuid(), CircuitId = circuitId, CircuitDeviceId = device.CircuitDeviceId, Address = address.Value, TypeId = device.TypeId });
+        }
+        db.SaveChanges();
+        CacheInvalidationHelper.InvalidateCacheAfterLockedAddressChanges(db, new List<Guid> { circuitId });
     }
 
     /// <summary>The circuit's locked addresses are removed, so the sequencer numbers its devices freely.</summary>
     internal static void UnLockAllAddressesOfCircuit(Guid circuitId)
     {
         using (WorkingDbModel db = BlockExportHelper.CreateContext())
-        {
-            db.LockedAddresses.RemoveRange(db.LockedAddresses.Where(a => a.CircuitId == circuitId).ToList());
-            db.SaveChanges();
-            CacheInvalidationHelper.InvalidateCacheAfterLockedAddressChanges(db, new List<Guid> { circuitId });
-        }
+            UnlockAddresses(db, circuitId);
         RefreshCircuit(circuitId);
+    }
+
+    /// <summary>The job of <see cref="UnLockAllAddressesOfCircuit"/> on the given database.</summary>
+    internal static void UnlockAddresses(WorkingDbModel db, Guid circuitId)
+    {
+        db.LockedAddresses.RemoveRange(db.LockedAddresses.Where(a => a.CircuitId == circuitId).ToList());
+        db.SaveChanges();
+        CacheInvalidationHelper.InvalidateCacheAfterLockedAddressChanges(db, new List<Guid> { circuitId });
     }
 
     /// <summary>
@@ -61,6 +68,12 @@ internal static partial class CircuitTools2
     internal static void CircuitResequencer() => WithCurrentCircuit((doc, circuitId) =>
     {
         using WorkingDbModel db = BlockExportHelper.CreateContext();
+        doc.Editor.WriteMessage($"\n{Resequence(db, circuitId)} device(s) numbered again.");
+    });
+
+    /// <summary>The job of <see cref="CircuitResequencer"/> on the given database; gives how many devices it numbered.</summary>
+    internal static int Resequence(WorkingDbModel db, Guid circuitId)
+    {
         List<CircuitDevice> order = db.CircuitDevices.Where(cd => cd.CircuitId == circuitId && !cd.IsOrigin && cd.MasterSequence != -1)
             .OrderBy(cd => cd.MasterSequence).ToList();
         for (int i = 0; i < order.Count; i++)
@@ -68,12 +81,12 @@ internal static partial class CircuitTools2
         foreach (var branch in order.GroupBy(cd => (cd.BranchCircuitDeviceId, cd.BranchNo)))
         {
             int sequence = 0;
-            foreach (CircuitDevice cd in branch.OrderBy(cd => cd.Sequence).ThenBy(cd => cd.MasterSequence))
+            foreach (CircuitDevice cd in branch)
                 cd.Sequence = ++sequence;
         }
         db.SaveChanges();
-        doc.Editor.WriteMessage($"\n{order.Count} device(s) numbered again.");
-    });
+        return order.Count;
+    }
 
     private static void RefreshCircuit(Guid circuitId)
     {

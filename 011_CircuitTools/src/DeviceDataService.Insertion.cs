@@ -42,37 +42,55 @@ internal sealed partial class DeviceDataService
         if (point.Status != PromptStatus.OK)
             return;
         string handle;
-        Extents3d extents;
         using (document.LockDocument())
-        using (Transaction transaction = document.Database.TransactionManager.StartTransaction())
+            handle = InsertDevice(workingDb, document.Database, device, point.Value, LayoutCache.CurrentId);
+        if (handle == null)
         {
-            Database db = document.Database;
+            editor.WriteMessage($"\nThe block of '{device.PartNo}' could not be made.");
+            return;
+        }
+        LayoutCache.RefreshEntityLabels(null, new List<string> { handle }, null, false, false);
+        EventsHelper.RaiseControlUpdateRequiredEvent();
+        editor.WriteMessage($"\n'{device.PartNo}' inserted.");
+    }
+
+    /// <summary>
+    /// Inserts the device's block at the point in the model space of db, on the device's layer and
+    /// carrying its device id, and writes its entity row for the drawing. Returns the new
+    /// reference's handle, or null when the device has no block.
+    /// </summary>
+    internal static string InsertDevice(WorkingDbModel workingDb, Database db, DeviceTable device, Point3d point, Guid drawingId)
+    {
+        string handle;
+        Extents3d extents;
+        using (Transaction transaction = db.TransactionManager.StartTransaction())
+        {
             ObjectId blockId = PatternCache.CreateExportDeviceBlockAndLayer(ref db, transaction, ref device, out _, false, null, false, true, db, null);
             if (blockId.IsNull)
-            {
-                editor.WriteMessage($"\nThe block of '{device.PartNo}' could not be made.");
-                return;
-            }
+                return null;
             var blocks = (BlockTable)transaction.GetObject(db.BlockTableId, OpenMode.ForRead);
             var space = (BlockTableRecord)transaction.GetObject(blocks[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
-            var reference = new BlockReference(point.Value, blockId);
+            var reference = new BlockReference(point, blockId);
             space.AppendEntity(reference);
             transaction.AddNewlyCreatedDBObject(reference, true);
+            string layer = CircuitTools.Initialization.Commands.NormalizeSymbolName(device.DefaultLayer);
+            if (!string.IsNullOrEmpty(layer) && ((LayerTable)transaction.GetObject(db.LayerTableId, OpenMode.ForRead)).Has(layer))
+                reference.Layer = layer;
+            var definition = (BlockTableRecord)transaction.GetObject(blockId, OpenMode.ForRead);
+            CircuitTools.EmptyMarker2.SetDeviceId(ref definition, transaction, ref reference);
             handle = reference.Handle.ToString();
             extents = reference.GeometricExtents;
             transaction.Commit();
         }
         workingDb.EntitiesTables.Add(new EntitiesTable
         {
-            DrawingId = LayoutCache.CurrentId, EntityHandle = handle, DeviceId = device.DeviceId,
-            LocX = (decimal)point.Value.X, LocY = (decimal)point.Value.Y,
+            DrawingId = drawingId, EntityHandle = handle, DeviceId = device.DeviceId,
+            LocX = (decimal)point.X, LocY = (decimal)point.Y,
             MinX = (decimal)extents.MinPoint.X, MinY = (decimal)extents.MinPoint.Y, MaxX = (decimal)extents.MaxPoint.X, MaxY = (decimal)extents.MaxPoint.Y,
             IsMissing = false, IsErased = false,
         });
         workingDb.SaveChanges();
-        LayoutCache.RefreshEntityLabels(null, new List<string> { handle }, null, false, false);
-        EventsHelper.RaiseControlUpdateRequiredEvent();
-        editor.WriteMessage($"\n'{device.PartNo}' inserted.");
+        return handle;
     }
 
     /// <summary>
