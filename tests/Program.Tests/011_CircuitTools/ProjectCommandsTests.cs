@@ -97,6 +97,118 @@ public class ProjectCommandsTests
         }
     }
 
+    /// <summary>
+    /// atduplicate_project_drawing after the file copy: the copy's id gets its own copy of the
+    /// source drawing's rows, every reference pointing at the copied circuit, limit, device type,
+    /// branch device and segment; the source's rows stay.
+    /// </summary>
+    [Fact]
+    public void A_duplicated_drawing_gets_its_own_copy_of_the_rows()
+    {
+        Guid source = Guid.NewGuid(), copy = Guid.NewGuid();
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        using var db = new DrawingRowsModel(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlite(connection).Options);
+        db.Database.EnsureCreated();
+        var type = new DeviceType { DeviceTypeId = Guid.NewGuid(), DeviceId = Guid.NewGuid(), DrawingId = source, EntityHandle = "2A" };
+        var circuit = new Circuit { CircuitId = Guid.NewGuid(), DrawingId = source, EntityHandle = "1F", CircuitName = "SLC 1" };
+        var limit = new CircuitLimit { LimitId = Guid.NewGuid(), CircuitId = circuit.CircuitId };
+        var origin = new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = circuit.CircuitId, DrawingId = source, EntityHandle = "1F", IsOrigin = true };
+        var device = new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = circuit.CircuitId, DrawingId = source, EntityHandle = "2A", DeviceTypeId = type.DeviceTypeId, LimitId = limit.LimitId, BranchCircuitDeviceId = origin.CircuitDeviceId };
+        var segment = new SegmentTable { SegmentId = Guid.NewGuid(), DrawingId = source, EntityHandle = "S1" };
+        db.EntitiesTables.AddRange(new EntitiesTable { DrawingId = source, EntityHandle = "1F", DeviceId = Guid.NewGuid() }, new EntitiesTable { DrawingId = source, EntityHandle = "2A", DeviceId = type.DeviceId });
+        db.AddRange(type, circuit, limit, origin, device, segment);
+        db.PreviousSegmentsTables.Add(new PreviousSegmentsTable { Id = Guid.NewGuid(), CircuitDeviceId = device.CircuitDeviceId, SegmentId = segment.SegmentId, CircuitId = circuit.CircuitId });
+        db.SaveChanges();
+
+        Assert.True(db.DuplicateDrawing(source, copy).Success);
+
+        db.ChangeTracker.Clear();
+        var newCircuit = db.Circuits.Single(c => c.DrawingId == copy);
+        var copied = db.CircuitDevices.Where(d => d.DrawingId == copy).ToList();
+        var newDevice = copied.Single(d => d.EntityHandle == "2A");
+        Assert.NotEqual(circuit.CircuitId, newCircuit.CircuitId);
+        Assert.All(copied, d => Assert.Equal(newCircuit.CircuitId, d.CircuitId));
+        Assert.Equal(copied.Single(d => d.IsOrigin).CircuitDeviceId, newDevice.BranchCircuitDeviceId);
+        Assert.Equal(db.DeviceTypes.Single(t => t.DrawingId == copy).DeviceTypeId, newDevice.DeviceTypeId);
+        Assert.Equal(db.CircuitLimits.Single(l => l.CircuitId == newCircuit.CircuitId).LimitId, newDevice.LimitId);
+        Assert.Equal(db.SegmentTables.Single(s => s.DrawingId == copy).SegmentId, db.PreviousSegmentsTables.Single(p => p.CircuitDeviceId == newDevice.CircuitDeviceId).SegmentId);
+        Assert.Equal(2, db.EntitiesTables.Count(e => e.DrawingId == copy));
+        Assert.Equal(2, db.CircuitDevices.Count(d => d.DrawingId == source && d.CircuitId == circuit.CircuitId));
+    }
+
+    /// <summary>
+    /// atupdate_project's circuit check after the parts window: a placed device whose device has a
+    /// circuit template gets that circuit, with its limit row and its origin device; a circuit of
+    /// a template that is gone is removed; checking again adds nothing.
+    /// </summary>
+    [Fact]
+    public void Circuit_check_gives_placed_devices_their_template_circuits_once()
+    {
+        Guid drawing = Guid.NewGuid(), device = Guid.NewGuid(), group = Guid.NewGuid();
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        using var db = new DrawingRowsModel(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlite(connection).Options);
+        db.Database.EnsureCreated();
+        var template = new CircuitTemplate { CircuitTemplateId = Guid.NewGuid(), CircuitTemplateGroupId = group, CircuitName = "NAC" };
+        var limitTemplate = new CircuitLimitTemplate { LimitTemplateId = Guid.NewGuid(), CircuitTemplateId = template.CircuitTemplateId, UnitLoadLimit = 5 };
+        db.AddRange(template, limitTemplate, new CircuitTemplateDevice { CircuitTemplateDeviceId = Guid.NewGuid(), DeviceId = device, CircuitTemplateGroupId = group },
+            new EntitiesTable { DrawingId = drawing, EntityHandle = "3C", DeviceId = device },
+            new Circuit { CircuitId = Guid.NewGuid(), CircuitTemplateId = Guid.NewGuid(), DrawingId = drawing, EntityHandle = "3C" });
+        db.SaveChanges();
+
+        Assert.True(db.ValidateCircuit().Success);
+        Assert.True(db.ValidateCircuit().Success);
+
+        db.ChangeTracker.Clear();
+        var circuit = db.Circuits.Single();
+        Assert.Equal((template.CircuitTemplateId, "NAC", drawing, "3C"), (circuit.CircuitTemplateId!.Value, circuit.CircuitName, circuit.DrawingId!.Value, circuit.EntityHandle));
+        var limit = db.CircuitLimits.Single();
+        Assert.Equal((circuit.CircuitId, limitTemplate.LimitTemplateId, 5m), (limit.CircuitId, limit.LimitTemplateId!.Value, limit.UnitLoadLimit!.Value));
+        var origin = db.CircuitDevices.Single();
+        Assert.Equal((circuit.CircuitId, true, "3C", device), (origin.CircuitId, origin.IsOrigin, origin.EntityHandle, origin.DeviceId));
+    }
+
+    /// <summary>
+    /// The working database with a drawing's rows and the circuit templates alone, and only the
+    /// relations the duplication follows (segment labels, circuit limits and devices, device path
+    /// segments).
+    /// </summary>
+    private sealed class DrawingRowsModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
+    {
+        private static readonly Dictionary<Type, string[]> Keys = new()
+        {
+            [typeof(EntitiesTable)] = new[] { "DrawingId", "EntityHandle" }, [typeof(EntityPropertiesTable)] = new[] { "EntityPropertyId" },
+            [typeof(SegmentTable)] = new[] { "SegmentId" }, [typeof(LabelTable)] = new[] { "LabelId" }, [typeof(SegmentType)] = new[] { "SegmentTypeId" },
+            [typeof(DeviceType)] = new[] { "DeviceTypeId" }, [typeof(Circuit)] = new[] { "CircuitId" }, [typeof(AssemblyConfiguration)] = new[] { "AssemblyConfigurationId" },
+            [typeof(CircuitLimit)] = new[] { "LimitId" }, [typeof(CircuitDevice)] = new[] { "CircuitDeviceId" }, [typeof(PreviousSegmentsTable)] = new[] { "Id" },
+            [typeof(SegmentCircuits)] = new[] { "SegmentCircuitId" }, [typeof(CircuitTemplate)] = new[] { "CircuitTemplateId" },
+            [typeof(CircuitLimitTemplate)] = new[] { "LimitTemplateId" }, [typeof(CircuitTemplateDevice)] = new[] { "CircuitTemplateDeviceId" },
+        };
+        private static readonly string[] Followed = { "SegmentTable.LabelTables", "LabelTable.SegmentTable", "Circuit.CircuitLimits", "CircuitLimit.Circuit",
+            "Circuit.CircuitDevices", "CircuitDevice.Circuit", "CircuitDevice.PreviousSegmentsTables", "PreviousSegmentsTable.CircuitDevice" };
+
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            WorkingModelParts.KeepOnly(modelBuilder, Keys.Keys.ToArray());
+            foreach (var (type, key) in Keys)
+            {
+                var entity = modelBuilder.Entity(type);
+                entity.HasKey(key);
+                foreach (var property in type.GetProperties().Where(p => p.CanWrite))
+                {
+                    var target = property.PropertyType.IsGenericType ? property.PropertyType.GetGenericArguments()[0] : property.PropertyType;
+                    if (property.Name == "PanelName" || target.Namespace == typeof(Circuit).Namespace && target.IsClass && !Followed.Contains(type.Name + "." + property.Name))
+                        entity.Ignore(property.Name);
+                }
+            }
+            modelBuilder.Entity<SegmentTable>().HasMany(s => s.LabelTables).WithOne(l => l.SegmentTable).HasForeignKey(l => l.SegmentId);
+            modelBuilder.Entity<Circuit>().HasMany(c => c.CircuitLimits).WithOne(l => l.Circuit).HasForeignKey(l => l.CircuitId);
+            modelBuilder.Entity<Circuit>().HasMany(c => c.CircuitDevices).WithOne(d => d.Circuit).HasForeignKey(d => d.CircuitId);
+            modelBuilder.Entity<CircuitDevice>().HasMany(d => d.PreviousSegmentsTables).WithOne(p => p.CircuitDevice).HasForeignKey(p => p.CircuitDeviceId);
+        }
+    }
+
     /// <summary>The working database with the project info, its codes and its revisions alone.</summary>
     private sealed class PropertiesModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
