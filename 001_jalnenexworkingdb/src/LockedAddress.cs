@@ -26,8 +26,6 @@ public class LockedAddress
 
     public Guid? TypeId { get; set; }
 
-    public Guid? NewCircuitId { get; set; }
-
     public virtual LimitType LimitType { get; set; }
 
     public virtual CircuitDevice CircuitDevice { get; set; }

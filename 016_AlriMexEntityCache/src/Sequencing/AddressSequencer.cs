@@ -64,13 +64,13 @@ public class AddressSequencer
             .GroupBy(cl => cl.Entity.CircuitId)
             .ToDictionary(g => g.Key, g => g.ToList());
 
-        // Group locked addresses by NEW_CIRCUIT_ID
+        // Group locked addresses by circuit device
         var allLockedAddresses = _cache.LockedAddresses.GetAll();
-        // Only the first locked address per new circuit ID is kept. Any further lock under the
+        // Only the first locked address per circuit device is kept. Any further lock under the
         // same ID is not seen through this lookup.
         _cachedLockedAddresses = allLockedAddresses
-            .Where(la => la.Entity.NewCircuitId.HasValue)
-            .GroupBy(la => la.Entity.NewCircuitId!.Value)
+            .Where(la => la.Entity.CircuitDeviceId.HasValue)
+            .GroupBy(la => la.Entity.CircuitDeviceId!.Value)
             .ToDictionary(g => g.Key, g => g.First());
         
         // Build handle dictionary for O(1) lookups
@@ -119,7 +119,7 @@ public class AddressSequencer
     {
         if (_cachedLockedAddresses != null && _cachedLockedAddresses.TryGetValue(circuitId, out var la))
             return la?.Entity;
-        return _cache.LockedAddresses.GetAll().FirstOrDefault(la => la.Entity.NewCircuitId == circuitId)?.Entity;
+        return _cache.LockedAddresses.GetAll().FirstOrDefault(la => la.Entity.CircuitDeviceId == circuitId)?.Entity;
     }
 
     /// <summary>
@@ -1017,7 +1017,7 @@ public class AddressSequencer
     private void CollectLockedUsedAddresses(Guid circuitId, List<AddressTriplet> usedAddresses)
     {
         var lockedAddressesForCircuit = _cache.LockedAddresses.GetAll()
-            .Where(la => la.Entity.NewCircuitId == circuitId)
+            .Where(la => la.Entity.CircuitId == circuitId)
             .ToList();
 
         if (lockedAddressesForCircuit.Any())
@@ -1028,8 +1028,6 @@ public class AddressSequencer
         foreach (var lockedAddressEntry in lockedAddressesForCircuit)
         {
             var lockedAddress = lockedAddressEntry.Entity;
-            // The reservation keeps the lock's own CircuitId rather than the new circuit ID. For a
-            // non-passthrough type it blocks addresses here only when the two IDs match.
             usedAddresses.Add(new AddressTriplet
             {
                 CircuitId = lockedAddress.CircuitId,

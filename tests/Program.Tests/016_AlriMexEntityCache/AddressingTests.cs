@@ -28,7 +28,7 @@ public class AddressingTests
         return cd;
     }
 
-    private static async Task<(ProjectCache Cache, CircuitDevice[] Devices)> SmallCircuitAsync(bool oddOnly)
+    private static async Task<(ProjectCache Cache, CircuitDevice[] Devices)> SmallCircuitAsync(bool oddOnly, int? firstDeviceLockedAt = null)
     {
         var cache = new ProjectCache(Microsoft.Extensions.Options.Options.Create(new CacheConfiguration
         {
@@ -39,6 +39,11 @@ public class AddressingTests
         cache.DeviceTypes.Add(DeviceTypeId, new DeviceType { DeviceTypeId = DeviceTypeId, TypeId = LimitTypeId, ShowLabel = true, LabelFormat = "[CKT][D][ADDR]" });
         cache.Options.Add(1, new Option { OptionId = 1, Delimiter = "-" });
         var devices = new[] { Device(cache, "A3", 2), Device(cache, "A1", 0), Device(cache, "A2", 1), Device(cache, "X", 3, isDeleted: true) };
+        if (firstDeviceLockedAt is int address)
+        {
+            var locked = new LockedAddress { Guid = Guid.NewGuid(), CircuitId = CircuitId, CircuitDeviceId = devices[0].CircuitDeviceId, Address = address, TypeId = LimitTypeId };
+            cache.LockedAddresses.Add(locked.Guid, locked);
+        }
 
         using var db = new WorkingDbModel(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlite("Data Source=:memory:").Options);
         await cache.InitializeAsync(db);
@@ -54,6 +59,16 @@ public class AddressingTests
         Assert.Equal(3, cache.AddressSequencer.GetDeviceAddress(d[2].CircuitDeviceId)?.Address);
         Assert.Equal(5, cache.AddressSequencer.GetDeviceAddress(d[0].CircuitDeviceId)?.Address);
         Assert.Null(cache.AddressSequencer.GetDeviceAddress(d[3].CircuitDeviceId));
+    }
+
+    [Fact]
+    public async Task Sequencer_KeepsALockedDevicesAddressAndNumbersTheOthersAroundIt()
+    {
+        var (cache, d) = await SmallCircuitAsync(oddOnly: false, firstDeviceLockedAt: 1);
+
+        Assert.Equal(1, cache.AddressSequencer!.GetDeviceAddress(d[0].CircuitDeviceId)?.Address);
+        Assert.Equal(2, cache.AddressSequencer.GetDeviceAddress(d[1].CircuitDeviceId)?.Address);
+        Assert.Equal(3, cache.AddressSequencer.GetDeviceAddress(d[2].CircuitDeviceId)?.Address);
     }
 
     [Fact]
