@@ -2,48 +2,81 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
-using AlriMex.Infrastructure.Database;
 using jalnenex.Dialogs;
-using jalnenex.projectdb;
 using jalnenex.workingdb;
 using Microsoft.EntityFrameworkCore;
 
 internal sealed partial class LayoutCache
 {
-    /// <summary>The working database's validation rows of the current drawing.</summary>
+    /// <summary>
+    /// The validation rows of the current drawing's modified entities: for each working-database
+    /// entity row of the drawing, what the active drawing shows of it (an erased row when its handle
+    /// names no live entity; else its block's position and extents), given only where that
+    /// disagrees with the stored row.
+    /// </summary>
     internal static List<EntityValidationTable> LoadValidationTables(JalnenexProgressDialog progress)
     {
-        using var workingDb = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
-        return workingDb.EntityValidationTables.AsNoTracking().Where(t => t.DrawingId == CurrentId).ToList();
+        var document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+        if (document == null)
+            return new List<EntityValidationTable>();
+        using WorkingDbModel workingDb = BlockExportHelper.CreateContext();
+        return LoadValidationTables(workingDb, document.Database, CurrentId);
+    }
+
+    internal static List<EntityValidationTable> LoadValidationTables(WorkingDbModel workingDb, Database database, Guid drawingId)
+    {
+        var modified = new List<EntityValidationTable>();
+        using Transaction transaction = database.TransactionManager.StartTransaction();
+        foreach (EntitiesTable entity in workingDb.EntitiesTables.AsNoTracking().Where(e => e.DrawingId == drawingId).ToList())
+        {
+            var row = new EntityValidationTable { DrawingId = drawingId, EntityHandle = entity.EntityHandle, DeviceId = entity.DeviceId, EntityType = "Entity", IsErased = true };
+            if (long.TryParse(entity.EntityHandle, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long value)
+                && database.TryGetObjectId(new Handle(value), out ObjectId id) && !id.IsNull && !id.IsErased)
+            {
+                row.IsErased = false;
+                if (transaction.GetObject(id, OpenMode.ForRead) is BlockReference block)
+                {
+                    Extents3d extents = block.Bounds ?? new Extents3d(block.Position, block.Position);
+                    (row.LocX, row.LocY) = ((decimal)block.Position.X, (decimal)block.Position.Y);
+                    (row.MinX, row.MinY, row.MaxX, row.MaxY) = ((decimal)extents.MinPoint.X, (decimal)extents.MinPoint.Y, (decimal)extents.MaxPoint.X, (decimal)extents.MaxPoint.Y);
+                }
+            }
+            bool moved = row.LocX.HasValue && new[] { (entity.LocX, row.LocX), (entity.LocY, row.LocY), (entity.MinX, row.MinX), (entity.MinY, row.MinY), (entity.MaxX, row.MaxX), (entity.MaxY, row.MaxY) }
+                .Any(p => Math.Abs(p.Item1 - p.Item2.Value) > 0.0001m);
+            if (moved || row.IsErased != (entity.IsErased == true || entity.IsMissing == true))
+                modified.Add(row);
+        }
+        transaction.Commit();
+        return modified;
     }
 
     /// <summary>
-    /// Checks each validation row of the current drawing against the active drawing: a row whose
-    /// handle no longer names a live entity is marked erased, one whose entity is back is marked
-    /// live, and only changed rows are saved.
+    /// Writes the validation rows into the working database's entity rows: an erased row marks its
+    /// entity erased and missing, a live one clears both marks and stores the position and extents
+    /// the drawing shows.
     /// </summary>
     internal static void ValidateEntities(List<EntityValidationTable> validationTables, JalnenexProgressDialog progress, bool unusedFlag)
     {
-        var document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-        if (document == null || validationTables == null)
+        if (validationTables == null || validationTables.Count == 0)
             return;
-        Database database = document.Database;
-        var changed = new List<EntityValidationTable>();
-        foreach (var row in validationTables.Where(t => t.DrawingId == CurrentId))
+        using WorkingDbModel workingDb = BlockExportHelper.CreateContext();
+        ValidateEntities(workingDb, validationTables);
+    }
+
+    internal static int ValidateEntities(WorkingDbModel workingDb, List<EntityValidationTable> validationTables)
+    {
+        var rows = new Dictionary<(Guid, string), EntityValidationTable>();
+        foreach (EntityValidationTable row in validationTables)
+            rows[(row.DrawingId, row.EntityHandle)] = row;
+        List<Guid> drawings = rows.Keys.Select(k => k.Item1).Distinct().ToList();
+        foreach (EntitiesTable entity in workingDb.EntitiesTables.Where(e => drawings.Contains(e.DrawingId)).ToList())
         {
-            bool live = long.TryParse(row.EntityHandle, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long value)
-                && database.TryGetObjectId(new Handle(value), out ObjectId id)
-                && !id.IsNull && !id.IsErased;
-            if (row.IsErased == live)
-            {
-                row.IsErased = !live;
-                changed.Add(row);
-            }
+            if (!rows.TryGetValue((entity.DrawingId, entity.EntityHandle), out EntityValidationTable row))
+                continue;
+            entity.IsErased = entity.IsMissing = row.IsErased;
+            if (row.LocX.HasValue)
+                (entity.LocX, entity.LocY, entity.MinX, entity.MinY, entity.MaxX, entity.MaxY) = (row.LocX.Value, row.LocY ?? 0m, row.MinX ?? 0m, row.MinY ?? 0m, row.MaxX ?? 0m, row.MaxY ?? 0m);
         }
-        if (changed.Count == 0)
-            return;
-        using var workingDb = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
-        workingDb.EntityValidationTables.UpdateRange(changed);
-        workingDb.SaveChanges();
+        return workingDb.SaveChanges();
     }
 }
