@@ -15,12 +15,16 @@ internal sealed partial class LayoutCache
 {
     /// <summary>
     /// Applies the purge: every erased or missing device row of the project is deleted with its
-    /// circuit memberships, except those of <paramref name="keep"/> (drawing id, entity handle).
+    /// circuit memberships, except those of <paramref name="keep"/> (drawing id, entity handle)
+    /// and those whose block the restore step brought back into the active drawing.
     /// Returns how many device rows were deleted.
     /// </summary>
     internal static int SaveGeneralMtoMapAndCadTables(IReadOnlyCollection<(Guid LayoutInstanceId, string TableName)> keep)
     {
         using WorkingDbModel workingDb = BlockExportHelper.CreateContext();
+        var document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+        if (document != null)
+            ValidateEntities(workingDb, LoadValidationTables(workingDb, document.Database, CurrentId));
         return PurgeEntities(workingDb, keep);
     }
 

@@ -39,8 +39,38 @@ public class ValidationCommandsTests
         Assert.Empty(LayoutCache.LoadValidationTables(db, drawing, Drawing));
     }
 
-    private static EntitiesTable Row(string handle, decimal x, decimal y, bool erased = false) =>
-        new() { DrawingId = Drawing, EntityHandle = handle, DeviceId = Guid.NewGuid(), LocX = x, LocY = y, MinX = x - 1, MinY = y - 1, MaxX = x + 1, MaxY = y + 1, IsErased = erased, IsMissing = erased };
+
+    /// <summary>
+    /// atdelete_orphans: the devices whose blocks were erased are found by the validation, offered
+    /// for purge grouped by part number, and deleted with their circuit membership, except the
+    /// group the user keeps; the live device stays.
+    /// </summary>
+    [Fact]
+    public void Orphans_found_by_the_validation_are_purged_except_the_kept_group()
+    {
+        var drawing = new Database(true, false);
+        string horn = Block(drawing, new Point3d(0, 0, 0)), smoke = Block(drawing, new Point3d(5, 0, 0)), live = Block(drawing, new Point3d(9, 0, 0));
+        Erase(drawing, horn);
+        Erase(drawing, smoke);
+        using var connection = Open(out var db);
+        Guid hornDevice = Guid.NewGuid(), smokeDevice = Guid.NewGuid();
+        db.DeviceTables.AddRange(new DeviceTable { DeviceId = hornDevice, PartNo = "HORN" }, new DeviceTable { DeviceId = smokeDevice, PartNo = "SMOKE" });
+        db.EntitiesTables.AddRange(Row(horn, 0, 0, device: hornDevice), Row(smoke, 5, 0, device: smokeDevice), Row(live, 9, 0, device: smokeDevice));
+        db.CircuitDevices.Add(new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = Guid.NewGuid(), DrawingId = Drawing, EntityHandle = smoke });
+        db.SaveChanges();
+
+        LayoutCache.ValidateEntities(db, LayoutCache.LoadValidationTables(db, drawing, Drawing));
+        var groups = CircuitTools.Data.PurgePreviewHelper.BuildPreview(db, Drawing);
+        Assert.Equal(new[] { "HORN", "SMOKE" }, groups.Select(g => g.PartNo).Order());
+        var kept = groups.Single(g => g.PartNo == "HORN").Entities;
+        Assert.Equal(1, LayoutCache.PurgeEntities(db, kept));
+
+        Assert.Equal(new[] { horn, live }.Order(), db.EntitiesTables.AsNoTracking().Select(e => e.EntityHandle).ToList().Order());
+        Assert.Empty(db.CircuitDevices.AsNoTracking());
+    }
+
+    private static EntitiesTable Row(string handle, decimal x, decimal y, bool erased = false, Guid? device = null) =>
+        new() { DrawingId = Drawing, EntityHandle = handle, DeviceId = device ?? Guid.NewGuid(), LocX = x, LocY = y, MinX = x - 1, MinY = y - 1, MaxX = x + 1, MaxY = y + 1, IsErased = erased, IsMissing = erased };
 
     /// <summary>A device block (a 2 by 2 square about its base point) inserted at the point; its handle.</summary>
     private static string Block(Database drawing, Point3d at)
@@ -76,16 +106,25 @@ public class ValidationCommandsTests
         return connection;
     }
 
-    /// <summary>The working database with drawing entities alone.</summary>
+    /// <summary>The working database with drawing entities, circuit devices and what the purge preview reads.</summary>
     private sealed class EntitiesModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
-            WorkingModelParts.KeepOnly(modelBuilder, typeof(EntitiesTable));
+            Type[] kept = { typeof(EntitiesTable), typeof(CircuitDevice), typeof(Circuit), typeof(AssemblyConfiguration), typeof(DeviceTable), typeof(Drawing) };
+            WorkingModelParts.KeepOnly(modelBuilder, kept);
+            // The tables stand alone: every navigation between them is left out.
+            foreach (var type in kept)
+                foreach (var property in type.GetProperties().Where(p => kept.Contains(p.PropertyType) || kept.Contains(p.PropertyType.GetGenericArguments().FirstOrDefault())))
+                    modelBuilder.Entity(type).Ignore(property.Name);
+            modelBuilder.Entity<DeviceTable>().HasKey(d => d.DeviceId);
+            modelBuilder.Entity<Drawing>().HasKey(d => d.DrawingId);
+            modelBuilder.Entity<Circuit>().HasKey(c => c.CircuitId);
+            modelBuilder.Entity<AssemblyConfiguration>().HasKey(a => a.AssemblyConfigurationId);
+            modelBuilder.Entity<CircuitDevice>().HasKey(d => d.CircuitDeviceId);
             modelBuilder.Entity<EntitiesTable>(e =>
             {
                 e.HasKey(t => new { t.DrawingId, t.EntityHandle });
-                e.Ignore(t => t.CircuitDevices);
                 e.Ignore(t => t.PanelName);
             });
         }
