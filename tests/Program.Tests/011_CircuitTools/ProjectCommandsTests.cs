@@ -170,9 +170,40 @@ public class ProjectCommandsTests
     }
 
     /// <summary>
-    /// The working database with a drawing's rows and the circuit templates alone, and only the
-    /// relations the duplication follows (segment labels, circuit limits and devices, device path
-    /// segments).
+    /// atupdate_project's device-type check: an unlocked device type takes its template's changed
+    /// values, and the circuit devices of that type follow its new type; a device type whose
+    /// device left the template group goes.
+    /// </summary>
+    [Fact]
+    public void Device_type_check_refreshes_stale_types_and_drops_orphans()
+    {
+        Guid group = Guid.NewGuid(), device = Guid.NewGuid(), newType = Guid.NewGuid();
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        using var db = new DrawingRowsModel(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlite(connection).Options);
+        db.Database.EnsureCreated();
+        var template = new DeviceTypeTemplate { DeviceTypeTemplateId = Guid.NewGuid(), DeviceTypeTemplateGroupId = group, Name = "Horn Strobe", TypeId = newType };
+        var stale = new DeviceType { DeviceTypeId = Guid.NewGuid(), DeviceId = device, DeviceTypeTemplateId = template.DeviceTypeTemplateId, Name = "Horn", TypeId = Guid.NewGuid() };
+        var circuit = new Circuit { CircuitId = Guid.NewGuid() };
+        db.AddRange(template, stale, circuit, new DeviceTypeTemplateGroup { DeviceTypeTemplateGroupId = group },
+            new DeviceTypeTemplateDevice { DeviceTypeTemplateDeviceId = Guid.NewGuid(), DeviceId = device, DeviceTypeTemplateGroupId = group },
+            new DeviceType { DeviceTypeId = Guid.NewGuid(), DeviceId = Guid.NewGuid(), DeviceTypeTemplateId = template.DeviceTypeTemplateId },
+            new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = circuit.CircuitId, EntityHandle = "4D", DeviceTypeId = stale.DeviceTypeId, TypeId = stale.TypeId });
+        db.SaveChanges();
+
+        var result = db.ValidateDeviceType();
+
+        Assert.Equal((true, 1), (result.Success, result.RecordsAffected));
+        db.ChangeTracker.Clear();
+        var kept = db.DeviceTypes.Single();
+        Assert.Equal((stale.DeviceTypeId, "Horn Strobe", newType), (kept.DeviceTypeId, kept.Name, kept.TypeId!.Value));
+        Assert.Equal(newType, db.CircuitDevices.Single().TypeId);
+    }
+
+    /// <summary>
+    /// The working database with a drawing's rows and the circuit and device type templates alone, and only the
+    /// relations the duplication and checks follow (segment labels, circuit limits and devices, device
+    /// path segments, a device type's circuit devices).
     /// </summary>
     private sealed class DrawingRowsModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
@@ -184,9 +215,12 @@ public class ProjectCommandsTests
             [typeof(CircuitLimit)] = new[] { "LimitId" }, [typeof(CircuitDevice)] = new[] { "CircuitDeviceId" }, [typeof(PreviousSegmentsTable)] = new[] { "Id" },
             [typeof(SegmentCircuits)] = new[] { "SegmentCircuitId" }, [typeof(CircuitTemplate)] = new[] { "CircuitTemplateId" },
             [typeof(CircuitLimitTemplate)] = new[] { "LimitTemplateId" }, [typeof(CircuitTemplateDevice)] = new[] { "CircuitTemplateDeviceId" },
+            [typeof(DeviceTypeTemplate)] = new[] { "DeviceTypeTemplateId" }, [typeof(DeviceTypeTemplateGroup)] = new[] { "DeviceTypeTemplateGroupId" },
+            [typeof(DeviceTypeTemplateDevice)] = new[] { "DeviceTypeTemplateDeviceId" },
         };
         private static readonly string[] Followed = { "SegmentTable.LabelTables", "LabelTable.SegmentTable", "Circuit.CircuitLimits", "CircuitLimit.Circuit",
-            "Circuit.CircuitDevices", "CircuitDevice.Circuit", "CircuitDevice.PreviousSegmentsTables", "PreviousSegmentsTable.CircuitDevice" };
+            "Circuit.CircuitDevices", "CircuitDevice.Circuit", "CircuitDevice.PreviousSegmentsTables", "PreviousSegmentsTable.CircuitDevice",
+            "DeviceType.CircuitDevices", "CircuitDevice.DeviceType" };
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
@@ -205,6 +239,7 @@ public class ProjectCommandsTests
             modelBuilder.Entity<SegmentTable>().HasMany(s => s.LabelTables).WithOne(l => l.SegmentTable).HasForeignKey(l => l.SegmentId);
             modelBuilder.Entity<Circuit>().HasMany(c => c.CircuitLimits).WithOne(l => l.Circuit).HasForeignKey(l => l.CircuitId);
             modelBuilder.Entity<Circuit>().HasMany(c => c.CircuitDevices).WithOne(d => d.Circuit).HasForeignKey(d => d.CircuitId);
+            modelBuilder.Entity<DeviceType>().HasMany(t => t.CircuitDevices).WithOne(d => d.DeviceType).HasForeignKey(d => d.DeviceTypeId);
             modelBuilder.Entity<CircuitDevice>().HasMany(d => d.PreviousSegmentsTables).WithOne(p => p.CircuitDevice).HasForeignKey(p => p.CircuitDeviceId);
         }
     }
