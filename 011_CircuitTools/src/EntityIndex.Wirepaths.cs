@@ -86,12 +86,15 @@ internal static partial class EntityIndex
     private static void SetLabelOverride(Document document, ICollection<string> keys, string label)
     {
         using (WorkingDbModel workingDb = BlockExportHelper.CreateContext())
-        {
-            Guid drawingId = LayoutCache.CurrentId;
-            foreach (SegmentTable segment in workingDb.SegmentTables.Where(s => s.DrawingId == drawingId && keys.Contains(s.EntityHandle)).ToList())
-                segment.LabelOverride = label;
-            workingDb.SaveChanges();
-        }
+            SetLabelOverride(workingDb, LayoutCache.CurrentId, keys, label);
         LayoutCache.RegenerateEntities(null, keys, null, false, false);
+    }
+
+    /// <summary>The label override (null clears it) of the drawing's segments named by handle.</summary>
+    internal static void SetLabelOverride(WorkingDbModel workingDb, Guid drawingId, ICollection<string> keys, string label)
+    {
+        foreach (SegmentTable segment in workingDb.SegmentTables.Where(s => s.DrawingId == drawingId && keys.Contains(s.EntityHandle)).ToList())
+            segment.LabelOverride = label;
+        workingDb.SaveChanges();
     }
 }
