@@ -4,6 +4,7 @@ using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
+using CircuitTools.Data;
 using jalnenex.workingdb;
 using zalrora.Runtime;
 using zalrora.UI.Events;
@@ -85,8 +86,10 @@ internal static partial class CircuitTools2
 
     /// <summary>
     /// Adds the devices of the given blocks, in order, after the circuit's last device; each block
-    /// must be a project device of the drawing and not yet in the circuit. With branchFrom they
-    /// form a new branch from that circuit device. Returns the rows added.
+    /// must be a project device of the drawing, not yet in the circuit, with a device type that the
+    /// circuit's limits allow and that the device uses on no circuit yet; it takes the resolver's
+    /// first candidate (type, limit type and limit). With branchFrom they form a new branch from
+    /// that circuit device. Returns the rows added.
     /// </summary>
     internal static List<CircuitDevice> AppendDevices(WorkingDbModel db, Guid circuitId, Guid drawingId, List<string> handles, Guid? branchFrom)
     {
@@ -100,11 +103,14 @@ internal static partial class CircuitTools2
             if (rows.Any(cd => cd.DrawingId == drawingId && cd.EntityHandle == handle))
                 continue;
             EntitiesTable entity = db.EntitiesTables.FirstOrDefault(e => e.DrawingId == drawingId && e.EntityHandle == handle);
-            if (entity == null)
+            var type = entity == null ? null : ConnectCandidateResolver.ResolveCandidates(db, circuitId, drawingId, handle, entity.DeviceId,
+                BulkCircuitOperations.GetExcludedDeviceTypeIdsFromTracker(db, drawingId, handle)).FirstOrDefault();
+            if (type == null)
                 continue;
             var row = new CircuitDevice
             {
                 CircuitDeviceId = Guid.NewGuid(), CircuitId = circuitId, DrawingId = drawingId, EntityHandle = handle, DeviceId = entity.DeviceId,
+                DeviceTypeId = type.DeviceTypeId, LimitId = type.LimitId, TypeId = type.TypeId,
                 MasterSequence = ++master, Sequence = ++sequence, BranchCircuitDeviceId = branchFrom, BranchNo = branchNo
             };
             db.CircuitDevices.Add(row);

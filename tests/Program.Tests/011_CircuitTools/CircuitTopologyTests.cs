@@ -41,27 +41,34 @@ public class CircuitTopologyTests
         db = new DevicesOnlyModel(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlite(connection).Options);
         db.Database.EnsureCreated();
         db.CircuitDevices.Add(new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = Circuit, DrawingId = Drawing, EntityHandle = "1F", IsOrigin = true, MasterSequence = -1 });
+        Guid loop = Guid.NewGuid();
+        db.CircuitLimits.Add(new CircuitLimit { LimitId = Guid.NewGuid(), CircuitId = Circuit, TypeId = loop });
         foreach (var handle in new[] { "2A", "2B", "2C" })
+        {
             db.EntitiesTables.Add(new EntitiesTable { DrawingId = Drawing, EntityHandle = handle, DeviceId = Guid.NewGuid() });
+            db.DeviceTypes.Add(new DeviceType { DeviceTypeId = Guid.NewGuid(), DrawingId = Drawing, EntityHandle = handle, TypeId = loop });
+        }
         db.SaveChanges();
         return connection;
     }
 
-    /// <summary>The working database with circuit devices and drawing entities alone.</summary>
+    /// <summary>The working database with circuit devices, drawing entities and what the connect job's device types are resolved from, the tables standing alone.</summary>
     private sealed class DevicesOnlyModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
-            WorkingModelParts.KeepOnly(modelBuilder, typeof(CircuitDevice), typeof(EntitiesTable));
-            modelBuilder.Entity<CircuitDevice>(e =>
-            {
-                e.HasKey(d => d.CircuitDeviceId);
-                e.Ignore(d => d.EntitiesTable);
-            });
+            Type[] kept = { typeof(CircuitDevice), typeof(EntitiesTable), typeof(DeviceType), typeof(CircuitLimit), typeof(LimitType), typeof(DeviceTable) };
+            WorkingModelParts.KeepOnly(modelBuilder, kept);
+            foreach (var type in kept)
+                foreach (var property in type.GetProperties().Where(p => kept.Contains(p.PropertyType) || kept.Contains(p.PropertyType.GetGenericArguments().FirstOrDefault())))
+                    modelBuilder.Entity(type).Ignore(property.Name);
+            modelBuilder.Entity<CircuitDevice>().HasKey(d => d.CircuitDeviceId);
+            modelBuilder.Entity<CircuitLimit>().HasKey(l => l.LimitId);
+            modelBuilder.Entity<LimitType>().HasKey(t => t.TypeId);
+            modelBuilder.Entity<DeviceTable>().HasKey(d => d.DeviceId);
             modelBuilder.Entity<EntitiesTable>(e =>
             {
                 e.HasKey(t => new { t.DrawingId, t.EntityHandle });
-                e.Ignore(t => t.CircuitDevices);
                 e.Ignore(t => t.PanelName);
             });
         }

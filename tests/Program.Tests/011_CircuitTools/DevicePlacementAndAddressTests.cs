@@ -79,8 +79,13 @@ public class DevicePlacementAndAddressTests
     {
         using var connection = Open(out var db);
         db.CircuitDevices.Add(new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = Circuit, DrawingId = Drawing, EntityHandle = "1F", IsOrigin = true, MasterSequence = -1 });
+        Guid loop = Guid.NewGuid();
+        db.CircuitLimits.Add(new CircuitLimit { LimitId = Guid.NewGuid(), CircuitId = Circuit, TypeId = loop });
         foreach (var handle in new[] { "2A", "2B", "2C", "2D" })
+        {
             db.EntitiesTables.Add(new EntitiesTable { DrawingId = Drawing, EntityHandle = handle, DeviceId = Guid.NewGuid() });
+            db.DeviceTypes.Add(new DeviceType { DeviceTypeId = Guid.NewGuid(), DrawingId = Drawing, EntityHandle = handle, TypeId = loop });
+        }
         db.SaveChanges();
         var main = CircuitTools2.AppendDevices(db, Circuit, Drawing, new List<string> { "2A", "2B", "2C" }, null);
         CircuitTools2.AppendDevices(db, Circuit, Drawing, new List<string> { "2D" }, main[0].CircuitDeviceId);
@@ -101,23 +106,25 @@ public class DevicePlacementAndAddressTests
         return connection;
     }
 
-    /// <summary>The working database with drawing entities, circuit devices and locked addresses alone.</summary>
+    /// <summary>The working database with drawing entities, circuit devices, locked addresses and what the connect job's device types are resolved from, the tables standing alone.</summary>
     private sealed class PlacementModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
-            WorkingModelParts.KeepOnly(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice), typeof(LockedAddress));
+            Type[] kept = { typeof(EntitiesTable), typeof(CircuitDevice), typeof(LockedAddress), typeof(DeviceType), typeof(CircuitLimit), typeof(LimitType), typeof(DeviceTable) };
+            WorkingModelParts.KeepOnly(modelBuilder, kept);
+            foreach (var type in kept)
+                foreach (var property in type.GetProperties().Where(p => kept.Contains(p.PropertyType) || kept.Contains(p.PropertyType.GetGenericArguments().FirstOrDefault())))
+                    modelBuilder.Entity(type).Ignore(property.Name);
             modelBuilder.Entity<EntitiesTable>(e =>
             {
                 e.HasKey(t => new { t.DrawingId, t.EntityHandle });
-                e.Ignore(t => t.CircuitDevices);
                 e.Ignore(t => t.PanelName);
             });
-            modelBuilder.Entity<CircuitDevice>(e =>
-            {
-                e.HasKey(d => d.CircuitDeviceId);
-                e.Ignore(d => d.EntitiesTable);
-            });
+            modelBuilder.Entity<CircuitDevice>().HasKey(d => d.CircuitDeviceId);
+            modelBuilder.Entity<CircuitLimit>().HasKey(l => l.LimitId);
+            modelBuilder.Entity<LimitType>().HasKey(t => t.TypeId);
+            modelBuilder.Entity<DeviceTable>().HasKey(d => d.DeviceId);
             modelBuilder.Entity<LockedAddress>().HasKey(a => a.Guid);
         }
     }

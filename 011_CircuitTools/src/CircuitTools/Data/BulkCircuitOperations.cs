@@ -100,8 +100,8 @@ public static class BulkCircuitOperations
 
         // Redraw and connectivity notices are sent only after a successful save with at least one
         // insert. circuitsToSort holds each affected circuit once.
-        if (inserted > 0) SyncCache.NotifyCircuitLabelsRedraw();
-        if (inserted > 0) LayerRegistry.NotifyConnectivityStatusChanged(circuitsToSort);
+        if (inserted > 0) zalrora.UI.Events.EventsHelper.RaiseControlUpdateRequiredEvent();
+        if (inserted > 0) LayoutCache.RefreshLabelCommandsShared(circuitsToSort.ToList(), null, null);
         return inserted;
     }
 
@@ -149,7 +149,7 @@ public static class BulkCircuitOperations
             Log.Information("BulkCircuitDisconnect: removed {Count} CircuitDevices", removed);
         }
 
-        if (removed > 0) SyncCache.NotifyCircuitLabelsRedraw();
+        if (removed > 0) zalrora.UI.Events.EventsHelper.RaiseControlUpdateRequiredEvent();
         return removed;
     }
 
@@ -190,7 +190,7 @@ public static class BulkCircuitOperations
             Log.Information("BulkCircuitDisconnectByIds: removed {Count} CircuitDevices", removed);
         }
 
-        if (removed > 0) SyncCache.NotifyCircuitLabelsRedraw();
+        if (removed > 0) zalrora.UI.Events.EventsHelper.RaiseControlUpdateRequiredEvent();
         return removed;
     }
 
@@ -329,8 +329,8 @@ public static class BulkCircuitOperations
             Log.Information("BulkCircuitInsertBefore: inserted {Count} CircuitDevices", inserted);
         }
 
-        if (inserted > 0) SyncCache.NotifyCircuitLabelsRedraw();
-        if (inserted > 0) LayerRegistry.NotifyConnectivityStatusChanged(circuitsToSort);
+        if (inserted > 0) zalrora.UI.Events.EventsHelper.RaiseControlUpdateRequiredEvent();
+        if (inserted > 0) LayoutCache.RefreshLabelCommandsShared(circuitsToSort.ToList(), null, null);
         return inserted;
     }
 
@@ -415,8 +415,8 @@ public static class BulkCircuitOperations
             Log.Information("BulkCircuitBranch: inserted {Count} CircuitDevices", inserted);
         }
 
-        if (inserted > 0) SyncCache.NotifyCircuitLabelsRedraw();
-        if (inserted > 0) LayerRegistry.NotifyConnectivityStatusChanged(circuitsToSort);
+        if (inserted > 0) zalrora.UI.Events.EventsHelper.RaiseControlUpdateRequiredEvent();
+        if (inserted > 0) LayoutCache.RefreshLabelCommandsShared(circuitsToSort.ToList(), null, null);
         return inserted;
     }
 
@@ -424,7 +424,7 @@ public static class BulkCircuitOperations
     /// Collects DeviceTypeIds already taken by this drawing entity, from both saved rows and rows
     /// pending in this context.
     /// </summary>
-    private static HashSet<Guid?> GetExcludedDeviceTypeIdsFromTracker(WorkingDbModel context, Guid drawingId, string entityHandle)
+    internal static HashSet<Guid?> GetExcludedDeviceTypeIdsFromTracker(WorkingDbModel context, Guid drawingId, string entityHandle)
     {
         var set = context.CircuitDevices.AsNoTracking()
             .Where(cd => cd.DrawingId == drawingId && cd.EntityHandle == entityHandle)

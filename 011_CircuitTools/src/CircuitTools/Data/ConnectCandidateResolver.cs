@@ -20,13 +20,12 @@ namespace CircuitTools.Data
             // Only the first name found for a limit id is kept, so duplicate lookup rows do not
             // make ToDictionary throw.
             return LimitTypeNameCache.GetValue(context, workingDbModel =>
-                workingDbModel.CustomLookupDatas
+                workingDbModel.LimitTypes
                     .AsNoTracking()
-                    .Where(x => x.ChartId == new Guid(AppConfig.AS_CONN_LIMIT_CHARTID))
                     .Select(x => new
                     {
-                        LimitId = x.CirDevConnLimitId,
-                        Name = x.Name ?? string.Empty
+                        LimitId = x.TypeId,
+                        Name = x.TypeName ?? string.Empty
                     })
                     .GroupBy(x => x.LimitId)
                     .Select(group => group.First())
@@ -45,10 +44,10 @@ namespace CircuitTools.Data
         public static HashSet<Guid> GetCommonLimitTypeIds(WorkingDbModel context)
         {
             return CommonLimitTypeIdCache.GetValue(context, workingDbModel =>
-                workingDbModel.CirDevConnLimits
+                workingDbModel.LimitTypes
                     .AsNoTracking()
-                    .Where(x => x.CommonType == true)
-                    .Select(x => x.LimitId)
+                    .Where(x => x.IgnoreCompatibilityCheck == true)
+                    .Select(x => x.TypeId)
                     .ToHashSet());
         }
 
@@ -121,6 +120,26 @@ namespace CircuitTools.Data
                 .ThenBy(x => x.CardName, StringComparer.OrdinalIgnoreCase)
                 .ThenBy(x => x.PartNo, StringComparer.OrdinalIgnoreCase)
                 .ThenBy(x => x.DeviceTypeId)
+                .ToList();
+        }
+
+        /// <summary>
+        /// The device types of the placed device (its rows by drawing and handle) whose limit type
+        /// the circuit has a limit for, each with the circuit's first limit of that type.
+        /// </summary>
+        private static List<CandidateRow> EnumerateCandidates(WorkingDbModel context, Guid circuitId, Guid drawingId, string entityHandle, Guid deviceId)
+        {
+            var limits = context.CircuitLimits.AsNoTracking().Where(x => x.CircuitId == circuitId && x.TypeId != null).ToList();
+            return context.DeviceTypes.AsNoTracking()
+                .Where(x => x.DrawingId == drawingId && x.EntityHandle == entityHandle && x.TypeId != null)
+                .ToList()
+                .Select(x => (Type: x, Limit: limits.FirstOrDefault(l => l.TypeId == x.TypeId)))
+                .Where(x => x.Limit != null)
+                .Select(x => new CandidateRow
+                {
+                    DeviceTypeId = x.Type.DeviceTypeId, LimitId = x.Limit.LimitId, TypeId = x.Type.TypeId, AssemblyConfigurationId = x.Type.AssemblyConfigurationId, DeviceId = x.Type.DeviceId,
+                    DeviceTypeTemplateId = x.Type.DeviceTypeTemplateId, ReqdAlarmCurrent = x.Type.ReqdAlarmCurrent, Description = x.Type.Description ?? string.Empty
+                })
                 .ToList();
         }
 
