@@ -36,10 +36,7 @@ public class CircuitTopologyTests
 
     private static SqliteConnection Open(out DevicesOnlyModel db)
     {
-        var connection = new SqliteConnection("Data Source=:memory:");
-        connection.Open();
-        db = new DevicesOnlyModel(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlite(connection).Options);
-        db.Database.EnsureCreated();
+        var connection = WorkingModelParts.Open(options => new DevicesOnlyModel(options), out db);
         db.CircuitDevices.Add(new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = Circuit, DrawingId = Drawing, EntityHandle = "1F", IsOrigin = true, MasterSequence = -1 });
         Guid loop = Guid.NewGuid();
         db.CircuitLimits.Add(new CircuitLimit { LimitId = Guid.NewGuid(), CircuitId = Circuit, TypeId = loop });
@@ -55,22 +52,7 @@ public class CircuitTopologyTests
     /// <summary>The working database with circuit devices, drawing entities and what the connect job's device types are resolved from, the tables standing alone.</summary>
     private sealed class DevicesOnlyModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            Type[] kept = { typeof(CircuitDevice), typeof(EntitiesTable), typeof(DeviceType), typeof(CircuitLimit), typeof(LimitType), typeof(DeviceTable) };
-            WorkingModelParts.KeepOnly(modelBuilder, kept);
-            foreach (var type in kept)
-                foreach (var property in type.GetProperties().Where(p => kept.Contains(p.PropertyType) || kept.Contains(p.PropertyType.GetGenericArguments().FirstOrDefault())))
-                    modelBuilder.Entity(type).Ignore(property.Name);
-            modelBuilder.Entity<CircuitDevice>().HasKey(d => d.CircuitDeviceId);
-            modelBuilder.Entity<CircuitLimit>().HasKey(l => l.LimitId);
-            modelBuilder.Entity<LimitType>().HasKey(t => t.TypeId);
-            modelBuilder.Entity<DeviceTable>().HasKey(d => d.DeviceId);
-            modelBuilder.Entity<EntitiesTable>(e =>
-            {
-                e.HasKey(t => new { t.DrawingId, t.EntityHandle });
-                e.Ignore(t => t.PanelName);
-            });
-        }
+        protected override void OnModelCreating(ModelBuilder modelBuilder) =>
+            WorkingModelParts.KeepStandalone(modelBuilder, typeof(CircuitDevice), typeof(EntitiesTable), typeof(DeviceType), typeof(CircuitLimit), typeof(LimitType), typeof(DeviceTable));
     }
 }

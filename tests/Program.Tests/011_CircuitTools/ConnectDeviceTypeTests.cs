@@ -1,5 +1,4 @@
 using jalnenex.workingdb;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 
@@ -19,10 +18,7 @@ public class ConnectDeviceTypeTests
     [Fact]
     public void Connect_gives_each_device_its_allowed_device_type_and_limit()
     {
-        using var connection = new SqliteConnection("Data Source=:memory:");
-        connection.Open();
-        using var db = new ConnectModel(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlite(connection).Options);
-        db.Database.EnsureCreated();
+        using var connection = WorkingModelParts.Open(options => new ConnectModel(options), out var db);
         Guid loop = Guid.NewGuid(), nac = Guid.NewGuid(), limit = Guid.NewGuid();
         db.LimitTypes.AddRange(new LimitType { TypeId = loop, TypeName = "Loop" }, new LimitType { TypeId = nac, TypeName = "NAC" });
         db.CircuitLimits.Add(new CircuitLimit { LimitId = limit, CircuitId = Circuit, TypeId = loop });
@@ -49,22 +45,7 @@ public class ConnectDeviceTypeTests
     /// <summary>The working database with what the connect job and its candidate resolver read, the tables standing alone.</summary>
     private sealed class ConnectModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            Type[] kept = { typeof(EntitiesTable), typeof(CircuitDevice), typeof(DeviceType), typeof(CircuitLimit), typeof(LimitType), typeof(DeviceTable) };
-            WorkingModelParts.KeepOnly(modelBuilder, kept);
-            foreach (var type in kept)
-                foreach (var property in type.GetProperties().Where(p => kept.Contains(p.PropertyType) || kept.Contains(p.PropertyType.GetGenericArguments().FirstOrDefault())))
-                    modelBuilder.Entity(type).Ignore(property.Name);
-            modelBuilder.Entity<CircuitDevice>().HasKey(d => d.CircuitDeviceId);
-            modelBuilder.Entity<CircuitLimit>().HasKey(l => l.LimitId);
-            modelBuilder.Entity<LimitType>().HasKey(t => t.TypeId);
-            modelBuilder.Entity<DeviceTable>().HasKey(d => d.DeviceId);
-            modelBuilder.Entity<EntitiesTable>(e =>
-            {
-                e.HasKey(t => new { t.DrawingId, t.EntityHandle });
-                e.Ignore(t => t.PanelName);
-            });
-        }
+        protected override void OnModelCreating(ModelBuilder modelBuilder) =>
+            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice), typeof(DeviceType), typeof(CircuitLimit), typeof(LimitType), typeof(DeviceTable));
     }
 }

@@ -97,35 +97,12 @@ public class DevicePlacementAndAddressTests
         Assert.Equal(new[] { ("2A", 1, 1), ("2C", 2, 2), ("2B", 3, 3), ("2D", 4, 1) }, rows.Select(r => (r.EntityHandle, r.MasterSequence, r.Sequence)));
     }
 
-    private static SqliteConnection Open(out PlacementModel db)
-    {
-        var connection = new SqliteConnection("Data Source=:memory:");
-        connection.Open();
-        db = new PlacementModel(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlite(connection).Options);
-        db.Database.EnsureCreated();
-        return connection;
-    }
+    private static SqliteConnection Open(out PlacementModel db) => WorkingModelParts.Open(options => new PlacementModel(options), out db);
 
     /// <summary>The working database with drawing entities, circuit devices, locked addresses and what the connect job's device types are resolved from, the tables standing alone.</summary>
     private sealed class PlacementModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            Type[] kept = { typeof(EntitiesTable), typeof(CircuitDevice), typeof(LockedAddress), typeof(DeviceType), typeof(CircuitLimit), typeof(LimitType), typeof(DeviceTable) };
-            WorkingModelParts.KeepOnly(modelBuilder, kept);
-            foreach (var type in kept)
-                foreach (var property in type.GetProperties().Where(p => kept.Contains(p.PropertyType) || kept.Contains(p.PropertyType.GetGenericArguments().FirstOrDefault())))
-                    modelBuilder.Entity(type).Ignore(property.Name);
-            modelBuilder.Entity<EntitiesTable>(e =>
-            {
-                e.HasKey(t => new { t.DrawingId, t.EntityHandle });
-                e.Ignore(t => t.PanelName);
-            });
-            modelBuilder.Entity<CircuitDevice>().HasKey(d => d.CircuitDeviceId);
-            modelBuilder.Entity<CircuitLimit>().HasKey(l => l.LimitId);
-            modelBuilder.Entity<LimitType>().HasKey(t => t.TypeId);
-            modelBuilder.Entity<DeviceTable>().HasKey(d => d.DeviceId);
-            modelBuilder.Entity<LockedAddress>().HasKey(a => a.Guid);
-        }
+        protected override void OnModelCreating(ModelBuilder modelBuilder) =>
+            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice), typeof(LockedAddress), typeof(DeviceType), typeof(CircuitLimit), typeof(LimitType), typeof(DeviceTable));
     }
 }

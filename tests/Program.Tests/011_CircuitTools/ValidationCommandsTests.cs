@@ -97,36 +97,12 @@ public class ValidationCommandsTests
         tr.Commit();
     }
 
-    private static SqliteConnection Open(out EntitiesModel db)
-    {
-        var connection = new SqliteConnection("Data Source=:memory:");
-        connection.Open();
-        db = new EntitiesModel(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlite(connection).Options);
-        db.Database.EnsureCreated();
-        return connection;
-    }
+    private static SqliteConnection Open(out EntitiesModel db) => WorkingModelParts.Open(options => new EntitiesModel(options), out db);
 
     /// <summary>The working database with drawing entities, circuit devices and what the purge preview reads.</summary>
     private sealed class EntitiesModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            Type[] kept = { typeof(EntitiesTable), typeof(CircuitDevice), typeof(Circuit), typeof(AssemblyConfiguration), typeof(DeviceTable), typeof(Drawing) };
-            WorkingModelParts.KeepOnly(modelBuilder, kept);
-            // The tables stand alone: every navigation between them is left out.
-            foreach (var type in kept)
-                foreach (var property in type.GetProperties().Where(p => kept.Contains(p.PropertyType) || kept.Contains(p.PropertyType.GetGenericArguments().FirstOrDefault())))
-                    modelBuilder.Entity(type).Ignore(property.Name);
-            modelBuilder.Entity<DeviceTable>().HasKey(d => d.DeviceId);
-            modelBuilder.Entity<Drawing>().HasKey(d => d.DrawingId);
-            modelBuilder.Entity<Circuit>().HasKey(c => c.CircuitId);
-            modelBuilder.Entity<AssemblyConfiguration>().HasKey(a => a.AssemblyConfigurationId);
-            modelBuilder.Entity<CircuitDevice>().HasKey(d => d.CircuitDeviceId);
-            modelBuilder.Entity<EntitiesTable>(e =>
-            {
-                e.HasKey(t => new { t.DrawingId, t.EntityHandle });
-                e.Ignore(t => t.PanelName);
-            });
-        }
+        protected override void OnModelCreating(ModelBuilder modelBuilder) =>
+            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice), typeof(Circuit), typeof(AssemblyConfiguration), typeof(DeviceTable), typeof(Drawing));
     }
 }

@@ -1,4 +1,5 @@
 using jalnenex.workingdb;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 
 namespace Program.Tests.CircuitToolsTests;
@@ -6,6 +7,16 @@ namespace Program.Tests.CircuitToolsTests;
 /// <summary>Cuts the working model down to the tables a test needs.</summary>
 internal static class WorkingModelParts
 {
+    /// <summary>The keys of the kept tables whose key EF's naming rule doesn't find.</summary>
+    private static readonly Dictionary<Type, string[]> Keys = new()
+    {
+        [typeof(EntitiesTable)] = new[] { nameof(EntitiesTable.DrawingId), nameof(EntitiesTable.EntityHandle) },
+        [typeof(CircuitLimit)] = new[] { nameof(CircuitLimit.LimitId) },
+        [typeof(LimitType)] = new[] { nameof(LimitType.TypeId) },
+        [typeof(DeviceTable)] = new[] { nameof(DeviceTable.DeviceId) },
+        [typeof(LockedAddress)] = new[] { nameof(LockedAddress.Guid) },
+    };
+
     public static void KeepOnly(ModelBuilder modelBuilder, params Type[] kept)
     {
         foreach (var set in typeof(WorkingDbModel).GetProperties().Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>)))
@@ -13,5 +24,30 @@ internal static class WorkingModelParts
             var type = set.PropertyType.GetGenericArguments()[0];
             if (!kept.Contains(type)) modelBuilder.Ignore(type);
         }
+    }
+
+    /// <summary>Keeps the given tables alone, every navigation between them left out, each with its key.</summary>
+    public static void KeepStandalone(ModelBuilder modelBuilder, params Type[] kept)
+    {
+        KeepOnly(modelBuilder, kept);
+        foreach (var type in kept)
+        {
+            foreach (var property in type.GetProperties().Where(p => kept.Contains(p.PropertyType) || kept.Contains(p.PropertyType.GetGenericArguments().FirstOrDefault())))
+                modelBuilder.Entity(type).Ignore(property.Name);
+            if (Keys.TryGetValue(type, out var key))
+                modelBuilder.Entity(type).HasKey(key);
+        }
+        if (kept.Contains(typeof(EntitiesTable)))
+            modelBuilder.Entity<EntitiesTable>().Ignore(t => t.PanelName);
+    }
+
+    /// <summary>A cut-down working database created on an open in-memory connection, which the caller disposes.</summary>
+    public static SqliteConnection Open<T>(Func<DbContextOptions<WorkingDbModel>, T> create, out T db) where T : WorkingDbModel
+    {
+        var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        db = create(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlite(connection).Options);
+        db.Database.EnsureCreated();
+        return connection;
     }
 }
