@@ -79,8 +79,13 @@ public class DevicePlacementAndAddressTests
     {
         using var connection = Open(out var db);
         db.CircuitDevices.Add(new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = Circuit, DrawingId = Drawing, EntityHandle = "1F", IsOrigin = true, MasterSequence = -1 });
+        Guid loop = Guid.NewGuid();
+        db.CircuitLimits.Add(new CircuitLimit { LimitId = Guid.NewGuid(), CircuitId = Circuit, TypeId = loop });
         foreach (var handle in new[] { "2A", "2B", "2C", "2D" })
+        {
             db.EntitiesTables.Add(new EntitiesTable { DrawingId = Drawing, EntityHandle = handle, DeviceId = Guid.NewGuid() });
+            db.DeviceTypes.Add(new DeviceType { DeviceTypeId = Guid.NewGuid(), DrawingId = Drawing, EntityHandle = handle, TypeId = loop });
+        }
         db.SaveChanges();
         var main = CircuitTools2.AppendDevices(db, Circuit, Drawing, new List<string> { "2A", "2B", "2C" }, null);
         CircuitTools2.AppendDevices(db, Circuit, Drawing, new List<string> { "2D" }, main[0].CircuitDeviceId);
@@ -92,33 +97,12 @@ public class DevicePlacementAndAddressTests
         Assert.Equal(new[] { ("2A", 1, 1), ("2C", 2, 2), ("2B", 3, 3), ("2D", 4, 1) }, rows.Select(r => (r.EntityHandle, r.MasterSequence, r.Sequence)));
     }
 
-    private static SqliteConnection Open(out PlacementModel db)
-    {
-        var connection = new SqliteConnection("Data Source=:memory:");
-        connection.Open();
-        db = new PlacementModel(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlite(connection).Options);
-        db.Database.EnsureCreated();
-        return connection;
-    }
+    private static SqliteConnection Open(out PlacementModel db) => WorkingModelParts.Open(options => new PlacementModel(options), out db);
 
-    /// <summary>The working database with drawing entities, circuit devices and locked addresses alone.</summary>
+    /// <summary>The working database with drawing entities, circuit devices, locked addresses and what the connect job's device types are resolved from, the tables standing alone.</summary>
     private sealed class PlacementModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            WorkingModelParts.KeepOnly(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice), typeof(LockedAddress));
-            modelBuilder.Entity<EntitiesTable>(e =>
-            {
-                e.HasKey(t => new { t.DrawingId, t.EntityHandle });
-                e.Ignore(t => t.CircuitDevices);
-                e.Ignore(t => t.PanelName);
-            });
-            modelBuilder.Entity<CircuitDevice>(e =>
-            {
-                e.HasKey(d => d.CircuitDeviceId);
-                e.Ignore(d => d.EntitiesTable);
-            });
-            modelBuilder.Entity<LockedAddress>().HasKey(a => a.Guid);
-        }
+        protected override void OnModelCreating(ModelBuilder modelBuilder) =>
+            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice), typeof(LockedAddress), typeof(DeviceType), typeof(CircuitLimit), typeof(LimitType), typeof(DeviceTable));
     }
 }
