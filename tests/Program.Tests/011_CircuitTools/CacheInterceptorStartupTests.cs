@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Program.Tests.CircuitToolsTests;
 
+[Collection("Cache in the service locator")]
 public class CacheInterceptorStartupTests
 {
     [Fact]
