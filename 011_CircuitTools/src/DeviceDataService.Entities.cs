@@ -96,7 +96,7 @@ internal sealed partial class DeviceDataService
 
     private static List<string> Handles(IEnumerable<LayoutCache.BlockInfo> blocks) => blocks.Select(b => b.ObjectId.Handle.ToString()).ToList();
 
-    /// <summary>Keeps a named text setting on each block (its extension dictionary).</summary>
+    /// <summary>Keeps a named text setting on each block (its extension dictionary), as a one-item array: the record reader takes JSON objects and arrays only.</summary>
     private static void SetBlockSetting(List<LayoutCache.BlockInfo> blocks, string name, string value)
     {
         Document document = CoreApplication.DocumentManager.MdiActiveDocument;
@@ -104,7 +104,7 @@ internal sealed partial class DeviceDataService
         using (Transaction transaction = document.Database.TransactionManager.StartTransaction())
         {
             foreach (LayoutCache.BlockInfo block in blocks)
-                transaction.GetObject(block.ObjectId, OpenMode.ForWrite).AddXRecordSetting(document.Database, transaction, value, name);
+                transaction.GetObject(block.ObjectId, OpenMode.ForWrite).AddXRecordSetting(document.Database, transaction, new[] { value }, name);
             transaction.Commit();
         }
     }
