@@ -36,34 +36,23 @@ public class CircuitTopologyTests
 
     private static SqliteConnection Open(out DevicesOnlyModel db)
     {
-        var connection = new SqliteConnection("Data Source=:memory:");
-        connection.Open();
-        db = new DevicesOnlyModel(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlite(connection).Options);
-        db.Database.EnsureCreated();
+        var connection = WorkingModelParts.Open(options => new DevicesOnlyModel(options), out db);
         db.CircuitDevices.Add(new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = Circuit, DrawingId = Drawing, EntityHandle = "1F", IsOrigin = true, MasterSequence = -1 });
+        Guid loop = Guid.NewGuid();
+        db.CircuitLimits.Add(new CircuitLimit { LimitId = Guid.NewGuid(), CircuitId = Circuit, TypeId = loop });
         foreach (var handle in new[] { "2A", "2B", "2C" })
+        {
             db.EntitiesTables.Add(new EntitiesTable { DrawingId = Drawing, EntityHandle = handle, DeviceId = Guid.NewGuid() });
+            db.DeviceTypes.Add(new DeviceType { DeviceTypeId = Guid.NewGuid(), DrawingId = Drawing, EntityHandle = handle, TypeId = loop });
+        }
         db.SaveChanges();
         return connection;
     }
 
-    /// <summary>The working database with circuit devices and drawing entities alone.</summary>
+    /// <summary>The working database with circuit devices, drawing entities and what the connect job's device types are resolved from, the tables standing alone.</summary>
     private sealed class DevicesOnlyModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            WorkingModelParts.KeepOnly(modelBuilder, typeof(CircuitDevice), typeof(EntitiesTable));
-            modelBuilder.Entity<CircuitDevice>(e =>
-            {
-                e.HasKey(d => d.CircuitDeviceId);
-                e.Ignore(d => d.EntitiesTable);
-            });
-            modelBuilder.Entity<EntitiesTable>(e =>
-            {
-                e.HasKey(t => new { t.DrawingId, t.EntityHandle });
-                e.Ignore(t => t.CircuitDevices);
-                e.Ignore(t => t.PanelName);
-            });
-        }
+        protected override void OnModelCreating(ModelBuilder modelBuilder) =>
+            WorkingModelParts.KeepStandalone(modelBuilder, typeof(CircuitDevice), typeof(EntitiesTable), typeof(DeviceType), typeof(CircuitLimit), typeof(LimitType), typeof(DeviceTable));
     }
 }
