@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using BelveTix.AutocadDrawing.Helpers;
 using jalnenex.workingdb;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -87,10 +86,8 @@ public class SelectionAndEntitySettingsTests
             tr.AddNewlyCreatedDBObject(line, true);
             tr.Commit();
         }
-        using var connection = new SqliteConnection("Data Source=:memory:");
-        connection.Open();
-        using var working = new EntitiesOnlyModel(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlite(connection).Options);
-        working.Database.EnsureCreated();
+        using var connection = WorkingModelParts.Open(options => new EntitiesOnlyModel(options), out var working);
+        using var _ = working;
         working.EntitiesTables.AddRange(
             new EntitiesTable { DrawingId = current, EntityHandle = handle, DeviceId = Guid.NewGuid() },
             new EntitiesTable { DrawingId = current, EntityHandle = "FFFF", DeviceId = Guid.NewGuid() },
@@ -109,13 +106,7 @@ public class SelectionAndEntitySettingsTests
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
-            WorkingModelParts.KeepOnly(modelBuilder, typeof(EntitiesTable));
-            modelBuilder.Entity<EntitiesTable>(e =>
-            {
-                e.HasKey(t => new { t.DrawingId, t.EntityHandle });
-                e.Ignore(t => t.CircuitDevices);
-                e.Ignore(t => t.PanelName);
-            });
+            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable));
         }
     }
 }
