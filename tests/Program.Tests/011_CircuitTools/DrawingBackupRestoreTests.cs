@@ -18,7 +18,7 @@ public class DrawingBackupRestoreTests
     /// atrestore_from_drawing behind its check: the project that a save embedded in the drawing is
     /// read back from the drawing's backup record whole.
     /// </summary>
-    [Fact(Skip = "017's XRecordHelper writes the segment count under the first segment's key (name + \"__SEG0\"), over the data; un-skip when the header has a key of its own")]
+    [Fact]
     public void Project_embedded_in_the_drawing_on_save_is_read_back_by_the_restore()
     {
         Guid drawingId = Guid.NewGuid();

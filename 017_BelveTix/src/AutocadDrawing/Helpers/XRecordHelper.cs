@@ -1000,7 +1000,6 @@ public partial class XRecordHelper
                 xrecordObj.Data = dataBuffer;
 
                 // The old record is erased before SetAt so the key points only to the new Xrecord.
-                // The header write in WriteSegmentedData relies on this to replace SEG0.
                 if (dict.Contains(name))
                 {
                     var existingId = dict.GetAt(name);
@@ -1048,7 +1047,7 @@ public partial class XRecordHelper
             }
 
             // Read the chunk count of a previous write
-            string headerKey = name + "__SEG0";
+            string headerKey = name + "__HDR";
             int prevCount = 0;
             if (dict.Contains(headerKey))
             {
@@ -1122,7 +1121,7 @@ public partial class XRecordHelper
                 return null;
 
             // Check header for chunk count
-            string headerKey = name + "__SEG0";
+            string headerKey = name + "__HDR";
             if (dict.Contains(headerKey))
             {
                 var headerId = dict.GetAt(headerKey);
@@ -1151,8 +1150,6 @@ public partial class XRecordHelper
                 for (int i = 0; i < chunkCount; i++)
                 {
                     string chunkKey = $"{name}__SEG{i}";
-                    // Chunk 0 is looked up under the same key as the header, so index 0 reads back
-                    // the header record itself.
                     if (!dict.Contains(chunkKey))
                         return null;
                     var chunkId = dict.GetAt(chunkKey);
