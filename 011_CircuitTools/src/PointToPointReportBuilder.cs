@@ -24,6 +24,8 @@ internal sealed partial class PointToPointReportBuilder
     internal static List<ReportWorksheet> CreateWorkSheets(string path, bool saveToFile, List<CircuitSelectionClass> circuits)
     {
         using WorkingDbModel db = BlockExportHelper.CreateContext();
+        // The voltage-drop repository reads only the circuits the context tracks.
+        BelveTix.Reports.Circuit.LumpSumReport.LoadEntities(db);
         var (query, format) = Options(path, saveToFile, circuits);
         return ServiceLocator.GetRequiredService<IPointToPointReport>().GeneratePointToPointReports(db, query, format);
     }
@@ -32,6 +34,7 @@ internal sealed partial class PointToPointReportBuilder
     internal static List<ReportWorksheet> CreateSummaryWorkSheets(string path, bool saveToFile)
     {
         using WorkingDbModel db = BlockExportHelper.CreateContext();
+        BelveTix.Reports.Circuit.LumpSumReport.LoadEntities(db);
         var (query, format) = Options(path, saveToFile, null);
         return new List<ReportWorksheet> { ServiceLocator.GetRequiredService<IPointToPointSummaryReport>().GeneratePointToPointSummary(db, query, format) };
     }

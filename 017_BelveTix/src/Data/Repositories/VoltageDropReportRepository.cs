@@ -76,7 +76,8 @@ namespace BelveTix.Data.Repositories
                     EstimatedWarnVoltage = g.Key.CircuitTemplate != null &&
                                            warnVoltageLookup.TryGetValue(g.Key.CircuitTemplate.Value, out var warnVoltage)
                         ? warnVoltage
-                        : null
+                        : null,
+                    Circuits = g.Select(c => new CircuitReportData(c)).ToList()
                 })
                 .OrderBy(x => x.DrawingId)
                 .ThenBy(x => x.EntityHandle)

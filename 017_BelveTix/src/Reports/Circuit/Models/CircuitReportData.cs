@@ -17,6 +17,7 @@ namespace BelveTix.Reports.Circuit.Models
             CircuitName = circuit.CircuitName ?? string.Empty;
             PanelName = circuit.DynPanel ?? string.Empty;
             NodeName = circuit.DynNode ?? string.Empty;
+            SourceName = circuit.DisplayName ?? string.Empty;
             CurrentLimit = (double)circuit.CurrentLimit;
             MinVoltage = (double)(circuit.MinVoltage ?? 0m);
             WarnVoltage = (double?)circuit.WarnVoltage;

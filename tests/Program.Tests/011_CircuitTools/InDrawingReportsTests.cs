@@ -1,0 +1,236 @@
+using AlriMex.EntityCache.Configuration;
+using AlriMex.EntityCache.Core;
+using BelveTix.Reports.Circuit;
+using BelveTix.Reports.Interfaces;
+using BelveTix.Reports.Models;
+using jalnenex.workingdb;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Xunit;
+using zalrora.Settings;
+using SettingsColumn = zalrora.Settings.ReportColumn;
+
+namespace Program.Tests.CircuitToolsTests;
+
+/// <summary>
+/// The in-drawing circuit reports behind their licence checks and circuit windows: a panel circuit
+/// SLC1 (origin P1, devices A1 and A2 in that order) in the project cache and the working database.
+/// </summary>
+[Collection("AutoCAD documents")]
+public class InDrawingReportsTests
+{
+    private static readonly Guid Drawing = Guid.NewGuid();
+    private static readonly Guid CircuitId = Guid.NewGuid();
+
+    [Fact]
+    public async Task Point_to_point_lists_each_device_of_the_circuit_with_its_address_in_sequence()
+    {
+        // atreport_point_to_point: the project's point-to-point settings name the columns.
+        var saved = SettingsHelper.CurrentProjectSettings;
+        SettingsHelper.CurrentProjectSettings = new ProjectSettings();
+        SettingsHelper.CurrentProjectSettings.PTPReportSettings.ReportColumns.Add(new SettingsColumn { QueryColumnName = "circuit.entityhandle", ColumnName = "Handle", ColumnWidth = 10 });
+        SettingsHelper.CurrentProjectSettings.PTPReportSettings.ReportColumns.Add(new SettingsColumn { QueryColumnName = "equip.dev", ColumnName = "Address", ColumnWidth = 10 });
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        using var db = await OpenAsync(connection);
+        try
+        {
+            LumpSumReport.LoadEntities(db);
+            var (query, format) = PointToPointReportBuilder.Options(null, false, null);
+
+            var worksheets = global::BelveTix.DependencyInjection.ServiceLocator.GetRequiredService<IPointToPointReport>().GeneratePointToPointReports(db, query, format);
+
+            var sheet = Assert.Single(worksheets);
+            Assert.Equal("SLC1", sheet.CircuitName);
+            var rows = Rows(sheet);
+            Assert.Equal(new[] { "A1", "A2" }, rows.SelectMany(r => r).Where(v => v is "A1" or "A2"));
+            Assert.Contains(rows, r => r.Contains("A1") && r.Contains("SLC1-1"));
+            Assert.Contains(rows, r => r.Contains("A2") && r.Contains("SLC1-2"));
+        }
+        finally
+        {
+            SettingsHelper.CurrentProjectSettings = saved;
+            SytaRa.DependencyInjection.ServiceLocator.RegisterInstance<ICacheProvider>(null!);
+        }
+    }
+
+    [Fact]
+    public async Task Lump_sum_lists_each_part_of_the_circuit_once()
+    {
+        // atreport_lump_sum: the lump-sum settings name the columns.
+        var saved = SettingsHelper.CurrentProjectSettings;
+        SettingsHelper.CurrentProjectSettings = new ProjectSettings();
+        SettingsHelper.CurrentProjectSettings.LumpSumReportSettings.ReportColumns.Add(new SettingsColumn { QueryColumnName = "circuit.partno", ColumnName = "Part No", ColumnWidth = 10 });
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        using var db = await OpenAsync(connection);
+        try
+        {
+            var (query, format) = PointToPointReportBuilder.LumpSumOptions(null, false, null);
+
+            var worksheets = global::BelveTix.DependencyInjection.ServiceLocator.GetRequiredService<ILumpSumReport>().GenerateLumpSumReports(db, query, format);
+
+            var sheet = Assert.Single(worksheets);
+            Assert.Equal("SLC1", sheet.CircuitName);
+            Assert.Single(Rows(sheet).SelectMany(r => r), "SPK-1");
+        }
+        finally
+        {
+            SettingsHelper.CurrentProjectSettings = saved;
+            SytaRa.DependencyInjection.ServiceLocator.RegisterInstance<ICacheProvider>(null!);
+        }
+    }
+
+    [Fact]
+    public async Task Speaker_schedule_lists_the_speakers_of_the_circuit_in_wiring_order_with_their_ratings()
+    {
+        // atreport_speaker_schedule and atreport_db_loss: the rows of the chosen circuit.
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        using var db = await OpenAsync(connection);
+        try
+        {
+            var settings = new ReportSettings();
+            foreach (var name in new[] { "EntityHandle", "Watts", "Decibels" })
+                settings.ReportColumns.Add(new SettingsColumn { QueryColumnName = name, ColumnName = name });
+            var columns = ReportBuilderService.ReportColumns(settings);
+
+            var (circuit, devices) = Assert.Single(CircuitReportHelpers.Speakers(db, new List<Guid> { CircuitId }, false, columns));
+
+            Assert.Equal("SLC1", circuit.CircuitName);
+            Assert.Equal(new[] { "A1", "A2" }, devices.Select(d => d.GetColumnValue("EntityHandle")?.ToString()).Where(h => h != "P1"));
+            var first = devices.First(d => d.GetColumnValue("EntityHandle")?.ToString() == "A1");
+            Assert.Equal(("2W", "90dB"), (first.GetColumnValue("Watts")?.ToString(), first.GetColumnValue("Decibels")?.ToString()));
+            Assert.Empty(CircuitReportHelpers.Speakers(db, new List<Guid> { Guid.NewGuid() }, false, columns));
+        }
+        finally
+        {
+            SytaRa.DependencyInjection.ServiceLocator.RegisterInstance<ICacheProvider>(null!);
+        }
+    }
+
+    [Fact]
+    public async Task Cable_legend_lists_the_cable_of_each_circuit_in_the_drawing()
+    {
+        // atreport_cable_legend: every circuit with devices in the drawing, or those of the picked devices.
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        using var db = await OpenAsync(connection);
+        try
+        {
+            var row = Assert.Single(ReportHelpers.CableLegendRows(db, null, Drawing));
+
+            Assert.Equal(("C1", "FPLR-2", "1"), (row[0], row[1], row[^1]));
+            Assert.Empty(ReportHelpers.CableLegendRows(db, new List<string> { "ZZ" }, Drawing));
+        }
+        finally
+        {
+            SytaRa.DependencyInjection.ServiceLocator.RegisterInstance<ICacheProvider>(null!);
+        }
+    }
+
+    /// <summary>The sheet the report writer rendered, one list of cell texts per row.</summary>
+    private static List<List<string>> Rows(ReportWorksheet worksheet) =>
+        worksheet.Sheet!.Cells.GroupBy(c => c.RowNumber).OrderBy(g => g.Key)
+            .Select(g => g.OrderBy(c => c.ColumnNumber).Select(c => c.RawValue).ToList()).ToList();
+
+    /// <summary>The working database with SLC1, and the project cache over it registered as the plug-in's cache.</summary>
+    private static async Task<CircuitsModel> OpenAsync(SqliteConnection connection)
+    {
+        global::BelveTix.DependencyInjection.ServiceLocator.Initialize(new ConfigurationBuilder().Build());
+        var db = new CircuitsModel(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlite(connection).Options);
+        db.Database.EnsureCreated();
+        var cache = new ProjectCache(Microsoft.Extensions.Options.Options.Create(new CacheConfiguration { PreloadAllEntities = false, EnableChangeTracking = false }));
+        Guid limitType = Guid.NewGuid(), deviceType = Guid.NewGuid(), speaker = Guid.NewGuid(), panel = Guid.NewGuid(), cable = Guid.NewGuid();
+        db.Cables.Add(new Cable { CableId = cable, Label = "C1", Model = "FPLR-2" });
+        db.Circuits.Add(new Circuit { CircuitId = CircuitId, CircuitName = "SLC1", DrawingId = Drawing, EntityHandle = "P1", Voltage = 24, CurrentLimit = 1, CableId = cable });
+        cache.LimitTypes.Add(limitType, new LimitType { TypeId = limitType, TypeName = "Speaker", AddressOdd = true, AddressEven = true });
+        cache.DeviceTypes.Add(deviceType, new DeviceType { DeviceTypeId = deviceType, DeviceId = speaker, TypeId = limitType, ShowLabel = true, LabelFormat = "[CKT][D][ADDR]", ReqWatts = 2, Decibels = 90 });
+        cache.Options.Add(1, new Option { OptionId = 1, Delimiter = "-" });
+        db.DeviceTables.AddRange(new DeviceTable { DeviceId = speaker, PartNo = "SPK-1", Description = "Speaker" }, new DeviceTable { DeviceId = panel, PartNo = "FACP", Description = "Panel" });
+        foreach (var (handle, sequence) in new[] { ("P1", 0), ("A2", 2), ("A1", 1) })
+        {
+            bool origin = handle == "P1";
+            db.EntitiesTables.Add(new EntitiesTable { DrawingId = Drawing, EntityHandle = handle, DeviceId = origin ? panel : speaker });
+            db.CircuitDevices.Add(new CircuitDevice
+            {
+                CircuitDeviceId = Guid.NewGuid(), CircuitId = CircuitId, DrawingId = Drawing, EntityHandle = handle, IsOrigin = origin, DeviceId = origin ? panel : speaker,
+                Sequence = sequence, MasterSequence = origin ? -1 : sequence, DeviceTypeId = origin ? null : deviceType, TypeId = origin ? null : limitType,
+            });
+        }
+        db.SaveChanges();
+        foreach (var row in db.Circuits) cache.Circuits.Add(row.CircuitId, row);
+        foreach (var row in db.DeviceTables) cache.Devices.Add(row.DeviceId, row);
+        foreach (var row in db.EntitiesTables) cache.Entities.Add((row.DrawingId, row.EntityHandle), row);
+        foreach (var row in db.CircuitDevices) cache.CircuitDevices.Add(row.CircuitDeviceId, row);
+        db.ChangeTracker.Clear();
+        await cache.InitializeAsync(db);
+        SytaRa.DependencyInjection.ServiceLocator.RegisterInstance<ICacheProvider>(cache);
+        return db;
+    }
+
+    /// <summary>The working database with the circuit tables the voltage-drop reports load and read.</summary>
+    private sealed class CircuitsModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
+    {
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            WorkingModelParts.KeepOnly(modelBuilder, typeof(Circuit), typeof(CircuitDevice), typeof(EntitiesTable), typeof(DeviceTable),
+                typeof(AssemblyConfiguration), typeof(CircuitLimit), typeof(CircuitTemplate), typeof(Cable));
+            modelBuilder.Entity<DeviceTable>(e =>
+            {
+                e.HasKey(d => d.DeviceId);
+                e.Ignore(d => d.CircuitDevices);
+                e.Ignore(d => d.AssemblyConfigurations_AssemblyDeviceId);
+            });
+            modelBuilder.Entity<EntitiesTable>(e =>
+            {
+                e.HasKey(t => new { t.DrawingId, t.EntityHandle });
+                e.HasOne(t => t.DeviceTable).WithMany(d => d.EntitiesTables).HasForeignKey(t => t.DeviceId);
+                e.Ignore(t => t.CircuitDevices);
+                e.Ignore(t => t.AssemblyConfigurations);
+            });
+            modelBuilder.Entity<Circuit>(e =>
+            {
+                e.HasKey(c => c.CircuitId);
+                e.HasOne(c => c.EntitiesTable).WithMany(t => t.Circuits).HasForeignKey(c => new { c.DrawingId, c.EntityHandle }).IsRequired(false);
+                e.Ignore(c => c.Cable);
+                e.Ignore(c => c.CircuitTemplate);
+                e.Ignore(c => c.AssemblyConfiguration);
+                e.Ignore(c => c.CircuitLimits);
+            });
+            modelBuilder.Entity<CircuitDevice>(e =>
+            {
+                e.HasKey(d => d.CircuitDeviceId);
+                e.HasOne(d => d.Circuit).WithMany(c => c.CircuitDevices).HasForeignKey(d => d.CircuitId);
+                e.Ignore(d => d.DeviceTable);
+                e.Ignore(d => d.EntitiesTable);
+            });
+            modelBuilder.Entity<AssemblyConfiguration>(e =>
+            {
+                e.HasKey(a => a.AssemblyConfigurationId);
+                e.HasOne(a => a.DeviceTable_SubPartDeviceId).WithMany(d => d.AssemblyConfigurations_SubPartDeviceId).HasForeignKey(a => a.SubPartDeviceId);
+                e.Ignore(a => a.EntitiesTable);
+                e.Ignore(a => a.DeviceTable_AssemblyDeviceId);
+                e.Ignore(a => a.Circuits);
+            });
+            modelBuilder.Entity<CircuitLimit>(e =>
+            {
+                e.HasKey(l => l.LimitId);
+                e.Ignore(l => l.Circuit);
+            });
+            modelBuilder.Entity<CircuitTemplate>(e =>
+            {
+                e.HasKey(t => t.CircuitTemplateId);
+                e.Ignore(t => t.Cable);
+                e.Ignore(t => t.Circuits);
+            });
+            modelBuilder.Entity<Cable>(e =>
+            {
+                e.HasKey(c => c.CableId);
+                e.Ignore(c => c.Circuits);
+                e.Ignore(c => c.CircuitTemplates);
+            });
+        }
+    }
+}
