@@ -83,6 +83,65 @@ public class InDrawingReportsTests
     }
 
     [Fact]
+    public async Task Point_to_point_and_lump_sum_summaries_give_each_circuit_a_row()
+    {
+        // atreport_point_to_point_summary and atreport_lump_sum_summary: every circuit of the project.
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        using var db = await OpenAsync(connection);
+        try
+        {
+            LumpSumReport.LoadEntities(db);
+            var (query, format) = PointToPointReportBuilder.Options(null, false, null);
+            var (lumpQuery, lumpFormat) = PointToPointReportBuilder.LumpSumOptions(null, false, null);
+
+            var pointToPoint = global::BelveTix.DependencyInjection.ServiceLocator.GetRequiredService<IPointToPointSummaryReport>().GeneratePointToPointSummary(db, query, format);
+            var lumpSum = global::BelveTix.DependencyInjection.ServiceLocator.GetRequiredService<ILumpSumSummaryReport>().GenerateLumpSumSummary(db, lumpQuery, lumpFormat);
+
+            Assert.Equal(new[] { CircuitId }, pointToPoint.CircuitIds);
+            Assert.Contains(Rows(pointToPoint), r => r.Contains("SLC1"));
+            Assert.Contains(Rows(lumpSum), r => r.Contains("SLC1"));
+        }
+        finally
+        {
+            SytaRa.DependencyInjection.ServiceLocator.RegisterInstance<ICacheProvider>(null!);
+        }
+    }
+
+    [Fact]
+    public async Task Battery_calculation_of_a_panel_needs_its_standby_and_alarm_load_over_the_project_hours()
+    {
+        // atreport_battery_calcs for a chosen panel P2 with no circuits (their device rows come from SQL Server's own query),
+        // with the default battery settings (24 h standby, 5 min alarm, derating 1.25).
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        using var db = await OpenAsync(connection);
+        try
+        {
+            var panel = db.EntitiesTables.Single(e => e.EntityHandle == "P1");
+            global::BelveTix.Reports.ReportCacheHelper.TryGetCache()!.Entities.Add((Drawing, "P2"), new EntitiesTable { DrawingId = Drawing, EntityHandle = "P2", DeviceId = panel.DeviceId });
+            BatteryCalcReport.LoadEntities(db);
+            // The battery options stand in both the report writer and the plug-in, so a test reaches them through the report's signature.
+            var generate = typeof(IBatteryCalcReport).GetMethod(nameof(IBatteryCalcReport.GenerateBatteryCalcReports))!;
+            var types = generate.GetParameters().Select(p => p.ParameterType).ToArray();
+            dynamic query = Activator.CreateInstance(types[1])!;
+            query.SelectedPanels.Add((dynamic)Activator.CreateInstance(types[1].Assembly.GetType(types[1].Namespace + ".PanelSelection")!, Drawing, "P2")!);
+
+            var worksheets = (List<ReportWorksheet>)generate.Invoke(global::BelveTix.DependencyInjection.ServiceLocator.GetRequiredService<IBatteryCalcReport>(),
+                new object?[] { db, query, Activator.CreateInstance(types[2]), null, CancellationToken.None })!;
+
+            var cells = Rows(Assert.Single(worksheets)).SelectMany(r => r).ToList();
+            Assert.Contains("FACP", cells);
+            // (0.5 A x 24 h + 2 A x 5 min) x 1.25
+            Assert.Contains(cells, c => double.TryParse(c, System.Globalization.CultureInfo.InvariantCulture, out var ah) && Math.Abs(ah - 15.2083) < 0.001);
+        }
+        finally
+        {
+            SytaRa.DependencyInjection.ServiceLocator.RegisterInstance<ICacheProvider>(null!);
+        }
+    }
+
+    [Fact]
     public async Task Speaker_schedule_lists_the_speakers_of_the_circuit_in_wiring_order_with_their_ratings()
     {
         // atreport_speaker_schedule and atreport_db_loss: the rows of the chosen circuit.
@@ -148,7 +207,7 @@ public class InDrawingReportsTests
         cache.LimitTypes.Add(limitType, new LimitType { TypeId = limitType, TypeName = "Speaker", AddressOdd = true, AddressEven = true });
         cache.DeviceTypes.Add(deviceType, new DeviceType { DeviceTypeId = deviceType, DeviceId = speaker, TypeId = limitType, ShowLabel = true, LabelFormat = "[CKT][D][ADDR]", ReqWatts = 2, Decibels = 90 });
         cache.Options.Add(1, new Option { OptionId = 1, Delimiter = "-" });
-        db.DeviceTables.AddRange(new DeviceTable { DeviceId = speaker, PartNo = "SPK-1", Description = "Speaker" }, new DeviceTable { DeviceId = panel, PartNo = "FACP", Description = "Panel" });
+        db.DeviceTables.AddRange(new DeviceTable { DeviceId = speaker, PartNo = "SPK-1", Description = "Speaker" }, new DeviceTable { DeviceId = panel, PartNo = "FACP", Description = "Panel", GenerateBatteryCalculation = true, BatteryCalcCurrentStdby = 0.5m, BatteryCalcCurrentAlarm = 2m });
         foreach (var (handle, sequence) in new[] { ("P1", 0), ("A2", 2), ("A1", 1) })
         {
             bool origin = handle == "P1";
@@ -196,8 +255,7 @@ public class InDrawingReportsTests
                 e.HasOne(c => c.EntitiesTable).WithMany(t => t.Circuits).HasForeignKey(c => new { c.DrawingId, c.EntityHandle }).IsRequired(false);
                 e.Ignore(c => c.Cable);
                 e.Ignore(c => c.CircuitTemplate);
-                e.Ignore(c => c.AssemblyConfiguration);
-                e.Ignore(c => c.CircuitLimits);
+                e.HasOne(c => c.AssemblyConfiguration).WithMany(a => a.Circuits).HasForeignKey(c => c.AssemblyConfigurationId);
             });
             modelBuilder.Entity<CircuitDevice>(e =>
             {
@@ -212,12 +270,11 @@ public class InDrawingReportsTests
                 e.HasOne(a => a.DeviceTable_SubPartDeviceId).WithMany(d => d.AssemblyConfigurations_SubPartDeviceId).HasForeignKey(a => a.SubPartDeviceId);
                 e.Ignore(a => a.EntitiesTable);
                 e.Ignore(a => a.DeviceTable_AssemblyDeviceId);
-                e.Ignore(a => a.Circuits);
             });
             modelBuilder.Entity<CircuitLimit>(e =>
             {
                 e.HasKey(l => l.LimitId);
-                e.Ignore(l => l.Circuit);
+                e.HasOne(l => l.Circuit).WithMany(c => c.CircuitLimits).HasForeignKey(l => l.CircuitId);
             });
             modelBuilder.Entity<CircuitTemplate>(e =>
             {
