@@ -1,6 +1,7 @@
 using AlriMex.EntityCache.Configuration;
 using AlriMex.EntityCache.Core;
 using BelveTix.Reports.Circuit;
+using BelveTix.Reports.Device;
 using BelveTix.Reports.Interfaces;
 using BelveTix.Reports.Models;
 using jalnenex.workingdb;
@@ -142,6 +143,36 @@ public class InDrawingReportsTests
     }
 
     [Fact]
+    public async Task Legend_counts_the_devices_of_the_drawing_by_part()
+    {
+        // atreport_legend with the Panel keyword: every device of the current drawing.
+        var saved = SettingsHelper.CurrentProjectSettings;
+        SettingsHelper.CurrentProjectSettings = new ProjectSettings();
+        var settings = SettingsHelper.CurrentProjectSettings.LegendReportSettings;
+        settings.ReportColumns.Add(new SettingsColumn { QueryColumnName = "dt.PartNo", ColumnName = "Part No", ColumnWidth = 10 });
+        settings.ReportColumns.Add(new SettingsColumn { QueryColumnName = "COUNT(*)", ColumnName = "Qty", ColumnWidth = 5 });
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        using var db = await OpenAsync(connection);
+        try
+        {
+            DeviceLegendReport.LoadEntities(db);
+            var (query, format) = ReportBuilderService.DeviceReportOptions(settings, null, new List<string>(), Drawing, false);
+
+            var legend = global::BelveTix.DependencyInjection.ServiceLocator.GetRequiredService<IDeviceLegendReport>().GenerateLegendWorksheet(db, query, format);
+
+            var rows = Rows(legend);
+            Assert.Contains(rows, r => r.Contains("SPK-1") && r.Contains("2"));
+            Assert.Contains(rows, r => r.Contains("FACP") && r.Contains("1"));
+        }
+        finally
+        {
+            SettingsHelper.CurrentProjectSettings = saved;
+            SytaRa.DependencyInjection.ServiceLocator.RegisterInstance<ICacheProvider>(null!);
+        }
+    }
+
+    [Fact]
     public async Task Speaker_schedule_lists_the_speakers_of_the_circuit_in_wiring_order_with_their_ratings()
     {
         // atreport_speaker_schedule and atreport_db_loss: the rows of the chosen circuit.
@@ -229,25 +260,45 @@ public class InDrawingReportsTests
         return db;
     }
 
-    /// <summary>The working database with the circuit tables the voltage-drop reports load and read.</summary>
+    /// <summary>The working database with the circuit and device tables the reports load and read.</summary>
     private sealed class CircuitsModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
             WorkingModelParts.KeepOnly(modelBuilder, typeof(Circuit), typeof(CircuitDevice), typeof(EntitiesTable), typeof(DeviceTable),
-                typeof(AssemblyConfiguration), typeof(CircuitLimit), typeof(CircuitTemplate), typeof(Cable));
+                typeof(AssemblyConfiguration), typeof(CircuitLimit), typeof(CircuitTemplate), typeof(Cable),
+                typeof(Manufacturer), typeof(Category), typeof(ProductLine), typeof(DefaultBlockDefinition));
             modelBuilder.Entity<DeviceTable>(e =>
             {
                 e.HasKey(d => d.DeviceId);
-                e.Ignore(d => d.CircuitDevices);
-                e.Ignore(d => d.AssemblyConfigurations_AssemblyDeviceId);
+                e.HasOne(d => d.Manufacturer).WithMany(m => m.DeviceTables).HasForeignKey(d => d.ManufacturerGuid);
+                e.HasOne(d => d.Category_CategoryGuid).WithMany(c => c.DeviceTables_CategoryGuid).HasForeignKey(d => d.CategoryGuid);
+                e.HasOne(d => d.ProductLine).WithMany(l => l.DeviceTables).HasForeignKey(d => d.ProductLineGuid);
+                e.HasOne(d => d.DefaultBlockDefinition_BlockId).WithMany(b => b.DeviceTables_BlockId).HasForeignKey(d => d.BlockId);
+                foreach (var other in new[] { "CircuitDevices", "AssemblyConfigurations_AssemblyDeviceId", "Category_SubCategory1Guid", "Category_SubCategory2Guid",
+                    "Category_SubCategory3Guid", "DefaultBlockDefinition_RiserBlockId", "DefaultBlockDefinition_PtpBlockId" })
+                    e.Ignore(other);
+            });
+            modelBuilder.Entity<Manufacturer>(e => { e.HasKey(m => m.ManufacturerGuid); e.Ignore(m => m.Cables); });
+            modelBuilder.Entity<Category>(e =>
+            {
+                e.HasKey(c => c.CategoryGuid);
+                e.Ignore(c => c.DeviceTables_SubCategory1Guid);
+                e.Ignore(c => c.DeviceTables_SubCategory2Guid);
+                e.Ignore(c => c.DeviceTables_SubCategory3Guid);
+            });
+            modelBuilder.Entity<ProductLine>().HasKey(l => l.ProductLineGuid);
+            modelBuilder.Entity<DefaultBlockDefinition>(e =>
+            {
+                e.HasKey(b => b.BlockId);
+                e.Ignore(b => b.DeviceTables_RiserBlockId);
+                e.Ignore(b => b.DeviceTables_PtpBlockId);
             });
             modelBuilder.Entity<EntitiesTable>(e =>
             {
                 e.HasKey(t => new { t.DrawingId, t.EntityHandle });
                 e.HasOne(t => t.DeviceTable).WithMany(d => d.EntitiesTables).HasForeignKey(t => t.DeviceId);
                 e.Ignore(t => t.CircuitDevices);
-                e.Ignore(t => t.AssemblyConfigurations);
             });
             modelBuilder.Entity<Circuit>(e =>
             {
@@ -268,7 +319,7 @@ public class InDrawingReportsTests
             {
                 e.HasKey(a => a.AssemblyConfigurationId);
                 e.HasOne(a => a.DeviceTable_SubPartDeviceId).WithMany(d => d.AssemblyConfigurations_SubPartDeviceId).HasForeignKey(a => a.SubPartDeviceId);
-                e.Ignore(a => a.EntitiesTable);
+                e.HasOne(a => a.EntitiesTable).WithMany(t => t.AssemblyConfigurations).HasForeignKey(a => new { a.DrawingId, a.EntityHandle });
                 e.Ignore(a => a.DeviceTable_AssemblyDeviceId);
             });
             modelBuilder.Entity<CircuitLimit>(e =>
@@ -287,6 +338,7 @@ public class InDrawingReportsTests
                 e.HasKey(c => c.CableId);
                 e.Ignore(c => c.Circuits);
                 e.Ignore(c => c.CircuitTemplates);
+                e.Ignore(c => c.Manufacturer1);
             });
         }
     }

@@ -79,10 +79,9 @@ public class DeviceReportRow
     /// </summary>
     public object GetColumnValue(string columnName)
     {
-        // Matching is case-sensitive against the lowercase names below, after trimming surrounding
-        // whitespace. "DeviceId" or "DEVICEID" will not hit a case and falls through to the
-        // custom-column lookup.
-        switch (columnName.Trim())
+        // Matching ignores case and spaces, so a display name such as "Part No" reads PartNo, as
+        // the report writer does; other names fall through to the custom-column lookup.
+        switch (columnName.Replace(" ", "").ToLowerInvariant())
         {
             case "deviceid":                                  return DeviceId;
             case "manufacturer":                              return Manufacturer;
@@ -129,7 +128,7 @@ public class DeviceReportRow
             case "dyn_wattstring":                            return dyn_WattString;
             case "dyn_candelastring":                         return dyn_CandelaString;
             default:
-                // The dictionary lookup uses the name exactly as passed, not the trimmed form used
+                // The dictionary lookup uses the name exactly as passed, not the normalized form used
                 // for the switch. Lookup is ordinal unless the dictionary is replaced with one
                 // built on another comparer. An unknown name yields null, which is the same result
                 // as a stored null.
@@ -143,10 +142,10 @@ public class DeviceReportRow
     /// </summary>
     public void SetColumnValue(string columnName, object value)
     {
-        // The name is matched exactly as given, with no trimming, so " model" lands in
-        // CustomColumns rather than Model. Every typed case converts the value and may throw on
-        // input it cannot convert. When that happens, the property keeps its previous value.
-        switch (columnName)
+        // The name is matched as in GetColumnValue, so a display name such as "Part No" sets
+        // PartNo, where the report writer reads it. Every typed case converts the value and may
+        // throw on input it cannot convert. When that happens, the property keeps its previous value.
+        switch (columnName.Replace(" ", "").ToLowerInvariant())
         {
             // Null maps to Guid.Empty because DeviceId is non-nullable. Any non-null value is
             // formatted with ToString and parsed, so a Guid, or a string in any format Guid.Parse
