@@ -14,11 +14,15 @@ using SettingsColumn = zalrora.Settings.ReportColumn;
 
 namespace Program.Tests.CircuitToolsTests;
 
+[CollectionDefinition("Report cache", DisableParallelization = true)]
+public class ReportCacheCollection;
+
 /// <summary>
 /// The in-drawing circuit reports behind their licence checks and circuit windows: a panel circuit
 /// SLC1 (origin P1, devices A1 and A2 in that order) in the project cache and the working database.
+/// They run apart from other tests, since the plug-in's cache and project settings are shared.
 /// </summary>
-[Collection("AutoCAD documents")]
+[Collection("Report cache")]
 public class InDrawingReportsTests
 {
     private static readonly Guid Drawing = Guid.NewGuid();
@@ -37,7 +41,7 @@ public class InDrawingReportsTests
         using var db = await OpenAsync(connection);
         try
         {
-            LumpSumReport.LoadEntities(db);
+            LumpSumReport.LoadEntities(db); // as PointToPointReportBuilder loads the circuits
             var (query, format) = PointToPointReportBuilder.Options(null, false, null);
 
             var worksheets = global::BelveTix.DependencyInjection.ServiceLocator.GetRequiredService<IPointToPointReport>().GeneratePointToPointReports(db, query, format);
@@ -146,9 +150,7 @@ public class InDrawingReportsTests
     public async Task Legend_counts_the_devices_of_the_drawing_by_part()
     {
         // atreport_legend with the Panel keyword: every device of the current drawing.
-        var saved = SettingsHelper.CurrentProjectSettings;
-        SettingsHelper.CurrentProjectSettings = new ProjectSettings();
-        var settings = SettingsHelper.CurrentProjectSettings.LegendReportSettings;
+        var settings = new ReportSettings();
         settings.ReportColumns.Add(new SettingsColumn { QueryColumnName = "dt.PartNo", ColumnName = "Part No", ColumnWidth = 10 });
         settings.ReportColumns.Add(new SettingsColumn { QueryColumnName = "COUNT(*)", ColumnName = "Qty", ColumnWidth = 5 });
         using var connection = new SqliteConnection("Data Source=:memory:");
@@ -167,7 +169,6 @@ public class InDrawingReportsTests
         }
         finally
         {
-            SettingsHelper.CurrentProjectSettings = saved;
             SytaRa.DependencyInjection.ServiceLocator.RegisterInstance<ICacheProvider>(null!);
         }
     }
