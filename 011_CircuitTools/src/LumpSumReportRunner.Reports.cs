@@ -27,6 +27,8 @@ internal sealed partial class LumpSumReportRunner
     internal static List<ReportWorksheet> CreateSummaryWorkSheets(string path, bool saveToFile)
     {
         using WorkingDbModel db = BlockExportHelper.CreateContext();
+        // The summary reads only the circuits the context tracks.
+        OnProcessingComplete(db);
         var (query, format) = PointToPointReportBuilder.LumpSumOptions(path, saveToFile, null);
         return new List<ReportWorksheet> { CreateLumpSumLuminaryReportSingleData(db, query, format, null, CancellationToken.None) };
     }

@@ -96,7 +96,7 @@ public class InDrawingReportsTests
         using var db = await OpenAsync(connection);
         try
         {
-            LumpSumReport.LoadEntities(db);
+            LumpSumReport.LoadEntities(db); // as both summary builders load the circuits
             var (query, format) = PointToPointReportBuilder.Options(null, false, null);
             var (lumpQuery, lumpFormat) = PointToPointReportBuilder.LumpSumOptions(null, false, null);
 
