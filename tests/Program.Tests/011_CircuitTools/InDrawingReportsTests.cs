@@ -221,6 +221,19 @@ public class InDrawingReportsTests
         }
     }
 
+    [Fact]
+    public void Refresh_takes_the_pending_validation_report_once_and_names_a_type_it_has_no_builder_for()
+    {
+        // atrefresh_report after a validation left a segment schedule to refresh.
+        global::BelveTix.DesignAssistant.Validation.Models.ReportRefreshState.SetPendingRefresh("SegmentSchedule", "[]", null);
+
+        var pending = global::BelveTix.DesignAssistant.Validation.Models.ReportRefreshState.GetAndClearPendingRefresh();
+
+        Assert.Null(global::BelveTix.DesignAssistant.Validation.Models.ReportRefreshState.GetAndClearPendingRefresh());
+        var result = CacheHolders.RefreshValidationReport(pending);
+        Assert.Equal((false, "No report builder for SegmentSchedule."), (result.Success, result.GetFormattedSummary()));
+    }
+
     /// <summary>The sheet the report writer rendered, one list of cell texts per row.</summary>
     private static List<List<string>> Rows(ReportWorksheet worksheet) =>
         worksheet.Sheet!.Cells.GroupBy(c => c.RowNumber).OrderBy(g => g.Key)
