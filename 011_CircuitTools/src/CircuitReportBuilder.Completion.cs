@@ -22,9 +22,13 @@ internal sealed partial class CircuitReportBuilder
     /// <summary>The completion sheet of the project, saved by the report writer to <paramref name="path"/>.</summary>
     internal static void ExportProjectCompletionReport(string path)
     {
-        GenericSheetItem item;
-        using (var db = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName)))
-            item = ProjectCompletionSheet(db);
+        using var db = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
+        ExportProjectCompletionReport(db, path);
+    }
+
+    internal static void ExportProjectCompletionReport(WorkingDbModel db, string path)
+    {
+        GenericSheetItem item = ProjectCompletionSheet(db);
         ReportWriterDispatch.Render(ServiceLocator.GetRequiredService<IReportWriterClient>(), ReportRenderKind.GenericSheet,
             new GenericSheetRenderPayload { Items = { item } }, path, ReportWriterDispatch.MultiSheetSaveOptions,
             new List<ReportWorksheet> { new ReportWorksheet { GeneratedAt = DateTime.UtcNow, IsAll = true } }, CancellationToken.None);

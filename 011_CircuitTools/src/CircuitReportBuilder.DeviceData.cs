@@ -21,9 +21,13 @@ internal sealed partial class CircuitReportBuilder
     /// <summary>The project's text properties, one row each (property, value), in a workbook at <paramref name="path"/>.</summary>
     internal static void ExportProjectDataTo(string path)
     {
-        ProjectInfo project;
-        using (WorkingDbModel db = BlockExportHelper.CreateContext())
-            project = db.ProjectInfos.AsNoTracking().FirstOrDefault();
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
+        ExportProjectDataTo(db, path);
+    }
+
+    internal static void ExportProjectDataTo(WorkingDbModel db, string path)
+    {
+        ProjectInfo project = db.ProjectInfos.AsNoTracking().FirstOrDefault();
         using var workbook = new XLWorkbook();
         IXLWorksheet sheet = workbook.AddWorksheet("Project");
         sheet.Cell(1, 1).Value = "Property";
@@ -40,9 +44,13 @@ internal sealed partial class CircuitReportBuilder
     /// <summary>Every placed device of the project (erased and missing ones left out) in a workbook at <paramref name="path"/>.</summary>
     internal static void ExportAllDeviceDataTo(string path)
     {
-        List<string[]> rows;
-        using (WorkingDbModel db = BlockExportHelper.CreateContext())
-            rows = DeviceDataRows(db);
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
+        ExportAllDeviceDataTo(db, path);
+    }
+
+    internal static void ExportAllDeviceDataTo(WorkingDbModel db, string path)
+    {
+        List<string[]> rows = DeviceDataRows(db);
         using var workbook = new XLWorkbook();
         IXLWorksheet sheet = workbook.AddWorksheet("Devices");
         for (int c = 0; c < DeviceDataColumns.Length; c++)

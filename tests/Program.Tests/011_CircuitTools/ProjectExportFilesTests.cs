@@ -1,0 +1,95 @@
+using BelveTix.Reports.OutOfProcess;
+using ClosedXML.Excel;
+using jalnenex.workingdb;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Xunit;
+
+namespace Program.Tests.CircuitToolsTests;
+
+/// <summary>
+/// The project exports behind their licence checks and save dialogs, each writing its file at the
+/// chosen path, read back with the library that wrote it.
+/// </summary>
+public class ProjectExportFilesTests
+{
+    private static readonly Guid Drawing = Guid.NewGuid();
+
+    private static string NewPath(string name) => Path.Combine(Directory.CreateTempSubdirectory("export").FullName, name);
+
+    /// <summary>atexport_all_device_data: a row per placed device with its columns; an erased one is left out.</summary>
+    [Fact]
+    public void Device_data_export_writes_a_row_per_placed_device()
+    {
+        using var connection = WorkingModelParts.Open(options => new ExportModel(options), out var db);
+        var device = Guid.NewGuid();
+        db.DeviceTables.Add(new DeviceTable { DeviceId = device, PartNo = "SD-100", Description = "Smoke" });
+        db.EntitiesTables.AddRange(
+            new EntitiesTable { DrawingId = Drawing, EntityHandle = "2A", DeviceId = device, Label = "S1", Elevation = 2.5m, IsExisting = true },
+            new EntitiesTable { DrawingId = Drawing, EntityHandle = "2B", DeviceId = device, IsErased = true });
+        db.SaveChanges();
+        var path = NewPath("devices.xlsx");
+
+        CircuitReportBuilder.ExportAllDeviceDataTo(db, path);
+
+        using var workbook = new XLWorkbook(path);
+        var sheet = workbook.Worksheet(1);
+        Assert.Equal(CircuitReportBuilder.DeviceDataColumns, sheet.Row(1).CellsUsed().Select(c => c.GetString()));
+        Assert.Equal(new[] { Drawing.ToString(), "2A", "SD-100", "Smoke", "S1", "", "2.5", "TRUE", "FALSE" },
+            Enumerable.Range(1, 9).Select(c => sheet.Cell(2, c).GetString()));
+        Assert.True(sheet.Row(3).IsEmpty());
+    }
+
+    /// <summary>atexport_project_data: a row per text property of the project with its value.</summary>
+    [Fact]
+    public void Project_data_export_writes_each_project_property()
+    {
+        using var connection = WorkingModelParts.Open(options => new ExportModel(options), out var db);
+        db.ProjectInfos.Add(new ProjectInfo { ProjectId = Guid.NewGuid(), ProjectName = "Tower A", ProjectAddress = "1 Main St" });
+        db.SaveChanges();
+        var path = NewPath("project.xlsx");
+
+        CircuitReportBuilder.ExportProjectDataTo(db, path);
+
+        using var workbook = new XLWorkbook(path);
+        var values = workbook.Worksheet(1).RowsUsed().Skip(1).ToDictionary(r => r.Cell(1).GetString(), r => r.Cell(2).GetString());
+        Assert.Equal("Tower A", values["ProjectName"]);
+        Assert.Equal("1 Main St", values["ProjectAddress"]);
+    }
+
+    /// <summary>
+    /// atexport_project_completion_report: the report writer saves a row per drawing with its
+    /// devices, those on a circuit and its share, and a total row.
+    /// </summary>
+    [Fact]
+    public void Project_completion_export_saves_each_drawings_circuited_share()
+    {
+        global::BelveTix.DependencyInjection.ServiceLocator.Initialize(new ConfigurationBuilder().Build());
+        using var connection = WorkingModelParts.Open(options => new ExportModel(options), out var db);
+        db.Drawings.Add(new global::jalnenex.workingdb.Drawing { DrawingId = Drawing, Path = Path.Combine("jobs", "E-101.dwg") });
+        db.EntitiesTables.AddRange(
+            new EntitiesTable { DrawingId = Drawing, EntityHandle = "2A", DeviceId = Guid.NewGuid() },
+            new EntitiesTable { DrawingId = Drawing, EntityHandle = "2B", DeviceId = Guid.NewGuid() });
+        db.CircuitDevices.Add(new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = Guid.NewGuid(), DrawingId = Drawing, EntityHandle = "2a" });
+        db.SaveChanges();
+        var path = NewPath("completion.xlsx");
+
+        CircuitReportBuilder.ExportProjectCompletionReport(db, path);
+
+        var sheet = Assert.Single(WorkbookGridReader.Read(new ReportWriterClient(), path, CancellationToken.None));
+        Assert.Equal(new[] { "E-101", "2", "1", "0", "50.0%" }, Enumerable.Range(1, 5).Select(c => sheet.CellString(2, c)));
+        Assert.Equal("Total", sheet.CellString(3, 1));
+    }
+
+    /// <summary>The working database with the tables the exports read.</summary>
+    private sealed class ExportModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
+    {
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(DeviceTable), typeof(ProjectInfo),
+                typeof(global::jalnenex.workingdb.Drawing), typeof(CircuitDevice), typeof(SegmentTable));
+            modelBuilder.Entity<ProjectInfo>().HasKey(p => p.ProjectId);
+            modelBuilder.Entity<SegmentTable>().HasKey(s => s.SegmentId);
+        }
+    }
+}
