@@ -24,10 +24,15 @@ internal sealed partial class CircuitReportHelpers
     /// </summary>
     internal static List<ReportWorksheet> DeviceScheduleWorkSheets(string title, string path, bool saveToFile, List<CircuitSelectionClass> circuits)
     {
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
+        return DeviceScheduleWorkSheets(db, title, path, saveToFile, circuits);
+    }
+
+    internal static List<ReportWorksheet> DeviceScheduleWorkSheets(WorkingDbModel db, string title, string path, bool saveToFile, List<CircuitSelectionClass> circuits)
+    {
         ReportSettings settings = SettingsHelper.CurrentProjectSettings.DeviceScheduleReportSettings ?? new ReportSettings();
         List<Guid> circuitIds = PointToPointReportBuilder.CircuitIds(circuits);
         var rows = new List<Dictionary<string, string>>();
-        using (WorkingDbModel db = BlockExportHelper.CreateContext())
         {
             List<Circuit> chosen = db.Circuits.AsNoTracking().AsEnumerable()
                 .Where(c => circuitIds.Count == 0 || circuitIds.Contains(c.CircuitId))

@@ -81,6 +81,35 @@ public class ProjectExportFilesTests
         Assert.Equal("Total", sheet.CellString(3, 1));
     }
 
+    /// <summary>
+    /// atexport_device_schedule_reports (and the inspection form, which lists every circuit): the
+    /// report writer saves a row per device of the chosen circuits, in circuit order, in capitals as
+    /// the report settings have it by default.
+    /// </summary>
+    [Fact]
+    public void Device_schedule_export_saves_the_devices_of_the_chosen_circuits_in_order()
+    {
+        global::BelveTix.DependencyInjection.ServiceLocator.Initialize(new ConfigurationBuilder().Build());
+        using var connection = WorkingModelParts.Open(options => new ScheduleModel(options), out var db);
+        Guid chosen = Guid.NewGuid(), other = Guid.NewGuid(), device = Guid.NewGuid();
+        db.Drawings.Add(new global::jalnenex.workingdb.Drawing { DrawingId = Drawing, Path = "E-101.dwg" });
+        db.DeviceTables.Add(new DeviceTable { DeviceId = device, PartNo = "SD-100", Description = "Smoke" });
+        db.Circuits.AddRange(new Circuit { CircuitId = chosen, CircuitName = "SLC1" }, new Circuit { CircuitId = other, CircuitName = "SLC2" });
+        foreach (var (handle, circuit, sequence) in new[] { ("2B", chosen, 2), ("2A", chosen, 1), ("2C", other, 1) })
+        {
+            db.EntitiesTables.Add(new EntitiesTable { DrawingId = Drawing, EntityHandle = handle, DeviceId = device });
+            db.CircuitDevices.Add(new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = circuit, DrawingId = Drawing, EntityHandle = handle, DeviceId = device, Sequence = sequence, MasterSequence = sequence, Address = "00" + sequence });
+        }
+        db.SaveChanges();
+        var path = NewPath("schedule.xlsx");
+
+        CircuitReportHelpers.DeviceScheduleWorkSheets(db, "Device Schedule", path, true, new List<zalrora.UI.CircuitSelectionClass> { new() { CircuitId = chosen } });
+
+        var sheet = Assert.Single(WorkbookGridReader.Read(new ReportWriterClient(), path, CancellationToken.None));
+        var rows = Enumerable.Range(1, sheet.LastRowUsed).Select(r => string.Join("|", Enumerable.Range(1, 6).Select(c => sheet.CellString(r, c)))).ToList();
+        Assert.Equal(new[] { "SLC1|001|SD-100|SMOKE|E-101.DWG|2A", "SLC1|002|SD-100|SMOKE|E-101.DWG|2B" }, rows.Where(r => r.StartsWith("SLC")));
+    }
+
     /// <summary>The working database with the tables the exports read.</summary>
     private sealed class ExportModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
@@ -90,6 +119,20 @@ public class ProjectExportFilesTests
                 typeof(global::jalnenex.workingdb.Drawing), typeof(CircuitDevice), typeof(SegmentTable));
             modelBuilder.Entity<ProjectInfo>().HasKey(p => p.ProjectId);
             modelBuilder.Entity<SegmentTable>().HasKey(s => s.SegmentId);
+        }
+    }
+
+    /// <summary>The circuits with their devices, each device's part and drawing.</summary>
+    private sealed class ScheduleModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
+    {
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            WorkingModelParts.KeepStandalone(modelBuilder, typeof(Circuit), typeof(CircuitDevice), typeof(EntitiesTable), typeof(DeviceTable), typeof(global::jalnenex.workingdb.Drawing));
+            modelBuilder.Entity<Circuit>().HasKey(c => c.CircuitId);
+            modelBuilder.Entity<CircuitDevice>().HasKey(d => d.CircuitDeviceId);
+            modelBuilder.Entity<CircuitDevice>().HasOne(d => d.DeviceTable).WithMany().HasForeignKey(d => d.DeviceId);
+            modelBuilder.Entity<CircuitDevice>().HasOne(d => d.EntitiesTable).WithMany().HasForeignKey(d => new { d.DrawingId, d.EntityHandle });
+            modelBuilder.Entity<EntitiesTable>().HasOne(e => e.Drawing).WithMany().HasForeignKey(e => e.DrawingId);
         }
     }
 }
