@@ -40,21 +40,4 @@ public class CacheInvalidationHelperTests
             ServiceLocator.RegisterInstance<ICacheProvider>(null!);
         }
     }
-
-    /// <summary>The working database with the segment table alone: the full model names keys through hidden-string placeholders.</summary>
-    private sealed class SegmentsOnlyModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
-    {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            WorkingModelParts.KeepOnly(modelBuilder, typeof(SegmentTable));
-            modelBuilder.Entity<SegmentTable>(e =>
-            {
-                e.HasKey(s => s.SegmentId);
-                e.Ignore(s => s.LabelTables);
-                e.Ignore(s => s.PreviousSegmentsTables);
-                e.Ignore(s => s.SegmentTypes);
-                e.Ignore(s => s.SegmentCircuits);
-            });
-        }
-    }
 }

@@ -56,19 +56,4 @@ public class DeviceAttributeCommandsTests
         Assert.Equal(5, text.Position.X, 6);
         Assert.Equal(6, text.Position.Y, 6);
     }
-
-    /// <summary>The working database with drawing entities alone.</summary>
-    private sealed class EntitiesOnlyModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
-    {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            WorkingModelParts.KeepOnly(modelBuilder, typeof(EntitiesTable));
-            modelBuilder.Entity<EntitiesTable>(e =>
-            {
-                e.HasKey(t => new { t.DrawingId, t.EntityHandle });
-                e.Ignore(t => t.CircuitDevices);
-                e.Ignore(t => t.PanelName);
-            });
-        }
-    }
 }

@@ -52,19 +52,4 @@ public class DeviceDataAndTitleBlockTests
         Assert.Equal("%<\\AcVar CustomDP.OwnerName \\f \"%tc1\">%", SheetReports.CellText("FIELD|OwnerName|UPPER"));
         Assert.Equal("OWNER", SheetReports.CellText("OWNER"));
     }
-
-    /// <summary>The working database with drawing entities alone.</summary>
-    private sealed class EntitiesOnlyModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
-    {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            WorkingModelParts.KeepOnly(modelBuilder, typeof(EntitiesTable));
-            modelBuilder.Entity<EntitiesTable>(e =>
-            {
-                e.HasKey(t => new { t.DrawingId, t.EntityHandle });
-                e.Ignore(t => t.CircuitDevices);
-                e.Ignore(t => t.PanelName);
-            });
-        }
-    }
 }

@@ -68,21 +68,4 @@ public class MissingSegmentsTests
         Assert.Equal("E-FIRE", name);
         Assert.True(WorkingDataHelper.GetCircuitLayerId(Convert.ToString(Guid.NewGuid()), templateExtra, db, tr, out _).IsNull);
     }
-
-    /// <summary>The working database with segment rows alone.</summary>
-    private sealed class SegmentsOnlyModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
-    {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            WorkingModelParts.KeepOnly(modelBuilder, typeof(SegmentTable));
-            modelBuilder.Entity<SegmentTable>(e =>
-            {
-                e.HasKey(s => s.SegmentId);
-                e.Ignore(s => s.LabelTables);
-                e.Ignore(s => s.PreviousSegmentsTables);
-                e.Ignore(s => s.SegmentTypes);
-                e.Ignore(s => s.SegmentCircuits);
-            });
-        }
-    }
 }

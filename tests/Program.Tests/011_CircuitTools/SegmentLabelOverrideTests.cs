@@ -63,21 +63,4 @@ public class SegmentLabelOverrideTests
         EntityIndex.SetLabelOverride(db, drawingId, new[] { "S1" }, null);
         Assert.Equal("2-L1", Shown("S1"));
     }
-
-    /// <summary>The working database with segments alone.</summary>
-    private sealed class SegmentsOnlyModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
-    {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            WorkingModelParts.KeepOnly(modelBuilder, typeof(SegmentTable));
-            modelBuilder.Entity<SegmentTable>(e =>
-            {
-                e.HasKey(s => s.SegmentId);
-                e.Ignore(s => s.LabelTables);
-                e.Ignore(s => s.PreviousSegmentsTables);
-                e.Ignore(s => s.SegmentTypes);
-                e.Ignore(s => s.SegmentCircuits);
-            });
-        }
-    }
 }

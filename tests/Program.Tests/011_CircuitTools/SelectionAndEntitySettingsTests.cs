@@ -100,13 +100,4 @@ public class SelectionAndEntitySettingsTests
         Assert.Equal(new decimal?[] { 3, null, null }, new[] { (current, handle), (current, "FFFF"), (other, handle) }
             .Select(k => working.EntitiesTables.Single(e => e.DrawingId == k.Item1 && e.EntityHandle == k.Item2).RiserColumn));
     }
-
-    /// <summary>The working database with drawing entities alone.</summary>
-    private sealed class EntitiesOnlyModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
-    {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable));
-        }
-    }
 }

@@ -15,6 +15,7 @@ internal static class WorkingModelParts
         [typeof(LimitType)] = new[] { nameof(LimitType.TypeId) },
         [typeof(DeviceTable)] = new[] { nameof(DeviceTable.DeviceId) },
         [typeof(LockedAddress)] = new[] { nameof(LockedAddress.Guid) },
+        [typeof(SegmentTable)] = new[] { nameof(SegmentTable.SegmentId) },
     };
 
     public static void KeepOnly(ModelBuilder modelBuilder, params Type[] kept)
@@ -50,4 +51,16 @@ internal static class WorkingModelParts
         db.Database.EnsureCreated();
         return connection;
     }
+}
+
+/// <summary>The working database with the drawing entity table alone.</summary>
+internal sealed class EntitiesOnlyModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
+{
+    protected override void OnModelCreating(ModelBuilder modelBuilder) => WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable));
+}
+
+/// <summary>The working database with the segment table alone.</summary>
+internal sealed class SegmentsOnlyModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
+{
+    protected override void OnModelCreating(ModelBuilder modelBuilder) => WorkingModelParts.KeepStandalone(modelBuilder, typeof(SegmentTable));
 }
