@@ -100,39 +100,7 @@ public class MaintenanceCommandsTests
     /// <summary>The working database with devices, circuit devices, segments and circuit paths alone.</summary>
     private sealed class PathsModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            WorkingModelParts.KeepOnly(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice), typeof(SegmentTable), typeof(PreviousSegmentsTable), typeof(LabelTable));
-            modelBuilder.Entity<EntitiesTable>(e =>
-            {
-                e.HasKey(t => new { t.DrawingId, t.EntityHandle });
-                e.Ignore(t => t.CircuitDevices);
-                e.Ignore(t => t.PanelName);
-            });
-            modelBuilder.Entity<CircuitDevice>(e =>
-            {
-                e.HasKey(d => d.CircuitDeviceId);
-                e.Ignore(d => d.EntitiesTable);
-            });
-            modelBuilder.Entity<SegmentTable>(e =>
-            {
-                e.HasKey(s => s.SegmentId);
-                e.Ignore(s => s.LabelTables);
-                e.Ignore(s => s.PreviousSegmentsTables);
-                e.Ignore(s => s.SegmentTypes);
-                e.Ignore(s => s.SegmentCircuits);
-            });
-            modelBuilder.Entity<PreviousSegmentsTable>(e =>
-            {
-                e.HasKey(p => p.Id);
-                e.Ignore(p => p.SegmentTable);
-                e.Ignore(p => p.CircuitDevice);
-            });
-            modelBuilder.Entity<LabelTable>(e =>
-            {
-                e.HasKey(l => l.LabelId);
-                e.Ignore(l => l.SegmentTable);
-            });
-        }
+        protected override void OnModelCreating(ModelBuilder modelBuilder) =>
+            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice), typeof(SegmentTable), typeof(PreviousSegmentsTable), typeof(LabelTable));
     }
 }

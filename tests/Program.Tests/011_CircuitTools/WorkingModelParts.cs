@@ -16,6 +16,7 @@ internal static class WorkingModelParts
         [typeof(DeviceTable)] = new[] { nameof(DeviceTable.DeviceId) },
         [typeof(LockedAddress)] = new[] { nameof(LockedAddress.Guid) },
         [typeof(SegmentTable)] = new[] { nameof(SegmentTable.SegmentId) },
+        [typeof(LabelTable)] = new[] { nameof(LabelTable.LabelId) },
     };
 
     public static void KeepOnly(ModelBuilder modelBuilder, params Type[] kept)
