@@ -271,9 +271,42 @@ namespace Telerik.Windows.Controls
         }
     }
 
+    /// <summary>A tree node; while IsLoadOnDemandEnabled it shows its expander before it has children, so expanding it can load them.</summary>
     public class RadTreeViewItem : TreeViewItem
     {
-        public bool IsLoadOnDemandEnabled { get; set; }
+        private bool isLoadOnDemandEnabled;
+
+        public bool IsLoadOnDemandEnabled
+        {
+            get => isLoadOnDemandEnabled;
+            set
+            {
+                isLoadOnDemandEnabled = value;
+                ShowExpander();
+            }
+        }
+
+        public override void OnApplyTemplate()
+        {
+            base.OnApplyTemplate();
+            ShowExpander();
+        }
+
+        /// <summary>The template hides the expander ("Expander") of a node without children; a local value overrides that.</summary>
+        private void ShowExpander()
+        {
+            if (GetTemplateChild("Expander") is UIElement expander)
+            {
+                if (isLoadOnDemandEnabled)
+                {
+                    expander.Visibility = Visibility.Visible;
+                }
+                else
+                {
+                    expander.ClearValue(VisibilityProperty);
+                }
+            }
+        }
 
         /// <summary>The node that holds this one, or null for a top-level node.</summary>
         public RadTreeViewItem ParentItem => ItemsControl.ItemsControlFromItemContainer(this) as RadTreeViewItem;

@@ -170,7 +170,6 @@ namespace jalnenex.master
             }//== if ========================================================
             else
             {//== else ======================================================
-                existingServer = new PreviousServer();
                 existingServer.ServerName = server.ServerName;
                 existingServer.AuthConnectionType = server.AuthConnectionType;
                 existingServer.DatabaseName = server.DatabaseName;

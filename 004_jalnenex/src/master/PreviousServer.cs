@@ -22,5 +22,10 @@ namespace jalnenex.master
         public string DatabaseName { get; set; }
 
         public List<string> DatabaseList { get; set; } = new List<string>();
+
+        /// <summary>
+        /// The database to connect to: the picked one when the server lists it, else its first.
+        /// </summary>
+        public string ChooseDatabase(string picked) => DatabaseList.Contains(picked) ? picked : DatabaseList.FirstOrDefault();
     }
 }

@@ -271,43 +271,10 @@ public sealed partial class MainWindow : Window
         if (this.GetDataContext() == null) {
             return;
         }
-        List<Template> templateList = new List<Template>();
-        foreach (object selectedItem in (Collection<object>)this.GridView1.SelectedItems)
-        {
-            Template template1 = selectedItem as Template;
-            Template template2 = new Template();
-            template2.TemplateId = Guid.NewGuid();
-            // Each copy gets fresh ids for the template and for every child row; file bytes and
-            // names are carried over as they are.
-            template2.IsSelected = template1.IsSelected;
-            template2.TemplateName = template1.TemplateName + ResourceLookup.bd(-2065901863);
-            foreach (TemplateDevice templateDevice1 in template1.TemplateDevices)
-            {
-                TemplateDevice templateDevice2 = new TemplateDevice();
-                templateDevice2.TemplateDeviceId = Guid.NewGuid();
-                templateDevice2.DeviceId = templateDevice1.DeviceId;
-                // Children keep the source template's TemplateId while being added to the copy's
-                // collection.
-                templateDevice2.TemplateId = templateDevice1.TemplateId;
-                template2.TemplateDevices.Add(templateDevice2);
-            }
-            foreach (TemplateFile templateFile1 in template1.TemplateFiles)
-            {
-                TemplateFile templateFile2 = new TemplateFile();
-                templateFile2.FileBytes = templateFile1.FileBytes;
-                templateFile2.FileExtension = templateFile1.FileExtension;
-                templateFile2.FileName = templateFile1.FileName;
-                templateFile2.SubDirectoryName = templateFile1.SubDirectoryName;
-                templateFile2.TemplateFileId = Guid.NewGuid();
-                templateFile2.TemplateId = templateFile1.TemplateId;
-                template2.TemplateFiles.Add(templateFile2);
-            }
-            templateList.Add(template2);
-        }
+        List<Template> templateList = this.GetConfiguration().Duplicate(((Collection<object>)this.GridView1.SelectedItems).OfType<Template>().ToList());
 
         // An empty selection adds and saves nothing.
         if (templateList.Any<Template>()) {
-            this.GetDataContext().Templates.AddRange((IEnumerable<Template>) templateList);
             this.TrySaveChanges();
         }
     }

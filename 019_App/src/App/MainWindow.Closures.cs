@@ -34,8 +34,7 @@ namespace App
                     if (flag)
                     {
                         PreviousServer server = ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer;
-                        context = new ServerDataMdfContext(new DbContextOptionsBuilder<ServerDataMdfContext>()
-                            .UseSqlServer(ServerDataHelper.CreateServerDbSqlClientConnectionString(true, server)).Options);
+                        context = new ServerDataMdfContext(WindowController.ServerOptions(server));
                         ownerWindow.ServerName = server.ServerName;
                     }
                     ownerWindow.GetDataContext()?.Dispose();

@@ -168,8 +168,7 @@ public sealed partial class MainWindow : Window
             // A manufacturer is kept while any loaded cable or device row still points to its
             // Guid.
             if ((obj is jalnenex.serverdb.Models.Manufacturer manufacturer
-                && GetDataContext().Cables.Local.All(x => x.Manufacturer != manufacturer.ManufacturerName)
-                && GetDataContext().DeviceTables.Local.All(x => x.ManufacturerGuid != manufacturer.ManufacturerGuid)))
+                && GetConfiguration().CanDelete(manufacturer)))
             {
                 itemsToDelete.Add(manufacturer);
             }
@@ -481,7 +480,7 @@ public sealed partial class MainWindow : Window
         // This method only selects rows and deletes nothing. It moves the selection to the first
         // child returned by GetChildrenItems. First() throws if that list is empty.
         List<DeviceTypeTemplateGroup> childrenToDelete = this.GetConfiguration().GetChildrenItems(itemsToDelete);
-        CollectionViewSource deviceTypeTemplateGroupViewSource = (CollectionViewSource)this.FindResource("deviceTypeTemplateGroupViewSource");
+        CollectionViewSource deviceTypeTemplateGroupViewSource = (CollectionViewSource)this.FindResource(ResourceLookup.GetString(-2065900190));
         GridView12.SelectedItem = childrenToDelete.First();
         GridView12.ScrollIntoView(childrenToDelete.First());
         // The view is refreshed so that grouping or filtering picks up the changed selection.

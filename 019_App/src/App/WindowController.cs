@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using jalnenex.master;
+using jalnenex.master.Enums;
+using jalnenex.serverdb;
 using jalnenex.serverdb.Data;
 using jalnenex.serverdb.Models;
 using Microsoft.EntityFrameworkCore;
@@ -8,9 +11,10 @@ using Microsoft.EntityFrameworkCore;
 namespace App
 {
     /// <summary>
-    /// The copy logic behind the window's duplicate buttons. Each copy takes every column of its
-    /// source row, gets a new key and " (Copy)" after its name, and is added to the window's data
-    /// context; nothing is saved here. Groups and circuit templates are copied with the rows that
+    /// The logic behind the window's duplicate buttons, its manufacturer delete guard and the
+    /// options of its data context. Each copy takes every column of its source row (a template's
+    /// are copied one by one), gets a new key and " (Copy)" after its name, and is added to the
+    /// window's data context; nothing is saved here. Groups and circuit templates are copied with the rows that
     /// belong to them. The first copy in each returned list is the one the window selects.
     /// </summary>
     public sealed class WindowController
@@ -26,6 +30,27 @@ namespace App
         public WindowController(Func<ServerDataMdfContext> getContext)
         {
             this.getContext = getContext;
+        }
+
+        /// <summary>
+        /// The options of the window's data context on a saved server, built as
+        /// ServerConnectionHelper builds them: with lazy loading, so a copied template's files load
+        /// as the copy reads them.
+        /// </summary>
+        public static DbContextOptions<ServerDataMdfContext> ServerOptions(PreviousServer server)
+        {
+            return ServerConnectionHelper.CreateServerConnectionOptions(server.ServerName, server.DatabaseName,
+                server.AuthConnectionType == ConnectionTypeEnum.WindowsAuth, server.UserName, server.Password);
+        }
+
+        /// <summary>
+        /// A manufacturer may be deleted while no loaded cable or part points to its Guid.
+        /// </summary>
+        public bool CanDelete(Manufacturer manufacturer)
+        {
+            ServerDataMdfContext context = getContext();
+            return context.Cables.Local.All(x => x.ManufacturerGuid != manufacturer.ManufacturerGuid)
+                && context.DeviceTables.Local.All(x => x.ManufacturerGuid != manufacturer.ManufacturerGuid);
         }
 
         /// <summary>
@@ -59,6 +84,47 @@ namespace App
                 }
                 return copy;
             }).ToList();
+        }
+
+        /// <summary>
+        /// Copies templates (the Duplicate Template button) with their parts and files.
+        /// </summary>
+        public List<Template> Duplicate(List<Template> templates)
+        {
+            List<Template> templateList = new List<Template>();
+            foreach (Template template1 in templates)
+            {
+                Template template2 = new Template();
+                template2.TemplateId = Guid.NewGuid();
+                // Each copy gets fresh ids for the template and for every child row; file bytes and
+                // names are carried over as they are.
+                template2.IsSelected = template1.IsSelected;
+                template2.TemplateName = template1.TemplateName + ResourceLookup.bd(-2065901863);
+                foreach (TemplateDevice templateDevice1 in template1.TemplateDevices)
+                {
+                    TemplateDevice templateDevice2 = new TemplateDevice();
+                    templateDevice2.TemplateDeviceId = Guid.NewGuid();
+                    templateDevice2.DeviceId = templateDevice1.DeviceId;
+                    // Children keep the source template's TemplateId while being added to the copy's
+                    // collection.
+                    templateDevice2.TemplateId = templateDevice1.TemplateId;
+                    template2.TemplateDevices.Add(templateDevice2);
+                }
+                foreach (TemplateFile templateFile1 in template1.TemplateFiles)
+                {
+                    TemplateFile templateFile2 = new TemplateFile();
+                    templateFile2.FileBytes = templateFile1.FileBytes;
+                    templateFile2.FileExtension = templateFile1.FileExtension;
+                    templateFile2.FileName = templateFile1.FileName;
+                    templateFile2.SubDirectoryName = templateFile1.SubDirectoryName;
+                    templateFile2.TemplateFileId = Guid.NewGuid();
+                    templateFile2.TemplateId = templateFile1.TemplateId;
+                    template2.TemplateFiles.Add(templateFile2);
+                }
+                templateList.Add(template2);
+            }
+            getContext().Templates.AddRange(templateList);
+            return templateList;
         }
 
         public List<DeviceTypeTemplate> Duplicate(List<DeviceTypeTemplate> templates)

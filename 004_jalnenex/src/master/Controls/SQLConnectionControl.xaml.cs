@@ -372,7 +372,7 @@ namespace jalnenex.master.Controls
 			{
 				previousServer.DatabaseList = await ServerDataHelper.GetRemoteServerDatabaseNamesAsync(previousServer);
 
-				previousServer.DatabaseName = previousServer.DatabaseList.FirstOrDefault();
+				previousServer.DatabaseName = previousServer.ChooseDatabase(DatabaseBox.SelectedItem as string);
 
 				IsReadOnly = await ServerDataHelper.TestCurrentServerConnectionAsync(previousServer);
 				if ( !IsReadOnly )

@@ -1,0 +1,85 @@
+using App;
+using jalnenex.master;
+using jalnenex.master.Enums;
+using jalnenex.serverdb.Data;
+using jalnenex.serverdb.Models;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Storage;
+using Xunit;
+
+namespace Program.Tests.CatalogEditor;
+
+public class CatalogEditorJobTests : IDisposable
+{
+    private readonly SqliteConnection _connection = new("DataSource=:memory:");
+
+    public CatalogEditorJobTests()
+    {
+        _connection.Open();
+        using var db = NewContext();
+        db.GetService<IRelationalDatabaseCreator>().CreateTables();
+    }
+
+    public void Dispose() => _connection.Dispose();
+
+    private ServerDataMdfContext NewContext() =>
+        new(new DbContextOptionsBuilder<ServerDataMdfContext>().UseSqlite(_connection).Options);
+
+    // The options the window opens its context with, SQLite in place of SQL Server.
+    private ServerDataMdfContext WindowContext()
+    {
+        var options = WindowController.ServerOptions(new PreviousServer
+        {
+            ServerName = "catalog-server", DatabaseName = "catalog", AuthConnectionType = ConnectionTypeEnum.WindowsAuth,
+        });
+        var withoutServer = new DbContextOptions<ServerDataMdfContext>(
+            options.Extensions.Where(e => e is not RelationalOptionsExtension).ToDictionary(e => e.GetType()));
+        return new(new DbContextOptionsBuilder<ServerDataMdfContext>(withoutServer).UseSqlite(_connection).Options);
+    }
+
+    [Fact]
+    public void A_duplicated_template_takes_its_files_in_the_windows_data_context()
+    {
+        var template = new Template { TemplateId = Guid.NewGuid(), TemplateName = "Office" };
+        template.TemplateFiles.Add(new TemplateFile
+        {
+            TemplateFileId = Guid.NewGuid(), FileName = "title", FileExtension = ".dwg", FileBytes = [1, 2, 3], SubDirectoryName = "blocks",
+        });
+        using (var db = NewContext())
+        {
+            db.Templates.Add(template);
+            db.SaveChanges();
+        }
+
+        Guid copyId;
+        using (var db = WindowContext())
+        {
+            db.Templates.Load();
+            copyId = Assert.Single(new WindowController(() => db).Duplicate(db.Templates.Local.ToList())).TemplateId;
+            db.SaveChanges();
+        }
+
+        using var read = NewContext();
+        var file = Assert.Single(read.TemplateFiles.Where(f => f.TemplateId == copyId));
+        Assert.Equal("title", file.FileName);
+        Assert.Equal(new byte[] { 1, 2, 3 }, file.FileBytes);
+        Assert.Single(read.TemplateFiles.Where(f => f.TemplateId == template.TemplateId));
+    }
+
+    [Fact]
+    public void A_manufacturer_is_kept_while_a_cable_links_it_by_guid()
+    {
+        using var db = NewContext();
+        var used = new Manufacturer { ManufacturerGuid = Guid.NewGuid(), ManufacturerName = "Acme" };
+        var unused = new Manufacturer { ManufacturerGuid = Guid.NewGuid(), ManufacturerName = "Other" };
+        db.Manufacturers.AddRange(used, unused);
+        db.Cables.Add(new Cable { CableId = Guid.NewGuid(), Manufacturer = "ACME Corp.", PartNumber = "FPL-18", ManufacturerGuid = used.ManufacturerGuid });
+
+        var guard = new WindowController(() => db);
+
+        Assert.False(guard.CanDelete(used));
+        Assert.True(guard.CanDelete(unused));
+    }
+}
