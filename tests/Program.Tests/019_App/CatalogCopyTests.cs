@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Program.Tests.CatalogEditor;
 
-public class CatalogCopyTests : IDisposable
+public partial class CatalogCopyTests : IDisposable
 {
     private readonly SqliteConnection _connection = new("DataSource=:memory:");
 

@@ -3,30 +3,15 @@ using jalnenex.master;
 using jalnenex.master.Enums;
 using jalnenex.serverdb.Data;
 using jalnenex.serverdb.Models;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
-using Microsoft.EntityFrameworkCore.Storage;
 using Xunit;
 
 namespace Program.Tests.CatalogEditor;
 
-public class CatalogEditorJobTests : IDisposable
+// The editor's jobs beside the copies, on the same in-memory catalog.
+public partial class CatalogCopyTests
 {
-    private readonly SqliteConnection _connection = new("DataSource=:memory:");
-
-    public CatalogEditorJobTests()
-    {
-        _connection.Open();
-        using var db = NewContext();
-        db.GetService<IRelationalDatabaseCreator>().CreateTables();
-    }
-
-    public void Dispose() => _connection.Dispose();
-
-    private ServerDataMdfContext NewContext() =>
-        new(new DbContextOptionsBuilder<ServerDataMdfContext>().UseSqlite(_connection).Options);
-
     // The options the window opens its context with, SQLite in place of SQL Server.
     private ServerDataMdfContext WindowContext()
     {
