@@ -37,6 +37,7 @@ internal static partial class DrawingAreaCalculator
         public ViewScope(Document document, AreaSettings settings, BlockExportHelper.BoundingBox? bounds = null, IReadOnlyList<string> extraLayers = null, bool useCurrentView = true)
         {
             this.document = document;
+            this.settings = settings;
             var database = document.Database;
             var editor = document.Editor;
             // Captured before anything changes so Dispose can switch back if the layout changes

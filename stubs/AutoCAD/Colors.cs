@@ -43,5 +43,6 @@ namespace Autodesk.AutoCAD.Colors
     {
         private readonly byte _alpha;
         public Transparency(byte alpha) { _alpha = alpha; }
+        public byte Alpha => _alpha;
     }
 }
