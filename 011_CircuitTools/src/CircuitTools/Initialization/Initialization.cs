@@ -1079,7 +1079,7 @@ namespace CircuitTools.Initialization
 					return;
 				}
 
-				var newsService = global::BelveTix.DependencyInjection.ServiceLocator.GetService<SytaRa.Services.IFireCADNewsService>();
+				var newsService = global::SytaRa.DependencyInjection.ServiceLocator.GetService<SytaRa.Services.IFireCADNewsService>();
 				if (newsService == null)
 				{
 					Log.Warning(StringLookup.LookupString(735378104));

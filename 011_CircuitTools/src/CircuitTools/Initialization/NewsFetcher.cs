@@ -52,7 +52,7 @@ namespace CircuitTools.Helpers
             if (!force && File.Exists(GuardPath))
                 return new NewsFetcherResult(NewsFetcherResult.Outcomes.AlreadyDisplayed);
 
-            var newsService = BelveTix.DependencyInjection.ServiceLocator.GetService<IFireCADNewsService>();
+            var newsService = SytaRa.DependencyInjection.ServiceLocator.GetService<IFireCADNewsService>();
             if (newsService == null)
                 return new NewsFetcherResult(NewsFetcherResult.Outcomes.ServerNotFound);
 
