@@ -498,7 +498,10 @@ namespace CircuitTools.Initialization
         public void atcheck_license()
         {
 #pragma warning disable CA1031
-            _ = LicenseStatusHelper.ValidateLicenseV2(true);
+            // The result is shown as the activation view shows it: the licence status in a box.
+            bool isValid = LicenseStatusHelper.ValidateLicenseV2(true);
+            zalrora.Helpers.WindowHelper.ShowMessageBox(LicenseStatusHelper.GetLicenseStatus(), "License Information",
+                System.Windows.MessageBoxButton.OK, isValid ? System.Windows.MessageBoxImage.Information : System.Windows.MessageBoxImage.Warning);
 #pragma warning restore CA1031
         }
 
