@@ -21,7 +21,7 @@ public class SubmittalBookTests
             new(Guid.NewGuid(), "SD-100", "Smoke detector", "Acme", 3),
             new(Guid.NewGuid(), "HS-200", "Horn strobe", "Beta", 1),
         };
-        var settings = new SubmittalSettings { IncludeTitlePage = true, MarkPreliminary = true, IncludeCountsLine = true };
+        var settings = new SubmittalSettings { IncludeTitlePage = true, MarkPreliminary = true, IncludeCountsLine = true, IncludeTableOfContents = false };
 
         byte[] pdf = SubmittalBuilder.BuildBook("Tower A", parts, settings, new DateTime(2026, 1, 2));
 
