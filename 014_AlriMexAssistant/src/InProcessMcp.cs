@@ -239,7 +239,7 @@ public sealed class InProcessMcp : IAsyncDisposable
                 // provider (sp) for parameter services. Registration as McpServerTool in the
                 // collection is how the server finds these tools, like the builder's own.
                 services.AddSingleton<McpServerTool>(sp => new ServerFirstKnowledgeTool(
-                    McpServerTool.Create(method, null, new McpServerToolCreateOptions { Services = sp }),
+                    McpServerTool.Create(method, target: null, new McpServerToolCreateOptions { Services = sp }),
                     knowledgeClient, knowledgeLog));
             }
         }

@@ -261,7 +261,7 @@ namespace zalrora.UI
             string spanId = CurrentConversationId;
             conversationId = Guid.NewGuid();
             // The turn counter restarts with the new id.
-            bhx = 0;
+            bhx = 1;
             HideReopenBanner();
             AddNote(A.s4403, false);
             UnifiedLogViewer.Vr($"Conversation '{spanId}' was deleted — new questions start " +
@@ -279,7 +279,7 @@ namespace zalrora.UI
             if (conversationId == id)
             {
                 conversationId = Guid.NewGuid();
-                bhx = 0;
+                bhx = 1;
                 HideReopenBanner();
             }
             AddNote(A.s4401, false);

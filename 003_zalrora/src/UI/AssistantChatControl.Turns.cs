@@ -26,8 +26,8 @@ public partial class AssistantChatControl
 	private int? bhy;
 	/// <summary>The stopped turn's text carried into the next question.</summary>
 	private string bho;
-	/// <summary>The next turn's index in this conversation.</summary>
-	private int bhx;
+	/// <summary>The next turn's number in this conversation, from 1 as the history pages read it.</summary>
+	private int bhx = 1;
 	/// <summary>The reopened conversation's text id, the palette id it pairs with, and whether it keeps its own id.</summary>
 	private string bgq;
 	private Guid bgr;
@@ -86,7 +86,7 @@ public partial class AssistantChatControl
 		ClearReopenState();
 		HideReopenBanner();
 		conversationId = Guid.NewGuid();
-		bhx = 0;
+		bhx = 1;
 		bho = null;
 		bid.Text = string.Empty;
 		UnifiedLogViewer.Vr($"Conversation '{conversationId:D}' started.", fromAgent: false);
@@ -205,7 +205,8 @@ public partial class AssistantChatControl
 		{
 			bubble.bnc(result.Answer);
 		}
-		if (result.StopReason != AssistantStopReason.Completed)
+		// A refusal is the answer itself, not a turn that stopped short.
+		if (result.StopReason is not (AssistantStopReason.Completed or AssistantStopReason.OutOfScope or AssistantStopReason.Refused))
 		{
 			AddNote(StopReasonText(result), !result.WorkKept);
 			CarryStoppedTurn(question, result);
@@ -238,7 +239,7 @@ public partial class AssistantChatControl
 		TurnRecord turn = ConversationHistoryLogic.FromTurn(id, bhx, question, Array.Empty<string>(),
 			Array.Empty<(string, bool)>(), result.Answer, result.StopReason.ToString(), null, result.TurnId,
 			result.Error, DateTimeOffset.UtcNow, 0);
-		_ = _hooks.History.RecordTurnAsync(id, bhx == 0 ? question : null, turn);
+		_ = _hooks.History.RecordTurnAsync(id, bhx == 1 ? question : null, turn);
 	}
 
 	private async Task AfterTurnAsync(AssistantTurnResult result)

@@ -9,9 +9,9 @@ public static partial class AssistantHistoryRailLogic
     public static IReadOnlyList<TurnRecord> TurnsInOrder(Conversation conversation) =>
         (conversation?.Turns ?? new List<TurnRecord>()).Where(turn => turn != null).OrderBy(turn => turn.Seq).ToList();
 
-    /// <summary>The index the next question takes: after the highest loaded one.</summary>
+    /// <summary>The number the next question takes: after the highest loaded one, from 1 as the history pages read it.</summary>
     public static int NextTurnIndex(Conversation conversation) =>
-        conversation?.Turns is { Count: > 0 } turns ? turns.Where(turn => turn != null).Select(turn => turn.Seq).DefaultIfEmpty(-1).Max() + 1 : 0;
+        conversation?.Turns is { Count: > 0 } turns ? turns.Where(turn => turn != null).Select(turn => turn.Seq).DefaultIfEmpty(0).Max() + 1 : 1;
 
     /// <summary>The next page to render above what is shown: the newest unshown turns, at most pageSize.</summary>
     public static (int First, int Count) ReopenPage(int total, int shown, int pageSize)

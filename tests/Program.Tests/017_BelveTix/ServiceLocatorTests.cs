@@ -15,7 +15,7 @@ public class ServiceLocatorTests
 
         var assistant = ServiceLocator.GetRequiredService<IDesignAssistantService>();
 
-        Assert.Equal(27, assistant.GetRuleCounts()["Validation"]);
+        Assert.Equal(27, assistant.GetRuleCounts()["Precheck"]);
         Assert.Same(ServiceLocator.GetRequiredService<ProjectCache>(), ServiceLocator.GetRequiredService<ICacheProvider>());
     }
 }

@@ -577,6 +577,9 @@ namespace CircuitTools.Initialization
 				processApi,
 				processIdentity,
 				processProxy));
+			// The assistant signs in and reaches its service at the addresses worked out above.
+			AssistantIdentity.Configure(processIdentity, true, string.Empty, LicenseStatusHelper.GetLicenseCode);
+			AssistantEngineHost.ProxyUrl = processProxy;
 		}
 
 		/// <summary>

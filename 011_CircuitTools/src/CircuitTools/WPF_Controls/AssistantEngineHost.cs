@@ -29,6 +29,10 @@ namespace CircuitTools
 		private static readonly SemaphoreSlim EngineGate = new SemaphoreSlim(1, 1);
 		private static readonly ProjectScopeCache Scopes = new ProjectScopeCache();
 		private static IAssistantEngine _engine;
+		private static string _routedProject;
+
+		/// <summary>The assistant service's address the start worked out (sign-in and proxy).</summary>
+		internal static string ProxyUrl { get; set; }
 
 		/// <summary>The conversation history of the open project.</summary>
 		internal static HistoryService Turns { get; } = new HistoryService(new LocalConversationStore(), CurrentScope);
@@ -36,17 +40,24 @@ namespace CircuitTools
 		private static ProjectScope CurrentScope()
 		{
 			string path = zalrora.Runtime.Project.LocalProjectFilePath;
-			return Scopes.Get(path, p => new ProjectScope(p, Path.GetFileNameWithoutExtension(p)));
+			return Scopes.Get(path, p => new ProjectScope(ConversationHistoryLogic.ProjectKey(null, p), Path.GetFileNameWithoutExtension(p)));
 		}
 
-		/// <summary>The hooks the chat page calls: the engine, the history and the project name.</summary>
+		/// <summary>The hooks the chat page calls: the engine, the history, the project name and the account.</summary>
 		internal static AssistantPaletteHooks ReadStoredFlavorPreference()
 		{
+			_routedProject = zalrora.Runtime.Project.LocalProjectFilePath;
 			return new AssistantPaletteHooks
 			{
 				EngineProvider = GetEngineAsync,
 				History = Turns,
 				ProjectName = ReadStoredProjectName,
+				Account = AssistantIdentity.ViewAsync,
+				SignIn = (cancellationToken, browserOpened) => AssistantIdentity.SignInAsync(LicenseStatusHelper.GetLicenseCode(), cancellationToken, browserOpened),
+				AcceptTerms = AssistantIdentity.AcceptTermsAsync,
+				SignOut = AssistantIdentity.SignOutAsync,
+				Balance = async () => AssistantAccountGateLogic.BalanceLine(await AssistantIdentity.RecentViewAsync(CancellationToken.None)),
+				FeedbackAvailable = () => AssistantIdentity.IsSignedIn,
 			};
 		}
 
@@ -68,14 +79,16 @@ namespace CircuitTools
 				// tools' own licence gate checks the key.
 				bool aiReview = LicenseStatusHelper.ValidateAiReviewFeatureExpiration();
 				var engine = new AnthropicMessageEngine();
+				var dispatcher = System.Windows.Application.Current.Dispatcher;
 				await engine.StartAsync(new AssistantEngineOptions
 				{
-					AssistantBaseUrl = AssistantProxyUrl.Resolve(null, true, AlriMexApiSettings.ApiUrl),
+					ApiKey = AssistantOwnKey.Load().Key,
+					AssistantBaseUrl = ProxyUrl,
 					CredentialProvider = AssistantIdentity.AccessTokenAsync,
 					LicenseKey = LicenseStatusHelper.GetLicenseCode(),
 					HostLicenseFeature = aiReview ? LicenseStatusHelper.AiReviewFeature : null,
 					ProjectConnectionString = ProjectConnectionString(),
-					HostTools = AssistantSheetTools.EnumerateHostTools().ToList(),
+					HostTools = AssistantSheetTools.EnumerateHostTools().Select(tool => OnCadThread(tool, dispatcher)).ToList(),
 				}, cancellationToken).ConfigureAwait(false);
 				_engine = engine;
 				return engine;
@@ -85,6 +98,16 @@ namespace CircuitTools
 				EngineGate.Release();
 			}
 		}
+
+		/// <summary>The host tool with each call run on the CAD UI dispatcher, where the CAD API may be used.</summary>
+		private static AssistantHostTool OnCadThread(AssistantHostTool tool, System.Windows.Threading.Dispatcher dispatcher) => new()
+		{
+			Name = tool.Name,
+			Description = tool.Description,
+			InputSchema = tool.InputSchema,
+			InvokeAsync = (args, cancellationToken) => dispatcher.InvokeAsync(() => tool.InvokeAsync(args, cancellationToken),
+				System.Windows.Threading.DispatcherPriority.Normal, cancellationToken).Task.Unwrap(),
+		};
 
 		private static string ProjectConnectionString()
 		{
@@ -134,10 +157,13 @@ namespace CircuitTools
 			RouteProjectChange();
 		}
 
-		/// <summary>Starts a new conversation on the open project and shows its name on the drawer.</summary>
+		/// <summary>Starts a new conversation when another project is open and shows its name on the drawer.</summary>
 		internal static void RouteProjectChange()
 		{
-			_engine?.ResetConversation();
+			string project = zalrora.Runtime.Project.LocalProjectFilePath;
+			if (!string.Equals(Interlocked.Exchange(ref _routedProject, project), project, StringComparison.OrdinalIgnoreCase)
+				&& PalleteHelper.AssistantDrawer?.Chat is { } chat)
+				chat.Dispatcher.BeginInvoke(new Action(chat.NewConversation));
 			PalleteHelper.OnAssistantProjectChanged(ReadStoredProjectName());
 			RefreshAssistantTitle();
 		}

@@ -393,7 +393,7 @@ namespace BelveTix.DesignAssistant.Services
             // validation log.
             return new Dictionary<string, int>
             {
-                ["Validation"] = _precheckRules.Count
+                ["Precheck"] = _precheckRules.Count
             };
         }
 

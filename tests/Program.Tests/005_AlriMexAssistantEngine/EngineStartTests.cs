@@ -1,0 +1,67 @@
+using System.Net;
+using AlriMex.Assistant.Contract;
+using AlriMex.Assistant.Engine;
+using Program.Tests.Bridge;
+using Xunit;
+
+namespace Program.Tests.Engine;
+
+public class EngineStartTests
+{
+    /// <summary>A host tool whose schema is a hidden string's placeholder is left out; the start goes on.</summary>
+    [Fact]
+    public async Task A_host_tool_whose_schema_cannot_be_read_is_left_out_of_the_start()
+    {
+        await using var engine = new AnthropicMessageEngine(new HttpStandIn());
+        await engine.StartAsync(new AssistantEngineOptions
+        {
+            LicenseKey = "TEST-KEY",
+            McpServer = BridgeGuardTests.NoLicenceServer(),
+            HostTools =
+            [
+                new AssistantHostTool { Name = "drawing_info", InputSchema = "ln735276914", InvokeAsync = (_, _) => Task.FromResult("") },
+                new AssistantHostTool { Name = "sheet_lookup", InvokeAsync = (_, _) => Task.FromResult("") },
+            ],
+        });
+
+        Assert.Equal(31, engine.ToolCount);
+    }
+
+    /// <summary>Without a key of its own the model is asked through the assistant service, with the signed-in user's token.</summary>
+    [Fact]
+    public async Task Without_a_key_the_model_request_goes_to_the_assistant_service_with_the_session_token()
+    {
+        var http = new HttpStandIn();
+        await using var engine = new AnthropicMessageEngine(http);
+        await engine.StartAsync(new AssistantEngineOptions
+        {
+            AssistantBaseUrl = "https://assistant.example.invalid/assistant",
+            CredentialProvider = _ => ValueTask.FromResult<string?>("session-token"),
+            LicenseKey = "TEST-KEY",
+            McpServer = BridgeGuardTests.NoLicenceServer(),
+            Retries = 0,
+        });
+
+        var result = await engine.AskAsync("How many devices are on circuit 1?");
+
+        Assert.Equal(AssistantStopReason.Error, result.StopReason);
+        var request = http.Requests[0];
+        Assert.StartsWith("https://assistant.example.invalid/assistant/v1/messages", request.Uri);
+        Assert.Equal("Bearer session-token", request.Authorization);
+    }
+
+    /// <summary>The model service's side: records each request and refuses it.</summary>
+    private sealed class HttpStandIn : HttpMessageHandler
+    {
+        public List<(string Uri, string? Authorization)> Requests { get; } = new();
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            lock (Requests) Requests.Add((request.RequestUri!.ToString(), request.Headers.Authorization?.ToString()));
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.Unauthorized)
+            {
+                Content = new StringContent("{\"type\":\"error\",\"error\":{\"type\":\"authentication_error\",\"message\":\"refused\"}}"),
+            });
+        }
+    }
+}
