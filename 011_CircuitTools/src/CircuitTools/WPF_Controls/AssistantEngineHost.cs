@@ -13,7 +13,6 @@ using CircuitTools.WPF_Controls;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using SytaRa.Assistant.History;
-using SytaRa.Configuration;
 using SytaRa.Licensing;
 using zalrora.UI;
 
